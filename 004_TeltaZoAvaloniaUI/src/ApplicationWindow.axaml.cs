@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace Teltazo.AvaloniaUI
+{
+    public partial class ApplicationWindow : Window
+    {
+    }
+}

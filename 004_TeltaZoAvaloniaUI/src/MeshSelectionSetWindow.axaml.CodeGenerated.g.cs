@@ -1,0 +1,12 @@
+namespace Teltazo.AvaloniaUI {
+    
+    /// <summary>
+    /// MeshSelectionSetWindow
+    /// </summary>
+    public partial class MeshSelectionSetWindow: ApplicationWindow {
+        
+        public MeshSelectionSetWindow() {
+            this.InitializeComponent(true);
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Teltazo.AvaloniaUI
+{
+    public partial class UISubdApplicationCommands
+	{
+    }
+}

@@ -1,0 +1,16 @@
+using Avalonia.Controls;
+using CommandManager;
+using Teltazo.WpfHelpers;
+using PowerSurfacing.Common;
+
+namespace Teltazo.AvaloniaUI
+{
+    public partial class WpfQuadWrapGroup : WpfGroup
+    {
+        public WpfQuadWrapGroup() : base()
+        {
+            // Loads the paired XAML; its bindings resolve by name against DataContext at runtime.
+            this.InitializeComponent();
+        }
+    }
+}

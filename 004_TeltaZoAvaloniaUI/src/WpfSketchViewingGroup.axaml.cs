@@ -1,0 +1,26 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+
+namespace Teltazo.AvaloniaUI;
+
+public partial class WpfSketchViewingGroup : WpfGroup
+{
+    public WpfSketchViewingGroup()
+    {
+        InitializeComponent();
+    }
+
+    private void Trans_Checked(object sender, RoutedEventArgs e)
+    {
+        // The number box starts hidden in markup, so only a checked state reveals it; unchecking
+        // hides it again.
+        TransparencyNumberBox.IsVisible = true;
+    }
+
+    private void Trans_Unchecked(object sender, RoutedEventArgs e)
+    {
+        TransparencyNumberBox.IsVisible = false;
+    }
+}

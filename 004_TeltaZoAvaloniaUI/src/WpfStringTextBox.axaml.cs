@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+
+namespace Teltazo.AvaloniaUI
+    {
+    partial class WpfStringTextBox
+        {}
+    }

@@ -1,0 +1,15 @@
+using System;
+
+namespace Teltazo.VPGATopLevelObjects.Diagnostics;
+
+/// <summary>
+/// Both is 3, the union of MemoryStream (1) and Disk (2).
+/// </summary>
+[Flags]
+public enum DiagnosticRecordingMode
+{
+    None         = 0,
+    MemoryStream = 1,
+    Disk         = 2,
+    Both         = MemoryStream | Disk
+}

@@ -1,0 +1,45 @@
+using Teltazo.LightingAndCameras;
+using Teltazo.OpenGL;
+using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Core.Persistence;
+using Teltazo.SubCommands;
+using System;
+using System.Net.NetworkInformation;
+
+namespace Teltazo.VPGATopLevelObjects
+{
+    [Serializable]
+    [PersistedContract("psiw.vpgatoplevelobjects.SubObjectCreationCommand", 1)]
+    public class SubObjectCreationCommand : GraphNode
+    {
+        [PersistedField(1)]
+        public string Vertices { get; set; }
+        [PersistedField(2)]
+        public string Edges { get; set; }
+        [PersistedField(3)]
+        public string Faces { get; set; }
+        public SubObjectCreationCommand(GraphNode owner, TopologyType type) :base(owner)
+        {
+            // Edge creation records all three names. Vertex and face creation each record only
+            // their own, and any other type asserts.
+            if(type == TopologyType.SubDEdge)
+            {
+                Edges = "Edges";
+                Vertices = "Vertices";
+                Faces = "Faces";
+            }
+            else if(type == TopologyType.SubDVertex)
+            {
+                Vertices = "Vertices";
+            }
+            else if(type == TopologyType.SubDFace)
+            {
+                Faces = "Faces";
+            }
+            else
+            {
+                IwAssert.Fails();
+            }
+        }
+    }
+}

@@ -1,0 +1,364 @@
+using Teltazo.SolidsSharp;
+using Teltazo.SolidsSharp.BrepOperations;
+using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Core.Attributes;
+using Teltazo.SolidsSharp.Core.Persistence;
+using Teltazo.SolidsSharp.Mesh;
+using Teltazo.SolidsSharp.Polygon;
+using Teltazo.SolidsSharp.Surface;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Teltazo.SubCommands
+{
+    /// <summary>
+    /// Like SmoothFacesCmd, but the surface is fitted only to the ring-expanded faces of each
+    /// group, with extra fitting arguments.
+    /// </summary>
+    [PersistedContract("psiw.subcommands.curvefacescmd", 1)]
+    [Serializable]
+    public class CurveFacesCmd : InteractiveSubDCommand
+    {
+        public static string GetCommandName()
+        {
+            return "Curve Selected";
+        }
+
+        public static string GetToolTip()
+        {
+            return "Curves faces or vertices with reference surface. [SubD command: requires selection]";
+        }
+
+        public static Uri GetURI24Resource()
+        {
+            return new Uri("avares://PowerSurfacingStudio/Resources/SubD/S_Curve_24.png");
+        }
+
+        public static Uri GetURI32Resource()
+        {
+            return new Uri("avares://PowerSurfacingStudio/Resources/SubD/S_Curve_24.png");
+        }
+
+        public override string GetTypeName()
+        {
+            return GetCommandName();
+        }
+
+        public override Uri GetURI()
+        {
+            return GetURI32Resource();
+        }
+
+        [Param(Default = 1, Title = "Number of Rings", Min = 1, Inc = 1)]
+        [DialogDefaultable]
+        public int NumberOfRings
+        {
+            // Ring count for expanding face groups, or one less than the vertex ring depth for
+            // vertex selections; at least 1.
+            get => GetValue<int>("NumberOfRings");
+            set => SetValue("NumberOfRings", value);
+        }
+
+        [field: PersistedField(1)]
+        public IwVector3d SelectionCenterPoint { get; set; }
+
+        /// <summary>
+        /// The fitted surface is transient and rebuilt on each execute, so it is kept out of
+        /// serialization.
+        /// </summary>
+        [NonSerialized]
+        public IwSurface m_createdSurface;
+
+        [NonSerialized]
+        private IwTArray<IwVector3d> m_ringPoints;
+
+        /// <summary>
+        /// Persisted move record so undo can reverse the vertex moves after a reload.
+        /// </summary>
+        [PersistedField(2)]
+        private IwMoveVerticesPMO m_moveVertices;
+
+        public IwSurface CreatedSurface
+        {
+            get
+            {
+                return m_createdSurface;
+            }
+
+            set
+            {
+                // Disposes the previous surface before replacing it, so only one surface stays
+                // alive per command.
+                m_createdSurface?.Dispose();
+                m_createdSurface = value;
+            }
+        }
+
+        public IwTArray<IwVector3d> RingPoints
+        {
+            get
+            {
+                // Created lazily because the field is not serialized and is null after a reload.
+                m_ringPoints ??= new IwTArray<IwVector3d>();
+                return m_ringPoints;
+            }
+            set
+            {
+                m_ringPoints = value;
+            }
+        }
+
+        public CurveFacesCmd(SubDExecutive executive)
+            : base(executive)
+        {
+            var fSelection = SubDExec.CurrentSelection as PolyFaceSelection;
+
+            // update the selection center
+            if (fSelection is not null)
+            {
+                var centerPoint = IwVector3d.Zero;
+                var selectedFaces = fSelection.GetSelectedFaces();
+                for (int i = 0; i < selectedFaces.Size; i++)
+                {
+                    var face = selectedFaces[i];
+                    centerPoint += face.GetPoint();
+                }
+
+                // Average of face points, e.g. faces at (0,0,0) and (2,0,0) give (1,0,0); an empty
+                // selection divides by zero.
+                SelectionCenterPoint = centerPoint / selectedFaces.Size;
+            }
+            else
+            {
+                var vSelectionSelection = SubDExec.CurrentSelection as PolyVertexSelection;
+                if (vSelectionSelection is not null)
+                {
+                    var centerPoint = IwVector3d.Zero;
+                    var selectedVertices = vSelectionSelection.GetSelectedVertices();
+                    for (int i = 0; i < selectedVertices.Size; i++)
+                    {
+                        centerPoint += selectedVertices[i].Point;
+                    }
+
+                    // Average of the selected vertex positions, used when the selection holds
+                    // vertices rather than faces.
+                    SelectionCenterPoint = centerPoint / selectedVertices.Size;
+                }
+
+            }
+        }
+
+        /// <summary>
+        /// Clean up
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (!IsDisposed)
+            {
+                if (disposing)
+                {
+                    m_moveVertices?.Dispose();
+                }
+
+                base.Dispose(disposing);
+            }
+        }
+
+        protected override GeomCommandExecutionResult ExecuteInternal()
+        {
+            var fSelection = SubDExec.CurrentSelection as PolyFaceSelection;
+            var directionPointMap = new Dictionary<IwPolyEdge, IwVector3d>();
+
+            // Cleared on each run so the ring points show only the surface fitted this time.
+            RingPoints.ReSet();
+
+            if (fSelection is not null)
+            {
+                // lamina faces will result in an error in creating the surface as the back side will mirror the front
+                // so, build the faces the NurbsSurface and remove the lamina faces to avoid an error
+                var selectedFaces = fSelection.GetSelectedFaces();
+                for(int i=0; i < selectedFaces.Size; i++)
+                {
+                    foreach(var pedge in selectedFaces[i].GetPolyEdges())
+                    {
+                        if(pedge.IsLamina())
+                        {
+                            // Removing a face shifts later faces down one slot, so the index steps
+                            // back to recheck the same slot; break stops scanning edges of a
+                            // removed face.
+                            selectedFaces.RemoveAt(i);
+                            i--;     // adjust rover since we removed this element
+                            break;              
+                        }
+                    }
+                }
+
+                var faceGroups = new IwTGroups<IwPolyFace>();
+                var vertices = new IwTArray<IwPolyVertex>();
+
+                // create the faces groups for curving with inclusion of symmetry and rendering weld connectivity
+                // NB - we only want to create the surface for the whole group being curved. Not for each separate face
+                IwPolyModelerFunctions.GetAdjacentFaceGroups(selectedFaces, IwPolyFaceGroupingType.NonCreaseGrouping, faceGroups);
+
+                var currentFaces = new IwTArray<IwPolyFace>();
+                for (int i = 0; i < faceGroups.Size; i++)
+                {
+                    faceGroups.GetObjectsInGroup(i, currentFaces);
+                    var addFaces = IwPolyBrep.RingExpandFaceGroup(SubDExec.ControlMesh,
+                                                                                    currentFaces,
+                                                                                    NumberOfRings);
+
+                    var vertexArray = new IwTArray<IwPolyVertex>();
+                    // The hash array fills vertexArray in place, so vertexArray holds each vertex
+                    // once in insertion order.
+                    IwHashArray<IwPolyVertex> vertexHashArray = new(vertexArray);
+                    // walk all the faces and gather up the verts
+                    foreach (var face in addFaces)
+                    {
+                        face.GetPolyVertices(vertices);
+                        foreach (var vert in vertices)
+                        {
+                            vertexHashArray.AddUnique(vert);
+                        }
+                    }
+
+                    // Unlike SmoothFacesCmd, only the expanded group's vertices are fitted, with
+                    // arguments false and 6.
+                    var createdSurface = vertexArray.CreateReferenceSurfaceFromVertices(false, 6);
+                    foreach (var vertex in vertexArray)
+                    {
+                        RingPoints.Add(vertex.Point);
+                    }
+                    if (createdSurface is not null)
+                    {
+                        CreatedSurface = createdSurface;
+                        var controlMesh = SubDExec.ControlMesh;
+                        var refMesh = new IwSurfaceReferenceGeometryContainer(createdSurface, controlMesh.Tolerance);
+
+                        // Smooths with 20 passes at 0.2 against the fitted surface; the returned
+                        // map gives each moved vertex its offset.
+                        var smoothMap = controlMesh.SmoothPolygons(currentFaces, 20, 0.2, refMesh);
+                        // remove ref surface offsets before applying smoothing
+                        foreach (var verts in smoothMap)
+                        {
+                            // SmoothPolygons leaves vertices displaced, so each offset is
+                            // subtracted to restore the original point before the move record
+                            // applies it.
+                            verts.Key.Point -= verts.Value;
+                        }
+
+                        var processedVertices = new IwHashArray<IwPolyVertex>(new IwTArray<IwPolyVertex>());
+                        foreach (var face in currentFaces)
+                        {
+                            face.GetPolyVertices(vertices);
+                            foreach (var vertex in vertices)
+                            {
+                                // Faces share vertices, so each vertex is handled once; a second
+                                // Add with the same first edge would throw.
+                                if (!processedVertices.Contains(vertex))
+                                {
+                                    processedVertices.AddUnique(vertex);
+                                    // check for a smoothing reposition, projecting that first to the ref surface
+                                    if (smoothMap.ContainsKey(vertex))
+                                    {
+                                        var newPoint = smoothMap[vertex];
+                                        // The smoothed position is projected onto the surface;
+                                        // vertices whose projection falls off the surface are left
+                                        // unmoved.
+                                        createdSurface.ClosestPoint(vertex.Point + newPoint, out bool onsurface, out double distance, out IwVector2d uv);
+                                        if (onsurface)
+                                        {
+                                            createdSurface.EvaluatePoint(uv, out IwVector3d surfacePoint);
+
+                                            var newDir = surfacePoint - vertex.Point;
+                                            directionPointMap.Add(vertex.FirstPolyEdge, newDir);
+                                        }
+
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            else
+            {
+                // assume only part of the selection includes a vertex selection
+                var vSelectionSelection = SubDExec.CurrentSelection as PolyVertexSelection;
+                if (vSelectionSelection is not null)
+                {
+                    var vertices = vSelectionSelection.GetSelectedVertices();
+
+                    // rather gather the selected vertices with distance from the selection and create a ref surface from them
+                    // in this case the rings value determines the distance from the original selected vertices and the new
+                    // set
+                    //
+                    var createVertices = new IwTArray<IwPolyVertex>();
+                    // Ring count plus one, so with one ring the surface is fitted to the selection
+                    // and two rings of neighbours.
+                    IwPolyBrep.GetAdjacentVertexRings(vertices, NumberOfRings + 1, createVertices);
+                    var createdSurface = createVertices.CreateReferenceSurfaceFromVertices(false, 6);
+                    if (createdSurface is not null)
+                    {
+                        foreach (var vertex in createVertices)
+                        {
+                            RingPoints.Add(vertex.Point);
+                        }
+                        CreatedSurface = createdSurface;
+                        foreach (var vertex in vertices)
+                        {
+                            // Selected vertices are projected directly onto the surface with no
+                            // smoothing step in this branch.
+                            createdSurface.ClosestPoint(vertex.Point, out bool onSurface, out double distance, out IwVector2d uv);
+                            if (onSurface)
+                            {
+                                createdSurface.EvaluatePoint(uv, out IwVector3d surfacePoint);
+
+                                var newDir = surfacePoint - vertex.Point;
+                                directionPointMap.Add(vertex.FirstPolyEdge, newDir);
+                            }
+                        }
+                    }
+                }
+            }
+
+            // Runs even when nothing was fitted, recording an empty move set so undo stays valid.
+            m_moveVertices = new IwMoveVerticesPMO(directionPointMap);
+            SubDExec.SnapVerticesToReferenceOrSymmetryPlane(directionPointMap);
+            m_moveVertices.ExecuteCommand(SubDExec.ControlMesh);
+
+            // invalidation
+            SubDExec.Invalidate(ValidationTypes.Vertices);
+            SubDExec.Invalidate(ValidationTypes.Geometry);
+
+            var result = new GeomCommandExecutionResult(GeomOperationTypes.OperationSucceeded |
+                                                        GeomOperationTypes.ModifiedVertexTopology |
+                                                        GeomOperationTypes.ModifiedEdgeTopology |
+                                                        GeomOperationTypes.ModifiedFaceTopology |
+                                                        GeomOperationTypes.ModifiedMesh |
+                                                        GeomOperationTypes.ModifiedMetadata);
+
+            return result;
+        }
+
+        protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
+        {
+            // Assumes ExecuteInternal ran, since m_moveVertices is only assigned there.
+            m_moveVertices.Undo(SubDExec.ControlMesh);
+
+            var result = GeomOperationTypes.OperationSucceeded |
+                         GeomOperationTypes.ModifiedVertexTopology |
+                         GeomOperationTypes.ModifiedMetadata;
+
+            return result;
+        }
+
+        public override string GetName()
+        {
+            return "Curve";
+        }
+
+
+    }
+}

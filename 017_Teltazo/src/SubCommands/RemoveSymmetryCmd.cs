@@ -1,0 +1,120 @@
+using CommandStack;
+using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Core.Persistence;
+using Teltazo.SolidsSharp.Geometry;
+using Teltazo.SolidsSharp.Polygon;
+using System;
+
+namespace Teltazo.SubCommands
+{
+	/// <summary>
+	/// Drops the mirrored half and keeps the original half, with undo support for the mesh, the
+	/// mirror plane and the tweak table.
+	/// </summary>
+	[PersistedContract("psiw.subcommands.removesymmetrycmd", 1), Serializable]
+	public class RemoveSymmetryCmd : SubDCommand
+	{
+		public RemoveSymmetryCmd(SubDExecutive executive)
+			:
+			base(executive)
+		{
+
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			if (!IsDisposed)
+			{
+				if (disposing)
+				{
+					if (m_removeSymmetry != null)
+					{
+						m_removeSymmetry.Dispose();
+					}
+				}
+
+				base.Dispose(disposing);
+			}
+		}
+
+		protected override GeomCommandExecutionResult ExecuteInternal()
+		{
+			//However, we have to set up tweak undo because this resets the tweak table.  Make a UNDO operation to save off the current tweak stuff. pass null for no user interface if
+			this.SetupTweakUndo<IwPolyFace>(null);
+
+			//Before I remove, save off the symmetry plane so that I can write it to the undo stream and restore it
+			IwPolyBrep poly = SubDExec.ControlMesh;
+
+			// The plane is stored before removal so that undo can put it back and so it goes to
+			// the undo stream.
+			m_undoSymmetryPlane = SubDExec.SymmetryPlane;
+
+			//Second, perform the command
+			m_removeSymmetry = new IwRemoveSymmetryPMO(m_undoSymmetryPlane);
+			m_removeSymmetry.ExecuteCommand(poly);
+
+			// The symmetry type is cleared only after the removal has used the plane.
+			SubDExec.SymmetryType = IwSymmetryType.NONE;
+
+			//Clearing the selection in the Execute
+			SubDExec.ClearSelection();
+
+			return new GeomCommandExecutionResult(GeomOperationTypes.SubDLimitPositions
+				| GeomOperationTypes.SubDEditPositions
+				| GeomOperationTypes.Topology
+				| GeomOperationTypes.Selection
+				| GeomOperationTypes.LimitSelection);
+		}
+
+		protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveBack)
+		{
+			m_removeSymmetry.Undo(SubDExec.ControlMesh);
+			// The plane is put back, but the symmetry type stays NONE, so undo does not turn
+			// mirroring back on.
+			SubDExec.SymmetryPlane = m_undoSymmetryPlane; 
+			SubDExec.SymmetryType = IwSymmetryType.NONE;
+
+			// This must run after the mesh is undone, because execution reset the tweak table.
+			UndoTweakTableEdits();
+			return GeomOperationTypes.SubDLimitPositions | GeomOperationTypes.SubDEditPositions;
+		}
+
+		public static string GetCommandName()
+		{
+			return "Remove Mirror";
+		}
+
+		public static string GetToolTip()
+		{
+			return "Remove mirror and keep only the original half. [SubD command: requires active mirror command.]";
+		}
+
+		public static Uri GetURI24Resource()
+		{
+			return new Uri("avares://PowerSurfacingStudio/Resources/SubD/S_RemoveMirror_24.png");
+		}
+
+		public static Uri GetURI32Resource()
+		{
+			return new Uri("avares://PowerSurfacingStudio/Resources/SubD/S_RemoveMirror_32.png");
+		}
+
+		public override string GetTypeName()
+		{
+			return GetCommandName();
+		}
+
+		public override Uri GetURI()
+		{
+			return GetURI32Resource();
+		}
+
+		public override string GetName()
+		{
+			return "Remove Mirror";
+		}
+
+		[PersistedField(1)] private IwAxis2Placement m_undoSymmetryPlane;
+		[PersistedField(2)] private IwRemoveSymmetryPMO m_removeSymmetry;
+	}
+}

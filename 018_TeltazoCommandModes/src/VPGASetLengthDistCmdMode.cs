@@ -1,0 +1,20 @@
+using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Polygon;
+using Teltazo.VPGATopLevelObjects;
+using Teltazo.SubCommands;
+
+namespace Teltazo.CommandModes
+{
+    public partial class SubDCommandModes
+    {
+        public partial class VPGASetLengthDistCmdMode : VPGACommandModeDistributor.VPGAEditableSubDCommandCmdMode<TopoSetLengthDistCmd>
+        {
+            /// <summary>
+            /// Length distance mode; all behaviour is inherited from the generic base.
+            /// </summary>
+            public VPGASetLengthDistCmdMode()
+            {
+            }
+        }
+    }
+}

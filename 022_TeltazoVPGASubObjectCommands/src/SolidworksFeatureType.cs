@@ -1,0 +1,15 @@
+using System;
+
+namespace Teltazo.VPGASubObjectCommands {
+    /// <summary>
+    /// Enum used to indicate the type of phyysique SolidWorks feature being added
+    /// </summary>
+    [Serializable]
+    public enum SolidworksFeatureType {
+        /// <summary>
+        /// PowerBody is 1 by implicit numbering.
+        /// </summary>
+        PowerFeature = 0,
+        PowerBody
+    }
+}

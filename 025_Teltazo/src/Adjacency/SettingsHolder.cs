@@ -1,0 +1,8 @@
+namespace Adjacency {
+    
+    /// <summary>
+    /// Holds no members or state.
+    /// </summary>
+    internal sealed class SettingsHolder {
+    }
+}

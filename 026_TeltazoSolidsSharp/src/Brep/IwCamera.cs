@@ -1,0 +1,66 @@
+using System;
+using System.Linq;
+using System.Text;
+using Teltazo.SolidsSharp.Core;
+
+namespace Teltazo.SolidsSharp.Brep
+{
+    [Serializable]
+    public class IwCamera
+    {
+        /// <summary>
+        /// Default view is orthographic, 25 units from the target, a 90-degree view angle, a 3:2
+        /// aspect ratio and a 0 to 10000 clip range.
+        /// </summary>
+        public IwCamera()
+        {
+            IsPerspectiveProjection = false;
+            TargetDistance   = 25;
+            ViewAngleDeg     = 90;
+            AspectRatio      = 1.5;
+            CameraPlacement  = new IwAxis2Placement(false);
+            ClipPlanes = new IwExtent1d(0.0, 10000);
+        }
+
+        /// <summary>
+        /// Copies each setting from source. CameraPlacement and ClipPlanes are assigned directly,
+        /// not rebuilt.
+        /// </summary>
+        public IwCamera(IwCamera source)
+        {
+            CameraPlacement  = source.CameraPlacement;
+            TargetDistance   = source.TargetDistance;
+            IsPerspectiveProjection = source.IsPerspectiveProjection;
+            ViewAngleDeg     = source.ViewAngleDeg;
+            AspectRatio      = source.AspectRatio;
+            ClipPlanes       = source.ClipPlanes;
+        }
+
+        public IwAxis2Placement CameraPlacement { get; set;}
+        // distance from camera origin to model bbox operational center
+        public double TargetDistance { get; set; }
+        public bool IsPerspectiveProjection { get; set;}
+        public double ViewAngleDeg {get; set;}
+        public double AspectRatio {get; set;}
+
+        public IwExtent1d ClipPlanes {get; set;}
+
+        public IwVector3d Origin
+        {
+            get { return CameraPlacement.Origin; }
+            // Builds a new placement that keeps the current X and Y axes and changes only the
+            // origin.
+            set { CameraPlacement = new IwAxis2Placement(value, CameraPlacement.XAxis, CameraPlacement.YAxis); }
+        }
+
+        public override string ToString()
+        {
+            StringBuilder str = new StringBuilder();
+            // The line break falls before the placement, so the output spans two lines.
+            str.AppendFormat("TargetDistance={0},ViewAngleDeg={1},AspectRatio={2},ClipPlane=(min={3},max={4})", TargetDistance, ViewAngleDeg, AspectRatio, ClipPlanes.Min, ClipPlanes.Max);
+            str.AppendLine();
+            str.AppendFormat(",CameraPlacement=({0})", CameraPlacement);
+            return str.ToString();
+        }
+    }
+}

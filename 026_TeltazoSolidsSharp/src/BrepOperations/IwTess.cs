@@ -1,0 +1,831 @@
+using System;
+using System.Collections.Generic;
+using Teltazo.SolidsSharp.Brep;
+using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Polygon;
+using Teltazo.SolidsSharp.Surface;
+
+namespace Teltazo.SolidsSharp.BrepOperations
+{
+	public partial class IwTess : IwAObject
+	{
+		private IwSmoothingData m_smoothingData;
+
+		private bool m_bUseSmoothing;
+
+		private IwBrep m_pBrep;
+
+		private IwPolyBrep m_pShadowPolyBrep;
+
+		private IwCurveTessDriver m_rCurveTess;
+
+		private IwSurfaceTessDriver m_rSurfaceTess;
+
+		private Dictionary<IwFace, IwTessSrfCache> m_faceCaches;
+
+		private Dictionary<IwEdgeuse, IwPolyEdge> m_shadowEdgeMap;
+
+		private IwPolyBrep m_pWorkPolyBrep;
+
+		private Dictionary<IwAObject, IwAObject> m_objectMap;
+
+		private bool m_bIsPrepared;
+
+		private IwTessPerformanceType m_eTessPerformance;
+
+		private IwTessAlgorithmType m_eTessAlgorithm;
+
+		private int m_iNumberThreads;
+
+		/// <summary>
+		/// Thread-static scratch arrays give each thread its own buffers, so several threads can
+		/// tessellate at once without sharing them. Dispose releases only the calling thread's
+		/// copies.
+		/// </summary>
+		[ThreadStatic] private static IwTArray<int> s_intScratch1;
+
+		[ThreadStatic] private static IwTArray<IwEdgeuse> s_edgeuseScratch1;
+
+		[ThreadStatic] private static IwTArray<double> s_doubleScratch1;
+
+		[ThreadStatic] private static IwVector3d[] s_vectorScratch;
+
+		[ThreadStatic] private static IwTArray<IwVector2d> s_uvPointScratch1;
+
+		[ThreadStatic] private static IwTArray<IwVector3d> s_pointScratch1;
+
+		[ThreadStatic] private static IwTArray<IwVector3d> s_pointScratch2;
+
+		[ThreadStatic] private static IwTArray<IwVertex> s_vertexScratch;
+
+		[ThreadStatic] private static IwTArray<IwPolyFace> s_polyFaceScratch;
+
+		[ThreadStatic] private static IwTArray<IwPolyEdge> s_polyEdgeScratch1;
+
+		[ThreadStatic] private static IwTArray<IwVector2d> s_uvPointScratch2;
+
+		[ThreadStatic] private static IwTArray<IwVector3d> s_pointScratch3;
+
+		[ThreadStatic] private static IwTArray<IwVector3d> s_pointScratch4;
+
+		[ThreadStatic] private static IwTArray<int> s_intScratch2;
+
+		[ThreadStatic] private static IwTArray<int> s_intScratch3;
+
+		[ThreadStatic] private static IwTArray<bool> s_boolScratch1;
+
+		[ThreadStatic] private static IwTArray<int> s_intScratch4;
+
+		[ThreadStatic] private static IwTArray<bool> s_boolScratch2;
+
+		[ThreadStatic] private static IwTArray<IwEdgeuse> s_edgeuseScratch2;
+
+		[ThreadStatic] private static IwTArray<IwEdgeuse> s_edgeuseScratch3;
+
+		[ThreadStatic] private static IwTArray<double> s_doubleScratch2;
+
+		private const int c_iLargeCount = 999999;
+
+		[ThreadStatic] private static IwTArray<int> s_intScratch5;
+
+		[ThreadStatic] private static IwTArray<IwPolyEdge> s_polyEdgeScratch2;
+
+		[ThreadStatic] private static IwTArray<IwPolyLoop> s_polyLoopScratch;
+
+		[ThreadStatic] private static IwTArray<IwPolyEdge> s_polyEdgeScratch3;
+
+		[ThreadStatic] private static IwTArray<IwPolyEdge> s_polyEdgeScratch4;
+
+		[ThreadStatic] private static IwTArray<double> s_doubleScratch3;
+
+		[ThreadStatic] private static IwTArray<IwPolyEdge> s_polyEdgeScratch5;
+
+		[ThreadStatic] private static IwTArray<double> s_doubleScratch4;
+
+		[ThreadStatic] private static int s_iCounter;
+
+		public IwTess(IwCurveTessDriver rCurveTess, IwSurfaceTessDriver rSurfaceTess)
+		{
+			// Defaults to one thread per logical processor.
+			m_iNumberThreads = Environment.ProcessorCount;
+			m_pBrep = null;
+			m_rCurveTess = rCurveTess;
+			m_rSurfaceTess = rSurfaceTess;
+			m_objectMap = null;
+			m_pWorkPolyBrep = null;
+			m_faceCaches = new Dictionary<IwFace, IwTessSrfCache>();
+			// The counter is thread-static, so this reset reaches only the constructing thread.
+			s_iCounter = 0;
+			m_bIsPrepared = false;
+			TessellationPerformance = IwTessPerformanceType.FasterTessellation;
+			TessellationAlgorithm = IwTessAlgorithmType.CornerCutting;
+			m_bUseSmoothing = false;
+		}
+
+		public IwBrep Brep
+		{
+			get
+			{
+				return m_pBrep;
+			}
+		}
+
+		public IwPolyBrep ShadowPolyBrep
+		{
+			get
+			{
+				return m_pShadowPolyBrep;
+			}
+			set
+			{
+				m_pShadowPolyBrep = value;
+			}
+		}
+
+		public IwTessPerformanceType TessellationPerformance
+		{
+			get
+			{
+				return m_eTessPerformance;
+			}
+			set
+			{
+				m_eTessPerformance = value;
+			}
+		}
+
+		public IwTessAlgorithmType TessellationAlgorithm
+		{
+			get
+			{
+				return m_eTessAlgorithm;
+			}
+			set
+			{
+				m_eTessAlgorithm = value;
+			}
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			if (!IsDisposed)
+			{
+				if (disposing)
+				{
+					if (s_uvPointScratch1 != null)
+					{
+						s_uvPointScratch1.Dispose();
+						s_uvPointScratch1=null;
+					}
+					if (s_pointScratch1 != null)
+					{
+						s_pointScratch1.Dispose();
+						s_pointScratch1=null;
+					}
+					if (s_pointScratch2 != null)
+					{
+						s_pointScratch2.Dispose();
+						s_pointScratch2=null;
+					}
+					if (s_vertexScratch != null)
+					{
+						s_vertexScratch.Dispose();
+						s_vertexScratch=null;
+					}
+					if (s_polyFaceScratch != null)
+					{
+						s_polyFaceScratch.Dispose();
+						s_polyFaceScratch=null;
+					}
+					if (s_polyEdgeScratch1 != null)
+					{
+						s_polyEdgeScratch1.Dispose();
+						s_polyEdgeScratch1=null;
+					}
+					if (s_uvPointScratch2 != null)
+					{
+						s_uvPointScratch2.Dispose();
+						s_uvPointScratch2=null;
+					}
+					if (s_pointScratch3 != null)
+					{
+						s_pointScratch3.Dispose();
+						s_pointScratch3=null;
+					}
+					if (s_pointScratch4 != null)
+					{
+						s_pointScratch4.Dispose();
+						s_pointScratch4=null;
+					}
+					if (s_intScratch2 != null)
+					{
+						s_intScratch2.Dispose();
+						s_intScratch2=null;
+					}
+					if (s_intScratch3 != null)
+					{
+						s_intScratch3.Dispose();
+						s_intScratch3=null;
+					}
+					if (s_boolScratch1 != null)
+					{
+						s_boolScratch1.Dispose();
+						s_boolScratch1=null;
+					}
+					if (s_intScratch4 != null)
+					{
+						s_intScratch4.Dispose();
+						s_intScratch4=null;
+					}
+					if (s_boolScratch2 != null)
+					{
+						s_boolScratch2.Dispose();
+						s_boolScratch2=null;
+					}
+					if (s_intScratch5 != null)
+					{
+						s_intScratch5.Dispose();
+						s_intScratch5=null;
+					}
+					if (s_polyEdgeScratch2 != null)
+					{
+						s_polyEdgeScratch2.Dispose();
+						s_polyEdgeScratch2=null;
+					}
+					if (s_polyLoopScratch != null)
+					{
+						s_polyLoopScratch.Dispose();
+						s_polyLoopScratch=null;
+					}
+					if (s_polyEdgeScratch3 != null)
+					{
+						s_polyEdgeScratch3.Dispose();
+						s_polyEdgeScratch3=null;
+					}
+					if (s_polyEdgeScratch4 != null)
+					{
+						s_polyEdgeScratch4.Dispose();
+						s_polyEdgeScratch4=null;
+					}
+					if (s_polyEdgeScratch4 != null)
+					{
+						s_polyEdgeScratch4.Dispose();
+						s_polyEdgeScratch4=null;
+					}
+					if (s_doubleScratch3 != null)
+					{
+						s_doubleScratch3.Dispose();
+						s_doubleScratch3=null;
+					}
+					if (s_polyEdgeScratch5 != null)
+					{
+						s_polyEdgeScratch5.Dispose();
+						s_polyEdgeScratch5=null;
+					}
+					if (s_doubleScratch4 != null)
+					{
+						s_doubleScratch4.Dispose();
+						s_doubleScratch4=null;
+					}
+					if (m_pWorkPolyBrep != null)
+					{
+						m_pWorkPolyBrep.Dispose();
+						m_pWorkPolyBrep=null;
+					}
+					if (m_objectMap != null)
+					{
+						m_objectMap=null;
+					}
+					if (m_pShadowPolyBrep != null)
+					{
+						m_pShadowPolyBrep.Dispose();
+						m_pShadowPolyBrep=null;
+					}
+					// Every face cache is disposed before the map is cleared and set to null, so
+					// the object cannot be used after Dispose.
+					using (Dictionary<IwFace, IwTessSrfCache>.Enumerator enumerator = m_faceCaches.GetEnumerator())
+					{
+						while (enumerator.MoveNext())
+						{
+							enumerator.Current.Value.Dispose();
+						}
+					}
+					m_faceCaches.Clear();
+					m_faceCaches = null;
+				}
+				IsDisposed = true;
+			}
+		}
+
+		public int NumberThreads
+		{
+			get
+			{
+				return m_iNumberThreads;
+			}
+			set
+			{
+				m_iNumberThreads = value;
+			}
+		}
+
+		///
+		/// Given that shadowPE is a shadow edge, returns the edge in the
+		/// topology of the original B-rep that was tessellated to create
+		/// the edge in the (shadow) PolyBrep.
+		///
+		/// param name="shadowPE">
+		/// a shadow PolyEdge in the PolyBrep that caches the tessellation of
+		/// <IwBrep>
+		///
+		public IwEdgeuse GetEdgeuseFromShadowPE(IwPolyEdge shadowPE)
+		{
+			TessAux tessAux = shadowPE.m_pAuxData as TessAux;
+			if (tessAux != null)
+			{
+				return tessAux.edgeuse;
+			}
+			// A shadow edge without TessAux data fails the assertion and yields null.
+			IwAssert.Fails();
+			return null;
+		}
+
+		///
+		/// Given that shadowPE is a shadow edge, returns the UV interval along the edge
+		/// that originated the shadowPE.
+		///
+		public IwExtent1d GetNormalizedEUIntervalFromShadowPE(IwPolyEdge shadowPE)
+		{
+			TessAux tessAux = shadowPE.m_pAuxData as TessAux;
+			if (tessAux != null)
+			{
+				return tessAux.interval;
+			}
+			// Without TessAux data the full unit interval is returned after the assertion.
+			IwAssert.Fails();
+			return new IwExtent1d(0.0, 1.0);
+		}
+
+		///
+		/// Given that shadowPE is on the boundary of a tessellation, return
+		/// the TessAux which contains auxillary data on the tessellation.
+		///
+		public static TessAux GetTessAuxFromShadowPE(IwPolyEdge shadowPE)
+		{
+			return shadowPE.m_pAuxData as TessAux;
+		}
+
+		///
+		/// Given that uvPolyEdge is on the boundary of a tessellation
+		/// return the shadow edge from which this edge originated.
+		///
+		public static IwPolyEdge GetShadowPolyEdgeFromUVPE(IwPolyEdge uvPolyEdge)
+		{
+			return uvPolyEdge.AuxillaryEdgeData as IwPolyEdge;
+		}
+
+		private void AddNodeToUVPolyBrep(IwTessSrfCache rTessSrfCache, int targetNode, IwPolyBrep uvPolyBrep, IwFace pFace, IwTree<IwPolyVertex> rBoundaryVertexTree)
+		{
+		}
+
+		///
+		/// Delete the specified shadow vertex from the shadow polybrep.
+		///
+		/// param name="shadowVertex">
+		/// the shadow vertex to delete.  This should only reside in the shadow
+		/// PolyBrep.
+		///
+		public void DeleteShadowVertex(IwPolyVertex shadowVertex)
+		{
+			IwTArray<IwPolyEdge> iwTArray = new IwTArray<IwPolyEdge>();
+			shadowVertex.FirstPolyEdge.PolyBrep.DeleteTopologicalVertex(shadowVertex, iwTArray);
+		}
+
+		///
+		/// Given that edgeuse resides on a face that has been tessellated,
+		/// the pe structure will remain constant regardsless of the number
+		/// of trimming edges contained in the face because they are cut 
+		/// into the face when is tessellated.  Return the collection of 
+		/// these shadow edges, organized in the reverse direction, as required
+		/// by a loop.
+		///
+		public IwTArray<IwPolyEdge> GetShadowPolyEdges(IwEdgeuse edgeuse)
+		{
+			IwTArray<IwPolyEdge> iwTArray = new IwTArray<IwPolyEdge>();
+			if (m_shadowEdgeMap.ContainsKey(edgeuse))
+			{
+				IwPolyEdge pE = m_shadowEdgeMap[edgeuse];
+				// Walks counter-clockwise from the mapped edge while the shadow edges still belong
+				// to the same edgeuse. An edgeuse that is not in the map gives an empty array.
+				for (TessAux tessAux = GetTessAuxFromShadowPE(pE); tessAux != null && (object)tessAux.edgeuse == (object)edgeuse; tessAux = GetTessAuxFromShadowPE(pE))
+				{
+					iwTArray.Add(pE);
+					pE = pE.CCWPolyEdge;
+				}
+			}
+
+			return iwTArray;
+		}
+
+		///
+		/// Returns the collection of shadow edges in the tessellation that
+		/// are associated with a particular trimming edge in the underlying
+		/// B-rep topology.  The PolyEdges are organized in the reverse direction
+		/// as is required when the PolyEdges are used to create a PolyLoop.
+		///
+		public IwTArray<IwPolyEdge> GetShadowPolyEdges(IwEdge edge)
+		{
+			IwTArray<IwFace> iwTArray = new IwTArray<IwFace>();
+			edge.GetFaces(iwTArray);
+			// Only the edgeuse of the first face's upward faceuse is used, so the edge must have
+			// at least one face.
+			IwEdgeuse eU = edge.GetEdgeuseOfFaceuse(iwTArray[0].UpwardFaceuse);
+			return GetShadowPolyEdges(eU);
+		}
+
+		///
+		/// Given an IwFace that has been tessellated,
+		/// return the PolyFace that is the UV shadow of the face.
+		///
+		public IwPolyFace GetShadowPolyFace(IwFace face)
+		{
+			IwPolyFace result = null;
+			IwTArray<IwEdgeuse> iwTArray = new IwTArray<IwEdgeuse>();
+			face.UpwardFaceuse.GetEdgeuses(iwTArray);
+			// The face is found through its first edgeuse; null is returned when that edgeuse has
+			// no shadow edge yet, and the face needs at least one edgeuse.
+			if (m_shadowEdgeMap.ContainsKey(iwTArray[0]))
+			{
+				result = m_shadowEdgeMap[iwTArray[0]].PolyFace;
+			}
+
+			return result;
+		}
+
+		private void CutNodeIntoPolyFace(IwTessSrfCache rTessSrfCache, int targetNode, IwPolyFace pF, IwTree<IwPolyVertex> rBoundaryVertexTree, IwTArray<IwPolyEdge> cutPolyEdges)
+		{
+		}
+
+		/// <summary>
+		/// Collects the split parameters for the face along U (into cgb) and V (into cga) from
+		/// chord height, angle tolerance and maximum 3D side length. The minimum UV edge length is
+		/// the natural-domain extent times the configured ratio, e.g. a U range of 0..4 with ratio
+		/// 0.01 gives 0.04.
+		/// </summary>
+		private void FindTessellationSplits(IwFace pFace, IwTessSrfCache rTessSrfCache)
+		{
+			IwSurface surface = pFace.Surface;
+			var uvDomain = pFace.UVDomain;
+			IwExtent2d iwExtent2d = surface.NaturalUVDomain;
+			double length = uvDomain.DiagonalVector.Length();
+			double length2 = iwExtent2d.DiagonalVector.Length();
+			bool flag = IwMath.AreSame(length, length2);
+			rTessSrfCache.cga = new IwTArray<double>(64);
+			rTessSrfCache.cgb = new IwTArray<double>(64);
+			double minEdgeLengthUV = (iwExtent2d.Max.x - iwExtent2d.Min.x) * m_rSurfaceTess.m_dMinEdgeLengthRatioUV;
+			double minEdgeLengthUV2 = (iwExtent2d.Max.y - iwExtent2d.Min.y) * m_rSurfaceTess.m_dMinEdgeLengthRatioUV;
+			surface.FindTessellationSplits(IwSrfParamType.UDirection, uvDomain, m_rSurfaceTess.m_dChordHeight, m_rSurfaceTess.m_dAngleToleranceDegrees, rTessSrfCache.Tolerances.MaximumSideLength3D, minEdgeLengthUV, rTessSrfCache.cgb);
+			// More than 1000 splits in one direction only raises a message; the splits are still
+			// used.
+			if (rTessSrfCache.cgb.Size > 1000)
+			{
+				IwAssert.Message(A.ac.ij(1922));
+			}
+			surface.FindTessellationSplits(IwSrfParamType.VDirection, uvDomain, m_rSurfaceTess.m_dChordHeight, m_rSurfaceTess.m_dAngleToleranceDegrees, rTessSrfCache.Tolerances.MaximumSideLength3D, minEdgeLengthUV2, rTessSrfCache.cga);
+			if (rTessSrfCache.cga.Size > 1000)
+			{
+				IwAssert.Message(A.ac.ij(1922));
+			}
+		}
+
+		/// <summary>
+		/// Builds rectangles or implicit-block triangles for every tree node classed as inside the
+		/// face, all sharing one shell that the first created rectangle sets.
+		/// </summary>
+		private void CreateInteriorGrid(IwFace pFace, IwTessSrfCache rTessSrfCache)
+		{
+			IwPolyBrep iwPolyBrep = rTessSrfCache.m_pUVPolyBrep;
+			IwTArray<IwPolyEdge> iwTArray = new IwTArray<IwPolyEdge>(256);
+			IwTArray<int> iwTArray2 = new IwTArray<int>(256);
+			IwNodeClassType iwNodeClassType = IwNodeClassType.Inside;
+			rTessSrfCache.FindUVNodesOfClass(pFace.UVDomain, iwNodeClassType, iwTArray2);
+			var UVDomain = pFace.UVDomain;
+			var iwVector2d = UVDomain.DiagonalVector;
+			// The grid domain is grown by one percent of the diagonal on each axis so that nodes
+			// lying on the face border still fall inside the grid.
+			UVDomain.ExpandAbsolute(iwVector2d.x / 100.0, iwVector2d.y / 100.0);
+			// The grid defaults to 20 by 20 cells unless the cache provides its own sizes.
+			int num = 20;
+			int num2 = 20;
+			if (rTessSrfCache.cgc != null)
+			{
+				num = rTessSrfCache.cgc.m_numberXElements;
+				num2 = rTessSrfCache.cgc.m_numberYElements;
+			}
+			IwPolygonGrid2D iwPolygonGrid2D = new IwPolygonGrid2D(UVDomain, num, num2);
+			IwPolyShell iwPolyShell = null;
+			IwTArray<IwPolyEdge> iwTArray3 = new IwTArray<IwPolyEdge>();
+			IwTArray<IwPolyVertex> iwTArray4 = new IwTArray<IwPolyVertex>();
+			try
+			{
+				double tolerance = iwPolyBrep.Tolerance;
+				for (int i = 0; i < iwTArray2.Size; i++)
+				{
+					int num3 = iwTArray2[i];
+					int nodeData = rTessSrfCache.Tree.GetNodeData(num3);
+					// Only leaf nodes, those with no first child, that carry an implicit block are
+					// filled with triangles; every other node becomes a single rectangle of its
+					// own UV domain.
+					if (rTessSrfCache.Tree.GetChild1OfNode(num3) == -1 && rTessSrfCache.IsAuxImplicitBlock(nodeData))
+					{
+						rTessSrfCache.m_sImplicitBlocks [rTessSrfCache.GetAuxImplicitBlockIndex(nodeData)].CreateGridOfTriangles(iwPolyBrep, pFace, iwPolygonGrid2D, iwTArray3, iwTArray, ref iwPolyShell);
+						rTessSrfCache.SetAuxFace(nodeData, pFace);
+					} else
+					{
+						IwExtent2d auxUVDomain = rTessSrfCache.GetAuxUVDomain(nodeData);
+						IwAxis2Placement location = new IwAxis2Placement(new IwVector3d(auxUVDomain.Min));
+						IwVector2d iwVector2d2 = auxUVDomain.DiagonalVector;
+						iwPolyBrep.CreateRectangle(tolerance, iwVector2d2.x, iwVector2d2.y, location, iwPolygonGrid2D, iwPolyShell, false, out var pPolyFace);
+						if (i == 0)
+						{
+							iwPolyShell = pPolyFace.PolyShell;
+						}
+						pPolyFace.m_pFace = pFace;
+						rTessSrfCache.SetAuxFace(nodeData, pFace);
+					}
+				}
+			} finally
+			{
+				iwTArray3.Dispose();
+			}
+		}
+
+		private void ResetState()
+		{
+		}
+
+		/// <summary>
+		/// Scales every vertex of the PolyBrep component by component; applying the inverse factors
+		/// afterwards restores the original coordinates up to rounding.
+		/// </summary>
+		private void StretchPolyBrep(IwPolyBrep uvPolyBrep, IwVector3d stretch)
+		{
+			IwTArray<IwPolyVertex> iwTArray = new IwTArray<IwPolyVertex>(256);
+			uvPolyBrep.GetPolyVertices(iwTArray);
+			for (int i = 0; i < iwTArray.Size; i++)
+			{
+				IwPolyVertex iwPolyVertex = iwTArray[i];
+				var point = iwPolyVertex.Point;
+				point.x *= stretch.x;
+				point.y *= stretch.y;
+				point.z *= stretch.z;
+				iwPolyVertex.Point = point;
+			}
+		}
+
+		public IwStatus AddQuadBoundaries(IwFace pFace)
+		{
+			IwStatus iwStatus = IwStatus.Success;
+			try
+			{
+				IwTessSrfCache iwTessSrfCache = m_faceCaches [pFace];
+				IwAssert.NotNull(iwTessSrfCache);
+				IwPolyBrep iwPolyBrep = iwTessSrfCache.m_pUVPolyBrep;
+				InsertInteriorVertices(iwPolyBrep, iwTessSrfCache);
+				IwAssert.NotNull(iwPolyBrep);
+				IwTArray<IwPolyEdge> iwTArray = new IwTArray<IwPolyEdge>(256);
+				IwTArray<IwPolyLoop> iwTArray2 = new IwTArray<IwPolyLoop>(32);
+				IwTArray<IwPolyFace> iwTArray3 = new IwTArray<IwPolyFace>(32);
+				IwTArray<IwPolyLoop> iwTArray4 = new IwTArray<IwPolyLoop>();
+				iwPolyBrep.GetPolyFaces(iwTArray3);
+				int num = 0;
+				// The first loop of each face is kept and the rest are gathered as inner loops;
+				// they are detached below and inserted again after sewing into the face that
+				// contains them.
+				foreach (IwPolyFace iwPolyFace in iwTArray3)
+				{
+					iwPolyFace.GetPolyLoops(iwTArray4);
+					if (iwTArray4.Size != 0)
+					{
+						num += iwTArray4.Size;
+						iwTArray4.RemoveAt(0);
+						int num2 = iwTArray2.Append(iwTArray4);
+					}
+				}
+				// With no loops at all there is nothing to tessellate, and this counts as success
+				// rather than error.
+				if (num == 0)
+				{
+					Console.WriteLine(A.ac.ij(53666));
+					return IwStatus.Success;
+				}
+				for (int i = 0; i < iwTArray2.Size; i++)
+				{
+					iwTArray2[i].PolyFace.Remove(iwTArray2[i]);
+				}
+				bool flag = false;
+
+				// A naturally trimmed face can be filled with quads directly.
+				if (pFace.IsNaturallyTrimmed() && TessellationAlgorithm == IwTessAlgorithmType.Grid)
+				{
+					try
+					{
+						if (IwQuadTessellator.FillNaturallyTrimmedSurfaceWithQuads(pFace, iwTArray3[0]))
+						{
+							return IwStatus.Success;
+						}
+					} catch
+					{
+						return IwStatus.Error;
+					}
+				}
+				if (TessellationAlgorithm == IwTessAlgorithmType.CornerCutting)
+				{
+					CreateInteriorGrid(pFace, iwTessSrfCache);
+				}
+				IwTArray<IwPolyFace> iwTArray5 = new IwTArray<IwPolyFace>();
+				iwPolyBrep.Sew2D(iwPolyBrep.Tolerance, iwTArray3, out int num3, out int num4, iwTArray5);
+				// Sewing can delete faces, which leaves their PolyBrep null; these are removed and
+				// the index is stepped back so the next element is not skipped.
+				for (int j = 0; j < iwTArray3.Size; j++)
+				{
+					if (iwTArray3[j].PolyBrep == null)
+					{
+						iwTArray3.RemoveAt(j--);
+					}
+				}
+
+
+				int num5 = iwTArray3.Append(iwTArray5);
+				iwTArray5.Dispose();
+				if (flag)
+				{
+					iwPolyBrep.DeletePolyFace(iwTArray3[0], false, true, true);
+				} else
+				{
+					iwPolyBrep.GetLaminaEdges(iwTArray);
+					IwTArray<IwPolyEdge> iwTArray6 = new IwTArray<IwPolyEdge>(256);
+					for (int k = 0; k < iwTArray.Size; k++)
+					{
+						IwPolyEdge iwPolyEdge = iwTArray[k];
+						if (iwPolyEdge.PolyFace != null && iwPolyEdge.IsLamina())
+						{
+							IwPolyFace polyFace = iwPolyEdge.PolyFace;
+							bool flag2 = false;
+							// A lamina edge whose face is not in the known face list lies on a
+							// boundary created by the cut; its loop is traced and classified by
+							// orientation about +Z.
+							foreach (IwPolyFace item in iwTArray3)
+							{
+								if ((object)item == (object)polyFace)
+								{
+									flag2 = true;
+									break;
+								}
+							}
+							if (!flag2)
+							{
+								TraceLaminaLoop(iwPolyEdge, iwTessSrfCache, iwTArray6);
+								BuildLaminaLoop(iwTArray6, out var pPolyLoop);
+								IwVector3d rkVecDirection = new IwVector3d(0.0, 0.0, 1.0);
+								pPolyLoop.ComputeLoopOrientation(rkVecDirection, out var pOrientation, out double _);
+								pPolyLoop.m_eOrientation = pOrientation;
+								// A counter-clockwise traced loop becomes a new outer face
+								// carrying the same model face; a clockwise one is kept as a hole
+								// and placed with the other inner loops.
+								if (pOrientation == IwOrientationType.CounterClockwise)
+								{
+									IwPolyFace iwPolyFace2 = new IwPolyFace(iwPolyBrep.Tolerance, iwPolyBrep);
+									iwPolyFace2.m_pFace = iwTArray3[0].m_pFace;
+									iwPolyFace2.PostInsert(pPolyLoop);
+									iwTArray3.Add(iwPolyFace2);
+								} else
+								{
+									iwTArray2.Add(pPolyLoop);
+								}
+							}
+						}
+					}
+					for (int l = 0; l < iwTArray2.Size; l++)
+					{
+						IwPolyLoop iwPolyLoop = iwTArray2[l];
+						IwVector3d point = iwPolyLoop.FirstPolyEdge.StartPoint;
+						IwPolyFace iwPolyFace3 = null;
+						// With a single face every hole goes into it. Otherwise the face whose
+						// outer loop contains the hole's first point is chosen; when several
+						// contain it, the innermost one wins, that is, the candidate whose loop
+						// does not contain the current choice's start point.
+						if (iwTArray3.Size == 1)
+						{
+							iwPolyFace3 = iwTArray3[0];
+						} else
+						{
+							for (int m = 0; m < iwTArray3.Size; m++)
+							{
+								IwPolyFace iwPolyFace4 = iwTArray3[m];
+								IwPolyLoop iwPolyLoop2 = iwPolyFace4.OuterLoop;
+								iwPolyFace4.PointInLoopTest(iwPolyLoop2, point, out bool pbIsInside, false);
+								if (!pbIsInside)
+								{
+									continue;
+								}
+								if (iwPolyFace3 == null)
+								{
+									iwPolyFace3 = iwPolyFace4;
+									continue;
+								}
+								IwVector3d point2 = iwPolyFace3.OuterLoop.FirstPolyEdge.StartPoint;
+								iwPolyFace4.PointInLoopTest(iwPolyLoop2, point2, out bool pbIsInside2, false);
+								if (!pbIsInside2)
+								{
+									iwPolyFace3 = iwPolyFace4;
+								}
+							}
+						}
+						iwPolyFace3.PostInsert(iwPolyLoop);
+					}
+				}
+				IwTArray<IwPolyFace> iwTArray7 = new IwTArray<IwPolyFace>(256);
+				IwTArray<IwPolyFace> iwTArray8 = new IwTArray<IwPolyFace>(256);
+
+				IwExtent2d iwExtent2d = pFace.UVDomain;
+				pFace.Surface.ApproximateUVSizeOnDomain(iwExtent2d, out var pvecSize);
+				IwVector2d iwVector2d = iwExtent2d.DiagonalVector;
+				// Aspect ratio of the face in parameter space versus its approximate size on the
+				// surface, e.g. a UV diagonal of (1, 2) over a size of (10, 5) gives 1*5/(2*10) =
+				// 0.25.
+				double num6 = iwVector2d.x * pvecSize.y / (iwVector2d.y * pvecSize.x);
+				// The ratio is clamped from below at 0.001 so that the inverse stretch stays
+				// finite; a zero-height domain or size would otherwise give a zero factor and
+				// divide by zero later.
+				if (num6 < 0.001)
+				{
+					num6 = 0.001;
+				}
+				IwVector3d stretch = new IwVector3d(1.0, num6, 1.0);
+				IwVector3d stretch2 = new IwVector3d(1.0, 1.0 / num6, 1.0);
+				// The V coordinates are scaled by the ratio before triangulation so that triangle
+				// shapes in UV follow shapes on the surface, then scaled back by the inverse after
+				// the loop. Both stretch calls must stay paired and use the same algorithm test,
+				// or the UV mesh ends up distorted.
+				if (TessellationAlgorithm != IwTessAlgorithmType.Grid)
+				{
+					StretchPolyBrep(iwPolyBrep, stretch);
+				}
+				iwPolyBrep.GetPolyFaces(iwTArray7);
+				bool flag3 = iwTArray7.Size == 1;
+				for (int n = 0; n < iwTArray7.Size; n++)
+				{
+					IwPolyFace iwPolyFace5 = iwTArray7[n];
+					// The per-thread counter is reset for every face so that each face starts from
+					// zero.
+					s_iCounter = 0;
+					if (TessellationAlgorithm == IwTessAlgorithmType.Grid)
+					{
+						IwPolyBrep uvPolyBrep = new IwPolyBrep(iwPolyFace5.Tolerance);
+						IwTArray<IwPolyFace> iwTArray9 = new IwTArray<IwPolyFace>(1);
+						// When the UV PolyBrep holds several faces, each one is moved into its own
+						// temporary PolyBrep while paving and moved back afterwards, so that
+						// paving one face cannot touch its neighbours.
+						if (!flag3)
+						{
+							iwTArray9.ReSet();
+							iwTArray9.Add(iwPolyFace5);
+							iwPolyBrep.MoveFaces(iwTArray9, uvPolyBrep);
+						}
+						if (PaveFace(pFace, iwPolyFace5) != 0)
+						{
+							iwStatus = IwStatus.Error;
+						}
+						if (!flag3)
+						{
+							iwTArray9.ReSet();
+							uvPolyBrep.GetPolyFaces(iwTArray9);
+							uvPolyBrep.MoveFaces(iwTArray9, iwPolyBrep);
+						}
+					} else if (iwPolyFace5.GetNumberOfPolyEdges() > 3 && TriangulateFace(iwPolyFace5, null, stretch2) != 0)
+					{
+						Console.WriteLine(A.ac.ij(53743));
+						iwStatus = IwStatus.Error;
+					}
+				}
+				if (TessellationAlgorithm != IwTessAlgorithmType.Grid)
+				{
+					StretchPolyBrep(iwPolyBrep, stretch2);
+				}
+				iwTArray7.Dispose();
+				iwTArray8.Dispose();
+				if (TessellationAlgorithm == IwTessAlgorithmType.CornerCutting)
+				{
+					SmoothPolygons(iwPolyBrep);
+				}
+			} catch
+			{
+				Console.WriteLine(A.ac.ij(53838));
+				return IwStatus.Error;
+			}
+
+			return iwStatus;
+		}
+	}
+}

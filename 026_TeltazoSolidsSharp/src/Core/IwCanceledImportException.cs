@@ -1,0 +1,19 @@
+using System;
+
+using System.Windows.Forms;
+
+//  Exception raised when an import is canceled.
+namespace Teltazo.SolidsSharp.Core
+{
+    /// <summary>
+    /// Thrown to abort an import when it is canceled.
+    /// </summary>
+    public class IwCanceledImportException : Exception
+    {
+        public IwCanceledImportException()
+            : base()
+        {
+
+        }
+    }
+}

@@ -1,0 +1,158 @@
+using System;
+using System.Text;
+using Teltazo.SolidsSharp.Tessellation;
+
+namespace Teltazo.SolidsSharp.Core
+	{
+	/// <summary>
+	/// A material definition written out as a "newmtl" block with the "illum" line always present.
+	/// Unset optional colours, factors and textures are left out.
+	/// </summary>
+	[Serializable]
+	public class IwMaterialDefinition : IwAObject
+		{
+		public string MaterialName;
+		public IwVector3d? AmbientColor;
+		public IwVector3d? DiffuseColor;
+		public IwVector3d? SpecularColor;
+		public IwVector3d? EmissiveColor;
+		public IwVector3d? TransmissionFilter;
+		//0	 Color on and Ambient off
+		// 1	 Color on and Ambient on
+		// 2	 Highlight on
+		// 3	 Reflection on and Ray trace on
+		// 4	 Transparency: Glass on, Reflection: Ray trace on
+		// 5	 Reflection: Fresnel on and Ray trace on
+		// 6	 Transparency: Refraction on
+		// Reflection: Fresnel off and Ray trace on
+		// 7	 Transparency: Refraction on, Reflection: Fresnel on and Ray trace on
+		// 8	 Reflection on and Ray trace off
+		// 9	 Transparency: Glass on, Reflection: Ray trace off
+		// 10	 Casts shadows onto invisible surfaces
+		public int IlluminationModel;
+		public double? TransparencyFactor;  // As in one is 100 percent
+		public double? SpecularExponent;    // Power to which to raise the specular component of light. 
+		public double? Sharpness;// 60 Value which sharpens the reflect on map, the larger the number the sharper the reflection. Range of 0 to 1000 with a default of 60.
+		public double? IndexOfRefraction;  //0.1 1 2.5 Optical density, the value at which light bend as it enters the surface.  
+		public IwTextureMap AmbientTexture;
+		public IwTextureMap DiffuseTexture;
+		public IwTextureMap SpecularTexture;
+		public IwTextureMap SpecularExponentTexture;
+		public IwTextureMap AlphaTexture;
+		public IwTextureMap StencilDecalTexture;
+		public IwTextureMap DisplacementTexture;
+		public IwTextureMap BumpTexture;
+		/// <summary>
+		/// Normal map.  Not standard as of this version of obj (version 2.0)
+		/// </summary>
+		public IwTextureMap NormalMap;
+
+		public IwMaterialDefinition(string materialName, IwVector3d diffuseColor) : this(materialName)
+			{
+			this.DiffuseColor = diffuseColor;
+			}
+
+		/// <summary>
+		/// Copy constructor
+		/// </summary>
+		/// <param name="orig">Material to copy</param>
+		public IwMaterialDefinition(IwMaterialDefinition orig)
+			{
+			this.MaterialName = orig.MaterialName;
+			this.AmbientColor = orig.AmbientColor;
+			this.DiffuseColor = orig.DiffuseColor;
+			this.SpecularColor = orig.SpecularColor;
+			this.EmissiveColor = orig.EmissiveColor;
+			this.TransmissionFilter = orig.TransmissionFilter;
+			this.IlluminationModel = orig.IlluminationModel;
+			this.TransparencyFactor = orig.TransparencyFactor;
+			this.SpecularExponent = orig.SpecularExponent;
+			this.Sharpness = orig.Sharpness;
+			this.IndexOfRefraction = orig.IndexOfRefraction;
+			this.MaterialName = orig.MaterialName;
+			this.AmbientTexture = null;
+			this.DiffuseTexture = null;
+			this.SpecularTexture = null;
+			this.SpecularExponentTexture = null;
+			this.AlphaTexture = null;
+			this.StencilDecalTexture = null;
+			this.DisplacementTexture = null;
+			this.BumpTexture = null;
+			}
+
+        /// <summary>
+        /// This layer is used by graphics mainly.
+        /// </summary>
+        /// <param name="materialName"></param>
+        public IwMaterialDefinition(string materialName)
+            {
+            MaterialName = null;
+            AmbientColor = null;
+            DiffuseColor = null;
+            SpecularColor = null;
+            EmissiveColor = null;
+            TransmissionFilter = null;
+            IlluminationModel = 2;
+            TransparencyFactor = null;
+            SpecularExponent = null;
+            Sharpness = null;
+            IndexOfRefraction = null;
+            AmbientTexture = null;
+            DiffuseTexture = null;
+            SpecularTexture = null;
+            SpecularExponentTexture = null;
+            AlphaTexture = null;
+            StencilDecalTexture = null;
+            DisplacementTexture = null;
+            BumpTexture = null;
+            MaterialName = materialName;
+			}
+
+		public override string ToString()
+			{
+			StringBuilder tempString = new StringBuilder();
+			// Colours go through the IwVector3d ToString, so the text after each key depends on
+			// that format.
+			tempString.AppendFormat("newmtl {0} \r\n", MaterialName);
+			tempString.AppendFormat("illum {0} \r\n", IlluminationModel);
+			if (AmbientColor.HasValue)
+				tempString.AppendFormat("Ka {0} \r\n", AmbientColor.Value);
+			if (DiffuseColor.HasValue)
+				tempString.AppendFormat("Kd {0} \r\n", DiffuseColor.Value);
+			if (SpecularColor.HasValue)
+				tempString.AppendFormat("Ks {0} \r\n", SpecularColor.Value);
+			if (EmissiveColor.HasValue)
+				tempString.AppendFormat("Ke {0} \r\n", EmissiveColor.Value);
+			if (TransmissionFilter.HasValue)
+				tempString.AppendFormat("Tf {0} \r\n", TransmissionFilter.Value);
+			if (TransparencyFactor.HasValue)
+				tempString.AppendFormat("d {0} \r\n", TransparencyFactor.Value);
+			if (SpecularExponent.HasValue)
+				tempString.AppendFormat("Ns {0} \r\n", SpecularExponent.Value);
+			// Sharpness is written under the "Kd" key, the same key as the diffuse colour.
+			if (Sharpness.HasValue)
+				tempString.AppendFormat("Kd {0} \r\n", Sharpness.Value);
+			if (IndexOfRefraction.HasValue)
+				tempString.AppendFormat("Ni {0} \r\n", IndexOfRefraction.Value);
+			if (AmbientTexture != null)
+				tempString.AppendFormat("map_Ka {0} \r\n", AmbientTexture);
+			if (DiffuseTexture != null)
+				tempString.AppendFormat("map_Kd {0} \r\n", DiffuseTexture);
+			if (SpecularTexture != null)
+				tempString.AppendFormat("map_Ks {0} \r\n", SpecularTexture);
+			if (SpecularExponentTexture != null)
+				tempString.AppendFormat("map_Ns {0} \r\n", SpecularExponentTexture);
+			if (AlphaTexture != null)
+				tempString.AppendFormat("map_d {0} \r\n", AlphaTexture);
+			if (StencilDecalTexture != null)
+				tempString.AppendFormat("decal {0} \r\n", StencilDecalTexture);
+			if (DisplacementTexture != null)
+				tempString.AppendFormat("disp {0} \r\n", DisplacementTexture);
+			// The bump texture is written under the "d" key, the same key as the transparency
+			// factor.
+			if (BumpTexture != null)
+				tempString.AppendFormat("d {0} \r\n", BumpTexture);
+			return tempString.ToString();
+			}
+		}
+	}

@@ -1,0 +1,39 @@
+using System;
+
+namespace Teltazo.SolidsSharp.Core;
+
+/// <summary>
+/// Adjusts texture coordinates around a pivot after projection.
+/// </summary>
+public static class TextureUvTransform
+{
+	/// <summary>
+	/// Order is scale, then rotation, both around the pivot, then offset; scaling (1,0) by 2 around
+	/// (0.5,0.5) and turning it 90° gives (0.5,1.5) before the offset is added.
+	/// </summary>
+	public static IwVector2d Apply(IwVector2d uv, IwVector2d scale, double rotationDegrees, IwVector2d offset, IwVector2d pivot)
+	{
+		IwVector2d iwVector2d = uv - pivot;
+		iwVector2d = new IwVector2d(iwVector2d.x * scale.x, iwVector2d.y * scale.y);
+		double num = rotationDegrees * (Math.PI / 180.0);
+		double num2 = Math.Cos(num);
+		double num3 = Math.Sin(num);
+		return new IwVector2d(num2 * iwVector2d.x - num3 * iwVector2d.y, num3 * iwVector2d.x + num2 * iwVector2d.y) + pivot + offset;
+	}
+
+	public static TextureMappingResult Apply(in TextureMappingResult mapping, IwVector2d scale, double rotationDegrees, IwVector2d offset, IwVector2d pivot)
+	{
+		// An invalid mapping is returned as it is.
+		if (!mapping.IsValid)
+		{
+			return mapping;
+		}
+		if (mapping.Kind == TextureMappingKind.Single)
+		{
+			return TextureMappingResult.Single(Apply(mapping.Uv, scale, rotationDegrees, offset, pivot), mapping.BoxFace);
+		}
+		// Each projection's UV is transformed the same way, and the blend weights are left
+		// unchanged.
+		return TextureMappingResult.Triplanar(Apply(mapping.UvX, scale, rotationDegrees, offset, pivot), Apply(mapping.UvY, scale, rotationDegrees, offset, pivot), Apply(mapping.UvZ, scale, rotationDegrees, offset, pivot), mapping.TriplanarWeights);
+	}
+}

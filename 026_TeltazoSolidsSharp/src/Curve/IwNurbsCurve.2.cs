@@ -1,0 +1,1270 @@
+using System;
+using System.Linq;
+using Teltazo.SolidsSharp.Core;
+
+namespace Teltazo.SolidsSharp.Curve
+{
+
+    /// <summary>
+    /// NURBS curve.
+    /// </summary>
+    public partial class IwNurbsCurve : System.IDisposable
+    {
+        /// <summary>
+        /// Evaluates the point and up to three derivatives at the specified parameter within a span.
+        /// </summary>
+        /// <param name="u">The u.</param>
+        /// <param name="d">The number of derivatives.</param>
+        /// <param name="knotInt">The knot interval of the span.</param>
+        /// <param name="spanStart">The index of the first control point of the span.</param>
+        /// <param name="spanEnd">The index of the last control point of the span.</param>
+        /// <param name="point">The point.</param>
+        /// <param name="deriv1">The deriv1.</param>
+        /// <param name="deriv2">The deriv2.</param>
+        /// <param name="deriv3">The deriv3.</param>
+        internal void EvaluateInSpan(double u, int d, IwExtent1d knotInt, int spanStart, int spanEnd, out IwVector3d point, out IwVector3d deriv1, out IwVector3d deriv2, out IwVector3d deriv3)
+        {
+            // All four out values start as zero vectors, so any derivative above the requested
+            // order is returned as zero rather than left unset.
+            IwVector3d iwVector3D;
+            point = iwVector3D = new IwVector3d();
+            deriv3 = iwVector3D = iwVector3D;
+            deriv2 = iwVector3D = iwVector3D;
+            deriv1 = iwVector3D = iwVector3D;
+            point = iwVector3D;
+            // Parameters outside the knot range are clamped to the first or last knot rather than
+            // rejected.
+            if (u > m_basis.m_knots[m_basis.m_knots.Length - 1])
+            {
+                u = m_basis.m_knots[m_basis.m_knots.Length - 1];
+            }
+            if (u < m_basis.m_knots[0])
+            {
+                u = m_basis.m_knots[0];
+            }
+            // The closed-form path covers only non-rational curves and up to two derivatives.
+            // Every other case falls through to the general evaluator at the end.
+            if (m_weights == null && d <= 2)
+            {
+                // Maps u into the span's local parameter t in [0,1]. For example, a span [2,4]
+                // with u = 3 gives num = 2, t = 0.5 and 1 - t = 0.5. A zero-length span would
+                // divide by zero here, so knotInt must be a non-degenerate span.
+                double num = knotInt.m_dMax - knotInt.m_dMin;
+                double num2 = (u - knotInt.m_dMin) / num;
+                double num3 = 1.0 - num2;
+                int degree = m_basis.m_degree;
+                if (degree == 2)
+                {
+                    IwVector3d iwVector3D2 = m_controlPoints[spanStart];
+                    IwVector3d iwVector3D3 = m_controlPoints[spanStart + 1];
+                    IwVector3d iwVector3D4 = m_controlPoints[spanEnd];
+                    // These are the quadratic Bernstein weights (1-t)^2, 2t(1-t) and t^2. At t =
+                    // 0.5 they are 0.25, 0.5 and 0.25, which sum to 1.
+                    double num4 = num3 * num3;
+                    double num5 = num2 * num2;
+                    double num6 = 2.0 * num2 * num3;
+                    double weight = 1.0;
+                    double weight2 = 1.0;
+                    double weight3 = 1.0;
+                    IwVector3d point2 = baa(num4, num6, num5, iwVector3D2, iwVector3D3, iwVector3D4);
+                    if (m_weights != null)
+                    {
+                        weight = m_weights[spanStart];
+                        weight2 = m_weights[spanStart + 1];
+                        weight3 = m_weights[spanEnd];
+                        double num7 = bab(num4, num6, num5, weight, weight2, weight3);
+                        point2 /= num7;
+                    }
+                    point = point2;
+                    if (d != 0)
+                    {
+                        // These are the control points of the quadratic's hodograph, 2(P1-P0) and
+                        // 2(P2-P1). Blending them linearly gives the derivative with respect to t.
+                        IwVector3d pointA = 2.0 * (iwVector3D3 - iwVector3D2);
+                        IwVector3d pointA2 = 2.0 * (iwVector3D4 - iwVector3D3);
+                        double deriv5 = 0.0;
+                        IwVector3d iwVector3D5 = num3 * pointA + num2 * pointA2;
+                        if (m_weights != null)
+                        {
+                            double weightDeriv1 = 2.0 * (weight2 - weight);
+                            double weightDeriv2 = 2.0 * (weight3 - weight2);
+                            deriv5 = weightDeriv2 - weightDeriv1;
+                            double num8 = num3 * weightDeriv1 + num2 * weightDeriv2;
+                            if (Math.Abs(num8) < 1E-12)
+                            {
+                                iwVector3D5 = new IwVector3d(0.0, 0.0, 0.0);
+                            }
+                            else
+                            {
+                                iwVector3D5 /= num8;
+                            }
+                        }
+                        // Dividing by the span length converts d/dt into d/du, because dt/du =
+                        // 1/num.
+                        deriv1 = iwVector3D5 / num;
+                        if (d >= 2)
+                        {
+                            // A quadratic's second derivative in t is constant, so no blending by
+                            // t is needed.
+                            IwVector3d iwVector3D6 = pointA2 - pointA;
+                            if (m_weights != null)
+                            {
+                                iwVector3D6 /= deriv5;
+                            }
+                            // The second derivative picks up the chain-rule factor twice, so it is
+                            // divided by num squared.
+                            deriv2 = iwVector3D6 / (num * num);
+                        }
+                    }
+                    return;
+                }
+                else if (degree == 3)
+                {
+                    IwVector3d iwVector3D7 = m_controlPoints[spanStart];
+                    IwVector3d iwVector3D8 = m_controlPoints[spanStart + 1];
+                    IwVector3d iwVector3D9 = m_controlPoints[spanStart + 2];
+                    IwVector3d iwVector3D10 = m_controlPoints[spanEnd];
+                    double weight4 = 1.0;
+                    double weight5 = 1.0;
+                    double weight6 = 1.0;
+                    double weight7 = 1.0;
+                    IwVector3d point3;
+                    // Cubic Bernstein blend: (1-t)^3, 3t(1-t)^2, 3t^2(1-t) and t^3. At t = 0.5 the
+                    // weights are 0.125, 0.375, 0.375 and 0.125.
+                    point3.x = num3 * num3 * num3 * iwVector3D7.x + 3.0 * num2 * num3 * num3 * iwVector3D8.x + 3.0 * num2 * num2 * num3 * iwVector3D9.x + num2 * num2 * num2 * iwVector3D10.x;
+                    point3.y = num3 * num3 * num3 * iwVector3D7.y + 3.0 * num2 * num3 * num3 * iwVector3D8.y + 3.0 * num2 * num2 * num3 * iwVector3D9.y + num2 * num2 * num2 * iwVector3D10.y;
+                    point3.z = num3 * num3 * num3 * iwVector3D7.z + 3.0 * num2 * num3 * num3 * iwVector3D8.z + 3.0 * num2 * num2 * num3 * iwVector3D9.z + num2 * num2 * num2 * iwVector3D10.z;
+                    if (m_weights != null)
+                    {
+                        weight4 = m_weights[spanStart];
+                        weight5 = m_weights[spanStart + 1];
+                        weight6 = m_weights[spanStart + 2];
+                        weight7 = m_weights[spanEnd];
+                        double num9 = num3 * num3 * num3 * weight4 + 3.0 * num2 * num3 * num3 * weight5 + 3.0 * num2 * num2 * num3 * weight6 + num2 * num2 * num2 * weight7;
+                        point3.x /= num9;
+                        point3.y /= num9;
+                        point3.z /= num9;
+                    }
+                    point = point3;
+                    if (d == 0)
+                    {
+                        return;
+                    }
+                    double num10 = num3 * num3;
+                    double num11 = num2 * num2;
+                    double num12 = 2.0 * num2 * num3;
+                    IwVector3d iwVector3D11 = default(IwVector3d);
+                    // These three vectors are the first-derivative control points 3(P[i+1]-P[i]).
+                    // The quadratic blend of them gives d/dt.
+                    iwVector3D11.x = 3.0 * (iwVector3D8.x - iwVector3D7.x);
+                    iwVector3D11.y = 3.0 * (iwVector3D8.y - iwVector3D7.y);
+                    iwVector3D11.z = 3.0 * (iwVector3D8.z - iwVector3D7.z);
+                    IwVector3d iwVector3D12 = default(IwVector3d);
+                    iwVector3D12.x = 3.0 * (iwVector3D9.x - iwVector3D8.x);
+                    iwVector3D12.y = 3.0 * (iwVector3D9.y - iwVector3D8.y);
+                    iwVector3D12.z = 3.0 * (iwVector3D9.z - iwVector3D8.z);
+                    IwVector3d iwVector3D13 = default(IwVector3d);
+                    iwVector3D13.x = 3.0 * (iwVector3D10.x - iwVector3D9.x);
+                    iwVector3D13.y = 3.0 * (iwVector3D10.y - iwVector3D9.y);
+                    iwVector3D13.z = 3.0 * (iwVector3D10.z - iwVector3D9.z);
+                    IwVector3d iwVector3D14 = baa(num10, num12, num11, iwVector3D11, iwVector3D12, iwVector3D13);
+                    double num13 = 1.0;
+                    double num14 = 1.0;
+                    double num15 = 1.0;
+                    if (m_weights != null)
+                    {
+                        num13 = 3.0 * (weight5 - weight4);
+                        num14 = 3.0 * (weight6 - weight5);
+                        num15 = 3.0 * (weight7 - weight6);
+                        double num16 = bab(num10, num12, num11, num13, num14, num15);
+                        iwVector3D14.x /= num16;
+                        iwVector3D14.y /= num16;
+                        iwVector3D14.z /= num16;
+                    }
+                    // Converts the derivative from the local t to u, as in the quadratic branch.
+                    iwVector3D14.x /= num;
+                    iwVector3D14.y /= num;
+                    iwVector3D14.z /= num;
+                    deriv1 = iwVector3D14;
+                    if (d == 1)
+                    {
+                        return;
+                    }
+                    IwVector3d iwVector3D15 = default(IwVector3d);
+                    // These are the second-derivative control points 2(Q[i+1]-Q[i]), built from
+                    // the first-derivative points. The linear blend of them gives d²/dt².
+                    iwVector3D15.x = 2.0 * (iwVector3D12.x - iwVector3D11.x);
+                    iwVector3D15.y = 2.0 * (iwVector3D12.y - iwVector3D11.y);
+                    iwVector3D15.z = 2.0 * (iwVector3D12.z - iwVector3D11.z);
+                    IwVector3d iwVector3D16 = default(IwVector3d);
+                    iwVector3D16.x = 2.0 * (iwVector3D13.x - iwVector3D12.x);
+                    iwVector3D16.y = 2.0 * (iwVector3D13.y - iwVector3D12.y);
+                    iwVector3D16.z = 2.0 * (iwVector3D13.z - iwVector3D12.z);
+                    double num17 = 1.0;
+                    double num18 = 1.0;
+                    IwVector3d iwVector3D17 = default(IwVector3d);
+                    iwVector3D17.x = num3 * iwVector3D15.x + num2 * iwVector3D16.x;
+                    iwVector3D17.y = num3 * iwVector3D15.y + num2 * iwVector3D16.y;
+                    iwVector3D17.z = num3 * iwVector3D15.z + num2 * iwVector3D16.z;
+                    if (m_weights != null)
+                    {
+                        num17 = 2.0 * (num14 - num13);
+                        num18 = 2.0 * (num15 - num14);
+                        double num19 = num3 * num17 + num2 * num18;
+                        iwVector3D17.x /= num19;
+                        iwVector3D17.y /= num19;
+                        iwVector3D17.z /= num19;
+                    }
+                    // The second derivative is divided by the squared span length for the chain
+                    // rule.
+                    double num20 = num * num;
+                    iwVector3D17.x /= num20;
+                    iwVector3D17.y /= num20;
+                    iwVector3D17.z /= num20;
+                    deriv2 = iwVector3D17;
+                    return;
+                }
+            }
+            // General path, used for rational curves, for degrees other than 2 and 3, or when
+            // three derivatives are requested. The four-entry buffer is kept on the instance and
+            // reused, so it limits this path to d <= 3.
+            if (azt == null)
+            {
+                azt = new IwVector3d[4];
+            }
+            // Evaluation is from above, so at an interior knot the result belongs to the span that
+            // starts there.
+            EvaluateDerivatives(u, d, true, azt);
+            point = azt[0];
+            if (d > 0)
+            {
+                deriv1 = azt[1];
+            }
+            if (d > 1)
+            {
+                deriv2 = azt[2];
+            }
+            if (d > 2)
+            {
+                deriv3 = azt[3];
+            }
+        }
+
+        /// <summary>
+        /// Evaluates the curve point and its first derivative at the specified parameter value.
+        /// </summary>
+        /// <param name="u">The parameter value.</param>
+        /// <param name="fromAbove">Selects the side of a knot from which the derivative is evaluated.</param>
+        /// <param name="point">The point.</param>
+        /// <param name="tangent">The first derivative.</param>
+        internal void EvaluateDerivatives(double u, bool fromAbove, out IwVector3d point, out IwVector3d tangent)
+        {
+            // The two-entry buffer is reused across calls on the same instance. The values are
+            // copied out to the out parameters before returning.
+            if (azu == null)
+            {
+                azu = new IwVector3d[2];
+            }
+            EvaluateDerivatives(u, 1, fromAbove, azu);
+            point = azu[0];
+            tangent = azu[1];
+        }
+
+        /// <summary>
+        /// Evaluates the derivatives of the curve at a specified parameter value.
+        /// </summary>
+        /// <param name="u">The parameter value.</param>
+        /// <param name="number">The order of the derivatives to be evaluated.</param>
+        /// <param name="fromAbove">Selects the side of a knot from which the derivatives are evaluated.</param>
+        /// <param name="points">An array to store the evaluated derivatives.</param>
+        internal void EvaluateDerivatives(double u, int number, bool fromAbove, IwVector3d[] points)
+        {
+            if (u > m_basis.m_knots[m_basis.m_knots.Length - 1])
+            {
+                u = m_basis.m_knots[m_basis.m_knots.Length - 1];
+            }
+            if (u < m_basis.m_knots[0])
+            {
+                u = m_basis.m_knots[0];
+            }
+            // When dhd(1E-10) holds, every parameter yields the point at the start of the natural
+            // interval, and every derivative is zero.
+            if (dhd(1E-10))
+            {
+                IwExtent1d naturalInterval = NaturalInterval;
+                bab(naturalInterval.Min, out IwVector3d point);
+                points[0] = point;
+                for (int i = 1; i <= number; i++)
+                {
+                    points[i] = new IwVector3d(0.0, 0.0, 0.0);
+                }
+            }
+            else if (m_weights == null)
+            {
+                // Non-rational case: the underlying evaluator writes the derivatives straight into
+                // the caller's array. The array must hold at least number + 1 entries.
+                baa(u, number, fromAbove, points, null);
+            }
+            else
+            {
+                // The scratch buffers hold eight entries, which limits the rational path to number
+                // <= 7.
+                if (azv == null)
+                {
+                    azv = new IwVector3d[8];
+                }
+                if (azw == null)
+                {
+                    azw = new double[8];
+                }
+                IwVector3d[] array = azv;
+                double[] array2 = azw;
+                // This fills array with the derivatives of the weighted point A and array2 with
+                // the derivatives of the weight w.
+                baa(u, number, fromAbove, array, array2);
+                int[][] array3 = A.bv.bbb(number);
+                // Quotient-rule recurrence: C(j) = (A(j) - sum over k = 1..j of coeff[j][k] * w(k)
+                // * C(j-k)) / w(0). j must ascend, because each step reads points already computed
+                // for lower orders.
+                for (int j = 0; j <= number; j++)
+                {
+                    IwVector3d iwVector3D = array[j];
+                    for (int k = 1; k <= j; k++)
+                    {
+                        iwVector3D -= array3[j][k] * array2[k] * points[j - k];
+                    }
+                    points[j] = iwVector3D / array2[0];
+                }
+            }
+        }
+
+        /// <summary>
+        /// Evaluates the derivatives of the curve as weighted points.
+        /// </summary>
+        /// <param name="u">The u.</param>
+        /// <param name="number">The order of the derivatives to be evaluated.</param>
+        /// <param name="points">The weighted points.</param>
+        internal void EvaluateWeightedDerivatives(double u, int number, ref IwVector4d[] points)
+        {
+            // The parameter is clamped to the knot range, as in the other evaluators.
+            if (u > m_basis.m_knots[m_basis.m_knots.Length - 1])
+            {
+                u = m_basis.m_knots[m_basis.m_knots.Length - 1];
+            }
+            if (u < m_basis.m_knots[0])
+            {
+                u = m_basis.m_knots[0];
+            }
+            if (azx == null)
+            {
+                azx = new IwVector3d[8];
+            }
+            if (azy == null)
+            {
+                azy = new IwVector3d[8];
+            }
+            if (azz == null)
+            {
+                azz = new double[8];
+            }
+            IwVector3d[] data4Pts = azx;
+            IwVector3d[] derivPts = azy;
+            double[] array = azz;
+            // The derivatives are taken from above at a knot. The buffers hold eight entries, so
+            // number must not exceed 7.
+            baa(u, number, true, derivPts, array);
+            int[][] array2 = A.bv.bbb(number);
+            for (int i = 0; i <= number; i++)
+            {
+                IwVector3d iwVector3D = derivPts[i];
+                for (int j = 1; j <= i; j++)
+                {
+                    // A zero weight derivative is replaced by 1 before use, and the replacement
+                    // stays in array. The stored weight derivative is therefore changed, not just
+                    // the divisor.
+                    if (array[j] == 0.0)
+                    {
+                        array[j] = 1.0;
+                    }
+                    iwVector3D -= array2[i][j] * array[j] * data4Pts[i - j];
+                }
+                // A zero weight is replaced by 1 so the division cannot fail. The result then
+                // equals the weighted value itself.
+                if (array[0] == 0.0)
+                {
+                    array[0] = 1.0;
+                }
+                data4Pts[i] = iwVector3D / array[0];
+            }
+            for (int k = 0; k <= number; k++)
+            {
+                // Every output carries the weight of the point itself, array[0], as its fourth
+                // coordinate. The xyz parts are scaled by that weight to put them in homogeneous
+                // form.
+                points[k] = new IwVector4d(data4Pts[k].x * array[0], data4Pts[k].y * array[0], data4Pts[k].z * array[0], array[0]);
+            }
+        }
+
+        /// <summary>
+        /// Computes the control points of the derivative curves up to the given order.
+        /// </summary>
+        /// <param name="number">The highest derivative order.</param>
+        /// <param name="first">The index of the first control point.</param>
+        /// <param name="last">The index of the last control point.</param>
+        /// <returns>The control points per derivative order.</returns>
+        internal IwVector3d[][] DerivativeControlPoints(int number, int first, int last)
+        {
+            // num + 1 control points, from first to last, take part. Derivative order k has num -
+            // k + 1 points. Each row is allocated at full control-point length, and the entries
+            // past that count stay default.
+            int num = last - first;
+            IwVector3d[][] array = new IwVector3d[number + 1][];
+            for (int i = 0; i <= number; i++)
+            {
+                IwVector3d[][] obj = array;
+                int num2 = i;
+                IwVector3d[] controlPoints = ControlPoints;
+                obj[num2] = new IwVector3d[controlPoints.Length];
+            }
+            for (int j = 0; j <= num; j++)
+            {
+                array[0][j] = m_controlPoints[first + j];
+            }
+            for (int k = 1; k <= number; k++)
+            {
+                int degree2 = Degree;
+                // Derivative control point: Q(k)[l] = (p-k+1) * (Q(k-1)[l+1] - Q(k-1)[l]) /
+                // (u[first+l+p+1] - u[first+l+k]). For a cubic with k = 1 the factor is 3.
+                int num3 = degree2 - k + 1;
+                for (int l = 0; l <= num - k; l++)
+                {
+                    // A zero-length knot difference means a span of full multiplicity. The
+                    // derivative point is set to zero there instead of dividing by zero.
+                    if (KnotVector[first + l + Degree + 1] - KnotVector[first + l + k] == 0.0)
+                    {
+                        array[k][l] = new IwVector3d(0.0, 0.0, 0.0);
+                        continue;
+                    }
+                    IwVector3d[] obj2 = array[k];
+                    int num4 = l;
+                    double num5 = num3;
+                    IwVector3d obj3 = array[k - 1][l + 1] - array[k - 1][l];
+                    IwVector3d obj4 = num5 * obj3;
+                    double[] knotVector = KnotVector;
+                    int num6 = first + l;
+                    int degree3 = Degree;
+                    double divider = knotVector[num6 + degree3 + 1];
+                    double[] knotVector2 = KnotVector;
+                    IwVector3d obj5 = obj4 / (divider - knotVector2[first + l + k]);
+                    obj2[num4] = obj5;
+                }
+            }
+            return array;
+        }
+
+        /// <summary>
+        /// Evaluates the curve at the specified parameter value.
+        /// </summary>
+        /// <param name="u">The parameter value.</param>
+        /// <returns>The result of the evaluation.</returns>
+        internal IwVector3d EvaluatePoint(double u)
+        {
+            if (u > m_basis.m_knots[m_basis.m_knots.Length - 1])
+            {
+                u = m_basis.m_knots[m_basis.m_knots.Length - 1];
+            }
+            if (u < m_basis.m_knots[0])
+            {
+                u = m_basis.m_knots[0];
+            }
+            // The de Boor scratch holds degree + 1 points.
+            IwVector3d[] array = new IwVector3d[Degree + 1];
+            // A clamped, non-periodic curve passes through its end control points, so the two end
+            // parameters are answered directly.
+            if (!IsPeriodic)
+            {
+                if (u == KnotVector[0])
+                {
+                    return ControlPoints[0];
+                }
+                if (u == KnotVector[NumberKnots - 1])
+                {
+                    // NumberKnots - Degree - 2 is the index of the last control point, since there
+                    // are NumberKnots - Degree - 1 control points.
+                    return ControlPoints[NumberKnots - Degree - 2];
+                }
+            }
+            int num = ControlPoints.Length;
+            // For periodic curves the last Degree control points repeat the first ones. Indices
+            // are therefore wrapped modulo the count of distinct points.
+            if (IsPeriodic)
+            {
+                num = ControlPoints.Length - Degree;
+            }
+            int num2 = m_basis.FindSpan(u, true);
+            // At a knot of multiplicity s, only Degree - s + 1 control points contribute. The de
+            // Boor triangle then shrinks to Degree - s levels.
+            int num3 = m_basis.FindKnotMult(u);
+            int num4 = Degree - num3;
+            for (int i = 0; i <= num4; i++)
+            {
+                // Indices before the start wrap to the end of the periodic point list, and indices
+                // past the end wrap back to the start.
+                if (num2 - Degree + i < 0)
+                {
+                    array[i] = ControlPoints[num + num2 - Degree + i];
+                }
+                else if (num2 - Degree + i >= ControlPoints.Length)
+                {
+                    array[i] = ControlPoints[num2 - Degree + i - num];
+                }
+                else
+                {
+                    array[i] = ControlPoints[num2 - Degree + i];
+                }
+            }
+            for (int j = 1; j <= num4; j++)
+            {
+                for (int k = 0; k <= num4 - j; k++)
+                {
+                    double num5;
+                    // For a wrapped index, the knot value is shifted by KnotVector[num - 1] so
+                    // that it lies on the same side of u as the other knots in the ratio.
+                    if (num2 - Degree + j + k < 0 && k + num2 + 1 > 0)
+                    {
+                        num5 = (u + KnotVector[num - 1] - KnotVector[num + num2 - Degree + j + k]) / (KnotVector[k + num2 + 1] + KnotVector[num - 1] - KnotVector[num + num2 - Degree + j + k]);
+                    }
+                    else if (k + num2 + 1 >= NumberKnots)
+                    {
+                        num5 = (u - KnotVector[num2 - Degree + j + k]) / (KnotVector[k + num2 + 1 - num] - KnotVector[num2 - Degree + j + k]);
+                    }
+                    else
+                    {
+                        num5 = (u - KnotVector[num2 - Degree + j + k]) / (KnotVector[k + num2 + 1] - KnotVector[num2 - Degree + j + k]);
+                    }
+                    // De Boor step: a linear blend of neighbouring points by the knot ratio.
+                    // Updating array[k] in place works because array[k + 1] is still from the
+                    // previous level when it is read.
+                    array[k] = num5 * array[k + 1] + (1.0 - num5) * array[k];
+                }
+            }
+            return array[0];
+        }
+
+        /// <summary>
+        /// Evaluates a homogeneous combination of the specified curve and this curve at the parameter.
+        /// </summary>
+        /// <param name="u">The u.</param>
+        /// <param name="crv">The CRV.</param>
+        /// <param name="uMod1">The u mod1.</param>
+        /// <param name="uMod2">The u mod2.</param>
+        /// <param name="deriv">The deriv.</param>
+        internal void EvaluateHomogeneousCombination(double u, IwNurbsCurve crv, A.bu uMod1, A.bu uMod2, out IwVector4d deriv)
+        {
+            if (u > m_basis.m_knots[m_basis.m_knots.Length - 1])
+            {
+                u = m_basis.m_knots[m_basis.m_knots.Length - 1];
+            }
+            if (u < m_basis.m_knots[0])
+            {
+                u = m_basis.m_knots[0];
+            }
+            IwVector3d pointB = default(IwVector3d);
+            // baa fills data4Pts: entry 0 is a divisor applied to this curve's point, and entry 1
+            // is the factor subtracted from crv's point.
+            baa(u, uMod1, uMod2, out double[] data4Pts);
+            IwVector3d pointA = crv.EvaluateRationalPoint(u);
+            IwVector3d pointA2 = EvaluatePoint(u) / data4Pts[0];
+            pointB = pointA - data4Pts[1] * pointA2;
+            // The fourth coordinate carries data4Pts[0], not a weight taken from either curve.
+            deriv = new IwVector4d(pointB.x, pointB.y, pointB.z, data4Pts[0]);
+        }
+
+        /// <summary>
+        /// Rationals the curve evaluate the point for a given parameter u.
+        /// </summary>
+        /// <param name="u">The parameter u.</param>
+        /// <returns>
+        /// The evaluated point.
+        /// </returns>
+        internal IwVector3d EvaluateRationalPoint(double u)
+        {
+            // This uses the homogeneous control points, so the de Boor blend runs in 4D and HomMap
+            // projects the result at the end. Blending projected points would give a different
+            // curve.
+            IwVector4d[] homogPoints = dgh();
+            if (u > m_basis.m_knots[m_basis.m_knots.Length - 1])
+            {
+                u = m_basis.m_knots[m_basis.m_knots.Length - 1];
+            }
+            if (u < m_basis.m_knots[0])
+            {
+                u = m_basis.m_knots[0];
+            }
+            IwVector4d[] array = new IwVector4d[Degree + 1];
+            if (!m_basis.IsPeriodic)
+            {
+                if (u == KnotVector[0])
+                {
+                    return homogPoints[0].HomMap();
+                }
+                if (u == KnotVector[NumberKnots - 1])
+                {
+                    // This is the last homogeneous control point, at the same index as in
+                    // EvaluatePoint.
+                    return homogPoints[NumberKnots - Degree - 2].HomMap();
+                }
+            }
+            int num = ControlPoints.Length;
+            if (m_basis.IsPeriodic)
+            {
+                num = ControlPoints.Length - Degree;
+            }
+            int num2 = m_basis.FindSpan(u, true);
+            int num3 = m_basis.FindKnotMult(u);
+            int num4 = Degree - num3;
+            for (int i = 0; i <= num4; i++)
+            {
+                if (num2 - Degree + i < 0)
+                {
+                    array[i] = homogPoints[num + num2 - Degree + i];
+                }
+                else if (num2 - Degree + i >= ControlPoints.Length)
+                {
+                    array[i] = homogPoints[num2 - Degree + i - num];
+                }
+                else
+                {
+                    array[i] = homogPoints[num2 - Degree + i];
+                }
+            }
+            for (int j = 1; j <= num4; j++)
+            {
+                for (int k = 0; k <= num4 - j; k++)
+                {
+                    double num5;
+                    if (num2 - Degree + j + k < 0 && k + num2 + 1 > 0)
+                    {
+                        num5 = (u + KnotVector[num - 1] - KnotVector[num + num2 - Degree + j + k]) / (KnotVector[k + num2 + 1] + KnotVector[num - 1] - KnotVector[num + num2 - Degree + j + k]);
+                    }
+                    else if (k + num2 + 1 >= NumberKnots)
+                    {
+                        num5 = (u - KnotVector[num2 - Degree + j + k]) / (KnotVector[k + num2 + 1 - num] - KnotVector[num2 - Degree + j + k]);
+                    }
+                    else
+                    {
+                        num5 = (u - KnotVector[num2 - Degree + j + k]) / (KnotVector[k + num2 + 1] - KnotVector[num2 - Degree + j + k]);
+                    }
+                    array[k] = num5 * array[k + 1] + (1.0 - num5) * array[k];
+                }
+            }
+            return array[0].HomMap();
+        }
+
+        /// <summary>
+        /// Evaluates the homog point.
+        /// </summary>
+        /// <param name="u">The u.</param>
+        /// <param name="homogPts">The homog PTS.</param>
+        /// <param name="knotArray">The knot array.</param>
+        /// <returns>The evaluated homog points.</returns>
+        internal IwVector4d EvaluateHomogeneousPoint(double u, IwVector4d[][] homogPts, IwTArray<double> knotArray)
+        {
+            int num = 0;
+            int num2 = knotArray.Size - 1;
+            // u equal to the final knot falls outside every half-open interval. It is mapped to
+            // the last segment at local parameter 1.
+            if (u == knotArray[num2])
+            {
+                return A.bv.bbb(homogPts[num2 - 1], 1.0);
+            }
+            // Binary search for the segment i with knotArray[i] <= u < knotArray[i+1]. knotArray
+            // must be ascending, and u must lie within its range, or the loop does not end.
+            int num3 = (num + num2) / 2;
+            while (u < knotArray[num3] || u >= knotArray[num3 + 1])
+            {
+                if (u < knotArray[num3])
+                {
+                    num2 = num3;
+                }
+                else
+                {
+                    num = num3;
+                }
+                num3 = (num + num2) / 2;
+            }
+            // Local parameter (u - k[i]) / (k[i+1] - k[i]). For example, the segment [2,4] with u
+            // = 3 gives 0.5.
+            return A.bv.bbb(homogPts[num3], u / (knotArray[num3 + 1] - knotArray[num3]) - knotArray[num3] / (knotArray[num3 + 1] - knotArray[num3]));
+        }
+
+        /// <summary>
+        /// Evaluates the homogeneous point and its derivatives at the specified parameter.
+        /// </summary>
+        /// <param name="u">The u.</param>
+        /// <param name="number">The number.</param>
+        /// <param name="homogPts">The homog PTS.</param>
+        /// <param name="knotArray">The knot array.</param>
+        /// <returns>The evaluated homog points.</returns>
+        internal IwVector4d[] EvaluateHomogeneousDerivatives(double u, int number, IwVector4d[][] homogPts, IwTArray<double> knotArray)
+        {
+            // Periodic parameters are first brought into the base period, so the search below
+            // finds a segment.
+            if (IsPeriodic)
+            {
+                u = ParamPeriodicAdjust(u);
+            }
+            int num = 0;
+            int num2 = knotArray.Size - 1;
+            if (u == knotArray[num2])
+            {
+                // At the final knot, the last segment is used. The global u is passed on
+                // unchanged, unlike the local parameter used in EvaluateHomogeneousPoint.
+                return A.bv.bbb(homogPts[num2 - 1], number, u);
+            }
+            int num3 = (num + num2) / 2;
+            while (u < knotArray[num3] || u >= knotArray[num3 + 1])
+            {
+                if (u < knotArray[num3])
+                {
+                    num2 = num3;
+                }
+                else
+                {
+                    num = num3;
+                }
+                num3 = (num + num2) / 2;
+            }
+            return A.bv.bbb(homogPts[num3], number, u);
+        }
+
+        /// <summary>
+        /// Evaluates the continuity of the curve at the specified parameter value.
+        /// </summary>
+        /// <param name="u">The u.</param>
+        /// <param name="c">The continuity type.</param>
+        internal void EvaluateContinuity(double u, out IwContinuityType c)
+        {
+            // A parameter that is not a knot lies inside a polynomial piece, so the curve is
+            // infinitely smooth there.
+            if (FindKnotMultiplicity(u) == 0)
+            {
+                c = IwContinuityType.MathContinuityInfinity;
+                return;
+            }
+            // At least four derivatives are evaluated, so the third-derivative index is valid even
+            // for degree 1 and 2. Higher degrees get every derivative up to the degree.
+            IwVector3d[] array = new IwVector3d[Math.Max(Degree + 1, 4)];
+            IwVector3d[] array2 = new IwVector3d[Math.Max(Degree + 1, 4)];
+            // Evaluating from both sides of the knot is what exposes any jump. All comparisons use
+            // an absolute tolerance of 1E-12.
+            EvaluateDerivatives(u, Math.Max(Degree, 3), true, array);
+            EvaluateDerivatives(u, Math.Max(Degree, 3), false, array2);
+            if (array[0].DistanceBetween(array2[0]) > 1E-12)
+            {
+                c = IwContinuityType.Discontinuous;
+                return;
+            }
+            if (array[1].DistanceBetween(array2[1]) > 1E-12)
+            {
+                // Unitize works in place. From here on, array[1] and array2[1] hold directions, so
+                // equal directions with different lengths give geometric rather than parametric
+                // continuity. If either vector is zero it is left unscaled.
+                if (!array2[1].IsZeroVector() && !array[1].IsZeroVector())
+                {
+                    array2[1].Unitize();
+                    array[1].Unitize();
+                }
+                if (array2[1].DistanceBetween(array[1]) > 1E-12)
+                {
+                    c = IwContinuityType.MathContinuity0;
+                    return;
+                }
+                // Only the direction of the second derivative is compared for the G2 test.
+                if (!array2[2].IsZeroVector() && !array[2].IsZeroVector())
+                {
+                    array2[2].Unitize();
+                    array[2].Unitize();
+                }
+                if (array2[2].DistanceBetween(array[2]) > 1E-12)
+                {
+                    c = IwContinuityType.GeometricContinuity1;
+                    return;
+                }
+                c = IwContinuityType.GeometricContinuity1And2;
+            }
+            else if (array[2].DistanceBetween(array2[2]) > 1E-12)
+            {
+                if (!array2[2].IsZeroVector() && !array[2].IsZeroVector())
+                {
+                    array2[2].Unitize();
+                    array[2].Unitize();
+                }
+                if (array2[2].DistanceBetween(array[2]) > 1E-12)
+                {
+                    c = IwContinuityType.MathContinuity1;
+                    return;
+                }
+                c = IwContinuityType.MathContinuity1AndGeometricContinuity2;
+            }
+            else if (array[3].DistanceBetween(array2[3]) > 1E-12)
+            {
+                // Equal first and second derivatives with a jump in the third derivative give C2.
+                c = IwContinuityType.MathContinuity1And2;
+            }
+            else
+            {
+                // Derivatives above the third are compared only for degrees above 3, since the
+                // array length follows the degree.
+                for (int i = 4; i < array.Length; i++)
+                {
+                    if (array[i].DistanceBetween(array2[i]) > 1E-12)
+                    {
+                        c = IwContinuityType.MathContinuity1And2;
+                        return;
+                    }
+                }
+                c = IwContinuityType.MathContinuityInfinity;
+            }
+        }
+
+        /// <summary>
+        /// Evaluates the curvature of the curve at the specified parameter value.
+        /// </summary>
+        /// <param name="u">The parameter value at which to evaluate the curvature.</param>
+        /// <param name="curvature">The curvature of the curve at the specified parameter value.</param>
+        internal void GetCurvature(double u, out double curvature)
+        {
+            IwVector3d[] array = new IwVector3d[3];
+            // The derivatives are taken from above, so at a knot this is the curvature of the
+            // following span.
+            EvaluateDerivatives(u, 2, true, array);
+            array[1].CrossProduct(array[2], out var prod);
+            curvature = prod.Length() / Math.Pow(array[1].Length(), 3.0);
+        }
+
+        /// <summary>
+        /// Finds the span for a given parameter value.
+        /// </summary>
+        /// <param name="value">The parameter value.</param>
+        /// <param name="upper">Determines whether to find the span for the upper 'value' interval.</param>
+        /// <returns>The span index.</returns>
+        internal int FindSpan(double value, bool upper = true)
+        {
+            return m_basis.FindSpan(value, upper);
+        }
+
+        /// <summary>
+        /// Finds the span and interval for a given parameter value.
+        /// </summary>
+        /// <param name="value">The parameter value.</param>
+        /// <param name="interval">The interval of the span.</param>
+        /// <param name="upper">Determines whether to find the next interval based on the value.</param>
+        /// <returns>The span index for the parameter value.</returns>
+        internal int FindSpanAndInterval(double value, out IwExtent1d interval, bool upper = true)
+        {
+            return m_basis.FindSpanAndInterval(value, out interval, upper);
+        }
+
+        /// <summary>
+        /// Finds the distinct span for a given parameter value.
+        /// </summary>
+        /// <param name="value">The parameter value.</param>
+        /// <returns>The distinct span index.</returns>
+        internal int FindDistinctSpan(double value)
+        {
+            return m_basis.FindDistinctSpan(value);
+        }
+
+        /// <summary>
+        /// Finds the knot multiplicity for a given parameter value.
+        /// </summary>
+        /// <param name="value">The parameter value.</param>
+        /// <returns>The knot multiplicity.</returns>
+        internal int FindKnotMultiplicity(double value)
+        {
+            return m_basis.FindKnotMult(value);
+        }
+
+        /// <summary>
+        /// Finds the knot multiplicity with a given tolerance for a specified parameter value.
+        /// </summary>
+        /// <param name="value">The parameter value.</param>
+        /// <param name="tolerance">The tolerance value.</param>
+        /// <param name="foundValue">When this method returns, contains the found parameter value.</param>
+        /// <returns>The knot multiplicity.</returns>
+        internal int FindKnotMultiplicity(double value, double tolerance, out double foundValue)
+        {
+            return m_basis.FindKnotMultWithTolerance(value, tolerance, out foundValue);
+        }
+
+        /// <summary>
+        /// Finds the Nth distinct knot in the knot vector.
+        /// </summary>
+        /// <param name="n">The index of the knot to find.</param>
+        /// <param name="value">When this method returns, contains the found knot value.</param>
+        internal void FindNthDistinctKnot(int n, out int value)
+        {
+            m_basis.FindNthDistinctKnot(n, out value);
+        }
+
+        /// <summary>
+        /// Parameters the periodic adjust.
+        /// </summary>
+        /// <param name="u">The parameter value.</param>
+        /// <returns>The adjusted parameter value.</returns>
+        internal double ParamPeriodicAdjust(double u)
+        {
+            return m_basis.FindBetterParam(u);
+        }
+
+        /// <summary>
+        /// Evaluates the continuity types at the interior knots.
+        /// </summary>
+        /// <param name="weakestContinuity">The weakest continuity.</param>
+        /// <param name="swaps">The continuity at each interior knot.</param>
+        internal void EvaluateContinuityTypesByParameter(out IwContinuityType weakestContinuity, out IwTArray<IwContinuityType> swaps)
+        {
+            swaps = new IwTArray<IwContinuityType>();
+            weakestContinuity = IwContinuityType.MathContinuityInfinity;
+            IwContinuityType c;
+            // Index Degree+1 up to NumberKnots-Degree-2 covers the interior knot entries. A
+            // repeated knot is checked once per entry, so it adds one item to swaps per
+            // repetition.
+            int num = Degree + 1;
+            while (num < NumberKnots - Degree - 1)
+            {
+                EvaluateContinuity(KnotVector[num], out c);
+                swaps.Add(c);
+                // This relies on the enum order: a weaker continuity has a smaller value.
+                if (c < weakestContinuity)
+                {
+                    weakestContinuity = c;
+                }
+                num++;
+            }
+        }
+
+        /// <summary>
+        /// Tests the weighted control points of the curve.
+        /// </summary>
+        /// <param name="extent">The extent.</param>
+        /// <returns>The result of the test.</returns>
+        internal bool CheckWeightedControlPoints(IwExtent1d extent)
+        {
+            return baa(dgh(), Degree);
+        }
+
+        /// <summary>
+        /// Computes the distance used to decide whether the knot at the specified value can be removed.
+        /// </summary>
+        /// <param name="value">The value.</param>
+        /// <param name="distance">The distance.</param>
+        internal void ComputeKnotRemovalDistance(double value, out double distance)
+        {
+            // The removal test works in homogeneous space. Control points are solved from both
+            // ends of the affected range, and the gap where they meet is measured. A small
+            // distance means the knot can be removed with little change.
+            int num = FindSpan(value);
+            int num2 = FindKnotMultiplicity(value);
+            int num3 = Degree + 1;
+            // The affected control points run from num - Degree to num - mult. Their fixed
+            // neighbours num6 and num4 + 1 anchor the two sweeps.
+            int num4 = num - num2;
+            int num5 = num - Degree;
+            int num6 = num5 - 1;
+            IwVector4d[] array = new IwVector4d[num4 + 2 - num6];
+            array[0] = baa(num6);
+            array[num4 + 1 - num6] = baa(num4 + 1);
+            int num7 = num5;
+            int num8 = num4;
+            int num9 = 1;
+            int num10 = num4 - num6;
+            double h;
+            double w;
+            // The left sweep inverts the insertion blend using ratio h, and the right sweep uses
+            // w. They step toward each other one index at a time until they meet or cross.
+            while (num8 - num7 > 0)
+            {
+                h = (value - KnotVector[num7]) / (KnotVector[num7 + num3] - KnotVector[num7]);
+                w = (value - KnotVector[num8]) / (KnotVector[num8 + num3] - KnotVector[num8]);
+                array[num9] = (baa(num7) - (1.0 - h) * array[num9 - 1]) / h;
+                array[num10] = (baa(num8) - w * array[num10 + 1]) / (1.0 - w);
+                num7++;
+                num9++;
+                num8--;
+                num10--;
+            }
+            // When the sweeps cross, the distance is measured between the two adjacent solved
+            // points.
+            if (num8 - num7 < 0)
+            {
+                distance = array[num9 - 1].DistanceBetween(array[num10 + 1]);
+                return;
+            }
+            // When the sweeps meet on one index, that original point is compared with the blend of
+            // its two solved neighbours.
+            double w2 = (value - KnotVector[num7]) / (KnotVector[num7 + num3] - KnotVector[num7]);
+            IwVector4d iwVector4D = baa(num7);
+            distance = iwVector4D.DistanceBetween(w2 * array[num9 + 1] + (1.0 - w2) * array[num9 - 1]);
+        }
+
+        /// <summary>
+        /// Inserts each interior knot until its multiplicity equals the degree.
+        /// </summary>
+        internal void InsertKnotsToFullMultiplicity()
+        {
+            IwTArray<double> iwTArray = new IwTArray<double>();
+            IwTArray<double> iwTArray2 = new IwTArray<double>();
+            IwTArray<int> iwTArray3 = new IwTArray<int>();
+            int degree = m_basis.m_degree;
+            baa(iwTArray2, iwTArray3);
+            // The loop starts at 1, so the first distinct knot is never raised. Knots whose
+            // multiplicity already reaches the degree add nothing.
+            for (int i = 1; i < iwTArray2.Size; i++)
+            {
+                double num2 = iwTArray2[i];
+                int num3 = iwTArray3[i];
+                // For example, degree 3 with a knot of multiplicity 1 inserts that knot twice
+                // more.
+                int num4 = degree - num3;
+                if (num4 <= 0)
+                {
+                    continue;
+                }
+                for (int j = 0; j < num4; j++)
+                {
+                    iwTArray.Add(num2);
+                }
+            }
+            RefineKnotVector(iwTArray);
+        }
+
+        /// <summary>
+        /// Inserts a knot into the knot array and updates the control points.
+        /// </summary>
+        /// <param name="u">The value of the inserted knot.</param>
+        /// <param name="times">The number of repetitions of the u knot in the knot array.</param>
+        internal void InsertKnot(double u, int times)
+        {
+            // A zero or negative count leaves the curve unchanged.
+            if (times <= 0)
+            {
+                return;
+            }
+            // Insertion blends homogeneous control points, so rational curves keep their shape.
+            IwVector4d[] array = dgh();
+            if (IsPeriodic)
+            {
+                u = ParamPeriodicAdjust(u);
+            }
+            int num = FindKnotMultiplicity(u);
+            int num2 = FindSpan(u);
+            // The curve gains `times` knots and `times` control points. Their sum with the
+            // existing multiplicity must stay within the degree for this index layout.
+            int num3 = NumberKnots + times;
+            double[] array2 = new double[num3];
+            IwVector4d[] src = new IwVector4d[num3 - Degree - 1];
+            IwVector4d[] array3 = new IwVector4d[Degree + 1];
+            int i;
+            for (i = 0; i <= num2; i++)
+            {
+                array2[i] = KnotVector[i];
+            }
+            for (int j = 1; j <= times; j++)
+            {
+                array2[num2 + j] = u;
+            }
+            for (int k = num2 + 1; k < NumberKnots; k++)
+            {
+                array2[k + times] = KnotVector[k];
+            }
+            // Control points up to num2 - Degree are unaffected and keep their index. Those from
+            // num2 - mult onward shift right by times.
+            for (int l = 0; l <= num2 - Degree; l++)
+            {
+                src[l] = array[l];
+            }
+            for (int m = num2 - num; m < NumberKnots - Degree - 1; m++)
+            {
+                src[m + times] = array[m];
+            }
+            for (int n = 0; n <= Degree - num; n++)
+            {
+                array3[n] = array[num2 - Degree + n];
+            }
+            int num4 = 0;
+            // Each round inserts u once more. The points before the affected band take ratio 1,
+            // those after it take 0, and those inside take the knot ratio.
+            for (int num5 = 1; num5 <= times; num5++)
+            {
+                num4 = num2 - Degree + num5;
+                double num6 = 0.0;
+                for (int num7 = 0; num7 <= Degree - num5 - num; num7++)
+                {
+                    if (num4 + num7 <= num2 - Degree + num5 - 1)
+                    {
+                        num6 = 1.0;
+                    }
+                    if (num2 - Degree + num5 <= num4 + num7 && num4 + num7 <= num2 - num)
+                    {
+                        num6 = (u - KnotVector[num4 + num7]) / (KnotVector[num4 + num7 + Degree - num5 + 1] - KnotVector[num4 + num7]);
+                    }
+                    if (num4 + num7 >= num2 - num + 1)
+                    {
+                        num6 = 0.0;
+                    }
+                    array3[num7] = num6 * array3[num7 + 1] + (1.0 - num6) * array3[num7];
+                }
+                // After each round, the first and last new points of the band are final and are
+                // written out.
+                src[num4] = array3[0];
+                src[num2 + times - num5 - num] = array3[Degree - num5 - num];
+            }
+            // The remaining middle points come from the last round of blending.
+            for (int num8 = num4 + 1; num8 < num2 - num; num8++)
+            {
+                src[num8] = array3[num8 - num4];
+            }
+            KnotVector = array2;
+            baa(src);
+        }
+
+        /// <summary>
+        /// Inserts a set of knots into the NURBS curve.
+        /// </summary>
+        /// <param name="knots">The knots to insert.</param>
+        internal void RefineKnotVector(double[] knots)
+        {
+            IwTArray<double> iwTArray = new IwTArray<double>();
+            foreach (double knot in knots)
+            {
+                iwTArray.Add(knot);
+            }
+            RefineKnotVector(iwTArray);
+        }
+
+        /// <summary>
+        /// Inserts a set of knots into the NURBS curve.
+        /// </summary>
+        /// <param name="knotsArray">The knots array.</param>
+        internal void RefineKnotVector(IwTArray<double> knotsArray)
+        {
+            // Knots are inserted from the last to the first, so knotsArray must be sorted
+            // ascending. An empty array leaves the curve unchanged.
+            int num = Enumerable.Count(knotsArray) - 1;
+            if (num < 0)
+            {
+                return;
+            }
+            int degree = Degree;
+            int numberKnots = NumberKnots;
+            int num2 = NumberControlPoints;
+            double[] dataArray = knotsArray.DataArray;
+            IwVector3d[] controlPoints = m_controlPoints;
+            double[] weights = m_weights;
+            // Every inserted knot adds one control point, and one weight when weights exist.
+            IwVector3d[] array = new IwVector3d[numberKnots - degree + num];
+            double[] array2 = null;
+            if (weights != null)
+            {
+                array2 = new double[numberKnots - degree + num];
+            }
+            double[] array3 = new double[numberKnots + num + 1];
+            // Only control points between the spans of the first and last new knot change. Those
+            // before and after are copied with an index shift of num + 1.
+            int num3 = FindSpan(dataArray[0]);
+            int num4 = FindSpan(dataArray[num]);
+            int num5 = num4 + 1;
+            for (int i = 0; i <= num3 - degree; i++)
+            {
+                array[i] = controlPoints[i];
+                if (array2 != null)
+                {
+                    array2[i] = weights[i];
+                }
+            }
+            for (int j = num5 - 1; j < num2; j++)
+            {
+                array[j + num + 1] = controlPoints[j];
+                if (array2 != null)
+                {
+                    array2[j + num + 1] = weights[j];
+                }
+            }
+            double[] knots = m_basis.m_knots;
+            for (int k = 0; k <= num3; k++)
+            {
+                array3[k] = knots[k];
+            }
+            for (int l = num5 + degree; l <= NumberKnots - 1; l++)
+            {
+                array3[l + num + 1] = knots[l];
+            }
+            int num6 = num5 + degree - 1;
+            int num7 = num5 + degree + num;
+            int num8 = num;
+            while (num8 >= 0)
+            {
+                // Old knots above the current new knot move to the end together with their control
+                // points, so that the blending always works on the correct neighbours.
+                while (dataArray[num8] <= knots[num6] && num6 > num3)
+                {
+                    array[num7 - degree - 1] = controlPoints[num6 - degree - 1];
+                    if (array2 != null)
+                    {
+                        array2[num7 - degree - 1] = weights[num6 - degree - 1];
+                    }
+                    array3[num7] = knots[num6];
+                    num7--;
+                    num6--;
+                }
+                // A new point starts as a copy of its right neighbour and is then blended leftward
+                // over the degree.
+                array[num7 - degree - 1] = array[num7 - degree];
+                if (array2 != null)
+                {
+                    array2[num7 - degree - 1] = array2[num7 - degree];
+                }
+                for (int m = 1; m <= degree; m++)
+                {
+                    int num9 = num7 - degree + m;
+                    double x = array3[num7 + m] - dataArray[num8];
+                    // A zero-length span or a zero ratio would make the blend degenerate, so the
+                    // neighbour is copied instead.
+                    if (array3[num7 + m] - knots[num6 - degree + m] == 0.0 || x == 0.0)
+                    {
+                        array[num9 - 1] = array[num9];
+                        if (array2 != null)
+                        {
+                            array2[num9 - 1] = array2[num9];
+                        }
+                        continue;
+                    }
+                    x /= array3[num7 + m] - knots[num6 - degree + m];
+                    IwVector3d obj = array[num9 - 1];
+                    IwVector3d iwVector3D = array[num9];
+                    double num10 = 1.0 - x;
+                    // Points and weights are blended with the same ratio but kept in separate
+                    // arrays.
+                    obj.x = x * obj.x + num10 * iwVector3D.x;
+                    obj.y = x * obj.y + num10 * iwVector3D.y;
+                    obj.z = x * obj.z + num10 * iwVector3D.z;
+                    array[num9 - 1] = obj;
+                    if (array2 != null)
+                    {
+                        array2[num9 - 1] = x * array2[num9 - 1] + num10 * array2[num9];
+                    }
+                }
+                array3[num7] = dataArray[num8];
+                num7--;
+                num8--;
+            }
+            // The knots, points and weights are replaced together, so the curve is never left with
+            // mismatched arrays.
+            KnotVector = array3;
+            m_controlPoints = array;
+            m_weights = array2;
+        }
+    }
+}

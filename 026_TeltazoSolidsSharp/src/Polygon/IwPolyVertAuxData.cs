@@ -1,0 +1,27 @@
+using Teltazo.SolidsSharp.Core;
+
+namespace Teltazo.SolidsSharp.Polygon
+{
+    [System.Serializable()]
+    public class IwPolyVertAuxData : IwPolyVertNormal
+    {
+        public IwVector2d m_vUV;
+        public IwVector3d m_vColor;
+
+        public IwPolyVertAuxData()
+        { }
+
+        /// <summary>
+        /// The copy resets the user count to zero and copies the long value, normal, UV and colour.
+        /// </summary>
+        public IwPolyVertAuxData(IwPolyVertAuxData crPVAuxData)
+        {
+            this.m_lNumUsers = 0;
+            this.m_lLongValue = crPVAuxData.m_lLongValue;
+            this.m_vNormal = crPVAuxData.m_vNormal;
+            this.m_vUV = crPVAuxData.m_vUV;
+            this.m_vColor = crPVAuxData.m_vColor;
+        }
+
+    }
+}

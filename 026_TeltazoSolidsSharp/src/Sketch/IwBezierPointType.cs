@@ -1,0 +1,18 @@
+namespace Teltazo.SolidsSharp.Sketch;
+
+// Monostate enumeration types for points in a bezier curve.
+[PersistedEnum("psiw.solidsharp.sketch.iwbezierpointtype")]
+public enum IwBezierPointType
+{
+    /// <summary>
+    /// Smooth is 0 and the default.
+    /// </summary>
+    Smooth,
+    TangentC1,
+    TangentG1,
+    TangentC2,
+    BezierCorner,
+    Corner,
+    TangentG2,
+    ConstructionPoint
+}
