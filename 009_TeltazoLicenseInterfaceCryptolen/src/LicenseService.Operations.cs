@@ -170,14 +170,14 @@ public sealed partial class LicenseService
                     throw new InvalidDataException("The license file is too large.");
                 var payload = File.ReadAllText(path);
                 var decoded = LicenseVerification.Decode(payload, Options.RsaPublicKey);
-                // requireOnRightMachine is false here; the machine check happens later when Accept
-                // or the server handles the license.
+                // A file is installed as a machine-locked license, so it must be activated for this
+                // machine and not be floating.
                 LicenseVerification.Validate(
                     decoded,
                     Options,
                     UtcNow,
-                    machineCode: MachineCode,
-                    requireOnRightMachine: false);
+                    machine: MachineCode,
+                    floating: false);
                 var evaluationToReplace = EvaluationToReplace(
                     decoded.ProductId, decoded.Key);
                 // A trial file cannot replace a running license or a trial, so importing never

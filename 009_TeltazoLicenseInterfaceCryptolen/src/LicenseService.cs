@@ -173,8 +173,8 @@ public sealed partial class LicenseService : IDisposable
                         candidate,
                         Options,
                         UtcNow,
-                        machineCode: MachineCode,
-                        requireOnRightMachine: false);
+                        machine: MachineCode,
+                        floating: false);
                     Accept(candidate, cached.SignedLicense, cached.ManualImport);
                     TryReleaseReplacedEvaluation();
                 }

@@ -48,19 +48,21 @@ public sealed class BridgeServer : IDisposable
 
     private async Task RunAsync()
     {
+        NamedPipeServerStream? next = null;
         try
         {
+            next = CreatePipe();
             while (!stop.IsCancellationRequested)
             {
-                // One instance at a time: a second client waits until this connection is served
-                // and the loop makes a new pipe.
-                using var pipe = new NamedPipeServerStream(
-                    pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte,
-                    PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
+                // One connection is served at a time: a second client waits on the next pipe,
+                // made before this one closes (on Unix closing the last pipe would reset a waiting
+                // client), until this connection is served.
+                using var pipe = next;
                 status($"Ready - instance {Environment.ProcessId}");
                 // Cancelling stop ends the wait with OperationCanceledException, which the outer
                 // catch treats as a normal shutdown.
                 await pipe.WaitForConnectionAsync(stop.Token);
+                next = CreatePipe();
                 try
                 {
                     using var readTimeout = CancellationTokenSource.CreateLinkedTokenSource(stop.Token);
@@ -84,7 +86,15 @@ public sealed class BridgeServer : IDisposable
         {
             status("MCP unavailable: " + exception.Message);
         }
+        finally
+        {
+            next?.Dispose();
+        }
     }
+
+    private NamedPipeServerStream CreatePipe() => new(
+        pipeName, PipeDirection.InOut, 2, PipeTransmissionMode.Byte,
+        PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
 
     private async Task<BridgeResponse> DispatchAsync(BridgeRequest request)
     {

@@ -249,7 +249,7 @@ sealed class MainForm : Form
             status.Text = snapshot.Stopping ? "Finishing current frames, then stopping..."
                 : snapshot.Running ? "Worker running"
                 : busy ? "Starting / updating worker..." : "Worker stopped";
-            details.Text = snapshot.Details;
+            details.Text = snapshot.Summary;
             // The log is replaced and scrolled only when it changed, so each poll does not reset
             // the user's scroll position or selection.
             if (log.Text != snapshot.Log)

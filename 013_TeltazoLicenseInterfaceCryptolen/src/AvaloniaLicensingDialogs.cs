@@ -77,7 +77,7 @@ public sealed class AvaloniaLicenseDialogs : IDisposable
             // The snapshot is read on a worker thread so that a blocking read does not stall the
             // UI frame; a valid licence returns at once without showing any dialog.
             if ((await Task.Run(() => account.Current)).IsValid) return true;
-            var overview = new LicenseOverviewDialog(account, requireAccess: true);
+            var overview = new LicenseOverviewDialog(account, startup: true);
             var accepted = await overview.ShowAsync(null);
             // Accepting the dialog alone is not enough; the licence is read again and must be
             // valid.

@@ -1,6 +1,4 @@
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.PavingInterfaces;
-using Teltazo.SolidsSharp.DebugInterfaces;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Surface;
 using System;

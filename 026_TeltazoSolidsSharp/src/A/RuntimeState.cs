@@ -3,7 +3,6 @@ namespace A
     using System.IO;
     using System.Runtime.CompilerServices;
     using System.Security;
-    using System.Windows.Forms;
 
     using Teltazo.SolidsSharp.Brep;
     using Teltazo.SolidsSharp.Core;

@@ -1,8 +1,6 @@
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Shapes;
 using Teltazo.SolidsSharp.Sorting;
-using SkiaSharp;
 
 namespace Teltazo.SolidsSharp.Applications;
 

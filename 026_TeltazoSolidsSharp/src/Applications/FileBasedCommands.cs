@@ -5,7 +5,6 @@ using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SolidsSharp.Performance;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Surface;
-using Teltazo.SolidsSharp.Topology;
 using System.Text;
 
 namespace Teltazo.SolidsSharp.Applications;

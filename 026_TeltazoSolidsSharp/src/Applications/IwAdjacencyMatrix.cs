@@ -1265,7 +1265,7 @@ namespace Teltazo.SolidsSharp.Applications
                 }
                 loop.PostInsert(e4);
             }
-            loop.m_closed = true;
+            loop.m_bClosed = true;
             return polyFace;
         }
 

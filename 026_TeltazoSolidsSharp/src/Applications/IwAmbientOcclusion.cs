@@ -337,7 +337,7 @@ namespace Teltazo.SolidsSharp.Applications
             double size = bbox.DiagonalVector.Length();
             double stepOffDist = size * 1.0e-6 * 10;
 
-            IwBVHNode topNode = m_mesh.BVHTree;
+            IwBVHTree topNode = m_mesh.BVHTree;
 
             IwTArray<IwPolyVertex> vertices = poly.GetPolyVertices();
             int numPolyVertices = vertices.Size;
@@ -453,7 +453,7 @@ namespace Teltazo.SolidsSharp.Applications
             double size = bbox.DiagonalVector.Length();
             double stepOffDist = size * 1.0e-6 * 10;
 
-            IwBVHNode topNode = m_mesh.BVHTree;
+            IwBVHTree topNode = m_mesh.BVHTree;
 
             int numVertices     = mesh.NumberOfVertices;
             var vertexToNormals = new Dictionary<int, IwVector3d>();

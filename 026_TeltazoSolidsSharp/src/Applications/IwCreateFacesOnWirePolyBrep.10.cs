@@ -3,18 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Body;
 using Teltazo.SolidsSharp.Mesh;
-using Teltazo.SolidsSharp.Blend;
-using Teltazo.SolidsSharp.Blend.CrossSectionImplimentation;
-using Teltazo.SolidsSharp.Fill;
-using Teltazo.SolidsSharp.Face;
 using Teltazo.SolidsSharp;
-using Teltazo.SolidsSharp.MeshBlend;
-using Teltazo.Intersect;
-using Teltazo.SolidsSharp.ArenaImplementation;
-using Teltazo.SolidsSharp.Edge;
-using Teltazo.SolidsSharp.Nurb;
 
 namespace Teltazo.SolidsSharp.Applications
 {

@@ -1,6 +1,5 @@
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
-using SkiaSharp;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -466,9 +465,9 @@ namespace Teltazo.SolidsSharp.Applications
                 loopB.PreInsert(edgeB);
             }
 
-            loopA.m_closed = true;
+            loopA.m_bClosed = true;
 
-            loopB.m_closed = true;
+            loopB.m_bClosed = true;
 
             // The sector gluing below needs both loops closed and both faces finished first.
             IwTArray<IwPolyEdge> linkedList = IwPolyEdge.CreateArray();

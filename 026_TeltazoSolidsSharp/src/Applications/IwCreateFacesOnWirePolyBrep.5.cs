@@ -1,6 +1,5 @@
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.NurbSurface;
 using Teltazo.SolidsSharp.Polygon;
 using System.Collections.Generic;
 using static Teltazo.SolidsSharp.Core.Gfx;

@@ -102,7 +102,7 @@ internal partial class IwCreateFacesOnWirePolyBrep
                 newPolyLoop.PostInsert(polyEdge);
             }
 
-            newPolyLoop.m_closed = true;
+            newPolyLoop.m_bClosed = true;
             // The first new face's shell becomes the outer shell, so later faces go into the same
             // shell.
             if (outerShell == null)

@@ -14,14 +14,6 @@ namespace Teltazo.SolidsSharp.Applications
     /// </summary>
     internal partial class IwCreateFacesOnWirePolyBrep
     {
-        internal IwPolyBrep Poly { get; set; }
-        internal IwMesh Mesh { get; set; }
-
-        /// <summary>
-        /// Vertex normals: vertex → outward normal.
-        /// </summary>
-        internal Dictionary<IwPolyVertex, IwVector3d> VertexNormals { get; set; }
-
         /// <summary>
         /// Two wire edges meet at a common vertex with no face between them.
         /// This creates a corner where we delete the common vertex and the two edges.

@@ -1,7 +1,5 @@
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Interfaces;
 using Teltazo.SolidsSharp.Mesh;
-using Teltazo.SolidsSharp.NamespaceMarkers;
 using Teltazo.SolidsSharp.Polygon;
 using System;
 using System.Collections.Generic;
@@ -168,7 +166,7 @@ namespace Teltazo.SolidsSharp.Applications
                     }
 
                     // The loop is marked closed by hand after all edges are inserted in order.
-                    loop.m_closed = true;
+                    loop.m_bClosed = true;
 
                     // The first face made becomes the shell for later faces when the brep had no
                     // shell at the start.

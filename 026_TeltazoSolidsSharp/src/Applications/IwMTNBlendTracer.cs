@@ -1,6 +1,5 @@
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
-using SkiaSharp;
 using System;
 using System.Linq;
 

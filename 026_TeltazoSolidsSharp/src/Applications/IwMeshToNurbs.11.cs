@@ -7,11 +7,9 @@ using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
 
-using Teltazo.SolidsSharp.Job;
 using Teltazo.SolidsSharp.Surface;
 using Teltazo.SolidsSharp.Brep;
 using Microsoft.Win32;
-using Teltazo.SolidsSharp.CoreComputational;
 using Teltazo.SolidsSharp.Core.Persistence;
 
 namespace Teltazo.SolidsSharp.Applications {

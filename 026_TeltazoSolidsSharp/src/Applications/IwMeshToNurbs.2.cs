@@ -7,7 +7,6 @@ global using System.Linq;
 global using System.Runtime.ExceptionServices;
 global using System.Runtime.Serialization;
 global using System.Threading.Tasks;
-global using static Teltazo.SolidsSharp.Surface.ExtensionMethodsForBlend;
 
 using Teltazo.SolidsSharp.Core.Persistence;
 

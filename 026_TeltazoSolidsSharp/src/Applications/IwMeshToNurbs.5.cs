@@ -1,4 +1,3 @@
-using Teltazo.SolidsSharp.Control;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Mesh;

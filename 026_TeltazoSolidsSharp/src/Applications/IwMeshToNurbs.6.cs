@@ -2,13 +2,7 @@ using System;
 using System.Collections.Generic;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.Geometry;
-using Teltazo.SolidsSharp.MathUtilities;
-using Teltazo.SolidsSharp.Model;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Topology;
-using Teltazo.SolidsSharp.Utilities;
-using Teltazo.SolidsSharp.Utilities.Math;
 using System.Threading.Tasks;
 using System.Collections.Concurrent;
 

@@ -3,13 +3,11 @@ namespace Teltazo.SolidsSharp.Applications
     using System;
     using System.Collections.Concurrent;
     using System.Threading.Tasks;
-    using Teltazo.SolidsSharp.Convert;
     using Teltazo.SolidsSharp.Core;
     using Teltazo.SolidsSharp.Core.Persistence;
     using Teltazo.SolidsSharp.Curve;
     using Teltazo.SolidsSharp.Polygon;
     using Teltazo.SolidsSharp.Surface;
-    using static Teltazo.SolidsSharp.Core.SmtBounds.IwPrSmtIntervalExtent;
 
     public partial class IwMeshToNurbs : IwAObject
     {

@@ -1,8 +1,4 @@
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Core.Geometry;
-using Teltazo.SolidsSharp.Core.Geometry.NurbsCurve;
-using Teltazo.SolidsSharp.Core.Geometry.NurbsSurface;
-using Teltazo.SolidsSharp.Core.Geometry.Transform;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Polygon;
 using System;

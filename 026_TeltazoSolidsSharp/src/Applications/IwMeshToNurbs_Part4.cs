@@ -5,20 +5,9 @@ using System.Collections.Generic;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Brep;
-using Teltazo.SolidsSharp.Clothoid;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Domain;
-using Teltazo.SolidsSharp.Domain.Rectangular;
-using Teltazo.SolidsSharp.Geom;
-using Teltazo.SolidsSharp.Mesh3D.Base;
-using Teltazo.SolidsSharp.Mesh3D.Triangles;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Spatial;
 using Teltazo.SolidsSharp.Surface;
-using Teltazo.SolidsSharp.Util;
-using Teltazo.SolidsSharp.Util.Graphics;
-using Teltazo.SolidsSharp.Util.MLinearAlgebra;
-using SkiaSharp;
 public partial class IwMeshToNurbs : Teltazo.SolidsSharp.Core.IwAObject
 {
     /// <summary>

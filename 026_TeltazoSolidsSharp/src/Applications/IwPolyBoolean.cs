@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Runtime.CompilerServices;
 using Teltazo.SolidsSharp.Performance;
-using SkiaSharp;
 
 namespace Teltazo.SolidsSharp.Applications
 {
@@ -212,7 +211,7 @@ namespace Teltazo.SolidsSharp.Applications
       }
     }
 
-    internal IwPolyBrep DoBoolean(BrepOperations.Operation operation)
+    internal IwPolyBrep DoBoolean(Teltazo.BrepOperations.Operation operation)
     {
       // Each model is split into shells so that every overlapping pair of shells is processed on
       // its own.
@@ -237,13 +236,13 @@ namespace Teltazo.SolidsSharp.Applications
           {
             var boolOp = new IwPolyMerge(brepShell1, brepShell2, m_tol, 20 * IwMath.PI_OVER_180);
 
-            if (operation == BrepOperations.Operation.Diff)
+            if (operation == Teltazo.BrepOperations.Operation.Diff)
               boolOp.ExecuteBoolean(IwPolyBooleanOperationType.Difference, out _, hasDisjointTouchingParts: true);
           }
           else
           {
             // Try a coincident boolean using the coincident tolerance.
-            var twister = new BrepOperations.IwPolyCoincidentMerge(brepShell1, brepShell2, operation, m_coinTol);
+            var twister = new Teltazo.BrepOperations.IwPolyCoincidentMerge(brepShell1, brepShell2, operation, m_coinTol);
 
             twister.ExecuteCoincidentBoolean();
           }

@@ -4,7 +4,6 @@ using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Surface;
-using SkiaSharp;
 
 using Teltazo.SolidsSharp.Construction;
 

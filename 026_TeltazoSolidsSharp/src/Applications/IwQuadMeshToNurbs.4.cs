@@ -5,10 +5,7 @@ using Teltazo.SolidsSharp.Construction;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Parametric;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Roption.Tolerance;
-using Teltazo.SolidsSharp.Roption.TopologyConstruction;
 using Teltazo.SolidsSharp.Surface;
 
 namespace Teltazo.SolidsSharp.Applications

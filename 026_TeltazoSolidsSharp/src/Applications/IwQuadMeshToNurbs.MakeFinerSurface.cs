@@ -13,9 +13,7 @@ namespace Teltazo.SolidsSharp.Applications
     /// Container class for a method to convert a closed
     /// 3d triangular mesh into a closed B-Spline brep.
     /// </summary>
-    [Serializable]
-    [Teltazo.SolidsSharp.Core.Persistence.PersistedContract("psiw.solidsharp.applications.iwquadmeshtonurbs", 1)]
-    public class IwQuadMeshToNurbs : IwMeshToNurbs
+    public partial class IwQuadMeshToNurbs : IwMeshToNurbs
     {
         // This function does the knot insertion and adjustment
         private void ComputeFinerSurfacesForFacesWithBrepConstraintEdges(double stepOffDistance, double angleDegreeTol, IwTArray<IwFace> rInsertKnotFaces, Dictionary<IwFace, IwBSplineSurface> rFaceToFinerSurfaceMap, Dictionary<IwFace, IwSurfaceSubdivisionType> rFaceInsertKnotDirectionMap, Dictionary<IwFace, IwTArray<IwParameterSide>> rFaceDirectionSideMap)

@@ -3,7 +3,6 @@ using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Surface;
-using SkiaSharp;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -35,7 +34,7 @@ namespace Teltazo.SolidsSharp.Applications
   /// 
   [Serializable]
   [PersistedContract("psiw.solidsharp.applications.iwquadmeshtonurbs", 1)]
-  public class IwQuadMeshToNurbs : IwMeshToNurbs
+  public partial class IwQuadMeshToNurbs : IwMeshToNurbs
   {
     #region Properties
 

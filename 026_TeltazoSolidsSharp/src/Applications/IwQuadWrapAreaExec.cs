@@ -3,7 +3,6 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Surface;
-using SkiaSharp;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -538,8 +538,8 @@ public class IwQuadWrapWithCurvature : IwAObject
     int PoSy = 4;
     bool extrinsic = true;
     var wrapOptimizer = new IwWrapOptimizer(multiResolutionHierarchy, false);
-    wrapOptimizer.m_RoSy = RoSy;
-    wrapOptimizer.m_PoSy = PoSy;
+    wrapOptimizer.OrientationSymmetry = RoSy;
+    wrapOptimizer.PositionSymmetry = PoSy;
     wrapOptimizer.m_extrinsic = extrinsic;
 
     wrapOptimizer.OptimizeOrientations(-1);

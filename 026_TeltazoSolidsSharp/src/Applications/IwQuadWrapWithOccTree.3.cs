@@ -3,8 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Occ;
-using Teltazo.SolidsSharp.Ray;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SolidsSharp.Polygon;
 using Single = System.Single;

@@ -6,7 +6,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading.Tasks;
-using SkiaSharp;
 using System;
 using System.IO;
 using System.Linq;

@@ -1,5 +1,4 @@
 using System.Drawing;
-using SkiaSharp;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SolidsSharp.Performance;

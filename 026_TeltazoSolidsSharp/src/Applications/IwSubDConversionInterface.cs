@@ -1163,7 +1163,7 @@ namespace Teltazo.SolidsSharp.Applications
       brep.GetPolyFaces(aFaces);
       foreach (var face in aFaces)
       {
-        if (face.FindAttribute(IwPolygonAttributeType.Planar) is IwAttribute attribute)
+        if (face.FindAttribute((int)IwAttributeType.Planar) is IwAttribute attribute)
         {
           return true;
         }
@@ -1179,7 +1179,7 @@ namespace Teltazo.SolidsSharp.Applications
       var aFaces = new IwTArray<IwPolyFace>();
       brep.GetPolyFaces(aFaces);
       // One attribute instance is shared by the brep and all of its faces.
-      var attribute = new IwAttribute(IwPolygonAttributeType.Planar);
+      var attribute = new IwAttribute((int)IwAttributeType.Planar);
       brep.AddAttribute(attribute);
       foreach (var face in aFaces)
       {

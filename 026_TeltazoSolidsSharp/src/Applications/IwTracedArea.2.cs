@@ -1,9 +1,6 @@
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Procedural;
 using Teltazo.SolidsSharp.Surface;
-using Teltazo.SolidsSharp.Topology;
-using SkiaSharp;
 
 namespace Teltazo.SolidsSharp.Applications;
 

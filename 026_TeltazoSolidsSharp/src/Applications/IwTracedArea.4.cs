@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.DetailedBRep;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Surface;
-using SkiaSharp;
 
 namespace Teltazo.SolidsSharp.Applications;
 

@@ -3,15 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Transactions;
-using static Teltazo.SolidsSharp.Applications.IwQuadMeshBrepExec;
-using static Teltazo.SolidsSharp.Applications.IwSmoothMesh;
-using static Teltazo.SolidsSharp.Applications.IwSphereMeshExec;
 using static Teltazo.SolidsSharp.Core.Gfx;
-using static Teltazo.SolidsSharp.Core.IwMesher;
-using static Teltazo.SolidsSharp.Core.IwSpaceVector;
 
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Geom;
 using Teltazo.SolidsSharp.Polygon;
 
 namespace Teltazo.SolidsSharp.Applications

@@ -3,7 +3,6 @@ using System.Text;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Face;
 using Teltazo.SolidsSharp.Polygon;
 
 namespace Teltazo.SolidsSharp.Applications;

@@ -2,23 +2,11 @@ using System;
 using System.Collections.Generic;
 
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Integer;
-using Teltazo.SolidsSharp.Interval;
-using Teltazo.SolidsSharp.Topology;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Tolerance;
-using Teltazo.SolidsSharp.Topology;
-using Teltazo.SolidsSharp.Base;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Surface;
-using Teltazo.SolidsSharp.Parabolic;
 using Teltazo.SolidsSharp.Sorting;
-using Teltazo.SolidsSharp.Files;
 using System.Linq;
-using Teltazo.SolidsSharp.Math;
-using Teltazo.SolidsSharp.CoreTests;
-using Teltazo.SolidsSharp.Rational;
-using Teltazo.SolidsSharp.PolyEditing;
 
 namespace Teltazo.SolidsSharp.ApplicationsNew
 {

@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Core.App;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Meshing;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Topology;
 
 namespace Teltazo.SolidsSharp.ApplicationsNew
 {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
-using System.Windows.Forms;
 
 namespace Teltazo.SolidsSharp.Brep
 {

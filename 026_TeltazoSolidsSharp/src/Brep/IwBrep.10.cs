@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Surface;
-using Teltazo.SolidsSharp.Service;
 using System.Runtime.Serialization;
 using Teltazo.SolidsSharp.BrepOperations;
-using Teltazo.SolidsSharp.BrepDebug;
 using System.Linq;
-using Teltazo.SolidsSharp.BrepModification;
 
 
 namespace Teltazo.SolidsSharp.Brep

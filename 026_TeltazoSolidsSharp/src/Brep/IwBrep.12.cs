@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Runtime.Serialization;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Geometry;
 using Teltazo.SolidsSharp.Surface;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.BrepOperations;

@@ -81,23 +81,23 @@ namespace Teltazo.SolidsSharp.Brep
             // two sides.
             pNewEdge.PostInsert(pFirstEU1);
             pFirstEU1.m_pVU = pStartVU1;
-            pStartVU1.bui = pFirstEU1;
-            pStartVU1.buh = IwTopologyType.IwEdgeuse;
+            pStartVU1.m_pOwner = pFirstEU1;
+            pStartVU1.m_eTopologyType = IwTopologyType.IwEdgeuse;
             pFirstEU1.m_eOrientation = eCurveOrientation;
             pNewEdge.PostInsert(pFirstEU2);
             pFirstEU2.m_pVU = pEndVU1;
-            pEndVU1.bui = pFirstEU2;
-            pEndVU1.buh = IwTopologyType.IwEdgeuse;
+            pEndVU1.m_pOwner = pFirstEU2;
+            pEndVU1.m_eTopologyType = IwTopologyType.IwEdgeuse;
             pFirstEU2.m_eOrientation = eEEOrientation;
             pNewEdge.PostInsert(pLastEU1);
             pLastEU1.m_pVU = pEndVU2;
-            pEndVU2.bui = pLastEU1;
-            pEndVU2.buh = IwTopologyType.IwEdgeuse;
+            pEndVU2.m_pOwner = pLastEU1;
+            pEndVU2.m_eTopologyType = IwTopologyType.IwEdgeuse;
             pLastEU1.m_eOrientation = eCurveOrientation;
             pNewEdge.PostInsert(pLastEU2);
             pLastEU2.m_pVU = pStartVU2;
-            pStartVU2.bui = pLastEU2;
-            pStartVU2.buh = IwTopologyType.IwEdgeuse;
+            pStartVU2.m_pOwner = pLastEU2;
+            pStartVU2.m_eTopologyType = IwTopologyType.IwEdgeuse;
             pLastEU2.m_eOrientation = eEEOrientation;
             if (pOptUVCurve2 != null)
             {
@@ -246,8 +246,8 @@ namespace Teltazo.SolidsSharp.Brep
                 pNewLoop.btq = pNewLU1;
                 pNewLU1.btt = pNewLoop;
                 pNewLU2.btt = pNewLoop;
-                pNewLU1.btu = pNewLU2;
-                pNewLU2.btu = pNewLU1;
+                pNewLU1.m_pOtherLoopuse = pNewLU2;
+                pNewLU2.m_pOtherLoopuse = pNewLU1;
                 // Both loopuses of the new loop have SameOrientation relative to their own
                 // faceuse.
                 pSplitFU1.PostInsert(pNewLU1);
@@ -575,11 +575,11 @@ namespace Teltazo.SolidsSharp.Brep
             pFirstEU2.m_tEdgeuseType = IwTopologyType.IwShell;
             pFirstEU2.m_pSorLU = pStartShell;
             pFirstEU1.m_pVU = pStartVertexUse;
-            pStartVertexUse.buh = IwTopologyType.IwEdgeuse;
-            pStartVertexUse.bui = pFirstEU1;
+            pStartVertexUse.m_eTopologyType = IwTopologyType.IwEdgeuse;
+            pStartVertexUse.m_pOwner = pFirstEU1;
             pFirstEU2.m_pVU = pEndVertexUse;
-            pEndVertexUse.buh = IwTopologyType.IwEdgeuse;
-            pEndVertexUse.bui = pFirstEU2;
+            pEndVertexUse.m_eTopologyType = IwTopologyType.IwEdgeuse;
+            pEndVertexUse.m_pOwner = pFirstEU2;
             rpNewEdge = pNewEdge;
         }
 
@@ -625,11 +625,11 @@ namespace Teltazo.SolidsSharp.Brep
             pFirstEU2.m_tEdgeuseType = IwTopologyType.IwShell;
             pFirstEU2.m_pSorLU = pStartShell;
             pFirstEU1.m_pVU = pStartVertexUse;
-            pStartVertexUse.buh = IwTopologyType.IwEdgeuse;
-            pStartVertexUse.bui = pFirstEU1;
+            pStartVertexUse.m_eTopologyType = IwTopologyType.IwEdgeuse;
+            pStartVertexUse.m_pOwner = pFirstEU1;
             pFirstEU2.m_pVU = pEndVertexUse;
-            pEndVertexUse.buh = IwTopologyType.IwEdgeuse;
-            pEndVertexUse.bui = pFirstEU2;
+            pEndVertexUse.m_eTopologyType = IwTopologyType.IwEdgeuse;
+            pEndVertexUse.m_pOwner = pFirstEU2;
             rpNewEdge = pNewEdge;
             rpNewVertex = pNewVertex;
         }
@@ -774,8 +774,8 @@ namespace Teltazo.SolidsSharp.Brep
             pFirstLoop.btq = pLU1;
             pLU1.btt = pFirstLoop;
             pLU2.btt = pFirstLoop;
-            pLU1.btu = pLU2;
-            pLU2.btu = pLU1;
+            pLU1.m_pOtherLoopuse = pLU2;
+            pLU2.m_pOtherLoopuse = pLU1;
             pNewFU1.PostInsert(pLU1);
             pNewFU2.PostInsert(pLU2);
             pLU1.btv = IwOrientationType.SameOrientation;

@@ -36,7 +36,7 @@ namespace Teltazo.SolidsSharp.Brep
             }
             IwTArray<int> rRegionIndexOrdering = new IwTArray<int>();
             IwBrepData brepData = pBrepData;
-            CopyAttributesToObject(this, brepData.m_sAttributes, rAllAttributes);
+            CopyAttributesToObject(this, brepData.attributeIndices, rAllAttributes);
             EditingEnabled = false;
             MakeComposites = brepData.m_bMakeComposites;
             bool bToleranceClamped = false;
@@ -82,7 +82,7 @@ namespace Teltazo.SolidsSharp.Brep
                         regionData.m_pRegion = newRegion;
                     }
                     IwRegion region = regionData.m_pRegion;
-                    CopyAttributesToObject(region, regionData.m_sAttributes, rAllAttributes);
+                    CopyAttributesToObject(region, regionData.m_attributes, rAllAttributes);
                     region.SetAllFlags(regionData.m_lFlags);
                     region.ClearFlag(ListNodeBitFlags.NotSelectableBitFlag);
                     region.UserIndex1 = regionData.m_lUserIndex1;
@@ -97,7 +97,7 @@ namespace Teltazo.SolidsSharp.Brep
                         }
 
                         IwShell shell = new IwShell();
-                        CopyAttributesToObject(shell, shellData.m_sAttributes, rAllAttributes);
+                        CopyAttributesToObject(shell, shellData.m_attributes, rAllAttributes);
                         shell.SetAllFlags(shellData.m_lFlags);
                         shell.ClearFlag(ListNodeBitFlags.NotSelectableBitFlag);
                         shell.UserIndex1 = shellData.m_lUserIndex1;
@@ -133,7 +133,7 @@ namespace Teltazo.SolidsSharp.Brep
                 }
                 IwRegionData regionData = brepData.m_sRegions[0];
                 IwRegion region = new IwRegion();
-                CopyAttributesToObject(region, regionData.m_sAttributes, rAllAttributes);
+                CopyAttributesToObject(region, regionData.m_attributes, rAllAttributes);
                 region.SetAllFlags(regionData.m_lFlags);
                 region.UserIndex1 = regionData.m_lUserIndex1;
                 region.UserIndex2 = regionData.m_lUserIndex2;
@@ -144,7 +144,7 @@ namespace Teltazo.SolidsSharp.Brep
                 {
                     IwShellData shellData = brepData.m_sShells[shellIndex];
                     IwShell shell = new IwShell();
-                    CopyAttributesToObject(shell, shellData.m_sAttributes, rAllAttributes);
+                    CopyAttributesToObject(shell, shellData.m_attributes, rAllAttributes);
                     shell.SetAllFlags(shellData.m_lFlags);
                     shell.UserIndex1 = shellData.m_lUserIndex1;
                     shell.UserIndex2 = shellData.m_lUserIndex2;
@@ -183,7 +183,7 @@ namespace Teltazo.SolidsSharp.Brep
             {
                 IwVertexData vertexData = brepData.m_sVertices[vertexIndex];
                 IwVertex vertex = new IwVertex();
-                CopyAttributesToObject(vertex, vertexData.m_sAttributes, rAllAttributes);
+                CopyAttributesToObject(vertex, vertexData.m_attributes, rAllAttributes);
                 vertex.SetAllFlags(vertexData.m_lFlags);
                 vertex.ClearFlag(ListNodeBitFlags.NotSelectableBitFlag);
                 vertex.UserIndex1 = vertexData.m_lUserIndex1;
@@ -205,7 +205,7 @@ namespace Teltazo.SolidsSharp.Brep
             {
                 IwFaceData faceData = brepData.m_sFaces[faceIndex];
                 IwFace face = new IwFace();
-                CopyAttributesToObject(face, faceData.m_sAttributes, rAllAttributes);
+                CopyAttributesToObject(face, faceData.m_attributes, rAllAttributes);
                 face.SetAllFlags(faceData.m_lFlags);
                 face.ClearFlag(ListNodeBitFlags.NotSelectableBitFlag);
                 face.UserIndex1 = faceData.m_lUserIndex1;
@@ -258,8 +258,8 @@ namespace Teltazo.SolidsSharp.Brep
                 face.m_pFU = faceuse;
                 faceuse.m_pFace = face;
                 mateFaceuse.m_pFace = face;
-                faceuse.m_pMate = mateFaceuse;
-                mateFaceuse.m_pMate = faceuse;
+                faceuse.otherFaceuse = mateFaceuse;
+                mateFaceuse.otherFaceuse = faceuse;
                 faceuse.m_eOrientation = IwOrientationType.SameOrientation;
                 mateFaceuse.m_eOrientation = IwOrientationType.OppositeOrientation;
                 for (int loopIndex = 0; loopIndex < faceData.m_lLoopCount; loopIndex++)
@@ -269,7 +269,7 @@ namespace Teltazo.SolidsSharp.Brep
                     IwLoopuse loopuse = new IwLoopuse();
                     IwLoopuse mateLoopuse = new IwLoopuse();
                     loopData.m_pLoop = loop;
-                    CopyAttributesToObject(loop, loopData.m_sAttributes, rAllAttributes);
+                    CopyAttributesToObject(loop, loopData.m_attributes, rAllAttributes);
                     loop.SetAllFlags(loopData.m_lFlags);
                     loop.UserIndex1 = loopData.m_lUserIndex1;
                     loop.UserIndex2 = loopData.m_lUserIndex2;
@@ -278,8 +278,8 @@ namespace Teltazo.SolidsSharp.Brep
                     loop.m_pLU = loopuse;
                     loopuse.m_pLoop = loop;
                     mateLoopuse.m_pLoop = loop;
-                    loopuse.m_pMate = mateLoopuse;
-                    mateLoopuse.m_pMate = loopuse;
+                    loopuse.m_pOtherLoopuse = mateLoopuse;
+                    mateLoopuse.m_pOtherLoopuse = loopuse;
                     faceuse.PostInsert(loopuse);
                     mateFaceuse.PostInsert(mateLoopuse);
                     if (loopIndex == 0)
@@ -324,7 +324,7 @@ namespace Teltazo.SolidsSharp.Brep
                 IwEdgeData edgeData = brepData.m_sEdges[edgeIndex];
                 IwEdge edge = new IwEdge();
                 IwAssert.NotNull(edge);
-                CopyAttributesToObject(edge, edgeData.m_sAttributes, rAllAttributes);
+                CopyAttributesToObject(edge, edgeData.m_attributes, rAllAttributes);
                 edge.SetAllFlags(edgeData.m_lFlags);
                 edge.ClearFlag(ListNodeBitFlags.NotSelectableBitFlag);
                 edge.UserIndex1 = edgeData.m_lUserIndex1;
@@ -439,7 +439,7 @@ namespace Teltazo.SolidsSharp.Brep
                 IwAssert.NotNull(edgeuse);
                 IwEdgeuse mateEdgeuse = new IwEdgeuse();
                 IwAssert.NotNull(mateEdgeuse);
-                CopyAttributesToObject(edgeuse, edgeuseData.m_sAttributes, rAllAttributes);
+                CopyAttributesToObject(edgeuse, edgeuseData.m_attributes, rAllAttributes);
                 edgeuse.SetAllFlags(edgeuseData.m_lFlags);
                 edgeuse.UserIndex1 = edgeuseData.m_lUserIndex1;
                 edgeuse.UserIndex2 = edgeuseData.m_lUserIndex2;
@@ -490,7 +490,7 @@ namespace Teltazo.SolidsSharp.Brep
                     edgeuse.m_tEdgeuseType = IwTopologyType.IwLoopuse;
                     mateEdgeuse.m_tEdgeuseType = IwTopologyType.IwLoopuse;
                     edgeuse.m_pSorLU = loop.m_pLU;
-                    mateEdgeuse.m_pSorLU = loop.m_pLU.m_pMate;
+                    mateEdgeuse.m_pSorLU = loop.loopuse.m_pOtherLoopuse;
                     if (edgeuseData.m_lTrimCurveIndex < 999999)
                     {
                         IwCurve trimCurve = brepData.m_sTrimCurves[edgeuseData.m_lTrimCurveIndex];
@@ -627,7 +627,7 @@ namespace Teltazo.SolidsSharp.Brep
                         {
                             IwFaceuseData faceuseData = brepData.m_sFaceuses[faceuseIndex + shellData.m_lFirstFaceuse];
                             IwFaceuse faceuse = brepData.m_sFaces[faceuseData.m_lFaceIndex].m_pFace.m_pFU;
-                            IwFaceuse mateFaceuse = faceuse.m_pMate;
+                            IwFaceuse mateFaceuse = faceuse.otherFaceuse;
                             if (bFlipped)
                             {
                                 IwFaceuse swap = faceuse;
@@ -637,7 +637,7 @@ namespace Teltazo.SolidsSharp.Brep
                             if (faceuseData.m_bSameOrientation)
                             {
                                 shell.PostInsert(faceuse);
-                                CopyAttributesToObject(faceuse, faceuseData.m_sAttributes, rAllAttributes);
+                                CopyAttributesToObject(faceuse, faceuseData.m_attributes, rAllAttributes);
                                 faceuse.SetAllFlags(faceuseData.m_lFlags);
                                 faceuse.UserIndex1 = faceuseData.m_lUserIndex1;
                                 faceuse.UserIndex2 = faceuseData.m_lUserIndex2;
@@ -645,7 +645,7 @@ namespace Teltazo.SolidsSharp.Brep
                             else
                             {
                                 shell.PostInsert(mateFaceuse);
-                                CopyAttributesToObject(mateFaceuse, faceuseData.m_sAttributes, rAllAttributes);
+                                CopyAttributesToObject(mateFaceuse, faceuseData.m_attributes, rAllAttributes);
                                 mateFaceuse.SetAllFlags(faceuseData.m_lFlags);
                                 mateFaceuse.UserIndex1 = faceuseData.m_lUserIndex1;
                                 mateFaceuse.UserIndex2 = faceuseData.m_lUserIndex2;

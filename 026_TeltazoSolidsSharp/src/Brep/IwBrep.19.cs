@@ -150,7 +150,7 @@ namespace Teltazo.SolidsSharp.Brep
                     pOurFUlt.m_eOrientation = pFUlt.m_eOrientation;
 
                     // The face's primary faceuse is whichever of the pair has Normal orientation.
-                    if (pOurFU.m_eOrientation == IwFaceuseOrientation.Normal)
+                    if (pOurFU.m_eOrientation == IwOrientationType.SameOrientation)
                     {
                         pOurFace.m_pFU = pOurFU;
                     }
@@ -184,7 +184,7 @@ namespace Teltazo.SolidsSharp.Brep
 
                         // The loop's primary loopuse follows the orientation of the face's primary
                         // faceuse. This keeps loopuse sides matched to faceuse sides.
-                        if (pOurFU.m_eOrientation == IwFaceuseOrientation.Normal)
+                        if (pOurFU.m_eOrientation == IwOrientationType.SameOrientation)
                         {
                             pOurLoop.m_pLU = pOurLU;
                         }

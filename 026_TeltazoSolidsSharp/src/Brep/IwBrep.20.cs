@@ -80,7 +80,7 @@ namespace Teltazo.SolidsSharp.Brep
                 {
                     IwLoop pLoop = aLoops[i];
                     IwLoopuse pLU = pLoop.btq;
-                    IwLoopuse pLUMate = pLU.btu;
+                    IwLoopuse pLUMate = pLU.m_pOtherLoopuse;
 
                     pLoop.UserIndex1 = rlTotalCount++;
                     pLU.UserIndex1 = rlTotalCount++;

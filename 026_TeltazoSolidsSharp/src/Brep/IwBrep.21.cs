@@ -2,12 +2,10 @@ using System;
 using System.Drawing;
 
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Geometry;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Surface;
 using Teltazo.SolidsSharp.Construction;
 using Teltazo.SolidsSharp.Performance;
-using Teltazo.SolidsSharp.Attribute;
 
 namespace Teltazo.SolidsSharp.Brep
 {

@@ -1,13 +1,10 @@
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Geom;
 using Teltazo.SolidsSharp.Performance;
-using Teltazo.SolidsSharp.Propog;
 using Teltazo.SolidsSharp.Surface;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Windows.Forms;
 
 namespace Teltazo.SolidsSharp.Brep
 {

@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Surface;
-using Teltazo.SolidsSharp.DataExchange;
 
 namespace Teltazo.SolidsSharp.Brep
 {
@@ -75,7 +74,7 @@ namespace Teltazo.SolidsSharp.Brep
 
                 // Each face's primary faceuse must be the upward one, and its mate must have the
                 // other type. Both must point at this face and at each other.
-                if (pFU0.m_eFaceuseType != IwFaceuseType.IwUpwardFaceuse)
+                if (pFU0.Orientation != IwOrientationType.SameOrientation)
                 {
                     IwAssert.Fails();
                 }
@@ -102,7 +101,7 @@ namespace Teltazo.SolidsSharp.Brep
                 {
                     IwAssert.Fails();
                 }
-                if (pFU0.m_eFaceuseType == pFU1.m_eFaceuseType)
+                if (pFU0.Orientation == pFU1.Orientation)
                 {
                     IwAssert.Fails();
                 }

@@ -259,7 +259,7 @@ namespace Teltazo.SolidsSharp.Brep
                 {
                     IwEdge pEdge = alpEdges[ii];
 
-                    IwVector3dAttribute pEdgeNormal = (IwVector3dAttribute)pEdge.FindAttribute(IwAttributeType.kEdgeNormalAttribType);
+                    IwVector3dAttribute pEdgeNormal = (IwVector3dAttribute)pEdge.FindAttribute((int)IwAttributeType.kEdgeNormalAttribType);
 
                     IwVector3d EdgeNormalVec = new IwVector3d(); //Uninitialized vector.
                     bool hasEdgeNormal = (pEdgeNormal != null);
@@ -396,7 +396,7 @@ namespace Teltazo.SolidsSharp.Brep
                 {
                     IwVertex pVert = alpVertex[ii];
                     IwVector3dAttribute pVertexNormal;
-                    pVertexNormal = (IwVector3dAttribute)pVert.FindAttribute(IwAttributeType.kVertexNormalAttribType);
+                    pVertexNormal = (IwVector3dAttribute)pVert.FindAttribute((int)IwAttributeType.kVertexNormalAttribType);
 
                     bool hasVertexNormal = (pVertexNormal != null);
                     IwVector3d VertexNormalVec = new IwVector3d();

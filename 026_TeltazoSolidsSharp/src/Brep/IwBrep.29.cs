@@ -1,15 +1,13 @@
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Intersect;
 using Teltazo.SolidsSharp.Performance;
 using Teltazo.SolidsSharp.Surface;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Windows.Forms;
 using Teltazo.SolidsSharp.BrepOperations;
-using ac = Ewl.Compiler.Accreditor;
+using ac = A.ac;
 
 namespace Teltazo.SolidsSharp.Brep
 {

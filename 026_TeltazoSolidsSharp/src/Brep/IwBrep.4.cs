@@ -1,9 +1,7 @@
 using Teltazo.SolidsSharp.BrepOperations;
-using Teltazo.SolidsSharp.Common;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.SbTree;
 using Teltazo.SolidsSharp.Surface;
 using System;
 using System.Collections.Generic;
@@ -11,34 +9,8 @@ using System.Runtime.Serialization;
 
 namespace Teltazo.SolidsSharp.Brep
 {
-    [Serializable]
-    public class IwBrep : IwTopology, ISerializable, IIdentifiableContainer, IDisposable
+    public partial class IwBrep : IwTopology, ISerializable, IIdentifiableContainer, IDisposable
     {
-        #region "Properties - GlobalConfiguration Accessors"
-
-        /// <summary>
-        /// Region that models the infinity domain.
-        /// </summary>
-        public IwRegion InfiniteRegion
-        {
-            get { return m_pInfiniteRegion; }
-        }
-
-        /// <summary>
-        /// Flag that indicates whether this Brep is non-const, if true, editing via API is enabled
-        /// </summary>
-        public bool EditingEnabled { get; set; }
-
-        /// <summary>
-        /// Tolerance property.
-        /// </summary>
-        public double Tolerance { get; }
-        #endregion
-
-        #region "m_"
-        internal IwRegion m_pInfiniteRegion;
-        #endregion
-
         #region "Computations"
 
         public void ComputePreciseProperties(

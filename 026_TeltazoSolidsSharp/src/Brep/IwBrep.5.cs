@@ -2,8 +2,6 @@ using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Construction;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.GeometricKernal;
-using Teltazo.SolidsSharp.Intersect;
 using Teltazo.SolidsSharp.Performance;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Surface;

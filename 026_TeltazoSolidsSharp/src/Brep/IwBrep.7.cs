@@ -417,8 +417,8 @@ namespace Teltazo.SolidsSharp.Brep
 
                             pLoopuse0.btt = pNewLoop;
                             pMateLoopuse1.btt = pNewLoop;
-                            pLoopuse0.btu = pMateLoopuse1;
-                            pMateLoopuse1.btu = pLoopuse0;
+                            pLoopuse0.m_pOtherLoopuse = pMateLoopuse1;
+                            pMateLoopuse1.m_pOtherLoopuse = pLoopuse0;
 
                             pNewLoop.btq = pLoopuse0;
 
@@ -450,36 +450,36 @@ namespace Teltazo.SolidsSharp.Brep
                     {
                         var pVertexuse0 = pEdgeuse.Vertexuse;
                         IwAssert.NotNull(pVertexuse0);
-                        pVertexuse0.buh = IwTopologyType.IwLoopuse;
+                        pVertexuse0.m_eTopologyType = IwTopologyType.IwLoopuse;
 
                         // With a single edge loop the vertex is attached to whichever loopuse is
                         // not the OK one, so it lands in the surviving loop.
                         if (bLoopHadOneEdge && pLoopuse0.Orientation == IwOrientationType.IwOK)
                         {
-                            pVertexuse0.bui = pLoopuse1;
+                            pVertexuse0.m_pOwner = pLoopuse1;
                             pLoopuse1.btw = IwTopologyType.IwVertexuse;
                             pLoopuse1.btx = pVertexuse0;
                         }
                         else
                         {
-                            pVertexuse0.bui = pLoopuse0;
+                            pVertexuse0.m_pOwner = pLoopuse0;
                             pLoopuse0.btw = IwTopologyType.IwVertexuse;
                             pLoopuse0.btx = pVertexuse0;
                         }
 
                         var pVertexuse1 = pSiblingMateEdgeuse.Vertexuse;
                         IwAssert.NotNull(pVertexuse1);
-                        pVertexuse1.buh = IwTopologyType.IwLoopuse;
+                        pVertexuse1.m_eTopologyType = IwTopologyType.IwLoopuse;
 
                         if (bLoopHadOneEdge && pMateLoopuse1.Orientation == IwOrientationType.IwOK)
                         {
-                            pVertexuse1.bui = pMateLoopuse0;
+                            pVertexuse1.m_pOwner = pMateLoopuse0;
                             pMateLoopuse0.btw = IwTopologyType.IwVertexuse;
                             pMateLoopuse0.btx = pVertexuse1;
                         }
                         else
                         {
-                            pVertexuse1.bui = pMateLoopuse1;
+                            pVertexuse1.m_pOwner = pMateLoopuse1;
                             pMateLoopuse1.btw = IwTopologyType.IwVertexuse;
                             pMateLoopuse1.btx = pVertexuse1;
                         }
@@ -509,15 +509,15 @@ namespace Teltazo.SolidsSharp.Brep
                         {
                             var pVertexuse0 = pMateEdgeuse.Vertexuse;
                             IwAssert.NotNull(pVertexuse0);
-                            pVertexuse0.buh = IwTopologyType.IwLoopuse;
-                            pVertexuse0.bui = pMateLoopuse1;
+                            pVertexuse0.m_eTopologyType = IwTopologyType.IwLoopuse;
+                            pVertexuse0.m_pOwner = pMateLoopuse1;
                             pMateLoopuse1.btw = IwTopologyType.IwVertexuse;
                             pMateLoopuse1.btx = pVertexuse0;
 
                             var pVertexuse1 = pSiblingEdgeuse.Vertexuse;
                             IwAssert.NotNull(pVertexuse1);
-                            pVertexuse1.buh = IwTopologyType.IwLoopuse;
-                            pVertexuse1.bui = pLoopuse0;
+                            pVertexuse1.m_eTopologyType = IwTopologyType.IwLoopuse;
+                            pVertexuse1.m_pOwner = pLoopuse0;
                             pLoopuse0.btw = IwTopologyType.IwVertexuse;
                             pLoopuse0.btx = pVertexuse1;
                         }
@@ -525,15 +525,15 @@ namespace Teltazo.SolidsSharp.Brep
                         {
                             var pVertexuse0 = pMateEdgeuse.Vertexuse;
                             IwAssert.NotNull(pVertexuse0);
-                            pVertexuse0.buh = IwTopologyType.IwLoopuse;
-                            pVertexuse0.bui = pMateLoopuse0;
+                            pVertexuse0.m_eTopologyType = IwTopologyType.IwLoopuse;
+                            pVertexuse0.m_pOwner = pMateLoopuse0;
                             pMateLoopuse0.btw = IwTopologyType.IwVertexuse;
                             pMateLoopuse0.btx = pVertexuse0;
 
                             var pVertexuse1 = pSiblingEdgeuse.Vertexuse;
                             IwAssert.NotNull(pVertexuse1);
-                            pVertexuse1.buh = IwTopologyType.IwLoopuse;
-                            pVertexuse1.bui = pLoopuse1;
+                            pVertexuse1.m_eTopologyType = IwTopologyType.IwLoopuse;
+                            pVertexuse1.m_pOwner = pLoopuse1;
                             pLoopuse1.btw = IwTopologyType.IwVertexuse;
                             pLoopuse1.btx = pVertexuse1;
                         }
@@ -771,8 +771,8 @@ namespace Teltazo.SolidsSharp.Brep
                     if (pVertexuses.Size == 0)
                     {
                         pVertex0.PostInsert(pVertexuse0);
-                        pVertexuse0.buh = IwTopologyType.IwShell;
-                        pVertexuse0.bui = pShell;
+                        pVertexuse0.m_eTopologyType = IwTopologyType.IwShell;
+                        pVertexuse0.m_pOwner = pShell;
                     }
                     else
                         pVertexuse0.Dispose();
@@ -781,8 +781,8 @@ namespace Teltazo.SolidsSharp.Brep
                     if (pVertexuses.Size == 0)
                     {
                         pVertex1.PostInsert(pVertexuse1);
-                        pVertexuse1.buh = IwTopologyType.IwShell;
-                        pVertexuse1.bui = pShell;
+                        pVertexuse1.m_eTopologyType = IwTopologyType.IwShell;
+                        pVertexuse1.m_pOwner = pShell;
                     }
                     else
                         pVertexuse1.Dispose();
@@ -821,7 +821,7 @@ namespace Teltazo.SolidsSharp.Brep
                                 pShell.bub = IwTopologyType.IwVertexuse;
                                 var pNewShell = new IwShell();
                                 pNewShell.ListHead = pVertexuse1;
-                                pVertexuse1.bui = pNewShell;
+                                pVertexuse1.m_pOwner = pNewShell;
                                 pNewShell.bub = IwTopologyType.IwVertexuse;
                                 pShell.Region.PostInsert(pNewShell);
                             }
@@ -831,7 +831,7 @@ namespace Teltazo.SolidsSharp.Brep
                                 {
                                     var pNewShell = new IwShell();
                                     pNewShell.ListHead = pVertexuse0;
-                                    pVertexuse0.bui = pNewShell;
+                                    pVertexuse0.m_pOwner = pNewShell;
                                     pNewShell.bub = IwTopologyType.IwVertexuse;
                                     pShell.Region.PostInsert(pNewShell);
 
@@ -860,7 +860,7 @@ namespace Teltazo.SolidsSharp.Brep
                                 {
                                     var pNewShell = new IwShell();
                                     pNewShell.ListHead = pVertexuse1;
-                                    pVertexuse1.bui = pNewShell;
+                                    pVertexuse1.m_pOwner = pNewShell;
                                     pNewShell.bub = IwTopologyType.IwVertexuse;
                                     pShell.Region.PostInsert(pNewShell);
                                     if (pShell.IsWireShell())

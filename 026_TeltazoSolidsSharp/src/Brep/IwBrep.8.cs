@@ -444,8 +444,8 @@ namespace Teltazo.SolidsSharp.Brep
                         pVertex.PreInsert(pLoopVertexuse);
                         pVertexShell.bub = IwTopologyType.IwVertexuse;
                         pVertexShell.ListHead = pLoopVertexuse;
-                        pLoopVertexuse.buh = IwTopologyType.IwShell;
-                        pLoopVertexuse.bui = pVertexShell;
+                        pLoopVertexuse.m_eTopologyType = IwTopologyType.IwShell;
+                        pLoopVertexuse.m_pOwner = pVertexShell;
                     }
                     else
                     {
@@ -638,8 +638,8 @@ namespace Teltazo.SolidsSharp.Brep
                                             pLocalShell.ListHead = pVertexuse;
 
                                             // inform the vertex of its owner
-                                            pVertexuse.buh = IwTopologyType.IwShell;
-                                            pVertexuse.bui = pLocalShell;
+                                            pVertexuse.m_eTopologyType = IwTopologyType.IwShell;
+                                            pVertexuse.m_pOwner = pLocalShell;
                                         }
                                     }
 

@@ -48,7 +48,7 @@ namespace Teltazo.SolidsSharp.Brep
                 {
                     pVertexToDelete.GetVertexuses(arrpVertexuses);
                     IwVertexuse pVertexUse = arrpVertexuses[0];
-                    IwShell pVertexShell = (IwShell)pVertexUse.bui;
+                    IwShell pVertexShell = (IwShell)pVertexUse.m_pOwner;
 
                     // A vertexuse shell headed by this vertexuse is removed and disposed
                     if (pVertexShell.bub == IwTopologyType.IwVertexuse)
@@ -92,9 +92,9 @@ namespace Teltazo.SolidsSharp.Brep
                 IwVertexuse pVertexUse1 = arrpVertexuses[0];
                 // The casts rely on each vertexuse being owned by a loopuse, which holds once the
                 // vertex is known not to be a shell vertex.
-                IwLoopuse pLoopUse1 = (IwLoopuse)pVertexUse1.bui;
+                IwLoopuse pLoopUse1 = (IwLoopuse)pVertexUse1.m_pOwner;
                 IwVertexuse pVertexUse2 = arrpVertexuses[1];
-                IwLoopuse pLoopUse2 = (IwLoopuse)pVertexUse2.bui;
+                IwLoopuse pLoopUse2 = (IwLoopuse)pVertexUse2.m_pOwner;
 
                 // Only the face of the first loopuse is notified; the second loopuse is taken to
                 // lie on the other faceuse of the same face.

@@ -8,7 +8,6 @@ using Teltazo.SolidsSharp.BrepOperations;
 using System.Runtime.Serialization;
 using System.IO;
 using System.Drawing;
-using System.Windows.Forms;
 
 namespace Teltazo.SolidsSharp.Brep
 {
@@ -642,7 +641,7 @@ namespace Teltazo.SolidsSharp.Brep
                 {
                     IwLoop curLoop = loops[j];
                     IwLoopuse loopUp = curLoop.m_pLU;
-                    IwLoopuse loopDn = loopUp.m_pMate;
+                    IwLoopuse loopDn = loopUp.m_pOtherLoopuse;
 
                     loopUp.Dispose();
                     loopDn.Dispose();

@@ -252,8 +252,8 @@ namespace Teltazo.SolidsSharp.Brep
             pMateLU.btv = IwOrientationType.OppositeOrientation;
         }
 
-        pNewLU.btu=pMateLU;
-        pMateLU.btu=pNewLU;
+        pNewLU.m_pOtherLoopuse=pMateLU;
+        pMateLU.m_pOtherLoopuse=pNewLU;
 
         return m_pLoop;
     }
@@ -275,7 +275,7 @@ namespace Teltazo.SolidsSharp.Brep
         for (int ii=0; ii<aVertexuses.Size; ii++)
         {
 	        IwVertexuse vu    =aVertexuses[ii];
-	        IwEdgeuse   eu    =(IwEdgeuse)(vu.bui);
+	        IwEdgeuse   eu    =(IwEdgeuse)(vu.m_pOwner);
 	        IwEdge      edge  =eu.Edge;
 	        IwVertex    v=null;
 	        IwEdgeuse   peu   =eu.Mate;
@@ -392,11 +392,11 @@ namespace Teltazo.SolidsSharp.Brep
         pMasterLU.btw=IwTopologyType.IwVertexuse;
         pMateLU.btw=IwTopologyType.IwVertexuse;
 
-        pMasterVU.bui=pMasterLU;
-        pMasterVU.buh=IwTopologyType.IwLoopuse;
+        pMasterVU.m_pOwner=pMasterLU;
+        pMasterVU.m_eTopologyType=IwTopologyType.IwLoopuse;
 
-        pMateVU.bui=pMateLU;
-        pMateVU.buh=IwTopologyType.IwLoopuse;
+        pMateVU.m_pOwner=pMateLU;
+        pMateVU.m_eTopologyType=IwTopologyType.IwLoopuse;
 
         pVertex.Point =crVertexPoint;
         pVertex.Tolerance=m_pBrep.Tolerance;
@@ -440,11 +440,11 @@ namespace Teltazo.SolidsSharp.Brep
         pMasterEU.m_pVU = pMasterVU;
         pMateEU.m_pVU = pMateVU;
 
-        pMasterVU.bui = pMasterEU;
-        pMateVU.bui = pMateEU;
+        pMasterVU.m_pOwner = pMasterEU;
+        pMateVU.m_pOwner = pMateEU;
 
-        pMasterVU.buh = IwTopologyType.IwEdgeuse;
-        pMateVU.buh = IwTopologyType.IwEdgeuse;
+        pMasterVU.m_eTopologyType = IwTopologyType.IwEdgeuse;
+        pMateVU.m_eTopologyType = IwTopologyType.IwEdgeuse;
 
         // we know directly the orientation of the SU with relation
         // to the loop.  we know it must be opposite to the PU, since
@@ -469,8 +469,8 @@ namespace Teltazo.SolidsSharp.Brep
         pMasterEU.m_pSorLU = m_pLoop.btq;
         m_pLoop.btq.btx = pMasterEU;
 
-        pMateEU.m_pSorLU = m_pLoop.btq.btu;
-        m_pLoop.btq.btu.btx = pMateEU;
+        pMateEU.m_pSorLU = m_pLoop.btq.m_pOtherLoopuse;
+        m_pLoop.btq.m_pOtherLoopuse.btx = pMateEU;
 
         if (m_pEdge == null)
         {

@@ -17,16 +17,16 @@ namespace Teltazo.SolidsSharp.Brep
 		internal int reservedValue;
 		internal int regionCount;
 		internal IwVector3d legacyVector;
-		internal IwTArray<ce> regions;
-		internal IwTArray<cf> shells;
+		internal IwTArray<IwRegionData> regions;
+		internal IwTArray<IwShellData> shells;
 		internal IwTArray<int> compositeFaceData;
-		internal IwTArray<cg> faceuses;
-		internal IwTArray<ci> faces;
-		internal IwTArray<cj> loops;
+		internal IwTArray<IwFaceuseData> faceuses;
+		internal IwTArray<IwFaceData> faces;
+		internal IwTArray<IwLoopData> loops;
 		internal IwTArray<int> compositeEdgeData;
-		internal IwTArray<cl> edgeuses;
-		internal IwTArray<ck> edges;
-		internal IwTArray<cm> vertices;
+		internal IwTArray<IwEUData> edgeuses;
+		internal IwTArray<IwEdgeData> edges;
+		internal IwTArray<IwVertexData> vertices;
 		internal IwTArray<IwCurve> trimCurves;
 		internal IwTArray<IwCurve> curves;
 		internal IwTArray<IwSurface> surfaces;
@@ -39,16 +39,16 @@ namespace Teltazo.SolidsSharp.Brep
 			this.tolerance = 0.0;
 			this.legacyVector = new IwVector3d(0.0, 0.0, 0.0);
 			this.geometryShared = false;
-			this.regions = new IwTArray<ce>();
-			this.shells = new IwTArray<cf>();
+			this.regions = new IwTArray<IwRegionData>();
+			this.shells = new IwTArray<IwShellData>();
 			this.compositeFaceData = new IwTArray<int>();
-			this.faceuses = new IwTArray<cg>();
-			this.faces = new IwTArray<ci>();
-			this.loops = new IwTArray<cj>();
-			this.edgeuses = new IwTArray<cl>();
-			this.edges = new IwTArray<ck>();
+			this.faceuses = new IwTArray<IwFaceuseData>();
+			this.faces = new IwTArray<IwFaceData>();
+			this.loops = new IwTArray<IwLoopData>();
+			this.edgeuses = new IwTArray<IwEUData>();
+			this.edges = new IwTArray<IwEdgeData>();
 			this.compositeEdgeData = new IwTArray<int>();
-			this.vertices = new IwTArray<cm>();
+			this.vertices = new IwTArray<IwVertexData>();
 			this.trimCurves = new IwTArray<IwCurve>();
 			this.curves = new IwTArray<IwCurve>();
 			this.surfaces = new IwTArray<IwSurface>();
@@ -87,70 +87,70 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int i = 0; i < this.regions.Size; i++)
 			{
-				if (this.regions[i].bgp != null)
+				if (this.regions[i].m_attributes != null)
 				{
-					this.regions[i].bgp.Dispose();
+					this.regions[i].m_attributes.Dispose();
 				}
 			}
 			for (int i = 0; i < this.shells.Size; i++)
 			{
-				if (this.shells[i].bgp != null)
+				if (this.shells[i].m_attributes != null)
 				{
-					this.shells[i].bgp.Dispose();
+					this.shells[i].m_attributes.Dispose();
 				}
 			}
 			for (int i = 0; i < this.faceuses.Size; i++)
 			{
-				if (this.faceuses[i].bgp != null)
+				if (this.faceuses[i].m_attributes != null)
 				{
-					this.faceuses[i].bgp.Dispose();
+					this.faceuses[i].m_attributes.Dispose();
 				}
 			}
 			for (int i = 0; i < this.faces.Size; i++)
 			{
-				if (this.faces[i].bgp != null)
+				if (this.faces[i].m_attributes != null)
 				{
-					this.faces[i].bgp.Dispose();
+					this.faces[i].m_attributes.Dispose();
 				}
 			}
 			for (int i = 0; i < this.loops.Size; i++)
 			{
-				if (this.loops[i].bgp != null)
+				if (this.loops[i].m_attributes != null)
 				{
-					this.loops[i].bgp.Dispose();
+					this.loops[i].m_attributes.Dispose();
 				}
-				if (this.loops[i].bqs != null)
+				if (this.loops[i].m_loopUseUpperAttributes != null)
 				{
-					this.loops[i].bqs.Dispose();
+					this.loops[i].m_loopUseUpperAttributes.Dispose();
 				}
-				if (this.loops[i].bqt != null)
+				if (this.loops[i].m_loopUseLowerAttributes != null)
 				{
-					this.loops[i].bqt.Dispose();
+					this.loops[i].m_loopUseLowerAttributes.Dispose();
 				}
 			}
 			for (int i = 0; i < this.edgeuses.Size; i++)
 			{
-				if (this.edgeuses[i].bgp != null)
+				if (this.edgeuses[i].m_attributes != null)
 				{
-					this.edgeuses[i].bgp.Dispose();
+					this.edgeuses[i].m_attributes.Dispose();
 				}
-				if (this.edgeuses[i].bro != null)
+				if (this.edgeuses[i].m_mateAttributes != null)
 				{
-					this.edgeuses[i].bro.Dispose();
+					this.edgeuses[i].m_mateAttributes.Dispose();
 				}
 			}
 			for (int i = 0; i < this.edges.Size; i++)
 			{
-				if (this.edges[i].bgp != null)
+				if (this.edges[i].m_attributes != null)
 				{
-					this.edges[i].bgp.Dispose();
+					this.edges[i].m_attributes.Dispose();
 				}
 			}
 			for (int i = 0; i < this.vertices.Size; i++)
 			{
-				if (this.vertices[i].bgp != null)
+				if (this.vertices[i].m_attributes != null)
 				{
-					this.vertices[i].bgp.Dispose();
+					this.vertices[i].m_attributes.Dispose();
 				}
 			}
 			if (this.attributeIndices != null)
@@ -218,7 +218,7 @@ namespace Teltazo.SolidsSharp.Brep
 			this.legacyVector = new IwVector3d(1.0, 0.0, 0.0);
 			this.makeComposites = crBrep.MakeComposites;
 			this.reservedValue = 0;
-			IwAttributeData.bgq(crBrep, out this.attributeIndices, rAttributes, attributeMap);
+			IwAttributeData.ComputeAttributeConnectionTable(crBrep, out this.attributeIndices, rAttributes, attributeMap);
 			IwTArray<IwRegion> regionList = new IwTArray<IwRegion>();
 			crBrep.GetRegions(regionList);
 			for (int i = 0; i < regionList.Size; i++)
@@ -242,16 +242,16 @@ namespace Teltazo.SolidsSharp.Brep
 				IwTArray<IwShell> regionShells = new IwTArray<IwShell>();
 				region.GetShells(regionShells);
 				int regionShellCount = regionShells.Size;
-				ce regionData = new ce
+				IwRegionData regionData = new IwRegionData
 				{
-					bpo = numShells,
-					bpp = regionShellCount,
-					bpq = region.IsVoidRegion
+					m_startShell = numShells,
+					m_numShells = regionShellCount,
+					m_isVoidFlag = region.IsVoidRegion
 				};
-				IwAttributeData.bgq(region, out regionData.bgp, rAttributes, attributeMap);
-				regionData.bpl = region.GetAllFlags();
-				regionData.bpm = region.UserIndex1;
-				regionData.bpn = region.UserIndex2;
+				IwAttributeData.ComputeAttributeConnectionTable(region, out regionData.m_attributes, rAttributes, attributeMap);
+				regionData.m_flags = region.GetAllFlags();
+				regionData.m_userIndex1 = region.UserIndex1;
+				regionData.m_userIndex2 = region.UserIndex2;
 				this.regions.Add(regionData);
 				numShells += regionShellCount;
 				shellList.Append(regionShells);
@@ -263,16 +263,16 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				IwVertex vertex = vertexList[i];
 				indexMap.Add(vertex, i + 1);
-				cm vertexData = new cm
+				IwVertexData vertexData = new IwVertexData
 				{
-					brx = vertex.Tolerance,
-					bry = vertex.Point
+					m_tol = vertex.Tolerance,
+					m_point = vertex.Point
 				};
-				IwAttributeData.bgq(vertex, out vertexData.bgp, rAttributes, attributeMap);
-				vertexData.bpl = vertex.GetAllFlags();
-				vertexData.bpm = vertex.UserIndex1;
-				vertexData.bpn = vertex.UserIndex2;
-				vertexData.bsa = vertex.UniqueId;
+				IwAttributeData.ComputeAttributeConnectionTable(vertex, out vertexData.m_attributes, rAttributes, attributeMap);
+				vertexData.m_flags = vertex.GetAllFlags();
+				vertexData.m_userIndex1 = vertex.UserIndex1;
+				vertexData.m_userIndex2 = vertex.UserIndex2;
+				vertexData.m_uniqueId = vertex.UniqueId;
 				this.vertices.Add(vertexData);
 			}
 			IwTArray<IwEdge> edgeList = new IwTArray<IwEdge>();
@@ -299,16 +299,16 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				IwShell shell = shellList[i];
 				indexMap.Add(shell, i + 1);
-				cf shellData = new cf();
+				IwShellData shellData = new IwShellData();
 				if (shell.IsVertexShell())
 				{
 					IwVertex vertex = shell.GetVertex();
-					shellData.bpt = 2;
-					shellData.bpv = IwBrepData.GetIndex(indexMap, vertex);
+					shellData.m_shellType = 2;
+					shellData.m_vertex = IwBrepData.GetIndex(indexMap, vertex);
 				}
 				else if (shell.IsWireShell())
 				{
-					shellData.bpt = 1;
+					shellData.m_shellType = 1;
 					IwEdgeuse headEdgeuse = shell.ListHead as IwEdgeuse;
 					if (headEdgeuse == null)
 					{
@@ -319,24 +319,24 @@ namespace Teltazo.SolidsSharp.Brep
 						continue;
 					}
 					IwEdge wireEdge = shell.GetWireEdge();
-					shellData.bpw = IwBrepData.GetIndex(indexMap, wireEdge);
+					shellData.m_edge = IwBrepData.GetIndex(indexMap, wireEdge);
 				}
 				else
 				{
-					shellData.bpt = 0;
-					shellData.bpu = true;
+					shellData.m_shellType = 0;
+					shellData.m_orientation = true;
 					IwTArray<IwFaceuse> shellFaceuses = new IwTArray<IwFaceuse>();
 					shell.GetFaceuses(shellFaceuses);
-					shellData.bpx = numFaceuses;
+					shellData.m_faceuseStart = numFaceuses;
 					int shellFaceuseCount = shellFaceuses.Size;
-					shellData.bpy = shellFaceuseCount;
+					shellData.m_numFaceuses = shellFaceuseCount;
 					numFaceuses += shellFaceuseCount;
 					faceuseList.Append(shellFaceuses);
 				}
-				IwAttributeData.bgq(shell, out shellData.bgp, rAttributes, attributeMap);
-				shellData.bpl = shell.GetAllFlags();
-				shellData.bpm = shell.UserIndex1;
-				shellData.bpn = shell.UserIndex2;
+				IwAttributeData.ComputeAttributeConnectionTable(shell, out shellData.m_attributes, rAttributes, attributeMap);
+				shellData.m_flags = shell.GetAllFlags();
+				shellData.m_userIndex1 = shell.UserIndex1;
+				shellData.m_userIndex2 = shell.UserIndex2;
 				this.shells.Add(shellData);
 			}
 			IwTArray<IwFace> faceList = new IwTArray<IwFace>();
@@ -350,21 +350,21 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				IwFaceuse faceuse = faceuseList[i];
 				indexMap.Add(faceuse, i);
-				cg faceuseData = new cg();
+				IwFaceuseData faceuseData = new IwFaceuseData();
 				if (faceuse.Orientation == IwOrientationType.SameOrientation)
 				{
-					faceuseData.bqd = true;
+					faceuseData.m_orientation = true;
 				}
 				else
 				{
-					faceuseData.bqd = false;
+					faceuseData.m_orientation = false;
 				}
 				IwFace face = faceuse.Face;
-				faceuseData.bqc = IwBrepData.GetIndex(indexMap, face);
-				IwAttributeData.bgq(faceuse, out faceuseData.bgp, rAttributes, attributeMap);
-				faceuseData.bpl = faceuse.GetAllFlags();
-				faceuseData.bpm = faceuse.UserIndex1;
-				faceuseData.bpn = faceuse.UserIndex2;
+				faceuseData.m_face = IwBrepData.GetIndex(indexMap, face);
+				IwAttributeData.ComputeAttributeConnectionTable(faceuse, out faceuseData.m_attributes, rAttributes, attributeMap);
+				faceuseData.m_flags = faceuse.GetAllFlags();
+				faceuseData.m_userIndex1 = faceuse.UserIndex1;
+				faceuseData.m_userIndex2 = faceuse.UserIndex2;
 				this.faceuses.Add(faceuseData);
 			}
 			crBrep.GetSurfaces(this.surfaces);
@@ -382,20 +382,20 @@ namespace Teltazo.SolidsSharp.Brep
 				face.GetLoops(faceLoops);
 				int faceLoopCount = faceLoops.Size;
 				IwSurface surface = face.Surface;
-				ci faceData = new ci
+				IwFaceData faceData = new IwFaceData
 				{
-					bqg = IwBrepData.GetIndex(indexMap, surface),
-					bqf = face.Tolerance,
-					bqk = face.IsNaturallyTrimmed(),
-					bqj = face.UVDomain,
-					bqh = numLoops,
-					bqi = faceLoopCount
+					m_surface = IwBrepData.GetIndex(indexMap, surface),
+					m_tol = face.Tolerance,
+					m_naturalTrimming = face.IsNaturallyTrimmed(),
+					m_UVDomain = face.UVDomain,
+					m_startLoop = numLoops,
+					m_numLoops = faceLoopCount
 				};
-				IwAttributeData.bgq(face, out faceData.bgp, rAttributes, attributeMap);
-				faceData.bpl = face.GetAllFlags();
-				faceData.bpm = face.UserIndex1;
-				faceData.bpn = face.UserIndex2;
-				faceData.bql = face.UniqueId;
+				IwAttributeData.ComputeAttributeConnectionTable(face, out faceData.m_attributes, rAttributes, attributeMap);
+				faceData.m_flags = face.GetAllFlags();
+				faceData.m_userIndex1 = face.UserIndex1;
+				faceData.m_userIndex2 = face.UserIndex2;
+				faceData.m_uniqueId = face.UniqueId;
 				this.faces.Add(faceData);
 				numLoops += faceLoopCount;
 				loopList.Append(faceLoops);
@@ -411,23 +411,23 @@ namespace Teltazo.SolidsSharp.Brep
 				{
 					loopuse = otherLoopuse;
 				}
-				cj loopData = new cj();
+				IwLoopData loopData = new IwLoopData();
 				if (loopuse.IsVertexLoopuse())
 				{
 					IwTArray<IwVertex> loopVertices = new IwTArray<IwVertex>();
 					loopuse.GetVertices(loopVertices);
 					IwVertex vertex = loopVertices[0];
-					loopData.bqo = 1;
-					loopData.bqp = IwBrepData.GetIndex(indexMap, vertex);
+					loopData.m_loopType = 1;
+					loopData.m_vertex = IwBrepData.GetIndex(indexMap, vertex);
 				}
 				else
 				{
 					IwTArray<IwEdgeuse> loopEdgeuses = new IwTArray<IwEdgeuse>();
-					loopData.bqo = 0;
+					loopData.m_loopType = 0;
 					loopuse.GetEdgeuses(loopEdgeuses);
-					loopData.bqq = numEdgeuses;
+					loopData.m_startEU = numEdgeuses;
 					int loopEdgeuseCount = loopEdgeuses.Size;
-					loopData.bqr = loopEdgeuseCount;
+					loopData.m_numEU = loopEdgeuseCount;
 					numEdgeuses += loopEdgeuseCount;
 					for (int j = 0; j < loopEdgeuses.Size; j++)
 					{
@@ -437,72 +437,72 @@ namespace Teltazo.SolidsSharp.Brep
 						edgeuseList.Add(edgeuse);
 					}
 				}
-				IwAttributeData.bgq(loop, out loopData.bgp, rAttributes, attributeMap);
-				loopData.bpl = loop.GetAllFlags();
-				loopData.bpm = loop.UserIndex1;
-				loopData.bpn = loop.UserIndex2;
-				IwAttributeData.bgq(loopuse, out loopData.bqs, rAttributes, attributeMap);
-				IwAttributeData.bgq(otherLoopuse, out loopData.bqt, rAttributes, attributeMap);
+				IwAttributeData.ComputeAttributeConnectionTable(loop, out loopData.m_attributes, rAttributes, attributeMap);
+				loopData.m_flags = loop.GetAllFlags();
+				loopData.m_userIndex1 = loop.UserIndex1;
+				loopData.m_userIndex2 = loop.UserIndex2;
+				IwAttributeData.ComputeAttributeConnectionTable(loopuse, out loopData.m_loopUseUpperAttributes, rAttributes, attributeMap);
+				IwAttributeData.ComputeAttributeConnectionTable(otherLoopuse, out loopData.m_loopUseLowerAttributes, rAttributes, attributeMap);
 				this.loops.Add(loopData);
 			}
 			int numTrimCurves = 0;
 			for (int i = 0; i < numEdgeuses; i++)
 			{
 				IwEdgeuse edgeuse = edgeuseList[i];
-				cl edgeuseData = new cl();
+				IwEUData edgeuseData = new IwEUData();
 				IwEdgeuse nextEdgeuse = (IwEdgeuse)edgeuse.NextListNode;
 				IwAssert.NotNull(nextEdgeuse);
-				edgeuseData.brm = IwBrepData.GetEdgeuseIndex(indexMap, mateIndexMap, nextEdgeuse);
+				edgeuseData.m_nextEU = IwBrepData.GetEdgeuseIndex(indexMap, mateIndexMap, nextEdgeuse);
 				IwEdgeuse mate = edgeuse.Mate;
 				IwAssert.NotNull(mate);
 				IwEdgeuse mateNextEdgeuse = (IwEdgeuse)mate.NextListNode;
 				IwAssert.NotNull(mateNextEdgeuse);
-				edgeuseData.brn = IwBrepData.GetEdgeuseIndex(indexMap, mateIndexMap, mateNextEdgeuse);
+				edgeuseData.m_mateNextEU = IwBrepData.GetEdgeuseIndex(indexMap, mateIndexMap, mateNextEdgeuse);
 				IwEdge edge = edgeuse.Edge;
-				edgeuseData.brg = IwBrepData.GetIndex(indexMap, edge);
+				edgeuseData.m_edge = IwBrepData.GetIndex(indexMap, edge);
 				if (edgeuse.IsShellEdgeuse())
 				{
-					edgeuseData.brf = 2;
+					edgeuseData.m_edgeUseType = 2;
 					if (edgeuse.Orientation == IwOrientationType.SameOrientation)
 					{
-						edgeuseData.brk = true;
+						edgeuseData.m_orientation = true;
 					}
 					else
 					{
-						edgeuseData.brk = false;
+						edgeuseData.m_orientation = false;
 					}
 					IwShell shell = edgeuse.Shell;
-					edgeuseData.bri = IwBrepData.GetIndex(indexMap, shell);
+					edgeuseData.m_shell = IwBrepData.GetIndex(indexMap, shell);
 				}
 				else
 				{
-					edgeuseData.brf = 0;
+					edgeuseData.m_edgeUseType = 0;
 					IwLoop loop = edgeuse.Loopuse.Loop;
-					edgeuseData.brj = IwBrepData.GetIndex(indexMap, loop);
+					edgeuseData.m_loop = IwBrepData.GetIndex(indexMap, loop);
 					if (edgeuse.Orientation == IwOrientationType.SameOrientation)
 					{
-						edgeuseData.brk = true;
+						edgeuseData.m_orientation = true;
 					}
 					else
 					{
-						edgeuseData.brk = false;
+						edgeuseData.m_orientation = false;
 					}
 					IwCurve uVTrimCurve = edgeuse.UVTrimCurve;
-					edgeuseData.brl = 9999999;
+					edgeuseData.m_UVCurve = 9999999;
 					if (uVTrimCurve != null)
 					{
 						this.trimCurves.Add(uVTrimCurve);
-						edgeuseData.brl = numTrimCurves++;
+						edgeuseData.m_UVCurve = numTrimCurves++;
 					}
 				}
-				IwAttributeData.bgq(edgeuse, out edgeuseData.bgp, rAttributes, attributeMap);
-				edgeuseData.bpl = edgeuse.GetAllFlags();
-				edgeuseData.bpm = edgeuse.UserIndex1;
-				edgeuseData.bpn = edgeuse.UserIndex2;
-				IwAttributeData.bgq(edgeuse.Mate, out edgeuseData.bro, rAttributes, attributeMap);
-				edgeuseData.brp = (int)edgeuse.Mate.GetAllFlags();
-				edgeuseData.brq = edgeuse.Mate.UserIndex1;
-				edgeuseData.brr = edgeuse.Mate.UserIndex2;
+				IwAttributeData.ComputeAttributeConnectionTable(edgeuse, out edgeuseData.m_attributes, rAttributes, attributeMap);
+				edgeuseData.m_flags = edgeuse.GetAllFlags();
+				edgeuseData.m_userIndex1 = edgeuse.UserIndex1;
+				edgeuseData.m_userIndex2 = edgeuse.UserIndex2;
+				IwAttributeData.ComputeAttributeConnectionTable(edgeuse.Mate, out edgeuseData.m_mateAttributes, rAttributes, attributeMap);
+				edgeuseData.m_mateFlags = (int)edgeuse.Mate.GetAllFlags();
+				edgeuseData.m_mateUserIndex1 = edgeuse.Mate.UserIndex1;
+				edgeuseData.m_mateUserIndex2 = edgeuse.Mate.UserIndex2;
 				this.edgeuses.Add(edgeuseData);
 			}
 			this.curves.ReSet();
@@ -511,8 +511,8 @@ namespace Teltazo.SolidsSharp.Brep
 				IwEdge edge = edgeList[i];
 				if (edge.PrimaryEdgeuse != null)
 				{
-					ck edgeData = new ck();
-					edgeData.brb = IwBrepData.GetEdgeuseIndex(indexMap, mateIndexMap, edge.PrimaryEdgeuse);
+					IwEdgeData edgeData = new IwEdgeData();
+					edgeData.m_primEU = IwBrepData.GetEdgeuseIndex(indexMap, mateIndexMap, edge.PrimaryEdgeuse);
 					IwVertex startVertex;
 					IwVertex endVertex;
 					if (edge.PrimaryEdgeuse.Orientation == IwOrientationType.SameOrientation)
@@ -525,26 +525,26 @@ namespace Teltazo.SolidsSharp.Brep
 						endVertex = edge.Vertex;
 						startVertex = edge.GetOtherVertex(endVertex);
 					}
-					edgeData.bqz = IwBrepData.GetIndex(indexMap, startVertex);
-					edgeData.bra = IwBrepData.GetIndex(indexMap, endVertex);
+					edgeData.m_startVertex = IwBrepData.GetIndex(indexMap, startVertex);
+					edgeData.m_endVertex = IwBrepData.GetIndex(indexMap, endVertex);
 					IwCurve curve = edge.Curve;
 					if (!indexMap.ContainsKey(curve))
 					{
-						edgeData.bqy = this.curves.Size;
+						edgeData.m_curve = this.curves.Size;
 						indexMap.Add(curve, this.curves.Size + 1);
 						this.curves.Add(edge.Curve);
 					}
 					else
 					{
-						edgeData.bqy = IwBrepData.GetIndex(indexMap, curve);
+						edgeData.m_curve = IwBrepData.GetIndex(indexMap, curve);
 					}
-					edgeData.bqw = edge.Tolerance;
-					edgeData.bqx = edge.Interval;
-					IwAttributeData.bgq(edge, out edgeData.bgp, rAttributes, attributeMap);
-					edgeData.bpl = edge.GetAllFlags();
-					edgeData.bpm = edge.UserIndex1;
-					edgeData.bpn = edge.UserIndex2;
-					edgeData.brc = edge.UniqueId;
+					edgeData.m_tol = edge.Tolerance;
+					edgeData.m_interval = edge.Interval;
+					IwAttributeData.ComputeAttributeConnectionTable(edge, out edgeData.m_attributes, rAttributes, attributeMap);
+					edgeData.m_flags = edge.GetAllFlags();
+					edgeData.m_userIndex1 = edge.UserIndex1;
+					edgeData.m_userIndex2 = edge.UserIndex2;
+					edgeData.m_uniqueId = edge.UniqueId;
 					this.edges.Add(edgeData);
 				}
 			}
@@ -1070,7 +1070,7 @@ namespace Teltazo.SolidsSharp.Brep
 			if (lDBVersionNumber > 30)
 			{
 				IwTArray<int> aIndices = null;
-				IwAttributeData.bgq(pCrv, out aIndices, rAllAttributes, rAttrMap);
+				IwAttributeData.ComputeAttributeConnectionTable(pCrv, out aIndices, rAllAttributes, rAttrMap);
 				IwAttributeData.bgq(aIndices, rDB);
 			}
 		}
@@ -1695,7 +1695,7 @@ namespace Teltazo.SolidsSharp.Brep
 			if (lDBVersionNumber > 30)
 			{
 				IwTArray<int> aIndices = null;
-				IwAttributeData.bgq(pSrf, out aIndices, rAllAttributes, rAttrMap);
+				IwAttributeData.ComputeAttributeConnectionTable(pSrf, out aIndices, rAllAttributes, rAttrMap);
 				IwAttributeData.bgq(aIndices, rDB);
 			}
 		}
@@ -1761,8 +1761,8 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int index = 0; index < brepData.regionCount; index++)
 			{
-				ce regionData = new ce();
-				regionData.bps(lDBVersionNumber, rAllAttributes, rDB);
+				IwRegionData regionData = new IwRegionData();
+				regionData.ReadFromDB(lDBVersionNumber, rAllAttributes, rDB);
 				brepData.regions.Add(regionData);
 			}
 			int count;
@@ -1782,8 +1782,8 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int index = 0; index < count; index++)
 			{
-				cf shellData = new cf();
-				shellData.bqb(lDBVersionNumber, rAllAttributes, rDB);
+				IwShellData shellData = new IwShellData();
+				shellData.ReadFromDB(lDBVersionNumber, rAllAttributes, rDB);
 				brepData.shells.Add(shellData);
 			}
 			if (fileType == IwFileType.AsciiFile)
@@ -1845,8 +1845,8 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int index = 0; index < count; index++)
 			{
-				cg faceuseData = new cg();
-				faceuseData.bqe(lDBVersionNumber, rAllAttributes, rDB);
+				IwFaceuseData faceuseData = new IwFaceuseData();
+				faceuseData.ReadFromDB(lDBVersionNumber, rAllAttributes, rDB);
 				brepData.faceuses.Add(faceuseData);
 			}
 			if (fileType == IwFileType.AsciiFile)
@@ -1864,8 +1864,8 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int index = 0; index < count; index++)
 			{
-				ci faceData = new ci();
-				faceData.bqn(lDBVersionNumber, rAllAttributes, rDB);
+				IwFaceData faceData = new IwFaceData();
+				faceData.ReadFromDB(lDBVersionNumber, rAllAttributes, rDB);
 				brepData.faces.Add(faceData);
 			}
 			if (fileType == IwFileType.AsciiFile)
@@ -1883,8 +1883,8 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int index = 0; index < count; index++)
 			{
-				cj loopData = new cj();
-				loopData.bqv(lDBVersionNumber, rAllAttributes, rDB);
+				IwLoopData loopData = new IwLoopData();
+				loopData.ReadFromDB(lDBVersionNumber, rAllAttributes, rDB);
 				brepData.loops.Add(loopData);
 			}
 			if (fileType == IwFileType.AsciiFile)
@@ -1949,8 +1949,8 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int index = 0; index < count; index++)
 			{
-				cl edgeuseData = new cl();
-				edgeuseData.brw(lDBVersionNumber, rAllAttributes, rDB);
+				IwEUData edgeuseData = new IwEUData();
+				edgeuseData.ReadFromDB(lDBVersionNumber, rAllAttributes, rDB);
 				brepData.edgeuses.Add(edgeuseData);
 			}
 			if (fileType == IwFileType.AsciiFile)
@@ -1967,8 +1967,8 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int index = 0; index < count; index++)
 			{
-				ck edgeData = new ck();
-				edgeData.bre(lDBVersionNumber, rAllAttributes, rDB);
+				IwEdgeData edgeData = new IwEdgeData();
+				edgeData.ReadFromDB(lDBVersionNumber, rAllAttributes, rDB);
 				brepData.edges.Add(edgeData);
 			}
 			if (fileType == IwFileType.AsciiFile)
@@ -1985,8 +1985,8 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int index = 0; index < count; index++)
 			{
-				cm vertexData = new cm();
-				vertexData.bsb(lDBVersionNumber, rAllAttributes, rDB);
+				IwVertexData vertexData = new IwVertexData();
+				vertexData.ReadFromDB(lDBVersionNumber, rAllAttributes, rDB);
 				brepData.vertices.Add(vertexData);
 			}
 			if (fileType == IwFileType.AsciiFile)
@@ -2120,7 +2120,7 @@ namespace Teltazo.SolidsSharp.Brep
 				{
 					streamWriter.Write("# {0} ", i);
 				}
-				this.regions[i].jq(lDBVersionNumber, rDB);
+				this.regions[i].WriteToDB(lDBVersionNumber, rDB);
 			}
 			count = this.shells.Size;
 			if (fileType == IwFileType.AsciiFile)
@@ -2142,7 +2142,7 @@ namespace Teltazo.SolidsSharp.Brep
 				{
 					streamWriter.Write("# {0} ", i);
 				}
-				this.shells[i].jq(lDBVersionNumber, rDB);
+				this.shells[i].WriteToDB(lDBVersionNumber, rDB);
 			}
 			if (this.compositeFaceData.Size == 0 || (count = this.compositeFaceData[0]) == 0)
 			{
@@ -2206,7 +2206,7 @@ namespace Teltazo.SolidsSharp.Brep
 				{
 					streamWriter.Write("# {0} ", i);
 				}
-				this.faceuses[i].jq(lDBVersionNumber, rDB);
+				this.faceuses[i].WriteToDB(lDBVersionNumber, rDB);
 			}
 			count = this.faces.Size;
 			if (fileType == IwFileType.AsciiFile)
@@ -2227,7 +2227,7 @@ namespace Teltazo.SolidsSharp.Brep
 				{
 					streamWriter.Write("# {0} ", i);
 				}
-				this.faces[i].jq(lDBVersionNumber, rDB);
+				this.faces[i].WriteToDB(lDBVersionNumber, rDB);
 			}
 			count = this.loops.Size;
 			if (fileType == IwFileType.AsciiFile)
@@ -2248,7 +2248,7 @@ namespace Teltazo.SolidsSharp.Brep
 				{
 					streamWriter.Write("# {0} ", i);
 				}
-				this.loops[i].jq(lDBVersionNumber, rDB);
+				this.loops[i].WriteToDB(lDBVersionNumber, rDB);
 			}
 			if (this.compositeEdgeData.Size == 0 || (count = this.compositeEdgeData[0]) == 0)
 			{
@@ -2315,7 +2315,7 @@ namespace Teltazo.SolidsSharp.Brep
 				{
 					streamWriter.Write("# {0} ", i);
 				}
-				this.edgeuses[i].jq(lDBVersionNumber, rDB);
+				this.edgeuses[i].WriteToDB(lDBVersionNumber, rDB);
 			}
 			count = this.edges.Size;
 			if (fileType == IwFileType.AsciiFile)
@@ -2335,7 +2335,7 @@ namespace Teltazo.SolidsSharp.Brep
 				{
 					streamWriter.Write("# {0} ", i);
 				}
-				this.edges[i].jq(lDBVersionNumber, rDB);
+				this.edges[i].WriteToDB(lDBVersionNumber, rDB);
 			}
 			count = this.vertices.Size;
 			if (fileType == IwFileType.AsciiFile)
@@ -2355,7 +2355,7 @@ namespace Teltazo.SolidsSharp.Brep
 				{
 					streamWriter.Write("# {0} ", i);
 				}
-				this.vertices[i].jq(lDBVersionNumber, rDB);
+				this.vertices[i].WriteToDB(lDBVersionNumber, rDB);
 			}
 			count = this.trimCurves.Size;
 			if (fileType == IwFileType.AsciiFile)

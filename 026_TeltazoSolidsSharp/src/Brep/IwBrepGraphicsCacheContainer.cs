@@ -4,6 +4,7 @@ using System.Linq;
 
 using System.Runtime.Serialization;
 using System.IO;
+using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
 
 namespace Teltazo.SolidsSharp.Brep
@@ -88,7 +89,7 @@ namespace Teltazo.SolidsSharp.Brep
                     dbout.WriteInt(faceTotal);
                     for (int i = 0; i < faceTotal; i++)
                     {
-                        m_faceCaches[i].WriteToDB(dbout);
+                        m_faceCaches[i].WriteTopLevelToDB(dbout);
                     }
 
                     byte[] data = mStream.ToArray();

@@ -1,6 +1,5 @@
 using Teltazo.SolidsSharp.Core;
 
-using static Teltazo.SolidsSharp.Core.IwAlias;
 
 namespace Teltazo.SolidsSharp.Brep;
 

@@ -342,16 +342,16 @@ namespace Teltazo.SolidsSharp.Brep {
             if (bStatus1)     // Seam edgeuse
             {
               IwVertexuse pPointuse = new IwVertexuse();
-              pPointuse.bui = loopuse;
-              pPointuse.buh = IwTopologyType.IwLoopuse;
+              pPointuse.m_pOwner = loopuse;
+              pPointuse.m_eTopologyType = IwTopologyType.IwLoopuse;
               loopuse.btx = pPointuse;
               loopuse.btw = IwTopologyType.IwVertexuse;
               vertex1.PostInsert(pPointuse);
 
-              IwLoopuse pOtherLoopuse = loopuse.btu;
+              IwLoopuse pOtherLoopuse = loopuse.m_pOtherLoopuse;
               IwVertexuse pOtherPointUse = new IwVertexuse();
-              pOtherPointUse.bui = pOtherLoopuse;
-              pOtherPointUse.buh = IwTopologyType.IwLoopuse;
+              pOtherPointUse.m_pOwner = pOtherLoopuse;
+              pOtherPointUse.m_eTopologyType = IwTopologyType.IwLoopuse;
               pOtherLoopuse.btx = pOtherPointUse;
               pOtherLoopuse.btw = IwTopologyType.IwVertexuse;
               vertex1.PostInsert(pOtherPointUse);
@@ -367,8 +367,8 @@ namespace Teltazo.SolidsSharp.Brep {
             if (bStatus2)     // Seam edgeuse
             {
               IwVertexuse pNewpointuse0 = new IwVertexuse();
-              pNewpointuse0.bui = pNewloopuse0;
-              pNewpointuse0.buh = IwTopologyType.IwLoopuse;
+              pNewpointuse0.m_pOwner = pNewloopuse0;
+              pNewpointuse0.m_eTopologyType = IwTopologyType.IwLoopuse;
               pNewloopuse0.btx = pNewpointuse0;
               pNewloopuse0.btw = IwTopologyType.IwVertexuse;
               vertex3.PostInsert(pNewpointuse0);
@@ -381,8 +381,8 @@ namespace Teltazo.SolidsSharp.Brep {
             if (bStatus2)     // Seam edgeuse
             {
               IwVertexuse pNewpointuse1 = new IwVertexuse();
-              pNewpointuse1.bui = newLoopuse1;
-              pNewpointuse1.buh = IwTopologyType.IwLoopuse;
+              pNewpointuse1.m_pOwner = newLoopuse1;
+              pNewpointuse1.m_eTopologyType = IwTopologyType.IwLoopuse;
               newLoopuse1.btx = pNewpointuse1;
               newLoopuse1.btw = IwTopologyType.IwVertexuse;
               vertex3.PostInsert(pNewpointuse1);
@@ -392,8 +392,8 @@ namespace Teltazo.SolidsSharp.Brep {
             newLoopuse1.btt = pLoop;
 
             pLoop.btq = pNewloopuse0;
-            pNewloopuse0.btu = newLoopuse1;
-            newLoopuse1.btu = pNewloopuse0;
+            pNewloopuse0.m_pOtherLoopuse = newLoopuse1;
+            newLoopuse1.m_pOtherLoopuse = pNewloopuse0;
 
             // The new loopuses go into the upward faceuse and its counterpart, keeping the two
             // sides paired through btu.

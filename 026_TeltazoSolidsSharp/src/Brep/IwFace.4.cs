@@ -3,13 +3,12 @@ using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Surface;
-using Excluder = global::Teltazo.SolidsSharp.Core.A;
+using Excluder = global::A;
 
 
 namespace Teltazo.SolidsSharp.Brep
 {
     using System;
-    using Object = Core.IwUUObject;
 
     public partial class IwFace : IwTopology, IIdentifiable
     {

@@ -1,9 +1,6 @@
 using System;
-using Teltazo.SolidsSharp.Ant;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Geometry;
-using Teltazo.SolidsSharp.ManagerBase;
 using Teltazo.SolidsSharp.Performance;
 using Teltazo.SolidsSharp.Surface;
 using Teltazo.SolidsSharp.BrepOperations;

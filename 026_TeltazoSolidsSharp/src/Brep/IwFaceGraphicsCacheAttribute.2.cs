@@ -27,31 +27,6 @@ namespace Teltazo.SolidsSharp.Brep
     }
 
     /// <summary>
-    /// The IFaceGraphicsCacheOwner provides the interface to the IwFace graphics cache.
-    /// </summary>
-    /// <remarks>
-    /// The IFaceGraphicsCacheOwner provides the interface to the IwFace graphics cache.
-    /// </remarks>
-    public interface IFaceGraphicsCacheOwner
-    {
-        /// <summary>
-        /// Returns an array of IwFaceGraphicsCacheAttribute owned by this face.
-        /// </summary>
-        /// <remarks>
-        /// This method provides access to the cache that may be associated with this IwFace.
-        /// If no cache collection has been built, it will return NULL.
-        /// </remarks>
-        IwTArray<IwFaceGraphicsCacheAttribute> FaceGraphicsCaches { get; set; }
-    };
-
-    public enum IwConstraintObjectType
-    {
-        IW_NORMAL_CONSTRAINT = 0,
-        IW_EDGE_CONSTRAINT = 1,
-        IW_VERTEX_CONSTRAINT = 2
-    }
-
-    /// <summary>
     /// Only UnknownType is 0, so an uninitialized field reads as UnknownType. The conic kinds share
     /// the 14020–14028 range.
     /// </summary>
@@ -77,38 +52,11 @@ namespace Teltazo.SolidsSharp.Brep
         IwCompositeCurveRegionType = 14038
     }
 
-    /// <summary>
-    /// Explicit values make Manifold (0) the default for any unassigned edge type.
-    /// </summary>
-    [Serializable]
-    public enum IwEdgeType
-    {
-        Manifold = 0,
-        Lamina = 1,
-        Wire = 2,
-        NonManifold = 3
-    }
-
     [Serializable]
     public enum IwMergeOperationType
     {
         CombineOnly = 0,
         IntersectOnly = 1
-    }
-
-    public enum IwSelectionTagType
-    {
-        None = 0,
-        EdgesByOrdinal = 1,
-        EdgesByEdgeTag = 2,
-        EdgesBySideFacesTags = 3,
-        EdgesByNFaceTags = 4,
-        FacesByOrdinal = 5,
-        FacesByFaceTag = 6,
-        VertexByFaceTags = 7,
-        VertexByEdgeTag = 8,
-        CurvesByTag = 9,
-        OrdinalByOrdinal = 10
     }
 
     /// <summary>
@@ -143,66 +91,5 @@ namespace Teltazo.SolidsSharp.Brep
         IwOffsetSurfaceType = 15400,
         IwSTEPSurfaceType = 15410,
         IwCutterSurfaceType = 15420
-    }
-
-    [Serializable]
-    public enum IwTextureMapGeometry
-    {
-        PlaneMap = 0,
-        CylinderMap = 1,
-        SphereMap = 2,
-        BoxMap = 3
-    }
-
-    /// <summary>
-    /// A mutable struct with public fields, copied on assignment. Editing a copy does not change
-    /// the original. A default instance has geometry PlaneMap (0) and all flips false.
-    /// </summary>
-    [Serializable]
-    public struct IwTextureMapper
-    {
-        public IwTextureMapGeometry geometry;
-        public IwAxis2Placement positionOfGeometry;
-        public IwVector3d tileSize;
-        public bool flipXTile;
-        public bool flipYTile;
-        public bool flipZTile;
-    }
-
-    /// <summary>
-    /// The Description strings are display text only; code must compare against the members, not
-    /// the strings. NoUnitsSpecified is 11, not 0, so default(IwUnits) is Inches.
-    /// </summary>
-    [TypeConverter(typeof(EnumTypeConverter))]
-    public enum IwUnits
-    {
-        [Description("Inches")]
-        Inches = 0,
-        [Description("Millimeters")]
-        Millimeters = 1,
-        [Description("Feet")]
-        Feet = 2,
-        [Description("Miles")]
-        Miles = 3,
-        [Description("Meters")]
-        Meters = 4,
-        [Description("Kilometers")]
-        Kilometers = 5,
-        [Description("Megameters")]
-        Megameters = 6,
-        [Description("Mils")]
-        Mils = 7,
-        [Description("Microns")]
-        Microns = 8,
-        [Description("Centimeters")]
-        Centimeters = 9,
-        [Description("Micro Inches")]
-        Microinches = 10,
-        [Description("No Units Specified")]
-        NoUnitsSpecified = 11,
-        [Description("Nanometers")]
-        Nanometers = 12,
-        [Description("Angstroms")]
-        Angstroms = 13
     }
 }

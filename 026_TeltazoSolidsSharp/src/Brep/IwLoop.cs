@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Teltazo.SolidsSharp.Core;
 using System.Runtime.Serialization;
-using Teltazo.SolidsSharp.BrepOperators;
 
 namespace Teltazo.SolidsSharp.Brep
 {

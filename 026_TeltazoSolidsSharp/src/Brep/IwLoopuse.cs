@@ -29,7 +29,6 @@ namespace Teltazo.SolidsSharp.Brep
 	using IwTArrayRecycleBin = Core.IwTArrayRecycleBin<SolidsSharp.Brep.IwLoopuse>;
 	using IwSrfParamType = Surface.IwSrfParamType;
 	using IwThrowExceptions = Core.IwThrowExceptions;
-	using A = Algorithm;
 	using Gfx = Core.Gfx;
 
 	/// <summary>

@@ -1,5 +1,4 @@
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Misc;
 using System;
 using System.Diagnostics.CodeAnalysis;
 

@@ -1,7 +1,5 @@
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Topology;
 
-using static Teltazo.SolidsSharp.Core.IwAlias;
 
 namespace Teltazo.SolidsSharp.Brep;
 

@@ -1,4 +1,3 @@
-using Teltazo.SolidsSharp.BrepManifold;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Surface;

@@ -47,7 +47,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
         private Dictionary<IwCurveInterval, IwEdge> intervalGetEdge = new Dictionary<IwCurveInterval, IwEdge>();
         private IwTArray<IwCurveClass> curveClasses = new IwTArray<IwCurveClass>();
         private HashSet<IwSurface> intersectedSurfaces = new HashSet<IwSurface>();
-        private IwTArray<A.cn> surfaceIntervals = new IwTArray<A.cn>();
+        private IwTArray<IwSurfaceIntervals> surfaceIntervals = new IwTArray<IwSurfaceIntervals>();
 
         public IwBrepMergeInfo()
         {
@@ -107,7 +107,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             set => intersectedSurfaces = value;
         }
 
-        internal IwTArray<A.cn> SurfaceIntervals
+        internal IwTArray<IwSurfaceIntervals> SurfaceIntervals
         {
             get => surfaceIntervals;
             set => surfaceIntervals = value;
@@ -1122,8 +1122,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     if (iwEdgeuse != null)
                     {
                         loopuse.CollectEdgeuses(iwEdgeuse);
-                        var iwEdgeuse2 = loopuse.btu.btx as IwEdgeuse;
-                        loopuse.btu.CollectEdgeuses(iwEdgeuse2);
+                        var iwEdgeuse2 = loopuse.m_pOtherLoopuse.btx as IwEdgeuse;
+                        loopuse.m_pOtherLoopuse.CollectEdgeuses(iwEdgeuse2);
                     }
                 }
             }
@@ -1298,7 +1298,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 cc.SetBackPointersFromIntervals();
             }
 
-            var tempSurfaceIntervals = new Dictionary<IwSurface, A.cn>();
+            var tempSurfaceIntervals = new Dictionary<IwSurface, IwSurfaceIntervals>();
             var wireEdges = new IwTArray<IwEdge>();
             foreach (var shell in TempBrep.GetRegions().SelectMany(r => r.GetShells()))
             {
@@ -1336,7 +1336,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 {
                     if (!tempSurfaceIntervals.ContainsKey(tempSurface))
                     {
-                        var idit = new A.cn(tempSurface);
+                        var idit = new IwSurfaceIntervals(tempSurface);
                         tempSurfaceIntervals.Add(tempSurface, idit);
                     }
 
@@ -1363,7 +1363,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
                     if (!tempSurfaceIntervals.ContainsKey(tempSurface2))
                     {
-                        var idit = new A.cn(tempSurface2);
+                        var idit = new IwSurfaceIntervals(tempSurface2);
                         tempSurfaceIntervals.Add(tempSurface2, idit);
                     }
 

@@ -1,7 +1,6 @@
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Brep;
-using Teltazo.SolidsSharp.Surface.Interfaces;
 
 namespace Teltazo.SolidsSharp.BrepOperations;
 

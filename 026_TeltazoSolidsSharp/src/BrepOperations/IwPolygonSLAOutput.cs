@@ -388,7 +388,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
         }
 
         var cache =  cacheContainer.GetCacheFromFaceID(face.UniqueId);
-        if ((cache != null) && (!cache.m_bHidden))
+        if ((cache != null) && (!cache.m_hidden))
         {
           iCurrentBrepFace++;
 

@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Geometry;
-using Teltazo.SolidsSharp.Configuration;
 using Teltazo.SolidsSharp.Mesh;
-using Teltazo.SolidsSharp.Accel;
 
 namespace Teltazo.SolidsSharp.BrepOperations
 {

@@ -1,7 +1,5 @@
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Filter;
 using Teltazo.SolidsSharp.Mesh;
-using Teltazo.SolidsSharp.Nurbs;
 using Teltazo.SolidsSharp.Polygon;
 using System;
 
@@ -205,7 +203,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
             for (int li = 0; li < iwPolyLoops.Size; li++)
             {
-                if (iwPolyLoops[li].Orientation == IwLoopOrientation.iwLoopOrientationPositive)
+                if (iwPolyLoops[li].Orientation == IwOrientationType.SameOrientation)
                 {
                     iwPolyLoops.RotateArray(li);
                     break;
@@ -241,7 +239,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 }
 
 
-                if (polyLoop.Orientation == IwLoopOrientation.iwLoopOrientationPositive)
+                if (polyLoop.Orientation == IwOrientationType.SameOrientation)
                 {
                     tempext = loop_extent;
                     tempExteriorLoop = new IwTArray<IwPolyEdge>(PolyEdges);

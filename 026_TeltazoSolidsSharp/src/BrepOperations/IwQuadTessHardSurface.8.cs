@@ -5,10 +5,7 @@ using System.Text;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
 using static Teltazo.SolidsSharp.Core.IwExtent3d;
-using Teltazo.SolidsSharp.GeometryPrimitives;
 using static Teltazo.SolidsSharp.BrepOperations.NodeClassification;
-using static Teltazo.SolidsSharp.Core.IwBrep.MessageTypes;
-using static Teltazo.SolidsSharp.Core.IwBrep;
 namespace Teltazo.SolidsSharp.BrepOperations
 {
     public partial class IwQuadTessHardSurface : IwQuadTessellatorCommon

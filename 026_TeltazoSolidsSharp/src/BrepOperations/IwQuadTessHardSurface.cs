@@ -1,10 +1,7 @@
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Criteria;
-using Teltazo.SolidsSharp.Facet;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.NURBSStructure;
 using System;
 using System.Linq;
 namespace Teltazo.SolidsSharp.BrepOperations

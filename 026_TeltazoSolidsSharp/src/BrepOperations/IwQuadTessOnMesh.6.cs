@@ -379,7 +379,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 return false;
             for (var i = 0; i < interloopers.Size; i++)
             {
-                if (interloopers[i].Orientation == IwLoopOrientation.OuterLoop)
+                if (interloopers[i].Orientation == IwOrientationType.SameOrientation)
                 {
                     interloopers.RotateArray(i);
                     break;
@@ -399,7 +399,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     ver.CalculateBoundingBox(ref cat);
                     kat.Union(cat, ref kat);
                 }
-                if (ope.Orientation == IwLoopOrientation.OuterLoop)
+                if (ope.Orientation == IwOrientationType.SameOrientation)
                 {
                     outerBox = kat;
                     outerLoopEdges = new IwTArray<IwPolyEdge>(kederEdges);

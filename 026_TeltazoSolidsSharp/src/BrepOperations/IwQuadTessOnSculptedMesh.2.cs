@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Linq;
-using System.Windows.Forms;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Mesh;

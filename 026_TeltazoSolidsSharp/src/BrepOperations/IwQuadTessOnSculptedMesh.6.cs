@@ -721,7 +721,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             // Assume the first one that has Orientation equal to Periphery is the outer loop
             for (int i = 0; i < polyLoops.Size; i++)
             {
-                if (polyLoops[i].Orientation == IwLoopOrientation.Periphery)
+                if (polyLoops[i].Orientation == IwOrientationType.SameOrientation)
                 {
                     // Rotating the array puts the periphery loop first, so the outer box and edges
                     // are set before any inner loop is measured against them.
@@ -748,7 +748,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     box.Union(boundingBox, ref box);
                 }
 
-                if (polyLoop.Orientation == IwLoopOrientation.Periphery)
+                if (polyLoop.Orientation == IwOrientationType.SameOrientation)
                 {
                     outerBox = box;
                     outerEdges = new IwTArray< IwPolyEdge >( polyEdges);

@@ -5,8 +5,8 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Surface;
-using IwEdge = Teltazo.SolidsSharp.Topology.IwEdge;
-using IwFace = Teltazo.SolidsSharp.Topology.IwFace;
+using IwEdge = Teltazo.SolidsSharp.Brep.IwEdge;
+using IwFace = Teltazo.SolidsSharp.Brep.IwFace;
 
 namespace Teltazo.SolidsSharp.BrepOperations
 {

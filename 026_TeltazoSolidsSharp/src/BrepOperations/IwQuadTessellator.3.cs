@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Math;
-using Teltazo.SolidsSharp.Topology;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.BRep;
-using Teltazo.SolidsSharp.Distance;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Surface;
 using Teltazo.SolidsSharp;

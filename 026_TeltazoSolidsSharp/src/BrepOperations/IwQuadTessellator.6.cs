@@ -6,7 +6,6 @@ using Teltazo.SolidsSharp.Surface;
 using System;
 using System.Drawing;
 using System.Linq;
-using System.Windows.Forms;
 
 namespace Teltazo.SolidsSharp.BrepOperations
 {

@@ -2,13 +2,8 @@ using System;
 using System.Linq;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Intersect;
-using Teltazo.SolidsSharp.Law;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Surface;
-using Teltazo.SolidsSharp.Tolerance;
-using Teltazo.SolidsSharp.NurbsCurve;
-using Teltazo.SolidsSharp.ExtensionMethods;
 
 namespace Teltazo.SolidsSharp.BrepOperations
 {

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.NurbsCurve;
-using Teltazo.SolidsSharp.NurbsSurface;
 using Teltazo.SolidsSharp.Brep;
 #endregion
 
@@ -33,7 +31,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
             for (int i = 0; i < pls.Size; i++)
             {
-                if (pls[i].Orientation == IwPolyLoop.IwLoopOrientation.IwOuter)
+                if (pls[i].Orientation == IwOrientationType.SameOrientation)
                 {
                     // Rotating the outer loop to the front makes the loop below visit it first, so
                     // its box and edge list are set before any inner loop is compared against
@@ -59,7 +57,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     plBox.Union(box, ref plBox);
                 }
                 
-                if (pl.Orientation == IwPolyLoop.IwLoopOrientation.IwOuter)
+                if (pl.Orientation == IwOrientationType.SameOrientation)
                 {
                     outterBox = plBox;
                     // Copied because the shared edge list is refilled by GetPolyEdges for every

@@ -4,9 +4,6 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Surface;
 using Teltazo.SolidsSharp.Performance;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Interface;
-using Teltazo.SolidsSharp.Analytic;
-using Teltazo.SolidsSharp.Graphics;
 using Teltazo.SolidsSharp.Brep;
 using System;
 

@@ -1,6 +1,5 @@
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Brep;
-using Teltazo.SolidsSharp.Surface.Interfaces;
 
 namespace Teltazo.SolidsSharp.BrepOperations;
 

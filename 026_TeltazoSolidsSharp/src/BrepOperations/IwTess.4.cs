@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Performance;
-using Teltazo.SolidsSharp.GraphicsInterface;
-using Teltazo.SolidsSharp.Topology;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Curve;

@@ -6,7 +6,6 @@ using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Performance;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.PolyBool;
 using Teltazo.SolidsSharp.Surface;
 
 namespace Teltazo.SolidsSharp.BrepOperations

@@ -111,7 +111,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     if (iwFace.IsVisible)
                     {
                         IwFaceGraphicsCacheAttribute cacheFromFaceID = cacheContainer.GetCacheFromFaceID(iwFace.UniqueId);
-                        if (cacheFromFaceID != null && !cacheFromFaceID.m_bHidden)
+                        if (cacheFromFaceID != null && !cacheFromFaceID.m_hidden)
                         {
                             using (IEnumerator<IwVector3d> enumerator2 = cacheFromFaceID.m_3DPoints.GetEnumerator())
                             {
@@ -146,7 +146,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     if (iwFace.IsVisible)
                     {
                         IwFaceGraphicsCacheAttribute cacheFromFaceID = cacheContainer.GetCacheFromFaceID(iwFace.UniqueId);
-                        if (cacheFromFaceID != null && !cacheFromFaceID.m_bHidden)
+                        if (cacheFromFaceID != null && !cacheFromFaceID.m_hidden)
                         {
                             int size = cacheFromFaceID.m_3DPoints.Size;
                             IwTArray<int> iwTArray5 = new IwTArray<int>();
@@ -264,7 +264,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     if (iwFace.IsVisible)
                     {
                         IwFaceGraphicsCacheAttribute cacheFromFaceID = cacheContainer.GetCacheFromFaceID(iwFace.UniqueId);
-                        if (cacheFromFaceID != null && !cacheFromFaceID.m_bHidden)
+                        if (cacheFromFaceID != null && !cacheFromFaceID.m_hidden)
                         {
                             num5++;
                             int num6 = iwFace.MaterialID;

@@ -5,6 +5,7 @@ namespace Teltazo.SolidsSharp.Core
 	public enum IwPeriodicExtentIntersectionType
 	{
 		AreDisjoint,
+		NoIntersection = AreDisjoint,
 		SingleRegionIntersection,
 		SinglePointIntersection,
 		IntersectionAtTwoPoints,

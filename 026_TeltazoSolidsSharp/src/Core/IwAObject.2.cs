@@ -23,8 +23,7 @@ namespace Teltazo.SolidsSharp.Core
 	///IwBrepModel's Split() method takes three IwAObject arguments: one which represents
 	///the object being split, and two which represent the resultant objects.
 	/// </summary>
-	[Serializable()]
-	public class IwAObject : ITreeObject, IDisposable
+	public partial class IwAObject : ITreeObject, IDisposable
 	{
 		#region private_methods
 		#region SetUniqueID

@@ -11,7 +11,7 @@ namespace Teltazo.SolidsSharp.Core
 	/// the AddRef, ReleaseRef, and GetRefCount methods.
 	/// </summary>
 	[Serializable]
-	public class IwAObject
+	public partial class IwAObject
 	{
 		/// <summary>
 		/// The xml routine IwAObject::XMTSave is virtual. That makes it such that if you implement your own derived class with a

@@ -865,4 +865,37 @@ namespace Teltazo.SolidsSharp.Core
 		/// </summary>
 		UnknownOrientation
 	}
+
+	/// <summary>
+	/// Ids of attributes that the kernel and the application look up on breps, faces, edges and
+	/// vertices (cast to int for FindAttribute and the attribute constructors).
+	/// </summary>
+	[Serializable]
+	public enum IwAttributeType
+	{
+		/// <summary>
+		/// Colour of a brep or face (IwVector3dAttribute, RGB).
+		/// </summary>
+		RGBFrontColorAttribute = 100,
+		/// <summary>
+		/// Tag of a topology element (IwTagAttribute).
+		/// </summary>
+		BrepTag = 106,
+		/// <summary>
+		/// Tag of a brep face naming the SubD face it was made from (IwTagAttribute).
+		/// </summary>
+		FaceToSubDFaceTag = 330,
+		/// <summary>
+		/// Normal stored on an edge (IwVector3dAttribute).
+		/// </summary>
+		kEdgeNormalAttribType = 331,
+		/// <summary>
+		/// Normal stored on a vertex (IwVector3dAttribute).
+		/// </summary>
+		kVertexNormalAttribType = 332,
+		/// <summary>
+		/// Marks a planar polygon face.
+		/// </summary>
+		Planar = 333
+	}
 }

@@ -1,6 +1,5 @@
 using System;
 
-using System.Windows.Forms;
 
 //  Exception raised when an import is canceled.
 namespace Teltazo.SolidsSharp.Core

@@ -5,7 +5,6 @@ using System.Xml.Serialization;
 
 
 
-using Teltazo.SolidsSharp.Rectangular;
 
 
 namespace Teltazo.SolidsSharp.Core

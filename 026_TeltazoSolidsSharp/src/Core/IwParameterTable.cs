@@ -270,7 +270,7 @@ namespace Teltazo.SolidsSharp.Core
                 {
                     IwTArray<String> referencedConstraints = new IwTArray<string>();
 
-                    Token[] tokens = IwEquationEvaluator.TokenizeString(equationString);
+                    IwTArray<Token> tokens = IwEquationEvaluator.TokenizeString(equationString);
                     foreach (Token currentToken in tokens)
                     {
                         // Only tokens that name a parameter of this table count; names from the

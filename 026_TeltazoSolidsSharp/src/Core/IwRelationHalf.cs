@@ -1,4 +1,3 @@
-using SkiaSharp;
 using System;
 
 namespace Teltazo.SolidsSharp.Core

@@ -13,6 +13,11 @@ namespace Teltazo.SolidsSharp.Core
 	{
 		#region Methods
 
+		public IwSolutionArray()
+		{
+
+		}
+
 		public IwSolutionArray(int initialSize)
 			: base(initialSize)
 		{

@@ -1,6 +1,5 @@
 using System;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Resources;
 
 namespace Teltazo.SolidsSharp.Curve
 {

@@ -5,7 +5,7 @@ using Teltazo.SolidsSharp.Core;
 
 namespace Teltazo.SolidsSharp.Curve {
     [Serializable]
-    public class IwBSplineCurve : IwCurve {
+    public partial class IwBSplineCurve : IwCurve {
         private IwNurbsCurve m_nurbsCurve;
         private Boolean m_bNurbIsBorrowed;
         private IwKnotType m_eKnotType;
@@ -16,10 +16,6 @@ namespace Teltazo.SolidsSharp.Curve {
         public IwNurbsCurve NurbsCurve {
             get { return m_nurbsCurve; }
             set { m_nurbsCurve = value; }
-        }
-
-        public override IwExtent1d NaturalInterval {
-            get { return m_nurbsCurve.ExtentU; }
         }
 
         public override bool IsArc(int lNumberOfSamplePoints,             

@@ -1,13 +1,9 @@
 #region Using Statements
 using System;
 using System.Drawing;
-using System.Windows.Forms;
-using Teltazo.SolidsSharp.Cgm;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Performance;
 using Teltazo.SolidsSharp.Surface;
-using Teltazo.SolidsSharp.Shape;
-using Teltazo.SolidsSharp.Topology;
 #endregion
 
 namespace Teltazo.SolidsSharp.Curve

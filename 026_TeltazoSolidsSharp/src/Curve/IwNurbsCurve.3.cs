@@ -3,7 +3,6 @@ using System.Linq;
 
 
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Kernel;
 
 
 namespace Teltazo.SolidsSharp.Curve

@@ -175,7 +175,9 @@ namespace Teltazo.SolidsSharp.Fillet
 	public enum IwFilletSurfaceGeneratorType
 	{
 		Unknown,
+		/// <summary>   Default cross-sections are straight lines.  </summary>
 		Linear,
+		/// <summary>   Lets you swith to circular cross-sections.  </summary>
 		Circular,
 		BlendCurve
 	}

@@ -3,7 +3,6 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Surface;
 using Teltazo.SolidsSharp.Brep;
-using Teltazo.SolidsSharp.Tesselator;
 using IwVector3d = Teltazo.SolidsSharp.Core.IwVector3d;
 
 namespace Teltazo.SolidsSharp.Fillet

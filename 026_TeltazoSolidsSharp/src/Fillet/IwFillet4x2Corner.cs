@@ -4,7 +4,6 @@ using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Surface;
-using System.Windows.Forms;
 
 namespace Teltazo.SolidsSharp.Fillet
 {

@@ -3,17 +3,9 @@ using System.Linq;
 using System.Text;
 using static Teltazo.SolidsSharp.Core.Gfx;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Earm;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Exec;
-using Teltazo.SolidsSharp.Feature;
-using Teltazo.SolidsSharp.File;
-using Teltazo.SolidsSharp.KD;
-using Teltazo.SolidsSharp.NUBS;
 using Teltazo.SolidsSharp.Performance;
-using Teltazo.SolidsSharp.QA;
-using Teltazo.SolidsSharp.Kernel;
 using Teltazo.SolidsSharp.Construction;
 
 namespace Teltazo.SolidsSharp.Fillet

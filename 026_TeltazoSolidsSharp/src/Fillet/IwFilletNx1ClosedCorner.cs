@@ -1,6 +1,5 @@
 namespace Teltazo.SolidsSharp.Fillet
 {
-    using System.Windows.Forms;
 
     using Teltazo.SolidsSharp.Brep;
     using Teltazo.SolidsSharp.Core;

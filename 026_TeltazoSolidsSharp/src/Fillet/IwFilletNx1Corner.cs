@@ -1,7 +1,6 @@
 namespace Teltazo.SolidsSharp.Fillet
 {
     using System;
-    using System.Windows.Forms;
 
     using Teltazo.SolidsSharp.Brep;
     using Teltazo.SolidsSharp.Core;

@@ -2,7 +2,6 @@ using System;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.BrepOperations;
-using System.Windows.Forms;
 
 namespace Teltazo.SolidsSharp.Fillet
 {

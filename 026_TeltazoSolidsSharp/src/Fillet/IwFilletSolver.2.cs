@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Drawing;
-using System.Windows.Forms;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Surface;
@@ -149,7 +148,7 @@ namespace Teltazo.SolidsSharp.Fillet
                         IwTsectPnt intersectionPoint = iwFilletVertexuse.IntersectionPoint;
                         // Forward edgeuses start the rail, so their end point goes at the front;
                         // reversed ones go at the back, keeping seeds in edge order.
-                        if (iwEdgeuse.Orientation == IwEdgeuseOrientation.IW_EO_FORWARD)
+                        if (iwEdgeuse.Orientation == IwOrientationType.SameOrientation)
                         {
                             iwTArray3.InsertAt(0, intersectionPoint);
                         }

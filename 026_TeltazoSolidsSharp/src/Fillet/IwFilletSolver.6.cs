@@ -7,7 +7,6 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Performance;
 using Teltazo.SolidsSharp.Surface;
-using Teltazo.SolidsSharp.Utilities;
 using IwFilletGeoms = Teltazo.SolidsSharp.Core.IwTArray<Teltazo.SolidsSharp.Fillet.IwFilletGeom>;
 using IwExtent1ds = Teltazo.SolidsSharp.Core.IwTArray<Teltazo.SolidsSharp.Core.IwExtent1d>;
 

@@ -2,12 +2,11 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Surface;
 using Teltazo.SolidsSharp.Brep;
 
-using Teltazo.SolidsSharp.NurbsCurve;
 using Teltazo.SolidsSharp.BrepOperations;
 
 namespace Teltazo.SolidsSharp.Fillet
 {
-	public abstract class IwFilletSolver : IwAObject
+	public abstract partial class IwFilletSolver : IwAObject
 	{
         public IwFilletExecutive m_pExecutive;
         /// <summary>

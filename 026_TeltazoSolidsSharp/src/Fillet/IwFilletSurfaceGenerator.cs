@@ -9,15 +9,6 @@ using Teltazo.SolidsSharp.BrepOperations;
 
 namespace Teltazo.SolidsSharp.Fillet
 {
-    public enum IwFilletSurfaceGeneratorType
-    {
-        /// <summary>   Default cross-sections are straight lines.  </summary>
-        Linear,
-
-        /// <summary>   Lets you swith to circular cross-sections.  </summary>
-        Circular
-    }
-
     //*******
     /// <summary>
     /// This is an abstract base for objects that build such cross-section

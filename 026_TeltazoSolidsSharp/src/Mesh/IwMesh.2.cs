@@ -4,7 +4,6 @@ using System.Runtime.Serialization;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Mesh.Marching;
 using Teltazo.SolidsSharp.Performance;
 using Teltazo.SolidsSharp.Polygon;
 

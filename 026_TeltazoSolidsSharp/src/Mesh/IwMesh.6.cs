@@ -4,7 +4,6 @@ using System.Linq;
 using System.IO;
 using System.Threading;
 using System.Globalization;
-using System.Windows.Forms;
 
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Brep;

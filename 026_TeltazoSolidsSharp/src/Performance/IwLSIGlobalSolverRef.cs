@@ -1,5 +1,4 @@
 using System;
-using Teltazo.SolidsSharp.Intersection;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Surface;
 using Teltazo.SolidsSharp.Core;

@@ -2,7 +2,6 @@ using System;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Spatial;
 using Teltazo.SolidsSharp.Surface;
 
 namespace Teltazo.SolidsSharp.Performance;

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using Teltazo.SolidsSharp.Core.Utilities.DynamicCasting;
 using Teltazo.SolidsSharp.Core;
 
 namespace Teltazo.SolidsSharp.Performance

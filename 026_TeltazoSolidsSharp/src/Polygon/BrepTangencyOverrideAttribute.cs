@@ -1,5 +1,4 @@
 using System;
-using Teltazo.SolidsSharp.Wrapper;
 using Teltazo.SolidsSharp.Core;
 
 namespace Teltazo.SolidsSharp.Polygon

@@ -13,20 +13,6 @@ namespace Teltazo.SolidsSharp.Polygon
 		Parallel
 	}
 
-	public enum CurvatureDisplayType
-	{
-		Minimum, 
-		Maximum, 
-		Gaussian, 
-		Average
-	}
-
-	public enum DraftAngleDisplayType
-	{
-		SingleYellowStripe, 
-		MultipleStripes
-	}
-
 	/// <summary>
 	/// k_Smooth is 0, k_Sharp 1 and k_InfinitelySharp 10; only these three values are named.
 	/// </summary>

@@ -9,9 +9,6 @@ using System.IO;
 using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using Teltazo.SolidsSharp.Core.Debug.Checks;
-using Teltazo.SolidsSharp.Core.Debug;
-using Teltazo.SolidsSharp.Core.Debug.RhinoSupport;
 using System.Linq;
 
 namespace Teltazo.SolidsSharp.Polygon

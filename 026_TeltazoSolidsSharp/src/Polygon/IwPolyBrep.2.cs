@@ -1,6 +1,4 @@
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Geometry;
-using Teltazo.SolidsSharp.Topology;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

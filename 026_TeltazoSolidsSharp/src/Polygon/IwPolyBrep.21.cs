@@ -11,7 +11,6 @@ namespace Teltazo.SolidsSharp.Polygon
     using Teltazo.SolidsSharp.Surface;
     using Teltazo.SolidsSharp.BrepOperations;
     using Teltazo.SolidsSharp.Brep;
-    using Teltazo.SolidsSharp.Brep.FeatureRecognition.Shared;
 
     /// <summary>
     /// <para>
@@ -117,7 +116,7 @@ namespace Teltazo.SolidsSharp.Polygon
           IwTArray<IwPolyFace> crPolysToSmooth,
           int lSmoothingPasses,
           double dSmoothingStepSize,
-          Brep.IwReferenceGeometryContainer refGeo = null,
+          BrepOperations.IwReferenceGeometryContainer refGeo = null,
           bool moveVertices = true,
           bool forceUsingRefGeometry = false)
         {

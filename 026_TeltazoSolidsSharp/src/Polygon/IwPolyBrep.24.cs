@@ -1,6 +1,4 @@
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Collisions;
-using Teltazo.SolidsSharp.Projectors;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -8,17 +6,9 @@ using System.IO;
 using System.Runtime.Serialization;
 using System.Text;
 using System.Threading;
-using Teltazo.SolidsSharp.Attributes;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.BrepOperations;
-using Teltazo.SolidsSharp.Constructors;
-using Teltazo.SolidsSharp.SpecialEntities;
-using Teltazo.SolidsSharp.Math;
 using Teltazo.SolidsSharp.Mesh;
-using Teltazo.SolidsSharp.PersistentID;
-using Teltazo.SolidsSharp.Quadtree;
-using Teltazo.SolidsSharp.Rendering;
-using Teltazo.SolidsSharp.UserTree;
 
 namespace Teltazo.SolidsSharp.Polygon
 {

@@ -1,14 +1,10 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using Teltazo.SolidsSharp.BRep;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Operator;
-using Teltazo.SolidsSharp.Properties;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using Teltazo.SolidsSharp.Xml;
 
 namespace Teltazo.SolidsSharp.Polygon
 {

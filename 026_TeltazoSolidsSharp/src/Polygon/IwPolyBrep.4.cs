@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
-using Teltazo.SolidsSharp.Arc3d;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
 

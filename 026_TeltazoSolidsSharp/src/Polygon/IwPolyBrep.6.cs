@@ -861,7 +861,7 @@ namespace Teltazo.SolidsSharp.Polygon
               // face itself, which changes the source brep.
               if (this.FaceIdMapper != null && createNewUniqueIDs)
               {
-                IwTArray<object> aMapArray = this.FaceIdMapper.ObjectArray;
+                IwTArray<IwPolyFace> aMapArray = this.FaceIdMapper.ObjectArray;
                 if (pOldFace.UniqueId > 0 && pOldFace.UniqueId < aMapArray.Size)
                 {
                   if (aMapArray[pOldFace.UniqueId] == null)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Geometry;
 
 namespace Teltazo.SolidsSharp.Polygon
 {

@@ -1,5 +1,4 @@
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Interface;
 using Teltazo.SolidsSharp.Mesh;
 
 namespace Teltazo.SolidsSharp.Polygon

@@ -7,7 +7,6 @@ using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Modeler;
 
 // ********************************************************************
 // A B S T R A C T

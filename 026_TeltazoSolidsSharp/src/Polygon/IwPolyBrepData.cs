@@ -81,42 +81,42 @@ namespace Teltazo.SolidsSharp.Polygon
                 int i;
                 for (i = 0; i < m_Regions.Size; i++)
                 {
-                    if (m_Regions[i].m_pAttributes != null)
-                        m_Regions[i].m_pAttributes.Dispose();
+                    if (m_Regions[i].m_attributes != null)
+                        m_Regions[i].m_attributes.Dispose();
                 }
                 for (i = 0; i < m_Shell.Size; i++)
                 {
-                    if (m_Shell[i].m_pAttributes != null)
-                        m_Shell[i].m_pAttributes.Dispose();
+                    if (m_Shell[i].m_attributes != null)
+                        m_Shell[i].m_attributes.Dispose();
                 }
                 int count = m_Face.Size;
                 var array = m_Face.DataArray;
                 for (i = 0; i < count; i++)
                 {
-                    if (array[i].m_pAttributes != null)
-                        array[i].m_pAttributes.Dispose();
+                    if (array[i].m_attributes != null)
+                        array[i].m_attributes.Dispose();
                 }
                 count = m_Loop.Size;
                 var array2 = m_Loop.DataArray;
                 for (i = 0; i < count; i++)
                 {
-                    if (array2[i].m_pAttributes != null)
-                        array2[i].m_pAttributes.Dispose();
+                    if (array2[i].m_attributes != null)
+                        array2[i].m_attributes.Dispose();
                 }
                 count = m_Edge.Size;
                 var array3 = m_Edge.DataArray;
                 for (i = 0; i < count; i++)
                 {
-                    if (array3[i].m_pAttributes != null)
-                        array3[i].m_pAttributes.Dispose();
+                    if (array3[i].m_attributes != null)
+                        array3[i].m_attributes.Dispose();
                 }
 
                 count = m_Vertex.Size;
                 var array4 = m_Vertex.DataArray;
                 for (i = 0; i < count; i++)
                 {
-                    if (array4[i].m_pAttributes != null)
-                        array4[i].m_pAttributes.Dispose();
+                    if (array4[i].m_attributes != null)
+                        array4[i].m_attributes.Dispose();
                 }
                 if (m_Attribute != null)
                     m_Attribute.Dispose();
@@ -203,7 +203,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 int appendIndex = lShell.Append(faceArray);
 
                 // -->Filter out region level user assigned polygon attributes.
-                IwAttributeData.ComputeAttributeConnectionTable(pReg, out region.m_pAttributes, rAttributes, hashObj2Attr);
+                IwAttributeData.ComputeAttributeConnectionTable(pReg, out region.m_attributes, rAttributes, hashObj2Attr);
 
                 this.m_Regions[i] = region;
             }
@@ -235,7 +235,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 int appendIndex = lFaceArray.Append(tempArray);
 
                 // Filter out shell level polygon attributes
-                IwAttributeData.ComputeAttributeConnectionTable(pShell, out tempShell.m_pAttributes, rAttributes, hashObj2Attr);
+                IwAttributeData.ComputeAttributeConnectionTable(pShell, out tempShell.m_attributes, rAttributes, hashObj2Attr);
 
                 this.m_Shell[i] = tempShell;
             }
@@ -282,7 +282,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 int appendIndex = lLoopArray.Append(tempLoopArray);
 
                 // Filter out face level user assigned polygon attributes.
-                IwAttributeData.ComputeAttributeConnectionTable(pFace, out tempFace.m_pAttributes, rAttributes, hashObj2Attr);
+                IwAttributeData.ComputeAttributeConnectionTable(pFace, out tempFace.m_attributes, rAttributes, hashObj2Attr);
 
                 this.m_Face[i] = tempFace;
             }
@@ -331,7 +331,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 int appendIndex = lEdgeArray.Append(edgeArray);
 
                 // Filter out polygon level attributes.
-                IwAttributeData.ComputeAttributeConnectionTable(pLoop, out loop_element.m_pAttributes, rAttributes, hashObj2Attr);
+                IwAttributeData.ComputeAttributeConnectionTable(pLoop, out loop_element.m_attributes, rAttributes, hashObj2Attr);
 
                 this.m_Loop[i] = loop_element;
             }
@@ -394,7 +394,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 vert_element.m_lPersistentID = pVert.PersistentID;
 
                 // Filter out vertex level user assigned polygon attributes.
-                IwAttributeData.ComputeAttributeConnectionTable(pVert, out vert_element.m_pAttributes, rAttributes, hashObj2Attr);
+                IwAttributeData.ComputeAttributeConnectionTable(pVert, out vert_element.m_attributes, rAttributes, hashObj2Attr);
 
                 this.m_Vertex[i] = vert_element;
             }
@@ -455,7 +455,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 edge_element.m_lPersistentID = pEdge.PersistentID;
 
                 // Filter out edge level user assigned polygon attributes.
-                IwAttributeData.ComputeAttributeConnectionTable(pEdge, out edge_element.m_pAttributes, rAttributes, hashObj2Attr);
+                IwAttributeData.ComputeAttributeConnectionTable(pEdge, out edge_element.m_attributes, rAttributes, hashObj2Attr);
 
                 this.m_Edge[i] = edge_element;
             }

@@ -6,8 +6,6 @@ using System.Threading.Tasks;
 using Teltazo.SolidsSharp.Performance;
 using Teltazo.SolidsSharp.Core;
 
-using SkiaSharp;
-using Teltazo.SolidsSharp.Document;
 
 namespace Teltazo.SolidsSharp.Polygon
 {
@@ -1519,7 +1517,7 @@ namespace Teltazo.SolidsSharp.Polygon
             }
 
             // Back up and close the loop.
-            pNewLoop.m_closed = true;
+            pNewLoop.m_bClosed = true;
 
             // Great - now split the face if the vertex isn't a boundary vertex.
             isSuccessful = true;

@@ -2,10 +2,7 @@ using System;
 using System.Drawing;
 using System.Collections.Generic;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Math;
-using Teltazo.SolidsSharp.Wire;
 using Teltazo.SolidsSharp.BrepOperations;
-using Teltazo.SolidsSharp.PrimitiveConstruction;
 using System.Runtime;
 using System.Runtime.CompilerServices;
 

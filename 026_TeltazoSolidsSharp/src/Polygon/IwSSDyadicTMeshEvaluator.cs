@@ -1,10 +1,5 @@
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Math;
-using Teltazo.SolidsSharp.Modeler;
-using Teltazo.SolidsSharp.Modeler.Brep;
-using Teltazo.SolidsSharp.Modeler.Utility;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Linq;

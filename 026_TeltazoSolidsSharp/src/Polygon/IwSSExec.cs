@@ -1,4 +1,5 @@
 using Teltazo.SolidsSharp.Brep;
+using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Mesh;

@@ -6,9 +6,7 @@ using Teltazo.SolidsSharp.Core.Persistence;
 
 namespace Teltazo.SolidsSharp.Sketch
 {
-    [Serializable]
-    [PersistedContract("psiw.solidsharp.sketch.iwsketch", 1)]
-    public class IwSketch : IwTopology
+    public partial class IwSketch : IwTopology
     {
         /// <summary>
         /// Resolves the vertex tags in the group, and sets each tag's status to found or not found

@@ -1,8 +1,6 @@
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Graph;
-using Teltazo.SolidsSharp.Topology;
 
 namespace Teltazo.SolidsSharp.Sketch;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Annotation;
 
 namespace Teltazo.SolidsSharp.Sketch;
 

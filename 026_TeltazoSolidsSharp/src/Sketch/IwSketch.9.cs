@@ -1,8 +1,6 @@
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Core.Operations;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Polygon;
-using SkiaSharp;
 using System.Collections.Generic;
 using System.Linq;
 

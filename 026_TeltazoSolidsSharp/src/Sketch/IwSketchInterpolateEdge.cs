@@ -1,6 +1,5 @@
 using Teltazo.SolidsSharp.Core;
 using Persistence = Teltazo.SolidsSharp.Core.Persistence;
-using PersistedContract = Teltazo.SolidsSharp.Core.Persistence.PersistedContractAttribute;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 

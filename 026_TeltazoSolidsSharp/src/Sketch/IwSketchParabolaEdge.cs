@@ -1,7 +1,6 @@
 using System;
 using Teltazo.SolidsSharp.Core;
 using Persistence = Teltazo.SolidsSharp.Core.Persistence;
-using PersistedContract = Teltazo.SolidsSharp.Core.Persistence.PersistedContractAttribute;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 

@@ -4,14 +4,10 @@ using System.Linq;
 using System.Text;
 using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Advanced;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Model;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Construction;
 using Teltazo.SolidsSharp.Sketch;
-using Teltazo.SolidsSharp.Core.Types;
-using Teltazo.SolidsSharp.Analysis;
 using Teltazo.SolidsSharp.Core.Persistence;
 
 namespace Teltazo.SolidsSharp.Sketch

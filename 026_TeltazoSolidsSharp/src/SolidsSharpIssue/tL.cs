@@ -1,4 +1,3 @@
-using System.Windows.Forms;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Performance;
 using Teltazo.SolidsSharp.Brep;

@@ -1,6 +1,5 @@
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Geometry;
 
 namespace Teltazo.SolidsSharp.StepFileReader;
 

@@ -2,13 +2,8 @@ using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Internal;
-using Teltazo.SolidsSharp.Internal.ExternalClasses;
-using Teltazo.SolidsSharp.Internal.ExternalClasses.IGESBinaryWriter;
-using Teltazo.SolidsSharp.Internal.ExternalClasses.StepFileReader;
-using Teltazo.SolidsSharp.LGeomOperations.CSG;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Surface;
-using Teltazo.SolidsSharp.Topology;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -179,7 +174,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
 				if (TryGetPresentationColor(fillAreaColor, out var color))
 				{
 					target.AddOrReplaceAttribute(new IwVector3dAttribute(
-						IwAttribType.IW_TA_STEP_COLOR,
+						(int)IwAttributeType.RGBFrontColorAttribute,
 						color,
 						IwAttributeBehaviorType.Copy));
 				}
@@ -606,7 +601,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
 
 		private static string GetImportedBrepName(IwBrep brep, int ordinal)
 		{
-			var nameAttribute = brep.FindAttribute(IwAttribType.IW_TA_NAME) as IwStringAttribute;
+			var nameAttribute = brep.FindAttribute(IwAttribute.StringId.IwPartName) as IwStringAttribute;
 			string name = nameAttribute?.GetString();
 			return string.IsNullOrWhiteSpace(name) ? "Part " + ordinal : name;
 		}

@@ -91,8 +91,8 @@ namespace Teltazo.SolidsSharp.StepFileReader
                 var prevUse = loopEdgeuses[i - 1];
                 var currentUse = loopEdgeuses[i];
 
-                prevUse.m_CounterClockWise = currentUse;
-                currentUse.m_ClockWise = prevUse;
+                prevUse.m_pCCW = currentUse;
+                currentUse.m_pCW = prevUse;
             }
         }
 
@@ -241,26 +241,26 @@ namespace Teltazo.SolidsSharp.StepFileReader
                 pFace.Surface = iwSurface;
                 iwSurface.SetSurfaceOwner(pFace);
 
-                pFace.m_naturalTrimming = false;
+                pFace.m_bNaturalTrimming = false;
 
-                pFace.m_UVDomain = iwSurface.NaturalUVDomain;
+                pFace.m_vUVDomain = iwSurface.NaturalUVDomain;
 
-                pFace.m_tol = tol;
+                pFace.m_dTol = tol;
 
                 brep.AddToFaceListHead(pFace);
 
-                pFace.m_faceUse = faceUse; // point the face to a faceuse
-                faceUse.m_face = pFace;  // point that faceuse back to the face
-                faceUseMate.m_face = pFace; // second faceuse also points to the face
+                pFace.m_pFU = faceUse; // point the face to a faceuse
+                faceUse.face = pFace;  // point that faceuse back to the face
+                faceUseMate.face = pFace; // second faceuse also points to the face
 
                 //
                 // Make a twin pair of faceuses for this face
                 //
-                faceUse.m_faceUseMate = faceUseMate;
-                faceUseMate.m_faceUseMate = faceUse;
+                faceUse.otherFaceuse = faceUseMate;
+                faceUseMate.otherFaceuse = faceUse;
 
-                faceUse.m_eOrientation = IwOrientationType.SameOrientation;
-                faceUseMate.m_eOrientation = IwOrientationType.OppositeOrientation;
+                faceUse.orientation = IwOrientationType.SameOrientation;
+                faceUseMate.orientation = IwOrientationType.OppositeOrientation;
 
                 //
                 // Assuming a positive orientation, link the positive faceuse onto the outer shell and link the
@@ -271,13 +271,13 @@ namespace Teltazo.SolidsSharp.StepFileReader
                 //
                 if (face.SameSense)
                 {
-                    outerShell.PostInsert(pFace.m_faceUse);
-                    innerShell.PostInsert(pFace.m_faceUse.OtherFaceuse);
+                    outerShell.PostInsert(pFace.m_pFU);
+                    innerShell.PostInsert(pFace.m_pFU.OtherFaceuse);
                 }
                 else
                 {
-                    innerShell.PostInsert(pFace.m_faceUse);
-                    outerShell.PostInsert(pFace.m_faceUse.OtherFaceuse);
+                    innerShell.PostInsert(pFace.m_pFU);
+                    outerShell.PostInsert(pFace.m_pFU.OtherFaceuse);
                 }
 
                 // *********************************************************************************
@@ -334,8 +334,8 @@ namespace Teltazo.SolidsSharp.StepFileReader
                         {
                             iLoop.GetLoopuses(out var loopUse, out var mateLoopUse);
 
-                            loopUse.m_eLoopOrientation = IwOrientationType.SameOrientation;
-                            mateLoopUse.m_eLoopOrientation = IwOrientationType.SameOrientation;
+                            loopUse.m_eOrientation = IwOrientationType.SameOrientation;
+                            mateLoopUse.m_eOrientation = IwOrientationType.SameOrientation;
 
                             var faceUse3 = loopUse.Faceuse;
                             var faceUse4 = mateLoopUse.Faceuse;
@@ -363,15 +363,15 @@ namespace Teltazo.SolidsSharp.StepFileReader
                         var loopUse = new IwLoopuse();
                         var loopUseMate = new IwLoopuse();
 
-                        pLoop.m_loopUse = loopUse; // point the loop to a loopuse
-                        loopUse.m_loop = pLoop;  // and that loopuse back to the loop
-                        loopUseMate.m_loop = pLoop; // loopUseMate also points to the loop
+                        pLoop.loopuse = loopUse; // point the loop to a loopuse
+                        loopUse.m_pLoop = pLoop;  // and that loopuse back to the loop
+                        loopUseMate.m_pLoop = pLoop; // loopUseMate also points to the loop
 
                         //
                         // Make a twin pair of loopuses for this loop
                         //
-                        loopUse.m_loopUseMate = loopUseMate;
-                        loopUseMate.m_loopUseMate = loopUse;
+                        loopUse.m_pOtherLoopuse = loopUseMate;
+                        loopUseMate.m_pOtherLoopuse = loopUse;
 
                         // Define the orientation of the Loop relative to the normal of the Face
 
@@ -382,23 +382,23 @@ namespace Teltazo.SolidsSharp.StepFileReader
                         // Opposite orientation.
                         if (samePositiveSense)
                         {
-                            loopUse.m_eLoopOrientation = IwOrientationType.SameOrientation;
-                            loopUseMate.m_eLoopOrientation = IwOrientationType.SameOrientation;
+                            loopUse.m_eOrientation = IwOrientationType.SameOrientation;
+                            loopUseMate.m_eOrientation = IwOrientationType.SameOrientation;
 
                             faceUse.PreInsert(loopUse);
                             faceUseMate.PreInsert(loopUseMate);
                         }
                         else
                         {
-                            loopUse.m_eLoopOrientation = IwOrientationType.OppositeOrientation;
-                            loopUseMate.m_eLoopOrientation = IwOrientationType.OppositeOrientation;
+                            loopUse.m_eOrientation = IwOrientationType.OppositeOrientation;
+                            loopUseMate.m_eOrientation = IwOrientationType.OppositeOrientation;
 
                             faceUse.PostInsert(loopUse);
                             faceUseMate.PostInsert(loopUseMate);
                         }
 
-                        loopUse.m_tLoopuseType = IwTopologyType.IwEdgeuse;
-                        loopUseMate.m_tLoopuseType = IwTopologyType.IwEdgeuse;
+                        loopUse.m_eChildType = IwTopologyType.IwEdgeuse;
+                        loopUseMate.m_eChildType = IwTopologyType.IwEdgeuse;
 
                         var ccwEdgeuses = new IwTArray<IwEdgeuse>();
                         var cwEdgeuses = new IwTArray<IwEdgeuse>();
@@ -424,17 +424,17 @@ namespace Teltazo.SolidsSharp.StepFileReader
 
                             // The first edgeuse of the loop becomes the loopuse's entry point into
                             // the ring.
-                            if (loopUse.m_edgeUseOrVertexUse == null)
+                            if (loopUse.m_pChild == null)
                             {
-                                loopUse.m_edgeUseOrVertexUse = iEdgeuse;
-                                loopUseMate.m_edgeUseOrVertexUse = iMateEdgeuse;
+                                loopUse.m_pChild = iEdgeuse;
+                                loopUseMate.m_pChild = iMateEdgeuse;
                             }
 
                             loopVertex.PostInsert(vertexUse);
                             nextLoopVertex.PostInsert(nextVertexUse);
 
-                            vertexUse.m_tVertexuseType = IwTopologyType.IwEdgeuse;
-                            nextVertexUse.m_tVertexuseType = IwTopologyType.IwEdgeuse;
+                            vertexUse.m_eTopologyType = IwTopologyType.IwEdgeuse;
+                            nextVertexUse.m_eTopologyType = IwTopologyType.IwEdgeuse;
 
                             iEdgeuse.UVTrimCurve = null;
                             iMateEdgeuse.UVTrimCurve = null;
@@ -444,8 +444,8 @@ namespace Teltazo.SolidsSharp.StepFileReader
 
                             // The mate edgeuse belongs to the mate loopuse, so each side of the
                             // face walks its own ring.
-                            iEdgeuse.m_shellOrLoopuse = pLoop.m_loopUse;
-                            iMateEdgeuse.m_shellOrLoopuse = pLoop.m_loopUse.m_loopUseMate;
+                            iEdgeuse.m_pSorLU = pLoop.loopuse;
+                            iMateEdgeuse.m_pSorLU = pLoop.loopuse.m_pOtherLoopuse;
 
                             // An oriented edge that agrees with the face sense gives the primary
                             // edgeuse the edge start vertex and Same orientation; otherwise the
@@ -453,22 +453,22 @@ namespace Teltazo.SolidsSharp.StepFileReader
                             // always takes the other vertex and orientation.
                             if (orientedEdge.Orientation == face.SameSense)
                             {
-                                iEdgeuse.m_vertexUse = vertexUse;
-                                vertexUse.m_shellOLoopuseOrEdgeuse = iEdgeuse;
+                                iEdgeuse.m_pVU = vertexUse;
+                                vertexUse.m_pOwner = iEdgeuse;
 
-                                iMateEdgeuse.m_vertexUse = nextVertexUse;
-                                nextVertexUse.m_shellOLoopuseOrEdgeuse = iMateEdgeuse;
+                                iMateEdgeuse.m_pVU = nextVertexUse;
+                                nextVertexUse.m_pOwner = iMateEdgeuse;
 
                                 iMateEdgeuse.m_eOrientation = IwOrientationType.OppositeOrientation;
                                 iEdgeuse.m_eOrientation = IwOrientationType.SameOrientation;
                             }
                             else
                             {
-                                iEdgeuse.m_vertexUse = nextVertexUse;
-                                nextVertexUse.m_shellOLoopuseOrEdgeuse = iEdgeuse;
+                                iEdgeuse.m_pVU = nextVertexUse;
+                                nextVertexUse.m_pOwner = iEdgeuse;
 
-                                iMateEdgeuse.m_vertexUse = vertexUse;
-                                vertexUse.m_shellOLoopuseOrEdgeuse = iMateEdgeuse;
+                                iMateEdgeuse.m_pVU = vertexUse;
+                                vertexUse.m_pOwner = iMateEdgeuse;
 
                                 iEdgeuse.m_eOrientation = IwOrientationType.OppositeOrientation;
                                 iMateEdgeuse.m_eOrientation = IwOrientationType.SameOrientation;

@@ -1,6 +1,5 @@
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Surface;
-using StepFile;
 
 namespace Teltazo.SolidsSharp.StepFileReader
 {

@@ -7,8 +7,6 @@ using Teltazo.SolidsSharp.Surface;
 namespace Teltazo.SolidsSharp.StepFileReader {
     public partial class StepFileData {
 
-        private List<ImportPart> importParts = [];
-        
         public IReadOnlyList<StepBrepSource> GetBrepSources() {
             // This maps each kernel face back to the id of the first STEP face that referenced it.
             // When several faces share one kernel face, only the lowest-listed id is kept.
@@ -51,8 +49,6 @@ namespace Teltazo.SolidsSharp.StepFileReader {
             // Entities.Add, which keeps the ids unique. With 10 entities the next id is 15.
             get { return Entities.Count + 5; }
         }
-
-        internal string? ReadLogPath { get; set; }
 
         internal void AddImportIssue(string message) {
             // Blank messages are ignored, and duplicates are kept only once. The lock lets several

@@ -4,12 +4,6 @@ using Teltazo.SolidsSharp.Core;
 
 namespace Teltazo.SolidsSharp.Surface
 {
-	public enum IwAltSrfCacheType
-	{
-		Silhouette, 
-		TrimmedSilhouette
-	}
-
 	/// <summary>
 	/// Serializable with implicit numbering, so new members go at the end to keep stored values
 	/// stable.
@@ -28,13 +22,6 @@ namespace Teltazo.SolidsSharp.Surface
 		SurfOfLinearExtrusion, 
 		Unspecified,
 		Polynomial
-	}
-
-	public enum IwBoundaryPlaneTestResult
-	{
-		Graze, 
-		Disjoint, 
-		Unknown
 	}
 
 	/// <summary>
@@ -66,14 +53,6 @@ namespace Teltazo.SolidsSharp.Surface
 		Interior
 	}
 
-	public enum IwNodeClassType
-	{
-		Unknown,
-		Inside,
-		Outside,
-		OnBoundary
-	}
-
 	[Serializable]
 	public enum IwParameterSide
 	{
@@ -81,15 +60,6 @@ namespace Teltazo.SolidsSharp.Surface
 		MaximumSide, 
 		BothSides, 
 		None
-	}
-
-	public enum IwPolygonCreationType
-	{
-		TrianglesOnly, 
-		QuadsIfPlanar, 
-		QuadsIfPossible, 
-		NGonIfPlanar, 
-		SubDMesh
 	}
 
 	[Serializable]
@@ -127,20 +97,6 @@ namespace Teltazo.SolidsSharp.Surface
 		UDirection = 1, 
 		VDirection = 2, 
 		BothDirections = 3
-	}
-
-	public enum IwTessAlgorithmType
-	{
-		QuadPaving, 
-		CornerCutting, 
-		QuadPavingForsubDProfile
-	}
-
-	public enum IwTessPerformanceType
-	{
-		FastestTessellation, 
-		FasterTessellation, 
-		FewerPolygons
 	}
 
 	[Serializable]

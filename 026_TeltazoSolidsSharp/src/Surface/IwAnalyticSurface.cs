@@ -373,7 +373,7 @@ namespace Teltazo.SolidsSharp.Surface
     /// @copydoc CreateGeneratorFromAngle(double dAngleDeg, out IwCurve rpGeneratorCurve)
     abstract public void CreateGeneratorFromAngle(double dAngleDegArg, out Teltazo.SolidsSharp.Curve.IwCurve rpGeneratorCurveArg);
 
-    internal abstract void GetCacheDimensions(A.bk cacheData, out int uCount, out int vCount);
+    internal abstract void GetCacheDimensions(A.TessellationTolerances cacheData, out int uCount, out int vCount);
     internal abstract void CreateCache(IwSurfaceCacheRef cacheRef, bool bOptimize, bool bUseBezierCacheCreation, bool bHighTesselCache);
 
     abstract public bool InsideOutFlag { get; }

@@ -2,9 +2,7 @@ using System;
 using System.Text;
 using A;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Geometry;
 using Teltazo.SolidsSharp.Performance;
-using Teltazo.SolidsSharp.Topology;
 
 namespace Teltazo.SolidsSharp.Surface
 {

@@ -1,4 +1,3 @@
-using static Teltazo.SolidsSharp.AnalyticSurface.IwAnalyticUtils;
 using System;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;

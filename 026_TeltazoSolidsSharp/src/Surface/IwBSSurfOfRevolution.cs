@@ -1,8 +1,6 @@
 using System;
-using static Teltazo.SolidsSharp.AnalyticSurface.IwAnalyticUtils;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.AnalyticSurface;
 
 
 namespace Teltazo.SolidsSharp.Surface

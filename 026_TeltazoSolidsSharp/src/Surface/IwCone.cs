@@ -2528,7 +2528,7 @@ namespace Teltazo.SolidsSharp.Surface
         }
 
         //   Number of u and v spans needed to meet the tessellation criteria.
-        internal override void jq(A.bk criteria, out int numUSpans, out int numVSpans)
+        internal override void GetCacheDimensions(A.TessellationTolerances criteria, out int numUSpans, out int numVSpans)
         {
             // For a given angular step, the larger end radius gives the largest chord deviation,
             // so the number of u spans is sized from the larger radius.

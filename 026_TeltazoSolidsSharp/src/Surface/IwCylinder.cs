@@ -634,7 +634,7 @@ namespace Teltazo.SolidsSharp.Surface
 
         // Protected methods.
 
-        internal override void jq(A.bk terminators, out int u_spans, out int v_spans)
+        internal override void GetCacheDimensions(A.TessellationTolerances terminators, out int u_spans, out int v_spans)
         {
             double mrt_deg_in_rad = IwMath.sm_dRadiansPerDegree;
             double angle_spans_from_angle = 180.0 / Math.PI;

@@ -1,5 +1,4 @@
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Execution;
 using Teltazo.SolidsSharp.Curve;
 using System;
 

@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Utilities;
-using Teltazo.SolidsSharp.Const;
 
 namespace Teltazo.SolidsSharp.Surface
 {

@@ -1,5 +1,4 @@
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Geometry;
 
 namespace Teltazo.SolidsSharp.Surface
 {

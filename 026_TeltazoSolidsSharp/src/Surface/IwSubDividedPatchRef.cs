@@ -1,6 +1,5 @@
 using A;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Geometry;
 using Teltazo.SolidsSharp.Performance;
 
 namespace Teltazo.SolidsSharp.Surface

@@ -7,7 +7,6 @@ namespace Teltazo.SolidsSharp.Surface
     /// <summary>
     /// The abstract base class for all surfaces.
     /// </summary>
-    [Serializable]
     public abstract partial class IwSurface : IwAObject
     {
         /// <summary>

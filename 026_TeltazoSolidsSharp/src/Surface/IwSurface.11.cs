@@ -1,12 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Topology;
-using Teltazo.SolidsSharp.Geometry;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Peripheral;
-using Teltazo.SolidsSharp.Merge;
-using Teltazo.SolidsSharp.PointClass;
 using Teltazo.SolidsSharp.Performance;
 
 namespace Teltazo.SolidsSharp.Surface

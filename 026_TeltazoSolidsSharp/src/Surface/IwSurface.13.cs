@@ -1,5 +1,4 @@
 using System;
-using System.Windows.Forms;
 using System.Collections.Generic;
 using System.Linq;
 using Teltazo.SolidsSharp.Core;

@@ -3,7 +3,6 @@ namespace Teltazo.SolidsSharp.Surface
 	using System;
 	using Teltazo.SolidsSharp.Core;
 	using Teltazo.SolidsSharp.Curve;
-	using Teltazo.SolidsSharp.BrepModel;
 	using Teltazo.SolidsSharp.BrepOperations;
 	using Teltazo.SolidsSharp.Construction;
 

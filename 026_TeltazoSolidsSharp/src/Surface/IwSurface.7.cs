@@ -5,11 +5,8 @@ using Teltazo.SolidsSharp.Performance;
 
 namespace Teltazo.SolidsSharp.Surface
 {
-  [Serializable]
-  public abstract class IwSurface : IwAObject
+  public abstract partial class IwSurface : IwAObject
   {
-    public abstract void EvaluatePoint(IwVector2d crUV, out IwVector3d rPoint);
-
     /// <summary>
     /// Intersects crCurve over crInterval with this surface inside crUVDomain and fills rSolutions,
     /// which is always reset first. Each solution holds curve parameter in slot 0 and surface u, v

@@ -59,8 +59,6 @@ namespace Teltazo.SolidsSharp.Surface
 
 		[ThreadStatic] private static IwVector2d[] s_aScratchPoints2dB;
 
-		public abstract void EvaluatePoint(IwVector2d crUV, out IwVector3d rPoint);
-
 		/// <summary>
 		/// Runs at most once, because IsDisposed is checked first and set last. Observers get the
 		/// destruction notification while the owner link is still in place; the link is cleared

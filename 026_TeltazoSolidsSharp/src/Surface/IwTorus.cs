@@ -416,7 +416,7 @@ namespace Teltazo.SolidsSharp.Surface {
         /// <param name="rnVSpans"> 
         ///    Number of spans used to initially divide a surface grid in the v direction.
         /// </param>
-        internal override void jq(A.bk crTol, out int rnUSpans, out int rnVSpans) {
+        internal override void GetCacheDimensions(A.TessellationTolerances crTol, out int rnUSpans, out int rnVSpans) {
             double dAngleRadians = crTol.AngleInRadians;
             double dChordHeight = crTol.ChordHeight;
             double dAngleStep;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.BrepManifold;
 using Teltazo.SolidsSharp.Brep;
 
 namespace Teltazo.SolidsSharp.Tessellation

@@ -3,7 +3,7 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
 using System.Collections.Generic;
 
-namespace Teltazo.SolidsApplications {
+namespace Teltazo.SolidsSharp.Applications {
     /// <summary>
     /// Boundary loops over the lamina edges of the owner's mesh, each split into curves at model
     /// corners and G2 edge crossings.

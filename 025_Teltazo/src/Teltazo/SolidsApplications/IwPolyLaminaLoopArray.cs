@@ -4,7 +4,7 @@ using System.Linq;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
 
-namespace Teltazo.SolidsApplications
+namespace Teltazo.SolidsSharp.Applications
 {
     class IwPolyLaminaLoopArray
     {

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Teltazo.SolidsApplications
+namespace Teltazo.SolidsSharp.Applications
 {
     /// <summary>
     /// Pairs the open boundary loops of a mesh and joins each pair with new faces, then splits the

@@ -4,17 +4,18 @@ using System.Linq;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
 
+using Teltazo.SolidsSharp.ApplicationsNew2;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Mesh;
 
-namespace Teltazo.SolidsApplications
+namespace Teltazo.SolidsSharp.Applications
 {
   /// <summary>
-  /// Smooths a four-way direction field (Normals) and a matching lattice of sample positions
-  /// (SamplePositions) over every level of m_res. Each pass solves into a fresh array and then
-  /// replaces the level's data. Level 0 is the finest, and Meshes.Size - 1 is the coarsest.
+  /// Smooths a four-way direction field (m_Q) and a matching lattice of sample positions
+  /// (m_O) over every level of m_res. Each pass solves into a fresh array and then
+  /// replaces the level's data. Level 0 is the finest, and m_meshes.Size - 1 is the coarsest.
   /// </summary>
-  public class IwWrapOptimizer
+  internal class IwWrapOptimizer
   {
     public IwMultiResolutionHierarchy m_res = null;
     public bool m_running = true;
@@ -53,15 +54,15 @@ namespace Teltazo.SolidsApplications
     }
 
     /// <summary>
-    /// Draws each vertex with its direction. The line is Tolerance / 15 long for a unit direction;
-    /// a Tolerance of 3 gives lines of 0.2.
+    /// Draws each vertex with its direction. The line is m_quadSize / 15 long for a unit direction;
+    /// a m_quadSize of 3 gives lines of 0.2.
     /// </summary>
     public void DrawOrientations(int level)
     {
 
-      IwMesh M = m_res.Meshes[level];
-      double scale = m_res.Tolerance;
-      IwTArray<IwVector3d> Q = m_res.Normals[level];
+      IwMesh M = m_res.m_meshes[level];
+      double scale = m_res.m_quadSize;
+      IwTArray<IwVector3d> Q = m_res.m_Q[level];
       for (int i = 0; i < M.NumberOfVertices; ++i)
       {
         IwVector3d q0 = Q[i];
@@ -81,9 +82,9 @@ namespace Teltazo.SolidsApplications
     /// </summary>
     public void DrawPositions(int level)
     {
-      IwMesh M = m_res.Meshes[level];
-      double scale = m_res.Tolerance;
-      IwTArray<IwVector3d> O = m_res.SamplePositions[level];
+      IwMesh M = m_res.m_meshes[level];
+      double scale = m_res.m_quadSize;
+      IwTArray<IwVector3d> O = m_res.m_O[level];
       for (int i = 0; i < M.NumberOfVertices; ++i)
       {
         IwVector3d o0 = O[i];
@@ -120,13 +121,13 @@ namespace Teltazo.SolidsApplications
             // below currentLevel.
             for (int l = currentLevel - 1, nextLevel = currentLevel - 1; nextLevel >= l; --nextLevel)
             {
-              IwVector3d[] Q0 = (m_res.Normals[nextLevel + 1]).DataArray;
-              int sizeOfKr = m_res.Normals[nextLevel + 1].Size;
-              IwIntVector2d[] adjacencyMatrix = (m_res.LevelEdgePairs[nextLevel]).DataArray;
-              IwVector3d[] Q1 = (m_res.Normals[nextLevel]).DataArray;
-              IwVector3d[] normalVecs = (m_res.Meshes[nextLevel].NormalVectors).DataArray;
+              IwVector3d[] Q0 = (m_res.m_Q[nextLevel + 1]).DataArray;
+              int sizeOfKr = m_res.m_Q[nextLevel + 1].Size;
+              IwIntVector2d[] adjacencyMatrix = (m_res.m_toUpper[nextLevel]).DataArray;
+              IwVector3d[] Q1 = (m_res.m_Q[nextLevel]).DataArray;
+              IwVector3d[] normalVecs = (m_res.m_meshes[nextLevel].NormalVectors).DataArray;
 
-              // LevelEdgePairs[nextLevel] maps each coarse vertex i to up to two finer vertices. A
+              // m_toUpper[nextLevel] maps each coarse vertex i to up to two finer vertices. A
               // negative entry means there is no vertex in that slot.
               for (int i = 0; i < sizeOfKr; ++i)
               {
@@ -157,7 +158,7 @@ namespace Teltazo.SolidsApplications
           }
           if (currentLevel == 0 & condition)
           {
-            m_res.ActiveLevel++;
+            m_res.m_iterationsQ++;
           }
         } //orientations
 
@@ -170,12 +171,12 @@ namespace Teltazo.SolidsApplications
             int lastLevel = currentLevel - 1;
             for (int nextLevel = currentLevel - 1; nextLevel >= lastLevel; --nextLevel)
             {
-              IwVector3d[] O0 = m_res.SamplePositions[nextLevel + 1].DataArray;
-              int sizeOfKr = m_res.SamplePositions[nextLevel + 1].Size;
-              IwIntVector2d[] adjacencyMatrix = (m_res.LevelEdgePairs[nextLevel]).DataArray;
-              IwVector3d[] O1 = (m_res.SamplePositions[nextLevel]).DataArray;
-              IwVector3d[] normalVecs = (m_res.Meshes[nextLevel].NormalVectors).DataArray;
-              IwVector3d[] vertexPoints = (m_res.Meshes[nextLevel].VertexPoints).DataArray;
+              IwVector3d[] O0 = m_res.m_O[nextLevel + 1].DataArray;
+              int sizeOfKr = m_res.m_O[nextLevel + 1].Size;
+              IwIntVector2d[] adjacencyMatrix = (m_res.m_toUpper[nextLevel]).DataArray;
+              IwVector3d[] O1 = (m_res.m_O[nextLevel]).DataArray;
+              IwVector3d[] normalVecs = (m_res.m_meshes[nextLevel].NormalVectors).DataArray;
+              IwVector3d[] vertexPoints = (m_res.m_meshes[nextLevel].VertexPoints).DataArray;
 
               for (int i = 0; i < sizeOfKr; ++i)
               {
@@ -202,28 +203,28 @@ namespace Teltazo.SolidsApplications
 
             if (lastLevel == 0)
             {
-              m_res.SelectedLevel = m_res.SelectedLevel + 1;
+              m_res.m_iterationsO = m_res.m_iterationsO + 1;
             }
           }
           if (currentLevel == 0 & condition)
           {
-            m_res.SelectedLevel = m_res.SelectedLevel + 1;
+            m_res.m_iterationsO = m_res.m_iterationsO + 1;
           }
         } //positions
 
         if (m_levelIterations >= max_iters)
         {
-          // Orientations are frozen before positions. freeze_ivars_positions_impl reads Normals,
+          // Orientations are frozen before positions. freeze_ivars_positions_impl reads m_Q,
           // so it then sees the frozen directions.
           if ((--m_level) < 0)
           {
-            // Both freeze methods set NeedsRefresh afterwards, so the orientation freeze runs only
+            // Both freeze methods set m_frozenQ afterwards, so the orientation freeze runs only
             // if nothing has set that flag since it was last cleared.
-            if (m_optimizeOrientations && !m_res.NeedsRefresh)
+            if (m_optimizeOrientations && !m_res.m_frozenQ)
             {
               this.freeze_ivars_orientations_impl(0);
             }
-            if (m_optimizePositions && !m_res.NeedsRebuild)
+            if (m_optimizePositions && !m_res.m_frozenO)
             {
               this.freeze_ivars_positions_impl(0);
             }
@@ -242,28 +243,28 @@ namespace Teltazo.SolidsApplications
       if (m_optimizeOrientations)
       {
         // Direction transfers are recomputed only when the orientation field has changed.
-        m_res.ComputeDirectionTransfers(OrientationSymmetry);
+        m_res.PropagateSolution(OrientationSymmetry);
       }
       m_optimizePositions = false;
       m_optimizeOrientations = false;
     }
     /// <summary>
-    /// Recomputes each interior sample from its neighbours, in place on SamplePositions. Boundary
+    /// Recomputes each interior sample from its neighbours, in place on m_O. Boundary
     /// vertices keep their current sample.
     /// </summary>
     public void freeze_ivars_positions_impl(int level)
     {
-      IwVector3d[] Qs = (m_res.Normals[level]).DataArray;
-      IwVector3d[] normalVecs = m_res.Meshes[level].NormalVectors.DataArray;
-      IwVector3d[] vertexPoints = m_res.Meshes[level].VertexPoints.DataArray;
-      IwVector3d[] Os = (m_res.SamplePositions[level]).DataArray;
-      double[] areas = (m_res.VertexRadii[level]).DataArray;
-      IwMeshAdjacencyMatrix adjacencyMatrix = (m_res.AdjacencyMatrices[level]);
+      IwVector3d[] Qs = (m_res.m_Q[level]).DataArray;
+      IwVector3d[] normalVecs = m_res.m_meshes[level].NormalVectors.DataArray;
+      IwVector3d[] vertexPoints = m_res.m_meshes[level].VertexPoints.DataArray;
+      IwVector3d[] Os = (m_res.m_O[level]).DataArray;
+      double[] areas = (m_res.m_quadSizes[level]).DataArray;
+      IwMeshAdjacencyMatrix adjacencyMatrix = (m_res.m_adjs[level]);
 
-      double s = m_res.Tolerance;
+      double s = m_res.m_quadSize;
       double inv_scale = 1.0 / s;
 
-      int verticesSize = m_res.Meshes[level].VertexPoints.Size;
+      int verticesSize = m_res.m_meshes[level].VertexPoints.Size;
       int processorCount = System.Environment.ProcessorCount;
 
       // Both bounds are clamped to at least 1 because Partitioner.Create rejects an empty range
@@ -341,7 +342,7 @@ namespace Teltazo.SolidsApplications
         }
       });
 
-      m_res.NeedsRefresh = true;
+      m_res.m_frozenQ = true;
 
       return;
     }
@@ -352,11 +353,11 @@ namespace Teltazo.SolidsApplications
     /// </summary>
     public void freeze_ivars_orientations_impl(int level)
     {
-      IwVector3d[] Qs = (m_res.Normals[level]).DataArray;
-      IwVector3d[] normalVecs = (m_res.Meshes[level].NormalVectors).DataArray;
-      IwMeshAdjacencyMatrix adjacencyMatrix = (m_res.AdjacencyMatrices[level]);
+      IwVector3d[] Qs = (m_res.m_Q[level]).DataArray;
+      IwVector3d[] normalVecs = (m_res.m_meshes[level].NormalVectors).DataArray;
+      IwMeshAdjacencyMatrix adjacencyMatrix = (m_res.m_adjs[level]);
 
-      int normalVecSize = m_res.Meshes[level].NormalVectors.Size;
+      int normalVecSize = m_res.m_meshes[level].NormalVectors.Size;
       int processorCount = System.Environment.ProcessorCount;
 
       var partitioner = Partitioner.Create(0, Math.Max(1, normalVecSize), Math.Max(1, normalVecSize / processorCount));
@@ -376,7 +377,7 @@ namespace Teltazo.SolidsApplications
         }
       });
 
-      m_res.NeedsRefresh = true;
+      m_res.m_frozenQ = true;
       return;
     }
     /// <summary>
@@ -717,12 +718,12 @@ namespace Teltazo.SolidsApplications
     {
       sing.Clear();
       int numBranches = 4;
-      IwMesh mesh = m_res.Meshes[0];
+      IwMesh mesh = m_res.m_meshes[0];
 
       const bool multires = false;
 
       IwVector3d[] normalVecs = mesh.NormalVectors.DataArray;
-      IwVector3d[] Q = m_res.Normals[0].DataArray;
+      IwVector3d[] Q = m_res.m_Q[0].DataArray;
 
       int numFaces = mesh.NumberOfFaces;
       int processorCount = System.Environment.ProcessorCount;
@@ -781,18 +782,18 @@ namespace Teltazo.SolidsApplications
     public void SolveNormalOrientations(IwTArray<int> vertices, int level,
       OptimizationType compat, RotationType rotate, IwTArray<IwVector3d> new_Q)
     {
-      IwMeshAdjacencyMatrix adj = m_res.AdjacencyMatrices[level];
-      IwMesh mesh = m_res.Meshes[level];
+      IwMeshAdjacencyMatrix adj = m_res.m_adjs[level];
+      IwMesh mesh = m_res.m_meshes[level];
       IwVector3d[] normalVecs = mesh.NormalVectors.DataArray;
-      // Despite its name, vertexPoints holds the orientation field from m_res.Normals, not the
+      // Despite its name, vertexPoints holds the orientation field from m_res.m_Q, not the
       // mesh positions.
-      IwVector3d[] vertexPoints = m_res.Normals[level].DataArray;
-      IwVector3d[] scale = m_res.ConstrainedDirections[level].DataArray;
-      bool hasCrossFields = m_res.ConstraintFlags[level].Size > 0;
+      IwVector3d[] vertexPoints = m_res.m_Q[level].DataArray;
+      IwVector3d[] scale = m_res.m_CQ[level].DataArray;
+      bool hasCrossFields = m_res.m_CQW[level].Size > 0;
       double[] projAmount = null;
       if (hasCrossFields)
       {
-        projAmount = m_res.ConstraintFlags[level].DataArray;
+        projAmount = m_res.m_CQW[level].DataArray;
       }
       int numVertices = vertices.Size;
       int[] verticesData = vertices.DataArray;
@@ -875,10 +876,10 @@ namespace Teltazo.SolidsApplications
     public void SolveFrozenOrientations(IwTArray<int> verts, int level,
       OptimizationType compat, RotationType rotate, IwTArray<IwVector3d> new_Q)
     {
-      IwMeshAdjacencyMatrix adj = m_res.AdjacencyMatrices[level];
-      IwMesh mesh = m_res.Meshes[level];
+      IwMeshAdjacencyMatrix adj = m_res.m_adjs[level];
+      IwMesh mesh = m_res.m_meshes[level];
       IwVector3d[] normalVecs = mesh.NormalVectors.DataArray;
-      IwVector3d[] vertexPoints = m_res.Normals[level].DataArray;
+      IwVector3d[] vertexPoints = m_res.m_Q[level].DataArray;
 
       int numFrozenVertices = verts.Size;
       int[] frozenVertices = verts.DataArray;
@@ -950,24 +951,24 @@ namespace Teltazo.SolidsApplications
     public void SolveNormalPositions(IwTArray<int> vertices, int level,
       OptimizationType compat, RotationType rotate, IwTArray<IwVector3d> new_O)
     {
-      IwMeshAdjacencyMatrix adj = m_res.AdjacencyMatrices[level];
-      IwMesh mesh = m_res.Meshes[level];
+      IwMeshAdjacencyMatrix adj = m_res.m_adjs[level];
+      IwMesh mesh = m_res.m_meshes[level];
       IwVector3d[] normalVecs = mesh.NormalVectors.DataArray;
       IwVector3d[] vertexPoints = mesh.VertexPoints.DataArray;
-      IwVector3d[] Qs = m_res.Normals[level].DataArray;
-      IwVector3d[] Os = m_res.SamplePositions[level].DataArray;
-      IwVector3d[] scale = m_res.ConstrainedDirections[level].DataArray;
-      IwVector3d[] constrainedPoints = m_res.ConstrainedPoints[level].DataArray;
-      double[] areas = m_res.VertexRadii[level].DataArray;
-      bool hasCrossFields = m_res.PointWeights[level].Size > 0;
+      IwVector3d[] Qs = m_res.m_Q[level].DataArray;
+      IwVector3d[] Os = m_res.m_O[level].DataArray;
+      IwVector3d[] scale = m_res.m_CQ[level].DataArray;
+      IwVector3d[] constrainedPoints = m_res.m_CO[level].DataArray;
+      double[] areas = m_res.m_quadSizes[level].DataArray;
+      bool hasCrossFields = m_res.m_COW[level].Size > 0;
       double[] projAmount = null;
 
-      double s = m_res.Tolerance;
+      double s = m_res.m_quadSize;
       double inv_scale = 1.0 / s;
 
       if (hasCrossFields)
       {
-        projAmount = m_res.PointWeights[level].DataArray;
+        projAmount = m_res.m_COW[level].DataArray;
       }
 
       int numVertices = vertices.Size;
@@ -1048,15 +1049,15 @@ namespace Teltazo.SolidsApplications
     public void SolveFrozenPositions(IwTArray<int> vertices, int level,
       OptimizationType compat, RotationType rotate, IwTArray<IwVector3d> new_O)
     {
-      IwMeshAdjacencyMatrix adj = m_res.AdjacencyMatrices[level];
-      IwMesh mesh = m_res.Meshes[level];
+      IwMeshAdjacencyMatrix adj = m_res.m_adjs[level];
+      IwMesh mesh = m_res.m_meshes[level];
       IwVector3d[] normalVecs = mesh.NormalVectors.DataArray;
       IwVector3d[] vertexPoints = mesh.VertexPoints.DataArray;
-      IwVector3d[] Qs = m_res.Normals[level].DataArray;
-      IwVector3d[] Os = m_res.SamplePositions[level].DataArray;
-      double[] istruct = m_res.VertexRadii[level].DataArray;
+      IwVector3d[] Qs = m_res.m_Q[level].DataArray;
+      IwVector3d[] Os = m_res.m_O[level].DataArray;
+      double[] istruct = m_res.m_quadSizes[level].DataArray;
 
-      double s = m_res.Tolerance;
+      double s = m_res.m_quadSize;
 
       int numVertices = vertices.Size;
       int[] verticesData = vertices.DataArray;
@@ -1122,22 +1123,22 @@ namespace Teltazo.SolidsApplications
       RotationType rotate)
     {
       // Solving into a separate array means every vertex in this pass reads the previous pass's
-      // field. Writing straight into Normals would make the results depend on thread order.
+      // field. Writing straight into m_Q would make the results depend on thread order.
       IwTArray<IwVector3d> new_Q = new IwTArray<IwVector3d>();
-      new_Q.SetSize(m_res.Normals[level].Size);
+      new_Q.SetSize(m_res.m_Q[level].Size);
 
       int numVertices;
       IwTArray<int> vertices = new IwTArray<int>();
       {
-        numVertices = m_res.Meshes[level].NumberOfVertices;
+        numVertices = m_res.m_meshes[level].NumberOfVertices;
         for (int i = 0; i < numVertices; ++i)
         {
           vertices.Add(i);
         }
       }
 
-      // When NeedsRebuild is set, the frozen solver is used instead of the normal one.
-      if (m_res.NeedsRebuild)
+      // When m_frozenO is set, the frozen solver is used instead of the normal one.
+      if (m_res.m_frozenO)
       {
         SolveFrozenOrientations(vertices, level, compat, rotate, new_Q);
       }
@@ -1147,8 +1148,8 @@ namespace Teltazo.SolidsApplications
       }
 
       // The level's field is replaced only after the whole parallel solve has finished.
-      m_res.Normals[level].ReSet();
-      int index = m_res.Normals[level].Append(new_Q);
+      m_res.m_Q[level].ReSet();
+      int index = m_res.m_Q[level].Append(new_Q);
     }
 
     public void OptimizeOrientations(int level, bool extrinsic, int rosy)
@@ -1180,7 +1181,7 @@ namespace Teltazo.SolidsApplications
       IwTArray<int> vertices = new IwTArray<int>();
       int numVertices;
       {
-        numVertices = m_res.Meshes[level].NumberOfVertices;
+        numVertices = m_res.m_meshes[level].NumberOfVertices;
         for (int i = 0; i < numVertices; ++i)
         {
           vertices.Add(i);
@@ -1188,10 +1189,10 @@ namespace Teltazo.SolidsApplications
       }
 
       IwTArray<IwVector3d> new_O = new IwTArray<IwVector3d>();
-      new_O.SetSize(m_res.SamplePositions[level].Size);
+      new_O.SetSize(m_res.m_O[level].Size);
 
 
-      if (m_res.NeedsRebuild)
+      if (m_res.m_frozenO)
       {
         SolveFrozenPositions(vertices, level, compat, rotate, new_O);
       }
@@ -1200,8 +1201,8 @@ namespace Teltazo.SolidsApplications
         SolveNormalPositions(vertices, level, compat, rotate, new_O);
       }
 
-      m_res.SamplePositions[level].ReSet();
-      int index = m_res.SamplePositions[level].Append(new_O);
+      m_res.m_O[level].ReSet();
+      int index = m_res.m_O[level].Append(new_O);
     }
 
     public void OptimizePositions(int level, bool extrinsic, int rosy)
@@ -1237,13 +1238,13 @@ namespace Teltazo.SolidsApplications
       }
       else
       {
-        m_level = m_res.Meshes.Size - 1;
+        m_level = m_res.m_meshes.Size - 1;
         m_hierarchial = true;
       }
-      // Level 0 keeps the current NeedsRefresh value; any other level clears it before running.
+      // Level 0 keeps the current m_frozenQ value; any other level clears it before running.
       if (level != 0)
       {
-        m_res.NeedsRefresh = false;
+        m_res.m_frozenQ = false;
       }
 
       m_levelIterations = 0;
@@ -1262,14 +1263,14 @@ namespace Teltazo.SolidsApplications
       }
       else
       {
-        m_level = m_res.Meshes.Size - 1;
+        m_level = m_res.m_meshes.Size - 1;
         m_hierarchial = true;
       }
 
-      // Level 0 keeps the current NeedsRebuild value; any other level clears it before running.
+      // Level 0 keeps the current m_frozenO value; any other level clears it before running.
       if (level != 0)
       {
-        m_res.NeedsRebuild = false;
+        m_res.m_frozenO = false;
       }
 
       m_levelIterations = 0;

@@ -6,7 +6,6 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Surface;
-using Teltazo.SolidsSharp.Misc;
 
 namespace Teltazo.SolidsSharp.BrepOperations.IwQuadMeshTopoCleanup
 {

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Teltazo.SolidsSharp.Applications;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Mesh;
-using Teltazo.SolidsSharp.ModelFile;
 using Teltazo.SolidsSharp.Polygon;
 
 namespace Teltazo.GeometricApplications

@@ -1,8 +1,6 @@
 using Teltazo.SolidsSharp.Applications;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.HManifold;
 using Teltazo.SolidsSharp.Polygon;
-using SkiaSharp;
 
 namespace Teltazo.GeometricApplications
 {

@@ -1,7 +1,6 @@
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SolidsSharp.Sorting;
-using SkiaSharp;
 using System;
 using System.Collections.Generic;
 using System.Linq;

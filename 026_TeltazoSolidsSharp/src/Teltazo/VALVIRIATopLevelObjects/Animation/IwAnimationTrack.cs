@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
-namespace Teltazo.VALVIRIATopLevelObjects.Animation
+namespace Teltazo.VPGATopLevelObjects.Animation
 {
 	[Serializable]
 	[PersistedContract("psiw.animation-track", 1)]

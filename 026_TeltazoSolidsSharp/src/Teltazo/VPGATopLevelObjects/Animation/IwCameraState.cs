@@ -1,6 +1,7 @@
 namespace Teltazo.VPGATopLevelObjects.Animation;
 
 using System.Text.Json.Serialization;
+using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 
