@@ -14,14 +14,10 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using General;
-using Teltazo.Ancilary.App;
 using Teltazo.CommandModes;
-using Teltazo.CommandModes.CommandWindowDefinitions;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.VPGATopLevelObjects;
 using SolidWorks.Interop.swconst;
-using SolidWorksTools.Services;
 
 namespace Teltazo.AvaloniaUI;
 

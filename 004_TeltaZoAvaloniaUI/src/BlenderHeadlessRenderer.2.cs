@@ -19,7 +19,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.ImagingUI;
 
 namespace Teltazo.AvaloniaUI;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CommandModes;
 using ActiproSoftware.UI.Avalonia.Controls.Bars;
 using PowerSurfacing.Automation;
 

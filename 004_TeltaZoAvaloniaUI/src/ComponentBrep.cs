@@ -1,6 +1,5 @@
 using Teltazo.CommandModes;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.UI;
 
 namespace Teltazo.AvaloniaUI
 {

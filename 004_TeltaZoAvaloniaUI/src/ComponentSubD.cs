@@ -1,10 +1,8 @@
-using AIBridge;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.CommandModes.SubDCommandModes;
+using static Teltazo.CommandModes.SubDCommandModes;
 using Teltazo.CommandModes;
 using Teltazo.VPGATopLevelObjects;
-using SolidsSharp;
 
 namespace Teltazo.AvaloniaUI
 {

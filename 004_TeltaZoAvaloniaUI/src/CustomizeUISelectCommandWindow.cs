@@ -5,7 +5,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using PowerSurfacing.Automation;
-using PowerSurfacing.Core;
 
 using Teltazo.SolidsSharp.Core;
 

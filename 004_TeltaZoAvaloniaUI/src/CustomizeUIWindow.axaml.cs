@@ -8,7 +8,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
-using LicenseInterfaceCryptolens.Avalonia;
 using System;
 using System.Collections.Generic;
 using System.Linq;

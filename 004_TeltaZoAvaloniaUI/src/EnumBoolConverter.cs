@@ -2,7 +2,6 @@ using System;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using System.Globalization;
-using Teltazo.XAMLCommon.Elements;
 
 namespace Teltazo.AvaloniaUI
 {

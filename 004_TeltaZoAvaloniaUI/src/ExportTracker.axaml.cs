@@ -8,7 +8,6 @@ using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Surface;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.UILibrary;
 using Teltazo.AvaloniaUI;
 using System.ComponentModel;
 using System.Threading;

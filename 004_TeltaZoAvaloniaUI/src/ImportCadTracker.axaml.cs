@@ -12,16 +12,12 @@ using Teltazo.SolidsSharp.StepFileReader;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Diagnostics;
-using Teltazo.VPGATopLevelObjects.Events;
-using Teltazo.VPGATopLevelObjects.Rendering;
 using System.Globalization;
 using System.Threading;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Interfaces;
-using Teltazo.SolidsSharp.FileIo;
 using System.Collections.Concurrent;
 
 

@@ -2,12 +2,10 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using Teltazo.SubCommands;
-using Teltazo.Imaging.Runtime;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.CommandModes;
-using Teltazo.AvaloniaUI.AvaloniaUI.Controls;
 using Teltazo.VPGATopLevelObjects.Diagnostics;
 
 namespace Teltazo.AvaloniaUI

@@ -3,16 +3,13 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using Teltazo.SubCommands;
-using Teltazo.Imaging.Runtime;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SolidsSharp.Surface;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Topology;
 using Teltazo.CommandModes;
-using Teltazo.AvaloniaUI.AvaloniaUI.Controls;
 using Teltazo.VPGATopLevelObjects.Diagnostics;
 
 namespace Teltazo.AvaloniaUI

@@ -4,7 +4,6 @@ namespace Teltazo.AvaloniaUI
     using Teltazo.CommandModes;
     using Teltazo.SolidsSharp.Core;
     using Teltazo.SolidsSharp.Mesh;
-    using Teltazo.Rendering;
     using System;
     using System.Drawing;
     using static Teltazo.VPGATopLevelObjects.VPGASketchObject;

@@ -19,9 +19,6 @@ using Avalonia.Threading;
 using System.Diagnostics;
 using System.Threading;
 using System.ComponentModel;
-using PowerSurfacing.UI;
-using PowerSurfacing.Commands.Window;
-using PowerSurfacing.Common.Utilities;
 
 namespace Teltazo.AvaloniaUI
 {

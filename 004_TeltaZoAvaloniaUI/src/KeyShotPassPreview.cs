@@ -1,4 +1,3 @@
-using Teltazo.Rendering;
 using TinyEXR;
 
 namespace Teltazo.AvaloniaUI;

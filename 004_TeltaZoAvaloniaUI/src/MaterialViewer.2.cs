@@ -1,12 +1,9 @@
 using ActiproSoftware.UI.Avalonia.Controls.Docking;
-using CommandModes;
 using Teltazo.SolidsSharp.Core;
 using Avalonia.Controls;
 using Avalonia.Controls.DataGrid;
-using Avalonia.Controls.DataGrid.Selection;
 using Avalonia.Data;
 using Avalonia.Interactivity;
-using Teltazo.SolidsSharp.SWIO;
 using SolidWorks.Interop.sldworks;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -21,10 +18,6 @@ using PowerSurfacing.Automation;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using static PowerSurfacing.Graphics.Graphics;
-using static PowerSurfacing.Graphics.Utilities;
-using static PowerSurfacing.Modules.Module1;
-using static PowerSurfacing.Modules.ModuleNurbsGaugeCurve;
 
 namespace Teltazo.AvaloniaUI;
 

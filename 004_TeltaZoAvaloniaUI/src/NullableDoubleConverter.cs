@@ -2,8 +2,6 @@ using System;
 
 using System.Globalization;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.XAMLCommon.Elements;
-using Teltazo.XAMLCommon.Utilities;
 using Teltazo.SolidsSharp.Core;
 
 namespace Teltazo.AvaloniaUI

@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using Teltazo.VPGATopLevelObjects;
 using System.Globalization;
-using Teltazo.XAMLCommon.Elements;
 using Teltazo.SolidsSharp.Core;
 
 namespace Teltazo.AvaloniaUI

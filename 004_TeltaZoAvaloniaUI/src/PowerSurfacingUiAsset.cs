@@ -12,7 +12,6 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
 using PowerSurfacing.Automation;
-using VpBridge;
 
 namespace Teltazo.AvaloniaUI;
 

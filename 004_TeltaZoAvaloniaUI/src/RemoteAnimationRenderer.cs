@@ -3,7 +3,6 @@ namespace Teltazo.AvaloniaUI;
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Teltazo.Rendering;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
 

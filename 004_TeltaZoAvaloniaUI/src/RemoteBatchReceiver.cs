@@ -6,7 +6,6 @@ using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using Teltazo.Rendering;
 
 namespace Teltazo.AvaloniaUI;
 

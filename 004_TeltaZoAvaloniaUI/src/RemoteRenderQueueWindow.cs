@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
-using Teltazo.Rendering;
 using Teltazo.SolidsSharp.Core;
 namespace Teltazo.AvaloniaUI;
 sealed internal class RemoteRenderQueueWindow : ApplicationWindow

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.Rendering;
 
 namespace Teltazo.AvaloniaUI;
 internal sealed partial class RemoteTurntableRenderer

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics; using System.IO; using System.Text.Json; using System.Threading; using System.Threading.Tasks;
-using Teltazo.Rendering;
 using Teltazo.VPGATopLevelObjects;
 namespace Teltazo.AvaloniaUI;
 /// <summary>

@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using Teltazo.Rendering;
 using System.Collections.Generic;
 using System.Linq;
 

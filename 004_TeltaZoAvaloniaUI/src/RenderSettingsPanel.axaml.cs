@@ -6,9 +6,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.VisualTree;
 using System.Threading.Channels;
 using System.Text.Json;
-using Teltazo.App;
 using Teltazo.Imaging;
-using Teltazo.Rendering;
 using Microsoft.Win32;
 
 namespace Teltazo.AvaloniaUI;

@@ -1,5 +1,5 @@
 using Teltazo.CommandModes;
-using Teltazo.CommandModes.SubDCommandModes;
+using static Teltazo.CommandModes.SubDCommandModes;
 using Teltazo.VPGATopLevelObjects;
 using System;
 

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Runtime.InteropServices;
-using Teltazo.Rendering;
 using SkiaSharp;
 
 namespace Teltazo.AvaloniaUI;

@@ -16,11 +16,6 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Threading;
 using Teltazo.Imaging;
-using Teltazo.Rendering;
-using Teltazo.UI.Forms;
-using CommandModes.BlenderBridgeMode;
-using CommandModes.VectorBackgrounds;
-using PowerSurfacing.Common.Models;
 
 namespace Teltazo.AvaloniaUI
 {

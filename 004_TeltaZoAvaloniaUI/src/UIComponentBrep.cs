@@ -1,7 +1,6 @@
 using ActiproSoftware.UI.Avalonia.Controls.Bars;
 using Teltazo.CommandModes;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.UI;
 
 namespace Teltazo.AvaloniaUI
 {

@@ -1,6 +1,5 @@
 using Teltazo.CommandModes;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.VPGATopLevelObjects.CommandModes;
 using ActiproSoftware.UI.Avalonia.Controls.Bars;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;

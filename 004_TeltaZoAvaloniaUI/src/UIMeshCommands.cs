@@ -12,7 +12,6 @@ namespace Teltazo.AvaloniaUI
 	using SubCommands;
 	using SolidsSharp;
 	using SolidsSharp.Core;
-	using SolidsSharp.Spline;
 	using SolidsSharp.Mesh;
 	using SolidsSharp.Polygon;
 	

@@ -5,7 +5,6 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;
-using PowerSurfacingStudio.Commands;
 using Avalonia.Media;
 
 namespace Teltazo.AvaloniaUI;

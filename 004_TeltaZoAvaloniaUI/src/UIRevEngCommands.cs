@@ -10,15 +10,13 @@ using ActiproSoftware.UI.Avalonia.Controls.Bars;
 using Teltazo.AvaloniaUI;
 
 using Teltazo.AIBridge;
-using Teltazo.CommandModes.SubDCommandModes;
+using static Teltazo.CommandModes.SubDCommandModes;
 using Teltazo.CommandModes;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Brep;
-using Teltazo.PowerSurfacing.Automation;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.CommandModes.EdgeManagementModes;
 using Teltazo.Imaging;
 
 namespace Teltazo.AvaloniaUI {

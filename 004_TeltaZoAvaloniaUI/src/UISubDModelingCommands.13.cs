@@ -27,7 +27,7 @@ public partial class UISubDModelingCommands
         }
     }
 
-    public static void SubDAddSurfaceAsReference(object sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDAddSurfaceAsReference(object sender, ExecutedRoutedEventArgs e)
     {
         // Every handler returns at once when no editable model is current, so none of them needs a
         // model further down.
@@ -61,7 +61,7 @@ public partial class UISubDModelingCommands
         }
     }
 
-    public static void SubDImportReference(object sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDImportReference(object sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {
@@ -90,7 +90,7 @@ public partial class UISubDModelingCommands
         }
     }
 
-    public static void SubDAddPlaneAsConstraint(object sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDAddPlaneAsConstraint(object sender, ExecutedRoutedEventArgs e)
     {
     }
 
@@ -111,7 +111,7 @@ public partial class UISubDModelingCommands
         }
     }
 
-    public static void SubDAddCurveAsConstraint(object sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDAddCurveAsConstraint(object sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {
@@ -153,7 +153,7 @@ public partial class UISubDModelingCommands
         }
     }
 
-    public static void SubDUpdateSurfaceConstraint(object sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDUpdateSurfaceConstraint(object sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {
@@ -188,7 +188,7 @@ public partial class UISubDModelingCommands
         }
     }
 
-    public static void SubDCreateConstraintGeometryFromSketch(object sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDCreateConstraintGeometryFromSketch(object sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {
@@ -226,7 +226,7 @@ public partial class UISubDModelingCommands
         }
     }
 
-    public static void SubDSnapGeometryToPlane(object? sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDSnapGeometryToPlane(object? sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {
@@ -276,7 +276,7 @@ public partial class UISubDModelingCommands
         }
     }
 
-    public static void SubDMakePlanar(object sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDMakePlanar(object sender, ExecutedRoutedEventArgs e)
     {
         // Without a current model, nothing is sent, invalidated or repainted.
         if (SubdObject == null)
@@ -328,7 +328,7 @@ public partial class UISubDModelingCommands
         }
     }
 
-    public static void RemoveSymmetry(object? sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void RemoveSymmetry(object? sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {
@@ -347,7 +347,7 @@ public partial class UISubDModelingCommands
         Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
     }
 
-    public static void UnifySymmetry(object? sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void UnifySymmetry(object? sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {
@@ -369,7 +369,7 @@ public partial class UISubDModelingCommands
         Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
     }
 
-    public static void ToggleSymmetryDisplay(object? sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void ToggleSymmetryDisplay(object? sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {
@@ -386,7 +386,7 @@ public partial class UISubDModelingCommands
         Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
     }
 
-    public static void SubDCreateSymmetry(object sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDCreateSymmetry(object sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {
@@ -397,7 +397,7 @@ public partial class UISubDModelingCommands
         SubdObject.CommandModeManager.PushCommandMode<Teltazo.CommandModes.VPGASymmetryCmdMode>();
     }
 
-    public static void SubDCreateRotationalSymmetry(object sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDCreateRotationalSymmetry(object sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {
@@ -408,7 +408,7 @@ public partial class UISubDModelingCommands
         SubdObject.CommandModeManager.PushCommandMode<Teltazo.CommandModes.VPGARotationalSymmetryCmdMode>();
     }
 
-    public static void SubDEditSymmetryPlane(object sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDEditSymmetryPlane(object sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {
@@ -418,7 +418,7 @@ public partial class UISubDModelingCommands
         SubdObject.CommandModeManager.PushCommandMode<Teltazo.CommandModes.VPGAEditSymmetryPlaneCmdMode>();
     }
 
-    public static void SubDOnToSymmetryPlane(object sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDOnToSymmetryPlane(object sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {
@@ -435,7 +435,7 @@ public partial class UISubDModelingCommands
         Teltazo.SolidsSharp.Core.GlobalCore.UICallback.RepaintMainWindow();
     }
 
-    public static void SubDOffSymmetryPlane(object sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDOffSymmetryPlane(object sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {
@@ -451,7 +451,7 @@ public partial class UISubDModelingCommands
     }
 
 
-    public static void SubDSetProperties(object sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDSetProperties(object sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {
@@ -480,7 +480,7 @@ public partial class UISubDModelingCommands
         }
     }
 
-    public static void SubDMakeXPlanar(object sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDMakeXPlanar(object sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {
@@ -515,7 +515,7 @@ public partial class UISubDModelingCommands
         }
     }
 
-    public static void SubDMakeYPlanar(object sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDMakeYPlanar(object sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {
@@ -548,7 +548,7 @@ public partial class UISubDModelingCommands
         }
     }
 
-    public static void SubDMakeZPlanar(object sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDMakeZPlanar(object sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {
@@ -581,7 +581,7 @@ public partial class UISubDModelingCommands
         }
     }
 
-    public static void SubDMakeLinearAlign(object sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDMakeLinearAlign(object sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {
@@ -618,7 +618,7 @@ public partial class UISubDModelingCommands
         }
     }
 
-    public static void SubDMakeParallelAlign(object sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDMakeParallelAlign(object sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {
@@ -653,7 +653,7 @@ public partial class UISubDModelingCommands
         }
     }
 
-    public static void SubDMakePerpendicularAlign(object sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDMakePerpendicularAlign(object sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {
@@ -685,7 +685,7 @@ public partial class UISubDModelingCommands
         }
     }
 
-    public static void SubDMakeEqualLengthAlign(object sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDMakeEqualLengthAlign(object sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {
@@ -699,7 +699,7 @@ public partial class UISubDModelingCommands
         Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
     }
 
-    public static void SubDSetAngleAlign(object sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDSetAngleAlign(object sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {
@@ -752,7 +752,7 @@ public partial class UISubDModelingCommands
         }
     }
 
-    public static void SubDSetLengthDist(object sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDSetLengthDist(object sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {
@@ -780,7 +780,7 @@ public partial class UISubDModelingCommands
         }
     }
 
-    public static void SubDMakeCoplanarAlign(object sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDMakeCoplanarAlign(object sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {
@@ -794,7 +794,7 @@ public partial class UISubDModelingCommands
         Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
     }
 
-    public static void SubDMakeXAxisAlign(object sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDMakeXAxisAlign(object sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {
@@ -825,7 +825,7 @@ public partial class UISubDModelingCommands
         }
     }
 
-    public static void SubDMakeYAxisAlign(object sender, Avalonia.Input.ExecutedRoutedEventArgs e)
+    public static void SubDMakeYAxisAlign(object sender, ExecutedRoutedEventArgs e)
     {
         if (SubdObject == null)
         {

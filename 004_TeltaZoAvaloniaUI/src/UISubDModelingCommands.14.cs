@@ -1,18 +1,10 @@
 using ActiproSoftware.UI.Avalonia.Controls;
 using ActiproSoftware.UI.Avalonia.Controls.Bars;
-using Teltazo.UI.Parser.Parsers;
 using Teltazo;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.VPGAGraphics_OpenGL;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Display.Unparented;
 using static Teltazo.SolidsSharp.Core.GCTokens;
-using Teltazo.SolidsSharp.Display.None;
-using Teltazo.SolidsSharp.Extract;
-using Teltazo.SolidsSharp.Geometry;
-using Teltazo.SolidsSharp.Xml;
 using Teltazo.Imaging;
-using Teltazo.Rendering;
 using System.Windows.Input;
 using Teltazo.SubCommands;
 using Teltazo.SolidsSharp.Polygon;

@@ -4,8 +4,6 @@ using ActiproSoftware.UI.Avalonia.Controls.Bars;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.SolidsSharp.Core;
 using Global = Teltazo.VPGATopLevelObjects.Global;
-using avalonia_bars_sample;
-using avalonia_bars_sample.Renderers;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;

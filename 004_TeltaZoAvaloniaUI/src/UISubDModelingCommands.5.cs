@@ -1,7 +1,7 @@
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Teltazo.CommandModes;
-using Teltazo.CommandModes.SubDCommandModes;
+using static Teltazo.CommandModes.SubDCommandModes;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;

@@ -1,15 +1,13 @@
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Geometry;
 using Teltazo.SolidsSharp.Surface;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.VPGAGraphics_SilkNet;
 using Teltazo.AvaloniaUI;
 
 using Teltazo.SubCommands;
-using Teltazo.CommandModes.SubDCommandModes;
+using static Teltazo.CommandModes.SubDCommandModes;
 using Teltazo.CommandModes;
 using ActiproSoftware.UI.Avalonia.Controls.Bars;
 

@@ -1,9 +1,8 @@
 using ActiproSoftware.UI.Avalonia.Controls.Bars;
 using Avalonia.Input;
 using Teltazo.CommandModes;
-using Teltazo.CommandModes.SubDCommandModes;
+using static Teltazo.CommandModes.SubDCommandModes;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Math;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;

@@ -1,6 +1,5 @@
 using ActiproSoftware.UI.Avalonia.Controls.Bars;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.CyGraph;
 using Teltazo.VPGATopLevelObjects;
 using System;
 using System.Linq;

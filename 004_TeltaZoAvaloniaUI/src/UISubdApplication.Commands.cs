@@ -13,12 +13,9 @@ using ActiproSoftware.UI.Avalonia.Controls.Input;
 using Avalonia.Threading;
 using ActiproSoftware.UI.Avalonia;
 using ActiproSoftware.UI.Avalonia.Docking;
-using Teltazo.SolidsSharp.Core.GlobalCore;
+using static Teltazo.SolidsSharp.Core.GlobalCore;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.VPGAGraphics_SilkNet;
 using TinyEXR;
-using Teltazo.VPGAGraphics_SilkNet.AI;
-using static Teltazo.SolidsSharp.Core.DebugLib;
 
 #pragma warning disable AVP1200
 

@@ -1,5 +1,4 @@
 using ActiproSoftware.UI.Avalonia.Controls.Docking;
-using Teltazo.AvaloniaUI.RenderControl;
 using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.BrepOperations;

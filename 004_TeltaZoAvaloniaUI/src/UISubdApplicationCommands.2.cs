@@ -1,6 +1,5 @@
 using Avalonia.Input;
 using Avalonia.Media;
-using Teltazo.Rendering;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;

@@ -14,7 +14,6 @@ using SW = SolidWorks.Interop.sldworks;
 using SWCONST = SolidWorks.Interop.swconst;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.SolidsSharp.Core;
-using SubCommands;
 
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -23,7 +22,6 @@ using Avalonia.Data.Converters;
 using Avalonia.Media;
 
 using ActiproSoftware.UI.Avalonia.Controls.Docking;
-using Teltazo.VPGATopLevelObjects.PropertyEditor;
 
 #if USE_NATIVE_GEOMETRY
 using Teltazo.Exchange.Internal;

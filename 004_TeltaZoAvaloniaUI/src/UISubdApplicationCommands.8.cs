@@ -12,7 +12,7 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Surface;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.VPGATopLevelObjects.Global;
+using static Teltazo.VPGATopLevelObjects.Global;
 using Teltazo.AvaloniaUI;
 
 namespace Teltazo.AvaloniaUI
@@ -58,10 +58,10 @@ namespace Teltazo.AvaloniaUI
             {
                 GlobalCore.UICallback.SetBusyCursor();
 
-                bool tempUIActionsTurnedOff = CommandModeController.UIActionsTurnedOff;
+                bool tempUIActionsTurnedOff = Global.CommandModeController.UIActionsTurnedOff;
                 // UI actions are disabled during the import; the previous value is restored in the
                 // finally block below.
-                CommandModeController.UIActionsTurnedOff = true;
+                Global.CommandModeController.UIActionsTurnedOff = true;
                 try
                 {
                     IwUnits unit = default;
@@ -493,7 +493,7 @@ namespace Teltazo.AvaloniaUI
                 finally
                 {
                     GlobalCore.UICallback.SetDefaultCursor();
-                    CommandModeController.UIActionsTurnedOff = tempUIActionsTurnedOff;
+                    Global.CommandModeController.UIActionsTurnedOff = tempUIActionsTurnedOff;
                 }
 
             }

@@ -13,11 +13,7 @@ using ActiproSoftware.UI.Avalonia.Controls.Bars;
 using Teltazo.VPGATopLevelObjects;
 
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Geometry;
-using Teltazo.SolidsSharp.StandardObjects;
 using Teltazo.SubCommands;
-using Teltazo.UILayout;
-using Teltazo.VPGAGraphics;
 using LDT = Teltazo.VPGATopLevelObjects.Global;
 using SD = Teltazo.SolidsSharp.Defaults;
 using UIGC = Teltazo.SolidsSharp.Core.GlobalCore;

@@ -2,8 +2,6 @@ using System;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SubCommands;
-using Teltazo.AutomationMethodAttributes;
-using Teltazo.AutomationPropertyAttributes;
 using Teltazo.SolidsSharp.Sketch;
 
 namespace Teltazo.AvaloniaUI

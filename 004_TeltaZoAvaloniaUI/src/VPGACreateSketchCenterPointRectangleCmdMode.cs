@@ -220,7 +220,7 @@ namespace Teltazo.AvaloniaUI
 
               
                 // Holding Shift while committing creates the rectangle without constraints.
-                if (NativeMethods.IsKeyDown(WindowsKey.Shift))
+                if (NativeMethods.IsKeyDown(WindowsKey.ShiftKey))
                     cmd.RemoveConstraints = true;
                 cmd.Send();
                 ((GraphNode)SketchExec).Invalidate(ValidationTypes.RequireAll);

@@ -5,7 +5,6 @@ using Teltazo.VPGATopLevelObjects;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Sketch;
 using Teltazo.SubCommands;
-using Teltazo.SpecialFormat;
 
 namespace Teltazo.AvaloniaUI
 {

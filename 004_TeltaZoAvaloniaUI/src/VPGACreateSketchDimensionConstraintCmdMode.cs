@@ -6,7 +6,6 @@ using Teltazo.SolidsSharp.Sketch;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;
 
-using PowerSurfacing.Automation.Command;
 
 namespace Teltazo.AvaloniaUI;
 

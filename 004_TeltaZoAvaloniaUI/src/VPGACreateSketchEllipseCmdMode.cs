@@ -1,8 +1,6 @@
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SubCommands;
-using Teltazo.AutomationMethodAttributes;
-using Teltazo.AutomationPropertyAttributes;
 using Teltazo.SolidsSharp.Sketch;
 
 namespace Teltazo.AvaloniaUI

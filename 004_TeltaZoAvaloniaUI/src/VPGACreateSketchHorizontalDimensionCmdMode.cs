@@ -4,10 +4,7 @@ using System.ComponentModel;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Kernel.Parse;
-using Teltazo.SolidsSharp.Graphs;
 using Teltazo.SolidsSharp.Sketch;
-using Teltazo.SolidsSharp.BooleanOps;
 using System;
 
 namespace Teltazo.AvaloniaUI

@@ -1,14 +1,12 @@
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Sketch;
 using Teltazo.SubCommands;
-using Teltazo.VPGAGraphics_SilkNet.Rendering;
 using Teltazo.VPGATopLevelObjects;
 using System;
 
 using SolidsSharpVector3f = Teltazo.SolidsSharp.Core.IwVector3f;
 using SolidsSharpVector3d = Teltazo.SolidsSharp.Core.IwVector3d;
 using System.ComponentModel;
-using Teltazo.VPGAGraphics_SilkNet.Sketch;
 
 namespace Teltazo.AvaloniaUI
 {

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Sketch;
-using Teltazo.SpecialFormat;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;
 

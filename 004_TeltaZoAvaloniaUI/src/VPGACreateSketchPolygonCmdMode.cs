@@ -143,7 +143,7 @@ namespace Teltazo.AvaloniaUI
                 // The permanent polygon uses the side count shown on the sidebar, together with
                 // the untransformed selected points.
                 CreateSketchPolygonCmd cmd = new CreateSketchPolygonCmd(this.SketchExec, NumberOfSides, CreateInfoPointsFromSelectedPoints(false));
-                if (NativeMethods.IsKeyDown(WindowsKey.SHIFT)) cmd.RemoveConstraints = true;
+                if (NativeMethods.IsKeyDown(WindowsKey.ShiftKey)) cmd.RemoveConstraints = true;
                 cmd.Send();
                 this.SketchExec.Invalidate(ValidationTypes.Curves);
                 this.SketchObject.Invalidate(ValidationTypes.Curves);

@@ -245,7 +245,7 @@ namespace Teltazo.AvaloniaUI
             if (m_selectedPoints.Size == 3)
             {
                 var cmd = new CreateSketchStraightSlotCmd(this.SketchExec, createSketchStraightSlotCmd.Height, CreateInfoPointsFromSelectedPoints(false));
-                if (NativeMethods.IsKeyDown(WindowsKey.SHIFT)) cmd.RemoveConstraints = true;
+                if (NativeMethods.IsKeyDown(WindowsKey.ShiftKey)) cmd.RemoveConstraints = true;
                 cmd.Send();
                 this.SketchExec.Invalidate(ValidationTypes.Curves);
                 this.SketchObject.Invalidate(ValidationTypes.Curves);

@@ -3,14 +3,11 @@ using Teltazo;
 using Teltazo.SubCommands;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.units;
 using Teltazo.SolidsSharp.Sketch;
-using Teltazo.VPGATopLevelObjects.UI;
 using Teltazo.VPGATopLevelObjects;
 using Global = Teltazo.VPGATopLevelObjects.Global; //enables easier use of classname for its static functions.
 using System.ComponentModel;
 using System.Drawing;
-using Teltazo.Rendering;
 
 namespace Teltazo.AvaloniaUI
 {

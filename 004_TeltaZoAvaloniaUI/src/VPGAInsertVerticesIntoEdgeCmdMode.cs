@@ -1,8 +1,6 @@
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Sketch;
 using Teltazo.SubCommands;
-using Teltazo.VPGAGraphics_SilkNet.Rendering;
-using Teltazo.VPGAGraphics_SilkNet.Sketch;
 using Teltazo.VPGATopLevelObjects;
 using System;
 using System.Drawing;

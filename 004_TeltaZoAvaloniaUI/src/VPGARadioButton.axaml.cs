@@ -4,7 +4,6 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Interactivity;
-using Teltazo.XAMLCommon.Elements;
 
 namespace Teltazo.AvaloniaUI
 {

@@ -5,19 +5,10 @@ using System.Drawing;
 using Teltazo;
 using Teltazo.SubCommands;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.Rendering;
-using Teltazo.SolidsSharp.units;
 using Teltazo.SolidsSharp.Sketch;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Surface;
-using Teltazo.SolidsSharp.units.unit;
-using Teltazo.VPGATopLevelObjects.Observers;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.VPGATopLevelObjects.Measure;
-using Teltazo.VPGATopLevelObjects.UI;
-using Teltazo.VPGATopLevelObjects.Trees;
-using Teltazo.VPGATopLevelObjects.Trees.Dependency;
-using Teltazo.VPGATopLevelObjects.Database;
 using Global = Teltazo.VPGATopLevelObjects.Global; //enables easier use of classname for its static functions.
 
 using PackedChars = System.Collections.Generic.List<Teltazo.VPGATopLevelObjects.VPGAPackedLetterCharacter>;
@@ -247,7 +238,7 @@ namespace Teltazo.AvaloniaUI
 
                 // Holding Shift at commit time drops the dependent constraints, as the ToString
                 // help text describes.
-                if (NativeMethods.IsKeyDown(WindowsKey.WK_Shift))
+                if (NativeMethods.IsKeyDown(WindowsKey.ShiftKey))
                     cmd.RemoveConstraints = true;
 
                 cmd.Send();

@@ -6,7 +6,6 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.XAMLCommon.Elements;
 
 namespace Teltazo.AvaloniaUI
 {

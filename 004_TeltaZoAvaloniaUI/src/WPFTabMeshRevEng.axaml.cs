@@ -5,7 +5,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using System;
 using System.Runtime;
-using VPGATopLevelObjects;
 
 namespace Teltazo.AvaloniaUI
 {

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using CommandModes.Extensions;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
 

@@ -11,7 +11,6 @@ using Avalonia.Threading;
 
 using Teltazo.ExpressionParser;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Core.Documents;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.VPGATopLevelObjects;
 

@@ -9,8 +9,6 @@ using ActiproSoftware.Windows.Themes;
 using Microsoft.Win32;
 using Teltazo.OpenGL;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.OpenGL.Drawing;
-using Teltazo.OpenGL.Global;
 
 namespace Teltazo.AvaloniaUI;
 

@@ -1,4 +1,3 @@
-using Teltazo.Rendering;
 
 using System;
 using System.IO;
@@ -11,7 +10,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Teltazo.AvaloniaUI;
-using Teltazo.Rendering;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
 

@@ -1,6 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Teltazo.SolidsSharp.Core.GlobalCore;
+using static Teltazo.SolidsSharp.Core.GlobalCore;
 
 namespace Teltazo.AvaloniaUI;
 

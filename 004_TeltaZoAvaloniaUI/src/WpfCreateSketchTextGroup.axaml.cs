@@ -4,14 +4,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.VisualTree;
-using ModelKernel.Command;
-using ModelKernel.Command.Feature;
-using ModelKernel.Function.Sketch.Creation;
-using ModelKernel.Interface.GraphicsWindow;
-using PowerSurfacing.UI.Avalonia;
 using SkiaSharp;
-using ModelKernel.Interface.Unit;
-using ModelKernel.Helper;
 
 using Avalonia.Media;
 

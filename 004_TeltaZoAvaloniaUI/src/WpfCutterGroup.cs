@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using PowerSurfacing.Brep;
 
 
 namespace Teltazo.AvaloniaUI

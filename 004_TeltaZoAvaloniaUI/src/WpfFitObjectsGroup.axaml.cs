@@ -2,9 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using PowerSurfacingStudio.Automation;
-using SolidsSharp;
-using static CustomMessageBoxes.WpfMessageBoxEx;
 
 namespace Teltazo.AvaloniaUI
 {

@@ -9,7 +9,6 @@ using Avalonia.Media;
 using Avalonia.Controls.Converters;
 using Avalonia.Data;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.VPGAGraphics;
 
 
 namespace Teltazo.AvaloniaUI

@@ -1,18 +1,8 @@
 using System.Windows.Input;
 using Avalonia;
 using Avalonia.Controls;
-using Teltazo.PowerSurfacing.SurfaceAdjustments.Design.Generation;
-using Teltazo.AvaloniaUI.UI.SubD.Modeling;
-using Teltazo.AvaloniaUI.PropertyPages;
-using SolidsSharp.Automation.API;
-using SolidsSharp.Services.API;
-using VPGATopLevelObjects;
-using VPGATopLevelObjects.SolidWorksAPIWrapper;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
-using CommandModes;
-using SketchingKernel;
-using SubCommands;
 using VPGAButton = Avalonia.Controls.Button;
 using Keys = Avalonia.Input.Key;
 

@@ -8,10 +8,8 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using System;
 using Teltazo.ExpressionParser;
-using Teltazo.SolidsSharp.ExtensionMethods;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Models;
 
 namespace Teltazo.AvaloniaUI;
 

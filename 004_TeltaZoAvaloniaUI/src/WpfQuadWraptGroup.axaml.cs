@@ -1,7 +1,4 @@
 using Avalonia.Controls;
-using CommandManager;
-using Teltazo.WpfHelpers;
-using PowerSurfacing.Common;
 
 namespace Teltazo.AvaloniaUI
 {

@@ -3,10 +3,8 @@ using Avalonia.Data;
 using Avalonia.Interactivity;
 using Teltazo.SolidsSharp.Applications;
 using Teltazo.SolidsSharp.BrepOperations;
-using Teltazo.SolidsSharp.Core.UICallbackClass;
+using static Teltazo.SolidsSharp.Core.UICallbackClass;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.VPGATopLevelObjects.Global;
-using SolidsSharp.UI.Base.AvaloniaUI;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -14,6 +12,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Threading;
+using static Teltazo.VPGATopLevelObjects.Global;
 
 namespace Teltazo.AvaloniaUI;
 

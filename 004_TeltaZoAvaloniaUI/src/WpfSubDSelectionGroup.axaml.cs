@@ -1,10 +1,8 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using PowerSurfacing.UI.WPFSubD;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.SubCommands;
-using Teltazo.VPGAGraphics_SilkNet;
 
 namespace Teltazo.AvaloniaUI
 {

@@ -7,8 +7,6 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Teltazo.SolidsSharp.Core;
-using Macro;
-using SolidWorksInterfacesAutomation;
 
 namespace Teltazo.AvaloniaUI;
 

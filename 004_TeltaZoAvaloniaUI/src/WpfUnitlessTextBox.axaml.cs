@@ -1,14 +1,9 @@
 using System;
 using System.Security.Principal;
 using Teltazo.ExpressionParser;
-using TeltazoUIAutomation;
-using Teltazo.Helpers;
-using Teltazo.Imaging.VPGAModels;
-using Teltazo.Rendering.PointCloudRendering;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp;
 using Teltazo.VPGATopLevelObjects;
-using VPGAGraphics.WpfClasses;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Threading;

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Silk.NET.Vulkan;
-using static Graphics.Vulkan;
 using static Teltazo.SolidsSharp.Core.IwAssert;
 
 namespace Teltazo.OpenGL;

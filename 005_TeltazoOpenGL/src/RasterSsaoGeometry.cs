@@ -11,11 +11,8 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.Intrinsics;
 using System.Windows;
-using System.Windows.Media.Media3D;
 using static System.Collections.Specialized.BitVector32;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Database;
-using Teltazo.Mathematics;
 using System.Runtime.Intrinsics.Arm;
 
 namespace Teltazo.OpenGL

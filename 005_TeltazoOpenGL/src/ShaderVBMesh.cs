@@ -4,9 +4,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.Intrinsics;
 using Teltazo;
-using Teltazo.SolidsSharp.Callbacks;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Drawing;
 using Silk.NET.Vulkan;
 
 namespace Teltazo.OpenGL{

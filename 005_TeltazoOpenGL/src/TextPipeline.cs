@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Silk.NET.Vulkan;
 using Teltazo.SolidsSharp.Core;
-using static Graphics.Vulkan;
 using static Teltazo.SolidsSharp.Core.IwAssert;
 
 namespace Teltazo.OpenGL;

@@ -11,7 +11,6 @@ using System.Threading;
 using Vk = Silk.NET.Vulkan.Vk;
 using VulkanBuffer = Silk.NET.Vulkan.Buffer;
 using SkiaSharp;
-using Teltazo.OpenGL.Viewport;
 
 
 

@@ -6,7 +6,6 @@ using Silk.NET.Vulkan;
 using Silk.NET.Core.Native;
 using Silk.NET.Vulkan.Extensions.EXT;
 using Silk.NET.Vulkan.Extensions.KHR;
-using Teltazo.Solids;
 using System.Diagnostics;
 using System.Buffers;
 using System.Numerics;

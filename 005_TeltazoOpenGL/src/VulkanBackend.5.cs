@@ -9,7 +9,6 @@ using Silk.NET.Core;
 using Silk.NET.Vulkan;
 using Silk.NET.Vulkan.Extensions.KHR;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Graphics.Text;
 
 namespace Teltazo.OpenGL
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using Silk.NET.Vulkan;
-using SolidsSharp.Export.Rendering;
 using Silk.NET.Core.Native;
 
 namespace Teltazo.OpenGL

@@ -18,9 +18,6 @@ using System.Runtime.CompilerServices;
 using System.Numerics;
 using System.Threading;
 using Silk.NET.Vulkan.Extensions.KHR;
-using Teltazo.Logic.Geometry;
-using vpga.Kernel.Geometry;
-using VPGAGraphics.Rendering;
 
 namespace Teltazo.OpenGL
 {

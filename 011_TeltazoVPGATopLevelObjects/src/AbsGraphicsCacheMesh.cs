@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Teltazo.OpenGL;
-using Teltazo.OpenGL.Extensions;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Performance;
 using Teltazo.SolidsSharp.Polygon;

@@ -2,7 +2,6 @@ using System;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Internal;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.Graphics;
 using Teltazo.SolidsSharp.Brep;
 
 namespace Teltazo.VPGATopLevelObjects

@@ -1,6 +1,4 @@
 using Teltazo.SolidsSharp.Core;
-using Teltazo.Graphics;
-using Teltazo.SolidsSharp.Core.CommandModes;
 using Teltazo.SubCommands;
 
 namespace Teltazo.VPGATopLevelObjects

@@ -1,6 +1,5 @@
 using System.Drawing;
 using Teltazo.OpenGL;
-using Teltazo.Serialize;
 using Teltazo.SubCommands;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;

@@ -1,7 +1,6 @@
 using ACadSharp;
 using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.VPGAGraphics;
 
 namespace Teltazo.VPGATopLevelObjects;
 

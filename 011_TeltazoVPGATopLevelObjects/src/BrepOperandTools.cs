@@ -1,8 +1,6 @@
-using Teltazo.Imaging.ExtensionMethods;
 using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Core.ExtensionMethods;
 
 namespace Teltazo.VPGATopLevelObjects;
 

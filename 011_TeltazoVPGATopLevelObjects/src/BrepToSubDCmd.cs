@@ -6,15 +6,12 @@ using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Mesh;
 using Avalonia.Media;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Core.Mathematics;
 using Teltazo.SolidsSharp.Applications;
 using System.IO;
-using SubCommands;
 using Teltazo.SolidsSharp.Performance;
 using Teltazo.SolidsSharp.BrepOperations;
 
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.VPGAGraphics;
 
 namespace Teltazo.VPGATopLevelObjects
 {

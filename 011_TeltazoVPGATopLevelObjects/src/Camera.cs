@@ -1,6 +1,5 @@
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
-using SKJSON;
 using System;
 using System.Drawing;
 using System.Runtime.InteropServices;

@@ -3,7 +3,6 @@ using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.OpenGL;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Curve.Approximation;
 using Teltazo.SolidsSharp.Surface;
 using System;
 

@@ -5,7 +5,6 @@ using Teltazo.OpenGL;
 using Teltazo.SolidsSharp.Core;
 using static System.Formats.Asn1.AsnWriter;
 
-using Teltazo.SolidsSharp.Operations;
 using Avalonia.Media;
 
 namespace Teltazo.VPGATopLevelObjects

@@ -1,8 +1,5 @@
-using Teltazo.Featurepad;
 using Teltazo.OpenGL;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Features;
-using Teltazo.SolidsSharp.Operations;
 using Teltazo.SubCommands;
 using SkiaSharp;
 using System.Text.Json;

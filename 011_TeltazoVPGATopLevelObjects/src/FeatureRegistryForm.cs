@@ -1,12 +1,5 @@
-using BasicGrids;
-using Teltazo.Common;
-using Teltazo.Featurepad;
-using Teltazo.IwScript;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Features;
 using Teltazo.SubCommands;
-using SketchingKernel;
-using Teltazo.SolidsSharp.Operations;
 
 namespace Teltazo.VPGATopLevelObjects
 {

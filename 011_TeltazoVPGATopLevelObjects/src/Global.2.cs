@@ -9,7 +9,6 @@ using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Diagnostics;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Topology;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -6,8 +6,6 @@ using Teltazo.OpenGL;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.VPGATopLevelObjects;
-using LicenseInterfaceCryptolens;
-using SubCommands;
 using System;
 using System.Collections.Generic;
 using System.Text;

@@ -1,4 +1,3 @@
-using Teltazo.SolidsSharp.Advanced;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SubCommands;

@@ -6,15 +6,11 @@ using System.Drawing;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
 using System.Numerics;
-using Teltazo.SolidsSharp.ConstraintSolver;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Surface;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.PointCloud;
 using Point = Teltazo.SolidsSharp.Core.IwVector3d;
 using static Teltazo.VPGATopLevelObjects.Global;
-using Teltazo.SolidsSharp.Polygon.Tri;
-using Teltazo.SolidsSharp.Polygon.Poly;
 using Teltazo.SubCommands;
 
 namespace Teltazo.VPGATopLevelObjects

@@ -1,4 +1,4 @@
-using SolidsSharp.Core;
+using Teltazo.SolidsSharp.Core;
 
 namespace Teltazo.VPGATopLevelObjects;
 

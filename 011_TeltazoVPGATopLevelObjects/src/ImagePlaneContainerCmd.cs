@@ -2,14 +2,11 @@ using Teltazo.SolidsSharp.Core;
 using System;
 using System.Runtime;
 using Teltazo.SolidsSharp.Brep;
-using Teltazo.SolidsSharp.PowerSurfacingStudio.License.CommandModes.TopLevel;
 using Teltazo.SolidsSharp.Surface;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.Core.Validation;
 using Teltazo.SubCommands;
 using System.ComponentModel;
 using System.Drawing;
-using Teltazo.SolidsSharp.PowerSurfacingStudio.VPGATopLevelObjects;
 using Avalonia.Media;
 using ACadSharp.Blocks;
 

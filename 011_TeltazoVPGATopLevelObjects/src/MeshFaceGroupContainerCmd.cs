@@ -2,7 +2,6 @@ using System;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Mesh;
-using Teltazo.SolidsSharp.Mesh.Abstract;
 
 
 namespace Teltazo.VPGATopLevelObjects

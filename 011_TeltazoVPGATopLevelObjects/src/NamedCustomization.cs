@@ -1,7 +1,5 @@
 using System;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.SketchingKernel;
-using Teltazo.VPGAGraphics;
 using System.Xml.Serialization;
 using Avalonia.Input;
 

@@ -1,10 +1,8 @@
 using ACadSharp;
-using Teltazo.SolidsSharp.Agents.Translators;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Drawing;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Sketch;
@@ -15,7 +13,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Teltazo;
-using Teltazo.SolidsSharp.Features;
 
 namespace Teltazo.VPGATopLevelObjects;
 

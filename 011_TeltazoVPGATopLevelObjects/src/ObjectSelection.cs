@@ -1,12 +1,9 @@
-using Teltazo.SolidsSharp.Advanced;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SubCommands;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.Registries;
-using SketchingKernel.Core;
 
 
 namespace Teltazo.VPGATopLevelObjects

@@ -12,11 +12,9 @@ using Teltazo.VPGATopLevelObjects.Animation;
 using System.Linq;
 using Teltazo.VPGATopLevelObjects.ObjectLevel;
 using Teltazo.VPGATopLevelObjects.Diagnostics;
-using Teltazo.VPGATopLevelObjects.PathProcessor;
 using Teltazo.SubCommands;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.VPGATopLevelObjects.ObjectLevel.Meshing;
 using Teltazo.OpenGL;
 
 namespace Teltazo.VPGATopLevelObjects

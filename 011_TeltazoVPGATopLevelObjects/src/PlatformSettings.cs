@@ -590,9 +590,9 @@ namespace Teltazo.VPGATopLevelObjects
 
 
     #region Background Colors
-    IwColor m_backgroundColorBottom = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.LightGray);
-    IwColor m_backgroundColorTop = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.White);
-    IwColor m_sectionColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.DarkCyan);
+    IwColor m_backgroundColorBottom = ConvertColors.IwColorFromWMColor(Colors.LightGray);
+    IwColor m_backgroundColorTop = ConvertColors.IwColorFromWMColor(Colors.White);
+    IwColor m_sectionColor = ConvertColors.IwColorFromWMColor(Colors.DarkCyan);
     string? m_backgroundColorOfDialogs = "WhiteSmoke";
 
     public IwColor BackgroundColorBottom
@@ -636,7 +636,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
           // This dark theme follows the same grey layering as Visual Studio.
           BackgroundColorOfDialogs = "#FF252526";
-          TextColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Yellow);
+          TextColor = ConvertColors.IwColorFromWMColor(Colors.Yellow);
           GlobalCore.UICallback!.SetColorTheme(UIColorThemeType.Professional);
           RepaintAllViews();
           return;
@@ -644,7 +644,7 @@ namespace Teltazo.VPGATopLevelObjects
         if (m_applicationColorTheme == UIColorThemeType.Standard)
         {
           BackgroundColorOfDialogs = "WhiteSmoke";
-          TextColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.DimGray);
+          TextColor = ConvertColors.IwColorFromWMColor(Colors.DimGray);
           GlobalCore.UICallback!.SetColorTheme(UIColorThemeType.Standard);
           RepaintAllViews();
         }
@@ -656,8 +656,8 @@ namespace Teltazo.VPGATopLevelObjects
 
     #region Per-object colors
 
-    IwColor m_meshDefaultColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Teal);
-    IwColor m_meshDefaultBackfaceColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.IndianRed);
+    IwColor m_meshDefaultColor = ConvertColors.IwColorFromWMColor(Colors.Teal);
+    IwColor m_meshDefaultBackfaceColor = ConvertColors.IwColorFromWMColor(Colors.IndianRed);
 
     public virtual IwColor MeshDefaultColor
     {
@@ -719,7 +719,7 @@ namespace Teltazo.VPGATopLevelObjects
     {
       get => m_subDDefaultBackFaceColor;
       set => m_subDDefaultBackFaceColor = value;
-    }  IwColor m_subDDefaultBackFaceColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Firebrick);
+    }  IwColor m_subDDefaultBackFaceColor = ConvertColors.IwColorFromWMColor(Colors.Firebrick);
 
     #endregion
 
@@ -729,15 +729,15 @@ namespace Teltazo.VPGATopLevelObjects
     {
       get => m_brepDefaultColor;
       set => m_brepDefaultColor = value;
-    } IwColor m_brepDefaultColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Ivory);
+    } IwColor m_brepDefaultColor = ConvertColors.IwColorFromWMColor(Colors.Ivory);
 
     public IwColor BrepDefaultBackFaceColor
     {
       get => m_brepDefaultBackFaceColor;
       set => m_brepDefaultBackFaceColor = value;
     }
-    IwColor m_brepDefaultBackFaceColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Ivory);
-    IwColor m_brepCrossHatchColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.LightGreen);
+    IwColor m_brepDefaultBackFaceColor = ConvertColors.IwColorFromWMColor(Colors.Ivory);
+    IwColor m_brepCrossHatchColor = ConvertColors.IwColorFromWMColor(Colors.LightGreen);
 
     public IwColor BrepCrossHatchColor
     {
@@ -818,49 +818,49 @@ namespace Teltazo.VPGATopLevelObjects
       get => m_sketchFrozenSectionEdgeDefaultColor;
       set => m_sketchFrozenSectionEdgeDefaultColor = value;
     }
-    IwColor m_sketchFrozenSectionEdgeDefaultColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.DarkGray);
+    IwColor m_sketchFrozenSectionEdgeDefaultColor = ConvertColors.IwColorFromWMColor(Colors.DarkGray);
     public IwColor SketchSectionEdgeDefaultColor
     {
       get => m_sketchSectionEdgeDefaultColor;
       set => m_sketchSectionEdgeDefaultColor = value;
     }
-    IwColor m_sketchSectionEdgeDefaultColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Red);
+    IwColor m_sketchSectionEdgeDefaultColor = ConvertColors.IwColorFromWMColor(Colors.Red);
     public IwColor SketchSectionVertexDefaultColor
     {
       get => m_sketchSectionVertexDefaultColor;
       set => m_sketchSectionVertexDefaultColor = value;
     }
-    IwColor m_sketchSectionVertexDefaultColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Red);
+    IwColor m_sketchSectionVertexDefaultColor = ConvertColors.IwColorFromWMColor(Colors.Red);
     public IwColor SketchFrozenSectionVertexDefaultColor
     {
       get => m_sketchFrozenSectionVertexDefaultColor;
       set => m_sketchFrozenSectionVertexDefaultColor = value;
     }
-    IwColor m_sketchFrozenSectionVertexDefaultColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.DarkGray);
+    IwColor m_sketchFrozenSectionVertexDefaultColor = ConvertColors.IwColorFromWMColor(Colors.DarkGray);
     public IwColor SketchEdgeDefaultColor
     {
       get => m_sketchEdgeDefaultColor;
       set => m_sketchEdgeDefaultColor = value;
     }
-    IwColor m_sketchEdgeDefaultColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Blue);
+    IwColor m_sketchEdgeDefaultColor = ConvertColors.IwColorFromWMColor(Colors.Blue);
     public IwColor SketchVertexDefaultColor
     {
       get => m_sketchVertexDefaultColor;
       set => m_sketchVertexDefaultColor = value;
     }
-    IwColor m_sketchVertexDefaultColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Blue);
+    IwColor m_sketchVertexDefaultColor = ConvertColors.IwColorFromWMColor(Colors.Blue);
     public IwColor SketchConstrainedEdgeDefaultColor
     {
       get => m_sketchConstrainedEdgeDefaultColor;
       set => m_sketchConstrainedEdgeDefaultColor = value;
     }
-    IwColor m_sketchConstrainedEdgeDefaultColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Black);
+    IwColor m_sketchConstrainedEdgeDefaultColor = ConvertColors.IwColorFromWMColor(Colors.Black);
     public IwColor SketchConstrainedVertexDefaultColor
     {
       get => m_sketchConstrainedVertexDefaultColor;
       set => m_sketchConstrainedVertexDefaultColor = value;
     }
-    IwColor m_sketchConstrainedVertexDefaultColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Black);
+    IwColor m_sketchConstrainedVertexDefaultColor = ConvertColors.IwColorFromWMColor(Colors.Black);
     /// <remarks>
     /// Not necessarily helpers. Used foremost for sketch constraints - such as fixing its location/orientation on the cronstruction plane for the sketch.
     /// </remarks>
@@ -869,25 +869,25 @@ namespace Teltazo.VPGATopLevelObjects
       get => m_sketchConstraintDefaultColor;
       set => m_sketchConstraintDefaultColor = value;
     }
-    IwColor m_sketchConstraintDefaultColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Black);
+    IwColor m_sketchConstraintDefaultColor = ConvertColors.IwColorFromWMColor(Colors.Black);
     public IwColor SketchDimensionDefaultColor
     {
       get => m_sketchDimensionDefaultColor;
       set => m_sketchDimensionDefaultColor = value;
     }
-    IwColor m_sketchDimensionDefaultColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Black);
+    IwColor m_sketchDimensionDefaultColor = ConvertColors.IwColorFromWMColor(Colors.Black);
     public IwColor SketchReferenceDimensionDefaultColor
     {
       get => m_sketchReferencedimensionDefaultColor;
       set => m_sketchReferencedimensionDefaultColor = value;
     }
-    IwColor m_sketchReferencedimensionDefaultColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Blue);
+    IwColor m_sketchReferencedimensionDefaultColor = ConvertColors.IwColorFromWMColor(Colors.Blue);
     public IwColor SketchFaceDefaultColor
     {
       get => m_sketchFaceDefaultColor;
       set => m_sketchFaceDefaultColor = value;
     }
-    IwColor m_sketchFaceDefaultColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Bisque);
+    IwColor m_sketchFaceDefaultColor = ConvertColors.IwColorFromWMColor(Colors.Bisque);
 
     #endregion
 
@@ -900,21 +900,21 @@ namespace Teltazo.VPGATopLevelObjects
       get => m_ObjectStandardColor;
       set => m_ObjectStandardColor = value;
     }
-    IwColor m_ObjectStandardColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Red);
+    IwColor m_ObjectStandardColor = ConvertColors.IwColorFromWMColor(Colors.Red);
 
     public IwColor ConstructionPlaneStandardColor
     {
       get => m_constructionPlaneStandardColor;
       set => m_constructionPlaneStandardColor = value;
     }
-    IwColor m_constructionPlaneStandardColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Orchid);
+    IwColor m_constructionPlaneStandardColor = ConvertColors.IwColorFromWMColor(Colors.Orchid);
 
     public IwColor EdgeStandardColor
     {
       get => m_EdgeStandardColor;
       set => m_EdgeStandardColor = value;
     }
-    IwColor m_EdgeStandardColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Black);
+    IwColor m_EdgeStandardColor = ConvertColors.IwColorFromWMColor(Colors.Black);
 
     /// <summary>
     /// This controls the color that an object is highlighted when its view is active.
@@ -924,7 +924,7 @@ namespace Teltazo.VPGATopLevelObjects
       get => m_ObjectHighlightColor;
       set => m_ObjectHighlightColor = value;
     }
-    IwColor m_ObjectHighlightColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.LightSkyBlue);
+    IwColor m_ObjectHighlightColor = ConvertColors.IwColorFromWMColor(Colors.LightSkyBlue);
     /// <summary>
     /// This controls the color that subobjects are highlighted when their view is active .
     /// </summary>
@@ -933,119 +933,119 @@ namespace Teltazo.VPGATopLevelObjects
       get => m_SubObjHighlightColor;
       set => m_SubObjHighlightColor = value;
     }
-    IwColor m_SubObjHighlightColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.LightSkyBlue);
+    IwColor m_SubObjHighlightColor = ConvertColors.IwColorFromWMColor(Colors.LightSkyBlue);
 
     public IwColor HoverColor
     {
       get => m_HoverColor;
       set => m_HoverColor = value;
     }
-    IwColor m_HoverColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Yellow);
+    IwColor m_HoverColor = ConvertColors.IwColorFromWMColor(Colors.Yellow);
 
     public IwColor SketchHoverColor
     {
       get => m_SketchHoverColor;
       set => m_SketchHoverColor = value;
     }
-    IwColor m_SketchHoverColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Gold);
+    IwColor m_SketchHoverColor = ConvertColors.IwColorFromWMColor(Colors.Gold);
 
     public virtual IwColor HoverHighlightColor
     {
       get => m_HoverHighlightColor;
       set => m_HoverHighlightColor = value;
     }
-    IwColor m_HoverHighlightColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.SteelBlue);
+    IwColor m_HoverHighlightColor = ConvertColors.IwColorFromWMColor(Colors.SteelBlue);
 
     public virtual IwColor ConstrainedVertexColor
     {
       get { return m_ConstrainedVertexColor; }
       set { m_ConstrainedVertexColor = value; }
     }
-    IwColor m_ConstrainedVertexColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Avalonia.Media.Color.FromRgb(224, 0, 232));
+    IwColor m_ConstrainedVertexColor = ConvertColors.IwColorFromWMColor(Avalonia.Media.Color.FromRgb(224, 0, 232));
 
     public virtual IwColor SingularityVertexColor
     {
       get { return m_SingularityVertexColor; }
       set { m_SingularityVertexColor = value; }
     }
-    IwColor m_SingularityVertexColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Blue);
+    IwColor m_SingularityVertexColor = ConvertColors.IwColorFromWMColor(Colors.Blue);
 
     public virtual IwColor HighValenceVertexColor
     {
       get { return m_HighValenceVertexColor; }
       set { m_HighValenceVertexColor = value; }
     }
-    IwColor m_HighValenceVertexColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Blue);
+    IwColor m_HighValenceVertexColor = ConvertColors.IwColorFromWMColor(Colors.Blue);
 
     public virtual IwColor VertexStandardColor
     {
       get { return m_vertexStandardColor; }
       set { m_vertexStandardColor = value; }
     }
-    IwColor m_vertexStandardColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.DarkGray);
+    IwColor m_vertexStandardColor = ConvertColors.IwColorFromWMColor(Colors.DarkGray);
 
     public virtual IwColor LowValenceVertexColor
     {
       get { return m_LowValenceVertexColor; }
       set { m_LowValenceVertexColor = value; }
     }
-    IwColor m_LowValenceVertexColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Blue);
+    IwColor m_LowValenceVertexColor = ConvertColors.IwColorFromWMColor(Colors.Blue);
 
     public virtual IwColor LaminaEdgeColor
     {
       get { return m_LaminaEdgeColor; }
       set { m_LaminaEdgeColor = value; }
     }
-    IwColor m_LaminaEdgeColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.LightGreen);
+    IwColor m_LaminaEdgeColor = ConvertColors.IwColorFromWMColor(Colors.LightGreen);
 
     public virtual IwColor CreaseEdgeColor
     {
       get { return m_CreaseEdgeColor; }
       set { m_CreaseEdgeColor = value; }
     }
-    IwColor m_CreaseEdgeColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.BlueViolet);
+    IwColor m_CreaseEdgeColor = ConvertColors.IwColorFromWMColor(Colors.BlueViolet);
 
     public virtual IwColor PartialCreaseEdgeColor
     {
       get { return m_PartialCreaseEdgeColor; }
       set { m_PartialCreaseEdgeColor = value; }
     }
-    IwColor m_PartialCreaseEdgeColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Orchid);
+    IwColor m_PartialCreaseEdgeColor = ConvertColors.IwColorFromWMColor(Colors.Orchid);
 
     public virtual IwColor BoundaryEdgeColor
     {
       get { return m_BoundaryEdgeColor; }
       set { m_BoundaryEdgeColor = value; }
     }
-    public IwColor m_BoundaryEdgeColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.DarkSalmon);
+    public IwColor m_BoundaryEdgeColor = ConvertColors.IwColorFromWMColor(Colors.DarkSalmon);
 
     public virtual IwColor ConstrainedToFaceColor
     {
       get { return m_ConstrainedToFaceColor; }
       set { m_ConstrainedToFaceColor = value; }
     }
-    public IwColor m_ConstrainedToFaceColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Green);
+    public IwColor m_ConstrainedToFaceColor = ConvertColors.IwColorFromWMColor(Colors.Green);
 
     public virtual IwColor ConstrainedToEdgeColor
     {
       get { return m_ConstrainedToEdgeColor; }
       set { m_ConstrainedToEdgeColor = value; }
     }
-    public IwColor m_ConstrainedToEdgeColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.LawnGreen);
+    public IwColor m_ConstrainedToEdgeColor = ConvertColors.IwColorFromWMColor(Colors.LawnGreen);
 
     public virtual IwColor ConstrainedToVertexColor
     {
       get { return m_ConstrainedToVertexColor; }
       set { m_ConstrainedToVertexColor = value; }
     }
-    public IwColor m_ConstrainedToVertexColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.MediumSpringGreen);
+    public IwColor m_ConstrainedToVertexColor = ConvertColors.IwColorFromWMColor(Colors.MediumSpringGreen);
 
     public IwColor PlanarFaceColor
     {
       get { return m_PlanarFaceColor; }
       set { m_PlanarFaceColor = value; }
     }
-    IwColor m_PlanarFaceColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Plum);
+    IwColor m_PlanarFaceColor = ConvertColors.IwColorFromWMColor(Colors.Plum);
 
     #endregion
 
@@ -1226,13 +1226,13 @@ namespace Teltazo.VPGATopLevelObjects
     {
       get => m_zebraColor1;
       set => m_zebraColor1 = value;
-    }  IwColor m_zebraColor1 = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.White);
+    }  IwColor m_zebraColor1 = ConvertColors.IwColorFromWMColor(Colors.White);
 
     public IwColor ZebraColor2
     {
       get => m_zebraColor2;
       set => m_zebraColor2 = value;
-    }  IwColor m_zebraColor2 = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Black);
+    }  IwColor m_zebraColor2 = ConvertColors.IwColorFromWMColor(Colors.Black);
 
     public int PickingToleranceInPixels
     {
@@ -1258,13 +1258,13 @@ namespace Teltazo.VPGATopLevelObjects
     {
       get { return m_textColor; }
       set { m_textColor = value; }
-    }  IwColor m_textColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Yellow);
+    }  IwColor m_textColor = ConvertColors.IwColorFromWMColor(Colors.Yellow);
 
     public IwColor MouseTextColor
     {
       get { return m_mouseTextColor; }
       set { m_mouseTextColor = value; }
-    }  IwColor m_mouseTextColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Red);
+    }  IwColor m_mouseTextColor = ConvertColors.IwColorFromWMColor(Colors.Red);
 
     public int MouseTextSize
     {
@@ -1284,13 +1284,13 @@ namespace Teltazo.VPGATopLevelObjects
     {
       get { return m_gizmoSelectionColor; }
       set { m_gizmoSelectionColor = value; }
-    }  IwColor m_gizmoSelectionColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.Yellow);
+    }  IwColor m_gizmoSelectionColor = ConvertColors.IwColorFromWMColor(Colors.Yellow);
 
     public IwColor GizmoColor
     {
       get { return m_gizmoColor; }
       set { m_gizmoColor = value; }
-    }  IwColor m_gizmoColor = Teltazo.SolidsSharp.Core.ConvertColors.IwColorFromWMColor(Colors.OrangeRed);
+    }  IwColor m_gizmoColor = ConvertColors.IwColorFromWMColor(Colors.OrangeRed);
 
     public float GizmoThickness
     {

@@ -4,10 +4,8 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SolidsSharp.Polygon;
-using SolidsSharp.Core;
 using System;
 using System.ComponentModel;
-using VPGAGraphics.Controls;
 
 namespace Teltazo.VPGATopLevelObjects
 {

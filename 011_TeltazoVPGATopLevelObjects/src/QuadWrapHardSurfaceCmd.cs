@@ -5,10 +5,8 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SolidsSharp.Polygon;
-using SolidsSharp.Core;
 using System;
 using System.ComponentModel;
-using VPGAGraphics.Controls;
 
 namespace Teltazo.VPGATopLevelObjects
 {

@@ -2,10 +2,8 @@ using System;
 using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.Core;
 
-using Teltazo.SolidsSharp.Vec;
 
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.Shapes;
 
 
 namespace Teltazo.VPGATopLevelObjects

@@ -2,9 +2,7 @@ using Avalonia.Media;
 using Teltazo.OpenGL;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Curve.Approximation;
 using Teltazo.SolidsSharp.Surface;
-using Teltazo.SolidsSharp.Utilities;
 using System;
 
 

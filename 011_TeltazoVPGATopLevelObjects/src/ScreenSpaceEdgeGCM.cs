@@ -13,7 +13,6 @@ using Teltazo.SolidsSharp.Mesh;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Collections.Concurrent;
-using Teltazo.VPGAConstants;
 using Teltazo.SolidsSharp.BrepOperations;
 
 namespace Teltazo.VPGATopLevelObjects

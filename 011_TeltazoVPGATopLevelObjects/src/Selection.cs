@@ -8,8 +8,6 @@ using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Surface;
 using Teltazo.SolidsSharp.Curve;
 
-using VPGATopLevelObjects;
-using VPGASubObjects;
 
 namespace Teltazo.VPGATopLevelObjects
 {

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SubCommands;
-using Teltazo.Graphics;
-using Teltazo.SolidsSharp.Core.CommandModes;
 using System.ComponentModel;
 using Teltazo.SolidsSharp.Core.Internal;
 

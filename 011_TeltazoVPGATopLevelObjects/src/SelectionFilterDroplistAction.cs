@@ -1,7 +1,6 @@
 using System;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SubCommands;
-using Teltazo.Action;
 
 namespace Teltazo.VPGATopLevelObjects
 {

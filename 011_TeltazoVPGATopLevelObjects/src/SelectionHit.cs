@@ -1,10 +1,8 @@
 using Avalonia.Media;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Core.Topology;
 using Microsoft.VisualBasic;
 using System;
 using System.Linq;
-using VPGATopLevelObjects.NumberControlMVVM.ViewModels;
 
 namespace Teltazo.VPGATopLevelObjects
 {

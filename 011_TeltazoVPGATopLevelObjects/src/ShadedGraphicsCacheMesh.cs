@@ -5,7 +5,6 @@ using System.Linq;
 
 using Teltazo.OpenGL;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Geometry;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SolidsSharp.Performance;
 using Teltazo.SolidsSharp.Polygon;

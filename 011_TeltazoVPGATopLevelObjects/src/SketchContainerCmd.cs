@@ -4,18 +4,9 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Mesh;
-using Teltazo.SolidsSharp.Render;
 using Teltazo.SolidsSharp.Sketch;
-using SketchingKernel.Attributes;
-using SketchingKernel.Internal.Curve;
 using System;
-using Teltazo.VPGAGraphics_SilkNet;
-using SilkyNvg;
 
-using SketchingKernel.ExecutionModifier;
-using SketchingKernel.Internal.Brep;
-using PowerSurfacingStudio;
-using VPGAObjects;
 using ACadSharp.Entities;
 using System.Drawing;
 using Teltazo.SolidsSharp.Core.Persistence;

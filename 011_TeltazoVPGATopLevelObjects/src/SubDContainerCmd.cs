@@ -5,9 +5,6 @@ using System.ComponentModel;
 using System.Linq;
 using Teltazo.SubCommands;
 using Teltazo.SolidsSharp.Brep;
-using Teltazo.SubCommands.InternalObjects;
-using Teltazo.SubCommands.Internals;
-using Teltazo.SolidsSharp.Boolean;
 using Teltazo.SolidsSharp.Sketch;
 using Teltazo.SolidsSharp.Core.Persistence;
 

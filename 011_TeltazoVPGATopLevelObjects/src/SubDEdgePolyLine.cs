@@ -1,5 +1,4 @@
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.FilterKernel;
 using Teltazo.SolidsSharp.Polygon;
 using System;
 

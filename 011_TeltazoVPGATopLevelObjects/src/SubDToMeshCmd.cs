@@ -4,9 +4,7 @@ using System.Linq;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Mesh;
-using Teltazo.SolidsSharp.Core.Mathematics;
 using Teltazo.SolidsSharp.Brep;
-using SubCommands;
 using Teltazo.SolidsSharp.Core.Persistence;
 
 namespace Teltazo.VPGATopLevelObjects

@@ -1,4 +1,3 @@
-using Teltazo.LightingAndCameras;
 using Teltazo.OpenGL;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;

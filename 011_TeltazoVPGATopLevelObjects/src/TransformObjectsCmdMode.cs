@@ -3,10 +3,8 @@ using System.ComponentModel;
 using System.Xml.Linq;
 using System.Linq.Expressions;
 
-using SubCommands;
 
 using Teltazo.SolidsSharp.Core;
-using Teltazo.Avalonia.OpenGL;
 
 namespace Teltazo.VPGATopLevelObjects
 {

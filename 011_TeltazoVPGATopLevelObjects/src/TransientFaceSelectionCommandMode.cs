@@ -1,19 +1,9 @@
 using System;
 using System.Collections.Generic;
-using Teltazo.VPGAGraphics;
 using Teltazo.SolidsSharp;
 using Teltazo.OpenGL;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Pack;
-using Teltazo.SolidsSharp.Packer;
-using Teltazo.SolidsSharp.Shapes;
-using Teltazo.SolidsSharp.Surf;
-using Teltazo.SolidsSharp.Topo;
-using Teltazo.SolidsSharp.Util;
-using Teltazo.SolidsSharp.Vec;
-using Teltazo.SolidsSharp.Math;
-using Teltazo.SolidsSharp.TwoD;
 using Teltazo.SolidsSharp.Brep;
 
 using Teltazo.SubCommands;

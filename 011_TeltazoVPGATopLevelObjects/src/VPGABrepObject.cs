@@ -1,15 +1,10 @@
 using Avalonia.Media;
-using Teltazo.ApiAdapter;
-using Teltazo.ConsoleTools;
 using Teltazo.VPGATopLevelObjects.Diagnostics;
-using Teltazo.Imaging.AgVaultResources;
-using Teltazo.Infrastructure.Application;
 using Teltazo.OpenGL;
 using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Core.Gfx;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Mesh;

@@ -1,7 +1,6 @@
 using System;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Brep;
-using Teltazo.SolidsSharp.Topology;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SubCommands;

@@ -1,13 +1,12 @@
 using System.ComponentModel;
 using Teltazo.OpenGL;
-using Teltazo.SolidsSharp.AvaloniaToolkit;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SubCommands;
 using Avalonia.Input;
 using System;
 using System.Linq;
-using Cursors = Teltazo.OpenGL.Cursors;
+using Cursors = Teltazo.VPGATopLevelObjects.Cursors;
 
 namespace Teltazo.VPGATopLevelObjects
 {

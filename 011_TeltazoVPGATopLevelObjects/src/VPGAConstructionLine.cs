@@ -4,8 +4,6 @@ using Avalonia.Media;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Topology;
-using Teltazo.Testing;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SubCommands;
 

@@ -2,16 +2,13 @@ using Avalonia.Media;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.Core.StringTable;
 using Teltazo.SolidsSharp.Surface;
 using System;
 using System.ComponentModel;
 using System.Text;
 using Teltazo.OpenGL;
-using Teltazo.SolidsSharp.Core.Graph;
 using Teltazo.SubCommands;
 using System.Drawing;
-using Teltazo.CommandModes.TopLevel;
 
 namespace Teltazo.VPGATopLevelObjects;
 

@@ -1,10 +1,7 @@
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.PowerSurfacingStudio.License.CommandModes.TopLevel;
 using System;
-using Teltazo.CommandModes.TopLevel;
 using Teltazo.SubCommands;
-using Teltazo.SolidsSharp.Core.Graph;
 
 namespace Teltazo.VPGATopLevelObjects;
 

@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Brep;
-using Teltazo.SolidsSharp.SheetMetal;
 using Teltazo.SubCommands;
 
 namespace Teltazo.VPGATopLevelObjects

@@ -1,16 +1,13 @@
 using ACadSharp.Entities;
 
 using Teltazo.Imaging;
-using Teltazo.MathPlus;
 using Teltazo.OpenGL;
-using Teltazo.SketchingTabletHooking;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SolidsSharp.Performance;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Representation;
 using Teltazo.SubCommands;
 
 using System;

@@ -4,11 +4,8 @@ using System.Drawing;
 using System.Linq;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.Util;
 using Teltazo.SubCommands;
 using Teltazo.SolidsSharp.Brep;
-using Teltazo.SolidsSharp.SGElem;
-using Teltazo.SolidsSharp.Geom;
 using Teltazo.SolidsSharp.Mesh;
 using ICanvas = IIwCanvas;
 
@@ -20,7 +17,6 @@ using SkiaSharp;
 using static Teltazo.VPGATopLevelObjects.ConvertColors;
 using Avalonia.Media;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.FreeForm;
 
 namespace Teltazo.VPGATopLevelObjects
 {

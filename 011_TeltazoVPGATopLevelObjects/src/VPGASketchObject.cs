@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ComponentModel;
-using Teltazo.SolidsSharp.Prototype;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SubCommands;

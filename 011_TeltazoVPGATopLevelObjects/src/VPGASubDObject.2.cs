@@ -7,24 +7,16 @@ using System.Threading.Tasks;
 using System.Threading;
 using System.ComponentModel;
 using Teltazo.SubCommands;
-using Teltazo.SolidsSharp.Boolean;
 using Teltazo.SolidsSharp.Applications;
-using Teltazo.SolidsSharp.Polygon.IwSSExec;
+using SubDQuality = Teltazo.SolidsSharp.Polygon.IwSSExec.SubDQuality;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.BrepOperations;
-using Teltazo.SolidsSharp.Features;
-using Teltazo.SolidsSharp.Rendering;
-using Teltazo.SolidsSharp.CAD;
 using System.Drawing;
-using Teltazo.SolidsSharp.File;
-using Teltazo.SolidsSharp.File.Imex;
 using System.Security.Cryptography;
-using Teltazo.VPGAGraphics;
 using Avalonia.Controls;
 using Avalonia;
 using System.Numerics;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.File.Temps;
 using ACadSharp.Entities;
 
 

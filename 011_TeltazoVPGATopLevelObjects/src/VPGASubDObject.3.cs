@@ -4,19 +4,15 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Media;
 
 using Teltazo.Imaging;
-using Teltazo.Math;
 using Teltazo.SketchingKernel;
 using Teltazo.SolidsSharp.Applications;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Inspection;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.GeometryEnvironment;
 using Teltazo.SubCommands;
 
 using SkiaSharp;
-using Teltazo.SolidsSharp.Lassi;
 
 namespace Teltazo.VPGATopLevelObjects;
 

@@ -9,7 +9,6 @@ using System.Xml;
 using SolidsSharp.Core;
 using SolidsSharp.Core.Persistence;
 using SolidsSharp.Polygon;
-using SolidsSharp.Tess;
 
 public partial class VPGASubDObject : AbsGeometricObject
 {

@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Teltazo.SolidsSharp.Placement;
-using Teltazo.SolidsSharp.Graph;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Interfaces;
 using Teltazo.SubCommands;
 using ACadSharp.Objects;
 using Teltazo.SolidsSharp.Core;

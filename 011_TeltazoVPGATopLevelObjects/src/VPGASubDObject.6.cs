@@ -1,13 +1,9 @@
 using ACadSharp.Attributes;
 using Teltazo.OpenGL;
-using Teltazo.Services;
-using Teltazo.SolidsSharp.AlgorithmicServices;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Core.NurbGeometry;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SubCommands;
-using MapConfig;
 using System;
 using System.Collections.Generic;
 using System.Drawing.Drawing2D;

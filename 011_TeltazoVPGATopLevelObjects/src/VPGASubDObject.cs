@@ -3,15 +3,11 @@ using Teltazo.SubCommands;
 using Teltazo.SolidsSharp.Core;
 using System.Collections.Generic;
 using Teltazo;
-using Teltazo.SolidsSharp.Core.Render;
 using Teltazo.VPGATopLevelObjects.Diagnostics;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Brep;
-using Teltazo.SolidsSharp.Core.Interfaces;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Core.Pmi;
 using Teltazo.SolidsSharp.BrepOperations;
-using Teltazo.SolidsSharp.Core.GDT;
 using Teltazo.SolidsSharp.Mesh;
 
 namespace Teltazo.VPGATopLevelObjects

@@ -1,18 +1,13 @@
 using System;
 using System.Collections.Generic;
-using Teltazo.RenderServices;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SubCommands;
-using Teltazo.SolidsSharp.Rendering;
 using Teltazo.SolidsSharp.Applications;
 using Teltazo.SolidsSharp.Performance;
 
-using Teltazo.SolidsSharp.Tools;
-using Teltazo.LicenseInterface;
 using Avalonia.Input;
 using System.Linq;
-using Teltazo.SolidsSharp.Analysis;
 using System.Drawing;
 using static System.Collections.Specialized.BitVector32;
 using System.Text;

@@ -4,16 +4,13 @@ using System.Linq;
 using System.Text;
 using System.Xml.Linq;
 
-using Teltazo.Drawing;
 using Teltazo.Imaging;
 using Teltazo.OpenGL;
 
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SubCommands;
-using Teltazo.SubCommands.ParameterGroups;
 using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.BrepOperations;
-using Teltazo.SolidsSharp.WFSSurface;
 using Teltazo.SolidsSharp.Sketch;
 using Teltazo.SolidsSharp.Performance;
 using System.ComponentModel;

@@ -1,9 +1,5 @@
 using System;
 
-using Teltazo.ACadLibrary;
-using Teltazo.ACadLibrary.PlatformClasses;
-using Teltazo.ACadLibrary.PlatformClasses.CommandModeFramework;
-using Teltazo.ACadLibrary.PlatformClasses.CommandModeFramework.CommandModes;
 
 using Teltazo.OpenGL;
 

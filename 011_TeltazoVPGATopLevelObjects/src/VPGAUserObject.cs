@@ -1,22 +1,8 @@
-using Teltazo.Graphics.SolidsSharp.Tessellation;
-using Teltazo.Graphics.VulkanSharp;
-using Teltazo.Graphics.VulkanSharp.Rendering;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Core.Events;
-using Teltazo.SolidsSharp.Core.Messaging;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.FeatureFiltering;
-using Teltazo.SolidsSharp.ModelingKernel;
 using Teltazo.SubCommands;
 
-using SubCommands;
 
-using VPGAGraphics.CommonObjects;
-using VPGAGraphics.GraphicsCommonObjects;
-using VPGAGraphics.GraphicsElements;
-using VPGAGraphics.Topologies;
-using VPGAGraphics.Topologies.ToleranceContext;
-using VPGAGraphics.TopologyConfigurations;
 
 namespace Teltazo.VPGATopLevelObjects
 {

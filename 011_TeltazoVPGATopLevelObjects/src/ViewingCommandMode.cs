@@ -1,8 +1,6 @@
 using System;
 using Avalonia.Input;
 
-using SubCommands;
-using Teltazo.Avalonia.OpenGL;
 using Teltazo.SolidsSharp.Core;
 
 namespace Teltazo.VPGATopLevelObjects

@@ -1,14 +1,8 @@
 using System.Text.Json;
-using Teltazo.Logging;
 using Teltazo.OpenGL;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.Geometry;
-using Teltazo.VPGAGraphics;
-using Teltazo.VPGAGraphicsInterface;
 using Silk.NET.Core.Contexts;
-using Silk.NET.Input;
-using Silk.NET.OpenGL;
 using System.Drawing;
 using ContextMenu = Avalonia.Controls.ContextMenu;
 using Control = Avalonia.Controls.Control;

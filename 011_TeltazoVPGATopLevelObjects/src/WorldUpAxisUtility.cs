@@ -1,7 +1,6 @@
 using Teltazo.SolidsSharp.Core;
 using System;
 using System.Runtime.CompilerServices;
-using VPGAGraphics.SilkNet.Rendering.Resources;
 
 namespace Teltazo.VPGATopLevelObjects
 {

@@ -14,7 +14,7 @@ namespace PowerSurfacing.WorkerManager;
 internal sealed class CleanupForm : Form
 {
     private readonly WorkerInstallation installation;
-    private readonly Dictionary<CleanupKind, WorkerCheckBox> kinds = new();
+    private readonly Dictionary<CleanupKind, CheckBox> kinds = new();
     private readonly TextBox output = new() { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
     private readonly Button cleanButton;
     private bool busy;
@@ -32,7 +32,7 @@ internal sealed class CleanupForm : Form
         table.Controls.Add(new Label { Text = "Delete the checked folders. Deleted files cannot be restored.", AutoSize = true, Margin = new(0, 0, 0, 8) }, 0, 0);
         foreach (CleanupKind kind in Enum.GetValues(typeof(CleanupKind)))
         {
-            kinds[kind] = new WorkerCheckBox { AutoSize = true, Checked = kind != CleanupKind.SharedJob };
+            kinds[kind] = new CheckBox { AutoSize = true, Checked = kind != CleanupKind.SharedJob };
             table.Controls.Add(kinds[kind], 0, 1 + (int)kind);
         }
         table.Controls.Add(output, 0, 4);

@@ -1,6 +1,5 @@
 using Avalonia.Input;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.VPGAGraphics_SilkNet;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Diagnostics;
 

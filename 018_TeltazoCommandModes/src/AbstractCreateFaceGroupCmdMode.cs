@@ -4,7 +4,7 @@ using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Diagnostics;
-using Teltazo.SubCommands.CommandStack;
+using static Teltazo.SubCommands.CommandStack;
 using System.ComponentModel;
 
 namespace Teltazo.CommandModes

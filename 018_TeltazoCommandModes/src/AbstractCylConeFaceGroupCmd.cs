@@ -1,10 +1,8 @@
-using CommandModes.IwMeshCommands;
 using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SubCommands;
-using Teltazo.SubCommands.CommandStack;
 using Teltazo.VPGATopLevelObjects;
 using System;
 using System.Collections.Concurrent;

@@ -1,16 +1,12 @@
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.VPGATopLevelObjects.VPGAScreenInfo;
-using Teltazo.VPGATopLevelObjects.VPGAUI;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SubCommands;
-using Teltazo.SubCommands.CommandStack;
-using Semantic.OA;
-using Semantic.OA.Graphics;
+using static Teltazo.SubCommands.CommandStack;
 
 
 namespace Teltazo.CommandModes

@@ -1,6 +1,5 @@
 using Avalonia.Media.TextFormatting;
 using Avalonia.Platform;
-using Teltazo.Mesh;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;

@@ -5,10 +5,8 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SubCommands;
-using Teltazo.SubCommands.ExternalFunctions;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.ObjectLevel;
-using Teltazo.VPGAGraphics_SilkNet;
 using Key=Avalonia.Input.Key;
 
 namespace Teltazo.CommandModes;

@@ -1,5 +1,3 @@
-using Teltazo.Graphics;
-using Teltazo.Mesh;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
 using static Teltazo.VPGATopLevelObjects.Global;

@@ -8,7 +8,6 @@ using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.VPGAGraphics_SilkNet;
 using TransformGizmo = Teltazo.VPGATopLevelObjects.TransformGizmo;
 
 #nullable enable annotations

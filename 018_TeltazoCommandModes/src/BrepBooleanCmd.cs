@@ -3,7 +3,6 @@ using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.Generics;
 using Teltazo.VPGATopLevelObjects;
 using System.Transactions;
 

@@ -5,9 +5,7 @@ using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Fillet;
-using Teltazo.SolidsSharp.Skeleton;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.VPGAGraphics.Interfaces;
 
 namespace Teltazo.CommandModes
 {

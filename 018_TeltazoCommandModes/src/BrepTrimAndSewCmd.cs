@@ -3,7 +3,6 @@ using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.VPGAGraphics.Interfaces;
 
 namespace Teltazo.CommandModes
 {

@@ -2,13 +2,9 @@ using System;
 using System.ComponentModel;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.ConstructionHierarchy;
 using Avalonia.Input;
-using Teltazo.SolidsAndSubdsSharp.NurbSolids;
 using Avalonia.Media;
 using Teltazo.SubCommands;
-using Teltazo.SolidsAndSubdsSharp.NurbSurfaces;
-using SM.Polyhedrons;
 
 namespace Teltazo.CommandModes
 {

@@ -2,7 +2,6 @@ using System;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.SubCommands;
-using Teltazo.VPGAGraphics_SilkNet;
 
 namespace Teltazo.CommandModes
 {

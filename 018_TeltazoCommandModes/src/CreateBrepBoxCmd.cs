@@ -1,7 +1,5 @@
 using System;
 using Teltazo.SubCommands;
-using Teltazo.SolidsSharp.Persistence;
-using Teltazo.SolidsSharp.Infrastructure.Presentation;
 
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;

@@ -2,7 +2,6 @@ using System;
 
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.App;
 using Teltazo.SolidsSharp.Construction;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SubCommands;

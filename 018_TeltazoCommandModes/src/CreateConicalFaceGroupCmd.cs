@@ -4,7 +4,6 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.VPGATopLevelObjects.ElementTypes;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects.Diagnostics;
 

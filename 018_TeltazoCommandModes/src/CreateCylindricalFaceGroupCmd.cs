@@ -1,27 +1,15 @@
 using Avalonia.Platform;
-using Teltazo.Diagnostics;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Core.Json;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.HLR.Data;
 using Teltazo.SolidsSharp.Mesh;
-using Teltazo.SolidsSharp.NurbsSurface;
-using Teltazo.SolidsSharp.Props;
 using Teltazo.SubCommands;
-using Teltazo.SubCommands.CommandStack;
-using Teltazo.VPGA.Utility;
-using Teltazo.VPGAGraphics.Controls;
-using Teltazo.VPGAGraphics.SolidsSharp;
+using static Teltazo.SubCommands.CommandStack;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.VPGATopLevelObjects.Data;
 using Teltazo.VPGATopLevelObjects.Diagnostics;
-using Teltazo.VPGATopLevelObjects.Mesh;
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using static Teltazo.Diagnostics.Logger;
-using static Teltazo.VPGA.Utility.DependencyResolution;
 
 namespace Teltazo.CommandModes
 {

@@ -2,7 +2,7 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SubCommands;
-using Teltazo.SubCommands.CommandStack;
+using static Teltazo.SubCommands.CommandStack;
 using Teltazo.VPGATopLevelObjects;
 using System;
 

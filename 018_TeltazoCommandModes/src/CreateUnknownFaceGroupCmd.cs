@@ -1,4 +1,4 @@
-using Teltazo.SubCommands.CommandStack;
+using static Teltazo.SubCommands.CommandStack;
 using System;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.SubCommands;

@@ -1,8 +1,6 @@
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Mesh;
-using Teltazo.SubCommandUI.UICommands;
 using Teltazo.VPGATopLevelObjects;
-using SubCommands.AbstractCommands;
 using System.ComponentModel;
 using IwCurve = System.Collections.Generic.List<Teltazo.SolidsSharp.Core.IwVector3d>;
 

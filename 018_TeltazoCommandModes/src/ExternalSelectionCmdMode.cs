@@ -1,12 +1,10 @@
 namespace Teltazo.CommandModes
 {
-    using Teltazo.VPGAGraphics_SilkNet.Conversions;
     using Teltazo.OpenGL;
 
     using Teltazo.SolidsSharp.Brep;
     using Teltazo.SolidsSharp.Core;
     using Teltazo.SolidsSharp.Sketch;
-    using Teltazo.SubCommands.Operations;
 
     using Teltazo.VPGATopLevelObjects;
     using System;

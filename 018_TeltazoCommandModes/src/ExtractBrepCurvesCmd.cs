@@ -6,7 +6,6 @@ using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Surface;
 using Teltazo.SubCommands;
-using Teltazo.VPGAGraphics;
 using VPGATopLevelObjects = Teltazo.VPGATopLevelObjects;
 
 namespace Teltazo.CommandModes;

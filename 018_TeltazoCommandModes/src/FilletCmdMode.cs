@@ -6,7 +6,6 @@ using System.Text;
 using System.Windows.Input;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Brep;
-using Teltazo.Commands;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;

@@ -1,5 +1,4 @@
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Geometry;
 using System.Windows.Input;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;

@@ -1,8 +1,6 @@
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Interfaces;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Solid;
 using Silk.NET.Core;
 using Silk.NET.Core.Attributes;
 using Silk.NET.Core.Contexts;
@@ -10,10 +8,6 @@ using Silk.NET.Core.Loader;
 using Silk.NET.Vulkan;
 using Silk.NET.Vulkan.Extensions.EXT;
 using Silk.NET.Vulkan.Extensions.KHR;
-using Silk.NET.Windowing;
-using Silk.NET.Windowing.Sdl;
-using VPGATopLevelObjects;
-using VPGAGraphics_SilkNet;
 
 namespace Teltazo.CommandModes
 {

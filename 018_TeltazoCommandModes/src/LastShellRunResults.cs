@@ -1,15 +1,11 @@
 using Avalonia.Controls;
 using Avalonia.Platform.Storage;
-using Teltazo.PowerSurfacingStudio;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.Generics;
-using Teltazo.SolidsSharp.Geometry;
 using Teltazo.VPGATopLevelObjects;
 using System;
-using static Teltazo.SolidsSharp.Brep.IwPathTracker;
 
 namespace Teltazo.CommandModes
 {

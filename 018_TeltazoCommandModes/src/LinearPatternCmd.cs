@@ -4,7 +4,6 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.BrepOperations;
-using Teltazo.SolidsSharp.BrepPart;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.ObjectLevel;
 

@@ -1,4 +1,3 @@
-using Teltazo.Mesh;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.VPGATopLevelObjects;
 using static Teltazo.VPGATopLevelObjects.Global;

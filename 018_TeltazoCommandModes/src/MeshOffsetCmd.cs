@@ -6,7 +6,6 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.VPGATopLevelObjects.Global;
 
 namespace Teltazo.CommandModes
 {

@@ -4,7 +4,6 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SubCommands;
-using Teltazo.VPGAGraphics_SilkNet;
 using Teltazo.VPGATopLevelObjects;
 using static Teltazo.VPGATopLevelObjects.Global;
 using System;

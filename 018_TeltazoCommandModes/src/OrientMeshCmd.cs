@@ -1,5 +1,4 @@
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Delegators;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Numerics;
 using System.Threading.Tasks;
-using SilkNetDemo.Graphics;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.SolidsSharp.Core;
 using System.ComponentModel.DataAnnotations;

@@ -4,16 +4,12 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Mesh;
-using Teltazo.SolidsSharp.SkeletonAndSkin;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;
-using VPGAGraphics_SilkNet.Core;
 using System;
 using System.Drawing;
 using System.Linq;
-using Teltazo.SubCommands.CommandStack;
-using Semantic.OA;
-using Teltazo.VPGATopLevelObjects.VPGAScreenInfo;
+using static Teltazo.SubCommands.CommandStack;
 
 
 namespace Teltazo.CommandModes

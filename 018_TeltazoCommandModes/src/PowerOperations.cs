@@ -4,7 +4,6 @@ namespace Teltazo.CommandModes {
     using Teltazo.VPGATopLevelObjects;
     using Teltazo.VPGATopLevelObjects.Diagnostics;
     using Teltazo.VPGATopLevelObjects.ObjectLevel;
-    using Teltazo.VPGATopLevelObjects.UserEditing;
     using System;
     using System.Collections.Generic;
     using System.Linq;

@@ -2,7 +2,6 @@ using System;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.VPGAGraphics_SilkNet;
 using Teltazo.SubCommands;
 
 namespace Teltazo.CommandModes

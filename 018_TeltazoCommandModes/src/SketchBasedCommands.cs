@@ -4,8 +4,6 @@ using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Storage;
-using Teltazo.SolidsSharp.Core.Reference;
 using Teltazo.SolidsSharp.Sketch;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;

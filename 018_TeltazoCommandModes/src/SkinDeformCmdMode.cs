@@ -1,8 +1,6 @@
 using System.Collections.ObjectModel;
 using Avalonia.Controls;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Geometry;
-using Teltazo.SkeletonAndSkin;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;
 

@@ -10,7 +10,6 @@ using System.ComponentModel;
 using static Teltazo.SolidsSharp.Polygon.IwSubdivisionSurfaceType;
 using static Teltazo.VPGATopLevelObjects.Viewport;
 using static Teltazo.VPGATopLevelObjects.VPGACommandModeDistributor;
-using static Teltazo.VPGATopLevelObjects.SubDDetailCalculator;
 using static Teltazo.SolidsSharp.Core.GlobalCore;
 
 namespace Teltazo.CommandModes

@@ -3,13 +3,11 @@ using System.Linq;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp;
 using Teltazo.SubCommands;
-using Teltazo.SubCommands.CommandStack;
 using Teltazo.VPGATopLevelObjects;
 using System.ComponentModel;
 using System.Collections.Concurrent;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml.Templates;
-using Teltazo.VPGATopLevelObjects.Preferences;
 using Avalonia.Media;
 using Avalonia.Input;
 

@@ -6,7 +6,7 @@ using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;
 using System;
 using System.Security.AccessControl;
-using Teltazo.SubCommands.CommandStack;
+using static Teltazo.SubCommands.CommandStack;
 
 namespace Teltazo.CommandModes
 {

@@ -2,7 +2,6 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.VPGAGraphics_SilkNet;
 using System;
 
 

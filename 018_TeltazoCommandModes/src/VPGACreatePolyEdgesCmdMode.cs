@@ -5,7 +5,6 @@ using Teltazo.OpenGL;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SubCommands;
-using Teltazo.VPGAGraphics_SilkNet;
 using Teltazo.VPGATopLevelObjects;
 namespace Teltazo.CommandModes;
 /// <summary>
@@ -53,7 +52,7 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 	/// chain continues from where it was one edge earlier.
 	/// </summary>
 	public override void KeyDown (object sender, KeyEventArgs e){
-		if (NativeMethods.IsKeyDown(WindowsKey.VK_BACK) || e.Key == Key.Back){
+		if (NativeMethods.IsKeyDown(WindowsKey.Back) || e.Key == Key.Back){
 			if (this.polyEdgeCommands.Size > 0){
 				// Slot 0 is restored from PreviousSelectedPoints only when both lists are
 				// non-empty; if no point is remembered, the edge is still undone but the start
@@ -165,7 +164,7 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 			}
 			// Face previews appear only with no modifier key held, in the active viewport, when
 			// MakeFaces is set and at least one point exists.
-			if (!NativeMethods.IsKeyDown(WindowsKey.VK_SHIFT) && !NativeMethods.IsKeyDown(WindowsKey.VK_MENU) && !NativeMethods.IsKeyDown(WindowsKey.VK_CONTROL) && viewport == Global.ActiveViewport && this.createPolyEdgeCommand.MakeFaces && SelectedPoints.Size > 0){
+			if (!NativeMethods.IsKeyDown(WindowsKey.ShiftKey) && !NativeMethods.IsKeyDown(WindowsKey.AltKey) && !NativeMethods.IsKeyDown(WindowsKey.ControlKey) && viewport == Global.ActiveViewport && this.createPolyEdgeCommand.MakeFaces && SelectedPoints.Size > 0){
 				IwSelectedPoint selectedLastPoint = SelectedPoints.LastElement;
 				if (selectedLastPoint.SubObjectHit != null && selectedLastPoint.ObjectHit is VPGASubDObject){
 					// Traces quad or triangle loops in both directions between the last two
@@ -472,7 +471,7 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 		}
 		// Ctrl plus drag commits a point on every move and keeps only one, so a chain of points is
 		// laid down freehand.
-		if (mouseData.LeftButton && NativeMethods.IsKeyDown(WindowsKey.VK_CONTROL)){
+		if (mouseData.LeftButton && NativeMethods.IsKeyDown(WindowsKey.ControlKey)){
 			this.MouseDown(sender,mData);
 			this.SelectedPoints.SetSize(1);
 			return;

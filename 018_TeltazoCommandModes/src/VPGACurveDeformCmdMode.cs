@@ -8,7 +8,7 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SubCommands;
-using Teltazo.SubCommands.CommandStack;
+using static Teltazo.SubCommands.CommandStack;
 using Teltazo.VPGATopLevelObjects;
 using System.Drawing;
 using System.ComponentModel;
@@ -337,12 +337,12 @@ namespace Teltazo.CommandModes
         SelectAction selectfunction = SelectAction.INVALIDATE;
 
         // Shift is checked after Control, so pressing both inverts the selection.
-        if (NativeMethods.IsKeyDown(WindowsKey.CONTROL))
+        if (NativeMethods.IsKeyDown(WindowsKey.ControlKey))
         {
           selectfunction = SelectAction.ADD;
         }
 
-        if (NativeMethods.IsKeyDown(WindowsKey.SHIFT))
+        if (NativeMethods.IsKeyDown(WindowsKey.ShiftKey))
         {
           selectfunction = SelectAction.INVERT;
         }

@@ -1,7 +1,6 @@
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;
-using VPGAGraphics_SilkNet;
 using System;
 using Teltazo.SolidsSharp.Core;
 

@@ -2,8 +2,6 @@ using System.ComponentModel;
 using Avalonia.Input;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.VPGAGraphics_SilkNet;
-using Teltazo.CommandModes.Move;
 
 namespace Teltazo.CommandModes
 {

@@ -6,9 +6,7 @@ using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.SkeletalObjectsPolyhedral;
 using Teltazo.SubCommands;
-using Teltazo.SubCommands.CommandStack;
 using Teltazo.VPGATopLevelObjects;
 using Avalonia.Input;
 using Avalonia.Media;
@@ -1187,7 +1185,7 @@ namespace Teltazo.CommandModes
         {
             // Backspace removes the last curve from both the mode and the command, and rebuilds
             // without it. m_onDelete is true only during that Send.
-            if (NativeMethods.IsKeyDown(WindowsKey.BackSpace))
+            if (NativeMethods.IsKeyDown(WindowsKey.Back))
             {
                 faceGridCmd.PublicUndoInternal(CommandStack.StackChangeType.UNDO);
                 faceGridCmd.m_onDelete = true;

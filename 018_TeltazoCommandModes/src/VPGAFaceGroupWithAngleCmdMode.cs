@@ -6,7 +6,6 @@ using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;
 using System.ComponentModel;
-using VPGATopLevelObjects.Controls;
 
 namespace Teltazo.CommandModes {
     /// <summary>
@@ -61,7 +60,7 @@ namespace Teltazo.CommandModes {
             SetSelectionFilters();
             // Backspace drops the most recent group and resends, so the grouping shrinks one step
             // at a time.
-            if (NativeMethods.IsKeyDown(WindowsKey.BACKSPACE)) {
+            if (NativeMethods.IsKeyDown(WindowsKey.Back)) {
                 // Removal only happens when a group exists; the resend still runs either way.
                 if (faceGAObject.selGroups.Size > 0) {
                     faceGAObject.selGroups.RemoveLast();
@@ -71,8 +70,8 @@ namespace Teltazo.CommandModes {
         }
 
         public override void SetSelectionFilters() {
-            ctrlDown = NativeMethods.IsKeyDown(WindowsKey.CONTROL);
-            shiftDown = NativeMethods.IsKeyDown(WindowsKey.SHIFT);
+            ctrlDown = NativeMethods.IsKeyDown(WindowsKey.ControlKey);
+            shiftDown = NativeMethods.IsKeyDown(WindowsKey.ShiftKey);
         }
 
         public void OnCommandPropChange(object sender, PropertyChangedEventArgs propChangeArg) {

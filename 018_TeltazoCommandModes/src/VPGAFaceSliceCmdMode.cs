@@ -1,13 +1,6 @@
-using Teltazo.SolidsSharp.BrepBuildFunctions;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Curves;
-using Teltazo.SolidsSharp.Graphics;
-using Teltazo.SolidsSharp.Nurbs;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.SkeletonAndSkin;
-using Teltazo.SolidsSharp.Topology;
 using Teltazo.SubCommands;
-using Teltazo.VPGAGraphics;
 using Teltazo.VPGATopLevelObjects;
 using IwTArray_IwSelectedPnt = Teltazo.SolidsSharp.Core.IwTArray<Teltazo.SubCommands.IwSelectedPoint>;
 using IwTArray_IwPolyFace = Teltazo.SolidsSharp.Core.IwTArray<Teltazo.SolidsSharp.Polygon.IwPolyFace>;

@@ -1,14 +1,10 @@
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Sculpt;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;
 using System;
 using System.Collections.Generic;
-using VPGAGraphics_SilkNet;
-using VPGATopLevelObjects.Controls;
 using static Teltazo.SolidsSharp.Core.UICallbackClass;
-using static Teltazo.SubCommands.PolyCCSelection;
 
 #nullable disable
 namespace Teltazo.CommandModes {

@@ -1,10 +1,8 @@
 using System.Collections;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Intersection;
 using Teltazo.SolidsSharp.Performance;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SubCommands;
-using Teltazo.VPGAGraphics_SilkNet;
 using Teltazo.VPGATopLevelObjects;
 using static Teltazo.VPGATopLevelObjects.Global;
 

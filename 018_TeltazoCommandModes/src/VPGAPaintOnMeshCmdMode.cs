@@ -7,15 +7,12 @@ using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;
 
-using Teltazo.SkeletonAndSkin;
 
-using static Teltazo.CommandModes.RibbonController;
 using System.ComponentModel;
 using Avalonia.Media;
 using Teltazo.SolidsSharp.Mesh;
 using Avalonia.Controls;
-using Teltazo.VPGATopLevelObjects.SubDModelViewManager;
-using static Teltazo.CommandModes.RibbonController.subDRibbonGeneration;
+using static Teltazo.VPGATopLevelObjects.SubDModelViewManager;
 
 namespace Teltazo.CommandModes
 {

@@ -2,17 +2,12 @@ using Avalonia.Media;
 using System;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using static Teltazo.SolidsSharp.Ann.Xbar;
 using static Teltazo.VPGATopLevelObjects.NativeMethods;
-using Teltazo.CommonUIPanels;
 using Teltazo.OpenGL;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Evaluation;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Solid;
-using Teltazo.SolidsSharp.Topology;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;
 

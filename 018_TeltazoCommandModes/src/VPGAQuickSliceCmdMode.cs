@@ -3,11 +3,6 @@ namespace Teltazo.CommandModes;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.SubCommands;
-using Teltazo.SolidsSharp.Fin;
-using Teltazo.SolidsSharp.Shell;
-using Teltazo.SolidsSharp.Admin;
-using Teltazo.SolidsSharp.Geom.Strut;
-using Teltazo.SolidsSharp.Edge;
 using Teltazo.SolidsSharp.Polygon;
 
 public class VPGAQuickSliceCmdMode : VPGASubDPointCollectionCmdMode

@@ -1,8 +1,5 @@
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.VPGATopLevelObjects.Modes;
-using Teltazo.VPGATopLevelObjects.Renderers;
-using Teltazo.VPGAGraphics_SilkNet;
 using System.ComponentModel;
 using Teltazo.SubCommands;
 

@@ -3,9 +3,8 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Surface;
 using Teltazo.SubCommands;
-using Teltazo.SubCommands.Selection_Filters;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.VPGATopLevelObjects.VPGACommandModeDistributor;
+using static Teltazo.VPGATopLevelObjects.VPGACommandModeDistributor;
 using System.Linq;
 
 /// <summary>

@@ -6,7 +6,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using System.Numerics;
-using Teltazo.VPGAGraphics_SilkNet;
 
 namespace Teltazo.CommandModes
 {

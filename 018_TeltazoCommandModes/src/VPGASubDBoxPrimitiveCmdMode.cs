@@ -1,7 +1,6 @@
 using System;
 
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.VPGATopLevelObjects.Information;
 
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Brep;

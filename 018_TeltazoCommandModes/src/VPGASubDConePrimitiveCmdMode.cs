@@ -1,8 +1,6 @@
 namespace Teltazo.CommandModes
 {
-    using Teltazo.ManagedShapesToolkit;
     using Teltazo.SolidsSharp.Brep;
-    using Teltazo.SolidsSharp.Brep.BrepOperations;
     using Teltazo.SolidsSharp.Core;
     using Teltazo.SolidsSharp.Core.Persistence;
     using Teltazo.SolidsSharp.Curve;

@@ -6,7 +6,6 @@ using System.Diagnostics.CodeAnalysis;
 using Avalonia.Media;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Subdivision;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;
 

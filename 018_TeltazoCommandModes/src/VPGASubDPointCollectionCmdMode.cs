@@ -1,7 +1,6 @@
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Subdivision;
 using Teltazo.SubCommands;
 
 namespace Teltazo.CommandModes {

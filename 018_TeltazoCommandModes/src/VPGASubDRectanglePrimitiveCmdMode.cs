@@ -3,7 +3,6 @@ using Avalonia.Media;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.SubCommands;
-using Teltazo.VPGATopLevelObjects.VPGAGraphics;
 
 namespace Teltazo.CommandModes;
 

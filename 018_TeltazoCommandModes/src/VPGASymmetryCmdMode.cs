@@ -5,13 +5,9 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Surface;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.VPGATopLevelObjects.VPGACommandModeDistributor;
 using Teltazo.SubCommands;
 using static Teltazo.VPGATopLevelObjects.Global;
 using Avalonia.Controls;
-using VPGAGraphics.Rendering;
-using SilkNet.OpenGLES;
-using SilkNet.OpenGLES.Extensions.APPLE;
 
 #pragma warning disable CS0108
 namespace Teltazo.CommandModes

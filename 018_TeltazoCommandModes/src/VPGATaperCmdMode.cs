@@ -6,7 +6,6 @@ using System.ComponentModel;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.SolidsSharp.Construction;
 using Teltazo.SubCommands;
-using Teltazo.VPGAGraphics_SilkNet;
 namespace Teltazo.CommandModes
 {
     public class VPGATaperCmdMode : VPGASubDPointCollectionCmdMode

@@ -369,7 +369,7 @@ namespace Teltazo.CommandModes
     {
       if (Teltazo.VPGATopLevelObjects.NativeMethods.IsKeyDown(WindowsKey.ControlKey))
         this.CreateFacesButton = !this.CreateFacesButton;
-      else if (Teltazo.VPGATopLevelObjects.NativeMethods.IsKeyDown(WindowsKey.BackKey))
+      else if (Teltazo.VPGATopLevelObjects.NativeMethods.IsKeyDown(WindowsKey.Back))
       {
         this.currentCurve = (IwBSplineCurve)null;
         if (this.bSplineCurves.Size > 0)

@@ -1,8 +1,6 @@
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Surface;
-using Teltazo.SolidsSharp.Geometry;
-using Teltazo.SolidsSharp.Topology;
 
 namespace Teltazo.SketchingKernel
 {

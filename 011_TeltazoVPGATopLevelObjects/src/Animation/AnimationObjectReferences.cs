@@ -1,6 +1,5 @@
 using System.Globalization;
 using Teltazo.SolidsSharp.Core;
-using VPGAGraphics;
 
 namespace Teltazo.VPGATopLevelObjects.Animation;
 

@@ -1,4 +1,3 @@
-using Teltazo.VPGAGraphics_SilkNet;
 
 #pragma warning disable CA2101, IDE1006
 

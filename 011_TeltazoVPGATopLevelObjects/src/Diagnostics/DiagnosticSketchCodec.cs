@@ -3,7 +3,6 @@ using System.Reflection;
 using System.Text.Json;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Sketch;
-using Teltazo.SolidsSharp.Sketch.Mgt;
 using Teltazo.SubCommands;
 
 namespace Teltazo.VPGATopLevelObjects.Diagnostics;

@@ -7,7 +7,7 @@ using Teltazo.SketchingKernel;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Sketch;
 using Teltazo.SubCommands;
-using Teltazo.SubCommands.CommandStack;
+using static Teltazo.SubCommands.CommandStack;
 namespace Teltazo.VPGATopLevelObjects.Diagnostics;
 
 public static class DiagnosticSketchReplay

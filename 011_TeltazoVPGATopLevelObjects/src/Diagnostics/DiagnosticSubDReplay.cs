@@ -5,7 +5,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SubCommands;
-using Teltazo.SubCommands.CommandStack;
+using static Teltazo.SubCommands.CommandStack;
 
 namespace Teltazo.VPGATopLevelObjects.Diagnostics;
 

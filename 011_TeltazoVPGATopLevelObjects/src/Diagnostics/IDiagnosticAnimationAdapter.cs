@@ -1,6 +1,4 @@
 using System.Text.Json.Nodes;
-using Teltazo.SolidsSharp.Core.Semantics;
-using Teltazo.VPGATopLevelObjects.TopLevelComposition;
 
 namespace Teltazo.VPGATopLevelObjects.Diagnostics;
 

@@ -1,20 +1,9 @@
-using Teltazo.Graphics.SolidsSharp.Tessellation;
-using Teltazo.Graphics.VulkanSharp;
-using Teltazo.Graphics.VulkanSharp.Rendering;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Core.Events;
-using Teltazo.SolidsSharp.Core.Messaging;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.FeatureFiltering;
-using Teltazo.SolidsSharp.ModelingKernel;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;
 
-using SubCommands;
 
-using VPGAGraphics.CommonObjects;
-using VPGAGraphics.ObjectLevel.TessellationContext;
-using VPGAGraphics.TopologyConfigurations;
 
 namespace Teltazo.VPGATopLevelObjects.ObjectLevel
 {

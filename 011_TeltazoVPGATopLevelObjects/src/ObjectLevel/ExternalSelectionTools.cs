@@ -15,7 +15,6 @@ using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SolidsSharp.Sketch;
 using Teltazo.SubCommands;
-using VPGAConstructionObjects.ObjectLevel;
 
 namespace Teltazo.VPGATopLevelObjects.ObjectLevel;
 

@@ -14,7 +14,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Teltazo.AvaloniaUI;
 using Teltazo.LicenseInterfaceCryptolens;
-using Teltazo.LicenseInterfaceCryptolens.Avalonia;
 using Teltazo.VPGATopLevelObjects;
 using System;
 using System.ComponentModel;

@@ -16,8 +16,8 @@ using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
 using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
 using Avalonia.Styling;
-using Teltazo.SolidsSharp.Visualizer;
-using Teltazo.VPGATopLevelObjects.Global;
+using static Teltazo.VPGATopLevelObjects.Global;
+using Teltazo.PelsaVia;
 
 namespace Teltazo.Cyborg3D
 {

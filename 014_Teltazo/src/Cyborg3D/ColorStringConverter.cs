@@ -13,7 +13,6 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Threading;
 using TDxSDK = TDx.SpaceMouse.Navigation3D;
-using SolidsSharp.Core.Commands;
 using TDx.SpaceMouse.Navigation3D;
 using Color = Avalonia.Media.Color;
 using Cursor = Avalonia.Input.Cursor;

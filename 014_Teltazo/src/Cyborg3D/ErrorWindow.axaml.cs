@@ -7,7 +7,6 @@ using Avalonia.Threading;
 using Teltazo.AvaloniaUI;
 using ActiproSoftware.UI.Avalonia.Controls;
 using System.Collections.Concurrent;
-using static Teltazo.Cyborg3D.VPGATopLevelObjects;
 
 namespace Teltazo.Cyborg3D
 {

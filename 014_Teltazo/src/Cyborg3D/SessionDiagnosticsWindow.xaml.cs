@@ -1,3 +1,4 @@
+using Teltazo.PelsaVia;
 namespace Teltazo.Cyborg3D;
 
 using Avalonia;

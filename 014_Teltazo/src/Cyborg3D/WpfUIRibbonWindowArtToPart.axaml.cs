@@ -15,9 +15,6 @@ using Avalonia.VisualTree;
 using Teltazo.AvaloniaUI;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.BrepOperations;
-using Teltazo.SolidsSharp.Core.Props;
-using Teltazo.SolidsSharp.Core.View;
-using Teltazo.SolidsSharp.Math;
 using Teltazo.SolidsSharp.Performance;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.ThirdPartySample;
@@ -34,6 +31,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Input;
 using System.Xml.Serialization;
+using Teltazo.PelsaVia;
 
 namespace Teltazo.Cyborg3D
 {

@@ -6,6 +6,7 @@ using Teltazo.AvaloniaUI;
 using Teltazo.CommandModes;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Diagnostics;
+using Teltazo.Cyborg3D;
 
 namespace Teltazo.PelsaVia;
 

@@ -6,6 +6,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Teltazo.VPGATopLevelObjects;
+using Teltazo.Cyborg3D;
 
 namespace Teltazo.PelsaVia;
 

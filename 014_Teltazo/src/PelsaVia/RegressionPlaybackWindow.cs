@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Teltazo.VPGATopLevelObjects.Diagnostics;
+using Teltazo.Cyborg3D;
 
 namespace Teltazo.PelsaVia;
 

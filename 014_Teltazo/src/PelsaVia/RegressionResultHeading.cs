@@ -1,4 +1,5 @@
 using Avalonia.Media;
+using Teltazo.Cyborg3D;
 
 namespace Teltazo.PelsaVia;
 

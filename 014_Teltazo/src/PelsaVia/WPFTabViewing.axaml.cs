@@ -11,7 +11,6 @@ using Teltazo.VPGATopLevelObjects.Animation;
 using System;
 using System.IO;
 using System.Linq;
-using Teltazo.VPGATopLevelObjects.Tools;
 
 namespace Teltazo.PelsaVia
 {

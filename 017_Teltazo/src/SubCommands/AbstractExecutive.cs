@@ -2,14 +2,11 @@ using System;
 using System.Collections.Generic;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.Core.GlobalLibrary;
+using static Teltazo.SolidsSharp.Core.GlobalLibrary;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SolidsSharp.Brep;
-using Teltazo.SolidsSharp.FaceSet;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.BrepOperations;
-using Teltazo.SolidsSharp.BinaryOperations;
-using Teltazo.SolidsSharp.Operations;
 using Teltazo.SolidsSharp.Surface;
 
 namespace Teltazo.SubCommands

@@ -1,4 +1,4 @@
-using CommandStack;
+using static Teltazo.SubCommands.CommandStack;
 using Teltazo.SolidsSharp.Core;
 using System;
 

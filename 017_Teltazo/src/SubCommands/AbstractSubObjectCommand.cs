@@ -3,7 +3,7 @@ using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.Core;
 using core = Teltazo.SolidsSharp.Core;
 
-using CommandStack;
+using static Teltazo.SubCommands.CommandStack;
 
 namespace Teltazo.SubCommands {
   /// <summary>

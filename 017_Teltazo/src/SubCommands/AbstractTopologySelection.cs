@@ -1,9 +1,5 @@
-using Teltazo.SolidsSharp.Attributes;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.NURBS;
-using Teltazo.SolidsSharp.Operators;
-using Teltazo.SolidsSharp.Utility;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,7 +8,6 @@ using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SolidsSharp.Sketch;
-using Teltazo.SolidsSharp.MathExpressions;
 
 namespace Teltazo.SubCommands
 {

@@ -3,11 +3,8 @@ using System.Text;
 using Teltazo.SolidsSharp.Surface;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.Math;
-using Teltazo.SolidsSharp.Tools;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Display;
 
 namespace Teltazo.SubCommands
 {

@@ -1,11 +1,9 @@
-using Teltazo.PowerSurfacing;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Polygon;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using static CommandStack.GeomCommandResult;
 using static System.Collections.Specialized.BitVector32;
 
 namespace Teltazo.SubCommands

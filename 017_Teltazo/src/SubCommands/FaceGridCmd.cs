@@ -1,12 +1,9 @@
-using CommandStack;
+using static Teltazo.SubCommands.CommandStack;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Polygon;
-using PowerSurfacing.Modeler;
-using PowerSurfacing.Modeling;
-using PowerSurfacing.Viewing;
 using System;
 using static Teltazo.SolidsSharp.Core.IwMath;
 

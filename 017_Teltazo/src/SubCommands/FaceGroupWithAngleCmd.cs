@@ -1,11 +1,7 @@
-using Avalonia.PropertyGrid.Services;
 using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.Graphics;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Pmo;
-using Teltazo.SolidsSharp.Utility;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.Metrics;

@@ -4,7 +4,6 @@ using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.Executive;
 using Teltazo.SolidsSharp.Surface;
 
 namespace Teltazo.SubCommands

@@ -1,10 +1,8 @@
 using System;
 using Teltazo.SolidsSharp.Brep;
-using Teltazo.SolidsSharp.BrepModeler;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.PolygonModeler;
 
 namespace Teltazo.SubCommands
 {

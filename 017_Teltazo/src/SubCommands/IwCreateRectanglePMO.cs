@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Core.DesignHistory;
 
 namespace Teltazo.SubCommands
 {

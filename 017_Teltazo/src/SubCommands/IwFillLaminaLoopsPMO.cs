@@ -3,7 +3,6 @@ using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Polygon;
 using System;
 using System.Collections.Generic;
-using Teltazo.SolidsSharp.Topology;
 
 namespace Teltazo.SubCommands
 {

@@ -1,10 +1,7 @@
 using System;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.Interface;
-using Teltazo.SolidsSharp.Matrix;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Vector;
 
 namespace Teltazo.SubCommands
 {

@@ -2,13 +2,8 @@ using System;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.Interface;
-using Teltazo.SolidsSharp.Iteration;
-using Teltazo.SolidsSharp.Matrix;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.RenderStyle;
 using Teltazo.SolidsSharp.Surface;
-using Teltazo.SolidsSharp.Vector;
 
 namespace Teltazo.SubCommands
 {

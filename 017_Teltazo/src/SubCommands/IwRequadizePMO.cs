@@ -1,5 +1,4 @@
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Topology;
 using System;
 using System.Collections.Generic;
 using Teltazo.SolidsSharp.Core.Persistence;

@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.Interface;
-using Teltazo.SolidsSharp.Matrix;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Vector;
 
 namespace Teltazo.SubCommands
 {

@@ -3,12 +3,8 @@ using System.Collections.Generic;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Interface;
-using Teltazo.SolidsSharp.Matrix;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.RenderStyle;
 using Teltazo.SolidsSharp.Surface;
-using Teltazo.SolidsSharp.Vector;
 
 namespace Teltazo.SubCommands
 {

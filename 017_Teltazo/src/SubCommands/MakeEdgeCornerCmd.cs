@@ -3,7 +3,6 @@ using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Polygon;
 using System;
 using System.Collections.Generic;
-using static CommandStack.GeomCommandResult;
 using static System.Collections.Specialized.BitVector32;
 
 namespace Teltazo.SubCommands

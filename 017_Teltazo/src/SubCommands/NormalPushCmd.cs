@@ -7,7 +7,6 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Polygon;
 
-using static Teltazo.SubCommands.DistanceConversionExtensions;
 
 namespace Teltazo.SubCommands
 {

@@ -3,9 +3,7 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Polygon;
 
-using static Teltazo.SubCommands.DistanceConversionExtensions;
 
-using static Teltazo.SubCommands.IwCommandParamExtensions;
 
 
 namespace Teltazo.SubCommands

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Core.Construction;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Polygon;
 using Polygon = Teltazo.SolidsSharp.Polygon;

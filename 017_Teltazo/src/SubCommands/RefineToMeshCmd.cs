@@ -1,5 +1,4 @@
 using System;
-using Geometry;
 using Teltazo.SolidsSharp.Applications;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;

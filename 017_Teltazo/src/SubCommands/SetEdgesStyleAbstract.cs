@@ -5,7 +5,6 @@ using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Surface;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.BrepModeler;
 using Teltazo.SolidsSharp.BrepOperations;
 
 namespace Teltazo.SubCommands

@@ -4,7 +4,6 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.BrepModeler;
 using Teltazo.SolidsSharp.BrepOperations;
 
 namespace Teltazo.SubCommands

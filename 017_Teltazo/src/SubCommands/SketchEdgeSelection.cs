@@ -8,8 +8,6 @@ using Teltazo.SolidsSharp.Sketch;
 
 
 
-using Teltazo.SolidsSharp.Serialization;
-using Teltazo.SolidsSharp.Core.Serialization;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Curve;

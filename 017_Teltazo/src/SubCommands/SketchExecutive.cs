@@ -8,10 +8,6 @@ using System.Linq;
 using System.Text;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.Database.XML;
-using Teltazo.SolidsSharp.Display;
-using Teltazo.SolidsSharp.Geometry;
-using Teltazo.SolidsSharp.Geometry.Extruded;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Sketch;
 

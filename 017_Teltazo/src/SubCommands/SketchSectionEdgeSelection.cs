@@ -1,7 +1,5 @@
 using System;
 
-using Teltazo.SolidsSharp.Serialization;
-using Teltazo.SolidsSharp.Core.Serialization;
 using Teltazo.SolidsSharp.Core.Persistence;
 
 using Teltazo.SolidsSharp.Core;

@@ -6,9 +6,7 @@ using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Sketch;
-using Teltazo.SolidsSharp.Serialization;
 
-using Teltazo.SolidsSharp.Core.Serialization;
 using Teltazo.SolidsSharp.Core.Persistence;
 
 namespace Teltazo.SubCommands

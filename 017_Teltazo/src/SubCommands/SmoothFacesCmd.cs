@@ -1,7 +1,6 @@
 using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Core.Attributes;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Surface;

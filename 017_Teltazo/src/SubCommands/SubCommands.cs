@@ -7,7 +7,7 @@ using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Sketch;
 using Teltazo.SolidsSharp.Surface;
-using CommandStack = Teltazo.SolidsSharp.Core.CommandStack;
+using CommandStack = Teltazo.SubCommands.CommandStack;
 
 namespace Teltazo.SubCommands
 {

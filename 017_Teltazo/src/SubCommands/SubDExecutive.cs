@@ -11,7 +11,6 @@ using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Tasks;
 using Teltazo.SolidsSharp.BrepOperations;
-using Teltazo.SolidsSharp.Surface.Interfaces;
 
 namespace Teltazo.SubCommands
 {

@@ -1,10 +1,8 @@
 using System;
-using CommandStack;
-using Geometry;
+using static Teltazo.SubCommands.CommandStack;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Polygon;
-using PolyBrepSelections;
 
 namespace Teltazo.SubCommands
 {

@@ -1,16 +1,10 @@
 using System;
 using System.Collections.Generic;
-using CommandStack;
-using Geometry;
-using Geometry.Serialization;
+using static Teltazo.SubCommands.CommandStack;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.PolyTweak;
-using Teltazo.SolidsSharp.PolyTweakGui;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Viewports;
-using PolyBrepSelections;
 
 namespace Teltazo.SubCommands
 {

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.Core.PropertySystem;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Surface;
-using Teltazo.SolidsSharp.Polygon.Brep;
 
 namespace Teltazo.SubCommands
 {

@@ -2,7 +2,6 @@ namespace Teltazo.SubCommands
 {
     using System;
     using Teltazo.SolidsSharp.Core;
-    using Teltazo.SolidsSharp.GlobalParameters;
     using Teltazo.SolidsSharp.Polygon;
     using Teltazo.SolidsSharp.Core.Persistence;
 

@@ -4,7 +4,6 @@ namespace Teltazo.SubCommands
     using System.Collections.Generic;
     using System.Linq;
     using Teltazo.SolidsSharp.Core;
-    using Teltazo.SolidsSharp.GlobalParameters;
     using Teltazo.SolidsSharp.Polygon;
     using Teltazo.SolidsSharp.Core.Persistence;
     using Teltazo.SolidsSharp.Applications;

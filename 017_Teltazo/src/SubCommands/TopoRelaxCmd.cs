@@ -1,8 +1,6 @@
-using Teltazo.Models;
 using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Core.Attributes;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SolidsSharp.Polygon;

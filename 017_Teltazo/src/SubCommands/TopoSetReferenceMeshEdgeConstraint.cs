@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.Core.PropertySystem;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Polygon.Brep;
 using Teltazo.SolidsSharp.Brep;
 
 namespace Teltazo.SubCommands

@@ -1,7 +1,6 @@
-using CommandStack;
+using static Teltazo.SubCommands.CommandStack;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.Geometry;
 using Teltazo.SolidsSharp.Polygon;
 using System;
 using System.Collections.Generic;

@@ -62,7 +62,7 @@ public partial class IwMeshToNurbs : IwAObject {
 			}
 			IwCurve curve = cEdge.Curve;
 
-			IwInterval naturalIntervals = curve.NaturalInterval;
+			IwExtent1d naturalIntervals = curve.NaturalInterval;
 			double min = naturalIntervals.Min;
 			double stepSize = naturalIntervals.Length / curveNumInterior;
 

@@ -544,7 +544,7 @@ SortCompositeFacesByNumberOfPolygon(
           // Only the first original face is checked for the constraint attribute. The index 0
           // assumes that every composite face has at least one original face.
           BrepConstraintAttribute brepConsAttr =
-            orgFaceArray[ 0 ].FindAttribute(IwbAttribute.BrepConstraint ) as BrepConstraintAttribute;
+            orgFaceArray[ 0 ].FindAttribute(BrepConstraintAttribute.BrepConstraintAttributeID ) as BrepConstraintAttribute;
 
           if ( (brepConsAttr!=null)  && brepConsAttr.SurfaceConstraint != null)
             cfArray.Add(cf);

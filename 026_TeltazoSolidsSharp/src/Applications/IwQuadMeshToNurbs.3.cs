@@ -382,7 +382,7 @@ public partial class IwQuadMeshToNurbs : IwMeshToNurbs
                         {
                         // Faces from a brep constraint with a nonzero surface face ID are skipped
                         // in both passes.
-                        if (origFaces[0].FindAttribute(IwPolyAttribute.BrepConstraint) is BrepConstraintAttribute brepConstraintAttr)
+                        if (origFaces[0].FindAttribute(BrepConstraintAttribute.BrepConstraintAttributeID) is BrepConstraintAttribute brepConstraintAttr)
                             if (brepConstraintAttr.SurfaceFaceID != 0)
                                 continue;
                         }
@@ -438,7 +438,7 @@ public partial class IwQuadMeshToNurbs : IwMeshToNurbs
                     mCompFace.GetOriginalFaces(origFaces);
                     if (origFaces.Size > 0)
                         {
-                        if (origFaces[0].FindAttribute(IwPolyAttribute.BrepConstraint) is BrepConstraintAttribute brepConstraintAttr)
+                        if (origFaces[0].FindAttribute(BrepConstraintAttribute.BrepConstraintAttributeID) is BrepConstraintAttribute brepConstraintAttr)
                             if (brepConstraintAttr.SurfaceFaceID != 0)
                                 return;
                         }

@@ -105,7 +105,7 @@ namespace Teltazo.SolidsSharp.Applications
 
             var face = edge.PolyFace;
 
-            if (face.FindAttribute(IwPolygonAttributeType.BrepConstraint) is BrepConstraintAttribute attrib1)
+            if (face.FindAttribute(BrepConstraintAttribute.BrepConstraintAttributeID) is BrepConstraintAttribute attrib1)
             {
               cnt = 1;
             }
@@ -116,7 +116,7 @@ namespace Teltazo.SolidsSharp.Applications
               var radFace = radial.PolyFace;
               if (radFace != null)
               {
-                if (radFace.FindAttribute(IwPolygonAttributeType.BrepConstraint) is BrepConstraintAttribute attrib2)
+                if (radFace.FindAttribute(BrepConstraintAttribute.BrepConstraintAttributeID) is BrepConstraintAttribute attrib2)
                 {
                   cnt += 1;
                 }
@@ -125,7 +125,7 @@ namespace Teltazo.SolidsSharp.Applications
 
             if (cnt > 0)
             {
-              if (edge.FindAttribute(IwPolygonAttributeType.BrepConstraint) is BrepConstraintAttribute attrib)
+              if (edge.FindAttribute(BrepConstraintAttribute.BrepConstraintAttributeID) is BrepConstraintAttribute attrib)
               {
                 // An edge tied to a constraint curve (CurveEdgeID > 0) always becomes a
                 // full-strength crease. Strength 100 is the value later tests treat as a full
@@ -157,7 +157,7 @@ namespace Teltazo.SolidsSharp.Applications
         {
           var pv = origPolyVertices[i];
 
-          if (pv.FindAttribute(IwPolygonAttributeType.BrepConstraint) is BrepConstraintAttribute attrib)
+          if (pv.FindAttribute(BrepConstraintAttribute.BrepConstraintAttributeID) is BrepConstraintAttribute attrib)
           {
             // A control vertex tied to a constraint point vertex is pinned as a subdivision
             // corner, so the limit surface passes through it.
@@ -540,7 +540,7 @@ namespace Teltazo.SolidsSharp.Applications
                   {
                     face.UserLong1 = 0;
                   }
-                  var constraintAttribute = face.FindAttribute(IwPolygonAttributeType.BrepConstraint) as BrepConstraintAttribute;
+                  var constraintAttribute = face.FindAttribute(BrepConstraintAttribute.BrepConstraintAttributeID) as BrepConstraintAttribute;
                   if (constraintAttribute != null)
                   {
                     face.UserLong1 = 1000 + constraintAttribute.SurfaceFaceID;
@@ -618,7 +618,7 @@ namespace Teltazo.SolidsSharp.Applications
                   {
                     face.UserLong1 = 0;
                   }
-                  var constraintAttribute = face.FindAttribute(IwPolygonAttributeType.BrepConstraint) as BrepConstraintAttribute;
+                  var constraintAttribute = face.FindAttribute(BrepConstraintAttribute.BrepConstraintAttributeID) as BrepConstraintAttribute;
                   if (constraintAttribute != null)
                   {
                     face.UserLong1 = 1000 + constraintAttribute.SurfaceFaceID;
@@ -1612,7 +1612,7 @@ namespace Teltazo.SolidsSharp.Applications
       var faceArray = new IwTArray<IwPolyFace>();
       foreach (var polyEdge in controlPolygon.GetPolyEdges())
       {
-        if (polyEdge.FindAttribute(IwPolygonAttributeType.BrepConstraint) is BrepConstraintAttribute bca)
+        if (polyEdge.FindAttribute(BrepConstraintAttribute.BrepConstraintAttributeID) is BrepConstraintAttribute bca)
         {
           if (bca.TypeOfOneOffConstraint == OneOffConstraintType.MakeTangentG2 ||
               bca.TypeOfOneOffConstraint == OneOffConstraintType.MakeTangentG3)

@@ -624,9 +624,9 @@ internal partial class IwQuadWrapOptimizer : IwAObject
             double desiredLength = startLength + incrementaLength * (i + 1);
             IwVector3d newPoint = nextBoundaryEdge.StartPoint + desiredLength * directionOfStep;
 
-            IwVector3d n1 = IwVector3d.ZERO;
+            IwVector3d n1 = IwVector3d.Zero;
             DropPointFindNormal(nextBoundaryEdge.StartPoint, out n1);
-            IwVector3d n2 = IwVector3d.ZERO;
+            IwVector3d n2 = IwVector3d.Zero;
             newPoint = DropPointFindNormal(newPoint, out n2); 
             double dProd = n2.AngleBetweenInDegrees(n1);
             double newPointLength = newPoint.DistanceBetween(nextBoundaryEdge.StartPoint);

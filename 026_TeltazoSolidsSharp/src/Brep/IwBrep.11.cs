@@ -591,7 +591,7 @@ namespace Teltazo.SolidsSharp.Brep
                     // delete the old vertex use, remove it from the surviving vertex, delete it
                     IwVertexuse old_vertexuse = pSurvivingVertex.PrimaryVertexuse;
                     IwShell shell = old_vertexuse.Shell;
-                    if (shell.Type == IwTopologyType.IwVertexuse)
+                    if (shell.m_tShellType == IwTopologyType.IwVertexuse)
                     {
                         // get out of there before it hurts us
                         if (shell.ListHead == old_vertexuse)

@@ -215,15 +215,15 @@ namespace Teltazo.SolidsSharp.Brep
                     pSplitFU2 = new IwFaceuse();
                     IwAssert.NotNull(pSplitFU2);
                     pSplitFace.m_pFU = pSplitFU1;
-                    pSplitFU1.btm = pSplitFace;
-                    pSplitFU2.btm = pSplitFace;
-                    pSplitFU1.btn = pSplitFU2;
-                    pSplitFU2.btn = pSplitFU1;
-                    // Each face has two faceuses, paired through btn: the one used with the
+                    pSplitFU1.face = pSplitFace;
+                    pSplitFU2.face = pSplitFace;
+                    pSplitFU1.otherFaceuse = pSplitFU2;
+                    pSplitFU2.otherFaceuse = pSplitFU1;
+                    // Each face has two faceuses, paired through otherFaceuse: the one used with the
                     // surface normal and the opposite one. Each new faceuse joins the shell of the
                     // matching faceuse of the source face.
-                    pSplitFU1.bto = IwOrientationType.SameOrientation;
-                    pSplitFU2.bto = IwOrientationType.OppositeOrientation;
+                    pSplitFU1.orientation = IwOrientationType.SameOrientation;
+                    pSplitFU2.orientation = IwOrientationType.OppositeOrientation;
                     IwFaceuse pFaceFU1 = pFace.UpwardFaceuse;
                     IwFaceuse pFaceFU2 = pFaceFU1.OtherFaceuse;
                     AddFaceuseToShell(pSplitFU1, pFaceFU1.Shell);
@@ -243,17 +243,17 @@ namespace Teltazo.SolidsSharp.Brep
                 IwAssert.NotNull(pNewLU1);
                 var pNewLU2 = new IwLoopuse();
                 IwAssert.NotNull(pNewLU2);
-                pNewLoop.btq = pNewLU1;
-                pNewLU1.btt = pNewLoop;
-                pNewLU2.btt = pNewLoop;
+                pNewLoop.loopuse = pNewLU1;
+                pNewLU1.m_pLoop = pNewLoop;
+                pNewLU2.m_pLoop = pNewLoop;
                 pNewLU1.m_pOtherLoopuse = pNewLU2;
                 pNewLU2.m_pOtherLoopuse = pNewLU1;
                 // Both loopuses of the new loop have SameOrientation relative to their own
                 // faceuse.
                 pSplitFU1.PostInsert(pNewLU1);
                 pSplitFU2.PostInsert(pNewLU2);
-                pNewLU1.btv = IwOrientationType.SameOrientation;
-                pNewLU2.btv = IwOrientationType.SameOrientation;
+                pNewLU1.m_eOrientation = IwOrientationType.SameOrientation;
+                pNewLU2.m_eOrientation = IwOrientationType.SameOrientation;
 
                 IwLoopuse pStartLU2 = pStartLU.OtherLoopuse;
                 IwAssert.IsTrue(pStartLU2 != null);
@@ -302,12 +302,12 @@ namespace Teltazo.SolidsSharp.Brep
                                 pFace.RemoveLoop(pStartLoop);
 
                                 pStartLoop.GetLoopuses(out var pFaceLU1, out var pFaceLU2);
-                                pFaceLU1.btv = IwOrientationType.SameOrientation;
-                                pFaceLU2.btv = IwOrientationType.SameOrientation;
+                                pFaceLU1.m_eOrientation = IwOrientationType.SameOrientation;
+                                pFaceLU2.m_eOrientation = IwOrientationType.SameOrientation;
 
                                 pNewLoop.GetLoopuses(out pFaceLU1, out pFaceLU2);
-                                pFaceLU1.btv = IwOrientationType.OppositeOrientation;
-                                pFaceLU2.btv = IwOrientationType.OppositeOrientation;
+                                pFaceLU1.m_eOrientation = IwOrientationType.OppositeOrientation;
+                                pFaceLU2.m_eOrientation = IwOrientationType.OppositeOrientation;
 
                                 pSplitFace.InsertLoop(pStartLoop);
                                 pFace.InsertLoop(pNewLoop);
@@ -433,9 +433,9 @@ namespace Teltazo.SolidsSharp.Brep
                         pOuter = pEndLoop;
                         pMergedInner = pStartLoop;
                     }
-                    if (pOuter.btq.IsVertexLoopuse())
+                    if (pOuter.loopuse.IsVertexLoopuse())
                     {
-                        if (!pMergedInner.btq.IsVertexLoopuse())
+                        if (!pMergedInner.loopuse.IsVertexLoopuse())
                         {
                             IwLoop pTemp = pOuter;
                             pOuter = pMergedInner;
@@ -566,7 +566,7 @@ namespace Teltazo.SolidsSharp.Brep
                 pTempVertexUse.Vertex.Remove(pTempVertexUse);
                 pStartShell.ListHead = null;
                 pTempVertexUse.Dispose();
-                pStartShell.bub = IwTopologyType.IwEdgeuse;
+                pStartShell.m_tShellType = IwTopologyType.IwEdgeuse;
                 pStartShell.ListHead = pFirstEU1;
             }
             // Both edgeuses point to the one surviving shell, as a wire edge with no loop.
@@ -617,7 +617,7 @@ namespace Teltazo.SolidsSharp.Brep
                 pTempVertexUse.Vertex.Remove(pTempVertexUse);
                 pStartShell.ListHead = null;
                 pTempVertexUse.Dispose();
-                pStartShell.bub = IwTopologyType.IwEdgeuse;
+                pStartShell.m_tShellType = IwTopologyType.IwEdgeuse;
                 pStartShell.ListHead = pFirstEU1;
             }
             pFirstEU1.m_tEdgeuseType = IwTopologyType.IwShell;
@@ -754,12 +754,12 @@ namespace Teltazo.SolidsSharp.Brep
             pNewFU2 = new IwFaceuse();
             IwAssert.NotNull(pNewFU2);
             pNewFace.m_pFU = pNewFU1;
-            pNewFU1.btm = pNewFace;
-            pNewFU2.btm = pNewFace;
-            pNewFU1.btn = pNewFU2;
-            pNewFU2.btn = pNewFU1;
-            pNewFU1.bto = IwOrientationType.SameOrientation;
-            pNewFU2.bto = IwOrientationType.OppositeOrientation;
+            pNewFU1.face = pNewFace;
+            pNewFU2.face = pNewFace;
+            pNewFU1.otherFaceuse = pNewFU2;
+            pNewFU2.otherFaceuse = pNewFU1;
+            pNewFU1.orientation = IwOrientationType.SameOrientation;
+            pNewFU2.orientation = IwOrientationType.OppositeOrientation;
             IwFaceuse pFaceFU1 = pFace.UpwardFaceuse;
             IwFaceuse pFaceFU2 = pFaceFU1.OtherFaceuse;
             pFaceFU1.Shell.PostInsert(pNewFU1);
@@ -771,15 +771,15 @@ namespace Teltazo.SolidsSharp.Brep
 
             IwLoop pFirstLoop = pLoopToMove;
             pLoopToMove.GetLoopuses(out var pLU1, out var pLU2);
-            pFirstLoop.btq = pLU1;
-            pLU1.btt = pFirstLoop;
-            pLU2.btt = pFirstLoop;
+            pFirstLoop.loopuse = pLU1;
+            pLU1.m_pLoop = pFirstLoop;
+            pLU2.m_pLoop = pFirstLoop;
             pLU1.m_pOtherLoopuse = pLU2;
             pLU2.m_pOtherLoopuse = pLU1;
             pNewFU1.PostInsert(pLU1);
             pNewFU2.PostInsert(pLU2);
-            pLU1.btv = IwOrientationType.SameOrientation;
-            pLU2.btv = IwOrientationType.SameOrientation;
+            pLU1.m_eOrientation = IwOrientationType.SameOrientation;
+            pLU2.m_eOrientation = IwOrientationType.SameOrientation;
 
             // The same loop reclassification as in the edge split applies here. Index 0 stays with
             // the old face, and a failing classifier leaves the loop in place.

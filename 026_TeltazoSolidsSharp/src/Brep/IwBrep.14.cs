@@ -234,10 +234,10 @@ namespace Teltazo.SolidsSharp.Brep
 			IwAssert.NotNull(pFaceuse2);
 
 			// Initialize the faceuses
-			pFaceuse1.FaceUse = pBFace;
-			pFaceuse2.FaceUse = pBFace;
-			pFaceuse1.MateFaceUse = pFaceuse2;
-			pFaceuse2.MateFaceUse = pFaceuse1;
+			pFaceuse1.face = pBFace;
+			pFaceuse2.face = pBFace;
+			pFaceuse1.otherFaceuse = pFaceuse2;
+			pFaceuse2.otherFaceuse = pFaceuse1;
 			pBFace.m_pSurface = pSurface;
 			pSurface.SetOwner(pBFace);
 			pBFace.m_vUVDomain = pSurface.NaturalUVDomain;
@@ -260,7 +260,7 @@ namespace Teltazo.SolidsSharp.Brep
 			if (pShell.ListHead != null && pShell.ListCount == 0)
 			{
 				pShell.ListHead = null;
-				pShell.TopologyType = IwTopologyType.IwFaceuse;
+				pShell.m_tShellType = IwTopologyType.IwFaceuse;
 			}
 			// Attach the faceuses to the shell
 			pShell.PostInsert(pFaceuse1);
@@ -313,11 +313,11 @@ namespace Teltazo.SolidsSharp.Brep
 					// set the loop's loopuse
 					if (eSurfaceOrientation == IwOrientationType.SameOrientation)
 					{
-						pLoop.LoopUse = pLoopuse1;
+						pLoop.loopuse = pLoopuse1;
 					}
 					else
 					{
-						pLoop.LoopUse = pLoopuse2;
+						pLoop.loopuse = pLoopuse2;
 					}
 
 					// set the loopuse's loop
@@ -325,8 +325,8 @@ namespace Teltazo.SolidsSharp.Brep
 					pLoopuse2.Loop = pLoop;
 
 					// set the loopuses' mates
-					pLoopuse1.Mate = pLoopuse2;
-					pLoopuse2.Mate = pLoopuse1;
+					pLoopuse1.m_pOtherLoopuse = pLoopuse2;
+					pLoopuse2.m_pOtherLoopuse = pLoopuse1;
 
 					// traverse pointers for loopuse1
 					pFaceuse1.PostInsert(pLoopuse1);
@@ -406,10 +406,10 @@ namespace Teltazo.SolidsSharp.Brep
 							IwAssert.IsTrue(pVUse2 != null);
 							pEdgeuse1.m_pVU = pVUse1;
 							pEdgeuse2.m_pVU = pVUse2;
-							pVUse1.TopologyType = IwTopologyType.IwEdgeuse;
-							pVUse1.PVU = pEdgeuse1;
-							pVUse2.TopologyType = IwTopologyType.IwEdgeuse;
-							pVUse2.PVU = pEdgeuse2;
+							pVUse1.m_eTopologyType = IwTopologyType.IwEdgeuse;
+							pVUse1.m_pOwner = pEdgeuse1;
+							pVUse2.m_eTopologyType = IwTopologyType.IwEdgeuse;
+							pVUse2.m_pOwner = pEdgeuse2;
 
 							// set the use vertices, and their orientation
 							IwVertex pVertex = pEU.Vertexuse.Vertex;
@@ -482,16 +482,16 @@ namespace Teltazo.SolidsSharp.Brep
 						pNewEU1.m_pSorLU = pOwnerLU1;
 						if (j == 0)
 						{
-							pOwnerLU1.LoopOrEdgeUse = IwTopologyType.IwEdgeuse;
-							pOwnerLU1.Use = pNewEU1;
+							pOwnerLU1.m_eChildType = IwTopologyType.IwEdgeuse;
+							pOwnerLU1.m_pChild = pNewEU1;
 						}
 						pNewEU2.m_tEdgeuseType = IwTopologyType.IwLoopuse;
 						IwLoopuse pOwnerLU2 = pLoopuses2[i];
 						pNewEU2.m_pSorLU = pOwnerLU2;
 						if (j == 0)
 						{
-							pOwnerLU2.LoopOrEdgeUse = IwTopologyType.IwEdgeuse;
-							pOwnerLU2.Use = pNewEU2;
+							pOwnerLU2.m_eChildType = IwTopologyType.IwEdgeuse;
+							pOwnerLU2.m_pChild = pNewEU2;
 						}
 					}
 						
@@ -526,9 +526,9 @@ namespace Teltazo.SolidsSharp.Brep
 					if( pPoint.IsShellVertex() )
 					{
 						pVertexuse1 = (IwVertexuse)pPoint.ListHead;
-						IwShell shell1 = (IwShell)pVertexuse1.PVU;
+						IwShell shell1 = (IwShell)pVertexuse1.m_pOwner;
 						shell1.ListHead = null;
-						pVertexuse1.PVU = null;
+						pVertexuse1.m_pOwner = null;
 						shell1.Region.Remove(shell1);
 						shell1.Dispose();
 					}
@@ -546,14 +546,14 @@ namespace Teltazo.SolidsSharp.Brep
 					pPoint.PostInsert(pVertexuse2);
 					IwLoopuse pLUse1 = pLoopuses1[i + crEdgeLoops.Size];
 					IwLoopuse pLUse2 = pLoopuses2[i + crEdgeLoops.Size];
-					pVertexuse1.TopologyType = IwTopologyType.IwLoopuse;
-					pVertexuse1.PVU = pLUse1;
-					pLUse1.LoopOrEdgeUse = IwTopologyType.IwVertexuse;
-					pLUse1.Use = pVertexuse1;
-					pVertexuse2.TopologyType = IwTopologyType.IwLoopuse;
-					pVertexuse2.PVU = pLUse2;
-					pLUse2.LoopOrEdgeUse = IwTopologyType.IwVertexuse;
-					pLUse2.Use = pVertexuse2;
+					pVertexuse1.m_eTopologyType = IwTopologyType.IwLoopuse;
+					pVertexuse1.m_pOwner = pLUse1;
+					pLUse1.m_eChildType = IwTopologyType.IwVertexuse;
+					pLUse1.m_pChild = pVertexuse1;
+					pVertexuse2.m_eTopologyType = IwTopologyType.IwLoopuse;
+					pVertexuse2.m_pOwner = pLUse2;
+					pLUse2.m_eChildType = IwTopologyType.IwVertexuse;
+					pLUse2.m_pChild = pVertexuse2;
 				}
 
 				// It has been decided that a face wire loop should

@@ -825,10 +825,10 @@ namespace Teltazo.SolidsSharp.Brep
             AddToVertexListHead(pVertex);
 
             pVertex.PreInsert(pVertexuse);
-            pShell.ShellType = IwTopologyType.IwVertexuse;
+            pShell.m_tShellType = IwTopologyType.IwVertexuse;
             pShell.ListHead = pVertexuse;
-            pVertexuse.TopologyType = IwTopologyType.IwShell;
-            pVertexuse.ParentTopology = pShell;
+            pVertexuse.m_eTopologyType = IwTopologyType.IwShell;
+            pVertexuse.m_pOwner = pShell;
             pVertex.Tolerance = Tolerance;
 
             rpNewShell = pShell;

@@ -256,12 +256,12 @@ namespace Teltazo.SolidsSharp.Brep
                 }
                 AddToFaceListHead(face);
                 face.m_pFU = faceuse;
-                faceuse.m_pFace = face;
-                mateFaceuse.m_pFace = face;
+                faceuse.face = face;
+                mateFaceuse.face = face;
                 faceuse.otherFaceuse = mateFaceuse;
                 mateFaceuse.otherFaceuse = faceuse;
-                faceuse.m_eOrientation = IwOrientationType.SameOrientation;
-                mateFaceuse.m_eOrientation = IwOrientationType.OppositeOrientation;
+                faceuse.orientation = IwOrientationType.SameOrientation;
+                mateFaceuse.orientation = IwOrientationType.OppositeOrientation;
                 for (int loopIndex = 0; loopIndex < faceData.m_lLoopCount; loopIndex++)
                 {
                     IwLoopData loopData = brepData.m_sLoops[faceData.m_lFirstLoop + loopIndex];
@@ -275,7 +275,7 @@ namespace Teltazo.SolidsSharp.Brep
                     loop.UserIndex2 = loopData.m_lUserIndex2;
                     CopyAttributesToObject(loopuse, loopData.m_sLoopuseAttributes, rAllAttributes);
                     CopyAttributesToObject(mateLoopuse, loopData.m_sMateLoopuseAttributes, rAllAttributes);
-                    loop.m_pLU = loopuse;
+                    loop.loopuse = loopuse;
                     loopuse.m_pLoop = loop;
                     mateLoopuse.m_pLoop = loop;
                     loopuse.m_pOtherLoopuse = mateLoopuse;
@@ -306,15 +306,15 @@ namespace Teltazo.SolidsSharp.Brep
                         IwVertex vertex = brepData.m_sVertices[loopData.m_lVertexIndex].m_pVertex;
                         IwVertexuse vertexuse = new IwVertexuse();
                         IwAssert.NotNull(vertexuse);
-                        vertexuse.m_tOwnerType = IwTopologyType.IwLoopuse;
+                        vertexuse.m_eTopologyType = IwTopologyType.IwLoopuse;
                         vertexuse.m_pOwner = loopuse;
-                        loopuse.m_pFirstUse = vertexuse;
+                        loopuse.m_pChild = vertexuse;
                         vertex.PostInsert(vertexuse);
                         IwVertexuse mateVertexuse = new IwVertexuse();
                         IwAssert.NotNull(mateVertexuse);
-                        mateVertexuse.m_tOwnerType = IwTopologyType.IwLoopuse;
+                        mateVertexuse.m_eTopologyType = IwTopologyType.IwLoopuse;
                         mateVertexuse.m_pOwner = mateLoopuse;
-                        mateLoopuse.m_pFirstUse = mateVertexuse;
+                        mateLoopuse.m_pChild = mateVertexuse;
                         vertex.PostInsert(mateVertexuse);
                     }
                 }
@@ -468,10 +468,10 @@ namespace Teltazo.SolidsSharp.Brep
                     edge.PostInsert(edgeuse);
                 }
                 edgeuse.m_pVU = vertexuse;
-                vertexuse.m_tOwnerType = IwTopologyType.IwEdgeuse;
+                vertexuse.m_eTopologyType = IwTopologyType.IwEdgeuse;
                 vertexuse.m_pOwner = edgeuse;
                 mateEdgeuse.m_pVU = mateVertexuse;
-                mateVertexuse.m_tOwnerType = IwTopologyType.IwEdgeuse;
+                mateVertexuse.m_eTopologyType = IwTopologyType.IwEdgeuse;
                 mateVertexuse.m_pOwner = mateEdgeuse;
                 edgeuse.m_pUVTrimCurve = null;
                 mateEdgeuse.m_pUVTrimCurve = null;
@@ -489,7 +489,7 @@ namespace Teltazo.SolidsSharp.Brep
                     IwLoop loop = loopData.m_pLoop;
                     edgeuse.m_tEdgeuseType = IwTopologyType.IwLoopuse;
                     mateEdgeuse.m_tEdgeuseType = IwTopologyType.IwLoopuse;
-                    edgeuse.m_pSorLU = loop.m_pLU;
+                    edgeuse.m_pSorLU = loop.loopuse;
                     mateEdgeuse.m_pSorLU = loop.loopuse.m_pOtherLoopuse;
                     if (edgeuseData.m_lTrimCurveIndex < 999999)
                     {
@@ -610,7 +610,7 @@ namespace Teltazo.SolidsSharp.Brep
                         IwVertex vertex = brepData.m_sVertices[shellData.m_lVertexIndex].m_pVertex;
                         IwVertexuse vertexuse = new IwVertexuse();
                         IwAssert.NotNull(vertexuse);
-                        vertexuse.m_tOwnerType = IwTopologyType.IwShell;
+                        vertexuse.m_eTopologyType = IwTopologyType.IwShell;
                         vertexuse.m_pOwner = shell;
                         shell.ListHead = vertexuse;
                         vertex.PostInsert(vertexuse);
@@ -694,8 +694,8 @@ namespace Teltazo.SolidsSharp.Brep
                     if (bFirst)
                     {
                         bFirst = false;
-                        ((IwLoopuse)edgeuse.m_pSorLU).m_pFirstUse = edgeuse;
-                        ((IwLoopuse)mateEdgeuse.m_pSorLU).m_pFirstUse = mateEdgeuse;
+                        ((IwLoopuse)edgeuse.m_pSorLU).m_pChild = edgeuse;
+                        ((IwLoopuse)mateEdgeuse.m_pSorLU).m_pChild = mateEdgeuse;
                     }
                     previousEdgeuse.m_pCCW = edgeuse;
                     edgeuse.m_pCW = previousEdgeuse;

@@ -242,8 +242,8 @@ namespace Teltazo.SolidsSharp.Brep
                     ptNewBE.m_tEdgeuseType = ptBE.m_tEdgeuseType;
                     ptNewBE.m_pSorLU = ptBE.m_pSorLU;
                     ptNewBE.m_pVU = pNewBVU;
-                    pNewBVU.m_tVertexuseType = IwTopologyType.IwEdgeuse;
-                    pNewBVU.m_pEorLU = ptNewBE;
+                    pNewBVU.m_eTopologyType = IwTopologyType.IwEdgeuse;
+                    pNewBVU.m_pOwner = ptNewBE;
                     ptNewBE.m_eOrientation = ptBE.m_eOrientation;
                     if (ptBE.m_pUVTrimCurve != null)
                     {
@@ -334,10 +334,10 @@ namespace Teltazo.SolidsSharp.Brep
                     // The partner's existing end vertexuse moves to the new edgeuse. The partner
                     // itself now ends at the new vertex.
                     ptNewAE.m_pVU = ptAE.m_pVU;
-                    ptNewAE.m_pVU.m_pEorLU = ptNewAE;
+                    ptNewAE.m_pVU.m_pOwner = ptNewAE;
                     ptAE.m_pVU = pNewAVU;
-                    pNewAVU.m_tVertexuseType = IwTopologyType.IwEdgeuse;
-                    pNewAVU.m_pEorLU = ptAE;
+                    pNewAVU.m_eTopologyType = IwTopologyType.IwEdgeuse;
+                    pNewAVU.m_pOwner = ptAE;
                     ptNewAE.m_eOrientation = ptAE.m_eOrientation;
                     if (ptAE.m_pUVTrimCurve != null)
                     {
@@ -479,7 +479,7 @@ namespace Teltazo.SolidsSharp.Brep
 
             // Each of the two loopuses holds a single vertexuse and points back to the other. Both
             // are given OppositeOrientation.
-            pNewLoop.m_pPrimaryLoopuse = pDownwardLoopuse;
+            pNewLoop.loopuse = pDownwardLoopuse;
 
             pDownwardLoopuse.m_eOrientation = IwOrientationType.OppositeOrientation;
             pUpwardLoopuse.m_eOrientation = IwOrientationType.OppositeOrientation;
@@ -491,19 +491,19 @@ namespace Teltazo.SolidsSharp.Brep
             pDownwardFaceuse.PostInsert(pDownwardLoopuse);
             pUpwardFaceuse.PostInsert(pUpwardLoopuse);
 
-            pDownwardLoopuse.m_pVorEU = pOtherVertexuse;
-            pDownwardLoopuse.m_tLoopuseType = IwTopologyType.IwVertexuse;
+            pDownwardLoopuse.m_pChild = pOtherVertexuse;
+            pDownwardLoopuse.m_eChildType = IwTopologyType.IwVertexuse;
             pDownwardLoopuse.m_eOrientation = IwOrientationType.OppositeOrientation;
 
-            pOtherVertexuse.m_pEorLU = pDownwardLoopuse;
-            pOtherVertexuse.m_tVertexuseType = IwTopologyType.IwLoopuse;
+            pOtherVertexuse.m_pOwner = pDownwardLoopuse;
+            pOtherVertexuse.m_eTopologyType = IwTopologyType.IwLoopuse;
 
-            pUpwardLoopuse.m_pVorEU = pSecondaryVertexuse;
-            pUpwardLoopuse.m_tLoopuseType = IwTopologyType.IwVertexuse;
+            pUpwardLoopuse.m_pChild = pSecondaryVertexuse;
+            pUpwardLoopuse.m_eChildType = IwTopologyType.IwVertexuse;
             pUpwardLoopuse.m_eOrientation = IwOrientationType.OppositeOrientation;
 
-            pSecondaryVertexuse.m_pEorLU = pUpwardLoopuse;
-            pSecondaryVertexuse.m_tVertexuseType = IwTopologyType.IwLoopuse;
+            pSecondaryVertexuse.m_pOwner = pUpwardLoopuse;
+            pSecondaryVertexuse.m_eTopologyType = IwTopologyType.IwLoopuse;
 
             AddToVertexListHead(pNewVertex);
             // The lone vertex takes the face tolerance.

@@ -99,7 +99,7 @@ namespace Teltazo.SolidsSharp.Brep
                     IwFace pFace = pFaceArray[i];
 
                     IwFaceuse pFU = pFace.m_pFU;
-                    IwFaceuse pFUlt = pFU.m_pLT;
+                    IwFaceuse pFUlt = pFU.otherFaceuse;
 
                     IwFace pOurFace = new();
                     IwFaceuse pOurFU = new();
@@ -141,16 +141,16 @@ namespace Teltazo.SolidsSharp.Brep
                     // The two faceuses are made twins of each other and both point at the new
                     // face.
                     AddToFaceListHead(pOurFace);
-                    pOurFU.m_pF = pOurFace;
-                    pOurFUlt.m_pF = pOurFace;
-                    pOurFU.m_pLT = pOurFUlt;
-                    pOurFUlt.m_pLT = pOurFU;
+                    pOurFU.face = pOurFace;
+                    pOurFUlt.face = pOurFace;
+                    pOurFU.otherFaceuse = pOurFUlt;
+                    pOurFUlt.otherFaceuse = pOurFU;
 
-                    pOurFU.m_eOrientation = pFU.m_eOrientation;
-                    pOurFUlt.m_eOrientation = pFUlt.m_eOrientation;
+                    pOurFU.orientation = pFU.orientation;
+                    pOurFUlt.orientation = pFUlt.orientation;
 
                     // The face's primary faceuse is whichever of the pair has Normal orientation.
-                    if (pOurFU.m_eOrientation == IwOrientationType.SameOrientation)
+                    if (pOurFU.orientation == IwOrientationType.SameOrientation)
                     {
                         pOurFace.m_pFU = pOurFU;
                     }
@@ -164,8 +164,8 @@ namespace Teltazo.SolidsSharp.Brep
                     for (int j = 0; j < pLoopArray.Size; j++)
                     {
                         IwLoop pLoop = pLoopArray[j];
-                        IwLoopuse pLU = pLoop.m_pLU;
-                        IwLoopuse pLULT = pLU.m_pLT;
+                        IwLoopuse pLU = pLoop.loopuse;
+                        IwLoopuse pLULT = pLU.m_pOtherLoopuse;
 
                         IwLoop pOurLoop = new();
                         IwLoopuse pOurLU = new();
@@ -184,18 +184,18 @@ namespace Teltazo.SolidsSharp.Brep
 
                         // The loop's primary loopuse follows the orientation of the face's primary
                         // faceuse. This keeps loopuse sides matched to faceuse sides.
-                        if (pOurFU.m_eOrientation == IwOrientationType.SameOrientation)
+                        if (pOurFU.orientation == IwOrientationType.SameOrientation)
                         {
-                            pOurLoop.m_pLU = pOurLU;
+                            pOurLoop.loopuse = pOurLU;
                         }
                         else
                         {
-                            pOurLoop.m_pLU = pOurLULT;
+                            pOurLoop.loopuse = pOurLULT;
                         }
-                        pOurLU.m_pL = pOurLoop;
-                        pOurLULT.m_pL = pOurLoop;
-                        pOurLU.m_pLT = pOurLULT;
-                        pOurLULT.m_pLT = pOurLU;
+                        pOurLU.m_pLoop = pOurLoop;
+                        pOurLULT.m_pLoop = pOurLoop;
+                        pOurLU.m_pOtherLoopuse = pOurLULT;
+                        pOurLULT.m_pOtherLoopuse = pOurLU;
 
                         // Each loopuse goes into the faceuse on its own side: the primary one into
                         // pOurFU and its twin into pOurFUlt.
@@ -304,7 +304,7 @@ namespace Teltazo.SolidsSharp.Brep
                         pOurVertexuse.m_eOrientation = pVertexuse.m_eOrientation;
                         // This lookup resolves because all edgeuses were copied in the edge pass
                         // above.
-                        pOurVertexuse.m_pEU = (IwEdgeuse)GetTopologyCopy(pVertexuse.m_pEU, aTopArray);
+                        pOurVertexuse.m_pOwner = (IwEdgeuse)GetTopologyCopy(pVertexuse.m_pOwner, aTopArray);
 
                     } // per VertexUse
                 } // per Vertex
@@ -337,7 +337,7 @@ namespace Teltazo.SolidsSharp.Brep
                 {
                     IwFace pFace = faces[i];
                     IwFaceuse pFU = pFace.m_pFU;
-                    IwFaceuse pFUlt = pFU.m_pLT;
+                    IwFaceuse pFUlt = pFU.otherFaceuse;
 
                     IwFaceuse pOurFU = (IwFaceuse)GetTopologyCopy(pFU, aTopArray);
                     IwFaceuse pOurFUlt = (IwFaceuse)GetTopologyCopy(pFUlt, aTopArray);
@@ -356,8 +356,8 @@ namespace Teltazo.SolidsSharp.Brep
                     for (int j = 0; j < loops.Size; j++)
                     {
                         IwLoop pLoop = loops[j];
-                        IwLoopuse pLU = pLoop.m_pLU;
-                        IwLoopuse pLULT = pLU.m_pLT;
+                        IwLoopuse pLU = pLoop.loopuse;
+                        IwLoopuse pLULT = pLU.m_pOtherLoopuse;
 
                         IwLoopuse pOurLU = (IwLoopuse)GetTopologyCopy(pLU, aTopArray);
                         IwLoopuse pOurLULT = (IwLoopuse)GetTopologyCopy(pLULT, aTopArray);

@@ -162,7 +162,7 @@ namespace Teltazo.SolidsSharp.Brep
                             {
                                 // Move the opposite faceuses to a new shell in a new region
                                 IwShell pNewShell = new IwShell();
-                                pNewShell.SetShellType(pShell.bub);
+                                pNewShell.SetShellType(pShell.m_tShellType);
 
                                 IwRegion pNewRegion = new IwRegion();
                                 this.PostInsert(pNewRegion);

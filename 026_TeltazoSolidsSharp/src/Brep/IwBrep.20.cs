@@ -64,7 +64,7 @@ namespace Teltazo.SolidsSharp.Brep
                 IwFaceuse pFU = pFace.m_pFU;
                 // Both faceuses of the face are numbered with it, so each face uses three
                 // consecutive numbers. For example, face 5 is followed by faceuses 6 and 7.
-                IwFaceuse pFUMate = pFU.btn;
+                IwFaceuse pFUMate = pFU.otherFaceuse;
 
                 pFace.UserIndex1 = rlTotalCount++;
                 pFU.UserIndex1 = rlTotalCount++;
@@ -79,7 +79,7 @@ namespace Teltazo.SolidsSharp.Brep
                 for (int i = 0; i < aLoops.Size; i++)
                 {
                     IwLoop pLoop = aLoops[i];
-                    IwLoopuse pLU = pLoop.btq;
+                    IwLoopuse pLU = pLoop.loopuse;
                     IwLoopuse pLUMate = pLU.m_pOtherLoopuse;
 
                     pLoop.UserIndex1 = rlTotalCount++;

@@ -484,9 +484,9 @@ namespace Teltazo.SolidsSharp.Brep
 						flag = true;
 					}
 				}
-				if (iwEdgeuse.Loopuse.FirstUse == iwEdgeuse)
+				if (iwEdgeuse.Loopuse.m_pChild == iwEdgeuse)
 				{
-					iwEdgeuse.Loopuse.FirstUse = iwEdgeuse2;
+					iwEdgeuse.Loopuse.m_pChild = iwEdgeuse2;
 				}
 				// A loop made only of this edge would be left empty. On every second edge use, a
 				// vertex use on the survivor is made the loop's first use. This assumes the uses
@@ -495,10 +495,10 @@ namespace Teltazo.SolidsSharp.Brep
 				{
 					IwVertexuse iwVertexuse = new IwVertexuse();
 					pSurvivingVertex.PreInsert(iwVertexuse);
-					iwVertexuse.Vertexee = iwEdgeuse.Loopuse;
-					iwVertexuse.VertexeeType = IwTopologyType.IwLoopuse;
-					iwEdgeuse.Loopuse.FirstUse = iwVertexuse;
-					iwEdgeuse.Loopuse.FirstUseType = IwTopologyType.IwVertexuse;
+					iwVertexuse.m_pOwner = iwEdgeuse.Loopuse;
+					iwVertexuse.m_eTopologyType = IwTopologyType.IwLoopuse;
+					iwEdgeuse.Loopuse.m_pChild = iwVertexuse;
+					iwEdgeuse.Loopuse.m_eChildType = IwTopologyType.IwVertexuse;
 				}
 				iwEdgeuse2.m_pCCW = iwEdgeuse3;
 				iwEdgeuse3.m_pCW = iwEdgeuse2;

@@ -78,26 +78,26 @@ namespace Teltazo.SolidsSharp.Brep
                 {
                     IwAssert.Fails();
                 }
-                IwFaceuse pFU1 = pFU0.m_pMateFU;
+                IwFaceuse pFU1 = pFU0.otherFaceuse;
                 IwAssert.NotNull(pFU1);
 
                 if (pFace.Brep != this)
                 {
                     IwAssert.Fails();
                 }
-                if (pFU0.m_pFace != pFace)
+                if (pFU0.face != pFace)
                 {
                     IwAssert.Fails();
                 }
-                if (pFU1.m_pFace != pFace)
+                if (pFU1.face != pFace)
                 {
                     IwAssert.Fails();
                 }
-                if (pFU0.m_pMateFU != pFU1)
+                if (pFU0.otherFaceuse != pFU1)
                 {
                     IwAssert.Fails();
                 }
-                if (pFU1.m_pMateFU != pFU0)
+                if (pFU1.otherFaceuse != pFU0)
                 {
                     IwAssert.Fails();
                 }
@@ -144,8 +144,8 @@ namespace Teltazo.SolidsSharp.Brep
                     {
                         IwAssert.Fails();
                     }
-                    IwLoopuse pLU0 = pLoop.m_pLU;
-                    IwLoopuse pLU1 = pLU0.m_pMateLU;
+                    IwLoopuse pLU0 = pLoop.loopuse;
+                    IwLoopuse pLU1 = pLU0.m_pOtherLoopuse;
                     // The first loop of a face is its outer loop. Both loopuses must have
                     // SameOrientation and must not be vertex loopuses. Every later loop is an
                     // inner loop and must have OppositeOrientation.
@@ -187,11 +187,11 @@ namespace Teltazo.SolidsSharp.Brep
                     {
                         IwAssert.Fails();
                     }
-                    if (pLU0.m_pMateLU != pLU1)
+                    if (pLU0.m_pOtherLoopuse != pLU1)
                     {
                         IwAssert.Fails();
                     }
-                    if (pLU1.m_pMateLU != pLU0)
+                    if (pLU1.m_pOtherLoopuse != pLU0)
                     {
                         IwAssert.Fails();
                     }
@@ -200,7 +200,7 @@ namespace Teltazo.SolidsSharp.Brep
                     // points back. If the ring never returns to its start, this loop does not end.
                     if (!pLU0.IsVertexLoopuse())
                     {
-                        IwEdgeuse pStartEU = (IwEdgeuse)pLU0.m_pDown;
+                        IwEdgeuse pStartEU = (IwEdgeuse)pLU0.m_pChild;
                         IwAssert.NotNull(pStartEU);
 
                         IwEdgeuse pNavigatedEU = pStartEU;
@@ -227,7 +227,7 @@ namespace Teltazo.SolidsSharp.Brep
                         // vertex loopuse.
                         if (!pLU1.IsVertexLoopuse())
                         {
-                            pStartEU = (IwEdgeuse)pLU1.m_pDown;
+                            pStartEU = (IwEdgeuse)pLU1.m_pChild;
                             IwAssert.NotNull(pStartEU);
 
                             pNavigatedEU = pStartEU;
@@ -358,11 +358,11 @@ namespace Teltazo.SolidsSharp.Brep
                     IwVertexuse pEdgeStartVU = pCurrEU.m_pVU;
                     IwAssert.NotNull(pEdgeStartVU);
 
-                    if(pEdgeStartVU.m_tUpType != IwTopologyType.IwEdgeuse)
+                    if(pEdgeStartVU.m_eTopologyType != IwTopologyType.IwEdgeuse)
                     {
                         IwAssert.Fails();
                     }
-                    if (pCurrEU != pEdgeStartVU.m_pUp)
+                    if (pCurrEU != pEdgeStartVU.m_pOwner)
                     {
                         IwAssert.Fails();
                     }
@@ -426,12 +426,12 @@ namespace Teltazo.SolidsSharp.Brep
                     // A vertexuse whose parent is a shell or a loopuse must be that parent's
                     // single downward element. A vertexuse under an edgeuse must be that edgeuse's
                     // start vertexuse.
-                    if(pVU.m_tUpType == IwTopologyType.IwShell)
+                    if(pVU.m_eTopologyType == IwTopologyType.IwShell)
                     {
-                        IwShell pShell = (IwShell)pVU.m_pUp;
+                        IwShell pShell = (IwShell)pVU.m_pOwner;
                         IwAssert.NotNull(pShell);
 
-                        if (pShell.m_tDownType != IwTopologyType.IwVertexuse)
+                        if (pShell.m_tShellType != IwTopologyType.IwVertexuse)
                         {
                             IwAssert.Fails();
                         }
@@ -440,23 +440,23 @@ namespace Teltazo.SolidsSharp.Brep
                             IwAssert.Fails();
                         }
                     }
-                    if(pVU.m_tUpType == IwTopologyType.IwLoopuse)
+                    if(pVU.m_eTopologyType == IwTopologyType.IwLoopuse)
                     {
-                        IwLoopuse pLoop = (IwLoopuse)pVU.m_pUp;
+                        IwLoopuse pLoop = (IwLoopuse)pVU.m_pOwner;
                         IwAssert.NotNull(pLoop);
 
-                        if (pLoop.m_tDownType != IwTopologyType.IwVertexuse)
+                        if (pLoop.m_eChildType != IwTopologyType.IwVertexuse)
                         {
                             IwAssert.Fails();
                         }
-                        if (pLoop.m_pDown != pVU)
+                        if (pLoop.m_pChild != pVU)
                         {
                             IwAssert.Fails();
                         }
                     }
-                    if (pVU.m_tUpType == IwTopologyType.IwEdgeuse)
+                    if (pVU.m_eTopologyType == IwTopologyType.IwEdgeuse)
                     {
-                        IwEdgeuse pEU = (IwEdgeuse)pVU.m_pUp;
+                        IwEdgeuse pEU = (IwEdgeuse)pVU.m_pOwner;
                         IwAssert.NotNull(pEU);
 
                         if (pEU.m_pVU != pVU)
@@ -491,7 +491,7 @@ namespace Teltazo.SolidsSharp.Brep
                     {
                         IwAssert.Fails();
                     }
-                    if(pShell.m_tDownType == IwTopologyType.IwFaceuse)
+                    if(pShell.m_tShellType == IwTopologyType.IwFaceuse)
                     {
                         pShell.GetFaceuses(aFUs);
                         int idxFaceuse = 0;

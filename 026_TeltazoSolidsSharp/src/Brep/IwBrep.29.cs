@@ -315,7 +315,7 @@ namespace Teltazo.SolidsSharp.Brep
                 IwEdge edge = kvp.Key;
                 IwEdge origEdge = kvp.Value;
                 IwCurve origCurve = origEdge.Curve;
-                EwlOrientation eoOrigEdgeUse = origEdge.PrimaryEdgeuse.m_eOrientation;
+                IwOrientationType eoOrigEdgeUse = origEdge.PrimaryEdgeuse.m_eOrientation;
 
                 IwVector3d[] curveEvalD1 = new IwVector3d[2];
 
@@ -336,7 +336,7 @@ namespace Teltazo.SolidsSharp.Brep
                 origCurve.Evaluate(interval, 1, interiorCurveEvalD1);
 
                 IwEdgeuse interiorEdgeUse = origEdge.PrimaryEdgeuse;
-                if (interiorEdgeUse.Faceuse.Orientation != EwlOrientation.Forward)
+                if (interiorEdgeUse.Faceuse.Orientation != IwOrientationType.Forward)
                     interiorEdgeUse = interiorEdgeUse.Mate;
 
                 interiorEdgeUse.EvaluateBinormal(interval, true, out IwVector3d surfNormal, out IwVector3d edgeNormal, out IwVector3d surfPDirec, out IwVector3d edgePDirec);

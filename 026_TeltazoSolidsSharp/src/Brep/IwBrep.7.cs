@@ -415,12 +415,12 @@ namespace Teltazo.SolidsSharp.Brep
                             pLoopuse0 = new IwLoopuse();
                             pMateLoopuse1 = new IwLoopuse();
 
-                            pLoopuse0.btt = pNewLoop;
-                            pMateLoopuse1.btt = pNewLoop;
+                            pLoopuse0.m_pLoop = pNewLoop;
+                            pMateLoopuse1.m_pLoop = pNewLoop;
                             pLoopuse0.m_pOtherLoopuse = pMateLoopuse1;
                             pMateLoopuse1.m_pOtherLoopuse = pLoopuse0;
 
-                            pNewLoop.btq = pLoopuse0;
+                            pNewLoop.loopuse = pLoopuse0;
 
                             pFace0.GetFaceuses(out var pFaceuse, out var pOtherFaceuse);
 
@@ -434,13 +434,13 @@ namespace Teltazo.SolidsSharp.Brep
                                 // With flipped orientation the new loop's primary use becomes the
                                 // mate and the faceuses swap, so the primary use stays on the
                                 // upward side.
-                                pNewLoop.btq = pMateLoopuse1;
+                                pNewLoop.loopuse = pMateLoopuse1;
                                 pOtherFaceuse.PostInsert(pLoopuse0);
                                 pFaceuse.PostInsert(pMateLoopuse1);
                             }
 
-                            pLoopuse0.btv = IwOrientationType.OppositeOrientation;
-                            pMateLoopuse1.btv = IwOrientationType.OppositeOrientation;
+                            pLoopuse0.m_eOrientation = IwOrientationType.OppositeOrientation;
+                            pMateLoopuse1.m_eOrientation = IwOrientationType.OppositeOrientation;
                         }
                     }
 
@@ -457,14 +457,14 @@ namespace Teltazo.SolidsSharp.Brep
                         if (bLoopHadOneEdge && pLoopuse0.Orientation == IwOrientationType.IwOK)
                         {
                             pVertexuse0.m_pOwner = pLoopuse1;
-                            pLoopuse1.btw = IwTopologyType.IwVertexuse;
-                            pLoopuse1.btx = pVertexuse0;
+                            pLoopuse1.m_eChildType = IwTopologyType.IwVertexuse;
+                            pLoopuse1.m_pChild = pVertexuse0;
                         }
                         else
                         {
                             pVertexuse0.m_pOwner = pLoopuse0;
-                            pLoopuse0.btw = IwTopologyType.IwVertexuse;
-                            pLoopuse0.btx = pVertexuse0;
+                            pLoopuse0.m_eChildType = IwTopologyType.IwVertexuse;
+                            pLoopuse0.m_pChild = pVertexuse0;
                         }
 
                         var pVertexuse1 = pSiblingMateEdgeuse.Vertexuse;
@@ -474,14 +474,14 @@ namespace Teltazo.SolidsSharp.Brep
                         if (bLoopHadOneEdge && pMateLoopuse1.Orientation == IwOrientationType.IwOK)
                         {
                             pVertexuse1.m_pOwner = pMateLoopuse0;
-                            pMateLoopuse0.btw = IwTopologyType.IwVertexuse;
-                            pMateLoopuse0.btx = pVertexuse1;
+                            pMateLoopuse0.m_eChildType = IwTopologyType.IwVertexuse;
+                            pMateLoopuse0.m_pChild = pVertexuse1;
                         }
                         else
                         {
                             pVertexuse1.m_pOwner = pMateLoopuse1;
-                            pMateLoopuse1.btw = IwTopologyType.IwVertexuse;
-                            pMateLoopuse1.btx = pVertexuse1;
+                            pMateLoopuse1.m_eChildType = IwTopologyType.IwVertexuse;
+                            pMateLoopuse1.m_pChild = pVertexuse1;
                         }
                     }
                     else
@@ -511,15 +511,15 @@ namespace Teltazo.SolidsSharp.Brep
                             IwAssert.NotNull(pVertexuse0);
                             pVertexuse0.m_eTopologyType = IwTopologyType.IwLoopuse;
                             pVertexuse0.m_pOwner = pMateLoopuse1;
-                            pMateLoopuse1.btw = IwTopologyType.IwVertexuse;
-                            pMateLoopuse1.btx = pVertexuse0;
+                            pMateLoopuse1.m_eChildType = IwTopologyType.IwVertexuse;
+                            pMateLoopuse1.m_pChild = pVertexuse0;
 
                             var pVertexuse1 = pSiblingEdgeuse.Vertexuse;
                             IwAssert.NotNull(pVertexuse1);
                             pVertexuse1.m_eTopologyType = IwTopologyType.IwLoopuse;
                             pVertexuse1.m_pOwner = pLoopuse0;
-                            pLoopuse0.btw = IwTopologyType.IwVertexuse;
-                            pLoopuse0.btx = pVertexuse1;
+                            pLoopuse0.m_eChildType = IwTopologyType.IwVertexuse;
+                            pLoopuse0.m_pChild = pVertexuse1;
                         }
                         else
                         {
@@ -527,15 +527,15 @@ namespace Teltazo.SolidsSharp.Brep
                             IwAssert.NotNull(pVertexuse0);
                             pVertexuse0.m_eTopologyType = IwTopologyType.IwLoopuse;
                             pVertexuse0.m_pOwner = pMateLoopuse0;
-                            pMateLoopuse0.btw = IwTopologyType.IwVertexuse;
-                            pMateLoopuse0.btx = pVertexuse0;
+                            pMateLoopuse0.m_eChildType = IwTopologyType.IwVertexuse;
+                            pMateLoopuse0.m_pChild = pVertexuse0;
 
                             var pVertexuse1 = pSiblingEdgeuse.Vertexuse;
                             IwAssert.NotNull(pVertexuse1);
                             pVertexuse1.m_eTopologyType = IwTopologyType.IwLoopuse;
                             pVertexuse1.m_pOwner = pLoopuse1;
-                            pLoopuse1.btw = IwTopologyType.IwVertexuse;
-                            pLoopuse1.btx = pVertexuse1;
+                            pLoopuse1.m_eChildType = IwTopologyType.IwVertexuse;
+                            pLoopuse1.m_pChild = pVertexuse1;
                         }
 
                     }
@@ -658,7 +658,7 @@ namespace Teltazo.SolidsSharp.Brep
                             var pLoop1 = pLoops[iLoopIdx];
                             pFace1OK.RemoveLoop(pLoop1);
                             if (!bFace0Consistent)
-                                pLoop1.btq = pLoop1.btq.OtherLoopuse;
+                                pLoop1.loopuse = pLoop1.loopuse.OtherLoopuse;
                             pFace0OK.InsertLoop(pLoop1, false);
                         }
 
@@ -800,7 +800,7 @@ namespace Teltazo.SolidsSharp.Brep
                             if (pVertex0.IsShellVertex())
                             {
                                 pShell.ListHead = pVertex0.PrimaryVertexuse;
-                                pShell.bub = IwTopologyType.IwVertexuse;
+                                pShell.m_tShellType = IwTopologyType.IwVertexuse;
                             }
                             else
                             {
@@ -818,11 +818,11 @@ namespace Teltazo.SolidsSharp.Brep
                             if (pVertex0.IsShellVertex() && pVertex1.IsShellVertex())
                             {
                                 pShell.ListHead = pVertexuse0;
-                                pShell.bub = IwTopologyType.IwVertexuse;
+                                pShell.m_tShellType = IwTopologyType.IwVertexuse;
                                 var pNewShell = new IwShell();
                                 pNewShell.ListHead = pVertexuse1;
                                 pVertexuse1.m_pOwner = pNewShell;
-                                pNewShell.bub = IwTopologyType.IwVertexuse;
+                                pNewShell.m_tShellType = IwTopologyType.IwVertexuse;
                                 pShell.Region.PostInsert(pNewShell);
                             }
                             else if (pVertex0.IsShellVertex())
@@ -832,7 +832,7 @@ namespace Teltazo.SolidsSharp.Brep
                                     var pNewShell = new IwShell();
                                     pNewShell.ListHead = pVertexuse0;
                                     pVertexuse0.m_pOwner = pNewShell;
-                                    pNewShell.bub = IwTopologyType.IwVertexuse;
+                                    pNewShell.m_tShellType = IwTopologyType.IwVertexuse;
                                     pShell.Region.PostInsert(pNewShell);
 
                                     // If the old head was the deleted wire, it moves to a
@@ -849,7 +849,7 @@ namespace Teltazo.SolidsSharp.Brep
                                         else
                                         {
                                             pShell.ListHead = pVertex1.PrimaryVertexuse;
-                                            pShell.bub = IwTopologyType.IwVertexuse;
+                                            pShell.m_tShellType = IwTopologyType.IwVertexuse;
                                         }
                                     }
                                 }
@@ -861,7 +861,7 @@ namespace Teltazo.SolidsSharp.Brep
                                     var pNewShell = new IwShell();
                                     pNewShell.ListHead = pVertexuse1;
                                     pVertexuse1.m_pOwner = pNewShell;
-                                    pNewShell.bub = IwTopologyType.IwVertexuse;
+                                    pNewShell.m_tShellType = IwTopologyType.IwVertexuse;
                                     pShell.Region.PostInsert(pNewShell);
                                     if (pShell.IsWireShell())
                                     {
@@ -874,7 +874,7 @@ namespace Teltazo.SolidsSharp.Brep
                                         else
                                         {
                                             pShell.ListHead = pVertex0.PrimaryVertexuse;
-                                            pShell.bub = IwTopologyType.IwVertexuse;
+                                            pShell.m_tShellType = IwTopologyType.IwVertexuse;
                                         }
                                     }
                                 }
@@ -900,10 +900,10 @@ namespace Teltazo.SolidsSharp.Brep
                                             IwAssert.Fails();
                                         var pEdgeUse = pEdgeuses[0];
                                         pNewShell.ListHead = pEdgeUse;
-                                        pNewShell.bub = IwTopologyType.IwEdgeuse;
+                                        pNewShell.m_tShellType = IwTopologyType.IwEdgeuse;
                                     }
                                     else
-                                        pNewShell.bub = IwTopologyType.IwFaceuse;
+                                        pNewShell.m_tShellType = IwTopologyType.IwFaceuse;
 
                                     for (int i = 0; i < pEdgeuses.Size; ++i)
                                     {

@@ -414,12 +414,12 @@ namespace Teltazo.SolidsSharp.Brep
                 if (pLoopuse.IsVertexLoopuse())
                 {
                     // Take some work out of the normal IwVertex::Remove() function.
-                    var pLoopVertexuse = (IwVertexuse) pLoopuse.btx;
+                    var pLoopVertexuse = (IwVertexuse) pLoopuse.m_pChild;
                     IwAssert.NotNull(pLoopVertexuse);
                     var pVertex = pLoopVertexuse.Vertex;
                     IwAssert.NotNull(pVertex);
 
-                    var otherLoopVertexuse = (IwVertexuse) pOtherLoopuse.btx;
+                    var otherLoopVertexuse = (IwVertexuse) pOtherLoopuse.m_pChild;
                     IwAssert.NotNull(otherLoopVertexuse);
 
                     // If the vertex is full manifold, leave the Vertexuses in the parent 
@@ -442,7 +442,7 @@ namespace Teltazo.SolidsSharp.Brep
                         pShell.Region.PostInsert(pVertexShell);
 
                         pVertex.PreInsert(pLoopVertexuse);
-                        pVertexShell.bub = IwTopologyType.IwVertexuse;
+                        pVertexShell.m_tShellType = IwTopologyType.IwVertexuse;
                         pVertexShell.ListHead = pLoopVertexuse;
                         pLoopVertexuse.m_eTopologyType = IwTopologyType.IwShell;
                         pLoopVertexuse.m_pOwner = pVertexShell;
@@ -548,7 +548,7 @@ namespace Teltazo.SolidsSharp.Brep
                     {
                         IwAssert.IsTrue(pFirstFoundEdgeuse != null);
                         pShell.ListHead = pFirstFoundEdgeuse;
-                        pShell.bub = IwTopologyType.IwEdgeuse;
+                        pShell.m_tShellType = IwTopologyType.IwEdgeuse;
                     }
                     if (pShell.ListHead == null)
                     {
@@ -628,11 +628,11 @@ namespace Teltazo.SolidsSharp.Brep
                                                 IwAssert.Fails();
                                             }
                                             pLocalShell.ListHead = pEdgeuseArray[0];
-                                            pLocalShell.bub = IwTopologyType.IwEdgeuse;
+                                            pLocalShell.m_tShellType = IwTopologyType.IwEdgeuse;
                                         }
                                         else if (pEdgeuseArray.Size == 0)
                                         {
-                                            pLocalShell.bub = IwTopologyType.IwVertexuse;
+                                            pLocalShell.m_tShellType = IwTopologyType.IwVertexuse;
 
                                             IwVertexuse pVertexuse = pVertex.PrimaryVertexuse;
                                             pLocalShell.ListHead = pVertexuse;
@@ -646,7 +646,7 @@ namespace Teltazo.SolidsSharp.Brep
                                     // A shell that gathered faceuses has faceuses as its children.
                                     if (edgeuseArray.Size > 0)
                                     {
-                                        pLocalShell.bub = IwTopologyType.IwFaceuse;
+                                        pLocalShell.m_tShellType = IwTopologyType.IwFaceuse;
                                     }
 
                                     for (var nbSeamEdgeuse = 0; nbSeamEdgeuse < seamEdgeuseArray.Size; ++nbSeamEdgeuse)

@@ -51,7 +51,7 @@ namespace Teltazo.SolidsSharp.Brep
                     IwShell pVertexShell = (IwShell)pVertexUse.m_pOwner;
 
                     // A vertexuse shell headed by this vertexuse is removed and disposed
-                    if (pVertexShell.bub == IwTopologyType.IwVertexuse)
+                    if (pVertexShell.m_tShellType == IwTopologyType.IwVertexuse)
                     {
                         // The shell is disposed only when this vertexuse heads it; otherwise the
                         // shell keeps its other members and only the vertex and its use go.

@@ -634,13 +634,13 @@ namespace Teltazo.SolidsSharp.Brep
                 IwFace currentFace = allFaces[i];
 
                 IwFaceuse faceUp = currentFace.m_pFU;
-                IwFaceuse faceDn = faceUp.m_pMate;
+                IwFaceuse faceDn = faceUp.otherFaceuse;
                 currentFace.GetLoops(loops);
 
                 for (int j = 0; j < loops.Size; j++)
                 {
                     IwLoop curLoop = loops[j];
-                    IwLoopuse loopUp = curLoop.m_pLU;
+                    IwLoopuse loopUp = curLoop.loopuse;
                     IwLoopuse loopDn = loopUp.m_pOtherLoopuse;
 
                     loopUp.Dispose();

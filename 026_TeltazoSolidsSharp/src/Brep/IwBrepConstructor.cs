@@ -177,14 +177,14 @@ namespace Teltazo.SolidsSharp.Brep
 
         m_pFace.m_pFU=pNewFU;
 
-        pNewFU.btm=m_pFace;
-        pMateFU.btm=m_pFace;
+        pNewFU.face=m_pFace;
+        pMateFU.face=m_pFace;
 
-        pNewFU.btn=pMateFU;
-        pMateFU.btn=pNewFU;
+        pNewFU.otherFaceuse=pMateFU;
+        pMateFU.otherFaceuse=pNewFU;
 
-        pNewFU.bto = IwOrientationType.SameOrientation;
-        pMateFU.bto = IwOrientationType.OppositeOrientation;
+        pNewFU.orientation = IwOrientationType.SameOrientation;
+        pMateFU.orientation = IwOrientationType.OppositeOrientation;
 
         // The outward faceuse goes to the outer shell and the other to the inner shell; with no
         // region both go to the same shell.
@@ -232,24 +232,24 @@ namespace Teltazo.SolidsSharp.Brep
         m_pLoop=new IwLoop();
         IwLoopuse pNewLU=new IwLoopuse();
         IwLoopuse pMateLU=new IwLoopuse();
-        m_pLoop.btq=pNewLU;
+        m_pLoop.loopuse=pNewLU;
 
-        pNewLU.btt=m_pLoop;
-        pMateLU.btt=m_pLoop;
+        pNewLU.m_pLoop=m_pLoop;
+        pMateLU.m_pLoop=m_pLoop;
 
         m_pFace.m_pFU.PostInsert(pNewLU);
-        m_pFace.m_pFU.btn.PostInsert(pMateLU);
+        m_pFace.m_pFU.otherFaceuse.PostInsert(pMateLU);
                
         // is this the first loopuse?
         if (pNewLU.NextListNode==pNewLU)    // yes it is
         {
-            pNewLU.btv = IwOrientationType.SameOrientation; // this is the outer loopuse 
-            pMateLU.btv = IwOrientationType.SameOrientation;
+            pNewLU.m_eOrientation = IwOrientationType.SameOrientation; // this is the outer loopuse 
+            pMateLU.m_eOrientation = IwOrientationType.SameOrientation;
         }
         else
         {
-            pNewLU.btv = IwOrientationType.OppositeOrientation; // this is an inner loopuse
-            pMateLU.btv = IwOrientationType.OppositeOrientation;
+            pNewLU.m_eOrientation = IwOrientationType.OppositeOrientation; // this is an inner loopuse
+            pMateLU.m_eOrientation = IwOrientationType.OppositeOrientation;
         }
 
         pNewLU.m_pOtherLoopuse=pMateLU;
@@ -271,7 +271,7 @@ namespace Teltazo.SolidsSharp.Brep
         }
 
         IwTArray<IwVertexuse> aVertexuses = new IwTArray<IwVertexuse>(64);
-        m_pLoop.btq.GetVertexuses(aVertexuses);
+        m_pLoop.loopuse.GetVertexuses(aVertexuses);
         for (int ii=0; ii<aVertexuses.Size; ii++)
         {
 	        IwVertexuse vu    =aVertexuses[ii];
@@ -386,11 +386,11 @@ namespace Teltazo.SolidsSharp.Brep
         pVertex.PostInsert(pMateVU);
 
         // attach the vtxus peers
-        pMasterLU.btx=pMasterVU;
-        pMateLU.btx=pMateVU;
+        pMasterLU.m_pChild=pMasterVU;
+        pMateLU.m_pChild=pMateVU;
 
-        pMasterLU.btw=IwTopologyType.IwVertexuse;
-        pMateLU.btw=IwTopologyType.IwVertexuse;
+        pMasterLU.m_eChildType=IwTopologyType.IwVertexuse;
+        pMateLU.m_eChildType=IwTopologyType.IwVertexuse;
 
         pMasterVU.m_pOwner=pMasterLU;
         pMasterVU.m_eTopologyType=IwTopologyType.IwLoopuse;
@@ -466,11 +466,11 @@ namespace Teltazo.SolidsSharp.Brep
 
         // The loopuse always points to the newest edgeuse, so after the loop is built it holds the
         // last edge added.
-        pMasterEU.m_pSorLU = m_pLoop.btq;
-        m_pLoop.btq.btx = pMasterEU;
+        pMasterEU.m_pSorLU = m_pLoop.loopuse;
+        m_pLoop.loopuse.m_pChild = pMasterEU;
 
-        pMateEU.m_pSorLU = m_pLoop.btq.m_pOtherLoopuse;
-        m_pLoop.btq.m_pOtherLoopuse.btx = pMateEU;
+        pMateEU.m_pSorLU = m_pLoop.loopuse.m_pOtherLoopuse;
+        m_pLoop.loopuse.m_pOtherLoopuse.m_pChild = pMateEU;
 
         if (m_pEdge == null)
         {

@@ -620,7 +620,7 @@ namespace Teltazo.SolidsSharp.Brep
 			rpNewCurve = null;
 			IwFileType fileType = rDB.FileType;
 			int lValue = 0;
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				StreamReader inStreamPtr = rDB.InStreamPtr;
 				char[] separator = "\n\r\t ".ToCharArray();
@@ -768,7 +768,7 @@ namespace Teltazo.SolidsSharp.Brep
 				int segmentCount = 0;
 				int closedValue = 0;
 				int dimension = 0;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					streamReader = rDB.InStreamPtr;
 					string line = streamReader.ReadLine();
@@ -803,7 +803,7 @@ namespace Teltazo.SolidsSharp.Brep
 					double startParameter = 0.0;
 					double endParameter = 0.0;
 					int senseValue = 0;
-					if (fileType == IwFileType.AsciiFile)
+					if (fileType == IwFileType.ASCIIFileType)
 					{
 						string segmentLine = streamReader.ReadLine();
 						try
@@ -881,7 +881,7 @@ namespace Teltazo.SolidsSharp.Brep
 				}
 				IwAssert.NotNull(bsplineCurve);
 				int curveType = 14033;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.OutStreamPtr.WriteLine("\nUppercurve type {0}", curveType);
 				}
@@ -899,7 +899,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				IwLine iwLine = pCrv as IwLine;
 				int curveType = 14010;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.OutStreamPtr.WriteLine("\nUppercurve type {0}", curveType);
 				}
@@ -917,7 +917,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				IwBSEllipse iwBSEllipse = pCrv as IwBSEllipse;
 				int curveType = 14022;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.OutStreamPtr.WriteLine("\nUppercurve type {0}", curveType);
 				}
@@ -949,7 +949,7 @@ namespace Teltazo.SolidsSharp.Brep
 				{
 					curveType = 14025;
 				}
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.OutStreamPtr.WriteLine("\nUppercurve type {0}", curveType);
 				}
@@ -967,7 +967,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				IwBSHyperbola iwBSHyperbola = pCrv as IwBSHyperbola;
 				int curveType = 14024;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.OutStreamPtr.WriteLine("\nUppercurve type {0}", curveType);
 				}
@@ -995,7 +995,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				IwHyperbola iwHyperbola = pCrv as IwHyperbola;
 				int curveType = 14028;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.OutStreamPtr.WriteLine("\nUppercurve type {0}", curveType);
 				}
@@ -1013,7 +1013,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				IwBSParabola iwBSParabola = pCrv as IwBSParabola;
 				int curveType = 14023;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.OutStreamPtr.WriteLine("\nUppercurve type {0}", curveType);
 				}
@@ -1040,7 +1040,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				IwParabola iwParabola = pCrv as IwParabola;
 				int curveType = 14027;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.OutStreamPtr.WriteLine("\nUppercurve type {0}", curveType);
 				}
@@ -1057,7 +1057,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				IwBSplineCurve iwBSplineCurve = pCrv as IwBSplineCurve;
 				int curveType = 14033;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.OutStreamPtr.WriteLine("\nUppercurve type {0}", curveType);
 				}
@@ -1079,7 +1079,7 @@ namespace Teltazo.SolidsSharp.Brep
 			rpNewSurface = null;
 			IwFileType fileType = rDB.FileType;
 			int lValue = 0;
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				StreamReader inStreamPtr = rDB.InStreamPtr;
 				char[] separator = "\n\r\t ".ToCharArray();
@@ -1102,7 +1102,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 			case IwSurfaceTypes.IwBSplineSurfaceType:
 			{
-				IwNurbsSurface lWhichNurbsSurface = IwNurbsSurface.ajj(rDB);
+				IwNurbsSurface lWhichNurbsSurface = IwNurbsSurface.BinaryRead(rDB);
 				rpNewSurface = new IwBSplineSurface(lWhichNurbsSurface, false);
 				break;
 			}
@@ -1130,7 +1130,7 @@ namespace Teltazo.SolidsSharp.Brep
 				IwBSSurfOfExtrusion iwBSSurfOfExtrusion = new IwBSSurfOfExtrusion(iwBSplineCurve, originOfExtrusion, extrusionVector, domain, swapUV);
 				if (hasNurbs)
 				{
-					IwNurbsSurface nurbsSurface = IwNurbsSurface.ajj(rDB);
+					IwNurbsSurface nurbsSurface = IwNurbsSurface.BinaryRead(rDB);
 					iwBSSurfOfExtrusion.SetNurbPointer(nurbsSurface);
 				}
 				rpNewSurface = iwBSSurfOfExtrusion;
@@ -1147,7 +1147,7 @@ namespace Teltazo.SolidsSharp.Brep
 				IwBSSurfOfRevolution iwBSSurfOfRevolution = new IwBSSurfOfRevolution(generatrix, placement.Origin, placement.XAxis, placement.YAxis, domain, swapUV);
 				if (hasNurbs)
 				{
-					IwNurbsSurface nurbsSurface = IwNurbsSurface.ajj(rDB);
+					IwNurbsSurface nurbsSurface = IwNurbsSurface.BinaryRead(rDB);
 					iwBSSurfOfRevolution.SetNurbPointer(nurbsSurface);
 				}
 				rpNewSurface = iwBSSurfOfRevolution;
@@ -1177,7 +1177,7 @@ namespace Teltazo.SolidsSharp.Brep
 				IwBSCone iwBSCone = new IwBSCone(placement.Origin, placement.XAxis, placement.YAxis, bottomRadius, topRadius, domain.Min.x, domain.Max.x, domain.Max.y, swapUV, insideOut, makeNurbsGenCurve);
 				if (hasNurbs)
 				{
-					IwNurbsSurface nurbsSurface = IwNurbsSurface.ajj(rDB);
+					IwNurbsSurface nurbsSurface = IwNurbsSurface.BinaryRead(rDB);
 					iwBSCone.SetNurbPointer(nurbsSurface);
 				}
 				rpNewSurface = iwBSCone;
@@ -1216,7 +1216,7 @@ namespace Teltazo.SolidsSharp.Brep
 				IwBSCylinder iwBSCylinder = new IwBSCylinder(origin, xaxis, yaxis, arad, min_u, max_u, max2.y, swapUV, insideOut, makeNurbsGenCurve);
 				if (hasNurbs)
 				{
-					IwNurbsSurface nurbsSurface = IwNurbsSurface.ajj(rDB);
+					IwNurbsSurface nurbsSurface = IwNurbsSurface.BinaryRead(rDB);
 					iwBSCylinder.SetNurbPointer(nurbsSurface);
 				}
 				rpNewSurface = iwBSCylinder;
@@ -1246,7 +1246,7 @@ namespace Teltazo.SolidsSharp.Brep
 				IwBSSphere iwBSSphere = new IwBSSphere(placement.Origin, placement.XAxis, placement.YAxis, domain, radius, swapUV, insideOut, makeNurbsGenCurve);
 				if (hasNurbs)
 				{
-					IwNurbsSurface nurbsSurface = IwNurbsSurface.ajj(rDB);
+					IwNurbsSurface nurbsSurface = IwNurbsSurface.BinaryRead(rDB);
 					iwBSSphere.SetNurbPointer(nurbsSurface);
 				}
 				rpNewSurface = iwBSSphere;
@@ -1274,7 +1274,7 @@ namespace Teltazo.SolidsSharp.Brep
 				IwBSTorus iwBSTorus = new IwBSTorus(placement.Origin, placement.XAxis, placement.YAxis, domain, majorRadius, minorRadius, swapUV);
 				if (hasNurbs)
 				{
-					IwNurbsSurface nurbsSurface = IwNurbsSurface.ajj(rDB);
+					IwNurbsSurface nurbsSurface = IwNurbsSurface.BinaryRead(rDB);
 					iwBSTorus.SetNurbPointer(nurbsSurface);
 				}
 				rpNewSurface = iwBSTorus;
@@ -1294,7 +1294,7 @@ namespace Teltazo.SolidsSharp.Brep
 			case IwSurfaceTypes.IwOffsetSurfaceType:
 			{
 				double offsetDistance = 0.0;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					StreamReader inStreamPtr = rDB.InStreamPtr;
 					string nextTextToken = rDB.ReadNextTextToken();
@@ -1313,7 +1313,7 @@ namespace Teltazo.SolidsSharp.Brep
 				{
 					rDB.ReadDouble(out offsetDistance);
 				}
-				IwSurface surface = new IwBSplineSurface(IwNurbsSurface.ajj(rDB), false);
+				IwSurface surface = new IwBSplineSurface(IwNurbsSurface.BinaryRead(rDB), false);
 				rpNewSurface = new IwOffsetSurface(offsetDistance, surface, true);
 				break;
 			}
@@ -1344,7 +1344,7 @@ namespace Teltazo.SolidsSharp.Brep
 				IwBSplineSurface iwBSplineSurface = pSrf as IwBSplineSurface;
 				IwAssert.NotNull(iwBSplineSurface);
 				int surfaceType = 15002;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.OutStreamPtr.WriteLine("\nUppersurface type {0}", surfaceType);
 				}
@@ -1352,13 +1352,13 @@ namespace Teltazo.SolidsSharp.Brep
 				{
 					rDB.WriteInt(surfaceType);
 				}
-				iwBSplineSurface.NurbPointer.dgd(rDB);
+				iwBSplineSurface.NurbPointer.BinaryWrite(rDB);
 			}
 			else if (pSrf is IwBSPlane)
 			{
 				IwBSPlane iwBSPlane = pSrf as IwBSPlane;
 				int surfaceType = 15011;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.OutStreamPtr.WriteLine("\nUppersurface type {0}", surfaceType);
 				}
@@ -1374,7 +1374,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				IwBSSurfOfExtrusion iwBSSurfOfExtrusion = pSrf as IwBSSurfOfExtrusion;
 				int surfaceType = 15030;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.OutStreamPtr.WriteLine("\nUppersurface type {0}", surfaceType);
 				}
@@ -1401,14 +1401,14 @@ namespace Teltazo.SolidsSharp.Brep
 				IwBrepData.WriteCurveToDB(canonicalCurve, lDBVersionNumber, rAllAttributes, rAttrMap, rDB);
 				if (nurbPointer != null)
 				{
-					iwBSSurfOfExtrusion.NurbPointer.dgd(rDB);
+					iwBSSurfOfExtrusion.NurbPointer.BinaryWrite(rDB);
 				}
 			}
 			else if (pSrf is IwBSSurfOfRevolution)
 			{
 				IwBSSurfOfRevolution iwBSSurfOfRevolution = (IwBSSurfOfRevolution)pSrf;
 				int surfaceType = 15020;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.OutStreamPtr.WriteLine("\nUppersurface type {0}", surfaceType);
 				}
@@ -1435,14 +1435,14 @@ namespace Teltazo.SolidsSharp.Brep
 				IwBrepData.WriteCurveToDB(canonicalCurve, lDBVersionNumber, rAllAttributes, rAttrMap, rDB);
 				if (nurbPointer != null)
 				{
-					nurbPointer.dgd(rDB);
+					nurbPointer.BinaryWrite(rDB);
 				}
 			}
 			else if (pSrf is IwBSCone)
 			{
 				IwBSCone iwBSCone = pSrf as IwBSCone;
 				int surfaceType = 15012;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.OutStreamPtr.WriteLine("\nUppersurface type {0}", surfaceType);
 				}
@@ -1461,7 +1461,7 @@ namespace Teltazo.SolidsSharp.Brep
 				if (nurbPointer != null)
 				{
 					rDB.ABWriteBoolean(true);
-					nurbPointer.dgd(rDB);
+					nurbPointer.BinaryWrite(rDB);
 				}
 				else
 				{
@@ -1472,7 +1472,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				IwBSCylinder iwBSCylinder = pSrf as IwBSCylinder;
 				int surfaceType = 15013;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.OutStreamPtr.WriteLine("\nUppersurface type {0}", surfaceType);
 				}
@@ -1490,7 +1490,7 @@ namespace Teltazo.SolidsSharp.Brep
 				if (nurbPointer != null)
 				{
 					rDB.ABWriteBoolean(true);
-					nurbPointer.dgd(rDB);
+					nurbPointer.BinaryWrite(rDB);
 				}
 				else
 				{
@@ -1501,7 +1501,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				IwBSSphere iwBSSphere = pSrf as IwBSSphere;
 				int surfaceType = 15014;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.OutStreamPtr.WriteLine("\nUppersurface type {0}", surfaceType);
 				}
@@ -1519,7 +1519,7 @@ namespace Teltazo.SolidsSharp.Brep
 				if (nurbPointer != null)
 				{
 					rDB.ABWriteBoolean(true);
-					nurbPointer.dgd(rDB);
+					nurbPointer.BinaryWrite(rDB);
 				}
 				else
 				{
@@ -1530,7 +1530,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				IwBSTorus iwBSTorus = pSrf as IwBSTorus;
 				int surfaceType = 15015;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.OutStreamPtr.WriteLine("\nUppersurface type {0}", surfaceType);
 				}
@@ -1547,7 +1547,7 @@ namespace Teltazo.SolidsSharp.Brep
 				if (nurbPointer != null)
 				{
 					rDB.ABWriteBoolean(true);
-					nurbPointer.dgd(rDB);
+					nurbPointer.BinaryWrite(rDB);
 				}
 				else
 				{
@@ -1558,7 +1558,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				IwSurfOfRevolution iwSurfOfRevolution = (IwSurfOfRevolution)pSrf;
 				int surfaceType = 15021;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.OutStreamPtr.WriteLine("\nUppersurface type {0}", surfaceType);
 				}
@@ -1579,7 +1579,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				IwCone iwCone = pSrf as IwCone;
 				int surfaceType = 15016;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.OutStreamPtr.WriteLine("\nUppersurface type {0}", surfaceType);
 				}
@@ -1598,7 +1598,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				IwCylinder iwCylinder = pSrf as IwCylinder;
 				int surfaceType = 15017;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.OutStreamPtr.WriteLine("\nUppersurface type {0}", surfaceType);
 				}
@@ -1616,7 +1616,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				IwSphere iwSphere = pSrf as IwSphere;
 				int surfaceType = 15018;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.OutStreamPtr.WriteLine("\nUppersurface type {0}", surfaceType);
 				}
@@ -1634,7 +1634,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				IwTorus iwTorus = pSrf as IwTorus;
 				int surfaceType = 15019;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.OutStreamPtr.WriteLine("\nUppersurface type {0}", surfaceType);
 				}
@@ -1653,7 +1653,7 @@ namespace Teltazo.SolidsSharp.Brep
 				IwOffsetSurface iwOffsetSurface = pSrf as IwOffsetSurface;
 				double offsetDistance = iwOffsetSurface.OffsetDistance;
 				int surfaceType = 15400;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					StreamWriter outStream = rDB.OutStreamPtr;
 					outStream.WriteLine("\nUppersurface type {0}", surfaceType);
@@ -1675,14 +1675,14 @@ namespace Teltazo.SolidsSharp.Brep
 					iwBSplineSurface = (iwOffsetSurface.BaseSurface as IwBSplineSurface);
 				}
 				IwAssert.NotNull(iwBSplineSurface);
-				iwBSplineSurface.NurbPointer.dgd(rDB);
+				iwBSplineSurface.NurbPointer.BinaryWrite(rDB);
 			}
 			else
 			{
 				IwBSplineSurface iwBSplineSurface = pSrf as IwBSplineSurface;
 				IwAssert.NotNull(iwBSplineSurface);
 				int surfaceType = 15002;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.OutStreamPtr.WriteLine("\nUppersurface type {0}", surfaceType);
 				}
@@ -1690,7 +1690,7 @@ namespace Teltazo.SolidsSharp.Brep
 				{
 					rDB.WriteInt(surfaceType);
 				}
-				iwBSplineSurface.NurbPointer.dgd(rDB);
+				iwBSplineSurface.NurbPointer.BinaryWrite(rDB);
 			}
 			if (lDBVersionNumber > 30)
 			{
@@ -1704,7 +1704,7 @@ namespace Teltazo.SolidsSharp.Brep
 			IwBrepData brepData = new IwBrepData(true);
 			IwAssert.NotNull(brepData);
 			IwFileType fileType = rDB.FileType;
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				rDB.ReadLine();
 				if (lDBVersionNumber > 30)
@@ -1766,7 +1766,7 @@ namespace Teltazo.SolidsSharp.Brep
 				brepData.regions.Add(regionData);
 			}
 			int count;
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				rDB.ReadLine();
 				rDB.ReadLine();
@@ -1786,7 +1786,7 @@ namespace Teltazo.SolidsSharp.Brep
 				shellData.ReadFromDB(lDBVersionNumber, rAllAttributes, rDB);
 				brepData.shells.Add(shellData);
 			}
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				rDB.ReadLine();
 				rDB.ReadLine();
@@ -1799,7 +1799,7 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			if (count != 0)
 			{
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.ReadLine();
 				}
@@ -1808,7 +1808,7 @@ namespace Teltazo.SolidsSharp.Brep
 				{
 					int memberCount;
 					int memberIndex;
-					if (fileType == IwFileType.AsciiFile)
+					if (fileType == IwFileType.ASCIIFileType)
 					{
 						Convert.ToInt32(rDB.ReadNextTextToken());
 						memberCount = Convert.ToInt32(rDB.ReadNextTextToken());
@@ -1831,7 +1831,7 @@ namespace Teltazo.SolidsSharp.Brep
 					}
 				}
 			}
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				rDB.ReadLine();
 				rDB.ReadLine();
@@ -1849,7 +1849,7 @@ namespace Teltazo.SolidsSharp.Brep
 				faceuseData.ReadFromDB(lDBVersionNumber, rAllAttributes, rDB);
 				brepData.faceuses.Add(faceuseData);
 			}
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				rDB.ReadLine();
 				rDB.ReadLine();
@@ -1868,7 +1868,7 @@ namespace Teltazo.SolidsSharp.Brep
 				faceData.ReadFromDB(lDBVersionNumber, rAllAttributes, rDB);
 				brepData.faces.Add(faceData);
 			}
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				rDB.ReadLine();
 				rDB.ReadLine();
@@ -1887,7 +1887,7 @@ namespace Teltazo.SolidsSharp.Brep
 				loopData.ReadFromDB(lDBVersionNumber, rAllAttributes, rDB);
 				brepData.loops.Add(loopData);
 			}
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				rDB.ReadLine();
 				rDB.ReadLine();
@@ -1900,7 +1900,7 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			if (count != 0)
 			{
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.ReadLine();
 				}
@@ -1909,7 +1909,7 @@ namespace Teltazo.SolidsSharp.Brep
 				{
 					int memberCount;
 					int memberIndex;
-					if (fileType == IwFileType.AsciiFile)
+					if (fileType == IwFileType.ASCIIFileType)
 					{
 						Convert.ToInt32(rDB.ReadNextTextToken());
 						memberCount = Convert.ToInt32(rDB.ReadNextTextToken());
@@ -1932,7 +1932,7 @@ namespace Teltazo.SolidsSharp.Brep
 					}
 				}
 			}
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				rDB.ReadLine();
 				rDB.ReadLine();
@@ -1953,7 +1953,7 @@ namespace Teltazo.SolidsSharp.Brep
 				edgeuseData.ReadFromDB(lDBVersionNumber, rAllAttributes, rDB);
 				brepData.edgeuses.Add(edgeuseData);
 			}
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				rDB.ReadLine();
 				rDB.ReadLine();
@@ -1971,7 +1971,7 @@ namespace Teltazo.SolidsSharp.Brep
 				edgeData.ReadFromDB(lDBVersionNumber, rAllAttributes, rDB);
 				brepData.edges.Add(edgeData);
 			}
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				rDB.ReadLine();
 				rDB.ReadLine();
@@ -1989,7 +1989,7 @@ namespace Teltazo.SolidsSharp.Brep
 				vertexData.ReadFromDB(lDBVersionNumber, rAllAttributes, rDB);
 				brepData.vertices.Add(vertexData);
 			}
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				rDB.ReadLine();
 				rDB.ReadLine();
@@ -2002,7 +2002,7 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int index = 0; index < count; index++)
 			{
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.ReadLine();
 				}
@@ -2010,7 +2010,7 @@ namespace Teltazo.SolidsSharp.Brep
 				ReadCurveFromDB(2, lDBVersionNumber, rAllAttributes, out trimCurve, rDB);
 				brepData.trimCurves.Add(trimCurve);
 			}
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				rDB.ReadLine();
 				rDB.ReadLine();
@@ -2023,7 +2023,7 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int index = 0; index < count; index++)
 			{
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.ReadLine();
 				}
@@ -2031,7 +2031,7 @@ namespace Teltazo.SolidsSharp.Brep
 				ReadCurveFromDB(3, lDBVersionNumber, rAllAttributes, out curve, rDB);
 				brepData.curves.Add(curve);
 			}
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				rDB.ReadLine();
 				rDB.ReadLine();
@@ -2044,7 +2044,7 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int index = 0; index < count; index++)
 			{
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.ReadLine();
 				}
@@ -2058,7 +2058,7 @@ namespace Teltazo.SolidsSharp.Brep
 		{
 			IwFileType fileType = rDB.FileType;
 			StreamWriter streamWriter = null;
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				streamWriter = rDB.OutStreamPtr;
 				streamWriter.WriteLine("\n#### Shell Data #####");
@@ -2101,7 +2101,7 @@ namespace Teltazo.SolidsSharp.Brep
 				rDB.WriteBoolean(this.makeComposites);
 			}
 			int count = this.regions.Size;
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				streamWriter.WriteLine();
 				streamWriter.WriteLine("#### Regions ####");
@@ -2116,14 +2116,14 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int i = 0; i < count; i++)
 			{
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					streamWriter.Write("# {0} ", i);
 				}
 				this.regions[i].WriteToDB(lDBVersionNumber, rDB);
 			}
 			count = this.shells.Size;
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				streamWriter.WriteLine();
 				streamWriter.WriteLine("#### Shells ####");
@@ -2138,7 +2138,7 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int i = 0; i < count; i++)
 			{
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					streamWriter.Write("# {0} ", i);
 				}
@@ -2148,7 +2148,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				count = 0;
 			}
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				streamWriter.WriteLine();
 				streamWriter.WriteLine("#### Composites ####");
@@ -2160,7 +2160,7 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			if (count > 0)
 			{
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					streamWriter.WriteLine("##  NumberOfShells    ShellIndex  ShellIndex ... ");
 				}
@@ -2168,7 +2168,7 @@ namespace Teltazo.SolidsSharp.Brep
 				for (int i = 0; i < count; i++)
 				{
 					int memberCount = this.compositeFaceData[position++];
-					if (fileType == IwFileType.AsciiFile)
+					if (fileType == IwFileType.ASCIIFileType)
 					{
 						streamWriter.Write("{0} {1} ", i, memberCount);
 						for (int j = 0; j < memberCount; j++)
@@ -2189,7 +2189,7 @@ namespace Teltazo.SolidsSharp.Brep
 				}
 			}
 			count = this.faceuses.Size;
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				streamWriter.WriteLine();
 				streamWriter.WriteLine("#### Faceuses ####");
@@ -2202,14 +2202,14 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int i = 0; i < count; i++)
 			{
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					streamWriter.Write("# {0} ", i);
 				}
 				this.faceuses[i].WriteToDB(lDBVersionNumber, rDB);
 			}
 			count = this.faces.Size;
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				streamWriter.WriteLine();
 				streamWriter.WriteLine("#### Faces ####");
@@ -2223,14 +2223,14 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int i = 0; i < count; i++)
 			{
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					streamWriter.Write("# {0} ", i);
 				}
 				this.faces[i].WriteToDB(lDBVersionNumber, rDB);
 			}
 			count = this.loops.Size;
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				streamWriter.WriteLine();
 				streamWriter.WriteLine("#### Loopuses ####");
@@ -2244,7 +2244,7 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int i = 0; i < count; i++)
 			{
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					streamWriter.Write("# {0} ", i);
 				}
@@ -2254,7 +2254,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				count = 0;
 			}
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				streamWriter.WriteLine();
 				streamWriter.WriteLine("#### Cedges ####");
@@ -2266,7 +2266,7 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			if (count > 0)
 			{
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					streamWriter.WriteLine("##  NumberOfEdges    EdgeIndex  EdgeIndex ... ");
 				}
@@ -2274,7 +2274,7 @@ namespace Teltazo.SolidsSharp.Brep
 				for (int i = 0; i < count; i++)
 				{
 					int memberCount = this.compositeEdgeData[position++];
-					if (fileType == IwFileType.AsciiFile)
+					if (fileType == IwFileType.ASCIIFileType)
 					{
 						streamWriter.Write("{0} {1} ", i, memberCount);
 						for (int j = 0; j < memberCount; j++)
@@ -2295,7 +2295,7 @@ namespace Teltazo.SolidsSharp.Brep
 				}
 			}
 			count = this.edgeuses.Size;
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				streamWriter.WriteLine();
 				streamWriter.WriteLine("#### Edgeuses ####");
@@ -2311,14 +2311,14 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int i = 0; i < count; i++)
 			{
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					streamWriter.Write("# {0} ", i);
 				}
 				this.edgeuses[i].WriteToDB(lDBVersionNumber, rDB);
 			}
 			count = this.edges.Size;
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				streamWriter.WriteLine();
 				streamWriter.WriteLine("#### Edges ####");
@@ -2331,14 +2331,14 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int i = 0; i < count; i++)
 			{
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					streamWriter.Write("# {0} ", i);
 				}
 				this.edges[i].WriteToDB(lDBVersionNumber, rDB);
 			}
 			count = this.vertices.Size;
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				streamWriter.WriteLine();
 				streamWriter.WriteLine("#### Vertices ####");
@@ -2351,14 +2351,14 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int i = 0; i < count; i++)
 			{
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					streamWriter.Write("# {0} ", i);
 				}
 				this.vertices[i].WriteToDB(lDBVersionNumber, rDB);
 			}
 			count = this.trimCurves.Size;
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				streamWriter.WriteLine();
 				streamWriter.WriteLine("#### TCurves ####");
@@ -2370,14 +2370,14 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int i = 0; i < count; i++)
 			{
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					streamWriter.WriteLine("# {0} ", i);
 				}
 				IwBrepData.WriteCurveToDB(this.trimCurves[i], lDBVersionNumber, rAllAttributes, rAttrMap, rDB);
 			}
 			count = this.curves.Size;
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				streamWriter.WriteLine();
 				streamWriter.WriteLine("#### Curves ####");
@@ -2389,14 +2389,14 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int i = 0; i < count; i++)
 			{
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					streamWriter.WriteLine("# {0} ", i);
 				}
 				IwBrepData.WriteCurveToDB(this.curves[i], lDBVersionNumber, rAllAttributes, rAttrMap, rDB);
 			}
 			count = this.surfaces.Size;
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				streamWriter.WriteLine();
 				streamWriter.WriteLine("#### Surfaces ####");
@@ -2408,7 +2408,7 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int i = 0; i < count; i++)
 			{
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					streamWriter.WriteLine("# {0} ", i);
 				}
@@ -2510,7 +2510,7 @@ namespace Teltazo.SolidsSharp.Brep
 			int longCount;
 			int doubleCount;
 			int charCount;
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				attributeId = Convert.ToInt32(rDB.ReadNextTextToken());
 				behavior = Convert.ToInt32(rDB.ReadNextTextToken());
@@ -2604,7 +2604,7 @@ namespace Teltazo.SolidsSharp.Brep
 			char[] charElements = attribute.CharacterElementsAddress;
 			int attributeId = attribute.AttributeId;
 			int behavior = (int)attribute.Behavior;
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				streamWriter = rDB.OutStreamPtr;
 				streamWriter.WriteLine("{0} {1} {2} {3} {4}", attributeId, behavior, longCount, doubleCount, charCount);
@@ -2687,7 +2687,7 @@ namespace Teltazo.SolidsSharp.Brep
 			int booleanTreeCount = 0;
 			char[] buffer = new char[10];
 			int configurationValue = 0;
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				streamReader = rDB.InStreamPtr;
 				IwAssert.NotNull(streamReader);
@@ -2720,7 +2720,7 @@ namespace Teltazo.SolidsSharp.Brep
 			int topLevelInstanceCount = 0;
 			if (version > 39)
 			{
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					streamReader.Read(buffer, 0, 9);
 					topLevelInstanceCount = Convert.ToInt32(rDB.ReadNextTextToken());
@@ -2733,7 +2733,7 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			if (version == 41)
 			{
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					IwAssert.Fails();
 					streamReader.Read(buffer, 0, 9);
@@ -2747,7 +2747,7 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int i = 0; i < curveCount; i++)
 			{
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					streamReader.ReadLine();
 					streamReader.ReadLine();
@@ -2758,7 +2758,7 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int j = 0; j < surfaceCount; j++)
 			{
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					streamReader.ReadLine();
 					streamReader.ReadLine();
@@ -2767,7 +2767,7 @@ namespace Teltazo.SolidsSharp.Brep
 				IwBrepData.ReadSurfaceFromDB(version, rAllAttributes, out surface, rDB);
 				rSurfaces.Add(surface);
 			}
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				streamReader.ReadLine();
 				streamReader.ReadLine();
@@ -2775,7 +2775,7 @@ namespace Teltazo.SolidsSharp.Brep
 			for (int i = 0; i < booleanTreeCount; i++)
 			{
 				int booleanTree;
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					booleanTree = Convert.ToInt32(rDB.ReadNextTextToken());
 					rDB.ReadLine();
@@ -2796,7 +2796,7 @@ namespace Teltazo.SolidsSharp.Brep
 				int unitsValue = rBooleanTrees[1];
 				rUnits = (IwUnits)unitsValue;
 			}
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				streamReader.ReadLine();
 				streamReader.ReadLine();
@@ -2831,7 +2831,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				IwAssemblyData iwAssemblyData = new IwAssemblyData();
 				iwAssemblyData.SetNumTopLevelInstances(topLevelInstanceCount);
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					streamReader.ReadLine();
 					streamReader.ReadLine();
@@ -2841,7 +2841,7 @@ namespace Teltazo.SolidsSharp.Brep
 					iwAssemblyData.AddBrep(brepList[l]);
 				}
 				iwAssemblyData.ReadFromDB(version, rAllAttributes, rDB);
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					streamReader.ReadLine();
 					streamReader.ReadLine();
@@ -2853,7 +2853,7 @@ namespace Teltazo.SolidsSharp.Brep
 				for (int m = 0; m < brepCount; m++)
 				{
 					IwBrepData pBrepData = null;
-					if (fileType == IwFileType.AsciiFile)
+					if (fileType == IwFileType.ASCIIFileType)
 					{
 						streamReader.ReadLine();
 						streamReader.ReadLine();
@@ -2885,7 +2885,7 @@ namespace Teltazo.SolidsSharp.Brep
 		{
 			IwFileType fileType = rDB.FileType;
 			int count;
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				StreamReader inStreamPtr = rDB.InStreamPtr;
 				IwAssert.NotNull(inStreamPtr);
@@ -2899,7 +2899,7 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int i = 0; i < count; i++)
 			{
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					rDB.ReadLine();
 					rDB.ReadLine();
@@ -2964,7 +2964,7 @@ namespace Teltazo.SolidsSharp.Brep
 			int booleanTreeCount = booleanTrees.Size;
 			IwTArray<IwAttribute> rAllAttributes = new IwTArray<IwAttribute>();
 			Dictionary<IwAObject, int> rAttrMap = new Dictionary<IwAObject, int>();
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				streamWriter = rDB.OutStreamPtr;
 				IwAssert.NotNull(streamWriter);
@@ -2985,7 +2985,7 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int i = 0; i < cr3DCurves.Size; i++)
 			{
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					streamWriter.WriteLine("");
 					streamWriter.WriteLine("#### 3D Curve {0} ####", i);
@@ -2994,14 +2994,14 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			for (int i = 0; i < surfaceCount; i++)
 			{
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					streamWriter.WriteLine("");
 					streamWriter.WriteLine("#### SURFACE {0} ####", i);
 				}
 				IwBrepData.WriteSurfaceToDB(crSurfaces[i], lWriteDBVersionNumber, rAllAttributes, rAttrMap, rDB);
 			}
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				streamWriter.WriteLine("");
 				streamWriter.WriteLine("#### Boolean Trees ####");
@@ -3009,7 +3009,7 @@ namespace Teltazo.SolidsSharp.Brep
 			for (int i = 0; i < booleanTrees.Size; i++)
 			{
 				int booleanTree = booleanTrees[i];
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					switch (booleanTree)
 					{
@@ -3035,7 +3035,7 @@ namespace Teltazo.SolidsSharp.Brep
 					rDB.WriteInt(booleanTree);
 				}
 			}
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				streamWriter.WriteLine("");
 				streamWriter.WriteLine("");
@@ -3051,7 +3051,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				iwAssemblyData.CollectInstance(crAssemblies[i]);
 			}
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				streamWriter.WriteLine("");
 				streamWriter.WriteLine("#####Assembly DATA ####");
@@ -3061,7 +3061,7 @@ namespace Teltazo.SolidsSharp.Brep
 				iwAssemblyData.AddBrep(allBreps[i]);
 			}
 			iwAssemblyData.WriteToDB(lWriteDBVersionNumber, rAllAttributes, rAttrMap, rDB);
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				streamWriter.WriteLine("");
 				streamWriter.WriteLine("");
@@ -3070,7 +3070,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				for (int i = 0; i < brepCount; i++)
 				{
-					if (fileType == IwFileType.AsciiFile)
+					if (fileType == IwFileType.ASCIIFileType)
 					{
 						streamWriter.WriteLine("");
 						streamWriter.WriteLine("");
@@ -3110,7 +3110,7 @@ namespace Teltazo.SolidsSharp.Brep
 			IwFileType fileType = rDB.FileType;
 			StreamWriter streamWriter = null;
 			int size = attributes.Size;
-			if (fileType == IwFileType.AsciiFile)
+			if (fileType == IwFileType.ASCIIFileType)
 			{
 				streamWriter = rDB.OutStreamPtr;
 				IwAssert.NotNull(streamWriter);
@@ -3124,7 +3124,7 @@ namespace Teltazo.SolidsSharp.Brep
 			for (int i = 0; i < attributes.Size; i++)
 			{
 				IwAttribute iwAttribute = attributes[i];
-				if (fileType == IwFileType.AsciiFile)
+				if (fileType == IwFileType.ASCIIFileType)
 				{
 					streamWriter.WriteLine("");
 					streamWriter.WriteLine("# attribute {0}", i);

@@ -73,7 +73,7 @@ internal class IwEUData : IwTopologyData
         // that case.
         if (lDBVersionNumber > 31)
         {
-            if (DBFormat == IwFileType.ASCII)
+            if (DBFormat == IwFileType.ASCIIFileType)
             {
                 dataBase.OutStreamPtr.Write("{0} {1} {2} ",
                         m_mateFlags,
@@ -89,7 +89,7 @@ internal class IwEUData : IwTopologyData
             }
         }
 
-        if (DBFormat == IwFileType.ASCII)
+        if (DBFormat == IwFileType.ASCIIFileType)
         {
             // get an I/O stream
             StreamWriter fp = dataBase.OutStreamPtr;
@@ -204,7 +204,7 @@ internal class IwEUData : IwTopologyData
 
         if (lDBVersionNumber > 31)
         {
-            if (DBFormat == IwFileType.ASCII)
+            if (DBFormat == IwFileType.ASCIIFileType)
             {
                 m_mateFlags = Convert.ToInt32(dataBase.ReadNextTextToken());
                 m_mateUserIndex1 = Convert.ToInt32(dataBase.ReadNextTextToken());
@@ -224,7 +224,7 @@ internal class IwEUData : IwTopologyData
             m_mateUserIndex2 = 0;
         }
 
-        if (DBFormat == IwFileType.ASCII)
+        if (DBFormat == IwFileType.ASCIIFileType)
         {
             // Consumes the leading integer; it is not compared with lDBVersionNumber.
             checkVersion = Convert.ToInt32(dataBase.ReadNextTextToken());
@@ -335,7 +335,7 @@ internal class IwEUData : IwTopologyData
     /// </summary>
     internal void ReadFromDBSMS(int lDBVersionNumber, IwTArray<IwAttribute> rAllAttributes, IwDatabaseIO dataBase)
     {
-        if (dataBase.FileType == IwFileType.ASCII)
+        if (dataBase.FileType == IwFileType.ASCIIFileType)
         {
             // In text form, the leading integer comes before the base data here, whereas
             // ReadFromDB reads base data first.

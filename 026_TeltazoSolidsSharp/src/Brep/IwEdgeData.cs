@@ -34,7 +34,7 @@ namespace Teltazo.SolidsSharp.Brep
             double min = m_interval.Min;
             double max = m_interval.Max;
 
-            if (dataBase.FileType == eIwDatabaseFileType.Ascii)
+            if (dataBase.FileType == IwFileType.ASCIIFileType)
             {
                 StreamWriter outFmcp = dataBase.OutStreamPtr;
 
@@ -92,7 +92,7 @@ namespace Teltazo.SolidsSharp.Brep
             Double min = 0.0;
             Double max = 0.0;
 
-            if (dataBase.FileType == eIwDatabaseFileType.Ascii)
+            if (dataBase.FileType == IwFileType.ASCIIFileType)
             {
                 // The leading token is discarded so that the tolerance is the first field read.
                 Convert.ToInt32(dataBase.ReadNextTextToken());
@@ -157,7 +157,7 @@ namespace Teltazo.SolidsSharp.Brep
             Double min = 0.0;
             Double max = 0.0;
 
-            if (dataBase.FileType == eIwDatabaseFileType.Ascii)
+            if (dataBase.FileType == IwFileType.ASCIIFileType)
             {
                 Convert.ToInt32(dataBase.ReadNextTextToken());
                 base.ReadFromDBSMS(lDBVersionNumber, dataBase);

@@ -344,21 +344,21 @@ namespace Teltazo.SolidsSharp.Brep {
               IwVertexuse pPointuse = new IwVertexuse();
               pPointuse.m_pOwner = loopuse;
               pPointuse.m_eTopologyType = IwTopologyType.IwLoopuse;
-              loopuse.btx = pPointuse;
-              loopuse.btw = IwTopologyType.IwVertexuse;
+              loopuse.m_pChild = pPointuse;
+              loopuse.m_eChildType = IwTopologyType.IwVertexuse;
               vertex1.PostInsert(pPointuse);
 
               IwLoopuse pOtherLoopuse = loopuse.m_pOtherLoopuse;
               IwVertexuse pOtherPointUse = new IwVertexuse();
               pOtherPointUse.m_pOwner = pOtherLoopuse;
               pOtherPointUse.m_eTopologyType = IwTopologyType.IwLoopuse;
-              pOtherLoopuse.btx = pOtherPointUse;
-              pOtherLoopuse.btw = IwTopologyType.IwVertexuse;
+              pOtherLoopuse.m_pChild = pOtherPointUse;
+              pOtherLoopuse.m_eChildType = IwTopologyType.IwVertexuse;
               vertex1.PostInsert(pOtherPointUse);
             }
 
-            loopuse.btv = IwOrientationType.UnknownOrientation;
-            loopuse.btv = IwOrientationType.UnknownOrientation;
+            loopuse.m_eOrientation = IwOrientationType.UnknownOrientation;
+            loopuse.m_eOrientation = IwOrientationType.UnknownOrientation;
             // Cutting the seam splits the boundary into two loops, and the second one is built
             // here as a new loop with two partner loopuses.
             IwLoop pLoop = new IwLoop();
@@ -369,13 +369,13 @@ namespace Teltazo.SolidsSharp.Brep {
               IwVertexuse pNewpointuse0 = new IwVertexuse();
               pNewpointuse0.m_pOwner = pNewloopuse0;
               pNewpointuse0.m_eTopologyType = IwTopologyType.IwLoopuse;
-              pNewloopuse0.btx = pNewpointuse0;
-              pNewloopuse0.btw = IwTopologyType.IwVertexuse;
+              pNewloopuse0.m_pChild = pNewpointuse0;
+              pNewloopuse0.m_eChildType = IwTopologyType.IwVertexuse;
               vertex3.PostInsert(pNewpointuse0);
             } else {
               pNewloopuse0.CollectEdgeuses(nextEdgeuse);
             }
-            pNewloopuse0.btt = pLoop;
+            pNewloopuse0.m_pLoop = pLoop;
 
             IwLoopuse newLoopuse1 = new IwLoopuse();
             if (bStatus2)     // Seam edgeuse
@@ -383,22 +383,22 @@ namespace Teltazo.SolidsSharp.Brep {
               IwVertexuse pNewpointuse1 = new IwVertexuse();
               pNewpointuse1.m_pOwner = newLoopuse1;
               pNewpointuse1.m_eTopologyType = IwTopologyType.IwLoopuse;
-              newLoopuse1.btx = pNewpointuse1;
-              newLoopuse1.btw = IwTopologyType.IwVertexuse;
+              newLoopuse1.m_pChild = pNewpointuse1;
+              newLoopuse1.m_eChildType = IwTopologyType.IwVertexuse;
               vertex3.PostInsert(pNewpointuse1);
             } else {
               newLoopuse1.CollectEdgeuses(nextMateEdgeuse);
             }
-            newLoopuse1.btt = pLoop;
+            newLoopuse1.m_pLoop = pLoop;
 
-            pLoop.btq = pNewloopuse0;
+            pLoop.loopuse = pNewloopuse0;
             pNewloopuse0.m_pOtherLoopuse = newLoopuse1;
             newLoopuse1.m_pOtherLoopuse = pNewloopuse0;
 
             // The new loopuses go into the upward faceuse and its counterpart, keeping the two
             // sides paired through btu.
             UpwardFaceuse.PostInsert(pNewloopuse0);
-            UpwardFaceuse.btn.PostInsert(newLoopuse1);
+            UpwardFaceuse.otherFaceuse.PostInsert(newLoopuse1);
           }
         }
 

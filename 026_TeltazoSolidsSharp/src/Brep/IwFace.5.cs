@@ -81,6 +81,18 @@ namespace Teltazo.SolidsSharp.Brep
 			return loops;
 		}
 
+		/// <summary>
+		/// Reverses every loop of the face (outer and inner), so the trimming runs the other way
+		/// round on the surface.
+		/// </summary>
+		public void FlipFaceOrientation()
+		{
+			foreach (IwLoop pLoop in GetLoops())
+			{
+				pLoop.FlipLoopOrientation();
+			}
+		}
+
 		public void GetLoops(IwTArray<IwLoop> rLoops)
 		{
 			// Clears the output array first, so its old contents are lost. The pooled scratch
@@ -204,6 +216,14 @@ namespace Teltazo.SolidsSharp.Brep
 			GetEdges(edges);
 			return edges;
 		}
+
+		/// <summary>
+		/// Scratch arrays of GetEdges, one pair per thread.
+		/// </summary>
+		[ThreadStatic]
+		static IwTArray<IwLoopuse> bti;
+		[ThreadStatic]
+		static IwTArray<IwEdge> btj;
 
 		public virtual void GetEdges(IwTArray<IwEdge> rEdges)
 		{

@@ -612,9 +612,9 @@ namespace Teltazo.SolidsSharp.Brep
 
             // Swapping U and V reverses the surface normal. The faceuse orientations are therefore
             // exchanged so the face keeps its outward side.
-            UpwardFaceuse.bto = IwOrientationType.OppositeOrientation;
+            UpwardFaceuse.orientation = IwOrientationType.OppositeOrientation;
             m_pFU = UpwardFaceuse.OtherFaceuse;
-            m_pFU.bto = IwOrientationType.SameOrientation;
+            m_pFU.orientation = IwOrientationType.SameOrientation;
 
             Notify(IwNotifyOperation.PostEditNotification, null, null);
 

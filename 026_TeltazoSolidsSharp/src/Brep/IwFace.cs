@@ -531,9 +531,9 @@ namespace Teltazo.SolidsSharp.Brep
                 }
             }
 
-            if (pLoop.btq.IsVertexLoopuse())
+            if (pLoop.loopuse.IsVertexLoopuse())
             {
-                vEvalPoint = (pLoop.btq.btx as IwVertexuse).Vertex.Point;
+                vEvalPoint = (pLoop.loopuse.m_pChild as IwVertexuse).Vertex.Point;
                 pSurface.DropPoint(vEvalPoint, out IwVector2d uv);
                 // A vertex loop counts as periodic only when its point drops onto a surface
                 // singularity.
@@ -548,7 +548,7 @@ namespace Teltazo.SolidsSharp.Brep
             ComputeLoopOrientation(pLoop, out IwOrientationType _, null, true, out bIsInward);
 
             IwTArray<IwEdgeuse> pEdgeUses = new IwTArray<IwEdgeuse>();
-            pLoop.btq.GetEdgeuses(pEdgeUses);
+            pLoop.loopuse.GetEdgeuses(pEdgeUses);
 
             int nedges = pEdgeUses.Size;
             int iNumEdgesCrossingSeam = 0;

@@ -35,7 +35,7 @@ namespace Teltazo.SolidsSharp.Brep
             IwVector2d min = m_UVDomain.Min;
             IwVector2d max = m_UVDomain.Max;
 
-            if (dataBase.FileType == eIwDatabaseFileType.Ascii)
+            if (dataBase.FileType == IwFileType.ASCIIFileType)
             {
                 StreamWriter outFmcp = dataBase.OutStreamPtr;
 
@@ -95,7 +95,7 @@ namespace Teltazo.SolidsSharp.Brep
             IwVector2d min = new IwVector2d();
             IwVector2d max = new IwVector2d();
 
-            if (dataBase.FileType == eIwDatabaseFileType.Ascii)
+            if (dataBase.FileType == IwFileType.ASCIIFileType)
             {
                 // The leading token is discarded so that the next token is the tolerance.
                 Convert.ToInt32(dataBase.ReadNextTextToken());
@@ -156,7 +156,7 @@ namespace Teltazo.SolidsSharp.Brep
             IwVector2d min = new IwVector2d();
             IwVector2d max = new IwVector2d();
 
-            if (dataBase.FileType == eIwDatabaseFileType.Ascii)
+            if (dataBase.FileType == IwFileType.ASCIIFileType)
             {
                 Convert.ToInt32(dataBase.ReadNextTextToken());
                 base.ReadFromDBSMS(lDBVersionNumber, dataBase);

@@ -21,7 +21,7 @@ namespace Teltazo.SolidsSharp.Brep
         {
             base.WriteToDB(lDBVersionNumber, dataBase);
 
-            if (dataBase.FileType == eIwDatabaseFileType.Ascii)
+            if (dataBase.FileType == IwFileType.ASCIIFileType)
             {
                 StreamWriter outFmcp = dataBase.OutStreamPtr;
 
@@ -51,7 +51,7 @@ namespace Teltazo.SolidsSharp.Brep
         {
             base.ReadFromDB(lDBVersionNumber, dataBase);
 
-            if (dataBase.FileType == eIwDatabaseFileType.Ascii)
+            if (dataBase.FileType == IwFileType.ASCIIFileType)
             {
                 // The leading text token is read and dropped so the tokens that follow line up
                 // with the fields. The writer does not emit it itself.
@@ -77,7 +77,7 @@ namespace Teltazo.SolidsSharp.Brep
 
         internal void ReadFromDBSMS(int lDBVersionNumber, IwTArray<IwAttribute> rAllAttributes, IwDatabaseIO dataBase)
         {
-            if (dataBase.FileType == eIwDatabaseFileType.Ascii)
+            if (dataBase.FileType == IwFileType.ASCIIFileType)
             {
                 // In this layout the leading token comes before the base fields, not after them as
                 // in ReadFromDB.

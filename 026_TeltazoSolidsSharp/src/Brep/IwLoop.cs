@@ -84,29 +84,29 @@ namespace Teltazo.SolidsSharp.Brep
           // If each loopuse is a vertex loopuse just flip the loopuse vertices.
           if (loopuse.IsVertexLoopuse())
           {
-            IwVertexuse loopVertex = (IwVertexuse)loopuse.NextUse;
+            IwVertexuse loopVertex = (IwVertexuse)loopuse.m_pChild;
             IwAssert.NotNull(loopVertex);
 
-            IwVertexuse otherLoopVertex = (IwVertexuse)otherLoopuse.NextUse;
+            IwVertexuse otherLoopVertex = (IwVertexuse)otherLoopuse.m_pChild;
             IwAssert.NotNull(otherLoopVertex);
 
           // 1. Exchange the usepointer of loopuse and otherloopuse.
-          loopuse.NextUse = otherLoopVertex;
+          loopuse.m_pChild = otherLoopVertex;
             // A vertex loop has no edgeuses, so only the vertexuses and their back links are
             // swapped.
-            otherLoopuse.NextUse = loopVertex;
+            otherLoopuse.m_pChild = loopVertex;
 
             // 2. update usepointer
-            otherLoopVertex.Loopuse = loopuse;
-            loopVertex.Loopuse = otherLoopuse;
+            otherLoopVertex.m_pOwner = loopuse;
+            loopVertex.m_pOwner = otherLoopuse;
           return;
           }
 
           // 1. exchange usepointers of this and other loopuse
-          IwEdgeuse firstEdgeuse = (IwEdgeuse)loopuse.NextUse;
+          IwEdgeuse firstEdgeuse = (IwEdgeuse)loopuse.m_pChild;
           IwAssert.NotNull(firstEdgeuse);
 
-        IwEdgeuse firstOtherEdgeuse = (IwEdgeuse)otherLoopuse.NextUse;
+        IwEdgeuse firstOtherEdgeuse = (IwEdgeuse)otherLoopuse.m_pChild;
           IwAssert.NotNull(firstOtherEdgeuse);
 
         // 2. Update loopuse reference.

@@ -30,7 +30,7 @@ namespace Teltazo.SolidsSharp.Brep
         {
             base.WriteToDB(lDBVersionNumber, dataBase);
 
-            if (dataBase.FileType == eIwDatabaseFileType.Ascii)
+            if (dataBase.FileType == IwFileType.ASCIIFileType)
             {
                 StreamWriter outFmcp = dataBase.OutStreamPtr;
 
@@ -89,7 +89,7 @@ namespace Teltazo.SolidsSharp.Brep
         {
             base.ReadFromDB(lDBVersionNumber, dataBase);
 
-            if (dataBase.FileType == eIwDatabaseFileType.Ascii)
+            if (dataBase.FileType == IwFileType.ASCIIFileType)
             {
                 Convert.ToInt32(dataBase.ReadNextTextToken());
                 m_loopType = Convert.ToInt32(dataBase.ReadNextTextToken());
@@ -135,7 +135,7 @@ namespace Teltazo.SolidsSharp.Brep
 
         internal void ReadFromDBSMS(int lDBVersionNumber, IwTArray<IwAttribute> rAllAttributes, IwDatabaseIO dataBase)
         {
-            if (dataBase.FileType == eIwDatabaseFileType.Ascii)
+            if (dataBase.FileType == IwFileType.ASCIIFileType)
             {
                 // In the legacy layout the leading token comes before the base fields, as in the
                 // other SMS readers.

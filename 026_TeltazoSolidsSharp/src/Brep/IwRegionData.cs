@@ -28,7 +28,7 @@ namespace Teltazo.SolidsSharp.Brep {
     {
       base.WriteToDB(lDBVersionNumber, dataBase);
 
-      if (dataBase.FileType == IwDatabaseIO.DatabaseType.iwAscii)
+      if (dataBase.FileType == IwFileType.ASCIIFileType)
       {
         StreamWriter outStreamPtr = dataBase.OutStreamPtr;
         IwAssert.NotNull(outStreamPtr);
@@ -62,7 +62,7 @@ namespace Teltazo.SolidsSharp.Brep {
 
     internal void ReadFromDBSMS(int lDBVersionNumber, IwTArray<IwAttribute> rAllAttributes, IwDatabaseIO dataBase)
     {
-      if (dataBase.FileType == IwDatabaseIO.DatabaseType.iwAscii)
+      if (dataBase.FileType == IwFileType.ASCIIFileType)
       {
         // Skips a leading token whose value is not used.
         Convert.ToInt32(dataBase.ReadNextTextToken());
@@ -98,7 +98,7 @@ namespace Teltazo.SolidsSharp.Brep {
       // Unlike ReadFromDBSMS, the base fields come first in both text and binary form.
       base.ReadFromDB(lDBVersionNumber, dataBase);
 
-      if (dataBase.FileType == IwDatabaseIO.DatabaseType.iwAscii)
+      if (dataBase.FileType == IwFileType.ASCIIFileType)
       {
         Convert.ToInt32(dataBase.ReadNextTextToken());
 

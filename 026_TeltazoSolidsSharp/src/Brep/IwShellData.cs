@@ -32,7 +32,7 @@ namespace Teltazo.SolidsSharp.Brep {
     {
       base.WriteToDB(lDBVersionNumber, dataBase);
 
-      if (dataBase.FileType == IwDatabaseIO.DatabaseType.iwAscii)
+      if (dataBase.FileType == IwFileType.ASCIIFileType)
       {
         StreamWriter fp = dataBase.OutStreamPtr;
         int localOrientation = 0;
@@ -93,7 +93,7 @@ namespace Teltazo.SolidsSharp.Brep {
 
     internal void ReadFromDBSMS(int lDBVersionNumber, IwTArray<IwAttribute> rAllAttributes, IwDatabaseIO dataBase)
     {
-      if (dataBase.FileType == IwDatabaseIO.DatabaseType.iwAscii)
+      if (dataBase.FileType == IwFileType.ASCIIFileType)
       {
         // Skips a leading token whose value is not used, before the base fields.
         Convert.ToInt32(dataBase.ReadNextTextToken());
@@ -159,7 +159,7 @@ namespace Teltazo.SolidsSharp.Brep {
       // The base fields are read before the leading token here.
       base.ReadFromDB(lDBVersionNumber, dataBase);
 
-      if (dataBase.FileType == IwDatabaseIO.DatabaseType.iwAscii)
+      if (dataBase.FileType == IwFileType.ASCIIFileType)
       {
         Convert.ToInt32(dataBase.ReadNextTextToken());
 

@@ -26,7 +26,7 @@ namespace Teltazo.SolidsSharp.Brep {
         // Version 32 and later only; text fields end in a space, so the subclass values follow on
         // the same line.
         if (lDBVersionNumber > 31)
-            if (dataBase.FileType == IwDatabaseIO.DatabaseType.iwAscii)
+            if (dataBase.FileType == IwFileType.ASCIIFileType)
                 dataBase.OutStreamPtr.Write("{0} {1} {2} ", (int)m_flags, m_userIndex1, m_userIndex2);
             else
             {
@@ -40,7 +40,7 @@ namespace Teltazo.SolidsSharp.Brep {
         // Accepts version 30 and 31 as well, unlike ReadFromDB, which needs 32 or later.
         if (lDBVersionNumber >= 30)
         {
-            if (dataBase.FileType == IwDatabaseIO.DatabaseType.iwAscii)
+            if (dataBase.FileType == IwFileType.ASCIIFileType)
             {
               try
               {
@@ -81,7 +81,7 @@ namespace Teltazo.SolidsSharp.Brep {
         // Unbraced nesting: the else below pairs with the version test, so the defaults apply to
         // versions up to 31.
         if (lDBVersionNumber > 31)
-            if (dataBase.FileType == IwDatabaseIO.DatabaseType.iwAscii)
+            if (dataBase.FileType == IwFileType.ASCIIFileType)
             {
               try
               {

@@ -33,7 +33,7 @@ internal class IwVertexData : IwTopologyData
 
         IwFileType DBFormat = dataBase.FileType;
 
-        if (DBFormat == IwFileType.ASCII)
+        if (DBFormat == IwFileType.ASCIIFileType)
         {
             // get an I/O stream
             StreamWriter fp = dataBase.OutStreamPtr;
@@ -81,7 +81,7 @@ internal class IwVertexData : IwTopologyData
 
         IwFileType DBFormat = dataBase.FileType;
 
-        if (DBFormat == IwFileType.ASCII)
+        if (DBFormat == IwFileType.ASCIIFileType)
         {
             // Leading integer before the values; it is not checked.
             int checkVersion = Convert.ToInt32(dataBase.ReadNextTextToken());
@@ -123,7 +123,7 @@ internal class IwVertexData : IwTopologyData
     /// </summary>
     internal void ReadFromDBSMS(int lDBVersionNumber, IwTArray<IwAttribute> rAllAttributes, IwDatabaseIO dataBase)
     {
-        if (dataBase.FileType == IwFileType.ASCII)
+        if (dataBase.FileType == IwFileType.ASCIIFileType)
         {
             // In text form, the leading integer precedes the base data, unlike ReadFromDB.
             int checkVersion = Convert.ToInt32(dataBase.ReadNextTextToken());

@@ -88,7 +88,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
         OnFace,
         OnEdge,
         OnVertex,
-        OnPoint
+        OnPoint,
+        // Other spellings of the values above, used by callers.
+        Unclassified = Unknown
     }
 
     /// <summary>

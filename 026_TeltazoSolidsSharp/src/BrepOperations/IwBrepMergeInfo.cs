@@ -1118,11 +1118,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 tempF.GetUpwardLoopuses(tempLU);
                 foreach (var loopuse in tempLU)
                 {
-                    var iwEdgeuse = loopuse.btx as IwEdgeuse;
+                    var iwEdgeuse = loopuse.m_pChild as IwEdgeuse;
                     if (iwEdgeuse != null)
                     {
                         loopuse.CollectEdgeuses(iwEdgeuse);
-                        var iwEdgeuse2 = loopuse.m_pOtherLoopuse.btx as IwEdgeuse;
+                        var iwEdgeuse2 = loopuse.m_pOtherLoopuse.m_pChild as IwEdgeuse;
                         loopuse.m_pOtherLoopuse.CollectEdgeuses(iwEdgeuse2);
                     }
                 }

@@ -237,37 +237,37 @@ namespace Teltazo.SolidsSharp.BrepOperations
 		/// <summary>
 		/// Triangulates a face in place by cutting off corners, best score first. It calls itself
 		/// for the faces it splits off. The scratch arrays are static and shared across calls, and
-		/// nesting depth is counted in cii. Past a depth of 15 the call returns Error. Subdividing
+		/// nesting depth is counted in s_iCounter. Past a depth of 15 the call returns Error. Subdividing
 		/// and retriangulating long edges only happens at depths below 3.
 		/// </summary>
 		public IwStatus TriangulateFace(IwPolyFace pFace, IwPolygonGrid2D pOldVertexGrid, IwVector3d inverseScale)
 		{
 			// The scratch buffers are allocated once. Each use calls ReSet instead of allocating
 			// again.
-			if (IwTess.cia == null)
+			if (IwTess.s_intScratch5 == null)
 			{
-				IwTess.cia = new IwTArray<int>(64);
-				IwTess.cib = new IwTArray<IwPolyEdge>(64);
-				IwTess.cic = new IwTArray<IwPolyLoop>(64);
-				IwTess.cid = new IwTArray<IwPolyEdge>(256);
-				IwTess.cie = new IwTArray<IwPolyEdge>(256);
-				IwTess.cif = new IwTArray<double>(512);
-				IwTess.cig = new IwTArray<IwPolyEdge>(512);
-				IwTess.cih = new IwTArray<double>(512);
+				IwTess.s_intScratch5 = new IwTArray<int>(64);
+				IwTess.s_polyEdgeScratch2 = new IwTArray<IwPolyEdge>(64);
+				IwTess.s_polyLoopScratch = new IwTArray<IwPolyLoop>(64);
+				IwTess.s_polyEdgeScratch3 = new IwTArray<IwPolyEdge>(256);
+				IwTess.s_polyEdgeScratch4 = new IwTArray<IwPolyEdge>(256);
+				IwTess.s_doubleScratch3 = new IwTArray<double>(512);
+				IwTess.s_polyEdgeScratch5 = new IwTArray<IwPolyEdge>(512);
+				IwTess.s_doubleScratch4 = new IwTArray<double>(512);
 			}
-			// cii is the recursion depth. It is decremented in the finally block, so every exit
+			// s_iCounter is the recursion depth. It is decremented in the finally block, so every exit
 			// path leaves it balanced.
-			int num = IwTess.cii;
-			IwTess.cii = num + 1;
+			int num = IwTess.s_iCounter;
+			IwTess.s_iCounter = num + 1;
 			try
 			{
-				if (IwTess.cii <= 15)
+				if (IwTess.s_iCounter <= 15)
 				{
 					IwPolyEdge relatedObject = null;
 					IwPolyLoop relatedObject1 = null;
 					IwPolyFace relatedObject2 = null;
 					IwFace originalFace = pFace.GetOriginalFace() as IwFace;
-					IwTArray<IwPolyEdge> iwTArray = IwTess.cid;
+					IwTArray<IwPolyEdge> iwTArray = IwTess.s_polyEdgeScratch3;
 					pFace.GetPolyEdges(iwTArray);
 					int faceEdges = iwTArray.Size;
 					if (faceEdges == 0)
@@ -286,10 +286,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
 						num2 = 15;
 					}
 					bool flag = false;
-					// When cgr is set, planar surfaces are detected, whether a true plane or a
+					// When m_bUseSmoothing is set, planar surfaces are detected, whether a true plane or a
 					// B-spline that tests as a plane. Such faces skip corner cutting once they
 					// have 4 or more edges.
-					if (this.cgr)
+					if (this.m_bUseSmoothing)
 					{
 						IwSurface surface = originalFace.Surface;
 						if (surface is IwBSPlane)
@@ -310,10 +310,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
 							}
 						}
 					}
-					IwTessSrfCache item = this.cgw[originalFace];
-					IwTArray<IwPolyEdge> iwTArray1 = IwTess.cib;
+					IwTessSrfCache item = this.m_faceCaches[originalFace];
+					IwTArray<IwPolyEdge> iwTArray1 = IwTess.s_polyEdgeScratch2;
 					iwTArray1.ReSet();
-					IwTArray<IwPolyLoop> polyLoops = IwTess.cic;
+					IwTArray<IwPolyLoop> polyLoops = IwTess.s_polyLoopScratch;
 					pFace.GetPolyLoops(polyLoops);
 					// Faces with holes are first split into single-loop faces, and each piece is
 					// then triangulated on its own. Any failing piece makes the whole call return
@@ -404,7 +404,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 					{
 						return IwStatus.Success;
 					}
-					if (this.cgr && flag && faceEdges >= 4)
+					if (this.m_bUseSmoothing && flag && faceEdges >= 4)
 					{
 						return IwStatus.Success;
 					}
@@ -438,7 +438,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 							return IwStatus.Success;
 						}
 					}
-					IwTArray<IwPolyEdge> iwTArray3 = IwTess.cie;
+					IwTArray<IwPolyEdge> iwTArray3 = IwTess.s_polyEdgeScratch4;
 					iwTArray3.ReSet();
 					bool flag2 = false;
 					// A grid passed in by the caller is reused. Otherwise a new grid of the start
@@ -459,11 +459,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
 						}
 					}
 					IwVector3d unitZ1 = new IwVector3d(0, 0, 1);
-					IwTArray<double> iwTArray4 = IwTess.cif;
+					IwTArray<double> iwTArray4 = IwTess.s_doubleScratch3;
 					iwTArray4.ReSet();
-					IwTArray<double> iwTArray5 = IwTess.cih;
+					IwTArray<double> iwTArray5 = IwTess.s_doubleScratch4;
 					iwTArray5.ReSet();
-					IwTArray<IwPolyEdge> iwTArray6 = IwTess.cig;
+					IwTArray<IwPolyEdge> iwTArray6 = IwTess.s_polyEdgeScratch5;
 					iwTArray6.ReSet();
 					// UserIndex1 ties each edge to its slot in the score, side score and partner
 					// arrays. A score of 0 means the slot still needs scoring.
@@ -609,7 +609,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 									}
 									IwPolyEdge radial = relatedObject.Radial;
 									this.AddEdgeStartVertexToVertexTree(relatedObject, iwPolygonGrid2D);
-									if (num15 > 0 && IwTess.cii < 3)
+									if (num15 > 0 && IwTess.s_iCounter < 3)
 									{
 										if (num15 > 20)
 										{
@@ -659,7 +659,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 									iwTArray5.Add(0);
 									this.AddEdgeStartVertexToVertexTree(relatedObject, iwPolygonGrid2D);
 									this.AddEdgeStartVertexToVertexTree(relatedObject.Radial, iwPolygonGrid2D);
-									if (num15 > 0 && IwTess.cii < 3)
+									if (num15 > 0 && IwTess.s_iCounter < 3)
 									{
 										if (num15 > 20)
 										{
@@ -698,7 +698,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 					// At shallow depth, the recorded cut edges are subdivided when both adjacent
 					// triangles have an aspect ratio above 0.003. The faces on both sides are then
 					// triangulated again.
-					if (IwTess.cii < 3)
+					if (IwTess.s_iCounter < 3)
 					{
 						for (int p = 0; p < iwTArray1.Size; p++)
 						{
@@ -718,7 +718,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 						if (iwTArray1.Size > 0)
 						{
 							// The list is copied before the loop, because the recursive calls
-							// reset the shared static cib.
+							// reset the shared static s_polyEdgeScratch2.
 							IwTArray<IwPolyEdge> iwTArray7 = new IwTArray<IwPolyEdge>();
 							iwTArray7.Append(iwTArray1);
 							for (int q = 0; q < iwTArray7.Size; q++)
@@ -743,7 +743,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			}
 			finally
 			{
-				IwTess.cii--;
+				IwTess.s_iCounter--;
 			}
 		}
 	}

@@ -53,7 +53,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             IwTArray<IwPolyFace> newFaces = new IwTArray<IwPolyFace>(256);
             // The surface cache must already exist for this brep face; its tolerances drive the
             // split spacing below.
-            IwTessSrfCache cache = cgw[pFace];
+            IwTessSrfCache cache = m_faceCaches[pFace];
             IwAssert.NotNull(cache);
 
             IwUVTessCallback uvCB = new IwUVTessCallback(pFace.Surface, cache, pFace, this);
@@ -82,9 +82,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
             // Smoothing runs only when quality settings are present; without them the quads are
             // returned as tessellated.
-            if (cgq != null)
+            if (m_smoothingData != null)
             {
-                var displacements = pb.SmoothPolygons(newFaces, cgq.m_lSmoothingPasses, cgq.m_dSmoothingStepSize, null, true);
+                var displacements = pb.SmoothPolygons(newFaces, m_smoothingData.m_lSmoothingPasses, m_smoothingData.m_dSmoothingStepSize, null, true);
             }
 
             return IwStatus.Success;

@@ -130,27 +130,27 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			pTessCache.Surface.EvaluatePoint(new IwVector2d(endUV), out IwVector3d rPoint2);
 			// The 3D length limit only applies when it is positive; scale relaxes all three limits
 			// together.
-			if (cgv.m_dMaxEdgeLength3D > 0.0 && rPoint.DistanceBetween(rPoint2) > cgv.m_dMaxEdgeLength3D * scale)
+			if (m_rSurfaceTess.m_dMaxEdgeLength3D > 0.0 && rPoint.DistanceBetween(rPoint2) > m_rSurfaceTess.m_dMaxEdgeLength3D * scale)
 			{
 				return false;
 			}
-			if (cgv.m_dChordHeight > 0.0)
+			if (m_rSurfaceTess.m_dChordHeight > 0.0)
 			{
 				IwVector3d value = (startUV + endUV) / 2.0;
 				pTessCache.Surface.EvaluatePoint(new IwVector2d(value), out IwVector3d rPoint3);
 				IwGeometryUtilities.SegmentPointDistance(rPoint, rPoint2, rPoint3, out double rSegLength, out double _);
 				// The chord limit allows 1.5 times the configured height, for example 0.15 when
 				// the height is 0.1 and scale is 1.
-				if (rSegLength > cgv.m_dChordHeight * 1.5 * scale)
+				if (rSegLength > m_rSurfaceTess.m_dChordHeight * 1.5 * scale)
 				{
 					return false;
 				}
 			}
-			if (cgv.m_dAngleToleranceDegrees > 0.0)
+			if (m_rSurfaceTess.m_dAngleToleranceDegrees > 0.0)
 			{
 				pTessCache.Surface.EvaluateNormal(new IwVector2d(startUV), true, true, out IwVector3d rNormal);
 				pTessCache.Surface.EvaluateNormal(new IwVector2d(endUV), true, true, out IwVector3d rNormal2);
-				if (rNormal.AngleBetweenInDegrees(rNormal2) > cgv.m_dAngleToleranceDegrees * 1.5 * scale)
+				if (rNormal.AngleBetweenInDegrees(rNormal2) > m_rSurfaceTess.m_dAngleToleranceDegrees * 1.5 * scale)
 				{
 					return false;
 				}
@@ -212,13 +212,13 @@ namespace Teltazo.SolidsSharp.BrepOperations
 				surface.EvaluatePoint(iwVector2d2, out rPoint2);
 				// A boundary edge whose 3D span is under 20 tolerances is left whole, unless the
 				// midpoint path is shorter than a tenth of the tolerance (a degenerate edge).
-				if (rPoint.DistanceBetween(rPoint2) < cgs.Tolerance * 20.0)
+				if (rPoint.DistanceBetween(rPoint2) < m_pBrep.Tolerance * 20.0)
 				{
 					IwVector2d value = (iwVector2d + iwVector2d2) / 2.0;
 					IwVector3d rPoint3;
 					surface.EvaluatePoint(value, out rPoint3);
 					double num3 = rPoint.DistanceBetween(rPoint3) + rPoint3.DistanceBetween(rPoint2);
-					if (num3 > cgs.Tolerance / 10.0 && num3 < cgs.Tolerance * 20.0)
+					if (num3 > m_pBrep.Tolerance / 10.0 && num3 < m_pBrep.Tolerance * 20.0)
 					{
 						rlNumberSubdivisions = 0;
 					}
@@ -323,7 +323,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 						IwExtent3d iwExtent3d = bboxSource.IntersectedWith(bboxTest);
 						if (iwExtent3d.IsValid())
 						{
-							AddVerticesToNearbyEdgeOfDifferentSize(iwExtent3d.center, edgeSource, edgeTest);
+							AddVerticesToNearbyEdgeOfDifferentSize(iwExtent3d.Center(), edgeSource, edgeTest);
 						}
 						return false;
 					});
@@ -374,7 +374,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 							IwExtent3d iwExtent3d = bboxSource.IntersectedWith(bboxTest);
 							if (iwExtent3d.IsValid())
 							{
-								switch (AddVerticesToNearbyEdgeOfDifferentSize(iwExtent3d.center, edgeSource, edgeTest))
+								switch (AddVerticesToNearbyEdgeOfDifferentSize(iwExtent3d.Center(), edgeSource, edgeTest))
 								{
 								case IwStatus.Error:
 									return true;
@@ -625,7 +625,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			{
 				try
 				{
-					MakeVertexSplitPolyEdge3D(processedEdges, cgt, pPolyEdge, parametersToSplitWith[i], out IwPolyEdge _, out IwPolyEdge rpSplitEdgePart, out IwPolyVertex _, pointsToSplitWith[i]);
+					MakeVertexSplitPolyEdge3D(processedEdges, m_pShadowPolyBrep, pPolyEdge, parametersToSplitWith[i], out IwPolyEdge _, out IwPolyEdge rpSplitEdgePart, out IwPolyVertex _, pointsToSplitWith[i]);
 					if (rpSplitEdgePart != null)
 					{
 						// Later splits continue on the part returned by the split, so the

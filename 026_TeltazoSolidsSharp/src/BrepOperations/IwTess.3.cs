@@ -66,7 +66,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 {
                     try
                     {
-                        MakeVertexSplitPolyEdge3D(processedEdges, cgt, pPolyEdge, rParameters[l], out IwPolyEdge newPolyEdge1, out IwPolyEdge newPolyEdge2, out IwPolyVertex newPolyVertex, null);
+                        MakeVertexSplitPolyEdge3D(processedEdges, m_pShadowPolyBrep, pPolyEdge, rParameters[l], out IwPolyEdge newPolyEdge1, out IwPolyEdge newPolyEdge2, out IwPolyVertex newPolyVertex, null);
                         if (newPolyEdge2 == null) { continue; }
                         pPolyEdge = newPolyEdge2;
                     }
@@ -79,7 +79,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 {
                     try
                     {
-                        MakeVertexSplitPolyEdge3D(processedEdges, cgt, pPolyEdge, rParameters[l], out IwPolyEdge newPolyEdge1, out IwPolyEdge newPolyEdge2, out IwPolyVertex newPolyVertex, null);
+                        MakeVertexSplitPolyEdge3D(processedEdges, m_pShadowPolyBrep, pPolyEdge, rParameters[l], out IwPolyEdge newPolyEdge1, out IwPolyEdge newPolyEdge2, out IwPolyVertex newPolyVertex, null);
                         if (newPolyEdge2 == null) { continue; }
                         pPolyEdge = newPolyEdge2;
                     }
@@ -302,9 +302,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
         public void CreateFaceTessCache(IwFace pFace)
         {
             IwSurface pSurface = pFace.Surface;
-            IwTessSrfCache pTessSrfCache = new IwTessSrfCache(pFace, null, cgv, cgv.m_dChordHeight,
-                cgv.m_dAngleToleranceDegrees * Math.PI / 180.0, cgv.m_dMaxEdgeLength3D, cgv.m_dMinEdgeLength3D,
-                cgv.m_dMinEdgeLengthRatioUV, cgv.m_dMaxAspectRatio, TessellationPerformance);
+            IwTessSrfCache pTessSrfCache = new IwTessSrfCache(pFace, null, m_rSurfaceTess, m_rSurfaceTess.m_dChordHeight,
+                m_rSurfaceTess.m_dAngleToleranceDegrees * Math.PI / 180.0, m_rSurfaceTess.m_dMaxEdgeLength3D, m_rSurfaceTess.m_dMinEdgeLength3D,
+                m_rSurfaceTess.m_dMinEdgeLengthRatioUV, m_rSurfaceTess.m_dMaxAspectRatio, TessellationPerformance);
             if (IwTessPerformanceType.Quality == TessellationPerformance) { pTessSrfCache.m_dStartFastSubdivisionAngleDeg = 10.0; }
             if (pSurface.GetDegree(IwSrfParamType.UDirection) < 3) { if (pSurface.GetDegree(IwSrfParamType.VDirection) < 3) { pTessSrfCache.m_dStartFastSubdivisionAngleDeg = 20.0; } }
             if (pFace.IsNaturallyTrimmed())
@@ -314,13 +314,13 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     pTessSrfCache.m_dStartFastSubdivisionAngleDeg = 1.7976931348623158e+307;
                     // In this path the cache is registered before BuildTree, so other threads can
                     // reach it while its tree is still being built.
-                    lock(cgw) { cgw.Add(pFace, pTessSrfCache); }
+                    lock(m_faceCaches) { m_faceCaches.Add(pFace, pTessSrfCache); }
                     pTessSrfCache.BuildTree(); return;
                 }
             }
             IwAssert.NotNull(pTessSrfCache);
             pTessSrfCache.BuildTree();
-            lock(cgw) { cgw.Add(pFace, pTessSrfCache); }
+            lock(m_faceCaches) { m_faceCaches.Add(pFace, pTessSrfCache); }
         }
         /// <summary>
         /// Uses a depth-first stack. An edge is split at its midpoint when any face cache along its
@@ -349,7 +349,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             if (pEdgeUse != null)
                             {
                                 IwFace pFace = pEdgeUse.Face;
-                                IwTessSrfCache ptessSrfCache = cgw[pFace];
+                                IwTessSrfCache ptessSrfCache = m_faceCaches[pFace];
                                 if (ptessSrfCache != null)
                                 {
                                     CheckAgainstSurfaceCache(ptessSrfCache, xPoint1, xPoint2, subdivisionRatio, false, out int nNumIntervals);
@@ -379,7 +379,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
         /// </summary>
         public IwStatus SubdividePolyEdges(IwTArray<IwPolyEdge> polyEdges, double subdivisionRatio, IwFace pFace, IwPolyBrep polyBrep)
         {
-            IwTessSrfCache ptessSrfCache = cgw[pFace]; IwAssert.NotNull(ptessSrfCache);
+            IwTessSrfCache ptessSrfCache = m_faceCaches[pFace]; IwAssert.NotNull(ptessSrfCache);
             while (polyEdges.Size > 0)
             {
                 IwPolyEdge pNextPolyEdge = polyEdges.LastElement; polyEdges.RemoveLast();

@@ -21,8 +21,8 @@ namespace Teltazo.SolidsSharp.BrepOperations{
     /// </summary>
     public void FindIsoLineSplits(IwPolyEdge pEdge, IwTessSrfCache pSurfaceCache, IwVector3d crLinePoint, IwVector3d crLineVector, IwExtent1d crLineInterval, IwTArray<double> rTSplits){
       // Scratch node list, allocated once and reused on later calls.
-      if(che==null){
-        che=new IwTArray<int>(256);
+      if(s_intScratch1==null){
+        s_intScratch1=new IwTArray<int>(256);
       }
       double dX0002=crLinePoint.x+crLineVector.x;
       double dY0002=crLinePoint.y+crLineVector.y;
@@ -60,7 +60,7 @@ namespace Teltazo.SolidsSharp.BrepOperations{
           }
         }
       } else{
-        IwTArray<int> pNodeList = che;
+        IwTArray<int> pNodeList = s_intScratch1;
         // The search box covers the line from its point to point plus vector, widened by 1e-06.
         // This keeps a box of zero width still overlapping the cells it lies on.
         IwExtent2d pUVExtentLine=new IwExtent2d(new IwVector2d(crLinePoint));
@@ -111,7 +111,7 @@ namespace Teltazo.SolidsSharp.BrepOperations{
     }
     /// <summary>
     /// Returns the mesh vertex for a 2D poly vertex. UserIndex1 indexes all four input arrays in
-    /// parallel. Brep vertices map to one shared mesh vertex through cgz, so faces that meet at a
+    /// parallel. Brep vertices map to one shared mesh vertex through m_objectMap, so faces that meet at a
     /// corner reuse it. A null Brep vertex always gets a fresh, unshared mesh vertex.
     /// </summary>
     public void GetOrCreateVertex(IwPolyVertex pVertexIn2D, IwTArray<IwVector3d> cr3DPoints, IwTArray<IwVector2d> crUVPoints, IwTArray<IwVector3d> cr3DNormals, IwTArray<IwVertex> crBrepVertices, bool bCreateNewUVVertex, out IwPolyVertex rpNew3DVertex, out IwPolyVertAuxData rpNewVertexAux){
@@ -119,15 +119,15 @@ namespace Teltazo.SolidsSharp.BrepOperations{
       IwVertex pVertex=crBrepVertices[nUserIndex];
       IwPolyVertex pPolyVertex=null;
       if(pVertex!=null){
-        if(cgz.TryGetValue(pVertex, out var temp1)){
+        if(m_objectMap.TryGetValue(pVertex, out var temp1)){
           pPolyVertex=temp1 as IwPolyVertex;
         }
       }
       if(pPolyVertex==null){
-        pPolyVertex=IwPolyVertex.Recycle(cr3DPoints[nUserIndex], cgy.Tolerance);
-        cgy.VertexListHead.PostInsert(pPolyVertex);
+        pPolyVertex=IwPolyVertex.Recycle(cr3DPoints[nUserIndex], m_pWorkPolyBrep.Tolerance);
+        m_pWorkPolyBrep.VertexListHead.PostInsert(pPolyVertex);
         if(pVertex!=null){
-          cgz.Add(pVertex, pPolyVertex);
+          m_objectMap.Add(pVertex, pPolyVertex);
         }
       }
       // Normal and UV are per face, so the aux data is always new even when the vertex is shared.
@@ -139,7 +139,7 @@ namespace Teltazo.SolidsSharp.BrepOperations{
       rpNewVertexAux=pVertexAux;
     }
     public IwPolyBrep GetPolyBrepOfFace(IwFace pFace){
-      IwTessSrfCache pCache=cgw[pFace];
+      IwTessSrfCache pCache=m_faceCaches[pFace];
       if(pCache==null){
         return null;
       }
@@ -172,7 +172,7 @@ namespace Teltazo.SolidsSharp.BrepOperations{
       return null;
     }
     public IwPolyBrep Get3DPolyBrep(){
-      return cgy;
+      return m_pWorkPolyBrep;
     }
     /// <summary>
     /// With no surface, the UV point itself is returned as the 3D point.
@@ -190,22 +190,22 @@ namespace Teltazo.SolidsSharp.BrepOperations{
       return v000;
     }
     public void Set3DPolyBrep(IwPolyBrep p3DPolyBrep){
-      cgy=p3DPolyBrep;
+      m_pWorkPolyBrep=p3DPolyBrep;
     }
     /// <summary>
     /// Splits a poly edge where its trim curve, if it is an iso line in UV, crosses the face's
     /// tessellation lines. This makes both faces share the same edge points.
     /// </summary>
     public void IsoEdgeSubdivide(IwPolyEdge pPolyEdgeToSubdivide, HashSet<IwPolyEdge> processedEdges){
-      if(chf==null){
-        chf=new IwTArray<IwEdgeuse>(64);
-        chg=new IwTArray<double>(64);
-        chh=new IwVector3d[2];
+      if(s_edgeuseScratch1==null){
+        s_edgeuseScratch1=new IwTArray<IwEdgeuse>(64);
+        s_doubleScratch1=new IwTArray<double>(64);
+        s_vectorScratch=new IwVector3d[2];
       }
       TessAux pair0001=GetTessAuxFromShadowPE(pPolyEdgeToSubdivide);
       IwEdge pEdge = pair0001.edgeuse.Edge;
-      IwTArray<IwEdgeuse> pEdgeuses = chf;
-      IwTArray<double> rUClampSplits = chg;
+      IwTArray<IwEdgeuse> pEdgeuses = s_edgeuseScratch1;
+      IwTArray<double> rUClampSplits = s_doubleScratch1;
       // The scratch arrays are shared across calls, so the splits are cleared before each use.
       rUClampSplits.ReSet();
       bool found_one = false;
@@ -223,16 +223,16 @@ namespace Teltazo.SolidsSharp.BrepOperations{
         IwExtent1d pTestInterval=new IwExtent1d(pInterval.Evaluate(pair0001.interval.Min), pInterval.Evaluate(pair0001.interval.Max));
         // Samples the tangent at an off-centre parameter, 0.3456, so a symmetric curve is less
         // likely to give a special tangent. A zero u or v component marks an iso-line candidate.
-        pCrv.Evaluate(pTestInterval.Evaluate(0.3456), 1, true, chh);
-        if(IwMath.IsZero(chh[1].x)||IwMath.IsZero(chh[1].y)){
+        pCrv.Evaluate(pTestInterval.Evaluate(0.3456), 1, true, s_vectorScratch);
+        if(IwMath.IsZero(s_vectorScratch[1].x)||IwMath.IsZero(s_vectorScratch[1].y)){
           IwVector3d[] vOrigin=new IwVector3d[2];
           IwVector3d[] vUVPolyEdgeVector=new IwVector3d[2];
           // The tolerance grows with the magnitude of the sampled point. For example, a point of
           // size 1000 gives about 1.0e-9.
-          double clampedLinearAlgorithmTolerance=1e-12 *(1.0+ chh[0].MaxDimension);
+          double clampedLinearAlgorithmTolerance=1e-12 *(1.0+ s_vectorScratch[0].MaxDimension);
           if(pCrv.IsLine(13, clampedLinearAlgorithmTolerance, out vOrigin[0], out vUVPolyEdgeVector[0])){
             IwFace pFace=currEu.Face;
-            if(cgw.TryGetValue(pFace, out var temp2)){
+            if(m_faceCaches.TryGetValue(pFace, out var temp2)){
               IwTessSrfCache pCache = temp2;
               FindIsoLineSplits(null, pCache, vOrigin[0], vUVPolyEdgeVector[0], pTestInterval, rUClampSplits);
               // Two or fewer entries hold only the interval ends, so there is nothing to split.

@@ -34,7 +34,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 rpPolyBrep = null;
 
                 // Get the cache associated with this brep face.
-                IwTessSrfCache pSrfCache = cgw[pFace];
+                IwTessSrfCache pSrfCache = m_faceCaches[pFace];
                 // Every face processed here needs a surface cache, because the iso-line split pass
                 // below reads it for each boundary edge it examines.
                 IwAssert.NotNull(pSrfCache);
@@ -392,7 +392,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             rpPolyBrep = null;
 
             // Get the cache associated with this brep face.
-            IwTessSrfCache pSrfCache = cgw[pFace];
+            IwTessSrfCache pSrfCache = m_faceCaches[pFace];
             IwAssert.NotNull(pSrfCache);
 
             IwTArray<IwPolyEdge> rPolyEdges = new IwTArray<IwPolyEdge>(256);
@@ -782,7 +782,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
         {
             IwTArray<IwFace> rFaces = new IwTArray<IwFace>(64);
 
-            cgs.GetFaces(rFaces);
+            m_pBrep.GetFaces(rFaces);
 
             int i = 0;
             while (i < rFaces.Size)

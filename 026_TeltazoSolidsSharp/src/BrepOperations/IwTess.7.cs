@@ -85,7 +85,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			IwSurface surface = pFace.Surface;
 			IwTArray<IwVector3d> points = new IwTArray<IwVector3d>(1024);
 			IwTArray<int> edgeIndices = new IwTArray<int>(1024);
-			IwTessSrfCache tessCache = this.cgw[pFace];
+			IwTessSrfCache tessCache = this.m_faceCaches[pFace];
 			if (tessCache == null)
 			{
 				return;
@@ -339,7 +339,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			}
 			polyFaces.ReSet();
 			polyFaces.Add(polyFace);
-			IwQuadTessellator quadTessellator = new IwQuadTessellator(this.cgv.m_dMaxEdgeLength3D, this.cgv.m_dAngleToleranceDegrees);
+			IwQuadTessellator quadTessellator = new IwQuadTessellator(this.m_rSurfaceTess.m_dMaxEdgeLength3D, this.m_rSurfaceTess.m_dAngleToleranceDegrees);
 			try
 			{
 				quadTessellator.PaveUVFacesWithQuads(polyFaces, QuadSizes.CurvatureBased, pFace.Surface);
@@ -353,22 +353,22 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 		public void OutputToPolyBrep(IwFace pFace, IwPolygonOutputCallback rPolygonOutput, IwTArray<IwVector3d> cr3DPoints, IwTArray<IwVector2d> crUVPoints, IwTArray<IwVector3d> cr3DNormals, IwTArray<IwVertex> crBrepVertices)
 		{
-			// Locked because the shared dictionary cgz and poly brep cgy are reset or extended per
+			// Locked because the shared dictionary m_objectMap and poly brep m_pWorkPolyBrep are reset or extended per
 			// call.
 			lock (this)
 			{
-				if (this.cgz == null)
+				if (this.m_objectMap == null)
 				{
-					this.cgz = new Dictionary<IwAObject, IwAObject>();
+					this.m_objectMap = new Dictionary<IwAObject, IwAObject>();
 				}
 				else
 				{
-					this.cgz.Clear();
+					this.m_objectMap.Clear();
 				}
 				double pFaceTolerance = pFace.Brep.Tolerance;
-				if (this.cgy == null)
+				if (this.m_pWorkPolyBrep == null)
 				{
-					this.cgy = new IwPolyBrep(pFaceTolerance);
+					this.m_pWorkPolyBrep = new IwPolyBrep(pFaceTolerance);
 				}
 				IwFaceuse upwardFaceuse = pFace.UpwardFaceuse;
 				bool reversed = false;
@@ -378,7 +378,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 				{
 					reversed = true;
 				}
-				IwTessSrfCache tessCache = this.cgw[pFace];
+				IwTessSrfCache tessCache = this.m_faceCaches[pFace];
 				if (tessCache == null)
 				{
 					return;
@@ -411,7 +411,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 				for (int j = 0; j < uvPolyFaces.Size; j++)
 				{
 					IwPolyFace uvPolyFace = uvPolyFaces[j];
-					IwPolyFace newPolyFace = new IwPolyFace(pFaceTolerance, this.cgy, (IwPolyRegion)null, (IwPolyShell)null);
+					IwPolyFace newPolyFace = new IwPolyFace(pFaceTolerance, this.m_pWorkPolyBrep, (IwPolyRegion)null, (IwPolyShell)null);
 					newPolyFace.m_pFace = pFace;
 					newPolyFace.UserLong1 = pFace.UserIndex1;
 					uvPolyFace.GetPolyLoops(polyLoops);
@@ -462,7 +462,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 								IwVector3d point2 = newEndVertex.Point;
 								if (!(point.DistanceBetween(point2) < pFaceTolerance / 100.0))
 								{
-									pPolyLoop.AddEdge(pFaceTolerance, point, point2, newStartVertex, newEndVertex, this.cgy, out IwPolyEdge pPolyEdge, ref pFaceNormal, lastVertex, out lastVertex);
+									pPolyLoop.AddEdge(pFaceTolerance, point, point2, newStartVertex, newEndVertex, this.m_pWorkPolyBrep, out IwPolyEdge pPolyEdge, ref pFaceNormal, lastVertex, out lastVertex);
 									pPolyEdge.SetAuxData(vertexAuxData[startVertex.UserIndex1]);
 									pPolyEdge.IsVisible = true;
 									edgeCount++;
@@ -482,15 +482,15 @@ namespace Teltazo.SolidsSharp.BrepOperations
 				{
 					for (int deleteIndex = 0; deleteIndex < facesToDelete.Size; deleteIndex++)
 					{
-						this.cgy.DeletePolyFace(facesToDelete[deleteIndex], false, true, true);
+						this.m_pWorkPolyBrep.DeletePolyFace(facesToDelete[deleteIndex], false, true, true);
 					}
-					this.cgy.GetPolyVertices(polyVertices);
+					this.m_pWorkPolyBrep.GetPolyVertices(polyVertices);
 					for (int vertexIndex = 0; vertexIndex < polyVertices.Size; vertexIndex++)
 					{
 						IwPolyVertex polyVertex = polyVertices[vertexIndex];
 						if (polyVertex.EdgeList == null)
 						{
-							this.cgy.DeleteStandalonePolyVertex(polyVertex);
+							this.m_pWorkPolyBrep.DeleteStandalonePolyVertex(polyVertex);
 						}
 					}
 				}

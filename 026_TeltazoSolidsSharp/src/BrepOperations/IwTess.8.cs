@@ -27,22 +27,22 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 			// A poly brep left from an earlier run is disposed before a new one is built, so two
 			// runs never share one.
-			if (cgt != null)
+			if (m_pShadowPolyBrep != null)
             {
-                cgt.Dispose();
-                cgt = null;
+                m_pShadowPolyBrep.Dispose();
+                m_pShadowPolyBrep = null;
             }
 			
 			// The 3d poly brep tolerance is the brep tolerance over 1000; e.g. a brep tolerance of
 			// 0.01 gives 1e-5 for every poly vertex, face and edge made here.
-			double dBrepTol = cgs.Tolerance/1000.0;
+			double dBrepTol = m_pBrep.Tolerance/1000.0;
 			//--- Make sure to set the index on the imported brep
-			cgs.IDMappersAssignIDsToNewTopology();
-			cgt = new IwPolyBrep(dBrepTol);
-			if (cgx != null)
-				cgx.Clear();
+			m_pBrep.IDMappersAssignIDsToNewTopology();
+			m_pShadowPolyBrep = new IwPolyBrep(dBrepTol);
+			if (m_shadowEdgeMap != null)
+				m_shadowEdgeMap.Clear();
 			else
-				cgx = new Dictionary<IwEdgeuse, IwPolyEdge>();
+				m_shadowEdgeMap = new Dictionary<IwEdgeuse, IwPolyEdge>();
 	
 			IwTArray<IwPolyVertex> apPolyBrepVertices = new IwTArray<IwPolyVertex>(256);
 			//--- Operate on the 3d elements entire brep
@@ -55,7 +55,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 				pIwVertex.UserIndex1 = i;
 
 				IwPolyVertex aNewPolyVertex = IwPolyVertex.Recycle(pIwVertex.Point, dBrepTol);
-				cgt.VertexListHead.PostInsert(aNewPolyVertex);
+				m_pShadowPolyBrep.VertexListHead.PostInsert(aNewPolyVertex);
 				
 				aNewPolyVertex.UserIndex1 = i;
 				apPolyBrepVertices.Add(aNewPolyVertex);
@@ -71,7 +71,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			IwTArray<IwEdge> aEdges = new IwTArray<IwEdge>();
 			IwTArray<IwEdgeuse> aEdgeuses3 = new IwTArray<IwEdgeuse>();
 			
-			cgs.GetEdges(aEdges);
+			m_pBrep.GetEdges(aEdges);
 			foreach (IwEdge cpEdge in aEdges)
 			{
 				cpEdge.GetEdgeuses(aEdgeuses3);
@@ -93,7 +93,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 				// Every face after the first is handed the first face's shell, so all polyfaces
 				// end up in one shell.
-				IwPolyFace aPolyFace = new IwPolyFace(dBrepTol, cgt, (IwPolyRegion)null, pPreviousPolyShell_);
+				IwPolyFace aPolyFace = new IwPolyFace(dBrepTol, m_pShadowPolyBrep, (IwPolyRegion)null, pPreviousPolyShell_);
 
 				// Cache all the new polyFaces created for each IwFace in the brep.
 				aPolyFaces3d_.Add(aPolyFace);
@@ -127,7 +127,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 							                 uselessVertex.Point, uselessVertex.Point,
 													apPolyBrepVertices[uselessVertex.UserIndex1], 
 													apPolyBrepVertices[uselessVertex.UserIndex1],
-													cgt, 
+													m_pShadowPolyBrep, 
 													out pPreviousPolyEdge, 
 													ref vAxisForInitialPolyCurves, 
 													pNextPolyVertex, 
@@ -144,7 +144,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 							aPolyNewLoop.AddEdge(dBrepTol, ver1.Point, ver2.Point, apPolyBrepVertices[ver1.UserIndex1], 
 												 apPolyBrepVertices[ver2.UserIndex1],  
-												cgt, out pPreviousPolyEdge, 
+												m_pShadowPolyBrep, out pPreviousPolyEdge, 
 											ref vAxisForInitialPolyCurves, pNextPolyVertex, out pNextPolyVertex);
 
 							// Cache information to for QP setup and postprocessing of the 
@@ -165,7 +165,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 							aPolyBrep3dUniqueEdges_.Add(pPreviousPolyEdge);  
 
 							// Cache the polyedge for use by other loops in the face.
-							cgx.Add(pEdgeu, pPreviousPolyEdge);
+							m_shadowEdgeMap.Add(pEdgeu, pPreviousPolyEdge);
 						}
 					}
 				}
@@ -242,16 +242,16 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			rbSomeFacesFailedToTessellate = false;
 
             IwAssert.NotNull(pBrepUsedForTessellation);
-			cgs = pBrepUsedForTessellation;
-            cgs.EditingEnabled = true;
-            cgs.MakeComposites = true;
+			m_pBrep = pBrepUsedForTessellation;
+            m_pBrep.EditingEnabled = true;
+            m_pBrep.MakeComposites = true;
 			
 			// Clean out data left from previous mesh runs
-			foreach (KeyValuePair<IwFace, IwTessSrfCache> fc in cgw)
+			foreach (KeyValuePair<IwFace, IwTessSrfCache> fc in m_faceCaches)
 			{
 				fc.Value.Dispose();
 			}
-			cgw.Clear();
+			m_faceCaches.Clear();
 			
 			IwTArray<IwFace> aFacesToTessellate = new IwTArray<IwFace>(64);
 			if (pOptFacesToTessellate != null)
@@ -260,7 +260,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             }
 			else
             {
-				cgs.GetFaces(aFacesToTessellate);
+				m_pBrep.GetFaces(aFacesToTessellate);
             }
 			
 			IwTArray<IwEdge> aAllEdges = new IwTArray<IwEdge>(256);
@@ -383,7 +383,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			
 			// The unique polyedge list is fetched again because the subdivision above can add
 			// polyedges.
-			cgt.GetUniquePolyEdges(aPolyBrep3dUniqueEdges);
+			m_pShadowPolyBrep.GetUniquePolyEdges(aPolyBrep3dUniqueEdges);
 			int i3_ = aPolyBrep3dUniqueEdges.Size;
 
 			Dictionary<IwEdge, Int32> edgeToSegmentCountMap = null;
@@ -391,8 +391,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
             {
 				edgeToSegmentCountMap = new Dictionary<IwEdge, Int32>();
 				IwQuadTessellator.ComputeEdgeSubdivisions(aFacesToTessellate, 
-							                              cgv.m_dMaxEdgeLength3D, 
-													      cgv.m_dAngleToleranceDegrees, 
+							                              m_rSurfaceTess.m_dMaxEdgeLength3D, 
+													      m_rSurfaceTess.m_dAngleToleranceDegrees, 
 													      edgeToSegmentCountMap);
             }
 
@@ -416,7 +416,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			IwTArray<IwPolyEdge> tmpPolyEdgeArray = new IwTArray<IwPolyEdge>();
 			IwTArray<IwPolyEdge> tmpPolyEdgeArrayV2 = new IwTArray<IwPolyEdge>();
 			// Fetched once more, since TessellatePolyEdge can change the set of polyedges.
-			cgt.GetUniquePolyEdges(aPolyBrep3dUniqueEdges);
+			m_pShadowPolyBrep.GetUniquePolyEdges(aPolyBrep3dUniqueEdges);
 			for (int i6 = aPolyBrep3dUniqueEdges.Size, i7 = 0; i7 < i6; i7++)
 			{
 				IwPolyEdge iwPolyEdge2 = aPolyBrep3dUniqueEdges[i7];
@@ -447,7 +447,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			//--- Ensure that any self-intersecting loops are tessellated as quads.
 			if (TessellationAlgorithm == IwTessAlgorithmType.Default)
 			{
-				IwStatus iStat = IwQuadTessellator.PrepareLoopBoundaries(cgt, cgv.m_dMaxEdgeLength3D, null);
+				IwStatus iStat = IwQuadTessellator.PrepareLoopBoundaries(m_pShadowPolyBrep, m_rSurfaceTess.m_dMaxEdgeLength3D, null);
 			}
 		}
 
@@ -521,11 +521,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
         {
 			// Returns Error when no cache was built for the face, so callers must run Phase 1 on
 			// this face first.
-			if (cgw.ContainsKey(pFace) == false)
+			if (m_faceCaches.ContainsKey(pFace) == false)
 			{
 				return IwStatus.Error;
 			}
-			IwTessSrfCache pCache = cgw[pFace];
+			IwTessSrfCache pCache = m_faceCaches[pFace];
 	
 			if (pCache == null)
 			{
@@ -558,14 +558,14 @@ namespace Teltazo.SolidsSharp.BrepOperations
 	
 			// The lock covers only the map lookup and removal; Dispose runs outside it to keep the
 			// lock short.
-			lock (cgw)
+			lock (m_faceCaches)
 			{
-				if(cgw.ContainsKey(pFace))
+				if(m_faceCaches.ContainsKey(pFace))
 				{
-					pCache = cgw[pFace];
+					pCache = m_faceCaches[pFace];
 					if (pCache != null)
 					{
-						bool status = cgw.Remove(pFace);
+						bool status = m_faceCaches.Remove(pFace);
 					}
 				}
 			}
@@ -579,7 +579,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 		{
 			rbRefinementDone = false;
 
-			IwTessSrfCache cache = cgw[pFace];
+			IwTessSrfCache cache = m_faceCaches[pFace];
 			IwAssert.NotNull(cache);
 
 			// Make linear tolerance proportional to size of UV-domain diagonal. 
@@ -727,7 +727,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 		//Get and set m_iSmoothingData
 		public void SetSmoothingData(IwSmoothingData crSmoothingData)
 		{
-			cgq = crSmoothingData;
+			m_smoothingData = crSmoothingData;
 		}
 		//Set boChecker
 		public void SetChecker(bool bChecker)

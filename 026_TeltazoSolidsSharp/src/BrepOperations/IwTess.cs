@@ -468,7 +468,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 		}
 
 		/// <summary>
-		/// Collects the split parameters for the face along U (into cgb) and V (into cga) from
+		/// Collects the split parameters for the face along U (into m_pTessUSplits) and V (into m_pTessVSplits) from
 		/// chord height, angle tolerance and maximum 3D side length. The minimum UV edge length is
 		/// the natural-domain extent times the configured ratio, e.g. a U range of 0..4 with ratio
 		/// 0.01 gives 0.04.
@@ -481,19 +481,19 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			double length = uvDomain.DiagonalVector.Length();
 			double length2 = iwExtent2d.DiagonalVector.Length();
 			bool flag = IwMath.AreSame(length, length2);
-			rTessSrfCache.cga = new IwTArray<double>(64);
-			rTessSrfCache.cgb = new IwTArray<double>(64);
+			rTessSrfCache.m_pTessVSplits = new IwTArray<double>(64);
+			rTessSrfCache.m_pTessUSplits = new IwTArray<double>(64);
 			double minEdgeLengthUV = (iwExtent2d.Max.x - iwExtent2d.Min.x) * m_rSurfaceTess.m_dMinEdgeLengthRatioUV;
 			double minEdgeLengthUV2 = (iwExtent2d.Max.y - iwExtent2d.Min.y) * m_rSurfaceTess.m_dMinEdgeLengthRatioUV;
-			surface.FindTessellationSplits(IwSrfParamType.UDirection, uvDomain, m_rSurfaceTess.m_dChordHeight, m_rSurfaceTess.m_dAngleToleranceDegrees, rTessSrfCache.Tolerances.MaximumSideLength3D, minEdgeLengthUV, rTessSrfCache.cgb);
+			surface.FindTessellationSplits(IwSrfParamType.UDirection, uvDomain, m_rSurfaceTess.m_dChordHeight, m_rSurfaceTess.m_dAngleToleranceDegrees, rTessSrfCache.Tolerances.MaximumSideLength3D, minEdgeLengthUV, rTessSrfCache.m_pTessUSplits);
 			// More than 1000 splits in one direction only raises a message; the splits are still
 			// used.
-			if (rTessSrfCache.cgb.Size > 1000)
+			if (rTessSrfCache.m_pTessUSplits.Size > 1000)
 			{
 				IwAssert.Message(A.ac.ij(1922));
 			}
-			surface.FindTessellationSplits(IwSrfParamType.VDirection, uvDomain, m_rSurfaceTess.m_dChordHeight, m_rSurfaceTess.m_dAngleToleranceDegrees, rTessSrfCache.Tolerances.MaximumSideLength3D, minEdgeLengthUV2, rTessSrfCache.cga);
-			if (rTessSrfCache.cga.Size > 1000)
+			surface.FindTessellationSplits(IwSrfParamType.VDirection, uvDomain, m_rSurfaceTess.m_dChordHeight, m_rSurfaceTess.m_dAngleToleranceDegrees, rTessSrfCache.Tolerances.MaximumSideLength3D, minEdgeLengthUV2, rTessSrfCache.m_pTessVSplits);
+			if (rTessSrfCache.m_pTessVSplits.Size > 1000)
 			{
 				IwAssert.Message(A.ac.ij(1922));
 			}
@@ -518,10 +518,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			// The grid defaults to 20 by 20 cells unless the cache provides its own sizes.
 			int num = 20;
 			int num2 = 20;
-			if (rTessSrfCache.cgc != null)
+			if (rTessSrfCache.m_pInteriorGrid != null)
 			{
-				num = rTessSrfCache.cgc.m_numberXElements;
-				num2 = rTessSrfCache.cgc.m_numberYElements;
+				num = rTessSrfCache.m_pInteriorGrid.m_numberXElements;
+				num2 = rTessSrfCache.m_pInteriorGrid.m_numberYElements;
 			}
 			IwPolygonGrid2D iwPolygonGrid2D = new IwPolygonGrid2D(UVDomain, num, num2);
 			IwPolyShell iwPolyShell = null;

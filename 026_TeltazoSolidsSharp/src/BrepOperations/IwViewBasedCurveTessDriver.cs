@@ -27,12 +27,12 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			m_silhouetteAngleToleranceDeg = silhouetteAngleToleranceDeg;
 			// The base constructor receives the same values; they are assigned again here so the
 			// fields hold them regardless of what the base does.
-			m_minimumNumberOfSegments = lMinimumNumberOfSegments;
-			m_chordHeight = chordHeightTolerance;
-			m_angleToleranceDegrees = angleToleranceDegrees;
-			m_maximum3DDistanceBetweenPoints = maximum3DDistanceBetweenPoints;
-			m_minimumParametricRatio = minimumParametricRatio;
-			m_evaluatorBasedTessellation = evaluatorBasedTessellation;
+			m_lMinimumNumberOfSegments = lMinimumNumberOfSegments;
+			m_dChordHeight = chordHeightTolerance;
+			m_dAngleToleranceDegrees = angleToleranceDegrees;
+			m_dMaximum3DDistanceBetweenPoints = maximum3DDistanceBetweenPoints;
+			m_dMinimumParametricRatio = minimumParametricRatio;
+			m_bEvaluatorBasedTessellation = evaluatorBasedTessellation;
 		}
 
 		public override void Initialize(IwCurve curve, IwExtent1d interval, IwVector3d[] aInitialPntAndDerivs, out double rdFirstStepEstimate, out double rdMinStepSize, out double maximumStepSize)
@@ -48,9 +48,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			// A minimum of 0 or 1 segments would divide by zero or give no cap tighter than the
 			// whole interval, so both fall back to the full length; e.g. length 10 with 4 segments
 			// caps each step at 2.5.
-			if (m_minimumNumberOfSegments > 1)
+			if (m_lMinimumNumberOfSegments > 1)
 			{
-				m_maximumStepSize = (curveLength / (m_minimumNumberOfSegments));
+				m_maximumStepSize = (curveLength / (m_lMinimumNumberOfSegments));
 			}
 			else
 			{
@@ -62,8 +62,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			// the step size to cover at most the curve length that we're tessellating
 			silhouetteStep = Math.Min(silhouetteStep, m_maximumStepSize);
 
-			// Use m_minimumParametricRatio to estimate for the minimum step size.
-			double minimumStepSize = m_minimumParametricRatio * (interval.Max - interval.Min);
+			// Use m_dMinimumParametricRatio to estimate for the minimum step size.
+			double minimumStepSize = m_dMinimumParametricRatio * (interval.Max - interval.Min);
 
 			// The first step is the silhouette estimate clamped to the maximum step, and the
 			// minimum step is the parametric ratio times the interval width, e.g. 0.01 over width
@@ -86,21 +86,21 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			double chord_len = 0.0;
 
 			// Tolerances at or below 1e-12 count as switched off, and that test is skipped.
-			if (m_maximum3DDistanceBetweenPoints > 1e-12)
+			if (m_dMaximum3DDistanceBetweenPoints > 1e-12)
 			{
 				chord_len = (sCurPVV[0].DistanceBetween(sNextPVV[0]));
 
 				// A chord 1.13 or more times below the limit asks for a larger step; between that
 				// and the limit the step is accepted, e.g. limit 1.0 gives a band of about 0.885
 				// to 1.0.
-				if (chord_len > m_maximum3DDistanceBetweenPoints)
+				if (chord_len > m_dMaximum3DDistanceBetweenPoints)
 				{
 					reResult = IwTessStepTestResultType.CutStep;
 					return;
 				}
 
 				// Use 13% slack in order to treat the most important edges higher.
-				if (chord_len < m_maximum3DDistanceBetweenPoints / 1.13)
+				if (chord_len < m_dMaximum3DDistanceBetweenPoints / 1.13)
 				{
 					reResult = IwTessStepTestResultType.IncreaseStep;
 				}
@@ -122,7 +122,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 			// The gate is the ordinary chord height, but the comparison is against the silhouette
 			// chord height; a chord under half of it asks for a larger step.
-			if (m_chordHeight > 1e-12)
+			if (m_dChordHeight > 1e-12)
 			{
 				chord_sq = hCrv.ComputeChordHeightSquared(out t);
 
@@ -216,7 +216,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			if(pPoints!=null)
 				pPoints.ReSet();
 
-			if (m_evaluatorBasedTessellation == false)
+			if (m_bEvaluatorBasedTessellation == false)
 			{
 				try
 				{
@@ -227,9 +227,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
 							null,
 							IwSrfParamType.UDirection,
 							0.0,
-							m_chordHeight,
-							m_angleToleranceDegrees,
-							m_maximum3DDistanceBetweenPoints,
+							m_dChordHeight,
+							m_dAngleToleranceDegrees,
+							m_dMaximum3DDistanceBetweenPoints,
 							true,
 							pParameters,
 							pPoints);
@@ -240,7 +240,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 							0.0,
 							m_silhouetteChordHeight,
 							m_silhouetteAngleToleranceDeg,
-							m_maximum3DDistanceBetweenPoints,
+							m_dMaximum3DDistanceBetweenPoints,
 							true,
 							pParameters,
 							pPoints);
@@ -265,7 +265,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 				aIntialPntAndDerivativesIn);
 			// The null check on curve comes after curve was already dereferenced above, so it
 			// never protects those calls.
-			if (!m_evaluatorBasedTessellation && curve != null)
+			if (!m_bEvaluatorBasedTessellation && curve != null)
 			{
 				double firstStep;
 				double minStep;
@@ -280,10 +280,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
 							m_silhouetteChordHeight,
 							m_silhouetteAngleToleranceDeg,
 							0.0,
-							m_minimumNumberOfSegments,
+							m_lMinimumNumberOfSegments,
 							true, // force sectoring
-							m_maximum3DDistanceBetweenPoints,
-							m_minimumParametricRatio);
+							m_dMaximum3DDistanceBetweenPoints,
+							m_dMinimumParametricRatio);
 
 					// force new tessellation
 					curveCache.Tessellate();
@@ -291,7 +291,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 					// Get the raw parametric values.
 					curveCache.GetTessellation(pParameters, pPoints);
 				}
-			} // !m_evaluatorBasedTessellation   
+			} // !m_bEvaluatorBasedTessellation   
 			else
 			{
 				if (curve.IsDegenerate())
@@ -311,14 +311,14 @@ namespace Teltazo.SolidsSharp.BrepOperations
 					IwBSplineCurve nurbsCurve = curve.GetNURBS(true);
 					// Evenly spaced sampling needs both a NURBS form and a positive spacing;
 					// otherwise bisection is used.
-					if (nurbsCurve != null && m_maximum3DDistanceBetweenPoints > 0)
+					if (nurbsCurve != null && m_dMaximum3DDistanceBetweenPoints > 0)
 					{
 						// Try to use the maximimum 3d distance for determining 
 						// the number of sample points.
 						double length;
 						length = curve.ApproximateLength(interval, 30);
 
-						double samplesDouble = length / m_maximum3DDistanceBetweenPoints;
+						double samplesDouble = length / m_dMaximum3DDistanceBetweenPoints;
 
 						// To compensate for having skimmed the endpoints early
 						// in the curve's setup, we need to subtract off less.
@@ -356,7 +356,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 								0.0,
 								m_silhouetteChordHeight,
 								m_silhouetteAngleToleranceDeg,
-								m_maximum3DDistanceBetweenPoints,
+								m_dMaximum3DDistanceBetweenPoints,
 								false,
 								pParameters,
 								pPoints);
@@ -371,7 +371,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 						IwAssert.Fails();
 					}
 				}
-			} // if m_evaluatorBasedTessellation
+			} // if m_bEvaluatorBasedTessellation
 		}
 
 	}

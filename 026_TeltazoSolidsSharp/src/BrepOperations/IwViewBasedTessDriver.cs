@@ -110,10 +110,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 			// Mark the chord height and angle tol as failed, see the repeated
 			// tests below for the rest.
-			IwAuxDataRef pAuxData = pSurfaceCache.m_auxMgr[nAuxDataIndex];
-			pAuxData.m_chordHeightSatisfied = false;
-			pAuxData.m_angleTolSatisfied = false;
-			pSurfaceCache.m_auxMgr[nAuxDataIndex] = pAuxData;
+			IwAuxDataRef pAuxData = pSurfaceCache.m_sAuxMgr[nAuxDataIndex];
+			pAuxData.m_bChordHeightSatisfied = false;
+			pAuxData.m_bAngleTolSatisfied = false;
+			pSurfaceCache.m_sAuxMgr[nAuxDataIndex] = pAuxData;
 
 			// repeat these tests with silhouette chord height
 			base.TestAgainstTolerances(pSurfaceCache, pTree, pNode, m_silhouetteChordHeight, m_silhouetteAngleToleranceDeg, out rbNeedsSubdivision, out reSubdivisionDirection);

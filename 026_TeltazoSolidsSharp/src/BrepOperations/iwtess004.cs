@@ -24,7 +24,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 		/// <param name="pPolyBrep">								poly brep to smooth </param>
 		public void SmoothPolygons(IwPolyBrep pPolyBrep)
 		{
-			if ( cgq == null )   // not smoothing ? 
+			if ( m_smoothingData == null )   // not smoothing ? 
 				return;
 
 			IwTArray<IwPolyEdge> aEdges = new IwTArray<IwPolyEdge>(64);
@@ -35,7 +35,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			// vertices in the same pass and by the next pass.
 			pPolyBrep.GetPolyVertices(aVertex);
 
-			for ( int iPass=0; iPass<cgq.m_lSmoothingPasses; iPass++ ) 
+			for ( int iPass=0; iPass<m_smoothingData.m_lSmoothingPasses; iPass++ ) 
 			{
 				for ( int iVert=0; iVert<aVertex.Size; iVert++ ) 
 				{
@@ -103,14 +103,14 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 							// A vertex is left in place when its largest to smallest fan triangle
 							// area ratio is under the configured minimum.
-							if ( dMaxArea/dMinArea < cgq.m_dMinSmoothingRatio ) 
+							if ( dMaxArea/dMinArea < m_smoothingData.m_dMinSmoothingRatio ) 
 								continue; // not enough room to move !!!
 						}
 
 
 						IwVector3d vNewPos = new IwVector3d();
 						
-						if ( cgq.m_lSmoothingTechnique == 1 )	// pure and simple as vanilla as you can get 
+						if ( m_smoothingData.m_lSmoothingTechnique == 1 )	// pure and simple as vanilla as you can get 
 							vNewPos = crentroid;
 						else										// other techniques are not supported
 							Fails();
@@ -118,7 +118,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 						var vDir = vNewPos - pPV.Point;
 						// Moves only a fraction of the way to the target. For example, a step size
 						// of 0.5 stops halfway between the old position and the centroid.
-						var vNewPos2 = pPV.Point + cgq.m_dSmoothingStepSize * vDir;
+						var vNewPos2 = pPV.Point + m_smoothingData.m_dSmoothingStepSize * vDir;
 
 						// if using corner-cutting, there is a chance that the move results in an area that is too small
 						// the method used here, by comparing to the min area, provides NO guarantees whatsoever that a 
@@ -400,12 +400,12 @@ namespace Teltazo.SolidsSharp.BrepOperations
 		{
 			// The parameter array is created once and then reused across calls. Its contents come
 			// from the previous edge until they are filled here.
-			if ( chy == null )
-				chy = new IwTArray<double>();
+			if ( s_doubleScratch2 == null )
+				s_doubleScratch2 = new IwTArray<double>();
 
 
 			IwAssert.NotNull(pPolyEdgeToTessellate);
-			var dca = chy;
+			var dca = s_doubleScratch2;
 
 			// convert from edge to edgeuse ..
 			IwTess.TessAux pTessAux = GetTessAuxFromShadowPE(pPolyEdgeToTessellate);
@@ -689,7 +689,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			{
 				if ( TessellationAlgorithm == IwTessAlgorithmType.Simplex  )
 				{
-					cgu.m_bEvaluatorBasedTessellation = true;	
+					m_rCurveTess.m_bEvaluatorBasedTessellation = true;	
 
 					int badsub = edgeSubdivisions[pEdge];
 
@@ -715,12 +715,12 @@ namespace Teltazo.SolidsSharp.BrepOperations
 						}
 
 						double max_angle_degrees = 360;
-						if ( cgv.m_dAngleToleranceDegrees > 0 )
-							max_angle_degrees = cgv.m_dAngleToleranceDegrees;
+						if ( m_rSurfaceTess.m_dAngleToleranceDegrees > 0 )
+							max_angle_degrees = m_rSurfaceTess.m_dAngleToleranceDegrees;
 						// An unchanged array size means no segment exceeded the length or angle
 						// limit, so the current count is accepted.
 						if ( IwQuadTessellator.ComputeNewParametersIfSizesToLarge(pCurve, dca, 
-								cgv.m_dMaxEdgeLength3D, max_angle_degrees).Size == dca.Size )
+								m_rSurfaceTess.m_dMaxEdgeLength3D, max_angle_degrees).Size == dca.Size )
 						{
 							break;
 						}
@@ -747,7 +747,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 				}
 				else 		// remaining algorithms use the curve tessellation driver:
 				{
-					cgu.TessellateCurve(pEdge, pCurve, dint, dca, null);
+					m_rCurveTess.TessellateCurve(pEdge, pCurve, dint, dca, null);
 				}
 
 				ClampAndSplitPolyEdge(pPolyEdgeToTessellate, dca, processedEdges);
@@ -759,7 +759,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 					{
 						// An edge with no points may pass only if it is already within the 3D
 						// length limit.
-						if ( pPolyEdgeToTessellate.Length() > cgv.m_dMaxEdgeLength3D ) 
+						if ( pPolyEdgeToTessellate.Length() > m_rSurfaceTess.m_dMaxEdgeLength3D ) 
 						{
 							Fails();	// no points only exception
 						}
@@ -771,7 +771,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 						pCurve.EvaluatePoint(dca[i-1], out igva);
 						pCurve.EvaluatePoint(dca[i], out igvb);
 						double dd = igva.DistanceBetween(igvb);
-						if ( dd > cgv.m_dMaxEdgeLength3D ) 
+						if ( dd > m_rSurfaceTess.m_dMaxEdgeLength3D ) 
 						{
 							Fails();	// points too far apart
 						}

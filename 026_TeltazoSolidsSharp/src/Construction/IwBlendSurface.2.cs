@@ -666,7 +666,7 @@ namespace Teltazo.SolidsSharp.Construction
             double dFoundParam;
             double dDist;
             IwTArray<IwCurve> dropBack = new IwTArray<IwCurve>();
-            IwUVDomain tempUVDomain = xw.m_pSurface.NaturalUVDomain;
+            IwExtent2d tempUVDomain = xw.m_pSurface.NaturalUVDomain;
             // Each synchronized 3D curve must drop to exactly one UV curve on its surface. The
             // same dropBack array is reused for all four drops, so element 0 is read straight
             // after each one.

@@ -318,7 +318,7 @@ namespace Teltazo.SolidsSharp.Construction
                 if (rlArcType == 0 || rlArcType == 1)
                 {
                     IwAxis2Placement circlePlacement;
-                    circlePlacement = new IwAxis2Placement(populate: false);
+                    circlePlacement = new IwAxis2Placement(bIninitializeCanonical: false);
                     IwGeometryUtilities.BestFitCircleFromPointsTangents(startPoint, tangents[0], endPoint, tangents[1], 2.0, ref circlePlacement, out var radius, out var startAngle, out var swingAngle);
                     IwBSplineCurve.CreateCircleSegment(3, circlePlacement, radius, startAngle, swingAngle, IwNurbCircleParam.Quadric, out var rpNurbsCurve);
                     profile = rpNurbsCurve;

@@ -671,7 +671,7 @@ namespace Teltazo.SolidsSharp.Construction
 
             // rNewSurfaces[0] requires InterpolateLoops to have produced at least one surface. The
             // distance list has two entries, as many as rOrientedSections holds.
-            A.bf.abj(d3DTolerance, rNewSurfaces[0], eSrfParam,
+            IwFillSurface.ReplaceSurfaceEnds(d3DTolerance, rNewSurfaces[0], eSrfParam,
             rOrientedSections,
             rCrossSectionPlaneDistance, rNewBlendSurfaces);
 

@@ -229,7 +229,7 @@ namespace Teltazo.SolidsSharp.Construction
                     bool complete = false;
 
                     IwLocalSolveNd solver = new IwLocalSolveNd(
-                        new A.bd(otherSurface, railPoint, sideVector, railDeriv, 1E-12),
+                        new SurfaceOffsetLineFunctions(otherSurface, railPoint, sideVector, railDeriv, 1E-12),
                         laterals,
                         lclampArray);
 

@@ -181,8 +181,8 @@ namespace Teltazo.SolidsSharp.Construction
                                 // The search variable runs from 0 at the previous point to 1 at
                                 // the current point along the straight UV segment, starting at the
                                 // midpoint with a tolerance of 1e-8.
-                                IwLocalSolve1d.IwStatus elocret = SilSingLocal.SolveIt(0.5, 1e-08, out bFoundAnswer, out dFoundAnswer);
-                                if (elocret != IwLocalSolve1d.IwStatus.IW_SOLVE1D_OK) { bFoundAnswer = false; }
+                                IwStatus elocret = SilSingLocal.SolveIt(0.5, 1e-08, out bFoundAnswer, out dFoundAnswer);
+                                if (elocret != IwStatus.Success) { bFoundAnswer = false; }
                                 // Without a root in the segment the singularity handling is
                                 // skipped and the ordinary tangent is computed.
                                 if (!bFoundAnswer) { goto computetangent; }
@@ -293,8 +293,8 @@ namespace Teltazo.SolidsSharp.Construction
                                     IwLocalSolve1d SilSingLocal = new IwLocalSolve1d(SilSingFindEFO, interval, false);
                                     bool bFoundAnswer;
                                     double dFoundAnswer;
-                                    IwLocalSolve1d.IwStatus elocret = SilSingLocal.SolveIt(0.5, 1e-8, out bFoundAnswer, out dFoundAnswer);
-                                    if (elocret != IwLocalSolve1d.IwStatus.IW_SOLVE1D_OK) { bFoundAnswer = false; }
+                                    IwStatus elocret = SilSingLocal.SolveIt(0.5, 1e-8, out bFoundAnswer, out dFoundAnswer);
+                                    if (elocret != IwStatus.Success) { bFoundAnswer = false; }
                                     if (bFoundAnswer)
                                     {
                                         // When the solver converged only loosely, accuracy above

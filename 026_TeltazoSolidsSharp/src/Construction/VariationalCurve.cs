@@ -303,7 +303,7 @@ namespace Teltazo.SolidsSharp.Construction
             var cp_values_z = new IwTArray<double>();
             // The system is solved once and reused for x, y and z, because K does not depend on
             // the coordinate.
-            var sysSolver = new SparseMatrix(KMatrix, 3, 3);
+            var sysSolver = new IwSparseMatrix(KMatrix, 3, 3);
             var success = sysSolver.SolveBiCGStab(m_linSysX, m_linSysY, m_linSysZ, cp_values_x, cp_values_y, cp_values_z);
             IwVector3d ret;
             // One vector object is reused for every control point, so this is correct only if

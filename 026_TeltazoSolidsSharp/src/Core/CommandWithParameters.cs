@@ -637,7 +637,7 @@ namespace Teltazo.SolidsSharp.Core
                         foreach (var item in sg.SelectionTags)
                         {
                             var tagString = count.ToString() + ") " + item.SelectedObjectName + " (" + modelString + ")";
-                            if (item.TagStatus == IwSelectionTagStatus.SelectionNotFound)
+                            if (item.TagStatus == IwSelectionTagStatus.SelectedObjectNotFound)
                             {
                                 tagString += " (NOT FOUND!)";
                                 retStatus = IwStatus.Error;
@@ -675,7 +675,7 @@ namespace Teltazo.SolidsSharp.Core
                         foreach (var item in sg.SelectionTags)
                         {
                             var tagString = item.SelectedObjectName + " (" + modelString + ")";
-                            if (item.TagStatus == IwSelectionTagStatus.SelectionNotFound)
+                            if (item.TagStatus == IwSelectionTagStatus.SelectedObjectNotFound)
                             {
                                 tagString += " (NOT FOUND!)";
                                 retStatus = IwStatus.Error;
@@ -710,7 +710,7 @@ namespace Teltazo.SolidsSharp.Core
                         foreach (var item in sg.SelectionTags)
                         {
                             var tagString = item.SelectedObjectName + " (" + modelString + ")";
-                            if (item.TagStatus == IwSelectionTagStatus.SelectionNotFound)
+                            if (item.TagStatus == IwSelectionTagStatus.SelectedObjectNotFound)
                             {
                                 tagString += " (NOT FOUND!)";
                                 retStatus = IwStatus.Error;

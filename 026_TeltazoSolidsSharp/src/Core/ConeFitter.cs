@@ -128,8 +128,8 @@ namespace Teltazo.SolidsSharp.Core
                 M,
                 out Mat3 V,
                 out _, out _, out _,
-                sweeps: 32,
-                epsOffDiag: 1e-12,
+                maxSweeps: 32,
+                eps: 1e-12,
                 sortDescending: true);
 
             IwVector3d axis = new IwVector3d(V.M02, V.M12, V.M22);

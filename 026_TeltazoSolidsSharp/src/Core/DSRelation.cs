@@ -27,5 +27,19 @@ namespace Teltazo.SolidsSharp.Core
             Weight = weight;
         }
         #endregion Constructors
+        /// <summary>
+        /// The relation of the union of two sets: both index lists, the weight-averaged point and
+        /// the summed weight.
+        /// </summary>
+        public DSRelation GetAverage(DSRelation other)
+        {
+            DSRelation merged = new DSRelation();
+            merged.VertIndexes = new int[VertIndexes.Length + other.VertIndexes.Length];
+            VertIndexes.CopyTo(merged.VertIndexes, 0);
+            other.VertIndexes.CopyTo(merged.VertIndexes, VertIndexes.Length);
+            merged.Weight = Weight + other.Weight;
+            merged.AveragePoint = (Weight * AveragePoint + other.Weight * other.AveragePoint) / merged.Weight;
+            return merged;
+        }
     }
 }

@@ -243,7 +243,7 @@ namespace Teltazo.SolidsSharp.Core
                 rDB.ReadInt(out pInfo.primitiveCount);
 
                 rDB.ReadIwVector3d(out color);
-                pInfo.color = DebugGraphicsColor.FromIwVector3dNormalized(color);
+                pInfo.color = IwColor.FromIwVector3dNormalized(color);
                 Primitives[k] = pInfo;
             }
         }
@@ -272,7 +272,7 @@ namespace Teltazo.SolidsSharp.Core
         }
         #endregion AddVertex
         #region HelperConversion
-        private static Color HelperConversion(DebugGraphicsColor c)
+        private static Color HelperConversion(IwColor c)
         {
             // Color.FromArgb throws ArgumentException when any value is outside 0 to 255, so the
             // components must already be on that scale.

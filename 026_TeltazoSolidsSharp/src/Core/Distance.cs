@@ -161,7 +161,7 @@ namespace Teltazo.SolidsSharp.Core
 		/// </summary>
 		public static Distance DirectRead(IwDatabaseIO rDB)
 		{
-			if (rDB.FileType == DatabaseFileType.ASCII)
+			if (rDB.FileType == IwFileType.ASCIIFileType)
 			{
 				DistanceUnits units = (DistanceUnits)Convert.ToInt32(rDB.ReadNextTextToken());
 				double distance = Convert.ToDouble(rDB.ReadNextTextToken());
@@ -178,7 +178,7 @@ namespace Teltazo.SolidsSharp.Core
 		{
 			int value = (int)this.Unit;
 			double distanceInUnits = this.DistanceInUnits;
-			if (rDB.FileType == DatabaseFileType.ASCII)
+			if (rDB.FileType == IwFileType.ASCIIFileType)
 			{
 				rDB.OutStreamPtr.WriteLine(Decryptor.Decrypt("Ͳ͉ͥͣͨͥ͠ͳͨ͑ͤͲͣͣͳͥ͟͢ՠͼվ", 10046, 1548923341), value, distanceInUnits);
 			}

@@ -24,7 +24,10 @@ namespace Teltazo.SolidsSharp.Core
 		Curve,
 		Surface,
 		Edgeuse,
-		Vertexuse
+		Vertexuse,
+		// Other spellings of the values above, used by callers.
+		Unclassified = Unknown,
+		Undefined = Unknown
 	}
 
 	public enum IwPointClassification
@@ -96,6 +99,11 @@ namespace Teltazo.SolidsSharp.Core
 	public enum IwSolutionRequestedType
 	{
 		Single = 0, 
+		OnlyOne = Single,
+		FirstOrBest = Single,
+		SingleMinimum = Single,
+		BestAnswerOnly = Single,
+		Any = Single,
 		LowestDimension = 1, 
 		All = 2, 
 		FindAmbiguities = 3, 
@@ -156,7 +164,13 @@ namespace Teltazo.SolidsSharp.Core
 	public enum IwStatus
 	{
 		Success,
-		Error
+		Error,
+		// Other spellings of the values above, used by callers.
+		IW_SUCCESS = Success,
+		IW_SS_OK = Success,
+		IW_SPA_SUCCESS = Success,
+		OK = Success,
+		NO_ERROR = Success
 	}
 
 	[Serializable]

@@ -50,11 +50,13 @@ namespace Teltazo.SolidsSharp.Core
         [PersistedField(4)]
         private Guid m_guid = Guid.NewGuid();                 //a unique Id
         [PersistedField(5)]
-        IwExtent1d m_validRange = null;//validity range for polysegments, ruledsegments etc. that may have it.
+        IwExtent1d m_validRange;//validity range for polysegments, ruledsegments etc. that may have it.
         [PersistedField(6)]
         protected ValidationTypes m_validityFlags;   // flags indicating validity of object
         [PersistedField(7)]
         private Guid m_activeChildID = Guid.Empty;
+        [PersistedField(8)]
+        private ListNodeBitFlags2 m_lFlags2 = ListNodeBitFlags2.NoBits; // display and tree-state bits
         [NonSerialized]
         private Dictionary<Guid,GraphNode> m_guidMap = null;
         [NonSerialized]
@@ -106,7 +108,20 @@ namespace Teltazo.SolidsSharp.Core
             }
         }
 
+        /// <summary>
+        /// True when any bit of the mask is set.
+        /// </summary>
+        public bool TestFlag2(ListNodeBitFlags2 mask) => (m_lFlags2 & mask) != 0;
 
+        /// <summary>
+        /// Sets (bValue true) or clears the bits of the mask.
+        /// </summary>
+        public virtual void SetFlag2(ListNodeBitFlags2 mask, bool bValue) {
+            if (bValue)
+                m_lFlags2 |= mask;
+            else
+                m_lFlags2 &= ~mask;
+        }
 
         public bool IsCollapsedInTree {
             get => TestFlag2(ListNodeBitFlags2.IsCollapsedInTree);
@@ -1453,9 +1468,9 @@ namespace Teltazo.SolidsSharp.Core
             }
 
             foreach (IwRelationHalf half in Relationships) {
-                // Either matches both directions, so one call can find every link between the two
+                // All matches both directions, so one call can find every link between the two
                 // nodes.
-                if (direction == IwRelationDirection.Either || direction == half.Direction) {
+                if (direction == IwRelationDirection.All || direction == half.Direction) {
                     // A relation half without a mate is reported and skipped, so a half-built
                     // relation never counts as a match.
                     if (half.Mate != null) {

@@ -53,7 +53,7 @@ public class ImplicitCone : ImplicitSurfaceDefinition
         // Cross product of axis and start direction gives the second in-plane direction for the
         // cone frame.
         IwVector3d yAxis = Axis * StartDirection;
-        IwBSCone bSCone = new IwBSCone(Origin, StartDirection, yAxis, StartRadius, EndRadius, 0.0, EndAngle, Height);
+        IwBSCone bSCone = new IwBSCone(Origin, StartDirection, yAxis, StartRadius, EndRadius, 0.0, EndAngle, Height, false, false, true);
         bSCone.MakeNurb();
         ExplicitSurface = bSCone;
     }

@@ -45,7 +45,7 @@ public class ImplicitCylinder : ImplicitSurfaceDefinition
             ExplicitSurface.Dispose();
             ExplicitSurface = null;
         }
-        IwBSCylinder bSCylinder = new IwBSCylinder(Origin, XAxis, YAxis, Radius, 0.0, AngleSpan, Length);
+        IwBSCylinder bSCylinder = new IwBSCylinder(Origin, XAxis, YAxis, Radius, 0.0, AngleSpan, Length, false, false, true);
         bSCylinder.MakeNurb();
         ExplicitSurface = bSCylinder;
     }

@@ -42,6 +42,7 @@ namespace Teltazo.SolidsSharp.Core
 		#endregion private_methods
 
 		#region private_class_members
+		[Persistence.PersistedIgnore]
 		private IwTArray<IwAttribute> m_pAttributes;
 		#endregion private_class_members
 
@@ -65,6 +66,7 @@ namespace Teltazo.SolidsSharp.Core
         /// The initializer runs before the constructor body, and SetUniqueID then overwrites it, so
         /// this value never survives construction.
         /// </summary>
+        [Persistence.PersistedIgnore]
         private int m_nodeNumber = unique_global_counter_nodeNumber;
 		/// <summary>
 		/// Gets or sets a unique ID for this node in a tree.
@@ -79,6 +81,7 @@ namespace Teltazo.SolidsSharp.Core
 		}
         #endregion NodeNumber
         #region IsDisposed
+        [Persistence.PersistedIgnore]
         private bool m_disposed = false;
 		/// <summary>
 		/// Gets or sets a boolean value indicating whether this is disposed.
@@ -274,6 +277,27 @@ namespace Teltazo.SolidsSharp.Core
             pAttribute.AddUser( this);//tell the attribute it has a new user
 		}
 		#endregion AddAttributeUniquely
+		#region AddOrReplaceAttribute
+        /// <summary>
+        /// Add an attribute in place of the one this object holds under the same ID, if any.
+        /// </summary>
+        /// <param name="pAttribute">The attribute.</param>
+        public void AddOrReplaceAttribute(IwAttribute pAttribute)
+		{
+			IwAttribute pExisting = FindAttribute(pAttribute.AttributeId);
+			if (pExisting == pAttribute)
+			{
+				return;
+			}
+
+			if (pExisting != null)
+			{
+				RemoveAttribute(pExisting);
+			}
+
+			AddAttribute(pAttribute);
+		}
+		#endregion AddOrReplaceAttribute
 				#region DetachAttribute
         /// <summary>
         /// Removes every entry equal to pAttribute without calling RemoveUser, unlike

@@ -391,6 +391,27 @@ namespace Teltazo.SolidsSharp.Core
 		}
 		#endregion Construction from generic data
 
+		#region Direct writing
+		/// <summary>
+		/// Writes the attribute in its own record format (id and behaviour first). Attributes
+		/// without one return false and are written through the generic element interface.
+		/// </summary>
+		/// <param name="rDB">The database to write to.</param>
+		/// <returns>True if the attribute was written.</returns>
+		public virtual bool DirectWrite(IwDatabaseIO rDB)
+		{
+			return false;
+		}
+		/// <summary>
+		/// Writes pAttribute through its own record format when it has one.
+		/// </summary>
+		/// <returns>True if written; false when the generic format is to be used.</returns>
+		public static bool DirectAttributeWriter(IwDatabaseIO rDB, IwAttribute pAttribute)
+		{
+			return pAttribute.DirectWrite(rDB);
+		}
+		#endregion Direct writing
+
 		/// <summary>
 		/// Writes id, behaviour and user count to the console.
 		/// </summary>

@@ -47,5 +47,38 @@ namespace Teltazo.SolidsSharp.Core
 				rIndices.Add(lIndex);
 			}
 		}
+
+		/// <summary>
+		/// Writes an attribute index list: its count (0 when null), then each index.
+		/// </summary>
+		internal static void bgq(IwTArray<int> aIndices, IwDatabaseIO rDB)
+		{
+			int lCount = aIndices == null ? 0 : aIndices.Size;
+			rDB.WriteInt(lCount);
+			for (int i = 0; i < lCount; i++)
+			{
+				rDB.WriteInt(aIndices[i]);
+			}
+		}
+
+		/// <summary>
+		/// Reads an attribute index list written by <see cref="bgq(IwTArray{int}, IwDatabaseIO)"/>;
+		/// the indices point into rAllAttributes. raIndices is null when the count is 0.
+		/// </summary>
+		internal static void bgq(IwTArray<IwAttribute> rAllAttributes, out IwTArray<int> raIndices, IwDatabaseIO rDB)
+		{
+			raIndices = null;
+			rDB.ReadInt(out int lCount);
+			if (lCount == 0)
+			{
+				return;
+			}
+			raIndices = new IwTArray<int>(lCount);
+			for (int i = 0; i < lCount; i++)
+			{
+				rDB.ReadInt(out int lIndex);
+				raIndices.Add(lIndex);
+			}
+		}
 	}
 }

@@ -463,6 +463,48 @@ namespace Teltazo.SolidsSharp.Core
 		}
 
 		/// <summary>
+		/// This frame with its Z axis, then its X axis, snapped onto the coordinate planes they lie
+		/// within the angle (degrees) of (<see cref="IwVector3d.SnapToOrthogonalPlanes"/>), X made
+		/// perpendicular to Z again and Y = Z x X. The origin and scale are kept.
+		/// </summary>
+		public IwAxis2Placement SnapToOrthogonalPlanes(double dAngleDegrees)
+		{
+			IwVector3d vZAxis = m_vZAxis.SnapToOrthogonalPlanes(dAngleDegrees);
+			vZAxis.UnitizeIfNonZero();
+			IwVector3d vXAxis = m_vXAxis.SnapToOrthogonalPlanes(dAngleDegrees);
+			vXAxis = vXAxis - vXAxis.Dot(vZAxis) * vZAxis;
+			if (vXAxis.LengthSquared() < 1e-24)
+				return this;
+			vXAxis.Unitize();
+			IwAxis2Placement result = new IwAxis2Placement(m_vOrigin, vXAxis, vZAxis * vXAxis, vZAxis, true);
+			result.m_vScale = m_vScale;
+			result.m_bUniformScale = m_bUniformScale;
+			return result;
+		}
+
+		/// <summary>
+		/// This frame (an offset) carried by the motion that takes the original placement to the
+		/// moved one, so it keeps its place relative to the moved placement.
+		/// </summary>
+		public IwAxis2Placement AdjustKinematic(IwAxis2Placement crOriginal, IwAxis2Placement crMoved)
+		{
+			return TransformAxis2Placement(crOriginal.Invert()).TransformAxis2Placement(crMoved);
+		}
+
+		/// <summary>
+		/// Draws the three axes from the origin with the given length: X red, Y green, Z blue.
+		/// </summary>
+		public void Draw(int lAxisLength)
+		{
+			Gfx.Red();
+			Gfx.DrawLine(m_vOrigin, m_vOrigin + lAxisLength * m_vXAxis);
+			Gfx.Green();
+			Gfx.DrawLine(m_vOrigin, m_vOrigin + lAxisLength * m_vYAxis);
+			Gfx.Blue();
+			Gfx.DrawLine(m_vOrigin, m_vOrigin + lAxisLength * m_vZAxis);
+		}
+
+		/// <summary>
 		/// Same origin, axes and scale within 1e-12.
 		/// </summary>
 		public bool Equals(IwAxis2Placement other)

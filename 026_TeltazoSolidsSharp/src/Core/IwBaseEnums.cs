@@ -29,7 +29,7 @@ namespace Teltazo.SolidsSharp.Core
         public DebugPrimitiveType primitiveType;
         public int startVertex;
         public int primitiveCount;
-        public DebugGraphicsColor color;
+        public IwColor color;
     };
 
     public enum DebugPrimitiveType
@@ -387,7 +387,15 @@ namespace Teltazo.SolidsSharp.Core
 		/// <summary>
 		/// Normal Vector Continuity.
 		/// </summary>
-		NormalVectorContinuity = 10
+		NormalVectorContinuity = 10,
+		// Other spellings of the values above, used by callers.
+		C0Cont = MathContinuity0,
+		int_C0 = MathContinuity0,
+		PositionOnly = MathContinuity0,
+		G1 = GeometricContinuity1,
+		PositionAndDirection = GeometricContinuity1,
+		G2 = GeometricContinuity1And2,
+		MathContinuity2 = MathContinuity1And2
 	}
 
 	/// <summary>
@@ -599,7 +607,11 @@ namespace Teltazo.SolidsSharp.Core
 		/// <summary>
 		/// Child object IwAuxData.
 		/// </summary>
-		BinaryFileType
+		BinaryFileType,
+		/// <summary>
+		/// No file: the database is closed.
+		/// </summary>
+		NullFileType
 	}
 
 	/// <summary>
@@ -863,7 +875,15 @@ namespace Teltazo.SolidsSharp.Core
 		/// <summary>
 		/// Orientation is unknown.
 		/// </summary>
-		UnknownOrientation
+		UnknownOrientation,
+		// Other spellings of the values above, used by callers.
+		Forward = SameOrientation,
+		OriginalOrientation = SameOrientation,
+		CoOrientation = SameOrientation,
+		eSame = SameOrientation,
+		kSameType = SameOrientation,
+		iwFaceOrientation_Positive = SameOrientation,
+		Unknown = UnknownOrientation
 	}
 
 	/// <summary>

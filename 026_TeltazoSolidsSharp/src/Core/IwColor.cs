@@ -90,7 +90,7 @@ namespace Teltazo.SolidsSharp.Core
 		/// <summary>
 		/// Parameter order is alpha first (ARGB), matching FromArgb and ToVector4d.
 		/// </summary>
-		public IwColor( byte a, byte r,  byte g, byte b)
+		public IwColor( byte alpha, byte red,  byte green, byte blue)
 		{
 			// A struct constructor must assign every field before the property setters can be
 			// used.
@@ -98,10 +98,10 @@ namespace Teltazo.SolidsSharp.Core
 			m_g = 0;
 			m_b = 0;
 			m_a = 0;
-          R = r;
-          G = g;
-          B = b;
-          A = a;
+          R = red;
+          G = green;
+          B = blue;
+          A = alpha;
 
 
         }

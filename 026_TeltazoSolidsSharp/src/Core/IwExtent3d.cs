@@ -655,6 +655,21 @@ namespace Teltazo.SolidsSharp.Core
 
 
         /// <summary>
+        /// The overlap of the two boxes, not valid (<see cref="IsValid"/>) when they are disjoint.
+        /// </summary>
+        public IwExtent3d IntersectedWith(IwExtent3d crOther)
+        {
+            IwExtent3d result = new IwExtent3d();
+            result.m_vMin.x = Math.Max(m_vMin.x, crOther.m_vMin.x);
+            result.m_vMax.x = Math.Min(m_vMax.x, crOther.m_vMax.x);
+            result.m_vMin.y = Math.Max(m_vMin.y, crOther.m_vMin.y);
+            result.m_vMax.y = Math.Min(m_vMax.y, crOther.m_vMax.y);
+            result.m_vMin.z = Math.Max(m_vMin.z, crOther.m_vMin.z);
+            result.m_vMax.z = Math.Min(m_vMax.z, crOther.m_vMax.z);
+            return result;
+        }
+
+        /// <summary>
         /// Intersect the specified cr other.
         /// </summary>
         /// <param name="crOther">The cr other.</param>

@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using Teltazo.SolidsSharp.Tessellation;
 
 namespace Teltazo.SolidsSharp.Core
 	{
@@ -46,6 +45,14 @@ namespace Teltazo.SolidsSharp.Core
 		/// Normal map.  Not standard as of this version of obj (version 2.0)
 		/// </summary>
 		public IwTextureMap NormalMap;
+		/// <summary>
+		/// Kind of material (Color is the default, 0).
+		/// </summary>
+		public IwMaterialType MaterialType;
+		/// <summary>
+		/// PBR roughness, 0 (mirror) to 1; null when not set.
+		/// </summary>
+		public double? RoughnessFactor;
 
 		public IwMaterialDefinition(string materialName, IwVector3d diffuseColor) : this(materialName)
 			{
@@ -69,6 +76,8 @@ namespace Teltazo.SolidsSharp.Core
 			this.SpecularExponent = orig.SpecularExponent;
 			this.Sharpness = orig.Sharpness;
 			this.IndexOfRefraction = orig.IndexOfRefraction;
+			this.MaterialType = orig.MaterialType;
+			this.RoughnessFactor = orig.RoughnessFactor;
 			this.MaterialName = orig.MaterialName;
 			this.AmbientTexture = null;
 			this.DiffuseTexture = null;

@@ -480,5 +480,73 @@ namespace Teltazo.SolidsSharp.Core
 			result.m_ppdM[3][3] = 1.0;
 			return result;
 		}
+
+		/// <summary>
+		/// The power-basis coefficients of the Bernstein polynomials of the degree: row k holds
+		/// those of B(k, degree), so rM[k][j] = (-1)^(j-k) C(degree, k) C(degree-k, j-k) for j &gt;= k.
+		/// </summary>
+		public static void ComputeBernsteinMatrix(int lDegree, out double[][] rM)
+		{
+			rM = new double[lDegree + 1][];
+			for (int k = 0; k <= lDegree; k++)
+			{
+				rM[k] = new double[lDegree + 1];
+				for (int j = k; j <= lDegree; j++)
+					rM[k][j] = ((j - k) % 2 == 0 ? 1.0 : -1.0) * IwMath.Binomial(lDegree, k) * IwMath.Binomial(lDegree - k, j - k);
+			}
+		}
+
+		/// <summary>
+		/// Rows 0..degree of Pascal's triangle: result[j][l] = C(j, l), 0 where l &gt; j.
+		/// </summary>
+		public static int[][] GetPascalsTrianglePositive(int lDegree)
+		{
+			int[][] triangle = new int[lDegree + 1][];
+			for (int j = 0; j <= lDegree; j++)
+			{
+				triangle[j] = new int[lDegree + 1];
+				triangle[j][0] = 1;
+				for (int l = 1; l <= j; l++)
+					triangle[j][l] = triangle[j - 1][l - 1] + (l < j ? triangle[j - 1][l] : 0);
+			}
+			return triangle;
+		}
+
+		/// <summary>
+		/// Aᵀ B: result[j][i] is the sum over k of A[k][j] B[k][i].
+		/// </summary>
+		public static IwVector4d[][] MatrixMultiplyTranspose(double[][] crA, IwVector4d[][] crB)
+		{
+			int lRows = crA[0].Length;
+			int lColumns = crB[0].Length;
+			IwVector4d[][] result = new IwVector4d[lRows][];
+			for (int j = 0; j < lRows; j++)
+			{
+				result[j] = new IwVector4d[lColumns];
+				for (int i = 0; i < lColumns; i++)
+				{
+					IwVector4d sum = new IwVector4d(0.0, 0.0, 0.0, 0.0);
+					for (int k = 0; k < crA.Length; k++)
+						sum = sum + crA[k][j] * crB[k][i];
+					result[j][i] = sum;
+				}
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// The transpose: result[i][j] = A[j][i].
+		/// </summary>
+		public static IwVector4d[][] MatrixMultiplyTranspose(IwVector4d[][] crA)
+		{
+			IwVector4d[][] result = new IwVector4d[crA[0].Length][];
+			for (int i = 0; i < result.Length; i++)
+			{
+				result[i] = new IwVector4d[crA.Length];
+				for (int j = 0; j < crA.Length; j++)
+					result[i][j] = crA[j][i];
+			}
+			return result;
+		}
 	}
 }

@@ -864,8 +864,8 @@ namespace Teltazo.SolidsSharp.Core
             if (Relationships == null) return false;
             foreach (IwRelationHalf half in Relationships)
             {
-                // None matches both directions.
-                if (!(direction == IwRelationDirection.None || direction == half.Direction)) continue;
+                // All matches both directions.
+                if (!(direction == IwRelationDirection.All || direction == half.Direction)) continue;
                 if (half.MatesGraphNode != otherNode) continue;
                 result = true;
                 if (optFoundRelations != null)

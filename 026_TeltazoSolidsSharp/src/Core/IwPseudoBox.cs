@@ -475,7 +475,7 @@ namespace Teltazo.SolidsSharp.Core
                     s_aPlanePoints[s_aIntersect[1]], s_aPlaneVectors[s_aIntersect[1]],
                     out start, out direction);
                 double t;
-                bool res = IwGeometryUtilities.LineClosestPoint(start, direction, rPoint, out t);
+                IwGeometryUtilities.LineClosestPoint(start, direction, rPoint, out t);
                 IwVector3d result = start + t * direction;
                 closestPoint = result;
                 return result.DistanceBetween(rPoint);

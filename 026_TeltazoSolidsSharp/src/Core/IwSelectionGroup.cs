@@ -12,10 +12,15 @@ namespace Teltazo.SolidsSharp.Core
     {
         private static int counter = 1;
 
-        [PersistedField(1)]
+        /// <summary>
+        /// Creation number of this group (from the shared counter).
+        /// </summary>
+        public int InstanceCount { get; private set; }
+
+        [field: PersistedField(1)]
         public Guid TopLevelObjectUniqueGUID { get; set; }
 
-        [PersistedField(2)]
+        [field: PersistedField(2)]
         public IwTArray<IwSelectionTag> SelectionTags { get; set; } = [];
 
         public IwSelectionGroup()

@@ -14,40 +14,40 @@ namespace Teltazo.SolidsSharp.Core
     [PersistedContract("psiw.solidsharp.core.iwselectiontag", 1)]
     public class IwSelectionTag : IwAObject
     {
-        [PersistedField(1)]
+        [field: PersistedField(1)]
         public Guid SelectionTagGuid { get; set; } = Guid.NewGuid();
 
-        [PersistedField(2)]
+        [field: PersistedField(2)]
         public IwTArray<Guid> MultiObjectGuids { get; set; } = null;
 
-        [PersistedField(3)]
+        [field: PersistedField(3)]
         public IwSelectionTagStatus TagStatus { get; set; }
 
-        [PersistedField(4)]
+        [field: PersistedField(4)]
         public string SelectedObjectName { get; set; } = null;
 
-        [PersistedField(5)]
+        [field: PersistedField(5)]
         public int UniqueID { get; set; } = 0;
 
-        [PersistedField(6)]
+        [field: PersistedField(6)]
         public Guid GuidIdentifier { get; set; } = Guid.Empty;
 
-        [PersistedField(7)]
+        [field: PersistedField(7)]
         public IwSelectionTagType SelectionTagType { get; set; } = IwSelectionTagType.EdgesByEdgeTag;
 
-        [PersistedField(8)]
+        [field: PersistedField(8)]
         public int AmbiguityOrdinal { get; set; } = 0;
 
-        [PersistedField(9)]
+        [field: PersistedField(9)]
         public IwSelectionAuxData AuxillaryData { get; set; } = null;
 
-        [PersistedField(10)]
+        [field: PersistedField(10)]
         public IwTArray<IwTagAttribute> TagAttributes { get; set; } = null;
 
-        [PersistedField(11)]
+        [field: PersistedField(11)]
         public IwTArray<IwTArray<IwVector3d>> Tessellation { get; set; } = null;
 
-        [PersistedField(12)]
+        [field: PersistedField(12)]
         public IwVector3d Parameters { get; set; }
 
         public IwSelectionTag()
@@ -210,7 +210,7 @@ namespace Teltazo.SolidsSharp.Core
 
                 if (SelectionTagType == IwSelectionTagType.EdgesByEdgeTag)
                 {
-                    IwTagAttribute cpcomptag = (IwTagAttribute)cpedge.FindAttribute(ATTGroup.EDGETAG);
+                    IwTagAttribute cpcomptag = (IwTagAttribute)cpedge.FindAttribute(IwTagAttribute.TagEdgeIdentifier);
 
                     if (cpcomptag is not null)
                     {
@@ -247,7 +247,7 @@ namespace Teltazo.SolidsSharp.Core
 
                         for (int faceidx = 0; faceidx < faces.Size; faceidx++)
                         {
-                            IwTagAttribute? cpComparableTag = (IwTagAttribute?)faces[faceidx].FindAttribute(ATTGroup.EDGETAG);
+                            IwTagAttribute? cpComparableTag = (IwTagAttribute?)faces[faceidx].FindAttribute(IwTagAttribute.TagEdgeIdentifier);
 
                             if (cpComparableTag is not null && cpComparableTag.DoTagsMatch(lookingForTag))
                             {
@@ -468,7 +468,7 @@ namespace Teltazo.SolidsSharp.Core
 
                 if (SelectionTagType == IwSelectionTagType.FacesByFaceTag)
                 {
-                    IwTagAttribute? cpcomptag = (IwTagAttribute?)cpFace.FindAttribute(ATTGroup.EDGETAG);
+                    IwTagAttribute? cpcomptag = (IwTagAttribute?)cpFace.FindAttribute(IwTagAttribute.TagEdgeIdentifier);
 
                     if (cpcomptag is not null && cpcomptag.DoTagsMatch(TagAttributes![0]))
                     {
@@ -506,7 +506,7 @@ namespace Teltazo.SolidsSharp.Core
                 // description do not mix into this one.
                 ReSet();
 
-                IwTagAttribute? cpTag = (IwTagAttribute?)cpEdge.FindAttribute(ATTGroup.EDGETAG);
+                IwTagAttribute? cpTag = (IwTagAttribute?)cpEdge.FindAttribute(IwTagAttribute.TagEdgeIdentifier);
 
                 if (cpTag is not null)
                 {
@@ -542,7 +542,7 @@ namespace Teltazo.SolidsSharp.Core
 
                 for (int ii = 0; ii < tempFaces.Size; ii++)
                 {
-                    IwTagAttribute? cptag = (IwTagAttribute?)tempFaces[ii].FindAttribute(ATTGroup.EDGETAG);
+                    IwTagAttribute? cptag = (IwTagAttribute?)tempFaces[ii].FindAttribute(IwTagAttribute.TagEdgeIdentifier);
 
                     if (cptag is not null)
                     {
@@ -614,7 +614,7 @@ namespace Teltazo.SolidsSharp.Core
 
                 ReSet();
 
-                IwTagAttribute? cpTag = (IwTagAttribute?)cpFace.FindAttribute(ATTGroup.EDGETAG);
+                IwTagAttribute? cpTag = (IwTagAttribute?)cpFace.FindAttribute(IwTagAttribute.TagEdgeIdentifier);
 
                 if (cpTag is not null)
                 {

@@ -67,6 +67,113 @@ namespace Teltazo.SolidsSharp.Core
             Init(size);
         }
 
+        /// <summary>
+        /// The nonzero entries of a square nested matrix. Each entry stands for a lBlockRows x
+        /// lBlockColumns diagonal block of the full system (3 x 3 when x, y and z are solved with
+        /// the same matrix), so the coordinates are solved one by one with this matrix.
+        /// </summary>
+        public IwSparseMatrix(IwNestedMatrix crMatrix, int lBlockRows, int lBlockColumns)
+        {
+            Init(crMatrix.NumberRows);
+            int nestRows = crMatrix.m_lNestRows;
+            int nestColumns = crMatrix.m_lNestColumns;
+            for (int blockRow = 0; blockRow < crMatrix.m_ppdM.GetLength(0); blockRow++)
+            {
+                for (int blockColumn = 0; blockColumn < crMatrix.m_ppdM.GetLength(1); blockColumn++)
+                {
+                    double[,] block = crMatrix.m_ppdM[blockRow, blockColumn];
+                    if (block == null)
+                        continue;
+                    for (int i = 0; i < nestRows; i++)
+                    {
+                        int row = blockRow * nestRows + i;
+                        if (row >= _size)
+                            break;
+                        for (int j = 0; j < nestColumns; j++)
+                        {
+                            int col = blockColumn * nestColumns + j;
+                            if (col < _size && block[i, j] != 0.0)
+                                PushElement(row, col, block[i, j]);
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Solves this x = b for the three right-hand sides by BiCGStab, starting from zero, into
+        /// the three solutions (resized to fit). True when all three reach a residual of 1e-12
+        /// times their right-hand side.
+        /// </summary>
+        public bool SolveBiCGStab(IwTArray<double> crBX, IwTArray<double> crBY, IwTArray<double> crBZ,
+            IwTArray<double> rX, IwTArray<double> rY, IwTArray<double> rZ)
+        {
+            bool bSolvedX = SolveBiCGStab(crBX, rX);
+            bool bSolvedY = SolveBiCGStab(crBY, rY);
+            bool bSolvedZ = SolveBiCGStab(crBZ, rZ);
+            return bSolvedX && bSolvedY && bSolvedZ;
+        }
+
+        private bool SolveBiCGStab(IwTArray<double> crB, IwTArray<double> rX)
+        {
+            int n = _size;
+            rX.ReSet();
+            rX.SetSize(n);
+            IwTArray<double> r = new IwTArray<double>(n, n);
+            IwTArray<double> rHat = new IwTArray<double>(n, n);
+            IwTArray<double> p = new IwTArray<double>(n, n);
+            IwTArray<double> v = new IwTArray<double>(n, n);
+            IwTArray<double> s = new IwTArray<double>(n, n);
+            IwTArray<double> t = new IwTArray<double>(n, n);
+            for (int i = 0; i < n; i++)
+            {
+                rX[i] = 0.0;
+                r[i] = crB[i];
+                rHat[i] = crB[i];
+            }
+            double bNorm = Math.Sqrt(Multiply(r, r));
+            if (bNorm == 0.0)
+                return true;
+            double tolerance = 1e-12 * bNorm;
+            double rho = 1.0, alpha = 1.0, omega = 1.0;
+            for (int iteration = 0; iteration < 10 * n + 100; iteration++)
+            {
+                double rhoNew = Multiply(rHat, r);
+                if (rhoNew == 0.0)
+                    return false;
+                double beta = (rhoNew / rho) * (alpha / omega);
+                rho = rhoNew;
+                for (int i = 0; i < n; i++)
+                    p[i] = r[i] + beta * (p[i] - omega * v[i]);
+                Multiply(v, this, p);
+                double rHatV = Multiply(rHat, v);
+                if (rHatV == 0.0)
+                    return false;
+                alpha = rho / rHatV;
+                for (int i = 0; i < n; i++)
+                    s[i] = r[i] - alpha * v[i];
+                if (Math.Sqrt(Multiply(s, s)) <= tolerance)
+                {
+                    for (int i = 0; i < n; i++)
+                        rX[i] += alpha * p[i];
+                    return true;
+                }
+                Multiply(t, this, s);
+                double tt = Multiply(t, t);
+                omega = tt == 0.0 ? 0.0 : Multiply(t, s) / tt;
+                for (int i = 0; i < n; i++)
+                {
+                    rX[i] += alpha * p[i] + omega * s[i];
+                    r[i] = s[i] - omega * t[i];
+                }
+                if (Math.Sqrt(Multiply(r, r)) <= tolerance)
+                    return true;
+                if (omega == 0.0)
+                    return false;
+            }
+            return false;
+        }
+
         public void Init(int size)
         {
             this._size = size;

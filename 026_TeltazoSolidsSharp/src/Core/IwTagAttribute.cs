@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 namespace Teltazo.SolidsSharp.Core
 {
 	/// <summary>
@@ -34,6 +35,8 @@ namespace Teltazo.SolidsSharp.Core
 		public const int IW_TI_COMBO_OPERATION					= 100000;
 		// Face
 		public const int IW_TI_INTERSECTION_EDGES				= 3;
+		// Attribute id under which tags are attached to edges, faces and curves
+		public const int TagEdgeIdentifier						= 106;
 
 	//#endregion
 
@@ -54,8 +57,8 @@ namespace Teltazo.SolidsSharp.Core
 		:
 			base(original)
 		{
-			// All eight long fields are copied, so the copy round-trips through
-			// LongElementsAddress with identical values.
+			// All eight long fields and the three GUIDs are copied, so the copy round-trips through
+			// LongElementsAddress and GuidElementsAddress with identical values.
 			m_lPrimaryID						= original.m_lPrimaryID;
 			m_lPrimaryOrdinal					= original.m_lPrimaryOrdinal;
 			m_lSecondaryIDType					= original.m_lSecondaryIDType;
@@ -64,6 +67,9 @@ namespace Teltazo.SolidsSharp.Core
 			m_lThirdIDType						= original.m_lThirdIDType;
 			m_lThirdID							= original.m_lThirdID;
 			m_lThirdOrdinal						= original.m_lThirdOrdinal;
+			m_gPrimaryGUID						= original.m_gPrimaryGUID;
+			m_gSecondaryGUID					= original.m_gSecondaryGUID;
+			m_gThirdGUID						= original.m_gThirdGUID;
 		}
 
 		/// <summary>
@@ -180,6 +186,22 @@ namespace Teltazo.SolidsSharp.Core
 			m_lPrimaryOrdinal					= lPrimaryOrdinal;
 		}
 
+		/// <summary>
+		/// Tag naming an object by its GUID: the primary ID holds the tag type, the primary ordinal
+		/// the index of the piece within that object. Attached under <see cref="TagEdgeIdentifier"/>.
+		/// </summary>
+		public IwTagAttribute
+		(
+			int				lTagType,
+			Guid			primaryGUID,
+			int				lPrimaryOrdinal
+		)
+		:
+			this (TagEdgeIdentifier, lTagType, lPrimaryOrdinal)
+		{
+			m_gPrimaryGUID						= primaryGUID;
+		}
+
 	//#endregion
 
 	//#region Methods
@@ -254,7 +276,71 @@ namespace Teltazo.SolidsSharp.Core
 		}
 
 		/// <summary>
-		/// The copy made through the copy constructor carries over all eight tag fields.
+		/// The three GUIDs (primary, secondary, third) of the tag.
+		/// </summary>
+		public override int NumberOfGuidElements
+		{
+			get { return 3; }
+		}
+
+		/// <summary>
+		/// A new array on each call, in the order primary, secondary, third.
+		/// </summary>
+		public override Guid[] GuidElementsAddress
+		{
+			get { return new Guid[] { m_gPrimaryGUID, m_gSecondaryGUID, m_gThirdGUID }; }
+		}
+
+		/// <summary>
+		/// Type of the primary tag (held in the primary ID).
+		/// </summary>
+		public int FirstTagType
+		{
+			get { return m_lPrimaryID; }
+		}
+
+		/// <summary>
+		/// GUID of the object the primary tag names.
+		/// </summary>
+		public Guid FirstGUID
+		{
+			get { return m_gPrimaryGUID; }
+		}
+
+		/// <summary>
+		/// Index of the piece within the object the primary tag names.
+		/// </summary>
+		public int FirstOrdinal
+		{
+			get { return m_lPrimaryOrdinal; }
+		}
+
+		/// <summary>
+		/// True when every ID, ordinal and GUID of the two tags is equal.
+		/// </summary>
+		public bool DoTagsMatch(IwTagAttribute other)
+		{
+			return other != null &&
+				m_lPrimaryID == other.m_lPrimaryID && m_lPrimaryOrdinal == other.m_lPrimaryOrdinal &&
+				m_lSecondaryIDType == other.m_lSecondaryIDType && m_lSecondaryID == other.m_lSecondaryID &&
+				m_lSecondaryOrdinal == other.m_lSecondaryOrdinal && m_lThirdIDType == other.m_lThirdIDType &&
+				m_lThirdID == other.m_lThirdID && m_lThirdOrdinal == other.m_lThirdOrdinal &&
+				m_gPrimaryGUID == other.m_gPrimaryGUID && m_gSecondaryGUID == other.m_gSecondaryGUID &&
+				m_gThirdGUID == other.m_gThirdGUID;
+		}
+
+		/// <summary>
+		/// Replaces each GUID of the tag that the map holds by the GUID it maps to.
+		/// </summary>
+		public void UpdateGuids(Dictionary<Guid, Guid> guidMap)
+		{
+			if (guidMap.TryGetValue(m_gPrimaryGUID, out Guid g1)) m_gPrimaryGUID = g1;
+			if (guidMap.TryGetValue(m_gSecondaryGUID, out Guid g2)) m_gSecondaryGUID = g2;
+			if (guidMap.TryGetValue(m_gThirdGUID, out Guid g3)) m_gThirdGUID = g3;
+		}
+
+		/// <summary>
+		/// The copy made through the copy constructor carries over all eight tag fields and the three GUIDs.
 		/// </summary>
 		public override IwAttribute MakeCopy()
 		{
@@ -432,6 +518,9 @@ namespace Teltazo.SolidsSharp.Core
 		public int							m_lThirdIDType;
 		public int							m_lThirdID;
 		public int							m_lThirdOrdinal;
+		public Guid							m_gPrimaryGUID;
+		public Guid							m_gSecondaryGUID;
+		public Guid							m_gThirdGUID;
 
 	//#endregion
 	}

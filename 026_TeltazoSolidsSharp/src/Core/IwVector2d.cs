@@ -33,6 +33,16 @@ namespace Teltazo.SolidsSharp.Core
 			}
 		}
 		/// <summary>
+		/// (1, 1).
+		/// </summary>
+		public static IwVector2d One
+		{
+			get
+			{
+				return new IwVector2d(1.0, 1.0);
+			}
+		}
+		/// <summary>
 		/// Only 0 maps to x and 1 to y; any other index asserts, then the getter returns 0.0 and
 		/// the setter changes nothing.
 		/// </summary>

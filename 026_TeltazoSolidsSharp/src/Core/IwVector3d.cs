@@ -562,6 +562,29 @@ namespace Teltazo.SolidsSharp.Core
             return retAxis;
         }
 
+        /// <summary>
+        /// This vector with each coordinate set to 0 whose coordinate plane (x = 0, y = 0, z = 0)
+        /// the vector lies within the angle (degrees) of, keeping its length. A vector that would
+        /// become zero is returned unchanged.
+        /// </summary>
+        public IwVector3d SnapToOrthogonalPlanes(double dAngleDegrees)
+        {
+            double dLength = Length();
+            if (dLength == 0.0) {
+                return this;
+            }
+            double dLimit = dLength * Math.Sin(IwMath.DegreesToRadians(dAngleDegrees));
+            IwVector3d snapped = this;
+            for (int i = 0; i < 3; i++) {
+                if (Math.Abs(snapped[i]) < dLimit) {
+                    snapped[i] = 0.0;
+                }
+            }
+            if (snapped.LengthSquared() == 0.0) {
+                return this;
+            }
+            return snapped * (dLength / snapped.Length());
+        }
 
         /// <summary>
         /// Vectors with squared length 1e-24 or less are left unchanged instead of asserting.
@@ -716,6 +739,91 @@ namespace Teltazo.SolidsSharp.Core
             IwVector3d result = nextP1 * nextp2;
             return result;
         }
+        /// <summary>
+        /// Builds a right-handed orthonormal frame with Z along this vector and X along the part of
+        /// the reference perpendicular to it. If the reference is parallel to Z, global X is tried,
+        /// then global Y.
+        /// </summary>
+        public void MakeUnitOrthoVectorsFromZ(IwVector3d crXReference, out IwVector3d rXAxis, out IwVector3d rYAxis, out IwVector3d rZAxis)
+        {
+            rZAxis = this;
+            rZAxis.Unitize();
+            rYAxis = rZAxis * crXReference;
+            if (rYAxis.LengthSquared() < 1.0E-24) {
+                rYAxis = rZAxis * UnitX;
+            }
+            if (rYAxis.LengthSquared() < 1.0E-24) {
+                rYAxis = rZAxis * UnitY;
+            }
+            rYAxis.Unitize();
+            rXAxis = rYAxis * rZAxis;
+            rXAxis.Unitize();
+        }
+
+        /// <summary>
+        /// A unit vector in this direction; this vector is left as it is.
+        /// </summary>
+        public IwVector3d Unitized()
+        {
+            IwVector3d result = this;
+            result.Unitize();
+            return result;
+        }
+
+        /// <summary>
+        /// The distance between the two points.
+        /// </summary>
+        public static double Distance(IwVector3d crFirst, IwVector3d crSecond)
+        {
+            return crFirst.DistanceBetween(crSecond);
+        }
+
+        /// <summary>
+        /// The cross product first x second.
+        /// </summary>
+        public static IwVector3d Cross(IwVector3d crFirst, IwVector3d crSecond)
+        {
+            return crFirst * crSecond;
+        }
+
+        /// <summary>
+        /// The angle in degrees (0 to 180) between the vectors; 0 when either is shorter than the
+        /// tolerance.
+        /// </summary>
+        public static double AngleBetweenVectors(IwVector3d crFirst, IwVector3d crSecond, double dTolerance)
+        {
+            if (crFirst.Length() < dTolerance || crSecond.Length() < dTolerance) {
+                return 0.0;
+            }
+            return crFirst.AngleBetweenInDegrees(crSecond);
+        }
+
+        /// <summary>
+        /// Scales the coordinates by those of the scale vector.
+        /// </summary>
+        public void Transform(IwVector3d crScale)
+        {
+            x *= crScale.x;
+            y *= crScale.y;
+            z *= crScale.z;
+        }
+
+        /// <summary>
+        /// Maps this point by the placement (<see cref="IwAxis2Placement.TransformPoint(IwVector3d)"/>).
+        /// </summary>
+        public void Transform(IwAxis2Placement crPlacement)
+        {
+            this = crPlacement.TransformPoint(this);
+        }
+
+        /// <summary>
+        /// Turns this vector by the placement's axes, without its origin (<see cref="IwAxis2Placement.TransformVector(IwVector3d)"/>).
+        /// </summary>
+        public void Rotate(IwAxis2Placement crPlacement)
+        {
+            this = crPlacement.TransformVector(this);
+        }
+
         /// <summary>
         /// Builds a right-handed orthonormal frame with X along this vector. The optional reference
         /// only picks the XY plane. If it is missing or parallel to X, global Y is tried, then

@@ -27,6 +27,16 @@ namespace Teltazo.SolidsSharp.Core
             Initialize(pParent);
         }
         /// <summary>
+        /// Starts the walk at the parent's list head; a null parent or an empty list yields nothing.
+        /// </summary>
+        private void Initialize(IwListOwner pParent)
+        {
+            m_pHead = pParent?.ListHead;
+            m_pElements = m_pHead;
+            m_pCurrent = null;
+            m_bDone = false;
+        }
+        /// <summary>
         /// Moves to the next element in the enumerator.
         /// </summary>
 		/// <returns>Returns true if the get is successful.</returns>

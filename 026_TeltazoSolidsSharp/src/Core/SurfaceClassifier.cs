@@ -34,7 +34,7 @@ namespace Teltazo.SolidsSharp.Core
             CylinderFitter.FitResult cylinderFitResult = new();
             if (doCylinders)
                 cylinderFitResult = CylinderFitter.Fit(samples: samples, maxRadius: maxRadius,
-                    axisSnapAngle: 2.0, maxScoreSamples: maxScoreSamples, inlierSigmaMult: inlierSigmaMult);
+                    axisSnapAngleDeg: 2.0, maxScoreSamples: maxScoreSamples, inlierSigmaMult: inlierSigmaMult);
 
             ConeFitter.FitResult coneFitResult = new ();
             if (doCones)
@@ -48,7 +48,7 @@ namespace Teltazo.SolidsSharp.Core
             if (doSpheres)
                 sphereFitResult = SphereFitter.Fit(samples, 
                                                    maxRadius,
-                                                   maxScoreSamples: Math.Max( 20000, maxScoreSamples),  
+                                                   maxFitSamples: Math.Max( 20000, maxScoreSamples),  
                                                    inlierSigmaMult: inlierSigmaMult);
 
             SurfaceType surfaceType = SurfaceType.Plane;

@@ -140,9 +140,9 @@ namespace Teltazo.SolidsSharp.Core
         {
             get
             {
-                // Any type other than None counts as in use, whatever the plane or rotation values
+                // Any type other than NoSymmetry counts as in use, whatever the plane or rotation values
                 // are.
-                if (SymmetryType == IwSymmetryType.None)
+                if (SymmetryType == IwSymmetryType.NoSymmetry)
                 {
                     return false;
                 }

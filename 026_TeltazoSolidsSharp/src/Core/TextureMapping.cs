@@ -9,10 +9,10 @@ namespace Teltazo.SolidsSharp.Core
     [PersistedContract("psiw.solidsharp.core.texturemapping", 1)]
     public sealed class TextureMapping : GraphNode
     {
-        [PersistedField(1)]
+        [field: PersistedField(1)]
         public TextureProjection Projection { get; set; }
 
-        [PersistedField(2)]
+        [field: PersistedField(2)]
         public TextureCoordinateSpace CoordinateSpace { get; set; }
 
         [PersistedField(3)]
@@ -21,28 +21,28 @@ namespace Teltazo.SolidsSharp.Core
         [PersistedField(4)]
         public TextureWrapMode WrapV;
 
-        [PersistedField(5)]
+        [field: PersistedField(5)]
         public int UvSet { get; set; } = 0;
 
-        [PersistedField(6)]
+        [field: PersistedField(6)]
         public IwAxis2Placement MappingTransform { get; set; } = IwAxis2Placement.Identity;
 
-        [PersistedField(7)]
+        [field: PersistedField(7)]
         public IwVector2d Scale { get; set; } = IwVector2d.One;
 
-        [PersistedField(8)]
+        [field: PersistedField(8)]
         public IwVector2d Offset { get; set; } = IwVector2d.Zero;
 
-        [PersistedField(9)]
+        [field: PersistedField(9)]
         public double RotationDegrees { get; set; } = 0.0d;
 
-        [PersistedField(10)]
+        [field: PersistedField(10)]
         public IwVector2d TileSize { get; set; } = IwVector2d.One;
 
-        [PersistedField(11)]
+        [field: PersistedField(11)]
         public SignedMappingAxis UpAxis { get; set; }
 
-        [PersistedField(12)]
+        [field: PersistedField(12)]
         public double TriplanarBlend { get; set; } = 1.0d;
 
         public TextureMapping() 

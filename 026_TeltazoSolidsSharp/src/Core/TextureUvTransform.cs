@@ -28,7 +28,7 @@ public static class TextureUvTransform
 		{
 			return mapping;
 		}
-		if (mapping.Kind == TextureMappingKind.Single)
+		if (mapping.Kind == MappingResultKind.SingleUv)
 		{
 			return TextureMappingResult.Single(Apply(mapping.Uv, scale, rotationDegrees, offset, pivot), mapping.BoxFace);
 		}

@@ -162,7 +162,7 @@ namespace Teltazo.SolidsSharp.Curve
 
             IwNurbsCurve lspPolylineNurbsCurve;
             IwTArray<Double> laPolylineKnots = new IwTArray<Double>();
-            IwNurbsCurve.baa(crStartPoint, crEndPoint, out lspPolylineNurbsCurve, laPolylineKnots);
+            IwNurbsCurve.CreateLine(crStartPoint, crEndPoint, out lspPolylineNurbsCurve, laPolylineKnots);
             rpNewCurve = new IwBSplineCurve(lspPolylineNurbsCurve, lDimensionOfResult, false);
             rpNewCurve.m_eBSplineCurveForm = IwBSplineCurveForm.PolylineForm;
         }
@@ -171,7 +171,7 @@ namespace Teltazo.SolidsSharp.Curve
         public override void CreateMirrorCurve(IwAxis2Placement crMirrorPlane, out IwCurve rpMirrorCurve)
         {
             IwNurbsCurve lspMirrorNurbsCurve;
-            NurbsCurve.bab(crMirrorPlane, out lspMirrorNurbsCurve);
+            NurbsCurve.Mirror(crMirrorPlane, out lspMirrorNurbsCurve);
             rpMirrorCurve = new IwBSplineCurve(/* dimension */ 3, lspMirrorNurbsCurve);
             rpMirrorCurve.EditParameterization(NaturalInterval);
         }
@@ -209,7 +209,7 @@ namespace Teltazo.SolidsSharp.Curve
                 IwAssert.Fails();
             }
             IwNurbsCurve lspProjectedNurbsCurve;
-            NurbsCurve.baa(eProjectionType, rProjectionPlanePoint, rProjectionPlaneNormal, rProjDirOrCenterOfProj, out lspProjectedNurbsCurve);
+            NurbsCurve.Project(eProjectionType, rProjectionPlanePoint, rProjectionPlaneNormal, rProjDirOrCenterOfProj, out lspProjectedNurbsCurve);
             rpProjectedCurve = new IwBSplineCurve(/* dimension */ 3, lspProjectedNurbsCurve);
         }
 
@@ -399,7 +399,7 @@ namespace Teltazo.SolidsSharp.Curve
         {
             bool bExactDegenerate = false;
             bool bDegenerate = curve.IsDegenerate();
-            int lNumCtrlPts = curve.NurbsCurvePointer.NumberControlPoints;
+            int lNumCtrlPts = curve.NurbsCurve.NumberControlPoints;
             // A curve counts as exactly degenerate only if it is degenerate and has more than two
             // control points.
             if (bDegenerate && (lNumCtrlPts > 2))
@@ -578,7 +578,7 @@ namespace Teltazo.SolidsSharp.Curve
             m_eKnotType = IwKnotType.UnspecifiedKnots;
 
             Notify(IwNotifyOperation.PreEditNotification, null, null);
-            NurbsCurve.dgr(lNewDegree - Degree);
+            NurbsCurve.RaiseCurveDegree(lNewDegree - Degree);
             Notify(IwNotifyOperation.PostEditNotification, null, null);
         }
         
@@ -586,7 +586,7 @@ namespace Teltazo.SolidsSharp.Curve
         public void DegreeReduction(Double maximumMovementAllowed = 1e+20)
         {
             Notify(IwNotifyOperation.PreEditNotification, null, null);
-            int k = NurbsCurve.bad(maximumMovementAllowed);
+            int k = NurbsCurve.ReduceCurveDegree(maximumMovementAllowed);
             Notify(IwNotifyOperation.PostEditNotification, null, null);
         }
         
@@ -607,8 +607,8 @@ namespace Teltazo.SolidsSharp.Curve
                 double t1 = start1 + (deltaT1 * i);
                 double t2 = start2 + (deltaT2 * i);
                 IwVector3d pnt1, pnt2;
-                crv1.bab(t1, out pnt1);
-                crv2.bab(t2, out pnt2);
+                crv1.EvaluateEuclideanPoint(t1, out pnt1);
+                crv2.EvaluateEuclideanPoint(t2, out pnt2);
                 double dist = pnt1.DistanceBetween(pnt2);
                 distance += dist;
             }
@@ -628,7 +628,7 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 // Each pass reduces the working copy by one more step. returnPtr always holds the
                 // last copy that stayed within tolerance.
-                Int32 deg = savePtr.bad(dTolerance);
+                Int32 deg = savePtr.ReduceCurveDegree(dTolerance);
 
                 // Check again to see if we pathologically reduced the curve below tolerance
                 if (SumSampledDistances(nrb, savePtr, 20) > dTolerance)
@@ -670,11 +670,11 @@ namespace Teltazo.SolidsSharp.Curve
 
             if (pdOptWeight.HasValue)
             {
-                NurbsCurve.baa(crNewEndPoint, bEditStartPoint, pdOptWeight.Value);
+                NurbsCurve.SetEndControlPoint(crNewEndPoint, bEditStartPoint, pdOptWeight.Value);
             }
             else
             {
-                NurbsCurve.baa(crNewEndPoint, bEditStartPoint, 1.0);
+                NurbsCurve.SetEndControlPoint(crNewEndPoint, bEditStartPoint, 1.0);
             }
             Notify(IwNotifyOperation.PostEditNotification, null, null);
         }
@@ -717,7 +717,7 @@ namespace Teltazo.SolidsSharp.Curve
             // The two-element buffer is reused across calls, so the returned vectors come from
             // shared storage.
             if (bcp == null) bcp = new IwVector3d[2];
-            m_nurbsCurve.baa(dParameter, 1, bFromLeft, bcp);
+            m_nurbsCurve.EvaluateDerivatives(dParameter, 1, bFromLeft, bcp);
             point = bcp[0];
             firstDerivative = bcp[1];
         }
@@ -748,7 +748,7 @@ namespace Teltazo.SolidsSharp.Curve
             }
             double[][] derivArrays = bcq;
             int offset;
-           m_nurbsCurve.baa(parameter, bFromLeft, numDerivatives, derivArrays, out offset);
+           m_nurbsCurve.EvaluateBasisDerivatives(parameter, bFromLeft, numDerivatives, derivArrays, out offset);
 
            int lDegree = m_nurbsCurve.Degree;
            // The first control point affected is the span offset minus the degree. It is clipped
@@ -803,7 +803,7 @@ namespace Teltazo.SolidsSharp.Curve
        {
             if (m_nurbsCurve != null)
             {
-                m_nurbsCurve.baa(dParameter, lNumDerivatives, bFromLeft, aPointAndDerivatives);
+                m_nurbsCurve.EvaluateDerivatives(dParameter, lNumDerivatives, bFromLeft, aPointAndDerivatives);
             }
         }
 
@@ -814,7 +814,7 @@ namespace Teltazo.SolidsSharp.Curve
             Boolean bFromLeft,
             IwVector3d[] aPointAndDerivatives)
         {
-            m_nurbsCurve.baa(dParameter, lNumDerivatives, bFromLeft, aPointAndDerivatives);
+            m_nurbsCurve.EvaluateDerivatives(dParameter, lNumDerivatives, bFromLeft, aPointAndDerivatives);
         }
         
         /// <include file="Documentation\ExtractedXML\IwBSplineCurve.xml" path="Ignore documentation for this file[@path='EvaluatePoint']/*" />
@@ -826,11 +826,11 @@ namespace Teltazo.SolidsSharp.Curve
                 // rational path.
                 if (m_nurbsCurve.Weights is null)
                 {
-                    m_nurbsCurve.baa(dParameter, out rPoint);
+                    m_nurbsCurve.EvaluatePoint(dParameter, out rPoint);
                 }
                 else
                 {
-                    m_nurbsCurve.bab(dParameter, out rPoint);
+                    m_nurbsCurve.EvaluateEuclideanPoint(dParameter, out rPoint);
                 }
             }
             else

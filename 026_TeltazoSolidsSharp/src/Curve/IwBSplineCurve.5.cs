@@ -9,6 +9,45 @@ namespace Teltazo.SolidsSharp.Curve {
         private IwNurbsCurve m_nurbsCurve;
         private Boolean m_bNurbIsBorrowed;
         private IwKnotType m_eKnotType;
+        protected IwBSplineCurveForm m_eBSplineCurveForm = IwBSplineCurveForm.Unspecified;
+
+        /// <summary>
+        /// A 3D curve with no NURBS yet; subclasses set it through SetNurbCurvePointer.
+        /// </summary>
+        public IwBSplineCurve() : base(3) {
+        }
+
+        /// <summary>
+        /// A curve of the given dimension that owns the given NURBS.
+        /// </summary>
+        public IwBSplineCurve(int lDimension, IwNurbsCurve pNurbsCurve) : base(lDimension) {
+            m_nurbsCurve = pNurbsCurve;
+        }
+
+        /// <summary>
+        /// A curve over the given NURBS; a borrowed NURBS stays its owner's and is not disposed
+        /// with this curve.
+        /// </summary>
+        public IwBSplineCurve(IwNurbsCurve pNurbsCurve, int lDimension, bool bNurbIsBorrowed) : base(lDimension) {
+            m_nurbsCurve = pNurbsCurve;
+            m_bNurbIsBorrowed = bNurbIsBorrowed;
+        }
+
+        /// <summary>
+        /// A deep copy: the copy gets its own NURBS.
+        /// </summary>
+        public IwBSplineCurve(IwBSplineCurve crSource) : base(crSource) {
+            if (crSource.m_nurbsCurve != null)
+                m_nurbsCurve = new IwNurbsCurve(crSource.m_nurbsCurve);
+            m_eKnotType = crSource.m_eKnotType;
+            m_eBSplineCurveForm = crSource.m_eBSplineCurveForm;
+        }
+
+        public override void Transform(IwAxis2Placement crRotateNMove, IwVector3d? cpOptScale) {
+            Notify(IwNotifyOperation.PreEditNotification, null, null);
+            m_nurbsCurve.Transform(crRotateNMove, cpOptScale);
+            Notify(IwNotifyOperation.PostEditNotification, null, null);
+        }
 
         /// <summary>
         /// For compatibility with C++ interface

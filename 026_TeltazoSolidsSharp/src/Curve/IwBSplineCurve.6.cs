@@ -967,7 +967,7 @@ namespace Teltazo.SolidsSharp.Curve
 
             // Populate the Nurb Curve
             //
-            if (NurbsCurvePointer == null)
+            if (NurbsCurve == null)
             {
                 NurbsCurve = new IwNurbsCurve(lDegree, pKnots, pCtrlPoints, pWeights);
             }

@@ -902,7 +902,7 @@ namespace Teltazo.SolidsSharp.Curve
             if (!uExResult.IsValueOnBoundary(cmin) || !uExResult.IsValueOnBoundary(cmax))
             {
                 uExResult.SetMinMax(cmin, cmax);
-                int retstat = (int)result.dhe(uExResult);
+                int retstat = (int)result.Clamp(uExResult);
                 if (retstat != 0)
                 {
                     rpNewBSplineCurve = null;

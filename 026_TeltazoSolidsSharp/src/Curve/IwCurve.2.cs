@@ -15,6 +15,10 @@ namespace Teltazo.SolidsSharp.Curve
    /// 
    public abstract partial class IwCurve : IwAObject, ITreeObject, IDisposable
    {
+      // Per-instance scratch buffers of the evaluators below, made on first use.
+      [NonSerialized] private IwVector3d[] bdq, bdr, bds, bdt;
+      [NonSerialized] private IwTArray<int> bdu;
+
       #region Methods
 
       #region protected Methods
@@ -398,6 +402,31 @@ namespace Teltazo.SolidsSharp.Curve
          double iParameter = NaturalInterval.Evaluate(normalizedParameter);
 
          EvaluatePoint(iParameter, out point);
+      }
+
+      /// <summary>
+      /// Evaluate1st at a normalized parameter: 0 and 1 map to the ends of NaturalInterval. The
+      /// derivative is taken with respect to the curve's own parameter.
+      /// </summary>
+      public void Evaluate1stNormalized(
+         double         normalizedParameter,
+         bool           bFromLeft,
+         out IwVector3d point,
+         out IwVector3d firstDerivative
+         )
+      {
+         Evaluate1st(NaturalInterval.Evaluate(normalizedParameter), bFromLeft, out point, out firstDerivative);
+      }
+
+      /// <summary>
+      /// The point of a UV curve as a 2D point (z dropped).
+      /// </summary>
+      public void EvaluatePoint2d(
+         double         dParameter,
+         out IwVector2d rPoint
+         )
+      {
+         EvaluatePoint(dParameter, out rPoint);
       }
       /// <include file="Doc/IwTags.xml"                  path="IwDoc/IwEndgroup[@name='EvaluatePointNormalized']/*" />
 
@@ -1041,9 +1070,9 @@ namespace Teltazo.SolidsSharp.Curve
          }
          else
          {
-            IwCurveSolver.SetUp(pTreeRef, crInterval, eCurveProperty, cpdPropertyValue, cpOptVectors);
+            GlobalSolvers.IwGlobalCurveSolver.SetUp(pTreeRef, crInterval, eCurveProperty, cpdPropertyValue, cpOptVectors);
 
-            IwCurveSolver     thisCurveSolver = IwCurveSolver.Instance;
+            GlobalSolvers.IwGlobalCurveSolver thisCurveSolver = GlobalSolvers.IwGlobalCurveSolver.Instance;
             IwSolverOperationType   eOperation = IwSolverOperationType.FindSomething;
 
             // Properties not listed fall back to FindSomething. Only the property-to-operation

@@ -358,7 +358,7 @@ namespace Teltazo.SolidsSharp.Curve
             var iwBSplineCurve = this as IwBSplineCurve;
             if (iwBSplineCurve != null)
             {
-                var nurbsCurvePointer = iwBSplineCurve.NurbsCurvePointer;
+                var nurbsCurvePointer = iwBSplineCurve.NurbsCurve;
                 // A B-spline with NURBS data gets a first check through dgy; if that check does
                 // not report degenerate, the general test below still runs.
                 if (nurbsCurvePointer != null && nurbsCurvePointer.dgy(d3DTolerance))

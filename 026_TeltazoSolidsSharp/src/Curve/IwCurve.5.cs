@@ -232,6 +232,27 @@ namespace Teltazo.SolidsSharp.Curve
             IwAssert.Fails();
         }
 
+        /// <summary>
+        /// Cuts the curve down to the given interval of its natural parameterization.
+        /// </summary>
+        public virtual void Trim(ref IwExtent1d crTrimInterval)
+        {
+            IwAssert.Fails();
+        }
+
+        /// <summary>
+        /// Moves the curve by a rigid transformation, scaling it first where a scale is given.
+        /// </summary>
+        public virtual void Transform(IwAxis2Placement crRotateNMove, IwVector3d? cpOptScale)
+        {
+            IwAssert.Fails();
+        }
+
+        public void Transform(IwAxis2Placement crRotateNMove)
+        {
+            Transform(crRotateNMove, null);
+        }
+
         public void SetOwner(object pNewOwner)
         {
             this.m_pOwner = pNewOwner;

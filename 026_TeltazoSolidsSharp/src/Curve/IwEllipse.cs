@@ -644,8 +644,8 @@ namespace Teltazo.SolidsSharp.Curve
 			{
 				num = cpOptScale.Value.x;
 			}
-			IwAxis2Placement iwAxis2Placement = new IwAxis2Placement(bClone: false);
-			IwAxis2Placement iwAxis2Placement2 = new IwAxis2Placement(bClone: false);
+			IwAxis2Placement iwAxis2Placement = new IwAxis2Placement(bIninitializeCanonical: false);
+			IwAxis2Placement iwAxis2Placement2 = new IwAxis2Placement(bIninitializeCanonical: false);
 			iwAxis2Placement2.SetCanonical(m_vPosition.Origin * num, m_vPosition.XAxis, m_vPosition.YAxis);
 			iwAxis2Placement2.TransformAxis2Placement(crRotateNMove, ref iwAxis2Placement);
 			m_vPosition = iwAxis2Placement;

@@ -66,13 +66,13 @@ namespace Teltazo.SolidsSharp.Curve
                     double weight = 1.0;
                     double weight2 = 1.0;
                     double weight3 = 1.0;
-                    IwVector3d point2 = baa(num4, num6, num5, iwVector3D2, iwVector3D3, iwVector3D4);
+                    IwVector3d point2 = BlendPoints(num4, num6, num5, iwVector3D2, iwVector3D3, iwVector3D4);
                     if (m_weights != null)
                     {
                         weight = m_weights[spanStart];
                         weight2 = m_weights[spanStart + 1];
                         weight3 = m_weights[spanEnd];
-                        double num7 = bab(num4, num6, num5, weight, weight2, weight3);
+                        double num7 = BlendScalars(num4, num6, num5, weight, weight2, weight3);
                         point2 /= num7;
                     }
                     point = point2;
@@ -167,7 +167,7 @@ namespace Teltazo.SolidsSharp.Curve
                     iwVector3D13.x = 3.0 * (iwVector3D10.x - iwVector3D9.x);
                     iwVector3D13.y = 3.0 * (iwVector3D10.y - iwVector3D9.y);
                     iwVector3D13.z = 3.0 * (iwVector3D10.z - iwVector3D9.z);
-                    IwVector3d iwVector3D14 = baa(num10, num12, num11, iwVector3D11, iwVector3D12, iwVector3D13);
+                    IwVector3d iwVector3D14 = BlendPoints(num10, num12, num11, iwVector3D11, iwVector3D12, iwVector3D13);
                     double num13 = 1.0;
                     double num14 = 1.0;
                     double num15 = 1.0;
@@ -176,7 +176,7 @@ namespace Teltazo.SolidsSharp.Curve
                         num13 = 3.0 * (weight5 - weight4);
                         num14 = 3.0 * (weight6 - weight5);
                         num15 = 3.0 * (weight7 - weight6);
-                        double num16 = bab(num10, num12, num11, num13, num14, num15);
+                        double num16 = BlendScalars(num10, num12, num11, num13, num14, num15);
                         iwVector3D14.x /= num16;
                         iwVector3D14.y /= num16;
                         iwVector3D14.z /= num16;
@@ -292,7 +292,7 @@ namespace Teltazo.SolidsSharp.Curve
             if (dhd(1E-10))
             {
                 IwExtent1d naturalInterval = NaturalInterval;
-                bab(naturalInterval.Min, out IwVector3d point);
+                EvaluateEuclideanPoint(naturalInterval.Min, out IwVector3d point);
                 points[0] = point;
                 for (int i = 1; i <= number; i++)
                 {
@@ -303,7 +303,7 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 // Non-rational case: the underlying evaluator writes the derivatives straight into
                 // the caller's array. The array must hold at least number + 1 entries.
-                baa(u, number, fromAbove, points, null);
+                EvaluateDerivatives(u, number, fromAbove, points, null);
             }
             else
             {
@@ -321,7 +321,7 @@ namespace Teltazo.SolidsSharp.Curve
                 double[] array2 = azw;
                 // This fills array with the derivatives of the weighted point A and array2 with
                 // the derivatives of the weight w.
-                baa(u, number, fromAbove, array, array2);
+                EvaluateDerivatives(u, number, fromAbove, array, array2);
                 int[][] array3 = A.bv.bbb(number);
                 // Quotient-rule recurrence: C(j) = (A(j) - sum over k = 1..j of coeff[j][k] * w(k)
                 // * C(j-k)) / w(0). j must ascend, because each step reads points already computed
@@ -372,7 +372,7 @@ namespace Teltazo.SolidsSharp.Curve
             double[] array = azz;
             // The derivatives are taken from above at a knot. The buffers hold eight entries, so
             // number must not exceed 7.
-            baa(u, number, true, derivPts, array);
+            EvaluateDerivatives(u, number, true, derivPts, array);
             int[][] array2 = A.bv.bbb(number);
             for (int i = 0; i <= number; i++)
             {
@@ -570,7 +570,7 @@ namespace Teltazo.SolidsSharp.Curve
                 u = m_basis.m_knots[0];
             }
             IwVector3d pointB = default(IwVector3d);
-            // baa fills data4Pts: entry 0 is a divisor applied to this curve's point, and entry 1
+            // EvaluateHomogeneousCombination fills data4Pts: entry 0 is a divisor applied to this curve's point, and entry 1
             // is the factor subtracted from crv's point.
             baa(u, uMod1, uMod2, out double[] data4Pts);
             IwVector3d pointA = crv.EvaluateRationalPoint(u);
@@ -592,7 +592,7 @@ namespace Teltazo.SolidsSharp.Curve
             // This uses the homogeneous control points, so the de Boor blend runs in 4D and HomMap
             // projects the result at the end. Blending projected points would give a different
             // curve.
-            IwVector4d[] homogPoints = dgh();
+            IwVector4d[] homogPoints = GetHomogeneousControlPoints();
             if (u > m_basis.m_knots[m_basis.m_knots.Length - 1])
             {
                 u = m_basis.m_knots[m_basis.m_knots.Length - 1];
@@ -952,7 +952,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// <returns>The result of the test.</returns>
         internal bool CheckWeightedControlPoints(IwExtent1d extent)
         {
-            return baa(dgh(), Degree);
+            return IsPeriodicSequence(GetHomogeneousControlPoints(), Degree);
         }
 
         /// <summary>
@@ -974,8 +974,8 @@ namespace Teltazo.SolidsSharp.Curve
             int num5 = num - Degree;
             int num6 = num5 - 1;
             IwVector4d[] array = new IwVector4d[num4 + 2 - num6];
-            array[0] = baa(num6);
-            array[num4 + 1 - num6] = baa(num4 + 1);
+            array[0] = GetHomogeneousPoint(num6);
+            array[num4 + 1 - num6] = GetHomogeneousPoint(num4 + 1);
             int num7 = num5;
             int num8 = num4;
             int num9 = 1;
@@ -988,8 +988,8 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 h = (value - KnotVector[num7]) / (KnotVector[num7 + num3] - KnotVector[num7]);
                 w = (value - KnotVector[num8]) / (KnotVector[num8 + num3] - KnotVector[num8]);
-                array[num9] = (baa(num7) - (1.0 - h) * array[num9 - 1]) / h;
-                array[num10] = (baa(num8) - w * array[num10 + 1]) / (1.0 - w);
+                array[num9] = (GetHomogeneousPoint(num7) - (1.0 - h) * array[num9 - 1]) / h;
+                array[num10] = (GetHomogeneousPoint(num8) - w * array[num10 + 1]) / (1.0 - w);
                 num7++;
                 num9++;
                 num8--;
@@ -1005,7 +1005,7 @@ namespace Teltazo.SolidsSharp.Curve
             // When the sweeps meet on one index, that original point is compared with the blend of
             // its two solved neighbours.
             double w2 = (value - KnotVector[num7]) / (KnotVector[num7 + num3] - KnotVector[num7]);
-            IwVector4d iwVector4D = baa(num7);
+            IwVector4d iwVector4D = GetHomogeneousPoint(num7);
             distance = iwVector4D.DistanceBetween(w2 * array[num9 + 1] + (1.0 - w2) * array[num9 - 1]);
         }
 
@@ -1018,7 +1018,7 @@ namespace Teltazo.SolidsSharp.Curve
             IwTArray<double> iwTArray2 = new IwTArray<double>();
             IwTArray<int> iwTArray3 = new IwTArray<int>();
             int degree = m_basis.m_degree;
-            baa(iwTArray2, iwTArray3);
+            GetKnots(iwTArray2, iwTArray3);
             // The loop starts at 1, so the first distinct knot is never raised. Knots whose
             // multiplicity already reaches the degree add nothing.
             for (int i = 1; i < iwTArray2.Size; i++)
@@ -1053,7 +1053,7 @@ namespace Teltazo.SolidsSharp.Curve
                 return;
             }
             // Insertion blends homogeneous control points, so rational curves keep their shape.
-            IwVector4d[] array = dgh();
+            IwVector4d[] array = GetHomogeneousControlPoints();
             if (IsPeriodic)
             {
                 u = ParamPeriodicAdjust(u);
@@ -1127,7 +1127,7 @@ namespace Teltazo.SolidsSharp.Curve
                 src[num8] = array3[num8 - num4];
             }
             KnotVector = array2;
-            baa(src);
+            SetFromHomogeneous(src);
         }
 
         /// <summary>

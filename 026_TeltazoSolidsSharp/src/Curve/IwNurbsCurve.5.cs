@@ -271,7 +271,7 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 IwVector3d point;
                 point = points[0];
-                baa(point.CreateVector4d(), out curve);
+                CreateSinglePointCurve(point.CreateVector4d(), out curve);
                 return;
             }
 
@@ -280,7 +280,7 @@ namespace Teltazo.SolidsSharp.Curve
             double[] knots;
             // An open curve needs n + degree + 2 knots for n + 1 control points.
             knots = new double[lastIndex + degree + 2];
-            baa(parameters, degree, false, false, ref knots);
+            AverageKnots(parameters, degree, false, false, ref knots);
 
             double[][] matrix;
             matrix = new double[lastIndex + 1][];
@@ -372,7 +372,7 @@ namespace Teltazo.SolidsSharp.Curve
             if (knots == null)
             {
                 knots = new double[lastKnot + 1];
-                bae(parameters, degree, ref knots);
+                AverageKnotsOpen(parameters, degree, ref knots);
             }
 
             double[][] matrix;
@@ -469,7 +469,7 @@ namespace Teltazo.SolidsSharp.Curve
             if (knots == null)
             {
                 knots = new double[lastKnot + 1];
-                baa(parameters, degree, false, false, ref knots);
+                AverageKnots(parameters, degree, false, false, ref knots);
             }
 
             basis = new IwNurbsBasis(degree, knots);
@@ -645,11 +645,11 @@ namespace Teltazo.SolidsSharp.Curve
         {
             double[] parameters;
             parameters = new double[points.Length];
-            bab(points, ref parameters);
+            ComputeChordLengthParameters(points, ref parameters);
 
             double[] knots;
             knots = new double[points.Length + degree + 3];
-            bad(parameters, degree, hasStartTangent, hasEndTangent, ref knots);
+            AverageKnots(parameters, degree, hasStartTangent, hasEndTangent, ref knots);
 
             IwTArray<double> parameterArray;
             parameterArray = new IwTArray<double>();
@@ -869,7 +869,7 @@ namespace Teltazo.SolidsSharp.Curve
             if (parameters == null)
             {
                 pointParameters = new double[points.Length];
-                baa(points, ref pointParameters);
+                SetChordKnots(points, ref pointParameters);
             }
             else
             {
@@ -882,7 +882,7 @@ namespace Teltazo.SolidsSharp.Curve
             if (knots == null)
             {
                 curveKnots = new double[knotCount];
-                baa(pointParameters, ref curveKnots);
+                ComputeCubicKnots(pointParameters, ref curveKnots);
             }
             else
             {
@@ -1080,7 +1080,7 @@ namespace Teltazo.SolidsSharp.Curve
 
             double[] parameters;
             parameters = new double[points.Length];
-            baa(points, ref parameters);
+            SetChordKnots(points, ref parameters);
 
             double[] knots;
             knots = new double[controlPointCount + degree + 1];
@@ -1557,11 +1557,11 @@ namespace Teltazo.SolidsSharp.Curve
             }
             else if (method == 2)
             {
-                bad(start, end, out result);
+                CreateQuinticFromEndDerivatives(start, end, out result);
             }
             else if (method == 3)
             {
-                bae(start, end, out result);
+                CreateSepticFromEndDerivatives(start, end, out result);
             }
 
             curve = result;

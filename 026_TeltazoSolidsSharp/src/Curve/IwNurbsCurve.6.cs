@@ -460,7 +460,7 @@ namespace Teltazo.SolidsSharp.Curve
                 // Sampling is uniform over the whole knot range, including both ends; sampleCount
                 // must be positive or the division is not finite.
                 parameter = (double)i / sampleCount * (KnotVector[NumberKnots - 1] - KnotVector[0]) + KnotVector[0];
-                bab(parameter, out point);
+                EvaluateEuclideanPoint(parameter, out point);
                 if (!IwGeometryUtilities.IsPointOnSegment(start, start + direction, point, tolerance, out parameterOnSegment, out distanceToSegment))
                 {
                     return false;
@@ -503,12 +503,12 @@ namespace Teltazo.SolidsSharp.Curve
             }
             // Comparing squared distances with the squared tolerance avoids a square root for each
             // point.
-            IwVector3d first = dgq(0); // first control point
+            IwVector3d first = GetEuclideanPoint(0); // first control point
             // square the tolerance for comparison purposes
             double squaredTolerance = tolerance * tolerance;
             for (int index = 1; index < count; index++)
             {
-                if (first.DistanceBetweenSquared(dgq(index)) > squaredTolerance)
+                if (first.DistanceBetweenSquared(GetEuclideanPoint(index)) > squaredTolerance)
                 {
                     //if one control point is not coincident with the first control point,
                     //then the curve cannot be a point.
@@ -552,8 +552,8 @@ namespace Teltazo.SolidsSharp.Curve
             IwVector3d startPoint = default(IwVector3d);
             IwVector3d endPoint = default(IwVector3d);
 
-            bab(interval.Min, out startPoint);
-            bab(interval.Max, out endPoint);
+            EvaluateEuclideanPoint(interval.Min, out startPoint);
+            EvaluateEuclideanPoint(interval.Max, out endPoint);
             
             // The interval ends are compared by their 3D points, not their parameters.
             if (Math.Abs(endPoint.DistanceBetween(startPoint)) > tolerance)
@@ -592,7 +592,7 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 return true;
             }
-            IwVector3d firstEdge = dgq(1) - dgq(0);
+            IwVector3d firstEdge = GetEuclideanPoint(1) - GetEuclideanPoint(0);
             IwVector3d edge, normal;
             int index = 2;
             double normalLength;
@@ -600,7 +600,7 @@ namespace Teltazo.SolidsSharp.Curve
             // product of the two edges is the plane normal.
             do
             {
-                edge = dgq(index) - dgq(0);
+                edge = GetEuclideanPoint(index) - GetEuclideanPoint(0);
                 firstEdge.CrossProduct(edge, out normal);
                 ++index;
                 normalLength = Math.Abs((normal - new IwVector3d(0.0, 0.0, 0.0)).Length());
@@ -620,7 +620,7 @@ namespace Teltazo.SolidsSharp.Curve
             // checking starts at 3 without knowing which point that was.
             for (int i = 3; i < count; i++)
             {
-                IwGeometryUtilities.PlanePointDistance(dgq(0), normal, dgq(i), out distance);
+                IwGeometryUtilities.PlanePointDistance(GetEuclideanPoint(0), normal, GetEuclideanPoint(i), out distance);
                 if (distance > tolerance)
                 {
                     return false;
@@ -638,7 +638,7 @@ namespace Teltazo.SolidsSharp.Curve
         internal void EvaluateOsculatingNormal(double parameter, out IwVector3d normal)
         {
             IwVector3d[] derivatives = new IwVector3d[3];
-            baa(parameter, 2, true, derivatives);
+            EvaluateDerivatives(parameter, 2, true, derivatives);
             // Second cross first, so the normal points opposite to the usual binormal T x N.
             derivatives[2].CrossProduct(derivatives[1], out normal);
             // A straight or stationary point gives a zero cross product, which is left as the zero
@@ -711,7 +711,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// <returns>This returns the extent of the 3D points</returns>
         internal IwExtent3d GetControlPointExtent()
         {
-            // Without weights the stored points are the 3D points; with weights dgq converts each
+            // Without weights the stored points are the 3D points; with weights GetEuclideanPoint converts each
             // one before use, so the two branches read different storage.
             if (Weights == null)
             {
@@ -722,11 +722,11 @@ namespace Teltazo.SolidsSharp.Curve
                 }
                 return extent;
             }
-            IwExtent3d weightedExtent = new IwExtent3d(dgq(0));
+            IwExtent3d weightedExtent = new IwExtent3d(GetEuclideanPoint(0));
             int pointCount = NumberControlPoints;
             for (int index = 1; index < pointCount; ++index)
             {
-                weightedExtent.AddPoint3d(dgq(index));
+                weightedExtent.AddPoint3d(GetEuclideanPoint(index));
             }
             return weightedExtent;
         }
@@ -749,7 +749,7 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 // Each control point moves along direction until it meets the plane: t = n·(P0 -
                 // P) / n·d. Direction parallel to the plane gives a zero denominator.
-                projectedPoints[i] = dgq(i) + planeNormal.Dot(planePoint - dgq(i)) / planeNormal.Dot(direction) * direction;
+                projectedPoints[i] = GetEuclideanPoint(i) + planeNormal.Dot(planePoint - GetEuclideanPoint(i)) / planeNormal.Dot(direction) * direction;
             }
             IwVector3d[] weightedPoints = new IwVector3d[count];
             double[] weights = null;
@@ -793,7 +793,7 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 // Central projection onto the plane; a control point in the plane through the
                 // center parallel to the given one makes n·(C - P) zero and the result not finite.
-                projectedPoints[i] = planeNormal.Dot(center - planePoint) / planeNormal.Dot(center - dgq(i)) * dgq(i) + planeNormal.Dot(planePoint - dgq(i)) / planeNormal.Dot(center - dgq(i)) * center;
+                projectedPoints[i] = planeNormal.Dot(center - planePoint) / planeNormal.Dot(center - GetEuclideanPoint(i)) * GetEuclideanPoint(i) + planeNormal.Dot(planePoint - GetEuclideanPoint(i)) / planeNormal.Dot(center - GetEuclideanPoint(i)) * center;
             }
 
             IwVector4d[] weightedPoints = new IwVector4d[count];
@@ -804,7 +804,7 @@ namespace Teltazo.SolidsSharp.Curve
                 {
                     // Perspective projection stays rational through the weights: each weight is
                     // scaled by n·(C - P), but only when the curve already has weights.
-                    weights[j] = Weights[j] * planeNormal.Dot(center - dgq(j));
+                    weights[j] = Weights[j] * planeNormal.Dot(center - GetEuclideanPoint(j));
                 }
                 else
                 {
@@ -876,22 +876,22 @@ namespace Teltazo.SolidsSharp.Curve
             IwNurbsCurve second = new IwNurbsCurve(other);
             // The end of this curve and the start of the other must agree within 1e-10, or an
             // exception is thrown.
-            if (A.bv.bbc(first.bab(), second.dgi()) > 1.0e-10)
+            if (A.bv.bbc(first.GetEndPoint(), second.GetStartPoint()) > 1.0e-10)
             {
                 throw new Exception(A.ac.ij(24313));
             }
-            IwVector3d endPoint = first.bab();
-            IwVector3d startPoint = second.dgi();
+            IwVector3d endPoint = first.GetEndPoint();
+            IwVector3d startPoint = second.GetStartPoint();
             double gap = (endPoint).DistanceBetween(startPoint);
             int degree = first.Degree;
             if (first.Degree > second.Degree)
             {
-                second.dgr(first.Degree - second.Degree);
+                second.RaiseCurveDegree(first.Degree - second.Degree);
                 degree = first.Degree;
             }
             else if (first.Degree < second.Degree)
             {
-                first.dgr(second.Degree - first.Degree);
+                first.RaiseCurveDegree(second.Degree - first.Degree);
                 degree = second.Degree;
             }
             // The second knot vector is shifted so that it begins where the first one ends, so
@@ -919,13 +919,13 @@ namespace Teltazo.SolidsSharp.Curve
             IwVector4d[] points = new IwVector4d[first.NumberControlPoints + second.NumberControlPoints - 1];
             for (int p = 0; p < first.NumberControlPoints; p++)
             {
-                points[p] = first.bab(p);
+                points[p] = first.GetRationalPoint(p);
             }
             for (int q = 0; q < second.NumberControlPoints - 1; q++)
             {
                 // The first control point of the second curve coincides with the last of the
                 // first, so it is skipped; both count one point fewer together.
-                points[q + first.NumberControlPoints] = second.bab(q + 1);
+                points[q + first.NumberControlPoints] = second.GetRationalPoint(q + 1);
             }
             joined = new IwNurbsCurve(degree, knots, true, points);
         }
@@ -958,20 +958,20 @@ namespace Teltazo.SolidsSharp.Curve
             IwNurbsCurve h = new IwNurbsCurve(second);
             // The tolerance here is 1e-12, tighter than Concatenate's 1e-10; the tolerance
             // argument is not used for it.
-            if (A.bv.bbc(g.bab(), h.dgi()) > 1.0e-12)
+            if (A.bv.bbc(g.GetEndPoint(), h.GetStartPoint()) > 1.0e-12)
             {
                 throw new Exception(A.ac.ij(24313));
             }
             // Moves the start of the second curve exactly onto the end of the first so the join
             // has no gap.
-            h.baa(g.dgt(), true);
+            h.SetEndControlPoint(g.GetEndControlPoint(), true);
             if (g.Degree > h.Degree)
             {
-                h.dgr(g.Degree - h.Degree);
+                h.RaiseCurveDegree(g.Degree - h.Degree);
             }
             else if (g.Degree < h.Degree)
             {
-                g.dgr(h.Degree - g.Degree);
+                g.RaiseCurveDegree(h.Degree - g.Degree);
             }
             double shift = g.KnotVector[g.NumberKnots - 1] - h.KnotVector[0];
             for (int t = 0; t < h.NumberKnots; t++)
@@ -979,10 +979,10 @@ namespace Teltazo.SolidsSharp.Curve
                 h.KnotVector[t] = h.KnotVector[t] + shift;
             }
             IwVector3d[] derivatives = new IwVector3d[3];
-            g.baa(g.KnotVector[g.NumberKnots - 1], 2, true, derivatives);
+            g.EvaluateDerivatives(g.KnotVector[g.NumberKnots - 1], 2, true, derivatives);
             IwVector3d firstTangent = derivatives[1];
             IwVector3d firstCurvature = derivatives[2];
-            h.baa(h.KnotVector[0], 2, true, derivatives);
+            h.EvaluateDerivatives(h.KnotVector[0], 2, true, derivatives);
             IwVector3d secondTangent = derivatives[1];
             IwVector3d secondCurvature = derivatives[2];
             // Only directions near each other are made tangent; a larger turn is refused instead
@@ -996,15 +996,15 @@ namespace Teltazo.SolidsSharp.Curve
             double weight = h.Weights[1];
             // The length of the second curve's first leg is kept and only its direction is turned
             // to the incoming tangent, giving G1 without changing speed.
-            double tangentLength = (h.dgq(1) - h.dgi()).Length();
+            double tangentLength = (h.GetEuclideanPoint(1) - h.GetStartPoint()).Length();
             firstTangent.Unitize();
             firstTangent *= tangentLength;
             IwVector3d newPoint;
-            newPoint = firstTangent + h.dgi();
+            newPoint = firstTangent + h.GetStartPoint();
             h.ControlPoints[1] = newPoint * weight;
             // Curvature is evaluated again because moving control point 1 changed the second
             // derivative at the start.
-            h.baa(h.KnotVector[0], 2, true, derivatives);
+            h.EvaluateDerivatives(h.KnotVector[0], 2, true, derivatives);
             secondCurvature = derivatives[2];
             if (continuity == IwContinuityType.GeometricContinuity1And2)
             {
@@ -1029,8 +1029,8 @@ namespace Teltazo.SolidsSharp.Curve
                     double weight1 = h.Weights[1];
                     double weight2 = h.Weights[2];
                     double degree = g.Degree;
-                    IwVector3d point0 = h.dgq(0);
-                    IwVector3d point1 = h.dgq(1);
+                    IwVector3d point0 = h.GetEuclideanPoint(0);
+                    IwVector3d point1 = h.GetEuclideanPoint(1);
                     if (firstCurvature.Length() > 1e-12)
                     {
                         firstCurvature.Unitize();
@@ -1135,7 +1135,7 @@ namespace Teltazo.SolidsSharp.Curve
         internal void EvaluateArcLength(int integrationOrder, double parameter, IwTArray<double> spanLengths, out double arcLength)
         {
             int spanCount = dgw(parameter);
-            int knotIndex = baa(parameter, true);
+            int knotIndex = FindSpan(parameter, true);
             IwTArray<double> lengths;
             // Passing lengths from an earlier ComputeSpanArcLengths avoids integrating the whole
             // curve again on every call; they must be from this curve and this knot vector.
@@ -1220,7 +1220,7 @@ namespace Teltazo.SolidsSharp.Curve
             int span;
             FindArcLengthSpan(arcLength, spanLengths, out span);
             int knotIndex;
-            baa(span + 1, out knotIndex);
+            FindNthDistinctKnot(span + 1, out knotIndex);
             double parameter;
             // A span index at or past the last control-point index gives the knot itself instead
             // of a root search.
@@ -1396,7 +1396,7 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 valueArray[i] = values[i];
             }
-            fit = baa(degree, arcLengths, valueArray);
+            fit = InterpolateScalars(degree, arcLengths, valueArray);
         }
 
         /// <summary>
@@ -1409,7 +1409,7 @@ namespace Teltazo.SolidsSharp.Curve
             ComputeSpanArcLengths(20, spanLengths);
             IwTArray<double> knots = new IwTArray<double>();
             IwTArray<int> multiplicities = new IwTArray<int>();
-            baa(knots, multiplicities);
+            GetKnots(knots, multiplicities);
             // There must be exactly one more distinct knot than span length, or the respacing
             // below would misalign.
             IwAssert.IsTrue(knots.Size == spanLengths.Size + 1);

@@ -66,8 +66,8 @@ namespace Teltazo.SolidsSharp.Curve
             nIndex = 0;
             for (Int32 i = 1; i < NumberControlPoints; i++)
             {
-                IwVector3d start = GetControlPoint(i - 1);
-                IwVector3d end = GetControlPoint(i);
+                IwVector3d start = GetEuclideanPoint(i - 1);
+                IwVector3d end = GetEuclideanPoint(i);
                 if (start.DistanceBetween(end) < dTolerance)
                 {
                     nIndex = (i - 1);
@@ -86,7 +86,7 @@ namespace Teltazo.SolidsSharp.Curve
 
             IwFileType fileType = pDatabaseIO.FileType;
             Int32 nControlPoints, nDegree, bIsRational, Dim;
-            if (fileType == IwFileType.Text)
+            if (fileType == IwFileType.ASCIIFileType)
             {
                 StreamReader fileHandle;
 
@@ -151,7 +151,7 @@ namespace Teltazo.SolidsSharp.Curve
                     {
                         for (Int32 i = 0; i <= nControlPoints; i++)
                         {
-                            if (fileType == IwFileType.Text)
+                            if (fileType == IwFileType.ASCIIFileType)
 							{ /* ASCII formatted file */	
 								try
 								{               		
@@ -177,7 +177,7 @@ namespace Teltazo.SolidsSharp.Curve
                     {
                         for (Int32 i = 0; i <= nControlPoints; i++)
                         {
-                            if (fileType == IwFileType.Text)
+                            if (fileType == IwFileType.ASCIIFileType)
 							{ /* ASCII formatted file */	
 								try
 								{	
@@ -203,7 +203,7 @@ namespace Teltazo.SolidsSharp.Curve
                         weights = new Double[nControlPoints + 1];
                         for (Int32 i = 0; i <= nControlPoints; i++)
                         {
-                            if (fileType == IwFileType.Text)
+                            if (fileType == IwFileType.ASCIIFileType)
 							{ /* ASCII formatted file */	
 							
 								try
@@ -234,7 +234,7 @@ namespace Teltazo.SolidsSharp.Curve
                         weights = new Double[nControlPoints + 1];
                         for (Int32 i = 0; i <= nControlPoints; i++)
                         {
-                            if (fileType == IwFileType.Text)
+                            if (fileType == IwFileType.ASCIIFileType)
 							{ /* ASCII formatted file */	
 								try
 								{	
@@ -267,7 +267,7 @@ namespace Teltazo.SolidsSharp.Curve
 
             for (Int32 i = 0; i <= nKnots; i++)
             {
-                if (fileType == IwFileType.Text)
+                if (fileType == IwFileType.ASCIIFileType)
 				{ /* ASCII formatted file */	
 					vdKnotVector[i] = System.Convert.ToDouble(pDatabaseIO.ReadNextTextToken());
 				}
@@ -325,7 +325,7 @@ namespace Teltazo.SolidsSharp.Curve
             IwFileType fileType = pDatabaseIO.FileType;
 
                 StreamWriter fileHandle = null;
-			if( fileType == IwFileType.Text )
+			if( fileType == IwFileType.ASCIIFileType )
 			{ /* ASCII formatted file */	
 				fileHandle = pDatabaseIO.OutStreamPtr;
 				fileHandle.WriteLine("{0}", nControlPoints); 
@@ -347,7 +347,7 @@ namespace Teltazo.SolidsSharp.Curve
                         for (Int32 i = 0; i <= nControlPoints; i++)
                         {
                             IwVector3d pt = vpControlPoints[i];
-                            if (fileType == IwFileType.Text)
+                            if (fileType == IwFileType.ASCIIFileType)
 							{ /* ASCII formatted file */	
 								fileHandle.WriteLine( "{0} {1}", pt.x, pt.y); 
 							}
@@ -365,7 +365,7 @@ namespace Teltazo.SolidsSharp.Curve
                         for (Int32 i = 0; i <= nControlPoints; i++)
                         {
                             IwVector3d pt = vpControlPoints[i];
-                            if (fileType == IwFileType.Text)
+                            if (fileType == IwFileType.ASCIIFileType)
 							{ /* ASCII formatted file */	
 								fileHandle.WriteLine( "{0} {1} {2}", pt.x, pt.y, pt.z); 
 							}
@@ -383,7 +383,7 @@ namespace Teltazo.SolidsSharp.Curve
                         for (Int32 i = 0; i <= nControlPoints; i++)
                         {
                             IwVector3d pt = vpControlPoints[i];
-                            if (fileType == IwFileType.Text)
+                            if (fileType == IwFileType.ASCIIFileType)
 							{ /* ASCII formatted file */	
 								fileHandle.WriteLine( "{0} {1} {2}", pt.x, pt.y, m_weights[i]); 
 							}
@@ -402,7 +402,7 @@ namespace Teltazo.SolidsSharp.Curve
                         for (Int32 i = 0; i <= nControlPoints; i++)
                         {
                             IwVector3d pt = vpControlPoints[i];
-                            if (fileType == IwFileType.Text)
+                            if (fileType == IwFileType.ASCIIFileType)
 							{ /* ASCII formatted file */	
 								fileHandle.WriteLine( "{0} {1} {2} {3}",pt.x, pt.y, pt.z, m_weights[i]);
 							}
@@ -425,7 +425,7 @@ namespace Teltazo.SolidsSharp.Curve
 
             for (Int32 i = 0; i <= nKnots; i++)
             {
-                if (fileType == IwFileType.Text)
+                if (fileType == IwFileType.ASCIIFileType)
 				{ /* ASCII formatted file */	
 					fileHandle.WriteLine( "{0}", vdKnotVector[i]); 
 				}
@@ -489,14 +489,14 @@ namespace Teltazo.SolidsSharp.Curve
         {
             for (Int32 i = 1; i < NumberControlPoints; i++)
             {
-                IwVector3d pointOne = GetControlPoint(i-1);
-                IwVector3d pointTwo = GetControlPoint(i);
+                IwVector3d pointOne = GetEuclideanPoint(i-1);
+                IwVector3d pointTwo = GetEuclideanPoint(i);
                 IwVector3d start = new IwVector3d(pointOne.x, pointOne.y, pointOne.z);
                 IwVector3d end = new IwVector3d(pointTwo.x, pointTwo.y, pointTwo.z);
                 Gfx.DrawLine(start, end);
                 Gfx.DrawPoint(start);
             }
-            IwVector3d lastpoint = GetControlPoint(NumberControlPoints-1);
+            IwVector3d lastpoint = GetEuclideanPoint(NumberControlPoints-1);
             lastpoint.Draw();
         }
 

@@ -39,7 +39,7 @@ namespace Teltazo.SolidsSharp.Curve
         {
             // Derivative count 0 asks only for the point; the three derivative outputs are
             // discarded.
-            m_nurb.baa(dT, 0, m_interval, m_startIndex, m_endIndex, out rPoint, out var _, out var _, out var _);
+            m_nurb.EvaluateInSpan(dT, 0, m_interval, m_startIndex, m_endIndex, out rPoint, out var _, out var _, out var _);
         }
 
         /// <summary>
@@ -56,7 +56,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// <param name="second">Second derivative evaluated at dParameter.</param>
         public void Evaluate2nd(double dParameter, out IwVector3d point, out IwVector3d first, out IwVector3d second)
         {
-            m_nurb.baa(dParameter, 2, m_interval, m_startIndex, m_endIndex, out point, out first, out second, out var _);
+            m_nurb.EvaluateInSpan(dParameter, 2, m_interval, m_startIndex, m_endIndex, out point, out first, out second, out var _);
         }
 
         /// <summary>
@@ -67,7 +67,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// <param name="first">First Derivative evaluated at dParameter.</param>
         public void Evaluate1st(double dParameter, out IwVector3d point, out IwVector3d first)
         {
-            m_nurb.baa(dParameter, 1, m_interval, m_startIndex, m_endIndex, out point, out first, out var _, out var _);
+            m_nurb.EvaluateInSpan(dParameter, 1, m_interval, m_startIndex, m_endIndex, out point, out first, out var _, out var _);
         }
 
         /// <summary>
@@ -79,7 +79,7 @@ namespace Teltazo.SolidsSharp.Curve
         {
             // All four outputs are taken; only as many as lNumDerivatives asks for are copied out,
             // so the array needs lNumDerivatives + 1 slots.
-            m_nurb.baa(dParameter, lNumDerivatives, m_interval, m_startIndex, m_endIndex,
+            m_nurb.EvaluateInSpan(dParameter, lNumDerivatives, m_interval, m_startIndex, m_endIndex,
                        out var a, out var b, out var c, out var d);
             aPointAndDerivatives[0] = a;
             // Derivatives above the third are never written, even if lNumDerivatives is larger;
@@ -103,8 +103,8 @@ namespace Teltazo.SolidsSharp.Curve
         /// </summary>
         public void GetEnds(ref IwVector3d startPoint, ref IwVector3d endPoint)
         {
-            startPoint = m_nurb.dgq(m_startIndex);
-            endPoint = m_nurb.dgq(m_endIndex);
+            startPoint = m_nurb.GetEuclideanPoint(m_startIndex);
+            endPoint = m_nurb.GetEuclideanPoint(m_endIndex);
         }
 
         /// <summary>
@@ -117,7 +117,7 @@ namespace Teltazo.SolidsSharp.Curve
             pNormalBox.Init();
             for (int i = m_startIndex; i <= m_endIndex; ++i)
             {
-                pNormalBox.AddPoint3d(m_nurb.dgq(i));
+                pNormalBox.AddPoint3d(m_nurb.GetEuclideanPoint(i));
             }
         }
 
@@ -128,14 +128,14 @@ namespace Teltazo.SolidsSharp.Curve
         {
             // The span needs at least two control points, because m_startIndex + 1 is read below;
             // crInterval and aCPTS are not used.
-            var start_pt = m_nurb.dgq(m_startIndex);
-            var end_pt = m_nurb.dgq(m_endIndex);
+            var start_pt = m_nurb.GetEuclideanPoint(m_startIndex);
+            var end_pt = m_nurb.GetEuclideanPoint(m_endIndex);
 
             IwVector3d v1, v2, v3;
             // Chord from start to end sets the box's main axis; leg2, from the second control
             // point to the end, fixes the orientation around it.
             var leg1 = (end_pt - start_pt);
-            var leg2 = (end_pt - m_nurb.dgq(m_startIndex + 1));
+            var leg2 = (end_pt - m_nurb.GetEuclideanPoint(m_startIndex + 1));
             var length_sq = leg1.LengthSquared();
 
             pPseudoBox.Init();
@@ -151,11 +151,11 @@ namespace Teltazo.SolidsSharp.Curve
             // The three points used for the basis are added first; the loop then adds only the
             // inner points, m_startIndex + 2 up to m_endIndex - 1.
             pPseudoBox.AddPoint3d(start_pt);
-            pPseudoBox.AddPoint3d(m_nurb.dgq(m_startIndex + 1));
+            pPseudoBox.AddPoint3d(m_nurb.GetEuclideanPoint(m_startIndex + 1));
             pPseudoBox.AddPoint3d(end_pt);
             for (int i = m_startIndex + 2; i < m_endIndex; ++i)
             {
-                pPseudoBox.AddPoint3d(m_nurb.dgq(i));
+                pPseudoBox.AddPoint3d(m_nurb.GetEuclideanPoint(i));
             }
         }
 
@@ -201,8 +201,8 @@ namespace Teltazo.SolidsSharp.Curve
             // gets a line but no point marker.
             for (int i = m_startIndex + 1; i <= m_endIndex; i++)
             {
-                IwVector3d prevPt = m_nurb.dgq(i - 1);
-                IwVector3d point = m_nurb.dgq(i);
+                IwVector3d prevPt = m_nurb.GetEuclideanPoint(i - 1);
+                IwVector3d point = m_nurb.GetEuclideanPoint(i);
                 Gfx.DrawLine(prevPt, point);
                 Gfx.DrawPoint(prevPt);
             }
@@ -212,7 +212,7 @@ namespace Teltazo.SolidsSharp.Curve
         {
             var buf = new StringBuilder();
             buf.AppendFormat("NURBS degree[{0}] with control points from index {1} to {2}\n", m_nurb.Degree, m_startIndex, m_endIndex);
-            buf.AppendFormat("using data iNtV({0}, {1}) start[{2}] ends[{3}]\n", m_interval.Min, m_interval.Max, m_nurb.dgq(m_startIndex), m_nurb.dgq(m_endIndex));
+            buf.AppendFormat("using data iNtV({0}, {1}) start[{2}] ends[{3}]\n", m_interval.Min, m_interval.Max, m_nurb.GetEuclideanPoint(m_startIndex), m_nurb.GetEuclideanPoint(m_endIndex));
             return buf.ToString();
         }
     }

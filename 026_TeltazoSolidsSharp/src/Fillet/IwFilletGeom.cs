@@ -189,7 +189,7 @@ namespace Teltazo.SolidsSharp.Fillet
 
                 // The surface can only be raised to match the denser boundary curve. The code
                 // accepts a gap of exactly two control points, with a two-knot surface V vector
-                // and a three-knot boundary vector. The knot chosen by ajj is then inserted twice.
+                // and a three-knot boundary vector. The knot chosen by computeKnotInsertionValue is then inserted twice.
                 // Any other shape fails.
                 if (nVkntIntPoints < nMaxIntPoints)
                 {
@@ -214,7 +214,7 @@ namespace Teltazo.SolidsSharp.Fillet
                     }
 
                     double dKnotInsert;
-                    IwNurbsSurface.ajj(contVkntKnots, fsVkntKnots, out dKnotInsert);
+                    IwNurbsSurface.computeKnotInsertionValue(contVkntKnots, fsVkntKnots, out dKnotInsert);
                     m_pFilletSurface.InsertOneKnot(dKnotInsert, nNumberPointsNeeded,
                                                    IwSrfParamType.VDirection);
                 }

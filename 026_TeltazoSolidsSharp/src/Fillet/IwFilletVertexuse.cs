@@ -57,8 +57,8 @@ namespace Teltazo.SolidsSharp.Fillet
         {
             // The type is set to an edgeuse tag before the owner is assigned, so this vertexuse is
             // marked as attached to the given edge topology.
-            _type = IwTopologyType.IwEdgeuse;
-            Owner = pEU;
+            m_eTopologyType = IwTopologyType.IwEdgeuse;
+            m_pOwner = pEU;
         }
     }
 }

@@ -53,6 +53,26 @@ namespace GlobalSolvers
         }
 
         /// <summary>
+        /// Prepares this thread's solver to search one curve tree over crInterval for the
+        /// property ePropertyType (with its value, such as a radius, and its vectors).
+        /// </summary>
+        public static void SetUp(Teltazo.SolidsSharp.Performance.IwTreeRef<int> pTree,
+            Teltazo.SolidsSharp.Core.IwExtent1d crInterval,
+            Teltazo.SolidsSharp.Core.IwCurvePropertyType ePropertyType,
+            double dPropertyValue,
+            Teltazo.SolidsSharp.Core.IwVector3d[] cpOptVectors)
+        {
+            IwGlobalCurveSolver solver = IwGlobalCurveSolver.Instance;
+            solver.m_apTrees[0] = pTree;
+            solver.m_lNumTrees = 1;
+            solver.m_lNumVariables = 1;
+            solver.m_searchInterval = crInterval;
+            solver.m_propertyType = ePropertyType;
+            solver.m_intersectionValue = dPropertyValue;
+            solver.m_cpOptVectors = cpOptVectors;
+        }
+
+        /// <summary>
         /// Determine whether a branch of a tree (for use in global searches) 
         /// can contain values matching the desired property
         /// </summary>

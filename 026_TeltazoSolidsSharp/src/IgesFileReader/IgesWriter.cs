@@ -660,8 +660,8 @@ namespace Teltazo.SolidsSharp.IgesFileReader
         {
             // Line end points come from the natural interval, so the line is written at its full
             // parametric extent.
-            line.EvaluatePoint(line.NaturalInterval.Min, out var p1);
-            line.EvaluatePoint(line.NaturalInterval.Max, out var p2);
+            line.EvaluatePoint(line.NaturalInterval.Min, out IwVector3d p1);
+            line.EvaluatePoint(line.NaturalInterval.Max, out IwVector3d p2);
 
             string paramLine = string.Join(",", new string[]
             {
@@ -686,8 +686,8 @@ namespace Teltazo.SolidsSharp.IgesFileReader
             var center = axis.Origin;
             var trim = circle.NaturalInterval;
 
-            circle.EvaluatePoint(trim.Min, out var p1);
-            circle.EvaluatePoint(trim.Max, out var p2);
+            circle.EvaluatePoint(trim.Min, out IwVector3d p1);
+            circle.EvaluatePoint(trim.Max, out IwVector3d p2);
 
             // For simplicity, use the circle center as a point on the arc axis (PT(3)).
             // This matches the existing Type 100 parsing, which treats PT(3) as arc center.
@@ -716,8 +716,8 @@ namespace Teltazo.SolidsSharp.IgesFileReader
             ref int nextParamSeq)
         {
             // We evaluate endpoints and approximate the center; z is taken from the mid-point.
-            curve.EvaluatePoint(startDeg, out var p1);
-            curve.EvaluatePoint(endDeg, out var p2);
+            curve.EvaluatePoint(startDeg, out IwVector3d p1);
+            curve.EvaluatePoint(endDeg, out IwVector3d p2);
 
             // The chord midpoint, not a point on the arc, is stepped back by a full radius, so the
             // centre is an approximation; for a half circle the midpoint is the true centre and
@@ -753,8 +753,8 @@ namespace Teltazo.SolidsSharp.IgesFileReader
         private void WriteLineApproximation(IwCurve curve, List<string> paramRecords, ref int nextParamSeq)
         {
             var interval = curve.NaturalInterval;
-            curve.EvaluatePoint(interval.Min, out var p1);
-            curve.EvaluatePoint(interval.Max, out var p2);
+            curve.EvaluatePoint(interval.Min, out IwVector3d p1);
+            curve.EvaluatePoint(interval.Max, out IwVector3d p2);
 
             string paramLine = string.Join(",", new string[]
             {

@@ -755,7 +755,7 @@ namespace Teltazo.SolidsSharp.Mesh
 		public void WriteToDB(int lDBVersionNumber, IwDatabaseIO rDB)
 		{
 			// Nothing is written for IW_FILETYPE_NONE, not even the tolerance or the version.
-			if (rDB.FileType == IwFileType.IW_FILETYPE_NONE)
+			if (rDB.FileType == IwFileType.NullFileType)
 				return;
 
 			// Field order is the file format: tolerance, version, attributes, flags, box, then

@@ -43,7 +43,7 @@ namespace Teltazo.SolidsSharp.Mesh
 
             BVHTree = null;
 
-            if (rDB.FileType == IwDatabaseIO.FileTypes.ASCII)
+            if (rDB.FileType == IwFileType.ASCIIFileType)
             {
                 IwAssert.Message(Resources.ASCIINotSupported);
                 IwAssert.Fails();

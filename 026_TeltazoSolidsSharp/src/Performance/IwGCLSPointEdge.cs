@@ -18,7 +18,7 @@ namespace Teltazo.SolidsSharp.Performance
         {
         }
 
-        internal override void EvaluateEdge(
+        internal override void SolveLocal(
             IwAObject pRegObject1,
             IwAObject pRegObject2)
         {

@@ -9,7 +9,7 @@ namespace Teltazo.SolidsSharp.Performance
         {
         }
 
-        internal override void Solve(IwAObject a, IwAObject b)
+        internal override void SolveLocal(IwAObject a, IwAObject b)
         {
             CacheFacePrimitive cgcfpPrim = null;
             // If the expected argument is not a face, the other one is tried and m_bSwapOrder is

@@ -12,7 +12,7 @@ namespace Teltazo.SolidsSharp.Performance
         /// The vertex is argument b normally and argument a when m_bSwapOrder is set; invisible
         /// vertices give no result.
         /// </summary>
-        internal override void Solve(IwAObject a, IwAObject b)
+        internal override void SolveLocal(IwAObject a, IwAObject b)
         {
             CacheVertexPrimitive cgcvpPrim = null;
             if (m_bSwapOrder == false)

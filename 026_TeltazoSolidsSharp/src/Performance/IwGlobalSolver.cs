@@ -1482,7 +1482,7 @@ namespace Teltazo.SolidsSharp.Performance
         // Function that extends the interval of a range solution so that
         // it also covers the start of another solution.
         private static void
-        combinelocations(Core.IwSolution a, Core.IwSolution b, long c)
+        combinelocations(Core.IwSolution a, ref Core.IwSolution b, long c)
         {
             // This extends b in place so that it reaches a's start in each variable. A c of 1
             // moves the end outward, any other value moves the start outward, and the direction of
@@ -1552,7 +1552,7 @@ namespace Teltazo.SolidsSharp.Performance
 
                         if (lClass1 != 0)
                         {
-                            combinelocations(secondSolution, solutionCombined, lClass1);
+                            combinelocations(secondSolution, ref solutionCombined, lClass1);
                         }
 
                         return true;
@@ -1639,7 +1639,7 @@ namespace Teltazo.SolidsSharp.Performance
 
                         if (lClass1 != 0)
                         {
-                            combinelocations(firstSolution, solutionCombined, lClass1);
+                            combinelocations(firstSolution, ref solutionCombined, lClass1);
                         }
 
                         return true;

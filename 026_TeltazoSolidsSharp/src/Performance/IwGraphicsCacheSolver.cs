@@ -562,7 +562,7 @@ namespace Teltazo.SolidsSharp.Performance
 				for (int j = 0; j < lCount; j++)
 				{
 					IwBoxedNode<IwAObject> secondBoxedNode = dataArray[j];
-					m_pLocalSolver.CallbackLocalSolver(firstBoxedNode.m_pObject, secondBoxedNode.m_pObject);
+					m_pLocalSolver.SolveLocal(firstBoxedNode.m_pObject, secondBoxedNode.m_pObject);
 				}
 			}
 

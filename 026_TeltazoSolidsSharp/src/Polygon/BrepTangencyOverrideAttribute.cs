@@ -81,7 +81,7 @@ namespace Teltazo.SolidsSharp.Polygon
 
             // The text branch and the binary branch must read fields in the same order that
             // DirectWrite writes them.
-            if (rDB.FileType == eDatabaseType.ASCII)
+            if (rDB.FileType == IwFileType.ASCIIFileType)
             {
                 int nVersion = Convert.ToInt32(rDB.ReadNextTextToken());
                 // If the version is below 1, nothing more is read and every value keeps its
@@ -138,7 +138,7 @@ namespace Teltazo.SolidsSharp.Polygon
             int typeOfOneOffConstraint = (int)this.TypeOfOneOffConstraint;
 
             string asReadWriteFormat = "   %d%d%d%d%lf%lf%lf";
-            if (database.FileType == eDatabaseType.ASCII)
+            if (database.FileType == IwFileType.ASCIIFileType)
             {
                 database.OutStreamPtr.WriteLine(asReadWriteFormat,
                                                 lAttributeId,

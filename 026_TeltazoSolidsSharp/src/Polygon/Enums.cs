@@ -10,7 +10,13 @@ namespace Teltazo.SolidsSharp.Polygon
 		[Description("Perpendicular")]
 		Perpendicular, 
 		[Description("Parallel")]
-		Parallel
+		Parallel,
+		// Further types used by callers, appended so the stored values above stay.
+		None,
+		General,
+		ReferenceConstraintTo,
+		CFSystem,
+		SetRelative
 	}
 
 	/// <summary>
@@ -221,7 +227,14 @@ namespace Teltazo.SolidsSharp.Polygon
 		[Description("TangentG3Continuity")]
 		MakeTangentG3, 
 		[Description("Mixed Values")]
-		MixedValues
+		MixedValues,
+		// Further types used by callers, appended so the stored values above stay.
+		Fixed,
+		Crease,
+		TypeStandard,
+		TypeUnconstrained,
+		// Other spellings of the values above, used by callers.
+		None = Nothing
 	}
 
 	public enum TFaceHalfType

@@ -665,7 +665,7 @@ namespace Teltazo.SolidsSharp.Polygon
             for (int id = 0; id < verticesCount; id++)
             {
                 var vert = vertices[id];
-                var brepConstraintAttrib = vert.FindAttribute(IwAttributeHandleType.BrepConstraint);
+                var brepConstraintAttrib = vert.FindAttribute(BrepConstraintAttribute.BrepConstraintAttributeID);
                 if (!(brepConstraintAttrib is BrepConstraintAttribute))
                 {
                     removedVertices.Add(vert);

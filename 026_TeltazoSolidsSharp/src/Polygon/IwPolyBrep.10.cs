@@ -206,8 +206,8 @@ namespace Teltazo.SolidsSharp.Polygon
             // Each vertex is scored against the faces of the other. If the surviving vertex scores
             // higher it takes the other vertex's position, so the merged point can come from
             // either input.
-            var keepFirstAvg = ann(pSurvivingVertex, facesOtherVert);
-            var keepSecondAvg = ann(pOtherVertex, facesSurvivingVertex);
+            var keepFirstAvg = AverageDistanceToFacePlanes(pSurvivingVertex, facesOtherVert);
+            var keepSecondAvg = AverageDistanceToFacePlanes(pOtherVertex, facesSurvivingVertex);
 
             if (keepFirstAvg > keepSecondAvg)
             {

@@ -103,11 +103,11 @@ namespace Teltazo.SolidsSharp.Polygon
             }
             // The field is reused as scratch space between calls and reset in the finally block.
             // Because of that, a reentrant call would overwrite the contents of an outer call.
-            if (anl == null)
+            if (m_threadPolyEdges == null)
             {
-                anl = new IwTArray<IwPolyEdge>();
+                m_threadPolyEdges = new IwTArray<IwPolyEdge>();
             }
-            IwTArray<IwPolyEdge> pStartingEdges = anl;
+            IwTArray<IwPolyEdge> pStartingEdges = m_threadPolyEdges;
 
             try
             {

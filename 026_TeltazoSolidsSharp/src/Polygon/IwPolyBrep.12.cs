@@ -344,13 +344,13 @@ namespace Teltazo.SolidsSharp.Polygon
         public void MergeShells(IwPolyShell pShell, IwPolyShell pOtherShell)
         {
             // grab all the pFaces from other shell
-            if (anm == null)
+            if (m_threadPolyFaces == null)
             {
-                anm = new IwTArray<IwPolyFace>(64);
+                m_threadPolyFaces = new IwTArray<IwPolyFace>(64);
             }
             // The face buffer is shared across calls and created once with room for 64 faces, so
             // this method assumes it is not used reentrantly.
-            IwTArray<IwPolyFace> pFaceArray = anm;
+            IwTArray<IwPolyFace> pFaceArray = m_threadPolyFaces;
             pOtherShell.GetPolyFaces(pFaceArray);
 
             int i = 0;

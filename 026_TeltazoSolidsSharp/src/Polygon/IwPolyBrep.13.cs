@@ -194,7 +194,7 @@ namespace Teltazo.SolidsSharp.Polygon
             IwVector3d normal = default(IwVector3d);
             // The normal is fetched without forcing a calculation; the result is not used after
             // this point.
-            iwPolyFace.GetNormal(bAttemptCalc: false, bIsForcedOpposite: false, out normal);
+            iwPolyFace.GetNormal(false, false, out normal);
             iwPolyFace.Notify(IwNotifyOperation.ConstructionNotification, null, null);
             IwTArray<IwPolyEdge> polyEdges = new IwTArray<IwPolyEdge>();
             iwPolyFace.GetPolyEdges(polyEdges);

@@ -615,8 +615,8 @@ namespace Teltazo.SolidsSharp.Polygon
     {
       get
       {
-        if (ank == null) ank = new IwTArrayRecycleBin<IwPolyBrep>();
-        return ank;
+        if (m_recycleBins == null) m_recycleBins = new IwTArrayRecycleBin<IwPolyBrep>();
+        return m_recycleBins;
       }
     }
 

@@ -111,7 +111,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 var newBrep = new IwPolyBrep(dTolerance);
 
                 IwPolyFace poly = null;
-                IwAxis2Placement placement = new IwAxis2Placement(initializeToCanonical: false);
+                IwAxis2Placement placement = new IwAxis2Placement(bIninitializeCanonical: false);
                 // X and Y are swapped in this placement and the sizes are passed to
                 // CreateRectangle in the same swapped order, so the rectangle still spans XSize
                 // along X and YSize along Y; the swap reverses the face orientation for the sweep.

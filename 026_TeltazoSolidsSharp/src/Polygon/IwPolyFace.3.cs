@@ -820,7 +820,7 @@ namespace Teltazo.SolidsSharp.Polygon
 		/// </summary>
 		public void MakeVertexSplitPolyEdge(IwPolyEdge pEdgeToSplit, IwVector3d crSplitPoint, out IwPolyEdge rpNewEdge, out IwPolyVertex rpNewVertex)
 		{
-			PolyBrep.MakeVertexSplitPolyEdge(pEdgeToSplit, crSplitPoint, false, out rpNewEdge, out rpNewVertex);
+			PolyBrep.MakeVertexSplitPolyEdge(pEdgeToSplit, crSplitPoint, null, out rpNewEdge, out rpNewVertex);
 		}
 
 		/// <summary>

@@ -162,7 +162,7 @@ namespace Teltazo.SolidsSharp.Polygon
 				{
 					if ( !dictionary2.ContainsKey( item3 ) )
 					{
-						IwVector3d startingVertexNormal = item3.StartVertex.ComputePartialAverageNormal( bDoTangentPlaneDeviation: true, this );
+						IwVector3d startingVertexNormal = item3.StartVertex.ComputePartialAverageNormal( true, this );
 						bool flag2 = !item3.IsConvexCorner( startingVertexNormal, out double dConvexAngleDeg, out _ );
 
 						if ( dictionary.ContainsKey( item3.StartVertex ) )
@@ -267,7 +267,7 @@ namespace Teltazo.SolidsSharp.Polygon
 					continue;
 				}
 
-				lastElement.GetNormal( bDoTangentPlaneDeviation: true, bAverageValue: false, out IwVector3d normal );
+				lastElement.GetNormal( true, false, out IwVector3d normal );
 				IwTArray<IwPolyEdge> iwTArray4 = new IwTArray<IwPolyEdge>();
 				lastElement.GetPolyEdges( iwTArray4 );
 				if ( iwTArray4.Size == 3 )
@@ -297,8 +297,8 @@ namespace Teltazo.SolidsSharp.Polygon
 				IwPolyEdge cCWPolyEdge = iwPolyEdge.CCWPolyEdge.CCWPolyEdge;
 				lastElement.MakeManifoldEdge( iwPolyEdge, cCWPolyEdge, bOppositeOrientation: false, out var _, out var _, out var pNewPolyFace, bAddToParent: false );
 				rNewTriangleFaces.Add( pNewPolyFace );
-				lastElement.GetNormal( bDoTangentPlaneDeviation: true, bAverageValue: false, out normal );
-				pNewPolyFace.GetNormal( bDoTangentPlaneDeviation: true, bAverageValue: false, out normal );
+				lastElement.GetNormal( true, false, out normal );
+				pNewPolyFace.GetNormal( true, false, out normal );
 				iwTArray2.Add( lastElement );
 				iwTArray2.Add( pNewPolyFace );
 			}
@@ -335,7 +335,7 @@ namespace Teltazo.SolidsSharp.Polygon
 					continue;
 				}
 
-				lastElement.GetNormal( bDoTangentPlaneDeviation: true, bAverageValue: false, out IwVector3d normal );
+				lastElement.GetNormal( true, false, out IwVector3d normal );
 				IwTArray<IwPolyEdge> iwTArray3 = new IwTArray<IwPolyEdge>();
 				lastElement.GetPolyEdges( iwTArray3 );
 				if ( iwTArray3.Size == 3 )
@@ -357,8 +357,8 @@ namespace Teltazo.SolidsSharp.Polygon
 
 				lastElement.MakeManifoldEdge( iwTArray3[iIndex], iwTArray3[iSecondIndex], bOppositeOrientation: false, out var _, out var _, out var pNewPolyFace, bAddToParent: false );
 				rNewTriangleFaces.Add( pNewPolyFace );
-				lastElement.GetNormal( bDoTangentPlaneDeviation: true, bAverageValue: false, out normal );
-				pNewPolyFace.GetNormal( bDoTangentPlaneDeviation: true, bAverageValue: false, out normal );
+				lastElement.GetNormal( true, false, out normal );
+				pNewPolyFace.GetNormal( true, false, out normal );
 				iwTArray2.Add( lastElement );
 				iwTArray2.Add( pNewPolyFace );
 			}
@@ -421,7 +421,7 @@ namespace Teltazo.SolidsSharp.Polygon
 			iwTArray2.Add( this );
 			IwTree<IwPolyEdge> iwTree = null;
 			IwVector3d vNormal = default;
-			GetNormal( bDoTangentPlaneDeviation: false, bAverageValue: false, out vNormal );
+			GetNormal( false, false, out vNormal );
 			while ( iwTArray2.Size > 0 )
 			{
 				IwPolyFace lastElement = iwTArray2.LastElement;

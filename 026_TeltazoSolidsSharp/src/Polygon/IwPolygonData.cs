@@ -41,7 +41,7 @@ internal class IwPolyVertexData : IwAttributeData
     /// </summary>
     internal void WriteToDB(int lDBVersionNumber, IwDatabaseIO dataBase)
     {
-        if (dataBase.FileType == IwIO.IW_DB_TEXT)
+        if (dataBase.FileType == IwFileType.ASCIIFileType)
         {
             // write the data out to the file, text format
             var write = dataBase.OutStreamPtr;
@@ -84,7 +84,7 @@ internal class IwPolyVertexData : IwAttributeData
     /// </summary>
     internal void ReadFromDB(int lDBVersionNumber, IwTArray<IwAttribute> rAllAttributes, IwDatabaseIO dataBase)
     {
-        if (dataBase.FileType == IwIO.IW_DB_TEXT)
+        if (dataBase.FileType == IwFileType.ASCIIFileType)
         {
             // read the data of the file, text format
             int iIndexOfPrimitive = Convert.ToInt32(dataBase.ReadNextTextToken());
@@ -159,7 +159,7 @@ internal class IwPolyLoopData : IwAttributeData
         if (m_closed)
             bits2 = 1;
 
-        if (dataBase.FileType == IwIO.IW_DB_TEXT)
+        if (dataBase.FileType == IwFileType.ASCIIFileType)
         {
             // write the data out to the file, text format
             var write = dataBase.OutStreamPtr;
@@ -181,7 +181,7 @@ internal class IwPolyLoopData : IwAttributeData
     internal void ReadFromDB(int lDBVersionNumber, IwTArray<IwAttribute> rAllAttributes, IwDatabaseIO dataBase)
     {
         int bits1, bits2;
-        if (dataBase.FileType == IwIO.IW_DB_TEXT)
+        if (dataBase.FileType == IwFileType.ASCIIFileType)
         {
             // read the data of the file, text format
             int iIndexOfPrimitive = Convert.ToInt32(dataBase.ReadNextTextToken());
@@ -239,7 +239,7 @@ internal class IwPolyFaceData : IwAttributeData
 
     internal void WriteToDB(int lDBVersionNumber, IwDatabaseIO dataBase)
     {
-        if (dataBase.FileType == IwIO.IW_DB_TEXT)
+        if (dataBase.FileType == IwFileType.ASCIIFileType)
         {
             // write the data out to the file, text format
             var write = dataBase.OutStreamPtr;
@@ -280,7 +280,7 @@ internal class IwPolyFaceData : IwAttributeData
 
     internal void ReadFromDB(int lDBVersionNumber, IwTArray<IwAttribute> rAllAttributes, IwDatabaseIO dataBase)
     {
-        if (dataBase.FileType == IwIO.IW_DB_TEXT)
+        if (dataBase.FileType == IwFileType.ASCIIFileType)
         {
             // read the data of the file, text format
             int iIndexOfPrimitive = Convert.ToInt32(dataBase.ReadNextTextToken());
@@ -360,7 +360,7 @@ internal class IwPolyShellData : IwAttributeData
 
     internal void WriteToDB(int lDBVersionNumber, IwDatabaseIO dataBase)
     {
-        if (dataBase.FileType == IwIO.IW_DB_TEXT)
+        if (dataBase.FileType == IwFileType.ASCIIFileType)
         {
             // write the data out to the file, text format
             var write = dataBase.OutStreamPtr;
@@ -390,7 +390,7 @@ internal class IwPolyShellData : IwAttributeData
 
     internal void ReadFromDB(int lDBVersionNumber, IwTArray<IwAttribute> rAllAttributes, IwDatabaseIO dataBase)
     {
-        if (dataBase.FileType == IwIO.IW_DB_TEXT)
+        if (dataBase.FileType == IwFileType.ASCIIFileType)
         {
             // read the data of the file, text format
             int iIndexOfPrimitive = Convert.ToInt32(dataBase.ReadNextTextToken());
@@ -432,7 +432,7 @@ internal class IwPolyRegionData : IwAttributeData
 
     internal void WriteToDB(int lDBVersionNumber, IwDatabaseIO dataBase)
     {
-        if (dataBase.FileType == IwIO.IW_DB_TEXT)
+        if (dataBase.FileType == IwFileType.ASCIIFileType)
         {
             // write the data out to the file, text format
             dataBase.OutStreamPtr.WriteLine(" {0} {1} {2}", m_numPolyShells, m_startPolyShell, m_bitFlags);
@@ -449,7 +449,7 @@ internal class IwPolyRegionData : IwAttributeData
 
     internal void ReadFromDB(int lDBVersionNumber, IwTArray<IwAttribute> rAllAttributes, IwDatabaseIO dataBase)
     {
-        if (dataBase.FileType == IwIO.IW_DB_TEXT)
+        if (dataBase.FileType == IwFileType.ASCIIFileType)
         {
             // read the data of the file, text format
             int iIndexOfPrimitive = Convert.ToInt32(dataBase.ReadNextTextToken());

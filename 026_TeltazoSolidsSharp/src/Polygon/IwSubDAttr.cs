@@ -48,7 +48,7 @@ namespace Teltazo.SolidsSharp.Polygon
 
             // Text and binary files hold the same fields in the same order; only the encoding
             // differs.
-            if (rDB.FileType == IwDatabaseIO.FileFormatType.ascii)
+            if (rDB.FileType == IwFileType.ASCIIFileType)
             {
                 // The casts to enums do not validate, so an out-of-range number in the file
                 // becomes an undefined Style or FilletMagnitudeType value.
@@ -82,7 +82,7 @@ namespace Teltazo.SolidsSharp.Polygon
             int localStype = (int)Style;
             int localMagType = (int)FilletMagnitudeType;
 
-            if (database.FileType == IwDatabaseIO.FileFormatType.ascii)
+            if (database.FileType == IwFileType.ASCIIFileType)
             {
                 // Id and behavior lead the record, followed by the fields in the order DirectRead
                 // reads them.
@@ -128,7 +128,7 @@ namespace Teltazo.SolidsSharp.Polygon
             // Only the crease strength follows the id and behavior in the file.
             VertexSubDAttr pAttribute = new VertexSubDAttr();
 
-            if (rDB.FileType == IwDatabaseIO.FileFormatType.ascii)
+            if (rDB.FileType == IwFileType.ASCIIFileType)
             {
                 pAttribute.CreaseStrength = Convert.ToDouble(rDB.ReadNextTextToken());
             }
@@ -147,7 +147,7 @@ namespace Teltazo.SolidsSharp.Polygon
             int localAttributeId = AttributeId;
             int localBehavior = (int)Behavior;
 
-            if (database.FileType == IwDatabaseIO.FileFormatType.ascii)
+            if (database.FileType == IwFileType.ASCIIFileType)
             {
                 database.OutStreamPtr.WriteLine("{0}, {1}, {2}", localAttributeId, localBehavior, CreaseStrength);
             }
@@ -246,7 +246,7 @@ namespace Teltazo.SolidsSharp.Polygon
             // distances through Distance.DirectRead.
             EdgeSubDAttr pAttribute = new EdgeSubDAttr();
 
-            if (rDB.FileType == IwDatabaseIO.FileFormatType.ascii)
+            if (rDB.FileType == IwFileType.ASCIIFileType)
             {
                 pAttribute.Style = (EdgeSubDStyle)Convert.ToInt32(rDB.ReadNextTextToken());
                 pAttribute.CutOutLevel = Convert.ToInt32(rDB.ReadNextTextToken());
@@ -279,7 +279,7 @@ namespace Teltazo.SolidsSharp.Polygon
             int localBehavior = (int)Behavior;
             int localStyle = (int)Style;
 
-            if (database.FileType == IwDatabaseIO.FileFormatType.ascii)
+            if (database.FileType == IwFileType.ASCIIFileType)
             {
                 database.OutStreamPtr.WriteLine("{0}, {1}, {2}, {3}, {4}", localAttributeId, localBehavior, localStyle, CutOutLevel, CreaseStrength);
                 // Each Distance writes its own record after the header line, start first and then

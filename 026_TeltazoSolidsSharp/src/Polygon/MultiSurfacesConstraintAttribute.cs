@@ -50,6 +50,10 @@ namespace Teltazo.SolidsSharp.Polygon
         /// constraint type at its default.
         /// </summary>
         const int DatabaseVersion = 1;
+        /// <summary>
+        /// This attribute's type identifier (the 328 passed to the base).
+        /// </summary>
+        public const int SubdMultiFacesConstraintId = 328;
         #endregion
         #region Methods
         /// <summary>
@@ -71,7 +75,7 @@ namespace Teltazo.SolidsSharp.Polygon
             at.m_eBehavior = behavior;
             at.m_lAttributeId = id;
 
-            if (rDB.FileType == IwDatabaseIO.DatabaseIOFileType.EFTText)
+            if (rDB.FileType == IwFileType.ASCIIFileType)
             {
                 // In text files, the type token is only consumed when the version matches.
                 if (Convert.ToInt32(rDB.ReadNextTextToken()) == DatabaseVersion)
@@ -105,7 +109,7 @@ namespace Teltazo.SolidsSharp.Polygon
             int iID = AttributeId;
             int iBehavior = (int)Behavior;
             int iType = (int)MultiSrfConstraintType;
-            if (database.FileType == IwDatabaseIO.DatabaseIOFileType.EFTText)
+            if (database.FileType == IwFileType.ASCIIFileType)
             {
                 //Filed definition for text file: ID IwAttributeBehaviorType Database_version
                 //                 ConstraintType

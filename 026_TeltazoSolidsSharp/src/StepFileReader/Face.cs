@@ -250,12 +250,12 @@ namespace Teltazo.SolidsSharp.StepFileReader
                     }
                     else if (subEntity.Entity.GetType() == typeof(BSplineSurface))
                     {
-                        var bsurf = (BSplineSurface)subEntity.Entity;
-                        degreeU = bsurf.UDegree;
-                        degreeV = bsurf.VDegree;
-                        form = bsurf.GetIwSurfaceForm();
+                        var bSurface = (BSplineSurface)subEntity.Entity;
+                        degreeU = bSurface.UDegree;
+                        degreeV = bSurface.VDegree;
+                        form = bSurface.GetIwSurfaceForm();
 
-                        ctrlPnts = bsurf.GetIwControlPoints();
+                        ctrlPnts = bSurface.GetIwControlPoints();
                     }
                     else if (subEntity.Entity.GetType() == typeof(QuasiUniformSurface))
                     {
@@ -437,7 +437,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
                         {
                             iwEdge.Curve.EvaluatePoint(
                                 iwEdge.Interval.Evaluate(sample / 8.0),
-                                out var point);
+                                out IwVector3d point);
                             InspectPoint(point);
                         }
                     }

@@ -70,7 +70,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
             string stepwriteFilePath = @"C:/Temp/StepWriterTest.STEP";
             StepFileData stepData2 = new StepFileData();
             StepHeader stepHeader = new StepHeader();
-            string outputName = Path.GetFileName(stepwriteFilePath);
+            string outputName = System.IO.Path.GetFileName(stepwriteFilePath);
             stepHeader.Name = outputName;
             stepHeader.IsoStandard = "STEP AP242";
             stepHeader.Description = "AP242 mechanical design 3D part/assembly";
@@ -164,7 +164,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
                     // Counted before parsing, so files that throw are still included in "Files
                     // processed".
                     processedFiles++;
-                    Console.Write($"\rProcessing file {processedFiles}/{totalFiles}: {Path.GetFileName(stepFile)}");
+                    Console.Write($"\rProcessing file {processedFiles}/{totalFiles}: {System.IO.Path.GetFileName(stepFile)}");
 
                     var parser = new StepFileParser();
                     var stepData = parser.ParseStepFile(stepFile, showSummary: true);
@@ -184,21 +184,21 @@ namespace Teltazo.SolidsSharp.StepFileReader
                         }
                         // A HashSet keyed by type avoids listing the same file twice under one
                         // type; the count is part of the text, for example "a.stp (3 instances)".
-                        unknownEntities[entity.Key].Add($"{Path.GetFileName(stepFile)} ({entity.Value} instances)");
+                        unknownEntities[entity.Key].Add($"{System.IO.Path.GetFileName(stepFile)} ({entity.Value} instances)");
                     }
                 }
                 catch (Exception ex)
                 {
                     // One failing file is recorded and skipped so the scan continues with the
                     // rest.
-                    fileErrors.Add($"{Path.GetFileName(stepFile)}: {ex.Message}");
+                    fileErrors.Add($"{System.IO.Path.GetFileName(stepFile)}: {ex.Message}");
                 }
             }
 
             Console.WriteLine($"\rCompleted processing {processedFiles}/{totalFiles} files.");
 
             // Generate log file
-            var logFilePath = Path.Combine(directoryPath, "step_entity_scan_log.txt");
+            var logFilePath = System.IO.Path.Combine(directoryPath, "step_entity_scan_log.txt");
             using (var writer = new StreamWriter(logFilePath))
             {
                 writer.WriteLine($"STEP Entity Scan Report");

@@ -10,6 +10,8 @@ public partial class StepFileData
 { 
     private sealed partial class cv
     {
+        public ProductDefinitidorviRia shape;
+
         internal bool Matches(StepEntity e)
         {
             // Matches only SHAPE_DEFINITION_REPRESENTATION entries whose Definition is the same

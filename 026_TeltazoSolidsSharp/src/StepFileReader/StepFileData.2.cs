@@ -219,7 +219,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
 		/// <param name="worker">The background worker responsible for progress reporting.</param>
 		/// <param name="shortName">The file name used in progress reports.</param>
 		/// <param name="selectedPartOrdinals">
-		/// Zero-based ordinals from <see cref="GetImportItems"/>. Use <see langword="null"/> or an empty
+		/// One-based ordinals from <see cref="GetImportItems"/>. Use <see langword="null"/> or an empty
 		/// collection to import every part.
 		/// </param>
 		public void CreateSolidsSharpGeometry(
@@ -238,7 +238,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
 		/// <param name="worker">The background worker responsible for progress reporting.</param>
 		/// <param name="shortName">The file name used in progress reports.</param>
 		/// <param name="selectedPartOrdinals">
-		/// Zero-based ordinals from <see cref="GetImportItems"/>. Use <see langword="null"/> or an empty
+		/// One-based ordinals from <see cref="GetImportItems"/>. Use <see langword="null"/> or an empty
 		/// collection to import every part.
 		/// </param>
 		/// <param name="beginPart">
@@ -260,7 +260,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
 				? null
 				: new HashSet<int>(selectedPartOrdinals);
 
-			if (selected != null && selected.Any(ordinal => ordinal < 0 || ordinal >= allParts.Count))
+			if (selected != null && selected.Any(ordinal => ordinal < 1 || ordinal > allParts.Count))
 			{
 				throw new ArgumentOutOfRangeException(nameof(selectedPartOrdinals),
 					"Choose ordinals from the STEP part list.");
@@ -336,17 +336,21 @@ namespace Teltazo.SolidsSharp.StepFileReader
 						try
 						{
 							// The trace scope and scene reference scope wrap only this part's
-							// conversion and are disposed even if it throws.
+							// conversion and are disposed even if it throws. A part with a face
+							// selection is built from the selected faces only.
 							using (beginPart?.Invoke(item.Info))
 							using (UseSceneReferenceScope(item.SceneReferences, item.SelfReferenceKey))
 							{
-								var newBrep = item.Shape.CreateIwBrep();
+								var newBrep = ConvertBrep(item.Shape, item.Body,
+									selectedFaces != null && selectedFaces.TryGetValue(item.Info.Ordinal, out var faces)
+										? ResolveImportFaces(item, faces)
+										: null);
 								if (newBrep == null)
 								{
 									// A null B-rep counts as a failure for this ordinal but does
 									// not stop the worker from taking the next part.
 									failures[item.Info.Ordinal] = "STEP part #" + item.Info.Ordinal
-										+ " '" + item.Info.Name + "' was not converted.";
+										+ " '" + item.Info.DisplayName + "' was not converted.";
 									continue;
 								}
 
@@ -362,7 +366,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
 						catch (Exception exception)
 						{
 							failures[item.Info.Ordinal] = "STEP part #" + item.Info.Ordinal
-								+ " '" + item.Info.Name + "' conversion failed: " + exception.Message;
+								+ " '" + item.Info.DisplayName + "' conversion failed: " + exception.Message;
 						}
 					}
 				}));
@@ -439,6 +443,121 @@ namespace Teltazo.SolidsSharp.StepFileReader
 			{
 				AppendReadLogImportSummary(convertedBreps);
 			}
+		}
+
+		/// <summary>
+		/// STEP colour components run from 0 to 1; values outside that range are clamped to it.
+		/// </summary>
+		private static double CanonicalizeStepColorComponent(double component)
+		{
+			return Math.Clamp(component, 0.0, 1.0);
+		}
+
+		/// <summary>
+		/// Builds one <see cref="IwAssembly"/> per product from the NEXT_ASSEMBLY_USAGE_OCCURRENCE
+		/// tree, holding the product's converted B-reps and one instance per child occurrence, and
+		/// adds an instance of every root product to <paramref name="assemblies"/>. A file with no
+		/// occurrences adds nothing, so its B-reps are returned loose. With a selection, only
+		/// products that are selected or lead to a selected product are built.
+		/// </summary>
+		private void CreateAssemblyStructure(IwTArray<IwAssemblyInstance> assemblies, HashSet<Product> selectedProducts)
+		{
+			var occurrences = Entities.OfType<NextAssemblyUsageOccurrence>()
+				.Where(nauo => nauo.RelatingProductDefinition?.Formation?.Product != null &&
+							   nauo.RelatedProductDefinition?.Formation?.Product != null)
+				.OrderBy(nauo => nauo.Id)
+				.ToList();
+			if (occurrences.Count == 0)
+			{
+				return;
+			}
+
+			var built = new Dictionary<Product, IwAssembly>();
+			var visiting = new HashSet<Product>();
+
+			IwAssembly Build(Product product)
+			{
+				if (built.TryGetValue(product, out var existing))
+				{
+					return existing;
+				}
+
+				// A product that contains itself through its occurrences is not built twice.
+				if (!visiting.Add(product))
+				{
+					return null;
+				}
+
+				IwAssembly assembly = null;
+				if (selectedProducts == null || selectedProducts.Contains(product))
+				{
+					foreach (var part in GetImportItems().Where(item => item.Shape.GetProduct() == product))
+					{
+						if (part.Body.IwObjectReference is IwBrep brep)
+						{
+							assembly ??= new IwAssembly(product.DisplayName);
+							assembly.PreInsert(brep);
+						}
+					}
+				}
+
+				foreach (var nauo in occurrences.Where(item => item.RelatingProductDefinition.Formation.Product == product))
+				{
+					var child = Build(nauo.RelatedProductDefinition.Formation.Product);
+					if (child != null)
+					{
+						assembly ??= new IwAssembly(product.DisplayName);
+						var name = nauo.ReferenceDesignator ?? nauo.Id_Nauo ?? child.GetName();
+						assembly.PreInsert(new IwAssemblyInstance(name, child, GetOccurrencePlacement(nauo), 1.0));
+					}
+				}
+
+				visiting.Remove(product);
+				built[product] = assembly;
+				return assembly;
+			}
+
+			var children = new HashSet<Product>(occurrences.Select(nauo => nauo.RelatedProductDefinition.Formation.Product));
+			foreach (var root in occurrences.Select(nauo => nauo.RelatingProductDefinition.Formation.Product).Distinct())
+			{
+				if (children.Contains(root))
+				{
+					continue;
+				}
+
+				var assembly = Build(root);
+				if (assembly != null)
+				{
+					assemblies.Add(new IwAssemblyInstance(root.DisplayName, assembly, new IwAxis2Placement(), 1.0));
+				}
+			}
+		}
+
+		/// <summary>
+		/// The placement of an occurrence in its parent: the ITEM_DEFINED_TRANSFORMATION of the
+		/// CONTEXT_DEPENDENT_SHAPE_REPRESENTATION that names the occurrence carries the child frame
+		/// (item 1) onto the parent frame (item 2). Without one the child sits at the origin.
+		/// </summary>
+		private IwAxis2Placement GetOccurrencePlacement(NextAssemblyUsageOccurrence nauo)
+		{
+			foreach (var cdsr in Entities.OfType<ContextDependentShapeRepresentation>())
+			{
+				if (cdsr.RepresentedProductRelation?.Nauo != nauo)
+				{
+					continue;
+				}
+
+				var relation = cdsr.RepresentationRelation as RepresentationRelationshipWithTransformation
+					?? (cdsr.RepresentationRelation as ComplexEntity)?.SubEntities
+						.Select(sub => sub.Entity).OfType<RepresentationRelationshipWithTransformation>().FirstOrDefault();
+				var transform = relation?.TransformationOperator;
+				if (transform?.TransformItem1 is Axis2Placement3D from && transform.TransformItem2 is Axis2Placement3D to)
+				{
+					return from.ToIwAxis2Placement().Invert().TransformAxis2Placement(to.ToIwAxis2Placement());
+				}
+			}
+
+			return new IwAxis2Placement();
 		}
 
 		/// <summary>

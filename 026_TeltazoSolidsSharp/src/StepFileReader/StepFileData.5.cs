@@ -29,6 +29,24 @@ public partial class StepFileData
     /// <summary>Gets the file length units in the same order as their representation contexts.</summary>
     public IReadOnlyList<IwUnits> GetLengthUnits () => Entities.OfType<ShapeRepresentation> ()
         .Select (shape => ConvertToIwUnits (shape.Units)).Distinct ().ToArray();
+    /// <summary>
+    /// Maps the length unit name a shape representation reads from its context (an SI prefix,
+    /// METER, or a conversion-based imperial name) to the kernel's units; a name without a kernel
+    /// unit gives NoUnitsSpecified.
+    /// </summary>
+    internal static IwUnits ConvertToIwUnits (string units) => units switch
+    {
+        "INCH" => IwUnits.Inches,
+        "FOOT" => IwUnits.Feet,
+        "THOU" => IwUnits.Mils,
+        "METER" => IwUnits.Meters,
+        "CENTI" => IwUnits.Centimeters,
+        "MILLI" => IwUnits.Millimeters,
+        "MICRO" => IwUnits.Microns,
+        "NANO" => IwUnits.Nanometers,
+        "MEGA" => IwUnits.Megameters,
+        _ => IwUnits.NoUnitsSpecified,
+    };
     /// <summary>Map from a created IwAObject proxy back to the corresponding STEP entity.</summary>
     internal Dictionary <IwAObject, StepEntity> IwToEntityMap { get; set; } = [];
 
@@ -204,7 +222,7 @@ public partial class StepFileData
             // hex form of the SHA-256 digest.
             string path = OperatingSystem.IsWindows() ? SourceFilePath.ToUpperInvariant() : SourceFilePath;
             string hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(path)));
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "quadaTroSoftware", "Power Surfacing", "1.0.0.0", "StepPartialImportSelections", hash + ".surfaces");
         }
     }
@@ -237,7 +255,7 @@ public partial class StepFileData
                 foreach (long id in ids)
                     if (!available.Contains (id))
                         throw new InvalidDataException ($"Object {entry.Key}, SurfaceID {surface.SurfaceId}, STEP face #{id} was not found in part #{entry.Key}.");
-                return new StepImportFaceSelection (surface.SurfaceId, ids.ToArray (), surface.IncludeAdjacent);
+                return new StepImportFaceSelection (surface.SurfaceId, surface.IncludeAdjacent, ids.ToArray ());
             }).ToArray ();
         }
         return resolved;
@@ -267,7 +285,7 @@ public partial class StepFileData
             // NumberStyles.None accepts only plain digits, with no sign or whitespace. When the
             // attribute is missing or unparsable, the face falls back to the entity id stored on
             // its surface, or 0 when there is no surface.
-            if (!long.TryParse ((iwFace.FindAttribute (IwTag.StepSourceFaceID) as IwStringAttribute)?.GetString (), NumberStyles.None, CultureInfo.InvariantCulture, out long source))
+            if (!long.TryParse ((iwFace.FindAttribute (IwAttribute.StringId.IwStepFaceId) as IwStringAttribute)?.GetString (), NumberStyles.None, CultureInfo.InvariantCulture, out long source))
                 source = iwFace.Surface?.StepSourceFaceEntityId ?? 0;
             // Only faces traced back to a STEP face of this body are mapped. Others are left out
             // of the file.
@@ -289,7 +307,7 @@ public partial class StepFileData
             // item writes nothing.
             ImportPart part = GetImportItems().FirstOrDefault(item => ReferenceEquals(item.Body, body));
             if (part == null) return;
-            string path = Path.Combine(SurfaceIdMappingDirectory, body.Id.ToString(CultureInfo.InvariantCulture) + ".json");
+            string path = System.IO.Path.Combine(SurfaceIdMappingDirectory, body.Id.ToString(CultureInfo.InvariantCulture) + ".json");
             // Duplicate mappings are removed here. Mappings appended after repair can repeat
             // entries recorded during preparation. The output is sorted by SurfaceId, then
             // StepFaceId.

@@ -102,7 +102,7 @@ namespace Teltazo.SolidsSharp.StepFileReader {
             if (iwObj != null) {
                 // A name attribute on the kernel object is copied to the entity, and it replaces
                 // any name set before this call.
-                if (iwObj.FindAttribute((int)IwAttributeId.IW_AT_NAME)
+                if (iwObj.FindAttribute(IwAttribute.StringId.IwPartName)
                     is IwStringAttribute nameAttribute) {
 
                     entity.Name = nameAttribute.GetValue();
@@ -113,6 +113,53 @@ namespace Teltazo.SolidsSharp.StepFileReader {
                 IwToEntityMap.Add(iwObj, entity);
             }
         }   // Method AddEntity
+
+        // Method AddSubEntity
+        /// <summary>
+        /// Adds one typed part to a complex entity. The part takes its own id from Entities, but it
+        /// is written only inside the complex entity.
+        /// </summary>
+        internal void AddSubEntity(ComplexEntity complexEntity, StepEntity subEntity) {
+            subEntity.IsSubEntity = true;
+            AddEntity(subEntity);
+            complexEntity.SubEntities.Add(new SubEntity(subEntity.EntityType) { Entity = subEntity });
+        }   // Method AddSubEntity
+
+        // Method CreateAxis2PlacementEntities
+        /// <summary>
+        /// Creates the location, axis and reference direction of a placement before the placement
+        /// itself, so the three get lower ids than the AXIS2_PLACEMENT_3D.
+        /// </summary>
+        internal Axis2Placement3D CreateAxis2PlacementEntities(IwAxis2Placement placement) {
+            CartesianPoint location = new(TotalEntities, placement.Origin);
+            AddEntity(location);
+            Direction axis = new(TotalEntities, placement.ZAxis);
+            AddEntity(axis);
+            Direction refDirection = new(TotalEntities, placement.XAxis);
+            AddEntity(refDirection);
+
+            Axis2Placement3D placementStep = new(TotalEntities);
+            AddEntity(placementStep);
+            placementStep.Location = location;
+            placementStep.Axis = axis;
+            placementStep.RefDirection = refDirection;
+            return placementStep;
+        }   // Method CreateAxis2PlacementEntities
+
+        // Method CreateAxis1PlacementEntities
+        internal Axis1Placement CreateAxis1PlacementEntities(IwVector3d origin, IwVector3d axisVector) {
+            CartesianPoint location = new(TotalEntities, origin);
+            AddEntity(location);
+            axisVector.Unitize();
+            Direction axis = new(TotalEntities, axisVector);
+            AddEntity(axis);
+
+            Axis1Placement placementStep = new(TotalEntities);
+            AddEntity(placementStep);
+            placementStep.Location = location;
+            placementStep.Axis = axis;
+            return placementStep;
+        }   // Method CreateAxis1PlacementEntities
 
         // Method CreateStepSurface
         /// <summary>
@@ -181,7 +228,7 @@ namespace Teltazo.SolidsSharp.StepFileReader {
 
             if (surface is IwBSSurfOfExtrusion bSExtrusion) {
                 bSExtrusion.GetCanonical(
-                    out IwCurve curve,
+                    out IwBSplineCurve curve,
                     out IwVector3d extrusionVector);
 
                 // The curve and vector entities are created before the surface that references

@@ -434,24 +434,24 @@ namespace Teltazo.SolidsSharp.StepFileReader
         internal string GetOutputPath(string inputPath)
         {
             // A bare file name has no directory, so "" keeps the result relative.
-            string directory = Path.GetDirectoryName(inputPath) ?? "";
-            string filenameWithoutExt = Path.GetFileNameWithoutExtension(inputPath);
-            string extension = Path.GetExtension(inputPath);
+            string directory = System.IO.Path.GetDirectoryName(inputPath) ?? "";
+            string filenameWithoutExt = System.IO.Path.GetFileNameWithoutExtension(inputPath);
+            string extension = System.IO.Path.GetExtension(inputPath);
 
             // If input has .STEP extension, append _New before it
             if (extension.Equals(".STEP", StringComparison.OrdinalIgnoreCase))
             {
-                return Path.Combine(directory, filenameWithoutExt + "_New.STEP");
+                return System.IO.Path.Combine(directory, filenameWithoutExt + "_New.STEP");
             }
             // If input has .stp extension, append _New before it
             else if (extension.Equals(".stp", StringComparison.OrdinalIgnoreCase))
             {
-                return Path.Combine(directory, filenameWithoutExt + "_New.stp");
+                return System.IO.Path.Combine(directory, filenameWithoutExt + "_New.stp");
             }
             // No extension or other extensions: append _New.STEP
             else
             {
-                return Path.Combine(directory, filenameWithoutExt + "_New.STEP");
+                return System.IO.Path.Combine(directory, filenameWithoutExt + "_New.STEP");
             }
         }
 
@@ -535,7 +535,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
 
             // FILE_NAME
             writer.Write("FILE_NAME('");
-            writer.Write(Path.GetFileName(outputPath));
+            writer.Write(System.IO.Path.GetFileName(outputPath));
             writer.WriteLine("',");
             writer.Write("'");
             // The timestamp is local time with no offset.
@@ -748,13 +748,13 @@ namespace Teltazo.SolidsSharp.StepFileReader
                 if (entity.EntityType == "COMPLEX_ENTITY" || (rawData?.Contains(" ") ?? false))
                 {
                     // Try to get the raw line if available
-                    var genericEntity = entity as GenericStepEntity;
-                    if (genericEntity != null && !string.IsNullOrEmpty(genericEntity.RawLine))
+                    var rawEntity = entity as GenericStepEntity;
+                    if (rawEntity != null && !string.IsNullOrEmpty(rawEntity.RawLine))
                     {
                         // This matches TYPE(...) with at most one level of nested brackets. Deeper
                         // nesting can break a type into partial matches.
                         var typeMatches = System.Text.RegularExpressions.Regex.Matches(
-                            genericEntity.RawLine,
+                            rawEntity.RawLine,
                             @"[A-Z_]+\s*\([^)]*(?:\([^)]*\))*[^)]*\)");
 
                         if (typeMatches.Count > 1)

@@ -25,14 +25,14 @@ namespace Teltazo.SolidsSharp.StepFileReader
             throw new FileNotFoundException($"STEP file not found: {filePath}");
          }
 
-         string extension = Path.GetExtension(filePath).ToLower();
+         string extension = System.IO.Path.GetExtension(filePath).ToLower();
          if (extension != ".step" && extension != ".stp")
          {
             Console.WriteLine($"Warning: File extension '{extension}' is not typical for STEP files (.step, .stp)");
          }
 
          StepFileData stepData = new StepFileData();
-         stepData.SourceFilePath = Path.GetFullPath(filePath);
+         stepData.SourceFilePath = System.IO.Path.GetFullPath(filePath);
          // The hash is taken from the file bytes before the lines are read, so it covers the exact
          // source, line endings included.
          using (FileStream hashStream = File.OpenRead(filePath))
@@ -42,10 +42,10 @@ namespace Teltazo.SolidsSharp.StepFileReader
          string[] lines = File.ReadAllLines(filePath);
 
          // Start read log
-         string readLogFile = readLogPath ?? Path.ChangeExtension(filePath, null) + "_ReadLog.txt";
+         string readLogFile = readLogPath ?? System.IO.Path.ChangeExtension(filePath, null) + "_ReadLog.txt";
          if (!string.IsNullOrWhiteSpace(readLogFile))
          {
-            string? logDirectory = Path.GetDirectoryName(readLogFile);
+            string? logDirectory = System.IO.Path.GetDirectoryName(readLogFile);
             if (!string.IsNullOrWhiteSpace(logDirectory))
             {
                Directory.CreateDirectory(logDirectory);

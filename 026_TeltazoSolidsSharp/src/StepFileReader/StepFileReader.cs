@@ -519,7 +519,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
                 {
                     // Ring edge: starts and ends at the same vertex. Split the
                     // closed loop at this point if its natural start is off it.
-                    curve.EvaluatePoint(curve.NaturalInterval.Min, out var pt);
+                    curve.EvaluatePoint(curve.NaturalInterval.Min, out Teltazo.SolidsSharp.Core.IwVector3d pt);
                     // The loop is re-based only when the natural start is more than the tolerance
                     // away from the vertex and the curve is a B-spline. Other periodic types keep
                     // their natural start.
@@ -543,7 +543,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
                         curve.ReverseParameterization();
                     var interval = curve.NaturalInterval;
 
-                    curve.EvaluatePoint(curve.NaturalInterval.Min, out var seamPt);
+                    curve.EvaluatePoint(curve.NaturalInterval.Min, out Teltazo.SolidsSharp.Core.IwVector3d seamPt);
                     var distStart = seamPt.DistanceBetween(edgeStart);
                     // The seam is the point at the start of the natural interval, so each distance
                     // tells whether that vertex sits on the seam, where a projection could land on
@@ -625,11 +625,11 @@ namespace Teltazo.SolidsSharp.StepFileReader
             // The result is always the projected parameter or one of the two natural-interval
             // ends, whichever point is nearest to the vertex.
             var interval = curve.NaturalInterval;
-            curve.EvaluatePoint(parameter, out var params_pt);
+            curve.EvaluatePoint(parameter, out Teltazo.SolidsSharp.Core.IwVector3d params_pt);
             var dist = params_pt.DistanceBetween(point);
 
-            curve.EvaluatePoint(interval.Min, out var minPt);
-            curve.EvaluatePoint(interval.Max, out var maxPt);
+            curve.EvaluatePoint(interval.Min, out Teltazo.SolidsSharp.Core.IwVector3d minPt);
+            curve.EvaluatePoint(interval.Max, out Teltazo.SolidsSharp.Core.IwVector3d maxPt);
             // The comparison uses <=, so a tie goes to the interval end. An endpoint at the same
             // distance as the projection replaces it, and Max is preferred over Min when both are
             // equally close.

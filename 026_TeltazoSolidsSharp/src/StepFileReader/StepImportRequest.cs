@@ -25,21 +25,21 @@ public sealed class StepImportRequest
 
     public static StepImportRequest Load(string path)
     {
-        path = Path.GetFullPath(path);
+        path = System.IO.Path.GetFullPath(path);
         var request = JsonSerializer.Deserialize<StepImportRequest>(File.ReadAllText(path), JsonOptions)
             ?? throw new InvalidDataException("The STEP import request is empty.");
         request.Validate();
         // FileName is resolved against the request file's folder after validation, so a relative
         // name in the JSON is relative to that file, not the working directory.
-        request.FileName = Path.GetFullPath(request.FileName, Path.GetDirectoryName(path)!);
+        request.FileName = System.IO.Path.GetFullPath(request.FileName, System.IO.Path.GetDirectoryName(path)!);
         return request;
     }
 
     public void Save(string path)
     {
         Validate();
-        path = Path.GetFullPath(path);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        path = System.IO.Path.GetFullPath(path);
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
         // Writing to a uniquely named file beside the target and then moving it over the target
         // means a failed write leaves the old file untouched.
         var tempPath = path + "." + Guid.NewGuid().ToString("N") + ".tmp";

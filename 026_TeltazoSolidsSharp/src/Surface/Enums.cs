@@ -21,7 +21,9 @@ namespace Teltazo.SolidsSharp.Surface
 		QuadricSurf, 
 		SurfOfLinearExtrusion, 
 		Unspecified,
-		Polynomial
+		Polynomial,
+		// Last, so that the values stored before it keep their numbers.
+		ToroidalSurf
 	}
 
 	/// <summary>
@@ -66,7 +68,15 @@ namespace Teltazo.SolidsSharp.Surface
 	public enum IwSrfParamType
 	{
 		UDirection, 
-		VDirection
+		VDirection,
+		// Other spellings of the values above, used by callers.
+		U = UDirection,
+		UDir = UDirection,
+		UParam = UDirection,
+		IW_SPT_U = UDirection,
+		V = VDirection,
+		VParam = VDirection,
+		IW_SPT_V = VDirection
 	}
 
 	[Serializable]

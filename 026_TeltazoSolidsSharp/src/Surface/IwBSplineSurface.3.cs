@@ -8,7 +8,7 @@ namespace Teltazo.SolidsSharp.Surface
     {
         public void SetControlPoint(IwControlPointFormType eCtrlPointForm, int lUIndex, int lVIndex, IwVector3d crControlPoint, double dWeight)
         {
-            m_pNurb.ajj(eCtrlPointForm, lUIndex, lVIndex, crControlPoint, dWeight);
+            m_pNurb.SetControlPoint(eCtrlPointForm, lUIndex, lVIndex, crControlPoint, dWeight);
             Notify(IwNotifyOperation.PostEditNotification, null, null);
         }
 
@@ -176,8 +176,8 @@ namespace Teltazo.SolidsSharp.Surface
             }
             // The parameter is first snapped, within the tolerance, to a nearby value chosen by
             // the NURBS, then the split is done at that snapped value.
-            dParam = m_pNurb.ajj(eSurfParam, dParam, tolerance);
-            m_pNurb.ajk(eSurfParam, dParam, out rpLeftNurb, out rpRightNurb);
+            dParam = m_pNurb.SnapToInteriorKnots(eSurfParam, dParam, tolerance);
+            m_pNurb.Split(eSurfParam, dParam, out rpLeftNurb, out rpRightNurb);
             // Each half becomes a new surface built from its own NURBS; this surface is left
             // unchanged apart from its reset knot types.
             rpLeftSurface = new IwBSplineSurface(rpLeftNurb, false);
@@ -461,7 +461,7 @@ namespace Teltazo.SolidsSharp.Surface
             IwNurbsSurface nurbPointer = NurbPointer;
             if (nurbPointer != null)
             {
-                return ToString() + nurbPointer.ajj(mode);
+                return ToString() + nurbPointer.AsciiDump(mode);
             }
             return ToString();
         }
@@ -469,7 +469,7 @@ namespace Teltazo.SolidsSharp.Surface
         public override void Transform(IwAxis2Placement crRotateNMove, IwVector3d? cpOptScale)
         {
             Notify(IwNotifyOperation.PreEditNotification, null, null);
-            m_pNurb.ajj(crRotateNMove, cpOptScale);
+            m_pNurb.Scale(crRotateNMove, cpOptScale);
             Notify(IwNotifyOperation.PostEditNotification, null, null);
         }
 
@@ -605,7 +605,7 @@ namespace Teltazo.SolidsSharp.Surface
             // The snapped extent is written back to the caller's rTrimDomain before the NURBS is
             // trimmed.
             rTrimDomain.SetMinMax(new IwVector2d(x, y), new IwVector2d(x2, y2));
-            m_pNurb.ajj(rTrimDomain);
+            m_pNurb.Trim(rTrimDomain);
             Notify(IwNotifyOperation.PostEditNotification, null, null);
         }
 
@@ -620,7 +620,7 @@ namespace Teltazo.SolidsSharp.Surface
                     // several surfaces be appended to one file.
                     dbIO.OutStreamPtr.WriteLine(A.ac.ij(10554));
                 }
-                m_pNurb.dgd(dbIO);
+                m_pNurb.BinaryWrite(dbIO);
             }
             catch
             {
@@ -636,7 +636,7 @@ namespace Teltazo.SolidsSharp.Surface
             try
             {
                 IwDatabaseIO dbIO = new IwDatabaseIO(sInputFileName, IwFileType.ASCIIFileType, IwIOType.ReadFromDatabase, false);
-                a_Surface = IwNurbsSurface.ajj(dbIO);
+                a_Surface = IwNurbsSurface.BinaryRead(dbIO);
             }
             catch
             {
@@ -661,7 +661,7 @@ namespace Teltazo.SolidsSharp.Surface
 
         public void DrawPointGrid(int numPoints = 10, bool drawNormals = false, bool drawDU = false, bool drawDV = false)
         {
-            m_pNurb.ajj(numPoints, drawNormals, drawDU, drawDV);
+            m_pNurb.DrawPointGrid(numPoints, drawNormals, drawDU, drawDV);
         }
 
         public override void Draw()
@@ -671,8 +671,8 @@ namespace Teltazo.SolidsSharp.Surface
 
         public override void DrawPolygon()
         {
-            m_pNurb.dga();
-            m_pNurb.ajm();
+            m_pNurb.DrawControlPolygon();
+            m_pNurb.DrawControlPoints();
             Gfx.Show(false);
         }
 
@@ -794,7 +794,7 @@ namespace Teltazo.SolidsSharp.Surface
         private static void DivideControlPointsByWeights(IwBSplineSurface surface)
         {
             IwNurbsSurface nurbPointer = surface.NurbPointer;
-            bool isRational = nurbPointer.dfs();
+            bool isRational = nurbPointer.IsRational();
             int numUCtrlPts = nurbPointer.NumUCtrlPts;
             int numVCtrlPts = nurbPointer.NumVCtrlPts;
             for (int i = 0; i < numUCtrlPts; i++)

@@ -88,8 +88,8 @@ namespace Teltazo.SolidsSharp.Surface
             {
                 for (int j = 0; j < m_pNurb.NumVCtrlPts; j++)
                 {
-                    IwVector3d start = m_pNurb.ajj(i, j);
-                    IwVector3d end = m_pNurb.ajj(i + 1, j);
+                    IwVector3d start = m_pNurb.GetControlPoint(i, j);
+                    IwVector3d end = m_pNurb.GetControlPoint(i + 1, j);
                     points.Add(start);
                     points.Add(end);
                 }
@@ -99,8 +99,8 @@ namespace Teltazo.SolidsSharp.Surface
             {
                 for (int j = 0; j < m_pNurb.NumUCtrlPts; j++)
                 {
-                    IwVector3d start = m_pNurb.ajj(j, i);
-                    IwVector3d end = m_pNurb.ajj(j, i + 1);
+                    IwVector3d start = m_pNurb.GetControlPoint(j, i);
+                    IwVector3d end = m_pNurb.GetControlPoint(j, i + 1);
                     points.Add(start);
                     points.Add(end);
                 }
@@ -139,7 +139,7 @@ namespace Teltazo.SolidsSharp.Surface
         {
             rSurfs.ReSet();
             IwNurbsSurface nurbsSurface = NurbPointer;
-            nurbsSurface.ajj(out IwNurbsSurface[] patches);
+            nurbsSurface.GetCurvesInEachDirectionFrom(out IwNurbsSurface[] patches);
             for (int i = 0; i < patches.Length; i++)
             {
                 IwBSplineSurface item = new IwBSplineSurface(patches[i]);
@@ -156,7 +156,7 @@ namespace Teltazo.SolidsSharp.Surface
             }
 
             IwNurbsSurface nurbs = pOther.NurbPointer;
-            NurbPointer.ajj(nurbs, eSurfDir);
+            NurbPointer.MakeCompatible(nurbs, eSurfDir);
             return IwStatus.Success;
         }
 
@@ -167,7 +167,7 @@ namespace Teltazo.SolidsSharp.Surface
                 return IwStatus.Error;
             }
 
-            if (m_pNurb.ajj(bOnLeft, srfType) != 0)
+            if (m_pNurb.Unclamp(bOnLeft, srfType) != 0)
             {
                 return IwStatus.Error;
             }
@@ -184,11 +184,11 @@ namespace Teltazo.SolidsSharp.Surface
                 return IwStatus.Error;
             }
 
-            if (m_pNurb.ajj(out bool ubPeriodic, out IwSrfParamType usPeriodicDrec) != 0)
+            if (m_pNurb.CheckPeriodic(out bool ubPeriodic, out IwSrfParamType usPeriodicDrec) != 0)
             {
                 // When the periodic check fails, the surface is treated as periodic in U only if
                 // the domain test passes; otherwise it is an error.
-                if (m_pNurb.ajj(m_pNurb.NaturalUVDomain, IwSrfParamType.UDirection))
+                if (m_pNurb.CheckControlPolygons(m_pNurb.NaturalUVDomain, IwSrfParamType.UDirection))
                 {
                     ubPeriodic = true;
                     usPeriodicDrec = IwSrfParamType.UDirection;
@@ -217,33 +217,33 @@ namespace Teltazo.SolidsSharp.Surface
             // After unclamping, each overlapping pair of control rows is set to its midpoint so
             // the wrapped rows match exactly. Weights are set to 1, so this assumes a non-rational
             // surface.
-            for (int i = 0; i < m_pNurb.ajj(usPeriodicDrec); i++)
+            for (int i = 0; i < m_pNurb.Degree(usPeriodicDrec); i++)
             {
                 if (usPeriodicDrec == IwSrfParamType.UDirection)
                 {
                     int numUCtrlPts = m_pNurb.NumUCtrlPts;
-                    int overlap = m_pNurb.ajj(IwSrfParamType.UDirection);
+                    int overlap = m_pNurb.Degree(IwSrfParamType.UDirection);
                     for (int j = 0; j < m_pNurb.NumVCtrlPts; j++)
                     {
-                        IwVector3d first = m_pNurb.ajj(i, j);
-                        IwVector3d last = m_pNurb.ajj(numUCtrlPts - overlap + i, j);
+                        IwVector3d first = m_pNurb.GetControlPoint(i, j);
+                        IwVector3d last = m_pNurb.GetControlPoint(numUCtrlPts - overlap + i, j);
                         IwVector3d propPos = (first + last) / 2.0;
-                        m_pNurb.ajj(IwControlPointFormType.NonRational, i, j, propPos, 1.0);
-                        m_pNurb.ajj(IwControlPointFormType.NonRational, numUCtrlPts - overlap + i, j, propPos, 1.0);
+                        m_pNurb.SetControlPoint(IwControlPointFormType.NonRational, i, j, propPos, 1.0);
+                        m_pNurb.SetControlPoint(IwControlPointFormType.NonRational, numUCtrlPts - overlap + i, j, propPos, 1.0);
                     }
                 }
 
                 if (usPeriodicDrec == IwSrfParamType.VDirection)
                 {
                     int numVCtrlPts = m_pNurb.NumVCtrlPts;
-                    int overlap2 = m_pNurb.ajj(IwSrfParamType.VDirection);
+                    int overlap2 = m_pNurb.Degree(IwSrfParamType.VDirection);
                     for (int k = 0; k < m_pNurb.NumUCtrlPts; k++)
                     {
-                        IwVector3d first2 = m_pNurb.ajj(k, i);
-                        IwVector3d last2 = m_pNurb.ajj(k, numVCtrlPts - overlap2 + i);
+                        IwVector3d first2 = m_pNurb.GetControlPoint(k, i);
+                        IwVector3d last2 = m_pNurb.GetControlPoint(k, numVCtrlPts - overlap2 + i);
                         IwVector3d propPos2 = (first2 + last2) / 2.0;
-                        m_pNurb.ajj(IwControlPointFormType.NonRational, k, i, propPos2, 1.0);
-                        m_pNurb.ajj(IwControlPointFormType.NonRational, k, numVCtrlPts - overlap2 + i, propPos2, 1.0);
+                        m_pNurb.SetControlPoint(IwControlPointFormType.NonRational, k, i, propPos2, 1.0);
+                        m_pNurb.SetControlPoint(IwControlPointFormType.NonRational, k, numVCtrlPts - overlap2 + i, propPos2, 1.0);
                     }
                 }
             }
@@ -485,7 +485,7 @@ namespace Teltazo.SolidsSharp.Surface
 
         private static IwStatus RemoveClampedEnds(Teltazo.SolidsSharp.Curve.IwBSplineCurve curve)
         {
-            Teltazo.SolidsSharp.Curve.IwNurbsCurve nurbsCurve = curve.NurbsCurvePointer;
+            Teltazo.SolidsSharp.Curve.IwNurbsCurve nurbsCurve = curve.NurbsCurve;
             int degree = nurbsCurve.Degree;
             bool isRational = curve.IsRational;
             int numberControlPoints = nurbsCurve.NumberControlPoints;
@@ -564,7 +564,7 @@ namespace Teltazo.SolidsSharp.Surface
                 parameters = outputParams;
             }
 
-            // One interior knot per control point beyond two, spread over [0,1] by baa. With 3
+            // One interior knot per control point beyond two, spread over [0,1] by ScaleKnotVector. With 3
             // leading and 3 trailing end knots added below, the vector holds numControlPoints + 4
             // knots.
             int interiorCount = numControlPoints - 2;
@@ -574,7 +574,7 @@ namespace Teltazo.SolidsSharp.Surface
                 interiorKnots[i] = (double)i * 1.0;
             }
 
-            Teltazo.SolidsSharp.Curve.IwNurbsCurve.baa(interiorKnots, interiorCount, new IwExtent1d(0.0, 1.0));
+            Teltazo.SolidsSharp.Curve.IwNurbsCurve.ScaleKnotVector(interiorKnots, interiorCount, new IwExtent1d(0.0, 1.0));
             IwTArray<double> knots = new IwTArray<double>(interiorKnots);
             knots.InsertAt(0, 0.0, 3);
             knots.Add(1.0);
@@ -583,8 +583,8 @@ namespace Teltazo.SolidsSharp.Surface
             IwTArray<double> leftKnots = new IwTArray<double>();
             // Wraps the clamped knot vector on the left, then on the right, so the first and last
             // knots can fall outside [0,1]; those values set the head and tail domains below.
-            Teltazo.SolidsSharp.Curve.IwNurbsCurve.baa(true, knots, 3, numControlPoints - 1, leftKnots);
-            Teltazo.SolidsSharp.Curve.IwNurbsCurve.baa(false, leftKnots, 3, numControlPoints - 1, knots);
+            Teltazo.SolidsSharp.Curve.IwNurbsCurve.UnclampKnots(true, knots, 3, numControlPoints - 1, leftKnots);
+            Teltazo.SolidsSharp.Curve.IwNurbsCurve.UnclampKnots(false, leftKnots, 3, numControlPoints - 1, knots);
             IwTArray<IwVector3d> allPoints = new IwTArray<IwVector3d>();
             IwTArray<double> allParams = new IwTArray<double>();
             double firstElement = knots.FirstElement;
@@ -670,7 +670,7 @@ namespace Teltazo.SolidsSharp.Surface
             controlPoints.SetSize(numberControlPoints);
             for (int i = 0; i < numberControlPoints; i++)
             {
-                controlPoints[i] = nurbsCurve.dgq(i);
+                controlPoints[i] = nurbsCurve.GetEuclideanPoint(i);
             }
 
             double totalLength = 0.0;

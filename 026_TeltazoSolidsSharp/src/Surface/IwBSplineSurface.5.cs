@@ -462,10 +462,10 @@ namespace Teltazo.SolidsSharp.Surface
                             // second loop runs.
                             outer_interval = new IwExtent1d(knots[startKnotIndex], knots[endKnotIndex]);
                             approximated_iso_crv_base.Trim(ref outer_interval);
-                            var ti = approximated_iso_crv_base.NurbsCurvePointer.NumberControlPoints;
+                            var ti = approximated_iso_crv_base.NurbsCurve.NumberControlPoints;
                             // After trimming, the first control point is overwritten with the last
                             // so the cross section closes exactly on itself.
-                            approximated_iso_crv_base.NurbsCurvePointer.ControlPoints[0] = approximated_iso_crv_base.NurbsCurvePointer.ControlPoints[ti - 1];
+                            approximated_iso_crv_base.NurbsCurve.ControlPoints[0] = approximated_iso_crv_base.NurbsCurve.ControlPoints[ti - 1];
                         }
                     }
                     if (approximated_iso_crv_base == null)
@@ -508,8 +508,8 @@ namespace Teltazo.SolidsSharp.Surface
                     {
                         approxCurveOnI.Trim(ref outer_interval);
                         //special treatment for periodic surfaces
-                        var ti = approxCurveOnI.NurbsCurvePointer.NumberControlPoints;
-                        approxCurveOnI.NurbsCurvePointer.ControlPoints[0] = approxCurveOnI.NurbsCurvePointer.ControlPoints[ti - 1];
+                        var ti = approxCurveOnI.NurbsCurve.NumberControlPoints;
+                        approxCurveOnI.NurbsCurve.ControlPoints[0] = approxCurveOnI.NurbsCurve.ControlPoints[ti - 1];
                     }
                 }
                 if (approxCurveOnI == null)

@@ -2676,7 +2676,7 @@ namespace Teltazo.SolidsSharp.Surface
         }
 
         //   Fill the boxes of the surface cache nodes.
-        internal override void jr(IwSurfaceCacheRef cache, bool doNormalBox, bool doPseudoBox, bool doPolarBox)
+        internal override void CreateCache(IwSurfaceCacheRef cache, bool doNormalBox, bool doPseudoBox, bool doPolarBox)
         {
             int numU = cache.NumberUSpans;
             int numV = cache.NumberVSpans;

@@ -835,7 +835,7 @@ namespace Teltazo.SolidsSharp.Surface
             }
         }
 
-        internal override void jr(IwSurfaceCacheRef cache,
+        internal override void CreateCache(IwSurfaceCacheRef cache,
             bool setBBox, bool setPseudoBox, bool setPolarBox)
         {
             var num_u = cache.NumberUSpans;

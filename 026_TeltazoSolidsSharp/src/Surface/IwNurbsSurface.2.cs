@@ -638,15 +638,15 @@ namespace Teltazo.SolidsSharp.Surface
         internal void ComputeBoundingVolumes(IwExtent2d domain, int uStart, int uEnd, int vStart, int vEnd, bool computeExtent, ref IwExtent3d extent, bool computePseudoBox,
             ref IwPseudoBox pseudoBox, bool computePolarBox, ref IwPolarBox polarBox)
         {
-            int uInfo = ajj(IwSrfParamType.UDirection);
-            int vInfo = ajj(IwSrfParamType.VDirection);
+            int uInfo = Degree(IwSrfParamType.UDirection);
+            int vInfo = Degree(IwSrfParamType.VDirection);
 
             if (computePseudoBox)
             {
-                IwVector3d corner00 = ajj(uStart, vStart);
-                IwVector3d corner10 = ajj(uEnd, vStart);
-                IwVector3d corner01 = ajj(uStart, vEnd);
-                IwVector3d corner11 = ajj(uEnd, vEnd);
+                IwVector3d corner00 = GetControlPoint(uStart, vStart);
+                IwVector3d corner10 = GetControlPoint(uEnd, vStart);
+                IwVector3d corner01 = GetControlPoint(uStart, vEnd);
+                IwVector3d corner11 = GetControlPoint(uEnd, vEnd);
                 // Each axis adds the two opposite edges of the corner quadrilateral, so an edge
                 // that has collapsed to a point still leaves a usable average direction.
                 IwVector3d xAxis = corner00 - corner10 + (corner01 - corner11);
@@ -719,7 +719,7 @@ namespace Teltazo.SolidsSharp.Surface
             {
                 for (int j = vStart; j <= vEnd; j++)
                 {
-                    current = ajj(i, j);
+                    current = GetControlPoint(i, j);
                     if (computeExtent)
                     {
                         // The extent is reset only once, at the first visited point, so it
@@ -759,7 +759,7 @@ namespace Teltazo.SolidsSharp.Surface
                 {
                     for (int j = vStart; j <= vEnd; j++)
                     {
-                        current = ajj(i, j);
+                        current = GetControlPoint(i, j);
                         if (i == 0)
                         {
                             previous = current;
@@ -856,8 +856,8 @@ namespace Teltazo.SolidsSharp.Surface
             }
             // Components not changed by the snap keep their input value.
             snapped = uv;
-            snapped.x = ajj(IwSrfParamType.UDirection, uv.x, tolerance);
-            snapped.y = ajj(IwSrfParamType.VDirection, uv.y, tolerance);
+            snapped.x = SnapToInteriorKnots(IwSrfParamType.UDirection, uv.x, tolerance);
+            snapped.y = SnapToInteriorKnots(IwSrfParamType.VDirection, uv.y, tolerance);
         }
 
         /// <summary>
@@ -902,8 +902,8 @@ namespace Teltazo.SolidsSharp.Surface
 
         internal void CreateBoundaryCurve(IwSrfParamType direction, bool atStart, out IwNurbsCurve curve)
         {
-            ajj(direction, out double[] knots, out int degreeCurve);
-            ajj(direction == IwSrfParamType.UDirection ? IwSrfParamType.VDirection : IwSrfParamType.UDirection, out double[] knotsSurf, out int degreeSurf);
+            GetKnotVector(direction, out double[] knots, out int degreeCurve);
+            GetKnotVector(direction == IwSrfParamType.UDirection ? IwSrfParamType.VDirection : IwSrfParamType.UDirection, out double[] knotsSurf, out int degreeSurf);
 
             // The sample count is knot count times degree of the other direction, giving num + 1
             // evenly spaced parameters from its first to its last knot. For example, 8 knots and
@@ -936,7 +936,7 @@ namespace Teltazo.SolidsSharp.Surface
             }
 
             // The sampled values are fitted with a curve of degreeCurve at the sampled parameters.
-            IwNurbsCurve.baa(tarrPts, tarrParam, degreeCurve, out curve);
+            IwNurbsCurve.Interpolate(tarrPts, tarrParam, degreeCurve, out curve);
         }
 
         internal void GetContinuity(IwSrfParamType direction, out IwContinuityType continuity, out IwTArray<IwContinuityType> continuities)
@@ -952,13 +952,13 @@ namespace Teltazo.SolidsSharp.Surface
             {
                 dir = IwSrfParamType.UDirection;
             }
-            ajj(dir, out double[] array, out int degree);
+            GetKnotVector(dir, out double[] array, out int degree);
 
             // Only knots from index degree to length - degree - 1 are visited, which skips the
             // repeated end knots of a clamped vector. The iso-curve at each of them is tested.
             for (int i = degree; i < array.Length - degree; i++)
             {
-                CreateIsoCurve(direction, array[i]).baa(out IwContinuityType continuityType, out IwTArray<IwContinuityType> tArray);
+                CreateIsoCurve(direction, array[i]).EvaluateContinuityTypesByParameter(out IwContinuityType continuityType, out IwTArray<IwContinuityType> tArray);
                 // This keeps the lowest continuity found, relying on the enum values rising with
                 // smoothness. The per-knot results of every iso-curve are appended in knot order.
                 if (continuityType < continuity)

@@ -675,7 +675,7 @@ namespace Teltazo.SolidsSharp.Surface
                     // the surface unchanged since nothing was written yet.
                     if (cv.bac(start, 1, end) != 1)
                         return 0;
-                    pControlPoints[j] = cv.dgh();
+                    pControlPoints[j] = cv.GetHomogeneousControlPoints();
                 }
 
                 // Finally update the original bases.
@@ -701,7 +701,7 @@ namespace Teltazo.SolidsSharp.Surface
                     cu = ExtractCurve(direction, cs);
                     if (cu.bac(start, 1, end) != 1)
                         return 0;
-                    pControlPoints[cs] = cu.dgh();
+                    pControlPoints[cs] = cu.GetHomogeneousControlPoints();
                 }
 
                 // Finally update the original bases.
@@ -739,8 +739,8 @@ namespace Teltazo.SolidsSharp.Surface
                     iNurbsCurve = ExtractCurve(direction, j);
                     // Each curve is split at param; every curve gets the same knot vector, so the
                     // last one is used.
-                    iNurbsCurve.bab(param, 1);
-                    pControlPoints[j] = iNurbsCurve.dgh();
+                    iNurbsCurve.InsertKnot(param, 1);
+                    pControlPoints[j] = iNurbsCurve.GetHomogeneousControlPoints();
                 }
 
                 KnotVectorU = iNurbsCurve.KnotVector;
@@ -760,8 +760,8 @@ namespace Teltazo.SolidsSharp.Surface
                 for (j = 0; j < NumberUCurves; j++)
                 {
                     iNurbsCurve = ExtractCurve(direction, j);
-                    iNurbsCurve.bab(param, 1);
-                    pControlPoints[j] = iNurbsCurve.dgh();
+                    iNurbsCurve.InsertKnot(param, 1);
+                    pControlPoints[j] = iNurbsCurve.GetHomogeneousControlPoints();
                 }
 
                 // Finally update the original bases.

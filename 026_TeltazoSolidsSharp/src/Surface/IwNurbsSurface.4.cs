@@ -14,7 +14,7 @@ namespace Teltazo.SolidsSharp.Surface
         {
             // Points come back as one row per U control point, each row running along V; knot
             // removal works on every row at once.
-            IwVector4d[][] points = ajj();
+            IwVector4d[][] points = GetHomogeneousControlPoints();
             int degree = DegreeV;
             // Holds the alpha ratios for one removal pass; 2*degree+1 slots cover the widest span
             // of points a single removal can touch.
@@ -264,7 +264,7 @@ namespace Teltazo.SolidsSharp.Surface
 
             // The trimmed copy sets the points; the true argument is the flag used elsewhere for
             // rational data.
-            ajj(newPoints, true);
+            SetControlPointsFromHomogeneous(newPoints, true);
             return totalRemoved;
         }
 
@@ -273,31 +273,31 @@ namespace Teltazo.SolidsSharp.Surface
         {
             double[] knots;
             int degree;
-            ajj(direction, out knots, out degree);
+            GetKnotVector(direction, out knots, out degree);
             double[] otherKnots;
             int otherDegree;
-            other.ajj(direction, out otherKnots, out otherDegree);
+            other.GetKnotVector(direction, out otherKnots, out otherDegree);
             // Degrees are matched first, because raising the degree changes the knot vector that
             // the later steps read.
             if (otherDegree > degree)
             {
                 RaiseDegree(direction, otherDegree - degree);
-                ajj(direction, out knots, out degree);
+                GetKnotVector(direction, out knots, out degree);
             }
             else
             {
                 if (degree > otherDegree)
                 {
                     other.RaiseDegree(direction, degree - otherDegree);
-                    other.ajj(direction, out otherKnots, out otherDegree);
+                    other.GetKnotVector(direction, out otherKnots, out otherDegree);
                 }
             }
 
             var range = new IwExtent1d(knots[0], knots[knots.Length - 1]);
             // Map the other surface onto this surface's parameter range so the knot values can be
             // compared directly.
-            other.ajj(direction, range);
-            other.ajj(direction, out otherKnots, out otherDegree);
+            other.Reparameterize(range, direction);
+            other.GetKnotVector(direction, out otherKnots, out otherDegree);
             IwNurbsBasis basis = new IwNurbsBasis(degree, knots);
             IwNurbsBasis otherBasis = new IwNurbsBasis(otherDegree, otherKnots);
             IwTArray<double> knotsToAdd = new IwTArray<double>();
@@ -346,20 +346,20 @@ namespace Teltazo.SolidsSharp.Surface
 
             // Knots are inserted only after both lists are built, so the two bases above stay
             // valid during the scans.
-            ajl(knotsToAdd, direction);
-            other.ajl(otherKnotsToAdd, direction);
+            InsertKnot(knotsToAdd, direction);
+            other.InsertKnot(otherKnotsToAdd, direction);
         }
 
         /// <summary>Split the surface into two surfaces at the specified parameter.</summary>
         internal void Split(IwSrfParamType direction, double parameter, out IwNurbsSurface first, out IwNurbsSurface second)
         {
-            int degree = ajj(direction);
+            int degree = Degree(direction);
 
             // Insert the parameter until its multiplicity equals the degree, which makes the
             // surface interpolate there so it can be cut cleanly.
             int mult = dft(direction, parameter);
-            ajj(direction, parameter, degree - mult);
-            int span = ajj(direction, parameter, true);
+            InsertKnot(direction, parameter, degree - mult);
+            int span = FindSpan(direction, parameter, true);
             // splitIndex is the control point shared by both halves; it is copied into each side.
             int splitIndex = span - degree;
             int firstKnotCount = span + 2;
@@ -503,8 +503,8 @@ namespace Teltazo.SolidsSharp.Surface
             for (int index = 0; index < count; index++)
             {
                 curve = dgb(direction, index);
-                curve.dgr(amount);
-                points[index] = curve.dgh();
+                curve.RaiseCurveDegree(amount);
+                points[index] = curve.GetHomogeneousControlPoints();
             }
 
             if (direction == IwSrfParamType.UDirection)
@@ -514,7 +514,7 @@ namespace Teltazo.SolidsSharp.Surface
                 KnotVectorU = curve.KnotVector;
                 // For U, the per-curve rows are transposed into row-per-U layout before they are
                 // set.
-                ajj(A.bv.bbg(points), true);
+                SetControlPointsFromHomogeneous(A.bv.bbg(points), true);
                 DegreeU += amount;
                 return;
             }
@@ -523,7 +523,7 @@ namespace Teltazo.SolidsSharp.Surface
                 if (direction == IwSrfParamType.VDirection)
                 {
                     KnotVectorV = curve.KnotVector;
-                    ajj(points, true);
+                    SetControlPointsFromHomogeneous(points, true);
                     DegreeV += amount;
                 }
             }
@@ -543,24 +543,24 @@ namespace Teltazo.SolidsSharp.Surface
                     curve = dgb(direction, index);
                     // An early return leaves the surface unchanged, because nothing is assigned
                     // until every curve has been reduced.
-                    if (curve.bad(tolerance) == 1)
+                    if (curve.ReduceCurveDegree(tolerance) == 1)
                     {
                         return 1;
                     }
 
-                    points[index] = curve.dgh();
+                    points[index] = curve.GetHomogeneousControlPoints();
                     if (index == 0)
                     {
                         // The knots from the first curve stand for all of them, since every row
                         // shares one knot vector.
-                        knots = curve.baa();
+                        knots = curve.CopyKnotVector();
                     }
 
                     curve.Dispose();
                 }
 
                 KnotVectorU = knots;
-                ajj(A.bv.bbg(points), true);
+                SetControlPointsFromHomogeneous(A.bv.bbg(points), true);
                 DegreeU--;
             }
             else
@@ -572,22 +572,22 @@ namespace Teltazo.SolidsSharp.Surface
                 for (int index = 0; index < count; index++)
                 {
                     curve = dgb(direction, index);
-                    if (curve.bad(tolerance) == 1)
+                    if (curve.ReduceCurveDegree(tolerance) == 1)
                     {
                         return 1;
                     }
 
-                    points[index] = curve.dgh();
+                    points[index] = curve.GetHomogeneousControlPoints();
                     if (index == 0)
                     {
-                        knots = curve.baa();
+                        knots = curve.CopyKnotVector();
                     }
 
                     curve.Dispose();
                 }
 
                 KnotVectorV = knots;
-                ajj(points, true);
+                SetControlPointsFromHomogeneous(points, true);
                 DegreeV--;
             }
 
@@ -599,7 +599,7 @@ namespace Teltazo.SolidsSharp.Surface
         {
             int degree;
             double[] knots;
-            ajj(direction, out knots, out degree);
+            GetKnotVector(direction, out knots, out degree);
             // A range outside the current knot span is rejected with an exception.
             if (min < knots[0] || max > knots[knots.Length - 1])
             {
@@ -616,12 +616,12 @@ namespace Teltazo.SolidsSharp.Surface
             // Raise min and then max to full multiplicity, so the surface interpolates at both cut
             // lines. The basis is rebuilt after each insertion because the knots have changed.
             int mult = basis.FindKnotMult(min);
-            ajj(direction, min, degree - mult);
-            ajj(direction, out knots, out degree);
+            InsertKnot(direction, min, degree - mult);
+            GetKnotVector(direction, out knots, out degree);
             basis = new IwNurbsBasis(degree, knots);
             mult = basis.FindKnotMult(max);
-            ajj(direction, max, degree - mult);
-            ajj(direction, out knots, out degree);
+            InsertKnot(direction, max, degree - mult);
+            GetKnotVector(direction, out knots, out degree);
             basis = new IwNurbsBasis(degree, knots);
             int startSpan = basis.FindSpan(min, true);
             int startIndex = startSpan - degree;
@@ -649,7 +649,7 @@ namespace Teltazo.SolidsSharp.Surface
             // does.
             newKnots[0] = newKnots[1];
             newKnots[count - 1] = newKnots[count - 2];
-            IwVector4d[][] points = ajj();
+            IwVector4d[][] points = GetHomogeneousControlPoints();
             bool rational = dfs();
             if (direction == IwSrfParamType.UDirection)
             {
@@ -664,7 +664,7 @@ namespace Teltazo.SolidsSharp.Surface
                 }
 
                 KnotVectorU = newKnots;
-                ajj(trimmed, rational);
+                SetControlPointsFromHomogeneous(trimmed, rational);
             }
 
             if (direction == IwSrfParamType.VDirection)
@@ -682,7 +682,7 @@ namespace Teltazo.SolidsSharp.Surface
                 }
 
                 KnotVectorV = newKnots;
-                ajj(trimmed, rational);
+                SetControlPointsFromHomogeneous(trimmed, rational);
             }
         }
 
@@ -822,10 +822,10 @@ namespace Teltazo.SolidsSharp.Surface
             }
 
             bool inOrder = false;
-            // IwNurbsCurve.baa maps each end of the range into the current domain; if both map to
+            // IwNurbsCurve.WrapParameter maps each end of the range into the current domain; if both map to
             // the same value, there is nothing to keep and the call returns an error.
-            double newStart = IwNurbsCurve.baa(range.Min, current);
-            double newEnd = IwNurbsCurve.baa(range.Max, current);
+            double newStart = IwNurbsCurve.WrapParameter(range.Min, current);
+            double newEnd = IwNurbsCurve.WrapParameter(range.Max, current);
             if (Math.Abs(newEnd - newStart) <= 1E-12)
             {
                 return IwStatus.Error;
@@ -862,10 +862,10 @@ namespace Teltazo.SolidsSharp.Surface
             int endInsert = degree - endMult;
             // Both ends are made into full-multiplicity knots so the points can be cut there
             // without changing shape.
-            ajj(direction, newStart, startInsert);
-            ajj(direction, newEnd, endInsert);
-            int startSpan = ajj(direction, newStart, true);
-            int endSpan = ajj(direction, newEnd, true);
+            InsertKnot(direction, newStart, startInsert);
+            InsertKnot(direction, newEnd, endInsert);
+            int startSpan = FindSpan(direction, newStart, true);
+            int endSpan = FindSpan(direction, newEnd, true);
             int firstIndex = startSpan - degree;
             int lastIndex = endSpan - degree;
             IwVector3d[,] points = null;

@@ -257,7 +257,7 @@ namespace Teltazo.SolidsSharp.Surface
                 ctrlPts[0] = new IwVector4d[numCurves];
                 for (int i = 0; i < numCurves; i++)
                 {
-                    ctrlPts[0][i] = a_uKnotSpe.GetControlPoint(i);
+                    ctrlPts[0][i] = a_uKnotSpe.GetHomogeneousPoint(i);
                 }
 
                 RecomputeCurvesWithProvidedEnds(a_vLocalIPtCurves, 1, ctrlPts.Length, a_vGlobalParameters, a_iUDeg, KnotVector,
@@ -273,7 +273,7 @@ namespace Teltazo.SolidsSharp.Surface
                 ctrlPts[numCtrlPts + numMatchingRows - 1] = new IwVector4d[numCurves];
                 for (int i = 0; i < numCurves; i++)
                 {
-                    ctrlPts[numCtrlPts - 1][i] = a_vKnotSpe.GetControlPoint(i);
+                    ctrlPts[numCtrlPts - 1][i] = a_vKnotSpe.GetHomogeneousPoint(i);
                 }
             }
             else if (!staticU && !staticV)
@@ -281,7 +281,7 @@ namespace Teltazo.SolidsSharp.Surface
                 ctrlPts[0] = new IwVector4d[numCurves];
                 for (int i = 0; i < numCurves; i++)
                 {
-                    ctrlPts[0][i] = a_uKnotSpe.GetControlPoint(i);
+                    ctrlPts[0][i] = a_uKnotSpe.GetHomogeneousPoint(i);
                 }
 
                 RecomputeCurvesWithProvidedEnds(a_vLocalIPtCurves, 1, ctrlPts.Length - 1, a_vGlobalParameters, a_iUDeg, KnotVector,
@@ -290,7 +290,7 @@ namespace Teltazo.SolidsSharp.Surface
                 ctrlPts[numCtrlPts + numMatchingRows - 1] = new IwVector4d[numCurves];
                 for (int i = 0; i < numCurves; i++)
                 {
-                    ctrlPts[numCtrlPts - 1][i] = a_vKnotSpe.GetControlPoint(i);
+                    ctrlPts[numCtrlPts - 1][i] = a_vKnotSpe.GetHomogeneousPoint(i);
                 }
             }
             else
@@ -346,7 +346,7 @@ namespace Teltazo.SolidsSharp.Surface
                 //!make sure we pass euclidean control points
                 for (int j = 0; j < num; j++)//for each input curve
                 {
-                    IwVector4d originalPt = a_vCrv[j].GetControlPoint(i);//our weighted start and end points
+                    IwVector4d originalPt = a_vCrv[j].GetHomogeneousPoint(i);//our weighted start and end points
                     // The weight is divided out so interpolation works on Euclidean points; the
                     // weight is carried in w.
                     IwVector4d euclideanPt = new IwVector4d(originalPt.x / originalPt.w, originalPt.y / originalPt.w,
@@ -384,7 +384,7 @@ namespace Teltazo.SolidsSharp.Surface
 
                 for (int j = 0; j < numCurves; j++)//for each input curve
                 {
-                    io_ctrlPts[i][j] = interpCrv.GetControlPoint(j);
+                    io_ctrlPts[i][j] = interpCrv.GetHomogeneousPoint(j);
                 }
             }
         }
@@ -433,7 +433,7 @@ namespace Teltazo.SolidsSharp.Surface
                 double[] vCurveWeights = new double[vCurveCtrlPts.Length];
                 for (int j = 0; j < numCurves; j++)//for each input curve
                 {
-                    vCurveCtrlPts[j] = a_vCrv[j].GetControlPoint(i);
+                    vCurveCtrlPts[j] = a_vCrv[j].GetHomogeneousPoint(i);
                     // All data points get weight 1.0, so input weights are not used in the fit.
                     vCurveWeights[j] = 1.0;
                 }
@@ -473,7 +473,7 @@ namespace Teltazo.SolidsSharp.Surface
 
                 for (int j = 0; j < a_numCtrlPts; j++)//for each input curve
                 {
-                    io_ctrlPts[i][j] = interpCrv.GetControlPoint(j);
+                    io_ctrlPts[i][j] = interpCrv.GetHomogeneousPoint(j);
                 }
             }
         }

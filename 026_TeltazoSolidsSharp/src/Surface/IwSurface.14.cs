@@ -141,7 +141,7 @@ namespace Teltazo.SolidsSharp.Surface
     /// <param name="lVIndex"> The V index. </param>
     public static bool my_is_local_minimum_point(IwNurbsSurface pSur, IwVector3d crTestPnt, int lUIndex, int lVIndex)
     {
-      IwVector3d controlPoint = pSur.ajj(lUIndex, lVIndex);
+      IwVector3d controlPoint = pSur.GetControlPoint(lUIndex, lVIndex);
       
       IwVector3d startVector = controlPoint - crTestPnt;
       
@@ -162,7 +162,7 @@ namespace Teltazo.SolidsSharp.Surface
         {
           IwVector3d checkPoint = new IwVector3d();
 
-          checkPoint = pSur.ajj(iUIndex, iVIndex);
+          checkPoint = pSur.GetControlPoint(iUIndex, iVIndex);
 
           double dRatio;
 

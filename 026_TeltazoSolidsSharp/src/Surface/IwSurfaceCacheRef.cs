@@ -22,7 +22,7 @@ namespace Teltazo.SolidsSharp.Surface
 			set;
 		} = IwTessPerformanceType.FasterTessellation;
 
-		internal Tolerances Tolerances { get; private set; }
+		internal TessellationTolerances Tolerances { get; private set; }
 
 		public IwSurface Surface
 		{
@@ -100,7 +100,7 @@ namespace Teltazo.SolidsSharp.Surface
             {
                 m_crSurface = crSurface;
             }
-			Tolerances = new Tolerances(dChordHeightTolerance, dAngleTolerance, dMaxSideLength3D, dMinSideLength3D, dMinSideLengthRatioUV, dAspectRatio3D);
+			Tolerances = new TessellationTolerances(dChordHeightTolerance, dAngleTolerance, dMaxSideLength3D, dMinSideLength3D, dMinSideLengthRatioUV, dAspectRatio3D);
 			m_sUVDomain = crUVDomain;
 			FaceWasModified = false;
 			ProcessBoundaryCurvesFlag = true;
@@ -689,10 +689,10 @@ namespace Teltazo.SolidsSharp.Surface
 
 		public void GetCorners(IwNurbsSurface pSurface, IwExtent2d crUVDomain, out IwVector3d rU0V0Point, out IwVector3d rU1V0Point, out IwVector3d rU1V1Point, out IwVector3d rU0V1Point, out IwExtent2d rUVDomain)
 		{
-			rU0V0Point = pSurface.GetCtrlPt(0, 0);
-			rU1V0Point = pSurface.GetCtrlPt(pSurface.NumUCtrlPts - 1, 0);
-			rU1V1Point = pSurface.GetCtrlPt(pSurface.NumUCtrlPts - 1, pSurface.NumVCtrlPts - 1);
-			rU0V1Point = pSurface.GetCtrlPt(0, pSurface.NumVCtrlPts - 1);
+			rU0V0Point = pSurface.GetControlPoint(0, 0);
+			rU1V0Point = pSurface.GetControlPoint(pSurface.NumUCtrlPts - 1, 0);
+			rU1V1Point = pSurface.GetControlPoint(pSurface.NumUCtrlPts - 1, pSurface.NumVCtrlPts - 1);
+			rU0V1Point = pSurface.GetControlPoint(0, pSurface.NumVCtrlPts - 1);
 			rUVDomain = pSurface.NaturalUVDomain;
 		}
 
@@ -1535,7 +1535,7 @@ namespace Teltazo.SolidsSharp.Surface
 			IwContinuityType continuity;
 			m_crSurface.CalculateContinuities(IwSrfParamType.UDirection, out continuity, m_pUContinuities);
 			m_crSurface.CalculateContinuities(IwSrfParamType.VDirection, out continuity, m_pVContinuities);
-			analyticSurface.ComputeNumberOfSpans(Tolerances, out m_lNumUSpans, out m_lNumVSpans);
+			analyticSurface.GetCacheDimensions(Tolerances, out m_lNumUSpans, out m_lNumVSpans);
 			rNodes.ReSet();
 			rNodes.SetDataSize(m_lNumUSpans * m_lNumVSpans);
 			m_sAuxMgr = new IwTArray<IwAuxDataRef>(m_lNumUSpans * m_lNumVSpans);
@@ -1575,7 +1575,7 @@ namespace Teltazo.SolidsSharp.Surface
 				}
 				IwAssert.IsTrue(vSpanCount == m_lNumVSpans);
 			}
-			analyticSurface.InitializeSurfaceCache(this, true, false, false);
+			analyticSurface.CreateCache(this, true, false, false);
 		}
 
 		public bool IsUsingSubdivisionTree()

@@ -638,7 +638,7 @@ namespace Teltazo.SolidsSharp.Surface {
             }
         }
 
-        internal override void jr(
+        internal override void CreateCache(
                                   IwSurfaceCacheRef pCache,
                                   bool bDoNormalBox,
                                   bool bDoPseudoBox,

@@ -1,9 +1,9 @@
+using Teltazo.PelsaVia.Animation;
 namespace Teltazo.Cyborg3D.Animation;
 
 using System;
 using System.Linq;
 using System.Numerics;
-using SolidsSharp.Core.Commands;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Animation;
 

@@ -4,6 +4,7 @@ using Teltazo.VPGATopLevelObjects.Animation;
 using CoreCommon     = Teltazo.SolidsSharp.Core;
 using CyborgGraphics = Teltazo.VPGATopLevelObjects;
 using TopLevelCore   = Teltazo.VPGATopLevelObjects;
+using Teltazo.PelsaVia.Animation;
 
 namespace Teltazo.Cyborg3D.Animation;
 

@@ -13,6 +13,7 @@ using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Animation;
 using Teltazo.AvaloniaUI;
 using Teltazo.OpenGL;
+using Teltazo.PelsaVia.Animation;
 
 namespace Teltazo.Cyborg3D.Animation;
 

@@ -6,7 +6,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.VPGATopLevelObjects.EditCommands;
+using Teltazo.PelsaVia.Animation;
 
 namespace Teltazo.Cyborg3D.Animation;
 

@@ -7,17 +7,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Teltazo.Application;
-using Teltazo.Commands.CommandModes;
-using Teltazo.Graphics;
-using Teltazo.ImageAccess;
-using Teltazo.ImageAccess.Configuration;
-using Teltazo.ImageAccess.FileSystem;
-using Teltazo.Operations;
-using Teltazo.Cad.Geometry;
-using Teltazo.Rendering;
-using Teltazo.Tools;
-using Teltazo.UI.Avalonia.Controls;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Animation;
 

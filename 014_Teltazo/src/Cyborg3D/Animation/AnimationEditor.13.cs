@@ -1,10 +1,10 @@
-using Teltazo.Cyborg3D.DesignerApp;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Animation;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Teltazo.PelsaVia.Animation;
 namespace Teltazo.Cyborg3D.Animation;
 public sealed partial class AnimationEditor
 {

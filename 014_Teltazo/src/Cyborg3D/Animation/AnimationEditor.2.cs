@@ -3,6 +3,7 @@ using Teltazo.VPGATopLevelObjects.Animation;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Teltazo.PelsaVia.Animation;
 
 namespace Teltazo.Cyborg3D.Animation
 {

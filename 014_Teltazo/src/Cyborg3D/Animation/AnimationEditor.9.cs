@@ -5,6 +5,7 @@ using Teltazo.VPGATopLevelObjects;
 using System.Text.Json.Serialization;
 using System.Collections;
 using System.Text.Json;
+using Teltazo.PelsaVia.Animation;
 
 namespace Teltazo.Cyborg3D.Animation;
 

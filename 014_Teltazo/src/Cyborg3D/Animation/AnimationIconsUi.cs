@@ -1,3 +1,4 @@
+using Teltazo.PelsaVia.Animation;
 namespace Teltazo.Cyborg3D.Animation;
 
 /// <summary>

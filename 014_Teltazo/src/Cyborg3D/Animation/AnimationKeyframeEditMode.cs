@@ -9,11 +9,10 @@ using Avalonia.Media;
 using Teltazo.AvaloniaUI;
 using Teltazo.SolidsSharp.Core;
 
-using Teltazo.VPGAGraphics;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Animation;
-using Teltazo.VPGATopLevelObjects.UICommands;
 using AnimationKey = Teltazo.VPGATopLevelObjects.Animation.IwAnimationKeyframe;
+using Teltazo.PelsaVia.Animation;
 
 namespace Teltazo.Cyborg3D.Animation;
 

@@ -4,6 +4,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 
 using Teltazo.VPGATopLevelObjects.Animation;
+using Teltazo.PelsaVia.Animation;
 
 namespace Teltazo.Cyborg3D.Animation;
 

@@ -4,6 +4,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Teltazo.AvaloniaUI;
 using Teltazo.VPGATopLevelObjects.Animation;
+using Teltazo.PelsaVia.Animation;
 
 namespace Teltazo.Cyborg3D.Animation;
 

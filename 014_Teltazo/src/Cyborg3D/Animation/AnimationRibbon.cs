@@ -8,6 +8,7 @@ using Avalonia.Controls.Primitives;
 using Teltazo.AvaloniaUI;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Animation;
+using Teltazo.PelsaVia.Animation;
 
 namespace Teltazo.Cyborg3D.Animation;
 

@@ -1,6 +1,7 @@
 using System.Linq;
 using Avalonia.Controls;
 using Teltazo.VPGATopLevelObjects.Animation;
+using Teltazo.PelsaVia.Animation;
 
 namespace Teltazo.Cyborg3D.Animation;
 

@@ -2,6 +2,7 @@ using System;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Teltazo.VPGATopLevelObjects.Animation;
+using Teltazo.PelsaVia.Animation;
 
 namespace Teltazo.Cyborg3D.Animation;
 

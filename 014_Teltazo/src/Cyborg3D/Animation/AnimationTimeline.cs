@@ -10,7 +10,8 @@ using Avalonia.Controls;
 using Avalonia.VisualTree;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects.Animation;
-using Teltazo.VPGATopLevelObjects.Global;
+using Teltazo.PelsaVia.Animation;
+using static Teltazo.VPGATopLevelObjects.Global;
 
 namespace Teltazo.Cyborg3D.Animation;
 

@@ -9,6 +9,7 @@ using Avalonia.Interactivity;
 using Teltazo.AvaloniaUI;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Animation;
+using Teltazo.PelsaVia.Animation;
 
 namespace Teltazo.Cyborg3D.Animation;
 

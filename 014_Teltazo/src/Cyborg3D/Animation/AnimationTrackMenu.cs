@@ -7,6 +7,7 @@ using Avalonia.Input;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects.Animation;
 using Teltazo.AvaloniaUI;
+using Teltazo.PelsaVia.Animation;
 namespace Teltazo.Cyborg3D.Animation;
 
 /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using ActiproSoftware.UI.Avalonia.Controls.Docking;
 using Avalonia;
+using Teltazo.PelsaVia.Animation;
 namespace Teltazo.Cyborg3D.Animation;
 
 public sealed class AnimationViewer : ToolWindow

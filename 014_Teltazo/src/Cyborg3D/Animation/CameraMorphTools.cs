@@ -5,11 +5,9 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Teltazo.AvaloniaUI;
 using Teltazo.VPGATopLevelObjects.Animation;
-using Teltazo.VPGATopLevelObjects.Components;
-using Teltazo.VPGATopLevelObjects.Graphics;
-using Teltazo.VPGATopLevelObjects.Parameters;
 using System;
 using System.Linq;
+using Teltazo.PelsaVia.Animation;
 
 
 namespace Teltazo.Cyborg3D.Animation

@@ -2,6 +2,7 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Animation;
 using System;
+using Teltazo.PelsaVia.Animation;
 
 namespace Teltazo.Cyborg3D.Animation;
 

@@ -5,6 +5,7 @@ using Avalonia.Interactivity;
 using Teltazo.VPGATopLevelObjects.Animation;
 using System;
 using System.Linq;
+using Teltazo.PelsaVia.Animation;
 
 namespace Teltazo.Cyborg3D.Animation;
 

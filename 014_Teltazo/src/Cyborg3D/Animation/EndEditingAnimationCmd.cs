@@ -1,4 +1,5 @@
 using System;
+using Teltazo.PelsaVia.Animation;
 
 namespace Teltazo.Cyborg3D.Animation
 {

@@ -4,6 +4,7 @@ using System.Linq;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Animation;
+using Teltazo.PelsaVia.Animation;
 
 namespace Teltazo.Cyborg3D.Animation;
 

@@ -10,6 +10,7 @@ using Avalonia.Media;
 using VPGATO = Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Animation;
 using Solids = Teltazo.SolidsSharp.Core;
+using Teltazo.PelsaVia.Animation;
 namespace Teltazo.Cyborg3D.Animation;
 
 internal sealed partial class MotionAssignmentWindow : ApplicationWindow

@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Teltazo.PelsaVia.Animation;
 
 namespace Teltazo.Cyborg3D.Animation
 {
@@ -257,8 +258,8 @@ namespace Teltazo.Cyborg3D.Animation
         /// drag the key events may go to another handler. Ctrl+A and Alt+A are excluded so that
         /// shortcuts do not start appending.
         /// </summary>
-        private static bool AddKeyHeld => NativeMethods.IsKeyDown(WindowsKey.VK_A) &&
-            !NativeMethods.IsKeyDown(WindowsKey.VK_CONTROL) && !NativeMethods.IsKeyDown(WindowsKey.VK_ALT);
+        private static bool AddKeyHeld => NativeMethods.IsKeyDown(WindowsKey.A) &&
+            !NativeMethods.IsKeyDown(WindowsKey.ControlKey) && !NativeMethods.IsKeyDown(WindowsKey.AltKey);
 
         /// <summary>
         /// Switching into append mode captures two anchors: the gizmo pose when A was pressed, and

@@ -1,9 +1,7 @@
 using Teltazo.Cyborg3D.Animation;
 using Teltazo.Cyborg3D;
-using Teltazo.Rendering;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Animation;
-using Teltazo.VPGATopLevelObjects.Commands;
 using Avalonia.Input;
 using System;
 using System.Collections.Generic;

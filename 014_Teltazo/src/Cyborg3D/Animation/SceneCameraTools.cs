@@ -1,6 +1,5 @@
 using Teltazo.AvaloniaUI;
-using Teltazo.AvaloniaUI.Animation;
-using Teltazo.Rendering;
+using Teltazo.PelsaVia.Animation;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Animation;
 using Avalonia;

@@ -1,4 +1,5 @@
 using Teltazo.VPGATopLevelObjects.Animation;
+using Teltazo.PelsaVia.Animation;
 namespace Teltazo.Cyborg3D.Animation;
 /// <summary>
 /// Stores ease values and path per keyframe as immutable snapshots, so undo and redo only replay

@@ -1,5 +1,6 @@
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects.Animation;
+using Teltazo.PelsaVia.Animation;
 namespace Teltazo.Cyborg3D.Animation;
 
 internal abstract class SetPathAnimationCommand : AnimationEditCommand

@@ -1,5 +1,6 @@
 using Teltazo.VPGATopLevelObjects.Animation;
 using System.Linq;
+using Teltazo.PelsaVia.Animation;
 
 namespace Teltazo.Cyborg3D.Animation;
 

@@ -1,4 +1,5 @@
 using Teltazo.VPGATopLevelObjects.Animation;
+using Teltazo.PelsaVia.Animation;
 namespace Teltazo.Cyborg3D.Animation;
 /// <summary>
 /// Passes the extra true flag, unlike the single-track command; the tooltip says playback and

@@ -1,6 +1,5 @@
 using Teltazo.Imaging;
 using Teltazo.OpenGL;
-using Teltazo.Rendering;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Animation;

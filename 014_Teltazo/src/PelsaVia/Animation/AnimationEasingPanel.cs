@@ -6,6 +6,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects.Animation;
+using Teltazo.Cyborg3D.Animation;
 
 namespace Teltazo.PelsaVia.Animation;
 

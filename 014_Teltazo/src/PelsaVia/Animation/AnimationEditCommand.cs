@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Avalonia;
 using Teltazo.VPGATopLevelObjects.Animation;
+using Teltazo.Cyborg3D.Animation;
 namespace Teltazo.PelsaVia.Animation;
 /// <summary>
 /// Base for undoable animation edits, which subclasses build through ExecuteInternal and

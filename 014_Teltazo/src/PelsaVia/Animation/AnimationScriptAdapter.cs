@@ -5,6 +5,7 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Animation;
 using Teltazo.VPGATopLevelObjects.Diagnostics;
+using Teltazo.Cyborg3D.Animation;
 
 namespace Teltazo.PelsaVia.Animation;
 

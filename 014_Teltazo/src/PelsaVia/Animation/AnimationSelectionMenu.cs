@@ -1,8 +1,6 @@
 using Teltazo.AvaloniaUI;
-using Teltazo.RenderingSurfaces;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects.Animation;
-using Teltazo.VPGATopLevelObjects.Global;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -15,6 +13,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
+using Teltazo.Cyborg3D.Animation;
+using static Teltazo.VPGATopLevelObjects.Global;
 
 namespace Teltazo.PelsaVia.Animation;
 

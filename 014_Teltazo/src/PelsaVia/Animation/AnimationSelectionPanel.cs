@@ -7,6 +7,7 @@ using Teltazo.AvaloniaUI;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects.Animation;
 using System.Windows.Input;
+using Teltazo.Cyborg3D.Animation;
 
 namespace Teltazo.PelsaVia.Animation;
 

@@ -18,6 +18,7 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Teltazo.Cyborg3D.Animation;
 
 namespace Teltazo.PelsaVia.Animation;
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Teltazo.SolidsSharp.Core;
 using IwAnimation = Teltazo.VPGATopLevelObjects.Animation;
+using Teltazo.Cyborg3D.Animation;
 
 namespace Teltazo.PelsaVia.Animation
 {

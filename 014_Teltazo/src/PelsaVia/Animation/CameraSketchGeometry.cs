@@ -2,6 +2,7 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Sketch;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Animation;
+using Teltazo.Cyborg3D.Animation;
 
 namespace Teltazo.PelsaVia.Animation;
 

@@ -1,4 +1,5 @@
 using Teltazo.VPGATopLevelObjects.Animation;
+using Teltazo.Cyborg3D.Animation;
 
 namespace Teltazo.PelsaVia.Animation;
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Teltazo.VPGATopLevelObjects.Animation;
+using Teltazo.Cyborg3D.Animation;
 namespace Teltazo.PelsaVia.Animation;
 
 internal sealed class HideTrackAnimationCmd:TrackStateAnimationCommand {

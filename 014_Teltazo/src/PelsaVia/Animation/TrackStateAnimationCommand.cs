@@ -1,5 +1,6 @@
 using Teltazo.VPGATopLevelObjects.Animation;
 using System.Collections.Immutable;
+using Teltazo.Cyborg3D.Animation;
 
 namespace Teltazo.PelsaVia.Animation;
 

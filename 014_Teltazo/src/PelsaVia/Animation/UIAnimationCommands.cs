@@ -1,5 +1,5 @@
 using Teltazo.AvaloniaUI;
-using Teltazo.Messaging;
+using Teltazo.Cyborg3D.Animation;
 
 namespace Teltazo.PelsaVia.Animation
 {

@@ -10,6 +10,8 @@ using Teltazo.AvaloniaUI;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Animation;
+using Teltazo.Cyborg3D.Animation;
+using Teltazo.Cyborg3D;
 
 namespace Teltazo.PelsaVia.Animation;
 

@@ -5,6 +5,7 @@ using System.Linq;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Animation;
+using Teltazo.Cyborg3D.Animation;
 namespace Teltazo.PelsaVia.Animation;
 
 internal sealed class WalkAroundAnimationCmd : TrackStructureAnimationCommand

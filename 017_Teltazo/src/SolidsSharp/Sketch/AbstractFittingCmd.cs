@@ -2,8 +2,7 @@ using System.Collections.Generic;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SubCommands.CommandStack;
-using Teltazo.SubCommands.Events;
+using static Teltazo.SubCommands.CommandStack;
 using Teltazo.SolidsSharp.Polygon;
 
 namespace Teltazo.SolidsSharp.Sketch

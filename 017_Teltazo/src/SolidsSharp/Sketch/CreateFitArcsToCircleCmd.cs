@@ -1,13 +1,9 @@
 using System;
 using System.Windows;
-using Teltazo.SubCommands.CommandStack;
 using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.LinearAlgebra;
-using Teltazo.SolidsSharp.Render;
 using Teltazo.SubCommands;
-using Teltazo.SubCommands.Events;
 using Teltazo.SolidsSharp.Polygon;
 
 

@@ -1,13 +1,10 @@
 using System;
 using System.Windows;
-using Teltazo.SubCommands.CommandStack;
 using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Curve;
-using Teltazo.SolidsSharp.Render;
 using Teltazo.SubCommands;
-using Teltazo.SubCommands.Events;
 using Teltazo.SolidsSharp.Polygon;
 
 namespace Teltazo.SolidsSharp.Sketch

@@ -1,8 +1,6 @@
 using System;
 using Teltazo.SubCommands;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SubCommands.CommandStack;
-using Teltazo.InnerToAppRelay;
 
 namespace Teltazo.SolidsSharp.Sketch
 {

@@ -1,6 +1,5 @@
 using System;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SubCommands.CommandStack;
 using Teltazo.SubCommands;
 using Teltazo.SolidsSharp.Core;
 

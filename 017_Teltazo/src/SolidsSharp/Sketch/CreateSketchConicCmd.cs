@@ -3,7 +3,6 @@ using System.Windows;
 using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SubCommands.Events;
 
 namespace Teltazo.SolidsSharp.Sketch
 {

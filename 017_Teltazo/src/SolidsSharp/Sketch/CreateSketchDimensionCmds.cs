@@ -2,10 +2,9 @@ using System;
 using System.Linq;
 using System.Xml;
 using System.Xml.Serialization;
-using Teltazo.Soliddocument;
 using Teltazo.SubCommands;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SubCommands.CommandStack;
+using static Teltazo.SubCommands.CommandStack;
 
 namespace Teltazo.SolidsSharp.Sketch
 {

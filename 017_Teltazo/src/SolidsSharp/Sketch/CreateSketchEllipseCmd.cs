@@ -1,7 +1,6 @@
 using System;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
-using Teltazo.SolidsSharp.IO;
 using Teltazo.SubCommands;
 
 namespace Teltazo.SolidsSharp.Sketch

@@ -1,7 +1,4 @@
 using System;
-using Teltazo.Soliddocument;
-using Teltazo.InnerToAppRelay;
-using Teltazo.SubCommands.CommandStack;
 using Teltazo.SolidsSharp.Core;
 
 namespace Teltazo.SolidsSharp.Sketch

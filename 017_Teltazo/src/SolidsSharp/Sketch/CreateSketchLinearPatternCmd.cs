@@ -3,7 +3,7 @@ using System.Linq;
 
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SubCommands;
-using Teltazo.SubCommands.CommandStack;
+using static Teltazo.SubCommands.CommandStack;
 using Teltazo.SolidsSharp.Core.Persistence;
 
 namespace Teltazo.SolidsSharp.Sketch

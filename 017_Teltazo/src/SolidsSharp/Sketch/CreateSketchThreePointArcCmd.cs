@@ -1,6 +1,6 @@
 using System;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Core.GlobalLibrary;
+using static Teltazo.SolidsSharp.Core.GlobalLibrary;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SubCommands;
 

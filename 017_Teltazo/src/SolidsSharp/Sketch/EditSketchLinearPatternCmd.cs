@@ -1,7 +1,6 @@
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SubCommands;
-using Teltazo.SubCommands.CommandStack;
 using System;
 
 namespace Teltazo.SolidsSharp.Sketch

@@ -3,7 +3,7 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Sketch;
 using Teltazo.SubCommands;
-using Teltazo.SubCommands.CommandStack;
+using static Teltazo.SubCommands.CommandStack;
 #pragma warning disable 618
 
 namespace Teltazo.SolidsSharp.Sketch

@@ -3,7 +3,6 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Sketch;
 using Teltazo.SubCommands;
-using Teltazo.SubCommands.CommandStack;
 
 namespace Teltazo.SolidsSharp.Sketch
 {

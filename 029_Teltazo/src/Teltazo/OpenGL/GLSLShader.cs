@@ -34,7 +34,7 @@ namespace Teltazo.OpenGL
     }
     #endregion //Uniform Classes
 
-    public class GLSLShader
+    public partial class GLSLShader
     {
         public uint m_progID;              // Program ID for shader program.
         public IwTArray<StringHolder> VertexAttributes;
@@ -50,21 +50,6 @@ namespace Teltazo.OpenGL
         /// must be filled before subsets pick effects.
         /// </summary>
         public static Dictionary<Int32, GLSLShader> BuiltInEffectsMap = new Dictionary<Int32, GLSLShader>();
-        /// <summary>
-        /// Sixteen entries hold one 4x4 matrix.
-        /// </summary>
-        public static Single[] ViewMatrixFloat = new Single[16]; // Stores the view matrix
-        public static Single[] ProjectionMatrixFloat = new Single[16]; // Stores the projection matrix
-        public static Double[] ViewMatrixDbl = new Double[16]; // Stores the view matrix
-        public static Double[] ProjectionMatrixDbl = new Double[16]; // Stores the projection matrix
-        public static IwVector3f EyePos = new IwVector3f(0, 1, 0); // Stores the eye position requested by effects
-        public static IwVector3f LookAt = new IwVector3f(0, 1, 0);
-        public static IwVector3f UpVector = new IwVector3f(0, 1, 0);
-        public static IwVector3f LightPos = new IwVector3f(0, 1, 0); // Stores the light position requested by effects
-        /// <summary>
-        /// This is static, so it is shared by every shader within a render pass.
-        /// </summary>
-        public static Boolean m_eyePosition = false; // Stores if the eye position has already been supplied for this render pass
         public BuiltInEffects m_effectName;
 
         // New model needs support for test effects with GLSL.  This class will allow this option through a pointer to the shader itself.

@@ -6,7 +6,6 @@ using Teltazo.SolidsSharp.Construction;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Surface;
-using Teltazo.VPGATopLevelObjects.Objects.VPGASolids;
 using SolidWorks.Interop.swconst;
 
 namespace Teltazo.VPGATopLevelObjects.ObjectLevel;

@@ -1,5 +1,4 @@
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Core.Base;
 using Teltazo.SolidsSharp.Core.Persistence;
 
 namespace Teltazo.VPGATopLevelObjects.ObjectLevel;

@@ -1,8 +1,6 @@
-using Teltazo.VPGATopLevelObjects;
-
-namespace Teltazo.AvaloniaUI
+namespace Teltazo.VPGATopLevelObjects
 {
-	internal static class NativeMethods
+	public static class NativeMethods
 	{
         /// <summary>
         /// Reads keyboard state from Avalonia's input tracking rather than the operating system.

@@ -1,0 +1,20 @@
+using Teltazo.SolidsSharp.Performance;
+
+namespace A
+{
+	/// <summary>
+	/// An item of a topology solver's tree: the solver it serves and the flag it was built with.
+	/// Base of the leaf and, through ak, of the inner nodes.
+	/// </summary>
+	internal class al
+	{
+		protected IwTopologySolver m_pSolver;
+		protected bool m_bFlag;
+
+		internal al(IwTopologySolver solver, bool flag)
+		{
+			m_pSolver = solver;
+			m_bFlag = flag;
+		}
+	}
+}

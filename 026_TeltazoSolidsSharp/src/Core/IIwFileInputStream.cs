@@ -1,0 +1,9 @@
+namespace Teltazo.SolidsSharp.Core
+{
+	/// <summary>
+	/// A file stream that objects load themselves from.
+	/// </summary>
+	public interface IIwFileInputStream
+	{
+	}
+}

@@ -1,0 +1,273 @@
+using System;
+using Teltazo.SolidsSharp.Brep;
+using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Curve;
+using Teltazo.SolidsSharp.Surface;
+
+namespace Teltazo.SolidsSharp.Fillet
+{
+    /// <summary>
+    /// Vertex of the fillet pseudo brep: where a rail ends, meets an edge, a vertex or another
+    /// rail. It keeps what it is anchored to on the body (its point class: the face, edge,
+    /// edgeuse or vertex, with the curve parameter or surface uv there), its mates on the other
+    /// side of the fillet and the corner it belongs to.
+    /// </summary>
+    public class IwFilletVertex : IwVertex
+    {
+        IwFilletVertexType m_eTypeOfVertex = IwFilletVertexType.IW_FV_UNKNOWN;
+
+        IwFilStatus m_eStatusOfVertex = IwFilStatus.Unprocessed;
+
+        IwPointClass m_sPointClass = new IwPointClass();
+
+        IwFilletVertex[] m_pMates = new IwFilletVertex[2];
+
+        IwFilletCorner m_pFilletCorner;
+
+        //!<  Constructor: the vertex goes into the pseudo brep's vertex list.
+        //!
+        //!     IN      pPseudoBrep:    The brep holding the fillet topology.
+        //!     IN      pOptCorner:     The corner this vertex belongs to, if any.
+        //!
+        public IwFilletVertex(IwFilletBrep pPseudoBrep, IwFilletCorner pOptCorner)
+        {
+            m_pFilletCorner = pOptCorner;
+            if (pPseudoBrep != null)
+                pPseudoBrep.AddVertex(this);
+        }
+
+        public IwFilletVertexType TypeOfVertex
+        {
+            get { return m_eTypeOfVertex; }
+            set { m_eTypeOfVertex = value; }
+        }
+
+        public IwFilStatus StatusOfVertex
+        {
+            get { return m_eStatusOfVertex; }
+            set { m_eStatusOfVertex = value; }
+        }
+
+        public bool IsProcessed()
+        {
+            return m_eStatusOfVertex == IwFilStatus.Processed;
+        }
+
+        public IwFilletCorner FilletCorner
+        {
+            get { return m_pFilletCorner; }
+        }
+
+        public void SetFilletCorner(IwFilletCorner pCorner)
+        {
+            m_pFilletCorner = pCorner;
+        }
+
+        //!<  The vertex on the other side of the fillet (index 0) or of the second fillet (1).
+        public IwFilletVertex GetMate(int lIndex)
+        {
+            return m_pMates[lIndex];
+        }
+
+        public void SetMate(int lIndex, IwFilletVertex pMate)
+        {
+            m_pMates[lIndex] = pMate;
+        }
+
+        //!<  Anchors this vertex to an object of the body.
+        public void SetPointClass(IwPointClassType eType, IwTopology pObject)
+        {
+            m_sPointClass.PointClass = eType;
+            m_sPointClass.ObjectUsed = pObject;
+        }
+
+        public void CopyPointClass(IwPointClass sPointClass)
+        {
+            m_sPointClass = sPointClass;
+        }
+
+        public object PointClassObject
+        {
+            get { return m_sPointClass.ObjectUsed; }
+        }
+
+        public IwPointClassType PointClassType
+        {
+            get { return m_sPointClass.PointClass; }
+        }
+
+        public void SetOriginalUV(IwVector2d vUV)
+        {
+            m_sPointClass.SurfUVParameter = vUV;
+        }
+
+        public void SetOriginalTParam(double dParam)
+        {
+            m_sPointClass.CrvParameter = dParam;
+        }
+
+        //!<  Uv of this vertex on the face it is anchored to.
+        public IwVector2d OriginalSurfaceUV
+        {
+            get { return m_sPointClass.SurfUVParameter; }
+        }
+
+        //!<  Parameter of this vertex on the edge it is anchored to.
+        public double OriginalCurveParameter
+        {
+            get { return m_sPointClass.CrvParameter; }
+        }
+
+        //!<  The fillet geoms whose rails end here, each once.
+        public void GetFilletGeoms(IwTArray<IwFilletGeom> rFilletGeoms)
+        {
+            rFilletGeoms.ReSet();
+            IwTArray<IwVertexuse> vUses = new IwTArray<IwVertexuse>();
+            GetVertexuses(vUses);
+            for (int i = 0; i < vUses.Size; i++)
+            {
+                IwFilletEdgeuse pEU = vUses[i].Edgeuse as IwFilletEdgeuse;
+                if (pEU != null && pEU.FilletGeom != null)
+                    rFilletGeoms.AddUnique(pEU.FilletGeom);
+            }
+        }
+
+        //!<  The vertexuse here of a rail edgeuse of pFilletGeom, other than pOptExclude.
+        public IwFilletVertexuse GetVUAtRailEnd(IwFilletGeom pFilletGeom, IwFilletVertexuse pOptExclude)
+        {
+            IwTArray<IwVertexuse> vUses = new IwTArray<IwVertexuse>();
+            GetVertexuses(vUses);
+            for (int i = 0; i < vUses.Size; i++)
+            {
+                IwFilletVertexuse pVU = vUses[i] as IwFilletVertexuse;
+                if (pVU == null || pVU == pOptExclude)
+                    continue;
+                IwFilletEdgeuse pEU = pVU.Edgeuse as IwFilletEdgeuse;
+                if (pEU == null)
+                    continue;
+                IwFilletEdge pEdge = pEU.Edge as IwFilletEdge;
+                if (pEU.FilletGeom == pFilletGeom ||
+                    pEdge != null && (pFilletGeom.m_vRails[0] == pEdge || pFilletGeom.m_vRails[1] == pEdge ||
+                                      pFilletGeom.m_vOtherRails1.FindElement(pEdge, out int l1) ||
+                                      pFilletGeom.m_vOtherRails2.FindElement(pEdge, out int l2)))
+                    return pVU;
+            }
+            return null;
+        }
+
+        //!<  The edge curve this vertex is anchored to (through an edge or an edgeuse).
+        IwEdge AnchorEdge()
+        {
+            IwEdge pEdge = m_sPointClass.ObjectUsed as IwEdge;
+            if (pEdge == null && m_sPointClass.ObjectUsed is IwEdgeuse pEU)
+                pEdge = pEU.Edge;
+            return pEdge;
+        }
+
+        //!<  Puts this vertex where the anchor edge's curve meets the surface.
+        void IntersectAnchorEdge(IwSurface pSurface, double dTolerance, IwFilletVertexuse pOptVU)
+        {
+            IwEdge pEdge = AnchorEdge();
+            IwAssert.NotNull(pEdge);
+            IwSolutionArray vSolutions = new IwSolutionArray(4);
+            pSurface.GlobalCurveSolve(pSurface.NaturalUVDomain, pEdge.Curve, pEdge.Interval,
+                                      IwSolverOperationType.Minimize, dTolerance, null, null,
+                                      IwSolutionRequestedType.Single, vSolutions);
+            if (vSolutions.Size == 0 || vSolutions[0].m_vStart.m_dSolutionValue > dTolerance)
+            {
+                m_eStatusOfVertex = IwFilStatus.SurfaceIntersectionFailure;
+                IwAssert.Fails();
+            }
+            double dParam = vSolutions[0].m_vStart[0];
+            IwVector3d vPoint;
+            pEdge.Curve.EvaluatePoint(dParam, out vPoint);
+            Point = vPoint;
+            m_sPointClass.CrvParameter = dParam;
+            if (pOptVU != null)
+            {
+                pOptVU.PointInUV = new IwVector2d(vSolutions[0].m_vStart[1], vSolutions[0].m_vStart[2]);
+                pOptVU.IntersectionPoint.m_dCurveParameter = dParam;
+            }
+            m_eStatusOfVertex = IwFilStatus.Processed;
+        }
+
+        //!<  A cliff rail ending on an edge: where the edge meets the fillet surface.
+        public void CalcCliffRailIntEdge(IwBSplineSurface pFilletSurface, double dTolerance)
+        {
+            IntersectAnchorEdge(pFilletSurface, dTolerance, null);
+        }
+
+        //!<  A rail ending on an edgeuse: where its edge meets the fillet geom's surface.
+        public void CalcRailIntEdgeuse(IwFilletGeom pFilletGeom)
+        {
+            IwSurface pSurface = pFilletGeom.FilletSurface;
+            IwAssert.NotNull(pSurface);
+            double dTolerance = pFilletGeom.m_pFilletSolver.ApproximationTol;
+            IntersectAnchorEdge(pSurface, dTolerance, GetVUAtRailEnd(pFilletGeom, null));
+        }
+
+        //!<  Two rails crossing here: the middle of their nearest points.
+        public void CalcRailIntRail()
+        {
+            IwTArray<IwEdge> vEdges = new IwTArray<IwEdge>();
+            GetEdges(vEdges);
+            IwFilletEdge pRail1 = null, pRail2 = null;
+            for (int i = 0; i < vEdges.Size; i++)
+            {
+                IwFilletEdge pFE = vEdges[i] as IwFilletEdge;
+                if (pFE == null || pFE.Curve == null)
+                    continue;
+                if (pRail1 == null)
+                    pRail1 = pFE;
+                else if (pRail2 == null)
+                    pRail2 = pFE;
+            }
+            IwAssert.NotNull(pRail1);
+            IwAssert.NotNull(pRail2);
+
+            IwSolutionArray vSolutions = new IwSolutionArray(4);
+            pRail1.Curve.GlobalCurveSolve(pRail1.Interval, pRail2.Curve, pRail2.Interval,
+                                          IwSolverOperationType.Minimize, IwMath.ZeroTolerance, null, null,
+                                          IwSolutionRequestedType.Single, vSolutions);
+            if (vSolutions.Size == 0)
+            {
+                m_eStatusOfVertex = IwFilStatus.SolverNotConverge;
+                IwAssert.Fails();
+            }
+            IwVector3d vP1, vP2;
+            pRail1.Curve.EvaluatePoint(vSolutions[0].m_vStart[0], out vP1);
+            pRail2.Curve.EvaluatePoint(vSolutions[0].m_vStart[1], out vP2);
+            Point = (vP1 + vP2) * 0.5;
+            m_eStatusOfVertex = IwFilStatus.Processed;
+        }
+
+        //!<  Point of a corner vertex from what it is anchored to.
+        public void CalcCornerVertGeom()
+        {
+            if (IsProcessed())
+                return;
+            switch (m_sPointClass.PointClass)
+            {
+                case IwPointClassType.Vertex:
+                    Point = ((IwVertex)m_sPointClass.ObjectUsed).Point;
+                    break;
+                case IwPointClassType.Edge:
+                case IwPointClassType.Edgeuse:
+                    {
+                        IwVector3d vPoint;
+                        AnchorEdge().Curve.EvaluatePoint(m_sPointClass.CrvParameter, out vPoint);
+                        Point = vPoint;
+                    }
+                    break;
+                case IwPointClassType.Face:
+                    {
+                        IwVector3d vPoint;
+                        ((IwFace)m_sPointClass.ObjectUsed).Surface.EvaluatePoint(m_sPointClass.SurfUVParameter, out vPoint);
+                        Point = vPoint;
+                    }
+                    break;
+            }
+            m_eStatusOfVertex = IwFilStatus.Processed;
+        }
+    }
+}

@@ -1,0 +1,416 @@
+using System;
+using System.Collections.Generic;
+using Teltazo.SolidsSharp.Core;
+
+namespace Teltazo.SolidsSharp.Polygon
+{
+	public partial class IwPolyBrep
+	{
+		#region Topology access
+
+		/// <summary>
+		/// The nominal tolerance of the polybrep.
+		/// </summary>
+		public double Tolerance
+		{
+			get { return m_dTolerance; }
+		}
+
+		/// <summary>
+		/// Fills rPolyRegions with the regions of the polybrep.
+		/// </summary>
+		public void GetPolyRegions(IwTArray<IwPolyRegion> rPolyRegions)
+		{
+			GetListObjects(rPolyRegions);
+		}
+
+		/// <summary>
+		/// Fills rPolyShells with the shells of every region.
+		/// </summary>
+		public void GetPolyShells(IwTArray<IwPolyShell> rPolyShells)
+		{
+			rPolyShells.ReSet();
+			for (IwListNode pRegion = ListHead; pRegion != null; pRegion = NextOrNull(pRegion, ListHead))
+			{
+				for (IwListNode pShell = ((IwPolyRegion)pRegion).ListHead; pShell != null; pShell = NextOrNull(pShell, ((IwPolyRegion)pRegion).ListHead))
+					rPolyShells.Add((IwPolyShell)pShell);
+			}
+		}
+
+		public IwTArray<IwPolyShell> GetPolyShells()
+		{
+			IwTArray<IwPolyShell> shells = new IwTArray<IwPolyShell>();
+			GetPolyShells(shells);
+			return shells;
+		}
+
+		/// <summary>
+		/// Fills rPolyFaces with the faces of every shell, region by region.
+		/// </summary>
+		public void GetPolyFaces(IwTArray<IwPolyFace> rPolyFaces)
+		{
+			rPolyFaces.ReSet();
+			foreach (IwPolyShell pShell in GetPolyShells())
+			{
+				for (IwListNode pFace = pShell.ListHead; pFace != null; pFace = NextOrNull(pFace, pShell.ListHead))
+					rPolyFaces.Add((IwPolyFace)pFace);
+			}
+		}
+
+		public IwTArray<IwPolyFace> GetPolyFaces()
+		{
+			IwTArray<IwPolyFace> faces = new IwTArray<IwPolyFace>();
+			GetPolyFaces(faces);
+			return faces;
+		}
+
+		public int GetNumberPolyFaces()
+		{
+			int count = 0;
+			foreach (IwPolyShell pShell in GetPolyShells())
+				count += pShell.GetNumberPolyFaces();
+			return count;
+		}
+
+		/// <summary>
+		/// The first face of the first shell, or null for a polybrep without faces.
+		/// </summary>
+		public IwPolyFace GetFirstPolyFace()
+		{
+			foreach (IwPolyShell pShell in GetPolyShells())
+			{
+				if (pShell.ListHead != null)
+					return (IwPolyFace)pShell.ListHead;
+			}
+			return null;
+		}
+
+		/// <summary>
+		/// Fills rPolyVertices with every vertex of the polybrep, standalone ones included.
+		/// </summary>
+		public void GetPolyVertices(IwTArray<IwPolyVertex> rPolyVertices)
+		{
+			m_pVertexListHead.GetListObjects(rPolyVertices);
+		}
+
+		public IwTArray<IwPolyVertex> GetPolyVertices()
+		{
+			IwTArray<IwPolyVertex> vertices = new IwTArray<IwPolyVertex>();
+			GetPolyVertices(vertices);
+			return vertices;
+		}
+
+		/// <summary>
+		/// The vertices of the given faces, each once, in the order they are first met.
+		/// </summary>
+		public IwTArray<IwPolyVertex> GetPolyVerticesOfPolyFaces(IEnumerable<IwPolyFace> faces)
+		{
+			IwTArray<IwPolyVertex> vertices = new IwTArray<IwPolyVertex>();
+			HashSet<IwPolyVertex> seen = new HashSet<IwPolyVertex>();
+			IwTArray<IwPolyVertex> faceVertices = new IwTArray<IwPolyVertex>();
+			foreach (IwPolyFace face in faces)
+			{
+				face.GetPolyVertices(faceVertices);
+				foreach (IwPolyVertex vertex in faceVertices)
+				{
+					if (seen.Add(vertex))
+						vertices.Add(vertex);
+				}
+			}
+			return vertices;
+		}
+
+		/// <summary>
+		/// Fills rPolyEdges with the edges of every face loop; wire edges are not included (see
+		/// <see cref="GetWirePolyEdges"/>).
+		/// </summary>
+		public void GetPolyEdges(IwTArray<IwPolyEdge> rPolyEdges)
+		{
+			rPolyEdges.ReSet();
+			IwTArray<IwPolyEdge> faceEdges = new IwTArray<IwPolyEdge>();
+			foreach (IwPolyFace face in GetPolyFaces())
+			{
+				face.GetPolyEdges(faceEdges);
+				rPolyEdges.Append(faceEdges);
+			}
+		}
+
+		public IwTArray<IwPolyEdge> GetPolyEdges()
+		{
+			IwTArray<IwPolyEdge> edges = new IwTArray<IwPolyEdge>();
+			GetPolyEdges(edges);
+			return edges;
+		}
+
+		/// <summary>
+		/// Fills rWireEdges with the wire edges (edges with no face) of the polybrep.
+		/// </summary>
+		public void GetWirePolyEdges(IwTArray<IwPolyEdge> rWireEdges)
+		{
+			m_pWireEdgesListHead.GetListObjects(rWireEdges);
+		}
+
+		/// <summary>
+		/// Fills rLaminaEdges with the face edges that have no radial partner.
+		/// </summary>
+		public void GetLaminaEdges(IwTArray<IwPolyEdge> rLaminaEdges)
+		{
+			rLaminaEdges.ReSet();
+			foreach (IwPolyEdge edge in GetPolyEdges())
+			{
+				if (edge.IsLamina())
+					rLaminaEdges.Add(edge);
+			}
+		}
+
+		public IwTArray<IwPolyEdge> GetLaminaEdges()
+		{
+			IwTArray<IwPolyEdge> edges = new IwTArray<IwPolyEdge>();
+			GetLaminaEdges(edges);
+			return edges;
+		}
+
+		public int GetNumberLaminaEdges()
+		{
+			return GetLaminaEdges().Size;
+		}
+
+		/// <summary>
+		/// The face edges shared by three or more faces.
+		/// </summary>
+		public IwTArray<IwPolyEdge> GetNonManifoldEdges()
+		{
+			IwTArray<IwPolyEdge> edges = new IwTArray<IwPolyEdge>();
+			foreach (IwPolyEdge edge in GetPolyEdges())
+			{
+				if (edge.IsNonManifold())
+					edges.Add(edge);
+			}
+			return edges;
+		}
+
+		/// <summary>
+		/// Fills rUniqueEdges with one face edge of each radial ring, so that an edge shared by
+		/// several faces is listed once.
+		/// </summary>
+		public void GetUniquePolyEdges(IwTArray<IwPolyEdge> rUniqueEdges)
+		{
+			rUniqueEdges.ReSet();
+			HashSet<IwPolyEdge> seen = new HashSet<IwPolyEdge>();
+			foreach (IwPolyEdge edge in GetPolyEdges())
+			{
+				if (seen.Contains(edge))
+					continue;
+				rUniqueEdges.Add(edge);
+				IwPolyEdge radial = edge;
+				do
+				{
+					seen.Add(radial);
+					radial = radial.m_pNextRadialE;
+				} while (radial != null && radial != edge);
+			}
+		}
+
+		public IwTArray<IwPolyEdge> GetUniquePolyEdges()
+		{
+			IwTArray<IwPolyEdge> edges = new IwTArray<IwPolyEdge>();
+			GetUniquePolyEdges(edges);
+			return edges;
+		}
+
+		/// <summary>
+		/// The mean length of the unique edges; 0 for a polybrep without edges.
+		/// </summary>
+		public double GetAverageEdgeLength()
+		{
+			IwTArray<IwPolyEdge> edges = GetUniquePolyEdges();
+			if (edges.Size == 0)
+				return 0.0;
+			double total = 0.0;
+			foreach (IwPolyEdge edge in edges)
+				total += edge.Length();
+			return total / edges.Size;
+		}
+
+		/// <summary>
+		/// The sets of faces connected to each other across edges, one set per connected piece.
+		/// </summary>
+		public IwTArray<IwTArray<IwPolyFace>> GetConnectedFaceSets()
+		{
+			IwTArray<IwTArray<IwPolyFace>> sets = new IwTArray<IwTArray<IwPolyFace>>();
+			HashSet<IwPolyFace> visited = new HashSet<IwPolyFace>();
+			IwTArray<IwPolyEdge> faceEdges = new IwTArray<IwPolyEdge>();
+			IwTArray<IwPolyEdge> radials = new IwTArray<IwPolyEdge>();
+			foreach (IwPolyFace seed in GetPolyFaces())
+			{
+				if (!visited.Add(seed))
+					continue;
+				IwTArray<IwPolyFace> set = new IwTArray<IwPolyFace>();
+				Stack<IwPolyFace> stack = new Stack<IwPolyFace>();
+				stack.Push(seed);
+				while (stack.Count > 0)
+				{
+					IwPolyFace face = stack.Pop();
+					set.Add(face);
+					face.GetPolyEdges(faceEdges);
+					foreach (IwPolyEdge edge in faceEdges)
+					{
+						edge.GetAllRadials(radials);
+						foreach (IwPolyEdge radial in radials)
+						{
+							IwPolyFace other = radial.PolyFace;
+							if (other != null && visited.Add(other))
+								stack.Push(other);
+						}
+					}
+				}
+				sets.Add(set);
+			}
+			return sets;
+		}
+
+		private static IwListNode NextOrNull(IwListNode node, IwListNode head)
+		{
+			IwListNode next = node.NextListNode;
+			return next == head ? null : next;
+		}
+
+		#endregion
+
+		#region Making vertices and splitting edges
+
+		/// <summary>
+		/// Makes a vertex that belongs to no edge and lists it in the polybrep.
+		/// </summary>
+		public void MakeStandalonePolyVertex(IwVector3d crPoint, double dTolerance, out IwPolyVertex rpNewVertex)
+		{
+			rpNewVertex = IwPolyVertex.Recycle(crPoint, dTolerance);
+			m_pVertexListHead.PostInsert(rpNewVertex);
+			rpNewVertex.Notify(IwNotifyOperation.ConstructionNotification, this, null);
+		}
+
+		public void MakeVertexSplitPolyEdge(IwPolyEdge pEdgeToSplit, IwVector3d crSplitPoint, out IwPolyEdge rpNewEdge, out IwPolyVertex rpNewVertex)
+		{
+			MakeVertexSplitPolyEdge(pEdgeToSplit, crSplitPoint, null, out rpNewEdge, out rpNewVertex);
+		}
+
+		/// <summary>
+		/// Splits an edge, and every edge of its radial ring, at a vertex placed at crSplitPoint.
+		/// Each ring edge keeps its start vertex and gets a new edge after it that starts at the
+		/// split vertex. Afterwards pEdgeToSplit runs from its start to the split vertex and
+		/// rpNewEdge from the split vertex to the old end.
+		/// </summary>
+		/// <param name="pEdgeToSplit">The edge to split.</param>
+		/// <param name="crSplitPoint">Where the split vertex goes.</param>
+		/// <param name="pOptSplitVertex">A standalone vertex of this polybrep to split at, or null to make one at crSplitPoint.</param>
+		/// <param name="rpNewEdge">The new edge following pEdgeToSplit.</param>
+		/// <param name="rpNewVertex">The split vertex.</param>
+		public void MakeVertexSplitPolyEdge(IwPolyEdge pEdgeToSplit, IwVector3d crSplitPoint, IwPolyVertex pOptSplitVertex, out IwPolyEdge rpNewEdge, out IwPolyVertex rpNewVertex)
+		{
+			IwPolyVertex pStart = pEdgeToSplit.StartVertex;
+			rpNewVertex = pOptSplitVertex;
+			if (rpNewVertex == null)
+				MakeStandalonePolyVertex(crSplitPoint, pEdgeToSplit.Tolerance, out rpNewVertex);
+
+			List<IwPolyEdge> ring = new List<IwPolyEdge>();
+			IwPolyEdge pRadial = pEdgeToSplit;
+			do
+			{
+				ring.Add(pRadial);
+				pRadial = pRadial.m_pNextRadialE;
+			} while (pRadial != pEdgeToSplit);
+
+			// Ring A runs between the old start and the split vertex, ring B between the split
+			// vertex and the old end.
+			List<IwPolyEdge> ringA = new List<IwPolyEdge>();
+			List<IwPolyEdge> ringB = new List<IwPolyEdge>();
+			rpNewEdge = null;
+			foreach (IwPolyEdge pOld in ring)
+			{
+				IwPolyEdge pNew = IwPolyEdge.Recycle(pOld.Tolerance);
+				IwPolyLoop pLoop = pOld.PolyLoop;
+				if (pLoop != null)
+					pLoop.InsertAfter(pNew, pOld);
+				else
+					m_pWireEdgesListHead.PostInsert(pNew);
+				rpNewVertex.AddPolyEdge(pNew);
+				pOld.Notify(IwNotifyOperation.SplitNotification, pOld, pNew);
+				if (newEdgesLog != null)
+					newEdgesLog.Add(pNew);
+				if (pOld.StartVertex == pStart)
+				{
+					ringA.Add(pOld);
+					ringB.Add(pNew);
+				}
+				else
+				{
+					ringA.Add(pNew);
+					ringB.Add(pOld);
+				}
+				if (pOld == pEdgeToSplit)
+					rpNewEdge = pNew;
+			}
+			LinkRadialRing(ringA);
+			LinkRadialRing(ringB);
+		}
+
+		private static void LinkRadialRing(List<IwPolyEdge> ring)
+		{
+			for (int i = 0; i < ring.Count; i++)
+			{
+				IwPolyEdge pNext = ring[(i + 1) % ring.Count];
+				ring[i].m_pNextRadialE = pNext;
+				pNext.m_pLastRadialE = ring[i];
+			}
+		}
+
+		/// <summary>
+		/// The mean distance from the vertex to the planes of the given faces: how far those
+		/// faces would bend if the vertex were moved onto them.
+		/// </summary>
+		private static double AverageDistanceToFacePlanes(IwPolyVertex pVertex, IwTArray<IwPolyFace> faces)
+		{
+			if (faces.Size == 0)
+				return 0.0;
+			double total = 0.0;
+			foreach (IwPolyFace face in faces)
+				total += Math.Abs((pVertex.Point - face.GetPoint()).Dot(face.GetNormal()));
+			return total / faces.Size;
+		}
+
+		#endregion
+
+		#region Drawing
+
+		public void Draw()
+		{
+			foreach (IwPolyFace face in GetPolyFaces())
+				face.Draw();
+		}
+
+		public void Draw(int mode)
+		{
+			foreach (IwPolyFace face in GetPolyFaces())
+				face.Draw(mode);
+		}
+
+		public void DrawEdges()
+		{
+			foreach (IwPolyEdge edge in GetPolyEdges())
+				edge.Draw();
+			IwTArray<IwPolyEdge> wireEdges = new IwTArray<IwPolyEdge>();
+			GetWirePolyEdges(wireEdges);
+			foreach (IwPolyEdge edge in wireEdges)
+				edge.Draw();
+		}
+
+		public void d()
+		{
+			Gfx.Cyan();
+			Draw();
+			Gfx.Show(false);
+		}
+
+		#endregion
+	}
+}
