@@ -1,21 +1,13 @@
 using System;
-using System.Windows;
-using System.Windows.Input;
+using Avalonia.Input;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.VPGASubObjectCommands;
-using Teltazo.WPFTopLevel;
-using Teltazo.WPFRevEng;
-using Teltazo.WPFSubD;
-using MessageBox = System.Windows.MessageBox;
+using Teltazo.AvaloniaUI;
 using System.IO;
-using Teltazo.WPFCommon;
 
-using ActiproSoftware.Windows.Controls.Docking;
-using ActiproSoftware.Windows.Controls.Ribbon;
+using ActiproSoftware.UI.Avalonia.Controls.Docking;
+using ActiproSoftware.UI.Avalonia.Controls.Bars;
 using Teltazo.SolidsSharp.Core;
 using Environment = System.Environment;
-using ActiproSoftware.Windows.DocumentManagement;
-using ActiproSoftware.Windows.Controls.Ribbon.Backstage;
 
 namespace Teltazo.Cyborg3D
 {
@@ -96,9 +88,9 @@ namespace Teltazo.Cyborg3D
      /// Unlike the recent-document helpers, this has no null check. RibbonWindowArtToPart must
      /// already be set.
      /// </summary>
-     public static void OpenImportOptionsWindow(IwVector3d dimensions)
+     public static void OpenImportOptionsWindow(IwVector3d dimensions, out double scale)
     {
-      RibbonWindowArtToPart.OpenImportOptionsWindow(dimensions);
+      RibbonWindowArtToPart.OpenImportOptionsWindow(dimensions, out scale);
     }
 
     //===========================
@@ -120,32 +112,32 @@ namespace Teltazo.Cyborg3D
     //=========================
     // Commonly used Properties
     //=========================
-    public static System.Windows.Input.InputBindingCollection InputBindings
+    public static List<KeyBinding> InputBindings
     {
-      get { return RibbonWindowArtToPart.InputBindings; }
+      get { return RibbonWindowArtToPart.KeyBindings; }
     }
     public static string RibbonTheme { get; set; }
 
     //==========================================
-    // Static WPF user controls
+    // Static user controls
     //==========================================
     public static EditPanel EditPanel { get; set; }
     public static CommandStackViewer CommandStackViewerWindow { get; set; }
     public static ObjectViewer ObjectViewerWindow { get; set; }
-    public static HistoryViewer HistoryViewerWindow { get; set; }
     public static WpfSelectionFiltersWindow SelectionFiltersWindow { get; set; }
     public static WpfVertexEditorWindow VertexEditorWindow { get; set; }
     public static WpfSubDCheckerWindow SubDCheckerWindow { get; set; }
     public static WpfSectionWindow SectionOptionsWindow { get; set; }
     public static WpfHDRISettingsWindow HDRISettingsWindow { get; set; }
     public static WpfAdvancedTriadWindow AdvancedTriadWindow { get; set; }
-    public static ScriptPlayer SubDHistoryWindow { get; set; }
     public static UISelectionSetManager SelectionSetsWindow { get; set; }
     public static MaterialViewer MaterialViewerWindow { get; set; }
     public static WpfQuadizeWithCurvature QuadizeWithCurvatureWindow { get; set; }
     public static ImportCadTracker TrackerWindow { get; set; }
     public static WpfProgressBar ProgressBarWindow { get; set; }
     public static ExportTracker ExportTrackerWindow { get; set; }
+    public static GraphicsDockingWindow GraphicsDocking { get; set; }
+    public static WpfGraphicsToolbarWindow GraphicsToolbarWindow { get; set; }
     //=========================
     // Global UI Functions
     //=========================
@@ -167,7 +159,7 @@ namespace Teltazo.Cyborg3D
     {
       string messageBoxText;
       messageBoxText = aStartText;
-      System.Windows.Forms.MessageBox.Show(windowCaption, messageBoxText);
+      MessageBox.Show(windowCaption, messageBoxText);
     }
     //----------------------------------
     public static bool DisplayQuestionMessage(string aStartText, string windowCaption)
@@ -213,9 +205,9 @@ namespace Teltazo.Cyborg3D
 
       // The cursor is set on both the viewport and the ribbon window so it shows wherever the
       // pointer is. Nothing changes unless both exist.
-      if ((Global.ActiveViewport.m_GfxControl != null) && (RibbonWindowArtToPart != null))
+      if ((GraphicsDocking?.ViewportHost != null) && (RibbonWindowArtToPart != null))
       {
-        ((Global.ActiveViewport.m_GfxControl as OpenGLControl) as System.Windows.FrameworkElement).Cursor = cursor;
+        GraphicsDocking.ViewportHost.Cursor = cursor;
         RibbonWindowArtToPart.Cursor = cursor;
       }
     }
@@ -226,10 +218,10 @@ namespace Teltazo.Cyborg3D
         return;
 
       // Same rule as SetAppCursor, and the active viewport must also exist.
-      if ((Global.ActiveViewport != null) && (Global.ActiveViewport.m_GfxControl != null) && (RibbonWindowArtToPart != null))
+      if ((Global.ActiveViewport != null) && (GraphicsDocking?.ViewportHost != null) && (RibbonWindowArtToPart != null))
       {
-        (Global.ActiveViewport.m_GfxControl as OpenGLControl).Cursor = System.Windows.Input.Cursors.Arrow;
-        RibbonWindowArtToPart.Cursor = System.Windows.Input.Cursors.Arrow;
+        GraphicsDocking.ViewportHost.Cursor = Cursors.Arrow;
+        RibbonWindowArtToPart.Cursor = Cursors.Arrow;
       }
     }
 

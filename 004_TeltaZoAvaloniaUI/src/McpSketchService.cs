@@ -512,7 +512,7 @@ public sealed class McpSketchService
         var temporary = filePath + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
-            using (var io = new IwDatabaseIO(temporary, IwFileType.PowerSurfacingFile, IwIOType.Write, true))
+            using (var io = new IwDatabaseIO(temporary, IwFileType.PowerSurfacingFile, IwIOType.WriteToDatabase, true))
             {
                 try { body.Sketch.WriteSketchToDB(io); }
                 finally { io.CloseFile(); }
@@ -639,7 +639,7 @@ public sealed class McpSketchService
             throw new ArgumentException("Importing sketch geometry requires confirm:true.");
         var filePath = SketchFilePath(values, true);
         var source = new IwSketch();
-        using (var io = new IwDatabaseIO(filePath, IwFileType.PowerSurfacingFile, IwIOType.Read, false))
+        using (var io = new IwDatabaseIO(filePath, IwFileType.PowerSurfacingFile, IwIOType.ReadFromDatabase, false))
         {
             try { source.ReadSketchFromDB(io); }
             finally { io.CloseFile(); }

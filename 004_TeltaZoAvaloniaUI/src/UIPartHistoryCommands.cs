@@ -152,7 +152,7 @@ namespace Teltazo.AvaloniaUI
             //Create a memory stream to hold the serialized command array, default size will expand 
             var memoryStream = new MemoryStream ();
 
-            var dbWrite = new IwDatabaseIO (IwIOType.Write, memoryStream); //create a database object for writing
+            var dbWrite = new IwDatabaseIO (IwIOType.WriteToDatabase, memoryStream); //create a database object for writing
             //Serialize the data
 
             try
@@ -444,12 +444,12 @@ namespace Teltazo.AvaloniaUI
             var memoryStream = new ChunkedMemoryStream ();
 
             // The using block disposes the writer before the stream is rewound and read.
-            using (var dbWrite = new IwDatabaseIO (IwIOType.Write, memoryStream))
+            using (var dbWrite = new IwDatabaseIO (IwIOType.WriteToDatabase, memoryStream))
                 partToCopyFrom.WritePartHistoryToDB (dbWrite);
 
             memoryStream.Position = 0;
 
-            using (var dbRead = new IwDatabaseIO (IwIOType.Read, memoryStream))
+            using (var dbRead = new IwDatabaseIO (IwIOType.ReadFromDatabase, memoryStream))
                 PartHistoryContainer.ReadPartHistoryFromDB (dbRead);
 
             GlobalCore.UICallback.RefreshObjectViewer ();

@@ -82,7 +82,7 @@ public partial class WpfSketchControlGroup : WpfGroup
         IwDatabaseIO? DBIO = null;
         try
         {
-            DBIO = new IwDatabaseIO(strFileSelected, IwFileType.SQLite, IwIOType.Write, true);
+            DBIO = new IwDatabaseIO(strFileSelected, IwFileType.SQLite, IwIOType.WriteToDatabase, true);
         }
         catch
         {
@@ -127,7 +127,7 @@ public partial class WpfSketchControlGroup : WpfGroup
         {
             try
             {
-                IwDatabaseIO DBIO = new IwDatabaseIO(strFileSelected, IwFileType.SQLite, IwIOType.Open,false);
+                IwDatabaseIO DBIO = new IwDatabaseIO(strFileSelected, IwFileType.SQLite, IwIOType.ReadFromDatabase,false);
 
                 IwSketch sketch = new IwSketch();
                 sketch.ReadSketchFromDB(DBIO);

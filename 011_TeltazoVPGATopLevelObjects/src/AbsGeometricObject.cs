@@ -478,7 +478,7 @@ namespace Teltazo.VPGATopLevelObjects
             // serialization index in collection order, the executive is forced to index 0, and the
             // last-index counter is reset before writing.
             StateBeforeEditing = new MemoryStream();
-            IwDatabaseIO io = new IwDatabaseIO(StateBeforeEditing, IwIOType.WriteDB, IwFileType.Memory);
+            IwDatabaseIO io = new IwDatabaseIO(StateBeforeEditing, IwIOType.WriteToDatabase, IwFileType.Memory);
 
             //Set all the indices in the graph
             IwTArray<GraphNode> nodes = new IwTArray<GraphNode>();
@@ -507,7 +507,7 @@ namespace Teltazo.VPGATopLevelObjects
             // Rebuilds the executive from the snapshot and replaces the current one. The snapshot
             // can be used only once, because it is disposed and cleared afterwards, and everything
             // is then invalidated.
-            AbstractExecutive exec = IwAObject.ReadObjectFromDB(new IwDatabaseIO(StateBeforeEditing, IwIOType.ReadDB, IwFileType.Memory)) as AbstractExecutive;
+            AbstractExecutive exec = IwAObject.ReadObjectFromDB(new IwDatabaseIO(StateBeforeEditing, IwIOType.ReadFromDatabase, IwFileType.Memory)) as AbstractExecutive;
 
             AbsExecutive.Dispose();
             AddChild(exec);

@@ -231,7 +231,7 @@ public sealed class DocumentFileService
     {
         // Disposing the database at the end of this method is the only flush of the written
         // payload.
-        using var database = new IwDatabaseIO(IwIOType.IwStreamOut, stream) { DebugStreamOut = options.DebugOutput };
+        using var database = new IwDatabaseIO(IwIOType.WriteToDatabase, stream) { DebugStreamOut = options.DebugOutput };
         operation.Report(DocumentOperationKind.Save, DocumentOperationStage.WritingHeader, path, 0.10);
         // SavedAt is stored as culture-dependent text, not as a parsed date.
         var header = new DocumentFileHeader(DocumentSchema.FormatVersion, options.ProductName, options.SavedAt.ToString(), default);
@@ -284,7 +284,7 @@ public sealed class DocumentFileService
         // Opened only after PrepareLoad, so a recovered save is what gets read.
         using var stream = File.OpenRead(path);
         DocumentFileDiagnostics.Write("read-header", path, $"bytes={stream.Length}");
-        using var database = new IwDatabaseIO(IwIOType.IwStreamIn, stream) { DebugStreamOut = options.DebugOutput };
+        using var database = new IwDatabaseIO(IwIOType.ReadFromDatabase, stream) { DebugStreamOut = options.DebugOutput };
         operation.Report(DocumentOperationKind.Load, DocumentOperationStage.ReadingHeader, path, 0.10);
         DocumentFileHeader header = DocumentSchema.ReadHeader(database);
         if (header is null) throw new InvalidDataException("The document header is missing or invalid.");

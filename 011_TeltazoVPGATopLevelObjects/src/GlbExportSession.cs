@@ -152,7 +152,7 @@ namespace Teltazo.VPGATopLevelObjects
             // the final collections.
             NullifyEmptyCollections();
 
-            if (m_format == GltfExportFormat.Glb)
+            if (m_format == GltfExportFormat.BinaryGlb)
             {
                 m_binaryWriter.WriteGlb(m_filePath, m_document);
                 return;
@@ -1214,7 +1214,7 @@ namespace Teltazo.VPGATopLevelObjects
                 imageIndex = m_document.Images.Count;
                 // GLB embeds image bytes in the shared buffer. Any other format writes image files
                 // next to the output and refers to them by relative URI.
-                if (m_format == GltfExportFormat.Glb)
+                if (m_format == GltfExportFormat.BinaryGlb)
                 {
                     // Image buffer views have no target, because images are not vertex or index
                     // data.

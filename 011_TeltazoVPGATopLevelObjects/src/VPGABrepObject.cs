@@ -717,7 +717,7 @@ namespace Teltazo.VPGATopLevelObjects
                 foreach (GraphNode node in MaterialInstances.Children)
                     node.Dispose();
             }
-            var iRGBAttr = (IwVector3dAttribute?)Brep.FindAttribute(IwAttributeTypes.Face_RGB4_3_Type);
+            var iRGBAttr = (IwVector3dAttribute?)Brep.FindAttribute((int)IwAttributeType.RGBFrontColorAttribute);
             if (MaterialInstances == null) new IwMaterialInstanceContainer(this);
             var myNewMat = new IwMaterialInstance(MaterialInstances, Global.OpenContext.MaterialContainer, "Brep Default");
             if (iRGBAttr != null)
@@ -737,7 +737,7 @@ namespace Teltazo.VPGATopLevelObjects
                 // Faces without a colour attribute stay on the default at index 0.
                 faceAG.MaterialID = 0; // set default to default, only override if desired
                 var iRGBAttr2 =
-                    faceAG.FindAttribute(IwAttributeTypes.Face_RGB4_3_Type) as IwVector3dAttribute;
+                    faceAG.FindAttribute((int)IwAttributeType.RGBFrontColorAttribute) as IwVector3dAttribute;
 
                 if (iRGBAttr2 != null)
                 {
@@ -2360,7 +2360,7 @@ namespace Teltazo.VPGATopLevelObjects
                     if (face == null)
                         continue;
 
-                    var topTag = face.FindAttribute(IwAttributeTypes.SubTree_Tag5_Type) as IwTagAttribute;
+                    var topTag = face.FindAttribute((int)IwAttributeType.BrepTag) as IwTagAttribute;
                     if (topTag != null)
                     {
                         if (topTag.FirstGUID != Guid.Empty)
@@ -2387,7 +2387,7 @@ namespace Teltazo.VPGATopLevelObjects
                         continue;
 
                     var curEdge = edge;
-                    var topTag = curEdge.FindAttribute(IwAttributeTypes.SubTree_Tag5_Type) as IwTagAttribute;
+                    var topTag = curEdge.FindAttribute((int)IwAttributeType.BrepTag) as IwTagAttribute;
                     if (topTag != null && topTag.FirstGUID != Guid.Empty)
                     {
                         if (Global.OpenContext.GraphicObjContainer.GetChildByGuid(topTag.FirstGUID) is AbstractTopLevelCommand abTopLevelCmd)
@@ -2401,7 +2401,7 @@ namespace Teltazo.VPGATopLevelObjects
                         var faces = curEdge.GetFaces();
                         foreach (var face in faces)
                         {
-                            var cTag = face.FindAttribute(IwAttributeTypes.SubTree_Tag5_Type) as IwTagAttribute;
+                            var cTag = face.FindAttribute((int)IwAttributeType.BrepTag) as IwTagAttribute;
                             if (cTag != null)
                             {
                                 if (cTag.FirstGUID != Guid.Empty)
@@ -2427,7 +2427,7 @@ namespace Teltazo.VPGATopLevelObjects
                         continue;
 
                     var curVert = vert;
-                    var topTag = curVert.FindAttribute(IwAttributeTypes.SubTree_Tag5_Type) as IwTagAttribute;
+                    var topTag = curVert.FindAttribute((int)IwAttributeType.BrepTag) as IwTagAttribute;
                     if (topTag != null && topTag.FirstGUID != Guid.Empty)
                     {
                         if (Global.OpenContext.GraphicObjContainer.GetChildByGuid(topTag.FirstGUID) is AbstractTopLevelCommand abTopLevelCmd)
@@ -2441,7 +2441,7 @@ namespace Teltazo.VPGATopLevelObjects
                         var faces = curVert.GetFaces();
                         foreach (var face in faces)
                         {
-                            var cTag = face.FindAttribute(IwAttributeTypes.SubTree_Tag5_Type) as IwTagAttribute;
+                            var cTag = face.FindAttribute((int)IwAttributeType.BrepTag) as IwTagAttribute;
                             if (cTag != null)
                             {
                                 if (cTag.FirstGUID != Guid.Empty)
@@ -2498,7 +2498,7 @@ namespace Teltazo.VPGATopLevelObjects
                 var faces = selFaces.GetSelectedFaces();
                 foreach (var face in faces)
                 {
-                    var topTag = face.FindAttribute(IwAttributeTypes.SubTree_Tag5_Type) as IwTagAttribute;
+                    var topTag = face.FindAttribute((int)IwAttributeType.BrepTag) as IwTagAttribute;
                     if (topTag != null)
                     {
                         if (topTag.FirstGUID != Guid.Empty)
@@ -2522,7 +2522,7 @@ namespace Teltazo.VPGATopLevelObjects
                     var edges = selEdge.GetEdgesOfSelection();
                     foreach(var edge in edges)
                     {
-                        var topTag = edge.FindAttribute(IwAttributeTypes.SubTree_Tag5_Type) as IwTagAttribute;
+                        var topTag = edge.FindAttribute((int)IwAttributeType.BrepTag) as IwTagAttribute;
                         if (topTag != null)
                         {
                             if (topTag.FirstGUID != Guid.Empty)
@@ -2538,7 +2538,7 @@ namespace Teltazo.VPGATopLevelObjects
                                     edge.GetFaces(edgeFaces);
                                     foreach (var face in edgeFaces)
                                     {
-                                        var cTag = face.FindAttribute(IwAttributeTypes.SubTree_Tag5_Type) as IwTagAttribute;
+                                        var cTag = face.FindAttribute((int)IwAttributeType.BrepTag) as IwTagAttribute;
                                         if (cTag != null)
                                         {
                                             if (cTag.FirstGUID != Guid.Empty)

@@ -25,11 +25,11 @@ public class CurvePatternCmd : PatternCmd
 
     [field: PersistedField(1)]
     [ParamAttribute(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.ActionButton)]
-    [DialogDefaultableAttribute]
+    [DialogDefaultable]
     public bool SelectionList0 { get; set; }
 
     [ParamAttribute(Title = "Count", TabOrder = 1, Default = 6, Inc = 1)]
-    [DialogDefaultableAttribute]
+    [DialogDefaultable]
     public Int32 Count
     {
         get => GetValue<Int32>(nameof(Count));
@@ -40,7 +40,7 @@ public class CurvePatternCmd : PatternCmd
     /// Percentages of the curve's natural parameter interval, not of arc length.
     /// </summary>
     [PercentParamAttribute(Title = "Start Position", TabOrder = 2, Default = 0.0, Min = 0, Max = 100, Inc = 1)]
-    [DialogDefaultableAttribute]
+    [DialogDefaultable]
     public Percent StartPosition
     {
         get => GetValue<Percent>(nameof(StartPosition));
@@ -48,7 +48,7 @@ public class CurvePatternCmd : PatternCmd
     }
 
     [PercentParamAttribute(Title = "End Position", TabOrder = 3, Default = 100.0, Min = 0, Max = 100, Inc = 1)]
-    [DialogDefaultableAttribute]
+    [DialogDefaultable]
     public Percent EndPosition
     {
         get => GetValue<Percent>(nameof(EndPosition));
@@ -56,7 +56,7 @@ public class CurvePatternCmd : PatternCmd
     }
 
     [ParamAttribute(Title = "Objects May Intersect (O)", Default = false)]
-    [DialogDefaultableAttribute]
+    [DialogDefaultable]
     public bool ObjectsMayIntersect
     {
         get => GetValue<Boolean>(nameof(ObjectsMayIntersect));
@@ -64,14 +64,14 @@ public class CurvePatternCmd : PatternCmd
     }
 
     [ParamAttribute(Title = "Supress Objects Mode (P)", Default = false)]
-    [DialogDefaultableAttribute]
+    [DialogDefaultable]
     public override bool SupressObjectsMode
     {
         get => GetValue<Boolean>(nameof(SupressObjectsMode));
         set => SetValue(nameof(SupressObjectsMode), value, true);
     }
     [ParamAttribute(Title = "Operation:", Default = IwPostCreationOperation.Add)]
-    [DialogDefaultableAttribute]
+    [DialogDefaultable]
     public override IwPostCreationOperation PostCreationOperation
     {
         get => GetValue<IwPostCreationOperation>(nameof(PostCreationOperation));

@@ -23,12 +23,12 @@ public class RotationalPatternCmd : PatternCmd
     protected IwTArray<Int32>? m_suppressionIndices;
 
     [ParamAttribute(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.ActionButton)]
-    [DialogDefaultableAttribute]
+    [DialogDefaultable]
     [field: PersistedField(1)]
     public bool SelectionList0 { get; set; }
 
     [ParamAttribute(Title = "Count", TabOrder = 1, Default = 6, Inc = 1)]
-    [DialogDefaultableAttribute]
+    [DialogDefaultable]
     public Int32 Count
     {
         // Count is never checked here. Zero or a negative value creates no copies, and the angle
@@ -38,7 +38,7 @@ public class RotationalPatternCmd : PatternCmd
     }
 
     [AngleParamAttribute(AngleUnits.Degrees, TabOrder = 2, Title = "Start Angle", Default = 0.0, Min = -360.0, Max = 360.0, Inc = 5.0)]
-    [DialogDefaultableAttribute]
+    [DialogDefaultable]
     public Angle StartAngleDegrees
     {
         get => GetValue<Angle>(nameof(StartAngleDegrees));
@@ -46,7 +46,7 @@ public class RotationalPatternCmd : PatternCmd
     }
 
     [AngleParamAttribute(AngleUnits.Degrees, TabOrder = 3, Title = "End Angle", Default = 360.0, Min = -360.0, Max = 360.0, Inc = 5.0)]
-    [DialogDefaultableAttribute]
+    [DialogDefaultable]
     public Angle EndAngleDegrees
     {
         get => GetValue<Angle>(nameof(EndAngleDegrees));
@@ -54,14 +54,14 @@ public class RotationalPatternCmd : PatternCmd
     }
 
     [ParamAttribute(Title = "Reverse Direction (R)", Default = false)]
-    [DialogDefaultableAttribute]
+    [DialogDefaultable]
     public bool ReverseDirection
     {
         get => GetValue<Boolean>(nameof(ReverseDirection));
         set => SetValue(nameof(ReverseDirection), value, true);
     }
     [ParamAttribute(Title = "Mirror Pattern (X)", Default = false)]
-    [DialogDefaultableAttribute]
+    [DialogDefaultable]
     public bool MirrorPattern
     {
         get => GetValue<Boolean>(nameof(MirrorPattern));
@@ -69,7 +69,7 @@ public class RotationalPatternCmd : PatternCmd
     }
 
     [ParamAttribute(Title = "Only Move Object (J)", Default = false)]
-    [DialogDefaultableAttribute]
+    [DialogDefaultable]
     public bool OnlyMoveObject
     {
         get => GetValue<Boolean>(nameof(OnlyMoveObject));
@@ -77,7 +77,7 @@ public class RotationalPatternCmd : PatternCmd
     }
 
     [ParamAttribute(Title = "Objects May Intersect (O)", Default = false)]
-    [DialogDefaultableAttribute]
+    [DialogDefaultable]
     public bool ObjectsMayIntersect
     {
         get => GetValue<Boolean>(nameof(ObjectsMayIntersect));
@@ -86,14 +86,14 @@ public class RotationalPatternCmd : PatternCmd
 
 
     [ParamAttribute(Title = "Supress Objects Mode (P)", Default = false)]
-    [DialogDefaultableAttribute]
+    [DialogDefaultable]
     public override bool SupressObjectsMode
     {
         get => GetValue<Boolean>(nameof(SupressObjectsMode));
         set => SetValue(nameof(SupressObjectsMode), value, true);
     }
     [ParamAttribute(Title = "Operation:", Default = IwPostCreationOperation.Add)]
-    [DialogDefaultableAttribute]
+    [DialogDefaultable]
     public override IwPostCreationOperation PostCreationOperation
     {
         get => GetValue<IwPostCreationOperation>(nameof(PostCreationOperation));

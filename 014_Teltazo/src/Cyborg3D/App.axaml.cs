@@ -42,11 +42,12 @@ namespace Teltazo.Cyborg3D
 				// desktop lifetime exits.
 				desktop.Exit += (_, _) => licensing.Dispose();
 				// With enforcement on and no startup license, the app shuts down before any main
-				// window is created.
+				// window is created. The shutdown is posted: it must run inside the main loop, which
+				// has not started yet.
 				if (ApplicationLicensePolicy.EnforcementEnabled &&
 					!Teltazo.LicenseInterfaceCryptolens.UI.AvaloniaLicenseDialogs.EnsureStartupLicense())
 				{
-					desktop.Shutdown();
+					Avalonia.Threading.Dispatcher.UIThread.Post(() => desktop.Shutdown());
 					base.OnFrameworkInitializationCompleted();
 					return;
 				}

@@ -131,10 +131,10 @@ namespace Teltazo.SolidsSharp.Applications
             s3DBrepOutput.SetOutputType(IwPolygonOutputType.CreateAPolyBrep);
 
             IwSmoothingData smoothingData = new IwSmoothingData();
-            smoothingData.m_minSmoothingRatio = 3.0;
-            smoothingData.m_smoothingStepSize = 0.25;
-            smoothingData.m_smoothingPasses = 8;
-            smoothingData.m_smoothingTechnique = 1;
+            smoothingData.m_dMinSmoothingRatio = 3.0;
+            smoothingData.m_dSmoothingStepSize = 0.25;
+            smoothingData.m_lSmoothingPasses = 8;
+            smoothingData.m_lSmoothingTechnique = IwSmoothingData.IwSmoothingTechnique.kTriangleCentroid;
 
             int numFaces = facesToConvert.Size;
 

@@ -181,7 +181,7 @@ namespace Teltazo.SolidsSharp.Applications {
 		/// onlyGetOuterLoop is not consulted; every composite edge is copied in stored order. The
 		/// output is always emptied first, so a null edge list yields an empty result.
 		/// </summary>
-		internal void GetOrderdCompositeEdges(IwTArray<IwMTNCompositeEdge> orderedCompositeEdges, bool onlyGetOuterLoop) {
+		internal void GetOrderdCompositeEdges(IwTArray<IwMTNCompositeEdge> orderedCompositeEdges, bool onlyGetOuterLoop = false) {
 			orderedCompositeEdges.ReSet();
 			if (CompositeEdges == null) {
 				return;

@@ -187,7 +187,7 @@ namespace Teltazo.SolidsSharp.Applications
 			}
 		}
 
-		internal void ComputeVertexValences(bool markTVertices)
+		internal void ComputeVertexValences(bool markTVertices = false)
 		{
 			IwTArray<IwPolyEdge> polyEdges = new IwTArray<IwPolyEdge>();
 
@@ -350,7 +350,7 @@ namespace Teltazo.SolidsSharp.Applications
 				}
 			}
 		}
-		internal void CreateSubDCurves(bool createOffsetsAlso)
+		internal void CreateSubDCurves(bool createOffsetsAlso = false)
 		{
 			IwTArray<IwMTNCompositeEdge> compEdges = new IwTArray<IwMTNCompositeEdge>();
 			GetCompositeEdges(compEdges);

@@ -125,7 +125,7 @@ public partial class IwMeshToNurbs : IwAObject {
 			 {
 				IwQuadMeshToNurbs object_to_mesh = new IwQuadMeshToNurbs();
 				object_to_mesh.CleanUpAngle = cleanupAngle;
-				if (conversionType == IwMTNConversionType.Organic) {
+				if (conversionType == IwMTNConversionType.OrganicSubDMesh) {
 					object_to_mesh.ConvertOrganicSubDMeshToBrep(polygonalMesh, null, blendScale,
 						out resultingBrep);
 				} else if (conversionType == IwMTNConversionType.MechanicalSubDMesh) {
@@ -180,7 +180,7 @@ public partial class IwMeshToNurbs : IwAObject {
 				object_to_mesh.ShouldDoSewing = welding;
 				object_to_mesh.FixedTangenciesRefinementLevel = fixTangenciesRefinementLevel;
 
-				if (conversionType == IwMTNConversionType.Organic) {
+				if (conversionType == IwMTNConversionType.OrganicSubDMesh) {
 					object_to_mesh.ConvertOrganicSubDMeshToBrep(polygonalMesh, null, blendScale,
 						out resultingBrep);
 					// The counts are read after the conversion, so they describe this run.

@@ -351,7 +351,7 @@ namespace Teltazo.SolidsSharp.Applications
         /// angles pass minQuadCornerAngleDeg. Running the check per triangle stops a triangle from
         /// joining two quads, because a triangle that already has a hidden edge is skipped.
         /// </summary>
-        internal static void MarkInvisibleQuadEdges(IwPolyBrep mesh, double minQuadCornerAngleDeg)
+        internal static void MarkInvisibleQuadEdges(IwPolyBrep mesh, double minQuadCornerAngleDeg = 80.001)
         {
             IwTArray<IwPolyFace> faces = new IwTArray<IwPolyFace> ( );
             IwTArray<IwPolyEdge> polyEdges = new IwTArray<IwPolyEdge> ( );

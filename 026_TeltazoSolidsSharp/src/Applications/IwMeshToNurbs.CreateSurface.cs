@@ -42,7 +42,7 @@ public partial class IwMeshToNurbs
             // so a neighbour whose composite face was already disposed this way is no longer seen
             // as frozen.
             cf?.Dispose();
-            _ = face.GetAdjacentPolyFaces(false, 0.0, adjacentFacesArray, null);
+            face.GetAdjacentPolyFaces(false, 0.0, adjacentFacesArray, null);
 
             foreach (IwPolyFace f in adjacentFacesArray)
             {
@@ -72,17 +72,17 @@ public partial class IwMeshToNurbs
     )
     {
         // A copy is taken so that the edge never shares the blend section's curve.
-        _ = newBlendSection.Curve3D.Copy(out IwCurve newCrv);
+        newBlendSection.Curve3D.Copy(out IwCurve newCrv);
         if (ce.Curve != null)
         {
-            _ = ce.Curve.GetEnds(out IwVector3d oldStart, out IwVector3d oldEnd);
-            _ = newCrv.GetEnds(out IwVector3d newStart, out IwVector3d newEnd);
+            ce.Curve.GetEnds(out IwVector3d oldStart, out IwVector3d oldEnd);
+            newCrv.GetEnds(out IwVector3d newStart, out IwVector3d newEnd);
 
             // The new curve is reversed when its start lies closer to the old end than to the old
             // start, so the replacement keeps the old direction.
             if (newStart.DistanceBetween(oldEnd) < newStart.DistanceBetween(oldStart))
             {
-                _ = newCrv.ReverseParameterization();
+                newCrv.ReverseParameterization();
             }
 
             // The edge owns its curve, so the old one is disposed before the copy takes its place.
@@ -131,7 +131,7 @@ public partial class IwMeshToNurbs
         }
 
         IwSurfaceFitting fitter = new();
-        _ = GetCurvesAndPointsFromFaceGroup2(
+        GetCurvesAndPointsFromFaceGroup2(
             faceGroup,
             numExpansionRings,
             canonEdges,
@@ -163,7 +163,7 @@ public partial class IwMeshToNurbs
                 continue;
             }
 
-            _ = curEdge.GetOriginalPolyEdges(origPolyEdges);
+            curEdge.GetOriginalPolyEdges(origPolyEdges);
 
             _ = curEdge.GetCompositeFace();
             IwMTNCompositeEdge otherHalf = curEdge.GetRadialCompositeEdge();
@@ -272,9 +272,9 @@ public partial class IwMeshToNurbs
         // The initial surface is reparameterized so that its UV domain runs from zero to its
         // approximate UV size. The fitter then works in parameter units comparable to model
         // lengths.
-        _ = initialSurface.ApproximateUVSize(out IwVector2d initialSurfUVSize);
+        initialSurface.ApproximateUVSize(out IwVector2d initialSurfUVSize);
         IwExtent2d uvRange = new(new IwVector2d(0.0, 0.0), initialSurfUVSize);
-        _ = initialSurface.Reparameterize(uvRange);
+        initialSurface.Reparameterize(uvRange);
         double maxSurfaceKnotSpacing = MaxSurfaceKnotSpacing;
         bool skipInsertTest = SkipSelfIntersectSurfaceTest;
         IwSurface? fittedSurf = fitter.CreateFittedSurfaceFromConstraints(
@@ -307,7 +307,7 @@ public partial class IwMeshToNurbs
             // any surface with a diagonal of 50 or more.
             if (diag_bbSurf >= diag_bbConstr * 5.0)
             {
-                _ = fittedSurf.Dispose();
+                fittedSurf.Dispose();
                 fittedSurf = null;
 
                 // The second attempt differs from the first only in the flag after the knot
@@ -338,12 +338,12 @@ public partial class IwMeshToNurbs
                 // The same five-times diagonal rule applies to the retry.
                 if (diag_bbSurf >= diag_bbConstr * 5.0)
                 {
-                    _ = fittedSurf.Dispose();
+                    fittedSurf.Dispose();
                     fittedSurf = null;
                     // Before the last attempt the corner, edge, interior and exterior points and
                     // normals are gathered again from the face group. Then both trailing flags are
                     // set.
-                    _ = GetCurvesAndPointsFromFaceGroup2(
+                    GetCurvesAndPointsFromFaceGroup2(
                         faceGroup,
                         numExpansionRings,
                         canonEdges,
@@ -380,7 +380,7 @@ public partial class IwMeshToNurbs
             }
         }
 
-        _ = fitter.Dispose();
+        fitter.Dispose();
 
         return fittedSurf;
     }
@@ -602,8 +602,8 @@ public partial class IwMeshToNurbs
             // faces alone.
             faceList.Append(cf2.FacesOfComposite);
             cf2.ClearAllFacesOfComposite();
-            _ = survivingCF.AddFacesToComposite(faceList);
-            _ = cf2.Dispose();
+            survivingCF.AddFacesToComposite(faceList);
+            cf2.Dispose();
             HashSet<IwPolyFace> faceHash = new();
             foreach (IwPolyFace sF in survivingCF.FacesOfComposite)
             {
@@ -648,7 +648,7 @@ public partial class IwMeshToNurbs
     )
     {
         plane = null;
-        _ = IwBSPlane.CreateCanonical(
+        IwBSPlane.CreateCanonical(
             new IwAxis2Placement(centroid, normal),
             out plane
         );
@@ -677,8 +677,8 @@ public partial class IwMeshToNurbs
         }
 
         domain.ExpandRelative(zeroAngleDeg);
-        _ = plane.TrimWithDomain(domain);
-        _ = plane.MakeNurb();
+        plane.TrimWithDomain(domain);
+        plane.MakeNurb();
     }
     //------------------------------
     internal void MakePlanarFaces()
@@ -728,7 +728,7 @@ public partial class IwMeshToNurbs
 
             // The trim boundary is read before the old face is deleted, because it comes from that
             // face.
-            _ = origFace.CreateOriented3DTrimBoundary(outIndices, trim3DCurvesArray);
+            origFace.CreateOriented3DTrimBoundary(outIndices, trim3DCurvesArray);
 
             IwTArray<IwOrientationType> orientationsArray = new();
             foreach (IwCurve lp in trim3DCurvesArray)
@@ -738,11 +738,11 @@ public partial class IwMeshToNurbs
             }
 
             IwBrep brep = origFace.Brep;
-            _ = brep.DeleteFace(origFace);
+            brep.DeleteFace(origFace);
 
             IwTArray<IwFace> newFacesArray = new();
             IwTArray<IwVector3d> vertexNormals = new();
-            _ = brep.MakeFacesWithCurves(
+            brep.MakeFacesWithCurves(
                 brep.InfiniteRegion,
                 outIndices,
                 trim3DCurvesArray,
@@ -778,7 +778,7 @@ public partial class IwMeshToNurbs
             m_splitEdgesWithVertices = true
         };
         ParallelOptions options = new() { MaxDegreeOfParallelism = Environment.ProcessorCount };
-        _ = edgeSewerEking.DoSewing(
+        edgeSewerEking.DoSewing(
             FinalBrep,
             options,
             null,

@@ -637,7 +637,7 @@ public partial class IwMeshToNurbs : Teltazo.SolidsSharp.Core.IwAObject
         return edgeStrip;
     }
 
-    internal void BuildOrUpdateComposites(int quadWrapLevel, bool forceRebuildAll, bool matchAdjacentFaces, bool forceRebuildCompEdges, bool NoDeleteInteriorEdges = false)
+    internal void BuildOrUpdateComposites(int quadWrapLevel, bool forceRebuildAll, bool matchAdjacentFaces, bool forceRebuildCompEdges = false, bool NoDeleteInteriorEdges = false)
     {
         foreach (IwMTNCompositeFace iter in GetCompositeFaces())
         {

@@ -806,7 +806,7 @@ namespace Teltazo.SolidsSharp.Applications
           var trimEdgeArray = new IwTArray<IwTArray<IwPolyEdge>>();
           var trimEdgeArrayOrient = new IwTArray<IwOrientationType>();
           var getEdgesResut = curComp.GetSurfaceEdges(surfEdgeArray, surfEdgeArrayOrient, trimEdgeArray, trimEdgeArrayOrient);
-          if (getEdgesResut != IwMTNCompositeFace.GetSurfaceEdgesReturnCode.IWMT_GET_EDGES_OK)
+          if (getEdgesResut != IwStatus.Success)
           {
             IwAssert.Message("*************Surface Creation Failed*************");
             curComp.Surface = null;

@@ -646,7 +646,7 @@ namespace Teltazo.SolidsSharp.Applications
                 // the conversion fails.
                 constraintBrep.Transform(toOrigin, new IwVector3d?(scaleFactor));
             }
-            this.ProgressTracker.UpdateCurrentTaskPercentage(this.zeroAngleDeg, null);
+            this.ProgressTracker.UpdateCurrentTaskPercentage(zeroAngleDeg, null);
             resultingBrep = null;
             this.NumFaceExpansionRings = 0;
             this.MaxEdgeAngleDeg = 180.0;
@@ -1029,7 +1029,7 @@ namespace Teltazo.SolidsSharp.Applications
             compositeEdge.ShapeType = IwMTNEdgeShapeType.Unknown;
             // totalAngleDeg is never changed from 0, so a single-edge composite is Linear whenever
             // zeroAngleDeg is positive.
-            if (totalAngleDeg < this.zeroAngleDeg && compositeEdge.GetMyPolyEdgeCount() == 1)
+            if (totalAngleDeg < zeroAngleDeg && compositeEdge.GetMyPolyEdgeCount() == 1)
             {
                 compositeEdge.ShapeType = IwMTNEdgeShapeType.Linear;
             }

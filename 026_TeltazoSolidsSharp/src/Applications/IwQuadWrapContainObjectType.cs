@@ -19,5 +19,9 @@ enum IwQuadWrapContainObjectType
     /// <summary>
     /// mesh data structure.
     /// </summary>
-    IW_SW_MESH
+    IW_SW_MESH,
+    /// <summary>
+    /// no containment object.
+    /// </summary>
+    IW_SW_NONE
 };

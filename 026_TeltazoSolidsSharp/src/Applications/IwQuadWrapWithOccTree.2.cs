@@ -295,7 +295,7 @@ namespace Teltazo.SolidsSharp.Applications
                     if (ob == null) continue;
                     // No object type configured means the grid contents cannot be interpreted, so
                     // the search fails at once.
-                    if (m_containObjectType == IwQuadWrapContainObjectType.IW_NONE) return IwStatus.Error;
+                    if (m_containObjectType == IwQuadWrapContainObjectType.IW_SW_NONE) return IwStatus.Error;
                     if (m_containObjectType == IwQuadWrapContainObjectType.IW_SW_POLYBREP)
                     {
                         IwPolyFace face = ob as IwPolyFace;

@@ -387,8 +387,8 @@ internal partial class IwTracedArea: IwAObject
               // and joined to pe's start to cut the pentagon.
               var pe2 = pe.CCWPolyEdge.CCWPolyEdge;
               var midPoint = (pe2.StartPoint + pe2.EndPoint) / 2;
-              _ = Exec.OrigPoly.MakeVertexSplitPolyEdge(pe2, midPoint, out _, out _);
-              _ = pe2.PolyFace.MakeManifoldEdge(pe, pe2.CCWPolyEdge, false, out _, out _, out var newFace, false);
+              Exec.OrigPoly.MakeVertexSplitPolyEdge(pe2, midPoint, out _, out _);
+              pe2.PolyFace.MakeManifoldEdge(pe, pe2.CCWPolyEdge, false, out _, out _, out var newFace, false);
               _ = AddFace(newFace);                      
               isExtended = false;
               CreateBoundaryEdges(10000);
@@ -825,7 +825,7 @@ internal partial class IwTracedArea: IwAObject
     var stepAlong = new IwStepAlongMesh(Exec.Mesh, startPoint, directionOfStep * desiredLength, maximumStepBackwards, desiredLength, stepFraction);
     for (int i = 0; i < 10; i++)
     {
-      _ = stepAlong.MakeStep(0.20);
+      stepAlong.MakeStep(0.20);
       if (stepAlong.m_doneStepping)
       {
         break;
@@ -938,7 +938,7 @@ internal partial class IwTracedArea: IwAObject
   {
     var point = edgeToSplit.Evaluate(.5);
     point = Exec.DropPointWithNormal(point, ComputeEdgeMidpointNormal(edgeToSplit));
-    _ = Exec.OrigPoly.MakeVertexSplitPolyEdge(
+    Exec.OrigPoly.MakeVertexSplitPolyEdge(
       edgeToSplit,
       point,
       out var left,
@@ -960,12 +960,12 @@ internal partial class IwTracedArea: IwAObject
         var pe3 = pe2.CCWPolyEdge.CCWPolyEdge;
         var midpoint1 = pe3.Evaluate(.5);
         midpoint1 = Exec.DropPointWithNormal(midpoint1, ComputeEdgeMidpointNormal(pe3));
-        _ = Exec.OrigPoly.MakeVertexSplitPolyEdge(
+        Exec.OrigPoly.MakeVertexSplitPolyEdge(
           pe3,
           midpoint1,
           out var newLeft,
           out _);
-        _ = pe2.PolyFace.MakeManifoldEdge(pe2, newLeft, false, out _, out _, out var newFace, false);
+        pe2.PolyFace.MakeManifoldEdge(pe2, newLeft, false, out _, out _, out var newFace, false);
         _ = AddFace(newFace);
       }
     }

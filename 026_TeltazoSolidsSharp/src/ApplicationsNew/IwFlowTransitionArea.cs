@@ -1047,7 +1047,7 @@ internal class IwFlowTransitionArea : IwAObject, IComparable
     /// Corners are placed first, then the valence-4 points along each side, then interior vertices
     /// are relaxed. Moved points are projected back onto the surface along their normals.
     /// </summary>
-    internal void SmoothVerticesOnMesh(int smoothingPasses, double stepSize)
+    internal void SmoothVerticesOnMesh(int smoothingPasses = 10, double stepSize = 0.5)
     {
         var interior = GetInteriorVertices();
         var valence3Vertices = new HashSet<IwPolyVertex>();

@@ -358,8 +358,8 @@ partial class IwQuadWrapOptimizer: IwAObject
        
         // The opposite boundary edge must take the same new total; this call splits that total
         // among its sub edges into mateEdgeCounts.
-        IwBoundaryEdge.eComputeStatus status = mateBoundaryEdge.ComputeTennativeNewSubEdgeCounts(newEdgeCountOfBoundaryEdge, mateEdgeCounts);
-        if (status != IwBoundaryEdge.eComputeStatus.none)
+        IwStatus status = mateBoundaryEdge.ComputeTennativeNewSubEdgeCounts(newEdgeCountOfBoundaryEdge, mateEdgeCounts);
+        if (status != IwStatus.Success)
         {
             currentMinEdgeLengthAfterMerge = 0.0;
             return;

@@ -12,85 +12,85 @@ namespace Teltazo.SolidsSharp.Brep
         public void MakeTopologyFromData(IwBrepData pBrepData, IwTArray<IwAttribute> rAllAttributes, bool bMakeTrimCurves, bool bAddAnalytics)
 		{
 			IwTArray<IwAttribute> sAttributes = new IwTArray<IwAttribute>(0x10);
-            if (pBrepData.m_bCopyGeometry)
+            if (pBrepData.geometryShared)
             {
-                for (int i = 0; i < pBrepData.m_sTrimCurves.Size; i++)
+                for (int i = 0; i < pBrepData.trimCurves.Size; i++)
                 {
                     IwCurve pClone;
-                    pBrepData.m_sTrimCurves[i].Copy(out pClone);
-                    pBrepData.m_sTrimCurves.Add(pClone);
+                    pBrepData.trimCurves[i].Copy(out pClone);
+                    pBrepData.trimCurves.Add(pClone);
                 }
-                for (int j = 0; j < pBrepData.m_sCurves.Size; j++)
+                for (int j = 0; j < pBrepData.curves.Size; j++)
                 {
                     IwCurve pClone;
-                    pBrepData.m_sCurves[j].Copy(out pClone);
-                    pBrepData.m_sCurves.Add(pClone);
+                    pBrepData.curves[j].Copy(out pClone);
+                    pBrepData.curves.Add(pClone);
                 }
-                for (int k = 0; k < pBrepData.m_sSurfaces.Size; k++)
+                for (int k = 0; k < pBrepData.surfaces.Size; k++)
                 {
                     IwSurface pClone;
-                    pBrepData.m_sSurfaces[k].Copy(out pClone);
-                    pBrepData.m_sSurfaces.Add(pClone);
+                    pBrepData.surfaces[k].Copy(out pClone);
+                    pBrepData.surfaces.Add(pClone);
                 }
-                pBrepData.m_bCopyGeometry = false;
+                pBrepData.geometryShared = false;
             }
             IwTArray<int> rRegionIndexOrdering = new IwTArray<int>();
             IwBrepData brepData = pBrepData;
             CopyAttributesToObject(this, brepData.attributeIndices, rAllAttributes);
             EditingEnabled = false;
-            MakeComposites = brepData.m_bMakeComposites;
+            MakeComposites = brepData.makeComposites;
             bool bToleranceClamped = false;
             IwExtent3d extent = default;
-			for (int l = 0; l < brepData.m_sVertices.Size; l++)
+			for (int l = 0; l < brepData.vertices.Size; l++)
 			{
-				extent.AddPoint3d(brepData.m_sVertices[l].m_sPoint);
+				extent.AddPoint3d(brepData.vertices[l].m_point);
 			}
 			double dSize = System.Math.Max(extent.Min.MaxDimension, extent.Max.MaxDimension);
-            if (brepData.m_dTolerance > 0.0)
+            if (brepData.tolerance > 0.0)
             {
-                if (brepData.m_dTolerance > dSize * 0.0001)
+                if (brepData.tolerance > dSize * 0.0001)
                 {
                     m_dTol = dSize * 0.0001;
                     bToleranceClamped = true;
                 }
-                else if (brepData.m_dTolerance < dSize * 1E-08)
+                else if (brepData.tolerance < dSize * 1E-08)
                 {
                     m_dTol = dSize * 1E-08;
                 }
                 else
                 {
-                    m_dTol = brepData.m_dTolerance;
+                    m_dTol = brepData.tolerance;
                 }
             }
             else
             {
                 m_dTol = dSize * 1E-05;
             }
-            if (!brepData.m_bSimpleSolid)
+            if (!brepData.manifold)
             {
-                for (int regionIndex = 0; regionIndex < brepData.m_sRegions.Size; regionIndex++)
+                for (int regionIndex = 0; regionIndex < brepData.regions.Size; regionIndex++)
                 {
-                    IwRegionData regionData = brepData.m_sRegions[regionIndex];
+                    IwRegionData regionData = brepData.regions[regionIndex];
                     if (regionIndex == 0)
                     {
-                        regionData.m_pRegion = m_pInfiniteRegion;
+                        regionData.m_region = m_pInfiniteRegion;
                     }
                     else
                     {
                         IwRegion newRegion = new IwRegion();
                         PostInsert(newRegion);
-                        regionData.m_pRegion = newRegion;
+                        regionData.m_region = newRegion;
                     }
-                    IwRegion region = regionData.m_pRegion;
+                    IwRegion region = regionData.m_region;
                     CopyAttributesToObject(region, regionData.m_attributes, rAllAttributes);
-                    region.SetAllFlags(regionData.m_lFlags);
+                    region.SetAllFlags(regionData.m_flags);
                     region.ClearFlag(ListNodeBitFlags.NotSelectableBitFlag);
-                    region.UserIndex1 = regionData.m_lUserIndex1;
-                    region.UserIndex2 = regionData.m_lUserIndex2;
-                    region.IsVoidRegion = regionData.m_bIsVoid;
-                    for (int m = 0; m < regionData.m_lShellCount; m++)
+                    region.UserIndex1 = regionData.m_userIndex1;
+                    region.UserIndex2 = regionData.m_userIndex2;
+                    region.IsVoidRegion = regionData.m_isVoidFlag;
+                    for (int m = 0; m < regionData.m_numShells; m++)
                     {
-                        IwShellData shellData = brepData.m_sShells[regionData.m_lFirstShell + m];
+                        IwShellData shellData = brepData.shells[regionData.m_startShell + m];
                         if (shellData == null)
                         {
                             continue;
@@ -98,23 +98,23 @@ namespace Teltazo.SolidsSharp.Brep
 
                         IwShell shell = new IwShell();
                         CopyAttributesToObject(shell, shellData.m_attributes, rAllAttributes);
-                        shell.SetAllFlags(shellData.m_lFlags);
+                        shell.SetAllFlags(shellData.m_flags);
                         shell.ClearFlag(ListNodeBitFlags.NotSelectableBitFlag);
-                        shell.UserIndex1 = shellData.m_lUserIndex1;
-                        shell.UserIndex2 = shellData.m_lUserIndex2;
-                        rRegionIndexOrdering.Add(regionData.m_lFirstShell + m);
+                        shell.UserIndex1 = shellData.m_userIndex1;
+                        shell.UserIndex2 = shellData.m_userIndex2;
+                        rRegionIndexOrdering.Add(regionData.m_startShell + m);
                         region.PostInsert(shell);
-                        shellData.m_pShell = shell;
-                        shellData.m_pPairedShell = null;
-                        if (shellData.m_lShellType == 0)
+                        shellData.m_shell1 = shell;
+                        shellData.m_shell2 = null;
+                        if (shellData.m_shellType == 0)
                         {
                             shell.m_tListType = IwTopologyType.IwFaceuse;
                         }
-                        else if (shellData.m_lShellType == 1)
+                        else if (shellData.m_shellType == 1)
                         {
                             shell.m_tListType = IwTopologyType.IwEdgeuse;
                         }
-                        else if (shellData.m_lShellType == 2)
+                        else if (shellData.m_shellType == 2)
                         {
                             shell.m_tListType = IwTopologyType.IwVertexuse;
                         }
@@ -127,27 +127,27 @@ namespace Teltazo.SolidsSharp.Brep
             }
             else
             {
-                if (brepData.m_sRegions.Size != 1)
+                if (brepData.regions.Size != 1)
                 {
                     IwAssert.Fails();
                 }
-                IwRegionData regionData = brepData.m_sRegions[0];
+                IwRegionData regionData = brepData.regions[0];
                 IwRegion region = new IwRegion();
                 CopyAttributesToObject(region, regionData.m_attributes, rAllAttributes);
-                region.SetAllFlags(regionData.m_lFlags);
-                region.UserIndex1 = regionData.m_lUserIndex1;
-                region.UserIndex2 = regionData.m_lUserIndex2;
+                region.SetAllFlags(regionData.m_flags);
+                region.UserIndex1 = regionData.m_userIndex1;
+                region.UserIndex2 = regionData.m_userIndex2;
                 PostInsert(region);
-                regionData.m_pRegion = region;
-                IwAssert.IsTrue(brepData.m_sShells.Size > 0);
-                for (int shellIndex = 0; shellIndex < brepData.m_sShells.Size; shellIndex++)
+                regionData.m_region = region;
+                IwAssert.IsTrue(brepData.shells.Size > 0);
+                for (int shellIndex = 0; shellIndex < brepData.shells.Size; shellIndex++)
                 {
-                    IwShellData shellData = brepData.m_sShells[shellIndex];
+                    IwShellData shellData = brepData.shells[shellIndex];
                     IwShell shell = new IwShell();
                     CopyAttributesToObject(shell, shellData.m_attributes, rAllAttributes);
-                    shell.SetAllFlags(shellData.m_lFlags);
-                    shell.UserIndex1 = shellData.m_lUserIndex1;
-                    shell.UserIndex2 = shellData.m_lUserIndex2;
+                    shell.SetAllFlags(shellData.m_flags);
+                    shell.UserIndex1 = shellData.m_userIndex1;
+                    shell.UserIndex2 = shellData.m_userIndex2;
                     IwShell pairedShell = new IwShell();
                     if (shellIndex == 0)
                     {
@@ -159,8 +159,8 @@ namespace Teltazo.SolidsSharp.Brep
                         rRegionIndexOrdering.InsertAt(1 + shellIndex, shellIndex + 1000000);
                         rRegionIndexOrdering.Add(shellIndex);
                     }
-                    shellData.m_pShell = shell;
-                    shellData.m_pPairedShell = pairedShell;
+                    shellData.m_shell1 = shell;
+                    shellData.m_shell2 = pairedShell;
                     shell.m_tListType = IwTopologyType.IwFaceuse;
                     pairedShell.m_tListType = IwTopologyType.IwFaceuse;
                     if (shellIndex == 0)
@@ -179,42 +179,42 @@ namespace Teltazo.SolidsSharp.Brep
                     voidRegion.PostInsert(shell);
                 }
             }
-            for (int vertexIndex = 0; vertexIndex < brepData.m_sVertices.Size; vertexIndex++)
+            for (int vertexIndex = 0; vertexIndex < brepData.vertices.Size; vertexIndex++)
             {
-                IwVertexData vertexData = brepData.m_sVertices[vertexIndex];
+                IwVertexData vertexData = brepData.vertices[vertexIndex];
                 IwVertex vertex = new IwVertex();
                 CopyAttributesToObject(vertex, vertexData.m_attributes, rAllAttributes);
-                vertex.SetAllFlags(vertexData.m_lFlags);
+                vertex.SetAllFlags(vertexData.m_flags);
                 vertex.ClearFlag(ListNodeBitFlags.NotSelectableBitFlag);
-                vertex.UserIndex1 = vertexData.m_lUserIndex1;
-                vertex.UserIndex2 = vertexData.m_lUserIndex2;
-                vertex.UniqueId = vertexData.m_lUniqueId;
+                vertex.UserIndex1 = vertexData.m_userIndex1;
+                vertex.UserIndex2 = vertexData.m_userIndex2;
+                vertex.UniqueId = vertexData.m_uniqueId;
                 AddToVertexListHead(vertex);
-                vertex.Point = vertexData.m_sPoint;
-                if (bToleranceClamped && vertexData.m_dTolerance > m_dTol / 1000.0)
+                vertex.Point = vertexData.m_point;
+                if (bToleranceClamped && vertexData.m_tol > m_dTol / 1000.0)
                 {
-                    vertex.Tolerance = System.Math.Min(vertexData.m_dTolerance, m_dTol);
+                    vertex.Tolerance = System.Math.Min(vertexData.m_tol, m_dTol);
                 }
                 else
                 {
-                    vertex.Tolerance = System.Math.Max(vertexData.m_dTolerance, m_dTol);
+                    vertex.Tolerance = System.Math.Max(vertexData.m_tol, m_dTol);
                 }
-                vertexData.m_pVertex = vertex;
+                vertexData.m_vertex = vertex;
             }
-            for (int faceIndex = 0; faceIndex < brepData.m_sFaces.Size; faceIndex++)
+            for (int faceIndex = 0; faceIndex < brepData.faces.Size; faceIndex++)
             {
-                IwFaceData faceData = brepData.m_sFaces[faceIndex];
+                IwFaceData faceData = brepData.faces[faceIndex];
                 IwFace face = new IwFace();
                 CopyAttributesToObject(face, faceData.m_attributes, rAllAttributes);
-                face.SetAllFlags(faceData.m_lFlags);
+                face.SetAllFlags(faceData.m_flags);
                 face.ClearFlag(ListNodeBitFlags.NotSelectableBitFlag);
-                face.UserIndex1 = faceData.m_lUserIndex1;
-                face.UserIndex2 = faceData.m_lUserIndex2;
-                face.UniqueId = faceData.m_lUniqueId;
+                face.UserIndex1 = faceData.m_userIndex1;
+                face.UserIndex2 = faceData.m_userIndex2;
+                face.UniqueId = faceData.m_uniqueId;
                 IwFaceuse faceuse = new IwFaceuse();
                 IwFaceuse mateFaceuse = new IwFaceuse();
-                faceData.m_pFace = face;
-                IwSurface surface = brepData.m_sSurfaces[faceData.m_lSurfaceIndex];
+                faceData.m_face = face;
+                IwSurface surface = brepData.surfaces[faceData.m_surface];
                 if (surface.SurfaceOwner == null)
                 {
                     surface.GetAttributes(sAttributes);
@@ -244,15 +244,15 @@ namespace Teltazo.SolidsSharp.Brep
                     face.m_pSurface = (IwSurface)surface.SurfaceOwner;
                     IwAssert.NotNull(face.m_pSurface);
                 }
-                face.m_bNaturalTrimming = faceData.m_bNaturalTrimming;
-                face.m_vUVDomain = faceData.m_sUVDomain;
-                if (bToleranceClamped && faceData.m_dTolerance > m_dTol / 1000.0)
+                face.m_bNaturalTrimming = faceData.m_naturalTrimming;
+                face.m_vUVDomain = faceData.m_UVDomain;
+                if (bToleranceClamped && faceData.m_tol > m_dTol / 1000.0)
                 {
-                    face.m_dTol = System.Math.Min(faceData.m_dTolerance, m_dTol);
+                    face.m_dTol = System.Math.Min(faceData.m_tol, m_dTol);
                 }
                 else
                 {
-                    face.m_dTol = System.Math.Max(faceData.m_dTolerance, m_dTol);
+                    face.m_dTol = System.Math.Max(faceData.m_tol, m_dTol);
                 }
                 AddToFaceListHead(face);
                 face.m_pFU = faceuse;
@@ -262,19 +262,19 @@ namespace Teltazo.SolidsSharp.Brep
                 mateFaceuse.otherFaceuse = faceuse;
                 faceuse.orientation = IwOrientationType.SameOrientation;
                 mateFaceuse.orientation = IwOrientationType.OppositeOrientation;
-                for (int loopIndex = 0; loopIndex < faceData.m_lLoopCount; loopIndex++)
+                for (int loopIndex = 0; loopIndex < faceData.m_numLoops; loopIndex++)
                 {
-                    IwLoopData loopData = brepData.m_sLoops[faceData.m_lFirstLoop + loopIndex];
+                    IwLoopData loopData = brepData.loops[faceData.m_startLoop + loopIndex];
                     IwLoop loop = new IwLoop();
                     IwLoopuse loopuse = new IwLoopuse();
                     IwLoopuse mateLoopuse = new IwLoopuse();
-                    loopData.m_pLoop = loop;
+                    loopData.m_loop = loop;
                     CopyAttributesToObject(loop, loopData.m_attributes, rAllAttributes);
-                    loop.SetAllFlags(loopData.m_lFlags);
-                    loop.UserIndex1 = loopData.m_lUserIndex1;
-                    loop.UserIndex2 = loopData.m_lUserIndex2;
-                    CopyAttributesToObject(loopuse, loopData.m_sLoopuseAttributes, rAllAttributes);
-                    CopyAttributesToObject(mateLoopuse, loopData.m_sMateLoopuseAttributes, rAllAttributes);
+                    loop.SetAllFlags(loopData.m_flags);
+                    loop.UserIndex1 = loopData.m_userIndex1;
+                    loop.UserIndex2 = loopData.m_userIndex2;
+                    CopyAttributesToObject(loopuse, loopData.m_loopUseUpperAttributes, rAllAttributes);
+                    CopyAttributesToObject(mateLoopuse, loopData.m_loopUseLowerAttributes, rAllAttributes);
                     loop.loopuse = loopuse;
                     loopuse.m_pLoop = loop;
                     mateLoopuse.m_pLoop = loop;
@@ -294,16 +294,16 @@ namespace Teltazo.SolidsSharp.Brep
                     }
                     loopuse.m_tListType = IwTopologyType.IwEdgeuse;
                     mateLoopuse.m_tListType = IwTopologyType.IwEdgeuse;
-                    if (loopData.m_lEdgeuseCount == 1 && brepData.m_sEdgeuses[loopData.m_lFirstEdgeuse].m_lEdgeuseType == 1)
+                    if (loopData.m_numEU == 1 && brepData.edgeuses[loopData.m_startEU].m_edgeUseType == 1)
                     {
                         loopuse.m_tListType = IwTopologyType.IwVertexuse;
                         mateLoopuse.m_tListType = IwTopologyType.IwVertexuse;
                     }
-                    if (loopData.m_lVertexLoop == 1)
+                    if (loopData.m_loopType == 1)
                     {
                         loopuse.m_tListType = IwTopologyType.IwVertexuse;
                         mateLoopuse.m_tListType = IwTopologyType.IwVertexuse;
-                        IwVertex vertex = brepData.m_sVertices[loopData.m_lVertexIndex].m_pVertex;
+                        IwVertex vertex = brepData.vertices[loopData.m_vertex].m_vertex;
                         IwVertexuse vertexuse = new IwVertexuse();
                         IwAssert.NotNull(vertexuse);
                         vertexuse.m_eTopologyType = IwTopologyType.IwLoopuse;
@@ -319,18 +319,18 @@ namespace Teltazo.SolidsSharp.Brep
                     }
                 }
             }
-            for (int edgeIndex = 0; edgeIndex < brepData.m_sEdges.Size; edgeIndex++)
+            for (int edgeIndex = 0; edgeIndex < brepData.edges.Size; edgeIndex++)
             {
-                IwEdgeData edgeData = brepData.m_sEdges[edgeIndex];
+                IwEdgeData edgeData = brepData.edges[edgeIndex];
                 IwEdge edge = new IwEdge();
                 IwAssert.NotNull(edge);
                 CopyAttributesToObject(edge, edgeData.m_attributes, rAllAttributes);
-                edge.SetAllFlags(edgeData.m_lFlags);
+                edge.SetAllFlags(edgeData.m_flags);
                 edge.ClearFlag(ListNodeBitFlags.NotSelectableBitFlag);
-                edge.UserIndex1 = edgeData.m_lUserIndex1;
-                edge.UserIndex2 = edgeData.m_lUserIndex2;
-                edge.UniqueId = edgeData.m_lUniqueId;
-                IwCurve curve = brepData.m_sCurves[edgeData.m_lCurveIndex];
+                edge.UserIndex1 = edgeData.m_userIndex1;
+                edge.UserIndex2 = edgeData.m_userIndex2;
+                edge.UniqueId = edgeData.m_uniqueId;
+                IwCurve curve = brepData.curves[edgeData.m_curve];
                 if (curve.Owner == null)
                 {
                     IwCurve newCurve = null;
@@ -345,8 +345,8 @@ namespace Teltazo.SolidsSharp.Brep
                         if (newCurve != null)
                         {
                             curve.Notify(IwNotifyOperation.CopyNotification, newCurve, null);
-                            curve.EvaluatePoint(edgeData.m_sInterval.Min, out IwVector3d vPt);
-                            newCurve.EvaluatePoint(edgeData.m_sInterval.Min, out IwVector3d vPt2);
+                            curve.EvaluatePoint(edgeData.m_interval.Min, out IwVector3d vPt);
+                            newCurve.EvaluatePoint(edgeData.m_interval.Min, out IwVector3d vPt2);
                             if (vPt.DistanceBetween(vPt2) > 1E-12 * (1.0 + vPt.MaxDimension))
                             {
                                 newCurve.Dispose();
@@ -354,8 +354,8 @@ namespace Teltazo.SolidsSharp.Brep
                             }
                             if (newCurve != null)
                             {
-                                curve.EvaluatePoint(edgeData.m_sInterval.Max, out vPt);
-                                newCurve.EvaluatePoint(edgeData.m_sInterval.Max, out vPt2);
+                                curve.EvaluatePoint(edgeData.m_interval.Max, out vPt);
+                                newCurve.EvaluatePoint(edgeData.m_interval.Max, out vPt2);
                                 if (vPt.DistanceBetween(vPt2) > 1E-12 * (1.0 + vPt.MaxDimension))
                                 {
                                     newCurve.Dispose();
@@ -380,57 +380,57 @@ namespace Teltazo.SolidsSharp.Brep
                 {
                     edge.m_pCurve = (IwCurve)curve.Owner;
                 }
-                edge.m_vInterval = edgeData.m_sInterval;
-                if (bToleranceClamped && edgeData.m_dTolerance > m_dTol / 1000.0)
+                edge.m_vInterval = edgeData.m_interval;
+                if (bToleranceClamped && edgeData.m_tol > m_dTol / 1000.0)
                 {
-                    edge.m_dTol = System.Math.Min(edgeData.m_dTolerance, m_dTol);
+                    edge.m_dTol = System.Math.Min(edgeData.m_tol, m_dTol);
                 }
                 else
                 {
-                    edge.m_dTol = System.Math.Max(edgeData.m_dTolerance, m_dTol);
+                    edge.m_dTol = System.Math.Max(edgeData.m_tol, m_dTol);
                 }
-                edgeData.m_pEdge = edge;
+                edgeData.m_edge = edge;
                 AddToEdgeListHead(edge);
             }
-            int vertexCount = brepData.m_sVertices.Size;
-            for (int edgeuseIndex = 0; edgeuseIndex < brepData.m_sEdgeuses.Size; edgeuseIndex++)
+            int vertexCount = brepData.vertices.Size;
+            for (int edgeuseIndex = 0; edgeuseIndex < brepData.edgeuses.Size; edgeuseIndex++)
             {
-                IwEdgeuseData edgeuseData = brepData.m_sEdgeuses[edgeuseIndex];
-                edgeuseData.m_pEdgeuse = null;
-                edgeuseData.m_pMateEdgeuse = null;
-                edgeuseData.m_pVertexuse = null;
-                edgeuseData.m_pMateVertexuse = null;
-                if (edgeuseData.m_lEdgeuseType == 3)
+                IwEUData edgeuseData = brepData.edgeuses[edgeuseIndex];
+                edgeuseData.m_edgeuse1 = null;
+                edgeuseData.m_edgeuse2 = null;
+                edgeuseData.m_vertexuse1 = null;
+                edgeuseData.m_vertexuse2 = null;
+                if (edgeuseData.m_edgeUseType == 3)
                 {
                     continue;
                 }
 
-                if (edgeuseData.m_lEdgeuseType == 2 && edgeuseData.m_lShellIndex > brepData.m_sShells.Size)
+                if (edgeuseData.m_edgeUseType == 2 && edgeuseData.m_shell > brepData.shells.Size)
                 {
                     continue;
                 }
 
-                if (edgeuseData.m_lEdgeuseType == 1)
+                if (edgeuseData.m_edgeUseType == 1)
                 {
-                    IwVertex vertex = brepData.m_sVertices[edgeuseData.m_lVertexIndex].m_pVertex;
+                    IwVertex vertex = brepData.vertices[edgeuseData.m_vertex].m_vertex;
                     IwAssert.IsTrue(vertex.ListCount == 2);
                     IwVertexuse firstVertexuse = (IwVertexuse)vertex.ListHead;
                     IwAssert.NotNull(firstVertexuse);
                     IwVertexuse secondVertexuse = (IwVertexuse)firstVertexuse.NextListNode;
                     IwAssert.NotNull(secondVertexuse);
-                    edgeuseData.m_pVertexuse = firstVertexuse;
-                    edgeuseData.m_pMateVertexuse = secondVertexuse;
+                    edgeuseData.m_vertexuse1 = firstVertexuse;
+                    edgeuseData.m_vertexuse2 = secondVertexuse;
                     continue;
                 }
 
-                IwEdgeData edgeData = brepData.m_sEdges[edgeuseData.m_lEdgeIndex];
-                IwEdge edge = edgeData.m_pEdge;
-                if (edgeData.m_lStartVertex >= vertexCount || edgeData.m_lEndVertex >= vertexCount)
+                IwEdgeData edgeData = brepData.edges[edgeuseData.m_edge];
+                IwEdge edge = edgeData.m_edge;
+                if (edgeData.m_startVertex >= vertexCount || edgeData.m_endVertex >= vertexCount)
                 {
                     IwAssert.Fails();
                 }
-                IwVertex startVertex = brepData.m_sVertices[edgeData.m_lStartVertex].m_pVertex;
-                IwVertex endVertex = brepData.m_sVertices[edgeData.m_lEndVertex].m_pVertex;
+                IwVertex startVertex = brepData.vertices[edgeData.m_startVertex].m_vertex;
+                IwVertex endVertex = brepData.vertices[edgeData.m_endVertex].m_vertex;
                 IwVertexuse vertexuse = new IwVertexuse();
                 IwAssert.NotNull(vertexuse);
                 IwVertexuse mateVertexuse = new IwVertexuse();
@@ -440,14 +440,14 @@ namespace Teltazo.SolidsSharp.Brep
                 IwEdgeuse mateEdgeuse = new IwEdgeuse();
                 IwAssert.NotNull(mateEdgeuse);
                 CopyAttributesToObject(edgeuse, edgeuseData.m_attributes, rAllAttributes);
-                edgeuse.SetAllFlags(edgeuseData.m_lFlags);
-                edgeuse.UserIndex1 = edgeuseData.m_lUserIndex1;
-                edgeuse.UserIndex2 = edgeuseData.m_lUserIndex2;
-                CopyAttributesToObject(mateEdgeuse, edgeuseData.m_sMateAttributes, rAllAttributes);
-                mateEdgeuse.SetAllFlags((ListNodeBitFlags)edgeuseData.m_lMateFlags);
-                mateEdgeuse.UserIndex1 = edgeuseData.m_lMateUserIndex1;
-                mateEdgeuse.UserIndex2 = edgeuseData.m_lMateUserIndex2;
-                if (edgeuseData.m_bSameOrientation)
+                edgeuse.SetAllFlags(edgeuseData.m_flags);
+                edgeuse.UserIndex1 = edgeuseData.m_userIndex1;
+                edgeuse.UserIndex2 = edgeuseData.m_userIndex2;
+                CopyAttributesToObject(mateEdgeuse, edgeuseData.m_mateAttributes, rAllAttributes);
+                mateEdgeuse.SetAllFlags((ListNodeBitFlags)edgeuseData.m_mateFlags);
+                mateEdgeuse.UserIndex1 = edgeuseData.m_mateUserIndex1;
+                mateEdgeuse.UserIndex2 = edgeuseData.m_mateUserIndex2;
+                if (edgeuseData.m_orientation)
                 {
                     startVertex.PostInsert(vertexuse);
                     endVertex.PostInsert(mateVertexuse);
@@ -457,7 +457,7 @@ namespace Teltazo.SolidsSharp.Brep
                     startVertex.PostInsert(mateVertexuse);
                     endVertex.PostInsert(vertexuse);
                 }
-                if (edgeuseData.m_bSameOrientation)
+                if (edgeuseData.m_orientation)
                 {
                     edge.PostInsert(edgeuse);
                     edge.PostInsert(mateEdgeuse);
@@ -475,9 +475,9 @@ namespace Teltazo.SolidsSharp.Brep
                 mateVertexuse.m_pOwner = mateEdgeuse;
                 edgeuse.m_pUVTrimCurve = null;
                 mateEdgeuse.m_pUVTrimCurve = null;
-                if (edgeuseData.m_lEdgeuseType == 2)
+                if (edgeuseData.m_edgeUseType == 2)
                 {
-                    IwShell shell = brepData.m_sShells[edgeuseData.m_lShellIndex].m_pShell;
+                    IwShell shell = brepData.shells[edgeuseData.m_shell].m_shell1;
                     edgeuse.m_tEdgeuseType = IwTopologyType.IwShell;
                     edgeuse.m_pSorLU = shell;
                     mateEdgeuse.m_tEdgeuseType = IwTopologyType.IwShell;
@@ -485,15 +485,15 @@ namespace Teltazo.SolidsSharp.Brep
                 }
                 else
                 {
-                    IwLoopData loopData = brepData.m_sLoops[edgeuseData.m_lLoopIndex];
-                    IwLoop loop = loopData.m_pLoop;
+                    IwLoopData loopData = brepData.loops[edgeuseData.m_loop];
+                    IwLoop loop = loopData.m_loop;
                     edgeuse.m_tEdgeuseType = IwTopologyType.IwLoopuse;
                     mateEdgeuse.m_tEdgeuseType = IwTopologyType.IwLoopuse;
                     edgeuse.m_pSorLU = loop.loopuse;
                     mateEdgeuse.m_pSorLU = loop.loopuse.m_pOtherLoopuse;
-                    if (edgeuseData.m_lTrimCurveIndex < 999999)
+                    if (edgeuseData.m_UVCurve < 999999)
                     {
-                        IwCurve trimCurve = brepData.m_sTrimCurves[edgeuseData.m_lTrimCurveIndex];
+                        IwCurve trimCurve = brepData.trimCurves[edgeuseData.m_UVCurve];
                         trimCurve.GetAttributes(sAttributes);
                         for (int n = 0; n < sAttributes.Size; n++)
                         {
@@ -516,9 +516,9 @@ namespace Teltazo.SolidsSharp.Brep
                         newTrimCurve.SetOwner(edgeuse);
                     }
                 }
-                edgeuseData.m_pEdgeuse = edgeuse;
-                edgeuseData.m_pMateEdgeuse = mateEdgeuse;
-                if (edgeuseData.m_bSameOrientation)
+                edgeuseData.m_edgeuse1 = edgeuse;
+                edgeuseData.m_edgeuse2 = mateEdgeuse;
+                if (edgeuseData.m_orientation)
                 {
                     edgeuse.m_eOrientation = IwOrientationType.SameOrientation;
                     mateEdgeuse.m_eOrientation = IwOrientationType.OppositeOrientation;
@@ -529,60 +529,60 @@ namespace Teltazo.SolidsSharp.Brep
                     edgeuse.m_eOrientation = IwOrientationType.OppositeOrientation;
                 }
             }
-            for (int edgeuseIndex = 0; edgeuseIndex < brepData.m_sEdgeuses.Size; edgeuseIndex++)
+            for (int edgeuseIndex = 0; edgeuseIndex < brepData.edgeuses.Size; edgeuseIndex++)
             {
-                IwEdgeuseData edgeuseData = brepData.m_sEdgeuses[edgeuseIndex];
-                if (edgeuseData.m_lEdgeuseType == 3 || edgeuseData.m_lEdgeuseType == 2 || edgeuseData.m_lEdgeuseType == 1 || brepData.m_bSimpleSolid)
+                IwEUData edgeuseData = brepData.edgeuses[edgeuseIndex];
+                if (edgeuseData.m_edgeUseType == 3 || edgeuseData.m_edgeUseType == 2 || edgeuseData.m_edgeUseType == 1 || brepData.manifold)
                 {
                     continue;
                 }
 
-                int nextIndex = edgeuseData.m_lNextEdgeuse;
+                int nextIndex = edgeuseData.m_nextEU;
                 IwEdgeuse nextEdgeuse;
                 if (nextIndex < 0)
                 {
                     nextIndex = -nextIndex;
                     nextIndex--;
-                    nextEdgeuse = brepData.m_sEdgeuses[nextIndex].m_pMateEdgeuse;
+                    nextEdgeuse = brepData.edgeuses[nextIndex].m_edgeuse2;
                 }
                 else
                 {
-                    nextEdgeuse = brepData.m_sEdgeuses[nextIndex].m_pEdgeuse;
+                    nextEdgeuse = brepData.edgeuses[nextIndex].m_edgeuse1;
                 }
-                edgeuseData.m_pEdgeuse.NextListNode = nextEdgeuse;
-                nextEdgeuse.PreviousListNode = edgeuseData.m_pEdgeuse;
-                nextIndex = edgeuseData.m_lMateNextEdgeuse;
+                edgeuseData.m_edgeuse1.NextListNode = nextEdgeuse;
+                nextEdgeuse.PreviousListNode = edgeuseData.m_edgeuse1;
+                nextIndex = edgeuseData.m_mateNextEU;
                 IwEdgeuse mateNextEdgeuse;
                 if (nextIndex < 0)
                 {
                     nextIndex = -nextIndex;
                     nextIndex--;
-                    mateNextEdgeuse = brepData.m_sEdgeuses[nextIndex].m_pMateEdgeuse;
+                    mateNextEdgeuse = brepData.edgeuses[nextIndex].m_edgeuse2;
                 }
                 else
                 {
-                    mateNextEdgeuse = brepData.m_sEdgeuses[nextIndex].m_pEdgeuse;
+                    mateNextEdgeuse = brepData.edgeuses[nextIndex].m_edgeuse1;
                 }
-                edgeuseData.m_pMateEdgeuse.NextListNode = mateNextEdgeuse;
-                mateNextEdgeuse.PreviousListNode = edgeuseData.m_pMateEdgeuse;
+                edgeuseData.m_edgeuse2.NextListNode = mateNextEdgeuse;
+                mateNextEdgeuse.PreviousListNode = edgeuseData.m_edgeuse2;
             }
-            for (int edgeIndex = 0; edgeIndex < brepData.m_sEdges.Size; edgeIndex++)
+            for (int edgeIndex = 0; edgeIndex < brepData.edges.Size; edgeIndex++)
             {
-                IwEdgeData edgeData = brepData.m_sEdges[edgeIndex];
-                IwEdge edge = edgeData.m_pEdge;
-                if (!edge.IsWire() && !brepData.m_bSimpleSolid)
+                IwEdgeData edgeData = brepData.edges[edgeIndex];
+                IwEdge edge = edgeData.m_edge;
+                if (!edge.IsWire() && !brepData.manifold)
                 {
-                    int headIndex = edgeData.m_lFirstEdgeuse;
+                    int headIndex = edgeData.m_primEU;
                     IwEdgeuse listHead;
                     if (headIndex < 0)
                     {
                         headIndex = -headIndex;
                         headIndex--;
-                        listHead = brepData.m_sEdgeuses[headIndex].m_pMateEdgeuse;
+                        listHead = brepData.edgeuses[headIndex].m_edgeuse2;
                     }
                     else
                     {
-                        listHead = brepData.m_sEdgeuses[headIndex].m_pEdgeuse;
+                        listHead = brepData.edgeuses[headIndex].m_edgeuse1;
                     }
                     edge.ListHead = listHead;
                 }
@@ -603,11 +603,11 @@ namespace Teltazo.SolidsSharp.Brep
                         bFlipped = true;
                         dataIndex -= 1000000;
                     }
-                    IwShellData shellData = brepData.m_sShells[dataIndex];
+                    IwShellData shellData = brepData.shells[dataIndex];
                     IwShell shell = shells[shellIndex];
                     if (shell.m_tListType == IwTopologyType.IwVertexuse)
                     {
-                        IwVertex vertex = brepData.m_sVertices[shellData.m_lVertexIndex].m_pVertex;
+                        IwVertex vertex = brepData.vertices[shellData.m_vertex].m_vertex;
                         IwVertexuse vertexuse = new IwVertexuse();
                         IwAssert.NotNull(vertexuse);
                         vertexuse.m_eTopologyType = IwTopologyType.IwShell;
@@ -617,16 +617,16 @@ namespace Teltazo.SolidsSharp.Brep
                     }
                     else if (shell.m_tListType == IwTopologyType.IwEdgeuse)
                     {
-                        IwEdgeData edgeData = brepData.m_sEdges[shellData.m_lEdgeIndex];
-                        IwEdgeuse primaryEdgeuse = edgeData.m_pEdge.PrimaryEdgeuse;
+                        IwEdgeData edgeData = brepData.edges[shellData.m_edge];
+                        IwEdgeuse primaryEdgeuse = edgeData.m_edge.PrimaryEdgeuse;
                         shell.ListHead = primaryEdgeuse;
                     }
                     else
                     {
-                        for (int faceuseIndex = 0; faceuseIndex < shellData.m_lFaceuseCount; faceuseIndex++)
+                        for (int faceuseIndex = 0; faceuseIndex < shellData.m_numFaceuses; faceuseIndex++)
                         {
-                            IwFaceuseData faceuseData = brepData.m_sFaceuses[faceuseIndex + shellData.m_lFirstFaceuse];
-                            IwFaceuse faceuse = brepData.m_sFaces[faceuseData.m_lFaceIndex].m_pFace.m_pFU;
+                            IwFaceuseData faceuseData = brepData.faceuses[faceuseIndex + shellData.m_faceuseStart];
+                            IwFaceuse faceuse = brepData.faces[faceuseData.m_face].m_face.m_pFU;
                             IwFaceuse mateFaceuse = faceuse.otherFaceuse;
                             if (bFlipped)
                             {
@@ -634,45 +634,45 @@ namespace Teltazo.SolidsSharp.Brep
                                 faceuse = mateFaceuse;
                                 mateFaceuse = swap;
                             }
-                            if (faceuseData.m_bSameOrientation)
+                            if (faceuseData.m_orientation)
                             {
                                 shell.PostInsert(faceuse);
                                 CopyAttributesToObject(faceuse, faceuseData.m_attributes, rAllAttributes);
-                                faceuse.SetAllFlags(faceuseData.m_lFlags);
-                                faceuse.UserIndex1 = faceuseData.m_lUserIndex1;
-                                faceuse.UserIndex2 = faceuseData.m_lUserIndex2;
+                                faceuse.SetAllFlags(faceuseData.m_flags);
+                                faceuse.UserIndex1 = faceuseData.m_userIndex1;
+                                faceuse.UserIndex2 = faceuseData.m_userIndex2;
                             }
                             else
                             {
                                 shell.PostInsert(mateFaceuse);
                                 CopyAttributesToObject(mateFaceuse, faceuseData.m_attributes, rAllAttributes);
-                                mateFaceuse.SetAllFlags(faceuseData.m_lFlags);
-                                mateFaceuse.UserIndex1 = faceuseData.m_lUserIndex1;
-                                mateFaceuse.UserIndex2 = faceuseData.m_lUserIndex2;
+                                mateFaceuse.SetAllFlags(faceuseData.m_flags);
+                                mateFaceuse.UserIndex1 = faceuseData.m_userIndex1;
+                                mateFaceuse.UserIndex2 = faceuseData.m_userIndex2;
                             }
                         }
                     }
                 }
             }
-            for (int loopIndex = 0; loopIndex < brepData.m_sLoops.Size; loopIndex++)
+            for (int loopIndex = 0; loopIndex < brepData.loops.Size; loopIndex++)
             {
-                IwLoopData loopData = brepData.m_sLoops[loopIndex];
-                if (loopData.m_lVertexLoop == 1)
+                IwLoopData loopData = brepData.loops[loopIndex];
+                if (loopData.m_loopType == 1)
                 {
                     continue;
                 }
 
-                int lastIndex = loopData.m_lFirstEdgeuse + loopData.m_lEdgeuseCount - 1;
+                int lastIndex = loopData.m_startEU + loopData.m_numEU - 1;
                 IwEdgeuse previousEdgeuse = null;
                 IwEdgeuse previousMateEdgeuse = null;
                 while (lastIndex > -1)
                 {
-                    IwEdgeuseData edgeuseData = brepData.m_sEdgeuses[lastIndex];
+                    IwEUData edgeuseData = brepData.edgeuses[lastIndex];
                     lastIndex--;
-                    if (edgeuseData.m_lEdgeuseType != 3 && edgeuseData.m_pEdgeuse != null)
+                    if (edgeuseData.m_edgeUseType != 3 && edgeuseData.m_edgeuse1 != null)
                     {
-                        previousEdgeuse = edgeuseData.m_pEdgeuse;
-                        previousMateEdgeuse = edgeuseData.m_pMateEdgeuse;
+                        previousEdgeuse = edgeuseData.m_edgeuse1;
+                        previousMateEdgeuse = edgeuseData.m_edgeuse2;
                         break;
                     }
                 }
@@ -681,16 +681,16 @@ namespace Teltazo.SolidsSharp.Brep
                     IwAssert.Fails();
                 }
                 bool bFirst = true;
-                for (int k = 0; k < loopData.m_lEdgeuseCount; k++)
+                for (int k = 0; k < loopData.m_numEU; k++)
                 {
-                    IwEdgeuseData edgeuseData = brepData.m_sEdgeuses[loopData.m_lFirstEdgeuse + k];
-                    if (edgeuseData.m_lEdgeuseType == 3)
+                    IwEUData edgeuseData = brepData.edgeuses[loopData.m_startEU + k];
+                    if (edgeuseData.m_edgeUseType == 3)
                     {
                         continue;
                     }
 
-                    IwEdgeuse edgeuse = edgeuseData.m_pEdgeuse;
-                    IwEdgeuse mateEdgeuse = edgeuseData.m_pMateEdgeuse;
+                    IwEdgeuse edgeuse = edgeuseData.m_edgeuse1;
+                    IwEdgeuse mateEdgeuse = edgeuseData.m_edgeuse2;
                     if (bFirst)
                     {
                         bFirst = false;
@@ -705,44 +705,44 @@ namespace Teltazo.SolidsSharp.Brep
                     previousMateEdgeuse = mateEdgeuse;
                 }
             }
-            if (brepData.m_sCFaceData.Size > 0)
+            if (brepData.compositeFaceData.Size > 0)
             {
                 int position = 0;
-                int cFaceCount = brepData.m_sCFaceData[position];
+                int cFaceCount = brepData.compositeFaceData[position];
                 position++;
                 for (int cFaceIndex = 0; cFaceIndex < cFaceCount; cFaceIndex++)
                 {
-                    int faceCount = brepData.m_sCFaceData[position];
+                    int faceCount = brepData.compositeFaceData[position];
                     position++;
                     IwAssert.IsTrue(faceCount > 1);
-                    IwCFace cFace = new IwCFace(brepData.m_sFaces[brepData.m_sCFaceData[position]].m_pFace, brepData.m_sFaces[brepData.m_sCFaceData[position + 1]].m_pFace);
+                    IwCFace cFace = new IwCFace(brepData.faces[brepData.compositeFaceData[position]].m_face, brepData.faces[brepData.compositeFaceData[position + 1]].m_face);
                     IwAssert.NotNull(cFace);
                     AddToCFaceListHead(cFace);
                     position += 2;
                     for (int k = 2; k < faceCount; k++)
                     {
-                        cFace.AddFace(brepData.m_sFaces[brepData.m_sCFaceData[position]].m_pFace);
+                        cFace.AddFace(brepData.faces[brepData.compositeFaceData[position]].m_face);
                         position++;
                     }
                 }
             }
-            if (brepData.m_sCEdgeData.Size > 0)
+            if (brepData.compositeEdgeData.Size > 0)
             {
                 int position = 0;
-                int cEdgeCount = brepData.m_sCEdgeData[position];
+                int cEdgeCount = brepData.compositeEdgeData[position];
                 position++;
                 for (int cEdgeIndex = 0; cEdgeIndex < cEdgeCount; cEdgeIndex++)
                 {
-                    int edgeCount = brepData.m_sCEdgeData[position];
+                    int edgeCount = brepData.compositeEdgeData[position];
                     position++;
                     IwAssert.IsTrue(edgeCount > 1);
-                    IwCEdge cEdge = new IwCEdge(brepData.m_sEdges[brepData.m_sCEdgeData[position]].m_pEdge, brepData.m_sEdges[brepData.m_sCEdgeData[position + 1]].m_pEdge);
+                    IwCEdge cEdge = new IwCEdge(brepData.edges[brepData.compositeEdgeData[position]].m_edge, brepData.edges[brepData.compositeEdgeData[position + 1]].m_edge);
                     IwAssert.NotNull(cEdge);
                     AddToCEdgeListHead(cEdge);
                     position += 2;
                     for (int k = 2; k < edgeCount; k++)
                     {
-                        cEdge.AddEdge(brepData.m_sEdges[brepData.m_sCEdgeData[position]].m_pEdge);
+                        cEdge.AddEdge(brepData.edges[brepData.compositeEdgeData[position]].m_edge);
                         position++;
                     }
                 }

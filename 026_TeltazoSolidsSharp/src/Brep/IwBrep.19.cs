@@ -82,8 +82,6 @@ namespace Teltazo.SolidsSharp.Brep
                         IwShell pOurShell = new();
                         CopyTopologyItem(pShell, pOurShell, aTopArray);
                         pOurRegion.PostInsert(pOurShell);
-                        // The shell keeps the same m_lSoLMod value as its source.
-                        pOurShell.m_lSoLMod = pShell.m_lSoLMod;
                         if (!bSkipNotify) pShell.Notify(IwNotifyOperation.CopyNotification, pOurShell, null);
                     }
                 }
@@ -202,11 +200,8 @@ namespace Teltazo.SolidsSharp.Brep
                         pOurFU.PostInsert(pOurLU);
                         pOurFUlt.PostInsert(pOurLULT);
 
-                        pOurLU.m_eType = pLU.m_eType;
-                        pOurLULT.m_eType = pLULT.m_eType;
-
-                        pOurLU.m_ePreference = pLU.m_ePreference;
-                        pOurLULT.m_ePreference = pLULT.m_ePreference;
+                        pOurLU.m_eChildType = pLU.m_eChildType;
+                        pOurLULT.m_eChildType = pLULT.m_eChildType;
                     } // per loop
                 } // per face
 
@@ -301,7 +296,6 @@ namespace Teltazo.SolidsSharp.Brep
                         CopyTopologyItem(pVertexuse, pOurVertexuse, aTopArray);
                         if (!bSkipNotify) pVertexuse.Notify(IwNotifyOperation.CopyNotification, pOurVertexuse, null);
 
-                        pOurVertexuse.m_eOrientation = pVertexuse.m_eOrientation;
                         // This lookup resolves because all edgeuses were copied in the edge pass
                         // above.
                         pOurVertexuse.m_pOwner = (IwEdgeuse)GetTopologyCopy(pVertexuse.m_pOwner, aTopArray);
@@ -323,7 +317,7 @@ namespace Teltazo.SolidsSharp.Brep
                         IwShell pOurShell = (IwShell)GetTopologyCopy(pShell, aTopArray);
                         // A shell's list head and count are copied only now, because the head can
                         // be a faceuse that did not exist when the shell was created.
-                        if (pShell.ListHead != null) pOurShell.ListHead = GetTopologyCopy(pShell.ListHead, aTopArray);
+                        if (pShell.ListHead != null) pOurShell.ListHead = GetTopologyCopy((IwTopology)pShell.ListHead, aTopArray);
                         pOurShell.ListCount = pShell.ListCount;
                     }
                 }
@@ -344,13 +338,13 @@ namespace Teltazo.SolidsSharp.Brep
 
                     // Faceuse list links may point at faceuses of later faces, so they are
                     // resolved only after every face has been copied.
-                    pOurFU.ListOwner = GetTopologyCopy(pFU.ListOwner, aTopArray);
-                    pOurFU.NextListNode = GetTopologyCopy(pFU.NextListNode, aTopArray);
-                    pOurFU.PreviousListNode = GetTopologyCopy(pFU.PreviousListNode, aTopArray);
+                    pOurFU.ListOwner = GetTopologyCopy((IwTopology)pFU.ListOwner, aTopArray);
+                    pOurFU.NextListNode = GetTopologyCopy((IwTopology)pFU.NextListNode, aTopArray);
+                    pOurFU.PreviousListNode = GetTopologyCopy((IwTopology)pFU.PreviousListNode, aTopArray);
 
-                    pOurFUlt.ListOwner = GetTopologyCopy(pFUlt.ListOwner, aTopArray);
-                    pOurFUlt.NextListNode = GetTopologyCopy(pFUlt.NextListNode, aTopArray);
-                    pOurFUlt.PreviousListNode = GetTopologyCopy(pFUlt.PreviousListNode, aTopArray);
+                    pOurFUlt.ListOwner = GetTopologyCopy((IwTopology)pFUlt.ListOwner, aTopArray);
+                    pOurFUlt.NextListNode = GetTopologyCopy((IwTopology)pFUlt.NextListNode, aTopArray);
+                    pOurFUlt.PreviousListNode = GetTopologyCopy((IwTopology)pFUlt.PreviousListNode, aTopArray);
 
                     pFace.GetLoops(loops);
                     for (int j = 0; j < loops.Size; j++)
@@ -362,10 +356,10 @@ namespace Teltazo.SolidsSharp.Brep
                         IwLoopuse pOurLU = (IwLoopuse)GetTopologyCopy(pLU, aTopArray);
                         IwLoopuse pOurLULT = (IwLoopuse)GetTopologyCopy(pLULT, aTopArray);
 
-                        // The loopuse back pointers to faceuses are set once all faceuses have
-                        // copies.
-                        pOurLU.m_pF = (IwFaceuse)GetTopologyCopy(pLU.m_pF, aTopArray);
-                        pOurLULT.m_pF = (IwFaceuse)GetTopologyCopy(pLULT.m_pF, aTopArray);
+                        // The loopuse back pointers to faceuses (their list owners) are set once
+                        // all faceuses have copies.
+                        pOurLU.ListOwner = GetTopologyCopy((IwTopology)pLU.ListOwner, aTopArray);
+                        pOurLULT.ListOwner = GetTopologyCopy((IwTopology)pLULT.ListOwner, aTopArray);
 
                     } // per Loop
                 } // per Face

@@ -927,7 +927,7 @@ namespace Teltazo.SolidsSharp.Brep
             IwTArray<IwAttribute> paoNonGeomAttrTransfer = new IwTArray<IwAttribute>();
             this.MakeTopologyFromData(pData, paoNonGeomAttrTransfer, false, bAddAnalytics);
 
-            pData.Release();
+            pData.Dispose();
         }
     }
 }

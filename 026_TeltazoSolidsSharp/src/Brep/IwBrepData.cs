@@ -644,7 +644,7 @@ namespace Teltazo.SolidsSharp.Brep
 			case IwCurveTypes.IwBSplineCurveType:
 			{
 				IwNurbsCurve lWhichNurbsCurve;
-				IwNurbsCurve.baa(rDB, out lWhichNurbsCurve);
+				IwNurbsCurve.BinaryRead(rDB, out lWhichNurbsCurve);
 				rpNewCurve = new IwBSplineCurve(lDim, lWhichNurbsCurve);
 				break;
 			}
@@ -672,7 +672,7 @@ namespace Teltazo.SolidsSharp.Brep
 				IwNurbsCurve lWhichNurbsCurve = null;
 				if (hasNurbsCurve)
 				{
-					IwNurbsCurve.baa(rDB, out lWhichNurbsCurve);
+					IwNurbsCurve.BinaryRead(rDB, out lWhichNurbsCurve);
 				}
 				if (curveType == IwCurveTypes.IwBSCircleType)
 				{
@@ -717,7 +717,7 @@ namespace Teltazo.SolidsSharp.Brep
 				if (hasNurbsCurve)
 				{
 					IwNurbsCurve lNurbsCurve = null;
-					IwNurbsCurve.baa(rDB, out lNurbsCurve);
+					IwNurbsCurve.BinaryRead(rDB, out lNurbsCurve);
 					iwBSHyperbola.SetNurbCurvePointer(lNurbsCurve, true);
 				}
 				rpNewCurve = iwBSHyperbola;
@@ -734,7 +734,7 @@ namespace Teltazo.SolidsSharp.Brep
 				if (hasNurbsCurve)
 				{
 					IwNurbsCurve lWhichNurbsCurve = null;
-					IwNurbsCurve.baa(rDB, out lWhichNurbsCurve);
+					IwNurbsCurve.BinaryRead(rDB, out lWhichNurbsCurve);
 					iwBSParabola.SetNurbCurvePointer(lWhichNurbsCurve, true);
 				}
 				rpNewCurve = iwBSParabola;
@@ -863,6 +863,44 @@ namespace Teltazo.SolidsSharp.Brep
 				}
 			}
 		}
+		/// <summary>
+		/// Writes a curve whose attributes join those collected in the database's
+		/// AttributeIndexDictionary, which IwAttribute.WriteAllAttributesToDB writes at the end.
+		/// </summary>
+		public static void WriteCurveToDB(IwCurve pCrv, int lDBVersionNumber, IwDatabaseIO rDB)
+		{
+			IwTArray<IwAttribute> allAttributes = IwBrepData.GetCollectedAttributes(rDB, out Dictionary<IwAObject, int> attrMap);
+			IwBrepData.WriteCurveToDB(pCrv, lDBVersionNumber, allAttributes, attrMap, rDB);
+			IwBrepData.SetCollectedAttributes(allAttributes, rDB);
+		}
+		/// <summary>
+		/// Writes a surface whose attributes join those collected in the database's
+		/// AttributeIndexDictionary, which IwAttribute.WriteAllAttributesToDB writes at the end.
+		/// </summary>
+		public static void WriteSurfaceToDB(IwSurface pSrf, int lDBVersionNumber, IwDatabaseIO rDB)
+		{
+			IwTArray<IwAttribute> allAttributes = IwBrepData.GetCollectedAttributes(rDB, out Dictionary<IwAObject, int> attrMap);
+			IwBrepData.WriteSurfaceToDB(pSrf, lDBVersionNumber, allAttributes, attrMap, rDB);
+			IwBrepData.SetCollectedAttributes(allAttributes, rDB);
+		}
+		private static IwTArray<IwAttribute> GetCollectedAttributes(IwDatabaseIO rDB, out Dictionary<IwAObject, int> rAttrMap)
+		{
+			IwTArray<IwAttribute> attributes = new IwTArray<IwAttribute>();
+			rAttrMap = new Dictionary<IwAObject, int>();
+			foreach (KeyValuePair<IwAttribute, int> entry in System.Linq.Enumerable.OrderBy(rDB.AttributeIndexDictionary, e => e.Value))
+			{
+				rAttrMap[entry.Key] = attributes.Size;
+				attributes.Add(entry.Key);
+			}
+			return attributes;
+		}
+		private static void SetCollectedAttributes(IwTArray<IwAttribute> attributes, IwDatabaseIO rDB)
+		{
+			for (int i = 0; i < attributes.Size; i++)
+			{
+				rDB.AttributeIndexDictionary[attributes[i]] = i;
+			}
+		}
 		public static void WriteCurveToDB(IwCurve pCrv, int lDBVersionNumber, IwTArray<IwAttribute> rAllAttributes, Dictionary<IwAObject, int> rAttrMap, IwDatabaseIO rDB)
 		{
 			IwFileType fileType = rDB.FileType;
@@ -889,7 +927,7 @@ namespace Teltazo.SolidsSharp.Brep
 				{
 					rDB.WriteInt(curveType);
 				}
-				bsplineCurve.NurbsCurve.baa(rDB);
+				bsplineCurve.NurbsCurve.BinaryWrite(rDB);
 				if (approximation != null)
 				{
 					approximation.Dispose();
@@ -938,7 +976,7 @@ namespace Teltazo.SolidsSharp.Brep
 				else
 				{
 					rDB.ABWriteBoolean(true);
-					nurbsCurve.baa(rDB);
+					nurbsCurve.BinaryWrite(rDB);
 				}
 			}
 			else if (pCrv is IwEllipse)
@@ -988,7 +1026,7 @@ namespace Teltazo.SolidsSharp.Brep
 				else
 				{
 					rDB.ABWriteBoolean(true);
-					nurbsCurve.baa(rDB);
+					nurbsCurve.BinaryWrite(rDB);
 				}
 			}
 			else if (pCrv is IwHyperbola)
@@ -1033,7 +1071,7 @@ namespace Teltazo.SolidsSharp.Brep
 				else
 				{
 					rDB.ABWriteBoolean(true);
-					nurbsCurve.baa(rDB);
+					nurbsCurve.BinaryWrite(rDB);
 				}
 			}
 			else if (pCrv is IwParabola)
@@ -1065,7 +1103,7 @@ namespace Teltazo.SolidsSharp.Brep
 				{
 					rDB.WriteInt(curveType);
 				}
-				iwBSplineCurve.NurbsCurve.baa(rDB);
+				iwBSplineCurve.NurbsCurve.BinaryWrite(rDB);
 			}
 			if (lDBVersionNumber > 30)
 			{

@@ -371,6 +371,44 @@ namespace Teltazo.SolidsSharp.Brep
 			EvaluateBinormal(dParameter, useCrvEval, out rPoint, out rBinormal, out IwVector3d _, out IwVector3d _, out IwVector2d _);
 		}
 		/// <summary>
+		/// Evaluates the frame of this edgeuse at an edge curve parameter (see EvaluateBinormal) and
+		/// steps off from the edge into the face: rPoint is the surface point about dStepOff away
+		/// from the edge along the binormal. Returns 0 on success, 1 when the step-off point falls
+		/// back onto the edge (the step is too small or the surface folds there).
+		/// </summary>
+		/// <param name="dParameter">Parameter on the edge curve.</param>
+		/// <param name="dStepOff">Distance to step into the face.</param>
+		/// <param name="rPoint">The stepped-off point on the face.</param>
+		/// <param name="rBinormal">The unit binormal, into the face.</param>
+		/// <param name="rTangent">The unit tangent along the edgeuse.</param>
+		/// <param name="rNormal">The unit normal of the faceuse.</param>
+		/// <param name="vClassifyPoint">The point being classified against the sector (not needed for the frame).</param>
+		/// <param name="vSeed">A reference direction; when not zero, the tangent is turned to agree with it.</param>
+		public int EvaluateBinormalStepOff(double dParameter, double dStepOff, out IwVector3d rPoint, out IwVector3d rBinormal,
+			out IwVector3d rTangent, out IwVector3d rNormal, IwVector3d vClassifyPoint, IwVector3d vSeed)
+		{
+			EvaluateBinormal(dParameter, true, out IwVector3d sEdgePoint, out rBinormal, out rTangent, out rNormal, out IwVector2d _);
+			if (vSeed.LengthSquared() > 1.0e-24 && rTangent.Dot(vSeed) < 0.0)
+			{
+				rTangent = -rTangent;
+			}
+			Face.Surface.DropPoint(sEdgePoint + rBinormal * dStepOff, out IwVector2d sStepUV);
+			Face.Surface.EvaluatePoint(sStepUV, out rPoint);
+			return rPoint.DistanceBetween(sEdgePoint) < dStepOff * 0.01 ? 1 : 0;
+		}
+		/// <summary>Steps off with point, tangent, normal and binormal (see the 8-argument form).</summary>
+		public int EvaluateBinormalStepOff(double dParameter, double dStepOff, out IwVector3d rPoint, out IwVector3d rTangent,
+			out IwVector3d rNormal, out IwVector3d rBinormal)
+		{
+			return EvaluateBinormalStepOff(dParameter, dStepOff, out rPoint, out rBinormal, out rTangent, out rNormal, new IwVector3d(), new IwVector3d());
+		}
+		/// <summary>Steps off with point, binormal and tangent (see the 8-argument form).</summary>
+		public int EvaluateBinormalStepOff(double dParameter, double dStepOff, out IwVector3d rPoint, out IwVector3d rBinormal,
+			out IwVector3d rTangent)
+		{
+			return EvaluateBinormalStepOff(dParameter, dStepOff, out rPoint, out rBinormal, out rTangent, out IwVector3d _, new IwVector3d(), new IwVector3d());
+		}
+		/// <summary>
 		/// True if the faces on the two sides of the edge (this edgeuse's and its radial's) meet
 		/// tangentially at the middle of the edge: their binormals point opposite ways within
 		/// the angle tolerance. A lamina edge (no radial) is not a tangent sector.

@@ -12,6 +12,87 @@ namespace Teltazo.SolidsSharp.Brep
     public partial class IwFace : IwTopology
     {
         /// <summary>
+        /// Finds the vertexuse of this face's upward faceuse at cpVertex whose sector (between the
+        /// edgeuse leaving the vertex and the one arriving at it) contains the curve as it leaves
+        /// the vertex at dParameter in direction eOrientation. A vertex loopuse at the vertex is
+        /// taken at once. With bValidateSector false and a single candidate, that candidate is
+        /// returned without a geometric test. rpVertexuse is null when no sector holds the curve.
+        /// </summary>
+        public void FindVertexSector(IwVertex cpVertex, IwCurve pCurve, IwCurve pOptUVCurve, double dParameter,
+            IwOrientationType eOrientation, double dTolerance, bool bValidateSector,
+            out IwVertexuse rpVertexuse, out bool rbPossibleProblem)
+        {
+            rpVertexuse = null;
+            rbPossibleProblem = false;
+            IwFaceuse pFaceuse = UpwardFaceuse;
+            IwTArray<IwVertexuse> aVertexuses = new IwTArray<IwVertexuse>();
+            cpVertex.GetVertexuses(aVertexuses);
+            IwTArray<IwEdgeuse> aCandidates = new IwTArray<IwEdgeuse>();
+            for (int i = 0; i < aVertexuses.Size; i++)
+            {
+                IwVertexuse pVU = aVertexuses[i];
+                if (pVU.IsLoopVertexuse())
+                {
+                    if (pVU.Loopuse.Faceuse == pFaceuse)
+                    {
+                        rpVertexuse = pVU;
+                        return;
+                    }
+                }
+                else if (pVU.IsEdgeVertexuse() && pVU.Edgeuse.IsLoopEdgeuse() && pVU.Edgeuse.Faceuse == pFaceuse)
+                {
+                    aCandidates.Add(pVU.Edgeuse);
+                }
+            }
+            if (aCandidates.Size == 0)
+                return;
+            if (aCandidates.Size == 1 && !bValidateSector)
+            {
+                rpVertexuse = aCandidates[0].Vertexuse;
+                return;
+            }
+            IwCurve pTestCurve = pCurve ?? pOptUVCurve;
+            IwExtent1d sNatural = pTestCurve.NaturalInterval;
+            // The interval runs from the vertex into the curve, so its start under eOrientation is dParameter.
+            IwExtent1d sCurveInterval = eOrientation == IwOrientationType.OppositeOrientation
+                ? new IwExtent1d(sNatural.Min, dParameter) : new IwExtent1d(dParameter, sNatural.Max);
+            for (int i = 0; i < aCandidates.Size; i++)
+            {
+                IwEdgeuse pOut = aCandidates[i];
+                IwEdgeuse pIn = pOut.CWEdgeuse;
+                IwExtent1d sOutInt = pOut.Edge.Interval;
+                IwExtent1d sInInt = pIn.Edge.Interval;
+                // The leaving edgeuse is walked along itself, the arriving one backwards from its end.
+                double dOutPar = pOut.Orientation == IwOrientationType.OppositeOrientation ? sOutInt.Max : sOutInt.Min;
+                double dInPar = pIn.Orientation == IwOrientationType.OppositeOrientation ? sInInt.Min : sInInt.Max;
+                IwOrientationType eInOrientation = pIn.Orientation == IwOrientationType.OppositeOrientation
+                    ? IwOrientationType.SameOrientation : IwOrientationType.OppositeOrientation;
+                SectorClassifyCurveOn(pOut, dOutPar, pOut.Edge.Tolerance, pOut.Orientation,
+                    pIn, dInPar, pIn.Edge.Tolerance, eInOrientation, pTestCurve, sCurveInterval, eOrientation,
+                    dTolerance, false, new IwVector2d(0.0, 0.0), out bool bInside, out bool bProblem);
+                if (bProblem)
+                    rbPossibleProblem = true;
+                if (bInside)
+                {
+                    rpVertexuse = pOut.Vertexuse;
+                    return;
+                }
+            }
+        }
+
+        /// <summary>
+        /// FindVertexSector for the vertex of cpVertexuse, searched among the vertexuses of this
+        /// face's upward faceuse.
+        /// </summary>
+        public void FindVertexuseSectorOnSurfaceOfUpwardFaceuse(IwVertexuse cpVertexuse, IwCurve pCurve,
+            IwCurve pOptUVCurve, double dParameter, IwOrientationType eOrientation, double dTolerance,
+            bool bValidateSector, out IwVertexuse rpVertexuse, out bool rbPossibleProblem)
+        {
+            FindVertexSector(cpVertexuse.Vertex, pCurve, pOptUVCurve, dParameter, eOrientation, dTolerance,
+                bValidateSector, out rpVertexuse, out rbPossibleProblem);
+        }
+
+        /// <summary>
         /// This version works wity only a SINGLE curve on face faceuse
         /// </summary>
         public void SectorClassifyCurveOn(

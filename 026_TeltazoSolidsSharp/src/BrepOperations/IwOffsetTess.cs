@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Performance;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Surface;
 using System.Threading.Tasks;
@@ -58,7 +59,7 @@ public static void ConvertToPolyBrepUsingOffset(IwBrep brep, Dictionary<IwSurfac
     sSmoothingData.m_dMinSmoothingRatio = 3.0;
     sSmoothingData.m_dSmoothingStepSize = 0.25;
     sSmoothingData.m_lSmoothingPasses = 8;
-    sSmoothingData.m_lSmoothingTechnique = 1;
+    sSmoothingData.m_lSmoothingTechnique = IwSmoothingData.IwSmoothingTechnique.kTriangleCentroid;
 
     if (bSmoothResults)
         imTesser.SetSmoothingData(sSmoothingData);

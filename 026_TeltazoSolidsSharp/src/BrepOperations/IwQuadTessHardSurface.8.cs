@@ -39,7 +39,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             }
             return normal.CCWPositiveAngleBetweenInDegrees(reflectedVector, comprisingVector);
         }
-        internal override void PrepNode(IwPavingNode node)
+        internal override void ClassifyNode(IwPavingNode node)
         {
             node.AngleAtStartDeg = ComputeNodeAngle(node);
             var angle = node.AngleAtStartDeg;

@@ -74,7 +74,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
         /// case only sees angles above the previous upper bound, and the tolerances shift the
         /// boundaries around 90, 180, 270 and 360 degrees.
         /// </summary>
-        internal override void ClassifyPavingNode(IwPavingNode pavingNode)
+        internal override void ClassifyNode(IwPavingNode pavingNode)
         {
             pavingNode.AngleAtStartDeg = ComputeNodeAngle(pavingNode);
             double angleAtStartDeg = pavingNode.AngleAtStartDeg;

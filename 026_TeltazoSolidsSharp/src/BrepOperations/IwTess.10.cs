@@ -151,8 +151,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
 					// actually share the face at those vertices.
 					if (pFace.PolyBrep.CanMakeEdgeBetweenVertices(item1.StartVertex, item2.StartVertex, out item1, out item2))
 					{
-						IwVector3d vector3d = IwTess.cij(item1.StartPoint, inverseScale);
-						IwVector3d vector3d1 = IwTess.cij(item2.StartPoint, inverseScale);
+						IwVector3d vector3d = EleDiv(item1.StartPoint, inverseScale);
+						IwVector3d vector3d1 = EleDiv(item2.StartPoint, inverseScale);
 						if (this.CheckAgainstSurfaceTolerances(pTessCache, vector3d, vector3d1, num))
 						{
 							IwPolyFace iwPolyFace = item1.PolyFace;
@@ -174,7 +174,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 						}
 					}
 				}
-				IwTess.cij(pFace, polyEdges, iwTArray);
+				InsertFacesIntoBrep(pFace, polyEdges, iwTArray);
 				flag = false;
 				if (iwTArray.Size > 0)
 				{
@@ -517,9 +517,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
 							{
 								if (numArray1[item3.UserIndex1] == 0)
 								{
-									IwTess.cij(item3, unitZ1, relatedObject3, numArray1, jR, jD);
+									ComputeInteriorAngleScores(item3, unitZ1, relatedObject3, numArray1, jR, jD);
 								}
-								IwTess.cij(item3, numArray1, jD, ref size1, num8, numArray);
+								DeleteUnnecessary(item3, numArray1, jD, ref size1, num8, numArray);
 							}
 						}
 						IwPolyEdge iwPolyEdge = null;
@@ -571,7 +571,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 									{
 										continue;
 									}
-									IwTess.cij(iwPolyEdge, numArray1, jD, ref size1, num8, numArray);
+									DeleteUnnecessary(iwPolyEdge, numArray1, jD, ref size1, num8, numArray);
 									continue;
 								}
 							}
@@ -599,16 +599,16 @@ namespace Teltazo.SolidsSharp.BrepOperations
 									numArray1[cCWPolyEdge.UserIndex1] = 0;
 									numArray1[cWPolyEdge.UserIndex1] = 0;
 									numArray1[iwPolyEdge.UserIndex1] = 0;
-									IwTess.cij(iwPolyEdge.UserIndex1, ref size1, numArray);
-									IwTess.cij(cWPolyEdge.UserIndex1, ref size1, numArray);
-									IwTess.cij(cCWPolyEdge.UserIndex1, ref size1, numArray);
+									DeleteFromArray(iwPolyEdge.UserIndex1, ref size1, numArray);
+									DeleteFromArray(cWPolyEdge.UserIndex1, ref size1, numArray);
+									DeleteFromArray(cCWPolyEdge.UserIndex1, ref size1, numArray);
 									pFace.MakeManifoldEdge(cWPolyEdge, cCWPolyEdge, true, out relatedObject, out relatedObject1, out relatedObject2, false);
 									if (relatedObject2 == null || relatedObject.PolyFace != pFace)
 									{
 										IwAssert.Fails();
 									}
 									IwPolyEdge radial = relatedObject.Radial;
-									this.AddEdgeStartVertexToVertexTree(relatedObject, iwPolygonGrid2D);
+									AddEdgeStartVertexToVertexTree(relatedObject, iwPolygonGrid2D);
 									if (num15 > 0 && IwTess.s_iCounter < 3)
 									{
 										if (num15 > 20)
@@ -621,15 +621,15 @@ namespace Teltazo.SolidsSharp.BrepOperations
 									numArray1[iwPolyEdge.UserIndex1] = 0;
 									relatedObject.UserIndex1 = iwPolyEdge.UserIndex1;
 									iwTArray[cWPolyEdge.UserIndex1] = null;
-									IwTess.cij(relatedObject, unitZ1, relatedObject3, numArray1, jR, jD);
+									ComputeInteriorAngleScores(relatedObject, unitZ1, relatedObject3, numArray1, jR, jD);
 									if (numArray1[relatedObject.UserIndex1] < num10)
 									{
-										IwTess.cij(relatedObject, numArray1, jD, ref size1, num8, numArray);
+										DeleteUnnecessary(relatedObject, numArray1, jD, ref size1, num8, numArray);
 									}
-									IwTess.cij(cCWPolyEdge, unitZ1, relatedObject3, numArray1, jR, jD);
+									ComputeInteriorAngleScores(cCWPolyEdge, unitZ1, relatedObject3, numArray1, jR, jD);
 									if (numArray1[cCWPolyEdge.UserIndex1] < num10)
 									{
-										IwTess.cij(cCWPolyEdge, numArray1, jD, ref size1, num8, numArray);
+										DeleteUnnecessary(cCWPolyEdge, numArray1, jD, ref size1, num8, numArray);
 									}
 									size--;
 								}
@@ -657,8 +657,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
 									relatedObject.Radial.UserIndex1 = iwTArray4.Size;
 									iwTArray4.Add(0);
 									iwTArray5.Add(0);
-									this.AddEdgeStartVertexToVertexTree(relatedObject, iwPolygonGrid2D);
-									this.AddEdgeStartVertexToVertexTree(relatedObject.Radial, iwPolygonGrid2D);
+									AddEdgeStartVertexToVertexTree(relatedObject, iwPolygonGrid2D);
+									AddEdgeStartVertexToVertexTree(relatedObject.Radial, iwPolygonGrid2D);
 									if (num15 > 0 && IwTess.s_iCounter < 3)
 									{
 										if (num15 > 20)
@@ -667,20 +667,20 @@ namespace Teltazo.SolidsSharp.BrepOperations
 										}
 										iwTArray1.Add(relatedObject);
 									}
-									IwTess.cij(relatedObject, unitZ1, relatedObject3, numArray1, jR, jD);
+									ComputeInteriorAngleScores(relatedObject, unitZ1, relatedObject3, numArray1, jR, jD);
 									if (numArray1[relatedObject.UserIndex1] < num10)
 									{
-										IwTess.cij(relatedObject, numArray1, jD, ref size1, num8, numArray);
+										DeleteUnnecessary(relatedObject, numArray1, jD, ref size1, num8, numArray);
 									}
-									IwTess.cij(relatedObject.Radial, unitZ1, relatedObject3, numArray1, jR, jD);
+									ComputeInteriorAngleScores(relatedObject.Radial, unitZ1, relatedObject3, numArray1, jR, jD);
 									if (numArray1[relatedObject.Radial.UserIndex1] < num10)
 									{
-										IwTess.cij(relatedObject.Radial, numArray1, jD, ref size1, num8, numArray);
+										DeleteUnnecessary(relatedObject.Radial, numArray1, jD, ref size1, num8, numArray);
 									}
-									IwTess.cij(item4, unitZ1, relatedObject3, numArray1, jR, jD);
+									ComputeInteriorAngleScores(item4, unitZ1, relatedObject3, numArray1, jR, jD);
 									if (numArray1[item4.UserIndex1] < num10)
 									{
-										IwTess.cij(item4, numArray1, jD, ref size1, num8, numArray);
+										DeleteUnnecessary(item4, numArray1, jD, ref size1, num8, numArray);
 									}
 									if (relatedObject2 != null)
 									{

@@ -334,6 +334,47 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			}
 		}
 
+		/// <summary>
+		/// Of two nearby edges, splits the longer one at the end of the shorter one that lies nearest
+		/// to crCenter, when that end lies within the shorter edge's tolerance of the longer edge.
+		/// Returns PartialSuccess when a split was made, Success when none was needed, and Error
+		/// when the split failed.
+		/// </summary>
+		private IwStatus AddVerticesToNearbyEdgeOfDifferentSize(IwVector3d crCenter, IwPolyEdge pEdge1, IwPolyEdge pEdge2)
+		{
+			try
+			{
+				IwPolyEdge pLonger = pEdge1;
+				IwPolyEdge pShorter = pEdge2;
+				if (pEdge2.Length() > pEdge1.Length())
+				{
+					pLonger = pEdge2;
+					pShorter = pEdge1;
+				}
+				// Edges of the same length, or without an edgeuse to split along, are left alone.
+				if (pLonger.Length() - pShorter.Length() <= pShorter.Tolerance || GetEdgeuseOfUVPolyEdge(pLonger) == null)
+				{
+					return IwStatus.Success;
+				}
+				IwVector3d sPoint = pShorter.StartPoint;
+				if (pShorter.EndPoint.DistanceBetween(crCenter) < sPoint.DistanceBetween(crCenter))
+				{
+					sPoint = pShorter.EndPoint;
+				}
+				pLonger.DropPoint(sPoint, out double dParameter, out double dDistance);
+				if (dDistance > pShorter.Tolerance)
+				{
+					return IwStatus.Success;
+				}
+				TrySplitSegment(pLonger, sPoint, 0.01, out bool bSplit);
+				return bSplit ? IwStatus.PartialSuccess : IwStatus.Success;
+			}
+			catch
+			{
+				return IwStatus.Error;
+			}
+		}
+
 		public IwStatus CheckPolygonIntersectionsWithGenerics(IwPolyFace pPolygon, bool rbRefinementDone)
 		{
 			rbRefinementDone = false;

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 namespace Teltazo.SolidsSharp.BrepOperations
 {
 	using Core;
+	using Performance;
 	using Brep;
 	using Curve;
 	using Polygon;
@@ -213,7 +214,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     {
                         // A radial whose interval does not hold the split value stops the whole
                         // update. Radials after it keep stale intervals and no UV split.
-                        if (pPE1Data.edgeuse.Orientation == Dir.Forward) { if (!pPE1Data.interval.ContainsValue(dLowSplitP)) { return; } }
+                        if (pPE1Data.edgeuse.Orientation == IwOrientationType.SameOrientation) { if (!pPE1Data.interval.ContainsValue(dLowSplitP)) { return; } }
                         else { if (!pPE1Data.interval.ContainsValue(dHighSplitP)) { return; } }
                         // The new half starts with a copy of the old edgeuse and interval, and the
                         // interval is trimmed below.
@@ -234,7 +235,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     else
                     {
                         pPE2Data = GetTessAuxFromShadowPE(pPolyEdge2Radial); if (pPE2Data == null) { return; }
-                        if (pPE2Data.edgeuse.Orientation == Dir.Forward) { if (!pPE2Data.interval.ContainsValue(dLowSplitP)) { return; } }
+                        if (pPE2Data.edgeuse.Orientation == IwOrientationType.SameOrientation) { if (!pPE2Data.interval.ContainsValue(dLowSplitP)) { return; } }
                         else { if (!pPE2Data.interval.ContainsValue(dHighSplitP)) { return; } }
                         pPE1Data = new TessAux(); pPE1Data.edgeuse = pPE2Data.edgeuse; pPE1Data.interval = pPE2Data.interval; pPolyEdge1Radial.m_pAuxData = pPE1Data;
                         IwPolyEdge pPE2uv = pPE2Data.uvPolyEdge;
@@ -250,7 +251,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     // vertex starts the new edge and on the edgeuse direction.
                     if (pPolyEdge2Radial.StartVertex == newPolyVertex)
                     {
-                        if (pPE1Data.edgeuse.Orientation == Dir.Forward)
+                        if (pPE1Data.edgeuse.Orientation == IwOrientationType.SameOrientation)
                         {
                             pPE1Data.interval.SetMinMax(pPE1Data.interval.Min, dLowSplitP);
                             pPE2Data.interval.SetMinMax(dLowSplitP, pPE2Data.interval.Max);
@@ -265,7 +266,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     }
                     else
                     {
-                        if (pPE2Data.edgeuse.Orientation == Dir.Forward)
+                        if (pPE2Data.edgeuse.Orientation == IwOrientationType.SameOrientation)
                         {
                             pPE2Data.interval.SetMinMax(pPE2Data.interval.Min, dLowSplitP);
                             pPE1Data.interval.SetMinMax(dLowSplitP, pPE1Data.interval.Max);

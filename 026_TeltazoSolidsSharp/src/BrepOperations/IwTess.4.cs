@@ -245,7 +245,7 @@ namespace Teltazo.SolidsSharp.BrepOperations{
                 double dbRefParam;
                 pTestInterval.Inversion(loc_split, out dbRefParam);
                 IwVector3d originPtIn3D = vOrigin[0] + dbRefParam * vUVPolyEdgeVector[0];
-                pCrv.EvaluatePoint(loc_split, out var loc_eval);
+                pCrv.EvaluatePoint(loc_split, out IwVector3d loc_eval);
                 double distance_sq=originPtIn3D.DistanceBetweenSquared(loc_eval);
                 // Where the curve departs from the ideal line, the split is moved to the curve
                 // point nearest the line point. If that projection fails, the split is kept and
@@ -276,7 +276,7 @@ namespace Teltazo.SolidsSharp.BrepOperations{
     }
     public IwVector3d GetSurfaceNormal(IwPolyVertex polyVertex, IwSurface surface, IwVector3d invScale, out IwVector3d surfacePoint) {
       IwVector3d pvNormal;
-      IwVector2d d4=new IwVector2d(cij(polyVertex.Point, invScale));
+      IwVector2d d4=new IwVector2d(EleDiv(polyVertex.Point, invScale));
       surface.EvaluateNormal(d4, true, true, out surfacePoint, out pvNormal);
       return pvNormal;
     }
@@ -293,9 +293,9 @@ namespace Teltazo.SolidsSharp.BrepOperations{
       }
       IwSurface pSurface = (pPolyFace.GetOriginalFace() as IwFace).Surface;
       IwPolyEdge pOtherPolyEdge = pPolyEdge.CWPolyEdge;
-      IwVector3d d1=cij(pPolyEdge.StartPoint, invScale);
-      IwVector3d d3=cij(pPolyEdge.EndPoint, invScale);
-      IwVector3d d5=cij(pOtherPolyEdge.StartPoint, invScale);
+      IwVector3d d1=EleDiv(pPolyEdge.StartPoint, invScale);
+      IwVector3d d3=EleDiv(pPolyEdge.EndPoint, invScale);
+      IwVector3d d5=EleDiv(pOtherPolyEdge.StartPoint, invScale);
       IwVector2d d6=new IwVector2d(d1.x, d1.y);
       IwVector2d d7=new IwVector2d(d3.x, d3.y);
       IwVector2d d8=new IwVector2d(d5.x, d5.y);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Performance;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Surface;

@@ -50,7 +50,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             IwExtent2d sUVDomain = pFace.UVDomain;
             // With no tessellation cache for this face nothing is emitted, but the call still
             // reports Success.
-            IwTessSrfCache pSrfCache = this.m_pTessSrfCache[pFace];
+            IwTessSrfCache pSrfCache = this.m_faceCaches[pFace];
             if(pSrfCache == null)
             {
                 return IwStatus.Success;
@@ -111,7 +111,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         IwVector3d sNormal;
                         // In Normal performance mode the approximate normal evaluator is used. Any
                         // other mode uses the exact one.
-                        if(this.TessellationPerformance == IwTessPerformance.Normal)
+                        if(this.TessellationPerformance == Performance.IwTessPerformanceType.Normal)
                         {
                             pSurface.EvaluateNormalApprox(sUV, true, true, out sPoint, out sNormal);
                         }
@@ -310,7 +310,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 }
                 // PolyBrep output takes only the vertex data. The triangle index arrays built
                 // above are not passed on in that case.
-                if(rPolygonOutput.GetOutputType() == IwPolygonOutputType.PolyBrep)
+                if(rPolygonOutput.GetOutputType() == IwPolygonOutputType.CreateAPolyBrep)
                 {
                     this.OutputToPolyBrep(pFace, rPolygonOutput, IwTess.s_pXYZs, IwTess.s_pUVs, IwTess.s_pNormals, IwTess.s_papVertices);
                     return IwStatus.Success;
@@ -429,7 +429,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     }
                 }
             }
-            if(rPolygonOutput.GetOutputType() == IwPolygonOutputType.PolyBrep)
+            if(rPolygonOutput.GetOutputType() == IwPolygonOutputType.CreateAPolyBrep)
             {
                 this.OutputToPolyBrep(pFace, rPolygonOutput, IwTess.s_pXYZs, IwTess.s_pUVs, IwTess.s_pNormals, IwTess.s_papVertices);
                 return IwStatus.Success;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Performance;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Surface;
 using Teltazo.SolidsSharp.Polygon;
@@ -170,7 +171,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 								IwVector3d startPoint = polyEdge.StartPoint;
 								uvPoint.x = startPoint.x;
 								uvPoint.y = startPoint.y;
-								IwEdgeuse edgeuseOfUVPolyEdge = this.GetEdgeuseOfUVPolyEdge(polyEdge);
+								IwEdgeuse edgeuseOfUVPolyEdge = GetEdgeuseOfUVPolyEdge(polyEdge);
 								if (edgeuseOfUVPolyEdge != null)
 								{
 									if (pass == 1)

@@ -729,8 +729,17 @@ namespace Teltazo.SolidsSharp.BrepOperations
 		{
 			m_smoothingData = crSmoothingData;
 		}
+		/// <summary>
+		/// A failure inside tessellating one face or curve step that the caller may step over:
+		/// any exception except running out of memory, a cancellation or an interrupted thread.
+		/// </summary>
+		public static bool IsRecoverableFailure(Exception error)
+		{
+			return !(error is OutOfMemoryException || error is OperationCanceledException || error is ThreadInterruptedException);
+		}
+
 		//Set boChecker
 		public void SetChecker(bool bChecker)
-		{ cha = bChecker; }
+		{ m_bIsPrepared = bChecker; }
     }
 }

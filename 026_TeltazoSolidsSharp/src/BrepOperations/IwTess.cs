@@ -51,37 +51,37 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 		[ThreadStatic] private static IwVector3d[] s_vectorScratch;
 
-		[ThreadStatic] private static IwTArray<IwVector2d> s_uvPointScratch1;
+		[ThreadStatic] private static IwTArray<IwVector2d> s_pUVs;
 
-		[ThreadStatic] private static IwTArray<IwVector3d> s_pointScratch1;
+		[ThreadStatic] private static IwTArray<IwVector3d> s_pXYZs;
 
-		[ThreadStatic] private static IwTArray<IwVector3d> s_pointScratch2;
+		[ThreadStatic] private static IwTArray<IwVector3d> s_pNormals;
 
-		[ThreadStatic] private static IwTArray<IwVertex> s_vertexScratch;
+		[ThreadStatic] private static IwTArray<IwVertex> s_papVertices;
 
-		[ThreadStatic] private static IwTArray<IwPolyFace> s_polyFaceScratch;
+		[ThreadStatic] private static IwTArray<IwPolyFace> s_papPolyFaces;
 
-		[ThreadStatic] private static IwTArray<IwPolyEdge> s_polyEdgeScratch1;
+		[ThreadStatic] private static IwTArray<IwPolyEdge> s_papPolyEdges;
 
-		[ThreadStatic] private static IwTArray<IwVector2d> s_uvPointScratch2;
+		[ThreadStatic] private static IwTArray<IwVector2d> s_pUVPolyStripUVs;
 
-		[ThreadStatic] private static IwTArray<IwVector3d> s_pointScratch3;
+		[ThreadStatic] private static IwTArray<IwVector3d> s_pUVPolyStripXYZs;
 
-		[ThreadStatic] private static IwTArray<IwVector3d> s_pointScratch4;
+		[ThreadStatic] private static IwTArray<IwVector3d> s_pUVPolyStripNormals;
 
-		[ThreadStatic] private static IwTArray<int> s_intScratch2;
+		[ThreadStatic] private static IwTArray<int> s_pMeshFaceVertexCounts;
 
-		[ThreadStatic] private static IwTArray<int> s_intScratch3;
+		[ThreadStatic] private static IwTArray<int> s_pMeshFaceVertexIndices;
 
-		[ThreadStatic] private static IwTArray<bool> s_boolScratch1;
+		[ThreadStatic] private static IwTArray<bool> s_pMeshFaceEdgeVisibilities;
 
-		[ThreadStatic] private static IwTArray<int> s_intScratch4;
+		[ThreadStatic] private static IwTArray<int> s_pFaceuseEdgeFaceIndices;
 
-		[ThreadStatic] private static IwTArray<bool> s_boolScratch2;
+		[ThreadStatic] private static IwTArray<bool> s_pFaceuseEdgeFaceVisibilities;
 
-		[ThreadStatic] private static IwTArray<IwEdgeuse> s_edgeuseScratch2;
+		[ThreadStatic] private static IwTArray<IwEdgeuse> s_pMeshFaceEdgeuses;
 
-		[ThreadStatic] private static IwTArray<IwEdgeuse> s_edgeuseScratch3;
+		[ThreadStatic] private static IwTArray<IwEdgeuse> s_pFaceuseEdgeuses;
 
 		[ThreadStatic] private static IwTArray<double> s_doubleScratch2;
 
@@ -173,75 +173,75 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			{
 				if (disposing)
 				{
-					if (s_uvPointScratch1 != null)
+					if (s_pUVs != null)
 					{
-						s_uvPointScratch1.Dispose();
-						s_uvPointScratch1=null;
+						s_pUVs.Dispose();
+						s_pUVs=null;
 					}
-					if (s_pointScratch1 != null)
+					if (s_pXYZs != null)
 					{
-						s_pointScratch1.Dispose();
-						s_pointScratch1=null;
+						s_pXYZs.Dispose();
+						s_pXYZs=null;
 					}
-					if (s_pointScratch2 != null)
+					if (s_pNormals != null)
 					{
-						s_pointScratch2.Dispose();
-						s_pointScratch2=null;
+						s_pNormals.Dispose();
+						s_pNormals=null;
 					}
-					if (s_vertexScratch != null)
+					if (s_papVertices != null)
 					{
-						s_vertexScratch.Dispose();
-						s_vertexScratch=null;
+						s_papVertices.Dispose();
+						s_papVertices=null;
 					}
-					if (s_polyFaceScratch != null)
+					if (s_papPolyFaces != null)
 					{
-						s_polyFaceScratch.Dispose();
-						s_polyFaceScratch=null;
+						s_papPolyFaces.Dispose();
+						s_papPolyFaces=null;
 					}
-					if (s_polyEdgeScratch1 != null)
+					if (s_papPolyEdges != null)
 					{
-						s_polyEdgeScratch1.Dispose();
-						s_polyEdgeScratch1=null;
+						s_papPolyEdges.Dispose();
+						s_papPolyEdges=null;
 					}
-					if (s_uvPointScratch2 != null)
+					if (s_pUVPolyStripUVs != null)
 					{
-						s_uvPointScratch2.Dispose();
-						s_uvPointScratch2=null;
+						s_pUVPolyStripUVs.Dispose();
+						s_pUVPolyStripUVs=null;
 					}
-					if (s_pointScratch3 != null)
+					if (s_pUVPolyStripXYZs != null)
 					{
-						s_pointScratch3.Dispose();
-						s_pointScratch3=null;
+						s_pUVPolyStripXYZs.Dispose();
+						s_pUVPolyStripXYZs=null;
 					}
-					if (s_pointScratch4 != null)
+					if (s_pUVPolyStripNormals != null)
 					{
-						s_pointScratch4.Dispose();
-						s_pointScratch4=null;
+						s_pUVPolyStripNormals.Dispose();
+						s_pUVPolyStripNormals=null;
 					}
-					if (s_intScratch2 != null)
+					if (s_pMeshFaceVertexCounts != null)
 					{
-						s_intScratch2.Dispose();
-						s_intScratch2=null;
+						s_pMeshFaceVertexCounts.Dispose();
+						s_pMeshFaceVertexCounts=null;
 					}
-					if (s_intScratch3 != null)
+					if (s_pMeshFaceVertexIndices != null)
 					{
-						s_intScratch3.Dispose();
-						s_intScratch3=null;
+						s_pMeshFaceVertexIndices.Dispose();
+						s_pMeshFaceVertexIndices=null;
 					}
-					if (s_boolScratch1 != null)
+					if (s_pMeshFaceEdgeVisibilities != null)
 					{
-						s_boolScratch1.Dispose();
-						s_boolScratch1=null;
+						s_pMeshFaceEdgeVisibilities.Dispose();
+						s_pMeshFaceEdgeVisibilities=null;
 					}
-					if (s_intScratch4 != null)
+					if (s_pFaceuseEdgeFaceIndices != null)
 					{
-						s_intScratch4.Dispose();
-						s_intScratch4=null;
+						s_pFaceuseEdgeFaceIndices.Dispose();
+						s_pFaceuseEdgeFaceIndices=null;
 					}
-					if (s_boolScratch2 != null)
+					if (s_pFaceuseEdgeFaceVisibilities != null)
 					{
-						s_boolScratch2.Dispose();
-						s_boolScratch2=null;
+						s_pFaceuseEdgeFaceVisibilities.Dispose();
+						s_pFaceuseEdgeFaceVisibilities=null;
 					}
 					if (s_intScratch5 != null)
 					{

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Collections.Generic;
 
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Performance;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Curve;
 
@@ -110,7 +111,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 						IwVector3d vNewPos = new IwVector3d();
 						
-						if ( m_smoothingData.m_lSmoothingTechnique == 1 )	// pure and simple as vanilla as you can get 
+						if ( m_smoothingData.m_lSmoothingTechnique == IwSmoothingData.IwSmoothingTechnique.kTriangleCentroid )	// pure and simple as vanilla as you can get 
 							vNewPos = crentroid;
 						else										// other techniques are not supported
 							Fails();
@@ -320,8 +321,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 					CheckAgainstSurfaceCache(
 						pSC, 
-						cij(pPE.StartPoint, inverseScale), 
-						cij(pPE.EndPoint, inverseScale), 
+						EleDiv(pPE.StartPoint, inverseScale), 
+						EleDiv(pPE.EndPoint, inverseScale), 
 						1.1,
 						bLaminaEdge,
 						out Decision);
@@ -408,7 +409,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			var dca = s_doubleScratch2;
 
 			// convert from edge to edgeuse ..
-			IwTess.TessAux pTessAux = GetTessAuxFromShadowPE(pPolyEdgeToTessellate);
+			TessAux pTessAux = GetTessAuxFromShadowPE(pPolyEdgeToTessellate);
 			if ( pTessAux == null )
 				return;
 			var pEdgeuse = pTessAux.edgeuse;

@@ -470,7 +470,7 @@ namespace Teltazo.SolidsSharp.Construction
 					}
 					if (lRailUsage == 0)
 					{
-						IwBSplineSurface.CreateSkinnedSurface(sectionCurves, false, IwSrfParamType.UDirection, dApproximationTol, null, null, false, sectionParams, tangentSurfaces, out surface);
+						IwBSplineSurface.CreateSkinnedSurface(sectionCurves, false, IwSrfParamType.UDirection, dApproximationTol, null, null, false, sectionParams, tangentSurfaces, out surface, null);
 					}
 					else
 					{

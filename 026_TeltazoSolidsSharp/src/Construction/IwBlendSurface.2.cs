@@ -488,9 +488,9 @@ namespace Teltazo.SolidsSharp.Construction
                 pRailOneKnotSecondDerivative.Add(pEndDeriv[i]);
             }
 
-            pSec1.EvaluateUV(0, 1, vPoint, pStartDeriv);
+            pSec1.EvaluateUV(0, 1, out vPoint, pStartDeriv);
             pUvKnotTangent.Add(pStartDeriv[0]);
-            pSec1.EvaluateUV(1, 1, vUvPoint, pEndDeriv);
+            pSec1.EvaluateUV(1, 1, out vUvPoint, pEndDeriv);
             pUvKnotTangent.Add(pEndDeriv[0]);
 
             IwCurve pSurfCurve = pSec1.m_pUVCurve;
@@ -507,7 +507,7 @@ namespace Teltazo.SolidsSharp.Construction
             IwVector3d vNormal = new IwVector3d(1, 0, 0);
 
             //If the parameterization is u
-            if ((pSec1.m_eSurfParam == IwBoundedAxisType.IW_PT_U))
+            if ((pSec1.m_eSurfParam == IwSrfParamType.UDirection))
                 vNormal.Set(0, 1, 0);
 
             IwTArray<double> dDropParameters = new IwTArray<double>();
@@ -552,10 +552,11 @@ namespace Teltazo.SolidsSharp.Construction
             pUvSampling.ReSet();
             for (int i = 0; i < dDropParameters.Size; i++)
             {
-                double dParam = dDropParameters[i];
+                // The sections evaluate at fractions of their interval, not at UV curve parameters.
+                vSurfCurveDomain.Inversion(dDropParameters[i], out double dParam);
                 pSec1.Evaluate(dParam, 0, out vPoint, pStartDeriv);
                 pRailOneSampling.Add(vPoint);
-                pSec1.EvaluateUV(dParam, 0, vUvPoint, pEndDeriv);
+                pSec1.EvaluateUV(dParam, 0, out vUvPoint, pEndDeriv);
                 pUvSampling.Add(vUvPoint);
             }
 
@@ -573,8 +574,8 @@ namespace Teltazo.SolidsSharp.Construction
             double dMaxError = 0;
             for (int i = 1; (i < dDropParameters.Size); i++)
             {
-                double dStart = dDropParameters[i - 1];
-                double dEnd = dDropParameters[i];
+                vSurfCurveDomain.Inversion(dDropParameters[i - 1], out double dStart);
+                vSurfCurveDomain.Inversion(dDropParameters[i], out double dEnd);
                 for (int testindex = 1; (testindex < 4); testindex++)
                 {
                     double dTest = dStart + testindex * 1.0 / 4 * (dEnd - dStart);

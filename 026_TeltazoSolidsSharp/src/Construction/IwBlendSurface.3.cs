@@ -100,7 +100,7 @@ namespace Teltazo.SolidsSharp.Construction
                         previousDirection = new IwVector3d();
                         if (crPreviousSection.m_pSurface != null)
                         {
-                            crPreviousSection.EvaluateDerivSurface(parameter, 1, previousPoint, derivatives);
+                            crPreviousSection.EvaluateDerivSurface(parameter, 1, out previousPoint, derivatives);
                             previousDirection = derivatives[0];
                         }
                         else
@@ -111,7 +111,7 @@ namespace Teltazo.SolidsSharp.Construction
                         currentDirection = new IwVector3d(0.0, 0.0, 0.0);
                         if (section.m_pSurface != null)
                         {
-                            section.EvaluateDerivSurface(parameter, 1, currentPoint, derivatives);
+                            section.EvaluateDerivSurface(parameter, 1, out currentPoint, derivatives);
                             currentDirection = derivatives[0];
                         }
                         else
@@ -175,10 +175,10 @@ namespace Teltazo.SolidsSharp.Construction
             IwBSplineCurve firstCurve;
             IwBSplineCurve lastCurve;
             // The first and last cross curves come from the boundary approximation; the interior
-            // ones are interpolated between them, so yg ends up with m_lNumberProfileSteps + 1
+            // ones are interpolated between them, so m_vRailCurves ends up with m_lNumberProfileSteps + 1
             // curves in order.
             ApproximateBoundaryCurves(xw, xy, m_lNumberRailSteps, out firstCurve, out lastCurve);
-            yg.Add(firstCurve);
+            m_vRailCurves.Add(firstCurve);
             for (int i = 1; i < m_lNumberProfileSteps; i++)
             {
                 // Interior parameters run i/N for i = 1..N-1; with N = 4 they are 0.25, 0.5 and
@@ -207,18 +207,18 @@ namespace Teltazo.SolidsSharp.Construction
                 // of every profile curve at this parameter; only the tangents and higher
                 // derivatives are kept.
                 points.ReSet();
-                for (int j = 0; j < yf.Size; j++)
+                for (int j = 0; j < m_vProfileCurves.Size; j++)
                 {
                     IwVector3d point;
                     point = new IwVector3d();
-                    yf[j].EvaluatePoint(parameter, out point);
+                    m_vProfileCurves[j].EvaluatePoint(parameter, out point);
                     points.Add(point);
                 }
                 IwBSplineCurve crossCurve;
                 IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.Uniform, 3, constraintCount, points, tangents, extraDerivatives, false, out crossCurve);
-                yg.Add(crossCurve);
+                m_vRailCurves.Add(crossCurve);
             }
-            yg.Add(lastCurve);
+            m_vRailCurves.Add(lastCurve);
         }
 
         public void CreateIsoSteppingProfileCurves()
@@ -261,11 +261,11 @@ namespace Teltazo.SolidsSharp.Construction
             {
                 IwAssert.Fails();
             }
-            yg.Add(ipPC);
-            yg.Add(ipPC2);
+            m_vRailCurves.Add(ipPC);
+            m_vRailCurves.Add(ipPC2);
             IwTArray<double> knots = new IwTArray<double>();
-            IwBSplineCurve firstRail = yg[0];
-            IwBSplineCurve secondRail = yg[1];
+            IwBSplineCurve firstRail = m_vRailCurves[0];
+            IwBSplineCurve secondRail = m_vRailCurves[1];
             firstRail.GetKnots(knots);
             IwTArray<IwVector3d> pntArray = new IwTArray<IwVector3d>();
             IwTArray<IwVector3d> tangents = new IwTArray<IwVector3d>();
@@ -290,14 +290,14 @@ namespace Teltazo.SolidsSharp.Construction
                 // control-point count equal to that of its neighbours.
                 if (startPoint.DistanceBetween(endPoint) < m_d3DTolerance)
                 {
-                    if (yf.Size == 0)
+                    if (m_vProfileCurves.Size == 0)
                     {
                         IwAssert.Fails();
                     }
-                    IwBSplineCurve lastElement = yf.LastElement;
+                    IwBSplineCurve lastElement = m_vProfileCurves.LastElement;
                     IwBSplineCurve collapsedCurve = new IwBSplineCurve(lastElement);
                     CollapseControlPoints(ref collapsedCurve, ref lastElement, ref startPoint);
-                    yf.Add(collapsedCurve);
+                    m_vProfileCurves.Add(collapsedCurve);
                     continue;
                 }
                 pntArray.ReSet();
@@ -325,28 +325,28 @@ namespace Teltazo.SolidsSharp.Construction
                 }
                 if (rlArcType == 2)
                 {
-                    IwCurve.CreateLineSegment(3, rational: true, startPoint, endPoint, out profile);
+                    IwCurve.CreateLineSegment(3, bCreateAnalyticLine: true, startPoint, endPoint, out profile);
                 }
                 if (rlArcType == 3)
                 {
-                    IwBSplineCurve.FairBlendCurveDerivatives(pntArray, tangents, null, flipDirections: false);
+                    IwBSplineCurve.FairBlendCurveDerivatives(pntArray, tangents, null, bPreventInflection: false);
                     // Tangents scale by blendScale, second derivatives by its square and third
                     // derivatives by its cube, as the chain rule requires under a uniform change
                     // of parameter.
                     tangents[0] = tangents[0] * blendScale;
                     tangents[1] = tangents[1] * blendScale;
-                    IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.Uniform, 3, 3, pntArray, tangents, null, flipDirections: false, out var rpNurbsCurve2);
+                    IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.Uniform, 3, 3, pntArray, tangents, null, bIgnoreVectorMagnitude: false, out var rpNurbsCurve2);
                     profile = rpNurbsCurve2;
                 }
                 if (rlArcType == 4)
                 {
                     pntArray2.SetSize(2);
-                    IwBSplineCurve.FairBlendCurveDerivatives(pntArray, tangents, pntArray2, flipDirections: false);
+                    IwBSplineCurve.FairBlendCurveDerivatives(pntArray, tangents, pntArray2, bPreventInflection: false);
                     tangents[0] = tangents[0] * blendScale;
                     tangents[1] = tangents[1] * blendScale;
                     pntArray2[0] = pntArray2[0] * blendScale * blendScale;
                     pntArray2[1] = pntArray2[1] * blendScale * blendScale;
-                    IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.Uniform, 3, 5, pntArray, tangents, pntArray2, flipDirections: false, out var rpNurbsCurve3);
+                    IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.Uniform, 3, 5, pntArray, tangents, pntArray2, bIgnoreVectorMagnitude: false, out var rpNurbsCurve3);
                     profile = rpNurbsCurve3;
                 }
                 if (rlArcType == 5)
@@ -364,12 +364,12 @@ namespace Teltazo.SolidsSharp.Construction
                     pntArray2[1] = pntArray2[1] * blendScale * blendScale;
                     pntArray2[2] = pntArray2[2] * blendScale * blendScale * blendScale;
                     pntArray2[3] = pntArray2[3] * blendScale * blendScale * blendScale;
-                    IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.Uniform, 3, 7, pntArray, tangents, pntArray2, flipDirections: false, out var rpNurbsCurve4);
+                    IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.Uniform, 3, 7, pntArray, tangents, pntArray2, bIgnoreVectorMagnitude: false, out var rpNurbsCurve4);
                     profile = rpNurbsCurve4;
                 }
                 // A copy is stored so the profile list owns its curves independently of the curve
                 // built here.
-                yf.Add(profile.GetNURBS(bCopy: true));
+                m_vProfileCurves.Add(profile.GetNURBS(bAnalytic: true));
             }
         }
 
@@ -427,10 +427,10 @@ namespace Teltazo.SolidsSharp.Construction
             corner01 = new IwVector3d();
             IwVector3d corner11;
             corner11 = new IwVector3d();
-            EvaluateCoons(new IwVector2d(0.0, 0.0), bCrossBoundaryDerivsAreComputed: false, out corner00);
-            EvaluateCoons(new IwVector2d(1.0, 0.0), bCrossBoundaryDerivsAreComputed: false, out corner10);
-            EvaluateCoons(new IwVector2d(0.0, 1.0), bCrossBoundaryDerivsAreComputed: false, out corner01);
-            EvaluateCoons(new IwVector2d(1.0, 1.0), bCrossBoundaryDerivsAreComputed: false, out corner11);
+            EvaluateCoons(new IwVector2d(0.0, 0.0), bUseDerivatives: false, out corner00);
+            EvaluateCoons(new IwVector2d(1.0, 0.0), bUseDerivatives: false, out corner10);
+            EvaluateCoons(new IwVector2d(0.0, 1.0), bUseDerivatives: false, out corner01);
+            EvaluateCoons(new IwVector2d(1.0, 1.0), bUseDerivatives: false, out corner11);
             double value = corner00.DistanceBetween(corner10) + corner01.DistanceBetween(corner11);
             double value2 = corner00.DistanceBetween(corner01) + corner10.DistanceBetween(corner11);
             // The sample counts follow the patch's aspect ratio: one direction more than twice as
@@ -524,7 +524,7 @@ namespace Teltazo.SolidsSharp.Construction
                         uv = new IwVector2d(valueT2, valueT);
                         IwVector3d gridPoint;
                         gridPoint = new IwVector3d();
-                        EvaluateCoons(uv, bCrossBoundaryDerivsAreComputed: true, out gridPoint);
+                        EvaluateCoons(uv, bUseDerivatives: true, out gridPoint);
                         gridPoints.Add(gridPoint);
                     }
                 }
@@ -547,7 +547,7 @@ namespace Teltazo.SolidsSharp.Construction
                         {
                             rowPoints.Add(gridPoints[pointIndex++]);
                         }
-                        IwBSplineCurve.InterpolatePoints(rowPoints, null, 3, null, null, bClosed: false, IwCurveParameterizationType.Centripetal, out var rpCurve);
+                        IwBSplineCurve.InterpolatePoints(rowPoints, null, 3, null, null, bIsClosedCurve: false, IwCurveParameterizationType.Centripetal, out var rpCurve);
                         if (rpCurve != null)
                         {
                             rowCurves.Add(rpCurve);
@@ -555,7 +555,7 @@ namespace Teltazo.SolidsSharp.Construction
                     }
                     IwBSplineSurface[] skinnedParts;
                     skinnedParts = new IwBSplineSurface[2];
-                    IwBSplineSurface.CreateSkinnedSurface(rowCurves, bRuled: true, IwSrfParamType.VDirection, 0.0, null, null, bClosed: false, null, skinnedParts, out rpBlendingSurface);
+                    IwBSplineSurface.CreateSkinnedSurface(rowCurves, bSyncronized: true, IwSrfParamType.VDirection, 0.0, null, null, bRail1UsedAsSpineCurve: false, null, skinnedParts, out rpBlendingSurface, null);
                     // Skinning runs along V, so the result is swapped to keep the same U and V
                     // roles as the interpolated surface.
                     rpBlendingSurface.SwapUV();

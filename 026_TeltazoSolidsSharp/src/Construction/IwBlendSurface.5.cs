@@ -338,15 +338,15 @@ namespace Teltazo.SolidsSharp.Construction
             (pTransformed as IwBSplineCurve).SetCanonical(swap0, swap1, paCPts, eForm, paMults, paKnotIns, eType, null, null);
 
             //  Store this central interpolating curve
-            yg.Add(pInterp);
+            m_vRailCurves.Add(pInterp);
 
             //  And store the copied curve with its new knots
-            yg.Add(pTransformed as IwBSplineCurve);
+            m_vRailCurves.Add(pTransformed as IwBSplineCurve);
 
             // If the profiles differ in degree or knot count, they are made compatible at a
             // tolerance of 1e-6.
-            int fst = yf.Append(paResults);
-            if (doInsert) { IwBSplineCurve.MakeCurvesCompatible(yf, 1.0e-06); }
+            int fst = m_vProfileCurves.Append(paResults);
+            if (doInsert) { IwBSplineCurve.MakeCurvesCompatible(m_vProfileCurves, 1.0e-06); }
         }
 
         /// <summary>
@@ -394,13 +394,13 @@ namespace Teltazo.SolidsSharp.Construction
             ApproximateSectionBoundaryCurves(vDirection, bAdjustNormal,
                 xw, xy, 4, out p3dProfileSpine, out p3dSplitProfileSpine);
 
-            yg.Add(p3dProfileSpine);
-            yg.Add(p3dSplitProfileSpine);
+            m_vRailCurves.Add(p3dProfileSpine);
+            m_vRailCurves.Add(p3dSplitProfileSpine);
 
             IwTArray<double> paKnots = new IwTArray<double>();
 
-            IwBSplineCurve spine1 = yg[0];
-            IwBSplineCurve spine2 = yg[1];
+            IwBSplineCurve spine1 = m_vRailCurves[0];
+            IwBSplineCurve spine2 = m_vRailCurves[1];
             spine1.GetKnots(paKnots);
 
             IwTArray<IwVector3d> pt_list = new IwTArray<IwVector3d>();
@@ -421,8 +421,8 @@ namespace Teltazo.SolidsSharp.Construction
                 // at the first knot has no previous profile and fails.
                 if (point1.DistanceBetween(point2) < m_d3DTolerance)
                 {
-                    if (yf.Size == 0) { IwAssert.Fails(); }
-                    IwBSplineCurve prev = yf.LastElement;
+                    if (m_vProfileCurves.Size == 0) { IwAssert.Fails(); }
+                    IwBSplineCurve prev = m_vProfileCurves.LastElement;
                     IwBSplineCurve new_prof = new IwBSplineCurve(prev);
                     IwControlPointFormType cpType = IwControlPointFormType.EuclidianRational;
                     if (!prev.IsRational) { cpType = IwControlPointFormType.NonRational; }
@@ -436,7 +436,7 @@ namespace Teltazo.SolidsSharp.Construction
                         val = 1.0;
                         new_prof.SetControlPoint(cpType, j, point1, val);
                     }
-                    yf.Add(new_prof);
+                    m_vProfileCurves.Add(new_prof);
                 }
                 else
                 {
@@ -535,7 +535,7 @@ namespace Teltazo.SolidsSharp.Construction
                     }
                     // For any type outside 0 to 5, new_crv stays null and a null profile is
                     // stored.
-                    yf.Add(new_crv);
+                    m_vProfileCurves.Add(new_crv);
                 }
             }
         }

@@ -59,7 +59,7 @@ namespace Teltazo.SolidsSharp.Construction
             switch (pivot1)
             {
                 // Type 2 profiles are straight lines, so a ruled surface from the xu curve to the
-                // apex is exact. The method returns here without filling yf or yg.
+                // apex is exact. The method returns here without filling m_vProfileCurves or m_vRailCurves.
                 case 2:
                     {
                         Surface.IwBSplineSurface.CreateRuledSurface(p3DCurve, p3DCurve1, Surface.IwSrfParamType.VDirection, out rpBlendingSurface);
@@ -246,7 +246,7 @@ namespace Teltazo.SolidsSharp.Construction
                     rPoints4[3] = rPoints4[3] * scale * scale * scale;
                     Curve.IwBSplineCurve.CreateInterpolatingCurve(Core.IwCurveParameterizationType.Uniform, 3, 7, pProfilePoints, rDerivsAtMax, rPoints4, false, out profileFilletCrossSection);
                 }
-                this.yf.Add(profileFilletCrossSection);
+                this.m_vProfileCurves.Add(profileFilletCrossSection);
             }
             Curve.IwBSplineCurve railCurve = null;
             // This first rail is built from points only. It exists to measure parametric speed at
@@ -285,10 +285,10 @@ namespace Teltazo.SolidsSharp.Construction
             // A copy of the point curve serves as the second rail, so the degenerate edge stays
             // owned by the section.
             Curve.IwBSplineCurve degenerateRail = new Curve.IwBSplineCurve(p3DCurve1);
-            this.yg.Add(railCurve);
-            this.yg.Add(degenerateRail);
+            this.m_vRailCurves.Add(railCurve);
+            this.m_vRailCurves.Add(degenerateRail);
             // Rails must share degree and knots before they can guide skinning.
-            Curve.IwBSplineCurve.MakeCurvesCompatible(this.yg, 1E-06);
+            Curve.IwBSplineCurve.MakeCurvesCompatible(this.m_vRailCurves, 1E-06);
             this.CreateSurface(null, out rpBlendingSurface);
         }
 
@@ -301,7 +301,7 @@ namespace Teltazo.SolidsSharp.Construction
             // The boundary curves become the first and last profiles. Interior profiles are
             // inserted between them in rail order.
             ApproximateBoundaryCurves(this.xu, this.xv, this.m_lNumberProfileSteps, out curve1, out curve2);
-            this.yf.Add(curve1);
+            this.m_vProfileCurves.Add(curve1);
             rPoints = new Core.IwTArray<Core.IwVector3d>();
             rDerivsAt0 = new Core.IwTArray<Core.IwVector3d>();
             Core.IwTArray<Core.IwVector3d> vector3ds = new Core.IwTArray<Core.IwVector3d>();
@@ -337,9 +337,9 @@ namespace Teltazo.SolidsSharp.Construction
                 }
                 Curve.IwBSplineCurve.FairBlendCurveDerivatives(rPoints, rDerivsAt0, value, false);
                 Curve.IwBSplineCurve.CreateInterpolatingCurve(Core.IwCurveParameterizationType.Uniform, 3, size, rPoints, rDerivsAt0, value, false, out profileFilletCrossSection);
-                this.yf.Add(profileFilletCrossSection);
+                this.m_vProfileCurves.Add(profileFilletCrossSection);
             }
-            this.yf.Add(curve2);
+            this.m_vProfileCurves.Add(curve2);
         }
 
         public void CreateSurface(Core.IwTArray<double> pProfileIntWithRails, out Surface.IwBSplineSurface rpBlendingSurface)
@@ -354,33 +354,33 @@ namespace Teltazo.SolidsSharp.Construction
             else
             {
                 rIntervals = new Core.IwTArray<double>();
-                Curve.IwCurve firstRail = this.yg[0];
+                Curve.IwCurve firstRail = this.m_vRailCurves[0];
                 // Without caller intervals, the first rail's knots set the skinning parameters, so
-                // yg must not be empty on this path.
+                // m_vRailCurves must not be empty on this path.
                 firstRail.GetKnots(rIntervals);
             }
             Curve.IwBSplineCurve rail0Structure = null;
             Curve.IwBSplineCurve rail1Structure = null;
-            if (this.yg.Size > 0)
+            if (this.m_vRailCurves.Size > 0)
             {
-                rail0Structure = this.yg[0];
+                rail0Structure = this.m_vRailCurves[0];
             }
-            if (this.yg.Size > 1)
+            if (this.m_vRailCurves.Size > 1)
             {
-                rail1Structure = this.yg.LastElement;
+                rail1Structure = this.m_vRailCurves.LastElement;
             }
             Surface.IwBSplineSurface[] rpSkinningRefinementSurfs = new Surface.IwBSplineSurface[2];
             // All profiles are given common knots so they can be skinned into one surface.
-            Curve.IwBSplineCurve.SyncronizeKnotsOfCurves(this.yf, 1E-08, 0);
+            Curve.IwBSplineCurve.SyncronizeKnotsOfCurves(this.m_vProfileCurves, 1E-08, 0);
             // With rail usage off, the rails are ignored and the profiles alone define the
             // surface.
             if (0 == this.m_lRailUsage)
             {
-                Surface.IwBSplineSurface.CreateSkinnedSurface(this.yf, true, Surface.IwSrfParamType.UDirection, 0, null, null, false, rIntervals, rpSkinningRefinementSurfs, out rpBlendingSurface);
+                Surface.IwBSplineSurface.CreateSkinnedSurface(this.m_vProfileCurves, true, Surface.IwSrfParamType.UDirection, 0, null, null, false, rIntervals, rpSkinningRefinementSurfs, out rpBlendingSurface, null);
             }
             else
             {
-                Surface.IwBSplineSurface.CreateSkinnedSurface(this.yf, true, Surface.IwSrfParamType.UDirection, 0, rail0Structure, rail1Structure, false, rIntervals, rpSkinningRefinementSurfs, out rpBlendingSurface);
+                Surface.IwBSplineSurface.CreateSkinnedSurface(this.m_vProfileCurves, true, Surface.IwSrfParamType.UDirection, 0, rail0Structure, rail1Structure, false, rIntervals, rpSkinningRefinementSurfs, out rpBlendingSurface, null);
             }
         }
 

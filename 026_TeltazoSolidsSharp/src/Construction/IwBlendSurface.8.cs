@@ -416,7 +416,7 @@ namespace Teltazo.SolidsSharp.Construction
 
         private void set_poor_blend_quality(bool value)
         {
-            ye = value;
+            m_bPreventInflection = value;
         }
 
         /// <summary>

@@ -7,6 +7,90 @@ namespace Teltazo.SolidsSharp.Construction
 {
     public partial class IwBlendSurface: IwAdvancedSurfacing, IDisposable
     {
+        // The four boundary sections of a four-sided blend: u runs along xu and xv, v along xw and xy.
+        private IwBlendSection xu;
+        private IwBlendSection xv;
+        private IwBlendSection xw;
+        private IwBlendSection xy;
+        private IwBSplineCurve m_pSpineCurve;
+        private bool m_bProportionalBlending;
+        private bool m_bUseArcLength;
+        private bool m_bPreventInflection;
+        private IwTArray<IwBSplineCurve> m_vProfileCurves = new IwTArray<IwBSplineCurve>();
+        private IwTArray<IwBSplineCurve> m_vRailCurves = new IwTArray<IwBSplineCurve>();
+        private int m_lBlendType;
+        private bool m_bTwoSidedBlend;
+        private double m_dTwoSidedMiddleBulge;
+        private double m_dTwoSidedStartSize;
+        private double m_dTwoSidedEndSize;
+        private bool m_bFadeOutTwoSided;
+        private bool m_bReverseFadeOut;
+        private double m_dStartTwoSidedBias;
+        private double m_dEndTwoSidedBias;
+
+        public IwBlendSurface(double d3DTolerance, double dG1AngleToleranceDeg, double dG2RadialTolerance, double dG3VectorTolerance)
+            : base(d3DTolerance, dG1AngleToleranceDeg, dG2RadialTolerance, dG3VectorTolerance)
+        {
+        }
+
+        public IwBlendSurface(double d3DTolerance)
+            : this(d3DTolerance, 2.0, 0.0, 0.0)
+        {
+        }
+
+        /// <summary>A four-sided blend: the two rails (xw, xy), the section (xu) and the top section (xv).</summary>
+        public IwBlendSurface(IwBlendSection pRail1, IwBlendSection pRail2, IwBlendSection pSection, IwBlendSection pTopSection,
+            double d3DTolerance, double dG1AngleToleranceDeg)
+            : this(d3DTolerance, dG1AngleToleranceDeg, 0.0, 0.0)
+        {
+            xw = pRail1;
+            xy = pRail2;
+            xu = pSection;
+            xv = pTopSection;
+        }
+
+        /// <summary>A copy of the settings and sections of crOther; the curves it built are not copied.</summary>
+        public IwBlendSurface(IwBlendSurface crOther)
+            : this(crOther.m_d3DTolerance, crOther.m_dG1AngleToleranceDeg, crOther.m_dG2RadialTolerance, crOther.m_dG3VectorTolerance)
+        {
+            m_eSurfaceInterpolation = crOther.m_eSurfaceInterpolation;
+            m_lNumberRailSteps = crOther.m_lNumberRailSteps;
+            m_lNumberProfileSteps = crOther.m_lNumberProfileSteps;
+            m_lMaxSubdivisionLevel = crOther.m_lMaxSubdivisionLevel;
+            m_lBlendDegree = crOther.m_lBlendDegree;
+            m_lRailUsage = crOther.m_lRailUsage;
+            m_lSyncronizeDivisions = crOther.m_lSyncronizeDivisions;
+            m_bAutoOrientCurves = crOther.m_bAutoOrientCurves;
+            m_bAutoOrientTangents = crOther.m_bAutoOrientTangents;
+            m_lContinuity = crOther.m_lContinuity;
+            m_bDivideAtBreaks = crOther.m_bDivideAtBreaks;
+            m_dCurveAngleToleranceDeg = crOther.m_dCurveAngleToleranceDeg;
+            xu = crOther.xu;
+            xv = crOther.xv;
+            xw = crOther.xw;
+            xy = crOther.xy;
+            m_pSpineCurve = crOther.m_pSpineCurve;
+            m_bProportionalBlending = crOther.m_bProportionalBlending;
+            m_bUseArcLength = crOther.m_bUseArcLength;
+            m_bPreventInflection = crOther.m_bPreventInflection;
+            m_lBlendType = crOther.m_lBlendType;
+            m_bTwoSidedBlend = crOther.m_bTwoSidedBlend;
+            m_dTwoSidedMiddleBulge = crOther.m_dTwoSidedMiddleBulge;
+            m_dTwoSidedStartSize = crOther.m_dTwoSidedStartSize;
+            m_dTwoSidedEndSize = crOther.m_dTwoSidedEndSize;
+            m_bFadeOutTwoSided = crOther.m_bFadeOutTwoSided;
+            m_bReverseFadeOut = crOther.m_bReverseFadeOut;
+            m_dStartTwoSidedBias = crOther.m_dStartTwoSidedBias;
+            m_dEndTwoSidedBias = crOther.m_dEndTwoSidedBias;
+        }
+
+        /// <summary>Drops the working profile and rail curves; the sections belong to the caller.</summary>
+        public void Dispose()
+        {
+            m_vProfileCurves.ReSet();
+            m_vRailCurves.ReSet();
+        }
+
         //! Creates a surface which interpolates a set of curves in 3D.
         /*!
             \param crBlendSections      The sections used for lofting.
@@ -34,7 +118,7 @@ namespace Teltazo.SolidsSharp.Construction
     
             // The compatible rail list is cleared so rails from an earlier call are not mixed into
             // this one.
-            this.yg.ReSet();
+            this.m_vRailCurves.ReSet();
     
             IwCurve pNewRailCurve1 = null;
             IwCurve pNewRailCurve2 = null;
@@ -91,15 +175,15 @@ namespace Teltazo.SolidsSharp.Construction
                 }
 
                 // Adjust knots between curves to make all knot multiplicities the same
-                yg.Add(pNewRailCurve1 as IwBSplineCurve);
-                yg.Add(pNewRailCurve2 as IwBSplineCurve);
+                m_vRailCurves.Add(pNewRailCurve1 as IwBSplineCurve);
+                m_vRailCurves.Add(pNewRailCurve2 as IwBSplineCurve);
                 IwExtent1d initInter1 = p3DCurve1.NaturalInterval;
                 IwExtent1d initInter2 = p3DCurve2.NaturalInterval;
                 double dDistTemp = initInter1.Length > initInter2.Length ? initInter1.Length : initInter2.Length;
                 // The knot tolerance is a millionth of the longer rail interval. For example, an
                 // interval length of 10 gives 1e-5.
                 double kdist = dDistTemp * 0.000001;// Knot tolerance.
-                IwBSplineCurve.MakeCurvesCompatible(yg, kdist );
+                IwBSplineCurve.MakeCurvesCompatible(m_vRailCurves, kdist );
             }
 
             var adKnots = new IwTArray<double>();
@@ -175,12 +259,12 @@ namespace Teltazo.SolidsSharp.Construction
             {
                 ++iteration;
                 int iKnots = adKnots.Size;
-                // adKnot3D and the yf array grow by the number of new parameters on each pass, so
+                // adKnot3D and the m_vProfileCurves array grow by the number of new parameters on each pass, so
                 // earlier cross sections stay where they are and the new ones are slotted in
                 // between them.
                 int iTotalKnots = adKnot3D.Size + iKnots;
                 adKnot3D.SetDataSize( iTotalKnots );
-                this.yf.SetDataSize( iTotalKnots );
+                this.m_vProfileCurves.SetDataSize( iTotalKnots );
 
                 for (int i = 0; i < iKnots; ++i)
                 {
@@ -190,13 +274,13 @@ namespace Teltazo.SolidsSharp.Construction
                     var RASTVAR_d3SplineCurveEndTangent = new IwVector3d();
                     double RASTVAR_dDot = 0.0;
 
-                    if ( this.xz != null)
+                    if ( this.m_pSpineCurve != null)
                     {
                         var ends = new IwVector3d[2];
                         // ends[0] is the spine point and ends[1] the first derivative. Once
                         // unitized, the derivative is the plane normal n, and the dot value is
                         // -n·p, so the plane is n·x + d = 0 through the spine point.
-                        this.xz.Evaluate(this.xz.NaturalInterval.Evaluate(dKnot), 1, true, ends);
+                        this.m_pSpineCurve.Evaluate(this.m_pSpineCurve.NaturalInterval.Evaluate(dKnot), 1, true, ends);
 
                         RASTVAR_d3SplineCurveStartTangent = ends[1];
                         RASTVAR_d3SplineCurveEndTangent = ends[0];
@@ -235,7 +319,7 @@ namespace Teltazo.SolidsSharp.Construction
                         // closest to the spine point decides the section parameter.
                         double dSplProjDist = 1.7976931348623158E+307;
 
-                        if (this.xz != null)
+                        if (this.m_pSpineCurve != null)
                         {
                             // Intersect the section with the spine plane.
                             pC.GlobalPropertyAnalysis(extC, IwCurvePropertyType.PlaneIntersection, RASTVAR_dDot, RASTVAR_d3SplineCurveStartTangent, this.m_d3DTolerance / 100, bulgeGuide);
@@ -390,11 +474,11 @@ namespace Teltazo.SolidsSharp.Construction
                         // SetTwoSidedEndSize.
                         if (j % 2 == 0)
                         {
-                            pBlendPoint.SetTwoSidedBlendExtension(this.yk);
+                            pBlendPoint.SetTwoSidedBlendExtension(this.m_dTwoSidedStartSize);
                         }
                         else
                         {
-                            pBlendPoint.SetTwoSidedBlendExtension(this.yl);
+                            pBlendPoint.SetTwoSidedBlendExtension(this.m_dTwoSidedEndSize);
                         }
 
                         blendPoints.Add(pBlendPoint);
@@ -418,8 +502,8 @@ namespace Teltazo.SolidsSharp.Construction
                     {
                         // A blend type of 3 or 4 set by SetBlendType overrides the type chosen
                         // from the sections.
-                        if (this.yh == 3) nBlendType = IwBlendCurveType.LineSegmentBlend;
-                        if (this.yh == 4) nBlendType = IwBlendCurveType.ConicBlend;
+                        if (this.m_lBlendType == 3) nBlendType = IwBlendCurveType.LineSegmentBlend;
+                        if (this.m_lBlendType == 4) nBlendType = IwBlendCurveType.ConicBlend;
 
                         IwBlendCurve pBlendCurve = new IwBlendCurve( nBlendType, blendPoints, this.m_lContinuity, 1.0, 3, this.m_d3DTolerance, 0, false, false );
 
@@ -445,15 +529,15 @@ namespace Teltazo.SolidsSharp.Construction
                         IwBSplineCurve new_p3DCurve = null;
 
                         pBlendCurve.SetFairBlend(bFairBlend);
-                        pBlendCurve.SetPreventInflection(ye);
-                        pBlendCurve.SetTwoSidedBlend(yi);
-                        pBlendCurve.SetTwoSidedMiddleBulge(yj);
-                        pBlendCurve.SetProportionalBlending(yc);
+                        pBlendCurve.SetPreventInflection(m_bPreventInflection);
+                        pBlendCurve.SetTwoSidedBlend(m_bTwoSidedBlend);
+                        pBlendCurve.SetTwoSidedMiddleBulge(m_dTwoSidedMiddleBulge);
+                        pBlendCurve.SetProportionalBlending(m_bProportionalBlending);
 
                         if ( bFairBlend )
                             pBlendCurve.SetBlendScale(dGlobalTangentStrength);
 
-                        if ( this.xz != null )
+                        if ( this.m_pSpineCurve != null )
                         {
                             pBlendCurve.SetSpinePlaneNormal(RASTVAR_d3SplineCurveStartTangent);
                             pBlendCurve.SetSpinePlanePoint(RASTVAR_d3SplineCurveEndTangent);
@@ -461,20 +545,20 @@ namespace Teltazo.SolidsSharp.Construction
 
                         pBlendCurve.CreateBlendCurve(dMaxDistance, out new_p3DCurve);
 
-                        if ( yi && ym )
+                        if ( m_bTwoSidedBlend && m_bFadeOutTwoSided )
                         {
                             // Both strands are resampled with a point count taken from the smaller
                             // two-sided size. For example, sizes 2 and 5 give 0.02, which makes
                             // 150 control points and 450 sample points.
-                            double dRes_truncBlendL = Math.Min(yk, yl) / 100.0;
+                            double dRes_truncBlendL = Math.Min(m_dTwoSidedStartSize, m_dTwoSidedEndSize) / 100.0;
                             int TB_L_divBy001 = (int)(3.0 / dRes_truncBlendL);
                             int RES_strand_division_power_of_3 = TB_L_divBy001 * 3;
                             // The averaging weight depends on where this cross section lies along
                             // the rail. Reversing it swaps which end keeps the two-sided shape.
-                            double truncated_bias_based_on_knot = IwCurve.ComputeBlend(dKnot, 3, yo, yp);
+                            double truncated_bias_based_on_knot = IwCurve.ComputeBlend(dKnot, 3, m_dStartTwoSidedBias, m_dEndTwoSidedBias);
 
                             // If we are fading the blend out then reverse the order.
-                            if (yn)
+                            if (m_bReverseFadeOut)
                             {
                                 truncated_bias_based_on_knot = 1.0 - truncated_bias_based_on_knot;
                             }
@@ -522,7 +606,7 @@ namespace Teltazo.SolidsSharp.Construction
                             new_p3DCurve = avg_curve;
                         }
 
-                        this.yf.InsertAt(iIndex1, new_p3DCurve);
+                        this.m_vProfileCurves.InsertAt(iIndex1, new_p3DCurve);
                     }
                 }
 
@@ -796,7 +880,7 @@ namespace Teltazo.SolidsSharp.Construction
                     subsurface1.m_lNumberProfileSteps = m_lNumberProfileSteps;
                     subsurface1.m_lNumberRailSteps = m_lNumberRailSteps;
                     subsurface1.m_lSyncronizeDivisions = m_lSyncronizeDivisions;
-                    subsurface1.yh = yh;
+                    subsurface1.m_lBlendType = m_lBlendType;
                     var flag = true;
                     for ( int r_j = 0; r_j < tempList.Size; ++r_j ) {
                         // Surfaces whose sections have all collapsed within tolerance are not
@@ -821,7 +905,7 @@ namespace Teltazo.SolidsSharp.Construction
         */
         public void SetBlendType(int lBlendType)
         {
-            this.yh = lBlendType;
+            this.m_lBlendType = lBlendType;
         }
     
         /*! \brief Sets proportional blending (length sensitive blend widths).
@@ -829,7 +913,7 @@ namespace Teltazo.SolidsSharp.Construction
         */
         public void SetProportionalBlending(bool bProportional)
         {
-            this.yc = bProportional;
+            this.m_bProportionalBlending = bProportional;
         }
     
         /*! \brief Sets a spine curve for use when lofting bisector surfaces.
@@ -837,7 +921,7 @@ namespace Teltazo.SolidsSharp.Construction
         */
         public void SetSpineCurve(IwBSplineCurve pSpine)
         {
-            this.xz = pSpine;
+            this.m_pSpineCurve = pSpine;
         }
     
         /*! \brief Sets if we should use arc length parameterization on the rail curve.
@@ -845,7 +929,7 @@ namespace Teltazo.SolidsSharp.Construction
         */
         public void SetUseArcLength(bool bUseArcLength)
         {
-            this.yd = bUseArcLength;
+            this.m_bUseArcLength = bUseArcLength;
         }
 
         /*! \brief Sets the blend to be 2 sided.
@@ -853,7 +937,7 @@ namespace Teltazo.SolidsSharp.Construction
         */
         public void SetTwoSidedBlend(bool bTwoSidedBlend)
         {
-            this.yi = bTwoSidedBlend;
+            this.m_bTwoSidedBlend = bTwoSidedBlend;
         }
     
         /*! \brief Sets the middle bulge distance from the spine, if the blend is two sided.
@@ -861,7 +945,7 @@ namespace Teltazo.SolidsSharp.Construction
         */
         public void SetTwoSidedMiddleBulge(double dBulge)
         {
-            this.yj = dBulge;
+            this.m_dTwoSidedMiddleBulge = dBulge;
         }
     
         /*! \brief Sets the start size for the two sided blend.
@@ -869,7 +953,7 @@ namespace Teltazo.SolidsSharp.Construction
         */
         public void SetTwoSidedStartSize(double dSize)
         {
-            this.yk = dSize;
+            this.m_dTwoSidedStartSize = dSize;
         }
     
         /*! \brief Sets the end size for the two sided blend.
@@ -877,7 +961,7 @@ namespace Teltazo.SolidsSharp.Construction
         */
         public void SetTwoSidedEndSize(double dSize)
         {
-            this.yl = dSize;
+            this.m_dTwoSidedEndSize = dSize;
         }
     
         /*! \brief Sets the blend to fade out from the guide curves.
@@ -885,7 +969,7 @@ namespace Teltazo.SolidsSharp.Construction
         */
         public void SetFadeOutTwoSided(bool bFadeOut)
         {
-            this.ym = bFadeOut;
+            this.m_bFadeOutTwoSided = bFadeOut;
         }
 
         /*! \brief Sets the two sided blend to reverse the sizing for the fade out.
@@ -893,7 +977,7 @@ namespace Teltazo.SolidsSharp.Construction
         */
         public void SetReverseFadeOut(bool bReverse)
         {
-            this.yn = bReverse;
+            this.m_bReverseFadeOut = bReverse;
         }
     
         /*! \brief: Sets the bias at the start point of the blend.
@@ -901,7 +985,7 @@ namespace Teltazo.SolidsSharp.Construction
         */
         public void SetStartTwoSidedBias(double dBias)
         {
-            this.yo = dBias;
+            this.m_dStartTwoSidedBias = dBias;
         }
     
         /*! \brief: Sets the bias at the end point of the blend.
@@ -909,7 +993,7 @@ namespace Teltazo.SolidsSharp.Construction
         */
         public void SetEndTwoSidedBias(double dBias)
         {
-            this.yp = dBias;
+            this.m_dEndTwoSidedBias = dBias;
         }
     }
 }

@@ -27,9 +27,9 @@ internal class IwFillSurface : IwAdvancedSurfacing, IDisposable
                   for (int ia = 0; ia < n; ia++)
                      {
                         IwBlendSection pBS = m_boundaries[ia];
-                        if (pBS.m_UVCurve != null)
+                        if (pBS.m_pUVCurve != null)
                            {
-                              pBS.m_UVCurve.Dispose();
+                              pBS.m_pUVCurve.Dispose();
                            }
                         pBS.Dispose();
                      }
@@ -357,8 +357,8 @@ internal class IwFillSurface : IwAdvancedSurfacing, IDisposable
                   // the corner blend.
                   if (m_useTangentFields[ia])
                      {
-                        uvCurve = pBS.m_UVCurve;
-                        tangentField = pBS.m_surface;
+                        uvCurve = pBS.m_pUVCurve;
+                        tangentField = pBS.m_pSurface;
                      }
                   rCurve3Ds.Add(curve3D.GetNURBS(true));
                   uvCurves.Add(uvCurve.GetNURBS(true));
@@ -366,7 +366,7 @@ internal class IwFillSurface : IwAdvancedSurfacing, IDisposable
                }
 
             // The G1 tolerance is stored in degrees, but the corner blend takes radians.
-            double angleTolerance = IwMath.DegreesToRadians(m_g1AngleToleranceDeg);
+            double angleTolerance = IwMath.DegreesToRadians(m_dG1AngleToleranceDeg);
 
             IwBSplineSurface.CreateCornerBlend(rCurve3Ds, m_orients, uvCurves, tangentFields,
                 m_d3DTolerance, angleTolerance, rFillSurfs);
@@ -515,14 +515,14 @@ internal class IwFillSurface : IwAdvancedSurfacing, IDisposable
             IwTArray<IwBSplineSurface> tangentFields = new IwTArray<IwBSplineSurface>();
             IwDerivSurfDefinition tanSrfDef = new IwDerivSurfDefinition();
             IwDerivMorph morph = new IwDerivMorph();
-            morph.m_parameter = 0.0;
+            morph.m_dParameter = 0.0;
             // The tangent length is one third of the diagonal, for example 66.7 for a diagonal of
             // 200.
-            morph.m_tanLength = diagLen / 3.0;
-            morph.m_rotationAroundCurveDeg = 0.0;
-            morph.m_rotationAlongCurveDeg = 0.0;
-            morph.m_radiusOfCurvature = 0.0;
-            tanSrfDef.m_morphs.Add(morph);
+            morph.m_dTanLength = diagLen / 3.0;
+            morph.m_dRotationAroundCurveDeg = 0.0;
+            morph.m_dRotationAlongCurveDeg = 0.0;
+            morph.m_dRadiusOfCurvature = 0.0;
+            tanSrfDef.m_vMorphs.Add(morph);
 
             IwCurve curve3D = pReplacementEdge.Curve3D;
             IwTArray<IwBSplineCurve> constructionCurves = new IwTArray<IwBSplineCurve>();
@@ -546,7 +546,7 @@ internal class IwFillSurface : IwAdvancedSurfacing, IDisposable
 
                   // The sample count grows with the knot count, for example 10 knots give 33
                   // samples.
-                  tanSrfDef.m_numSamples = curveIso.NumberNaturalKnots * 3 + 3;
+                  tanSrfDef.m_lNumSamples = curveIso.NumberNaturalKnots * 3 + 3;
                   tanSrfDef.m_eCurvatureType = IwCurvatureType.NoCurvature;
                   IwBSplineSurface? pTanSrfDef = null;
                   IwVector2d uvBinormal = pMinUBoundary.GetUVBinormal();
@@ -570,7 +570,7 @@ internal class IwFillSurface : IwAdvancedSurfacing, IDisposable
                {
                   IwCurve curveIso = pMaxVBoundary.CreateIsoCurve();
 
-                  tanSrfDef.m_numSamples = curveIso.NumberNaturalKnots * 3 + 3;
+                  tanSrfDef.m_lNumSamples = curveIso.NumberNaturalKnots * 3 + 3;
                   tanSrfDef.m_eCurvatureType = IwCurvatureType.NoCurvature;
                   IwBSplineSurface? pTanSrfDef = null;
                   IwVector2d uvBinormal = pMaxVBoundary.GetUVBinormal();
@@ -594,7 +594,7 @@ internal class IwFillSurface : IwAdvancedSurfacing, IDisposable
                {
                   IwCurve maxUCurveIso = pMaxUBoundary.CreateIsoCurve();
 
-                  tanSrfDef.m_numSamples = maxUCurveIso.NumberNaturalKnots * 3 + 3;
+                  tanSrfDef.m_lNumSamples = maxUCurveIso.NumberNaturalKnots * 3 + 3;
                   tanSrfDef.m_eCurvatureType = IwCurvatureType.NoCurvature;
                   IwBSplineSurface? pTanSrfDef = null;
                   IwVector2d uvBinormal = pMaxUBoundary.GetUVBinormal();
@@ -618,7 +618,7 @@ internal class IwFillSurface : IwAdvancedSurfacing, IDisposable
                {
                   IwCurve minVCurveIso = pMinVBoundary.CreateIsoCurve();
 
-                  tanSrfDef.m_numSamples = minVCurveIso.NumberNaturalKnots * 3 + 3;
+                  tanSrfDef.m_lNumSamples = minVCurveIso.NumberNaturalKnots * 3 + 3;
                   tanSrfDef.m_eCurvatureType = IwCurvatureType.NoCurvature;
                   IwBSplineSurface? pTanSrfDef = null;
                   IwVector2d uvBinormal = pMinVBoundary.GetUVBinormal();

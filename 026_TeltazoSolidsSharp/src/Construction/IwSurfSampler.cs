@@ -1,6 +1,7 @@
 using Teltazo.SolidsSharp.Core;
 using System;
 using Teltazo.SolidsSharp.Surface;
+using Teltazo.SolidsSharp.Curve;
 
 namespace Teltazo.SolidsSharp.Construction
 {

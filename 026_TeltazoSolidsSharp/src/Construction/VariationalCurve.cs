@@ -183,8 +183,8 @@ namespace Teltazo.SolidsSharp.Construction
 
             if (bDoUnClamp) // forcibly unclamp the curve
             {
-                var s = pCurve.NurbsCurvePointer.UnClampCurveDirection(true);
-                s = pCurve.NurbsCurvePointer.UnClampCurveDirection(false);
+                var s = pCurve.NurbsCurve.UnClampCurveDirection(true);
+                s = pCurve.NurbsCurve.UnClampCurveDirection(false);
                 IwBSplineCurve uPCurve = null;
                 s = IwVariationalCurve.CreateBSCurveByAddingKnot(pCurve, out uPCurve);
                 pCurve = uPCurve;
@@ -459,7 +459,7 @@ namespace Teltazo.SolidsSharp.Construction
         static IwStatus CreateBSCurveByAddingKnot(IwBSplineCurve pCurve, out IwBSplineCurve pNewCurve)
         {
             pNewCurve = null;
-            var pNurbsCurve = pCurve.NurbsCurvePointer;
+            var pNurbsCurve = pCurve.NurbsCurve;
 
             var degree = pNurbsCurve.Degree;
             var isRat = pCurve.IsRational;

@@ -27,7 +27,10 @@ namespace Teltazo.SolidsSharp.Core
 		Vertexuse,
 		// Other spellings of the values above, used by callers.
 		Unclassified = Unknown,
-		Undefined = Unknown
+		Undefined = Unknown,
+		// A point off the face: face classification leaves it Unknown.
+		External = Unknown,
+		Other = Unknown
 	}
 
 	public enum IwPointClassification
@@ -146,7 +149,27 @@ namespace Teltazo.SolidsSharp.Core
 		FilletSolve,
 		MinimizeOnOffset,
 		MinimizeWithNormal,
-		RayfireWithNormal
+		RayfireWithNormal,
+		/// <summary>
+		/// Drop a point onto the object: like Minimize, but only answers within the distance
+		/// tolerance (the point lies on the object) count.
+		/// </summary>
+		Drop,
+		/// <summary>
+		/// Minimize that may also answer with tree nodes when Nodes are requested.
+		/// </summary>
+		Neighbor,
+		/// <summary>
+		/// Normalize for surfaces that give no second derivatives.
+		/// </summary>
+		NormalizeWithoutDerivatives,
+		/// <summary>
+		/// Only tells whether the tolerance-grown boxes overlap; no numeric solve.
+		/// </summary>
+		AreDisjointFast,
+		// Other spellings of the values above, used by callers.
+		Closest = Minimize,
+		Locate = Drop
 	}
 
 	public enum IwSortKeyType
@@ -165,7 +188,12 @@ namespace Teltazo.SolidsSharp.Core
 	{
 		Success,
 		Error,
+		/// <summary>
+		/// Part of the work was done (e.g. a split was made).
+		/// </summary>
+		PartialSuccess,
 		// Other spellings of the values above, used by callers.
+		ProceedStatus = Success,
 		IW_SUCCESS = Success,
 		IW_SS_OK = Success,
 		IW_SPA_SUCCESS = Success,

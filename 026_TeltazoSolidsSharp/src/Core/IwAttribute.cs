@@ -412,6 +412,56 @@ namespace Teltazo.SolidsSharp.Core
 		}
 		#endregion Direct writing
 
+		#region Database lists
+		/// <summary>
+		/// Writes the attribute index list of a database record: the count, then each index
+		/// into the list of all attributes written with the model.
+		/// </summary>
+		/// <param name="crIndices">The indices (null writes an empty list).</param>
+		/// <param name="rDB">The database to write to.</param>
+		public static void WriteIndexedAttributesToDB(IwTArray<int> crIndices, IwDatabaseIO rDB)
+		{
+			IwAttributeData.bgq(crIndices, rDB);
+		}
+		/// <summary>
+		/// Reads an attribute index list written by <see cref="WriteIndexedAttributesToDB"/>;
+		/// rAllAttributes gets placeholders up to the highest index until the attributes are read.
+		/// </summary>
+		/// <param name="rAllAttributes">All attributes of the model read so far.</param>
+		/// <param name="raIndices">The indices read, or null when there are none.</param>
+		/// <param name="rDB">The database to read from.</param>
+		public static void ReadIndexedAttributesFromDB(IwTArray<IwAttribute> rAllAttributes, out IwTArray<int> raIndices, IwDatabaseIO rDB)
+		{
+			IwAttributeData.bgq(rAllAttributes, out raIndices, rDB);
+		}
+		/// <summary>
+		/// Writes the attributes collected in the database's AttributeIndexDictionary by the
+		/// records written before, in index order, so that the indices match on reading.
+		/// </summary>
+		/// <param name="lDBVersionNumber">The database version written.</param>
+		/// <param name="rDB">The database to write to.</param>
+		public static void WriteAllAttributesToDB(int lDBVersionNumber, IwDatabaseIO rDB)
+		{
+			IwTArray<IwAttribute> attributes = new IwTArray<IwAttribute>();
+			foreach (System.Collections.Generic.KeyValuePair<IwAttribute, int> entry in System.Linq.Enumerable.OrderBy(rDB.AttributeIndexDictionary, e => e.Value))
+			{
+				attributes.Add(entry.Key);
+			}
+			Teltazo.SolidsSharp.Brep.IwBrepData.WriteAllAttributesToDB(attributes, rDB);
+		}
+		/// <summary>
+		/// Reads the attributes written by <see cref="WriteAllAttributesToDB"/> and moves the
+		/// users of each placeholder in rAllAttributes to the attribute read in its place.
+		/// </summary>
+		/// <param name="rAllAttributes">The placeholders made while reading the records.</param>
+		/// <param name="rDB">The database to read from.</param>
+		/// <param name="lDBVersionNumber">The database version read.</param>
+		public static void ReadAllAttributesFromDB(IwTArray<IwAttribute> rAllAttributes, IwDatabaseIO rDB, int lDBVersionNumber)
+		{
+			Teltazo.SolidsSharp.Brep.IwBrepData.ReadAllAttributesFromDB(rAllAttributes, rDB);
+		}
+		#endregion Database lists
+
 		/// <summary>
 		/// Writes id, behaviour and user count to the console.
 		/// </summary>

@@ -63,7 +63,10 @@ namespace Teltazo.SolidsSharp.Core
 
 		/// <summary>
 		/// Reads an attribute index list written by <see cref="bgq(IwTArray{int}, IwDatabaseIO)"/>;
-		/// the indices point into rAllAttributes. raIndices is null when the count is 0.
+		/// the indices point into rAllAttributes. raIndices is null when the count is 0. The
+		/// attributes themselves are written after the records, so an index past the end of
+		/// rAllAttributes gets placeholders up to it; IwBrepData.ReadAllAttributesFromDB later
+		/// moves their users to the attributes read.
 		/// </summary>
 		internal static void bgq(IwTArray<IwAttribute> rAllAttributes, out IwTArray<int> raIndices, IwDatabaseIO rDB)
 		{
@@ -78,6 +81,10 @@ namespace Teltazo.SolidsSharp.Core
 			{
 				rDB.ReadInt(out int lIndex);
 				raIndices.Add(lIndex);
+				while (rAllAttributes.Size <= lIndex)
+				{
+					rAllAttributes.Add(new IwAttribute(0));
+				}
 			}
 		}
 	}

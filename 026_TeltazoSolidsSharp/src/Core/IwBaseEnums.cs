@@ -395,7 +395,14 @@ namespace Teltazo.SolidsSharp.Core
 		G1 = GeometricContinuity1,
 		PositionAndDirection = GeometricContinuity1,
 		G2 = GeometricContinuity1And2,
-		MathContinuity2 = MathContinuity1And2
+		MathContinuity2 = MathContinuity1And2,
+		MathContinuity = MathContinuity1And2,
+		// Lowest value that includes G2 (callers test ">= GeometricContinuity2" beside GeometricContinuity1And2).
+		GeometricContinuity2 = MathContinuity1AndGeometricContinuity2,
+		// Highest value below C2 (callers fail "<= C2Position" where C2 is needed).
+		C2Position = MathContinuity1AndGeometricContinuity2,
+		// Inside a span: callers treat ends below it as candidates, like "<= MathContinuity1And2".
+		Continuous = MathContinuityInfinity
 	}
 
 	/// <summary>
@@ -883,7 +890,15 @@ namespace Teltazo.SolidsSharp.Core
 		eSame = SameOrientation,
 		kSameType = SameOrientation,
 		iwFaceOrientation_Positive = SameOrientation,
-		Unknown = UnknownOrientation
+		// A loop with positive area about the normal, or a face's outer side.
+		CounterClockwise = SameOrientation,
+		CounterClockwiseOrientation = SameOrientation,
+		IwOK = SameOrientation,
+		Exterior = SameOrientation,
+		External = SameOrientation,
+		Unknown = UnknownOrientation,
+		// No usable orientation between two edges.
+		Incompatible = UnknownOrientation
 	}
 
 	/// <summary>

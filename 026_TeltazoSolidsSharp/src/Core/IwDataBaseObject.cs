@@ -8,13 +8,13 @@ namespace Teltazo.SolidsSharp.Core
 	/// An object that keeps its values in typed data arrays (integers, doubles, booleans,
 	/// vectors, strings, guids and arrays of arrays), is related to other such objects (equal,
 	/// input reference and output dependent relations) and writes all of it to a database. The
-	/// sketch objects derive from it. Relations are written as the other objects' save/restore
+	/// sketch objects derive from it and sit on the sketch's lists. Relations are written as the other objects' save/restore
 	/// indices and resolved by <see cref="AddObjectRelations"/> once every object is read.
 	/// </summary>
 	[PersistedContract("psiw.solidsharp.core.iwdatabaseobject", 1)]
 	[PersistedCustomData(1)]
 	[Serializable]
-	public class IwDataBaseObject : IwAObject
+	public class IwDataBaseObject : IwListNode
 	{
 		/// <summary>
 		/// Version of the record <see cref="WriteToDB"/> writes.
@@ -45,7 +45,6 @@ namespace Teltazo.SolidsSharp.Core
 		#region private_class_members
 		[PersistedIgnore] private Guid m_guid = Guid.NewGuid();
 		[PersistedIgnore] private int m_lUniqueId;
-		[PersistedIgnore] private long m_lFlags;
 		[PersistedIgnore] private int m_lSaveRestoreIndex = -1;
 		[PersistedIgnore] private IwTArray<int> m_aIntegers = new IwTArray<int>();
 		[PersistedIgnore] private IwTArray<double> m_aDoubles = new IwTArray<double>();
@@ -86,25 +85,7 @@ namespace Teltazo.SolidsSharp.Core
 		public IwTArray<string> Strings { get { return m_aStrings; } set { m_aStrings = value; } }
 		public IwTArray<Guid> Guids { get { return m_aGuids; } set { m_aGuids = value; } }
 		public DataArrayContainer ArrayContainer { get { return m_pArrayContainer; } }
-
-		public bool IsVisible
-		{
-			get { return !TestFlag(ListNodeBitFlags.NotVisibleBitFlag); }
-			set { if (value) ClearFlag(ListNodeBitFlags.NotVisibleBitFlag); else SetFlag(ListNodeBitFlags.NotVisibleBitFlag); }
-		}
-
-		public bool IsSelectable
-		{
-			get { return !TestFlag(ListNodeBitFlags.NotSelectableBitFlag); }
-			set { if (value) ClearFlag(ListNodeBitFlags.NotSelectableBitFlag); else SetFlag(ListNodeBitFlags.NotSelectableBitFlag); }
-		}
 		#endregion public_properties
-
-		#region flags
-		public bool TestFlag(ListNodeBitFlags mask) { return (m_lFlags & (long)mask) != 0; }
-		public void SetFlag(ListNodeBitFlags mask) { m_lFlags |= (long)mask; }
-		public void ClearFlag(ListNodeBitFlags mask) { m_lFlags &= ~(long)mask; }
-		#endregion flags
 
 		#region data
 		/// <summary>
@@ -158,6 +139,10 @@ namespace Teltazo.SolidsSharp.Core
 			return arrays;
 		}
 
+		public IwTArray<int> GetIntegerArray(int lIndex) { return m_pArrayContainer.IntegerArrays[lIndex]; }
+		public IwTArray<double> GetDoubleArray(int lIndex) { return m_pArrayContainer.DoubleArrays[lIndex]; }
+		public void SetDoubleArray(int lIndex, IwTArray<double> values) { m_pArrayContainer.DoubleArrays[lIndex] = values; }
+
 		/// <summary>
 		/// Copies the values, arrays and flags of another object (not its guid, id or relations).
 		/// </summary>
@@ -176,12 +161,7 @@ namespace Teltazo.SolidsSharp.Core
 				DoubleArrays = CopyOf(source.m_pArrayContainer.DoubleArrays),
 				VectorArrays = CopyOf(source.m_pArrayContainer.VectorArrays)
 			};
-			m_lFlags = source.m_lFlags;
-		}
-
-		public virtual bool IsValid()
-		{
-			return !IsDisposed;
+			SetAllFlags(source.GetAllFlags());
 		}
 		#endregion data
 
@@ -259,6 +239,64 @@ namespace Teltazo.SolidsSharp.Core
 			return objects;
 		}
 
+		/// <summary>
+		/// The objects related to this one by Equal relations, in the order they were related.
+		/// </summary>
+		public IwTArray<IwDataBaseObject> RelatedObjects { get { return GetObjects<IwDataBaseObject>(IwObjectRelationType.Equal); } }
+
+		/// <summary>
+		/// Relates this object and another one both ways by Equal, the other object first among
+		/// this object's relations (an edge's start vertex, for example).
+		/// </summary>
+		public void LinkToToOtherObjectBeginning(IwDataBaseObject other)
+		{
+			if (other == null)
+				return;
+			m_relations.RemoveAll(r => r.m_pObject == other && r.m_eType == IwObjectRelationType.Equal);
+			m_relations.Insert(0, new Relation { m_pObject = other, m_eType = IwObjectRelationType.Equal });
+			other.AddRelation(this, IwObjectRelationType.Equal);
+		}
+
+		/// <summary>
+		/// Removes the other object from this object's input references (both sides).
+		/// </summary>
+		public void UnlinkInputReferenceObjects(IwDataBaseObject other)
+		{
+			UnlinkObjects(other, IwObjectRelationType.InputReference);
+		}
+
+		/// <summary>
+		/// Gives this object the relations of the replaced one, each at the replaced object's
+		/// place in the other object's relations, and leaves the replaced one unrelated.
+		/// </summary>
+		public void ReplaceObjectInRelations(IwDataBaseObject replaced)
+		{
+			if (replaced == null || replaced == this)
+				return;
+			foreach (Relation relation in replaced.m_relations.ToArray())
+			{
+				IwDataBaseObject other = relation.m_pObject;
+				if (other == this)
+				{
+					m_relations.RemoveAll(r => r.m_pObject == replaced);
+					continue;
+				}
+				List<Relation> list = other.m_relations;
+				for (int i = 0; i < list.Count; i++)
+				{
+					if (list[i].m_pObject != replaced)
+						continue;
+					Relation moved = new Relation { m_pObject = this, m_eType = list[i].m_eType };
+					if (list.FindIndex(r => r.m_pObject == this && r.m_eType == moved.m_eType) >= 0)
+						list.RemoveAt(i--);
+					else
+						list[i] = moved;
+				}
+				AddRelation(other, relation.m_eType);
+			}
+			replaced.m_relations.Clear();
+		}
+
 		public IwTArray<T> GetRelatedObjects<T>() where T : IwDataBaseObject { return GetObjects<T>(IwObjectRelationType.Equal); }
 		public IwTArray<T> GetInputReferenceObjects<T>() where T : IwDataBaseObject { return GetObjects<T>(IwObjectRelationType.InputReference); }
 		public IwTArray<T> GetOutputDependentObjects<T>() where T : IwDataBaseObject { return GetObjects<T>(IwObjectRelationType.OutputDependent); }
@@ -291,7 +329,7 @@ namespace Teltazo.SolidsSharp.Core
 			db.WriteInt(m_lDBVersion);
 			db.WriteGuid(m_guid);
 			db.WriteInt(m_lUniqueId);
-			db.WriteLong(m_lFlags);
+			db.WriteLong((long)GetAllFlags());
 			db.WriteIntArray(m_aIntegers);
 			db.WriteIwVector3dArray(m_aVectors);
 			db.WriteBoolArray(m_aBooleans);
@@ -328,7 +366,8 @@ namespace Teltazo.SolidsSharp.Core
 				throw new System.IO.InvalidDataException($"Unknown {GetType().Name} record version {version}.");
 			db.ReadGuid(out m_guid);
 			db.ReadInt(out m_lUniqueId);
-			db.ReadLong(out m_lFlags);
+			db.ReadLong(out long lFlags);
+			SetAllFlags((ListNodeBitFlags)lFlags);
 			m_aIntegers = db.ReadIntArray(true);
 			m_aVectors = db.ReadIwVector3dArray(true);
 			m_aBooleans = db.ReadBoolArray(true);

@@ -223,6 +223,16 @@ namespace Teltazo.SolidsSharp.Core
 		}
 
 		/// <summary>
+		/// True when the rectangles meet in one corner point only: a side of each touches on x
+		/// and on y (as neighbouring leaves of one subdivision do, with equal values).
+		/// </summary>
+		public bool IsTouchingOnePointAt2DCorner(IwExtent2d crOther)
+		{
+			return (m_vMax.x == crOther.m_vMin.x || m_vMin.x == crOther.m_vMax.x)
+				&& (m_vMax.y == crOther.m_vMin.y || m_vMin.y == crOther.m_vMax.y);
+		}
+
+		/// <summary>
 		/// Moves the sides outward by dx on x and dy on y (inward when negative).
 		/// </summary>
 		public void ExpandAbsolute(double dExpansionX, double dExpansionY)

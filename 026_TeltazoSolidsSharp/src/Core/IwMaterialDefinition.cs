@@ -53,6 +53,128 @@ namespace Teltazo.SolidsSharp.Core
 		/// PBR roughness, 0 (mirror) to 1; null when not set.
 		/// </summary>
 		public double? RoughnessFactor;
+		// PBR values (glTF-style) beside the MTL ones; null means not set.
+		public IwVector4d? BaseColorFactor;
+		public IwVector3d? BackFaceColor;
+		public double? MetallicFactor;
+		public IwTextureMap RoughnessTexture;
+		public IwTextureMap Metalness;
+		public IwTextureMap EmissiveTexture;
+		public IwVector3d? EmissiveFactor;
+		public double? EmissiveStrength;
+		public double? NormalScale;
+		public double? AmbientOcclusionStrength;
+		public IwGltfAlphaMode AlphaMode;
+		public double? AlphaCutoff;
+		public double? DisplacementDistance;
+		public IwMaterialFinish MaterialFinish;
+		public double? CopperOxidation;
+		public double? BrassPatina;
+		public double? SteelRust;
+		public double? SpecularFactor;
+		public IwVector3d? SpecularColorFactor;
+		public double? SpecularTint;
+		public double? DiffuseSaturation;
+		public double? ClearcoatFactor;
+		public IwVector3d? ClearcoatColor;
+		public double? ClearcoatThickness;
+		public double? ClearcoatRoughnessFactor;
+		public double? CarPaintFlakeSize;
+		public double? CarPaintFlakeDensity;
+		public double? CarPaintFlakeStrength;
+		public IwVector3d? CarPaintFlakeColor;
+		public double? CarPaintMetalCoverage;
+		public double? CarPaintMetalRoughness;
+		public double? TransmissionFactor;
+		public double? TransmissionRoughness;
+		public double? ExteriorIndexOfRefraction;
+		public IwVector3d? ExteriorTransmissionColor;
+		public bool? MultipleScattering;
+		public double? SubsurfaceFactor;
+		public IwVector3d? SubsurfaceColor;
+		public double? ScatteringAnisotropy;
+		public double? SheenFactor;
+		public double? SheenTint;
+		public double? ThinFilmExtinction;
+		public double? VolumeThicknessFactor;
+		public double? VolumeAttenuationDistance;
+		public IwVector3d? VolumeAttenuationColor;
+		public bool Unlit;
+		/// <summary>
+		/// Used for rendering only when DoubleSidedExplicitlyAuthored is set.
+		/// </summary>
+		public bool DoubleSided;
+		public bool DoubleSidedExplicitlyAuthored;
+
+		/// <summary>
+		/// Raised by NotifyChanged, once at the end of a DeferChangeNotifications block.
+		/// </summary>
+		[field: NonSerialized]
+		public event EventHandler Changed;
+		[NonSerialized]
+		private int m_lDeferDepth;
+		[NonSerialized]
+		private bool m_bChangePending;
+
+		/// <summary>
+		/// Sets DoubleSided and marks it as authored.
+		/// </summary>
+		public void SetDoubleSided(bool bDoubleSided)
+			{
+			DoubleSided = bDoubleSided;
+			DoubleSidedExplicitlyAuthored = true;
+			}
+
+		/// <summary>
+		/// An unauthored material renders both sides.
+		/// </summary>
+		public bool ResolveDoubleSidedForRendering()
+			{
+			return DoubleSidedExplicitlyAuthored ? DoubleSided : true;
+			}
+
+		public void NotifyChanged()
+			{
+			if (m_lDeferDepth > 0)
+				{
+				m_bChangePending = true;
+				return;
+				}
+			Changed?.Invoke(this, EventArgs.Empty);
+			}
+
+		/// <summary>
+		/// Holds back Changed until the returned object is disposed (nested blocks end with the
+		/// outermost); it is raised then if NotifyChanged was called inside.
+		/// </summary>
+		public IDisposable DeferChangeNotifications()
+			{
+			m_lDeferDepth++;
+			return new ChangeDeferral(this);
+			}
+
+		private sealed class ChangeDeferral : IDisposable
+			{
+			private IwMaterialDefinition m_pDefinition;
+
+			public ChangeDeferral(IwMaterialDefinition pDefinition)
+				{
+				m_pDefinition = pDefinition;
+				}
+
+			public void Dispose()
+				{
+				IwMaterialDefinition pDefinition = m_pDefinition;
+				if (pDefinition == null)
+					return;
+				m_pDefinition = null;
+				if (--pDefinition.m_lDeferDepth == 0 && pDefinition.m_bChangePending)
+					{
+					pDefinition.m_bChangePending = false;
+					pDefinition.NotifyChanged();
+					}
+				}
+			}
 
 		public IwMaterialDefinition(string materialName, IwVector3d diffuseColor) : this(materialName)
 			{

@@ -202,6 +202,30 @@ namespace Teltazo.SolidsSharp.Core
 			m_gPrimaryGUID						= primaryGUID;
 		}
 
+		/// <summary>
+		/// Tag naming a whole object by its GUID (primary ordinal 0).
+		/// </summary>
+		public IwTagAttribute
+		(
+			int				lTagType,
+			Guid			primaryGUID
+		)
+		:
+			this (lTagType, primaryGUID, 0)
+		{
+		}
+
+		/// <summary>
+		/// Tag types held in the primary ID.
+		/// </summary>
+		public static class TypeTag
+		{
+			/// <summary>
+			/// The object was made by the command whose GUID the tag holds.
+			/// </summary>
+			public const int CreatedBy = 40;
+		}
+
 	//#endregion
 
 	//#region Methods
@@ -313,6 +337,34 @@ namespace Teltazo.SolidsSharp.Core
 		public int FirstOrdinal
 		{
 			get { return m_lPrimaryOrdinal; }
+		}
+
+		/// <summary>
+		/// Index of the piece within the object the secondary tag names.
+		/// </summary>
+		public int SecondOrdinal
+		{
+			get { return m_lSecondaryOrdinal; }
+		}
+
+		/// <summary>
+		/// Nests the tag inside a new primary tag: the secondary level moves to the third (the old
+		/// third is dropped), the primary to the secondary, and the primary becomes the given GUID,
+		/// ordinal and tag type.
+		/// </summary>
+		public void AddNestingToTag(Guid guid, int lOrdinal, int lTagType)
+		{
+			m_lThirdIDType						= m_lSecondaryIDType;
+			m_lThirdID							= m_lSecondaryID;
+			m_lThirdOrdinal						= m_lSecondaryOrdinal;
+			m_gThirdGUID						= m_gSecondaryGUID;
+			m_lSecondaryIDType					= m_lPrimaryID;
+			m_lSecondaryID						= 0;
+			m_lSecondaryOrdinal					= m_lPrimaryOrdinal;
+			m_gSecondaryGUID					= m_gPrimaryGUID;
+			m_lPrimaryID						= lTagType;
+			m_lPrimaryOrdinal					= lOrdinal;
+			m_gPrimaryGUID						= guid;
 		}
 
 		/// <summary>

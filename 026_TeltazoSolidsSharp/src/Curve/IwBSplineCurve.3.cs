@@ -9,6 +9,10 @@ namespace Teltazo.SolidsSharp.Curve
 {
     public partial class IwBSplineCurve : IwCurve
     {
+        // Evaluation buffers kept on the instance and reused across calls.
+        private IwVector3d[] m_derivativeBuffer;
+        private double[][] m_basisDerivativeBuffer;
+
         #region IwBSplineCurve Public Instance Methods
 
         #region Public Instance Methods
@@ -702,7 +706,7 @@ namespace Teltazo.SolidsSharp.Curve
             }
             Notify(IwNotifyOperation.PreEditNotification, null, null);
 
-            NurbsCurve.dhh(crNewParameterization);
+            NurbsCurve.ScaleCurveDomain(crNewParameterization);
 
             Notify(IwNotifyOperation.PostEditNotification, null, null);
         }
@@ -716,10 +720,10 @@ namespace Teltazo.SolidsSharp.Curve
         {
             // The two-element buffer is reused across calls, so the returned vectors come from
             // shared storage.
-            if (bcp == null) bcp = new IwVector3d[2];
-            m_nurbsCurve.EvaluateDerivatives(dParameter, 1, bFromLeft, bcp);
-            point = bcp[0];
-            firstDerivative = bcp[1];
+            if (m_derivativeBuffer == null) m_derivativeBuffer = new IwVector3d[2];
+            m_nurbsCurve.EvaluateDerivatives(dParameter, 1, bFromLeft, m_derivativeBuffer);
+            point = m_derivativeBuffer[0];
+            firstDerivative = m_derivativeBuffer[1];
         }
 
         /// <include file="Documentation\ExtractedXML\IwBSplineCurve.xml" path="Ignore documentation for this file[@path='EvaluateDeBoor']/*" />
@@ -741,12 +745,12 @@ namespace Teltazo.SolidsSharp.Curve
      
             // The derivative buffers are allocated once and reused. Each row holds 32 values,
             // which limits the degree they can hold.
-            if (bcq == null)
+            if (m_basisDerivativeBuffer == null)
             {
-                bcq = new double[7][];
-                for (int i = 0; i < 7; i++) bcq[i] = new double[32];
+                m_basisDerivativeBuffer = new double[7][];
+                for (int i = 0; i < 7; i++) m_basisDerivativeBuffer[i] = new double[32];
             }
-            double[][] derivArrays = bcq;
+            double[][] derivArrays = m_basisDerivativeBuffer;
             int offset;
            m_nurbsCurve.EvaluateBasisDerivatives(parameter, bFromLeft, numDerivatives, derivArrays, out offset);
 
@@ -940,7 +944,7 @@ namespace Teltazo.SolidsSharp.Curve
         public void FixupKnotVector(Double dTolerance)
         {
             m_eKnotType = IwKnotType.UnspecifiedKnots;
-            NurbsCurve.dgx(dTolerance);
+            NurbsCurve.MergeCloseKnots(dTolerance);
         }
 
         /// <include file="Documentation\ExtractedXML\IwBSplineCurve.xml" path="Ignore documentation for this file[@path='Evaluate1stApprox']/*" />

@@ -412,7 +412,7 @@ namespace Teltazo.SolidsSharp.Curve
 		{
 			if (m_nurbsCurve != null)
 			{
-				m_nurbsCurve.GetUniqueKnots(rKnots);
+				m_nurbsCurve.GetKnots(rKnots);
 				return;
 			}
 			IwAssert.Fails();
@@ -430,7 +430,7 @@ namespace Teltazo.SolidsSharp.Curve
 			if (m_nurbsCurve != null)
 			{
 				IwTArray<double> iwTArray = new IwTArray<double>();
-				m_nurbsCurve.GetUniqueKnots(iwTArray);
+				m_nurbsCurve.GetKnots(iwTArray);
 				// Reallocating the array replaces only the local reference, so a wrongly sized
 				// caller array receives no knots.
 				if (rKnots.Length != iwTArray.Size)
@@ -469,7 +469,7 @@ namespace Teltazo.SolidsSharp.Curve
 		{
 			if (m_nurbsCurve != null)
 			{
-				m_nurbsCurve.GetUniqueKnots(rKnots, pKnotMultiplicities);
+				m_nurbsCurve.GetKnots(rKnots, pKnotMultiplicities);
 				return;
 			}
 			IwAssert.Fails();

@@ -359,9 +359,9 @@ namespace Teltazo.SolidsSharp.Curve
             if (iwBSplineCurve != null)
             {
                 var nurbsCurvePointer = iwBSplineCurve.NurbsCurve;
-                // A B-spline with NURBS data gets a first check through dgy; if that check does
+                // A B-spline with NURBS data gets a first check through IsPoint; if that check does
                 // not report degenerate, the general test below still runs.
-                if (nurbsCurvePointer != null && nurbsCurvePointer.dgy(d3DTolerance))
+                if (nurbsCurvePointer != null && nurbsCurvePointer.IsPoint(d3DTolerance))
                 {
                     return true;
                 }

@@ -30,6 +30,7 @@ namespace Teltazo.SolidsSharp.Curve
         private IwTArray<double> m_aKnots;
         private IwTArray<IwContinuityType> m_aContinuities;
         private IwTreeRef<int> m_pTree;
+        private IwNurbsCurve m_pBezierNurbs;
 
         /// <param name="bBuildTree">Build the span tree when tessellating (needed by the solvers).</param>
         /// <param name="bForceSectoring">Cut the interval at every knot before subdividing.</param>
@@ -313,6 +314,31 @@ namespace Teltazo.SolidsSharp.Curve
         public IwBezierSpanRef GetBezierStruct(int lSpan)
         {
             return m_aSpans[lSpan] as IwBezierSpanRef;
+        }
+
+        /// <summary>
+        /// The Bezier piece of a B-spline curve over span lSpan: a copy of the curve's NURBS with every
+        /// span end raised to full multiplicity (made once), viewed over the degree + 1 control points
+        /// of that span.
+        /// </summary>
+        public IwNurbsCurve_ref GetBezierCurveStruct(int lSpan)
+        {
+            IwExtent1d sSpan = m_aSpans[lSpan].Interval;
+            if (m_pBezierNurbs == null)
+            {
+                IwNurbsCurve pNurbs = new IwNurbsCurve(((IwBSplineCurve)m_pCurve).NurbsCurve);
+                for (int i = 0; i <= m_aSpans.Size; i++)
+                {
+                    double dBreak = i < m_aSpans.Size ? m_aSpans[i].Interval.Min : m_aSpans[i - 1].Interval.Max;
+                    pNurbs.InsertKnot(dBreak, pNurbs.Degree - pNurbs.FindKnotMultiplicity(dBreak));
+                }
+                m_pBezierNurbs = pNurbs;
+            }
+            int lDegree = m_pBezierNurbs.Degree;
+            // With full multiplicity at both ends, the knot span holding the middle of the span is
+            // exactly the span, and its control points are lDegree before it up to it.
+            int lKnotSpan = m_pBezierNurbs.FindSpan(sSpan.Evaluate(0.5));
+            return new IwNurbsCurve_ref(lDegree, lKnotSpan - lDegree, lDegree + 1, m_pBezierNurbs, sSpan, lSpan);
         }
 
         public IwSpanRef GetAnalyticSpan(int lSpan)

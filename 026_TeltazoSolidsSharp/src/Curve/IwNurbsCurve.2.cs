@@ -228,25 +228,25 @@ namespace Teltazo.SolidsSharp.Curve
             // General path, used for rational curves, for degrees other than 2 and 3, or when
             // three derivatives are requested. The four-entry buffer is kept on the instance and
             // reused, so it limits this path to d <= 3.
-            if (azt == null)
+            if (m_spanDerivatives == null)
             {
-                azt = new IwVector3d[4];
+                m_spanDerivatives = new IwVector3d[4];
             }
             // Evaluation is from above, so at an interior knot the result belongs to the span that
             // starts there.
-            EvaluateDerivatives(u, d, true, azt);
-            point = azt[0];
+            EvaluateDerivatives(u, d, true, m_spanDerivatives);
+            point = m_spanDerivatives[0];
             if (d > 0)
             {
-                deriv1 = azt[1];
+                deriv1 = m_spanDerivatives[1];
             }
             if (d > 1)
             {
-                deriv2 = azt[2];
+                deriv2 = m_spanDerivatives[2];
             }
             if (d > 2)
             {
-                deriv3 = azt[3];
+                deriv3 = m_spanDerivatives[3];
             }
         }
 
@@ -261,13 +261,13 @@ namespace Teltazo.SolidsSharp.Curve
         {
             // The two-entry buffer is reused across calls on the same instance. The values are
             // copied out to the out parameters before returning.
-            if (azu == null)
+            if (m_pointAndTangent == null)
             {
-                azu = new IwVector3d[2];
+                m_pointAndTangent = new IwVector3d[2];
             }
-            EvaluateDerivatives(u, 1, fromAbove, azu);
-            point = azu[0];
-            tangent = azu[1];
+            EvaluateDerivatives(u, 1, fromAbove, m_pointAndTangent);
+            point = m_pointAndTangent[0];
+            tangent = m_pointAndTangent[1];
         }
 
         /// <summary>
@@ -309,16 +309,16 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 // The scratch buffers hold eight entries, which limits the rational path to number
                 // <= 7.
-                if (azv == null)
+                if (m_weightedDerivatives == null)
                 {
-                    azv = new IwVector3d[8];
+                    m_weightedDerivatives = new IwVector3d[8];
                 }
-                if (azw == null)
+                if (m_weightDerivatives == null)
                 {
-                    azw = new double[8];
+                    m_weightDerivatives = new double[8];
                 }
-                IwVector3d[] array = azv;
-                double[] array2 = azw;
+                IwVector3d[] array = m_weightedDerivatives;
+                double[] array2 = m_weightDerivatives;
                 // This fills array with the derivatives of the weighted point A and array2 with
                 // the derivatives of the weight w.
                 EvaluateDerivatives(u, number, fromAbove, array, array2);
@@ -355,21 +355,21 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 u = m_basis.m_knots[0];
             }
-            if (azx == null)
+            if (m_rationalDerivatives == null)
             {
-                azx = new IwVector3d[8];
+                m_rationalDerivatives = new IwVector3d[8];
             }
-            if (azy == null)
+            if (m_homogeneousDerivatives == null)
             {
-                azy = new IwVector3d[8];
+                m_homogeneousDerivatives = new IwVector3d[8];
             }
-            if (azz == null)
+            if (m_homogeneousWeights == null)
             {
-                azz = new double[8];
+                m_homogeneousWeights = new double[8];
             }
-            IwVector3d[] data4Pts = azx;
-            IwVector3d[] derivPts = azy;
-            double[] array = azz;
+            IwVector3d[] data4Pts = m_rationalDerivatives;
+            IwVector3d[] derivPts = m_homogeneousDerivatives;
+            double[] array = m_homogeneousWeights;
             // The derivatives are taken from above at a knot. The buffers hold eight entries, so
             // number must not exceed 7.
             EvaluateDerivatives(u, number, true, derivPts, array);
@@ -570,9 +570,9 @@ namespace Teltazo.SolidsSharp.Curve
                 u = m_basis.m_knots[0];
             }
             IwVector3d pointB = default(IwVector3d);
-            // EvaluateHomogeneousCombination fills data4Pts: entry 0 is a divisor applied to this curve's point, and entry 1
+            // EvaluateWeightFunctions fills data4Pts: entry 0 is a divisor applied to this curve's point, and entry 1
             // is the factor subtracted from crv's point.
-            baa(u, uMod1, uMod2, out double[] data4Pts);
+            EvaluateWeightFunctions(u, uMod1, uMod2, out double[] data4Pts);
             IwVector3d pointA = crv.EvaluateRationalPoint(u);
             IwVector3d pointA2 = EvaluatePoint(u) / data4Pts[0];
             pointB = pointA - data4Pts[1] * pointA2;

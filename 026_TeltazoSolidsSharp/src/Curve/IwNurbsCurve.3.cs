@@ -183,7 +183,7 @@ namespace Teltazo.SolidsSharp.Curve
 				vk[m2] = dk[o4];
 				m2++;
 			}
-			this.SetHomogeneousControlPoints(vk);
+			this.SetFromHomogeneous(vk);
 
 			return f1;
 		}
@@ -287,7 +287,7 @@ namespace Teltazo.SolidsSharp.Curve
 				o2++;
 				n4++;
 			}
-			this.SetHomogeneousControlPoints(vk);
+			this.SetFromHomogeneous(vk);
 		}
 
 		/// <summary> Removes the knot u once if this stays within tol. </summary>
@@ -487,7 +487,7 @@ namespace Teltazo.SolidsSharp.Curve
 				p2++;
 			}
 
-			SetHomogeneousControlPoints(Qw);
+			SetFromHomogeneous(Qw);
 			return t;
 		}
 
@@ -1068,7 +1068,7 @@ namespace Teltazo.SolidsSharp.Curve
 				newControlPoints[nh-cpStart]=homogeneous[nh];
 			}
 			this.KnotVector = kvector;
-			this.SetHomogeneousControlPoints(newControlPoints);
+			this.SetFromHomogeneous(newControlPoints);
 			return IwStatus.Success;
 		}
 

@@ -880,7 +880,7 @@ namespace Teltazo.SolidsSharp.Curve
 
                 // The unique knots are reread on every pass because the previous RefineKnotVector
                 // call changed this curve's knots.
-                GetUniqueKnots(baseKnots, baseKnotMult);
+                GetKnots(baseKnots, baseKnotMult);
 
                 for (int j = 0; j < baseKnots.Size; j++)
                 {
@@ -1021,7 +1021,7 @@ namespace Teltazo.SolidsSharp.Curve
             IwTArray<int> baseKnotMult = new IwTArray<int>();
             IwTArray<int> newKnotMultiplicities = new IwTArray<int>();
 
-            masterCurve.GetUniqueKnots(baseKnots, baseKnotMult);
+            masterCurve.GetKnots(baseKnots, baseKnotMult);
             
             for (int i = 1; i < curves.Size; i++)
             {
@@ -1029,7 +1029,7 @@ namespace Teltazo.SolidsSharp.Curve
                 {
                     if (!indices.Contains(i))
                     {
-                        curves[i].GetUniqueKnots(newKnots, newKnotMultiplicities);
+                        curves[i].GetKnots(newKnots, newKnotMultiplicities);
                         MergeKnots(baseKnots, baseKnotMult, newKnots, newKnotMultiplicities, mergingTol);
                     }
                 }

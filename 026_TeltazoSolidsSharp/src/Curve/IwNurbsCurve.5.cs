@@ -51,7 +51,7 @@ namespace Teltazo.SolidsSharp.Curve
             double[] basisValues;
             pointCount = lastIndex + 1;
             // The basis buffer must hold at least degree + 1 values for each span.
-            basisValues = bac();
+            basisValues = CreateBasisBuffer();
             for (int row = 0; row <= lastIndex; row++)
             {
                 int span;
@@ -297,7 +297,7 @@ namespace Teltazo.SolidsSharp.Curve
             basis = new IwNurbsBasis(degree, knots);
             double[] basisValues;
 
-            basisValues = bac();
+            basisValues = CreateBasisBuffer();
             for (int row = 0; row <= lastIndex; row++)
             {
                 int span;
@@ -390,7 +390,7 @@ namespace Teltazo.SolidsSharp.Curve
             double[] basisValues;
             IwNurbsBasis basis;
             basis = new IwNurbsBasis(degree, knots);
-            basisValues = bac();
+            basisValues = CreateBasisBuffer();
             for (int row = 0; row <= lastIndex; row++)
             {
                 int span;
@@ -473,7 +473,7 @@ namespace Teltazo.SolidsSharp.Curve
             }
 
             basis = new IwNurbsBasis(degree, knots);
-            basisValues = bac();
+            basisValues = CreateBasisBuffer();
             for (int row = 0; row <= lastIndex; row++)
             {
                 int span;
@@ -587,7 +587,7 @@ namespace Teltazo.SolidsSharp.Curve
             basis = new IwNurbsBasis(degree, knots);
 
             double[] basisValues;
-            basisValues = bac();
+            basisValues = CreateBasisBuffer();
             for (int row = 0; row <= lastIndex; row++)
             {
                 int firstSpan;
@@ -776,7 +776,7 @@ namespace Teltazo.SolidsSharp.Curve
                 endRows = 2;
             }
 
-            basisValues = bac();
+            basisValues = CreateBasisBuffer();
             // The interpolation rows are filled first. The fixed end rows below then overwrite
             // rows 0 and 1 and the last rows, so their entries must be set after this loop.
             for (row = firstRow; row <= size - 1 - endRows; row++)
@@ -934,7 +934,7 @@ namespace Teltazo.SolidsSharp.Curve
             IwNurbsBasis basis;
             basis = new IwNurbsBasis(degree, curveKnots);
             double[][] derivativeValues;
-            derivativeValues = dgl();
+            derivativeValues = CreateDerivativeBuffer();
 
             // Rows 0 and 1 and the last two are the fixed end conditions, so only rows 2 through 2
             // * lastIndex - 1 are filled here; row / 2 picks the point each pair of rows belongs
@@ -1366,7 +1366,7 @@ namespace Teltazo.SolidsSharp.Curve
             int constrainedRow = 0;
 
             double[][] basisValues;
-            basisValues = dgl();
+            basisValues = CreateDerivativeBuffer();
 
             IwNurbsBasis basis;
             basis = new IwNurbsBasis(degree, knots);

@@ -138,7 +138,7 @@ namespace Teltazo.SolidsSharp.Curve
             bag(parameters, degree, derivativeCount, derivativeCount, out knots);
 
             IwNurbsBasis basis = new IwNurbsBasis(degree, knots);
-            double[][] derivatives = dgl();
+            double[][] derivatives = CreateDerivativeBuffer();
             int span;
             // Row k of the start block holds the k-th derivative of the basis at the first
             // parameter; at the clamped start only the first degree+1 functions are nonzero, so
@@ -151,7 +151,7 @@ namespace Teltazo.SolidsSharp.Curve
                     matrix[order][column] = derivatives[order][column];
                 }
             }
-            double[] basisValues = bac();
+            double[] basisValues = CreateBasisBuffer();
             for (int row = 1; row < pointCount - 1; row++)
             {
                 basis.ComputeBasisFcns(parameters[row], basisValues, out span);
@@ -858,7 +858,7 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 // 1e-11 is the tolerance for removing knots that the join left unnecessary; the
                 // count removed is not used.
-                int result = joined.bac(1.0e-11);
+                int result = joined.RemoveRemovableKnots(1.0e-11);
             }
         }
 
@@ -1082,10 +1082,10 @@ namespace Teltazo.SolidsSharp.Curve
             int knot = 0;
             for (int spanEnd = NumberKnots - Degree - 1; knot < spanEnd; knot++)
             {
-                fv integrand = new fv(bac);
+                fv integrand = new fv(EvaluateSpeed);
                 // Spans of repeated knots have zero length and are skipped, so exactly one length
                 // is added for each distinct nonempty span.
-                int multiplicity = dha(KnotVector[knot]);
+                int multiplicity = FindKnotMultiplicity(KnotVector[knot]);
                 if (multiplicity <= 1)
                 {
                     double length;
@@ -1134,7 +1134,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// <param name="arcLength">Output the arc length</param>
         internal void EvaluateArcLength(int integrationOrder, double parameter, IwTArray<double> spanLengths, out double arcLength)
         {
-            int spanCount = dgw(parameter);
+            int spanCount = FindDistinctSpan(parameter);
             int knotIndex = FindSpan(parameter, true);
             IwTArray<double> lengths;
             // Passing lengths from an earlier ComputeSpanArcLengths avoids integrating the whole
@@ -1157,7 +1157,7 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 total += lengths[j];
             }
-            fv integrand = new fv(bac);
+            fv integrand = new fv(EvaluateSpeed);
 
             A.bv.bbb(integrand, integrationOrder, KnotVector[knotIndex], parameter, out partial);
             total += partial;

@@ -8,6 +8,27 @@ namespace Teltazo.SolidsSharp.Curve
     /// </summary>
     public partial class IwNurbsCurve : IDisposable
     {
+        // Evaluation buffers kept on the instance and reused across calls (IwNurbsCurve.2.cs).
+        private IwVector3d[] m_spanDerivatives;
+        private IwVector3d[] m_pointAndTangent;
+        private IwVector3d[] m_weightedDerivatives;
+        private double[] m_weightDerivatives;
+        private IwVector3d[] m_rationalDerivatives;
+        private IwVector3d[] m_homogeneousDerivatives;
+        private double[] m_homogeneousWeights;
+
+        /// <summary>
+        /// The parameter range from the first to the last knot, including the repeated end
+        /// knots (as IwNurbsSurface.NaturalUVDomain).
+        /// </summary>
+        internal IwExtent1d NaturalInterval
+        {
+            get
+            {
+                return new IwExtent1d(m_basis.m_knots[0], m_basis.m_knots[m_basis.m_knots.Length - 1]);
+            }
+        }
+
         /// <summary>
         /// True when the curve carries weights that are not all 1.
         /// </summary>
@@ -25,6 +46,34 @@ namespace Teltazo.SolidsSharp.Curve
                 }
             }
             return false;
+        }
+
+        /// <summary>
+        /// Evaluates two scalar B-spline functions at the given parameter, clamped to the knot
+        /// range of this curve: values[0] from the first, values[1] from the second.
+        /// </summary>
+        private void EvaluateWeightFunctions(double s, A.bu weightFunction, A.bu derivativeFunction, out double[] values)
+        {
+            values = new double[2];
+            if (s > m_basis.m_knots[m_basis.m_knots.Length - 1])
+            {
+                s = m_basis.m_knots[m_basis.m_knots.Length - 1];
+            }
+            if (s < m_basis.m_knots[0])
+            {
+                s = m_basis.m_knots[0];
+            }
+            values[0] = weightFunction.Evaluate(s);
+            values[1] = derivativeFunction.Evaluate(s);
+        }
+
+        /// <summary>
+        /// The length of the first derivative at the parameter, the integrand of arc length.
+        /// </summary>
+        internal void EvaluateSpeed(double parameter, out double speed)
+        {
+            EvaluateDerivatives(parameter, true, out IwVector3d _, out IwVector3d tangent);
+            speed = tangent.Length();
         }
 
         /// <summary>
@@ -74,6 +123,63 @@ namespace Teltazo.SolidsSharp.Curve
                 {
                     result[n + i + 2] = result[n + i + 1] + (result[p + i + 1] - result[p + i]);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Unclamps the start or the end of the curve; the shape is unchanged. Fails when there
+        /// are fewer than 2 * degree control points.
+        /// </summary>
+        internal IwStatus UnClampCurveDirection(bool atStart)
+        {
+            int p = Degree;
+            if (p < 1 || NumberControlPoints < 2 * p)
+            {
+                return IwStatus.Error;
+            }
+            double[] knots = CopyKnotVector();
+            IwVector4d[] points = GetHomogeneousControlPoints();
+            UnclampPoints(atStart, knots, p, points);
+            SetFromHomogeneous(points);
+            KnotVector = knots;
+            return IwStatus.Success;
+        }
+
+        /// <summary>
+        /// Curve unclamping after The NURBS Book: the homogeneous control points Pw[0..n] and the
+        /// knots U of a curve clamped at the chosen end are changed in place so that the end
+        /// knots continue the spacing of the spans at the other end, keeping the same curve.
+        /// </summary>
+        internal static void UnclampPoints(bool atStart, double[] U, int p, IwVector4d[] Pw)
+        {
+            int n = Pw.Length - 1;
+            if (atStart)
+            {
+                for (int i = 0; i <= p - 2; i++)
+                {
+                    U[p - i - 1] = U[p - i] - (U[n - i + 1] - U[n - i]);
+                    int k = p - 1;
+                    for (int j = i; j >= 0; j--)
+                    {
+                        double alfa = (U[p] - U[k]) / (U[p + j + 1] - U[k]);
+                        Pw[j] = (Pw[j] - alfa * Pw[j + 1]) / (1.0 - alfa);
+                        k--;
+                    }
+                }
+                U[0] = U[1] - (U[n - p + 2] - U[n - p + 1]);
+            }
+            else
+            {
+                for (int i = 0; i <= p - 2; i++)
+                {
+                    U[n + i + 2] = U[n + i + 1] + (U[p + i + 1] - U[p + i]);
+                    for (int j = i; j >= 0; j--)
+                    {
+                        double alfa = (U[n + 1] - U[n - j]) / (U[n - j + i + 2] - U[n - j]);
+                        Pw[n - j] = (Pw[n - j] - (1.0 - alfa) * Pw[n - j - 1]) / alfa;
+                    }
+                }
+                U[n + p + 1] = U[n + p] + (U[2 * p] - U[2 * p - 1]);
             }
         }
     }

@@ -2208,8 +2208,8 @@ namespace Teltazo.SolidsSharp.Fillet
         public void MakeRailEdgeuse(IwFilletBrep pPseudoBrep, int lRailIndex,
                                     IwFilletVertex pFilVertex,
                                     out IwFilletEdgeuse rpNewEdgeuse,
-                                    IwOrientationType eOrient,
-                                    IwFilletEdge pOptBelongingRail)
+                                    IwOrientationType eOrient = IwOrientationType.UnknownOrientation,
+                                    IwFilletEdge pOptBelongingRail = null)
         {
             rpNewEdgeuse = null;
 
@@ -2511,10 +2511,10 @@ namespace Teltazo.SolidsSharp.Fillet
                 if (FilletGeomType != IwFilletGeomType.IW_FG_TANGENT_ROLLOVER)
                 {
                     // The || short-circuits, so the torus-or-cone attempt runs only when the
-                    // cylinder attempt does not report Unprocessed. If either path leaves the
-                    // status Unprocessed, the general marching intersection below is skipped.
-                    if (solver.CalcCylinderFilletGeom(pIntPoints, this) == IwFilStatus.Unprocessed ||
-                        solver.CalcTorusOrConeFilletGeom(pIntPoints, this) == IwFilStatus.Unprocessed)
+                    // cylinder attempt does not report Success. If either path succeeds, the
+                    // general marching intersection below is skipped.
+                    if (solver.CalcCylinderFilletGeom(pIntPoints, this) == IwStatus.Success ||
+                        solver.CalcTorusOrConeFilletGeom(pIntPoints, this) == IwStatus.Success)
                     {
                         bCylinderCheck = true;
                     }

@@ -289,25 +289,25 @@ namespace Teltazo.SolidsSharp.Fillet
                 {
                     if (m_pFSG.FilletSurfaceGeneratorType == IwFilletSurfaceGeneratorType.Circular)
                     {
-                        // Each exact builder returns Processed only when it fully handled the
+                        // Each exact builder returns Success only when it fully handled the
                         // blend. Otherwise the next one is tried, and then the general tracing
                         // below.
-                        if (CalcCylinderFilletGeom(iwTArray, null) == IwFilStatus.Processed)
+                        if (CalcCylinderFilletGeom(iwTArray, null) == IwStatus.Success)
                         {
                             return;
                         }
-                        if (CalcTorusOrConeFilletGeom(iwTArray, null) == IwFilStatus.Processed)
+                        if (CalcTorusOrConeFilletGeom(iwTArray, null) == IwStatus.Success)
                         {
                             return;
                         }
                     }
                     else if (m_pFSG.FilletSurfaceGeneratorType == IwFilletSurfaceGeneratorType.Linear)
                     {
-                        if (CalcPlaneFilletGeom(iwTArray, null) == IwFilStatus.Processed)
+                        if (CalcPlaneFilletGeom(iwTArray, null) == IwStatus.Success)
                         {
                             return;
                         }
-                        if (CalcTorusOrConeFilletGeom(iwTArray, null) == IwFilStatus.Processed)
+                        if (CalcTorusOrConeFilletGeom(iwTArray, null) == IwStatus.Success)
                         {
                             return;
                         }

@@ -28,7 +28,7 @@ namespace Teltazo.SolidsSharp.Mesh
         /// <param name="crPoint"></param>
         public void SetPoint(IwVector3d crPoint)
         {
-            // SolveFacePoint reads this point, so it must be set before a solve runs.
+            // SolveObjects reads this point, so it must be set before a solve runs.
             m_vPoint = crPoint;
         }
     }
@@ -54,7 +54,7 @@ namespace Teltazo.SolidsSharp.Mesh
         /// </summary>
         /// <param name="a">First object to be solved against</param>
         /// <param name="b">Second object to be solved against</param>
-        internal override void SolveFacePoint(object a, object b)
+        internal override void SolveObjects(object a, object b)
         {
             MeshFacePrimitive oFace;
 

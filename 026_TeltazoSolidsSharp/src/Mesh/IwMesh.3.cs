@@ -672,7 +672,7 @@ namespace Teltazo.SolidsSharp.Mesh
             Parallel.ForEach(rangePartitioner, (range, loopState) =>
             {
                 for (int i = range.Item1; i < range.Item2; i++)
-                    faceNormals[i] = GetApproximateFaceNormalFromIndex(i);
+                    faceNormals[i] = ComputeFaceNormal(i);
             });
 
             return faceNormals;

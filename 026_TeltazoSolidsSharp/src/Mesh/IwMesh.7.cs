@@ -267,8 +267,7 @@ namespace Teltazo.SolidsSharp.Mesh
         {
             var faceNormal = IwVector3d.Zero;
 
-            // The index buffer is kept in a field and reused across calls, so calls on the same
-            // mesh must not overlap.
+            // The index buffer is kept in a per-thread field and reused across calls.
             if (axm == null)
                 axm = new IwTArray<int>();
 

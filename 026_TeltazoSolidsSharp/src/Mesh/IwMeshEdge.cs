@@ -152,6 +152,12 @@ namespace Teltazo.SolidsSharp.Mesh
             return e;
         }
 
+        public void GetStartEnd(IwMesh mesh, out IwVector3d start, out IwVector3d end)
+        {
+            start = mesh.VertexPoints[startVertex];
+            end = mesh.VertexPoints[endVertex];
+        }
+
         public void Draw(IwMesh mesh)
         {
             Gfx.DrawPoint(mesh.VertexPoints[startVertex]);

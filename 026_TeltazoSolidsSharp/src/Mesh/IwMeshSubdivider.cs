@@ -591,7 +591,7 @@ namespace Teltazo.SolidsSharp.Mesh
             var c = pnt3.DistanceBetween(pnt1);
             if (a < 1e-12 || b < 1e-12 || c < 1e-12)
             {
-                IwAssert.Message(A.ac.ij(28073));
+                IwAssert.Message(global::A.ac.ij(28073));
                 return IwStatus.Error;
             }
 

@@ -28,6 +28,10 @@ namespace Teltazo.SolidsSharp.Mesh
         [PersistedField(3)]
         public int m_faceGroupType;
         public int UniqueId { get => m_uniqueId; set => m_uniqueId = value; }
+        /// <summary>
+        /// Count of groups made in this run when this one was made.
+        /// </summary>
+        public int InstanceCount { get; private set; }
         public FaceGroupType TypeOfFaceGroup { get => (FaceGroupType)m_faceGroupType; set => m_faceGroupType = (int)value; }
 
         [field: PersistedField(4)]

@@ -793,24 +793,24 @@ public class IwBrepCache : IwCacheObj
             {
                 // The first vertex box seeds the result, so the default box never takes part in
                 // the union.
-                bb = treeNode.m_boundingBox;
+                bb = treeNode.m_sBBox;
             }
 
-            bb.Union(treeNode.m_boundingBox, ref bb);
+            bb.Union(treeNode.m_sBBox, ref bb);
         }
 
         objList = this.m_curveTree.GetObjectList();
         for (var j = 0; j < objList.Count; j++)
         {
             IwBoxedNode<IwAObject> treeNode = objList[j] as IwBoxedNode<IwAObject>;
-            bb.Union(treeNode.m_boundingBox, ref bb);
+            bb.Union(treeNode.m_sBBox, ref bb);
         }
 
         objList = this.m_surfaceTree.GetObjectList();
         for (var j = 0; j < objList.Count; j++)
         {
             IwBoxedNode<IwAObject> treeNode = objList[j] as IwBoxedNode<IwAObject>;
-            bb.Union(treeNode.m_boundingBox, ref bb);
+            bb.Union(treeNode.m_sBBox, ref bb);
         }
 
         bBox = bb;

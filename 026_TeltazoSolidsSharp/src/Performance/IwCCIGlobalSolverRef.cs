@@ -1046,8 +1046,8 @@ namespace Teltazo.SolidsSharp.Performance
           }
         }
         bFound = true;
-        dNewParam1 = dParam1 + IwCurve.my_convert_to_parameter_delta(aDerivs1[1], sDelta);
-        dNewParam2 = dParam2 + IwCurve.my_convert_to_parameter_delta(aDerivs2[1], sDelta);
+        dNewParam1 = dParam1 + IwCSIGlobalSolverRef.my_convert_to_parameter_delta(aDerivs1[1], sDelta);
+        dNewParam2 = dParam2 + IwCSIGlobalSolverRef.my_convert_to_parameter_delta(aDerivs2[1], sDelta);
         // A candidate is dropped only when both parameters fall outside their intervals. If only
         // one does, it is clamped into its interval.
         if (!sInterval1.ContainsValue(dNewParam1))

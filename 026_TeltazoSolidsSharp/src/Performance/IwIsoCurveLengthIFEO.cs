@@ -25,7 +25,7 @@ internal class IwIsoCurveLengthIFEO : IwIntegFuncEvalObj
         IwVector3d[,] derivatives = new IwVector3d[2, 2];
         // Index [1,0] holds the partial in u and [0,1] the partial in v, so the array must be at
         // least 2 by 2.
-        m_surface.Evaluate(uv, orderU: 1, orderV: 1, true, true, false, derivatives);
+        m_surface.Evaluate(uv, lHighestUDeriv: 1, lHighestVDeriv: 1, true, true, false, derivatives);
 
         double A = derivatives[1, 0].Dot(derivatives[1, 0]);
         double B = derivatives[1, 0].Dot(derivatives[0, 1]);

@@ -250,7 +250,7 @@ namespace Teltazo.SolidsSharp.Performance
                             m_topologySolver.m_eSolverOperation,
                             m_topologySolver.m_d3dTolerance,
                             bestSolution,
-                            m_topologySolver.m_optVectors,
+                            m_topologySolver.m_cpOptVectors,
                             IwSolutionRequestedType.All,
                             solutions);
                     }
@@ -269,7 +269,7 @@ namespace Teltazo.SolidsSharp.Performance
                         m_curve, m_interval,
                         m_topologySolver.m_eSolverOperation,
                         m_topologySolver.m_d3dTolerance,
-                        bestSolution, m_topologySolver.m_optVectors,
+                        bestSolution, m_topologySolver.m_cpOptVectors,
                         IwSolutionRequestedType.All, solutions);
                 }
                 // Each raw solution holds the two curve parameters in StartValues[0] and [1]. Both
@@ -488,14 +488,14 @@ namespace Teltazo.SolidsSharp.Performance
                 // face is solved as a curve-curve pair instead, with the face as owner and the
                 // matching uv silhouette as its surface curve, so results still carry (u,v). The
                 // continue skips the direct surface solve for this face.
-                if (m_topologySolver.m_projectedOperation)
+                if (m_topologySolver.m_bProjectedOperation)
                 {
                     IwTArray<IwCurve> silhouetteCurves = 
                         new IwTArray<IwCurve>();
                     IwTArray<IwCurve> uvsilhouetteCurves = 
                         new IwTArray<IwCurve>();
-                    IwTopologySolver.GetSilhouettesOfFace(iwFace,
-                        m_topologySolver.m_optVectors,
+                    IwTopologySolver.my_get_face_silhouettes(iwFace,
+                        m_topologySolver.m_cpOptVectors,
                         m_topologySolver.m_d3dTolerance,
                         silhouetteCurves, uvsilhouetteCurves);
                     for (int j = 0; j < silhouetteCurves.Size; ++j)
@@ -563,7 +563,7 @@ namespace Teltazo.SolidsSharp.Performance
                     else
                     {
                         IwVector3d[] optVectors = m_topologySolver.
-                            m_optVectors;
+                            m_cpOptVectors;
                         // With a swap, a directed signed minimum uses the negated first direction,
                         // because the operands are measured the other way round. Only slot 0 is
                         // filled and the rest stay default.
@@ -572,7 +572,7 @@ namespace Teltazo.SolidsSharp.Performance
                             IwSolverOperationType.
                             SignedDirectedMinimize3D && m_swapOrder)
                         {
-                            array2[0] = -m_topologySolver.m_optVectors[0];
+                            array2[0] = -m_topologySolver.m_cpOptVectors[0];
                             optVectors = array2;
                         }
                         iwFace.Surface.GlobalCurveSolve(iwFace.UVDomain, m_curve,
@@ -608,7 +608,7 @@ namespace Teltazo.SolidsSharp.Performance
                                     (IwCurve)null,
                                     m_topologySolver.
                                     m_d3dTolerance);
-                                iwFace.CurveOnClassify(primaryMember:
+                                iwFace.CurveOnClassify(bDoPointClassify:
                                 true, curveClass, false,
                                 default(IwSurface));
                                 for (int k = 0; k <

@@ -53,10 +53,10 @@ internal class IwTLSFaceFace(
                 maxSolutionValue *= mult;
                 // Projected operations bypass the face-face solve: each silhouette of the first
                 // face is solved as a curve against the second surface.
-                if (m_topologySolver.m_projectedOperation) {
+                if (m_topologySolver.m_bProjectedOperation) {
                     var aSilCurves = new IwTArray<IwCurve>();
                     var aTrimCurves = new IwTArray<IwCurve>();
-                    IwTopologySolver.GetSilhouettesOfFace(pFace1, m_topologySolver.m_optVectors, m_topologySolver.m_d3dTolerance, aSilCurves, aTrimCurves);
+                    IwTopologySolver.my_get_face_silhouettes(pFace1, m_topologySolver.m_cpOptVectors, m_topologySolver.m_d3dTolerance, aSilCurves, aTrimCurves);
                     for (var k=0; k < aSilCurves.Size; k++) {
                         var pCurve = aSilCurves[k];
                         var aTLSTool = new IwTLSCurveFace(m_topologySolver, m_swapOrder);
@@ -75,7 +75,7 @@ internal class IwTLSFaceFace(
                     try {
                         surf1.GlobalSurfaceSolve(pFace1.UVDomain, surf2, pFace2.UVDomain,
                             m_topologySolver.m_eSolverOperation, m_topologySolver.m_d3dTolerance, maxSolutionValue,
-                            m_topologySolver.m_optVectors, m_topologySolver.m_eSolutionRequested, outSolutions);
+                            m_topologySolver.m_cpOptVectors, m_topologySolver.m_eSolutionRequested, outSolutions);
                         for (var k=0; k<outSolutions.Size; k++) {
                             var pSoln = outSolutions[k];
                             pSoln.Objects[0] = pFace1;

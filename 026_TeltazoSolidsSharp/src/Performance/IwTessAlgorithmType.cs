@@ -9,5 +9,14 @@ public enum IwTessAlgorithmType
     /// </summary>
     QuadPaving,
     CornerCutting,
-    QuadPavingForsubDProfile
+    QuadPavingForsubDProfile,
+    // Values the kernel and the app also name; they follow the first three so that stored
+    // values keep their meaning.
+    Grid,
+    Natural,
+    Simplex,
+    FaceABitToThePoly,
+    HessPerez,
+    IW_TAT_OPTIMAL_DOMAIN_SPLIT_DENSITY,
+    Default = QuadPaving
 }

@@ -12,5 +12,13 @@ public enum IwTessPerformanceType
     /// Values run from fastest (0) to fewer polygons.
     /// </summary>
     FasterTessellation,
-    FewerPolygons
+    FewerPolygons,
+    /// <summary>
+    /// Quality first: face caches start fast subdivision at a smaller angle (IwTess.CreateFaceTessCache).
+    /// </summary>
+    Quality,
+    /// <summary>
+    /// The original default mode; grid points take the approximate normal evaluator (IwTess.6).
+    /// </summary>
+    Normal
 }

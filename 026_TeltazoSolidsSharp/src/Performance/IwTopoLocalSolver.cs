@@ -91,7 +91,7 @@ internal class IwTLSPointVertex : IwTLSPoint
         double dFunctionArgSq = d.LengthSquared();
         double dSignMult = 1.0;
 
-        if (m_topologySolver.m_projectedOperation)
+        if (m_topologySolver.m_bProjectedOperation)
         {
             IwVector3d direction;
             IwVector3d vectorCPProjected;
@@ -100,20 +100,20 @@ internal class IwTLSPointVertex : IwTLSPoint
                 m_topologySolver.m_eSolverOperation == IwSolverOperationType.DirectedMinimize ||
                 m_topologySolver.m_eSolverOperation == IwSolverOperationType.DirectedMaximize)
             {
-                direction = m_topologySolver.m_optVectors[0];
+                direction = m_topologySolver.m_cpOptVectors[0];
                 // Keeps only the part of d along the direction, so the distance measured is the
                 // projection onto optVectors[0].
                 vectorCPProjected = direction * d * direction;
                 // Directed modes reject vertices whose projected offset does not point along
                 // optVectors[1].
-                if (!vectorCPProjected.IsParallelTo(m_topologySolver.m_optVectors[1], 2.0))
+                if (!vectorCPProjected.IsParallelTo(m_topologySolver.m_cpOptVectors[1], 2.0))
                 {
                     return;
                 }
             }
             else
             {
-                direction = m_topologySolver.m_optVectors[0];
+                direction = m_topologySolver.m_cpOptVectors[0];
                 vectorCPProjected = direction * d * direction;
             }
 
@@ -122,7 +122,7 @@ internal class IwTLSPointVertex : IwTLSPoint
             // A projected offset pointing against optVectors[1] makes the signed distance
             // negative.
             if (m_topologySolver.m_eSolverOperation == IwSolverOperationType.SignedDirectedMinimize &&
-                vectorCPProjected.Dot(m_topologySolver.m_optVectors[1]) < 0)
+                vectorCPProjected.Dot(m_topologySolver.m_cpOptVectors[1]) < 0)
             {
                 dSignMult = -1.0;
             }
@@ -140,7 +140,7 @@ internal class IwTLSPointVertex : IwTLSPoint
             case IwSolverOperationType.RayFire:
                 {
                     double dLineParam;
-                    IwGeometryUtilities.LineClosestPoint(m_point, m_topologySolver.m_optVectors[0], pVertex.Point, out dLineParam);
+                    IwGeometryUtilities.LineClosestPoint(m_point, m_topologySolver.m_cpOptVectors[0], pVertex.Point, out dLineParam);
                     double toler = m_topologySolver.m_d3dTolerance + pVertex.Tolerance;
                     double maxDim = m_point.MaxDimension;
                     // Hits behind the ray origin are rejected; the small relative slack of 1e-12
@@ -154,7 +154,7 @@ internal class IwTLSPointVertex : IwTLSPoint
                     {
                         dLineParam = 0.0;
                     }
-                    IwVector3d onLinePoint = m_point + dLineParam * m_topologySolver.m_optVectors[0];
+                    IwVector3d onLinePoint = m_point + dLineParam * m_topologySolver.m_cpOptVectors[0];
                     // The vertex must lie within the solver tolerance plus its own tolerance of
                     // the ray; the reported distance is then the ray parameter, not the point
                     // distance.
@@ -171,9 +171,9 @@ internal class IwTLSPointVertex : IwTLSPoint
             case IwSolverOperationType.SignedDirectedMinimize3D:
                 {
                     double dLineParam;
-                    IwGeometryUtilities.LineClosestPoint(m_point, m_topologySolver.m_optVectors[0], pVertex.Point, out dLineParam);
+                    IwGeometryUtilities.LineClosestPoint(m_point, m_topologySolver.m_cpOptVectors[0], pVertex.Point, out dLineParam);
                     double toler = m_topologySolver.m_d3dTolerance + pVertex.Tolerance;
-                    IwVector3d onLinePoint = m_point + dLineParam * m_topologySolver.m_optVectors[0];
+                    IwVector3d onLinePoint = m_point + dLineParam * m_topologySolver.m_cpOptVectors[0];
                     if (onLinePoint.DistanceBetween(pVertex.Point) > toler)
                     {
                         return;
@@ -201,8 +201,8 @@ internal class IwTLSPointVertex : IwTLSPoint
                 {
                     // A candidate is dropped only when it is worse than the best so far by more
                     // than the 3D tolerance, so near ties are still kept.
-                    if (dFunctionArgSq > m_topologySolver.m_bestAnswerSoFarSq && 
-                        IwMath.Sqrt(dFunctionArgSq) - m_topologySolver.m_d3dTolerance > IwMath.Sqrt(m_topologySolver.m_bestAnswerSoFarSq))
+                    if (dFunctionArgSq > m_topologySolver.m_dBestAnswerSoFarSq && 
+                        IwMath.Sqrt(dFunctionArgSq) - m_topologySolver.m_d3dTolerance > IwMath.Sqrt(m_topologySolver.m_dBestAnswerSoFarSq))
                     {
                         return;
                     }
@@ -212,10 +212,10 @@ internal class IwTLSPointVertex : IwTLSPoint
                 {
                     // Comparison uses signed squares; the best value is stored as a signed square,
                     // so its root takes back its sign before the tolerance test.
-                    if (dSignMult * dFunctionArgSq > m_topologySolver.m_bestAnswerSoFarSq)
+                    if (dSignMult * dFunctionArgSq > m_topologySolver.m_dBestAnswerSoFarSq)
                     {
-                        double dTemp = IwMath.Sqrt(Math.Abs(m_topologySolver.m_bestAnswerSoFarSq));
-                        if (m_topologySolver.m_bestAnswerSoFarSq < 0.0)
+                        double dTemp = IwMath.Sqrt(Math.Abs(m_topologySolver.m_dBestAnswerSoFarSq));
+                        if (m_topologySolver.m_dBestAnswerSoFarSq < 0.0)
                         {
                             dTemp = -dTemp;
                         }
@@ -233,8 +233,8 @@ internal class IwTLSPointVertex : IwTLSPoint
                 {
                     // For maximizing, a candidate is dropped only when smaller than the best by
                     // more than the tolerance.
-                    if (dFunctionArgSq < m_topologySolver.m_bestAnswerSoFarSq &&
-                        IwMath.Sqrt(dFunctionArgSq) + m_topologySolver.m_d3dTolerance < IwMath.Sqrt(m_topologySolver.m_bestAnswerSoFarSq))
+                    if (dFunctionArgSq < m_topologySolver.m_dBestAnswerSoFarSq &&
+                        IwMath.Sqrt(dFunctionArgSq) + m_topologySolver.m_d3dTolerance < IwMath.Sqrt(m_topologySolver.m_dBestAnswerSoFarSq))
                     {
                         return;
                     }
@@ -244,13 +244,13 @@ internal class IwTLSPointVertex : IwTLSPoint
                 {
                     // Keeps only vertices whose distance lies within the tolerance of the
                     // requested distance.
-                    if (dFunctionArgSq < m_topologySolver.m_atDistanceSq &&
-                        IwMath.Sqrt(dFunctionArgSq) - m_topologySolver.m_d3dTolerance < IwMath.Sqrt(m_topologySolver.m_atDistanceSq))
+                    if (dFunctionArgSq < m_topologySolver.m_dAtDistanceSq &&
+                        IwMath.Sqrt(dFunctionArgSq) - m_topologySolver.m_d3dTolerance < IwMath.Sqrt(m_topologySolver.m_dAtDistanceSq))
                     {
                         return;
                     }
-                    else if (dFunctionArgSq > m_topologySolver.m_atDistanceSq &&
-                        IwMath.Sqrt(dFunctionArgSq) + m_topologySolver.m_d3dTolerance > IwMath.Sqrt(m_topologySolver.m_atDistanceSq))
+                    else if (dFunctionArgSq > m_topologySolver.m_dAtDistanceSq &&
+                        IwMath.Sqrt(dFunctionArgSq) + m_topologySolver.m_d3dTolerance > IwMath.Sqrt(m_topologySolver.m_dAtDistanceSq))
                     {
                         return;
                     }
@@ -374,13 +374,13 @@ internal class IwTLSPointCurve : IwTLSPoint
         m_topologySolver.GetBestAnswerSoFar(bestSoFar, out bestSoFar);
 
         double dSignMult = 1.0;
-        IwVector3d[] optVectors = m_topologySolver.m_optVectors;
+        IwVector3d[] optVectors = m_topologySolver.m_cpOptVectors;
         IwVector3d[] vectors = new IwVector3d[4];
         // For the 3D signed directed case a swap reverses the direction vector rather than
         // flipping the sign afterwards.
         if (m_swapOrder && m_topologySolver.m_eSolverOperation == IwSolverOperationType.SignedDirectedMinimize3D)
         {
-            vectors[0] = -m_topologySolver.m_optVectors[0];
+            vectors[0] = -m_topologySolver.m_cpOptVectors[0];
             optVectors = vectors;
         }
         else if (m_swapOrder && m_topologySolver.m_eOperationCategory == IwOperationCategory.OperationSigned)
@@ -587,7 +587,7 @@ internal class IwTLSPointFace : IwTLSPoint
 
                 m_topologySolver.GetBestAnswerSoFar(bestSoFar, out bestSoFar);
 
-                IwVector3d optVector = m_topologySolver.m_optVectors[0];
+                IwVector3d optVector = m_topologySolver.m_cpOptVectors[0];
                 bool bUnsigned = true;
                 if (m_topologySolver.m_eSolverOperation == IwSolverOperationType.SignedDirectedMinimize3D)
                 {
@@ -620,7 +620,7 @@ internal class IwTLSPointFace : IwTLSPoint
                     {
                         continue;
                     }
-                    IwVector3d solutionPoint = m_point + interimSolution.StartValues[0] * m_topologySolver.m_optVectors[0];
+                    IwVector3d solutionPoint = m_point + interimSolution.StartValues[0] * m_topologySolver.m_cpOptVectors[0];
                     IwPointClass pointClass = new();
                     try
                     {
@@ -666,12 +666,12 @@ internal class IwTLSPointFace : IwTLSPoint
                     }
                 }
             }
-            else if (m_topologySolver.m_projectedOperation)
+            else if (m_topologySolver.m_bProjectedOperation)
             {
                 IwTArray<IwCurve> projectedCurves = new IwTArray<IwCurve>();
                 IwTArray<IwCurve> surfaceCurves = new IwTArray<IwCurve>();
 
-                IwTopologySolver.GetSilhouettesOfFace(pFace, m_topologySolver.m_optVectors, m_topologySolver.m_d3dTolerance, projectedCurves, surfaceCurves);
+                IwTopologySolver.my_get_face_silhouettes(pFace, m_topologySolver.m_cpOptVectors, m_topologySolver.m_d3dTolerance, projectedCurves, surfaceCurves);
                 for (int ii2 = 0; ii2 < projectedCurves.Size; ii2++)
                 {
                     IwCurve pCurve = projectedCurves[ii2];

@@ -5,6 +5,7 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Surface;
+using TopologySolver.Adapters;
 
 namespace Teltazo.SolidsSharp.Performance
 {
@@ -1141,7 +1142,7 @@ namespace Teltazo.SolidsSharp.Performance
 
             // This is reached only when the object at lIndex is not a vertex, edge, curve or face.
             // The origin is returned after the message.
-            IwAssert.Message(IwStringTable.GetString(1922));
+            IwAssert.Message(StringTable.GetString(1922));
             return new IwVector3d(0.0, 0.0, 0.0);
         }
 

@@ -62,7 +62,7 @@ namespace Teltazo.SolidsSharp.Polygon
         /// <c>false</c> using just the edges off the vertices).</param>
         /// <returns>The displacement of each smoothed vertex, keyed by its first polyedge.</returns>
         public static Dictionary<IwPolyEdge, IwVector3d> SmoothSubDVertices(
-            IwPolyBrep controlMesh,
+            this IwPolyBrep controlMesh,
             IwMesh optionalMesh,
             IEnumerable<IwPolyVertex> verticesToSmooth,
             int smoothingPasses,
@@ -437,7 +437,7 @@ namespace Teltazo.SolidsSharp.Polygon
         /// been found.  But if this is not a tvertex on the face, then null is returned.
         /// </summary>
         /// <param name="face">The face being evaluated.</param>
-        public static IwPolyEdge FindTVertexEdgeOfFace(IwPolyFace face)
+        public static IwPolyEdge FindTVertexEdgeOfFace(this IwPolyFace face)
         {
             //Basic requirements, there must be more than 4 edges, and there must be more than 1 edge at a vertex.
             IwPolyEdgeArray tEdges = new IwPolyEdgeArray();
@@ -504,13 +504,30 @@ namespace Teltazo.SolidsSharp.Polygon
         }
 
         /// <summary>
+        /// True if the edge starts at a T-vertex: its start vertex has valence 3, as in
+        /// FindTVertexEdgeOfFace, and the corner of its face there is within
+        /// angleToleranceDeg of a straight angle.
+        /// </summary>
+        /// <param name="edge">The edge whose start vertex is tested.</param>
+        /// <param name="angleToleranceDeg">The allowed deviation from 180 degrees.</param>
+        public static bool IsTVertexEdge(this IwPolyEdge edge, double angleToleranceDeg)
+        {
+            if (edge.StartVertex.ComputeValence() != 3)
+            {
+                return false;
+            }
+
+            return System.Math.Abs(edge.CalculatePositiveCCWAngleDeg() - 180.0) < angleToleranceDeg;
+        }
+
+        /// <summary>
         /// Finds the TVertices for a given SubD polygon brep.
         /// </summary>
         /// <param name="brep">The SubD object contorl mesh.</param>
         /// <param name="tVertexEdges">T-Vertices that have been found in the supplied
         /// mesh are added into this dictionary.</param>
         public static void FindTVertices(
-            IwPolyBrep brep,
+            this IwPolyBrep brep,
             HashSet<IwPolyEdge> tVertexEdges)
         {
             // The set is cleared first, so the result reflects only this brep and the caller's set

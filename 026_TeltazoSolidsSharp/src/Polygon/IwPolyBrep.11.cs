@@ -14,7 +14,7 @@ namespace Teltazo.SolidsSharp.Polygon
         /// merged as well.
         /// </summary>
         public void GlueEdges(IwPolyEdge pEdge, IwPolyEdge pOtherEdge, IwOrientationType eOrient,
-            IwTArray<IwPolyEdge> rpOptEdgesBetweenGluedVertices, IwTArray<IwPolyVertex> rpOptDeletedVertices)
+            IwTArray<IwPolyEdge> rpOptEdgesBetweenGluedVertices = null, IwTArray<IwPolyVertex> rpOptDeletedVertices = null)
         {
             // Both output arrays are optional. These flags keep the null checks out of the gluing
             // steps.

@@ -15,7 +15,7 @@ namespace Teltazo.SolidsSharp.Polygon
         public void MakeTopologyFromData(IwPolyBrepData pPolyBrepData, IwTArray<IwAttribute> rAllAttributes)
         {
             IwPolyBrepData ptrBData = pPolyBrepData;
-            m_lNextPersistentID = pPolyBrepData.m_lNextPersistentID;
+            m_lNextPersistentID = pPolyBrepData.m_lNextPersistentId;
             m_isNonManifold = pPolyBrepData.m_isNonManifold;
             bool hasAttributes = false;
 
@@ -26,7 +26,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 hasAttributes = true;
             }
 
-            var lpAllAttributeIndexes = ptrBData.m_pauiAttributeIndexes;
+            var lpAllAttributeIndexes = ptrBData.m_Attribute;
 
             if (hasAttributes && lpAllAttributeIndexes != null)
             {
@@ -38,34 +38,34 @@ namespace Teltazo.SolidsSharp.Polygon
                 }
             }
 
-            m_dTolerance = ptrBData.m_dTolerance;
+            m_dTolerance = ptrBData.m_Tolerance;
 
-            int iNVerts = ptrBData.m_paVertexData.Size;
+            int iNVerts = ptrBData.m_Vertex.Size;
             var pIwArray = new IwTArray<IwPolyVertex>();
             pIwArray.SetSize(iNVerts);
             IwPolyVertex[] vArray = pIwArray.DataArray;
 
-            IwPolyVertexData[] v = ptrBData.m_paVertexData.DataArray;
-            IwPolyEdgeData[] e = ptrBData.m_paEdgeData.DataArray;
-            IwPolyLoopData[] l = ptrBData.m_paLoopData.DataArray;
-            IwPolyFaceData[] f = ptrBData.m_paFaceData.DataArray;
+            IwPolyVertexData[] v = ptrBData.m_Vertex.DataArray;
+            IwPolyEdgeData[] e = ptrBData.m_Edge.DataArray;
+            IwPolyLoopData[] l = ptrBData.m_Loop.DataArray;
+            IwPolyFaceData[] f = ptrBData.m_Face.DataArray;
             int maxUniqId1 = 0;
 
             for (int i = 0; i < iNVerts; i++)
             {
-                IwVector3d vec3Point = v[i].m_vec3Point;
-                double dTol = v[i].m_dTolerance;
+                IwVector3d vec3Point = v[i].m_point;
+                double dTol = v[i].m_tol;
                 IwPolyVertex pNewPolyVert = new IwPolyVertex(vec3Point, dTol);
-                pNewPolyVert.UniqueId = v[i].m_lUniqueId;
+                pNewPolyVert.UniqueId = v[i].m_uniqueId;
 
-                pNewPolyVert.PersistentID = v[i].PersistentID;
+                pNewPolyVert.PersistentID = v[i].m_persistentID;
                 maxUniqId1 = Math.Max(maxUniqId1, pNewPolyVert.UniqueId);
-                pNewPolyVert.SetAllFlags(v[i].m_ulBitFlags);
+                pNewPolyVert.SetAllFlags((ListNodeBitFlags)v[i].m_bitFlags);
 
 
                 if (hasAttributes)
                 {
-                    AddAttributeIndexesTo(pNewPolyVert, v[i], rAllAttributes);
+                    IwTopology.CopyAttributesToObject(pNewPolyVert, v[i].m_attributes, rAllAttributes);
 
                 }
 
@@ -78,7 +78,7 @@ namespace Teltazo.SolidsSharp.Polygon
             }
 
             // iterate through the Edge data
-            int iNEs = ptrBData.m_paEdgeData.Size;
+            int iNEs = ptrBData.m_Edge.Size;
             IwTArray<IwPolyEdge> iwEdgeArray = new IwTArray<IwPolyEdge>();
             iwEdgeArray.SetSize(iNEs);
             IwPolyEdge[] eColl = iwEdgeArray.DataArray;
@@ -86,13 +86,13 @@ namespace Teltazo.SolidsSharp.Polygon
             int maxUniqueEdgeId = 0;
             for (int i = 0; i < iNEs; i++)
             {
-                IwPolyEdge pNewE = new IwPolyEdge(e[i].m_iVertex);
+                IwPolyEdge pNewE = new IwPolyEdge(e[i].m_Tolerance);
                 eColl[i] = pNewE;
-                pNewE.SetAllFlags(e[i].m_ulBitFlags);
+                pNewE.SetAllFlags((ListNodeBitFlags)e[i].m_lFlags);
 
                 if (hasAttributes)
                 {
-                    AddAttributeIndexesTo(pNewE, e[i], rAllAttributes);
+                    IwTopology.CopyAttributesToObject(pNewE, e[i].m_attributes, rAllAttributes);
 
                 }
                 pNewE.m_lUniqueId = e[i].m_lUniqueId;
@@ -103,19 +103,19 @@ namespace Teltazo.SolidsSharp.Polygon
                 pNewE.m_pLastRadialE = null;
                 pNewE.m_pNextEdgeAtV = null;
                 pNewE.m_pLastRadialE = null;
-                int ccVertIndex = e[i].m_iBVertex;
+                int ccVertIndex = e[i].m_lStartVertex;
                 IwPolyVertex pCurrVert = vArray[ccVertIndex];
                 pNewE.m_pVertex = pCurrVert;
 
 
-                int iAuxolyD = e[i].m_iAuxolyD;
+                int iAuxolyD = e[i].m_nFormatVertNormal;
                 // Only aux indexes from 1 through 99999998 attach aux data, and each attachment
                 // adds a user to the shared aux entry. Index 0 and the 99999999 marker leave
                 // m_pAuxData unset.
                 if ((iAuxolyD > 0) && (iAuxolyD < 99999999))
                 {
-                    pNewE.m_pAuxData = ptrBData.m_paAuxData[iAuxolyD];
-                    ptrBData.m_paAuxData[iAuxolyD].AddUser();
+                    pNewE.m_pAuxData = ptrBData.m_VertNormal[iAuxolyD];
+                    ptrBData.m_VertNormal[iAuxolyD].AddUser();
                 }
 
 
@@ -131,55 +131,55 @@ namespace Teltazo.SolidsSharp.Polygon
             int maxFaceId = 0;
             int edgeMax = -1;
             IwTArray<IwPolyFace> iwPolyFaceArray = new IwTArray<IwPolyFace>();
-            int ccNFs = ptrBData.m_paFaceData.Size;
+            int ccNFs = ptrBData.m_Face.Size;
             iwPolyFaceArray.SetSize(ccNFs);
 
             IwPolyFace[] polyFaceArray = iwPolyFaceArray.DataArray;
             for (int j = 0; j < ccNFs; j++)
             {
-                IwPolyFace pNewF = new IwPolyFace(f[j].m_lUniqueId, null, null, null);
+                IwPolyFace pNewF = new IwPolyFace(f[j].m_uniqueId, null, null, null);
                 polyFaceArray[j] = pNewF;
-                pNewF.SetAllFlags(f[j].m_ulBitFlags);
+                pNewF.SetAllFlags((ListNodeBitFlags)f[j].m_bitFlags);
 
 
                 if (hasAttributes)
                 {
-                    AddAttributeIndexesTo(pNewF, f[j], rAllAttributes);
+                    IwTopology.CopyAttributesToObject(pNewF, f[j].m_attributes, rAllAttributes);
                 }
-                pNewF.m_lUserLong1 = f[j].m_lUserLong1;
-                pNewF.UniqueId = f[j].UniqueId;
-                pNewF.PersistentID = f[j].PersistentID;
+                pNewF.m_lUserLong1 = f[j].m_userLong1;
+                pNewF.UniqueId = f[j].m_uniqueId;
+                pNewF.PersistentID = f[j].m_persistantID;
                 maxFaceId = Math.Max(maxFaceId, pNewF.UniqueId);
 
 
-                pNewF.m_lSmoothGroup = f[j].m_lSmoothGroup;
-                pNewF.m_vNormal = f[j].m_vNormal;
-                pNewF.m_vSphereCenter = f[j].m_vSphereCenter;
-                pNewF.m_dMaxDeviation = f[j].m_dMaxDeviation;
+                pNewF.m_lSmoothGroup = f[j].m_smoothGroup;
+                pNewF.m_vNormal = f[j].m_normal;
+                pNewF.m_vSphereCenter = f[j].m_center;
+                pNewF.m_dMaxDeviation = f[j].m_maxDeviation;
                 pNewF.m_mate = null;
 
-                int loopsCount = f[j].m_iNLoops;
-                int iBLoop = f[j].m_iBLoop;
+                int loopsCount = f[j].m_numPolyLoops;
+                int iBLoop = f[j].m_startPolyLoop;
                 for (int k = 0; k < loopsCount; k++)
                 {
                     int loopIndex = iBLoop + k;
                     var pNewL = new IwPolyLoop(pNewF);
-                    pNewL.SetAllFlags(l[loopIndex].m_ulBitFlags);
+                    pNewL.SetAllFlags((ListNodeBitFlags)l[loopIndex].m_bitFlags);
                     if (hasAttributes)
-                        AddAttributeIndexesTo(pNewL, l[loopIndex], rAllAttributes);
+                        IwTopology.CopyAttributesToObject(pNewL, l[loopIndex].m_attributes, rAllAttributes);
                     // Loops default to same orientation, and only a stored false flips them.
                     pNewL.m_eOrientation = IwOrientationType.SameOrientation;
-                    if (!l[loopIndex].m_bSameOrientation)
+                    if (!l[loopIndex].m_outerLoop)
                     {
                         pNewL.m_eOrientation = IwOrientationType.OppositeOrientation;
                     }
 
-                    pNewL.m_bClosed = l[loopIndex].m_bClosed;
+                    pNewL.m_bClosed = l[loopIndex].m_closed;
 
-                    int ccNEs = l[loopIndex].m_iNEs;
+                    int ccNEs = l[loopIndex].m_numPolyEdge;
                     // Each loop owns a contiguous run of edge records starting at m_iBE. Edges are
                     // inserted in stored order, so the record order is the loop order.
-                    int ccBE = l[loopIndex].m_iBE;
+                    int ccBE = l[loopIndex].m_startPolyEdge;
                     for (int m = 0; m < ccNEs; m++)
                     {
                         // This index is also the slot in eColl, which is why edge records and edge
@@ -187,8 +187,8 @@ namespace Teltazo.SolidsSharp.Polygon
                         int ccCurrEIndex = ccBE + m;
                         IwPolyEdgeData pCurrEData = e[ccCurrEIndex];
 
-                        int mat = pCurrEData.m_iMated;
-                        int rad = pCurrEData.m_iRadial;
+                        int mat = pCurrEData.m_lRadialFwd;
+                        int rad = pCurrEData.m_lRadialRev;
                         int mr2 = Math.Max(mat, rad);
                         edgeMax = Math.Max(ccCurrEIndex, mr2);
 
@@ -205,7 +205,7 @@ namespace Teltazo.SolidsSharp.Polygon
             {
                 for (int i = 0; i < ccNFs; i++)
                 {
-                    int ccMatedIndex = f[i].m_iMated;
+                    int ccMatedIndex = f[i].m_mate;
                     if (ccMatedIndex != -1)
                     {
                         polyFaceArray[i].m_mate = polyFaceArray[ccMatedIndex];
@@ -221,24 +221,24 @@ namespace Teltazo.SolidsSharp.Polygon
             FaceIdMapper = new IwUniqueIdMapper<IwPolyFace>(iwPolyFaceArray, maxFaceId);
 
             // iterate throug the region data
-            for (int i = 0; i < ptrBData.m_iNRs; i++)
+            for (int i = 0; i < ptrBData.m_Regions.Size; i++)
             {
                 IwPolyRegion polyRegion = new IwPolyRegion(this);
-                polyRegion.SetAllFlags(ptrBData.m_paRegionData[i].m_ulBitFlags);
+                polyRegion.SetAllFlags((ListNodeBitFlags)ptrBData.m_Regions[i].m_bitFlags);
                 if (hasAttributes)
-                    AddAttributeIndexesTo(polyRegion, ptrBData.m_paRegionData[i], rAllAttributes);
-                var ccShellCount = ptrBData.m_paRegionData[i].m_iNShells;
+                    IwTopology.CopyAttributesToObject(polyRegion, ptrBData.m_Regions[i].m_attributes, rAllAttributes);
+                var ccShellCount = ptrBData.m_Regions[i].m_numPolyShells;
                 for (int k = 0; k < ccShellCount; k++)
                 {
 
                     IwPolyShell polyShell = new IwPolyShell(polyRegion);
 
-                    int ccShellIndex = ptrBData.m_paRegionData[i].m_iBShell + k;
-                    polyShell.SetAllFlags(ptrBData.m_paShellData[ccShellIndex].m_ulBitFlags);
+                    int ccShellIndex = ptrBData.m_Regions[i].m_startPolyShell + k;
+                    polyShell.SetAllFlags((ListNodeBitFlags)ptrBData.m_Shell[ccShellIndex].m_bitFlags);
                     if (hasAttributes)
-                        AddAttributeIndexesTo(polyShell, ptrBData.m_paShellData[ccShellIndex], rAllAttributes);
-                    var ccNhells = ptrBData.m_paShellData[ccShellIndex].m_iNFs;
-                    var ccBF = ptrBData.m_paShellData[ccShellIndex].m_iBF;
+                        IwTopology.CopyAttributesToObject(polyShell, ptrBData.m_Shell[ccShellIndex].m_attributes, rAllAttributes);
+                    var ccNhells = ptrBData.m_Shell[ccShellIndex].m_numPolyFaces;
+                    var ccBF = ptrBData.m_Shell[ccShellIndex].m_startPolyFace;
                     // A shell owns a contiguous run of m_iNFs faces starting at m_iBF in the face
                     // array.
                     for (int count8 = ccBF; count8 < ccBF + ccNhells; count8++)
@@ -270,7 +270,7 @@ namespace Teltazo.SolidsSharp.Polygon
             for (int i = 0; i < iNVerts; i++)
             {
                 IwPolyVertex pCurrV = pIwArray[i];
-                int ccEIndex = v[i].m_iAnEdge;
+                int ccEIndex = v[i].m_edgeList;
                 // Both -1 and 99999999 mean the vertex has no edge, and either value leaves
                 // m_pEdgeList null.
                 if (ccEIndex != -1 && ccEIndex != 99999999)
@@ -290,7 +290,7 @@ namespace Teltazo.SolidsSharp.Polygon
             {
                 IwPolyEdge pCurrE = eColl[i];
                 IwPolyEdgeData pCurrEData = e[i];
-                int iBe = pCurrEData.m_iMated;
+                int iBe = pCurrEData.m_lRadialFwd;
                 if (iBe != -1)
                 {
                     IwPolyEdge pLinkEdge = eColl[iBe];
@@ -319,7 +319,7 @@ namespace Teltazo.SolidsSharp.Polygon
 
                 if (this.m_isNonManifold)
                 {
-                    int ccMateIndex = pCurrEData.m_iRadial;
+                    int ccMateIndex = pCurrEData.m_lRadialRev;
                     if (ccMateIndex != -1)
                     {
                         pCurrE.m_pLastRadialE = eColl[ccMateIndex];
@@ -333,7 +333,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 // Every edge record must hold a valid m_iNextE; -1 is not handled here. Both
                 // directions of the ring around the vertex are linked, so m_pPrevEdgeAtV is always
                 // set by whichever edge names this one as next.
-                int ccNextE = pCurrEData.m_iNextE;
+                int ccNextE = pCurrEData.m_lNextEdgeId;
                 IwPolyEdge pNextE = eColl[ccNextE];
                 pCurrE.m_pNextEdgeAtV = pNextE;
                 pNextE.m_pPrevEdgeAtV = pCurrE;

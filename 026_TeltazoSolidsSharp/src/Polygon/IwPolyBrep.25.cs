@@ -269,6 +269,172 @@ namespace Teltazo.SolidsSharp.Polygon
 			return sets;
 		}
 
+		/// <summary>
+		/// Pairs two lamina edges as each other's radial, with no vertex merging: the caller has
+		/// the edges share their vertices already.
+		/// </summary>
+		public void GlueEdgesSimple(IwPolyEdge pEdge, IwPolyEdge pOtherEdge)
+		{
+			pEdge.m_pNextRadialE = pOtherEdge;
+			pEdge.m_pLastRadialE = pOtherEdge;
+			pOtherEdge.m_pNextRadialE = pEdge;
+			pOtherEdge.m_pLastRadialE = pEdge;
+		}
+
+		/// <summary>
+		/// The faces next to the given ones: across an edge, or, with includeCornerFaces, also
+		/// those touching them only at a vertex. The given faces are not in the result.
+		/// </summary>
+		private static IwTArray<IwPolyFace> GetNeighborFaces(IEnumerable<IwPolyFace> faces, HashSet<IwPolyFace> excluded, bool includeCornerFaces)
+		{
+			IwTArray<IwPolyFace> neighbors = new IwTArray<IwPolyFace>();
+			IwTArray<IwPolyEdge> faceEdges = new IwTArray<IwPolyEdge>();
+			IwTArray<IwPolyEdge> radials = new IwTArray<IwPolyEdge>();
+			IwTArray<IwPolyFace> vertexFaces = new IwTArray<IwPolyFace>();
+			HashSet<IwPolyFace> added = new HashSet<IwPolyFace>();
+			foreach (IwPolyFace face in faces)
+			{
+				face.GetPolyEdges(faceEdges);
+				foreach (IwPolyEdge edge in faceEdges)
+				{
+					edge.GetAllRadials(radials);
+					foreach (IwPolyEdge radial in radials)
+					{
+						IwPolyFace other = radial.PolyFace;
+						if (other != null && !excluded.Contains(other) && added.Add(other))
+							neighbors.Add(other);
+					}
+					if (includeCornerFaces)
+					{
+						edge.StartVertex.GetPolyFaces(vertexFaces);
+						foreach (IwPolyFace other in vertexFaces)
+						{
+							if (other != null && !excluded.Contains(other) && added.Add(other))
+								neighbors.Add(other);
+						}
+					}
+				}
+			}
+			return neighbors;
+		}
+
+		/// <summary>
+		/// Grows a group of faces ring by ring and returns the faces added (not the seed faces).
+		/// At least numberOfRings rings are added; with faceNumberGoal, growing goes on until the
+		/// group (seeds included) holds that many faces. Growing stops when a ring adds nothing.
+		/// With includeCornerFaces, a ring also takes the faces that touch the group only at a
+		/// vertex; otherwise only those across an edge.
+		/// </summary>
+		public static IwTArray<IwPolyFace> RingExpandFaceGroup(IwPolyBrep brep, IwTArray<IwPolyFace> seedFaces, int numberOfRings,
+			int? faceNumberGoal = null, bool includeCornerFaces = true)
+		{
+			IwTArray<IwPolyFace> result = new IwTArray<IwPolyFace>();
+			HashSet<IwPolyFace> group = new HashSet<IwPolyFace>(seedFaces);
+			IEnumerable<IwPolyFace> front = seedFaces;
+			for (int ring = 0; ring < numberOfRings || (faceNumberGoal.HasValue && group.Count < faceNumberGoal.Value); ring++)
+			{
+				IwTArray<IwPolyFace> newRing = GetNeighborFaces(front, group, includeCornerFaces);
+				if (newRing.Size == 0)
+					break;
+				foreach (IwPolyFace face in newRing)
+				{
+					group.Add(face);
+					result.Add(face);
+				}
+				front = newRing;
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// All faces reachable from the given faces across edges (with includeCornerFaces, also
+		/// across vertices), the given faces included.
+		/// </summary>
+		public static IwTArray<IwPolyFace> GetAllConnectedFaces(IEnumerable<IwPolyFace> seedFaces, bool includeCornerFaces)
+		{
+			IwTArray<IwPolyFace> result = new IwTArray<IwPolyFace>();
+			HashSet<IwPolyFace> group = new HashSet<IwPolyFace>();
+			foreach (IwPolyFace face in seedFaces)
+			{
+				if (group.Add(face))
+					result.Add(face);
+			}
+			IwTArray<IwPolyFace> front = new IwTArray<IwPolyFace>(result);
+			while (front.Size > 0)
+			{
+				front = GetNeighborFaces(front, group, includeCornerFaces);
+				foreach (IwPolyFace face in front)
+				{
+					group.Add(face);
+					result.Add(face);
+				}
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// True if some face shared by the two vertices can take a manifold edge between them;
+		/// rpStartEdge and rpEndEdge are then that face's edges starting at the two vertices.
+		/// </summary>
+		public bool CanMakeEdgeBetweenVertices(IwPolyVertex pStartVertex, IwPolyVertex pEndVertex, out IwPolyEdge rpStartEdge, out IwPolyEdge rpEndEdge)
+		{
+			rpStartEdge = null;
+			rpEndEdge = null;
+			IwTArray<IwPolyFace> faces = new IwTArray<IwPolyFace>();
+			pStartVertex.FindPolyFacesBetween(pEndVertex, faces);
+			foreach (IwPolyFace face in faces)
+			{
+				if (face.CanMakeManifoldEdge(pStartVertex, pEndVertex, out rpStartEdge, out rpEndEdge))
+					return true;
+			}
+			rpStartEdge = null;
+			rpEndEdge = null;
+			return false;
+		}
+
+		/// <summary>
+		/// Moves the given vertices onto the mesh. With projectAlongNormal, each vertex goes to
+		/// where its normal line meets the mesh (within twice the average edge length), else, or
+		/// when that misses, to the closest mesh point. Vertices that find no mesh point stay.
+		/// </summary>
+		public void DropVertexPointsToMesh(Mesh.IwMesh mesh, IEnumerable<IwPolyVertex> vertices, bool projectAlongNormal)
+		{
+			double maxDistance = 2.0 * GetAverageEdgeLength();
+			foreach (IwPolyVertex vertex in vertices)
+			{
+				if (projectAlongNormal
+					&& mesh.CanProjectPointWithNormalUpDown(vertex.Point, vertex.ComputeAverageNormal(false), maxDistance, out IwVector3d hit))
+				{
+					vertex.Point = hit;
+					continue;
+				}
+				mesh.ClosestPoint(vertex.Point, vertex.Tolerance, out bool found, out IwVector3d closest);
+				if (found)
+					vertex.Point = closest;
+			}
+		}
+
+		/// <summary>
+		/// SmoothVertices one pass at a time; after each pass, with optMesh, every non-lamina
+		/// vertex is moved to where its normal line meets the mesh (or to the closest mesh point).
+		/// </summary>
+		public void SmoothVerticesWithIntersection(IwTArray<IwPolyVertex> vertices, Surface.IwSurface optSurface, int smoothingPasses,
+			double stepSize = 1.0, Mesh.IwMesh optMesh = null)
+		{
+			IwTArray<IwPolyVertex> interior = new IwTArray<IwPolyVertex>();
+			foreach (IwPolyVertex vertex in vertices)
+			{
+				if (!vertex.IsLaminaVertex())
+					interior.Add(vertex);
+			}
+			for (int pass = 0; pass < smoothingPasses; pass++)
+			{
+				SmoothVertices(vertices, optSurface, 1, stepSize);
+				if (optMesh != null)
+					DropVertexPointsToMesh(optMesh, interior, true);
+			}
+		}
+
 		private static IwListNode NextOrNull(IwListNode node, IwListNode head)
 		{
 			IwListNode next = node.NextListNode;

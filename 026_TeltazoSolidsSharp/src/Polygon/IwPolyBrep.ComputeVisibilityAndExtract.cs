@@ -697,6 +697,14 @@ namespace Teltazo.SolidsSharp.Polygon {
             return null;
         }
         /// <summary>
+        /// Empties the three id mappers that exist; the topology keeps the ids it carries.
+        /// </summary>
+        public void IDMappersClear() {
+            FaceIdMapper?.ClearMap();
+            EdgeIdMapper?.ClearMap();
+            VertexIdMapper?.ClearMap();
+        }
+        /// <summary>
         /// The three mappers are rebuilt in parallel, one task each; each task touches only its own
         /// mapper.
         /// </summary>

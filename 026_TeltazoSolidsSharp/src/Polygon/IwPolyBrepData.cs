@@ -195,9 +195,9 @@ namespace Teltazo.SolidsSharp.Polygon
                 int lNrShellsInRegion = faceArray.Size;
 
                 // -->Set the shell parameters.
-                region.m_lFirstShell = tShellIndexOffset;
-                region.m_lNrShells = lNrShellsInRegion;
-                region.m_lFlags = (int)pReg.GetAllFlags();
+                region.m_startPolyShell = tShellIndexOffset;
+                region.m_numPolyShells = lNrShellsInRegion;
+                region.m_bitFlags = (int)pReg.GetAllFlags();
                 tShellIndexOffset += lNrShellsInRegion;
 
                 int appendIndex = lShell.Append(faceArray);
@@ -226,9 +226,9 @@ namespace Teltazo.SolidsSharp.Polygon
                 // Set each shell table.
                 IwPolyShellData tempShell = new IwPolyShellData();
 
-                tempShell.m_lFirstFace = face_array_index;	// Starting face of this shell
-                tempShell.m_lNrFaces = num_faces;			// Total number of faces for this shell
-                tempShell.m_lFlags = (int)pShell.GetAllFlags();
+                tempShell.m_startPolyFace = face_array_index;	// Starting face of this shell
+                tempShell.m_numPolyFaces = num_faces;			// Total number of faces for this shell
+                tempShell.m_bitFlags = (int)pShell.GetAllFlags();
 
                 face_array_index += num_faces;
 
@@ -261,21 +261,21 @@ namespace Teltazo.SolidsSharp.Polygon
                 IwPolyFaceData tempFace = new IwPolyFaceData();
                 // Dictionary.Add throws if the same face appears twice among the shells.
                 hashRef.Add(pFace, i);					// Keep track of pointer position order.
-                tempFace.m_Tolerance = pFace.Tolerance;
-                tempFace.m_lFirstLoop = loop_array_index;	// Starting loop of this face.
-                tempFace.m_lNrLoops = num_loops;			// Total number of loops for this face.
-                tempFace.m_vNormal = pFace.GetNormal();		// Plane normal
-                tempFace.m_dMaxError = pFace.GetMaxDeviation();  // Maximum geometric / discrete deviation.
+                tempFace.m_tol = pFace.Tolerance;
+                tempFace.m_startPolyLoop = loop_array_index;	// Starting loop of this face.
+                tempFace.m_numPolyLoops = num_loops;			// Total number of loops for this face.
+                tempFace.m_normal = pFace.GetNormal();		// Plane normal
+                tempFace.m_maxDeviation = pFace.GetMaxDeviation();  // Maximum geometric / discrete deviation.
                 IwVector3d center; double radius;
                 pFace.ComputeSphereBound(false, out center, out radius);
-                tempFace.m_vSphereCenter = center;			// sphere bounding center at time of tesselation
-                tempFace.m_lPersistentID = pFace.PersistentID;			// unique ID of this face for save and restore
-                tempFace.m_lUserLong1 = pFace.m_lUserLong1;
-                tempFace.m_uUniqueId = pFace.UniqueId;
-                tempFace.m_lSmoothGroup = pFace.m_lSmoothGroup;
-                tempFace.m_lFlags = (int)pFace.GetAllFlags();
+                tempFace.m_center = center;			// sphere bounding center at time of tesselation
+                tempFace.m_persistantID = pFace.PersistentID;			// unique ID of this face for save and restore
+                tempFace.m_userLong1 = pFace.m_lUserLong1;
+                tempFace.m_uniqueId = pFace.UniqueId;
+                tempFace.m_smoothGroup = pFace.m_lSmoothGroup;
+                tempFace.m_bitFlags = (int)pFace.GetAllFlags();
                 // -1 means no mate. The value is kept unless the mate pass below finds one.
-                tempFace.m_lMateIndex = -1;
+                tempFace.m_mate = -1;
 
                 loop_array_index += num_loops;
 
@@ -296,7 +296,7 @@ namespace Teltazo.SolidsSharp.Polygon
                     IwPolyFaceData tempFace = this.m_Face[i];
 
                     if (pFace.m_mate != null)
-                        tempFace.m_lMateIndex = hashRef[pFace.m_mate];
+                        tempFace.m_mate = hashRef[pFace.m_mate];
                 }
             }
 
@@ -322,11 +322,11 @@ namespace Teltazo.SolidsSharp.Polygon
                     bIsOuter = false;
 
                 IwPolyLoopData loop_element = new IwPolyLoopData();
-                loop_element.m_bOuterLoop = bIsOuter;
-                loop_element.m_bReport = true;
-                loop_element.m_lFirstEdge = lEdgeArray.Size;
-                loop_element.m_lNrEdges = num_edges;
-                loop_element.m_lFlags = (int)pLoop.GetAllFlags();
+                loop_element.m_outerLoop = bIsOuter;
+                loop_element.m_closed = true;
+                loop_element.m_startPolyEdge = lEdgeArray.Size;
+                loop_element.m_numPolyEdge = num_edges;
+                loop_element.m_bitFlags = (int)pLoop.GetAllFlags();
 
                 int appendIndex = lEdgeArray.Append(edgeArray);
 
@@ -387,11 +387,11 @@ namespace Teltazo.SolidsSharp.Polygon
                 hashRef.Add(pVert, i);
                 IwPolyVertexData vert_element = new IwPolyVertexData();
 
-                vert_element.m_Tolerance = pVert.Tolerance;
-                vert_element.m_vPoint = pVert.Point;
-                vert_element.m_lUniqueId = pVert.UniqueId;
-                vert_element.m_lFlags = (int)pVert.GetAllFlags();
-                vert_element.m_lPersistentID = pVert.PersistentID;
+                vert_element.m_tol = pVert.Tolerance;
+                vert_element.m_point = pVert.Point;
+                vert_element.m_uniqueId = pVert.UniqueId;
+                vert_element.m_bitFlags = (int)pVert.GetAllFlags();
+                vert_element.m_persistentID = pVert.PersistentID;
 
                 // Filter out vertex level user assigned polygon attributes.
                 IwAttributeData.ComputeAttributeConnectionTable(pVert, out vert_element.m_attributes, rAttributes, hashObj2Attr);
@@ -515,12 +515,12 @@ namespace Teltazo.SolidsSharp.Polygon
                 if (pFirstEdge != null)
                 {
                     if (hashRef.ContainsKey(pFirstEdge))
-                        this.m_Vertex[i].m_lFirstEdge = hashRef[pFirstEdge];
+                        this.m_Vertex[i].m_edgeList = hashRef[pFirstEdge];
                     else
-                        this.m_Vertex[i].m_lFirstEdge = -1;
+                        this.m_Vertex[i].m_edgeList = -1;
                 }
                 else
-                    this.m_Vertex[i].m_lFirstEdge = -1;
+                    this.m_Vertex[i].m_edgeList = -1;
             }
 
         }
@@ -551,7 +551,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 // Files newer than version 30 start with the attribute index list. Older files
                 // store a reference vector here.
                 if (lDBVersionNumber > 30)
-                    IwAttributeData.ReadLoaderAttributes(rAllAttributes, out crPolyBrep.m_Attribute, rDB); // Reads index list at this point.
+                    IwAttribute.ReadIndexedAttributesFromDB(rAllAttributes, out crPolyBrep.m_Attribute, rDB); // Reads index list at this point.
                 else
                 {
                     crPolyBrep.m_RefVector.x = Convert.ToDouble(rDB.ReadNextTextToken());
@@ -623,7 +623,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 #region	// Before version 30 read as ref. coord.
 
                 if (lDBVersionNumber > 30)
-                    IwAttributeData.ReadLoaderAttributes(rAllAttributes, out crPolyBrep.m_Attribute, rDB); // Reads index list at this point.
+                    IwAttribute.ReadIndexedAttributesFromDB(rAllAttributes, out crPolyBrep.m_Attribute, rDB); // Reads index list at this point.
                 else
                 {
                     rDB.ReadDouble(out crPolyBrep.m_RefVector.x);
@@ -794,7 +794,7 @@ namespace Teltazo.SolidsSharp.Polygon
 
                 // Files before version 46 get vertex unique ids from the row order, starting at 1.
                 if (lDBVersionNumber < 46)
-                    crPolyBrep.m_Vertex[j].m_lUniqueId = j + 1;
+                    crPolyBrep.m_Vertex[j].m_uniqueId = j + 1;
             }
             //-----------------------------------------
             // Read the mesh vertex normal table.
@@ -981,7 +981,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 // Write the mesh structure fields.
                 //-----------------------------------------
                 if (lDBVersionNumber > 30)
-                    IwAttributeData.WriteLoaderAttributes(this.m_Attribute, rDB);
+                    IwAttribute.WriteIndexedAttributesToDB(this.m_Attribute, rDB);
                 else
                     pOutfile.WriteLine("	{0}	{1}	{2}	# Ref Vector", m_RefVector.x, m_RefVector.y, m_RefVector.z);
 
@@ -1027,7 +1027,7 @@ namespace Teltazo.SolidsSharp.Polygon
             else
             {
                 if (lDBVersionNumber > 30)
-                    IwAttributeData.WriteLoaderAttributes(this.m_Attribute, rDB);
+                    IwAttribute.WriteIndexedAttributesToDB(this.m_Attribute, rDB);
                 else
                 {
                     rDB.WriteDouble(m_RefVector.x);

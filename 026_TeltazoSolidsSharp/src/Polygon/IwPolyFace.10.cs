@@ -253,5 +253,21 @@ namespace Teltazo.SolidsSharp.Polygon
                 }
             }
         }
+
+        /// <summary>
+        /// Splits edgeToSplit (an edge of this face) at its middle and makes a manifold edge in
+        /// this face from the start vertex of cornerEdge to the new vertex, cutting the face in
+        /// two. rpEndingEdge is the second half of the split edge, the one starting at the new
+        /// vertex.
+        /// </summary>
+        public void MakeEdgeFromCornerToMidEdge(IwPolyEdge cornerEdge, IwPolyEdge edgeToSplit, bool bIs2DPlanar,
+            out IwPolyVertex rpNewVertex, out IwPolyEdge rpNewEdge, out IwPolyEdge rpEndingEdge, out IwPolyLoop rpNewLoop,
+            out IwPolyFace rpNewFace, bool skipLoopCollection = false)
+        {
+            IwVector3d midPoint = (edgeToSplit.StartPoint + edgeToSplit.EndPoint) * 0.5;
+            PolyBrep.MakeVertexSplitPolyEdge(edgeToSplit, midPoint, out IwPolyEdge _, out rpNewVertex);
+            rpEndingEdge = edgeToSplit.CCWPolyEdge;
+            MakeManifoldEdge(cornerEdge, rpEndingEdge, bIs2DPlanar, out rpNewEdge, out rpNewLoop, out rpNewFace, skipLoopCollection);
+        }
     }
 }

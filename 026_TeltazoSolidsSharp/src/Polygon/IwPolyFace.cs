@@ -30,7 +30,7 @@ namespace Teltazo.SolidsSharp.Polygon
         public IwPolyFace()
         {
         }
-        public IwPolyFace(double dTolerance, IwPolyBrep pOptPolyBrep, IwPolyRegion pOptPolyRegion, IwPolyShell pOptPolyShell)
+        public IwPolyFace(double dTolerance, IwPolyBrep pOptPolyBrep, IwPolyRegion pOptPolyRegion = null, IwPolyShell pOptPolyShell = null)
         {
             this.m_dTolerance = dTolerance;
             // The centre starts at a far-off sentinel and the radius stays 0. ComputeSphereBound

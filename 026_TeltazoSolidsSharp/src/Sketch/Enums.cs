@@ -121,4 +121,15 @@ namespace Teltazo.SolidsSharp.Sketch
         OffsetCurvePrimitive = 4,
         MirrorPrimitivesPrimitive = 5,
     }
+
+    /// <summary>
+    /// The side a curve is offset to, as the integer codes IwCompositeCurve.CreateOffsetsOfManyCurves
+    /// reads (1 left, 2 right, 3 both).
+    /// </summary>
+    public enum IwSide
+    {
+        kLeft = 1,
+        kRight = 2,
+        kBoth = 3,
+    }
 }

@@ -405,7 +405,7 @@ public partial class IwConstraintOrDimensionAbstract : IwSketchSubObject
 						}
 						// The first graphic curve is the arc just added, as ClearGraphics emptied
 						// the list; its midpoint places the label.
-						_ = GraphicCurves.FirstElement.EvaluatePointNormalized(0.5, out IwVector3d pointPos);
+						GraphicCurves.FirstElement.EvaluatePointNormalized(0.5, out IwVector3d pointPos);
 						IwVector3d dirVector = pointPos - arcCenter;
 						IwPrimaryVectorDirection dir = ComputePrimaryDirectionOfVector(dirVector);
 						switch (dir)

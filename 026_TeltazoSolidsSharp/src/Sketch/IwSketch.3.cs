@@ -333,7 +333,7 @@ namespace Teltazo.SolidsSharp.Sketch
         {
             IwSelectionTag newSelTag = new IwSelectionTag();
 
-            newSelTag.SelectedObjectName = "Sketch Face " + skf.m_uniqueID.ToString();
+            newSelTag.SelectedObjectName = "Sketch Face " + skf.UniqueId.ToString();
             newSelTag.SelectionTagType = IwSelectionTagType.FacesByEdgeTags;
 
             IwTArray<IwCurve> curves = skf.GetCopiesOfCurves();
@@ -365,7 +365,7 @@ namespace Teltazo.SolidsSharp.Sketch
             newSelTag.TagStatus = IwSelectionTagStatus.SelectionObjectIsFound;
 
             //accessory data for refinding objects....
-            newSelTag.UniqueID = skf.m_uniqueID;
+            newSelTag.UniqueID = skf.UniqueId;
             newSelTag.GuidIdentifier = skf.UniqueGUID;
             newSelTag.Tessellation = skf.GetTessellatedBoundary();
 
@@ -474,7 +474,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
             //accessory data to find the object again.
             //it will help confirm....
-            newSelTag.UniqueID = skv.m_uniqueID;
+            newSelTag.UniqueID = skv.UniqueId;
             newSelTag.GuidIdentifier = skv.UniqueGUID;
             newSelTag.Tessellation = skv.GetTessellatedBoundary();
 
@@ -490,7 +490,7 @@ namespace Teltazo.SolidsSharp.Sketch
             {
                 IwSelectionTag newSelTag = new IwSelectionTag();
 
-                newSelTag.SelectedObjectName = "Sketch Face " + skf.m_uniqueID.ToString();
+                newSelTag.SelectedObjectName = "Sketch Face " + skf.UniqueId.ToString();
                 newSelTag.SelectionTagType = IwSelectionTagType.FacesByEdgeTags;
 
                 IwTArray<IwCurve> curves = skf.GetCopiesOfCurves();
@@ -513,7 +513,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
                 //accessory data to find the object again.
                 //it will help confirm....
-                newSelTag.UniqueID = skf.m_uniqueID;
+                newSelTag.UniqueID = skf.UniqueId;
                 newSelTag.GuidIdentifier = skf.UniqueGUID;
                 newSelTag.Tessellation = skf.GetTessellatedBoundary();
 
@@ -573,7 +573,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
                 //accessory data to find the object again.
                 //it will help confirm....
-                newSelTag.UniqueID = skv.m_uniqueID;
+                newSelTag.UniqueID = skv.UniqueId;
                 newSelTag.GuidIdentifier = skv.UniqueGUID;
                 newSelTag.Tessellation = skv.GetTessellatedBoundary();
 

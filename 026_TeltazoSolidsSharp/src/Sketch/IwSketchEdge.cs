@@ -350,7 +350,7 @@ public class IwSketchEdge : IwSketchSubObject
             if ( curves.Size == 1 )
             {
                 IwVector3d midPnt;
-                _ = edge.EvaluatePoint( .5, out midPnt );
+                edge.EvaluatePoint( .5, out midPnt );
 
                 double ranchorParameter = curve.ClosestPoint( midPnt );
                 if ( ranchorParameter < ivl.Min + 1.0e-06 || ranchorParameter > ivl.Max - 1.0e-06 )
@@ -384,7 +384,7 @@ public class IwSketchEdge : IwSketchSubObject
             {
                 IwCurve? curObj = curves[0];
                 IwVector3d midPnt;
-                _ = edge.EvaluatePoint( .5, out midPnt );
+                edge.EvaluatePoint( .5, out midPnt );
 
                 double ranchorParameter = curve.ClosestPoint( midPnt );
                 if ( ranchorParameter > ivl.Min + 1.0e-06 && ranchorParameter < ivl.Max - 1.0e-06 )
@@ -422,7 +422,7 @@ public class IwSketchEdge : IwSketchSubObject
 
         for ( int i = 0; i < size; i++ )
         {
-            Integers[11 + i] = sectionEdges[i].m_uniqueId;
+            Integers[11 + i] = sectionEdges[i].m_lUniqueId;
         }
     }
 
@@ -520,10 +520,10 @@ public class IwSketchEdge : IwSketchSubObject
         IwCurve curCopy;
         // The curve is copied and the copy is trimmed, so the edge's own curve, which may be
         // shared with the solid, is left unchanged.
-        _ = this.Curve.Copy( out curCopy );
+        this.Curve.Copy( out curCopy );
 
         var parameter_range = TrimInterval;
-        _ = curCopy.Trim( ref parameter_range );
+        curCopy.Trim( ref parameter_range );
 
         curves.Add( curCopy );
         return curves;
@@ -549,10 +549,10 @@ public class IwSketchEdge : IwSketchSubObject
         // Trim the input curve copy to the sketch's parameter range
         // get copy so we don't affect solid
         IwCurve curCopy;
-         _ = this.Curve.Copy( out curCopy );
+         this.Curve.Copy( out curCopy );
 
         var parameter_range = TrimInterval;
-        _ = curCopy.Trim( ref parameter_range );
+        curCopy.Trim( ref parameter_range );
 
         // Existing attributes of id 113 are removed first, so the copy carries a single tag
         // holding this edge's GUID.
@@ -959,7 +959,7 @@ public class IwSketchEdge : IwSketchSubObject
         var ax2 = new IwAxis2Placement( direction );
         copy_of_curve.Transform( ax2 );
 
-        _ = IwBSplineSurface.CreateRuledSurface( the_curve, copy_of_curve, IwSrfParamType.VDirection, out var the_derivative_surface );
+        IwBSplineSurface.CreateRuledSurface( the_curve, copy_of_curve, IwSrfParamType.VDirection, out var the_derivative_surface );
         DerivativeSurface = the_derivative_surface;
     }
 
@@ -1602,7 +1602,7 @@ public class IwSketchEdge : IwSketchSubObject
 
         if ( wasCurveWritten )
         {
-            _ = IwBrepData.ReadCurveFromDB( 3, IwBrepData.CurrentVersion, attributeIndexArray, out IwCurve? curObj,
+            IwBrepData.ReadCurveFromDB( 3, IwBrepData.CurrentVersion, attributeIndexArray, out IwCurve? curObj,
                 db );
             this.Curve = curObj;
         }
@@ -1613,7 +1613,7 @@ public class IwSketchEdge : IwSketchSubObject
 
         if ( wasSurfaceWritten )
         {
-            _ = IwBrepData.ReadSurfaceFromDB( IwBrepData.CurrentVersion, attributeIndexArray,
+            IwBrepData.ReadSurfaceFromDB( IwBrepData.CurrentVersion, attributeIndexArray,
                 out IwSurface? surfaceObj, db );
             DerivativeSurface = surfaceObj;
         }

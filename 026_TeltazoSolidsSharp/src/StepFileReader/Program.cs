@@ -107,7 +107,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
             stepData3.CreateSolidsSharpGeometry(result3);
             // Clears previously drawn debug objects once; each brep then erases the view again so
             // only one part is shown at a time.
-            DebugGraphics.EraseObjects();
+            Gfx.Erase();
             foreach (var imported in result3.Breps)
             {
                 Gfx.Erase();
@@ -167,7 +167,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
                     Console.Write($"\rProcessing file {processedFiles}/{totalFiles}: {System.IO.Path.GetFileName(stepFile)}");
 
                     var parser = new StepFileParser();
-                    var stepData = parser.ParseStepFile(stepFile, showSummary: true);
+                    var stepData = parser.ParseStepFile(stepFile, clearRawParameters: true);
 
                     // Group entities by type and find unknown ones
                     var entityGroups = stepData.Entities

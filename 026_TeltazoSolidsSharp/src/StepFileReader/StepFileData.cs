@@ -825,6 +825,202 @@ namespace Teltazo.SolidsSharp.StepFileReader {
                 }
             }
         }   // Method AddStepFacesToStepShell
+
+        // Method CreateEntities
+        /// <summary>
+        /// Builds the entities of a STEP file from kernel objects: one application context and
+        /// protocol, one representation context with its length, angle and solid angle units and
+        /// its uncertainty, and for each brep a product (product, formation, definition, shape,
+        /// shape definition representation) whose representation holds the brep as manifold solids
+        /// (closed) or as a shell based surface model (open). Free curves and surfaces go into one
+        /// geometric set of their own product. Coordinates are written as they are; units only
+        /// names the length unit they are in. Assembly instances are not written.
+        /// </summary>
+        public void CreateEntities(IwTArray<IwCurve> curves, IwTArray<IwSurface> surfaces,
+            IwTArray<IwAssemblyInstance> instances, IwTArray<IwBrep> breps, IwUnits units) {
+
+            ApplicationContext application = new(TotalEntities) {
+                Application = "configuration controlled 3D designs of mechanical parts and assemblies" };
+            AddEntity(application);
+            AddEntity(new ApplicationProtocolDefinition(TotalEntities) {
+                Status = "international standard",
+                ApplicationInterpretedModelSchemaName = "ap203_configuration_controlled_3d_design_of_mechanical_parts_and_assemblies_mim_lf",
+                ApplicationProtocolYear = 2011, ApplicationContext = application });
+            ProductContext productContext = new(TotalEntities) {
+                Name = "", FrameOfReference = application, DisciplineType = "mechanical" };
+            AddEntity(productContext);
+            ProductDefinitionContext definitionContext = new(TotalEntities) {
+                Name = "part definition", FrameOfReference = application, DisciplineType = "design" };
+            AddEntity(definitionContext);
+
+            ComplexEntity lengthUnit = CreateLengthUnit(units);
+            ComplexEntity angleUnit = CreateSiUnit(new PlaneAngleUnit(0), null, "RADIAN");
+            ComplexEntity solidAngleUnit = CreateSiUnit(new SolidAngleUnit(0), null, "STERADIAN");
+            double tolerance = 0.0;
+            foreach (IwBrep brep in breps) {
+                tolerance = System.Math.Max(tolerance, brep.Tolerance);
+            }
+            UncertaintyMeasureWithUnit uncertainty = new(TotalEntities) {
+                ValueComponent = tolerance > 0.0 ? tolerance : 1E-07, UnitComponent = lengthUnit,
+                UncertaintyType = "distance_accuracy_value", Description = "confusion accuracy" };
+            AddEntity(uncertainty);
+            ComplexEntity context = new(TotalEntities);
+            AddEntity(context);
+            AddSubEntity(context, new GeometricRepresentationContext(TotalEntities) { CoordinateSpaceDimension = 3 });
+            GlobalUncertaintyAssignedContext uncertaintyContext = new(TotalEntities);
+            uncertaintyContext.Uncertainties.Add(uncertainty);
+            AddSubEntity(context, uncertaintyContext);
+            GlobalUnitAssignedContext unitContext = new(TotalEntities);
+            unitContext.Units.AddRange([lengthUnit, angleUnit, solidAngleUnit]);
+            AddSubEntity(context, unitContext);
+            AddSubEntity(context, new RepresentationContext(TotalEntities) {
+                ContextIdentifier = "Context #1", ContextType = "3D Context with UNIT and UNCERTAINTY" });
+
+            int partNumber = 0;
+            foreach (IwBrep brep in breps) {
+                AddStepBrepVertices(brep);
+                AddStepBrepEdges(brep);
+                AddStepBrepCurves(brep);
+                // The faces are taken from the shells of the solid regions; a brep without any
+                // (an open one) has its faces in the shells of the void regions.
+                bool solid = brep.IsManifoldSolid();
+                List<Shell> shells = [];
+                foreach (bool voidRegions in new[] { false, true }) {
+                    foreach (IwRegion region in brep.GetRegions()) {
+                        if (region.IsVoidRegion != voidRegions) {
+                            continue;
+                        }
+                        foreach (IwShell iwShell in region.GetShells()) {
+                            if (iwShell.IsVertexShell() || iwShell.IsWireShell()) {
+                                continue;
+                            }
+                            Shell shell = new(TotalEntities, solid ? "CLOSED_SHELL" : "OPEN_SHELL");
+                            AddEntity(shell, iwShell);
+                            AddStepFacesToStepShell(shell, iwShell);
+                            shells.Add(shell);
+                        }
+                    }
+                    if (shells.Count > 0) {
+                        break;
+                    }
+                }
+                AddStepBrepSurfaces(brep);
+
+                ShapeRepresentation representation;
+                List<StepEntity> bodies = [];
+                if (solid) {
+                    representation = new AdvancedBrepShapeRepresentation(TotalEntities);
+                    foreach (Shell shell in shells) {
+                        ManifoldSolidBrep body = new(TotalEntities) { Outer = shell };
+                        AddEntity(body, bodies.Count == 0 ? brep : null);
+                        bodies.Add(body);
+                    }
+                }
+                else {
+                    representation = new ManifoldSurfaceShapeRepresentation(TotalEntities);
+                    ShellBasedSurfaceModel body = new(TotalEntities) { SbsmBoundary = shells };
+                    AddEntity(body, brep);
+                    bodies.Add(body);
+                }
+                string name = bodies.Count > 0 && !string.IsNullOrEmpty(bodies[0].Name) ? bodies[0].Name! : $"Part{++partNumber}";
+                CreateProductEntities(name, representation, bodies, context, productContext, definitionContext);
+            }
+
+            if (curves.Size + surfaces.Size > 0) {
+                GeometricSet set = new(TotalEntities) { Name = "" };
+                foreach (IwCurve curve in curves) {
+                    set.Elements.Add(CreateStepCurve(curve));
+                }
+                foreach (IwSurface surface in surfaces) {
+                    set.Elements.Add(CreateStepSurface(surface));
+                }
+                AddEntity(set);
+                CreateProductEntities("Geometry", new ShapeRepresentation(TotalEntities), [set], context, productContext, definitionContext);
+            }
+        }   // Method CreateEntities
+
+        /// <summary>
+        /// Adds a representation of the items in the given context (after a placement at the
+        /// origin) and the product structure that owns it.
+        /// </summary>
+        private void CreateProductEntities(string name, ShapeRepresentation representation, List<StepEntity> items,
+            ComplexEntity context, ProductContext productContext, ProductDefinitionContext definitionContext) {
+
+            representation.Name = name;
+            representation.ComplexContext = context;
+            AddEntity(representation);
+            representation.Items.Add(CreateAxis2PlacementEntities(IwAxis2Placement.Identity));
+            representation.Items.AddRange(items);
+
+            Product product = new(TotalEntities) { Id_Product = name, Name = name, Description = "" };
+            product.FrameOfReference.Add(productContext);
+            AddEntity(product);
+            ProductRelatedProductCategory category = new(TotalEntities) { Name = "part" };
+            category.Products.Add(product);
+            AddEntity(category);
+            ProductDefinitionFormation formation = new(TotalEntities) { Id_Formation = "", Description = "", Product = product };
+            AddEntity(formation);
+            ProductDefinition definition = new(TotalEntities) {
+                Id_Definition = "design", Description = "", Formation = formation, Context = definitionContext };
+            AddEntity(definition);
+            ProductDefinitidorviRia shape = new(TotalEntities) { Name = "", Description = "", Definition = definition };
+            AddEntity(shape);
+            AddEntity(new ShapeDefinitionRepresentation(TotalEntities) { Definition = shape, UsedRepresentation = representation });
+        }
+
+        /// <summary>
+        /// The complex length unit entity of the given units: an SI unit (METRE with a prefix) or,
+        /// for the other units, a conversion-based unit defined through millimetres.
+        /// </summary>
+        private ComplexEntity CreateLengthUnit(IwUnits units) {
+            string? prefix = units switch {
+                IwUnits.Meters => null,
+                IwUnits.Millimeters => "MILLI",
+                IwUnits.Centimeters => "CENTI",
+                IwUnits.Microns => "MICRO",
+                IwUnits.Nanometers => "NANO",
+                IwUnits.Kilometers => "KILO",
+                IwUnits.Megameters => "MEGA",
+                _ => "",
+            };
+            if (prefix != "") {
+                return CreateSiUnit(new LengthUnit(0), prefix, "METRE");
+            }
+
+            ComplexEntity millimetre = CreateSiUnit(new LengthUnit(0), "MILLI", "METRE");
+            LengthMeasureWithUnit factor = new(TotalEntities) {
+                ValueComponent = IwMath.ConversionScale(units, IwUnits.Millimeters), UnitComponent = millimetre };
+            AddEntity(factor);
+            DimensionalExponents exponents = new(TotalEntities) { LengthExponent = 1.0 };
+            AddEntity(exponents);
+            string unitName = units switch {
+                IwUnits.Inches => "INCH",
+                IwUnits.Feet => "FOOT",
+                IwUnits.Mils => "THOU",
+                _ => units.ToString().ToUpperInvariant(),
+            };
+            ComplexEntity unit = new(TotalEntities);
+            AddEntity(unit);
+            AddSubEntity(unit, new ConversionBasedUnit(TotalEntities) { Name = unitName, ConversionFactor = factor });
+            AddSubEntity(unit, new LengthUnit(TotalEntities));
+            AddSubEntity(unit, new NamedUnit(TotalEntities) { Dimensions = exponents });
+            return unit;
+        }
+
+        /// <summary>
+        /// A complex SI unit entity: its kind (length, plane angle or solid angle unit), NAMED_UNIT
+        /// and SI_UNIT, in the alphabetical order STEP requires.
+        /// </summary>
+        private ComplexEntity CreateSiUnit(StepEntity kind, string? prefix, string name) {
+            ComplexEntity unit = new(TotalEntities);
+            AddEntity(unit);
+            List<StepEntity> parts = [kind, new NamedUnit(0) { UsesAsterisk = true }, new SiUnit(0) { Prefix = prefix ?? "$", Name = name }];
+            foreach (StepEntity part in parts.OrderBy(part => part.EntityType, StringComparer.Ordinal)) {
+                part.Id = TotalEntities;
+                AddSubEntity(unit, part);
+            }
+            return unit;
+        }
 #endregion
     }
 }   // class StepFileData

@@ -16,23 +16,23 @@ namespace Teltazo.SolidsSharp.Surface
             // concurrent evaluations on one surface overwrite each other's basis values. A length
             // of 32 allows at most degree 31, because a span has degree + 1 nonzero basis
             // functions.
-            if (aiu == null)
+            if (m_uBasisBuffer == null)
             {
-                aiu = new double[32];
+                m_uBasisBuffer = new double[32];
             }
-            double[] uBasisFcns = aiu;
+            double[] uBasisFcns = m_uBasisBuffer;
 
-            if (aiv == null)
+            if (m_vBasisBuffer == null)
             {
-                aiv = new double[32];
+                m_vBasisBuffer = new double[32];
             }
-            double[] vBasisFcns = aiv;
+            double[] vBasisFcns = m_vBasisBuffer;
 
-            if (aiw == null)
+            if (m_pointRowBuffer == null)
             {
-                aiw = new IwVector4d[32];
+                m_pointRowBuffer = new IwVector4d[32];
             }
-            IwVector4d[] columnSums = aiw;
+            IwVector4d[] columnSums = m_pointRowBuffer;
 
             int uDegree = m_uBasis.m_degree;
             int vDegree = m_vBasis.m_degree;
@@ -141,11 +141,11 @@ namespace Teltazo.SolidsSharp.Surface
         {
             points = null;
             weights = null;
-            if (aix == null)
+            if (m_isoBasisBuffer == null)
             {
-                aix = new double[32];
+                m_isoBasisBuffer = new double[32];
             }
-            double[] basisFcns = aix;
+            double[] basisFcns = m_isoBasisBuffer;
             int uDegree = m_uBasis.m_degree;
             int vDegree = m_vBasis.m_degree;
             if (direction == IwSrfParamType.UDirection)
@@ -241,20 +241,20 @@ namespace Teltazo.SolidsSharp.Surface
                 }
             }
 
-            if (aiy == null)
+            if (m_uBasisDerivatives == null)
             {
                 // The basis derivative tables hold 33 entries per row, which matches the 32 limit
                 // of the point evaluation plus the zero-order row.
-                aiy = new double[33][];
+                m_uBasisDerivatives = new double[33][];
                 for (int nu = 0; nu <= 32; nu++)
-                    aiy[nu] = new double[33];
+                    m_uBasisDerivatives[nu] = new double[33];
             }
 
-            if (aiz == null)
+            if (m_vBasisDerivatives == null)
             {
-                aiz = new double[33][];
+                m_vBasisDerivatives = new double[33][];
                 for (int nv = 0; nv <= 32; nv++)
-                    aiz[nv] = new double[33];
+                    m_vBasisDerivatives[nv] = new double[33];
             }
 
             int uOrder = Math.Min(order, uDegree);
@@ -270,23 +270,23 @@ namespace Teltazo.SolidsSharp.Surface
 
             int uMax = Math.Min(order, uOrder);
             int vMax = Math.Min(order, vOrder);
-            double[][] uBasisDers = aiy;
+            double[][] uBasisDers = m_uBasisDerivatives;
             int uSpan;
             m_uBasis.ComputeBasisDerivatives(u, uSide, uDegree, uBasisDers, out uSpan);
-            double[][] vBasisDers = aiz;
+            double[][] vBasisDers = m_vBasisDerivatives;
             int vSpan;
             m_vBasis.ComputeBasisDerivatives(v, vSide, vDegree, vBasisDers, out vSpan);
 
-            if (aja == null)
+            if (m_rowDerivatives == null)
             {
-                aja = new IwVector3d[33];
+                m_rowDerivatives = new IwVector3d[33];
             }
-            if (ajb == null)
+            if (m_rowWeightDerivatives == null)
             {
-                ajb = new double[33];
+                m_rowWeightDerivatives = new double[33];
             }
-            IwVector3d[] tempPoints = aja;
-            double[] tempWeights = ajb;
+            IwVector3d[] tempPoints = m_rowDerivatives;
+            double[] tempWeights = m_rowWeightDerivatives;
             int uStart = uSpan - uDegree;
             IwVector3d sum;
             double weightSum;
@@ -351,14 +351,14 @@ namespace Teltazo.SolidsSharp.Surface
 
         internal void EvaluateUDerivative(IwVector2d uv, out IwVector3d uDerivative)
         {
-            if (ajc == null)
+            if (m_uDerivativeMatrix == null)
             {
-                ajc = CreateVectorMatrix();
+                m_uDerivativeMatrix = CreateVectorMatrix();
             }
             // The shared matrix is overwritten by each call. The struct result is copied out
             // before returning, so later calls do not change it.
-            EvaluateDerivatives(uv, 1, ajc);
-            uDerivative = ajc[1][0];
+            EvaluateDerivatives(uv, 1, m_uDerivativeMatrix);
+            uDerivative = m_uDerivativeMatrix[1][0];
         }
 
         /// <summary>
@@ -382,24 +382,24 @@ namespace Teltazo.SolidsSharp.Surface
 
         internal void EvaluateVDerivative(IwVector2d uv, out IwVector3d vDerivative)
         {
-            if (ajd == null)
+            if (m_vDerivativeMatrix == null)
             {
-                ajd = CreateVectorMatrix();
+                m_vDerivativeMatrix = CreateVectorMatrix();
             }
-            EvaluateDerivatives(uv, 1, ajd);
-            vDerivative = ajd[0][1];
+            EvaluateDerivatives(uv, 1, m_vDerivativeMatrix);
+            vDerivative = m_vDerivativeMatrix[0][1];
         }
 
         internal void EvaluatePointAndTangents(IwVector2d uv, bool uSide, bool vSide, out IwVector3d point, out IwVector3d uTangent, out IwVector3d vTangent)
         {
-            if (aje == null)
+            if (m_tangentMatrix == null)
             {
-                aje = CreateVectorMatrix();
+                m_tangentMatrix = CreateVectorMatrix();
             }
-            EvaluateDerivatives(uv, 1, aje);
-            point = aje[0][0];
-            uTangent = aje[1][0];
-            vTangent = aje[0][1];
+            EvaluateDerivatives(uv, 1, m_tangentMatrix);
+            point = m_tangentMatrix[0][0];
+            uTangent = m_tangentMatrix[1][0];
+            vTangent = m_tangentMatrix[0][1];
         }
 
         internal void EvaluateDerivatives(IwVector2d uv, int order, IwVector3d[][] derivatives)
@@ -420,18 +420,18 @@ namespace Teltazo.SolidsSharp.Surface
                 EvaluateHomogeneousDerivatives(uv.x, uv.y, order, limitTotalOrder, uSide, vSide, derivatives, null);
                 return;
             }
-            if (ajf == null)
+            if (m_homogeneousDerivativeMatrix == null)
             {
-                ajf = CreateVectorMatrix();
+                m_homogeneousDerivativeMatrix = CreateVectorMatrix();
             }
-            if (ajg == null)
+            if (m_weightDerivativeMatrix == null)
             {
-                ajg = CreateScalarMatrix();
+                m_weightDerivativeMatrix = CreateScalarMatrix();
             }
             // The homogeneous results go to separate cached matrices because derivatives is
             // rewritten in place while the loop below still reads lower-order entries of it.
-            IwVector3d[][] homDerivatives = ajf;
-            double[][] weightDerivatives = ajg;
+            IwVector3d[][] homDerivatives = m_homogeneousDerivativeMatrix;
+            double[][] weightDerivatives = m_weightDerivativeMatrix;
             EvaluateHomogeneousDerivatives(uv.x, uv.y, order, limitTotalOrder, uSide, vSide, homDerivatives, weightDerivatives);
             int[][] binomials = A.bv.bbb(order);
             // The loops run k and l upward, so every derivatives[k-i][l-j] read on the right side
@@ -470,9 +470,9 @@ namespace Teltazo.SolidsSharp.Surface
         /// </summary>
         internal IwNurbsCurve CreateIsoCurve(IwSrfParamType direction, double param)
         {
-            if (ajh == null)
+            if (m_isoCurveBasisBuffer == null)
             {
-                ajh = new double[32];
+                m_isoCurveBasisBuffer = new double[32];
             }
             if (direction == IwSrfParamType.VDirection)
             {
@@ -850,9 +850,9 @@ namespace Teltazo.SolidsSharp.Surface
 
         internal void SnapToKnots(IwVector2d uv, double tolerance, ref IwVector2d snapped)
         {
-            if (aji == null)
+            if (m_snapKnotBuffer == null)
             {
-                aji = new IwTArray<double>(256);
+                m_snapKnotBuffer = new IwTArray<double>(256);
             }
             // Components not changed by the snap keep their input value.
             snapped = uv;

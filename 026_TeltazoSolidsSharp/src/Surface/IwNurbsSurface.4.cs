@@ -357,15 +357,15 @@ namespace Teltazo.SolidsSharp.Surface
 
             // Insert the parameter until its multiplicity equals the degree, which makes the
             // surface interpolate there so it can be cut cleanly.
-            int mult = dft(direction, parameter);
+            int mult = FindKnotMult(direction, parameter);
             InsertKnot(direction, parameter, degree - mult);
             int span = FindSpan(direction, parameter, true);
             // splitIndex is the control point shared by both halves; it is copied into each side.
             int splitIndex = span - degree;
             int firstKnotCount = span + 2;
-            int secondKnotCount = ajk(direction) - splitIndex;
+            int secondKnotCount = KnotVectorLength(direction) - splitIndex;
             double[] firstKnots = new double[firstKnotCount];
-            double[] knots = dfw(direction);
+            double[] knots = KnotVector(direction);
             for (int r = 0; r < firstKnotCount - 1; r++)
             {
                 firstKnots[r] = knots[r];
@@ -502,7 +502,7 @@ namespace Teltazo.SolidsSharp.Surface
             IwNurbsCurve curve = new IwNurbsCurve();
             for (int index = 0; index < count; index++)
             {
-                curve = dgb(direction, index);
+                curve = ExtractIsoCurve(direction, index);
                 curve.RaiseCurveDegree(amount);
                 points[index] = curve.GetHomogeneousControlPoints();
             }
@@ -540,7 +540,7 @@ namespace Teltazo.SolidsSharp.Surface
                 double[] knots = null;
                 for (int index = 0; index < count; index++)
                 {
-                    curve = dgb(direction, index);
+                    curve = ExtractIsoCurve(direction, index);
                     // An early return leaves the surface unchanged, because nothing is assigned
                     // until every curve has been reduced.
                     if (curve.ReduceCurveDegree(tolerance) == 1)
@@ -571,7 +571,7 @@ namespace Teltazo.SolidsSharp.Surface
                 double[] knots = null;
                 for (int index = 0; index < count; index++)
                 {
-                    curve = dgb(direction, index);
+                    curve = ExtractIsoCurve(direction, index);
                     if (curve.ReduceCurveDegree(tolerance) == 1)
                     {
                         return 1;
@@ -650,7 +650,7 @@ namespace Teltazo.SolidsSharp.Surface
             newKnots[0] = newKnots[1];
             newKnots[count - 1] = newKnots[count - 2];
             IwVector4d[][] points = GetHomogeneousControlPoints();
-            bool rational = dfs();
+            bool rational = IsRational();
             if (direction == IwSrfParamType.UDirection)
             {
                 int firstRow = startSpan - DegreeU;
@@ -797,7 +797,7 @@ namespace Teltazo.SolidsSharp.Surface
         /// <summary>Reparameterize the shape to the specified parameterization range.</summary>
         internal IwStatus Reparameterize(IwExtent1d range, IwSrfParamType direction)
         {
-            bool rational = dfs();
+            bool rational = IsRational();
             // U values are read first and replaced when V is requested.
             int degree = m_uBasis.Degree;
             int knotCount = m_uBasis.NumberKnots;
@@ -856,8 +856,8 @@ namespace Teltazo.SolidsSharp.Surface
                 }
             }
 
-            int startMult = dft(direction, newStart);
-            int endMult = dft(direction, newEnd);
+            int startMult = FindKnotMult(direction, newStart);
+            int endMult = FindKnotMult(direction, newEnd);
             int startInsert = degree - startMult;
             int endInsert = degree - endMult;
             // Both ends are made into full-multiplicity knots so the points can be cut there

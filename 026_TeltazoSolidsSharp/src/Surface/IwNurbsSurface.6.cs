@@ -175,11 +175,11 @@ namespace Teltazo.SolidsSharp.Surface
                     double totalChord = 0;
                     for (int k = 1; k < rows; k++)//cycle through each curve
                     {
-                        totalChord += a_vCurves[k].GetControlPoint3d(j).DistanceBetween(a_vCurves[k - 1].GetControlPoint3d(j));
+                        totalChord += a_vCurves[k].GetEuclideanPoint(j).DistanceBetween(a_vCurves[k - 1].GetEuclideanPoint(j));
                     }
                     // A column whose points all coincide has a zero total chord, and this division
                     // then gives NaN or infinity.
-                    avgdCtrlPtNorm += (a_vCurves[i].GetControlPoint3d(j).DistanceBetween(a_vCurves[i - 1].GetControlPoint3d(j))) / totalChord;
+                    avgdCtrlPtNorm += (a_vCurves[i].GetEuclideanPoint(j).DistanceBetween(a_vCurves[i - 1].GetEuclideanPoint(j))) / totalChord;
                 }
                 // Each step adds the average, over control point columns, of this gap's share of
                 // that column's total chord, scaled by 1/(cols+1). For 3 columns with shares 0.5

@@ -42,7 +42,7 @@ namespace Teltazo.SolidsSharp.Surface
 			// Evaluate edge cases where 2 rows/columns intersect at a control point.
 			// This finds the sums of lengths of linear approximations of all edges.
 			// 
-			IwVector3d p0 = getControlPoint(lowU, lowV);
+			IwVector3d p0 = GetControlPoint(lowU, lowV);
 			// The noise threshold scales with the coordinate magnitude of the first patch point.
 			// For a largest dimension of 1000 it is about 1e-7, so deviations that small end the
 			// kink walk along a row.
@@ -92,7 +92,7 @@ namespace Teltazo.SolidsSharp.Surface
 					// 1e-12. The search walks back from highV-1 toward index 0, not toward lowV.
 					while (perpVector.LengthSquared() < 1.0e-12 * 1.0e-12)
 					{
-						perpVector = getControlPoint(uCtr, tempCtr) - p0V;
+						perpVector = GetControlPoint(uCtr, tempCtr) - p0V;
 						if (tempCtr == 0)
 							break;
 						tempCtr--;
@@ -290,7 +290,7 @@ namespace Teltazo.SolidsSharp.Surface
 					int tempCtr = highU - 1;
 					while (perpVector2.LengthSquared() < 1.0e-12 * 1.0e-12)
 					{
-						perpVector2 = getControlPoint(tempCtr, vCtr) - p0V2;
+						perpVector2 = GetControlPoint(tempCtr, vCtr) - p0V2;
 						if (tempCtr == 0)
 							break;
 						tempCtr--;
@@ -486,7 +486,7 @@ namespace Teltazo.SolidsSharp.Surface
 			{
 				for (int vCtr = 0; vCtr < NumVCtrlPts; vCtr++)
 				{
-					ctrlPt = getControlPoint(uCtr, vCtr);
+					ctrlPt = GetControlPoint(uCtr, vCtr);
 					dir.Set(aPoint.x - ctrlPt.x, aPoint.y - ctrlPt.y, aPoint.z - ctrlPt.z);
 					// Squared distances are compared and stored, so callers receive squared
 					// lengths.
@@ -637,7 +637,7 @@ namespace Teltazo.SolidsSharp.Surface
 
 					if (bTranslateOnly)
 					{
-						pathCurve.evaluatePoint(v, out pathPoint);
+						pathCurve.EvaluateEuclideanPoint(v, out pathPoint);
 						frame = new IwAxis2Placement(pathPoint, new IwVector3d(1.0, 0.0, 0.0), new IwVector3d(0.0, 1.0, 0.0));
 					}
 					else
@@ -671,7 +671,7 @@ namespace Teltazo.SolidsSharp.Surface
 					IwVector3d scale = new IwVector3d(1.0, 1.0, 1.0);
 					if (scaleCurve != null)
 					{
-						scaleCurve.evaluatePoint(v, out scale);
+						scaleCurve.EvaluateEuclideanPoint(v, out scale);
 					}
 
 					// If any scale component is near zero, the whole scale is reset to 1, because
@@ -695,7 +695,7 @@ namespace Teltazo.SolidsSharp.Surface
 						IwVector3d isoparmCrvPoint;
 						isoparmCrvPoint = new IwVector3d();
 
-						isoparmCurve.evaluatePoint(eval, out isoparmCrvPoint);
+						isoparmCurve.EvaluateEuclideanPoint(eval, out isoparmCrvPoint);
 
 						IwVector3d nurbsCrvPoint;
 						nurbsCrvPoint = new IwVector3d();
@@ -1082,7 +1082,7 @@ namespace Teltazo.SolidsSharp.Surface
 					{
 						for (int iC = 0; iC < aNewControlPoints.Length; iC++)
 						{
-							aNewControlPoints[iC][iU] = curveTemp2.getControlPoint(iC);
+							aNewControlPoints[iC][iU] = curveTemp2.GetHomogeneousPoint(iC);
 						}
 					}
 					else
@@ -1116,7 +1116,7 @@ namespace Teltazo.SolidsSharp.Surface
 
 			if (isInUDomain && isInVDomain)
 			{
-				this.evaluatePoint(uvParam, out pPoint);
+				this.EvaluatePoint(uvParam, out pPoint);
 			}
 			else if (isInUDomain)
 			{
@@ -1125,14 +1125,14 @@ namespace Teltazo.SolidsSharp.Surface
 				// Only the isoparm through the in-range parameter is extended, which is cheaper
 				// than extending the whole surface.
 				aCurNurbsCurve.extend(uvParam.y, IwContinuityType.GeometricContinuity1, out aCurNurbsCurve, false);
-				aCurNurbsCurve.evaluatePoint(uvParam.y, out pPoint);
+				aCurNurbsCurve.EvaluateEuclideanPoint(uvParam.y, out pPoint);
 			}
 			else if (isInVDomain)
 			{
 				pPoint = new IwVector3d();
 				IwNurbsCurve aCurNurbsCurve = this.getIsoparmCurve(IwSrfParamType.VDirection, uvParam.y);
 				aCurNurbsCurve.extend(uvParam.x, IwContinuityType.GeometricContinuity1, out aCurNurbsCurve, false);
-				aCurNurbsCurve.evaluatePoint(uvParam.x, out pPoint);
+				aCurNurbsCurve.EvaluateEuclideanPoint(uvParam.x, out pPoint);
 			}
 			else
 			{
@@ -1144,7 +1144,7 @@ namespace Teltazo.SolidsSharp.Surface
 
 				IwNurbsCurve aCurNurbsCurve = newsurf.getIsoparmCurve(IwSrfParamType.UDirection, uvParam.x);
 				aCurNurbsCurve.extend(uvParam.y, IwContinuityType.GeometricContinuity1, out aCurNurbsCurve, false);
-				aCurNurbsCurve.evaluatePoint(uvParam.y, out pPoint);
+				aCurNurbsCurve.EvaluateEuclideanPoint(uvParam.y, out pPoint);
 			}
 		}
 
@@ -1308,14 +1308,14 @@ namespace Teltazo.SolidsSharp.Surface
 				{
 					for (int iCounter = 0; iCounter < this.NumUCtrlPts; iCounter++)
 					{
-						zzControlPoints[iCounter][0] = bCurve.getControlPoint(iCounter);
+						zzControlPoints[iCounter][0] = bCurve.GetHomogeneousPoint(iCounter);
 					}
 				}
 				else
 				{
 					for (int iCounter = 0; iCounter < this.NumUCtrlPts; iCounter++)
 					{
-						zzControlPoints[iCounter][this.NumVCtrlPts - 1] = bCurve.getControlPoint(iCounter);
+						zzControlPoints[iCounter][this.NumVCtrlPts - 1] = bCurve.GetHomogeneousPoint(iCounter);
 					}
 				}
 			}

@@ -168,6 +168,43 @@ namespace Teltazo.SolidsSharp.Surface
                         aDerivatives[i, j] = s[i, j] + m_dOffsetDistance * nn[i, j];
         }
 
+        /// <summary>
+        /// A cubic B-spline approximation of the offset (CreateReapproximatingSurface), starting at
+        /// 8 by 8 control points and doubling both counts, up to 128, until the approximation is
+        /// within dApproximationTol of the offset at the centres of a 16 by 16 sample grid. The last
+        /// approximation is returned even when it misses the tolerance.
+        /// </summary>
+        public void CreateExplicitOffset(double dApproximationTol, out IwBSplineSurface rpExplicitSurface)
+        {
+            rpExplicitSurface = null;
+            IwExtent2d domain = NaturalUVDomain;
+            for (int count = 8; count <= 128; count *= 2)
+            {
+                CreateReapproximatingSurface(true, false, count, 3, count, 3, out IwBSplineSurface approximation);
+                if (approximation == null)
+                {
+                    continue;
+                }
+                rpExplicitSurface = approximation;
+                IwExtent2d approxDomain = approximation.NaturalUVDomain;
+                double maxError = 0.0;
+                for (int i = 0; i < 16; i++)
+                {
+                    for (int j = 0; j < 16; j++)
+                    {
+                        double su = (i + 0.5) / 16.0, sv = (j + 0.5) / 16.0;
+                        EvaluatePoint(domain.Evaluate(su, sv), out IwVector3d exact);
+                        approximation.EvaluatePoint(approxDomain.Evaluate(su, sv), out IwVector3d approx);
+                        maxError = Math.Max(maxError, exact.DistanceBetween(approx));
+                    }
+                }
+                if (maxError <= dApproximationTol)
+                {
+                    return;
+                }
+            }
+        }
+
         protected override void Dispose(bool disposing)
         {
             if (disposing)

@@ -16,6 +16,21 @@ namespace Teltazo.SolidsSharp.Surface
 		}
 
 		/// <summary>
+		/// Curvature values at crUV from the second-order partials (iwsurf_EvaluateGeometric):
+		/// Gaussian and normal curvature, the two principal curvatures, E F G of the first and
+		/// L M N of the second fundamental form, and the two principal directions.
+		/// </summary>
+		public void EvaluateGeometric(IwVector2d crUV, bool bUFromLeft, bool bVFromLeft, out double rdGaussianCurvature, out double rdNormalCurvature,
+			out double rdPrincipleCurvature1, out double rdPrincipleCurvature2, out IwVector3d rEFGOfFirstFundForm, out IwVector3d rLMNOfSecondFundForm,
+			out IwVector3d rPrincipleCurvatureVector1, out IwVector3d rPrincipleCurvatureVector2)
+		{
+			IwVector3d[,] aEval = new IwVector3d[3, 3];
+			Evaluate(crUV, 2, 2, bUFromLeft, bVFromLeft, true, aEval);
+			iwsurf_EvaluateGeometric(aEval, out rdGaussianCurvature, out rdNormalCurvature, out rdPrincipleCurvature1, out rdPrincipleCurvature2,
+				out rEFGOfFirstFundForm, out rLMNOfSecondFundForm, out rPrincipleCurvatureVector1, out rPrincipleCurvatureVector2);
+		}
+
+		/// <summary>
 		/// The point and the unit normal Su x Sv from the first partials.
 		/// </summary>
 		public virtual void EvaluateNormal(IwVector2d crUV, bool bUFromLeft, bool bVFromLeft, out IwVector3d rSurfacePoint, out IwVector3d rSurfaceNormal)

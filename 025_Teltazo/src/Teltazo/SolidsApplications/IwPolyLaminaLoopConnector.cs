@@ -245,7 +245,7 @@ namespace Teltazo.SolidsSharp.Applications
                 // Fewer than two points cannot make a face, so such a loop is dropped.
                 if (pointArray.Size >= 2)
                 {
-                    newFace = brep.CreateFaceAndGlueEdges(pointArray, startVertexArray, ref newMiddleEdges);
+                    newFace = brep.CreateFaceAndGlueEdges(pointArray, startVertexArray, out newMiddleEdges);
                     // A near-zero normal means a degenerate face; it is skipped.
                     if(newFace.GetNormal(true).Length() < 1e-12)
                     {
@@ -333,7 +333,7 @@ namespace Teltazo.SolidsSharp.Applications
                 trianglePointArray.Add(edgePointVertexArray[2].Point);
                 trianglePointArray.Add(edgePointVertexArray[3].Point);
                 newFace = brep.CreateFaceAndGlueEdges(trianglePointArray, edgePointVertexArray,
-                    ref newMiddleEdges);
+                    out newMiddleEdges);
                 // Set the Orientation of the newly created face.
                 int c = 0;
                 // If no glued edge has two faces, c ends at Size and the index below is out of
@@ -468,9 +468,9 @@ namespace Teltazo.SolidsSharp.Applications
             IwVector3d rpl = sEdge.EndPoint - sEdge.StartPoint;
 
             IwVector3d bis = new IwVector3d();
-            rpl.CrossProduct(-lpl, ref bis);
+            rpl.CrossProduct(-lpl, out bis);
             IwVector3d normal = new IwVector3d();
-            bis.CrossProduct(rpl, ref normal);
+            bis.CrossProduct(rpl, out normal);
             normal.Unitize();
             IwVector3d span = fEdge.StartPoint - fEdge.EndPoint;
 

@@ -1,17 +1,5 @@
 using System;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Markup;
-using System.Windows.Ink;
-using System.Windows.Media.Media3D;
-using System.Windows.Media.Animation;
-using System.Windows.Resources;
-using Teltazo.VPGASubObjectCommands;
-using ActiproSoftware.Windows.Controls.Ribbon.Input;
 using Teltazo.VPGATopLevelObjects;
-using Teltazo.VPGASubObjectCommands.Units;
-using Teltazo.WPFSubD;
-using Teltazo.WPFCommon;
 
 namespace Teltazo.ThirdPartySample
 {

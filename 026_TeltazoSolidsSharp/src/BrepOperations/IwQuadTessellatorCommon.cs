@@ -1,0 +1,247 @@
+using System.Collections.Generic;
+using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Polygon;
+
+namespace Teltazo.SolidsSharp.BrepOperations
+{
+    /// <summary>
+    /// Shared state of the quad pavers (IwQuadTessellator, IwQuadTessHardSurface,
+    /// IwQuadTessOnSculptedMesh): the poly brep being paved, the quads made so far with the pave
+    /// level each was made in, vertex ages and ordinals, and the node classification that
+    /// IwPavingBoundary asks for.
+    /// </summary>
+    public abstract class IwQuadTessellatorCommon : IwAObject
+    {
+        /// <summary>Quads made by paving, each with the pave level it was made in.</summary>
+        protected Dictionary<IwPolyFace, int> quadAgeMap = new Dictionary<IwPolyFace, int>();
+
+        /// <summary>Quads made by paving, in the order they were made.</summary>
+        protected IwTArray<IwPolyFace> quadFaces = new IwTArray<IwPolyFace>();
+
+        /// <summary>Order in which vertices were registered; a later vertex has a larger ordinal.</summary>
+        protected Dictionary<IwPolyVertex, int> vertexOrdinal = new Dictionary<IwPolyVertex, int>();
+
+        /// <summary>Boundary angle (radians) given with a vertex to AddVertex.</summary>
+        protected Dictionary<IwPolyVertex, double> vertexAngles = new Dictionary<IwPolyVertex, double>();
+
+        /// <summary>Cached 3D lengths of row and boundary edges.</summary>
+        protected Dictionary<IwPolyEdge, double> boundaryEdgeLengthMap = new Dictionary<IwPolyEdge, double>();
+
+        /// <summary>Row end edges made while paving the current row.</summary>
+        protected IwTArray<IwPolyEdge> m_currentRowEdges = new IwTArray<IwPolyEdge>();
+
+        private int m_iNextOrdinal;
+
+        protected IwQuadTessellatorCommon(double maximumAngleDeg)
+        {
+            MaximumAngleDeg = maximumAngleDeg;
+            RowEndTolDeg = 30.0;
+            RowSideLowerTolDeg = 30.0;
+            RowSideUpperTolDeg = 30.0;
+            RowCornerLowerTolDeg = 30.0;
+            RowCornerUpperTolDeg = 30.0;
+            RowReversalTolDeg = 30.0;
+        }
+
+        public IwPolyBrep PolyBrep { get; set; }
+
+        /// <summary>Largest turn in degrees allowed along a paved row; zero disables the limit.</summary>
+        public double MaximumAngleDeg { get; set; }
+
+        /// <summary>The ring being paved; boundary vertices are level 0.</summary>
+        public int CurrentPaveLevel { get; set; }
+
+        public bool AllowFiveSided { get; set; }
+        public bool QuadOnly { get; set; }
+        public bool EnableTopologicalCleanupOfMesh { get; set; }
+        public int SmoothingVertexLevels { get; set; }
+        public double SmoothingConvergenceRatio { get; set; }
+        public int MaxBoundarySmoothIterations { get; set; }
+        public bool InteriorSmoothingEnabled { get; set; }
+        public bool BoundarySmoothingEnabled { get; set; }
+
+        /// <summary>
+        /// Widths of the node angle bands around 90 (row end), 180 (row side), 270 (row corner) and
+        /// 360 (row reversal) degrees; angles between two bands are classified as ambiguous.
+        /// </summary>
+        public double RowEndTolDeg { get; set; }
+        public double RowSideLowerTolDeg { get; set; }
+        public double RowSideUpperTolDeg { get; set; }
+        public double RowCornerLowerTolDeg { get; set; }
+        public double RowCornerUpperTolDeg { get; set; }
+        public double RowReversalTolDeg { get; set; }
+
+        public abstract IwVector3d GetPoint(IwPolyVertex vertex);
+        public abstract bool IsFaceFlippedAtEdge(IwPolyEdge edge);
+        public abstract double ComputeDesiredLength(IwPolyVertex vertex, double? optInteriorAngle = null);
+        public abstract double ComputeNodeAngle(IwPavingNode node);
+        public abstract void SmoothInteriorVertices(IwTArray<IwPolyVertex> vertices, double convergeDistance, IwReferenceGeometryContainer referenceGeometry = null);
+        public abstract void SmoothBoundaryNodes(IwTArray<IwPolyVertex> boundaryVertices, double convergeTolerance, IwReferenceGeometryContainer referenceGeometry = null);
+
+        /// <summary>The node angle at the start vertex of the edge, as for a paving node on it.</summary>
+        public double ComputeNodeAngle(IwPolyEdge edge)
+        {
+            return ComputeNodeAngle(new IwPavingNode(edge));
+        }
+
+        /// <summary>Records the end edge of a new row; the base only keeps it in m_currentRowEdges.</summary>
+        public virtual void AddTopEdge(IwPolyEdge endEdge, IwPolyEdge belowEndEdge)
+        {
+            m_currentRowEdges.Add(endEdge);
+        }
+
+        /// <summary>Sets the node's angle and its class (IwPavingBoundary calls this for every node).</summary>
+        public void SetNodeType(IwPavingNode node)
+        {
+            ClassifyNode(node);
+        }
+
+        /// <summary>
+        /// Classifies the node by its angle. The bands are tested in rising order; between a side
+        /// and a corner a node with three edges stays a side, and between a corner and a reversal a
+        /// node with more than two edges stays a corner.
+        /// </summary>
+        internal virtual void ClassifyNode(IwPavingNode node)
+        {
+            node.AngleAtStartDeg = ComputeNodeAngle(node);
+            double angle = node.AngleAtStartDeg;
+            if (angle <= 90.0 + RowEndTolDeg)
+                node.NodeClass = NodeClassification.RowEnd;
+            else if (angle <= 180.0 - RowSideLowerTolDeg)
+                node.NodeClass = NodeClassification.RowEndOrSide;
+            else if (angle <= 180.0 + RowSideUpperTolDeg)
+                node.NodeClass = NodeClassification.RowSide;
+            else if (angle <= 270.0 - RowCornerLowerTolDeg)
+                node.NodeClass = node.NumEdges == 3 ? NodeClassification.RowSide : NodeClassification.RowSideOrCorner;
+            else if (angle <= 270.0 + RowCornerUpperTolDeg)
+                node.NodeClass = NodeClassification.RowCorner;
+            else if (angle < 360.0 - RowReversalTolDeg)
+                node.NodeClass = node.NumEdges > 2 ? NodeClassification.RowCorner : NodeClassification.RowCornerOrReversal;
+            else
+                node.NodeClass = NodeClassification.RowReversal;
+        }
+
+        public virtual void Draw()
+        {
+            if (PolyBrep != null)
+                PolyBrep.Draw();
+        }
+
+        public virtual void Draw(int flag)
+        {
+            Draw();
+        }
+
+        /// <summary>Records a paved quad at the current pave level.</summary>
+        public void AddQuad(IwPolyFace face)
+        {
+            quadFaces.Add(face);
+            quadAgeMap[face] = CurrentPaveLevel;
+        }
+
+        /// <summary>Forgets a paved quad; a null or unrecorded face is ignored.</summary>
+        public void RemoveQuad(IwPolyFace face)
+        {
+            if (face == null)
+                return;
+            quadAgeMap.Remove(face);
+            quadFaces.RemoveElement(face);
+        }
+
+        /// <summary>True if the face was made by paving.</summary>
+        public bool IsFaceProcessedQuad(IwPolyFace face)
+        {
+            return face != null && quadAgeMap.ContainsKey(face);
+        }
+
+        public void AddVertex(IwPolyVertex vertex)
+        {
+            AddVertex(vertex, CurrentPaveLevel, null);
+        }
+
+        /// <summary>
+        /// Gives the vertex its age, an ordinal if it has none, and records the boundary angle in
+        /// radians when one is given.
+        /// </summary>
+        public void AddVertex(IwPolyVertex vertex, int age, double? optAngleRad = null)
+        {
+            vertex.SetAge(age);
+            if (!vertexOrdinal.ContainsKey(vertex))
+                UpdateVertexOrdinal(vertex);
+            if (optAngleRad.HasValue)
+                vertexAngles[vertex] = optAngleRad.Value;
+        }
+
+        /// <summary>Gives the vertex the next ordinal, replacing any it had.</summary>
+        public void UpdateVertexOrdinal(IwPolyVertex vertex)
+        {
+            vertexOrdinal[vertex] = m_iNextOrdinal++;
+        }
+
+        /// <summary>Copies the age of source onto target.</summary>
+        protected void SetAge(IwPolyVertex source, IwPolyVertex target)
+        {
+            target.SetAge(source.GetAge());
+        }
+
+        /// <summary>Forgets the cached length of the edge.</summary>
+        public void ClearBoundaryEdgeLength(IwPolyEdge edge)
+        {
+            boundaryEdgeLengthMap.Remove(edge);
+        }
+
+        /// <summary>Number of edges at the vertex.</summary>
+        public int GetValence(IwPolyVertex vertex)
+        {
+            return vertex.ComputeValence();
+        }
+
+        /// <summary>
+        /// Resets every vertex age of PolyBrep to its distance in edges from the boundary: vertices
+        /// on lamina edges are 0, their neighbours 1, and so on.
+        /// </summary>
+        public void UpdateAges()
+        {
+            IwTArray<IwPolyVertex> vertices = new IwTArray<IwPolyVertex>();
+            PolyBrep.GetPolyVertices(vertices);
+            Queue<IwPolyVertex> front = new Queue<IwPolyVertex>();
+            HashSet<IwPolyVertex> done = new HashSet<IwPolyVertex>();
+            foreach (IwPolyVertex vertex in vertices)
+            {
+                if (vertex.IsLaminaVertex())
+                {
+                    vertex.SetAge(0);
+                    done.Add(vertex);
+                    front.Enqueue(vertex);
+                }
+            }
+            IwTArray<IwPolyEdge> edges = new IwTArray<IwPolyEdge>();
+            while (front.Count > 0)
+            {
+                IwPolyVertex vertex = front.Dequeue();
+                int age = vertex.GetAge() + 1;
+                vertex.GetPolyEdges(edges);
+                foreach (IwPolyEdge edge in edges)
+                {
+                    IwPolyVertex other = edge.StartVertex == vertex ? edge.EndVertex : edge.StartVertex;
+                    if (done.Add(other))
+                    {
+                        other.SetAge(age);
+                        front.Enqueue(other);
+                    }
+                }
+            }
+        }
+
+        /// <summary>Makes the ages at the two ends of the edge differ by at most one, lowering the older end.</summary>
+        public void UpdateAges(IwPolyEdge edge)
+        {
+            int startAge = edge.StartVertex.GetAge();
+            int endAge = edge.EndVertex.GetAge();
+            if (endAge > startAge + 1)
+                edge.EndVertex.SetAge(startAge + 1);
+            else if (startAge > endAge + 1)
+                edge.StartVertex.SetAge(endAge + 1);
+        }
+    }
+}
