@@ -194,7 +194,7 @@ namespace Fillet
 
             if (mindist > closetol)
             {
-                IwAssert.Message(StringTable.ij(1922));
+                IwAssert.Message(StringTable.GetString(1922));
             }
 
             foundfg = vFilGeoms[mindex];
@@ -446,7 +446,7 @@ namespace Fillet
                             // when its normal opposes the layer normal.
                             if (!vbOnFace[j])
                             {
-                                vintercs[j].EvaluatePoint(vintercvdom.Evaluate(0.5), out var vinterpt);
+                                vintercs[j].EvaluatePoint(vintercvdom.Evaluate(0.5), out IwVector3d vinterpt);
                                 IwVector2d vuv = new IwVector2d(vinterpt.x, vinterpt.y);
                                 vpsurfs[j].EvaluatePoint(vuv, out var vlayerpt);
                                 vpsurfs[j].EvaluateNormal(vuv, true, true, out var vlayernorm);
@@ -630,8 +630,8 @@ namespace Fillet
                     IwCurve pc2 = vCurves2[0];
                     IwExtent1d crvint1 = pc1.NaturalInterval;
                     IwExtent1d crvint2 = pc2.NaturalInterval;
-                    pc1.EvaluatePoint(crvint1.Evaluate(0.4567), out var vpt1);
-                    pc2.EvaluatePoint(crvint2.Evaluate(0.4567), out var vpt2);
+                    pc1.EvaluatePoint(crvint1.Evaluate(0.4567), out IwVector3d vpt1);
+                    pc2.EvaluatePoint(crvint2.Evaluate(0.4567), out IwVector3d vpt2);
                     IwVector2d vuv1, vuv2;
                     vuv1 = new IwVector2d();
                     vuv2 = new IwVector2d();
@@ -1167,8 +1167,8 @@ namespace Fillet
                 var pcc2 = vCurves2[k];
                 var dchck2 = pcc2.NaturalInterval;
 
-                pcc1.EvaluatePoint(dChckA1.Evaluate(0.4567), out var p1);
-                pcc2.EvaluatePoint(dchck2.Evaluate(0.4567), out var p2);
+                pcc1.EvaluatePoint(dChckA1.Evaluate(0.4567), out IwVector3d p1);
+                pcc2.EvaluatePoint(dchck2.Evaluate(0.4567), out IwVector3d p2);
                 IwVector2d uv1, uv2;
                 uv1 = new IwVector2d();
                 uv2 = new IwVector2d();
@@ -1283,8 +1283,8 @@ namespace Fillet
                 var pcc2 = vCurves2[k];
                 var dchck2 = pcc2.NaturalInterval;
 
-                pcc1.EvaluatePoint(dChckA1.Evaluate(0.4567), out var p1);
-                pcc2.EvaluatePoint(dchck2.Evaluate(0.4567), out var p2);
+                pcc1.EvaluatePoint(dChckA1.Evaluate(0.4567), out IwVector3d p1);
+                pcc2.EvaluatePoint(dchck2.Evaluate(0.4567), out IwVector3d p2);
                 IwVector2d uv1, uv2;
                 uv1 = new IwVector2d();
                 uv2 = new IwVector2d();
@@ -1495,8 +1495,8 @@ namespace Fillet
                 var dChckA1 = pcc1.NaturalInterval;
                 var dchck2 = pcf2.NaturalInterval;
 
-                pcc1.EvaluatePoint(dChckA1.Evaluate(0.4567), out var p1);
-                pcf2.EvaluatePoint(dchck2.Evaluate(0.4567), out var p2);
+                pcc1.EvaluatePoint(dChckA1.Evaluate(0.4567), out IwVector3d p1);
+                pcf2.EvaluatePoint(dchck2.Evaluate(0.4567), out IwVector3d p2);
                 IwVector2d uv1, uv2;
                 uv1 = new IwVector2d();
                 uv2 = new IwVector2d();
@@ -1544,7 +1544,7 @@ namespace Fillet
             int igranny = 100;
 
             var center_curve_domain = pCenterCurve.NaturalInterval;
-            pCenterCurve.EvaluatePoint(center_curve_domain.Evaluate(0.5), out var center_approx_point);
+            pCenterCurve.EvaluatePoint(center_curve_domain.Evaluate(0.5), out IwVector3d center_approx_point);
 
             IwExtent2d surf_domain = pSurface.NaturalUVDomain;
             IwSolutionArray solnSurf = new IwSolutionArray(8);
@@ -1751,8 +1751,8 @@ namespace Fillet
             var alwaysInside1 = pUVCurve1.NaturalInterval;
             var alwaysInside2 = pUVCurve2.NaturalInterval;
 
-            pUVCurve1.EvaluatePoint(alwaysInside1.Evaluate(0.4567), out var ptOnUV1);
-            pUVCurve2.EvaluatePoint(alwaysInside2.Evaluate(0.4567), out var ptOnUV2);
+            pUVCurve1.EvaluatePoint(alwaysInside1.Evaluate(0.4567), out IwVector3d ptOnUV1);
+            pUVCurve2.EvaluatePoint(alwaysInside2.Evaluate(0.4567), out IwVector3d ptOnUV2);
             IwVector2d uv1, uv2;
             uv1 = new IwVector2d();
             uv2 = new IwVector2d();
@@ -2122,7 +2122,7 @@ namespace Fillet
                 IwFilletCorner pCorner = IwFilletCorner.Create(pStartV, vpEU, this);
                 if (pCorner == null)
                 {
-                    IwAssert.Message(StringTable.ij(2664));
+                    IwAssert.Message(StringTable.GetString(2664));
                     bool res = m_vVertexCornerMap.Remove(pStartV);
                 }
                 else
@@ -3128,7 +3128,7 @@ namespace Fillet
                     }
                     catch
                     {
-                        IwAssert.Message(StringTable.ij(1922));
+                        IwAssert.Message(StringTable.GetString(1922));
                         continue;
                     }
                     for (int ivert = 0; ivert < vEndVerts.Size; ivert++)

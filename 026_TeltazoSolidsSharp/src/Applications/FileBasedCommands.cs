@@ -485,8 +485,8 @@ public class FileBasedCommands
 
                     var conv2 = new IwSew(new IwSewCallBack(), convertedBrep.Tolerance * 100.0, true);
                     var options = new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount };
-                    conv2.m_makingManifoldSolid = true;            
-                    conv2.m_splitEdgesWithVertices = true;
+                    conv2.m_bMakingManifoldSolid = true;            
+                    conv2.m_bSplitEdgesWithVertices = true;
                     
                     conv2.DoSewing(convertedBrep, options, null, null, out int numBoundaryMergesLoop2, out int numEdgeMergesLoop2, out double percentAreaLeft2, out double maxGapChange2);
                     

@@ -1958,7 +1958,7 @@ namespace Teltazo.SolidsSharp.Applications
 
         internal void DrawAdjacency()
         {
-            IwPointCloud.DrawAdjacency(AdjacencyGraph, Points, null);
+            IwPointCloud.DrawAdjacency(AdjacencyGraph, Points);
             Gfx.Show(false);
         }
 

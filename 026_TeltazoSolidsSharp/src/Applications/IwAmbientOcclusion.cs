@@ -4,6 +4,7 @@ using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Mesh;
+using Teltazo.SolidsSharp.Performance;
 using Teltazo.SolidsSharp.Polygon;
 
 namespace Teltazo.SolidsSharp.Applications
@@ -274,7 +275,7 @@ namespace Teltazo.SolidsSharp.Applications
                     // The value stored on each edge is 1 minus the occlusion, and the later passes
                     // overwrite it.
                     polyVertAux!.m_UVA.z = 1.0 - value;
-                    polyVertAux.m_normal = normal;
+                    polyVertAux.m_vNormal = normal;
                 }
             }
 

@@ -18,4 +18,12 @@ enum IwCompositeEdgeType
     /// intersection curves between two surfaces
     /// </summary>
     Intersection,
+    /// <summary>
+    /// edge on the border of the mesh
+    /// </summary>
+    Border,
+    /// <summary>
+    /// edge taken from a brep edge
+    /// </summary>
+    Brep,
 };

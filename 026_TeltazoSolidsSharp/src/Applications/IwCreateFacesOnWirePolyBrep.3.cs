@@ -223,7 +223,7 @@ namespace Teltazo.SolidsSharp.Applications
                 if (!overlapEdge.IsDisposed && !overlapEdge.IsWire() &&
                   faceEdge.StartVertex == overlapEdge.EndVertex && faceEdge.EndVertex == overlapEdge.StartVertex)
                 {
-                  Poly.GlueEdgesSimple(faceEdge, overlapEdge);
+                  Poly.GlueSimple(faceEdge, overlapEdge);
                 }
               }
             }

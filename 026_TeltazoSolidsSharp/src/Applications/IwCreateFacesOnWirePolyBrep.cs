@@ -686,7 +686,7 @@ namespace Teltazo.SolidsSharp.Applications
             var creaseVertexHash = CreaseVertexHash;
             HiPerfTimer timer = new HiPerfTimer();
             timer.Start();
-            FixupWireBrepBeforeFaceCreation(keepBoundaries, creaseVertexHash, onlyQuads: false);
+            FixupWireBrepBeforeFaceCreation(keepBoundaries, creaseVertexHash, processQuads: false);
             IwShellingExec.ReportDiagnosticStage("wire-fixup", Poly);
             timer.ShowAndReStart("FixupWireBrepBeforeFaceCreation");
             NonManifoldProcessingForTriangles();
@@ -718,7 +718,7 @@ namespace Teltazo.SolidsSharp.Applications
         internal void BuildFacesOnWirePolyBrep(bool keepBoundaries)
         {
             var creaseVertexHash = CreaseVertexHash;
-            FixupWireBrepBeforeFaceCreation(keepBoundaries, creaseVertexHash, onlyQuads: true);
+            FixupWireBrepBeforeFaceCreation(keepBoundaries, creaseVertexHash, processQuads: true);
             NonManifoldProcessingForQuads();
             if (NotClosedSolid)
             {

@@ -1325,8 +1325,8 @@ internal class IwMTNCompositeEdge : IwAttribute
 
         IwExtent1d domain = brick.NaturalInterval;
         bool bisReversed = false;
-        brick.EvaluatePoint(domain.Min, out var rPnt1);
-        brick.EvaluatePoint(domain.Max, out var rPnt2);
+        brick.EvaluatePoint(domain.Min, out IwVector3d rPnt1);
+        brick.EvaluatePoint(domain.Max, out IwVector3d rPnt2);
         // Tells which end of the brick is nearer the start point. This chooses the fallback ends
         // if the projections miss.
         if (startPoint.DistanceBetweenSquared(rPnt1) > startPoint.DistanceBetweenSquared(rPnt2))
@@ -1815,7 +1815,7 @@ internal class IwMTNCompositeEdge : IwAttribute
                 if (dict.ContainsKey(pe3.StartVertex))
                 {
                     double param2 = dict[pe3.StartVertex];
-                    curve.EvaluatePoint(param2, out var rPt2);
+                    curve.EvaluatePoint(param2, out IwVector3d rPt2);
                     if (rPt2.DistanceBetween(pe3.StartPoint) > pe3.Length() / 2.0)
                     {
                         IwAssert.Fails();
@@ -1829,7 +1829,7 @@ internal class IwMTNCompositeEdge : IwAttribute
                 if (dict.ContainsKey(pe3.EndVertex))
                 {
                     double param5 = dict[pe3.EndVertex];
-                    curve.EvaluatePoint(param5, out var rPt3);
+                    curve.EvaluatePoint(param5, out IwVector3d rPt3);
                     if (rPt3.DistanceBetween(pe3.EndPoint) > pe3.Length() / 2.0)
                     {
                         IwAssert.Fails();
@@ -1882,7 +1882,7 @@ internal class IwMTNCompositeEdge : IwAttribute
                 foreach (IwEdge e in edges)
                 {
                     double pdl = e.Curve.ClosestPoint(vert.Point);
-                    e.Curve.EvaluatePoint(pdl, out var p);
+                    e.Curve.EvaluatePoint(pdl, out IwVector3d p);
                     double d = p.DistanceBetween(vert.Point);
                     if (d < closest)
                     {
@@ -2081,7 +2081,7 @@ internal class IwMTNCompositeEdge : IwAttribute
             IwPolyEdge radial = pe3.Radial;
             if (radial != null)
             {
-                curve.EvaluatePoint(pe3.Attr().startParameter, out var rPt2);
+                curve.EvaluatePoint(pe3.Attr().startParameter, out IwVector3d rPt2);
                 if (rPt2.DistanceBetween(pe3.StartPoint) > 1E-06)
                 {
                     IwAssert.Message("Problem here");
@@ -3184,8 +3184,8 @@ internal class IwMTNCompositeEdge : IwAttribute
             GetMyPolyEdges(ascription);
             if (bisLaminaEdge)
             {
-                MeshToNurbs.CalculateOptimalTanVectors(ascription, bstartTan: true, out initialTan1);
-                MeshToNurbs.CalculateOptimalTanVectors(ascription, bstartTan: false, out lastTan);
+                MeshToNurbs.CalculateOptimalTanVectors(ascription, useStartVertex: true, out initialTan1);
+                MeshToNurbs.CalculateOptimalTanVectors(ascription, useStartVertex: false, out lastTan);
             }
             else
             {

@@ -12,7 +12,7 @@ using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Surface;
 
 namespace Teltazo.SolidsSharp.Applications {
-	[PersistedContract(name: "psiw.solidsharp.applications.iwmtncompositeface", contractVersion: 1)]
+	[PersistedContract("psiw.solidsharp.applications.iwmtncompositeface", 1)]
 	[Serializable]
 	internal class IwMTNCompositeFace : IwAttribute {
 		#region constants
@@ -20,21 +20,21 @@ namespace Teltazo.SolidsSharp.Applications {
 		#endregion constants
 
 		#region attributes
-		[field: PersistedField(relationshipOrder: 2)]
+		[field: PersistedField(2)]
 		internal IwMeshToNurbs MeshToNurbs { get; set; }
 		#endregion attributes
 
 		#region fields
-		[PersistedField(relationshipOrder: 3)]
+		[PersistedField(3)]
 		internal IwPolarBox faceNormalMap;
-		[PersistedField(relationshipOrder: 4)]
+		[PersistedField(4)]
 		internal IwPolarBox surfaceNormalMap;
-		[PersistedField(relationshipOrder: 5)]
+		[PersistedField(5)]
 		internal IwExtent3d boundingBox;
 		#endregion fields
 
 		#region state variables
-		[PersistedField(relationshipOrder: 6)]
+		[PersistedField(6)]
 		IwMTNFaceShapeType shapeType;
 		#endregion state variables
 
@@ -53,51 +53,51 @@ namespace Teltazo.SolidsSharp.Applications {
 				}
 			}
 		}
-		[field: PersistedField(relationshipOrder: 7)]
+		[field: PersistedField(7)]
 		internal int UserIndex { get; set; }
-		[field: PersistedField(relationshipOrder: 8)]
+		[field: PersistedField(8)]
 		internal bool Frozen { get; set; }
-		[field: PersistedField(relationshipOrder: 9)]
+		[field: PersistedField(9)]
 		internal double AspectRatio { get; set; }
-		[field: PersistedField(relationshipOrder: 10)]
+		[field: PersistedField(10)]
 		internal double Squareness { get; set; }
-		[field: PersistedField(relationshipOrder: 11)]
+		[field: PersistedField(11)]
 		internal double Area { get; set; }
-		[field: PersistedField(relationshipOrder: 12)]
+		[field: PersistedField(12)]
 		internal double TotalQuality { get; set; }
-		[field: PersistedField(relationshipOrder: 13)]
+		[field: PersistedField(13)]
 		internal double FilletQualityValue { get; set; }
-		[field: PersistedField(relationshipOrder: 14)]
+		[field: PersistedField(14)]
 		internal IwMTNQuadFilletType FilletType { get; set; }
-		[field: PersistedField(relationshipOrder: 15)]
+		[field: PersistedField(15)]
 		internal IwSurface PointSurface { get; set; }
-		[field: PersistedField(relationshipOrder: 16)]
+		[field: PersistedField(16)]
 		internal IwSurface Surface { get; set; }
-		[field: PersistedField(relationshipOrder: 17)]
+		[field: PersistedField(17)]
 		internal IwSurface UnderlyingPreciseSurface { get; set; }
-		[field: PersistedField(relationshipOrder: 18)]
+		[field: PersistedField(18)]
 		internal IwVector3d FaceCentroid { get; set; }
-		[field: PersistedField(relationshipOrder: 19)]
+		[field: PersistedField(19)]
 		internal IwSurface ProjectionSurface { get; set; }
-		[field: PersistedField(relationshipOrder: 20)]
+		[field: PersistedField(20)]
 		internal bool ShouldBuildNaturally { get; set; }
-		[field: PersistedField(relationshipOrder: 21)]
+		[field: PersistedField(21)]
 		internal double SurfaceQuality { get; set; }
-		[field: PersistedField(relationshipOrder: 22)]
+		[field: PersistedField(22)]
 		internal bool SelfIntersectSurface { get; set; }
-		[field: PersistedField(relationshipOrder: 23)]
+		[field: PersistedField(23)]
 		internal bool SkipQuadTesting { get; set; }
-		[field: PersistedField(relationshipOrder: 24)]
+		[field: PersistedField(24)]
 		internal bool BuildingSurfaceLock { get; set; }
-		[field: PersistedField(relationshipOrder: 25)]
+		[field: PersistedField(25)]
 		internal bool BuildingSurfaceCompleted { get; set; }
-		[field: PersistedField(relationshipOrder: 26)]
+		[field: PersistedField(26)]
 		internal bool ContainedHighValence { get; set; }
-		[field: PersistedField(relationshipOrder: 27)]
+		[field: PersistedField(27)]
 		internal IwVector3d clusterCenter { get; set; }
-		[field: PersistedField(relationshipOrder: 28)]
+		[field: PersistedField(28)]
 		internal IwVector3d clusterNormal { get; set; }
-		[field: PersistedField(relationshipOrder: 29)]
+		[field: PersistedField(29)]
 		internal IwVector3d refProjectPlaneVec { get; set; }
 
 		internal IwTArray<IwMTNCompositeEdge> CompositeEdges {
@@ -114,12 +114,12 @@ namespace Teltazo.SolidsSharp.Applications {
 		#endregion properties
 
 		#region fields
-		[PersistedField(relationshipOrder: 1)]
+		[PersistedField(1)]
 		internal IwTArray<IwPolyFace> FacesOfComposite = new IwTArray<IwPolyFace>();
 
-		[PersistedField(relationshipOrder: 30)]
+		[PersistedField(30)]
 		internal IwTArray<IwMTNCompositeEdge> m_compositeEdges;
-		[PersistedField(relationshipOrder: 31)]
+		[PersistedField(31)]
 		internal IwTArray<int> compositeEdgeLoops;
 		#endregion fields
 
@@ -209,16 +209,16 @@ namespace Teltazo.SolidsSharp.Applications {
 			foreach (var array in grid) {
 				foreach (var iwSurfacePointData in array) {
 					Gfx.ChangeCurrentColor();
-					IwVector3d du = iwSurfacePointData.m_dU;
+					IwVector3d du = iwSurfacePointData.m_vDU;
 					du /= 3.0;
-					du.Draw(iwSurfacePointData.m_point);
-					du += iwSurfacePointData.m_point;
+					du.Draw(iwSurfacePointData.m_vP);
+					du += iwSurfacePointData.m_vP;
 					du.Draw();
 
-					du = iwSurfacePointData.m_dV;
+					du = iwSurfacePointData.m_vDV;
 					du /= 3.0;
-					du.Draw(iwSurfacePointData.m_point);
-					du += iwSurfacePointData.m_point;
+					du.Draw(iwSurfacePointData.m_vP);
+					du += iwSurfacePointData.m_vP;
 				}
 			}
 		}
@@ -996,8 +996,8 @@ namespace Teltazo.SolidsSharp.Applications {
 								var gridColumn = 2 * k + 1;
 								curve.Evaluate1st(vNewKnots[k], true, out var newPoint, out var newDVPoint);
 								var newData = newHermiteSurfaceGrid.GetGridPoint(gridRow, gridColumn);
-								newData.m_point = newPoint;
-								newData.m_dV = newDVPoint;
+								newData.m_vP = newPoint;
+								newData.m_vDV = newDVPoint;
 								newHermiteSurfaceGrid.SetGridPoint(gridRow, gridColumn, newData);
 							}
 						}
@@ -1023,8 +1023,8 @@ namespace Teltazo.SolidsSharp.Applications {
 								var gridRow = 2 * k + 1;
 								curve.Evaluate1st(uNewKnots[k], true, out var newPoint, out var newDUPoint);
 								var newData = newHermiteSurfaceGrid.GetGridPoint(gridRow, gridColumn);
-								newData.m_point = newPoint;
-								newData.m_dU = newDUPoint;
+								newData.m_vP = newPoint;
+								newData.m_vDU = newDUPoint;
 								newHermiteSurfaceGrid.SetGridPoint(gridRow, gridColumn, newData);
 							}
 						}
@@ -1298,7 +1298,7 @@ namespace Teltazo.SolidsSharp.Applications {
 
 				var testKnots2 = new IwTArray<double>();
 				foreach (var testPar in testKnots) {
-					ce1Curve.EvaluatePoint(testPar, out var testPoint);
+					ce1Curve.EvaluatePoint(testPar, out IwVector3d testPoint);
 					ce2Curve.MinimizePoint(testPoint, MeshToNurbs.BrepGeometryTolerance, out success, out u, out d);
 					if (!success) {
 						return;

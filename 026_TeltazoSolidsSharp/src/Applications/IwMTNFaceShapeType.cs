@@ -34,5 +34,6 @@ enum IwMTNFaceShapeType
     Ruled,
     Quadpatch,
     TriangleInsideQuads,
-    FiveSidedpatch
+    FiveSidedpatch,
+    General
 };

@@ -37,5 +37,9 @@ enum IwMTNQuadFilletType
     /// <summary>
     /// fillet-corner corner
     /// </summary>
-    FilletCornerCorner
+    FilletCornerCorner,
+    /// <summary>
+    /// cylindrical fillet
+    /// </summary>
+    Cylinder
 };

@@ -28,16 +28,16 @@ namespace Teltazo.SolidsSharp.Applications
     {
       IwSew sewInstance = new IwSew(new IwFastSewCallback(), FinalBrep.Tolerance * sewScale, false, false)
       {
-        m_splitEdgesWithVertices = true,
-        m_ignoreProblems = true,
-        m_doRegionNesting = false,
-        m_fastEdgeCompare = true,
-        m_makingManifoldSolid = true
+        m_bSplitEdgesWithVertices = true,
+        m_bIgnoreProblems = true,
+        m_bDoRegionNesting = false,
+        m_bFastEdgeCompare = true,
+        m_bMakingManifoldSolid = true
       };
       IwTArray<IwPolyFace> sortedPolyFaces = new IwTArray<IwPolyFace>();
       // This overrides the false set in the initializer just above, so region nesting is on when
       // sewing runs.
-      sewInstance.m_doRegionNesting = true;
+      sewInstance.m_bDoRegionNesting = true;
 
       this.ProgressTracker.SetCurrentOuterTask("Sewing Surfaces Together", 85, 90);
       this.ProgressTracker.UpdateCurrentTaskPercentageThreaded(0.1);

@@ -69,7 +69,7 @@ public partial class IwMeshToNurbs : IwAObject {
 			// Samples the 9 interior parameters at tenths of the natural interval. The end points
 			// are skipped because they are snapped to the mesh vertices.
 			for (int j = 1; j < curveNumInterior; j++) {
-				curve.EvaluatePoint(min + j * stepSize, out var point);
+				curve.EvaluatePoint(min + j * stepSize, out IwVector3d point);
 
 				IwPolySolver.PolyBrepPointSolve(
 					mesh, point, IwSolverOperationType.Minimize, IwSolutionRequestedType.Single,
@@ -327,8 +327,8 @@ public partial class IwMeshToNurbs : IwAObject {
 		if (ce.Curve == null)
 			return;
 
-		ce.Curve.EvaluatePoint(ce.Curve.NaturalInterval.Min, out var curveStartPoint);
-		ce.Curve.EvaluatePoint(ce.Curve.NaturalInterval.Max, out var curveEndPoint);
+		ce.Curve.EvaluatePoint(ce.Curve.NaturalInterval.Min, out IwVector3d curveStartPoint);
+		ce.Curve.EvaluatePoint(ce.Curve.NaturalInterval.Max, out IwVector3d curveEndPoint);
 
 		double maxEndDist0 = curveStartPoint.DistanceBetween(ce.GetStartPoint());
 		double maxEndDist1 = curveEndPoint.DistanceBetween(ce.GetEndPoint());

@@ -843,7 +843,7 @@ SortCompositeFacesByNumberOfPolygon(
                   if ( cf.Surface != null )
                     return;
 
-                  if ( BuildPhase == IwMTNBuildPhase.BuildSurfacesFromMesh )
+                  if ( BuildPhase == IwMTNBuildPhase.BuildSurfacesForFaces )
                   {
                     // Checking the neighbours and setting this face's lock happen inside one
                     // critical section. Two adjacent faces therefore never build their surfaces at

@@ -39,8 +39,8 @@ namespace Teltazo.SolidsSharp.Applications
                 if (radial != null)
                 {
                     radial.Mark();
-                    IwVector3d vert0Normal = (edge.AuxillaryEdgeData as IwPolyVertAuxData).m_normal;
-                    IwVector3d vert1Normal = (radial.AuxillaryEdgeData as IwPolyVertAuxData).m_normal;
+                    IwVector3d vert0Normal = (edge.AuxillaryEdgeData as IwPolyVertAuxData).m_vNormal;
+                    IwVector3d vert1Normal = (radial.AuxillaryEdgeData as IwPolyVertAuxData).m_vNormal;
                     bool smoothEdge = true;
                     IwVector3d edgeVector = edge.CCWVector;
                     edgeVector.Unitize();
@@ -235,7 +235,7 @@ namespace Teltazo.SolidsSharp.Applications
                     foreach (var fcFace in tempFaces)
                         faceNorm += fcFace.GetNormal(true);
 
-                    pvad.m_normal = faceNorm;
+                    pvad.m_vNormal = faceNorm;
                     edge.SetAuxData(pvad);
 
                 }

@@ -285,7 +285,7 @@ public partial class IwMeshToNurbs : IwAObject
                 {
                     IwPolyVertNormal normalInfo = polyEdges[0].AuxillaryEdgeData as IwPolyVertNormal;
                     if (normalInfo == null) IwAssert.Fails();
-                    normalAtOrigin = normalInfo.m_normal;
+                    normalAtOrigin = normalInfo.m_vNormal;
                 }
 
                 // If we are finer we want to compute the average normal on the fly instead of
@@ -425,7 +425,7 @@ public partial class IwMeshToNurbs : IwAObject
                     IwPolyVertNormal normalInfo =
                         polyEdges.LastElement.CCWPolyEdge.AuxillaryEdgeData as IwPolyVertNormal;
                     if (normalInfo == null) IwAssert.Fails();
-                    normalAtOrigin = normalInfo.m_normal;
+                    normalAtOrigin = normalInfo.m_vNormal;
                 }
 
                 // If we are finer we want to compute the average normal on the fly instead of

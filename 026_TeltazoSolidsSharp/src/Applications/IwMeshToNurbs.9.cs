@@ -812,9 +812,9 @@ namespace Teltazo.SolidsSharp.Applications
 
                         // A stored vertex normal is reused unless recomputation is forced or that
                         // normal is near zero.
-                        if (vertexData != null && !recomputeVertexNormal && vertexData.m_normal.LengthSquared() > 1.0e-12 * 1.0e-12)
+                        if (vertexData != null && !recomputeVertexNormal && vertexData.m_vNormal.LengthSquared() > 1.0e-12 * 1.0e-12)
                         {
-                            attr.startVertexNormal = vertexData.m_normal;
+                            attr.startVertexNormal = vertexData.m_vNormal;
                             continue;
                         }
 

@@ -157,7 +157,7 @@ public partial class IwMeshToNurbs
         {
             // After the initial build phase with edge approximation on, edges are accepted without
             // adding blend constraints. Only points then constrain the fit.
-            if (AlwaysApproximateEdges && BuildPhase != IwMTNBuildPhase.Initial)
+            if (AlwaysApproximateEdges && BuildPhase != IwMTNBuildPhase.BuildSurfacesForFaces)
             {
                 _ = acceptedEdgeHash.Add(curEdge);
                 continue;
@@ -179,7 +179,7 @@ public partial class IwMeshToNurbs
             // ProcessingTriangles is false only while blend sections are built for one edge, and
             // is set back before the constraint is applied.
             ProcessingTriangles = false;
-            if (curEdge.EdgeType != IwMTNCompositeEdgeType.Border)
+            if (curEdge.EdgeType != IwCompositeEdgeType.Border)
             {
                 curEdge.CreateAdjacentBlendSections(
                     leftoverBlendSections,
@@ -232,7 +232,7 @@ public partial class IwMeshToNurbs
         // were not handled above. Only a result with exactly one blend section is used.
         foreach (IwMTNCompositeEdge curEdge in canonEdges)
         {
-            if (curEdge.EdgeType != IwMTNCompositeEdgeType.Border)
+            if (curEdge.EdgeType != IwCompositeEdgeType.Border)
             {
                 continue;
             }
@@ -773,9 +773,9 @@ public partial class IwMeshToNurbs
         // vertices. It works in parallel across all processors.
         IwSew edgeSewerEking = new(new IwSewCallBack(), FinalBrep.Tolerance, true, true)
         {
-            m_doRegionNesting = true,
-            m_ignoreProblems = true,
-            m_splitEdgesWithVertices = true
+            m_bDoRegionNesting = true,
+            m_bIgnoreProblems = true,
+            m_bSplitEdgesWithVertices = true
         };
         ParallelOptions options = new() { MaxDegreeOfParallelism = Environment.ProcessorCount };
         edgeSewerEking.DoSewing(

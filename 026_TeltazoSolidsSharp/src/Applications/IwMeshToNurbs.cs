@@ -340,7 +340,7 @@ public partial class IwMeshToNurbs
             // A stored vertex normal takes precedence over the averaged face normal.
             if (polyEdge.AuxillaryEdgeData is IwPolyVertAuxData tmpData)
             {
-                tmpNormals.Add(tmpData.m_normal);
+                tmpNormals.Add(tmpData.m_vNormal);
             }
             else
             {
@@ -354,7 +354,7 @@ public partial class IwMeshToNurbs
         // end point.
         if (origPolyEdges.LastElement.CCWPolyEdge.AuxillaryEdgeData is IwPolyVertAuxData tmpData2)
         {
-            tmpNormals.Add(tmpData2.m_normal);
+            tmpNormals.Add(tmpData2.m_vNormal);
         }
         else
         {

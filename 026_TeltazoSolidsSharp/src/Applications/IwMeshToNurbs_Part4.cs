@@ -684,11 +684,11 @@ public partial class IwMeshToNurbs : Teltazo.SolidsSharp.Core.IwAObject
                 {
                     IwMTNCompositeFace secondCF = new IwMTNCompositeFace(this);
                     secondCF.AddFacesToComposite(strip1);
-                    secondCF.RebuildCompositeEdges(forceRebuildAll: true, matchAdjacentFaces);
+                    secondCF.RebuildCompositeEdges(forceRebuild: true, matchAdjacentFaces);
                     secondCF.ShapeType = iter.ShapeType;
                     // The original composite is rebuilt after the split because the moved strip
                     // faces change its boundary.
-                    iter.RebuildCompositeEdges(forceRebuildAll: true, matchAdjacentFaces);
+                    iter.RebuildCompositeEdges(forceRebuild: true, matchAdjacentFaces);
                 }
             }
             foreach (IwMTNCompositeEdge cEiter in allCEdges)

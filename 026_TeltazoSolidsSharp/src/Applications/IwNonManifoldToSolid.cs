@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Mesh;
+using Teltazo.SolidsSharp.Performance;
 using Teltazo.SolidsSharp.Polygon;
 
 namespace Teltazo.SolidsSharp.Applications;

@@ -40,7 +40,7 @@ namespace Teltazo.SolidsSharp.Applications
                 var edgeData = edge.AuxillaryEdgeData as IwPolyVertAuxData;
                 if (edgeData != null)
                 {
-                    return edgeData.m_normal;
+                    return edgeData.m_vNormal;
                 }
             }
             IwAssert.Fails();
@@ -55,8 +55,8 @@ namespace Teltazo.SolidsSharp.Applications
 
             IwVector3d pointOnOtherSurface;
             otherSurface.EvaluatePoint(uvPointOnOtherSurface, out pointOnOtherSurface);
-            double dist = pointOnOtherSurface.DistanceBetween(data.m_point);
-            double sizeRef = data.m_point.MaxDimension;
+            double dist = pointOnOtherSurface.DistanceBetween(data.m_vP);
+            double sizeRef = data.m_vP.MaxDimension;
             // Projection is skipped when the two points are more than ten times
             // BrepGeometryTolerance apart, because the other surface's tangent plane does not
             // apply that far away. sizeRef is not used.

@@ -466,13 +466,13 @@ namespace Teltazo.SolidsSharp.Applications
             IwVector3d tDir1st, rightAngDir1st;
             if (isoSeg.IsoCurveDirection == IwSrfParamType.UDirection)
             {
-                tDir1st = surfGrdPtData.m_dU;
-                rightAngDir1st = surfGrdPtData.m_dV;
+                tDir1st = surfGrdPtData.m_vDU;
+                rightAngDir1st = surfGrdPtData.m_vDV;
             }
             else
             {
-                tDir1st = surfGrdPtData.m_dV;
-                rightAngDir1st = surfGrdPtData.m_dU;
+                tDir1st = surfGrdPtData.m_vDV;
+                rightAngDir1st = surfGrdPtData.m_vDU;
             }
             // The cross product of the finer edge and the along-curve tangent is the normal of the
             // plane holding both. Projecting onto the plane with that normal keeps the cross
@@ -499,11 +499,11 @@ namespace Teltazo.SolidsSharp.Applications
 
             if (isoSeg.IsoCurveDirection == IwSrfParamType.UDirection)
             {
-                surfGrdPtData.m_dV = rightAngProjDir;
+                surfGrdPtData.m_vDV = rightAngProjDir;
             }
             else
             {
-                surfGrdPtData.m_dU = rightAngProjDir;
+                surfGrdPtData.m_vDU = rightAngProjDir;
             }
 
             // The modified data is written back through SetGridPoint, so the grid used later sees

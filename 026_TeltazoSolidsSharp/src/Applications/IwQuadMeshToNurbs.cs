@@ -673,7 +673,7 @@ namespace Teltazo.SolidsSharp.Applications
 
       ExtensionMethodsMeshToNurbs.Attr(newVertex).valence = 4;
       IwPolyVertAuxData auxData = new IwPolyVertAuxData();
-      auxData.m_normal = newNormal;
+      auxData.m_vNormal = newNormal;
       newEdge.SetAuxData(auxData);
 
       // The original edge now ends at the split, and the new edge covers the span from the split
@@ -693,7 +693,7 @@ namespace Teltazo.SolidsSharp.Applications
         ExtensionMethodsMeshToNurbs.Attr(newRadialEdge).baseCurve = baseCurve;
         ExtensionMethodsMeshToNurbs.Attr(newRadialEdge).startVertexNormal = newNormal;
         auxData = new IwPolyVertAuxData();
-        auxData.m_normal = newNormal;
+        auxData.m_vNormal = newNormal;
         newRadialEdge.SetAuxData(auxData);
       }
 

@@ -2025,11 +2025,11 @@ namespace Teltazo.SolidsSharp.Applications
         resultingBrep.ConvertSurfacesToAnalytics();
         var sew2 = new IwSew(new IwSewCallBack(), resultingBrep.Tolerance, true, true)
         {
-          m_doRegionNesting = true,
-          m_fastEdgeCompare = true,
-          m_ignoreProblems = true,
-          m_splitEdgesWithVertices = true,
-          m_validateResult = false
+          m_bDoRegionNesting = true,
+          m_bFastEdgeCompare = true,
+          m_bIgnoreProblems = true,
+          m_bSplitEdgesWithVertices = true,
+          m_bValidateResult = false
         };
         var options = new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount };
         sew2.DoSewing(resultingBrep, options, null, null, out int numErrors, out var numClosedShells, out double maxDev, out double ave, false);
@@ -2364,23 +2364,23 @@ namespace Teltazo.SolidsSharp.Applications
       // Each shared boundary pole is set to the midpoint of the adjacent poles of the two
       // surfaces. This puts the three poles on one line, so the surfaces meet
       // tangent-continuously. For example, poles (0,1,0) and (0,-1,2) give (0,0,1).
-      var p31 = limitCurve1.GetCtrlPntPrecise(3, 1);
-      var p32 = limitCurve2.GetCtrlPntPrecise(3, 1);
+      var p31 = limitCurve1.GetCtrlPnt(3, 1);
+      var p32 = limitCurve2.GetCtrlPnt(3, 1);
       var av1 = (p31 + p32) / 2.0;
-      limitCurve1.SetCtrlPntPrecise(3, 0, av1);
-      limitCurve2.SetCtrlPntPrecise(3, 0, av1);
+      limitCurve1.SetCtrlPnt(3, 0, av1);
+      limitCurve2.SetCtrlPnt(3, 0, av1);
 
-      var p21 = limitCurve1.GetCtrlPntPrecise(2, 1);
-      var p22 = limitCurve2.GetCtrlPntPrecise(2, 1);
+      var p21 = limitCurve1.GetCtrlPnt(2, 1);
+      var p22 = limitCurve2.GetCtrlPnt(2, 1);
       var av2 = (p21 + p22) / 2.0;
-      limitCurve1.SetCtrlPntPrecise(2, 0, av2);
-      limitCurve2.SetCtrlPntPrecise(2, 0, av2);
+      limitCurve1.SetCtrlPnt(2, 0, av2);
+      limitCurve2.SetCtrlPnt(2, 0, av2);
 
-      var p11 = limitCurve1.GetCtrlPntPrecise(1, 1);
-      var p12 = limitCurve2.GetCtrlPntPrecise(1, 1);
+      var p11 = limitCurve1.GetCtrlPnt(1, 1);
+      var p12 = limitCurve2.GetCtrlPnt(1, 1);
       var av3 = (p11 + p12) / 2.0;
-      limitCurve1.SetCtrlPntPrecise(1, 0, av3);
-      limitCurve2.SetCtrlPntPrecise(1, 0, av3);
+      limitCurve1.SetCtrlPnt(1, 0, av3);
+      limitCurve2.SetCtrlPnt(1, 0, av3);
 
       // At a valence-3 start vertex the shared corner is moved along the average normal by the
       // mean offset of three nearby poles.
@@ -2388,17 +2388,17 @@ namespace Teltazo.SolidsSharp.Applications
       {
         // CORNER REGULAR
         var ave = edgeBetweenSurfaces.StartVertex.ComputeAverageNormal(true);
-        var pl8 = limitCurve1.GetCtrlPntPrecise(0, 0);
-        var p70 = limitCurve1.GetCtrlPntPrecise(1, 0);
-        var p60 = limitCurve2.GetCtrlPntPrecise(0, 1);
-        var p50 = limitCurve2.GetCtrlPntPrecise(0, 1);
+        var pl8 = limitCurve1.GetCtrlPnt(0, 0);
+        var p70 = limitCurve1.GetCtrlPnt(1, 0);
+        var p60 = limitCurve2.GetCtrlPnt(0, 1);
+        var p50 = limitCurve2.GetCtrlPnt(0, 1);
         IwGeometryUtilities.LineClosestPoint(pl8, ave, p70, out double fool1);
         IwGeometryUtilities.LineClosestPoint(pl8, ave, p60, out double fool2);
         IwGeometryUtilities.LineClosestPoint(pl8, ave, p50, out double fool3);
         var fool = (fool1 + fool2 + fool3) / 3.0;
         var newPoi = pl8 + fool * ave;// project our corner
-        limitCurve1.SetCtrlPntPrecise(0, 0, newPoi);
-        limitCurve2.SetCtrlPntPrecise(0, 0, newPoi);
+        limitCurve1.SetCtrlPnt(0, 0, newPoi);
+        limitCurve2.SetCtrlPnt(0, 0, newPoi);
       }
       else if (flattenCorner) // extraordinary vertex
       {
@@ -2406,24 +2406,24 @@ namespace Teltazo.SolidsSharp.Applications
         // the plane through the corner with the average normal. The corner pole itself stays
         // fixed.
         var ave = edgeBetweenSurfaces.StartVertex.ComputeAverageNormal(true);
-        var plan = limitCurve1.GetCtrlPntPrecise(0, 0);
+        var plan = limitCurve1.GetCtrlPnt(0, 0);
         for (int j = 0; j <= 1; j++)
           for (int i = 0; i <= 1; i++)
           {
             if (j == 0 && i == 0) continue;
-            var cp1 = limitCurve1.GetCtrlPntPrecise(j, i);
-            var cp2 = limitCurve2.GetCtrlPntPrecise(j, i);
+            var cp1 = limitCurve1.GetCtrlPnt(j, i);
+            var cp2 = limitCurve2.GetCtrlPnt(j, i);
             IwGeometryUtilities.PointProjectToPlane(cp1, plan, ave, out IwVector3d loco1);
             IwGeometryUtilities.PointProjectToPlane(cp2, plan, ave, out IwVector3d loco2);
-            limitCurve1.SetCtrlPntPrecise(j, i, loco1);
-            limitCurve2.SetCtrlPntPrecise(j, i, loco2);
+            limitCurve1.SetCtrlPnt(j, i, loco1);
+            limitCurve2.SetCtrlPnt(j, i, loco2);
           }
         // make surface tangent by unifying the middle corner
-        var frog1 = limitCurve1.GetCtrlPntPrecise(1, 1);
-        var frog2 = limitCurve2.GetCtrlPntPrecise(1, 1);
+        var frog1 = limitCurve1.GetCtrlPnt(1, 1);
+        var frog2 = limitCurve2.GetCtrlPnt(1, 1);
         var point3 = (frog1 + frog2) / 2.0;// mid point between the two surfaces
-        limitCurve1.SetCtrlPntPrecise(1, 0, point3);
-        limitCurve2.SetCtrlPntPrecise(1, 0, point3);
+        limitCurve1.SetCtrlPnt(1, 0, point3);
+        limitCurve2.SetCtrlPnt(1, 0, point3);
       }
       surface1Modified = true;
       surface2Modified = true;

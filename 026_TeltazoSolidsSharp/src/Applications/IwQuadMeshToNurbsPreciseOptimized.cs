@@ -717,11 +717,11 @@ namespace Teltazo.SolidsSharp.Applications
                 resultingBrep.Transform(fromOrigin, new IwVector3d?(inverseScaleFactor));
                 resultingBrep.SetTolerance();
                 IwSew sew = new IwSew(new IwSewCallBack(), resultingBrep.Tolerance, true, true);
-                sew.m_doRegionNesting = true;
-                sew.m_fastEdgeCompare = true;
-                sew.m_ignoreProblems = true;
-                sew.m_splitEdgesWithVertices = true;
-                sew.m_validateResult = false;
+                sew.m_bDoRegionNesting = true;
+                sew.m_bFastEdgeCompare = true;
+                sew.m_bIgnoreProblems = true;
+                sew.m_bSplitEdgesWithVertices = true;
+                sew.m_bValidateResult = false;
                 ParallelOptions parallelOptions = new ParallelOptions();
                 parallelOptions.MaxDegreeOfParallelism = Environment.ProcessorCount;
                 int resultCount1;

@@ -331,7 +331,7 @@ namespace Teltazo.SolidsSharp.Applications
                 // edges are skipped.
                 if (edge.IsDisposed == false && edge.IsWire() == false)
                 {
-                    result.RemoveEdgeBetweenCoplanarFaces(edge, true);
+                    result.RemoveEdgeBetweenCoplanarFaces(edge, true, null);
                 }
             }
         }
@@ -447,7 +447,7 @@ namespace Teltazo.SolidsSharp.Applications
                         }
                         foreach (var edge1 in neighborEdges)
                         {
-                            result.RemoveEdgeBetweenCoplanarFaces(edge1, true);
+                            result.RemoveEdgeBetweenCoplanarFaces(edge1, true, null);
                         }
                     }
                 }
@@ -681,7 +681,7 @@ namespace Teltazo.SolidsSharp.Applications
                 }
                 if (longestEdge != null)
                 {
-                    result.RemoveEdgeBetweenCoplanarFaces(longestEdge, true);
+                    result.RemoveEdgeBetweenCoplanarFaces(longestEdge, true, null);
                 }
             }
         }
@@ -913,7 +913,7 @@ namespace Teltazo.SolidsSharp.Applications
                 // Removing one edge can dispose another in the set, so disposed edges are skipped.
                 if (isthma.IsDisposed)
                     continue;
-                poly.RemoveEdgeBetweenCoplanarFaces(isthma, true);
+                poly.RemoveEdgeBetweenCoplanarFaces(isthma, true, null);
             }
             DeleteIsthmasAndStrutEdges(poly);
         }
@@ -945,7 +945,7 @@ namespace Teltazo.SolidsSharp.Applications
             {
                 if (isthma.IsDisposed)
                     continue;
-                poly.RemoveEdgeBetweenCoplanarFaces(isthma, true);
+                poly.RemoveEdgeBetweenCoplanarFaces(isthma, true, null);
             }
         }
 
@@ -1059,7 +1059,7 @@ namespace Teltazo.SolidsSharp.Applications
             }
             foreach (var edge in failedIsthmasAndSneakyEdgesToDelete)
             {
-                poly.RemoveEdgeBetweenCoplanarFaces(edge, true);
+                poly.RemoveEdgeBetweenCoplanarFaces(edge, true, null);
             }
             DeleteIsthmasAndStrutEdges(poly);
 
@@ -1621,7 +1621,7 @@ namespace Teltazo.SolidsSharp.Applications
             {
                 if (edge.IsDisposed)
                     continue;
-                edge.PolyFace.PolyBrep.RemoveEdgeBetweenCoplanarFaces(edge, true);
+                edge.PolyFace.PolyBrep.RemoveEdgeBetweenCoplanarFaces(edge, true, null);
             }
             // Remove struts
             DeleteIsthmasAndStrutEdges(poly);

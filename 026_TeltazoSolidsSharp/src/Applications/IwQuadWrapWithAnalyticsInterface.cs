@@ -264,7 +264,7 @@ namespace Teltazo.SolidsSharp.Applications
                 shrinkWrapBrep,
                 meshRefObject,
                 brepTweakTableLevels,
-                levels2:0,
+                finerSubdivisionLevel:0,
                 IwSubdivisionSurfaceType.DyadicTMesh,
                 new SymmetryDescription(IwSymmetryType.NoSymmetry),
                 false,
@@ -291,8 +291,8 @@ namespace Teltazo.SolidsSharp.Applications
 
                 IwSew boundarySewObject = new IwSew(sewingUserCallBack, tolerance: convertedResult1.Tolerance * 100, true, false);
                 ParallelOptions options = new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount };
-                boundarySewObject.m_makingManifoldSolid = true;
-                boundarySewObject.m_splitEdgesWithVertices = true;
+                boundarySewObject.m_bMakingManifoldSolid = true;
+                boundarySewObject.m_bSplitEdgesWithVertices = true;
                 boundarySewObject.DoSewing(convertedResult1, options, null,null, out int numSewOps, out int numFaceEdgesInverted, out double minMatedSeamLength, out double maxMatedSeamLength, false);
             }
             IwTArray<IwFace> allFaces = convertedResult1.GetFaces();

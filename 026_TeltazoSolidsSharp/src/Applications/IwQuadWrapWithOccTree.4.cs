@@ -124,7 +124,7 @@ namespace Teltazo.SolidsSharp.Applications
                 // occur, so disposed edges are skipped.
                 if (!edge.IsDisposed)
                 {
-                    polyBrep.RemoveEdgeBetweenCoplanarFaces(edge, true);
+                    polyBrep.RemoveEdgeBetweenCoplanarFaces(edge, true, null);
                 }
 
             }
@@ -535,8 +535,8 @@ namespace Teltazo.SolidsSharp.Applications
                             // by definition these edges being rmoved are perpendicular
                             // and so will not need a local face update
                             // these are expensive calls so avoid both
-                            m_quadWrapBrep.RemoveEdgeBetweenCoplanarFaces(edgeToRemove1, true);
-                            m_quadWrapBrep.RemoveEdgeBetweenCoplanarFaces(edgeToRemove2, true);
+                            m_quadWrapBrep.RemoveEdgeBetweenCoplanarFaces(edgeToRemove1, true, null);
+                            m_quadWrapBrep.RemoveEdgeBetweenCoplanarFaces(edgeToRemove2, true, null);
                         }
                     }
                     else if (bestEdgeSmallAngle != null)
@@ -544,8 +544,8 @@ namespace Teltazo.SolidsSharp.Applications
                         var bestStartEdges = bestEdgeSmallAngle.CWPolyEdge.Radial;
                         var bestEndEdges = bestStartEdges.CWPolyEdge.Radial;
 
-                        m_quadWrapBrep.RemoveEdgeBetweenCoplanarFaces(bestStartEdges, true);
-                        m_quadWrapBrep.RemoveEdgeBetweenCoplanarFaces(bestEndEdges, true);
+                        m_quadWrapBrep.RemoveEdgeBetweenCoplanarFaces(bestStartEdges, true, null);
+                        m_quadWrapBrep.RemoveEdgeBetweenCoplanarFaces(bestEndEdges, true, null);
 
                         var ccwOfBestStartEdges = bestEdgeSmallAngle.CCWPolyEdge;
                         // The start point counts twice, weighting the new vertex towards the

@@ -66,7 +66,7 @@ public class IwReTriangulateMesh : IwAObject
         double totalLength = 0;
 
         resultMesh.CreateEdgeTopology();
-        IwMeshEdgeCollection edges = resultMesh.MeshEdges;
+        IwTArray<IwMeshEdge> edges = resultMesh.MeshEdges;
         HashSet<int> sharpEdgeVertices = [];
         foreach (IwMeshEdge edge in edges)
         {

@@ -221,12 +221,12 @@ public class IwShellingExec : IwAObject
     IwVector3d GetEdgeStartNormal(IwPolyEdge e)
     {
         var vertAux = e.AuxillaryEdgeData as IwPolyVertAuxData;
-        return vertAux.m_normal;
+        return vertAux.m_vNormal;
     }
     IwVector3d GetEdgeEndNormal(IwPolyEdge e)
     {
         var vertAux = e.CCWPolyEdge.AuxillaryEdgeData as IwPolyVertAuxData;
-        return vertAux.m_normal;
+        return vertAux.m_vNormal;
     }
 
     IwPolyEdge GetTessEdge(IwPolyEdge e)

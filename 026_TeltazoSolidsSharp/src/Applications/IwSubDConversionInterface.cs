@@ -1737,7 +1737,7 @@ namespace Teltazo.SolidsSharp.Applications
         {
           var distAlong = param + i * stepFace;
 
-          curv.EvaluatePoint(distAlong, out var evalPosTest);
+          curv.EvaluatePoint(distAlong, out IwVector3d evalPosTest);
 
           // ok we have a point, now:  
           // shoot our ray to find how close the point is to the constraint brep

@@ -66,7 +66,7 @@ namespace Teltazo.SolidsSharp.Applications
       {
         IwPolyFace face1 = baseEdge.PolyFace;
         IwPolyFace face2 = baseEdge.Radial.PolyFace;
-        Exec.OrigPoly.RemoveEdgeBetweenCoplanarFaces(baseEdge, true);
+        Exec.OrigPoly.RemoveEdgeBetweenCoplanarFaces(baseEdge, true, null);
         // A merge can dispose either face, so both are checked and removed from FacesInArea;
         // otherwise later loops would visit disposed faces.
         if (face1.IsDisposed)

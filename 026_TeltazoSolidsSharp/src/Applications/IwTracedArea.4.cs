@@ -141,7 +141,7 @@ internal partial class IwTracedArea : IwAObject
         // edge list being tested.
         foreach ( var polyEdge in edgesToRemove )
         {
-            this.SubsetBrep.RemoveEdgeBetweenCoplanarFaces( polyEdge: polyEdge, cleanupSharpPolyEdges: true, adjacentPolyEdges: null );
+            this.SubsetBrep.RemoveEdgeBetweenCoplanarFaces( pPolyEdge: polyEdge, bForceRemovalEvenIfNotCoplanar: true, optRemovedEdges: null );
         }
         for ( int i = 0; i < 4; i++ )
         {
@@ -179,7 +179,7 @@ internal partial class IwTracedArea : IwAObject
                 this.OrigToSubsetRel.RemoveValue( polyEdge.Radial.CWPolyEdge );
                 polyEdge.PolyFace.MakeEdgeFromCornerToMidEdge( polyEdge, polyEdge.CCWPolyEdge, false, out IwPolyVertex newVertex1, out IwPolyEdge newEdge1, out IwPolyEdge unused1, out IwPolyLoop unused2, out IwPolyFace unused3, false );
                 polyEdge.Radial.PolyFace.MakeEdgeFromCornerToMidEdge( polyEdge.Radial.CCWPolyEdge, polyEdge.Radial.CWPolyEdge, false, out newVertex1, out newEdge1, out unused1, out unused2, out unused3, false );
-                this.SubsetBrep.RemoveEdgeBetweenCoplanarFaces( polyEdge, cleanupSharpPolyEdges: true, adjacentPolyEdges: null );
+                this.SubsetBrep.RemoveEdgeBetweenCoplanarFaces( polyEdge, bForceRemovalEvenIfNotCoplanar: true, optRemovedEdges: null );
             }
         }
         foreach ( var boundaryEdge in BoundaryEdges )
@@ -245,7 +245,7 @@ internal partial class IwTracedArea : IwAObject
         }
         // Clamping runs before the corners are set, so the corner values written below are not
         // changed by it.
-        IwQuadWrapAreaExec.ClampKnots( points, numberOfRows, numberOfColumns, startClamped: true, endClamped: true );
+        IwQuadWrapAreaExec.ClampKnots( points, numberOfRows, numberOfColumns, clampU: true, clampV: true );
 
         // We need to fix up the corner points.  In the Base mesh, these could be unmatched points (unknown number of faces per vertex), 
         // or a point with n-sides >= 5.
@@ -544,7 +544,7 @@ internal partial class IwTracedArea : IwAObject
             }
         }
 
-        IwQuadWrapAreaExec.ClampKnots( points, rows2, columns2, startClamped: true, endClamped: true );
+        IwQuadWrapAreaExec.ClampKnots( points, rows2, columns2, clampU: true, clampV: true );
 
         // We need to fix up the corner points.  In the Base mesh, these could be unmatched points (unknown number of faces per vertex), 
         // or a point with n-sides >= 5.

@@ -575,7 +575,7 @@ internal partial class IwTracedArea : IwAObject
         DropLaminaVertsToMesh(subset);
     }
 
-    internal void CreateSubsetBrep(int rings)
+    internal void CreateSubsetBrep(int rings = 0)
     {
         Dictionary<object,object> originalToSubset = [];
         Dictionary<object,object> subsetToOriginal = [];

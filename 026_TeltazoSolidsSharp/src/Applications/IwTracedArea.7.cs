@@ -127,7 +127,7 @@ internal partial class IwTracedArea : IwAObject
     /// <summary>
     /// Creates new Faces that replaces all the previous ones that are part of this boundary.
     /// </summary>
-    internal void RepaveWithFaces(bool doNonQuadFaces)
+    internal void RepaveWithFaces(bool doNonQuadFaces = false)
     {
         IwBoundaryEdge ccwMostEdge = BoundaryEdges[0];
         IwBoundaryEdge northBoundary = BoundaryEdges[1];

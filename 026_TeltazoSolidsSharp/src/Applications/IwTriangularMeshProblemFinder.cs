@@ -387,7 +387,7 @@ namespace Teltazo.SolidsSharp.Applications
                 {
                     numSkintTriangles++;
                     m_skinnyTriangles.Add(polyFace);
-                    IwGraphics.red();
+                    Gfx.Red();
                     polyFace.Draw();
                 }
             }
@@ -421,9 +421,9 @@ namespace Teltazo.SolidsSharp.Applications
                         else
                         {
                             IwVector3d midPoint = (edge.StartPoint + edge.EndPoint) / (double)2;
-                            IwGraphics.cyan();
+                            Gfx.Cyan();
                             face.Draw();
-                            IwGraphics.s();
+                            Gfx.Show();
                             // Both ends move to the midpoint before gluing, so the merged vertex
                             // lies at the centre of the removed edge.
                             edge.StartVertex.Point = midPoint;
@@ -639,7 +639,7 @@ namespace Teltazo.SolidsSharp.Applications
                                 if (!(v.Point.DistanceBetween(v2.Point) > (condensedNum * 0.1)))
                                 {
                                     IwVector3d midPoint = (v.Point + v2.Point) / (double)2;
-                                    IwGraphics.cyan();
+                                    Gfx.Cyan();
                                     v.Draw();
                                     v2.Draw();
                                     v.Point = midPoint;
@@ -737,7 +737,7 @@ namespace Teltazo.SolidsSharp.Applications
                 if (bachelor.Size > 2)
                 {
                     Console.WriteLine("22");
-                    IwGraphics.cyan();
+                    Gfx.Cyan();
                     edge.Draw();
                 }
             }

@@ -42,7 +42,7 @@ internal class LTClassification
             return (Entity as IwVertex).Point;
         if (EntityType == IwBrepEntityType.Edge)
         {
-            (Entity as IwEdge).Curve.EvaluatePoint(Parameters.x, out var point);
+            (Entity as IwEdge).Curve.EvaluatePoint(Parameters.x, out IwVector3d point);
             return point;
         }
         if (EntityType == IwBrepEntityType.Face)

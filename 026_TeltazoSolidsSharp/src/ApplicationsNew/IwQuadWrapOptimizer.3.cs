@@ -270,10 +270,10 @@ namespace Teltazo.SolidsSharp.ApplicationsNew
          // face is left.
          while (true)
          {
-            IwTArray<IwPolyFace> polyFaces = OrigPoly.GetPolyFaces();
+            IwTArray<IwPolyFace> allPolyFaces = OrigPoly.GetPolyFaces();
             double most = 0;
             IwPolyFace mostPF = null;
-            foreach (IwPolyFace polyF in polyFaces)
+            foreach (IwPolyFace polyF in allPolyFaces)
             {
                if (FaceToAreaMap.ContainsKey(polyF) || hsFaces.Contains(polyF))
                { }
@@ -382,7 +382,7 @@ namespace Teltazo.SolidsSharp.ApplicationsNew
          SplitEdgesBetweenFTAs();
 
          verticesHashSet.Clear();
-         SmoothNewVertices(verticesHashSet, iterations: 3, percentDistortion: 0.5);
+         SmoothNewVertices(verticesHashSet, passes: 3, movement: 0.5);
 
          foreach (IwFlowTransitionArea area in TransitionAreas)
          {
@@ -773,10 +773,10 @@ namespace Teltazo.SolidsSharp.ApplicationsNew
          HashSet<IwPolyFace> hsFaces = [];
          while (true)
          {
-            IwTArray<IwPolyFace> polyFaces = OrigPoly.GetPolyFaces();
+            IwTArray<IwPolyFace> allPolyFaces = OrigPoly.GetPolyFaces();
             double most = 0;
             IwPolyFace mostPF = null;
-            foreach (IwPolyFace polyF in polyFaces)
+            foreach (IwPolyFace polyF in allPolyFaces)
             {
                if (FaceToAreaMap.ContainsKey(polyF) || hsFaces.Contains(polyF))
                {
@@ -876,7 +876,7 @@ namespace Teltazo.SolidsSharp.ApplicationsNew
          }
 
          // The vertex snapshot taken before expansion is passed in unchanged here.
-         SmoothNewVertices(verticesHashSet, iterations: 3, percentDistortion: 0.5);
+         SmoothNewVertices(verticesHashSet, passes: 3, movement: 0.5);
 
          foreach (IwFlowTransitionArea area in TransitionAreas)
          {

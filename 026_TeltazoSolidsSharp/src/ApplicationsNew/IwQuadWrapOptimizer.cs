@@ -330,7 +330,7 @@ namespace Teltazo.SolidsSharp.ApplicationsNew
             }
             foreach (IwPolyEdge edge in edgesToRemove)
             {
-                OrigPoly.RemoveEdgeBetweenCoplanarFaces(edge, true);
+                OrigPoly.RemoveEdgeBetweenCoplanarFaces(edge, true, null);
             }
             IwTArray<IwPolyEdge> polyEdges = new IwTArray<IwPolyEdge>();
             foreach (IwPolyFace face in OrigPoly.GetPolyFaces())
@@ -377,12 +377,12 @@ namespace Teltazo.SolidsSharp.ApplicationsNew
                             {
                                 if(edge.IsManifold() && edge.Radial.PolyFace.GetNumberOfPolyEdges()==4)
                                 {
-                                    OrigPoly.RemoveEdgeBetweenCoplanarFaces(edge, true);
+                                    OrigPoly.RemoveEdgeBetweenCoplanarFaces(edge, true, null);
                                     changed = true;
                                 }
                                 else if (edge.CWPolyEdge.IsManifold() && edge.CWPolyEdge.Radial.PolyFace.GetNumberOfPolyEdges() == 4)
                                 {
-                                    OrigPoly.RemoveEdgeBetweenCoplanarFaces(edge.CWPolyEdge, true);
+                                    OrigPoly.RemoveEdgeBetweenCoplanarFaces(edge.CWPolyEdge, true, null);
                                     changed = true;
                                 }
                             }
@@ -399,7 +399,7 @@ namespace Teltazo.SolidsSharp.ApplicationsNew
                                 // are merged by removing the CW edge.
                                 if (edge.IsManifold() && edge.Radial.PolyFace.GetNumberOfPolyEdges() > 4 && edge.Radial.PolyFace.FindTVertexEdgeOfFace() == null)
                                 {
-                                    OrigPoly.RemoveEdgeBetweenCoplanarFaces(edge.CWPolyEdge, true);
+                                    OrigPoly.RemoveEdgeBetweenCoplanarFaces(edge.CWPolyEdge, true, null);
                                     changed = true;
                                 }
                             }

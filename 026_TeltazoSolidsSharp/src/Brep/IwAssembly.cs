@@ -189,6 +189,11 @@ namespace Teltazo.SolidsSharp.Brep
       m_pName = pName;
     }
 
+    /// <summary>
+    /// Length units of the assembly's geometry.
+    /// </summary>
+    public IwUnits Units { get; set; }
+
     // assembly name.
     private string m_pName;
 

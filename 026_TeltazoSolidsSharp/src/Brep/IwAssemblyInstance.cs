@@ -216,6 +216,38 @@ namespace Teltazo.SolidsSharp.Brep
       }
     }
 
+    /// <summary>
+    /// Checks the assembly tree below this instance and adds a message to rErrors (created when
+    /// null) for each instance that points to no assembly and each assembly that contains itself.
+    /// </summary>
+    public void ValidateAssembly(ref List<string> rErrors)
+    {
+      rErrors ??= new List<string>();
+      ValidateAssembly(rErrors, new HashSet<IwAssembly>());
+    }
+
+    private void ValidateAssembly(List<string> rErrors, HashSet<IwAssembly> path)
+    {
+      var assembly = GetAssembly();
+      if (assembly == null)
+      {
+        rErrors.Add("Instance '" + GetName() + "' points to no assembly.");
+        return;
+      }
+      if (!path.Add(assembly))
+      {
+        rErrors.Add("Assembly '" + assembly.GetName() + "' contains itself through instance '" + GetName() + "'.");
+        return;
+      }
+      var components = new IwTArray<IwTopology>();
+      assembly.GetComponents(components);
+      for (var i = 0; i < components.Size; i++)
+      {
+        (components[i] as IwAssemblyInstance)?.ValidateAssembly(rErrors, path);
+      }
+      path.Remove(assembly);
+    }
+
     // Assembly to which the instance points.
     private IwAssembly m_assembly;
 

@@ -446,8 +446,9 @@ namespace Teltazo.SolidsSharp.Brep
 
         /// <summary>
         /// Creates both a loop and an instantiated vertex in an IwBrep object as well as their associated topology components in a face.
+        /// When pOptExistingVertex (already in this brep) is given, the loop is made on it instead of a new vertex.
         /// </summary>
-        public void MakeVertexLoop(IwFace pFace, IwVector3d cr3DPointInFace, out IwLoop rpNewLoop, out IwVertex rpNewVertex)
+        public void MakeVertexLoop(IwFace pFace, IwVector3d cr3DPointInFace, out IwLoop rpNewLoop, out IwVertex rpNewVertex, IwVertex pOptExistingVertex = null)
         {
             IwAssert.IsTrue(pFace != null);
             pFace.Notify(IwNotifyOperation.PreEditNotification);
@@ -460,7 +461,7 @@ namespace Teltazo.SolidsSharp.Brep
             IwLoopuse pUpwardLoopuse = new IwLoopuse();
             IwAssert.NotNull(pUpwardLoopuse);
 
-            IwVertex pNewVertex = new IwVertex();
+            IwVertex pNewVertex = pOptExistingVertex ?? new IwVertex();
             IwAssert.NotNull(pNewVertex);
 
             IwVertexuse pOtherVertexuse = new IwVertexuse();
@@ -469,7 +470,7 @@ namespace Teltazo.SolidsSharp.Brep
             IwAssert.NotNull(pSecondaryVertexuse);
             pNewVertex.PostInsert(pOtherVertexuse);
             pNewVertex.PostInsert(pSecondaryVertexuse);
-            pNewVertex.Point = cr3DPointInFace;
+            if (pOptExistingVertex == null) pNewVertex.Point = cr3DPointInFace;
             // The face's UpwardFaceuse is used here as the downward faceuse, and its partner as
             // the upward one.
             IwFaceuse pDownwardFaceuse = pFace.UpwardFaceuse;
@@ -505,10 +506,13 @@ namespace Teltazo.SolidsSharp.Brep
             pSecondaryVertexuse.m_pOwner = pUpwardLoopuse;
             pSecondaryVertexuse.m_eTopologyType = IwTopologyType.IwLoopuse;
 
-            AddToVertexListHead(pNewVertex);
-            // The lone vertex takes the face tolerance.
-            pNewVertex.Tolerance = pFace.Tolerance;
-            Notify(IwNotifyOperation.ConstructionNotification, pNewVertex);
+            if (pOptExistingVertex == null)
+            {
+                AddToVertexListHead(pNewVertex);
+                // The lone vertex takes the face tolerance.
+                pNewVertex.Tolerance = pFace.Tolerance;
+                Notify(IwNotifyOperation.ConstructionNotification, pNewVertex);
+            }
             Notify(IwNotifyOperation.ConstructionNotification, pNewLoop);
             rpNewLoop = pNewLoop;
             rpNewVertex = pNewVertex;

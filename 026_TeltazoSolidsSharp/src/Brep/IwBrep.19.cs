@@ -654,7 +654,7 @@ namespace Teltazo.SolidsSharp.Brep
         /// Keeps the brep's spatial cache and its composite faces and edges in step with topology
         /// changes. Split and construction notifications return without calling the base class.
         /// </summary>
-        public override void Notify(IwNotifyOperation eNotifyOperation, IwAObject pData1, IwAObject pData2)
+        public override void Notify(IwNotifyOperation eNotifyOperation, IwAObject pData1 = null, IwAObject pData2 = null)
         {
             switch (eNotifyOperation)
             {

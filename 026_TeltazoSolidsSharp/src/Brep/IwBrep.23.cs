@@ -13,9 +13,10 @@ namespace Teltazo.SolidsSharp.Brep
    public partial class IwBrep : IwTopology
    {
       /// <summary>
-      /// Sets the tolerance of the brep.
+      /// Sets the tolerance of the brep. With bForceLower, faces, edges and vertices all get
+      /// exactly dTolerance.
       /// </summary>
-      public void SetTolerance(double dTolerance)
+      public void SetTolerance(double dTolerance, bool bForceLower = false)
       {
          // The brep tolerance is always assigned, even if smaller than before; faces, edges and
          // vertices below are only ever raised, never lowered, so entities with larger tolerances
@@ -37,7 +38,7 @@ namespace Teltazo.SolidsSharp.Brep
                IwFace face = aFaces[i];
                // Raising only: an entity whose tolerance already exceeds the new value keeps it,
                // which preserves gaps that earlier operations recorded as larger.
-               if (face.Tolerance < dTolerance)
+               if (face.Tolerance < dTolerance || bForceLower)
                {
                   face.Tolerance = dTolerance;
                }
@@ -48,7 +49,7 @@ namespace Teltazo.SolidsSharp.Brep
             for (int i = 0; i < aEdges.Size; i++)
             {
                IwEdge edge = aEdges[i];
-               if (edge.Tolerance < dTolerance)
+               if (edge.Tolerance < dTolerance || bForceLower)
                {
                   edge.Tolerance = dTolerance;
                }
@@ -59,7 +60,7 @@ namespace Teltazo.SolidsSharp.Brep
             for (int i = 0; i < aVertices.Size; i++)
             {
                IwVertex vertex = aVertices[i];
-               if (vertex.Tolerance < dTolerance)
+               if (vertex.Tolerance < dTolerance || bForceLower)
                {
                   vertex.Tolerance = dTolerance;
                }

@@ -295,7 +295,7 @@ namespace Teltazo.SolidsSharp.Brep
 				pSurface.CreateIsoParametricCurve(IwSrfParamType.UDirection, iwExtent2d.Min.x, tolerance, out pCurve3);
 				IwCurveClass iwCurveClass = new IwCurveClass(pCurve3, pCurve3.NaturalInterval, null, tolerance);
 				iwFace.CurveOnClassify(false, iwCurveClass, true, iwSurface);
-				if (iwCurveClass.Size == 1 && iwCurveClass[0].StartPointClass.PointClass == IwLocationType.IwLocatedInOpenDomain && iwCurveClass[0].EndPointClass.PointClass == IwLocationType.IwLocatedInOpenDomain)
+				if (iwCurveClass.Size == 1 && iwCurveClass[0].StartPointClass.PointClass == IwPointClassType.Face && iwCurveClass[0].EndPointClass.PointClass == IwPointClassType.Face)
 				{
 					array[0] = IwSrfParamType.VDirection;
 					array[1] = IwSrfParamType.UDirection;

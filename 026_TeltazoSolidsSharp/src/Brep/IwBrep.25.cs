@@ -16,7 +16,7 @@ namespace Teltazo.SolidsSharp.Brep
         /// the surface cannot be split inside its domain, the input face is returned alone and the
         /// brep is left untouched.
         /// </summary>
-        public void SubdivideFaceAtDiscontinuities(IwFace pFace, IwTArray<IwFace> rResultingFaces, IwContinuityType eOptContinuityToSplit, IwSrfParamType? pOptParam, IwTArray<double> pOptSplitParameters)
+        public void SubdivideFaceAtDiscontinuities(IwFace pFace, IwTArray<IwFace> rResultingFaces, IwContinuityType eOptContinuityToSplit, IwSrfParamType? pOptParam = null, IwTArray<double> pOptSplitParameters = null)
         {
             IwAssert.NotNull(pFace);
             rResultingFaces.ReSet();
@@ -434,9 +434,9 @@ namespace Teltazo.SolidsSharp.Brep
             for (int i = 0; i < faces.Size; i++)
             {
                 IwFace face = faces[i];
-                if (face.FindAttribute(IwEntityAttrib.Ordinal) == null)
+                if (face.FindAttribute(IwTagAttribute.IW_TI_ORDINAL) == null)
                 {
-                    IwTagAttribute tag = new IwTagAttribute(IwEntityAttrib.Ordinal, lTagID, i + 1);
+                    IwTagAttribute tag = new IwTagAttribute(IwTagAttribute.IW_TI_ORDINAL, lTagID, i + 1);
                     face.AddAttribute(tag);
                 }
             }
@@ -445,12 +445,12 @@ namespace Teltazo.SolidsSharp.Brep
             for (int i = 0; i < edges.Size; i++)
             {
                 IwEdge edge = edges[i];
-                IwAttribute attribute = edge.FindAttribute(IwEntityAttrib.Ordinal);
+                IwAttribute attribute = edge.FindAttribute(IwTagAttribute.IW_TI_ORDINAL);
                 if (attribute == null)
                 {
                     // An untagged edge inherits a copy of its curve's ordinal tag, if the curve
                     // has one.
-                    IwTagAttribute iwTag = (IwTagAttribute)edge.Curve.FindAttribute(IwEntityAttrib.Ordinal);
+                    IwTagAttribute iwTag = (IwTagAttribute)edge.Curve.FindAttribute(IwTagAttribute.IW_TI_ORDINAL);
                     if (iwTag != null)
                     {
                         iwTag = new IwTagAttribute(iwTag);
@@ -462,7 +462,7 @@ namespace Teltazo.SolidsSharp.Brep
                 // their curve supplied one.
                 if (!edge.IsManifold() && attribute == null)
                 {
-                    IwTagAttribute tag = new IwTagAttribute(IwEntityAttrib.Ordinal, lTagID, i + 1);
+                    IwTagAttribute tag = new IwTagAttribute(IwTagAttribute.IW_TI_ORDINAL, lTagID, i + 1);
                     edge.AddAttribute(tag);
                 }
             }
@@ -474,9 +474,9 @@ namespace Teltazo.SolidsSharp.Brep
                 vertex.GetEdges(edges);
                 // Only vertices with no edges are tagged, so the count skips vertices that are
                 // reached through edges.
-                if (edges.Size == 0 && vertex.FindAttribute(IwEntityAttrib.Ordinal) == null)
+                if (edges.Size == 0 && vertex.FindAttribute(IwTagAttribute.IW_TI_ORDINAL) == null)
                 {
-                    IwTagAttribute tag = new IwTagAttribute(IwEntityAttrib.Ordinal, lTagID, i + 1);
+                    IwTagAttribute tag = new IwTagAttribute(IwTagAttribute.IW_TI_ORDINAL, lTagID, i + 1);
                     vertex.AddAttribute(tag);
                 }
             }

@@ -514,9 +514,9 @@ namespace Teltazo.SolidsSharp.Brep
             while (szCEdge < apCEdges.Size)
             {
                 // A coedge that has an edge list must group at least two edges.
-                if(apCEdges[szCEdge].m_apEdges != null)
+                if(apCEdges[szCEdge].m_pEdges != null)
                 {
-                    if(apCEdges[szCEdge].m_apEdges.Size < 2)
+                    if(apCEdges[szCEdge].m_pEdges.Size < 2)
                     {
                         IwAssert.Fails();
                     }

@@ -235,7 +235,7 @@ namespace Teltazo.SolidsSharp.Brep
             IwTArray<IwEdgeuse> alpEdgeuses;
             alpEdgeuses = new IwTArray<IwEdgeuse>();
 
-            if (displayType != CurveDisplayType.NoCurveDisplay)
+            if (displayType != CurveDisplayType.None)
             {
                 IwBrep pBrep = this;
 
@@ -422,7 +422,7 @@ namespace Teltazo.SolidsSharp.Brep
             // Faces are drawn for every curve mode except edges-only and none; in edge-use mode
             // this is never reached.
             if (displayType != CurveDisplayType.EdgesOnly && displayType !=
-                CurveDisplayType.NoCurveDisplay)  //Drawpolygon when drawing the surface
+                CurveDisplayType.None)  //Drawpolygon when drawing the surface
             {
                 IwTArray<IwFace> alpFaces = new IwTArray<IwFace>();
                 GetFaces(alpFaces);

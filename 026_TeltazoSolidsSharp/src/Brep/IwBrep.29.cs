@@ -120,7 +120,7 @@ namespace Teltazo.SolidsSharp.Brep
 
                     foreach (IwCurveInterval interval in onTopo)
                     {
-                        if (interval.MidPointClass.PointClass == PointClass.P_Unknown)
+                        if (interval.MidPointClass.PointClass == IwPointClassType.Unknown)
                         {
                             if (onTopo.Size > 1)
                                 toDo.Add(interval.Interval);
@@ -252,7 +252,7 @@ namespace Teltazo.SolidsSharp.Brep
                     {
                         foreach (IwCurveInterval curveInterval in onTopo)
                         {
-                            if (curveInterval.MidPointClass.PointClass == PointClass.P_Unknown)
+                            if (curveInterval.MidPointClass.PointClass == IwPointClassType.Unknown)
                             {
                                 toDo.Add(curveInterval.Interval);
                             }
@@ -489,7 +489,7 @@ namespace Teltazo.SolidsSharp.Brep
                     edgeuses[0].EvaluateBinormal(param, true, out IwVector3d surfNormal, out IwVector3d binormal);
 
                     IwEdgeuse pickedOne = null;
-                    IwStatus status = boj(binormal, coincidentEdge, out pickedOne);
+                    IwStatus status = EdgesWedgeHelper(binormal, coincidentEdge, out pickedOne);
                     if (pickedOne != null)
                         accumulatedInteriorCoincidentFaces.AddUnique(pickedOne.Face);
                 }

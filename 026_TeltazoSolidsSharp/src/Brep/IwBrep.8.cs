@@ -34,8 +34,8 @@ namespace Teltazo.SolidsSharp.Brep
                 Debug.Assert(pTEVertexOther != null);
 
                 // AddUnique keeps one entry when both ends of a closed edge are the same vertex.
-                var nbVertexAdd0 = rDeletedEdgeVertices.AddUnique(pTEVertex);
-                var nbVertexAdd1 = rDeletedEdgeVertices.AddUnique(pTEVertexOther);
+                _ = rDeletedEdgeVertices.AddUnique(pTEVertex);
+                _ = rDeletedEdgeVertices.AddUnique(pTEVertexOther);
                 DeleteEdge(pEdge);
                 rbIsDeleted = true;
                 return;

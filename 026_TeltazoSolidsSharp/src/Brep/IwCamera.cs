@@ -18,6 +18,7 @@ namespace Teltazo.SolidsSharp.Brep
             TargetDistance   = 25;
             ViewAngleDeg     = 90;
             AspectRatio      = 1.5;
+            ViewSize         = 1.0;
             CameraPlacement  = new IwAxis2Placement(false);
             ClipPlanes = new IwExtent1d(0.0, 10000);
         }
@@ -33,6 +34,7 @@ namespace Teltazo.SolidsSharp.Brep
             IsPerspectiveProjection = source.IsPerspectiveProjection;
             ViewAngleDeg     = source.ViewAngleDeg;
             AspectRatio      = source.AspectRatio;
+            ViewSize         = source.ViewSize;
             ClipPlanes       = source.ClipPlanes;
         }
 
@@ -42,6 +44,8 @@ namespace Teltazo.SolidsSharp.Brep
         public bool IsPerspectiveProjection { get; set;}
         public double ViewAngleDeg {get; set;}
         public double AspectRatio {get; set;}
+        // view zoom factor (1 is unzoomed)
+        public double ViewSize {get; set;}
 
         public IwExtent1d ClipPlanes {get; set;}
 

@@ -1099,12 +1099,12 @@ public void RadialSectorOfCurveClassify(
 		  	if (pEdgeuse == null) {
                 // An edge without edgeuses or a shell is not attached to any brep; the method
                 // reports this and returns null.
-                IwAssert.Message(IW_1922);
+                IwAssert.Message(A.ac.ij(1922));
 			    return null;
 		  	}
 		  	IwShell pShell = pEdgeuse.Shell;
 		  	if(pShell == null){
-              IwAssert.Message(IW_1922);
+              IwAssert.Message(A.ac.ij(1922));
 			  return null;
 		  	}
 		  	pBrep = pShell.Brep;
@@ -1257,7 +1257,7 @@ public void RadialSectorOfCurveClassify(
             set {
                 // A zero-length interval is reported but still stored.
                 if (IwMath.AreSame(value.Min, value.Max))
-                    IwAssert.Message(IW_42323);
+                    IwAssert.Message(A.ac.ij(42323));
                 m_vInterval = value; 
             }
         }
@@ -1356,7 +1356,7 @@ public void RadialSectorOfCurveClassify(
 			return PrimaryEdgeuse.Mate.Vertexuse.Vertex;
 		else if(PrimaryEdgeuse.Mate.Vertexuse.Vertex == pVertex) 
 			return v1;
-		IwAssert.Message(IW_1922);
+		IwAssert.Message(A.ac.ij(1922));
         return null;
 	}
 
@@ -1695,7 +1695,7 @@ public void RadialSectorOfCurveClassify(
       //!     True when two edgeuses of the edge on the given surface form a seam.
       //!     False otherwise.
 
-	 public bool IsSeam(IwSurface crSurface, bool bKnowSurfacesAreSame)
+	 public bool IsSeam(IwSurface crSurface, bool bKnowSurfacesAreSame = false)
     {
         double dTol = Tolerance;
 		// A surface that is closed in neither U nor V has no seam.
@@ -1799,8 +1799,8 @@ public void RadialSectorOfCurveClassify(
 
 	public override void Notify(
         IwNotifyOperation eNotifyOperation, 
-        IwAObject pData1, 
-        IwAObject pData2)
+        IwAObject pData1 = null, 
+        IwAObject pData2 = null)
     {
 		base.Notify(eNotifyOperation, pData1, pData2);
 	}
@@ -1915,9 +1915,9 @@ public void RadialSectorOfCurveClassify(
                 {
 					pVertex1.Tolerance = t1 * 2.0;
 				}else
-					IwAssert.Message(IW_42366);
+					IwAssert.Message(A.ac.ij(42366));
 			}else
-                IwAssert.Message(IW_42366);
+                IwAssert.Message(A.ac.ij(42366));
 		}
 
 		double t2 = pnt2.DistanceBetween(pVertex2.Point);
@@ -1929,9 +1929,9 @@ public void RadialSectorOfCurveClassify(
                 {
 					pVertex2.Tolerance = t2 * 2.0;
 				}else
-					IwAssert.Message(IW_42366);
+					IwAssert.Message(A.ac.ij(42366));
 			}else
-                IwAssert.Message(IW_42366);
+                IwAssert.Message(A.ac.ij(42366));
 		}
 
         //MM Check that each uv trim curve has the edge interval.
@@ -1944,11 +1944,11 @@ public void RadialSectorOfCurveClassify(
                 // A UV curve whose parameter range differs is reparameterized onto the edge
                 // interval.
                 if (!IwMath.AreSame(vUVParam.Min, this.m_vInterval.Min)) {
-                    IwAssert.Warning(IW_42385);
+                    IwAssert.Warning(A.ac.ij(42385));
 			         pEdgeuse1.m_pUVTrimCurve.EditParameterization(this.m_vInterval);
 				}
                 if (!IwMath.AreSame(vUVParam.Max, this.m_vInterval.Max)) {
-                    IwAssert.Warning(IW_42385);
+                    IwAssert.Warning(A.ac.ij(42385));
                     pEdgeuse1.m_pUVTrimCurve.EditParameterization(this.m_vInterval);
                 }
                 IwVector3d vPoint1, vPoint2;
@@ -1966,37 +1966,37 @@ public void RadialSectorOfCurveClassify(
 public override string ToString() {
             // The description gives the kind of edge in a fixed order, disposed first, then wire,
             // lamina, manifold, or other; the first match wins.
-            StringBuilder sb = new StringBuilder(IW_42484);
+            StringBuilder sb = new StringBuilder(A.ac.ij(42484));
             sb.Append(NodeNumber);
             if (IsDisposed)
-                sb.Append(IW_20831);
+                sb.Append(A.ac.ij(20831));
             else if (IsWire())
-                sb.Append(IW_20852);
+                sb.Append(A.ac.ij(20852));
             else if (IsLamina())
-                sb.Append(IW_20903);
+                sb.Append(A.ac.ij(20903));
             else if (IsManifold())
-                sb.Append(IW_20972);
+                sb.Append(A.ac.ij(20972));
             else
-                sb.Append(IW_20993);
+                sb.Append(A.ac.ij(20993));
             // A zero or negative id is not printed.
             if (UniqueId > 0) {
-                sb.Append(IW_21022);
+                sb.Append(A.ac.ij(21022));
                 sb.Append(UniqueId);
             }
             if(StartVertex != null)
             {
 
-                sb.Append(IW_21076);
+                sb.Append(A.ac.ij(21076));
                 sb.Append(StartVertex.NodeNumber);
                 sb.Append(GetOtherVertex(StartVertex).NodeNumber);
 
                 // Endpoint printing
-                sb.Append(IW_21083);
+                sb.Append(A.ac.ij(21083));
                 sb.Append(StartVertex.Point);
-                sb.Append(IW_21100);
+                sb.Append(A.ac.ij(21100));
                 sb.Append(GetOtherVertex(StartVertex).Point);
             }
-            sb.Append(IW_9044);
+            sb.Append(A.ac.ij(9044));
             return sb.ToString();
         }
     /// <summary>

@@ -462,9 +462,11 @@ namespace Teltazo.SolidsSharp.Brep
 		/// <param name="rdMaxDistanceToSurface">The largest distance of the edge from the surface.</param>
 		/// <param name="rpUVCurve">The trim curve, or null on failure.</param>
 		/// <param name="pOptSurface">The surface, or null for the face's.</param>
-		public void CreateUVTrimCurve(out double rdMaxDistanceToSurface, out IwCurve rpUVCurve, IwSurface pOptSurface = null)
+		/// <returns>Error when no trim curve was made.</returns>
+		public IwStatus CreateUVTrimCurve(out double rdMaxDistanceToSurface, out IwCurve rpUVCurve, IwSurface pOptSurface = null)
 		{
 			CreateUVTrimCurveByPointDropping(out rdMaxDistanceToSurface, out rpUVCurve, pOptSurface);
+			return rpUVCurve != null ? IwStatus.Success : IwStatus.Error;
 		}
 		/// <summary>
 		/// Makes a trim curve by dropping points of the edge curve onto the surface and

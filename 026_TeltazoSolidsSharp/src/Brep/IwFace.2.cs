@@ -217,6 +217,22 @@ namespace Teltazo.SolidsSharp.Brep {
         out rdDeltaVolume, out rDeltaBarycenter, aDeltaMoments);
     }
 
+    /** @brief As above, and also gives rCentroid, the area centroid of the face, taken from a
+     *         tessellated one-face copy. */
+    public void ComputeProperties(IwVector3d crOriginOfComputation, out double rdDeltaArea,
+      out double rdDeltaVolume, out IwVector3d rDeltaBarycenter, out IwVector3d rCentroid,
+      IwTArray<IwVector3d> aDeltaMoments, double dFaceThickness, double dMaxSideSize) {
+      ComputeProperties(crOriginOfComputation, out rdDeltaArea, out rdDeltaVolume, out rDeltaBarycenter,
+        aDeltaMoments, dFaceThickness, dMaxSideSize);
+      IwBrep pTmpBrep = new IwBrep();
+      IwTArray<IwFace> faces = new IwTArray<IwFace>();
+      faces.Add(this);
+      Brep.CopyFaces(faces, pTmpBrep, null);
+      pTmpBrep.ConvertToPolyBrep(0.0, 20.0, dMaxSideSize, 0.0, false, false, out bool bFailedFaces,
+        out var pPolyBrep, out var pTess, out int lNumLamina);
+      pPolyBrep.ComputeAreaCentroid(out double dArea, out rCentroid);
+    }
+
     //============================================================================
 
     /** @brief Converts an IwBSplineSurface face to an IwAnalyticSurface face if possible. */

@@ -226,6 +226,30 @@ namespace Teltazo.SolidsSharp.Brep
       }
     }
 
+    // Orders the side keys element by element, smallest first.
+    private sealed class AscendingComparer : IComparer<double[]>
+    {
+      public static readonly AscendingComparer Instance = new AscendingComparer();
+
+      public int Compare(double[] a, double[] b)
+      {
+        for (var i = 0; i < Math.Min(a.Length, b.Length); i++)
+        {
+          var c = a[i].CompareTo(b[i]);
+          if (c != 0) return c;
+        }
+        return a.Length.CompareTo(b.Length);
+      }
+    }
+
+    // Orders the side keys element by element, largest first.
+    private sealed class DescendingComparer : IComparer<double[]>
+    {
+      public static readonly DescendingComparer Instance = new DescendingComparer();
+
+      public int Compare(double[] a, double[] b) => AscendingComparer.Instance.Compare(b, a);
+    }
+
     #endregion
 
     #region Private Methods

@@ -399,7 +399,7 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 		}
 
-		public override void Notify(IwNotifyOperation eNotifyOperation, IwAObject pData1, IwAObject pData2)
+		public override void Notify(IwNotifyOperation eNotifyOperation, IwAObject pData1 = null, IwAObject pData2 = null)
 		{
 			if (eNotifyOperation == IwNotifyOperation.PreEditNotification)
 			{

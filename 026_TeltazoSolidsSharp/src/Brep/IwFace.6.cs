@@ -468,7 +468,7 @@ namespace Teltazo.SolidsSharp.Brep
 
                 IwEdge loEdge = edges[0];
                 IwCurve curve = edges[0].Curve;
-                curve.EvaluatePoint(curve.NaturalInterval.Evaluate(lrOn), out var p);
+                curve.EvaluatePoint(curve.NaturalInterval.Evaluate(lrOn), out IwVector3d p);
                 IwSolutionArray solutionArray = new IwSolutionArray(16);
                 // The sample point on the first edge is projected into uv. The segment from the
                 // probe to it then finds the edge that is actually hit first.

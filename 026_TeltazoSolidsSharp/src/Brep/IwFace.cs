@@ -450,7 +450,7 @@ namespace Teltazo.SolidsSharp.Brep
         /// <param name="bComputeLoopOrientations">if set to <c>true</c> [b compute loop orientations].</param>
         /// <returns></returns>
         public bool
-        HasConsistentTrimming(bool bComputeLoopOrientations)
+        HasConsistentTrimming(bool bComputeLoopOrientations = false)
         {
             bool bPeriodicTrim = false;
             int iNumPeriodicTrims = 0;

@@ -197,6 +197,7 @@ namespace Teltazo.SolidsSharp.Brep
       {
         return this.orientation;
       }
+      set { this.orientation = value; }
     }
 
   public void d()

@@ -1046,6 +1046,7 @@ namespace Teltazo.SolidsSharp.Brep
 				IwAssert.IsTrue(m_pLoop != null);
 				return m_pLoop;
 			}
+			set { m_pLoop = value; }
 		}
 		
 		/// <summary>
@@ -1057,6 +1058,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				return m_eOrientation;
 			}
+			set { m_eOrientation = value; }
 		}
 
 		/// <summary>

@@ -312,7 +312,7 @@ namespace Teltazo.SolidsSharp.Brep
         /// </summary>
         /// <param name="pRecipient"></param>
         /// <param name="pOptBrepWireEdges"></param>
-        public void TransferChildrenTo(IwShell pRecipient, IwTArray<IwEdge> pOptBrepWireEdges)
+        public void TransferChildrenTo(IwShell pRecipient, IwTArray<IwEdge> pOptBrepWireEdges = null)
         {
             // A vertex shell has no faceuses or wire edges, so there is nothing to move.
             if (IsVertexShell())

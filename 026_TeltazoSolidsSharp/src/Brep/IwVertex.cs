@@ -641,12 +641,12 @@ namespace Teltazo.SolidsSharp.Brep
         /// <param name="eNotifyOperation">The IwNotifyOperation being executed.</param>
         /// <param name="pData1">First piece of associated data.</param>
         /// <param name="pData2">Second piece of associated data.</param>
-        public override void Notify(IwNotifyOperation eNotifyOperation, IwAObject pData1, IwAObject pData2)
+        public override void Notify(IwNotifyOperation eNotifyOperation, IwAObject pData1 = null, IwAObject pData2 = null)
         {
             IwVertex pVertex = pData1 as IwVertex;
             // After a copy, pData1 is the new vertex. It inherits nodeNumber, so UniqueId survives
             // copying.
-            if (eNotifyOperation == IwNotifyOperation.IwAfterCopy)
+            if (eNotifyOperation == IwNotifyOperation.CopyNotification)
             {
                 if (pVertex != null)
                     pVertex.nodeNumber = this.nodeNumber;

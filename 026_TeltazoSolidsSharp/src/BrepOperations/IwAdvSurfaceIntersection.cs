@@ -19,7 +19,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
         {
         }
 
-        internal override void bzw(IwTArray<Curve.IwCurve> existingCurves, IwTArray<Curve.IwCurve> resultCurves1, IwTArray<Curve.IwCurve> resultCurves2, IwTArray<IwTsectCurveType> resultCurveTypes, IwTArray<double> resultValues)
+        internal override void CleanupPointIntersection(IwTArray<Curve.IwCurve> existingCurves, IwTArray<Curve.IwCurve> resultCurves1, IwTArray<Curve.IwCurve> resultCurves2, IwTArray<IwTsectCurveType> resultCurveTypes, IwTArray<double> resultValues)
         {
             // The solution array comes from a pool and must go back through the finally block,
             // even when tracing throws.
@@ -160,7 +160,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                                 // A false return here is the case where a single
                                                 // start point was produced. The assert relies on
                                                 // that case never adding extra branch points.
-                                                if (!this.jr(startUVs, tsectPoint, null, null, extraPoints))
+                                                if (!this.evaluateIntersectionPoint(startUVs, tsectPoint, null, null, extraPoints))
                                                 {
                                                     IwAssert.IsTrue(extraPoints.Size == 0);
                                                     this.m_pStartPoint = tsectPoint;
@@ -170,16 +170,16 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                                     // +1 afterwards because later classification
                                                     // multiplies tangents by it.
                                                     this.m_dCurveTraceDirection = ((double)1);
-                                                    bool tracedForward = this.cfo(tsectPoint, existingCurves);
+                                                    bool tracedForward = this.Line_ptsOnSurfacesTrace(tsectPoint, existingCurves);
                                                     if (!this.m_bCurveIsClosed)
                                                     {
-                                                        this.cfo();
+                                                        this.reverseCurvePoints();
                                                         this.m_dCurveTraceDirection = -((double)1);
-                                                        bool tracedBackward = this.cfo(tsectPoint, existingCurves);
+                                                        bool tracedBackward = this.Line_ptsOnSurfacesTrace(tsectPoint, existingCurves);
                                                         this.m_dCurveTraceDirection = ((double)1);
-                                                        this.cfo();
+                                                        this.reverseCurvePoints();
                                                     }
-                                                    this.ju(existingCurves, resultCurves1, resultCurves2, resultCurveTypes, resultValues);
+                                                    this.CleanupUp(existingCurves, resultCurves1, resultCurves2, resultCurveTypes, resultValues);
                                                     // The start point is cleared so that the next
                                                     // solution does not inherit it.
                                                     this.m_pStartPoint = null;
@@ -206,7 +206,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
         /// coincidence, or a singularity with several branches. Any branches beyond the first are
         /// returned in extraPoints, and only when no earlier curve point exists.
         /// </summary>
-        internal override void bzx(IwVector2d[] uvPoints, IwTsectPnt point, IwTArray<IwTsectPnt> extraPoints)
+        internal override void computePointsForTangent(IwVector2d[] uvPoints, IwTsectPnt point, IwTArray<IwTsectPnt> extraPoints)
         {
             extraPoints.ReSet();
             // The value 99 means neither surface is locally planar.
@@ -988,14 +988,16 @@ namespace Teltazo.SolidsSharp.BrepOperations
         /// or subdivision, with the test turned off further down. After a local solve, the
         /// nearest-distance candidate is added as an extra solution.
         /// </summary>
-        public override void SolveBranch(int tree0Node, int tree1Node)
+        public override void SolveBranch(int[] alBranch)
         {
+            int tree0Node = alBranch[0];
+            int tree1Node = alBranch[1];
             this.m_bSkipPolarBoxTest = true;
             if (this.BranchMayContainAnswers(tree0Node, tree1Node, 0))
             {
                 if (this.m_eSolverOperation != IwSolverOperationType.Intersect)
                 {
-                    base.SolveBranch(tree0Node, tree1Node);
+                    base.SolveBranch(alBranch);
                     return;
                 }
                 else
@@ -1114,10 +1116,42 @@ namespace Teltazo.SolidsSharp.BrepOperations
             }
         }
 
-        internal override void ob(int tree0Node, int tree1Node, int tree2Node, out int treeToSubdivide, out bool done)
+        internal void ob(int tree0Node, int tree1Node, int tree2Node, out int treeToSubdivide, out bool done)
         {
             done = false;
             treeToSubdivide = IwAdvSurfaceIntersection.SelectTreeToSubdivide(this.m_lNumTrees, tree0Node, tree1Node, this.m_apTrees);
+        }
+
+        /// <summary>
+        /// A pair is ready for a local solve when neither tree can be split further.
+        /// </summary>
+        private bool AreReadyForLocalSolve(int tree0Node, int tree1Node, int tree2Node)
+        {
+            return this.ChooseTreeToSplit(new int[] { tree0Node, tree1Node }) == -1;
+        }
+
+        /// <summary>
+        /// The node of the tree chosen by ob is replaced by its first and second child; a
+        /// missing child is -1.
+        /// </summary>
+        private void Subdivide(IwInt3d branch, ref IwInt3d child1, ref IwInt3d child2)
+        {
+            this.ob(branch[0], branch[1], branch[2], out int tree, out bool done);
+            child1 = branch;
+            child2 = branch;
+            child1[tree] = this.m_apTrees[tree].GetChild1OfNode(branch[tree]);
+            child2[tree] = this.m_apTrees[tree].GetChild2OfNode(branch[tree]);
+        }
+
+        /// <summary>
+        /// Solves a two-tree branch; a branch with a missing child node is skipped.
+        /// </summary>
+        private void SolveBranch(IwInt3d branch)
+        {
+            if (branch[0] != -1 && branch[1] != -1)
+            {
+                this.SolveBranch(new int[] { branch[0], branch[1] });
+            }
         }
 
         /// <summary>

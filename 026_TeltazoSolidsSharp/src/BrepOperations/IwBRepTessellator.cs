@@ -19,7 +19,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
         Merge,
         PartialMerge,
         ExtractSeparate,
-        InverseDifference
+        InverseDifference,
+        Sectioning
     }
 
     public enum IwFaceDescriptorType

@@ -596,7 +596,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
         /// <summary>
         /// Joins each edge split by UnsewSingleFace with its copy. Plain edges are merged directly.
-        /// When both sides are IwCEdge, their sub-edges (bsz) are matched one-to-one by
+        /// When both sides are IwCEdge, their sub-edges (m_pEdges) are matched one-to-one by
         /// FindMatchingEdge. Any other combination, a count mismatch or a failed match reaches the
         /// assertion.
         /// </summary>
@@ -618,8 +618,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
                 if (iwCEdge != null && iwCEdge2 != null)
                 {
-                    IwTArray<IwEdge> edgesAll = iwCEdge.bsz;
-                    IwTArray<IwEdge> edgesAll2 = iwCEdge2.bsz;
+                    IwTArray<IwEdge> edgesAll = iwCEdge.m_pEdges;
+                    IwTArray<IwEdge> edgesAll2 = iwCEdge2.m_pEdges;
                     IwTArray<IwEdge> tArray = new IwTArray<IwEdge>();
                     if (edgesAll.Size == edgesAll2.Size)
                     {
@@ -801,7 +801,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 IwAssert.Fails();
             }
 
-            foreach (IwEdge edge in iwCEdge.bsz)
+            foreach (IwEdge edge in iwCEdge.m_pEdges)
             {
                 if (edge.Interval.ContainsValue(parameter))
                 {
@@ -848,7 +848,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
                     double num = 1.7976931348623158e+307;
                     IwEdge iwEdge2 = null;
-                    foreach (var item in iwCEdge.bsz)
+                    foreach (var item in iwCEdge.m_pEdges)
                     {
                         var item2 = item;
                         item2.EvaluatePoint(0.5, out var point2);
@@ -949,7 +949,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             var extent = ci.Interval;
             if (ci.StartPointClass.PointClass == IwPointClassType.Face)
             {
-                cc.EvaluatePoint(extent.Min, out var point);
+                cc.EvaluatePoint(extent.Min, out IwVector3d point);
                 var iwFace = ci.StartPointClass.ObjectUsed as IwFace;
                 iwFace.Brep.MakeVertexLoop(iwFace, point, out var loop, out var iwVertex);
 
@@ -959,7 +959,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
             if (ci.EndPointClass.PointClass == IwPointClassType.Face)
             {
-                cc.EvaluatePoint(extent.Max, out var point);
+                cc.EvaluatePoint(extent.Max, out IwVector3d point);
                 var iwFace = ci.EndPointClass.ObjectUsed as IwFace;
                 iwFace.Brep.MakeVertexLoop(iwFace, point, out var loop, out var iwVertex);
 
@@ -1051,7 +1051,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             {
                 UpdateEdgeuseFromCEdge(ref ci.StartPointClass);
                 var iwEdgeuse = ci.StartPointClass.ObjectUsed as IwEdgeuse;
-                tempCClass.Curve.EvaluatePoint(ci.Interval.Min, out var point);
+                tempCClass.Curve.EvaluatePoint(ci.Interval.Min, out IwVector3d point);
                 ci.StartPointClass.Merge(point, iwEdgeuse.Edge.Tolerance, curveEdges, null);
             }
 
@@ -1059,7 +1059,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             {
                 UpdateEdgeuseFromCEdge(ref ci.EndPointClass);
                 var iwEdgeuse = ci.EndPointClass.ObjectUsed as IwEdgeuse;
-                tempCClass.Curve.EvaluatePoint(ci.Interval.Max, out var point);
+                tempCClass.Curve.EvaluatePoint(ci.Interval.Max, out IwVector3d point);
                 ci.EndPointClass.Merge(point, iwEdgeuse.Edge.Tolerance, curveEdges, null);
             }
 
@@ -1454,8 +1454,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
         {
             IwCurveInterval iwCurveInterval = ccc[index];
             IwExtent1d interval = iwCurveInterval.Interval;
-            ccc.Curve.EvaluatePoint(interval.Min, out var point);
-            ccc.Curve.EvaluatePoint(interval.Max, out var point2);
+            ccc.Curve.EvaluatePoint(interval.Min, out IwVector3d point);
+            ccc.Curve.EvaluatePoint(interval.Max, out IwVector3d point2);
             IwVertex iwVertex = FindNearestVertex(vtree, point);
             if (iwVertex == null)
             {

@@ -119,7 +119,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 return;
             }
 
-            curve.EvaluatePoint(param, out var pnt);
+            curve.EvaluatePoint(param, out IwVector3d pnt);
             Surface.DropPoint(pnt, out var projectedUV);
             // When an offset surface exists, the same step is measured along it, and the
             // projection that lands farther from the start node in UV wins.
@@ -146,7 +146,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     var solution = solutionsOffset[0];
                     var paramOffset = solution.StartValues[0];
 
-                    curveOffset.EvaluatePoint(paramOffset, out var pntOffset);
+                    curveOffset.EvaluatePoint(paramOffset, out IwVector3d pntOffset);
                     Surface.DropPoint(pntOffset, out var projectedUVOffset);
 
                     var dist = projectedUVOffset.DistanceBetween(node.UVPoint);

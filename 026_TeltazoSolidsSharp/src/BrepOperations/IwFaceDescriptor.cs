@@ -59,5 +59,8 @@ namespace Teltazo.SolidsSharp.BrepOperations {
         public IwTArray<IwOrientationType> m_vCurveOrients;
         public IwTArray<IwBSplineCurve> m_vUVCurves;
         public IwTArray<IwSurface> m_vSurfaces;
+
+        public IwFaceDescriptor(int lAttributeId) : base(lAttributeId) {
+        }
     }
 }

@@ -221,13 +221,13 @@ public class IwFaceGraphicsCacheAttribute : IwAObject
             var rawMappingUv = new IwVector2d(rawUv.x, rawUv.y);
             switch (textureMapping.CoordinateSpace)
             {
-                case TextureCoordinateSpace.UV:
+                case TextureCoordinateSpace.UV0:
                     // In UV space the raw surface parameters act as the position, projected along
                     // +Z.
                     mappingPosition = new IwVector3d(rawUv.x, rawUv.y, rawUv.z);
                     mappingNormal = IwVector3d.UnitZ;
                     break;
-                case TextureCoordinateSpace.WorldNormal:
+                case TextureCoordinateSpace.Object:
                     break;
                 case TextureCoordinateSpace.World:
                     if (objectToWorldTransform.HasValue)
@@ -260,7 +260,7 @@ public class IwFaceGraphicsCacheAttribute : IwAObject
             if (!mappingResult.IsValid)
                 return false;
 
-            var localUv = mappingResult.Kind == TextureMappingKind.SingleProjection
+            var localUv = mappingResult.Kind == MappingResultKind.SingleUv
                 ? mappingResult.Uv
                 : SelectDominantTriplanarUv(mappingResult);
             // The tile size divides first and scale, rotation and offset come after. For example,

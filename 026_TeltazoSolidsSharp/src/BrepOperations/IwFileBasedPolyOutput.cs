@@ -23,7 +23,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
         // Summary:
         //     Counts the number of surfaces during a piecemeal export.
         //     
-        protected int m_lSurfaceCounter;
+        protected long m_lSurfaceCounter;
         //
         // Summary:
         //     The requested output file type.
@@ -34,19 +34,19 @@ namespace Teltazo.SolidsSharp.BrepOperations
         //     Counts the total number of vertices exported during the current export.
         //     This is used for VRML files for VRML indexing.
         //     
-        protected int m_lTotalVertices;
+        protected long m_lTotalVertices;
         //
         // Summary:
         //     Counts the total number of normals exported during the current export.
         //     This is used for VRML files for VRML indexing.
         //     
-        protected int m_lTotalNormals;
+        protected long m_lTotalNormals;
         //
         // Summary:
         //     Counts the total number of UVs exported during the current export. This is
         //     used for VRML files for VRML indexing.
         //     
-        protected int m_lTotalUVs;
+        protected long m_lTotalUVs;
         //
         // Summary:
         //     The name of the output file

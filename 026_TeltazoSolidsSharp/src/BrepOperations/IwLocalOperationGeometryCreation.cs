@@ -131,8 +131,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
        /// Running totals only ever grow; nothing in this class resets them, so reuse of one
        /// instance accumulates across runs.
        /// </summary>
-       public int m_lNumVerticesOutput;
-       public int m_lPolygonsOutputCount;
+       public long m_lNumVerticesOutput;
+       public long m_lPolygonsOutputCount;
        public bool m_bPerspective;
        public bool m_bFlatShading;
        public bool m_bHiddenLine;
@@ -310,12 +310,12 @@ namespace Teltazo.SolidsSharp.BrepOperations
           m_eOutputType = eOutputType;
        }
 
-       public int GetPolygonsOutputCount()
+       public long GetPolygonsOutputCount()
        {
           return m_lPolygonsOutputCount;
        }
 
-       public int GetNumVerticesOutput()
+       public long GetNumVerticesOutput()
        {
           return m_lNumVerticesOutput;
        }

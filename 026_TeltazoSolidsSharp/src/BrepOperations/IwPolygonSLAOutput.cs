@@ -309,9 +309,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
     /// <param name="scale">The scale factor.</param>
     public void WritePoly(IwPolyBrep brep, IwTArray<IwMaterialDefinition> materials, int brepNumber, IwAxis2Placement placement, IwVector3d scale)
     {
-      // Works on a copy made without bounds or connectivity, so triangulation does not change the
-      // caller's brep.
-      using (var iPolyBrep = new IwPolyBrep(brep, doBounds: false, doConnectivity: false))
+      // Works on a copy, so triangulation does not change the caller's brep.
+      using (var iPolyBrep = new IwPolyBrep(brep))
       {
         var polyFaces = iPolyBrep.GetPolyFaces();
         var polyTriangleInfo = new IwTArray<IwPolyFace>();
@@ -321,7 +320,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
           var iStatus = polyFace.TriangulatePlanar(polyTriangleInfo);
         }
 
-        using (var mesh = iPolyBrep.CreateMeshStructureFromPolyBrep(reserveExtraVertexAttributeLocations:false, reserveExtraNormalLocations:false))
+        using (var mesh = iPolyBrep.CreateMeshStructureFromPolyBrep())
         {
           // The transform is applied to the mesh built from the copy, not to the input brep.
           mesh.Transform(placement, scale);
@@ -329,7 +328,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
           bool bFailure;
           // Output passes through this object, so each triangle comes back through OutputMesh or
           // OutputPolygon.
-          mesh.WriteToStlFile(null, IwFileType.ASCIIFileType,  bAppend:false, out bFailure, this);
+          mesh.WriteToStlFile(null, IwFileType.ASCIIFileType,  createNewFile:true, out bFailure, this);
         }
       }
     }
@@ -433,7 +432,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
           // Vertex indices are passed for the normal and texture indices too; OutputMesh reads
           // only the vertex indices.
-          OutputMesh(cache.m_vertexCounts, cache.m_vertexIndices, cache.m_vertexIndices, cache.m_vertexIndices, Points3D, surfaceNormals, cache.m_UVPoints, face, cache.m_edgeVisibility);
+          OutputMesh(cache.m_vertexCounts, cache.m_vertexIndices, cache.m_vertexIndices, cache.m_vertexIndices, Points3D, surfaceNormals, new IwTArray<IwVector2d>(cache.m_UVPoints.Select(p => new IwVector2d(p.x, p.y))), face, cache.m_edgeVisibility);
         }
       }
     }

@@ -43,7 +43,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             int numberOfPoints,
             IwVector3d[] aPolygonPoints,
             IwVector3d[] aPolygonNormals,
-            IwVector3d[] aPolygonUVPoints,
+            IwVector2d[] aPolygonUVPoints,
             IwSurface surface)
         {
             // The surface is compared by reference, not by value. In mode 1 a null surface after

@@ -332,110 +332,6 @@ namespace Teltazo.SolidsSharp.BrepOperations
         }
 
         /// <summary>
-        /// Strips the loops from every face with more than five edges that is not yet in
-        /// quadAgeMap. The stripped loops are then rebuilt: loops of four edges or fewer become
-        /// separate faces, and all larger loops go into one new face, which is returned. Faces of
-        /// five edges or fewer are stamped with paveLevel. The method returns null when there are
-        /// no faces, or when nothing was stripped.
-        /// </summary>
-        public IwPolyFace BuildSinglePaveFaceFromLargeLoops(int paveLevel)
-        {
-            IwTArray<IwPolyFace> polyFaces = PolyBrep.GetPolyFaces();
-
-            if (polyFaces.Size == 0)
-            {
-                return null;
-            }
-
-            IwTArray<IwPolyLoop> loopsMoved = new IwTArray<IwPolyLoop>();
-            IwTArray<double> loopCounts = new IwTArray<double>();
-            IwTArray<IwPolyLoop> polyLoopsArray = new IwTArray<IwPolyLoop>();
-            foreach (IwPolyFace polyFace in polyFaces)
-            {
-                if (!quadAgeMap.ContainsKey(polyFace))
-                {
-                    if (polyFace.GetNumberOfPolyEdges() > 5)
-                    {
-                        polyFace.GetPolyLoops(polyLoopsArray);
-
-                        foreach (var polyLoop in polyLoopsArray)
-                        {
-                            int numE = polyLoop.GetNumberOfPolyEdges();
-
-                            polyFace.Remove(polyLoop);
-
-                            loopsMoved.Add(polyLoop);
-
-                            loopCounts.Add(numE);
-                        }
-
-                        // A face left with no loops is deleted so that no empty face stays in the
-                        // brep.
-                        if (polyFace.GetNumberOfLoops() == 0)
-                        {
-                            PolyBrep.DeletePolyFace(polyFace, false, true, true);
-                        }
-                    }
-                    else
-                    {
-                        quadAgeMap.Add(polyFace, paveLevel);
-                    }
-                }
-            }
-
-            if (loopsMoved.Size == 0)
-            {
-                return null;
-            }
-
-            // This sorts by edge count and then reverses, so the loops are handled from largest to
-            // smallest. For example, counts 4, 9, 6 become 9, 6, 4.
-            loopsMoved.BubbleSortAscending(loopCounts);
-            loopsMoved.ReverseArray();
-
-            IwPolyRegion existingRegion = null;
-            IwPolyShell existingShell = null;
-
-            IwTArray<IwPolyRegion> polyRegions = new IwTArray<IwPolyRegion>();
-            PolyBrep.GetPolyRegions(polyRegions);
-            if (polyRegions.Size > 0)
-            {
-                // New faces join the first region and shell, when they exist. Otherwise they are
-                // built with null ones.
-                existingRegion = polyRegions[0];
-                IwTArray<IwPolyShell> polyShells = new IwTArray<IwPolyShell>();
-                existingRegion.GetPolyShells(polyShells);
-                if (polyShells.Size > 0)
-                {
-                    existingShell = polyShells[0];
-                }
-            }
-
-            // The remaining face is made even when every moved loop turns out to have four edges
-            // or fewer. In that case it is returned with no loops.
-            IwPolyFace remainingFace = new IwPolyFace(PolyBrep.Tolerance, PolyBrep, existingRegion, existingShell);
-
-            foreach (IwPolyLoop loopToAdd in loopsMoved)
-            {
-                if (loopToAdd.GetNumberOfPolyEdges() <= 4)
-                {
-                    IwPolyFace quadFace = new IwPolyFace(PolyBrep.Tolerance, PolyBrep, existingRegion, existingShell);
-
-                    quadFace.PostInsert(loopToAdd);
-
-                    quadAgeMap.Add(quadFace, paveLevel);
-                }
-                else
-                {
-                    remainingFace.PostInsert(loopToAdd);
-                }
-            }
-
-            return remainingFace;
-        }
-
-
-        /// <summary>
         /// Returns a point reached by stepping aELength along aD2 from aP and projecting onto the
         /// mesh. If the projection drifts more than aELength/10, or the straight path is not valid,
         /// it walks the mesh with IwStepAlongMesh instead. If the result is too far away, the step
@@ -459,7 +355,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
                 // When the full step cannot be projected, the step is returned unprojected, so the
                 // result may lie off the mesh.
-                if (!ProjectToMesh(minimizedPoint1, aELength * 4.0, stepLen2, out result))
+                if (!GetClosestPointOnMesh(minimizedPoint1, aELength * 4.0, stepLen2, out result))
                 {
                     IwAssert.Message( "3106370062617D62332B636333263432617262630253301A001C011A0233013101630F55166352546035626D5629622563015636500A573420117261317D62");
 
@@ -470,7 +366,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 // than aELength/10 from the straight line, a straight step is not trusted.
                 IwVector3d maybe = aP + ((1.0 / 2) * stepVector);
 
-                if (!ProjectToMesh(maybe, aELength * 4, stepLen2, out IwVector3d minimizedPoint2))
+                if (!GetClosestPointOnMesh(maybe, aELength * 4, stepLen2, out IwVector3d minimizedPoint2))
                 {
                     aOverrideParller = true;
                 }
@@ -676,7 +572,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
                     // The extra direction is used only when its end projects onto the mesh within
                     // half an edge length. Otherwise aDirection stays as it was.
-                    if (ProjectToMesh(extraPoint, edgeLength / 2.0, 1e-12, out IwVector3d projectedPoint))
+                    if (GetClosestPointOnMesh(extraPoint, edgeLength / 2.0, 1e-12, out IwVector3d projectedPoint))
                     {
                         aDirection = projectedPoint - polyVertex.PolyEdge.StartPoint;
                     }
@@ -702,7 +598,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             for (Int32 i = 0; i < 3; i++)
             {
                 IwVector3d pos = pointA + fractions[i] * (pointB - pointA);
-                if (ProjectToMesh(pos, length * 2.0, PolyBrep.Tolerance, out IwVector3d minimized))
+                if (GetClosestPointOnMesh(pos, length * 2.0, PolyBrep.Tolerance, out IwVector3d minimized))
                 {
                     pathPoints.Add(minimized);
                 }

@@ -24,11 +24,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
       IwPolyEdge nextEdge = nodeEdge.CWPolyEdge;
       IwPolyVertex nearVertex = nextEdge.CWPolyEdge.StartVertex;
       IwPolyVertex farVertex = nextEdge.CWPolyEdge.CWPolyEdge.StartVertex;
-      double nextAngle = this.dip(nextEdge);
+      double nextAngle = this.ComputeEdgeAngleDeg(nextEdge);
       // Joining to the vertex two steps along closes a quad when it is within the maximum edge
       // length and the two interior angles together stay under 270 degrees, so the quad cannot be
       // reentrant.
-      if (nodeEdge.StartPoint.DistanceBetween(farVertex.Point) < this.Maximum3DEdgeLength && this.dip(nextEdge.CWPolyEdge) + nextAngle < 270.0)
+      if (nodeEdge.StartPoint.DistanceBetween(farVertex.Point) < this.Maximum3DEdgeLength && this.ComputeEdgeAngleDeg(nextEdge.CWPolyEdge) + nextAngle < 270.0)
       {
         IwPolyEdge closingEdge;
         IwPolyFace closingFace;
@@ -51,7 +51,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
       // within the maximum length.
       if (nextAngle > 150.0)
       {
-        if (this.dip(nodeEdge) < nextAngle)
+        if (this.ComputeEdgeAngleDeg(nodeEdge) < nextAngle)
           return IwStatus.Error;
         double nextLength = nextEdge.Length();
         if (nextLength > this.Minimum3DEdgeLength || nodeEdge.StartPoint.DistanceBetween(nearVertex.Point) > this.Maximum3DEdgeLength)
@@ -84,7 +84,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
       IwVector3d startPoint = nodeEdge.StartPoint;
       double dropDistance;
       nextEdge.DropPoint(nearVertex.Point, out double _, out dropDistance);
-      double vertexSize = this.dhp(node.PolyEdge.StartVertex);
+      double vertexSize = this.GetVertexSize(node.PolyEdge.StartVertex);
       // Shrinks the vertex size when the near vertex lies closer to the next edge than the current
       // size; below 60 degrees it takes the drop distance itself, otherwise 1.5 times it clamped
       // between the minimum length and the old size. Example: drop 0.4, size 1.0, minimum 0.5
@@ -92,16 +92,16 @@ namespace Teltazo.SolidsSharp.BrepOperations
       if (dropDistance < vertexSize)
       {
         if (nextAngle < 60.0)
-          this.byx(node.PolyEdge.StartVertex, dropDistance);
+          this.SetVertexSize(node.PolyEdge.StartVertex, dropDistance);
         else
-          this.byx(node.PolyEdge.StartVertex, Math.Min(vertexSize, Math.Max(dropDistance * 1.5, this.Minimum3DEdgeLength)));
+          this.SetVertexSize(node.PolyEdge.StartVertex, Math.Min(vertexSize, Math.Max(dropDistance * 1.5, this.Minimum3DEdgeLength)));
       }
       IwPolyEdge followingEdge = nextEdge.CWPolyEdge;
       // The size is never left below the minimum edge length.
       if (vertexSize < this.Minimum3DEdgeLength)
       {
         vertexSize = this.Minimum3DEdgeLength;
-        this.byx(node.PolyEdge.StartVertex, vertexSize);
+        this.SetVertexSize(node.PolyEdge.StartVertex, vertexSize);
       }
       IwPolyEdge polyEdge = nextEdge.CWPolyEdge;
       double edgeLength = polyEdge.Length();
@@ -115,14 +115,14 @@ namespace Teltazo.SolidsSharp.BrepOperations
       // retries this one.
       for (int index = 0; index < 10; ++index)
       {
-        offset = this.cbr(node, offsetLength);
+        offset = this.GetPavingDirection(node, offsetLength);
         newPoint = startPoint + offset;
         if (!(nextEdge.CCWVector.Dot(newPoint - polyEdge.StartPoint) < 0.0) && !(cwVector.Dot(offset) < 0.0))
           break;
         if (index == 0)
         {
           IwVector3d midPoint = polyEdge.StartPoint + 0.5 * nextEdge.CCWVector;
-          if (!this.cbu(midPoint, node.PolyEdge.StartPoint))
+          if (!this.NotCloseProximity(midPoint, node.PolyEdge.StartPoint))
           {
             // The node is moved onto its clockwise edge only for the neighbour offset, then
             // restored before the recursive call so its angle and edge stay consistent.
@@ -188,7 +188,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
       // far vertex instead, when the edge angle lies between 10 and 170 degrees.
       if (bag.Size == 1)
       {
-        double edgeAngle = this.dip(polyEdge);
+        double edgeAngle = this.ComputeEdgeAngleDeg(polyEdge);
         if (edgeAngle < 170.0 && edgeAngle > 10.0)
         {
           IwPolyEdge closingEdge;
@@ -212,9 +212,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
       if (location.Size > 0)
       {
         IwPolyEdge crossedEdge = intersectedEdges.FirstElement;
-        bool canConnect = this.cbr(nodeEdge, crossedEdge, 4, true);
+        bool canConnect = this.IsEdgeWithinSteps(nodeEdge, crossedEdge, 4, true);
         if (!canConnect)
-          canConnect = this.cbr(nodeEdge, crossedEdge, 4, false);
+          canConnect = this.IsEdgeWithinSteps(nodeEdge, crossedEdge, 4, false);
         if (canConnect)
         {
           IwPolyVertex targetVertex = crossedEdge.StartVertex;
@@ -275,11 +275,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
       }
       // The start point and the new vertex are snapped back within 1.5 times the edge length;
       // failing either stops the offset.
-      if (!this.cbr(startPoint, searchRadius, nodeEdge.PolyBrep.Tolerance, out startPoint))
+      if (!this.GetClosestPointOnMesh(startPoint, searchRadius, nodeEdge.PolyBrep.Tolerance, out startPoint))
         return IwStatus.Error;
       bool projected;
-      IwVector3d vertexPoint = this.cbr(startPoint, newPoint, out projected, node.PolyEdge.StartVertex);
-      if (projected && !this.cbr(vertexPoint, searchRadius, nodeEdge.PolyBrep.Tolerance, out vertexPoint))
+      IwVector3d vertexPoint = this.LimitStepByAngle(startPoint, newPoint, out projected, node.PolyEdge.StartVertex);
+      if (projected && !this.GetClosestPointOnMesh(vertexPoint, searchRadius, nodeEdge.PolyBrep.Tolerance, out vertexPoint))
         return IwStatus.Error;
       IwVector3d followingVector = followingEdge.CCWVector;
       IwVector3d toVertex = vertexPoint - followingEdge.StartPoint;
@@ -288,7 +288,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
       if (followingVector.AngleBetweenInDegrees(toVertex) < 30.0)
       {
         vertexPoint = followingEdge.StartPoint + 0.5 * nodeEdge.CWPolyEdge.CCWVector;
-        if (!this.cbr(vertexPoint, searchRadius, nodeEdge.PolyBrep.Tolerance, out vertexPoint))
+        if (!this.GetClosestPointOnMesh(vertexPoint, searchRadius, nodeEdge.PolyBrep.Tolerance, out vertexPoint))
           return IwStatus.Error;
       }
       IwPolyVertex newVertex;
@@ -459,9 +459,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
     {
       rejected = false;
       newEdge = null;
-      double num1 = this.dip(edge);
+      double num1 = this.ComputeEdgeAngleDeg(edge);
       IwPolyEdge ccwPolyEdge = edge.CCWPolyEdge;
-      double num2 = this.dip(ccwPolyEdge);
+      double num2 = this.ComputeEdgeAngleDeg(ccwPolyEdge);
       IwPolyEdge cwPolyEdge = edge.CWPolyEdge;
       if (num1 > 180.0 || num2 > 180.0)
         return false;
@@ -482,7 +482,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
       newEdge = this.GetQuadSideEdge(newEdge);
       this.AddQuadLoop(newEdge.PolyLoop);
       this.AddTopEdge(newEdge.Radial);
-      this.cbs();
+      this.checkPF();
       return true;
     }
 
@@ -497,9 +497,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
       IwPolyEdge polyEdge1 = firstNode.PolyEdge;
       IwVector3d startPoint = polyEdge1.StartPoint;
       IwVector3d endPoint = polyEdge1.EndPoint;
-      IwVector3d firstOffset = this.cbr(firstNode, 0.5);
+      IwVector3d firstOffset = this.GetPavingDirection(firstNode, 0.5);
       IwVector3d firstPoint = startPoint + firstOffset;
-      IwVector3d secondOffset = this.cbr(secondNode, 0.5);
+      IwVector3d secondOffset = this.GetPavingDirection(secondNode, 0.5);
       IwVector3d secondPoint = endPoint + secondOffset;
       double num1 = firstOffset.Length();
       double num2 = secondOffset.Length();
@@ -522,7 +522,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
       {
         firstPoint = startPoint + secondOffset;
         firstOffset = secondOffset;
-        this.cbr(firstPoint, this.Maximum3DEdgeLength * 3.0, polyEdge1.Tolerance, out firstPoint);
+        this.GetClosestPointOnMesh(firstPoint, this.Maximum3DEdgeLength * 3.0, polyEdge1.Tolerance, out firstPoint);
       }
       double num4 = firstPoint.DistanceBetween(secondPoint);
       double num5 = polyEdge1.Length();
@@ -573,7 +573,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
       this.AddVertex(newVertex2, this.CurrentPaveLevel);
       this.AddQuadLoop(newPolyEdge.PolyLoop);
       this.AddTopEdge(newPolyEdge.Radial);
-      this.cbs();
+      this.checkPF();
     }
   }
 }

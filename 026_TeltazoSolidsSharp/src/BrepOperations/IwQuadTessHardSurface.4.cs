@@ -254,9 +254,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     IwVector3d cent = (rightEdge.EndPoint + rightEdge.StartPoint + rightCCW.StartPoint)/3.0;
                     // reset all end vertices
                     IwVector3d closestPoint;
-                    if (SetVertexPosition(rightCCW.StartVertex, cent, out closestPoint))
+                    if (ReCenterPOI(rightCCW.StartVertex, cent, out closestPoint))
                     {
-                        if (SetVertexPosition(rightEdge.EndVertex, cent, out closestPoint))
+                        if (ReCenterPOI(rightEdge.EndVertex, cent, out closestPoint))
                         {
                             if (!cw.EndVertex.IsLaminaVertex())
                             {
@@ -345,7 +345,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                 NewSplitPnt = edgeInQuad.Radial.CWPolyEdge.Evaluate(0.66);
                             }
                             IwVector3d closestPoint;
-                            if (SetVertexPosition(edgeInQuad.Radial.StartVertex, NewSplitPnt,
+                            if (ReCenterPOI(edgeInQuad.Radial.StartVertex, NewSplitPnt,
                                 out closestPoint))
                             {
                                 edgeInQuad.Radial.StartVertex.Point = NewSplitPnt;
@@ -369,7 +369,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                     // do more reduce
                                     NewSplitPnt = leftquad.Radial.Evaluate(0.33);
                                 IwVector3d closestPoint;
-                                if (SetVertexPosition(leftquad.Radial.StartVertex, NewSplitPnt, out closestPoint))
+                                if (ReCenterPOI(leftquad.Radial.StartVertex, NewSplitPnt, out closestPoint))
                                 {
                                     leftquad.Radial.StartVertex.Point = NewSplitPnt;
                                     return;
@@ -402,7 +402,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             IwVector3d NewSplitPnt = edgeInQuad.Evaluate(0.75);
                             // valance to short
                             IwVector3d closestPoint;
-                            if (SetVertexPosition(edgeInQuad.EndVertex, NewSplitPnt, out closestPoint))
+                            if (ReCenterPOI(edgeInQuad.EndVertex, NewSplitPnt, out closestPoint))
                             {
                                 edgeInQuad.EndVertex.Point = closestPoint;
                             }
@@ -421,7 +421,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         IwVector3d NewSplitPnt = edgeInQuad.Evaluate(0.75);
                         // move up end valence too low
                         IwVector3d closestPoint;
-                        if (SetVertexPosition(edgeInQuad.EndVertex, NewSplitPnt, out closestPoint))
+                        if (ReCenterPOI(edgeInQuad.EndVertex, NewSplitPnt, out closestPoint))
                         {
                             edgeInQuad.EndVertex.Point = closestPoint;
                         }
@@ -435,7 +435,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         {
                             IwVector3d NewSplitPnt = leftquad.Evaluate(0.25);
                             IwVector3d closestPoint;
-                            if (SetVertexPosition(edgeInQuad.EndVertex, NewSplitPnt, out closestPoint))
+                            if (ReCenterPOI(edgeInQuad.EndVertex, NewSplitPnt, out closestPoint))
                             {
                                 edgeInQuad.EndVertex.Point = closestPoint;
                             }
@@ -499,7 +499,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             IwPolyEdge nodeEdge = node.PolyEdge;
             IwPolyEdge cwEdge = node.PolyEdge.CWPolyEdge;
             IwVector3d startPoint = nodeEdge.StartPoint;
-            IwVector3d offset = ComputeOffsetVector(node, firstFactor, null);
+            IwVector3d offset = GetPavingDirection(node, firstFactor, null);
             IwVector3d firstPoint = startPoint + offset;
             double offsetLength = offset.Length();
             // Offsets shorter than the minimum edge length, or shorter than a quarter of the local
@@ -509,19 +509,19 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 failed = true;
                 return IwStatus.Error;
             }
-            if (offsetLength < GetTargetEdgeLength(node.PolyEdge.StartVertex) / 4.0)
+            if (offsetLength < GetVertexSize(node.PolyEdge.StartVertex) / 4.0)
             {
                 failed = true;
                 return IwStatus.Error;
             }
             // enlarged target length for second offset
-            double targetLength = GetTargetEdgeLength(node.PolyEdge.StartVertex);
+            double targetLength = GetVertexSize(node.PolyEdge.StartVertex);
             // The target length at the node's start vertex is raised by a factor of 1.4 only for
             // this second offset call and is restored on the next line, so the stored per-vertex
             // target is unchanged once the method returns.
-            SetTargetEdgeLength(node.PolyEdge.StartVertex, targetLength * 1.4);
-            IwVector3d secondOffset = ComputeOffsetVector(node, secondFactor, null);
-            SetTargetEdgeLength(node.PolyEdge.StartVertex, targetLength);
+            SetVertexSize(node.PolyEdge.StartVertex, targetLength * 1.4);
+            IwVector3d secondOffset = GetPavingDirection(node, secondFactor, null);
+            SetVertexSize(node.PolyEdge.StartVertex, targetLength);
             // The second new vertex uses the same offset as the first, so both new vertices sit
             // one offset away from the row. This gives a near-parallelogram quad over nodeEdge.
             IwVector3d secondPoint = node.PolyEdge.CWPolyEdge.StartPoint + offset;
@@ -534,10 +534,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
             // If the second point lands within a quarter of the target length of the start point
             // (for example, under 1.0 when the target is 4.0), it is pulled back to half the
             // offset and projected onto the surface. A failed projection rejects the node.
-            if (secondOffset.Length() < GetTargetEdgeLength(node.PolyEdge.StartVertex) / 4.0)
+            if (secondOffset.Length() < GetVertexSize(node.PolyEdge.StartVertex) / 4.0)
             {
                 secondPoint = node.PolyEdge.CWPolyEdge.StartPoint + 0.5 * offset;
-                if (!ProjectPointToSurface(secondPoint, Maximum3DEdgeLength, 1e-12, out secondPoint))
+                if (!GetClosestPointOnMesh(secondPoint, Maximum3DEdgeLength, 1e-12, out secondPoint))
                 {
                     failed = true;
                     return IwStatus.Error;
@@ -707,7 +707,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         if (HasTargetEdgeLength(edge.EndVertex))
                         {
                             fixedEdge = edge;
-                            fixedLength = GetTargetEdgeLength(edge.EndVertex);
+                            fixedLength = GetVertexSize(edge.EndVertex);
                         }
                     }
                     quadCount++;

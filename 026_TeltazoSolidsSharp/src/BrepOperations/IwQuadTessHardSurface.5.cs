@@ -1121,7 +1121,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 					if (radialPolyEdge != null && radialPolyEdge1 != null)
 					{
-						PolyBrep.GlueEdgesSimple(radialPolyEdge, radialPolyEdge1);
+						PolyBrep.GlueSimple(radialPolyEdge, radialPolyEdge1);
 					}
 				}
 				else

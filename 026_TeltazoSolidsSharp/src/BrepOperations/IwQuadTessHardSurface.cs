@@ -149,8 +149,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 }
                 if (lnND < Maximum3DEdgeLength & bRightTurn & true)
                 {
-                    double angleN = GetPolyEdgeStartToStartSpanAngleDeg(e);
-                    double angleD = GetPolyEdgeStartToStartSpanAngleDeg(prev);
+                    double angleN = ComputeEdgeAngleDeg(e);
+                    double angleD = ComputeEdgeAngleDeg(prev);
                     bool bNormalCorner = (angleN < 180.0) && (angleD < 180.0);
                     if (bNormalCorner)
                     {
@@ -277,7 +277,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                     {
                                         if (front.Size > i + 1 && front[i + 1].NodeClass != NodeClassification.RowCorner)
                                         {
-                                            double angle = GetPolyEdgeStartToStartSpanAngleDeg(node.PolyEdge);
+                                            double angle = ComputeEdgeAngleDeg(node.PolyEdge);
                                             bool bFaceBuilt = false;
                                             // Below 150 degrees, the next node is tried with a
                                             // central quad first. Otherwise, or if that fails, one

@@ -49,17 +49,17 @@ namespace Teltazo.SolidsSharp.BrepOperations {
         }
         /// <summary>
         /// Converts one quad corner at startingEdge and then recurses along the next edge; the
-        /// three output arrays are cleared on entry, and cbq caps the total depth at 1000 calls.
+        /// three output arrays are cleared on entry, and m_iConvertCallCount caps the total depth at 1000 calls.
         /// </summary>
         private bool ConvertFacesTopologyRecursively(IwPolyEdge startingEdge, bool permitZeroAreaFaces, double cost, IwTArray<IwPolyFace> faces, IwTArray<IwPolyVertex> vertices, IwTArray<IwPolyEdge> edges, IwTArray<IwPolyEdge> convertedEdges, bool forceSplit = false) {
-            cbs();
+            checkPF();
             vertices.ReSet();
             edges.ReSet();
             convertedEdges.ReSet();
-            cbq++;
-            // cbq is reset only by ConvertFaceToQuads, so this bound covers the whole recursion
+            m_iConvertCallCount++;
+            // m_iConvertCallCount is reset only by ConvertFaceToQuads, so this bound covers the whole recursion
             // for one selected edge.
-            if (cbq > 1000) {
+            if (m_iConvertCallCount > 1000) {
                 return false;
             }
             IwPolyEdge cwEdge = startingEdge.CWPolyEdge;
@@ -129,7 +129,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
                                         IwPolyEdge firstRadial = radialFaceEdges[0].Radial;
                                         IwPolyEdge secondRadial = radialFaceEdges[1].Radial;
                                         PolyBrep.DeletePolyFace(radialFace, false, true, true);
-                                        PolyBrep.GlueEdgesSimple(firstRadial, secondRadial);
+                                        PolyBrep.GlueSimple(firstRadial, secondRadial);
                                     }
                                     else {
                                         IwAssert.Fails();
@@ -153,7 +153,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
                     IwVector3d startPoint = startingEdge.StartPoint;
                     if (startPoint.DistanceBetween(oppositeEdge.StartPoint) < 0.8 * startingEdgeLength) {
                         if (startingEdge.Radial != null) {
-                            cbr(faces, startingEdge.Radial, (IwTArray<IwPolyFace>)null, false);
+                            CheckEdgeLengths(faces, startingEdge.Radial, (IwTArray<IwPolyFace>)null, false);
                         }
                     }
                 }
@@ -258,12 +258,12 @@ namespace Teltazo.SolidsSharp.BrepOperations {
                             double cwelength = edgeFor.CWPolyEdge.Length();
                             // When the next edge is not a candidate, overly long neighbouring
                             // edges are shortened by moving their shared vertex a quarter of the
-                            // way along, if cbr accepts the point.
+                            // way along, if SetVertexPosition accepts the point.
                             if (len > Maximum3DEdgeLength) {
                                 if (edgeFor.CCWPolyEdge.Length() < Maximum3DEdgeLength) {
                                     IwVector3d trix = edgeFor.Evaluate(0.75);
                                     IwVector3d outPoint;
-                                    if (cbr(edgeFor.EndVertex, trix, out outPoint)) {
+                                    if (ReCenterPOI(edgeFor.EndVertex, trix, out outPoint)) {
                                         edgeFor.EndVertex.Point = outPoint;
                                     }
                                 }
@@ -272,7 +272,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
                                 if (edgeFor.CWPolyEdge.CWPolyEdge.Length() < Maximum3DEdgeLength) {
                                     IwVector3d alter = edgeFor.CWPolyEdge.Evaluate(0.25);
                                     IwVector3d outPoint;
-                                    if (cbr(edgeFor.CWPolyEdge.StartVertex, alter, out outPoint)) {
+                                    if (ReCenterPOI(edgeFor.CWPolyEdge.StartVertex, alter, out outPoint)) {
                                         edgeFor.CWPolyEdge.StartVertex.Point = outPoint;
                                     }
                                 }
@@ -282,7 +282,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
                     }
                 }
             }
-            cbs();
+            checkPF();
             return true;
         }
         /// <summary>
@@ -483,7 +483,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
                 if (forward > 3 * backward || backward > 3 * forward)
                     return false;
             }
-            if (!cbu(edge.EndVertex.Point, edgeBackward.StartVertex.Point))
+            if (!NotCloseProximity(edge.EndVertex.Point, edgeBackward.StartVertex.Point))
                 return false;
 
             int connectionCase = 0;
@@ -491,7 +491,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
             // An unhandled connection is still accepted when the dihedral angle is above 180 or
             // below 30 degrees.
             if (!handledCase) {
-                double angleBetweenFaces = dip(edge);
+                double angleBetweenFaces = ComputeEdgeAngleDeg(edge);
                 if (angleBetweenFaces > 180 || angleBetweenFaces < minAngle) {
                     handledCase = true;
                 }
@@ -534,7 +534,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
         /// face, until it has four or fewer edges, no candidate remains, or 20 rounds pass.
         /// </summary>
         private bool ConvertFaceToQuads(IwPolyFace face, IwTArray<IwPolyFace> convertedFaces, bool allowConcave, bool permitZeroAreaFaces, bool forceSplit = false) {
-            cbs();
+            checkPF();
             if (face.GetNumberOfPolyEdges() <= 4) {
                 return false;
             }
@@ -574,7 +574,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
                         if (object.ReferenceEquals(thisEdge.EndVertex, thisEdge.CWPolyEdge.StartVertex)) {
                             IwAssert.Message("Unexpected condition handeled without test data");
                             PolyBrep.SqueezeEdge(thisEdge, thisEdge.EndVertex, false, true);
-                            cbs();
+                            checkPF();
                             continue;
                         }
                     }
@@ -611,13 +611,13 @@ namespace Teltazo.SolidsSharp.BrepOperations {
                             convertFaces = true;
                             convertedFaces.ReSet();
                             IwTArray<IwPolyEdge> outArray7 = new IwTArray<IwPolyEdge>();
-                            cbq = 0;
+                            m_iConvertCallCount = 0;
                             // The ordinary minimum angle is passed even when a keep-out edge was
                             // selected, in which case it is still the initial maximum value.
                             if (!ConvertFacesTopologyRecursively(selectedEdge, permitZeroAreaFaces, minimumAngle1, outArray4, outArray5, outArray1, outArray7, forceSplit)) {
                                 bool added = failedEdges.Add(selectedEdge);
                             }
-                            cbs();
+                            checkPF();
                             // One conversion round must leave at most one remaining face; more
                             // means the topology is inconsistent.
                             if (outArray4.Size > 1) {
@@ -639,7 +639,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
                 }
 
             }
-            cbs();
+            checkPF();
             return converted;
         }
     }

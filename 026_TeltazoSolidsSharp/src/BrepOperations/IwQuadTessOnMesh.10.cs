@@ -423,7 +423,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
                     PolyBrep.GetPolyVertices(vertices);
                     foreach (var iwPolyVertex in vertices) {
                         StringBuilder buf = new StringBuilder();
-                        StringBuilder sb = buf.AppendFormat("{0}", GetAge(iwPolyVertex));
+                        StringBuilder sb = buf.AppendFormat("{0}", iwPolyVertex.GetAge());
                         Gfx.DrawString(buf.ToString(), iwPolyVertex.Point, diagonal / 250);
                     }
                 }

@@ -138,7 +138,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     IwVector3d projected;
                     // The replacement is the footprint end projected onto the mesh within half the
                     // minimum edge length. If the projection fails, the vetoed suggestion is kept.
-                    if (PointOnMesh(spoint, mh / 2.0, 1E-12, out projected))
+                    if (CanGetClosestPointOnMeshWithRadius(spoint, mh / 2.0, 1E-12, out projected))
                     {
                         suggestedAddPoint = projected - node.PolyEdge.StartPoint;
                     }
@@ -166,7 +166,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 IwVector3d diff = tryn - startp;
                 midpt = startp + (splits[i]) * diff;
                 IwVector3d proj;
-                if (PointOnMesh(midpt, length * 2, PolyBrep.Tolerance, out proj))
+                if (CanGetClosestPointOnMeshWithRadius(midpt, length * 2, PolyBrep.Tolerance, out proj))
                 {
                     ptArray.Add(proj);
                 }
@@ -728,12 +728,12 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     }
                 }
             }
-            if (!PointOnMesh(sptce, lentcecoplat, tce.PolyBrep.Tolerance, out sptce))
+            if (!CanGetClosestPointOnMeshWithRadius(sptce, lentcecoplat, tce.PolyBrep.Tolerance, out sptce))
             {
                 return IwStatus.Error;
             }
             scverprj = SplitPlanarEdge(sptce, stpplus, plusnode.PolyEdge.StartVertex);
-            if (!PointOnMesh(scverprj, lentcecoplat, tce.PolyBrep.Tolerance, out scverprj))
+            if (!CanGetClosestPointOnMeshWithRadius(scverprj, lentcecoplat, tce.PolyBrep.Tolerance, out scverprj))
             {
                 return IwStatus.Error;
             }
@@ -744,7 +744,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             if (cwref.AngleBetweenInDegrees(tstdiv) < 30.0)
             {
                 scverprj = ponecwtce.StartPoint + 0.5 * tce.CWPolyEdge.CCWVector;
-                if (!PointOnMesh(scverprj, lentcecoplat, tce.PolyBrep.Tolerance, out scverprj))
+                if (!CanGetClosestPointOnMeshWithRadius(scverprj, lentcecoplat, tce.PolyBrep.Tolerance, out scverprj))
                 {
                     return IwStatus.Error;
                 }

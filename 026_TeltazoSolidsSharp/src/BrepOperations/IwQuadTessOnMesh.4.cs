@@ -79,7 +79,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 				boundaryToInteriorVec = otherBoundaryvec;
 				// The borrowed direction can place the point far from the boundary edge's start,
 				// so it is pulled back within three maximum edge lengths.
-				RetractPoint(cutEndPoint, Maximum3DEdgeLength * 3.0,  boundaryEdge.Tolerance, out cutEndPoint);
+				CanGetClosestPointOnMeshWithRadius(cutEndPoint, Maximum3DEdgeLength * 3.0,  boundaryEdge.Tolerance, out cutEndPoint);
 			}
 
 			//reasons for adjustment: parallel vectors (cutEndPoint IS other end point - old case), our 
@@ -172,7 +172,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			// A false result means the face could not be split between the two new vertices. This
 			// is treated as a computation error and not as a soft failure reported through
 			// couldNotTrim.
-			if (CutFaceAtVertices(boundaryEdge.PolyFace, polyVertex1, polyVertex2, out newCuttingEdge, out leftQuad, false) == false)
+			if (SplitFaceBetweenVertices(boundaryEdge.PolyFace, polyVertex1, polyVertex2, out newCuttingEdge, out leftQuad, false) == false)
 			{
 				IwAssert.Throw(IwThrowExceptions.ComputationError);
 			}
@@ -372,7 +372,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             if (originalCwVector.Length() < conditionLength)
             {
                 cwCutPoint = node.PolyEdge.CWPolyEdge.StartPoint + 0.5 * originalVector;
-                if (!RetractPoint(cwCutPoint, Maximum3DEdgeLength, 1e-12, out cwCutPoint))
+                if (!CanGetClosestPointOnMeshWithRadius(cwCutPoint, Maximum3DEdgeLength, 1e-12, out cwCutPoint))
                 {
                     couldNotTrim = true;
                     return IwStatus.Error;
@@ -469,7 +469,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             IwPolyEdge newCuttingEdge;
             IwPolyFace leftQuad;
             if (
-                CutFaceAtVertices(edge.PolyFace, edgeCW.StartVertex, polyVertex2, out newCuttingEdge, out leftQuad,
+                SplitFaceBetweenVertices(edge.PolyFace, edgeCW.StartVertex, polyVertex2, out newCuttingEdge, out leftQuad,
                     false) == false)
             {
                 IwAssert.Throw(IwThrowExceptions.ComputationError);
@@ -564,7 +564,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 			foreach (IwPolyEdge pe in pePA)
 			{
-				double edgeLength = GetPolyEdgeLength(pe);
+				double edgeLength = Get3DLengthOf2DPolyEdge(pe);
 				if (edgeLength > maxLength)
 				{
 					maxLength = edgeLength;

@@ -815,8 +815,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
             // Keep track of how many recursive moves have been made.
             // This is global to this process.
 
-            cbz++;
-            if (cbz > 1000)
+            m_iBoundaryMoveCallCount++;
+            if (m_iBoundaryMoveCallCount > 1000)
                 return false;
 
             // Keep track of what the angle is between the two edges bounding the corner.

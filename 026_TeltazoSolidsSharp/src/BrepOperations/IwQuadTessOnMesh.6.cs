@@ -247,7 +247,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             kep = true;
                             resultFaces.ReSet();
                             var dangEdges = new IwTArray<IwPolyEdge>();
-                            cbz = 0;
+                            m_iBoundaryMoveCallCount = 0;
                             // The vertIsOk pool's best angle neutwo is passed even when the edge
                             // came from the other pool.
                             if (!TessellateAndVanish(theLeftEdge, analyzerEdges, neutwo, upToFour, agedVertices, allNewEdges, dangEdges, noOptimization))

@@ -566,7 +566,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             dropVerts.Add(anEdge.EndVertex);
             // Both ends move along the one direction found from the edge midpoint, so the edge
             // keeps its shape as it drops.
-            MoveVerticesToMesh(dropVerts, toMesh);
+            DropLaminaVertsToMesh(dropVerts, toMesh);
         }
 
         #endregion

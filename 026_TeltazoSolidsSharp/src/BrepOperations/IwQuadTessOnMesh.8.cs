@@ -76,8 +76,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 }
                 else
                 {
-                    double cwAngle = GetEdgeAngle(startEdge);
-                    double ccwAngle = GetEdgeAngle(startEdge.CCWPolyEdge);
+                    double cwAngle = ComputeEdgeAngle(startEdge);
+                    double ccwAngle = ComputeEdgeAngle(startEdge.CCWPolyEdge);
                     // startEdge is always added, so the snapping branch below runs only if at
                     // least one neighbouring edge (and its radial) was added as well, giving Count
                     // > 1.
@@ -556,7 +556,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             IwPolyFace newPolyFace;
             // The pentagon is cut between the chosen vertices. Both the new face and the original
             // face are registered as quads.
-            var returnValue = TryToBreakPolyFaceWithEdge(firstEdge.PolyFace, firstEdge.StartVertex, lastEdge.StartVertex, out newPolyEdge, out newPolyFace, false);
+            var returnValue = SplitFaceBetweenVertices(firstEdge.PolyFace, firstEdge.StartVertex, lastEdge.StartVertex, out newPolyEdge, out newPolyFace, false);
             if (!returnValue)
                 return false;
             AddQuad(newPolyFace);

@@ -108,7 +108,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         edges0.Add(row[2].PolyEdge);
                         edges1.Add(row[5].PolyEdge);
                     }
-                    var success = QuadMakeCascade(edges0, edges1);
+                    var success = QuadTessellatePentagon(edges0, edges1);
                     if (!success)
                     {
                         IwAssert.Message("failed to create quad cascade");
@@ -156,7 +156,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             }
                         }
                     }
-                    var success = QuadMakeCascade(edges0, edges1);
+                    var success = QuadTessellatePentagon(edges0, edges1);
                     if (!success)
                     {
                         IwAssert.Message("failed to create quad cascade");
@@ -195,7 +195,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         if (rows[0].Size == 2 && rows[1].Size == 2 && rows[2].Size == 2)
                         {
                             numQuadsAdded = 222;
-                            var status = ConstructFinalFullQuad(rows[0][1].PolyEdge, rows[1][1].PolyEdge, rows[2][1].PolyEdge);
+                            var status = QuadTessellateTriangleWithPoint(rows[0][1].PolyEdge, rows[1][1].PolyEdge, rows[2][1].PolyEdge);
                         }
                         else if (rows[0].Size == 4)
                         {
@@ -203,7 +203,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             // Sizes 4 and 1 add up to 6 only if the third row also has one node,
                             // so the second row is asserted to be 1.
                             IwAssert.IsTrue(rows[1].Size == 1);
-                            var status = ConstructFinalFullQuad(rows[0][1].PolyEdge, rows[0][3].PolyEdge, rows[0][3].PolyEdge.CCWPolyEdge.CCWPolyEdge);
+                            var status = QuadTessellateTriangleWithPoint(rows[0][1].PolyEdge, rows[0][3].PolyEdge, rows[0][3].PolyEdge.CCWPolyEdge.CCWPolyEdge);
                         }
                         else if (rows[0].Size == 3 && rows[1].Size == 2)
                         {
@@ -214,7 +214,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             // is the opposite side of the hexagon.
                             var last = edges1[0].CCWPolyEdge.CCWPolyEdge.CCWPolyEdge;
                             edges0.Add(last);
-                            var success = QuadMakeCascade(edges0, edges1);
+                            var success = QuadTessellatePentagon(edges0, edges1);
                             if (!success)
                             {
                                 IwAssert.Message("failed to create quad cascade");
@@ -240,7 +240,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             edges0.Add(pe);
                             edges1.Add(pe.CCWPolyEdge.CCWPolyEdge.CCWPolyEdge);
 
-                            var success = QuadMakeCascade(edges0, edges1);
+                            var success = QuadTessellatePentagon(edges0, edges1);
                             if (!success)
                             {
                                 IwAssert.Message("failed to create quad cascade");
@@ -278,7 +278,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             var lastEdge = rows[0][2].PolyEdge;
                             // The rest of the face is closed from the third edge of the top row
                             // together with the edges two steps CCW and two steps CW from it.
-                            var status1 = ConstructFinalFullQuad(lastEdge, lastEdge.CCWPolyEdge.CCWPolyEdge, lastEdge.CWPolyEdge.CWPolyEdge);
+                            var status1 = QuadTessellateTriangleWithPoint(lastEdge, lastEdge.CCWPolyEdge.CCWPolyEdge, lastEdge.CWPolyEdge.CWPolyEdge);
                         }
                         else if (rows[0].Size == 2)
                         {
@@ -304,7 +304,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                 edges0.Add(pe);
                                 edges1.Add(pe.CCWPolyEdge.CCWPolyEdge.CCWPolyEdge);
 
-                                var success = QuadMakeCascade(edges0, edges1);
+                                var success = QuadTessellatePentagon(edges0, edges1);
                                 if (!success)
                                 {
                                     IwAssert.Message("failed to create quad cascade");
@@ -319,7 +319,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                 // supplies the third edge instead.
                                 if (row3.NextRow.Size == 1)
                                     row3 = row3.NextRow;
-                                var status = ConstructFinalFullQuad(boundaryRow[1].PolyEdge, row2[1].PolyEdge, row3[0].PolyEdge);
+                                var status = QuadTessellateTriangleWithPoint(boundaryRow[1].PolyEdge, row2[1].PolyEdge, row3[0].PolyEdge);
                             }
                         }
                     }
@@ -337,7 +337,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         edges1.Add(pe.CCWPolyEdge.CCWPolyEdge.CCWPolyEdge.CCWPolyEdge);
                         edges0.Add(pe.CCWPolyEdge.CCWPolyEdge);
                         edges1.Add(pe.CCWPolyEdge.CCWPolyEdge.CCWPolyEdge.CCWPolyEdge);
-                        var success = QuadMakeCascade(edges0, edges1);
+                        var success = QuadTessellatePentagon(edges0, edges1);
                         if (!success)
                         {
                             IwAssert.Message("failed to create quad cascade");

@@ -447,7 +447,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 					if (endEdges.Size == 5)
 					{ // weird. There was an edge added in TryConvertAnomaliesToQuads.
-						DeletePolyFace(polyFaceToPersist);
+						PolyBrep.DeletePolyFace(polyFaceToPersist);
 						return;
 					}
 					IwPolyEdge currentPedge = node.PolyEdge;

@@ -18,7 +18,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
     private double CalculateCurveLength(IwVector3d a, IwVector3d b) {
       double dist = a.DistanceBetween(b);
       // The path is sampled at the quarter, half and three-quarter points of the chord. Each
-      // sample is snapped by the four-argument overload, searching within twice the chord length.
+      // sample is snapped by GetClosestPointOnMesh, searching within twice the chord length.
       double[] parts = new double[3] { 0.25, 0.5, 0.75 };
       IwTArray<IwVector3d> points = new IwTArray<IwVector3d>();
       points.Add(a);
@@ -27,7 +27,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
         IwVector3d result;
         // Only samples that snap successfully are kept, so the path holds between two and five
         // points. With two points the angle loop never runs and the result is 0.
-        if (CloseCurveLength(guess, dist * 2, PolyBrep.Tolerance, out result)) {
+        if (GetClosestPointOnMesh(guess, dist * 2, PolyBrep.Tolerance, out result)) {
           points.Add(result);
         }
       }
@@ -84,7 +84,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
       // 2.
       double vertexShift = ((units * W) / 100).Length();
       if (pv != null) {
-        MoveVertexByLength(pv, vertexShift);
+        SetVertexSize(pv, vertexShift);
       }
 
       // The shortened point is snapped back onto the mesh before it is returned.
@@ -271,22 +271,22 @@ namespace Teltazo.SolidsSharp.BrepOperations {
       // check to see if edgeP is overlapping second edge from pp
       edgeP.DropPoint(V1.Point, out double t1, out double l1);
 
-      double minl = AverageOfPolyEdgesNeighborhoodFromNode(node.PolyEdge.StartVertex);
+      double minl = GetVertexSize(node.PolyEdge.StartVertex);
       // When V1 projects onto edgeP closer than the local average edge length, the node vertex is
       // moved. Below 60° it moves exactly l1. Otherwise it moves 1.5·l1, clamped between
       // Minimum3DEdgeLength and minl.
       if (l1 < minl) {
         if(pangle < 60) {
-          MoveVertexByLength(node.PolyEdge.StartVertex, l1);
+          SetVertexSize(node.PolyEdge.StartVertex, l1);
         } else {
-          MoveVertexByLength(node.PolyEdge.StartVertex, Math.Min(minl, Math.Max(l1 * 1.5, Minimum3DEdgeLength)));
+          SetVertexSize(node.PolyEdge.StartVertex, Math.Min(minl, Math.Max(l1 * 1.5, Minimum3DEdgeLength)));
         }
       }      
 
       IwPolyEdge edgePD = edgeP.CWPolyEdge;
       if (minl < Minimum3DEdgeLength) {
         minl = Minimum3DEdgeLength;
-        MoveVertexByLength(node.PolyEdge.StartVertex, minl);
+        SetVertexSize(node.PolyEdge.StartVertex, minl);
       }
 
 

@@ -62,9 +62,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
             {
                 // ev1 is set after ep1 is computed, so the later halving uses the borrowed
                 // direction too.
-                ep1 = ProjectPointToSurface(iv3d1 + ev2);
+                ep1 = CloseCurveLength(iv3d1 + ev2);
                 ev1 = ev2;
-                bool res1 = TryProjectPointToSurface(ep1, Maximum3DEdgeLength * 3.0, inputEdge.Tolerance, out ep1);
+                bool res1 = GetClosestPointOnMesh(ep1, Maximum3DEdgeLength * 3.0, inputEdge.Tolerance, out ep1);
             }
 
             /// shorten the points if they are too close
@@ -76,8 +76,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
             // halved. For example, a base of 3.0 with ends 0.9 apart halves both.
             if (pointDistance < initEdgeLength / 3.0)
             {
-                ep1 = ProjectPointToSurface(iv3d1 + 0.5 * (ev1));
-                ep2 = ProjectPointToSurface(iv3d3 + 0.5 * (ev2));
+                ep1 = CloseCurveLength(iv3d1 + 0.5 * (ev1));
+                ep2 = CloseCurveLength(iv3d3 + 0.5 * (ev2));
             }
 
 
@@ -98,8 +98,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     Core.IwGeometryUtilities.LineClosestPoint(iv3d3, ep2 - iv3d3, points2d[0], out param);
                     if (param > 0.1)
                     {
-                        ep1 = ProjectPointToSurface(iv3d1 + 0.5 * (ev1));
-                        ep2 = ProjectPointToSurface(iv3d3 + 0.5 * (ev2));
+                        ep1 = CloseCurveLength(iv3d1 + 0.5 * (ev1));
+                        ep2 = CloseCurveLength(iv3d3 + 0.5 * (ev2));
                     }
                 }
 
@@ -111,8 +111,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
             if (IsSegmentValid(ep1, ep2) == false)
             {
                 Core.IwVector3d edgeVector = ep2 - ep1;
-                ep2 = ProjectPointToSurface(ep1 + edgeVector * 0.75);
-                ep1 = ProjectPointToSurface(ep1 + edgeVector * 0.25);
+                ep2 = CloseCurveLength(ep1 + edgeVector * 0.75);
+                ep1 = CloseCurveLength(ep1 + edgeVector * 0.25);
                 bool segmentValid = IsSegmentValid(ep1, ep2);
             }
             /// -- make the vertices
@@ -223,7 +223,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 // The result of the try-projection is ignored.
                 ep1 = iv3d1 + ev2;
                 ev1 = ev2;
-                bool res1 = TryProjectPointToSurface(ep1, Maximum3DEdgeLength * 3.0, inputEdge.Tolerance, out ep1);
+                bool res1 = GetClosestPointOnMesh(ep1, Maximum3DEdgeLength * 3.0, inputEdge.Tolerance, out ep1);
             }
 
             /// shorten the points if they are too close
@@ -347,7 +347,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         // the start point projects close to the far end.
                         if (edgeParam < 0.2 * (endEdgeLength + cwEdgeLength))
                         {
-                            endEdge.StartVertex.Point = ProjectPointToSurface(inputCWEdge.Evaluate(0.75));
+                            endEdge.StartVertex.Point = CloseCurveLength(inputCWEdge.Evaluate(0.75));
                         }
                     }
                 }
@@ -364,7 +364,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         Core.IwGeometryUtilities.SegmentPointDistance(inputCWEdge.StartPoint, endEdge.EndPoint, inputCWEdge.EndPoint, out edgeParam, out ptParam);
                         if (edgeParam < 0.2 * (endEdgeLength + cwEdgeLength))
                         {
-                            endEdge.StartVertex.Point = ProjectPointToSurface(endEdge.Evaluate(0.25));
+                            endEdge.StartVertex.Point = CloseCurveLength(endEdge.Evaluate(0.25));
                             cwEdgeLength = inputCWEdge.Length();
                             endEdgeLength = endEdge.Length();
                         }
@@ -381,7 +381,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 {
                     Core.IwVector3d newPoint = radialInputEdge.Evaluate(0.25);
                     Core.IwVector3d finalNewPoint;
-                    if (this.TryMoveVertex(radialInputEdge.StartVertex, newPoint, out finalNewPoint))
+                    if (this.CanMoveVertex(radialInputEdge.StartVertex, newPoint, out finalNewPoint))
                     {
                         radialInputEdge.StartVertex.Point = finalNewPoint;
                     }
@@ -617,9 +617,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             {
                                 newPoint = (cwQuadEdge.EndPoint + cwQuadEdge.StartPoint + ccwRadialEdge.StartPoint) / 3.0;
                                 Core.IwVector3d finalNewPoint;
-                                if (TryMoveVertex(ccwRadialEdge.StartVertex, newPoint, out finalNewPoint))
+                                if (CanMoveVertex(ccwRadialEdge.StartVertex, newPoint, out finalNewPoint))
                                 {
-                                    if (TryMoveVertex(cwQuadEdge.EndVertex, newPoint, out finalNewPoint))
+                                    if (CanMoveVertex(cwQuadEdge.EndVertex, newPoint, out finalNewPoint))
                                     {
                                         if (!ccw_edgeInQuad.EndVertex.IsLaminaVertex())
                                         {
@@ -718,7 +718,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                     }
                                     if (r_ccw_edgeInQuad.CWPolyEdge.StartVertex.ComputeValence() == 4)
                                     {
-                                        if (TryMoveVertex(edgeInQuad.Radial.StartVertex, ev1, out newPoint2))
+                                        if (CanMoveVertex(edgeInQuad.Radial.StartVertex, ev1, out newPoint2))
                                         {
                                             edgeInQuad.Radial.StartVertex.Point = newPoint2;
                                             return;
@@ -744,7 +744,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                         }
                                         if (r_ccw_edgeInQuad.CCWPolyEdge.EndVertex.ComputeValence() == 4)
                                         {
-                                            if (TryMoveVertex(r_ccw_edgeInQuad.Radial.StartVertex, ev2, out newPoint2))
+                                            if (CanMoveVertex(r_ccw_edgeInQuad.Radial.StartVertex, ev2, out newPoint2))
                                             {
                                                 r_ccw_edgeInQuad.Radial.StartVertex.Point = newPoint2;
                                                 return;
@@ -792,8 +792,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                 Core.IwVector3d newPoint2;
 
                                 Core.IwVector3d ev7 = edgeInQuad.Evaluate(0.75);
-                                ev7 = ProjectPointToSurface(ev7);
-                                if (TryMoveVertex(edgeInQuad.EndVertex, ev7, out newPoint2))
+                                ev7 = CloseCurveLength(ev7);
+                                if (CanMoveVertex(edgeInQuad.EndVertex, ev7, out newPoint2))
                                 {
                                     edgeInQuad.EndVertex.Point = newPoint2;
                                 }
@@ -816,7 +816,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             Core.IwVector3d newPoint4;
 
                             Core.IwVector3d ev8 = edgeInQuad.Evaluate(0.75);
-                            if (TryMoveVertex(edgeInQuad.EndVertex, ev8, out newPoint4))
+                            if (CanMoveVertex(edgeInQuad.EndVertex, ev8, out newPoint4))
                             {
                                 edgeInQuad.EndVertex.Point = newPoint4;
                             }
@@ -837,7 +837,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                 Core.IwVector3d newPoint3;
 
                                 Core.IwVector3d ev9 = r_ccw_edgeInQuad.Evaluate(0.25);
-                                if (TryMoveVertex(edgeInQuad.EndVertex, ev9, out newPoint3))
+                                if (CanMoveVertex(edgeInQuad.EndVertex, ev9, out newPoint3))
                                 {
                                     edgeInQuad.EndVertex.Point = newPoint3;
                                 }
@@ -939,21 +939,21 @@ namespace Teltazo.SolidsSharp.BrepOperations
             }
             // Offsets shorter than a quarter of the local average edge length are also dropped.
             // With an average of 2.0, anything under 0.5 is dropped.
-            if (edgeLength1 < this.averageEdgeLengths(pNode1.PolyEdge.StartVertex) / 4.0)
+            if (edgeLength1 < this.GetVertexSize(pNode1.PolyEdge.StartVertex) / 4.0)
             {
                 bClipped = true;
                 return Core.IwStatus.Error;
             }
 
             /// if we are tiny then blow us up temporarily so we get a good split direction
-            double avgBefore = averageEdgeLengths(pNode1.PolyEdge.StartVertex);
+            double avgBefore = GetVertexSize(pNode1.PolyEdge.StartVertex);
             // The hulls are enlarged by 1.4 only while ev2 is computed and are restored right
             // after. The restore must stay paired with the expansion.
-            this.expandSubtrendHulls(pNode1.PolyEdge.StartVertex, avgBefore * 1.4);
+            this.SetVertexSize(pNode1.PolyEdge.StartVertex, avgBefore * 1.4);
 
             Core.IwVector3d ev2 = ComputeNodeOffsetVector(pNode1, secondScale, null);
 
-            this.expandSubtrendHulls(pNode1.PolyEdge.StartVertex, avgBefore);
+            this.SetVertexSize(pNode1.PolyEdge.StartVertex, avgBefore);
             Core.IwVector3d ep2 = iv3d1 + ev2;
 
             if (ev2.Length() < Minimum3DEdgeLength)
@@ -963,10 +963,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
             }
             // A stubby second offset is replaced by half of ev1 from the CW start point. It must
             // project within the maximum edge length.
-            if (ev2.Length() < this.averageEdgeLengths(pNode1.PolyEdge.StartVertex) / 4.0)
+            if (ev2.Length() < this.GetVertexSize(pNode1.PolyEdge.StartVertex) / 4.0)
             {
                 ep2 = pNode1.PolyEdge.CWPolyEdge.StartPoint + .5 * ev1;
-                bool projected = this.TryProjectPointToSurface(ep2, Maximum3DEdgeLength, 1e-12, out ep2);
+                bool projected = this.GetClosestPointOnMesh(ep2, Maximum3DEdgeLength, 1e-12, out ep2);
                 if (projected == false)
                 {
                     bClipped = true;

@@ -82,7 +82,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 						{
 							// The last qualifying edge wins, so with several lamina neighbours
 							// only one is remembered.
-							if (IsLaminaVertex(edge.EndVertex))
+							if (edge.EndVertex.IsLaminaVertex())
 							{
 								edgeOnLamina = edge;
 								distanceOnLamina = GetBoundaryEdgeLength(edge.EndVertex);
@@ -543,7 +543,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 				// The midpoint is projected onto the model before both vertices take it.
 				IwVector3d rawPosition = (vertex0.Point + vertex1.Point) / 2.0;
 
-				IwVector3d newPosition = ProjectPointOntoRealModel(rawPosition);
+				IwVector3d newPosition = CloseCurveLength(rawPosition);
 
 				vertex0.Point = newPosition;
 				vertex1.Point = newPosition;
@@ -664,7 +664,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 					else if (useThis == 2)
 					{
 						IwVector3d pointMid = (vertex0.Point + vertex1.Point) / 2.0;
-						IwVector3d pointNew = ProjectPointOntoRealModel(pointMid);
+						IwVector3d pointNew = CloseCurveLength(pointMid);
 						vertex0.Point = pointNew;
 						vertex1.Point = pointNew;
 					}

@@ -56,7 +56,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             return false;
                         }
 
-                        IwVector3d dir = BoundaryTangent(cwEdge, edgePoint, out double ratio);
+                        IwVector3d dir = GetClosestPointOnEdgeLine(cwEdge, edgePoint, out double ratio);
                         // find proper subdivision
                         if (ratio < 0.5)
                         {
@@ -72,7 +72,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     }
                     else
                     {
-                        IwVector3d dir = BoundaryTangent(startEdge, bigEdgeStartPoint, out double ratio);
+                        IwVector3d dir = GetClosestPointOnEdgeLine(startEdge, bigEdgeStartPoint, out double ratio);
                         // find proper subdivision
                         if (ratio > 0.5)
                         {
@@ -112,7 +112,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             return false;
                         }
 
-                        IwVector3d dir = BoundaryTangent(startEdge, edgePoint, out double ratio);
+                        IwVector3d dir = GetClosestPointOnEdgeLine(startEdge, edgePoint, out double ratio);
                         // find proper subdivision
                         if (ratio > 0.5)
                         {
@@ -130,7 +130,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     }
                     else
                     {
-                        IwVector3d dir = BoundaryTangent(cwEdge, bigEdgeStartPoint, out double ratio);
+                        IwVector3d dir = GetClosestPointOnEdgeLine(cwEdge, bigEdgeStartPoint, out double ratio);
                         // find proper subdivision
                         if (ratio < 0.5)
                         {
@@ -167,7 +167,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 if (startEdge.EndVertex.GetAge() < cwEdge.StartVertex.GetAge())// handle for subdivisions along the edge edge
                 {
                     IwVector3d cwPt = GetPoint(cwEdge.StartVertex);
-                    IwVector3d dir = BoundaryTangent(startEdge, cwPt, out double ratio);
+                    IwVector3d dir = GetClosestPointOnEdgeLine(startEdge, cwPt, out double ratio);
                     // A negative projection ratio means the CW start point lies behind the start
                     // edge, so no split ratio can be formed.
                     if (ratio < 0.0)
@@ -212,7 +212,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 }
                 else if (startEdge.EndVertex.GetAge() > cwEdge.StartVertex.GetAge())
                 {
-                    IwVector3d dir = BoundaryTangent(cwEdge, GetPoint(startEdge.EndVertex), out double cutRatio);
+                    IwVector3d dir = GetClosestPointOnEdgeLine(cwEdge, GetPoint(startEdge.EndVertex), out double cutRatio);
                     // A cut ratio above 1.0 would put the projection past the CW edge, and 1 -
                     // cutRatio would then be negative.
                     if (cutRatio > 1.0)
@@ -248,8 +248,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 }
                 else
                 {
-                    IwVector3d dir0 = BoundaryTangent(startEdge);
-                    IwVector3d dir1 = BoundaryTangent(cwEdge);
+                    IwVector3d dir0 = GetEdgeVector(startEdge);
+                    IwVector3d dir1 = GetEdgeVector(cwEdge);
 
                     // The CW tangent is reversed so that dir0 + dir1 points along the bisector of
                     // the corner between the two edges.
@@ -452,7 +452,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     PolyBrep.DeletePolyFace(polyFaceToBeDeleted, false, true, true);
                     if (edgesStartLamina != null && onLaminaEdgesEndLamina != null)
                     {
-                        PolyBrep.GlueEdgesSimple(edgesStartLamina, onLaminaEdgesEndLamina);
+                        PolyBrep.GlueSimple(edgesStartLamina, onLaminaEdgesEndLamina);
                     }
                 }
                 else
@@ -483,7 +483,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
         {
             if (edgeOnBoundary.IsManifold())
             {
-                IwVector3d splitPoint = ProjectPoint(edgeOnBoundary.Evaluate(0.5));
+                IwVector3d splitPoint = CloseCurveLength(edgeOnBoundary.Evaluate(0.5));
                 IwPolyEdge radialEdge = edgeOnBoundary.Radial;
                 // The split is applied only when the radial loop is a quad. After the split the
                 // loop has five sides and is closed by one new edge, chosen along the shorter
@@ -516,10 +516,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
             cwVertices.ReSet();
             firstEdgeLoop.ReSet();
             facesTotalPolyEdges.ReSet();
-            // cck is a counter shared across calls that caps the total number of cuts at 1000,
+            // m_iCutFaceCallCount is a counter shared across calls that caps the total number of cuts at 1000,
             // bounding the recursion below.
-            cck++;
-            if (cck > 1000)
+            m_iCutFaceCallCount++;
+            if (m_iCutFaceCallCount > 1000)
             {
                 return false;
             }
@@ -605,7 +605,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                         IwPolyEdge cwcwLamina = polyEdges[1].Radial;
 
                                         PolyBrep.DeletePolyFace(fourSidedPolyFace, false, true, true);
-                                        PolyBrep.GlueEdgesSimple(endLamina, cwcwLamina);
+                                        PolyBrep.GlueSimple(endLamina, cwcwLamina);
                                     }
                                     else
                                     {

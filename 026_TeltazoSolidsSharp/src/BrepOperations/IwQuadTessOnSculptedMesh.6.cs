@@ -482,7 +482,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             whatQuadded.ReSet();
 
                             IwTArray<IwPolyEdge> betterEdgesCW = new IwTArray<IwPolyEdge>();
-                            cck = 0;
+                            m_iCutFaceCallCount = 0;
                             bool result = this.DoQuadAtEdge(edgeToCheck, allowedSlivers, measureOfGood, faceArray, vertArray, edgesCW, betterEdgesCW, allowQuadMode);
 
                             if (!result)

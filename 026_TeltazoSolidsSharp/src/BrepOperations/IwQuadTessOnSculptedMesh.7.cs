@@ -313,7 +313,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 faceTree = new IwTree<IwPolyEdge>(newBound);
                 // Each tree node holds at most 10 edges before it is split.
                 faceTree.MaxElementsPerNode = 10;
-                foreach (IwPolyFace face in GetPolyFaces())
+                foreach (IwPolyFace face in PolyBrep.GetPolyFaces())
                 {
                     if (face != iNewFace)
                     {

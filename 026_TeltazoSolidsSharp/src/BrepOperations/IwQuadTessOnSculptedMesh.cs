@@ -301,7 +301,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 return IwStatus.Success;
             }
 
-            double v2AngleAtEnd = this.ComputeAngleBetweenEdges(node.PolyEdge.CWPolyEdge);
+            double v2AngleAtEnd = this.ComputeNodeAngle(node.PolyEdge.CWPolyEdge);
 
             double percentToInsertNewQuad = 0.5;
             // Wider start angles put the new quad further along the corner: 0.75 from 315 degrees,
@@ -462,8 +462,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
             if ((BD < this.Maximum3DEdgeLength) && okBD)
             {
-                double angleBcorner = this.ComputeAngleBetweenEdges(peB);
-                double angleDcorner = this.ComputeAngleBetweenEdges(peD);
+                double angleBcorner = this.ComputeNodeAngle(peB);
+                double angleDcorner = this.ComputeNodeAngle(peD);
 
                 bool is90DegArray = true;
                 if (angleBcorner >= 180.0)
@@ -944,17 +944,17 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 // Every vertex's target is the average length. Only the first and last vertices
                 // can receive the midpoint values set just below.
                 size = (this.Average3DEdgeLength);
-                this.SetPaveTargetLength(edge.StartVertex, size);
+                this.SetVertexSize(edge.StartVertex, size);
                 if (adjStart)
                 {
                     if (i == start)
-                        this.SetPaveTargetLength(edge.StartVertex, adjustedValStart);
+                        this.SetVertexSize(edge.StartVertex, adjustedValStart);
                 }
                 if (adjEnd)
                 {
                     if (i == (nodes.Size - 1))
                     {
-                        this.SetPaveTargetLength(edge.StartVertex, adjustedValEnd);
+                        this.SetVertexSize(edge.StartVertex, adjustedValEnd);
                     }
                 }
             }

@@ -177,7 +177,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         if (rows[0].Size == 2 && rows[1].Size == 2 && rows[2].Size == 2)
                         {
                             pavingCase = 222;
-                            bool f = SplitThreeQuadFace(rows[0][1].PolyEdge, rows[1][1].PolyEdge, rows[2][1].PolyEdge);
+                            bool f = MakeCenterVertexQuads(rows[0][1].PolyEdge, rows[1][1].PolyEdge, rows[2][1].PolyEdge);
                         }
                         else if (rows[0].Size == 4)
                         {
@@ -185,7 +185,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             IwAssert.IsTrue(rows[1].Size == 1);
                             // With a single row of four, the split runs from that row's second
                             // edge, its fourth edge and the edge two CCW steps past the fourth.
-                            bool f = SplitThreeQuadFace(rows[0][1].PolyEdge, rows[0][3].PolyEdge, rows[0][3].PolyEdge.CCWPolyEdge.CCWPolyEdge);
+                            bool f = MakeCenterVertexQuads(rows[0][1].PolyEdge, rows[0][3].PolyEdge, rows[0][3].PolyEdge.CCWPolyEdge.CCWPolyEdge);
                         }
                         else if (rows[0].Size == 3 && rows[1].Size == 2)
                         {
@@ -263,7 +263,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             // After the quad is removed, the remaining face is split at the third
                             // edge of the longest row, two CCW steps after it and two CW steps
                             // before it.
-                            bool ff = SplitThreeQuadFace(le, le.CCWPolyEdge.CCWPolyEdge, le.CWPolyEdge.CWPolyEdge);
+                            bool ff = MakeCenterVertexQuads(le, le.CCWPolyEdge.CCWPolyEdge, le.CWPolyEdge.CWPolyEdge);
                         }
                         else if (rows[0].Size == 2)
                         {
@@ -307,7 +307,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                     third = third.NextRow;
                                 }
 
-                                bool f = SplitThreeQuadFace(firstRow[1].PolyEdge, second[1].PolyEdge, third[0].PolyEdge);
+                                bool f = MakeCenterVertexQuads(firstRow[1].PolyEdge, second[1].PolyEdge, third[0].PolyEdge);
                             }
 
                         }

@@ -739,7 +739,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     }
 
                     // last face, make sure orientation still consistent with others
-                    if (!SplitFace(iwPolyFace, previousVert, endingVertex, out _, out var newFace))
+                    if (!MakeBoundaryEdge(iwPolyFace, previousVert, endingVertex, out _, out var newFace))
                         IwAssert.Fails();
 
                     // create as many new quads within the quad
@@ -750,7 +750,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         // until at most four edges remain.
                         var oppositePolyEdge = polyEdge.CWPolyEdge.CWPolyEdge.CWPolyEdge;
 
-                        if (!SplitFace(newFace, oppositePolyEdge.StartVertex, polyEdge.StartVertex,
+                        if (!MakeBoundaryEdge(newFace, oppositePolyEdge.StartVertex, polyEdge.StartVertex,
                             out _, out var splitOffFace))
                         {
                             IwAssert.Fails();

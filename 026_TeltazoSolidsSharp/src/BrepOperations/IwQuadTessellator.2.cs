@@ -72,8 +72,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 IwAssert.Throw(IwThrowExceptions.InvalidData);
             }
             ParameterBreaks vBoundaryBreaks, uBoundaryBreaks;
-            vBoundaryBreaks = FillNaturallyTrimmedSurfaceWithQuadsHelp(vBreaks, tolerance, IwSrfParamType.VDirection, face);
-            uBoundaryBreaks = FillNaturallyTrimmedSurfaceWithQuadsHelp(uBreaks, tolerance, IwSrfParamType.UDirection, face);
+            vBoundaryBreaks = AdjustP(vBreaks, tolerance, IwSrfParamType.VDirection, face);
+            uBoundaryBreaks = AdjustP(uBreaks, tolerance, IwSrfParamType.UDirection, face);
             // Each pair must hold the same number of breaks on opposite sides, or the structured
             // grid would not line up.
             IwAssert.IsTrue(vBreaks.Array1.Size == vBreaks.Array2.Size);
@@ -400,12 +400,12 @@ namespace Teltazo.SolidsSharp.BrepOperations
         /// </summary>
         private void SaveAndResetVertexUserIndices()
         {
-            bzi = new Dictionary<IwPolyVertex, int>();
+            m_savedVertexUserIndices = new Dictionary<IwPolyVertex, int>();
             IwTArray<IwPolyVertex> polyVertices = new IwTArray<IwPolyVertex>();
             PolyBrep.GetPolyVertices(polyVertices);
             foreach (IwPolyVertex polyVertex in polyVertices)
             {
-                bzi.Add(polyVertex, polyVertex.UserIndex1);
+                m_savedVertexUserIndices.Add(polyVertex, polyVertex.UserIndex1);
                 polyVertex.UserIndex1 = -1;
             }
         }
@@ -415,7 +415,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
         /// </summary>
         private void RestoreVertexUserIndices()
         {
-            foreach (KeyValuePair<IwPolyVertex, int> savedIndex in bzi)
+            foreach (KeyValuePair<IwPolyVertex, int> savedIndex in m_savedVertexUserIndices)
             {
                 IwPolyVertex key = savedIndex.Key;
                 int value = savedIndex.Value;

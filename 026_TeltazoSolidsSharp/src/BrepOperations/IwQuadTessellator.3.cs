@@ -547,8 +547,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 		private static bool TessellationMesh
 		{
-			get { return bzj; }
-			set { bzj = value; }
+			get { return s_bTessellationMesh; }
+			set { s_bTessellationMesh = value; }
 		}
 
 		/// <summary>

@@ -124,7 +124,7 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
             fraction = lengthIndex * 1d / nodes.Size;
             nodeEdge = nodes[lengthIndex].PolyEdge;
             targetLength = startLength + fraction * (endLength - startLength);
-            byx(nodeEdge.StartVertex, targetLength);
+            SetVertexSize(nodeEdge.StartVertex, targetLength);
             lengthIndex++;
         }
         paved = false;
@@ -204,8 +204,8 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
                     // is always evaluated.
                     if (gapDistance < Maximum3DEdgeLength * 1.3 & gapInside && !wideAngle)
                     {
-                        double edgeAngle = dhz(edge);
-                        double cwEdgeAngle = dhz(cwEdge);
+                        double edgeAngle = ComputeNodeAngle(edge);
+                        double cwEdgeAngle = ComputeNodeAngle(cwEdge);
                         bool edgeConvex = edgeAngle < 180d;
                         bool cwEdgeConvex = cwEdgeAngle < 180d;
                         if (edgeConvex & cwEdgeConvex)
@@ -227,7 +227,7 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
                                     point = GetPoint(cwEdge.StartVertex);
                                     if (point.DistanceBetween(GetPoint(edge.EndVertex)) < gapDistance)
                                     {
-                                        bool nearSplit = bzl(edge, edge.PolyFace, cwEdge.StartVertex, edge.EndVertex, out nearSplitEdge);
+                                        bool nearSplit = IterativeSplit(edge, edge.PolyFace, cwEdge.StartVertex, edge.EndVertex, out nearSplitEdge);
                                         joined = true;
                                     }
                                 }
@@ -243,11 +243,11 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
                                     if (point.DistanceBetween(GetPoint(cwEdge.EndVertex)) < gapDistance)
                                     {
                                         joined = true;
-                                        if (bzl(edge, edge.PolyFace, farEdge.StartVertex, cwEdge.EndVertex, out cwSplitEdge))
+                                        if (IterativeSplit(edge, edge.PolyFace, farEdge.StartVertex, cwEdge.EndVertex, out cwSplitEdge))
                                         {
                                             if (!paved)
                                             {
-                                                bzl(row, nodes, out cwPaved);
+                                                RemoveFailedPavingNode(row, nodes, out cwPaved);
                                             }
                                             current--;
                                             node.AlreadyPaved = false;
@@ -256,10 +256,10 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
                                 }
                                 // Fallback join across the gap itself. The row-level call runs
                                 // only if nothing has been paved yet in this row.
-                                if (!joined && bzl(edge, edge.PolyFace, farEdge.StartVertex, edge.EndVertex, out farSplitEdge) && !paved)
+                                if (!joined && IterativeSplit(edge, edge.PolyFace, farEdge.StartVertex, edge.EndVertex, out farSplitEdge) && !paved)
                                 {
                                     bool farPaved;
-                                    bzl(row, nodes, out farPaved);
+                                    RemoveFailedPavingNode(row, nodes, out farPaved);
                                 }
                             }
                         }
@@ -267,18 +267,18 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
                         {
                             nodeDone = true;
                             Teltazo.SolidsSharp.Polygon.IwPolyEdge cornerSplitEdge;
-                            bool cornerSplit = bzl(edge, edge.PolyFace, cwEdge.StartVertex, edge.EndVertex, out cornerSplitEdge);
+                            bool cornerSplit = IterativeSplit(edge, edge.PolyFace, cwEdge.StartVertex, edge.EndVertex, out cornerSplitEdge);
                         }
                         else if (cwEdgeAngle < 30d)
                         {
                             nodeDone = true;
                             Teltazo.SolidsSharp.Polygon.IwPolyEdge sideSplitEdge;
-                            if (bzl(edge, edge.PolyFace, farEdge.StartVertex, cwEdge.EndVertex, out sideSplitEdge))
+                            if (IterativeSplit(edge, edge.PolyFace, farEdge.StartVertex, cwEdge.EndVertex, out sideSplitEdge))
                             {
                                 if (!paved)
                                 {
                                     bool sidePaved;
-                                    bzl(row, nodes, out sidePaved);
+                                    RemoveFailedPavingNode(row, nodes, out sidePaved);
                                 }
                                 current--;
                                 node.AlreadyPaved = false;
@@ -289,7 +289,7 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
                     // class.
                     if (!nodeDone)
                     {
-                        jq(node);
+                        ClassifyNode(node);
                         if (node.NodeClass != NodeClassification.RowEnd)
                         {
                             bool handled = false;
@@ -318,7 +318,7 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
                                         {
                                             Teltazo.SolidsSharp.Core.IwAssert.Fails();
                                         }
-                                        bzn(node, nodes[1]);
+                                        Split6Sided(node, nodes[1]);
                                         current++;
 
                                         handled = true;
@@ -335,7 +335,7 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
                                     // class handling below.
                                     if (nodes.Size > current + 1)
                                     {
-                                        bzn(node, nodes[current + 1]);
+                                        Split6Sided(node, nodes[current + 1]);
                                         current++;
 
                                         handled = true;
@@ -352,7 +352,7 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
                                     {
                                         Teltazo.SolidsSharp.Core.IwAssert.Fails();
                                     }
-                                    bzl(node, 0.3333333333333333, 0.5);
+                                    ConnectAndSplitRow(node, 0.3333333333333333, 0.5);
                                     handled = true;
                                 }
                             }
@@ -366,7 +366,7 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
                                 {
                                     if (nodes[0].NodeClass == NodeClassification.RowEnd)
                                     {
-                                        bzl(row, nodes, out previousPaved);
+                                        RemoveFailedPavingNode(row, nodes, out previousPaved);
                                     }
                                 }
                                 // The fractions passed for each class (0.5 for sides, 2/3 for
@@ -375,7 +375,7 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
                                 if (node.NodeClass == NodeClassification.RowSide || node.NodeClass == NodeClassification.RowSideOrCorner || node.NodeClass == NodeClassification.RowEndOrSide)
                                 {
                                     Teltazo.SolidsSharp.Polygon.IwPolyFace splitFace;
-                                    if (bzl(node, 0.5, true, out splitFace) == IwStatus.Success)
+                                    if (CreateConnectingEdge(node, 0.5, true, out splitFace) == IwStatus.Success)
                                     {
                                         handled = true;
                                         // Non-short-circuit '&': both sides are always evaluated.
@@ -392,7 +392,7 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
                                 if (node.NodeClass == NodeClassification.RowCorner || node.NodeClass == NodeClassification.RowCornerOrReversal)
                                 {
                                     Teltazo.SolidsSharp.Polygon.IwPolyFace cornerFace;
-                                    Teltazo.SolidsSharp.Core.IwStatus cornerStatus = bzl(node, 0.6666666666666666, true, out cornerFace);
+                                    Teltazo.SolidsSharp.Core.IwStatus cornerStatus = CreateConnectingEdge(node, 0.6666666666666666, true, out cornerFace);
                                     // For corners, a split-off face becomes the current face. Only
                                     // when no face came back is the node marked handled and given
                                     // the extra points at 1/3 and 1/2.
@@ -407,7 +407,7 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
                                         {
                                             currentFace = node.PolyEdge.PolyFace;
                                         }
-                                        bzm(node, 0.3333333333333333, 0.5);
+                                        SplitRow(node, 0.3333333333333333, 0.5);
                                     }
                                 }
                                 // Reversals are always marked handled, whatever status the split
@@ -415,15 +415,15 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
                                 if (node.NodeClass == NodeClassification.RowReversal)
                                 {
                                     Teltazo.SolidsSharp.Polygon.IwPolyFace reversalFace;
-                                    Teltazo.SolidsSharp.Core.IwStatus reversalStatus = bzl(node, 0.75, true, out reversalFace);
+                                    Teltazo.SolidsSharp.Core.IwStatus reversalStatus = CreateConnectingEdge(node, 0.75, true, out reversalFace);
                                     handled = true;
                                     if (row.PreviousRow.Size == 1 & previousPaved)
                                     {
                                         reversalClosed = true;
                                         currentFace = node.PolyEdge.PolyFace;
                                     }
-                                    bzm(node, 0.5, 0.625);
-                                    bzm(node, 0.25, 0.375);
+                                    SplitRow(node, 0.5, 0.625);
+                                    SplitRow(node, 0.25, 0.375);
                                 }
                             }
                             if (handled)
@@ -467,7 +467,7 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
                             try
                             {
                                 Teltazo.SolidsSharp.Polygon.IwPolyEdge connectingEdge;
-                                bool connected = bzl(node.PolyEdge, node.PolyEdge.PolyFace, startVertex, endVertex, out connectingEdge);
+                                bool connected = IterativeSplit(node.PolyEdge, node.PolyEdge.PolyFace, startVertex, endVertex, out connectingEdge);
                                 // The next row's first node is marked paved and its second node
                                 // takes the new edge as its connector, so the next row starts from
                                 // this closing.
@@ -585,12 +585,12 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
         Teltazo.SolidsSharp.Polygon.IwPolyEdge splitEdge;
         // The start vertex goes onto the base edge's counter-clockwise neighbour and the end
         // vertex onto baseEdge itself, each registered at CurrentPaveLevel.
-        bzl(startVertex, baseEdge.CCWPolyEdge, out splitEdge);
+        MakeManifoldMeshEdge(startVertex, baseEdge.CCWPolyEdge, out splitEdge);
         AddVertex(startVertex, CurrentPaveLevel);
         face.MakeSingleVertexLoop(endTarget, edge.Tolerance, out endVertex, out endLoopEdge, out endLoop);
-        bzl(endVertex, baseEdge, out splitEdge);
+        MakeManifoldMeshEdge(endVertex, baseEdge, out splitEdge);
         Teltazo.SolidsSharp.Polygon.IwPolyFace otherFace;
-        if (!bzl(face, startVertex, endVertex, out splitEdge, out otherFace))
+        if (!MakeBoundaryEdge(face, startVertex, endVertex, out splitEdge, out otherFace))
         {
             Teltazo.SolidsSharp.Core.IwAssert.Throw(Teltazo.SolidsSharp.Core.IwThrowExceptions.ComputationError);
         }
@@ -603,7 +603,7 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
             Teltazo.SolidsSharp.Polygon.IwPolyFace mergedFace;
             bool removed = face.PolyBrep.RemoveEdgeBetweenCoplanarFaces(splitEdge, true, face.GetNormal(), null, out mergedFace, false);
             face = mergedFace;
-            bool resplit = bzl(face, endVertex, startVertex, out splitEdge, out otherFace);
+            bool resplit = MakeBoundaryEdge(face, endVertex, startVertex, out splitEdge, out otherFace);
             if (face.GetNumberOfPolyEdges() >= 10 && otherFace.GetNumberOfPolyEdges() >= 10 && (face.GetNumberOfLoops() > 1 || otherFace.GetNumberOfLoops() > 1))
             {
                 Teltazo.SolidsSharp.Polygon.IwPolyFace remergedFace;
@@ -765,7 +765,7 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
                         resultUV = new Teltazo.SolidsSharp.Core.IwVector2d(solution.m_vStart[0], solution.m_vStart[1]);
                         if (!domain.IsPoint2dOnBoundary(resultUV, boundaryTolerance))
                         {
-                            return new Teltazo.SolidsSharp.Core.IwVector2d(bzl(new Teltazo.SolidsSharp.Core.IwVector3d(uv), new Teltazo.SolidsSharp.Core.IwVector3d(resultUV), null));
+                            return new Teltazo.SolidsSharp.Core.IwVector2d(AdjustForLooseConnections(new Teltazo.SolidsSharp.Core.IwVector3d(uv), new Teltazo.SolidsSharp.Core.IwVector3d(resultUV), null));
                         }
                     }
                 }

@@ -611,9 +611,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
             ReplaceAndClearEdgeLengthCache(polyEdge.StartVertex, first3rd);
             // All three pieces get a cached length equal to one third of the original edge length.
             double one3rd = GetBoundaryEdgeLength(polyEdge.StartVertex) / 3.0;
-            ReplaceAndClearEdgeLengthCache(polyEdge.StartVertex, one3rd);
-            ReplaceAndClearEdgeLengthCache(second3rd, one3rd);
-            ReplaceAndClearEdgeLengthCache(first3rd, one3rd);
+            SetBoundaryEdgeLength(polyEdge.StartVertex, one3rd);
+            SetBoundaryEdgeLength(second3rd, one3rd);
+            SetBoundaryEdgeLength(first3rd, one3rd);
             if (firstIsManifold)
             {
                 IwPolyEdge prev = poiex.CCWPolyEdge.CCWPolyEdge.CCWPolyEdge;

@@ -610,11 +610,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			updatedEdges.ReSet();
 			assocEdges.ReSet();
 
-			// bzk is a shared counter that caps the total number of calls, including recursive
+			// m_iQuadRotationCallCount is a shared counter that caps the total number of calls, including recursive
 			// ones, at 1000.
-			bzk++;
+			m_iQuadRotationCallCount++;
 
-			if (bzk > 1000)
+			if (m_iQuadRotationCallCount > 1000)
 			{
 				return;
 			}

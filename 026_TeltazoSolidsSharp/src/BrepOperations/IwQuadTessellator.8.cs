@@ -663,7 +663,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     repeat = true;
                     resultFaces.ReSet();
                     var collapsedEdges = new IwTArray<IwPolyEdge>();
-                    bzk = 0;
+                    m_iQuadRotationCallCount = 0;
                     CollapseGreedyVertex(chosenEdge, diffSurfSide, bestLongShortAngle, newFaces, movedVerts, squeezedEdges, collapsedEdges, option);
                     SplitFacesIntoQuads(squeezedEdges);
                     SmoothVertices(movedVerts, SmoothingVertexLevels, false);

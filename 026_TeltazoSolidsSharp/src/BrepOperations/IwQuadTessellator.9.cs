@@ -651,7 +651,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             IwPolyFace prevFace = bestParent.PolyFace;
             IwPolyEdge newEdge;
             IwPolyFace newPolyFace;
-            if (!MakeEdgeInFace(bestParent.PolyFace, bestParent.StartVertex, bestChild.StartVertex, out newEdge, out newPolyFace))
+            if (!MakeBoundaryEdge(bestParent.PolyFace, bestParent.StartVertex, bestChild.StartVertex, out newEdge, out newPolyFace))
                 return false;
 
             // After the split, both the new face and the original face are registered as quads.

@@ -328,12 +328,12 @@ namespace Teltazo.SolidsSharp.BrepOperations
         }
 
 
-        private static IwQuadTessellator.gp
-            AdjustP(IwQuadTessellator.gp p,
+        private static IwQuadTessellator.ParameterBreaks
+            AdjustP(IwQuadTessellator.ParameterBreaks p,
                 double targetlen, Teltazo.SolidsSharp.Surface.IwSrfParamType type,
                 Teltazo.SolidsSharp.Brep.IwFace istp)
         {
-            var p2 = new IwQuadTessellator.gp();
+            var p2 = new IwQuadTessellator.ParameterBreaks();
 
             var dom = istp.UVDomain;
             var tol = 0.3;
@@ -341,7 +341,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             var surface = istp.Surface;
 
             double pmax;
-            if (type == IwSrfParamType.IW_SPT_iso_param)
+            if (type == IwSrfParamType.VDirection)
             {
                 pmax = dom.Max.y;
             }
@@ -350,7 +350,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 pmax = dom.Max.x;
             }
             double pmin;
-            if (type == IwSrfParamType.IW_SPT_iso_param)
+            if (type == IwSrfParamType.VDirection)
             {
                 pmin = dom.Min.y;
             }
@@ -362,7 +362,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             var bounds = new IwExtent1d(pmin, pmax);
 
             double nomstep;
-            if (type == IwSrfParamType.IW_SPT_iso_param)
+            if (type == IwSrfParamType.VDirection)
             {
                 // Nominal step: twice the domain span over the total parameter count plus two. For
                 // example a span of 1.0 with 3 and 5 parameters gives 2/10 = 0.2, and spacing is
@@ -404,11 +404,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     // Array1 parameters are evaluated on the max side of the domain and Array2
                     // parameters on the min side.
                     var surface_eval_point =
-                        new IwVector2d(type == IwSrfParamType.IW_SPT_iso_param ? dom.Max.x : param1,
-                            type == IwSrfParamType.IW_SPT_iso_param ? param1 : dom.Max.y);
+                        new IwVector2d(type == IwSrfParamType.VDirection ? dom.Max.x : param1,
+                            type == IwSrfParamType.VDirection ? param1 : dom.Max.y);
                     IwVector3d srferiv1, srferiv2, n;
                     surface.Evaluate1stDerivatives(surface_eval_point, false, false, out n, out srferiv1, out srferiv2);
-                    var slen = (type == IwSrfParamType.IW_SPT_iso_param ? srferiv2 : srferiv1).Length();
+                    var slen = (type == IwSrfParamType.VDirection ? srferiv2 : srferiv1).Length();
 
                     // Converts the target 3D length into a parameter step through the surface
                     // speed. For example targetlen 2 and slen 4 give 0.5, then 0.15 after tol. A
@@ -465,12 +465,12 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     }
 
                     var surface_eval_point =
-                        new IwVector2d(type == IwSrfParamType.IW_SPT_iso_param ? dom.Min.x : param1,
-                            type == IwSrfParamType.IW_SPT_iso_param ? param1 : dom.Min.y);
+                        new IwVector2d(type == IwSrfParamType.VDirection ? dom.Min.x : param1,
+                            type == IwSrfParamType.VDirection ? param1 : dom.Min.y);
                     IwVector3d srferiv1, srferiv2, n;
                     surface.Evaluate1stDerivatives(surface_eval_point, false, false, out n, out srferiv1, out srferiv2);
 
-                    var slen = (type == IwSrfParamType.IW_SPT_iso_param ? srferiv2 : srferiv1).Length();
+                    var slen = (type == IwSrfParamType.VDirection ? srferiv2 : srferiv1).Length();
                     var spaceU = targetlen/slen;
                     spaceU *= tol;
                     spaceU = Math.Min(spaceU, nomstep/3.0);

@@ -8,10 +8,16 @@ namespace Teltazo.SolidsSharp.BrepOperations
         /// The two ascending parameter lists that AdjustP merges: Array1 for the max side of the
         /// face's UV domain and Array2 for the min side.
         /// </summary>
-        internal sealed class gp
+        internal sealed class ParameterBreaks
         {
             internal IwTArray<double> Array1 = new IwTArray<double>();
             internal IwTArray<double> Array2 = new IwTArray<double>();
+
+            /// <summary>True if neither side has a parameter.</summary>
+            internal bool IsEmpty()
+            {
+                return Array1.Size == 0 && Array2.Size == 0;
+            }
         }
     }
 }

@@ -27,6 +27,12 @@ namespace Teltazo.SolidsSharp.BrepOperations
         /// <summary>Cached 3D lengths of row and boundary edges.</summary>
         protected Dictionary<IwPolyEdge, double> boundaryEdgeLengthMap = new Dictionary<IwPolyEdge, double>();
 
+        /// <summary>Edges of the face being filled; the fill routines reuse it as scratch.</summary>
+        protected IwTArray<IwPolyEdge> boundaryEdges = new IwTArray<IwPolyEdge>();
+
+        /// <summary>Sizes (wanted edge lengths) set at vertices while paving.</summary>
+        protected Dictionary<IwPolyVertex, double> vertexSizes = new Dictionary<IwPolyVertex, double>();
+
         /// <summary>Row end edges made while paving the current row.</summary>
         protected IwTArray<IwPolyEdge> m_currentRowEdges = new IwTArray<IwPolyEdge>();
 
@@ -188,6 +194,199 @@ namespace Teltazo.SolidsSharp.BrepOperations
         public void ClearBoundaryEdgeLength(IwPolyEdge edge)
         {
             boundaryEdgeLengthMap.Remove(edge);
+        }
+
+        /// <summary>The 3D length of the edge, cached on first use.</summary>
+        public double GetBoundaryEdgeLength(IwPolyEdge edge)
+        {
+            double length;
+            if (!boundaryEdgeLengthMap.TryGetValue(edge, out length))
+            {
+                length = GetPoint(edge.StartVertex).DistanceBetween(GetPoint(edge.EndVertex));
+                boundaryEdgeLengthMap[edge] = length;
+            }
+            return length;
+        }
+
+        /// <summary>The cached 3D length of the boundary edge starting at the vertex.</summary>
+        public double GetBoundaryEdgeLength(IwPolyVertex vertex)
+        {
+            return GetBoundaryEdgeLength(GetBoundaryEdge(vertex));
+        }
+
+        /// <summary>Sets the cached 3D length of the boundary edge starting at the vertex.</summary>
+        public void SetBoundaryEdgeLength(IwPolyVertex vertex, double length)
+        {
+            boundaryEdgeLengthMap[GetBoundaryEdge(vertex)] = length;
+        }
+
+        /// <summary>The lamina edge starting at the vertex, else the first edge starting there.</summary>
+        protected IwPolyEdge GetBoundaryEdge(IwPolyVertex vertex)
+        {
+            IwTArray<IwPolyEdge> edges = new IwTArray<IwPolyEdge>();
+            vertex.GetStartingPolyEdges(edges);
+            foreach (IwPolyEdge edge in edges)
+            {
+                if (edge.IsLamina())
+                    return edge;
+            }
+            return vertex.EdgeList;
+        }
+
+        /// <summary>The size set at the vertex; without one, its boundary edge length.</summary>
+        public double GetVertexSize(IwPolyVertex vertex)
+        {
+            double size;
+            return vertexSizes.TryGetValue(vertex, out size) ? size : GetBoundaryEdgeLength(vertex);
+        }
+
+        /// <summary>Sets the size (wanted edge length) at the vertex.</summary>
+        public void SetVertexSize(IwPolyVertex vertex, double size)
+        {
+            vertexSizes[vertex] = size;
+        }
+
+        /// <summary>The paving boundary of the faces, built for the given pave level.</summary>
+        protected IwPavingBoundary BuildPaveBoundary(IwTArray<IwPolyFace> faces, int paveLevel)
+        {
+            return new IwPavingBoundary(this, PolyBrep, faces, paveLevel);
+        }
+
+        /// <summary>
+        /// Splits the face with a new edge from startVertex to endVertex. Returns false when the
+        /// edge cannot be made; newFace is the face split off by the new edge.
+        /// </summary>
+        protected bool SplitFaceBetweenVertices(IwPolyFace face, IwPolyVertex startVertex, IwPolyVertex endVertex,
+            out IwPolyEdge newEdge, out IwPolyFace newFace, bool is2DPlanar)
+        {
+            newEdge = null;
+            newFace = null;
+            IwPolyEdge startEdge;
+            IwPolyEdge endEdge;
+            if (!face.CanMakeManifoldEdge(startVertex, endVertex, out startEdge, out endEdge))
+                return false;
+            IwPolyLoop newLoop;
+            face.MakeManifoldEdgeAdvanced(face.PolyBrep, startEdge, endEdge, is2DPlanar, true, true, out newEdge, out newLoop, out newFace, false);
+            return newEdge != null;
+        }
+
+        /// <summary>Debug builds check the topology pointers of PolyBrep (ValidatePointers asserts on a fault).</summary>
+        [System.Diagnostics.Conditional("DEBUG")]
+        protected void checkPF()
+        {
+            if (PolyBrep != null)
+                PolyBrep.ValidatePointers();
+        }
+
+        /// <summary>Debug builds check the topology pointers of the face's poly brep.</summary>
+        [System.Diagnostics.Conditional("DEBUG")]
+        protected void checkPF(IwPolyFace face)
+        {
+            if (face != null && face.PolyBrep != null)
+                face.PolyBrep.ValidatePointers();
+        }
+
+        /// <summary>
+        /// Strips the loops from every face with more than five edges that is not yet in
+        /// quadAgeMap. The stripped loops are then rebuilt: loops of four edges or fewer become
+        /// separate faces, and all larger loops go into one new face, which is returned. Faces of
+        /// five edges or fewer are stamped with paveLevel. The method returns null when there are
+        /// no faces, or when nothing was stripped.
+        /// </summary>
+        public IwPolyFace BuildSinglePaveFaceFromLargeLoops(int paveLevel)
+        {
+            IwTArray<IwPolyFace> polyFaces = PolyBrep.GetPolyFaces();
+
+            if (polyFaces.Size == 0)
+            {
+                return null;
+            }
+
+            IwTArray<IwPolyLoop> loopsMoved = new IwTArray<IwPolyLoop>();
+            IwTArray<double> loopCounts = new IwTArray<double>();
+            IwTArray<IwPolyLoop> polyLoopsArray = new IwTArray<IwPolyLoop>();
+            foreach (IwPolyFace polyFace in polyFaces)
+            {
+                if (!quadAgeMap.ContainsKey(polyFace))
+                {
+                    if (polyFace.GetNumberOfPolyEdges() > 5)
+                    {
+                        polyFace.GetPolyLoops(polyLoopsArray);
+
+                        foreach (var polyLoop in polyLoopsArray)
+                        {
+                            int numE = polyLoop.GetNumberOfPolyEdges();
+
+                            polyFace.Remove(polyLoop);
+
+                            loopsMoved.Add(polyLoop);
+
+                            loopCounts.Add(numE);
+                        }
+
+                        // A face left with no loops is deleted so that no empty face stays in the
+                        // brep.
+                        if (polyFace.GetNumberOfLoops() == 0)
+                        {
+                            PolyBrep.DeletePolyFace(polyFace, false, true, true);
+                        }
+                    }
+                    else
+                    {
+                        quadAgeMap.Add(polyFace, paveLevel);
+                    }
+                }
+            }
+
+            if (loopsMoved.Size == 0)
+            {
+                return null;
+            }
+
+            // This sorts by edge count and then reverses, so the loops are handled from largest to
+            // smallest. For example, counts 4, 9, 6 become 9, 6, 4.
+            loopsMoved.BubbleSortAscending(loopCounts);
+            loopsMoved.ReverseArray();
+
+            IwPolyRegion existingRegion = null;
+            IwPolyShell existingShell = null;
+
+            IwTArray<IwPolyRegion> polyRegions = new IwTArray<IwPolyRegion>();
+            PolyBrep.GetPolyRegions(polyRegions);
+            if (polyRegions.Size > 0)
+            {
+                // New faces join the first region and shell, when they exist. Otherwise they are
+                // built with null ones.
+                existingRegion = polyRegions[0];
+                IwTArray<IwPolyShell> polyShells = new IwTArray<IwPolyShell>();
+                existingRegion.GetPolyShells(polyShells);
+                if (polyShells.Size > 0)
+                {
+                    existingShell = polyShells[0];
+                }
+            }
+
+            // The remaining face is made even when every moved loop turns out to have four edges
+            // or fewer. In that case it is returned with no loops.
+            IwPolyFace remainingFace = new IwPolyFace(PolyBrep.Tolerance, PolyBrep, existingRegion, existingShell);
+
+            foreach (IwPolyLoop loopToAdd in loopsMoved)
+            {
+                if (loopToAdd.GetNumberOfPolyEdges() <= 4)
+                {
+                    IwPolyFace quadFace = new IwPolyFace(PolyBrep.Tolerance, PolyBrep, existingRegion, existingShell);
+
+                    quadFace.PostInsert(loopToAdd);
+
+                    quadAgeMap.Add(quadFace, paveLevel);
+                }
+                else
+                {
+                    remainingFace.PostInsert(loopToAdd);
+                }
+            }
+
+            return remainingFace;
         }
 
         /// <summary>Number of edges at the vertex.</summary>

@@ -232,7 +232,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             double dMinSideLengthRatioUV)
         {
 
-            IwAObject o = pSurface.SurfaceOwner;
+            IwAObject o = pSurface.SurfaceOwner as IwAObject;
             IwFace pFace = o as IwFace;
 
 

@@ -208,15 +208,15 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
               // The projection is retried with 10x and 100x the distance before the face is marked
               // as failed.
-              status = surf.DropCurve(pFace0.UVDomain, curve3D, pElement1.Interval, dDistBetween,
+              status = (IwStatus)surf.DropCurve(pFace0.UVDomain, curve3D, pElement1.Interval, dDistBetween,
                 out distance, out double tmin, apPCurves);
               if (status != IwStatus.IW_SS_OK)
               {
-                status = surf.DropCurve(pFace0.UVDomain, curve3D, pElement1.Interval,
+                status = (IwStatus)surf.DropCurve(pFace0.UVDomain, curve3D, pElement1.Interval,
                   dDistBetween * 10, out distance, out tmin, apPCurves);
                 if (status != IwStatus.IW_SS_OK)
                 {
-                  status = surf.DropCurve(pFace0.UVDomain, curve3D, pElement1.Interval,
+                  status = (IwStatus)surf.DropCurve(pFace0.UVDomain, curve3D, pElement1.Interval,
                     dDistBetween * 100, out distance, out tmin, apPCurves);
                   if (status != IwStatus.IW_SS_OK)
                   {
@@ -242,15 +242,15 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 break;
               }
               IwStatus status2;
-              status2 = surf.DropCurve(pFace0.UVDomain, curve3D2, pElement2.Interval, dDistBetween,
+              status2 = (IwStatus)surf.DropCurve(pFace0.UVDomain, curve3D2, pElement2.Interval, dDistBetween,
                 out double distance2, out double tmin2, apPCurves);
               if (status2 != IwStatus.IW_SS_OK)
               {
-                status2 = surf.DropCurve(pFace0.UVDomain, curve3D2, pElement2.Interval,
+                status2 = (IwStatus)surf.DropCurve(pFace0.UVDomain, curve3D2, pElement2.Interval,
                   dDistBetween * 10, out distance2, out tmin2, apPCurves);
                 if (status2 != IwStatus.IW_SS_OK)
                 {
-                  status2 = surf.DropCurve(pFace0.UVDomain, curve3D2, pElement2.Interval,
+                  status2 = (IwStatus)surf.DropCurve(pFace0.UVDomain, curve3D2, pElement2.Interval,
                     dDistBetween * 100, out distance2, out tmin2, apPCurves);
                   if (status2 != IwStatus.IW_SS_OK)
                   {

@@ -61,7 +61,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
       if(( m_iSolidsOutput == 2 )||( m_iSolidsOutput == 1 && pSurface != m_currentSurface ))
       {
         StringBuilder output = new StringBuilder();
-        output.AppendFormat("endsolid %d\n", m_currentColor);
+        output.AppendFormat(IwUtil.CreateString("endsolid %d\n"), m_currentColor);
         m_dataBase.ABWriteStringNatural( output.ToString() );
         // Both counters advance before the new solid header is written, so the first new solid
         // uses number 2 and colour slot 1.
@@ -127,7 +127,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
         for( int i=0; i<4; ++i )
         {
           output.Clear();
-          output.AppendFormat("St: (%lf %lf %lf)\n", aPolygonNormals[i].x, aPolygonNormals[i].y, aPolygonNormals[i].z);
+          output.AppendFormat(IwUtil.CreateString("St: (%lf %lf %lf)\n"), aPolygonNormals[i].x, aPolygonNormals[i].y, aPolygonNormals[i].z);
           m_dataBase.ABWriteStringNatural( output.ToString() );
         }
 
@@ -138,7 +138,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
         for( int i=0; i<4; ++i )
         {
           output.Clear();
-          output.AppendFormat("s_xyz: (%lf %lf %lf)\n", aPolygonPoints[i].x, aPolygonPoints[i].y, aPolygonPoints[i].z);
+          output.AppendFormat(IwUtil.CreateString("s_xyz: (%lf %lf %lf)\n"), aPolygonPoints[i].x, aPolygonPoints[i].y, aPolygonPoints[i].z);
           m_dataBase.ABWriteStringNatural( output.ToString() );
         }
 
@@ -195,9 +195,29 @@ namespace Teltazo.SolidsSharp.BrepOperations
       // The closing endsolid is written before the base completes, so it matches the last solid
       // that was opened.
       StringBuilder output = new StringBuilder();
-      output.AppendFormat("endsolid %d\n", m_currentColor);
+      output.AppendFormat(IwUtil.CreateString("endsolid %d\n"), m_currentColor);
       m_dataBase.ABWriteStringNatural( output.ToString() );
       base.CompletedPolygonOutput();
+    }
+
+    /// <summary>
+    /// Writes one STL facet. Its normal is the unitized sum of the three vertex normals; the
+    /// points are written in the order given.
+    /// </summary>
+    private void OutputFacet( IwVector3d p0, IwVector3d p1, IwVector3d p2,
+      IwVector3d n0, IwVector3d n1, IwVector3d n2 )
+    {
+      IwVector3d normal = n0 + n1 + n2;
+      if( normal.Length() > 1.0e-12 )
+        normal.Unitize();
+
+      StringBuilder output = new StringBuilder();
+      output.AppendFormat(IwUtil.CreateString("facet normal %f %f %f\n  outer loop\n"), normal.x, normal.y, normal.z);
+      foreach( IwVector3d p in new[] { p0, p1, p2 } )
+        output.AppendFormat(IwUtil.CreateString("    vertex %f %f %f\n"), p.x, p.y, p.z);
+      output.Append("  endloop\nendfacet\n");
+      m_dataBase.ABWriteStringNatural( output.ToString() );
+      m_lPolygonsOutputCount++;
     }
   } // class IwStlSolidPolygonOutput
 }  // namespace Teltazo.SolidsSharp.BrepOperations

@@ -411,7 +411,7 @@ public partial class IwTess : IwAObject
         if (pBestEdge.UniqueId == 1)
         {
             pBestEdge.UniqueId = 2;
-            bool flag = pFace.FindVerticesInTriangle2D(pBestEdge, cCWPolyEdge, cWPolyEdge, pVertexGrid, sInsideVertices, out bool bOnMaxEdgesOut, out IwPolyEdge closestVertexOnEdge);
+            pFace.FindVerticesInTriangle2D(pBestEdge, cCWPolyEdge, cWPolyEdge, pVertexGrid, sInsideVertices, out bool bOnMaxEdgesOut, out IwPolyEdge closestVertexOnEdge);
             // Any face vertex inside the candidate triangle rules the corner out with the sentinel
             // score.
             if (sInsideVertices.Size > 0)

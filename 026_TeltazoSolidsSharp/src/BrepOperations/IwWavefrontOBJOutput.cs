@@ -308,7 +308,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             // The vertex index list is passed twice, as both the normal and the
                             // texture indices. So each polygon corner uses the same number for its
                             // normal and texture entries as for its point within the face.
-                            this.OutputMesh(cacheFromFaceID.m_vertexCounts, iwTArray3[num5 - 1], cacheFromFaceID.m_vertexIndices, cacheFromFaceID.m_vertexIndices, iwTArray2, iwTArray9, cacheFromFaceID.m_UVPoints, iwFace, cacheFromFaceID.m_edgeVisibility, null, null);
+                            this.OutputMesh(cacheFromFaceID.m_vertexCounts, iwTArray3[num5 - 1], cacheFromFaceID.m_vertexIndices, cacheFromFaceID.m_vertexIndices, iwTArray2, iwTArray9, new IwTArray<IwVector2d>(cacheFromFaceID.m_UVPoints.Select(p => new IwVector2d(p.x, p.y))), iwFace, cacheFromFaceID.m_edgeVisibility, null, null);
                         }
                     }
                 }

@@ -685,7 +685,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 {
                     foreach (IwPolyEdge curEdge in tempPolyEdges)
                     {
-                        IwVector3d tempVector = tess.dia(curEdge);
+                        IwVector3d tempVector = tess.GetEdgeVector(curEdge);
                         quadSizeFromBoundary += tempVector.Length();
                     }
                     // Example: incident edges of lengths 1.0 and 3.0 give a boundary size of 2.0.
@@ -716,10 +716,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         // that vertex's own size is returned directly.
                         if (individualSize < 1e-24)
                         {
-                            return tess.dhp(curVertex);
+                            return tess.GetVertexSize(curVertex);
                         }
                         inverseOfdistance = 1.0 / individualSize;
-                        numerator += (inverseOfdistance * tess.dhp(curVertex));
+                        numerator += (inverseOfdistance * tess.GetVertexSize(curVertex));
                         denomenator += (inverseOfdistance);
                     }
                 }

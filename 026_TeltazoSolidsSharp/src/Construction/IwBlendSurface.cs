@@ -27,6 +27,11 @@ namespace Teltazo.SolidsSharp.Construction
         private bool m_bReverseFadeOut;
         private double m_dStartTwoSidedBias;
         private double m_dEndTwoSidedBias;
+        // ya: the rail sections give their cross tangents the length of the chord to the opposite
+        // section (IwBlendSection.ComputeCrossConstraints); set with yq. yb is copied with the
+        // settings and read nowhere in the tree.
+        private bool ya;
+        private bool yb;
 
         public IwBlendSurface(double d3DTolerance, double dG1AngleToleranceDeg, double dG2RadialTolerance, double dG3VectorTolerance)
             : base(d3DTolerance, dG1AngleToleranceDeg, dG2RadialTolerance, dG3VectorTolerance)
@@ -82,6 +87,8 @@ namespace Teltazo.SolidsSharp.Construction
             m_bReverseFadeOut = crOther.m_bReverseFadeOut;
             m_dStartTwoSidedBias = crOther.m_dStartTwoSidedBias;
             m_dEndTwoSidedBias = crOther.m_dEndTwoSidedBias;
+            ya = crOther.ya;
+            yb = crOther.yb;
         }
 
         /// <summary>Drops the working profile and rail curves; the sections belong to the caller.</summary>
@@ -994,6 +1001,14 @@ namespace Teltazo.SolidsSharp.Construction
         public void SetEndTwoSidedBias(double dBias)
         {
             this.m_dEndTwoSidedBias = dBias;
+        }
+
+        /*! \brief Sets whether cross tangents take the length of the chord to the opposite section.
+            \param bScaleToMate         Scale the cross tangents to the chord.
+        */
+        public void yq(bool bScaleToMate)
+        {
+            this.ya = bScaleToMate;
         }
     }
 }

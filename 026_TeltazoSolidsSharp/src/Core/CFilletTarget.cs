@@ -17,6 +17,8 @@ namespace Teltazo.SolidsSharp.Core
         [PersistedField(6)] public IwVector3d m_selectionPoint;
         [PersistedField(7)] public double m_startLaw;
         [PersistedField(8)] public double m_endLaw;
+        /// <summary>Index of the edge the user picked, set with the target; not persisted.</summary>
+        [NonSerialized] public int m_lEdgeSelected;
         /// <summary>
         /// Display data is never persisted; after loading these fields are null until first use
         /// through their properties.

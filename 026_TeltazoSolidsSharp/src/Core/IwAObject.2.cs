@@ -171,7 +171,7 @@ namespace Teltazo.SolidsSharp.Core
         /// <param name="pData1">The first data item.</param>
         /// <param name="pData2">The second data item.</param>
         public virtual void Notify(IwNotifyOperation eNotifyOperation,
-			IwAObject pData1, IwAObject pData2)
+			IwAObject pData1 = null, IwAObject pData2 = null)
 		{
 			// Without attributes every notification, destruction included, does nothing.
 			if (m_pAttributes == null)
@@ -277,6 +277,23 @@ namespace Teltazo.SolidsSharp.Core
             pAttribute.AddUser( this);//tell the attribute it has a new user
 		}
 		#endregion AddAttributeUniquely
+		#region AddAttributeErrorCheck
+        /// <summary>
+        /// Add an attribute; adding one this object already holds is reported as an error and
+        /// leaves the list unchanged.
+        /// </summary>
+        /// <param name="pAttribute">The attribute.</param>
+        public void AddAttributeErrorCheck(IwAttribute pAttribute)
+		{
+			if (m_pAttributes != null && m_pAttributes.DoesContainElement(pAttribute))
+			{
+				IwAssert.Fails();
+				return;
+			}
+
+			AddAttribute(pAttribute);
+		}
+		#endregion AddAttributeErrorCheck
 		#region AddOrReplaceAttribute
         /// <summary>
         /// Add an attribute in place of the one this object holds under the same ID, if any.
@@ -369,6 +386,20 @@ namespace Teltazo.SolidsSharp.Core
 			RemoveAttribute(pAttribute, false);
 		}
         #endregion RemoveAttribute
+		#region RemoveAttributes
+		/// <summary>
+		/// Remove every attribute with the given ID.
+		/// </summary>
+		/// <param name="attributeId">The attributes' ID.</param>
+		public void RemoveAttributes(int attributeId)
+		{
+			IwAttribute pAttribute;
+			while ((pAttribute = FindAttribute(attributeId)) != null)
+			{
+				RemoveAttribute(pAttribute, false);
+			}
+		}
+		#endregion RemoveAttributes
         #region GetAttributes
         /// <summary>
         /// Get the attributes associated with this instance.

@@ -392,7 +392,7 @@ namespace Teltazo.SolidsSharp.Core
 		{
 			IwVector3d axis = crAxis;
 			axis.Unitize();
-			IwMath.ComputeCosAndSin(IwMath.DegreesToRadians(dAngleDegrees), out double cosine, out double sine);
+			IwMath.ComputeCosAndSin(dAngleDegrees, out double cosine, out double sine);
 			m_vOrigin = crPoint + Rotate(m_vOrigin - crPoint, axis, cosine, sine);
 			m_vXAxis = Rotate(m_vXAxis, axis, cosine, sine);
 			m_vYAxis = Rotate(m_vYAxis, axis, cosine, sine);

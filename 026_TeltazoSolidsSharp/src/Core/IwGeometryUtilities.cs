@@ -712,6 +712,35 @@ namespace Teltazo.SolidsSharp.Core {
             return false;
         }
 
+        /// <summary>Best fit arc through ordered points: the best fit circle in the plane, the vector from
+        /// its centre to the first point (in the plane), and the signed angle in degrees swept about the
+        /// plane normal from the first to the last point. Returns false when no circle can be fitted.</summary>
+        public static bool BestFitArc(IwTArray<IwVector3d> points, IwVector3d planePoint, IwVector3d planeNormal,
+                                      out IwVector3d arcCenter, out double arcRadius, out IwVector3d startVec, out double angleSpanned) {
+            startVec = IwVector3d.Zero;
+            angleSpanned = 0.0;
+            if (BestFitCircle(points, null, planePoint, planeNormal, out arcCenter, out arcRadius)) {
+                return false;
+            }
+
+            VectorProjectToPlane(points[0] - arcCenter, planeNormal, out startVec);
+            IwVector3d previous = startVec;
+            for (int i = 1; i < points.Size; i++) {
+                VectorProjectToPlane(points[i] - arcCenter, planeNormal, out IwVector3d current);
+                if (planeNormal.CCWAngleBetweenInDegrees(previous, current, out double step) == IwStatus.Success) {
+                    angleSpanned += step;
+                }
+                previous = current;
+            }
+            return true;
+        }
+
+        /// <summary>Signed distance from a point to a circle: the point's distance from the centre minus the
+        /// radius, so negative inside and positive outside.</summary>
+        public static void CirclePointDistance(IwVector3d crCircleCenter, double dRadius, IwVector3d crTestPoint, out double rdDistance) {
+            rdDistance = crCircleCenter.DistanceBetween(crTestPoint) - dRadius;
+        }
+
         /// <summary>Best Fit Sphere for a set of 3 dimensional points. The definition of a best fit circle 
         /// is slightly contentious.  Don't trust this function too much.</summary>
         public static bool BestFitSphere(IwTArray<IwVector3d> points, IwTArray<double> areas, out IwVector3d sphereCenter, out double sphereRadius) {
@@ -813,6 +842,23 @@ namespace Teltazo.SolidsSharp.Core {
 
             // -- This function always succeeds, but it might produce bad results
             return false;
+        }
+
+        /// <summary>Best fit plane of the points as an ImplicitPlane: origin on the plane, unit normal as
+        /// axis, and the average and maximum distances of the points from it. Null for fewer than three
+        /// points or when the fit fails.</summary>
+        public static ImplicitPlane BestFitPlane(IwTArray<IwVector3d> points, IwTArray<double> optAreas = null) {
+            if (points.Size < 3 || BestFitPlane(points, optAreas, out IwVector3d normal, out IwVector3d origin)) {
+                return null;
+            }
+            IwVector3d other = Math.Abs(normal.x) < 0.9 ? IwVector3d.UnitX : IwVector3d.UnitY;
+            IwVector3d xAxis = other * normal;
+            xAxis.Unitize();
+            ImplicitPlane plane = new ImplicitPlane { Origin = origin, Axis = normal, XAxis = xAxis };
+            plane.ComputeShiftAndParameters(points, out double average, out double maximum, out _, out _);
+            plane.AverageDistanceToSurface = average;
+            plane.MaximumDistanceToSurface = maximum;
+            return plane;
         }
 
         /// <summary>Computes the Best Fit Radius from an array of points and a direction.</summary>

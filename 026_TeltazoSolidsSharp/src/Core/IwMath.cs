@@ -125,8 +125,9 @@ namespace Teltazo.SolidsSharp.Core
 			return Math.Asin(Math.Max(-1.0, Math.Min(1.0, dValue)));
 		}
 
-		public static void ComputeCosAndSin(double dAngleRadians, out double rdCosine, out double rdSine)
+		public static void ComputeCosAndSin(double dAngleDegrees, out double rdCosine, out double rdSine)
 		{
+			double dAngleRadians = dAngleDegrees * (Math.PI / 180.0);
 			rdCosine = Math.Cos(dAngleRadians);
 			rdSine = Math.Sin(dAngleRadians);
 		}

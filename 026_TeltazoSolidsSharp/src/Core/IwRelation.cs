@@ -537,6 +537,15 @@ namespace Teltazo.SolidsSharp.Core
 		return pFirst;
 	}
 
+	/// <summary>Map-style read of the single second related to a first (null if none).</summary>
+	public TYPE2 this[TYPE1 pFirst] => GetSecond(pFirst);
+
+	/// <summary>True when the second is related to any first.</summary>
+	public bool ContainsValue(TYPE2 pSecond) => m_vSecondToFirst.ContainsKey(pSecond);
+
+	/// <summary>Map-style removal of every pair holding the second.</summary>
+	public void RemoveValue(TYPE2 pSecond) => RemoveSecond(pSecond);
+
 	/**
 		@brief Obtain all the second objects from a given first.
 		

@@ -637,10 +637,9 @@ namespace Teltazo.SolidsSharp.Curve {
             double dAbsoluteTolerance,
             IwSolutionArray raSolutions)
         {
-            // The bcr result marks a curve that is treated as a single point, evaluated at its
-            // interval start.
-            bool bFirstIsPoint = bcr(rFirstCurve);
-            bool bSecondIsPoint = bcr(rSecondCurve);
+            // A degenerate curve is treated as a single point, evaluated at its interval start.
+            bool bFirstIsPoint = rFirstCurve.IsDegenerate();
+            bool bSecondIsPoint = rSecondCurve.IsDegenerate();
             // Point against curve, in either order, becomes a point projection. When only the
             // first curve is a point, the projection runs on the second curve, and its result is
             // repacked so that slot 0 still holds the first curve's parameter and slot 1 the

@@ -9,6 +9,8 @@ namespace Teltazo.SolidsSharp.Curve
     /// </summary>
     public partial class IwBSplineCurve : IwCurve
     {
+        // Thread-static scratch arrays of the constructor below, made on first use.
+        [ThreadStatic] private static IwTArray<double> bcn, bco;
         /// <summary>
         /// Creates an arc supported by the three points.
         /// </summary>

@@ -579,6 +579,15 @@ namespace Teltazo.SolidsSharp.Curve
       public void FindEndParameterByLength(double dStartParam, double dArcLength,
                                            out double rdEndParam)
       {
+         FindEndParameterByLength(dStartParam, dArcLength, (Math.Abs(dArcLength) + 1.0) * 1e-06, out rdEndParam);
+      }
+
+      /// <summary>
+      /// As above, with the tolerance on the arc length given by the caller.
+      /// </summary>
+      public void FindEndParameterByLength(double dStartParam, double dArcLength,
+                                           double dRelLenToler, out double rdEndParam)
+      {
          rdEndParam = 0.0;
 
          IwExtent1d     xThisInterval = this.NaturalInterval;
@@ -593,7 +602,6 @@ namespace Teltazo.SolidsSharp.Curve
          // the first step.
          double   dLastStep = 1.7976931348623158e+307;
          // The arc length is signed. A negative value searches toward smaller parameters.
-         double   dRelLenToler = (Math.Abs(dArcLength) + 1.0) * 1e-06;
 
          // our iteration array
          IwVector3d[]   adx1 = new IwVector3d[2] ;

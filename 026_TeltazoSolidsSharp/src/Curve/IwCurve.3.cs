@@ -5,6 +5,8 @@ namespace Teltazo.SolidsSharp.Curve
 {
     public abstract partial class IwCurve
     {
+        // Per-instance evaluation buffers of the intersection below, made on first use.
+        [NonSerialized] private IwVector3d[] bdv, bdw;
         /// <summary>
         /// Computes the intersections between this curve and another within a specified coincidence distance <paramref name="dDistanceTolerance"/>.
         ///  The result is stored in the IwSolutionArray <paramref name="rSolutions"/>.

@@ -7,6 +7,8 @@ namespace Teltazo.SolidsSharp.Curve
 {
     public abstract partial class IwCurve : IwAObject, ITreeObject, IDisposable
     {
+        // Per-instance local solver of the point drop below, made on first use.
+        [NonSerialized] private IwLocalSolve1d bdx;
         /// <summary>
         /// Solves for one parameter on this curve near dGuessParameter, inside crInterval, for the
         /// given solver operation. rbFoundAnswer is false on every early return. When it is true,

@@ -18,6 +18,10 @@ namespace Teltazo.SolidsSharp.Curve {
 	/// </remarks>
 	/// <seealso cref="Teltazo.SolidsSharp.Core.IwAObject"/>
 	abstract public partial class IwCurve : IwAObject {
+		// Per-instance scratch objects of the methods below, made on first use.
+		[NonSerialized] private IwHermiteCurve bdy;
+		[NonSerialized] private IwTArray<double> bdz, bea, beb;
+		[NonSerialized] private IwTArray<IwVector3d> bec, bed;
 		#region Public Methods and Operators
 
 		/// <summary>

@@ -8,6 +8,8 @@ namespace Teltazo.SolidsSharp.Curve
 {
     public abstract partial class IwCurve : IwAObject
     {
+        // Thread-static multiplicity buffer of the method below, made on first use.
+        [ThreadStatic] private static IwTArray<int> bee;
         #region IwCurve public member functions
 
         /// <summary>

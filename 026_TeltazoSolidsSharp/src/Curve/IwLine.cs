@@ -53,10 +53,21 @@ namespace Teltazo.SolidsSharp.Curve
         }
 
         /// <summary>
+        /// Constructor for a line segment from crStartPoint to crEndPoint, parameterized in length
+        /// units over [0, distance between the points].
+        /// </summary>
+        public IwLine(int lDimension, IwVector3d crStartPoint, IwVector3d crEndPoint)
+            : this(crStartPoint, crEndPoint - crStartPoint, lDimension)
+        {
+            m_vAnalInterval = new IwPeriodicExtent1d(0.0, m_dScale);
+            m_dScale = 1.0;
+        }
+
+        /// <summary>
         /// Internal constructor for a line by its point and vector and analytic interval.
         /// </summary>
         public IwLine(IwVector3d crLinePoint, IwVector3d crLineVector, IwExtent1d crInterval,
-                      double dScale, int lDimension)
+                      double dScale, int lDimension = 3)
             : base(lDimension, crLinePoint, new IwVector3d(1.0, 0.0, 0.0), new IwVector3d(0.0, 1.0, 0.0))
         {
             // The caller must pass crLineVector already at unit length and dScale as length per

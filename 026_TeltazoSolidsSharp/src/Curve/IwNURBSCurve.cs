@@ -440,6 +440,21 @@ namespace Teltazo.SolidsSharp.Curve
         }
 
         /// <summary>
+        /// True when every control point lies within the tolerance of the first, so the curve is
+        /// a single point.
+        /// </summary>
+        internal bool IsDegenerate(double tolerance)
+        {
+            IwVector3d first = GetEuclideanPoint(0);
+            for (int i = 1; i < NumberControlPoints; i++)
+            {
+                if (GetEuclideanPoint(i).DistanceBetween(first) > tolerance)
+                    return false;
+            }
+            return true;
+        }
+
+        /// <summary>
         /// Gets the first point of the curve in greatest continuity state
         /// </summary>
         /// <returns></returns>

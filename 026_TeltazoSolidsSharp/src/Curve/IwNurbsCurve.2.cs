@@ -287,9 +287,9 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 u = m_basis.m_knots[0];
             }
-            // When dhd(1E-10) holds, every parameter yields the point at the start of the natural
-            // interval, and every derivative is zero.
-            if (dhd(1E-10))
+            // When the curve is degenerate, every parameter yields the point at the start of the
+            // natural interval, and every derivative is zero.
+            if (IsDegenerate(1E-10))
             {
                 IwExtent1d naturalInterval = NaturalInterval;
                 EvaluateEuclideanPoint(naturalInterval.Min, out IwVector3d point);

@@ -132,10 +132,10 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 matrix[row] = new double[size];
             }
-            double[] knots;
-            // Passing derivativeCount as both flags relies on its conversion to the tangent flags
-            // of the averaging routine this call reaches.
-            bag(parameters, degree, derivativeCount, derivativeCount, out knots);
+            // One knot per unknown plus degree + 1; derivative conditions at the ends are the
+            // tangent flags of the averaging.
+            double[] knots = new double[size + degree + 1];
+            AverageKnots(parameters, degree, derivativeCount > 0, derivativeCount > 0, ref knots);
 
             IwNurbsBasis basis = new IwNurbsBasis(degree, knots);
             double[][] derivatives = CreateDerivativeBuffer();

@@ -30,6 +30,15 @@ namespace Teltazo.SolidsSharp.Curve
         }
 
         /// <summary>
+        /// True when the parameter lies outside the natural interval.
+        /// </summary>
+        internal bool IsOutsideDomain(double param)
+        {
+            IwExtent1d interval = NaturalInterval;
+            return param < interval.Min || param > interval.Max;
+        }
+
+        /// <summary>
         /// True when the curve carries weights that are not all 1.
         /// </summary>
         internal bool IsRational()

@@ -140,7 +140,7 @@ namespace Teltazo.SolidsSharp.Fillet
                         CFilletTarget pTarget = pThisFilletSet.m_vTargets[lTarget];
                         // Edge IDs are positions in the order pTargetBrep.GetEdges returns. A
                         // saved ID only matches the same edge while that order is unchanged.
-                        if (pTarget.m_lEdgeID == lCheckEdge) {
+                        if (pTarget.m_edgeOrFaceID == lCheckEdge) {
                             if (rpNewFilletSet == null) {
                                 rpNewFilletSet = new CFilletSet(pThisFilletSet);
                                 // The copy keeps only the shape settings and radii; its targets
@@ -239,17 +239,17 @@ namespace Teltazo.SolidsSharp.Fillet
                         var pThisTarget = pThisFilletSet.m_vTargets[target];
                         pWriteFile.WriteLine("%d TYPE= %d EDGEID= %d VTXID= %d",
                             target,
-                            pThisTarget.m_lObjectType,
-                            pThisTarget.m_lEdgeID,
-                            pThisTarget.m_lVertexID
+                            pThisTarget.m_objectType,
+                            pThisTarget.m_edgeOrFaceID,
+                            pThisTarget.m_vertexID
                             );
 
                         pWriteFile.WriteLine("POINT= %f %f %f STARTLAW= %f ENDLAW= %f",
-                            pThisTarget.m_vSelectionPoint.x,
-                            pThisTarget.m_vSelectionPoint.y,
-                            pThisTarget.m_vSelectionPoint.z,
-                            pThisTarget.m_dStartLaw,
-                            pThisTarget.m_dEndLaw);
+                            pThisTarget.m_selectionPoint.x,
+                            pThisTarget.m_selectionPoint.y,
+                            pThisTarget.m_selectionPoint.z,
+                            pThisTarget.m_startLaw,
+                            pThisTarget.m_endLaw);
                     }
                 }
 
@@ -390,16 +390,16 @@ namespace Teltazo.SolidsSharp.Fillet
                 for (int target = 0; target < iTmpVar; target++)
                 {
                     CFilletTarget pThisTarget = new CFilletTarget();
-                    pThisTarget.m_lObjectType = (FilletObjectType)(Convert.ToInt32(GetNextString(pReadFile, false)));
-                    pThisTarget.m_lEdgeID = System.Convert.ToInt32(GetNextString(pReadFile, false));
-                    pThisTarget.m_lVertexID = System.Convert.ToInt32(GetNextString(pReadFile, false));
-                    pThisTarget.m_vSelectionPoint.x = System.Convert.ToDouble(GetNextString(pReadFile, false));
+                    pThisTarget.m_objectType = (FilletObjectType)(Convert.ToInt32(GetNextString(pReadFile, false)));
+                    pThisTarget.m_edgeOrFaceID = System.Convert.ToInt32(GetNextString(pReadFile, false));
+                    pThisTarget.m_vertexID = System.Convert.ToInt32(GetNextString(pReadFile, false));
+                    pThisTarget.m_selectionPoint.x = System.Convert.ToDouble(GetNextString(pReadFile, false));
                     // The y and z coordinates follow x on the same line with no '=' before them,
                     // so they are read directly.
-                    pThisTarget.m_vSelectionPoint.y = System.Convert.ToDouble(GetNextString(pReadFile, true));
-                    pThisTarget.m_vSelectionPoint.z = System.Convert.ToDouble(GetNextString(pReadFile, true));
-                    pThisTarget.m_dStartLaw = System.Convert.ToDouble(GetNextString(pReadFile, false));
-                    pThisTarget.m_dEndLaw = System.Convert.ToDouble(GetNextString(pReadFile, false));
+                    pThisTarget.m_selectionPoint.y = System.Convert.ToDouble(GetNextString(pReadFile, true));
+                    pThisTarget.m_selectionPoint.z = System.Convert.ToDouble(GetNextString(pReadFile, true));
+                    pThisTarget.m_startLaw = System.Convert.ToDouble(GetNextString(pReadFile, false));
+                    pThisTarget.m_endLaw = System.Convert.ToDouble(GetNextString(pReadFile, false));
                     pThisFilletSet.m_vTargets.Add(pThisTarget);
                 }
             }
@@ -539,19 +539,19 @@ namespace Teltazo.SolidsSharp.Fillet
                         CFilletTarget pTarget = pThisFilletSet.m_vTargets[target];
 
                         // Only edge targets can be applied here; any other target type throws.
-                        if (pTarget.m_lObjectType !=
+                        if (pTarget.m_objectType !=
                         FilletObjectType.Edge)
                         {
                             IwAssert.Throw(IwThrowExceptions.InvalidData);
                         }
                         // Edge IDs past the current edge count are skipped without error, for
                         // example after the body has changed.
-                        if (pTarget.m_lEdgeID >= vEdges.Size)
+                        if (pTarget.m_edgeOrFaceID >= vEdges.Size)
                         {
                             continue;
                         }
 
-                        IwEdgeuse pRadEdgeuse = IwFilletExecutive.GetFilletEdgeuse(vEdges[pTarget.m_lEdgeID], cot_angle_mismatch_tolerance);
+                        IwEdgeuse pRadEdgeuse = IwFilletExecutive.GetFilletEdgeuse(vEdges[pTarget.m_edgeOrFaceID], cot_angle_mismatch_tolerance);
                         // Edges with no usable edgeuse under the mismatch tolerance are skipped.
                         if (pRadEdgeuse == null)
                         {
@@ -629,7 +629,7 @@ namespace Teltazo.SolidsSharp.Fillet
                             bool bDrop;
                             double dDropDist, dDropParam;
 
-                            pVarCurve.DropPoint(vVarEdgeIntv, pTarget.m_vSelectionPoint, default(IwVector3d?),
+                            pVarCurve.DropPoint(vVarEdgeIntv, pTarget.m_selectionPoint, default(IwVector3d?),
                                 pVarEdge.Tolerance * 10.0, null, out bDrop, out dDropDist, out dDropParam);
 
                             // ok, we've dropped our pont.
@@ -663,7 +663,7 @@ namespace Teltazo.SolidsSharp.Fillet
 
                             IwLawCurve pTmpLawCurve = null;
                             bool bFailed = false;
-                            IwExtent1d vTmpIntv = new IwExtent1d(pTarget.m_dStartLaw, pTarget.m_dEndLaw);
+                            IwExtent1d vTmpIntv = new IwExtent1d(pTarget.m_startLaw, pTarget.m_endLaw);
                             if ((pThisFilletSet.m_vParameters.Size == 2) &&
                                 (pThisFilletSet.m_lLawBlendingType == FilletLawBlending.InterpolateRadii))
                             {

@@ -27,6 +27,7 @@ namespace Teltazo.SolidsSharp.Fillet
     [Serializable]
 	public enum FilletObjectType
 	{
+		None = -1, 
 		Vertex = 0, 
 		Edge = 1, 
 		Face = 2

@@ -2148,7 +2148,7 @@ namespace Teltazo.SolidsSharp.Fillet
             pVertex3.m_v3DCurvePV[1] = vNormal1;
             pNewFilGeom.FilletGeomType = IwFilletGeomType.IW_FG_CORNER_FILLET;
             pSpineCurve.Evaluate(extSpineInterval.Min, 1, true, vDers);
-            pNewFilSolver.ReCalcFilletGeom(false, vDers[1], pSpineCurve);
+            pNewFilGeom.ReCalcFilletGeom(false, vDers[1], pSpineCurve);
 
             if (CornerType == IwFilletCornerType.IW_FCR_N_x_N_CONCAVE)
             {

@@ -2430,7 +2430,7 @@ namespace Teltazo.SolidsSharp.Fillet
                         }
                         else
                         {
-                            if (dCurrIntPnt.m_ePointType == IwPointClassType.Undefined)
+                            if (dCurrIntPnt.m_ePointType == IwIntersectionPointType.IW_IP_UNKNOWN)
                             {
                                 IwVector2d dTemp = dCurrIntPnt.m_vUVCurvePV[0, 0];
                                 double myOutDelta;

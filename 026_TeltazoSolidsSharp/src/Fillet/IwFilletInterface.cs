@@ -39,9 +39,9 @@ namespace Teltazo.SolidsSharp.Fillet
                 for (int j = 0; j < pFS.m_vTargets.Size; j++)
                 {
                     CFilletTarget pT = pFS.m_vTargets[j];
-                    if (pT.m_lObjectType == FilletObjectType.Edge)
+                    if (pT.m_objectType == FilletObjectType.Edge)
                     {
-                        if (pT.m_lEdgeID == lEdgeIndex)
+                        if (pT.m_edgeOrFaceID == lEdgeIndex)
                         {
                             pFS.m_vTargets.RemoveAt(j, 1);
                             pFS.m_bModified = true;
@@ -69,7 +69,7 @@ namespace Teltazo.SolidsSharp.Fillet
             {
                 foreach (CFilletTarget pT in pFilletSet.m_vTargets)
                 {
-                    if (pT.m_lEdgeID == lEdgeIndex)
+                    if (pT.m_edgeOrFaceID == lEdgeIndex)
                     {
                         return true;
                     }
@@ -155,15 +155,15 @@ namespace Teltazo.SolidsSharp.Fillet
 
 
             CFilletTarget pT = new CFilletTarget();
-            pT.m_lObjectType = FilletObjectType.Edge;
-            pT.m_lEdgeID = lEdgeIndex;
+            pT.m_objectType = FilletObjectType.Edge;
+            pT.m_edgeOrFaceID = lEdgeIndex;
             pT.m_lEdgeSelected = lSelectedEdgeIndex;
             pT.m_eEdgeOrientationInString = edgeOrientationInString;
-            pT.m_lVertexID = 0;
-            pT.m_vSelectionPoint = rEdgePoint;
+            pT.m_vertexID = 0;
+            pT.m_selectionPoint = rEdgePoint;
 
-            pT.m_dStartLaw = dStartLawMap;
-            pT.m_dEndLaw = dEndLawMap;
+            pT.m_startLaw = dStartLawMap;
+            pT.m_endLaw = dEndLawMap;
             if (lEdgeIndex != 99999999)
             {
                 pFS.m_vTargets.Add(pT);
@@ -747,14 +747,14 @@ namespace Teltazo.SolidsSharp.Fillet
                     for (int jj = 0; jj < pFS.m_vTargets.Size; jj++)
                     {
                         CFilletTarget pT = pFS.m_vTargets[jj];
-                        if (pT.m_lObjectType == FilletObjectType.None)
+                        if (pT.m_objectType == FilletObjectType.None)
                         {
                             IwAssert.Fails();
                             return IwStatus.Error;
                         }
                         else
                         {
-                            IwEdge pEdge = pBrep.GetEdgeFromID(pT.m_lEdgeID);
+                            IwEdge pEdge = pBrep.GetEdgeFromID(pT.m_edgeOrFaceID);
 
                             if (pEdge != null)
                             {
@@ -770,7 +770,7 @@ namespace Teltazo.SolidsSharp.Fillet
                                     }
 
                                     IwFilletSurfaceGenerator pCS = null;
-                                    if (pFS.m_lCrossSectionType == FilletCrossSectionType.Arc || pFS.m_lCrossSectionType == FilletCrossSectionType.ApproxArc)
+                                    if (pFS.m_lCrossSectionType == FilletCrossSectionType.CircularArc || pFS.m_lCrossSectionType == FilletCrossSectionType.ApproxArc)
                                     {
                                         // The arc generator is given 100 times the minimum radius.
                                         // ApproxArc differs from Arc only by the override flag.
@@ -825,7 +825,7 @@ namespace Teltazo.SolidsSharp.Fillet
                                         bool bSuccess;
                                         double dPickParam;
                                         double dDist;
-                                        pC.DropPoint(edgeInterval, pT.m_vSelectionPoint, null, (pPickedEdge.Tolerance * 10.0), null, out bSuccess, out dPickParam, out dDist);
+                                        pC.DropPoint(edgeInterval, pT.m_selectionPoint, null, (pPickedEdge.Tolerance * 10.0), null, out bSuccess, out dPickParam, out dDist);
 
                                         bool bCurveMapReverse = false;
                                         if (bSuccess)
@@ -855,16 +855,16 @@ namespace Teltazo.SolidsSharp.Fillet
                                         // The law is evaluated over this target's slice of the
                                         // chain, so neighbouring edges in a string share one
                                         // continuous radius law.
-                                        IwExtent1d sIntvl = new IwExtent1d(pT.m_dStartLaw, pT.m_dEndLaw);
+                                        IwExtent1d sIntvl = new IwExtent1d(pT.m_startLaw, pT.m_endLaw);
 
-                                        if (pFS.m_vParameters.Size == 2 && pFS.m_lLawBlendingType == FilletLawBlending.LinearBlendRadii)
+                                        if (pFS.m_vParameters.Size == 2 && pFS.m_lLawBlendingType == FilletLawBlending.InterpolateRadii)
                                         {
                                             lC = new IwLinearLawCurve(pFS.m_vRadii[0], pFS.m_vRadii[1], sIntvl);
                                         }
                                         else
                                         {
                                             //Auto-Detect closed edge loops
-                                            if (pFS.m_lLawBlendingType == FilletLawBlending.LinearBlendRadii)
+                                            if (pFS.m_lLawBlendingType == FilletLawBlending.InterpolateRadii)
                                             {
                                                 if (pPickedEdge.IsClosed())
                                                 {
@@ -1024,7 +1024,7 @@ namespace Teltazo.SolidsSharp.Fillet
                     IwEdge pEdge = (IwEdge)users[0];
 
                     // get the array index of the edge
-                    if (!edges.FindElement(pEdge, out pT.m_lEdgeID))
+                    if (!edges.FindElement(pEdge, out pT.m_edgeOrFaceID))
                     {
                         IwAssert.Fails();
                         return IwStatus.Error;
@@ -1059,17 +1059,17 @@ namespace Teltazo.SolidsSharp.Fillet
                     for (int f = pFS.m_vTargets.Size; f > 0; f--)
                     {
                         CFilletTarget pT = pFS.m_vTargets[f - 1];
-                        if (pT.m_lObjectType == FilletObjectType.None)
+                        if (pT.m_objectType == FilletObjectType.None)
                         {
                             IwAssert.Fails();
                         }
 
                         bool bRemove = false;
-                        if (pT.m_lEdgeID >= edges.Size)
+                        if (pT.m_edgeOrFaceID >= edges.Size)
                         {
                             bRemove = true;
                         }
-                        else if (IwFilletInterface.my_get_fillet_edgeuse2(edges[pT.m_lEdgeID]) == null)
+                        else if (IwFilletInterface.my_get_fillet_edgeuse2(edges[pT.m_edgeOrFaceID]) == null)
                         {
                             bRemove = true;
                         }
@@ -1120,7 +1120,7 @@ namespace Teltazo.SolidsSharp.Fillet
                 }
                 bWriteDebug = false;
                 // check to see if it is in stage 4 or beyond.
-                if (errorInfo.m_eStage > IwFilletErrorInfo.STAGE3)
+                if (errorInfo.m_eStage > IwFilletStageType.GlobalMerge)
                 {
                     bFailed = true;
                     break;
@@ -1243,7 +1243,7 @@ namespace Teltazo.SolidsSharp.Fillet
 
             for (int n = 0; n < pFS.m_vTargets.Size; n++)
             {
-                int lEdgeID = pFS.m_vTargets[n].m_lEdgeID;
+                int lEdgeID = pFS.m_vTargets[n].m_edgeOrFaceID;
                 IwEdge pEdge = edges[lEdgeID];
                 loopEdges.Add(pEdge);
             }
@@ -1302,9 +1302,9 @@ namespace Teltazo.SolidsSharp.Fillet
                 pT.Colors.ReSet();
                 pT.HasGizmo.ReSet();
 
-                if (pT.m_lObjectType == FilletObjectType.Edge)
+                if (pT.m_objectType == FilletObjectType.Edge)
                 {
-                    IwEdge edge = pBrep.GetEdgeFromID(pT.m_lEdgeID);
+                    IwEdge edge = pBrep.GetEdgeFromID(pT.m_edgeOrFaceID);
                     if (edge != null)
                     {
                         IwCurve edgeCurve = edge.Curve;
@@ -1331,7 +1331,7 @@ namespace Teltazo.SolidsSharp.Fillet
                                 double xMag;
                                 fVal.Inversion(pFS.m_vParameters[i] / 100.0, out xMag);
 
-                                IwExtent1d mapInterval = new IwExtent1d(pT.m_dStartLaw, pT.m_dEndLaw);
+                                IwExtent1d mapInterval = new IwExtent1d(pT.m_startLaw, pT.m_endLaw);
 
                                 // A control point is drawn on a target only if it falls in that
                                 // edge's slice of the chain. For example, slice [0.2,0.5] takes
@@ -1426,9 +1426,9 @@ namespace Teltazo.SolidsSharp.Fillet
             {
                 CFilletTarget pT = pFS.m_vTargets[j];
 
-                if (pT.m_lObjectType == FilletObjectType.Edge)
+                if (pT.m_objectType == FilletObjectType.Edge)
                 {
-                    IwEdge edge = pBrep.GetEdgeFromID(pT.m_lEdgeID);
+                    IwEdge edge = pBrep.GetEdgeFromID(pT.m_edgeOrFaceID);
                     if (edge != null)
                     {
                         IwCurve edgeCurve = edge.Curve;
@@ -1452,7 +1452,7 @@ namespace Teltazo.SolidsSharp.Fillet
                                 double xMag;
                                 fVal.Inversion(pFS.m_vParameters[i] / 100.0, out xMag);
 
-                                IwExtent1d mapInterval = new IwExtent1d(pT.m_dStartLaw, pT.m_dEndLaw);
+                                IwExtent1d mapInterval = new IwExtent1d(pT.m_startLaw, pT.m_endLaw);
 
                                 if (mapInterval.ContainsValue(xMag))
                                 {

@@ -99,7 +99,7 @@ namespace Teltazo.SolidsSharp.Fillet
                     // offset surfaces.
                     xAxis = xAxis * num3 * 0.5;
                     IwVector2d vec4 = default(IwVector2d);
-                    baseSurface.DropVector(vStart, start: true, stop: true, xAxis, out vec4);
+                    baseSurface.DropVector(vStart, bUFromLeft: true, bVFromLeft: true, xAxis, out vec4);
                     vStart += vec4;
                     surface.EvaluatePoint(vStart, out origin);
                     IwTsectPnt iwTsectPnt2 = new IwTsectPnt();
@@ -403,7 +403,7 @@ namespace Teltazo.SolidsSharp.Fillet
                 switch (terminalPointType)
                 {
                     case IwTerminalPointType.IW_TP_SURFACE_BOUNDAY_POINT:
-                        iwFilletIntersection.SetSelfIntersect(flag: false);
+                        iwFilletIntersection.SetSelfIntersect(bIsSelfIntersect: false);
                         if (m_bExtendAfter)
                         {
                             IwAssert.Fails();
@@ -414,7 +414,7 @@ namespace Teltazo.SolidsSharp.Fillet
                     // point, and its rail vertices are placed on the base surfaces at that point.
                     case IwTerminalPointType.IW_TP_G1_POINT:
                         {
-                            iwFilletIntersection.SetSelfIntersect(flag: false);
+                            iwFilletIntersection.SetSelfIntersect(bIsSelfIntersect: false);
                             extendEnd = false;
                             iwTArray.InsertAt(0, pTsectPnt);
                             iwVector3d2 = pTsectPnt.m_v3DCurvePV[1];
@@ -446,7 +446,7 @@ namespace Teltazo.SolidsSharp.Fillet
                     // point backwards when the seed list was reversed.
                     default:
                         {
-                            iwFilletIntersection.SetSelfIntersect(flag: true);
+                            iwFilletIntersection.SetSelfIntersect(bIsSelfIntersect: true);
                             IwCurve iwCurve3 = LastFilletGeom.CenterLineCurve;
                             IwAssert.NotNull(iwCurve3);
                             IwExtent1d iwExtent1d2 = iwCurve3.NaturalInterval;
@@ -482,7 +482,7 @@ namespace Teltazo.SolidsSharp.Fillet
                                 double num16 = Math.Abs(GetSurface(1).OffsetDistance);
                                 origin13 *= num16;
                                 IwVector2d vec4 = default(IwVector2d);
-                                baseSurface.DropVector(vStart4, start: true, stop: true, origin13, out vec4);
+                                baseSurface.DropVector(vStart4, bUFromLeft: true, bVFromLeft: true, origin13, out vec4);
                                 vStart4 += vec4;
                                 GetSurface(0).EvaluatePoint(vStart4, out origin12);
                                 iwVector3d2 = origin14;
@@ -657,6 +657,31 @@ namespace Teltazo.SolidsSharp.Fillet
                     filletSurface.Reverse(IwSrfParamType.UDirection);
                 }
             }
+        }
+
+        /// <summary>
+        /// True when every control point of pSurface lies within the approximation tolerance of the plane
+        /// through its first control point, normal to the surface at the middle of its domain.
+        /// </summary>
+        private bool IsPlanarSurface(IwBSplineSurface pSurface)
+        {
+            pSurface.EvaluateNormal(pSurface.NaturalUVDomain.Evaluate(0.5, 0.5), true, true, out IwVector3d vPoint, out IwVector3d vNormal);
+            if (vNormal.LengthSquared() < 1e-24)
+                return false;
+            vNormal.Unitize();
+            int lNumU = pSurface.GetNumberControlPoints(IwSrfParamType.UDirection);
+            int lNumV = pSurface.GetNumberControlPoints(IwSrfParamType.VDirection);
+            pSurface.GetControlPoint(IwControlPointFormType.EuclidianRational, 0, 0, out IwVector3d vOrigin, out double dWeight);
+            for (int i = 0; i < lNumU; i++)
+            {
+                for (int j = 0; j < lNumV; j++)
+                {
+                    pSurface.GetControlPoint(IwControlPointFormType.EuclidianRational, i, j, out IwVector3d vControlPoint, out dWeight);
+                    if (Math.Abs((vControlPoint - vOrigin).Dot(vNormal)) > m_dApproximationTol)
+                        return false;
+                }
+            }
+            return true;
         }
     }
 }

@@ -89,7 +89,7 @@ namespace Teltazo.SolidsSharp.Fillet
                     //
                     // Mark tangent points...
                     //
-                    if (pOptPreviousPnt != null && pOptPreviousPnt.m_ePointType != IwIntersectionPointType.IW_IP_NONE && rTsectPnt.m_ePointType == IwIntersectionPointType.IW_IP_TANGENT_POINT)
+                    if (pOptPreviousPnt != null && pOptPreviousPnt.m_ePointType != IwIntersectionPointType.IW_IP_UNKNOWN && rTsectPnt.m_ePointType == IwIntersectionPointType.IW_IP_TANGENT_POINT)
                     {
                         rTsectPnt.m_v3DCurvePV[1] = pOptPreviousPnt.m_v3DCurvePV[1];
                         rTsectPnt.m_v3DCurvePV[1].Unitize();

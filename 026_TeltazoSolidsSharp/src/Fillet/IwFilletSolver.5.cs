@@ -532,7 +532,7 @@ namespace Teltazo.SolidsSharp.Fillet
 							// evaluated at the split parameter. Otherwise no guess is passed.
 							if ( pRollOverSideEdgeuse == null )
 							{
-								pCurve3d[i].EvaluatePoint( uvSplit, out var evalPoint );
+								pCurve3d[i].EvaluatePoint( uvSplit, out IwVector3d evalPoint );
 								pt = evalPoint;
 							}
 

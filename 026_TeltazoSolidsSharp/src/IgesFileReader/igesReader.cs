@@ -384,7 +384,7 @@ namespace Teltazo.SolidsSharp.IgesFileReader
                 // The tolerance is one millionth of the overall size; a diagonal of 200 gives
                 // 2e-4. An empty or degenerate box falls back to 1e-6.
                 double modelingTol = diag <= 0 ? 1e-6 : diag * 1e-6;
-                outputBrep.SetTolerance(modelingTol, false);
+                outputBrep.SetTolerance(modelingTol);
 
                 // Build a face from each surface into the B-Rep first
                 foreach (var surf in iwSurfacesForBrep)

@@ -761,8 +761,9 @@ namespace Teltazo.SolidsSharp.Mesh
                     GetFaceIndicesOfVertexIndex(vi, faceIndices);
                     foreach (int fi in faceIndices)
                         contributingNormals.Add(faceNormals[fi]);
-                    // Face normals at the vertex are averaged. The 80 is passed through unchanged.
-                    NormalVectors[vi] = Utilities.GetAverageIwVector3dNormalOfNormals(contributingNormals, 80);
+                    // Face normals at the vertex are averaged, leaving out those more than 80
+                    // degrees from the plain average.
+                    NormalVectors[vi] = GetAverageIwVector3dNormalOfNormals(contributingNormals, 80);
                 }
             });
 

@@ -767,7 +767,7 @@ namespace Teltazo.SolidsSharp.Mesh
 			IwTArray<int> ownerShip;
 			IwTArray<IwAttribute> attributes = new IwTArray<IwAttribute>();
 			Dictionary<IwAObject, int> myDictionary = new Dictionary<IwAObject, int>();
-			IwAttributeData.IwAAttributeSorter((IwAObject)this, out ownerShip, attributes, myDictionary);
+			IwAttributeData.ComputeAttributeConnectionTable((IwAObject)this, out ownerShip, attributes, myDictionary);
 
 			IwBrepData.WriteAllAttributesToDB(attributes, rDB);
 
@@ -863,7 +863,7 @@ namespace Teltazo.SolidsSharp.Mesh
 				if (tmp.Surface != null)
 				{
 					rDB.WriteBoolean(true);
-					IwBrepData.WriteSurfaceToDB(tmp.Surface, IwEntity.IW_SURFACE, attributes, myDictionary, rDB);
+					IwBrepData.WriteSurfaceToDB(tmp.Surface, lDBVersionNumber, attributes, myDictionary, rDB);
 				}
 				else
 				{

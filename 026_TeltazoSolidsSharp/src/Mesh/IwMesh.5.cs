@@ -223,7 +223,7 @@ namespace Teltazo.SolidsSharp.Mesh
                     IwSurface surface = null;
                     if (bHasSurface)
                         IwBrepData.ReadSurfaceFromDB(
-                            (int)SATTypeOrder.IwPlaneSurface,
+                            version,
                             attributes,
                             out surface,
                             rDB);

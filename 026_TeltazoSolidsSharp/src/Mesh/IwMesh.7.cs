@@ -254,8 +254,8 @@ namespace Teltazo.SolidsSharp.Mesh
 
         public bool IsFaceVisible(int faceIndex)
         {
-            // A face counts as hidden only when the BackwardOrientation bit is set.
-            var isInvisible = ((int)FaceBitFlags[faceIndex] & (int)ListNodeBitFlags.BackwardOrientation) > 0;
+            // A face counts as hidden only when the HideBitFlag bit is set.
+            var isInvisible = ((int)FaceBitFlags[faceIndex] & (int)ListNodeBitFlags.HideBitFlag) > 0;
             return !isInvisible;
         }
     

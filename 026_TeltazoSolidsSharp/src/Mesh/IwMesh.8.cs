@@ -345,6 +345,48 @@ namespace Teltazo.SolidsSharp.Mesh
             }
         }
 
+        /// <summary>
+        /// The seed faces and up to maxRings rings of faces round them, a face joining when its
+        /// normal is within maxAngleDeg of the face it is reached from and it is not marked in
+        /// processedFaces (which may be null).
+        /// </summary>
+        public IwTArray<int> GetSurroundingRingsWithAngle(IwTArray<int> seedFaces, IwTArray<bool> processedFaces, int maxRings, double maxAngleDeg)
+        {
+            IwTArray<int> result = new IwTArray<int>();
+            HashSet<int> inResult = new HashSet<int>();
+            List<int> ring = new List<int>();
+            foreach (int face in seedFaces)
+            {
+                if (inResult.Add(face))
+                {
+                    result.Add(face);
+                    ring.Add(face);
+                }
+            }
+            IwTArray<int> adjacent = new IwTArray<int>();
+            for (int r = 0; r < maxRings && ring.Count > 0; r++)
+            {
+                List<int> nextRing = new List<int>();
+                foreach (int face in ring)
+                {
+                    IwVector3d normal = ComputeFaceNormal(face);
+                    GetAdjacentFaceIndices(face, adjacent);
+                    foreach (int a in adjacent)
+                    {
+                        if (inResult.Contains(a) || (processedFaces != null && processedFaces[a]))
+                            continue;
+                        if (normal.AngleBetweenInDegrees(ComputeFaceNormal(a)) > maxAngleDeg)
+                            continue;
+                        inResult.Add(a);
+                        result.Add(a);
+                        nextRing.Add(a);
+                    }
+                }
+                ring = nextRing;
+            }
+            return result;
+        }
+
         #endregion
 
         #region best fit
@@ -418,9 +460,268 @@ namespace Teltazo.SolidsSharp.Mesh
             return sphere;
         }
 
+        /// <summary>
+        /// Cylinder fitted to the faces: its axis is the direction the face normals are most
+        /// nearly square to (snapped onto a coordinate axis within snapAngle degrees), its circle
+        /// the best fit of the vertices across that axis. Origin and Length span the vertices
+        /// along the axis, XAxis and AngleSpan (degrees) the arc they cover. Null when a fit fails,
+        /// the radius exceeds maxRadius or a vertex lies farther than maxDistance from it.
+        /// </summary>
+        public ImplicitCylinder BestFitCylinderFromFaces(IEnumerable<int> faces, double maxRadius, double maxDistance, double snapAngle, IwTArray<IwVector3d> optFittedPoints = null)
+        {
+            IwTArray<IwVector3d> points = GetPointsOfFaces(faces);
+            optFittedPoints?.Append(points);
+            IwTArray<IwVector3d> normals = new IwTArray<IwVector3d>();
+            foreach (int face in faces)
+                normals.Add(ComputeFaceNormal(face));
+            if (points.Size < 4 || normals.Size < 2 || IwGeometryUtilities.BestFitPlane(normals, null, out IwVector3d axis, out _))
+                return null;
+            axis = axis.SnapToOrthogonalPlanes(snapAngle);
+            if (axis.Length() < 1e-12)
+                return null;
+            axis.Unitize();
+            IwVector3d centroid = IwVector3d.Zero;
+            foreach (IwVector3d point in points)
+                centroid += point;
+            centroid = centroid / (double)points.Size;
+            IwTArray<double> weights = new IwTArray<double>();
+            for (int i = 0; i < points.Size; i++)
+                weights.Add(1.0);
+            if (IwGeometryUtilities.BestFitCircle(points, weights, centroid, axis, out IwVector3d center, out double radius) ||
+                double.IsNaN(radius) || radius <= 0 || radius > maxRadius)
+                return null;
+            IwVector3d other = Math.Abs(axis.x) < 0.9 ? IwVector3d.UnitX : IwVector3d.UnitY;
+            IwVector3d xAxis = other * axis;
+            xAxis.Unitize();
+            ImplicitCylinder cylinder = new ImplicitCylinder { Origin = center, Axis = axis, XAxis = xAxis, Radius = radius, Length = 1.0 };
+            cylinder.ComputeShiftAndParameters(points, out double average, out double maximum, out double minParam, out double maxParam);
+            if (maximum > maxDistance)
+                return null;
+            cylinder.ShiftAndExtend(IwVector3d.Zero, minParam, maxParam);
+            cylinder.AverageDistanceToSurface = average;
+            cylinder.MaximumDistanceToSurface = maximum;
+
+            // The arc covered is the full turn less the widest gap between the vertices' angles;
+            // XAxis is turned to where the arc starts.
+            IwVector3d yAxis = cylinder.YAxis;
+            List<double> angles = new List<double>();
+            foreach (IwVector3d point in points)
+            {
+                IwVector3d radial = point - center;
+                angles.Add(IwMath.RadiansToDegrees(Math.Atan2(radial.Dot(yAxis), radial.Dot(xAxis))));
+            }
+            angles.Sort();
+            double widestGap = angles[0] + 360.0 - angles[angles.Count - 1];
+            double arcStart = angles[0];
+            for (int i = 1; i < angles.Count; i++)
+            {
+                if (angles[i] - angles[i - 1] > widestGap)
+                {
+                    widestGap = angles[i] - angles[i - 1];
+                    arcStart = angles[i];
+                }
+            }
+            double startRadians = IwMath.DegreesToRadians(arcStart);
+            cylinder.XAxis = Math.Cos(startRadians) * xAxis + Math.Sin(startRadians) * yAxis;
+            cylinder.AngleSpan = 360.0 - widestGap;
+            return cylinder;
+        }
+
         #endregion
 
         #region other
+
+        /// <summary>
+        /// Splits every face of more than three corners into the fan of triangles from its first
+        /// corner, the same fan the closest-point and ray queries read; per-face data and object
+        /// face counts follow, and the derived tables are dropped.
+        /// </summary>
+        public void TriangulateMeshWithTessellator()
+        {
+            int numFaces = NumberOfFaces;
+            bool hasTextures = m_faceTextureIndices != null && m_faceTextureIndices.Size == m_faceVertexIndicies.Size;
+            bool hasNormals = m_faceNormalIndicies != null && m_faceNormalIndicies.Size == m_faceVertexIndicies.Size;
+            IwTArray<int> counts = new IwTArray<int>();
+            IwTArray<int> vertices = new IwTArray<int>();
+            IwTArray<int> textures = new IwTArray<int>();
+            IwTArray<int> normals = new IwTArray<int>();
+            IwTArray<int> materials = new IwTArray<int>();
+            IwTArray<int> smoothing = new IwTArray<int>();
+            IwTArray<ListNodeBitFlags> flags = new IwTArray<ListNodeBitFlags>();
+            IwTArray<int> piecesOfFace = new IwTArray<int>();
+            int start = 0;
+            for (int face = 0; face < numFaces; face++)
+            {
+                int count = m_faceVertexCounts[face];
+                int pieces = Math.Max(1, count - 2);
+                for (int t = 0; t < pieces; t++)
+                {
+                    int[] corners = count <= 3 ? null : new[] { 0, t + 1, t + 2 };
+                    int size = corners == null ? count : 3;
+                    counts.Add(size);
+                    for (int c = 0; c < size; c++)
+                    {
+                        int at = start + (corners == null ? c : corners[c]);
+                        vertices.Add(m_faceVertexIndicies[at]);
+                        if (hasTextures)
+                            textures.Add(m_faceTextureIndices[at]);
+                        if (hasNormals)
+                            normals.Add(m_faceNormalIndicies[at]);
+                    }
+                    if (m_faceMaterialIDs != null && face < m_faceMaterialIDs.Size)
+                        materials.Add(m_faceMaterialIDs[face]);
+                    if (m_faceSmoothingGroups != null && face < m_faceSmoothingGroups.Size)
+                        smoothing.Add(m_faceSmoothingGroups[face]);
+                    if (m_faceBitFlags != null && face < m_faceBitFlags.Size)
+                        flags.Add(m_faceBitFlags[face]);
+                }
+                start += count;
+                piecesOfFace.Add(pieces);
+            }
+            m_faceVertexCounts = counts;
+            m_faceVertexIndicies = vertices;
+            if (hasTextures)
+                m_faceTextureIndices = textures;
+            if (hasNormals)
+                m_faceNormalIndicies = normals;
+            if (m_faceMaterialIDs != null)
+                m_faceMaterialIDs = materials;
+            if (m_faceSmoothingGroups != null)
+                m_faceSmoothingGroups = smoothing;
+            if (m_faceBitFlags != null)
+                m_faceBitFlags = flags;
+            if (m_objectFaceCounts != null)
+            {
+                // Each object's count becomes the number of triangles made from its faces.
+                int face = 0;
+                for (int o = 0; o < m_objectFaceCounts.Size; o++)
+                {
+                    int newCount = 0;
+                    for (int f = 0; f < m_objectFaceCounts[o] && face < numFaces; f++)
+                        newCount += piecesOfFace[face++];
+                    m_objectFaceCounts[o] = newCount;
+                }
+            }
+            CleanupFaceVertexStarts();
+            CleanupEdgeTopology();
+            if (m_BVHTree != null)
+                BVHTree = null;
+        }
+
+        /// <summary>
+        /// For each face round vertex, its centre (or the point of a fixed vertex of the face, which
+        /// smoothing must keep to) laid into the plane through the vertex across its normal, and
+        /// brought within maxShiftDistance of the vertex.
+        /// </summary>
+        IwVector3d[] ProjectNeighboringFaces(IwPolyVertex vertex, double maxShiftDistance, HashSet<IwPolyVertex> fixedVertices)
+        {
+            IwVector3d point = vertex.Point;
+            IwVector3d normal = vertex.ComputeAverageNormal(false);
+            normal.UnitizeIfNonZero();
+            IwTArray<IwPolyFace> faces = new IwTArray<IwPolyFace>();
+            vertex.GetPolyFaces(faces);
+            IwVector3d[] result = new IwVector3d[faces.Size];
+            IwTArray<IwPolyVertex> faceVertices = new IwTArray<IwPolyVertex>();
+            for (int i = 0; i < faces.Size; i++)
+            {
+                faces[i].GetPolyVertices(faceVertices);
+                IwVector3d neighbor = IwVector3d.Zero;
+                bool isFixed = false;
+                foreach (IwPolyVertex faceVertex in faceVertices)
+                {
+                    if (faceVertex != vertex && fixedVertices.Contains(faceVertex))
+                    {
+                        neighbor = faceVertex.Point;
+                        isFixed = true;
+                        break;
+                    }
+                    neighbor += faceVertex.Point;
+                }
+                if (!isFixed && faceVertices.Size > 0)
+                    neighbor = neighbor / (double)faceVertices.Size;
+                IwVector3d offset = neighbor - point;
+                offset -= offset.Dot(normal) * normal;
+                double length = offset.Length();
+                if (length > maxShiftDistance && length > 0)
+                    offset = (maxShiftDistance / length) * offset;
+                result[i] = point + offset;
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Target for point: weight of the way from point to the average of neighbors (point itself
+        /// when there are none).
+        /// </summary>
+        static IwVector3d SmoothOuterCorner(double weight, IwVector3d[] neighbors, IwVector3d point)
+        {
+            if (neighbors.Length == 0)
+                return point;
+            IwVector3d average = IwVector3d.Zero;
+            foreach (IwVector3d neighbor in neighbors)
+                average += neighbor;
+            average = average / (double)neighbors.Length;
+            return point + weight * (average - point);
+        }
+
+        /// <summary>
+        /// Unit average of the normals, leaving out those more than maxAngleDeg from the average of
+        /// all; zero when there are none.
+        /// </summary>
+        static IwVector3d GetAverageIwVector3dNormalOfNormals(IwTArray<IwVector3d> normals, double maxAngleDeg)
+        {
+            IwVector3d all = IwVector3d.Zero;
+            foreach (IwVector3d normal in normals)
+                all += normal;
+            if (all.Length() < 1e-12)
+                return all;
+            all.Unitize();
+            IwVector3d kept = IwVector3d.Zero;
+            foreach (IwVector3d normal in normals)
+            {
+                if (normal.AngleBetweenInDegrees(all) <= maxAngleDeg)
+                    kept += normal;
+            }
+            if (kept.Length() < 1e-12)
+                return all;
+            kept.Unitize();
+            return kept;
+        }
+
+        /// <summary>
+        /// Gathers into cluster (reset first) startEdge and every lamina edge of tree reached from it
+        /// through coincident end points, i.e. one chain or loop of boundary edges.
+        /// </summary>
+        void ClusterRecursive(IwMeshEdge startEdge, IwTree<IwMeshEdge> tree, IwTArray<IwMeshEdge> cluster)
+        {
+            cluster.ReSet();
+            cluster.Add(startEdge);
+            HashSet<IwMeshEdge> inCluster = new HashSet<IwMeshEdge> { startEdge };
+            IwTArray<IwMeshEdge> nearby = new IwTArray<IwMeshEdge>();
+            for (int i = 0; i < cluster.Size; i++)
+            {
+                IwMeshEdge edge = cluster[i];
+                for (int end = 0; end < 2; end++)
+                {
+                    IwVector3d point = m_vertexPoints[end == 0 ? edge.startVertex : edge.endVertex];
+                    IwExtent3d box = new IwExtent3d();
+                    box.Init();
+                    box.AddPoint3d(point);
+                    box.ExpandAbsolute(1e-12);
+                    tree.GetObjectsInBox(box, nearby);
+                    foreach (IwMeshEdge other in nearby)
+                    {
+                        // Boxes padded by 1e-12 overlap when the end points lie within 2e-12 on each axis.
+                        if (inCluster.Contains(other) ||
+                            (point.DistanceBetween(m_vertexPoints[other.startVertex]) > 4e-12 &&
+                             point.DistanceBetween(m_vertexPoints[other.endVertex]) > 4e-12))
+                            continue;
+                        inCluster.Add(other);
+                        cluster.Add(other);
+                    }
+                }
+            }
+        }
 
         /// <summary>
         /// True when the mesh has normals and every face points all its corners at one normal.

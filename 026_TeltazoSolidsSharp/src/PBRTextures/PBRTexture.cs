@@ -334,7 +334,7 @@ public sealed class PBRTexture
         }
 
         // Normal map convention.
-        if (Normal is { } n && n.NormalConvention == NormalConvention.Unspecified)
+        if (Normal is { } n && n.NormalConvention == NormalMapConvention.Unknown)
             issues.Add(new TextureValidationIssue(ValidationSeverity.Info,
                 "Normal map orientation (OpenGL vs DirectX) is not stated in the file name.", n));
 

@@ -289,6 +289,25 @@ public sealed partial class PBRTextureLoader
         return map;
     }
 
+    /// <summary>
+    /// A copy of map under another custom name; image metadata is read again only when map had it.
+    /// </summary>
+    private static TextureMap WithCustomName(TextureMap map, string customName)
+    {
+        var copy = new TextureMap(map.FilePath, map.MapType)
+        {
+            CustomName = customName,
+            ChannelLayout = map.ChannelLayout,
+            NormalConvention = map.NormalConvention,
+            MaterialName = map.MaterialName,
+            UdimTile = map.UdimTile,
+            Modifiers = map.Modifiers,
+            ColorSpace = map.ColorSpace,
+        };
+        copy.Refresh(map.Image != null);
+        return copy;
+    }
+
     private static ColorSpace ResolveColorSpace(TextureNameMatch match, TextureMapType mapType)
     {
         // Modifiers are checked in order and the first colour-space token wins, so "_linear_srgb"

@@ -176,6 +176,16 @@ namespace Teltazo.SolidsSharp.Polygon
 		OnAnySymmetryPlane = 1792
 	}
 
+	/// <summary>
+	/// Attribute ids of the subdivision attributes on poly faces, edges and vertices.
+	/// </summary>
+	public enum IwPolyAttributeIDs
+	{
+		FaceSubD = 323,
+		EdgeSubD = 324,
+		VertexSubD = 327
+	}
+
 	public enum IwSelectGridSideType
 	{
 		TopSide,

@@ -17,7 +17,7 @@ namespace Teltazo.SolidsSharp.Polygon
         /// <summary>
         /// Append to solution list.
         /// </summary>
-        internal override void jq (IwAObject pFirst, IwAObject pSecond)
+        internal override void Solve (IwAObject pFirst, IwAObject pSecond)
         {
             // Built fresh for each pair and handed to the solver only at the end, so every early
             // return below adds nothing to the solution list.

@@ -22,7 +22,7 @@ namespace Teltazo.SolidsSharp.Polygon
         /// Dope it.
         /// Given a solution, jam the vectors into the neighborhood array.
         /// </summary>
-        internal override void jq(IwAObject pFirst, IwAObject pSecond)
+        internal override void Solve(IwAObject pFirst, IwAObject pSecond)
         {
             IwSolution Solution = new IwSolution();
             Solution.m_apObjects[0] = null;

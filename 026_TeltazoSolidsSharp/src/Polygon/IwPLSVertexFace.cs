@@ -16,7 +16,7 @@ namespace Teltazo.SolidsSharp.Polygon
         /// <summary>
         /// Find and add a solution.
         /// </summary>
-        internal override void jq(IwAObject pFirst, IwAObject pSecond)
+        internal override void Solve(IwAObject pFirst, IwAObject pSecond)
         {
             // Both objects are required, because the vertex's point is read before the base solver
             // runs.
@@ -45,7 +45,7 @@ namespace Teltazo.SolidsSharp.Polygon
             // add a solution, in the case of a match
             // (e.g. distance zero between polyvertex and polyface.)
             // We just have to jam the relevant pointer variables into the solution struct.
-            base.jq(pFirst, pSecond);
+            base.Solve(pFirst, pSecond);
         }
     }
 }

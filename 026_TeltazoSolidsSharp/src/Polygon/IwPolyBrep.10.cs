@@ -731,7 +731,7 @@ namespace Teltazo.SolidsSharp.Polygon
                             this.REMOVE_ARRAY_ENTRY(edgeArray, pRadialToDump);
                             pRadialToDump.Unlink();
                             IwPolyEdge.Recycle(pRadialToDump);
-                            GlueEdgesSimple(pPolyEdge3, pPolyEdge2);
+                            GlueSimple(pPolyEdge3, pPolyEdge2);
                             break;
                         }
 

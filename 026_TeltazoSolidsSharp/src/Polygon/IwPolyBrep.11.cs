@@ -69,7 +69,7 @@ namespace Teltazo.SolidsSharp.Polygon
             // spliced into one ring below.
             if (pEdge.Radial == null && pOtherEdge.Radial == null)
             {
-                GlueEdgesSimple(pEdge, pOtherEdge);
+                GlueSimple(pEdge, pOtherEdge);
             }
             else
             {

@@ -293,7 +293,7 @@ namespace Teltazo.SolidsSharp.Polygon
             }
         }
 
-        public override void Notify(IwNotifyOperation eNotifyOperation, IwAObject pData1, IwAObject pData2)
+        public override void Notify(IwNotifyOperation eNotifyOperation, IwAObject pData1 = null, IwAObject pData2 = null)
         {
             switch (eNotifyOperation)
             {

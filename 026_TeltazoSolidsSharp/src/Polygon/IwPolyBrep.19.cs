@@ -120,7 +120,7 @@ namespace Teltazo.SolidsSharp.Polygon
                     }
                     else
                     {
-                        GlueEdgesSimple(e0, e1);
+                        GlueSimple(e0, e1);
                     }
                     rlNumberEdgesSewn++;
                     // Only the first match is taken for each e0. After gluing, e0 is no longer
@@ -424,7 +424,7 @@ namespace Teltazo.SolidsSharp.Polygon
                                     {
                                         RemoveAnyWireFromLamina(iwPolyEdge);
                                         RemoveAnyWireFromLamina(iwPolyEdge2);
-                                        GlueEdgesSimple(iwPolyEdge, iwPolyEdge2);
+                                        GlueSimple(iwPolyEdge, iwPolyEdge2);
                                     }
                                 }
                             }

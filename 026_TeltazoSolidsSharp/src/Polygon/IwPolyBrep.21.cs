@@ -632,7 +632,7 @@ namespace Teltazo.SolidsSharp.Polygon
         /// </summary>
         public void SqueezeEdge(IwPolyEdge pEdgeToSqueeze,
                         IwPolyVertex pSurvivingVertex,
-                        bool bOptOptimizeGeometry,
+                        bool bOptOptimizeGeometry = false,
                         bool bIsSubDMesh = false)
         {
 

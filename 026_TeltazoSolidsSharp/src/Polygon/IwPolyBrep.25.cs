@@ -270,15 +270,93 @@ namespace Teltazo.SolidsSharp.Polygon
 		}
 
 		/// <summary>
-		/// Pairs two lamina edges as each other's radial, with no vertex merging: the caller has
-		/// the edges share their vertices already.
+		/// Fills a four-sided face with a structured grid of quads. The face's boundary, read
+		/// counter-clockwise from cornerVertex, must have sideSizes.Item1 edges on the first and
+		/// third sides and sideSizes.Item2 on the second and fourth; inner grid points are placed
+		/// by bilinear (Coons) blending of the sides. Returns false, leaving the face as it is,
+		/// when the boundary does not fit; false after a partial change when an edge cannot be made.
 		/// </summary>
-		public void GlueEdgesSimple(IwPolyEdge pEdge, IwPolyEdge pOtherEdge)
+		public bool TryMakeStructuredQuadMeshFromFace(IwPolyFace face, IwPolyVertex cornerVertex, Tuple<int, int> sideSizes)
 		{
-			pEdge.m_pNextRadialE = pOtherEdge;
-			pEdge.m_pLastRadialE = pOtherEdge;
-			pOtherEdge.m_pNextRadialE = pEdge;
-			pOtherEdge.m_pLastRadialE = pEdge;
+			int a = sideSizes.Item1;
+			int b = sideSizes.Item2;
+			IwTArray<IwPolyEdge> edges = face.GetPolyEdges();
+			if (a < 1 || b < 1 || edges.Size != 2 * (a + b))
+				return false;
+			int start = -1;
+			for (int k = 0; k < edges.Size; k++)
+			{
+				if (edges[k].StartVertex == cornerVertex)
+					start = k;
+			}
+			if (start < 0)
+				return false;
+			IwPolyEdge edge = edges[start];
+			IwPolyVertex[] boundary = new IwPolyVertex[edges.Size];
+			for (int k = 0; k < edges.Size; k++)
+			{
+				boundary[k] = edge.StartVertex;
+				edge = edge.CCWPolyEdge;
+			}
+			IwPolyVertex[,] grid = new IwPolyVertex[a + 1, b + 1];
+			for (int i = 0; i <= a; i++)
+			{
+				grid[i, 0] = boundary[i];
+				grid[i, b] = boundary[(2 * a + b - i) % edges.Size];
+			}
+			for (int j = 0; j <= b; j++)
+			{
+				grid[a, j] = boundary[a + j];
+				grid[0, j] = boundary[(2 * a + 2 * b - j) % edges.Size];
+			}
+			IwVector3d p00 = grid[0, 0].Point, pa0 = grid[a, 0].Point, p0b = grid[0, b].Point, pab = grid[a, b].Point;
+			IwTArray<IwPolyFace> faces = new IwTArray<IwPolyFace>();
+			// Rows: an edge across the face for each inner row, split at the row's inner points.
+			for (int j = 1; j < b; j++)
+			{
+				double v = (double)j / b;
+				grid[0, j].FindPolyFacesBetween(grid[a, j], faces);
+				if (faces.Size == 0)
+					return false;
+				MakeEdgeInFace(faces[0], grid[0, j], grid[a, j], faces[0].Tolerance, out IwPolyEdge rowEdge, out IwPolyLoop _, out IwPolyFace _, true);
+				if (rowEdge == null)
+					return false;
+				for (int i = 1; i < a; i++)
+				{
+					double u = (double)i / a;
+					IwVector3d point = grid[0, j].Point * (1 - u) + grid[a, j].Point * u
+						+ grid[i, 0].Point * (1 - v) + grid[i, b].Point * v
+						- (p00 * ((1 - u) * (1 - v)) + pa0 * (u * (1 - v)) + p0b * ((1 - u) * v) + pab * (u * v));
+					MakeVertexSplitPolyEdge(rowEdge, point, out IwPolyEdge rest, out IwPolyVertex splitVertex);
+					grid[i, j] = splitVertex;
+					rowEdge = rest;
+				}
+			}
+			// Columns: in each strip between two rows, an edge for each inner column.
+			for (int j = 0; j < b; j++)
+			{
+				for (int i = 1; i < a; i++)
+				{
+					grid[i, j].FindPolyFacesBetween(grid[i, j + 1], faces);
+					if (faces.Size == 0)
+						return false;
+					MakeEdgeInFace(faces[0], grid[i, j], grid[i, j + 1], faces[0].Tolerance, out IwPolyEdge columnEdge, out IwPolyLoop _, out IwPolyFace _, true);
+					if (columnEdge == null)
+						return false;
+				}
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// Writes the polybrep's topology to a file in the layout ReadFromFile reads back
+		/// (IwPolyBrepData, without attributes).
+		/// </summary>
+		public void WriteToFile(string sOutputFileName, IwFileType eType, bool createNewFile, int versionNumber = -1)
+		{
+			IwPolyBrepData data = new IwPolyBrepData();
+			data.FromPolyBrep(this, new IwTArray<IwAttribute>());
+			data.WriteToFile(sOutputFileName, eType, createNewFile, versionNumber < 0 ? IwPolyBrepData.CurrentVersion : versionNumber);
 		}
 
 		/// <summary>

@@ -8,31 +8,6 @@ using System.Threading.Tasks;
 
 namespace Teltazo.SolidsSharp.Polygon
 {
-    #region Definitions
-
-    using IwPolyBrepItBetweenPolyFacesPmnr =
-                    IwTPtrList<IwPolyBrep, IwPolyFace, IwPolyEdge,
-                               IwPolyLoop, IwPolyVertex, IwPolyBrepIterator,
-                               IwBrepModelHistoryRecord, IwPolyBrep.PolyFaceNode,
-                               IwPolyBrep.PolyEdgeNode, IwPolyBrep.PolyLoopNode>.It;
-    using IwPolyBrepItBetweenPolyEdgesPmnr =
-                    IwTPtrList<IwPolyBrep, IwPolyEdge, IwPolyFace,
-                               IwPolyLoop, IwPolyVertex, IwPolyBrepIterator,
-                               IwBrepModelHistoryRecord, IwPolyBrep.PolyEdgeNode,
-                               IwPolyBrep.PolyFaceNode, IwPolyBrep.PolyLoopNode>.It;
-    using IwPolyBrepItBetweenPolyLoopsPmnr =
-                    IwTPtrList<IwPolyBrep, IwPolyLoop, IwPolyFace,
-                               IwPolyEdge, IwPolyVertex, IwPolyBrepIterator,
-                               IwBrepModelHistoryRecord, IwPolyBrep.PolyLoopNode,
-                               IwPolyBrep.PolyFaceNode, IwPolyBrep.PolyEdgeNode>.It;
-    using IwPolyBrepItBetweenPolyVerticesPmnr =
-                    IwTPtrList<IwPolyBrep, IwPolyVertex, IwPolyFace,
-                               IwPolyEdge, IwPolyLoop, IwPolyBrepIterator,
-                               IwBrepModelHistoryRecord, IwPolyBrep.PolyVertexNode,
-                               IwPolyBrep.PolyFaceNode, IwPolyBrep.PolyEdgeNode>.It;
-
-    #endregion Definitions
-
     // <summary>
     // This class maintains a list of IwPoly objects such as polygonal faces.
     // Instantiation of this class yields the class Handle for use with subsequent

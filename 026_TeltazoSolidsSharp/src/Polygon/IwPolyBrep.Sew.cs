@@ -810,7 +810,7 @@ namespace Teltazo.SolidsSharp.Polygon
                         continue;
                     if ( sEdge.EndVertex != sOtherEdge.StartVertex )
                         continue;
-                    GlueEdgesSimple(sEdge, sOtherEdge);
+                    GlueSimple(sEdge, sOtherEdge);
                     rlNumberEdgesSewn++;
                     break;
                 }

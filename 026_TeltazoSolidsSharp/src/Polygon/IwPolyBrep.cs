@@ -111,7 +111,7 @@ namespace Teltazo.SolidsSharp.Polygon
 		public IwPolyBrep(IwPolyBrep crPolyBrepToCopy
 					, IwTArray<IwPolyFace> optFacesToCopy, bool copyAttributes
 					, bool copyAuxVertexData
-					, Dictionary<object, object> optBackPointers)
+					, Dictionary<object, object> optBackPointers = null)
 		{
 			var status = IwAssert.CheckSolidsSharpTimeBomb();
 
@@ -161,6 +161,16 @@ namespace Teltazo.SolidsSharp.Polygon
 				IwBrepData.ReadAllAttributesFromDB(attribs, database);
 			}
 		}
+
+		/// <summary>
+		/// Applies a weight read with the mesh to an edge.
+		/// </summary>
+		public delegate void ApplyEdgeWeight(IwPolyEdge edge, double weight);
+
+		/// <summary>
+		/// Applies a weight read with the mesh to a vertex.
+		/// </summary>
+		public delegate void ApplyVertexWeight(IwPolyVertex vertex, double weight);
 
 		/// <summary>
 		/// A static delegate for edge weight, to be defined by library user.

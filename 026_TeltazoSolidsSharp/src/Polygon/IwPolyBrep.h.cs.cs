@@ -63,7 +63,7 @@ public void FillLaminaHolesWithCornerCutting(
     // A two-edge loop is glued straight shut. FillLaminaHoleWithCornerCutting then refuses it,
     // since it needs three edges or more.
     if (laminaLoopEdges.Size==2) 
-      GlueEdgesSimple(laminaLoopEdges[0],laminaLoopEdges[1]);
+      GlueSimple(laminaLoopEdges[0],laminaLoopEdges[1]);
 
     int materialID=0;
     // The material comes from the last loop edge that is still lamina. If none is, it stays 0.

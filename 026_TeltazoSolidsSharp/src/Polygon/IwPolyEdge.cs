@@ -539,6 +539,19 @@ namespace Teltazo.SolidsSharp.Polygon
         }
 
         /// <summary>
+        /// The 3D bounding box of this edge (see CalculateBoundingBox).
+        /// </summary>
+        public IwExtent3d BBox
+        {
+            get
+            {
+                IwExtent3d box = new IwExtent3d();
+                CalculateBoundingBox(ref box);
+                return box;
+            }
+        }
+
+        /// <summary>
         /// Determines the 3D bounding box for this edge.
         /// </summary>
         public void CalculateBoundingBox(ref IwExtent3d rEdgeBBox)
@@ -2040,7 +2053,7 @@ namespace Teltazo.SolidsSharp.Polygon
         /// handled by the PolyBrep Container object. When the polygon is created, the backward pointers are set. When it is destroyed, 
         /// the pointers are cleared.  This Construction/Destruction mechanism insures integrity of the data representation.
         /// </summary>
-        public override void Notify(IwNotifyOperation eNotifyOperation, IwAObject pData1, IwAObject pData2)
+        public override void Notify(IwNotifyOperation eNotifyOperation, IwAObject pData1 = null, IwAObject pData2 = null)
         {
             // The base notification runs first so the owner state it sets is visible below.
             base.Notify(eNotifyOperation, pData1, pData2);

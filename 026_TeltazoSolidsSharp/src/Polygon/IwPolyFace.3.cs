@@ -20,36 +20,36 @@ namespace Teltazo.SolidsSharp.Polygon
 		{
 			// The working arrays are cached on the face and only allocated on first use; the
 			// finally block empties them so the next call starts with no stale entries.
-			if (avg == null)
+			if (s_workEdges7 == null)
 			{
-				avg = new IwTArray<IwPolyEdge>();
+				s_workEdges7 = new IwTArray<IwPolyEdge>();
 			}
 
-			if (avh == null)
+			if (s_workFaces == null)
 			{
-				avh = new IwTArray<IwPolyFace>();
+				s_workFaces = new IwTArray<IwPolyFace>();
 			}
 
-			if (avi == null)
+			if (s_workDoubles1 == null)
 			{
-				avi = new IwTArray<double>();
+				s_workDoubles1 = new IwTArray<double>();
 			}
 
-			if (avj == null)
+			if (s_workDoubles2 == null)
 			{
-				avj = new IwTArray<double>();
+				s_workDoubles2 = new IwTArray<double>();
 			}
 
-			if (avk == null)
+			if (s_workDoubles3 == null)
 			{
-				avk = new IwTArray<double>();
+				s_workDoubles3 = new IwTArray<double>();
 			}
 
-			IwTArray<IwPolyEdge> ilist = avg;
-			IwTArray<IwPolyFace> list = avh;
-			IwTArray<double> p0s = avi;
-			IwTArray<double> p1s = avj;
-			IwTArray<double> btols = avk;
+			IwTArray<IwPolyEdge> ilist = s_workEdges7;
+			IwTArray<IwPolyFace> list = s_workFaces;
+			IwTArray<double> p0s = s_workDoubles1;
+			IwTArray<double> p1s = s_workDoubles2;
+			IwTArray<double> btols = s_workDoubles3;
 
 			// Vertices are classified before edges so that the edge pass can skip single hits that
 			// land on a vertex already recorded as OnVertex.
@@ -927,12 +927,12 @@ namespace Teltazo.SolidsSharp.Polygon
 
 			int lnIter = 0;
 
-			if (avl == null)
+			if (s_workEdges12 == null)
 			{
-				avl = new IwTArray<IwPolyEdge>();
+				s_workEdges12 = new IwTArray<IwPolyEdge>();
 			}
 
-			IwTArray<IwPolyEdge> rEdges = avl;
+			IwTArray<IwPolyEdge> rEdges = s_workEdges12;
 			
 			try
 			{
@@ -1062,12 +1062,12 @@ namespace Teltazo.SolidsSharp.Polygon
 		{
 			rbInside = false;
 
-			if (avm == null)
+			if (s_workLoops == null)
 			{
-				avm = new IwTArray<IwPolyLoop>();
+				s_workLoops = new IwTArray<IwPolyLoop>();
 			}
 
-			IwTArray<IwPolyLoop> loops = avm;
+			IwTArray<IwPolyLoop> loops = s_workLoops;
 
 			try
 			{

@@ -583,7 +583,7 @@ namespace Teltazo.SolidsSharp.Polygon
 						}
 
 						int num7 = 0;
-						int num8 = avn;
+						int num8 = s_largeCount;
 						double val3 = 1.7976931348623158E+307;
 						IwPolyEdge iwPolyEdge3 = null;
 						for ( int m = 0; m < iwTArray3.Size; m++ )
@@ -609,7 +609,7 @@ namespace Teltazo.SolidsSharp.Polygon
 								if ( !iwPolyEdge4.IsConvexCorner( vNormal, out val4, out dOptSharpnessDeg ) )
 								{
 									val4 = 0.0;
-									num9 = avn;
+									num9 = s_largeCount;
 								}
 								else if ( val4 > 150.0 )
 								{
@@ -618,7 +618,7 @@ namespace Teltazo.SolidsSharp.Polygon
 									if ( !iwPolyEdge4.IsConvexCorner( vNormal, out dOptSharpnessDeg2, out dOptSharpnessDeg3 ) )
 									{
 										val4 = 0.0;
-										num9 = avn;
+										num9 = s_largeCount;
 									}
 								}
 
@@ -643,9 +643,9 @@ namespace Teltazo.SolidsSharp.Polygon
 							}
 						}
 
-						// The best score is still avn only when every corner is reflex or has no
+						// The best score is still s_largeCount only when every corner is reflex or has no
 						// usable score, so no ear can be cut.
-						if ( num8 == avn )
+						if ( num8 == s_largeCount )
 						{
 							IwAssert.Warning( "Could not triangulate: Planar face too complex for our algorithms. Refine your geometry to fix this" );
 							return IwStatus.Error;

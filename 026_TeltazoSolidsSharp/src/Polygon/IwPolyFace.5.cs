@@ -159,7 +159,7 @@ namespace Teltazo.SolidsSharp.Polygon
             return IwStatus.Success;
         }
 
-        public override void Notify(IwNotifyOperation eNotifyOperation, IwAObject pData1, IwAObject pData2)
+        public override void Notify(IwNotifyOperation eNotifyOperation, IwAObject pData1 = null, IwAObject pData2 = null)
         {
             base.Notify(eNotifyOperation, pData1, pData2);
 

@@ -137,9 +137,9 @@ namespace Teltazo.SolidsSharp.Polygon {
           aAddedVertices.ReSet();
 
           int iEdgeLowestPriority = 0;
-          // avn serves as the "no candidate" value. If it is still avn after the scan, no edge
+          // s_largeCount serves as the "no candidate" value. If it is still s_largeCount after the scan, no edge
           // could be chosen.
-          int lowestPriority = avn;
+          int lowestPriority = s_largeCount;
     
           for (int iEdge = 0; iEdge < aPolyEdges.Size; iEdge++)
           {
@@ -187,7 +187,7 @@ namespace Teltazo.SolidsSharp.Polygon {
 
           // When every edge has been rejected, the rest of the face is filled with triangles and
           // those triangles are appended to the output.
-          if (lowestPriority == avn)
+          if (lowestPriority == s_largeCount)
           {
             IwStatus rval = face.TriangulatePlanar(aNewFaces, mapSpecialEdgesMap);
             int total = rNewFaces.Append(aNewFaces);

@@ -134,9 +134,9 @@ namespace Teltazo.SolidsSharp.Polygon
                     
                     pPolyVertex.ReSet();
                     int iPoorestCandidate = 0;
-                    // Lower scores win. MaxEdgeScore acts as "no candidate", so any real score has
+                    // Lower scores win. s_largeCount acts as "no candidate", so any real score has
                     // to stay below it.
-                    int iBestScore = MaxEdgeScore;
+                    int iBestScore = s_largeCount;
                     for (int i = 0; i < pEdges.Size; i++)
                     {
                         IwPolyEdge pEdge = pEdges[i];
@@ -191,7 +191,7 @@ namespace Teltazo.SolidsSharp.Polygon
                     // No candidate is left. If the edge count has not changed since the last time
                     // this happened, the face is triangulated instead. Otherwise the face is
                     // requeued and the loop exits.
-                    if (iBestScore == MaxEdgeScore)
+                    if (iBestScore == s_largeCount)
                     {
                         // Note that the continue after triangulating re-enters the cutting loop
                         // with the same face.

@@ -70,7 +70,7 @@ namespace Teltazo.SolidsSharp.Polygon
 				// Each boxed object is tested alone, so the second extent is an empty placeholder.
 				if (MayContainAnswer(pBN.m_sBBox, new IwExtent3d()))
 				{
-					m_pLocalSolver.Evaluate(pBN.m_pObject, null);
+					m_pLocalSolver.Solve(pBN.m_pObject, null);
 				}
 			}
 			// Having a first child means the node was split, so the caller is told to descend

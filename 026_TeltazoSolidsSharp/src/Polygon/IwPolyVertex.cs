@@ -424,7 +424,7 @@ namespace Teltazo.SolidsSharp.Polygon
 		    return valence;
 		}
 
-		public IwVector3d ComputeAverageNormal( bool areaWeightedNormal)
+		public IwVector3d ComputeAverageNormal( bool areaWeightedNormal = false)
          {
             // Returns the normal averaging the start edge normals.
             // If areaWeightedNormal is true, the raw cross products are used to give
@@ -456,7 +456,7 @@ namespace Teltazo.SolidsSharp.Polygon
 		    return vFaceN;
 		}
 
-		public IwVector3d ComputeAverageNormalNoRecompute(bool areaWeightedNormal)
+		public IwVector3d ComputeAverageNormalNoRecompute(bool areaWeightedNormal = false)
 		{
 		    // Returns the normal averaging the start edge normals without recomputing face normals.
 		    // If areaWeightedNormal is true, the raw cross products are used to give
@@ -2117,7 +2117,7 @@ namespace Teltazo.SolidsSharp.Polygon
 		    }
 		}
 
-		public override void Notify(Core.IwNotifyOperation eNotifyOperation, Core.IwAObject pData1, Core.IwAObject pData2)
+		public override void Notify(Core.IwNotifyOperation eNotifyOperation, Core.IwAObject pData1 = null, Core.IwAObject pData2 = null)
 		{
 			// The base handler runs first. The brep is then found through the edges, or, for a
 			// vertex without edges, from pData1.

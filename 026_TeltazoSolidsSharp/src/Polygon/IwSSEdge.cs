@@ -39,7 +39,7 @@ namespace Teltazo.SolidsSharp.Polygon {
 		/// An edge with no mate always counts as sharp. IsSharpButNotLamina leaves out this
 		/// boundary rule.
 		/// </summary>
-		public bool IsSharp(bool next) 
+		public bool IsSharp(bool next = false) 
 		{
 			if (Mate == null)
 				return true;

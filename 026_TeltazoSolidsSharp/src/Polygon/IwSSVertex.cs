@@ -46,7 +46,7 @@ namespace Teltazo.SolidsSharp.Polygon {
 		/// With next false any positive sharpness counts; with next true the sharpness must reach
 		/// 1.
 		/// </summary>
-		public bool IsSharp(bool next) 
+		public bool IsSharp(bool next = false) 
 		{
 			if (!next) 
 			{

@@ -18,6 +18,7 @@ namespace Teltazo.SolidsSharp.Polygon
         /// All six fields are copied, including the attribute id and behavior.
         /// </summary>
         public FaceSubDAttr(FaceSubDAttr source)
+            : base(source)
         {
             m_lAttributeId = source.m_lAttributeId;
             m_eBehavior = source.m_eBehavior;
@@ -114,6 +115,7 @@ namespace Teltazo.SolidsSharp.Polygon
         }
 
         public VertexSubDAttr(VertexSubDAttr source)
+            : base(source.m_lAttributeId)
         {
             CreaseStrength = source.CreaseStrength;
             m_lAttributeId = source.m_lAttributeId;
@@ -198,6 +200,7 @@ namespace Teltazo.SolidsSharp.Polygon
         }
 
         public EdgeSubDAttr(EdgeSubDAttr source)
+            : base(source.m_lAttributeId)
         {
             CreaseStrength = source.CreaseStrength;
             m_lAttributeId = source.m_lAttributeId;

@@ -24,7 +24,7 @@ namespace Teltazo.SolidsSharp.Polygon
 		}
 
 		#region Internal
-		internal override void Evaluate(IwAObject o1, IwAObject o2)
+		internal override void Solve(IwAObject o1, IwAObject o2)
 		{
 			IwSolution sSolution = new IwSolution();
 			sSolution.m_apObjects[0] = null;
@@ -84,7 +84,7 @@ namespace Teltazo.SolidsSharp.Polygon
 		}
 
 		#region Internal
-		internal override void Evaluate(IwAObject o1, IwAObject o2)
+		internal override void Solve(IwAObject o1, IwAObject o2)
 		{
 			// The parameter along the edge must lie strictly inside (1e-12, 1 - 1e-12), so hits at
 			// or near either endpoint are left to the vertex solver.

@@ -41,8 +41,7 @@ namespace Rev3DFeat
 
 		public void Dispose()
 		{
-			// Releases base resources. No finalizer run is needed after this call.
-			base.jq(true);
+			// The base class holds no resources to release. No finalizer run is needed after this call.
 			System.GC.SuppressFinalize(this);
 		}
 	}

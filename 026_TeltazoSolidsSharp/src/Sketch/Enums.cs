@@ -88,6 +88,7 @@ namespace Teltazo.SolidsSharp.Sketch
         Parabola = 22,
         Conic = 23,
         MeshInterpolate = 24,
+        PolyLine = 25,
     }
 
     [PersistedEnum("psiw.solidsharp.sketch.iwsketchedgeclassification")]

@@ -14,5 +14,9 @@ public enum IwBezierPointType
     BezierCorner,
     Corner,
     TangentG2,
-    ConstructionPoint
+    ConstructionPoint,
+    /// <summary>
+    /// A point with acceleration (second-derivative) handles besides its tangent handles.
+    /// </summary>
+    Accel
 }

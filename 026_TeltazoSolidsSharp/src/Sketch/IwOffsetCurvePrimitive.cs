@@ -166,7 +166,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 }
             }
 
-            IwTArray<IwCurve>offsetCurves=new IwTArray<IwCurve>();
+            IwTArray<IwBSplineCurve>offsetCurves=new IwTArray<IwBSplineCurve>();
            IwCompositeCurve.CreateOffsetsOfManyCurves(compCurves, sides,   shapeTol, IwVector3d.UnitZ, OffsetCorner, true, OffsetDistance,offsetCurves);
 
 

@@ -882,7 +882,7 @@ public partial class IwSketch : IwTopology
         {
             if (!table.DoesVairableExist(dim.IDName))
             {
-                table.AddOrSetVariable(dim.IDName, dim.Value, dim.Equation);
+                table.AddOrSetVariable(dim.IDName, dim.Value, dim.Equation, null);
                 if (optAddedDimensions != null)
                 {
                     optAddedDimensions.Add(dim.IDName);

@@ -297,7 +297,7 @@ public partial class IwSketch : IwTopology
                     copy.RemoveAttributes((int)IwAttribute.ColorTag);
                     IwTagAttribute edgeIds = 
                         new IwTagAttribute(
-                            (int)IwSketchAttribute.EdgeId,
+                            IwTagAttribute.TagEdgeIdentifier,
                             edge.UniqueGUID,
                             0);
                     copy.AddAttributeErrorCheck(edgeIds);
@@ -331,7 +331,7 @@ public partial class IwSketch : IwTopology
                     copy.RemoveAttributes((int)IwAttribute.MaterialTag);
                     IwTagAttribute primIds =
                         new IwTagAttribute(
-                            (int)IwSketchAttribute.PrimitiveId,
+                            IwTagAttribute.TagEdgeIdentifier,
                             prim.UniqueGUID,
                             i);
                     ++i;

@@ -73,7 +73,7 @@ public partial class IwSketch : IwTopology
         for (int i = 0; i < visibleCurves.Size; i++)
         {
             IwCurve curve = visibleCurves[i];
-            IwTagAttribute tag = curve.FindAttribute((int)SSAttributes.SSGuid) as IwTagAttribute;
+            IwTagAttribute tag = curve.FindAttribute(IwTagAttribute.TagEdgeIdentifier) as IwTagAttribute;
             // The guid tag is read before the null check on curve, so each visible curve is
             // expected to carry an SSGuid tag attribute.
             IwSketchEdge pEdge = GetEdgeFromGuid(tag.FirstGUID);
@@ -100,7 +100,8 @@ public partial class IwSketch : IwTopology
                 }
             }
         }
-        IwExtent3d bbox = curveToTrim.CalculateBoundingBox();
+        IwExtent3d bbox = new IwExtent3d();
+        curveToTrim.CalculateBoundingBox(ref bbox);
         // The box is grown by twice the tolerance so points sitting just off the curve still get
         // the closer distance test.
         bbox.ExpandAbsolute(lineThreshold * 2.0);
@@ -965,7 +966,7 @@ public partial class IwSketch : IwTopology
                         // Each copy is tagged with the primitive guid and its index within the
                         // primitive. That lets callers map a drawn curve back to its source.
                         IwTagAttribute primitiveComponentAttribute = new(
-                          (int)SSAttributes.SSGeomType, curveGuid, j);
+                          IwTagAttribute.TagEdgeIdentifier, curveGuid, j);
                         primitiveCurve.AddAttributeErrorCheck(primitiveComponentAttribute);
                     }
                     curveGuidToCopyOfCurvesDictionary.Add(curveGuid, primitiveCurves);

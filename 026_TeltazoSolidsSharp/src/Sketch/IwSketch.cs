@@ -382,7 +382,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
 				double[] intersects = new double[4];
 				int noIntersects;
-				IwGeometryUtilities.LineCircleIntersect(startPoint, lineDirection, arcPlacement, arcRadius, 1e-06, out noIntersects, intersects);
+				IwGeometryUtilities.LineCircleInterst(startPoint, lineDirection, arcPlacement, arcRadius, 1e-06, out noIntersects, intersects);
 
 				double smallestDistance = 1.7976931348623158e+307;
 				IwVector3d newLoc = IwVector3d.Zero;

@@ -191,7 +191,7 @@ public class IwSketchBezierEdge : IwSketchEdge
         IwVector3d[] evaluated = new IwVector3d[3];
         // The new point's tangent handle is taken from the curve's first derivative at the closest
         // parameter, so inserting it keeps the existing shape close.
-        curve.Evaluate(closestParam, 2, evalPastEnd: true, evaluated);
+        curve.Evaluate(closestParam, 2, true, evaluated);
         IwVector3d tangent = evaluated[1];
 
         bezierEdge.InsertPoint(insertPoint, insertIndex, tangent);

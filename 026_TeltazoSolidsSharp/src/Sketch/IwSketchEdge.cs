@@ -830,9 +830,9 @@ public class IwSketchEdge : IwSketchSubObject
         // Only spline, polyline and interpolate edges accept a new vertex. The span whose two
         // vertices have the smallest summed distance to the point is chosen, and the vertex goes
         // at index i, between them.
-        if ( ( type == IwSketchEdgeType.SplineCurve ) ||
+        if ( ( type == IwSketchEdgeType.ControlNurbs ) ||
             ( type == IwSketchEdgeType.PolyLine ) ||
-            ( type == IwSketchEdgeType.InterpolateCurve ) )
+            ( type == IwSketchEdgeType.Interpolate ) )
         {
             double min_dist = 1.7976931348623158e+307;
             int closest_vertex = 0;

@@ -87,8 +87,8 @@ public class IwSketchParabolaEdge : IwSketchEdge
         double num2 = iwBSParabola.ClosestPoint(vector3d);
         IwExtent1d trimExtent = new IwExtent1d(num1);
         trimExtent.AddValue(num2);
-        iwBSParabola.EvaluatePoint(trimExtent.Min, out var point);
-        iwBSParabola.EvaluatePoint(trimExtent.Max, out var point1);
+        iwBSParabola.EvaluatePoint(trimExtent.Min, out IwVector3d point);
+        iwBSParabola.EvaluatePoint(trimExtent.Max, out IwVector3d point1);
         // The last two vertices are moved onto the curve at the trim ends, so the stored picks
         // always lie on the parabola.
         vertices[2].Point = point;

@@ -220,9 +220,9 @@ namespace Teltazo.SolidsSharp.Sketch
 					if (ptEdge.EdgeType != IwSketchEdgeType.Point)
 						continue;
 					// Handle translation runs only for vertex types outside the
-					// Bezier..AccelDerivIn range, so a handle being dragged never pulls its
+					// FirstDeriv..AccelDerivIn range, so a handle being dragged never pulls its
 					// siblings along.
-					if (VertexType < IwSketchVertexType.Bezier || VertexType > IwSketchVertexType.AccelDerivIn)
+					if (VertexType < IwSketchVertexType.FirstDeriv || VertexType > IwSketchVertexType.AccelDerivIn)
 					{
 					IwTArray<IwSketchVertex> sketchPoints = ptEdge.Vertices;
 					// Only the first vertex of a point edge carries the rest. Each later point
@@ -513,9 +513,9 @@ namespace Teltazo.SolidsSharp.Sketch
 							for (int i = 0; i < sketchPoints.Size; i++)
 							{
 								IwSketchVertex pt = sketchPoints[i];
-								// Any type below Bezier matches any non-handle vertex. Other types
+								// Any type below FirstDeriv matches any non-handle vertex. Other types
 								// need an exact match.
-								if (eType < IwSketchVertexType.Bezier && pt.VertexType < IwSketchVertexType.Bezier)
+								if (eType < IwSketchVertexType.FirstDeriv && pt.VertexType < IwSketchVertexType.FirstDeriv)
 									return pt;
 								else if (eType == pt.VertexType)
 									return pt;
@@ -551,7 +551,7 @@ namespace Teltazo.SolidsSharp.Sketch
 							for (int i = 0; i < sketchPoints.Size; i++)
 							{
 								IwSketchVertex pt = sketchPoints[i];
-								if (pt.VertexType >= IwSketchVertexType.Bezier)
+								if (pt.VertexType >= IwSketchVertexType.FirstDeriv)
 									rBezierPoints.Add(pt);
 							}
 						}
@@ -1032,7 +1032,7 @@ namespace Teltazo.SolidsSharp.Sketch
 								arc = new IwLine(3, xcurve01, xcurve02);
 							}
 						}
-						if (CornerType >= IwVertexFilletType.HermiteCorner)
+						if (CornerType >= IwVertexFilletType.G1BlendCurve)
 						{
 							IwVector3d[] evalDerivative = new IwVector3d[4];
 							IwVector3d[] evalDerivative2 = new IwVector3d[4];
@@ -1059,7 +1059,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
 							bool fairBlend = true;
 							// The end constraint order and iteration count are one less than the
-							// numeric corner type. Types from HermiteCorner up therefore mean
+							// numeric corner type. Types from G1BlendCurve up therefore mean
 							// higher continuity.
 							int endConstraintOrder = (int)CornerType - 1;
 							int endConstraintOrder2 = (int)CornerType - 1;
@@ -1160,7 +1160,7 @@ namespace Teltazo.SolidsSharp.Sketch
 			db.ReadBoolean(out var hasMIdCurve);
 			if (hasMIdCurve)
             {
-				IwBrepData.ReadCurveFromDB(IwObject.WorldDimension, IwBrepData.CurrentVersion, attributeIndexArray, out var curve, db);
+				IwBrepData.ReadCurveFromDB(3, IwBrepData.CurrentVersion, attributeIndexArray, out var curve, db);
 				Curve = curve;
             }
         }

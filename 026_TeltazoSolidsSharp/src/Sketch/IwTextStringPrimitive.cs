@@ -219,7 +219,8 @@ public class IwTextStringPrimitive : IwSketchPrimitive {
     }
 
     // Blazor/Skia Y coordinates are downward; solid sketch curves use the original glyph orientation.
-    path.Transform(SKMatrix.CreateScale(1f, -1f));
+    SKMatrix flipY = SKMatrix.CreateScale(1f, -1f);
+    path.Transform(in flipY);
 
     // Bounds are taken before the width scale, so the left edge used for translation is the
     // unscaled one; with a left of 2 and a scale of 0.5 the path ends up 1 unit right of the start
@@ -227,10 +228,12 @@ public class IwTextStringPrimitive : IwSketchPrimitive {
     SKRect originalBounds = path.Bounds;
     float originalLeft = originalBounds.Left;
     float originalTop = originalBounds.Top;
-    path.Transform(SKMatrix.CreateScale(textScale, 1f));
+    SKMatrix widthScale = SKMatrix.CreateScale(textScale, 1f);
+    path.Transform(in widthScale);
     double translateX = textStartPoint.x - originalLeft;
     double translateY = textStartPoint.y - originalTop;
-    path.Transform(SKMatrix.CreateTranslation((float)translateX, (float)translateY));
+    SKMatrix translation = SKMatrix.CreateTranslation((float)translateX, (float)translateY);
+    path.Transform(in translation);
 
     // The rotation angle is measured counter-clockwise about Z from the X axis to the reference
     // line, so text runs along the line from its start vertex.
@@ -252,7 +255,7 @@ public class IwTextStringPrimitive : IwSketchPrimitive {
       TransY = (float)transformedOrigin.y,
       Persp2 = 1
     };
-    path.Transform(transformMatrix);
+    path.Transform(in transformMatrix);
 
     return path;
   }

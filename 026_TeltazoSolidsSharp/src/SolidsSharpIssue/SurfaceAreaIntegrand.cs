@@ -4,7 +4,7 @@ namespace SolidsSharpIssue
     /// Integrand for numeric integration along the line u = fixedU; each value is the surface area
     /// element at (fixedU, t).
     /// </summary>
-    internal sealed class SurfaceAreaIntegrand : Teltazo.SolidsSharp.Performance.IwIntegFuncEvalObj
+    internal sealed class SurfaceAreaIntegrand : Teltazo.SolidsSharp.Core.IwIntegFuncEvalObj
     {
         private Teltazo.SolidsSharp.Surface.IwSurface surface;
         private double fixedU;

@@ -295,10 +295,18 @@ namespace Teltazo.SolidsSharp.StepFileReader
                     var curve0 = ruledSurface.Curves[0].CreateIwCurve();
                     var curve1 = ruledSurface.Curves[1].CreateIwCurve();
 
-                    IwBSplineSurface ruledSurf;
-                    IwBSplineSurface
-                        .CreateRuledSurface(curve0, curve1, IwSrfParamType.UDirection, out ruledSurf);
-                    iwSurface = ruledSurf;
+                    // As for extrusions, only B-spline curves can be ruled.
+                    if (curve0 is IwBSplineCurve bsCurve0 && curve1 is IwBSplineCurve bsCurve1)
+                    {
+                        IwBSplineSurface ruledSurf;
+                        IwBSplineSurface
+                            .CreateRuledSurface(bsCurve0, bsCurve1, IwSrfParamType.UDirection, out ruledSurf);
+                        iwSurface = ruledSurf;
+                    }
+                    else
+                    {
+                        IwAssert.Fails();
+                    }
                 }
             }
             else if (geometry is QuasiUniformSurface quasiUniformSurface)
@@ -494,7 +502,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
                 new IwExtent2d(
                     new IwVector2d(0.0, 0.0),
                     new IwVector2d(360.0, sweepDegrees)),
-                evaluateSecondPartials: false);
+                false);
             revolution.MakeNurb();
             return revolution;
         }

@@ -526,7 +526,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
                     if (pt.DistanceBetween(edgeStart) > tolerance &&
                         curve is Teltazo.SolidsSharp.Curve.IwBSplineCurve bsplineCurve)
                     {
-                        bsplineCurve.CreateBySplitAndJoinClosed(edgeStart, out var splitCurve);
+                        bsplineCurve.CreateBySplitAndJoinClosed(bsplineCurve.ClosestPoint(edgeStart), out var splitCurve);
                         // The split produces a new curve, so the old one is disposed before it is
                         // replaced.
                         curve.Dispose();
@@ -582,7 +582,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
                         }
                         else if (curve is Teltazo.SolidsSharp.Curve.IwBSplineCurve bsplineCurve)
                         {
-                            bsplineCurve.CreateBySplitAndJoinClosed(edgeStart, out var splitCurve);
+                            bsplineCurve.CreateBySplitAndJoinClosed(bsplineCurve.ClosestPoint(edgeStart), out var splitCurve);
                             // After the split the start vertex is at the new interval minimum, so
                             // only the upper bound needs to be moved to the end vertex.
                             splitCurve.DropOrClosestPoint(edgeEnd, tolerance, out var splitEndPar, out _);

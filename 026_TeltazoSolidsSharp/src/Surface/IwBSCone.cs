@@ -315,6 +315,48 @@ namespace Teltazo.SolidsSharp.Surface
         }
 
         /// <summary>
+        /// Creates a full cone (STEP conical surface, which is unbounded) whose axial range just
+        /// covers the model bounding box, stopping at the apex.
+        /// </summary>
+        /// <param name="placement">(input) Position of the cone; Z is the axis.</param>
+        /// <param name="dRadius">(input) Radius at the origin.</param>
+        /// <param name="dSemiAngleDeg">(input) Semi angle in degrees.</param>
+        /// <param name="bbox">(input) Bounding box of the model.</param>
+        public static IwBSCone CreateConeUsingBoundingBox(IwAxis2Placement placement, double dRadius,
+            double dSemiAngleDeg, IwExtent3d bbox)
+        {
+            CreateCanonical(placement, dRadius, dSemiAngleDeg, out IwBSCone cone);
+            IwExtent2d vDomain = AxialDomainOverBox(placement, bbox);
+            if (dSemiAngleDeg > 0.0)
+            {
+                // The radius R + v tan(a) reaches zero at the apex, below which there is no cone.
+                double dApex = -dRadius / Math.Tan(IwMath.DegreesToRadians(dSemiAngleDeg));
+                vDomain = new IwExtent2d(new IwVector2d(0.0, Math.Max(vDomain.Min.y, dApex)),
+                    new IwVector2d(360.0, Math.Max(vDomain.Max.y, dApex)));
+            }
+            cone.AdjustSTEPUVDomain(vDomain);
+            return cone;
+        }
+
+        /// <summary>
+        /// The analytic domain of a full turn whose axial (v) range spans the projections of the
+        /// eight box corners on the axis of the placement.
+        /// </summary>
+        protected static IwExtent2d AxialDomainOverBox(IwAxis2Placement placement, IwExtent3d bbox)
+        {
+            IwVector3d[] aCorners = new IwVector3d[8];
+            bbox.ComputeEightCorners(aCorners);
+            double dMin = double.MaxValue, dMax = -double.MaxValue;
+            foreach (IwVector3d vCorner in aCorners)
+            {
+                double dHeight = (vCorner - placement.Origin).Dot(placement.ZAxis);
+                dMin = Math.Min(dMin, dHeight);
+                dMax = Math.Max(dMax, dHeight);
+            }
+            return new IwExtent2d(new IwVector2d(0.0, dMin), new IwVector2d(360.0, dMax));
+        }
+
+        /// <summary>
         /// Create a new iso-parametric circle on the cone at the Z level of the reference point. 
         /// This will create a degenerate curve if the level is at an apex.
         /// </summary>
@@ -673,6 +715,17 @@ namespace Teltazo.SolidsSharp.Surface
             get
             {
                 return m_bInsideOut;
+            }
+        }
+
+        /// <summary>
+        /// Returns the cone's semi angle in degrees.
+        /// </summary>
+        public double SemiAngle
+        {
+            get
+            {
+                return m_dSemiAngle;
             }
         }
 

@@ -38,6 +38,17 @@ namespace Teltazo.SolidsSharp.Surface
             rpNewCylinder.MakeNurb();
         }
 
+        /// <summary>
+        /// Creates a full cylinder (STEP cylindrical surface, which is unbounded) whose axial range
+        /// just covers the model bounding box.
+        /// </summary>
+        public static IwBSCylinder CreateCylinderUsingBoundingBox(IwAxis2Placement placement, double dRadius, IwExtent3d bbox)
+        {
+            CreateCanonical(placement, dRadius, out IwBSCylinder cylinder);
+            cylinder.AdjustSTEPUVDomain(AxialDomainOverBox(placement, bbox));
+            return cylinder;
+        }
+
         #endregion
 
         #region Coincidence:

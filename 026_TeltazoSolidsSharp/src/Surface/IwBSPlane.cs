@@ -46,6 +46,24 @@ namespace Teltazo.SolidsSharp.Surface
       this.m_vAnalUVDomain.SetMinMax(new IwVector2d(-1.234567E+06, -1.234567E+06), new IwVector2d(1.234567E+06, 1.234567E+06));
     }
 
+    /// <summary>
+    /// A plane through crOrigin with the given normal, bounded to the projection of the box's
+    /// eight corners (as CreatePlaneUsingBoundingBox does).
+    /// </summary>
+    public IwBSPlane(IwVector3d crOrigin, IwVector3d crPlaneNormal, IwExtent3d crBox) : this(crOrigin, crPlaneNormal)
+    {
+      IwVector3d[] aCorners = new IwVector3d[8];
+      crBox.ComputeEightCorners(aCorners);
+      IwExtent2d uvbox = new IwExtent2d();
+      uvbox.Init();
+      foreach (IwVector3d vCorner in aCorners)
+      {
+        this.ProjectPointToUVDomain(vCorner, out IwVector2d uvPoint);
+        uvbox.AddPoint2d(uvPoint);
+      }
+      this.AdjustSTEPUVDomain(uvbox);
+    }
+
     public IwBSPlane(IwBSPlane crPlane) : base(crPlane)
     {
       this.m_vUVScale = crPlane.m_vUVScale;
@@ -211,7 +229,7 @@ namespace Teltazo.SolidsSharp.Surface
       this.EvaluatePointFast(min, out rPoint1);
       this.EvaluatePointFast(max, out rPoint2);
       IwLine isoLine;
-      IwLine.CreateLineSegment(IwCurveForm.Bezier3d, rPoint1, rPoint2, out isoLine);
+      IwLine.CreateLineSegment(3, rPoint1, rPoint2, out isoLine);
       isoLine.EditParameterization(rInterval);
       rpNewIsoCurve = isoLine;
     }
@@ -286,10 +304,10 @@ namespace Teltazo.SolidsSharp.Surface
       }
       IwVector3d rPoint1 = new IwVector3d();
       IwVector3d rPoint2 = new IwVector3d();
-      IwCurveForm eCurveForm;
+      int eCurveForm;
       if (bCurveInParameterSpace)
       {
-        eCurveForm = IwCurveForm.BezierLine;
+        eCurveForm = 2;
         rPoint1.x = crPoint1.x;
         rPoint1.y = crPoint1.y;
         rPoint1.z = 0.0;
@@ -299,7 +317,7 @@ namespace Teltazo.SolidsSharp.Surface
       }
       else
       {
-        eCurveForm = IwCurveForm.Bezier3d;
+        eCurveForm = 3;
         this.EvaluatePointFast(crPoint1, out rPoint1);
         this.EvaluatePointFast(point2, out rPoint2);
       }
@@ -352,7 +370,7 @@ namespace Teltazo.SolidsSharp.Surface
             IwExtent1d rInterval = new IwExtent1d(0.0, 1.0);
             // The UV line is first built over [0,1] and then reparameterized to the input
             // interval, so the UV curve shares the 3D curve's parameters.
-            IwLine iwLine2 = new IwLine((IwVector3d) crUvPoint1, (IwVector3d) rResultVector, rInterval, rLength, IwCurveForm.BezierLine);
+            IwLine iwLine2 = new IwLine((IwVector3d) crUvPoint1, (IwVector3d) rResultVector, rInterval, rLength, 2);
             IwAssert.NotNull(iwLine2);
             iwLine2.EditParameterization(crInterval);
             rpUVCurves.Add(iwLine2);
@@ -456,10 +474,10 @@ namespace Teltazo.SolidsSharp.Surface
             for (int index = 0; index < rControlPoints.Size; ++index)
               rControlPoints[index] = rControlPoints[index] * rWeights[index];
           }
-          IwBSplineCurve.CreateCanonical(IwPointType.Point2d, rDegree, rControlPoints, rCurveForm, rMultiplicities, rInteriorKnots, reKnotType, rWeights, new IwExtent1d?(), out iwBsPlineCurve1);
+          IwBSplineCurve.CreateCanonical(2, rDegree, rControlPoints, rCurveForm, rMultiplicities, rInteriorKnots, reKnotType, rWeights, new IwExtent1d?(), out iwBsPlineCurve1);
         }
         else
-          IwBSplineCurve.CreateCanonical(IwPointType.Point2d, rDegree, rControlPoints, rCurveForm, rMultiplicities, rInteriorKnots, reKnotType, null, new IwExtent1d?(), out iwBsPlineCurve1);
+          IwBSplineCurve.CreateCanonical(2, rDegree, rControlPoints, rCurveForm, rMultiplicities, rInteriorKnots, reKnotType, null, new IwExtent1d?(), out iwBsPlineCurve1);
         IwExtent1d rNewInterval = crInterval;
         iwBsPlineCurve1.Trim(ref rNewInterval);
         rpUVCurves.Add(iwBsPlineCurve1);
@@ -978,7 +996,7 @@ namespace Teltazo.SolidsSharp.Surface
         IwVector3d iwVector3d4 = new IwVector3d(rResult[0], rResult[1], rResult[2]);
         if (!this.IsBounded() || !crOtherPlane.IsBounded())
         {
-          IwCurve iwCurve = new IwLine(iwVector3d4, iwVector3d2, IwCurveForm.Bezier3d);
+          IwCurve iwCurve = new IwLine(iwVector3d4, iwVector3d2, 3);
           if (pOpt3DCurves != null)
             pOpt3DCurves.Add(iwCurve);
           if (pOptSurface1UVCurves != null)
@@ -1043,7 +1061,7 @@ namespace Teltazo.SolidsSharp.Surface
           double length = iwVector3d5.DistanceBetween(iwVector3d6);
           if (length < 1E-12)
             return;
-          IwCurve iwCurve = new IwLine(iwVector3d5, iwVector3d2, new IwExtent1d(0.0, 1.0), length, IwCurveForm.Bezier3d);
+          IwCurve iwCurve = new IwLine(iwVector3d5, iwVector3d2, new IwExtent1d(0.0, 1.0), length, 3);
           if (pOpt3DCurves != null)
             pOpt3DCurves.Add(iwCurve);
           if (pOptSurface1UVCurves != null)

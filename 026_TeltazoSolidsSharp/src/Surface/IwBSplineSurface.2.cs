@@ -135,7 +135,7 @@ public partial class IwBSplineSurface : IwSurface
 		/// <param name="lOptDegree"> Optional degree; it is not used.</param>
 	public static void CreateSkinnedSurface( IwTArray<IwBSplineCurve> crCrossSectionCurves, bool bSyncronized, IwSrfParamType eCrossSectionSurfParam, double dApproximationTol,
 								 	IwBSplineCurve pRail1, IwBSplineCurve pRail2, bool bRail1UsedAsSpineCurve, IwTArray<double> pIntersectionsWithRails,
-									IwBSplineSurface[] pDerivSurf, out IwBSplineSurface rpNewBSplineSurface, int? lOptDegree)
+									IwBSplineSurface[] pDerivSurf, out IwBSplineSurface rpNewBSplineSurface, int? lOptDegree = null)
 	{
 		rpNewBSplineSurface = null;
 		

@@ -69,10 +69,10 @@ namespace Teltazo.SolidsSharp.Surface
                 {
                     DrawTangentDiscontinuity(uIndex, vIndex, uIndex - 1, vIndex, uIndex + 1, vIndex);
                     DrawTangentDiscontinuity(uIndex, vIndex, uIndex, vIndex - 1, uIndex, vIndex + 1);
-                    aks(uIndex, vIndex, uIndex, vIndex - 1, uIndex - 1, vIndex - 1, uIndex + 1, vIndex - 1);
-                    aks(uIndex, vIndex, uIndex - 1, vIndex, uIndex - 1, vIndex - 1, uIndex - 1, vIndex + 1);
-                    aks(uIndex, vIndex, uIndex, vIndex + 1, uIndex - 1, vIndex + 1, uIndex + 1, vIndex + 1);
-                    aks(uIndex, vIndex, uIndex + 1, vIndex, uIndex + 1, vIndex - 1, uIndex + 1, vIndex + 1);
+                    DrawNonPlanarCorner(uIndex, vIndex, uIndex, vIndex - 1, uIndex - 1, vIndex - 1, uIndex + 1, vIndex - 1);
+                    DrawNonPlanarCorner(uIndex, vIndex, uIndex - 1, vIndex, uIndex - 1, vIndex - 1, uIndex - 1, vIndex + 1);
+                    DrawNonPlanarCorner(uIndex, vIndex, uIndex, vIndex + 1, uIndex - 1, vIndex + 1, uIndex + 1, vIndex + 1);
+                    DrawNonPlanarCorner(uIndex, vIndex, uIndex + 1, vIndex, uIndex + 1, vIndex - 1, uIndex + 1, vIndex + 1);
                     vIndex += 3;
                 }
             }

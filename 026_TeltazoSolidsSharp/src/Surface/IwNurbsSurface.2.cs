@@ -464,6 +464,27 @@ namespace Teltazo.SolidsSharp.Surface
         }
 
         /// <summary>
+        /// The curve of one row of the control net: it runs in the given direction, through the
+        /// control points (and weights) at the given index of the other direction, with this
+        /// surface's degree and knots in that direction.
+        /// </summary>
+        internal IwNurbsCurve GetControlPointCurve(IwSrfParamType direction, int index)
+        {
+            bool alongU = direction == IwSrfParamType.UDirection;
+            int count = alongU ? NumUCtrlPts : NumVCtrlPts;
+            IwVector3d[] points = new IwVector3d[count];
+            double[] weights = m_weights == null ? null : new double[count];
+            for (int i = 0; i < count; i++)
+            {
+                points[i] = alongU ? m_controlPoints[i, index] : m_controlPoints[index, i];
+                if (weights != null)
+                    weights[i] = alongU ? m_weights[i, index] : m_weights[index, i];
+            }
+            double[] knots = (double[])(alongU ? KnotVectorU : KnotVectorV).Clone();
+            return new IwNurbsCurve(alongU ? DegreeU : DegreeV, knots, points, weights);
+        }
+
+        /// <summary>
         /// At the first or last knot, the boundary row of control points is copied directly instead
         /// of blended. This equals the blended result when that end of the knot vector has full
         /// multiplicity.
@@ -787,7 +808,7 @@ namespace Teltazo.SolidsSharp.Surface
         /// </summary>
         internal void GetControlPoint(IwControlPointFormType form, int uIndex, int vIndex, out IwVector3d point, out double weight)
         {
-            IwVector4d homogeneous = dfm(uIndex, vIndex);
+            IwVector4d homogeneous = GetHomogeneousPoint(uIndex, vIndex);
             if (form == IwControlPointFormType.EuclidianRational)
             {
                 point = homogeneous.HomMap();

@@ -41,7 +41,7 @@ public partial class IwNurbsSurface : IDisposable
 				}
 			}
 
-			IwVector4d[][] pts = this.GetHPoints();
+			IwVector4d[][] pts = this.GetHomogeneousControlPoints();
 
 			double[] arr = new double[DegreeU];
 
@@ -167,7 +167,7 @@ public partial class IwNurbsSurface : IDisposable
 				}
 			}
 
-			IwVector4d[][] vecHPts = GetHPoints();
+			IwVector4d[][] vecHPts = GetHomogeneousControlPoints();
 			double[] dVec = new double[DegreeV];
 
 			for (l = 0; l <= DegreeV; l++)
@@ -306,7 +306,7 @@ public partial class IwNurbsSurface : IDisposable
 			for (int j = 0; j < b; j++)
 			{
 				// The scale is applied in local coordinates before the placement transform.
-				IwVector3d pt = this.ControlPointAt(i, j);
+				IwVector3d pt = this.GetControlPoint(i, j);
 				if (scale != null)
 				{
 					pt.x *= vec.x;
@@ -327,10 +327,10 @@ public partial class IwNurbsSurface : IDisposable
 
 	internal void MinimizeParameterization()
 	{
-		IwVector4d[][] pts = GetHPoints();
+		IwVector4d[][] pts = GetHomogeneousControlPoints();
 		// The homogeneous points are rationalized and stored before the bases are rebuilt.
 		pts = IwLinAl3d.Rationalize(pts);
-		SetControlPoints(pts, true);
+		SetControlPointsFromHomogeneous(pts, true);
 
 		double[] kU = new double[KnotVectorU.Length];
 		KnotVectorU.CopyTo(kU, 0);
@@ -354,7 +354,7 @@ public partial class IwNurbsSurface : IDisposable
 		int deg;
 		double[] kts;
 
-		GetKnots(dir, out kts, out deg);
+		GetKnotVector(dir, out kts, out deg);
 		double[] newKts = new double[kts.Length];
 		double min = kts[0];
 		double max = kts[kts.Length - 1];
@@ -364,7 +364,7 @@ public partial class IwNurbsSurface : IDisposable
 		for (int i = 0; i < kts.Length; i++)
 			newKts[kts.Length - 1 - i] = min + max - kts[i];
 
-		IwVector4d[][] oldVals = GetHPoints();
+		IwVector4d[][] oldVals = GetHomogeneousControlPoints();
 		bool isRat = IsRational();
 		if (dir == IwSrfParamType.UDirection)
 		{
@@ -374,7 +374,7 @@ public partial class IwNurbsSurface : IDisposable
 			// the same with the direction flipped.
 			for (int i = 0; i < NumUCtrlPts; i++)
 				newPts[NumUCtrlPts - 1 - i] = oldVals[i];
-			SetControlPoints(newPts, isRat);
+			SetControlPointsFromHomogeneous(newPts, isRat);
 		}
 		else
 		{
@@ -386,7 +386,7 @@ public partial class IwNurbsSurface : IDisposable
 				for (int j = 0; j < NumVCtrlPts; j++)
 					newPts[i][NumVCtrlPts - 1 - j] = oldVals[i][j];
 			}
-			SetControlPoints(newPts, isRat);
+			SetControlPointsFromHomogeneous(newPts, isRat);
 		}
 	}
 
@@ -459,8 +459,8 @@ public partial class IwNurbsSurface : IDisposable
 			IwNurbsSurface toExtend = new IwNurbsSurface(extendingSrf);
 			IwNurbsSurface extendSrf = new IwNurbsSurface(this);
 			toExtend.ExtendSurface(extendDir, extendSrf, extDir, tol);
-			IwVector4d[][] hpts = toExtend.GetHPoints();
-			SetControlPoints(hpts, true);
+			IwVector4d[][] hpts = toExtend.GetHomogeneousControlPoints();
+			SetControlPointsFromHomogeneous(hpts, true);
 			m_uBasis = new IwNurbsBasis(toExtend.m_uBasis);
 			m_vBasis = new IwNurbsBasis(toExtend.m_vBasis);
 		}
@@ -487,32 +487,32 @@ public partial class IwNurbsSurface : IDisposable
 		else
 			inExDir = IwSrfParamType.UDirection;
 
-		// The direction across the seam is given a common order first, so the two control nets
-		// line up row for row.
-		MakeOrderEquivalent(extendingSrf, inExDir);
+		// The direction across the seam is made compatible first (degree, range and knots), so
+		// the two control nets line up row for row.
+		MakeCompatible(extendingSrf, inExDir);
 
 		int deg1;
 		double[] kts1;
-		GetKnots(extendDir, out kts1, out deg1);
+		GetKnotVector(extendDir, out kts1, out deg1);
 		int deg2;
 		double[] kts2;
-		extendingSrf.GetKnots(extendDir, out kts2, out deg2);
+		extendingSrf.GetKnotVector(extendDir, out kts2, out deg2);
 		// Both surfaces are brought to the higher degree along the extension so their knot vectors
 		// can be joined.
 		int hPtsDeg = deg1;
 		if (deg1 > deg2)
 		{
-			extendingSrf.IncreasePolynomialOrder(extendDir, deg1 - deg2);
+			extendingSrf.RaiseDegree(extendDir, deg1 - deg2);
 			hPtsDeg = deg1;
 		}
 		else if (deg1 < deg2)
 		{
-			this.IncreasePolynomialOrder(extendDir, deg2 - deg1);
+			this.RaiseDegree(extendDir, deg2 - deg1);
 			hPtsDeg = deg2;
 		}
 
-		GetKnots(extendDir, out kts1, out deg1);
-		extendingSrf.GetKnots(extendDir, out kts2, out deg2);
+		GetKnotVector(extendDir, out kts1, out deg1);
+		extendingSrf.GetKnotVector(extendDir, out kts2, out deg2);
 
 		// Shifts the second knot vector so it starts where the first ends, making the parameter
 		// range continuous across the seam.
@@ -535,8 +535,8 @@ public partial class IwNurbsSurface : IDisposable
 		}
 		hKts[hKts.Length - 1] = kts2[kts2.Length - 1];
 
-		IwVector4d[][] pts1 = GetHPoints();
-		IwVector4d[][] pts2 = extendingSrf.GetHPoints();
+		IwVector4d[][] pts1 = GetHomogeneousControlPoints();
+		IwVector4d[][] pts2 = extendingSrf.GetHomogeneousControlPoints();
 
 		if (extendDir == IwSrfParamType.UDirection)
 		{
@@ -567,7 +567,7 @@ public partial class IwNurbsSurface : IDisposable
 			}
 			KnotVectorU = hKts;
 			DegreeU = hPtsDeg;
-			SetControlPoints(allPts, true);
+			SetControlPointsFromHomogeneous(allPts, true);
 		}
 		else
 		{
@@ -591,7 +591,7 @@ public partial class IwNurbsSurface : IDisposable
 			}
 			KnotVectorV = hKts;
 			DegreeV = hPtsDeg;
-			SetControlPoints(allPts, true);
+			SetControlPointsFromHomogeneous(allPts, true);
 		}
 		// Removes knots that lie within 1e-12 of each other after the join.
 		int close = CloseMultiples(1.0e-12);
@@ -802,7 +802,7 @@ public partial class IwNurbsSurface : IDisposable
 			IwVector4d[] hpts = new IwVector4d[numPts];
 			for (int i = 0; i < numPts; i++)
 			{
-				hpts[i] = HomogeneousControlPointAt(i, index);
+				hpts[i] = GetHomogeneousPoint(i, index);
 			}
 			IwVector3d[] pts = new IwVector3d[numPts];
 			double[] wgts = new double[numPts];
@@ -813,14 +813,14 @@ public partial class IwNurbsSurface : IDisposable
 				pts[i] = pt;
 				wgts[i] = hpt.w;
 			}
-			return new IwNurbsCurve(DegreeU, GetKnotVector(IwSrfParamType.UDirection), pts, wgts);
+			return new IwNurbsCurve(DegreeU, (double[])KnotVectorU.Clone(), pts, wgts);
 		}
 
 		int numVPts = NumVCtrlPts;
 		IwVector4d[] vHpts = new IwVector4d[numVPts];
 		for (int j = 0; j < numVPts; j++)
 		{
-			vHpts[j] = HomogeneousControlPointAt(index, j);
+			vHpts[j] = GetHomogeneousPoint(index, j);
 		}
 		IwVector3d[] vPts = new IwVector3d[numVPts];
 		double[] vWgts = new double[numVPts];
@@ -831,7 +831,7 @@ public partial class IwNurbsSurface : IDisposable
 			vPts[j] = pt;
 			vWgts[j] = hpt.w;
 		}
-		return new IwNurbsCurve(DegreeV, GetKnotVector(IwSrfParamType.VDirection), vPts, vWgts);
+		return new IwNurbsCurve(DegreeV, (double[])KnotVectorV.Clone(), vPts, vWgts);
 	}
 
 	// input:
@@ -942,9 +942,9 @@ public partial class IwNurbsSurface : IDisposable
 		ComputeParameters(pts, out uParams, out vParams);
 
 		double[] uKnots = new double[n + degU + 2];
-		IwNurbsCurve.ComputeKnotVector(uParams, degU, false, false, ref uKnots);
+		IwNurbsCurve.AverageKnots(uParams, degU, false, false, ref uKnots);
 		double[] vKnots = new double[m + degV + 2];
-		IwNurbsCurve.ComputeKnotVector(vParams, degV, false, false, ref vKnots);
+		IwNurbsCurve.AverageKnots(vParams, degV, false, false, ref vKnots);
 
 		IwVector3d[,] colPts = new IwVector3d[n + 1, m + 1];
 		IwVector3d[,] ctrlPts = new IwVector3d[n + 1, m + 1];

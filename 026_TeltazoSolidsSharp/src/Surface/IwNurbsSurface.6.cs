@@ -24,10 +24,10 @@ namespace Teltazo.SolidsSharp.Surface
             // The knot count is the continuity argument plus degree plus one, so that argument
             // acts as the control point count.
             double[] U = new double[a_iU_continuity + a_iU_degree + 1];
-            IwNurbsCurve.ComputeKnots(parU, a_iU_degree, false, false, ref U);
+            IwNurbsCurve.AverageKnots(parU, a_iU_degree, false, false, ref U);
 
             double[] V = new double[a_iV_continuity + a_iV_degree + 1];
-            IwNurbsCurve.ComputeKnots(parV, a_iV_degree, false, false, ref V);
+            IwNurbsCurve.AverageKnots(parV, a_iV_degree, false, false, ref V);
 
             //!create per direction matrices
             double[][] matU = new double[numU - 1][];
@@ -227,7 +227,7 @@ namespace Teltazo.SolidsSharp.Surface
             {
                 //!interior knots plus front matching k + back k
                 KnotVector = new double[a_vGlobalParameters.Size + a_iUDeg + 1 + numMatchingRows];
-                IwNurbsCurve.ComputeKnots(a_vGlobalParameters, a_iUDeg, matchToStart, matchToEnd, ref KnotVector);
+                IwNurbsCurve.AverageKnots(a_vGlobalParameters, a_iUDeg, matchToStart, matchToEnd, ref KnotVector);
             }
             else
             {
@@ -360,7 +360,7 @@ namespace Teltazo.SolidsSharp.Surface
 
                 if (a_bMatchToStart)
                 {
-                    IwNurbsCurve u0 = a_vToMatchSurfs[0].GetIsoCurve(rowDir, i);
+                    IwNurbsCurve u0 = a_vToMatchSurfs[0].GetControlPointCurve(rowDir, i);
                     IwVector3d[] u0ptAndDeriv = new IwVector3d[2];
 
                     // The start tangent is the derivative at the last knot of the start surface's
@@ -370,7 +370,7 @@ namespace Teltazo.SolidsSharp.Surface
                 }
                 if (a_bMatchToEnd)
                 {
-                    IwNurbsCurve usmax = a_vToMatchSurfs[1].GetIsoCurve(rowDir, i);
+                    IwNurbsCurve usmax = a_vToMatchSurfs[1].GetControlPointCurve(rowDir, i);
                     IwVector3d[] usmaxptAndDeriv = new IwVector3d[2];
                     // The end tangent is the derivative at the first knot of the end surface's
                     // iso-curve, so the new surface joins where that surface begins.
@@ -440,7 +440,7 @@ namespace Teltazo.SolidsSharp.Surface
 
                 if (matchToStart)
                 {
-                    IwNurbsCurve u0 = a_vToMatchSurfs[0].GetIsoCurve(rowDir, i);
+                    IwNurbsCurve u0 = a_vToMatchSurfs[0].GetControlPointCurve(rowDir, i);
                     IwVector3d[] u0ptAndDeriv = new IwVector3d[2];
                     u0.ComputeRationalDerivatives(u0.KnotVector[u0.KnotVector.Length - 1], 1, true, u0ptAndDeriv);
                     vMatchingPts[0] = u0ptAndDeriv[1];
@@ -449,7 +449,7 @@ namespace Teltazo.SolidsSharp.Surface
                 }
                 if (matchToEnd)
                 {
-                    IwNurbsCurve usmax = a_vToMatchSurfs[1].GetIsoCurve(rowDir, i);
+                    IwNurbsCurve usmax = a_vToMatchSurfs[1].GetControlPointCurve(rowDir, i);
                     IwVector3d[] usmaxptAndDeriv = new IwVector3d[2];
                     usmax.ComputeRationalDerivatives(usmax.KnotVector[0], 1, true, usmaxptAndDeriv);
                     if (matchToStart)

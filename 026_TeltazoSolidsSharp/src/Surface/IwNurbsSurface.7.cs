@@ -625,7 +625,7 @@ namespace Teltazo.SolidsSharp.Surface
 					double v = (vKnots[vCtr] + vKnots[vCtr + 1]) / 2.0;
 
 					// Isoparm U Direction
-					IwNurbsCurve isoparmCurve = o_ruledSweptSurf.getIsoparmCurve(IwSrfParamType.VDirection, v);
+					IwNurbsCurve isoparmCurve = o_ruledSweptSurf.CreateIsoCurve(IwSrfParamType.VDirection, v);
 
 					//
 					// Frame of the path at the sample
@@ -643,7 +643,7 @@ namespace Teltazo.SolidsSharp.Surface
 					else
 					{
 						IwVector3d[] derivatives = new IwVector3d[2];
-						pathCurve.evaluateDerivatives(v, 1, true, derivatives);
+						pathCurve.EvaluateDerivatives(v, 1, true, derivatives);
 						IwVector3d origin = derivatives[0];
 
 						IwVector3d normal;
@@ -683,7 +683,7 @@ namespace Teltazo.SolidsSharp.Surface
 
 					// Move the isoparm back into the profile's space
 					frame = frame.Invert();
-					isoparmCurve.transform(frame, scale);
+					isoparmCurve.Transform(frame, scale);
 
 					// For loop from Knots Initial Knot to Final Knot
 					for (double sampleValue = 0; sampleValue < 20; sampleValue++)
@@ -700,7 +700,7 @@ namespace Teltazo.SolidsSharp.Surface
 						IwVector3d nurbsCrvPoint;
 						nurbsCrvPoint = new IwVector3d();
 
-						profileCurve.evaluatePoint(eval, out nurbsCrvPoint);
+						profileCurve.EvaluatePoint(eval, out nurbsCrvPoint);
 						maxDist = System.Math.Max((isoparmCrvPoint - nurbsCrvPoint).Length(), maxDist);
 					}
 				}
@@ -753,9 +753,9 @@ namespace Teltazo.SolidsSharp.Surface
 					// at the boundary.  The partial derivative is estimated by sampling both corners
 					// and the midpoint of the boundary.
 					// 
-					evaluateFrame(aParamMin, true, true, out zzPt, out uDerivMin, out vDerivMin);
-					evaluateFrame(aParamMid, true, true, out zzPt, out uDerivMid, out vDerivMid);
-					evaluateFrame(aParamMax, true, true, out zzPt, out uDerivMax, out vDerivMax);
+					EvaluatePointAndTangents(aParamMin, true, true, out zzPt, out uDerivMin, out vDerivMin);
+					EvaluatePointAndTangents(aParamMid, true, true, out zzPt, out uDerivMid, out vDerivMid);
+					EvaluatePointAndTangents(aParamMax, true, true, out zzPt, out uDerivMax, out vDerivMax);
 
 					double aAvgPartial = (uDerivMin.Length() + uDerivMid.Length() + uDerivMax.Length()) / 3.0;
 					// This converts a geometric distance into a parameter step: distance divided
@@ -785,9 +785,9 @@ namespace Teltazo.SolidsSharp.Surface
 					// at the boundary.  The partial derivative is estimated by sampling both corners
 					// and the midpoint of the boundary.
 					// 
-					evaluateFrame(aParamMin, true, true, out zzPt, out uDerivMin, out vDerivMin);
-					evaluateFrame(aParamMid, true, true, out zzPt, out uDerivMid, out vDerivMid);
-					evaluateFrame(aParamMax, true, true, out zzPt, out uDerivMax, out vDerivMax);
+					EvaluatePointAndTangents(aParamMin, true, true, out zzPt, out uDerivMin, out vDerivMin);
+					EvaluatePointAndTangents(aParamMid, true, true, out zzPt, out uDerivMid, out vDerivMid);
+					EvaluatePointAndTangents(aParamMax, true, true, out zzPt, out uDerivMax, out vDerivMax);
 
 					double aAvgPartial = (uDerivMin.Length() + uDerivMid.Length() + uDerivMax.Length()) / 3.0;
 					double dLocalAmount = dAmount / aAvgPartial;
@@ -829,9 +829,9 @@ namespace Teltazo.SolidsSharp.Surface
 					// at the boundary.  The partial derivative is estimated by sampling both corners
 					// and the midpoint of the boundary.
 					// 
-					evaluateFrame(aParamMin, true, true, out zzPt, out uDerivMin, out vDerivMin);
-					evaluateFrame(aParamMid, true, true, out zzPt, out uDerivMid, out vDerivMid);
-					evaluateFrame(aParamMax, true, true, out zzPt, out uDerivMax, out vDerivMax);
+					EvaluatePointAndTangents(aParamMin, true, true, out zzPt, out uDerivMin, out vDerivMin);
+					EvaluatePointAndTangents(aParamMid, true, true, out zzPt, out uDerivMid, out vDerivMid);
+					EvaluatePointAndTangents(aParamMax, true, true, out zzPt, out uDerivMax, out vDerivMax);
 
 					double aAvgPartial = (vDerivMin.Length() + vDerivMid.Length() + vDerivMax.Length()) / 3.0;
 					double dLocalAmount = dAmount / aAvgPartial;
@@ -856,9 +856,9 @@ namespace Teltazo.SolidsSharp.Surface
 					// at the boundary.  The partial derivative is estimated by sampling both corners
 					// and the midpoint of the boundary.
 					// 
-					evaluateFrame(aParamMin, true, true, out zzPt, out uDerivMin, out vDerivMin);
-					evaluateFrame(aParamMid, true, true, out zzPt, out uDerivMid, out vDerivMid);
-					evaluateFrame(aParamMax, true, true, out zzPt, out uDerivMax, out vDerivMax);
+					EvaluatePointAndTangents(aParamMin, true, true, out zzPt, out uDerivMin, out vDerivMin);
+					EvaluatePointAndTangents(aParamMid, true, true, out zzPt, out uDerivMid, out vDerivMid);
+					EvaluatePointAndTangents(aParamMax, true, true, out zzPt, out uDerivMax, out vDerivMax);
 
 					double aAvgPartial = (vDerivMin.Length() + vDerivMid.Length() + vDerivMax.Length()) / 3.0;
 					double dLocalAmount = dAmount / aAvgPartial;
@@ -921,7 +921,7 @@ namespace Teltazo.SolidsSharp.Surface
 			// Repeat the first control point at the front
 			if (bLessThanZero == true)
 			{
-				ptTemp = aCurve.getControlPoint(0);
+				ptTemp = aCurve.GetHomogeneousPoint(0);
 
 				for (int ctr1 = 0; ctr1 < aDiff; ctr1++)
 				{
@@ -930,17 +930,17 @@ namespace Teltazo.SolidsSharp.Surface
 
 				for (int ctr1 = aDiff; ctr1 < numArrayPts; ctr1++)
 				{
-					acontrolPoints[ctr1] = aCurve.getControlPoint(ctr1 - aDiff);
+					acontrolPoints[ctr1] = aCurve.GetHomogeneousPoint(ctr1 - aDiff);
 				}
 			}
 
 			// Repeat the last control point at the back
 			else
 			{
-				ptTemp = aCurve.getControlPoint(numCurvePts - 1);
+				ptTemp = aCurve.GetHomogeneousPoint(numCurvePts - 1);
 				for (int ctr1 = 0; ctr1 < numCurvePts; ctr1++)
 				{
-					acontrolPoints[ctr1] = aCurve.getControlPoint(ctr1);
+					acontrolPoints[ctr1] = aCurve.GetHomogeneousPoint(ctr1);
 				}
 				for (int ctr1 = numArrayPts - aDiff; ctr1 < numArrayPts; ctr1++)
 				{
@@ -975,7 +975,7 @@ namespace Teltazo.SolidsSharp.Surface
 
 			IwVector4d[][] aNewControlPoints;
 
-			IwNurbsCurve curveTemp = getControlPointCurve(direction, 0);
+			IwNurbsCurve curveTemp = GetControlPointCurve(direction, 0);
 			IwNurbsCurve curveTemp2;
 
 			// If the first control-point row closes on itself, the last row is used to get the
@@ -992,7 +992,7 @@ namespace Teltazo.SolidsSharp.Surface
 					iU = this.NumUCtrlPts - 1;
 				}
 
-				curveTemp = this.getControlPointCurve(direction, iU);
+				curveTemp = this.GetControlPointCurve(direction, iU);
 			}
 
 			curveTemp2 = null;
@@ -1012,7 +1012,7 @@ namespace Teltazo.SolidsSharp.Surface
 			// The new knots and degree come from this one reference row. Every other row must
 			// match its count, and closed rows are padded up to it.
 			aNumNewPts = curveTemp2.NumberControlPoints;
-			aNewUVKnots = curveTemp2.getKnotArray();
+			aNewUVKnots = curveTemp2.CopyKnotVector();
 
 			int degree = curveTemp2.Degree;
 
@@ -1044,7 +1044,7 @@ namespace Teltazo.SolidsSharp.Surface
 			// Extend every row of control points in turn.
 			for (int iU = 0; iU < aNumCurves; iU++)
 			{
-				curveTemp = this.getControlPointCurve(direction, iU);
+				curveTemp = this.GetControlPointCurve(direction, iU);
 
 				IwAssert.NotNull(curveTemp);
 
@@ -1087,7 +1087,7 @@ namespace Teltazo.SolidsSharp.Surface
 					}
 					else
 					{
-						aNewControlPoints[iU] = curveTemp2.getControlPoints();
+						aNewControlPoints[iU] = curveTemp2.GetHomogeneousControlPoints();
 					}
 				}
 			}
@@ -1121,7 +1121,7 @@ namespace Teltazo.SolidsSharp.Surface
 			else if (isInUDomain)
 			{
 				pPoint = new IwVector3d();
-				IwNurbsCurve aCurNurbsCurve = this.getIsoparmCurve(IwSrfParamType.UDirection, uvParam.x);
+				IwNurbsCurve aCurNurbsCurve = this.CreateIsoCurve(IwSrfParamType.UDirection, uvParam.x);
 				// Only the isoparm through the in-range parameter is extended, which is cheaper
 				// than extending the whole surface.
 				aCurNurbsCurve.extend(uvParam.y, IwContinuityType.GeometricContinuity1, out aCurNurbsCurve, false);
@@ -1130,7 +1130,7 @@ namespace Teltazo.SolidsSharp.Surface
 			else if (isInVDomain)
 			{
 				pPoint = new IwVector3d();
-				IwNurbsCurve aCurNurbsCurve = this.getIsoparmCurve(IwSrfParamType.VDirection, uvParam.y);
+				IwNurbsCurve aCurNurbsCurve = this.CreateIsoCurve(IwSrfParamType.VDirection, uvParam.y);
 				aCurNurbsCurve.extend(uvParam.x, IwContinuityType.GeometricContinuity1, out aCurNurbsCurve, false);
 				aCurNurbsCurve.EvaluateEuclideanPoint(uvParam.x, out pPoint);
 			}
@@ -1142,7 +1142,7 @@ namespace Teltazo.SolidsSharp.Surface
 				// isoparm at u is extended in V.
 				this.extendToParameter(IwSrfParamType.UDirection, uvParam.x, IwContinuityType.GeometricContinuity1, true, out newsurf);
 
-				IwNurbsCurve aCurNurbsCurve = newsurf.getIsoparmCurve(IwSrfParamType.UDirection, uvParam.x);
+				IwNurbsCurve aCurNurbsCurve = newsurf.CreateIsoCurve(IwSrfParamType.UDirection, uvParam.x);
 				aCurNurbsCurve.extend(uvParam.y, IwContinuityType.GeometricContinuity1, out aCurNurbsCurve, false);
 				aCurNurbsCurve.EvaluateEuclideanPoint(uvParam.y, out pPoint);
 			}
@@ -1261,7 +1261,7 @@ namespace Teltazo.SolidsSharp.Surface
 					IwTArray<double> xmKnots = new IwTArray<double>();
 					IwTArray<double> wnKnots = new IwTArray<double>();
 
-					curveTemp.getKnots(xmKnots);
+					curveTemp.GetKnots(xmKnots);
 
 					if (aDirection == IwSrfParamType.UDirection)
 					{
@@ -1282,7 +1282,7 @@ namespace Teltazo.SolidsSharp.Surface
 					computeKnotInsertionValue(wnKnots, xmKnots, out maxConsider);
 
 					// Inserting the knot twice adds exactly the two missing control points.
-					curveTemp.insertKnot(maxConsider, uCnt);
+					curveTemp.InsertKnot(maxConsider, uCnt);
 
 					bCurve = curveTemp;
 				}
@@ -1295,11 +1295,11 @@ namespace Teltazo.SolidsSharp.Surface
 				// equal NumVCtrlPts.
 				if (abFront)
 				{
-					zzControlPoints[0] = bCurve.getControlPoints();
+					zzControlPoints[0] = bCurve.GetHomogeneousControlPoints();
 				}
 				else
 				{
-					zzControlPoints[this.NumUCtrlPts - 1] = bCurve.getControlPoints();
+					zzControlPoints[this.NumUCtrlPts - 1] = bCurve.GetHomogeneousControlPoints();
 				}
 			}
 			else

@@ -1066,7 +1066,7 @@ namespace Teltazo.SolidsSharp.Surface
             slicePara.Add(1.0);
 
             vKnots = new double[interm.Length + degree + 1];
-            IwNurbsCurve.ComputeKnotVector(slicePara, degree, false, false, ref vKnots);
+            IwNurbsCurve.AverageKnots(slicePara, degree, false, false, ref vKnots);
             IwVector4d[] cpoints = new IwVector4d[interm.Length];
             for (int j = 0; j < poleCount; j++)
             {

@@ -58,7 +58,7 @@ namespace Teltazo.SolidsSharp.Surface
       {
         IwCurve rpNewCurve;
         crSource._generatingCurve.Copy(out rpNewCurve);
-        _generatingCurve = (IwBSplineCurve)rpNewCurve;
+        _generatingCurve = rpNewCurve;
         if (_generatingCurve == null)
         {
           IwAssert.Message("Failed to copy the IwSurfOfRevolution generator curve in the copy constructor for IwSurfOfRevolution.");
@@ -964,6 +964,129 @@ namespace Teltazo.SolidsSharp.Surface
           pOptSurface2UVCurves.Add(null);
         if (pOptDeviations != null)
           pOptDeviations.Add(0.0);
+      }
+    }
+
+    /// <summary>
+    /// A sphere is a surface of revolution with a circular generator; the coaxial case is solved
+    /// through the generators, any other is left to the generic solver.
+    /// </summary>
+    public virtual void IntersectWithSphere(IwExtent2d crUVDomain, IwSphere crSphere, IwExtent2d crSphereUVDomain, bool[] bUseSurfaceEdges, double? pdOpt3DApproximationTol, double? pdOptAngleTolRadians, out bool rbNeedsMoreIntersections, IwTArray<IwCurve> pOpt3DCurves, IwTArray<IwCurve> pOptSurface1UVCurves, IwTArray<IwCurve> pOptSurface2UVCurves, IwTArray<IwTsectCurveType> pOptCurveTypes, IwTArray<double> pOptDeviations)
+    {
+      IntersectWithSurfOfRevolution(crUVDomain, crSphere, crSphereUVDomain, bUseSurfaceEdges, pdOpt3DApproximationTol, pdOptAngleTolRadians, out rbNeedsMoreIntersections, pOpt3DCurves, pOptSurface1UVCurves, pOptSurface2UVCurves, pOptCurveTypes, pOptDeviations);
+    }
+
+    /// <summary>
+    /// The cone is handled as a surface of revolution of its straight generator at angle 0 about
+    /// its own axis, over its own angular range; only the 3D curves depend on it.
+    /// </summary>
+    public virtual void IntersectWithCone(IwExtent2d crUVDomain, IwCone crCone, IwExtent2d crConeUVDomain, bool[] bUseSurfaceEdges, double? pdOpt3DApproximationTol, double? pdOptAngleTolRadians, out bool rbNeedsMoreIntersections, IwTArray<IwCurve> pOpt3DCurves, IwTArray<IwCurve> pOptSurface1UVCurves, IwTArray<IwCurve> pOptSurface2UVCurves, IwTArray<IwTsectCurveType> pOptCurveTypes, IwTArray<double> pOptDeviations)
+    {
+      crCone.CreateGeneratorFromAngle(0.0, out IwCurve pConeGenerator);
+      IwAxis2Placement vConePosition = crCone.Position;
+      IwSurfOfRevolution vConeRevolution = new IwSurfOfRevolution(pConeGenerator, vConePosition.Origin, vConePosition.XAxis, vConePosition.YAxis, crCone.PeriodicUVDomain, false);
+      IntersectWithSurfOfRevolution(crUVDomain, vConeRevolution, crConeUVDomain, bUseSurfaceEdges, pdOpt3DApproximationTol, pdOptAngleTolRadians, out rbNeedsMoreIntersections, pOpt3DCurves, pOptSurface1UVCurves, pOptSurface2UVCurves, pOptCurveTypes, pOptDeviations);
+    }
+
+    /// <summary>
+    /// u spans come from the angular range with the angle and chord-height steps of the largest
+    /// distance of the generator from the axis; v spans from the turning of the generator's tangent
+    /// with the angle step. Each count is at least 1.
+    /// </summary>
+    internal override void GetCacheDimensions(A.TessellationTolerances crTol, out int rnUSpans, out int rnVSpans)
+    {
+      double dAngleStep = crTol.AngleInRadians == 0 ? double.MaxValue : IwMath.RadiansToDegrees(crTol.AngleInRadians);
+      IwExtent1d vGenInterval = _generatingCurve.NaturalInterval;
+      const int nSamples = 16;
+      double dMaxRadius = 0.0, dTurnDeg = 0.0;
+      IwVector3d vPrevTangent = new IwVector3d();
+      for (int i = 0; i <= nSamples; i++)
+      {
+        IwVector3d[] aDeriv = new IwVector3d[2];
+        _generatingCurve.Evaluate(vGenInterval.Evaluate((double)i / nSamples), 1, true, aDeriv);
+        IwGeometryUtilities.LinePointDistance(m_vPosition.Origin, m_vPosition.ZAxis, aDeriv[0], out double dRadius);
+        dMaxRadius = Math.Max(dMaxRadius, dRadius);
+        if (i > 0 && aDeriv[1].Length() > 0.0 && vPrevTangent.Length() > 0.0)
+          dTurnDeg += vPrevTangent.AngleBetweenInDegrees(aDeriv[1]);
+        vPrevTangent = aDeriv[1];
+      }
+      double dChordStep = double.MaxValue;
+      if (crTol.ChordHeight > 0.0 && crTol.ChordHeight < dMaxRadius)
+        dChordStep = IwMath.RadiansToDegrees(2.0 * Math.Acos((dMaxRadius - crTol.ChordHeight) / dMaxRadius));
+      double dUStep = Math.Min(dAngleStep, dChordStep);
+      rnUSpans = dUStep == double.MaxValue ? 1 : Math.Max(1, (int)Math.Ceiling(NaturalUVDomain.DiagonalVector.x / dUStep));
+      rnVSpans = dAngleStep == double.MaxValue ? 1 : Math.Max(1, (int)Math.Ceiling(dTurnDeg / dAngleStep));
+      if (crTol.MinimumSideLengthRatioUV != 0)
+      {
+        int nMaxSpans = (int)(1.0 / crTol.MinimumSideLengthRatioUV);
+        rnUSpans = Math.Min(rnUSpans, nMaxSpans);
+        rnVSpans = Math.Min(rnVSpans, nMaxSpans);
+      }
+    }
+
+    /// <summary>
+    /// Fills the boxes of each cache node from its four corners and its centre, as the torus does
+    /// on its unoptimised path: the boxes hold the corners and the corners moved by the bulge of
+    /// the centre; the polar box holds the corner normals.
+    /// </summary>
+    internal override void CreateCache(IwSurfaceCacheRef pCache, bool bDoNormalBox, bool bDoPseudoBox, bool bDoPolarBox)
+    {
+      int nUSpans = pCache.NumberUSpans;
+      int nVSpans = pCache.NumberVSpans;
+      double[,] aCorners = { { 0.0, 0.0 }, { 1.0, 0.0 }, { 0.0, 1.0 }, { 1.0, 1.0 } };
+      for (int nNode = 0; nNode < nUSpans * nVSpans; nNode++)
+      {
+        IwTreeNodeRef<int> vNode = pCache.Tree.GetTreeNode(nNode);
+        IwExtent2d vAuxDomain = pCache.GetAuxUVDomain(vNode.m_pData);
+        IwVector3d[] aPoints = new IwVector3d[4];
+        for (int i = 0; i < 4; i++)
+          EvaluatePoint(vAuxDomain.Evaluate(aCorners[i, 0], aCorners[i, 1]), out aPoints[i]);
+        EvaluatePoint(vAuxDomain.Evaluate(0.5, 0.5), out IwVector3d vMid);
+        IwVector3d vBulge = vMid - (aPoints[0] + aPoints[1] + aPoints[2] + aPoints[3]) / 4.0;
+        if (bDoNormalBox)
+        {
+          IwExtent3d vBox = new IwExtent3d(aPoints[0]);
+          foreach (IwVector3d vPoint in aPoints)
+          {
+            vBox.AddPoint3d(vPoint);
+            vBox.AddPoint3d(vPoint + vBulge);
+          }
+          pCache.Tree.SetNodeBBox(nNode, vBox);
+        }
+        if (bDoPseudoBox)
+        {
+          IwPseudoBox vPseudoBox = new IwPseudoBox();
+          IwVector3d vDir = aPoints[0].DistanceBetweenSquared(aPoints[1]) < IwTolerance.IwDefaultTolerance * IwTolerance.IwDefaultTolerance
+            ? aPoints[2] - aPoints[3] : aPoints[0] - aPoints[1];
+          if (vDir.LengthSquared() > IwTolerance.IwDefaultTolerance)
+          {
+            vDir.MakeUnitOrthoVectors(aPoints[0] - aPoints[2], out IwVector3d vX, out IwVector3d vY, out IwVector3d vZ);
+            vPseudoBox.SetBasis(vX, vY, vZ);
+          }
+          else
+          {
+            vPseudoBox.Init();
+          }
+          IwExtent1d vEmpty = new IwExtent1d();
+          vEmpty.Init();
+          vPseudoBox.SetIntervals(vEmpty, vEmpty, vEmpty);
+          foreach (IwVector3d vPoint in aPoints)
+          {
+            vPseudoBox.AddPoint3d(vPoint);
+            vPseudoBox.AddPoint3d(vPoint + vBulge);
+          }
+          pCache.SetNodePseudoBox(nNode, vPseudoBox);
+        }
+        if (bDoPolarBox)
+        {
+          IwPolarBox vPolarBox = new IwPolarBox();
+          for (int i = 0; i < 4; i++)
+          {
+            EvaluateNormal(vAuxDomain.Evaluate(aCorners[i, 0], aCorners[i, 1]), false, false, out IwVector3d vNormal);
+            vPolarBox.AddVector3d(vNormal);
+          }
+          pCache.SetNodePolarBox(nNode, vPolarBox);
+        }
       }
     }
 

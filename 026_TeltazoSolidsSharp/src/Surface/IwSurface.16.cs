@@ -6,6 +6,71 @@ namespace Teltazo.SolidsSharp.Surface
 	public abstract partial class IwSurface : IwAObject
 	{
 		/// <summary>
+		/// The number that names this surface to the user (STEP surface mappings, diagnostics):
+		/// the object's unique node number.
+		/// </summary>
+		public int SurfaceID
+		{
+			get { return NodeNumber; }
+		}
+
+		/// <summary>
+		/// Entity id of the STEP face this surface was made from, or 0.
+		/// </summary>
+		public long StepSourceFaceEntityId { get; set; }
+
+		/// <summary>
+		/// Finds the split parameters for tessellation lines that run in direction eSurfParam: they
+		/// are values of the other parameter (U gives v values), evenly spaced over crUVDomain, the
+		/// two ends included. The count is the largest needed over three sampled iso-lines (at the
+		/// start, middle and end of eSurfParam) to meet the chord height, the angle (degrees) and the
+		/// maximum 3D edge length; a zero value sets no limit. dMinEdgeLengthUV, when above zero,
+		/// caps the count so no step is shorter than it.
+		/// </summary>
+		public virtual void FindTessellationSplits(IwSrfParamType eSurfParam, IwExtent2d crUVDomain, double dChordHeight,
+			double dAngleToleranceDeg, double dMaxEdgeLength3D, double dMinEdgeLengthUV, IwTArray<double> rSplits)
+		{
+			bool bAlongU = eSurfParam == IwSrfParamType.UDirection;
+			IwExtent1d vAcross = bAlongU ? crUVDomain.GetXInterval() : crUVDomain.GetYInterval();
+			IwExtent1d vSplit = bAlongU ? crUVDomain.GetYInterval() : crUVDomain.GetXInterval();
+			const int nSamples = 32;
+			double dCount = 1.0;
+			for (int nRow = 0; nRow <= 2; nRow++)
+			{
+				double dFixed = vAcross.Evaluate(nRow / 2.0);
+				double dLength = 0.0, dTurnDeg = 0.0;
+				IwVector3d vPrev = new IwVector3d(), vPrevDir = new IwVector3d();
+				for (int i = 0; i <= nSamples; i++)
+				{
+					double dT = vSplit.Evaluate((double)i / nSamples);
+					EvaluatePoint(bAlongU ? new IwVector2d(dFixed, dT) : new IwVector2d(dT, dFixed), out IwVector3d vPoint);
+					if (i > 0)
+					{
+						IwVector3d vDir = vPoint - vPrev;
+						dLength += vDir.Length();
+						if (i > 1 && vDir.Length() > 0.0 && vPrevDir.Length() > 0.0)
+							dTurnDeg += vPrevDir.AngleBetweenInDegrees(vDir);
+						vPrevDir = vDir;
+					}
+					vPrev = vPoint;
+				}
+				if (dAngleToleranceDeg > 0.0)
+					dCount = Math.Max(dCount, dTurnDeg / dAngleToleranceDeg);
+				// A span of length s turning by a radians sags about s * a / 8.
+				if (dChordHeight > 0.0)
+					dCount = Math.Max(dCount, Math.Sqrt(dLength * IwMath.DegreesToRadians(dTurnDeg) / (8.0 * dChordHeight)));
+				if (dMaxEdgeLength3D > 0.0)
+					dCount = Math.Max(dCount, dLength / dMaxEdgeLength3D);
+			}
+			int nCount = (int)Math.Ceiling(dCount);
+			if (dMinEdgeLengthUV > 0.0)
+				nCount = Math.Max(1, Math.Min(nCount, (int)(vSplit.Length / dMinEdgeLengthUV)));
+			rSplits.ReSet();
+			for (int i = 0; i <= nCount; i++)
+				rSplits.Add(vSplit.Evaluate((double)i / nCount));
+		}
+
+		/// <summary>
 		/// Evaluates the point and the partial derivatives up to the given orders: aDerivatives[i, j]
 		/// is the i-th derivative in u and the j-th in v. With bOnlyUpperHalf only entries with
 		/// i + j at most lHighestVDeriv are needed. Every concrete surface overrides this.
@@ -34,6 +99,22 @@ namespace Teltazo.SolidsSharp.Surface
 		/// The point and the unit normal Su x Sv from the first partials.
 		/// </summary>
 		public virtual void EvaluateNormal(IwVector2d crUV, bool bUFromLeft, bool bVFromLeft, out IwVector3d rSurfacePoint, out IwVector3d rSurfaceNormal)
+		{
+			IwVector3d[,] aDerivatives = new IwVector3d[2, 2];
+			Evaluate(crUV, 1, 1, bUFromLeft, bVFromLeft, false, aDerivatives);
+			rSurfacePoint = aDerivatives[0, 0];
+			rSurfaceNormal = aDerivatives[1, 0] * aDerivatives[0, 1];
+			if (rSurfaceNormal.LengthSquared() > 1E-24)
+			{
+				rSurfaceNormal.Unitize();
+			}
+		}
+
+		/// <summary>
+		/// The quick normal used by tessellation: the point and the unit Su x Sv from the first
+		/// partials, with none of the singular-point handling a surface's EvaluateNormal may add.
+		/// </summary>
+		public void EvaluateNormalApprox(IwVector2d crUV, bool bUFromLeft, bool bVFromLeft, out IwVector3d rSurfacePoint, out IwVector3d rSurfaceNormal)
 		{
 			IwVector3d[,] aDerivatives = new IwVector3d[2, 2];
 			Evaluate(crUV, 1, 1, bUFromLeft, bVFromLeft, false, aDerivatives);

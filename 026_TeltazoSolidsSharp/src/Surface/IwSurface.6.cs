@@ -11,6 +11,10 @@ namespace Teltazo.SolidsSharp.Surface
     /// </summary>
     public abstract partial class IwSurface : IwAObject
     {
+        // Per-instance evaluation buffers of the methods below, made on first use.
+        [NonSerialized] private IwVector3d[] alf;
+        [NonSerialized] private IwVector2d[] alg;
+        [NonSerialized] private IwVector3d[,] alh, ali, alj;
 
         ///***************************************Methods*****************************************///
 

@@ -12,6 +12,12 @@ namespace Teltazo.SolidsSharp.Surface
     /// </summary>
     public abstract partial class IwSurface : IwAObject
     {
+        // Per-instance solver objects of the method below, made on first use.
+        [NonSerialized] private IwExtentNd alo;
+        [NonSerialized] private IwTArray<bool> alp;
+        [NonSerialized] private IwTArray<double> alq, alr;
+        [NonSerialized] private IwFindPSNormalENFO als;
+        [NonSerialized] private IwLocalSolveNd alt;
         /// <summary>
         /// Given the guess parameters (u,v,t), find an intersection with the input curve. If an intersection does 
         /// not exist within the provided domain and tolerance an iteration error will occur.

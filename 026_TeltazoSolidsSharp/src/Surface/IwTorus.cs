@@ -856,6 +856,66 @@ namespace Teltazo.SolidsSharp.Surface {
         public override bool InsideOutFlag {
             get { return false; }
         }
+
+        /// Replaces the analytic (STEP) domain of the torus.
+        /// <param name="crNewSTEPUVDomain">New domain in degrees.</param>
+        public override void AdjustSTEPUVDomain(IwPeriodicUVDomain crNewSTEPUVDomain) {
+            m_vAnalUVDomain = crNewSTEPUVDomain;
+        }
+
+        /// Creates the generator of the torus at a given angle about its axis: the tube circle,
+        /// which is the u iso-curve at that angle.
+        /// <param name="dAngleDegArg">Angle about the axis in degrees.</param>
+        /// <param name="rpGeneratorCurveArg">The tube circle.</param>
+        public override void CreateGeneratorFromAngle(double dAngleDegArg, out IwCurve rpGeneratorCurveArg) {
+            CreateIsoParametricCurve(IwSrfParamType.U, dAngleDegArg, 0.0, out rpGeneratorCurveArg, null);
+        }
+
+        /// Finds the analytic parameters (degrees) of a point on the torus: u is the angle about
+        /// the axis from the XAxis, v the angle about the tube centre from the radial direction.
+        /// Angles are moved by whole turns into crAnalUVDomain. A point on the axis is a pole; a
+        /// point at the start of a full 360-degree range lies on the seam.
+        /// <param name="crAnalUVDomain">Analytic domain in degrees.</param>
+        /// <param name="crPointOnSurf">Point on the torus.</param>
+        /// <param name="d3DTolerance">3D tolerance for the pole and seam tests.</param>
+        /// <param name="rdAnalUVParameter">Analytic parameters of the point.</param>
+        /// <param name="reLocation">Where the point lies on the domain.</param>
+        public override void STEPInversion(IwPeriodicUVDomain crAnalUVDomain, IwVector3d crPointOnSurf,
+            double d3DTolerance, out IwVector2d rdAnalUVParameter, out IwLocationType reLocation) {
+            IwVector3d vLocal = crPointOnSurf - m_vPosition.Origin;
+            double dX = vLocal.Dot(m_vPosition.XAxis);
+            double dY = vLocal.Dot(m_vPosition.YAxis);
+            double dZ = vLocal.Dot(m_vPosition.ZAxis);
+            double dAxisDist = Math.Sqrt(dX * dX + dY * dY);
+            double[] adAngles = {
+                IwMath.RadiansToDegrees(Math.Atan2(dY, dX)),
+                IwMath.RadiansToDegrees(Math.Atan2(dZ, dAxisDist - m_dMajorRadius)) };
+            double[] adMin = { crAnalUVDomain.Min.x, crAnalUVDomain.Min.y };
+            double[] adMax = { crAnalUVDomain.Max.x, crAnalUVDomain.Max.y };
+            // Arc length per degree in u and v, used to test the seam in 3D.
+            double[] adScale = { dAxisDist * Math.PI / 180.0, m_dMinorRadius * Math.PI / 180.0 };
+            bool[] abSeam = new bool[2];
+            const double dAngleEps = 1.0e-9;
+            for (int i = 0; i < 2; i++) {
+                while (adAngles[i] < adMin[i] - dAngleEps)
+                    adAngles[i] += 360.0;
+                while (adAngles[i] > adMax[i] + dAngleEps)
+                    adAngles[i] -= 360.0;
+                abSeam[i] = adMax[i] - adMin[i] >= 360.0 - dAngleEps &&
+                    Math.Min(Math.Abs(adAngles[i] - adMin[i]), Math.Abs(adAngles[i] - adMax[i])) * adScale[i] <= d3DTolerance;
+            }
+            rdAnalUVParameter = new IwVector2d(adAngles[0], adAngles[1]);
+            if (dAxisDist <= d3DTolerance)
+                reLocation = IwLocationType.Pole;
+            else if (abSeam[0] && abSeam[1])
+                reLocation = IwLocationType.UVSeam;
+            else if (abSeam[0])
+                reLocation = IwLocationType.USeam;
+            else if (abSeam[1])
+                reLocation = IwLocationType.VSeam;
+            else
+                reLocation = IwLocationType.Interior;
+        }
         /// Gets the parametric bounds of this analytic surface.
         /// <returns> 
         /// Surface periodic domain. These parametric bounds are not limited 

@@ -180,7 +180,7 @@ internal class BoundaryLoop {
 					// to the offset, so the order around the loop is kept.
 					sideLengths.InsertAt(row + 1, tempSideArray[row] - offset);
 					sideLengths[row] = offset;
-					int penalty = Cleaner.GetPenaltyFactor(sideLengths.DataArray, 4);
+					int penalty = Cleaner.CurveQueryForRadiusOdd4Node(sideLengths.DataArray, 4);
 					if (penalty < min) {
 						min = penalty;
 						minOffset = offset;
@@ -216,7 +216,7 @@ internal class BoundaryLoop {
 						sideLengths.Add(tempSideArray[sideCounter]);
 					}
 				}
-				int penalty = Cleaner.GetPenaltyFactor(sideLengths.DataArray, 4);
+				int penalty = Cleaner.CurveQueryForRadiusOdd4Node(sideLengths.DataArray, 4);
 				if (penalty < minPenalty) {
 					minPenalty = penalty;
 					minSide = side;
@@ -565,7 +565,7 @@ internal class BoundaryLoop {
 		int minAgeDefects = 99999999;
 		// find the minimum distance of the defects to the mesh boundary
 		foreach (IwPolyVertex vertex in polyVerticesBuffer) {
-			if (Cleaner.IsDefect(vertex)) {
+			if (Cleaner.IsIrregular(vertex)) {
 				minAgeDefects = Math.Min(vertex.GetTopologicalDistanceFromBoundary(null), minAgeDefects);
 			}
 		}
@@ -581,7 +581,7 @@ internal class BoundaryLoop {
 			// defects on the loop itself use their age in the original mesh
 			if (node.IsDefect(true)) {
 				// The age of the loop vertex in the original mesh is used as its distance.
-				minDefectAge = Math.Min(minDefectAge, Cleaner.GetAge(node.PolyVertex));
+				minDefectAge = Math.Min(minDefectAge, Cleaner.GetDistanceFromBoundary(node.PolyVertex));
 			}
 		}
 		IwTArray<IwPolyEdge> edges = new IwTArray<IwPolyEdge>();
@@ -659,7 +659,7 @@ internal class BoundaryLoop {
 			return false;
 
 		// if the solution of the defect matrix happens to be inconsistent return false
-		if (!Cleaner.SolveDefectMatrix(tempSides, out outerLayer, out innerLayer))
+		if (!Cleaner.OddNodeNDecomp(tempSides, out outerLayer, out innerLayer))
 			return false;
 		MakeLoopMesh();
 		// first choose the side with the special part
@@ -838,8 +838,8 @@ internal class BoundaryLoop {
 			// check which partition has lower cost
 			int[] s1 = { row0, row1, Math.Abs(col1 - col0) };
 			int[] s2 = { col0, col1, Math.Abs(row1 - row0) };
-			int penalty1 = Cleaner.GetPenaltyFactor(s1, 3);
-			int penalty2 = Cleaner.GetPenaltyFactor(s2, 3);
+			int penalty1 = Cleaner.CurveQueryForRadiusOdd4Node(s1, 3);
+			int penalty2 = Cleaner.CurveQueryForRadiusOdd4Node(s2, 3);
 
 			int extractSide;
 			// The side that is cut must be longer than 2, and the opposite sides must differ in
@@ -935,7 +935,7 @@ internal class BoundaryLoop {
 	public int GetPenaltyFactor() {
 		int[] sideLengths;
 		GetSideLengths(out sideLengths);
-		return Cleaner.GetPenaltyFactor(sideLengths, sideLengths.Length);
+		return Cleaner.CurveQueryForRadiusOdd4Node(sideLengths, sideLengths.Length);
 	}
 	#endregion mesh creation
 	#region building the actual loop (nodes in between sides melt towards a fully convex shape)
@@ -961,7 +961,7 @@ internal class BoundaryLoop {
 				if (testNode.GetTopologicalOuterAngle(Cleaner.ReferenceSurface, true) < 0) {
 					reachedConvexity = false;
 					// nodes on the mesh boundary (age 0) cannot be expanded
-					if (Cleaner.GetAge(testNode.PolyVertex) != 0) {
+					if (Cleaner.GetDistanceFromBoundary(testNode.PolyVertex) != 0) {
 						// add the faces around the node that are not inside the loop yet
 						// if there is no radial face the vertex is on the boundary
 						IwPolyEdge pe = testNode.PrevNode.PolyEdge.Radial;
@@ -1110,7 +1110,7 @@ internal class BoundaryLoop {
 
 						foreach (IwPolyVertex pv in pvs) {
 							// faces touching the mesh boundary are not added
-							if (Cleaner.GetAge(pv) == 0) {
+							if (Cleaner.GetDistanceFromBoundary(pv) == 0) {
 								foundPerfectboundary = true;
 							}
 						}
@@ -1225,7 +1225,7 @@ internal class BoundaryLoop {
 				foreach (IwPolyVertex pV in tempPolyVertices) {
 					// A face is skipped if any of its vertices has age 0, meaning it is on the
 					// mesh boundary.
-					if (Cleaner.GetAge(pV) == 0) {
+					if (Cleaner.GetDistanceFromBoundary(pV) == 0) {
 						foundPerfectBoundary = true;
 						break;
 					}

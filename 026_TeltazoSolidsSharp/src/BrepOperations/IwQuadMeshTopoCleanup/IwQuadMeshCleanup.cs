@@ -240,7 +240,7 @@ namespace Teltazo.SolidsSharp.BrepOperations.IwQuadMeshTopoCleanup
         {
             // Vertices with age 0 touch the boundary, so they only count as defects above valence
             // 3; all others must have exactly valence 4.
-            if (Loop.Cleaner.GetAge(PolyVertex) == 0)
+            if (Loop.Cleaner.GetDistanceFromBoundary(PolyVertex) == 0)
                 return GetValence(inResultMesh) > 3;
             return (GetValence(inResultMesh) != 4);
         }
@@ -248,7 +248,7 @@ namespace Teltazo.SolidsSharp.BrepOperations.IwQuadMeshTopoCleanup
         {
             if (inResultMesh)
                 return Loop.ResultMesh.GetAge(LoopMeshPolyEdge.StartVertex);
-            return Loop.Cleaner.GetAge(PolyEdge.StartVertex);
+            return Loop.Cleaner.GetDistanceFromBoundary(PolyEdge.StartVertex);
         }
 
         // returns the angle of a node where 360 degrees (thus 4.0) is a corner, 180 degrees (2.0) a valence 3 node, and

@@ -44,7 +44,7 @@ namespace Teltazo.GeometricApplications
             parent.SetFaceProxy(face, 99999999);
             // The face remembers its distortion so GetWorstFaceInProxy can find the face farthest
             // from the proxy normal later.
-            face.m_sphereRadius = distortion;
+            face.m_dSphereRadius = distortion;
             facesInProxy.Add(face);
             double dis = baryCenter.DistanceBetween(face.GetPoint());
             if (dis > MaximumDistanceToCenter)
@@ -111,11 +111,11 @@ namespace Teltazo.GeometricApplications
                             IwPolyVertAuxData auxData = (IwPolyVertAuxData)edge.AuxillaryEdgeData;
                             if (auxData == null)
                             {
-                                normalSum += edge.ComputeEdgeStartVertexNormal();
+                                normalSum += edge.ComputeEdgeStartVertexNormal(true);
                             }
                             else
                             { 
-                                normalSum += auxData.m_normal;
+                                normalSum += auxData.m_vNormal;
                             }
                             count++;
                         }
@@ -217,9 +217,9 @@ namespace Teltazo.GeometricApplications
 
             foreach (IwPolyFace f in facesInProxy)
             {
-                if (f.m_sphereRadius > worstFaceRadius)
+                if (f.m_dSphereRadius > worstFaceRadius)
                 {
-                    worstFaceRadius = f.m_sphereRadius;
+                    worstFaceRadius = f.m_dSphereRadius;
                     worstFace = f;
                 }
             }

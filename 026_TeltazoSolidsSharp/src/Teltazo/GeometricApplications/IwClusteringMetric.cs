@@ -16,4 +16,8 @@ enum IwClusteringMetric
     /// l1 + l2
     /// </summary>
     L12Metric,
+    /// <summary>
+    /// normals binned by the faces of an icosahedron
+    /// </summary>
+    IcosahedronNormal,
 }

@@ -226,7 +226,7 @@ namespace Teltazo.IwGeometry.Mesh
                 // For example, t in [-2, 3] gives a base 2 axis units back and a height of 5.
                 IwVector3d basePoint = cylinderBasePoint - extent.Min * cylinderAxis;
                 cylinderAxis.MakeUnitOrthoVectors(null, out IwVector3d UDir, out IwVector3d VDir, out IwVector3d WDir);
-                bestfit = new IwCylinder(basePoint, WDir, VDir, cylinderRadius, 0.0, 360.0, extent.Length);
+                bestfit = new IwCylinder(basePoint, WDir, VDir, cylinderRadius, 0.0, 360.0, extent.Length, false, false);
             }
             else
             {
@@ -270,7 +270,7 @@ namespace Teltazo.IwGeometry.Mesh
                 rot90AboutX.RotateAboutAxisAtPointDegrees(90.0, axis.Origin, axis.ZAxis);
                 for (int i = 0; i < 3; ++i)
                 {
-                    cyl.Transform(rot90AboutX);
+                    cyl.Transform(rot90AboutX, null);
                     uvExtent.Init();
                     foreach (IwVector3d pt in pointsInCluster)
                     {

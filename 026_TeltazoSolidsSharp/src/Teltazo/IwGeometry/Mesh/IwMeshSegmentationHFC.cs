@@ -215,7 +215,7 @@ namespace Teltazo.IwGeometry.Mesh
             {
                 return 1.7976931348623158e+307;
             }
-            IwGeometryUtilities.BestFitSphere(points, areas);
+            IwGeometryUtilities.BestFitSphere(points, areas, out _, out _);
 			double squaredError = 0;
             foreach (var item in points)
             {

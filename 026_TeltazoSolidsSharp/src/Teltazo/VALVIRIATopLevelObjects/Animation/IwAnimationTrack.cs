@@ -41,7 +41,7 @@ namespace Teltazo.VPGATopLevelObjects.Animation
 			if (!GlobalCore.InsideDBOperation)
 			{
 				if (kind == IwAnimationTrackKind.Objects) GetOrCreateObjectTransformSettings();
-				IwAnimationChannel channel = GetOrCreateChannel(kind == IwAnimationTrackKind.Camera ? IwAnimationChannelKind.Camera : IwAnimationChannelKind.Transform);
+				IwAnimationChannel channel = GetOrCreateChannel(kind == IwAnimationTrackKind.Camera ? IwAnimationChannelKind.CameraView : IwAnimationChannelKind.Transform);
 				if (kind == IwAnimationTrackKind.Objects)
 				{
 					channel.AddKeyframe(new IwObjectTransformKeyframe { Time = 0, Pose = IwObjectTransformPose.Identity });
@@ -109,7 +109,7 @@ namespace Teltazo.VPGATopLevelObjects.Animation
 			settings.StringDistance = distance;
 		}
 		public double StringPlaybackTail => TransformMode != IwObjectTransformMode.StringMovement || ObjectTransformSettings.StringSpacing != IwStringSpacingMode.TimeDelay ? 0 : ObjectTransformSettings.StringDelay * Math.Max(0, ObjectIds.Count - 1);
-		public IwAnimationChannel PrimaryChannel => Channels.FirstOrDefault(c => c.Kind == (Kind == IwAnimationTrackKind.Camera ? IwAnimationChannelKind.Camera : IwAnimationChannelKind.Transform));
+		public IwAnimationChannel PrimaryChannel => Channels.FirstOrDefault(c => c.Kind == (Kind == IwAnimationTrackKind.Camera ? IwAnimationChannelKind.CameraView : IwAnimationChannelKind.Transform));
 		public IReadOnlyList<IwObjectTransformKeyframe> ObjectTransformKeys => Kind != IwAnimationTrackKind.Objects ? [] : PrimaryChannel?.Keyframes.Cast<IwObjectTransformKeyframe>().ToArray() ?? [];
 		public bool HasTransformPivot { get => ObjectTransformSettings?.HasPivot == true; set { if (Kind != IwAnimationTrackKind.Objects) throw new InvalidOperationException("Only object tracks have a transform pivot."); GetOrCreateObjectTransformSettings().HasPivot = value; } }
 		public IwVector3d TransformPivot { get => ObjectTransformSettings?.Pivot ?? IwVector3d.Zero; set { if (Kind != IwAnimationTrackKind.Objects) throw new InvalidOperationException("Only object tracks have a transform pivot."); if (!double.IsFinite(value.x) || !double.IsFinite(value.y) || !double.IsFinite(value.z)) throw new InvalidDataException("The object transform pivot must be finite."); var settings = GetOrCreateObjectTransformSettings(); settings.Pivot = value; settings.HasPivot = true; } }

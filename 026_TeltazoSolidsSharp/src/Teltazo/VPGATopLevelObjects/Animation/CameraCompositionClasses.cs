@@ -78,7 +78,7 @@ public static class IwCameraAnimation
         if (closestPath.LengthSquared() < trajectoryLimit * trajectoryLimit ||
             (eye - target).LengthSquared() <= 1.0E-20)
         {
-            eye = target + IwCameraVector.From(rotation.Axes().Forward) * distance;
+            eye = target + IwCameraVector.From(rotation.Axes().Z) * distance;
         }
         else if (keepDistance)
         {

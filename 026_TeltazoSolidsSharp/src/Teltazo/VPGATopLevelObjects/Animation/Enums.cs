@@ -53,7 +53,8 @@ namespace Teltazo.VPGATopLevelObjects.Animation
         FocalLength,
         FocusDistance,
         Aperture,
-        Opacity
+        Opacity,
+        FieldOfView
     }
 
     [PersistedEnum("psiw.animation-path-point")]

@@ -96,8 +96,8 @@ public static class IwAnimationPathInterpolation
         }
 
         // One inherited directional handle stays tangent-continuous; missing sides use local Velocity.
-        IwCameraVector? startHandle = IwAnimationPathHandles.Offset(start, point, side: true);
-        IwCameraVector? endHandle = IwAnimationPathHandles.Offset(end, point, side: false);
+        IwCameraVector? startHandle = IwAnimationPathHandles.Offset(start, point, outgoing: true);
+        IwCameraVector? endHandle = IwAnimationPathHandles.Offset(end, point, outgoing: false);
         // A start and end that coincide with no handles give a degenerate curve rather than a
         // division by a near-zero chord.
         if (chord.LengthSquared() < 1E-24 && startHandle is null && endHandle is null)
@@ -129,7 +129,7 @@ public static class IwAnimationPathInterpolation
     }
 
     public static bool IsSpatial(IwAnimationSegment segment) =>
-        segment?.Channel?.Kind is IwAnimationChannelKind.Position or IwAnimationChannelKind.CameraTarget;
+        segment?.Channel?.Kind is IwAnimationChannelKind.Transform or IwAnimationChannelKind.CameraView;
 
     /// <summary>
     /// True only when the incoming and outgoing tangents at an interior key have the same

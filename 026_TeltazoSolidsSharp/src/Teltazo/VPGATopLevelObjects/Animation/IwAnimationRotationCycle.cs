@@ -21,14 +21,14 @@ public sealed class IwAnimationRotationCycle : GraphNode
     public bool IndividualCenters { get => individualCenters; set => individualCenters = value; }
 
     /// <summary>
-    /// Only a childless cycle on an Actual-mode object influence track, with a unit axis and a
+    /// Only a childless cycle on a Shared-mode object track, with a unit axis and a
     /// finite, non-zero angle of at most 36000 degrees, is accepted.
     /// </summary>
     internal void Validate()
     {
         // Cycle is object actual-correction state, not a keyframe path or camera state.
-        if (Parent is not IwAnimationTrack track || track.Kind != IwAnimationTrackKind.ObjectInfluence ||
-            track.TransformMode != IwObjectTransformMode.Actual || GetChildren().Size != 0 ||
+        if (Parent is not IwAnimationTrack track || track.Kind != IwAnimationTrackKind.Objects ||
+            track.TransformMode != IwObjectTransformMode.Shared || GetChildren().Size != 0 ||
             !double.IsFinite(degrees) || degrees == 0 || Math.Abs(degrees) > 36000 ||
             !double.IsFinite(axis.x) || !double.IsFinite(axis.y) || !double.IsFinite(axis.z) ||
             Math.Abs(axis.Dot(axis) - 1) > 1E-6)

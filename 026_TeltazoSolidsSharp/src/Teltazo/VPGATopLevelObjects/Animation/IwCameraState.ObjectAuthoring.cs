@@ -83,7 +83,7 @@ public static class IwObjectOpacityAnimation {
         if (keys.Count == 0) return 0;
         // Playback mapping happens after the finiteness check, so the clamps below use mapped
         // time.
-        time = track.MapPlaybackTime(time, applyExtrapolationBeforeStart: true);
+        time = track.MapPlaybackTime(time, true);
         if (time <= keys[0].Time) return keys[0].Transparency;
         if (time >= keys[^1].Time) return keys[^1].Transparency;
         int lower = 0;
@@ -95,7 +95,7 @@ public static class IwObjectOpacityAnimation {
         var timing = IwAnimationTiming.Easing(keys, lower);
         // Fraction through the segment; keys at 2 and 6 with time 3 give 0.25 before easing.
         double alpha = (time - low.Time) / (high.Time - low.Time);
-        double eased = IwAnimationTiming.Progress(alpha, timing.Out, timing.In);
+        double eased = IwAnimationTiming.Progress(alpha, timing.Departure, timing.Arrival);
         // Clamped because eased progress may overshoot.
         return Math.Clamp(low.Transparency * (1 - eased) + high.Transparency * eased, 0, 1);
     }

@@ -1,0 +1,155 @@
+using System;
+using Teltazo.SolidsSharp.Brep;
+using Teltazo.SolidsSharp.Construction;
+using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Performance;
+using Teltazo.SolidsSharp.Surface;
+using Xunit;
+
+namespace Teltazo.Tests.KernelCore2
+{
+	/// <summary>
+	/// The integrators, the point/surface foot equations, the PBR material notifications, nested
+	/// tags and the enum joins that the kernel's callers rest on.
+	/// </summary>
+	public class KernelCoreJoinTests
+	{
+		private sealed class SineIFEO : IwIntegFuncEvalObj
+		{
+			public override void Evaluate(double dT, out double rdResult) { rdResult = Math.Sin(dT); }
+		}
+
+		/// <summary>y1' = y2, y2' = -y1, y3' = 1 (indexed from 1, as the integrator hands them).</summary>
+		private sealed class OscillatorODE : IwODEIntegFuncEvalObj
+		{
+			public override void Evaluate(double dT, IwTArray<double> rYValues, IwTArray<double> rDyDxValues)
+			{
+				rDyDxValues[1] = rYValues[2];
+				rDyDxValues[2] = -rYValues[1];
+				rDyDxValues[3] = 1.0;
+			}
+		}
+
+		[Theory]
+		[InlineData(IwIntegratorAlgorithmType.RombergIntegration)]
+		[InlineData(IwIntegratorAlgorithmType.SimpsonsIntegration)]
+		public void Integrator_IntegratesSineOverHalfPeriod(IwIntegratorAlgorithmType eAlgorithm)
+		{
+			new IwIntegrator(new SineIFEO()).IntegrateIt(0.0, Math.PI, eAlgorithm, 1e-10, out double dIntegral);
+			Assert.Equal(2.0, dIntegral, 9);
+		}
+
+		[Fact]
+		public void ODEIntegrator_FollowsTheOscillatorToAQuarterPeriod()
+		{
+			var y = new IwTArray<double>(3, 3);
+			y[1] = 1.0;
+			var scale = new IwTArray<double>(3, 3);
+			for (int i = 0; i < 3; i++)
+				scale[i] = 1.0;
+			new IwODEIntegrator(new OscillatorODE(), 10000, 1e-24).RungeKuttaODEIntegrate(y, 0.0, Math.PI / 2, 1e-10, Math.PI / 4, 0.0, out int lGood, out _, scale);
+			Assert.Equal(1.0, y[0], 8);
+			Assert.Equal(0.0, y[1], 8);
+			Assert.Equal(Math.PI / 2, y[2], 12);
+			Assert.True(lGood > 1);
+		}
+
+		[Fact]
+		public void SurfaceLocalPointSolve_Normalize_FindsTheFootOnAPlane()
+		{
+			var plane = new IwBSPlane(new IwVector3d(0, 0, 0), new IwVector3d(0, 0, 1));
+			var domain = new IwExtent2d(new IwVector2d(-100, -100), new IwVector2d(100, 100));
+			var test = new IwVector3d(1, 2, 5);
+			IwSolution solution = new IwSolution();
+			plane.LocalPointSolve(domain, IwSolverOperationType.Normalize, test, new IwVector2d(0, 0), out bool bFound, ref solution);
+			Assert.True(bFound);
+			plane.EvaluatePoint(new IwVector2d(solution.m_vStart[0], solution.m_vStart[1]), out IwVector3d foot);
+			Assert.True(foot.DistanceBetween(new IwVector3d(1, 2, 0)) < 1e-6, foot.ToString());
+		}
+
+		[Fact]
+		public void TopologySolver_BrepPointSolve_FindsTheTopFaceOfABoxBelowThePoint()
+		{
+			IwBrep brep = new IwBrep();
+			new IwPrimitiveCreation(brep.InfiniteRegion).CreateBox(2.0, 2.0, 2.0, new IwAxis2Placement(new IwVector3d(0, 0, 0)));
+			double dTop = double.MinValue;
+			foreach (IwVertex vertex in brep.GetVertices())
+				dTop = Math.Max(dTop, vertex.Point.z);
+			var solutions = new IwSolutionArray(8);
+			// A point above the middle of the box: the nearest place on the brep is on its top face.
+			IwVector3d point = new IwVector3d(0.0, 0.0, 10.0);
+			foreach (IwVertex vertex in brep.GetVertices())
+				point = new IwVector3d(point.x + vertex.Point.x / 8.0, point.y + vertex.Point.y / 8.0, point.z);
+			IwTopologySolver.BrepPointSolve(brep, point, IwSolverOperationType.Minimize, IwSolutionRequestedType.Single, 1e-6, 1.7976931348623158e+307, null, solutions);
+			Assert.True(solutions.Size > 0);
+			Assert.IsType<IwFace>(solutions[0].m_apObjects[0]);
+			Assert.Equal(10.0 - dTop, solutions[0].m_vStart.m_dSolutionValue, 6);
+		}
+
+		[Fact]
+		public void MaterialDefinition_DeferredNotificationsRaiseChangedOnceAtTheEnd()
+		{
+			var definition = new IwMaterialDefinition("m");
+			int lCount = 0;
+			definition.Changed += (s, e) => lCount++;
+			using (definition.DeferChangeNotifications())
+			{
+				using (definition.DeferChangeNotifications())
+					definition.NotifyChanged();
+				definition.NotifyChanged();
+				Assert.Equal(0, lCount);
+			}
+			Assert.Equal(1, lCount);
+			definition.NotifyChanged();
+			Assert.Equal(2, lCount);
+		}
+
+		[Fact]
+		public void MaterialDefinition_RendersDoubleSidedUnlessAuthored_AndACopyKeepsThePbrValues()
+		{
+			var definition = new IwMaterialDefinition("m");
+			Assert.True(definition.ResolveDoubleSidedForRendering());
+			definition.SetDoubleSided(false);
+			Assert.False(definition.ResolveDoubleSidedForRendering());
+			Assert.True(definition.DoubleSidedExplicitlyAuthored);
+			definition.BaseColorFactor = new IwVector4d(0.1, 0.2, 0.3, 0.5);
+			var copy = new IwMaterialDefinition(definition);
+			Assert.False(copy.ResolveDoubleSidedForRendering());
+			Assert.Equal(0.5, copy.BaseColorFactor.Value.w, 12);
+		}
+
+		[Fact]
+		public void TagAttribute_NestingMovesThePrimaryTagDown()
+		{
+			Guid face = Guid.NewGuid(), extrude = Guid.NewGuid();
+			var tag = new IwTagAttribute(IwTagAttribute.TypeTag.CreatedBy, face, 7);
+			tag.AddNestingToTag(extrude, 2, 1);
+			Assert.Equal(extrude, tag.FirstGUID);
+			Assert.Equal(2, tag.FirstOrdinal);
+			Assert.Equal(1, tag.FirstTagType);
+			Assert.Equal(7, tag.SecondOrdinal);
+			Assert.Equal(face, tag.m_gSecondaryGUID);
+		}
+
+		[Fact]
+		public void Extent2d_CornerTouchIsTellApartFromASharedSide()
+		{
+			var a = new IwExtent2d(new IwVector2d(0, 0), new IwVector2d(1, 1));
+			Assert.True(a.IsTouchingOnePointAt2DCorner(new IwExtent2d(new IwVector2d(1, 1), new IwVector2d(2, 2))));
+			Assert.False(a.IsTouchingOnePointAt2DCorner(new IwExtent2d(new IwVector2d(1, 0), new IwVector2d(2, 1))));
+		}
+
+		[Fact]
+		public void EnumJoins_KeepStoredNumbersAndAppendNewStates()
+		{
+			Assert.Equal(IwStatus.Success, IwStatus.ProceedStatus);
+			Assert.Equal(2, (int)IwStatus.PartialSuccess);
+			Assert.Equal(IwSolverOperationType.Minimize, IwSolverOperationType.Closest);
+			Assert.Equal(IwSolverOperationType.Drop, IwSolverOperationType.Locate);
+			Assert.True(IwSolverOperationType.Drop > IwSolverOperationType.RayfireWithNormal);
+			Assert.Equal(IwContinuityType.MathContinuityInfinity, IwContinuityType.Continuous);
+			Assert.Equal(IwOrientationType.SameOrientation, IwOrientationType.CounterClockwise);
+			Assert.Equal(IwPointClassType.Unknown, IwPointClassType.External);
+		}
+	}
+}
