@@ -585,7 +585,7 @@ namespace Teltazo.AvaloniaUI
 								using var job = tracker?.ActiveJobs.Begin(ImportJobPhase.Creating, jobInfo.ShortName, asmName ?? "Unnamed assembly", 0, 0);
 
 								AssemblyTraversal at = new AssemblyTraversal(asmInst, displayParameters, gammaCorrect, 1);
-								var stepUnitScale = GetStepUnitScale(asmInst.GetOwnedAssembly().Units, modelUnits);
+								var stepUnitScale = GetStepUnitScale(asmInst.GetAssembly().Units, modelUnits);
 								at.Traverse(ref newEbos, ref newRefs, stepUnitScale, keepAssemblyHierarchy);
 								int totalProcessed = 0;
 								for (int i2 = 0; i2 < newEbos.Size; i2++)

@@ -126,7 +126,7 @@ namespace Teltazo.VPGATopLevelObjects
                     parent = container;
                     PlatformContext.CreateInitialConstructionPlanes(parent);
                 }
-                Root = CreateOccurrence(pHead.GetOwnedAssembly(), pHead, parent);
+                Root = CreateOccurrence(pHead.GetAssembly(), pHead, parent);
                 Root.RootUnitScale = unitScale;
                 // Root scale is a pure unit scale, e.g. unitScale 0.001 turns millimetre
                 // coordinates into metres with no rotation or offset.
@@ -240,7 +240,7 @@ namespace Teltazo.VPGATopLevelObjects
             // Child transform is applied before the parent, so for nested instances the world
             // matrix is child × … × root × unit scale.
             matrix.Multiply(parentTransform, transform);
-            BuildDefinition(instance.GetOwnedAssembly(), occurrence, transform);
+            BuildDefinition(instance.GetAssembly(), occurrence, transform);
         }
         private void BuildDefinition(IwAssembly definition, VPGAAssemblyObject occurrence, IwMatrix worldTransform)
         {
@@ -269,7 +269,7 @@ namespace Teltazo.VPGATopLevelObjects
                     }
                     else if (component is IwAssemblyInstance child)
                     {
-                        var childOccurrence = CreateOccurrence(child.GetOwnedAssembly(), child, occurrence);
+                        var childOccurrence = CreateOccurrence(child.GetAssembly(), child, occurrence);
                         BuildInstance(child, childOccurrence, worldTransform);
                     }
                     else if (component is IwAssembly nested)

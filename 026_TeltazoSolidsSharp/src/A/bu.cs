@@ -42,5 +42,37 @@ namespace A
             }
             return value;
         }
+
+        internal IwNurbsBasis Basis => m_basis;
+
+        internal double[] Values => m_dValues;
+
+        /// <summary>
+        /// Coefficients of the derivatives 0..d over values r1..r2: row k holds those of the k-th
+        /// derivative, a spline of degree - k on the knots without k at each end.
+        /// </summary>
+        internal double[][] DerivativeCoefficients(int d, int r1, int r2)
+        {
+            double[] knots = m_basis.m_knots;
+            int p = m_basis.m_degree;
+            int r = r2 - r1;
+            double[][] pk = new double[d + 1][];
+            pk[0] = new double[r + 1];
+            for (int i = 0; i <= r; i++)
+            {
+                pk[0][i] = m_dValues[r1 + i];
+            }
+            for (int k = 1; k <= d; k++)
+            {
+                pk[k] = new double[r - k + 1];
+                int tmp = p - k + 1;
+                for (int i = 0; i <= r - k; i++)
+                {
+                    double span = knots[r1 + i + p + 1] - knots[r1 + i + k];
+                    pk[k][i] = span == 0.0 ? 0.0 : tmp * (pk[k - 1][i + 1] - pk[k - 1][i]) / span;
+                }
+            }
+            return pk;
+        }
     }
 }

@@ -1806,18 +1806,18 @@ namespace Teltazo.SolidsSharp.Applications
                     {
                         rotate = false;
                     }
-                    poly.RemoveEdgeBetweenCoplanarFaces(edge1);
+                    poly.RemoveEdgeBetweenCoplanarFaces(edge1, true, null);
                     if (!edge2.IsDisposed)
                     {
-                        poly.RemoveEdgeBetweenCoplanarFaces(edge2);
+                        poly.RemoveEdgeBetweenCoplanarFaces(edge2, true, null);
                     }
                     if (!edge4.IsDisposed)
                     {
-                        poly.RemoveEdgeBetweenCoplanarFaces(edge4);
+                        poly.RemoveEdgeBetweenCoplanarFaces(edge4, true, null);
                     }
                     if (!edge6.IsDisposed)
                     {
-                        poly.RemoveEdgeBetweenCoplanarFaces(edge6);
+                        poly.RemoveEdgeBetweenCoplanarFaces(edge6, true, null);
                     }
                     if (rotate)
                     {
@@ -1912,7 +1912,7 @@ namespace Teltazo.SolidsSharp.Applications
                         {
                             var preRotatePe21 = pe2.CCWPolyEdge;
                             var preRotatePe22 = pe2.CWPolyEdge;
-                            poly.RemoveEdgeBetweenCoplanarFaces(pe2);
+                            poly.RemoveEdgeBetweenCoplanarFaces(pe2, true, null);
                             if (preRotatePe21.IsDisposed || preRotatePe22.IsDisposed)
                             {
                                 IwAssert.Fails("FixValence7AndUpVerticesOnTriangleMesh");

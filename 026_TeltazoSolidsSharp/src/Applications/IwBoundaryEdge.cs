@@ -506,7 +506,7 @@ internal class IwBoundaryEdge : IwAObject
     /// </summary>
     internal bool CanPushNewEdgeCountToBoundaryEdges(int newCount)
     {
-        int maxLimit = Edges.Size * Area.Exec.RatioForMinMaxEdgeSize;
+        double maxLimit = Edges.Size * Area.Exec.RatioForMinMaxEdgeSize;
         if (newCount > maxLimit) return false;
         if (newCount < NewEdgeCount) return false;
         return true;

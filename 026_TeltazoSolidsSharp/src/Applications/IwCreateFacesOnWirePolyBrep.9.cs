@@ -177,20 +177,20 @@ internal partial class IwCreateFacesOnWirePolyBrep
         if ((newFaceNEdges == 3) && (existingFaceNEdges <= 4))
         {
             Console.WriteLine("DeletePolyFace - 1");
-            poly.DeletePolyFace(newFace, enforceSingleRegion: true, voidShell: true, enforceNewTopology: true);
+            poly.DeletePolyFace(newFace, true, true, true);
             faceDeleted = true;
             DeleteFaceIfSmallBinormalAngles(existingFace, out _);  // Recursive!
         }
         else if ((existingFaceNEdges > 4) && (newFaceNEdges <= 4))
         {
             Console.WriteLine("DeletePolyFace - 2");
-            poly.DeletePolyFace(existingFace, enforceSingleRegion: true, voidShell: true, enforceNewTopology: true);
+            poly.DeletePolyFace(existingFace, true, true, true);
             DeleteFaceIfSmallBinormalAngles(newFace, out faceDeleted);  // Recursive!
         }
         else
         {
             Console.WriteLine("DeletePolyFace - 3");
-            poly.DeletePolyFace(newFace, enforceSingleRegion: true, voidShell: true, enforceNewTopology: true);
+            poly.DeletePolyFace(newFace, true, true, true);
             faceDeleted = true;
             DeleteFaceIfSmallBinormalAngles(existingFace, out _);  // Recursive!
         }
@@ -220,18 +220,18 @@ internal partial class IwCreateFacesOnWirePolyBrep
         }
         if ((newFaceNEdges == 3) && (existingFaceNEdges <= 4))
         {
-            poly.DeletePolyFace(newFace, enforceSingleRegion: true, voidShell: true, enforceNewTopology: true);
+            poly.DeletePolyFace(newFace, true, true, true);
             faceDeleted = true;
             DeleteFaceIfSmallBinormalAngles(existingFace, out _);  // Recursive!
         }
         else if ((existingFaceNEdges > 4) && (newFaceNEdges <= 4))
         {
-            poly.DeletePolyFace(existingFace, enforceSingleRegion: true, voidShell: true, enforceNewTopology: true);
+            poly.DeletePolyFace(existingFace, true, true, true);
             DeleteFaceIfSmallBinormalAngles(newFace, out faceDeleted);  // Recursive!
         }
         else
         {
-            poly.DeletePolyFace(newFace, enforceSingleRegion: true, voidShell: true, enforceNewTopology: true);
+            poly.DeletePolyFace(newFace, true, true, true);
             faceDeleted = true;
             DeleteFaceIfSmallBinormalAngles(existingFace, out _);  // Recursive!
         }
@@ -254,7 +254,7 @@ internal partial class IwCreateFacesOnWirePolyBrep
                 edge1.StartVertex.FindPolyEdgeBetween(edge2.StartVertex, out var edgeBetween);
                 if ((edgeBetween != null) && (!edgeBetween.IsWire()))
                 {
-                    poly.DeletePolyFace(newFace, enforceSingleRegion: true, voidShell: true, enforceNewTopology: true);
+                    poly.DeletePolyFace(newFace, true, true, true);
                     faceDeleted = true;
                     return;
                 }
@@ -263,7 +263,7 @@ internal partial class IwCreateFacesOnWirePolyBrep
                     edge1.StartVertex.FindPolyEdgeBetween(edge2.StartVertex, out edgeBetween);
                     if ((edgeBetween != null) && (!edgeBetween.IsWire()))
                     {
-                        poly.DeletePolyFace(newFace, enforceSingleRegion: true, voidShell: true, enforceNewTopology: true);
+                        poly.DeletePolyFace(newFace, true, true, true);
                         faceDeleted = true;
                         return;
                     }

@@ -104,7 +104,7 @@ internal class IwMTNCompositeEdge : IwAttribute
     /// </summary>
     internal void BuildReTopoEdges()
     {
-        int quadSize = this.MeshToNurbs.QuadSize;
+        double quadSize = this.MeshToNurbs.QuadSize;
     }
 
     /// <summary>

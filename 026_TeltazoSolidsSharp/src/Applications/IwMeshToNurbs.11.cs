@@ -361,10 +361,10 @@ namespace Teltazo.SolidsSharp.Applications {
 					Gfx.Show(false);
 					return;
 				}
-				var polyEdges = new IwTArray<IwPolyEdge>();
+				var allPolyEdges = new IwTArray<IwPolyEdge>();
 				var polyEdges2 = new IwTArray<IwPolyEdge>();
 				var polyEdges3 = new IwTArray<IwPolyEdge>();
-				OrigMesh.GetPolyEdges(polyEdges);
+				OrigMesh.GetPolyEdges(allPolyEdges);
 				var boxx = new IwExtent3d();
 				OrigMesh.CalculateBoundingBox(ref boxx);
 				var pts = boxx.DiagonalVector;
@@ -372,7 +372,7 @@ namespace Teltazo.SolidsSharp.Applications {
 				// Curvature colour ranges are scaled to the blend radius. For example, a radius of
 				// 3 gives the range 0 to 0.1.
 				var myfactor = 0.3 / BlendRadius;
-				foreach (var edge in polyEdges) {
+				foreach (var edge in allPolyEdges) {
 					if (mode == 0) {
 						if (edge.IsManifold()) {
 							var polyEdgeAttr = edge.Attr();

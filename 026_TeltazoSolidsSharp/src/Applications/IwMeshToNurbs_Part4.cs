@@ -102,7 +102,7 @@ public partial class IwMeshToNurbs : Teltazo.SolidsSharp.Core.IwAObject
                     }
                     // A wrapping chain is first fitted as a plain uniform curve through the edges;
                     // its end points are then located on the re-seamed closed curve.
-                    createdSwitchCurve = this.MakeUniformCurveFromPolyEdges(polyEdges, isClosed: false, addUniformFA, out leftovers);
+                    createdSwitchCurve = this.MakeUniformCurveFromPolyEdges(polyEdges, false, addUniformFA, out leftovers);
                     if (createdSwitchCurve == null)
                     {
                         return null;
@@ -126,7 +126,7 @@ public partial class IwMeshToNurbs : Teltazo.SolidsSharp.Core.IwAObject
                     Teltazo.SolidsSharp.Core.IwExtent1d newOrder = new Teltazo.SolidsSharp.Core.IwExtent1d(0.0, naturalRange.Max - naturalRange.Min);
                     Teltazo.SolidsSharp.Core.IwVector3d desiredWireEndPt;
                     Teltazo.SolidsSharp.Core.IwVector3d junkTanVectorD;
-                    createdSwitchCurve.Evaluate1st(closedInterval.Min, getTangent: true, out desiredWireEndPt, out junkTanVectorD);
+                    createdSwitchCurve.Evaluate1st(closedInterval.Min, true, out desiredWireEndPt, out junkTanVectorD);
                     if (overallOrientation == Teltazo.SolidsSharp.Core.IwOrientationType.OppositeOrientation)
                     {
                         closedCurve.ReverseParameterization();
@@ -138,7 +138,7 @@ public partial class IwMeshToNurbs : Teltazo.SolidsSharp.Core.IwAObject
                     // fitted span follows the mesh chain rather than the complementary arc of the
                     // loop.
                     closedCurve.DropPoint(closedCurve.NaturalInterval, desiredWireEndPt, junkTanVectorD, BrepGeometryTolerance * 50.0, null, out bGoalMinFound, out goalMinParamWireOnClosedCurve, out junkParameter);
-                    createdSwitchCurve.Evaluate1st(closedInterval.Max, getTangent: true, out desiredWireEndPt, out junkTanVectorD);
+                    createdSwitchCurve.Evaluate1st(closedInterval.Max, true, out desiredWireEndPt, out junkTanVectorD);
                     // The end tangent is negated before the second projection so the hint points
                     // back into the wire from its far end, mirroring the start projection.
                     junkTanVectorD = (-junkTanVectorD);
@@ -192,7 +192,7 @@ public partial class IwMeshToNurbs : Teltazo.SolidsSharp.Core.IwAObject
             bcurveb.EditParameterization(newCurveParamsb);
             return bcurveb;
         }
-        Teltazo.SolidsSharp.Curve.IwCurve createdSwitchCurvec = this.MakeUniformCurveFromPolyEdges(polyEdges, isClosed: false, addUniformFA, out leftovers);
+        Teltazo.SolidsSharp.Curve.IwCurve createdSwitchCurvec = this.MakeUniformCurveFromPolyEdges(polyEdges, false, addUniformFA, out leftovers);
         if (createdSwitchCurvec != null)
         {
             Teltazo.SolidsSharp.Curve.IwBSplineCurve newBcurvec = createdSwitchCurvec.CreateHermiteWithUniformKnots(createdSwitchCurvec.NaturalInterval, num);
@@ -258,7 +258,7 @@ public partial class IwMeshToNurbs : Teltazo.SolidsSharp.Core.IwAObject
             double parameter = knots[v];
             Teltazo.SolidsSharp.Core.IwVector3d position;
             Teltazo.SolidsSharp.Core.IwVector3d junk;
-            curve.Evaluate1st(parameter, getTangent: true, out position, out junk);
+            curve.Evaluate1st(parameter, true, out position, out junk);
             positionList.Add(position);
             newKnots.Add((double)v * 1.0);
             knotList.Add((double)v * 1.0);
@@ -713,14 +713,14 @@ public partial class IwMeshToNurbs : Teltazo.SolidsSharp.Core.IwAObject
         trimIvl = curve3D.NaturalInterval;
         Teltazo.SolidsSharp.Core.IwVector3d junkPos;
         Teltazo.SolidsSharp.Core.IwVector3d objSize;
-        curve3D.Evaluate1st(trimIvl.Min, getTangent: true, out junkPos, out objSize);
+        curve3D.Evaluate1st(trimIvl.Min, true, out junkPos, out objSize);
         double tangentSize = objSize.Length();
         double trimbackCurveParam = trimback / tangentSize;
         double maxTrimBackToAdd = trimbackCurveParam;
         double curveRange = trimIvl.Length;
         double trimAmountA = Math.Min(curveRange / 20.0, maxTrimBackToAdd);
         double newStart = trimIvl.Min + trimAmountA;
-        curve3D.Evaluate1st(trimIvl.Max, getTangent: true, out junkPos, out objSize);
+        curve3D.Evaluate1st(trimIvl.Max, true, out junkPos, out objSize);
         tangentSize = objSize.Length();
         trimbackCurveParam = trimback / tangentSize;
         maxTrimBackToAdd = trimbackCurveParam;

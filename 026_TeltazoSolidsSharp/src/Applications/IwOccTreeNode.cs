@@ -133,7 +133,7 @@ namespace Teltazo.SolidsSharp.Applications
 
             // Only this node's box is tested. After this check the descent assumes each child
             // covers the point, which the midpoint split guarantees.
-            if (!m_bbox.ContainsPoint3d(pnt))
+            if (!m_bbox.ContainsPoint3d(pnt, 0.0))
                 return null;
 
             // The loop only moves downward. The level passed in is expected to be at least this
@@ -617,7 +617,7 @@ namespace Teltazo.SolidsSharp.Applications
         /// </summary>
         internal void FindLeafNodesOfPoint(IwVector3d pnt, IwTArray<IwOccTreeNode> nodes)
         {
-            if (!m_bbox.ContainsPoint3d(pnt)) return;
+            if (!m_bbox.ContainsPoint3d(pnt, 0.0)) return;
             if (m_children == null)
             {
                 nodes.Add(this);

@@ -184,8 +184,8 @@ namespace Teltazo.SolidsSharp.Applications
             }
             else // IwSrfParamType::UDirection
             {
-                int iSz = pSurf.NurbPointer.m_basis.KnotVector.Length - 1;
-                if (Math.Abs(pSurf.NurbPointer.m_basis.KnotVector[iSz] - midUV.y) <= 1e-6)
+                int iSz = pSurf.NurbPointer.m_vBasis.KnotVector.Length - 1;
+                if (Math.Abs(pSurf.NurbPointer.m_vBasis.KnotVector[iSz] - midUV.y) <= 1e-6)
                 {
                     isReversed = true;
                 }
@@ -311,9 +311,9 @@ namespace Teltazo.SolidsSharp.Applications
             double minParam, maxParam;
             if (tDir == IwSrfParamType.UDirection)
             {
-                int sz = nSurf.m_basis.KnotVector.Length;
-                minParam = nSurf.m_basis.KnotVector[0];
-                maxParam = nSurf.m_basis.KnotVector[sz - 1];
+                int sz = nSurf.m_vBasis.KnotVector.Length;
+                minParam = nSurf.m_vBasis.KnotVector[0];
+                maxParam = nSurf.m_vBasis.KnotVector[sz - 1];
                
             }
             else 
@@ -450,7 +450,7 @@ namespace Teltazo.SolidsSharp.Applications
             IwTArray<double> tVknotVector = new IwTArray<double>();
 
             isoSeg.NurbSurface.NurbPointer.m_uBasis.GetKnots(tUknotVector);
-            isoSeg.NurbSurface.NurbPointer.m_basis.GetKnots(tVknotVector);
+            isoSeg.NurbSurface.NurbPointer.m_vBasis.GetKnots(tVknotVector);
 
             int idxU = FindIdxInDoubleArray(tUknotVector, edgeuv.x);
             int idxV = FindIdxInDoubleArray(tVknotVector, edgeuv.y);

@@ -118,7 +118,7 @@ namespace Teltazo.SolidsSharp.Applications
                 }
                 else
                 {
-                    lIdx = FindIdxInDoubleArray(srf.NurbPointer.m_basis.KnotVector, lMiddleParam);
+                    lIdx = FindIdxInDoubleArray(srf.NurbPointer.m_vBasis.KnotVector, lMiddleParam);
                 }
                 if (lIdx == 99999999)
                 {

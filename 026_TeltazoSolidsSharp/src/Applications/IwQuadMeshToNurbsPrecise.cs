@@ -666,12 +666,12 @@ namespace Teltazo.SolidsSharp.Applications
                 // Trim curves are rebuilt on the owner face and on every face split off at seams,
                 // because the underlying surface changed.
                 IwTrimmingTools.SplitAtSeams(ownerFace.Tolerance, ownerFace, newSplitFaces, false, false, true);
-                IwTrimmingTools.ClearFaceUVTrimCurves(ownerFace);
+                IwTrimmingTools.ClearUVTrimCurves(ownerFace);
                 foreach (var newFace in newSplitFaces)
-                  IwTrimmingTools.ClearFaceUVTrimCurves(newFace);
-                IwTrimmingTools.CreateFaceUVTrimCurves(ownerFace);
+                  IwTrimmingTools.ClearUVTrimCurves(newFace);
+                IwTrimmingTools.CreateUVTrimCurves(ownerFace);
                 foreach (var newFace in newSplitFaces)
-                  IwTrimmingTools.CreateFaceUVTrimCurves(newFace);
+                  IwTrimmingTools.CreateUVTrimCurves(newFace);
                 break;
               }
             }
@@ -2004,11 +2004,11 @@ namespace Teltazo.SolidsSharp.Applications
               face.Brep.EditingEnabled = true;
               face.Brep.MakeComposites = true;
               face.Brep.SplitSurfaceAtSeam(face.Surface, false, splitFace);
-              IwTrimmingTools.CreateFaceUVTrimCurves(face);
+              IwTrimmingTools.CreateUVTrimCurves(face);
               foreach (var face2 in splitFace)
               {
                 face2.RemoveParameterSpaceCurves();
-                IwTrimmingTools.CreateFaceUVTrimCurves(face2);
+                IwTrimmingTools.CreateUVTrimCurves(face2);
               }
             }
             var tagBuilder = new FaceToSubDFaceTag();

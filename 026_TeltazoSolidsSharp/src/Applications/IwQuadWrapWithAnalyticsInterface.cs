@@ -289,7 +289,7 @@ namespace Teltazo.SolidsSharp.Applications
             {
                 IwSewCallBack sewingUserCallBack = new IwSewCallBack();
 
-                IwSew boundarySewObject = new IwSew(sewingUserCallBack, tolerance: convertedResult1.Tolerance * 100, true, false);
+                IwSew boundarySewObject = new IwSew(sewingUserCallBack, convertedResult1.Tolerance * 100, true, false);
                 ParallelOptions options = new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount };
                 boundarySewObject.m_bMakingManifoldSolid = true;
                 boundarySewObject.m_bSplitEdgesWithVertices = true;

@@ -75,7 +75,7 @@ namespace Teltazo.SolidsSharp.Applications
                     {
 						foreach (IwPolyEdge edge in interiorEdges)
 						{
-							m_quadWrapBrep.RemoveEdgeBetweenCoplanarFaces(edge);
+							m_quadWrapBrep.RemoveEdgeBetweenCoplanarFaces(edge, true, null);
 						}
 					}
                 }
@@ -91,7 +91,7 @@ namespace Teltazo.SolidsSharp.Applications
                     {
                         foreach (IwPolyEdge edge in interiorEdges)
                         {
-                            m_quadWrapBrep.RemoveEdgeBetweenCoplanarFaces(edge);
+                            m_quadWrapBrep.RemoveEdgeBetweenCoplanarFaces(edge, true, null);
                         }
                     }
                 }

@@ -114,7 +114,7 @@ namespace Teltazo.SolidsSharp.Applications
 
                         if (count > 1)
                         {
-                            pavingBrep.RequadizeFaces(faces);
+                            pavingBrep.RequadizeFaces(faces, 0);
                         }
                     }
                 }
@@ -188,7 +188,7 @@ namespace Teltazo.SolidsSharp.Applications
                             IwTArray<IwPolyFace> tempNeighbors = IwPolyBrep.RingExpandFaceGroup(pavingBrep, bufferFaces, 1,default, keepBorderFaces);
                             tempNeighbors.Add(polyFace);
                             subdividedFaces = true;
-                            pavingBrep.RequadizeFaces(tempNeighbors);
+                            pavingBrep.RequadizeFaces(tempNeighbors, 0);
                             // The face list is now stale after rebuilding, so the scan stops and
                             // starts a new round.
                             keepGoing = false;
@@ -217,7 +217,7 @@ namespace Teltazo.SolidsSharp.Applications
                                 if (faceArray.Size == 4)
                                 {
                                     subdividedFaces = true;
-                                    pavingBrep.RequadizeFaces(faceArray);
+                                    pavingBrep.RequadizeFaces(faceArray, 0);
                                     keepGoing = false;
                                     break;
                                 }

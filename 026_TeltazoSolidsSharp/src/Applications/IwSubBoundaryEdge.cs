@@ -154,7 +154,7 @@ internal class IwSubBoundaryEdge : IwAObject
             // Tolerance is a thousandth of the whole boundary length; with length 50 it is 0.05.
             // The points run from the start to the end, so points[i] belongs to the start of edge
             // i.
-            BoundaryEdge.BoundaryCurve.EquallySpacedPoints(interval0, interval1, numPoints, totalLength / 1000, points);
+            BoundaryEdge.BoundaryCurve.EquallySpacedPoints(interval0, interval1, numPoints, totalLength / 1000, points, null);
             // The first one is the same so skip it
             for (int i = 1; i < Edges.Size; ++i)
             {

@@ -807,7 +807,7 @@ internal partial class IwTracedArea : IwAObject
                 IwBSplineCurve.CreateApproximatingCurve(System.Math.Max(5, sharedEdgesBottom * 2), IwCurveParameterizationType.ChordLength,
                                                         3, 3, tmp, null, null, null, out IwBSplineCurve tmpCrv);
                 IwExtent1d interval = tmpCrv.NaturalInterval;
-                tmpCrv.EquallySpacedPoints(interval.Min, interval.Max, sharedEdgesBottom + 1, mLength, newPoints);
+                tmpCrv.EquallySpacedPoints(interval.Min, interval.Max, sharedEdgesBottom + 1, mLength, newPoints, null);
             }
 
             for (int j = 0; j < sharedEdgesBottom; j++)

@@ -28,7 +28,7 @@ namespace Teltazo.SolidsSharp.Brep
                 return;
             }
 
-            if (eMergeOperation == IwMergeOperationType.MergeDisjoint)
+            if (eMergeOperation == IwMergeOperationType.CombineOnly)
             {
                 // A nonzero lNumberedCount means the caller has already numbered crBrepToMerge and
                 // passes its item count. Zero makes this method number it here, and then renumber

@@ -250,11 +250,9 @@ namespace Teltazo.SolidsSharp.Brep
 
       try
       {
-        IwStatus status;
-
         // Finds the single curve point closest to crPoint when measured along the projection
         // direction.
-        status = crCurve.GlobalPointSolve(crCurve.NaturalInterval,
+        crCurve.GlobalPointSolve(crCurve.NaturalInterval,
                                           IwSolverOperationType.ProjectedMinimize,
                                           crPoint,
                                           .000001,
@@ -590,10 +588,10 @@ namespace Teltazo.SolidsSharp.Brep
           {
             mfaces_to_delete.Add(delete_face_only);
           }
-          else if (eTrimType == IwTrimType.DirectionOpposite)
+          else if (eTrimType == IwTrimType.KeepPoint)
           {
 
-            // DirectionOpposite keeps only the face hit by the ray and deletes all the others.
+            // KeepPoint keeps only the face hit by the ray and deletes all the others.
             mfaces_to_delete.Append(face_array2);
             mfaces_to_delete.FindElement(delete_face_only, out found_index);
             mfaces_to_delete.RemoveAt(found_index);
@@ -695,8 +693,7 @@ namespace Teltazo.SolidsSharp.Brep
 
                 try
                 {
-                  IwStatus sta;
-                  sta = IwTopologySolver.ShapeCurveSolve(
+                  IwTopologySolver.ShapeCurveSolve(
                     pShape,
                     pTempLine,
                     pTempLine.NaturalInterval,
@@ -737,7 +734,7 @@ namespace Teltazo.SolidsSharp.Brep
                 }
               }
 
-              if (eTrimType == IwTrimType.DirectionOpposite) // Delete Portion of model on side opposite of projection direction
+              if (eTrimType == IwTrimType.KeepPoint) // Delete Portion of model on side opposite of projection direction
               {
                 if (reference_side != is_in)
                     mfaces_to_delete.Add(face_array2[i]);

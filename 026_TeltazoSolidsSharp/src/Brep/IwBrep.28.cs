@@ -668,7 +668,7 @@ namespace Teltazo.SolidsSharp.Brep
             IwTess tess = new IwTess(pCurveDriver, pIwSurfaceTessDriver);
 
             if (bQuadsOnly)
-                tess.TessellationAlgorithm = IwTessAlgorithmType.QuadPaving;
+                tess.TessellationAlgorithm = Teltazo.SolidsSharp.Performance.IwTessAlgorithmType.QuadPaving;
             IwPolygonOutputCallback createPolyBrep = new IwPolygonOutputCallback();
             createPolyBrep.SetOutputType(IwPolygonOutputType.CreateAPolyBrep);
 
@@ -687,7 +687,7 @@ namespace Teltazo.SolidsSharp.Brep
             // Allows one worker more than the tessellator's thread count; the same options object
             // is reused for the per-face loop below so both phases share the limit.
             po.MaxDegreeOfParallelism = tess.NumberThreads + 1;
-            tess.Phase1SetupBrepMT(this, po, out rbFailedFaces);
+            tess.Phase1SetupBrepMT(this, po, out rbFailedFaces, null);
 
             IwTArray<IwFace> alpFaces = new IwTArray<IwFace>();
             GetFaces(alpFaces);
@@ -702,13 +702,9 @@ namespace Teltazo.SolidsSharp.Brep
             var loopResult = Parallel.For(fl, fc, po, index =>
             {
                 IwFace pFace = alpFaces[index];
-                IwExtent1d nv;
-                IwExtent1d nu;
-                IwStatus eStatus = pFace.Surface.GetNaturalUVDomain(out nu, out nv);
-
                 bool bSuccessTemp;
 
-                IwExtent2d na = new IwExtent2d(nu, nv);
+                IwExtent2d na = pFace.Surface.NaturalUVDomain;
 
                 // No enclosing polygon is passed, so each face is tessellated over the natural UV
                 // domain of its surface.

@@ -284,7 +284,7 @@ namespace Teltazo.SolidsSharp.Brep
                     {
                         IwAssert.Message(ac.Text(@"_F19VpVt"));
                     }
-                    onTopo.MergeIntervals(null);
+                    onTopo.MergeIntervals(null, null, null);
 
                     foreach (IwCurveInterval curveInterval in onTopo)
                     {

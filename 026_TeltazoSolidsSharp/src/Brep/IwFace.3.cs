@@ -746,6 +746,38 @@ namespace Teltazo.SolidsSharp.Brep
     }
 
 
+    /// <summary>Draws the edges of the face's loops, each loop in the next colour.</summary>
+    public virtual void Draw()
+    {
+      foreach (IwLoop loop in GetLoops())
+        loop.Draw();
+    }
+
+    /// <summary>
+    /// Draws the face for IwBrep.Draw(DisplayParameters): in edge-use mode the upward faceuse with
+    /// its normal and edgeuses, otherwise the polylines of CreateXHatch.
+    /// </summary>
+    public void Draw(DisplayParameters displayParameters)
+    {
+      if (displayParameters.m_curveDisplay == CurveDisplayType.EdgeUseDisplay)
+      {
+        UpwardFaceuse.Draw(2);
+        return;
+      }
+      var counts = new IwTArray<int>();
+      var points = new IwTArray<IwVector3d>();
+      CreateXHatch(displayParameters, counts, points);
+      int start = 0;
+      for (int i = 0; i < counts.Size; i++)
+      {
+        var polyline = new IwTArray<IwVector3d>();
+        for (int j = 0; j < counts[i]; j++)
+          polyline.Add(points[start + j]);
+        Gfx.DrawPolyLine(polyline);
+        start += counts[i];
+      }
+    }
+
     /// <summary>
     /// Creates 3D curves in the same direction as their oriented geometry partner
     /// faces in each associated shell. Since 3D curves may be closed, we cannot used closed intervals

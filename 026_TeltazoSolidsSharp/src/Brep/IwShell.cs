@@ -521,7 +521,7 @@ namespace Teltazo.SolidsSharp.Brep
 
                 IwVector3d vIntersectPoint = crRayStartPoint + pSol.m_vStart.m_dSolutionValue * dStart[0];
                 IwCurve pLineSeg;
-                IwCurve.CreateLineSegment(IwCurveFitTolType.CurveToPoint, true, crRayStartPoint, vIntersectPoint, out pLineSeg);
+                IwCurve.CreateLineSegment(3, true, crRayStartPoint, vIntersectPoint, out pLineSeg);
                 IwAssert.NotNull(pLineSeg);
 
                 IwExtent1d naturalInterval = pLineSeg.NaturalInterval;

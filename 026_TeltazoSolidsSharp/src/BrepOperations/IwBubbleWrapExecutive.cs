@@ -72,7 +72,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             domain.ExpandRelative(.5);
             var axisPlacement = new IwAxis2Placement(domain.Min, IwVector3d.UnitX, IwVector3d.UnitY);
             Poly = new IwPolyBrep(tol);
-            Poly.CreateRectangle(tol, domain.DiagonalVector.x, domain.DiagonalVector.y, axisPlacement, false, out var polyFace);
+            Poly.CreateRectangle(tol, domain.DiagonalVector.x, domain.DiagonalVector.y, axisPlacement, false, out var polyFace, null, null);
             // Every later growth step works against the face owning this edge, so OuterFace
             // depends on OuterEdge staying on the outer face.
             OuterEdge = polyFace.GetFirstPolyEdge();

@@ -4083,7 +4083,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             ClassifyFaceInterval(lIntervalIndex, bDoPointClassify, false, pFaceToClassify, pOldFace);
         }
 
-        public void ClassifyFaceInterval(int lIntervalIndex, bool bDoPointClassify, bool bUseProjection, Brep.IwFace pFaceToClassify, Brep.IwFace pOldFace)
+        public void ClassifyFaceInterval(int lIntervalIndex, bool bDoPointClassify, bool bUseProjection, Brep.IwFace pFaceToClassify, Brep.IwFace pOldFace = null)
         {
             IwCurveInterval curveInterval;
 

@@ -186,7 +186,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 m_intersector.m_brep.MakeShellVertex(pRegionInBrep, pVertexInOther.Point, out IwShell pShell, out pVertex);
 
                 // Add to our data structure
-                int lResult = m_intersector.Relate(pVertex, pVertexInOther);
+                m_intersector.Relate(pVertex, pVertexInOther);
             }
 
             // Always copy the tolerance through
@@ -224,7 +224,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     // Insert the new curve
                     if (pFastCurve == null)
                     {
-                        int alt_result = m_intersector.Relate(pCurve, pCurveInOther);
+                        m_intersector.Relate(pCurve, pCurveInOther);
                     };
                 }
 
@@ -260,7 +260,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 m_intersector.m_brep.MakeWireEdge(pRegionInBrep, pVertex0, pVertex1, pCurve, pEdgeInOther.Interval, IwOrientationType.SameOrientation, out pEdge);
 
                 // Relate the other edge to this brep's new edge
-                int result = m_intersector.Relate(pEdge, pEdgeInOther);
+                m_intersector.Relate(pEdge, pEdgeInOther);
             }
 
             // Always copy the tolerance through

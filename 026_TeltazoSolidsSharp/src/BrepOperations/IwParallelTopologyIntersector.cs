@@ -161,8 +161,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         && (info2.MidPointClass.PointClass == IwPointClassType.Face
                         || info2.MidPointClass.PointClass == IwPointClassType.Edgeuse))
                     {
-                        this.BrepInfo.DetermineValidCrvTreeByCurveClass(brepTree, crvClass1, ci);
-                        this.OtherInfo.DetermineValidCrvTreeByCurveClass(otherTree, crvClass2, ci);
+                        this.BrepInfo.MakeWireEdgeForInterval(brepTree, crvClass1, ci);
+                        this.OtherInfo.MakeWireEdgeForInterval(otherTree, crvClass2, ci);
                     }
                 }
             }

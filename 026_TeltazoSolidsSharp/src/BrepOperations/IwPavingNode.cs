@@ -129,7 +129,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 // must be evaluated first.
                 if (surface != null)
                 {
-                    IwLine line = new IwLine(PolyEdge.StartPoint, this.PolyEdge.CCWVector, new IwExtent1d(0.0, 1.0)); // just a test of the equation
+                    IwLine line = new IwLine(PolyEdge.StartPoint, this.PolyEdge.CCWVector, new IwExtent1d(0.0, 1.0), 1.0); // just a test of the equation
                     surface.DrawAt(new IwVector2d(PolyEdge.StartPoint));
 
                     IwVector3d startPt, endPt;

@@ -249,7 +249,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             {
                 // Deleting faces leaves open edges, so the mesh is sewn again, and only when
                 // something was deleted.
-                PolyBrep.Sew(PolyBrep.Tolerance, true, false, true, out var resultNumberOriginalEdgesLeftToSew, out var resultNumberEdgesArtificiallySplit);
+                PolyBrep.Sew(PolyBrep.Tolerance, true, false, true, out var resultNumberOriginalEdgesLeftToSew, out var resultNumberEdgesArtificiallySplit, false, false);
             }
 
             // The cleanup order matters. Splitting five-sided faces and removing H-shaped edges

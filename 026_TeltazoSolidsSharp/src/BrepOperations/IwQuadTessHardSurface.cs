@@ -81,7 +81,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             }
             SetupDesiredQuadLengths(front);
             // Set once a node's paving succeeds; while it stays false, a successful corner face
-            // re-runs PaveFront over the whole front from this row.
+            // uses up the last node of the previous row, which is then removed from it.
             bool firstNodeProcessed = false;
             IwPavingNode lastNode = front.LastElement;
 
@@ -116,7 +116,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             if (!firstNodeProcessed)
                             {
                                 bool deadEnd;
-                                PaveFront(firstRow, front, out deadEnd);
+                                RemoveLastOfPreviousRow(firstRow, front, out deadEnd);
                             }
                         }
                     }
@@ -185,7 +185,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                 if (!firstNodeProcessed)
                                 {
                                     bool deadEnd;
-                                    PaveFront(firstRow, front, out deadEnd);
+                                    RemoveLastOfPreviousRow(firstRow, front, out deadEnd);
                                 }
                             }
                             if (newEdge != null)
@@ -250,7 +250,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         {
                             if (front[0].NodeClass == NodeClassification.RowEnd)
                             {
-                                PaveFront(firstRow, front, out cornerStart);
+                                RemoveLastOfPreviousRow(firstRow, front, out cornerStart);
                             }
                         }
                         if (node.NodeClass == NodeClassification.RowSide || node.NodeClass == NodeClassification.RowSideOrCorner ||

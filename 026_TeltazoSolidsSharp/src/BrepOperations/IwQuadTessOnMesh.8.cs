@@ -220,7 +220,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             // unchanged.
             if (!Teltazo.SolidsSharp.Mesh.IwStepAlongMesh.CanCircularWalkBetweenPointsOnMeshWithNormal(Mesh, startEdge.Tolerance, startEdge.StartPoint, startEdge.EndPoint, 20, 10 * Maximum3DEdgeLength, normalOnEdge, pathPoints))
             {
-                A.Message("IwQuadTessOnMesh edge unusable to drape over mesh.");
+                IwAssert.Message("IwQuadTessOnMesh edge unusable to drape over mesh.");
                 return;
             }
 
@@ -247,7 +247,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             // the opposite side of the strip can be placed too.
             if (!Teltazo.SolidsSharp.Mesh.IwStepAlongMesh.CanCircularWalkBetweenPointsOnMeshWithNormal(Mesh, startEdge.Tolerance, startEdge.CWPolyEdge.Evaluate(.5), startEdge.CCWPolyEdge.Evaluate(.5), 10, 10 * Maximum3DEdgeLength, normalOnEdge, anotherDirectionPts))
             {
-                A.Message("IwQuadTessOnMesh edge unusable to drape over mesh.");
+                IwAssert.Message("IwQuadTessOnMesh edge unusable to drape over mesh.");
                 return;
             }
 
@@ -276,7 +276,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
             if (totalWalkingDistance > 10 * startEdge.Length())
             {
-                A.Message("Length too different");
+                IwAssert.Message("Length too different");
                 return;
             }
 

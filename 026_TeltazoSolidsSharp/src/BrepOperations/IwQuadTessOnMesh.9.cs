@@ -26,7 +26,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             // can still be reduced by ordinary paving.
             if (numEdges < 7) // if 7 or greater we may be able to produce quad(s) by other means so only flip if < 7
             {
-                var fnormOrig = ps.PolyFace.ComputeFaceNormal();
+                var fnormOrig = ps.PolyFace.ComputeFaceNormal(true);
                 // A normal that points below the XY plane counts as twisted; cascading may change
                 // the face, so the edge count is read again afterwards.
                 if (fnormOrig.Dot(IwVector3d.UnitZ) < 0.0)

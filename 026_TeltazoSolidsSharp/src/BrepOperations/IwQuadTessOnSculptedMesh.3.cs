@@ -636,7 +636,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                                 PolyBrep.SqueezeEdge(cwQuadEdge, startPoint, false, true);
                                                 PolyBrep.SqueezeEdge(ccwRadialEdge, startPoint, false, true);
                                                 startPoint.Point = finalNewPoint;
-                                                bool removed = PolyBrep.RemoveEdgeBetweenCoplanarFaces(ccw_edgeInQuad.Radial, true);
+                                                bool removed = PolyBrep.RemoveEdgeBetweenCoplanarFaces(ccw_edgeInQuad.Radial, true, null);
                                                 return;
                                             }
                                         }

@@ -320,7 +320,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
                 // concave faces, are triangulated.
                 if (face.GetNumberOfPolyEdges() > 4 || bIsConcave) {
                     //isn't a quad, triangulate face
-                    IwStatus result = face.TriangulatePlanar(possibleNonPlanarFaces, vectorInPlane: null);
+                    IwStatus result = face.TriangulatePlanar(possibleNonPlanarFaces);
                 }
             }
         }

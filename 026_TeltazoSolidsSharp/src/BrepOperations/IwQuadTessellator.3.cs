@@ -59,8 +59,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
 					// edges they leave unconnected.
 					if (IwMath.IsZero(area))
 					{
-						PolyBrep.DeletePolyLoop(loop, makeFaceFromHoleIfPastMinimum: false, deleteUnconnectedVertices: true,
-							deleteUnconnectedBoundaryEdges: true);
+						PolyBrep.DeletePolyLoop(loop, leaveWireEdges: false, deleteWiresOnLaminas: true,
+							deleteStandaloneVertices: true);
 					}
 				}
 			}
@@ -522,15 +522,15 @@ namespace Teltazo.SolidsSharp.BrepOperations
 				var sz2 = face2.GetNumberOfPolyEdges();
 				if (sz1 == 3 && sz2 == 3)
 				{
-					var result = PolyBrep.RemoveEdgeBetweenCoplanarFaces(edge);
+					var result = PolyBrep.RemoveEdgeBetweenCoplanarFaces(edge, false, null);
 				}
 				else if (sz1 == 3 && sz2 > 4)
 				{
-					var result = PolyBrep.RemoveEdgeBetweenCoplanarFaces(edge);
+					var result = PolyBrep.RemoveEdgeBetweenCoplanarFaces(edge, false, null);
 				}
 				else if (sz2 == 3 && sz1 > 4)
 				{
-					var result = PolyBrep.RemoveEdgeBetweenCoplanarFaces(edge);
+					var result = PolyBrep.RemoveEdgeBetweenCoplanarFaces(edge, false, null);
 				}
 			}
 

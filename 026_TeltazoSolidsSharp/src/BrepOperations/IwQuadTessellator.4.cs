@@ -61,7 +61,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         bool isInside;
                         // A test edge that starts inside the outer loop also limits the distance,
                         // so its start point is measured as well.
-                        polyFace.PointInLoopTest(polyFace.OuterLoop, pTestEdge.StartPoint, out isInside);
+                        polyFace.PointInLoopTest(polyFace.OuterLoop, pTestEdge.StartPoint, out isInside, false);
                         if (isInside)
                         {
                             boundaryEdge.DropPoint(pTestEdge.StartPoint, out p1, out p2);

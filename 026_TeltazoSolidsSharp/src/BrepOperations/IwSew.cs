@@ -28,7 +28,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
          IwSewCallBack rSewCallBack,
          double dSewingTolerance,
          bool  bDoRegionNesting,
-         bool bValidateResult
+         bool bValidateResult = false
       )
       {
          m_pSewCallBack = rSewCallBack;

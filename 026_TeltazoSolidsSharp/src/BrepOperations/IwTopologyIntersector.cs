@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Brep;
+using Teltazo.SolidsSharp.Curve;
+using Teltazo.SolidsSharp.Surface;
 
 namespace Teltazo.SolidsSharp.BrepOperations
 {
@@ -154,6 +156,100 @@ namespace Teltazo.SolidsSharp.BrepOperations
             }
         }
 
+        /// <summary>
+        /// Deletes the faces from their breps and forgets their relations. bSkipShellNesting is
+        /// passed on to IwBrep.DeleteFaceAdvanced: when set, the regions and shells around the
+        /// removed faces are not repaired.
+        /// </summary>
+        public void DeleteFaces(IwTArray<IwFace> faces, bool bSkipShellNesting)
+        {
+            for (int i = 0; i < faces.Size; i++)
+            {
+                IwFace pFace = faces[i];
+                IwAObject pOther = GetOther(pFace);
+                if (pOther != null)
+                    RemoveRelationship(pFace, pOther);
+                IwAObject pInBrep = GetBrep(pFace);
+                if (pInBrep != null)
+                    RemoveRelationship(pInBrep, pFace);
+                pFace.Brep.DeleteFaceAdvanced(pFace, bSkipShellNesting);
+                m_bTopologyDeleted = true;
+            }
+        }
+
+        /// <summary>Surface/surface intersection results registered for a surface pair.</summary>
+        private sealed class IwExistingSSI
+        {
+            public IwTArray<IwCurve> m_3DCurves;
+            public IwTArray<IwCurve> m_UVCurves1;
+            public IwTArray<IwCurve> m_UVCurves2;
+            public IwTArray<IwTsectCurveType> m_curveTypes;
+            public IwTArray<double> m_deviations;
+        }
+
+        private readonly Dictionary<(IwSurface, IwSurface), IwExistingSSI> m_existingSSI = new Dictionary<(IwSurface, IwSurface), IwExistingSSI>();
+
+        /// <summary>
+        /// Registers the intersection of two surfaces so that it is taken as given instead of
+        /// computed (empty arrays make the pair be skipped). The arrays are in the order of
+        /// IwSurface.GlobalSurfaceIntersect. Every caller passes false for both flags; they are
+        /// not read.
+        /// </summary>
+        public void RegisterExistingSSI(IwSurface pSurface1, IwSurface pSurface2, bool bOption1,
+            IwTArray<IwCurve> p3DCurves, IwTArray<IwCurve> pSurface1UVCurves, IwTArray<IwCurve> pSurface2UVCurves,
+            IwTArray<IwTsectCurveType> pCurveTypes, IwTArray<double> pDeviations, bool bOption2)
+        {
+            m_existingSSI[(pSurface1, pSurface2)] = new IwExistingSSI
+            {
+                m_3DCurves = p3DCurves,
+                m_UVCurves1 = pSurface1UVCurves,
+                m_UVCurves2 = pSurface2UVCurves,
+                m_curveTypes = pCurveTypes,
+                m_deviations = pDeviations
+            };
+        }
+
+        /// <summary>Forgets every registered surface/surface intersection.</summary>
+        public void ClearExistingSSI()
+        {
+            m_existingSSI.Clear();
+        }
+
+        /// <summary>
+        /// Fills the arrays with the intersection of pSurface (primary brep) and pOtherSurface:
+        /// the registered one when the pair (in either order) was registered, which sets
+        /// bGotExisting, else the one computed over both natural domains. bGotSSIs tells whether
+        /// any curve was found.
+        /// </summary>
+        protected void CheckIfHaveExistingSSI(IwSurface pSurface, IwSurface pOtherSurface,
+            out bool bGotSSIs, out bool bGotExisting,
+            IwTArray<IwCurve> r3DCurves, IwTArray<IwCurve> rSurfaceUVCurves, IwTArray<IwCurve> rOtherSurfaceUVCurves,
+            IwTArray<IwTsectCurveType> rCurveTypes, IwTArray<double> rDeviations)
+        {
+            IwExistingSSI existing;
+            bool bReversed = false;
+            if (!m_existingSSI.TryGetValue((pSurface, pOtherSurface), out existing))
+                bReversed = m_existingSSI.TryGetValue((pOtherSurface, pSurface), out existing);
+
+            bGotExisting = existing != null;
+            if (existing != null)
+            {
+                // Registered the other way round, the UV curves of the two surfaces swap places.
+                r3DCurves.Append(existing.m_3DCurves);
+                rSurfaceUVCurves.Append(bReversed ? existing.m_UVCurves2 : existing.m_UVCurves1);
+                rOtherSurfaceUVCurves.Append(bReversed ? existing.m_UVCurves1 : existing.m_UVCurves2);
+                rCurveTypes.Append(existing.m_curveTypes);
+                rDeviations.Append(existing.m_deviations);
+            }
+            else
+            {
+                pSurface.GlobalSurfaceIntersect(pSurface.NaturalUVDomain, pOtherSurface, pOtherSurface.NaturalUVDomain,
+                    new bool[] { true, true }, m_d3DApproximationTolerance, m_dAngleToleranceRad,
+                    r3DCurves, rSurfaceUVCurves, rOtherSurfaceUVCurves, rCurveTypes, rDeviations);
+            }
+            bGotSSIs = r3DCurves.Size > 0;
+        }
+
         /// <summary>Drops the relations.</summary>
         protected override void Dispose(bool disposing)
         {
@@ -162,6 +258,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 m_pBToO.Clear();
                 m_pOToB.Clear();
                 m_pSubset = null;
+                m_existingSSI.Clear();
             }
             base.Dispose(disposing);
         }

@@ -21,5 +21,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
         {
             s_ages.GetValue(vertex, v => new StrongBox<int>()).Value = age;
         }
+
+        /// <summary>True when the value lies between the two bounds, ends included.</summary>
+        public static bool IsBetween(this double value, double bound1, double bound2)
+        {
+            return Teltazo.SolidsSharp.Core.IwMath.IsBetween(value, bound1, bound2);
+        }
     }
 }

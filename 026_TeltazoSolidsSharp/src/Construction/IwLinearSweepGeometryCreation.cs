@@ -90,7 +90,7 @@ namespace Teltazo.SolidsSharp.Construction {
 
             // When analytics are allowed, the surface is replaced by a copy that carries analytic
             // data, and it is cast back to B-spline.
-            if ( mbAllowAnalytics ) {
+            if ( m_bMakeAnalytics ) {
                 surface.CopyAndAddAnalytics( out IwSurface pICopiedSurface );
                 surface = (IwBSplineSurface)pICopiedSurface;
             }

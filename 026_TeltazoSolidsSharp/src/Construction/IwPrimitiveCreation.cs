@@ -87,7 +87,7 @@ namespace Teltazo.SolidsSharp.Construction
             IwVector3d pSweepVect2 = dWidth * rRefFrame.YAxis;
             IwVector3d pSweepVect3 = dHeight * rRefFrame.ZAxis;
 
-            IwTopologySweep pRadialSweep1 = new IwTopologySweep(new IwLinearSweepGeometry(pSweepVect1));
+            IwTopologySweep pRadialSweep1 = new IwTopologySweep(new IwLinearSweepGeometryCreation(pSweepVect1));
             IwTArray<IwVertex> pVertices = new IwTArray<IwVertex>();
             pVertices.Add(pVertex);
 
@@ -98,7 +98,7 @@ namespace Teltazo.SolidsSharp.Construction
             IwEdge pEdge1 = pRadialSweep1.GetToHigher(pVertex);
             IwAssert.NotNull(pEdge1);
 
-            IwTopologySweep pRadialSweep2 = new IwTopologySweep(new IwLinearSweepGeometry(pSweepVect2));
+            IwTopologySweep pRadialSweep2 = new IwTopologySweep(new IwLinearSweepGeometryCreation(pSweepVect2));
             IwTArray<IwEdge> pEdges = new IwTArray<IwEdge>();
             pEdges.Add(pEdge1);
 
@@ -110,7 +110,7 @@ namespace Teltazo.SolidsSharp.Construction
             IwTArray<IwFace> faces = new IwTArray<IwFace>();
             faces.Add(pFace);
 
-            IwTopologySweep pRadialSweep3 = new IwTopologySweep(new IwLinearSweepGeometry(pSweepVect3));
+            IwTopologySweep pRadialSweep3 = new IwTopologySweep(new IwLinearSweepGeometryCreation(pSweepVect3));
             if (m_lTagID > 0)
             {
                 // Tag ids of zero or less disable tagging, so only positive ids are applied to the
@@ -458,7 +458,7 @@ namespace Teltazo.SolidsSharp.Construction
             }
 
             IwTopologySweep pLinearSweep = new IwTopologySweep(
-            new IwLinearSweepGeometry(dSweepDist * crSweepVect));
+            new IwLinearSweepGeometryCreation(dSweepDist * crSweepVect));
 
             if (this.m_lTagID > 0)
             {
@@ -548,7 +548,7 @@ namespace Teltazo.SolidsSharp.Construction
             double dTolerance = pInBrep.Tolerance;
 
             IwTopologySweep pLinearSweep = new IwTopologySweep(
-            new IwLinearSweepGeometry(dSweepDist * crSweepVect));
+            new IwLinearSweepGeometryCreation(dSweepDist * crSweepVect));
 
             if (this.m_lTagID > 0)
             {
@@ -1298,7 +1298,7 @@ namespace Teltazo.SolidsSharp.Construction
             if (this.m_lTagID > 0)
             {
                 IwTopologySweep pTagSweep = new IwTopologySweep(
-                new IwLinearSweepGeometry(new IwVector3d(0.0, 0.0, 1.0)));
+                new IwLinearSweepGeometryCreation(new IwVector3d(0.0, 0.0, 1.0)));
 
                 pTagSweep.SetTagging(true, this.m_lTagID);
 
@@ -1360,7 +1360,7 @@ namespace Teltazo.SolidsSharp.Construction
                     {
                         IwVector3d pTrimPointBase = new IwVector3d();
                         pClosestEdge.Curve.EvaluatePoint(pClosestParam, out pTrimPointBase);
-                        IwStatus status = pInBrep.CreateEdgePointBlend(1, 1, pEdge.PrimaryEdgeuse, pTrimPointBase, out pNewSurface);
+                        pInBrep.CreateEdgePointBlend(1, 1, pEdge.PrimaryEdgeuse, pTrimPointBase, out pNewSurface);
                     }
                     else
                     {
@@ -1372,7 +1372,7 @@ namespace Teltazo.SolidsSharp.Construction
                         edgeEdgeBlend.m_dApproximationTol = dTolerance;
                         edgeEdgeBlend.m_dAngleTol = 0.0;
 
-                        IwStatus status = pInBrep.CreateEdgeEdgeBlend(edgeEdgeBlend, pEdge.PrimaryEdgeuse, pClosestEdge.PrimaryEdgeuse, out pNewSurface);
+                        pInBrep.CreateEdgeEdgeBlend(edgeEdgeBlend, pEdge.PrimaryEdgeuse, pClosestEdge.PrimaryEdgeuse, out pNewSurface);
 
                         // Set the ordinal of the new face
                         IwFace pOrigFace1 = pEdge.PrimaryEdgeuse.Face;
@@ -1468,7 +1468,7 @@ namespace Teltazo.SolidsSharp.Construction
                         {
                             IwVector3d pTrimPointBase = new IwVector3d();
                             pClosestEdge.Curve.EvaluatePoint(pClosestParam, out pTrimPointBase);
-                            IwStatus status = pInBrep.CreateEdgePointBlend(1, 1, pEdge.PrimaryEdgeuse, pTrimPointBase, out pNewSurface);
+                            pInBrep.CreateEdgePointBlend(1, 1, pEdge.PrimaryEdgeuse, pTrimPointBase, out pNewSurface);
                         }
                         else
                         {

@@ -465,7 +465,7 @@ namespace Teltazo.SolidsSharp.Construction
                     bFaceSide = true;
                 }
             }
-            if (m_bAddAnalyticInfo == true)
+            if (m_bMakeAnalytics == true)
             {
                 // add analytics
                 IwSurface pSurf;
@@ -746,7 +746,7 @@ namespace Teltazo.SolidsSharp.Construction
             IwAssert.NotNull(pNwSrf);
             IwAxis2Placement sResult = new IwAxis2Placement(false);
             sResult.RotateAboutAxisAtPointDegrees(m_dAngle, m_sCenter, m_sAxis);
-            pNwSrf.Transform(sResult);
+            pNwSrf.Transform(sResult, null);
             rpNewSurface = pNwSrf;
             rdNewFaceTolerance = dFaceTol;
         }

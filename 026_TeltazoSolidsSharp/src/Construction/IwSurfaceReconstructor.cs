@@ -367,11 +367,11 @@ namespace Teltazo.SolidsSharp.Construction
         IwExtent1d intHermite = pHermite3d.NaturalInterval;
         double hermite_global_t = intHermite.Evaluate(hermite_t);
         IwVector3d hermite_point;
-        int iSuccessfull=pHermite3d.EvaluatePoint(hermite_global_t, out hermite_point);
+        pHermite3d.EvaluatePoint(hermite_global_t, out hermite_point);
 
         IwVector3d surf_point;
         IwVector2d uv_actual=sP1.m_vUV+hermite_t*(sP2.m_vUV-sP1.m_vUV);
-        int isSurfaceSucceded=pSurf.EvaluatePoint(uv_actual, out surf_point);
+        pSurf.EvaluatePoint(uv_actual, out surf_point);
 
         if(hermite_point.DistanceBetween(surf_point)>d3DTolerance)
         {

@@ -155,7 +155,7 @@ namespace Teltazo.SolidsSharp.Construction
                 pSplStCur.ReverseParameterization(prmrg2, ref prmrg2);
             }
 
-            if (m_makeAnalytics)
+            if (m_bMakeAnalytics)
             {
                 IwSurface newAnalyticSurface;
                 planarNewSpl.CopyAndAddAnalytics(out newAnalyticSurface);

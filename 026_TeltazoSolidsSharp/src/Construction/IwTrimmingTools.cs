@@ -592,9 +592,9 @@ namespace Teltazo.SolidsSharp.Construction
                     }
                     else
                     {
-                        for (int jj = 0; jj < pBrep.GetNumFaces(); jj++)
+                        for (int jj = 0; jj < pBrep.GetFaces().Size; jj++)
                         {
-                            if (faces[ii] == pBrep.GetFace(jj))
+                            if (faces[ii] == pBrep.GetFaces()[jj])
                             {
                                 // The face list is shared across worker threads, so additions are
                                 // serialized.
@@ -619,7 +619,7 @@ namespace Teltazo.SolidsSharp.Construction
                 }
             }
         }
-        static void ClearUVTrimCurves(IwFace pFace)
+        public static void ClearUVTrimCurves(IwFace pFace)
         {
             IwTArray<IwEdge> edges = new IwTArray<IwEdge>();
             pFace.GetEdges(edges);
@@ -1107,10 +1107,10 @@ namespace Teltazo.SolidsSharp.Construction
             }
         }
 
-        public static void SplitAtTouchingCorners(IwBrep brep)
+        public static void SplitAtTouchingCorners(IwBrep brep, IwTArray<IwFace> rpNewFaces = null)
         {
             IwTArray<IwFace> faces = brep.GetFaces();
-            IwTArray<IwFace> faces2 = new IwTArray<IwFace>();
+            IwTArray<IwFace> faces2 = rpNewFaces ?? new IwTArray<IwFace>();
 
             foreach (IwFace pFace in faces)
             {
@@ -1736,7 +1736,7 @@ namespace Teltazo.SolidsSharp.Construction
                                         IwOrientationType gluingOrient = IwOrientationType.OppositeOrientation;
                                         if (pRadial1.Edge.StartVertex == pRadial2.Edge.StartVertex)
                                             gluingOrient = IwOrientationType.SameOrientation;
-                                        IwStatus sc = pBrep.GlueEdges(pRadial1.Edge, gluingOrient, 0.0, pRadial2.Edge);
+                                        pBrep.GlueEdges(pRadial1.Edge, gluingOrient, 0.0, pRadial2.Edge);
                                     }
                                 }
                             }

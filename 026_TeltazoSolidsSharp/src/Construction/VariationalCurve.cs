@@ -178,7 +178,7 @@ namespace Teltazo.SolidsSharp.Construction
             multiplicities[multiplicities.Size - 1] = degree + 1;
 
             IwBSplineCurve.CreateCanonical(3, degree, controlPoints, IwBSplineCurveForm.Unspecified,
-                                           multiplicities, vds, IwKnotType.NurbsKnots, null, out pCurve);
+                                           multiplicities, vds, IwKnotType.NurbsKnots, null, null, out pCurve);
             pCurve.EditParameterization(ivl);
 
             if (bDoUnClamp) // forcibly unclamp the curve
@@ -291,7 +291,7 @@ namespace Teltazo.SolidsSharp.Construction
 
             IwBSplineCurve ret;
             IwBSplineCurve.CreateCanonical(3, m_Degree, controlPoints, IwBSplineCurveForm.Unspecified, m_Multiplicities, m_Knots,
-                                           IwKnotType.NurbsKnots, null, out ret);
+                                           IwKnotType.NurbsKnots, null, null, out ret);
             return ret;
         }
 

@@ -596,7 +596,7 @@ public class CFilletGroup : IwAObject
             // as a pair.
             WriteToFile(brep, debugFileName, rFilletSet, lStartFilletSet, lNumFilletSet, doGlobalMerge, doPartialMerge, iAccuracy, bevelCorners);
 
-            brep.WriteToFile(newBrepFile, IwFileType.ASCIIFileType, toWriteSolutionData: true);
+            brep.WriteToFile(newBrepFile, IwFileType.ASCIIFileType, true);
         }
 
         double baseTol = brep.Tolerance;
@@ -655,9 +655,9 @@ public class CFilletGroup : IwAObject
             IwMakeSurfaceBlendSIH selfIntHandler = new(1.0);
 
             IwFilletExecutive exec = new(brep, false);
-            exec.SelfIntersectionHandler = selfIntHandler;
-            exec.DoGlobalMerge = doGlobalMerge;
-            exec.PiecewiseMergeFlag = doPartialMerge;
+            exec.SetSelfIntersectionHandler(selfIntHandler);
+            exec.SetDoGlobalMerge(doGlobalMerge);
+            exec.SetDoPiecewiseMerge(doPartialMerge);
 
             IwTArray<IwEdge> edges = new();
             brep.NewMark();
@@ -724,7 +724,7 @@ public class CFilletGroup : IwAObject
                     {
                         // The circular generator gets a tolerance 100 times baseTol. With baseTol
                         // 0.001 that is 0.1.
-                        currentCO2 = new IwCircularCrossSectionFSG(isApproxArc, baseTol * 100.0);
+                        currentCO2 = new IwCircularCrossSectionFSG(isApproxArc, baseTol * 100.0, false, false);
                     }
                     else if (currentSet.CrossSectionType is FilletCrossSectionType.Chamfer)
                     {
@@ -761,7 +761,7 @@ public class CFilletGroup : IwAObject
                     if (currentSet.SolverType is FilletShapeType.ConstantRadius)
                     {
                         double currentRadius = currentSet.Radii[0];
-                        currentSolver = new IwConstantRadiusFS(baseTol, curvatureTol, pullBackTol, currentRadius, filletEdgeuse);
+                        currentSolver = new IwConstantRadiusFS(baseTol, curvatureTol, pullBackTol, currentRadius, filletEdgeuse, null);
                     }
                     else if (currentSet.SolverType is FilletShapeType.ConstantDistance)
                     {
@@ -858,28 +858,28 @@ public class CFilletGroup : IwAObject
 
                     if (currentSolver is not null)
                     {
-                        currentSolver.FilletSurfaceGenerator = currentCO2;
-                        _ = exec.LoadFilletSolver(currentSolver);
+                        currentSolver.SetFilletSurfaceGenerator(currentCO2);
+                        exec.LoadFilletSolver(currentSolver);
                     }
                 }
             }
 
-            exec.CreateFilletCorners(bevelCorners, optFilletErrorInfo, Guid.Empty);
+            exec.CreateFilletCorners(bevelCorners, optFilletErrorInfo);
 
             // The setback distance must be set after CreateFilletCorners has built the corners and
             // before DoFilleting uses them.
             if (optCornerSetBackDist.HasValue)
             {
-                IwTArray<IwFilletCorner> corners = exec.FilletCorners;
+                IwTArray<IwFilletCorner> corners = exec.GetFilletCorners();
 
                 for (int cornIdx = 0; cornIdx < corners.Size; cornIdx++)
                 {
                     var corner = corners[cornIdx];
-                    corner.SetBackDist = optCornerSetBackDist.Value;
+                    corner.SetSetBackDist(optCornerSetBackDist.Value);
                 }
             }
 
-            _ = exec.DoFilleting(optFilletErrorInfo);
+            exec.DoFilleting(optFilletErrorInfo);
         }
     }
 }

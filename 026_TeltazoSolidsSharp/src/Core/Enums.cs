@@ -215,7 +215,8 @@ namespace Teltazo.SolidsSharp.Core
 	{
 		AcceptStep,
 		CutStep,
-		IncreaseStep
+		IncreaseStep,
+		Untested
 	}
 
 	[Serializable]

@@ -764,7 +764,15 @@ namespace Teltazo.SolidsSharp.Core
 		/// <summary>
 		/// Object being deleted. Class assert macro DESTRUCTOR_OKAY_ASSERT will handle this.
 		/// </summary>
-		DestructionNotification = 6
+		DestructionNotification = 6,
+		/// <summary>
+		/// The geometry of an object was modified.
+		/// </summary>
+		ModificationNotification = 7,
+		/// <summary>
+		/// An object was transformed.
+		/// </summary>
+		TransformNotification = 8
 	}/* Object being deleted. Class assert macro DESTRUCTOR_OKAY_ASSERT will handle this. */
 
 	/// <summary>

@@ -12,5 +12,18 @@ namespace Teltazo.SolidsSharp.Core
 		{
 			return (crPoint1 + crPoint2) * 0.5;
 		}
+
+		/// <summary>
+		/// The average of the points (the origin for none).
+		/// </summary>
+		public static IwVector3d Midpoint(IwTArray<IwVector3d> crPoints)
+		{
+			IwVector3d sum = new IwVector3d(0, 0, 0);
+			if (crPoints.Size == 0)
+				return sum;
+			for (int i = 0; i < crPoints.Size; i++)
+				sum = sum + crPoints[i];
+			return sum * (1.0 / crPoints.Size);
+		}
 	}
 }

@@ -19,16 +19,16 @@ namespace Teltazo.SolidsSharp.Curve
 
         internal void GetPointArcLengthInv(double arcLength, out double pt)
         {
-            pt = m_nurb.FindParam(arcLength, m_spanArcLengths);
+            pt = m_nurb.ParameterAtArcLength(arcLength, m_spanArcLengths);
         }
 
         internal void GetPointDerivArcLength(double param, out double pt, out double ptder)
         {
-            m_nurb.FindArcLength(20, param,
+            m_nurb.EvaluateArcLength(20, param,
                 m_spanArcLengths, out pt);
 
             IwVector3d[] evalPts = new IwVector3d[2];
-            m_nurb.Evaluate(param, 1, true, evalPts);
+            m_nurb.EvaluateDerivatives(param, 1, true, evalPts);
 
             // The magnitude of the first derivative is the rate of arc length per unit parameter.
             ptder = IwNurbsMath.AbsVal(evalPts[1]);

@@ -194,7 +194,7 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 IwAssert.Fails();
             }
-            if (eProjectionType == IwProjectionType.Orthographic)
+            if (eProjectionType == IwProjectionType.Parallel)
             {
                 if (IwMath.IsZero(rProjectionPlaneNormal.Dot(rProjDirOrCenterOfProj)))
                 {

@@ -385,7 +385,7 @@ namespace Teltazo.SolidsSharp.Curve
 		/// <param name="rEndPoint">end point.</param>
 		public override void GetEnds(out IwVector3d rStartPoint, out IwVector3d rEndPoint)
 		{
-			m_nurbsCurve.GetScaledEndPoints(out rStartPoint, out rEndPoint);
+			m_nurbsCurve.GetEndpoints(out rStartPoint, out rEndPoint);
 		}
 
 		/// <summary>
@@ -401,7 +401,7 @@ namespace Teltazo.SolidsSharp.Curve
 			{
 				IwAssert.Message(RootMessages.getString(RootMessages.PERIODIC_NOT_SUPPORTED_2));
 			}
-			m_nurbsCurve.GetUnScaledEndPoints(out rStartPoint, out rEndPoint, out pdStartW, out pdEndW);
+			m_nurbsCurve.GetEndpointsWithWeights(out rStartPoint, out rEndPoint, out pdStartW, out pdEndW);
 		}
 
 		/// <summary>
@@ -454,7 +454,7 @@ namespace Teltazo.SolidsSharp.Curve
 		{
 			if (m_nurbsCurve != null)
 			{
-				m_nurbsCurve.GetFullKnotVector(rKnots);
+				m_nurbsCurve.GetFullKnots(rKnots);
 				return;
 			}
 			IwAssert.Fails();
@@ -523,7 +523,7 @@ namespace Teltazo.SolidsSharp.Curve
 		public override IwExtent1d GetKnotSpanInterval(double parameter, bool fromLeft)
 		{
 			IwExtent1d result;
-			NurbsCurve.GetKnotSpanIndex(parameter, out result, fromLeft);
+			NurbsCurve.FindSpanAndInterval(parameter, out result, !fromLeft);
 			return result;
 		}
 
@@ -569,7 +569,7 @@ namespace Teltazo.SolidsSharp.Curve
 			int num = 0;
 			for (int i = lStartIndex; i <= lEndIndex; i++)
 			{
-				IwVector4d iwVector4d = m_nurbsCurve.GetHomogeneousControlPoint(i);
+				IwVector4d iwVector4d = m_nurbsCurve.GetHomogeneousPoint(i);
 				double x = iwVector4d.x;
 				double y = iwVector4d.y;
 				double z = iwVector4d.z;
@@ -703,8 +703,8 @@ namespace Teltazo.SolidsSharp.Curve
 			{
 				// The sub-polygon runs from the span containing Min, taken from the right, back
 				// Degree points, through the span containing Max, taken from the left.
-				int knotSpanIndex = m_nurbsCurve.GetKnotSpanIndex(crInterval.Min, true);
-				int knotSpanIndex2 = m_nurbsCurve.GetKnotSpanIndex(crInterval.Max, false);
+				int knotSpanIndex = m_nurbsCurve.FindSpan(crInterval.Min, true);
+				int knotSpanIndex2 = m_nurbsCurve.FindSpan(crInterval.Max, false);
 				index = knotSpanIndex - m_nurbsCurve.Degree;
 				num = knotSpanIndex2 - index + 1;
 			}
@@ -712,7 +712,7 @@ namespace Teltazo.SolidsSharp.Curve
 			rEuclidianPolygon.ReSet();
 			for (int i = 0; i < num; i++)
 			{
-				point = m_nurbsCurve.GetEuclideanControlPoint(index + i);
+				point = m_nurbsCurve.GetEuclideanPoint(index + i);
 				rEuclidianPolygon.Add(point);
 			}
 		}
@@ -746,11 +746,11 @@ namespace Teltazo.SolidsSharp.Curve
 			rControlPointsList.SetSize(num);
 			for (int i = 0; i < num; i++)
 			{
-				rControlPointsList[i] = m_nurbsCurve.GetEuclideanControlPoint(i);
+				rControlPointsList[i] = m_nurbsCurve.GetEuclideanPoint(i);
 			}
 			// Weights are copied only for weighted curves; for polynomial curves rWeights stays
 			// empty.
-			if (m_nurbsCurve.IsWeighted())
+			if (m_nurbsCurve.IsRational())
 			{
 				rWeights.SetSize(num);
 				Array.Copy(m_nurbsCurve.Weights, rWeights.DataArray, num);
@@ -837,7 +837,7 @@ namespace Teltazo.SolidsSharp.Curve
 			// Pre- and post-edit notifications bracket the change so listeners see the state
 			// before and after the edit.
 			Notify(IwNotifyOperation.PreEditNotification, null, null);
-			NurbsCurve.InsertOneKnot(dNewKnot, lNumKnotInsertions);
+			NurbsCurve.InsertKnot(dNewKnot, lNumKnotInsertions);
 			Notify(IwNotifyOperation.PostEditNotification, null, null);
 		}
 
@@ -853,7 +853,7 @@ namespace Teltazo.SolidsSharp.Curve
 			}
 			m_eKnotType = IwKnotType.UnspecifiedKnots;
 			Notify(IwNotifyOperation.PreEditNotification, null, null);
-			NurbsCurve.InsertKnots(rNewKnots.CreateArrayCopy());
+			NurbsCurve.RefineKnotVector(rNewKnots.CreateArrayCopy());
 			Notify(IwNotifyOperation.PostEditNotification, null, null);
 		}
 

@@ -642,7 +642,7 @@ namespace Teltazo.SolidsSharp.Curve {
                 nurbs.Add(crCurves[i].NurbsCurve);
             }
 
-            IwNurbsCurve.MakeCurvesCompatible(nurbs, dTol);
+            IwNurbsCurve.SetSameKnots(nurbs, dTol);
 
             for (i = 0; i < curvecount; i++) {
                 IwBSplineCurve pCrv = crCurves[i];

@@ -653,7 +653,7 @@ namespace Teltazo.SolidsSharp.Curve
             // Every edit of the underlying NURBS is bracketed by pre-edit and post-edit
             // notifications.
             Notify(IwNotifyOperation.PreEditNotification, null, null);
-            NurbsCurve.RemoveKnots(dApproximationTol);
+            NurbsCurve.RemoveRemovableKnots(dApproximationTol);
             Notify(IwNotifyOperation.PostEditNotification, null, null);           
         }
 
@@ -668,7 +668,7 @@ namespace Teltazo.SolidsSharp.Curve
             Notify(IwNotifyOperation.PreEditNotification, null, null);
 
             rlNumKnotsRemoved =
-                NurbsCurve.RemoveKnots(dKnot, lNumKnotsRemoval, dApproximationTol);
+                NurbsCurve.RemoveKnot(dKnot, lNumKnotsRemoval, dApproximationTol);
 
             Notify(IwNotifyOperation.PostEditNotification, null, null);
         }
@@ -686,7 +686,7 @@ namespace Teltazo.SolidsSharp.Curve
             Notify(IwNotifyOperation.PreEditNotification, null, null);
 
 
-            NurbsCurve.RemoveKnots(d3DRemovabilityTolerance);
+            NurbsCurve.RemoveRemovableKnots(d3DRemovabilityTolerance);
 
             Notify(IwNotifyOperation.PostEditNotification, null, null);
         }
@@ -700,7 +700,7 @@ namespace Teltazo.SolidsSharp.Curve
         {
             Notify(IwNotifyOperation.PreEditNotification, null, null);
 
-            NurbsCurve.ReparametrizeWithArcLength();
+            NurbsCurve.ReparameterizeKnotsByArcLength();
 
             Notify(IwNotifyOperation.PostEditNotification, null, null);
         }
@@ -736,7 +736,7 @@ namespace Teltazo.SolidsSharp.Curve
 
             Notify(IwNotifyOperation.PreEditNotification, null, null);
 
-            NurbsCurve.ReverseParameterization();
+            NurbsCurve.ReverseCurve();
 
             Notify(IwNotifyOperation.PostEditNotification, null, null);
 

@@ -7,6 +7,13 @@ namespace Teltazo.SolidsSharp.Curve
 	public partial class IwBSplineCurve : IwCurve
 	{
 		/// <summary>
+		/// Debug consistency hook called before edits; checks nothing here, as for IwBSPlane.
+		/// </summary>
+		public virtual void AssertValid()
+		{
+		}
+
+		/// <summary>
 		/// Builds one cubic Bezier span (single span, end knots of multiplicity 4) for the
 		/// 90-degree arc from xDirection to yDirection about center.
 		/// </summary>
@@ -407,7 +414,7 @@ namespace Teltazo.SolidsSharp.Curve
 			}
 			curve = joined;
 		}
-		public static void ApproximateArc(int lDimensionOfResult, int plOptNumberOfControlPoints, IwAxis2Placement crReferenceFrame, double dRadius, double dStartAngleDeg, double dEndAngleDeg, double dTolPercentRadius, out IwBSplineCurve rpCurve)
+		public static void ApproximateArc(int lDimensionOfResult, int? plOptNumberOfControlPoints, IwAxis2Placement crReferenceFrame, double dRadius, double dStartAngleDeg, double dEndAngleDeg, double dTolPercentRadius, out IwBSplineCurve rpCurve)
 		{
 			rpCurve = null;
 			if (dStartAngleDeg < 0.0 || dEndAngleDeg > 360.0 || dStartAngleDeg >= dEndAngleDeg)
@@ -710,6 +717,18 @@ namespace Teltazo.SolidsSharp.Curve
 			public IwTArray<IwVector3d> TestPoints;
 			public IwBSplineCurve Curve;
 			public IwTArray<double> Distances;
+
+			/// <summary>
+			/// Fills Distances[i] with the distance from TestPoints[i] to Curve for i in [Item1, Item2).
+			/// </summary>
+			public void MeasureRange(Tuple<int, int> range, ParallelLoopState state)
+			{
+				for (int i = range.Item1; i < range.Item2 && i < TestPoints.Size; i++)
+				{
+					Curve.DropOrClosestPoint(TestPoints[i], 1E-06, out double dParameter, out double dDistance);
+					Distances[i] = dDistance;
+				}
+			}
 		}
 	}
 }

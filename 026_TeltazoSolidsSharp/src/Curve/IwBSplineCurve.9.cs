@@ -139,6 +139,97 @@ namespace Teltazo.SolidsSharp.Curve {
         }
 
         /// <summary>
+        /// Least-squares fit of a periodic B-spline with lNumControlPoints distinct control points
+        /// (uniform knots, domain [0,1]) to a closed point list whose last point repeats the first.
+        /// Parameters come from eParameterization around the closed polygon; the repeated last
+        /// point is not fitted again. No parameters are given, so bKeepParameterRange has nothing
+        /// to keep. rpNewCurve is null when the system cannot be solved.
+        /// </summary>
+        public static void CreateApproximatingCurvePeriodic(int lNumControlPoints, IwCurveParameterizationType eParameterization, int lDimensionOfResult, int lDegree,
+            IwTArray<IwVector3d> crPoints, out IwBSplineCurve rpNewCurve, bool bKeepParameterRange = false)
+        {
+            rpNewCurve = null;
+            int m = crPoints.Size - 1;
+            int p = Math.Max(1, lDegree);
+            int n = Math.Min(lNumControlPoints, m);
+            if (n < p + 1)
+            {
+                return;
+            }
+            double[] t = new double[m + 1];
+            double total = 0.0;
+            for (int i = 1; i <= m; i++)
+            {
+                double d = crPoints[i].DistanceBetween(crPoints[i - 1]);
+                total += eParameterization == IwCurveParameterizationType.ChordLength ? d : eParameterization == IwCurveParameterizationType.Centripetal ? Math.Sqrt(d) : 1.0;
+                t[i] = total;
+            }
+            for (int i = 1; i <= m; i++)
+            {
+                t[i] = total > 0.0 ? t[i] / total : (double)i / m;
+            }
+            // n + p control points, the last p repeating the first p, over n + 2p + 1 uniform knots.
+            double[] knots = new double[n + 2 * p + 1];
+            for (int j = 0; j < knots.Length; j++)
+            {
+                knots[j] = (double)(j - p) / n;
+            }
+            double[,] normal = new double[n, n];
+            double[][] rhs = { new double[n], new double[n], new double[n] };
+            double[] values = new double[p + 1];
+            double[] left = new double[p + 1];
+            double[] right = new double[p + 1];
+            int[] columns = new int[p + 1];
+            for (int i = 0; i < m; i++)
+            {
+                // Basis functions on the unclamped knots (Cox-de Boor), span p .. n + p - 1.
+                int span = p + Math.Min((int)Math.Floor(t[i] * n), n - 1);
+                values[0] = 1.0;
+                for (int j = 1; j <= p; j++)
+                {
+                    left[j] = t[i] - knots[span + 1 - j];
+                    right[j] = knots[span + j] - t[i];
+                    double saved = 0.0;
+                    for (int r = 0; r < j; r++)
+                    {
+                        double temp = values[r] / (right[r + 1] + left[j - r]);
+                        values[r] = saved + right[r + 1] * temp;
+                        saved = left[j - r] * temp;
+                    }
+                    values[j] = saved;
+                }
+                for (int k = 0; k <= p; k++)
+                {
+                    columns[k] = (span - p + k) % n;
+                }
+                for (int a = 0; a <= p; a++)
+                {
+                    for (int c = 0; c < 3; c++)
+                    {
+                        rhs[c][columns[a]] += values[a] * crPoints[i][c];
+                    }
+                    for (int b = 0; b <= p; b++)
+                    {
+                        normal[columns[a], columns[b]] += values[a] * values[b];
+                    }
+                }
+            }
+            for (int c = 0; c < 3; c++)
+            {
+                if (!SolveDense((double[,])normal.Clone(), rhs[c]))
+                {
+                    return;
+                }
+            }
+            IwVector3d[] controlPoints = new IwVector3d[n + p];
+            for (int k = 0; k < n + p; k++)
+            {
+                controlPoints[k] = new IwVector3d(rhs[0][k % n], rhs[1][k % n], rhs[2][k % n]);
+            }
+            rpNewCurve = new IwBSplineCurve(lDimensionOfResult, new IwNurbsCurve(p, knots, controlPoints, (double[])null));
+        }
+
+        /// <summary>
         /// Gaussian elimination with partial pivoting; the solution replaces rhs. False when the
         /// matrix is singular.
         /// </summary>

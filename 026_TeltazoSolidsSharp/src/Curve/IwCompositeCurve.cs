@@ -445,7 +445,7 @@ namespace Teltazo.SolidsSharp.Curve
         {
             rpCornerCurve1 = null;
             rpCornerCurve2 = null;
-            if (eOffsetCorner == IwOffsetCornerType.ExtendCorner)
+            if (eOffsetCorner == IwOffsetCornerType.LinearExtension)
             {
                 double num1;
                 double num2;
@@ -926,8 +926,8 @@ namespace Teltazo.SolidsSharp.Curve
                                     my_insert_sorted_breaks(pArry, num5);
                                     if (rCurve2 == rCurve1)
                                     {
-                                        double num6 = iwSolution.m_vEnd[1];
-                                        my_insert_sorted_breaks(pArry, num6);
+                                        double dEnd2 = iwSolution.m_vEnd[1];
+                                        my_insert_sorted_breaks(pArry, dEnd2);
                                     }
                                 }
                             }

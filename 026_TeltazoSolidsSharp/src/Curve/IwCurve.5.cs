@@ -181,7 +181,7 @@ namespace Teltazo.SolidsSharp.Curve
         {
             // The curve cache entry is dropped before base notification, so listeners never see
             // cached data from before the change.
-            if (eNotifyOperation == IwNotifyOperation.Change || eNotifyOperation == IwNotifyOperation.SelfChange ||
+            if (eNotifyOperation == IwNotifyOperation.PreEditNotification || eNotifyOperation == IwNotifyOperation.PostEditNotification ||
                 eNotifyOperation == IwNotifyOperation.DestructionNotification)
                 IwCacheMgr.DeleteObjectsCache(IwObjectCacheType.Curve, this);
             base.Notify(eNotifyOperation, pData1, pData2);

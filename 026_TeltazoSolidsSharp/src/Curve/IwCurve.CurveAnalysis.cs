@@ -506,8 +506,8 @@ namespace Teltazo.SolidsSharp.Curve
                     }
                 }
                 rSolution.m_eSolutionType = IwSolutionType.SingleValue;
-                EvaluatePoint(solutons[0], out var vSol1);
-                crOtherCurve.EvaluatePoint(solutons[1], out var vSol2);
+                EvaluatePoint(solutons[0], out IwVector3d vSol1);
+                crOtherCurve.EvaluatePoint(solutons[1], out IwVector3d vSol2);
 
                 // The default value is the 3D distance between the solved points. Some operations
                 // replace it below.

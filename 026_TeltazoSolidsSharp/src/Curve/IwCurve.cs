@@ -298,6 +298,24 @@ namespace Teltazo.SolidsSharp.Curve
             IwBSplineCurve.CreateCanonical(dimensionOfResult1, degree, Xvectors, IwBSplineCurveForm.Unspecified, big_arr, new_knots, IwKnotType.UnspecifiedKnots, null, ex, out rpNewBSplineCurve);
         }
 
+        /// <summary>
+        /// Appends the cubic Bezier span of the Hermite data (point and derivative at tA and at tB)
+        /// to the control points and its end knot to the distinct knots; the first call also adds
+        /// the start point and start knot. Inner control points lie (tB - tA)/3 along the derivatives.
+        /// </summary>
+        private static void update(IwVector3d pA, IwVector3d vA, IwVector3d pB, IwVector3d vB, double tA, double tB, IwTArray<IwVector3d> rControlPoints, IwTArray<double> rKnots)
+        {
+            double dThird = (tB - tA) / 3.0;
+            if (rControlPoints.Size == 0)
+                rControlPoints.Add(pA);
+            if (rKnots.Size == 0)
+                rKnots.Add(tA);
+            rControlPoints.Add(pA + dThird * vA);
+            rControlPoints.Add(pB - dThird * vB);
+            rControlPoints.Add(pB);
+            rKnots.Add(tB);
+        }
+
         #region Curve vs Curve queries
 
         /// <summary>

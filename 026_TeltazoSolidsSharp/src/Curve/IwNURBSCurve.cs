@@ -167,17 +167,17 @@ namespace Teltazo.SolidsSharp.Curve
             }
         }
 
-        internal IwNurbsCurve(SplineFunction q)
+        internal IwNurbsCurve(A.bu q)
         {
-            m_basis = new IwNurbsBasis(q.bao);
-            ControlPoints = new IwVector3d[q.deu.Length];
+            m_basis = new IwNurbsBasis(q.Basis);
+            ControlPoints = new IwVector3d[q.Values.Length];
             m_weights = null;
 
-            // Each entry of q.deu becomes the x coordinate of a control point, with y and z set to
+            // Each entry of q.Values becomes the x coordinate of a control point, with y and z set to
             // 0.
-            for (int i = 0; i < q.deu.Length; i++)
+            for (int i = 0; i < q.Values.Length; i++)
             {
-                ControlPoints[i].x = q.deu[i];
+                ControlPoints[i].x = q.Values[i];
                 ControlPoints[i].y = 0.0;
                 ControlPoints[i].z = 0.0;
             }
@@ -1213,9 +1213,9 @@ namespace Teltazo.SolidsSharp.Curve
         /// Builds the scalar weight function of the curve.
         /// </summary>
         /// <returns></returns>
-        private SplineFunction CreateWeightFunction()
+        private A.bu CreateWeightFunction()
         {
-            return new SplineFunction(Degree, KnotVector, CopyWeights());
+            return new A.bu(Degree, KnotVector, CopyWeights());
         }
 
         /// <summary>
@@ -1223,9 +1223,9 @@ namespace Teltazo.SolidsSharp.Curve
         /// </summary>
         /// <param name="weightFunction"></param>
         /// <returns></returns>
-        private SplineFunction CreateWeightDerivativeFunction(SplineFunction weightFunction)
+        private A.bu CreateWeightDerivativeFunction(A.bu weightFunction)
         {
-            double[][] derivativeCoefficients = weightFunction.bau(1, 0, ControlPoints.Length - 1);
+            double[][] derivativeCoefficients = weightFunction.DerivativeCoefficients(1, 0, ControlPoints.Length - 1);
             double[] coefficients = new double[derivativeCoefficients[1].Length];
             for (int i = 0; i < derivativeCoefficients[1].Length; i++)
             {
@@ -1239,7 +1239,7 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 knots[i - 1] = KnotVector[i];
             }
-            return new SplineFunction(Degree - 1, knots, coefficients);
+            return new A.bu(Degree - 1, knots, coefficients);
         }
 
         /// <summary>
@@ -1249,7 +1249,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// <param name="weightFunction"></param>
         /// <param name="derivativeFunction"></param>
         /// <param name="values"></param>
-        private void EvaluateWeightFunctions(double s, SplineFunction weightFunction, SplineFunction derivativeFunction, out double[] values)
+        private void EvaluateWeightFunctions(double s, A.bu weightFunction, A.bu derivativeFunction, out double[] values)
         {
             // values[0] holds the weight and values[1] holds its first derivative, both at s
             // clamped to the knot range.
@@ -1263,8 +1263,8 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 s = m_basis.m_knots[0];
             }
-            values[0] = weightFunction.bau(s);
-            values[1] = derivativeFunction.bau(s);
+            values[0] = weightFunction.Evaluate(s);
+            values[1] = derivativeFunction.Evaluate(s);
         }
 
         /// <summary>

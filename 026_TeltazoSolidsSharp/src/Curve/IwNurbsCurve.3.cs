@@ -28,7 +28,7 @@ namespace Teltazo.SolidsSharp.Curve
 
 			//if periodic, you need to compensate for this before the call to find span.
 			if (this.IsPeriodic == true)
-				u = ToPeriodicParameter(u);
+				u = ParamPeriodicAdjust(u);
 
 			Int32 n = this.NumberKnots;
 			Int32 p1 = this.Degree;
@@ -564,7 +564,7 @@ namespace Teltazo.SolidsSharp.Curve
 						{
 							arrayValues.Add(trueKnots[i] + f * (v + 1));
 						}
-						this.RefineKnots(arrayValues);
+						this.RefineKnotVector(arrayValues);
 						c += e;
 					}
 				}
@@ -580,7 +580,7 @@ namespace Teltazo.SolidsSharp.Curve
 				{
 					arrayValues.Add(trueKnots[trueKnots.Size - 2] + f * (v + 1));
 				}
-				this.RefineKnots(arrayValues);
+				this.RefineKnotVector(arrayValues);
 			}
 		}
 
@@ -826,9 +826,9 @@ namespace Teltazo.SolidsSharp.Curve
 			IwVector3d point, tangentStart, tangentMid, tangentEnd;
 			// Start tangent is evaluated from above and the others from below, so tangents on
 			// either side of a corner knot are not mixed into the angle sum.
-			this.EvaluateTangent(startValue, false, out point, out tangentStart);
-			this.EvaluateTangent((startValue + endValue) / 2.0, true, out point, out tangentMid);
-			this.EvaluateTangent(endValue, true, out point, out tangentEnd);
+			this.EvaluateDerivatives(startValue, true, out point, out tangentStart);
+			this.EvaluateDerivatives((startValue + endValue) / 2.0, false, out point, out tangentMid);
+			this.EvaluateDerivatives(endValue, false, out point, out tangentEnd);
 	
 			// Total turning over the span is estimated as the start-to-mid angle plus the
 			// mid-to-end angle, in degrees.

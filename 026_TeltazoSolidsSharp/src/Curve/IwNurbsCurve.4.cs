@@ -21,16 +21,16 @@ namespace Teltazo.SolidsSharp.Curve
         {
             newCurve = null;
 
-            IwVector4d[] cp = IwGetControlPoints4D();
+            IwVector4d[] cp = GetHomogeneousControlPoints();
 
             // Number of insertions needed to bring the knot up to full multiplicity Degree, so
             // that the curve is interpolatory there and can be cut into two pieces.
-            int multiplicity = Degree - GetMultiplicityAtKnot(knot);
+            int multiplicity = Degree - FindKnotMultiplicity(knot);
 
-            RefineKnotVector(knot, multiplicity);
+            InsertKnot(knot, multiplicity);
 
             // After refinement, k is the index just past the span that ends at the inserted knot.
-            int k = FindKnotInterval(knot, true) + 1;
+            int k = FindSpan(knot, true) + 1;
 
             // Splitting at the end knot leaves nothing on the right; the caller gets an empty
             // curve and this curve is left refined but unsplit.
@@ -89,7 +89,7 @@ namespace Teltazo.SolidsSharp.Curve
             // built from the old knot vector and control points.
             KnotVector = newKV;
 
-            IwSetControlPoints4D(cp1);            
+            SetFromHomogeneous(cp1);            
         }
 
         /// <summary>
@@ -98,7 +98,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// <param name="segments">IwTArray of curve segments in the form of an IwTArray of beziers.</param>
         internal void DecomposeCurve(ref IwVector4d[][] segments)
         {
-            IwVector4d[] cp = IwGetControlPoints4D();
+            IwVector4d[] cp = GetHomogeneousControlPoints();
 
             int lastIndex = NumberKnots - 1;
             int leftIndex = Degree;
@@ -178,7 +178,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// <param name="segments">IwTArray of curve segments in the form of an IwTArray of beziers.</param>
         internal void DecomposeCurve2(ref IwVector4d[][] segments)
         {
-            IwVector4d[] cp = IwGetControlPoints4D();
+            IwVector4d[] cp = GetHomogeneousControlPoints();
 
             int lastIndex = NumberKnots - 1;
             int leftIndex = Degree;
@@ -251,6 +251,19 @@ namespace Teltazo.SolidsSharp.Curve
                     leftIndex = rightIndex;
                     rightIndex++;
                 }
+            }
+        }
+
+        /// <summary>
+        /// Fills mKnots with the distinct knot values of the curve's domain, the segment breaks.
+        /// </summary>
+        internal void GetMMKnots(IwTArray<double> mKnots)
+        {
+            double[] knots = m_basis.m_knots;
+            for (int i = Degree; i < knots.Length - Degree; i++)
+            {
+                if (mKnots.Size == 0 || knots[i] != mKnots[mKnots.Size - 1])
+                    mKnots.Add(knots[i]);
             }
         }
 
@@ -329,7 +342,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// </summary>
         internal void ReverseCurve()
         {
-            IwVector4d[] controlPoints = IwGetControlPoints4D();
+            IwVector4d[] controlPoints = GetHomogeneousControlPoints();
 
             double[] newKnots = new double[NumberKnots];
             double firstKnot = KnotVector[0];
@@ -342,7 +355,7 @@ namespace Teltazo.SolidsSharp.Curve
             for (int i = 0; i < ControlPoints.Length; i++)
                 newControlPoints[ControlPoints.Length - 1 - i] = controlPoints[i];
 
-            IwSetControlPoints4D(newControlPoints);
+            SetFromHomogeneous(newControlPoints);
         }
 
         /// <summary>
@@ -351,7 +364,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// <param name="t">magnitude to raise the curve t > 0</param>
         internal void RaiseCurveDegree(int t)
         {
-            IwVector4d[] controlPoints = IwGetControlPoints4D();
+            IwVector4d[] controlPoints = GetHomogeneousControlPoints();
 
             // A non-positive raise leaves the curve unchanged.
             if (t <= 0)
@@ -543,7 +556,7 @@ namespace Teltazo.SolidsSharp.Curve
             IwVector4d[] temp = new IwVector4d[baseCtrlPoint.Size];
             for (int i = 0; i <= baseCtrlPoint.Size - 1; i++)
                 temp[i] = baseCtrlPoint[i];
-            IwSetControlPoints4D(temp);
+            SetFromHomogeneous(temp);
         }
 
         /// <summary>
@@ -551,7 +564,7 @@ namespace Teltazo.SolidsSharp.Curve
 		/// </summary>
         internal int ReduceCurveDegree(double tol)
         {
-            IwVector4d[] curveCP = IwGetControlPoints4D();
+            IwVector4d[] curveCP = GetHomogeneousControlPoints();
 
             int curveDegree = Degree - 1;
             // Each tolerance check returns 1 before the curve is touched and leaves it unchanged;
@@ -703,7 +716,7 @@ namespace Teltazo.SolidsSharp.Curve
             IwVector4d[] tempholding = new IwVector4d[NumberKnots - Degree - 1];
             for (int i = 0; i < (NumberKnots - Degree - 1); i++)
                 tempholding[i] = newContPoints[i];
-            IwSetControlPoints4D(tempholding);
+            SetFromHomogeneous(tempholding);
             return 0;
         }
 
@@ -899,14 +912,14 @@ namespace Teltazo.SolidsSharp.Curve
                         if (target <= mult)
                             break;
 
-                        RefineKnotVector(knot0, target - mult);
+                        InsertKnot(knot0, target - mult);
                         break;
                     }
                     else if (!(knot0 < knot1) && knot0 > knot1)
                     {
                         if (!IwMath.AreSame(knot0, knot2, knotTolerance) && knot0 < knot2)
                         {
-                            RefineKnotVector(knot0, target);
+                            InsertKnot(knot0, target);
                             break;
                         }
                     }
@@ -1078,7 +1091,7 @@ namespace Teltazo.SolidsSharp.Curve
             int n = NumberControlPoints;
             for (int i = 0; i < n; i++)
             {
-                IwVector3d pt = ControlPoint(i);
+                IwVector3d pt = GetEuclideanPoint(i);
                 if(scale != null)
                 {
                     pt.x *= scaleVec.x;

@@ -509,7 +509,7 @@ namespace Teltazo.SolidsSharp.Curve
             for (Int32 i = 0; i < pnLength.Size; i++)
             {
                 IwVector3d point;
-                Evaluate(pnLength[i], out point);
+                EvaluatePoint(pnLength[i], out point);
                 switch (nRelation[i])
                 {
                     case 1:
@@ -539,7 +539,7 @@ namespace Teltazo.SolidsSharp.Curve
 
         internal void RenderWithNoHiddenDetails()
         {
-            IwExtent3d rBox = GetBoundBox();
+            IwExtent3d rBox = GetControlPointExtent();
             Double dCurveStep = rBox.DiagonalVector.Length() / 10000.0;
 			IwTArray<IwVector3d> aPoints = new IwTArray<IwVector3d>();
 			FacetCurve( dCurveStep, 1.0, null, aPoints);
@@ -548,7 +548,7 @@ namespace Teltazo.SolidsSharp.Curve
 
         internal void Render()
         {
-            IwExtent3d bounds = GetBoundBox();
+            IwExtent3d bounds = GetControlPointExtent();
             bounds.ComputeSphereBound(out IwVector3d center, out double radius);
             Gfx.HighPrecisionCenter(true, center, radius);
             Double dStepSize = bounds.DiagonalVector.Length()/10000.0;

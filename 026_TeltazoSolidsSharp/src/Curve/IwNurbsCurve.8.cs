@@ -58,25 +58,6 @@ namespace Teltazo.SolidsSharp.Curve
         }
 
         /// <summary>
-        /// Evaluates two scalar B-spline functions at the given parameter, clamped to the knot
-        /// range of this curve: values[0] from the first, values[1] from the second.
-        /// </summary>
-        private void EvaluateWeightFunctions(double s, A.bu weightFunction, A.bu derivativeFunction, out double[] values)
-        {
-            values = new double[2];
-            if (s > m_basis.m_knots[m_basis.m_knots.Length - 1])
-            {
-                s = m_basis.m_knots[m_basis.m_knots.Length - 1];
-            }
-            if (s < m_basis.m_knots[0])
-            {
-                s = m_basis.m_knots[0];
-            }
-            values[0] = weightFunction.Evaluate(s);
-            values[1] = derivativeFunction.Evaluate(s);
-        }
-
-        /// <summary>
         /// The length of the first derivative at the parameter, the integrand of arc length.
         /// </summary>
         internal void EvaluateSpeed(double parameter, out double speed)

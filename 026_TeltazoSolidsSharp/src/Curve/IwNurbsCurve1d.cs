@@ -77,7 +77,7 @@ namespace Teltazo.SolidsSharp.Curve
             int span = m_basis.FindSpan(param, true);
 
             // get existing multiplicity of knots at this param, often will be zero
-            int knotsMult = m_basis.FindKnotMult(param, span);
+            int knotsMult = m_basis.FindKnotMult(param);
 
             // The number of new times to insert this param as a knot
             int r = Degree - knotsMult;

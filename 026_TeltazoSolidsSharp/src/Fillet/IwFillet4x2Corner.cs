@@ -106,7 +106,7 @@ namespace Teltazo.SolidsSharp.Fillet
                 IwVector2d pos1 = pIntersectionPoint1.m_vUVCurvePV[nProjectViaFaceIndex, 0];
                 IwVector2d pos2 = pIntersectionPoint2.m_vUVCurvePV[nProjectViaFaceIndex, 0];
                 IwFilletSolver pFilletSolver = pFilletGeom.FilletSolver;
-                IwTransferSurfaceData pSurfCtrl = pFilletSolver.m_pSurfaces[nProjectViaFaceIndex];
+                IwOffsetSurface pSurfCtrl = pFilletSolver.m_pSurfaces[nProjectViaFaceIndex];
                 IwSurface pSurface = pSurfCtrl.BaseSurface;
                 IwVector3d ptOnFillet1 = new IwVector3d();
                 pSurface.EvaluatePoint(pos1, out ptOnFillet1);
@@ -116,7 +116,7 @@ namespace Teltazo.SolidsSharp.Fillet
                 // If the 2 points are not close to each other, we compare their parameters on the extended solver edge curve.
                 if (!(dDist < dPosTol))
                 {
-                    IwFilletEdgeuse oppositeEdgeuse = pFilletSolver.GetEdgeuse(0);
+                    IwFilletEdgeuse oppositeEdgeuse = (IwFilletEdgeuse)pFilletSolver.GetEdgeuse(0);
                     IwEdge edgeSolver = oppositeEdgeuse.Edge;
                     IwBSplineCurve shlCrv = (IwBSplineCurve)edgeSolver.Curve;
                     IwExtent1d ciFrame = edgeSolver.Interval;
@@ -130,7 +130,7 @@ namespace Teltazo.SolidsSharp.Fillet
                     // domain. The low end is extended first, then the high end of that result.
                     if (ciFrame.Min < edgeSolverDom.Min)
                     {
-                        bool extenResult = shlCrv.CreateExtendedCurve(ciFrame.Min,
+                        shlCrv.CreateExtendedCurve(ciFrame.Min,
                            IwContinuityType.GeometricContinuity1,
                             out rightSideExtendedShlCrv, true);
                     }

@@ -28,6 +28,11 @@ namespace Teltazo.SolidsSharp.Fillet
 
         public abstract IwFilletCornerType CornerType { get; }
 
+        /// <summary>
+        /// The evaluator last built on this corner.
+        /// </summary>
+        public IwFilletCornerEvaluator Evaluator { get; set; }
+
         public abstract void GetName(string pcMyName);
 
         public abstract void MakeCornerTopology();
@@ -1164,7 +1169,7 @@ namespace Teltazo.SolidsSharp.Fillet
                             // identity match exists.
                             if (crdVertCheck.DistanceBetween(pInfoVertex.Point) < pInfoVertex.Tolerance)
                             {
-                                int lRelation = pTopoInters.Relate(pOtherVert, pInfoVertex);
+                                pTopoInters.Relate(pOtherVert, pInfoVertex);
 
                                 pAdjEdge = pTmpEdge;
                                 break;
@@ -1174,7 +1179,7 @@ namespace Teltazo.SolidsSharp.Fillet
                         // if the corner edge is found, relate it to the fillet edge.
                         if (pAdjEdge != null)
                         {
-                            int lDir = pTopoInters.Relate(pAdjEdge, pBrepEdge);
+                            pTopoInters.Relate(pAdjEdge, pBrepEdge);
                         }
                     }
                 }

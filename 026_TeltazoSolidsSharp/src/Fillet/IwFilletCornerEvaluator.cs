@@ -55,15 +55,15 @@ namespace Teltazo.SolidsSharp.Fillet
         /// <remarks>
         /// <para>
         /// This base implementation delegates to the owning <see cref="IwFilletCorner.CreateCornerPatch"/> method,
-        /// passing this evaluator's <see cref="CornerType"/>. Concrete evaluators typically override this method
+        /// which works from the corner's own corner type. Concrete evaluators typically override this method
         /// to set up any type-specific state before calling <c>base.CreateCornerPatch()</c>. When implemented,
         /// this method is automatically called by IWAVE after <see cref="AdjustTopology"/> has successfully completed.
         /// </para>
         /// </remarks>
         public virtual void CreateCornerPatch()
         {
-            // The corner builds the patch itself; the evaluator supplies only its corner type.
-            Corner.CreateCornerPatch(CornerType);
+            // The corner builds the patch itself.
+            Corner.CreateCornerPatch();
         }
 
         /// <summary>

@@ -531,7 +531,7 @@ namespace Teltazo.SolidsSharp.Fillet
                     rotation.Translate(-origin);
                     rotation.RotateAboutAxisDegrees(0.0 - extensionAngle, zAxis);
                     rotation.Translate(origin);
-                    pSurface.Transform(rotation);
+                    pSurface.Transform(rotation, null);
                 }
                 pFilletGeom.m_pFilletSurface = pSurface;
                 IwFilletEdge rail = pFilletGeom.GetRail(0);

@@ -594,7 +594,7 @@ namespace Teltazo.SolidsSharp.Mesh
                     // The sphere centre must lie within a quarter radius of the group's bounding
                     // box. This rejects spheres fitted far away from the points.
                     temp.ExpandAbsolute(0.25 * bfSphere.Radius);
-                    if (temp.ContainsPoint3d(bfSphere.Origin))
+                    if (temp.ContainsPoint3d(bfSphere.Origin, 0.0))
                     {
                         // The tolerance is the smaller of the absolute deviation and a percent of
                         // the radius. A radius of 10 at 3 percent gives 0.3.

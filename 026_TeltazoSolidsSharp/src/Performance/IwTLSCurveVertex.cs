@@ -779,9 +779,8 @@ namespace Teltazo.SolidsSharp.Performance
                             // Point results whose (u,v) classify as Unknown are dropped, so only
                             // points the face can place are kept.
                             iwFace.PointClassify(param, 
-                            primaryMember : false,
-                            false, ref thisPointClass,
-                            IwSrfParamType.UDirection);
+                            false,
+                            false, ref thisPointClass);
                             if (thisPointClass.PointClass ==
                                 IwPointClassType.Unknown)
                             {

@@ -118,5 +118,6 @@ namespace TopologySolver.Adapters
         {
             return id.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
+        public static string ij(int id) => GetString(id);
     }
 }

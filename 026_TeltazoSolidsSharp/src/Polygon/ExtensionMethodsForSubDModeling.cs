@@ -299,7 +299,7 @@ namespace Teltazo.SolidsSharp.Polygon
                                 }
 
                                 //Step to next edge.
-                                current = current.Next.Radial.Next;
+                                current = current.CCWPolyEdge.Radial.CCWPolyEdge;
                                 polyEdgeCount++;
 
                                 // The loop already stops at edgeCount, so this break never changes
@@ -317,7 +317,7 @@ namespace Teltazo.SolidsSharp.Polygon
                                 // Without a mesh, only edge endpoints are gathered, and face
                                 // centers are not needed.
                                 arrayOfPointsJustTheEdges[polyEdgeCount] = current.Radial.EndVertex.Point;
-                                current = current.Next.Radial.Next;
+                                current = current.CCWPolyEdge.Radial.CCWPolyEdge;
                                 polyEdgeCount++;
                                 if (j >= edgeCount - 1)
                                 {

@@ -728,7 +728,7 @@ namespace Teltazo.SolidsSharp.Polygon
                             rRemovedEdges.Add(pRadialToDump);
                             // Removed edges are also taken out of edgeArray so the loop never
                             // visits a recycled edge.
-                            this.REMOVE_ARRAY_ENTRY(edgeArray, pRadialToDump);
+                            REMOVE_ARRAY_ENTRY(edgeArray, pRadialToDump);
                             pRadialToDump.Unlink();
                             IwPolyEdge.Recycle(pRadialToDump);
                             GlueSimple(pPolyEdge3, pPolyEdge2);

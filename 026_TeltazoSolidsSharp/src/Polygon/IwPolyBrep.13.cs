@@ -57,7 +57,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 {
                     // A temporary face built only to obtain a new shell in targetBrep; it is
                     // disposed once the moved face sits in that shell.
-                    IwPolyFace iwPolyFace = new IwPolyFace(1E-12, targetBrep, pPolyRegion: null, pPolyShell: null);
+                    IwPolyFace iwPolyFace = new IwPolyFace(1E-12, targetBrep, pOptPolyRegion: null, pOptPolyShell: null);
                     polyShell = iwPolyFace.PolyShell;
                     polyShell.PostInsert(face);
                     iwPolyFace.Dispose();
@@ -176,7 +176,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 a = new IwTArray<IwPolyVertex>();
                 b = vectorArray;
             }
-            IwPolyFace iwPolyFace = new IwPolyFace(Tolerance, this, pPolyRegion: null, pPolyShell: null);
+            IwPolyFace iwPolyFace = new IwPolyFace(Tolerance, this, pOptPolyRegion: null, pOptPolyShell: null);
             iwPolyFace.StartEdgeLoop(out IwPolyLoop iwPolyLoop);
             IwVector3d lineDir = default(IwVector3d);
             IwPolyVertex startVertex = null;
@@ -242,7 +242,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 connectedFaces = cur.GetConnectedFaces();
                 foreach (var f in connectedFaces)
                 {
-                    var retVal = facesToProcess.RemoveElement(t_element: f);
+                    var retVal = facesToProcess.RemoveElement(elementToRemove: f);
                 }
                 var newBrep = new IwPolyBrep(origBrep, connectedFaces, b_mapFaces: true, b_mapEdges: true, vertMap: t_brepMap);
                 foreach (var kvp in t_brepMap)

@@ -698,7 +698,7 @@ namespace Teltazo.SolidsSharp.Polygon
         //---------------------
         // Initialize variables
         //---------------------
-        IwMaterialDefinition tMatDef = new IwMaterialDefinition(null);
+        IwMaterialDefinition tMatDef = new IwMaterialDefinition((string)null);
         string curMatName = null;
 
         //---------------------

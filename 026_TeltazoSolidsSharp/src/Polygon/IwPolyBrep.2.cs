@@ -60,7 +60,7 @@ namespace Teltazo.SolidsSharp.Polygon {
       if (polyfaces.Size == 0)
         return;
 
-      IwTArray<IwPolyRegion> polyregions = GetPolyRegions();
+      IwTArray<IwPolyRegion> polyregions = new IwTArray<IwPolyRegion>(); GetPolyRegions(polyregions);
 
       // make sure the polyfaces have built normals
       UpdateNormalsAndPoints();

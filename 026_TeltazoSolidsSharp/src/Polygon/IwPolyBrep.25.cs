@@ -93,6 +93,28 @@ namespace Teltazo.SolidsSharp.Polygon
 			m_pVertexListHead.GetListObjects(rPolyVertices);
 		}
 
+		/// <summary>
+		/// Fills rCPolyFaces with the boundary-curve faces of the polybrep.
+		/// </summary>
+		public void GetCPolyFaces(IwTArray<IwCPolyFace> rCPolyFaces)
+		{
+			m_pCFaceListHead.GetListObjects(rCPolyFaces);
+		}
+
+		/// <summary>
+		/// Fills rAuxData with the vertex auxiliary data of the edges, each shared entry once.
+		/// </summary>
+		public void GetAuxDataList(IwTArray<IwPolyVertAuxData> rAuxData)
+		{
+			rAuxData.ReSet();
+			HashSet<IwPolyVertAuxData> seen = new HashSet<IwPolyVertAuxData>();
+			foreach (IwPolyEdge edge in GetPolyEdges())
+			{
+				if (edge.AuxillaryEdgeData is IwPolyVertAuxData auxData && seen.Add(auxData))
+					rAuxData.Add(auxData);
+			}
+		}
+
 		public IwTArray<IwPolyVertex> GetPolyVertices()
 		{
 			IwTArray<IwPolyVertex> vertices = new IwTArray<IwPolyVertex>();

@@ -602,6 +602,42 @@ namespace Teltazo.SolidsSharp.Polygon {
             VertexIdMapper.GenerateUsingExistingIDS(vertexArray);
         }
         /// <summary>
+        /// Assigns ids to the faces, edges and vertices that have none yet (UniqueId 0). A mapper
+        /// that does not exist yet is created and numbers all of its objects.
+        /// </summary>
+        public void IDMappersAssignIDsToNewTopology() {
+            IwTArray<IwPolyFace> faceArray = new IwTArray<IwPolyFace>();
+            GetPolyFaces(faceArray);
+            if (FaceIdMapper == null) {
+                FaceIdMapper = new IwUniqueIdMapper<IwPolyFace>();
+                FaceIdMapper.Generate(faceArray);
+            } else {
+                foreach (IwPolyFace face in faceArray)
+                    if (face.UniqueId == 0)
+                        FaceIdMapper.AssignID(face);
+            }
+            IwTArray<IwPolyEdge> edgeArray = new IwTArray<IwPolyEdge>();
+            GetPolyEdges(edgeArray);
+            if (EdgeIdMapper == null) {
+                EdgeIdMapper = new IwUniqueIdMapper<IwPolyEdge>();
+                EdgeIdMapper.Generate(edgeArray);
+            } else {
+                foreach (IwPolyEdge edge in edgeArray)
+                    if (edge.UniqueId == 0)
+                        EdgeIdMapper.AssignID(edge);
+            }
+            IwTArray<IwPolyVertex> vertexArray = new IwTArray<IwPolyVertex>();
+            GetPolyVertices(vertexArray);
+            if (VertexIdMapper == null) {
+                VertexIdMapper = new IwUniqueIdMapper<IwPolyVertex>();
+                VertexIdMapper.Generate(vertexArray);
+            } else {
+                foreach (IwPolyVertex vertex in vertexArray)
+                    if (vertex.UniqueId == 0)
+                        VertexIdMapper.AssignID(vertex);
+            }
+        }
+        /// <summary>
         /// Expects the three mappers to exist already; unlike the other generators it does not
         /// create them.
         /// </summary>

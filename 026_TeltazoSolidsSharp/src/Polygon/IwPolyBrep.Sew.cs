@@ -220,7 +220,7 @@ namespace Teltazo.SolidsSharp.Polygon
         /// <summary>
         /// Convenience overload that passes false for the extra flag of the full Sew overload.
         /// </summary>
-        public void Sew(double dTolerance, bool bManifoldSewing, bool bEnableEdgeSplitting, bool bTryTopologySewingFirst, out int rlNumberEdgesSewn, out int rlNumberLaminaRemaining, bool bOptKeepTriangles, bool bOptCheckFaceDegeneracy, double? pdOptMinSewAngle, bool bOptOptimizeGeometry = true)
+        public void Sew(double dTolerance, bool bManifoldSewing, bool bEnableEdgeSplitting, bool bTryTopologySewingFirst, out int rlNumberEdgesSewn, out int rlNumberLaminaRemaining, bool bOptKeepTriangles, bool bOptCheckFaceDegeneracy, double? pdOptMinSewAngle = null, bool bOptOptimizeGeometry = true)
         {
             Sew(dTolerance, bManifoldSewing, bEnableEdgeSplitting, bTryTopologySewingFirst, false, out rlNumberEdgesSewn, out rlNumberLaminaRemaining, bOptKeepTriangles, bOptCheckFaceDegeneracy, pdOptMinSewAngle, bOptOptimizeGeometry );
         }

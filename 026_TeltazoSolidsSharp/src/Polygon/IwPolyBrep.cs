@@ -163,6 +163,27 @@ namespace Teltazo.SolidsSharp.Polygon
 		}
 
 		/// <summary>
+		/// Serializes the IwPolyBrep in the form the deserialization constructor reads back.
+		/// </summary>
+		void ISerializable.GetObjectData(SerializationInfo info, StreamingContext context)
+		{
+			int version = IwPolyBrepData.CurrentVersion;
+			using (MemoryStream ms = new MemoryStream())
+			{
+				using (IwDatabaseIO database = new IwDatabaseIO(IwIOType.WriteToDatabase, ms))
+				{
+					IwPolyBrepData data = new IwPolyBrepData();
+					IwTArray<IwAttribute> attribs = new IwTArray<IwAttribute>();
+					data.FromPolyBrep(this, attribs);
+					data.WriteToDB(version, attribs, database);
+					IwBrepData.WriteAllAttributesToDB(attribs, database);
+				}
+				info.AddValue("PolyBrepVersion", version);
+				info.AddValue("serialPolyBrepData", ms.ToArray());
+			}
+		}
+
+		/// <summary>
 		/// Applies a weight read with the mesh to an edge.
 		/// </summary>
 		public delegate void ApplyEdgeWeight(IwPolyEdge edge, double weight);
@@ -821,7 +842,7 @@ namespace Teltazo.SolidsSharp.Polygon
 								var currMate = polyEdge.Mate;
 
 								var polyEdgeTangent = currMate.EndVertex.Point - currMate.StartVertex.Point;
-								var dotProd = IwVector3d.Dot(polyEdge.PolyFace.GetNormal(true), currMate.PolyFace.GetNormal(true));
+								var dotProd = polyEdge.PolyFace.GetNormal(true).Dot(currMate.PolyFace.GetNormal(true));
 
 								var binormal = polyEdge.PolyFace.GetNormal(true);
 
@@ -837,7 +858,7 @@ namespace Teltazo.SolidsSharp.Polygon
 								else if (dotProd > -Constants.kdCosEpsilon)
 								{
 									binormal = polyEdgeTangent * -binormal;
-									binormal.Normalize();
+									binormal.Unitize();
 								}
 
 								deltaAngle = 2.0 * Math.PI;
@@ -852,7 +873,7 @@ namespace Teltazo.SolidsSharp.Polygon
 										else
 											prev = new IwVector3d(e.Mate.PolyFace.GetNormal(true));
 
-										dotProd = IwVector3d.Dot(prev, current);
+										dotProd = prev.Dot(current);
 
 										if (dotProd <= Constants.kdCosEpsilon)
 											deltaAngle = fNumChanges;
@@ -881,7 +902,7 @@ namespace Teltazo.SolidsSharp.Polygon
 
 												var internalAngle = IwVector3d.AngleBetweenVectors(current, rotated, Constants.kdTinyResabs);
 												var crossproduct = IwVector3d.Cross(current, rotated);
-												var dot = IwVector3d.Dot(crossproduct, polyEdgeTangent);
+												var dot = crossproduct.Dot(polyEdgeTangent);
 												if (System.Math.Abs(System.Math.Abs(internalAngle) - 180.0) < Constants.kdTinyResklnth
 													|| (internalAngle < Constants.kdSmallAngleD && dot < 0.0))
 												{
@@ -897,7 +918,7 @@ namespace Teltazo.SolidsSharp.Polygon
 											var pCandMate = pCandEdge.Mate;
 											var candPolyEdgeTangent = pCandMate.EndVertex.Point - pCandMate.StartVertex.Point;
 
-											dotProd = IwVector3d.Dot(pCandEdge.PolyFace.GetNormal(true), pCandMate.PolyFace.GetNormal(true));
+											dotProd = pCandEdge.PolyFace.GetNormal(true).Dot(pCandMate.PolyFace.GetNormal(true));
 											binormal = polyEdge.PolyFace.GetNormal(true);
 
 											if (dotProd > Constants.kdCosEpsilon)
@@ -907,7 +928,7 @@ namespace Teltazo.SolidsSharp.Polygon
 											else if (dotProd > -Constants.kdCosEpsilon)
 											{
 												binormal = candPolyEdgeTangent * -binormal;
-												binormal.Normalize();
+												binormal.Unitize();
 											}
 
 											var rotated = prev.Rotate(new IwVector3d(0, 0, 0), binormal, -deltaAngle);
@@ -915,7 +936,7 @@ namespace Teltazo.SolidsSharp.Polygon
 											rotated = prev.Rotate(new IwVector3d(0, 0, 0), binormal, 2.0 * Math.PI - newAngle2 - deltaAngle);
 											var internalAngle = IwVector3d.AngleBetweenVectors(current, rotated, Constants.kdTinyResabs);
 
-											var dot = IwVector3d.Dot(IwVector3d.Cross(current, rotated), candPolyEdgeTangent);
+											var dot = IwVector3d.Cross(current, rotated).Dot(candPolyEdgeTangent);
 
 											if (internalAngle < Constants.kdSmallAngleD && dot > 0.0)
 											{

@@ -1156,6 +1156,13 @@ namespace Teltazo.SolidsSharp.Polygon
             }
         }
 
+        public IwTArray<IwVector3d> GetPoints()
+        {
+            IwTArray<IwVector3d> points = new IwTArray<IwVector3d>();
+            GetPoints(points);
+            return points;
+        }
+
         public virtual void GetPolyEdges(IwTArray<IwPolyEdge> rPolyEdges)
         {
             rPolyEdges.ReSet();

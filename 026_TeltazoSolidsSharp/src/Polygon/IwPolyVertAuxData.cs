@@ -7,6 +7,8 @@ namespace Teltazo.SolidsSharp.Polygon
     {
         public IwVector2d m_vUV;
         public IwVector3d m_vColor;
+        /// <summary>UV in x and y, ambient occlusion in z.</summary>
+        public IwVector3d m_UVA;
 
         public IwPolyVertAuxData()
         { }
@@ -21,6 +23,7 @@ namespace Teltazo.SolidsSharp.Polygon
             this.m_vNormal = crPVAuxData.m_vNormal;
             this.m_vUV = crPVAuxData.m_vUV;
             this.m_vColor = crPVAuxData.m_vColor;
+            this.m_UVA = crPVAuxData.m_UVA;
         }
 
     }

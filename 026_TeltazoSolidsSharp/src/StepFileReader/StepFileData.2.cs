@@ -495,7 +495,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
 					{
 						if (part.Body.IwObjectReference is IwBrep brep)
 						{
-							assembly ??= new IwAssembly(product.DisplayName);
+							assembly ??= new IwAssembly(product.DisplayName) { Units = ConvertToIwUnits(part.Shape.Units) };
 							assembly.PreInsert(brep);
 						}
 					}
@@ -506,7 +506,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
 					var child = Build(nauo.RelatedProductDefinition.Formation.Product);
 					if (child != null)
 					{
-						assembly ??= new IwAssembly(product.DisplayName);
+						assembly ??= new IwAssembly(product.DisplayName) { Units = child.Units };
 						var name = nauo.ReferenceDesignator ?? nauo.Id_Nauo ?? child.GetName();
 						assembly.PreInsert(new IwAssemblyInstance(name, child, GetOccurrencePlacement(nauo), 1.0));
 					}

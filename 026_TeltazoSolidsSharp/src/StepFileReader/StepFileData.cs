@@ -36,7 +36,7 @@ namespace Teltazo.SolidsSharp.StepFileReader {
                     EntityType = body.EntityType,
                     FaceEntityIds = brepFaces
                         .Where(originalFaces.ContainsKey)
-                        .ToDictionary(face => face.Ordinal, face => originalFaces[face]),
+                        .ToDictionary(face => face.UniqueId, face => originalFaces[face]),
                 });
             }
 

@@ -102,7 +102,7 @@ public partial class IwBSplineSurface : IwSurface
 		
 		rpNewBSplineSurface = null;
 		IwNurbsSurface pNewSurf;
-		IwNurbsSurface.CreateRuledSurface(crCurve1.NurbsCurve, crCurve2.NurbsCurve, eLinearSurfParam, out pNewSurf);
+		IwNurbsSurface.CreateFromCurvePair(crCurve1.NurbsCurve, crCurve2.NurbsCurve, eLinearSurfParam, out pNewSurf);
 		rpNewBSplineSurface = new IwBSplineSurface(pNewSurf);
 	}
 	
@@ -115,7 +115,7 @@ public partial class IwBSplineSurface : IwSurface
 		rpNewBSplineSurface = null;
 		
 		IwNurbsSurface pNewSurf;
-		IwNurbsSurface.CreateRuledSurface(crCurve1.NurbsCurve, crCurve2.NurbsCurve, eLinearSurfParam, out pNewSurf);
+		IwNurbsSurface.CreateFromCurvePair(crCurve1.NurbsCurve, crCurve2.NurbsCurve, eLinearSurfParam, out pNewSurf);
 		rpNewBSplineSurface = new IwBSplineSurface(pNewSurf);
 	}
 	

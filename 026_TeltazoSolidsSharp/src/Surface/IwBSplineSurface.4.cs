@@ -367,7 +367,7 @@ namespace Teltazo.SolidsSharp.Surface
                 }
                 else
                 {
-                    curve.EvaluatePoint(parameter, out var vPoint);
+                    curve.EvaluatePoint(parameter, out IwVector3d vPoint);
                     points[i] = vPoint;
                 }
             }

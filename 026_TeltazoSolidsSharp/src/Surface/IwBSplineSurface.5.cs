@@ -42,7 +42,7 @@ namespace Teltazo.SolidsSharp.Surface
             rpNewSurf = null;
 
             //1.  Make sure that the crosssections have all their knots aligned.
-            IwBSplineCurve.SyncronizeKnotsOfCurves(crossSections, 1e-06);
+            IwBSplineCurve.SyncronizeKnotsOfCurves(crossSections, 1e-06, 0.0);
 
             //2.  Attach rational coordinate to the given weighted control points of the curves 
             //and rational projection to interpolate this new curves.

@@ -118,6 +118,14 @@ namespace Teltazo.SolidsSharp.Surface
         }
 
         /// <summary>
+        /// The length of the full knot vector in the given direction.
+        /// </summary>
+        public int GetNumberNaturalKnots(IwSrfParamType eSurfParam)
+        {
+            return m_pNurb.KnotVector(eSurfParam).Length;
+        }
+
+        /// <summary>
         /// Copies the full knot vector from lStartIndex to lEndIndex into adKnots.
         /// </summary>
         public void GetKnotsExpert(IwSrfParamType eSurfParam, int lStartIndex, int lEndIndex, double[] adKnots)

@@ -766,14 +766,14 @@ namespace Teltazo.SolidsSharp.Surface
                 if (eSurfParam == IwSrfParamType.UDirection)
                 {
                     IwExtent1d dom = new IwExtent1d(isoDomain.Min.y, isoDomain.Max.y);
-                    if (pNewNurbCurve.TrimToInterval(dom) != IwNurbsStatus.OK)
+                    if (pNewNurbCurve.Clamp(dom) != IwStatus.Success)
                         IwAssert.Fails("Error in CreateIsoParametricCurve with pOptDomain.");
                 }
                 else
                 {
 
                     IwExtent1d dom = new IwExtent1d(isoDomain.Min.x, isoDomain.Max.x);
-                    if (pNewNurbCurve.TrimToInterval(dom) != IwNurbsStatus.OK)
+                    if (pNewNurbCurve.Clamp(dom) != IwStatus.Success)
                         IwAssert.Fails("Error in CreateIsoParametricCurve with pOptDomain.");
                 }
             }

@@ -670,7 +670,7 @@ namespace Teltazo.SolidsSharp.Surface
 
                 for (j = 0; j < NumberCurves; j++)
                 {
-                    cv = ExtractCurve(direction, j);
+                    cv = ExtractIsoCurve(direction, j);
                     // Each extracted row curve is refined separately; any failure aborts, leaving
                     // the surface unchanged since nothing was written yet.
                     if (cv.bac(start, 1, end) != 1)
@@ -682,7 +682,7 @@ namespace Teltazo.SolidsSharp.Surface
                 KnotVectorU = cv.KnotVector;
                 // The gathered arrays are per row, so they are transposed to the surface's [u][v]
                 // layout; the V branch needs no transpose.
-                SetHomogeneousPoints(A.bv.bbg(pControlPoints), true);
+                SetControlPointsFromHomogeneous(A.bv.bbg(pControlPoints), true);
                 return 1;
             }
             else
@@ -698,7 +698,7 @@ namespace Teltazo.SolidsSharp.Surface
 
                 for (int cs = 0; cs < NumberUCurves; cs++)
                 {
-                    cu = ExtractCurve(direction, cs);
+                    cu = ExtractIsoCurve(direction, cs);
                     if (cu.bac(start, 1, end) != 1)
                         return 0;
                     pControlPoints[cs] = cu.GetHomogeneousControlPoints();
@@ -706,7 +706,7 @@ namespace Teltazo.SolidsSharp.Surface
 
                 // Finally update the original bases.
                 KnotVectorV = cu.KnotVector;
-                SetHomogeneousPoints(pControlPoints, true);
+                SetControlPointsFromHomogeneous(pControlPoints, true);
                 return 1;
             }
 
@@ -736,7 +736,7 @@ namespace Teltazo.SolidsSharp.Surface
 
                 for (j = 0; j < NumberCurves; j++)
                 {
-                    iNurbsCurve = ExtractCurve(direction, j);
+                    iNurbsCurve = ExtractIsoCurve(direction, j);
                     // Each curve is split at param; every curve gets the same knot vector, so the
                     // last one is used.
                     iNurbsCurve.InsertKnot(param, 1);
@@ -746,7 +746,7 @@ namespace Teltazo.SolidsSharp.Surface
                 KnotVectorU = iNurbsCurve.KnotVector;
 
                 // Finally update the original bases.
-                SetHomogeneousPoints(A.bv.bbg(pControlPoints), true);
+                SetControlPointsFromHomogeneous(A.bv.bbg(pControlPoints), true);
                 return;
             }
 
@@ -759,7 +759,7 @@ namespace Teltazo.SolidsSharp.Surface
                 iNurbsCurve = new IwNurbsCurve();
                 for (j = 0; j < NumberUCurves; j++)
                 {
-                    iNurbsCurve = ExtractCurve(direction, j);
+                    iNurbsCurve = ExtractIsoCurve(direction, j);
                     iNurbsCurve.InsertKnot(param, 1);
                     pControlPoints[j] = iNurbsCurve.GetHomogeneousControlPoints();
                 }
@@ -767,7 +767,7 @@ namespace Teltazo.SolidsSharp.Surface
                 // Finally update the original bases.
                 KnotVectorV = iNurbsCurve.KnotVector;
 
-                SetHomogeneousPoints(pControlPoints, true);
+                SetControlPointsFromHomogeneous(pControlPoints, true);
 
             }
 
@@ -790,7 +790,7 @@ namespace Teltazo.SolidsSharp.Surface
             int lastV = NumVCtrlPts - 1;
 
             IwVector4d[][] temp = new IwVector4d[lastV + 1][];
-            IwVector4d[][] points = GetHomogeneousPoints();
+            IwVector4d[][] points = GetHomogeneousControlPoints();
 
             for (int row = 0; row < lastV + 1; row++)
                 temp[row] = new IwVector4d[2 * degree + 1];
@@ -966,7 +966,7 @@ namespace Teltazo.SolidsSharp.Surface
                     newControlPoints[col][row] = points[col][row];
             }
 
-            SetHomogeneousPoints(newControlPoints, true);
+            SetControlPointsFromHomogeneous(newControlPoints, true);
             return removed;
         }
 
@@ -979,7 +979,7 @@ namespace Teltazo.SolidsSharp.Surface
         /// </returns>
         internal int UnbezierizeV()
         {
-            IwVector4d[][] points = GetHomogeneousPoints();
+            IwVector4d[][] points = GetHomogeneousControlPoints();
             int degree = DegreeV;
             double[] alphas = new double[2 * degree + 1];
 
@@ -1137,7 +1137,7 @@ namespace Teltazo.SolidsSharp.Surface
                     newControlPoints[col][row] = points[col][row];
             }
 
-            SetHomogeneousPoints(newControlPoints, true);
+            SetControlPointsFromHomogeneous(newControlPoints, true);
             return removed;
         }
 
@@ -1161,7 +1161,7 @@ namespace Teltazo.SolidsSharp.Surface
             int lastV = NumVCtrlPts - 1;
 
             IwVector4d[][] temp = new IwVector4d[lastV + 1][];
-            IwVector4d[][] points = GetHomogeneousPoints();
+            IwVector4d[][] points = GetHomogeneousControlPoints();
 
             for (int row = 0; row < lastV + 1; row++)
                 temp[row] = new IwVector4d[2 * degree + 1];
@@ -1332,7 +1332,7 @@ namespace Teltazo.SolidsSharp.Surface
                     newControlPoints[col][row] = points[col][row];
             }
 
-            SetHomogeneousPoints(newControlPoints, true);
+            SetControlPointsFromHomogeneous(newControlPoints, true);
             return removed;
         }
 

@@ -188,6 +188,46 @@ namespace Teltazo.SolidsSharp.Surface
             }
         }
 
+        //!centripetal parameters of a point grid a_vPoints[u][v] on [0,1]: each direction averages the
+        //!parameters of its rows (square roots of the chord lengths); rows of zero length are skipped,
+        //!and a direction with only such rows gets uniform parameters
+        private static void ParameterizeSurfaceCentripetal(IwVector3d[][] a_vPoints, out double[] a_parU, out double[] a_parV)
+        {
+            int nU = a_vPoints.Length, nV = a_vPoints[0].Length;
+            a_parU = ParameterizeRowsCentripetal(nU, nV, (i, j) => a_vPoints[i][j]);
+            a_parV = ParameterizeRowsCentripetal(nV, nU, (i, j) => a_vPoints[j][i]);
+        }
+
+        private static double[] ParameterizeRowsCentripetal(int n, int m, Func<int, int, IwVector3d> point)
+        {
+            double[] par = new double[n];
+            int used = 0;
+            double[] d = new double[n];
+            for (int j = 0; j < m; j++)
+            {
+                double total = 0.0;
+                for (int i = 1; i < n; i++)
+                {
+                    d[i] = Math.Sqrt(point(i, j).DistanceBetween(point(i - 1, j)));
+                    total += d[i];
+                }
+                if (total <= 0.0)
+                    continue;
+                used++;
+                double sum = 0.0;
+                for (int i = 1; i < n - 1; i++)
+                {
+                    sum += d[i];
+                    par[i] += sum / total;
+                }
+            }
+            for (int i = 1; i < n - 1; i++)
+                par[i] = used > 0 ? par[i] / used : (double)i / (n - 1);
+            par[0] = 0.0;
+            par[n - 1] = 1.0;
+            return par;
+        }
+
         //!this performs a local interpolation of curves that pass through already specified control points
         //@param a_vLocalIPtCurves is an array of curves whos control points are up to specification
         //@param a_vGlobalParameters is an array of paramteric locations given to the interpolating function
@@ -486,7 +526,7 @@ namespace Teltazo.SolidsSharp.Surface
             {
                 // The domain is set to [0,1] first so that knot values from different curves can
                 // be compared directly.
-                a_vCurves[i].SetDomain(new IwExtent1d(0.0, 1.0));
+                a_vCurves[i].ScaleKnotVector(new IwExtent1d(0.0, 1.0));
                 if (a_vCurves[i].Degree > maxDegree)
                 {
                     maxDegree = a_vCurves[i].Degree;
@@ -496,7 +536,7 @@ namespace Teltazo.SolidsSharp.Surface
             // multiplicities only line up between curves of equal degree.
             for (int i = 0; i < a_vCurves.Size; i++)
             {
-                a_vCurves[i].RaiseDegree(maxDegree - a_vCurves[i].Degree);
+                a_vCurves[i].RaiseCurveDegree(maxDegree - a_vCurves[i].Degree);
             }
 
             //!merge the interior knots of all curves
@@ -511,7 +551,7 @@ namespace Teltazo.SolidsSharp.Surface
                 while (j < knots.Length - maxDegree - 1)
                 {
                     double knot = knots[j];
-                    int multiplicity = a_vCurves[i].GetKnotMultiplicity(knot);
+                    int multiplicity = a_vCurves[i].FindKnotMultiplicity(knot);
                     // Exact equality is used, so knots that differ only by rounding are treated as
                     // distinct and both are inserted.
                     int existing = mergedKnots.Count(k => k == knot);
@@ -540,7 +580,7 @@ namespace Teltazo.SolidsSharp.Surface
                 while (j < numSortedKnots)
                 {
                     double knot = sortedKnots[j];
-                    int multiplicity = a_vCurves[i].GetKnotMultiplicity(knot);
+                    int multiplicity = a_vCurves[i].FindKnotMultiplicity(knot);
                     int required = sortedKnots.Count(k => k == knot);
                     if (multiplicity < required)
                     {
@@ -548,7 +588,7 @@ namespace Teltazo.SolidsSharp.Surface
                     }
                     j += required;
                 }
-                a_vCurves[i].InsertKnots(knotsToInsert);
+                a_vCurves[i].RefineKnotVector(knotsToInsert.OrderBy(k => k).ToArray());
             }
 
             int degree = a_vCurves[0].Degree;
@@ -887,7 +927,7 @@ namespace Teltazo.SolidsSharp.Surface
                 {
                     for (int i = 0; i < NumUCtrlPts; i++)
                     {
-                        row[i] = GetControlPoint(i, j);
+                        row[i] = GetHomogeneousPoint(i, j);
                     }
                     // The check stops at the first control polygon that fails.
                     result = IwNurbsCurve.CheckControlPolygon(row, copy.DegreeU) & result;
@@ -904,7 +944,7 @@ namespace Teltazo.SolidsSharp.Surface
                 {
                     for (int j = 0; j < NumVCtrlPts; j++)
                     {
-                        column[j] = GetControlPoint(i, j);
+                        column[j] = GetHomogeneousPoint(i, j);
                     }
                     result = IwNurbsCurve.CheckControlPolygon(column, copy.DegreeV) & result;
                     if (!result)
@@ -924,13 +964,13 @@ namespace Teltazo.SolidsSharp.Surface
             IwNurbsCurve uCurve = this.ExtractIsoCurve(IwSrfParamType.UDirection, a_uv.y);
             IwNurbsCurve vCurve = this.ExtractIsoCurve(IwSrfParamType.VDirection, a_uv.x);
             IwContinuityType continuity;
-            uCurve.GetContinuity(a_uv.x, out continuity);
+            uCurve.EvaluateContinuity(a_uv.x, out continuity);
             if (continuity == IwContinuityType.MathContinuity0)
             {
                 io_direction = IwSrfParamType.UDirection;
                 return true;
             }
-            vCurve.GetContinuity(a_uv.y, out continuity);
+            vCurve.EvaluateContinuity(a_uv.y, out continuity);
             if (continuity == IwContinuityType.MathContinuity0)
             {
                 io_direction = IwSrfParamType.VDirection;

@@ -1170,7 +1170,7 @@ namespace Teltazo.SolidsSharp.Surface
 			IwNurbsCurve.createLine(BottomStart, TopStart, out aNCurve, uvKnotsizes);
 
 			// Revolve the profile line around the axis.
-			createRevolvedSurface(aNCurve, bottom.Origin, bottom.ZAxis, angleEnd - angleStart, out aResultSrf, false);
+			CreateRevolvedSurface(aNCurve, bottom.Origin, bottom.ZAxis, angleEnd - angleStart, out aResultSrf, false);
 		}
 
 		//
@@ -1204,7 +1204,7 @@ namespace Teltazo.SolidsSharp.Surface
 		// 
 		internal void replaceBoundaryCurve(IwNurbsCurve aNurbsCurve, IwSrfParamType aDirection, bool abFront, double dTol)
 		{
-			IwVector4d[][] zzControlPoints = getControlPointArrays();
+			IwVector4d[][] zzControlPoints = GetHomogeneousControlPoints();
 
 			int zzcountCP = 99999999;
 

@@ -941,7 +941,7 @@ namespace Teltazo.SolidsSharp.Surface
                 }
                 //Build a curve through all those control points and the knot vector and parametric locations at which we sliced the composite.
                 IwNurbsCurve newCurve;
-                IwNurbsCurve.InterpolatePoints(cpoints, degree, slices, null, out newCurve);
+                IwNurbsCurve.InterpolateRational(cpoints, degree, slices, null, out newCurve);
                 //Store the result in the control net.
                 for (int i2 = 0; i2 < cpoints.Length; i2++)
                 {
@@ -1075,7 +1075,7 @@ namespace Teltazo.SolidsSharp.Surface
                     cpoints[i] = interm[i][j];
                 }
                 IwNurbsCurve newCurve;
-                IwNurbsCurve.InterpolatePoints(cpoints, degree, slicePara, null, out newCurve);
+                IwNurbsCurve.InterpolateRational(cpoints, degree, slicePara, null, out newCurve);
                 for (int i = 0; i < cpoints.Length; i++)
                 {
                     controlPoints[i][j] = newCurve.GetHomogeneousPoint(i);

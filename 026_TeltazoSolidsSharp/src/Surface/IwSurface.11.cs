@@ -546,7 +546,7 @@ namespace Teltazo.SolidsSharp.Surface
 			reSingularDirection = IwSrfParamType.UDirection; // Default is UDIR -- it will fail gracefully
 
 			IwVector3d[,] laD = new IwVector3d[2, 2];
-			EvaluateSimple(crUVToTest, 1, 1, true, true, true, laD);
+			Evaluate(crUVToTest, 1, 1, true, true, true, laD);
 
 			double dSqrU = laD[1, 0].LengthSquared();
 			double dSqrV = laD[0, 1].LengthSquared();

@@ -26,7 +26,7 @@ namespace Teltazo.SolidsSharp.Surface
 		/// </summary>
 		public void DrawAt(
 			IwVector2d sUV,
-			int lNumDeriv
+			int lNumDeriv = 0
 		)
 		{
 			// Get the point on the surface

@@ -25,9 +25,45 @@ namespace Teltazo.SolidsSharp.Surface
       // Only nodes that carry a patch reference and have a first child are classified; m_pData
       // serves as the aux node index for that lookup.
       if (pNode.HasPatchRef() && pNode.m_lChild1 != -1) 
-      { int nodeIndex = pNode.m_pData; if (cache.GetAuxNodeClass(nodeIndex) == IwNodeClassType.Outside) { return false; } }
+      { int nodeIndex = pNode.m_pData; if (cache.GetAuxNodeClass(nodeIndex) == Performance.IwNodeClassType.Outside) { return false; } }
       return true;
     }
+
+    /// <summary> The node check the curve/surface solvers make before a local solve (IsNodeNotOutside). </summary>
+    internal static bool dge(Performance.IwTreeNodeRef<int> pNode) { return IsNodeNotOutside(pNode); }
+
+    /// <summary> The node check the surface/surface solver makes before a local solve (IsNodeNotOutside). </summary>
+    internal static bool IsLineOrSurfaceSearch(Performance.IwTreeNodeRef<int> pNode) { return IsNodeNotOutside(pNode); }
+
+    /// <summary> The node check the point solver makes before a local solve (IsNodeNotOutside). </summary>
+    internal static bool IsBranchExclusiveInUVDomainOfSurface(Performance.IwTreeNodeRef<int> pNode) { return IsNodeNotOutside(pNode); }
+
+    /// <summary> The whole surface of the cache that owns the node. </summary>
+    internal static IwSurface GetNodeSurface(Performance.IwTreeNodeRef<int> pNode)
+    { return ((IwSurfaceCacheRef)pNode.m_pTree.OwningTree).Surface; }
+
+    /// <summary> Same as GetNodeSurface. </summary>
+    internal static IwSurface ama(Performance.IwTreeNodeRef<int> pNode) { return GetNodeSurface(pNode); }
+
+    /// <summary>
+    /// True when the UV point belongs to the node's own patch: inside its UV domain, where an upper
+    /// edge counts only if it is also the surface's upper edge, so a point shared by neighbouring
+    /// patches is reported by one of them.
+    /// </summary>
+    internal static bool IsPatchInterior(Performance.IwTreeNodeRef<int> pNode, IwVector2d crUV)
+    { IwSurfaceCacheRef cache = (IwSurfaceCacheRef)pNode.m_pTree.OwningTree;
+      IwExtent2d dom = cache.GetAuxUVDomain(pNode.m_pData); IwExtent2d srfDom = cache.Surface.NaturalUVDomain;
+      if (!dom.ContainsPoint2d(crUV)) { return false; }
+      if (crUV.x == dom.Max.x && dom.Max.x < srfDom.Max.x) { return false; }
+      if (crUV.y == dom.Max.y && dom.Max.y < srfDom.Max.y) { return false; }
+      return true;
+    }
+
+    /// <summary> Same as IsPatchInterior. </summary>
+    internal static bool ama(Performance.IwTreeNodeRef<int> pNode, IwVector2d crUV) { return IsPatchInterior(pNode, crUV); }
+
+    /// <summary> Same as IsPatchInterior. </summary>
+    internal static bool IsInUVDomain(Performance.IwTreeNodeRef<int> pNode, IwVector2d crUV) { return IsPatchInterior(pNode, crUV); }
 
     /// <summary> Check for exceptions in the surface solution. </summary>
     /// <param name="crBSS"> The surface. </param> 

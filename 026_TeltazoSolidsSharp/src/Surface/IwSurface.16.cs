@@ -96,6 +96,25 @@ namespace Teltazo.SolidsSharp.Surface
 		}
 
 		/// <summary>
+		/// The normal section at crUV along crDirection (iwsurf_EvaluateNormalSection): the unit
+		/// direction of crDirection in the tangent plane, the section curvature along it, and the
+		/// unit surface normal Su x Sv.
+		/// </summary>
+		public void EvaluateNormalSection(IwVector2d crUV, bool bUFromLeft, bool bVFromLeft, IwVector3d crDirection,
+			out IwVector3d rTangentPlaneDirection, out double rdCurvatureValue, out IwVector3d rSurfaceNormal)
+		{
+			IwVector3d[,] aEval = new IwVector3d[3, 3];
+			Evaluate(crUV, 2, 2, bUFromLeft, bVFromLeft, true, aEval);
+			rTangentPlaneDirection = new IwVector3d();
+			iwsurf_EvaluateNormalSection(aEval, crDirection, ref rTangentPlaneDirection, out rdCurvatureValue);
+			rSurfaceNormal = aEval[1, 0] * aEval[0, 1];
+			if (rSurfaceNormal.LengthSquared() > 1E-24)
+			{
+				rSurfaceNormal.Unitize();
+			}
+		}
+
+		/// <summary>
 		/// The point and the unit normal Su x Sv from the first partials.
 		/// </summary>
 		public virtual void EvaluateNormal(IwVector2d crUV, bool bUFromLeft, bool bVFromLeft, out IwVector3d rSurfacePoint, out IwVector3d rSurfaceNormal)

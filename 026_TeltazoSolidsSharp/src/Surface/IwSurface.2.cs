@@ -237,7 +237,7 @@ namespace Teltazo.SolidsSharp.Surface
         /// </summary>
         public void ComputeLocalCurveFrame(double dParam, IwCurve crUVCurve, IwOrientationType eOrientation, out IwVector3d rOrigin, out IwVector3d rXAxis, out IwVector3d rYAxis)
         {
-            uint uDerivative = 1;
+            int uDerivative = 1;
             bool bSplitPlusMinus = true;
             // The pooled array must be returned in the finally block even when an evaluation
             // throws.

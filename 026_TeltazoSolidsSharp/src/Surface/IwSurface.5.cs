@@ -402,12 +402,12 @@ namespace Teltazo.SolidsSharp.Surface
                                 }
 
                                 maxgrainsize = Math.Max(maxgrainsize, sqChordalError);
-                                this.my_push_point(wO, vNP, pdKnots);
+                                my_push_point(wO, vNP, pdKnots);
 
                                 while (0 != pdKnots.Size)
                                 {
-                                    this.my_stack_look(ref wO, vNP, pdKnots);
-                                    this.my_fix_boundary_curves(crUVDomain, pUVCtrlPnts, vNP);
+                                    my_stack_look(ref wO, vNP, pdKnots);
+                                    my_fix_boundary_curves(crUVDomain, pUVCtrlPnts, vNP);
                                     bool didIt;
                                     this.my_test_span_accuracy(crUVDomain, p_curve, wo, pUVCtrlPnts,
                                                                wO, vNP, dApproximationTolerance, out didIt, out sqChordalError);
@@ -477,7 +477,7 @@ namespace Teltazo.SolidsSharp.Surface
                                                 pUVCtrlPnts[iterator] = vNP[iterator];
                                             }
                                             wo = wO;
-                                            this.my_pop_stack(ref wO, vNP, pdKnots);
+                                            my_pop_stack(ref wO, vNP, pdKnots);
                                             continue;
                                         }
                                     }
@@ -507,7 +507,7 @@ namespace Teltazo.SolidsSharp.Surface
                                     if (worked == false) break;
 
                                     maxgrainsize = Math.Max(maxgrainsize, sqChordalError);
-                                    this.my_push_point(wO, vNP, pdKnots);
+                                    my_push_point(wO, vNP, pdKnots);
                                 }//end while stack
                             }//end for SpanCount
                             // Emits whatever control points are left for this start.
@@ -664,7 +664,7 @@ namespace Teltazo.SolidsSharp.Surface
         /// For a domain 100 wide the band is 0.01. The Max check runs last, so it wins when a tiny
         /// domain puts both edges within the band.
         /// </summary>
-        private static void ama(IwExtent2d a, ref IwVector3d b)
+        private static void SnapPointToIsoParametricDomain(IwExtent2d a, ref IwVector3d b)
         {
             double w = (double)0.0001;
             var w2 = a.DiagonalVector;

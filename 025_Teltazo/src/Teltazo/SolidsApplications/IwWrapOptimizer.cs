@@ -1080,7 +1080,7 @@ namespace Teltazo.SolidsSharp.Applications
           IwVector3d p = vertexPoints[ai];
 
           double weight = 0.0;
-          IwVector3d average = IwVector3d.All;
+          IwVector3d average = IwVector3d.Zero;
 
           IwIntVector2d neighborIndices = adj.GetNeighborsOfIndex(ai);
           for (int k = 0; k < 2; k++)
