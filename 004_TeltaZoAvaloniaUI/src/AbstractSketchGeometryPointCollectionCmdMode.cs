@@ -555,14 +555,14 @@ namespace Teltazo.AvaloniaUI
 
                 if (CurrentCommand is AbstractSnappingCmd new_cmd && new_cmd.SketchInViewPlane)
                 {
-                    selectionProjectionPlaneType = IwProjectionPlaneType.VIEW;
+                    selectionProjectionPlaneType = IwProjectionPlaneType.ViewportPlane;
                 }
                 IwSelectionType selectionType = IwSelectionType.SKETCH_OR_FACE;
                 Global.ClearSelectionHits();
                 // When reference geometry is present, picking targets it instead of sketch or face
                 // geometry.
                 if( SketchObject.ReferenceGeometry != null )
-                    selectionType = IwSelectionType.REFERENCE_GEOMETRY;
+                    selectionType = IwSelectionType.ReferenceGeometry;
                 Selection vertexSelection = new Selection(mouseData.X, mouseData.Y, selectionProjectionPlaneType, selectionType, Global.ActiveViewport);
                 vertexSelection.SubObjPickingFilter = GetSubObjectFilter();
                 IwSnappingParameters snappingParameters = new IwSnappingParameters(IwSnappingConstraintType.POINT);
@@ -716,7 +716,7 @@ namespace Teltazo.AvaloniaUI
                 IwSelectionType selectionType = IwSelectionType.SKETCH_OR_FACE;
                 Global.ClearSelectionHits();
                 if (SketchObject.ReferenceGeometry != null)
-                    selectionType = IwSelectionType.REFERENCE_GEOMETRY;
+                    selectionType = IwSelectionType.ReferenceGeometry;
                 Selection selection = new Selection(mData.X, mData.Y, selectionProjectionPlaneType, selectionType, Global.ActiveViewport);// selection with the view filter
                 selection.SubObjPickingFilter = GetSubObjectFilter();
 

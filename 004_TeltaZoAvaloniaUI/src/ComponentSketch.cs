@@ -121,8 +121,8 @@ namespace Teltazo.AvaloniaUI
 			IwSketchConstraint constraint = objectToEdit as IwSketchConstraint;
 			if (constraint != null)
 			{
-				if (constraint.ConstraintType == IwConstraintType.kConstraintTypePointOn || 
-					constraint.ConstraintType == IwConstraintType.kConstraintTypePointCoincidence)
+				if (constraint.ConstraintType == IwConstraintType.PointOn || 
+					constraint.ConstraintType == IwConstraintType.PointsCoincident)
 				{
 					FindCommandMode(typeof(VPGAEditPointOnCmdMode)).StartCommandModeWithSubObject(constraint);
 				}

@@ -307,8 +307,8 @@ namespace Teltazo.AvaloniaUI {
             RibbonDisplayModeSelector.Items.Clear();
             AddRibbonDisplayMode(RibbonItemDisplayMode.LargeWithText, "Large with text");
             AddRibbonDisplayMode(RibbonItemDisplayMode.LargeWithoutText, "Large without text");
-            AddRibbonDisplayMode(RibbonItemDisplayMode.MediumRowsWithText, "Medium (three rows) with text");
-            AddRibbonDisplayMode(RibbonItemDisplayMode.SmallRowsWithoutText, "Small (three rows) without text");
+            AddRibbonDisplayMode(RibbonItemDisplayMode.MediumWithText, "Medium (three rows) with text");
+            AddRibbonDisplayMode(RibbonItemDisplayMode.SmallWithoutText, "Small (three rows) without text");
         }
 
         private void AddRibbonDisplayMode(RibbonItemDisplayMode displayMode, string label) {

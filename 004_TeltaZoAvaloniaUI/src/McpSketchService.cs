@@ -146,7 +146,7 @@ public sealed class McpSketchService
     private static IwSketchVertex[] FixedOriginCandidates(VPGASketchObject body) =>
         body.Sketch.GetVertices()
             .Where(v => v.VertexType == IwSketchVertexType.ConstructionPoint && v.IsFrozen
-                && v.Constraints.Any(c => c.ConstraintType == IwConstraintType.Fixed))
+                && v.Constraints.Any(c => c.ConstraintType == IwConstraintType.FixPoint))
             .ToArray();
 
     private static IEnumerable<(Guid id, int ordinal, string kind, object value)> Entities(VPGASketchObject body)
@@ -327,7 +327,7 @@ public sealed class McpSketchService
                     McpSketchInputs.Fields(values, "sketchId");
                     // This mirrors the redoRecorded test in Info.
                     if (stack.CurrentCommandNode == null ? stack.Commands.Count == 0 : stack.CurrentCommandNode.Next == null) throw new ArgumentException("No sketch command to redo.");
-                    if (executive.RedoWithResult(CommandStack.StackChangeType.Redo) == GeomOperationTypes.Abort) throw new InvalidOperationException("Sketch redo failed.");
+                    if (executive.RedoWithResult(CommandStack.StackChangeType.MoveForward) == GeomOperationTypes.Abort) throw new InvalidOperationException("Sketch redo failed.");
                     break;
                 case "select": McpSketchInputs.Fields(values, "sketchId", "selection"); break;
                 case "finish": McpSketchInputs.Fields(values, "sketchId"); break;
@@ -616,7 +616,7 @@ public sealed class McpSketchService
             {
                 if (moved is not null)
                 {
-                    foreach (var old in moved.Constraints.Where(c => c.ConstraintType == IwConstraintType.Fixed).ToArray()) old.Dispose();
+                    foreach (var old in moved.Constraints.Where(c => c.ConstraintType == IwConstraintType.FixPoint).ToArray()) old.Dispose();
                     moved.IsFrozen = false;
                 }
                 // Existing construction geometry is attached to the shared origin

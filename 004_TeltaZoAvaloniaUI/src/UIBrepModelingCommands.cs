@@ -463,7 +463,7 @@ namespace Teltazo.AvaloniaUI
                 selectedGeometryObjects.Add(selectedGeometryObject);
             
             GlobalCore.UICallback.EndEditing(false);   // Close the edit mode of whatever object is being edited.
-            EditableConstructionPlaneCmd cmd = new EditableConstructionPlaneCmd(Global.OpenContext.GetGeometryCreationOwner(null), selectedGeometryObjects);
+            EditableConstructionPlaneCmd cmd = new EditableConstructionPlaneCmd(Global.OpenContext.GetPartForGeometryCreation(null), selectedGeometryObjects);
             cmd.IsNodeVisible = true;
             // The command is sent before its mode is pushed, so the mode starts with the plane
             // already in the document.

@@ -536,7 +536,7 @@ namespace Teltazo.AvaloniaUI
 					if (ReferenceEquals(e.Command, MeshFaceGroupSelectionRibbonCmd))
 					{
 						selectionCmdMode.ActiveSelectionFilter = TopologyType.MESH_FACE;
-						selectionCmdMode.ActiveFilterOptions = SubObjectOptions.MESH_FACE_GROUP;
+						selectionCmdMode.ActiveFilterOptions = SubObjectOptions.SelectGroup;
 
 						mesh.OnCurrentSubobjectSelectionTypeChanged(selectionCmdMode.ActiveSelectionFilter, deselect);
 
@@ -546,7 +546,7 @@ namespace Teltazo.AvaloniaUI
 					else if (ReferenceEquals(e.Command, MeshPlanarFaceGroupSelectionRibbonCmd))
 					{
 						selectionCmdMode.ActiveSelectionFilter = TopologyType.MESH_FACE;
-						selectionCmdMode.ActiveFilterOptions = SubObjectOptions.MESH_PLANAR_FACE_GROUP;
+						selectionCmdMode.ActiveFilterOptions = SubObjectOptions.SelectPlane;
 
 						mesh.OnCurrentSubobjectSelectionTypeChanged(selectionCmdMode.ActiveSelectionFilter, deselect);
 
@@ -556,7 +556,7 @@ namespace Teltazo.AvaloniaUI
 					else if (ReferenceEquals(e.Command, MeshCylindricalFaceGroupSelectionRibbonCmd))
 					{
 						selectionCmdMode.ActiveSelectionFilter = TopologyType.MESH_FACE;
-						selectionCmdMode.ActiveFilterOptions = SubObjectOptions.MESH_CYLINDRICAL_FACE_GROUP;
+						selectionCmdMode.ActiveFilterOptions = SubObjectOptions.SelectCylinder;
 
 						mesh.OnCurrentSubobjectSelectionTypeChanged(selectionCmdMode.ActiveSelectionFilter, deselect);
 
@@ -566,7 +566,7 @@ namespace Teltazo.AvaloniaUI
 					else if (ReferenceEquals(e.Command, MeshSphericalFaceGroupSelectionRibbonCmd))
 					{
 						selectionCmdMode.ActiveSelectionFilter = TopologyType.MESH_FACE;
-						selectionCmdMode.ActiveFilterOptions = SubObjectOptions.MESH_SPHERICAL_FACE_GROUP;
+						selectionCmdMode.ActiveFilterOptions = SubObjectOptions.SelectSphere;
 
 						mesh.OnCurrentSubobjectSelectionTypeChanged(selectionCmdMode.ActiveSelectionFilter, deselect);
 
@@ -576,7 +576,7 @@ namespace Teltazo.AvaloniaUI
 					else if (ReferenceEquals(e.Command, MeshConicalFaceGroupSelectionRibbonCmd))
 					{
 						selectionCmdMode.ActiveSelectionFilter = TopologyType.MESH_FACE;
-						selectionCmdMode.ActiveFilterOptions = SubObjectOptions.MESH_CONICAL_FACE_GROUP;
+						selectionCmdMode.ActiveFilterOptions = SubObjectOptions.SelectCone;
 
 						mesh.OnCurrentSubobjectSelectionTypeChanged(selectionCmdMode.ActiveSelectionFilter, deselect);
 
@@ -586,7 +586,7 @@ namespace Teltazo.AvaloniaUI
 					else if (ReferenceEquals(e.Command, MeshPlaneCylSphereFaceGroupSelectionRibbonCmd))
 					{
 						selectionCmdMode.ActiveSelectionFilter = TopologyType.MESH_FACE;
-						selectionCmdMode.ActiveFilterOptions = SubObjectOptions.MESH_PLANESPHYCYL_FACE_GROUP;
+						selectionCmdMode.ActiveFilterOptions = SubObjectOptions.SelectAnyAnalytic;
 
 						mesh.OnCurrentSubobjectSelectionTypeChanged(selectionCmdMode.ActiveSelectionFilter, deselect);
 
@@ -652,32 +652,32 @@ namespace Teltazo.AvaloniaUI
 							else if (ReferenceEquals(e.Command, MeshFaceGroupSelectionRibbonCmd))
 							{
 								CheckableCommandState.SetIsChecked(checkablePara, (selectionCmdMode.ActiveSelectionFilter == TopologyType.MESH_FACE) && 
-									(selectionCmdMode.ActiveFilterOptions == SubObjectOptions.MESH_FACE_GROUP));
+									(selectionCmdMode.ActiveFilterOptions == SubObjectOptions.SelectGroup));
 							}
 							else if (ReferenceEquals(e.Command, MeshPlanarFaceGroupSelectionRibbonCmd))
 							{
 								CheckableCommandState.SetIsChecked(checkablePara, (selectionCmdMode.ActiveSelectionFilter == TopologyType.MESH_FACE) &&
-									(selectionCmdMode.ActiveFilterOptions == SubObjectOptions.MESH_PLANAR_FACE_GROUP));
+									(selectionCmdMode.ActiveFilterOptions == SubObjectOptions.SelectPlane));
 							}
 							else if (ReferenceEquals(e.Command, MeshCylindricalFaceGroupSelectionRibbonCmd))
 							{
 								CheckableCommandState.SetIsChecked(checkablePara, (selectionCmdMode.ActiveSelectionFilter == TopologyType.MESH_FACE) && 
-									(selectionCmdMode.ActiveFilterOptions == SubObjectOptions.MESH_CYLINDRICAL_FACE_GROUP));
+									(selectionCmdMode.ActiveFilterOptions == SubObjectOptions.SelectCylinder));
 							}
 							else if (ReferenceEquals(e.Command, MeshConicalFaceGroupSelectionRibbonCmd))
 							{
 								CheckableCommandState.SetIsChecked(checkablePara, (selectionCmdMode.ActiveSelectionFilter == TopologyType.MESH_FACE) 
-									&& (selectionCmdMode.ActiveFilterOptions == SubObjectOptions.MESH_CONICAL_FACE_GROUP));
+									&& (selectionCmdMode.ActiveFilterOptions == SubObjectOptions.SelectCone));
 							}
 							else if (ReferenceEquals(e.Command, MeshSphericalFaceGroupSelectionRibbonCmd))
 							{
 								CheckableCommandState.SetIsChecked(checkablePara, (selectionCmdMode.ActiveSelectionFilter == TopologyType.MESH_FACE) 
-									&& (selectionCmdMode.ActiveFilterOptions == SubObjectOptions.MESH_SPHERICAL_FACE_GROUP));
+									&& (selectionCmdMode.ActiveFilterOptions == SubObjectOptions.SelectSphere));
 							}
 							else if (ReferenceEquals(e.Command, MeshPlaneCylSphereFaceGroupSelectionRibbonCmd))
 							{
 								CheckableCommandState.SetIsChecked(checkablePara, (selectionCmdMode.ActiveSelectionFilter == TopologyType.MESH_FACE) 
-									&& (selectionCmdMode.ActiveFilterOptions == SubObjectOptions.MESH_PLANESPHYCYL_FACE_GROUP));
+									&& (selectionCmdMode.ActiveFilterOptions == SubObjectOptions.SelectAnyAnalytic));
 							}
 						}
 					}

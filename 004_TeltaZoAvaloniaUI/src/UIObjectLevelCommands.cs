@@ -2504,18 +2504,18 @@ namespace Teltazo.AvaloniaUI
                 else if (e.Command == EdgeLoopSelectionRibbonCmd)
                 {
                     cmdMode.ActiveSelectionFilter = TopologyType.Edge;
-                    cmdMode.ActiveFilterOptions = SubObjectOptions.EdgeLoops;
+                    cmdMode.ActiveFilterOptions = SubObjectOptions.SelectLoop;
                 }
                 else if (e.Command == EdgeRingSelectionRibbonCmd)
                 {
                     cmdMode.ActiveSelectionFilter = TopologyType.Edge;
-                    cmdMode.ActiveFilterOptions = SubObjectOptions.EdgeRings;
+                    cmdMode.ActiveFilterOptions = SubObjectOptions.SelectRing;
                 }
                 else if (e.Command == FaceRingSelectionRibbonCmd)
                 {
                     // Face ring selection uses the EdgeRings option with the Face filter.
                     cmdMode.ActiveSelectionFilter = TopologyType.Face;
-                    cmdMode.ActiveFilterOptions = SubObjectOptions.EdgeRings;
+                    cmdMode.ActiveFilterOptions = SubObjectOptions.SelectRing;
                 }
                 else if (e.Command == ObjectSelectionRibbonCmd)
                 {

@@ -164,7 +164,7 @@ namespace Teltazo.AvaloniaUI
             // handed to the command before that.
             using (IwTArray<AbsGeometricObject> selectedBreps = Global.OpenContext.ObjectExec.GetSelectedGeometryObjects())
             {
-                ExtractBrepCurvesCmd extractCommand = new(Global.OpenContext.GetGeometryCreationOwner(null));
+                ExtractBrepCurvesCmd extractCommand = new(Global.OpenContext.GetPartForGeometryCreation(null));
 
                 foreach (AbsGeometricObject absGeometricObject in selectedBreps)
                     extractCommand.AddInitialBrepSelection(absGeometricObject);

@@ -847,7 +847,7 @@ namespace Teltazo.AvaloniaUI {
                     GlobalCore.UICallback.CloseCurvatureDisplayWindow();
                     subDObj.ShaderDisplay = ShaderDisplayStyle.Off;
                 }
-                else if (prevDisplay == ShaderDisplayStyle.DistanceColoring) {
+                else if (prevDisplay == ShaderDisplayStyle.Distance) {
                     GlobalCore.UICallback.CloseDistanceDisplayWindow();
                     subDObj.ShaderDisplay = ShaderDisplayStyle.Off;
                 }

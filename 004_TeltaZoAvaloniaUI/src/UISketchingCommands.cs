@@ -937,7 +937,7 @@ namespace Teltazo.AvaloniaUI
 			//
 			// Create Sketch Representation
 			//
-			GraphNode geometryCreationOwner = Global.OpenContext.GetGeometryCreationOwner(owningPart!);
+			GraphNode geometryCreationOwner = Global.OpenContext.GetPartForGeometryCreation(owningPart!);
 
 			SketchContainerCmd sketchCommand = new SketchContainerCmd(null!);
 			// The sketch node is attached to the geometry-creation owner of the owning part. If no

@@ -609,17 +609,17 @@ namespace Teltazo.AvaloniaUI
                 {
                     if (e.Command == ShaderDisplaySubDDefaultCmd)
                     {
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderCurvaturePlot)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.Curvature)
                         {
                             GlobalCore.UICallback.CloseCurvatureDisplayWindow();
                             // Remove curvature windows
                         } // end if curvature shader selected already... should close the curvature UI window
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderDeviationDistancePlot)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.Distance)
                         {
                             GlobalCore.UICallback.CloseDistanceDisplayWindow();
                             // Remove distance plot windows
                         } // end if distance shader selected already... should close the distance UI window
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderDraftAnglePlot)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.DraftAngle)
                         {
                             GlobalCore.UICallback.CloseDraftAnalysisDisplayWindow();
                             // Remove draft angle plot windows
@@ -629,17 +629,17 @@ namespace Teltazo.AvaloniaUI
                     } // end if shader display default
                     else if (e.Command == ShaderDisplaySubDZebraCmd)
                     {
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderCurvaturePlot)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.Curvature)
                         {
                             GlobalCore.UICallback.CloseCurvatureDisplayWindow();
                             // Remove curvature windows
                         } // end if curvature shader selected already... should close the curvature UI window
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderDeviationDistancePlot)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.Distance)
                         {
                             GlobalCore.UICallback.CloseDistanceDisplayWindow();
                             // Remove distance plot windows
                         } // end if distance shader selected already... should close the distance UI window
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderDraftAnglePlot)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.DraftAngle)
                         {
                             GlobalCore.UICallback.CloseDraftAnalysisDisplayWindow();
                             // Remove draft angle plot windows
@@ -653,7 +653,7 @@ namespace Teltazo.AvaloniaUI
                         if (Global.PlatformSettings.ZebraVerticalStripes == false)
                             orientation = Zebra.Vertical;
                         Graphics.ZebraOrientation = orientation;
-                        geomObj2.ShaderDisplay = ShaderDisplayStyle.ZebraShader;
+                        geomObj2.ShaderDisplay = ShaderDisplayStyle.Zebra;
                         // Reset shader display
                     } // end if shader zebra plot
                     else if (e.Command == ShaderDisplaySubDDraftAngleCmd)
@@ -662,12 +662,12 @@ namespace Teltazo.AvaloniaUI
                         // requested again on every pass through the loop.
                         IwAxis2Placement cPlane = new();
                         bool cPlane_isSelected = false;
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderCurvaturePlot)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.Curvature)
                         {
                             GlobalCore.UICallback.CloseCurvatureDisplayWindow();
                             // Remove curvature windows
                         } // end if curvature shader selected already... should close the curvature UI window
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderDeviationDistancePlot)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.Distance)
                         {
                             GlobalCore.UICallback.CloseDistanceDisplayWindow();
                             // Remove distance plot windows
@@ -699,7 +699,7 @@ namespace Teltazo.AvaloniaUI
 
                         } // end if
                           // OK, we have valid values for drafting analysis on the part
-                        geomObj2.ShaderDisplay = ShaderDisplayStyle.ShaderDraftAnglePlot;
+                        geomObj2.ShaderDisplay = ShaderDisplayStyle.DraftAngle;
                         // Reset shader display
                         GlobalCore.UICallback.LoadDraftAnalysisDisplayWindow();
                         // Pop the window so the user can respond
@@ -708,39 +708,39 @@ namespace Teltazo.AvaloniaUI
                     {
                         // Curvature and distance analysis do not close a draft-angle window. One
                         // can therefore stay open alongside the new plot.
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderDeviationDistancePlot)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.Distance)
                         {
                             GlobalCore.UICallback.CloseDistanceDisplayWindow();
                             // Remove distance plot windows
                         } // end if distance shader selected already... should close the distance UI window
-                        geomObj2.ShaderDisplay = ShaderDisplayStyle.ShaderCurvaturePlot;
+                        geomObj2.ShaderDisplay = ShaderDisplayStyle.Curvature;
                         // Reset shader display
                         GlobalCore.UICallback.LoadCurvatureDisplayWindow();
                     } // end if shader curvature plot
                     else if (e.Command == ShaderDisplaySubDDistanceCmd)
                     {
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderCurvaturePlot)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.Curvature)
                         {
                             GlobalCore.UICallback.CloseCurvatureDisplayWindow();
                             // Remove curvature windows
                         } // end if curvature shader selected already... should close the curvature UI window
-                        geomObj2.ShaderDisplay = ShaderDisplayStyle.ShaderDeviationDistancePlot;
+                        geomObj2.ShaderDisplay = ShaderDisplayStyle.Distance;
                         // Reset shader display
                         GlobalCore.UICallback.LoadDistanceDisplayWindow();
                     } // end if shader distance plot
                     else if (e.Command == ShaderDisplayPhongCmd)
                     {
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderCurvaturePlot)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.Curvature)
                         {
                             GlobalCore.UICallback.CloseCurvatureDisplayWindow();
                             // Remove curvature windows
                         } // end if curvature shader selected already... should close the curvature UI window
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderDeviationDistancePlot)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.Distance)
                         {
                             GlobalCore.UICallback.CloseDistanceDisplayWindow();
                             // Remove distance plot windows
                         } // end if distance shader selected already... should close the distance UI window
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderDraftAnglePlot)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.DraftAngle)
                         {
                             GlobalCore.UICallback.CloseDraftAnalysisDisplayWindow();
                             // Remove draft angle plot windows
@@ -750,57 +750,57 @@ namespace Teltazo.AvaloniaUI
                     } // end if shader phong
                     else if (e.Command == ShaderDisplayNormalCmd)
                     {
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderCurvaturePlot)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.Curvature)
                         {
                             GlobalCore.UICallback.CloseCurvatureDisplayWindow();
                             // Remove curvature windows
                         } // end if curvature shader selected already... should close the curvature UI window
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderDeviationDistancePlot)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.Distance)
                         {
                             GlobalCore.UICallback.CloseDistanceDisplayWindow();
                             // Remove distance plot windows
                         } // end if distance shader selected already... should close the distance UI window
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderDraftAnglePlot)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.DraftAngle)
                         {
                             GlobalCore.UICallback.CloseDraftAnalysisDisplayWindow();
                             // Remove draft angle plot windows
                         } // end if draft angle shader selected already... should close the draft angle UI window
-                        geomObj2.ShaderDisplay = ShaderDisplayStyle.ShaderNormalVector;
+                        geomObj2.ShaderDisplay = ShaderDisplayStyle.Normal;
                         // Reset shader display
                     } // end if shader normal
                     else if (e.Command == ShaderDisplayVertexNormalLinesCmd)
                     {
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderCurvaturePlot)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.Curvature)
                         {
                             GlobalCore.UICallback.CloseCurvatureDisplayWindow();
                             // Remove curvature windows
                         } // end if curvature shader selected already... should close the curvature UI window
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderDeviationDistancePlot)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.Distance)
                         {
                             GlobalCore.UICallback.CloseDistanceDisplayWindow();
                             // Remove distance plot windows
                         } // end if distance shader selected already... should close the distance UI window
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderDraftAnglePlot)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.DraftAngle)
                         {
                             GlobalCore.UICallback.CloseDraftAnalysisDisplayWindow();
                             // Remove draft angle plot windows
                         } // end if draft angle shader selected already... should close the draft angle UI window
-                        geomObj2.ShaderDisplay = ShaderDisplayStyle.ShaderVertexNormalVector;
+                        geomObj2.ShaderDisplay = ShaderDisplayStyle.VertexNormalLines;
                         // Reset shader display
                     } // end if shader vertex normal lines
                     else if (e.Command == ShaderDisplayCavityCmd)
                     {
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderCurvaturePlot)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.Curvature)
                         {
                             GlobalCore.UICallback.CloseCurvatureDisplayWindow();
                             // Remove curvature windows
                         } // end if curvature shader selected already... should close the curvature UI window
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderDeviationDistancePlot)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.Distance)
                         {
                             GlobalCore.UICallback.CloseDistanceDisplayWindow();
                             // Remove distance plot windows
                         } // end if distance shader selected already... should close the distance UI window
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderDraftAnglePlot)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.DraftAngle)
                         {
                             GlobalCore.UICallback.CloseDraftAnalysisDisplayWindow();
                             // Remove draft angle plot windows
@@ -811,31 +811,31 @@ namespace Teltazo.AvaloniaUI
                       // HDRI
                     else if (e.Command == ShaderDisplayHDRICmd)
                     {
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderCurvaturePlot)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.Curvature)
                         {
                             GlobalCore.UICallback.CloseCurvatureDisplayWindow();
                             // Remove curvature windows
                         } // end if curvature shader selected already... should close the curvature UI window
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderDeviationDistancePlot)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.Distance)
                         {
                             GlobalCore.UICallback.CloseDistanceDisplayWindow();
                             // Remove distance plot windows
                         } // end if distance shader selected already... should close the distance UI window
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderDraftAnglePlot)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.DraftAngle)
                         {
                             GlobalCore.UICallback.CloseDraftAnalysisDisplayWindow();
                             // Remove draft angle plot windows
                         } // end if draft angle shader selected already... should close the draft angle UI window
                         // Both branches assign the HDRI style, so the result is the same whatever
                         // the previous style was.
-                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.ShaderHDRI)
+                        if (geomObj2.ShaderDisplay == ShaderDisplayStyle.HDRI)
                         {
-                            geomObj2.ShaderDisplay = ShaderDisplayStyle.ShaderHDRI;
+                            geomObj2.ShaderDisplay = ShaderDisplayStyle.HDRI;
                             // Reset shader display
                         } // end if
                         else
                         {
-                            geomObj2.ShaderDisplay = ShaderDisplayStyle.ShaderHDRI;
+                            geomObj2.ShaderDisplay = ShaderDisplayStyle.HDRI;
                             // Set shader display
                         } // end else
                     } // end

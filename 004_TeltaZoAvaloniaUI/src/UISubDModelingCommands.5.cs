@@ -116,7 +116,7 @@ namespace Teltazo.AvaloniaUI
         public static void InsertEdges(object sender, ExecutedRoutedEventArgs e)
         {
             var subDObj = (VPGASubDObject)Global.CurrentEditingObject;
-            subDObj.DisplayMode = SubDDisplayMode.SUBD_CAGE_MODE;
+            subDObj.DisplayMode = SubDDisplayMode.SubDCage;
             GlobalCore.UICallback.ConnectDuplicateUI("Control");
 
             subDObj.HideEdges = false;
@@ -486,12 +486,12 @@ namespace Teltazo.AvaloniaUI
                             // The cage command is checked for SUBD_CAGE_MODE and the
                             // cage-plus-control command for SUBD_CONTROL_MODE, the same pairing
                             // the execute handler uses.
-                            CheckableCommandState.SetIsChecked(param, mode == SubDDisplayMode.SUBD_CAGE_MODE ? true : false);
+                            CheckableCommandState.SetIsChecked(param, mode == SubDDisplayMode.SubDCage ? true : false);
                             return;
                         }
                         else if (e.Command == DisplaySubdCageRibbonCmd)
                         {
-                            CheckableCommandState.SetIsChecked(param, mode == SubDDisplayMode.SUBD_CONTROL_MODE);
+                            CheckableCommandState.SetIsChecked(param, mode == SubDDisplayMode.ControlMesh);
                             return;
                         }
                     }
@@ -529,7 +529,7 @@ namespace Teltazo.AvaloniaUI
                 }
                 else if (e.Command == DisplayControlRibbonCmd)
                 {
-                    obj.DisplayMode = SubDDisplayMode.SUBD_CAGE_MODE;
+                    obj.DisplayMode = SubDDisplayMode.SubDCage;
                     obj.HighlightSubDMesh = false;
                     Global.ActiveViewport.DisplayWireframe = true;
                 }
@@ -537,7 +537,7 @@ namespace Teltazo.AvaloniaUI
                 {
                     // Control mode is the only mode here that turns the viewport wireframe off,
                     // and it forces edges visible so the control edges still show.
-                    obj.DisplayMode = SubDDisplayMode.SUBD_CONTROL_MODE;
+                    obj.DisplayMode = SubDDisplayMode.ControlMesh;
                     obj.HighlightSubDMesh = false;
                     obj.HideEdges = false;
                     Global.ActiveViewport.DisplayWireframe = false;
@@ -548,7 +548,7 @@ namespace Teltazo.AvaloniaUI
                     // in control mode goes to the smooth mode, never to the cage mode.
                     if (obj.DisplayMode == SubDDisplayMode.SUBD_CHARACTER_MODE)
                     {
-                        obj.DisplayMode = SubDDisplayMode.SUBD_CAGE_MODE;
+                        obj.DisplayMode = SubDDisplayMode.SubDCage;
                         obj.HighlightSubDMesh = false;
                         Global.ActiveViewport.DisplayWireframe = true;
                     }

@@ -108,7 +108,7 @@ public partial class UISubDModelingCommands
             else if (e.Command == SectionConnectedEdgesSelectionRibbonCmd)
             {
                 selectionCmd.ActiveSelectionFilter = TopologyType.SectionEdge;
-                selectionCmd.ActiveFilterOptions = SubObjectOptions.IncludeLoop;
+                selectionCmd.ActiveFilterOptions = SubObjectOptions.SelectLoop;
                 geomObject.OnCurrentSubobjectSelectionTypeChanged(selectionCmd.ActiveSelectionFilter, clearSelection);
 
                 if (geomObject is VPGASketchObject sk && sk.SuppressSectionEdges)
@@ -119,7 +119,7 @@ public partial class UISubDModelingCommands
             else if (e.Command == SectionLineSelectionRibbonCmd)
             {
                 selectionCmd.ActiveSelectionFilter = TopologyType.SectionEdge;
-                selectionCmd.ActiveFilterOptions = SubObjectOptions.IncludeLine;
+                selectionCmd.ActiveFilterOptions = SubObjectOptions.SelectLine;
                 geomObject.OnCurrentSubobjectSelectionTypeChanged(selectionCmd.ActiveSelectionFilter, clearSelection);
 
                 if (geomObject is VPGASketchObject sk && sk.SuppressSectionEdges)
@@ -130,7 +130,7 @@ public partial class UISubDModelingCommands
             else if (e.Command == SectionArcSelectionRibbonCmd)
             {
                 selectionCmd.ActiveSelectionFilter = TopologyType.SectionEdge;
-                selectionCmd.ActiveFilterOptions = SubObjectOptions.IncludeArc;
+                selectionCmd.ActiveFilterOptions = SubObjectOptions.SelectCircularArc;
                 geomObject.OnCurrentSubobjectSelectionTypeChanged(selectionCmd.ActiveSelectionFilter, clearSelection);
 
                 if (geomObject is VPGASketchObject sk && sk.SuppressSectionEdges)
@@ -175,7 +175,7 @@ public partial class UISubDModelingCommands
             else if (e.Command == EdgeLoopSelectionRibbonCmd)
             {
                 selectionCmd.ActiveSelectionFilter = TopologyType.Edge;
-                selectionCmd.ActiveFilterOptions = SubObjectOptions.IncludeLoop;
+                selectionCmd.ActiveFilterOptions = SubObjectOptions.SelectLoop;
                 geomObject.OnCurrentSubobjectSelectionTypeChanged(selectionCmd.ActiveSelectionFilter, clearSelection);
 
                 if (geomObject.HideEdges)
@@ -186,7 +186,7 @@ public partial class UISubDModelingCommands
             else if (e.Command == EdgeRingSelectionRibbonCmd)
             {
                 selectionCmd.ActiveSelectionFilter = TopologyType.Edge;
-                selectionCmd.ActiveFilterOptions = SubObjectOptions.IncludeRing;
+                selectionCmd.ActiveFilterOptions = SubObjectOptions.SelectRing;
                 geomObject.OnCurrentSubobjectSelectionTypeChanged(selectionCmd.ActiveSelectionFilter, clearSelection);
 
                 if (geomObject.HideEdges)
@@ -197,7 +197,7 @@ public partial class UISubDModelingCommands
             else if (e.Command == FaceRingSelectionRibbonCmd)
             {
                 selectionCmd.ActiveSelectionFilter = TopologyType.Face;
-                selectionCmd.ActiveFilterOptions = SubObjectOptions.IncludeRing;
+                selectionCmd.ActiveFilterOptions = SubObjectOptions.SelectRing;
                 geomObject.OnCurrentSubobjectSelectionTypeChanged(selectionCmd.ActiveSelectionFilter, clearSelection);
 
                 if (geomObject.HideFaces)
@@ -208,7 +208,7 @@ public partial class UISubDModelingCommands
             else if (e.Command == ElementSelectionRibbonCmd)
             {
                 selectionCmd.ActiveSelectionFilter = TopologyType.Face;
-                selectionCmd.ActiveFilterOptions = SubObjectOptions.IncludeElement;
+                selectionCmd.ActiveFilterOptions = SubObjectOptions.SelectElement;
                 geomObject.OnCurrentSubobjectSelectionTypeChanged(selectionCmd.ActiveSelectionFilter, clearSelection);
 
                 if (geomObject.HideFaces)
@@ -288,21 +288,21 @@ public partial class UISubDModelingCommands
                     if (e.Command == EdgeRingSelectionRibbonCmd)
                     {
                         CheckableCommandState.SetIsChecked(checkableItem, selectCmd.ActiveSelectionFilter == TopologyType.Edge &&
-                                                                            selectCmd.ActiveFilterOptions == SubObjectOptions.IncludeRing);
+                                                                            selectCmd.ActiveFilterOptions == SubObjectOptions.SelectRing);
                         return;
                     }
 
                     if (e.Command == EdgeLoopSelectionRibbonCmd)
                     {
                         CheckableCommandState.SetIsChecked(checkableItem, selectCmd.ActiveSelectionFilter == TopologyType.Edge &&
-                                                                            selectCmd.ActiveFilterOptions == SubObjectOptions.IncludeLoop);
+                                                                            selectCmd.ActiveFilterOptions == SubObjectOptions.SelectLoop);
                         return;
                     }
 
                     if (e.Command == FaceRingSelectionRibbonCmd)
                     {
                         CheckableCommandState.SetIsChecked(checkableItem, selectCmd.ActiveSelectionFilter == TopologyType.Face &&
-                                                                            selectCmd.ActiveFilterOptions == SubObjectOptions.IncludeRing);
+                                                                            selectCmd.ActiveFilterOptions == SubObjectOptions.SelectRing);
                         return;
                     }
 
@@ -323,7 +323,7 @@ public partial class UISubDModelingCommands
                     if (e.Command == ElementSelectionRibbonCmd)
                     {
                         CheckableCommandState.SetIsChecked(checkableItem, selectCmd.ActiveSelectionFilter == TopologyType.Face &&
-                                                                            selectCmd.ActiveFilterOptions == SubObjectOptions.IncludeElement);
+                                                                            selectCmd.ActiveFilterOptions == SubObjectOptions.SelectElement);
                         return;
                     }
 
@@ -349,21 +349,21 @@ public partial class UISubDModelingCommands
                     if (e.Command == SectionConnectedEdgesSelectionRibbonCmd)
                     {
                         CheckableCommandState.SetIsChecked(checkableItem, selectCmd.ActiveSelectionFilter == TopologyType.SectionEdge &&
-                                                                            selectCmd.ActiveFilterOptions == SubObjectOptions.IncludeLoop);
+                                                                            selectCmd.ActiveFilterOptions == SubObjectOptions.SelectLoop);
                         return;
                     }
 
                     if (e.Command == SectionLineSelectionRibbonCmd)
                     {
                         CheckableCommandState.SetIsChecked(checkableItem, selectCmd.ActiveSelectionFilter == TopologyType.SectionEdge &&
-                                                                            selectCmd.ActiveFilterOptions == SubObjectOptions.IncludeLine);
+                                                                            selectCmd.ActiveFilterOptions == SubObjectOptions.SelectLine);
                         return;
                     }
 
                     if (e.Command == SectionArcSelectionRibbonCmd)
                     {
                         CheckableCommandState.SetIsChecked(checkableItem, selectCmd.ActiveSelectionFilter == TopologyType.SectionEdge &&
-                                                                            selectCmd.ActiveFilterOptions == SubObjectOptions.IncludeArc);
+                                                                            selectCmd.ActiveFilterOptions == SubObjectOptions.SelectCircularArc);
                         return;
                     }
 

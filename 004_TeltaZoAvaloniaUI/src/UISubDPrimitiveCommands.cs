@@ -612,7 +612,7 @@ namespace Teltazo.AvaloniaUI
 
                 IwPolyBrep mesh = new IwPolyBrep(1e-6);
                 VPGASubDObject newPrimitive = new VPGASubDObject(null, mesh, null, /* addToCommand */true, /* propDrawn */ true);
-                newPrimitive.DisplayMode = SubDDisplayMode.SmoothedSubD;
+                newPrimitive.DisplayMode = SubDDisplayMode.SubDMesh;
                 // The box and torus use a smoothed display and the cylinder and cone use the
                 // standard one, all at subdivision level 3. The rectangle keeps its default level
                 // with a free-form display.
@@ -705,7 +705,7 @@ namespace Teltazo.AvaloniaUI
                 Global.OpenContext.CleanupBeforeNewCommand();
                 IwPolyBrep mesh = new IwPolyBrep(1e-6);
                 VPGASubDObject newPrimitive = new VPGASubDObject(null, mesh, null, /* addToCommand */ true, /* propDrawn */ true);
-                newPrimitive.DisplayMode = SubDDisplayMode.SmoothedSubD;
+                newPrimitive.DisplayMode = SubDDisplayMode.SubDMesh;
                 newPrimitive.SubdivisionLevel = 3;
                 newPrimitive.HighlightSubDMesh = false;
                 newPrimitive.HideEdges = false;

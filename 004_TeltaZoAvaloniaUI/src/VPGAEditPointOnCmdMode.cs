@@ -20,7 +20,7 @@ namespace Teltazo.AvaloniaUI
         public override void StartCommandModeWithSubObject(IwListNode dimension)
         {
             if (dimension is not IwSketchConstraint cons 
-                || (cons.ConstraintType != IwConstraintType.POINT_ON && cons.ConstraintType != IwConstraintType.POINT_IN))
+                || (cons.ConstraintType != IwConstraintType.PointOn && cons.ConstraintType != IwConstraintType.POINT_IN))
             {
                 IwAssert.Fails();
                 return;

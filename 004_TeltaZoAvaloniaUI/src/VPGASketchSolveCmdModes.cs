@@ -88,7 +88,7 @@ namespace Teltazo.AvaloniaUI
                 command.UpdateCommandIfInvalid();
                 // This undoes the preview that was pushed onto SketchExec before the permanent
                 // rectangle is sent. Without it the preview would stay under the committed shape.
-                SketchExec.Undo(CommandStack.StackChangeType.CSCT_Undo);
+                SketchExec.Undo(CommandStack.StackChangeType.MoveBack);
                 SendPermanentCommandIfNecessary();
             }
          }
@@ -113,7 +113,7 @@ namespace Teltazo.AvaloniaUI
             {
                 command.EndPoint.Point = newEndPoint;
                 command.UpdateCommandIfInvalid();
-                SketchExec.Undo(CommandStack.StackChangeType.CSCT_Undo);
+                SketchExec.Undo(CommandStack.StackChangeType.MoveBack);
                 SendPermanentCommandIfNecessary();
             }
         }
@@ -251,7 +251,7 @@ namespace Teltazo.AvaloniaUI
                 m_selectedPoints.SetSize(1);
 
                 // This clears the preview geometry left on the temporary sketch.
-                TempSketchExec.Undo(CommandStack.StackChangeType.CSCT_Undo);
+                TempSketchExec.Undo(CommandStack.StackChangeType.MoveBack);
 
                 Global.RepaintAllViews();
 
@@ -469,7 +469,7 @@ namespace Teltazo.AvaloniaUI
 
                 SketchObject.Invalidate(ValidationTypes.VT_SketchUpdate);
                 m_selectedPoints.SetSize(1);
-                TempSketchExec.Undo(CommandStack.StackChangeType.CSCT_Undo);
+                TempSketchExec.Undo(CommandStack.StackChangeType.MoveBack);
                 Global.RepaintAllViews();
                 MouseIsDown = false;
             }

@@ -26,21 +26,21 @@ namespace Teltazo.AvaloniaUI
             // the sender is a single control.
             if (sender == this.ObjXCenter)
             {
-                a.ObjXAlignment = AlignmentPositionType.kCenter;
+                a.ObjXAlignment = AlignmentPositionType.Center;
                 this.ObjXCenter.IsChecked = true;
                 this.ObjXMin.IsChecked = false;
                 this.ObjXMax.IsChecked = false;
             }
             if (sender == this.ObjXMin)
             {
-                a.ObjXAlignment = AlignmentPositionType.kMin;
+                a.ObjXAlignment = AlignmentPositionType.Minimum;
                 this.ObjXCenter.IsChecked = false;
                 this.ObjXMin.IsChecked = true;
                 this.ObjXMax.IsChecked = false;
             }
             if (sender == this.ObjXMax)
             {
-                a.ObjXAlignment = AlignmentPositionType.kMax;
+                a.ObjXAlignment = AlignmentPositionType.Maximum;
                 this.ObjXCenter.IsChecked = false;
                 this.ObjXMin.IsChecked = false;
                 this.ObjXMax.IsChecked = true;
@@ -54,21 +54,21 @@ namespace Teltazo.AvaloniaUI
             AlignObjectsCmdMode a = this.DataContext as AlignObjectsCmdMode;
             if (sender == this.ObjYCenter)
             {
-                a.ObjYAlignment = AlignmentPositionType.kCenter;
+                a.ObjYAlignment = AlignmentPositionType.Center;
                 this.ObjYCenter.IsChecked = true;
                 this.ObjYMin.IsChecked = false;
                 this.ObjYMax.IsChecked = false;
             }
             if (sender == this.ObjYMin)
             {
-                a.ObjYAlignment = AlignmentPositionType.kMin;
+                a.ObjYAlignment = AlignmentPositionType.Minimum;
                 this.ObjYCenter.IsChecked = false;
                 this.ObjYMin.IsChecked = true;
                 this.ObjYMax.IsChecked = false;
             }
             if (sender == this.ObjYMax)
             {
-                a.ObjYAlignment = AlignmentPositionType.kMax;
+                a.ObjYAlignment = AlignmentPositionType.Maximum;
                 this.ObjYCenter.IsChecked = false;
                 this.ObjYMin.IsChecked = false;
                 this.ObjYMax.IsChecked = true;
@@ -82,21 +82,21 @@ namespace Teltazo.AvaloniaUI
             AlignObjectsCmdMode a = this.DataContext as AlignObjectsCmdMode;
             if (sender == this.ObjZCenter)
             {
-                a.ObjZAlignment = AlignmentPositionType.kCenter;
+                a.ObjZAlignment = AlignmentPositionType.Center;
                 this.ObjZCenter.IsChecked = true;
                 this.ObjZMin.IsChecked = false;
                 this.ObjZMax.IsChecked = false;
             }
             if (sender == this.ObjZMin)
             {
-                a.ObjZAlignment = AlignmentPositionType.kMin;
+                a.ObjZAlignment = AlignmentPositionType.Minimum;
                 this.ObjZCenter.IsChecked = false;
                 this.ObjZMin.IsChecked = true;
                 this.ObjZMax.IsChecked = false;
             }
             if (sender == this.ObjZMax)
             {
-                a.ObjZAlignment = AlignmentPositionType.kMax;
+                a.ObjZAlignment = AlignmentPositionType.Maximum;
                 this.ObjZCenter.IsChecked = false;
                 this.ObjZMin.IsChecked = false;
                 this.ObjZMax.IsChecked = true;
@@ -110,21 +110,21 @@ namespace Teltazo.AvaloniaUI
             AlignObjectsCmdMode a = this.DataContext as AlignObjectsCmdMode;
             if (sender == this.RefXCenter)
             {
-                a.RefXAlignment = AlignmentPositionType.kCenter;
+                a.RefXAlignment = AlignmentPositionType.Center;
                 this.RefXCenter.IsChecked = true;
                 this.RefXMin.IsChecked = false;
                 this.RefXMax.IsChecked = false;
             }
             if (sender == this.RefXMin)
             {
-                a.RefXAlignment = AlignmentPositionType.kMin;
+                a.RefXAlignment = AlignmentPositionType.Minimum;
                 this.RefXCenter.IsChecked = false;
                 this.RefXMin.IsChecked = true;
                 this.RefXMax.IsChecked = false;
             }
             if (sender == this.RefXMax)
             {
-                a.RefXAlignment = AlignmentPositionType.kMax;
+                a.RefXAlignment = AlignmentPositionType.Maximum;
                 this.RefXCenter.IsChecked = false;
                 this.RefXMin.IsChecked = false;
                 this.RefXMax.IsChecked = true;
@@ -138,21 +138,21 @@ namespace Teltazo.AvaloniaUI
             AlignObjectsCmdMode a = this.DataContext as AlignObjectsCmdMode;
             if (sender == this.RefYCenter)
             {
-                a.RefYAlignment = AlignmentPositionType.kCenter;
+                a.RefYAlignment = AlignmentPositionType.Center;
                 this.RefYCenter.IsChecked = true;
                 this.RefYMin.IsChecked = false;
                 this.RefYMax.IsChecked = false;
             }
             if (sender == this.RefYMin)
             {
-                a.RefYAlignment = AlignmentPositionType.kMin;
+                a.RefYAlignment = AlignmentPositionType.Minimum;
                 this.RefYCenter.IsChecked = false;
                 this.RefYMin.IsChecked = true;
                 this.RefYMax.IsChecked = false;
             }
             if (sender == this.RefYMax)
             {
-                a.RefYAlignment = AlignmentPositionType.kMax;
+                a.RefYAlignment = AlignmentPositionType.Maximum;
                 this.RefYCenter.IsChecked = false;
                 this.RefYMin.IsChecked = false;
                 this.RefYMax.IsChecked = true;
@@ -166,21 +166,21 @@ namespace Teltazo.AvaloniaUI
             AlignObjectsCmdMode a = this.DataContext as AlignObjectsCmdMode;
             if (sender == this.RefZCenter)
             {
-                a.RefZAlignment = AlignmentPositionType.kCenter;
+                a.RefZAlignment = AlignmentPositionType.Center;
                 this.RefZCenter.IsChecked = true;
                 this.RefZMin.IsChecked = false;
                 this.RefZMax.IsChecked = false;
             }
             if (sender == this.RefZMin)
             {
-                a.RefZAlignment = AlignmentPositionType.kMin;
+                a.RefZAlignment = AlignmentPositionType.Minimum;
                 this.RefZCenter.IsChecked = false;
                 this.RefZMin.IsChecked = true;
                 this.RefZMax.IsChecked = false;
             }
             if (sender == this.RefZMax)
             {
-                a.RefZAlignment = AlignmentPositionType.kMax;
+                a.RefZAlignment = AlignmentPositionType.Maximum;
                 this.RefZCenter.IsChecked = false;
                 this.RefZMin.IsChecked = false;
                 this.RefZMax.IsChecked = true;
@@ -278,74 +278,74 @@ namespace Teltazo.AvaloniaUI
             AlignObjectsCmdMode objectAlignmentObj = this.DataContext as AlignObjectsCmdMode;
             switch (objectAlignmentObj.RefXAlignment)
             {
-                case AlignmentPositionType.kCenter:
+                case AlignmentPositionType.Center:
                     this.RefXCenter.IsChecked = true;
                     break;
-                case AlignmentPositionType.kMin:
+                case AlignmentPositionType.Minimum:
                     this.RefXMin.IsChecked = true;
                     break;
-                case AlignmentPositionType.kMax:
+                case AlignmentPositionType.Maximum:
                     this.RefXMax.IsChecked = true;
                     break;
             }
             switch (objectAlignmentObj.RefYAlignment)
             {
-                case AlignmentPositionType.kCenter:
+                case AlignmentPositionType.Center:
                     this.RefYCenter.IsChecked = true;
                     break;
-                case AlignmentPositionType.kMin:
+                case AlignmentPositionType.Minimum:
                     this.RefYMin.IsChecked = true;
                     break;
-                case AlignmentPositionType.kMax:
+                case AlignmentPositionType.Maximum:
                     this.RefYMax.IsChecked = true;
                     break;
             }
             switch (objectAlignmentObj.RefZAlignment)
             {
-                case AlignmentPositionType.kCenter:
+                case AlignmentPositionType.Center:
                     this.RefZCenter.IsChecked = true;
                     break;
-                case AlignmentPositionType.kMin:
+                case AlignmentPositionType.Minimum:
                     this.RefZMin.IsChecked = true;
                     break;
-                case AlignmentPositionType.kMax:
+                case AlignmentPositionType.Maximum:
                     this.RefZMax.IsChecked = true;
                     break;
             }
 
             switch (objectAlignmentObj.ObjXAlignment)
             {
-                case AlignmentPositionType.kCenter:
+                case AlignmentPositionType.Center:
                     this.ObjXCenter.IsChecked = true;
                     break;
-                case AlignmentPositionType.kMin:
+                case AlignmentPositionType.Minimum:
                     this.ObjXMin.IsChecked = true;
                     break;
-                case AlignmentPositionType.kMax:
+                case AlignmentPositionType.Maximum:
                     this.ObjXMax.IsChecked = true;
                     break;
             }
             switch (objectAlignmentObj.ObjYAlignment)
             {
-                case AlignmentPositionType.kCenter:
+                case AlignmentPositionType.Center:
                     this.ObjYCenter.IsChecked = true;
                     break;
-                case AlignmentPositionType.kMin:
+                case AlignmentPositionType.Minimum:
                     this.ObjYMin.IsChecked = true;
                     break;
-                case AlignmentPositionType.kMax:
+                case AlignmentPositionType.Maximum:
                     this.ObjYMax.IsChecked = true;
                     break;
             }
             switch (objectAlignmentObj.ObjZAlignment)
             {
-                case AlignmentPositionType.kCenter:
+                case AlignmentPositionType.Center:
                     this.ObjZCenter.IsChecked = true;
                     break;
-                case AlignmentPositionType.kMin:
+                case AlignmentPositionType.Minimum:
                     this.ObjZMin.IsChecked = true;
                     break;
-                case AlignmentPositionType.kMax:
+                case AlignmentPositionType.Maximum:
                     this.ObjZMax.IsChecked = true;
                     break;
             }

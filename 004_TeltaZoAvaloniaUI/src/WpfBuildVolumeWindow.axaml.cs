@@ -44,13 +44,13 @@ namespace Teltazo.AvaloniaUI
                         Global.OpenContext.ObjectExec.ComputeSelectionBox(ref bbox);
                         SetBuildVolumeFromBox(bbox);
                         break;
-                    case PrinterPresetsType.Flashforge3dPinterCreatorPro:
+                    case PrinterPresetsType.FlashForge3dPinterCreatorPro:
                         SetPresetInInches(12.00, 8.00, 12.00);
                         break;
-                    case PrinterPresetsType.FlashforgeDreamerDualExtrusion:
+                    case PrinterPresetsType.FlashForgeDreamerDualExtrusion:
                         SetPresetInInches(11.00, 8.00, 12.00);
                         break;
-                    case PrinterPresetsType.UPMini:
+                    case PrinterPresetsType.UPmini:
                         SetPresetInMM(190, 135, 125);
                         break;
                     case PrinterPresetsType.B9Creator70MicronV12:
@@ -74,10 +74,10 @@ namespace Teltazo.AvaloniaUI
                     case PrinterPresetsType.Kossel:
                         SetPresetInInches(11.0, 10.5, 9.5);
                         break;
-                    case PrinterPresetsType.WITBOX:
+                    case PrinterPresetsType.Witbox:
                         SetPresetInMM(225, 145, 150);
                         break;
-                    case PrinterPresetsType.LulzbotTAZ4:
+                    case PrinterPresetsType.LulzbotTaz4:
                         SetPresetInInches(9.1, 5.9, 5.5);
                         break;
                     case PrinterPresetsType.ZYZIXXBOTBITQUICKPLUS:
@@ -89,16 +89,16 @@ namespace Teltazo.AvaloniaUI
                     case PrinterPresetsType.Airwolf3D:
                         SetPresetInMM(170, 170, 240);
                         break;
-                    case PrinterPresetsType.XYZPrintingDaVinciV10:
+                    case PrinterPresetsType.XYZprintingDaVinciV10:
                         SetPresetInMM(298, 275, 250);
                         break;
-                    case PrinterPresetsType.Makerbot_ReplicatorMini:
+                    case PrinterPresetsType.MakerBotReplicatorMini:
                         SetPresetInInches(8, 10, 8);
                         break;
-                    case PrinterPresetsType.Printrbot_SimpleMetal:
+                    case PrinterPresetsType.PrintrbotSimpleMetal:
                         SetPresetInMM(100, 100, 120);
                         break;
-                    case PrinterPresetsType.HICTOP_PrusaI3:
+                    case PrinterPresetsType.HICTOPPrusaI3:
                         SetPresetInMM(246, 152, 155);
                         break;
                     case PrinterPresetsType.Solidoodle3:
@@ -107,22 +107,22 @@ namespace Teltazo.AvaloniaUI
                     case PrinterPresetsType.ZortraxM200:
                         SetPresetInMM(300, 305, 457);
                         break;
-                    case PrinterPresetsType.Airwolf3D_HDR:
+                    case PrinterPresetsType.Airwolf3DHDR:
                         SetPresetInMM(200, 200, 200);
                         break;
                     case PrinterPresetsType.ROBO3DR1Plus:
                         SetPresetInMM(150, 150, 150);
                         break;
-                    case PrinterPresetsType.CubifyProJet_1200:
+                    case PrinterPresetsType.CubifyProJet1200:
                         SetPresetInMM(280, 280, 375);
                         break;
-                    case PrinterPresetsType.Makerbot_Replicator2X:
+                    case PrinterPresetsType.MakerBotReplicator2X:
                         SetPresetInInches(8, 9, 10);
                         break;
                     case PrinterPresetsType.CubifyCube:
                         SetPresetInInches(8, 8, 8);
                         break;
-                    case PrinterPresetsType.CubeX_Duo:
+                    case PrinterPresetsType.CubeXDuo:
                         SetPresetInMM(120, 120, 120);
                         break;
                     case PrinterPresetsType.Mendel90:
@@ -155,10 +155,10 @@ namespace Teltazo.AvaloniaUI
                     case PrinterPresetsType.B9CreatorV11_100Micron:
                         SetPresetInMM(102.4, 76.8, 200);
                         break;
-                    case PrinterPresetsType.MakerGear_M2:
+                    case PrinterPresetsType.MakerGearM2:
                         SetPresetInMM(230, 225, 205);
                         break;
-                    case PrinterPresetsType.Makerbot_Replicator:
+                    case PrinterPresetsType.MakerBotReplicator:
                         SetPresetInMM(230, 150, 140);
                         break;
                     // User Defined keeps the current values and only unlocks the boxes for

@@ -87,7 +87,7 @@ public partial class WpfGraphicsToolbarWindow : ApplicationWindow
         Covs.Global.PlatformSettings.ViewportEffects.AmbientOcclusionMode = OpenGL.ViewportAmbientOcclusionMode.Off;
         CloseAllExtraShaderWindows();
         foreach (var geomObject in GetObjectsToShade())
-            SetShaderDisplay(geomObject, Covs.ShaderDisplayStyle.ZEBRA);
+            SetShaderDisplay(geomObject, Covs.ShaderDisplayStyle.Zebra);
         SetDisplayPopupIcon(ZebraShader, "Zebra Shader");
         DisplayPopup.Close();
         Covs.Global.RepaintAllViews();
@@ -101,7 +101,7 @@ public partial class WpfGraphicsToolbarWindow : ApplicationWindow
         Covs.Global.PlatformSettings.ViewportEffects.AmbientOcclusionMode = OpenGL.ViewportAmbientOcclusionMode.Off;
         CloseAllExtraShaderWindows();
         foreach (var geomObject in GetObjectsToShade())
-            SetShaderDisplay(geomObject, Covs.ShaderDisplayStyle.CURVATURE);
+            SetShaderDisplay(geomObject, Covs.ShaderDisplayStyle.Curvature);
         SetDisplayPopupIcon(CurvatureShader, "Curvature Shader");
         // The curvature shader opens its own settings window after shading, and the next shader
         // choice closes it through CloseAllExtraShaderWindows.
@@ -121,7 +121,7 @@ public partial class WpfGraphicsToolbarWindow : ApplicationWindow
         // shader.
         foreach (var geomObject in GetObjectsToShade())
             if (geomObject is Covs.VPGABrepObject)
-                SetShaderDisplay(geomObject, Covs.ShaderDisplayStyle.DISTANCE);
+                SetShaderDisplay(geomObject, Covs.ShaderDisplayStyle.Distance);
         SetDisplayPopupIcon(DistanceShader, "Distance Shader");
         DisplayPopup.Close();
         Covs.Global.RepaintAllViews();
@@ -149,7 +149,7 @@ public partial class WpfGraphicsToolbarWindow : ApplicationWindow
         CloseAllExtraShaderWindows();
         // Unlike the other shaders, this one covers every object in the scene through
         // SetSceneShaderDisplay rather than GetObjectsToShade.
-        SetSceneShaderDisplay(Covs.ShaderDisplayStyle.OREN_NAYER_MATERIALS);
+        SetSceneShaderDisplay(Covs.ShaderDisplayStyle.OrenNayerMaterials);
         SetDisplayPopupIcon(OrenNayerMaterialsShader, "Oren-Nayer materials");
         DisplayPopup.Close();
         Covs.Global.RepaintAllViews();
@@ -175,7 +175,7 @@ public partial class WpfGraphicsToolbarWindow : ApplicationWindow
     {
         CloseAllExtraShaderWindows();
         foreach (var geomObject in GetObjectsToShade())
-            SetShaderDisplay(geomObject, Covs.ShaderDisplayStyle.VERTEX_NORMAL_LINES);
+            SetShaderDisplay(geomObject, Covs.ShaderDisplayStyle.VertexNormalLines);
         SetDisplayPopupIcon(VertexNormalLinesShader, "Oren-Nayer + Vertex Normals");
         DisplayPopup.Close();
         Covs.Global.RepaintAllViews();
@@ -188,7 +188,7 @@ public partial class WpfGraphicsToolbarWindow : ApplicationWindow
     {
         CloseAllExtraShaderWindows();
         foreach (var geomObject in GetObjectsToShade())
-            SetShaderDisplay(geomObject, Covs.ShaderDisplayStyle.CAVITY);
+            SetShaderDisplay(geomObject, Covs.ShaderDisplayStyle.Cavity);
         SetDisplayPopupIcon(CavityShader, "Cavity Shader");
         DisplayPopup.Close();
         Covs.Global.RepaintAllViews();
@@ -225,7 +225,7 @@ public partial class WpfGraphicsToolbarWindow : ApplicationWindow
         // Clay and chrome leave the popup icon unchanged.
         CloseAllExtraShaderWindows();
         foreach (var geomObject in GetObjectsToShade())
-            SetShaderDisplay(geomObject, Covs.ShaderDisplayStyle.CLAY32);
+            SetShaderDisplay(geomObject, Covs.ShaderDisplayStyle.Clay);
         DisplayPopup.Close();
         Covs.Global.RepaintAllViews();
     }
@@ -237,7 +237,7 @@ public partial class WpfGraphicsToolbarWindow : ApplicationWindow
     {
         CloseAllExtraShaderWindows();
         foreach (var geomObject in GetObjectsToShade())
-            SetShaderDisplay(geomObject, Covs.ShaderDisplayStyle.CHROME8);
+            SetShaderDisplay(geomObject, Covs.ShaderDisplayStyle.Chrome);
         DisplayPopup.Close();
         Covs.Global.RepaintAllViews();
     }

@@ -1404,7 +1404,7 @@ public static partial class VulkanPipelineMaster
         Pipelines[(int)BuiltInVulkanEffects.PickingCylindricalLine] = new PickingCylindricalLinePipeline();
 
         Pipelines[(int)BuiltInVulkanEffects.Gizmo] = new GizmoPipeline();
-        Pipelines[(int)BuiltInVulkanEffects.SectionCaps] = new SectionCapPipeline();
+        Pipelines[(int)BuiltInVulkanEffects.SectionCap] = new SectionCapPipeline();
         
         // Ensure descriptor sets/layouts and buffers are available before any pipe checks members
         EnsureSharedVulkanResources();

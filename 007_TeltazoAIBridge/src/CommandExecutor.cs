@@ -130,7 +130,7 @@ public sealed class CommandExecutor : ICommandRunner {
             // explicit value still wins when ApplyParameters runs.
             if (command is AbstractPrimitiveCmd primCmd && !HasParameter(parameters, "PostCreationOperation")) {
                 try {
-                    primCmd.PostCreationOperation = IwPostCreationOperation.None;
+                    primCmd.PostCreationOperation = IwPostCreationOperation.NoOperations;
                 } catch {
                     // Ignore and let command defaults apply.
                 }

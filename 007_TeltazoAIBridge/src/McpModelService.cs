@@ -370,7 +370,7 @@ public sealed class McpModelService
                 // PostCreationOperation None keeps it standalone, which EnsureLast later requires.
                 command.DisableCommandUpdateMethod = true;
                 command.DynamicPlacementMode = false;
-                command.PostCreationOperation = IwPostCreationOperation.None;
+                command.PostCreationOperation = IwPostCreationOperation.NoOperations;
                 command.DisableCommandUpdateMethod = false;
                 SetAndExecute(command, values);
             }
@@ -389,7 +389,7 @@ public sealed class McpModelService
             .Where(c => c is not RollbackCommand).ToArray().LastOrDefault();
         // Only the last non-rollback top-level command may change, and only when it has no
         // post-creation operation, so no later feature depends on the geometry being altered.
-        if (!ReferenceEquals(last, command) || command.PostCreationOperation != IwPostCreationOperation.None)
+        if (!ReferenceEquals(last, command) || command.PostCreationOperation != IwPostCreationOperation.NoOperations)
             throw new InvalidOperationException("Only the last standalone primitive in a part can be changed by this bridge version.");
     }
     private static void SetAndExecute(AbstractPrimitiveCmd command, Dictionary<string, object?> values)

@@ -129,7 +129,7 @@ public sealed class McpSubDService
         try
         {
             var sub = creation.SubDObject; sub.Name = name; sub.SubdivisionLevel = subd;
-            sub.DisplayMode = SubDDisplayMode.Control; sub.HighlightSubDMesh = false; sub.HideEdges = false;
+            sub.DisplayMode = SubDDisplayMode.ControlMesh; sub.HighlightSubDMesh = false; sub.HideEdges = false;
             // Mesh-based bodies take the source's world placement so their local points line up
             // with the source.
             if (source is not null) AssemblyTransforms.SetWorld(sub, source.AuthoredWorldTransformMatrix);

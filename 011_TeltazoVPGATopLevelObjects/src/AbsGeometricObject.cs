@@ -2818,7 +2818,7 @@ namespace Teltazo.VPGATopLevelObjects
                     return;
             }
 
-            AbsExecutive.Undo(Teltazo.SubCommands.CommandStack.StackChangeType.Undo);
+            AbsExecutive.Undo(Teltazo.SubCommands.CommandStack.StackChangeType.MoveBack);
             if (AbsExecutive.CommandStack.LastCommand != null && !(CommandModeManager.CurrentCommandMode is VPGASubObjectSelectionCmdMode))
             {
                 CommandModeManager.PopCommandMode(false);
@@ -2837,7 +2837,7 @@ namespace Teltazo.VPGATopLevelObjects
 
         public virtual void Redo()
         {
-            AbsExecutive.Redo(Teltazo.SubCommands.CommandStack.StackChangeType.Redo);
+            AbsExecutive.Redo(Teltazo.SubCommands.CommandStack.StackChangeType.MoveForward);
             CommandModeManager.CurrentCommandMode?.RestartMode();
             Invalidate(ValidationTypes.AllValidation);
             Global.RepaintAllViews();

@@ -307,7 +307,7 @@ namespace Teltazo.VPGATopLevelObjects
 			{
 				if ((SelectedPoints.Size == 1) && (oneSelectedPointsPrompt != null))
 				{
-					Viewport.DrawStringOnScreen(oneSelectedPointsPrompt, 20 + SelectedPoints.LastElement.ScreenX, 5 + SelectedPoints.LastElement.ScreenY, Global.PlatformSettings.TextColor, 16, ViewportFontStyle.Normal);
+					Viewport.DrawStringOnScreen(oneSelectedPointsPrompt, 20 + SelectedPoints.LastElement.ScreenX, 5 + SelectedPoints.LastElement.ScreenY, Global.PlatformSettings.TextColor, 16, ViewportFontStyle.Regular);
 				}
 
 				if ((SelectedPoints.Size == 2) && (twoSelectedPointsPrompt != null) && Global.PlatformSettings.DisplayCommandModeName)
@@ -319,7 +319,7 @@ namespace Teltazo.VPGATopLevelObjects
 						concatenatedCommandNamePublicDefine = twoSelectedPointsPrompt;
 					outputText.AppendFormat("{0}\n {1}", concatenatedCommandNamePublicDefine, publicDenameString.ToString());
 					Viewport.DrawStringOnScreen(outputText.ToString(), 20 + SelectedPoints.LastElement.ScreenX, 5 + SelectedPoints.LastElement.ScreenY, Global.PlatformSettings.TextColor, 16,
-						ViewportFontStyle.Normal);
+						ViewportFontStyle.Regular);
 				}
 				// With exactly two points both the two-point and the more-than-two prompt can be
 				// drawn, one over the other, because this test is >= 2.
@@ -336,7 +336,7 @@ namespace Teltazo.VPGATopLevelObjects
 					outputText.AppendFormat("{0}\n {1}", concatenatedCommandNamePublicDefine, publicDenameString.ToString());
 					Viewport.DrawStringOnScreen(outputText.ToString(), 20 + SelectedPoints.LastElement.ScreenX,
 						5 + SelectedPoints.LastElement.ScreenY, Global.PlatformSettings.TextColor, 16,
-						ViewportFontStyle.Normal);
+						ViewportFontStyle.Regular);
 				}
 			}
 

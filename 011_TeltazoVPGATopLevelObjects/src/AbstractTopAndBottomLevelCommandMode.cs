@@ -589,7 +589,7 @@ public abstract class AbstractTopAndBottomLevelCommandMode : AbsGeometricObject
     {
         int usableY = lastMouseY;
         // Offsets are in screen pixels. A positive yOffset moves the text up.
-        Viewport.DrawStringOnScreen( textToDraw, lastMouseX + xOffset, usableY - yOffset, textColor, textSize, Teltazo.OpenGL.ViewportFontStyle.eNormal );
+        Viewport.DrawStringOnScreen( textToDraw, lastMouseX + xOffset, usableY - yOffset, textColor, textSize, Teltazo.OpenGL.ViewportFontStyle.Regular );
     }
 
     /// <summary>

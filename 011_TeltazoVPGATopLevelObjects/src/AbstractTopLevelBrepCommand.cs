@@ -532,7 +532,7 @@ namespace Teltazo.VPGATopLevelObjects
             IwBrep? returnBrep = brep;
             // A command with no part is first added to the active part, so the operand search has
             // a history to walk.
-            if (operation != IwPostCreationOperation.None)
+            if (operation != IwPostCreationOperation.NoOperations)
             {
                 if (OwningPart is null)
                 {

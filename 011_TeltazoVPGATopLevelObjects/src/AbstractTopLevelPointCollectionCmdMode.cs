@@ -267,7 +267,7 @@ public abstract class AbstractTopLevelPointCollectionCmdMode : AbstractTopLevelC
                 // position.
                 Viewport.DrawStringOnScreen( this.oneSelectedPointsPrompt,
                     20 + this.SelectedPoints.LastElement.ScreenX, 5 + this.SelectedPoints.LastElement.ScreenY,
-                    Global.PlatformSettings.TextColor, 16, Teltazo.OpenGL.ViewportFontStyle.eNormal );
+                    Global.PlatformSettings.TextColor, 16, Teltazo.OpenGL.ViewportFontStyle.Regular );
             }
             if( this.SelectedPoints.Size == 2 && this.twoSelectedPointsPrompt != null && Global.PlatformSettings.DisplayCommandModeName == true)
             {
@@ -282,7 +282,7 @@ public abstract class AbstractTopLevelPointCollectionCmdMode : AbstractTopLevelC
                         sb1.AppendFormat( "{0}\n {1}", firstText, distanceSb.ToString() );
                         Viewport.DrawStringOnScreen( sb1.ToString(),
                             20 + this.SelectedPoints.LastElement.ScreenX, 5 + this.SelectedPoints.LastElement.ScreenY,
-                            Global.PlatformSettings.TextColor, 16, Teltazo.OpenGL.ViewportFontStyle.eNormal );
+                            Global.PlatformSettings.TextColor, 16, Teltazo.OpenGL.ViewportFontStyle.Regular );
             }
 
             // Size 2 also passes this test, so with two points and both prompts set, both texts
@@ -301,7 +301,7 @@ public abstract class AbstractTopLevelPointCollectionCmdMode : AbstractTopLevelC
                 sb1.AppendFormat( "{0}\n {1}", firstText, distanceSb.ToString() );
                 Viewport.DrawStringOnScreen( sb1.ToString(),
                     20 + this.SelectedPoints.LastElement.ScreenX, 5 + this.SelectedPoints.LastElement.ScreenY,
-                    Global.PlatformSettings.TextColor, 16, Teltazo.OpenGL.ViewportFontStyle.eNormal );
+                    Global.PlatformSettings.TextColor, 16, Teltazo.OpenGL.ViewportFontStyle.Regular );
             }
         }
 

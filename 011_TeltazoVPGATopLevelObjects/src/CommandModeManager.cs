@@ -105,7 +105,7 @@ namespace Teltazo.VPGATopLevelObjects
 				commandMode.ErrorStartingMode = false;
 				//remove it from the manager but not from the Executive list
 				CommandModeStack.Pop();
-				Executive.CommandStack.MoveOneBack(CommandStack.StackChangeType.ADD);
+				Executive.CommandStack.MoveOneBack(CommandStack.StackChangeType.Add);
 				Executive.CommandStack.RemoveLast();
 				if(CurrentCommandMode != null)
 				{

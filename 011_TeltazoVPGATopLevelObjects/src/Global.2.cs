@@ -26,6 +26,7 @@ namespace Teltazo.VPGATopLevelObjects
 {
     public static class Global
     {
+        public static UICallbackClass UICallback => GlobalCore.UICallback;
         private static string m_saveFileName;
         public static string SaveFileName
         {

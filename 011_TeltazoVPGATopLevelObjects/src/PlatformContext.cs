@@ -717,6 +717,9 @@ namespace Teltazo.VPGATopLevelObjects
 				return CoreGraphicObjContainer as GraphicObjContainer;
 			}
 		}
+		public IwMaterialContainer MaterialContainer => GetSingleChild<IwMaterialContainer>();
+		public IwMaterialTemplateContainer MaterialTemlateContainer => GetSingleChild<IwMaterialTemplateContainer>();
+		public string GetUniqueName(string baseName) => GlobalCore.GetUniqueName(baseName);
 		public VPGAAssemblyDefinitionContainer AssemblyDefinitions
 		{
 			get

@@ -45,7 +45,7 @@ namespace Teltazo.VPGATopLevelObjects
 			// A construction plane projection is always used here, whatever the caller's viewport
 			// mode.
 			Selection sel = new Selection(
-				screenX, screenY, IwProjectionPlaneType.TYPE_ConstructionPlane,
+				screenX, screenY, IwProjectionPlaneType.ConstructionPlane,
 				selType, viewport);
 			sel.SubObjPickingFilter = subObjectFilter;
 			IwSelectedPoint selectedPoint = sel.PickPoint();
@@ -676,14 +676,14 @@ namespace Teltazo.VPGATopLevelObjects
 			IwVector3d closestPointOnObject = new IwVector3d();
 			double rayHitParameter = 0;
 
-			if (ProjectionPlaneType == IwProjectionPlaneType.TYPE_ViewPlane)
+			if (ProjectionPlaneType == IwProjectionPlaneType.ViewportPlane)
 			{
 				origin = InViewport.GetViewPlaneWorldPoint(ScreenX, ScreenY);
 				IwAxis2Placement camPlace = InViewport.Camera.CameraPlacement;
 				xAxis = camPlace.XAxis;
 				yAxis = camPlace.YAxis;
 			}
-			else if (ProjectionPlaneType == IwProjectionPlaneType.TYPE_ConstructionPlane &&
+			else if (ProjectionPlaneType == IwProjectionPlaneType.ConstructionPlane &&
 				Global.OpenContext.ActiveConstructionPlane != null)
 			{
 				VPGAConstructionPlane cPlane = Global.OpenContext.ActiveConstructionPlane;

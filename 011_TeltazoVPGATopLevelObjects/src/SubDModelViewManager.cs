@@ -784,7 +784,7 @@ namespace Teltazo.VPGATopLevelObjects
                 ClearMesh(MeshTypes.ControlMesh);
                 // The control mesh is created only in these two display modes. In every other mode
                 // it stays cleared, and the force flag stays set.
-                if (SubDObj.DisplayMode == SubDDisplayMode.DisplayControlMeshOnly || SubDObj.DisplayMode == SubDDisplayMode.SubDCage)
+                if (SubDObj.DisplayMode == SubDDisplayMode.ControlMesh || SubDObj.DisplayMode == SubDDisplayMode.SubDCage)
                 {
                     CreateMesh(MeshTypes.ControlMesh, pControlMesh, null, SubDObj.DisplayMode == SubDDisplayMode.ControlMesh);
                     m_forceControlMeshStaticUpdate = false;

@@ -1033,15 +1033,15 @@ namespace Teltazo.VPGATopLevelObjects
             if (ShaderDisplay == ShaderDisplayStyle.Phong)
                 this.SetAllFacesToMaterial(BuiltInVulkanEffects.Phong);
             if(ShaderDisplay == ShaderDisplayStyle.Normal)
-                this.SetAllFacesToMaterial(BuiltInVulkanEffects.NormalMap);
+                this.SetAllFacesToMaterial(BuiltInVulkanEffects.Normal);
             if(ShaderDisplay == ShaderDisplayStyle.Cavity)
-                this.SetAllFacesToMaterial(BuiltInVulkanEffects.WorldCavityMap);
+                this.SetAllFacesToMaterial(BuiltInVulkanEffects.Cavity);
             if(ShaderDisplay == ShaderDisplayStyle.Occlusion)
-                this.SetAllFacesToMaterial(BuiltInVulkanEffects.WorldOcclusionMap3);
+                this.SetAllFacesToMaterial(BuiltInVulkanEffects.Occlusion);
             if(ShaderDisplay == ShaderDisplayStyle.OrenNayerOcclusionShader)
                 this.SetAllFacesToMaterial(BuiltInVulkanEffects.BasicColor);
             if(ShaderDisplay == ShaderDisplayStyle.OrenNayerMaterials)
-                this.SetAllFacesToMaterial(BuiltInVulkanEffects.UVMaterialMap);
+                this.SetAllFacesToMaterial(BuiltInVulkanEffects.OrenNayerMaterials);
 
             base.Render(viewport);
         }
@@ -1671,13 +1671,13 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 if (SurfaceInfoDisplay == SurfaceDisplayType.KnotNUB || SurfaceInfoDisplay == SurfaceDisplayType.ParameterizedUBs || SurfaceInfoDisplay == SurfaceDisplayType.CrossHatch)
                 {
-                    CreateMesh(MeshTypes.CrossHatchStatic);
+                    CreateMesh(MeshTypes.BrepCrossHatchMesh);
                     Validate(ValidationTypes.GraphicsCache_CrossHatch);
                 }
 
                 if (SurfaceInfoDisplay == SurfaceDisplayType.No || SurfaceInfoDisplay == SurfaceDisplayType.EdgesOnly)
                 {
-                    DeleteMesh(MeshTypes.CrossHatchStatic);
+                    DeleteMesh(MeshTypes.BrepCrossHatchMesh);
                     Validate(ValidationTypes.GraphicsCache_CrossHatch);
                 }
             }
@@ -1688,7 +1688,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 if (PolygonPreviewOn == true)
                 {
-                    CreateMesh(MeshTypes.PolygonEdgeStatic);
+                    CreateMesh(MeshTypes.BrepPolygonEdges);
                     Validate(ValidationTypes.Polygons);
                 }
                 else
@@ -1703,7 +1703,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 if (DrawBrepCurves == true)
                 {
-                    CreateMesh(MeshTypes.CreateBrepCurveStatic);
+                    CreateMesh(MeshTypes.BrepCurves);
                     Validate(ValidationTypes.GraphicCurves);
                 }
                 else
@@ -1747,7 +1747,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 if (DrawBrepSilhouetteCurves == true)
                 {
-                    CreateMesh(MeshTypes.CreateBrepSilhouetteCurveStatic);
+                    CreateMesh(MeshTypes.SilhouetteCurvesMesh);
                     Validate(ValidationTypes.Silhouette);
                 }
                 else
@@ -1762,11 +1762,11 @@ namespace Teltazo.VPGATopLevelObjects
                 {
                     // ControlPolygons is not validated on this branch, so the mesh is rebuilt on
                     // every update while this display type is active.
-                    CreateMesh(MeshTypes.ControlPolygonStatic);
+                    CreateMesh(MeshTypes.ControlPolygonMesh);
                 }
                 else
                 {
-                    DeleteMesh(MeshTypes.ControlPolygonStatic);
+                    DeleteMesh(MeshTypes.ControlPolygonMesh);
                     Validate(ValidationTypes.ControlPolygons);
                 }
             }
@@ -1777,12 +1777,12 @@ namespace Teltazo.VPGATopLevelObjects
                 {
                     // Normals are not validated after creation, so they are rebuilt on every
                     // update while shown.
-                    CreateMesh(MeshTypes.NormalsStatic);
+                    CreateMesh(MeshTypes.NormalsOfBrepMesh);
                 }
                 else
                 if (m_SurfaceDisplayType == SurfaceDisplayType.No || m_SurfaceDisplayType == SurfaceDisplayType.EdgesOnly)
                 {
-                    DeleteMesh(MeshTypes.NormalsStatic);
+                    DeleteMesh(MeshTypes.NormalsOfBrepMesh);
                     Validate(ValidationTypes.Normals);
                 }
             }
@@ -2792,7 +2792,7 @@ namespace Teltazo.VPGATopLevelObjects
             SetScreenSpaceEdgeMeshAttributes(MeshTypes.StandardStatic);
             SetScreenSpaceVertexMeshAttributes(MeshTypes.StandardStatic);
             SetShadedMeshAttributes(MeshTypes.StandardStatic);
-            SetCrossHatchMeshAttributes(MeshTypes.CrossHatchStatic);
+            SetCrossHatchMeshAttributes(MeshTypes.BrepCrossHatchMesh);
             Validate(ValidationTypes.Wireframe);
         }
 
@@ -2836,11 +2836,11 @@ namespace Teltazo.VPGATopLevelObjects
             dynamicPointGCM = null;
             dynamicGcmToPick = null;
 
-            MeshCollection pair = GetMeshCollection(MeshTypes.CrossHatchStatic);
+            MeshCollection pair = GetMeshCollection(MeshTypes.BrepCrossHatchMesh);
             if (pair == null)
             {
                 UpdateMeshes();
-                pair = GetMeshCollection(MeshTypes.CrossHatchStatic);
+                pair = GetMeshCollection(MeshTypes.BrepCrossHatchMesh);
                 if (pair == null)
                 {
                     return false;
@@ -3456,7 +3456,7 @@ namespace Teltazo.VPGATopLevelObjects
             ScreenSpaceEdgeGCM? edgeGCM = null;
             ScreenSpacePointGCM? sPGCM = null;
 
-            if (hMeshToCreate == MeshTypes.CreateBrepSilhouetteCurveStatic)
+            if (hMeshToCreate == MeshTypes.SilhouetteCurvesMesh)
             {
                 CreateSilhouetteCurveMeshOfBrep(brep_object, out edgeGCM);
             }
@@ -3477,7 +3477,7 @@ namespace Teltazo.VPGATopLevelObjects
                 CreateVertexMeshOfBrep(brep_object, out sPGCM);
             }
 
-            if (hMeshToCreate == MeshTypes.PolygonEdgeStatic && brep_object.PolygonPreviewOn == true)
+            if (hMeshToCreate == MeshTypes.BrepPolygonEdges && brep_object.PolygonPreviewOn == true)
             {
                 CreatePolygonEdgeMeshOfBrep(brep_object, brep_object.Brep, out var energies);
 
@@ -3485,7 +3485,7 @@ namespace Teltazo.VPGATopLevelObjects
                 brep_object.GraphicCache.AddPrimitiveList(energies);
             }
 
-            if (hMeshToCreate == MeshTypes.CrossHatchStatic)
+            if (hMeshToCreate == MeshTypes.BrepCrossHatchMesh)
             {
                 if (brep_object.SurfaceInfoDisplay == SurfaceDisplayType.KnotNUB ||
                     brep_object.SurfaceInfoDisplay == SurfaceDisplayType.ParameterizedUBs ||
@@ -3504,12 +3504,12 @@ namespace Teltazo.VPGATopLevelObjects
                 }
             }
 
-            if (hMeshToCreate == MeshTypes.ControlPolygonStatic)
+            if (hMeshToCreate == MeshTypes.ControlPolygonMesh)
             {
                 CreateControlPolygonMeshOfBrep(brep_object, brep_object.Brep, out edgeGCM, out sPGCM);
             }
 
-            if (hMeshToCreate == MeshTypes.NormalsStatic)
+            if (hMeshToCreate == MeshTypes.NormalsOfBrepMesh)
             {
                 CreateNormalsOfBrepMesh(brep_object, brep_object.Brep, out edgeGCM);
             }

@@ -40,7 +40,7 @@ public sealed class VPGACameraObject : VPGAGraphicalBrepObject
         if (pose == default(IwCameraPose) || IsDisposed) return;
         // A pose equal to the cached one with meshes present needs no rebuild; only stale
         // attributes such as selection or hover colour are refreshed.
-        if (cachedPose == pose && GetMeshCollection(MeshTypes.Camera) is not null)
+        if (cachedPose == pose && GetMeshCollection(MeshTypes.CameraMesh) is not null)
         {
             if (!IsValid(ValidationTypes.Attributes)) SetAllMeshesAttributes();
             return;
@@ -68,7 +68,7 @@ public sealed class VPGACameraObject : VPGAGraphicalBrepObject
         // it.
         lines.DisableZBuffer = center.DisableZBuffer = true;
         lines.IsSelectable = center.IsSelectable = IsNodeSelectable;
-        AssignMeshCollection(MeshTypes.Camera, null, lines, center);
+        AssignMeshCollection(MeshTypes.CameraMesh, null, lines, center);
         // The mesh now holds unit-size edges; recording 1 makes the next Render rescale them to
         // the viewport's display size.
         bodySize = 1;
@@ -87,17 +87,17 @@ public sealed class VPGACameraObject : VPGAGraphicalBrepObject
     }
     public override void SetAllMeshesAttributes(bool staticMeshModified = true)
     {
-        SetScreenSpaceEdgeMeshAttributes(MeshTypes.Camera); SetScreenSpaceVertexMeshAttributes(MeshTypes.Camera);
+        SetScreenSpaceEdgeMeshAttributes(MeshTypes.CameraMesh); SetScreenSpaceVertexMeshAttributes(MeshTypes.CameraMesh);
         Validate(ValidationTypes.Attributes);
     }
     public override void SetScreenSpaceEdgeMeshAttributes(MeshTypes meshType)
     {
-        if (meshType != MeshTypes.Camera) return;
+        if (meshType != MeshTypes.CameraMesh) return;
         GetMeshCollection(meshType)?.ScreenMeshEdgeGCM?.SetAttributes(this, System.Drawing.Color.White.ToIwColor(), 1, Global.OpenContext?.ObjectExec?.IsObjectSelected(this) == true, Global.IsObjectOrAncestorUnderMouse(this));
     }
     public override void SetScreenSpaceVertexMeshAttributes(MeshTypes meshType)
     {
-        if (meshType != MeshTypes.Camera) return;
+        if (meshType != MeshTypes.CameraMesh) return;
         GetMeshCollection(meshType)?.ScreenMeshPointGCM?.SetAttributes(this, System.Drawing.Color.White.ToIwColor(), Global.OpenContext?.ObjectExec?.IsObjectSelected(this) == true, Global.IsObjectOrAncestorUnderMouse(this));
     }
 
@@ -107,7 +107,7 @@ public sealed class VPGACameraObject : VPGAGraphicalBrepObject
         if (cameras is { GraphicsVisible: false } || viewport?.Camera is null || !IsNodeVisible || SceneCamera is not { IsNodeVisible: true } || SceneCamera.IsDisposed) return;
         UpdateGraphicCache();
         if (cachedPose == default(IwCameraPose)) return;
-        MeshCollection collection = GetMeshCollection(MeshTypes.Camera);
+        MeshCollection collection = GetMeshCollection(MeshTypes.CameraMesh);
         double size = DisplaySize(viewport, cachedPose);
         if (size != bodySize)
         {

@@ -640,7 +640,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 // The flat display style switches to textured Phong when a textured material
                 // exists, so textures stay visible.
-                SetAllFacesToMaterial(HasDiffuseTextureMaterial() ? BuiltInVulkanEffects.VPGATexturePhong : BuiltInVulkanEffects.SolidFacets);
+                SetAllFacesToMaterial(HasDiffuseTextureMaterial() ? BuiltInVulkanEffects.TextureShader : BuiltInVulkanEffects.SolidFacets);
             }
             else if (this.ShaderDisplay == ShaderDisplayStyle.VertexNormalLines)
             {
@@ -654,22 +654,22 @@ namespace Teltazo.VPGATopLevelObjects
 
             if (this.ShaderDisplay == ShaderDisplayStyle.Phong)
             {
-                SetAllFacesToMaterial(BuiltInVulkanEffects.VPGAPhong);
+                SetAllFacesToMaterial(BuiltInVulkanEffects.Phong);
             }
 
             if (this.ShaderDisplay == ShaderDisplayStyle.Normal)
             {
-                SetAllFacesToMaterial(BuiltInVulkanEffects.NormalsDisplay);
+                SetAllFacesToMaterial(BuiltInVulkanEffects.Normal);
             }
 
             if (this.ShaderDisplay == ShaderDisplayStyle.Cavity)
             {
-                SetAllFacesToMaterial(BuiltInVulkanEffects.CavityDisplay);
+                SetAllFacesToMaterial(BuiltInVulkanEffects.Cavity);
             }
 
             if (this.ShaderDisplay == ShaderDisplayStyle.Occlusion)
             {
-                SetAllFacesToMaterial(BuiltInVulkanEffects.VPGAOcclusionShader);
+                SetAllFacesToMaterial(BuiltInVulkanEffects.Occlusion);
             }
 
             // This style maps to the plain facet shader, not an occlusion shader.
@@ -680,7 +680,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             if (this.ShaderDisplay == ShaderDisplayStyle.OrenNayerMaterials)
             {
-                SetAllFacesToMaterial(BuiltInVulkanEffects.VPGATexturePhong);
+                SetAllFacesToMaterial(BuiltInVulkanEffects.TextureShader);
             }
 
 
@@ -1168,13 +1168,13 @@ namespace Teltazo.VPGATopLevelObjects
         {
             switch (MeshExec.ActiveFilterOptions)
             {
-                case SubObjectOptions.AnalyticArea:
-                case SubObjectOptions.FaceGroup:
+                case SubObjectOptions.SelectAnyAnalytic:
+                case SubObjectOptions.SelectGroup:
                 case SubObjectOptions.SmoothArea:
-                case SubObjectOptions.PlanarArea:
-                case SubObjectOptions.CylindricalArea:
-                case SubObjectOptions.ConicalArea:
-                case SubObjectOptions.SphericalArea:
+                case SubObjectOptions.SelectPlane:
+                case SubObjectOptions.SelectCylinder:
+                case SubObjectOptions.SelectCone:
+                case SubObjectOptions.SelectSphere:
                 case SubObjectOptions.Faces:
                     return true;
                 default:
@@ -1224,7 +1224,7 @@ namespace Teltazo.VPGATopLevelObjects
                 var face = subObject as IwMeshFace;
                 var filterOptions = MeshExec.ActiveFilterOptions;
 
-                if (filterOptions == SubObjectOptions.AnalyticArea)
+                if (filterOptions == SubObjectOptions.SelectAnyAnalytic)
                 {
                     // The region tolerances scale with the model. For a 10×10×10 box the diagonal
                     // is about 17.32, giving modelSize ≈ 12.37, maxDeviation ≈ 0.247 at 2 percent,
@@ -1262,7 +1262,7 @@ namespace Teltazo.VPGATopLevelObjects
                         subObjects.Add(new IwMeshFace(Mesh, faceIndex));
                     }
                 }
-                else if (filterOptions == SubObjectOptions.PlanarArea)
+                else if (filterOptions == SubObjectOptions.SelectPlane)
                 {
                     // Planar mode limits the normal angle with MeshSelMaxFaceAngle instead of
                     // CylinderSelectionAngle, and like the other analytic modes it reads the
@@ -1287,7 +1287,7 @@ namespace Teltazo.VPGATopLevelObjects
                         }
                     }
                 }
-                else if (filterOptions == SubObjectOptions.CylindricalArea)
+                else if (filterOptions == SubObjectOptions.SelectCylinder)
                 {
                     Mesh.CreateEdgeTopology();
                     var box = Mesh.GetOrCalculateBoundingBox(false, false);
@@ -1308,7 +1308,7 @@ namespace Teltazo.VPGATopLevelObjects
                         }
                     }
                 }
-                else if (filterOptions == SubObjectOptions.SphericalArea)
+                else if (filterOptions == SubObjectOptions.SelectSphere)
                 {
                     Mesh.CreateEdgeTopology();
                     var box = Mesh.GetOrCalculateBoundingBox(false, false);
@@ -1329,7 +1329,7 @@ namespace Teltazo.VPGATopLevelObjects
                         }
                     }
                 }
-                else if (filterOptions == SubObjectOptions.ConicalArea)
+                else if (filterOptions == SubObjectOptions.SelectCone)
                 {
                     Mesh.CreateEdgeTopology();
                     var box = Mesh.GetOrCalculateBoundingBox(false, false);
@@ -1352,7 +1352,7 @@ namespace Teltazo.VPGATopLevelObjects
                 }
                 else if (MeshExec.Mesh.FaceGroupContainer.FaceToFaceGroupMap != null &&
                          MeshExec.Mesh.FaceGroupContainer.FaceToFaceGroupMap[face.Index] != null &&
-                         filterOptions == SubObjectOptions.FaceGroup)
+                         filterOptions == SubObjectOptions.SelectGroup)
                 {
                     MeshFaceGroup faceGroup = MeshExec.Mesh.FaceGroupContainer.FaceToFaceGroupMap[face.Index];
                     if (faceGroup.FacesInGroup != null)

@@ -256,7 +256,7 @@ namespace Teltazo.VPGATopLevelObjects
     public override void Undo()
       {
       // After undo, the gizmo is realigned to the restored selection.
-      AbsExecutive.Undo(CommandStack.StackChangeType.Undo);
+      AbsExecutive.Undo(CommandStack.StackChangeType.MoveBack);
       Invalidate(ValidationTypes.AllGraphicsValidationFlags);
       VPGASketchSubObjectSelectionCmdMode subObjMode = CommandModeManager.CurrentCommandMode as VPGASketchSubObjectSelectionCmdMode;
       if (subObjMode != null)
@@ -267,7 +267,7 @@ namespace Teltazo.VPGATopLevelObjects
 
     public override void Redo()
       {
-      AbsExecutive.Redo(CommandStack.StackChangeType.Redo);
+      AbsExecutive.Redo(CommandStack.StackChangeType.MoveForward);
       CommandModeManager.CurrentCommandMode.RestartMode();
       Invalidate(ValidationTypes.AllGraphicsValidationFlags);
       }
@@ -1186,14 +1186,14 @@ namespace Teltazo.VPGATopLevelObjects
       if (ShaderDisplay == ShaderDisplayStyle.OrenNayerMaterials)
         {
         // The material is chosen from the shader style on every render.
-        SetAllFacesToMaterial(BuiltInVulkanEffects.USE_OREN_NAYER);
+        SetAllFacesToMaterial(BuiltInVulkanEffects.OrenNayer);
         }
       else
         {
         SetAllFacesToMaterial(BuiltInVulkanEffects.NO_EFFECT);
         }
 
-      MeshCollection meshCollection2 = GetMeshCollection(MeshTypes.SketchConstraintsAndDimensionsMesh);
+      MeshCollection meshCollection2 = GetMeshCollection(MeshTypes.SketchDimensionsAndConstraintsMesh);
       if(meshCollection2 != null)
         {
         if (meshCollection2.AuxScreenMeshEdgeGCM != null)
@@ -1868,7 +1868,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
         // Load all meshes
         this.CreateMesh(MeshTypes.SketchPointMesh, Sketch);
-        this.CreateMesh(MeshTypes.SketchConstraintsAndDimensionsMesh, Sketch);
+        this.CreateMesh(MeshTypes.SketchDimensionsAndConstraintsMesh, Sketch);
 
         IwExtent3d box = new IwExtent3d();
         Sketch.CalculateBoundingBox(ref box);
@@ -1882,7 +1882,7 @@ namespace Teltazo.VPGATopLevelObjects
         }
       else if (IsValid(ValidationTypes.SketchEditGraphics) == false)
         {
-        this.CreateMesh(MeshTypes.SketchConstraintsAndDimensionsMesh, Sketch);
+        this.CreateMesh(MeshTypes.SketchDimensionsAndConstraintsMesh, Sketch);
         this.Validate(ValidationTypes.SketchEditGraphics);
         }
 
@@ -2929,7 +2929,7 @@ namespace Teltazo.VPGATopLevelObjects
           primitiveMesh.DisableZBuffer = DrawSketchAsOverlay;
           }
         }
-      else if (meshType == MeshTypes.SketchSectionInEditModeMesh)
+      else if (meshType == MeshTypes.SketchSectionMesh)
         {
         ScreenSpaceEdgeGCM frozenEdgeMesh = meshCollection.ScreenMeshEdgeGCM;
         frozenEdgeMesh.SetAttributes(Sketch, Sketch.SectionPoly, false, null, null, false, false, isEditing);
@@ -2984,7 +2984,7 @@ namespace Teltazo.VPGATopLevelObjects
           edgeMesh.DisableZBuffer = DrawSketchAsOverlay;
           }
         }
-      else if (meshType == MeshTypes.SketchConstraintsAndDimensionsMesh)
+      else if (meshType == MeshTypes.SketchDimensionsAndConstraintsMesh)
         {
         ScreenSpaceEdgeGCM dimensionMesh = meshCollection.ScreenMeshEdgeGCM;
         ScreenSpaceEdgeGCM constraintMesh = meshCollection.AuxScreenMeshEdgeGCM;
@@ -3088,7 +3088,7 @@ namespace Teltazo.VPGATopLevelObjects
         return;
         }
 
-      if (meshType == MeshTypes.SketchSectionInEditModeMesh)
+      if (meshType == MeshTypes.SketchSectionMesh)
         {
         pointMesh.SetAttributes(this, Sketch, Sketch.SectionPoly, null, null, false, false, isEditing);
         pointMesh.DisableZBuffer = DrawSketchAsOverlay;
@@ -3212,13 +3212,13 @@ namespace Teltazo.VPGATopLevelObjects
       {
       SetScreenSpaceEdgeMeshAttributes(MeshTypes.SketchSectionMesh);
       SetScreenSpaceVertexMeshAttributes(MeshTypes.SketchSectionMesh);
-      SetScreenSpaceEdgeMeshAttributes(MeshTypes.SketchSectionInEditModeMesh);
-      SetScreenSpaceVertexMeshAttributes(MeshTypes.SketchSectionInEditModeMesh);
+      SetScreenSpaceEdgeMeshAttributes(MeshTypes.SketchSectionMesh);
+      SetScreenSpaceVertexMeshAttributes(MeshTypes.SketchSectionMesh);
       SetScreenSpaceEdgeMeshAttributes(MeshTypes.SketchShadingWireframe);
       SetScreenSpaceEdgeMeshAttributes(MeshTypes.SketchPointMesh);
       SetScreenSpaceVertexMeshAttributes(MeshTypes.SketchPointMesh);
       SetShadedMeshAttributes(MeshTypes.SketchPointMesh);
-      SetScreenSpaceEdgeMeshAttributes(MeshTypes.SketchConstraintsAndDimensionsMesh);
+      SetScreenSpaceEdgeMeshAttributes(MeshTypes.SketchDimensionsAndConstraintsMesh);
       SetScreenSpaceEdgeMeshAttributes(MeshTypes.SketchResultMesh);
       SetScreenSpaceVertexMeshAttributes(MeshTypes.SketchResultMesh);
       SetShadedMeshAttributes(MeshTypes.SketchResultMesh);
@@ -3665,9 +3665,9 @@ namespace Teltazo.VPGATopLevelObjects
           }
         if (frozenEdges != null)
           {
-          sketchObject.AssignMeshCollection(MeshTypes.SketchSectionInEditModeMesh, null, frozenEdges, frozenVertices, null, null);
-          sketchObject.SetScreenSpaceEdgeMeshAttributes(MeshTypes.SketchSectionInEditModeMesh);
-          sketchObject.SetScreenSpaceVertexMeshAttributes(MeshTypes.SketchSectionInEditModeMesh);
+          sketchObject.AssignMeshCollection(MeshTypes.SketchSectionMesh, null, frozenEdges, frozenVertices, null, null);
+          sketchObject.SetScreenSpaceEdgeMeshAttributes(MeshTypes.SketchSectionMesh);
+          sketchObject.SetScreenSpaceVertexMeshAttributes(MeshTypes.SketchSectionMesh);
           }
         return;
         }
@@ -3698,7 +3698,7 @@ namespace Teltazo.VPGATopLevelObjects
         sketchObject.AssignMeshCollection(hMeshToCreate, gcShaded, gcWireframe, gcPoints, null, null);
         return;
         }
-      else if (hMeshToCreate == MeshTypes.SketchConstraintsAndDimensionsMesh)
+      else if (hMeshToCreate == MeshTypes.SketchDimensionsAndConstraintsMesh)
         {
         if (sketchObject.Sketch != null)
           {          
@@ -3706,7 +3706,7 @@ namespace Teltazo.VPGATopLevelObjects
                   sketchObject.AngleToleranceDeg, sketchObject.MaxEdgeLengthPercent * diag / 100.0,
                   true, false, true, out gcShaded, out gcSection, out gcPoints, out gcSelWireframe);
           }        
-        sketchObject.AssignMeshCollection(MeshTypes.SketchConstraintsAndDimensionsMesh, gcShaded, gcSection, gcPoints, gcSelWireframe, null);
+        sketchObject.AssignMeshCollection(MeshTypes.SketchDimensionsAndConstraintsMesh, gcShaded, gcSection, gcPoints, gcSelWireframe, null);
         return;
         }
       else if (hMeshToCreate == MeshTypes.SketchControlPolygonMesh)
@@ -3752,7 +3752,7 @@ namespace Teltazo.VPGATopLevelObjects
         // Get the CS ScreenSpace
 
         MeshCollection meshCollection1 = GetMeshCollection(MeshTypes.SketchPointMesh);
-        MeshCollection meshCollection2 = GetMeshCollection(MeshTypes.SketchConstraintsAndDimensionsMesh);
+        MeshCollection meshCollection2 = GetMeshCollection(MeshTypes.SketchDimensionsAndConstraintsMesh);
         MeshCollection meshCollection3 = GetMeshCollection(MeshTypes.SketchShadingWireframe);
         double dist;
         bool pickVertex;

@@ -2112,7 +2112,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
 
             if (SketchObject.VertexSnapping && nextVertexToSnap != null)
             {
-                new IwSketchConstraint(IwConstraintType.Coincident, SketchObject.Sketch, selVertex, nextVertexToSnap);
+                new IwSketchConstraint(IwConstraintType.PointsCoincident, SketchObject.Sketch, selVertex, nextVertexToSnap);
             }
             else if (SketchObject.EdgeSnapping && nextEdgeToSnap != null)
             {

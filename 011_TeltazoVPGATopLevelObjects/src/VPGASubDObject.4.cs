@@ -341,15 +341,15 @@ public partial class VPGASubDObject : AbsGeometricObject
         if(this.ShaderDisplay == ShaderDisplayStyle.HDRI)   
             SetAllFacesToMaterial(BuiltInVulkanEffects.ThreeInpaintLightingPbr);
         if(this.ShaderDisplay == ShaderDisplayStyle.Phong)
-            SetAllFacesToMaterial(BuiltInVulkanEffects.PhongShader);
+            SetAllFacesToMaterial(BuiltInVulkanEffects.Phong);
         if(this.ShaderDisplay == ShaderDisplayStyle.Normal)
             SetAllFacesToMaterial(BuiltInVulkanEffects.NormalMapPhong);
         if(this.ShaderDisplay == ShaderDisplayStyle.Cavity)
-            SetAllFacesToMaterial(BuiltInVulkanEffects.CavityShader);
+            SetAllFacesToMaterial(BuiltInVulkanEffects.Cavity);
         if (this.ShaderDisplay == ShaderDisplayStyle.None || this.ShaderDisplay == ShaderDisplayStyle.VertexNormalLines)
             SetAllFacesToMaterial(BuiltInVulkanEffects.Standard);
         if(this.ShaderDisplay == ShaderDisplayStyle.Occlusion)
-            SetAllFacesToMaterial(BuiltInVulkanEffects.OcclusionShader);
+            SetAllFacesToMaterial(BuiltInVulkanEffects.Occlusion);
         if(this.ShaderDisplay == ShaderDisplayStyle.OrenNayerOcclusionShader)
             SetAllFacesToMaterial(BuiltInVulkanEffects.Standard);
         if(this.ShaderDisplay == ShaderDisplayStyle.OrenNayerMaterials)
@@ -368,11 +368,11 @@ public partial class VPGASubDObject : AbsGeometricObject
                     || this.ShaderDisplay == ShaderDisplayStyle.None || this.ShaderDisplay == ShaderDisplayStyle.VertexNormalLines)
                     (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.Standard);
                 if(this.ShaderDisplay == ShaderDisplayStyle.Phong)
-                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.PhongShader);
+                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.Phong);
                 if(this.ShaderDisplay == ShaderDisplayStyle.Normal)
                     (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.NormalMapPhong);
                 if(this.ShaderDisplay == ShaderDisplayStyle.Cavity)
-                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.CavityShader);
+                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.Cavity);
                 if (this.ShaderDisplay == ShaderDisplayStyle.HDRI)   
                     (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.ThreeInpaintLightingPbr);
                 if (this.ShaderDisplay == ShaderDisplayStyle.OrenNayerOcclusionShader)
@@ -408,11 +408,11 @@ public partial class VPGASubDObject : AbsGeometricObject
                     || this.ShaderDisplay == ShaderDisplayStyle.None || this.ShaderDisplay == ShaderDisplayStyle.VertexNormalLines)
                     (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.Standard);
                 if(this.ShaderDisplay == ShaderDisplayStyle.Phong)
-                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.PhongShader);
+                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.Phong);
                 if(this.ShaderDisplay == ShaderDisplayStyle.Normal)
                     (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.NormalMapPhong);
                 if(this.ShaderDisplay == ShaderDisplayStyle.Cavity)
-                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.CavityShader);
+                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.Cavity);
                 if(this.ShaderDisplay == ShaderDisplayStyle.HDRI)   
                     (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.ThreeInpaintLightingPbr);
                 if(this.ShaderDisplay == ShaderDisplayStyle.OrenNayerOcclusionShader)

@@ -500,7 +500,7 @@ namespace Teltazo.VPGATopLevelObjects
             if (startFace == null)
                 return;
 
-            if (ActiveFilterOptions == SubObjectOptions.eRing || chooseRing)
+            if (ActiveFilterOptions == SubObjectOptions.SelectRing || chooseRing)
             {
                 IwTArray<IwPolyFace> ringFaces = new IwTArray<IwPolyFace>();
                 IwTArray<IwPolyFace> otherRingFaces = new IwTArray<IwPolyFace>();
@@ -647,11 +647,11 @@ namespace Teltazo.VPGATopLevelObjects
 
             bool chooseLoop = false;
             bool chooseRing = false;
-            if (ActiveFilterOptions == SubObjectOptions.eLoop)
+            if (ActiveFilterOptions == SubObjectOptions.SelectLoop)
             {
                 chooseLoop = true;
             }
-            else if (ActiveFilterOptions == SubObjectOptions.eRing)
+            else if (ActiveFilterOptions == SubObjectOptions.SelectRing)
             {
                 chooseRing = true;
             }
@@ -672,7 +672,7 @@ namespace Teltazo.VPGATopLevelObjects
             if (chooseRingOnly)
                 chooseRing = true;
 
-            if (ActiveFilterOptions == SubObjectOptions.eLoop || chooseLoop)
+            if (ActiveFilterOptions == SubObjectOptions.SelectLoop || chooseLoop)
             {
                 SubDExecutive subDExecutive = Executive as SubDExecutive;
                 IwTArray<IwPolyEdge> loopEdges = new IwTArray<IwPolyEdge>();
@@ -698,7 +698,7 @@ namespace Teltazo.VPGATopLevelObjects
                     OldStartEdge = startEdge;
                 }
             }
-            else if (ActiveFilterOptions == SubObjectOptions.eRing || chooseRing)
+            else if (ActiveFilterOptions == SubObjectOptions.SelectRing || chooseRing)
             {
                 IwTArray<IIdentifiable> edges = new IwTArray<IIdentifiable>();
                 IwHashArray<IIdentifiable> edgeHash = new IwHashArray<IIdentifiable>(edges, 20);

@@ -1602,7 +1602,7 @@ namespace Teltazo.VPGATopLevelObjects
 
       #region REGION -- Text rendering
 
-      public static void DrawStringOnScreen(string text, int x, int y, System.Drawing.Color color, int textFontSize = 12, ViewportFontStyle style = ViewportFontStyle.Normal)
+      public static void DrawStringOnScreen(string text, int x, int y, System.Drawing.Color color, int textFontSize = 12, ViewportFontStyle style = ViewportFontStyle.Regular)
       {
          IwColor colorTranslated = IwColor.FromArgb(color.A, color.R, color.G, color.B);
          DrawStringOnScreen(text, x, y, colorTranslated, textFontSize, style);
@@ -1612,10 +1612,10 @@ namespace Teltazo.VPGATopLevelObjects
       {
          if (Global.PlatformSettings.DisplayCommandModeHelp)
          {
-            DrawStringsOnScreen(strings, x, y, color, 16, ViewportFontStyle.Normal);
+            DrawStringsOnScreen(strings, x, y, color, 16, ViewportFontStyle.Regular);
          }
       }
-      public static void DrawStringsOnScreen(string[] textStrings, int x, int y, IwColor color, int fontSize = 16, ViewportFontStyle fontStyle = ViewportFontStyle.Normal)
+      public static void DrawStringsOnScreen(string[] textStrings, int x, int y, IwColor color, int fontSize = 16, ViewportFontStyle fontStyle = ViewportFontStyle.Regular)
       {
          string fontName = SKTypeface.Default.FamilyName;
          ScreenSpaceTextGCM text = new ScreenSpaceTextGCM(textStrings, color, new IwVector3d(x, y, 0), fontSize, fontName, fontStyle, false, GraphicsCacheObjType.TextString);
@@ -1655,7 +1655,7 @@ namespace Teltazo.VPGATopLevelObjects
       /// <param name="y">The number of pixels downward from the top of the screen where the text will be drawn.</param>
       /// <param name="fontSize">The size of the font used for the text.</param>
       /// <param name="color">The color of the text</param>
-      public static void DrawStringOnScreen(string text, int x, int y, IwColor color, int fontSize = 16, ViewportFontStyle fontStyle = ViewportFontStyle.Normal)
+      public static void DrawStringOnScreen(string text, int x, int y, IwColor color, int fontSize = 16, ViewportFontStyle fontStyle = ViewportFontStyle.Regular)
       {
          string fontName = SKTypeface.Default.FamilyName;
          ScreenSpaceTextGCM gcmText = new ScreenSpaceTextGCM(

@@ -190,7 +190,7 @@ public class AbstractPrimitiveCommandMode : AbsInteractiveBrepCmdModes
    GlobalCore.RepaintAllViewsDisabled = true; 
    
    var selType = IwSelectionType.AllBRepComponents;
-   var projectionType = IwProjectionPlaneType.CurrentViewPlane;
+   var projectionType = IwProjectionPlaneType.ViewportPlane;
    Global.ClearSelectionHits();
    
    var aSP =  new Selection(xPixel, yPixel,  
@@ -281,7 +281,7 @@ public class AbstractPrimitiveCommandMode : AbsInteractiveBrepCmdModes
    e.Handled = false; // special case 
    if (e.Key == Key.C)
    {
-     CreatePrimitiveCommand.PostCreationOperation = IwPostCreationOperation.Difference;
+     CreatePrimitiveCommand.PostCreationOperation = IwPostCreationOperation.Cutting;
      e.Handled = true;
    }
    else if (e.Key == Key.A)
@@ -291,7 +291,7 @@ public class AbstractPrimitiveCommandMode : AbsInteractiveBrepCmdModes
    }
    else if (e.Key == Key.W)
    {
-     CreatePrimitiveCommand.PostCreationOperation = IwPostCreationOperation.Intersect;
+     CreatePrimitiveCommand.PostCreationOperation = IwPostCreationOperation.Intersection;
      e.Handled = true;
    }
    else if (e.Key == Key.M)
@@ -301,7 +301,7 @@ public class AbstractPrimitiveCommandMode : AbsInteractiveBrepCmdModes
    }
    else if (e.Key == Key.N)
    {
-     CreatePrimitiveCommand.PostCreationOperation = IwPostCreationOperation.Add;
+     CreatePrimitiveCommand.PostCreationOperation = IwPostCreationOperation.Combine;
      e.Handled = true;
    }
    else if (e.Key == Key.I)
@@ -435,7 +435,7 @@ public class AbstractPrimitiveCommandMode : AbsInteractiveBrepCmdModes
      if (propChangeArg.PropertyName == "PostCreationOperation")
      {
        // Add needs the previous solid visible. Every other operation hides the previous solid.
-       if (CreatePrimitiveCommand.PostCreationOperation == IwPostCreationOperation.Add)
+       if (CreatePrimitiveCommand.PostCreationOperation == IwPostCreationOperation.Combine)
        {
          // Find the previous BREP and set it visible again (because it will be wrong
          // and show UNION (test)    

@@ -91,7 +91,7 @@ public class BrepSketchBasedCmdModes : AbsInteractiveBrepCmdModes
     {
         if (propChangeArg.PropertyName == "PostCreationOperation" &&
             CurrentCommand is AbstractTopLevelBrepCommand brepCommand &&
-            brepCommand.PostCreationOperation != IwPostCreationOperation.None &&
+            brepCommand.PostCreationOperation != IwPostCreationOperation.NoOperations &&
             retriedAssemblyTarget == null)
         {
             retriedAssemblyTarget = brepCommand.RetryMissingAssemblyPostCreationTarget();
@@ -102,7 +102,7 @@ public class BrepSketchBasedCmdModes : AbsInteractiveBrepCmdModes
         if (propChangeArg.PropertyName == "PostCreationOperation" &&
             CurrentCommand is AbstractTopLevelBrepCommand captured &&
             captured.PostCreationTargetCaptured &&
-            captured.PostCreationOperation == IwPostCreationOperation.None)
+            captured.PostCreationOperation == IwPostCreationOperation.NoOperations)
         {
             AbstractTopLevelCommand? target =
                 captured.FindPreviousBrepOperandInPart(captured.OwningPart);
@@ -208,17 +208,17 @@ public class BrepSketchBasedCmdModes : AbsInteractiveBrepCmdModes
 
         if (e.Key == Key.C)
         {
-            sketchCommand!.PostCreationOperation = IwPostCreationOperation.Cut;
+            sketchCommand!.PostCreationOperation = IwPostCreationOperation.Cutting;
             e.Handled = true;
         }
         else if (e.Key == Key.A)
         {
-            sketchCommand!.PostCreationOperation = IwPostCreationOperation.Add;
+            sketchCommand!.PostCreationOperation = IwPostCreationOperation.Combine;
             e.Handled = true;
         }
         else if (e.Key == Key.W)
         {
-            sketchCommand!.PostCreationOperation = IwPostCreationOperation.Subtract;
+            sketchCommand!.PostCreationOperation = IwPostCreationOperation.Cutting;
             e.Handled = true;
         }
         else if (e.Key == Key.M)
@@ -228,12 +228,12 @@ public class BrepSketchBasedCmdModes : AbsInteractiveBrepCmdModes
         }
         else if (e.Key == Key.N)
         {
-            sketchCommand!.PostCreationOperation = IwPostCreationOperation.None;
+            sketchCommand!.PostCreationOperation = IwPostCreationOperation.NoOperations;
             e.Handled = true;
         }
         else if (e.Key == Key.I)
         {
-            sketchCommand!.PostCreationOperation = IwPostCreationOperation.Common;
+            sketchCommand!.PostCreationOperation = IwPostCreationOperation.Intersection;
             e.Handled = true;
         }
         else if (e.Key == Key.V)

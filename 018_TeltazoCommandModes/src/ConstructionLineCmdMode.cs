@@ -20,7 +20,7 @@ namespace Teltazo.CommandModes
       }
       else
       {
-        GraphNode owner = Global.OpenContext.GetGeometryCreationOwner(null);
+        GraphNode owner = Global.OpenContext.GetPartForGeometryCreation(null);
         this.CurrentCommand = new CreateConstructionLineCmd(owner);
         this.ConstructionLineCommand.DynamicPlacementMode = true;
         ConstructionLineCommand.DisableCommandUpdateMethod = true;

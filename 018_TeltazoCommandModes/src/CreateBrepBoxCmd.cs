@@ -93,11 +93,11 @@ namespace Teltazo.CommandModes {
       IwAxis2Placement placement3d = GetPrimitivePlacement();
       //? Transform it
       switch (RelativeBoxPosition) {
-        case IwRelativeBoxPosition.UpperRightBack:      placement3d.Origin -= new IwVector3d(XLength.DistanceInUnits, YWidth.DistanceInUnits, ZHeight.DistanceInUnits); break;
-        case IwRelativeBoxPosition.Center:              placement3d.Origin -= new IwVector3d(XLength.DistanceInUnits/2.0, YWidth.DistanceInUnits / 2.0, ZHeight.DistanceInUnits / 2.0); break;
+        case IwRelativeBoxPosition.MaximumCorner:      placement3d.Origin -= new IwVector3d(XLength.DistanceInUnits, YWidth.DistanceInUnits, ZHeight.DistanceInUnits); break;
+        case IwRelativeBoxPosition.CenterOfBox:              placement3d.Origin -= new IwVector3d(XLength.DistanceInUnits/2.0, YWidth.DistanceInUnits / 2.0, ZHeight.DistanceInUnits / 2.0); break;
         case IwRelativeBoxPosition.Origin:              placement3d.Origin -= new IwVector3d(XLength.DistanceInUnits / 2.0, YWidth.DistanceInUnits / 2.0, 0);                        break;
-        case IwRelativeBoxPosition.Base:                placement3d.Origin -= new IwVector3d(XLength.DistanceInUnits / 2.0, YWidth.DistanceInUnits / 2.0, ZHeight.DistanceInUnits);  break;
-        case IwRelativeBoxPosition.Corner:              break;
+        case IwRelativeBoxPosition.CenterOfBottomFace:                placement3d.Origin -= new IwVector3d(XLength.DistanceInUnits / 2.0, YWidth.DistanceInUnits / 2.0, ZHeight.DistanceInUnits);  break;
+        case IwRelativeBoxPosition.MinimumCorner:              break;
         
         default: break;
         }
@@ -112,11 +112,11 @@ namespace Teltazo.CommandModes {
       //? Transform it
       switch (RelativeBoxPosition) 
         {
-        case IwRelativeBoxPosition.Corner:              return IwVector3d.Zero;
-        case IwRelativeBoxPosition.UpperRightBack:      return new IwVector3d(XLength.DistanceInUnits, YWidth.DistanceInUnits, ZHeight.DistanceInUnits);
-        case IwRelativeBoxPosition.Center:              return new IwVector3d(XLength.DistanceInUnits / 2.0, YWidth.DistanceInUnits / 2.0, ZHeight.DistanceInUnits / 2.0);
+        case IwRelativeBoxPosition.MinimumCorner:              return IwVector3d.Zero;
+        case IwRelativeBoxPosition.MaximumCorner:      return new IwVector3d(XLength.DistanceInUnits, YWidth.DistanceInUnits, ZHeight.DistanceInUnits);
+        case IwRelativeBoxPosition.CenterOfBox:              return new IwVector3d(XLength.DistanceInUnits / 2.0, YWidth.DistanceInUnits / 2.0, ZHeight.DistanceInUnits / 2.0);
         case IwRelativeBoxPosition.Origin:              return new IwVector3d(XLength.DistanceInUnits / 2.0, YWidth.DistanceInUnits / 2.0, 0);
-        case IwRelativeBoxPosition.Base:                return new IwVector3d(XLength.DistanceInUnits / 2.0, YWidth.DistanceInUnits / 2.0, ZHeight.DistanceInUnits);
+        case IwRelativeBoxPosition.CenterOfBottomFace:                return new IwVector3d(XLength.DistanceInUnits / 2.0, YWidth.DistanceInUnits / 2.0, ZHeight.DistanceInUnits);
 
         // Values not listed fall through to zero, which leaves the box anchored at its corner.
         default: break;

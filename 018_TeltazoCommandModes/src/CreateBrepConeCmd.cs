@@ -104,7 +104,7 @@ namespace Teltazo.CommandModes
                 }
             }
         }
-        [Param(Title = "Relative Position", Default = IwRelativeConicPosition.Base)]
+        [Param(Title = "Relative Position", Default = IwRelativeConicPosition.CenterOfBottom)]
         [DialogDefaultable]
         public IwRelativeConicPosition RelativePosition
         {
@@ -152,14 +152,14 @@ namespace Teltazo.CommandModes
 
             switch (RelativePosition)
             {
-                case IwRelativeConicPosition.Top:
+                case IwRelativeConicPosition.CenterOfTop:
                     //temporarily go to the top of the cone.
                     Frame.Origin = Frame.Origin - Height.DistanceInUnits * Frame.ZAxis;
                     break;
-                case IwRelativeConicPosition.Center:
+                case IwRelativeConicPosition.CenterOfMiddle:
                     Frame.Origin = Frame.Origin - Height.DistanceInUnits / 2 * Frame.ZAxis;
                     break;
-                case IwRelativeConicPosition.Base:
+                case IwRelativeConicPosition.CenterOfBottom:
                 default:
                     break;
             }
@@ -174,12 +174,12 @@ namespace Teltazo.CommandModes
         {
             switch (RelativePosition)
             {
-                case IwRelativeConicPosition.Base:
+                case IwRelativeConicPosition.CenterOfBottom:
                 default:
                     return IwVector3d.Zero;
-                case IwRelativeConicPosition.Top:
+                case IwRelativeConicPosition.CenterOfTop:
                     return Height.DistanceInUnits * IwVector3d.UnitZ;
-                case IwRelativeConicPosition.Center:
+                case IwRelativeConicPosition.CenterOfMiddle:
                     return Height.DistanceInUnits / 2 * IwVector3d.UnitZ;
             }
         }

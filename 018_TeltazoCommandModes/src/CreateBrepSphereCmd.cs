@@ -231,7 +231,7 @@ namespace Teltazo.CommandModes
                 case IwRelativeConicPosition.XY:
                     ret.Origin -= SphereRadius.DistanceInUnits * ret.ZAxis;
                     break;
-                case IwRelativeConicPosition.Base:
+                case IwRelativeConicPosition.CenterOfBottom:
                     break;
                 default:
                     break;
@@ -251,7 +251,7 @@ namespace Teltazo.CommandModes
                     return -SphereRadius.DistanceInUnits * IwVector3d.UnitZ;
                 case IwRelativeConicPosition.XY:
                     return SphereRadius.DistanceInUnits * IwVector3d.UnitZ;
-                case IwRelativeConicPosition.Base:
+                case IwRelativeConicPosition.CenterOfBottom:
                     return IwVector3d.Zero;
                 default:
                     return IwVector3d.Zero;

@@ -267,7 +267,7 @@ namespace Teltazo.CommandModes
                     return -MinorRadius.DistanceInUnits * IwVector3d.UnitZ;
                 case IwRelativeTorusPosition.XY:
                     return MinorRadius.DistanceInUnits * IwVector3d.UnitZ;
-                case IwRelativeTorusPosition.Base:
+                case IwRelativeTorusPosition.CenterOfBottom:
                     return IwVector3d.Zero;
                 case IwRelativeTorusPosition.XYZ:
                     // XYZ moves along Z by the major radius here, while the placement above moves

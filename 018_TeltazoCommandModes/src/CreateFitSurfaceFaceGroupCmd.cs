@@ -205,7 +205,7 @@ namespace Teltazo.CommandModes
             FaceGroupGUID = CreateFitSurfaceFaceGroupCMD.ResultingFaceGroupGuid;
             return new GeomCommandExecutionResult(GeomOperationTypes.ExecutionCompleted);
         }
-        public override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.Redo)
+        public override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveForward)
         {
             // Undo passes to the mesh object only; if the command never got past the ten-face
             // check there is nothing to undo.

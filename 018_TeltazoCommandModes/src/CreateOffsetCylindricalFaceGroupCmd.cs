@@ -249,7 +249,7 @@ namespace Teltazo.CommandModes
             FaceGroupGUID = CreateCylindricalRegionCMD.ResultingFaceGroupGuid;
             return new GeomCommandExecutionResult(GeomOperationTypes.ExecutionCompleted);
         }
-        public override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.Redo)
+        public override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveForward)
         {
             CreateCylindricalRegionCMD?.Undo(MeshObject.MeshExec.Mesh);
 

@@ -70,7 +70,7 @@ public class CurvePatternCmd : PatternCmd
         get => GetValue<Boolean>(nameof(SupressObjectsMode));
         set => SetValue(nameof(SupressObjectsMode), value, true);
     }
-    [ParamAttribute(Title = "Operation:", Default = IwPostCreationOperation.Add)]
+    [ParamAttribute(Title = "Operation:", Default = IwPostCreationOperation.Combine)]
     [DialogDefaultable]
     public override IwPostCreationOperation PostCreationOperation
     {

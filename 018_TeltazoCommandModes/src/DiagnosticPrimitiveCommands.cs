@@ -45,7 +45,7 @@ public static class DiagnosticPrimitiveCommands {
   var r=DiagnosticSessionRecorder.Current;if(r==null||command==null)return null;
   try{
    command.GetPrimitivePlacement();
-   if(command.PostCreationOperation!=IwPostCreationOperation.None||command.CaptureConstraints){
+   if(command.PostCreationOperation!=IwPostCreationOperation.NoOperations||command.CaptureConstraints){
     // Commands with post-creation work or captured constraints go through the generic top-level
     // journal when it supports their type. Otherwise they fall back to a plain primitive record.
     if(DiagnosticTopLevelJournal.Supports(command.GetType()))return DiagnosticTopLevelJournal.Begin(command,"Execute");
@@ -333,7 +333,7 @@ public static class DiagnosticPrimitiveCommands {
     if(brep.GetType().Name!=p.Shape)throw new InvalidDataException("Primitive type mismatch.");
     // Post-creation operations, constraint capture and dynamic placement are switched off, so the
     // rebuild depends only on the recorded parameters.
-    var b=(AbstractPrimitiveCmd)brep;SetParameters(b,p.Parameters,Names(p.Shape));b.PostCreationOperation=IwPostCreationOperation.None;
+    var b=(AbstractPrimitiveCmd)brep;SetParameters(b,p.Parameters,Names(p.Shape));b.PostCreationOperation=IwPostCreationOperation.NoOperations;
     b.CaptureConstraints=false;b.DynamicPlacementMode=false;
     b.Invalidate(ValidationTypes.CALCULATEPHYSICALPROPERTIES);b.PublicExecuteInternal();
    }else if(entry.Operation is "SubDPrimitive" or "EndEditing"){

@@ -146,9 +146,9 @@ namespace Teltazo.CommandModes
                     int y = 5;
                     int h = 18;
                     Viewport.DrawStringOnScreen("Select All: Ctrl-A", 5, y += h, Global.PlatformSettings.TextColor, 16,
-                                                ViewportFontStyle.Default);
+                                                ViewportFontStyle.Regular);
                     Viewport.DrawStringOnScreen("Select Invert: Ctrl-I", 5, y += h, Global.PlatformSettings.TextColor, 16,
-                                                ViewportFontStyle.Default);
+                                                ViewportFontStyle.Regular);
                 }
             }
         }

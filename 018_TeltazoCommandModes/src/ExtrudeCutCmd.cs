@@ -21,7 +21,7 @@ public class ExtrudeCutCmd : SketchBasedCommands
   [Param(Title = "Boolean targets", Default = false, ControlFlags = ParameterControlTypes.REFERENCE_SELECTION_LIST)]
   public bool BooleanTargetsSelectionList { get => false; set { } }
 
-  public override IwPostCreationOperation PostCreationOperation { get => IwPostCreationOperation.E_CUT; set { } }
+  public override IwPostCreationOperation PostCreationOperation { get => IwPostCreationOperation.Cutting; set { } }
 
   [Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.SELECTION_LIST)]
   [DialogDefaultable]
@@ -205,7 +205,7 @@ public class ExtrudeCutCmd : SketchBasedCommands
       return null;
     
     // The filleted tool is subtracted from the target in the sketch's frame.
-    var result = DoPostCreationBooleanInFrame(breptoReturn, IwPostCreationOperation.E_CUT, groupObject, out prevBrepObj);
+    var result = DoPostCreationBooleanInFrame(breptoReturn, IwPostCreationOperation.Cutting, groupObject, out prevBrepObj);
 
     GlobalCore.UICallback.RefreshObjectViewer();
     // Unique IDs are generated only after the boolean, since the result's topology differs from
@@ -217,7 +217,7 @@ public class ExtrudeCutCmd : SketchBasedCommands
 
   public override IwBrep DoPostCreationAndBooleanOperations(IwBrep brep, out VPGABrepObject? previousBrepObj)
   {
-    var result = DoPostCreationBooleanInFrame(brep, IwPostCreationOperation.E_CUT, null, out previousBrepObj);
+    var result = DoPostCreationBooleanInFrame(brep, IwPostCreationOperation.Cutting, null, out previousBrepObj);
     GlobalCore.UICallback.RefreshObjectViewer();
     return result;
   }

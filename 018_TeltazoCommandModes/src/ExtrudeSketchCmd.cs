@@ -79,7 +79,7 @@ namespace Teltazo.CommandModes
 			set { SetValue("OffsetDown", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits)), true); }
 		}
 
-		[Param(Title = "Operation:", Default = IwPostCreationOperation.Add),
+		[Param(Title = "Operation:", Default = IwPostCreationOperation.Combine),
 		 DialogDefaultable]
 		public override IwPostCreationOperation PostCreationOperation
 		{

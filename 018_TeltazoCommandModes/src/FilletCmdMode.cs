@@ -1361,11 +1361,11 @@ namespace Teltazo.CommandModes
                     int locY = 5;
                     int inc = 18;
 
-                    Viewport.DrawStringOnScreen("Select All: Ctrl-A", 5, locY += inc, Global.PlatformSettings.TextColor, 16, OpenGL.ViewportFontStyle.Normal);
-                    Viewport.DrawStringOnScreen("Select Invert: Ctrl-I", 5, locY += inc, Global.PlatformSettings.TextColor, 16, OpenGL.ViewportFontStyle.Normal);
-                    Viewport.DrawStringOnScreen("Modify Radius: Mouse Wheel", 5, locY += inc, Global.PlatformSettings.TextColor, 16, OpenGL.ViewportFontStyle.Normal);
-                    Viewport.DrawStringOnScreen("Toggle Viewing: Space or MMB", 5, locY += inc, Global.PlatformSettings.TextColor, 16, OpenGL.ViewportFontStyle.Normal);
-                    Viewport.DrawStringOnScreen("Quick Viewing: Hold Alt Key", 5, locY += inc, Global.PlatformSettings.TextColor, 16, OpenGL.ViewportFontStyle.Normal);
+                    Viewport.DrawStringOnScreen("Select All: Ctrl-A", 5, locY += inc, Global.PlatformSettings.TextColor, 16, OpenGL.ViewportFontStyle.Regular);
+                    Viewport.DrawStringOnScreen("Select Invert: Ctrl-I", 5, locY += inc, Global.PlatformSettings.TextColor, 16, OpenGL.ViewportFontStyle.Regular);
+                    Viewport.DrawStringOnScreen("Modify Radius: Mouse Wheel", 5, locY += inc, Global.PlatformSettings.TextColor, 16, OpenGL.ViewportFontStyle.Regular);
+                    Viewport.DrawStringOnScreen("Toggle Viewing: Space or MMB", 5, locY += inc, Global.PlatformSettings.TextColor, 16, OpenGL.ViewportFontStyle.Regular);
+                    Viewport.DrawStringOnScreen("Quick Viewing: Hold Alt Key", 5, locY += inc, Global.PlatformSettings.TextColor, 16, OpenGL.ViewportFontStyle.Regular);
                 }
 
                 CFilletGroup currentFilletSet = GetCurrentFilletSet();

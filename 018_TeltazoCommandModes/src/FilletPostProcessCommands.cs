@@ -129,11 +129,11 @@ namespace Teltazo.CommandModes
         /// </summary>
         public override string GetTypeName()
         {
-            if (PostCreationOperation == IwPostCreationOperation.Difference)
+            if (PostCreationOperation == IwPostCreationOperation.Cutting)
             {
                 return "Cut";
             }
-            else if (PostCreationOperation == IwPostCreationOperation.Union)
+            else if (PostCreationOperation == IwPostCreationOperation.Combine)
             {
                 return "Union";
             }
@@ -141,7 +141,7 @@ namespace Teltazo.CommandModes
             {
                 return "Intersection";
             }
-            else if (PostCreationOperation == IwPostCreationOperation.ReverseDifference)
+            else if (PostCreationOperation == IwPostCreationOperation.InverseCutting)
             {
                 return "Inv Cut";
             }

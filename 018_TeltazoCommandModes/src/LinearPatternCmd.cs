@@ -108,7 +108,7 @@ public class LinearPatternCmd : PatternCmd
       set => SetValue("SupressObjectsMode", value, true);
    }
 
-   [Param(Title = "Operation:", Default = IwPostCreationOperation.None)]
+   [Param(Title = "Operation:", Default = IwPostCreationOperation.NoOperations)]
    [DialogDefaultable]
    public override IwPostCreationOperation PostCreationOperation
    {

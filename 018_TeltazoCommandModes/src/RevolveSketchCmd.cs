@@ -24,7 +24,7 @@ namespace Teltazo.CommandModes
         {
             get
             {
-                if (PostCreationOperation == IwPostCreationOperation.Cut)
+                if (PostCreationOperation == IwPostCreationOperation.Cutting)
                     return "Revolve Cut";
 
                 return "Revolve";

@@ -69,15 +69,15 @@ namespace Teltazo.CommandModes
                     int lineLocY = 5;
                     int lineLocYSpace = 18;
                     Viewport.DrawStringOnScreen("Select All: Ctrl-A", 5, lineLocY += lineLocYSpace,
-                        Global.PlatformSettings.TextColor, 16, ViewportFontStyle.NONE);
+                        Global.PlatformSettings.TextColor, 16, ViewportFontStyle.Regular);
                     Viewport.DrawStringOnScreen("Select Invert: Ctrl-I", 5, lineLocY += lineLocYSpace,
-                        Global.PlatformSettings.TextColor, 16, ViewportFontStyle.NONE);
+                        Global.PlatformSettings.TextColor, 16, ViewportFontStyle.Regular);
                     Viewport.DrawStringOnScreen("Modify CircleRadius: Mouse Wheel", 5, lineLocY += lineLocYSpace,
-                        Global.PlatformSettings.TextColor, 16, ViewportFontStyle.NONE);
+                        Global.PlatformSettings.TextColor, 16, ViewportFontStyle.Regular);
                     Viewport.DrawStringOnScreen("Toggle Viewing: Space or MMB", 5, lineLocY += lineLocYSpace,
-                        Global.PlatformSettings.TextColor, 16, ViewportFontStyle.NONE);
+                        Global.PlatformSettings.TextColor, 16, ViewportFontStyle.Regular);
                     Viewport.DrawStringOnScreen("Quick Viewing: Hold Alt Key", 5, lineLocY += lineLocYSpace,
-                        Global.PlatformSettings.TextColor, 16, ViewportFontStyle.NONE);
+                        Global.PlatformSettings.TextColor, 16, ViewportFontStyle.Regular);
                 }
 
                 // Thickness and point size are offset from the user settings (+2 lamina, +4

@@ -152,7 +152,7 @@ namespace Teltazo.CommandModes
                 if (placeNewBooleanInHistory &&
                     !HasSelectedBooleanTargets &&
                     PostCreationTargetCaptured &&
-                    PostCreationOperation != IwPostCreationOperation.NoBooleanPostCreationOperation)
+                    PostCreationOperation != IwPostCreationOperation.NoOperations)
                 {
                     // After a brep-changing post creation operation the command may no
                     // longer be the last step in the history. A later no-input command

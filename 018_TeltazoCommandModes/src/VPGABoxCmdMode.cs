@@ -19,7 +19,7 @@ namespace Teltazo.CommandModes
 			}
 			else
 			{
-				GraphNode vPGAOwner = Global.OpenContext.GetGeometryCreationOwner();
+				GraphNode vPGAOwner = Global.OpenContext.GetPartForGeometryCreation();
 				CurrentCommand = new CreateBrepBoxCmd(vPGAOwner);
 			}
 		}
@@ -44,31 +44,31 @@ namespace Teltazo.CommandModes
 			e.Handled = false;
 			if (e.Key == Key.B)
 			{
-				cmd.RelativeBoxPosition = IwRelativeBoxPosition.CentreBase;
+				cmd.RelativeBoxPosition = IwRelativeBoxPosition.CenterOfBottomFace;
 				e.Handled = true;
 				return;
 			}
 			if (e.Key == Key.T)
 			{
-				cmd.RelativeBoxPosition = IwRelativeBoxPosition.OriginAtCorner;
+				cmd.RelativeBoxPosition = IwRelativeBoxPosition.MinimumCorner;
 				e.Handled = true;
 				return;
 			}
 			if (e.Key == Key.O)
 			{
-				cmd.RelativeBoxPosition = IwRelativeBoxPosition.OriginAtTopCentre;
+				cmd.RelativeBoxPosition = IwRelativeBoxPosition.CenterOfTopFace;
 				e.Handled = true;
 				return;
 			}
 			if (e.Key == Key.N)
 			{
-				cmd.RelativeBoxPosition = IwRelativeBoxPosition.OriginAtBottomCentre;
+				cmd.RelativeBoxPosition = IwRelativeBoxPosition.CenterOfBottomFace;
 				e.Handled = true;
 				return;
 			}
 			if (e.Key == Key.X)
 			{
-				cmd.RelativeBoxPosition = IwRelativeBoxPosition.OriginAtCentre;
+				cmd.RelativeBoxPosition = IwRelativeBoxPosition.CenterOfBox;
 				e.Handled = true;
 				return;
 			}

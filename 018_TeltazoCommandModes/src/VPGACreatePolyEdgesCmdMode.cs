@@ -297,7 +297,7 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 		}
 		IwProjectionPlaneType projectionType = default;
 		if (this.createPolyEdgeCommand.SketchInViewPlane){
-			projectionType = IwProjectionPlaneType.CAMERA_VIEW_PLANE;
+			projectionType = IwProjectionPlaneType.ViewportPlane;
 		}
 		this.moveCursorMode = false;
 		this.MouseIsDown = true;
@@ -308,10 +308,10 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 			IwSelectionType selectionType = IwSelectionType.DEFAULT;
 			Global.ClearSelectionHits();
 			if (this.SubDObject.ReferenceGeometry != null){
-				selectionType = IwSelectionType.REFERENCE;
+				selectionType = IwSelectionType.ReferenceGeometry;
 			}
 			if (this.SubDObject.ConstraintBrepObject != null){
-				selectionType = IwSelectionType.CONSTRAINING_BREP;
+				selectionType = IwSelectionType.ConstraintGeometry;
 			}
 			IwSelectedPoint snappedPoint = new Selection(mouseData.X,mouseData.Y,projectionType,selectionType,Global.ActiveViewport){
 				SubObjPickingFilter = this.GetSubObjectFilter()
@@ -356,12 +356,12 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 			this.SubDObject.SubDExec.CurrentSelection = null;
 			IwProjectionPlaneType projectionType = default;
 			if (this.createPolyEdgeCommand.SketchInViewPlane){
-				projectionType = IwProjectionPlaneType.CAMERA_VIEW_PLANE;
+				projectionType = IwProjectionPlaneType.ViewportPlane;
 			}
 			IwSelectionType selectionType = IwSelectionType.DEFAULT;
 			Global.ClearSelectionHits();
 			if (this.SubDObject.ReferenceGeometry != null){
-				selectionType = IwSelectionType.REFERENCE;
+				selectionType = IwSelectionType.ReferenceGeometry;
 			}
 			IwSelectedPoint snappedPoint = new Selection(mouseData.X,mouseData.Y,projectionType,selectionType,Global.ActiveViewport){
 				SubObjPickingFilter = this.GetSubObjectFilter()
@@ -396,7 +396,7 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 		IwMouseData mouseData = mData;
 		IwProjectionPlaneType projectionType = default;
 		if (this.createPolyEdgeCommand.SketchInViewPlane){
-			projectionType = IwProjectionPlaneType.CAMERA_VIEW_PLANE;
+			projectionType = IwProjectionPlaneType.ViewportPlane;
 		}
 		// Move mode has its own handler; none of the snapping below applies.
 		if (VPGASubDPointCmdMode.s_InMoveMode){
@@ -415,11 +415,11 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 			// Reference geometry is picked only while a snapping constraint is active. A
 			// constraint brep always takes over.
 			if (snappingParameters.SnappingConstraint != IwSnappingConstraintType.NO_CONSTRAINT){
-				selectionType = IwSelectionType.REFERENCE;
+				selectionType = IwSelectionType.ReferenceGeometry;
 			}
 		}
 		if (this.SubDObject.ConstraintBrepObject != null){
-			selectionType = IwSelectionType.CONSTRAINING_BREP;
+			selectionType = IwSelectionType.ConstraintGeometry;
 		}
 		snappedPoint = new Selection(mouseData.X,mouseData.Y,projectionType,selectionType,Global.ActiveViewport){
 			SubObjPickingFilter = this.GetSubObjectFilter()

@@ -115,7 +115,7 @@ namespace Teltazo.CommandModes
             // are pending, a line from it to the last pending point, are drawn instead.
             if (s_InMoveMode && (s_TempMovePoint != null))
             {
-                Viewport.DrawStringOnScreen("Move Mode", (20 + s_TempMovePoint.ScreenX), (25 + s_TempMovePoint.ScreenY), PlatformSettings.TextColor, 16, ViewportFontStyle.Plain);
+                Viewport.DrawStringOnScreen("Move Mode", (20 + s_TempMovePoint.ScreenX), (25 + s_TempMovePoint.ScreenY), PlatformSettings.TextColor, 16, ViewportFontStyle.Regular);
                 if (SelectedPoints.Size > 0)
                 {
                     viewport.DrawScreenSpacePoint(s_TempMovePoint.ClosestPointOnObject, PlatformSettings.VertexSizePixels + 3.0, ConvertColors.IwColorFromWMColor(Colors.Red), false);
@@ -212,7 +212,7 @@ namespace Teltazo.CommandModes
             IwMouseData localData = mData;
             IwProjectionPlaneType projPlane = IwProjectionPlaneType.Null;
             if (createPolyVertexCommand.SketchInViewPlane)
-                projPlane = IwProjectionPlaneType.CurrentConstruction;
+                projPlane = IwProjectionPlaneType.ConstructionPlane;
 
             if (s_InMoveMode)
             {

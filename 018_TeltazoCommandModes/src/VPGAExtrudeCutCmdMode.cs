@@ -45,7 +45,7 @@ namespace Teltazo.CommandModes
             }
             else
             {
-                GraphNode so = Global.OpenContext.GetGeometryCreationOwner(
+                GraphNode so = Global.OpenContext.GetPartForGeometryCreation(
                                                   sketchObject.ContainerCmd.OwningPart);
 
                 CurrentCommand = new ExtrudeCutCmd(so, sketchObject);

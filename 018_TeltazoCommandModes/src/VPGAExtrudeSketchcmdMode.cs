@@ -66,7 +66,7 @@ public partial class VPGAExtrudeSketchCmdMode : BrepSketchBasedCmdModes
             return;
         }
 
-        GraphNode owner = Global.OpenContext.GetGeometryCreationOwner(sketchObject.ContainerCmd.OwningPart);
+        GraphNode owner = Global.OpenContext.GetPartForGeometryCreation(sketchObject.ContainerCmd.OwningPart);
         CurrentCommand = new ExtrudeSketchCmd(owner, sketchObject);
     }
 

@@ -1131,7 +1131,7 @@ namespace Teltazo.CommandModes
             // Make the face and stuff.
             // This eventually needs to run between those four points.
             
-            faceGridCmd.PublicUndoInternal(CommandStack.StackChangeType.UNDO);
+            faceGridCmd.PublicUndoInternal(CommandStack.StackChangeType.MoveBack);
             faceGridCmd.rayVector = new IwVector3d(1,1,1);
             SendPointCollectionCommand();
         }
@@ -1187,7 +1187,7 @@ namespace Teltazo.CommandModes
             // without it. m_onDelete is true only during that Send.
             if (NativeMethods.IsKeyDown(WindowsKey.Back))
             {
-                faceGridCmd.PublicUndoInternal(CommandStack.StackChangeType.UNDO);
+                faceGridCmd.PublicUndoInternal(CommandStack.StackChangeType.MoveBack);
                 faceGridCmd.m_onDelete = true;
                 bSplineCurves.RemoveLast();
                 currentCurve = null;

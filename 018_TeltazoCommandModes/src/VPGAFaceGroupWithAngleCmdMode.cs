@@ -121,7 +121,7 @@ namespace Teltazo.CommandModes {
             IwSelectionType selType = IwSelectionType.PolyFace;
             // With reference geometry, picks hit the reference rather than control mesh faces.
             if (SubDObject.ReferenceGeometry != null) {
-                selType = IwSelectionType.Reference;
+                selType = IwSelectionType.ReferenceGeometry;
             }
 
             if (SelectedPoints.Size < 2) {

@@ -508,7 +508,7 @@ namespace Teltazo.CommandModes
         {
             IwSelectedPoint selected_point;
             IwSelectionType type = IwSelectionType.IW_ST_SOLID;
-            IwProjectionPlaneType plane = IwProjectionPlaneType.IW_PPT_VIEW;
+            IwProjectionPlaneType plane = IwProjectionPlaneType.ViewportPlane;
 
             Global.ClearSelectionHits();
 

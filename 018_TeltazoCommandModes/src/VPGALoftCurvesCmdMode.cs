@@ -44,7 +44,7 @@ namespace Teltazo.CommandModes
             }
             else
             {
-                var sb = Global.OpenContext.GetGeometryCreationOwner(null);
+                var sb = Global.OpenContext.GetPartForGeometryCreation(null);
                 CurrentCommand = new LoftCurvesCmd(sb, null);
             }
         }

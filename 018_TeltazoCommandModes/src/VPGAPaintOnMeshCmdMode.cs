@@ -314,7 +314,7 @@ namespace Teltazo.CommandModes
             {
                 selectionType = IwSelectionType.ACTIVE_AND_REFERENCE;
             }
-            IwProjectionPlaneType projectionType = IwProjectionPlaneType.VIEW_PLANE;
+            IwProjectionPlaneType projectionType = IwProjectionPlaneType.ViewportPlane;
             if (s_InMoveMode)
             {
                 ProcessMouseMoveInMoveMode(mData);

@@ -264,9 +264,9 @@ namespace Teltazo.CommandModes {
 				s_TempMovePoint = null;
 				s_TransformCommand = null;
 				SubDObject.SubDExec.CurrentSelection = null;
-				IwProjectionPlaneType planeType = IwProjectionPlaneType.ViewPlane;
+				IwProjectionPlaneType planeType = IwProjectionPlaneType.ViewportPlane;
 				if(createPolyFaceCommand.SketchInViewPlane == false) {
-					planeType = IwProjectionPlaneType.WorkPlane;
+					planeType = IwProjectionPlaneType.ConstructionPlane;
 				}
 				IwSelectionType selType = IwSelectionType.Subd;
 				Global.ClearSelectionHits();
@@ -322,9 +322,9 @@ namespace Teltazo.CommandModes {
 						selType = IwSelectionType.SubdRef;
 					}
 					IwSelectedPoint? sp0 = SelectedPoints[0];
-					IwProjectionPlaneType planeType = IwProjectionPlaneType.WorkPlane;
+					IwProjectionPlaneType planeType = IwProjectionPlaneType.ConstructionPlane;
 					if(createPolyFaceCommand.SketchInViewPlane == true) {
-						planeType = IwProjectionPlaneType.ViewPlane;
+						planeType = IwProjectionPlaneType.ViewportPlane;
 					}
 					// The start point is picked again at its screen position, because the mesh
 					// changed once the faces were sent.
@@ -945,9 +945,9 @@ namespace Teltazo.CommandModes {
 			if(SubDObject.ReferenceGeometry != null) {
 				selType = IwSelectionType.SubdRef;
 			}
-			IwProjectionPlaneType planeType = IwProjectionPlaneType.WorkPlane;
+			IwProjectionPlaneType planeType = IwProjectionPlaneType.ConstructionPlane;
 			if(createPolyFaceCommand.SketchInViewPlane == true) {
-				planeType = IwProjectionPlaneType.ViewPlane;
+				planeType = IwProjectionPlaneType.ViewportPlane;
 			}
 			if(s_InMoveMode == true) {
 				ProcessMouseMoveInMoveMode(e);

@@ -19,7 +19,7 @@ namespace Teltazo.CommandModes
             }
             else
             {
-                GraphNode owner = Global.OpenContext.GetGeometryCreationOwner(sketchObject.ContainerCmd.OwningPart);
+                GraphNode owner = Global.OpenContext.GetPartForGeometryCreation(sketchObject.ContainerCmd.OwningPart);
 
                 CurrentCommand = new RevolveSketchCmd(owner, sketchObject);
             }

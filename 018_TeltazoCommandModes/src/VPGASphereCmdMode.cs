@@ -19,7 +19,7 @@ namespace Teltazo.CommandModes
 			}
 			else
 			{
-				GraphNode vPGAOwner = Global.OpenContext.GetGeometryCreationOwner();
+				GraphNode vPGAOwner = Global.OpenContext.GetPartForGeometryCreation();
 				CurrentCommand = new CreateBrepSphereCmd(vPGAOwner);
 				// The viewer is refreshed only for a command created here; a passed-in command is
 				// adopted without a refresh.
@@ -35,19 +35,19 @@ namespace Teltazo.CommandModes
 			e.Handled = false;
 			if (e.Key == Key.B)
 			{
-				cmd.RelativePosition = IwRelativeConicPosition.CentreBase;
+				cmd.RelativePosition = IwRelativeConicPosition.CenterOfBottom;
 				e.Handled = true;
 				return;
 			}
 			if (e.Key == Key.T)
 			{
-				cmd.RelativePosition = IwRelativeConicPosition.OriginAtBaseCentre;
+				cmd.RelativePosition = IwRelativeConicPosition.CenterOfBottom;
 				e.Handled = true;
 				return;
 			}
 			if (e.Key == Key.O)
 			{
-				cmd.RelativePosition = IwRelativeConicPosition.OriginAtApexCentre;
+				cmd.RelativePosition = IwRelativeConicPosition.CenterOfTop;
 				e.Handled = true;
 				return;
 			}

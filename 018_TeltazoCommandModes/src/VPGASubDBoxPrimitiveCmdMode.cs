@@ -72,7 +72,7 @@ namespace Teltazo.CommandModes
       double dist;
       IwGeometryUtilities.LineClosestPoint(p1, yvector, newpoint, out dist);
       dist -= CreateBoxCommand.ZPosition.InUniversal();
-      if (CreateBoxCommand.RelativeBoxPosition == IwRelativeBoxPosition.Centered)
+      if (CreateBoxCommand.RelativeBoxPosition == IwRelativeBoxPosition.CenterOfBox)
       {
         dist *= 2.0;
       }
@@ -132,7 +132,7 @@ namespace Teltazo.CommandModes
     public void SnapGizmoPlacementToSelection()
     {
       double zpos = CreateBoxCommand.ZHeight.InUniversal();
-      if (CreateBoxCommand.RelativeBoxPosition == IwRelativeBoxPosition.Centered)
+      if (CreateBoxCommand.RelativeBoxPosition == IwRelativeBoxPosition.CenterOfBox)
       {
         zpos /= 2.0;
       }
@@ -358,7 +358,7 @@ namespace Teltazo.CommandModes
         CreateBoxCommand.InteractiveCreation = false;
         // The command is re-applied through its redo path before Send, with InteractiveCreation
         // now false.
-        CreateBoxCommand.PublicUndoInternal(CommandStack.StackChangeType.Redo);
+        CreateBoxCommand.PublicUndoInternal(CommandStack.StackChangeType.MoveForward);
         CreateBoxCommand.Send();
 
 

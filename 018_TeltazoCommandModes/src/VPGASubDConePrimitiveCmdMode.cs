@@ -216,7 +216,7 @@ namespace Teltazo.CommandModes
             this.CreateConeCommand.XPosition = new Distance(DistanceUnits.IW_DU_MODEL, 0);
             this.CreateConeCommand.YPosition = new Distance(DistanceUnits.IW_DU_MODEL, 0);
             this.CreateConeCommand.ZPosition = new Distance(DistanceUnits.IW_DU_MODEL, 0);
-            this.CreateConeCommand.RelativePosition = IwRelativePrimitivePosition.IW_RPP_BASE_CENTER;
+            this.CreateConeCommand.RelativePosition = IwRelativePrimitivePosition.CenterOfBottom;
             // Placement starts as a default axis placement; it is replaced by the picked surface
             // point on the first mouse move or click.
             this.CreateConeCommand.Placement = new IwAxis2Placement(false);
@@ -297,7 +297,7 @@ namespace Teltazo.CommandModes
             // With a centre-relative position the gizmo sits at half the height above the offset
             // base, so the measured distance is doubled to give the full height; for a measured 5
             // the height becomes 10.
-            if (this.CreateConeCommand.RelativePosition == IwRelativePrimitivePosition.IW_RPP_CENTER)
+            if (this.CreateConeCommand.RelativePosition == IwRelativePrimitivePosition.CenterOfPrimitive)
             {
                 currentDistance *= 2;
             }
@@ -344,7 +344,7 @@ namespace Teltazo.CommandModes
             // at half the height, and ZPosition is added back, so height 10 with ZPosition 2
             // places the handle 7 above the placement origin.
             var currentHeight = this.CreateConeCommand.ZHeight.InUniversal();
-            if (this.CreateConeCommand.RelativePosition == IwRelativePrimitivePosition.IW_RPP_CENTER)
+            if (this.CreateConeCommand.RelativePosition == IwRelativePrimitivePosition.CenterOfPrimitive)
             {
                 currentHeight /= 2;
             }

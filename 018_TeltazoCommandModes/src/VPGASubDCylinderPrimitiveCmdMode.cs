@@ -289,7 +289,7 @@ public class VPGASubDCylinderPrimitiveCmdMode : AbstractSubObjectPointCollection
         CreateCylinderCommand.XPosition = new Distance(DistanceUnits.UNIVERSAL_UNITS, 0.0);
         CreateCylinderCommand.YPosition = new Distance(DistanceUnits.UNIVERSAL_UNITS, 0.0);
         CreateCylinderCommand.ZPosition = new Distance(DistanceUnits.UNIVERSAL_UNITS, 0.0);
-        CreateCylinderCommand.RelativePosition = IwRelativePrimitivePosition.POSITION_AT_BASE;
+        CreateCylinderCommand.RelativePosition = IwRelativePrimitivePosition.CenterOfBottom;
         CreateCylinderCommand.Placement = new IwAxis2Placement(false);
 
         CreateCylinderCommand.PropertyChanged += OnCommandPropChange;
@@ -415,7 +415,7 @@ public class VPGASubDCylinderPrimitiveCmdMode : AbstractSubObjectPointCollection
         var newZHeight = param - CreateCylinderCommand.ZPosition.InUniversal();
         // When centred on the placement, the gizmo sits at half the height, so the distance to it
         // is doubled. A gizmo 5 units above centre gives a height of 10.
-        if (CreateCylinderCommand.RelativePosition == IwRelativePrimitivePosition.POSITION_AT_CENTER)
+        if (CreateCylinderCommand.RelativePosition == IwRelativePrimitivePosition.CenterOfPrimitive)
         {
             newZHeight *= 2.0;
         }
@@ -440,7 +440,7 @@ public class VPGASubDCylinderPrimitiveCmdMode : AbstractSubObjectPointCollection
         // ZPosition, so the gizmo lands where the height calculation expects it. With height 10,
         // centred, and ZPosition 0, the gizmo sits at local Z 5.
         var zHeight = CreateCylinderCommand.ZHeight.InUniversal();
-        if (CreateCylinderCommand.RelativePosition == IwRelativePrimitivePosition.POSITION_AT_CENTER)
+        if (CreateCylinderCommand.RelativePosition == IwRelativePrimitivePosition.CenterOfPrimitive)
         {
             zHeight /= 2.0;
         }

@@ -262,7 +262,7 @@ public class VPGASubDRectanglePrimitiveCmdMode :
         CreateRectangleCommand.XPosition = new Distance(DistanceUnits.Universal, 0.0);
         CreateRectangleCommand.YPosition = new Distance(DistanceUnits.Universal, 0.0);
         CreateRectangleCommand.ZPosition = new Distance(DistanceUnits.Universal, 0.0);
-        CreateRectangleCommand.RelativeRectanglePosition = IwRelativeRectanglePosition.Center_Center;
+        CreateRectangleCommand.RelativeRectanglePosition = IwRelativeRectanglePosition.CenterOfRectangle;
         CreateRectangleCommand.Placement = new IwAxis2Placement(false);
 
      
@@ -305,7 +305,7 @@ public class VPGASubDRectanglePrimitiveCmdMode :
                 Global.ClearSelectionHits();
                 CreateRectangleCommand.Placement = SelectedPoints.FirstElement.Placement;
                 CreateRectangleCommand.InteractiveCreation = false;
-                CreateRectangleCommand.PublicUndoInternal(CommandStack.StackChangeType.Undo);
+                CreateRectangleCommand.PublicUndoInternal(CommandStack.StackChangeType.MoveBack);
                 CreateRectangleCommand.Send();
                 SubDObject.Invalidate(ValidationTypes.GeometricData);
                 SubDExec.OnMeshModified(GeomOperationTypes.All);

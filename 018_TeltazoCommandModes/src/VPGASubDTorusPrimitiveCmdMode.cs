@@ -228,7 +228,7 @@ namespace Teltazo.CommandModes
             CreateTorusCommand.XPosition = new Distance(DistanceUnits.DISTANCE_UNIVERSAL, 0.0);
             CreateTorusCommand.YPosition = new Distance(DistanceUnits.DISTANCE_UNIVERSAL, 0.0);
             CreateTorusCommand.ZPosition = new Distance(DistanceUnits.DISTANCE_UNIVERSAL, 0.0);
-            CreateTorusCommand.RelativePosition = IwRelativePrimitivePosition.RELATIVE_CENTER;
+            CreateTorusCommand.RelativePosition = IwRelativePrimitivePosition.CenterOfPrimitive;
             CreateTorusCommand.Placement = new IwAxis2Placement(false);
 
             // This handler is detached in EndMode. Without that, a finished command would keep

@@ -19,7 +19,7 @@ namespace Teltazo.CommandModes
 			}
 			else
 			{
-				GraphNode vPGAOwner = Global.OpenContext.GetGeometryCreationOwner();
+				GraphNode vPGAOwner = Global.OpenContext.GetPartForGeometryCreation();
 				CurrentCommand = new CreateBrepTorusCmd(vPGAOwner);
 				// The object viewer is refreshed only when a new command is created, not when an
 				// existing one is reused.
@@ -47,7 +47,7 @@ namespace Teltazo.CommandModes
 			}
 			if (e.Key == Key.O)
 			{
-				cmd.RelativePosition = IwRelativeTorusPosition.OriginAtCentre;
+				cmd.RelativePosition = IwRelativeTorusPosition.CenterOfMiddle;
 				e.Handled = true;
 				return;
 			}

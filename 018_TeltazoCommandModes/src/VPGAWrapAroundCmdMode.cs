@@ -148,12 +148,12 @@ namespace Teltazo.CommandModes
       this.mouseDownX = iwMouseData.X;
       this.mouseDownY = iwMouseData.Y;
       this.MouseIsDown = true;
-      IwProjectionPlaneType projectionPlane = IwProjectionPlaneType.ViewPlane;
+      IwProjectionPlaneType projectionPlane = IwProjectionPlaneType.ViewportPlane;
       this.FirstPoint = false;
       IwSelectionType selectionType = IwSelectionType.Polygons;
       Global.ClearSelectionHits();
       if (this.SubDObject.ReferenceGeometry != null)
-        selectionType = IwSelectionType.ReferenceObject;
+        selectionType = IwSelectionType.ReferenceGeometry;
       IwSelectedPoint pickedPoint = new Selection(iwMouseData.X, iwMouseData.Y, projectionPlane, selectionType, Global.ActiveViewport).PickAndSnap(this.SubDObject.SnappingParameters, this.SelectedPoints);
       this.SelectedPoints.Add(pickedPoint);
       if (pickedPoint.ObjectHit == null)
@@ -343,7 +343,7 @@ namespace Teltazo.CommandModes
       this.AngleSnapEdge = (DalviReldge)null;
       this.ParallelAndPerpendicular = false;
       this.AxisSnapped = false;
-      IwProjectionPlaneType projectionPlane = IwProjectionPlaneType.ViewPlane;
+      IwProjectionPlaneType projectionPlane = IwProjectionPlaneType.ViewportPlane;
       this.mouseDownX = iwMouseData.X;
       this.mouseDownY = iwMouseData.Y;
       this.MouseIsDown = true;
@@ -354,7 +354,7 @@ namespace Teltazo.CommandModes
       IwSelectionType selectionType = IwSelectionType.Polygons;
       Global.ClearSelectionHits();
       if (this.SubDObject.ReferenceGeometry != null)
-        selectionType = IwSelectionType.ReferenceObject;
+        selectionType = IwSelectionType.ReferenceGeometry;
       IwSelectedPoint pickedPoint = new Selection(iwMouseData.X, iwMouseData.Y, projectionPlane, selectionType, Global.ActiveViewport).PickAndSnap(this.SubDObject.SnappingParameters, this.SelectedPoints);
       // A press on empty space, or with fewer than two curves, selects plane-cut mode. A hit with
       // two or more curves selects curve-on-mesh mode.
@@ -398,8 +398,8 @@ namespace Teltazo.CommandModes
       IwMouseData iwMouseData = mData;
       IwSelectionType selectionType = IwSelectionType.Polygons;
       if (this.SubDObject.ReferenceGeometry != null)
-        selectionType = IwSelectionType.ReferenceObject;
-      IwProjectionPlaneType projectionPlaneType = IwProjectionPlaneType.ViewPlane;
+        selectionType = IwSelectionType.ReferenceGeometry;
+      IwProjectionPlaneType projectionPlaneType = IwProjectionPlaneType.ViewportPlane;
       if (s_InMoveMode)
       {
         this.ProcessMouseMoveInMoveMode(iwMouseData);

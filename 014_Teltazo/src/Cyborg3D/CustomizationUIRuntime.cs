@@ -344,8 +344,8 @@ internal sealed class CustomizationUIRuntime : IDisposable
     private static VPGAUI.RibbonItemDisplayMode GetDisplayMode(ItemVariantBehavior behavior)
         => behavior switch
         {
-            ItemVariantBehavior.AlwaysLarge => VPGAUI.RibbonItemDisplayMode.LargeImageAndText,
-            ItemVariantBehavior.LargeAndMedium => VPGAUI.RibbonItemDisplayMode.LargeImageAndText,
+            ItemVariantBehavior.AlwaysLarge => VPGAUI.RibbonItemDisplayMode.LargeWithText,
+            ItemVariantBehavior.LargeAndMedium => VPGAUI.RibbonItemDisplayMode.LargeWithText,
             ItemVariantBehavior.AlwaysSmall => VPGAUI.RibbonItemDisplayMode.TextOnly,
             ItemVariantBehavior.AlwaysMedium => VPGAUI.RibbonItemDisplayMode.SmallImageAndText,
             ItemVariantBehavior.MediumAndSmall => VPGAUI.RibbonItemDisplayMode.SmallImageAndText,
@@ -499,7 +499,7 @@ internal sealed class CustomizationUIRuntime : IDisposable
                 return new RibbonControlGroup { ItemVariantBehavior = ItemVariantBehavior.All };
 
         return global::Teltazo.AvaloniaUI.BarsRibbonFactory.CreateControlGroup(
-            displayMode == VPGAUI.RibbonItemDisplayMode.LargeImageAndText ||
+            displayMode == VPGAUI.RibbonItemDisplayMode.LargeWithText ||
             displayMode == VPGAUI.RibbonItemDisplayMode.NoImage
                 ? VariantSize.Large
                 : displayMode == VPGAUI.RibbonItemDisplayMode.SmallImageAndText

@@ -2581,7 +2581,7 @@ namespace Teltazo.Cyborg3D
             center = default(IwVector3d);
             dimension = 0;
             dimensionVector = new IwVector3d(0.0, 0.0, 0.0);
-            if (subd == null || subd.DisplayMode != SubDDisplayMode.Cage)
+            if (subd == null || subd.DisplayMode != SubDDisplayMode.SubDCage)
             {
                 return false;
             }

@@ -259,7 +259,7 @@ namespace Teltazo.SubCommands
                                                  ZPosition.DistanceInUnits - ZHeight.DistanceInUnits);
                 tempPlacement = new IwAxis2Placement(origin, uDir, vDir);
             }
-            if (RelativeBoxPosition == IwRelativeBoxPosition.CenterOfBase)
+            if (RelativeBoxPosition == IwRelativeBoxPosition.CenterOfBottomFace)
             {
                 IwVector3d uDir = IwVector3d.UnitX;
                 IwVector3d vDir = IwVector3d.UnitY;
@@ -401,7 +401,7 @@ namespace Teltazo.SubCommands
                 YPosition = new Distance(Placement.Origin.y + YWidth.DistanceInUnits);
                 ZPosition = new Distance(Placement.Origin.z + ZHeight.DistanceInUnits);
             }
-            if (RelativeBoxPosition == IwRelativeBoxPosition.CenterOfBase)
+            if (RelativeBoxPosition == IwRelativeBoxPosition.CenterOfBottomFace)
             {
                 XPosition = new Distance(Placement.Origin.x + XLength.DistanceInUnits / 2.0);
                 YPosition = new Distance(Placement.Origin.y + YWidth.DistanceInUnits / 2.0);

@@ -258,7 +258,7 @@ namespace Teltazo.SubCommands
             var tempCommandPlacement = new IwAxis2Placement(false);
             // CenterOfVolume lowers the origin by half the height, so the position names the
             // middle of the cone. For example, Z = 100 and height = 100 give a base at Z = 50.
-            if (RelativePosition == IwRelativePrimitivePosition.CenterOfVolume)
+            if (RelativePosition == IwRelativePrimitivePosition.CenterOfPrimitive)
             {
                 var tempCommandOrigin = new IwVector3d(
                     XPosition.DistanceInUnits,

@@ -204,7 +204,7 @@ public class CreateCylinderCmd : InteractiveSubDCommand
 
         // Any RelativePosition other than CenterOfMass or CenterOfBottom keeps the default
         // placement built above and ignores the X, Y and Z settings.
-        if (RelativePosition == IwRelativePrimitivePosition.CenterOfMass)
+        if (RelativePosition == IwRelativePrimitivePosition.CenterOfPrimitive)
         {
             // For CenterOfMass the origin is moved down by half the height along Y, so the given
             // point ends up mid-height. Example: Y = 100 and height = 100 put the base at Y = 50.

@@ -205,7 +205,7 @@ namespace Teltazo.SubCommands
             }
             // Center shifts x and y by half the size while z stays at the reference point. For
             // example, X position 100 with length 100 gives an origin x of 50.
-            if (RelativeRectanglePosition == IwRelativeRectanglePosition.Center)
+            if (RelativeRectanglePosition == IwRelativeRectanglePosition.CenterOfRectangle)
             {
                 IwVector3d origin = new IwVector3d(XPosition.DistanceInUnits - 0.5*XLength.DistanceInUnits, 
                     YPosition.DistanceInUnits - 0.5 * YWidth.DistanceInUnits, ZPosition.DistanceInUnits);
@@ -322,7 +322,7 @@ namespace Teltazo.SubCommands
                 YPosition = new Distance(Placement.Origin.y);
                 ZPosition = new Distance(Placement.Origin.z);
             }
-            if (RelativeRectanglePosition == IwRelativeRectanglePosition.Center)
+            if (RelativeRectanglePosition == IwRelativeRectanglePosition.CenterOfRectangle)
             {
                 // For example, an origin x of 50 with length 100 gives an X position of 100. Z
                 // always equals the origin z.

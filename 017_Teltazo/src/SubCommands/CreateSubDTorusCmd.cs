@@ -221,7 +221,7 @@ public class CreateSubDTorusCmd : InteractiveSubDCommand
 
         // Any RelativePosition other than CenterOfMass or CenterOfBottom keeps the default
         // placement and ignores the X, Y and Z settings.
-        if (RelativePosition == IwRelativePrimitivePosition.CenterOfMass)
+        if (RelativePosition == IwRelativePrimitivePosition.CenterOfPrimitive)
         {
             // For CenterOfMass the given point is the torus centre itself.
             var pos = new IwVector3d(XPosition.DistanceInUnits, YPosition.DistanceInUnits, ZPosition.DistanceInUnits);

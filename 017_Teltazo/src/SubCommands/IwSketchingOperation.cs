@@ -191,7 +191,7 @@ namespace Teltazo.SubCommands
                 // the edge.
                 if (point.DistanceBetween(description.Point) < 1e-12)
                 {
-                    new Teltazo.SolidsSharp.Sketch.IwSketchConstraint(Teltazo.SolidsSharp.Sketch.IwConstraintType.COINCIDENT, sketch, sketchVertex, edge, 0.5, true);
+                    new Teltazo.SolidsSharp.Sketch.IwSketchConstraint(Teltazo.SolidsSharp.Sketch.IwConstraintType.PointsCoincident, sketch, sketchVertex, edge, 0.5, true);
                 }
                 else if (edge is Teltazo.SolidsSharp.Sketch.IwSketchLineEdge)
                 {
@@ -200,7 +200,7 @@ namespace Teltazo.SubCommands
                 }
                 else
                 {
-                    new Teltazo.SolidsSharp.Sketch.IwSketchConstraint(Teltazo.SolidsSharp.Sketch.IwConstraintType.COINCIDENT, sketch, sketchVertex, edge, -1.0, false);
+                    new Teltazo.SolidsSharp.Sketch.IwSketchConstraint(Teltazo.SolidsSharp.Sketch.IwConstraintType.PointsCoincident, sketch, sketchVertex, edge, -1.0, false);
                 }
             }
             else
@@ -249,7 +249,7 @@ namespace Teltazo.SubCommands
                         }
                         else
                         {
-                            new Teltazo.SolidsSharp.Sketch.IwSketchConstraint(Teltazo.SolidsSharp.Sketch.IwConstraintType.COINCIDENT, sketch, vertex, refEdge, -1.0, false);
+                            new Teltazo.SolidsSharp.Sketch.IwSketchConstraint(Teltazo.SolidsSharp.Sketch.IwConstraintType.PointsCoincident, sketch, vertex, refEdge, -1.0, false);
                         }
                     }
                 }

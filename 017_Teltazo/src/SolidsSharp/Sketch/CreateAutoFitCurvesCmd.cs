@@ -673,11 +673,11 @@ namespace Teltazo.SolidsSharp.Sketch
                     l1.SetSectionEdgeIds(line);
                     if (horiz)
                     {
-                        new IwSketchConstraint(IwConstraintType.horiz, sketch, l1);
+                        new IwSketchConstraint(IwConstraintType.HorizontalConstraint, sketch, l1);
                     }
                     else if (vert)
                     {
-                        new IwSketchConstraint(IwConstraintType.vert, sketch, l1);
+                        new IwSketchConstraint(IwConstraintType.VerticalConstraint, sketch, l1);
                     }
                     // Only lines longer than the lock-down size get a length constraint. This
                     // keeps the main sections of the outline from changing size when the sketch is

@@ -223,11 +223,11 @@ namespace Teltazo.SolidsSharp.Sketch
                         // orientation constraint is added.
                         if (bSnapHorizontal)
                         {
-                            new IwSketchConstraint(IwConstraintType.HorizLine, sketch, newLine);
+                            new IwSketchConstraint(IwConstraintType.HorizontalConstraint, sketch, newLine);
                         }
                         else if (bSnapVertical)
                         {
-                            new IwSketchConstraint(IwConstraintType.VertLine, sketch, newLine);
+                            new IwSketchConstraint(IwConstraintType.VerticalConstraint, sketch, newLine);
                         }
                     }
 

@@ -237,7 +237,7 @@ namespace Teltazo.SolidsSharp.Sketch
           case IwConstraintType.LINEAR:
           case IwConstraintType.YDISTANCE:
           case IwConstraintType.DISTANCE:
-          case IwConstraintType.VERTICAL:
+          case IwConstraintType.VerticalConstraint:
           case IwConstraintType.XDISTANCE:
             {
               IwVector3d pt1 = IwVector3d.Zero;
@@ -421,9 +421,9 @@ namespace Teltazo.SolidsSharp.Sketch
                   // unchanged.
                   if (Math.Abs(pt1.x - pt2.x) > 1e-6)
                   {
-                    if (dim.ConstraintType != IwConstraintType.VERTICAL)
+                    if (dim.ConstraintType != IwConstraintType.VerticalConstraint)
                     {
-                      dim.ConstraintType = IwConstraintType.VERTICAL;
+                      dim.ConstraintType = IwConstraintType.VerticalConstraint;
                       double dist = Math.Abs(pt1.x - pt2.x);
 
                       dim.Value = IwMath.SnapAndTruncate(dist);
@@ -675,7 +675,7 @@ namespace Teltazo.SolidsSharp.Sketch
             edges.Add(edge2);
             if (!(line1.AreConstrainedParallel(line2)))
             {
-              IwSketchConstraint newcon = new IwSketchConstraint(IwConstraintType.PARALLEL, sketch, line1, line2);
+              IwSketchConstraint newcon = new IwSketchConstraint(IwConstraintType.Parallel, sketch, line1, line2);
             }
           }
           else

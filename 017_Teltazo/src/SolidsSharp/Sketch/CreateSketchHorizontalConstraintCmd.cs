@@ -81,7 +81,7 @@ namespace Teltazo.SolidsSharp.Sketch
             {
                 for (int i = 1; i < VertIDs.Size; i++)
                 {                    
-                    IwSketchConstraint newHorizontalConstraint = new IwSketchConstraint(IwConstraintType.Horizontal, sk,
+                    IwSketchConstraint newHorizontalConstraint = new IwSketchConstraint(IwConstraintType.HorizontalConstraint, sk,
                         sk.GetVertexFromGuid(VertIDs[0]), sk.GetVertexFromGuid(VertIDs[i]));
 
                     newConstraintIds.Add(newHorizontalConstraint.m_uniqueID);
@@ -93,7 +93,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 // edges, nothing is created.
                 for (int i = 0; i < EdgeIDs.Size; i++)
                 {                    
-                    IwSketchConstraint newHorizontalConstraint = new IwSketchConstraint(IwConstraintType.Horizontal, sk, sk.GetEdgeFromGuid(EdgeIDs[i]));
+                    IwSketchConstraint newHorizontalConstraint = new IwSketchConstraint(IwConstraintType.HorizontalConstraint, sk, sk.GetEdgeFromGuid(EdgeIDs[i]));
                     newConstraintIds.Add(newHorizontalConstraint.m_uniqueID);
                 }
             }

@@ -168,11 +168,11 @@ namespace Teltazo.SolidsSharp.Sketch
                 // lines get no constraint.
                 if (Math.Abs(StartInfo.Point.y - EndInfo.Point.y) < 1e-12 && Math.Abs(StartInfo.Point.x - EndInfo.Point.x) > 10.0)
                 {
-                    IwSketchConstraint newCons = new IwSketchConstraint(IwConstraintType.eHorizontalEdgeConstraint, sketch, newEdge);
+                    IwSketchConstraint newCons = new IwSketchConstraint(IwConstraintType.HorizontalConstraint, sketch, newEdge);
                 }
                 if (Math.Abs(StartInfo.Point.x - EndInfo.Point.x) < 1e-12 && Math.Abs(StartInfo.Point.y - EndInfo.Point.y) > 10.0)
                 {
-                    IwSketchConstraint newVertCons = new IwSketchConstraint(IwConstraintType.eVerticalEdgeConstraint, sketch, newEdge);
+                    IwSketchConstraint newVertCons = new IwSketchConstraint(IwConstraintType.VerticalConstraint, sketch, newEdge);
                 }
             }
 

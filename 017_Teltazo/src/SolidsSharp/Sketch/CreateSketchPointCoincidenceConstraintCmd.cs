@@ -108,7 +108,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
             // The anchor is passed first and the other vertex second, for each pair.
             IwSketchConstraint constraint =
-               new IwSketchConstraint(IwConstraintType.kConstraintCoincident,
+               new IwSketchConstraint(IwConstraintType.PointsCoincident,
                                       sketch,
                                       sketch.GetVertexFromGuid(VertIDs[0]),
                                       sketch.GetVertexFromGuid(vertexId));

@@ -137,11 +137,11 @@ namespace Teltazo.SolidsSharp.Sketch
                 {
                     if (System.Math.Abs( NewEdge.StartPoint.y - NewEdge.EndPoint.y ) < 1.0e-12)
                     {
-                        IwSketchConstraint horzConstraint = new IwSketchConstraint( IwConstraintType.Horizontal, sketch, NewEdge );
+                        IwSketchConstraint horzConstraint = new IwSketchConstraint( IwConstraintType.HorizontalConstraint, sketch, NewEdge );
                     }
                     if (System.Math.Abs( NewEdge.StartPoint.x - NewEdge.EndPoint.x ) < 1.0e-12)
                     {
-                        IwSketchConstraint vertConstraint = new IwSketchConstraint( IwConstraintType.Vertical, sketch, NewEdge );
+                        IwSketchConstraint vertConstraint = new IwSketchConstraint( IwConstraintType.VerticalConstraint, sketch, NewEdge );
                     }
                 }
             }

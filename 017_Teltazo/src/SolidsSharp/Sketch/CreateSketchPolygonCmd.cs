@@ -173,10 +173,10 @@ namespace Teltazo.SolidsSharp.Sketch
             // Every side is constrained equal to the first side, rather than chained, so one
             // reference drives all the sides.
             for (var i = 1; i < edges.Size; ++i)
-                _ = new IwSketchConstraint(IwConstraintType.iw_equal, sketch, edges.FirstElement, edges[i]);
+                _ = new IwSketchConstraint(IwConstraintType.Equal, sketch, edges.FirstElement, edges[i]);
 
             for (var i = 1; i < lines.Size; ++i)
-                _ = new IwSketchConstraint(IwConstraintType.iw_equal, sketch, lines.FirstElement, lines[i]);
+                _ = new IwSketchConstraint(IwConstraintType.Equal, sketch, lines.FirstElement, lines[i]);
             
             var result = new GeomCommandExecutionResult(GeomOperationTypes.update);
 

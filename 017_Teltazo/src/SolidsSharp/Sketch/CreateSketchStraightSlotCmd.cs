@@ -158,11 +158,11 @@ namespace Teltazo.SolidsSharp.Sketch
             // centre line are created.
             if (!RemoveConstraints)
             {
-                _ = new IwSketchConstraint(IwConstraintType.iw_parallel, sketch, lineA, lineB);
-                _ = new IwSketchConstraint(IwConstraintType.iw_tangent, sketch, lineA, arcToLineA);
-                _ = new IwSketchConstraint(IwConstraintType.iw_tangent, sketch, lineB, arcToLineA);
-                _ = new IwSketchConstraint(IwConstraintType.iw_tangent, sketch, lineA, arcToLineB);
-                _ = new IwSketchConstraint(IwConstraintType.iw_tangent, sketch, lineB, arcToLineB);
+                _ = new IwSketchConstraint(IwConstraintType.Parallel, sketch, lineA, lineB);
+                _ = new IwSketchConstraint(IwConstraintType.Tangent, sketch, lineA, arcToLineA);
+                _ = new IwSketchConstraint(IwConstraintType.Tangent, sketch, lineB, arcToLineA);
+                _ = new IwSketchConstraint(IwConstraintType.Tangent, sketch, lineA, arcToLineB);
+                _ = new IwSketchConstraint(IwConstraintType.Tangent, sketch, lineB, arcToLineB);
 
                 IwSketchEdge swmhLine = new IwSketchLineEdge(sketch, IwSketchEdgeClassification.sketchPath);
                 // The construction line from start to end keeps the slot's centre axis available

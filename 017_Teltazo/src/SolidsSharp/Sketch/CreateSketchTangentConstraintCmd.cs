@@ -101,7 +101,7 @@ namespace Teltazo.SolidsSharp.Sketch
          if (this.EdgeIDs.Size == 2)
          {
             IwSketchConstraint constraint = 
-               new IwSketchConstraint(IwConstraintType.kConstraintTangent,
+               new IwSketchConstraint(IwConstraintType.Tangent,
                                       sketch,
                                       sketch.GetEdgeFromGuid(this.EdgeIDs[0]),
                                       sketch.GetEdgeFromGuid(this.EdgeIDs[1]));
@@ -173,7 +173,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
                   // The tangent constraint is built from the vertex alone.
                   IwSketchConstraint tangentConstraint = 
-                     new IwSketchConstraint(IwConstraintType.kConstraintTangent,
+                     new IwSketchConstraint(IwConstraintType.Tangent,
                                             sketch,
                                             sketch.GetVertexFromGuid(vertexId));
 

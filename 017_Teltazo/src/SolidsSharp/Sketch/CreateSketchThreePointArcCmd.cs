@@ -204,8 +204,8 @@ namespace Teltazo.SolidsSharp.Sketch
 
             if (CreateTangentArc)
             {
-                _ = new IwSketchConstraint(IwConstraintType.iw_tangent, sketch, start);
-                _ = new IwSketchConstraint(IwConstraintType.iw_tangent, sketch, end);
+                _ = new IwSketchConstraint(IwConstraintType.Tangent, sketch, start);
+                _ = new IwSketchConstraint(IwConstraintType.Tangent, sketch, end);
                 // Tangency only takes effect after the solver runs; if the solve fails, the whole
                 // command reports failure.
                 if (GlobalCallback.SketchLoadConstraintsAndSolve(SketchExec.Sketch) != SolverResultFlag.Success)

@@ -81,7 +81,7 @@ namespace Teltazo.SolidsSharp.Sketch
             {
                 for (int i = 1; i < VertIDs.Size; i++)
                 {                    
-                    IwSketchConstraint newVerticalConstraint = new IwSketchConstraint(IwConstraintType.Vertical, sk,
+                    IwSketchConstraint newVerticalConstraint = new IwSketchConstraint(IwConstraintType.VerticalConstraint, sk,
                         sk.GetVertexFromGuid(VertIDs[0]), sk.GetVertexFromGuid(VertIDs[i]));
                     newConstraintIds.Add(newVerticalConstraint.m_uniqueID);
                 }
@@ -92,7 +92,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 // edges, nothing is created.
                 for (int i = 0; i < EdgeIDs.Size; i++)
                 {                    
-                    IwSketchConstraint newVerticalConstraint = new IwSketchConstraint(IwConstraintType.Vertical, sk, sk.GetEdgeFromGuid(EdgeIDs[i]));
+                    IwSketchConstraint newVerticalConstraint = new IwSketchConstraint(IwConstraintType.VerticalConstraint, sk, sk.GetEdgeFromGuid(EdgeIDs[i]));
                     newConstraintIds.Add(newVerticalConstraint.m_uniqueID);
                 }
             }
