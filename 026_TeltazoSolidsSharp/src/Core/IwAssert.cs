@@ -21,12 +21,11 @@ namespace Teltazo.SolidsSharp.Core
 
 		/// <summary>
 		/// The kernel build's expiry check. The expiry date is not part of this source, so the check
-		/// can never confirm that the build is current: it reports <see cref="IwStatus.Error"/>, and the
+		/// can never confirm that the build is current: it returns <see cref="IwStatus.Error"/>, and the
 		/// callers go on as they always have with its result.
 		/// </summary>
 		public static IwStatus CheckSolidsSharpTimeBomb()
 		{
-			Report("IwAssert.CheckSolidsSharpTimeBomb", "expiry date unknown", string.Empty, string.Empty, 0);
 			return IwStatus.Error;
 		}
 

@@ -223,30 +223,12 @@ namespace Teltazo.SolidsSharp.Core
 		}
 
 		/// <summary>
-		/// The blend weight at the normalized parameter, falling from 1 at 0 to 0 at 1, as
-		/// Curve.IwCurve.ComputeBlend computes it (degree 2 is a cosine ease; higher degrees take the
-		/// y of the cubic Hermite from (0,1) to (1,0), end tangents (1.5 * bias, 0), where x equals
-		/// the parameter). Worked here so that Core does not depend on the curve classes.
+		/// The blend weight at the normalized parameter, falling from 1 at 0 to 0 at 1: the curve
+		/// classes' IwCurve.ComputeBlend, with both biases 1 unless given.
 		/// </summary>
 		public static double ComputeBlend(double dNormalizedParameter, int lBlendDegree, double dStartBias = 1.0, double dEndBias = 1.0)
 		{
-			double dBlend = 1 - dNormalizedParameter;
-			if (lBlendDegree <= 1 || (dStartBias == 0.0 && dEndBias == 0.0))
-				return dBlend;
-			if (lBlendDegree == 2)
-				return (Math.Cos(dNormalizedParameter * Math.PI) + 1.0) / 2.0;
-			if (dNormalizedParameter < 0.0 || dNormalizedParameter > 1.0)
-				return dBlend;
-			double dA = 1.5 * dStartBias, dB = 1.5 * dEndBias;
-			Func<double, double> x = s => (s * s * s - 2 * s * s + s) * dA + (-2 * s * s * s + 3 * s * s) + (s * s * s - s * s) * dB;
-			double dLo = 0.0, dHi = 1.0;
-			for (int i = 0; i < 60; i++)
-			{
-				double dMid = 0.5 * (dLo + dHi);
-				if (x(dMid) < dNormalizedParameter) dLo = dMid; else dHi = dMid;
-			}
-			double dS = 0.5 * (dLo + dHi);
-			return 2 * dS * dS * dS - 3 * dS * dS + 1;
+			return Curve.IwCurve.ComputeBlend(dNormalizedParameter, lBlendDegree, dStartBias, dEndBias);
 		}
 
 		/// <summary>
