@@ -225,7 +225,7 @@ namespace Teltazo.AvaloniaUI
                 // A failed solve only raises an assertion. The views are still refreshed and
                 // Success is still returned, so the typed value stays applied to the dimension.
                 if (GlobalCore.GlobalLibrary.GlobalCallback.SketchLoadConstraintsAndSolve(this.SketchExec.Sketch) !=
-                    SolverResultFlag.Successful)
+                    SolverResultFlag.Ok)
                 {// throw up error dialog
                     IwAssert.Fails("Fails to Solve All Parameters and Update Dimensions");
                 }

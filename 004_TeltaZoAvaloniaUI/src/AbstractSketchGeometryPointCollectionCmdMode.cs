@@ -299,7 +299,7 @@ namespace Teltazo.AvaloniaUI
             IwEdge edgeSubObjectHit = selPoint.SubObjectHit as IwEdge;
             if (edgeSubObjectHit is not null && !edgeSubObjectHit.IsDisposed)
             {
-                return new IwSketchVertexCreationInfo((selPoint.ObjectHit as VPGABrepObject).UniqueGUID, selPoint.ClosestPointOnObject, edgeSubObjectHit.UniqueId, TopologyType.EDGE);
+                return new IwSketchVertexCreationInfo((selPoint.ObjectHit as VPGABrepObject).UniqueGUID, selPoint.ClosestPointOnObject, edgeSubObjectHit.UniqueId, TopologyType.Edge);
             }
 
             IwSketchEdge sketchEdgeSubObjectHit = selPoint.SubObjectHit as IwSketchEdge;
@@ -308,27 +308,27 @@ namespace Teltazo.AvaloniaUI
             if (sketchEdgeSubObjectHit is not null && !sketchEdgeSubObjectHit.IsDisposed &&
                     (object)selPoint.ObjectHit != SketchObject)
             {
-                return new IwSketchVertexCreationInfo((selPoint.ObjectHit as VPGASketchObject).UniqueGUID, selPoint.ClosestPointOnObject, sketchEdgeSubObjectHit.UniqueId, TopologyType.EDGE);
+                return new IwSketchVertexCreationInfo((selPoint.ObjectHit as VPGASketchObject).UniqueGUID, selPoint.ClosestPointOnObject, sketchEdgeSubObjectHit.UniqueId, TopologyType.Edge);
             }
 
             IwSketchVertex vertexSubObjectHit = selPoint.SubObjectHit as IwSketchVertex;
             if (vertexSubObjectHit is not null && !vertexSubObjectHit.IsDisposed)
             {
                 return new IwSketchVertexCreationInfo(selPoint.ClosestPointOnObject, vertexSubObjectHit.UniqueGUID,
-                     TopologyType.VERTEX);
+                     TopologyType.Vertex);
             }
 
             if (sketchEdgeSubObjectHit is not null && !sketchEdgeSubObjectHit.IsDisposed)
             {
                 return new IwSketchVertexCreationInfo(selPoint.ClosestPointOnObject, sketchEdgeSubObjectHit.UniqueGUID,
-                     TopologyType.EDGE);
+                     TopologyType.Edge);
             }
 
             IwSketchFace sketchFaceSubObjectHit = selPoint.SubObjectHit as IwSketchFace;
             if (sketchFaceSubObjectHit is not null && !sketchFaceSubObjectHit.IsDisposed)
             {
                 return new IwSketchVertexCreationInfo(selPoint.ClosestPointOnObject, sketchFaceSubObjectHit.UniqueGUID,
-                     TopologyType.FACE);
+                     TopologyType.Face);
             }
 
             IwSketchPrimitive sketchPrimitiveSubObjectHit = selPoint.SubObjectHit as IwSketchPrimitive;
@@ -859,7 +859,7 @@ namespace Teltazo.AvaloniaUI
                                 updatedPoint = SketchObject.ProjectPointToSketchPlane(pickedPoint.ClosestPointOnObject);
                                 hitVertexSketch.SetSubObjectUnderCursor(hitVertex,
                                     null,
-                                    TopologyType.VERTEX);
+                                    TopologyType.Vertex);
                                 hitVertexSketch.Invalidate();
                             }
 
@@ -876,7 +876,7 @@ namespace Teltazo.AvaloniaUI
                                 updatedPoint = SketchObject.ProjectPointToSketchPlane(pickedPoint.ClosestPointOnObject);
                                 hitVertexBrep.SetSubObjectUnderCursor(hitBrepVertex,
                                             null,
-                                            TopologyType.VERTEX);
+                                            TopologyType.Vertex);
                                 hitVertexBrep.Invalidate();
                                 HoveredBrepObject = hitVertexBrep;
                             }
@@ -902,7 +902,7 @@ namespace Teltazo.AvaloniaUI
                                     updatedPoint = SketchObject.ProjectPointToSketchPlane(P1);
                                     hitVertexSketch.SetSubObjectUnderCursor(hitSketchEdge,
                                         null,
-                                        TopologyType.EDGE);
+                                        TopologyType.Edge);
                                     hitVertexSketch.Invalidate();
                                     pickedPoint.SubObjectHit = hitSketchEdge;
                                     pickedPoint.ClosestPointOnObject = updatedPoint;
@@ -925,7 +925,7 @@ namespace Teltazo.AvaloniaUI
                                     updatedPoint = SketchObject.ProjectPointToSketchPlane(P1);
                                     eitherHitBrep.SetSubObjectUnderCursor(hitBrepEdge,
                                         null,
-                                        TopologyType.EDGE);
+                                        TopologyType.Edge);
                                     eitherHitBrep.Invalidate();
                                     HoveredBrepObject = eitherHitBrep;
 

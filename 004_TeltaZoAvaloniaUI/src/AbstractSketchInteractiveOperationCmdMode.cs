@@ -44,7 +44,7 @@ namespace Teltazo.AvaloniaUI
             IwParameterStatus status = ConvertStringToDoubleValue(keyboardString, out double value);
             if(status != IwParameterStatus.OK)
             {
-                return IwStatus.FAIL;
+                return IwStatus.Error;
             }
             if (CurrentCommand != null)
             {

@@ -118,7 +118,7 @@ namespace Teltazo.AvaloniaUI
         {
             // The filter is set before base.BeginMode so the mode starts with single sketch-edge
             // selection.
-            ActiveSelectionFilter = TopologyType.SketchEdge;
+            ActiveSelectionFilter = TopologyType.Edge;
             ActiveFilterOptions = SubObjectOptions.SelectSingle;
             base.BeginMode(workingCommand);
             GlobalCore.UICallback.SetPropertyGridObject(this);

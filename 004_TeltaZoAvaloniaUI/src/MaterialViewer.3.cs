@@ -656,7 +656,7 @@ namespace Teltazo.AvaloniaUI
         private static void RefreshMaterialGraphics(AbsGeometricObject materialObject)
         {
             materialObject.DisplayMaterials = true;
-            materialObject.Invalidate(ValidationTypes.Materials);
+            materialObject.Invalidate(ValidationTypes.Shader);
             materialObject.Invalidate(ValidationTypes.CachedData);
             materialObject.Invalidate(ValidationTypes.Every);
             materialObject.UpdateGraphicCache();

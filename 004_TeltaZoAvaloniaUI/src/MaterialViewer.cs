@@ -178,7 +178,7 @@ namespace Teltazo.AvaloniaUI
             if (filter == TopologyType.Solid)
                 return true;
             // None is treated like Surface and needs a face whose type matches the object kind.
-            if (filter == TopologyType.Surface || filter == TopologyType.None)
+            if (filter == TopologyType.Surface || filter == TopologyType.Unknown)
             {
                 return (materialTarget is VPGABrepObject && face is IwFace)
                     || (materialTarget is VPGASubDObject && face is Teltazo.SolidsSharp.Polygon.IwPolyFace)

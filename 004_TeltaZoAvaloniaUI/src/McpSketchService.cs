@@ -470,9 +470,9 @@ public sealed class McpSketchService
             if (!body.SketchExec.IsValid(ValidationTypes.Geometry))
             {
                 var status = new Teltazo.SketchingKernel.IwSketchInterface(body.Sketch).LoadConstraintsAndSolve();
-                body.Sketch.ConstraintsConverge = status == SolverResultFlag.Success;
+                body.Sketch.ConstraintsConverge = status == SolverResultFlag.Ok;
                 body.Sketch.ConstraintsRedundant = status == SolverResultFlag.WellConstrainedButRedundant;
-                if (status is not SolverResultFlag.Success and not SolverResultFlag.WellConstrainedButRedundant) throw new InvalidOperationException("Sketch solver did not converge: " + status);
+                if (status is not SolverResultFlag.Ok and not SolverResultFlag.WellConstrainedButRedundant) throw new InvalidOperationException("Sketch solver did not converge: " + status);
                 body.SketchExec.Validate(ValidationTypes.Geometry);
             }
             body.Sketch.UpdateCurves();
@@ -552,7 +552,7 @@ public sealed class McpSketchService
             var ids = lineIds.EnumerateArray().Select(McpSketchInputs.Id).ToArray();
             if (ids[0] == ids[1]) throw new ArgumentException("Choose two different construction lines.");
             var lines = ids.Select(id => body.Sketch.GetEdgeFromGuid(id) as IwSketchLineEdge).ToArray();
-            if (lines.Any(line => line is null || line.Classification != IwSketchEdgeClassification.Construction)) throw new ArgumentException("constructionLineIds must identify two construction line edges in this sketch.");
+            if (lines.Any(line => line is null || line.Classification != IwSketchEdgeClassification.ConstructionCurve)) throw new ArgumentException("constructionLineIds must identify two construction line edges in this sketch.");
             var a0 = lines[0]!.StartPoint; var b0 = lines[1]!.StartPoint;
             var ad = lines[0]!.EndPoint - a0; var bd = lines[1]!.EndPoint - b0;
             var denominator = ad.x * bd.y - ad.y * bd.x;

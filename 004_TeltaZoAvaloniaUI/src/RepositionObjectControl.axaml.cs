@@ -144,7 +144,7 @@ namespace Teltazo.AvaloniaUI
             // marked stale before the views repaint.
             m_subdivObject.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.ObjGraph
                             | Teltazo.SolidsSharp.Core.ValidationTypes.TopologyGraph
-                            | Teltazo.SolidsSharp.Core.ValidationTypes.Topology
+                            | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry
                             | Teltazo.SolidsSharp.Core.ValidationTypes.SubDShadow
                             | Teltazo.SolidsSharp.Core.ValidationTypes.GraphicsShadow 
                             | Teltazo.SolidsSharp.Core.ValidationTypes.ObjBoundingBox);

@@ -1053,7 +1053,7 @@ namespace Teltazo.AvaloniaUI
                             AbsGeometricObject? geom = selectedObject.GetSingleOutput<AbsGeometricObject>();
                             if (geom != null)
                             {
-                                Global.OpenContext.ObjectExec.Select(geom, SelectAction.Toggle);
+                                Global.OpenContext.ObjectExec.Select(geom, SelectAction.ToggleSelection);
                             }
                         }
                         selectedObject.Edit();
@@ -1096,7 +1096,7 @@ namespace Teltazo.AvaloniaUI
                     {
                         if (selectedObject.IsNodeVisible)
                         {
-                            Global.OpenContext.ObjectExec.Select(selectedObject, SelectAction.Toggle);
+                            Global.OpenContext.ObjectExec.Select(selectedObject, SelectAction.ToggleSelection);
                         }
                         (parentNode as GraphNode).Edit();
                         Global.RepaintAllViews();
@@ -2698,14 +2698,14 @@ namespace Teltazo.AvaloniaUI
             {
                 TopoHideFacesCmd command = new TopoHideFacesCmd(SubdExecutive);
                 command.Send();
-                SubdObject.Invalidate(ValidationTypes.Axis2Placement | ValidationTypes.Destinations);
+                SubdObject.Invalidate(ValidationTypes.None | ValidationTypes.Destinations);
             }
 
             if (BrepExecutive != null)
             {
                 TopoHideFacesCmd commandBrep = new TopoHideFacesCmd(BrepExecutive);
                 commandBrep.Send();
-                BrepObject.Invalidate(ValidationTypes.Axis2Placement | ValidationTypes.Destinations);
+                BrepObject.Invalidate(ValidationTypes.None | ValidationTypes.Destinations);
             }
 
             Global.RepaintAllViews();
@@ -2794,7 +2794,7 @@ namespace Teltazo.AvaloniaUI
             // the same current editing object.
             TopoUnHideFacesCmd command = new TopoUnHideFacesCmd(SubdExecutive);
             command.Send();
-            SubdObject.Invalidate(ValidationTypes.Axis2Placement | ValidationTypes.Subscribers | ValidationTypes.AllDataTypes);
+            SubdObject.Invalidate(ValidationTypes.None | ValidationTypes.Subscribers | ValidationTypes.AllDataTypes);
 
             Global.RepaintAllViews();
         }
@@ -2823,7 +2823,7 @@ namespace Teltazo.AvaloniaUI
                         faces.Add(i);
                     }
                     mesh.ShowFaces(faces);
-                    mesh.Invalidate(ValidationTypes.Axis2Placement | ValidationTypes.Subscribers | ValidationTypes.AllDataTypes);
+                    mesh.Invalidate(ValidationTypes.None | ValidationTypes.Subscribers | ValidationTypes.AllDataTypes);
                 }
 
                 SubdObject.SubDExec.IsolatedOpenEdges = false;
@@ -2844,7 +2844,7 @@ namespace Teltazo.AvaloniaUI
             // GeometricData is invalidated separately after the combined invalidate, so the
             // markings are rebuilt.
             command.Send();
-            SubdObject.Invalidate(ValidationTypes.Axis2Placement | ValidationTypes.Subscribers | ValidationTypes.AllDataTypes);
+            SubdObject.Invalidate(ValidationTypes.None | ValidationTypes.Subscribers | ValidationTypes.AllDataTypes);
             SubdObject.Invalidate(ValidationTypes.GeometricData);
 
             Global.RepaintAllViews();

@@ -822,7 +822,7 @@ namespace Teltazo.AvaloniaUI {
             // The selection set is built before AddToMesh runs, so NumberOfFaces still holds the
             // pre-append count that the IDs above are based on.
             if (ids.Size > 0) {
-                var selectionSet = (MeshFaceSelection)AbstractTopologySelection.CreateSelection(meshObj.MeshExec, TopologyType.MeshFace);
+                var selectionSet = (MeshFaceSelection)AbstractTopologySelection.CreateSelection(meshObj.MeshExec, TopologyType.Face);
                 selectionSet.Name = "add_to_mesh_" + selNumbers;
                 selectionSet.AddIDArray(ids.ToArray());
                 meshObj.MeshExec.SelectionSets.Add(selectionSet);

@@ -1987,7 +1987,7 @@ namespace Teltazo.AvaloniaUI
 
 			command.Send();
 
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 		}
 
@@ -2146,7 +2146,7 @@ namespace Teltazo.AvaloniaUI
 			SketchFilletToArcsCmd command = new SketchFilletToArcsCmd(SketchExecutive!, null!);
 			command.Send();
 
-			SketchObject.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 		}
 
@@ -2348,7 +2348,7 @@ namespace Teltazo.AvaloniaUI
 
 			// Invalidating after pushing a mode refreshes the section and fit display straight
 			// away, before the mode does any work.
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 		}
 
@@ -2380,7 +2380,7 @@ namespace Teltazo.AvaloniaUI
 		{
 			SketchObject!.CommandModeManager.PushCommandMode<VPGASketchFitNurbCmdMode>();
 
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 		}
 
@@ -2413,7 +2413,7 @@ namespace Teltazo.AvaloniaUI
 			CreateFitArcsToCircleCmd command = new CreateFitArcsToCircleCmd(SketchObject!.SketchExec);
 			command.Send();
 
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 
 		}
@@ -2446,7 +2446,7 @@ namespace Teltazo.AvaloniaUI
 		{
 			SketchObject!.CommandModeManager.PushCommandMode<CreateFitLineCmdMode>();
 
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 		}
 
@@ -2478,7 +2478,7 @@ namespace Teltazo.AvaloniaUI
 		{
 			SketchObject!.CommandModeManager.PushCommandMode<CreateAutoFitCurvesCmdMode>();
 
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 		}
 
@@ -2510,7 +2510,7 @@ namespace Teltazo.AvaloniaUI
 		{
 			SketchObject!.CommandModeManager.PushCommandMode<CreateFitCircleCmdMode>();
 
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 		}
 
@@ -2543,7 +2543,7 @@ namespace Teltazo.AvaloniaUI
 			CreateFitSingleCircleCmd command = new CreateFitSingleCircleCmd(SketchObject!.SketchExec);
 			command.Send();
 
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 		}
 
@@ -2934,7 +2934,7 @@ namespace Teltazo.AvaloniaUI
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 		}
 
@@ -3190,7 +3190,7 @@ namespace Teltazo.AvaloniaUI
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 
 		}
@@ -3228,7 +3228,7 @@ namespace Teltazo.AvaloniaUI
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 		}
 
@@ -3265,7 +3265,7 @@ namespace Teltazo.AvaloniaUI
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 		}
 
@@ -3302,7 +3302,7 @@ namespace Teltazo.AvaloniaUI
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 		}
 
@@ -3339,7 +3339,7 @@ namespace Teltazo.AvaloniaUI
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 		}
 
@@ -3549,7 +3549,7 @@ namespace Teltazo.AvaloniaUI
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 		}
 
@@ -3586,7 +3586,7 @@ namespace Teltazo.AvaloniaUI
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 		}
 
@@ -3710,7 +3710,7 @@ namespace Teltazo.AvaloniaUI
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 		}
 
@@ -3747,7 +3747,7 @@ namespace Teltazo.AvaloniaUI
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 		}
 
@@ -3784,7 +3784,7 @@ namespace Teltazo.AvaloniaUI
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 		}
 
@@ -3821,7 +3821,7 @@ namespace Teltazo.AvaloniaUI
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 		}
 
@@ -3858,7 +3858,7 @@ namespace Teltazo.AvaloniaUI
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 		}
 
@@ -3895,7 +3895,7 @@ namespace Teltazo.AvaloniaUI
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 		}
 
@@ -3967,7 +3967,7 @@ namespace Teltazo.AvaloniaUI
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 		}
 
@@ -4004,7 +4004,7 @@ namespace Teltazo.AvaloniaUI
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 		}
 
@@ -4174,7 +4174,7 @@ namespace Teltazo.AvaloniaUI
 			SketchMakeConstructionEdgesCmd command = new SketchMakeConstructionEdgesCmd(SketchExecutive!);
 			command.Send();
 
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 		}
 
@@ -4207,11 +4207,11 @@ namespace Teltazo.AvaloniaUI
 			SketchMakeNonConstructionEdgesCmd command = new SketchMakeNonConstructionEdgesCmd(SketchExecutive!);
 			command.Send();
 
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 
 			// A second invalidate and repaint run after the first.
-			SketchObject!.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 			Global.RepaintAllViews();
 		}
 
@@ -4318,7 +4318,7 @@ namespace Teltazo.AvaloniaUI
 			if (e.Command == ShowFilletsCmd)
 			{
 				SketchObject!.SuppressFillets = (bool)commandParameter.IsChecked;
-				SketchObject.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+				SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 				Global.RepaintAllViews();
 			}
 		}
@@ -4342,7 +4342,7 @@ namespace Teltazo.AvaloniaUI
 			if (e.Command == ShowSectionVerticesCmd)
 			{
 				SketchObject!.SuppressSectionVertices = (bool)commandParameter.IsChecked;
-				SketchObject.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+				SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 				Global.RepaintAllViews();
 			}
 		}
@@ -4353,7 +4353,7 @@ namespace Teltazo.AvaloniaUI
 			if (e.Command == ShowTrimmingCmd)
 			{
 				SketchObject!.SuppressTrimming = (bool)commandParameter.IsChecked;
-				SketchObject.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+				SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 				Global.RepaintAllViews();
 			}
 		}
@@ -4364,7 +4364,7 @@ namespace Teltazo.AvaloniaUI
 			if (e.Command == ShowMirrorEdgesCmd)
 			{
 				SketchObject!.SuppressMirrors = (bool)commandParameter.IsChecked;
-				SketchObject.Invalidate(ValidationTypes.Topology | ValidationTypes.Geometry | ValidationTypes.Inputs);
+				SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
 				Global.RepaintAllViews();
 			}
 		}

@@ -340,7 +340,7 @@ public partial class UISubDModelingCommands
         cmd.Send();
         // After the command runs, the executive's symmetry type is set to None here as well, so
         // anything reading SymmetryType sees no symmetry once this handler returns.
-        SubdObject.SubDExec.SymmetryType = Teltazo.SolidsSharp.Core.IwSymmetryType.None;
+        SubdObject.SubDExec.SymmetryType = Teltazo.SolidsSharp.Core.IwSymmetryType.NoSymmetry;
 
         Teltazo.VPGATopLevelObjects.VPGASubDObject subdob = SubdObject;
         subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions_1 | Teltazo.SolidsSharp.Core.ValidationTypes.Assembly | Teltazo.SolidsSharp.Core.ValidationTypes.AppearanceIndex | Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions);

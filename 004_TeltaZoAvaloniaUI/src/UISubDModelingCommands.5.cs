@@ -578,7 +578,7 @@ namespace Teltazo.AvaloniaUI
             {
                 var cmd = new TopoSelectInvertCmd(AbsExecutive);
                 cmd.Send();
-                GeomObject.Invalidate(ValidationTypes.Selection);
+                GeomObject.Invalidate(ValidationTypes.SubObjectSelection);
             }
             else
             {
@@ -616,7 +616,7 @@ namespace Teltazo.AvaloniaUI
                 return;
 
             selectionMode.SelectPartialSubDLoop();
-            GeomObject.Invalidate(ValidationTypes.Selection);
+            GeomObject.Invalidate(ValidationTypes.SubObjectSelection);
 
             // The mode is fetched again as the base type so the gizmo is re-snapped to the new
             // loop selection.

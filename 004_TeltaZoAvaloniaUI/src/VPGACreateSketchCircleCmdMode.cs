@@ -59,7 +59,7 @@ namespace Teltazo.AvaloniaUI
                 PropertyChangeNotificationTurnedOff = false;
             }
             CreateDimension = false;
-            return IwStatus.SUCCESS;
+            return IwStatus.Success;
         }
 
         public override void Render(Viewport viewport)

@@ -175,7 +175,7 @@ namespace Teltazo.AvaloniaUI
             base.BeginMode(null);
             if (CurrentCommand == null)
             {
-                IwSketchVertexCreationInfo kInfo = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.None);
+                IwSketchVertexCreationInfo kInfo = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.Unknown);
                 CurrentCommand = new CreateSketchPolygonCmd(TempSketchExec, 6);
             }
         }

@@ -282,7 +282,7 @@ namespace Teltazo.AvaloniaUI
             base.BeginMode(null);
             if (CurrentCommand == null)
             {
-                IwSketchVertexCreationInfo kInfo = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.None);
+                IwSketchVertexCreationInfo kInfo = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.Unknown);
                 // The preview command runs on the temporary sketch; only
                 // SendPermanentCommandIfNecessary writes to the real sketch.
                 CurrentCommand = new CreateSketchStraightSlotCmd(TempSketchExec,0.0);

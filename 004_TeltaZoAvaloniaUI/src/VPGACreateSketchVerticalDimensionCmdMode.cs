@@ -213,7 +213,7 @@ namespace Teltazo.AvaloniaUI
             SketchObject.Invalidate(ValidationTypes.CMD_VALIDATION_TYPES | ValidationTypes.GEOMETRY);
             Global.RepaintAllViews();
             MouseIsDown = false;
-            return IwStatus.SUCCESS;
+            return IwStatus.Success;
         }
     }
 }

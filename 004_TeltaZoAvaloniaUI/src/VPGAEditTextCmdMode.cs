@@ -37,7 +37,7 @@ namespace Teltazo.AvaloniaUI
             {
                 SendTemporaryCommand();
                 SketchObject.Invalidate(ValidationTypes.All);
-                SketchExec.OnMeshModified(GeomOperationTypes.Change);
+                SketchExec.OnMeshModified(GeomOperationTypes.Geometry);
                 Global.RepaintAllViews();
             }
         }

@@ -74,7 +74,7 @@ public ViewportGroundPlacement GroundPlacement
 get => _groundPlacement;
 set => Set(
 ref _groundPlacement,
-Enum.IsDefined(value) ? value : ViewportGroundPlacement.CenterBottom);
+Enum.IsDefined(value) ? value : ViewportGroundPlacement.SceneBottom);
 }
 
 /// <summary>
@@ -139,10 +139,10 @@ set
 bool wasRayTraced = _ambientOcclusionMode == ViewportAmbientOcclusionMode.RayTraced;
 // The authored None/RayTraced model intentionally serializes as
 // its historical 0/2 representation.
-ViewportAmbientOcclusionMode authored = value is ViewportAmbientOcclusionMode.Deterministic
+ViewportAmbientOcclusionMode authored = value is ViewportAmbientOcclusionMode.ScreenSpace
 or ViewportAmbientOcclusionMode.RayTraced
 ? ViewportAmbientOcclusionMode.RayTraced
-: ViewportAmbientOcclusionMode.None;
+: ViewportAmbientOcclusionMode.Off;
 // Deterministic is folded into RayTraced and every other value into None, so only those two are
 // ever stored.
 Set(ref _ambientOcclusionMode, authored);
@@ -196,7 +196,7 @@ public bool AmbientOcclusionEnabled
 get => AmbientOcclusionMode == ViewportAmbientOcclusionMode.RayTraced;
 set => AmbientOcclusionMode = value
 ? ViewportAmbientOcclusionMode.RayTraced
-: ViewportAmbientOcclusionMode.None;
+: ViewportAmbientOcclusionMode.Off;
 }
 [System.Xml.Serialization.XmlIgnore]
 public bool RayTracedAoEnabled

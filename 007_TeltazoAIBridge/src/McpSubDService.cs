@@ -283,7 +283,7 @@ public sealed class McpSubDService
         int[] ids = idsValue.ValueKind == JsonValueKind.Array ? idsValue.EnumerateArray().Select(i => i.GetInt32()).ToArray() : Array.Empty<int>();
         // Duplicate IDs are rejected, as are more than 10,000 IDs.
         if (ids.Length > 10000 || ids.Distinct().Count() != ids.Length) throw new ArgumentException("Select up to 10,000 unique topology IDs.");
-        TopologyType selection = type switch { "None" => TopologyType.None, "Vertex" => TopologyType.Vertex, "Edge" => TopologyType.Edge, "Face" => TopologyType.Face, _ => throw new ArgumentException("selectionType must be None, Vertex, Edge or Face.") };
+        TopologyType selection = type switch { "None" => TopologyType.Unknown, "Vertex" => TopologyType.Vertex, "Edge" => TopologyType.Edge, "Face" => TopologyType.Face, _ => throw new ArgumentException("selectionType must be None, Vertex, Edge or Face.") };
         var mesh = body.SubDExec.ControlMesh;
         using var vertices = mesh.GetPolyVertices(); using var edges = mesh.GetPolyEdges(); using var faces = mesh.GetPolyFaces();
         // With type None the valid set is empty, so any IDs given are rejected.

@@ -1,4 +1,3 @@
-using ACadSharp.Entities.Brep;
 using Teltazo.OpenGL;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
@@ -2356,7 +2355,7 @@ namespace Teltazo.VPGATopLevelObjects
 
         public virtual void ClearSelection()
         {
-            AbstractTopologySelection selection = AbstractTopologySelection.CreateSelection(AbsExecutive, TopologyType.SubDFace);
+            AbstractTopologySelection selection = AbstractTopologySelection.CreateSelection(AbsExecutive, TopologyType.Face);
             if (selection != null)
             {
                 SendSelection(selection);
@@ -2964,13 +2963,13 @@ namespace Teltazo.VPGATopLevelObjects
             IwSubObjectFilterType filter;
             switch (subObjType)
             {
-                case TopologyType.SubDVertex:
+                case TopologyType.Vertex:
                     filter = IwSubObjectFilterType.Vertices;
                     break;
-                case TopologyType.SubDEdge:
+                case TopologyType.Edge:
                     filter = IwSubObjectFilterType.Edges;
                     break;
-                case TopologyType.SubDFace:
+                case TopologyType.Face:
                     filter = IwSubObjectFilterType.Faces;
                     break;
                 case TopologyType.Constraint:

@@ -302,7 +302,7 @@ public abstract class AbstractTopLevelCommandMode : AbstractTopAndBottomLevelCom
         Global.OpenContext.ObjectExec.ClearSelection();
 
         foreach (var io in this.CurrentTopLevelCommand.GetInputGeometryObjects()) {
-            Global.OpenContext.ObjectExec.Select(io, SelectAction.Replace);
+            Global.OpenContext.ObjectExec.Select(io, SelectAction.ClearSelectionListFirst);
         }
     }
 
@@ -479,14 +479,14 @@ public abstract class AbstractTopLevelCommandMode : AbstractTopAndBottomLevelCom
         return true; //All command modes can exit regardless.
     }
 
-    [UICommand(UICommandType.NonRibbon, "Mode Operations", "Exit Mode (Escape)", Key.Escape, "Cancel the current mode and returns to previous mode")]
+    [UICommand(UICommandType.Method, "Mode Operations", "Exit Mode (Escape)", Key.Escape, "Cancel the current mode and returns to previous mode")]
     public void CancelCurrentMode()
     {
         Global.CommandModeController.CancelCommandMode();
         Global.RepaintAllViews();
     }
 
-    [UICommand(UICommandType.NonRibbon, "Delete Operation", "Delete Objects or Sub-Objects", Key.Delete, "Delete Objects or Sub-Objects")]
+    [UICommand(UICommandType.Method, "Delete Operation", "Delete Objects or Sub-Objects", Key.Delete, "Delete Objects or Sub-Objects")]
     public void DeleteObjectsOrSubObjects()
     {
         // Geometry delete is preferred; the selected-object delete runs only when the first cannot

@@ -401,7 +401,7 @@ public static class CadDrawingImporter
                 bool hasMirroredEdges = false;
                 foreach (IwSketchEdge edge in edges)
                 {
-                    if (edge.Classification == IwSketchEdgeClassification.eGLOBAL_MIRROR)
+                    if (edge.Classification == IwSketchEdgeClassification.GlobalMirror)
                     {
                         hasMirroredEdges = true;
                     }
@@ -416,7 +416,7 @@ public static class CadDrawingImporter
 
                     // Mirror curves are added only when at least one edge is already classified as
                     // a global mirror. Edges that are themselves mirrors are skipped.
-                    if (hasMirroredEdges && edge.Classification != IwSketchEdgeClassification.eGLOBAL_MIRROR)
+                    if (hasMirroredEdges && edge.Classification != IwSketchEdgeClassification.GlobalMirror)
                     {
                         sketch.AddGlobalMirrorCurves(edge);
                     }
@@ -477,10 +477,10 @@ public static class CadDrawingImporter
                             3,
                             degree,
                             homogeneous,
-                            IwBSplineCurveForm.eClosedNonPeriodic,
+                            IwBSplineCurveForm.Unspecified,
                             multiplicities,
                             knots,
-                            IwKnotType.eNONUNIFORM,
+                            IwKnotType.NurbsKnots,
                             weights,
                             null,
                             ref curve);
@@ -532,7 +532,7 @@ public static class CadDrawingImporter
             if ((spline.IsClosed || spline.IsPeriodic) && fitPoints.Size >= 4)
             {
                 IwBSplineCurve.CreateInterpolatingCurvePeriodic(
-                    IwCurveParameterizationType.eCommon,
+                    IwCurveParameterizationType.Uniform,
                     3,
                     3,
                     fitPoints,
@@ -543,7 +543,7 @@ public static class CadDrawingImporter
             if (fitDegree >= 3)
             {
                 IwBSplineCurve.CreateInterpolatingCurve(
-                    IwCurveParameterizationType.eCommon,
+                    IwCurveParameterizationType.Uniform,
                     3,
                     fitDegree,
                     fitPoints,

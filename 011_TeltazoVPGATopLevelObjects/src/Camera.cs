@@ -1,4 +1,5 @@
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core.Persistence;
 using System;
 using System.Drawing;
@@ -80,7 +81,7 @@ namespace Teltazo.VPGATopLevelObjects
 
         public override string ToString() => CameraDefinition.ToString(); 
 
-        [PersistedField(1)]
+        [field: PersistedField(1)]
         public IwCamera CameraDefinition { get; set; } = new IwCamera();
 
         public bool IsPerspectiveProjection
@@ -466,7 +467,7 @@ namespace Teltazo.VPGATopLevelObjects
             set => Arcball.Spinning = value;
         }
 
-        [PersistedField(5)]
+        [field: PersistedField(5)]
         public bool UseCenterOfRotation { get; set; }
 
         public void OnMove(int x, int y, double t)

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Brep;
 using Teltazo.VPGATopLevelObjects.Animation;
 
 namespace Teltazo.VPGATopLevelObjects;

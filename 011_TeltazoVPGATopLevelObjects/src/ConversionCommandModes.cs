@@ -65,7 +65,7 @@ public abstract class AbstractConversionCommandMode : AbstractTopLevelCommandMod
         if (!PreviewCommand)
         {
             CurrentTopLevelCommand.Invalidate(
-                ValidationTypes.IBSHierarchyTraversal | ValidationTypes.Graphics | ValidationTypes.Selection);
+                ValidationTypes.IBSHierarchyTraversal | ValidationTypes.Graphics | ValidationTypes.SubObjectSelection);
             CurrentTopLevelCommand.Send();
         }
 
@@ -85,7 +85,7 @@ public abstract class AbstractConversionCommandMode : AbstractTopLevelCommandMod
     {
         // Runs the command, then shows results in place of the inputs.
         CurrentTopLevelCommand.Invalidate(ValidationTypes.IBSHierarchyTraversal | ValidationTypes.Graphics |
-                                          ValidationTypes.Selection);
+                                          ValidationTypes.SubObjectSelection);
         CurrentTopLevelCommand.Send();
         foreach (var inTopLevelObj in CurrentTopLevelCommand.GetInputGeometryObjects())
         {

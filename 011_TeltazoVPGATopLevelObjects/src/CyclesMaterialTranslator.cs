@@ -22,7 +22,7 @@ internal static class CyclesMaterialTranslator
         // implies full weight so the texture multiplier is not zeroed.
         var coat = Math.Clamp(definition?.ClearcoatFactor ?? (HasTexture(definition?.ClearcoatTexture) ? 1.0 : 0.0), 0.0, 1.0);
         var coatRoughness = Math.Clamp(definition?.ClearcoatRoughnessFactor ?? (HasTexture(definition?.ClearcoatRoughnessTexture) ? 1.0 : 0.0), 0.0, 1.0);
-        var transmitter = definition?.MaterialType is IwMaterialType.Glass or IwMaterialType.ClearGlass;
+        var transmitter = definition?.MaterialType is IwMaterialType.Glass or IwMaterialType.Glass;
         var ior = definition?.IndexOfRefraction ?? 1.5;
         if (transmitter)
         {
@@ -49,8 +49,8 @@ internal static class CyclesMaterialTranslator
             ("ior", ior),
             ("specular_ior_level", 0.5 * (definition?.SpecularFactor ?? 1.0)),
             ("transmission_weight", definition?.TransmissionFactor ?? 0));
-        if (definition?.MaterialType is IwMaterialType.Transmission or IwMaterialType.TransmissionRoughPlastic)
-            bsdf.Add(new XAttribute("thin_wall", definition.MaterialType == IwMaterialType.Transmission ? 1 : 0));
+        if (definition?.MaterialType is IwMaterialType.Glass or IwMaterialType.Plastic)
+            bsdf.Add(new XAttribute("thin_wall", definition.MaterialType == IwMaterialType.Glass ? 1 : 0));
         // In mask mode alpha becomes a hard 0 or 1 against the cutoff; other modes pass opacity
         // through unchanged.
         var cutoutAlpha = r.AlphaMode == IwGltfAlphaMode.Mask ? (r.Opacity >= r.AlphaCutoff ? 1.0 : 0.0) : r.Opacity;

@@ -5,6 +5,7 @@ using System.Xml.Linq;
 using System.Text.Json;
 using System.Threading;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Brep;
 
 namespace Teltazo.VPGATopLevelObjects
 {

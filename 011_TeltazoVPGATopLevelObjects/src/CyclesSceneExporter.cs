@@ -6,6 +6,7 @@ using System.Xml.Linq;
 using Teltazo.Imaging;
 using Teltazo.OpenGL;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Brep;
 using Matrix4x4 = System.Numerics.Matrix4x4;
 using Vector3 = System.Numerics.Vector3;
 

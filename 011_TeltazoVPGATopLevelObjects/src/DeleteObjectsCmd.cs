@@ -64,7 +64,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
             // The order matters. Validation fills the input objects from the selection, and
             // RollForward must run after that so Evaluate sees the inputs.
-            Validate(ValidationTypes.Topology);  // This forces the Input Objects to be set with any given selected objects
+            Validate(ValidationTypes.Geometry);  // This forces the Input Objects to be set with any given selected objects
             RollForward(); // This will trigger Evaluate to be called
             
             // The flags request an after-complete message so that removal can be handled once the

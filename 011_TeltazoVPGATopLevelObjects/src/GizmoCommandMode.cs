@@ -36,7 +36,7 @@ namespace Teltazo.VPGATopLevelObjects
         /// <summary>
         /// This command allows the user to display editing gizmos on the editing objects
         /// </summary>
-        [UICommand(UICommandType.kToggleCheckButton, "Settings", "Editing Gizmos", Key.None, "Display Editing Gizmos if this is checked")]
+        [UICommand(UICommandType.BooleanProperty, "Settings", "Editing Gizmos", Key.None, "Display Editing Gizmos if this is checked")]
         public static bool DisplayEditingGizmos
         {
             get { return displayEditingGizmos; }
@@ -49,7 +49,7 @@ namespace Teltazo.VPGATopLevelObjects
         /// <summary>
         /// This command allows the user to display editing gizmos on the editing objects
         /// </summary>
-        [UICommand(UICommandType.kToggleCheckButton, "Settings", "Minimal Gizmos", Key.None, "Display Minimal Editing Gizmos if this is checked")]
+        [UICommand(UICommandType.BooleanProperty, "Settings", "Minimal Gizmos", Key.None, "Display Minimal Editing Gizmos if this is checked")]
         public static bool MinimalEditingGizmos
         {
             get { return minimalEditingGizmos; }
@@ -64,7 +64,7 @@ namespace Teltazo.VPGATopLevelObjects
         /// <summary>
         /// This command allows the user to display editing gizmos on the editing objects
         /// </summary>
-        [UICommand(UICommandType.kToggleCheckButton, "Settings", "Transform Gizmos", Key.None, "Display Transform Gizmos if this is checked")]
+        [UICommand(UICommandType.BooleanProperty, "Settings", "Transform Gizmos", Key.None, "Display Transform Gizmos if this is checked")]
         public static bool DisplayActiveGizmos
         {
             get { return s_displayActiveGizmos; }

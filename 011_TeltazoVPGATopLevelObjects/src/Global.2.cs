@@ -1,6 +1,5 @@
 using Avalonia.Threading;
 using Avalonia;
-using ACadSharp.Blocks;
 using ACadSharp.Entities;
 using Avalonia.Controls;
 using Teltazo.LicenseInterfaceCryptolens;

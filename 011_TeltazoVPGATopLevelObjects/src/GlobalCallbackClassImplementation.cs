@@ -116,9 +116,9 @@ namespace Teltazo.VPGATopLevelObjects
                 if (subD != null)
                 {
                     // Sub-D objects default to shaded; cage and mesh modes override it.
-                    retval.DisplayType = SubCommands.InternalDisplayMode.Shaded;
+                    retval.DisplayType = SubCommands.InternalDisplayMode.SubDMesh;
                     if (subD.DisplayMode == SubDDisplayMode.SubDCage)
-                        retval.DisplayType = SubCommands.InternalDisplayMode.ControlPolygon;
+                        retval.DisplayType = SubCommands.InternalDisplayMode.ControlMesh;
                     if (subD.DisplayMode == SubDDisplayMode.SubDMesh)
                         retval.DisplayType = SubCommands.InternalDisplayMode.SubDMesh;
                     retval.SubdivisionLevel = subD.SubdivisionLevel;

@@ -454,7 +454,7 @@ namespace Teltazo.VPGATopLevelObjects
         /// </summary>
         public void WriteToDB(IwDatabaseIO dataBase)
         {
-            if (dataBase.FileType == IwFileType.ASCII)
+            if (dataBase.FileType == IwFileType.ASCIIFileType)
             {
                 //Not yet implemented
                 return;
@@ -486,7 +486,7 @@ namespace Teltazo.VPGATopLevelObjects
 
         public void ReadFromDB(IwDatabaseIO dataBase)
         {
-            if (dataBase.FileType == IwFileType.ASCII)
+            if (dataBase.FileType == IwFileType.ASCIIFileType)
             {
                 IwAssert.Message("ASCII read/write not yet implemented");
                 IwAssert.Fails();

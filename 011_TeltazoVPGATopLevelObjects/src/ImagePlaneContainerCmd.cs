@@ -8,7 +8,6 @@ using Teltazo.SubCommands;
 using System.ComponentModel;
 using System.Drawing;
 using Avalonia.Media;
-using ACadSharp.Blocks;
 
 namespace Teltazo.VPGATopLevelObjects;
 

@@ -6,7 +6,6 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.StepFileReader;
-using Media = Teltazo.GraphicsToolkit.Media;
 using Teltazo.VPGATopLevelObjects.Diagnostics;
 
 namespace Teltazo.VPGATopLevelObjects

@@ -36,7 +36,7 @@ namespace Teltazo.VPGATopLevelObjects
             // reported as a failure rather than as one group.
             if (nPnts <= 1)
             {
-                return IwStatus.kFailure;
+                return IwStatus.Error;
             }
 
             // Only the ray through the first point is used. Every point is assumed to share its
@@ -48,7 +48,7 @@ namespace Teltazo.VPGATopLevelObjects
             // producing NaN dot products below.
             if (rayDirection.Length() <= 1e-12)
             {
-                return IwStatus.kFailure;
+                return IwStatus.Error;
             }
             rayDirection.Unitize();
 
@@ -107,7 +107,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             // On success the number of groups always equals sIsFrontGroups.Size, which
             // GetFrontConnectedSelectedPoints relies on.
-            return IwStatus.kSuccess;
+            return IwStatus.Success;
         }
 
         /// <summary>
@@ -130,9 +130,9 @@ namespace Teltazo.VPGATopLevelObjects
             IwTArray<bool> IsFrontGroups = new IwTArray<bool>();
             // This fails for fewer than two points, so a ray sweep that hits the mesh once or not
             // at all produces no curve.
-            if (DivideSortedSelectedPointsIntoFrontBackPointGroups(distanceTolerance, selectPnts, frontBackPointGroups, IsFrontGroups) != IwStatus.kSuccess)
+            if (DivideSortedSelectedPointsIntoFrontBackPointGroups(distanceTolerance, selectPnts, frontBackPointGroups, IsFrontGroups) != IwStatus.Success)
             {
-                return IwStatus.kFailure;
+                return IwStatus.Error;
             }
 
             int numGroups = IsFrontGroups.Size;
@@ -140,7 +140,7 @@ namespace Teltazo.VPGATopLevelObjects
             if (numGroups <= 1)
             {
                 rFrontConnectedPntGroups.Copy(frontBackPointGroups);
-                return IwStatus.kSuccess;
+                return IwStatus.Success;
             }
 
             // merge the front groups to connected front groups for surface
@@ -226,7 +226,7 @@ namespace Teltazo.VPGATopLevelObjects
                 }
             }
 
-            return IwStatus.kSuccess;
+            return IwStatus.Success;
         }
 
         /// <summary>
@@ -296,7 +296,7 @@ namespace Teltazo.VPGATopLevelObjects
                 selectPnts.Add(pickedPoint);
             }
             IwTGroups<IwSelectedPoint> frontConnectedPntGroups = new IwTGroups<IwSelectedPoint>();
-            if (GetFrontConnectedSelectedPoints(distanceTolerance, selectPnts, frontConnectedPntGroups) != IwStatus.kSuccess)
+            if (GetFrontConnectedSelectedPoints(distanceTolerance, selectPnts, frontConnectedPntGroups) != IwStatus.Success)
             {
                 return null;
             }
@@ -321,7 +321,7 @@ namespace Teltazo.VPGATopLevelObjects
             IwBSplineCurve bsplineCurve3D = null;
             // The curve is a degree-3 natural-parameter interpolation through every kept sample,
             // with no end tangents. It is null if the library cannot build it.
-            IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.kCurveParameterizationTypeNatural, 3, 3, bspline_pts, null, null, true, out bsplineCurve3D);
+            IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.Uniform, 3, 3, bspline_pts, null, null, true, out bsplineCurve3D);
 
             return bsplineCurve3D;
         }
@@ -357,7 +357,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             IwVector3d closestMidPnt = new IwVector3d();
             IwSelectionType selectionType = IwSelectionType.kLinear;
-            IwProjectionPlaneType planeType = IwProjectionPlaneType.kFront;
+            IwProjectionPlaneType planeType = IwProjectionPlaneType.ViewportPlane;
             bool intersected = false;
             for (int i = 0; i < lSampleNumber + 1; i++)
             {
@@ -847,7 +847,7 @@ namespace Teltazo.VPGATopLevelObjects
 
                 if (rotatedIndex == 99999999)
                 {
-                    return IwStatus.kFailure;
+                    return IwStatus.Error;
                 }
 
                 // 2. rotate the bsplinePoints.
@@ -858,7 +858,7 @@ namespace Teltazo.VPGATopLevelObjects
 
                 IwBSplineCurve rotateCurve = null;
                 // A first fit is made only to read the tangents at its two ends.
-                IwBSplineCurve.CreateApproximatingCurve(nApproxPts, IwCurveParameterizationType.kCurveParameterizationTypeNatural, 3, 3, bSplinePoints, null, null, null, out rotateCurve, false);
+                IwBSplineCurve.CreateApproximatingCurve(nApproxPts, IwCurveParameterizationType.Uniform, 3, 3, bSplinePoints, null, null, null, out rotateCurve, false);
                 rotateCurve.Evaluate1st(rotateCurve.NaturalInterval.Min, true, out IwVector3d pnt1, out IwVector3d tangent1);
                 rotateCurve.Evaluate1st(rotateCurve.NaturalInterval.Max, true, out IwVector3d pnt2, out IwVector3d tangent2);
 
@@ -876,13 +876,13 @@ namespace Teltazo.VPGATopLevelObjects
             //Approximate the bsplinePoints as 3D curve
             IwBSplineCurve bsplineCurve3D = null;
             // For an open chain bTangent is null, and the ends are left free.
-            IwBSplineCurve.CreateApproximatingCurve(nApproxPts, IwCurveParameterizationType.kCurveParameterizationTypeNatural, 3, 3, bSplinePoints, null, bTangent, null, out bsplineCurve3D, false);
+            IwBSplineCurve.CreateApproximatingCurve(nApproxPts, IwCurveParameterizationType.Uniform, 3, 3, bSplinePoints, null, bTangent, null, out bsplineCurve3D, false);
             if (bsplineCurve3D == null)
             {
-                return IwStatus.kFailure;
+                return IwStatus.Error;
             }
             rCurve = bsplineCurve3D;
-            return IwStatus.kSuccess;
+            return IwStatus.Success;
         }
 
         /// <summary>
@@ -916,7 +916,7 @@ namespace Teltazo.VPGATopLevelObjects
                 ConnectedSegsIndices.GetObjectsInGroup(currragedIndex, groupArray);
                 IwBSplineCurve bsplineCurves = null;
                 if (CreateCurveFromConnectedSegs(dToleranceForSegmentConnection, dToleranceForCrossingHoles, dAverageSegmentLength, allIsctSegs, groupArray, out bsplineCurves, out bool bIsPeriodic)
-                    != IwStatus.kSuccess)
+                    != IwStatus.Success)
                 {
                     continue;
                 }
@@ -930,9 +930,9 @@ namespace Teltazo.VPGATopLevelObjects
             // Fails only when no group produced a curve.
             if (curves.Size <= 0)
             {
-                return IwStatus.kFailure;
+                return IwStatus.Error;
             }
-            return IwStatus.kSuccess;
+            return IwStatus.Success;
         }
 
         /// <summary>
@@ -961,7 +961,7 @@ namespace Teltazo.VPGATopLevelObjects
             var intersectionSegments = new IwTArray<FaceIntersectionSegment>();
             if (!FindTwoPointsPlaneMeshIntersection(selectPnt1, selectPnt2, referenceGeoContainer, lSampleNumber, snapParameters, intersectionSegments, out IwVector3d closestPointToEye ))
             {
-                return IwStatus.kFailure;
+                return IwStatus.Error;
             }
 
             double allSegsLength = GetTotalLengthFromSegments(intersectionSegments);
@@ -989,14 +989,14 @@ namespace Teltazo.VPGATopLevelObjects
                                                     dSquareDistTolerance,
                                                     crossingHoleTolerance,
                                                     avegSegsLength, intersectionSegments, connectedSegsIndices, inRangeGroupIndices,
-                                                    curves, periodics) != IwStatus.kSuccess)
+                                                    curves, periodics) != IwStatus.Success)
             {
-                return IwStatus.kFailure;
+                return IwStatus.Error;
             }
 
             rWrapAroundCurves.Append(curves);
             rWrapAroundCurvePeriodics.Append(periodics);
-            return IwStatus.kSuccess;
+            return IwStatus.Success;
         }
 
         /// <summary>

@@ -138,7 +138,7 @@ internal static class LuxCoreBlenderMaterialMapping
         // Blender's native Car-paint surface has no clearcoat roughness parameter.  Preserve
         // explicitly authored roughness metadata for ordinary layered materials, but do not
         // have a finished explicit Car-paint material fail commands as unsupported.
-        bool nativeCarPaintMaterial = definition.MaterialType == IwMaterialType.CarPaintMaterial ||
+        bool nativeCarPaintMaterial = definition.MaterialType == IwMaterialType.CarPaint ||
             definition.MaterialType == IwMaterialType.CarPaint;
         // Skipped for native car paint, which only lacks this parameter by design.
         if (!nativeCarPaintMaterial &&

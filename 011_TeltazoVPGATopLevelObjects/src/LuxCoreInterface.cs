@@ -584,7 +584,7 @@ namespace Teltazo.VPGATopLevelObjects
                 string? diffuseTextureReference = TrySendImageMapTexture(nameOfNode + "_Diffuse", diffuseTexturePath, 2.2,
                     channel: LuxCoreSender.ImageMapChannel(IwMaterialTextureSlot.BaseColor));
                 string? ambientOcclusionTextureReference = TrySendImageMapTexture(nameOfNode + "_AO", ambientOcclusionTexturePath, 1.0,
-                    channel: LuxCoreSender.ImageMapChannel(IwMaterialTextureSlot.Ambient));
+                    channel: LuxCoreSender.ImageMapChannel(IwMaterialTextureSlot.AmbientOcclusion));
 
                 // When both maps are present, the color factor is multiplied by the diffuse map,
                 // and that result is multiplied by the AO map. Each product is a separate texture

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Brep;
 
 namespace Teltazo.VPGATopLevelObjects;
 

@@ -1,4 +1,3 @@
-using ACadSharp.Blocks;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using System;

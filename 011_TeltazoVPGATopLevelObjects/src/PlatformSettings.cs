@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Runtime.Serialization;
 using Avalonia.Media;
 using Teltazo.OpenGL;
-using Teltazo.Platform;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.LicenseInterfaceCryptolens;

@@ -60,7 +60,7 @@ namespace Teltazo.VPGATopLevelObjects
             IwMaterialType type = Enum.IsDefined(typeof(IwMaterialType), MaterialType) ? MaterialType : IwMaterialType.Plastic;
             if (type != IwMaterialType.Plastic)
             {
-                try { IwMaterialPresets.Apply(material, type, IwMaterialFinish.Smooth); }
+                try { IwMaterialPresets.Apply(material, type, IwMaterialFinish.Glossy); }
                 catch { material.Dispose(); throw; }
             }
             return material;

@@ -493,7 +493,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             // The accumulated modification flags are reset only once the whole update has
             // finished.
-            MeshModificationTypesSinceLastUpdate = GeomOperationTypes.Empty;
+            MeshModificationTypesSinceLastUpdate = GeomOperationTypes.None;
         }
 
 

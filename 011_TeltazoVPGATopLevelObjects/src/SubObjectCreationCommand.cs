@@ -11,27 +11,27 @@ namespace Teltazo.VPGATopLevelObjects
     [PersistedContract("psiw.vpgatoplevelobjects.SubObjectCreationCommand", 1)]
     public class SubObjectCreationCommand : GraphNode
     {
-        [PersistedField(1)]
+        [field: PersistedField(1)]
         public string Vertices { get; set; }
-        [PersistedField(2)]
+        [field: PersistedField(2)]
         public string Edges { get; set; }
-        [PersistedField(3)]
+        [field: PersistedField(3)]
         public string Faces { get; set; }
         public SubObjectCreationCommand(GraphNode owner, TopologyType type) :base(owner)
         {
             // Edge creation records all three names. Vertex and face creation each record only
             // their own, and any other type asserts.
-            if(type == TopologyType.SubDEdge)
+            if(type == TopologyType.Edge)
             {
                 Edges = "Edges";
                 Vertices = "Vertices";
                 Faces = "Faces";
             }
-            else if(type == TopologyType.SubDVertex)
+            else if(type == TopologyType.Vertex)
             {
                 Vertices = "Vertices";
             }
-            else if(type == TopologyType.SubDFace)
+            else if(type == TopologyType.Face)
             {
                 Faces = "Faces";
             }

@@ -42,7 +42,7 @@ public class TransformGizmo : Gizmo
 
     public UpdateGizmoScaleCallback UpdateGizmoScaleEvent;
 
-    [Persistence.PersistedEnum("psiw.vpgatoplevelobjects.transformgizmo.subgizmoindex")]
+    [PersistedEnum("psiw.vpgatoplevelobjects.transformgizmo.subgizmoindex")]
     public enum SubGizmoIndex
     {
         None = 0,  // no selection
@@ -77,7 +77,7 @@ public class TransformGizmo : Gizmo
     /// <summary>
     /// Bit flags. Composites are unions of single bits.
     /// </summary>
-    [Persistence.PersistedEnum("psiw.vpgatoplevelobjects.transformgizmo.suppresssubgizmoflags"),
+    [PersistedEnum("psiw.vpgatoplevelobjects.transformgizmo.suppresssubgizmoflags"),
      Flags]
     public enum SuppressSubGizmoFlags
     {

@@ -1401,7 +1401,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
             DisplayMaterials = true;
             Invalidate(ValidationTypes.GraphicsCache);
-            Invalidate(ValidationTypes.Materials);
+            Invalidate(ValidationTypes.Shader);
             Invalidate(ValidationTypes.GraphicsCache_Shaded);
             UpdateGraphicCache();
         }

@@ -29,7 +29,7 @@ public sealed class VPGACameraObject : VPGAGraphicalBrepObject
     /// <summary>Scene camera that owns this display object.</summary>
     public SceneCamera SceneCamera => Parent?.Parent as SceneCamera;
     public override string GetTypeName() => "Camera";
-    public override SymmetryDescription GetSymmetryDescription() => new(IwSymmetryType.None);
+    public override SymmetryDescription GetSymmetryDescription() => new(IwSymmetryType.NoSymmetry);
     public override void Evaluate() => UpdateGraphicCache();
     public override void UpdateMeshes() => UpdateGraphicCache();
 
@@ -76,7 +76,7 @@ public sealed class VPGACameraObject : VPGAGraphicalBrepObject
         IwExtent3d box = new IwExtent3d(true); box.AddPoint3d(origin); box.AddPoint3d(pose.LookAt.ToVector());
         LocalBoundingBox = box;
         SetAllMeshesAttributes();
-        Validate(ValidationTypes.HasBeenModified | ValidationTypes.Attributes | ValidationTypes.GraphData | ValidationTypes.BoundingBox);
+        Validate(ValidationTypes.HasBeenModified | ValidationTypes.Attributes | ValidationTypes.GraphData | ValidationTypes.Geometry);
     }
 
     private static void AddEdge(ScreenSpaceEdgeGCM mesh, IwVector3d a, IwVector3d b, int id)

@@ -741,7 +741,7 @@ namespace Teltazo.VPGATopLevelObjects
                 var result = WorkingCommand.Send();
                 // A failed send resets the tweak table so the object does not keep partial edits
                 // from the command.
-                if (SubDObject != null && ((result & GeomOperationTypes.Failed) == GeomOperationTypes.Failed))
+                if (SubDObject != null && ((result & GeomOperationTypes.Error) == GeomOperationTypes.Error))
                     SubDObject.ResetBrepTweakTable();
 
                 return result;
@@ -795,7 +795,7 @@ namespace Teltazo.VPGATopLevelObjects
                 // A command passed in is used as it is; a new one is created and sent only when
                 // none is passed.
                 ErrorStartingMode = false;
-                var result = GeomOperationTypes.NoOp;
+                var result = GeomOperationTypes.None;
                 //  Make a copy of the command that was created, or create it.
                 if (workingCommand == null)
                     result = SendNewCommand();
@@ -803,7 +803,7 @@ namespace Teltazo.VPGATopLevelObjects
                     WorkingCommand = (TCommand)workingCommand;
 
                 // Assign the working command
-                if (result != GeomOperationTypes.Failed)
+                if (result != GeomOperationTypes.Error)
                 {
                     //  We made the command so used it.
                     base.BeginMode(WorkingCommand);
@@ -816,7 +816,7 @@ namespace Teltazo.VPGATopLevelObjects
 
                 //  Do the intital preview
                 if (result == GeomOperationTypes.NewSnapshot ||
-                    result == GeomOperationTypes.NoOp)
+                    result == GeomOperationTypes.None)
                 {
                     GeomObject.Invalidate(ValidationTypes.Everything);
                     GeomObject.Invalidate(ValidationTypes.ColoredTris);

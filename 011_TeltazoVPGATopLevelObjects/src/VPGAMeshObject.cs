@@ -16,7 +16,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
 
-using CoordinateGrid = Teltazo.SubCommands.CoordinateGrid;
 
 namespace Teltazo.VPGATopLevelObjects
 {
@@ -843,7 +842,7 @@ namespace Teltazo.VPGATopLevelObjects
             // Containment uses the mesh tolerance, so points just outside the box within tolerance
             // still count.
             double tol = MeshExec.Mesh.Tolerance;
-            if (currentSelectionType == TopologyType.MeshVertex)
+            if (currentSelectionType == TopologyType.Vertex)
             {
                 var vertices = MeshExec.Mesh.VertexPoints;
                 int iic = vertices.Size;
@@ -1219,7 +1218,7 @@ namespace Teltazo.VPGATopLevelObjects
                 }
             }
 
-            if ((subObject is IwMeshFace && selectionFilter == TopologyType.MeshFace) || (int)selectionFilter == 9999)
+            if ((subObject is IwMeshFace && selectionFilter == TopologyType.Face) || (int)selectionFilter == 9999)
             {
                 var face = subObject as IwMeshFace;
                 var filterOptions = MeshExec.ActiveFilterOptions;
@@ -1456,7 +1455,7 @@ namespace Teltazo.VPGATopLevelObjects
                         // expects one-based IDs.
                         faceIndices[i] = faceIndices[i] + 1;
                     }
-                    faceSelection = AbstractMeshSelection.CreateSelection(MeshExec, TopologyType.MeshFace) as MeshFaceSelection;
+                    faceSelection = AbstractMeshSelection.CreateSelection(MeshExec, TopologyType.Face) as MeshFaceSelection;
                     faceSelection.AddIDArray(faceIndices);
                 }
             }

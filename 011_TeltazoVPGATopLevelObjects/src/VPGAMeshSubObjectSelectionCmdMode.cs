@@ -102,7 +102,7 @@ public class VPGAMeshSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
         VPGAMeshObject meshOb = GeomObject as VPGAMeshObject;
         (meshOb.Parent as MeshContainerCmd)!.IsNodeVisible = true;
         base.BeginMode(workingCommand);
-        ActiveSelectionFilter = TopologyType.MeshFace;
+        ActiveSelectionFilter = TopologyType.Face;
         GlobalCore.UICallback.UpdateSubObjectSelectionWindowStatus();
         GlobalCore.UICallback.RefreshObjectViewer();
     }
@@ -282,10 +282,10 @@ public class VPGAMeshSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                 if (idObj is not null)
                 {
                     if (hit.hitNode is VPGASketchObject && idObj is IwPolyEdge)
-                        CurrentSelectionType = TopologyType.PolyEdge;
+                        CurrentSelectionType = TopologyType.Edge;
 
                     else if (hit.hitNode is VPGASketchObject && idObj is IwPolyVertex)
-                        CurrentSelectionType = TopologyType.PolyVertex;
+                        CurrentSelectionType = TopologyType.Vertex;
                     else
                         CurrentSelectionType = GeomObject.AbsExecutive!.GetSubObjectTypeOfIIdentifiable(idObj);
                     // A paint press brushes right away, and every sub-object inside the brush
@@ -855,8 +855,8 @@ public class VPGAMeshSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                                 TopologyType type = TopologyType.AdjacentFaces;
                                 {
                                     TopologyType typeS = GeomObject.AbsExecutive!.GetSubObjectTypeOfIIdentifiable(idObj);
-                                    if (typeS == TopologyType.MeshFace)
-                                        type = TopologyType.MeshFace;
+                                    if (typeS == TopologyType.Face)
+                                        type = TopologyType.Face;
                                     if (typeS == TopologyType.Face)
                                         type = TopologyType.Face;
                                     if (typeS == TopologyType.Edge)
@@ -892,7 +892,7 @@ public class VPGAMeshSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                             diff = mouseMove.DistanceBetween(lastMouseDragPt);
 
                             diffSpacing = 5;
-                            if (CurrentSelectionType == TopologyType.MeshFace)
+                            if (CurrentSelectionType == TopologyType.Face)
                                 diffSpacing = 20;
                             // The spacing in paint mode is never wider than the brush. It is
                             // clamped to a minimum of 3 pixels so small brushes do not cause too

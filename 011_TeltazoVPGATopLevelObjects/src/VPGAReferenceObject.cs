@@ -7,7 +7,6 @@ using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SubCommands;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Mesh;
-using ICanvas = IIwCanvas;
 
 using Vector2 = System.Numerics.Vector2;
 using Vector3 = System.Numerics.Vector3;

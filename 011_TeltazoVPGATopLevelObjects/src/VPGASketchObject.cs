@@ -433,7 +433,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
         // 20AUG2025: The selection group is picking the sketch but not the pickable points inside the sketch.  
         // This redisplays the group with the sketch selected.
-        Global.OpenContext.ObjectExec.Select(this, SelectAction.Replace);
+        Global.OpenContext.ObjectExec.Select(this, SelectAction.ClearSelectionListFirst);
         }
       }
 
@@ -681,7 +681,7 @@ namespace Teltazo.VPGATopLevelObjects
 
 
       // Selecting all polypoints
-      if (currentSelectionType == TopologyType.PolyVertex)
+      if (currentSelectionType == TopologyType.Vertex)
         {
         foreach (IwPolyVertex poly in Sketch.SectionPoly.GetPolyVertices())
           {
@@ -694,7 +694,7 @@ namespace Teltazo.VPGATopLevelObjects
         }
 
       // Selecting all edges
-      if (currentSelectionType == TopologyType.PolyEdge)
+      if (currentSelectionType == TopologyType.Edge)
         {
         IwTArray<IwPolyEdge> polyEdges = Sketch.SectionPoly.GetPolyEdges();
         IwTArray<IwVector3d> pnts = new IwTArray<IwVector3d>();
@@ -1029,16 +1029,16 @@ namespace Teltazo.VPGATopLevelObjects
             SketchExec.CurrentSelection = AbstractSketchSelection.CreateSelection(SketchExec, TopologyType.Primitive);
             }
           break;
-        case TopologyType.PolyEdge:
+        case TopologyType.Edge:
           if (clearSelection == true)
             {
-            SketchExec.CurrentSelection = AbstractSketchSelection.CreateSelection(SketchExec, TopologyType.PolyEdge);
+            SketchExec.CurrentSelection = AbstractSketchSelection.CreateSelection(SketchExec, TopologyType.Edge);
             }
           break;
-        case TopologyType.PolyVertex:
+        case TopologyType.Vertex:
           if (clearSelection == true)
             {
-            SketchExec.CurrentSelection = AbstractSketchSelection.CreateSelection(SketchExec, TopologyType.PolyVertex);
+            SketchExec.CurrentSelection = AbstractSketchSelection.CreateSelection(SketchExec, TopologyType.Vertex);
             }
           break;
         default:
@@ -1742,7 +1742,7 @@ namespace Teltazo.VPGATopLevelObjects
             // validated, so it runs again next time. When not dragging, failure marks
             // non-convergence, and redundancy only for a redundant failed solve. While dragging,
             // any failure is marked redundant.
-            if (status != SolverResultFlag.Success)
+            if (status != SolverResultFlag.Ok)
               {
               if (InDynamicMode == false)
                 {
@@ -2336,7 +2336,7 @@ namespace Teltazo.VPGATopLevelObjects
         // GeometryEdited forces re-evaluation.
         AbsExecutive.MeshModified += (GeomOperationTypes opType) =>
           {
-          if ((opType & GeomOperationTypes.TessellationChanged) == GeomOperationTypes.TessellationChanged)
+          if ((opType & GeomOperationTypes.GraphicalChangeOnly) == GeomOperationTypes.GraphicalChangeOnly)
             {
             Invalidate(ValidationTypes.SketchInEditModeMeshIsValid);
             }

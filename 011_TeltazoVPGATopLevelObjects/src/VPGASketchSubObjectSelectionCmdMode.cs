@@ -537,12 +537,12 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                     {
                         foreach (IwSketchDimension d in e.Dimensions)
                         {
-                            if (d.ConstraintType == IwConstraintType.Radius)
+                            if (d.ConstraintType == IwConstraintType.RadialDimension)
                             {
                                 radiusDims.Add(d);
                             }
 
-                            if (d.ConstraintType == IwConstraintType.Diameter)
+                            if (d.ConstraintType == IwConstraintType.DiameterDimension)
                             {
                                 radiusDims.Add(d);
                             }
@@ -1185,7 +1185,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                     selDim.UpdateOffsetVector(localMouse);
 
                     SketchObject.Validate(ValidationTypes.GraphFlags);
-                    SketchObject.Invalidate(ValidationTypes.BoundingBox);
+                    SketchObject.Invalidate(ValidationTypes.Geometry);
                 }
             }
 

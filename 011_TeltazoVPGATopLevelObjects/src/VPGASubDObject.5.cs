@@ -4,7 +4,6 @@ using System.Linq;
 
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SubCommands;
-using ACadSharp.Objects;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.Core.Persistence;

@@ -1,4 +1,3 @@
-using ACadSharp.Attributes;
 using Teltazo.OpenGL;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;

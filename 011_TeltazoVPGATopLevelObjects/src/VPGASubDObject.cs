@@ -439,7 +439,7 @@ namespace Teltazo.VPGATopLevelObjects
                     parentMesh.MergeMesh(newMesh, true);
                     int postMergeFaceCount = parentMesh.FaceVertexCounts.Size;
                     // Select new faces
-                    MeshFaceSelection faceSelection = AbstractMeshSelection.CreateSelection(vpgaMeshObject.MeshExec, TopologyType.MeshFace) as MeshFaceSelection;
+                    MeshFaceSelection faceSelection = AbstractMeshSelection.CreateSelection(vpgaMeshObject.MeshExec, TopologyType.Face) as MeshFaceSelection;
                     // Face indices here are taken as 1-based: after the merge the new faces run
                     // from preMergeFaceCount + 1 through postMergeFaceCount. Only the faces that
                     // came from this Sub-D get selected.
@@ -697,7 +697,7 @@ namespace Teltazo.VPGATopLevelObjects
                     }
                     break;
 
-                case TopologyType.PolyVertex:
+                case TopologyType.Vertex:
                     if (clearSelection)
                     {
                         SubDExec.CurrentSelection = new PolyVertexSelection(SubDExec);
@@ -784,7 +784,7 @@ namespace Teltazo.VPGATopLevelObjects
             // is added once for each copy that hits it.
             IwTArray<IwAxis2Placement> symmetryTransforms = subd.GetSymmetryTransforms(true);
 
-            if(currentSelectionType == TopologyType.PolyVertex)
+            if(currentSelectionType == TopologyType.Vertex)
             {
                 IwTArray<IwPolyVertex> vertexArray = SubDExec.ControlMesh.GetPolyVertices();
                 int vertexCount = vertexArray.Size;
@@ -839,7 +839,7 @@ namespace Teltazo.VPGATopLevelObjects
                     }
                 }
             }
-            else if(currentSelectionType == TopologyType.PolyEdge)
+            else if(currentSelectionType == TopologyType.Edge)
             {
                 IwTArray<IwPolyEdge> edgeArray = SubDExec.ControlMesh.GetPolyEdges();
                 foreach (IwAxis2Placement symmetryTrans in symmetryTransforms)

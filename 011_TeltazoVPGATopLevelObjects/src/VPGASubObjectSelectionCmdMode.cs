@@ -1164,7 +1164,7 @@ namespace Teltazo.VPGATopLevelObjects
         /// first offers the click to the gizmo container, and then picks the geometry under the
         /// cursor and applies paint, continuous or plain hover selection.
         /// </summary>
-        public override void MouseDown(object sender, Teltazo.OpenGL.IwMouseData mData)
+        public override void MouseDown(object sender, IwMouseData mData)
         {
             HiPerfTimer m_hiPerfTimer = new HiPerfTimer();
             m_hiPerfTimer.Start();
@@ -1936,7 +1936,7 @@ namespace Teltazo.VPGATopLevelObjects
                                             else if (ContinuousSelectionMode)
                                             {
 
-                                                TopologyType newSelec = TopologyType.None;
+                                                TopologyType newSelec = TopologyType.Unknown;
 
                                                 TopologyType objType = GeomObject.AbsExecutive.GetSubObjectTypeOfIIdentifiable(obj);
                                                 if (objType == TopologyType.IwPolyFace)

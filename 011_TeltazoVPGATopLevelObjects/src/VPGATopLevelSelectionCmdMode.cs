@@ -766,7 +766,7 @@ namespace Teltazo.VPGATopLevelObjects
                 SelectAction nSelectMode = SelectAction.Select;
                 if (NativeMethods.IsKeyDown(WindowsKey.ControlKey))
                 {
-                    nSelectMode = SelectAction.Toggle;
+                    nSelectMode = SelectAction.ToggleSelection;
                 }
                 if (NativeMethods.IsKeyDown(WindowsKey.ShiftKey))
                 {
@@ -909,7 +909,7 @@ namespace Teltazo.VPGATopLevelObjects
                 // selected here, but IsBoxSelecting is still cleared below.
                 if (m_selectionBoxStart.x != m_selectionBoxEnd.x && m_selectionBoxStart.y != m_selectionBoxEnd.y)
                 {
-                    SelectAction mode = this.ToggleSelectionOption ? SelectAction.Toggle : (this.AddToSelectionOption ? SelectAction.AddToSelection : SelectAction.Select);
+                    SelectAction mode = this.ToggleSelectionOption ? SelectAction.ToggleSelection : (this.AddToSelectionOption ? SelectAction.AddToSelection : SelectAction.Select);
 
                     // Sub-objects picked directly in screen space take precedence. If that step
                     // handles the box, the world-space volume is never built.
@@ -978,7 +978,7 @@ namespace Teltazo.VPGATopLevelObjects
         /// </summary>
         bool SelectTopLevelSubObjectsWithinBox(IwPseudoBox selectionBox, bool mustBeCompletelyInsideBox)
         {
-            SelectAction selectAction = this.ToggleSelectionOption ? SelectAction.Toggle : (this.AddToSelectionOption ? SelectAction.AddToSelection : SelectAction.Select);
+            SelectAction selectAction = this.ToggleSelectionOption ? SelectAction.ToggleSelection : (this.AddToSelectionOption ? SelectAction.AddToSelection : SelectAction.Select);
 
             if (ObjExecutive.SelectFilteredSubObjects(selectionBox, mustBeCompletelyInsideBox, selectAction))
             {

@@ -6,7 +6,6 @@ using Silk.NET.Core.Contexts;
 using System.Drawing;
 using ContextMenu = Avalonia.Controls.ContextMenu;
 using Control = Avalonia.Controls.Control;
-using GraphicsMode = Teltazo.OpenGL.GraphicsMode;
 using Point = System.Drawing.Point;
 
 namespace Teltazo.VPGATopLevelObjects;
@@ -84,7 +83,7 @@ public class ViewportLayout : GraphNode, IDisposable
     {
         // Layout types are checked independently; None, or any unlisted type, leaves the children
         // untouched.
-        if (layoutType == ViewportLayoutType.None)
+        if (layoutType == ViewportLayoutType.SingleViewport)
             return;
 
         if (layoutType == ViewportLayoutType.SingleViewport)

@@ -32,7 +32,7 @@ namespace Teltazo.VPGATopLevelObjects
         public VolumeClipperNode? Clipper => Command?.Clipper;
         public override string GetTypeName() => "Volume Clipper";
 
-        public override SymmetryDescription GetSymmetryDescription() => new SymmetryDescription(IwSymmetryType.None);
+        public override SymmetryDescription GetSymmetryDescription() => new SymmetryDescription(IwSymmetryType.NoSymmetry);
         public override Uri GetURI() => new Uri("avares://PowerSurfacingStudio/Resources/S_SectioningOptions_24.png");
         public override void Edit(EditOptionsFlags options = EditOptionsFlags.None) => Command?.Edit(options);
 

@@ -55,25 +55,25 @@ public sealed class CreateVolumeClipperCmd : AbstractTopLevelCommand {
   /// These are placeholders that only expose the two selection lists in the parameter UI. Their
   /// values are never stored.
   /// </summary>
-  [Param(Title="Target objects", Default=true, ControlFlags=ParameterControlTypes.Selection)] public bool TargetSelection { get => true; set { } }
-  [Param(Title="Cutter / motion driver (optional)", Default=true, ControlFlags=ParameterControlTypes.Selection2)] public bool CutterSelection { get => true; set { } }
+  [Param(Title="Target objects", Default=true, ControlFlags=ParameterControlTypes.SelectionList0)] public bool TargetSelection { get => true; set { } }
+  [Param(Title="Cutter / motion driver (optional)", Default=true, ControlFlags=ParameterControlTypes.SelectionList1)] public bool CutterSelection { get => true; set { } }
   /// <summary>
   /// Values are clamped to 0–100, so for example 130 becomes 100.
   /// </summary>
   [Param(Title="Start transparency (%)", Default=0.0, Min=0.0, Max=100.0, Inc=1.0, ToolTip="Transparency on the retained side. 0 is opaque and 100 is invisible.")] public double StartTransparency { get => Clipper.StartTransparencyPercent; set { Clipper.StartTransparencyPercent = Math.Clamp(value,0,100); Changed(); } }
   [Param(Title="End transparency (%)", Default=100.0, Min=0.0, Max=100.0, Inc=1.0, ToolTip="Transparency on the clipped side. No section caps are generated.")] public double EndTransparency { get => Clipper.EndTransparencyPercent; set { Clipper.EndTransparencyPercent = Math.Clamp(value,0,100); Changed(); } }
-  [DistanceParam(DistanceUnits.Rhino, Title="Fade distance", Default=5.0, Min=0.0, Inc=1.0, ToolTip="Transition width centered on the cutter surface. Zero produces a hard cut.")]
+  [DistanceParam(DistanceUnits.Relative, Title="Fade distance", Default=5.0, Min=0.0, Inc=1.0, ToolTip="Transition width centered on the cutter surface. Zero produces a hard cut.")]
   public Distance FadeDistance { get => new(Clipper.FadeDistance); set { Clipper.FadeDistance = Math.Max(0, value.DistanceInUnits); Changed(); } }
   /// <summary>
   /// A minimum of 0.000001 keeps the box from collapsing to zero size on an axis.
   /// </summary>
-  [DistanceParam(DistanceUnits.Rhino, Title="Box / plane size X", Default=10.0, Min=0.000001, Inc=1.0)]
+  [DistanceParam(DistanceUnits.Relative, Title="Box / plane size X", Default=10.0, Min=0.000001, Inc=1.0)]
   public Distance SizeX { get => new(Clipper.BoxSize.x); set { var s = Clipper.BoxSize; s.x = Math.Max(0.000001, value.DistanceInUnits); Clipper.BoxSize=s; Changed(); } }
-  [DistanceParam(DistanceUnits.Rhino, Title="Box / plane size Y", Default=10.0, Min=0.000001, Inc=1.0)]
+  [DistanceParam(DistanceUnits.Relative, Title="Box / plane size Y", Default=10.0, Min=0.000001, Inc=1.0)]
   public Distance SizeY { get => new(Clipper.BoxSize.y); set { var s = Clipper.BoxSize; s.y = Math.Max(0.000001, value.DistanceInUnits); Clipper.BoxSize=s; Changed(); } }
-  [DistanceParam(DistanceUnits.Rhino, Title="Box size Z", Default=10.0, Min=0.000001, Inc=1.0)]
+  [DistanceParam(DistanceUnits.Relative, Title="Box size Z", Default=10.0, Min=0.000001, Inc=1.0)]
   public Distance SizeZ { get => new(Clipper.BoxSize.z); set { var s = Clipper.BoxSize; s.z = Math.Max(0.000001, value.DistanceInUnits); Clipper.BoxSize=s; Changed(); } }
-  [DistanceParam(DistanceUnits.Rhino, Title="Sphere radius", Default=5.0, Min=0.000001, Inc=1.0)]
+  [DistanceParam(DistanceUnits.Relative, Title="Sphere radius", Default=5.0, Min=0.000001, Inc=1.0)]
   public Distance Radius { get => new(Clipper.SphereRadius); set { Clipper.SphereRadius = Math.Max(0.000001, value.DistanceInUnits); Changed(); } }
 
   public override IwTArray<string> GetSelectionListNames() => new() { "Target objects", "Cutter / motion driver (optional)" };
@@ -181,7 +181,7 @@ public sealed class VolumeClipperCommandMode : AbstractTopLevelInteractiveComman
   /// are checked. If the check fails, the mode stays open.
   /// </summary>
   public override void AcceptAndPopCommandMode() { command.PublicExecuteInternal(); if(CanExecuteCommand()) base.AcceptAndPopCommandMode(); }
-  public override bool SelectExternalObject(GraphNode node, SelectAction action) { if(node is AbstractTopLevelCommand c) node=c.GeometryObject; if(node is AbsGeometricObject item) command.SelectObject(item, action==SelectAction.Toggle); return true; }
+  public override bool SelectExternalObject(GraphNode node, SelectAction action) { if(node is AbstractTopLevelCommand c) node=c.GeometryObject; if(node is AbsGeometricObject item) command.SelectObject(item, action==SelectAction.ToggleSelection); return true; }
   /// <summary>
   /// The drag state is captured at press time because the gizmo may stop dragging before the
   /// release is handled.
@@ -193,7 +193,7 @@ public sealed class VolumeClipperCommandMode : AbstractTopLevelInteractiveComman
     var drag=dragging||GizmoContainer.DraggingGizmo; base.MouseUp(sender,data); if(!data.LeftButton||drag||command.IsDisposed) return;
     PickingExecutive.Instance.PerformPickingAt(data.X,data.Y); Global.ClearSelectionHits(); bool hit=false;
     foreach(var item in Global.OpenContext.GraphicObjContainer.GetVisibleGeomObjectsInTree(false)) if(item.IsSelectable) hit |= item.Pick(data.X,data.Y,item);
-    if(hit)SelectExternalObject(Global.GetClosestSelectionHit().hitNode,ToggleSelectionOption?SelectAction.Toggle:SelectAction.SelectOnly);
+    if(hit)SelectExternalObject(Global.GetClosestSelectionHit().hitNode,ToggleSelectionOption?SelectAction.ToggleSelection:SelectAction.SelectOnly);
   }
   public override void EndMode(bool cancelCommand=false) {
     // The handler is detached and the gizmo disposed before any restore. Otherwise restoring the

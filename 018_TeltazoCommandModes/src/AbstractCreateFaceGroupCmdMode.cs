@@ -319,7 +319,7 @@ namespace Teltazo.CommandModes
                     var pickFilterType = IwSubObjectFilterType.BREP_FACES | IwSubObjectFilterType.GEOMETRIC_OBJECTS | IwSubObjectFilterType.MESH_FACEGROUPS;
                     if (MeshObject.Parent.Pick(x, y, pickFilterType))
                     {
-                        var selTopo = TopologyType.BOTH | TopologyType.VERTEX | TopologyType.EDGE;
+                        var selTopo = TopologyType.BOTH | TopologyType.Vertex | TopologyType.Edge;
                         var hit = Global.GetClosestSelectionHit();
                         if (hit.hitNode is VPGAMeshFaceGroupObject)
                         {
@@ -480,7 +480,7 @@ namespace Teltazo.CommandModes
                 var pickFilterType = IwSubObjectFilterType.BREP_FACES | IwSubObjectFilterType.GEOMETRIC_OBJECTS | IwSubObjectFilterType.MESH_FACEGROUPS;
                 if (MeshObject.Parent.Pick(x, y, pickFilterType))
                 {
-                    var selTopo = TopologyType.BOTH | TopologyType.VERTEX | TopologyType.EDGE;
+                    var selTopo = TopologyType.BOTH | TopologyType.Vertex | TopologyType.Edge;
                     var hit = Global.GetClosestSelectionHit();
                     // Hovering only highlights the hit; it never adds to the command's selections,
                     // which happens on mouse up.

@@ -17,7 +17,7 @@ namespace Teltazo.CommandModes
     public class AbstractCylConeFaceGroupCmd : AbstractCreateAnalyticFaceGroupCmd
     {
         #region Command Parameters
-        [Param(Title = ("Top Point"), Default = false, ControlFlags = ParameterControlTypes.Selection), DialogDefaultable]
+        [Param(Title = ("Top Point"), Default = false, ControlFlags = ParameterControlTypes.SelectionList0), DialogDefaultable]
         public bool TopPointOptions
         {
             get { return GetValue<bool>(); }

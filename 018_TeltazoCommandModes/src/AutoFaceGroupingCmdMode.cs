@@ -93,7 +93,7 @@ namespace Teltazo.CommandModes
             MeshObject.Invalidate(ValidationTypes.Graphics | ValidationTypes.TopLevelCommands | ValidationTypes.FaceGroups);
             GlobalCore.UICallback.SetDefaultCursor();
             Global.RepaintAllViews();
-            return IwStatus.SUCCESS;
+            return IwStatus.Success;
         }
     }
 }

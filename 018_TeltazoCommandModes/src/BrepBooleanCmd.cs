@@ -147,7 +147,7 @@ namespace Teltazo.CommandModes
 		{
 			// At least two groups are needed: group 0 holds the working operand and every later
 			// group holds tools applied to it.
-			if (BooleanHistory.Groups.Size < 2) return new GeomCommandExecutionResult(GeomOperationTypes.Success | GeomOperationTypes.InputParameterError);
+			if (BooleanHistory.Groups.Size < 2) return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.InputParameterError);
 
 			CBooleanGroup firstGroup = BooleanHistory.Groups[0];
 			IIdentifiableContainer? workingOperand = null;
@@ -169,7 +169,7 @@ namespace Teltazo.CommandModes
 				}
 			}
 
-			if (workingOperand == null) return new GeomCommandExecutionResult(GeomOperationTypes.Success | GeomOperationTypes.InputParameterError);
+			if (workingOperand == null) return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.InputParameterError);
 
 			IwBrep workingBrep = (workingOperand as IwBrep)!;
 
@@ -194,7 +194,7 @@ namespace Teltazo.CommandModes
 
 						// A missing tool aborts the whole operation, unlike the cutter command,
 						// which skips missing bodies.
-						if (toolBody == null) return new GeomCommandExecutionResult(GeomOperationTypes.Success | GeomOperationTypes.ValidationError);
+						if (toolBody == null) return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.ValidationError);
 
 						if (BrepCache != null && workingOperand is IwBrep)
 						{
@@ -267,7 +267,7 @@ namespace Teltazo.CommandModes
 				ResultingGraphicObject.IsNodeVisible = true;
 			}
 
-			return new GeomCommandExecutionResult(GeomOperationTypes.Success | GeomOperationTypes.ValidationError);
+			return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.ValidationError);
 		}
 		#endregion
 	}

@@ -59,7 +59,7 @@ namespace Teltazo.CommandModes
 		protected override GeomCommandExecutionResult ExecuteInternal()
 		{
 			// Both at least one cutter and at least one stock are required.
-			if ((CuttersIds.Size == 0) || (StocksIds.Size == 0)) return new GeomCommandExecutionResult(GeomOperationTypes.Success | GeomOperationTypes.InputParameterError);
+			if ((CuttersIds.Size == 0) || (StocksIds.Size == 0)) return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.InputParameterError);
 
 			IwTArray<IwBrep> stocks = new();
 			IwTArray<IwBrep> cutters = new();
@@ -136,7 +136,7 @@ namespace Teltazo.CommandModes
 
 			Validate(ValidationTypes.Geometry | ValidationTypes.Display);
 
-			return new GeomCommandExecutionResult(GeomOperationTypes.Success | GeomOperationTypes.ValidationError);
+			return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.ValidationError);
 		}
 		#endregion
 	}

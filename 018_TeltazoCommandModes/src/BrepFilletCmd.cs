@@ -438,7 +438,7 @@ namespace Teltazo.CommandModes
                     // The original is hidden so that only the filleted result shows.
                     srcModelObj.IsNodeVisible = false;
                     return new GeomCommandExecutionResult(
-                        GeomOperationTypes.Success | GeomOperationTypes.ResultCreated);
+                        GeomOperationTypes.None | GeomOperationTypes.ResultCreated);
                 }
             }
             catch

@@ -237,7 +237,7 @@ namespace Teltazo.CommandModes
             catch
             {
             }
-            return new GeomCommandExecutionResult(GeomOperationTypes.Invalidate | GeomOperationTypes.Preview | GeomOperationTypes.Success);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Invalidate | GeomOperationTypes.Preview | GeomOperationTypes.None);
         }
     }
 }

@@ -109,7 +109,7 @@ namespace Teltazo.CommandModes
                     ResultingPartBrep.IsNodeVisible = true;
 
                     return new GeomCommandExecutionResult(
-                        GeomOperationTypes.Success | GeomOperationTypes.ResultCreated);
+                        GeomOperationTypes.None | GeomOperationTypes.ResultCreated);
                 }
                 catch (Exception ex)
                 {

@@ -270,7 +270,7 @@ namespace Teltazo.CommandModes
           if (BrepCutter.OriginalBrepObject != null)
           {
             Global.OpenContext.ObjectExec.Select(BrepCutter.OriginalBrepObject,
-              SelectAction.Replace);
+              SelectAction.ClearSelectionListFirst);
           }
           BrepCutter.Dispose();
         }

@@ -90,7 +90,7 @@ public class DeleteFacesOfBrepCmdMode : AbstractTopLevelCommandMode
 
       // Highlight state is set on sub-objects, so the topology is invalidated to redraw hover
       // changes.
-      resultingPart.Invalidate(ValidationTypes.Topology);
+      resultingPart.Invalidate(ValidationTypes.Geometry);
 
       Global.RepaintAllViews();
    }
@@ -203,7 +203,7 @@ public class DeleteFacesOfBrepCmdMode : AbstractTopLevelCommandMode
          command.TurnOnBelowMeInCommandStack();
          command.NotifyForward(Notification.OperationSucceeded);
          command.UpdateBelowMeInCommandStack();
-         Global.OpenContext.ObjectExec.Select(command, SelectAction.Replace);
+         Global.OpenContext.ObjectExec.Select(command, SelectAction.ClearSelectionListFirst);
       }
 
       Global.OpenContext.ObjectExec.ActiveSelectionFilter = savedSelectionFilter;

@@ -218,11 +218,11 @@ namespace Teltazo.CommandModes
                 {
                     if (ToggleSelectionOption)
                     {
-                        brepObject.BrepExec.SelectSubObject(fac, SelectAction.Toggle);
+                        brepObject.BrepExec.SelectSubObject(fac, SelectAction.ToggleSelection);
                     }
                     else
                     {
-                        brepObject.BrepExec.SelectSubObject(fac, SelectAction.Replace); //the start of new selection
+                        brepObject.BrepExec.SelectSubObject(fac, SelectAction.ClearSelectionListFirst); //the start of new selection
                     }
                 }
             }
@@ -233,11 +233,11 @@ namespace Teltazo.CommandModes
                 {
                     if (ToggleSelectionOption)
                     {
-                        brepObject.BrepExec.SelectSubObject(edge, SelectAction.Toggle);
+                        brepObject.BrepExec.SelectSubObject(edge, SelectAction.ToggleSelection);
                     }
                     else
                     {
-                        brepObject.BrepExec.SelectSubObject(edge, SelectAction.Replace); //the start of new selection
+                        brepObject.BrepExec.SelectSubObject(edge, SelectAction.ClearSelectionListFirst); //the start of new selection
                     }
                 }
             }
@@ -248,11 +248,11 @@ namespace Teltazo.CommandModes
                 {
                     if (ToggleSelectionOption)
                     {
-                        brepObject.BrepExec.SelectSubObject(vertex, SelectAction.Toggle);
+                        brepObject.BrepExec.SelectSubObject(vertex, SelectAction.ToggleSelection);
                     }
                     else
                     {
-                        brepObject.BrepExec.SelectSubObject(vertex, SelectAction.Replace); //the start of new selection
+                        brepObject.BrepExec.SelectSubObject(vertex, SelectAction.ClearSelectionListFirst); //the start of new selection
                     }
                 }
             }
@@ -281,11 +281,11 @@ namespace Teltazo.CommandModes
                 {
                     if (ToggleSelectionOption)
                     {
-                        obj.SketchExec.SelectSubObject(fac, SelectAction.Toggle);
+                        obj.SketchExec.SelectSubObject(fac, SelectAction.ToggleSelection);
                     }
                     else
                     {
-                        obj.SketchExec.SelectSubObject(fac, SelectAction.Replace); //the start of new selection
+                        obj.SketchExec.SelectSubObject(fac, SelectAction.ClearSelectionListFirst); //the start of new selection
                     }
                 }
                 return IwStatus.IW_SUCCESS;
@@ -296,11 +296,11 @@ namespace Teltazo.CommandModes
                 {
                     if (ToggleSelectionOption)
                     {
-                        obj.SketchExec.SelectSubObject(edge, SelectAction.Toggle);
+                        obj.SketchExec.SelectSubObject(edge, SelectAction.ToggleSelection);
                     }
                     else
                     {
-                        obj.SketchExec.SelectSubObject(edge, SelectAction.Replace); //the start of new selection
+                        obj.SketchExec.SelectSubObject(edge, SelectAction.ClearSelectionListFirst); //the start of new selection
                     }
                 }
                 return IwStatus.IW_SUCCESS;
@@ -311,11 +311,11 @@ namespace Teltazo.CommandModes
                 {
                     if (ToggleSelectionOption)
                     {
-                        obj.SketchExec.SelectSubObject(vertex, SelectAction.Toggle);
+                        obj.SketchExec.SelectSubObject(vertex, SelectAction.ToggleSelection);
                     }
                     else
                     {
-                        obj.SketchExec.SelectSubObject(vertex, SelectAction.Replace); //the start of new selection
+                        obj.SketchExec.SelectSubObject(vertex, SelectAction.ClearSelectionListFirst); //the start of new selection
                     }
                 }
                 return IwStatus.IW_SUCCESS;

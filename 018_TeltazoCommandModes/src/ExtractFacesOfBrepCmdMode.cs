@@ -132,7 +132,7 @@ namespace Teltazo.CommandModes
 			//select new face
 			foreach (IwFace face in faces)
 			{
-				brepOp.AbsExecutive.SelectSubObject(face, ToggleSelectionOption ? SelectAction.Toggle : SelectAction.Add);
+				brepOp.AbsExecutive.SelectSubObject(face, ToggleSelectionOption ? SelectAction.ToggleSelection : SelectAction.Add);
 			}
 
 			//tell brep operand to grab new selection list

@@ -1691,7 +1691,7 @@ namespace Teltazo.CommandModes
                             {
                                 if (ToggleSelectionOption)
                                 {
-                                    BrepFilletCommand.OriginalBrepOperand.AbsExecutive.SelectSubObject(face, SelectAction.Toggle);
+                                    BrepFilletCommand.OriginalBrepOperand.AbsExecutive.SelectSubObject(face, SelectAction.ToggleSelection);
                                 }
                                 else
                                 {
@@ -1706,7 +1706,7 @@ namespace Teltazo.CommandModes
                             {
                                 if (ToggleSelectionOption)
                                 {
-                                    BrepFilletCommand.OriginalBrepOperand.AbsExecutive.SelectSubObject(edge, SelectAction.Toggle);
+                                    BrepFilletCommand.OriginalBrepOperand.AbsExecutive.SelectSubObject(edge, SelectAction.ToggleSelection);
                                 }
                                 else
                                 {

@@ -78,7 +78,7 @@ namespace Teltazo.CommandModes
                 fg.UpdateGeometryFromMeshFaces(mesh, snapAngle: this.SnapAngle);
             }
 
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -89,7 +89,7 @@ namespace Teltazo.CommandModes
         public override IwModelerErrorCodes Update(IwMesh mesh)
         {
             // Update has nothing to do for this operation and always reports success.
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -115,7 +115,7 @@ namespace Teltazo.CommandModes
                 }
             }
 
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
         #endregion
     }

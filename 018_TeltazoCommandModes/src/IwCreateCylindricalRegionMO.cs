@@ -46,11 +46,11 @@ namespace Teltazo.CommandModes {
             else {
                 mfg.UpdateGeometryFromMeshFaces(mesh, SnapAngle);
             }
-            return IwModelerErrorCodes.eSuccess;
+            return IwModelerErrorCodes.Success;
         }
 
         public override IwModelerErrorCodes Update(IwMesh mesh) {
-            return IwModelerErrorCodes.eSuccess;
+            return IwModelerErrorCodes.Success;
         }
 
         // no updates for deadifications
@@ -66,7 +66,7 @@ namespace Teltazo.CommandModes {
                     mesh.FaceMaterialIDs[f] = 0;
                 }
             }
-            return IwModelerErrorCodes.eSuccess;
+            return IwModelerErrorCodes.Success;
         }
     }
 }

@@ -61,7 +61,7 @@ namespace Teltazo.CommandModes {
             }
 
             if(ifs == null)
-                return IwModelerErrorCodes.eInternalError;
+                return IwModelerErrorCodes.UnknownError;
 
             // A new group takes ownership of the fitted surface.
             MeshFaceGroup mfg = mesh.FaceGroupContainer.FindFaceGroup(ResultingFaceGroupGuid);
@@ -79,11 +79,11 @@ namespace Teltazo.CommandModes {
                 
                 mfg.UpdateGeometryFromMeshFaces(mesh, SnapAngle);  // get rid of any holes that may be there
             }
-            return IwModelerErrorCodes.eSuccess;
+            return IwModelerErrorCodes.Success;
         }
 
         public override IwModelerErrorCodes Update(IwMesh mesh) {
-            return IwModelerErrorCodes.eSuccess;
+            return IwModelerErrorCodes.Success;
         }
 
         // no updates for deadifications
@@ -99,7 +99,7 @@ namespace Teltazo.CommandModes {
 					 mesh.FaceMaterialIDs[f] = 0;
 				}
             }
-            return IwModelerErrorCodes.eSuccess;
+            return IwModelerErrorCodes.Success;
         }
     }
 }

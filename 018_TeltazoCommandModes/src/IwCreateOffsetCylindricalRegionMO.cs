@@ -55,14 +55,14 @@ namespace Teltazo.CommandModes {
                 
                 mfg.UpdateGeometryFromMeshFaces(mesh, SnapAngle);  
             }
-            return IwModelerErrorCodes.eSuccess;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
         /// Nothing is redone here; refitting happens in ExecuteCommandInternal.
         /// </summary>
         public override IwModelerErrorCodes Update(IwMesh mesh) {
-            return IwModelerErrorCodes.eSuccess;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -77,7 +77,7 @@ namespace Teltazo.CommandModes {
                     mesh.FaceMaterialIDs[f] = 0;
                 }
             }
-            return IwModelerErrorCodes.eSuccess;
+            return IwModelerErrorCodes.Success;
         }
         #endregion Methods
     }

@@ -53,14 +53,14 @@ namespace Teltazo.CommandModes {
                 mfg.UpdateGeometryFromMeshFaces(mesh, SnapAngle);
             }
             
-            return IwModelerErrorCodes.eSuccess;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
         /// Nothing is redone here; refitting happens in ExecuteCommandInternal.
         /// </summary>
         public override IwModelerErrorCodes Update(IwMesh mesh) {
-            return IwModelerErrorCodes.eSuccess;
+            return IwModelerErrorCodes.Success;
         }
 
         // no updates for deadifications
@@ -75,7 +75,7 @@ namespace Teltazo.CommandModes {
                 }
                 mfg.Dispose();
             }
-            return IwModelerErrorCodes.eSuccess;
+            return IwModelerErrorCodes.Success;
         }
         #endregion Methods
     }

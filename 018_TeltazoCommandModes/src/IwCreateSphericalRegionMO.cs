@@ -40,7 +40,7 @@ namespace Teltazo.CommandModes {
             // Fitting can return null. The step then fails with eInternalError before any group is
             // created or changed.
             if(imps == null)
-                return IwModelerErrorCodes.eInternalError;
+                return IwModelerErrorCodes.UnknownError;
 
             // The persisted group GUID makes re-execution find the existing group and refit it
             // rather than creating a duplicate.
@@ -53,11 +53,11 @@ namespace Teltazo.CommandModes {
             else {
                 mfg.UpdateGeometryFromMeshFaces(mesh, SnapAngle);  // get rid of any holes that may be there
             }
-            return IwModelerErrorCodes.eSuccess;
+            return IwModelerErrorCodes.Success;
         }
 
         public override IwModelerErrorCodes Update(IwMesh mesh) {
-            return IwModelerErrorCodes.eSuccess;
+            return IwModelerErrorCodes.Success;
         }
 
         // no updates for deadifications
@@ -73,7 +73,7 @@ namespace Teltazo.CommandModes {
 					mesh.FaceMaterialIDs[f] = 0;
 				}
 			}
-			return IwModelerErrorCodes.eSuccess;
+			return IwModelerErrorCodes.Success;
 		}
         #endregion Methods
     }

@@ -35,11 +35,11 @@ namespace Teltazo.CommandModes {
                 mfg.UniqueGUID = ResultingFaceGroupGuid;
             }
 
-            return IwModelerErrorCodes.eSuccess;
+            return IwModelerErrorCodes.Success;
         }
 
         public override IwModelerErrorCodes Update(IwMesh mesh) {
-            return IwModelerErrorCodes.eSuccess;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -56,7 +56,7 @@ namespace Teltazo.CommandModes {
                 }
                 
             }
-            return IwModelerErrorCodes.eSuccess;
+            return IwModelerErrorCodes.Success;
         }
         #endregion Methods
     }

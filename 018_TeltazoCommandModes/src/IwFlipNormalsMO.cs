@@ -30,7 +30,7 @@ namespace Teltazo.CommandModes
             // Flipping every face twice gives back the original orientation, so Undo calls this
             // same method again.
             mesh.SimpleFlipFaceNormals();
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -40,7 +40,7 @@ namespace Teltazo.CommandModes
         /// <returns>OK</returns>
         public override IwModelerErrorCodes Update(IwMesh mesh)
         {
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -52,7 +52,7 @@ namespace Teltazo.CommandModes
         {
             // Flipping again reverses Execute; no saved state is needed.
             mesh.SimpleFlipFaceNormals();
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
     }
 
@@ -111,7 +111,7 @@ namespace Teltazo.CommandModes
             // This stores a reference, not a copy, so Undo flips exactly the faces that Execute
             // flipped.
             this.m_undoNormals = this.m_facesToFlip;
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -121,7 +121,7 @@ namespace Teltazo.CommandModes
         /// <returns>OK</returns>
         public override IwModelerErrorCodes Update(IwMesh mesh)
         {
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -132,7 +132,7 @@ namespace Teltazo.CommandModes
         public override IwModelerErrorCodes Undo(IwMesh mesh)
         {
             mesh.SimpleFlipSpecifiedFaceNormals(this.m_undoNormals);
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
         #endregion
     }
@@ -179,7 +179,7 @@ namespace Teltazo.CommandModes
             // array is restored on Undo.
             mesh.ComputeNormals(20);
 
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -189,7 +189,7 @@ namespace Teltazo.CommandModes
         /// <returns>OK</returns>
         public override IwModelerErrorCodes Update(IwMesh mesh)
         {
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -201,7 +201,7 @@ namespace Teltazo.CommandModes
         {
             // The normals saved before the recompute are assigned back.
             mesh.AssignNormals(m_undoNormals);
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
         #endregion
     }

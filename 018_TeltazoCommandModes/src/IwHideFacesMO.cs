@@ -93,13 +93,13 @@ namespace Teltazo.CommandModes
             {
                 // Setting Faces_Visibility marks the face hidden; the unhide operations clear the
                 // same bit.
-                mesh.FaceBitFlags[face - 1] = IwAObject.SetFlagStatic(mesh.FaceBitFlags[face - 1], ListNodeBitFlags.Faces_Visibility);
+                mesh.FaceBitFlags[face - 1] = IwAObject.SetFlagStatic(mesh.FaceBitFlags[face - 1], ListNodeBitFlags.NotVisibleBitFlag);
             }
 
             // The BVH is cleared so the next query rebuilds it from the new visibility.
             mesh.BVHTree = null; // Force them to rebuild the BVH Tree
 
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -109,7 +109,7 @@ namespace Teltazo.CommandModes
         /// <returns>OK</returns>
         public override IwModelerErrorCodes Update(IwMesh mesh)
         {
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -125,7 +125,7 @@ namespace Teltazo.CommandModes
                 mesh.FaceBitFlags[m_undoFaces[i] - 1] = m_visibilityUndo[i];
             }
             mesh.BVHTree = null; // Force them to rebuild the BVH Tree
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
 
         #endregion

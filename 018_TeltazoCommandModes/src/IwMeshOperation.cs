@@ -87,7 +87,7 @@ public abstract class IwMeshOperation : IwUndoableOperation
         catch (IwException)
         {
             Undo(mesh);
-            return IwModelerErrorCodes.Failure;
+            return IwModelerErrorCodes.UnknownError;
         }
     }
 
@@ -324,7 +324,7 @@ public abstract class IwMeshOperation : IwUndoableOperation
     {
         stream = new MemoryStream();
 
-        IwDatabaseIO databaseIO = new IwDatabaseIO(IwIOType.Output, stream);
+        IwDatabaseIO databaseIO = new IwDatabaseIO(IwIOType.WriteToDatabase, stream);
 
         //Write the entire input mesh to the stream.
         mesh.WriteToDB(IwMesh.CurrentVersion, databaseIO);
@@ -357,7 +357,7 @@ public abstract class IwMeshOperation : IwUndoableOperation
     public IwModelerErrorCodes ReadMeshFromMemoryStream(IwMesh mesh, MemoryStream stream)
     {
         //Create a dummy structure.
-        IwDatabaseIO databaseIO = new IwDatabaseIO(IwIOType.Input, stream);
+        IwDatabaseIO databaseIO = new IwDatabaseIO(IwIOType.ReadFromDatabase, stream);
 
         //Reading a mesh from a memory stream.
         mesh.ReadFromDB(IwMesh.CurrentVersion, databaseIO);
@@ -376,7 +376,7 @@ public abstract class IwMeshOperation : IwUndoableOperation
         else
         {
             IwAssert.Fails();
-            return IwModelerErrorCodes.Failure;
+            return IwModelerErrorCodes.UnknownError;
         }
         return IwModelerErrorCodes.Success;
     }

@@ -36,14 +36,14 @@ public IwMoveVerticesMO(IwTArray<KeyValuePair<int, IwVector3d>> vertexMovements,
  protected override IwModelerErrorCodes ExecuteCommandInternal(IwMesh mesh)
 {
     MoveVertices(m_vertexMovements, m_normalMovements, mesh );
-    return IwModelerErrorCodes.eSuccess;
+    return IwModelerErrorCodes.Success;
  }
 
 public override IwModelerErrorCodes Update(IwMesh mesh)
  {
     UndoVertexMovement(mesh);  // undo to last saved position
     MoveVertices(m_vertexMovements, m_normalMovements, mesh);
-    return IwModelerErrorCodes.eSuccess;
+    return IwModelerErrorCodes.Success;
 }
 }
 

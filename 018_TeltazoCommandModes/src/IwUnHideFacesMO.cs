@@ -80,13 +80,13 @@ namespace Teltazo.CommandModes
             foreach (int face in m_facesToUnHide)
             {
                 // Clearing Faces_Visibility makes the face shown again; hiding sets this same bit.
-                mesh.FaceBitFlags[face - 1] = IwAObject.ClearFlagStatic(mesh.FaceBitFlags[face - 1], ListNodeBitFlags.Faces_Visibility);
+                mesh.FaceBitFlags[face - 1] = IwAObject.ClearFlagStatic(mesh.FaceBitFlags[face - 1], ListNodeBitFlags.NotVisibleBitFlag);
             }
 
             // The BVH is cleared so the next query rebuilds it from the new visibility.
             mesh.BVHTree = null; // Force them to rebuild the BVH Tree
 
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -96,7 +96,7 @@ namespace Teltazo.CommandModes
         /// <returns>OK</returns>
         public override IwModelerErrorCodes Update(IwMesh mesh)
         {
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -113,7 +113,7 @@ namespace Teltazo.CommandModes
             }
 
             mesh.BVHTree = null; // Force them to rebuild the BVH Tree
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
 
         #endregion
@@ -166,7 +166,7 @@ namespace Teltazo.CommandModes
             {
                 // Only faces that have the hidden bit set are touched and recorded; faces already
                 // visible stay out of the undo lists.
-                if (IwAObject.TestFlagStatic(mesh.FaceBitFlags[i], ListNodeBitFlags.Faces_Visibility))
+                if (IwAObject.TestFlagStatic(mesh.FaceBitFlags[i], ListNodeBitFlags.NotVisibleBitFlag))
                 {
                     if (!this.UndoDisabled)
                     {
@@ -178,11 +178,11 @@ namespace Teltazo.CommandModes
                         m_visibilityUndo.Add(mesh.FaceBitFlags[i]);
                     }
 
-                    mesh.FaceBitFlags[i] = IwAObject.ClearFlagStatic(mesh.FaceBitFlags[i], ListNodeBitFlags.Faces_Visibility);
+                    mesh.FaceBitFlags[i] = IwAObject.ClearFlagStatic(mesh.FaceBitFlags[i], ListNodeBitFlags.NotVisibleBitFlag);
                 }
             }
 
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -192,7 +192,7 @@ namespace Teltazo.CommandModes
         /// <returns>OK</returns>
         public override IwModelerErrorCodes Update(IwMesh mesh)
         {
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -211,7 +211,7 @@ namespace Teltazo.CommandModes
                 }
             }
 
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
 
         #endregion

@@ -499,7 +499,7 @@ public class LinearPatternCmd : PatternCmd
       // The geometry and extents changed, so cached bounds, validity and selection data are
       // invalidated.
       newResultingPartBrep.Invalidate(ValidationTypes.BbExtents | ValidationTypes.ValidGeometryDuringRegen | ValidationTypes.GeometryTransformOrDown);
-      newResultingPartBrep.Invalidate(ValidationTypes.Selection);
+      newResultingPartBrep.Invalidate(ValidationTypes.SubObjectSelection);
 
       // The source body is hidden so that only the pattern, which already contains a copy at the
       // source position, is shown.

@@ -112,7 +112,7 @@ namespace Teltazo.CommandModes
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
             GlobalCore.UICallback.DisplayError("Mesh decimation has been removed (VCGLib/MeshLab).");
-            return new GeomCommandExecutionResult(GeomOperationTypes.NoOperation);
+            return new GeomCommandExecutionResult(GeomOperationTypes.None);
         }
     }
 }

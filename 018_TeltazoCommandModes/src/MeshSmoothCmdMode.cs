@@ -236,7 +236,7 @@ namespace Teltazo.CommandModes
                 return new GeomCommandExecutionResult(GeomOperationTypes.CreatingNew | GeomOperationTypes.ChangingTopology);
             }
             else
-                return new GeomCommandExecutionResult(GeomOperationTypes.NoOperation);
+                return new GeomCommandExecutionResult(GeomOperationTypes.None);
         }
     }
 
@@ -422,7 +422,7 @@ namespace Teltazo.CommandModes
                 return new GeomCommandExecutionResult(GeomOperationTypes.CreatingNew | GeomOperationTypes.ChangingTopology);
             }
             else
-                return new GeomCommandExecutionResult(GeomOperationTypes.NoOperation);
+                return new GeomCommandExecutionResult(GeomOperationTypes.None);
         }
     }
 }

@@ -338,7 +338,7 @@ namespace Teltazo.CommandModes
             {
                 pNewBrep.Dispose();
             }
-            return new GeomCommandExecutionResult(GeomOperationTypes.Invalidate | GeomOperationTypes.Preview | GeomOperationTypes.Success);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Invalidate | GeomOperationTypes.Preview | GeomOperationTypes.None);
         }
     }
 }

@@ -118,7 +118,7 @@ namespace Teltazo.CommandModes
             
             return new GeomCommandExecutionResult(GeomOperationTypes.NotModified |
                                                   GeomOperationTypes.ControlVertexModified |
-                                                  GeomOperationTypes.Topological);
+                                                  GeomOperationTypes.Topology);
         }
 
         public override string ToString()

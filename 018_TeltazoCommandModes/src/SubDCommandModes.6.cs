@@ -130,7 +130,7 @@ namespace Teltazo.CommandModes {
                 // while the rest of the surface is marked for re-evaluation. The bounding box is
                 // invalidated separately on the next line.
                 GeomObject.Invalidate(ValidationTypes.AllSubd ^ ValidationTypes.ExtraRenderData);
-                GeomObject.Invalidate(ValidationTypes.BoundingBox);
+                GeomObject.Invalidate(ValidationTypes.Geometry);
                 UpdateCommandIfInvalid();
                 return WorkingCommand.StartWeight;
             }
@@ -160,7 +160,7 @@ namespace Teltazo.CommandModes {
                 lastLineParam = t;
 
                 GeomObject.Invalidate(ValidationTypes.AllSubd ^ ValidationTypes.ExtraRenderData);
-                GeomObject.Invalidate(ValidationTypes.BoundingBox);
+                GeomObject.Invalidate(ValidationTypes.Geometry);
                 UpdateCommandIfInvalid();
                 return WorkingCommand.EndWeight;
             }
@@ -196,7 +196,7 @@ namespace Teltazo.CommandModes {
                 }
 
                 GeomObject.Invalidate(ValidationTypes.AllSubd ^ ValidationTypes.ExtraRenderData);
-                GeomObject.Invalidate(ValidationTypes.BoundingBox);
+                GeomObject.Invalidate(ValidationTypes.Geometry);
                 UpdateCommandIfInvalid();
             }
             /// <summary>
@@ -325,7 +325,7 @@ namespace Teltazo.CommandModes {
                 WorkingCommand.NumberSections = numSections;
 
                 GeomObject.Invalidate(ValidationTypes.AllSubd ^ ValidationTypes.ExtraRenderData);
-                GeomObject.Invalidate(ValidationTypes.BoundingBox);
+                GeomObject.Invalidate(ValidationTypes.Geometry);
                 UpdateCommandIfInvalid();
             }
 
@@ -351,7 +351,7 @@ namespace Teltazo.CommandModes {
                 WorkingCommand.InsetDistance = new Distance(inCurrentUnits.Unit, inCurrentUnits.DistanceInUnits + radiusDiff);
 
                 GeomObject.Invalidate(ValidationTypes.AllSubd ^ ValidationTypes.ExtraRenderData);
-                GeomObject.Invalidate(ValidationTypes.BoundingBox);
+                GeomObject.Invalidate(ValidationTypes.Geometry);
                 UpdateCommandIfInvalid();
                 return WorkingCommand.InsetDistance.DistanceInUnits;
             }
@@ -625,7 +625,7 @@ namespace Teltazo.CommandModes {
                     lastRotPoint = intersect2;
 
                     GeomObject.Invalidate(ValidationTypes.AllSubd ^ ValidationTypes.ExtraRenderData);
-                    GeomObject.Invalidate(ValidationTypes.BoundingBox);
+                    GeomObject.Invalidate(ValidationTypes.Geometry);
                     UpdateCommandIfInvalid();
                 }
 
@@ -660,7 +660,7 @@ namespace Teltazo.CommandModes {
                         WorkingCommand.TangencyStrength = WorkingCommand.TangencyStrength * r / (gizmo.CircleRadius);
 
                         GeomObject.Invalidate(ValidationTypes.AllSubd ^ ValidationTypes.ExtraRenderData);
-                        GeomObject.Invalidate(ValidationTypes.BoundingBox);
+                        GeomObject.Invalidate(ValidationTypes.Geometry);
                         UpdateCommandIfInvalid();
                     }
                 }

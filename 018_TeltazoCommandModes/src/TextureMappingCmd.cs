@@ -512,7 +512,7 @@ namespace Teltazo.CommandModes
             // At least one material instance input is required. Any further inputs receive the
             // same mapping.
             if (TargetMaterialInstance == null)
-                return new GeomCommandExecutionResult(GeomOperationTypes.Failed);
+                return new GeomCommandExecutionResult(GeomOperationTypes.Error);
 
             foreach (var instance in GetInputs<IwMaterialInstance>())
             {

@@ -313,7 +313,7 @@ namespace Teltazo.CommandModes
                             bendSelectedCmd.UpdateCommandIfInvalid();
                             hasExecutedCount++;
                         }
-                        SubDExec.OnMeshModified(GeomOperationTypes.ModifyGeometry | GeomOperationTypes.Gizmo);
+                        SubDExec.OnMeshModified(GeomOperationTypes.Geometry | GeomOperationTypes.Gizmo);
                         SubDObject.Invalidate(ValidationTypes.ALL_NODE_PROPERTIES);
                     }
                 }
@@ -516,7 +516,7 @@ namespace Teltazo.CommandModes
             // Moves the arc handle to the snapped arc point so it does not stay where the drag
             // left it.
             SnapGizmoPlacements();
-            SubDExec.OnMeshModified(GeomOperationTypes.ModifyGeometry | GeomOperationTypes.Gizmo);
+            SubDExec.OnMeshModified(GeomOperationTypes.Geometry | GeomOperationTypes.Gizmo);
             this.SubDObject.Invalidate(ValidationTypes.ALL_NODE_PROPERTIES);
         }
 
@@ -552,7 +552,7 @@ namespace Teltazo.CommandModes
                 hasExecutedCount++;
             }
             SnapGizmoPlacements();
-            SubDExec.OnMeshModified(GeomOperationTypes.ModifyGeometry | GeomOperationTypes.Gizmo);
+            SubDExec.OnMeshModified(GeomOperationTypes.Geometry | GeomOperationTypes.Gizmo);
             this.SubDObject.Invalidate(ValidationTypes.ALL_NODE_PROPERTIES);
         }
 

@@ -51,7 +51,7 @@ namespace Teltazo.CommandModes
         /// apply each partial value back to the plane.
         /// </summary>
         private bool disableUpdate = false;
-        private SymmetryPlanePickType lastPickType = SymmetryPlanePickType.NONE;
+        private SymmetryPlanePickType lastPickType = SymmetryPlanePickType.None;
         #endregion
 
         #region Public Methods
@@ -225,10 +225,10 @@ namespace Teltazo.CommandModes
                 }
 
                 IwAxis2Placement transformMatrix = SubDObject.NodePlacement.Invert();
-                if (editSymmetryPlaneCmd.PickType == SymmetryPlanePickType.NONE)
+                if (editSymmetryPlaneCmd.PickType == SymmetryPlanePickType.None)
                 {
                 }
-                else if (editSymmetryPlaneCmd.PickType == SymmetryPlanePickType.POINT)
+                else if (editSymmetryPlaneCmd.PickType == SymmetryPlanePickType.Origin)
                 {
                     // Only the origin moves; the rotation properties stay as they are.
                     IwVector3d newOrigin = transformMatrix.TransformPoint(SelectedPoints[0].ClosestPointOnObject);
@@ -237,7 +237,7 @@ namespace Teltazo.CommandModes
                     editSymmetryPlaneCmd.ZOrigin = new Distance(newOrigin.z);
                     SelectedPoints.ReSet();
                 }
-                else if (editSymmetryPlaneCmd.PickType == SymmetryPlanePickType.XAXIS && SelectedPoints.Size >= 2)
+                else if (editSymmetryPlaneCmd.PickType == SymmetryPlanePickType.ZAxis && SelectedPoints.Size >= 2)
                 {
                     // Points 0 and 1 give the direction; the current plane X axis is the reference
                     // for building the orthonormal frame.
@@ -269,7 +269,7 @@ namespace Teltazo.CommandModes
                     Global.RepaintAllViews();
                     SelectedPoints.ReSet();
                 }
-                else if (editSymmetryPlaneCmd.PickType == SymmetryPlanePickType.PLANE && SelectedPoints.Size >= 3)
+                else if (editSymmetryPlaneCmd.PickType == SymmetryPlanePickType.XYPlane && SelectedPoints.Size >= 3)
                 {
                     // Three picks: 0 to 1 and 0 to 2 span the plane, and the orthogonalised pair
                     // becomes its in-plane axes.
@@ -334,7 +334,7 @@ namespace Teltazo.CommandModes
 
             // Clear any previous highlight
             Global.ClearSelectionHits();
-            if (editSymmetryPlaneCmd.PickType != SymmetryPlanePickType.NONE)
+            if (editSymmetryPlaneCmd.PickType != SymmetryPlanePickType.None)
             {
                 IwSelectedPoint hitPoint = Selection.PickPoint(eventArgs.X, eventArgs.Y, IwSubObjectFilterType.VERTEX, selectionType, Global.ActiveViewport);
 

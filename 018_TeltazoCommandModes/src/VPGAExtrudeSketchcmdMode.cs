@@ -159,7 +159,7 @@ public partial class VPGAExtrudeSketchCmdMode : BrepSketchBasedCmdModes
                             {
                                 // This uses SketchObj rather than the sketch just picked, unlike
                                 // the face and vertex branches.
-                                SketchObj.SketchExec.CurrentSelectionType = TopologyType.SketchEdge;
+                                SketchObj.SketchExec.CurrentSelectionType = TopologyType.Edge;
                                 var setIds = new IwTArray<int>();
                                 foreach (IwSketchEdge e in edges)
                                 {
@@ -179,7 +179,7 @@ public partial class VPGAExtrudeSketchCmdMode : BrepSketchBasedCmdModes
                             }
                             if (verts != null)
                             {
-                                sketch.SketchExec.CurrentSelectionType = TopologyType.SketchVertex;
+                                sketch.SketchExec.CurrentSelectionType = TopologyType.Vertex;
                                 var setIds = new IwTArray<int>();
                                 foreach (IwSketchVertexU v in verts)
                                 {

@@ -206,14 +206,14 @@ namespace Teltazo.CommandModes
                 if (segmentedCurveArray.Size == 1)
                 {
                     resultCrv = segmentedCurveArray[0];
-                    return IwStatus.SUCCESS;
+                    return IwStatus.Success;
                 }
                 IwBSplineCurve.CreateByJoining(segmentedCurveArray, null, ref resultCrv);
                 if (resultCrv == null)
                 {
                     return IwStatus.ERROR;
                 }
-                return IwStatus.SUCCESS;
+                return IwStatus.Success;
             }
         }
 
@@ -554,7 +554,7 @@ namespace Teltazo.CommandModes
                 & ~ValidationTypes.kValidationIsEditInstanceList
                 & ~ValidationTypes.kValidationSelectedPointArray);
 
-            return IwStatus.SUCCESS;
+            return IwStatus.Success;
         }
         // 
         // Functions for Making Curve Segments

@@ -80,7 +80,7 @@ public class VPGAFaceHingeCmdMode : VPGASubDPointCollectionCmdMode
         FaceHingeCommand.Send();
 
       
-        return IwStatus.SUCCESS;
+        return IwStatus.Success;
     }
 
     /// <summary>

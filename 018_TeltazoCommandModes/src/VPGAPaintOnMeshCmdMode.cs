@@ -130,7 +130,7 @@ namespace Teltazo.CommandModes
             MeshExec.OnMeshModified(GeomOperationTypes.OP_VERTEX_MOVE | GeomOperationTypes.OP_STROKE_PAINT);
             MeshExec.Invalidate(ValidationTypes.VALIDATE_RENDER_DATA | ValidationTypes.VALIDATE_ALL_DATA_MINUS_GEOMETRY);
 
-            return IwStatus.SUCCESS;
+            return IwStatus.Success;
         }
 
         public override void EndMode(bool cancelCommand = false)

@@ -49,7 +49,7 @@ public class VPGASubDCylinderPrimitiveCmdMode : AbstractSubObjectPointCollection
 
         CreateCylinderCommand.Send();
 
-        return IwStatus.SUCCESS;
+        return IwStatus.Success;
     }
 
     public override void Render(Viewport viewport)

@@ -406,7 +406,7 @@ public class VPGASubDRectanglePrimitiveCmdMode :
                     // Restores the selection that was active before the mode ended.
                     SubDObject.SubDExec.CurrentSelection = inPolySelection;
                 }
-                SubDObject.Invalidate(ValidationTypes.Selection);
+                SubDObject.Invalidate(ValidationTypes.SubObjectSelection);
             }
             else
             {

@@ -139,7 +139,7 @@ namespace Teltazo.CommandModes
             TwistCommand.m_twistDeform.m_twistZLimits = axisBounds;
 
             TwistCommand.m_twistDeform.m_twistBoundary = new IwExtent1d(0.0, 1.0);
-            SubDObject.Invalidate(ValidationTypes.All & ~(ValidationTypes.BoundingBox | ValidationTypes.Node));
+            SubDObject.Invalidate(ValidationTypes.All & ~(ValidationTypes.Geometry | ValidationTypes.Node));
 
             if (TwistCommand != null)
             {
@@ -219,7 +219,7 @@ namespace Teltazo.CommandModes
             
             // Every Render call marks the mesh modified and invalidates everything except bounding
             // box and node.
-            SubDObject.Invalidate(ValidationTypes.All & ~(ValidationTypes.BoundingBox | ValidationTypes.Node));
+            SubDObject.Invalidate(ValidationTypes.All & ~(ValidationTypes.Geometry | ValidationTypes.Node));
         }
 
         public override void MouseDown(object sender, IwMouseData mData)
@@ -274,7 +274,7 @@ namespace Teltazo.CommandModes
             SendPointCollectionCommand();
             if (gizmosInit)
                 SnapGizmoPlacements();
-            SubDObject.Invalidate(ValidationTypes.All & ~(ValidationTypes.BoundingBox | ValidationTypes.Node));
+            SubDObject.Invalidate(ValidationTypes.All & ~(ValidationTypes.Geometry | ValidationTypes.Node));
             Global.RepaintAllViews();
         }
 

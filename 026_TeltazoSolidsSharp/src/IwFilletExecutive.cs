@@ -1820,7 +1820,7 @@ namespace Fillet
             {
                 Gfx.Red();
                 IwFace pf = vfaces[i];
-                pf.DrawDebug();
+                pf.Draw();
                 IwSurface ps = pf.Surface;
                 ps.EvaluateNormal(ps.NaturalUVDomain.Evaluate(0.5, 0.5), true, true, out var normpt, out var norm);
                 Gfx.Cyan();

@@ -250,9 +250,9 @@ namespace Teltazo.SolidsSharp
                 if (Surface != null)
                 {
                     IwVector2d start = new IwVector2d(node.PolyEdge.StartPoint);
-                    // rotated is passed as a UV direction scaled by tolerance. LimitAdvance
+                    // rotated, scaled by tolerance, is passed as a UV direction. LimitAdvance
                     // shortens it so it stops short of any boundary edge.
-                    IwVector2d end = LimitAdvance(start, rotated, tolerance);
+                    IwVector2d end = start + LimitAdvance(start, new IwVector2d(rotated * tolerance), null);
                     result = (IwVector3d)(end - start);
                     if (result.LengthSquared() < 1e-24)
                     {
@@ -803,12 +803,12 @@ namespace Teltazo.SolidsSharp
                 IwPolyEdge newEdge;
                 IwPolyLoop tempLoop;
 
-                // The new vertex starts as its own loop, and SplitRadial then ties it to
+                // The new vertex starts as its own loop, and MakeManifoldMeshEdge then ties it to
                 // priorEdge's start.
                 priorEdge.PolyFace.MakeSingleVertexLoop(extendedPos, priorEdge.Tolerance, out newVertex, out newEdge, out tempLoop);
                 
                 IwPolyEdge newRadialEdge;
-                SplitRadial(newVertex, priorEdge, out newRadialEdge);
+                MakeManifoldMeshEdge(newVertex, priorEdge, out newRadialEdge);
 
                 newEdge = newRadialEdge;
 

@@ -95,12 +95,12 @@ public sealed class AnimationSelection
       _ => null
    };
 
-   public bool Select(GraphNode node, SelectAction action = SelectAction.Replace, bool respectFilter = true)
+   public bool Select(GraphNode node, SelectAction action = SelectAction.ClearSelectionListFirst, bool respectFilter = true)
    {
       // With respectFilter off, the filter and visibility checks are skipped, but ownership is
       // still required.
       if (!Owns(node) || (respectFilter && (!Allows(node) || !IsVisible(node)))) return false;
-      if (action == SelectAction.Replace) ids.Clear();
+      if (action == SelectAction.ClearSelectionListFirst) ids.Clear();
       // Remove of an unselected node falls through and adds it; Changed fires even when nothing
       // changed.
       if (action == SelectAction.Remove && ids.Contains(node.UniqueGUID)) ids.Remove(node.UniqueGUID);
@@ -151,7 +151,7 @@ public abstract class AbstractAnimationSelection<T> : AbstractObjectSelection wh
    public IReadOnlyList<T> GetSelected() => Owner.SelectedNodes.OfType<T>().ToArray();
    public int GetSelectionCount() => GetSelected().Count;
    public bool IsSelected(T node) => Owner.Contains(node);
-   public bool Select(T node, SelectAction action = SelectAction.Replace) => Owner.Select(node, action);
+   public bool Select(T node, SelectAction action = SelectAction.ClearSelectionListFirst) => Owner.Select(node, action);
    public void Remove(T node) => Owner.Remove(node);
    /// <summary>
    /// Removes one node at a time, so Changed fires once per removed node, not once in all.

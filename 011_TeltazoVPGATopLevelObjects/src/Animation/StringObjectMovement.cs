@@ -29,7 +29,7 @@ namespace Teltazo.VPGATopLevelObjects.Animation
             var keys=track.ObjectTransformKeys;
             // Synchronised fixed-time members replay the leader's keys with a delay of i times
             // StringDelay, so no sampled path is needed.
-            if(settings.StringFollowing==IwStringFollowMode.SynchronizedAll&&settings.StringSpacing==IwStringSpacingMode.FixedTime)
+            if(settings.StringFollowing==IwStringFollowMode.FollowString&&settings.StringSpacing==IwStringSpacingMode.TimeDelay)
                 return Enumerable.Range(0,centers.Count).Select(i=>ObjectTransformAnimation.Evaluate(keys,time-i*settings.StringDelay,true).Translation.ToVector()).ToArray();
             // The signature covers every input that shapes the sampled path, so any edit rebuilds
             // it.
@@ -91,12 +91,12 @@ namespace Teltazo.VPGATopLevelObjects.Animation
                 leaderDistance=Distances(positions[0]);
                 // Synchronised members are read from the leader's path in At, so their rows stay
                 // null.
-                if(following==IwStringFollowMode.SynchronizedAll)return;
+                if(following==IwStringFollowMode.FollowString)return;
                 for(int owner=1;owner<initial.Length;owner++)
                 {   // Each member follows the path of the member before it.
                     var leaderPositions=positions[owner-1]!;
                     var result=positions[owner]=new IwVector3d[times.Length];result[0]=initial[owner];
-                    if(spacing==IwStringSpacingMode.FixedTime)
+                    if(spacing==IwStringSpacingMode.TimeDelay)
                     {
                         // The starting offset to the preceding member shrinks as that member travels along its path.
                         var cumulative=Distances(leaderPositions);var trailVector=initial[owner]-leaderPositions[0];var trailLength=trailVector.Length();
@@ -142,17 +142,17 @@ namespace Teltazo.VPGATopLevelObjects.Animation
                 // Leader travel is looked up once and reused for distance-spaced members.
                 var values=new IwVector3d[initial.Length];var leaderCumulative=ScalarAt(times,leaderDistance,time);
                 for(int i=0;i<initial.Length;i++)
-                    if(following==IwStringFollowMode.SynchronizedAll)
+                    if(following==IwStringFollowMode.FollowString)
                     {
                         // Distance spacing samples the leader's path at i String Distances behind
                         // the leader's travel, never before its start.
-                        var translation=spacing==IwStringSpacingMode.FixedTime?PointAt(times,positions[0]!,time-delay*i):PointAt(leaderDistance,positions[0]!,Math.Max(0,leaderCumulative-distance*i));
+                        var translation=spacing==IwStringSpacingMode.TimeDelay?PointAt(times,positions[0]!,time-delay*i):PointAt(leaderDistance,positions[0]!,Math.Max(0,leaderCumulative-distance*i));
                         // Results are offsets from each member's own start, so synchronised
                         // members subtract the leader's start.
                         values[i]=translation-initial[0];
                     }
                     else
-                        values[i]=PointAt(times,positions[i]!,time-(spacing==IwStringSpacingMode.FixedTime?delay*i:0))-initial[i];
+                        values[i]=PointAt(times,positions[i]!,time-(spacing==IwStringSpacingMode.TimeDelay?delay*i:0))-initial[i];
                 return values;
             }
             static double[] Distances(IwVector3d[] values)

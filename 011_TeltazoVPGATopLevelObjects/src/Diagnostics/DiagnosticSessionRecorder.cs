@@ -11,7 +11,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
-using ACadSharp.Blocks;
 using ACadSharp.Tables;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;

@@ -87,9 +87,9 @@ public static class DiagnosticSketchReplay
         // valid, so redundant or failed results are retried next time.
         if (body.SketchExec.IsValid(ValidationTypes.EOConstraintsConverge)) return;
         var result = new IwSketchInterface(body.Sketch).LoadConstraintsAndSolve();
-        body.Sketch.ConstraintsConverge = result == SolverResultFlag.Success;
+        body.Sketch.ConstraintsConverge = result == SolverResultFlag.Ok;
         body.Sketch.ConstraintsRedundant = result == SolverResultFlag.Redundant;
-        if (result == SolverResultFlag.Success)
+        if (result == SolverResultFlag.Ok)
             body.SketchExec.Validate(ValidationTypes.EOConstraintsConverge);
     }
     private static void UpdateFaceCache(VPGASketchObject body)

@@ -163,10 +163,10 @@ namespace Teltazo.SubCommands
 
             // With Replace the copy is emptied before the id is added, so the result holds exactly
             // one id. Toggle flips the id's membership and leaves the other ids alone.
-            if (selectionAction == SelectAction.Replace)
+            if (selectionAction == SelectAction.ClearSelectionListFirst)
                 newSelection.Clear();
 
-            if (selectionAction == SelectAction.Toggle)
+            if (selectionAction == SelectAction.ToggleSelection)
                 newSelection.ToggleIndex(subObject.UniqueId);
             else
                 newSelection.Add(subObject.UniqueId, null);
@@ -193,10 +193,10 @@ namespace Teltazo.SubCommands
             if (newSelection == null)
                 return;
 
-            if (selectionAction == SelectAction.Replace)
+            if (selectionAction == SelectAction.ClearSelectionListFirst)
                 newSelection.Clear();
 
-            if (selectionAction == SelectAction.Toggle)
+            if (selectionAction == SelectAction.ToggleSelection)
                 newSelection.ToggleIndex(subObject.UniqueId);
             else
                 newSelection.Add(subObject.UniqueId, null);
@@ -316,7 +316,7 @@ namespace Teltazo.SubCommands
 
         public virtual TopologyType GetSubObjectTypeOfIIdentifiable(IIdentifiable idObj)
         {
-            return TopologyType.Unspecified;
+            return TopologyType.Unknown;
         }
 
         public override void UpdateNode()
@@ -438,8 +438,8 @@ namespace Teltazo.SubCommands
         /// </summary>
         public AbstractExecutive(GraphNode owner) : base(owner)
         {
-            ActiveSelectionFilter = TopologyType.Unspecified;
-            CurrentSelectionType = TopologyType.Unspecified;
+            ActiveSelectionFilter = TopologyType.Unknown;
+            CurrentSelectionType = TopologyType.Unknown;
             ActiveFilterOptions = SubObjectOptions.None;
         }
 
@@ -468,7 +468,7 @@ namespace Teltazo.SubCommands
         {
             get
             {
-                if (SymmetryType == IwSymmetryType.None)
+                if (SymmetryType == IwSymmetryType.NoSymmetry)
                     return false;
                 else
                     return true;
@@ -776,7 +776,7 @@ namespace Teltazo.SubCommands
                 // A combined topology and geometry change triggers a rebuild and returns without
                 // raising MeshModified. The undo and redo paths raise MeshModified after the
                 // rebuild as well.
-                if (retVal == GeomOperationTypes.kTopologyAndGeometryChange)
+                if (retVal == GeomOperationTypes.All)
                 {
                     this.RebuildAndThrow();
                     if (send != null)
@@ -816,7 +816,7 @@ namespace Teltazo.SubCommands
                 using (var undo = SketchCommandDiagnostics.Begin(cmd, "HistoryUndo", change))
                 {
                     var retVal = cmd.Undo(change);
-                    if (retVal == GeomOperationTypes.kTopologyAndGeometryChange)
+                    if (retVal == GeomOperationTypes.All)
                     {
                         this.RebuildAndThrow();
                     }
@@ -828,7 +828,7 @@ namespace Teltazo.SubCommands
             }
             else
             {
-                return GeomOperationTypes.kObjectUnchanged;
+                return GeomOperationTypes.None;
             }
         }
 
@@ -857,7 +857,7 @@ namespace Teltazo.SubCommands
                     // Redo runs the command's Execute again. It does not use a separate redo path.
                     GeomOperationTypes retVal = cmd.Execute();
 
-                    if (retVal == GeomOperationTypes.kTopologyAndGeometryChange)
+                    if (retVal == GeomOperationTypes.All)
                     {
                         this.RebuildAndThrow();
                     }
@@ -869,7 +869,7 @@ namespace Teltazo.SubCommands
             }
             else
             {
-                return GeomOperationTypes.kObjectUnchanged;
+                return GeomOperationTypes.None;
             }
         }
 
@@ -914,7 +914,7 @@ namespace Teltazo.SubCommands
         /// </summary>
         public void OnMeshModified(GeomOperationTypes operationTypes)
         {
-            if (MeshModified != null && operationTypes != GeomOperationTypes.kObjectUnchanged)
+            if (MeshModified != null && operationTypes != GeomOperationTypes.None)
                 MeshModified(operationTypes);
         }
 

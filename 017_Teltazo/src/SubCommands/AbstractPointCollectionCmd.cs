@@ -137,7 +137,7 @@ namespace Teltazo.SubCommands
 		protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
 		{
 			IwAssert.Fails();
-			return GeomOperationTypes.AnyTopology;
+			return GeomOperationTypes.Topology;
 		}
 
 	}

@@ -132,11 +132,11 @@ namespace Teltazo.SubCommands
         {
             switch (selectionType)
             {
-                case TopologyType.PolyEdge:
+                case TopologyType.Edge:
                     return new PolyEdgeSelection(executive);
-                case TopologyType.PolyFace:
+                case TopologyType.Face:
                     return new PolyFaceSelection(executive);
-                case TopologyType.PolyVertex:
+                case TopologyType.Vertex:
                     return new PolyVertexSelection(executive);
                 // Any other topology type falls back to a face selection.
                 default:

@@ -62,8 +62,8 @@ namespace Teltazo.SubCommands
         protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveBack)
         {
             IwAssert.Fails();
-            return GeomOperationTypes.NeedFullUpdate | GeomOperationTypes.NeedPropertyUpdate |
-                GeomOperationTypes.NeedTreeUpdate | GeomOperationTypes.NeedSelectionUpdate;
+            return GeomOperationTypes.ForceFullUpdate | GeomOperationTypes.GraphicalChangeOnly |
+                GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.SelectionChange;
         }
     }
 }

@@ -23,7 +23,7 @@ namespace Teltazo.SubCommands {
 
 
     [core.Persistence.PersistedField(1)]
-    public core.IwCamera CameraDuringCommandExecution;
+    public Teltazo.SolidsSharp.Brep.IwCamera CameraDuringCommandExecution;
     [core.Persistence.PersistedField(2)]
     public DisplayState DisplayStateDuringCommand;
     [NonSerialized]
@@ -420,7 +420,7 @@ namespace Teltazo.SubCommands {
         }
 
         else
-          core.IwAssert.Throw(core.IwThrowExceptions.xParameterNotFound);
+          core.IwAssert.Throw(core.IwThrowExceptions.InvalidData);
       }
     }
     #endregion

@@ -31,7 +31,7 @@ namespace Teltazo.SubCommands
         public string Name { get; set; }
 
         public virtual TopologyType SelectionType
-        { get { return TopologyType.NumTypes; } }
+        { get { return TopologyType.Unknown; } }
 
         /// <summary>
         /// Gets a value indicating whether this instance has back pointer constructor.
@@ -672,11 +672,11 @@ namespace Teltazo.SubCommands
         {
             switch (selectionType)
             {
-                case TopologyType.eEdge:
+                case TopologyType.Edge:
                     return new EdgeSelection(executive);
-                case TopologyType.eFace:
+                case TopologyType.Face:
                     return new FaceSelection(executive);
-                case TopologyType.eVertex:
+                case TopologyType.Vertex:
                     return new VertexSelection(executive);
                 // Unlisted types fall back to a face selection.
                 default:
@@ -787,9 +787,9 @@ namespace Teltazo.SubCommands
         {
             switch (selectionType)
             {
-                case TopologyType.eVertex:
+                case TopologyType.Vertex:
                     return new MeshVertexSelection(executive);
-                case TopologyType.eMeshFaceGroup:
+                case TopologyType.MeshFaceGroup:
                     return new MeshFaceGroupSelection(executive);
                 // Any type other than vertex or face group gives a face selection.
                 default:

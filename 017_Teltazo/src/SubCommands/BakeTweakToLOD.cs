@@ -172,7 +172,7 @@ public class BakeTweakToLOD : SubDCommand {
             // Subdivide once
             IwSSBrep subdividedBrep = IwSSExec.SubdivideControlMesh(inputSSBrep: null,
                                                                      subLevel: levelNumber,
-                                                   subdivisionSurfaceType: IwSubdivisionSurfaceType.Smooth,
+                                                   subdivisionSurfaceType: IwSubdivisionSurfaceType.PixarCatmulClark,
                                                                        polyBrep: SubDExec.ControlMesh,
                                                              symmetryDescription: symmetryDescription,
                                                             addLoopJoinToTweakers: false,
@@ -212,7 +212,7 @@ public class BakeTweakToLOD : SubDCommand {
         // tweakers stay null.
         SubDExec.m_levelOfDetailTweakTable = tweakTable;
 
-        return new GeomCommandExecutionResult(GeomOperationTypes.Vertices | GeomOperationTypes.Topology | GeomOperationTypes.Edits | GeomOperationTypes.Constraints | GeomOperationTypes.Geometry);
+        return new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry);
     }
 
     /// <summary>
@@ -226,7 +226,7 @@ public class BakeTweakToLOD : SubDCommand {
 
         UndoTweakTableEdits();
 
-        return GeomOperationTypes.Vertices | GeomOperationTypes.Topology | GeomOperationTypes.Edits | GeomOperationTypes.Geometry;
+        return GeomOperationTypes.Geometry | GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry;
     }
 
     /// <summary>

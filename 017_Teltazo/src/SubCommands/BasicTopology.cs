@@ -134,7 +134,7 @@ namespace Teltazo.SubCommands
                 // Invalidation runs even when value is null, so clearing the body is still
                 // reported as a structural change. LocalBoundingBox is only recomputed for a
                 // non-null body; clearing leaves the previous box in place.
-                Invalidate(ValidationTypes.Brep_Modified | ValidationTypes.Structural_Value_Modified); // mark the Brep as changed
+                Invalidate(ValidationTypes.Geometry | ValidationTypes.None); // mark the Brep as changed
             }
         }
 
@@ -378,10 +378,10 @@ namespace Teltazo.SubCommands
         {
             // Checks run in order face, edge, vertex. Anything else, including null, maps to
             // ExecutiveTopology.
-            if (idObj is IwFace) return TopologyType.IwTT_Face;
-            if (idObj is IwEdge) return TopologyType.IwTT_Edge;
-            if (idObj is IwVertex) return TopologyType.IwTT_Vertex;
-            return TopologyType.ExecutiveTopology;
+            if (idObj is IwFace) return TopologyType.Face;
+            if (idObj is IwEdge) return TopologyType.Edge;
+            if (idObj is IwVertex) return TopologyType.Vertex;
+            return TopologyType.Unknown;
         }
 
         /// <summary>
@@ -487,7 +487,7 @@ namespace Teltazo.SubCommands
         public override TopologyType GetSubObjectTypeOfIIdentifiable(IIdentifiable idObj)
         {
             // Returns Virgin when no executive is referenced.
-            return ReferencedExecutive?.GetSubObjectTypeOfIIdentifiable(idObj) ?? TopologyType.Virgin;
+            return ReferencedExecutive?.GetSubObjectTypeOfIIdentifiable(idObj) ?? TopologyType.Unknown;
         }
 
         /// <summary>
@@ -512,8 +512,8 @@ namespace Teltazo.SubCommands
                 // other than vertex or edge, including Virgin, produces a face selection.
                 return selectionType switch
                 {
-                    TopologyType.IwTT_Vertex => new VertexSelection(this),
-                    TopologyType.IwTT_Edge => new EdgeSelection(this),
+                    TopologyType.Vertex => new VertexSelection(this),
+                    TopologyType.Edge => new EdgeSelection(this),
                     _ => new FaceSelection(this),
                 };
             }

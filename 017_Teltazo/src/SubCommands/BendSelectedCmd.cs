@@ -17,7 +17,7 @@ namespace Teltazo.SubCommands
 
     public class BendSelectedCmd : InteractiveSubDCommand
     {
-        [PersistedField(1)]
+        [field: PersistedField(1)]
         protected IwMoveVerticesPMO BendOperation { get; set; }
         [PersistedField(2)]
         private IwBendDeformer m_bendDeformer;
@@ -253,7 +253,7 @@ namespace Teltazo.SubCommands
                 SubDExec.ControlMesh.UpdateNormalInformation(null);
             }
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.GeometricMovement | GeomOperationTypes.TopologicalNonMovement);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.Topology);
         }
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
         {
@@ -262,7 +262,7 @@ namespace Teltazo.SubCommands
                 BendOperation.Undo(SubDExec.ControlMesh);
                 SubDExec.ControlMesh.UpdateNormalInformation(null);
             }
-            return GeomOperationTypes.GeometricMovement | GeomOperationTypes.TopologicalNonMovement;
+            return GeomOperationTypes.Geometry | GeomOperationTypes.Topology;
         }
         protected override bool CanUpdateInPlace()
         {

@@ -64,10 +64,10 @@ namespace Teltazo.SubCommands
 
             
 
-            SubDExec.Invalidate(ValidationTypes.kGraphics);
-            SubDExec.Invalidate(ValidationTypes.kAllValidateDataTypes);
+            SubDExec.Invalidate(ValidationTypes.AllGraphics);
+            SubDExec.Invalidate(ValidationTypes.All);
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.NeedGraphicUpdate);
+            return new GeomCommandExecutionResult(GeomOperationTypes.GraphicalChangeOnly);
         }
         /// <summary>
         /// The saved table is disposed after its copy is installed, so undo can restore it only
@@ -96,7 +96,7 @@ namespace Teltazo.SubCommands
                 m_savedBrepTweakTable = null;
             }
 
-            return GeomOperationTypes.NeedGraphicUpdate;
+            return GeomOperationTypes.GraphicalChangeOnly;
         }
 
         public override string GetName()

@@ -47,7 +47,7 @@ namespace Teltazo.SubCommands
 
 		protected override GeomCommandExecutionResult ExecuteInternal()
 		{
-			GeomCommandExecutionResult result = new GeomCommandExecutionResult(GeomOperationTypes.Tweak | GeomOperationTypes.NewSelection);
+			GeomCommandExecutionResult result = new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.SelectionChange);
 			// The result is created up front so a missing SubDExec still returns Tweak and
 			// NewSelection with no selection set.
 			if (SubDExec != null)
@@ -159,7 +159,7 @@ namespace Teltazo.SubCommands
 					newSelection.FirstObjectTransform = mirrorTransform;
 				}
 
-				AbsExec.Invalidate(ValidationTypes.Symmetry);
+				AbsExec.Invalidate(ValidationTypes.Geometry);
 			}
 
 			return result;
@@ -188,7 +188,7 @@ namespace Teltazo.SubCommands
 
 			UndoTweakTableEdits();
 
-			return GeomOperationTypes.Tweak;
+			return GeomOperationTypes.Geometry;
 		}
 
 		public override bool IsGeometricOnly

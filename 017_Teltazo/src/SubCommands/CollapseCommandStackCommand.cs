@@ -33,7 +33,7 @@ public class CollapseCommandStackCommand : AbstractSubObjectCommand
             System.GC.Collect();
 
             // Reports every kind of change, so all views refresh after the history is gone.
-            return new GeomCommandExecutionResult(GeomOperationTypes.Select | GeomOperationTypes.DeleteGeometry | GeomOperationTypes.ModifyGeometry | GeomOperationTypes.Create);
+            return new GeomCommandExecutionResult(GeomOperationTypes.SelectionChange | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.Topology);
         }
         
         return new GeomCommandExecutionResult(GeomOperationTypes.None);

@@ -161,7 +161,7 @@ namespace Teltazo.SubCommands
 			faceFound = null;
 			// The huge maximum distance means any closest point is accepted however far away it
 			// is. Only solutions[0] is used, so the first entry decides the face.
-			IwTopologySolver.BrepPointSolve(brep, point, IwSolverOperationType.GetClosestBoundedWithVertex, IwSolutionRequestedType.FurthestValues, brep.Tolerance, 1.7976931348623158E+307, null, solutions);
+			IwTopologySolver.BrepPointSolve(brep, point, IwSolverOperationType.Minimize, IwSolutionRequestedType.All, brep.Tolerance, 1.7976931348623158E+307, null, solutions);
 			if (solutions.Size == 0)
 			{
 				return false;
@@ -303,7 +303,7 @@ namespace Teltazo.SubCommands
 				}
 				switch (multiSurfacesConstraintAttribute.MultiSrfConstraintType)
 				{
-				case MultiSurfacesConstraintType.OneSurface:
+				case MultiSurfacesConstraintType.OneSurfaceConstraint:
 					iwTArray2.Add(iwPolyVertex2);
 					// Only the first constraint target seen for each constraint type is passed on
 					// to the updater creation. Later vertices of the same type are assumed to
@@ -313,14 +313,14 @@ namespace Teltazo.SubCommands
 						iwBrep = multiSurfacesConstraintAttribute.ConstraintTarget;
 					}
 					break;
-				case MultiSurfacesConstraintType.TwoSurfaces:
+				case MultiSurfacesConstraintType.TwoSurfacesConstraint:
 					iwTArray3.Add(iwPolyVertex2);
 					if (iwBrep2 == null)
 					{
 						iwBrep2 = multiSurfacesConstraintAttribute.ConstraintTarget;
 					}
 					break;
-				case MultiSurfacesConstraintType.OneSurfacePlusParallelPlanes:
+				case MultiSurfacesConstraintType.ParallelPlanesConstraint:
 					iwTArray4.Add(iwPolyVertex2);
 					if (iwBrep3 == null)
 					{
@@ -351,7 +351,7 @@ namespace Teltazo.SubCommands
 					rbMultiSurfaceConstraint = true;
 				}
 			}
-			return IwStatus.SUCCESS;
+			return IwStatus.Success;
 		}
 
 		protected override GeomCommandExecutionResult ExecuteInternal()
@@ -440,7 +440,7 @@ namespace Teltazo.SubCommands
 						if (curveConstraint != null)
 						{
 							IwExtent1d curveInterval = brepConstraintAttribute.CurveInterval;
-							curveConstraint.GlobalPointSolve(curveInterval, IwSolverOperationType.GetClosestBoundedWithEndpoints, item3.Point, tol, null, new IwVector3d(0.0, 0.0, 0.0), IwSolutionRequestedType.FurthestValues, iwSolutions);
+							curveConstraint.GlobalPointSolve(curveInterval, IwSolverOperationType.Minimize, item3.Point, tol, null, new IwVector3d(0.0, 0.0, 0.0), IwSolutionRequestedType.All, iwSolutions);
 							if (iwSolutions.Size <= 0)
 							{
 								continue;
@@ -706,9 +706,9 @@ namespace Teltazo.SubCommands
 					}
 				}
 				base.SubDExec.BrepConstraintTweakerReset();
-				base.SubDExec.Invalidate(ValidationTypes.Symmetries);
-				base.SubDExec.Invalidate(ValidationTypes.Compaction);
-				return new GeomCommandExecutionResult(GeomOperationTypes.MeshAttributeAdded | GeomOperationTypes.MeshAttributeRemoved | GeomOperationTypes.MeshAttributeUpdated | GeomOperationTypes.MeshTopologyUpdated | GeomOperationTypes.MeshPointsMoved);
+				base.SubDExec.Invalidate(ValidationTypes.Geometry);
+				base.SubDExec.Invalidate(ValidationTypes.None);
+				return new GeomCommandExecutionResult(GeomOperationTypes.ControlAndSubD | GeomOperationTypes.ControlAndSubD | GeomOperationTypes.ControlAndSubD | GeomOperationTypes.Topology | GeomOperationTypes.Geometry);
 			}
 			finally
 			{
@@ -817,9 +817,9 @@ namespace Teltazo.SubCommands
 				}
 			}
 			base.SubDExec.BrepConstraintTweakerReset();
-			base.SubDExec.Invalidate(ValidationTypes.Symmetries);
-			base.SubDExec.Invalidate(ValidationTypes.Compaction);
-			return GeomOperationTypes.MeshAttributeAdded | GeomOperationTypes.MeshAttributeRemoved | GeomOperationTypes.MeshAttributeUpdated | GeomOperationTypes.MeshPointsMoved;
+			base.SubDExec.Invalidate(ValidationTypes.Geometry);
+			base.SubDExec.Invalidate(ValidationTypes.None);
+			return GeomOperationTypes.ControlAndSubD | GeomOperationTypes.ControlAndSubD | GeomOperationTypes.ControlAndSubD | GeomOperationTypes.Geometry;
 		}
 
 		public override string GetName()

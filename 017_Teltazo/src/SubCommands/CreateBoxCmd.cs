@@ -16,7 +16,7 @@ namespace Teltazo.SubCommands
     public class CreateBoxCmd : InteractiveSubDCommand
     {
         // Properties
-        [DistanceParam(DistanceUnits.Millimeter, Title = "Length (X)", TabOrder = 1, Default = 100.0, Inc = 1.0)]
+        [DistanceParam(DistanceUnits.Millimeters, Title = "Length (X)", TabOrder = 1, Default = 100.0, Inc = 1.0)]
         [DialogDefaultable]
         public Distance XLength
         {
@@ -33,7 +33,7 @@ namespace Teltazo.SubCommands
             }
         }
 
-        [DistanceParam(DistanceUnits.Millimeter, Title = "Width (Y)", TabOrder = 2, Default = 100.0, Inc = 1.0)]
+        [DistanceParam(DistanceUnits.Millimeters, Title = "Width (Y)", TabOrder = 2, Default = 100.0, Inc = 1.0)]
         [DialogDefaultable]
         public Distance YWidth
         {
@@ -48,7 +48,7 @@ namespace Teltazo.SubCommands
             }
         }
 
-        [DistanceParam(DistanceUnits.Millimeter, Title = "Height (Z)", TabOrder = 3, Default = 100.0, Inc = 1.0)]
+        [DistanceParam(DistanceUnits.Millimeters, Title = "Height (Z)", TabOrder = 3, Default = 100.0, Inc = 1.0)]
         [DialogDefaultable]
         public Distance ZHeight
         {
@@ -119,7 +119,7 @@ namespace Teltazo.SubCommands
             }
         }
 
-        [DistanceParam(DistanceUnits.Millimeter, Title = "X Position", TabOrder = 7, Default = 100.0, Inc = 1.0)]
+        [DistanceParam(DistanceUnits.Millimeters, Title = "X Position", TabOrder = 7, Default = 100.0, Inc = 1.0)]
         [DialogDefaultable]
         public Distance XPosition
         {
@@ -134,7 +134,7 @@ namespace Teltazo.SubCommands
             }
         }
 
-        [DistanceParam(DistanceUnits.Millimeter, Title = "Y Position", TabOrder = 8, Default = 100.0, Inc = 1.0)]
+        [DistanceParam(DistanceUnits.Millimeters, Title = "Y Position", TabOrder = 8, Default = 100.0, Inc = 1.0)]
         [DialogDefaultable]
         public Distance YPosition
         {
@@ -149,7 +149,7 @@ namespace Teltazo.SubCommands
             }
         }
 
-        [DistanceParam(DistanceUnits.Millimeter, Title = "Z Position", TabOrder = 9, Default = 100.0, Inc = 1.0)]
+        [DistanceParam(DistanceUnits.Millimeters, Title = "Z Position", TabOrder = 9, Default = 100.0, Inc = 1.0)]
         [DialogDefaultable]
         public Distance ZPosition
         {
@@ -337,11 +337,11 @@ namespace Teltazo.SubCommands
 
             // A committed box also reports ViewingChanged, which UndoInternal does not report.
             GeomCommandExecutionResult result =
-                new GeomCommandExecutionResult(GeomOperationTypes.GeometryChanged |
-                                               GeomOperationTypes.StateTransitionsChanged |
-                                               GeomOperationTypes.MouseOveringChanged |
-                                               GeomOperationTypes.SelectionChanged |
-                                               GeomOperationTypes.ViewingChanged);
+                new GeomCommandExecutionResult(GeomOperationTypes.Geometry |
+                                               GeomOperationTypes.GraphicalChangeOnly |
+                                               GeomOperationTypes.SelectionChange |
+                                               GeomOperationTypes.SelectionChange |
+                                               GeomOperationTypes.GraphicalChangeOnly);
 
             // The new selection holds exactly the created faces, recorded by their unique ids.
             var facesNewSelection = new PolyFaceSelection(SubDExec);
@@ -366,10 +366,10 @@ namespace Teltazo.SubCommands
                 m_createBoxOperation.Undo(SubDExec.ControlMesh);
                 m_createBoxOperation = null;
             }
-            return GeomOperationTypes.GeometryChanged | 
-                   GeomOperationTypes.StateTransitionsChanged | 
-                   GeomOperationTypes.MouseOveringChanged | 
-                   GeomOperationTypes.SelectionChanged;
+            return GeomOperationTypes.Geometry | 
+                   GeomOperationTypes.GraphicalChangeOnly | 
+                   GeomOperationTypes.SelectionChange | 
+                   GeomOperationTypes.SelectionChange;
         }
 
         /// <summary>

@@ -26,7 +26,7 @@ namespace Teltazo.SubCommands
         [NonSerialized] public bool InteractiveCreation = true;
 
         [DistanceParam(
-            defaultUnits: DistanceUnits.Cm,
+            unit: DistanceUnits.Centimeters,
             TabOrder = 1,
             Title = "Top Radius",
             Default = 20,
@@ -45,7 +45,7 @@ namespace Teltazo.SubCommands
         }
 
         [DistanceParam(
-            defaultUnits: DistanceUnits.Cm,
+            unit: DistanceUnits.Centimeters,
             TabOrder = 2,
             Title = "Bottom Radius",
             Default = 50,
@@ -62,7 +62,7 @@ namespace Teltazo.SubCommands
         }
 
         [DistanceParam(
-            defaultUnits: DistanceUnits.Cm,
+            unit: DistanceUnits.Centimeters,
             TabOrder = 3,
             Title = "Height",
             Default = 100,
@@ -118,7 +118,7 @@ namespace Teltazo.SubCommands
         }
 
         [AngleParam(
-            defaultUnits: AngleUnits.Degrees,
+            unit: AngleUnits.Degrees,
             TabOrder = 7,
             Title = "Start Angle",
             Default = 0.0,
@@ -133,7 +133,7 @@ namespace Teltazo.SubCommands
         }
 
         [AngleParam(
-            defaultUnits: AngleUnits.Degrees,
+            unit: AngleUnits.Degrees,
             TabOrder = 8,
             Title = "End Angle",
             Default = 360.0,
@@ -158,7 +158,7 @@ namespace Teltazo.SubCommands
         }
 
         [DistanceParam(
-            defaultUnits: DistanceUnits.Cm,
+            unit: DistanceUnits.Centimeters,
             TabOrder = 9,
             Title = "X Position",
             Default = 100,
@@ -175,7 +175,7 @@ namespace Teltazo.SubCommands
         }
 
         [DistanceParam(
-            defaultUnits: DistanceUnits.Cm,
+            unit: DistanceUnits.Centimeters,
             TabOrder = 10,
             Title = "Y Position",
             Default = 100,
@@ -192,7 +192,7 @@ namespace Teltazo.SubCommands
         }
 
         [DistanceParam(
-            defaultUnits: DistanceUnits.Cm,
+            unit: DistanceUnits.Centimeters,
             TabOrder = 11,
             Title = "Z Position",
             Default = 100,
@@ -299,7 +299,7 @@ namespace Teltazo.SubCommands
                 BottomRadius.InUniversal() < 1e-12 ||
                 ZHeight.InUniversal() == 0.0)
                 // invalid parameters
-                return new GeomCommandExecutionResult(GeomOperationTypes.NoOp);
+                return new GeomCommandExecutionResult(GeomOperationTypes.None);
 
             // Drops the previous preview before building a new one, so each parameter change keeps
             // only one preview alive.
@@ -314,7 +314,7 @@ namespace Teltazo.SubCommands
                 TempPolyBrep = new IwPolyBrep(1e-06);
                 m_createConeOperation.ExecuteCommand(TempPolyBrep);
 
-                return new GeomCommandExecutionResult(GeomOperationTypes.NoOp);
+                return new GeomCommandExecutionResult(GeomOperationTypes.None);
             }
 
             m_createConeOperation.ExecuteCommand(SubDExec.ControlMesh);
@@ -342,7 +342,7 @@ namespace Teltazo.SubCommands
                 }
             }
 
-            var result = new GeomCommandExecutionResult(GeomOperationTypes.DeleteCreate);
+            var result = new GeomCommandExecutionResult(GeomOperationTypes.Topology);
             var polyFaceSelection = new PolyFaceSelection(SubDExec);
             foreach (var polyFace in newPolyFaces) polyFaceSelection.Add(polyFace.UniqueId);
 
@@ -356,7 +356,7 @@ namespace Teltazo.SubCommands
             // null or may never have touched the control mesh.
             m_createConeOperation!.Undo(SubDExec.ControlMesh);
             m_createConeOperation = null;
-            return GeomOperationTypes.DeleteCreate;
+            return GeomOperationTypes.Topology;
         }
     }
 }

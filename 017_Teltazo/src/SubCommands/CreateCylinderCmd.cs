@@ -230,7 +230,7 @@ public class CreateCylinderCmd : InteractiveSubDCommand
         // outer radius or height passes. The operation is already built and stored above, so an
         // invalid setting still replaces the previous operation object.
         if (Radius.InUniversal() == 0 || InnerRadius.InUniversal() < 0 || ZHeight.InUniversal() == 0)
-            return new GeomCommandExecutionResult(GeomOperationTypes.Invalid);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Error);
 
         // Each execution discards the previous preview mesh first, so only one preview exists at a
         // time; this runs after the validity check, so an invalid setting leaves the last valid
@@ -248,7 +248,7 @@ public class CreateCylinderCmd : InteractiveSubDCommand
         {
             TempPolyBrep = new IwPolyBrep(1e-6);
             m_createCylinderOperation.ExecuteCommand(TempPolyBrep);
-            return new GeomCommandExecutionResult(GeomOperationTypes.Invalid);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Error);
         }
 
         m_createCylinderOperation.ExecuteCommand(SubDExec.ControlMesh);
@@ -274,8 +274,8 @@ public class CreateCylinderCmd : InteractiveSubDCommand
         }
 
         var executionResult = new GeomCommandExecutionResult(
-                GeomOperationTypes.SurfaceGeometryChange | GeomOperationTypes.SurfaceTopologyChange |
-                GeomOperationTypes.CurveGeometryChange | GeomOperationTypes.CurveTopologyChange |
+                GeomOperationTypes.Geometry | GeomOperationTypes.Topology |
+                GeomOperationTypes.Geometry | GeomOperationTypes.Topology |
                 GeomOperationTypes.SelectionChange);
         var newSelection = new PolyFaceSelection(SubDExec);
         foreach (var changedFace in newChangedFaces)
@@ -290,7 +290,7 @@ public class CreateCylinderCmd : InteractiveSubDCommand
         // so a second undo without re-executing would find it null.
         m_createCylinderOperation.Undo(SubDExec.ControlMesh);
         m_createCylinderOperation = null;
-        return GeomOperationTypes.SurfaceGeometryChange | GeomOperationTypes.SurfaceTopologyChange |
-               GeomOperationTypes.CurveGeometryChange | GeomOperationTypes.CurveTopologyChange;
+        return GeomOperationTypes.Geometry | GeomOperationTypes.Topology |
+               GeomOperationTypes.Geometry | GeomOperationTypes.Topology;
     }
 }

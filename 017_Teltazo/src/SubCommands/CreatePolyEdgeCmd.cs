@@ -202,7 +202,7 @@ namespace Teltazo.SubCommands
             m_newEndVertex = m_createWireEdgePMO.endVertex;
 
             // needed to repaint regardless of CADPoint display option
-            return new GeomCommandExecutionResult(GeomOperationTypes.AnyTopology);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Topology);
 
         }
 
@@ -216,7 +216,7 @@ namespace Teltazo.SubCommands
                 // second time.
                 m_createWireEdgePMO = null;
             }
-            return GeomOperationTypes.AnyTopology;
+            return GeomOperationTypes.Topology;
         }
 
         public override string GetName()

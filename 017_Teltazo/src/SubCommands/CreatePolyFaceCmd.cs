@@ -292,7 +292,7 @@ namespace Teltazo.SubCommands
                     newSelection.Add(fBuilder.NewFace);
 
             }
-            return new GeomCommandExecutionResult(GeomOperationTypes.AnyTopology) { NewSelection = newSelection };
+            return new GeomCommandExecutionResult(GeomOperationTypes.Topology) { NewSelection = newSelection };
         }
 
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
@@ -302,7 +302,7 @@ namespace Teltazo.SubCommands
             // The operation is cleared even if it was null, so a second undo does nothing to the
             // mesh.
             m_createFacePMO = null;
-            return GeomOperationTypes.AnyTopology;
+            return GeomOperationTypes.Topology;
         }
 
     }

@@ -124,7 +124,7 @@ namespace Teltazo.SubCommands
             NewVertex = m_createPolyVertexPMO.newVertex;
 
             // needed to repaint regardless of CADPoint display option
-            return new GeomCommandExecutionResult(GeomOperationTypes.AnyTopology);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Topology);
         }
 
 
@@ -139,7 +139,7 @@ namespace Teltazo.SubCommands
             // null operation.
             m_createPolyVertexPMO.Undo(SubDExec.ControlMesh);
             m_createPolyVertexPMO = null;
-            return GeomOperationTypes.AnyTopology;
+            return GeomOperationTypes.Topology;
         }
 
 

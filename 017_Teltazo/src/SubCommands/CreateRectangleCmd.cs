@@ -15,7 +15,7 @@ namespace Teltazo.SubCommands
     public class CreateRectangleCmd : InteractiveSubDCommand
     {
         // Properties
-        [DistanceParam(DistanceUnits.Millimeter, Title = "Length (X)", TabOrder = 1, Default = 100.0, Inc = 1.0)]
+        [DistanceParam(DistanceUnits.Millimeters, Title = "Length (X)", TabOrder = 1, Default = 100.0, Inc = 1.0)]
         [DialogDefaultable] 
         public Distance XLength
         {
@@ -32,7 +32,7 @@ namespace Teltazo.SubCommands
             }
         }
 
-        [DistanceParam(DistanceUnits.Millimeter, Title = "Width (Y)", TabOrder = 2, Default = 100.0, Inc = 1.0)]
+        [DistanceParam(DistanceUnits.Millimeters, Title = "Width (Y)", TabOrder = 2, Default = 100.0, Inc = 1.0)]
         [DialogDefaultable]
         public Distance YWidth
         {
@@ -89,7 +89,7 @@ namespace Teltazo.SubCommands
             }
         }
 
-        [DistanceParam(DistanceUnits.Millimeter, Title = "X Position", TabOrder = 5, Default = 100.0, Inc = 1.0)]
+        [DistanceParam(DistanceUnits.Millimeters, Title = "X Position", TabOrder = 5, Default = 100.0, Inc = 1.0)]
         [DialogDefaultable]
         public Distance XPosition
         {
@@ -104,7 +104,7 @@ namespace Teltazo.SubCommands
             }
         }
 
-        [DistanceParam(DistanceUnits.Millimeter, Title = "Y Position", TabOrder = 6, Default = 100.0, Inc = 1.0)]
+        [DistanceParam(DistanceUnits.Millimeters, Title = "Y Position", TabOrder = 6, Default = 100.0, Inc = 1.0)]
         [DialogDefaultable]        
         public Distance YPosition
         {
@@ -119,7 +119,7 @@ namespace Teltazo.SubCommands
             }
         }
 
-        [DistanceParam(DistanceUnits.Millimeter, Title = "Z Position", TabOrder = 7, Default = 100.0, Inc = 1.0)]
+        [DistanceParam(DistanceUnits.Millimeters, Title = "Z Position", TabOrder = 7, Default = 100.0, Inc = 1.0)]
         [DialogDefaultable]       
         public Distance ZPosition
         {
@@ -266,11 +266,11 @@ namespace Teltazo.SubCommands
 
             // A commit also reports ViewingChanged, which undo does not report.
             GeomCommandExecutionResult result =
-                new GeomCommandExecutionResult(GeomOperationTypes.GeometryChanged |
-                                               GeomOperationTypes.StateTransitionsChanged |
-                                               GeomOperationTypes.MouseOveringChanged |
-                                               GeomOperationTypes.SelectionChanged |
-                                               GeomOperationTypes.ViewingChanged);
+                new GeomCommandExecutionResult(GeomOperationTypes.Geometry |
+                                               GeomOperationTypes.GraphicalChangeOnly |
+                                               GeomOperationTypes.SelectionChange |
+                                               GeomOperationTypes.SelectionChange |
+                                               GeomOperationTypes.GraphicalChangeOnly);
 
             var facesNewSelection = new PolyFaceSelection(SubDExec);
 
@@ -294,8 +294,8 @@ namespace Teltazo.SubCommands
                 m_createRectangleOperation.Undo(SubDExec.ControlMesh);
                 m_createRectangleOperation = null;
             }
-            return GeomOperationTypes.GeometryChanged | GeomOperationTypes.StateTransitionsChanged |
-                GeomOperationTypes.MouseOveringChanged | GeomOperationTypes.SelectionChanged;
+            return GeomOperationTypes.Geometry | GeomOperationTypes.GraphicalChangeOnly |
+                GeomOperationTypes.SelectionChange | GeomOperationTypes.SelectionChange;
         }
 
         public override string GetTypeName()

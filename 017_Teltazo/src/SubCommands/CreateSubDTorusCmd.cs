@@ -251,7 +251,7 @@ public class CreateSubDTorusCmd : InteractiveSubDCommand
         // operation is already built and stored above, so an invalid setting still replaces the
         // previous one.
         if (MajorRadius.InUniversal() == 0 || MinorRadius.InUniversal() == 0) //allow negative radii to work properly
-            return new GeomCommandExecutionResult(GeomOperationTypes.Invalid);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Error);
 
         // The previous preview is disposed before a new one is built; an invalid setting returns
         // earlier, so the last valid preview stays in place.
@@ -267,7 +267,7 @@ public class CreateSubDTorusCmd : InteractiveSubDCommand
         {
             TempPolyBrep = new IwPolyBrep(1e-6);
             m_createTorusOperation.ExecuteCommand(TempPolyBrep);
-            return new GeomCommandExecutionResult(GeomOperationTypes.Invalid);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Error);
         }
 
         m_createTorusOperation.ExecuteCommand(SubDExec.ControlMesh);
@@ -292,8 +292,8 @@ public class CreateSubDTorusCmd : InteractiveSubDCommand
         }
 
         var executionResult = new GeomCommandExecutionResult(
-                GeomOperationTypes.SurfaceGeometryChange | GeomOperationTypes.SurfaceTopologyChange |
-                GeomOperationTypes.CurveGeometryChange | GeomOperationTypes.CurveTopologyChange |
+                GeomOperationTypes.Geometry | GeomOperationTypes.Topology |
+                GeomOperationTypes.Geometry | GeomOperationTypes.Topology |
                 GeomOperationTypes.SelectionChange);
         var newSelection = new PolyFaceSelection(SubDExec);
         foreach (var changedFace in newChangedFaces)
@@ -308,7 +308,7 @@ public class CreateSubDTorusCmd : InteractiveSubDCommand
         // an execution having stored it.
         m_createTorusOperation.Undo(SubDExec.ControlMesh);
         m_createTorusOperation = null;
-        return GeomOperationTypes.SurfaceGeometryChange | GeomOperationTypes.SurfaceTopologyChange |
-               GeomOperationTypes.CurveGeometryChange | GeomOperationTypes.CurveTopologyChange;
+        return GeomOperationTypes.Geometry | GeomOperationTypes.Topology |
+               GeomOperationTypes.Geometry | GeomOperationTypes.Topology;
     }
 }

@@ -11,7 +11,7 @@ namespace Teltazo.SubCommands
     [PersistedContract(("psiw.subcommands.curvedeformcmd"), 1), Serializable]
     public class CurveDeformCmd : InteractiveSubDCommand
     {
-        [PersistedField(1)]
+        [field: PersistedField(1)]
         protected IwMoveVerticesPMO MoveOperation { get; set; }
         
         /// <summary>
@@ -63,7 +63,7 @@ namespace Teltazo.SubCommands
         /// Offsets keyed by vertex ID rather than by vertex object, so they can be matched to the
         /// mesh again after reload.
         /// </summary>
-        [PersistedField(2)]
+        [field: PersistedField(2)]
         public Dictionary<int, IwVector3d> CurrentVertexMove { get; set; }
 
         public CurveDeformCmd(AbstractExecutive executive) : base(executive)
@@ -114,8 +114,8 @@ namespace Teltazo.SubCommands
             SubDExec.ControlMesh.UpdateNormalInformation(null);
 
             // Hover state is refreshed because the vertex under the cursor may have moved.
-            AbsExec.Invalidate(ValidationTypes.Hover);
-            return new GeomCommandExecutionResult(GeomOperationTypes.GeometricMovement | GeomOperationTypes.TopologicalNonMovement); 
+            AbsExec.Invalidate(ValidationTypes.None);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.Topology); 
         }
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
         {
@@ -129,7 +129,7 @@ namespace Teltazo.SubCommands
                 MoveOperation.Dispose();
                 MoveOperation = null;
             }
-            return GeomOperationTypes.GeometricMovement | GeomOperationTypes.TopologicalNonMovement; 
+            return GeomOperationTypes.Geometry | GeomOperationTypes.Topology; 
         }
         /// <summary>
         /// Parameter edits may update the existing result instead of pushing a new command.

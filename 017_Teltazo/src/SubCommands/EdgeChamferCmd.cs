@@ -135,9 +135,9 @@ public class EdgeChamferCmd : EdgeExtrudeOrChamfer
             edgesPMO.ExecuteCommand(polyModel);
         }
 
-        SubDExec.Invalidate(ValidationTypes.Control);
-        SubDExec.Invalidate(ValidationTypes.Limit);
-        return new GeomCommandExecutionResult(GeomOperationTypes.OPhysical | GeomOperationTypes.OLogical |
-                                              GeomOperationTypes.OCoedge | GeomOperationTypes.OSurface);
+        SubDExec.Invalidate(ValidationTypes.Geometry);
+        SubDExec.Invalidate(ValidationTypes.Geometry);
+        return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.None |
+                                              GeomOperationTypes.None | GeomOperationTypes.None);
     }
 }

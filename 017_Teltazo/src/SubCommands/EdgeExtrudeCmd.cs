@@ -19,7 +19,7 @@ public class EdgeExtrudeCmd : EdgeExtrudeOrChamfer
     bool ChangePreventsUpdateInPlace { get; set; } = false;
 
     [DialogDefaultable]
-    [DistanceParam(DistanceUnits.Current, Title = "Distance", Default = 0, Min = 0, Inc = 1)]
+    [DistanceParam(DistanceUnits.Relative, Title = "Distance", Default = 0, Min = 0, Inc = 1)]
     public override Distance ExtrudeHeightDistance { 
         get => GetValue<Distance>();
         set => SetValue(value); 
@@ -55,7 +55,7 @@ public class EdgeExtrudeCmd : EdgeExtrudeOrChamfer
 
     protected override GeomOperationTypes UpdateInPlace()
     {
-        return GeomOperationTypes.OPhysical | GeomOperationTypes.OLogical | GeomOperationTypes.OCoedge;
+        return GeomOperationTypes.None | GeomOperationTypes.None | GeomOperationTypes.None;
     }
 
     /// <summary>

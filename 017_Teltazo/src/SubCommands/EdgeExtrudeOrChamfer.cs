@@ -20,7 +20,7 @@ public class EdgeExtrudeOrChamfer : InteractiveSubDCommand
     bool ChangePreventsUpdateInPlace { get; set; }
 
     [field: PersistedField(1)]
-    public IwMagnitudeType ExtrudeEdgeType { get; set; } = IwMagnitudeType.Parameter;
+    public IwMagnitudeType ExtrudeEdgeType { get; set; } = IwMagnitudeType.Relative;
 
     [PersistedField(3)]
     protected IwTArray<IwUndoableOperation> m_smbOperations = new IwTArray<IwUndoableOperation>();
@@ -67,7 +67,7 @@ public class EdgeExtrudeOrChamfer : InteractiveSubDCommand
         // already reversed.
         m_smbOperations.ReSet();
         UndoTweakTableEdits();
-        return GeomOperationTypes.OPhysical | GeomOperationTypes.OLogical | GeomOperationTypes.OCoedge;
+        return GeomOperationTypes.None | GeomOperationTypes.None | GeomOperationTypes.None;
     }
 
     /// <summary>
@@ -153,9 +153,9 @@ public class EdgeExtrudeOrChamfer : InteractiveSubDCommand
 
         var magnitudeType = ExtrudeEdgeType;
         // The stored Parameter mode is read as a percent when placing split points.
-        if (magnitudeType == IwMagnitudeType.Parameter)
+        if (magnitudeType == IwMagnitudeType.Relative)
         {
-            magnitudeType = IwMagnitudeType.ParameterPercent;
+            magnitudeType = IwMagnitudeType.Relative;
         }
         double magnitude = ExtrudeWidthParameter.PercentValue / 100 * minLength;
         var vertexCornerOnFace = new Dictionary<IwPolyEdge, IwVector3d>();
@@ -381,7 +381,7 @@ public class EdgeExtrudeOrChamfer : InteractiveSubDCommand
                     var insetDescription = new IwVertexMovementDescription(IwMovementType.Inset);
                     insetDescription.FirstMovementDistance = 0;
                     insetDescription.EdgeLengthProportionalInsetAngle = false;
-                    insetDescription.MagnitudeType = IwMagnitudeType.Parameter;
+                    insetDescription.MagnitudeType = IwMagnitudeType.Relative;
                     insetDescription.Scale = 1 - ExtrudeWidthParameter.PercentValue / 100;
                     IwPolyModelerFunctions.ComputeFaceGroupsVertexMoves(adjGroups, insetDescription, vertexMovements, null);
                     var pmo = new IwSplitMoveBridgePMO(adjGroups, vertexMovements, false);
@@ -420,9 +420,9 @@ public class EdgeExtrudeOrChamfer : InteractiveSubDCommand
         var pmo1 = new IwSliceFacesWithLinesAndMovePMO(facesToSplit2, splitIdx, offset11, offset21, movedVertices, false);
         pmo1.ExecuteCommand(polyModel);
         m_smbOperations.Add(pmo1);
-        SubDExec.Invalidate(ValidationTypes.Control);
-        SubDExec.Invalidate(ValidationTypes.Limit);
-        return new GeomCommandExecutionResult(GeomOperationTypes.OPhysical | GeomOperationTypes.OLogical |
-                                              GeomOperationTypes.OCoedge);
+        SubDExec.Invalidate(ValidationTypes.Geometry);
+        SubDExec.Invalidate(ValidationTypes.Geometry);
+        return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.None |
+                                              GeomOperationTypes.None);
     }
 }

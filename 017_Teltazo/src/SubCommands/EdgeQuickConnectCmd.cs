@@ -217,7 +217,7 @@ namespace Teltazo.SubCommands
             }
             // at the end, update the ID, setup the selection, show and done
             SubDExec.ControlMesh.IDMappersUpdate();
-            GeomCommandExecutionResult result = new GeomCommandExecutionResult(GeomOperationTypes.Whole);
+            GeomCommandExecutionResult result = new GeomCommandExecutionResult(GeomOperationTypes.All);
             PolyEdgeSelection newSelection = new PolyEdgeSelection(SubDExec);
 
             foreach (IwPolyEdge e in newEdges)
@@ -245,7 +245,7 @@ namespace Teltazo.SubCommands
             // undo the old slices twice.
             m_smbOperations.ReSet();
 
-            return GeomOperationTypes.Whole;
+            return GeomOperationTypes.All;
 
         }
 

@@ -23,7 +23,7 @@ namespace Teltazo.SubCommands
         {
         }
 
-        public override TopologyType SelectionType => TopologyType.EDGE;
+        public override TopologyType SelectionType => TopologyType.Edge;
 
         public override int GetMaxUniqueId()
         {

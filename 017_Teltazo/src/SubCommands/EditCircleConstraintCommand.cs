@@ -88,7 +88,7 @@ public class EditCircleConstraintCommand: InteractiveSubDCommand
             {
                 // Vertices without parameters, or whose constraint attribute is missing or
                 // invalid, are left where they are.
-                if (v.FindAttribute((int) EdgeSubDStyle.SURFACE_CONSTRAINT_EDGEWISE) is BrepConstraintAttribute constraintAttr && constraintAttr.IsValid())
+                if (v.FindAttribute((int) EdgeSubDStyle.Crease) is BrepConstraintAttribute constraintAttr && constraintAttr.IsValid())
                 {
                     IwVector3d newPoint = default;
                     // The curve is evaluated at the stored parameter and the movement is the
@@ -104,9 +104,9 @@ public class EditCircleConstraintCommand: InteractiveSubDCommand
         SubDExec.SnapVerticesToReferenceOrSymmetryPlane(vertexMovements);
         
         return new GeomCommandExecutionResult(
-            GeomOperationTypes.MODIFIES_POINT | 
-            GeomOperationTypes.MODIFIES_VERTEX | 
-            GeomOperationTypes.MODIFIES_EDGE
+            GeomOperationTypes.Geometry | 
+            GeomOperationTypes.Geometry | 
+            GeomOperationTypes.Topology
         );
     }
 
@@ -115,10 +115,10 @@ public class EditCircleConstraintCommand: InteractiveSubDCommand
     /// </summary>
     protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
     {
-        return GeomOperationTypes.MODIFIES_POINT | 
-            GeomOperationTypes.MODIFIES_VERTEX | 
-            GeomOperationTypes.MODIFIES_EDGE |
-            GeomOperationTypes.MODIFIES_FACE;
+        return GeomOperationTypes.Geometry | 
+            GeomOperationTypes.Geometry | 
+            GeomOperationTypes.Topology |
+            GeomOperationTypes.Topology;
     }
     #endregion // SubDCommand Overrides
 }

@@ -52,7 +52,7 @@ public abstract class EditSurfaceConstraintCmd : InteractiveSubDCommand
             {
                 // Surface-constrained vertices are looked up under the same attribute id as the
                 // edgewise constraint.
-                if (v.FindAttribute((int) EdgeSubDStyle.SURFACE_CONSTRAINT_EDGEWISE) is BrepConstraintAttribute constraintAttr && constraintAttr.IsValid())
+                if (v.FindAttribute((int) EdgeSubDStyle.Crease) is BrepConstraintAttribute constraintAttr && constraintAttr.IsValid())
                 {
                     IwVector3d newPoint = default;
                     // The stored two-dimensional parameter is evaluated on the surface; the
@@ -68,9 +68,9 @@ public abstract class EditSurfaceConstraintCmd : InteractiveSubDCommand
         SubDExec.SnapVerticesToReferenceOrSymmetryPlane(vertexMovements);
         
         return new GeomCommandExecutionResult(
-            GeomOperationTypes.MODIFIES_POINT | 
-            GeomOperationTypes.MODIFIES_VERTEX | 
-            GeomOperationTypes.MODIFIES_EDGE
+            GeomOperationTypes.Geometry | 
+            GeomOperationTypes.Geometry | 
+            GeomOperationTypes.Topology
         );
     }
 
@@ -79,10 +79,10 @@ public abstract class EditSurfaceConstraintCmd : InteractiveSubDCommand
     /// </summary>
     protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
     {
-        return GeomOperationTypes.MODIFIES_POINT | 
-            GeomOperationTypes.MODIFIES_VERTEX | 
-            GeomOperationTypes.MODIFIES_EDGE |
-            GeomOperationTypes.MODIFIES_FACE;
+        return GeomOperationTypes.Geometry | 
+            GeomOperationTypes.Geometry | 
+            GeomOperationTypes.Topology |
+            GeomOperationTypes.Topology;
     }
     #endregion // SubDCommand Overrides
 };

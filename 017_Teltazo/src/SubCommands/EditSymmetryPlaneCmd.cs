@@ -7,12 +7,7 @@ using Teltazo.SolidsSharp.Polygon;
 namespace Teltazo.SubCommands
 {
 
-    public enum SymmetryPlanePickType : int
-    {
-        None,
-        SplitVertices,
-        MirrorVertices
-    }
+    // SymmetryPlanePickType (None, Origin, ZAxis, XYPlane) is declared in SymmetryPlanePickType.cs.
 
 
     [Serializable]
@@ -119,7 +114,7 @@ namespace Teltazo.SubCommands
             // The undo result also reports StructureChanged and ViewChanged, which
             // ExecuteInternal's result does not, while ControlMeshReset is reported only on
             // execute.
-            GeomOperationTypes result = GeomOperationTypes.TessellationChanged | GeomOperationTypes.ReferenceChanged | GeomOperationTypes.SelectionChanged| GeomOperationTypes.StructureChanged | GeomOperationTypes.ViewChanged;
+            GeomOperationTypes result = GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.Geometry | GeomOperationTypes.SelectionChange| GeomOperationTypes.Topology | GeomOperationTypes.GraphicalChangeOnly;
 
             // Undo runs in reverse order of ExecuteInternal: restore the vertex positions first,
             // then the plane saved before execution.
@@ -207,7 +202,7 @@ namespace Teltazo.SubCommands
             // Snapping runs after SymmetryPlane is set, so the cleared vertices land on the new
             // plane and not the old one.
             SubDExec.SnapVerticesToReferenceOrSymmetryPlane(moveDictionary);
-            GeomOperationTypes change = GeomOperationTypes.ControlMeshReset | GeomOperationTypes.ReferenceChanged | GeomOperationTypes.SelectionChanged | GeomOperationTypes.TessellationChanged;
+            GeomOperationTypes change = GeomOperationTypes.All | GeomOperationTypes.Geometry | GeomOperationTypes.SelectionChange | GeomOperationTypes.GraphicalChangeOnly;
             return new GeomCommandExecutionResult(change);
         }
 

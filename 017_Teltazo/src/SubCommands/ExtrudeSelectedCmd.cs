@@ -110,7 +110,7 @@ namespace Teltazo.SubCommands
 				{
 					// This result is filled in but not returned; the method returns a fresh result
 					// below.
-					GeomCommandExecutionResult result = new GeomCommandExecutionResult(GeomOperationTypes.Tweak | GeomOperationTypes.NewSelection);
+					GeomCommandExecutionResult result = new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.SelectionChange);
 
 					PolyEdgeSelection selection = (PolyEdgeSelection)SubDExec.CurrentSelection;
 					IwTArray<IwPolyVertex> selectedVertArray = SubDExec.CurrentSelection.GetPolyVertices();
@@ -138,7 +138,7 @@ namespace Teltazo.SubCommands
 
 				if (SubDExec.CurrentSelection is PolyVertexSelection)
 				{
-					GeomCommandExecutionResult result = new GeomCommandExecutionResult(GeomOperationTypes.Tweak | GeomOperationTypes.NewSelection);
+					GeomCommandExecutionResult result = new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.SelectionChange);
 
 					IwTArray<IwPolyVertex> selectedVertArray = SubDExec.CurrentSelection.GetPolyVertices();
 					IwAxis2Placement toChange = SubDExec.CurrentSelection.FirstObjectTransform;
@@ -163,13 +163,13 @@ namespace Teltazo.SubCommands
 				// and symmetry are recomputed.
 				SubDExec.ControlMesh.DeleteStandalonePolyVertices();
 
-				SubDExec.Invalidate(ValidationTypes.Hierarchy);
-				SubDExec.Invalidate(ValidationTypes.Symmetry);
+				SubDExec.Invalidate(ValidationTypes.None);
+				SubDExec.Invalidate(ValidationTypes.Geometry);
 
-				return new GeomCommandExecutionResult(GeomOperationTypes.Tweak | GeomOperationTypes.NewSelection);
+				return new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.SelectionChange);
 			}
 
-			return new GeomCommandExecutionResult(GeomOperationTypes.Tweak | GeomOperationTypes.NewSelection);
+			return new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.SelectionChange);
 		}
 
 		/// <summary>
@@ -195,7 +195,7 @@ namespace Teltazo.SubCommands
 
 			UndoTweakTableEdits();
 
-			return GeomOperationTypes.Tweak;
+			return GeomOperationTypes.Geometry;
 		}
 
 		public override bool IsGeometricOnly
@@ -251,7 +251,7 @@ namespace Teltazo.SubCommands
 				return base.UpdateInPlace();
 			}
 
-			return GeomOperationTypes.Tweak;
+			return GeomOperationTypes.Geometry;
 		}
 
 		public override string GetName()

@@ -15,7 +15,7 @@ namespace Teltazo.SubCommands
         /// <summary>
         /// Upper bound keeps the offset below 50.
         /// </summary>
-        [DistanceParam(DistanceUnits.IwUniversal,
+        [DistanceParam(DistanceUnits.Universal,
             Title = "Offset Distance",
             Default = 10,
             Max = 49.9999,
@@ -31,7 +31,7 @@ namespace Teltazo.SubCommands
         /// Default of zero relies on the shared fallback: if the offset is also zero, a
         /// bounding-box-based distance is used.
         /// </summary>
-        [DistanceParam(DistanceUnits.IwUniversal,
+        [DistanceParam(DistanceUnits.Universal,
             Title = "Extrude Distance",
             Default = 0.0,
             Inc = 1.0)]

@@ -28,7 +28,7 @@ namespace Teltazo.SubCommands
 
         [field: PersistedField(2)]
         public virtual IwMagnitudeType MagnitudeType
-        { get; set; } = IwMagnitudeType.Euclidean;
+        { get; set; } = IwMagnitudeType.Natural;
 
         /// <summary>
         /// Sentinel meaning "not yet set"; ExecuteInternal compares against this exact literal, so
@@ -87,13 +87,13 @@ namespace Teltazo.SubCommands
         /// </summary>
         public virtual Distance ExtrudeDistance
         {
-            get => new Distance(DistanceUnits.IwUniversal, 100);
+            get => new Distance(DistanceUnits.Universal, 100);
             set {}
         }
 
         public virtual Distance OffsetDistance
         {
-            get => new Distance(DistanceUnits.IwUniversal, 0);
+            get => new Distance(DistanceUnits.Universal, 0);
             set{}
         }
 
@@ -292,7 +292,7 @@ namespace Teltazo.SubCommands
             UndoTweakTableEdits();
 
             // Topology changed, so every dependent cache must be refreshed.
-            return GeomOperationTypes.Topology | GeomOperationTypes.Mesh | GeomOperationTypes.Geometry | GeomOperationTypes.Display;
+            return GeomOperationTypes.Topology | GeomOperationTypes.ControlAndSubD | GeomOperationTypes.Geometry | GeomOperationTypes.GraphicalChangeOnly;
         }
 
         /// <summary>
@@ -360,7 +360,7 @@ namespace Teltazo.SubCommands
             SubDExec.Invalidate();
             SubDExec.ControlMesh.DeleteStandalonePolyVertices();
 
-            return GeomOperationTypes.Topology | GeomOperationTypes.Mesh | GeomOperationTypes.Geometry | GeomOperationTypes.Display;
+            return GeomOperationTypes.Topology | GeomOperationTypes.ControlAndSubD | GeomOperationTypes.Geometry | GeomOperationTypes.GraphicalChangeOnly;
         }
         #endregion
     }

@@ -15,7 +15,7 @@ namespace Teltazo.SubCommands
         public FaceExtrudeCmd(SubDExecutive executive) : base(executive) { }
 
         #region Accessors
-        [DistanceParam(DistanceUnits.IwUniversal,
+        [DistanceParam(DistanceUnits.Universal,
             Title = "Extrude Distance",
             Default = 100.0,
             Inc = 1.0)]

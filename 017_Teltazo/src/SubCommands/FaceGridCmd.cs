@@ -187,7 +187,7 @@ public class FaceGridCmd : InteractiveSubDCommand
         // Wire edges are rebuilt after the mesh has been changed by the grid.
         SubDExec.ControlMesh.CreateWireEdgesOnLaminas();
 
-        return new GeomCommandExecutionResult(GeomOperationTypes.kBrowserChanged | GeomOperationTypes.kAddHistoryNode);
+        return new GeomCommandExecutionResult(GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.None);
     }
 
 
@@ -200,7 +200,7 @@ public class FaceGridCmd : InteractiveSubDCommand
             // Normals are recomputed because the undo changes the mesh.
             SubDExec.ControlMesh.UpdateNormalInformation(null);
         }
-        return GeomOperationTypes.kBrowserChanged | GeomOperationTypes.kAddHistoryNode;
+        return GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.None;
     }
 
 
@@ -469,7 +469,7 @@ public class FaceGridCmd : InteractiveSubDCommand
         IwBSplineCurve temp = new IwBSplineCurve(3);
         // The refined points are fitted with a degree 3 chord-parameterised curve. This curve
         // replaces the original for intersection and segmentation.
-        IwBSplineCurve.CreateApproximatingCurve(pts.Size, IwCurveParameterizationType.Chord, 3,
+        IwBSplineCurve.CreateApproximatingCurve(pts.Size, IwCurveParameterizationType.ChordLength, 3,
                                                 3, pts,
                                                 null,
                                                 null,

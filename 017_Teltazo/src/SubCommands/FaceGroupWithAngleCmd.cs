@@ -15,7 +15,7 @@ namespace Teltazo.SubCommands
     /// normal is within Angle degrees of that group's normal, then merges all groups in list order.
     /// </summary>
     [Serializable]
-    [PersistedContract(contractName: "psiw.subcommands.facegroupwithanglecmd", contractVersion: 1)]
+    [PersistedContract(id: "psiw.subcommands.facegroupwithanglecmd", version: 1)]
     public class FaceGroupWithAngleCmd : AbstractSubObjectCommand
     {
         /// <summary>
@@ -23,7 +23,7 @@ namespace Teltazo.SubCommands
         /// NonSerialized and are empty or null after load.
         /// </summary>
         [Serializable]
-        [PersistedValueContract(contractName: "psiw.subcommands.facegroupwithanglecmd.selectiongroup", contractVersion: 1)]
+        [PersistedValueContract(id: "psiw.subcommands.facegroupwithanglecmd.selectiongroup", version: 1)]
         public class SelectionGroup
         {
             public bool subtract = false;
@@ -291,7 +291,7 @@ namespace Teltazo.SubCommands
             // Execute Command
             fPmo.ExecuteCommand(SubDExec.ControlMesh);
             SubDExec.CurrentSelection.AddIDArray(idArray);
-            return new GeomCommandExecutionResult(GeomOperationTypes.GeomOpMeshMod);
+            return new GeomCommandExecutionResult(GeomOperationTypes.ControlAndSubD);
         }
 
 
@@ -305,7 +305,7 @@ namespace Teltazo.SubCommands
             {
                 fPmo.Undo(SubDExec.ControlMesh);
             }
-            return GeomOperationTypes.GeomOpSelection | GeomOperationTypes.GeomOpMeshOps | GeomOperationTypes.GeomOpAll;
+            return GeomOperationTypes.SelectionChange | GeomOperationTypes.ControlAndSubD | GeomOperationTypes.All;
         }
 
         public override string GetName()

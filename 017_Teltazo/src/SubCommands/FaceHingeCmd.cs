@@ -69,7 +69,7 @@ namespace Teltazo.SubCommands
         /// Mapper ID of the hinge edge, kept instead of the edge object so the edge can be found
         /// again in the mesh after reload or redo.
         /// </summary>
-        [PersistedField(1)]
+        [field: PersistedField(1)]
         public int MajorPolyEdge { get; set; }
 
         #endregion
@@ -78,8 +78,8 @@ namespace Teltazo.SubCommands
         #region InternalMethods
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
-            GeomOperationTypes changes = GeomOperationTypes.Isolated | GeomOperationTypes.Geometry |
-                GeomOperationTypes.Topology | GeomOperationTypes.Attribute;
+            GeomOperationTypes changes = GeomOperationTypes.None | GeomOperationTypes.Geometry |
+                GeomOperationTypes.Topology | GeomOperationTypes.Geometry;
             GeomCommandExecutionResult retval = new GeomCommandExecutionResult(changes);
 
 
@@ -194,7 +194,7 @@ namespace Teltazo.SubCommands
             // orientation.
             SubDExec.ControlMesh.UpdateNormalInformation(null);
             SubDExec.Invalidate(ValidationTypes.Geometry);
-            SubDExec.Invalidate(ValidationTypes.Axis2Placement);
+            SubDExec.Invalidate(ValidationTypes.None);
             return new GeomCommandExecutionResult(changes);
 
         }

@@ -12,7 +12,7 @@ namespace Teltazo.SubCommands
     [PersistedContract("psiw.subcommands.faceinsetcmd", 1)]
     public class FaceInsetCmd : FaceExtrudeBevelInsetCommon
     {
-        [DistanceParam(DistanceUnits.IwUniversal,
+        [DistanceParam(DistanceUnits.Universal,
             Title = "Inset Distance",
             Default = 10.0,
             Inc = 1.0)]
@@ -57,7 +57,7 @@ namespace Teltazo.SubCommands
             this.m_movementType = IwMovementType.Inset;
             // Calls Set on the value returned by the getter; whether this changes the stored
             // parameter depends on Distance.
-            InsetDistance.Set(DistanceUnits.IwUniversal, 10);
+            InsetDistance.Set(DistanceUnits.Universal, 10);
         }
 
         public override string GetTypeName()

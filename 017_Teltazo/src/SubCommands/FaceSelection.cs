@@ -24,7 +24,7 @@ namespace Teltazo.SubCommands
         {
         }
 
-        public override TopologyType SelectionType => TopologyType.FACE;
+        public override TopologyType SelectionType => TopologyType.Face;
 
         public override int GetMaxUniqueId()
         {

@@ -107,8 +107,8 @@ namespace Teltazo.SubCommands
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
             // Smoothing moves vertices, so cached bounds and curvatures are invalidated up front.
-            SubDExec.Invalidate(ValidationTypes.BoundingBox);
-            SubDExec.Invalidate(ValidationTypes.CurvaturesComplete);
+            SubDExec.Invalidate(ValidationTypes.Geometry);
+            SubDExec.Invalidate(ValidationTypes.MeshGraphics);
 
             // Stays null when nothing was recorded, so an empty selection passes null to the PMO
             // instead of an empty array.
@@ -154,13 +154,13 @@ namespace Teltazo.SubCommands
 
             m_smooth.ExecuteCommand(SubDExec.ControlMesh);
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.ModificationInPlace | GeomOperationTypes.CanUndoAndCanPersist | GeomOperationTypes.RelaxationViaSelectedFaces);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.None | GeomOperationTypes.Geometry);
         }
 
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
         {
             m_smooth.Undo(SubDExec.ControlMesh);
-            return GeomOperationTypes.CanUndoAndCanPersist | GeomOperationTypes.PolyOperationsValidatedNormals | GeomOperationTypes.LevelOfDetailMesh;
+            return GeomOperationTypes.None | GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.GraphicalChangeOnly;
         }
 
         public override string GetName()

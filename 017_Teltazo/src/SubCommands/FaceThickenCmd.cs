@@ -30,9 +30,9 @@ namespace Teltazo.SubCommands
         public double InitialThickenDistance = -1.7976931348623158e+307;
 
         [field: PersistedField(1)]
-        public IwMagnitudeType MagnitudeType { get; set; } = IwMagnitudeType.RelativeToNormal;
+        public IwMagnitudeType MagnitudeType { get; set; } = IwMagnitudeType.Relative;
 
-        [DistanceParam(rhinoUnit: DistanceUnits.millimeters, Title = "Thicken Distance", Default = 5.0, Inc = 1.0)]
+        [DistanceParam(unit: DistanceUnits.Millimeters, Title = "Thicken Distance", Default = 5.0, Inc = 1.0)]
         [DialogDefaultable]
         public Distance ThickenDistance
         {
@@ -154,7 +154,7 @@ namespace Teltazo.SubCommands
                 moveDescription.NormalType = IwNormalComputationType.ReferenceSurfaceNormal;
             }
             moveDescription.FirstMovementDistance = ThickenDistance.DistanceInUnits;
-            if (MagnitudeType == IwMagnitudeType.ExplicitMagnitude)
+            if (MagnitudeType == IwMagnitudeType.Absolute)
             {
                 moveDescription.FirstMovementDistance = ThickenDistance.DistanceInUnits;
             }
@@ -184,7 +184,7 @@ namespace Teltazo.SubCommands
             // unchanged.
             if (movesByEdge.Count == 0)
             {
-                return new GeomCommandExecutionResult(GeomOperationTypes.Noop);
+                return new GeomCommandExecutionResult(GeomOperationTypes.None);
             }
 
             bool isInset = false;
@@ -299,9 +299,9 @@ namespace Teltazo.SubCommands
             // Normals and caches are refreshed after snapping, so they reflect the final vertex
             // positions.
             SubDExec.ControlMesh.UpdateNormalInformation();
-            SubDExec.Invalidate(ValidationTypes.BoundingBox);
-            SubDExec.Invalidate(ValidationTypes.CurvaturesComplete);
-            GeomCommandExecutionResult result = new GeomCommandExecutionResult(GeomOperationTypes.ModificationInPlace | GeomOperationTypes.CanUndoAndCanPersist | GeomOperationTypes.LevelOfDetailMesh);
+            SubDExec.Invalidate(ValidationTypes.Geometry);
+            SubDExec.Invalidate(ValidationTypes.MeshGraphics);
+            GeomCommandExecutionResult result = new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.None | GeomOperationTypes.GraphicalChangeOnly);
             PolyVertexSelection vtxSel = new PolyVertexSelection(SubDExec);
             // The new selection holds the start vertex of each entry in borderEdges.
             foreach (IwPolyEdge pe in borderEdges)
@@ -318,7 +318,7 @@ namespace Teltazo.SubCommands
             // tweak-table edits recorded by SetupTweakUndo.
             m_thicken.Undo(SubDExec.ControlMesh);
             UndoTweakTableEdits();
-            return GeomOperationTypes.ModificationInPlace | GeomOperationTypes.CanUndoAndCanPersist | GeomOperationTypes.LevelOfDetailMesh;
+            return GeomOperationTypes.Geometry | GeomOperationTypes.None | GeomOperationTypes.GraphicalChangeOnly;
         }
 
         public override string GetName()

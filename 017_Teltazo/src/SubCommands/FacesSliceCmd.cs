@@ -274,7 +274,7 @@ namespace Teltazo.SubCommands
 
             }
 
-            SubDExec.Invalidate(ValidationTypes.Geometry | ValidationTypes.Axis2Placement | ValidationTypes.Selection);
+            SubDExec.Invalidate(ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.SubObjectSelection);
             return retval;
         }
 
@@ -289,7 +289,7 @@ namespace Teltazo.SubCommands
             // The list is emptied so a redo fills it again without keeping operations already
             // undone.
             m_CFWLs.ReSet();
-            return GeomOperationTypes.Isolated | GeomOperationTypes.Geometry | GeomOperationTypes.Topology | GeomOperationTypes.Attribute;
+            return GeomOperationTypes.None | GeomOperationTypes.Geometry | GeomOperationTypes.Topology | GeomOperationTypes.Geometry;
         }
 
 
@@ -297,7 +297,7 @@ namespace Teltazo.SubCommands
 
         protected override GeomOperationTypes UpdateInPlace()
         {
-            return GeomOperationTypes.Isolated | GeomOperationTypes.Geometry | GeomOperationTypes.Topology | GeomOperationTypes.Attribute;
+            return GeomOperationTypes.None | GeomOperationTypes.Geometry | GeomOperationTypes.Topology | GeomOperationTypes.Geometry;
         }
 
         protected override bool CanUpdateInPlace()

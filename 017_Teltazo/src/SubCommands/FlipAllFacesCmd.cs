@@ -56,7 +56,7 @@ namespace Teltazo.SubCommands
             m_flipAllFacesCmd = new IwFlipFacesPMO(selectedFaces, SubDExec.SymmetryPlane);
             m_flipAllFacesCmd.ExecuteCommand(SubDExec.ControlMesh);
             SubDExec.Invalidate(ValidationTypes.Geometry);
-            SubDExec.Invalidate(ValidationTypes.Axis2Placement);
+            SubDExec.Invalidate(ValidationTypes.None);
 
             return new GeomCommandExecutionResult(GeomOperationTypes.All);
         }
@@ -67,7 +67,7 @@ namespace Teltazo.SubCommands
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
         {
             m_flipAllFacesCmd.Undo(SubDExec.ControlMesh);
-            return GeomOperationTypes.Isolated | GeomOperationTypes.Geometry | GeomOperationTypes.Topology | GeomOperationTypes.Attribute;
+            return GeomOperationTypes.None | GeomOperationTypes.Geometry | GeomOperationTypes.Topology | GeomOperationTypes.Geometry;
         }
 
         #region UiStuff

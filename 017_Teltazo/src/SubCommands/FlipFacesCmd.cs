@@ -58,7 +58,7 @@ namespace Teltazo.SubCommands
             m_flipFacesCmd = new IwFlipFacesPMO(selectedFaces, SubDExec.SymmetryPlane);
             m_flipFacesCmd.ExecuteCommand(SubDExec.ControlMesh);
             SubDExec.Invalidate(ValidationTypes.Geometry);
-            SubDExec.Invalidate(ValidationTypes.Axis2Placement);
+            SubDExec.Invalidate(ValidationTypes.None);
 
             return new GeomCommandExecutionResult(GeomOperationTypes.All);
         }
@@ -69,7 +69,7 @@ namespace Teltazo.SubCommands
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
         {      
             m_flipFacesCmd.Undo(SubDExec.ControlMesh);
-            return GeomOperationTypes.Isolated | GeomOperationTypes.Geometry | GeomOperationTypes.Topology | GeomOperationTypes.Attribute;
+            return GeomOperationTypes.None | GeomOperationTypes.Geometry | GeomOperationTypes.Topology | GeomOperationTypes.Geometry;
         }
 
         #region UiStuff

@@ -462,10 +462,10 @@ public class InsertLoopsCmd : InteractiveSubDCommand
         controlMesh.IDMappersUpdate();
         var edges = m_cfwl.NewEdges;
 
-        GeomCommandExecutionResult result = new GeomCommandExecutionResult(GeomOperationTypes.GeomModified |
+        GeomCommandExecutionResult result = new GeomCommandExecutionResult(GeomOperationTypes.Geometry |
                                                                            GeomOperationTypes.Topology |
-                                                                           GeomOperationTypes.TopologyEdge |
-                                                                           GeomOperationTypes.Successful);
+                                                                           GeomOperationTypes.Topology |
+                                                                           GeomOperationTypes.None);
 
         var sel = new PolyEdgeSelection(SubDExec);
         foreach (var edge in edges)
@@ -513,8 +513,8 @@ public class InsertLoopsCmd : InteractiveSubDCommand
         m_smbOperations.ReSet();
 
         UndoTweakTableEdits();
-        return GeomOperationTypes.Topology | GeomOperationTypes.TopologyEdge | GeomOperationTypes.GeomModified |
-               GeomOperationTypes.Successful;
+        return GeomOperationTypes.Topology | GeomOperationTypes.Topology | GeomOperationTypes.Geometry |
+               GeomOperationTypes.None;
     }
 
     protected override bool CanUpdateInPlace()

@@ -2,6 +2,7 @@ using System;
 
 using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Polygon;
 using Core = Teltazo.SolidsSharp.Core;
 
@@ -9,11 +10,25 @@ namespace Teltazo.SubCommands
 {
 
   [Serializable]
-  [Core.Persistence.PersistedContract("psiw.subcommands.interactivesubdcommand", 1)]
+  [PersistedContract("psiw.subcommands.interactivesubdcommand", 1)]
   public abstract partial class InteractiveSubDCommand : SubDCommand
   {
     public InteractiveSubDCommand(AbstractExecutive executive) : base( executive )
     {
+    }
+
+    /// <summary>
+    /// A command that can apply its changed parameters to the mesh it already made overrides both;
+    /// otherwise UpdateCommandIfInvalid undoes and redoes it.
+    /// </summary>
+    protected virtual bool CanUpdateInPlace()
+    {
+      return false;
+    }
+
+    protected virtual GeomOperationTypes UpdateInPlace()
+    {
+      return GeomOperationTypes.All;
     }
 
     /// <summary>
@@ -68,9 +83,9 @@ namespace Teltazo.SubCommands
           if (this.SubDExec != (SubDExecutive)null)
             this.SubDExec.OnMeshModified(types);
           else if (this.BrepExec != (BrepExecutive)null)
-            this.BrepExec.OnMeshModified(GeomOperationTypes.NewTopology |GeomOperationTypes.NewControlPoints | GeomOperationTypes.NewSelection |GeomOperationTypes.NewWeights);
+            this.BrepExec.OnMeshModified(GeomOperationTypes.Topology |GeomOperationTypes.ControlAndSubD | GeomOperationTypes.SelectionChange |GeomOperationTypes.ControlAndSubD);
           else if (this.MeshExec != (MeshExecutive)null)
-            this.MeshExec.OnMeshModified(GeomOperationTypes.NewTopology |GeomOperationTypes.NewControlPoints | GeomOperationTypes.NewSelection |GeomOperationTypes.NewWeights);
+            this.MeshExec.OnMeshModified(GeomOperationTypes.Topology |GeomOperationTypes.ControlAndSubD | GeomOperationTypes.SelectionChange |GeomOperationTypes.ControlAndSubD);
         }
         else
         {
@@ -81,21 +96,21 @@ namespace Teltazo.SubCommands
             this.SubDExec.Undo(CommandStack.StackChangeType.Update);
             this.SubDExec.Redo(CommandStack.StackChangeType.Update);
 
-            this.SubDExec.OnMeshModified(GeomOperationTypes.EntireMesh);
+            this.SubDExec.OnMeshModified(GeomOperationTypes.All);
           }
           else if (this.MeshExec != (MeshExecutive)null)
           {
             this.MeshExec.Undo(CommandStack.StackChangeType.MoveBack);
             this.MeshExec.Redo(CommandStack.StackChangeType.MoveForward);
 
-            this.MeshExec.OnMeshModified(GeomOperationTypes.NewTopology| GeomOperationTypes.NewControlPoints | GeomOperationTypes.NewSelection |GeomOperationTypes.NewWeights);
+            this.MeshExec.OnMeshModified(GeomOperationTypes.Topology| GeomOperationTypes.ControlAndSubD | GeomOperationTypes.SelectionChange |GeomOperationTypes.ControlAndSubD);
           }
           else if (this.AbsExec != (AbstractExecutive)null)
           {
             this.AbsExec.Undo(CommandStack.StackChangeType.MoveBack);
             this.AbsExec.Redo(CommandStack.StackChangeType.MoveForward);
 
-            this.AbsExec.OnMeshModified(GeomOperationTypes.NewTopology | GeomOperationTypes.NewControlPoints|GeomOperationTypes.NewSelection|GeomOperationTypes.NewWeights);
+            this.AbsExec.OnMeshModified(GeomOperationTypes.Topology | GeomOperationTypes.ControlAndSubD|GeomOperationTypes.SelectionChange|GeomOperationTypes.ControlAndSubD);
           }
         }
        }

@@ -21,7 +21,7 @@ namespace Teltazo.SubCommands
       // this is the only important information needed for the undo operation.
       WritePolyBrepToUndoStream(polyBrep);
 
-      return IwModelerErrorCodes.Ok;
+      return IwModelerErrorCodes.Success;
     }
 
     /// <summary>
@@ -31,7 +31,7 @@ namespace Teltazo.SubCommands
     /// <returns></returns>
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
-      return IwModelerErrorCodes.Ok;
+      return IwModelerErrorCodes.Success;
     }
 
     /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Construction;
 using Teltazo.SolidsSharp.Surface;
@@ -11,18 +12,18 @@ namespace Teltazo.SubCommands
   /// Grid-fill operation whose undo restores the PolyBrep saved in the undo stream.
   /// </summary>
   [Serializable]
-  [Core.Persistence.PersistedContract("psiw.subcommands.iwautofillquadpmo", 1)]
+  [PersistedContract("psiw.subcommands.iwautofillquadpmo", 1)]
   public class IwAutoFillQuadPMO : IwPolyModelingOperation
   {
-    [Core.Persistence.PersistedField(1)]
+    [PersistedField(1)]
     public int numRows;
-    [Core.Persistence.PersistedField(2)]
+    [PersistedField(2)]
     public int numCols;
-    [Core.Persistence.PersistedField(3)]
+    [PersistedField(3)]
     public IwVector3d viewPoint;
-    [Core.Persistence.PersistedField(4)]
+    [PersistedField(4)]
     public IwVector3d viewVectr;
-    [Core.Persistence.PersistedField(5)]
+    [PersistedField(5)]
     public SubDExecutive subd;
 
     public override IwModelerErrorCodes Undo(IwPolyBrep polyBrep)

@@ -86,7 +86,7 @@ namespace Teltazo.SubCommands
         }
       }
 
-      return IwModelerErrorCodes.Ok;
+      return IwModelerErrorCodes.Success;
     }
     #endregion
   }

@@ -46,7 +46,7 @@ public class IwConstraintToOpenMeshEdgePMO : IwPolyModelingOperation
             vertex.IsConstraintToOpenMeshEdge = true;
         }
 
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 
     public override IwModelerErrorCodes Undo(IwPolyBrep polyBrep)
@@ -58,7 +58,7 @@ public class IwConstraintToOpenMeshEdgePMO : IwPolyModelingOperation
             vertex.IsConstraintToOpenMeshEdge = false;
         }
 
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
@@ -68,6 +68,6 @@ public class IwConstraintToOpenMeshEdgePMO : IwPolyModelingOperation
         {
             polyBrep.IDMappersGetPolyVertex(vertex).IsConstraintToOpenMeshEdge = false;
         }
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 }

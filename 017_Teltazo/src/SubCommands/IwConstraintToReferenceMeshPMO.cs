@@ -48,7 +48,7 @@ public class IwConstraintToReferenceMeshPMO : IwPolyModelingOperation
             vertex.IsConstrainedToReference = true;
         }
 
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 
     public override IwModelerErrorCodes Undo(IwPolyBrep polyBrep)
@@ -62,7 +62,7 @@ public class IwConstraintToReferenceMeshPMO : IwPolyModelingOperation
             }
         }
 
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
@@ -73,6 +73,6 @@ public class IwConstraintToReferenceMeshPMO : IwPolyModelingOperation
         {
             polyBrep.IDMappersGetPolyVertex(vertex).IsConstrainedToReference = false;
         }
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 }

@@ -101,7 +101,7 @@ namespace Teltazo.SubCommands
             if (!facesForHashSet.Contains(face))
                newFacesId.Add(face.UniqueId);
          }
-         return IwModelerErrorCodes.IW_ME_ERROR_CODE_NO_ERROR;
+         return IwModelerErrorCodes.Success;
       }
 
       /// <summary>
@@ -111,7 +111,7 @@ namespace Teltazo.SubCommands
       /// <returns>Error code reflecting if any errors occurred during this operation.</returns>
       public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
       {
-         return IwModelerErrorCodes.IW_ME_ERROR_CODE_NO_ERROR;
+         return IwModelerErrorCodes.Success;
       }
    }
 }

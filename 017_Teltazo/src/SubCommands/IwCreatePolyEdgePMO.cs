@@ -200,7 +200,7 @@ public class IwCreatePolyEdgePMO : IwPolyModelingOperation
         // Determine proper course of action.
         if (startVertex == endVertex)
         {
-            return IwModelerErrorCodes.InvalidInput;
+            return IwModelerErrorCodes.UnknownError;
         }
         createdFaces = new IwTArray<IwPolyFace>();
 
@@ -254,7 +254,7 @@ public class IwCreatePolyEdgePMO : IwPolyModelingOperation
                 list.InsertAt(0, m_newEdge.UniqueId);
             }
             CheckMesh(polyBrep);
-            return IwModelerErrorCodes.NoError;
+            return IwModelerErrorCodes.Success;
         }
 
         // Look for edges first.
@@ -269,7 +269,7 @@ public class IwCreatePolyEdgePMO : IwPolyModelingOperation
         {
             MakeEdgeSplitFace(
                 preExistingFace, startVertex, endVertex, out m_newEdge, out newFace);
-            return IwModelerErrorCodes.NoError;
+            return IwModelerErrorCodes.Success;
         }
 
         if (preExistingEdge is null && preExistingFace is null)
@@ -300,7 +300,7 @@ public class IwCreatePolyEdgePMO : IwPolyModelingOperation
                     // Reaching endVertex ends the trace. m_newEdge stays null in this mode.
                     if (snapped01 == endVertex)
                     {
-                        return IwModelerErrorCodes.NoError;
+                        return IwModelerErrorCodes.Success;
                     }
                     vk = snapped01;
                     done = false;
@@ -387,7 +387,7 @@ public class IwCreatePolyEdgePMO : IwPolyModelingOperation
         }
         CheckMesh(polyBrep);
 
-        return IwModelerErrorCodes.NoError;
+        return IwModelerErrorCodes.Success;
     }
 
     /// <summary>
@@ -542,6 +542,6 @@ public class IwCreatePolyEdgePMO : IwPolyModelingOperation
     // ========================================================================
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
-        return IwModelerErrorCodes.NoError;
+        return IwModelerErrorCodes.Success;
     }
 }

@@ -58,7 +58,7 @@ public class IwCreatePolyFacePMO : IwPolyModelingOperation
             faceBuilder.FixOrientationsAndValidate(polyBrep);
             if (!faceBuilder.ValidFace)
             {
-                return IwModelerErrorCodes.InvalidInput;
+                return IwModelerErrorCodes.UnknownError;
             }
         }
 
@@ -106,14 +106,14 @@ public class IwCreatePolyFacePMO : IwPolyModelingOperation
         // With no bridges needed, e and i alone give only two edges, which cannot bound a face.
         if (fArray.Size < 3)
         {
-            return IwModelerErrorCodes.InvalidInput;
+            return IwModelerErrorCodes.UnknownError;
         }
         // We have a good array of edges now.
         IwPolyFace newFace = null;
         MakePolyFaceFromWireEdges(polyBrep, fArray, out newFace);
         // The created face is stored on the descriptor so callers can read it back.
         faceBuilder.NewFace = newFace;
-        return IwModelerErrorCodes.NoError;
+        return IwModelerErrorCodes.Success;
     }
 
     // ========================================================================
@@ -150,7 +150,7 @@ public class IwCreatePolyFacePMO : IwPolyModelingOperation
                 chainLink = null;
             }
         }
-        return IwModelerErrorCodes.NoError;
+        return IwModelerErrorCodes.Success;
     }
 
     // ========================================================================
@@ -158,7 +158,7 @@ public class IwCreatePolyFacePMO : IwPolyModelingOperation
     // ========================================================================
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
-        return IwModelerErrorCodes.NoError;
+        return IwModelerErrorCodes.Success;
     }
 
     public void Draw(IwPolyBrep controlPoly)

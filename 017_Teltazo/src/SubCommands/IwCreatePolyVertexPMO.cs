@@ -86,7 +86,7 @@ public class IwCreatePolyVertexPMO : IwPolyModelingOperation
             newVertex = vertex;
         }
 
-        return IwModelerErrorCodes.NoError;
+        return IwModelerErrorCodes.Success;
     }
 
     // ========================================================================
@@ -94,6 +94,6 @@ public class IwCreatePolyVertexPMO : IwPolyModelingOperation
     // ========================================================================
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
-        return IwModelerErrorCodes.NoError;
+        return IwModelerErrorCodes.Success;
     }
 }

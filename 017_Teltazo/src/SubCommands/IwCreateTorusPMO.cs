@@ -100,13 +100,13 @@ public class IwCreateTorusPMO : IwPolyModelingOperation
             }
         }
 
-        return IwModelerErrorCodes.IwModelerOK;
+        return IwModelerErrorCodes.Success;
     }
     /// <summary>
     /// Returns success without changing anything; the mesh is built only in ExecuteCommandInternal.
     /// </summary>
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
-        return IwModelerErrorCodes.IwModelerOK;
+        return IwModelerErrorCodes.Success;
     }
 }

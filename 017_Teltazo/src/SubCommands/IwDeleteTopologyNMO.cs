@@ -100,18 +100,18 @@ namespace Teltazo.SubCommands
             brep.IDMappersGenerateUsingExistingUniqueIDs();
            
             #endregion
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
 
         public override IwModelerErrorCodes Undo(out IwBrep brep)
         {
             ReadBrepFromUndoStream(out brep);
 
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Update(IwBrep brep)
         {
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
     }
 }

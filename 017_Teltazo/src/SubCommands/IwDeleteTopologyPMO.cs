@@ -117,11 +117,11 @@ namespace Teltazo.SubCommands
                 // No target array was set, so the brep is left unchanged.
                 IwAssert.Fails();  // Unrecognized case
             }
-            return IwModelerErrorCodes.IwMe_Success;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
         {
-            return IwModelerErrorCodes.IwMe_Success;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Undo(IwPolyBrep polyBrep)
         {

@@ -158,7 +158,7 @@ public class IwDeleteTopologySKO : IwSketchingOperation
         // unique IDs for the sketch that remains.
         sketch.CleanupInvalidObjects();
         sketch.IDMappersGenerateUniqueIDs();
-        return IwModelerErrorCodes.Ok;
+        return IwModelerErrorCodes.Success;
     }
     #endregion
 
@@ -171,7 +171,7 @@ public class IwDeleteTopologySKO : IwSketchingOperation
     public override IwModelerErrorCodes Update(IwSketch sketch)
     {
         // Returns Ok and leaves the sketch unchanged.
-        return IwModelerErrorCodes.Ok;
+        return IwModelerErrorCodes.Success;
     }
     #endregion
 }

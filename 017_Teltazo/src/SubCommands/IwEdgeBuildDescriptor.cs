@@ -95,7 +95,7 @@ public struct IwEdgeBuildDescriptor
 
             if (currEdge.Radial is null || !currEdge.Radial.IsWire())
             {
-                return IwModelerErrorCodes.IwModelerFailure;
+                return IwModelerErrorCodes.UnknownError;
             }
 
             SetExistingEdge(currEdge.Radial);
@@ -107,7 +107,7 @@ public struct IwEdgeBuildDescriptor
             SwapStartEnd();
         }
 
-        return IwModelerErrorCodes.IwModelerOK;
+        return IwModelerErrorCodes.Success;
     }
 
     /// <summary>
@@ -144,7 +144,7 @@ public struct IwEdgeBuildDescriptor
             if(currEdge is null)
             {
                 ExistingEdge = 0;
-                return IwModelerErrorCodes.IwModelerOK;
+                return IwModelerErrorCodes.Success;
             }
             if (!currEdge.IsWire())
             {
@@ -160,16 +160,16 @@ public struct IwEdgeBuildDescriptor
                 }
                 else
                 {
-                    return IwModelerErrorCodes.IwModelerFailure;
+                    return IwModelerErrorCodes.UnknownError;
                 }
             }
             if(ExistingEdge==0 || !currEdge.IsWire())
             {
-                return IwModelerErrorCodes.IwModelerFailure;
+                return IwModelerErrorCodes.UnknownError;
             }
         }
 
-        return IwModelerErrorCodes.IwModelerOK;
+        return IwModelerErrorCodes.Success;
     }
 
     /// <summary>

@@ -65,7 +65,7 @@ namespace Teltazo.SubCommands
          // No undo snapshot is written, and this class does not override Undo.
          ExtendAdjacentLaminaEdges(polyBrep, m_laminaEdges, m_vertexMovements, extendedFaces, NewBottomEdges);
 
-         return IwModelerErrorCodes.IW_ME_ERROR_CODE_NO_ERROR;
+         return IwModelerErrorCodes.Success;
       }
 
       /// <summary>
@@ -75,7 +75,7 @@ namespace Teltazo.SubCommands
       /// <returns>IW_ME_ERROR_CODE</returns>
       public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
       {
-         return IwModelerErrorCodes.IW_ME_ERROR_CODE_NO_ERROR;
+         return IwModelerErrorCodes.Success;
       }
    }
 }

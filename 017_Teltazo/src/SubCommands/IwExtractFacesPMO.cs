@@ -69,11 +69,11 @@ namespace Teltazo.SubCommands
                 // NewCopyBrep stays null on this path even though the result is success.
                 IwAssert.Fails();  // Unrecognized case
             }
-            return IwModelerErrorCodes.IwMe_Success;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
         {
-            return IwModelerErrorCodes.IwMe_Success;
+            return IwModelerErrorCodes.Success;
         }
         #endregion
     }

@@ -140,7 +140,7 @@ namespace Teltazo.SubCommands
         m_vertexMovements = newVertexMoveEdges;
       }
 
-      return IwModelerErrorCodes.Ok;
+      return IwModelerErrorCodes.Success;
     }
     #endregion
   }

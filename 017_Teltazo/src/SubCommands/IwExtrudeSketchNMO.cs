@@ -60,13 +60,13 @@ namespace Teltazo.SubCommands
                     primitiveCreation.CreateDraftSweep(iwCurves, extrudeDirection, extrudeDistance, draftingAngle, capExtrudeEnds);
                 }
             }
-            return IwModelerErrorCodes.IwModelerNoError;
+            return IwModelerErrorCodes.Success;
 
         }
 
         public override IwModelerErrorCodes Update(IwBrep brep)
         {
-            return IwModelerErrorCodes.IwModelerNoError;
+            return IwModelerErrorCodes.Success;
         }
 
 

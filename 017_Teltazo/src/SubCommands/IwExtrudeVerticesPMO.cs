@@ -92,7 +92,7 @@ namespace Teltazo.SubCommands
         }
       }
 
-      return IwModelerErrorCodes.Ok;
+      return IwModelerErrorCodes.Success;
     }
     #endregion
   }

@@ -313,10 +313,10 @@ public class IwFaceBuildDescriptor
     {
         ValidFace = false;
 
-        if (left.SetExistingEdgeToWire(controlPoly) != IwModelerErrorCodes.IwModelerOK)
+        if (left.SetExistingEdgeToWire(controlPoly) != IwModelerErrorCodes.Success)
             return;
 
-        if (right.SetExistingEdgeToWire(controlPoly) != IwModelerErrorCodes.IwModelerOK)
+        if (right.SetExistingEdgeToWire(controlPoly) != IwModelerErrorCodes.Success)
             return;
 
         // Left boundary check
@@ -333,7 +333,7 @@ public class IwFaceBuildDescriptor
 
         if (normalAtLeft.Dot(ReferenceSurfaceNormal) < 0)
         {
-            if (left.FlipEdge(controlPoly) != IwModelerErrorCodes.IwModelerOK)
+            if (left.FlipEdge(controlPoly) != IwModelerErrorCodes.Success)
                 return;
         }
 
@@ -347,14 +347,14 @@ public class IwFaceBuildDescriptor
 
         if (normalAtRight.Dot(ReferenceSurfaceNormal) < 0)
         {
-            if (right.FlipEdge(controlPoly) != IwModelerErrorCodes.IwModelerOK)
+            if (right.FlipEdge(controlPoly) != IwModelerErrorCodes.Success)
                 return;
         }
 
         // Same direction check
         if (left.Vector.Dot(right.Vector) > 0)
         {
-            if (right.FlipEdge(controlPoly) != IwModelerErrorCodes.IwModelerOK)
+            if (right.FlipEdge(controlPoly) != IwModelerErrorCodes.Success)
                 return;
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Construction;
 using Teltazo.SolidsSharp.Surface;
@@ -14,7 +15,7 @@ namespace Teltazo.SubCommands
   /// neighbouring segment with the smallest counter-clockwise angle about rayVector.
   /// </summary>
   [Serializable]
-  [Core.Persistence.PersistedContract("psiw.subcommands.iwfacegridpmo", 1)]
+  [PersistedContract("psiw.subcommands.iwfacegridpmo", 1)]
 
   public class IwFaceGridPMO : IwPolyModelingOperation
   {
@@ -22,7 +23,7 @@ namespace Teltazo.SubCommands
     /// Axis about which turning angles are measured, so it decides which side of each curve a face
     /// is traced on.
     /// </summary>
-    [Core.Persistence.PersistedField(1)]
+    [PersistedField(1)]
     public IwVector3d rayVector;
     /// <summary>
     /// Faces made by the last execute; Undo deletes exactly these, so it is not persisted and is

@@ -39,12 +39,12 @@ namespace Teltazo.SubCommands
         {
             sel = new SelectionCmd(m_subd, m_faceSel);
             sel.Execute();
-            return IwModelerErrorCodes.IwMe_Success;
+            return IwModelerErrorCodes.Success;
         }
 
         public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
         {
-            return IwModelerErrorCodes.IwMe_Success;
+            return IwModelerErrorCodes.Success;
         }
 
         public override IwModelerErrorCodes Undo(IwPolyBrep polyBrep)
@@ -54,7 +54,7 @@ namespace Teltazo.SubCommands
             {
                 sel.Undo(CommandStack.StackChangeType.MoveBack);
             }
-            return IwModelerErrorCodes.IwMe_Success;
+            return IwModelerErrorCodes.Success;
         }
         #endregion methods
     }

@@ -85,12 +85,12 @@ namespace Teltazo.SubCommands
                 polyBrep.CleanupWires();
                 polyBrep.CreateWireEdgesOnLaminas();
             }
-            return IwModelerErrorCodes.IwMe_Success;
+            return IwModelerErrorCodes.Success;
         }
 
         public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
         {
-            return IwModelerErrorCodes.IwMe_Success;
+            return IwModelerErrorCodes.Success;
         }
 
         public override IwModelerErrorCodes Undo(IwPolyBrep polyBrep)

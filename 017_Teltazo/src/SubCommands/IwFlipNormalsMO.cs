@@ -21,16 +21,16 @@ namespace Teltazo.SubCommands
         {
             // Every face of the mesh is flipped.
             mesh.SimpleFlipFaceNormals();
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Update(IwMesh mesh)
         {
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Undo(IwMesh mesh)
         {
             mesh.SimpleFlipFaceNormals();
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
     }
 }

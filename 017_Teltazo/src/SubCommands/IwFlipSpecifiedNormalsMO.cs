@@ -28,16 +28,16 @@ namespace Teltazo.SubCommands
             mesh.SimpleFlipSpecifiedFaceNormals(m_facesToFlip);
             // The list used for undo is the same array that was flipped.
             m_undoNormals = m_facesToFlip;
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Update(IwMesh mesh)
         {
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Undo(IwMesh mesh)
         {
             mesh.SimpleFlipSpecifiedFaceNormals(m_undoNormals);
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
     }
 

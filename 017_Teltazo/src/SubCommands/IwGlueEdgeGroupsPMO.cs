@@ -146,11 +146,11 @@ namespace Teltazo.SubCommands
                 }
             }
 
-            return IwModelerErrorCodes.IwMe_Success;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
         {
-            return IwModelerErrorCodes.IwMe_Success;
+            return IwModelerErrorCodes.Success;
         }
 
         public override IwModelerErrorCodes Undo(IwPolyBrep polyBrep)

@@ -49,7 +49,7 @@ namespace Teltazo.SubCommands
 			{
 				// Face ids are one-based. The hidden bit is added while the other flags on the
 				// face are kept.
-				mesh.FaceBitFlags[faceID - 1] = IwAObject.SetFlagStatic(mesh.FaceBitFlags[faceID - 1], ListNodeBitFlags.kHidden);
+				mesh.FaceBitFlags[faceID - 1] = IwAObject.SetFlagStatic(mesh.FaceBitFlags[faceID - 1], ListNodeBitFlags.HideBitFlag);
 			}
 			mesh.BVHTree = null; //trigger a reset
 

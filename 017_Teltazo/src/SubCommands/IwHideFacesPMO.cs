@@ -114,12 +114,12 @@ public class IwHideFacesPMO : IwPolyModelingOperation
             }
         }
 
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 
     /// <summary>
@@ -127,7 +127,7 @@ public class IwHideFacesPMO : IwPolyModelingOperation
     /// by the execute.
     /// </summary>
     /// <param name="polyBrep"></param>
-    /// <returns>IwModelerErrorCodes.IWMDLR_E_NONE</returns>
+    /// <returns>IwModelerErrorCodes.Success</returns>
     public override IwModelerErrorCodes Undo(IwPolyBrep polyBrep)
     {
         for (int i=0; i<m_visibilityUndo.Size; ++i)
@@ -142,6 +142,6 @@ public class IwHideFacesPMO : IwPolyModelingOperation
             polyBrep.IDMappersGetPolyVertex(vertex).IsVisible = true;
         }
 
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 }

@@ -41,7 +41,7 @@ public abstract class IwImagePlaneOperation: IDisposable
       return this.ExecuteCommandInternal(brep);
     } catch(IwException) {
       this.Undo(brep);
-      return IwModelerErrorCodes.IWMDLR_ERROR;
+      return IwModelerErrorCodes.UnknownError;
     }
   }
   protected abstract IwModelerErrorCodes ExecuteCommandInternal(IwBrep brep);
@@ -61,7 +61,7 @@ public abstract class IwImagePlaneOperation: IDisposable
       // again.
       this.MoveVerticesUndo.ReSet();
     }
-    return IwModelerErrorCodes.IWMDLR_OKAY;
+    return IwModelerErrorCodes.Success;
   }
   public virtual IwModelerErrorCodes Undo(IwBrep brep) {
     if (MoveVerticesUndo != null) {
@@ -74,7 +74,7 @@ public abstract class IwImagePlaneOperation: IDisposable
       MoveVerticesUndo.ReSet();
     }
     UpdateImagePlane(brep);
-    return IwModelerErrorCodes.IWMDLR_OKAY;
+    return IwModelerErrorCodes.Success;
   }
   public abstract IwModelerErrorCodes Update(IwBrep brep);
   
@@ -90,7 +90,7 @@ public abstract class IwImagePlaneOperation: IDisposable
       // Movements are offsets added to the current point, not target positions.
       vertex.Point = kvp.Value + vertex.Point;
   }
-    return IwModelerErrorCodes.IWMDLR_OKAY;
+    return IwModelerErrorCodes.Success;
   }
   public static Dictionary<IwVertex, IwVector3d> ComputeVertexMovementsFromTransform(IwTArray<IwVertex> vertices,
     IwAxis2Placement transform) {
@@ -129,7 +129,7 @@ public abstract class IwImagePlaneOperation: IDisposable
       IwEdgeuse edgeuse = edge.PrimaryEdgeuse;
       // Each edge is rebuilt as a straight line between its end vertices, with the endpoints
       // ordered to match the primary edgeuse orientation.
-      if (edgeuse.Orientation == IwOrientationType.IW_O_FORWARD) {
+      if (edgeuse.Orientation == IwOrientationType.Forward) {
         IwBSplineCurve.CreateLineSegment(3, edgeuse.Vertexuse.Vertex.Point, edgeuse.Mate.Vertexuse.Vertex.Point,
           ref forwardCurve);
         edge.Replace3DCurve(forwardCurve);
@@ -167,7 +167,7 @@ public class IwMoveVerticesIPO : IwImagePlaneOperation
   protected override IwModelerErrorCodes ExecuteCommandInternal(IwBrep brep) {
     this.MoveVertices(this.m_vertexMovements);
     this.UpdateImagePlane(brep);
-    return IwModelerErrorCodes.IWMDLR_OKAY;
+    return IwModelerErrorCodes.Success;
   }
 
   public override IwModelerErrorCodes Update(IwBrep brep) {
@@ -176,7 +176,7 @@ public class IwMoveVerticesIPO : IwImagePlaneOperation
     this.UndoVertexMovement(brep);
     this.MoveVertices(this.m_vertexMovements);
     UpdateImagePlane(brep);
-    return IwModelerErrorCodes.IWMDLR_OKAY;
+    return IwModelerErrorCodes.Success;
   }
 }
 
@@ -236,12 +236,12 @@ public class IwMoveFaceIPO : IwImagePlaneOperation {
     }
     surf.Transform(this.m_movement);
     this.UpdateImagePlane(brep);
-    return IwModelerErrorCodes.IWMDLR_OKAY;
+    return IwModelerErrorCodes.Success;
   }
 
   public override IwModelerErrorCodes Update(IwBrep brep) {
     this.ExecuteCommandInternal(brep);
-    return IwModelerErrorCodes.IWMDLR_OKAY;
+    return IwModelerErrorCodes.Success;
   }
    
   [NonSerialized]
@@ -257,7 +257,7 @@ public class IwMoveFaceIPO : IwImagePlaneOperation {
       surf.SetCanonical(placement, uvdomain, scale);
     }
     this.UpdateImagePlane(brep); // Added this line to get topolgoy updates done in topology window, may have created new problems
-    return IwModelerErrorCodes.IWMDLR_OKAY;
+    return IwModelerErrorCodes.Success;
   }
 }
 

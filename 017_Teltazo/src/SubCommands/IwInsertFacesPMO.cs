@@ -75,11 +75,11 @@ namespace Teltazo.SubCommands
                 // Nothing is inserted on this path, and the method still reports success.
                 IwAssert.Fails();  // Unrecognized case
             }
-            return IwModelerErrorCodes.IwMe_Success;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
         {
-            return IwModelerErrorCodes.IwMe_Success;
+            return IwModelerErrorCodes.Success;
         }
         #endregion
     }

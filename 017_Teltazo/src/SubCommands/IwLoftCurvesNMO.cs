@@ -75,7 +75,7 @@ namespace Teltazo.SubCommands
             // less from reaching the skin call.
             if (iwCurves.Size < 2)
             {
-                return IwModelerErrorCodes.IwModelerErrorCodesError;
+                return IwModelerErrorCodes.UnknownError;
             }
             // The three face arrays are filled by the call: side faces, top cap and bottom cap,
             // and the caps stay empty when capping is off.
@@ -105,7 +105,7 @@ namespace Teltazo.SubCommands
                     face.AddAttribute(tagBottomCap);
                 }
             }
-            return IwModelerErrorCodes.IwModelerNoError;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -113,7 +113,7 @@ namespace Teltazo.SubCommands
         /// </summary>
         public override IwModelerErrorCodes Update(IwBrep brep)
         {
-            return IwModelerErrorCodes.IwModelerNoError;
+            return IwModelerErrorCodes.Success;
         }
     }
 }

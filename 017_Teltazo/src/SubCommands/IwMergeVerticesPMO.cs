@@ -97,7 +97,7 @@ namespace Teltazo.SubCommands
             m_survivingVerticesNS.Add(polyBrep.IDMappersGetPolyVertex(idToDelete));
         }
       }
-      return IwModelerErrorCodes.None;
+      return IwModelerErrorCodes.Success;
     }
 
     /// <summary>
@@ -106,7 +106,7 @@ namespace Teltazo.SubCommands
     /// <param name="polyBrep">Model to modify/update.</param>
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
-      return IwModelerErrorCodes.None;
+      return IwModelerErrorCodes.Success;
     }
 
     /// <summary>

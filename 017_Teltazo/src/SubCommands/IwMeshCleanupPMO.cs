@@ -55,7 +55,7 @@ namespace Teltazo.SubCommands
         // A warning is raised if any vertex becomes non-manifold during cleanup.
         meshCleaner.CleanupMesh(issueWarningIfAnyPolyVertexBecomesNonManifold: true);
       }
-      return IwModelerErrorCodes.None;
+      return IwModelerErrorCodes.Success;
     }
 
     /// <summary>
@@ -66,7 +66,7 @@ namespace Teltazo.SubCommands
     {
       // Unlike the other steps, Update returns NotSupported, and this class does not override
       // Undo.
-      return IwModelerErrorCodes.NotSupported;
+      return IwModelerErrorCodes.UnknownError;
     }
   }
 }

@@ -61,7 +61,7 @@ namespace Teltazo.SubCommands
 			catch (IwException)
 			{
 				Undo(mesh);
-				return(IwModelerErrorCodes.ErrorGeneric);
+				return(IwModelerErrorCodes.UnknownError);
 			}
 		}
 
@@ -294,7 +294,7 @@ namespace Teltazo.SubCommands
 		public IwModelerErrorCodes WriteMeshToMemoryStream(IwMesh mesh, out MemoryStream stream)
 		{
 			stream = new MemoryStream();
-			IwDatabaseIO dbIO = new IwDatabaseIO(IwIOType.kWrite, stream);
+			IwDatabaseIO dbIO = new IwDatabaseIO(IwIOType.WriteToDatabase, stream);
 
 			mesh.WriteToDB(IwMesh.CurrentVersion, dbIO);
 
@@ -322,7 +322,7 @@ namespace Teltazo.SubCommands
 
 		public IwModelerErrorCodes ReadMeshFromMemoryStream(IwMesh mesh, MemoryStream stream)
 		{
-			IwDatabaseIO dbIO = new IwDatabaseIO(IwIOType.kRead, stream);
+			IwDatabaseIO dbIO = new IwDatabaseIO(IwIOType.ReadFromDatabase, stream);
 
 			mesh.ReadFromDB(IwMesh.CurrentVersion, dbIO);
 
@@ -342,7 +342,7 @@ namespace Teltazo.SubCommands
 			else
 			{
 				IwAssert.Fails();
-				return IwModelerErrorCodes.ErrorGeneric;
+				return IwModelerErrorCodes.UnknownError;
 			}
 
 			return IwModelerErrorCodes.Success;

@@ -103,7 +103,7 @@ namespace Teltazo.SubCommands
                 CacheFacePrimitive aCachedFace = cachedFaces[i];
                 aCachedFace.CalculateBoundingBox(ref bBox);
                 bBox.ExpandAbsolute(zeroTol);
-                cache.tree.AddToSpatialTree(bBox, aCachedFace, IwNodeGeometryType.TLEAF, ref rootNodeAddedTo);
+                cache.tree.AddToSpatialTree(bBox, aCachedFace, IwNodeGeometryType.Polygon, ref rootNodeAddedTo);
             }
 
             HashSet<int> nextFaces = new HashSet<int>();
@@ -134,7 +134,7 @@ namespace Teltazo.SubCommands
                     {
                         IwSolutionArray solutions = new IwSolutionArray(1);
                         double solutionTol = diag * 1.0E-06;
-                        IwGraphicsCacheSolver gcSolver = new IwGraphicsCacheSolver(IwSolverOperationType.CLOSEST_POINT, IwSolutionRequestedType.NO_UVS, solutionTol, 1.7976931348623158e+307, null, solutions);
+                        IwGraphicsCacheSolver gcSolver = new IwGraphicsCacheSolver(IwSolverOperationType.Minimize, IwSolutionRequestedType.Single, solutionTol, 1.7976931348623158e+307, null, solutions);
                         CacheVertexPrimitive vertexPrimitive = new CacheVertexPrimitive(null, vert.Point, 0);
                         IwTree<IwAObject> pointTree = new IwTree<IwAObject>(vert.Point, solutionTol, vertexPrimitive);
                         IwGCLSPointFace localSolver = new IwGCLSPointFace(gcSolver, false);

@@ -58,7 +58,7 @@ public class IwMoveDimensionsSKO : IwSketchingOperation
 
         UpdateAndUndoIfFails(sketch);
 
-        return IwModelerErrorCodes.Ok;
+        return IwModelerErrorCodes.Success;
     }
 
 
@@ -86,7 +86,7 @@ public class IwMoveDimensionsSKO : IwSketchingOperation
             dimension.OffsetVector = pair.Value + dimension.OffsetVector;
         }
 
-        return IwModelerErrorCodes.Ok;
+        return IwModelerErrorCodes.Success;
     }
 
     public virtual IwModelerErrorCodes UndoConstraintMovement(IwSketch sketch)
@@ -111,7 +111,7 @@ public class IwMoveDimensionsSKO : IwSketchingOperation
             MoveVerticesUndo.ReSet();
         }
 
-        return IwModelerErrorCodes.Ok;
+        return IwModelerErrorCodes.Success;
     }
 
     #endregion
@@ -128,7 +128,7 @@ public class IwMoveDimensionsSKO : IwSketchingOperation
 
         UpdateAndUndoIfFails(sketch);
 
-        return IwModelerErrorCodes.Ok;
+        return IwModelerErrorCodes.Success;
     }
 
 

@@ -48,11 +48,11 @@ namespace Teltazo.SubCommands
 
         protected override IwModelerErrorCodes ExecuteCommandInternal(IwBrep brep)
         {
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Update(IwBrep brep)
         {
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
       
         

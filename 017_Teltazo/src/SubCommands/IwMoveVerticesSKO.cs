@@ -50,7 +50,7 @@ public class IwMoveVerticesSKO : IwSketchingOperation
 
         MoveVertices(sketch, m_vertexMovements);
 
-        return IwModelerErrorCodes.Ok;
+        return IwModelerErrorCodes.Success;
     }
 
     #endregion
@@ -73,7 +73,7 @@ public class IwMoveVerticesSKO : IwSketchingOperation
 
         MoveVertices(sketch, m_vertexMovements);
 
-        return IwModelerErrorCodes.Ok;
+        return IwModelerErrorCodes.Success;
     }
     #endregion
 }

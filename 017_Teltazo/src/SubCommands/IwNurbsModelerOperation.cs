@@ -322,7 +322,7 @@ namespace Teltazo.SubCommands
         /// <summary>
         /// Defaults are a magnitude movement, a first distance of 100 and a scale of 1.
         /// </summary>
-        IwMagnitudeType m_magnitudeType = IwMagnitudeType.kIwMagnitudeMovement;
+        IwMagnitudeType m_magnitudeType = IwMagnitudeType.Absolute;
         double m_firstMovementDistance = 100.0;
         double m_optionalSecondMovementDistance;
         double m_rotationAngle;

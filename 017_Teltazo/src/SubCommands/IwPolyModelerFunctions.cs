@@ -293,7 +293,7 @@ public class IwPolyModelerFunctions
         }
         // Distance is a percentage of each side edge's own length. Example: a side edge of length
         // 4 and a movement of 25 gives 1.
-        if (vertexMovement.MagnitudeType == IwMagnitudeType.Distance)
+        if (vertexMovement.MagnitudeType == IwMagnitudeType.Absolute)
         {
             lengthStartEnd = lengthStartEnd * firstMovement / 100;
             lengthEndStart = lengthEndStart * firstMovement / 100;
@@ -821,7 +821,7 @@ public class IwPolyModelerFunctions
         {
             IwVector3d evaluatedVertices = new IwVector3d();
             IwSolution solverStart = new IwSolution();
-            vbCurve.LocalPointSolve(vbCurve.NaturalInterval, IwSolverOperationType.PointDistance, curvaturePoint, null, null, null, edgeParameter, out bool openSolverPointWithDistanceConstraint, out solverStart);
+            vbCurve.LocalPointSolve(vbCurve.NaturalInterval, IwSolverOperationType.Minimize, curvaturePoint, null, null, null, edgeParameter, out bool openSolverPointWithDistanceConstraint, out solverStart);
 
             if (openSolverPointWithDistanceConstraint)
             {
@@ -2736,7 +2736,7 @@ public class IwPolyModelerFunctions
         IwTGroups<IwPolyEdge> edgeGroups = new IwTGroups<IwPolyEdge>();
 
         // NonContiguous puts each edge in its own group, in input order.
-        if (groupingType == IwPolyEdgeGroupingType.NonContiguous)
+        if (groupingType == IwPolyEdgeGroupingType.NoGrouping)
         {
             foreach (IwPolyEdge edge in edgesToGroup)
             {
@@ -2918,7 +2918,7 @@ public class IwPolyModelerFunctions
         switch (groupingType)
         {
             // default to manual face grouping.
-            case IwPolyFaceGroupingType.NonContiguous:
+            case IwPolyFaceGroupingType.NoGrouping:
                 foreach (IwPolyFace face in facesToGroup)
                 {
                     faceGroups.NewGroup();
@@ -3442,7 +3442,7 @@ public class IwPolyModelerFunctions
 
         // Only Absolute and Distance are expected. Other types are asserted, and the point falls
         // through unchanged as the first endpoint plus nothing.
-        if (extrudeType != IwMagnitudeType.Absolute && extrudeType != IwMagnitudeType.Distance)
+        if (extrudeType != IwMagnitudeType.Absolute && extrudeType != IwMagnitudeType.Absolute)
         {
             IwAssert.Fails();
         }
@@ -3474,7 +3474,7 @@ public class IwPolyModelerFunctions
         {
             returnSplitPoint = firstPoint + extentVector * extrudeParam;
         }
-        else if (extrudeType == IwMagnitudeType.Distance)
+        else if (extrudeType == IwMagnitudeType.Absolute)
         {
             // Distance is a fraction of the edge length. Example: 0.25 on a length of 8 places the
             // split 2 from the first point.

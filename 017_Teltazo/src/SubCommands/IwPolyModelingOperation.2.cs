@@ -7,8 +7,6 @@ using Teltazo.SolidsSharp.Polygon;
 
 namespace Teltazo.SubCommands
 {
-    [Serializable]
-    [PersistedContract("psiw.subcommands.iwpolymodelingoperation", 1)]
     public abstract partial class IwPolyModelingOperation : IwUndoableOperation
     {
         /// <summary>
@@ -72,7 +70,7 @@ namespace Teltazo.SubCommands
             // carry no shared edges or vertices with polyBrep.
             ExtractFaces(faces, out extractedBrep);
 
-            return IwModelerErrorCodes.IwModelerErrorOk;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -103,7 +101,7 @@ namespace Teltazo.SubCommands
 
             CreateWiresOnLaminasOfFaces(polyBrep, faces);
 
-            return IwModelerErrorCodes.IwModelerErrorOk;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -236,7 +234,7 @@ namespace Teltazo.SubCommands
                 }
             }
 
-            return IwModelerErrorCodes.IwModelerErrorOk;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -317,7 +315,7 @@ namespace Teltazo.SubCommands
                 }
             }
 
-            return IwModelerErrorCodes.IwModelerErrorOk;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -691,7 +689,7 @@ namespace Teltazo.SubCommands
                 RemoveWiresFromLaminasUndo.ReSet();
             }
 
-            return IwModelerErrorCodes.IwModelerErrorOk;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -723,7 +721,7 @@ namespace Teltazo.SubCommands
                 }
             }
 
-            return IwModelerErrorCodes.IwModelerErrorOk;
+            return IwModelerErrorCodes.Success;
         }
     }
 }

@@ -31,7 +31,7 @@ public abstract partial class IwPolyModelingOperation : IwUndoableOperation
                 }
             }
         }
-        return IwModelerErrorCodes.I_NoError;
+        return IwModelerErrorCodes.Success;
     }
 
     /// <summary>
@@ -642,7 +642,7 @@ public abstract partial class IwPolyModelingOperation : IwUndoableOperation
                     if (prevMidArray.Size != curMidArray.Size)
                     {
                         IwAssert.Fails();
-                        return IwModelerErrorCodes.I_Error;
+                        return IwModelerErrorCodes.UnknownError;
                     }
                     for (int j = 0; j < curMidArray.Size; j++)
                     {
@@ -680,7 +680,7 @@ public abstract partial class IwPolyModelingOperation : IwUndoableOperation
 
         // The temporary brep is no longer needed after its faces are copied.
         tempBrep.Dispose();
-        return IwModelerErrorCodes.I_NoError;
+        return IwModelerErrorCodes.Success;
     }
 
     /// <summary>

@@ -152,7 +152,7 @@ namespace Teltazo.SubCommands
 				}
 			}
 
-			return IwModelerErrorCodes.IW_ERROR_SUCCESS;
+			return IwModelerErrorCodes.Success;
 		}
 
 		public IwModelerErrorCodes SetMatieralOnFaces(IwTArray<IwPolyFace> faces, int materialID)
@@ -171,7 +171,7 @@ namespace Teltazo.SubCommands
 				face.MaterialID = materialID;
 			}
 
-			return IwModelerErrorCodes.IW_ERROR_SUCCESS;
+			return IwModelerErrorCodes.Success;
 		}
 
 		public IwModelerErrorCodes RemoveAttributeFromEdges(IwTArray<IwPolyEdge> edges, int attributeId)
@@ -200,7 +200,7 @@ namespace Teltazo.SubCommands
 				}
 			}
 
-			return IwModelerErrorCodes.IW_ERROR_SUCCESS;
+			return IwModelerErrorCodes.Success;
 		}
 
 		public IwModelerErrorCodes RemoveAttributeFromEdgesAndTheirVertices(IwTArray<IwPolyEdge> edges, int attributeId)
@@ -231,7 +231,7 @@ namespace Teltazo.SubCommands
 			// Remove the attribute from the verticies too.
 			RemoveAttributeFromVertices(vertices, attributeId);
 
-			return IwModelerErrorCodes.IW_ERROR_SUCCESS;
+			return IwModelerErrorCodes.Success;
 		}
 
 		public IwModelerErrorCodes RemoveAttributeFromVertices(IwTArray<IwPolyVertex> verts, int attributeId)
@@ -259,7 +259,7 @@ namespace Teltazo.SubCommands
 				}
 			}
 
-			return IwModelerErrorCodes.IW_ERROR_SUCCESS;
+			return IwModelerErrorCodes.Success;
 		}
 
 		public IwModelerErrorCodes AddAttributeToEdges(IwTArray<IwPolyEdge> edges, IwAttribute attribute, bool forceOverride = false)
@@ -316,7 +316,7 @@ namespace Teltazo.SubCommands
 				}
 			}
 
-			return IwModelerErrorCodes.IW_ERROR_SUCCESS;
+			return IwModelerErrorCodes.Success;
 		}
 
 		public IwModelerErrorCodes AddAttributeToVertices(IwTArray<IwPolyVertex> vertices, IwAttribute attribute, bool forceOverride = false)
@@ -373,7 +373,7 @@ namespace Teltazo.SubCommands
 				}
 			}
 
-			return IwModelerErrorCodes.IW_ERROR_SUCCESS;
+			return IwModelerErrorCodes.Success;
 		}
 
 		public IwModelerErrorCodes MoveVertices(Dictionary<IwPolyEdge, IwVector3d> vertexMovements, IwTArray<IwPolyFace>? optFacesToMove, bool constrainedMove = false)
@@ -469,7 +469,7 @@ namespace Teltazo.SubCommands
 				}
 			}
 
-			return IwModelerErrorCodes.IW_ERROR_SUCCESS;
+			return IwModelerErrorCodes.Success;
 		}
 
 		public IwModelerErrorCodes CreateFacesFromPointGrid(IwPolyShell polyShell, int numberOfPointsPerRow, int numberOfPointsPerColumn, IwVector3d[,] gridOfPoints, IwTArray<IwPolyEdge>? optRadialBottomRowEdges, IwTArray<IwPolyEdge>? optRadialTopRowEdges, IwTArray<IwPolyEdge>? optRadialLeftColumnEdges, IwTArray<IwPolyEdge>? optRadialRightColumnEdges, IwTArray<IwPolyEdge>? optNewBottomRowEdges, IwTArray<IwPolyEdge>? optNewTopRowEdges, IwTArray<IwPolyEdge>? optNewLeftColumnEdges, IwTArray<IwPolyEdge>? optNewRightColumnEdges)
@@ -680,7 +680,7 @@ namespace Teltazo.SubCommands
 			optNewLeftColumnEdges?.ReverseArray();
 			optNewTopRowEdges?.ReverseArray();
 
-			return IwModelerErrorCodes.IW_ERROR_SUCCESS;
+			return IwModelerErrorCodes.Success;
 		}
 
 		public IwModelerErrorCodes CreateFacesFromCircularPointGrid(IwPolyShell polyShell, int numberOfPointsPerRow, int numberOfPointsPerColumn, IwVector3d[,] gridOfPoints, IwTArray<IwPolyEdge>? optNewBottomRowEdges, IwTArray<IwPolyEdge>? optNewTopRowEdges, IwTArray<IwPolyEdge>? optNewLeftColumnEdges, IwTArray<IwPolyEdge>? optNewRightColumnEdges)
@@ -785,7 +785,7 @@ namespace Teltazo.SubCommands
 			optNewLeftColumnEdges?.ReverseArray();
 			optNewTopRowEdges?.ReverseArray();
 
-			return IwModelerErrorCodes.IW_ERROR_SUCCESS;
+			return IwModelerErrorCodes.Success;
 		}
 	}
 }

@@ -22,7 +22,7 @@ namespace Teltazo.SubCommands
 
                 // BeforeStartVertex: the loop ends short of our start vertex, so one edge from its
                 // last vertex back to newWireEdge.StartVertex closes the quad.
-                if (edgeStatus[groupIterator] == ImpliedEdgePosition.BeforeStartVertex)
+                if (edgeStatus[groupIterator] == ImpliedEdgePosition.BeforeEndVertex)
                 {
                     // imply edge to connect end to start
                     IwPolyEdge newEdge;
@@ -68,7 +68,7 @@ namespace Teltazo.SubCommands
             {
                 IwTArray<IwPolyEdge> group = new IwTArray<IwPolyEdge>();
                 foundEdgeLoops.GetObjectsInGroup(groupIterator, group);
-                if (edgeStatus[groupIterator] == ImpliedEdgePosition.BeforeStartVertex)
+                if (edgeStatus[groupIterator] == ImpliedEdgePosition.BeforeEndVertex)
                 {
                     // imply edge to connect end to start
                     IwPolyEdge newEdge;
@@ -97,7 +97,7 @@ namespace Teltazo.SubCommands
                 }
             }
 
-            return IwModelerErrorCodes.NoErrors;
+            return IwModelerErrorCodes.Success;
         }
 
         public IwModelerErrorCodes MakePolyFaceFromWireEdges(Teltazo.SolidsSharp.Polygon.IwPolyBrep polyBrep, Teltazo.SolidsSharp.Core.IwTArray<Teltazo.SolidsSharp.Polygon.IwPolyEdge> wireEdges, out Teltazo.SolidsSharp.Polygon.IwPolyFace newFace)
@@ -129,7 +129,7 @@ namespace Teltazo.SubCommands
             if (newFace != null && UndoDisabled == false)
                 MakeFaceFromWiresUndoGet().Add(newFace.UniqueId);
 
-            return IwModelerErrorCodes.NoErrors;
+            return IwModelerErrorCodes.Success;
         }
         public IwModelerErrorCodes MakeAutoFillFaces(Teltazo.SolidsSharp.Polygon.IwPolyBrep polyBrep, Teltazo.SolidsSharp.Core.IwVector3d referenceNormal, bool allowNSidedFaces, Teltazo.SolidsSharp.Polygon.IwPolyEdge newWireEdge,
             Teltazo.SolidsSharp.Core.IwTArray<Teltazo.SolidsSharp.Polygon.IwPolyFace> newFaces)
@@ -194,7 +194,7 @@ namespace Teltazo.SubCommands
                         newFaces.Add(newFace);
                 }
             }
-            return IwModelerErrorCodes.NoErrors;
+            return IwModelerErrorCodes.Success;
         }
         public IwModelerErrorCodes MakeVertexSplitEdge(Teltazo.SolidsSharp.Polygon.IwPolyBrep polyBrep, Teltazo.SolidsSharp.Polygon.IwPolyEdge edgeToCut, double cutParameter, out Teltazo.SolidsSharp.Polygon.IwPolyEdge newEdge, out Teltazo.SolidsSharp.Polygon.IwPolyVertex newVertex, bool useCurvature = false)
         {
@@ -220,7 +220,7 @@ namespace Teltazo.SubCommands
             if (UndoDisabled == false)
                 MakeVertexSplitPolyEdgeUndoGet().Add(newEdge.UniqueId);
 
-            return IwModelerErrorCodes.NoErrors;
+            return IwModelerErrorCodes.Success;
         }
 
         public IwModelerErrorCodes MakeEdgeSplitFace(Teltazo.SolidsSharp.Polygon.IwPolyFace faceToMakeEdgeIn, Teltazo.SolidsSharp.Polygon.IwPolyVertex startVertex, Teltazo.SolidsSharp.Polygon.IwPolyVertex endVertex, out Teltazo.SolidsSharp.Polygon.IwPolyEdge newEdge, out Teltazo.SolidsSharp.Polygon.IwPolyFace newFace)
@@ -236,13 +236,13 @@ namespace Teltazo.SubCommands
                 // MakeEdgeInFace gave no edge: this counts as a failure, and nothing is recorded
                 // for undo.
                 IwAssert.Fails();
-                return IwModelerErrorCodes.Unknown;
+                return IwModelerErrorCodes.UnknownError;
             }
 
             if (UndoDisabled == false)
                 MakeEdgeSplitFaceUndoGet().InsertAt(0, newEdge.UniqueId);
 
-            return IwModelerErrorCodes.NoErrors;
+            return IwModelerErrorCodes.Success;
         }
 
         public IwModelerErrorCodes MakeEdgeSplitFace(Teltazo.SolidsSharp.Polygon.IwPolyEdge startVertexEdge, Teltazo.SolidsSharp.Polygon.IwPolyEdge endVertexEdge, out Teltazo.SolidsSharp.Polygon.IwPolyEdge newEdge)
@@ -254,7 +254,7 @@ namespace Teltazo.SubCommands
                 MoveFaceAttributesToEdge(startVertexEdge.PolyFace, newEdge);
             if (UndoDisabled == false)
                 MakeEdgeSplitFaceUndoGet().Add(newEdge.UniqueId);
-            return IwModelerErrorCodes.NoErrors;
+            return IwModelerErrorCodes.Success;
         }
 
         public IwModelerErrorCodes MakeSingleVertexLoopInFace(Teltazo.SolidsSharp.Polygon.IwPolyFace face, Teltazo.SolidsSharp.Core.IwVector3d point, out Teltazo.SolidsSharp.Polygon.IwPolyVertex newVertex)
@@ -279,7 +279,7 @@ namespace Teltazo.SubCommands
             if (UndoDisabled == false)
                 MakeSingleVertexLoopInFaceUndoGet().Add(newVertex.UniqueId);
 
-            return IwModelerErrorCodes.NoErrors;
+            return IwModelerErrorCodes.Success;
         }
 
         public IwModelerErrorCodes MakeStandaloneVertex(Teltazo.SolidsSharp.Polygon.IwPolyBrep polyBrep, Teltazo.SolidsSharp.Core.IwVector3d vertexPoint, out Teltazo.SolidsSharp.Polygon.IwPolyVertex newVertex)
@@ -287,7 +287,7 @@ namespace Teltazo.SubCommands
             polyBrep.MakeStandalonePolyVertex(vertexPoint, polyBrep.Tolerance, out newVertex);
             // This is recorded even when UndoDisabled is set, unlike the other make steps.
             MakeVerticesUndoGet().Add(newVertex.UniqueId);
-            return IwModelerErrorCodes.NoErrors;
+            return IwModelerErrorCodes.Success;
         }
 
         public IwModelerErrorCodes MakeWireEdgeBetweenTwoVertices(IwPolyBrep polyBrep, IwPolyVertex startVertex, IwPolyVertex endVertex, out IwPolyEdge newEdge)
@@ -298,7 +298,7 @@ namespace Teltazo.SubCommands
             polyBrep.CreateWireEdge(startVertex.Point, endVertex.Point, startVertex, endVertex, out newEdge, out radialEdge);
             if (UndoDisabled == false)
                 MakeWireEdgeUndoGet().Add(newEdge.UniqueId);
-            return IwModelerErrorCodes.NoErrors;
+            return IwModelerErrorCodes.Success;
         }
 
         public IwModelerErrorCodes MergeLineSegmentIntoFace(Teltazo.SolidsSharp.Polygon.IwPolyFace face, IwVector3d startPoint, IwVector3d endPoint)
@@ -407,7 +407,7 @@ namespace Teltazo.SubCommands
 
             // Start and end points are paired by index, so both lists must be the same length.
             if (startPoints.Size != endPoints.Size)
-                IwAssert.Throw(IwThrowExceptions.BadCondition);
+                IwAssert.Throw(IwThrowExceptions.UnhandledCase);
 
             IwPolyBrep polyBrep = face.PolyBrep;
             IwTArray<IwPolyFace> facesAffected = new IwTArray<IwPolyFace>();
@@ -530,7 +530,7 @@ namespace Teltazo.SubCommands
                 }
             }
 
-            return IwModelerErrorCodes.NoErrors;
+            return IwModelerErrorCodes.Success;
         }
         public void MoveEdgeAttributesToVertex(IwPolyEdge edge, IwPolyVertex vert)
         {

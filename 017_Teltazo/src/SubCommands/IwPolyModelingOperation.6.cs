@@ -77,7 +77,7 @@ namespace Teltazo.SubCommands
                 // after both branches above.
                 MakeEdgeSplitFace(edgeNew1, edgeNew2, out iwPolyEdge5);
             }
-            return IwModelerErrorCodes.kIwModelerSuccess;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -90,7 +90,7 @@ namespace Teltazo.SubCommands
             extractedBrep = null;
             if (facesToExtract.Size == 0)
             {
-                return IwModelerErrorCodes.kIwModelerArgumentNull;
+                return IwModelerErrorCodes.UnknownError;
             }
             IwPolyBrep polyBrep = facesToExtract[0].PolyBrep;
             IwPolyBrep iwPolyBrep = new IwPolyBrep(polyBrep.Tolerance);
@@ -103,7 +103,7 @@ namespace Teltazo.SubCommands
             }
             extractedBrep = iwPolyBrep;
             extractedBrep.IDMappersRegenerate();
-            return IwModelerErrorCodes.kIwModelerSuccess;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -114,7 +114,7 @@ namespace Teltazo.SubCommands
         {
             if (facesToDelete.Size == 0)
             {
-                return IwModelerErrorCodes.kIwModelerSuccess;
+                return IwModelerErrorCodes.Success;
             }
             IwPolyBrep polyBrep = facesToDelete[0].PolyBrep;
             polyBrep.DeletePolyFaces(facesToDelete, false, true, true);
@@ -130,7 +130,7 @@ namespace Teltazo.SubCommands
                     polyBrep.CreateWireEdgeOnLamina(item, ref edgeNew);
                 }
             }
-            return IwModelerErrorCodes.kIwModelerSuccess;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -141,7 +141,7 @@ namespace Teltazo.SubCommands
         {
             if (verticesToDelete.Size == 0)
             {
-                return IwModelerErrorCodes.kIwModelerSuccess;
+                return IwModelerErrorCodes.Success;
             }
             IwTArray<IwPolyEdge> iwTArray = new IwTArray<IwPolyEdge>();
             IwTArray<IwPolyVertex> iwTArray2 = new IwTArray<IwPolyVertex>();
@@ -200,7 +200,7 @@ namespace Teltazo.SubCommands
                     polyBrep.DeleteStandalonePolyVertex(item5);
                 }
             }
-            return IwModelerErrorCodes.kIwModelerSuccess;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -211,7 +211,7 @@ namespace Teltazo.SubCommands
         {
             if (edgesToDelete.Size == 0)
             {
-                return IwModelerErrorCodes.kIwModelerSuccess;
+                return IwModelerErrorCodes.Success;
             }
             IwTArray<IwPolyEdge> iwTArray = new IwTArray<IwPolyEdge>();
             IwTArray<IwPolyVertex> iwTArray2 = new IwTArray<IwPolyVertex>();
@@ -273,7 +273,7 @@ namespace Teltazo.SubCommands
                     polyBrep.DeleteStandalonePolyVertex(item4);
                 }
             }
-            return IwModelerErrorCodes.kIwModelerSuccess;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -455,7 +455,7 @@ namespace Teltazo.SubCommands
                     }
                 }
             }
-            return IwModelerErrorCodes.kIwModelerSuccess;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -469,7 +469,7 @@ namespace Teltazo.SubCommands
             {
                 base.MakeFacesUndoGet().Add(polyFaceNew.UniqueId);
             }
-            return IwModelerErrorCodes.kIwModelerSuccess;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -489,7 +489,7 @@ namespace Teltazo.SubCommands
             {
                 IwAssert.Fails();
             }
-            return IwModelerErrorCodes.kIwModelerSuccess;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -503,7 +503,7 @@ namespace Teltazo.SubCommands
             {
                 base.MakeFacesUndoFirstGet().Add(polyFaceNew.UniqueId);
             }
-            return IwModelerErrorCodes.kIwModelerSuccess;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -634,7 +634,7 @@ namespace Teltazo.SubCommands
             // Only edges queued in this call are sewn, using the brep tolerance and topology
             // alone.
             polyBrep.SewWithTopologyOnly(iwTArray, polyBrep.Tolerance, true, false, 0.0, out var sewResult, out var _);
-            return IwModelerErrorCodes.kIwModelerSuccess;
+            return IwModelerErrorCodes.Success;
         }
     }
 }

@@ -10,8 +10,6 @@ using Teltazo.SolidsSharp.Polygon;
 
 namespace Teltazo.SubCommands
 {
-    [Serializable]
-    [PersistedContract("psiw.subcommands.iwpolymodelingoperation", 1)]
     public abstract partial class IwPolyModelingOperation : IwUndoableOperation
     {
         /// <summary>
@@ -114,7 +112,7 @@ namespace Teltazo.SubCommands
                 removeOperations.Add(cmds4);
             }
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.Success);
+            return new GeomCommandExecutionResult(GeomOperationTypes.None);
         }
 
 
@@ -192,7 +190,7 @@ namespace Teltazo.SubCommands
                 operations.Add(cmd);
             }
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.Success);
+            return new GeomCommandExecutionResult(GeomOperationTypes.None);
         }
         /// <summary>
         /// Builds one quad outward from each lamina edge, placing new vertices at the vertex point

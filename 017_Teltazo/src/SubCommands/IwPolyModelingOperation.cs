@@ -20,7 +20,7 @@ namespace Teltazo.SubCommands;
 [PersistedContract("psiw.subcommands.iwpolymodelingoperation", 1)]
 [Serializable]
 
-public abstract class IwPolyModelingOperation : IwUndoableOperation
+public abstract partial class IwPolyModelingOperation : IwUndoableOperation
 {
     /// <summary>
     /// This and the following tuple arrays are not persisted, so they are empty again after the
@@ -332,7 +332,7 @@ public abstract class IwPolyModelingOperation : IwUndoableOperation
         catch (IwException)
         {
             Undo(polyBrep);
-            return IwModelerErrorCodes.IwErrorInvalidCmd;
+            return IwModelerErrorCodes.UnknownError;
         }
     }
 
@@ -393,7 +393,7 @@ public abstract class IwPolyModelingOperation : IwUndoableOperation
                     newEdges.Add(polyEdge);
             }
 
-        return IwModelerErrorCodes.IwNoError;
+        return IwModelerErrorCodes.Success;
     }
 
     public IwModelerErrorCodes GetNewFacesCreatedByOperation(IwPolyBrep polyBrep, IwTArray<IwPolyFace> newFaces)
@@ -414,7 +414,7 @@ public abstract class IwPolyModelingOperation : IwUndoableOperation
                 newFaces.Add(polyFace);
             }
 
-        return IwModelerErrorCodes.IwNoError;
+        return IwModelerErrorCodes.Success;
     }
 
     /// <summary>
@@ -450,7 +450,7 @@ public abstract class IwPolyModelingOperation : IwUndoableOperation
             MoveVerticesUndo.ReSet();
         }
 
-        return IwModelerErrorCodes.IwNoError;
+        return IwModelerErrorCodes.Success;
     }
 
 // Write the polybrep to the member variable polyBrepInStream.
@@ -462,7 +462,7 @@ public abstract class IwPolyModelingOperation : IwUndoableOperation
     {
         // When undo is disabled no snapshot is taken, and UpdatePolyBrepFromUndoStream will then
         // find no stream.
-        if (UndoDisabled) return IwModelerErrorCodes.IwNoError;
+        if (UndoDisabled) return IwModelerErrorCodes.Success;
 
         // A new snapshot replaces any earlier one, so only the most recent input state can be
         // restored.
@@ -489,7 +489,7 @@ public abstract class IwPolyModelingOperation : IwUndoableOperation
             PolyBrepInStream = null;
         }
 
-        return IwModelerErrorCodes.IwNoError;
+        return IwModelerErrorCodes.Success;
     }
 
     public IwModelerErrorCodes UpdatePolyBrepFromUndoStream(IwPolyBrep polyBrep)
@@ -497,7 +497,7 @@ public abstract class IwPolyModelingOperation : IwUndoableOperation
         if (PolyBrepInStream == null)
         {
             IwAssert.Fails();
-            return IwModelerErrorCodes.IwErrorInvalidCmd;
+            return IwModelerErrorCodes.UnknownError;
         }
 
         if (PolyBrepInStream.CanRead)
@@ -518,6 +518,6 @@ public abstract class IwPolyModelingOperation : IwUndoableOperation
         // The snapshot is used up by a restore; a second restore without a new snapshot fails.
         PolyBrepInStream.Dispose();
         PolyBrepInStream = null;
-        return IwModelerErrorCodes.IwNoError;
+        return IwModelerErrorCodes.Success;
     }
 }

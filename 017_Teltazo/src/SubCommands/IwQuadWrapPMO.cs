@@ -92,11 +92,11 @@ namespace Teltazo.SubCommands
                 // copied.
                 complexBrep.Dispose();
             }
-            return IwModelerErrorCodes.IwMe_Success;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
         {
-            return IwModelerErrorCodes.IwMe_Success;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Undo(IwPolyBrep polyBrep)
         {

@@ -21,17 +21,17 @@ namespace Teltazo.SubCommands
         {
             m_undoNormals = mesh.NormalVectors;
             mesh.ComputeNormals(20.0);
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Update(IwMesh mesh)
         {
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Undo(IwMesh mesh)
         {
             // Puts back the normals that were read before the recompute.
             mesh.AssignNormals(m_undoNormals);
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
     }
 

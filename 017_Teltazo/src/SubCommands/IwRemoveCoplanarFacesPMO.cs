@@ -47,11 +47,11 @@ namespace Teltazo.SubCommands
             // IDs are regenerated because removing edges merges faces.
             polyBrep.IDMappersGenerateUniqueIDs();
             
-            return IwModelerErrorCodes.IwMe_Success;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
         {
-            return IwModelerErrorCodes.IwMe_Success;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Undo(IwPolyBrep polyBrep)
         {

@@ -38,7 +38,7 @@ public class IwRemoveEdgesAttributePMO : IwPolyModelingOperation
     protected override IwModelerErrorCodes ExecuteCommandInternal(IwPolyBrep polyBrep)
     {
         RemoveAttributeFromEdges(m_edges, m_attributeId);
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 
     /// <summary>
@@ -46,6 +46,6 @@ public class IwRemoveEdgesAttributePMO : IwPolyModelingOperation
     /// </summary>
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 }

@@ -94,7 +94,7 @@ namespace Teltazo.SubCommands
          polyBrep.RemoveDegenerateFaces(0.0);
          
 
-         return IwModelerErrorCodes.IW_ME_ERROR_CODE_NO_ERROR;
+         return IwModelerErrorCodes.Success;
       }
 
       /// <summary>
@@ -104,7 +104,7 @@ namespace Teltazo.SubCommands
       /// <returns>IW_ME_ERROR_CODE</returns>
       public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
       {
-         return IwModelerErrorCodes.IW_ME_ERROR_CODE_NO_ERROR;
+         return IwModelerErrorCodes.Success;
       }
 
       /// <summary>

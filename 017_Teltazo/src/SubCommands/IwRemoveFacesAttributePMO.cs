@@ -39,7 +39,7 @@ public class IwRemoveFacesAttributePMO : IwPolyModelingOperation
     protected override IwModelerErrorCodes ExecuteCommandInternal(IwPolyBrep polyBrep)
     {
         RemoveAttributeFromFaces(m_faces, m_attributeId);
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 
 
@@ -48,6 +48,6 @@ public class IwRemoveFacesAttributePMO : IwPolyModelingOperation
     /// </summary>
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 }

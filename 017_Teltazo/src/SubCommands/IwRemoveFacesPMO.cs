@@ -124,7 +124,7 @@ namespace Teltazo.SubCommands
 
          }
 
-         return IwModelerErrorCodes.IW_ME_ERROR_CODE_NO_ERROR;
+         return IwModelerErrorCodes.Success;
       }
 
       /// <summary>
@@ -134,7 +134,7 @@ namespace Teltazo.SubCommands
       /// <returns>IW_ME_ERROR_CODE</returns>
       public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
       {
-         return IwModelerErrorCodes.IW_ME_ERROR_CODE_NO_ERROR;
+         return IwModelerErrorCodes.Success;
       }
 
       /// <summary>

@@ -51,7 +51,7 @@ namespace Teltazo.SubCommands
         v.IsOnSymmetryYPlane = false;
       }
 
-      return IwModelerErrorCodes.Ok;
+      return IwModelerErrorCodes.Success;
     }
 
     /// <summary>
@@ -61,7 +61,7 @@ namespace Teltazo.SubCommands
     /// <returns></returns>
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
-      return IwModelerErrorCodes.Ok;
+      return IwModelerErrorCodes.Success;
     }
 
     /// <summary>

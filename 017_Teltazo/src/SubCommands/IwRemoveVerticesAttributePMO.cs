@@ -40,7 +40,7 @@ public class IwRemoveVerticesAttributePMO : IwPolyModelingOperation
     protected override IwModelerErrorCodes ExecuteCommandInternal(IwPolyBrep polyBrep)
     {
         RemoveAttributeFromVertices(m_vertices, m_attributeId);
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 
     /// <summary>
@@ -48,6 +48,6 @@ public class IwRemoveVerticesAttributePMO : IwPolyModelingOperation
     /// </summary>
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 }

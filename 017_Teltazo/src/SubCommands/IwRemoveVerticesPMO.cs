@@ -98,7 +98,7 @@ namespace Teltazo.SubCommands
             }
          }
 
-         return IwModelerErrorCodes.IW_ME_ERROR_CODE_NO_ERROR;
+         return IwModelerErrorCodes.Success;
       }
 
       /// <summary>
@@ -108,7 +108,7 @@ namespace Teltazo.SubCommands
       /// <returns>IW_ME_ERROR_CODE</returns>
       public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
       {
-         return IwModelerErrorCodes.IW_ME_ERROR_CODE_NO_ERROR;
+         return IwModelerErrorCodes.Success;
       }
 
       /// <summary>

@@ -80,7 +80,7 @@ namespace Teltazo.SubCommands
       // Fresh unique IDs are made so the copied faces do not carry IDs from the source mesh.
       polyBrep.IDMappersGenerateUniqueIDs();
 
-      return IwModelerErrorCodes.None;
+      return IwModelerErrorCodes.Success;
     }
 
     /// <summary>
@@ -89,7 +89,7 @@ namespace Teltazo.SubCommands
     /// <param name="polyBrep">Model to modify/update.</param>
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
-      return IwModelerErrorCodes.None;
+      return IwModelerErrorCodes.Success;
     }
 
     /// <summary>

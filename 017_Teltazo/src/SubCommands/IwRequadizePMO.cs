@@ -166,7 +166,7 @@ namespace Teltazo.SubCommands
 
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
-        return IwModelerErrorCodes.NotSupported;
+        return IwModelerErrorCodes.UnknownError;
     }
 
     #pragma warning restore 1591

@@ -92,11 +92,11 @@ namespace Teltazo.SubCommands
             transformation.RotateAboutAxisAtPointDegrees(startRevolveAngle, revolvePoint, revolveAxis);
             brep.Transform(transformation);
             
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Update(IwBrep brep)
         {
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
     }
 }

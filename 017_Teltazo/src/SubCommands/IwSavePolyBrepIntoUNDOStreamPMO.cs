@@ -18,11 +18,11 @@ namespace Teltazo.SubCommands
         protected override IwModelerErrorCodes ExecuteCommandInternal(IwPolyBrep polyBrep)
         {
             WritePolyBrepToUndoStream(polyBrep);
-            return IwModelerErrorCodes.IwMe_Success;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
         {
-            return IwModelerErrorCodes.IwMe_Success;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Undo(IwPolyBrep polyBrep)
         {

@@ -57,7 +57,7 @@ public class IwSetEdgesAttributePMO : IwPolyModelingOperation
         // The force flag is passed through; with it false the base operation decides how edges
         // that already carry an attribute are treated.
         AddAttributeToEdges(m_edges, m_attribute, m_forceOverrideExistingAttributes);
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 
     /// <summary>
@@ -65,6 +65,6 @@ public class IwSetEdgesAttributePMO : IwPolyModelingOperation
     /// </summary>
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 }

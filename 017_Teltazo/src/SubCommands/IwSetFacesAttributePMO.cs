@@ -38,7 +38,7 @@ public class IwSetFacesAttributePMO : IwPolyModelingOperation
     {
         // Unlike the edge and vertex variants there is no force-override flag here.
         AddAttributeToFaces(m_faces, m_attribute);
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 
 
@@ -47,6 +47,6 @@ public class IwSetFacesAttributePMO : IwPolyModelingOperation
     /// </summary>
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 }

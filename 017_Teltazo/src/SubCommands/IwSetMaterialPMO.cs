@@ -1,5 +1,6 @@
 using System;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Polygon;
 
 namespace Teltazo.SubCommands
@@ -8,7 +9,7 @@ namespace Teltazo.SubCommands
   /// Sets a material ID on a set of faces.
   /// </summary>
   [Serializable]
-  [Core.Persistence.PersistedContract("psiw.subcommands.iwsetmaterialpmo", 1)]
+  [PersistedContract("psiw.subcommands.iwsetmaterialpmo", 1)]
 
   public class IwSetMaterialPMO : IwPolyModelingOperation
   {
@@ -18,7 +19,7 @@ namespace Teltazo.SubCommands
     /// Only the material ID is persisted; the face list is not, so a restored command has no faces
     /// and its execute does nothing.
     /// </summary>
-    [Core.Persistence.PersistedField(1)]
+    [PersistedField(1)]
     private int m_materialID;
 
     /// <summary>
@@ -65,7 +66,7 @@ namespace Teltazo.SubCommands
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
 
-      return IwModelerErrorCodes.NotSupported;
+      return IwModelerErrorCodes.UnknownError;
     }
   }
 }

@@ -57,7 +57,7 @@ public class IwSetVerticesAttributePMO : IwPolyModelingOperation
     protected override IwModelerErrorCodes ExecuteCommandInternal(IwPolyBrep polyBrep)
     {
         AddAttributeToVertices(m_vertices, m_attribute, m_forceOverrideExistingAttributes);
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 
     /// <summary>
@@ -65,6 +65,6 @@ public class IwSetVerticesAttributePMO : IwPolyModelingOperation
     /// </summary>
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 }

@@ -102,7 +102,7 @@ namespace Teltazo.SubCommands
         polyBrep.Sew(polyBrep.Tolerance, true, false, false,
           out ndeletes, out nedgesdeleted);
       }
-      return IwModelerErrorCodes.None;
+      return IwModelerErrorCodes.Success;
     }
 
     /// <summary>
@@ -111,7 +111,7 @@ namespace Teltazo.SubCommands
     /// <param name="polyBrep">Model to modify/update.</param>
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
-      return IwModelerErrorCodes.None;
+      return IwModelerErrorCodes.Success;
     }
 
     /// <summary>

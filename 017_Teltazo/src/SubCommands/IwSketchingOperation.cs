@@ -89,7 +89,7 @@ namespace Teltazo.SubCommands
         public static Teltazo.SolidsSharp.Sketch.IwSketchVertex GetSketchVertex(Teltazo.SolidsSharp.Sketch.IwSketch sketch, Teltazo.SolidsSharp.Core.IwSketchVertexCreationInfo description)
         {
             Teltazo.SolidsSharp.Sketch.IwSketchVertex sketchVertex = null;
-            if ((description.SubObjectType == Teltazo.SolidsSharp.Core.TopologyType.TYPE_SUB_VERTEX) && (sketch.GetVertexFromGuid(description.SubObjectGuid) != null))
+            if ((description.SubObjectType == Teltazo.SolidsSharp.Core.TopologyType.Vertex) && (sketch.GetVertexFromGuid(description.SubObjectGuid) != null))
             {
                 sketchVertex = sketch.GetVertexFromGuid(description.SubObjectGuid);
             }
@@ -126,7 +126,7 @@ namespace Teltazo.SubCommands
                 }
 
                 //if the edge comes from a reference object then the edge SubObjectGuid is set using JGxReferenceListManager::buildAttributeId(jgxSketchedEdgeId);
-                if (description.ObjectGuid == Guid.Empty && description.SubObjectType == Teltazo.SolidsSharp.Core.TopologyType.TYPE_SUB_EDGE)
+                if (description.ObjectGuid == Guid.Empty && description.SubObjectType == Teltazo.SolidsSharp.Core.TopologyType.Edge)
                 {
                     edge = sketch.GetEdgeFromGuid(description.SubObjectGuid);
                 }
@@ -196,7 +196,7 @@ namespace Teltazo.SubCommands
                 else if (edge is Teltazo.SolidsSharp.Sketch.IwSketchLineEdge)
                 {
                     //this constraint may not be needed but should always pass DON'T merge
-                    new Teltazo.SolidsSharp.Sketch.IwSketchConstraint(Teltazo.SolidsSharp.Sketch.IwConstraintType.PT_ON_INF_LINE_DOF_BASED, sketch, sketchVertex, edge, -1.0, false);
+                    new Teltazo.SolidsSharp.Sketch.IwSketchConstraint(Teltazo.SolidsSharp.Sketch.IwConstraintType.PointOnLine, sketch, sketchVertex, edge, -1.0, false);
                 }
                 else
                 {
@@ -223,7 +223,7 @@ namespace Teltazo.SubCommands
             Teltazo.SolidsSharp.Sketch.IwSketchVertex vertex = null;
             // An existing vertex is looked up by GUID only when the sub-object type is a vertex.
             // In every other case a new vertex is made at description.Point.
-            if ((description.SubObjectType == Teltazo.SolidsSharp.Core.TopologyType.TYPE_SUB_VERTEX) && (sketch.GetVertexFromGuid(description.SubObjectGuid) != null))
+            if ((description.SubObjectType == Teltazo.SolidsSharp.Core.TopologyType.Vertex) && (sketch.GetVertexFromGuid(description.SubObjectGuid) != null))
             {
                 vertex = sketch.GetVertexFromGuid(description.SubObjectGuid);
             }
@@ -236,7 +236,7 @@ namespace Teltazo.SubCommands
             //if the edge comes from a reference object then the edge SubObjectGuid is set using JGxReferenceListManager::buildAttributeId(jgxSketchedEdgeId);
             if (description.ObjectGuid == Guid.Empty)
             {
-                if (description.SubObjectType == Teltazo.SolidsSharp.Core.TopologyType.TYPE_SUB_EDGE && description.SubObjectGuid != Guid.Empty)
+                if (description.SubObjectType == Teltazo.SolidsSharp.Core.TopologyType.Edge && description.SubObjectGuid != Guid.Empty)
                 {
                     Teltazo.SolidsSharp.Sketch.IwSketchEdge refEdge = sketch.GetEdgeFromGuid(description.SubObjectGuid);
                     if (refEdge != null)
@@ -245,7 +245,7 @@ namespace Teltazo.SubCommands
                         if (refEdge is Teltazo.SolidsSharp.Sketch.IwSketchLineEdge)
                         {
                             //this constraint may not be needed but should always pass DON'T merge
-                            new Teltazo.SolidsSharp.Sketch.IwSketchConstraint(Teltazo.SolidsSharp.Sketch.IwConstraintType.PT_ON_INF_LINE_DOF_BASED, sketch, vertex, refEdge, -1.0, false);
+                            new Teltazo.SolidsSharp.Sketch.IwSketchConstraint(Teltazo.SolidsSharp.Sketch.IwConstraintType.PointOnLine, sketch, vertex, refEdge, -1.0, false);
                         }
                         else
                         {
@@ -273,7 +273,7 @@ namespace Teltazo.SubCommands
         /// <returns></returns>
         public virtual Teltazo.SolidsSharp.Core.IwModelerErrorCodes Update(Teltazo.SolidsSharp.Sketch.IwSketch sketch)
         {
-            return Teltazo.SolidsSharp.Core.IwModelerErrorCodes.IW_MODELER_SUCCESS;
+            return Teltazo.SolidsSharp.Core.IwModelerErrorCodes.Success;
         }
 
         protected override void Dispose(bool disposing)
@@ -309,7 +309,7 @@ namespace Teltazo.SubCommands
             catch (Teltazo.SolidsSharp.Core.IwException)
             {
                 Undo(sketch);
-                return Teltazo.SolidsSharp.Core.IwModelerErrorCodes.IW_MODELER_ERROR;
+                return Teltazo.SolidsSharp.Core.IwModelerErrorCodes.UnknownError;
             }
         }
 
@@ -340,7 +340,7 @@ namespace Teltazo.SubCommands
                 this.MoveVerticesUndo.ReSet();
             }
 
-            return Teltazo.SolidsSharp.Core.IwModelerErrorCodes.IW_MODELER_SUCCESS;
+            return Teltazo.SolidsSharp.Core.IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -356,7 +356,7 @@ namespace Teltazo.SubCommands
             // is.
             if (this.UndoDisabled == true)
             {
-                return Teltazo.SolidsSharp.Core.IwModelerErrorCodes.IW_MODELER_SUCCESS;
+                return Teltazo.SolidsSharp.Core.IwModelerErrorCodes.Success;
             }
 
             MemoryStream newMemStream = new MemoryStream();
@@ -367,7 +367,7 @@ namespace Teltazo.SubCommands
             newMemStream.Position = 0;
 
             this.MemStream = newMemStream;
-            return Teltazo.SolidsSharp.Core.IwModelerErrorCodes.IW_MODELER_SUCCESS;
+            return Teltazo.SolidsSharp.Core.IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -385,7 +385,7 @@ namespace Teltazo.SubCommands
                 Teltazo.SolidsSharp.Sketch.IwSketch.ReadIntoSketchFromMemoryStream(sketch, this.MemStream);
             }
 
-            return Teltazo.SolidsSharp.Core.IwModelerErrorCodes.IW_MODELER_SUCCESS;
+            return Teltazo.SolidsSharp.Core.IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -426,7 +426,7 @@ namespace Teltazo.SubCommands
             // Revert the sketch back to its before-operation state via a memory load.
             this.UpdateSketchFromUndoStream(sketch);
 
-            return Teltazo.SolidsSharp.Core.IwModelerErrorCodes.IW_MODELER_SUCCESS;
+            return Teltazo.SolidsSharp.Core.IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -448,7 +448,7 @@ namespace Teltazo.SubCommands
                 targetVertex.Point = entry.Value + targetVertex.Point;
             }
 
-            return Teltazo.SolidsSharp.Core.IwModelerErrorCodes.IW_MODELER_SUCCESS;
+            return Teltazo.SolidsSharp.Core.IwModelerErrorCodes.Success;
         }
         /// <summary>
         /// Scales each vertex in the frame of transform. Steps: node space to world, world to

@@ -82,17 +82,17 @@ namespace Teltazo.SubCommands
          // Rule: one count per face, as many start points as end points, and counts summing to the
          // number of segments; e.g. counts {2,1} need 3 start and 3 end points.
          if (numberSegmentsOnFace.Size != facesToCut.Size)
-            IwAssert.Throw(IwThrowExceptions.InvalidParameterValue);
+            IwAssert.Throw(IwThrowExceptions.InvalidData);
 
          int totalSegments = 0;
          foreach (int seg in numberSegmentsOnFace)
             totalSegments += seg;
 
          if (lineStartPoints.Size != lineEndPoints.Size)
-            IwAssert.Throw(IwThrowExceptions.InvalidParameterValue);
+            IwAssert.Throw(IwThrowExceptions.InvalidData);
 
          if (totalSegments != lineStartPoints.Size)
-            IwAssert.Throw(IwThrowExceptions.InvalidParameterValue);
+            IwAssert.Throw(IwThrowExceptions.InvalidData);
 
          m_facesToCut = new IwTArray<IwPolyFace>(facesToCut);
          m_numberSegmentsOnFace = new IwTArray<int>(numberSegmentsOnFace);
@@ -159,7 +159,7 @@ namespace Teltazo.SubCommands
          if (m_vertexMovements != null)
             MoveVertices(m_vertexMovements);
 
-         return IwModelerErrorCodes.IW_ME_ERROR_CODE_NO_ERROR;
+         return IwModelerErrorCodes.Success;
       }
 
       /// <summary>
@@ -169,7 +169,7 @@ namespace Teltazo.SubCommands
       /// <returns>IW_ME_ERROR_CODE</returns>
       public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
       {
-         return IwModelerErrorCodes.IW_ME_ERROR_CODE_NO_ERROR;
+         return IwModelerErrorCodes.Success;
       }
 
       /// <summary>

@@ -155,7 +155,7 @@ namespace Teltazo.SubCommands
         m_moveVertices.ExecuteCommand(polyBrep);
 
         // we aren't actually writing this to the undo stream so let it go.
-        return IwModelerErrorCodes.Ok;
+        return IwModelerErrorCodes.Success;
       }
       else
       {
@@ -269,7 +269,7 @@ namespace Teltazo.SubCommands
       // The smoothing tolerance is 100 times the brep tolerance, e.g. 0.001 gives 0.1.
       qt.SmoothInteriorVertices(vertices, polyBrep.Tolerance * 100.0, m_referenceGeometry);
 
-      return IwModelerErrorCodes.Ok;
+      return IwModelerErrorCodes.Success;
     }
 
     /// <summary>
@@ -281,7 +281,7 @@ namespace Teltazo.SubCommands
       // Throws if no move command was ever created, as in the path that records vertices directly.
       m_moveVertices.Undo(polyBrep);
 
-      return IwModelerErrorCodes.Ok;
+      return IwModelerErrorCodes.Success;
     }
 
     /// <summary>
@@ -291,7 +291,7 @@ namespace Teltazo.SubCommands
     /// <returns></returns>
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
-      return IwModelerErrorCodes.Ok;
+      return IwModelerErrorCodes.Success;
     }
     #endregion
   }

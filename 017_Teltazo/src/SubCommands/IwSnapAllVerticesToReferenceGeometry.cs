@@ -83,7 +83,7 @@ namespace Teltazo.SubCommands
             if (m_move == null)
             {
                 IwAssert.Message("Error: No undo information found for snap undo.");
-                return GeomOperationTypes.kNone;
+                return GeomOperationTypes.None;
             }
             m_move.Undo(SubDExec.ControlMesh);
             return (GeomOperationTypes)15;

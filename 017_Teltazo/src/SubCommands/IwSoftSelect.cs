@@ -112,7 +112,7 @@ namespace Teltazo.SubCommands
               // Find distance between points.
               IwPolySolver.CachePointSolve(brepCache,
                 avtx.Point,
-                IwSolverOperationType.FindClosest,
+                IwSolverOperationType.Minimize,
                 IwSolutionRequestedType.Any,
                 sel.PolyBrep.Tolerance,
                 1.7976931348623158e+307,

@@ -66,7 +66,7 @@ namespace Teltazo.SubCommands
       UndoDisabled = true;
       // Mirrored flags are set only when symmetry is on, so with no symmetry the existing flags
       // are left as they are.
-      if (m_sym.SymmetryType != IwSymmetryType.None)
+      if (m_sym.SymmetryType != IwSymmetryType.NoSymmetry)
         polyBrep.SetIsMirroredFlagsForAllElements(m_sym.SymmetryForAllBodies);
       IwPolyBrep dummyMirror;
       // Passing null face lists subdivides every face, and the mirror mesh this returns is used
@@ -136,7 +136,7 @@ namespace Teltazo.SubCommands
       }
       // Unique IDs are regenerated last so that the copied faces and the wires receive fresh IDs.
       polyBrep.IDMappersGenerateUniqueIDs();
-      return IwModelerErrorCodes.None;
+      return IwModelerErrorCodes.Success;
     }
 
     /// <summary>
@@ -145,7 +145,7 @@ namespace Teltazo.SubCommands
     /// <param name="polyBrep">Model to modify/update.</param>
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
-      return IwModelerErrorCodes.None;
+      return IwModelerErrorCodes.Success;
     }
 
     /// <summary>

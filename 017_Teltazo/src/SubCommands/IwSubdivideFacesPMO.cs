@@ -172,7 +172,7 @@ namespace Teltazo.SubCommands
           }
         }
       }
-      return IwModelerErrorCodes.None;
+      return IwModelerErrorCodes.Success;
     }
 
     /// <summary>
@@ -181,7 +181,7 @@ namespace Teltazo.SubCommands
     /// <param name="polyBrep">Model to modify/update.</param>
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
-      return IwModelerErrorCodes.None;
+      return IwModelerErrorCodes.Success;
     }
 
     /// <summary>

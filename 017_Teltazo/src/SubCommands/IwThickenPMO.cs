@@ -508,7 +508,7 @@ namespace Teltazo.SubCommands
                     }
                 }
             }
-            return IwModelerErrorCodes.NoError;
+            return IwModelerErrorCodes.Success;
         }
 
         public override IwModelerErrorCodes Undo(IwPolyBrep polyBrep)

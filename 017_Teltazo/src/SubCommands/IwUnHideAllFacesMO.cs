@@ -25,7 +25,7 @@ namespace Teltazo.SubCommands
             m_visibilityUndo = new IwTArray<ListNodeBitFlags>();
             for (int i = 0; i < mesh.FaceBitFlags.Size; i++)
             {
-                if (IwAObject.TestFlagStatic(mesh.FaceBitFlags[i], ListNodeBitFlags.IW_LNBF_IS_VISIBLE))
+                if (IwAObject.TestFlagStatic(mesh.FaceBitFlags[i], ListNodeBitFlags.NotVisibleBitFlag))
                 {
                     if (!UndoDisabled)
                     {
@@ -35,15 +35,15 @@ namespace Teltazo.SubCommands
                         m_visibilityUndo.Add(mesh.FaceBitFlags[i]);
                     }
 
-                    mesh.FaceBitFlags[i] = IwAObject.ClearFlagStatic(mesh.FaceBitFlags[i], ListNodeBitFlags.IW_LNBF_IS_VISIBLE);
+                    mesh.FaceBitFlags[i] = IwAObject.ClearFlagStatic(mesh.FaceBitFlags[i], ListNodeBitFlags.NotVisibleBitFlag);
 
                 }
             }
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Update(IwMesh mesh)
         {
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Undo(IwMesh mesh)
         {
@@ -56,7 +56,7 @@ namespace Teltazo.SubCommands
                 }
                
             }
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
     }
 }

@@ -58,13 +58,13 @@ public class IwUnHideAllFacesPMO : IwPolyModelingOperation
             }
         }
 
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 
 
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 
     /// <summary>
@@ -72,7 +72,7 @@ public class IwUnHideAllFacesPMO : IwPolyModelingOperation
     /// by the execute.
     /// </summary>
     /// <param name="polyBrep"></param>
-    /// <returns>IwModelerErrorCodes.IWMDLR_E_NONE</returns>
+    /// <returns>IwModelerErrorCodes.Success</returns>
     public override IwModelerErrorCodes Undo(IwPolyBrep polyBrep)
     {
         // Null means execute has not run or the command was restored from persistence.
@@ -98,6 +98,6 @@ public class IwUnHideAllFacesPMO : IwPolyModelingOperation
             }
         }
 
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 }

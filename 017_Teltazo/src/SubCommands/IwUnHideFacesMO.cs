@@ -47,17 +47,17 @@ namespace Teltazo.SubCommands
             {
 
                 // Index minus one turns the 1-based face number into the FaceBitFlags slot.
-                mesh.FaceBitFlags[i - 1] = IwAObject.ClearFlagStatic(mesh.FaceBitFlags[i - 1], ListNodeBitFlags.IW_LNBF_IS_VISIBLE);
+                mesh.FaceBitFlags[i - 1] = IwAObject.ClearFlagStatic(mesh.FaceBitFlags[i - 1], ListNodeBitFlags.NotVisibleBitFlag);
 
             }
 
             // Dropping the BVH tree makes the mesh rebuild it against the new visibility.
             mesh.BVHTree = null;
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Update(IwMesh mesh)
         {
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Undo(IwMesh mesh)
         {
@@ -68,7 +68,7 @@ namespace Teltazo.SubCommands
 
             }
             mesh.BVHTree = null;
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
     }
 }

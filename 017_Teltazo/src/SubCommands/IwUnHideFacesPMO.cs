@@ -109,12 +109,12 @@ public class IwUnHideFacesPMO : IwPolyModelingOperation
             }
         }
 
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 
     /// <summary>
@@ -122,7 +122,7 @@ public class IwUnHideFacesPMO : IwPolyModelingOperation
     /// by the execute.
     /// </summary>
     /// <param name="polyBrep"></param>
-    /// <returns>IwModelerErrorCodes.IWMDLR_E_NONE</returns>
+    /// <returns>IwModelerErrorCodes.Success</returns>
     public override IwModelerErrorCodes Undo(IwPolyBrep polyBrep)
     {
         for (int i = 0; i < m_visibilityUndo.Size; ++i)
@@ -137,6 +137,6 @@ public class IwUnHideFacesPMO : IwPolyModelingOperation
             polyBrep.IDMappersGetPolyVertex(vertex).IsVisible = false;
         }
 
-        return IwModelerErrorCodes.IWMDLR_E_NONE;
+        return IwModelerErrorCodes.Success;
     }
 }

@@ -47,7 +47,7 @@ namespace Teltazo.SubCommands
         // Undo restores.
         polyBrep.SplitMeshAtEdges(m_edgesToUnSew);
       }
-      return IwModelerErrorCodes.None;
+      return IwModelerErrorCodes.Success;
     }
 
     /// <summary>
@@ -56,7 +56,7 @@ namespace Teltazo.SubCommands
     /// <param name="polyBrep">Model to modify/update.</param>
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
-      return IwModelerErrorCodes.None;
+      return IwModelerErrorCodes.Success;
     }
 
     /// <summary>

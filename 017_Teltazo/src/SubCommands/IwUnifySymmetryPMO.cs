@@ -58,7 +58,7 @@ namespace Teltazo.SubCommands
       // this is the only important information needed for the undo operation.
       WritePolyBrepToUndoStream(polyBrep);
 
-      return IwModelerErrorCodes.Ok;
+      return IwModelerErrorCodes.Success;
     }
     #endregion
 
@@ -70,7 +70,7 @@ namespace Teltazo.SubCommands
     /// <returns></returns>
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
-      return IwModelerErrorCodes.Ok;
+      return IwModelerErrorCodes.Success;
     }
 
     /// <summary>

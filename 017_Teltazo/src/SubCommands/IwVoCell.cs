@@ -274,7 +274,7 @@ namespace Teltazo.SubCommands
         else
         {
           // Somehow bookkeeping is broken
-          IwAssert.Throw(IwThrowExceptions.IwInternalLogicError);
+          IwAssert.Throw(IwThrowExceptions.ComputationError);
         }
       }
       edge.m_halfSpaces.ReSet();
@@ -308,7 +308,7 @@ namespace Teltazo.SubCommands
         else
         {
           // Somehow bookkeeping is broken
-          IwAssert.Throw(IwThrowExceptions.IwInternalLogicError);
+          IwAssert.Throw(IwThrowExceptions.ComputationError);
         }
       }
       pHalfSpace.m_edges.ReSet();
@@ -438,7 +438,7 @@ namespace Teltazo.SubCommands
       }
       if (distSquared == 1.7976931348623158e+307)
       {
-        IwAssert.Throw(IwThrowExceptions.IwRuntimeError);
+        IwAssert.Throw(IwThrowExceptions.ComputationError);
       }
     }
 

@@ -1,5 +1,6 @@
 using System;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Construction;
 using Teltazo.SolidsSharp.Surface;
@@ -13,29 +14,29 @@ namespace Teltazo.SubCommands
   /// faces onto the subd control mesh.
   /// </summary>
   [Serializable]
-  [Core.Persistence.PersistedContract("psiw.subcommands.iwwraparoundpmo", 1)]
+  [PersistedContract("psiw.subcommands.iwwraparoundpmo", 1)]
   public class IwWrapAroundPMO : IwPolyModelingOperation
   {
 
-    [Core.Persistence.PersistedField(1)]
+    [PersistedField(1)]
     public bool createSolids;
-    [Core.Persistence.PersistedField(2)]
+    [PersistedField(2)]
     public int numberRows;
-    [Core.Persistence.PersistedField(3)]
+    [PersistedField(3)]
     public int numberCols;
-    [Core.Persistence.PersistedField(4)]
+    [PersistedField(4)]
     public IwVector3d viewPoint;
-    [Core.Persistence.PersistedField(5)]
+    [PersistedField(5)]
     public IwVector3d viewVector;
-    [Core.Persistence.PersistedField(6)]
+    [PersistedField(6)]
     public SubDExecutive subd;
-    [Core.Persistence.PersistedField(7)]
+    [PersistedField(7)]
     public IwBSplineSurface pSweep;
-    [Core.Persistence.PersistedField(8)]
+    [PersistedField(8)]
     public IwTArray<IwVector2d> uvParamsOfRails;
-    [Core.Persistence.PersistedField(9)]
+    [PersistedField(9)]
     public IwTArray<IwBSplineCurve> openCurves;
-    [Core.Persistence.PersistedField(10)]
+    [PersistedField(10)]
     public IwTArray<IwBSplineCurve> closedCurves;
     [NonSerialized]
     IwTArray<IwPolyFace> createdFaces;

@@ -62,10 +62,10 @@ namespace Teltazo.SubCommands
                 SubDExec.LevelOfDetailTweaker = new IwSubdivisionTweakerVersion2(NewLODTweakTable);
             }
 
-            SubDExec.Invalidate(ValidationTypes.kGraphics);
-            SubDExec.Invalidate(ValidationTypes.kAllValidateDataTypes);
+            SubDExec.Invalidate(ValidationTypes.AllGraphics);
+            SubDExec.Invalidate(ValidationTypes.All);
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.NeedGraphicUpdate);
+            return new GeomCommandExecutionResult(GeomOperationTypes.GraphicalChangeOnly);
         }
         /// <summary>
         /// Disposes whatever table is current, then installs a copy of the saved one; the saved
@@ -94,7 +94,7 @@ namespace Teltazo.SubCommands
                 m_savedLODTweakTable = null;
             }
 
-            return GeomOperationTypes.NeedGraphicUpdate;
+            return GeomOperationTypes.GraphicalChangeOnly;
         }
 
         public override string GetName()

@@ -149,7 +149,7 @@ namespace Teltazo.SubCommands
             m_moveVerticesPMO = new IwMoveVerticesPMO(offsetVertices, false);
             m_moveVerticesPMO.ExecuteCommand(SubDExec.ControlMesh);
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.Whole);
+            return new GeomCommandExecutionResult(GeomOperationTypes.All);
         }
 
         /// <summary><see cref="SubDCommand.UndoInternal(CommandStack.StackChangeType)"/>.</summary>
@@ -164,7 +164,7 @@ namespace Teltazo.SubCommands
             if (m_moveVerticesPMO != null)
                 m_moveVerticesPMO.Undo(SubDExec.ControlMesh);
             // Undo reports PointConnectivity, although execution reported Whole.
-            return GeomOperationTypes.PointConnectivity;
+            return GeomOperationTypes.Topology;
         }
 
         public override bool IsGeometricOnly => true;

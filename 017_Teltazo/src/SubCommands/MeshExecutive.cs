@@ -94,7 +94,7 @@ namespace Teltazo.SubCommands
             if (idObj is IwMeshFace)
                 return TopologyType.Face;
             else
-                return TopologyType.Unsupported;
+                return TopologyType.Unknown;
         }
 
         protected override void Dispose(bool disposing)

@@ -12,7 +12,7 @@ namespace Teltazo.SubCommands
     [Serializable]
     public class MeshFaceSelection : AbstractMeshSelection
     {
-        public override TopologyType SelectionType => TopologyType.MeshFace;
+        public override TopologyType SelectionType => TopologyType.Face;
 
         public MeshFaceSelection(MeshExecutive pExecutive) : base(pExecutive)
         {

@@ -12,7 +12,7 @@ namespace Teltazo.SubCommands
     [Serializable]
     public class MeshVertexSelection : AbstractMeshSelection
     {
-        public override TopologyType SelectionType => TopologyType.MeshVertex;
+        public override TopologyType SelectionType => TopologyType.Vertex;
 
         public MeshVertexSelection(MeshExecutive pExecutive) : base(pExecutive)
         {
@@ -129,5 +129,15 @@ namespace Teltazo.SubCommands
             return GetSelectedIds();
         }
 
+
+        public override IwTArray<IIdentifiable> GetTopologyForSelectionGrow(int numberRings, double maximumAngle)
+        {
+            return new IwTArray<IIdentifiable>();
+        }
+
+        public override IwTArray<IIdentifiable> GetTopologyForSelectionShrink()
+        {
+            return new IwTArray<IIdentifiable>();
+        }
     }
 }

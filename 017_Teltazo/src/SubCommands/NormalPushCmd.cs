@@ -25,7 +25,7 @@ namespace Teltazo.SubCommands
         [NonSerialized] public double InitialPushDistance = -1.7976931348623158e+307;
 
         [field: PersistedField(1)]
-        public IwMagnitudeType MagnitudeType { get; set; } = IwMagnitudeType.ExplicitDistance;
+        public IwMagnitudeType MagnitudeType { get; set; } = IwMagnitudeType.Absolute;
         /// <summary>
         /// Rebuilt on every execution from the current selection, so it is not persisted; only the
         /// thicken operation is kept for undo.
@@ -176,7 +176,7 @@ namespace Teltazo.SubCommands
             // Universal units by default; an explicit distance overrides this with the value in
             // display units.
             vmd.FirstMovementDistance = PushDistance.InUniversal();
-            if(MagnitudeType == IwMagnitudeType.ExplicitDistance)
+            if(MagnitudeType == IwMagnitudeType.Absolute)
                 vmd.FirstMovementDistance = PushDistance.DistanceInUnits;
 
             vmd.OptionalSecondMovementDistance = vmd.FirstMovementDistance;
@@ -329,10 +329,10 @@ namespace Teltazo.SubCommands
             // ControlMesh.
             SubDExec.ControlMesh = newMesh;
             SubDExec.ControlMesh.UpdateNormalInformation(null);
-            SubDExec.Invalidate(ValidationTypes.FlagsAndProperties);
-            SubDExec.Invalidate(ValidationTypes.NormalVectors);
+            SubDExec.Invalidate(ValidationTypes.None);
+            SubDExec.Invalidate(ValidationTypes.NormalsGraphics);
 
-            GeomCommandExecutionResult r = new(GeomOperationTypes.DirectChange | GeomOperationTypes.RegionalChange);
+            GeomCommandExecutionResult r = new(GeomOperationTypes.Geometry | GeomOperationTypes.Geometry);
 
             PolyFaceSelection faceselection = new(SubDExec);
             foreach (IwPolyFace f in newSelectedFaces)
@@ -354,7 +354,7 @@ namespace Teltazo.SubCommands
             // would throw.
             m_thicken!.Undo(SubDExec.ControlMesh);
             UndoTweakTableEdits();
-            return GeomOperationTypes.DirectChange | GeomOperationTypes.RegionalChange;
+            return GeomOperationTypes.Geometry | GeomOperationTypes.Geometry;
         }
         /// <summary>
         /// command name

@@ -55,7 +55,7 @@ namespace Teltazo.SubCommands
 				}
 			}
 
-			return new GeomCommandExecutionResult(GeomOperationTypes.SubDLimitPositions | GeomOperationTypes.SubDEditPositions);
+			return new GeomCommandExecutionResult(GeomOperationTypes.SubD | GeomOperationTypes.ControlAndSubD);
 		}
 
 		protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveBack)
@@ -66,7 +66,7 @@ namespace Teltazo.SubCommands
 				SubDExec.ControlMesh.IDMappersGetPolyVertex(m_undoUniqueIDs[i]).IsOnSymmetryZPlane = true;
 			}
 
-			return GeomOperationTypes.SubDLimitPositions | GeomOperationTypes.SubDEditPositions;
+			return GeomOperationTypes.SubD | GeomOperationTypes.ControlAndSubD;
 		}
 
 		public static string GetCommandName()

@@ -67,7 +67,7 @@ namespace Teltazo.SubCommands
 			m_moveVerticesPMO = new IwMoveVerticesPMO(edgeMovementVectors);
 			m_moveVerticesPMO.ExecuteCommand(SubDExec.ControlMesh);
 
-			return new GeomCommandExecutionResult(GeomOperationTypes.SubDLimitPositions | GeomOperationTypes.SubDEditPositions);
+			return new GeomCommandExecutionResult(GeomOperationTypes.SubD | GeomOperationTypes.ControlAndSubD);
 		}
 
 		protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveBack)
@@ -81,7 +81,7 @@ namespace Teltazo.SubCommands
 			m_moveVerticesPMO.Undo(SubDExec.ControlMesh);
 
 			// Return result
-			return GeomOperationTypes.SubDLimitPositions | GeomOperationTypes.SubDEditPositions;
+			return GeomOperationTypes.SubD | GeomOperationTypes.ControlAndSubD;
 		}
 
 		public static string GetCommandName()

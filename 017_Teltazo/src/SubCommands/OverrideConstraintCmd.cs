@@ -223,7 +223,7 @@ namespace Teltazo.SubCommands
             // Unconstrained is the mixed-type marker, so nothing is written and no attribute edits
             // are recorded for undo.
             if (TangencyType == OneOffConstraintType.TypeUnconstrained)
-                return new GeomCommandExecutionResult(GeomOperationTypes.DirectChange);
+                return new GeomCommandExecutionResult(GeomOperationTypes.Geometry);
 
             #region VALIDATE SELECTED EDGES
             PolyEdgeSelection? edgeSelection = SubDExec.CurrentSelection as PolyEdgeSelection;
@@ -268,7 +268,7 @@ namespace Teltazo.SubCommands
             TopoConstrainToFace.SnapVerticesToReference(SubDExec.CurrentSelection!.GetPolyVertices(), SubDExec, out IwMoveVerticesPMO? moveverts);
             m_moveVertsPMO = moveverts;
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.DirectChange);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Geometry);
         }
 
         /// <summary>
@@ -349,7 +349,7 @@ namespace Teltazo.SubCommands
                 TopoConstrainToFace.SnapVerticesToReference(SubDExec.CurrentSelection!.GetPolyVertices(), SubDExec, out IwMoveVerticesPMO? move);
                 m_moveVertsPMO = move;
             }
-            return GeomOperationTypes.BothChanges;
+            return GeomOperationTypes.All;
         }
 
         /// <summary>
@@ -385,7 +385,7 @@ namespace Teltazo.SubCommands
                 m_moveVertsPMO = null;
             }
 
-            return GeomOperationTypes.DirectChange | GeomOperationTypes.RegionalChange;
+            return GeomOperationTypes.Geometry | GeomOperationTypes.Geometry;
         }
 
         /// <summary>

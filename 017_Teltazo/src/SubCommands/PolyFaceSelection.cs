@@ -14,7 +14,7 @@ namespace Teltazo.SubCommands
         {
         }
 
-        public override TopologyType SelectionType => TopologyType.PolyFace;
+        public override TopologyType SelectionType => TopologyType.Face;
 
         // IDS for subobject tool call
         public override int GetMaxUniqueId()

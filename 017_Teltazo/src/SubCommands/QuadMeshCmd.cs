@@ -49,7 +49,7 @@ namespace Teltazo.SubCommands
         /// </summary>
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
         {
-            return GeomOperationTypes.GeometricMovement;
+            return GeomOperationTypes.Geometry;
         }
 
         public override string GetTypeName()

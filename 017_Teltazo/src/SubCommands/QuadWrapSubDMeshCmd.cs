@@ -62,7 +62,7 @@ namespace Teltazo.SubCommands
         /// <summary>
         ///     Value for determining feature edges.
         /// </summary>
-        [AngleParam(Title = "Crease Angle", Default = 0.0, Min = 0.0, Max = 360.0, Inc = 5.0)]
+        [AngleParam(AngleUnits.Degrees, Title = "Crease Angle", Default = 0.0, Min = 0.0, Max = 360.0, Inc = 5.0)]
         [DialogDefaultable]
         public Angle CreaseAngle
         {
@@ -184,8 +184,8 @@ namespace Teltazo.SubCommands
             // nothing to invalidate.
             if (ShowPreview)
             {
-                SubDExec.Invalidate(ValidationTypes.MeshValidated);
-                SubDExec.Invalidate(ValidationTypes.TopologyValidated);
+                SubDExec.Invalidate(ValidationTypes.None);
+                SubDExec.Invalidate(ValidationTypes.None);
 
                 try
                 {
@@ -225,7 +225,7 @@ namespace Teltazo.SubCommands
                         quadDescriptor.m_quadizedResult.IDMappersClear();
                         quadDescriptor.m_quadizedResult.IDMappersGenerateUniqueIDs();
                         SubDExec.ControlMesh = quadDescriptor.m_quadizedResult;
-                        SubDExec.SubDConversionType = IwSSExec.SubDConversionType.MeshBased;
+                        SubDExec.SubDConversionType = IwSSExec.SubDConversionType.OneToOneNurbs;
                     }
 
                     //constrain every vertex to the surface that you've generated
@@ -249,10 +249,10 @@ namespace Teltazo.SubCommands
                     GlobalCore.UICallback.SetDefaultCursor();
                 }
 
-                return new GeomCommandExecutionResult(GeomOperationTypes.ControlMesh);
+                return new GeomCommandExecutionResult(GeomOperationTypes.ControlAndSubD);
             }
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.NoOp);
+            return new GeomCommandExecutionResult(GeomOperationTypes.None);
         }
 
         /// <summary>
@@ -268,9 +268,9 @@ namespace Teltazo.SubCommands
                 m_snapVerts.Undo(SubDExec.ControlMesh);
             if (m_quadWrapPMO != null)
                 m_quadWrapPMO.Undo(SubDExec.ControlMesh);
-            return GeomOperationTypes.ControlMesh | GeomOperationTypes.RefMeshConstraints |
-                   GeomOperationTypes.MeshConstraints |
-                   GeomOperationTypes.LevelOfDetail;
+            return GeomOperationTypes.ControlAndSubD | GeomOperationTypes.Geometry |
+                   GeomOperationTypes.Geometry |
+                   GeomOperationTypes.GraphicalChangeOnly;
         }
 
 

@@ -59,10 +59,10 @@ namespace Teltazo.SubCommands
                 SubDExec.RefMeshConstraintTweaker = new IwSubdivisionTweakerVersion2(NewRefMeshTweakTable);
             }
 
-            SubDExec.Invalidate(ValidationTypes.kGraphics);
-            SubDExec.Invalidate(ValidationTypes.kAllValidateDataTypes);
+            SubDExec.Invalidate(ValidationTypes.AllGraphics);
+            SubDExec.Invalidate(ValidationTypes.All);
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.NeedGraphicUpdate);
+            return new GeomCommandExecutionResult(GeomOperationTypes.GraphicalChangeOnly);
         }
         /// <summary>
         /// After this runs the saved table is gone; only a fresh execute saves it again.
@@ -90,7 +90,7 @@ namespace Teltazo.SubCommands
                 m_savedRefMeshTweakTable = null;
             }
 
-            return GeomOperationTypes.NeedGraphicUpdate;
+            return GeomOperationTypes.GraphicalChangeOnly;
         }
 
         public override string GetName()

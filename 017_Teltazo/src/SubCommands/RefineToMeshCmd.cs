@@ -49,8 +49,8 @@ namespace Teltazo.SubCommands
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
             GeomCommandExecutionResult result = new GeomCommandExecutionResult(
-                Geometry.GeomOperationTypes.eTopology | Geometry.GeomOperationTypes.eGeometry |
-                Geometry.GeomOperationTypes.eReOrders);
+                Geometry.GeomOperationTypes.Topology | Geometry.GeomOperationTypes.Geometry |
+                Geometry.GeomOperationTypes.Topology);
 
             // Save an undo stream.
             m_saveToUndoPMD = new IwSavePolyBrepIntoUNDOStreamPMO();
@@ -92,8 +92,8 @@ namespace Teltazo.SubCommands
                 m_saveToUndoPMD.Undo(SubDExec.ControlMesh);
             }
 
-            return  GeomOperationTypes.eTopology | GeomOperationTypes.eGeometry |
-                GeomOperationTypes.eReOrders;
+            return  GeomOperationTypes.Topology | GeomOperationTypes.Geometry |
+                GeomOperationTypes.Topology;
 
         }
         public override string GetName()

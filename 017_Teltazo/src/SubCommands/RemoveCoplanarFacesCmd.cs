@@ -59,10 +59,10 @@ namespace Teltazo.SubCommands
             // The selection is cleared because the faces it pointed to may have been merged away.
             SubDExec.ClearSelection();
             SubDExec.Invalidate(ValidationTypes.Geometry);
-            SubDExec.Invalidate(ValidationTypes.Axis2Placement);            
+            SubDExec.Invalidate(ValidationTypes.None);            
             return new GeomCommandExecutionResult(
-                GeomOperationTypes.Caches | GeomOperationTypes.Isolated | GeomOperationTypes.Geometry |
-                GeomOperationTypes.Topology | GeomOperationTypes.Attribute);
+                GeomOperationTypes.None | GeomOperationTypes.None | GeomOperationTypes.Geometry |
+                GeomOperationTypes.Topology | GeomOperationTypes.Geometry);
         }
 
         /// <summary>
@@ -71,8 +71,8 @@ namespace Teltazo.SubCommands
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
         {
             m_removeCoplanarFacesCmd.Undo(SubDExec.ControlMesh);
-            return GeomOperationTypes.Isolated | GeomOperationTypes.Geometry |
-                    GeomOperationTypes.Topology | GeomOperationTypes.Attribute;
+            return GeomOperationTypes.None | GeomOperationTypes.Geometry |
+                    GeomOperationTypes.Topology | GeomOperationTypes.Geometry;
         }
 
         #region UiStuff

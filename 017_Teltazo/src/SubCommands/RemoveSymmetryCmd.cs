@@ -53,16 +53,16 @@ namespace Teltazo.SubCommands
 			m_removeSymmetry.ExecuteCommand(poly);
 
 			// The symmetry type is cleared only after the removal has used the plane.
-			SubDExec.SymmetryType = IwSymmetryType.NONE;
+			SubDExec.SymmetryType = IwSymmetryType.NoSymmetry;
 
 			//Clearing the selection in the Execute
 			SubDExec.ClearSelection();
 
-			return new GeomCommandExecutionResult(GeomOperationTypes.SubDLimitPositions
-				| GeomOperationTypes.SubDEditPositions
+			return new GeomCommandExecutionResult(GeomOperationTypes.SubD
+				| GeomOperationTypes.ControlAndSubD
 				| GeomOperationTypes.Topology
-				| GeomOperationTypes.Selection
-				| GeomOperationTypes.LimitSelection);
+				| GeomOperationTypes.SelectionChange
+				| GeomOperationTypes.SelectionChange);
 		}
 
 		protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveBack)
@@ -71,11 +71,11 @@ namespace Teltazo.SubCommands
 			// The plane is put back, but the symmetry type stays NONE, so undo does not turn
 			// mirroring back on.
 			SubDExec.SymmetryPlane = m_undoSymmetryPlane; 
-			SubDExec.SymmetryType = IwSymmetryType.NONE;
+			SubDExec.SymmetryType = IwSymmetryType.NoSymmetry;
 
 			// This must run after the mesh is undone, because execution reset the tweak table.
 			UndoTweakTableEdits();
-			return GeomOperationTypes.SubDLimitPositions | GeomOperationTypes.SubDEditPositions;
+			return GeomOperationTypes.SubD | GeomOperationTypes.ControlAndSubD;
 		}
 
 		public static string GetCommandName()

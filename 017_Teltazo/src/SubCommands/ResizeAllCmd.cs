@@ -11,17 +11,17 @@ namespace Teltazo.SubCommands
     public class ResizeAllCmd : InteractiveSubDCommand
     {
 
-        [PersistedField(1)]
+        [field: PersistedField(1)]
         public bool SoftSelectionEnabled { get; set; }
-        [PersistedField(2)]
+        [field: PersistedField(2)]
         public int SoftSelectionRings { get; set; }
-        [PersistedField(3)]
+        [field: PersistedField(3)]
         public IwAxis2Placement Transform { get; set; }
-        [PersistedField(4)]
+        [field: PersistedField(4)]
         public IwVector3d Scale { get; set; }
-        [PersistedField(5)]
+        [field: PersistedField(5)]
         public bool ConstrainedMove { get; set; }
-        [PersistedField(6)]
+        [field: PersistedField(6)]
         protected IwMoveVerticesPMO MoveOperation { get; set; }
 
         public ResizeAllCmd(AbstractExecutive executive) : base(executive) { }
@@ -62,7 +62,7 @@ namespace Teltazo.SubCommands
                 SubDExec.SnapVerticesToReferenceOrSymmetryPlane(vertMovements);
             }
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.GeometricMovement | GeomOperationTypes.TopologicalNonMovement);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.Topology);
         }
 
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
@@ -70,7 +70,7 @@ namespace Teltazo.SubCommands
             if (MoveOperation != null)
                 MoveOperation.Undo(SubDExec.ControlMesh);
 
-            return GeomOperationTypes.GeometricMovement | GeomOperationTypes.TopologicalNonMovement;
+            return GeomOperationTypes.Geometry | GeomOperationTypes.Topology;
         }
         protected override GeomOperationTypes UpdateInPlace()
         {
@@ -89,7 +89,7 @@ namespace Teltazo.SubCommands
 
                 SubDExec.SnapVerticesToReferenceOrSymmetryPlane(vertMovements);
             }
-            return GeomOperationTypes.GeometricMovement | GeomOperationTypes.TopologicalNonMovement;
+            return GeomOperationTypes.Geometry | GeomOperationTypes.Topology;
         }
 
         public override bool IsGeometricOnly

@@ -21,7 +21,7 @@ namespace Teltazo.SubCommands
     public ScriptBuilder(string scriptFileName)
     {
       // Open the file for text writing
-      db = new IwDatabaseIO(scriptFileName, IwFileType.ASCII, IwIOType.Write, true);
+      db = new IwDatabaseIO(scriptFileName, IwFileType.ASCIIFileType, IwIOType.WriteToDatabase, true);
     }
 
     public ScriptBuilder(System.IO.StreamWriter stream)

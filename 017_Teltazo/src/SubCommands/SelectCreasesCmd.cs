@@ -141,7 +141,7 @@ namespace Teltazo.SubCommands
                 SubDExec.CurrentSelection = edgeSel;
             }
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.Selection);
+            return new GeomCommandExecutionResult(GeomOperationTypes.SelectionChange);
         }
 
         /// <summary>
@@ -174,7 +174,7 @@ namespace Teltazo.SubCommands
             }
 
             AbsExec.EventsSuspended = false;
-            return GeomOperationTypes.Selection;
+            return GeomOperationTypes.SelectionChange;
         }
 
         public override string GetName()

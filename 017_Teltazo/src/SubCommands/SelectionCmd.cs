@@ -71,7 +71,7 @@ public class SelectionCmd : AbstractSubObjectCommand
         {
             AbsExec.SoftSelectionEnabled = false;
             AbsExec.SoftSelectionRings = 0;
-            return new GeomCommandExecutionResult(GeomOperationTypes.Select);
+            return new GeomCommandExecutionResult(GeomOperationTypes.SelectionChange);
         }
 
         if (Selection is PolyEdgeSelection)
@@ -107,8 +107,8 @@ public class SelectionCmd : AbstractSubObjectCommand
                     //find the same point on this selection, (the selection may have changed)
                     IwPolySolver.PolyBrepPointSolve(edgeSel.PolyBrep,
                                                     PointOnSelection[n],
-                                                    IwSolverOperationType.Standard,
-                                                    IwSolutionRequestedType.ClosestSurfaceOrCurve,
+                                                    IwSolverOperationType.Intersect,
+                                                    IwSolutionRequestedType.BestAnswerOnly,
                                                     edgeSel.PolyBrep.Tolerance,
                                                     0,
                                                     null,
@@ -173,8 +173,8 @@ public class SelectionCmd : AbstractSubObjectCommand
                     //find the same point on this selection, (the selection may have changed)
                     IwPolySolver.PolyBrepPointSolve(vSel.PolyBrep,
                                                     PointOnSelection[n],
-                                                    IwSolverOperationType.Standard,
-                                                    IwSolutionRequestedType.ClosestSurfaceOrCurve,
+                                                    IwSolverOperationType.Intersect,
+                                                    IwSolutionRequestedType.BestAnswerOnly,
                                                     vSel.PolyBrep.Tolerance,
                                                     0,
                                                     null,
@@ -234,8 +234,8 @@ public class SelectionCmd : AbstractSubObjectCommand
                     //find the same point on this selection, (the selection may have changed)
                     IwPolySolver.PolyBrepPointSolve(faceSel.PolyBrep,
                                                     PointOnSelection[n],
-                                                    IwSolverOperationType.Standard,
-                                                    IwSolutionRequestedType.ClosestSurfaceOrCurve,
+                                                    IwSolverOperationType.Intersect,
+                                                    IwSolutionRequestedType.BestAnswerOnly,
                                                     faceSel.PolyBrep.Tolerance,
                                                     0,
                                                     null,
@@ -279,7 +279,7 @@ public class SelectionCmd : AbstractSubObjectCommand
             AbsExec.CurrentSelection.ComputeVertexWeights(AbsExec.SoftSel);
         }
         
-        var result = new GeomCommandExecutionResult(GeomOperationTypes.Select);
+        var result = new GeomCommandExecutionResult(GeomOperationTypes.SelectionChange);
         GlobalCore.UICallback.UpdateSubObjectSelectionWindowStatus();
         return result;
     }
@@ -310,7 +310,7 @@ public class SelectionCmd : AbstractSubObjectCommand
         }
         AbsExec.EventsSuspended = false;
 
-        return GeomOperationTypes.Select;
+        return GeomOperationTypes.SelectionChange;
     }
 
     public override bool IsGeometricOnly { get { return true; } }

@@ -11,6 +11,11 @@ namespace Teltazo.SubCommands;
 [PersistedContract("psiw.subcommands.setattributesautocmd", 1)]
 public class SetAttributesAutoCmd: SubDCommand
 {
+    [PersistedField(1)]
+    IwSetFacesAttributePMO m_setFaceAttr;
+    [PersistedField(2)]
+    IwSetEdgesAttributePMO m_setEdgeAttr;
+
     public SetAttributesAutoCmd(SubDExecutive exec): base(exec)
     {
     }
@@ -64,7 +69,7 @@ public class SetAttributesAutoCmd: SubDCommand
         var creaseEdgesSet = new HashSet<IwPolyEdge>(creaseEdges);
         
         var edgeAttr = new EdgeSubDAttr();
-        edgeAttr.Style = EdgeSubDStyle.BRICK;
+        edgeAttr.Style = EdgeSubDStyle.Crease;
         if (DefaultFilletDistance != 0)
         {
             IwAssert.Fails();
@@ -74,22 +79,30 @@ public class SetAttributesAutoCmd: SubDCommand
         var planarFaces = FindPlanarFaces(polyBrep, creaseEdgesSet);
 
         var faceAttr = new FaceSubDAttr();
-        faceAttr.Style = FaceSubDStyle.TPS;
+        faceAttr.Style = FaceSubDStyle.Planar;
         
         // Runs after FindPlanarFaces so that the edges of the planar faces found do not influence
         // which faces count as planar.
         AddPlanarFaceedges(planarFaces, creaseEdges, creaseEdgesSet);
         
-        var setFaceAttr = new IwSetFacesAttributePMO(planarFaces, faceAttr);
-        setFaceAttr.ExecuteCommand(polyBrep);
+        m_setFaceAttr = new IwSetFacesAttributePMO(planarFaces, faceAttr);
+        m_setFaceAttr.ExecuteCommand(polyBrep);
         
         // Edge attributes are applied after face attributes, including the planar face boundaries
         // added above.
-        var setEdgeAttr = new IwSetEdgesAttributePMO(creaseEdges, edgeAttr);
-        setEdgeAttr.ExecuteCommand(polyBrep);
+        m_setEdgeAttr = new IwSetEdgesAttributePMO(creaseEdges, edgeAttr);
+        m_setEdgeAttr.ExecuteCommand(polyBrep);
 
         // Visualize Creases only for now.
-        return new GeomCommandExecutionResult(GeomOperationTypes.MODIFIES_EDGE);
+        return new GeomCommandExecutionResult(GeomOperationTypes.Topology);
+    }
+
+    protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
+    {
+        // Undone in the reverse order of ExecuteInternal: edges, then faces.
+        m_setEdgeAttr?.Undo(SubDExec.ControlMesh);
+        m_setFaceAttr?.Undo(SubDExec.ControlMesh);
+        return GeomOperationTypes.Topology;
     }
 
     private static void AddPlanarFaceedges(IEnumerable<IwPolyFace> planarFaces, IwTArray<IwPolyEdge> creasePolyEdges, 

@@ -10,19 +10,19 @@ namespace Teltazo.SubCommands;
 public class SetEdgeAttributeCmd(SubDExecutive executive) : SubDCommand(executive)
 {
     #region Properties
-    [PersistedField(1)]
+    [field: PersistedField(1)]
     public EdgeSubDAttr EdgeAttribute { get; set; } = new EdgeSubDAttr();
     
-    [PersistedField(2)]
+    [field: PersistedField(2)]
     private IwSetEdgesAttributePMO SetEdgeAttributePMO{ get; set; }
     
-    [PersistedField(3)]
+    [field: PersistedField(3)]
     private IwRemoveEdgesAttributePMO RemoveEdgesAttributePMO { get; set; }
     
-    [PersistedField(4)]
+    [field: PersistedField(4)]
     private IwSetVerticesAttributePMO SetVertexAttributePMO{ get; set; }
     
-    [PersistedField(5)]
+    [field: PersistedField(5)]
     private IwRemoveVerticesAttributePMO RemoveVertexAttributePMO { get; set; }
     #endregion // Properties
     
@@ -94,11 +94,11 @@ public class SetEdgeAttributeCmd(SubDExecutive executive) : SubDCommand(executiv
             
             // Vertex selections return here, so the edge branch below only ever sees edges from an
             // edge or face selection.
-            return new GeomCommandExecutionResult(GeomOperationTypes.MODIFIES_POINT |
-                                                  GeomOperationTypes.MODIFIES_EDGE |
-                                                  GeomOperationTypes.MODIFIES_VERTEX |
-                                                  GeomOperationTypes.MODIFIES_FACE |
-                                                  GeomOperationTypes.MODIFIES_TOPOLOGY);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Geometry |
+                                                  GeomOperationTypes.Topology |
+                                                  GeomOperationTypes.Geometry |
+                                                  GeomOperationTypes.Topology |
+                                                  GeomOperationTypes.Topology);
         }
 
         // If the selection is none of edge, face or vertex, polyEdges is still null when it
@@ -117,11 +117,11 @@ public class SetEdgeAttributeCmd(SubDExecutive executive) : SubDCommand(executiv
             SetEdgeAttributePMO.ExecuteCommand(SubDExec.ControlMesh);
         }
         
-        return new GeomCommandExecutionResult(GeomOperationTypes.MODIFIES_POINT |
-                                              GeomOperationTypes.MODIFIES_EDGE |
-                                              GeomOperationTypes.MODIFIES_VERTEX |
-                                              GeomOperationTypes.MODIFIES_FACE |
-                                              GeomOperationTypes.MODIFIES_TOPOLOGY);
+        return new GeomCommandExecutionResult(GeomOperationTypes.Geometry |
+                                              GeomOperationTypes.Topology |
+                                              GeomOperationTypes.Geometry |
+                                              GeomOperationTypes.Topology |
+                                              GeomOperationTypes.Topology);
     }
 
     /// <summary>
@@ -135,8 +135,8 @@ public class SetEdgeAttributeCmd(SubDExecutive executive) : SubDCommand(executiv
         SetVertexAttributePMO?.Undo(SubDExec.ControlMesh);
         RemoveVertexAttributePMO?.Undo(SubDExec.ControlMesh);
 
-        return GeomOperationTypes.MODIFIES_POINT | GeomOperationTypes.MODIFIES_EDGE |
-               GeomOperationTypes.MODIFIES_VERTEX;
+        return GeomOperationTypes.Geometry | GeomOperationTypes.Topology |
+               GeomOperationTypes.Geometry;
     }
     
     public override bool IsGeometricOnly => true;

@@ -189,7 +189,7 @@ namespace Teltazo.SubCommands
                 }
             }
 
-            return GeomOperationTypes.Create | GeomOperationTypes.Delete | GeomOperationTypes.ModifyGeometry | GeomOperationTypes.UngiveTopology;
+            return GeomOperationTypes.Topology | GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Topology;
         }
         public override bool IsGeometricOnly
         {

@@ -99,7 +99,7 @@ namespace Teltazo.SubCommands
                 AddAttributesToEdgesAndVertices(selectedEdges, constraint);
             }
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.Create | GeomOperationTypes.Delete | GeomOperationTypes.ModifyGeometry | GeomOperationTypes.UngiveTopology);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Topology | GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Topology);
         }
     }
 }

@@ -62,7 +62,7 @@ namespace Teltazo.SubCommands
 
       // SubD is the default style, so it is expressed by removing the face attribute rather than
       // storing one.
-      if (FaceStyle == FaceSubDStyle.SubD)
+      if (FaceStyle == FaceSubDStyle.QuadDominant)
       {
         // The number identifies the attribute kind to remove.
         m_removeFaceAttrubute = new IwRemoveFacesAttributePMO(selectedFaces, 323);
@@ -74,12 +74,12 @@ namespace Teltazo.SubCommands
         attr.Style = FaceStyle;
         // Every non-SubD style gets the same fixed fillet offset with arbitrary magnitude.
         attr.FilletOffsetDistance = 7;
-        attr.FilletMagnitudeType = IwMagnitudeType.Arbitrary;
+        attr.FilletMagnitudeType = IwMagnitudeType.Natural;
         m_setFaceAttribute = new IwSetFacesAttributePMO(selectedFaces, attr);
         m_setFaceAttribute.ExecuteCommand(SubDExec.ControlMesh);
       }
 
-      GeomCommandExecutionResult result = new GeomCommandExecutionResult(GeomOperationTypes.Op_GFaceTopology);
+      GeomCommandExecutionResult result = new GeomCommandExecutionResult(GeomOperationTypes.Topology);
       return result;
     }
 
@@ -92,7 +92,7 @@ namespace Teltazo.SubCommands
       if (m_removeFaceAttrubute != null)
         m_removeFaceAttrubute.Undo(SubDExec.ControlMesh);
 
-      return GeomOperationTypes.Op_GFaceTopology;
+      return GeomOperationTypes.Topology;
     }
 
     public override string GetName()

@@ -353,7 +353,7 @@ namespace Teltazo.SubCommands
         }
       }
 
-      GeomCommandExecutionResult result = new GeomCommandExecutionResult(GeomOperationTypes.Op_GFaceTopology);
+      GeomCommandExecutionResult result = new GeomCommandExecutionResult(GeomOperationTypes.Topology);
       return result;
     }
 
@@ -388,7 +388,7 @@ namespace Teltazo.SubCommands
       }
 
 
-      return GeomOperationTypes.Op_GFaceTopology;
+      return GeomOperationTypes.Topology;
     }
   }
 }

@@ -59,7 +59,7 @@ namespace Teltazo.SubCommands
       m_setFaceMaterialIds = new IwSetMaterialPMO(selectedFaces, MaterialId);
       m_setFaceMaterialIds.ExecuteCommand(SubDExec.ControlMesh);
 
-      GeomCommandExecutionResult result = new GeomCommandExecutionResult(GeomOperationTypes.Op_GFaceTopology);
+      GeomCommandExecutionResult result = new GeomCommandExecutionResult(GeomOperationTypes.Topology);
       return result;
     }
 
@@ -69,7 +69,7 @@ namespace Teltazo.SubCommands
       if (m_setFaceMaterialIds != null)
         m_setFaceMaterialIds.Undo(SubDExec.ControlMesh);
 
-      return GeomOperationTypes.Op_GFaceTopology;
+      return GeomOperationTypes.Topology;
     }
   }
 }

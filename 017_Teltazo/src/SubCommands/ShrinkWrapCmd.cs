@@ -77,7 +77,7 @@ namespace Teltazo.SubCommands
         ///     The enum for the different types of Shrink Wrapping available.
         /// </summary>
         [Param(Title = "Shrink Wrap Type:",
-            Default = IwShrinkWrapType.NoShrinkWrap)]
+            Default = IwShrinkWrapType.Default)]
         [DialogDefaultable]
         public virtual IwShrinkWrapType ShrinkWrapType
         {
@@ -151,10 +151,10 @@ namespace Teltazo.SubCommands
             // Tweak table undo is set up first so UndoInternal can restore tables that the steps
             // below replace.
             SetupTweakUndo<IwPolyFace>();
-            var symmetry = new SymmetryDescription(IwSymmetryType.ARB_NONE);
+            var symmetry = new SymmetryDescription(IwSymmetryType.NoSymmetry);
             //Initially saves the model, to allow Quickstep, if the user tries to shrink wrap their mesh.
-            if (ShrinkWrapType == IwShrinkWrapType.RebuildSimpleShrinkWrapping ||
-                ShrinkWrapType == IwShrinkWrapType.Subdivision)
+            if (ShrinkWrapType == IwShrinkWrapType.Default ||
+                ShrinkWrapType == IwShrinkWrapType.LOD)
             {
                 // The whole control mesh is saved before anything changes, so undo can restore it
                 // in one step however many levels are subdivided.
@@ -168,8 +168,8 @@ namespace Teltazo.SubCommands
 
             if (ShowPreview)
             {
-                SubDExec.Invalidate(ValidationTypes.MeshValidated);
-                SubDExec.Invalidate(ValidationTypes.TopologyValidated);
+                SubDExec.Invalidate(ValidationTypes.None);
+                SubDExec.Invalidate(ValidationTypes.None);
                 try
                 {
                     GlobalCore.UICallback.SetBusyCursor();
@@ -245,7 +245,7 @@ namespace Teltazo.SubCommands
                         SubDExec.BrepConstraintTweaker = null;
                     }
 
-                    SubDExec.SubDConversionType = IwSSExec.SubDConversionType.MeshBased;
+                    SubDExec.SubDConversionType = IwSSExec.SubDConversionType.OneToOneNurbs;
 
                     IwSubdivisionSurfaceType curSubDType = SubDExec.SubdivisionSurfaceType;
 
@@ -305,7 +305,7 @@ namespace Teltazo.SubCommands
 
                     // if we are symmetric, we need to take verts on the symmetry plane and snap them back to square one
                     // because we don't know how to keep them on the symmetry plane once we mess up the quads
-                    if (SubDExec.SymmetryType != IwSymmetryType.ARB_NONE)
+                    if (SubDExec.SymmetryType != IwSymmetryType.NoSymmetry)
                     {
                         IwTArray<IwPolyVertex> verts = SubDExec.ControlMesh.GetPolyVertices();
                         Dictionary<IwPolyEdge, IwVector3d> symmetricVerts = new Dictionary<IwPolyEdge, IwVector3d>();
@@ -330,7 +330,7 @@ namespace Teltazo.SubCommands
 
                     // Rebuild bakes the levels into the control mesh with the new tweaker, so the
                     // level-of-detail and reference tweakers are reset afterwards.
-                    if (ShrinkWrapType == IwShrinkWrapType.RebuildSimpleShrinkWrapping)
+                    if (ShrinkWrapType == IwShrinkWrapType.Default)
                     {
                         // Subdivide the levels to smooth using the rebuild tweakers
                         m_subdivideAll = new IwSubdivideAllPMO(NumberLevels, SubDExec.SubdivisionSurfaceType,
@@ -339,7 +339,7 @@ namespace Teltazo.SubCommands
                         SubDExec.LevelOfDetailTweakerReset();
                         SubDExec.RefMeshConstraintTweakerReset();
                     }
-                    else if (ShrinkWrapType == IwShrinkWrapType.Subdivision)
+                    else if (ShrinkWrapType == IwShrinkWrapType.LOD)
                     {
                         // Subdivision mode moves the reference tweaker into a level-of-detail
                         // tweaker instead of subdividing the mesh, disposing any previous one
@@ -350,14 +350,14 @@ namespace Teltazo.SubCommands
                             new IwSubdivisionTweakerVersion2(SubDExec.RefMeshConstraintTweaker);
                         SubDExec.RefMeshConstraintTweakerReset();
                     }
-                    else if (ShrinkWrapType == IwShrinkWrapType.NoShrinkWrap)
+                    else if (ShrinkWrapType == IwShrinkWrapType.Default)
                     {
                         SubDExec.LevelOfDetailTweakerReset();
                     }
 
 
-                    if (ShrinkWrapType == IwShrinkWrapType.Subdivision ||
-                        ShrinkWrapType == IwShrinkWrapType.RebuildSimpleShrinkWrapping)
+                    if (ShrinkWrapType == IwShrinkWrapType.LOD ||
+                        ShrinkWrapType == IwShrinkWrapType.Default)
                     {
                         // Vertices on open mesh edges are released along with
                         // reference-constrained ones, since the shrink wrap has already pulled
@@ -385,10 +385,10 @@ namespace Teltazo.SubCommands
                     GlobalCore.UICallback.SetDefaultCursor();
                 }
 
-                return new GeomCommandExecutionResult(GeomOperationTypes.ControlMesh);
+                return new GeomCommandExecutionResult(GeomOperationTypes.ControlAndSubD);
             }
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.NoOp);
+            return new GeomCommandExecutionResult(GeomOperationTypes.None);
         }
 
         /// <summary>
@@ -403,9 +403,9 @@ namespace Teltazo.SubCommands
             if (m_saveToUndoPMD != null)
                 m_saveToUndoPMD.Undo(SubDExec.ControlMesh);
             UndoTweakTableEdits();
-            return GeomOperationTypes.ControlMesh | GeomOperationTypes.RefMeshConstraints |
-                   GeomOperationTypes.MeshConstraints |
-                   GeomOperationTypes.LevelOfDetail;
+            return GeomOperationTypes.ControlAndSubD | GeomOperationTypes.Geometry |
+                   GeomOperationTypes.Geometry |
+                   GeomOperationTypes.GraphicalChangeOnly;
         }
 
         /// <summary>

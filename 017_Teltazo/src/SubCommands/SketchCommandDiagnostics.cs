@@ -79,7 +79,7 @@ namespace Teltazo.SubCommands
         {
           // The update reports every change kind, because the work done by the action is not
           // known.
-          operation.Complete(GeomOperationTypes.TopologyChanged | GeomOperationTypes.GeometryChanged | GeomOperationTypes.AttributeChanged | GeomOperationTypes.SelectionChanged);
+          operation.Complete(GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.SelectionChange);
         }
       }
     }

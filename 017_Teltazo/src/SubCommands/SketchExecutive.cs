@@ -32,11 +32,11 @@ public class SketchExecutive : AbstractExecutive
     // These parameters are abstract - in that the class that wants to implement the desired
     // behavior, should provide for more than just set/get for the Parameter (attribute).
 
-    [Param(Title = "ArcAutoDimension", Default = false, ControlFlags = ParameterControlTypes.Boolean)]
+    [Param(Title = "ArcAutoDimension", Default = false, ControlFlags = ParameterControlTypes.None)]
     [DialogDefaultable]
     public bool ArcAutoDimension { get => GetValue<bool>("ArcAutoDimension"); set => SetValue("ArcAutoDimension", value); }
     
-    [Param(Title = "CircleAutoDimension", Default = false, ControlFlags = ParameterControlTypes.Boolean)]
+    [Param(Title = "CircleAutoDimension", Default = false, ControlFlags = ParameterControlTypes.None)]
     [DialogDefaultable]
     public bool CircleAutoDimension { get => GetValue<bool>("CircleAutoDimension"); set => SetValue("CircleAutoDimension", value); }
 
@@ -76,22 +76,22 @@ public override AbstractTopologySelection CreateSelection(IIdentifiable subObjec
 public override TopologyType GetSubObjectTypeOfIIdentifiable(IIdentifiable idObj)
     {
         if (idObj is IwSketchFace)
-            return TopologyType.TypeFACE;
+            return TopologyType.Face;
         if (idObj is IwSketchEdge)
-            return TopologyType.TypeEDGE;
+            return TopologyType.Edge;
         if (idObj is IwSketchVertex)
-            return TopologyType.TypeVERTEX;
+            return TopologyType.Vertex;
         if (idObj is IwSketchConstraint)
-            return TopologyType.TypeCONSTRAINTS;
+            return TopologyType.Constraint;
         if (idObj is IwSketchDimension)
-            return TopologyType.TypeDIMENSIONS;
+            return TopologyType.Dimension;
         if (idObj is IwSketchPrimitive)
-            return TopologyType.TypePRIMITIVES;
+            return TopologyType.Primitive;
 
         // Falls through when the object is none of the sketch types. Debug builds assert here, and
         // release builds return TypeMAX.
         System.Diagnostics.Debug.Assert(false, "asked for a selection type that can't be determined");
-        return TopologyType.TypeMAX;
+        return TopologyType.Unknown;
     }
 
     public override void Invalidate(ValidationTypes flagsToInvalidate)
@@ -824,7 +824,7 @@ public IwTArray<IwTArray<IwPolyEdge>>? GetOrderedSectionEdges()
                     if (conchoices.Size == 1)
                     {
                         var con = conchoices[0];
-                        if (con.ConstraintType == IwConstraintType.POINT_ON_EDGE)
+                        if (con.ConstraintType == IwConstraintType.PointOn)
                         {
                             outString.AppendFormat("1 (Point On Edge) Constraint At Parameter = {0}", con.Value);
                             if (con.ValueIsConstant) outString.AppendFormat(" it is Constrained");

@@ -23,7 +23,7 @@ namespace Teltazo.SubCommands
 
         #region Public Methods
 
-        public override TopologyType SelectionType => TopologyType.MultiNodeNext;
+        public override TopologyType SelectionType => TopologyType.Unknown;
 
         /// <summary>
         /// Upper bound for ids handed to GetObjectFromID, taken from the face id mapper so face ids

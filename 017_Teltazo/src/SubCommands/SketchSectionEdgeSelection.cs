@@ -21,7 +21,7 @@ namespace Teltazo.SubCommands
 
         }
 
-        public override TopologyType SelectionType => TopologyType.Custom;
+        public override TopologyType SelectionType => TopologyType.Unknown;
 
         public override int GetMaxUniqueId()
         {

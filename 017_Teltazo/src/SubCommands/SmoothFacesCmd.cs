@@ -309,15 +309,15 @@ namespace Teltazo.SubCommands
             m_moveVertices.ExecuteCommand(SubDExec.ControlMesh);
 
             // invalidation
-            SubDExec.Invalidate(ValidationTypes.Vertices);
+            SubDExec.Invalidate(ValidationTypes.Geometry);
             SubDExec.Invalidate(ValidationTypes.Geometry);
 
-            var result = new GeomCommandExecutionResult(GeomOperationTypes.OperationSucceeded |
-                                                        GeomOperationTypes.ModifiedVertexTopology |
-                                                        GeomOperationTypes.ModifiedEdgeTopology |
-                                                        GeomOperationTypes.ModifiedFaceTopology |
-                                                        GeomOperationTypes.ModifiedMesh |
-                                                        GeomOperationTypes.ModifiedMetadata);
+            var result = new GeomCommandExecutionResult(GeomOperationTypes.None |
+                                                        GeomOperationTypes.Topology |
+                                                        GeomOperationTypes.Topology |
+                                                        GeomOperationTypes.Topology |
+                                                        GeomOperationTypes.ControlAndSubD |
+                                                        GeomOperationTypes.GraphicalChangeOnly);
 
             return result;
         }
@@ -327,9 +327,9 @@ namespace Teltazo.SubCommands
             // Assumes ExecuteInternal ran, since m_moveVertices is only assigned there.
             m_moveVertices.Undo(SubDExec.ControlMesh);
 
-            var result = GeomOperationTypes.OperationSucceeded |
-                         GeomOperationTypes.ModifiedVertexTopology |
-                         GeomOperationTypes.ModifiedMetadata;
+            var result = GeomOperationTypes.None |
+                         GeomOperationTypes.Topology |
+                         GeomOperationTypes.GraphicalChangeOnly;
 
             return result;
         }

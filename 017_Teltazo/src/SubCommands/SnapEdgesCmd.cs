@@ -98,13 +98,13 @@ public class SnapEdgesCmd : SubDCommand
             SubDExec.SnapVerticesToReferenceOrSymmetryPlane(movements);
         }
         
-        return new GeomCommandExecutionResult(GeomOperationTypes.DeleteGeometry | GeomOperationTypes.ModifyGeometry | GeomOperationTypes.Create);
+        return new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.Topology);
     }
 
     protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
     {
         MoveOperation.Undo(SubDExec.ControlMesh);
-        return GeomOperationTypes.DeleteGeometry | GeomOperationTypes.ModifyGeometry | GeomOperationTypes.Create;
+        return GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.Topology;
     }
 
     

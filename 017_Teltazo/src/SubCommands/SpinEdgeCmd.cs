@@ -51,7 +51,7 @@ public class SpinEdgeCmd : InteractiveSubDCommand
         // Exactly two edges must be selected; the removal below merges their faces.
         if (selectedEdges.Size != 2)
         {
-            return new GeomCommandExecutionResult(GeomOperationTypes.GeomErrored | GeomOperationTypes.Unsuccessful);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.Error);
         }
 
         var firstEdge = selectedEdges[0];
@@ -62,7 +62,7 @@ public class SpinEdgeCmd : InteractiveSubDCommand
 
         if (secondEdge == firstEdge)
         {
-            return new GeomCommandExecutionResult(GeomOperationTypes.GeomErrored | GeomOperationTypes.Unsuccessful);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.Error);
         }
 
         // Captured before removal because the topology around the selection changes once the edges
@@ -88,10 +88,10 @@ public class SpinEdgeCmd : InteractiveSubDCommand
         var newEdge = m_createEdgePMO.m_newEdge!;
         controlMesh.IDMappersUpdate();
 
-        GeomCommandExecutionResult result = new GeomCommandExecutionResult(GeomOperationTypes.GeomModified |
+        GeomCommandExecutionResult result = new GeomCommandExecutionResult(GeomOperationTypes.Geometry |
                                                                            GeomOperationTypes.Topology |
-                                                                           GeomOperationTypes.TopologyEdge |
-                                                                           GeomOperationTypes.Successful);
+                                                                           GeomOperationTypes.Topology |
+                                                                           GeomOperationTypes.None);
         
         PolyEdgeSelection sel = new PolyEdgeSelection(SubDExec);
         sel.Add(newEdge.UniqueId);
@@ -107,8 +107,8 @@ public class SpinEdgeCmd : InteractiveSubDCommand
         m_createEdgePMO!.Undo(SubDExec.ControlMesh);
         m_removeEdgesPMO!.Undo(SubDExec.ControlMesh);
         UndoTweakTableEdits();
-        return GeomOperationTypes.Topology | GeomOperationTypes.TopologyEdge | GeomOperationTypes.GeomModified |
-               GeomOperationTypes.Successful;
+        return GeomOperationTypes.Topology | GeomOperationTypes.Topology | GeomOperationTypes.Geometry |
+               GeomOperationTypes.None;
     }
 
     protected override bool CanUpdateInPlace()

@@ -507,7 +507,7 @@ namespace Teltazo.SubCommands
                     SubDExec.RefMeshConstraintTweaker = m_savedRefMeshTweakTable;
                     m_savedRefMeshTweakTable = null;
                 }
-                return (GeomOperationTypes.Topology | GeomOperationTypes.Positional | GeomOperationTypes.Constraint | GeomOperationTypes.Position);
+                return (GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry);
             }
             else if (BrepExec != null && m_deleteNurbsCmd != null)
             {
@@ -516,7 +516,7 @@ namespace Teltazo.SubCommands
                 IwBrep undonebrep;
                 m_deleteNurbsCmd.Undo(out undonebrep);
                 BrepExec.Brep = undonebrep;
-                return (GeomOperationTypes.Topology | GeomOperationTypes.Positional | GeomOperationTypes.Constraint | GeomOperationTypes.Position);
+                return (GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry);
             }
             else
             {
@@ -524,10 +524,10 @@ namespace Teltazo.SubCommands
                 if (sexec != null && m_deleteSketchCmd != null)
                 {
                     m_deleteSketchCmd.Undo(sexec.Sketch);
-                    return (GeomOperationTypes.Topology | GeomOperationTypes.Positional | GeomOperationTypes.Constraint | GeomOperationTypes.Position);
+                    return (GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry);
                 }
             }
-            return (GeomOperationTypes.Topology | GeomOperationTypes.Positional | GeomOperationTypes.Constraint | GeomOperationTypes.Position);
+            return (GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry);
         }
         #endregion
 
@@ -656,8 +656,8 @@ namespace Teltazo.SubCommands
         /// </summary>
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
-            SubDExec.Invalidate(ValidationTypes.ConstraintNetworkValidation);
-            SubDExec.Invalidate(ValidationTypes.ConstraintNetworkConsistency);
+            SubDExec.Invalidate(ValidationTypes.None);
+            SubDExec.Invalidate(ValidationTypes.None);
 
             GeomCommandExecutionResult executionResult = new GeomCommandExecutionResult(GeomOperationTypes.All);
             PolyFaceSelection polyFaceSelection = (AbsExec.CurrentSelection as PolyFaceSelection);
@@ -703,7 +703,7 @@ namespace Teltazo.SubCommands
                     m_insertModCmd.Undo(SubDExec.ControlMesh);
                 }
             }
-            return (GeomOperationTypes.Topology | GeomOperationTypes.Positional | GeomOperationTypes.Constraint | GeomOperationTypes.Position);
+            return (GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry);
         }
 
         #endregion
@@ -822,8 +822,8 @@ namespace Teltazo.SubCommands
         /// </summary>
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
-            SubDExec.Invalidate(ValidationTypes.ConstraintNetworkValidation);
-            SubDExec.Invalidate(ValidationTypes.ConstraintNetworkConsistency);
+            SubDExec.Invalidate(ValidationTypes.None);
+            SubDExec.Invalidate(ValidationTypes.None);
 
             GeomCommandExecutionResult executionResult = new GeomCommandExecutionResult(GeomOperationTypes.All);
 
@@ -875,7 +875,7 @@ namespace Teltazo.SubCommands
                     BrepExec.Brep = undonebrep;
                 }
             }
-            return (GeomOperationTypes.Topology | GeomOperationTypes.Positional | GeomOperationTypes.Constraint | GeomOperationTypes.Position);
+            return (GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry);
         }
 
         #endregion
@@ -950,8 +950,8 @@ namespace Teltazo.SubCommands
         /// </summary>
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
-            this.SubDExec.Invalidate(ValidationTypes.ConstraintNetworkValidation);
-            this.SubDExec.Invalidate(ValidationTypes.ConstraintNetworkConsistency);
+            this.SubDExec.Invalidate(ValidationTypes.None);
+            this.SubDExec.Invalidate(ValidationTypes.None);
 
             PolyFaceSelection polyFaceSelection = (SubDExec.CurrentSelection as PolyFaceSelection);
             // Smoothing requires a face selection. Any other selection type trips the assertion.
@@ -994,7 +994,7 @@ namespace Teltazo.SubCommands
 
             m_smoothCMD.ExecuteCommand(this.SubDExec.ControlMesh);
             // Selection is included in the result because smoothing can change the selected faces.
-            return (new GeomCommandExecutionResult(GeomOperationTypes.Topology | GeomOperationTypes.Positional | GeomOperationTypes.Constraint | GeomOperationTypes.Position | GeomOperationTypes.Selection));
+            return (new GeomCommandExecutionResult(GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.SelectionChange));
         }
 
         /// <summary>
@@ -1004,7 +1004,7 @@ namespace Teltazo.SubCommands
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
         {
             m_smoothCMD.Undo(SubDExec.ControlMesh);
-            return (GeomOperationTypes.Topology | GeomOperationTypes.Positional | GeomOperationTypes.Constraint | GeomOperationTypes.Position);
+            return (GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry);
         }
 
         #endregion

@@ -4,26 +4,27 @@ using Teltazo.SolidsSharp;
 
 
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Polygon;
 using Core = Teltazo.SolidsSharp.Core;
 using Polygon = Teltazo.SolidsSharp.Polygon;
 
 namespace Teltazo.SubCommands {
   [Serializable] 
-  [Core.Persistence.PersistedContract("psiw.subcommands.subdcommand", 1)]
+  [PersistedContract("psiw.subcommands.subdcommand", 1)]
   [CLSCompliant(true)]
   public abstract class SubDCommand : AbstractSubObjectCommand
   {
-    [Core.Persistence.PersistedField(1)]
+    [PersistedField(1)]
     protected bool smartConstrain;
 
-    [Core.Persistence.PersistedField(2)]
+    [PersistedField(2)]
     protected BrepTweakTableEditCmd m_brepTweakTableUndo;
 
-    [Core.Persistence.PersistedField(3)]
+    [PersistedField(3)]
     protected LevelOfDetailEditCmd m_lodTweakTableUndo;
 
-    [Core.Persistence.PersistedField(4)]
+    [PersistedField(4)]
     protected RefMeshTweakTableEditCmd m_refMeshTweakTableUndo;
 
     public SubDCommand(AbstractExecutive executive)  : base(executive)
@@ -67,9 +68,9 @@ namespace Teltazo.SubCommands {
 
         // Validity checking is skipped for results that change no existing geometry: empty, new
         // object only, or no geometric changes expected.
-        if ( ( result.OperationTypes != GeomOperationTypes.Empty ) &&
-             ( result.OperationTypes != GeomOperationTypes.NewObject ) &&
-             ( result.OperationTypes != GeomOperationTypes.ExpectedNoGeometricChanges )
+        if ( ( result.OperationTypes != GeomOperationTypes.None ) &&
+             ( result.OperationTypes != GeomOperationTypes.Topology ) &&
+             ( result.OperationTypes != GeomOperationTypes.None )
            )
         {
           AbstractTopologySelection resultSelection;
@@ -119,7 +120,7 @@ namespace Teltazo.SubCommands {
           this.SubDExec.ControlMesh.IDMappersClear();
           this.SubDExec.ControlMesh.IDMappersGenerateUniqueIDs();
 
-          retValue = (GeomOperationTypes.All | GeomOperationTypes.NewSelection);
+          retValue = (GeomOperationTypes.All | GeomOperationTypes.SelectionChange);
         }
 
         if (polyBrep != null)

@@ -154,7 +154,7 @@ namespace Teltazo.SubCommands
         // change.
         m_filletPreprocess = value;
         // need to update so get rid of cached version.
-        this.OnMeshModified(GeomOperationTypes.GeometryModify | GeomOperationTypes.TopologyNotAffected);
+        this.OnMeshModified(GeomOperationTypes.Geometry | GeomOperationTypes.None);
       }
     }
     /// <summary>
@@ -192,7 +192,7 @@ namespace Teltazo.SubCommands
         if (m_subdivisionType != value)
         {
           m_subdivisionType = value;
-          this.Invalidate(ValidationTypes.Validation);
+          this.Invalidate(ValidationTypes.None);
         }
       }
     }
@@ -556,8 +556,8 @@ namespace Teltazo.SubCommands
       // Assign specialized instance variables.
 
       this.CurrentSelection = null;
-      m_subDQuality = IwSSExec.SubDQuality.Normal;
-      m_subDConversionType = IwSSExec.SubDConversionType.ShrinkWrap;
+      m_subDQuality = IwSSExec.SubDQuality.Medium;
+      m_subDConversionType = IwSSExec.SubDConversionType.StandardNurbs;
     }
     /// <summary>
     /// Constructor taking a model and an entity as a parameter.
@@ -999,7 +999,7 @@ namespace Teltazo.SubCommands
         }
       }
       // This is read before the try block because only the unmirrored branch uses it.
-      bool useShrinkWrap = (this.SubDConversionType == IwSSExec.SubDConversionType.ShrinkWrap);
+      bool useShrinkWrap = (this.SubDConversionType == IwSSExec.SubDConversionType.StandardNurbs);
       // Subdivide the mesh and get the output body.
       IwSSBrep subdivBrep = null;
       try
@@ -1165,7 +1165,7 @@ namespace Teltazo.SubCommands
     public void SnapVerticesToReferenceOrSymmetryPlane(
       Dictionary<IwPolyEdge, IwVector3d> vertexMoves)
     {
-      if (this.SymmetryType != IwSymmetryType.None)
+      if (this.SymmetryType != IwSymmetryType.NoSymmetry)
       {
         foreach (KeyValuePair<IwPolyEdge, IwVector3d> vertexMove in vertexMoves)
         {
@@ -1490,7 +1490,7 @@ namespace Teltazo.SubCommands
           int faceIndex = 0;
           // The huge distance limit makes the search unbounded, and the search is limited to
           // reference edges.
-          this.ReferenceGeometry.ClosestPoint(smoothPoint, 1.7976931348623158e+307, ref dist, ref point, ref faceIndex, null, IwConstraintObjectType.EdgeOnly);
+          this.ReferenceGeometry.ClosestPoint(smoothPoint, 1.7976931348623158e+307, ref dist, ref point, ref faceIndex, null, IwConstraintObjectType.IW_EDGE_CONSTRAINT);
           // On the Z symmetry plane, this uses the same two-direction in-plane fire as the
           // reference snap, choosing the nearer hit or the closest point when neither fires.
           if (this.UsingSymmetry && edges.StartVertex.IsOnSymmetryZPlane && Math.Abs(dist) > GlobalCore.GeometricTolerance)
@@ -1685,7 +1685,7 @@ namespace Teltazo.SubCommands
       // This mesh is built with a tolerance of 1e-24 rather than the global tolerance.
       IwPolyBrep mesh = new IwPolyBrep(1e-24);
 
-      IwDatabaseIO db = new IwDatabaseIO(IwIOType.ReadFromMemory, m_initialControlPolygonSaved);
+      IwDatabaseIO db = new IwDatabaseIO(IwIOType.ReadFromDatabase, m_initialControlPolygonSaved);
 
       IwPolyBrepData meshWriteData;
       IwTArray<IwAttribute> attributeIndexArray = new IwTArray<IwAttribute>();
@@ -1754,7 +1754,7 @@ namespace Teltazo.SubCommands
       testdata.FromPolyBrep(this.ControlMesh, attributeIndexTable);
 
       m_initialControlPolygonSaved = new MemoryStream();
-      IwDatabaseIO db = new IwDatabaseIO(IwIOType.NewMemoryFileForWrite, m_initialControlPolygonSaved);
+      IwDatabaseIO db = new IwDatabaseIO(IwIOType.WriteToDatabase, m_initialControlPolygonSaved);
       testdata.WriteToDB(IwPolyBrepData.CurrentVersion, db);
       IwAttribute.WriteAllAttributesToDB(50, attributeIndexTable, db);
       m_initialControlPolygonSaved.Flush();

@@ -99,16 +99,16 @@ namespace Teltazo.SubCommands
 
 
             GeomCommandExecutionResult commandResult = new GeomCommandExecutionResult(
-                GeomOperationTypes.NeedFullUpdate | GeomOperationTypes.NeedPropertyUpdate | GeomOperationTypes.NeedTreeUpdate |
-                GeomOperationTypes.NeedSelectionUpdate | GeomOperationTypes.NeedViewUpdate);
+                GeomOperationTypes.ForceFullUpdate | GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.GraphicalChangeOnly |
+                GeomOperationTypes.SelectionChange | GeomOperationTypes.GraphicalChangeOnly);
 
             //Return PolyFace Selection
             PolyFaceSelection subD_selection = new PolyFaceSelection(SubDExec);
             commandResult.NewSelection = subD_selection;
 
 
-            SubDExec.Invalidate(ValidationTypes.kGraphics);
-            SubDExec.Invalidate(ValidationTypes.kTweakTables); //this forces tweak table caches to be cleared
+            SubDExec.Invalidate(ValidationTypes.AllGraphics);
+            SubDExec.Invalidate(ValidationTypes.None); //this forces tweak table caches to be cleared
             return commandResult;
         }
 
@@ -128,8 +128,8 @@ namespace Teltazo.SubCommands
             m_savedLODTweakTable = null;
             m_savedBrepTweakTable = null;
 
-            return GeomOperationTypes.NeedTreeUpdate | GeomOperationTypes.NeedFullUpdate |
-              GeomOperationTypes.NeedPropertyUpdate | GeomOperationTypes.NeedSelectionUpdate;
+            return GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.ForceFullUpdate |
+              GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.SelectionChange;
         }
 
         public static string GetCommandName()

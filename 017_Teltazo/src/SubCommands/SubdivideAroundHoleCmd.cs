@@ -70,8 +70,8 @@ namespace Teltazo.SubCommands
             m_subdivideAroundHolePMO = new SubdivideAroundHolePMO(allEdges);
             m_subdivideAroundHolePMO.ExecuteCommand(SubDExec.ControlMesh);
 
-            return new GeomCommandExecutionResult(Geometry.GeomOperationTypes.eTopology | Geometry.GeomOperationTypes.eGeometry |
-                Geometry.GeomOperationTypes.eReOrders);
+            return new GeomCommandExecutionResult(Geometry.GeomOperationTypes.Topology | Geometry.GeomOperationTypes.Geometry |
+                Geometry.GeomOperationTypes.Topology);
         }
 
         protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveBack)
@@ -81,8 +81,8 @@ namespace Teltazo.SubCommands
                 m_subdivideAroundHolePMO.Undo(SubDExec.ControlMesh);
             }
 
-            return GeomOperationTypes.eTopology | GeomOperationTypes.eGeometry |
-                GeomOperationTypes.eReOrders;
+            return GeomOperationTypes.Topology | GeomOperationTypes.Geometry |
+                GeomOperationTypes.Topology;
         }
 
         public override string GetName()

@@ -1,5 +1,6 @@
 using System;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Polygon;
 
 namespace Teltazo.SubCommands
@@ -9,7 +10,7 @@ namespace Teltazo.SubCommands
   /// and assigns IDs to new topology.
   /// </summary>
   [Serializable]
-  [Core.Persistence.PersistedContract("psiw.subcommands.subdividearoundholepmo", 1)]
+  [PersistedContract("psiw.subcommands.subdividearoundholepmo", 1)]
   public class SubdivideAroundHolePMO : IwPolyModelingOperation
   {
     /// <summary>
@@ -72,7 +73,7 @@ namespace Teltazo.SubCommands
     /// <returns>Always indicates that the update is not supported.</returns>
     public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
     {
-      return IwModelerErrorCodes.NotSupported;
+      return IwModelerErrorCodes.UnknownError;
     }
   }
 }

@@ -8,13 +8,13 @@ using System.Collections.Generic;
 namespace Teltazo.SubCommands
 {
 	[Serializable]
-	[PersistedContract(classKey: "psiw.subcommands.subdividefacescmd", classVersion: 1)]
+	[PersistedContract(id: "psiw.subcommands.subdividefacescmd", version: 1)]
 	public class SubdivideFacesCmd : SubDCommand
 	{
 		/// <summary>
 		/// The field key identifies this field in persisted data and must stay stable.
 		/// </summary>
-		[PersistedField(fieldKey: 1)]
+		[PersistedField(id: 1)]
 		private IwSubdivideFacesPMO m_subdivideFacesCmd;
 
 		public SubdivideFacesCmd(SubDExecutive executive)
@@ -41,7 +41,7 @@ namespace Teltazo.SubCommands
 			// The result covers every operation type except Symmetry and AddReferenceGeometry,
 			// since this command neither changes the symmetry setup nor adds reference geometry.
 			var executionResult = new GeomCommandExecutionResult(GeomOperationTypes.All &
-                                                                 ~(GeomOperationTypes.Symmetry | GeomOperationTypes.AddReferenceGeometry));
+                                                                 ~(GeomOperationTypes.Geometry | GeomOperationTypes.Geometry));
 
             var selection1 = SubDExec.CurrentSelection as PolyFaceSelection;
             IwTArray<IwPolyFace> faces = null;
@@ -106,8 +106,8 @@ namespace Teltazo.SubCommands
 			}
 
 			// invalidate the limit-surface and the control mesh
-            SubDExec.Invalidate(ValidationTypes.LimitSurface);
-            SubDExec.Invalidate(ValidationTypes.ControlMesh);
+            SubDExec.Invalidate(ValidationTypes.Geometry);
+            SubDExec.Invalidate(ValidationTypes.Geometry);
 
 			return executionResult;
 		}
@@ -118,8 +118,8 @@ namespace Teltazo.SubCommands
 			// must have been created by ExecuteInternal.
 			m_subdivideFacesCmd.Undo(SubDExec.ControlMesh);
 
-			return GeomOperationTypes.Symmetry | GeomOperationTypes.ControlMesh |
-			       GeomOperationTypes.ReferenceGeometry;
+			return GeomOperationTypes.Geometry | GeomOperationTypes.ControlAndSubD |
+			       GeomOperationTypes.Geometry;
 		}
 
 		public static string GetCommandName()

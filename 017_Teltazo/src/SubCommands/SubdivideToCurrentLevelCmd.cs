@@ -138,12 +138,12 @@ namespace Teltazo.SubCommands
 
 
             SubDExec.ClearSelection();
-            SubDExec.Invalidate(ValidationTypes.kGraphics);
+            SubDExec.Invalidate(ValidationTypes.AllGraphics);
             // The tweak tables changed, so their caches have to be dropped as well as the
             // graphics.
-            SubDExec.Invalidate(ValidationTypes.kTweakTables); //this forces tweak table caches to be cleared
-            return new GeomCommandExecutionResult(GeomOperationTypes.NeedFullUpdate | GeomOperationTypes.NeedPropertyUpdate | GeomOperationTypes.NeedTreeUpdate |
-                GeomOperationTypes.NeedSelectionUpdate | GeomOperationTypes.NeedViewUpdate);
+            SubDExec.Invalidate(ValidationTypes.None); //this forces tweak table caches to be cleared
+            return new GeomCommandExecutionResult(GeomOperationTypes.ForceFullUpdate | GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.GraphicalChangeOnly |
+                GeomOperationTypes.SelectionChange | GeomOperationTypes.GraphicalChangeOnly);
         }
 
         /// <summary>
@@ -164,8 +164,8 @@ namespace Teltazo.SubCommands
             m_savedBrepTweakTable = null;
             m_savedRefMeshTweakTable = null;
 
-            return GeomOperationTypes.NeedTreeUpdate | GeomOperationTypes.NeedFullUpdate |
-              GeomOperationTypes.NeedPropertyUpdate | GeomOperationTypes.NeedSelectionUpdate;
+            return GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.ForceFullUpdate |
+              GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.SelectionChange;
         }
 
         public override string GetName()

@@ -121,8 +121,8 @@ public class SurfaceBoundaryCmd : SubDCommand
       m_setMaterial.ExecuteCommand(SubDExec.ControlMesh);
     }
 
-    SubDExec.Invalidate(ValidationTypes.Materials);
-    return new GeomCommandExecutionResult(GeomOperationTypes.PointsMask);
+    SubDExec.Invalidate(ValidationTypes.Shader);
+    return new GeomCommandExecutionResult(GeomOperationTypes.Geometry);
   }
 
   protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
@@ -131,7 +131,7 @@ public class SurfaceBoundaryCmd : SubDCommand
     {
       m_setMaterial.Undo(SubDExec.ControlMesh);
     }
-    return GeomOperationTypes.TopologyMask | GeomOperationTypes.PointsMask;
+    return GeomOperationTypes.Topology | GeomOperationTypes.Geometry;
   }
 
   public override string GetName()

@@ -20,7 +20,7 @@ namespace Teltazo.SubCommands
         /// Records the vertex moves of the last run so undo can reverse exactly that displacement;
         /// saved with the document so undo still works after reload.
         /// </summary>
-        [PersistedField(1)]
+        [field: PersistedField(1)]
         protected IwMoveVerticesPMO taperOperation { get; set; }
         [PersistedField(2)]
         public IwTaperDeformer taperDeformer;
@@ -42,14 +42,14 @@ namespace Teltazo.SubCommands
             set { SetValue("TaperCurveStrength", value); }
         }
 
-        [Param(Title = "TaperCurveType", Default = IwTaperCurveType.Linear), DialogDefaultable()]
+        [Param(Title = "TaperCurveType", Default = IwTaperCurveType.Bezier), DialogDefaultable()]
         public IwTaperCurveType TaperCurveType
         {
             get { return GetValue<IwTaperCurveType>("TaperCurveType"); }
             set { SetValue("TaperCurveType", value); }
         }
 
-        [Param(Title = "Taper Direction", Default = IwTaperAxisToggle.EndToStart), DialogDefaultable()]
+        [Param(Title = "Taper Direction", Default = IwTaperAxisToggle.XAxisYTaper), DialogDefaultable()]
         public IwTaperAxisToggle TaperDirection
         {
             get { return GetValue<IwTaperAxisToggle>("TaperDirection"); }
@@ -122,7 +122,7 @@ namespace Teltazo.SubCommands
                 SubDExec.ControlMesh.UpdateNormalInformation(null);
             }
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.GeometricMovement | GeomOperationTypes.TopologicalNonMovement);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.Topology);
         }
         /// <summary>
         /// Undo is a no-op when execute never ran or there was no executive.
@@ -134,7 +134,7 @@ namespace Teltazo.SubCommands
                 taperOperation.Undo(SubDExec.ControlMesh);
                 SubDExec.ControlMesh.UpdateNormalInformation(null);
             }
-            return GeomOperationTypes.GeometricMovement | GeomOperationTypes.TopologicalNonMovement;
+            return GeomOperationTypes.Geometry | GeomOperationTypes.Topology;
         }
 
         /// <summary>

@@ -165,8 +165,8 @@ namespace Teltazo.SubCommands
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
             GeomCommandExecutionResult result = new GeomCommandExecutionResult(
-                Geometry.GeomOperationTypes.eTopology | Geometry.GeomOperationTypes.eGeometry |
-                Geometry.GeomOperationTypes.eReOrders);
+                Geometry.GeomOperationTypes.Topology | Geometry.GeomOperationTypes.Geometry |
+                Geometry.GeomOperationTypes.Topology);
 
             result.NewSelection = new PolyFaceSelection(SubDExec);
 
@@ -304,8 +304,8 @@ namespace Teltazo.SubCommands
                     normal1 = m_bridgeEdgesCMD.Normal1; 
                     normal2 = m_bridgeEdgesCMD.Normal2;
                 }
-                SubDExec.Invalidate(ValidationTypes.Edges);
-                SubDExec.Invalidate(ValidationTypes.Control);
+                SubDExec.Invalidate(ValidationTypes.Geometry);
+                SubDExec.Invalidate(ValidationTypes.Geometry);
 
                 return result;
             }
@@ -498,8 +498,8 @@ namespace Teltazo.SubCommands
                     }
                 }
             }                          
-            SubDExec.Invalidate(ValidationTypes.Edges);
-            SubDExec.Invalidate(ValidationTypes.Control);
+            SubDExec.Invalidate(ValidationTypes.Geometry);
+            SubDExec.Invalidate(ValidationTypes.Geometry);
             return result;
         }
         /// <summary>
@@ -568,8 +568,8 @@ namespace Teltazo.SubCommands
             // Restores the tweak table recorded by SetupTweakUndo last, once the topology matches
             // the state it was captured from.
             UndoTweakTableEdits();
-            return GeomOperationTypes.eTopology | GeomOperationTypes.eGeometry |
-                GeomOperationTypes.eReOrders;
+            return GeomOperationTypes.Topology | GeomOperationTypes.Geometry |
+                GeomOperationTypes.Topology;
         }
 
 

@@ -33,8 +33,8 @@ namespace Teltazo.SubCommands
       // The tweaker is reset and the cached mesh and placement points are invalidated before any
       // attribute changes. This way the snap at the end works from fresh data.
       SubDExec.BrepConstraintTweakerReset();
-      SubDExec.Invalidate(ValidationTypes.PolyMesh);
-      SubDExec.Invalidate(ValidationTypes.PlacementPoints);
+      SubDExec.Invalidate(ValidationTypes.Geometry);
+      SubDExec.Invalidate(ValidationTypes.Geometry);
       IwTArray<IwPolyVertex> selVertices = SubDExec.CurrentSelection.GetPolyVertices();
 
       // Without a construction brep there is nothing to constrain to. The command asserts and
@@ -42,7 +42,7 @@ namespace Teltazo.SubCommands
       if (SubDExec.ConstraintBrep == null)
       {
         IwAssert.Fails();
-        return new GeomCommandExecutionResult(GeomOperationTypes.LocalUpdate | GeomOperationTypes.RenderUpdate);
+        return new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.GraphicalChangeOnly);
       }
 
       IwTArray<IwPolyFace> selFaces = new IwTArray<IwPolyFace>();
@@ -391,7 +391,7 @@ namespace Teltazo.SubCommands
         
       }
 
-      return new GeomCommandExecutionResult(GeomOperationTypes.LocalUpdate | GeomOperationTypes.RenderUpdate);
+      return new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.GraphicalChangeOnly);
     }
 
     /// <summary>
@@ -450,14 +450,14 @@ namespace Teltazo.SubCommands
     /// <returns></returns>
     protected override GeomCommandExecutionResult ExecuteInternal()
     {
-      SubDExec.Invalidate(ValidationTypes.PolyMesh);
-      SubDExec.Invalidate(ValidationTypes.PlacementPoints);
+      SubDExec.Invalidate(ValidationTypes.Geometry);
+      SubDExec.Invalidate(ValidationTypes.Geometry);
       IwTArray<IwPolyVertex> selVertices = SubDExec.CurrentSelection.GetPolyVertices();
       IwBrep brep = SubDExec.ConstraintBrep;
       if (brep == null)
       {
         IwAssert.Fails();
-        return new GeomCommandExecutionResult(GeomOperationTypes.LocalUpdate | GeomOperationTypes.RenderUpdate);
+        return new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.GraphicalChangeOnly);
       }
       IwTArray<IwSurface> surfaces = new IwTArray<IwSurface>();
       brep.GetSurfaces(surfaces);
@@ -469,15 +469,15 @@ namespace Teltazo.SubCommands
       // constrained by separate runs share one attribute.
       MultiSurfacesConstraintAttribute multiConstraint =
         MultiSurfacesConstraintAttribute.FindMultiSurfConstraintWithSameType(
-          SubDExec.GetMultiSurfaceConstraintOfSelection(), MultiSurfacesConstraintType.UseBestParallelPlane);
+          SubDExec.GetMultiSurfaceConstraintOfSelection(), MultiSurfacesConstraintType.ParallelPlanesConstraint);
       if (multiConstraint == null)
-        multiConstraint = new MultiSurfacesConstraintAttribute(MultiSurfacesConstraintType.UseBestParallelPlane);
+        multiConstraint = new MultiSurfacesConstraintAttribute(MultiSurfacesConstraintType.ParallelPlanesConstraint);
 
       IwSetVerticesAttributePMO setAttributesCmd = new IwSetVerticesAttributePMO(selVertices, multiConstraint);
       setAttributesCmd.ExecuteCommand(SubDExec.ControlMesh);
       SetVerticesAttributesPMO.Add(setAttributesCmd);
 
-      return new GeomCommandExecutionResult(GeomOperationTypes.LocalUpdate | GeomOperationTypes.RenderUpdate);
+      return new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.GraphicalChangeOnly);
     }
 
     /// <summary>
@@ -496,7 +496,7 @@ namespace Teltazo.SubCommands
           ((IwSetVerticesAttributePMO)cmd).Undo(SubDExec.ControlMesh);
         }
       }
-      return GeomOperationTypes.GlobalUpdate;
+      return GeomOperationTypes.All;
     }
 
     /// <summary>
@@ -575,14 +575,14 @@ namespace Teltazo.SubCommands
     /// <returns></returns>
     protected override GeomCommandExecutionResult ExecuteInternal()
     {
-      SubDExec.Invalidate(ValidationTypes.PolyMesh);
-      SubDExec.Invalidate(ValidationTypes.PlacementPoints);
+      SubDExec.Invalidate(ValidationTypes.Geometry);
+      SubDExec.Invalidate(ValidationTypes.Geometry);
       IwTArray<IwPolyVertex> selVertices = SubDExec.CurrentSelection.GetPolyVertices();
       IwBrep brep = SubDExec.ConstraintBrep;
       if (brep == null)
       {
         IwAssert.Fails();
-        return new GeomCommandExecutionResult(GeomOperationTypes.LocalUpdate | GeomOperationTypes.RenderUpdate);
+        return new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.GraphicalChangeOnly);
       }
       IwTArray<IwSurface> surfaces = new IwTArray<IwSurface>();
       brep.GetSurfaces(surfaces);
@@ -591,7 +591,7 @@ namespace Teltazo.SubCommands
       if (surfaces.Size < 1)
       {
         IwAssert.Fails();
-        return new GeomCommandExecutionResult(GeomOperationTypes.LocalUpdate | GeomOperationTypes.RenderUpdate);
+        return new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.GraphicalChangeOnly);
       }
 
       // Remove any current constraints
@@ -601,14 +601,14 @@ namespace Teltazo.SubCommands
       // duplicate attribute.
       MultiSurfacesConstraintAttribute multiConstraint =
         MultiSurfacesConstraintAttribute.FindMultiSurfConstraintWithSameType(
-          SubDExec.GetMultiSurfaceConstraintOfSelection(), MultiSurfacesConstraintType.RetainOffset);
+          SubDExec.GetMultiSurfaceConstraintOfSelection(), MultiSurfacesConstraintType.TwoSurfacesConstraint);
       if (multiConstraint == null)
-        multiConstraint = new MultiSurfacesConstraintAttribute(MultiSurfacesConstraintType.RetainOffset);
+        multiConstraint = new MultiSurfacesConstraintAttribute(MultiSurfacesConstraintType.TwoSurfacesConstraint);
 
       IwSetVerticesAttributePMO setAttributesCmd = new IwSetVerticesAttributePMO(selVertices, multiConstraint);
       setAttributesCmd.ExecuteCommand(SubDExec.ControlMesh);
       SetVerticesAttributesPMO.Add(setAttributesCmd);
-      return new GeomCommandExecutionResult(GeomOperationTypes.LocalUpdate | GeomOperationTypes.RenderUpdate);
+      return new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.GraphicalChangeOnly);
     }
 
     /// <summary>
@@ -625,7 +625,7 @@ namespace Teltazo.SubCommands
           ((IwSetVerticesAttributePMO)cmd).Undo(SubDExec.ControlMesh);
         }
       }
-      return GeomOperationTypes.GlobalUpdate;
+      return GeomOperationTypes.All;
     }
 
     /// <summary>
@@ -700,14 +700,14 @@ namespace Teltazo.SubCommands
     /// <returns></returns>
     protected override GeomCommandExecutionResult ExecuteInternal()
     {
-      SubDExec.Invalidate(ValidationTypes.PolyMesh);
-      SubDExec.Invalidate(ValidationTypes.PlacementPoints);
+      SubDExec.Invalidate(ValidationTypes.Geometry);
+      SubDExec.Invalidate(ValidationTypes.Geometry);
       IwTArray<IwPolyVertex> selVertices = SubDExec.CurrentSelection.GetPolyVertices();
       IwBrep brep = SubDExec.ConstraintBrep;
       if (brep == null)
       {
         IwAssert.Fails();
-        return new GeomCommandExecutionResult(GeomOperationTypes.LocalUpdate | GeomOperationTypes.RenderUpdate);
+        return new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.GraphicalChangeOnly);
       }
       IwTArray<IwSurface> surfaces = new IwTArray<IwSurface>();
       brep.GetSurfaces(surfaces);
@@ -716,7 +716,7 @@ namespace Teltazo.SubCommands
       if (surfaces.Size < 2)
       {
         IwAssert.Fails();
-        return new GeomCommandExecutionResult(GeomOperationTypes.LocalUpdate | GeomOperationTypes.RenderUpdate);
+        return new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.GraphicalChangeOnly);
       }
 
       // Remove any current constraints
@@ -726,14 +726,14 @@ namespace Teltazo.SubCommands
       // share one ratio attribute.
       MultiSurfacesConstraintAttribute multiConstraint =
         MultiSurfacesConstraintAttribute.FindMultiSurfConstraintWithSameType(
-          SubDExec.GetMultiSurfaceConstraintOfSelection(), MultiSurfacesConstraintType.RetainRatio);
+          SubDExec.GetMultiSurfaceConstraintOfSelection(), MultiSurfacesConstraintType.TwoSurfacesConstraint);
       if (multiConstraint == null)
-        multiConstraint = new MultiSurfacesConstraintAttribute(MultiSurfacesConstraintType.RetainRatio);
+        multiConstraint = new MultiSurfacesConstraintAttribute(MultiSurfacesConstraintType.TwoSurfacesConstraint);
 
       IwSetVerticesAttributePMO setAttributesCmd = new IwSetVerticesAttributePMO(selVertices, multiConstraint);
       setAttributesCmd.ExecuteCommand(SubDExec.ControlMesh);
       SetVerticesAttributesPMO.Add(setAttributesCmd);
-      return new GeomCommandExecutionResult(GeomOperationTypes.LocalUpdate | GeomOperationTypes.RenderUpdate);
+      return new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.GraphicalChangeOnly);
     }
 
     /// <summary>
@@ -750,7 +750,7 @@ namespace Teltazo.SubCommands
           ((IwSetVerticesAttributePMO)cmd).Undo(SubDExec.ControlMesh);
         }
       }
-      return GeomOperationTypes.GlobalUpdate;
+      return GeomOperationTypes.All;
     }
 
     /// <summary>

@@ -360,8 +360,8 @@ namespace Teltazo.SubCommands
 			// Tweaker reset and invalidation run before any early return, so the control net is
 			// rebuilt even when the command fails.
 			SubDExec.BrepConstraintTweakerReset();
-			SubDExec.Invalidate(ValidationTypes.VerifyControlNet);
-			SubDExec.Invalidate(ValidationTypes.RebuildSubD);
+			SubDExec.Invalidate(ValidationTypes.None);
+			SubDExec.Invalidate(ValidationTypes.Geometry);
 			// Vertices read from the live selection drive the unconstrain and snap steps below,
 			// independent of which branch binds attributes.
 			IwTArray<IwPolyVertex> vgrps = SubDExec.CurrentSelection.GetPolyVertices();
@@ -369,7 +369,7 @@ namespace Teltazo.SubCommands
 			if (SubDExec.ConstraintBrep == null)
 			{
 				IwAssert.Fails();
-				return new GeomCommandExecutionResult(GeomOperationTypes.Unstable);
+				return new GeomCommandExecutionResult(GeomOperationTypes.Error);
 			}
 			IwTArray<IwPolyFace> fgrps = new IwTArray<IwPolyFace>();
 			IwTArray<IwPolyEdge> egrps = new IwTArray<IwPolyEdge>();
@@ -513,7 +513,7 @@ namespace Teltazo.SubCommands
 				m_moveVertsPMO = newMoveVertPMO;
 			}
 			// Unstable is returned on success too, and also when nothing was selected.
-			return new GeomCommandExecutionResult(GeomOperationTypes.Unstable);
+			return new GeomCommandExecutionResult(GeomOperationTypes.Error);
 		}
 
 		/// <summary>
@@ -552,7 +552,7 @@ namespace Teltazo.SubCommands
 			}
 			// Reset after undo so the tweaker does not keep state from the undone constraints.
 			SubDExec.BrepConstraintTweakerReset();
-			return GeomOperationTypes.Topology | GeomOperationTypes.Vector3DAttributes;
+			return GeomOperationTypes.Topology | GeomOperationTypes.Geometry;
 		}
 
 		public override string GetName()

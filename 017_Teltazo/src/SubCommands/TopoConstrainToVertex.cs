@@ -33,15 +33,15 @@ namespace Teltazo.SubCommands
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
             SubDExec.BrepConstraintTweakerReset();
-            SubDExec.Invalidate(ValidationTypes.MeshValidated);
-            SubDExec.Invalidate(ValidationTypes.TopologyValidated);
+            SubDExec.Invalidate(ValidationTypes.None);
+            SubDExec.Invalidate(ValidationTypes.None);
             IwTArray<IwPolyVertex> vertices = SubDExec.CurrentSelection.GetPolyVertices();
             // With no constraint brep there is nothing to constrain to; the assert flags it, yet
             // ControlMesh is still reported as changed.
             if (SubDExec.ConstraintBrep == null)
             {
                 IwAssert.Fails();
-                return new GeomCommandExecutionResult(GeomOperationTypes.ControlMesh);
+                return new GeomCommandExecutionResult(GeomOperationTypes.ControlAndSubD);
             }
 
             IwTArray<IwPolyFace> polyFaces = new IwTArray<IwPolyFace>();
@@ -105,7 +105,7 @@ namespace Teltazo.SubCommands
                 m_moveVertsPMO = moveVerticesCMD;
             }
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.ControlMesh);
+            return new GeomCommandExecutionResult(GeomOperationTypes.ControlAndSubD);
         }
 
 

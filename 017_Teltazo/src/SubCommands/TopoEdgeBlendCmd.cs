@@ -9,16 +9,26 @@ using System.Dynamic;
 namespace Teltazo.SubCommands
 {
     /// <summary>
-    /// Persisted edge-blend command with no behaviour of its own; everything is inherited from
-    /// InteractiveSubDCommand.
+    /// Persisted edge-blend command with no behaviour of its own: executing and undoing it change
+    /// nothing; the rest is inherited from InteractiveSubDCommand.
     /// </summary>
     [Serializable]
-    [PersistedContract(contractName: "psiw.subcommands.topoedgeblendcmd", contractVersion: 1)]
+    [PersistedContract(id: "psiw.subcommands.topoedgeblendcmd", version: 1)]
     public class TopoEdgeBlendCmd : InteractiveSubDCommand
     {
         public TopoEdgeBlendCmd(SubDExecutive subd) : base(subd)
         {
 
+        }
+
+        protected override GeomCommandExecutionResult ExecuteInternal()
+        {
+            return new GeomCommandExecutionResult(GeomOperationTypes.None);
+        }
+
+        protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
+        {
+            return GeomOperationTypes.None;
         }
     }
 }

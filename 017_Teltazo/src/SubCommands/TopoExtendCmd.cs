@@ -154,7 +154,7 @@ public class TopoExtendCmd : InteractiveSubDCommand
 
     // Tangent extension is the fallback for any extension type not matched below.
     IwMovementType movementType = IwMovementType.ExtendTangent;
-    if (ExtensionType == IwExtensionType.HandleBasedExtend) movementType = IwMovementType.ExtendOutward;
+    if (ExtensionType == IwExtensionType.ExtendTangent) movementType = IwMovementType.ExtendOutward;
     if (ExtensionType == IwExtensionType.ExtendTangent) movementType = IwMovementType.ExtendTangent;
 
     IwVertexMovementDescription movementDescription = new IwVertexMovementDescription(movementType);
@@ -190,7 +190,7 @@ public class TopoExtendCmd : InteractiveSubDCommand
 
     // Add results to selection
     Dictionary<IwPolyVertex, IwVector3d> verticesList = new Dictionary<IwPolyVertex, IwVector3d>();
-    GeomCommandExecutionResult commandExecutionResult = new GeomCommandExecutionResult(GeomOperationTypes.TopologyMask);
+    GeomCommandExecutionResult commandExecutionResult = new GeomCommandExecutionResult(GeomOperationTypes.Topology);
     if (newEndEdges.Size > 0)
     {
 
@@ -220,8 +220,8 @@ public class TopoExtendCmd : InteractiveSubDCommand
 
     // Snapping runs even when no edges were made; the map is then empty.
     SubDExec.SnapVerticesToReferenceOrSymmetryPlane(verticesList);
-    SubDExec.Invalidate(ValidationTypes.Vertices);
-    SubDExec.Invalidate(ValidationTypes.Topology);
+    SubDExec.Invalidate(ValidationTypes.Geometry);
+    SubDExec.Invalidate(ValidationTypes.Geometry);
 
     return commandExecutionResult;
   }
@@ -235,7 +235,7 @@ public class TopoExtendCmd : InteractiveSubDCommand
       m_ExtendEdgesCmds[i].Undo(SubDExec.ControlMesh);
     }
 
-    return GeomOperationTypes.TopologyMask;
+    return GeomOperationTypes.Topology;
   }
 
   public override string GetName()

@@ -74,7 +74,7 @@ namespace Teltazo.SubCommands
             m_fillLaminaLoopsCMD = new IwFillLaminaLoopsPMO(laminaEdgesArray, false);
             m_fillLaminaLoopsCMD.ExecuteCommand(SubDExec.ControlMesh);
 
-            GeomCommandExecutionResult results = new GeomCommandExecutionResult(GeomOperationTypes.Topological);
+            GeomCommandExecutionResult results = new GeomCommandExecutionResult(GeomOperationTypes.Topology);
 
             var newFaceSelection = new PolyFaceSelection(SubDExec);
             // Every face created by the fill becomes the new selection.
@@ -109,7 +109,7 @@ namespace Teltazo.SubCommands
             {
                 m_fillLaminaLoopsCMD.Undo(SubDExec.ControlMesh);
             }
-            return (GeomOperationTypes.Topological | GeomOperationTypes.Alignment | GeomOperationTypes.Attributes);
+            return (GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry);
         }
 
         public override string GetName()

@@ -44,8 +44,8 @@ namespace Teltazo.SubCommands
 
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
-            SubDExec.Invalidate(ValidationTypes.kMesh);
-            SubDExec.Invalidate(ValidationTypes.kSubD);
+            SubDExec.Invalidate(ValidationTypes.MeshGraphics);
+            SubDExec.Invalidate(ValidationTypes.Geometry);
 
             GeomCommandExecutionResult returnResult = new GeomCommandExecutionResult((GeomOperationTypes)31);
 

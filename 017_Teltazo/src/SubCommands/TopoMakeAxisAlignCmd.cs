@@ -38,8 +38,8 @@ namespace Teltazo.SubCommands
 
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
-            SubDExec.Invalidate(ValidationTypes.kTriangles);
-            SubDExec.Invalidate(ValidationTypes.kObjectSpace);
+            SubDExec.Invalidate(ValidationTypes.MeshGraphics);
+            SubDExec.Invalidate(ValidationTypes.Geometry);
 
             PolyEdgeSelection EdgeSelection = SubDExec.CurrentSelection as PolyEdgeSelection;
             Dictionary<IwPolyVertex, IwVector3d> vertexMovements = new Dictionary<IwPolyVertex, IwVector3d>();
@@ -104,17 +104,17 @@ namespace Teltazo.SubCommands
             SubDExec.SnapVerticesToReferenceOrSymmetryPlane(vertexMovements);
 
             return new GeomCommandExecutionResult(
-                GeomOperationTypes.kFaceSpaceChanged
-                | GeomOperationTypes.kVertexSpaceChanged
-                | GeomOperationTypes.kHalfEdgeSpaceChanged
-                | GeomOperationTypes.kObjectSpaceChanged
-                | GeomOperationTypes.kCreatedNewVertexData);
+                GeomOperationTypes.Topology
+                | GeomOperationTypes.Geometry
+                | GeomOperationTypes.Topology
+                | GeomOperationTypes.All
+                | GeomOperationTypes.ControlAndSubD);
         }
 
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
         {
             m_moveVerticesCMD.Undo(SubDExec.ControlMesh);
-            return GeomOperationTypes.kFaceSpaceChanged | GeomOperationTypes.kVertexSpaceChanged | GeomOperationTypes.kHalfEdgeSpaceChanged | GeomOperationTypes.kObjectSpaceChanged;
+            return GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Topology | GeomOperationTypes.All;
         }
 
         public override string GetName()

@@ -38,8 +38,8 @@ public class TopoMakeCoPlanarAlignCmd : SubDCommand
     {
         // Topology and display are invalidated before any early exit, so even a run that moves
         // nothing still forces a refresh.
-        SubDExec.Invalidate(ValidationTypes.Topology);
-        SubDExec.Invalidate(ValidationTypes.ObjectDisplay);
+        SubDExec.Invalidate(ValidationTypes.Geometry);
+        SubDExec.Invalidate(ValidationTypes.AllGraphics);
 
         var movedVertices = new Dictionary<IwPolyVertex, IwVector3d>();
 
@@ -107,9 +107,9 @@ public class TopoMakeCoPlanarAlignCmd : SubDCommand
         SubDExec.SnapVerticesToReferenceOrSymmetryPlane(movedVertices);
 
         return new(
-            GeomOperationTypes.CommandTypeDisplayAll
-                | GeomOperationTypes.SnapTypeGridOrAAGridOrPolar
-                | GeomOperationTypes.SnapTypeVertices
+            GeomOperationTypes.GraphicalChangeOnly
+                | GeomOperationTypes.GraphicalChangeOnly
+                | GeomOperationTypes.GraphicalChangeOnly
         );
     }
 
@@ -118,7 +118,7 @@ public class TopoMakeCoPlanarAlignCmd : SubDCommand
     )
     {
         m_moveVerticesCMD.Undo(SubDExec.ControlMesh);
-        return GeomOperationTypes.CommandTypeDisplayAll | GeomOperationTypes.SnapTypeGridOrAAGridOrPolar;
+        return GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.GraphicalChangeOnly;
     }
 
     public override string GetName()

@@ -37,8 +37,8 @@ namespace Teltazo.SubCommands
 
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
-            SubDExec.Invalidate(ValidationTypes.kTriangles);
-            SubDExec.Invalidate(ValidationTypes.kObjectSpace);
+            SubDExec.Invalidate(ValidationTypes.MeshGraphics);
+            SubDExec.Invalidate(ValidationTypes.Geometry);
 
             PolyEdgeSelection EdgeSelection = SubDExec.CurrentSelection as PolyEdgeSelection;
 
@@ -263,7 +263,7 @@ namespace Teltazo.SubCommands
                     if (referenceEdge == null)
                     {
                         // Only one edge is selected, so can't re-run and can't work a solution
-                        return new GeomCommandExecutionResult(GeomOperationTypes.kInvalidOperation);
+                        return new GeomCommandExecutionResult(GeomOperationTypes.Error);
                     }
 
                     // Every other selected edge is set to the reference edge's length.
@@ -345,17 +345,17 @@ namespace Teltazo.SubCommands
             SubDExec.SnapVerticesToReferenceOrSymmetryPlane(vertexMovements);
 
             return new GeomCommandExecutionResult(
-                GeomOperationTypes.kFaceSpaceChanged
-                | GeomOperationTypes.kVertexSpaceChanged
-                | GeomOperationTypes.kHalfEdgeSpaceChanged
-                | GeomOperationTypes.kObjectSpaceChanged
-                | GeomOperationTypes.kCreatedNewVertexData);
+                GeomOperationTypes.Topology
+                | GeomOperationTypes.Geometry
+                | GeomOperationTypes.Topology
+                | GeomOperationTypes.All
+                | GeomOperationTypes.ControlAndSubD);
         } 
     
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
         {
             m_moveVerticesCMD.Undo(SubDExec.ControlMesh);
-            return GeomOperationTypes.kFaceSpaceChanged | GeomOperationTypes.kVertexSpaceChanged | GeomOperationTypes.kHalfEdgeSpaceChanged | GeomOperationTypes.kObjectSpaceChanged;
+            return GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Topology | GeomOperationTypes.All;
         }
 
         public override string GetName()

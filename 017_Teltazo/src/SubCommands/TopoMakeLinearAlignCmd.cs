@@ -34,8 +34,8 @@ namespace Teltazo.SubCommands
 
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
-            SubDExec.Invalidate(ValidationTypes.kTriangles);
-            SubDExec.Invalidate(ValidationTypes.kObjectSpace);
+            SubDExec.Invalidate(ValidationTypes.MeshGraphics);
+            SubDExec.Invalidate(ValidationTypes.Geometry);
 
             PolyEdgeSelection EdgeSelection = SubDExec.CurrentSelection as PolyEdgeSelection;
 
@@ -80,7 +80,7 @@ namespace Teltazo.SubCommands
                 else
                 {
                     // This should never happen, but don't proceed with oriented edges if it does
-                    return new GeomCommandExecutionResult(GeomOperationTypes.kInvalidOperation);
+                    return new GeomCommandExecutionResult(GeomOperationTypes.Error);
                 }
 
                 // Override if this is a re-run
@@ -147,7 +147,7 @@ namespace Teltazo.SubCommands
                         axisVector = SubDExec.ControlMesh.IDMappersGetPolyVertex(vertexSelection.SecondObjectSelected).Point - centerPoint;
                         if (axisVector.LengthSquared() < 1.0e-24)
                         {
-                            return new GeomCommandExecutionResult(GeomOperationTypes.kInvalidOperation);
+                            return new GeomCommandExecutionResult(GeomOperationTypes.Error);
                         }
                         axisVector.Unitize();
                     }
@@ -155,13 +155,13 @@ namespace Teltazo.SubCommands
                     else
                     {
                         // Do not try to rerun this command with just a single point selected
-                        return new GeomCommandExecutionResult(GeomOperationTypes.kInvalidOperation);
+                        return new GeomCommandExecutionResult(GeomOperationTypes.Error);
                     }
                 }
                 else
                 {
                     // Do not try to rerun this command with less than two points selected
-                    return new GeomCommandExecutionResult(GeomOperationTypes.kInvalidOperation);
+                    return new GeomCommandExecutionResult(GeomOperationTypes.Error);
                 }
 
                 foreach (IwPolyVertex vertex in vertices)
@@ -181,11 +181,11 @@ namespace Teltazo.SubCommands
             SubDExec.SnapVerticesToReferenceOrSymmetryPlane(vertexMovements);
 
             return new GeomCommandExecutionResult(
-                GeomOperationTypes.kFaceSpaceChanged
-                | GeomOperationTypes.kVertexSpaceChanged
-                | GeomOperationTypes.kHalfEdgeSpaceChanged
-                | GeomOperationTypes.kObjectSpaceChanged
-                | GeomOperationTypes.kCreatedNewVertexData);
+                GeomOperationTypes.Topology
+                | GeomOperationTypes.Geometry
+                | GeomOperationTypes.Topology
+                | GeomOperationTypes.All
+                | GeomOperationTypes.ControlAndSubD);
         } 
     
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
@@ -193,7 +193,7 @@ namespace Teltazo.SubCommands
             // Undo tolerates a missing move object, since execute can return early without
             // creating one.
             if(m_moveVerticesCMD != null) m_moveVerticesCMD.Undo(SubDExec.ControlMesh);
-                return GeomOperationTypes.kFaceSpaceChanged | GeomOperationTypes.kVertexSpaceChanged | GeomOperationTypes.kHalfEdgeSpaceChanged | GeomOperationTypes.kObjectSpaceChanged;
+                return GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Topology | GeomOperationTypes.All;
         }
 
         public override string GetName()

@@ -41,8 +41,8 @@ namespace Teltazo.SubCommands
       // undo.
       m_moveVerticesCMD = null;
 
-      SubDExec.Invalidate(ValidationTypes.ControlMesh_IDMapperTypes);
-      SubDExec.Invalidate(ValidationTypes.ControlMesh_FlagsUpToDate);
+      SubDExec.Invalidate(ValidationTypes.None);
+      SubDExec.Invalidate(ValidationTypes.None);
 
       // Code start
 
@@ -195,7 +195,7 @@ namespace Teltazo.SubCommands
 
       SubDExec.SnapVerticesToReferenceOrSymmetryPlane(moveToOffsetMap);
 
-      return new GeomCommandExecutionResult(GeomOperationTypes.InternalDataModified | GeomOperationTypesHelper.AffectsUndoHistory | GeomOperationTypesHelper.AffectsDataModeling);
+      return new GeomCommandExecutionResult(GeomOperationTypes.All | GeomOperationTypesHelper.AffectsUndoHistory | GeomOperationTypesHelper.AffectsDataModeling);
     }
 
     protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
@@ -207,7 +207,7 @@ namespace Teltazo.SubCommands
         m_moveVerticesCMD.Undo(SubDExec.ControlMesh);
         m_moveVerticesCMD = null;
       }
-      return GeomOperationTypes.InternalDataModified | GeomOperationTypesHelper.AffectsUndoHistory | GeomOperationTypesHelper.AffectsDataModeling;
+      return GeomOperationTypes.All | GeomOperationTypesHelper.AffectsUndoHistory | GeomOperationTypesHelper.AffectsDataModeling;
     }
 
     public override string GetName()

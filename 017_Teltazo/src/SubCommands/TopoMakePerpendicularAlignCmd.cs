@@ -43,8 +43,8 @@ namespace Teltazo.SubCommands
     /// </summary>
     protected override GeomCommandExecutionResult ExecuteInternal()
     {
-      SubDExec.Invalidate(ValidationTypes.ControlMesh_IDMapperTypes);
-      SubDExec.Invalidate(ValidationTypes.ControlMesh_FlagsUpToDate);
+      SubDExec.Invalidate(ValidationTypes.None);
+      SubDExec.Invalidate(ValidationTypes.None);
 
       // Code start
 
@@ -234,7 +234,7 @@ namespace Teltazo.SubCommands
 
       SubDExec.SnapVerticesToReferenceOrSymmetryPlane(moveToOffsetMap);
 
-      return new GeomCommandExecutionResult(GeomOperationTypes.InternalDataModified | GeomOperationTypesHelper.AffectsUndoHistory | GeomOperationTypesHelper.AffectsDataModeling);
+      return new GeomCommandExecutionResult(GeomOperationTypes.All | GeomOperationTypesHelper.AffectsUndoHistory | GeomOperationTypesHelper.AffectsDataModeling);
     }
 
     /// <summary>
@@ -244,7 +244,7 @@ namespace Teltazo.SubCommands
     {
       m_moveVerticesCMD.Undo(SubDExec.ControlMesh);
 
-      return GeomOperationTypes.InternalDataModified | GeomOperationTypesHelper.AffectsUndoHistory | GeomOperationTypesHelper.AffectsDataModeling;
+      return GeomOperationTypes.All | GeomOperationTypesHelper.AffectsUndoHistory | GeomOperationTypesHelper.AffectsDataModeling;
     }
 
     public override string GetName()

@@ -46,8 +46,8 @@ namespace Teltazo.SubCommands
 
         protected  override GeomCommandExecutionResult ExecuteInternal()
         {
-            SubDExec.Invalidate(ValidationTypes.kMesh);
-            SubDExec.Invalidate(ValidationTypes.kSubD);
+            SubDExec.Invalidate(ValidationTypes.MeshGraphics);
+            SubDExec.Invalidate(ValidationTypes.Geometry);
 
             IwTArray<IwPolyFace> selectedFaces = SubDExec.CurrentSelection.GetFacesAdjacentToSelection();
 

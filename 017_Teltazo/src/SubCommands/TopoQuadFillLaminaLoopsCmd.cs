@@ -113,7 +113,7 @@ namespace Teltazo.SubCommands
             m_fillLaminaLoopsCMD = new IwFillLaminaLoopsPMO(laminaEdgesArray, false);
             m_fillLaminaLoopsCMD.ExecuteCommand(SubDExec.ControlMesh);
 
-            GeomCommandExecutionResult results = new GeomCommandExecutionResult(GeomOperationTypes.Topological);
+            GeomCommandExecutionResult results = new GeomCommandExecutionResult(GeomOperationTypes.Topology);
 
             IwMeshClassReferenceGeometryContainer referenceContainer = SubDExec.ReferenceGeometry as IwMeshClassReferenceGeometryContainer;
             // Paving runs only with a mesh reference, when it is not forced off, and when the
@@ -211,7 +211,7 @@ namespace Teltazo.SubCommands
                     // The fill is rolled back so the mesh is back to its state before the command
                     // when the failure is reported.
                     m_fillLaminaLoopsCMD.Undo(SubDExec.ControlMesh);
-                    return new GeomCommandExecutionResult(GeomOperationTypes.Unknown);
+                    return new GeomCommandExecutionResult(GeomOperationTypes.None);
                 }
                 // Remove the topology of to-be-fused surface.
                 m_deleteTopoCMD = new IwDeleteTopologyPMO(usedFaceSet);
@@ -421,7 +421,7 @@ namespace Teltazo.SubCommands
             {
                 m_fillLaminaLoopsCMD.Undo(SubDExec.ControlMesh);
             }
-            return (GeomOperationTypes.Topological | GeomOperationTypes.Alignment | GeomOperationTypes.Attributes);
+            return (GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry);
         }
                 /// <summary>
         /// Returns the name of the command to be shown in the History Dialog.

@@ -106,7 +106,7 @@ namespace Teltazo.SubCommands
             // Without a selection there is nothing to relax, so the command fails before touching
             // the mesh.
             if (currentSelection == null)
-                return new GeomCommandExecutionResult(GeomOperationTypes.OperationFailed | GeomOperationTypes.NothingSelected);
+                return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.None);
 
             // get a hash set of t vertices
             var tverts = new HashSet<IwPolyEdge>();
@@ -139,15 +139,15 @@ namespace Teltazo.SubCommands
             m_moveVertices.ExecuteCommand(SubDExec.ControlMesh);
 
             // invalidation
-            SubDExec.Invalidate(ValidationTypes.Vertices);
+            SubDExec.Invalidate(ValidationTypes.Geometry);
             SubDExec.Invalidate(ValidationTypes.Geometry);
 
-            var result = new GeomCommandExecutionResult(GeomOperationTypes.OperationSucceeded |
-                                                        GeomOperationTypes.ModifiedVertexTopology |
-                                                        GeomOperationTypes.ModifiedEdgeTopology |
-                                                        GeomOperationTypes.ModifiedFaceTopology |
-                                                        GeomOperationTypes.ModifiedMesh |
-                                                        GeomOperationTypes.ModifiedMetadata);
+            var result = new GeomCommandExecutionResult(GeomOperationTypes.None |
+                                                        GeomOperationTypes.Topology |
+                                                        GeomOperationTypes.Topology |
+                                                        GeomOperationTypes.Topology |
+                                                        GeomOperationTypes.ControlAndSubD |
+                                                        GeomOperationTypes.GraphicalChangeOnly);
             return result;
         }
 
@@ -156,9 +156,9 @@ namespace Teltazo.SubCommands
         {
             // Assumes ExecuteInternal ran, since m_moveVertices is only assigned there.
             m_moveVertices.Undo(SubDExec.ControlMesh);
-            var result = GeomOperationTypes.OperationSucceeded |
-                         GeomOperationTypes.ModifiedVertexTopology |
-                         GeomOperationTypes.ModifiedMetadata;
+            var result = GeomOperationTypes.None |
+                         GeomOperationTypes.Topology |
+                         GeomOperationTypes.GraphicalChangeOnly;
 
             return result;
         }

@@ -45,8 +45,8 @@ public class TopoRemoveAllReferenceMeshConstraint : SubDCommand {
     /// </summary>
     /// <returns>GeomCommandExecutionResult.</returns>
     protected override GeomCommandExecutionResult ExecuteInternal() {
-        SubDExec.Invalidate(ValidationTypes.ControlMesh);
-        SubDExec.Invalidate(ValidationTypes.ControlMeshTransient);
+        SubDExec.Invalidate(ValidationTypes.Geometry);
+        SubDExec.Invalidate(ValidationTypes.Geometry);
 
         // Every mesh vertex is used, whatever the selection is.
         IwTArray<IwPolyVertex> selectedVertices = SubDExec.ControlMesh.GetPolyVertices();
@@ -57,7 +57,7 @@ public class TopoRemoveAllReferenceMeshConstraint : SubDCommand {
         // is.
         m_removeReferenceConstraintCMD.ExecuteCommand(SubDExec.ControlMesh);
 
-        return new GeomCommandExecutionResult(GeomOperationTypes.Vertices | GeomOperationTypes.Topology | GeomOperationTypes.Edits | GeomOperationTypes.Constraints | GeomOperationTypes.Geometry);
+        return new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry);
     }
 
     /// <summary>
@@ -70,7 +70,7 @@ public class TopoRemoveAllReferenceMeshConstraint : SubDCommand {
         // null.
         m_removeReferenceConstraintCMD.Undo(SubDExec.ControlMesh);
 
-        return GeomOperationTypes.Vertices | GeomOperationTypes.Topology | GeomOperationTypes.Edits | GeomOperationTypes.Geometry;
+        return GeomOperationTypes.Geometry | GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry;
     }
 
     /// <summary>

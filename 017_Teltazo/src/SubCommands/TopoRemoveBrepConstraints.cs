@@ -97,8 +97,8 @@ public class TopoRemoveBrepConstraints : SubDCommand {
         // Undo.
         SubDExec.BrepConstraintTweakerReset();
 
-        SubDExec.Invalidate(ValidationTypes.ControlMesh);
-        SubDExec.Invalidate(ValidationTypes.ControlMeshTransient);
+        SubDExec.Invalidate(ValidationTypes.Geometry);
+        SubDExec.Invalidate(ValidationTypes.Geometry);
 
         IwTArray<IwPolyVertex> selectedVertices = null;
         if (RemoveAllConstriants) {
@@ -217,7 +217,7 @@ public class TopoRemoveBrepConstraints : SubDCommand {
         // Disposing the constraint brep object is not reversed by Undo.
         SubDExec.GetConstraintBrepObject()?.Dispose();
 
-        return new GeomCommandExecutionResult(GeomOperationTypes.Vertices | GeomOperationTypes.Topology | GeomOperationTypes.Edits | GeomOperationTypes.Constraints | GeomOperationTypes.Geometry);
+        return new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry);
     }
 
     /// <summary>
@@ -237,7 +237,7 @@ public class TopoRemoveBrepConstraints : SubDCommand {
         m_removeVerticesOverrideAttributePMO?.Undo(SubDExec.ControlMesh);
         m_removeMultiSurfaceVerticesConstraintPMO?.Undo(SubDExec.ControlMesh);
 
-        return GeomOperationTypes.Vertices | GeomOperationTypes.Topology | GeomOperationTypes.Edits | GeomOperationTypes.Geometry;
+        return GeomOperationTypes.Geometry | GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry;
     }
 
     /// <summary>

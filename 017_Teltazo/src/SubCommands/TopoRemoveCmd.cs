@@ -115,12 +115,12 @@ namespace Teltazo.SubCommands
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
             // This command requires a valid segmentation, so if an invalid segmentation is present, clean it up now.
-            SubDExec?.Invalidate(ValidationTypes.Segmentation);
+            SubDExec?.Invalidate(ValidationTypes.None);
 
             // This command causes the control mesh to need a cage facet refit prior to tessellation.
-            SubDExec?.Invalidate(ValidationTypes.FacetingFitting);
+            SubDExec?.Invalidate(ValidationTypes.MeshGraphics);
 
-            var geomCommandExecutionResult = new GeomCommandExecutionResult(GeomOperationTypes.DeleteCreate);
+            var geomCommandExecutionResult = new GeomCommandExecutionResult(GeomOperationTypes.Topology);
             if (SubDExec != null)
             {
                 IwPolyBrep controlMesh = SubDExec.ControlMesh;
@@ -246,7 +246,7 @@ namespace Teltazo.SubCommands
                 m_removeNurbTopo = null;
             }
 
-            return GeomOperationTypes.DeleteCreate;
+            return GeomOperationTypes.Topology;
         }
 
         public override string GetTypeName() => GetCommandName();

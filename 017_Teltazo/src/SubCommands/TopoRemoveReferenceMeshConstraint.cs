@@ -46,9 +46,9 @@ public class TopoRemoveReferenceMeshConstraint : SubDCommand {
     /// </summary>
     /// <returns>GeomCommandExecutionResult.</returns>
     protected override GeomCommandExecutionResult ExecuteInternal() {
-        SubDExec.Invalidate(ValidationTypes.ControlMesh);
+        SubDExec.Invalidate(ValidationTypes.Geometry);
         // The second call also includes ControlMesh, so the first call is a duplicate of it.
-        SubDExec.Invalidate(ValidationTypes.ControlMesh | ValidationTypes.ShadedSubDMesh | ValidationTypes.UitranslatedSubDMesh | ValidationTypes.CageMaterial | ValidationTypes.RendablaBrep);
+        SubDExec.Invalidate(ValidationTypes.Geometry | ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics | ValidationTypes.Shader | ValidationTypes.MeshGraphics);
 
         IwTArray<IwPolyVertex> selectedVertices = SubDExec.CurrentSelection.GetPolyVertices();
         if (SubDExec.RefMeshConstraintTweaker != null) {
@@ -112,7 +112,7 @@ public class TopoRemoveReferenceMeshConstraint : SubDCommand {
         m_removeReferenceConstraintCMD = new IwUnConstrainFromReferenceMeshPMO(selectedVertices);
         m_removeReferenceConstraintCMD.ExecuteCommand(SubDExec.ControlMesh);
 
-        return new GeomCommandExecutionResult(GeomOperationTypes.DisplayBrep);
+        return new GeomCommandExecutionResult(GeomOperationTypes.GraphicalChangeOnly);
     }
 
     /// <summary>
@@ -131,7 +131,7 @@ public class TopoRemoveReferenceMeshConstraint : SubDCommand {
             m_refMeshTweakTableUndo = null;
         }
 
-        return GeomOperationTypes.DisplayBrep;
+        return GeomOperationTypes.GraphicalChangeOnly;
     }
 
     /// <summary>

@@ -43,7 +43,7 @@ public class TopoSelectAllCmd : AbstractSubObjectCommand
     {
         // SubDInvalid marks the type as not yet chosen; the first run fixes it, and it is
         // persisted so that a redo keeps the same type.
-        m_selectionType = TopologyType.SubDInvalid;
+        m_selectionType = TopologyType.Unknown;
     }
 
     protected override void Dispose(bool disposing)
@@ -65,7 +65,7 @@ public class TopoSelectAllCmd : AbstractSubObjectCommand
             AbsExec.CurrentSelection = AbstractTopologySelection.CreateSelection(AbsExec, TopologyType.Face);
         }
 
-        if (m_selectionType == TopologyType.SubDInvalid)
+        if (m_selectionType == TopologyType.Unknown)
         {
             m_selectionType = AbsExec.CurrentSelection.SelectionType;
         }
@@ -76,7 +76,7 @@ public class TopoSelectAllCmd : AbstractSubObjectCommand
         AbsExec.CurrentSelection = AbstractTopologySelection.CreateSelection(AbsExec, m_selectionType);
         AbsExec.CurrentSelection.SelectAll();
 
-        return new GeomCommandExecutionResult(GeomOperationTypes.TopologyDisplayLevel)
+        return new GeomCommandExecutionResult(GeomOperationTypes.GraphicalChangeOnly)
         {
             NewSelection = AbsExec.CurrentSelection,
         };
@@ -98,7 +98,7 @@ public class TopoSelectAllCmd : AbstractSubObjectCommand
 
         AbsExec.CurrentSelection = sel;
 
-        return GeomOperationTypes.CommandTypeDisplayAll | GeomOperationTypes.SnapTypeGridOrAAGridOrPolar;
+        return GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.GraphicalChangeOnly;
     }
 
     public override string GetTypeName()

@@ -73,7 +73,7 @@ public class TopoSelectInvertCmd : AbstractSubObjectCommand
             }
         }
 
-        return new GeomCommandExecutionResult(GeomOperationTypes.TopologyDisplayLevel);
+        return new GeomCommandExecutionResult(GeomOperationTypes.GraphicalChangeOnly);
     }
 
     protected override GeomOperationTypes UndoInternal(
@@ -97,7 +97,7 @@ public class TopoSelectInvertCmd : AbstractSubObjectCommand
 
         AbsExec.CurrentSelection = sel;
 
-        return GeomOperationTypes.CommandTypeDisplayAll | GeomOperationTypes.SnapTypeGridOrAAGridOrPolar;
+        return GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.GraphicalChangeOnly;
     }
 
     public override string GetTypeName()

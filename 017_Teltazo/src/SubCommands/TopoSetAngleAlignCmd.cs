@@ -18,7 +18,7 @@ namespace Teltazo.SubCommands
     /// The default of 0 lies outside the 5 to 355 range; the constructor overwrites it with the
     /// measured angle.
     /// </summary>
-    [AngleParam(AngleUnits.DEGREES, Title = "Rotation Angle", Default = 0.0, Min = 5.0, Max = 355.0, Inc = 3.0)]
+    [AngleParam(AngleUnits.Degrees, Title = "Rotation Angle", Default = 0.0, Min = 5.0, Max = 355.0, Inc = 3.0)]
     [DialogDefaultable]
     public Angle DesiredAngle
     {
@@ -40,7 +40,7 @@ namespace Teltazo.SubCommands
       if (!GetAngleDegBetweenSelectedFacesWithSharedEdge(SubDExec, out m_currentAngle))
         IwAssert.Fails();
 
-      DesiredAngle = new Angle(AngleUnits.DEGREES, m_currentAngle);
+      DesiredAngle = new Angle(AngleUnits.Degrees, m_currentAngle);
     }
 
     public override string GetTypeName()
@@ -68,8 +68,8 @@ namespace Teltazo.SubCommands
 
     protected override GeomCommandExecutionResult ExecuteInternal()
     {
-      SubDExec.Invalidate(ValidationTypes.ControlMesh_IDMapperTypes);
-      SubDExec.Invalidate(ValidationTypes.ControlMesh_FlagsUpToDate);
+      SubDExec.Invalidate(ValidationTypes.None);
+      SubDExec.Invalidate(ValidationTypes.None);
 
       var moveToOffsetMap = new Dictionary<IwPolyVertex, IwVector3d>();
 
@@ -139,7 +139,7 @@ namespace Teltazo.SubCommands
 
       SubDExec.SnapVerticesToReferenceOrSymmetryPlane(moveToOffsetMap);
 
-      return new GeomCommandExecutionResult(GeomOperationTypes.InternalDataModified | GeomOperationTypesHelper.AffectsUndoHistory | GeomOperationTypesHelper.AffectsDataModeling);
+      return new GeomCommandExecutionResult(GeomOperationTypes.All | GeomOperationTypesHelper.AffectsUndoHistory | GeomOperationTypesHelper.AffectsDataModeling);
     }
 
     protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
@@ -147,7 +147,7 @@ namespace Teltazo.SubCommands
       // Assumes ExecuteInternal has run, because m_moveVerticesCMD is created there.
       m_moveVerticesCMD.Undo(SubDExec.ControlMesh);
 
-      return GeomOperationTypes.InternalDataModified | GeomOperationTypesHelper.AffectsUndoHistory | GeomOperationTypesHelper.AffectsDataModeling;
+      return GeomOperationTypes.All | GeomOperationTypesHelper.AffectsUndoHistory | GeomOperationTypesHelper.AffectsDataModeling;
     }
 
 

@@ -14,7 +14,7 @@ namespace Teltazo.SubCommands
   [PersistedContract("psiw.subcommands.toposetlengthdistcmd", 1)]
   public class TopoSetLengthDistCmd : InteractiveSubDCommand
   {
-    [DistanceParam(DistanceUnits.UNIVERSAL, Title = "Desired Length", Min = 0.0, Inc = 1.0)]
+    [DistanceParam(DistanceUnits.Universal, Title = "Desired Length", Min = 0.0, Inc = 1.0)]
     [DialogDefaultable]
     public Distance DesiredLength
     {
@@ -62,7 +62,7 @@ namespace Teltazo.SubCommands
         m_currentLength = startPoint.Length();
       }
 
-      DesiredLength = new Distance(DistanceUnits.UNIVERSAL, m_currentLength);
+      DesiredLength = new Distance(DistanceUnits.Universal, m_currentLength);
     }
 
     protected override void Dispose(bool disposing)
@@ -80,8 +80,8 @@ namespace Teltazo.SubCommands
 
     protected override GeomCommandExecutionResult ExecuteInternal()
     {
-      SubDExec.Invalidate(ValidationTypes.ControlMesh_IDMapperTypes);
-      SubDExec.Invalidate(ValidationTypes.ControlMesh_FlagsUpToDate);
+      SubDExec.Invalidate(ValidationTypes.None);
+      SubDExec.Invalidate(ValidationTypes.None);
 
       // Code start
 
@@ -203,7 +203,7 @@ namespace Teltazo.SubCommands
 
       SubDExec.SnapVerticesToReferenceOrSymmetryPlane(moveToOffsetMap);
 
-      return new GeomCommandExecutionResult(GeomOperationTypes.InternalDataModified | GeomOperationTypesHelper.AffectsUndoHistory | GeomOperationTypesHelper.AffectsDataModeling);
+      return new GeomCommandExecutionResult(GeomOperationTypes.All | GeomOperationTypesHelper.AffectsUndoHistory | GeomOperationTypesHelper.AffectsDataModeling);
     }
 
     protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
@@ -211,7 +211,7 @@ namespace Teltazo.SubCommands
       // Assumes ExecuteInternal has run, because m_moveVerticesCMD is created there.
       m_moveVerticesCMD.Undo(SubDExec.ControlMesh);
 
-      return GeomOperationTypes.InternalDataModified | GeomOperationTypesHelper.AffectsUndoHistory | GeomOperationTypesHelper.AffectsDataModeling;
+      return GeomOperationTypes.All | GeomOperationTypesHelper.AffectsUndoHistory | GeomOperationTypesHelper.AffectsDataModeling;
     }
 
     public override string GetName()

@@ -86,8 +86,8 @@ public class TopoSetReferenceMeshConstraint : SubDCommand {
     /// </summary>
     /// <returns>GeomCommandExecutionResult.</returns>
     protected override GeomCommandExecutionResult ExecuteInternal() {
-        SubDExec.Invalidate(ValidationTypes.ControlMesh);
-        SubDExec.Invalidate(ValidationTypes.ControlMeshTransient);
+        SubDExec.Invalidate(ValidationTypes.Geometry);
+        SubDExec.Invalidate(ValidationTypes.Geometry);
 
         // Read up front; the snap below runs only when this mode is on, whether or not a
         // constraint was set.
@@ -109,7 +109,7 @@ public class TopoSetReferenceMeshConstraint : SubDCommand {
             m_moveVertsPMO = newMoveVertPMO;
         }
 
-        return new GeomCommandExecutionResult(GeomOperationTypes.Vertices | GeomOperationTypes.Topology | GeomOperationTypes.Edits | GeomOperationTypes.Constraints | GeomOperationTypes.Geometry);
+        return new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry);
     }
 
     /// <summary>
@@ -122,7 +122,7 @@ public class TopoSetReferenceMeshConstraint : SubDCommand {
         m_moveVertsPMO?.Undo(SubDExec.ControlMesh);
         m_setReferenceConstraintCMD?.Undo(SubDExec.ControlMesh);
 
-        return GeomOperationTypes.Vertices | GeomOperationTypes.Topology | GeomOperationTypes.Edits | GeomOperationTypes.Geometry;
+        return GeomOperationTypes.Geometry | GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry;
     }
 
     /// <summary>

@@ -56,8 +56,8 @@ namespace Teltazo.SubCommands
 
 		protected override GeomCommandExecutionResult ExecuteInternal()
 		{
-			SubDExec.Invalidate(ValidationTypes.VerifyControlNet);
-			SubDExec.Invalidate(ValidationTypes.RebuildSubD);
+			SubDExec.Invalidate(ValidationTypes.None);
+			SubDExec.Invalidate(ValidationTypes.Geometry);
 			// Read before any change so the snap decision reflects the state at execution time.
 			bool constrainToReference = SubDExec.IsConstrainedToReferenceGeometry;
 			IwTArray<IwPolyVertex> vertices = SubDExec.CurrentSelection.GetPolyVertices();
@@ -74,7 +74,7 @@ namespace Teltazo.SubCommands
 				SnapVerticesToOpenMeshEdge(vertices, SubDExec, out newMoveVertPMO);
 				m_moveVertsPMO = newMoveVertPMO;
 			}
-			return new GeomCommandExecutionResult(GeomOperationTypes.Unstable);
+			return new GeomCommandExecutionResult(GeomOperationTypes.Error);
 		}
 
 		protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
@@ -86,7 +86,7 @@ namespace Teltazo.SubCommands
 			{
 				m_setConstraintMeshEdgeCMD.Undo(SubDExec.ControlMesh);
 			}
-			return GeomOperationTypes.Topology | GeomOperationTypes.Vector3DAttributes;
+			return GeomOperationTypes.Topology | GeomOperationTypes.Geometry;
 		}
 
 		public override string GetName()

@@ -49,8 +49,8 @@ namespace Teltazo.SubCommands
         /// </summary>
         protected  override GeomCommandExecutionResult ExecuteInternal()
         {
-            SubDExec.Invalidate(ValidationTypes.kMesh);
-            SubDExec.Invalidate(ValidationTypes.kSubD);
+            SubDExec.Invalidate(ValidationTypes.MeshGraphics);
+            SubDExec.Invalidate(ValidationTypes.Geometry);
 
             IwTArray<IwPolyVertex> selectedVertices = new IwTArray<IwPolyVertex>();
             SubDExec.ControlMesh.GetPolyVertices(selectedVertices);

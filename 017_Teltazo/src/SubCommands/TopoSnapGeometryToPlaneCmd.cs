@@ -43,8 +43,8 @@ namespace Teltazo.SubCommands
         {
             // Triangles and object space are invalidated before any vertex moves, so cached data
             // is rebuilt from the moved mesh.
-            SubDExec.Invalidate(ValidationTypes.kTriangles);
-            SubDExec.Invalidate(ValidationTypes.kObjectSpace);
+            SubDExec.Invalidate(ValidationTypes.MeshGraphics);
+            SubDExec.Invalidate(ValidationTypes.Geometry);
 
             IwTArray<IwPolyVertex> selectedIwPolyVertices = SubDExec.CurrentSelection.GetPolyVertices();
 
@@ -68,17 +68,17 @@ namespace Teltazo.SubCommands
             SubDExec.SnapVerticesToReferenceOrSymmetryPlane(vertexMovements);
 
             return new GeomCommandExecutionResult(
-                GeomOperationTypes.kFaceSpaceChanged
-                | GeomOperationTypes.kVertexSpaceChanged
-                | GeomOperationTypes.kHalfEdgeSpaceChanged
-                | GeomOperationTypes.kObjectSpaceChanged
-                | GeomOperationTypes.kCreatedNewVertexData);
+                GeomOperationTypes.Topology
+                | GeomOperationTypes.Geometry
+                | GeomOperationTypes.Topology
+                | GeomOperationTypes.All
+                | GeomOperationTypes.ControlAndSubD);
         }
 
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
         {
             m_moveVerticesCMD.Undo(SubDExec.ControlMesh);
-            return GeomOperationTypes.kFaceSpaceChanged | GeomOperationTypes.kVertexSpaceChanged | GeomOperationTypes.kHalfEdgeSpaceChanged | GeomOperationTypes.kObjectSpaceChanged;
+            return GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Topology | GeomOperationTypes.All;
         }
 
         public override string GetName()

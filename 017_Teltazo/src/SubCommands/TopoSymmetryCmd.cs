@@ -96,8 +96,8 @@ namespace Teltazo.SubCommands
 
             IwTArray<IwPolyVertex> verticesToBeMirrored = new IwTArray<IwPolyVertex>();
 
-            SubDExec.Invalidate(ValidationTypes.BrepAndTessellation);
-            SubDExec.Invalidate(ValidationTypes.TessellationAndLimitSurface);
+            SubDExec.Invalidate(ValidationTypes.MeshGraphics);
+            SubDExec.Invalidate(ValidationTypes.MeshGraphics);
 
             PolyFaceSelection selectedFaces = SubDExec.CurrentSelection as PolyFaceSelection;
             PolyEdgeSelection selectedEdges = SubDExec.CurrentSelection as PolyEdgeSelection;
@@ -123,7 +123,7 @@ namespace Teltazo.SubCommands
                     // changed.
                     if (polyEdge == null)
                     {
-                        return new GeomCommandExecutionResult(GeomOperationTypes.NoChange);
+                        return new GeomCommandExecutionResult(GeomOperationTypes.None);
                     }
                     if (!addedVertices.Contains(polyEdge.StartVertex))
                     {
@@ -150,7 +150,7 @@ namespace Teltazo.SubCommands
                 {
                     if (polyFace == null)
                     {
-                        return new GeomCommandExecutionResult(GeomOperationTypes.NoChange);
+                        return new GeomCommandExecutionResult(GeomOperationTypes.None);
                     }
                     polyFace.GetPolyVerticesFaster(tempVertices);
                     foreach (IwPolyVertex vertex in tempVertices)
@@ -169,13 +169,13 @@ namespace Teltazo.SubCommands
             {
                 if (SubDExec.SymmetryType == IwSymmetryType.NoSymmetry)
                 {
-                    SubDExec.SymmetryType = IwSymmetryType.XPlane;
+                    SubDExec.SymmetryType = IwSymmetryType.ZSymmetry;
                     SubDExec.SymmetryPlane = m_predefinedSymmetryPlane;
                     SubDExec.BothSidesOfSymmetryAreVisible = true;
                 }
-                else if (SubDExec.SymmetryType == IwSymmetryType.XPlane)
+                else if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
                 {
-                    SubDExec.SymmetryType = IwSymmetryType.XYPlane;
+                    SubDExec.SymmetryType = IwSymmetryType.ZSymmetry;
                     IwAxis2Placement oldPlane = SubDExec.SymmetryPlane;
                     IwVector3d z1 = oldPlane.ZAxis;
                     IwVector3d z2 = m_predefinedSymmetryPlane.ZAxis;
@@ -184,7 +184,7 @@ namespace Teltazo.SubCommands
                     // mirror.
                     if (z1.Dot(z2) > 0.5)
                     {
-                        return new GeomCommandExecutionResult(GeomOperationTypes.NoChange);
+                        return new GeomCommandExecutionResult(GeomOperationTypes.None);
                     }
                     // Here * is the cross product. x = z1 × z2 runs along the line where the two
                     // planes meet. y = x × z1 lies in the old plane, perpendicular to that line,
@@ -200,9 +200,9 @@ namespace Teltazo.SubCommands
                     SubDExec.SymmetryPlane = new IwAxis2Placement(intersectionPoint, y, x);
 
                 }
-                else if (SubDExec.SymmetryType == IwSymmetryType.XYPlane)
+                else if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
                 {
-                    SubDExec.SymmetryType = IwSymmetryType.Unrestricted;
+                    SubDExec.SymmetryType = IwSymmetryType.NoSymmetry;
                 }
             }
 
@@ -210,7 +210,7 @@ namespace Teltazo.SubCommands
             // need any.
             if (verticesToBeMirrored.Size < 2 && !m_predefinedPlane)
             {
-                return new GeomCommandExecutionResult(GeomOperationTypes.NoChange);
+                return new GeomCommandExecutionResult(GeomOperationTypes.None);
             }
 
             IwPolyBrep controlMesh = SubDExec.ControlMesh;
@@ -248,7 +248,7 @@ namespace Teltazo.SubCommands
                         IwPolyEdge secondEdge = polyEdges[i];
                         if (firstEdge == null || secondEdge == null)
                         {
-                            return new GeomCommandExecutionResult(GeomOperationTypes.NoChange);
+                            return new GeomCommandExecutionResult(GeomOperationTypes.None);
                         }
                         // Crosses the first edge with each later edge until a pair that is not
                         // parallel gives a usable normal. The origin is then moved onto the first
@@ -369,11 +369,11 @@ namespace Teltazo.SubCommands
                         continue;
                     }
                     IwPointClassification classification = IwGeometryUtilities.PlaneClassifyPoint(origin, normalOfVerticesToBeMirrored, vertex.Point, distCriterion);
-                    if (classification == IwPointClassification.Lower)
+                    if (classification == IwPointClassification.Inside)
                     {
                         sum1++;
                     }
-                    if (classification == IwPointClassification.Upper)
+                    if (classification == IwPointClassification.Outside)
                     {
                         sum2++;
                     }
@@ -397,7 +397,7 @@ namespace Teltazo.SubCommands
                 }
                 if (SubDExec.SymmetryType == IwSymmetryType.NoSymmetry)
                 {
-                    SubDExec.SymmetryType = IwSymmetryType.XPlane;
+                    SubDExec.SymmetryType = IwSymmetryType.ZSymmetry;
                     SubDExec.BothSidesOfSymmetryAreVisible = true;
                     // The plane is spanned by two unit vectors perpendicular to the normal, so its
                     // ZAxis lies along the normal that 405 reads back.
@@ -406,9 +406,9 @@ namespace Teltazo.SubCommands
                     newPlane.SetCanonical(origin, uVec, vVec);
                     SubDExec.SymmetryPlane = newPlane;
                 }
-                else if (SubDExec.SymmetryType == IwSymmetryType.XPlane)
+                else if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
                 {
-                    SubDExec.SymmetryType = IwSymmetryType.XYPlane;
+                    SubDExec.SymmetryType = IwSymmetryType.ZSymmetry;
                     IwAxis2Placement oldPlane = SubDExec.SymmetryPlane;
                     IwVector3d z1 = oldPlane.ZAxis;
                     IwVector3d z2 = normalOfVerticesToBeMirrored;
@@ -417,7 +417,7 @@ namespace Teltazo.SubCommands
                     // mirror, so the command returns NoChange.
                     if (z1.Dot(z2) > 0.5)
                     {
-                        return new GeomCommandExecutionResult(GeomOperationTypes.NoChange);
+                        return new GeomCommandExecutionResult(GeomOperationTypes.None);
                     }
                     // Same construction as the preset branch. The picked normal is replaced by y,
                     // which lies in the old plane, so the two mirror planes end up exactly
@@ -435,9 +435,9 @@ namespace Teltazo.SubCommands
                     // For the XYPlane stage, 409 reads it back as XAxis.
                     SubDExec.SymmetryPlane = new IwAxis2Placement(intersectionPoint, y, x);
                 }
-                else if (SubDExec.SymmetryType == IwSymmetryType.XYPlane)
+                else if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
                 {
-                    SubDExec.SymmetryType = IwSymmetryType.Unrestricted;
+                    SubDExec.SymmetryType = IwSymmetryType.NoSymmetry;
                     IwAxis2Placement oldPlane = SubDExec.SymmetryPlane;
                     IwVector3d faceCenterPoint;
                     // The new origin is the point shared by the picked plane and the two existing
@@ -460,11 +460,11 @@ namespace Teltazo.SubCommands
             // below.
             IwVector3d normalVectorOfSymmetryPlane = SubDExec.SymmetryPlane.ZAxis;
 
-            if (SubDExec.SymmetryType == IwSymmetryType.XYPlane)
+            if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
             {
                 normalVectorOfSymmetryPlane = SubDExec.SymmetryPlane.XAxis;
             }
-            else if (SubDExec.SymmetryType == IwSymmetryType.Unrestricted)
+            else if (SubDExec.SymmetryType == IwSymmetryType.NoSymmetry)
             {
                 normalVectorOfSymmetryPlane = SubDExec.SymmetryPlane.YAxis;
             }
@@ -475,15 +475,15 @@ namespace Teltazo.SubCommands
                 // Disposed vertices and vertices without edges are skipped.
                 if (!vertex.IsDisposed && vertex.FirstPolyEdge != null && ConstrainVertices)
                 {
-                    if (SubDExec.SymmetryType == IwSymmetryType.XPlane)
+                    if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
                     {
                         vertex.IsOnSymmetryZPlane = true;
                     }
-                    else if (SubDExec.SymmetryType == IwSymmetryType.XYPlane)
+                    else if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
                     {
                         vertex.IsOnSymmetryXPlane = true;
                     }
-                    else if (SubDExec.SymmetryType == IwSymmetryType.Unrestricted)
+                    else if (SubDExec.SymmetryType == IwSymmetryType.NoSymmetry)
                     {
                         vertex.IsOnSymmetryYPlane = true;
                     }
@@ -525,14 +525,14 @@ namespace Teltazo.SubCommands
                 foreach (IwPolyVertex vertex in vertices)
                 {
                     IwPointClassification classification = IwGeometryUtilities.PlaneClassifyPoint(SubDExec.SymmetryPlane.Origin, normalVectorOfSymmetryPlane, vertex.Point, distCriterion);
-                    if (classification == IwPointClassification.Lower)
+                    if (classification == IwPointClassification.Inside)
                     {
                         onPlane = false;
                         face0 = true;
                         vSum0++;
                         distFaceToBeDeleted += IwGeometryUtilities.PlanePointDistance(SubDExec.SymmetryPlane.Origin, normalVectorOfSymmetryPlane, vertex.Point);
                     }
-                    if (classification == IwPointClassification.Upper)
+                    if (classification == IwPointClassification.Outside)
                     {
                         onPlane = false;
                         face1 = true;
@@ -597,39 +597,39 @@ namespace Teltazo.SubCommands
                         if (!vertex.IsOnSymmetryZPlane && !vertex.IsOnSymmetryYPlane && !vertex.IsOnSymmetryXPlane && !finalVertices.ContainsKey(vertex) && ConstrainVertices)
                         {
                             IwPointClassification classification = IwGeometryUtilities.PlaneClassifyPoint(SubDExec.SymmetryPlane.Origin, normalVectorOfSymmetryPlane, vertex.Point, distCriterion);
-                            if (switchSigns && classification == IwPointClassification.Upper)
+                            if (switchSigns && classification == IwPointClassification.Outside)
                             {
                                 IwVector3d fp;
                                 IwGeometryUtilities.PointProjectToPlane(vertex.Point, SubDExec.SymmetryPlane.Origin, normalVectorOfSymmetryPlane, out fp);
 
                                 finalVertices.Add(vertex, fp - vertex.Point);
-                                if (SubDExec.SymmetryType == IwSymmetryType.XPlane)
+                                if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
                                 {
                                     vertex.IsOnSymmetryZPlane = true;
                                 }
-                                if (SubDExec.SymmetryType == IwSymmetryType.XYPlane)
+                                if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
                                 {
                                     vertex.IsOnSymmetryXPlane = true;
                                 }
-                                if (SubDExec.SymmetryType == IwSymmetryType.Unrestricted)
+                                if (SubDExec.SymmetryType == IwSymmetryType.NoSymmetry)
                                 {
                                     vertex.IsOnSymmetryYPlane = true;
                                 }
                             }
-                            if (deleted && classification == IwPointClassification.Lower)
+                            if (deleted && classification == IwPointClassification.Inside)
                             {
                                 IwVector3d fp;
                                 IwGeometryUtilities.PointProjectToPlane(vertex.Point, SubDExec.SymmetryPlane.Origin, normalVectorOfSymmetryPlane, out fp);
                                 finalVertices.Add(vertex, fp - vertex.Point);
-                                if (SubDExec.SymmetryType == IwSymmetryType.XPlane)
+                                if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
                                 {
                                     vertex.IsOnSymmetryZPlane = true;
                                 }
-                                if (SubDExec.SymmetryType == IwSymmetryType.XYPlane)
+                                if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
                                 {
                                     vertex.IsOnSymmetryXPlane = true;
                                 }
-                                if (SubDExec.SymmetryType == IwSymmetryType.Unrestricted)
+                                if (SubDExec.SymmetryType == IwSymmetryType.NoSymmetry)
                                 {
                                     vertex.IsOnSymmetryYPlane = true;
                                 }
@@ -665,30 +665,30 @@ namespace Teltazo.SubCommands
                 {
                     if (vertex.IsLaminaVertex() && ConstrainVertices)
                     {
-                        if (SubDExec.SymmetryType == IwSymmetryType.XPlane)
+                        if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
                         {
                             vertex.IsOnSymmetryZPlane = true;
                         }
-                        else if (SubDExec.SymmetryType == IwSymmetryType.XYPlane)
+                        else if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
                         {
                             vertex.IsOnSymmetryXPlane = true;
                         }
-                        else if (SubDExec.SymmetryType == IwSymmetryType.Unrestricted)
+                        else if (SubDExec.SymmetryType == IwSymmetryType.NoSymmetry)
                         {
                             vertex.IsOnSymmetryYPlane = true;
                         }
                     }
                     else
                     {
-                        if (SubDExec.SymmetryType == IwSymmetryType.XPlane)
+                        if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
                         {
                             vertex.IsOnSymmetryZPlane = false;
                         }
-                        if (SubDExec.SymmetryType == IwSymmetryType.XYPlane)
+                        if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
                         {
                             vertex.IsOnSymmetryXPlane = false;
                         }
-                        if (SubDExec.SymmetryType == IwSymmetryType.Unrestricted)
+                        if (SubDExec.SymmetryType == IwSymmetryType.NoSymmetry)
                         {
                             vertex.IsOnSymmetryYPlane = false;
                         }
@@ -701,30 +701,30 @@ namespace Teltazo.SubCommands
                     if (ConstrainVertices && vertex.Point.DistanceBetween(p) < distCriterion)
                     {
                         finalVertices.Add(vertex, p - vertex.Point);
-                        if (SubDExec.SymmetryType == IwSymmetryType.XPlane)
+                        if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
                         {
                             vertex.IsOnSymmetryZPlane = true;
                         }
-                        if (SubDExec.SymmetryType == IwSymmetryType.XYPlane)
+                        if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
                         {
                             vertex.IsOnSymmetryXPlane = true;
                         }
-                        if (SubDExec.SymmetryType == IwSymmetryType.Unrestricted)
+                        if (SubDExec.SymmetryType == IwSymmetryType.NoSymmetry)
                         {
                             vertex.IsOnSymmetryYPlane = true;
                         }
                     }
                     else
                     {
-                        if (SubDExec.SymmetryType == IwSymmetryType.XPlane)
+                        if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
                         {
                             vertex.IsOnSymmetryZPlane = false;
                         }
-                        if (SubDExec.SymmetryType == IwSymmetryType.XYPlane)
+                        if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
                         {
                             vertex.IsOnSymmetryXPlane = false;
                         }
-                        if (SubDExec.SymmetryType == IwSymmetryType.Unrestricted)
+                        if (SubDExec.SymmetryType == IwSymmetryType.NoSymmetry)
                         {
                             vertex.IsOnSymmetryYPlane = false;
                         }
@@ -796,7 +796,7 @@ namespace Teltazo.SubCommands
             m_deleteModCmd = null;
             m_moveVerticesPMO = null;
             m_removeAttributes = null;
-            GeomCommandExecutionResult result = new GeomCommandExecutionResult(GeomOperationTypes.ModelTopologyMajor | GeomOperationTypes.ModelGeometry);
+            GeomCommandExecutionResult result = new GeomCommandExecutionResult(GeomOperationTypes.Topology | GeomOperationTypes.Geometry);
             // The selection is replaced with a new one of the same kind, since the selected
             // elements may have been deleted.
             if (SubDExec.CurrentSelection is PolyFaceSelection)
@@ -834,19 +834,19 @@ namespace Teltazo.SubCommands
             }
             // Steps the symmetry stage back by one, the reverse of the advance made in
             // ExecuteInternal.
-            if (SubDExec.SymmetryType == IwSymmetryType.Unrestricted)
+            if (SubDExec.SymmetryType == IwSymmetryType.NoSymmetry)
             {
-                SubDExec.SymmetryType = IwSymmetryType.XYPlane;
+                SubDExec.SymmetryType = IwSymmetryType.ZSymmetry;
             }
-            else if (SubDExec.SymmetryType == IwSymmetryType.XYPlane)
+            else if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
             {
-                SubDExec.SymmetryType = IwSymmetryType.XPlane;
+                SubDExec.SymmetryType = IwSymmetryType.ZSymmetry;
             }
             else
             {
                 SubDExec.SymmetryType = IwSymmetryType.NoSymmetry;
             }
-            return GeomOperationTypes.ModelGeometry | GeomOperationTypes.ModelTopologyMajor;
+            return GeomOperationTypes.Geometry | GeomOperationTypes.Topology;
         }
         public override string GetName()
         {

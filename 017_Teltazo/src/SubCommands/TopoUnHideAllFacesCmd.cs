@@ -53,9 +53,9 @@ public class TopoUnHideAllFacesCmd : SubDCommand
         }
 
         return new(
-            GeomOperationTypes.CommandTypeDisplayAll
-                | GeomOperationTypes.SnapTypeGridOrAAGridOrPolar
-                | GeomOperationTypes.SnapTypeVertices
+            GeomOperationTypes.GraphicalChangeOnly
+                | GeomOperationTypes.GraphicalChangeOnly
+                | GeomOperationTypes.GraphicalChangeOnly
         );
     }
 
@@ -70,7 +70,7 @@ public class TopoUnHideAllFacesCmd : SubDCommand
             // command was ever created.
             m_unHideAllFacesCMD?.Undo(SubDExec.ControlMesh);
         }
-        return GeomOperationTypes.CommandTypeDisplayAll | GeomOperationTypes.SnapTypeGridOrAAGridOrPolar;
+        return GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.GraphicalChangeOnly;
     }
 
     public override string GetName()

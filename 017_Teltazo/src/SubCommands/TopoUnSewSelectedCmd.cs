@@ -32,8 +32,8 @@ public class TopoUnSewSelectedCmd : SubDCommand
     {
         if (SubDExec != null)
         {
-            SubDExec.Invalidate(ValidationTypes.Topology);
-            SubDExec.Invalidate(ValidationTypes.ObjectDisplay);
+            SubDExec.Invalidate(ValidationTypes.Geometry);
+            SubDExec.Invalidate(ValidationTypes.AllGraphics);
 
             // Only the edges around the selection are cut, not the edges inside it, so the
             // selected region stays connected to itself.
@@ -44,9 +44,9 @@ public class TopoUnSewSelectedCmd : SubDCommand
         }
 
         return new(
-            GeomOperationTypes.CommandTypeDisplayAll
-                | GeomOperationTypes.SnapTypeGridOrAAGridOrPolar
-                | GeomOperationTypes.SnapTypeVertices
+            GeomOperationTypes.GraphicalChangeOnly
+                | GeomOperationTypes.GraphicalChangeOnly
+                | GeomOperationTypes.GraphicalChangeOnly
         );
     }
 
@@ -58,9 +58,9 @@ public class TopoUnSewSelectedCmd : SubDCommand
         if (m_unSewCMD != null)
             m_unSewCMD.Undo(SubDExec.ControlMesh);
 
-        return GeomOperationTypes.CommandTypeDisplayAll
-            | GeomOperationTypes.SnapTypeGridOrAAGridOrPolar
-            | GeomOperationTypes.SnapTypeVertices;
+        return GeomOperationTypes.GraphicalChangeOnly
+            | GeomOperationTypes.GraphicalChangeOnly
+            | GeomOperationTypes.GraphicalChangeOnly;
     }
 
     public override string GetName()

@@ -65,8 +65,8 @@ namespace Teltazo.SubCommands
                 ImagePlaneMoveFaceOperation.ExecuteCommand(ImagePlaneExec.Brep);
             }
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.NeedPropertyUpdate |
-                GeomOperationTypes.NeedFullUpdate | GeomOperationTypes.NeedTreeUpdate);
+            return new GeomCommandExecutionResult(GeomOperationTypes.GraphicalChangeOnly |
+                GeomOperationTypes.ForceFullUpdate | GeomOperationTypes.GraphicalChangeOnly);
         }
 
         /// <summary>
@@ -84,8 +84,8 @@ namespace Teltazo.SubCommands
                 ImagePlaneMoveFaceOperation.Undo(ImagePlaneExec.Brep);
             }
 
-            return GeomOperationTypes.NeedPropertyUpdate | GeomOperationTypes.NeedFullUpdate |
-                GeomOperationTypes.NeedTreeUpdate;
+            return GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.ForceFullUpdate |
+                GeomOperationTypes.GraphicalChangeOnly;
         }
 
         /// <summary>
@@ -119,8 +119,8 @@ namespace Teltazo.SubCommands
                 ImagePlaneMoveFaceOperation.Update(ImagePlaneExec.Brep);
             }
 
-            return GeomOperationTypes.NeedPropertyUpdate | GeomOperationTypes.NeedFullUpdate |
-                GeomOperationTypes.NeedTreeUpdate;
+            return GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.ForceFullUpdate |
+                GeomOperationTypes.GraphicalChangeOnly;
         }
 
         public override bool IsGeometricOnly

@@ -265,7 +265,7 @@ public class TransformSelectedCmd : InteractiveSubDCommand
 	    }
 	    
 	    this.AbsExec.Invalidate(ValidationTypes.Geometry);
-        return new GeomCommandExecutionResult(GeomOperationTypes.AddVertices | GeomOperationTypes.AddFaces | GeomOperationTypes.AddEdges);
+        return new GeomCommandExecutionResult(GeomOperationTypes.Topology | GeomOperationTypes.Topology | GeomOperationTypes.Topology);
     }
 
     protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
@@ -274,7 +274,7 @@ public class TransformSelectedCmd : InteractiveSubDCommand
 	    {
 		    this.MoveOperation.Undo(this.SubDExec.ControlMesh);
 	    }
-	    return GeomOperationTypes.AddVertices | GeomOperationTypes.AddFaces | GeomOperationTypes.AddEdges;
+	    return GeomOperationTypes.Topology | GeomOperationTypes.Topology | GeomOperationTypes.Topology;
     }
 	
     protected override GeomOperationTypes UpdateInPlace()
@@ -292,7 +292,7 @@ public class TransformSelectedCmd : InteractiveSubDCommand
 			    this.SubDExec.SnapVerticesToReferenceOrSymmetryPlane(vertexmoves);
 		    }
 	    }
-	    return GeomOperationTypes.AddVertices | GeomOperationTypes.AddFaces | GeomOperationTypes.AddEdges;
+	    return GeomOperationTypes.Topology | GeomOperationTypes.Topology | GeomOperationTypes.Topology;
     }
 
     public override string GetName()

@@ -132,7 +132,7 @@ public class TwistSelectedCmd : InteractiveSubDCommand
             SubDExec.SnapVerticesToReferenceOrSymmetryPlane(movements);
         }
 
-        return new GeomCommandExecutionResult(GeomOperationTypes.DeleteGeometry | GeomOperationTypes.ModifyGeometry | GeomOperationTypes.Create);
+        return new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.Topology);
     }
 
 
@@ -141,7 +141,7 @@ public class TwistSelectedCmd : InteractiveSubDCommand
         if (m_twistOperation != null)
             m_twistOperation.Undo(SubDExec.ControlMesh);
 
-        return GeomOperationTypes.DeleteGeometry | GeomOperationTypes.ModifyGeometry | GeomOperationTypes.Create;
+        return GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.Topology;
     }
 
     /// <summary>
@@ -164,7 +164,7 @@ public class TwistSelectedCmd : InteractiveSubDCommand
             m_twistOperation.Update(SubDExec.ControlMesh);
         }
 
-        return GeomOperationTypes.DeleteGeometry | GeomOperationTypes.ModifyGeometry | GeomOperationTypes.Create;
+        return GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.Topology;
     }
     public override string GetName()
     {

@@ -71,16 +71,16 @@ namespace Teltazo.SubCommands
 			poly.IDMappersAssignIDsToNewTopology();
 
 			//Set symmetry type to none
-			SubDExec.SymmetryType = IwSymmetryType.NONE;
+			SubDExec.SymmetryType = IwSymmetryType.NoSymmetry;
 
 			//Clearing the selection in the Execute
 			SubDExec.ClearSelection();
 
-			return new GeomCommandExecutionResult(GeomOperationTypes.SubDLimitPositions
-				| GeomOperationTypes.SubDEditPositions
+			return new GeomCommandExecutionResult(GeomOperationTypes.SubD
+				| GeomOperationTypes.ControlAndSubD
 				| GeomOperationTypes.Topology
-				| GeomOperationTypes.Selection
-				| GeomOperationTypes.LimitSelection);
+				| GeomOperationTypes.SelectionChange
+				| GeomOperationTypes.SelectionChange);
 		}
 
 		protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveBack)
@@ -92,7 +92,7 @@ namespace Teltazo.SubCommands
 			SubDExec.SymmetryType = m_undoSymmetryType;
 
 			UndoTweakTableEdits();
-			return GeomOperationTypes.SubDLimitPositions | GeomOperationTypes.SubDEditPositions;
+			return GeomOperationTypes.SubD | GeomOperationTypes.ControlAndSubD;
 		}
 
 		public static string GetCommandName()

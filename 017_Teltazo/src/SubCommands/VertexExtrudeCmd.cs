@@ -203,12 +203,12 @@ namespace Teltazo.SubCommands
 			sliceFacesWithLinesAndMovePMO.ExecuteCommand(polyBrep);
 			m_smbOperations.Add(sliceFacesWithLinesAndMovePMO);
 
-			return new GeomCommandExecutionResult(GeomOperationTypes.SubDLimitPositions | GeomOperationTypes.SubDEditPositions);
+			return new GeomCommandExecutionResult(GeomOperationTypes.SubD | GeomOperationTypes.ControlAndSubD);
 		}
 
 		protected override GeomOperationTypes UpdateInPlace()
 		{
-			return GeomOperationTypes.Topology | GeomOperationTypes.SubDEditPositions | GeomOperationTypes.SubDLimitPositions;
+			return GeomOperationTypes.Topology | GeomOperationTypes.ControlAndSubD | GeomOperationTypes.SubD;
 		}
 
 		protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveBack)
@@ -220,7 +220,7 @@ namespace Teltazo.SubCommands
 				m_smbOperations[i].Undo(SubDExec.ControlMesh);
 			}
 			m_smbOperations.ReSet();
-			return GeomOperationTypes.SubDLimitPositions | GeomOperationTypes.SubDEditPositions;
+			return GeomOperationTypes.SubD | GeomOperationTypes.ControlAndSubD;
 		}
 
 		protected override bool CanUpdateInPlace()
@@ -228,7 +228,7 @@ namespace Teltazo.SubCommands
 			return false;
 		}
 
-		[DistanceParam(DistanceUnits.Absolute, Title = "Distance", Default = 30.0, Min = 0.0, Inc = 1.0), DialogDefaultable]
+		[DistanceParam(DistanceUnits.Universal, Title = "Distance", Default = 30.0, Min = 0.0, Inc = 1.0), DialogDefaultable]
 		public Distance ExtrudeHeightDistance
 		{
 			get

@@ -36,7 +36,7 @@ namespace Teltazo.SubCommands
 
         #region Query
 
-        public override TopologyType SelectionType => TopologyType.TopologyTypeVertex;
+        public override TopologyType SelectionType => TopologyType.Vertex;
 
         public override int GetMaxUniqueId()
         {

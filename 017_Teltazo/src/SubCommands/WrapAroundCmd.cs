@@ -176,7 +176,7 @@ namespace Teltazo.SubCommands
                 }
             }
 
-            var operationTypes = GeomOperationTypes.Geom | GeomOperationTypes.Undo;
+            var operationTypes = GeomOperationTypes.Geometry | GeomOperationTypes.None;
             // Missing rails or fewer than two sections give an empty result with surfaceCreated
             // false rather than an error.
             if (firstCurveCons == null)
@@ -379,7 +379,7 @@ namespace Teltazo.SubCommands
             }
 
             IwBSplineCurve railOtherCurve = null;
-            IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.Chordal, 3, 3, points,
+            IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.ChordLength, 3, 3, points,
                 null, null, true, ref railOtherCurve);
             return railOtherCurve;
         }
@@ -430,7 +430,7 @@ namespace Teltazo.SubCommands
             // At least two sections are needed to span a sweep.
             if (NCrv <= 1)
             {
-                return IwStatus.IW_SS_FAILURE;
+                return IwStatus.Error;
             }
 
             rNewIvl.Init();
@@ -446,11 +446,11 @@ namespace Teltazo.SubCommands
                         railCrv.NaturalInterval,
                         crv,
                         crv.NaturalInterval,
-                        IwSolverOperationType.BothCurvesMonotonic,
+                        IwSolverOperationType.Minimize,
                         tolerance,
                         default(System.Nullable<double>),
                         null,
-                        IwSolutionRequestedType.ParameterSpaceOnly,
+                        IwSolutionRequestedType.Single,
                         sol);
 
                     // A miss is retried once at ten times the tolerance; a second miss fails the
@@ -461,15 +461,15 @@ namespace Teltazo.SubCommands
                         railCrv.NaturalInterval,
                         crv,
                         crv.NaturalInterval,
-                        IwSolverOperationType.BothCurvesMonotonic,
+                        IwSolverOperationType.Minimize,
                         tolerance * factor,
                         default(System.Nullable<double>),
                         null,
-                        IwSolutionRequestedType.ParameterSpaceOnly,
+                        IwSolutionRequestedType.Single,
                         sol);
                         if (sol.Size == 0)
                         {
-                            return IwStatus.IW_SS_FAILURE;
+                            return IwStatus.Error;
                         }
                     }
 
@@ -479,7 +479,7 @@ namespace Teltazo.SubCommands
                     // tighter solve found it.
                     if (iS.StartValues.SolutionValue > (tolerance * factor))
                     {
-                        return IwStatus.IW_SS_FAILURE;
+                        return IwStatus.Error;
                     }
 
                     solArray.Add(sol);
@@ -522,7 +522,7 @@ namespace Teltazo.SubCommands
                         }
                         else
                         {
-                            return IwStatus.IW_SS_FAILURE;
+                            return IwStatus.Error;
                         }
                     }
 
@@ -716,7 +716,7 @@ namespace Teltazo.SubCommands
             sweeper.SetNumberRailSteps(3);
             sweeper.SetUniformScaling(useRailCurves);
             sweeper.SetSweepToEndsOfRails(swept2ends);
-            sweeper.SetSurfaceInterpolation(IwSurfaceInterpolationType.Cubic);
+            sweeper.SetSurfaceInterpolation(IwSurfaceInterpolationType.Addaptive);
             // This later call overrides the one above, so sweeping to rail ends is off.
             sweeper.SetSweepToEndsOfRails(useSweepToEndOfRails);
             sweeper.SetReApproxDerivPerservation(0);
@@ -733,7 +733,7 @@ namespace Teltazo.SubCommands
 
             for (int i = 0; i < openCurves.Size; ++i)
             {
-                uniformrot.Add(IwRailRotationType.RR_Rotate);
+                uniformrot.Add(IwRailRotationType.WithCurve);
             }
 
             IwTArray<int> outputTags = new IwTArray<int>();
@@ -746,7 +746,7 @@ namespace Teltazo.SubCommands
             foreach (IwBSplineCurve iter in openCurves)
             {
                 outputTags.Add(0);
-                railmorphtypes.Add(IwRailMorphingType.RM_Normal);
+                railmorphtypes.Add(IwRailMorphingType.TangentPlane);
                 stretch.Add(false);
                 bulgestretch.Add(0);
                 projectionDirections.Add(1);
@@ -773,7 +773,7 @@ namespace Teltazo.SubCommands
                 sweeper.SetNumberRailSteps(0);
                 sweeper.SetUniformScaling(useRailCurves);
                 sweeper.SetSweepToEndsOfRails(false);
-                sweeper.SetSurfaceInterpolation(IwSurfaceInterpolationType.Linear);
+                sweeper.SetSurfaceInterpolation(IwSurfaceInterpolationType.UniformAddaptive);
                 sweeper.SetReApproxDerivPerservation(0);
                 sweeper.SetProfileReApproxCtrlPoints(0);
                 sweeper.SetSyncronizeDivisions(grouping);
@@ -807,7 +807,7 @@ namespace Teltazo.SubCommands
                 sweeper1.SetNumberRailSteps(0);
                 sweeper1.SetUniformScaling(useRailCurves);
                 sweeper1.SetSweepToEndsOfRails(false);
-                sweeper1.SetSurfaceInterpolation(IwSurfaceInterpolationType.Linear);
+                sweeper1.SetSurfaceInterpolation(IwSurfaceInterpolationType.UniformAddaptive);
                 sweeper1.SetReApproxDerivPerservation(0);
                 sweeper1.SetProfileReApproxCtrlPoints(numProfileReapprox);
                 sweeper1.SetSyncronizeDivisions(grouping);
@@ -821,7 +821,7 @@ namespace Teltazo.SubCommands
                     crvStrecth.Add(1.0);
                 }
 
-                sweeper1.SetUpNRailSweepCurves(openCurves, slidingSurfaces, IwRailRotationType.RR_Parallel, axisOfRotation, railmorphtypes, projectionDirections, railblenddegree, bulgestretch, outputTags, crossCurves, crvScales, crvStrecth, 2, true);
+                sweeper1.SetUpNRailSweepCurves(openCurves, slidingSurfaces, IwRailRotationType.NoRotation, axisOfRotation, railmorphtypes, projectionDirections, railblenddegree, bulgestretch, outputTags, crossCurves, crvScales, crvStrecth, 2, true);
                 sweeper1.CreateRailSweep(ref surf, makecrossprofiles);
             }
 
@@ -852,7 +852,7 @@ namespace Teltazo.SubCommands
                 SubDExec.ControlMesh.UpdateNormalInformation();
             }
 
-            return GeomOperationTypes.Geom | GeomOperationTypes.Undo;
+            return GeomOperationTypes.Geometry | GeomOperationTypes.None;
         }
     }
 }

@@ -92,11 +92,11 @@ namespace Teltazo.SubCommands
                 }
             }
 
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Update(IwBrep polyBrep)
         {
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
     }
 
@@ -146,11 +146,11 @@ namespace Teltazo.SubCommands
                 }
             }
 
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
         public override IwModelerErrorCodes Update(IwBrep polyBrep)
         {
-            return IwModelerErrorCodes.IW_ERROR_NONE;
+            return IwModelerErrorCodes.Success;
         }
     }
   

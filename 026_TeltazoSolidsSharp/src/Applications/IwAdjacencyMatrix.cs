@@ -776,7 +776,7 @@ namespace Teltazo.SolidsSharp.Applications
                                         {
                                             badBecauseOfOut = true;
                                         }
-                                        bool betterFlag = IwGeometryUtilities.PointProjectToPlane(otherPoint, newPoint, normalVect, out var projectedPoint);
+                                        IwGeometryUtilities.PointProjectToPlane(otherPoint, newPoint, normalVect, out var projectedPoint);
                                         var diff = otherPoint - newPoint;
                                         if (diff.LengthSquared() < 1e-24)
                                         {
@@ -1730,7 +1730,7 @@ namespace Teltazo.SolidsSharp.Applications
                     }
                     var newOtherSide = mostEdge.CCWPolyEdge;
 
-                    poly.RemoveEdgeBetweenCoplanarFacesAndDeletePolyEdgesFace(mostEdge, true);
+                    poly.RemoveEdgeBetweenCoplanarFacesAndDeletePolyEdgesFace(mostEdge, true, null);
                     var oldPolyFace = newOtherSide.PolyFace;
                     oldPolyFace.MakeManifoldEdge(newOtherSide.CCWPolyEdge, newOtherSide.CWPolyEdge, false, out var weldPolyEdge, out var loopWeldEdgeOccurs, 
                                                                 out var newFace);

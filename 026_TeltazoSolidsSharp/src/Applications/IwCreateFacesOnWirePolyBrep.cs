@@ -696,11 +696,11 @@ namespace Teltazo.SolidsSharp.Applications
             {
                 // Open solids fill only lamina holes of up to 20 edges here, while closed solids
                 // allow up to 100.
-                Poly.FillLaminaHolesWithCornerCutting(20, maxEdgeLength: null, doCheck: true);
+                Poly.FillLaminaHolesWithCornerCutting(20, null, null, true);
             }
             else
             {
-                Poly.FillLaminaHolesWithCornerCutting(100, maxEdgeLength: null, doCheck: true);
+                Poly.FillLaminaHolesWithCornerCutting(100, null, null, true);
             }
             
             RemoveValence3Triangles(Poly);
@@ -724,22 +724,22 @@ namespace Teltazo.SolidsSharp.Applications
             {
                 // The quad path fills holes twice: before and after badly formed quads are fixed,
                 // because fixing them can open new lamina holes.
-                Poly.FillLaminaHolesWithCornerCutting(15, maxEdgeLength: null, doCheck: true);
+                Poly.FillLaminaHolesWithCornerCutting(15, null, null, true);
             }
             else
             {
-                Poly.FillLaminaHolesWithCornerCutting(100, maxEdgeLength: null, doCheck: true);
+                Poly.FillLaminaHolesWithCornerCutting(100, null, null, true);
             }
 
             Poly.RemoveDegenerateFaces(0);
             FixReallyBadlyFormedQuadsAndNGons();
             if (NotClosedSolid)
             {
-                Poly.FillLaminaHolesWithCornerCutting(15, maxEdgeLength: null, doCheck: true);
+                Poly.FillLaminaHolesWithCornerCutting(15, null, null, true);
             }
             else
             {
-                Poly.FillLaminaHolesWithCornerCutting(100, maxEdgeLength: null, doCheck: true);
+                Poly.FillLaminaHolesWithCornerCutting(100, null, null, true);
             }
         }
         internal void FillFacesWithQuadFill(int tooBigLoopEdgeCount)
@@ -778,7 +778,7 @@ namespace Teltazo.SolidsSharp.Applications
                         }
                         IwTArray<IwPolyFace> newLoop = [];
                         Poly.FillLaminaHole(loop, newLoop);
-                        IwQuadPaving.QuadFillLaminaWithPaving(Poly, Mesh, quadsBiasTo: 1000, scale: 1d, newLoop, doReverse: true, skipCleanup: false, out bool isSuccess);
+                        IwQuadPaving.QuadFillLaminaWithPaving(Poly, Mesh, 1000, 1d, newLoop, true, false, out bool isSuccess);
                         // If quad paving fails, the faces added by FillLaminaHole are deleted, so
                         // the hole is left open rather than filled badly.
                         if (!isSuccess)

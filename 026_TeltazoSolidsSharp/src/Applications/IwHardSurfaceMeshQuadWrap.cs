@@ -193,7 +193,7 @@ internal class IwHardSurfaceMeshQuadWrap : IwMeshToNurbs
 			// Only the surface is checked, so a patch with a surface but no re-topo face gives a
 			// null fc here.
 			if (cf.Surface != null)
-				fc.PolyBrep.DeletePolyFace(fc, andUn_use: false, andCleanUpUnusedMaterials: true, andCleanUpUnusedTextureCoordinates: true);
+				fc.PolyBrep.DeletePolyFace(fc, false, true, true);
 		}
 		IwTArray<IwPolyEdge> PolyEdges = ReTopoMesh.GetPolyEdges();
 		IwTArray<IwPolyVertex> PolyVertices = ReTopoMesh.GetPolyVertices();
@@ -229,14 +229,14 @@ internal class IwHardSurfaceMeshQuadWrap : IwMeshToNurbs
 		}
 		if(unwanted.Size > 0)
 		{
-			allPavedBrep.DeletePolyFaces(unwanted, andUn_use: false,
-				andCleanUpUnusedMaterials: true, andCleanUpUnusedTextureCoordinates: true);
+			allPavedBrep.DeletePolyFaces(unwanted, false,
+				true, true);
 		}
 
 		// Can cause face count explosion
-		allPavedBrep.Sew(allPavedBrep.Tolerance, useTopology: true, doesFaceSewingWithoutTopology: false,
-			doesWireEdgeSewing: false, out _, out _, intersectWithFaces: false, doesReOrientStaticFaces: true,
-			canChangeVertices: 360, useMultipleLoops: false);
+		allPavedBrep.Sew(allPavedBrep.Tolerance, true, false,
+			false, out _, out _, false, true,
+			360, false);
 		ReTopoMesh = allPavedBrep;
 	}
 
@@ -284,7 +284,7 @@ internal class IwHardSurfaceMeshQuadWrap : IwMeshToNurbs
 						// once.
 						lock (allPavedBrep)
 						{
-							allPavedBrep.CopyFacesFrom(pavingBrep, pavingBrep.GetPolyFaces(), addAttributes: true, isThreadSafe: true);
+							allPavedBrep.CopyFacesFrom(pavingBrep, pavingBrep.GetPolyFaces(), true, true);
 						}
 						// A paving brep with a problem is neither copied nor disposed here.
 						pavingBrep.Dispose();
@@ -339,7 +339,7 @@ internal class IwHardSurfaceMeshQuadWrap : IwMeshToNurbs
 		pavingBrep = new IwPolyBrep(polyBrep.Tolerance);
 		Dictionary<object, object> mapOfFaces = new Dictionary<object, object>();
 		// The copy records the link from the source face to its copy in mapOfFaces.
-		pavingBrep.CopyFacesFrom(polyBrep, faces, addAttributes: true, isThreadSafe: true, originalLoopToPavedLoop: mapOfFaces);
+		pavingBrep.CopyFacesFrom(polyBrep, faces, true, true, mapOfFaces);
 		IwExtent3d extent3d = new IwExtent3d();
 		pavingBrep.CalculateBoundingBox(ref extent3d);
 		extent3d.ExpandRelative(0.2);
@@ -391,7 +391,7 @@ internal class IwHardSurfaceMeshQuadWrap : IwMeshToNurbs
 			if (triangles.Size > 0)
 			{
 				pavingBrep.DeletePolyFaces(triangles,
-					andUn_use: false, andCleanUpUnusedMaterials: true, andCleanUpUnusedTextureCoordinates: true);
+					false, true, true);
 			}
 		}
 		IwQuadWrapWithOccTree.PostProcessSmoothingAndCleanup(pavingBrep, mesh, maxProjectionScale, avgSize, myMaterialID);
@@ -1111,7 +1111,7 @@ internal class IwHardSurfaceMeshQuadWrap : IwMeshToNurbs
 			// A cubic is interpolated through all points with centripetal spacing, then fitted to
 			// a G2 curve within ten tolerances.
 			IwBSplineCurve.InterpolatePoints(points, null, 3, null, null, isClosed,IwCurveParameterizationType.Centripetal, out IwBSplineCurve curveLinearC0G1);
-			curveLinearC0G1.ApproximateNURBSCurveG2(maxDeviation: BrepGeometryTolerance * 10, 3,
+			curveLinearC0G1.ApproximateNURBSCurveG2(BrepGeometryTolerance * 10, 3,
 				IwCurveParameterizationType.Uniform, out var curveG2);
 
 			// curveG2 is used here before the null check below.
@@ -1119,7 +1119,7 @@ internal class IwHardSurfaceMeshQuadWrap : IwMeshToNurbs
 				IwAssert.Message("Problem Here");
 			if (curveG2 == null)
 			{
-				curveLinearC0G1.ApproximateNURBSCurveG2(maxDeviation: BrepGeometryTolerance, 3,
+				curveLinearC0G1.ApproximateNURBSCurveG2(BrepGeometryTolerance, 3,
 					IwCurveParameterizationType.Uniform, 0, 500, out IwBSplineCurve curveMaxDevSmall, out _);
 				curveG2 = curveMaxDevSmall;
 			}
@@ -1957,8 +1957,8 @@ internal class IwHardSurfaceMeshQuadWrap : IwMeshToNurbs
 			return null;
 		cf.Surface.Copy(out IwSurface surf);
 		IwTrimmingTools.TrimSurfaceWithModelSpaceCurves(BrepGeometryTolerance, cf.compositeEdgeLoops,
-			curves, orn, points, surf, surf.NaturalUVDomain, IwOrientationType.SameOrientation, doSameByNurbsCurves: false, needToCreatePoints: true,
-			regularizeSurface: true, out IwBrep brep);
+			curves, orn, points, surf, surf.NaturalUVDomain, IwOrientationType.SameOrientation, false, true,
+			true, out IwBrep brep);
 		return brep;
 	}
 

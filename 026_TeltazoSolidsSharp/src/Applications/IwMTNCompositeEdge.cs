@@ -1706,12 +1706,12 @@ internal class IwMTNCompositeEdge : IwAttribute
                 offcrv.ApproximateCurveG2(MeshToNurbs.BrepGeometryTolerance * 100.0, 3, IwCurveParameterizationType.Uniform, 3, 200, out var approxo, out var _);
                 if (approx == null)
                 {
-                    crv.CurveReconstruction(IwCurveReconstructionType.ApproximatePoints, 1, useBaseSurface: false, 2000, 0.0, 1.0, 1.0, 3, 300, IwCurveParameterizationType.Uniform, out approx);
+                    crv.CurveReconstruction(IwCurveReconstructionType.ApproximatePoints, 1, false, 2000, 0.0, 1.0, 1.0, 3, 300, IwCurveParameterizationType.Uniform, out approx);
                 }
 
                 if (approxo == null)
                 {
-                    offcrv.CurveReconstruction(IwCurveReconstructionType.ApproximatePoints, 1, useBaseSurface: false, 2000, 0.0, 1.0, 1.0, 3, 300, IwCurveParameterizationType.Uniform, out approxo);
+                    offcrv.CurveReconstruction(IwCurveReconstructionType.ApproximatePoints, 1, false, 2000, 0.0, 1.0, 1.0, 3, 300, IwCurveParameterizationType.Uniform, out approxo);
                 }
 
                 IwBSplineSurface.CreateRuledSurface(approx, approxo, IwSrfParamType.VDirection, out var ruled2);
@@ -2046,7 +2046,7 @@ internal class IwMTNCompositeEdge : IwAttribute
                 normals.Add(t);
             }
 
-            IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.ChordLength, 3, 3, pnts, normals, null, bUseMatrixMethod: true, out var interpolated);
+            IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.ChordLength, 3, 3, pnts, normals, null, true, out var interpolated);
             IwTArray<double> params3 = new IwTArray<double>();
             IwExtent1d natInt = interpolated.NaturalInterval;
             params3.Add(natInt.Min);
@@ -3240,8 +3240,8 @@ internal class IwMTNCompositeEdge : IwAttribute
         IwVector3d lastTan = default(IwVector3d);
         IwTArray<IwPolyEdge> ascription = new IwTArray<IwPolyEdge>();
         GetMyPolyEdges(ascription);
-        MeshToNurbs.CalculateOptimalTanVectors(ascription, bstartTan: true, out initialTan);
-        MeshToNurbs.CalculateOptimalTanVectors(ascription, bstartTan: false, out lastTan);
+        MeshToNurbs.CalculateOptimalTanVectors(ascription, true, out initialTan);
+        MeshToNurbs.CalculateOptimalTanVectors(ascription, false, out lastTan);
         IwTArray<IwVector3d> pnts = new IwTArray<IwVector3d>();
         for (int i = 0; i < ascription.Size; i++)
         {

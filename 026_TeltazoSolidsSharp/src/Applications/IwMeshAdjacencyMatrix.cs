@@ -87,6 +87,39 @@ namespace Teltazo.SolidsSharp.Applications
         internal IwTArray<int> NumAdjVerts { get; set; }
         internal IwTArray<LinkVV> AdjVertLinks { get; set; }
 
+        /// <summary>
+        /// True for vertices on an open fan (a mesh boundary); null for levels built without faces.
+        /// </summary>
+        internal IwTArray<bool> BoundaryFlags { get; set; }
+
+        internal bool IsBoundaryIndex(int vertex)
+        {
+            return BoundaryFlags != null && BoundaryFlags[vertex];
+        }
+
+        internal int GetValencyForIndex(int vertex)
+        {
+            return NumAdjVerts[vertex];
+        }
+
+        /// <summary>
+        /// The vertex linked at position k of the vertex's list, or -1 past its end.
+        /// </summary>
+        internal int GetIndexForNeighbor(int vertex, int k)
+        {
+            return k < NumAdjVerts[vertex] ? AdjVertLinks[StartAdjVerts[vertex] + k].vertId : -1;
+        }
+
+        /// <summary>
+        /// The first two linked vertices; int.MinValue marks a missing one.
+        /// </summary>
+        internal IwIntVector2d GetNeighborsOfIndex(int vertex)
+        {
+            int n = NumAdjVerts[vertex], start = StartAdjVerts[vertex];
+            return new IwIntVector2d(n > 0 ? AdjVertLinks[start].vertId : int.MinValue,
+                                     n > 1 ? AdjVertLinks[start + 1].vertId : int.MinValue);
+        }
+
         // Validate that all links have valid links back to an original vertex
 
         internal bool HasBadAdjacency()
@@ -266,6 +299,9 @@ namespace Teltazo.SolidsSharp.Applications
             adj.StartAdjVerts = new IwTArray<int>();
             adj.StartAdjVerts.SetSize(mesh.NumberOfVertices);
 
+            adj.BoundaryFlags = new IwTArray<bool>();
+            adj.BoundaryFlags.SetSize(mesh.NumberOfVertices);
+
             var numVertices = mesh.NumberOfVertices;
 
             // Step one, compute the number of connected vertices for each vertex
@@ -281,10 +317,15 @@ namespace Teltazo.SolidsSharp.Applications
             {
                 var (nStart, nEnd) = range;
                 var adjVerts = new IwTArray<int>();
+                var vertEdges = new IwTArray<int>();
                 for (var i = nStart; i < nEnd; i++)
                 {
                     mesh.GetAdjacentVertexIndices(i, adjVerts);
                     adj.NumAdjVerts[i] = adjVerts.Size;
+
+                    // An open fan has one more neighbour than outgoing edges.
+                    mesh.GetEdgeIndicesOfVertexIndex(i, vertEdges);
+                    adj.BoundaryFlags[i] = adjVerts.Size != vertEdges.Size;
                 }
             });
             

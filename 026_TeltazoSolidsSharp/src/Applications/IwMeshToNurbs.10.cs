@@ -50,7 +50,7 @@ namespace Teltazo.SolidsSharp.Applications
 
       // Geometry is shrunk and tolerances revalidated after sewing, because sewing can raise edge
       // and vertex tolerances.
-      this.FinalBrep.ShrinkGeometry(false);
+      this.FinalBrep.ShrinkGeometry();
       this.FinalBrep.ValidateAndUpdateTolerances(false, true, null, out var vertexToleranceIncreases, out var largestDecreaseInVertexTolerance, out var largestChangeInVertexTolerance, ParallelOptions);
       IwExtent3d box = new IwExtent3d();
       box.Init();

@@ -131,7 +131,7 @@ namespace Teltazo.SolidsSharp.Applications {
 						if (mode == 13) cE.Draw(0);
 						if (cE.Curve != null) {
 							cE.Curve.Draw();
-							if (mode == 22) cE.Curve.DrawCurvature(zeroAngleDeg, 200); 
+							if (mode == 22) (cE.Curve as IwBSplineCurve)?.DrawCurvature(zeroAngleDeg, 200); 
 							var myedge = cE.GetFirstPolyEdge();
 						}
 					}

@@ -313,7 +313,7 @@ public partial class IwMeshToNurbs : IwAObject {
 		// Snaps each end only when the matching original vertex already has a brep vertex, so that
 		// new curves meet the edges built earlier.
 		if (vi != null)
-			(ce.Curve as IwBSplineCurve)!.EditEndPoint(vi.Point);
+			(ce.Curve as IwBSplineCurve)!.EditEndPoint(vi.Point, true);
 
 		IwPolyVertex pvf = ce.GetLastPolyEdge().EndVertex;
 		IwVertex vf = GetBrepVertexFromOrigVertex(pvf);
@@ -340,7 +340,7 @@ public partial class IwMeshToNurbs : IwAObject {
 		if (maxEndPointDist > endpointTolerance) //if not equal
 		{
 			IwBSplineCurve bsCurve = ce.Curve as IwBSplineCurve;
-			bsCurve!.EditEndPoint(ce.GetStartPoint());
+			bsCurve!.EditEndPoint(ce.GetStartPoint(), true);
 			bsCurve.EditEndPoint(ce.GetEndPoint(), false);
 			//Better test the results since it may cause loops
 			ce.Curve.EvaluatePoint(ce.Curve.NaturalInterval.Min, out curveStartPoint);

@@ -618,7 +618,7 @@ namespace Teltazo.SolidsSharp.Applications
 				edge.Radial.Mark();
 				// Manifold edges are reported only when the faces on either side belong to
 				// different smoothing groups; non-manifold edges are always skipped.
-				if (edge.PolyFace.m_smoothGroup != edge.Radial.PolyFace.m_smoothGroup)
+				if (edge.PolyFace.m_lSmoothGroup != edge.Radial.PolyFace.m_lSmoothGroup)
 				{
 					edgesFound.Add(edge);
 				}

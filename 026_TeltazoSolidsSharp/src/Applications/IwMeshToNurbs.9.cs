@@ -316,9 +316,9 @@ namespace Teltazo.SolidsSharp.Applications
                         // The offset curve is extended past both ends, from -1 to one beyond the
                         // last knot, so that it fully covers the base curve's parameter range
                         // during refinement.
-                        normalOffsetCrv.CreateExtendedCurve(-1, IwContinuityType.GeometricContinuity1, out crv1);
+                        normalOffsetCrv.CreateExtendedCurve(-1, IwContinuityType.GeometricContinuity1, out crv1, false);
                         IwBSplineCurve crv2;
-                        crv1.CreateExtendedCurve(knots.LastElement + 1, IwContinuityType.GeometricContinuity1, out crv2);
+                        crv1.CreateExtendedCurve(knots.LastElement + 1, IwContinuityType.GeometricContinuity1, out crv2, false);
 
                         IwBSplineCurve.CreateRefinedHermiteOffsetCurve(tmpBSplineCurve, crv2, normScale, epsilon, scale, out refinedCrv);
                         crv1.Dispose();
@@ -614,7 +614,7 @@ namespace Teltazo.SolidsSharp.Applications
                     return IwStatus.Error;
                 }
 
-                IwBSplineCurve.FairBlendCurveDerivativesWithOGH(twoPoints, fourVecs, null);
+                IwBSplineCurve.FairBlendCurveDerivativesWithOGH(twoPoints, fourVecs, null, false);
                 if (i == 0)
                 {
                     oldVectors[i] = fourVecs[0];

@@ -177,11 +177,11 @@ public partial class IwQuadMeshToNurbs : IwMeshToNurbs
 
                 // Invisible edges have already been handled, so marking is turned off to keep them
                 // from being added again.
-                SetupMesh(polygonalMesh, shouldMarkInvisibleEdges: false);
+                SetupMesh(polygonalMesh, false);
                 timer.ShowAndReStart("SetupMesh");
                 ProgressTracker.UpdateCurrentTaskPercentage(0.5);
 
-                IwMeshToNurbs.EdgeDetectionBySurfaceAngle(polygonalMesh, 120.0, hardEdges, surfaceValencePaths: true);
+                IwMeshToNurbs.EdgeDetectionBySurfaceAngle(polygonalMesh, 120.0, hardEdges, true);
                 ProgressTracker.UpdateCurrentTaskPercentage(0.6);
                 timer.ShowAndReStart("SplitMeshAtHardEdges");
 
@@ -191,7 +191,7 @@ public partial class IwQuadMeshToNurbs : IwMeshToNurbs
                 // valence-based edge tracing, which all read them.
                 ComputeVertexValences(false);
                 ProgressTracker.UpdateCurrentTaskPercentage(0.7);
-                ComputeTransitionEdgeRatioViolations(includeBoundaryEdges: false);
+                ComputeTransitionEdgeRatioViolations(false);
                 ProgressTracker.UpdateCurrentTaskPercentage(0.8);
 
                 timer.ShowAndReStart("ComputeVertexValences");
@@ -270,7 +270,7 @@ public partial class IwQuadMeshToNurbs : IwMeshToNurbs
                 BuildAllCompositeFaces();
                 // Composites are rebuilt from the original mesh once the composite faces exist, so
                 // that the merge step sees up-to-date edges.
-                BuildOrUpdateComposites(useOriginalMesh: true);
+                BuildOrUpdateComposites(true);
 
                 if (drawSurfaces)
                 {
@@ -306,7 +306,7 @@ public partial class IwQuadMeshToNurbs : IwMeshToNurbs
                 MergeSquareFacesWithSharedCompositeEdge();
                 // The merge changes faces, so composites are rebuilt again before the curves are
                 // created.
-                BuildOrUpdateComposites(useOriginalMesh: true);
+                BuildOrUpdateComposites(true);
 
                 CreateSubDCurves();
                 ProgressTracker.UpdateCurrentTaskPercentage(1);
@@ -351,7 +351,7 @@ public partial class IwQuadMeshToNurbs : IwMeshToNurbs
                 IwTimerCallback timerCallback = new IwTimerCallback();
                 // Trimmed surfaces are oriented after sewing, with counter-clockwise outer loops,
                 // so the orientation applies to the sewn result.
-                FinalBrep.OrientTrimmedSurfaces(bOuterLoopsCCW: true, out bool percentSet, useV2SolidChecks: true, timerCallback);
+                FinalBrep.OrientTrimmedSurfaces(true, out bool percentSet, true, timerCallback);
                 FinalBrep.ValidatePointers();
 
                 resultingBrep = FinalBrep;

@@ -38,7 +38,7 @@ namespace Teltazo.SolidsSharp.Applications
             foreach (IwBrep brep in breps)
             {
                 brep.EditingEnabled = true;
-                brep.RemoveTopologicalEdgesAndVertices(forceFacelessTraversal: false);
+                brep.RemoveTopologicalEdgesAndVertices(false);
                 brep.EditingEnabled = false;
             }
         }
@@ -104,7 +104,7 @@ namespace Teltazo.SolidsSharp.Applications
             BrepConstraintAttribute.PrepareBrepConstraints(WrappedPoly, WireBrep, false);
 
             // Generate converge points after establishing constraints
-            var convergePoints = IwSSExec.GetPreciseConvergePoints(WrappedPoly, forceAllLaminaVerticesToShrink: true);
+            var convergePoints = IwSSExec.GetPreciseConvergePoints(WrappedPoly, true);
 
             foreach(IwPolyVertex polyVertex in WrappedPoly.GetPolyVertices())
             {
@@ -219,10 +219,10 @@ namespace Teltazo.SolidsSharp.Applications
             IwSSExec.GetParentsWithMeshOpenEdgeConstraintFlags(WrappedPoly, ref meshOpenEdgesWithConstraints);
 
             Console.WriteLine("Doing Shrink Wrap - CreatePreciseBrepConstraintTweakTables");
-            var tweakPoints = IwSSExec.GetPreciseConvergePoints(WrappedPoly, forceAllLaminaVerticesToShrink: true);
+            var tweakPoints = IwSSExec.GetPreciseConvergePoints(WrappedPoly, true);
             IwAxis2Placement symAx = new IwAxis2Placement(false);
             SymmetryDescription symmetryDesc = new SymmetryDescription(IwSymmetryType.NoSymmetry);
-            RefMeshTweaker = IwSSExec.CreatePreciseBrepConstraintTweakTables(levels1: 0, levels2: 0, bSplineTolerance: 0.001, useFlaredPostProcess: true, refTweakTable: tweakTable, 15, symmetryDesc, WrappedPoly, IwSubdivisionSurfaceType.DyadicTMesh, tweakPoints, null, null, laminaVerticesWithConstraints, meshRefObject, meshOpenEdgesWithConstraints);
+            RefMeshTweaker = IwSSExec.CreatePreciseBrepConstraintTweakTables(0, 0, 0.001, true, tweakTable, 15, symmetryDesc, WrappedPoly, IwSubdivisionSurfaceType.DyadicTMesh, tweakPoints, null, null, laminaVerticesWithConstraints, meshRefObject, meshOpenEdgesWithConstraints);
 
             Console.WriteLine("Doing Shrink Wrap - SetupMaterialIDAndRemoveTweaks");
 
@@ -264,19 +264,19 @@ namespace Teltazo.SolidsSharp.Applications
                 shrinkWrapBrep,
                 meshRefObject,
                 brepTweakTableLevels,
-                finerSubdivisionLevel:0,
+                0,
                 IwSubdivisionSurfaceType.DyadicTMesh,
                 new SymmetryDescription(IwSymmetryType.NoSymmetry),
                 false,
                 false,
-                useFlaredPostProce: true,
-                maxBrepEdgeLength: 0.0,
-                preserveOpenBoundaries: true,
                 true,
-                isoSnapBsplineParamSurface: true,
-                cpBasedBSplineSrfs: false,
+                0.0,
+                true,
+                true,
+                true,
+                false,
                 addHolesForNonManifoldVert,
-                iwProgressPrinter : progress,
+                progress,
                 out IwBrep convertedResult1,
                 out IwSubDToBrepTags brepTags1);
 

@@ -285,7 +285,7 @@ namespace Teltazo.SolidsSharp.Applications
                 // The voxel is read only when the flag is false, so the result of GetVoxelAddress
                 // decides whether this sample is skipped.
                 if (pbAddressExists) continue;
-                var gEs = m_Grid.GetVoxel(vxAddress).m_elements;
+                var gEs = m_Grid.GetVoxel(vxAddress).m_pElements;
                 if (gEs == null) continue;
                 int num = gEs.Size;
                 if (num == 0) continue;

@@ -339,7 +339,7 @@ namespace Teltazo.SolidsSharp.Applications
             }
             progress.UpdateCurrentTaskPercentage(.13);
 
-            occTree.InputMeshFacesIntoOccTree(m_mesh, meshInput, m_Grid );
+            occTree.InputMeshFacesIntoOccTree(m_mesh, meshInput, m_Grid, m_mesh.Tolerance);
             progress.UpdateCurrentTaskPercentage(.20);
 
             // Outside marking and the non-manifold fixes run at the grid depth, the same depth

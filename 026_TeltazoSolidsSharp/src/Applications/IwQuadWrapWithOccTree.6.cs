@@ -442,7 +442,7 @@ namespace Teltazo.SolidsSharp.Applications
             IwTArray<IwPolyEdge> badEdges = new IwTArray<IwPolyEdge>();
 
             //Edge Detection Step
-            double averageDimension = (this.m_Grid.m_voxelSize[0] + this.m_Grid.m_voxelSize[1] + this.m_Grid.m_voxelSize[2]);
+            double averageDimension = (this.m_Grid.m_sVoxelSize.x + this.m_Grid.m_sVoxelSize.y + this.m_Grid.m_sVoxelSize.z);
             double approxEdgeSize = averageDimension / 3.0;
             double[] testParams = { 0.25, 0.50, 0.75 };
 

@@ -247,21 +247,21 @@ namespace Teltazo.SolidsSharp.Applications
                 }
 
                 tweakTableForPrecise = IwSSExec.CreatePreciseBrepConstraintTweakTables(
-                  preLimitSteps: subdivUsed,
-                  postLimitSteps: subdivUsed,
-                  edgeSizeWhenSplitting: step,
-                  useAdaptiveWeighting: false,
-                  tweaker3DMLOD: refMeshAndLODTweaker,
-                  normalAdjustmentFactorAsPercent: 30,
-                  symmetry: sym,
-                  origControlPolygon: polyBrepOrig,
-                  subdSurfaceType: subdSurfaceType,
-                  preciseConvergePoints: preciseConvergePoints,
-                  firstTriVertex: null,
-                  secondTriVertex: null,
-                  constraintFlags: constraintFlags,
-                  constraintRefGeometry: refGeometry,
-                  meshOpenEdgeFlags: meshOpenEdgeFlags);
+                  subdivUsed,
+                  subdivUsed,
+                  step,
+                  false,
+                  refMeshAndLODTweaker,
+                  30,
+                  sym,
+                  polyBrepOrig,
+                  subdSurfaceType,
+                  preciseConvergePoints,
+                  null,
+                  null,
+                  constraintFlags,
+                  refGeometry,
+                  meshOpenEdgeFlags);
 
                 fpTweakers.Add(tweakTableForPrecise);
               }
@@ -426,9 +426,9 @@ namespace Teltazo.SolidsSharp.Applications
           foreach (var face in degenerates)
           {
             polyBrepResultingSubd.DeletePolyFace(face,
-                                                  earVertices: false,
-                                                  adjustFreezePoints: true,
-                                                  deleteCompleteFace: true);
+                                                  false,
+                                                  true,
+                                                  true);
           }
 
           {
@@ -674,7 +674,7 @@ namespace Teltazo.SolidsSharp.Applications
 
           if (touchingFaces != null && touchingFaces.Size > 0)
           {
-            resultingBrep.ShrinkGeometry(false);
+            resultingBrep.ShrinkGeometry();
             IwTrimmingTools.ClearUVTrimCurves(resultingBrep);
             IwTrimmingTools.CreateUVTrimCurves(resultingBrep);
           }
@@ -1301,7 +1301,7 @@ namespace Teltazo.SolidsSharp.Applications
       // The tolerance scales with the model: 1e-6 of the largest box-diagonal component. A
       // 200-unit model gets 2e-4. The brep below uses one tenth of that.
       polyBrep.SetTolerance(sz * 1.0e-6, true);
-      polyBrep.RemoveDegenerateFaces(edgeLengthTolerance: 0.15);
+      polyBrep.RemoveDegenerateFaces(0.15);
 
       var origFaceArray = polyBrep.GetPolyFaces();
 
@@ -1760,7 +1760,7 @@ namespace Teltazo.SolidsSharp.Applications
 
             dataFace.DropPoint(evalPosTest, out var uv);
 
-            dataFace.EvaluateNormal(uv, forward: true, left: true, out var posData, out var normData);
+            dataFace.EvaluateNormal(uv, true, true, out var posData, out var normData);
 
             var fromdistanceCheck = matchPoint.DistanceBetween(posData);
 

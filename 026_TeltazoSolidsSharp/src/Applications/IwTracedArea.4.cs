@@ -272,7 +272,7 @@ internal partial class IwTracedArea : IwAObject
         points[ 0, numberOfColumns - 1 ] = pointMaxRows_MaxCols;
         points[ numberOfRows - 1, 0 ] = point0_MaxCols;
         points[ numberOfRows - 1, numberOfColumns - 1 ] = pointMaxRows_0;
-        var surface = IwQuadWrapAreaExec.BuildSurface( points, numberOfRows, numberOfColumns, Exec.BrepGeometryTolerance, approximateToCubic: true );
+        var surface = IwQuadWrapAreaExec.BuildSurface( points, numberOfRows, numberOfColumns, Exec.BrepGeometryTolerance, true );
         this.FinalSurface = surface;
     }
 
@@ -557,7 +557,7 @@ internal partial class IwTracedArea : IwAObject
         points[ rows2 - 1, 0 ] = IwSSExec.EvaluatePointOnLimit( polyLineLast[ 0 ].EndVertex, symDescr );
         points[ rows2 - 1, columns2 - 1 ] = IwSSExec.EvaluatePointOnLimit( polyLineLast.LastElement.StartVertex, symDescr );
 
-        var surface = IwQuadWrapAreaExec.BuildSurface( points, rows2, columns2, knotRemoveTol, approximateToCubic: true );
+        var surface = IwQuadWrapAreaExec.BuildSurface( points, rows2, columns2, knotRemoveTol, true );
         return surface;
     }
 

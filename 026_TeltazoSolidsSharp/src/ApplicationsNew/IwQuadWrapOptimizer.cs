@@ -454,7 +454,7 @@ namespace Teltazo.SolidsSharp.ApplicationsNew
                                     IwPolyEdge edgeToCutAcross = edgeToSplit.CCWPolyEdge.CCWPolyEdge;
                                     IwVector3d midPoint5 = edgeToCutAcross.Evaluate(0.5);
                                     OrigPoly.MakeVertexSplitPolyEdge(edgeToCutAcross, midPoint5, out IwPolyEdge newStartPolyEdge, out IwPolyVertex newVertex);
-                                    face.MakeManifoldEdge(edgeToSplit, newStartPolyEdge, false, out IwPolyLoop startLoop, out IwPolyLoop newLoop, out IwPolyFace newFace);
+                                    face.MakeManifoldEdge(edgeToSplit, newStartPolyEdge, false, out IwPolyEdge _, out IwPolyLoop newLoop, out IwPolyFace newFace);
                                 }
                                 else //split the triangle into three quads
                                 {
@@ -486,7 +486,7 @@ namespace Teltazo.SolidsSharp.ApplicationsNew
                                         }
                                         else if (i > 1)
                                         {
-                                            edgeInLooop1.PolyFace.MakeManifoldEdge(newStart, edgeInLooop1.CWPolyEdge.CWPolyEdge, false, out IwPolyLoop startLoop, out IwPolyLoop newLoop3, out IwPolyFace newFace3);
+                                            edgeInLooop1.PolyFace.MakeManifoldEdge(newStart, edgeInLooop1.CWPolyEdge.CWPolyEdge, false, out IwPolyEdge _, out IwPolyLoop newLoop3, out IwPolyFace newFace3);
 
                                         }
                                     }

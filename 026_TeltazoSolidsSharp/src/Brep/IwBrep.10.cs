@@ -111,8 +111,8 @@ namespace Teltazo.SolidsSharp.Brep
 						// The face is kept when the first interval's start and mid classes are
 						// both ON or both off ON. When exactly one of them is ON, the orientation
 						// is judged inverted.
-						if ((interval.StartPointClass.PointClass == IwCurveRegionClassType.ON || interval.MidPointClass.PointClass != IwCurveRegionClassType.ON) &&
-							(interval.StartPointClass.PointClass != IwCurveRegionClassType.ON || interval.MidPointClass.PointClass == IwCurveRegionClassType.ON))
+						if ((interval.StartPointClass.PointClass == IwPointClassType.Face || interval.MidPointClass.PointClass != IwPointClassType.Face) &&
+							(interval.StartPointClass.PointClass != IwPointClassType.Face || interval.MidPointClass.PointClass == IwPointClassType.Face))
 						{
 							break;
 						}
@@ -122,8 +122,8 @@ namespace Teltazo.SolidsSharp.Brep
 						if (bHasSurfaceSingularity && pIsoCurveClass.Size > 1)
 						{
 							IwCurveInterval interval2 = pIsoCurveClass[pIsoCurveClass.Size - 1];
-							if ((interval2.EndPointClass.PointClass == IwCurveRegionClassType.ON || interval2.MidPointClass.PointClass != IwCurveRegionClassType.ON) &&
-								(interval2.EndPointClass.PointClass != IwCurveRegionClassType.ON || interval2.MidPointClass.PointClass == IwCurveRegionClassType.ON))
+							if ((interval2.EndPointClass.PointClass == IwPointClassType.Face || interval2.MidPointClass.PointClass != IwPointClassType.Face) &&
+								(interval2.EndPointClass.PointClass != IwPointClassType.Face || interval2.MidPointClass.PointClass == IwPointClassType.Face))
 							{
 								break;
 							}

@@ -41,9 +41,9 @@ namespace Teltazo.SolidsSharp.Brep
             alpBrepList.Add(this); //add this brep to list to add        
 
             // The brep is written alone, with empty curve, surface, name and assembly lists, in
-            // centimetres, tessellating only if needed.
+            // centimetres, in the current database version.
             IwBrepData.WritePartToFile(cOutputFileName, alpCurveList, alpSurfaceList, alNameIDArray, alpAssemblyList,
-                alpBrepList, IwUnits.Centimeters, eType, 0, IwTessellationFlags.kTessellationIfNeeded);
+                alpBrepList, IwUnits.Centimeters, eType, 0, IwBrepData.CurrentVersion);
         }
 
         /// <summary>
@@ -704,14 +704,12 @@ namespace Teltazo.SolidsSharp.Brep
                 IwFace pFace = alpFaces[index];
                 bool bSuccessTemp;
 
-                IwExtent2d na = pFace.Surface.NaturalUVDomain;
-
-                // No enclosing polygon is passed, so each face is tessellated over the natural UV
-                // domain of its surface.
-                IwPoint32Buffer enclosingPoly = null;             
-               
-
-                IwStatus eStatus1 = tess.TessellateFace(pFace, na, enclosingPoly, createPolyBrep, true, out bSuccessTemp);
+                // The face's polygons are built, written into the shared callback and freed again,
+                // as IwOffsetTess.TessellateOneFace does.
+                IwStatus eStatus1 = tess.Phase2CreateFacePolygons(pFace);
+                bSuccessTemp = eStatus1 == IwStatus.Success
+                    && tess.OutputFacePolygons(pFace, createPolyBrep) == IwStatus.Success;
+                tess.Phase3DeleteFacePolygons(pFace);
                 // Messages are flushed from inside the parallel loop, so output from different
                 // faces can interleave.
                 if (createPolyBrep.MessagesPresent())

@@ -240,6 +240,54 @@ namespace Teltazo.SolidsSharp.Brep
         }
 
         /// <summary>
+        /// Makes the straight UV line from crStartUV to crEndUV of the surface, lengthened by
+        /// dStartExtension and dEndExtension (UV lengths) at its ends, as a linear B-spline in UV
+        /// space. With pOptTrimFace the line is split at that face's trimming and only the pieces
+        /// inside the face are kept. rKnotMultiplicities receives the end knot multiplicity of
+        /// each curve (2 for a line).
+        /// </summary>
+        private static void ExtractUVCurves(IwSurface pSurface, IwVector2d crStartUV, IwVector2d crEndUV,
+            double dStartExtension, double dEndExtension, IwTArray<int> rKnotMultiplicities,
+            IwFace pOptTrimFace, IwTArray<IwBSplineCurve> rCurves)
+        {
+            rCurves.ReSet();
+            rKnotMultiplicities.ReSet();
+            IwVector2d direction = crEndUV - crStartUV;
+            double dLength = direction.Length();
+            if (dLength > 0.0)
+            {
+                direction = direction / dLength;
+            }
+            IwVector2d startUV = crStartUV - direction * dStartExtension;
+            IwVector2d endUV = crEndUV + direction * dEndExtension;
+            IwBSplineCurve.CreateLineSegment(2, new IwVector3d(startUV.x, startUV.y, 0.0),
+                new IwVector3d(endUV.x, endUV.y, 0.0), out IwBSplineCurve pUVLine);
+            if (pOptTrimFace == null)
+            {
+                rCurves.Add(pUVLine);
+                rKnotMultiplicities.Add(2);
+                return;
+            }
+            IwCrvOnSurf pCurveOnSurface = new IwCrvOnSurf(pUVLine, pSurface);
+            BrepOperations.IwCurveClass curveClass = new BrepOperations.IwCurveClass(pCurveOnSurface, pUVLine.NaturalInterval, pUVLine,
+                pOptTrimFace.Brep.Tolerance);
+            pOptTrimFace.CurveOnClassify(false, curveClass);
+            for (int i = 0; i < curveClass.Size; i++)
+            {
+                BrepOperations.IwCurveInterval interval = curveClass[i];
+                if (interval.MidPointClass.PointClass != IwPointClassType.Face)
+                {
+                    continue;
+                }
+                IwBSplineCurve pPiece = new IwBSplineCurve(pUVLine);
+                IwExtent1d pieceInterval = interval.Interval;
+                pPiece.Trim(ref pieceInterval);
+                rCurves.Add(pPiece);
+                rKnotMultiplicities.Add(2);
+            }
+        }
+
+        /// <summary>
         /// Computes the bounding box of a face.
         /// </summary>
         /// <param name="rFaceBBox">receives the bounding box.</param>

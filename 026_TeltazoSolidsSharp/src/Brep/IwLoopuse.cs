@@ -603,7 +603,7 @@ namespace Teltazo.SolidsSharp.Brep
 							temp.CurveMaxDistanceBetween(oCurveEdge.Interval, pOTC,
 								pOTC.NaturalInterval.Min, 
 								pOTC.NaturalInterval.Max,
-								A.EdgeuseCompareType.Average, null,
+								8, null,
 								out dTempPSCurveCurveGap);
 								
 							// Below a thousandth of the brep tolerance the average gap is exact
@@ -640,7 +640,7 @@ namespace Teltazo.SolidsSharp.Brep
 									temp2.CurveMaxDistanceBetween(oCurveEdge.Interval, pOTC,
 										pOTC.NaturalInterval.Min, 
 										pOTC.NaturalInterval.Max,
-										A.EdgeuseCompareType.Max, null, 
+										0, null, 
 										out dTempPSCurveCurveGap);
 								}
 								

@@ -125,7 +125,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
     /// Receives the output of polygon mesh generation. The Output<i>*</i>() methods that you override are the
     /// APIs that process the output of the mesh generation.
     /// </summary>
-    public class IwPolygonOutputCallback
+    public partial class IwPolygonOutputCallback
     {
        /// <summary>
        /// Running totals only ever grow; nothing in this class resets them, so reuse of one

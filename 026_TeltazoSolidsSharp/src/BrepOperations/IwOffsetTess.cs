@@ -25,6 +25,20 @@ namespace Teltazo.SolidsSharp.BrepOperations
 		/// </summary>
 		public Dictionary<IwSurface, IwSurface> OffsetSurfaces = new Dictionary<IwSurface, IwSurface>();
 
+		/// <summary>
+		/// Tessellates one face after phase 1: builds its polygons, writes them into this tessellator's
+		/// 3D poly brep (see Get3DPolyBrep) and frees the face cache. rbSuccess is false when building
+		/// or writing the polygons fails.
+		/// </summary>
+		public void TessellateOneFace(IwFace pFace, out bool rbSuccess)
+		{
+			IwPolygonOutputCallback pOutput = new IwPolygonOutputCallback();
+			pOutput.SetOutputType(IwPolygonOutputType.CreateAPolyBrep);
+			rbSuccess = Phase2CreateFacePolygons(pFace) == IwStatus.Success
+				&& OutputFacePolygons(pFace, pOutput) == IwStatus.Success;
+			Phase3DeleteFacePolygons(pFace);
+		}
+
 public static void ConvertToPolyBrepUsingOffset(IwBrep brep, Dictionary<IwSurface, IwSurface> offsetSurfaces, double dCHTol, double dAngleTolDeg, double dMax3DEdge, double dMaxAspect,
 			bool bSmoothResults, bool bQuadsOnly, out bool rbFailedFaces, out IwPolyBrep rpNewPolyBrep, out int rlNumLamina) 
 {

@@ -246,7 +246,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
         /// curves of each pair into the two records' curve-class arrays. It returns early, doing
         /// nothing, when the grown body boxes do not meet.
         /// </summary>
-        public void IntersectInsertRelate()
+        public new void IntersectInsertRelate()
         {
             IwBrepCache pBrepCache = IwCacheMgr.GetOrCreateObjectCache(IwObjectCacheType.Brep, m_brep) as IwBrepCache;
             IwAssert.NotNull(pBrepCache);
@@ -823,83 +823,6 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         crvClasses2.Add(pCrvClass2);
                     }
                 }
-            }
-        }
-
-        /// <summary>
-        /// Fills the first interval of a class from an edgeuse: vertexuse, then edge, then
-        /// vertexuse, all with zero deviation. Each end is then redone as an on-edge point when the
-        /// curve end lies too far from the vertex.
-        /// </summary>
-        public static void SetEdgeuseClass(IwCurveClass curveClass,
-            IwEdgeuse edgeuse)
-        {
-            // Edge-edgeuse case
-            curveClass.OriginatingSurface = edgeuse.Face.Surface;
-
-            IwEdge pEdge = edgeuse.Edge;
-            IwEdgeuse pPrimaryEdgeuse = pEdge.PrimaryEdgeuse;
-            IwVertexuse pVtxuse1 = pPrimaryEdgeuse.Vertexuse;
-            IwVertexuse pVtxuse2 =
-                pPrimaryEdgeuse.CCWEdgeuse.Vertexuse;
-
-            // The ends are swapped when the primary edgeuse runs opposite to the edge curve, so
-            // that start and end follow the curve's direction.
-            if (pPrimaryEdgeuse.Orientation
-                == IwOrientationType.OppositeOrientation)
-            {
-                IwVertexuse temp = pVtxuse1;
-                pVtxuse1 = pVtxuse2;
-                pVtxuse2 = temp;
-            }
-
-            IwCurveInterval info = curveClass[0];
-
-            info.StartPointClass.ObjectUsed = pVtxuse1;
-            info.StartPointClass.PointClass = IwPointClassType.Vertexuse;
-            info.StartPointClass.Deviation = 0.0;
-
-            info.MidPointClass.ObjectUsed = edgeuse.Edge;
-            info.MidPointClass.PointClass = IwPointClassType.Edge;
-            info.MidPointClass.Deviation = 0.0;
-
-            info.EndPointClass.ObjectUsed = pVtxuse2;
-            info.EndPointClass.PointClass = IwPointClassType.Vertexuse;
-            info.EndPointClass.Deviation = 0.0;
-
-            // Redo start and/or end if on edge
-
-            IwVector3d vStart, vEnd;
-            curveClass.Curve.EvaluatePoint(curveClass.Interval.Min, out vStart);
-            curveClass.Curve.EvaluatePoint(curveClass.Interval.Max, out vEnd);
-
-            // Check the Start of the Curve
-            double dTol = pVtxuse1.Vertex.Tolerance + curveClass.Tolerance;
-            bool bFound;
-            double startT, startD;
-            IwCurve edgeCurve = pEdge.Curve;
-            if (vStart.DistanceBetween(pVtxuse1.Vertex.Point) > dTol)
-            {
-                // The found flag is not checked. The returned parameter and distance are stored
-                // whether or not the drop succeeded.
-                edgeCurve.DropPoint(pEdge.Interval,
-                    vStart, null, dTol, null, out bFound, out startT, out startD);
-                info.StartPointClass.ObjectUsed = pEdge;
-                info.StartPointClass.PointClass = IwPointClassType.Edge;
-                info.StartPointClass.Deviation = startD;
-                info.StartPointClass.CrvParameter = startT;
-            }
-
-            // Now End
-            dTol = pVtxuse2.Vertex.Tolerance + curveClass.Tolerance;
-            if (vEnd.DistanceBetween(pVtxuse2.Vertex.Point) > dTol)
-            {
-                edgeCurve.DropPoint(pEdge.Interval, vEnd, null,
-                    dTol, null, out bFound, out startT, out startD);
-                info.EndPointClass.ObjectUsed = pEdge;
-                info.EndPointClass.PointClass = IwPointClassType.Edge;
-                info.EndPointClass.Deviation = startD;
-                info.EndPointClass.CrvParameter = startT;
             }
         }
 

@@ -4,6 +4,7 @@ using Teltazo.SolidsSharp.Surface;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Teltazo.SolidsSharp.BrepOperations.IwQuadMeshTopoCleanup;
 namespace Teltazo.SolidsSharp.BrepOperations
 {
     // This class will clean up the Topology of a Brep that is supposed to be composed of Quadrilateral polygons generated previously
@@ -20,7 +21,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
         private IwSurface refSurface;
         private IwTArray<IwPolyVertex> processedVertices;
 
-        private TopoClassData topoData = new TopoClassData();
+        private VertexInformationDictionary topoData = new VertexInformationDictionary();
 
         #endregion
 
@@ -112,8 +113,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 // This reset clears the per-pass record, so a node abandoned in an earlier pass
                 // may be tried again in this one.
                 ProcessedVertices.ReSet();
-                topoData.CreateMatrix(this.Mesh);
-                TopoCleanerGraph currentGraph;
+                topoData.ComputeMeshVerticesInfo(this.Mesh);
+                BoundaryLoop currentGraph;
                 // Each successful call adds its start vertex to ProcessedVertices. The loop
                 // therefore ends once no unprocessed irregular interior vertex is left.
                 while (GetCleanerGraph(out currentGraph, startVertices))
@@ -123,9 +124,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     {
                         do
                         {
-                            if (currentGraph.cjh())
+                            if (currentGraph.IsEligibleForCleanup())
                             {
-                                int num5Sided = currentGraph.djj();
+                                int num5Sided = currentGraph.GetTotalNumberOfSides();
                                 bool action_needed = false;
 
                                 // An odd count of 5-sided polys needs a radius above 1 before it
@@ -144,26 +145,26 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                     }
 
                                     if (currentGraph.Radius > 1)
-                                        action_needed = currentGraph.djp();
+                                        action_needed = currentGraph.TryRemeshingWithOneFiveSidedPoly();
                                     #endregion
                                 }
                                 else
                                 {
                                     #region 4-sided
-                                    action_needed = currentGraph.djr();
+                                    action_needed = currentGraph.TryRemeshingWithNDefects();
                                     if (!action_needed)
                                     {
                                         if (currentGraph.Radius > 2)
-                                            action_needed = currentGraph.djp();
+                                            action_needed = currentGraph.TryRemeshingWithOneFiveSidedPoly();
                                     }
                                     #endregion
                                 }
 
                                 if (action_needed)
-                                    cleanedGraph = currentGraph.ResultMesh.ckh();
+                                    cleanedGraph = currentGraph.ResultMesh.ImprovesOriginalMesh();
                             }
 
-                        } while (false == cleanedGraph && currentGraph.cjb() && currentGraph.dji() && 4 != currentGraph.Radius);
+                        } while (false == cleanedGraph && currentGraph.TryGrowOneLevel() && currentGraph.IsConvex() && 4 != currentGraph.Radius);
                     }
                     catch
                     {
@@ -176,14 +177,14 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     {
                         // The result must be applied to the mesh before the new nodes are
                         // collected, because they come from the updated graph.
-                        currentGraph.cja(smoothResult); // actually update the graph on the surface
-                        currentGraph.cja(newVertices); // get new irregular nodes for future clean ups
+                        currentGraph.ApplyChangesToMesh(smoothResult); // actually update the graph on the surface
+                        currentGraph.GetOriginalMeshInteriorVertices(newVertices); // get new irregular nodes for future clean ups
                         foreach (IwPolyVertex node in newVertices)
                         {
                             bool worked = startVertices.Add(node);
                         }
                         cleaned = true;
-                        topoData.CreateMatrix(this.Mesh); // topology is different from when we started getting cleanerGraphs, so re-initialize. This is expensive, but necessary for multiple edits on a mesh
+                        topoData.ComputeMeshVerticesInfo(this.Mesh); // topology is different from when we started getting cleanerGraphs, so re-initialize. This is expensive, but necessary for multiple edits on a mesh
                     }
 
                 } // get next graph
@@ -224,7 +225,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
         }
 
         // find a face that is not a quad and has not been processed, and build a graph from it
-        private bool GetCleanerGraph(out TopoCleanerGraph cleanerGraph, HashSet<IwPolyFace> processedFaces)
+        private bool GetCleanerGraph(out BoundaryLoop cleanerGraph, HashSet<IwPolyFace> processedFaces)
         {
             cleanerGraph = null;
 
@@ -250,8 +251,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 // An even-sided face is returned whatever FaceCorrect reports.
                 if (polyEdges % 2 == 0)
                 {
-                    cleanerGraph = new TopoCleanerGraph(this, candidateFaces);
-                    bool faceCorrect = cleanerGraph.FaceCorrect(false);
+                    cleanerGraph = new BoundaryLoop(this, candidateFaces);
+                    bool faceCorrect = cleanerGraph.TryBuildLoopFromFacesInsideLoop(false);
 
                     return true;
                 }
@@ -265,8 +266,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     // candidateFaces keeps growing. Each odd neighbour is added to the earlier
                     // ones, so every new graph covers all faces collected so far.
                     candidateFaces.Add(adjacentFace);
-                    cleanerGraph = new TopoCleanerGraph(this, candidateFaces);
-                    if(cleanerGraph.FaceCorrect(false)) return true;
+                    cleanerGraph = new BoundaryLoop(this, candidateFaces);
+                    if(cleanerGraph.TryBuildLoopFromFacesInsideLoop(false)) return true;
                 }
 
                 // this fact means that we aren't going to be able to clean polyFace, move to next one
@@ -276,7 +277,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
         }
 
         // this is the most important function in class
-        private bool GetCleanerGraph(out TopoCleanerGraph cleanerGraph, HashSet<IwPolyVertex> previouslyProcessed)
+        private bool GetCleanerGraph(out BoundaryLoop cleanerGraph, HashSet<IwPolyVertex> previouslyProcessed)
         {
             cleanerGraph = null;
             bool success = false;
@@ -297,8 +298,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
             {
                 if (previouslyProcessed.Contains(polyVertex)) continue;
 
-                TopoCleanerGraph tmp = new TopoCleanerGraph(this, polyVertex);
-                if (tmp.cjl())
+                BoundaryLoop tmp = new BoundaryLoop(this, polyVertex);
+                if (tmp.TryBuildInitialLoop())
                 {
                     cleanerGraph = tmp;
                     success = true;

@@ -212,7 +212,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
                         foreach (var nearbyV in nearbyPolyVs)
                         {
-                            if (AngleInsertion(nearbyV, startV, out IwPolyEdge cwE, out IwPolyEdge ccwE))
+                            if (TryToMakeFace(nearbyV, startV, out IwPolyEdge cwE, out IwPolyEdge ccwE))
                             {
                                 // Marking the partner as done records it, but the outer loop still
                                 // visits every edge. Its Add result is not used to skip anything.
@@ -245,7 +245,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     // AngleInsertion is called again because earlier splits in this loop may have
                     // changed which edges surround each vertex. Pairs for which it now fails are
                     // skipped.
-                    if (AngleInsertion(startV, searchV, out IwPolyEdge cwE, out IwPolyEdge ccwE))
+                    if (TryToMakeFace(startV, searchV, out IwPolyEdge cwE, out IwPolyEdge ccwE))
                     {
                         // This splits the face along the new edge. A second face is made only when
                         // the split actually separates a loop.
@@ -441,10 +441,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
             // If the result points outside the region, the method tries a retried step, the
             // reverse direction, and the direction of the edge two steps clockwise, and takes the
             // one nearest the inward normal. Finally it may be replaced by aExtraDirection.
-            double edgeLength = GetDesiredEdgeLength(polyVertex.PolyEdge.StartVertex);
+            double edgeLength = GetVertexSize(polyVertex.PolyEdge.StartVertex);
 
             Boolean normalFailed;
-            IwVector3d normal = GetEdgeNormal(polyVertex.PolyEdge, out normalFailed);
+            IwVector3d normal = ComputeVertexNormal(polyVertex.PolyEdge, out normalFailed);
 
             if (normalFailed)
             {

@@ -131,7 +131,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             double angleAtStartDeg = node.AngleAtStartDeg;
             node.AngleAtStartDeg = this.ComputeNodeAngle(node);
             bool flag;
-            if (this.dil(node, 0.5, 2.0 / 3.0, out flag) == IwStatus.Error)
+            if (this.InsertQuadAtNode(node, 0.5, 2.0 / 3.0, out flag) == IwStatus.Error)
               return IwStatus.Error;
             node.PolyEdge = originalEdge;
             node.AngleAtStartDeg = angleAtStartDeg;
@@ -222,9 +222,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
           IwVector3d toEnd = crossedEdge.EndPoint - startPoint;
           IwVector3d v1 = nodeEdge.CCWVector;
           IwVector3d v2 = nodeEdge.CWPolyEdge.CWVector;
-          double cornerValue = this.cbs(nodeEdge, v1, v2);
-          double startValue = this.cbs(nodeEdge, v1, toStart);
-          double endValue = this.cbs(nodeEdge, v1, toEnd);
+          double cornerValue = this.PreventingAreaInside(nodeEdge, v1, v2);
+          double startValue = this.PreventingAreaInside(nodeEdge, v1, toStart);
+          double endValue = this.PreventingAreaInside(nodeEdge, v1, toEnd);
           // When the crossed edge lies inside the corner, the node is joined to whichever end of
           // it gives a ratio nearer one, splitting the face.
           if (cornerValue > startValue && cornerValue > endValue)
@@ -296,7 +296,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
       IwPolyLoop startLoop;
       nodeEdge.PolyFace.MakeSingleVertexLoop(vertexPoint, nodeEdge.Tolerance, out newVertex, out newStartEdge, out startLoop);
       IwPolyEdge connectingEdge;
-      this.cbr(newVertex, nodeEdge, out connectingEdge);
+      this.InsertSingleVertexLoop(newVertex, nodeEdge, out connectingEdge);
       // A new vertex coinciding with the near vertex is nudged along the offset so the two stay
       // distinct.
       if (nearVertex.Point.DistanceBetween(vertexPoint) < 1E-12)
@@ -388,7 +388,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
       bool flag = false;
       try
       {
-        flag = this.cbr(startVertex, endVertex, out startEdge, out endEdge);
+        flag = this.TryToMakeFace(startVertex, endVertex, out startEdge, out endEdge);
         if (!flag && !requireConvex)
           flag = face.CanMakeManifoldEdgeNonPlanar(startVertex, endVertex, out startEdge, out endEdge);
         if (requireConvex && flag && !this.IsConvexQuad(startEdge.StartPoint, startEdge.EndPoint, startEdge.CCWPolyEdge.EndPoint, startEdge.CCWPolyEdge.CCWPolyEdge.EndPoint))
@@ -557,12 +557,12 @@ namespace Teltazo.SolidsSharp.BrepOperations
       IwPolyLoop loop;
       polyEdge1.PolyFace.MakeSingleVertexLoop(firstPoint, polyEdge1.Tolerance, out newVertex1, out newPolyEdge, out loop);
       IwPolyEdge endEdge;
-      this.cbr(newVertex1, polyEdge1, out endEdge);
+      this.InsertSingleVertexLoop(newVertex1, polyEdge1, out endEdge);
       this.AddVertex(newVertex1, this.CurrentPaveLevel);
       firstNode.ConnectingPolyEdge = endEdge;
       IwPolyVertex newVertex2;
       polyEdge1.PolyFace.MakeSingleVertexLoop(secondPoint, polyEdge1.Tolerance, out newVertex2, out newPolyEdge, out loop);
-      this.cbr(newVertex2, polyEdge1.CCWPolyEdge, out endEdge);
+      this.InsertSingleVertexLoop(newVertex2, polyEdge1.CCWPolyEdge, out endEdge);
       secondNode.ConnectingPolyEdge = endEdge;
       IwPolyFace newFace;
       // Failing to join the pair is raised as a computation error rather than left as a half-built

@@ -204,7 +204,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             IwPolyEdge e;
             // if its degenerated, squeeze edge between cw and edgeOnBoundary
             bool squeezed;
-            bool myboolean = Test4BackAndInsertQuadOrSqueeze(ccw, 
+            bool myboolean = CloseCorner(ccw, 
                 ccw.PolyFace, 
                 cw.StartVertex, 
                 edgeOnBoundary.EndVertex, out e, out squeezed);
@@ -295,7 +295,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     // slit edge, if quad right will be long 4-node
                     if (edgeLength + leftLength > 3.0 * Average3DEdgeLength)
                     {
-                        addMidPointVertexToQuadTessEdge(edgeInQuad, leftquad);
+                        ComputeEdgePairInflection(edgeInQuad, leftquad);
                         return;
                     }
                 }
@@ -324,7 +324,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     if (MS1 > Average3DEdgeLength && MS1 > edgeLength)
                     {
                         // slit of left quad -> is valence of left node changed ?
-                        addMidPointVertexToQuadTessEdge(leftquad, beyondLeftQuad);
+                        ComputeEdgePairInflection(leftquad, beyondLeftQuad);
                         return;
                     }
                     if (edgeLength < Maximum3DEdgeLength)
@@ -384,7 +384,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 // slit edge, if quad right will be long 4-node
                 if (edgeLength > Average3DEdgeLength)
                 {
-                    addMidPointVertexToQuadTessEdge(edgeInQuad, leftquad);
+                    ComputeEdgePairInflection(edgeInQuad, leftquad);
                     return;
                 }
             }
@@ -549,7 +549,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 {
                     IwPolyEdge cwCurb = nodeEdge.CWPolyEdge;
                     IwPolyEdge cwCurbCW = cwCurb.CWPolyEdge;
-                    IwVector3d referenceVec = getExpectedReferenceVector(nodeEdge);
+                    IwVector3d referenceVec = ComputeEdgeNormal(nodeEdge);
                     IwVector3d vecOne = cwCurb.CCWVector;
                     IwVector3d vecCenter = cwCurbCW.CWVector;
                     IwVector3d vecTwo = referenceVec * vecOne;

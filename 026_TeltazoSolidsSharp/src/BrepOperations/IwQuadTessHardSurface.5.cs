@@ -47,7 +47,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			}
 
 			polyEdge.PolyFace.MakeVertexSplitPolyEdge(polyEdge, splitLocation, out splitPolyEdge, out splitVertex);
-			CopyVertexData(startPolyVertex, splitVertex);
+			CopyAge(startPolyVertex, splitVertex);
 			// The new vertex takes the larger age of the two ends. Age zero is bumped to 1, so a
 			// vertex made by a split never has age zero; IsMoveAcceptable refuses to merge two
 			// age-zero vertices.
@@ -106,16 +106,16 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			// spacing is divided by 3 to match; for example, a spacing of 0.9 becomes 0.3 on all
 			// three vertices.
 			polyEdge.PolyFace.MakeVertexSplitPolyEdge(polyEdge, backIntersectionPoint, out IwPolyEdge newPolyEdge1, out IwPolyVertex polyVertex1);
-			CopyVertexData(polyEdge.StartVertex, polyVertex1);
+			CopyAge(polyEdge.StartVertex, polyVertex1);
 
 			polyEdge.PolyFace.MakeVertexSplitPolyEdge(polyEdge, frontIntersectionPoint, out IwPolyEdge newPolyEdge2, out IwPolyVertex polyVertex2);
-			CopyVertexData(polyEdge.StartVertex, polyVertex2);
+			CopyAge(polyEdge.StartVertex, polyVertex2);
 
 			IwPolyEdge middlePolyEdge = polyEdge.CCWPolyEdge;
-			double age = GetVertexSpacing(polyEdge.StartVertex) / 3.0;
-			SetVertexSpacing(polyEdge.StartVertex, age);
-			SetVertexSpacing(polyVertex1, age);
-			SetVertexSpacing(polyVertex2, age);
+			double age = GetVertexSize(polyEdge.StartVertex) / 3.0;
+			SetVertexSize(polyEdge.StartVertex, age);
+			SetVertexSize(polyVertex1, age);
+			SetVertexSize(polyVertex2, age);
 
 			bool makeFaces = false;
 			// The quad is closed across one diagonal or the other. Without strutting, the side
@@ -374,7 +374,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 									break;
 								}
 
-								if (!IsAcceptablePolyEdge(polyEdge))
+								if (!CheckValid3DEdgeLength(polyEdge))
 								{
 									changedTopology = true;
 									break;
@@ -1015,7 +1015,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 				if (bestPolyEdge != null)
 				{
-					bool gotit = IsGoodMergePair(bestPolyEdge.CWPolyEdge.StartVertex, bestPolyEdge.EndVertex, out startPolyEdge, out endPolyEdge);
+					bool gotit = TryToMakeFace(bestPolyEdge.CWPolyEdge.StartVertex, bestPolyEdge.EndVertex, out startPolyEdge, out endPolyEdge);
 				}
 			}
 
@@ -1038,7 +1038,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 				if (bestTwoEdge != null)
 				{
-					bool gotit = IsGoodMergePair(bestTwoEdge.StartVertex, bestTwoEdge.CCWPolyEdge.CCWPolyEdge.EndVertex, out startPolyEdge, out endPolyEdge);
+					bool gotit = TryToMakeFace(bestTwoEdge.StartVertex, bestTwoEdge.CCWPolyEdge.CCWPolyEdge.EndVertex, out startPolyEdge, out endPolyEdge);
 				}
 			}
 

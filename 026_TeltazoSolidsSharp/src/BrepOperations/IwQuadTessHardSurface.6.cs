@@ -44,7 +44,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 i = allRemainingFaces.Append(newRemainingFaces);
 
             }
-            combineArraysOfFaces(allRemainingFaces);
+            ConvertFaceList(allRemainingFaces);
             // Junction is being enumerated above, so it is cleared and refilled only after the
             // loop ends.
             Junction.ReSet();
@@ -121,7 +121,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                                 }
 
 
-                                                bool foundJunction = combineStartAndEndVertices(true, ce1.StartVertex, ce2.StartVertex, out int _);
+                                                bool foundJunction = CanConnectVertices(true, ce1.StartVertex, ce2.StartVertex, out int _);
                                                 if (foundJunction)
                                                 {
                                                     double endpointDistance = this.GetPoint(ce1.StartVertex).DistanceBetween(this.GetPoint(ce2.StartVertex));
@@ -166,11 +166,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
             IwPolyVertex p1 = edge1.StartVertex;
             IwPolyVertex p2 = edge2.StartVertex;
 
-            bool foundJunction = combineStartAndEndVertices(true, p1, p2, out int newStartEdgeOrientation);
+            bool foundJunction = CanConnectVertices(true, p1, p2, out int newStartEdgeOrientation);
 
             IwTArray<IwPolyEdge> newEdges = new IwTArray<IwPolyEdge>();
 
-            this.combine_Edges_and_faces(newStartEdgeOrientation, edge1, edge2, newRemainingFaces, newEdges);
+            this.ConnectEdgeStarts(newStartEdgeOrientation, edge1, edge2, newRemainingFaces, newEdges);
 
         }
 
@@ -306,8 +306,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     this.combine_Edges_and_faces_twoTree(startEdge, endEdge, newJunctionFaces);
 
 
-                    bool changedOne = this.isLoopSmallAndCollapse(startEdge);
-                    bool changedTwo = this.isLoopSmallAndCollapse(endEdge);
+                    bool changedOne = this.IsSmallClosedLoop(startEdge);
+                    bool changedTwo = this.IsSmallClosedLoop(endEdge);
 
 
                 }
@@ -572,7 +572,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             IwPolyEdge startEdge;
             IwPolyEdge endEdge;
 
-            if (this.combineStartAndEndVertices(minEdge.StartVertex, minEdgeCCW.StartVertex, out startEdge, out endEdge))
+            if (this.TryToMakeFace(minEdge.StartVertex, minEdgeCCW.StartVertex, out startEdge, out endEdge))
             {
 
 
@@ -974,7 +974,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             {
                 if (!IsFaceProcessedQuad(e1.PolyFace))
                 {
-                    changedOne = this.isLoopSmallAndCollapse(e1);
+                    changedOne = this.IsSmallClosedLoop(e1);
                 }
             }
 
@@ -982,7 +982,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             {
                 if (!IsFaceProcessedQuad(e2.PolyFace))
                 {
-                    changedTwo = this.isLoopSmallAndCollapse(e2);
+                    changedTwo = this.IsSmallClosedLoop(e2);
                 }
             }
 
@@ -1129,7 +1129,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 
 
-                if (this.findClosestNonZeroAreaPoint(vertex.Point, this.Maximum3DEdgeLength * 2.0, vertex.Tolerance, out IwVector3d pt))
+                if (this.GetClosestPointOnMesh(vertex.Point, this.Maximum3DEdgeLength * 2.0, vertex.Tolerance, out IwVector3d pt))
                 {
                     vertex.Point = pt;
                 }
@@ -1142,7 +1142,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
                 foreach (IwPolyEdge edge in calcEdges)
                 {
-                    if (!this.IsVertexInValidPosition(edge))
+                    if (!this.IsEdgeInValidPosition(edge))
                     {
                         return false;
                     }

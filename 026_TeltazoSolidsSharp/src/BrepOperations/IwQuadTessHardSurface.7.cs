@@ -182,7 +182,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             vertexAndNormal.Add(pe.StartVertex);
             vertexAndNormal.Add(pe.EndVertex);
 
-            DropVerticesToMeshAlongNormal(vertexAndNormal, normal);
+            MoveVerticesToProject(vertexAndNormal, normal);
         }
 
         public bool CanDropPointOnMeshUsingClosestPoint(IwVector3d point, out IwVector3d pointOnMesh, out IwVector3d normalOnMesh)
@@ -697,7 +697,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             didCheck = false;
             newFaceHolder.ReSet();
 
-            this.PaveRowOnMesh(shape, row, out didCheck);
+            this.PaveFront(shape, row, out didCheck);
 
             // After paving, a face with two or fewer edges is degenerate and is squeezed or
             // deleted; shape.PolyFace is cleared so it is not paved again.

@@ -15,7 +15,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             var processedEdge = reflectedEdge;
             var comprisingEdge = processedEdge.CWPolyEdge;
             bool isInvalid;
-            IwVector3d normal = ComputeNormalAtEdge(processedEdge, out isInvalid);
+            IwVector3d normal = ComputeVertexNormal(processedEdge, out isInvalid);
             // A normal that cannot be formed, or a degenerate one, is reported as a straight 180
             // degrees, so the node is classed as a row side rather than failing.
             if (isInvalid)
@@ -201,7 +201,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 seedFaces[0].GetPolyEdges(boundaryEdges);
 
                 bool hopelessStatus = false;
-                CommonPaving(out problemFound, out hopelessStatus);
+                GeneratePavedMesh(out problemFound, out hopelessStatus);
 
                 if (hopelessStatus)
                     break;

@@ -111,7 +111,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     {
                         IwPolyEdge newEdge, newCCW;
                         bool retVal;
-                        if (TryToMakeFace(e, e.PolyFace, prev.StartVertex, e.EndVertex, out newEdge, out newCCW, out retVal))
+                        if (ConnectAndSplitEdge(e, e.PolyFace, prev.StartVertex, e.EndVertex, out newEdge, out newCCW, out retVal))
                         {
                             if (!firstNodeProcessed)
                             {
@@ -169,7 +169,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                     // A true result here is treated as an error that stops this
                                     // front. A failed attempt that still produced an edge counts
                                     // as a step forward.
-                                    if (TryToMakeFace(e, e.PolyFace, next.StartVertex, prev.EndVertex, out newEdge, out retVal))
+                                    if (CloseCorner(e, e.PolyFace, next.StartVertex, prev.EndVertex, out newEdge, out retVal))
                                     {
                                         error = true;
                                         return;
@@ -180,7 +180,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                     }
                                 }
                             }
-                            if (TryToMakeFace(prev, e.PolyFace, next.StartVertex, e.EndVertex, out newEdge, out retVal))
+                            if (CloseCorner(prev, e.PolyFace, next.StartVertex, e.EndVertex, out newEdge, out retVal))
                             {
                                 if (!firstNodeProcessed)
                                 {
@@ -257,7 +257,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             node.NodeClass == NodeClassification.RowEndOrSide)
                         {
                             IwPolyFace newFace;
-                            IwStatus paveStatus = Pave1_3rdQuadFromMiddle(node, 0.5, true, out newFace, out error);
+                            IwStatus paveStatus = OffsetColumnNode(node, 0.5, true, out newFace, out error);
                             if (error)
                             {
                                 return;
@@ -285,7 +285,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                             // next node.
                                             if (angle < 150)
                                             {
-                                                paveStatus = Pave1_3rdQuadFromMiddle(front[i + 1], 0.5, true, out newFace, out error);
+                                                paveStatus = OffsetColumnNode(front[i + 1], 0.5, true, out newFace, out error);
                                                 if (paveStatus == IwStatus.Success)
                                                 {
                                                     bFaceBuilt = true;
@@ -293,7 +293,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                             }
                                             if (!bFaceBuilt)
                                             {
-                                                TryToMakeFace(node, front[i + 1], out error);
+                                                OffsetNodePair(node, front[i + 1], out error);
                                                 if (error)
                                                 {
                                                     return;
@@ -324,14 +324,14 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             // Corners place the new vertex two thirds of the way along instead of
                             // halfway. If that produces no face, the colinear diagonal on the quad
                             // is flipped instead.
-                            if (Pave1_3rdQuadFromMiddle(node, 2.0 / 3.0, true, out newFace, out error) == IwStatus.Error && i + 1 < front.Size)
+                            if (OffsetColumnNode(node, 2.0 / 3.0, true, out newFace, out error) == IwStatus.Error && i + 1 < front.Size)
                             {
-                                TryToMakeFace(node, front[i + 1], out error);
+                                OffsetNodePair(node, front[i + 1], out error);
                             }
                             else if (newFace == null)
                             {
                                 nodeProcessed = true;
-                                IwStatus retVal = TryToFlipDiagonalOnQuadZappColinear(node, 1.0 / 3.0, 0.5, out error);
+                                IwStatus retVal = InsertQuadAtNode(node, 1.0 / 3.0, 0.5, out error);
                                 if (error || retVal == IwStatus.Error)
                                 {
                                     return;
@@ -345,9 +345,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         if (node.NodeClass == NodeClassification.RowReversal)
                         {
                             IwPolyFace newFace;
-                            if (Pave1_3rdQuadFromMiddle(node, 0.75, true, out newFace, out error) == IwStatus.Error && i + 1 < front.Size)
+                            if (OffsetColumnNode(node, 0.75, true, out newFace, out error) == IwStatus.Error && i + 1 < front.Size)
                             {
-                                TryToMakeFace(node, front[i + 1], out error);
+                                OffsetNodePair(node, front[i + 1], out error);
                             }
                             else
                             {
@@ -362,12 +362,12 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                 }
                                 // Reversals flip at two pairs of positions, first the middle and
                                 // then the first quarter, which stiffens both sides of the turn.
-                                IwStatus retVal = TryToFlipDiagonalOnQuadZappColinear(node, 0.5, 0.625, out error); // stiff corners
+                                IwStatus retVal = InsertQuadAtNode(node, 0.5, 0.625, out error); // stiff corners
                                 if (error || retVal == IwStatus.Error)
                                 {
                                     return;
                                 }
-                                retVal = TryToFlipDiagonalOnQuadZappColinear(node, 0.25, 0.375, out error); // stiff corners
+                                retVal = InsertQuadAtNode(node, 0.25, 0.375, out error); // stiff corners
                                 if (error || retVal == IwStatus.Error)
                                 {
                                     return;
@@ -422,7 +422,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         {
                             IwPolyEdge retNewEdge;
                             bool retError;
-                            TryToMakeFace(node.PolyEdge, node.PolyEdge.PolyFace, start, end, out retNewEdge, out retError);
+                            CloseCorner(node.PolyEdge, node.PolyEdge.PolyFace, start, end, out retNewEdge, out retError);
                         }
                     }
                     catch
@@ -470,7 +470,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         {
                             break;
                         }
-                        PaveFront(currentShape, out error1, out frontError);
+                        PaveRows(currentShape, out error1, out frontError);
                         if (frontError)
                         {
                             int nFacesNow = PolyBrep.GetNumberPolyFaces();
@@ -625,16 +625,16 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 // and only the first and last nodes get a different value from the extension calls
                 // below.
                 len = m_dAverage3DEdgeLength;
-                SetLengthToMakeFacesRegular(e.StartVertex, len);
+                SetVertexSize(e.StartVertex, len);
                 if (firstEdgeTooSmall && i == first)
                 {
-                    SetLengthToMakeFacesRegular(e.StartVertex, firstEdgeExtension);
+                    SetVertexSize(e.StartVertex, firstEdgeExtension);
                 }
                 if (lastEdgeTooSmall)
                 {
                     if (i == nodes.Size - 1)
                     {
-                        SetLengthToMakeFacesRegular(e.StartVertex, lastEdgeExtension);
+                        SetVertexSize(e.StartVertex, lastEdgeExtension);
                     }
                 }
             }
@@ -831,7 +831,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             IwPolyEdge e = vert.FirstPolyEdge;
 
             bool error;
-            IwVector3d norm = GetEdgeStartVertexTransverseNormal(e, out error);
+            IwVector3d norm = ComputeVertexNormal(e, out error);
             if (error)
             {
                 return false;

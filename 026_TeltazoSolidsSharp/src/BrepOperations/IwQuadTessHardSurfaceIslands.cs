@@ -70,7 +70,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
                 if (startingEdge.EndVertex.ComputeValence() == 2) {
                     if (startingEdge.CCWPolyEdge.EndVertex.ComputeValence() == 2) {
                         bool useKeepOut;
-                        IwVector3d planeNormal = cbs(startingEdge, out useKeepOut);
+                        IwVector3d planeNormal = ComputeCornerNormal(startingEdge, out useKeepOut);
                         if (!useKeepOut) {
                             IwVector3d toNext = startingEdge.EndPoint - startingEdge.StartPoint;
                             IwVector3d toSecond = startingEdge.CCWPolyEdge.EndPoint - startingEdge.StartPoint;
@@ -146,7 +146,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
                 return false;
             }
             double pathCost;
-            if (cbr(startingEdge, cost, out pathCost)) {
+            if (IsUnbalancedCorner(startingEdge, cost, out pathCost)) {
                 if (pathCost > 1.0) {
                     double startingEdgeLength = startingEdge.Length();
                     IwPolyEdge oppositeEdge = startingEdge.CWPolyEdge.CWPolyEdge;
@@ -190,12 +190,12 @@ namespace Teltazo.SolidsSharp.BrepOperations {
             IwAssert.IsTrue(!object.ReferenceEquals(endOfEdge, beginningOfEdgeCW));
             IwPolyVertex diagonalVertex = edgeCW.CWPolyEdge.StartVertex;
             int connectionCase;
-            bool connected = cbr(true, startingEdge.EndVertex, edgeCW.StartVertex, out connectionCase);
+            bool connected = CanConnectVertices(true, startingEdge.EndVertex, edgeCW.StartVertex, out connectionCase);
             // Without a proper connection the quad is cut only when zero-area faces are permitted.
             if (!permitZeroAreaFaces && !connected) {
                 return false;
             }
-            cbr(connectionCase, startingEdge.CCWPolyEdge, edgeCW, faces, convertedEdges);
+            ConnectEdgeStarts(connectionCase, startingEdge.CCWPolyEdge, edgeCW, faces, convertedEdges);
             // More than one converted edge with a resulting face means the remainder can continue
             // from the next edge.
             if (convertedEdges.Size > 1) {
@@ -205,7 +205,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
                             return true;
                         }
                         bool startingEdgeReversed;
-                        IwVector3d forwardNormal = cbs(edgeFor, out startingEdgeReversed);
+                        IwVector3d forwardNormal = ComputeCornerNormal(edgeFor, out startingEdgeReversed);
                         // A reversed normal caused by a collapsed edge is repaired once by
                         // squeezing it; a second reversal is treated as a computation error.
                         if (startingEdgeReversed) {
@@ -214,7 +214,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
                                 IwPolyEdge tempEdge = edgeFor.CCWPolyEdge;
                                 PolyBrep.SqueezeEdge(edgeFor, edgeFor.EndVertex, false, true);
                                 edgeFor = tempEdge;
-                                forwardNormal = cbs(edgeFor, out startingEdgeReversed);
+                                forwardNormal = ComputeCornerNormal(edgeFor, out startingEdgeReversed);
                                 if (startingEdgeReversed) {
                                     IwAssert.Message("handling unexpected condition a second time");
                                     IwAssert.Throw(IwThrowExceptions.ComputationError);
@@ -309,7 +309,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
                                 IwPolyFace radialFace = edge.Radial.PolyFace;
                                 IwTArray<IwPolyFace> convertedFaces = new IwTArray<IwPolyFace>();
                                 IwTArray<IwPolyEdge> convertedEdges = new IwTArray<IwPolyEdge>();
-                                cbr(2, edge.CCWPolyEdge, edge, convertedFaces, convertedEdges);
+                                ConnectEdgeStarts(2, edge.CCWPolyEdge, edge, convertedFaces, convertedEdges);
                             }
                         }
                     }
@@ -366,7 +366,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
             IwPolyEdge IwPolyEdge_2 = IwPolyEdge_1.CWPolyEdge;
             IwVector3d v0 = GetPoint(IwPolyEdge_1.EndVertex) - GetPoint(IwPolyEdge_1.StartVertex), v1 = GetPoint(IwPolyEdge_2.StartVertex) - GetPoint(IwPolyEdge_2.EndVertex);
             bool useKeepOut;
-            IwVector3d planeNormal = cbs(edgeToTest, out useKeepOut);
+            IwVector3d planeNormal = ComputeCornerNormal(edgeToTest, out useKeepOut);
             if (useKeepOut)
                 return 360.0;
             double vertexAngleDeg = planeNormal.CCWAngleBetweenInDegrees(v0, v1);
@@ -487,7 +487,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
                 return false;
 
             int connectionCase = 0;
-            bool handledCase = cbr(true, edge.EndVertex, edgeBackward.StartVertex, out connectionCase);
+            bool handledCase = CanConnectVertices(true, edge.EndVertex, edgeBackward.StartVertex, out connectionCase);
             // An unhandled connection is still accepted when the dihedral angle is above 180 or
             // below 30 degrees.
             if (!handledCase) {
@@ -500,7 +500,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
         }
         private bool TryConvertFromEdge(IwPolyEdge edge) {
             bool useKeepOut;
-            IwVector3d normal = cbs(edge, out useKeepOut);
+            IwVector3d normal = ComputeCornerNormal(edge, out useKeepOut);
             IwTArray<IwPolyEdge> startingEdges = new IwTArray<IwPolyEdge>();
             bool allowConcave = false, permitZeroAreaFaces = false;
             double cost;
@@ -568,7 +568,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
                     if (failedEdges.Contains(thisEdge)) continue;
 
                     bool useKeepOut;
-                    IwVector3d ccwFace = cbs(thisEdge, out useKeepOut);
+                    IwVector3d ccwFace = ComputeCornerNormal(thisEdge, out useKeepOut);
                     if (useKeepOut) {
                         // A keep-out edge whose neighbours meet is collapsed and skipped.
                         if (object.ReferenceEquals(thisEdge.EndVertex, thisEdge.CWPolyEdge.StartVertex)) {

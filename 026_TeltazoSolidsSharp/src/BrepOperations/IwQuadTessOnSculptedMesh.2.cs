@@ -299,7 +299,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
       IwVector3d ccVector = edgeL.CWVector;
       // limit iteration to 10, if we need more, we should change the algorithm
       for (int q = 0; q < 10; q++) {
-        vector = CloseCurveLength(node, minimumLength);
+        vector = ComputeNodeOffsetVector(node, minimumLength, null);
         lCenter = P2 + vector;
 
         // The centre is accepted only when it lies on the inward side of both edgeP and edgeL.
@@ -316,7 +316,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
             node.PolyEdge = node.PolyEdge.CWPolyEdge;
             double pangle3 = node.AngleAtStartDeg;
             node.AngleAtStartDeg = ComputeNodeAngle(node);
-            IwStatus ops = Create3DSolidQuad(node, 0.5, 0.6666666666666666, out bool quad);
+            IwStatus ops = Create3DSolidQuad(node, 0.5, true, out IwPolyFace _, out bool quad);
             if(ops == IwStatus.Error) return IwStatus.Error;
 
             // Once the original edge has become a wire, retrying it is pointless, so the inner
@@ -740,7 +740,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
       // they are merged. Otherwise the pair must not cross.
       if(pt1.DistanceBetween(edgepn.EndPoint)< validdistance) {
         IwTArray<IwPolyFace> faces = new IwTArray<IwPolyFace>();
-        IntersectBetweenEdgesGeometry(edgecn, edgepn.CCWPolyEdge, faces);
+        CombineVerticesSimply(edgecn, edgepn.CCWPolyEdge, faces);
         AddQuadLoop(edgecn.PolyLoop);
       } else {
         IwGeometryUtilities.SegmentSegmentIntersect(edgecn.StartPoint, edgecn.EndPoint, edgepn.StartPoint, edgepn.EndPoint,

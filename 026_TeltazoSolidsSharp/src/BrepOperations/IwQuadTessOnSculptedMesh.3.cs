@@ -396,7 +396,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     if (this.IsQuadFace(radialEdge.PolyFace) == false)
                     {
                         Polygon.IwPolyEdge cwRadialEdge = radialEdge.CWPolyEdge;
-                        bool uselessVar = FixNonQuadFaceAtEdge(cwRadialEdge);
+                        bool uselessVar = MakeQuadFromFaceAndEdge(cwRadialEdge);
                     }
                 }
             }
@@ -408,7 +408,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 {
                     if (this.IsFaceProcessedQuad(radialEdge.PolyFace) == false)
                     {
-                        bool uselessVar = FixNonQuadFaceAtEdge(radialEdge);
+                        bool uselessVar = MakeQuadFromFaceAndEdge(radialEdge);
                     }
                 }
             }
@@ -426,7 +426,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             if (ccwr_endEdge.IsManifold() == true)
                             {
                                 bool uselessVar = 
-                                    FixNonQuadFaceAtEdge(ccwr_endEdge);
+                                    MakeQuadFromFaceAndEdge(ccwr_endEdge);
                             }
                         }
                     }

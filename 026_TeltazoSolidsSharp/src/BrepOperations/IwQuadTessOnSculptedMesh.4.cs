@@ -396,7 +396,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 			// it is not going to matter so much which polyvertex 
 			edge.PolyFace.MakeVertexSplitPolyEdge(edge, vertexPosition, out newEdge, out newVertex);
-			CopyBoundaryAges(vertex0, newVertex);
+			CopyVertexAge(vertex0, newVertex);
 			// we want it to be older, so it will be collapsed first.
 			newVertex.SetAge(System.Math.Max(edge.StartVertex.GetAge(), vertex1.GetAge()));
 
@@ -470,10 +470,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 			edge.PolyFace.MakeVertexSplitPolyEdge(edge, moveOnePointUp, out IwPolyEdge edgeOnePending,
 				out IwPolyVertex vertexOne);
-			CopyBoundaryAges(edge.StartVertex, vertexOne);
+			CopyVertexAge(edge.StartVertex, vertexOne);
 			edge.PolyFace.MakeVertexSplitPolyEdge(edge, moveTwoPointUp, out IwPolyEdge edgeTwoPending,
 				out IwPolyVertex vertexTwo);
-			CopyBoundaryAges(edge.StartVertex, vertexTwo);
+			CopyVertexAge(edge.StartVertex, vertexTwo);
 			IwPolyEdge finalOriginalEdge = edge.CCWPolyEdge;
 
 			// the edge being used for the access becomes the next new edge, two up, two down.

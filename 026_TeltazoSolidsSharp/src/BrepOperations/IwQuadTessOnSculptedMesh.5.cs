@@ -356,7 +356,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         smallestAngle = angle;
                     }
                 }
-                if(closedLoopEdgeCandidateIndex != null && PrepareSubDivision(closedLoopEdgeCandidateIndex.CWPolyEdge.StartVertex, closedLoopEdgeCandidateIndex.EndVertex, out tobeMerged0, out tobeMerged1))
+                if(closedLoopEdgeCandidateIndex != null && CanMakeManifoldNonPlanar(closedLoopEdgeCandidateIndex.CWPolyEdge.StartVertex, closedLoopEdgeCandidateIndex.EndVertex, out tobeMerged0, out tobeMerged1))
                 {
                 }
             }
@@ -373,11 +373,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         minimumLength = length;
                     }
                 }
-                if(closedLoopEdgeCandidateIndex != null&& PrepareSubDivision(closedLoopEdgeCandidateIndex.StartVertex, closedLoopEdgeCandidateIndex.CCWPolyEdge.CCWPolyEdge.EndVertex, out tobeMerged0, out tobeMerged1))
+                if(closedLoopEdgeCandidateIndex != null&& CanMakeManifoldNonPlanar(closedLoopEdgeCandidateIndex.StartVertex, closedLoopEdgeCandidateIndex.CCWPolyEdge.CCWPolyEdge.EndVertex, out tobeMerged0, out tobeMerged1))
                 {
                 }
             }
-            // A merge happens only when PrepareSubDivision produced both edges; the empty
+            // A merge happens only when CanMakeManifoldNonPlanar produced both edges; the empty
             // if-bodies above rely on its out values alone.
             if(tobeMerged0 != null && tobeMerged1 != null)
             {
@@ -688,8 +688,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
             IwAssert.IsTrue(cwVECWEdgesEndVertex != startEdgesCWvertex);
             IwPolyVertex recoveryVertex = startEdgesCWedge.CWPolyEdge.StartVertex;
 
-            bool search = CheckChildEdge(true, startEdge.EndVertex, startEdgesCWedge.StartVertex, out int numEdges);
-            // Without disturbEdge the cut proceeds only if CheckChildEdge finds a path.
+            bool search = LocateNodeSqueezeabilityForQuadding(true, startEdge.EndVertex, startEdgesCWedge.StartVertex, out int numEdges);
+            // Without disturbEdge the cut proceeds only if the cut can leave both sides quaddable.
             if (!disturbEdge && !search)// only when another patch is being created
             {
                 return false;
@@ -773,7 +773,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                 if (startEdgesCCWEdge.CCWPolyEdge.Length() < Maximum3DEdgeLength)
                                 {
                                     IwVector3d pointOnEdge = startEdgesCCWEdge.Evaluate(0.75);
-                                    if (TryFindOptimalPoint(startEdgesCCWEdge.EndVertex, pointOnEdge, out IwVector3d optimalPoint))
+                                    if (CanMoveVertex(startEdgesCCWEdge.EndVertex, pointOnEdge, out IwVector3d optimalPoint))
                                     {
                                         startEdgesCCWEdge.EndVertex.Point = optimalPoint;
                                     }
@@ -784,7 +784,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                 if (startEdgesCCWEdge.CWPolyEdge.CWPolyEdge.Length() < Maximum3DEdgeLength)
                                 {
                                     IwVector3d pointOnCWEdge = startEdgesCCWEdge.CWPolyEdge.Evaluate(0.25);
-                                    if (TryFindOptimalPoint(startEdgesCCWEdge.CWPolyEdge.StartVertex, pointOnCWEdge, out IwVector3d optimalCWPoint))
+                                    if (CanMoveVertex(startEdgesCCWEdge.CWPolyEdge.StartVertex, pointOnCWEdge, out IwVector3d optimalCWPoint))
                                     {
                                         startEdgesCCWEdge.CWPolyEdge.StartVertex.Point = optimalCWPoint;
                                     }

@@ -288,7 +288,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             // edge is reflex (over 180) or sharper than 30 degrees.
             if (!result)
             {
-                double edgeAngle = this.computeVertexSectorTurnAngle(edgeCW);
+                double edgeAngle = this.ComputePositiveCCWSectorAngle(edgeCW);
                 if (edgeAngle > 180 || edgeAngle < turnAngleThreshHarder)
                 {
                     result = true;
@@ -483,7 +483,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
                             IwTArray<IwPolyEdge> betterEdgesCW = new IwTArray<IwPolyEdge>();
                             m_iCutFaceCallCount = 0;
-                            bool result = this.DoQuadAtEdge(edgeToCheck, allowedSlivers, measureOfGood, faceArray, vertArray, edgesCW, betterEdgesCW, allowQuadMode);
+                            bool result = this.CutFace(edgeToCheck, allowedSlivers, measureOfGood, faceArray, vertArray, edgesCW, betterEdgesCW, allowQuadMode);
 
                             if (!result)
                             {
@@ -698,7 +698,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
             IwTArray<IwPolyEdge> junk2Edges = new IwTArray<IwPolyEdge>();
 
-            this.CutTheseEdgesOnThatRadiusAndWhack(parityIfEven, edgeCW, radialEdge, associatedFaces, junk2Edges);
+            this.CutFace(parityIfEven, edgeCW, radialEdge, associatedFaces, junk2Edges);
         }
 
         /// <summary>

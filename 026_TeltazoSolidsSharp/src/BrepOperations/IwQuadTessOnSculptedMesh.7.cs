@@ -148,7 +148,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                             IwPolyEdge iNewEdge1;
                                             IwPolyEdge iNewEdge2;
                                             double dLength;
-                                            GetClosestOtherEdges(edgeA, compEdge, out iNewEdge1, out iNewEdge2, out dLength);
+                                            LocateClosestCompatibleEdges(edgeA, compEdge, out iNewEdge1, out iNewEdge2, out dLength);
                                             if (iNewEdge1 != null && iNewEdge2 != null)
                                             {
                                                 // The two replacement edges must also share no
@@ -202,7 +202,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             IwPolyEdge foundEdge1;
             IwPolyEdge foundEdge2;
             // The result of this shape check does not affect the merge, which always follows.
-            if (GetClosestOtherEdges(saveEdge1.StartVertex, saveEdge2.StartVertex, out foundEdge1, out foundEdge2))
+            if (CanMakeManifoldNonPlanar(saveEdge1.StartVertex, saveEdge2.StartVertex, out foundEdge1, out foundEdge2))
             {
                 bool weCanMake = CanMakeGoodTriOrQuadBetween(foundEdge1, foundEdge2);
             }
@@ -447,7 +447,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                                 IwPolyEdge iNewEdge1;
                                                 IwPolyEdge iNewEdge2;
                                                 double dLength;
-                                                GetClosestOtherEdges(eNew, compEdge, out iNewEdge1, out iNewEdge2, out dLength);
+                                                LocateClosestCompatibleEdges(eNew, compEdge, out iNewEdge1, out iNewEdge2, out dLength);
                                                 if (iNewEdge1 != null && iNewEdge2 != null)
                                                 {
                                                     if (iNewEdge1.StartVertex != iNewEdge2.StartVertex)
@@ -631,7 +631,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 fromVert.Point = toPt;
                 IwVector3d bestPtLoc;
                 // The search for a mesh position reaches up to twice the maximum edge length.
-                if (ParamSpaceFindBestMeshPosition(fromVert.Point, Maximum3DEdgeLength * 2.0, fromVert.Tolerance, out bestPtLoc))
+                if (GetClosestPointOnMesh(fromVert.Point, Maximum3DEdgeLength * 2.0, fromVert.Tolerance, out bestPtLoc))
                 {
                     ptLoc = bestPtLoc;
                     fromVert.Point = bestPtLoc;

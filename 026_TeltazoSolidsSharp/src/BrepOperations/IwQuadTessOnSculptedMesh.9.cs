@@ -264,7 +264,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             oBoundaryFaces = new IwTArray<IwPolyFace>();
             int iErrorCount = oBoundaryFaces.Append(allFaces);
             int iCycle = 0;
-            // The 1000-cycle cap guarantees termination even if PaveOneRing never reports
+            // The 1000-cycle cap guarantees termination even if PaveOneLevel never reports
             // finished. Hitting the cap still falls through to cleanup and returns Success.
             while (iCycle++ < 1000)
             {
@@ -293,7 +293,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 // empty face list would fail here.
                 oBoundaryFaces[0].GetPolyEdges(boundaryEdges);
                 bool finished = false;
-                var status = PaveOneRing(out problemFound, out finished);
+                var status = PaveOneLevel(out problemFound, out finished);
                 if (status != IwStatus.Success)
                     return (IwStatus.Error);
                 // A finished ring is checked before problemFound, so a ring that both finishes and

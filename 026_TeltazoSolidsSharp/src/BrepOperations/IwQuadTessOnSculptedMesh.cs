@@ -364,7 +364,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 // go to the end of the row
                 bool outCCWNeighborStillToPave = false;
                 IwPolyFace face;
-                status1 = this.ClosingInsertQuad(
+                status1 = this.Create3DSolidQuad(
                     node, percentToInsertNewQuad,
                     true,
                     out face,

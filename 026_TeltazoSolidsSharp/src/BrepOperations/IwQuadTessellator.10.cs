@@ -363,7 +363,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             //
             // Create a new row for the shapes live edges 
             // 
-            PullRowFromShape(shape, row, out rebuildRequired);
+            PaveRow(shape, row, out rebuildRequired);
 
             IwTArray<IwPolyFace> pavedFaces = new IwTArray<IwPolyFace>();
             pavedFaces.Add(shape.PolyFace);

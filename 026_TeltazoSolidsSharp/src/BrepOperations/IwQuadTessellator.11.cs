@@ -593,7 +593,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             continue;
                         }
 
-                        SmoothVertices(oppositeFaceVertices, SmoothingVertexLevels, false);
+                        QuadTessellateAndCollectPrimaryAndSecondaryVertices(oppositeFaceVertices, SmoothingVertexLevels, false);
                     }
                     else
                     {
@@ -734,7 +734,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             out _,
                             out _);
 
-                        ConnectVertexToEdge(iwPolyVertex2, previousVert.FirstPolyEdge, out _);
+                        MakeManifoldMeshEdge(iwPolyVertex2, previousVert.FirstPolyEdge, out _);
                         previousVert = iwPolyVertex2;
                     }
 
@@ -881,7 +881,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
             QuadSizingFunction = sizeComputation;
 
-            FinishSetupForPaveUVFacesWithQuads(facesToPave2d);
+            PreparePolyBrepForInitialQuads(facesToPave2d);
         }
     }
 }

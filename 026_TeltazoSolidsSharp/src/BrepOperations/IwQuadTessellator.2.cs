@@ -180,7 +180,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         }
                         // After a split, the part that still lies ahead in the loop's direction is
                         // taken next; which part that is depends on the edge use's orientation.
-                        if (aux.edgeuse.Orientation == IwOrientation.Positive)
+                        if (aux.edgeuse.Orientation == IwOrientationType.SameOrientation)
                         {
                             polyEdge = secondPart;
                         }

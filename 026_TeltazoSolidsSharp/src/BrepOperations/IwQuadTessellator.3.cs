@@ -27,7 +27,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 				tessFaceSet.Add(faces[i]);
 			}
 
-			TreatUnitLoops();
+			TreatUnitLoops(PolyBrep);
 
 			bool currentPolyBrepModified = FixFacesForProblemBoundaries(tessFaces);
 
@@ -442,7 +442,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 						if (edgeSet.Contains(possibleEdgeStart))
 						{
-							IwVector3d cv = GetEdgeForwardCCWVector(possibleEdgeStart);
+							IwVector3d cv = possibleEdgeStart.CCWVector;
 
 							// On a single loop, a connector within 50 degrees of a neighbouring
 							// boundary edge would make a sliver element, so it is rejected.
@@ -454,7 +454,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 						if (edgeSet.Contains(possibleEdgeEnd))
 						{
-							IwVector3d cv2 = -GetEdgeForwardCCWVector(possibleEdgeEnd);
+							IwVector3d cv2 = -possibleEdgeEnd.CCWVector;
 
 							if (newEdge.AngleBetweenInDegrees(cv2) < 50.0 && onSameLoop)
 							{
@@ -464,7 +464,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 						if (edgeSet.Contains(possibleEdgeStart.CWPolyEdge))
 						{
-							IwVector3d cv3 = -GetEdgeForwardCCWVector(possibleEdgeStart.CWPolyEdge);
+							IwVector3d cv3 = -possibleEdgeStart.CWPolyEdge.CCWVector;
 
 							if (newEdge.AngleBetweenInDegrees(cv3) < 50.0 && onSameLoop)
 							{
@@ -474,7 +474,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 						if (edgeSet.Contains(possibleEdgeEnd.CWPolyEdge))
 						{
-							IwVector3d cv4 = GetEdgeForwardCCWVector(possibleEdgeEnd.CWPolyEdge);
+							IwVector3d cv4 = possibleEdgeEnd.CWPolyEdge.CCWVector;
 
 							if (newEdge.AngleBetweenInDegrees(cv4) < 50.0 && onSameLoop)
 							{

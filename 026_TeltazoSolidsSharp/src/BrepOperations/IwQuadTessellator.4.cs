@@ -302,7 +302,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
         private void ConnectAndSplitRow(IwPavingNode pavingNode, double firstFraction, double secondFraction)
         {
             IwPolyFace newPolyFace;
-            CreateConnectingEdge(pavingNode, 2.0 / 3.0, false, out newPolyFace);
+            AddUniqueConnection(pavingNode, 2.0 / 3.0, false, out newPolyFace);
             SplitRow(pavingNode, firstFraction, secondFraction);
         }
 

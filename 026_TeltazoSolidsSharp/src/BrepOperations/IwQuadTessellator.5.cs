@@ -151,7 +151,7 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
                     }
                     if (faceEdges.Size == 5)
                     {
-                        dht(currentFace);
+                        FixFiveSidedQuad(currentFace);
                         return;
                     }
                     Teltazo.SolidsSharp.Polygon.IwPolyEdge edge = node.PolyEdge;
@@ -178,7 +178,7 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
                     // The gap is the 3D distance across the clockwise edge's two neighbours: from
                     // the end of this edge to the start of the edge two steps clockwise.
                     gapDistance = point.DistanceBetween(GetPoint(farEdge.StartVertex));
-                    gapInside = bzm(edge.EndPoint, farEdge.StartPoint);
+                    gapInside = FaceIsBetweenVertices(edge.EndPoint, farEdge.StartPoint);
                     ccwVector = edge.CCWVector;
                     cwVector = cwEdge.CWVector;
                     angle = 0d;
@@ -375,7 +375,7 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
                                 if (node.NodeClass == NodeClassification.RowSide || node.NodeClass == NodeClassification.RowSideOrCorner || node.NodeClass == NodeClassification.RowEndOrSide)
                                 {
                                     Teltazo.SolidsSharp.Polygon.IwPolyFace splitFace;
-                                    if (CreateConnectingEdge(node, 0.5, true, out splitFace) == IwStatus.Success)
+                                    if (AddUniqueConnection(node, 0.5, true, out splitFace) == IwStatus.Success)
                                     {
                                         handled = true;
                                         // Non-short-circuit '&': both sides are always evaluated.
@@ -392,7 +392,7 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
                                 if (node.NodeClass == NodeClassification.RowCorner || node.NodeClass == NodeClassification.RowCornerOrReversal)
                                 {
                                     Teltazo.SolidsSharp.Polygon.IwPolyFace cornerFace;
-                                    Teltazo.SolidsSharp.Core.IwStatus cornerStatus = CreateConnectingEdge(node, 0.6666666666666666, true, out cornerFace);
+                                    Teltazo.SolidsSharp.Core.IwStatus cornerStatus = AddUniqueConnection(node, 0.6666666666666666, true, out cornerFace);
                                     // For corners, a split-off face becomes the current face. Only
                                     // when no face came back is the node marked handled and given
                                     // the extra points at 1/3 and 1/2.
@@ -415,7 +415,7 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
                                 if (node.NodeClass == NodeClassification.RowReversal)
                                 {
                                     Teltazo.SolidsSharp.Polygon.IwPolyFace reversalFace;
-                                    Teltazo.SolidsSharp.Core.IwStatus reversalStatus = CreateConnectingEdge(node, 0.75, true, out reversalFace);
+                                    Teltazo.SolidsSharp.Core.IwStatus reversalStatus = AddUniqueConnection(node, 0.75, true, out reversalFace);
                                     handled = true;
                                     if (row.PreviousRow.Size == 1 & previousPaved)
                                     {

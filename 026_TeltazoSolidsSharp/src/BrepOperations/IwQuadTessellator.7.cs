@@ -871,7 +871,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 			if (firstSmoothingPass)
 			{
-				this.SmoothVertices(verticesToSmooth, SmoothingVertexLevels, false);
+				QuadTessellateAndCollectPrimaryAndSecondaryVertices(verticesToSmooth, SmoothingVertexLevels, false);
 			}
 		}
 

@@ -666,7 +666,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     m_iQuadRotationCallCount = 0;
                     CollapseGreedyVertex(chosenEdge, diffSurfSide, bestLongShortAngle, newFaces, movedVerts, squeezedEdges, collapsedEdges, option);
                     SplitFacesIntoQuads(squeezedEdges);
-                    SmoothVertices(movedVerts, SmoothingVertexLevels, false);
+                    QuadTessellateAndCollectPrimaryAndSecondaryVertices(movedVerts, SmoothingVertexLevels, false);
                     // The collapse id of the last moved vertex is kept before movedVerts is reset.
                     lastCollapseId = GetVertexCollapseId(movedVerts.LastElement);
                     movedVerts.ReSet();

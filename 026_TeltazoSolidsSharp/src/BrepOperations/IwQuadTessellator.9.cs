@@ -607,7 +607,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             if (result)
             {
                 // Smoothing runs only when at least one corner changed the mesh.
-                SmoothVertices(vertices, SmoothingVertexLevels, false);
+                QuadTessellateAndCollectPrimaryAndSecondaryVertices(vertices, SmoothingVertexLevels, false);
             }
             return result;
         }

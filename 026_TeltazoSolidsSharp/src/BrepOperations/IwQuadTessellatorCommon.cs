@@ -10,7 +10,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
     /// level each was made in, vertex ages and ordinals, and the node classification that
     /// IwPavingBoundary asks for.
     /// </summary>
-    public abstract class IwQuadTessellatorCommon : IwAObject
+    public abstract partial class IwQuadTessellatorCommon : IwAObject
     {
         /// <summary>Quads made by paving, each with the pave level it was made in.</summary>
         protected Dictionary<IwPolyFace, int> quadAgeMap = new Dictionary<IwPolyFace, int>();

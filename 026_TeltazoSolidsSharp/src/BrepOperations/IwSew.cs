@@ -1189,6 +1189,44 @@ namespace Teltazo.SolidsSharp.BrepOperations
       }
 
       /// <summary>
+      /// Worker of the broken-face check after sewing: a face of cWhiskerFaces[range) is broken when
+      /// it is still in the brep but has no edge left that it uses only once, i.e. squeezing and
+      /// gluing collapsed it into whiskers (or it has vertex loops only).
+      /// </summary>
+      private static void FindBrokenWhiskerFaces
+      (
+         Tuple<int,int> range,
+         ParallelLoopState loopState,
+         IwTArray<IwFace> cWhiskerFaces,
+         IwTArray<IwFace> rBrokenFaces
+      )
+      {
+         IwTArray<IwEdge> cFaceEdges = new IwTArray<IwEdge>();
+
+         for(int i = range.Item1; i < range.Item2; i++)
+         {
+            IwFace pFace = cWhiskerFaces[i];
+
+            if(pFace == null || pFace.IsDisposed)
+               continue;
+
+            pFace.GetEdges(cFaceEdges);
+
+            bool bBroken = true;
+
+            for(int j = 0; j < cFaceEdges.Size && bBroken; j++)
+               if(cFaceEdges[j].GetNumberFaceOccurances(pFace) == 1)
+                  bBroken = false;
+
+            if(bBroken)
+            {
+               lock(rBrokenFaces)
+                  rBrokenFaces.Add(pFace);
+            }
+         }
+      }
+
+      /// <summary>
       /// Sews with tolerances starting at one tenth of the brep tolerance and doubling while below
       /// diagonal/200. With tolerance 0.001 and diagonal 100, the passes run from 0.0001 up to just
       /// under 0.5. The loop stops early once no lamina edges remain.

@@ -451,6 +451,35 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			}
 		}
 
+		/// <summary>
+		/// Merges the subdivided 3D boundary of one face (its polyface in the shadow poly brep) into
+		/// the face's UV poly brep, built anew by RefineFaceUVSegments. The face is found through the
+		/// edgeuses the polyface's edges carry. rpMerger is made when null and keeps the face and
+		/// whether the boundary had to be refined. The status is Error when no face is found, when
+		/// the UV poly brep cannot be built, or when it was refined, so that the caller merges again.
+		/// </summary>
+		private IwStatus MergeQuadRegionPolyFace(IwPolyFace polyFace3d, ref IwPolyBrepMerger rpMerger)
+		{
+			if (rpMerger == null)
+				rpMerger = new IwPolyBrepMerger();
+			rpMerger.m_pFace = null;
+			rpMerger.m_bRefinementDone = false;
+			IwTArray<IwPolyEdge> polyEdges = new IwTArray<IwPolyEdge>();
+			polyFace3d.GetPolyEdges(polyEdges);
+			for (int i = 0; i < polyEdges.Size && rpMerger.m_pFace == null; i++)
+			{
+				TessAux aux = GetTessAuxFromShadowPE(polyEdges[i]);
+				if (aux != null && aux.edgeuse != null)
+					rpMerger.m_pFace = aux.edgeuse.Face;
+			}
+			if (rpMerger.m_pFace == null || !m_faceCaches.ContainsKey(rpMerger.m_pFace))
+				return IwStatus.Error;
+			IwStatus status = RefineFaceUVSegments(rpMerger.m_pFace, m_pShadowPolyBrep, polyFace3d, out rpMerger.m_bRefinementDone);
+			if (status != IwStatus.Success || rpMerger.m_bRefinementDone)
+				return IwStatus.Error;
+			return IwStatus.Success;
+		}
+
 		public void InsertInteriorVertices(IwPolyBrep polyBrep, IwTessSrfCache cache)
 		{
 			IwExtent2d natuvDomain = cache.Surface.NaturalUVDomain;
@@ -742,4 +771,14 @@ namespace Teltazo.SolidsSharp.BrepOperations
 		public void SetChecker(bool bChecker)
 		{ m_bIsPrepared = bChecker; }
     }
+
+	/// <summary>
+	/// State of IwTess.MergeQuadRegionPolyFace for one polyface: the brep face it belongs to and
+	/// whether merging its boundary into the UV poly brep refined the boundary.
+	/// </summary>
+	internal sealed class IwPolyBrepMerger
+	{
+		public IwFace m_pFace;
+		public bool m_bRefinementDone;
+	}
 }

@@ -13,7 +13,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
     /// counterparts in the other (faces, edges, vertices, surfaces and curves found to be the
     /// same). IwParallelTopologyIntersector runs the surface/surface phase on two tasks.
     /// </summary>
-    public class IwTopologyIntersector : IwAObject
+    public partial class IwTopologyIntersector : IwAObject
     {
         /// <summary>The primary brep.</summary>
         public IwBrep m_brep;

@@ -9,6 +9,45 @@ namespace Teltazo.SolidsSharp.Construction
 	public partial class IwBlendSurface : IwAdvancedSurfacing, IDisposable
 	{
 		/// <summary>
+		/// The number of 90-degree arcs that every circular section of CreateCircularFilletFromCurves
+		/// needs: at each knot of rail 1 the arc from the center to both rails turns through the
+		/// angle between them (its complement with bComplement), and the widest one, in quarter turns
+		/// rounded up, gives the count. Sections whose rails meet within dApproximationTol have no
+		/// arc; with no arc at all the count is 1. Error when a rail point lies on the center curve.
+		/// </summary>
+		public static IwStatus ComputeOptimalKnotCountForCurveArcs(IwBSplineCurve rRail1Curve, IwBSplineCurve rRail2Curve, IwBSplineCurve rCenterLine, bool bComplement, double dApproximationTol, out int rlArcCount)
+		{
+			rlArcCount = 1;
+			IwTArray<double> knots = new IwTArray<double>();
+			rRail1Curve.GetKnots(knots, null);
+			for (int i = 0; i < knots.Size; i++)
+			{
+				rCenterLine.EvaluatePoint(knots[i], out IwVector3d center);
+				rRail1Curve.EvaluatePoint(knots[i], out IwVector3d railPoint1);
+				rRail2Curve.EvaluatePoint(knots[i], out IwVector3d railPoint2);
+				if (railPoint1.DistanceBetween(railPoint2) < dApproximationTol)
+				{
+					continue;
+				}
+				IwVector3d toRail1 = railPoint1 - center;
+				IwVector3d toRail2 = railPoint2 - center;
+				if (toRail1.Length() < 1E-12 || toRail2.Length() < 1E-12)
+				{
+					return IwStatus.Error;
+				}
+				toRail1.Unitize();
+				toRail2.Unitize();
+				double angle = Math.Acos(Math.Max(-1.0, Math.Min(1.0, toRail1.Dot(toRail2))));
+				if (bComplement)
+				{
+					angle = 2.0 * Math.PI - angle;
+				}
+				rlArcCount = Math.Max(rlArcCount, (int)Math.Ceiling(angle / (0.5 * Math.PI) - 1E-09));
+			}
+			return IwStatus.Success;
+		}
+
+		/// <summary>
 		/// Builds a fillet surface from circular sections spanned between two rails around a center
 		/// curve; the three input curves are modified in place by knot synchronisation and
 		/// insertion.
@@ -44,12 +83,12 @@ namespace Teltazo.SolidsSharp.Construction
 			if (rail1Knots.Size > 3)
 			{
 				double dTol = rRail1Curve.ApproximateLength(10) * 1E-05;
-				IwBSplineCurve.ReInterpolateCurve(rRail1Curve, dTol, out reinterpolatedRail1, newKnots, false);
+				rRail1Curve.ReInterpolateCurve(rRail1Curve, dTol, out reinterpolatedRail1, newKnots, false);
 			}
 			if (rail2Knots.Size > 3)
 			{
 				double dTol2 = rRail2Curve.ApproximateLength(10) * 1E-05;
-				IwBSplineCurve.ReInterpolateCurve(rRail2Curve, dTol2, out reinterpolatedRail2, rail2NewKnots, false);
+				rRail2Curve.ReInterpolateCurve(rRail2Curve, dTol2, out reinterpolatedRail2, rail2NewKnots, false);
 			}
 			for (int i = 0; i < rail2NewKnots.Size; i++)
 			{

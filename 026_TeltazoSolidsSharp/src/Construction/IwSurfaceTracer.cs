@@ -87,9 +87,8 @@ namespace Teltazo.SolidsSharp.Construction
             IwSurfaceCacheRef spSrfCache = IwSurface.GetSurfaceCacheRef(m_cpSurface);
             IwAssert.NotNull(spSrfCache);
             var check = spSrfCache.GetSurfaceContinuity(m_vUVDomain);
-            // Tracing needs tangent continuity; surfaces at or below C1-with-twist continuity over
-            // the domain trip the assertion.
-            if (check <= IwSurfaceContinuityType.IW_SC_C1_TWIST)
+            // Tracing needs C1 continuity; surfaces below it over the domain trip the assertion.
+            if (check < IwContinuityType.MathContinuity1)
                 IwAssert.Fails();
             IwTArray<IwCurve> p3DRealAnswers = new IwTArray<IwCurve>();
             IwTArray<IwCurve> pSurfaceUVRealAnswers = new IwTArray<IwCurve>();

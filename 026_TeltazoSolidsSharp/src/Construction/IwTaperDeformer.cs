@@ -27,15 +27,16 @@ namespace Teltazo.SolidsSharp.Construction
             m_curveType = curveType;
             m_axisToggle = axisToggle;
 
-            // HardTaper passes 1 and SmoothTaper passes 0. Any other curve type also leaves 0.
+            // Quadratic (the hard taper) passes 1 and Bezier (the smooth taper) passes 0, the law's
+            // blending type. Any other curve type also leaves 0.
             int j = 0;
             switch (curveType)
             {
-                case IwTaperCurveType.HardTaper:
+                case IwTaperCurveType.Quadratic:
                     j = 1;
                     break;
 
-                case IwTaperCurveType.SmoothTaper:
+                case IwTaperCurveType.Bezier:
                     j = 0;
                     break;
             }

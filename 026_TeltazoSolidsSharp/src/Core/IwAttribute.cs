@@ -12,7 +12,7 @@ namespace Teltazo.SolidsSharp.Core
 	/// attribute without knowing its class.
 	/// </summary>
 	[Serializable]
-	public class IwAttribute : IwAObject
+	public partial class IwAttribute : IwAObject
 	{
 		#region Well known ids
 		/// <summary>

@@ -80,7 +80,11 @@ namespace Teltazo.SolidsSharp.Core
 		/// <summary>
 		/// Indicates distance relationships are interpretted in units of yards.
 		/// </summary>
-		Yards
+		Yards,
+		/// <summary>
+		/// Indicates distance relationships are interpretted in units of centimeters.
+		/// </summary>
+		Centimeters
 	};
 
 	/// <summary>

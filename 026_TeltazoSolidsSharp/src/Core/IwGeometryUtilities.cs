@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 
 namespace Teltazo.SolidsSharp.Core {
-    public class IwGeometryUtilities {
+    public partial class IwGeometryUtilities {
 
         public IwGeometryUtilities() {}
 

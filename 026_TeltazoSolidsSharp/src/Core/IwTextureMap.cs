@@ -10,7 +10,7 @@ namespace Teltazo.SolidsSharp.Core
     /// as nullable values so that unset options are not written out.
     /// </summary>
     [Serializable]
-    public class IwTextureMap
+    public class IwTextureMap : IwAObject
         {
         /// <summary>
         /// The texture ID is not serialized, so it comes back as 0 after deserialization.

@@ -9,7 +9,7 @@ namespace Teltazo.SolidsSharp.Core
     /// unitize a local copy never alter the caller's vector.
     /// </summary>
     [Serializable]
-    public struct IwVector3d
+    public partial struct IwVector3d
     {
 
         public double x;

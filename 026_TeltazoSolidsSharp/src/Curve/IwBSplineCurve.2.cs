@@ -770,6 +770,23 @@ namespace Teltazo.SolidsSharp.Curve
                 rpNewBSplineCurve.NumberControlPoints - 1, crPointsToInterpolate.LastElement, 1.0);
         }
         /// <summary>
+        /// Creates the Bezier curve on [0, 1] that has the given position and derivatives at its
+        /// ends: with position and first derivative a cubic, with the second derivative too a
+        /// quintic, with the third too a septic. Other counts give Error.
+        /// </summary>
+        private static IwStatus CreateInterpolateHermiteCurve(IwVector3d[] crStart, IwVector3d[] crEnd, out IwBSplineCurve rpNewCurve)
+        {
+            rpNewCurve = null;
+            int lMethod = crStart.Length - 1;
+            if (crEnd.Length != crStart.Length || lMethod < 1 || lMethod > 3)
+                return IwStatus.Error;
+            IwNurbsCurve pNurbsCurve;
+            IwNurbsCurve.CreateFromEndConditions(lMethod, crStart, crEnd, out pNurbsCurve);
+            rpNewCurve = new IwBSplineCurve(3, pNurbsCurve);
+            return IwStatus.Success;
+        }
+
+        /// <summary>
         ///  Create G2 blending curve between the points, with the specified tangents at the end points as constraints.
         /// </summary>
         /// <param name="t0">Start parameter.</param>

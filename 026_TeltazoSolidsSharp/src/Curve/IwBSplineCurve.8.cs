@@ -7,6 +7,17 @@ namespace Teltazo.SolidsSharp.Curve
 	public partial class IwBSplineCurve : IwCurve
 	{
 		/// <summary>
+		/// Approximates this rational curve by a non-rational cubic within dApproximationTol
+		/// (ApproximateCurve over its distinct knots, so its breaks are kept).
+		/// </summary>
+		public void ApproximateRationalCurve(double dApproximationTol, out IwBSplineCurve rpNewCurve)
+		{
+			IwTArray<double> breaks = new IwTArray<double>();
+			GetKnots(breaks);
+			ApproximateCurve(IwApproxAlgorithmType.Hermite, breaks, dApproximationTol, out double dAchieved, out rpNewCurve, false);
+		}
+
+		/// <summary>
 		/// Debug consistency hook called before edits; checks nothing here, as for IwBSPlane.
 		/// </summary>
 		public virtual void AssertValid()

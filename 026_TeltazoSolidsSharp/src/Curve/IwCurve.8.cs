@@ -51,6 +51,30 @@ namespace Teltazo.SolidsSharp.Curve
         }
 
         /// <summary>
+        /// Draws the point at dParameter and, for lNumDerivatives above 0, the first
+        /// lNumDerivatives derivatives there as lines scaled as in DrawWDeriv.
+        /// </summary>
+        public void DrawAt(double dParameter, int lNumDerivatives)
+        {
+            IwVector3d[] values = new IwVector3d[lNumDerivatives + 1];
+            Evaluate(dParameter, lNumDerivatives, true, values);
+            values[0].Draw();
+            if (lNumDerivatives <= 0)
+            {
+                return;
+            }
+            double length = ApproximateLength(NaturalInterval, 5) / 10.0;
+            for (int k = 1; k <= lNumDerivatives; k++)
+            {
+                double size = values[k].Length();
+                if (size > 0.0)
+                {
+                    Gfx.DrawLine(values[0], values[0] + values[k] * (length / size));
+                }
+            }
+        }
+
+        /// <summary>
         /// The polyline DrawInterval would draw for the natural interval, in rPoints.
         /// </summary>
         public void GetTessellatedPointsForDrawing(IwTArray<IwVector3d> rPoints)

@@ -191,8 +191,8 @@ namespace Teltazo.SolidsSharp.Curve
                 rbFoundAnswer = false;
                 // The evaluator set up here is shared state, and the finally block must release it
                 // even when the solve throws.
-                IwA.CurvePA_Init(this, eCurveProperty, cpdPropertyValue, cpOptVectors, 1e-24);
-                IwLocalSolve1d localSolve = new IwLocalSolve1d(IwA.m_EF, crInterval, IsPeriodic(crInterval));
+                CurvePropertyEFO.Init(this, eCurveProperty, cpdPropertyValue, cpOptVectors, 1e-24);
+                IwLocalSolve1d localSolve = new IwLocalSolve1d(CurvePropertyEFO.Instance, crInterval, IsPeriodic(crInterval));
                 // Extremum properties use Brent search. Other properties are solved as a root.
                 if (eCurveProperty == IwCurvePropertyType.MinimizeFirstDerivative ||
                      eCurveProperty == IwCurvePropertyType.MinimizeRadiusOfCurvature)
@@ -261,7 +261,7 @@ namespace Teltazo.SolidsSharp.Curve
             }
             finally
             {
-                IwA.CurvePA_Terminate();
+                CurvePropertyEFO.Terminate();
             }
         }
 
@@ -270,7 +270,7 @@ namespace Teltazo.SolidsSharp.Curve
                                                   out bool rbFoundIntersection, out double rdMyParameter, out double rdOtherParameter,
                                                   out double rdDeviation)
         {
-            IwA.FCC_dfc(this, crInterval, crOtherCurve, crOtherInterval, dDistanceTolerance,
+            SolveLocalCurveIntersect(this, crInterval, crOtherCurve, crOtherInterval, dDistanceTolerance,
                                       dMyGuessParameter, dOtherGuessParameter,
                                       out rbFoundIntersection, out rdMyParameter, out rdOtherParameter,
                                       out rdDeviation);
@@ -556,6 +556,86 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 IwFindCCNormalENFO.Terminate();
             }
+        }
+
+        /// <summary>
+        /// Local curve/curve intersection from the guesses (IwCCIntersectENFO): the intersection is
+        /// found when the solved points lie within the distance tolerance; rdDeviation is their
+        /// distance.
+        /// </summary>
+        private static void SolveLocalCurveIntersect(IwCurve crCurve, IwExtent1d crInterval, IwCurve crOtherCurve, IwExtent1d crOtherInterval,
+                                                     double dDistanceTolerance, double dGuess, double dOtherGuess,
+                                                     out bool rbFoundIntersection, out double rdParameter, out double rdOtherParameter, out double rdDeviation)
+        {
+            rbFoundIntersection = false;
+            rdParameter = dGuess;
+            rdOtherParameter = dOtherGuess;
+            rdDeviation = 0.0;
+            crCurve.Evaluate1st(dGuess, true, out IwVector3d vPoint, out IwVector3d vTangent);
+            // Any orthonormal pair will do to start; the function rebuilds it from the tangents.
+            IwVector3d vX = vTangent;
+            if (vX.LengthSquared() < 1e-24)
+                vX = new IwVector3d(1.0, 0.0, 0.0);
+            vX.Unitize();
+            IwVector3d vY = vX * (System.Math.Abs(vX.x) < 0.9 ? new IwVector3d(1.0, 0.0, 0.0) : new IwVector3d(0.0, 1.0, 0.0));
+            vY.Unitize();
+            try
+            {
+                IwCCIntersectENFO.Init(crCurve, crOtherCurve, 1e-24, vX, vY);
+                IwExtentNd vDomain = new IwExtentNd(2);
+                vDomain[0] = crInterval;
+                vDomain[1] = crOtherInterval;
+                IwTArray<bool> vbPeriodic = new IwTArray<bool>(2, 2);
+                vbPeriodic[0] = false;
+                vbPeriodic[1] = false;
+                IwTArray<double> vX0 = new IwTArray<double>(2, 2);
+                vX0[0] = dGuess;
+                vX0[1] = dOtherGuess;
+                IwTArray<double> vAnswer = new IwTArray<double>(2, 2);
+                IwLocalSolveNd vSolve = new IwLocalSolveNd(IwCCIntersectENFO.Instance, vDomain, vbPeriodic);
+                vSolve.SetBoundaryHandler(IwBoundaryHandlerType.TotalBoundaryHits, 3);
+                vSolve.SolveIt(vX0, 1.0e-10, out bool bSolved, vAnswer);
+                if (!bSolved && vSolve.m_eTerminationReason != IwTerminationReasonType.OutOfBounds)
+                    return;
+                crCurve.EvaluatePoint(vAnswer[0], out IwVector3d vP1);
+                crOtherCurve.EvaluatePoint(vAnswer[1], out IwVector3d vP2);
+                rdParameter = vAnswer[0];
+                rdOtherParameter = vAnswer[1];
+                rdDeviation = vP1.DistanceBetween(vP2);
+                rbFoundIntersection = rdDeviation < dDistanceTolerance;
+            }
+            finally
+            {
+                IwCCIntersectENFO.Terminate();
+            }
+        }
+
+        /// <summary>
+        /// The distance from crPoint to crOtherPoint measured in the plane normal to crViewVector,
+        /// negative when the separation points against crSignAxis. crPivot (the pivot of
+        /// SignedPivotMinimize) does not enter the distance.
+        /// </summary>
+        private static double GetSignedDistance(IwVector3d crPoint, IwVector3d crOtherPoint, IwVector3d crPivot, IwVector3d crViewVector, IwVector3d crSignAxis)
+        {
+            IwVector3d vSeparation = (crOtherPoint - crPoint).ProjectToPlane(crViewVector);
+            double dDistance = vSeparation.Length();
+            return vSeparation.Dot(crSignAxis) < 0.0 ? -dDistance : dDistance;
+        }
+
+        /// <summary>
+        /// The distance from crPoint to the point of crOtherCurve at dOtherParameter, measured in the
+        /// plane normal to crViewVector when bProjectToViewPlane is set, negative when the
+        /// separation points against crSignAxis. The operations differ only in the vectors passed.
+        /// </summary>
+        private static double GetSignedDistance(IwCurve crOtherCurve, double dOtherParameter, IwVector3d crPoint, IwVector3d crViewVector, bool bProjectToViewPlane,
+                                                IwVector3d crSignAxis, IwSolverOperationType eSolverOperation)
+        {
+            crOtherCurve.EvaluatePoint(dOtherParameter, out IwVector3d vOtherPoint);
+            IwVector3d vSeparation = vOtherPoint - crPoint;
+            if (bProjectToViewPlane)
+                vSeparation = vSeparation.ProjectToPlane(crViewVector);
+            double dDistance = vSeparation.Length();
+            return vSeparation.Dot(crSignAxis) < 0.0 ? -dDistance : dDistance;
         }
     }
 }

@@ -299,6 +299,38 @@ namespace Teltazo.SolidsSharp.Curve
         }
 
         /// <summary>
+        /// Builds the cubic B-spline of Bezier spans made by update: crControlPoints are the span
+        /// control points and crKnots the distinct knots (multiplicity 4 at the ends, 3 inside).
+        /// With bRemoveKnots, knots are then removed within dTolerance.
+        /// </summary>
+        private static void CreateHermiteCurve(double dTolerance, IwTArray<IwVector3d> crControlPoints, IwTArray<double> crKnots, out IwBSplineCurve rpNewBSplineCurve, bool bRemoveKnots)
+        {
+            var multiplicities = new IwTArray<int>(crKnots.Size, crKnots.Size);
+            for (var index = 0; index < crKnots.Size; ++index)
+                multiplicities[index] = (index == 0 || index == crKnots.Size - 1) ? 4 : 3;
+            var ex = new IwExtent1d(crKnots[0], crKnots.LastElement);
+            IwBSplineCurve.CreateCanonical(3, 3, crControlPoints, IwBSplineCurveForm.Unspecified, multiplicities, crKnots, IwKnotType.UnspecifiedKnots, null, ex, out rpNewBSplineCurve);
+            if (bRemoveKnots && rpNewBSplineCurve != null)
+                rpNewBSplineCurve.RemoveKnots(dTolerance, true, 1);
+        }
+
+        /// <summary>
+        /// A dropped parameter is valid when it lies in the interval. With a vector to the inside
+        /// of the curve, a parameter at an end of the interval is valid only when the curve leaves
+        /// that end towards the inside. The tolerance is not used here.
+        /// </summary>
+        private static void ValidateDroppedParameter(IwCurve crCurve, IwExtent1d crInterval, IwVector3d? cpOptVectorToInsideOfCurve, double dParameter, double dDistanceTolerance, out bool rbValid)
+        {
+            rbValid = crInterval.ContainsValue(dParameter);
+            if (!rbValid || cpOptVectorToInsideOfCurve == null || !crInterval.IsValueOnBoundary(dParameter))
+                return;
+            bool bAtStart = System.Math.Abs(dParameter - crInterval.Min) <= System.Math.Abs(dParameter - crInterval.Max);
+            crCurve.Evaluate1st(dParameter, !bAtStart, out IwVector3d vPoint, out IwVector3d vTangent);
+            double dDot = vTangent.Dot(cpOptVectorToInsideOfCurve.Value);
+            rbValid = bAtStart ? dDot >= 0.0 : dDot <= 0.0;
+        }
+
+        /// <summary>
         /// Appends the cubic Bezier span of the Hermite data (point and derivative at tA and at tB)
         /// to the control points and its end knot to the distinct knots; the first call also adds
         /// the start point and start knot. Inner control points lie (tB - tA)/3 along the derivatives.

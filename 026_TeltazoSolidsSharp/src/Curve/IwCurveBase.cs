@@ -438,6 +438,109 @@ namespace Teltazo.SolidsSharp.Curve
             rdAchievedTolerance = IwMath.Sqrt(dMaxSquaredError);
         }
 
+        // The span stack of ApproximateCurve: each entry is 7 doubles, the span end parameter, its
+        // point and its tangent, with the top entry last.
+        private static void InternalApproximateCurveAddSpan(double dT, IwVector3d crPoint, IwVector3d crTangent, IwTArray<double> rStack)
+        {
+            rStack.Add(dT);
+            rStack.Add(crPoint.x); rStack.Add(crPoint.y); rStack.Add(crPoint.z);
+            rStack.Add(crTangent.x); rStack.Add(crTangent.y); rStack.Add(crTangent.z);
+        }
+
+        private static void InternalApproximateCurveGetTopSpan(out double rdT, ref IwVector3d rPoint, ref IwVector3d rTangent, IwTArray<double> crStack)
+        {
+            int i = crStack.Size - 7;
+            rdT = crStack[i];
+            rPoint = new IwVector3d(crStack[i + 1], crStack[i + 2], crStack[i + 3]);
+            rTangent = new IwVector3d(crStack[i + 4], crStack[i + 5], crStack[i + 6]);
+        }
+
+        // Removes the top entry and reads the one below it, if any.
+        private static void InternalApproximateCurvePopTopSpan(out double rdT, ref IwVector3d rPoint, ref IwVector3d rTangent, IwTArray<double> rStack)
+        {
+            rStack.SetSize(rStack.Size - 7);
+            rdT = 0.0;
+            if (rStack.Size != 0)
+                InternalApproximateCurveGetTopSpan(out rdT, ref rPoint, ref rTangent, rStack);
+        }
+
+        // Checks the cubic Hermite span through the end points and tangents against the curve at
+        // five interior parameters. rbWithinTolerance tells whether the largest squared deviation,
+        // rdErrorSquared, is within dToleranceSquared.
+        private static void InternalApproximateCurveSpanTest(IwCurve crCurve, double dT0, IwVector3d[] crStart, double dT1, IwVector3d[] crEnd,
+            double dToleranceSquared, out bool rbWithinTolerance, out double rdErrorSquared)
+        {
+            double dH = dT1 - dT0;
+            rdErrorSquared = 0.0;
+            for (int i = 1; i <= 5; i++)
+            {
+                double s = i / 6.0, s2 = s * s, s3 = s2 * s;
+                IwVector3d vHermite = (2 * s3 - 3 * s2 + 1) * crStart[0] + (s3 - 2 * s2 + s) * dH * crStart[1]
+                    + (-2 * s3 + 3 * s2) * crEnd[0] + (s3 - s2) * dH * crEnd[1];
+                IwVector3d vCurve;
+                crCurve.EvaluatePoint(dT0 + s * dH, out vCurve);
+                rdErrorSquared = System.Math.Max(rdErrorSquared, vCurve.DistanceBetweenSquared(vHermite));
+            }
+            rbWithinTolerance = rdErrorSquared <= dToleranceSquared;
+        }
+
+        // Appends an accepted span as a cubic Bezier segment: its start point and parameter (for
+        // the first span only), its two inner control points, its end point and end parameter.
+        private static void InternalApproximateCurveAddSpan(IwVector3d crP0, IwVector3d crD0, IwVector3d crP1, IwVector3d crD1, double dT0, double dT1,
+            IwTArray<IwVector3d> rPoints, IwTArray<double> rParams)
+        {
+            double dThird = (dT1 - dT0) / 3.0;
+            if (rPoints.Size == 0)
+            {
+                rPoints.Add(crP0);
+                rParams.Add(dT0);
+            }
+            rPoints.Add(crP0 + dThird * crD0);
+            rPoints.Add(crP1 - dThird * crD1);
+            rPoints.Add(crP1);
+            rParams.Add(dT1);
+        }
+
+        // Builds the cubic B-spline of the Bezier segments (interior knots of multiplicity 3), of
+        // this curve's dimension.
+        // With bCreateAnalytics, segments that all lie on the chord within the tolerance give a
+        // line.
+        private void InternalApproximateCurveAssembleBSpline(double dTolerance, IwTArray<IwVector3d> crPoints, IwTArray<double> crParams,
+            out IwBSplineCurve rpCurve, bool bCreateAnalytics)
+        {
+            IwExtent1d oInterval = new IwExtent1d(crParams[0], crParams.LastElement);
+            if (bCreateAnalytics)
+            {
+                bool bLine = crPoints[0].DistanceBetween(crPoints.LastElement) > dTolerance;
+                for (int i = 1; bLine && i < crPoints.Size - 1; i++)
+                {
+                    IwGeometryUtilities.SegmentPointDistance(crPoints[0], crPoints.LastElement, crPoints[i], out double dDistance, out double _);
+                    bLine = dDistance <= dTolerance;
+                }
+                if (bLine)
+                {
+                    IwCurve pLine;
+                    CreateLineSegment(Dimension, true, crPoints[0], crPoints.LastElement, out pLine);
+                    rpCurve = pLine as IwBSplineCurve;
+                    if (rpCurve != null)
+                    {
+                        rpCurve.EditParameterization(oInterval);
+                        return;
+                    }
+                }
+            }
+            int lSpans = crParams.Size - 1;
+            double[] aKnots = new double[3 * lSpans + 5];
+            int k = 0;
+            for (int i = 0; i <= lSpans; i++)
+            {
+                int lMult = (i == 0 || i == lSpans) ? 4 : 3;
+                for (int j = 0; j < lMult; j++)
+                    aKnots[k++] = crParams[i];
+            }
+            rpCurve = new IwBSplineCurve(Dimension, new IwNurbsCurve(3, aKnots, crPoints.CreateArrayCopy()));
+        }
+
 
 
 

@@ -1404,7 +1404,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// </summary>
         internal void ReparameterizeKnotsByArcLength()
         {
-            dgv();
+            MergeCloseKnots(1e-12);
             IwTArray<double> spanLengths = new IwTArray<double>();
             ComputeSpanArcLengths(20, spanLengths);
             IwTArray<double> knots = new IwTArray<double>();

@@ -505,7 +505,7 @@ namespace Teltazo.SolidsSharp.Curve
             RenderWithNoHiddenDetails();
             IwTArray<Double> pnLength = new IwTArray<Double>();
             IwTArray<Int32> nRelation = new IwTArray<Int32>();
-            DivideDomain(pnLength, nRelation);
+            GetKnots(pnLength, nRelation);
             for (Int32 i = 0; i < pnLength.Size; i++)
             {
                 IwVector3d point;
@@ -542,7 +542,7 @@ namespace Teltazo.SolidsSharp.Curve
             IwExtent3d rBox = GetControlPointExtent();
             Double dCurveStep = rBox.DiagonalVector.Length() / 10000.0;
 			IwTArray<IwVector3d> aPoints = new IwTArray<IwVector3d>();
-			FacetCurve( dCurveStep, 1.0, null, aPoints);
+			GetRefinePnts(dCurveStep, 1.0, null, aPoints);
 			Gfx.DrawPolyLine(aPoints);
 		}   /* void IwNurbsCurve.RenderWithNoHiddenDetails() */
 
@@ -554,7 +554,7 @@ namespace Teltazo.SolidsSharp.Curve
             Double dStepSize = bounds.DiagonalVector.Length()/10000.0;
         
             IwTArray<IwVector3d> aPoints = new IwTArray<IwVector3d>();
-		    FacetCurve( dStepSize, 1.0, null, aPoints);
+		    GetRefinePnts(dStepSize, 1.0, null, aPoints);
             Gfx.DrawPolyLine(aPoints);
         }   /* void IwNurbsCurve.Render() */
 

@@ -172,5 +172,175 @@ namespace Teltazo.SolidsSharp.Curve
                 U[n + p + 1] = U[n + p] + (U[2 * p] - U[2 * p - 1]);
             }
         }
+
+        /// <summary>
+        /// True when the first and last control points lie within the tolerance of each other.
+        /// </summary>
+        internal bool CloseUpTo(double tolerance)
+        {
+            return GetEuclideanPoint(0).DistanceBetween(GetEuclideanPoint(NumberControlPoints - 1)) <= tolerance;
+        }
+
+        /// <summary>
+        /// Inserts numPerSpan evenly spaced knots into every nonempty knot span that lies within
+        /// [start, end].
+        /// </summary>
+        /// <returns>1 for success, 0 when the range holds no span.</returns>
+        internal int RefineKnotSpans(double start, int numPerSpan, double end)
+        {
+            IwTArray<double> newKnots = new IwTArray<double>();
+            double[] knots = KnotVector;
+            for (int i = 0; i < knots.Length - 1; i++)
+            {
+                double a = knots[i], b = knots[i + 1];
+                if (b <= a || a < start || b > end)
+                    continue;
+                for (int k = 1; k <= numPerSpan; k++)
+                    newKnots.Add(a + (b - a) * k / (numPerSpan + 1));
+            }
+            if (newKnots.Size == 0)
+                return 0;
+            RefineKnotVector(newKnots);
+            return 1;
+        }
+
+        /// <summary>
+        /// Extends the (clamped) curve beyond its start or end so that its domain reaches the
+        /// parameter. The extension is one Bezier span of the curve's degree joined at the old end:
+        /// a straight tangent line for GeometricContinuity1, otherwise the continuation of the end
+        /// span's polynomial (in homogeneous form), which is curvature continuous and smooth.
+        /// A parameter inside the domain gives a copy. bPreciseExtension is not used.
+        /// </summary>
+        internal void CreateExtendedCurve(double parameter, IwContinuityType continuity, out IwNurbsCurve extended, bool bPreciseExtension)
+        {
+            extended = new IwNurbsCurve(this);
+            IwExtent1d interval = NaturalInterval;
+            if (!IsOutsideDomain(parameter))
+                return;
+            bool atEnd = parameter > interval.Max;
+            int p = Degree;
+            double at = atEnd ? interval.Max : interval.Min;
+            double h = parameter - at;
+            IwVector3d[] derivs = new IwVector3d[p + 1];
+            double[] weights = new double[p + 1];
+            EvaluateDerivatives(at, p, !atEnd, derivs, weights);
+            if (m_weights == null)
+            {
+                weights[0] = 1.0;
+                for (int j = 1; j <= p; j++)
+                    weights[j] = 0.0;
+            }
+            // Bezier points E_i of the new span, running from the old end towards the parameter:
+            // E_i = sum_j C(i,j) (p-j)!/p! h^j D^j, with D^j the homogeneous derivatives at the end.
+            IwVector4d[] ext = new IwVector4d[p + 1];
+            if (continuity == IwContinuityType.GeometricContinuity1)
+            {
+                IwVector3d point = derivs[0] / weights[0];
+                IwVector3d tangent = (derivs[1] - weights[1] * point) / weights[0];
+                for (int i = 0; i <= p; i++)
+                {
+                    IwVector3d e = point + ((double)i / p) * h * tangent;
+                    ext[i] = new IwVector4d(e.x * weights[0], e.y * weights[0], e.z * weights[0], weights[0]);
+                }
+            }
+            else
+            {
+                for (int i = 0; i <= p; i++)
+                {
+                    IwVector3d e = new IwVector3d(0.0, 0.0, 0.0);
+                    double w = 0.0;
+                    double factor = 1.0;
+                    for (int j = 0; j <= i; j++)
+                    {
+                        double c = IwMath.Binomial(i, j) * factor;
+                        e += c * derivs[j];
+                        w += c * weights[j];
+                        factor *= h / (p - j);
+                    }
+                    ext[i] = new IwVector4d(e.x, e.y, e.z, w);
+                }
+            }
+            IwVector4d[] oldPoints = GetHomogeneousControlPoints();
+            double[] oldKnots = KnotVector;
+            int n = oldPoints.Length;
+            IwVector4d[] points = new IwVector4d[n + p];
+            double[] knots = new double[oldKnots.Length + p];
+            if (atEnd)
+            {
+                Array.Copy(oldPoints, points, n);
+                for (int i = 1; i <= p; i++)
+                    points[n - 1 + i] = ext[i];
+                Array.Copy(oldKnots, knots, oldKnots.Length - 1);
+                for (int i = oldKnots.Length - 1; i < knots.Length; i++)
+                    knots[i] = parameter;
+            }
+            else
+            {
+                for (int i = 1; i <= p; i++)
+                    points[p - i] = ext[i];
+                Array.Copy(oldPoints, 0, points, p, n);
+                for (int i = 0; i <= p; i++)
+                    knots[i] = parameter;
+                Array.Copy(oldKnots, 1, knots, p + 1, oldKnots.Length - 1);
+            }
+            extended.m_basis = new IwNurbsBasis(p, knots);
+            extended.SetFromHomogeneous(points);
+        }
+
+        /// <summary>
+        /// Creates the circular arc of the given radius about the origin of the frame in its XY
+        /// plane, from dStartAngle to dEndAngle (degrees, from the X axis), with the arc angle as
+        /// parameter at the start, end and joins of its arcs. optArcNum sets the number of arcs.
+        /// </summary>
+        internal static void CreateCircleSegment(IwAxis2Placement frame, double dRadius, double dStartAngle, double dEndAngle,
+            IwNurbCircleParam eParameterization, out IwNurbsCurve curve, int? optArcNum = null)
+        {
+            CreateEllipseSegment(frame, dRadius, dRadius, dStartAngle, dEndAngle, eParameterization, out curve, optArcNum);
+        }
+
+        /// <summary>
+        /// Creates the elliptic arc with radii dRadiusX and dRadiusY along the X and Y axes of the
+        /// frame, from dStartAngle to dEndAngle (degrees; an end at or before the start goes on
+        /// around). Each arc of at most 90 degrees is a rational quadratic segment (the affine image
+        /// of a circular one); Quintic gives the same arcs raised to degree 5.
+        /// </summary>
+        internal static void CreateEllipseSegment(IwAxis2Placement frame, double dRadiusX, double dRadiusY, double dStartAngle, double dEndAngle,
+            IwNurbCircleParam eParameterization, out IwNurbsCurve curve, int? optArcNum = null)
+        {
+            double start = IwMath.DegreesToRadians(dStartAngle);
+            double end = IwMath.DegreesToRadians(dEndAngle);
+            if (end <= start)
+                end += 2.0 * Math.PI;
+            double sweep = end - start;
+            int arcs = optArcNum ?? (int)Math.Ceiling(sweep / (0.5 * Math.PI) - 1e-9);
+            arcs = Math.Max(1, arcs);
+            double step = sweep / arcs;
+            double w = Math.Cos(step / 2.0);
+            IwVector3d origin = frame.Origin, xAxis = frame.XAxis, yAxis = frame.YAxis;
+            IwVector4d[] points = new IwVector4d[2 * arcs + 1];
+            double[] knots = new double[2 * arcs + 4];
+            for (int i = 0; i <= 2 * arcs; i++)
+            {
+                // Even points lie on the ellipse; odd ones are the corners of the arcs' control
+                // triangles, at the mid angle and 1/w out.
+                double angle = start + i * step / 2.0;
+                double scale = (i % 2 == 0) ? 1.0 : 1.0 / w;
+                IwVector3d p = origin + (dRadiusX * scale * Math.Cos(angle)) * xAxis + (dRadiusY * scale * Math.Sin(angle)) * yAxis;
+                points[i] = new IwVector4d(p.x, p.y, p.z, (i % 2 == 0) ? 1.0 : w);
+            }
+            for (int i = 0; i < 3; i++)
+            {
+                knots[i] = start;
+                knots[knots.Length - 1 - i] = end;
+            }
+            for (int j = 1; j < arcs; j++)
+            {
+                knots[1 + 2 * j] = start + j * step;
+                knots[2 + 2 * j] = start + j * step;
+            }
+            curve = new IwNurbsCurve(2, knots, points);
+            if (eParameterization == IwNurbCircleParam.Quintic)
+                curve.RaiseCurveDegree(3);
+        }
     }
 }

@@ -561,7 +561,7 @@ namespace GlobalSolvers
             else if (this.m_propertyType == Teltazo.SolidsSharp.Core.IwCurvePropertyType.PlaneIntersection &&
                     this.m_apTrees[0].GetNodeAuxDataType(apBranch) == Teltazo.SolidsSharp.Core.IwAuxDataType.BezierCurve)
             {
-                this.oa(span as Teltazo.SolidsSharp.Curve.IwBezierSpanRef, this.m_intersectionValue, 
+                this.PlaneCrossingStartParameters(span as Teltazo.SolidsSharp.Curve.IwBezierSpanRef, this.m_intersectionValue, 
                      this.m_cpOptVectors[0], parameters, out numParams);
             }
             else
@@ -635,7 +635,7 @@ namespace GlobalSolvers
                     {
                         bool found;
                         double tempParam;
-                        oa(curve, knotExtent, this.m_cpOptVectors[0], solution.m_vStart[0],
+                        FindOtherPlaneCrossing(curve, knotExtent, this.m_cpOptVectors[0], solution.m_vStart[0],
                             out found, out tempParam);
                         if (found)
                         {
@@ -665,6 +665,73 @@ namespace GlobalSolvers
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Signed distance of the curve point at t from the plane n·P + d = 0.
+        /// </summary>
+        private static double PlaneValue(Teltazo.SolidsSharp.Curve.IwCurve curve, double t, Teltazo.SolidsSharp.Core.IwVector3d normal, double d)
+        {
+            Teltazo.SolidsSharp.Core.IwVector3d point;
+            curve.EvaluatePoint(t, out point);
+            return point.Dot(normal) + d;
+        }
+
+        /// <summary>
+        /// Start parameters for a plane intersection on a Bezier span: where samples of the span
+        /// change side of the plane, interpolated linearly; the span midpoint when none do.
+        /// At most half of rParameters is filled, leaving room for the starts the solve appends.
+        /// </summary>
+        private void PlaneCrossingStartParameters(Teltazo.SolidsSharp.Curve.IwBezierSpanRef span, double d,
+            Teltazo.SolidsSharp.Core.IwVector3d normal, double[] rParameters, out int rNumParams)
+        {
+            const int samples = 8;
+            Teltazo.SolidsSharp.Core.IwExtent1d interval = span.Interval;
+            rNumParams = 0;
+            double prevT = interval.Min, prevF = PlaneValue(span.Curve, prevT, normal, d);
+            for (int i = 1; i <= samples && rNumParams < rParameters.Length / 2; i++)
+            {
+                double t = interval.Evaluate(i / (double)samples), f = PlaneValue(span.Curve, t, normal, d);
+                if ((prevF <= 0.0) != (f <= 0.0))
+                    rParameters[rNumParams++] = prevT + (t - prevT) * prevF / (prevF - f);
+                prevT = t;
+                prevF = f;
+            }
+            if (rNumParams == 0)
+                rParameters[rNumParams++] = interval.Evaluate(0.5);
+        }
+
+        /// <summary>
+        /// Looks for another crossing of the plane within the interval, away from the one found
+        /// at foundParam: first after it, then before it, in eight samples each.
+        /// </summary>
+        private void FindOtherPlaneCrossing(Teltazo.SolidsSharp.Curve.IwCurve curve, Teltazo.SolidsSharp.Core.IwExtent1d interval,
+            Teltazo.SolidsSharp.Core.IwVector3d normal, double foundParam, out bool rFound, out double rParam)
+        {
+            const int samples = 8;
+            double gap = (interval.Max - interval.Min) / (4.0 * samples);
+            double[,] ranges = { { foundParam + gap, interval.Max }, { interval.Min, foundParam - gap } };
+            for (int r = 0; r < 2; r++)
+            {
+                double a = ranges[r, 0], b = ranges[r, 1];
+                if (b <= a)
+                    continue;
+                double prevT = a, prevF = PlaneValue(curve, a, normal, this.m_intersectionValue);
+                for (int i = 1; i <= samples; i++)
+                {
+                    double t = a + (b - a) * i / samples, f = PlaneValue(curve, t, normal, this.m_intersectionValue);
+                    if ((prevF <= 0.0) != (f <= 0.0))
+                    {
+                        rFound = true;
+                        rParam = prevT + (t - prevT) * prevF / (prevF - f);
+                        return;
+                    }
+                    prevT = t;
+                    prevF = f;
+                }
+            }
+            rFound = false;
+            rParam = foundParam;
         }
 
     }

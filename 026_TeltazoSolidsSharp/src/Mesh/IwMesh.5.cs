@@ -375,11 +375,11 @@ namespace Teltazo.SolidsSharp.Mesh
             int numSews;
             int totalPasses;
             result.Sew(result.Tolerance, 
-                makeTopologyMatchGeometry: true, 
-                makeGeometryMatchTopology: false,
-                needFastFlags: false,
-                numSews: out numSews,
-                totalPasses: out totalPasses
+                true, 
+                false,
+                false,
+                out numSews,
+                out totalPasses
                 );
                
             return result;

@@ -527,6 +527,282 @@ namespace Teltazo.SolidsSharp.Mesh
             return cylinder;
         }
 
+        /// <summary>
+        /// Cone fitted to the faces: the normals of a cone keep one angle to its axis, so the axis is
+        /// the normal of the plane best fitted through the face normals (snapped onto a coordinate
+        /// axis within snapAngle degrees); the axis line is the point nearest to all normal lines,
+        /// and the radius grows linearly along it (least squares). Origin, Height and the radii span
+        /// the vertices along the axis, StartDirection and EndAngle (degrees) the arc they cover.
+        /// Null when a fit fails, the surface is a cylinder, a radius exceeds maxRadius or a vertex
+        /// lies farther than maxDistance from it.
+        /// </summary>
+        public ImplicitCone BestFitConeFromFaces(IEnumerable<int> faces, double maxRadius = double.MaxValue, double maxDistance = double.MaxValue, double snapAngle = 0.0, IwTArray<IwVector3d> optFittedPoints = null)
+        {
+            IwTArray<IwVector3d> points = GetPointsOfFaces(faces);
+            optFittedPoints?.Append(points);
+            IwTArray<IwVector3d> normals = new IwTArray<IwVector3d>();
+            IwTArray<IwVector3d> centers = new IwTArray<IwVector3d>();
+            IwTArray<IwVector3d> facePoints = new IwTArray<IwVector3d>();
+            foreach (int face in faces)
+            {
+                normals.Add(ComputeFaceNormal(face));
+                GetFacePoints(face, facePoints);
+                IwVector3d c = IwVector3d.Zero;
+                foreach (IwVector3d fp in facePoints)
+                    c += fp;
+                centers.Add(facePoints.Size > 0 ? c / (double)facePoints.Size : c);
+            }
+            if (points.Size < 4 || normals.Size < 3 || IwGeometryUtilities.BestFitPlane(normals, null, out IwVector3d axis, out _))
+                return null;
+            axis = axis.SnapToOrthogonalPlanes(snapAngle);
+            if (axis.Length() < 1e-12)
+                return null;
+            axis.Unitize();
+
+            // Point c nearest (in the plane across the axis) to every line through a face centre
+            // along its radial normal: sum (I - m m^T) c = sum (I - m m^T) p, with a a^T added to
+            // pin the component along the axis to the centroid's.
+            IwVector3d centroid = IwVector3d.Zero;
+            foreach (IwVector3d point in points)
+                centroid += point;
+            centroid = centroid / (double)points.Size;
+            double[,] m = new double[3, 3];
+            double[] rhs = new double[3];
+            double[] av = { axis.x, axis.y, axis.z };
+            for (int i = 0; i < normals.Size; i++)
+            {
+                IwVector3d radial = normals[i] - axis * axis.Dot(normals[i]);
+                if (radial.Length() < 1e-9)
+                    continue;
+                radial.Unitize();
+                double[] mv = { radial.x, radial.y, radial.z };
+                double[] pv = { centers[i].x, centers[i].y, centers[i].z };
+                for (int r = 0; r < 3; r++)
+                    for (int c = 0; c < 3; c++)
+                    {
+                        double v = (r == c ? 1.0 : 0.0) - mv[r] * mv[c] - av[r] * av[c];
+                        m[r, c] += v;
+                        rhs[r] += v * pv[c];
+                    }
+            }
+            double ac = axis.Dot(centroid);
+            for (int r = 0; r < 3; r++)
+            {
+                for (int c = 0; c < 3; c++)
+                    m[r, c] += av[r] * av[c];
+                rhs[r] += av[r] * ac;
+            }
+            double det = m[0, 0] * (m[1, 1] * m[2, 2] - m[1, 2] * m[2, 1]) - m[0, 1] * (m[1, 0] * m[2, 2] - m[1, 2] * m[2, 0])
+                       + m[0, 2] * (m[1, 0] * m[2, 1] - m[1, 1] * m[2, 0]);
+            if (Math.Abs(det) < 1e-12)
+                return null;
+            double[] sol = new double[3];
+            for (int k = 0; k < 3; k++)
+            {
+                double[,] mk = (double[,])m.Clone();
+                for (int r = 0; r < 3; r++)
+                    mk[r, k] = rhs[r];
+                sol[k] = (mk[0, 0] * (mk[1, 1] * mk[2, 2] - mk[1, 2] * mk[2, 1]) - mk[0, 1] * (mk[1, 0] * mk[2, 2] - mk[1, 2] * mk[2, 0])
+                        + mk[0, 2] * (mk[1, 0] * mk[2, 1] - mk[1, 1] * mk[2, 0])) / det;
+            }
+            IwVector3d axisPoint = new IwVector3d(sol[0], sol[1], sol[2]);
+
+            // Radius against height: r = r0 + slope * t.
+            double st = 0, sr = 0, stt = 0, str = 0, tMin = double.MaxValue, tMax = double.MinValue;
+            foreach (IwVector3d point in points)
+            {
+                double t = (point - axisPoint).Dot(axis);
+                double r = (point - axisPoint - axis * t).Length();
+                st += t; sr += r; stt += t * t; str += t * r;
+                tMin = Math.Min(tMin, t);
+                tMax = Math.Max(tMax, t);
+            }
+            int n = points.Size;
+            double denom = n * stt - st * st;
+            if (Math.Abs(denom) < 1e-12 || tMax - tMin < 1e-9)
+                return null;
+            double slope = (n * str - st * sr) / denom;
+            double r0 = (sr - slope * st) / n;
+            if (Math.Abs(slope) < 1e-6)
+                return null;
+            double startRadius = r0 + slope * tMin, endRadius = r0 + slope * tMax;
+            if (double.IsNaN(slope) || startRadius < 0 || endRadius < 0 || Math.Max(startRadius, endRadius) > maxRadius)
+                return null;
+
+            double tipT = -r0 / slope;
+            IwVector3d other = Math.Abs(axis.x) < 0.9 ? IwVector3d.UnitX : IwVector3d.UnitY;
+            IwVector3d xAxis = other * axis;
+            xAxis.Unitize();
+            IwVector3d yAxis = axis * xAxis;
+            ImplicitCone cone = new ImplicitCone
+            {
+                Origin = axisPoint + axis * tMin,
+                Axis = axis,
+                Tip = axisPoint + axis * tipT,
+                ConicAngle = IwMath.RadiansToDegrees(Math.Atan(Math.Abs(slope))),
+                StartRadius = startRadius,
+                EndRadius = endRadius,
+                Height = tMax - tMin,
+                StartDistance = Math.Abs(tMin - tipT),
+                EndDistance = Math.Abs(tMax - tipT),
+            };
+            cone.ComputeShiftAndParameters(points, out double average, out double maximum, out _, out _);
+            if (maximum > maxDistance)
+                return null;
+            cone.AverageDistanceToSurface = average;
+            cone.MaximumDistanceToSurface = maximum;
+
+            // The arc covered is the full turn less the widest gap between the vertices' angles.
+            List<double> angles = new List<double>();
+            foreach (IwVector3d point in points)
+            {
+                IwVector3d radial = point - axisPoint;
+                angles.Add(IwMath.RadiansToDegrees(Math.Atan2(radial.Dot(yAxis), radial.Dot(xAxis))));
+            }
+            angles.Sort();
+            double widestGap = angles[0] + 360.0 - angles[angles.Count - 1];
+            double arcStart = angles[0];
+            for (int i = 1; i < angles.Count; i++)
+            {
+                if (angles[i] - angles[i - 1] > widestGap)
+                {
+                    widestGap = angles[i] - angles[i - 1];
+                    arcStart = angles[i];
+                }
+            }
+            double startRadians = IwMath.DegreesToRadians(arcStart);
+            cone.StartDirection = Math.Cos(startRadians) * xAxis + Math.Sin(startRadians) * yAxis;
+            cone.EndAngle = 360.0 - widestGap;
+            return cone;
+        }
+
+        /// <summary>
+        /// Grows the seed faces ring by ring (edge-adjacent faces not yet processed) for as long as
+        /// one of the chosen analytic surfaces still fits them: every vertex within maxDistance
+        /// (for cylinders and cones also within maxCylRadiusPercent of the radius), every face
+        /// normal within maxAngle degrees of the surface normal, a radius at most maxCylRadius.
+        /// Returns the largest set that fitted and its surface; empty (surface null) when even
+        /// the seeds fit none. processedFaces may be null.
+        /// </summary>
+        public IwTArray<int> GetSurroundingAnalyticFaceRings(IwTArray<int> seedFaces, IwTArray<bool> processedFaces, int maxRings,
+            double maxDistance, double maxAngle, double maxCylRadiusPercent, double maxCylRadius, double snapAngle,
+            bool fitPlane, bool fitCylinder, bool fitCone, bool fitSphere, out ImplicitSurfaceDefinition surface)
+        {
+            return GrowAnalyticFaceRings(seedFaces, face => processedFaces == null || !processedFaces[face], maxRings, maxDistance,
+                maxAngle, maxCylRadiusPercent, maxCylRadius, snapAngle, fitPlane, fitCylinder, fitCone, fitSphere, out surface);
+        }
+
+        /// <summary>
+        /// GetSurroundingAnalyticFaceRings with growth kept inside subsetFaces; null when nothing fits.
+        /// </summary>
+        public IwTArray<int> GetSurroundingAnalyticFaceRingsInSubset(IwTArray<int> seedFaces, HashSet<int> subsetFaces, int maxRings,
+            double maxDistance, double maxAngle, double maxCylRadiusPercent, double maxCylRadius, double snapAngle,
+            bool fitPlane, bool fitCylinder, bool fitCone, bool fitSphere, out ImplicitSurfaceDefinition surface)
+        {
+            IwTArray<int> result = GrowAnalyticFaceRings(seedFaces, subsetFaces.Contains, maxRings, maxDistance, maxAngle,
+                maxCylRadiusPercent, maxCylRadius, snapAngle, fitPlane, fitCylinder, fitCone, fitSphere, out surface);
+            return surface == null ? null : result;
+        }
+
+        IwTArray<int> GrowAnalyticFaceRings(IwTArray<int> seedFaces, Func<int, bool> allowed, int maxRings,
+            double maxDistance, double maxAngle, double maxCylRadiusPercent, double maxCylRadius, double snapAngle,
+            bool fitPlane, bool fitCylinder, bool fitCone, bool fitSphere, out ImplicitSurfaceDefinition surface)
+        {
+            HashSet<int> inSet = new HashSet<int>();
+            IwTArray<int> current = new IwTArray<int>();
+            foreach (int face in seedFaces)
+            {
+                if (allowed(face) && inSet.Add(face))
+                    current.Add(face);
+            }
+            surface = current.Size > 0 ? FitAnalyticSurface(current, maxDistance, maxAngle, maxCylRadiusPercent, maxCylRadius,
+                snapAngle, fitPlane, fitCylinder, fitCone, fitSphere) : null;
+            if (surface == null)
+                return new IwTArray<int>();
+
+            IwTArray<int> adjacent = new IwTArray<int>();
+            IwTArray<int> ring = current;
+            for (int r = 0; r < maxRings; r++)
+            {
+                IwTArray<int> nextRing = new IwTArray<int>();
+                HashSet<int> inRing = new HashSet<int>();
+                foreach (int face in ring)
+                {
+                    GetAdjacentFaceIndices(face, adjacent);
+                    foreach (int adj in adjacent)
+                    {
+                        if (adj >= 0 && !inSet.Contains(adj) && allowed(adj) && inRing.Add(adj))
+                            nextRing.Add(adj);
+                    }
+                }
+                if (nextRing.Size == 0)
+                    break;
+                IwTArray<int> candidate = new IwTArray<int>(current);
+                candidate.Append(nextRing);
+                ImplicitSurfaceDefinition fit = FitAnalyticSurface(candidate, maxDistance, maxAngle, maxCylRadiusPercent,
+                    maxCylRadius, snapAngle, fitPlane, fitCylinder, fitCone, fitSphere);
+                if (fit == null)
+                    break;
+                surface = fit;
+                current = candidate;
+                foreach (int face in nextRing)
+                    inSet.Add(face);
+                ring = nextRing;
+            }
+            return current;
+        }
+
+        /// <summary>
+        /// Of the chosen surface kinds, the one fitting the faces within the limits with the
+        /// smallest average distance; null when none does.
+        /// </summary>
+        ImplicitSurfaceDefinition FitAnalyticSurface(IwTArray<int> faces, double maxDistance, double maxAngle,
+            double maxCylRadiusPercent, double maxCylRadius, double snapAngle, bool fitPlane, bool fitCylinder, bool fitCone, bool fitSphere)
+        {
+            ImplicitSurfaceDefinition best = null;
+            void Consider(ImplicitSurfaceDefinition fit, double radius)
+            {
+                if (fit == null || fit.MaximumDistanceToSurface > maxDistance)
+                    return;
+                if (radius > 0 && fit.MaximumDistanceToSurface > radius * maxCylRadiusPercent / 100.0)
+                    return;
+                IwTArray<IwVector3d> facePoints = new IwTArray<IwVector3d>();
+                foreach (int face in faces)
+                {
+                    GetFacePoints(face, facePoints);
+                    IwVector3d centre = IwVector3d.Zero;
+                    foreach (IwVector3d point in facePoints)
+                        centre += point;
+                    if (facePoints.Size == 0)
+                        continue;
+                    centre = centre / (double)facePoints.Size;
+                    double angle = ComputeFaceNormal(face).AngleBetweenInDegrees(fit.UnboundedNormalAt(centre));
+                    if (Math.Min(angle, 180.0 - angle) > maxAngle)
+                        return;
+                }
+                if (best == null || fit.AverageDistanceToSurface < best.AverageDistanceToSurface)
+                    best = fit;
+            }
+            if (fitPlane)
+                Consider(BestFitPlaneWithDomainForFaces(faces, snapAngle, null), 0.0);
+            if (fitCylinder)
+            {
+                ImplicitCylinder cylinder = BestFitCylinderFromFaces(faces, maxCylRadius, maxDistance, snapAngle, null);
+                Consider(cylinder, cylinder?.Radius ?? 0.0);
+            }
+            if (fitCone)
+            {
+                ImplicitCone cone = BestFitConeFromFaces(faces, maxCylRadius, maxDistance, snapAngle, null);
+                Consider(cone, cone == null ? 0.0 : Math.Max(cone.StartRadius, cone.EndRadius));
+            }
+            if (fitSphere)
+            {
+                ImplicitSphere sphere = BestFitSphereFromFaces(faces, maxCylRadius, null);
+                Consider(sphere, 0.0);
+            }
+            return best;
+        }
+
         #endregion
 
         #region other

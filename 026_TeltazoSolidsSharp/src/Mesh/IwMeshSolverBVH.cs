@@ -9,7 +9,7 @@ namespace Teltazo.SolidsSharp.Mesh
 /// radius and a box. Nodes that are too far from the query are skipped, and hidden faces are never
 /// reported. Results go into m_pSolutions through AddSortedSolution.
 /// </summary>
-public class IwMeshSolverBVH
+public partial class IwMeshSolverBVH
     {
         /// <summary>
         /// Only the four minimize and ray-fire operations are accepted, because AddSortedSolution

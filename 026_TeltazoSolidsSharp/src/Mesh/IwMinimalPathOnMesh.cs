@@ -560,7 +560,7 @@ namespace Teltazo.SolidsSharp.Mesh
 		/// <param name="minimalPath">Path</param>
 		public static bool FindMinimalPathBetweenVertices(IwPolyVertex vertStart,
 			IwPolyVertex vertGoal, IwTArray<IwPolyEdge> minimalPath,
-			HashSet<IwPolyEdge> forbidenEdges, double maxSearchDistance)
+			HashSet<IwPolyEdge> forbidenEdges = null, double maxSearchDistance = 1.7976931348623158e+307)
 		{
 			minimalPath.ReSet();
 			// Both vertices must have a first edge, and both must lie on the same PolyBrep.

@@ -32,6 +32,29 @@ namespace Teltazo.SolidsSharp.Performance
 		}
 
 		/// <summary>
+		/// Sets up the per-thread instance for the property of the curve; Terminate releases the
+		/// curve again.
+		/// </summary>
+		public static void Init(IwCurve crCurve, IwCurvePropertyType ePropertyType, double dValue, IwVector3d[] cpOptVectors, double dTolerance)
+		{
+			CurvePropertyEFO pInstance = Instance;
+			pInstance.m_curve = crCurve;
+			pInstance.m_propertyType = ePropertyType;
+			pInstance.m_value = dValue;
+			pInstance.m_vectors = cpOptVectors;
+			pInstance.m_tolerance = dTolerance;
+		}
+
+		public static void Terminate()
+		{
+			if (s_instance != null)
+			{
+				s_instance.m_curve = null;
+				s_instance.m_vectors = null;
+			}
+		}
+
+		/// <summary>
 		/// Returns Error where the residual or its derivative is degenerate, such as a vanishing
 		/// tangent. rbFoundAnswer is set only by the property types that test their own tolerance.
 		/// The outputs are zeroed first, so any early return leaves F and F' at 0.

@@ -35,6 +35,11 @@ namespace Teltazo.SolidsSharp.Performance
 		/// </summary>
 		public double m_dFoundAccuracy;
 
+		/// <summary>
+		/// Why the last solve stopped (as IwLocalSolveNd).
+		/// </summary>
+		public IwTerminationReasonType m_eTerminationReason = IwTerminationReasonType.UnableToConverge;
+
 		#endregion
 
 		public IwLocalSolve1d(IwEvalFunctionObject pFunction, IwExtent1d crInterval, bool bPeriodic)
@@ -42,6 +47,11 @@ namespace Teltazo.SolidsSharp.Performance
 			m_pFunction = pFunction;
 			m_sInterval = crInterval;
 			m_bPeriodic = bPeriodic;
+		}
+
+		public void SetSolutionInterval(IwExtent1d crInterval)
+		{
+			m_sInterval = crInterval;
 		}
 
 		public void SetSolverAlgorithm(IwLocalSolverAlgorithmType eAlgorithm)
@@ -66,6 +76,7 @@ namespace Teltazo.SolidsSharp.Performance
 		/// </summary>
 		public IwStatus SolveIt(double dGuess, double dTolerance, out bool rbFoundAnswer, out double rdAnswer)
 		{
+			m_eTerminationReason = IwTerminationReasonType.UnableToConverge;
 			if (m_eAlgorithm == IwLocalSolverAlgorithmType.BrentMinimize || m_eAlgorithm == IwLocalSolverAlgorithmType.BrentMaximize)
 			{
 				return BrentSolve(dGuess, dTolerance, m_eAlgorithm == IwLocalSolverAlgorithmType.BrentMaximize, out rbFoundAnswer, out rdAnswer);
@@ -125,6 +136,7 @@ namespace Teltazo.SolidsSharp.Performance
 				if (bFound || dF * dF <= m_dDesiredAccuracy)
 				{
 					rbFoundAnswer = true;
+					m_eTerminationReason = IwTerminationReasonType.FoundAnswerConverged;
 					return IwStatus.Success;
 				}
 
@@ -166,6 +178,7 @@ namespace Teltazo.SolidsSharp.Performance
 					// allowed in case the iteration comes back.
 					if (++lBoundaryHits > 3 || dClamped == dT)
 					{
+						m_eTerminationReason = IwTerminationReasonType.OutOfBounds;
 						return IwStatus.Success;
 					}
 				}
@@ -184,6 +197,8 @@ namespace Teltazo.SolidsSharp.Performance
 					// A small step at a sign change (or with a small f) is a root; a small step
 					// of a stalled iteration (f' growing, f not going to zero) is not.
 					rbFoundAnswer = bFound || bBracketed || Math.Abs(m_vCurr.m_dFOfT) <= Math.Abs(dPrevF);
+					if (rbFoundAnswer)
+						m_eTerminationReason = IwTerminationReasonType.FoundAnswerConverged;
 					return IwStatus.Success;
 				}
 			}
@@ -218,6 +233,7 @@ namespace Teltazo.SolidsSharp.Performance
 				if (Math.Abs(x - xm) <= tol2 - 0.5 * (b - a))
 				{
 					rbFoundAnswer = true;
+					m_eTerminationReason = IwTerminationReasonType.FoundAnswerConverged;
 					break;
 				}
 				bool bGoldenStep = true;
@@ -262,6 +278,7 @@ namespace Teltazo.SolidsSharp.Performance
 				{
 					x = u; fx = fu;
 					rbFoundAnswer = true;
+					m_eTerminationReason = IwTerminationReasonType.FoundAnswerConverged;
 					break;
 				}
 				if (fu <= fx)
@@ -288,6 +305,7 @@ namespace Teltazo.SolidsSharp.Performance
 			if (bFound)
 			{
 				rbFoundAnswer = true;
+				m_eTerminationReason = IwTerminationReasonType.FoundAnswerConverged;
 			}
 			// Leave the evaluation of the answer in m_vCurr.
 			eStatus = Eval(x, out bFound);

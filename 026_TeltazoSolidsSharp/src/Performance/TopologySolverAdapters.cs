@@ -119,5 +119,6 @@ namespace TopologySolver.Adapters
             return id.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
         public static string ij(int id) => GetString(id);
+        public static string BadLogic => nameof(BadLogic);
     }
 }

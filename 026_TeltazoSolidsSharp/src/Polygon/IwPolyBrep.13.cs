@@ -244,7 +244,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 {
                     var retVal = facesToProcess.RemoveElement(elementToRemove: f);
                 }
-                var newBrep = new IwPolyBrep(origBrep, connectedFaces, b_mapFaces: true, b_mapEdges: true, vertMap: t_brepMap);
+                var newBrep = new IwPolyBrep(origBrep, connectedFaces, copyAttributes: true, copyAuxVertexData: true, optBackPointers: t_brepMap);
                 foreach (var kvp in t_brepMap)
                 {
                     brepMap.Add(kvp.Key, kvp.Value);

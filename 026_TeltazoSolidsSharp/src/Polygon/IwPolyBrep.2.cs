@@ -620,6 +620,15 @@ namespace Teltazo.SolidsSharp.Polygon {
     }
 
     /// <summary>
+    /// True when the two edges follow each other head to tail in the same loop (either after
+    /// the other), so that joining them would fold that loop onto itself.
+    /// </summary>
+    private static bool CyclicallyLinkedAndConsistentlyOriented(IwPolyEdge pEdge1, IwPolyEdge pEdge2) {
+      return pEdge1.PolyLoop == pEdge2.PolyLoop &&
+             (pEdge1.CCWPolyEdge == pEdge2 || pEdge2.CCWPolyEdge == pEdge1);
+    }
+
+    /// <summary>
     /// A vertex counts here only if it has exactly 2*nVal poly edges and none of them is lamina.
     /// With nVal = 3 that means six half-edges, which is three interior full edges.
     /// </summary>

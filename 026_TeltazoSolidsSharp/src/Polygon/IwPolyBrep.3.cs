@@ -126,17 +126,15 @@ namespace Teltazo.SolidsSharp.Polygon
 
                         // Success is not checked here; if the edge cannot be made, the face stays
                         // five-sided.
-                        var status = f.MakeManifoldEdgeAdvanced(this, firstValence3Hedge, nextValence4Split,
-                            false, true, true, out newVertexHedge, out newVertexLoop, out firstFace,
-                            firstComputeOther: false);
+                        f.MakeManifoldEdgeAdvanced(this, firstValence3Hedge, nextValence4Split,
+                            false, true, true, out newVertexHedge, out newVertexLoop, out firstFace);
                     }
                     else
                     {
                         SmoothOutFiveSidedSplit(firstValence3Hedge, nextValence4Split2);
 
-                        var status = f.MakeManifoldEdgeAdvanced(this, firstValence3Hedge, nextValence4Split2,
-                            false, true, true, out newVertexHedge, out newVertexLoop, out firstFace,
-                            firstComputeOther: false);
+                        f.MakeManifoldEdgeAdvanced(this, firstValence3Hedge, nextValence4Split2,
+                            false, true, true, out newVertexHedge, out newVertexLoop, out firstFace);
                     }
                 }
 
@@ -161,9 +159,8 @@ namespace Teltazo.SolidsSharp.Polygon
                         else
                             next2 = next2.CCWPolyEdge;
                     }
-                    var status = f.MakeManifoldEdgeAdvanced(this, next1, next2, false, true,
-                                                            true, out newVertexHedge, out newVertexLoop, out firstFace,
-                                                            firstComputeOther: false);
+                    f.MakeManifoldEdgeAdvanced(this, next1, next2, false, true,
+                                                            true, out newVertexHedge, out newVertexLoop, out firstFace);
                 }
             }
         }
@@ -314,11 +311,9 @@ namespace Teltazo.SolidsSharp.Polygon
                                                     // Note that the squeeze can actually be performed on any edge,
                                                     // but this approach is best here, because it leaves only one
                                                     // edge longer. The remainder of the edges are equal in length.
-                                                    bool mergeStatus1 = RemoveEdgeBetweenCoplanarFaces(ccwEdge,
-                                                        recycleEdgeMem: true);
+                                                    bool mergeStatus1 = RemoveEdgeBetweenCoplanarFaces(ccwEdge, true, null);
 
-                                                    bool mergeStatus2 = RemoveEdgeBetweenCoplanarFaces(otherCCWEdge,
-                                                        recycleEdgeMem: true);
+                                                    bool mergeStatus2 = RemoveEdgeBetweenCoplanarFaces(otherCCWEdge, true, null);
 
                                                     {
                                                         // The squeezes run after the merges so that polyEdge
@@ -336,11 +331,9 @@ namespace Teltazo.SolidsSharp.Polygon
                                                     // Note that the squeeze can actually be performed on any edge,
                                                     // but this approach is best here, because it leaves only one
                                                     // edge longer. The remainder of the edges are equal in length.
-                                                    bool mergeStatus1 = RemoveEdgeBetweenCoplanarFaces(cwEdge,
-                                                        recycleEdgeMem: true);
+                                                    bool mergeStatus1 = RemoveEdgeBetweenCoplanarFaces(cwEdge, true, null);
 
-                                                    bool mergeStatus2 = RemoveEdgeBetweenCoplanarFaces(otherCWEdge,
-                                                        recycleEdgeMem: true);
+                                                    bool mergeStatus2 = RemoveEdgeBetweenCoplanarFaces(otherCWEdge, true, null);
 
                                                     {
                                                         SqueezeEdge(polyEdge, polyEdge.StartVertex);
@@ -423,7 +416,7 @@ namespace Teltazo.SolidsSharp.Polygon
                                 resetIterParam = false;
                                 // A non-wire single edge is merged away, which changes the mesh,
                                 // so another pass is requested.
-                                var status = RemoveEdgeBetweenCoplanarFaces(tEdge[0], recycleEdgeMem: true);
+                                var status = RemoveEdgeBetweenCoplanarFaces(tEdge[0], true, null);
                             }
                         }
                         break;
@@ -515,9 +508,9 @@ namespace Teltazo.SolidsSharp.Polygon
             if (poly1.GetNumberOfPolyEdges() == 3 ||
                poly2.GetNumberOfPolyEdges() == 3)
             {
-                bool removeStatus1 = RemoveEdgeBetweenCoplanarFaces(tEdge[0], recycleEdgeMem: true);
+                bool removeStatus1 = RemoveEdgeBetweenCoplanarFaces(tEdge[0], true, null);
 
-                bool removeStatus2 = RemoveEdgeBetweenCoplanarFaces(tEdge[1], recycleEdgeMem: true);
+                bool removeStatus2 = RemoveEdgeBetweenCoplanarFaces(tEdge[1], true, null);
             }
             else if (poly1.GetNumberOfPolyEdges() == 4 &&
                      poly2.GetNumberOfPolyEdges() == 4)

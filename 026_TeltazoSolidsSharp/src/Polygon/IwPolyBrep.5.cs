@@ -561,11 +561,11 @@ namespace Teltazo.SolidsSharp.Polygon
                 points[i] = conditioningEncoder.TransformPoint(points[i] * conditioningRatio);
 
             double tolerance = 9.999999999999999e-06;
-            bool completedOk = false;
             // The normals are not rescaled because a uniform scale does not change their
-            // direction. When useVertexNormals is false, they are marked frozen.
+            // direction. When useVertexNormals is false, the fit uses the points only.
             var referenceSurface = IwSurfaceFitting.CreateFittedSurfaceFromPointsAndNormals(points,
-              normalsFromVertices, numberOfLevels, 0.0, tolerance: tolerance, dynamicScaling: .01, smoothingDistance: 1.0, frozen: !useVertexNormals, newAutoScale: false, success: out completedOk);
+              normalsFromVertices, numberOfLevels, 0.0, tolerance: tolerance, pointPenaltyScale: .01, angleToleranceDeg: 1.0,
+              usePointsOnlyNoNormals: !useVertexNormals, createCornerPatch: false, selfIntersectionSurface: out bool selfIntersecting);
 
             // The fit may return null, and null is passed through to the caller.
             if (referenceSurface != null)

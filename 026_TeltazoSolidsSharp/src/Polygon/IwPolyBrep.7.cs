@@ -118,8 +118,8 @@ namespace Teltazo.SolidsSharp.Polygon
                 placement.SetCanonical(crPosition.Origin, crPosition.YAxis, crPosition.XAxis);
 
                 var polyEdges = IwPolyEdge.Bin.RecycleArray();
-                newBrep.CreateRectangle(dTolerance, dYSize, dXSize, placement, firstCornerAtOrigin: false, prPolyFace: out poly,
-                    pPolyEdgeOut: polyEdges, pOptPolyVertices: null);
+                newBrep.CreateRectangle(dTolerance, dYSize, dXSize, placement, makeTriangles: false, rpPolyFace: out poly,
+                    pOptEdges: polyEdges, pOptVertTree: null);
                 IwPolyEdge.Bin.RecycleArray(polyEdges);
 
                 // When requested, the output holds the base face first, followed by the faces made
@@ -132,7 +132,7 @@ namespace Teltazo.SolidsSharp.Polygon
 
                 var sweepVector = crPosition.ZAxis * dZSize;
 
-                newBrep.LinearSweepFace(poly, sweepVector, createSurfaces: true, prSweptPolyFaces: faces);
+                newBrep.LinearSweepFace(poly, sweepVector, bMakeEndCap: true, pPolyFaces: faces);
                 if (pOptPolyFaces != null)
                 {
                     var count = pOptPolyFaces.Append(faces);

@@ -835,7 +835,7 @@ namespace Teltazo.SolidsSharp.Polygon
 						//Dont allow glueing of regions that are already glued
 						if (polyEdge.PolyFace.PolyRegion != polyEdge.PolyFace.Mate.PolyRegion)
 						{
-							polyEdge.StartVertex.GetOrientedStartingPolyEdges(freeEdges);
+							polyEdge.StartVertex.GetStartingPolyEdges(freeEdges);
 
 							if (freeEdges.Size > 2)
 							{
@@ -851,11 +851,11 @@ namespace Teltazo.SolidsSharp.Polygon
 								// taken as the tangent product with the negated normal and
 								// normalised. When they are nearly antiparallel, the face normal
 								// is kept as it is.
-								if (dotProd > Constants.kdCosEpsilon)
+								if (dotProd > IwConstants.kdCosEpsilon)
 								{
 									binormal = -binormal;
 								}
-								else if (dotProd > -Constants.kdCosEpsilon)
+								else if (dotProd > -IwConstants.kdCosEpsilon)
 								{
 									binormal = polyEdgeTangent * -binormal;
 									binormal.Unitize();
@@ -875,7 +875,7 @@ namespace Teltazo.SolidsSharp.Polygon
 
 										dotProd = prev.Dot(current);
 
-										if (dotProd <= Constants.kdCosEpsilon)
+										if (dotProd <= IwConstants.kdCosEpsilon)
 											deltaAngle = fNumChanges;
 									}
 								}
@@ -900,13 +900,13 @@ namespace Teltazo.SolidsSharp.Polygon
 												var newAngle2 = polyEdge.CalculateAngleGivenBinormal(binormal, out current);
 												rotated = polyEdge.Rotate(new IwVector3d(), binormal, 2.0 * Math.PI - newAngle2 - deltaAngle);
 
-												var internalAngle = IwVector3d.AngleBetweenVectors(current, rotated, Constants.kdTinyResabs);
+												var internalAngle = IwVector3d.AngleBetweenVectors(current, rotated, IwConstants.kdTinyResabs);
 												var crossproduct = IwVector3d.Cross(current, rotated);
 												var dot = crossproduct.Dot(polyEdgeTangent);
-												if (System.Math.Abs(System.Math.Abs(internalAngle) - 180.0) < Constants.kdTinyResklnth
-													|| (internalAngle < Constants.kdSmallAngleD && dot < 0.0))
+												if (System.Math.Abs(System.Math.Abs(internalAngle) - 180.0) < IwConstants.kdTinyResklnth
+													|| (internalAngle < IwConstants.kdSmallAngleD && dot < 0.0))
 												{
-													polyEdgeMate.ClearFlags(ListNodeBitFlags.PolyEdgeMark0Flag);
+													polyEdgeMate.SetMark(0);
 													pEdgeMate = pCandEdge;
 												}
 											}
@@ -921,11 +921,11 @@ namespace Teltazo.SolidsSharp.Polygon
 											dotProd = pCandEdge.PolyFace.GetNormal(true).Dot(pCandMate.PolyFace.GetNormal(true));
 											binormal = polyEdge.PolyFace.GetNormal(true);
 
-											if (dotProd > Constants.kdCosEpsilon)
+											if (dotProd > IwConstants.kdCosEpsilon)
 											{
 												binormal = -binormal;
 											}
-											else if (dotProd > -Constants.kdCosEpsilon)
+											else if (dotProd > -IwConstants.kdCosEpsilon)
 											{
 												binormal = candPolyEdgeTangent * -binormal;
 												binormal.Unitize();
@@ -934,11 +934,11 @@ namespace Teltazo.SolidsSharp.Polygon
 											var rotated = prev.Rotate(new IwVector3d(0, 0, 0), binormal, -deltaAngle);
 											var newAngle2 = pCandEdge.CalculateAngleGivenBinormal(binormal, out current);
 											rotated = prev.Rotate(new IwVector3d(0, 0, 0), binormal, 2.0 * Math.PI - newAngle2 - deltaAngle);
-											var internalAngle = IwVector3d.AngleBetweenVectors(current, rotated, Constants.kdTinyResabs);
+											var internalAngle = IwVector3d.AngleBetweenVectors(current, rotated, IwConstants.kdTinyResabs);
 
 											var dot = IwVector3d.Cross(current, rotated).Dot(candPolyEdgeTangent);
 
-											if (internalAngle < Constants.kdSmallAngleD && dot > 0.0)
+											if (internalAngle < IwConstants.kdSmallAngleD && dot > 0.0)
 											{
 												pEdgeMate = pCandEdge;
 											}
@@ -951,7 +951,7 @@ namespace Teltazo.SolidsSharp.Polygon
 								// one wins.
 								if (pEdgeMate == null)
 								{
-									polyEdge.StartVertex.FindMatchingStartingPolyEdges(polyEdge.EndVertex, sortedEdges);
+									polyEdge.StartVertex.FindOrientedPolyEdgesBetween(polyEdge.EndVertex, sortedEdges);
 
 									foreach (var item in sortedEdges)
 									{

@@ -2482,5 +2482,87 @@ namespace Teltazo.SolidsSharp.Polygon
             get { return m_lUniqueId; }
             set { m_lUniqueId = value; }
         }
+
+        /// <summary>
+        /// True when the edge with the given id lies in the same poly face as this edge.
+        /// </summary>
+        public bool IsFromSameParentAs(int otherUniqueId)
+        {
+            IwPolyEdge pOther = FindPolyEdgeById(otherUniqueId);
+            return pOther != null && pOther.PolyFace == PolyFace;
+        }
+
+        /// <summary>
+        /// True when the edge with the given id lies in another loop than this edge (for instance
+        /// an inner loop of the same face).
+        /// </summary>
+        public bool IsInDifferentParentLoopAs(int otherUniqueId)
+        {
+            IwPolyEdge pOther = FindPolyEdgeById(otherUniqueId);
+            return pOther != null && pOther.PolyLoop != PolyLoop;
+        }
+
+        // The edge of this edge's brep with the id: this edge itself or its radials are checked
+        // first, then the brep's id mapper.
+        private IwPolyEdge FindPolyEdgeById(int uniqueId)
+        {
+            IwPolyEdge pEdge = this;
+            do
+            {
+                if (pEdge.UniqueId == uniqueId)
+                {
+                    return pEdge;
+                }
+                pEdge = pEdge.m_pNextRadialE;
+            } while (pEdge != null && pEdge != this);
+            IwPolyBrep pPolyBrep = PolyBrep;
+            return pPolyBrep == null || pPolyBrep.EdgeIdMapper == null ? null : pPolyBrep.EdgeIdMapper[uniqueId];
+        }
+
+        /// <summary>
+        /// True when the edge leaves the vertex, i.e. the vertex is its start vertex.
+        /// </summary>
+        public bool PointsAwayFromVertex(IwPolyVertex pVertex)
+        {
+            return StartVertex == pVertex;
+        }
+
+        /// <summary>
+        /// Returns the angle in radians, from 0 to 2 pi, of this edge's face normal measured
+        /// counter-clockwise about the edge direction from crBinormal; rNormal is that unit face
+        /// normal.
+        /// </summary>
+        public double CalculateAngleGivenBinormal(IwVector3d crBinormal, out IwVector3d rNormal)
+        {
+            rNormal = PolyFace.GetNormal(true);
+            rNormal.Unitize();
+            IwVector3d tangent = EndPoint - StartPoint;
+            tangent.Unitize();
+            double dAngle = Math.Atan2((crBinormal * rNormal).Dot(tangent), crBinormal.Dot(rNormal));
+            return dAngle < 0.0 ? dAngle + 2.0 * Math.PI : dAngle;
+        }
+
+        /// <summary>
+        /// This edge's unit face normal turned by dAngle radians about the axis through crOrigin.
+        /// </summary>
+        public IwVector3d Rotate(IwVector3d crOrigin, IwVector3d crAxis, double dAngle)
+        {
+            IwVector3d normal = PolyFace.GetNormal(true);
+            normal.Unitize();
+            return normal.Rotate(crOrigin, crAxis, dAngle);
+        }
+
+        /// <summary>
+        /// Clears the mark of every edge that starts at this edge's start vertex.
+        /// </summary>
+        public void UnmarkAllPolyEdgesWithSameStartVertex()
+        {
+            IwTArray<IwPolyEdge> startingEdges = new IwTArray<IwPolyEdge>();
+            StartVertex.GetStartingPolyEdges(startingEdges);
+            for (int i = 0; i < startingEdges.Size; i++)
+            {
+                startingEdges[i].SetMark(0);
+            }
+        }
     }
 }

@@ -25,7 +25,7 @@ namespace Teltazo.SolidsSharp.Polygon
 			for ( int l = 0; l < pLoops.Size; l++ )
 			{
 				IwPolyLoop iPolyLoop2 = pLoops[l];
-				if ( iPolyLoop2.Orientation != IwTrim.Orientation.None )
+				if ( iPolyLoop2.Orientation != IwOrientationType.UnknownOrientation )
 				{
 					IwPolyEdge firstPolyEdge = iPolyLoop2.FirstPolyEdge;
 					if ( firstPolyEdge != null )
@@ -230,7 +230,7 @@ namespace Teltazo.SolidsSharp.Polygon
 				flag3 = dictionary2.Remove( iwPolyEdge.CCWPolyEdge );
 				flag3 = dictionary2.Remove( iwPolyEdge.CWPolyEdge );
 				flag3 = dictionary2.Remove( iwPolyEdge.CWPolyEdge.CWPolyEdge );
-				MakeManifoldEdge( iwPolyEdge.CWPolyEdge, iwPolyEdge.CCWPolyEdge, bOppositeOrientation: false, out _, out _, out IwPolyFace pNewPolyFace, bAddToParent: false );
+				MakeManifoldEdge( iwPolyEdge.CWPolyEdge, iwPolyEdge.CCWPolyEdge, bIs2DPlanar: false, out _, out _, out IwPolyFace pNewPolyFace );
 				rNewTriangleFaces.Add( pNewPolyFace );
 			}
 
@@ -295,7 +295,7 @@ namespace Teltazo.SolidsSharp.Polygon
 				}
 
 				IwPolyEdge cCWPolyEdge = iwPolyEdge.CCWPolyEdge.CCWPolyEdge;
-				lastElement.MakeManifoldEdge( iwPolyEdge, cCWPolyEdge, bOppositeOrientation: false, out var _, out var _, out var pNewPolyFace, bAddToParent: false );
+				lastElement.MakeManifoldEdge( iwPolyEdge, cCWPolyEdge, bIs2DPlanar: false, out var _, out var _, out var pNewPolyFace );
 				rNewTriangleFaces.Add( pNewPolyFace );
 				lastElement.GetNormal( true, false, out normal );
 				pNewPolyFace.GetNormal( true, false, out normal );
@@ -343,7 +343,7 @@ namespace Teltazo.SolidsSharp.Polygon
 					continue;
 				}
 
-				FindSplitLine( iwTArray3, normal, 0.0, bDoSharpestSplit: false, out bool bFound, out int iIndex, out int iSecondIndex );
+				FindSplitLine( iwTArray3, normal, 0.0, pbOptUseLooseSideCheck: false, out bool bFound, out int iIndex, out int iSecondIndex );
 				if ( !bFound )
 				{
 					bool bDoSharpestSplit = true;
@@ -355,7 +355,7 @@ namespace Teltazo.SolidsSharp.Polygon
 					}
 				}
 
-				lastElement.MakeManifoldEdge( iwTArray3[iIndex], iwTArray3[iSecondIndex], bOppositeOrientation: false, out var _, out var _, out var pNewPolyFace, bAddToParent: false );
+				lastElement.MakeManifoldEdge( iwTArray3[iIndex], iwTArray3[iSecondIndex], bIs2DPlanar: false, out var _, out var _, out var pNewPolyFace );
 				rNewTriangleFaces.Add( pNewPolyFace );
 				lastElement.GetNormal( true, false, out normal );
 				pNewPolyFace.GetNormal( true, false, out normal );
@@ -404,7 +404,7 @@ namespace Teltazo.SolidsSharp.Polygon
 					IwPolyEdge iwPolyEdge = iwTArray[i];
 					if ( iwPolyEdge.Length() < m_dTolerance )
 					{
-						polyBrep.SqueezeEdge( iwPolyEdge, iwPolyEdge.StartVertex, bUseStartPointAsSurvivingPolyVertex: true, bUpdateVertexTreeIfSuppied: false );
+						polyBrep.SqueezeEdge( iwPolyEdge, iwPolyEdge.StartVertex );
 						flag = true;
 						break;
 					}
@@ -457,7 +457,7 @@ namespace Teltazo.SolidsSharp.Polygon
 						break;
 					}
 
-					lastElement.MakeManifoldEdge( pFirstPolyEdge, pSecondPolyEdge, bOppositeOrientation: false, out var _, out var _, out _, bAddToParent: false );
+					lastElement.MakeManifoldEdge( pFirstPolyEdge, pSecondPolyEdge, bIs2DPlanar: false, out var _, out var _, out _ );
 					lastElement.GetPolyLoops( polyLoops );
 				}
 
@@ -490,7 +490,7 @@ namespace Teltazo.SolidsSharp.Polygon
 
 						if ( iwPolyEdge2 != null )
 						{
-							lastElement.MakeManifoldEdge( iwPolyEdge2, iwPolyEdge2.CCWPolyEdge.CCWPolyEdge, bOppositeOrientation: false, out _, out _, out IwPolyFace pNewPolyFace, bAddToParent: false );
+							lastElement.MakeManifoldEdge( iwPolyEdge2, iwPolyEdge2.CCWPolyEdge.CCWPolyEdge, bIs2DPlanar: false, out _, out _, out IwPolyFace pNewPolyFace );
 							if ( pNewPolyFace == null )
 							{
 								continue;
@@ -517,20 +517,20 @@ namespace Teltazo.SolidsSharp.Polygon
 								double num6 = iwTArray3[3].StartPoint.DistanceBetweenSquared( iwTArray3[3].EndPoint );
 								if ( Math.Abs( num3 - num5 ) > Math.Abs( num4 - num6 ) )
 								{
-									lastElement.MakeManifoldEdge( iwTArray3[0], iwTArray3[2], bOppositeOrientation: false, out _, out _, out pNewPolyFace2, bAddToParent: false );
+									lastElement.MakeManifoldEdge( iwTArray3[0], iwTArray3[2], bIs2DPlanar: false, out _, out _, out pNewPolyFace2 );
 								}
 								else
 								{
-									lastElement.MakeManifoldEdge( iwTArray3[1], iwTArray3[3], bOppositeOrientation: false, out _, out _, out pNewPolyFace2, bAddToParent: false );
+									lastElement.MakeManifoldEdge( iwTArray3[1], iwTArray3[3], bIs2DPlanar: false, out _, out _, out pNewPolyFace2 );
 								}
 							}
 							else if ( val < val2 )
 							{
-								lastElement.MakeManifoldEdge( iwTArray3[0], iwTArray3[2], bOppositeOrientation: false, out _, out _, out pNewPolyFace2, bAddToParent: false );
+								lastElement.MakeManifoldEdge( iwTArray3[0], iwTArray3[2], bIs2DPlanar: false, out _, out _, out pNewPolyFace2 );
 							}
 							else
 							{
-								lastElement.MakeManifoldEdge( iwTArray3[1], iwTArray3[3], bOppositeOrientation: false, out _, out _, out pNewPolyFace2, bAddToParent: false );
+								lastElement.MakeManifoldEdge( iwTArray3[1], iwTArray3[3], bIs2DPlanar: false, out _, out _, out pNewPolyFace2 );
 							}
 
 							if ( pNewPolyFace2 == null )
@@ -673,7 +673,7 @@ namespace Teltazo.SolidsSharp.Polygon
 								optUsedEdges.Add( iwPolyEdge6, iwPolyEdge6 );
 							}
 
-							lastElement.MakeManifoldEdge( cWPolyEdge2, cCCWPolyEdge, bOppositeOrientation: false, out var pNewEdge, out var _, out IwPolyFace pNewPolyFace6, bAddToParent: false );
+							lastElement.MakeManifoldEdge( cWPolyEdge2, cCCWPolyEdge, bIs2DPlanar: false, out var pNewEdge, out var _, out IwPolyFace pNewPolyFace6 );
 							if ( pNewPolyFace6 != null )
 							{
 								rNewTriangleFaces.Add( pNewPolyFace6 );
@@ -701,7 +701,7 @@ namespace Teltazo.SolidsSharp.Polygon
 
 						// A vertex lies inside the ear, so the face is split towards that vertex
 						// instead. Both halves go back on the stack to be triangulated further.
-						lastElement.MakeManifoldEdge( iwPolyEdge6, iwPolyEdge3, bOppositeOrientation: false, out var pNewEdge2, out var _, out var pNewPolyFace7, bAddToParent: false );
+						lastElement.MakeManifoldEdge( iwPolyEdge6, iwPolyEdge3, bIs2DPlanar: false, out var pNewEdge2, out var _, out var pNewPolyFace7 );
 						if ( pNewPolyFace7 != null )
 						{
 							rNewTriangleFaces.Add( pNewPolyFace7 );

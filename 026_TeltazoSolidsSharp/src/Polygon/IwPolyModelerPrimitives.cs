@@ -727,7 +727,7 @@ namespace Teltazo.SolidsSharp.Polygon
       if (success == false) //Fall back to a full sew.
       {
         int inumEdgedSewn, inumFacesMerged;
-        brep.Sew(brep.Tolerance, true, false, false, out inumEdgedSewn, out inumFacesMerged, false);
+        brep.Sew(brep.Tolerance, true, false, false, out inumEdgedSewn, out inumFacesMerged, false, false);
       }
     }
 
@@ -1038,7 +1038,7 @@ namespace Teltazo.SolidsSharp.Polygon
       if (success == false) //Fall back to a full sew.
       {
         int inumEdgedSewn, inumFacesMerged;
-        brep.Sew(brep.Tolerance, true, false, false, out inumEdgedSewn, out inumFacesMerged, false);
+        brep.Sew(brep.Tolerance, true, false, false, out inumEdgedSewn, out inumFacesMerged, false, false);
       }
     }
 

@@ -124,5 +124,14 @@ namespace Teltazo.SolidsSharp.Polygon
 
 		}
 		#endregion
+
+		/// <summary>
+		/// The shell that holds this shell's faces after merging. MergeShells moves the faces of
+		/// the other shell and disposes it, so a shell still in use is its own target.
+		/// </summary>
+		public IwPolyShell MergedInto
+		{
+			get { return this; }
+		}
 	}
 }

@@ -24,7 +24,7 @@ namespace Teltazo.SolidsSharp.Polygon
       Dictionary<IwPolyVertex, IwVector3d> vertexNormals = new Dictionary<IwPolyVertex, IwVector3d>();
       foreach (IwPolyVertex pVertex in polyVertices)
       {
-        IwVector3d avgNormal = pVertex.ComputeAverageNormalNoRecompute(useExisting: true);
+        IwVector3d avgNormal = pVertex.ComputeAverageNormalNoRecompute();
         vertexNormals.Add(pVertex, avgNormal);
       }
 

@@ -239,7 +239,7 @@ public partial class IwBSplineSurface : IwSurface
 		
 		IwNurbsSurface pNewNurbSurface;
 		// The degree is fixed at 3 here. lOptDegree has no effect.
-		IwNurbsSurface.CreateSkinnedSurface(3, crNurbCrvSpatProfArr, bSyncronized, eCrossSectionSurfParam, dApproximationTol, pNurbRail1,
+		IwNurbsSurface.SkinCurves(3, crNurbCrvSpatProfArr, bSyncronized, eCrossSectionSurfParam, dApproximationTol, pNurbRail1,
 		                                    pNurbRail2, bRail1UsedAsSpineCurve, pIntersectionsWithRails, arrDerivSurf, out pNewNurbSurface);
 	
 		rpNewBSplineSurface = new IwBSplineSurface(pNewNurbSurface);
@@ -775,7 +775,7 @@ public partial class IwBSplineSurface : IwSurface
 	{
 		// call NIRBS implementation directly
 		IwNurbsSurface pNewSurf;
-		IwNurbsSurface.CreateSwungSurface(cpSectionCurve.NurbsCurve, cpTrajectoryCurve.NurbsCurve, dScaleFactor, out pNewSurf);
+		IwNurbsSurface.CreateProductSurface(cpSectionCurve.NurbsCurve, cpTrajectoryCurve.NurbsCurve, dScaleFactor, out pNewSurf);
 		rpNewSurf = new IwBSplineSurface(pNewSurf);
 		
 	}
@@ -803,10 +803,66 @@ public partial class IwBSplineSurface : IwSurface
 			pOptScaleCurve = cpOptScaleCurve.NurbsCurve;
 		}
 		IwNurbsSurface pNewSurf;
-		IwNurbsSurface.CreateSweptSurface(cpSectionCurve.NurbsCurve, cpTrajectoryCurve.NurbsCurve, pOptScaleCurve, bDoTranslationalSweep, dApproximationTol, out pNewSurf);
+		IwNurbsSurface.createRailSweptSurface(cpSectionCurve.NurbsCurve, cpTrajectoryCurve.NurbsCurve, pOptScaleCurve, bDoTranslationalSweep, dApproximationTol, out pNewSurf);
 		rpNewSurf = new IwBSplineSurface(pNewSurf);
 	}
 	
+		/// <summary>
+		/// Create a surface that interpolates a grid of points.
+		/// </summary>
+		/// <param name="crPoints"> Grid points, row by row (lNumRows rows of lNumColumns points)</param>
+		/// <param name="lNumRows"> Number of rows; rows run along U</param>
+		/// <param name="lNumColumns"> Number of columns; columns run along V</param>
+		/// <param name="lUDegree"> Degree in U</param>
+		/// <param name="lVDegree"> Degree in V</param>
+		/// <param name="cpOptDerivatives"> Optional derivatives; it is not used.</param>
+		/// <param name="cpOptRowParams"> Optional U parameter of each row</param>
+		/// <param name="cpOptColumnParams"> Optional V parameter of each column</param>
+		/// <param name="eParametrization"> Parameterization used where no parameters are given</param>
+		/// <param name="rpNewSurface"> The resulting surface after completion</param>
+	public static void InterpolatePoints(IwTArray<IwVector3d> crPoints, int lNumRows, int lNumColumns, int lUDegree, int lVDegree, IwTArray<IwVector3d> cpOptDerivatives,
+	                                     IwTArray<double> cpOptRowParams, IwTArray<double> cpOptColumnParams, IwCurveParameterizationType eParametrization, out IwBSplineSurface rpNewSurface)
+	{
+		IwVector3d[][] pts = new IwVector3d[lNumRows][];
+		for (int i = 0; i < lNumRows; i++)
+		{
+			pts[i] = new IwVector3d[lNumColumns];
+			for (int j = 0; j < lNumColumns; j++)
+				pts[i][j] = crPoints[i * lNumColumns + j];
+		}
+		double[] uParams, vParams;
+		if (eParametrization == IwCurveParameterizationType.Centripetal)
+			IwNurbsSurface.ParameterizeSurfaceCentripetal(pts, out uParams, out vParams);
+		else if (eParametrization == IwCurveParameterizationType.ChordLength)
+			IwNurbsSurface.ComputeParameters(pts, out uParams, out vParams);
+		else
+		{
+			uParams = new double[lNumRows];
+			vParams = new double[lNumColumns];
+			for (int i = 0; i < lNumRows; i++) uParams[i] = (double)i / (lNumRows - 1);
+			for (int j = 0; j < lNumColumns; j++) vParams[j] = (double)j / (lNumColumns - 1);
+		}
+		if (cpOptRowParams != null)
+			uParams = cpOptRowParams.CreateArrayCopy();
+		if (cpOptColumnParams != null)
+			vParams = cpOptColumnParams.CreateArrayCopy();
+		IwNurbsSurface pNewSurf;
+		IwNurbsSurface.Interpolate(pts, lUDegree, lVDegree, uParams, vParams, out pNewSurf);
+		rpNewSurface = new IwBSplineSurface(pNewSurf);
+	}
+
+		/// <summary>
+		/// As above, with the grid given as a two-dimensional array [row, column].
+		/// </summary>
+	public static void InterpolatePoints(IwVector3d[,] crPoints, int lNumRows, int lNumColumns, int lUDegree, int lVDegree, IwTArray<IwVector3d> cpOptDerivatives,
+	                                     IwTArray<double> cpOptRowParams, IwTArray<double> cpOptColumnParams, IwCurveParameterizationType eParametrization, out IwBSplineSurface rpNewSurface)
+	{
+		IwTArray<IwVector3d> points = new IwTArray<IwVector3d>();
+		for (int i = 0; i < lNumRows; i++)
+			for (int j = 0; j < lNumColumns; j++)
+				points.Add(crPoints[i, j]);
+		InterpolatePoints(points, lNumRows, lNumColumns, lUDegree, lVDegree, cpOptDerivatives, cpOptRowParams, cpOptColumnParams, eParametrization, out rpNewSurface);
+	}
 
 }
 // End of class IwBSplineSurface

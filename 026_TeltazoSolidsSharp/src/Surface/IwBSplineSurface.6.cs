@@ -175,6 +175,28 @@ namespace Teltazo.SolidsSharp.Surface
             Notify(IwNotifyOperation.PostEditNotification, null, null);
         }
 
+        /// <summary>
+        /// Joins pOther onto this surface along a common boundary: the eThisParam boundary of this
+        /// surface at its minimum (bThisMin) or maximum meets the eOtherParam boundary of pOther at
+        /// its minimum (bOtherMin) or maximum. Boundaries farther apart than dTolerance are refused
+        /// (IwNurbsSurface.ExtendSurface throws).
+        /// </summary>
+        public void JoinWith(IwSrfParamType eThisParam, bool bThisMin, IwBSplineSurface pOther, IwSrfParamType eOtherParam, bool bOtherMin, double dTolerance)
+        {
+            ResetKnotTypes();
+            Notify(IwNotifyOperation.PreEditNotification, null, null);
+            IwNurbsSurface pOtherNurb = new IwNurbsSurface(pOther.m_pNurb);
+            // ExtendSurface appends the other surface's minimum boundary to this surface's maximum.
+            if (bThisMin)
+                m_pNurb.InterchangeDirections(eThisParam);
+            if (!bOtherMin)
+                pOtherNurb.InterchangeDirections(eOtherParam);
+            m_pNurb.ExtendSurface(eThisParam, pOtherNurb, eOtherParam, dTolerance);
+            if (bThisMin)
+                m_pNurb.InterchangeDirections(eThisParam);
+            Notify(IwNotifyOperation.PostEditNotification, null, null);
+        }
+
         public void DegreeElevate(IwSrfParamType eSurfParam, int lNewDegree)
         {
             Notify(IwNotifyOperation.PreEditNotification, null, null);

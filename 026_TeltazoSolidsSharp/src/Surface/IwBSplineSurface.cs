@@ -558,7 +558,7 @@ namespace Teltazo.SolidsSharp.Surface
             }
 
             IwNurbsSurface surfExtended = null;
-            NurbPointer.ExtendSurface(eExtDirection, side, dExtensionAdjusted, eExtensionContinuity, out surfExtended);
+            NurbPointer.extendByAmount(eExtDirection, side, dExtensionAdjusted, eExtensionContinuity, out surfExtended);
 
             // When the extender yields no surface, rpExtended stays null after the assert.
             if (surfExtended == null)
@@ -757,7 +757,7 @@ namespace Teltazo.SolidsSharp.Surface
             }
 
             IwNurbsCurve pNewNurbCurve;
-            pNewNurbCurve = m_pNurb.ExtractIsoCurve(eSurfParam, dIsoParameter);
+            pNewNurbCurve = m_pNurb.CreateIsoCurve(eSurfParam, dIsoParameter);
             if (pOptDomain != null)
             {
                 IwExtent2d isoDomain = (IwExtent2d)pOptDomain;
@@ -781,11 +781,46 @@ namespace Teltazo.SolidsSharp.Surface
             rpNewIsoCurve = new IwBSplineCurve(3, pNewNurbCurve);
         }
 
+        /// <summary>
+        /// Create a patch of a cone (or, with equal radii, a cylinder) about the Z axis of crBottomFrame,
+        /// from dBottomRadius at the frame origin to dTopRadius at dHeight, between the angles in degrees.
+        /// The NURBS revolution gives the quadric (rational quadratic) form of the circles; eCircleDirection
+        /// is the surface direction along which the circles run.
+        /// </summary>
+        private static void CreateConePatch(IwAxis2Placement crBottomFrame, double dBottomRadius, double dTopRadius, double dStartAngleDeg, double dEndAngleDeg, double dHeight,
+                                            IwNurbCircleParam eParameterization, IwSrfParamType eCircleDirection, out IwBSplineSurface rpNewBSplineSurface)
+        {
+            IwNurbsSurface pNurb;
+            IwNurbsSurface.createConeSurface(crBottomFrame, dBottomRadius, dTopRadius, dStartAngleDeg, dEndAngleDeg, dHeight, out pNurb);
+            if (eCircleDirection != IwSrfParamType.UDirection)
+                pNurb.Transpose();
+            rpNewBSplineSurface = new IwBSplineSurface(pNurb);
+        }
+
+        /// <summary>
+        /// Extend this surface so that its domain contains crUV, with the given continuity at the joins.
+        /// </summary>
+        private void CreateUVExtendedSurface(IwVector2d crUV, IwContinuityType eExtensionContinuity, bool bUDirPeriodic, bool bVDirPeriodic, IwVector2d crDomainDiagonal, out IwBSplineSurface rpResult)
+        {
+            rpResult = null;
+            IwExtent2d domain = NaturalUVDomain;
+            // A periodic direction is not extended: the parameter is kept within one period.
+            IwVector2d uv = crUV;
+            if (bUDirPeriodic)
+                uv.x = domain.Min.x <= uv.x && uv.x <= domain.Max.x ? uv.x : (uv.x < domain.Min.x ? domain.Min.x : domain.Max.x);
+            if (bVDirPeriodic)
+                uv.y = domain.Min.y <= uv.y && uv.y <= domain.Max.y ? uv.y : (uv.y < domain.Min.y ? domain.Min.y : domain.Max.y);
+            IwNurbsSurface pExtended;
+            m_pNurb.extendToParameters(uv, eExtensionContinuity, true, false, out pExtended);
+            if (pExtended != null)
+                rpResult = new IwBSplineSurface(pExtended);
+        }
+
         public static void CreateLinearSweep(IwBSplineCurve crCurveToSweep, IwVector3d crSweepVector, out IwBSplineSurface rpNewBSplineSurface)
         {
             rpNewBSplineSurface = null;
             IwNurbsSurface sweepResult;
-            IwNurbsSurface.CreateLinearSweep(crCurveToSweep.NurbsCurve, crSweepVector, out sweepResult);
+            IwNurbsSurface.CreateExtrudedSurface(crCurveToSweep.NurbsCurve, crSweepVector, out sweepResult);
             rpNewBSplineSurface = new IwBSplineSurface(sweepResult);
         }
 
@@ -793,7 +828,7 @@ namespace Teltazo.SolidsSharp.Surface
         {
             rpMirrorSurface = null;
             IwNurbsSurface pMirrorSurface;
-            m_pNurb.CreateMirror(crMirrorPlane, out pMirrorSurface);
+            m_pNurb.MirrorSurface(crMirrorPlane, out pMirrorSurface);
             rpMirrorSurface = new IwBSplineSurface(pMirrorSurface);
         }
     }

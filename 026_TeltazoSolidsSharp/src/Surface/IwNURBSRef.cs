@@ -116,7 +116,7 @@ namespace Teltazo.SolidsSharp.Surface
         {
             if (cpSur != null)
             {
-                cpSur.ComputeNetConstants(0, 0, cpSur.NumUCtrlPts - 1, cpSur.NumVCtrlPts - 1, bDoChordHeight, bDoAngles, out pdUChordHeight, out pdVChordHeight, out pdUAngleDeg, out pdVAngleDeg);
+                cpSur.computeKinkAngleAndEdgeLength(0, 0, cpSur.NumUCtrlPts - 1, cpSur.NumVCtrlPts - 1, bDoChordHeight, bDoAngles, out pdUChordHeight, out pdVChordHeight, out pdUAngleDeg, out pdVAngleDeg);
                 rbDoubleRulled = false;
             }
             else

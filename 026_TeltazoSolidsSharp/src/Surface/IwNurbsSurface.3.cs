@@ -673,7 +673,7 @@ namespace Teltazo.SolidsSharp.Surface
                     cv = ExtractIsoCurve(direction, j);
                     // Each extracted row curve is refined separately; any failure aborts, leaving
                     // the surface unchanged since nothing was written yet.
-                    if (cv.bac(start, 1, end) != 1)
+                    if (cv.RefineKnotSpans(start, 1, end) != 1)
                         return 0;
                     pControlPoints[j] = cv.GetHomogeneousControlPoints();
                 }
@@ -699,7 +699,7 @@ namespace Teltazo.SolidsSharp.Surface
                 for (int cs = 0; cs < NumberUCurves; cs++)
                 {
                     cu = ExtractIsoCurve(direction, cs);
-                    if (cu.bac(start, 1, end) != 1)
+                    if (cu.RefineKnotSpans(start, 1, end) != 1)
                         return 0;
                     pControlPoints[cs] = cu.GetHomogeneousControlPoints();
                 }

@@ -473,7 +473,7 @@ public partial class IwNurbsSurface : IDisposable
 	//    tol - how close to let it go
 	// side effect:
 	//    this becomes part of the extented surface
-	private void ExtendSurface(IwSrfParamType extendDir, IwNurbsSurface extendingSrf,
+	internal void ExtendSurface(IwSrfParamType extendDir, IwNurbsSurface extendingSrf,
 	                           IwSrfParamType extDir, double tol)
 	{
 		if (extDir != extendDir)
@@ -595,6 +595,27 @@ public partial class IwNurbsSurface : IDisposable
 		}
 		// Removes knots that lie within 1e-12 of each other after the join.
 		int close = CloseMultiples(1.0e-12);
+	}
+
+	// Makes consecutive interior knots identical where they lie within tol, in both directions
+	// (as IwNurbsCurve.MergeCloseKnots). Returns the number of knots moved.
+	internal int CloseMultiples(double tol)
+	{
+		int count = 0;
+		foreach (IwSrfParamType dir in new[] { IwSrfParamType.UDirection, IwSrfParamType.VDirection })
+		{
+			double[] kts = dir == IwSrfParamType.UDirection ? KnotVectorU : KnotVectorV;
+			int deg = dir == IwSrfParamType.UDirection ? DegreeU : DegreeV;
+			for (int i = deg; i < kts.Length - deg - 1; i++)
+			{
+				if (kts[i] != kts[i + 1] && Math.Abs(kts[i] - kts[i + 1]) < tol)
+				{
+					kts[i + 1] = kts[i];
+					count++;
+				}
+			}
+		}
+		return count;
 	}
 
 	internal void GetOpenGLEvaluator(out IwVector4d[][][][] hpts)
@@ -937,9 +958,15 @@ public partial class IwNurbsSurface : IDisposable
 	internal static void Interpolate(IwVector3d[][] pts, int degU, int degV, out IwNurbsSurface pS)
 	{
 		double[] uParams, vParams;
+		ComputeParameters(pts, out uParams, out vParams);
+		Interpolate(pts, degU, degV, uParams, vParams, out pS);
+	}
+
+	// As above, with the interpolation parameters of the rows (u) and columns (v) given.
+	internal static void Interpolate(IwVector3d[][] pts, int degU, int degV, double[] uParams, double[] vParams, out IwNurbsSurface pS)
+	{
 		int n = pts.Length - 1;
 		int m = pts[0].Length - 1;
-		ComputeParameters(pts, out uParams, out vParams);
 
 		double[] uKnots = new double[n + degU + 2];
 		IwNurbsCurve.AverageKnots(uParams, degU, false, false, ref uKnots);

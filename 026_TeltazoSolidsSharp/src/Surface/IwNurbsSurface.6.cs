@@ -31,7 +31,7 @@ namespace Teltazo.SolidsSharp.Surface
 
             //!create per direction matrices
             double[][] matU = new double[numU - 1][];
-            double[] basis_values = IwNurbsCurve.CreateBasisFcnContainer();
+            double[] basis_values = IwNurbsCurve.CreateBasisBuffer();
             IwNurbsBasis basis = new IwNurbsBasis(a_iU_degree, U);
             for (int i = 0; i < numU - 1; i++)
             {
@@ -98,7 +98,7 @@ namespace Teltazo.SolidsSharp.Surface
 
             //!create per direction matrices
             double[][] matV = new double[numV - 1][];
-            basis_values = IwNurbsCurve.CreateBasisFcnContainer();
+            basis_values = IwNurbsCurve.CreateBasisBuffer();
             IwNurbsBasis basisV = new IwNurbsBasis(a_iV_degree, V);
             for (int i = 0; i < numV - 1; i++)
             {
@@ -191,7 +191,7 @@ namespace Teltazo.SolidsSharp.Surface
         //!centripetal parameters of a point grid a_vPoints[u][v] on [0,1]: each direction averages the
         //!parameters of its rows (square roots of the chord lengths); rows of zero length are skipped,
         //!and a direction with only such rows gets uniform parameters
-        private static void ParameterizeSurfaceCentripetal(IwVector3d[][] a_vPoints, out double[] a_parU, out double[] a_parV)
+        internal static void ParameterizeSurfaceCentripetal(IwVector3d[][] a_vPoints, out double[] a_parU, out double[] a_parV)
         {
             int nU = a_vPoints.Length, nV = a_vPoints[0].Length;
             a_parU = ParameterizeRowsCentripetal(nU, nV, (i, j) => a_vPoints[i][j]);
@@ -405,7 +405,7 @@ namespace Teltazo.SolidsSharp.Surface
 
                     // The start tangent is the derivative at the last knot of the start surface's
                     // iso-curve, so the new surface leaves where that surface ends.
-                    u0.ComputeRationalDerivatives(u0.KnotVector[u0.KnotVector.Length - 1], 1, true, u0ptAndDeriv);
+                    u0.EvaluateDerivatives(u0.KnotVector[u0.KnotVector.Length - 1], 1, true, u0ptAndDeriv);
                     startTangent = u0ptAndDeriv[1];
                 }
                 if (a_bMatchToEnd)
@@ -414,11 +414,11 @@ namespace Teltazo.SolidsSharp.Surface
                     IwVector3d[] usmaxptAndDeriv = new IwVector3d[2];
                     // The end tangent is the derivative at the first knot of the end surface's
                     // iso-curve, so the new surface joins where that surface begins.
-                    usmax.ComputeRationalDerivatives(usmax.KnotVector[0], 1, true, usmaxptAndDeriv);
+                    usmax.EvaluateDerivatives(usmax.KnotVector[0], 1, true, usmaxptAndDeriv);
                     endTangent = usmaxptAndDeriv[1];
                 }
 
-                IwNurbsCurve.RecomputeControlPoints(vCurveCtrlPts, a_globalInterpDegree, a_vGlobalParameters, a_globalKnotVector, startTangent, a_bMatchToStart,
+                IwNurbsCurve.InterpolateWithEndTangents(vCurveCtrlPts, a_globalInterpDegree, a_vGlobalParameters, a_globalKnotVector, startTangent, a_bMatchToStart,
                      endTangent, a_bMatchToEnd, out interpCrv);
 
 
@@ -482,7 +482,7 @@ namespace Teltazo.SolidsSharp.Surface
                 {
                     IwNurbsCurve u0 = a_vToMatchSurfs[0].GetControlPointCurve(rowDir, i);
                     IwVector3d[] u0ptAndDeriv = new IwVector3d[2];
-                    u0.ComputeRationalDerivatives(u0.KnotVector[u0.KnotVector.Length - 1], 1, true, u0ptAndDeriv);
+                    u0.EvaluateDerivatives(u0.KnotVector[u0.KnotVector.Length - 1], 1, true, u0ptAndDeriv);
                     vMatchingPts[0] = u0ptAndDeriv[1];
                     vMatchingPtsWeights[0] = 1.0;
                     vMatchingPtIndices[0] = 0;
@@ -491,7 +491,7 @@ namespace Teltazo.SolidsSharp.Surface
                 {
                     IwNurbsCurve usmax = a_vToMatchSurfs[1].GetControlPointCurve(rowDir, i);
                     IwVector3d[] usmaxptAndDeriv = new IwVector3d[2];
-                    usmax.ComputeRationalDerivatives(usmax.KnotVector[0], 1, true, usmaxptAndDeriv);
+                    usmax.EvaluateDerivatives(usmax.KnotVector[0], 1, true, usmaxptAndDeriv);
                     if (matchToStart)
                     {
                         // The end derivative constraint is tied to the last data point; its slot
@@ -508,7 +508,7 @@ namespace Teltazo.SolidsSharp.Surface
                     }
                 }
 
-                IwNurbsCurve.ComputeNurbsInterpolatingCurveWithPointsDerivatives(vCurveCtrlPts, vCurveWeights, vMatchingPts, vMatchingPtIndices, vMatchingPtsWeights,
+                IwNurbsCurve.FitWeightedConstrained(vCurveCtrlPts, vCurveWeights, vMatchingPts, vMatchingPtIndices, vMatchingPtsWeights,
                     a_numCtrlPts, a_globalInterpDegree, a_vGlobalParameters, a_globalKnotVector, out interpCrv);
 
                 for (int j = 0; j < a_numCtrlPts; j++)//for each input curve
@@ -606,7 +606,7 @@ namespace Teltazo.SolidsSharp.Surface
                 for (int j = 0; j < a_vCurves[0].KnotVector.Length - 2 * degree; j++)
                 {
                     double error;
-                    a_vCurves[i].ComputeKnotRemovalError(a_vCurves[i].KnotVector[j + degree + 1], out error);
+                    a_vCurves[i].ComputeKnotRemovalDistance(a_vCurves[i].KnotVector[j + degree + 1], out error);
                     removalErrors[i].Add(error);
                 }
             }
@@ -666,7 +666,7 @@ namespace Teltazo.SolidsSharp.Surface
                         for (int j = 0; j < a_vCurves[0].KnotVector.Length - 2 * degree; j++)
                         {
                             double error;
-                            a_vCurves[i].ComputeKnotRemovalError(a_vCurves[i].KnotVector[j + degree + 1], out error);
+                            a_vCurves[i].ComputeKnotRemovalDistance(a_vCurves[i].KnotVector[j + degree + 1], out error);
                             removalErrors[i].Add(error);
                         }
                     }
@@ -707,7 +707,7 @@ namespace Teltazo.SolidsSharp.Surface
             // are swapped at the end.
             if (a_iDirection == IwSrfParamType.VDirection)
             {
-                a_outSrf.SwapUVs();
+                a_outSrf.Transpose();
             }
         }
 
@@ -763,7 +763,7 @@ namespace Teltazo.SolidsSharp.Surface
                             IwVector2d uv;
                             // If the closest point search fails, the sample keeps its initial
                             // guess so the average still counts every sample.
-                            if (!approxSrf.FindClosestParameter(curvePt, new IwVector2d(u, v), out uv))
+                            if (!approxSrf.Project(curvePt, new IwVector2d(u, v), out uv))
                             {
                                 uv = new IwVector2d(u, v);
                             }
@@ -785,7 +785,7 @@ namespace Teltazo.SolidsSharp.Surface
             // The knot vector length follows the usual rule of control points plus degree plus
             // one.
             double[] knotVector = new double[a_iNumCtrlPts + 1 + a_iDegree];
-            IwNurbsCurve.ComputeApproximationKnots(a_iNumCtrlPts, a_iDegree, parameters, a_vCurves.Size, ref knotVector);
+            IwNurbsCurve.ComputeFitKnots(a_iNumCtrlPts, a_iDegree, parameters, a_vCurves.Size - 1, ref knotVector);
             IwVector4d[][] ctrlPts = new IwVector4d[numCtrlPts][];
             RecomputeCurvesWithProvidedEnds(a_vCurves, parameters, a_iDegree, knotVector, a_iNumCtrlPts, a_vToMatchSurfs, a_iMatchingSrfDir, ref ctrlPts);
             a_outSrf = new IwNurbsSurface(a_vCurves[0].KnotVector, knotVector, a_vCurves[0].Degree, a_iDegree, ctrlPts);
@@ -930,7 +930,7 @@ namespace Teltazo.SolidsSharp.Surface
                         row[i] = GetHomogeneousPoint(i, j);
                     }
                     // The check stops at the first control polygon that fails.
-                    result = IwNurbsCurve.CheckControlPolygon(row, copy.DegreeU) & result;
+                    result = IwNurbsCurve.IsPeriodicSequence(row, copy.DegreeU) & result;
                     if (!result)
                     {
                         return result;
@@ -946,7 +946,7 @@ namespace Teltazo.SolidsSharp.Surface
                     {
                         column[j] = GetHomogeneousPoint(i, j);
                     }
-                    result = IwNurbsCurve.CheckControlPolygon(column, copy.DegreeV) & result;
+                    result = IwNurbsCurve.IsPeriodicSequence(column, copy.DegreeV) & result;
                     if (!result)
                     {
                         return result;
@@ -961,8 +961,8 @@ namespace Teltazo.SolidsSharp.Surface
         {
             // A U break is found on the U iso-curve at v, so the v direction is tested only if U
             // is continuous.
-            IwNurbsCurve uCurve = this.ExtractIsoCurve(IwSrfParamType.UDirection, a_uv.y);
-            IwNurbsCurve vCurve = this.ExtractIsoCurve(IwSrfParamType.VDirection, a_uv.x);
+            IwNurbsCurve uCurve = this.CreateIsoCurve(IwSrfParamType.VDirection, a_uv.y);
+            IwNurbsCurve vCurve = this.CreateIsoCurve(IwSrfParamType.UDirection, a_uv.x);
             IwContinuityType continuity;
             uCurve.EvaluateContinuity(a_uv.x, out continuity);
             if (continuity == IwContinuityType.MathContinuity0)

@@ -3,6 +3,7 @@ namespace Teltazo.SolidsSharp.Surface
 	using System;
 	using Teltazo.SolidsSharp.Core;
 	using Teltazo.SolidsSharp.Curve;
+	using TopologySolver.Adapters;
 
 
 	/// <summary>
@@ -605,11 +606,11 @@ namespace Teltazo.SolidsSharp.Surface
 
 				if (scaleCurve != null)
 				{
-					computeSweptControlPoints(pathCurve, profileCurve, new CurveEvaluator(pathCurve.evaluateNormal), new CurveEvaluator(scaleCurve.evaluatePoint), numProfile, bTranslateOnly, out uKnots, out vKnots, out controlPoints);
+					ComputeSweptControlNet(pathCurve, profileCurve, new VectorFunction(pathCurve.EvaluateOsculatingNormal), new VectorFunction(scaleCurve.EvaluateEuclideanPoint), numProfile, bTranslateOnly, out uKnots, out vKnots, out controlPoints);
 				}
 				else
 				{
-					computeSweptControlPoints(pathCurve, profileCurve, new CurveEvaluator(pathCurve.evaluateNormal), null, numProfile, bTranslateOnly, out uKnots, out vKnots, out controlPoints);
+					ComputeSweptControlNet(pathCurve, profileCurve, new VectorFunction(pathCurve.EvaluateOsculatingNormal), null, numProfile, bTranslateOnly, out uKnots, out vKnots, out controlPoints);
 				}
 
 
@@ -647,7 +648,7 @@ namespace Teltazo.SolidsSharp.Surface
 						IwVector3d origin = derivatives[0];
 
 						IwVector3d normal;
-						pathCurve.evaluateNormal(v, out normal);
+						pathCurve.EvaluateOsculatingNormal(v, out normal);
 
 						IwVector3d binormal;
 						IwVector3d tangent = derivatives[1];
@@ -997,7 +998,7 @@ namespace Teltazo.SolidsSharp.Surface
 
 			curveTemp2 = null;
 
-			curveTemp.extend(uOrv, contType, out curveTemp2, centerPoint);
+			curveTemp.CreateExtendedCurve(uOrv, contType, out curveTemp2, centerPoint);
 
 			IwAssert.NotNull(curveTemp2);
 
@@ -1048,7 +1049,7 @@ namespace Teltazo.SolidsSharp.Surface
 
 				IwAssert.NotNull(curveTemp);
 
-				curveTemp.extend(uOrv, contType, out curveTemp2, centerPoint);
+				curveTemp.CreateExtendedCurve(uOrv, contType, out curveTemp2, centerPoint);
 
 				// A closed row cannot be extended, so its original control points are repeated at
 				// the end nearest the target to keep the grid rectangular.
@@ -1124,14 +1125,14 @@ namespace Teltazo.SolidsSharp.Surface
 				IwNurbsCurve aCurNurbsCurve = this.CreateIsoCurve(IwSrfParamType.UDirection, uvParam.x);
 				// Only the isoparm through the in-range parameter is extended, which is cheaper
 				// than extending the whole surface.
-				aCurNurbsCurve.extend(uvParam.y, IwContinuityType.GeometricContinuity1, out aCurNurbsCurve, false);
+				aCurNurbsCurve.CreateExtendedCurve(uvParam.y, IwContinuityType.GeometricContinuity1, out aCurNurbsCurve, false);
 				aCurNurbsCurve.EvaluateEuclideanPoint(uvParam.y, out pPoint);
 			}
 			else if (isInVDomain)
 			{
 				pPoint = new IwVector3d();
 				IwNurbsCurve aCurNurbsCurve = this.CreateIsoCurve(IwSrfParamType.VDirection, uvParam.y);
-				aCurNurbsCurve.extend(uvParam.x, IwContinuityType.GeometricContinuity1, out aCurNurbsCurve, false);
+				aCurNurbsCurve.CreateExtendedCurve(uvParam.x, IwContinuityType.GeometricContinuity1, out aCurNurbsCurve, false);
 				aCurNurbsCurve.EvaluateEuclideanPoint(uvParam.x, out pPoint);
 			}
 			else
@@ -1143,7 +1144,7 @@ namespace Teltazo.SolidsSharp.Surface
 				this.extendToParameter(IwSrfParamType.UDirection, uvParam.x, IwContinuityType.GeometricContinuity1, true, out newsurf);
 
 				IwNurbsCurve aCurNurbsCurve = newsurf.CreateIsoCurve(IwSrfParamType.UDirection, uvParam.x);
-				aCurNurbsCurve.extend(uvParam.y, IwContinuityType.GeometricContinuity1, out aCurNurbsCurve, false);
+				aCurNurbsCurve.CreateExtendedCurve(uvParam.y, IwContinuityType.GeometricContinuity1, out aCurNurbsCurve, false);
 				aCurNurbsCurve.EvaluateEuclideanPoint(uvParam.y, out pPoint);
 			}
 		}
@@ -1167,7 +1168,7 @@ namespace Teltazo.SolidsSharp.Surface
 			// Create the profile curve
 			IwNurbsCurve aNCurve;
 			IwTArray<double> uvKnotsizes = new IwTArray<double>();
-			IwNurbsCurve.createLine(BottomStart, TopStart, out aNCurve, uvKnotsizes);
+			IwNurbsCurve.CreateLine(BottomStart, TopStart, out aNCurve, uvKnotsizes);
 
 			// Revolve the profile line around the axis.
 			CreateRevolvedSurface(aNCurve, bottom.Origin, bottom.ZAxis, angleEnd - angleStart, out aResultSrf, false);
@@ -1330,7 +1331,7 @@ namespace Teltazo.SolidsSharp.Surface
 
 			// The modified arrays are written back. Without this call, the edits to the fetched
 			// arrays would not affect the surface.
-			this.setControlPoints(zzControlPoints, true);
+			this.SetControlPointsFromHomogeneous(zzControlPoints, true);
 		}
 	}
 }

@@ -683,6 +683,75 @@ namespace Teltazo.SolidsSharp.Surface
                 result.Transpose();
         }
 
+        /// <summary>
+        /// Creates a non-rational Bezier patch with numU x numV control points (degrees numU-1 and
+        /// numV-1) on the unit domain.
+        /// </summary>
+        internal static void CreateBezierSurface(int numU, int numV, IwVector3d[,] controlPoints, out IwNurbsSurface result)
+        {
+            double[] uKnots = new double[2 * numU];
+            double[] vKnots = new double[2 * numV];
+            for (int i = 0; i < numU; i++)
+                uKnots[numU + i] = 1.0;
+            for (int j = 0; j < numV; j++)
+                vKnots[numV + j] = 1.0;
+            result = new IwNurbsSurface(uKnots, vKnots, numU - 1, numV - 1, controlPoints);
+        }
+
+        /// <summary>
+        /// A parameter for splitting in the given direction: the distinct interior knot nearest to
+        /// param within searchRange of it, so that a split falls on an existing break, or param
+        /// itself when there is none.
+        /// </summary>
+        internal double FindSplitParameter(IwSrfParamType direction, double param, double searchRange)
+        {
+            double[] knots = direction == IwSrfParamType.UDirection ? KnotVectorU : KnotVectorV;
+            double result = param;
+            double best = searchRange;
+            for (int i = 1; i < knots.Length - 1; i++)
+            {
+                if (knots[i] == knots[0] || knots[i] == knots[knots.Length - 1])
+                    continue;
+                double dist = Math.Abs(knots[i] - param);
+                if (dist <= best)
+                {
+                    best = dist;
+                    result = knots[i];
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Swaps the U and V directions: the bases are exchanged and the control net is transposed.
+        /// </summary>
+        internal void Transpose()
+        {
+            int nU = m_controlPoints.GetLength(0);
+            int nV = m_controlPoints.GetLength(1);
+            IwVector3d[,] points = new IwVector3d[nV, nU];
+            double[,] weights = m_weights == null ? null : new double[nV, nU];
+            for (int i = 0; i < nU; i++)
+            {
+                for (int j = 0; j < nV; j++)
+                {
+                    points[j, i] = m_controlPoints[i, j];
+                    if (weights != null)
+                        weights[j, i] = m_weights[i, j];
+                }
+            }
+            m_controlPoints = points;
+            m_weights = weights;
+            IwNurbsBasis basis = m_uBasis;
+            m_uBasis = m_vBasis;
+            m_vBasis = basis;
+        }
+
+        /// <summary>
+        /// A vector valued function of a curve parameter (e.g. a direction or scale along a path curve).
+        /// </summary>
+        internal delegate void VectorFunction(double parameter, out IwVector3d result);
+
         internal static void CreateProductSurface(IwNurbsCurve curveA, IwNurbsCurve curveB, double rotAngle, out IwNurbsSurface result)
         {
             IwVector4d[][] controlPoints = new IwVector4d[curveA.NumberControlPoints][];
@@ -958,16 +1027,16 @@ namespace Teltazo.SolidsSharp.Surface
         {
             double[] parameter = new double[vLev + 1];
             IwTArray<double> tParams = new IwTArray<double>();
-            pathCurve.CollectParameters(PolylineParameters.TMAX, tParams);
+            pathCurve.ComputeSpanArcLengths(20, tParams);
             double intervalSize;
-            pathCurve.ComputeLength(PolylineParameters.IWOGP, pathCurve.KnotVector[pathCurve.NumberKnots - 1], tParams, out intervalSize);
+            pathCurve.EvaluateArcLength(10, pathCurve.KnotVector[pathCurve.NumberKnots - 1], tParams, out intervalSize);
             // Slices are spaced by equal arc length. With a path length of 10 and vLev 4, slice i
             // sits at the parameter for length 2.5·i.
             intervalSize = intervalSize / vLev;
 
             for (int i = 0; i <= vLev; i++)
             {
-                parameter[i] = pathCurve.ParameterAtLength(i * intervalSize, tParams);
+                parameter[i] = pathCurve.ParameterAtArcLength(i * intervalSize, tParams);
             }
             int poleCount = profileCurve.NumberControlPoints;
             IwVector4d[][] interm = new IwVector4d[vLev + 1][];

@@ -409,6 +409,39 @@ namespace Teltazo.SolidsSharp.Surface
 		}
 
 		/// <summary>
+		/// The part of the natural domain around crUV bounded in u and v by the nearest knots where
+		/// the surface is less continuous than eContinuity. Where crUV lies on such a knot, the side
+		/// that crDirection points to is taken.
+		/// </summary>
+		public IwExtent2d GetDomainWithContinuity(IwContinuityType eContinuity, IwVector2d crUV, IwVector2d crDirection)
+		{
+			IwExtent2d domain = NaturalUVDomain;
+			IwExtent1d u = GetIntervalWithContinuity(IwSrfParamType.UDirection, eContinuity, crUV.x, crDirection.x, domain.Min.x, domain.Max.x);
+			IwExtent1d v = GetIntervalWithContinuity(IwSrfParamType.VDirection, eContinuity, crUV.y, crDirection.y, domain.Min.y, domain.Max.y);
+			return new IwExtent2d(new IwVector2d(u.Min, v.Min), new IwVector2d(u.Max, v.Max));
+		}
+
+		private IwExtent1d GetIntervalWithContinuity(IwSrfParamType eSurfParam, IwContinuityType eContinuity, double dParam, double dDirection, double dMin, double dMax)
+		{
+			IwTArray<double> knots = new IwTArray<double>();
+			IwTArray<IwContinuityType> continuities = new IwTArray<IwContinuityType>();
+			GetKnots(eSurfParam, knots);
+			IwContinuityType eMinContinuity;
+			CalculateContinuities(eSurfParam, out eMinContinuity, continuities);
+			for (int i = 0; i < knots.Size && i < continuities.Size; i++)
+			{
+				if (continuities[i] >= eContinuity)
+					continue;
+				double dKnot = knots[i];
+				if (dKnot < dParam || (dKnot == dParam && dDirection > 0.0))
+					dMin = Math.Max(dMin, dKnot);
+				else
+					dMax = Math.Min(dMax, dKnot);
+			}
+			return new IwExtent1d(dMin, dMax);
+		}
+
+		/// <summary>
 		/// Intersects a UV curve with a plane and inserts the intersection parameters, sorted and without duplicates,
 		/// into the split parameters.
 		/// </summary>

@@ -2047,7 +2047,7 @@ namespace Teltazo.SolidsSharp.Surface
 
 			IwNurbsSurface bezierSurface;
 			IwNurbsSurface.CreateBezierSurface(4, 4, controlPoints, out bezierSurface);
-			bezierSurface.ReparametrizeToDomain(crUVDomain);
+			bezierSurface.Reparameterize(crUVDomain);
 			bezierNurb = bezierSurface;
 		}
 

@@ -9,7 +9,7 @@ namespace Teltazo.SolidsSharp.Surface
     /// An IwUVTransformSurface is a component of an IwBrep that adjusts
     /// the extents of an already-existing IwSurface's UV domain.
     /// </summary>
-	public class IwUVTransformSurface : IwAnalyticSurface
+	public class IwUVTransformSurface : IwSurface
 	{
         #region fields
         #region protected fields

@@ -491,7 +491,7 @@ namespace Teltazo.ExpressionParser
                 case Token.Feet: unit = IwUnits.Feet; break;
                 case Token.Inches: unit = IwUnits.Inches; break;
                 case Token.Meter: unit = IwUnits.Meters; break;
-                case Token.Uin: unit = IwUnits.UgpInches; break;
+                case Token.Uin: unit = IwUnits.Inches; break;
                 case Token.Micron: unit = IwUnits.Microns; break;
                 case Token.Mils: unit = IwUnits.Mils; break;
                 case Token.Millimeter: unit = IwUnits.Millimeters; break;

@@ -139,7 +139,7 @@ internal sealed class AddToTrackCommandMode: TopLevelCore.AbstractTopLevelIntera
 
     // Replace makes the viewport selection match the member list exactly, so an item removed from
     // the list also disappears from the view.
-    this.context.ObjectExec.Select(selectedNodes, CoreCommon.SelectAction.Replace);
+    this.context.ObjectExec.Select(selectedNodes, CoreCommon.SelectAction.ClearSelectionListFirst);
     CoreCommon.GlobalCore.UICallback.RefreshObjectViewerSelections();
     TopLevelCore.Global.RepaintAllViews();
     }
@@ -155,7 +155,7 @@ internal sealed class AddToTrackCommandMode: TopLevelCore.AbstractTopLevelIntera
         node = c.GeometryObject!;
 
       if (this.Parameters.CanSelect(node))
-        this.Parameters.SelectObject(node, action == CoreCommon.SelectAction.Toggle);
+        this.Parameters.SelectObject(node, action == CoreCommon.SelectAction.ToggleSelection);
       else
         this.editor.SetStatus("Select a movable top-level object, not a face, edge, vertex or animation item.");
       }
@@ -222,7 +222,7 @@ internal sealed class AddToTrackCommandMode: TopLevelCore.AbstractTopLevelIntera
     var node = this.PickObject(data.X, data.Y);
 
     if (node is not null)
-      this.SelectExternalObject(node, this.ToggleSelectionOption ? CoreCommon.SelectAction.Toggle : CoreCommon.SelectAction.Add);
+      this.SelectExternalObject(node, this.ToggleSelectionOption ? CoreCommon.SelectAction.ToggleSelection : CoreCommon.SelectAction.Add);
     }
 
   public override void KeyDownTopLevel(object? sender, KeyEventArgs args)
@@ -316,7 +316,7 @@ internal sealed class AddToTrackCommandMode: TopLevelCore.AbstractTopLevelIntera
       // Selecting in a context that is no longer open would affect a document the user is not
       // viewing.
       if (this.context == TopLevelCore.Global.OpenContext)
-        this.context.ObjectExec.Select(selection, CoreCommon.SelectAction.Replace);
+        this.context.ObjectExec.Select(selection, CoreCommon.SelectAction.ClearSelectionListFirst);
       }
 
     this.Parameters?.Dispose();

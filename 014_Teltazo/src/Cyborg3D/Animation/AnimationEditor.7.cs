@@ -104,7 +104,7 @@ public sealed partial class AnimationEditor
 	{
 		if (!AnimationEditCommand.CanEdit(this) || !Selection.Owns(key)) return;
 		RequestPause();
-		Selection.Select(key, SelectAction.Replace, false);
+		Selection.Select(key, SelectAction.ClearSelectionListFirst, false);
 		// Only one of keyframe or segment can be under edit at a time.
 		editingSegmentId = null;
 		editingKeyframeId = key.Id;
@@ -115,7 +115,7 @@ public sealed partial class AnimationEditor
 	{
 		if (!AnimationEditCommand.CanEdit(this) || !Selection.Owns(segment)) return;
 		RequestPause();
-		Selection.Select(segment, SelectAction.Replace, false);
+		Selection.Select(segment, SelectAction.ClearSelectionListFirst, false);
 		editingKeyframeId = null;
 		editingSegmentId = segment.UniqueGUID;
 		Seek(segment.Start, false);
@@ -265,7 +265,7 @@ public sealed partial class AnimationEditor
 	/// <summary>
 	/// Selects a keyframe, path, or track.
 	/// </summary>
-	public bool SelectAnimationNode(GraphNode node, SelectAction action = SelectAction.Replace) => Selection.Select(node, action, true);
+	public bool SelectAnimationNode(GraphNode node, SelectAction action = SelectAction.ClearSelectionListFirst) => Selection.Select(node, action, true);
 
 	private void AnimationSelectionChanged()
 	{

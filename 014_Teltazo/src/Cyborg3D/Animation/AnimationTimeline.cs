@@ -283,7 +283,7 @@ public sealed class AnimationTimeline : Control
     /// Ctrl or Meta takes priority over Shift, so Ctrl+Shift toggles rather than adds.
     /// </summary>
     private static SelectAction SelectionAction(KeyModifiers modifiers) => (modifiers & (KeyModifiers.Control | KeyModifiers.Meta)) != 0
-        ? SelectAction.Toggle : (modifiers & KeyModifiers.Shift) != 0 ? SelectAction.Add : SelectAction.Replace;
+        ? SelectAction.ToggleSelection : (modifiers & KeyModifiers.Shift) != 0 ? SelectAction.Add : SelectAction.ClearSelectionListFirst;
     private IBrush ForegroundBrush => this.TryFindResource("ApplicationForegroundBrush", out var brush) && brush is IBrush themed ? themed : Brushes.DimGray;
     /// <summary>
     /// Inactive tracks and tracks with a disabled primary channel are drawn grey. Look tracks have
@@ -1160,13 +1160,13 @@ public sealed class AnimationTimeline : Control
             var existing = Editor.Selection.SelectedNodes;
             var selected = fenceAction switch
             {
-                SelectAction.Replace => hit,
+                SelectAction.ClearSelectionListFirst => hit,
                 SelectAction.Add => existing.Concat(hit),
                 _ => existing.Except(hit).Concat(hit.Except(existing)),
             };
             Editor.Selection.Replace([.. selected]);
         }
-        else if (fenceAction == SelectAction.Replace) Editor.Selection.Clear();
+        else if (fenceAction == SelectAction.ClearSelectionListFirst) Editor.Selection.Clear();
         OnChanged();
         UpdateHover(e.GetPosition(this));
     }

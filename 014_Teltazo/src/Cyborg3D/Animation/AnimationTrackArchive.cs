@@ -16,7 +16,7 @@ internal sealed record AnimationTrackArchive(Guid Id, int Index, byte[] Data)
     internal static AnimationTrackArchive CaptureNode(GraphNode track)
     {
         using MemoryStream stream = new();
-        using IwDatabaseIO io = new(IwIOType.Write, stream)
+        using IwDatabaseIO io = new(IwIOType.WriteToDatabase, stream)
         {
             AttributeIndexDictionary = new()
         };

@@ -62,7 +62,7 @@ namespace Teltazo.SolidsSharp.Sketch
             }
             NewEdgeIDs.Add( edge.UniqueGUID );
 
-            return FinishExecuteInternal( NewEdgeIDs, TopologyType.Sketch2D );
+            return FinishExecuteInternal( NewEdgeIDs, TopologyType.Object );
         }
     }
 }

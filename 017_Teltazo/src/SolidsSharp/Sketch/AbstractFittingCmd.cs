@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SubCommands;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Curve;
 using static Teltazo.SubCommands.CommandStack;
@@ -7,7 +8,7 @@ using Teltazo.SolidsSharp.Polygon;
 
 namespace Teltazo.SolidsSharp.Sketch
 {
-  [PersistedContract("psiw.solidsharp.sketch.abstractfittingcmd", serialVersion: 1)]
+  [PersistedContract("psiw.solidsharp.sketch.abstractfittingcmd", version: 1)]
   public class AbstractFittingCmd : AbstractPointCollectionSketchingCmd
   {
     #region persisted fields
@@ -144,7 +145,7 @@ namespace Teltazo.SolidsSharp.Sketch
           }
         }
       }
-      return GeomOperationTypes.Unknown;
+      return GeomOperationTypes.None;
     }
     #endregion
   }

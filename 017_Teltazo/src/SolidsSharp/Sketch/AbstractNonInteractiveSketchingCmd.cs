@@ -91,14 +91,14 @@ namespace Teltazo.SolidsSharp.Sketch
         /// </summary>
         public GeomCommandExecutionResult FinishExecuteInternal(IwTArray<int> ids, TopologyType type)
         {
-            GeomCommandExecutionResult retVal = new GeomCommandExecutionResult(GeomOperationTypes.eBeginNewExecutiveState);
+            GeomCommandExecutionResult retVal = new GeomCommandExecutionResult(GeomOperationTypes.All);
 
             // Updates nonDrivingConstraints, DOF of unconstrained primitives and does solve.
             SolverResultFlag sketchFlag = GlobalLibrary.GlobalCallback.SketchLoadConstraintsAndSolve(SketchExec.Sketch);
 
-            if (sketchFlag != SolverResultFlag.eSolver_NoError)
+            if (sketchFlag != SolverResultFlag.Ok)
             {
-                retVal = new GeomCommandExecutionResult(GeomOperationTypes.eDisplayLists | GeomOperationTypes.eSketch);
+                retVal = new GeomCommandExecutionResult(GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.Topology);
                 return retVal;
             }
             // A null or empty id list still counts as success, but no new selection is set.
@@ -121,14 +121,14 @@ namespace Teltazo.SolidsSharp.Sketch
 
         public GeomCommandExecutionResult FinishExecuteInternal(int id, TopologyType type)
         {
-            GeomCommandExecutionResult retVal = new GeomCommandExecutionResult(GeomOperationTypes.eBeginNewExecutiveState);
+            GeomCommandExecutionResult retVal = new GeomCommandExecutionResult(GeomOperationTypes.All);
 
             // Updates nonDrivingConstraints, DOF of unconstrained primitives and does solve.
             SolverResultFlag sketchFlag = GlobalLibrary.GlobalCallback.SketchLoadConstraintsAndSolve(SketchExec.Sketch);
 
-            if (sketchFlag != SolverResultFlag.eSolver_NoError)
+            if (sketchFlag != SolverResultFlag.Ok)
             {
-                retVal = new GeomCommandExecutionResult(GeomOperationTypes.eDisplayLists | GeomOperationTypes.eSketch);
+                retVal = new GeomCommandExecutionResult(GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.Topology);
                 return retVal;
             }
 
@@ -147,7 +147,7 @@ namespace Teltazo.SolidsSharp.Sketch
         {
             UpdateSketchFromUndoStream(SketchExec.Sketch);
 
-            return GeomOperationTypes.eBeginNewExecutiveState;
+            return GeomOperationTypes.All;
         }
 
 

@@ -28,7 +28,7 @@ namespace Teltazo.SolidsSharp.Sketch
 	{
         if(UndoMemStream == null) return base.UndoInternal(change);
             UpdateSketchFromUndoStream(SketchExec.Sketch);
-            return GeomOperationTypes.Edit;
+            return GeomOperationTypes.Geometry;
 	}
 
         #endregion        

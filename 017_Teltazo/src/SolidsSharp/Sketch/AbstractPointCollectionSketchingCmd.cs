@@ -100,7 +100,7 @@ namespace Teltazo.SolidsSharp.Sketch
         /// </summary>
         public GeomCommandExecutionResult FinishCommandAndCreateVertexSelection(IwTArray<IwSketchVertex> newVertices)
         {
-            GeomCommandExecutionResult retVal = new GeomCommandExecutionResult(GeomOperationTypes.eBeginNewExecutiveState);
+            GeomCommandExecutionResult retVal = new GeomCommandExecutionResult(GeomOperationTypes.All);
 
             // Returns success with no selection when the list is empty. The first element seeds
             // the selection's type, so the loop starts at index 1.
@@ -121,7 +121,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
         public GeomCommandExecutionResult FinishCommandAndCreateEdgeSelection(IwTArray<IwSketchEdge> newEdges)
         {
-            GeomCommandExecutionResult retVal = new GeomCommandExecutionResult(GeomOperationTypes.eBeginNewExecutiveState);
+            GeomCommandExecutionResult retVal = new GeomCommandExecutionResult(GeomOperationTypes.All);
 
             // Returns success with no selection when the list is empty. The first edge seeds the
             // selection's type, so the loop starts at index 1.
@@ -172,9 +172,9 @@ namespace Teltazo.SolidsSharp.Sketch
         {
             if (CanUpdateInPlace())
             {
-                if (UpdateInPlace() != GeomOperationTypes.eNoChange)
+                if (UpdateInPlace() != GeomOperationTypes.None)
                 {
-                    SketchExec.OnMeshModified(GeomOperationTypes.eBeginNewExecutiveState);
+                    SketchExec.OnMeshModified(GeomOperationTypes.All);
                 }
             }
             else
@@ -183,7 +183,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 // order matters, because redo without the undo would apply the command twice.
                 SketchExec.Undo(CommandStack.StackChangeType.MoveBack);
                 SketchExec.Redo(CommandStack.StackChangeType.MoveForward);
-                SketchExec.OnMeshModified(GeomOperationTypes.eBeginNewExecutiveState);
+                SketchExec.OnMeshModified(GeomOperationTypes.All);
             }
         }
 
@@ -242,7 +242,7 @@ namespace Teltazo.SolidsSharp.Sketch
             // constraints on a removed edge.
             SketchExec.Sketch.CleanupInvalidObjects();
 
-            return GeomOperationTypes.eRedisplay | GeomOperationTypes.eSketch;
+            return GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.Topology;
         }
 
         /// <summary>
@@ -252,14 +252,14 @@ namespace Teltazo.SolidsSharp.Sketch
         /// <param name="type">TopologyType (Constraint, Vertex, Edge, etc)</param>
         public GeomCommandExecutionResult FinishExecuteInternal(IwTArray<Guid> ids, TopologyType type)
         {
-            GeomCommandExecutionResult retVal = new GeomCommandExecutionResult(GeomOperationTypes.eBeginNewExecutiveState);
+            GeomCommandExecutionResult retVal = new GeomCommandExecutionResult(GeomOperationTypes.All);
 
             // Updates nonDrivingConstraints, DOF of unconstrained primitives and does solve.
             SolverResultFlag sketchFlag = GlobalLibrary.GlobalCallback.SketchLoadConstraintsAndSolve(SketchExec.Sketch);
 
-            if (sketchFlag != SolverResultFlag.eSolver_NoError)
+            if (sketchFlag != SolverResultFlag.Ok)
             {
-                retVal = new GeomCommandExecutionResult(GeomOperationTypes.eDisplayLists | GeomOperationTypes.eSketch);
+                retVal = new GeomCommandExecutionResult(GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.Topology);
                 return retVal;
             }
 
@@ -271,31 +271,31 @@ namespace Teltazo.SolidsSharp.Sketch
                 {
                     // Each Guid is resolved by the given type. A Guid missing from the sketch
                     // gives null here and fails on UniqueId; other types add nothing.
-                    if (type == TopologyType.eConstraint)
+                    if (type == TopologyType.Constraint)
                     {
                          int constraintId = SketchExec.Sketch.GetConstraintFromGuid(id).UniqueId;
                         newSelection.Add(constraintId);
                     }
 
-                    if (type == TopologyType.eEdge)
+                    if (type == TopologyType.Edge)
                     {
                         int edgeId = SketchExec.Sketch.GetEdgeFromGuid(id).UniqueId;
                         newSelection.Add(edgeId);
                     }
 
-                    if (type == TopologyType.eVertex)
+                    if (type == TopologyType.Vertex)
                     {
                         int vertexId = SketchExec.Sketch.GetVertexFromGuid(id).UniqueId;
                         newSelection.Add(vertexId);
                     }
 
-                    if (type == TopologyType.eDimension)
+                    if (type == TopologyType.Dimension)
                     {
                         int dimId = SketchExec.Sketch.GetDimensionFromGuid(id).UniqueId;
                         newSelection.Add(dimId);
                     }
 
-                    if (type == TopologyType.eSketchPrimitive)
+                    if (type == TopologyType.Primitive)
                     {
                         int primitiveId = SketchExec.Sketch.GetPrimitiveFromGuid(id).UniqueId;
                         newSelection.Add(primitiveId);
@@ -315,14 +315,14 @@ namespace Teltazo.SolidsSharp.Sketch
         /// <param name="type">Topology Type (Constraint, Vertex, Edge, etc)</param>
         public GeomCommandExecutionResult FinishExecuteInternal(int id, TopologyType type)
         {
-            GeomCommandExecutionResult retVal = new GeomCommandExecutionResult(GeomOperationTypes.eBeginNewExecutiveState);
+            GeomCommandExecutionResult retVal = new GeomCommandExecutionResult(GeomOperationTypes.All);
 
             // Updates nonDrivingConstraints, DOF of unconstrained primitives and does solve.
             SolverResultFlag sketchFlag = GlobalLibrary.GlobalCallback.SketchLoadConstraintsAndSolve(SketchExec.Sketch);
 
-            if (sketchFlag != SolverResultFlag.eSolver_NoError)
+            if (sketchFlag != SolverResultFlag.Ok)
             {
-                retVal = new GeomCommandExecutionResult(GeomOperationTypes.eDisplayLists | GeomOperationTypes.eSketch);
+                retVal = new GeomCommandExecutionResult(GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.Topology);
                 return retVal;
             }
 
@@ -340,7 +340,7 @@ namespace Teltazo.SolidsSharp.Sketch
         virtual public IwStatus SendKeyboardString(string keyboardString)
         {
             IwAssert.Fails();
-            return IwStatus.FAIL;
+            return IwStatus.Error;
         }
 
 

@@ -40,7 +40,7 @@ namespace Teltazo.SolidsSharp.Sketch
             var prim = SketchExec.Sketch.GetPrimitiveFromID(PrimitiveID);
             prim?.Dispose();
 
-            return Teltazo.SolidsSharp.Core.GeomOperationTypes.Undo;
+            return Teltazo.SolidsSharp.Core.GeomOperationTypes.None;
         }
 
         /// <summary>
@@ -86,7 +86,7 @@ namespace Teltazo.SolidsSharp.Sketch
                      // only way to get it back.
                      prim.Dispose();
                  }
-                 else if (prim.PrimitiveType != IwSketchPrimitiveType.Offsetting)
+                 else if (prim.PrimitiveType != IwSketchPrimitiveType.OffsetCurvePrimitive)
                  {
                      for (int j = 0; j < edgesToReturn.Size; j++)
                      {
@@ -260,11 +260,11 @@ namespace Teltazo.SolidsSharp.Sketch
 
             ExplodeToCurvesNow(primitive, createdEdges);
 
-            var toBeReturned = new GeomCommandExecutionResult(Teltazo.SolidsSharp.Core.GeomOperationTypes.CreateNew);
+            var toBeReturned = new GeomCommandExecutionResult(Teltazo.SolidsSharp.Core.GeomOperationTypes.Topology);
 
             // The result holds a selection of the new edges rather than of the primitive, since
             // the primitive no longer exists after exploding.
-            var edgeSelection = AbstractSketchSelection.CreateSelection(this.SketchExec, TopologyType.SketchEdge) as SketchEdgeSelection;
+            var edgeSelection = AbstractSketchSelection.CreateSelection(this.SketchExec, TopologyType.Edge) as SketchEdgeSelection;
 
             foreach (var edge in createdEdges)
                 edgeSelection.Add(edge);
@@ -292,7 +292,7 @@ namespace Teltazo.SolidsSharp.Sketch
             var prim = SketchExec.Sketch.GetPrimitiveFromID(PrimitiveID);
 
             if (prim == null)
-                return new GeomCommandExecutionResult( Teltazo.SolidsSharp.Core.GeomOperationTypes.Invalid);
+                return new GeomCommandExecutionResult( Teltazo.SolidsSharp.Core.GeomOperationTypes.Error);
 
 
             // The whole sketch is written to the undo stream before the new values are applied, so
@@ -301,7 +301,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
             UpdateCommandIfInvalid();
 
-            return new GeomCommandExecutionResult( Teltazo.SolidsSharp.Core.GeomOperationTypes.CreateNew);
+            return new GeomCommandExecutionResult( Teltazo.SolidsSharp.Core.GeomOperationTypes.Topology);
         }
 
         /// <summary>
@@ -317,14 +317,14 @@ namespace Teltazo.SolidsSharp.Sketch
             if (UndoMemStream != null)
             {
                 UpdateSketchFromUndoStream(sk);
-                return Teltazo.SolidsSharp.Core.GeomOperationTypes.Undo;
+                return Teltazo.SolidsSharp.Core.GeomOperationTypes.None;
             }
             else if (this.SavedPrimitiveValues != null)
             {
                 prim.CopyDataFrom(this.SavedPrimitiveValues);
             }
 
-            return Teltazo.SolidsSharp.Core.GeomOperationTypes.Undo;
+            return Teltazo.SolidsSharp.Core.GeomOperationTypes.None;
         }
     }
     [Serializable]
@@ -366,7 +366,7 @@ namespace Teltazo.SolidsSharp.Sketch
         /// <summary>
         /// The height property.  This will change the height at which the text is created.
         /// </summary>
-        [DistanceParam(Teltazo.SolidsSharp.Core.DistanceUnits.Length, Title = "TextHeight", Default = 10.0, Inc = 1.0)]
+        [DistanceParam(Teltazo.SolidsSharp.Core.DistanceUnits.Relative, Title = "TextHeight", Default = 10.0, Inc = 1.0)]
         [DialogDefaultable]
         public Distance TextHeight { get { return GetValue<Distance>("TextHeight"); } set { SetValue("TextHeight", value, true); } }
 
@@ -416,7 +416,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 this.TextStyleFlag = prim.TextStyleFlag;
                 // The primitive's height is a plain number and is wrapped as a length so the
                 // command parameter carries its units.
-                this.TextHeight = new Distance(Teltazo.SolidsSharp.Core.DistanceUnits.Length, prim.TextHeight);
+                this.TextHeight = new Distance(Teltazo.SolidsSharp.Core.DistanceUnits.Relative, prim.TextHeight);
                 this.ScaleFactor = prim.TextScale;
                 this.CreateDependentCurves = prim.CreateDependentCurves;
         }
@@ -527,7 +527,7 @@ namespace Teltazo.SolidsSharp.Sketch
             if (TextString == null)
             {
                     IwAssert.Fails();
-                    return new GeomCommandExecutionResult(GeomOperationTypes.Invalid);
+                    return new GeomCommandExecutionResult(GeomOperationTypes.Error);
                 }
 
             var sketch = SketchExec.Sketch;
@@ -558,7 +558,7 @@ namespace Teltazo.SolidsSharp.Sketch
                     return ExplodeAndCreateResult(prim);
                 }
 
-                return new GeomCommandExecutionResult(GeomOperationTypes.CreateNew);
+                return new GeomCommandExecutionResult(GeomOperationTypes.Topology);
             }
             else
             {
@@ -572,7 +572,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 var tol =  1.0e-12 * (1.0 + p0.MaxDimension);
 
                 if (p0.DistanceBetween(p1) < tol)
-                    return new GeomCommandExecutionResult(GeomOperationTypes.Invalid);
+                    return new GeomCommandExecutionResult(GeomOperationTypes.Error);
 
                 var text_prim = new IwTextStringPrimitive(sketch, p0, p1, VertexInfos[0].SubObjectGuid, VertexInfos[1].SubObjectGuid,
                     TextString, TextFont, TextHeight.DistanceInUnits, ScaleFactor, 0.0, TextStyleFlag );
@@ -589,7 +589,7 @@ namespace Teltazo.SolidsSharp.Sketch
                     return ExplodeAndCreateResult(text_prim);
                 }
 
-                GeomCommandExecutionResult toBeReturned = new GeomCommandExecutionResult(GeomOperationTypes.CreateNew);
+                GeomCommandExecutionResult toBeReturned = new GeomCommandExecutionResult(GeomOperationTypes.Topology);
 
                 var primSelect = AbstractSketchSelection.CreateSelection(this.SketchExec, text_prim) as SketchPrimitiveSelection;
                 toBeReturned.NewSelection = primSelect;
@@ -605,7 +605,7 @@ namespace Teltazo.SolidsSharp.Sketch
             // gone, for example after exploding.
             prim?.Dispose();
 
-            return GeomOperationTypes.Undo;
+            return GeomOperationTypes.None;
         }
 
 

@@ -1,5 +1,6 @@
 using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Core.Persistence;
 using System.IO;
 
 namespace Teltazo.SolidsSharp.Sketch
@@ -29,7 +30,7 @@ namespace Teltazo.SolidsSharp.Sketch
       }
     }
 
-    [Core.Persistence.PersistedFieldAttribute(3)]
+    [PersistedFieldAttribute(3)]
     public Teltazo.SubCommands.AbstractTopologySelection savedSel;
 
     public AbstractSketchSubObjectCmd(Teltazo.SubCommands.SketchExecutive executive)

@@ -643,7 +643,7 @@ namespace Teltazo.SolidsSharp.Sketch
                     pts, ref start, ref dir, ref horiz, ref vert);
                 if( ok)
                 {
-                    IwSketchLineEdge l1 = new IwSketchLineEdge(sketch, IwSketchEdgeClassification.model);
+                    IwSketchLineEdge l1 = new IwSketchLineEdge(sketch, IwSketchEdgeClassification.StandardCurve);
                     newSketchEdges.Add(l1);
                     // Project the point in question onto the line
                     var pt1 = IwGeometryUtilities.LineClosestPoint(dir, start, pts.FirstElement);
@@ -657,14 +657,14 @@ namespace Teltazo.SolidsSharp.Sketch
                     if (fvtx != null)
                     {
                         f.SubObjectGuid = fvtx.UniqueGUID;
-                        f.SubObjectType = TopologyType.vertex;
+                        f.SubObjectType = TopologyType.Vertex;
                         f.Point = fvtx.Point;
                     }
                     IwSketchVertexCreationInfo l = new IwSketchVertexCreationInfo(pt2);
                     if (lvtx != null)
                     {
                         l.SubObjectGuid = lvtx.UniqueGUID;
-                        l.SubObjectType = TopologyType.vertex;
+                        l.SubObjectType = TopologyType.Vertex;
                         l.Point = lvtx.Point;
                     }
                     l1.AddSketchVertex(GetOrCreateSketchVertex(sketch, f));
@@ -684,7 +684,7 @@ namespace Teltazo.SolidsSharp.Sketch
                     // solved.
                     if (pt1.DistanceBetween(pt2) > fixedEdgeSize)
                     {
-                        new IwSketchConstraint(IwConstraintType.length, sketch, l1);
+                        new IwSketchConstraint(IwConstraintType.EdgeLengthDimension, sketch, l1);
                     }
                 }
             }
@@ -696,14 +696,14 @@ namespace Teltazo.SolidsSharp.Sketch
             {
                 GetOrderedPointsAndHideEdges(arc, pts);
                 if( sketch.CreateArcFromSectionEdges(arc, IwVector3d.Zero, IwVector3d.UnitZ,
-                    ref cen, ref rad, ref axis, ref sa, ref sweep) == IwStatus.SUCCESS)
+                    ref cen, ref rad, ref axis, ref sa, ref sweep) == IwStatus.Success)
                 {
                     // A sweep of a full turn or more becomes a circle. Its centre is fixed and it
                     // has no end vertices, so the sewing used for lines and arcs does not apply to
                     // it.
                     if( sweep >= 360)
                     {
-                        IwSketchCircleEdge c = new IwSketchCircleEdge(sketch, IwSketchEdgeClassification.model);
+                        IwSketchCircleEdge c = new IwSketchCircleEdge(sketch, IwSketchEdgeClassification.StandardCurve);
                         IwSketchVertexCreationInfo cenInfo = new IwSketchVertexCreationInfo(Guid.Empty, cen, 0);
                         c.AddSketchVertex(GetOrCreateSketchVertex(sketch, cenInfo));
                         c.Radius = rad;
@@ -734,17 +734,17 @@ namespace Teltazo.SolidsSharp.Sketch
                         }
                         if (!SkipArcs)
                         {
-                            IwSketchArcEdge a = new IwSketchArcEdge(sketch, IwSketchEdgeClassification.model);
+                            IwSketchArcEdge a = new IwSketchArcEdge(sketch, IwSketchEdgeClassification.StandardCurve);
                             // A negative sweep is given Positive orientation. In that case the
                             // vertices are added from last to first and the orientation is then
                             // set to Negative, so every arc is stored as Negative.
                             if (sweep < 0)
                             {
-                                a.Orientation = IwOrientationType.Positive;
+                                a.Orientation = IwOrientationType.SameOrientation;
                             }
                             else
                             {
-                                a.Orientation = IwOrientationType.Negative;
+                                a.Orientation = IwOrientationType.OppositeOrientation;
                             }
                             a.Radius = rad;
                             IwVector3d dir = arc.FirstElement.StartPoint - cen;
@@ -761,21 +761,21 @@ namespace Teltazo.SolidsSharp.Sketch
                             if (fvtx != null)
                             {
                                 f.SubObjectGuid = fvtx.UniqueGUID;
-                                f.SubObjectType = TopologyType.vertex;
+                                f.SubObjectType = TopologyType.Vertex;
                                 f.Point = fvtx.Point;
                             }
                             IwSketchVertexCreationInfo l = new IwSketchVertexCreationInfo(end);
                             if (lvtx != null)
                             {
                                 l.SubObjectGuid = lvtx.UniqueGUID;
-                                l.SubObjectType = TopologyType.vertex;
+                                l.SubObjectType = TopologyType.Vertex;
                                 l.Point = lvtx.Point;
                             }
                             IwSketchVertexCreationInfo c = new IwSketchVertexCreationInfo(Guid.Empty, cen, 0);
                             var fv = GetOrCreateSketchVertex(sketch, f);
                             var cv = GetOrCreateSketchVertex(sketch, c);
                             var lv = GetOrCreateSketchVertex(sketch, l);
-                            if (a.Orientation == IwOrientationType.Negative)
+                            if (a.Orientation == IwOrientationType.OppositeOrientation)
                             {
                                 a.AddSketchVertex(fv);
                                 a.AddSketchVertex(cv);
@@ -783,7 +783,7 @@ namespace Teltazo.SolidsSharp.Sketch
                             }
                             else
                             {
-                                a.Orientation = IwOrientationType.Negative;
+                                a.Orientation = IwOrientationType.OppositeOrientation;
                                 a.AddSketchVertex(lv);
                                 a.AddSketchVertex(cv);
                                 a.AddSketchVertex(fv);
@@ -858,7 +858,7 @@ namespace Teltazo.SolidsSharp.Sketch
                                     if (FilletRadius.DistanceInUnits > 0)
                                     {
                                         newCorner.CornerRadius = FilletRadius.DistanceInUnits;
-                                        newCorner.CornerType = IwVertexFilletType.Round;
+                                        newCorner.CornerType = IwVertexFilletType.CircularArc;
                                         corners.Add(newCorner);
                                     }
                                 }
@@ -872,12 +872,12 @@ namespace Teltazo.SolidsSharp.Sketch
                 }      
                 sketch.RemoveSectionToSketchEdgeMap();
             }
-            return new GeomCommandExecutionResult(GeomOperationTypes.ViewInstanceResult | GeomOperationTypes.EntityGraphResult);
+            return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.None);
         }
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change=CommandStack.StackChangeType.MoveBack)
         {
             UpdateSketchFromUndoStream(SketchExec.Sketch);
-            return GeomOperationTypes.ViewInstanceResult | GeomOperationTypes.EntityGraphResult;
+            return GeomOperationTypes.None | GeomOperationTypes.None;
         }
 
 

@@ -43,7 +43,7 @@ namespace Teltazo.SolidsSharp.Sketch
         /// <summary>
         /// Radius length of the centered arc
         /// </summary>
-        [DistanceParam(SolidsSharp.Core.DistanceUnits.ModelUnits, Title = "Arc Radius", Default = 100, Min = 1e-05)]
+        [DistanceParam(SolidsSharp.Core.DistanceUnits.Relative, Title = "Arc Radius", Default = 100, Min = 1e-05)]
         [DialogDefaultable]
         public Distance ArcRadius
         {
@@ -90,7 +90,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 // of the cross product is checked below.
                 if (IwGeometryUtilities.BestFitCircle(pointData, null, IwVector3d.Zero, IwVector3d.UnitZ, ref centerPoint, ref radius))  
                 {
-                    IwSketchEdge edge = new IwSketchArcEdge(sketch, IwSketchEdgeClassification.None);
+                    IwSketchEdge edge = new IwSketchArcEdge(sketch, IwSketchEdgeClassification.StandardCurve);
            
                     // start point for a CCW orientation
                     IwVector3d startDirection = pointData[0] - centerPoint;
@@ -179,7 +179,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
                    
                     (edge as IwSketchArcEdge).Radius = radius;
-                    edge.Orientation = IwOrientationType.FrontFacing;
+                    edge.Orientation = IwOrientationType.SameOrientation;
 
                     edges.Add(edge);
                     NewEdgeIDs.Add(edge.UniqueGUID); // keep track of the guids of the new edges.

@@ -9,7 +9,7 @@ using Teltazo.SolidsSharp.Polygon;
 
 namespace Teltazo.SolidsSharp.Sketch
 {
-  [PersistedContract("psiw.solidsharp.sketch.createfitarcstocirclecmd", serialVersion: 1)]
+  [PersistedContract("psiw.solidsharp.sketch.createfitarcstocirclecmd", version: 1)]
   [Serializable]
   public class CreateFitArcsToCircleCmd : AbstractFittingCmd
   {
@@ -29,7 +29,7 @@ namespace Teltazo.SolidsSharp.Sketch
     }
 
 
-    [DistanceParam(DistanceUnits.Cm, Title = "Arc Radius", Default = 100.0, Min = 1e-05)]
+    [DistanceParam(DistanceUnits.Centimeters, Title = "Arc Radius", Default = 100.0, Min = 1e-05)]
     [DialogDefaultable]
     public Distance ArcRadius
     {
@@ -66,7 +66,7 @@ namespace Teltazo.SolidsSharp.Sketch
       var edgeSets = SketchExec.GetOrderedSectionEdges();
       if (edgeSets == null)
       {
-        return new GeomCommandExecutionResult(GeomOperationTypes.CreateOrModifyEntityFailed);
+        return new GeomCommandExecutionResult(GeomOperationTypes.Error);
       }
       var allPoints = new IwTArray<IwVector3d>();
       var allEdges = new IwTArray<IwPolyEdge>();
@@ -96,7 +96,7 @@ namespace Teltazo.SolidsSharp.Sketch
         // adds each edge id to HiddenEdges twice.
         GetOrderedPointsAndHideEdges(edgeSet, tempPoints);
 
-        var newArc = new IwSketchArcEdge(sketch, IwSketchEdgeClassification.Free);
+        var newArc = new IwSketchArcEdge(sketch, IwSketchEdgeClassification.StandardCurve);
 
         IwVector3d startVector = tempPoints[0] - fitCircleCenter;
         IwVector3d endVector = tempPoints.LastElement - fitCircleCenter;
@@ -148,7 +148,7 @@ namespace Teltazo.SolidsSharp.Sketch
           NewEdgeIDs.Add(endVert.UniqueGUID);
         }
         newArc.Radius = fitCircleRadius;
-        newArc.Orientation = IwOrientationType.Neutral;
+        newArc.Orientation = IwOrientationType.UnknownOrientation;
         // A point about a quarter of the way along decides the sweep direction. With 12 points,
         // index 3 is used, and with 5 or fewer, index 1 is used.
         var mid = 1;

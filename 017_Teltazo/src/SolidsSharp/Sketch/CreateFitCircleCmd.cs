@@ -54,7 +54,7 @@ namespace Teltazo.SolidsSharp.Sketch
             return GetCommandName();
         }
 
-        [DistanceParam(DistanceUnits.PresetOrUserUnits, Title = "Circle Radius", Default = 100, Min = .00001)]
+        [DistanceParam(DistanceUnits.Relative, Title = "Circle Radius", Default = 100, Min = .00001)]
         [DialogDefaultable]
         public Distance CircleRadius
         {
@@ -83,7 +83,7 @@ namespace Teltazo.SolidsSharp.Sketch
             var orderedKeyedSelectedSectionEdges = SketchExec.GetOrderedSectionEdges();
             // A null result means there is nothing to fit, so no topology change is reported.
             if (orderedKeyedSelectedSectionEdges == null)
-                return new GeomCommandExecutionResult(GeomOperationTypes.NoOperation);
+                return new GeomCommandExecutionResult(GeomOperationTypes.None);
 
             IwTArray<IwSketchEdge> newCircleEdges = new IwTArray<IwSketchEdge>();
             IwTArray<IwVector3d> orderedPoints = new IwTArray<IwVector3d>();
@@ -98,7 +98,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 // The fit is done in the XY plane through the origin with a +Z normal.
                 IwGeometryUtilities.BestFitCircle(orderedPoints, null, IwVector3d.Zero, IwVector3d.UnitZ, out center, out radius);
 
-                var circle = new IwSketchCircleEdge(sketch, IwSketchEdgeClassification.Created);
+                var circle = new IwSketchCircleEdge(sketch, IwSketchEdgeClassification.StandardCurve);
                 newCircleEdges.Add(circle);
 
                 IwSketchVertexCreationInfo centerVertInfo = new IwSketchVertexCreationInfo(Guid.Empty, center, 0, TopologyType.Vertex);
@@ -131,7 +131,7 @@ namespace Teltazo.SolidsSharp.Sketch
                     IwTArray<IwSketchVertex> noVerts = new IwTArray<IwSketchVertex>();
                     IwTArray<IwSketchEdge> edges = new IwTArray<IwSketchEdge>();
                     edges.Add(circle);
-                    new IwSketchDimension(sketch, edges, noVerts, dimensionLocation, IwConstraintType.Diameter, radius * 2);
+                    new IwSketchDimension(sketch, edges, noVerts, dimensionLocation, IwConstraintType.DiameterDimension, radius * 2);
                 }
             }
             GeomCommandExecutionResult res = FinishCommandAndCreateEdgeSelection(newCircleEdges);

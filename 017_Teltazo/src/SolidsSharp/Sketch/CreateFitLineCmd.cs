@@ -48,7 +48,7 @@ namespace Teltazo.SolidsSharp.Sketch
             set { SetValue(value); }
         }
 
-        [DistanceParam(DistanceUnits.PresetOrUserUnits, Title = "Length", Default = 1, Min = 0.001, Inc = 1)]
+        [DistanceParam(DistanceUnits.Relative, Title = "Length", Default = 1, Min = 0.001, Inc = 1)]
         [DialogDefaultable]
         public Distance Length
         {
@@ -131,7 +131,7 @@ namespace Teltazo.SolidsSharp.Sketch
             var orderedKeyedSelectedSectionEdges = SketchExec.GetOrderedSectionEdges();
             // A null result means there is nothing to fit, so no topology change is reported.
             if (orderedKeyedSelectedSectionEdges == null)
-                return new GeomCommandExecutionResult(GeomOperationTypes.NoOperation);
+                return new GeomCommandExecutionResult(GeomOperationTypes.None);
 
             IwTArray<IwSketchEdge> newLineEdges = new IwTArray<IwSketchEdge>();
 
@@ -150,7 +150,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 // on to the next one.
                 if (IwGeometryUtilities.BestFitLine2DWithHorizVertSnap(HorizVertAngle.InDegrees(), orderedPoints, out direction, out avgPoint, out bSnapHorizontal, out bSnapVertical))
                 {
-                    var newLine = new IwSketchLineEdge(sketch, IwSketchEdgeClassification.Created);
+                    var newLine = new IwSketchLineEdge(sketch, IwSketchEdgeClassification.StandardCurve);
                     newLineEdges.Add(newLine);
 
                     IwVector3d startPoint = default;
@@ -233,7 +233,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
                     if (LockLine)
                     {
-                        new IwSketchConstraint(IwConstraintType.LockLine, sketch, newLine);
+                        new IwSketchConstraint(IwConstraintType.LockDown, sketch, newLine);
                     }
                 }
             }
@@ -248,7 +248,7 @@ namespace Teltazo.SolidsSharp.Sketch
             // Undo restores the whole sketch from the snapshot written at the start of execution.
             UpdateSketchFromUndoStream(sketch);
 
-            return GeomOperationTypes.SelectionChange | GeomOperationTypes.DatabaseTopology;
+            return GeomOperationTypes.SelectionChange | GeomOperationTypes.Topology;
         }
     }
 }

@@ -9,7 +9,7 @@ using Teltazo.SolidsSharp.Polygon;
 
 namespace Teltazo.SolidsSharp.Sketch
 {
-  [PersistedContract("psiw.solidsharp.sketch.createfitnurbcmd", serialVersion: 1)]
+  [PersistedContract("psiw.solidsharp.sketch.createfitnurbcmd", version: 1)]
   [Serializable]
   public class CreateFitNurbCmd : AbstractFittingCmd
   {
@@ -88,7 +88,7 @@ namespace Teltazo.SolidsSharp.Sketch
       var edgeSets = SketchExec.GetOrderedSectionEdges();
       if (edgeSets == null)
       {
-        return new GeomCommandExecutionResult(GeomOperationTypes.CreateOrModifyEntityFailed);
+        return new GeomCommandExecutionResult(GeomOperationTypes.Error);
       }
       var newArcs = new IwTArray<IwSketchEdge>();
       var tempPoints = new IwTArray<IwVector3d>();
@@ -96,7 +96,7 @@ namespace Teltazo.SolidsSharp.Sketch
       {
         GetOrderedPointsAndHideEdges(edgeSet, tempPoints);
 
-        var newEdge = new IwSketchControlNurbsEdge(sketch, IwSketchEdgeClassification.Free);
+        var newEdge = new IwSketchControlNurbsEdge(sketch, IwSketchEdgeClassification.StandardCurve);
         // Degree and Periodic are set on the edge before fitting, using the same values that are
         // passed to the fitter.
         newEdge.Degree = DegreeOfCurve;

@@ -55,7 +55,7 @@ namespace Teltazo.SolidsSharp.Sketch
             return GetCommandName();
         }
 
-        [DistanceParam(DistanceUnits.PresetOrUserUnits, Title = "Circle Radius", Default = 100, Min = .00001)]
+        [DistanceParam(DistanceUnits.Relative, Title = "Circle Radius", Default = 100, Min = .00001)]
         [DialogDefaultable]
         public Distance CircleRadius
         {
@@ -84,7 +84,7 @@ namespace Teltazo.SolidsSharp.Sketch
             // A null result means there is nothing to fit, so no topology change is reported.
             var orderedKeyedSelectedSectionEdges = SketchExec.GetOrderedSectionEdges();
             if (orderedKeyedSelectedSectionEdges == null)
-                return new GeomCommandExecutionResult(GeomOperationTypes.NoOperation);
+                return new GeomCommandExecutionResult(GeomOperationTypes.None);
 
             IwTArray<IwSketchEdge> newCircleEdges = new IwTArray<IwSketchEdge>();
             IwTArray<IwVector3d> pointsForCircle = new IwTArray<IwVector3d>();
@@ -110,7 +110,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
 
             //now create circle model
-            var circle = new IwSketchCircleEdge(sketch, IwSketchEdgeClassification.Created);
+            var circle = new IwSketchCircleEdge(sketch, IwSketchEdgeClassification.StandardCurve);
             newCircleEdges.Add(circle);
 
             IwSketchVertexCreationInfo centerVertInfo = new IwSketchVertexCreationInfo(Guid.Empty, center, 0, TopologyType.Vertex);
@@ -145,7 +145,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 edges.Add(circle);
                 // A diameter dimension is given twice the possibly rounded radius, while the
                 // circle itself keeps the unrounded value.
-                new IwSketchDimension(sketch, edges, noVerts, dimensionLocation, IwConstraintType.Diameter, radius * 2);
+                new IwSketchDimension(sketch, edges, noVerts, dimensionLocation, IwConstraintType.DiameterDimension, radius * 2);
             }
 
 

@@ -32,7 +32,7 @@ namespace Teltazo.SolidsSharp.Sketch
 		{
 			return GetCommandName();
 		}
-		[DistanceParam(DistanceUnits.Decimal, Title = "Arc Radius", Default = 100, Inc = 1)]
+		[DistanceParam(DistanceUnits.Relative, Title = "Arc Radius", Default = 100, Inc = 1)]
 		[DialogDefaultable]
 		public Distance ArcRadius
 		{
@@ -79,8 +79,8 @@ namespace Teltazo.SolidsSharp.Sketch
 			// With no edge selected there is nothing to dimension. The result is a runtime error
 			// and no dimension is created.
 			if (EdgeIDs.Size < 1)
-				return new GeomCommandExecutionResult(GeomOperationTypes.RuntimeError);
-			var lengthDim = new IwSketchDimension(IwConstraintType.Radius, sketch, sketch.GetEdgeFromGuid(EdgeIDs[0]), ArcRadius.DistanceInUnits, Position);
+				return new GeomCommandExecutionResult(GeomOperationTypes.Error);
+			var lengthDim = new IwSketchDimension(IwConstraintType.RadialDimension, sketch, sketch.GetEdgeFromGuid(EdgeIDs[0]), ArcRadius.DistanceInUnits, Position);
 			return FinishExecuteInternalCreateDimension(lengthDim.UniqueGUID);
 		}
 

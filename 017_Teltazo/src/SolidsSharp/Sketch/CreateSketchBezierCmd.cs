@@ -115,7 +115,7 @@ namespace Teltazo.SolidsSharp.Sketch
         /// </summary>
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
-            IwSketchControlNurbsEdge bezier = new IwSketchControlNurbsEdge( SketchExec.Sketch, IwSketchEdgeClassification.Normal );
+            IwSketchControlNurbsEdge bezier = new IwSketchControlNurbsEdge( SketchExec.Sketch, IwSketchEdgeClassification.StandardCurve );
             bezier.Degree = DegreeOfCurve;
             bezier.Periodic = Periodic;
             return FinishExecuteInternal( bezier );
@@ -202,7 +202,7 @@ namespace Teltazo.SolidsSharp.Sketch
         /// </summary>
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
-            IwSketchBezierEdge bezier = new IwSketchBezierEdge( SketchExec.Sketch, IwSketchEdgeClassification.Normal );
+            IwSketchBezierEdge bezier = new IwSketchBezierEdge( SketchExec.Sketch, IwSketchEdgeClassification.StandardCurve );
             bezier.Periodic = Periodic;
             IwTArray<double> tangents = new IwTArray<double>();
             IwTArray<IwVector3d> points = new IwTArray<IwVector3d>();
@@ -240,7 +240,7 @@ namespace Teltazo.SolidsSharp.Sketch
             // The Bezier does not go through FinishExecuteInternal(edge), so its points come
             // straight from VertexInfos and ProcessClosedCurveVertices is not applied.
             NewEdgeIDs.Add( bezier.UniqueGUID );
-            return FinishExecuteInternal( NewEdgeIDs, TopologyType.Sketch2D );
+            return FinishExecuteInternal( NewEdgeIDs, TopologyType.Object );
         }
     }
 
@@ -319,7 +319,7 @@ namespace Teltazo.SolidsSharp.Sketch
             }
         }
 
-        [Param( Title = "Curve Parameterization:", Default = IwCurveParameterizationType.PARAMETERIZATION_TYPE_CHORD )]
+        [Param( Title = "Curve Parameterization:", Default = IwCurveParameterizationType.ChordLength )]
         [DialogDefaultable]
         public IwCurveParameterizationType CurveParameterization
         {
@@ -358,7 +358,7 @@ namespace Teltazo.SolidsSharp.Sketch
         /// </summary>
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
-            IwSketchInterpolateEdge spline = new IwSketchInterpolateEdge( SketchExec.Sketch, IwSketchEdgeClassification.Normal );
+            IwSketchInterpolateEdge spline = new IwSketchInterpolateEdge( SketchExec.Sketch, IwSketchEdgeClassification.StandardCurve );
             spline.Periodic = Periodic;
             spline.Parameterization = CurveParameterization;
             return FinishExecuteInternal( spline );
@@ -419,7 +419,7 @@ namespace Teltazo.SolidsSharp.Sketch
             }
         }
 
-        [Param( Title = "Curve Parameterization:", Default = IwCurveParameterizationType.PARAMETERIZATION_TYPE_CHORD )]
+        [Param( Title = "Curve Parameterization:", Default = IwCurveParameterizationType.ChordLength )]
         [DialogDefaultable]
         public IwCurveParameterizationType CurveParameterization
         {
@@ -458,7 +458,7 @@ namespace Teltazo.SolidsSharp.Sketch
         /// </summary>
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
-            IwSketchInterpolateEdge spline = new IwSketchInterpolateEdge( SketchExec.Sketch, IwSketchEdgeClassification.Normal );
+            IwSketchInterpolateEdge spline = new IwSketchInterpolateEdge( SketchExec.Sketch, IwSketchEdgeClassification.StandardCurve );
             spline.Periodic = Periodic;
             spline.Parameterization = CurveParameterization;
             return FinishExecuteInternal( spline );

@@ -1,7 +1,7 @@
 namespace Teltazo.SolidsSharp.Sketch
 {
     [System.Serializable]
-    [Teltazo.SolidsSharp.Core.Persistence.PersistedContract("psiw.solidsharp.sketch.createsketchcenterpointarccmd", 1u)]
+    [Teltazo.SolidsSharp.Core.Persistence.PersistedContract("psiw.solidsharp.sketch.createsketchcenterpointarccmd", 1)]
     public class CreateSketchCenterPointArcCmd : Teltazo.SolidsSharp.Sketch.AbstractPointCollectionSketchingCmd
     {
         [Teltazo.SolidsSharp.Core.Persistence.PersistedField(1)]
@@ -85,7 +85,7 @@ namespace Teltazo.SolidsSharp.Sketch
             // and a start moved to (5,0).
             double dRadius = EndPoint.Point.DistanceBetween(CenterPoint.Point);
             dRadius = Core.IwMath.SnapAndTruncate(dRadius);
-            if (StartPoint.SubObjectType == Core.TopologyType.VERTEX || StartPoint.SubObjectType == Core.TopologyType.EDGE)
+            if (StartPoint.SubObjectType == Core.TopologyType.Vertex || StartPoint.SubObjectType == Core.TopologyType.Edge)
             {
                 dRadius = StartPoint.Point.DistanceBetween(CenterPoint.Point);
                 dRadius = Core.IwMath.SnapAndTruncate(dRadius);
@@ -128,7 +128,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 // ArcRadius is overwritten with the computed radius, so any value entered
                 // beforehand is discarded.
                 ArcRadius = new Core.Distance(dRadius);
-                a1.Orientation = Core.IwOrientationType.CCW;
+                a1.Orientation = Core.IwOrientationType.CounterClockwise;
                 Core.IwVector3d v1 = svStart.Point - svCenter.Point;
                 Core.IwVector3d v2 = svEnd.Point - svCenter.Point;
                 double ccwAngle = normal.CCWPositiveAngleBetweenInDegrees(v1, v2);
@@ -139,15 +139,15 @@ namespace Teltazo.SolidsSharp.Sketch
                     ReverseOrientation = !ReverseOrientation;
                     // All three links are removed before re-adding, so the arc never holds
                     // duplicate vertex references.
-                    a1.UnlinkObjects(svStart, Core.IwObjectRelationType.VERTEXEDGE_VERTEX);
-                    a1.UnlinkObjects(svCenter, Core.IwObjectRelationType.VERTEXEDGE_VERTEX);
-                    a1.UnlinkObjects(svEnd, Core.IwObjectRelationType.VERTEXEDGE_VERTEX);
+                    a1.UnlinkObjects(svStart, Core.IwObjectRelationType.Child);
+                    a1.UnlinkObjects(svCenter, Core.IwObjectRelationType.Child);
+                    a1.UnlinkObjects(svEnd, Core.IwObjectRelationType.Child);
                     a1.AddSketchVertex(svEnd);
                     a1.AddSketchVertex(svCenter);
                     a1.AddSketchVertex(svStart);
                 }
             }
-            Core.GeomCommandExecutionResult retVal = new Core.GeomCommandExecutionResult(Core.GeomOperationTypes.SKETCH_CREATE);
+            Core.GeomCommandExecutionResult retVal = new Core.GeomCommandExecutionResult(Core.GeomOperationTypes.Topology);
             Teltazo.SubCommands.AbstractSketchSelection selection = Teltazo.SubCommands.AbstractSketchSelection.CreateSelection(SketchExec, a1);
             retVal.NewSelection = selection;
 
@@ -170,7 +170,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 edgesToAttractDimensionLeaderTo.Add(a1);
                 // The dimension is attached only to the arc edge, with no vertices, and it fixes
                 // the radius at dRadius.
-                IwSketchDimension alc = new IwSketchDimension(cS, edgesToAttractDimensionLeaderTo, verticesToAttractDimensionLeaderTo, vPosition, IwConstraintType.RADIUS, dRadius);
+                IwSketchDimension alc = new IwSketchDimension(cS, edgesToAttractDimensionLeaderTo, verticesToAttractDimensionLeaderTo, vPosition, IwConstraintType.RadialDimension, dRadius);
             }
             return retVal;
         }

@@ -1,7 +1,7 @@
 namespace Teltazo.SolidsSharp.Sketch
 {
     [System.Serializable]
-    [Teltazo.SolidsSharp.Core.Persistence.PersistedContract("psiw.solidsharp.sketch.createsketchcenterpointrectanglecmd", 1u)]
+    [Teltazo.SolidsSharp.Core.Persistence.PersistedContract("psiw.solidsharp.sketch.createsketchcenterpointrectanglecmd", 1)]
     public class CreateSketchCenterPointRectangleCmd : Teltazo.SolidsSharp.Sketch.AbstractPointCollectionSketchingCmd
     {
         [Teltazo.SolidsSharp.Core.Persistence.PersistedField(1)]
@@ -26,7 +26,7 @@ namespace Teltazo.SolidsSharp.Sketch
         {
             return "avares://PowerSurfacingStudio/Resources/Sketch/create_center_rectangle.png";
         }
-        [Teltazo.SolidsSharp.Core.DistanceParam(Core.DistanceUnits.Meters, Title = "Width", Default = 100, Min = 0.00001, ControlFlags = Core.ParameterControlTypes.Entry)]
+        [Teltazo.SolidsSharp.Core.DistanceParam(Core.DistanceUnits.Meters, Title = "Width", Default = 100, Min = 0.00001, ControlFlags = Core.ParameterControlTypes.None)]
         [Teltazo.SolidsSharp.Core.DialogDefaultable]
         public Teltazo.SolidsSharp.Core.Distance BoxWidth
         {
@@ -39,7 +39,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 base.SetValue("BoxWidth", d, true);
             }
         }
-        [Teltazo.SolidsSharp.Core.DistanceParam(Core.DistanceUnits.Meters, Title = "Height", Default = 100, Min = 0.00001, ControlFlags = Core.ParameterControlTypes.Entry)]
+        [Teltazo.SolidsSharp.Core.DistanceParam(Core.DistanceUnits.Meters, Title = "Height", Default = 100, Min = 0.00001, ControlFlags = Core.ParameterControlTypes.None)]
         [Teltazo.SolidsSharp.Core.DialogDefaultable]
         public Teltazo.SolidsSharp.Core.Distance BoxHeight
         {
@@ -131,7 +131,7 @@ namespace Teltazo.SolidsSharp.Sketch
             // Unique IDs are generated before the selection is built, because the selection adds
             // the remaining edges by m_uniqueID.
             cS.IDMappersGenerateUniqueIDs();
-            Core.GeomCommandExecutionResult result = new Core.GeomCommandExecutionResult(Core.GeomOperationTypes.SKETCH_CREATE);
+            Core.GeomCommandExecutionResult result = new Core.GeomCommandExecutionResult(Core.GeomOperationTypes.Topology);
             // The selection starts from the first edge and the other three are added, so all four
             // sides are selected after the command runs.
             Teltazo.SubCommands.AbstractSketchSelection selection = Teltazo.SubCommands.AbstractSketchSelection.CreateSelection(SketchExec, rectEdges[0]);

@@ -71,7 +71,7 @@ namespace Teltazo.SolidsSharp.Sketch
             }
         }
 
-        [DistanceParam(DistanceUnits.PresetOrUserUnits, Title = "Circle Radius", Default = 100, Min = .00001)]
+        [DistanceParam(DistanceUnits.Relative, Title = "Circle Radius", Default = 100, Min = .00001)]
         [DialogDefaultable]
         public Distance CircleRadius
         {
@@ -117,7 +117,7 @@ namespace Teltazo.SolidsSharp.Sketch
             // The pixel size is measured at the center, so the dimension offset below is a fixed
             // on-screen distance.
             double onePixelSize = GlobalCore.UICallback.GetOnePixelSizeInGetOnePixelSizeInWorldSpace(CenterPoint.Point);
-            var circle = new IwSketchCircleEdge(sketch, IwSketchEdgeClassification.Created);
+            var circle = new IwSketchCircleEdge(sketch, IwSketchEdgeClassification.StandardCurve);
 
             circle.AddSketchVertex(GetOrCreateSketchVertex(sketch, CenterPoint));
 
@@ -145,12 +145,12 @@ namespace Teltazo.SolidsSharp.Sketch
                 IwTArray<IwSketchVertex> noVerts = new IwTArray<IwSketchVertex>();
                 IwTArray<IwSketchEdge> edges = new IwTArray<IwSketchEdge>();
                 edges.Add(circle);
-                new IwSketchDimension(sketch, edges, noVerts, dimPoint, IwConstraintType.Diameter, radius * 2);
+                new IwSketchDimension(sketch, edges, noVerts, dimPoint, IwConstraintType.DiameterDimension, radius * 2);
             }
 
             // Unlike the fitting commands, this one builds its own selection result containing
             // only the new circle.
-            GeomCommandExecutionResult res = new GeomCommandExecutionResult(GeomOperationTypes.DatabaseTopology);
+            GeomCommandExecutionResult res = new GeomCommandExecutionResult(GeomOperationTypes.Topology);
 
             AbstractSketchSelection selection = AbstractSketchSelection.CreateSelection(SketchExec, circle);
             res.NewSelection = selection;

@@ -32,7 +32,7 @@ namespace Teltazo.SolidsSharp.Sketch
 		{
 			return GetCommandName();
 		}
-		[DistanceParam(DistanceUnits.Decimal, Title = "Circle Diameter", Default = 100, Inc = 1)]
+		[DistanceParam(DistanceUnits.Relative, Title = "Circle Diameter", Default = 100, Inc = 1)]
 		[DialogDefaultable]
 		public Distance CircleDiameter
 		{
@@ -78,8 +78,8 @@ namespace Teltazo.SolidsSharp.Sketch
 
 			// Without a selected edge the command reports a runtime error and adds nothing.
 			if (EdgeIDs.Size < 1)
-				return new GeomCommandExecutionResult(GeomOperationTypes.RuntimeError);
-			var lengthDim = new IwSketchDimension(IwConstraintType.Diameter, sketch, sketch.GetEdgeFromGuid(EdgeIDs[0]), CircleDiameter.DistanceInUnits, Position);
+				return new GeomCommandExecutionResult(GeomOperationTypes.Error);
+			var lengthDim = new IwSketchDimension(IwConstraintType.DiameterDimension, sketch, sketch.GetEdgeFromGuid(EdgeIDs[0]), CircleDiameter.DistanceInUnits, Position);
 			return FinishExecuteInternalCreateDimension(lengthDim.UniqueGUID);
 		}
 

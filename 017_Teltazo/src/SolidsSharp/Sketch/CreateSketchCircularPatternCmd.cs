@@ -116,7 +116,7 @@ namespace Teltazo.SolidsSharp.Sketch
 				{
 					return ExplodeAndCreateResult( editPatt );
 				}
-				return new GeomCommandExecutionResult( GeomOperationTypes.ModificationComplete | GeomOperationTypes.RepaintWindows ); ;
+				return new GeomCommandExecutionResult( GeomOperationTypes.None | GeomOperationTypes.GraphicalChangeOnly ); ;
 			}
 
 			IwSketchVertex center = null;
@@ -150,7 +150,7 @@ namespace Teltazo.SolidsSharp.Sketch
 				return ExplodeAndCreateResult( patternID );
 			}
 
-			var result = new GeomCommandExecutionResult( GeomOperationTypes.ModificationComplete | GeomOperationTypes.RepaintWindows );
+			var result = new GeomCommandExecutionResult( GeomOperationTypes.None | GeomOperationTypes.GraphicalChangeOnly );
 			var tSelectionsPattern = AbstractSketchSelection.CreateSelection( SketchExec, patternID ) as SketchPrimitiveSelection;
 			result.NewSelection = tSelectionsPattern;
 			return result;
@@ -161,7 +161,7 @@ namespace Teltazo.SolidsSharp.Sketch
 			// Undo restores the whole sketch from the stream written in ExecuteInternal, whichever
 			// branch ran.
 			UpdateSketchFromUndoStream( SketchExec.Sketch );
-			return ( GeomOperationTypes.ModificationComplete | GeomOperationTypes.RepaintWindows );
+			return ( GeomOperationTypes.None | GeomOperationTypes.GraphicalChangeOnly );
 		}
 	}
 	#endregion Sketch Create Circular Pattern Command

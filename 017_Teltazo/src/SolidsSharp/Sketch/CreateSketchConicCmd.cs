@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SubCommands;
 using Teltazo.SolidsSharp.Core.Persistence;
 
 namespace Teltazo.SolidsSharp.Sketch
@@ -10,7 +11,7 @@ namespace Teltazo.SolidsSharp.Sketch
   /// The contract name and field numbers identify stored commands, so changing them stops saved
   /// commands from loading.
   /// </summary>
-  [PersistedContract("psiw.solidsharp.sketch.createsketchconiccmd", serialVersion: 1)]
+  [PersistedContract("psiw.solidsharp.sketch.createsketchconiccmd", version: 1)]
   [Serializable]
   public class CreateSketchConicCmd : AbstractPointCollectionSketchingCmd
   {
@@ -79,7 +80,7 @@ namespace Teltazo.SolidsSharp.Sketch
       var sketch = SketchExec.Sketch;
       // The four picked points go onto an IwSketchParabolaEdge in the order start, end, top
       // vertex, shoulder.
-      var parabola = new IwSketchParabolaEdge(sketch, IwSketchEdgeClassification.Free);
+      var parabola = new IwSketchParabolaEdge(sketch, IwSketchEdgeClassification.StandardCurve);
       parabola.AddSketchVertex(GetOrCreateSketchVertex(sketch, StartPoint));
       parabola.AddSketchVertex(GetOrCreateSketchVertex(sketch, EndPoint));
       parabola.AddSketchVertex(GetOrCreateSketchVertex(sketch, TopVertPoint));
@@ -87,7 +88,7 @@ namespace Teltazo.SolidsSharp.Sketch
       // The edge id is recorded so the command stack can find the new edge again.
       NewEdgeIDs.Add(parabola.UniqueGUID);
 
-      var result = new GeomCommandExecutionResult(GeomOperationTypes.CreateOrModifyEntityPassed);
+      var result = new GeomCommandExecutionResult(GeomOperationTypes.None);
       var selection = AbstractSketchSelection.CreateSelection(SketchExec, parabola);
       result.NewSelection = selection;
       return result;

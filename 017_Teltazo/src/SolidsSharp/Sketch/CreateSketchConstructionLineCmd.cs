@@ -64,9 +64,9 @@ namespace Teltazo.SolidsSharp.Sketch
             // The classification is set only when the result is not exactly StateChanged plus
             // Success; that exact combination is the no-op outcome the shown commands return when
             // nothing was created, so NewEdgeIDs[0] is read only when an edge exists.
-            if (result.OperationTypes != (GeomOperationTypes.StateChanged | GeomOperationTypes.Success))
+            if (result.OperationTypes != (GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.None))
             {
-                SketchExec.Sketch.GetEdgeFromGuid( NewEdgeIDs[0] ).Classification = IwSketchEdgeClassification.Construction;
+                SketchExec.Sketch.GetEdgeFromGuid( NewEdgeIDs[0] ).Classification = IwSketchEdgeClassification.ConstructionCurve;
             }
             return result;
         }

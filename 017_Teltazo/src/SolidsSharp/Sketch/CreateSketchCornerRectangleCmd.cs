@@ -1,7 +1,7 @@
 namespace Teltazo.SolidsSharp.Sketch
 {
     [System.Serializable]
-    [Teltazo.SolidsSharp.Core.Persistence.PersistedContract("psiw.solidsharp.sketch.createsketchcornerrectanglecmd", 1u)]
+    [Teltazo.SolidsSharp.Core.Persistence.PersistedContract("psiw.solidsharp.sketch.createsketchcornerrectanglecmd", 1)]
     public class CreateSketchCornerRectangleCmd : Teltazo.SolidsSharp.Sketch.AbstractPointCollectionSketchingCmd
     {
         [Teltazo.SolidsSharp.Core.Persistence.PersistedField(1)]
@@ -124,7 +124,7 @@ namespace Teltazo.SolidsSharp.Sketch
             edgesToSelect.Add(l2);
             edgesToSelect.Add(l4);
 
-            Core.GeomCommandExecutionResult result = new Core.GeomCommandExecutionResult(Core.GeomOperationTypes.SKETCH_CREATE);
+            Core.GeomCommandExecutionResult result = new Core.GeomCommandExecutionResult(Core.GeomOperationTypes.Topology);
             Teltazo.SubCommands.AbstractSketchSelection selection = Teltazo.SubCommands.AbstractSketchSelection.CreateSelection(SketchExec, edgesToSelect[0]);
             for (int i = 1; i < edgesToSelect.Size; i++)
                 selection.Add(edgesToSelect[i].m_uniqueID, null);

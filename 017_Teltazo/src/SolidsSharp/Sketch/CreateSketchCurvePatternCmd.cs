@@ -156,7 +156,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 }
                 else
                 {
-                    return new GeomCommandExecutionResult(GeomOperationTypes.SketchPrimitiveCreated);
+                    return new GeomCommandExecutionResult(GeomOperationTypes.Topology);
                 }
             }
             else
@@ -189,7 +189,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 }
                 else
                 {
-                    var result = new GeomCommandExecutionResult(GeomOperationTypes.SketchPrimitiveCreated);
+                    var result = new GeomCommandExecutionResult(GeomOperationTypes.Topology);
                     var sel = AbstractSketchSelection.CreateSelection(SketchExec, prim) as SketchPrimitiveSelection;
                     result.NewSelection = sel;
                     return result;

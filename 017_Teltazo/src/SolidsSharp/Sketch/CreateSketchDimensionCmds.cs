@@ -60,16 +60,16 @@ namespace Teltazo.SolidsSharp.Sketch
 			// Stop after second, since the answer is negative after the first one.
 			foreach (IwSketchDimension d in dims)
 			{
-				if (d.ConstraintType == IwConstraintType.Length ||
-					 d.ConstraintType == IwConstraintType.Radius ||
-					 d.ConstraintType == IwConstraintType.Diameter ||
-					 d.ConstraintType == IwConstraintType.HorizontalLength ||
-					 d.ConstraintType == IwConstraintType.VerticalLength ||
-					 d.ConstraintType == IwConstraintType.Distance ||
-					 d.ConstraintType == IwConstraintType.XDistance ||
-					 d.ConstraintType == IwConstraintType.YDistance ||
-					 d.ConstraintType == IwConstraintType.Angle3P ||
-					 d.ConstraintType == IwConstraintType.ArcAngle)
+				if (d.ConstraintType == IwConstraintType.EdgeLengthDimension ||
+					 d.ConstraintType == IwConstraintType.RadialDimension ||
+					 d.ConstraintType == IwConstraintType.DiameterDimension ||
+					 d.ConstraintType == IwConstraintType.HorizontalDimension ||
+					 d.ConstraintType == IwConstraintType.VerticalDimension ||
+					 d.ConstraintType == IwConstraintType.PointsDistanceDimension ||
+					 d.ConstraintType == IwConstraintType.HorizontalDimension ||
+					 d.ConstraintType == IwConstraintType.VerticalDimension ||
+					 d.ConstraintType == IwConstraintType.AngleDimension ||
+					 d.ConstraintType == IwConstraintType.AngleDimension)
 				{
 					++count;
 					// Counting stops at two, because any count above one already means no prompt.
@@ -93,7 +93,7 @@ namespace Teltazo.SolidsSharp.Sketch
 		{
 			DimensionID = dimensionID;
 			// Now return what we created....
-			GeomCommandExecutionResult ret = new GeomCommandExecutionResult(GeomOperationTypes.ConstraintCreate);
+			GeomCommandExecutionResult ret = new GeomCommandExecutionResult(GeomOperationTypes.Geometry);
 
 			var newSelection = AbstractSketchSelection.CreateSelection(SketchExec, TopologyType.Dimension);
 			newSelection.Add(SketchExec.Sketch.GetDimensionFromGuid(dimensionID).UniqueId);
@@ -119,15 +119,15 @@ namespace Teltazo.SolidsSharp.Sketch
 				dim.Value = valueTest;
 				// If solving fails at the test value, the dimension is marked Redundant instead of
 				// being removed.
-				if (GlobalLibrary.GlobalCallback.SketchLoadConstraintsAndSolve(SketchExec.Sketch) != SolverResultFlag.Successful)
+				if (GlobalLibrary.GlobalCallback.SketchLoadConstraintsAndSolve(SketchExec.Sketch) != SolverResultFlag.Ok)
 				{
-					dim.ConstraintClass = IwConstraintClass.Redundant;
+					dim.ConstraintClass = IwConstraintClass.ReferenceConstraint;
 				}
 				// The real value is restored whatever the outcome of the solve.
 				dim.Value = value;
 
-				SketchExec.Validate(ValidationTypes.ConstraintsViolated);
-				if (!SketchExec.IsValid(ValidationTypes.ConstraintsViolated))
+				SketchExec.Validate(ValidationTypes.None);
+				if (!SketchExec.IsValid(ValidationTypes.None))
 				{
 					// We verified that SolveAndLoadConstraints() says the sketch is valid.
 					// However, we know that a bug exists causing the solver to return a constraint
@@ -170,8 +170,8 @@ namespace Teltazo.SolidsSharp.Sketch
 				// Position.
 				dim.UpdateOffsetVector(Position);
 			}
-			return GeomOperationTypes.Text | GeomOperationTypes.GraphicsChanged |
-				GeomOperationTypes.TopologyChanged;
+			return GeomOperationTypes.None | GeomOperationTypes.GraphicalChangeOnly |
+				GeomOperationTypes.Topology;
 		}
 
 		protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveBack)
@@ -179,7 +179,7 @@ namespace Teltazo.SolidsSharp.Sketch
 			// Restores the snapshot written during ExecuteInternal, which removes the dimension
 			// along with any other sketch changes.
 			UpdateSketchFromUndoStream(SketchExec.Sketch);
-			return GeomOperationTypes.ConstraintCreate;
+			return GeomOperationTypes.Geometry;
 		}
 	}
 
@@ -212,7 +212,7 @@ namespace Teltazo.SolidsSharp.Sketch
 		{
 			return GetCommandName();
 		}
-		[DistanceParam(DistanceUnits.Decimal, Title = "Line Length", Default = 100, Inc = 1)]
+		[DistanceParam(DistanceUnits.Relative, Title = "Line Length", Default = 100, Inc = 1)]
 		[DialogDefaultable]
 		public Distance Distance
 		{
@@ -256,9 +256,9 @@ namespace Teltazo.SolidsSharp.Sketch
 			WriteSketchToUndoStream(sketch);
 
 			if (EdgeIDs.Size < 1)
-				return new GeomCommandExecutionResult(GeomOperationTypes.RuntimeError);
+				return new GeomCommandExecutionResult(GeomOperationTypes.Error);
 			// Only the first edge is measured. Any further edge IDs are ignored.
-			var lengthDim = new IwSketchDimension(IwConstraintType.Length, sketch, sketch.GetEdgeFromGuid(EdgeIDs[0]), Distance.DistanceInUnits, Position);
+			var lengthDim = new IwSketchDimension(IwConstraintType.EdgeLengthDimension, sketch, sketch.GetEdgeFromGuid(EdgeIDs[0]), Distance.DistanceInUnits, Position);
 			return FinishExecuteInternalCreateDimension(lengthDim.UniqueGUID);
 		}
 
@@ -280,7 +280,7 @@ namespace Teltazo.SolidsSharp.Sketch
 	[Teltazo.SolidsSharp.Core.Persistence.PersistedContract("psiw.solidsharp.sketch.createsketchangledimensioncmd", 1)]
 	public class CreateSketchAngleDimensionCmd : AbstractCreateSketchDimensionCmd
 	{
-		[AngleParam(AngleUnits.Decimal, Title = "Angle", Default = 0, Min = 0, Max = 360, Inc = 1)]
+		[AngleParam(AngleUnits.Degrees, Title = "Angle", Default = 0, Min = 0, Max = 360, Inc = 1)]
 		[DialogDefaultable]
 		public Angle AngleDegree
 		{
@@ -297,7 +297,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
 		public override void SetDimensionValue(double newValue)
 		{
-			AngleDegree = new Angle(AngleUnits.Decimal, newValue);
+			AngleDegree = new Angle(AngleUnits.Degrees, newValue);
 		}
 		public override double GetDimensionValue()
 		{
@@ -322,7 +322,7 @@ namespace Teltazo.SolidsSharp.Sketch
 		{
 			EdgeIDs.Add(id0);
 			EdgeIDs.Add(id1);
-			AngleDegree = new Angle(AngleUnits.Decimal, value);
+			AngleDegree = new Angle(AngleUnits.Degrees, value);
 		}
 		protected override GeomCommandExecutionResult ExecuteInternal()
 		{
@@ -346,7 +346,7 @@ namespace Teltazo.SolidsSharp.Sketch
 			// Handle erroneous numbers of arguments
 			if (edgeId1 == Guid.Empty && edgeId2 == Guid.Empty)
 			{
-				return new GeomCommandExecutionResult(GeomOperationTypes.RuntimeError);
+				return new GeomCommandExecutionResult(GeomOperationTypes.Error);
 			}
 
 			// Now the valid cases. If we have one edge, call the other constructor. This will resolve during
@@ -355,7 +355,7 @@ namespace Teltazo.SolidsSharp.Sketch
 			{
 				// The one-edge form is created with a zero offset, and the offset is then set from
 				// Position.
-				angleDim = new IwSketchDimension(IwConstraintType.Angle, sketch, sketch.GetEdgeFromGuid(edgeId1),
+				angleDim = new IwSketchDimension(IwConstraintType.AngleDimension, sketch, sketch.GetEdgeFromGuid(edgeId1),
 							AngleDegree.InDegrees(), IwVector3d.Zero);
 				angleDim.UpdateOffsetVector(Position);
 			}
@@ -370,7 +370,7 @@ namespace Teltazo.SolidsSharp.Sketch
 				// Make sure the two selected edges are lines
 				if (edge1 == null || edge2 == null)
 				{
-					return new GeomCommandExecutionResult(GeomOperationTypes.RuntimeError);
+					return new GeomCommandExecutionResult(GeomOperationTypes.Error);
 				}
 
 				// The four-element buffers are filled by SegmentSegmentClosestPoint. Only the
@@ -389,7 +389,7 @@ namespace Teltazo.SolidsSharp.Sketch
 				// end is closest to the other edge.
 				if (numResult == 0)
 				{
-					return new GeomCommandExecutionResult(GeomOperationTypes.RuntimeError);
+					return new GeomCommandExecutionResult(GeomOperationTypes.Error);
 				}
 				else
 				{
@@ -415,7 +415,7 @@ namespace Teltazo.SolidsSharp.Sketch
 						(rayStart2.y - rayEnd2.y) * (rayStart1.x - rayEnd1.x);
 
 				double angel = Math.Atan2(sin, cos);
-				var thisAngle = new Angle(AngleUnits.Decimal, IwMath.RadiansToDegrees(angel));
+				var thisAngle = new Angle(AngleUnits.Degrees, IwMath.RadiansToDegrees(angel));
 				// A negative signed angle swaps the edge order, so the dimension is always built
 				// with a positive, counter-clockwise angle between the two edges.
 				if(thisAngle.InDegrees()<0)
@@ -424,7 +424,7 @@ namespace Teltazo.SolidsSharp.Sketch
 					edgeId1 = edgeId2;
 					edgeId2 = edgeThis;
 				}
-				angleDim = new IwSketchDimension(IwConstraintType.Angle, sketch, sketch.GetEdgeFromGuid(edgeId1), sketch.GetEdgeFromGuid(edgeId2), AngleDegree.InDegrees());
+				angleDim = new IwSketchDimension(IwConstraintType.AngleDimension, sketch, sketch.GetEdgeFromGuid(edgeId1), sketch.GetEdgeFromGuid(edgeId2), AngleDegree.InDegrees());
 				angleDim.UpdateOffsetVector(Position);
 			}
 

@@ -38,7 +38,7 @@ namespace Teltazo.SolidsSharp.Sketch
             return "avares://PowerSurfacingStudio/Resources/Sketch/create_ellipse_32.png";
         }
 
-        [DistanceParam( DistanceUnits.mm, Title = "Primary Radius", Default = 100, Inc = 1 )]
+        [DistanceParam( DistanceUnits.Millimeters, Title = "Primary Radius", Default = 100, Inc = 1 )]
         [DialogDefaultable]
         public Distance PrimaryRadius
         {
@@ -52,7 +52,7 @@ namespace Teltazo.SolidsSharp.Sketch
             }
         }
 
-        [DistanceParam( DistanceUnits.mm, Title = "Secondary Radius", Default = 100, Inc = 1 )]
+        [DistanceParam( DistanceUnits.Millimeters, Title = "Secondary Radius", Default = 100, Inc = 1 )]
         [DialogDefaultable]
         public Distance SecondaryRadius
         {
@@ -105,20 +105,20 @@ namespace Teltazo.SolidsSharp.Sketch
         /// </summary>
         protected override GeomOperationTypes UpdateInPlace()
         {
-            return GeomOperationTypes.Invalidated;
+            return GeomOperationTypes.ForceFullUpdate;
         }
 
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
             IwSketch sketch = SketchExec.Sketch;
-            IwSketchEdge edge = new IwSketchEllipseEdge( sketch, IwSketchEdgeClassification.Normal );
+            IwSketchEdge edge = new IwSketchEllipseEdge( sketch, IwSketchEdgeClassification.StandardCurve );
             // Vertex order matters: centre first, then primary and secondary radius points, which
             // the ellipse edge reads by position.
             edge.AddSketchVertex( GetOrCreateSketchVertex( sketch, CenterPoint ) );
             edge.AddSketchVertex( GetOrCreateSketchVertex( sketch, PrimaryRadiusPoint ) );
             edge.AddSketchVertex( GetOrCreateSketchVertex( sketch, SecondaryRadiusPoint ) );
             NewEdgeIDs.Add( edge.UniqueGUID );
-            return FinishExecuteInternal( NewEdgeIDs, TopologyType.Sketch2D );
+            return FinishExecuteInternal( NewEdgeIDs, TopologyType.Object );
         }
     }
 }

@@ -107,7 +107,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 // unlink any existing dimension linear constraints to this sketchdim
                 foreach (var constraint in sketchDimension.Constraints)
                 {
-                    if (constraint.ConstraintType == IwConstraintType.LinearDimension)
+                    if (constraint.ConstraintType == IwConstraintType.EdgeLengthDimension)
                     {
                         if (existing == null)
                         {
@@ -146,7 +146,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 }
                 // No group existed yet, so one new constraint is created that covers all the
                 // dimensions.
-                IwSketchConstraint newDimConstraint = new IwSketchConstraint(IwConstraintType.LinearDimension, sk, dimensionsToLink);
+                IwSketchConstraint newDimConstraint = new IwSketchConstraint(IwConstraintType.EdgeLengthDimension, sk, dimensionsToLink);
 
                 newConstraintIds.Add(newDimConstraint.m_uniqueID);
             }
@@ -167,7 +167,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 }
             }
 
-            return FinishExecuteInternal(newConstraintIds, TopologyType.Sketch);
+            return FinishExecuteInternal(newConstraintIds, TopologyType.Object);
 
         }
 

@@ -32,7 +32,7 @@ namespace Teltazo.SolidsSharp.Sketch
 		{
 			return "avares://PowerSurfacingStudio/Resources/Sketch/fixed_point_constraint_32.png";
 		}
-		[Teltazo.SolidsSharp.Core.DistanceParam(DistanceUnits.Decimal, Title = "X Position", Default = 100, Inc = 1)]
+		[Teltazo.SolidsSharp.Core.DistanceParam(DistanceUnits.Relative, Title = "X Position", Default = 100, Inc = 1)]
 		[Teltazo.SolidsSharp.Core.DialogDefaultable]
 		public Teltazo.SolidsSharp.Core.Distance XPosition
 		{
@@ -45,7 +45,7 @@ namespace Teltazo.SolidsSharp.Sketch
 				SetValue("XPosition", newDistance, true);
 			}
 		}
-		[Teltazo.SolidsSharp.Core.DistanceParam(DistanceUnits.Decimal, Title = "Y Position", Default = 100, Inc = 1)]
+		[Teltazo.SolidsSharp.Core.DistanceParam(DistanceUnits.Relative, Title = "Y Position", Default = 100, Inc = 1)]
 		[Teltazo.SolidsSharp.Core.DialogDefaultable]
 		public Teltazo.SolidsSharp.Core.Distance YPosition
 		{
@@ -56,7 +56,7 @@ namespace Teltazo.SolidsSharp.Sketch
 				SetValue("YPosition", newDistance, true);
 			}
 		}
-		[Teltazo.SolidsSharp.Core.DistanceParam(DistanceUnits.Decimal, Title = "Z Position", Default = 100, Inc = 1)]
+		[Teltazo.SolidsSharp.Core.DistanceParam(DistanceUnits.Relative, Title = "Z Position", Default = 100, Inc = 1)]
 		[Teltazo.SolidsSharp.Core.DialogDefaultable]
 		public Teltazo.SolidsSharp.Core.Distance ZPosition
 		{

@@ -52,7 +52,7 @@ namespace Teltazo.SolidsSharp.Sketch
     /// <summary>
     /// The actual dimension of this dimension generally.
     /// </summary>
-    [DistanceParam(DistanceUnits.UNIVERSAL, Title = "Distance", Default = 100, Inc = 1)]
+    [DistanceParam(DistanceUnits.Universal, Title = "Distance", Default = 100, Inc = 1)]
     [DialogDefaultable]
     public Distance Distance
     {
@@ -73,7 +73,7 @@ namespace Teltazo.SolidsSharp.Sketch
           // reverse of EdgeIDs; the edges are relinked in EdgeIDs order so the angle is measured
           // from the intended first line. Skipped while notifications are disabled, so this never
           // runs during ExecuteInternal.
-          if (!DisablePropertyChangeNotification && dim != null && dim.ConstraintType == IwConstraintType.ANGULAR && edges != null && edges.Size == 2 && EdgeIDs.Size == 2 && edges[0].IsLine && edges[1].IsLine && EdgeIDs[0] != EdgeIDs[1] && edges[0].UniqueGUID == EdgeIDs[1] && edges[1].UniqueGUID == EdgeIDs[0])
+          if (!DisablePropertyChangeNotification && dim != null && dim.ConstraintType == IwConstraintType.AngleDimension && edges != null && edges.Size == 2 && EdgeIDs.Size == 2 && edges[0].IsLine && edges[1].IsLine && EdgeIDs[0] != EdgeIDs[1] && edges[0].UniqueGUID == EdgeIDs[1] && edges[1].UniqueGUID == EdgeIDs[0])
           {
             //assume we swapped the two edges
             foreach (IwSketchEdge edge in edges)
@@ -110,8 +110,8 @@ namespace Teltazo.SolidsSharp.Sketch
           // first execute is kept and read back by ExecuteDimensionInternal.
           SetValue(nameof(Distance), new Distance(newValue), true);
 
-          SketchExec.Invalidate(ValidationTypes.ASSEMBLE_MODIFY_ASSEMBLY);
-          t?.Complete(GeomOperationTypes.GEOM_EXEC_STATUS_SUCCESS | GeomOperationTypes.GEOM_EXEC_STATUS_PENDING | GeomOperationTypes.GEOM_SKETCH_END_INVALIDATE | GeomOperationTypes.GEOM_SKETCH_UPDATE_DIMENSIONS);
+          SketchExec.Invalidate(ValidationTypes.None);
+          t?.Complete(GeomOperationTypes.None | GeomOperationTypes.None | GeomOperationTypes.ForceFullUpdate | GeomOperationTypes.Geometry);
         }
       }
     }
@@ -152,7 +152,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
       if (edgeCount == 0 && vertCount == 0)
       {
-        return GeomOperationTypes.GEOM_EXEC_STATUS_UNKNOWN;
+        return GeomOperationTypes.None;
       }
 
       // Two vertices take priority: any edge picks are dropped so the dimension becomes a
@@ -174,7 +174,7 @@ namespace Teltazo.SolidsSharp.Sketch
         else
         {
 
-          return GeomOperationTypes.GEOM_EXEC_STATUS_UNKNOWN;
+          return GeomOperationTypes.None;
         }
       }
 
@@ -199,7 +199,7 @@ namespace Teltazo.SolidsSharp.Sketch
         dim.UpdateOffsetVector(Position);
       }
 
-      return GeomOperationTypes.GEOM_EXEC_STATUS_SUCCESS | GeomOperationTypes.GEOM_EXEC_STATUS_PENDING | GeomOperationTypes.GEOM_SKETCH_END_INVALIDATE;
+      return GeomOperationTypes.None | GeomOperationTypes.None | GeomOperationTypes.ForceFullUpdate;
 
     }
 
@@ -233,12 +233,12 @@ namespace Teltazo.SolidsSharp.Sketch
       {
         switch (currentType)
         {
-          case IwConstraintType.ANGULAR:
-          case IwConstraintType.LINEAR:
-          case IwConstraintType.YDISTANCE:
-          case IwConstraintType.DISTANCE:
+          case IwConstraintType.AngleDimension:
+          case IwConstraintType.EdgeLengthDimension:
+          case IwConstraintType.VerticalDimension:
+          case IwConstraintType.PointsDistanceDimension:
           case IwConstraintType.VerticalConstraint:
-          case IwConstraintType.XDISTANCE:
+          case IwConstraintType.HorizontalDimension:
             {
               IwVector3d pt1 = IwVector3d.Zero;
               IwVector3d pt2 = IwVector3d.Zero;
@@ -276,7 +276,7 @@ namespace Teltazo.SolidsSharp.Sketch
                   {
                     if (dim.Edges.Size > 0)
                     {
-                      dim.ConstraintType = IwConstraintType.YDISTANCE;
+                      dim.ConstraintType = IwConstraintType.VerticalDimension;
                       if (dim.Edges.Size == 1)
                       {
                         dim.LinkToToOtherObject(line1);
@@ -291,7 +291,7 @@ namespace Teltazo.SolidsSharp.Sketch
                   {
                     if (dim.Edges.Size == 1)
                     {
-                      dim.ConstraintType = IwConstraintType.ANGULAR;
+                      dim.ConstraintType = IwConstraintType.AngleDimension;
                       dim.LinkToToOtherObject(LastSubObjectHit as IwSketchEdge);
                       dim.UpdateValueFromGeometry();
                     }
@@ -310,7 +310,7 @@ namespace Teltazo.SolidsSharp.Sketch
                     {
                       dim.LinkToToOtherObject(LastSubObjectHit as IwSketchVertex);
                     }
-                    dim.ConstraintType = IwConstraintType.YDISTANCE;
+                    dim.ConstraintType = IwConstraintType.VerticalDimension;
                     dim.UpdateOffsetVector(position);
                     return;
                   }
@@ -333,7 +333,7 @@ namespace Teltazo.SolidsSharp.Sketch
                   {
                     dim.LinkToToOtherObject(LastSubObjectHit as IwSketchEdge);
                   }
-                  dim.ConstraintType = IwConstraintType.YDISTANCE;
+                  dim.ConstraintType = IwConstraintType.VerticalDimension;
                   dim.UpdateOffsetVector(position);
                 }
                 else
@@ -402,9 +402,9 @@ namespace Teltazo.SolidsSharp.Sketch
                 // 4. Equal heights fall through to the other branch.
                 if (Math.Abs(vec.x) > Math.Abs(vec.y) && Math.Abs(pt1.y - pt2.y) > 1e-6)
                 {
-                  if (dim.ConstraintType != IwConstraintType.XDISTANCE)
+                  if (dim.ConstraintType != IwConstraintType.HorizontalDimension)
                   {
-                    dim.ConstraintType = IwConstraintType.XDISTANCE;
+                    dim.ConstraintType = IwConstraintType.HorizontalDimension;
                     double dist = Math.Abs(pt1.y - pt2.y);
 
                     dim.Value = IwMath.SnapAndTruncate(dist);
@@ -437,10 +437,10 @@ namespace Teltazo.SolidsSharp.Sketch
               }
               else
               {
-                IwConstraintType type = IwConstraintType.DISTANCE;
+                IwConstraintType type = IwConstraintType.PointsDistanceDimension;
                 if(radial)
                 {
-                  type = IwConstraintType.LINEAR;
+                  type = IwConstraintType.EdgeLengthDimension;
                 }
 
                 // Type and value are reset only on a type change, so a value already set for this
@@ -492,7 +492,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
       WriteSketchToUndoStream(SketchExec.Sketch);
 
-      IwConstraintType type = IwConstraintType.LINEAR;
+      IwConstraintType type = IwConstraintType.EdgeLengthDimension;
 
       IwTArray<IwSketchEdge> edges = new IwTArray<IwSketchEdge>();
       IwTArray<IwSketchVertex> verts = new IwTArray<IwSketchVertex>();
@@ -506,7 +506,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
           verts.Add(sketch.GetVertexFromGuid(VertIDs[1]));
 
-          type = IwConstraintType.DISTANCE;
+          type = IwConstraintType.PointsDistanceDimension;
         }
         else if (EdgeIDs.Size > 0)
         {
@@ -517,7 +517,7 @@ namespace Teltazo.SolidsSharp.Sketch
           {
             if (vert == vert1)
             {
-              return new GeomCommandExecutionResult(GeomOperationTypes.GEOM_EXEC_STATUS_FAIL | GeomOperationTypes.GEOM_SKETCH_END_INVALIDATE);
+              return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.ForceFullUpdate);
             }
           }
 
@@ -525,12 +525,12 @@ namespace Teltazo.SolidsSharp.Sketch
           {
             if (CalculateRadius)
             {
-              type = IwConstraintType.RADIAL;
+              type = IwConstraintType.RadialDimension;
               edges.Add(otherEdge);
             }
             else
             {
-              type = IwConstraintType.CIRCLEDISTANCE;
+              type = IwConstraintType.CirclesDistanceDimension;
               verts.Add(vert1);
               edges.Add(otherEdge);
             }
@@ -540,25 +540,25 @@ namespace Teltazo.SolidsSharp.Sketch
           {
             if (CalculateRadius)
             {
-              type = IwConstraintType.RADIALDIAMETER;
+              type = IwConstraintType.DiameterDimension;
               edges.Add(otherEdge);
             }
             else
             {
-              type = IwConstraintType.CIRCLEDISTANCE;
+              type = IwConstraintType.CirclesDistanceDimension;
               verts.Add(vert1);
               edges.Add(otherEdge);
             }
           }
           else if (otherEdge.IsLine)
           {
-            type = IwConstraintType.YDISTANCE;
+            type = IwConstraintType.VerticalDimension;
             verts.Add(vert1);
             edges.Add(otherEdge);
           }
           else
           {
-            return new GeomCommandExecutionResult(GeomOperationTypes.GEOM_EXEC_STATUS_FAIL | GeomOperationTypes.GEOM_SKETCH_END_INVALIDATE);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.ForceFullUpdate);
           }
         }
       }
@@ -567,12 +567,12 @@ namespace Teltazo.SolidsSharp.Sketch
         IwSketchEdge edge = sketch.GetEdgeFromGuid(EdgeIDs[0]);
         if(edge == null)
         {
-          return new GeomCommandExecutionResult(GeomOperationTypes.GEOM_EXEC_STATUS_FAIL | GeomOperationTypes.GEOM_SKETCH_END_INVALIDATE);
+          return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.ForceFullUpdate);
         }
 
         if (edge.IsLine)
         {
-          type = IwConstraintType.LINEAR;
+          type = IwConstraintType.EdgeLengthDimension;
           edges.Add(edge);
 
           IwVector3d p1p2 = (edge).EndPoint - (edge).StartPoint;
@@ -583,7 +583,7 @@ namespace Teltazo.SolidsSharp.Sketch
         }
         else if (edge.IsCircle)
         {
-          type = IwConstraintType.RADIALDIAMETER;
+          type = IwConstraintType.DiameterDimension;
 
 
           Distance = new Distance(IwMath.SnapAndTruncate((edge).Radius * 2));
@@ -595,7 +595,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
         else if (edge.IsArc)
         {
-          type = IwConstraintType.RADIAL;
+          type = IwConstraintType.RadialDimension;
 
 
           Distance = new Distance(IwMath.SnapAndTruncate((edge).Radius));
@@ -620,7 +620,7 @@ namespace Teltazo.SolidsSharp.Sketch
         }
         else
         {
-          return new GeomCommandExecutionResult(GeomOperationTypes.GEOM_EXEC_STATUS_FAIL | GeomOperationTypes.GEOM_SKETCH_END_INVALIDATE);
+          return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.ForceFullUpdate);
         }
       }
       else if (EdgeIDs.Size == 2)
@@ -631,7 +631,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
         if (edge1 == null || edge2 == null)
         {
-          return new GeomCommandExecutionResult(GeomOperationTypes.GEOM_EXEC_STATUS_FAIL | GeomOperationTypes.GEOM_SKETCH_END_INVALIDATE);
+          return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.ForceFullUpdate);
         }
 
         if (edge1.IsLine && edge2.IsLine)
@@ -641,7 +641,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
           if (line1 == null || line2 == null)
           {
-            return new GeomCommandExecutionResult(GeomOperationTypes.GEOM_EXEC_STATUS_FAIL | GeomOperationTypes.GEOM_SKETCH_END_INVALIDATE);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.ForceFullUpdate);
           }
 
           double[] s = new double[4];
@@ -653,7 +653,7 @@ namespace Teltazo.SolidsSharp.Sketch
           //the lines are too far apart or do not point towards each other enough, probably want to locate them again
           if (precision == 0)
           {
-            return new GeomCommandExecutionResult(GeomOperationTypes.GEOM_EXEC_STATUS_FAIL | GeomOperationTypes.GEOM_SKETCH_END_INVALIDATE);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.ForceFullUpdate);
           }
 
 
@@ -663,7 +663,7 @@ namespace Teltazo.SolidsSharp.Sketch
           // and a parallel constraint is added when none exists.
           if (angle < 1e-6)
           {
-            type = IwConstraintType.YDISTANCE;
+            type = IwConstraintType.VerticalDimension;
 
             IwVector3d dir = line1.EndPoint - line1.StartPoint;
             dir.Unitize();
@@ -692,7 +692,7 @@ namespace Teltazo.SolidsSharp.Sketch
               edges.Add(edge1);
               edges.Add(edge2);
             }
-            type = IwConstraintType.ANGULAR;
+            type = IwConstraintType.AngleDimension;
             dimValue = angle;
           }
         }
@@ -732,13 +732,13 @@ namespace Teltazo.SolidsSharp.Sketch
             dimValue = 1;
           }
 
-          type = IwConstraintType.SYMMETRIC;
+          type = IwConstraintType.MirrorPoints;
 
 
         }
         else if (edge1.IsCircle && edge2.IsCircle)
         {
-          type = IwConstraintType.CONCENTRIC;
+          type = IwConstraintType.PointsCoincident;
           double centerDist = edge1.CenterOfCircleOrArc.DistanceBetween(edge2.CenterOfCircleOrArc);
           double sumOfRadii = edge1.RadiusOfCirOrArc + edge2.RadiusOfCirOrArc;
           double maxRadii = Math.Max(edge1.RadiusOfCirOrArc, edge2.RadiusOfCirOrArc);
@@ -771,12 +771,12 @@ namespace Teltazo.SolidsSharp.Sketch
         }
         else
         {
-          return new GeomCommandExecutionResult(GeomOperationTypes.GEOM_EXEC_STATUS_FAIL | GeomOperationTypes.GEOM_SKETCH_END_INVALIDATE);
+          return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.ForceFullUpdate);
         }
       }
       else
       {
-        return new GeomCommandExecutionResult(GeomOperationTypes.GEOM_EXEC_STATUS_FAIL | GeomOperationTypes.GEOM_SKETCH_END_INVALIDATE);
+        return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.ForceFullUpdate);
       }
 
       IwSketchDimension dim = sketch.GetDimensionFromGuid(DimensionID);
@@ -831,7 +831,7 @@ namespace Teltazo.SolidsSharp.Sketch
         dim.Value = dimVal;
         Distance = new Distance(dimVal);
 
-        return new GeomCommandExecutionResult(GeomOperationTypes.GEOM_EXEC_STATUS_SUCCESS | GeomOperationTypes.GEOM_EXEC_STATUS_PENDING | GeomOperationTypes.GEOM_SKETCH_END_INVALIDATE | GeomOperationTypes.GEOM_SKETCH_UPDATE_DIMENSIONS);
+        return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.None | GeomOperationTypes.ForceFullUpdate | GeomOperationTypes.Geometry);
       }
       else
       {

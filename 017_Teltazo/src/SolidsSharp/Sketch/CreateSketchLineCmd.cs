@@ -66,7 +66,7 @@ namespace Teltazo.SolidsSharp.Sketch
             }
         }
 
-        [DistanceParam(DistanceUnits.eIN, Title = "Line Length", Default = 100.0, Inc = 1.0), DialogDefaultable]
+        [DistanceParam(DistanceUnits.Inches, Title = "Line Length", Default = 100.0, Inc = 1.0), DialogDefaultable]
         public Distance LineLength
         {
             get
@@ -129,7 +129,7 @@ namespace Teltazo.SolidsSharp.Sketch
             IwSketchVertex startVert = GetOrCreateSketchVertex(sketch, StartInfo);
             IwSketchVertex endVert = GetOrCreateSketchVertex(sketch, EndInfo);
 
-            IwSketchEdge newEdge = new IwSketchLineEdge(sketch, startVert, endVert, IwSketchEdgeClassification.eFinite);
+            IwSketchEdge newEdge = new IwSketchLineEdge(sketch, startVert, endVert, IwSketchEdgeClassification.StandardCurve);
 
             // Recorded so undo can dispose this edge.
             NewEdgeIDs.Add(newEdge.UniqueGUID);
@@ -159,7 +159,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 // The new dimension is kept by the sketch through its constructor, but its id is
                 // not recorded in NewEdgeIDs, so undo removes it only by cleaning up invalid
                 // objects.
-                IwSketchDimension newDim = new IwSketchDimension(IwConstraintType.eDistanceConstraint, sketch, newEdge, dimensionvalue, textPosition);
+                IwSketchDimension newDim = new IwSketchDimension(IwConstraintType.PointsDistanceDimension, sketch, newEdge, dimensionvalue, textPosition);
             }
 
             if (CreateHorizontalVerticalConstraint)
@@ -178,7 +178,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
             // Unlike the other finish paths, this path selects the new edge without running the
             // constraint solve.
-            GeomCommandExecutionResult retVal = new GeomCommandExecutionResult(GeomOperationTypes.eBeginNewExecutiveState);
+            GeomCommandExecutionResult retVal = new GeomCommandExecutionResult(GeomOperationTypes.All);
 
             AbstractSketchSelection newSelection;
             newSelection = AbstractSketchSelection.CreateSelection(SketchExec, newEdge);

@@ -128,7 +128,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 }
                 else
                 {
-                    return new GeomCommandExecutionResult(GeomOperationTypes.SketchPrimitiveCreated);
+                    return new GeomCommandExecutionResult(GeomOperationTypes.Topology);
                 }
             }
             else
@@ -154,7 +154,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 {
                     var edgesCreated = new IwTArray<IwSketchEdge>();
                     ExplodeToCurvesNow(prim, edgesCreated);
-                    var result = new GeomCommandExecutionResult(GeomOperationTypes.SketchPrimitiveCreated);
+                    var result = new GeomCommandExecutionResult(GeomOperationTypes.Topology);
 
                     // After exploding, the new selection is made up of the detached edges, because
                     // the primitive itself has been disposed.
@@ -168,7 +168,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 }
                 else
                 {
-                    var result = new GeomCommandExecutionResult(GeomOperationTypes.SketchPrimitiveCreated);
+                    var result = new GeomCommandExecutionResult(GeomOperationTypes.Topology);
 
                     var sel = AbstractSketchSelection.CreateSelection(SketchExec, prim) as SketchPrimitiveSelection;
                     result.NewSelection = sel;
@@ -187,7 +187,7 @@ namespace Teltazo.SolidsSharp.Sketch
             var primitive = SketchExec.Sketch.GetPrimitiveFromID(PrimitiveID);
             primitive?.Dispose();
 
-            return GeomOperationTypes.SketchPrimitiveDeleted;
+            return GeomOperationTypes.Topology;
         }
     }
 }

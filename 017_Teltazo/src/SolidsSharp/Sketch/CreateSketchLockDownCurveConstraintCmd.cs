@@ -87,11 +87,11 @@ namespace Teltazo.SolidsSharp.Sketch
                 var edge = sk.GetEdgeFromGuid(newEdgeGuid);
                 // Existing locks on the edge are not checked, so locking an edge twice adds a
                 // second constraint.
-                IwSketchConstraint newLDCL = new IwSketchConstraint(IwConstraintType.LockDownCurve, sk, edge);
+                IwSketchConstraint newLDCL = new IwSketchConstraint(IwConstraintType.LockDown, sk, edge);
                 newConstraintIds.Add(newLDCL.m_uniqueID);
             }
             // All the new constraint ids are passed on together as one result.
-            return FinishExecuteInternal(newConstraintIds, TopologyType.Sketch);
+            return FinishExecuteInternal(newConstraintIds, TopologyType.Object);
         }
         #endregion
 

@@ -95,7 +95,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
          // Only the first selected vertex and the first selected edge are used. Any other
          // selection is ignored.
-         IwSketchConstraint constraint = new IwSketchConstraint(IwConstraintType.kConstraintOnArc,
+         IwSketchConstraint constraint = new IwSketchConstraint(IwConstraintType.PointOn,
                                                sketch,
                                                sketch.GetVertexFromGuid(VertIDs[0]),
                                                sketch.GetEdgeFromGuid(EdgeIDs[0]),
@@ -107,7 +107,7 @@ namespace Teltazo.SolidsSharp.Sketch
          constraint.Value = 0.5;
          constraint.ValueIsConstant = true;
 
-         return FinishExecuteInternal(constraint.m_uniqueID, TopologyType.kSketchVertex);
+         return FinishExecuteInternal(constraint.m_uniqueID, TopologyType.Vertex);
       }
    }
 }

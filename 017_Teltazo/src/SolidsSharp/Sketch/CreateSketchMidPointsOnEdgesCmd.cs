@@ -105,14 +105,14 @@ namespace Teltazo.SolidsSharp.Sketch
             IwVector3d midPoint = (edge.StartPoint + edge.EndPoint) / 2;
             IwSketchVertexCreationInfo vertexInfo = new IwSketchVertexCreationInfo(midPoint,
                                                         edge.UniqueGUID,
-                                                        TopologyType.kNone);
+                                                        TopologyType.Unknown);
             // An existing vertex at this position may be reused rather than duplicated.
             IwSketchVertex vertex = GetOrCreateSketchVertex(sketch, vertexInfo);
 
             newSelIDs.Add(vertex.m_uniqueID);
 
             // A fixed parameter of 0.5 holds the vertex at the middle of the edge.
-            new IwSketchConstraint(IwConstraintType.kConstraintOnArc,
+            new IwSketchConstraint(IwConstraintType.PointOn,
                                    sketch,
                                    vertex,
                                    edge,
@@ -121,15 +121,15 @@ namespace Teltazo.SolidsSharp.Sketch
          }
 
          GeomCommandExecutionResult rval =
-            new GeomCommandExecutionResult(GeomOperationTypes.kOperationSucceeded);
+            new GeomCommandExecutionResult(GeomOperationTypes.None);
 
          // The sketch is solved here and not in FinishExecuteInternal. A solve failure returns
          // invalid, with no new selection.
          SolverResultFlag solveResults = GlobalLibrary.GlobalCallback.SketchLoadConstraintsAndSolve(SketchExec.Sketch);
 
-         if (solveResults != SolverResultFlag.kSuccess)
+         if (solveResults != SolverResultFlag.Ok)
          {
-            rval = new GeomCommandExecutionResult(GeomOperationTypes.kOperationIsInvalid);
+            rval = new GeomCommandExecutionResult(GeomOperationTypes.Error);
 
             return rval;
          }
@@ -137,7 +137,7 @@ namespace Teltazo.SolidsSharp.Sketch
          if (newSelIDs != null && newSelIDs.Size > 0)
          {
             AbstractSketchSelection newSel =
-               AbstractSketchSelection.CreateSelection(SketchExec, TopologyType.kSketchFace);
+               AbstractSketchSelection.CreateSelection(SketchExec, TopologyType.Face);
 
             foreach (int id in newSelIDs)
             {

@@ -106,7 +106,7 @@ namespace Teltazo.SolidsSharp.Sketch
               primitivesToMirror == null)
          {
             IwAssert.Fails();
-            return new GeomCommandExecutionResult(GeomOperationTypes.kOperationIsInvalid);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Error);
          }
  
          IwSketch sketch = SketchExec.Sketch;
@@ -144,7 +144,7 @@ namespace Teltazo.SolidsSharp.Sketch
             new IwMirrorPrimitivePrimitive(sketch, primitivesToMirror, mirrorLineVert0, mirrorLineVert1);
          }
 
-         return FinishExecuteInternal(newSelIds, TopologyType.kSketchEdge);
+         return FinishExecuteInternal(newSelIds, TopologyType.Edge);
       }
    }
 }

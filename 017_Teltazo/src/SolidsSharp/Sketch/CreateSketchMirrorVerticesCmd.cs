@@ -149,7 +149,7 @@ namespace Teltazo.SolidsSharp.Sketch
          // so filter out the mirror line verts for them
          if (vertsPointingToEdge.Size != vertsPointingFromEdge.Size)
          {
-            return new GeomCommandExecutionResult(GeomOperationTypes.kOperationIsInvalid);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Error);
          }
 
          for (int i = 0; i < vertsPointingFromEdge.Size; ++i)
@@ -185,7 +185,7 @@ namespace Teltazo.SolidsSharp.Sketch
                vertsPointingToEdge.RemoveAt(minIdx, 1);
 
                // The constraint takes the from-vertex, the to-vertex and the mirror-line edge.
-               IwSketchConstraint constraint = new IwSketchConstraint(IwConstraintType.kConstraintMirrorTransform,
+               IwSketchConstraint constraint = new IwSketchConstraint(IwConstraintType.MirrorPoints,
                                                                       sketch,
                                                                       vertFrom,
                                                                       vertTo,
@@ -198,7 +198,7 @@ namespace Teltazo.SolidsSharp.Sketch
             }           
          }
 
-         return FinishExecuteInternal(newSelIds, TopologyType.kSketchVertex);
+         return FinishExecuteInternal(newSelIds, TopologyType.Vertex);
       }
    }
 }

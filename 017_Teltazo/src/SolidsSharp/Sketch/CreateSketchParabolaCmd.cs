@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SubCommands;
 using Teltazo.SolidsSharp.Core.Persistence;
 
 namespace Teltazo.SolidsSharp.Sketch
@@ -10,7 +11,7 @@ namespace Teltazo.SolidsSharp.Sketch
   /// The contract name and field numbers identify stored commands, so changing them stops saved
   /// commands from loading.
   /// </summary>
-  [PersistedContract("psiw.solidsharp.sketch.createsketchparabolacmd", serialVersion: 1)]
+  [PersistedContract("psiw.solidsharp.sketch.createsketchparabolacmd", version: 1)]
   [Serializable]
   public class CreateSketchParabolaCmd : AbstractPointCollectionSketchingCmd
   {
@@ -31,7 +32,7 @@ namespace Teltazo.SolidsSharp.Sketch
     public static string GetURI24Resource() { return "avares://PowerSurfacingStudio/Resources/Sketch/create_parabola_32.png"; }
     public static string GetURI32Resource() { return "avares://PowerSurfacingStudio/Resources/Sketch/create_parabola_32.png"; }
 
-    [DistanceParam(DistanceUnits.Cm, Title = "Focal Length", Default = 1.0, Min = 1e-05)]
+    [DistanceParam(DistanceUnits.Centimeters, Title = "Focal Length", Default = 1.0, Min = 1e-05)]
     [DialogDefaultable]
     public Distance FocalLength
     {
@@ -95,7 +96,7 @@ namespace Teltazo.SolidsSharp.Sketch
       var sketch = SketchExec.Sketch;
       // The vertex order of the four AddSketchVertex calls defines the parabola, so reordering
       // them changes the shape.
-      var parabola = new IwSketchParabolaEdge(sketch, IwSketchEdgeClassification.Free);
+      var parabola = new IwSketchParabolaEdge(sketch, IwSketchEdgeClassification.StandardCurve);
       parabola.AddSketchVertex(GetOrCreateSketchVertex(sketch, FocusPoint));
       parabola.AddSketchVertex(GetOrCreateSketchVertex(sketch, VertexPoint));
       parabola.AddSketchVertex(GetOrCreateSketchVertex(sketch, LeftPoint));
@@ -103,7 +104,7 @@ namespace Teltazo.SolidsSharp.Sketch
       // The edge id is recorded so the command stack can find the new edge again.
       NewEdgeIDs.Add(parabola.UniqueGUID);
 
-      var result = new GeomCommandExecutionResult(GeomOperationTypes.CreateOrModifyEntityPassed);
+      var result = new GeomCommandExecutionResult(GeomOperationTypes.None);
       // The new edge becomes the selection once the command finishes.
       var selection = AbstractSketchSelection.CreateSelection(SketchExec, parabola);
       result.NewSelection = selection;

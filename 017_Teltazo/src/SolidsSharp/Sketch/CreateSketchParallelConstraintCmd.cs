@@ -92,7 +92,7 @@ namespace Teltazo.SolidsSharp.Sketch
             }
 
             // All the new constraint ids are passed on together as one result.
-            return FinishExecuteInternal(newConstraintIds, TopologyType.Sketch);
+            return FinishExecuteInternal(newConstraintIds, TopologyType.Object);
 
         }
         #endregion

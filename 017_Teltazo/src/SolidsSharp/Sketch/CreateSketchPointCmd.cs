@@ -61,14 +61,14 @@ namespace Teltazo.SolidsSharp.Sketch
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
             var sketch = SketchExec.Sketch;
-            var sketchPoint = new IwSketchPointEdge(sketch, IwSketchEdgeClassification.sketchPath);
+            var sketchPoint = new IwSketchPointEdge(sketch, IwSketchEdgeClassification.StandardCurve);
             var startSketchPoint = GetOrCreateSketchVertex(sketch, Point);
             sketchPoint.AddSketchVertex(startSketchPoint);
             // Unique IDs are generated before the point edge's GUID is read into NewEdgeIDs.
             sketch.IDMappersGenerateUniqueIDs();
             NewEdgeIDs.Add(sketchPoint.UniqueGUID);
 
-            var result = new GeomCommandExecutionResult(GeomOperationTypes.update);
+            var result = new GeomCommandExecutionResult(GeomOperationTypes.Geometry);
 
             // The vertex is selected, not the point edge that wraps it.
             var newselection = AbstractSketchSelection.CreateSelection(SketchExec, startSketchPoint);

@@ -117,7 +117,7 @@ namespace Teltazo.SolidsSharp.Sketch
             newSelIds.Add(constraint.m_uniqueID);
          }
 
-         return FinishExecuteInternal(newSelIds, TopologyType.kSketchVertex);
+         return FinishExecuteInternal(newSelIds, TopologyType.Vertex);
       }
    }
 }

@@ -109,7 +109,7 @@ namespace Teltazo.SolidsSharp.Sketch
                // A value of -1.0 with false leaves the position along the edge unfixed. The
                // midpoint commands instead pass 0.5 with true.
                IwSketchConstraint constraint =
-                  new IwSketchConstraint(IwConstraintType.kConstraintOnEdge,
+                  new IwSketchConstraint(IwConstraintType.PointOn,
                                          sketch,
                                          sketch.GetVertexFromGuid(vertexID),
                                          edge,
@@ -125,7 +125,7 @@ namespace Teltazo.SolidsSharp.Sketch
             if (edge is IwSketchCircleEdge || edge is IwSketchArcEdge)
             {
                IwSketchConstraint constraint =
-                  new IwSketchConstraint(IwConstraintType.kConstraintOnArc,
+                  new IwSketchConstraint(IwConstraintType.PointOn,
                                          sketch,
                                          sketch.GetVertexFromGuid(vertexID),
                                          edge,
@@ -139,7 +139,7 @@ namespace Teltazo.SolidsSharp.Sketch
             }
          }
 
-         return FinishExecuteInternal(newSelIds, TopologyType.kSketchVertex);
+         return FinishExecuteInternal(newSelIds, TopologyType.Vertex);
       }
 
       /// <summary>
@@ -161,7 +161,7 @@ namespace Teltazo.SolidsSharp.Sketch
       {
          IwAssert.Fails();
          
-         return GeomOperationTypes.kOperationFailed;
+         return GeomOperationTypes.Error;
       }
    }
 }

@@ -61,7 +61,7 @@ namespace Teltazo.SolidsSharp.Sketch
             // N vertices give N-1 segments; fewer than two vertices create no edge.
             for (int i = 0; i < vertices.Size - 1; i++)
             {
-                IwSketchEdge edge = new IwSketchLineEdge( sketch, IwSketchEdgeClassification.Normal );
+                IwSketchEdge edge = new IwSketchLineEdge( sketch, IwSketchEdgeClassification.StandardCurve );
                 edge.AddSketchVertex( vertices[i] );
                 edge.AddSketchVertex( vertices[i + 1] );
                 NewEdgeIDs.Add( edge.UniqueGUID );
@@ -129,7 +129,7 @@ namespace Teltazo.SolidsSharp.Sketch
                         dist = length / 5.0;
                     }
                     IwVector3d location = avg + dist * dir;
-                    IwSketchDimension newDimension = new IwSketchDimension( IwConstraintType.Distance, sketch, NewEdge, length, location );
+                    IwSketchDimension newDimension = new IwSketchDimension( IwConstraintType.PointsDistanceDimension, sketch, NewEdge, length, location );
                 }
                 // Uses the possibly rounded length from above; a segment that is exactly
                 // horizontal or vertical within 1e-12 gets that constraint.
@@ -145,7 +145,7 @@ namespace Teltazo.SolidsSharp.Sketch
                     }
                 }
             }
-            GeomCommandExecutionResult returnVal = new GeomCommandExecutionResult( GeomOperationTypes.GeometryAffectingChanges );
+            GeomCommandExecutionResult returnVal = new GeomCommandExecutionResult( GeomOperationTypes.Geometry );
             // NewEdges[0] must exist; a list of fewer than two vertices makes this index fail.
             AbstractSketchSelection selection = AbstractSketchSelection.CreateSelection( SketchExec, NewEdges[0] );
             for (int i = 1; i < NewEdges.Size; i++)

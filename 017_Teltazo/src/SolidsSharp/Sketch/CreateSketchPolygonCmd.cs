@@ -45,7 +45,7 @@ namespace Teltazo.SolidsSharp.Sketch
             set => SetValue("NumberOfSides", value, true);
         }
 
-        [DistanceParam(DistanceUnits.current, Title = "Radius", Min = 0.00001,
+        [DistanceParam(DistanceUnits.Relative, Title = "Radius", Min = 0.00001,
             Default = 100.0)]
         [DialogDefaultable]
         public Distance PolyRadius
@@ -58,7 +58,7 @@ namespace Teltazo.SolidsSharp.Sketch
             }
         }
 
-        [AngleParam(AngleUnits.degree, Title = "Rotation Angle", Min = -360000.0,
+        [AngleParam(AngleUnits.Degrees, Title = "Rotation Angle", Min = -360000.0,
             Max = 360000.0, Default = 0.0, Inc = 3.0)]
         [DialogDefaultable]
         public Angle PolyAngle
@@ -143,8 +143,8 @@ namespace Teltazo.SolidsSharp.Sketch
                 for(var idx=0;idx < vertices.Size; ++idx) 
                 {
                     var newpt = vertices[idx];
-                    var newline = new IwSketchLineEdge(sketch, IwSketchEdgeClassification.sketchPath);
-                    newline.Classification = IwSketchEdgeClassification.sketchConstruction;
+                    var newline = new IwSketchLineEdge(sketch, IwSketchEdgeClassification.StandardCurve);
+                    newline.Classification = IwSketchEdgeClassification.ConstructionCurve;
                     newline.AddSketchVertex(c);
                     newline.AddSketchVertex(newpt);
                     lines.Add(newline);
@@ -158,14 +158,14 @@ namespace Teltazo.SolidsSharp.Sketch
 
             for(var i = 1; i < NumberOfSides; ++i)
             {
-                var newline = new IwSketchLineEdge( sketch, IwSketchEdgeClassification.sketchPath);
+                var newline = new IwSketchLineEdge( sketch, IwSketchEdgeClassification.StandardCurve);
                 newline.AddSketchVertex(vertices[i-1]);
                 newline.AddSketchVertex(vertices[i]);
                 edges.Add(newline); 
             }
 
             // The closing edge runs from the last vertex to the first and completes the loop.
-            var firstlast = new IwSketchLineEdge(sketch, IwSketchEdgeClassification.sketchPath);
+            var firstlast = new IwSketchLineEdge(sketch, IwSketchEdgeClassification.StandardCurve);
             firstlast.AddSketchVertex(vertices.LastElement);
             firstlast.AddSketchVertex(vertices.FirstElement);
             edges.Add(firstlast);
@@ -178,7 +178,7 @@ namespace Teltazo.SolidsSharp.Sketch
             for (var i = 1; i < lines.Size; ++i)
                 _ = new IwSketchConstraint(IwConstraintType.Equal, sketch, lines.FirstElement, lines[i]);
             
-            var result = new GeomCommandExecutionResult(GeomOperationTypes.update);
+            var result = new GeomCommandExecutionResult(GeomOperationTypes.Geometry);
 
             var newselection = AbstractSketchSelection.CreateSelection(SketchExec, edges.FirstElement);
             for (int i = 1; i < edges.Size; ++i)

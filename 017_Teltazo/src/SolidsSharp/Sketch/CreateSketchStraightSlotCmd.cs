@@ -48,8 +48,8 @@ namespace Teltazo.SolidsSharp.Sketch
         }
 
 
-        [DistanceParam(DistanceUnits.current, Title = "Slot Width", Min = 0.0001,
-            Default = 100.0, ControlFlags =  ParameterControlTypes.live)]
+        [DistanceParam(DistanceUnits.Relative, Title = "Slot Width", Min = 0.0001,
+            Default = 100.0, ControlFlags =  ParameterControlTypes.None)]
         [DialogDefaultable]
         public Distance SlotWidth
         {
@@ -61,8 +61,8 @@ namespace Teltazo.SolidsSharp.Sketch
             }
         }
 
-        [DistanceParam(DistanceUnits.current, Title = "Slot Height", Min = 0.0001,
-            Default = 100.0, ControlFlags = ParameterControlTypes.live)]
+        [DistanceParam(DistanceUnits.Relative, Title = "Slot Height", Min = 0.0001,
+            Default = 100.0, ControlFlags = ParameterControlTypes.None)]
         [DialogDefaultable]
         public Distance SlotHeight
         {
@@ -107,10 +107,10 @@ namespace Teltazo.SolidsSharp.Sketch
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
             var sketch = SketchExec.Sketch;
-            IwSketchEdge lineA = new IwSketchLineEdge(sketch, IwSketchEdgeClassification.sketchPath);
-            IwSketchEdge lineB = new IwSketchLineEdge(sketch, IwSketchEdgeClassification.sketchPath);
-            IwSketchEdge arcToLineA = new IwSketchArcEdge(sketch, IwSketchEdgeClassification.sketchPath);
-            IwSketchEdge arcToLineB = new IwSketchArcEdge(sketch, IwSketchEdgeClassification.sketchPath);
+            IwSketchEdge lineA = new IwSketchLineEdge(sketch, IwSketchEdgeClassification.StandardCurve);
+            IwSketchEdge lineB = new IwSketchLineEdge(sketch, IwSketchEdgeClassification.StandardCurve);
+            IwSketchEdge arcToLineA = new IwSketchArcEdge(sketch, IwSketchEdgeClassification.StandardCurve);
+            IwSketchEdge arcToLineB = new IwSketchArcEdge(sketch, IwSketchEdgeClassification.StandardCurve);
 
             var startSketchPoint = GetOrCreateSketchVertex(sketch, StartPoint);
             var endSketchPoint = GetOrCreateSketchVertex(sketch, EndPoint);
@@ -146,13 +146,13 @@ namespace Teltazo.SolidsSharp.Sketch
             arcToLineA.AddSketchVertex(startSketchPoint);
             arcToLineA.AddSketchVertex(sketchPoint2a);
             arcToLineA.Radius = m_height;
-            arcToLineA.Orientation = IwOrientationType.iw_right;
+            arcToLineA.Orientation = IwOrientationType.OppositeOrientation;
 
             arcToLineB.AddSketchVertex(sketchPoint2b);
             arcToLineB.AddSketchVertex(endSketchPoint);
             arcToLineB.AddSketchVertex(sketchPoint1b);
             arcToLineB.Radius = m_height;
-            arcToLineB.Orientation = IwOrientationType.iw_right;
+            arcToLineB.Orientation = IwOrientationType.OppositeOrientation;
 
             // With RemoveConstraints set, no parallel or tangent constraints and no construction
             // centre line are created.
@@ -164,10 +164,10 @@ namespace Teltazo.SolidsSharp.Sketch
                 _ = new IwSketchConstraint(IwConstraintType.Tangent, sketch, lineA, arcToLineB);
                 _ = new IwSketchConstraint(IwConstraintType.Tangent, sketch, lineB, arcToLineB);
 
-                IwSketchEdge swmhLine = new IwSketchLineEdge(sketch, IwSketchEdgeClassification.sketchPath);
+                IwSketchEdge swmhLine = new IwSketchLineEdge(sketch, IwSketchEdgeClassification.StandardCurve);
                 // The construction line from start to end keeps the slot's centre axis available
                 // for later constraints.
-                swmhLine.Classification = IwSketchEdgeClassification.sketchConstruction;
+                swmhLine.Classification = IwSketchEdgeClassification.ConstructionCurve;
                 swmhLine.AddSketchVertex(startSketchPoint);
                 swmhLine.AddSketchVertex(endSketchPoint);
                 NewEdgeIDs.Add(swmhLine.UniqueGUID);
@@ -185,7 +185,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 NewEdgeIDs.Add(crv.UniqueGUID);
             }
             
-            var result = new GeomCommandExecutionResult(GeomOperationTypes.update);
+            var result = new GeomCommandExecutionResult(GeomOperationTypes.Geometry);
 
             // The selection covers the four outline edges, not the construction line.
             var newselection = AbstractSketchSelection.CreateSelection(SketchExec, curves[0]);

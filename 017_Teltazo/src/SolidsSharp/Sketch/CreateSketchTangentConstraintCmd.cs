@@ -124,7 +124,7 @@ namespace Teltazo.SolidsSharp.Sketch
                   {
                      foreach (IwSketchConstraint constraint in vertex.Constraints)
                      {
-                        if (constraint.ConstraintType == IwConstraintType.kConstraintOnArc &&
+                        if (constraint.ConstraintType == IwConstraintType.PointOn &&
                             constraint.Edges[0].IsCircleOrArc == true)
                         {
                            addConstraint = true;
@@ -141,13 +141,13 @@ namespace Teltazo.SolidsSharp.Sketch
                   {
                      foreach (IwSketchConstraint constraint in vertex.Constraints)
                      {
-                        if (constraint.ConstraintType == IwConstraintType.kConstraintOnArc &&
+                        if (constraint.ConstraintType == IwConstraintType.PointOn &&
                             constraint.Edges[0].IsCircleOrArc == true)
                         {
                            addConstraint = true;
                         }
 
-                        if (constraint.ConstraintType == IwConstraintType.kConstraintOnEdge &&
+                        if (constraint.ConstraintType == IwConstraintType.PointOn &&
                             constraint.Edges[0].IsLine == true)
                         {
                            addConstraint = true;
@@ -189,7 +189,7 @@ namespace Teltazo.SolidsSharp.Sketch
             IwAssert.Fails();
          }
 
-         return FinishExecuteInternal(newSelIds, TopologyType.kSketchVertex);
+         return FinishExecuteInternal(newSelIds, TopologyType.Vertex);
       }
    }
 }

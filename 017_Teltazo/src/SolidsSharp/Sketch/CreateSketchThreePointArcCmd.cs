@@ -65,7 +65,7 @@ namespace Teltazo.SolidsSharp.Sketch
         [PersistedField(3)]
         public IwSketchVertexCreationInfo EndPoint;
 
-        [DistanceParam(DistanceUnits.current, Default = 100.0, Min = 0.00001, Title = "Arc Radius")]
+        [DistanceParam(DistanceUnits.Relative, Default = 100.0, Min = 0.00001, Title = "Arc Radius")]
         [DialogDefaultable]
         public Distance ArcRadius
         {
@@ -108,7 +108,7 @@ namespace Teltazo.SolidsSharp.Sketch
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
             var sketch = SketchExec.Sketch;
-            var arc = new IwSketchArcEdge(sketch, IwSketchEdgeClassification.sketchPath);
+            var arc = new IwSketchArcEdge(sketch, IwSketchEdgeClassification.StandardCurve);
             // The arc's ID is recorded before the fit, so it is already listed if the method
             // returns failed.
             NewEdgeIDs.Add(arc.UniqueGUID);
@@ -125,7 +125,7 @@ namespace Teltazo.SolidsSharp.Sketch
             if (!FitOk)
             {
                 IwAssert.Fails();
-                return new GeomCommandExecutionResult(GeomOperationTypes.failed);
+                return new GeomCommandExecutionResult(GeomOperationTypes.Error);
             }
 
             // The center vertex is created with the arc's ID so that it belongs to this arc.
@@ -146,14 +146,14 @@ namespace Teltazo.SolidsSharp.Sketch
             arc.Radius = newRadius;
             ArcRadius = new Distance(newRadius);
 
-            arc.Orientation = IwOrientationType.iw_right;
+            arc.Orientation = IwOrientationType.OppositeOrientation;
             arc.UpdateCurve();
             var curve = arc.Curve;
 
             if (curve == null)
             {
                 IwAssert.Fails();
-                return new GeomCommandExecutionResult(GeomOperationTypes.failed);
+                return new GeomCommandExecutionResult(GeomOperationTypes.Error);
             }
 
             bool testhit;
@@ -168,7 +168,7 @@ namespace Teltazo.SolidsSharp.Sketch
             var testErr = MiddlePoint.Point.DistanceBetween(testclospt);
             if (!testhit)
             {
-                arc.Orientation = IwOrientationType.iw_left;
+                arc.Orientation = IwOrientationType.SameOrientation;
                 // The old curve is disposed and cleared so that UpdateCurve rebuilds it with the
                 // new orientation.
                 arc.Curve?.Dispose();
@@ -182,7 +182,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 }
             }
 
-            var result = new GeomCommandExecutionResult(GeomOperationTypes.update);
+            var result = new GeomCommandExecutionResult(GeomOperationTypes.Geometry);
 
             var newselection = AbstractSketchSelection.CreateSelection(SketchExec, arc);
             result.NewSelection = newselection;
@@ -190,12 +190,12 @@ namespace Teltazo.SolidsSharp.Sketch
             // A left-oriented arc is changed to right orientation with the endpoint order
             // reversed. This gives the same geometry while keeping every created arc
             // right-oriented.
-            if (arc.Orientation == IwOrientationType.iw_left)
+            if (arc.Orientation == IwOrientationType.SameOrientation)
             {
-                arc.Orientation = IwOrientationType.iw_right;
+                arc.Orientation = IwOrientationType.OppositeOrientation;
                 var arcVertices = ((IwSketchSubObject)arc).Vertices;
                 for (var idx = 0; idx < arcVertices.Size; ++idx)
-                    arc.UnlinkObjects(arcVertices[idx], IwObjectRelationType.iw_OWNS);
+                    arc.UnlinkObjects(arcVertices[idx], IwObjectRelationType.Child);
                 arc.AddSketchVertex(end);
                 arc.AddSketchVertex(arcCenter);
                 arc.AddSketchVertex(start);
@@ -208,9 +208,9 @@ namespace Teltazo.SolidsSharp.Sketch
                 _ = new IwSketchConstraint(IwConstraintType.Tangent, sketch, end);
                 // Tangency only takes effect after the solver runs; if the solve fails, the whole
                 // command reports failure.
-                if (GlobalCallback.SketchLoadConstraintsAndSolve(SketchExec.Sketch) != SolverResultFlag.Success)
+                if (GlobalCallback.SketchLoadConstraintsAndSolve(SketchExec.Sketch) != SolverResultFlag.Ok)
                 {
-                    result = new GeomCommandExecutionResult(GeomOperationTypes.failed);
+                    result = new GeomCommandExecutionResult(GeomOperationTypes.Error);
                     return result;
                 }
             }
@@ -227,7 +227,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 var textPoint = arcCenter.Point + linevec + normal * pixelSize * 60d;
                 var vertices = new IwTArray<IwSketchVertex>();
                 var edges = new IwTArray<IwSketchEdge> {arc};
-                _ = new IwSketchDimension(sketch, edges, vertices, textPoint, IwConstraintType.iw_radius, newRadius);
+                _ = new IwSketchDimension(sketch, edges, vertices, textPoint, IwConstraintType.RadialDimension, newRadius);
             }
 
             return result;

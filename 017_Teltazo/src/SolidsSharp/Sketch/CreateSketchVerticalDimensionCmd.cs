@@ -56,7 +56,7 @@ namespace Teltazo.SolidsSharp.Sketch
         /// <summary>
         /// Shown in the dialog in inches with a default of 100 and a step of 1.
         /// </summary>
-        [DistanceParam(DistanceUnits.eIN, Title = "Vertical Dist.", Default = 100.0, Inc = 1.0), DialogDefaultable]
+        [DistanceParam(DistanceUnits.Inches, Title = "Vertical Dist.", Default = 100.0, Inc = 1.0), DialogDefaultable]
         public Distance Distance
         {
             get
@@ -110,7 +110,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
             // The value passed to the solver is in the property's units, while GetDimensionValue
             // reports universal units.
-            IwSketchDimension newDim = new IwSketchDimension(sketch, startVert, endVert, Position, IwConstraintType.eVerticalDistanceConstraint, Distance.DistanceInUnits);
+            IwSketchDimension newDim = new IwSketchDimension(sketch, startVert, endVert, Position, IwConstraintType.VerticalDimension, Distance.DistanceInUnits);
 
             return FinishExecuteInternalCreateDimension(newDim.UniqueGUID);
         }

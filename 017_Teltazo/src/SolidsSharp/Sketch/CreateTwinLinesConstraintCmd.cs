@@ -86,7 +86,7 @@ namespace Teltazo.SolidsSharp.Sketch
             //Edges are picked in reverse order for constraints!
             for (int i = 1; i < EdgeIDs.Size; i++)
             {
-                IwSketchConstraint newTangentConstraint = new IwSketchConstraint(IwConstraintType.Twin, sk,
+                IwSketchConstraint newTangentConstraint = new IwSketchConstraint(IwConstraintType.TwinLines, sk,
                     sk.GetEdgeFromGuid(EdgeIDs.FirstElement),
                     sk.GetEdgeFromGuid(EdgeIDs[i]));
 
@@ -94,7 +94,7 @@ namespace Teltazo.SolidsSharp.Sketch
             }
 
             // All the new constraint ids are passed on together as one result.
-            return FinishExecuteInternal(newConstraintIds, TopologyType.Sketch);
+            return FinishExecuteInternal(newConstraintIds, TopologyType.Object);
         }
         #endregion
 

@@ -1,5 +1,6 @@
 using System;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SubCommands;
 
 namespace Teltazo.SolidsSharp.Sketch
@@ -11,10 +12,10 @@ namespace Teltazo.SolidsSharp.Sketch
   [Teltazo.SolidsSharp.Core.Persistence.PersistedContract("psiw.solidsharp.sketch.editsketchangledimensioncmd", 1)]
   public class EditSketchAngleDimensionCmd : AbstractInteractiveSketchingCmd
   {
-    [Core.Persistence.PersistedFieldAttribute(1)]
+    [PersistedFieldAttribute(1)]
     private Guid m_dimensionID;
 
-    [Core.Persistence.PersistedFieldAttribute(2)]
+    [PersistedFieldAttribute(2)]
     private string m_equationString;
 
     public Guid DimensionID
@@ -52,10 +53,10 @@ namespace Teltazo.SolidsSharp.Sketch
       return new Uri("avares://PowerSurfacingStudio/Resources/Sketch/angle_constraint_32.png");
     }
 
-    [Core.Persistence.PersistedFieldAttribute(3)]
+    [PersistedFieldAttribute(3)]
     private double m_undoValue;
 
-    [Core.Persistence.PersistedFieldAttribute(4)]
+    [PersistedFieldAttribute(4)]
     private string m_undoEquationString;
 
     public override void SetValue(double newAngleDeg)
@@ -131,7 +132,7 @@ namespace Teltazo.SolidsSharp.Sketch
         dim.Equation = null;
       }
       // Unlike the distance edit, this does not call Invalidate on the solved constraints.
-      return new GeomCommandExecutionResult(GeomOperationTypes.RenderDatabase | GeomOperationTypes.Selection);
+      return new GeomCommandExecutionResult(GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.SelectionChange);
     }
 
     protected override bool CanUpdateInPlace()
@@ -144,7 +145,7 @@ namespace Teltazo.SolidsSharp.Sketch
       var dim = SketchExec.Sketch.GetDimensionFromGuid(DimensionID);
       dim.Value = m_undoValue;
       dim.Equation = m_undoEquationString;
-      return GeomOperationTypes.RenderDatabase | GeomOperationTypes.Selection;
+      return GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.SelectionChange;
     }
   }
 }

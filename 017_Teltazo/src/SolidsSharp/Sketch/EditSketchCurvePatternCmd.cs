@@ -42,7 +42,7 @@ namespace Teltazo.SolidsSharp.Sketch
         /// <summary>
         /// Curve Pattern Type
         /// </summary>
-        [Param(Default = IwCurvePatternCreationType.StartAndEndPoint, Title = "Curve Pattern Type:")]
+        [Param(Default = IwCurvePatternCreationType.TranslateOnly, Title = "Curve Pattern Type:")]
         [DialogDefaultable]
         public IwCurvePatternCreationType CurvePatternType
         {

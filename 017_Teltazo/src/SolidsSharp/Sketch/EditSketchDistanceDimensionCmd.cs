@@ -1,5 +1,6 @@
 using System;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SubCommands;
 
 namespace Teltazo.SolidsSharp.Sketch
@@ -11,10 +12,10 @@ namespace Teltazo.SolidsSharp.Sketch
   [Teltazo.SolidsSharp.Core.Persistence.PersistedContract("psiw.solidsharp.sketch.editsketchdistancedimensioncmd", 1)]
   public class EditSketchDistanceDimensionCmd : AbstractInteractiveSketchingCmd
   {
-    [Core.Persistence.PersistedFieldAttribute(1)]
+    [PersistedFieldAttribute(1)]
     private Guid m_dimensionID;
 
-    [Core.Persistence.PersistedFieldAttribute(2)]
+    [PersistedFieldAttribute(2)]
     private string m_equationString;
 
     public Guid DimensionID
@@ -51,10 +52,10 @@ namespace Teltazo.SolidsSharp.Sketch
       return new Uri("avares://PowerSurfacingStudio/Resources/Sketch/dimension_constraint_32.png");
     }
 
-    [Core.Persistence.PersistedFieldAttribute(3)]
+    [PersistedFieldAttribute(3)]
     private double m_undoValue;
 
-    [Core.Persistence.PersistedFieldAttribute(4)]
+    [PersistedFieldAttribute(4)]
     private string m_undoEquationString;
 
     public override void SetValue(double newDimensionDistance)
@@ -123,7 +124,7 @@ namespace Teltazo.SolidsSharp.Sketch
       if (dim == null)
       {
         IwAssert.Fails();
-        return new GeomCommandExecutionResult(GeomOperationTypes.RenderDatabase | GeomOperationTypes.Selection);
+        return new GeomCommandExecutionResult(GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.SelectionChange);
       }
       // The prior value and equation are saved before being replaced, so undo can restore both.
       m_undoValue = dim.Value;
@@ -160,9 +161,9 @@ namespace Teltazo.SolidsSharp.Sketch
       }
 
       // The sketch must be solved again because the dimension value changed.
-      SketchExec.Invalidate(ValidationTypes.SketchConstraintsSolved);
+      SketchExec.Invalidate(ValidationTypes.SketchConstraints);
 
-      return new GeomCommandExecutionResult(GeomOperationTypes.RenderDatabase | GeomOperationTypes.Selection);
+      return new GeomCommandExecutionResult(GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.SelectionChange);
     }
 
     protected override bool CanUpdateInPlace()
@@ -175,7 +176,7 @@ namespace Teltazo.SolidsSharp.Sketch
       var dim = SketchExec.Sketch.GetDimensionFromGuid(DimensionID);
       dim.Value = m_undoValue;
       dim.Equation = m_undoEquationString;
-      return GeomOperationTypes.RenderDatabase | GeomOperationTypes.Selection;
+      return GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.SelectionChange;
     }
   }
 }

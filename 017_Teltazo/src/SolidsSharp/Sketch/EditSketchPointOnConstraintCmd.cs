@@ -1,5 +1,6 @@
 using System;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SubCommands;
 
 namespace Teltazo.SolidsSharp.Sketch
@@ -15,7 +16,7 @@ namespace Teltazo.SolidsSharp.Sketch
     /// The constraint is held by Guid, so the command still finds it after the sketch is reloaded
     /// from a stream.
     /// </summary>
-    [Core.Persistence.PersistedFieldAttribute(1)]
+    [PersistedFieldAttribute(1)]
     private Guid m_constraintID;
 
     public Guid ConstraintID
@@ -48,10 +49,10 @@ namespace Teltazo.SolidsSharp.Sketch
       return new Uri("avares://PowerSurfacingStudio/Resources/Sketch/dimension_constraint_32.png");
     }
 
-    [Core.Persistence.PersistedFieldAttribute(2)]
+    [PersistedFieldAttribute(2)]
     private double m_undoValue;
 
-    [Core.Persistence.PersistedFieldAttribute(3)]
+    [PersistedFieldAttribute(3)]
     private bool m_undoFixedValue;
 
     public EditSketchPointOnConstraintCmd()
@@ -129,7 +130,7 @@ namespace Teltazo.SolidsSharp.Sketch
       if (pointonCstr == null)
       {
         IwAssert.Fails();
-        return new GeomCommandExecutionResult(GeomOperationTypes.RenderDatabase | GeomOperationTypes.Selection);
+        return new GeomCommandExecutionResult(GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.SelectionChange);
       }
       // The old value and fixed flag are saved before they are overwritten, so undo can put back
       // exactly what was there.
@@ -140,8 +141,8 @@ namespace Teltazo.SolidsSharp.Sketch
 
       // Changing a constraint value makes the solved state stale, so the sketch must be solved
       // again.
-      SketchExec.Invalidate(ValidationTypes.SketchConstraintsSolved);
-      return new GeomCommandExecutionResult(GeomOperationTypes.RenderDatabase | GeomOperationTypes.Selection);
+      SketchExec.Invalidate(ValidationTypes.SketchConstraints);
+      return new GeomCommandExecutionResult(GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.SelectionChange);
     }
 
     protected override bool CanUpdateInPlace()
@@ -154,7 +155,7 @@ namespace Teltazo.SolidsSharp.Sketch
       var pointonCstr = SketchExec.Sketch.GetConstraintFromGuid(ConstraintID);
       pointonCstr.Value = m_undoValue;
       pointonCstr.ValueIsConstant = m_undoFixedValue;
-      return GeomOperationTypes.RenderDatabase | GeomOperationTypes.Selection;
+      return GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.SelectionChange;
     }
   }
 }

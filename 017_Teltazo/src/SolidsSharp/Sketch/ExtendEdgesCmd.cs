@@ -1,6 +1,7 @@
 using System;
 using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SubCommands;
 
 namespace Teltazo.SolidsSharp.Sketch
@@ -13,7 +14,7 @@ namespace Teltazo.SolidsSharp.Sketch
   [Teltazo.SolidsSharp.Core.Persistence.PersistedContract("psiw.solidsharp.sketch.extendedgescmd", 1)]
   public class ExtendEdgesCmd : AbstractCreateSketchDimensionCmd
   {
-    [Core.Persistence.PersistedFieldAttribute(1)]
+    [PersistedFieldAttribute(1)]
     private IwTArray<IwSketchVertexCreationInfo> m_trimmingPoints
       = new IwTArray<IwSketchVertexCreationInfo>();
 
@@ -150,7 +151,7 @@ namespace Teltazo.SolidsSharp.Sketch
             // when earlier polyEdges were already extended, so those changes are left in place.
             if (firstEdge == null || lastSectionEdge == null)
             {
-              return new GeomCommandExecutionResult(GeomOperationTypes.Failed);
+              return new GeomCommandExecutionResult(GeomOperationTypes.Error);
             }
 
             SketchExec.Sketch.ExtendAndIntersectEdges(firstEdge, lastSectionEdge, sectionEdges, ref predicted,
@@ -264,7 +265,7 @@ namespace Teltazo.SolidsSharp.Sketch
     protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
     {
       UpdateSketchFromUndoStream(SketchExec.Sketch);
-      return GeomOperationTypes.RenderDatabase | GeomOperationTypes.Selection;
+      return GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.SelectionChange;
     }
   }
 }

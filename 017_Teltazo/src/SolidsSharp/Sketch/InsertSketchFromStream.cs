@@ -47,7 +47,7 @@ public class InsertSketchFromStream : AbstractNonInteractiveSketchingCmd
 	// tmpSk only carries the sub-objects that are swapped in, and it is disposed straight
 	// afterwards.
 	tmpSk.Dispose();
-	return new GeomCommandExecutionResult(GeomOperationTypes.Edit);
+	return new GeomCommandExecutionResult(GeomOperationTypes.Geometry);
 
     }
 

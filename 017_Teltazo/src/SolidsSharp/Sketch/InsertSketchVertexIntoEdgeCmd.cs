@@ -45,12 +45,12 @@ namespace Teltazo.SolidsSharp.Sketch
             // rebuild is triggered.
             if (EdgeUniqueId == Guid.Empty)
             {
-                return new GeomCommandExecutionResult( GeomOperationTypes.StateChanged | GeomOperationTypes.Success );
+                return new GeomCommandExecutionResult( GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.None );
             }
             IwSketchEdge edge = SketchExec.Sketch.GetEdgeFromGuid( EdgeUniqueId );
             if (edge == null)
             {
-                return new GeomCommandExecutionResult( GeomOperationTypes.StateChanged | GeomOperationTypes.Success );
+                return new GeomCommandExecutionResult( GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.None );
             }
             bool InPlane;
             edge.InsertSketchVertexIntoCurveSimple( SketchExec.Sketch, VertexInfo.Point, out InPlane );
@@ -58,9 +58,9 @@ namespace Teltazo.SolidsSharp.Sketch
             // geometry-affecting changes.
             if (InPlane)
             {
-                return new GeomCommandExecutionResult( GeomOperationTypes.StateChanged | GeomOperationTypes.Success );
+                return new GeomCommandExecutionResult( GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.None );
             }
-            return new GeomCommandExecutionResult( GeomOperationTypes.GeometryAffectingChanges );
+            return new GeomCommandExecutionResult( GeomOperationTypes.Geometry );
         }
 
         /// <summary>
@@ -70,7 +70,7 @@ namespace Teltazo.SolidsSharp.Sketch
         protected override GeomOperationTypes UndoInternal( CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack )
         {
             UpdateSketchFromUndoStream( SketchExec.Sketch );
-            return GeomOperationTypes.Refreshed | GeomOperationTypes.Invalidated;
+            return GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.ForceFullUpdate;
         }
     }
 }

@@ -87,7 +87,7 @@ namespace Teltazo.SolidsSharp.Sketch
             // every arc ends up sharing one centre.
             int resultingVertexId = verticesToMerge.FirstElement.m_uniqueID;
             sk.MergeVertices(verticesToMerge);
-            return FinishExecuteInternal(resultingVertexId, TopologyType.SketchVertex);
+            return FinishExecuteInternal(resultingVertexId, TopologyType.Vertex);
         }
         #endregion
 
@@ -98,7 +98,7 @@ namespace Teltazo.SolidsSharp.Sketch
         protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveBack)
         {
             UpdateSketchFromUndoStream(SketchExec.Sketch);
-            return GeomOperationTypes.Edit;
+            return GeomOperationTypes.Geometry;
         }
     }
 }

@@ -90,7 +90,7 @@ namespace Teltazo.SolidsSharp.Sketch
             // The first vertex's id is read before the merge and is reported as the result.
             int resultingVertexId = vertices.FirstElement.m_uniqueID;
             sk.MergeVertices(vertices);
-            return FinishExecuteInternal(resultingVertexId, TopologyType.SketchVertex);
+            return FinishExecuteInternal(resultingVertexId, TopologyType.Vertex);
 
 
         }
@@ -104,7 +104,7 @@ namespace Teltazo.SolidsSharp.Sketch
         protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveBack)
         {
             UpdateSketchFromUndoStream(SketchExec.Sketch);
-            return GeomOperationTypes.Edit;
+            return GeomOperationTypes.Geometry;
         }
 
     }

@@ -49,7 +49,7 @@ namespace Teltazo.SolidsSharp.Sketch
         }
 
         [DialogDefaultable]
-        [Param(Title = "Fillet Type:", Default = IwVertexFilletType.Sharp)]
+        [Param(Title = "Fillet Type:", Default = IwVertexFilletType.None)]
         public IwVertexFilletType FilletType
         {
             get { return GetValue<IwVertexFilletType>("FilletType"); }
@@ -160,7 +160,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 }
             }
 
-            var newSelection = new GeomCommandExecutionResult(GeomOperationTypes.Change);
+            var newSelection = new GeomCommandExecutionResult(GeomOperationTypes.Geometry);
             if (Dimension != null)
             {
                 var selection = AbstractSketchSelection.CreateSelection(SketchExec, Dimension);
@@ -174,7 +174,7 @@ namespace Teltazo.SolidsSharp.Sketch
             // Undo restores the whole sketch from the snapshot written at the start of Execute.
             UpdateSketchFromUndoStream(SketchExec.Sketch);
 
-            return GeomOperationTypes.Change;
+            return GeomOperationTypes.Geometry;
         }
 
         public override void UpdateCommandIfInvalid()

@@ -107,7 +107,7 @@ namespace Teltazo.SolidsSharp.Sketch
                             var edge = sketchEdges[i];
                             var direction = indicies[i];
 
-                            if(edge.EdgeType != IwSketchEdgeType.ArcEdge)
+                            if(edge.EdgeType != IwSketchEdgeType.Arc)
                             {
                                 IwVector3d pToKeep = IwVector3d.Zero;
                                 // Direction 0 means the edge starts at this vertex, so the kept
@@ -189,7 +189,7 @@ namespace Teltazo.SolidsSharp.Sketch
                             // The third point is the midpoint of the old arc, so the new
                             // three-point arc follows the same curve between the two new
                             // endpoints.
-                            vertData.Add(new IwSketchVertexCreationInfo(midPoint, hardEdge.UniqueGUID, TopologyType.None));
+                            vertData.Add(new IwSketchVertexCreationInfo(midPoint, hardEdge.UniqueGUID, TopologyType.Unknown));
 
                             var cmd = new CreateSketchThreePointArcCmd(SketchExec, vertData);
                             cmd.CreateTangentArc = true;
@@ -254,7 +254,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
                 if (newDims.Size > 1)
                 {
-                    var tangentCommand = new IwSketchConstraint(IwConstraintType.TangencyGroup, SketchExec.Sketch, newDims);
+                    var tangentCommand = new IwSketchConstraint(IwConstraintType.Tangent, SketchExec.Sketch, newDims);
                 }
 
 
@@ -264,7 +264,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 {
                     foreach (var e in fV.Edges)
                     {
-                        if (e.EdgeType == IwSketchEdgeType.ArcEdge)
+                        if (e.EdgeType == IwSketchEdgeType.Arc)
                         {
                             e.Dispose();
                         }
@@ -280,7 +280,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
                 SketchExec.Sketch.CleanupInvalidObjects();
             }
-            return new GeomCommandExecutionResult(GeomOperationTypes.Change);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Geometry);
         }
 	} 
 }

@@ -101,11 +101,11 @@ namespace Teltazo.SolidsSharp.Sketch
          for (int i = 0; i < edges.Size; ++i)
          {
             // Every selected edge is set to construction, whatever its current classification.
-            edges[i].Classification = IwSketchEdgeClassification.kConstruction;
+            edges[i].Classification = IwSketchEdgeClassification.ConstructionCurve;
          }
 
          // A null ID list is passed, so no ID-based selection is created.
-         return FinishExecuteInternal((IwTArray<int>)null, TopologyType.kSketchEdge);
+         return FinishExecuteInternal((IwTArray<int>)null, TopologyType.Edge);
       }
    }
 }

@@ -104,11 +104,11 @@ namespace Teltazo.SolidsSharp.Sketch
          {
             // Every selected edge is set to standard, including edges that are already standard;
             // setting the same value again is harmless.
-            edges[i].Classification = IwSketchEdgeClassification.kStandardEdge;
+            edges[i].Classification = IwSketchEdgeClassification.StandardCurve;
          }
 
          // A null ID list is passed, so no new selection is built from IDs.
-         return FinishExecuteInternal((IwTArray<int>)null, TopologyType.kSketchEdge);
+         return FinishExecuteInternal((IwTArray<int>)null, TopologyType.Edge);
       }
    }
 }

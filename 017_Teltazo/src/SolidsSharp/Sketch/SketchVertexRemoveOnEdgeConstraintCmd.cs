@@ -110,12 +110,12 @@ namespace Teltazo.SolidsSharp.Sketch
             {
                // Line edges use OnEdge and circles or arcs use OnArc, so both kinds count as "on
                // edge" here.
-               if ( (constraint.ConstraintType == IwConstraintType.kConstraintOnEdge) ||
-                    (constraint.ConstraintType == IwConstraintType.kConstraintOnArc))
+               if ( (constraint.ConstraintType == IwConstraintType.PointOn) ||
+                    (constraint.ConstraintType == IwConstraintType.PointOn))
                {
                   // The vertex is unlinked as an input reference before disposal, so the
                   // constraint no longer points at it.
-                  constraint.UnlinkObjects(vertex, IwObjectRelationType.kInputReference);
+                  constraint.UnlinkObjects(vertex, IwObjectRelationType.InputReference);
 
                   //remove the constraint from the sketch
                   constraint.Dispose();
@@ -129,7 +129,7 @@ namespace Teltazo.SolidsSharp.Sketch
          }
 
          // The empty list is passed with kSketchVertex as the topology type.
-         return FinishExecuteInternal(newSelIds, TopologyType.kSketchVertex);
+         return FinishExecuteInternal(newSelIds, TopologyType.Vertex);
       }
    }
 }

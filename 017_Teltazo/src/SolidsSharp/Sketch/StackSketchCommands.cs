@@ -27,7 +27,7 @@ namespace Teltazo.SolidsSharp.Sketch
 		}
 
 		// param - Offset Direction
-		[Param( Title = "Offset Direction Type:", Default = IwOffsetDirectionType.Both ), DialogDefaultable]
+		[Param( Title = "Offset Direction Type:", Default = IwOffsetDirectionType.BothSides ), DialogDefaultable]
 		public IwOffsetDirectionType OffsetDirection
 		{
 			get { return GetValue<IwOffsetDirectionType>( "OffsetDirection" ); }
@@ -43,7 +43,7 @@ namespace Teltazo.SolidsSharp.Sketch
 		}
 
 		// param - Offset Corner
-		[Param( Title = "Offset Corner Type:", Default = IwOffsetCornerType.Arc ), DialogDefaultable]
+		[Param( Title = "Offset Corner Type:", Default = IwOffsetCornerType.FilletCorner ), DialogDefaultable]
 		public IwOffsetCornerType OffsetCorner
 		{
 			get { return GetValue<IwOffsetCornerType>( "OffsetCorner" ); }
@@ -259,7 +259,7 @@ namespace Teltazo.SolidsSharp.Sketch
 				{
 					return ExplodeAndCreateResult( editOffset );
 				}
-				return new GeomCommandExecutionResult( GeomOperationTypes.ModificationComplete | GeomOperationTypes.RepaintWindows ); ;
+				return new GeomCommandExecutionResult( GeomOperationTypes.None | GeomOperationTypes.GraphicalChangeOnly ); ;
 			}
 			// The offset is built from whatever is selected when the command executes.
 			var curves = SketchExec.GetSelectedSubObjects();
@@ -276,7 +276,7 @@ namespace Teltazo.SolidsSharp.Sketch
 				return ExplodeAndCreateResult( offsetID );
 			}
 
-			var result = new GeomCommandExecutionResult( GeomOperationTypes.ModificationComplete | GeomOperationTypes.RepaintWindows );
+			var result = new GeomCommandExecutionResult( GeomOperationTypes.None | GeomOperationTypes.GraphicalChangeOnly );
 
 			var tSelectionsOffset = AbstractSketchSelection.CreateSelection( SketchExec, offsetID ) as SketchPrimitiveSelection;
 			result.NewSelection = tSelectionsOffset;

@@ -102,7 +102,7 @@ namespace Teltazo.SolidsSharp.Sketch
                     DynamicUndoStream = null;
                 }
 
-                diagnosticOp?.Complete(GeomOperationTypes.Change);
+                diagnosticOp?.Complete(GeomOperationTypes.Geometry);
             }
         }
 
@@ -117,7 +117,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 DynamicUndoStream.Dispose();
                 DynamicUndoStream = null;
 
-                diagnosticOp?.Complete(GeomOperationTypes.Change);
+                diagnosticOp?.Complete(GeomOperationTypes.Geometry);
             }
         }
 
@@ -166,13 +166,13 @@ namespace Teltazo.SolidsSharp.Sketch
                         SketchMoveOperation.ExecuteCommand(SketchExec.Sketch);
                     }
 
-                    AbsExec.Invalidate(ValidationTypes.Presentation);
+                    AbsExec.Invalidate(ValidationTypes.None);
 
 
 
-                    return new GeomCommandExecutionResult(GeomOperationTypes.Change);
+                    return new GeomCommandExecutionResult(GeomOperationTypes.Geometry);
                 }
-                else if(SketchExec.CurrentSelection.SelectionType == TopologyType.Geom )
+                else if(SketchExec.CurrentSelection.SelectionType == TopologyType.Unknown )
                 {
                     IwTArray<IwSketchDimension> Dimensions = (SketchExec.CurrentSelection as SketchDimensionSelection).GetSelectedDimensions();
                     Dictionary<System.Guid, IwVector3d> constraintMovements = new Dictionary<System.Guid, IwVector3d>();
@@ -201,7 +201,7 @@ namespace Teltazo.SolidsSharp.Sketch
                     // invalidated, not only the presentation as in the vertex path.
                     AbsExec.Invalidate(ValidationTypes.All);
 
-                    return new GeomCommandExecutionResult(GeomOperationTypes.ConstraintChange);
+                    return new GeomCommandExecutionResult(GeomOperationTypes.Geometry);
                 }
 			}
 
@@ -231,7 +231,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 }
             }
 
-            return GeomOperationTypes.VertexPositionChange;
+            return GeomOperationTypes.Geometry;
         }
 
         /// <summary>
@@ -282,7 +282,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 SketchMoveDimensionsOperation.Update(SketchExec.Sketch);
             }
 
-            return GeomOperationTypes.VertexPositionChange;
+            return GeomOperationTypes.Geometry;
 
         }
 

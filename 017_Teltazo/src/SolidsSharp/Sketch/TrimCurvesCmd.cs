@@ -1,6 +1,7 @@
 using System;
 using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Sketch;
 using Teltazo.SubCommands;
 
@@ -78,7 +79,7 @@ namespace Teltazo.SolidsSharp.Sketch
       }
     }
 
-    [Core.Persistence.PersistedFieldAttribute(1)]
+    [PersistedFieldAttribute(1)]
     private IwTArray<IwSketchVertexCreationInfo> m_trimmingPoints
       = new IwTArray<IwSketchVertexCreationInfo>();
 
@@ -144,13 +145,13 @@ namespace Teltazo.SolidsSharp.Sketch
       {
         IwAssert.Fails();
       }
-      return new GeomCommandExecutionResult(GeomOperationTypes.RenderDatabase | GeomOperationTypes.Selection);
+      return new GeomCommandExecutionResult(GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.SelectionChange);
     }
 
     protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
     {
       UpdateSketchFromUndoStream(SketchExec.Sketch);
-      return GeomOperationTypes.RenderDatabase | GeomOperationTypes.Selection;
+      return GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.SelectionChange;
     }
   }
 }

@@ -90,8 +90,8 @@ namespace Teltazo.SolidsSharp.Sketch
                     {
                         // Only LockDownLine and LockDownCurve constraints are removed, and any
                         // other constraints on the edge stay.
-                        if (existingC.ConstraintType == IwConstraintType.LockDownLine ||
-                            existingC.ConstraintType == IwConstraintType.LockDownCurve)
+                        if (existingC.ConstraintType == IwConstraintType.LockDown ||
+                            existingC.ConstraintType == IwConstraintType.LockDown)
                         {
                             edgeConstraints.Add(existingC);
                         }
@@ -106,7 +106,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
                 }
             // newConstraintIds stays empty, because this command only removes constraints.
-            return FinishExecuteInternal(newConstraintIds, TopologyType.Sketch);
+            return FinishExecuteInternal(newConstraintIds, TopologyType.Object);
         }
         #endregion
 

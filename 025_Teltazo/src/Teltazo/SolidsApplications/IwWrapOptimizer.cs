@@ -728,11 +728,14 @@ namespace Teltazo.SolidsSharp.Applications
       int numFaces = mesh.NumberOfFaces;
       int processorCount = System.Environment.ProcessorCount;
       var partitioner = Partitioner.Create(0, Math.Max(1, numFaces), Math.Max(1, numFaces / processorCount));
+      mesh.SetupFaceVertexStarts();
       var parallelResult = Parallel.ForEach(partitioner, (range) =>
       {
+        IwTArray<int> faceIndices = new IwTArray<int>();
         for (int f = range.Item1; f < range.Item2; ++f)
         {
-          IwIntVector3d faceVertices = mesh.FaceVertices[f];
+          mesh.GetVertexIndicesOfFaceIndex(f, faceIndices);
+          IwIntVector3d faceVertices = new IwIntVector3d(faceIndices[0], faceIndices[1], faceIndices[2]);
           for (int i = 0; i < 3; ++i)
           {
             int fi = faceVertices[i];
@@ -825,11 +828,11 @@ namespace Teltazo.SolidsSharp.Applications
             // values at or below 0.01 skip the blend entirely.
             var a = Math.Exp(-projAmount[ai] * projAmount[ai]);
 
-            qi = Head.Utilities.slerp(qi, vertexPoints[ai].Unitized(), a);
+            qi = Utilities.slerp(qi, vertexPoints[ai].Unitized(), a);
 
-            n = Head.Utilities.slerp(n, normalVecs[ai].Unitized(), a);
+            n = Utilities.slerp(n, normalVecs[ai].Unitized(), a);
 
-            q = Head.Utilities.slerp(q, vertexPoints[ai].Unitized(), a);
+            q = Utilities.slerp(q, vertexPoints[ai].Unitized(), a);
 
           }
 
@@ -848,8 +851,8 @@ namespace Teltazo.SolidsSharp.Applications
             if (hasCrossFields && projAmount[neighborIndex] > 0.01)
             {
               var a = Math.Exp(-projAmount[neighborIndex] * projAmount[neighborIndex]);
-              qj = Head.Utilities.slerp(qj, vertexPoints[neighborIndex].Unitized(), a);
-              n1 = Head.Utilities.slerp(qj, normalVecs[neighborIndex].Unitized(), a);
+              qj = Utilities.slerp(qj, vertexPoints[neighborIndex].Unitized(), a);
+              n1 = Utilities.slerp(qj, normalVecs[neighborIndex].Unitized(), a);
             }
             // Neighbour k is turned by k quarter turns before it is compared.
             IwVector3d q1 = rotate90_by(qj, n1, k);
