@@ -8,7 +8,7 @@ namespace Teltazo.AvaloniaUI;
 /// <summary>
 /// Window that exposes desktop-style members on top of Avalonia.
 /// </summary>
-public class ApplicationWindow : Window
+public partial class ApplicationWindow : Window
 {
     private bool? _dialogResult;
     private Rect restoreBounds;

@@ -835,20 +835,4 @@ internal static partial class BlenderHeadlessRenderer
         public List<BlenderRenderEngineInfo>? Engines { get; set; }
     }
 
-    private sealed partial record BlenderPreparedRender
-    {
-        public BlenderPreparedRender(
-            string BlenderFilePath,
-            BlenderRenderSettings Settings,
-            BlenderRenderJob Job,
-            string JobFilePath,
-            string RenderDirectory)
-        {
-            this.BlenderFilePath = BlenderFilePath;
-            this.Settings = Settings;
-            this.Job = Job;
-            this.JobFilePath = JobFilePath;
-            this.RenderDirectory = RenderDirectory;
-        }
-    }
 }

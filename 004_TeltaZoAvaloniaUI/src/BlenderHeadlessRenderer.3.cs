@@ -16,6 +16,16 @@ namespace Teltazo.AvaloniaUI;
 internal sealed record BlenderRenderProgress(int OverallPercent, string Stage, string Detail,
                                              double? StagePercent = null, string? Device = null, int StageSequence = 0);
 
+/// <summary>
+/// Progress of a turntable run: frames finished of the total, the overall percent, the current
+/// stage and its detail; RemoteBatch is set while a remote batch renders the frames.
+/// </summary>
+internal sealed record TurntableRenderProgress(int CompletedFrames, int TotalFrames, double OverallPercent, string Stage,
+                                               string Detail, string? Device = null)
+{
+    public RemoteBatchProgress? RemoteBatch { get; init; }
+}
+
 internal static partial class BlenderHeadlessRenderer
 {
     private sealed partial record BlenderPreparedRender(string BlenderFilePath, BlenderRenderSettings Settings,

@@ -8,8 +8,6 @@ using PowerSurfacing.Automation;
 
 using Teltazo.SolidsSharp.Core;
 
-using CommandSubsystem = PowerSurfacing.Automation.CommandSubsystem;
-using CommandSubsystemCatalog = PowerSurfacing.Automation.CommandSubsystemCatalog;
 
 namespace Teltazo.AvaloniaUI
 {

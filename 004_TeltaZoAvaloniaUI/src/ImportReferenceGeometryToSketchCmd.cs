@@ -14,7 +14,7 @@ namespace Teltazo.AvaloniaUI
 	[PersistedContract("psiw.avaloniaui.importreferencegeometrytosketchcmd", 1)]
 	public class ImportReferenceGeometryToSketchCmd : AbstractTopLevelCommand
 	{
-		[Param(Title="SelectionList0", Default=false, ControlFlags=ParameterControlTypes.TabJustChanged)]
+		[Param(Title="SelectionList0", Default=false, ControlFlags=ParameterControlTypes.None)]
 		[DialogDefaultable]
 		[field: PersistedField(1)]
 		public bool SelectionList0
@@ -22,7 +22,7 @@ namespace Teltazo.AvaloniaUI
 			get;
 			set;
 		}
-		[Param(Title="Import Operation", Default=IwSketchImportOperation.CreateCopies, ToolTip="Select the operation used to import geometry to the sketch")]
+		[Param(Title="Import Operation", Default=IwSketchImportOperation.Projection, ToolTip="Select the operation used to import geometry to the sketch")]
 		[DialogDefaultable]
 		public IwSketchImportOperation ImportOperation
 		{

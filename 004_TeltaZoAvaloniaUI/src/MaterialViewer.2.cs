@@ -1,7 +1,6 @@
 using ActiproSoftware.UI.Avalonia.Controls.Docking;
 using Teltazo.SolidsSharp.Core;
 using Avalonia.Controls;
-using Avalonia.Controls.DataGrid;
 using Avalonia.Data;
 using Avalonia.Interactivity;
 using SolidWorks.Interop.sldworks;

@@ -10,13 +10,6 @@ namespace Teltazo.AvaloniaUI
 {
     public partial class MaterialViewer : ActiproSoftware.UI.Avalonia.Controls.Docking.ToolWindow
     {
-        /// <summary>
-        /// Custom string format carrying a material identifier during drag-and-drop; drop targets
-        /// must read with this same format object or the dragged data is not found.
-        /// </summary>
-        internal static readonly DataFormat<string> MaterialDragFormat =
-    DataFormat.CreateStringApplicationFormat("PowerSurfacing.MaterialGuid");
-
         public DeleteTheCommand DeleteCommand
         {
             get

@@ -9,7 +9,6 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using System.Text.Json;
 using ActiproSoftware.UI.Avalonia.Controls.Docking;
-using ActiproSoftware.UI.Avalonia.Data.TreeFilter;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SolidsSharp.Polygon;

@@ -3,6 +3,7 @@ namespace Teltazo.AvaloniaUI;
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
 

@@ -5,7 +5,6 @@ namespace Teltazo.AvaloniaUI
 	using Avalonia.Controls;
 	using Avalonia.Input;
 	using Avalonia.Interactivity;
-	using ActiproSoftware.UI.Avalonia.Ribbon;
 	using ActiproSoftware.UI.Avalonia.Controls.Bars;
 
 	using CommandModes;

@@ -1,6 +1,5 @@
 using Teltazo.VPGATopLevelObjects.Diagnostics;
 using ActiproSoftware.UI.Avalonia.Controls.Bars;
-using ActiproSoftware.UI.Avalonia.Controls.Display;
 using Teltazo.CommandModes;
 using Teltazo.SolidsSharp.Applications;
 using Teltazo.SolidsSharp.Brep;

@@ -11,38 +11,9 @@ namespace Teltazo.AvaloniaUI
     /// when its target object is absent, then sends one command, invalidates the object and
     /// repaints every view so the change shows at once.
     /// </summary>
-    public class UISubDModelingCommands
+    public partial class UISubDModelingCommands
     {
-        #region Private Data Members
-
-        private static UiCommand? subdivideAroundHoleCommand;
-        private static UiCommand? subDQuadFillCommand;
-        private static UiCommand? resizeObjectCommand;
-        private static UiCommand? coPlanarEdgeRemovalCommand;
-        private static UiCommand? subDTopoCleanupCommand;
-        private static UiCommand? subDSpinEdgeCommand;
-        #endregion
-
-        #region Private Static Properties
-
-        /// <summary>
-        /// Each of these accessors reads the global state again on every call, so a handler sees
-        /// whichever object is current at the moment of the call.
-        /// </summary>
-        private static VPGASubDObject SubdObject => GlobalObjects.SubD;
-        private static VPGAMeshObject MeshObject =>
-            GlobalObjects.CurrentObject as VPGAMeshObject;
-
-        /// <summary>
-        /// Null when there is no subdivision object or its executive is not a SubDExecutive.
-        /// </summary>
-        private static SubDExecutive? SubdExecutive => GlobalObjects.SubD?.SubDExec as SubDExecutive;
-        private static VPGABrepObject BrepObject => GlobalObjects.Brep;
-        private static BrepExecutive BrepExecutive => BrepObject?.BrepExec as BrepExecutive;
-
-        private static AbsGeometricObject GeomObject => GlobalObjects.CurrentObject;
-
-        #endregion
+        // The command fields and the object/executive accessors are in UISubDModelingCommands.cs.
 
         #region Public Static Sub-D Command Handler Methods
 

@@ -3,7 +3,6 @@ using ActiproSoftware.UI.Avalonia.Controls.Bars;
 using Teltazo;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.SolidsSharp.Core;
-using static Teltazo.SolidsSharp.Core.GCTokens;
 using Teltazo.Imaging;
 using System.Windows.Input;
 using Teltazo.SubCommands;

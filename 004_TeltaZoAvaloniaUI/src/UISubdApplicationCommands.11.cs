@@ -211,10 +211,21 @@ namespace Teltazo.AvaloniaUI
         };
 
         /// <summary>
+        /// Category nodes built so far (keyed by cumulative path) and the KeyShot materials and
+        /// miscellaneous nodes that new categories hang under.
+        /// </summary>
+        private struct MaterialCategoryState
+        {
+            public Dictionary<string, GraphNode> categoryNodes;
+            public GraphNode keyshotMaterials;
+            public GraphNode keyshotMiscellaneous;
+        }
+
+        /// <summary>
         /// The parent path must already be a key in categoryNodes, otherwise the indexer throws.
         /// The new node is stored under parentPath + "/" + name.
         /// </summary>
-        private static GraphNode AddCategoryNode(string parentPath, string name, ref em state)
+        private static GraphNode AddCategoryNode(string parentPath, string name, ref MaterialCategoryState state)
         {
             string path = parentPath + "/" + name;
             var n = new GraphNode(state.categoryNodes[parentPath]);
@@ -222,7 +233,7 @@ namespace Teltazo.AvaloniaUI
             state.categoryNodes[path] = n;
             return n;
         }
-        private static void AddCategoryNodes(string parentPath, string[] names, ref em state)
+        private static void AddCategoryNodes(string parentPath, string[] names, ref MaterialCategoryState state)
         {
             foreach (string name in names)
             {
@@ -236,7 +247,7 @@ namespace Teltazo.AvaloniaUI
         /// then "Metals/Steel" under the KeyShot materials node. A null, empty or all-slash path
         /// returns the miscellaneous node instead of the materials root.
         /// </summary>
-        private static GraphNode GetOrCreateCategoryNode(string requestedPath, ref em state)
+        private static GraphNode GetOrCreateCategoryNode(string requestedPath, ref MaterialCategoryState state)
         {
             // Normalize the slash convention and create one category node per
             // missing path segment below the KeyShot materials node.

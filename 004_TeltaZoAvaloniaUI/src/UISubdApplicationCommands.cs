@@ -15,7 +15,6 @@ using Teltazo.VPGATopLevelObjects;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SubCommands;
 using LDT = Teltazo.VPGATopLevelObjects.Global;
-using SD = Teltazo.SolidsSharp.Defaults;
 using UIGC = Teltazo.SolidsSharp.Core.GlobalCore;
 
 namespace Teltazo.AvaloniaUI

@@ -40,7 +40,7 @@ namespace Teltazo.AvaloniaUI
 
         public ObservableCollection<string> TextFontList { get; set; } 
 
-        [Param(Title = "SelectedTextStyle", Default = IwTextStyleType.kRegular)]
+        [Param(Title = "SelectedTextStyle", Default = IwTextStyleType.StandardText)]
         [DialogDefaultable]
         public IwTextStyleType SelectedTextStyle
         {
@@ -48,7 +48,7 @@ namespace Teltazo.AvaloniaUI
             set { SetValue<IwTextStyleType>(value); }
         }
 
-        [Param(Title = "SelectedTextFeature", Default = IwTextFeatureType.kNone)]
+        [Param(Title = "SelectedTextFeature", Default = IwTextFeatureType.None)]
         [DialogDefaultable]
         public IwTextFeatureType SelectedTextFeature
         {
@@ -80,7 +80,7 @@ namespace Teltazo.AvaloniaUI
             set { SetValue(value); }
         }
 
-        [DistanceParam(DistanceUnits.Length, Title = "TextHeight", Default = 10.0, Inc = 1.0)]
+        [DistanceParam(DistanceUnits.Relative, Title = "TextHeight", Default = 10.0, Inc = 1.0)]
         [DialogDefaultable]
         public virtual Distance TextHeight
         {

@@ -5,7 +5,6 @@ using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
-using ActiproSoftware.Windows.Themes;
 using Microsoft.Win32;
 using Teltazo.OpenGL;
 using Teltazo.VPGATopLevelObjects;

@@ -236,61 +236,6 @@ namespace Teltazo.AvaloniaUI
             await RefreshRenderEnginesAsync();
         }
 
-        /// <summary>
-        /// Each call bumps the operation counter and cancels the previous token source, so only the
-        /// newest refresh may apply results, report a failure or re-enable the button. An older
-        /// refresh that finishes late finds a different counter value and changes nothing.
-        /// </summary>
-        private async Task RefreshRenderEnginesAsync()
-        {
-            renderEngineRefreshOperation++;
-            int operation = renderEngineRefreshOperation;
-            renderEngineDiscoveryCancellation?.Cancel();
-            CancellationTokenSource cancellation = new();
-            renderEngineDiscoveryCancellation = cancellation;
-
-            RefreshRenderEnginesButton.IsEnabled = false;
-            RenderEngineStatusText.Text = "Checking installed render engines…";
-            try
-            {
-                // The token passed to Task.Run only stops the delegate from starting. Discovery
-                // that is already running keeps going, so the result is checked against closed,
-                // cancellation and the counter before it is used.
-                BlenderRenderEngineDiscoveryResult result = await Task.Run(
-                    () => BlenderRenderEngineDiscovery.DiscoverFromEnvironment(settings: this.Settings), cancellation.Token);
-                if (!closed && !cancellation.IsCancellationRequested && operation == renderEngineRefreshOperation)
-                {
-                    ApplyDiscoveredRenderEngines(result);
-                }
-            }
-            catch (OperationCanceledException) when (closed || cancellation.IsCancellationRequested)
-            {
-            }
-            catch (Exception error)
-            {
-                if (!closed && !cancellation.IsCancellationRequested && operation == renderEngineRefreshOperation)
-                {
-                    ApplyRenderEngineDiscoveryFailure(error);
-                }
-            }
-            finally
-            {
-                // Clear the field only if it still holds this refresh's source. A newer refresh
-                // may already have stored its own source there, and that one must stay reachable
-                // so OnClosed or a later refresh can cancel it.
-                if (ReferenceEquals(renderEngineDiscoveryCancellation, cancellation))
-                {
-                    renderEngineDiscoveryCancellation = null;
-                }
-                cancellation.Dispose();
-                // Re-enable only for the newest refresh. If this ran for an older call, the newer
-                // refresh still owns the button and keeps it disabled until it finishes.
-                if (!closed && operation == renderEngineRefreshOperation)
-                {
-                    RefreshRenderEnginesButton.IsEnabled = true;
-                }
-            }
-        }
 
         private void ApplyDiscoveredRenderEngines(BlenderRenderEngineDiscoveryResult result)
         {

@@ -23,9 +23,10 @@ namespace Teltazo.AvaloniaUI
         private double m_mouseXDown;
         private double m_mouseYDown;
 
-        void IWpfParsedNumberBox.set_IsEnabled(bool value)
+        bool IWpfParsedNumberBox.IsEnabled
         {
-            IsEnabled = value;
+            get { return IsEnabled; }
+            set { IsEnabled = value; }
         }
 
         event EventHandler<AvaloniaPropertyChangedEventArgs> IWpfParsedNumberBox.PropertyChanged

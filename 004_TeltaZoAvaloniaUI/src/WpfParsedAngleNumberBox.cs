@@ -81,6 +81,10 @@ public partial class WpfParsedAngleNumberBox : UserControl, IWpfParsedNumberBox
 
 	bool IWpfParsedNumberBox.IsEnabled
 	{
+		get
+		{
+			return IsEnabled;
+		}
 		set
 		{
 			IsEnabled = value;

@@ -272,7 +272,7 @@ namespace Teltazo.AvaloniaUI
       base.OnPointerCaptureLost( e );
     }
 
-    bool IWpfParsedNumberBox.IsEnabled { set { this.IsEnabled = value; } }
+    bool IWpfParsedNumberBox.IsEnabled { get { return this.IsEnabled; } set { this.IsEnabled = value; } }
     event System.EventHandler<AvaloniaPropertyChangedEventArgs>? IWpfParsedNumberBox.PropertyChanged {
       add { PropertyChanged += value; }
       remove { PropertyChanged -= value; }

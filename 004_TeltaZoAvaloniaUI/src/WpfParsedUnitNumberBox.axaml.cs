@@ -179,9 +179,10 @@ namespace Teltazo.AvaloniaUI
         }, null);
 
 
-        void IWpfParsedNumberBox.set_IsEnabled(bool value)
+        bool IWpfParsedNumberBox.IsEnabled
         {
-            IsEnabled = value;
+            get { return IsEnabled; }
+            set { IsEnabled = value; }
         }
 
         event EventHandler<Avalonia.AvaloniaPropertyChangedEventArgs>? IWpfParsedNumberBox.PropertyChanged

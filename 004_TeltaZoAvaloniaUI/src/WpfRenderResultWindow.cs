@@ -34,7 +34,6 @@ namespace Teltazo.AvaloniaUI
         private BlenderPostProcessSettings postSettings;
         private string postManifestPath;
         private DateTime postManifestWriteTime;
-        private readonly Dictionary<string, Avalonia.Controls.Slider> postSliders = new();
         private Avalonia.Controls.ComboBox postView;
         private Avalonia.Controls.ComboBox postLook;
         private Avalonia.Controls.ComboBox postBackground;
@@ -65,7 +64,6 @@ namespace Teltazo.AvaloniaUI
         private Avalonia.Controls.Expander postBackgroundSection;
         private Avalonia.Controls.Expander postRenderPassSection;
         private Avalonia.Controls.StackPanel postRenderPassPanel;
-        private readonly Dictionary<string, RenderPassAdjustmentControls> postRenderPassAdjustments = new();
         private Avalonia.Controls.Button postTopColor;
         private Avalonia.Controls.Button postBottomColor;
         private Avalonia.Controls.Button postImageButton;
@@ -77,8 +75,6 @@ namespace Teltazo.AvaloniaUI
         private Avalonia.Controls.TextBlock postExportDescription;
         private DispatcherTimer postProcessTimer;
         private RenderPostProcessorSession postProcessSession;
-        private readonly Dictionary<string, BitmapSource> postRendererPassPreviewCache = new();
-        private readonly System.Threading.CancellationTokenSource postProcessCancellation = new();
         private bool loadingPostControls;
         private bool applyingPostProcess;
         private bool postProcessing;
@@ -98,12 +94,9 @@ namespace Teltazo.AvaloniaUI
         private string turntableSourceDirectory;
         private string[] turntableSourceFrames;
         private string[] turntableDisplayFrames;
-        private int turntableFramesPerSecond;
         private int turntableFrameIndex;
         private int turntableCompositionRevision;
         private int turntablePreviewRevision;
-        private int turntableSavedRevision;
-        private int turntableCompositionTaskRevision;
         private bool turntableAllowClose;
         private bool turntableCloseAfterSave;
         private bool turntableResumePlaybackAfterComposition;
@@ -111,7 +104,6 @@ namespace Teltazo.AvaloniaUI
         private DispatcherTimer turntablePlaybackTimer;
         private System.Threading.CancellationTokenSource turntableCompositionCancellation;
         private System.Threading.CancellationTokenSource turntableSaveCancellation;
-        private System.Threading.Tasks.Task<string[]> turntableCompositionTask;
         private Avalonia.Controls.Button turntablePlayButton;
         private Avalonia.Controls.Button turntableStopButton;
         private Avalonia.Controls.Button turntableSaveButton;
@@ -134,7 +126,6 @@ namespace Teltazo.AvaloniaUI
         private string sourceImageFilePath;
         private string rendererName;
         private BitmapSource bitmap;
-        private double zoom = 1.0;
         private bool fitToWindow = true;
         private bool isPanning;
         private IPointer panPointer;
@@ -144,7 +135,6 @@ namespace Teltazo.AvaloniaUI
         private Action stopRenderingAction;
         private bool restoredWindowLocation;
         private static int comparisonWindowCount;
-        private string comparisonSuffix;
         private bool preserveInitialView;
         private double initialHorizontalOffset;
         private double initialVerticalOffset;
@@ -154,7 +144,6 @@ namespace Teltazo.AvaloniaUI
         private bool restoreMaximized;
         private bool isClosing;
         private readonly string windowViewSettingsPath;
-        private readonly DispatcherTimer windowViewSaveTimer;
 
 
 

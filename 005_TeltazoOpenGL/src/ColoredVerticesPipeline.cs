@@ -14,7 +14,7 @@ namespace Teltazo.OpenGL
         /// Holds the most recently constructed instance; this is null until a constructor has run.
         /// </summary>
         public static ColoredVerticesPipeline Instance => _instance!;
-        public ColoredVerticesPipeline():base(nameof(ColoredVertices))
+        public ColoredVerticesPipeline():base(nameof(BuiltInVulkanEffects.ColoredVertices))
         { 
             _instance = this;
         }

@@ -23,9 +23,9 @@ internal sealed class CylindricalLinePipeline : VulkanPipeline
             layer,
             drawable,
             commandBuffer,
-            instanceCount: 2,
-            verticesPerInstance: 96,
-            requiredIndexGranularity: 1);
+            inputPrimitiveArity: 2,
+            generatedVerticesPerInstance: 96,
+            generatedInstancesPerSource: 1);
     }
 
     public override unsafe void EnsurePipelineResources()

@@ -27,9 +27,9 @@ internal sealed class FlatPointPipeline : VulkanPipeline
             layer,
             drawable,
             commandBuffer,
-            instanceCount: 1,
-            verticesPerInstance: 6,
-            requiredIndexGranularity: 1);
+            inputPrimitiveArity: 1,
+            generatedVerticesPerInstance: 6,
+            generatedInstancesPerSource: 1);
     }
 
     /// <summary>
@@ -56,8 +56,8 @@ internal sealed class FlatPointPipeline : VulkanPipeline
         {
             X = 0,
             Y = 0,
-            Width = _swapchainExtent.Width,
-            Height = _swapchainExtent.Height,
+            Width = Graphics.Vulkan._swapchainExtent.Width,
+            Height = Graphics.Vulkan._swapchainExtent.Height,
             MinDepth = 0,
             MaxDepth = 1
         };
@@ -65,7 +65,7 @@ internal sealed class FlatPointPipeline : VulkanPipeline
         var scissor = new Rect2D
         {
             Offset = { X = 0, Y = 0 },
-            Extent = _swapchainExtent
+            Extent = Graphics.Vulkan._swapchainExtent
         };
 
         var viewportState = new PipelineViewportStateCreateInfo
@@ -122,7 +122,7 @@ internal sealed class FlatPointPipeline : VulkanPipeline
             PDepthStencilState = &depthStencil,
             PColorBlendState = &colorBlending,
             Layout = VulkanPipelineMaster.RequireSharedPipelineLayout(),
-            RenderPass = _renderPass,
+            RenderPass = Graphics.Vulkan._renderPass,
             Subpass = 0
         };
 

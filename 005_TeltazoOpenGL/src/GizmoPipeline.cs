@@ -28,9 +28,9 @@ internal sealed class GizmoPipeline : VulkanPipeline
             layer,
             drawable,
             commandBuffer,
-            instanceCount: 1,   // one arrow instance
-            verticesPerInstance: 6,
-            requiredIndexGranularity: 12);
+            inputPrimitiveArity: 12,
+            generatedVerticesPerInstance: 6,
+            generatedInstancesPerSource: 1);   // one arrow instance
     }
 
     /// <summary>
@@ -54,8 +54,8 @@ internal sealed class GizmoPipeline : VulkanPipeline
         {
             X = 0,
             Y = 0,
-            Width = _swapchainExtent.Width,
-            Height = _swapchainExtent.Height,
+            Width = Graphics.Vulkan._swapchainExtent.Width,
+            Height = Graphics.Vulkan._swapchainExtent.Height,
             MinDepth = 0,
             MaxDepth = 1
         };
@@ -63,7 +63,7 @@ internal sealed class GizmoPipeline : VulkanPipeline
         var scissor = new Rect2D
         {
             Offset = { X = 0, Y = 0 },
-            Extent = _swapchainExtent
+            Extent = Graphics.Vulkan._swapchainExtent
         };
 
         var viewportState = new PipelineViewportStateCreateInfo
@@ -120,7 +120,7 @@ internal sealed class GizmoPipeline : VulkanPipeline
             PDepthStencilState = &depthStencil,
             PColorBlendState = &colorBlending,
             Layout = VulkanPipelineMaster.RequireSharedPipelineLayout(),
-            RenderPass = _renderPass,
+            RenderPass = Graphics.Vulkan._renderPass,
             Subpass = 0
         };
 

@@ -286,7 +286,7 @@ namespace Teltazo.OpenGL
 			// return after that point, and any exception, still closes the frame.
 			try
 			{
-				frameStarted = VulkanPipelineMaster.TryPrepareTextureResourcesAndBeginFrame(resetPipelines: true);
+				frameStarted = VulkanPipelineMaster.TryPrepareTextureResourcesAndBeginFrame(clear: true);
 				if (!frameStarted)
 					return;
 

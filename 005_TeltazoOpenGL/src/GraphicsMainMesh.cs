@@ -437,7 +437,7 @@ namespace Teltazo.OpenGL
 						IDToSubsetMap.Add((uint)subset.ObjectID, subset);
 						transactionalEffects.Add((subset, subset.Effect));
 
-						if (subset.Effect is BuiltInVulkanEffects.TriangleLit or
+						if (subset.Effect is BuiltInVulkanEffects.OrenNayer or
 							BuiltInVulkanEffects.OrenNayerTransparent or
 							BuiltInVulkanEffects.OrenNayerMaterials or
 							BuiltInVulkanEffects.OrenNayerMaterialsTransparent or

@@ -90,7 +90,7 @@ namespace Teltazo.OpenGL
             // Standard alpha blending: color is src*a + dst*(1-a), and alpha is src + dst*(1-a).
             var colorBlendAttachment = new PipelineColorBlendAttachmentState
             {
-                ColorWriteMask = ColorComponentFlags.R | ColorComponentFlags.G | ColorComponentFlags.B | ColorComponentFlags.A,
+                ColorWriteMask = ColorComponentFlags.RBit | ColorComponentFlags.GBit | ColorComponentFlags.BBit | ColorComponentFlags.ABit,
                 BlendEnable = true,
                 SrcColorBlendFactor = BlendFactor.SrcAlpha,
                 DstColorBlendFactor = BlendFactor.OneMinusSrcAlpha,

@@ -19,7 +19,7 @@ namespace Teltazo.OpenGL
         /// The base receives a different name per mode, so the two instances can be told apart by
         /// Name.
         /// </summary>
-        public OrenNayerMaterialsPipeline(bool transparent) : base(transparent ? nameof(OrenNayerMaterialsTransparent) : nameof(OrenNayerMaterials))
+        public OrenNayerMaterialsPipeline(bool transparent) : base(transparent ? nameof(BuiltInVulkanEffects.OrenNayerMaterialsTransparent) : nameof(BuiltInVulkanEffects.OrenNayerMaterials))
         {
             _transparent = transparent;
         }

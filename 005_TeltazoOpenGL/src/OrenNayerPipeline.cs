@@ -81,7 +81,7 @@ internal sealed class OrenNayerPipeline : VulkanPipeline
 
         PipelineColorBlendAttachmentState colorBlendAttachment = new( )
         {
-            ColorWriteMask = ColorComponentFlags.R | ColorComponentFlags.G | ColorComponentFlags.B | ColorComponentFlags.A,
+            ColorWriteMask = ColorComponentFlags.RBit | ColorComponentFlags.GBit | ColorComponentFlags.BBit | ColorComponentFlags.ABit,
             BlendEnable = true,
             SrcColorBlendFactor = BlendFactor.SrcAlpha,
             DstColorBlendFactor = BlendFactor.OneMinusSrcAlpha,

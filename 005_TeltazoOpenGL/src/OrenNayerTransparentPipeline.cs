@@ -82,7 +82,7 @@ internal sealed class OrenNayerTransparentPipeline : VulkanPipeline
         // coverage only grows.
         PipelineColorBlendAttachmentState colorBlendAttachment = new( )
         {
-            ColorWriteMask = ColorComponentFlags.R | ColorComponentFlags.G | ColorComponentFlags.B | ColorComponentFlags.A,
+            ColorWriteMask = ColorComponentFlags.RBit | ColorComponentFlags.GBit | ColorComponentFlags.BBit | ColorComponentFlags.ABit,
             BlendEnable = true,
             SrcColorBlendFactor = BlendFactor.SrcAlpha,
             DstColorBlendFactor = BlendFactor.OneMinusSrcAlpha,

@@ -16,7 +16,7 @@ namespace Teltazo.OpenGL
         /// </summary>
         private Pipeline? _transparentPipeline;
 
-        public PhongPipeline(): base(nameof(Phong))
+        public PhongPipeline(): base(nameof(BuiltInVulkanEffects.Phong))
         {
             _instance = this;
         }

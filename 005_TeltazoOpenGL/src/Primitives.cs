@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using Newtonsoft.Json.Linq;
 using Silk.NET.Core.Native;
 using Silk.NET.Vulkan;
 using System;

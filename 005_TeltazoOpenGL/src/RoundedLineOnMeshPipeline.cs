@@ -29,9 +29,9 @@ internal sealed class RoundedLineOnMeshPipeline : VulkanPipeline
             layer,
             drawable,
             commandBuffer,
-            instanceCount: 2,
-            verticesPerInstance: 6,
-            requiredIndexGranularity: 1);
+            inputPrimitiveArity: 2,
+            generatedVerticesPerInstance: 6,
+            generatedInstancesPerSource: 1);
     }
     public override unsafe void EnsurePipelineResources()
     {

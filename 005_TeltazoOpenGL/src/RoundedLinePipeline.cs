@@ -30,9 +30,9 @@ internal sealed class RoundedLinePipeline : VulkanPipeline
             layer,
             drawable,
             commandBuffer,
-            instanceCount: 2,   // two edge instances
-            verticesPerInstance: 6,
-            requiredIndexGranularity: 1);
+            inputPrimitiveArity: 2,   // two indices per edge
+            generatedVerticesPerInstance: 6,
+            generatedInstancesPerSource: 1);
     }
 
     public override unsafe void EnsurePipelineResources()

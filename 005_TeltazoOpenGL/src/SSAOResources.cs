@@ -1,6 +1,7 @@
 using Silk.NET.Vulkan;
 using System;
 using System.Numerics;
+using Buffer = Silk.NET.Vulkan.Buffer;
 
 namespace Teltazo.OpenGL
 {

@@ -121,7 +121,7 @@ namespace Teltazo.OpenGL
             var depthStencil = CreateSectionCapDepthStencil();
             var colorBlendAttachment = new PipelineColorBlendAttachmentState
             {
-                ColorWriteMask = ColorComponentFlags.R | ColorComponentFlags.G | ColorComponentFlags.B | ColorComponentFlags.A,
+                ColorWriteMask = ColorComponentFlags.RBit | ColorComponentFlags.GBit | ColorComponentFlags.BBit | ColorComponentFlags.ABit,
                 BlendEnable = true,
                 SrcColorBlendFactor = BlendFactor.SrcAlpha,
                 DstColorBlendFactor = BlendFactor.OneMinusSrcAlpha,

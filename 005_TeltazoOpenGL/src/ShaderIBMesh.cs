@@ -458,6 +458,59 @@ public partial class ShaderIBMesh : IDisposable
         GC.SuppressFinalize(this);
     }
 
+    /// <summary>
+    /// Uploads a changed text bitmap as TextTexture, with a set-3 descriptor set whose binding 0
+    /// samples it (the other material bindings take the dummy texture).
+    /// </summary>
+    private unsafe void FlushTextTexture()
+    {
+        if (!TextTextureModified)
+            return;
+
+        TextTexture?.Dispose();
+        TextTexture = null!;
+        if (TextTextureBitmap is not { Width: > 0, Height: > 0 } bitmap)
+        {
+            TextTextureModified = false;
+            return;
+        }
+
+        VulkanBackend backend = Graphics.Vulkan;
+        VulkanPipelineMaster.EnsureSharedSamplers();
+        VulkanPipelineMaster.EnsureDummySampledTexture();
+        if (VulkanPipelineMaster.SharedPerPipelineTextSampler is not Silk.NET.Vulkan.Sampler textSampler ||
+            VulkanPipelineMaster.SharedPerPipelineHdriSampler is not Silk.NET.Vulkan.Sampler dummySampler ||
+            VulkanPipelineMaster.DummySampledTexture is not { IsSampledReady: true } dummy ||
+            !VulkanPipelineMaster.TryAllocateTextureDescriptorSet(out var set, out var pool))
+            return;
+
+        VulkanTextureInfo texture = backend.CreateImageFromBitmap(bitmap);
+        texture.DescriptorSet = set;
+        texture.DescriptorPool = pool;
+        Silk.NET.Vulkan.DescriptorImageInfo* images = stackalloc Silk.NET.Vulkan.DescriptorImageInfo[]
+        {
+            new() { Sampler = textSampler, ImageView = texture.View, ImageLayout = Silk.NET.Vulkan.ImageLayout.ShaderReadOnlyOptimal },
+            new() { Sampler = dummySampler, ImageView = dummy.View, ImageLayout = Silk.NET.Vulkan.ImageLayout.ShaderReadOnlyOptimal }
+        };
+        const int TextureBindingCount = 14;
+        Silk.NET.Vulkan.WriteDescriptorSet* writes = stackalloc Silk.NET.Vulkan.WriteDescriptorSet[TextureBindingCount];
+        for (uint i = 0; i < TextureBindingCount; i++)
+        {
+            writes[i] = new Silk.NET.Vulkan.WriteDescriptorSet
+            {
+                SType = Silk.NET.Vulkan.StructureType.WriteDescriptorSet,
+                DstSet = set,
+                DstBinding = i,
+                DescriptorCount = 1,
+                DescriptorType = Silk.NET.Vulkan.DescriptorType.CombinedImageSampler,
+                PImageInfo = i == 0 ? &images[0] : &images[1]
+            };
+        }
+        backend._vk.UpdateDescriptorSets(backend._device, TextureBindingCount, writes, 0, null);
+        TextTexture = texture;
+        TextTextureModified = false;
+    }
+
     public void PrepareTextureResources()
     {
         VulkanBackend? backend = Graphics.Vulkan;

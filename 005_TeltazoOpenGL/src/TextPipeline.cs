@@ -181,7 +181,7 @@ internal sealed class TextPipeline : VulkanPipeline
 
         // If creation fails the exception leaves _textInitialized false, and a retry creates the
         // sampler anew.
-        var samplerResult = _vk.CreateSampler(_device, in samplerInfo, null, ref _textSampler);
+        var samplerResult = _vk.CreateSampler(_device, in samplerInfo, null, out _textSampler);
         if (samplerResult != Result.Success)
         {
             throw new Exception($"Failed to create text sampler: {samplerResult}");
@@ -205,8 +205,8 @@ internal sealed class TextPipeline : VulkanPipeline
         {
             X = 0,
             Y = 0,
-            Width = _swapchainExtent.Width,
-            Height = _swapchainExtent.Height,
+            Width = Graphics.Vulkan._swapchainExtent.Width,
+            Height = Graphics.Vulkan._swapchainExtent.Height,
             MinDepth = 0,
             MaxDepth = 1
         };
@@ -214,7 +214,7 @@ internal sealed class TextPipeline : VulkanPipeline
         var scissor = new Rect2D
         {
             Offset = { X = 0, Y = 0 },
-            Extent = _swapchainExtent
+            Extent = Graphics.Vulkan._swapchainExtent
         };
 
         var viewportState = new PipelineViewportStateCreateInfo
@@ -270,7 +270,7 @@ internal sealed class TextPipeline : VulkanPipeline
             PDepthStencilState = &depthStencil,
             PColorBlendState = &colorBlending,
             Layout = VulkanPipelineMaster.RequireSharedPipelineLayout(),
-            RenderPass = _renderPass,
+            RenderPass = Graphics.Vulkan._renderPass,
             Subpass = 0
         };
 

@@ -124,7 +124,7 @@ namespace Teltazo.OpenGL
 
                 var colorBlendAttachment = new PipelineColorBlendAttachmentState
                 {
-                    ColorWriteMask = ColorComponentFlags.R | ColorComponentFlags.G | ColorComponentFlags.B | ColorComponentFlags.A,
+                    ColorWriteMask = ColorComponentFlags.RBit | ColorComponentFlags.GBit | ColorComponentFlags.BBit | ColorComponentFlags.ABit,
                     BlendEnable = false
                 };
 

@@ -2,6 +2,9 @@ using System;
 
 namespace Teltazo.OpenGL;
 
+/// <summary>One row tile of a batch, traced by its own dispatch.</summary>
+internal readonly record struct ViewportEffectsTileSegment(uint X, uint Y, uint Width, uint Height);
+
 /// <summary>One independently submitted range of viewport row tiles.</summary>
 internal readonly record struct ViewportEffectsTileBatch(
     uint X,
@@ -15,6 +18,26 @@ internal readonly record struct ViewportEffectsTileBatch(
     /// zero height or zero tile height yields zero tiles rather than dividing by zero.
     /// </summary>
     internal uint TileCount => Height is 0U || TileHeight is 0U ? 0U : 1U + (Height - 1U) / TileHeight;
+
+    internal uint SegmentCount => TileCount;
+
+    /// <summary>
+    /// The row tiles from top to bottom; the last one is shorter when Height is not a multiple of
+    /// TileHeight.
+    /// </summary>
+    internal ViewportEffectsTileSegment[] Segments
+    {
+        get
+        {
+            var segments = new ViewportEffectsTileSegment[TileCount];
+            for (uint i = 0; i < segments.Length; i++)
+            {
+                uint top = i * TileHeight;
+                segments[i] = new ViewportEffectsTileSegment(X, Y + top, Width, Math.Min(TileHeight, Height - top));
+            }
+            return segments;
+        }
+    }
 
     /// <summary>
     /// Widened to ulong so large batches cannot overflow 32-bit multiplication.

@@ -317,7 +317,7 @@ public partial class VulkanBackend
         });
     }
 
-    private void ProcessDeferredFrees(bool forceAll)
+    private void ProcessDeferredFrees(bool forceAll = false)
     {
         if (_deferredFrees.Count == 0)
         {

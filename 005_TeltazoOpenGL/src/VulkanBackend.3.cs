@@ -5,6 +5,7 @@ using Silk.NET.Core.Native;
 using Silk.NET.Vulkan;
 using Silk.NET.Vulkan.Extensions.EXT;
 using Silk.NET.Vulkan.Extensions.KHR;
+using Semaphore = Silk.NET.Vulkan.Semaphore;
 
 namespace Teltazo.OpenGL
 {
@@ -222,6 +223,109 @@ namespace Teltazo.OpenGL
             TryInitializeSsao();
         }
 
+        /// <summary>
+        /// Creates the instance with the surface provider's extensions plus whatever
+        /// VulkanInstanceRequirements adds, and the debug messenger when validation is on.
+        /// </summary>
+        private unsafe void CreateInstance(IVulkanSurfaceProvider surfaceProvider, bool enableValidation, bool enableGpuAssisted)
+        {
+            uint loaderVersion = Vk.Version10;
+            _vk.EnumerateInstanceVersion(&loaderVersion);
+
+            uint count = 0;
+            _vk.EnumerateInstanceExtensionProperties((byte*)null, &count, null);
+            var extensionProperties = new ExtensionProperties[count];
+            fixed (ExtensionProperties* p = extensionProperties)
+                _vk.EnumerateInstanceExtensionProperties((byte*)null, &count, p);
+            var availableExtensions = new HashSet<string>(StringComparer.Ordinal);
+            foreach (var property in extensionProperties)
+                availableExtensions.Add(SilkMarshal.PtrToString((nint)property.ExtensionName));
+
+            count = 0;
+            _vk.EnumerateInstanceLayerProperties(&count, null);
+            var layerProperties = new LayerProperties[count];
+            fixed (LayerProperties* p = layerProperties)
+                _vk.EnumerateInstanceLayerProperties(&count, p);
+            var availableLayers = new HashSet<string>(StringComparer.Ordinal);
+            foreach (var property in layerProperties)
+                availableLayers.Add(SilkMarshal.PtrToString((nint)property.LayerName));
+
+            var requirements = VulkanInstanceRequirements.Select(
+                surfaceProvider.RequiredInstanceExtensions,
+                availableExtensions,
+                availableLayers,
+                enableValidation,
+                loaderVersion,
+                VulkanRuntime.RequiresValidation);
+
+            var applicationName = SilkMarshal.StringToPtr("Teltazo");
+            var extensionNames = SilkMarshal.StringArrayToPtr(requirements.Extensions);
+            var layerNames = SilkMarshal.StringArrayToPtr(
+                requirements.Validation ? new[] { VulkanInstanceRequirements.ValidationLayer } : Array.Empty<string>());
+            try
+            {
+                var applicationInfo = new ApplicationInfo
+                {
+                    SType = StructureType.ApplicationInfo,
+                    PApplicationName = (byte*)applicationName,
+                    ApplicationVersion = new Silk.NET.Core.Version32(1, 0, 0),
+                    PEngineName = (byte*)applicationName,
+                    EngineVersion = new Silk.NET.Core.Version32(1, 0, 0),
+                    ApiVersion = requirements.ApiVersion
+                };
+                var createInfo = new InstanceCreateInfo
+                {
+                    SType = StructureType.InstanceCreateInfo,
+                    Flags = requirements.Flags,
+                    PApplicationInfo = &applicationInfo,
+                    EnabledExtensionCount = (uint)requirements.Extensions.Length,
+                    PpEnabledExtensionNames = (byte**)extensionNames,
+                    EnabledLayerCount = requirements.Validation ? 1u : 0u,
+                    PpEnabledLayerNames = (byte**)layerNames
+                };
+                // GPU-assisted validation is chained in only when the validation-features
+                // extension is present.
+                var gpuAssisted = ValidationFeatureEnableEXT.GpuAssistedExt;
+                var validationFeatures = new ValidationFeaturesEXT
+                {
+                    SType = StructureType.ValidationFeaturesExt,
+                    EnabledValidationFeatureCount = 1,
+                    PEnabledValidationFeatures = &gpuAssisted
+                };
+                if (enableGpuAssisted && requirements.ValidationFeatures)
+                    createInfo.PNext = &validationFeatures;
+
+                Result result = _vk.CreateInstance(in createInfo, null, out _instance);
+                if (result != Result.Success)
+                    throw new InvalidOperationException($"Creating the Vulkan instance failed: {result}");
+            }
+            finally
+            {
+                SilkMarshal.Free(applicationName);
+                SilkMarshal.Free(extensionNames);
+                SilkMarshal.Free(layerNames);
+            }
+
+            if (!_vk.TryGetInstanceExtension(_instance, out _khrSurface))
+                throw new NotSupportedException("VK_KHR_surface is unavailable.");
+
+            if (requirements.Validation && _vk.TryGetInstanceExtension(_instance, out ExtDebugUtils debugUtils))
+            {
+                var messengerInfo = new DebugUtilsMessengerCreateInfoEXT
+                {
+                    SType = StructureType.DebugUtilsMessengerCreateInfoExt,
+                    MessageSeverity = DebugUtilsMessageSeverityFlagsEXT.WarningBitExt |
+                                      DebugUtilsMessageSeverityFlagsEXT.ErrorBitExt,
+                    MessageType = DebugUtilsMessageTypeFlagsEXT.GeneralBitExt |
+                                  DebugUtilsMessageTypeFlagsEXT.ValidationBitExt |
+                                  DebugUtilsMessageTypeFlagsEXT.PerformanceBitExt,
+                    PfnUserCallback = (DebugUtilsMessengerCallbackFunctionEXT)DebugCallback
+                };
+                if (debugUtils.CreateDebugUtilsMessenger(_instance, in messengerInfo, null, out _debugMessenger) == Result.Success)
+                    _debugUtils = debugUtils;
+            }
+        }
+
         #endregion
 
         #region Debug
@@ -337,6 +441,61 @@ namespace Teltazo.OpenGL
             // families.
             return graphics != uint.MaxValue &&
                    present != uint.MaxValue;
+        }
+
+        /// <summary>
+        /// Chooses a device that can draw to and present on the surface and has the swapchain
+        /// extension, preferring a discrete GPU, then an integrated one, then any other (for
+        /// example a CPU implementation).
+        /// </summary>
+        private unsafe void PickPhysicalDevice()
+        {
+            uint count = 0;
+            _vk.EnumeratePhysicalDevices(_instance, &count, null);
+            if (count == 0)
+                throw new NotSupportedException("No Vulkan device was found.");
+            var devices = new PhysicalDevice[count];
+            fixed (PhysicalDevice* p = devices)
+                _vk.EnumeratePhysicalDevices(_instance, &count, p);
+
+            int bestRank = -1;
+            foreach (var device in devices)
+            {
+                if (!GetDeviceExtensions(device).Contains(KhrSwapchain.ExtensionName) ||
+                    !TryFindPresentationQueues(device, out uint graphics, out uint present))
+                    continue;
+
+                _vk.GetPhysicalDeviceProperties(device, out var properties);
+                int rank = properties.DeviceType switch
+                {
+                    PhysicalDeviceType.DiscreteGpu => 3,
+                    PhysicalDeviceType.IntegratedGpu => 2,
+                    PhysicalDeviceType.VirtualGpu => 1,
+                    _ => 0
+                };
+                if (rank <= bestRank)
+                    continue;
+                bestRank = rank;
+                _physicalDevice = device;
+                _graphicsFamily = graphics;
+                _presentFamily = present;
+            }
+
+            if (bestRank < 0)
+                throw new NotSupportedException("No Vulkan device can draw to and present on this surface.");
+        }
+
+        private unsafe HashSet<string> GetDeviceExtensions(PhysicalDevice device)
+        {
+            uint count = 0;
+            _vk.EnumerateDeviceExtensionProperties(device, (byte*)null, &count, null);
+            var properties = new ExtensionProperties[count];
+            fixed (ExtensionProperties* p = properties)
+                _vk.EnumerateDeviceExtensionProperties(device, (byte*)null, &count, p);
+            var names = new HashSet<string>(StringComparer.Ordinal);
+            foreach (var property in properties)
+                names.Add(SilkMarshal.PtrToString((nint)property.ExtensionName));
+            return names;
         }
 
         #endregion
@@ -693,6 +852,79 @@ namespace Teltazo.OpenGL
             throw new NotSupportedException(
                 "No presentable Vulkan surface format supports color-attachment blending. Available formats: " +
                 string.Join(", ", availableFormats.Select(f => f.Format)) + ".");
+        }
+
+        /// <summary>
+        /// Creates the swapchain for a surface of the given pixel size (the surface's own extent
+        /// wins when it reports one), fetches its images and their render-finished semaphores.
+        /// The previous swapchain must already be destroyed.
+        /// </summary>
+        private unsafe void CreateSwapchain(int width, int height)
+        {
+            CheckDeviceResult(
+                _khrSurface.GetPhysicalDeviceSurfaceCapabilities(_physicalDevice, _surface, out var capabilities),
+                "query surface capabilities");
+
+            uint count = 0;
+            _khrSurface.GetPhysicalDeviceSurfaceFormats(_physicalDevice, _surface, &count, null);
+            var formats = new SurfaceFormatKHR[count];
+            fixed (SurfaceFormatKHR* p = formats)
+                _khrSurface.GetPhysicalDeviceSurfaceFormats(_physicalDevice, _surface, &count, p);
+            SurfaceFormatKHR surfaceFormat = ChooseSwapSurfaceFormat(formats);
+
+            Extent2D extent = capabilities.CurrentExtent.Width != uint.MaxValue
+                ? capabilities.CurrentExtent
+                : new Extent2D(
+                    Math.Clamp((uint)width, capabilities.MinImageExtent.Width, capabilities.MaxImageExtent.Width),
+                    Math.Clamp((uint)height, capabilities.MinImageExtent.Height, capabilities.MaxImageExtent.Height));
+
+            uint imageCount = capabilities.MinImageCount + 1;
+            if (capabilities.MaxImageCount > 0 && imageCount > capabilities.MaxImageCount)
+                imageCount = capabilities.MaxImageCount;
+
+            // Frame capture copies out of the presented image, so it needs transfer-source use.
+            _frameCaptureSupported = (capabilities.SupportedUsageFlags & ImageUsageFlags.TransferSrcBit) != 0;
+            ImageUsageFlags usage = ImageUsageFlags.ColorAttachmentBit |
+                (_frameCaptureSupported ? ImageUsageFlags.TransferSrcBit : 0);
+
+            CompositeAlphaFlagsKHR compositeAlpha =
+                (capabilities.SupportedCompositeAlpha & CompositeAlphaFlagsKHR.OpaqueBitKhr) != 0
+                    ? CompositeAlphaFlagsKHR.OpaqueBitKhr
+                    : (CompositeAlphaFlagsKHR)((uint)capabilities.SupportedCompositeAlpha & (uint)-(int)capabilities.SupportedCompositeAlpha);
+
+            uint* families = stackalloc uint[] { _graphicsFamily, _presentFamily };
+            bool shared = _graphicsFamily != _presentFamily;
+            var createInfo = new SwapchainCreateInfoKHR
+            {
+                SType = StructureType.SwapchainCreateInfoKhr,
+                Surface = _surface,
+                MinImageCount = imageCount,
+                ImageFormat = surfaceFormat.Format,
+                ImageColorSpace = surfaceFormat.ColorSpace,
+                ImageExtent = extent,
+                ImageArrayLayers = 1,
+                ImageUsage = usage,
+                ImageSharingMode = shared ? SharingMode.Concurrent : SharingMode.Exclusive,
+                QueueFamilyIndexCount = shared ? 2u : 0u,
+                PQueueFamilyIndices = shared ? families : null,
+                PreTransform = capabilities.CurrentTransform,
+                CompositeAlpha = compositeAlpha,
+                // FIFO is the one present mode every implementation supports.
+                PresentMode = PresentModeKHR.FifoKhr,
+                Clipped = true
+            };
+            CheckDeviceResult(_khrSwapchain.CreateSwapchain(_device, in createInfo, null, out _swapchain), "create swapchain");
+
+            count = 0;
+            _khrSwapchain.GetSwapchainImages(_device, _swapchain, &count, null);
+            var images = new Image[count];
+            fixed (Image* p = images)
+                _khrSwapchain.GetSwapchainImages(_device, _swapchain, &count, p);
+            _swapchainImages = images;
+            _swapchainImageFormat = surfaceFormat.Format;
+            _swapchainExtent = extent;
+
+            CreateRenderFinishedSemaphores();
         }
 
         #endregion

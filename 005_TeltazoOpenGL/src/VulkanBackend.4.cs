@@ -11,7 +11,6 @@ using System.Buffers;
 using System.Numerics;
 using SkiaSharp;
 using Avalonia;
-using Image = Teltazo.Solids.Image;
 using Exception = System.Exception;
 using System.Globalization;
 // Resolve ambiguity: use Vulkan's Semaphore instead of System.Threading.Semaphore
@@ -403,6 +402,21 @@ namespace Teltazo.OpenGL
             _rtInitialized = true;
         }
 
+        /// <summary>
+        /// Row-major 3x4 instance transform: identity rotation with the given translation.
+        /// </summary>
+        private static unsafe TransformMatrixKHR RtTranslation(float x, float y, float z)
+        {
+            TransformMatrixKHR transform = default;
+            transform.Matrix[0] = 1f;
+            transform.Matrix[3] = x;
+            transform.Matrix[5] = 1f;
+            transform.Matrix[7] = y;
+            transform.Matrix[10] = 1f;
+            transform.Matrix[11] = z;
+            return transform;
+        }
+
         private unsafe void CreateRayTracingTriangleScene()
         {
             string objPath = _rtObjPath;
@@ -558,7 +572,7 @@ namespace Teltazo.OpenGL
 
                 instances[instanceIndex++] = new AccelerationStructureInstanceKHR
                 {
-                    Transform = bt(0f, 0f, 0f),
+                    Transform = RtTranslation(0f, 0f, 0f),
                     InstanceCustomIndex = 0,
                     Mask = 0xFF,
                     InstanceShaderBindingTableRecordOffset = 0,

@@ -9,6 +9,7 @@ using Silk.NET.Core;
 using Silk.NET.Vulkan;
 using Silk.NET.Vulkan.Extensions.KHR;
 using Teltazo.SolidsSharp.Core;
+using Semaphore = Silk.NET.Vulkan.Semaphore;
 
 namespace Teltazo.OpenGL
 {

@@ -148,7 +148,7 @@ namespace Teltazo.OpenGL
             VulkanMaterialTextureDescriptor.DisposeAll();
             // Deferred frees are drained again after each group of releases, since disposing
             // pipelines, shared resources and textures can queue further deferred frees.
-            ProcessDeferredFrees(allowBlocking: true);
+            ProcessDeferredFrees(forceAll: true);
 
             _ssaoManager?.Dispose();
             _ssaoManager = null;
@@ -184,15 +184,15 @@ namespace Teltazo.OpenGL
             // resources they refer to are deleted.
             VulkanPipelineMaster.DisposeOfAllPipelines();
             VulkanPipelineMaster.InvalidateActiveMeshDescriptorSets();
-            ProcessDeferredFrees(allowBlocking: true);
+            ProcessDeferredFrees(forceAll: true);
             VulkanPipelineMaster.DeleteSharedVulkanResources();
-            ProcessDeferredFrees(allowBlocking: true);
+            ProcessDeferredFrees(forceAll: true);
 
             _materialSamplerCache?.Dispose();
             _materialSamplerCache = null;
             VulkanTextureMapResource.DisposeAll();
             TextureImages.Dispose();
-            ProcessDeferredFrees(allowBlocking: true);
+            ProcessDeferredFrees(forceAll: true);
 
             // The order from here runs from dependents to their dependencies: sync objects and
             // pools, then framebuffers before the views and render pass they use, then the
@@ -587,10 +587,10 @@ namespace Teltazo.OpenGL
                 if (_pickingRenderPass.Handle == 0 || _pickingFramebuffer.Handle == 0)
                     throw new InvalidOperationException("Picking requires a complete render pass and framebuffer.");
 
-                // Passing allowBlocking false keeps picking preparation from stalling on deferred
+                // Passing forceAll false keeps picking preparation from stalling on deferred
                 // frees; _frameSerial advances so deferred frees tied to earlier frames can be
                 // told apart from this one.
-                ProcessDeferredFrees(allowBlocking: false);
+                ProcessDeferredFrees(forceAll: false);
                 _frameSerial++;
 
                 // One primary command buffer is allocated once and then reused; the OneTimeSubmit

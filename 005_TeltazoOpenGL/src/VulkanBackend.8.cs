@@ -107,7 +107,7 @@ public unsafe partial class VulkanBackend
                     state.LastKey = key;
                     // A failure is only sticky for the exact key and tracing options that failed.
                     // Changing the camera, scene or tracing options allows another attempt.
-                    bool failed = state.FailureKey == key && state.FailureOptions.TracingOptions == options.TracingOptions;
+                    bool failed = state.FailureKey == key && state.FailureOptions?.TracingOptions == options.TracingOptions;
                     supported &= !failed;
                     // The resume holdoff is how many milliseconds have passed since 500 ms before
                     // the animation idle deadline, clamped to 0..10000. For example, with the
@@ -546,9 +546,9 @@ public unsafe partial class VulkanBackend
         {
             double clipX = (nearCorner & 1) == 0 ? -1d : 1d;
             double clipY = (nearCorner & 2) == 0 ? -1d : 1d;
-            (double viewX, double viewY, double viewZ, double viewW) = TransformedCorner(
+            (double viewX, double viewY, double viewZ, double viewW) = TransformHomogeneous(
                 clipX, clipY, 1d, 1d, in inverseProjection);
-            (double worldX, double worldY, double worldZ, double worldW) = TransformedCorner(
+            (double worldX, double worldY, double worldZ, double worldW) = TransformHomogeneous(
                 viewX, viewY, viewZ, viewW, in inverseView);
             if (worldW == 0d || !double.IsFinite(worldW))
                 throw new InvalidOperationException(
@@ -625,74 +625,9 @@ public unsafe partial class VulkanBackend
         return result;
     }
 
-    private async Task RunViewportEffectsWorker(EffectsState state)
-    {
-        try
-        {
-            while (!state.Stop.IsCancellationRequested)
-            {
-                await state.Wake.WaitAsync(state.Stop.Token).ConfigureAwait(false);
-                EffectsRequest now;
-                lock (state.Sync)
-                {
-                    state.Status = "Computing effects";
-                    now = state.Request;
-                }
-                // A request superseded between wake and read is skipped. The next request release
-                // wakes the worker again.
-                if (now is null || now.Generation != state.Controller.Generation) continue;
-                VulkanViewportEffectsResult result;
-                try
-                {
-                    // Compute runs outside the lock, so the render thread can keep replacing
-                    // Request during a long trace.
-                    result = now.Compute(state, state.Stop.Token);
-                }
-                catch (Exception exception)
-                {
-                    lock (state.Sync)
-                    {
-                        if (state.Request == now) state.Request = null;
-                        state.FailureKey = state.LastKey;
-                        state.FailureOptions = now.Options;
-                        state.Status = "Ray-traced effects paused: " + exception.Message;
-                        state.Wake.Dispose();
-                        state.Stop.Dispose();
-                        _viewportEffects.Remove(state.Key);
-                    }
-                    lock (state.Sync)
-                    {
-                        now.Dispose();
-                        state.Ready?.Dispose();
-                        state.Ready = null;
-                        state.Displayed?.Dispose();
-                        state.Displayed = null;
-                    }
-                    // After a compute failure this worker's state is removed and disposed, and
-                    // device initialization is queued on the UI thread. The loop then exits.
-                    Dispatcher.UIThread.Post(SafeInitializeDevice, DispatcherPriority.Background);
-                    break;
-                }
-                lock (state.Sync)
-                {
-                    // A result is discarded if its request was replaced or stopping began while it
-                    // was computing, so only current work reaches Ready.
-                    if (state.Request != now || state.Stop.IsCancellationRequested)
-                    {
-                        state.Status = "Superseded";
-                        result.Dispose();
-                    }
-                    else
-                    {
-                        state.Ready?.Dispose();
-                        state.Ready = result;
-                        state.Status = "Waiting to display";
-                    }
-                }
-            }
-        }
-        catch (OperationCanceledException) { }
-    }
+    // RunViewportEffectsWorker is in VulkanBackend.9.cs (the tiled refinement worker the current
+    // EffectsRequest and controller fit); the older single-pass copy that stood here called
+    // members that no longer exist (EffectsRequest.Compute, EffectsState.Key).
 
     private void StopViewportEffectsWorkers()
     {

@@ -22,7 +22,7 @@ namespace Teltazo.OpenGL
                 StencilLoadOp = AttachmentLoadOp.DontCare,
                 StencilStoreOp = AttachmentStoreOp.DontCare,
                 InitialLayout = ImageLayout.Undefined,
-                FinalLayout = _msaaSamples == SampleCountFlags.Count1
+                FinalLayout = _msaaSamples == SampleCountFlags.Count1Bit
                     ? ImageLayout.PresentSrcKhr
                     : ImageLayout.ColorAttachmentOptimal
             };
@@ -58,7 +58,7 @@ namespace Teltazo.OpenGL
             // The stackalloc buffers and the addresses of the local references must stay in scope
             // until CreateRenderPass returns. That is why both branches fill shared locals instead
             // of calling a helper.
-            if (_msaaSamples == SampleCountFlags.Count1)
+            if (_msaaSamples == SampleCountFlags.Count1Bit)
             {
                 AttachmentDescription* twoAttachments = stackalloc AttachmentDescription[2];
                 twoAttachments[0] = colorAttachment;
@@ -79,7 +79,7 @@ namespace Teltazo.OpenGL
                 AttachmentDescription resolveAttachment = new AttachmentDescription
                 {
                     Format = _swapchainImageFormat,
-                    Samples = SampleCountFlags.Count1,
+                    Samples = SampleCountFlags.Count1Bit,
                     LoadOp = AttachmentLoadOp.DontCare,
                     StoreOp = AttachmentStoreOp.Store,
                     StencilLoadOp = AttachmentLoadOp.DontCare,
@@ -162,7 +162,7 @@ namespace Teltazo.OpenGL
             _depthImageView = CreateImageView(_depthImage, _depthFormat, ImageAspectFlags.DepthBit | ImageAspectFlags.StencilBit);
 
             // MSAA color image (only needed when MSAA is enabled)
-            if (_msaaSamples != SampleCountFlags.Count1)
+            if (_msaaSamples != SampleCountFlags.Count1Bit)
             {
                 CreateImage(
                     _swapchainExtent.Width,
@@ -298,7 +298,7 @@ namespace Teltazo.OpenGL
                     Layers = 1
                 };
 
-                if (_msaaSamples == SampleCountFlags.Count1)
+                if (_msaaSamples == SampleCountFlags.Count1Bit)
                 {
                     // No MSAA: color attachment + depth stencil attachment
                     ImageView* pAttachments = stackalloc ImageView[2];

@@ -2,6 +2,7 @@ using Silk.NET.Vulkan;
 using Silk.NET.Vulkan.Extensions.KHR;
 using System.Diagnostics;
 using Teltazo.Imaging;
+using Buffer = Silk.NET.Vulkan.Buffer;
 
 namespace Teltazo.OpenGL
 {

@@ -190,6 +190,27 @@ namespace Teltazo.OpenGL
         /// whole model shares one scale and centre. On a missing file, zero vertices or any
         /// exception, it returns without changing _rtObjMeshes.
         /// </summary>
+        /// <summary>
+        /// The OBJ normal at index normal, or the face normal when the corner names none (-1).
+        /// </summary>
+        private static (float x, float y, float z) GetObjVertexNormal(int normal, List<(float x, float y, float z)> normals,
+            float faceX, float faceY, float faceZ) =>
+            normal >= 0 ? normals[normal] : (faceX, faceY, faceZ);
+
+        /// <summary>
+        /// Appends one unshared corner: the position moved by the centre and scaled, its normal, a
+        /// zero texture coordinate and the next index.
+        /// </summary>
+        private static void AddObjRtVertex((float x, float y, float z) position, (float x, float y, float z) normal,
+            float scale, float centerX, float centerY, float centerZ,
+            IwTArray<IwVector3f> positions, IwTArray<IwVector3f> normals, IwTArray<IwVector3f> uvs, IwTArray<int> indices)
+        {
+            indices.Add(positions.Size);
+            positions.Add(new IwVector3f((position.x - centerX) * scale, (position.y - centerY) * scale, (position.z - centerZ) * scale));
+            normals.Add(new IwVector3f(normal.x, normal.y, normal.z));
+            uvs.Add(new IwVector3f(0f, 0f, 0f));
+        }
+
         private void TryBuildDrawableMeshesForObj(string objPath)
         {
             if (string.IsNullOrWhiteSpace(objPath) || !File.Exists(objPath))
@@ -366,9 +387,9 @@ namespace Teltazo.OpenGL
                         var t0 = tri[0];
                         var t1 = tri[1];
                         var t2 = tri[2];
-                        var p0 = positions[t0.v];
-                        var p1 = positions[t1.v];
-                        var p2 = positions[t2.v];
+                        var p0 = positions[t0.Position];
+                        var p1 = positions[t1.Position];
+                        var p2 = positions[t2.Position];
 
                         float ex1 = p1.x - p0.x;
                         float ey1 = p1.y - p0.y;
@@ -395,9 +416,9 @@ namespace Teltazo.OpenGL
                             fnz = 0.0f;
                         }
 
-                        var n0 = GetObjVertexNormal(t0.vn, normalsSrc, fnx, fny, fnz);
-                        var n1 = GetObjVertexNormal(t1.vn, normalsSrc, fnx, fny, fnz);
-                        var n2 = GetObjVertexNormal(t2.vn, normalsSrc, fnx, fny, fnz);
+                        var n0 = GetObjVertexNormal(t0.Normal, normalsSrc, fnx, fny, fnz);
+                        var n1 = GetObjVertexNormal(t1.Normal, normalsSrc, fnx, fny, fnz);
+                        var n2 = GetObjVertexNormal(t2.Normal, normalsSrc, fnx, fny, fnz);
 
                         AddObjRtVertex(p0, n0, scale, centerX, centerY, centerZ, posOut, nrmOut, uvOut, idxOut);
                         AddObjRtVertex(p1, n1, scale, centerX, centerY, centerZ, posOut, nrmOut, uvOut, idxOut);

@@ -151,7 +151,7 @@ public partial class VulkanBackend
     {
         internal readonly object Sync = new();
         internal readonly ViewportIdleEffectsController Controller = new(null);
-        internal readonly VulkanBackend.VulkanRtSceneSnapshotCache SceneSnapshots = new();
+        internal readonly VulkanRtSceneSnapshotCache SceneSnapshots = new();
         /// <summary>
         /// Holds at most one pending wake signal, so repeated wakes before the worker runs collapse
         /// into one.

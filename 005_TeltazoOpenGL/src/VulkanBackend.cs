@@ -403,7 +403,7 @@ namespace Teltazo.OpenGL
         // INITIALIZATION
         // ===================================================================================
         private const int AnimationEffectsIdleMilliseconds = 500;
-        private EffectsState _currentEffects = EffectsState.Raster;
+        private EffectsState? _currentEffects;
         private BufferInfo _neutralViewportAo;
         private BufferInfo _viewportShadowControls;
         private VulkanViewportEffectsCompositor? _viewportCompositor;
@@ -560,7 +560,7 @@ namespace Teltazo.OpenGL
                     MemoryPropertyFlags.HostVisibleBit |
                         MemoryPropertyFlags.HostCoherentBit,
                     MemoryPropertyFlags.None,
-                    requireMappedMemory: true);
+                    persistentMap: true);
             }
             catch (VulkanException exception) when (
                 exception.Result == Result.ErrorDeviceLost)
@@ -667,7 +667,7 @@ namespace Teltazo.OpenGL
                     buffer,
                     properties,
                     MemoryPropertyFlags.None,
-                    requireMappedMemory: hostVisible);
+                    persistentMap: hostVisible);
             }
             catch (VulkanException exception) when (
                 exception.Result == Result.ErrorDeviceLost)

@@ -36,6 +36,27 @@ public struct VertexPN
 }
 
 /// <summary>
+/// Four unsigned integers laid out as the shader's uvec4 (16 bytes).
+/// </summary>
+[StructLayout(LayoutKind.Sequential, Pack = 16)]
+[SuppressMessage("Stylecop.CSharp.MaintainabilityRules", "SA1401:FieldsMustBePrivate", Justification = "GPU ABI")]
+internal struct GpuUInt4
+{
+    internal uint X;
+    internal uint Y;
+    internal uint Z;
+    internal uint W;
+
+    internal GpuUInt4(uint x, uint y, uint z, uint w)
+    {
+        X = x;
+        Y = y;
+        Z = z;
+        W = w;
+    }
+}
+
+/// <summary>
 /// Material record read by shaders. The field order and 16-byte packing must match the shader
 /// struct.
 /// </summary>

@@ -181,9 +181,9 @@ namespace Teltazo.OpenGL
             // A supplied array must cover every GPU slot, because CreateRecord indexes it up to
             // slot 20 without bounds checks of its own.
             if (textureIndices is not null &&
-                textureIndices.Length < GpuMaterialTextureSlots.SlotCount)
+                textureIndices.Length < GpuMaterialTextureSlots.Count)
                 throw new ArgumentException(
-                    $"At least {GpuMaterialTextureSlots.SlotCount} material texture indices are required.",
+                    $"At least {GpuMaterialTextureSlots.Count} material texture indices are required.",
                     nameof(textureIndices));
 
             VulkanBackend? backend = Graphics.Vulkan;
@@ -264,7 +264,7 @@ namespace Teltazo.OpenGL
 
         internal static bool NeedsExtendedMaterial(IwMaterialDefinition definition)
         {
-            for (int gpuIndex = 0; gpuIndex < GpuMaterialTextureSlots.SlotCount; gpuIndex++)
+            for (int gpuIndex = 0; gpuIndex < GpuMaterialTextureSlots.Count; gpuIndex++)
             {
                 IwMaterialTextureSlot slot =
                     GpuMaterialTextureSlots.ToMaterialSlot(gpuIndex);
@@ -277,8 +277,8 @@ namespace Teltazo.OpenGL
             // mode is set. Single-sided rendering is included, because the basic path assumes
             // double-sided. Illumination model 3 also counts, since it drives MetallicValue in
             // BuildFeatureFlags.
-            return definition.MaterialType != IwMaterialType.Standard ||
-                   definition.MaterialFinish != IwMaterialFinish.Standard ||
+            return definition.MaterialType != IwMaterialType.Color ||
+                   definition.MaterialFinish != IwMaterialFinish.Default ||
                    definition.BaseColorFactor.HasValue ||
                    definition.IlluminationModel == 3 ||
                    definition.SpecularExponent.HasValue ||
@@ -384,8 +384,8 @@ namespace Teltazo.OpenGL
                 definition.Unlit
                     ? GpuMaterialShadingModel.Unlit
                     : subsurfaceNormalization
-                        ? GpuMaterialShadingModel.MicrofacetSubsurface
-                        : GpuMaterialShadingModel.Pbr;
+                        ? GpuMaterialShadingModel.CarPaint
+                        : GpuMaterialShadingModel.StandardPbr;
 
             IwGltfAlphaMode effectiveAlphaMode =
                 ResolveEffectiveAlphaMode(definition);
@@ -694,7 +694,7 @@ namespace Teltazo.OpenGL
         {
             uint result = 0u;
 
-            for (int gpuIndex = 0; gpuIndex < GpuMaterialTextureSlots.SlotCount; gpuIndex++)
+            for (int gpuIndex = 0; gpuIndex < GpuMaterialTextureSlots.Count; gpuIndex++)
             {
                 IwMaterialTextureSlot slot =
                     GpuMaterialTextureSlots.ToMaterialSlot(gpuIndex);

@@ -16,6 +16,18 @@ namespace Teltazo.OpenGL;
 /// </summary>
 public sealed class VulkanMemoryAllocator : IDisposable
 {
+#if DEBUG
+    /// <summary>
+    /// Debug builds record why the current trim runs, for inspection while it is under way.
+    /// </summary>
+    internal static class DiagnosticTelemetry
+    {
+        internal static string? TrimReason { get; private set; }
+
+        internal static void SetTrimReason(string? reason) => TrimReason = reason;
+    }
+
+#endif
     private readonly Vk _vk;
     private readonly PhysicalDevice _physicalDevice;
     private readonly Device _device;

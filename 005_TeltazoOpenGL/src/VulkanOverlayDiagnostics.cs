@@ -266,7 +266,7 @@ public static class VulkanOverlayDiagnostics
     internal static void DepthClear(Extent2D extent) => current?.Detail($"DEPTH_CLEAR stage={current.Stage} value=0 rect=0,0,{extent.Width},{extent.Height}");
     internal static void Issued(string pipeline, int layer, bool expanded, ShaderIBMesh mesh, ShaderIBSubset subset, uint count, uint instances, uint first, float size, ulong boundHandle = 0) =>
         current?.Issued(pipeline, layer, expanded, mesh, subset, count, instances, first, size, boundHandle);
-    internal static void IssuedDirect(string pipeline, CommandBuffer command, ulong boundHandle, bool indexed, uint count, uint instances, uint first)
+    internal static void IssuedDirect(string pipeline, CommandBuffer command, ulong boundHandle, bool indexed, uint count, uint instances = 1, uint first = 0)
     {
         if (!TraceAllDraws)
             return;

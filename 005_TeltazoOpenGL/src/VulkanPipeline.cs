@@ -689,7 +689,7 @@ public class VulkanPipeline : IDisposable
 
     #region Dynamic Rendering Helpers
 
-    public Silk.NET.Vulkan.PipelineInputAssemblyStateCreateInfo CreateStandardInputAssembly(Silk.NET.Vulkan.PrimitiveTopology topologyType) => new Silk.NET.Vulkan.PipelineInputAssemblyStateCreateInfo
+    public Silk.NET.Vulkan.PipelineInputAssemblyStateCreateInfo CreateStandardInputAssembly(Silk.NET.Vulkan.PrimitiveTopology topologyType = Silk.NET.Vulkan.PrimitiveTopology.TriangleList) => new Silk.NET.Vulkan.PipelineInputAssemblyStateCreateInfo
     {
         SType = Silk.NET.Vulkan.StructureType.PipelineInputAssemblyStateCreateInfo,
         Topology = topologyType,
@@ -738,7 +738,7 @@ public class VulkanPipeline : IDisposable
     /// Front faces increment the stencil and back faces decrement it, with wrap-around, on both
     /// depth pass and depth fail. The net count is nonzero where a closed solid is cut open.
     /// </summary>
-    public Silk.NET.Vulkan.PipelineDepthStencilStateCreateInfo CreateSolidSectionDepthStencil(bool depthWriteEnable = true)
+    public Silk.NET.Vulkan.PipelineDepthStencilStateCreateInfo CreateSolidSectionDepthStencil(bool depthWriteEnable = true, bool depthTestEnable = true)
     {
         const uint RefBit = 0x00u;
 
@@ -767,7 +767,7 @@ public class VulkanPipeline : IDisposable
         return new Silk.NET.Vulkan.PipelineDepthStencilStateCreateInfo
         {
             SType = Silk.NET.Vulkan.StructureType.PipelineDepthStencilStateCreateInfo,
-            DepthTestEnable = true,
+            DepthTestEnable = depthTestEnable,
             DepthWriteEnable = depthWriteEnable,
             DepthCompareOp = Silk.NET.Vulkan.CompareOp.Greater,
             DepthBoundsTestEnable = false,
@@ -831,13 +831,13 @@ public class VulkanPipeline : IDisposable
 
     public Silk.NET.Vulkan.PipelineRasterizationStateCreateInfo CreateStandardRasterizer(
         Silk.NET.Vulkan.CullModeFlags cullMode = Silk.NET.Vulkan.CullModeFlags.None,
-        Silk.NET.Vulkan.PolygonMode fill = Silk.NET.Vulkan.PolygonMode.Fill,
+        Silk.NET.Vulkan.PolygonMode polygonMode = Silk.NET.Vulkan.PolygonMode.Fill,
         bool depthBiasEnable = false) => new Silk.NET.Vulkan.PipelineRasterizationStateCreateInfo
         {
             SType = Silk.NET.Vulkan.StructureType.PipelineRasterizationStateCreateInfo,
             DepthClampEnable = false,
             RasterizerDiscardEnable = false,
-            PolygonMode = fill,
+            PolygonMode = polygonMode,
             LineWidth = 1.0f,
             CullMode = cullMode,
             FrontFace = Silk.NET.Vulkan.FrontFace.Clockwise,
@@ -1301,7 +1301,7 @@ public class VulkanPipeline : IDisposable
         }
     }
 
-    public static byte[] LoadSpirv(string relativePath, bool showErrorDialog = true)
+    public static byte[] LoadSpirv(string relativePath, bool showErrorDialog = true, bool allowEmbeddedLookup = false)
     {
         var baseDir = AppContext.BaseDirectory;
 
@@ -1309,6 +1309,21 @@ public class VulkanPipeline : IDisposable
         // The retry builds the same path, so it can only succeed if the file appears in between.
         if (!File.Exists(fullPath))
             fullPath = Path.Combine(baseDir, relativePath);
+
+        if (!File.Exists(fullPath) && allowEmbeddedLookup)
+        {
+            // A shader missing on disk may be embedded in this assembly under its file name.
+            var assembly = typeof(VulkanPipeline).Assembly;
+            var resource = assembly.GetManifestResourceNames()
+                .FirstOrDefault(name => name.EndsWith("." + Path.GetFileName(relativePath), StringComparison.OrdinalIgnoreCase));
+            if (resource != null)
+            {
+                using var stream = assembly.GetManifestResourceStream(resource);
+                using var memory = new MemoryStream();
+                stream.CopyTo(memory);
+                return memory.ToArray();
+            }
+        }
 
         if (!File.Exists(fullPath))
         {

@@ -1381,7 +1381,7 @@ public static partial class VulkanPipelineMaster
 
         Pipelines[(int)BuiltInVulkanEffects.OrenNayer] = new OrenNayerPipeline();
         Pipelines[(int)BuiltInVulkanEffects.OrenNayerTransparent] = new OrenNayerTransparentPipeline();
-        Pipelines[(int)BuiltInVulkanEffects.OrenNayerMaterials] = new OrenNayerMaterialsPipeline();
+        Pipelines[(int)BuiltInVulkanEffects.OrenNayerMaterials] = new OrenNayerMaterialsPipeline(transparent: false);
         // Both material effects share one class, and the transparent variant is a separate
         // instance.
         Pipelines[(int)BuiltInVulkanEffects.OrenNayerMaterialsTransparent] = new OrenNayerMaterialsPipeline(transparent: true);
@@ -1520,7 +1520,7 @@ public static partial class VulkanPipelineMaster
 
         // A 1x1 opaque black texture. If it comes back not ready for sampling, it is discarded, so
         // callers see null.
-        DummySampledTexture = Graphics.Vulkan.CreateTexture([0, 0, 0, 255], 1, 1);
+        DummySampledTexture = Graphics.Vulkan.CreateTexture([0, 0, 0, 255], 1, 1, hasAlpha: false);
         if (DummySampledTexture is not null && !DummySampledTexture.IsSampledReady)
         {
             DummySampledTexture.Dispose();
@@ -1611,6 +1611,166 @@ public static partial class VulkanPipelineMaster
     public static void MarkSharedPerPipelineSetHasImages()
     {
         SharedPerPipelineSetHasImages = true;
+    }
+
+    /// <summary>
+    /// Allocates the set bound at set 3 for draws without their own material textures: every one
+    /// of its 14 samplers reads the dummy texture. Nothing happens while a frame records.
+    /// </summary>
+    public static unsafe void EnsureDummyTextureDescriptorSet()
+    {
+        if (DummyTextureDescriptorSet.Handle != 0 || Graphics.Vulkan is null || Graphics.Vulkan.IsFrameRecording)
+            return;
+
+        EnsureSharedSamplers();
+        EnsureDummySampledTexture();
+        if (SharedPerPipelineHdriSampler is not Silk.NET.Vulkan.Sampler sampler ||
+            DummySampledTexture is null ||
+            !DummySampledTexture.IsSampledReady ||
+            !TryAllocateTextureDescriptorSet(out var set, out var pool))
+            return;
+
+        const int TextureBindingCount = 14;
+        Silk.NET.Vulkan.DescriptorImageInfo imageInfo = new()
+        {
+            Sampler = sampler,
+            ImageView = DummySampledTexture.View,
+            ImageLayout = Silk.NET.Vulkan.ImageLayout.ShaderReadOnlyOptimal
+        };
+        Silk.NET.Vulkan.WriteDescriptorSet* writes = stackalloc Silk.NET.Vulkan.WriteDescriptorSet[TextureBindingCount];
+        for (uint i = 0; i < TextureBindingCount; i++)
+        {
+            writes[i] = new Silk.NET.Vulkan.WriteDescriptorSet
+            {
+                SType = StructureType.WriteDescriptorSet,
+                DstSet = set,
+                DstBinding = i,
+                DescriptorCount = 1,
+                DescriptorType = DescriptorType.CombinedImageSampler,
+                PImageInfo = &imageInfo
+            };
+        }
+        Graphics.Vulkan._vk.UpdateDescriptorSets(Graphics.Vulkan._device, TextureBindingCount, writes, 0, null);
+        DummyTextureDescriptorSet = set;
+        DummyTextureDescriptorPool = pool;
+    }
+
+    /// <summary>
+    /// Creates set 0, shared by every pipeline: 0 camera UBO, 1 material records, 2 the global
+    /// material texture array (bindless where the device allows it), 3 viewport AO, 4 viewport
+    /// shadows, 5 shadow controls, 6 volume clippers. Bindings 3, 4 and 6 are written each frame by
+    /// their owners.
+    /// </summary>
+    public static unsafe void EnsureSharedGlobalDescriptorSet()
+    {
+        if (SharedGlobalDescriptorSetLayout is not null)
+            return;
+
+        var backend = Graphics.Vulkan;
+        bool bindless = backend.SupportsBindlessMaterialTextures;
+        uint textureCount = Math.Max(1u, backend.MaxBindlessMaterialTextures);
+        const ShaderStageFlags Stages = ShaderStageFlags.AllGraphics;
+
+        Silk.NET.Vulkan.DescriptorSetLayoutBinding* bindings = stackalloc Silk.NET.Vulkan.DescriptorSetLayoutBinding[7];
+        Silk.NET.Vulkan.DescriptorBindingFlags* bindingFlags = stackalloc Silk.NET.Vulkan.DescriptorBindingFlags[7];
+        for (uint i = 0; i < 7; i++)
+        {
+            bindings[i] = new Silk.NET.Vulkan.DescriptorSetLayoutBinding
+            {
+                Binding = i,
+                DescriptorCount = i == 2 ? textureCount : 1,
+                DescriptorType = i switch
+                {
+                    0 or 5 => DescriptorType.UniformBuffer,
+                    2 => DescriptorType.CombinedImageSampler,
+                    _ => DescriptorType.StorageBuffer
+                },
+                StageFlags = Stages
+            };
+            bindingFlags[i] = i == 2 && bindless
+                ? DescriptorBindingFlags.PartiallyBoundBit |
+                  DescriptorBindingFlags.UpdateAfterBindBit |
+                  DescriptorBindingFlags.UpdateUnusedWhilePendingBit
+                : 0;
+        }
+        Silk.NET.Vulkan.DescriptorSetLayoutBindingFlagsCreateInfo flagsInfo = new()
+        {
+            SType = StructureType.DescriptorSetLayoutBindingFlagsCreateInfo,
+            BindingCount = 7,
+            PBindingFlags = bindingFlags
+        };
+        Silk.NET.Vulkan.DescriptorSetLayoutCreateInfo layoutInfo = new()
+        {
+            SType = StructureType.DescriptorSetLayoutCreateInfo,
+            PNext = &flagsInfo,
+            Flags = bindless ? DescriptorSetLayoutCreateFlags.UpdateAfterBindPoolBit : 0,
+            BindingCount = 7,
+            PBindings = bindings
+        };
+        var res = backend._vk.CreateDescriptorSetLayout(backend._device, ref layoutInfo, null, out Silk.NET.Vulkan.DescriptorSetLayout setLayout);
+        if (res != Silk.NET.Vulkan.Result.Success)
+            throw new Exception($"Failed to create global descriptor set layout: {res}");
+        SharedGlobalDescriptorSetLayout = setLayout;
+
+        Silk.NET.Vulkan.DescriptorPoolSize* poolSizes = stackalloc Silk.NET.Vulkan.DescriptorPoolSize[]
+        {
+            new() { Type = DescriptorType.UniformBuffer, DescriptorCount = 2 },
+            new() { Type = DescriptorType.StorageBuffer, DescriptorCount = 4 },
+            new() { Type = DescriptorType.CombinedImageSampler, DescriptorCount = textureCount }
+        };
+        Silk.NET.Vulkan.DescriptorPoolCreateInfo poolInfo = new()
+        {
+            SType = StructureType.DescriptorPoolCreateInfo,
+            Flags = bindless ? DescriptorPoolCreateFlags.UpdateAfterBindBit : 0,
+            MaxSets = 1,
+            PoolSizeCount = 3,
+            PPoolSizes = poolSizes
+        };
+        res = backend._vk.CreateDescriptorPool(backend._device, ref poolInfo, null, out var pool);
+        if (res != Silk.NET.Vulkan.Result.Success)
+            throw new Exception($"Failed to create global descriptor pool: {res}");
+        SharedGlobalDescriptorPool = pool;
+
+        Silk.NET.Vulkan.DescriptorSetAllocateInfo allocateInfo = new()
+        {
+            SType = StructureType.DescriptorSetAllocateInfo,
+            DescriptorPool = pool,
+            DescriptorSetCount = 1,
+            PSetLayouts = &setLayout
+        };
+        res = backend._vk.AllocateDescriptorSets(backend._device, ref allocateInfo, out var set);
+        if (res != Silk.NET.Vulkan.Result.Success)
+            throw new Exception($"Failed to allocate global descriptor set: {res}");
+        SharedGlobalDescriptorSet = set;
+
+        BufferInfo camera = ViewProjBufferInfo
+            ?? throw new InvalidOperationException("The camera buffer must exist before the global descriptor set.");
+        BufferInfo controls = backend.RequireViewportShadowControls();
+        Silk.NET.Vulkan.DescriptorBufferInfo* infos = stackalloc Silk.NET.Vulkan.DescriptorBufferInfo[]
+        {
+            new() { Buffer = camera.Buffer, Offset = 0, Range = (ulong)SharedCameraDataSizeInBytes },
+            new() { Buffer = VulkanMaterialsBuffer.RequireBufferInfo().Buffer, Offset = 0, Range = WholeSize },
+            new() { Buffer = controls.Buffer, Offset = 0, Range = WholeSize }
+        };
+        uint* targets = stackalloc uint[] { 0, 1, 5 };
+        Silk.NET.Vulkan.WriteDescriptorSet* writes = stackalloc Silk.NET.Vulkan.WriteDescriptorSet[3];
+        for (int i = 0; i < 3; i++)
+        {
+            writes[i] = new Silk.NET.Vulkan.WriteDescriptorSet
+            {
+                SType = StructureType.WriteDescriptorSet,
+                DstSet = set,
+                DstBinding = targets[i],
+                DescriptorCount = 1,
+                DescriptorType = targets[i] == 1 ? DescriptorType.StorageBuffer : DescriptorType.UniformBuffer,
+                PBufferInfo = &infos[i]
+            };
+        }
+        backend._vk.UpdateDescriptorSets(backend._device, 3, writes, 0, null);
+
+        // The global texture array starts with every used slot on the dummy texture.
+        if (DummySampledTexture is { IsSampledReady: true } dummy && SharedPerPipelineHdriSampler is Silk.NET.Vulkan.Sampler sampler)
+            VulkanGlobalMaterialTextures.Initialize(set, textureCount, dummy, sampler);
     }
 
     public static unsafe void EnsureSharedPerPipelineDescriptorSet()

@@ -365,6 +365,48 @@ internal sealed class VulkanRtTopLevel : IDisposable
     internal AccelerationStructureKHR Handle { get; private set; }
     internal ulong UploadSize => _instanceBytes;
 
+    /// <summary>
+    /// Lays out one TLAS instance per snapshot instance. Every BLAS must already be built, since
+    /// its device address goes into the instance record.
+    /// </summary>
+    internal unsafe VulkanRtTopLevel(VulkanBackend backend, VulkanRtSceneSnapshot snapshot, VulkanRtBlas[] geometries)
+    {
+        _backend = backend;
+        Snapshot = snapshot;
+        _geometries = geometries;
+        _references = 1;
+        // The top level holds one reference on each BLAS; Dispose releases them.
+        foreach (var geometry in geometries)
+            geometry.AddReference();
+        _instanceData = new AccelerationStructureInstanceKHR[snapshot.Instances.Count];
+        for (int i = 0; i < _instanceData.Length; i++)
+        {
+            var instance = snapshot.Instances[i];
+            // Snapshot transforms are column-major 4x4; the instance takes the top three rows,
+            // row-major.
+            var transform = new TransformMatrixKHR();
+            for (int row = 0; row < 3; row++)
+                for (int column = 0; column < 4; column++)
+                    transform.Matrix[row * 4 + column] = instance.Transform[column * 4 + row];
+            _instanceData[i] = new AccelerationStructureInstanceKHR
+            {
+                Transform = transform,
+                // The custom index selects the instance's entry in the scene's instance buffer.
+                InstanceCustomIndex = (uint)i,
+                Mask = 0xFF,
+                InstanceShaderBindingTableRecordOffset = 0,
+                Flags = GeometryInstanceFlagsKHR.TriangleFacingCullDisableBitKhr,
+                AccelerationStructureReference = geometries[instance.GeometryIndex].DeviceAddress
+            };
+        }
+        _instanceBytes = checked((ulong)_instanceData.Length * (ulong)sizeof(AccelerationStructureInstanceKHR));
+        _instances = new VulkanRtBuffer(
+            backend,
+            _instanceBytes,
+            BufferUsageFlags.AccelerationStructureBuildInputReadOnlyBitKhr | BufferUsageFlags.TransferDstBit,
+            hostVisible: false);
+    }
+
     internal bool Matches(VulkanRtSceneSnapshot snapshot)
     {
         // The top level can be reused only when every instance, in order, uses the same geometry

@@ -86,7 +86,7 @@ internal sealed class VulkanRtSceneSnapshot
                 material = VulkanMaterialsBuffer.CreateRecord(
                     fallbackDefinition,
                     availableTextureMask: (uint)(bindless ? textures!.AvailableTextureMask : 0),
-                    bindlessTextureIndices: bindless
+                    textureIndices: bindless
                         ? textures!.BindlessTextureIndices
                         : null);
             }
@@ -681,7 +681,7 @@ internal sealed class VulkanRtSceneSnapshot
                     availableTextureMask: (uint)(textureDescriptorValid
                         ? textures!.AvailableTextureMask
                         : 0),
-                    bindlessTextureIndices: textureDescriptorValid
+                    textureIndices: textureDescriptorValid
                         ? textures!.BindlessTextureIndices
                         : null);
         }

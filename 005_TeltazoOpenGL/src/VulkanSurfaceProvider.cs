@@ -7,15 +7,7 @@ using Silk.NET.Vulkan.Extensions.KHR;
 
 namespace Teltazo.OpenGL;
 
-/// <summary>
-/// Provides native window handles and pixel dimensions for Vulkan surface
-/// creation. A provider owns neither the window nor its native handle.
-/// </summary>
-public interface IVulkanSurfaceProvider
-{
-    IReadOnlyList<string> RequiredInstanceExtensions { get; }
-    SurfaceKHR CreateSurface(Vk api, Instance instance);
-}
+// IVulkanSurfaceProvider is declared once, in GraphicsHelper.cs (the fuller copy, with PixelSize and IsAlive).
 
 /// <summary>Common validity and ownership state for native surface providers.</summary>
 public abstract class NativeVulkanSurfaceProvider : IVulkanSurfaceProvider

@@ -140,7 +140,7 @@ internal sealed class VulkanViewportEffectsCompositor : IDisposable
         };
         // Updating a set that a command buffer still in flight is using is not allowed. Callers
         // must order Prepare after the previous use of this set has finished.
-        v.UpdateDescriptorSets(_backend._device, 4, writes, 0, null);
+        v.UpdateDescriptorSets(_backend._device, 4, writes, 0, (CopyDescriptorSet*)null);
     }
 
     /// <summary>

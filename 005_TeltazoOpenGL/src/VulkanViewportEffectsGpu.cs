@@ -121,6 +121,46 @@ internal sealed partial class VulkanViewportEffectsGpu : IDisposable {
             throw new InvalidOperationException("RT descriptor snapshots must contain valid fallback textures in every slot.");
         fixed (DescriptorImageInfo* p=images) { WriteDescriptorSet w=new(){ SType=StructureType.WriteDescriptorSet,DstSet=set,DstBinding=binding,DescriptorType=DescriptorType.CombinedImageSampler,DescriptorCount=(uint)images.Length,PImageInfo=p }; _backend._vk.UpdateDescriptorSets(_backend._device,1,&w,0,null); }
     }
+    /// <summary>
+    /// Layout 0 is a stage output set, binding 0: the ground buffer in set 0, the AO accumulation in
+    /// set 1. Layouts 1 and 2 are one scene layout (bound at set 1 for tracing, at set 2 for the AO
+    /// resolve, so set 2 is allocated once): 0 TLAS, 1 camera, 2 effects uniform, 3 volume
+    /// clippers, 4 instances, 5 materials, 6 ground, 7 AO accumulation, 8 resolved AO, 9 the two
+    /// environment maps, 10 the material textures.
+    /// </summary>
+    unsafe void CreateDescriptors(DescriptorImageInfo[] materialImages, DescriptorImageInfo[] environmentImages) {
+        var d=_backend._device; var v=_backend._vk;
+        DescriptorSetLayoutBinding stage=Binding(0,DescriptorType.StorageBuffer,1);
+        DescriptorSetLayoutBinding[] scene={Binding(0,DescriptorType.AccelerationStructureKhr,1),Binding(1,DescriptorType.UniformBuffer,1),
+            Binding(2,DescriptorType.UniformBuffer,1),Binding(3,DescriptorType.StorageBuffer,1),Binding(4,DescriptorType.StorageBuffer,1),
+            Binding(5,DescriptorType.StorageBuffer,1),Binding(6,DescriptorType.StorageBuffer,1),Binding(7,DescriptorType.StorageBuffer,1),
+            Binding(8,DescriptorType.StorageBuffer,1),Binding(9,DescriptorType.CombinedImageSampler,2),
+            Binding(10,DescriptorType.CombinedImageSampler,(uint)materialImages.Length)};
+        // The AO resolve is a compute dispatch over the scene set.
+        for(int i=0;i<scene.Length;i++)scene[i].StageFlags|=ShaderStageFlags.ComputeBit;
+        DescriptorSetLayoutCreateInfo info=new(){SType=StructureType.DescriptorSetLayoutCreateInfo,BindingCount=1,PBindings=&stage};
+        _backend.CheckDeviceResult(v.CreateDescriptorSetLayout(d,info,null,out _layouts[0]),"create viewport RT stage set layout");
+        fixed(DescriptorSetLayoutBinding* p=scene) for(int i=1;i<3;i++){
+            info=new(){SType=StructureType.DescriptorSetLayoutCreateInfo,BindingCount=(uint)scene.Length,PBindings=p};
+            _backend.CheckDeviceResult(v.CreateDescriptorSetLayout(d,info,null,out _layouts[i]),"create viewport RT scene set layout"); }
+        DescriptorPoolSize* sizes=stackalloc DescriptorPoolSize[]{new(DescriptorType.AccelerationStructureKhr,1),new(DescriptorType.UniformBuffer,2),
+            new(DescriptorType.StorageBuffer,8),new(DescriptorType.CombinedImageSampler,(uint)(2+materialImages.Length))};
+        DescriptorPoolCreateInfo pool=new(){SType=StructureType.DescriptorPoolCreateInfo,MaxSets=3,PoolSizeCount=4,PPoolSizes=sizes};
+        _backend.CheckDeviceResult(v.CreateDescriptorPool(d,pool,null,out _descriptorPool),"create viewport RT descriptor pool");
+        DescriptorSetLayout* layouts=stackalloc DescriptorSetLayout[]{_layouts[0],_layouts[0],_layouts[1]};
+        DescriptorSetAllocateInfo allocate=new(){SType=StructureType.DescriptorSetAllocateInfo,DescriptorPool=_descriptorPool,DescriptorSetCount=3,PSetLayouts=layouts};
+        fixed(DescriptorSet* sets=_sets)_backend.CheckDeviceResult(v.AllocateDescriptorSets(d,&allocate,sets),"allocate viewport RT descriptor sets");
+        WriteBuffer(_sets[0],0,_ground);WriteBuffer(_sets[1],0,_aoAccumulation);
+        var tlas=_scene.Tlas;
+        WriteDescriptorSetAccelerationStructureKHR asInfo=new(){SType=StructureType.WriteDescriptorSetAccelerationStructureKhr,AccelerationStructureCount=1,PAccelerationStructures=&tlas};
+        WriteDescriptorSet w=new(){SType=StructureType.WriteDescriptorSet,PNext=&asInfo,DstSet=_sets[2],DstBinding=0,DescriptorType=DescriptorType.AccelerationStructureKhr,DescriptorCount=1};
+        v.UpdateDescriptorSets(d,1,&w,0,null);
+        WriteBuffer(_sets[2],1,_camera,DescriptorType.UniformBuffer);WriteBuffer(_sets[2],2,_uniform,DescriptorType.UniformBuffer);WriteBuffer(_sets[2],3,_clippers);
+        WriteBuffer(_sets[2],4,_scene.InstanceBuffer!);WriteBuffer(_sets[2],5,_scene.MaterialsBuffer!);
+        WriteBuffer(_sets[2],6,_ground);WriteBuffer(_sets[2],7,_aoAccumulation);WriteBuffer(_sets[2],8,_aoResolved);
+        WriteImages(_sets[2],9,environmentImages);
+        if(materialImages.Length>0)WriteImages(_sets[2],10,materialImages);
+    }
     unsafe void CreatePipelineAndSbt() {
         string[] stages={"VulkanViewportGround.rgen","VulkanViewportAo.rgen","VulkanViewportSurface.rmiss","VulkanViewportVisibility.rmiss","VulkanViewportReflection.rchit","VulkanViewportSurface.rahit","VulkanViewportVisibility.rahit"};
         ShaderStageFlags[] flags={ShaderStageFlags.RaygenBitKhr,ShaderStageFlags.RaygenBitKhr,ShaderStageFlags.MissBitKhr,ShaderStageFlags.MissBitKhr,ShaderStageFlags.ClosestHitBitKhr,ShaderStageFlags.AnyHitBitKhr,ShaderStageFlags.AnyHitBitKhr};
@@ -159,7 +199,7 @@ internal sealed partial class VulkanViewportEffectsGpu : IDisposable {
         byte[] handles=new byte[checked((int)(6*handle))],table=new byte[checked((int)_sbt.Size)];fixed(byte* q=handles)_backend.CheckDeviceResult(_backend.RtPipelineExtension.GetRayTracingShaderGroupHandles(_backend._device,_pipeline,0,6,(nuint)handles.Length,q),"read viewport RT shader-group handles");
         // Group handles come back in group order (0..5), so each handle is copied to the table
         // offset of the matching group.
-        ulong[] groups={raygen,ground,miss,miss+stride,hit,hit+stride};for(int i=0;i<6;i++)Buffer.BlockCopy(handles,(int)((ulong)i*handle),table,(int)(delta+groups[i]),(int)handle);
+        ulong[] groups={raygen,ground,miss,miss+stride,hit,hit+stride};for(int i=0;i<6;i++)System.Buffer.BlockCopy(handles,(int)((ulong)i*handle),table,(int)(delta+groups[i]),(int)handle);
         _sbt.Upload<byte>(table);_raygen[0]=Region(regionBase+raygen,stride,1);_raygen[1]=Region(regionBase+ground,stride,1);_miss=Region(regionBase+miss,stride,2);_hit=Region(regionBase+hit,stride,2);
     }
     unsafe void CreateAoResolvePipeline() {

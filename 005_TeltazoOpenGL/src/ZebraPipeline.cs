@@ -16,7 +16,7 @@ namespace Teltazo.OpenGL
         /// Throws instead of returning null when no instance has been constructed yet.
         /// </summary>
         public static ZebraPipeline Instance => _instance ?? throw new InvalidOperationException("The Zebra pipeline has not been initialized.");
-        public ZebraPipeline() : base(nameof(Zebra))
+        public ZebraPipeline() : base(nameof(BuiltInVulkanEffects.Zebra))
         {
             _instance = this;
         }
@@ -102,7 +102,7 @@ namespace Teltazo.OpenGL
                 // Stripes are drawn in black and white regardless of the subset colour.
                 var colorBlack = new ColorVector4f(0,0,0, 1);
                 var colorWhite = new ColorVector4f(1, 1, 1, 1);
-                VulkanPipelineMaster.SetPushColors(in colorBlack, in colorWhite);
+                VulkanPipelineMaster.SetPushColors(colorBlack, colorWhite);
                 VulkanPipelineMaster.SetPushPixelSize(drawableWidthInPixels, drawableHeightInPixels, sizeInPixels, overrideColor);
                 VulkanPipelineMaster.SetPushUniqueID((uint)mesh_subset.ObjectID);
                 // Converts the start index into a primitive number: two indices per edge, one per

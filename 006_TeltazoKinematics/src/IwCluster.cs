@@ -16,33 +16,33 @@ namespace Teltazo.Kinematics
         /// <summary>
         /// The way the the link will influence the skin the affected part.
         /// </summary>
-        [PersistedField (1)]
+        [field: PersistedField (1)]
         public IwLinkMode LinkMode { get; set; }
 
         /// <summary>
         /// The link that affects the skin deformation.
         /// The link must be a GeometricObject containing a IwAxis2Placement.
         /// </summary>
-        [PersistedField (2)]
+        [field: PersistedField (2)]
         public AbsGeometricObject Link { get; set; }
 
         /// <summary>
         /// Integer IDs of the control points deformed by this cluster
         /// </summary>
-        [PersistedField (3)]
+        [field: PersistedField (3)]
         public IwTArray<int> ControlPointIDs { get; set; }
 
         ///<summary>
         ///weight of control points indices  - a value betwee 0.0 to 1.0
         /// </summary>
-        [PersistedField (4)]
+        [field: PersistedField (4)]
         public IwTArray<double> ControlPointWeights { get; set; }
         
-        [PersistedField (5)]
+        [field: PersistedField (5)]
         // T W1
         public IwMatrix TransformMatrix { get; set; }
         
-        [PersistedField (6)]
+        [field: PersistedField (6)]
         // S W2
         public IwMatrix TransformLinkMatrix { get; set; }
 

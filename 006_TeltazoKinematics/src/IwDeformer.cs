@@ -21,7 +21,7 @@ namespace Teltazo.Kinematics
     [PersistedContract("psiw.kinematics.iwdeformer", 1)]
     public class IwDeformer : GraphNode
     {
-        [PersistedField(1)]
+        [field: PersistedField(1)]
         public IwDeformerType DeformerType { get; set; }
 
         public IwDeformer () : base ()
@@ -131,8 +131,7 @@ namespace Teltazo.Kinematics
                             }
                             else
                             {
-                                IwMatrix out_ = new IwMatrix (4, 4);
-                                sums[Index].Add (temp, out_);
+                                IwMatrix out_ = sums[Index].CreateAdd (temp);
 
                                 sums[Index] = out_;
                                 totals[Index] += weight;
@@ -190,7 +189,7 @@ namespace Teltazo.Kinematics
     [PersistedContract ("psiw.kinematics.dalvirelformer", 1)]
     public class DalviRelformer : GraphNode
     {
-        [PersistedField (1)]
+        [field: PersistedField (1)]
         public bool MultiLayer { get; set; }
 
         public DalviRelformer ()

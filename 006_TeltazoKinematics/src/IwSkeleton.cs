@@ -22,13 +22,13 @@ namespace Teltazo.Kinematics
     [PersistedContract ("psiw.kinematics.iwskeleton", 1)]
     public class IwSkeleton : AbsGeometricObject
     {
-        [PersistedField (1)]
+        [field: PersistedField (1)]
         public IwSkeletonType SkeletonType { get; set; }
 
         /// <summary>
         /// Size is used for both limb and effector, since limbNode defines its own Size based on the device structure
         /// </summary>
-        [PersistedField (2)]
+        [field: PersistedField (2)]
         public double Size { get; set; }
 
         /// <summary>
@@ -36,16 +36,16 @@ namespace Teltazo.Kinematics
         /// ik effector goal to limbnode effector is the current limb Legnth
         /// effector to other limb effector is connection between effector  delta  limblengths
         /// </summary>
-        [PersistedField (3)]
+        [field: PersistedField (3)]
         public double LimbLength { get; set; }
 
         /// <summary>
         /// The limb node colour, stored as a three-component vector.
         /// </summary>
-        [PersistedField (4)]
+        [field: PersistedField (4)]
         public IwVector3d LimbNodeColor { get; set; }
 
-        public IwSkeleton () : base ()
+        public IwSkeleton () : base (null)
         {
         }
     }

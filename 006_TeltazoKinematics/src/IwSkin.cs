@@ -24,32 +24,32 @@ namespace Teltazo.Kinematics
     [PersistedContract ("psiw.kinematics.iwskin", 1)]
     public class IwSkin : IwDeformer
     {
-        [PersistedField (1)]
+        [field: PersistedField (1)]
         public double DeformAccuracy { get; set; }
 
-        [PersistedField (2)]
+        [field: PersistedField (2)]
         public IwSkinningType SkinningType { get; set; }
 
-        [PersistedField (3)]
+        [field: PersistedField (3)]
         public IwTArray<IwCluster> Clusters { get; set; }
 
         /// <summary>
         /// IDs of control point indices for each blend
         /// </summary>
-        [PersistedField (4)]
+        [field: PersistedField (4)]
         public IwTArray<int> ControlPointIndices { get; set; }
 
         /// <summary>
         /// weights for each blend
         /// </summary>
-        [PersistedField (5)]
+        [field: PersistedField (5)]
         public IwTArray<double> ControlPointBlendsWeights { get; set; }
 
         /// <summary>
         /// This matrix is inverted while each cluster's deformation is computed, so it must be
         /// invertible.
         /// </summary>
-        [PersistedField (6)]
+        [field: PersistedField (6)]
         public IwMatrix GlobalPosition { get; set; }   // the global positioning of the mesh 
 
         public IwSkin ()

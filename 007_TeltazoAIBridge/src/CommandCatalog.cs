@@ -447,12 +447,12 @@ public sealed class CommandCatalog
             // Display-only controls such as headers, labels, pictures and the Parameter1to3 group
             // are still listed, but marked UiOnly so a caller can tell them apart from values it
             // should set.
-            var uiOnly = flags.HasFlag(Teltazo.SolidsSharp.Core.ParameterControlTypes.Header)
-                         || flags.HasFlag(Teltazo.SolidsSharp.Core.ParameterControlTypes.Section)
-                         || flags.HasFlag(Teltazo.SolidsSharp.Core.ParameterControlTypes.Label)
-                         || flags.HasFlag(Teltazo.SolidsSharp.Core.ParameterControlTypes.Info)
-                         || flags.HasFlag(Teltazo.SolidsSharp.Core.ParameterControlTypes.Picture)
-                         || flags.HasFlag(Teltazo.SolidsSharp.Core.ParameterControlTypes.Parameter1to3);
+            var uiOnly = flags.HasFlag(Teltazo.SolidsSharp.Core.ParameterControlTypes.NameOfUIGrouping)
+                         || flags.HasFlag(Teltazo.SolidsSharp.Core.ParameterControlTypes.NameOfUIGrouping)
+                         || flags.HasFlag(Teltazo.SolidsSharp.Core.ParameterControlTypes.LabelOnly)
+                         || flags.HasFlag(Teltazo.SolidsSharp.Core.ParameterControlTypes.LabelOnly)
+                         || flags.HasFlag(Teltazo.SolidsSharp.Core.ParameterControlTypes.LabelOnly)
+                         || flags.HasFlag(Teltazo.SolidsSharp.Core.ParameterControlTypes.NameOfUIGrouping);
             var readOnly = flags.HasFlag(Teltazo.SolidsSharp.Core.ParameterControlTypes.ReadOnly);
 
             // The attribute subclass decides kind and units before the property type does. A

@@ -630,7 +630,7 @@ public sealed class CommandExecutor : ICommandRunner {
         // A bare number becomes a Distance in the schema's units, or in millimetres when the
         // schema gives none or its units do not parse. 25 with no units gives 25 mm.
         if (targetType == typeof(Distance)) {
-            var defaultUnits = DistanceUnits.Millimetres;
+            var defaultUnits = DistanceUnits.Millimeters;
             if (schema is not null
                 && !string.IsNullOrWhiteSpace(schema.Units)
                 && Enum.TryParse<DistanceUnits>(schema.Units, ignoreCase: true, out var u)) {
@@ -947,7 +947,7 @@ public sealed class CommandExecutor : ICommandRunner {
                         // The command is invalidated with RebuildHistoryCommand, rebuilt in place,
                         // and then its dependents below it are rebuilt. Skipping the dependent
                         // rebuild would leave later history built on the old geometry.
-                        cmd.Invalidate(ValidationTypes.Invalid | ValidationTypes.RebuildHistoryCommand);
+                        cmd.Invalidate(ValidationTypes.All | ValidationTypes.Geometry);
                         cmd.UpdateCommandIfInvalid();
                         cmd.UpdateBelowMeInCommandStack();
                     } catch (Exception ex) {
@@ -957,7 +957,7 @@ public sealed class CommandExecutor : ICommandRunner {
                     // Cancel can leave the direct Edit() session in an intermediate state.
                     // Force one exact rebuild from stored parameters before clearing.
                     try {
-                        cmd.Invalidate(ValidationTypes.Invalid | ValidationTypes.RebuildHistoryCommand);
+                        cmd.Invalidate(ValidationTypes.All | ValidationTypes.Geometry);
                         cmd.UpdateCommandIfInvalid();
                         cmd.UpdateBelowMeInCommandStack();
                     } catch (Exception ex) {
@@ -1137,7 +1137,7 @@ public sealed class CommandExecutor : ICommandRunner {
             ApplyParameters(editable, descriptor, staged, warnings);
 
             try {
-                cmd.Invalidate(ValidationTypes.Invalid | ValidationTypes.RebuildHistoryCommand);
+                cmd.Invalidate(ValidationTypes.All | ValidationTypes.Geometry);
                 cmd.UpdateCommandIfInvalid();
             }
             catch (Exception ex) {

@@ -402,7 +402,7 @@ public sealed class McpModelService
         try { foreach (var pair in values) command.GetType().GetProperty(pair.Key)!.SetValue(command, pair.Value); }
         finally { command.DisableCommandUpdateMethod = previous; }
         // HasFlag with the combined mask is true only when both Failure and ErrorOccurred are set.
-        if (command.PublicExecuteInternal().OperationTypes.HasFlag(GeomOperationTypes.Failure | GeomOperationTypes.ErrorOccurred))
+        if (command.PublicExecuteInternal().OperationTypes.HasFlag(GeomOperationTypes.Error | GeomOperationTypes.Error))
             throw new InvalidOperationException("Primitive construction failed.");
         // A result with no faces counts as failure as well, including a missing brep.
         if (((VPGABrepObject?)command.ResultingPartBrep)?.Brep?.GetFaces().Size is not > 0)

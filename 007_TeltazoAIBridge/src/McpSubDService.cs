@@ -271,7 +271,7 @@ public sealed class McpSubDService
             // object is restored even on failure.
             context.GraphicObjContainer.EditObject = body;
             var result = execute();
-            if (result.HasFlag(GeomOperationTypes.Fatal | GeomOperationTypes.Error)) throw new InvalidOperationException("Sub-D operation failed; the previous mesh and history were restored.");
+            if (result.HasFlag(GeomOperationTypes.Error | GeomOperationTypes.Error)) throw new InvalidOperationException("Sub-D operation failed; the previous mesh and history were restored.");
         }
         finally { context.GraphicObjContainer.EditObject = oldEdit; SketchCommandDiagnostics.AnswerQuestion = oldAnswer; }
     }
@@ -352,8 +352,8 @@ public sealed class McpSubDService
         // the Sub-D stays visible and any resulting part Brep is hidden.
         if (body.Parent is SubDContainerCmd creation && creation.DoSubDToBrepConversion && body.SubDExec.ControlMesh.GetNumberPolyFaces() > 0)
         {
-            creation.RecomputeLevels(); creation.Invalidate(ValidationTypes.ForceTolerSet);
-            if (creation.PublicExecuteInternal().OperationTypes.HasFlag(GeomOperationTypes.Fatal | GeomOperationTypes.Error)) throw new InvalidOperationException("Sub-D to Brep conversion failed.");
+            creation.RecomputeLevels(); creation.Invalidate(ValidationTypes.Geometry);
+            if (creation.PublicExecuteInternal().OperationTypes.HasFlag(GeomOperationTypes.Error | GeomOperationTypes.Error)) throw new InvalidOperationException("Sub-D to Brep conversion failed.");
             // After a successful conversion, the Brep stands in for the Sub-D in the view.
             body.IsNodeVisible = false;
         }

@@ -48,21 +48,21 @@ namespace Teltazo.AIBridge
 
     internal sealed class SubDBoxAdapter : AbstractSubDPrimitiveAdapter
     {
-        protected override SubDDisplayMode DisplayMode => SubDDisplayMode.SolidBoxStandard;
+        protected override SubDDisplayMode DisplayMode => SubDDisplayMode.SubDMesh;
         protected override CommandWithParameters CreateBuilder(SubDExecutive executive) => new CreateBoxCmd(executive) { InteractiveCreation = false, Placement = new IwAxis2Placement(false) };
         public override void Send(CommandWithParameters parameterTarget) => ((CreateBoxCmd)parameterTarget).Send();
     }
 
     internal sealed class SubDCylinderAdapter : AbstractSubDPrimitiveAdapter
     {
-        protected override SubDDisplayMode DisplayMode => SubDDisplayMode.Stacked;
+        protected override SubDDisplayMode DisplayMode => SubDDisplayMode.SubDMesh;
         protected override CommandWithParameters CreateBuilder(SubDExecutive executive) => new CreateCylinderCmd(executive) { InteractiveCreation = false, Placement = new IwAxis2Placement(false) };
         public override void Send(CommandWithParameters parameterTarget) => ((CreateCylinderCmd)parameterTarget).Send();
     }
 
     internal sealed class SubDPlaneAdapter : AbstractSubDPrimitiveAdapter
     {
-        protected override SubDDisplayMode DisplayMode => SubDDisplayMode.Planes;
+        protected override SubDDisplayMode DisplayMode => SubDDisplayMode.SubDMesh;
         /// <summary>
         /// Plane primitives keep the Sub-D object's existing subdivision level.
         /// </summary>
@@ -73,14 +73,14 @@ namespace Teltazo.AIBridge
 
     internal sealed class SubDConeAdapter : AbstractSubDPrimitiveAdapter
     {
-        protected override SubDDisplayMode DisplayMode => SubDDisplayMode.Stacked;
+        protected override SubDDisplayMode DisplayMode => SubDDisplayMode.SubDMesh;
         protected override CommandWithParameters CreateBuilder(SubDExecutive executive) => new CreateConeCmd(executive) { InteractiveCreation = false, Placement = new IwAxis2Placement(false) };
         public override void Send(CommandWithParameters parameterTarget) => ((CreateConeCmd)parameterTarget).Send();
     }
 
     internal sealed class SubDTorusAdapter : AbstractSubDPrimitiveAdapter
     {
-        protected override SubDDisplayMode DisplayMode => SubDDisplayMode.SolidBoxStandard;
+        protected override SubDDisplayMode DisplayMode => SubDDisplayMode.SubDMesh;
         protected override CommandWithParameters CreateBuilder(SubDExecutive executive) => new CreateSubDTorusCmd(executive) { InteractiveCreation = false, Placement = new IwAxis2Placement(false) };
         public override void Send(CommandWithParameters parameterTarget) => ((CreateSubDTorusCmd)parameterTarget).Send();
     }

@@ -140,14 +140,14 @@ namespace Teltazo.VPGATopLevelObjects
 
         public bool IsMoveable
         {
-            get { return !(TestFlag(ListNodeBitFlags.DraftNonMovable)); }
-            set { SetFlag(ListNodeBitFlags.DraftNonMovable, !(value)); }
+            get { return !(TestFlag(ListNodeBitFlags.FrozenBitFlag)); }
+            set { SetFlag(ListNodeBitFlags.FrozenBitFlag, !(value)); }
         }
 
         public bool IsDeletable
         {
-            get { return !(TestFlag(ListNodeBitFlags.DraftNonDeletable)); }
-            set { SetFlag(ListNodeBitFlags.DraftNonDeletable, !(value)); }
+            get { return !(TestFlag(ListNodeBitFlags.FrozenBitFlag)); }
+            set { SetFlag(ListNodeBitFlags.FrozenBitFlag, !(value)); }
         }
 
         public bool UseTransparencyBit
@@ -162,8 +162,8 @@ namespace Teltazo.VPGATopLevelObjects
         }
         public bool HideCrossHatchBit
         {
-            get { return TestFlag2(ListNodeBitFlags2.HideCrossHatch); }
-            set { SetFlag2(ListNodeBitFlags2.HideCrossHatch, value); }
+            get { return TestFlag2(ListNodeBitFlags2.HideCrossHatchBitFlag); }
+            set { SetFlag2(ListNodeBitFlags2.HideCrossHatchBitFlag, value); }
         }
         public bool HideEdgesBit
         {
@@ -210,7 +210,7 @@ namespace Teltazo.VPGATopLevelObjects
                 if (DisplayMaterialsBit != value)
                 {
                     DisplayMaterialsBit = value;
-                    Invalidate(ValidationTypes.MeshesHaveRightMaterialIDs);
+                    Invalidate(ValidationTypes.MeshGraphics);
                 }
             }
         }
@@ -428,11 +428,11 @@ namespace Teltazo.VPGATopLevelObjects
                 // action is None, meaning a plain click with no modifier.
                 if (exec.GetSelectionCount() == 1)
                 {
-                    if (action == SelectAction.None)
+                    if (action == SelectAction.ClearSelectionListFirst)
                     {
                         if (CanEditOnSingleClick())
                         {
-                            Edit(EditOptionsFlags.UseSingleCommandMode);
+                            Edit(EditOptionsFlags.None);
                         }
                     }
                 }
@@ -448,8 +448,8 @@ namespace Teltazo.VPGATopLevelObjects
         {
             var tag = new IwSelectionTag();
             tag.SelectedObjectName = Name;
-            tag.SelectionTagType = IwSelectionTagType.SelectionTagTypeTopLevelObject;
-            tag.TagStatus = IwSelectionTagStatus.SelectionTagStatusPreSelected;
+            tag.SelectionTagType = IwSelectionTagType.EntireObject;
+            tag.TagStatus = IwSelectionTagStatus.SelectionObjectIsFound;
             selGroup.TopLevelObjectUniqueGUID = UniqueGUID;
 
             selGroup.SelectionTags.Add(tag);
@@ -477,7 +477,7 @@ namespace Teltazo.VPGATopLevelObjects
             // serialization index in collection order, the executive is forced to index 0, and the
             // last-index counter is reset before writing.
             StateBeforeEditing = new MemoryStream();
-            IwDatabaseIO io = new IwDatabaseIO(StateBeforeEditing, IwIOType.WriteToDatabase, IwFileType.Memory);
+            IwDatabaseIO io = new IwDatabaseIO(StateBeforeEditing, IwIOType.WriteToDatabase, IwFileType.BinaryFileType);
 
             //Set all the indices in the graph
             IwTArray<GraphNode> nodes = new IwTArray<GraphNode>();
@@ -506,13 +506,13 @@ namespace Teltazo.VPGATopLevelObjects
             // Rebuilds the executive from the snapshot and replaces the current one. The snapshot
             // can be used only once, because it is disposed and cleared afterwards, and everything
             // is then invalidated.
-            AbstractExecutive exec = IwAObject.ReadObjectFromDB(new IwDatabaseIO(StateBeforeEditing, IwIOType.ReadFromDatabase, IwFileType.Memory)) as AbstractExecutive;
+            AbstractExecutive exec = IwAObject.ReadObjectFromDB(new IwDatabaseIO(StateBeforeEditing, IwIOType.ReadFromDatabase, IwFileType.BinaryFileType)) as AbstractExecutive;
 
             AbsExecutive.Dispose();
             AddChild(exec);
             StateBeforeEditing.Dispose();
             StateBeforeEditing = null;
-            Invalidate(ValidationTypes.AllValidation);
+            Invalidate(ValidationTypes.All);
 
             Global.RepaintAllViews();
         }
@@ -613,7 +613,7 @@ namespace Teltazo.VPGATopLevelObjects
             destination.DisplayMaterials = DisplayMaterials;
             destination.UseTransparency = UseTransparency;
             destination.Transparency = Transparency;
-            destination.Invalidate(ValidationTypes.MinimumValidation);
+            destination.Invalidate(ValidationTypes.None);
         }
 
         public virtual Type GetSubObjectCommandModeType()
@@ -716,7 +716,7 @@ namespace Teltazo.VPGATopLevelObjects
 
                 // Default resets the pivot to the identity placement and ignores the computed
                 // origin.
-                if (objectOffset == ObjectOffsetType.Default)
+                if (objectOffset == ObjectOffsetType.ResetToDefault)
                     NodePivotPlacement = new IwAxis2Placement(false);
                 else
                     NodePivotPlacement = new IwAxis2Placement(targetOrigin);
@@ -813,10 +813,10 @@ namespace Teltazo.VPGATopLevelObjects
                 // The cached status string is regenerated whenever the PartGroundObject validation
                 // flag has been cleared. That flag is used here as the staleness marker for the
                 // string.
-                if (m_statusBarString == null || !IsValid(ValidationTypes.PartGroundObject))
+                if (m_statusBarString == null || !IsValid(ValidationTypes.Geometry))
                 {
                     m_statusBarString = GetObjectStatusString();
-                    Validate(ValidationTypes.PartGroundObject);
+                    Validate(ValidationTypes.Geometry);
                 }
                 return m_statusBarString;
             }
@@ -912,7 +912,7 @@ namespace Teltazo.VPGATopLevelObjects
                 {
                     // Invalidation order differs between the flags. Here the invalidate call runs
                     // before the bit changes, while HideEdges sets the bit first.
-                    Invalidate(ValidationTypes.MaterialProcessing);
+                    Invalidate(ValidationTypes.Shader);
                     HideFacesBit = value;
                 }
             }
@@ -924,7 +924,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 if (value != HideCrossHatchBit)
                 {
-                    Invalidate(ValidationTypes.MaterialProcessing);
+                    Invalidate(ValidationTypes.Shader);
                     HideCrossHatchBit = value;
                 }
             }
@@ -938,7 +938,7 @@ namespace Teltazo.VPGATopLevelObjects
                 if (value != HideEdgesBit)
                 {
                     HideEdgesBit = value;
-                    Invalidate(ValidationTypes.MaterialProcessing);
+                    Invalidate(ValidationTypes.Shader);
                 }
             }
         }
@@ -950,7 +950,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 if (value != HideVerticesBit)
                 {
-                    Invalidate(ValidationTypes.ScreenVertexHasRightAttributes);
+                    Invalidate(ValidationTypes.GraphicAttributes);
                     HideVerticesBit = value;
                 }
             }
@@ -964,7 +964,7 @@ namespace Teltazo.VPGATopLevelObjects
                 if (value != HideTrianglesBit)
                 {
                     HideTrianglesBit = value;
-                    Invalidate(ValidationTypes.ScreenTriangleHasRightAttributes);
+                    Invalidate(ValidationTypes.GraphicAttributes);
                 }
             }
         }
@@ -977,7 +977,7 @@ namespace Teltazo.VPGATopLevelObjects
                 if (value != HideDimensionsBit)
                 {
                     HideDimensionsBit = value;
-                    Invalidate(ValidationTypes.MaterialProcessing);
+                    Invalidate(ValidationTypes.Shader);
                 }
             }
         }
@@ -990,7 +990,7 @@ namespace Teltazo.VPGATopLevelObjects
                 if (value != HideConstraintsBit)
                 {
                     HideConstraintsBit = value;
-                    Invalidate(ValidationTypes.MaterialProcessing);
+                    Invalidate(ValidationTypes.Shader);
                 }
             }
         }
@@ -1003,7 +1003,7 @@ namespace Teltazo.VPGATopLevelObjects
                 if (value != HidePrimitivesBit)
                 {
                     HidePrimitivesBit = value;
-                    Invalidate(ValidationTypes.MaterialProcessing);
+                    Invalidate(ValidationTypes.Shader);
                 }
             }
         }
@@ -1021,7 +1021,7 @@ namespace Teltazo.VPGATopLevelObjects
                 // Each definition is wrapped in a new material instantiated from the built-in
                 // template. The material is registered in the context container and then
                 // referenced by a new instance on this object.
-                IwMaterial mat = Global.OpenContext.MaterialTemlateContainer[BuiltinMaterialType.EnvironmentalLifeTime].Instantiate() as IwMaterial;
+                IwMaterial mat = Global.OpenContext.MaterialTemlateContainer[BuiltinMaterialType.ViewDependent].Instantiate() as IwMaterial;
                 mat.MaterialDef = glMat;
                 Global.OpenContext.MaterialContainer.AddChild(mat);
                 MaterialInstances.AddChild(new IwMaterialInstance(MaterialInstances, mat));
@@ -1236,6 +1236,14 @@ namespace Teltazo.VPGATopLevelObjects
         [Browsable(false)] public double EffectiveOpacity => AnimationPreviewOpacity * (UseTransparency ? Math.Clamp(1.0 - Transparency/100, 0,1) : 1);
         [Browsable(false)] public bool IsAnimationVisible => AnimationPreviewOpacity > 0;
         /// <summary>
+        /// Whether the object is shown: the node visibility, unless an object type decides otherwise.
+        /// </summary>
+        [Browsable(false)] public virtual bool IsVisible { get => IsNodeVisible; set => IsNodeVisible = value; }
+        /// <summary>
+        /// True when the object's history entry lies after its part's rollback marker.
+        /// </summary>
+        public bool IsRolledBack() => HistoryRollback.IsRolledBack(this);
+        /// <summary>
         /// Sets temporary opacity used when rendering this object's graphics cache.
         /// Null resets to full opacity; non-finite values are rejected.
         /// </summary>
@@ -1397,21 +1405,21 @@ namespace Teltazo.VPGATopLevelObjects
             // components selecting which axes are mirrored.
             SymmetryDescription symmetryInfo = GetSymmetryDescription();
 
-            if (symmetryInfo.SymmetryType == IwSymmetryType.SymmetrySimpleAxisX ||
-                symmetryInfo.SymmetryType == IwSymmetryType.SymmetryBothAxisXZ ||
-                symmetryInfo.SymmetryType == IwSymmetryType.SymmetryFourWay)
+            if (symmetryInfo.SymmetryType == IwSymmetryType.ZSymmetry ||
+                symmetryInfo.SymmetryType == IwSymmetryType.ZXSymmetry ||
+                symmetryInfo.SymmetryType == IwSymmetryType.ZXSymmetry)
             {
                 IwAxis2Placement i2p = symmetryInfo.SymmetryPlane;
                 i2p.Scale = new IwVector3d(1, 1, -1);
                 trans.Add(i2p);
             }
-            if (symmetryInfo.SymmetryType == IwSymmetryType.SymmetryBothAxisXZ)
+            if (symmetryInfo.SymmetryType == IwSymmetryType.ZXSymmetry)
             {
                 IwAxis2Placement i2p = symmetryInfo.SymmetryPlane;
                 i2p.Scale = new IwVector3d(-1, 1, 1);
                 trans.Add(i2p);
             }
-            if (symmetryInfo.SymmetryType == IwSymmetryType.SymmetryBothAxisXZ)
+            if (symmetryInfo.SymmetryType == IwSymmetryType.ZXSymmetry)
             {
                 IwAxis2Placement i2p = symmetryInfo.SymmetryPlane;
                 i2p.Scale = new IwVector3d(-1, 1, -1);
@@ -1419,13 +1427,13 @@ namespace Teltazo.VPGATopLevelObjects
             }
 
 
-            if (symmetryInfo.SymmetryType == IwSymmetryType.SymmetryFourWay)
+            if (symmetryInfo.SymmetryType == IwSymmetryType.ZXSymmetry)
             {
                 IwAxis2Placement i2p = symmetryInfo.SymmetryPlane;
                 i2p.Scale = new IwVector3d(1, -1, 1);
                 trans.Add(i2p);
             }
-            if (symmetryInfo.SymmetryType == IwSymmetryType.SymmetryFourWay)
+            if (symmetryInfo.SymmetryType == IwSymmetryType.ZXSymmetry)
             {
                 IwAxis2Placement i2p = symmetryInfo.SymmetryPlane;
                 i2p.Scale = new IwVector3d(-1, -1, 1);
@@ -1433,7 +1441,7 @@ namespace Teltazo.VPGATopLevelObjects
             }
             // For FourWay this last entry is the symmetry plane with the scale it already carries,
             // and no mirror scale is applied.
-            if (symmetryInfo.SymmetryType == IwSymmetryType.SymmetryFourWay)
+            if (symmetryInfo.SymmetryType == IwSymmetryType.ZXSymmetry)
             {
                 IwAxis2Placement i2p = symmetryInfo.SymmetryPlane;
                 trans.Add(i2p);
@@ -1456,11 +1464,11 @@ namespace Teltazo.VPGATopLevelObjects
 
                 // Rotational symmetry, and symmetry whose parts are not all visible, store the box
                 // exactly as given, without growing it.
-                if (symmetryInfo.SymmetryType != IwSymmetryType.SymmetryNone)
+                if (symmetryInfo.SymmetryType != IwSymmetryType.NoSymmetry)
                 {
                     if (symmetryInfo.AllPartsOfSymmetryAreVisible)
                     {
-                        if (symmetryInfo.SymmetryType != IwSymmetryType.SymmetryRotational)
+                        if (symmetryInfo.SymmetryType != IwSymmetryType.RotationalSymmetry)
                         {
                             IwAxis2Placement newPlacement = symmetryInfo.SymmetryPlane;
 
@@ -1491,9 +1499,9 @@ namespace Teltazo.VPGATopLevelObjects
                                     value.AddPoint3d(newPlacement.MirrorPoint(corners[i]));
                                 }
 
-                                if ((symmetryInfo.SymmetryType == IwSymmetryType.SymmetrySimpleAxisX && (loop == 0)) ||
-                                    (symmetryInfo.SymmetryType == IwSymmetryType.SymmetryBothAxisXZ && (loop == 1)) ||
-                                    (symmetryInfo.SymmetryType == IwSymmetryType.SymmetryFourWay && (loop == 2)))
+                                if ((symmetryInfo.SymmetryType == IwSymmetryType.ZSymmetry && (loop == 0)) ||
+                                    (symmetryInfo.SymmetryType == IwSymmetryType.ZXSymmetry && (loop == 1)) ||
+                                    (symmetryInfo.SymmetryType == IwSymmetryType.ZXSymmetry && (loop == 2)))
                                     break;
                             }
                         }
@@ -1532,7 +1540,7 @@ namespace Teltazo.VPGATopLevelObjects
             IwVector3d local;
             IwVector3d center = new IwVector3d(0, 0, 0);
             double radius = 0;
-            localBBox.ComputeSphereBound(ref center, ref radius);
+            localBBox.ComputeSphereBound(out center, out radius);
 
             // Each corner ray is projected to its closest point to the bounding sphere centre,
             // which places the four corners at the depth of the object.
@@ -1547,9 +1555,9 @@ namespace Teltazo.VPGATopLevelObjects
             startRay.Unitize();
             IwVector3d treatedZAxis_NodeSpace = startRay;
             IwVector3d treatedXAxis_NodeSpace = new IwVector3d(0,0,0); 
-            IwGeometryUtilities.VectorProjectToPlane(xAxis, treatedZAxis_NodeSpace, ref treatedXAxis_NodeSpace);
+            IwGeometryUtilities.VectorProjectToPlane(xAxis, treatedZAxis_NodeSpace, out treatedXAxis_NodeSpace);
             IwVector3d treatedYAxis_NodeSpace = new IwVector3d(0,0,0); 
-            IwGeometryUtilities.VectorProjectToPlane(yAxis,  treatedZAxis_NodeSpace, ref treatedYAxis_NodeSpace);
+            IwGeometryUtilities.VectorProjectToPlane(yAxis,  treatedZAxis_NodeSpace, out treatedYAxis_NodeSpace);
 
             double lenX = treatedXAxis_NodeSpace.Length();
             double lenY = treatedYAxis_NodeSpace.Length();
@@ -1603,9 +1611,9 @@ namespace Teltazo.VPGATopLevelObjects
             startRay.Unitize();
 
             IwVector3d projectOff = new IwVector3d(0, 0, 0);
-            IwGeometryUtilities.VectorProjectToPlane(direction, startRay, ref projectOff);
+            IwGeometryUtilities.VectorProjectToPlane(direction, startRay, out projectOff);
             IwVector3d projectOff2 = new IwVector3d(0, 0, 0);
-            IwGeometryUtilities.VectorProjectToPlane(w, startRay, ref projectOff2);
+            IwGeometryUtilities.VectorProjectToPlane(w, startRay, out projectOff2);
 
             double lenX = projectOff.Length();
             double lenY = projectOff2.Length();
@@ -1714,7 +1722,7 @@ namespace Teltazo.VPGATopLevelObjects
                     if (m_transparency > 100.0)
                         m_transparency = 100.0;
 
-                    Invalidate(ValidationTypes.MaterialProcessing);
+                    Invalidate(ValidationTypes.Shader);
                 }
             }
         }
@@ -1728,7 +1736,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 if (UseTransparencyBit != value)
                 {
-                    Invalidate(ValidationTypes.MaterialProcessing);
+                    Invalidate(ValidationTypes.Shader);
                     UseTransparencyBit = value;
                 }
             }
@@ -1748,7 +1756,7 @@ namespace Teltazo.VPGATopLevelObjects
                 if (m_GraphicCache == null)
                 {
                     m_GraphicCache = new GraphicsCache();
-                    Invalidate(ValidationTypes.VertexHasRightAttributes);
+                    Invalidate(ValidationTypes.GraphicAttributes);
                 }
                 m_GraphicCache.DisplayType = GraphicsCacheDisplayType.BothCurveAndMesh;
                 m_GraphicCache.PickingType = GraphicsCachePickingType.BothCurveAndMesh;
@@ -1814,11 +1822,11 @@ namespace Teltazo.VPGATopLevelObjects
             }
             else if (ShaderDisplay == ShaderDisplayStyle.Curvature || ShaderDisplay == ShaderDisplayStyle.Distance)
             {
-                SetAllFacesToMaterial(BuiltInVulkanEffects.Curvature);
+                SetAllFacesToMaterial(BuiltInVulkanEffects.ColoredVertices);
             }
             else if (ShaderDisplay == ShaderDisplayStyle.Clay || ShaderDisplay == ShaderDisplayStyle.Chrome)
             {
-                SetAllFacesToMaterial(BuiltInVulkanEffects.Clay);
+                SetAllFacesToMaterial(BuiltInVulkanEffects.OrenNayer);
             }
 
             if (m_GraphicCache != null && IsNodeVisible && Parent.IsNodeVisible)
@@ -1873,42 +1881,42 @@ namespace Teltazo.VPGATopLevelObjects
                 if (m_GraphicCache == null)
                 {
                     m_GraphicCache = new GraphicsCache();
-                    Invalidate(ValidationTypes.MinimumValidation);
+                    Invalidate(ValidationTypes.None);
                 }
 
                 // If any one of these attribute flags is stale, the meshes are rebuilt once and
                 // all of them are marked valid together.
-                if (!IsValid(ValidationTypes.ScreenEdgeHasRightAttributes)
-                     || !IsValid(ValidationTypes.ControlMeshCurveAttributeStatus)
-                     || !IsValid(ValidationTypes.ControlMeshCurveNormalAttributeStatus)
-                     || !IsValid(ValidationTypes.ControlMeshAttributeStatus)
-                     || !IsValid(ValidationTypes.VertexHasRightAttributes)
-                     || !IsValid(ValidationTypes.TextureCoordinates)
-                     || !IsValid(ValidationTypes.DraftAngleScreenAttributes)
-                     || !IsValid(ValidationTypes.DraftAngleCurveAttributes)
-                     || !IsValid(ValidationTypes.CrossHatchingOnOffAndColorState)
-                     || !IsValid(ValidationTypes.MaterialProcessing))
+                if (!IsValid(ValidationTypes.GraphicAttributes)
+                     || !IsValid(ValidationTypes.GraphicAttributes)
+                     || !IsValid(ValidationTypes.GraphicAttributes)
+                     || !IsValid(ValidationTypes.GraphicAttributes)
+                     || !IsValid(ValidationTypes.GraphicAttributes)
+                     || !IsValid(ValidationTypes.MeshGraphics)
+                     || !IsValid(ValidationTypes.GraphicAttributes)
+                     || !IsValid(ValidationTypes.GraphicAttributes)
+                     || !IsValid(ValidationTypes.CrosshatchGraphics)
+                     || !IsValid(ValidationTypes.Shader))
                 {
                     UpdateMeshes();
-                    Validate(ValidationTypes.MaterialProcessing);
-                    Validate(ValidationTypes.ScreenEdgeHasRightAttributes);
-                    Validate(ValidationTypes.ControlMeshCurveAttributeStatus);
-                    Validate(ValidationTypes.ControlMeshCurveNormalAttributeStatus);
-                    Validate(ValidationTypes.ControlMeshAttributeStatus);
-                    Validate(ValidationTypes.VertexHasRightAttributes);
-                    Validate(ValidationTypes.TextureCoordinates);
-                    Validate(ValidationTypes.DraftAngleScreenAttributes);
-                    Validate(ValidationTypes.DraftAngleCurveAttributes);
-                    Validate(ValidationTypes.CrossHatchingOnOffAndColorState);
+                    Validate(ValidationTypes.Shader);
+                    Validate(ValidationTypes.GraphicAttributes);
+                    Validate(ValidationTypes.GraphicAttributes);
+                    Validate(ValidationTypes.GraphicAttributes);
+                    Validate(ValidationTypes.GraphicAttributes);
+                    Validate(ValidationTypes.GraphicAttributes);
+                    Validate(ValidationTypes.MeshGraphics);
+                    Validate(ValidationTypes.GraphicAttributes);
+                    Validate(ValidationTypes.GraphicAttributes);
+                    Validate(ValidationTypes.CrosshatchGraphics);
 
                 }
 
                 // Material IDs are refreshed separately, so highlight-only changes do not trigger
                 // a mesh rebuild.
-                if (!IsValid(ValidationTypes.MeshesHaveRightMaterialIDs))
+                if (!IsValid(ValidationTypes.MeshGraphics))
                 {
                     SetAllMeshesAttributes();
-                    Validate(ValidationTypes.MeshesHaveRightMaterialIDs);
+                    Validate(ValidationTypes.MeshGraphics);
                 }
             }
             catch (Exception error) when (BrepTessellationRecovery.IsRecoverable(error))
@@ -2084,7 +2092,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
             // MeshesHaveRightMaterialIDs alone is not passed down to the executive, because
             // highlight changes only affect this object's meshes.
-            if (AbsExecutive != null && flagsToInvalidate != ValidationTypes.MeshesHaveRightMaterialIDs)
+            if (AbsExecutive != null && flagsToInvalidate != ValidationTypes.MeshGraphics)
             {
                 AbsExecutive.Invalidate(flagsToInvalidate);
             }
@@ -2139,21 +2147,21 @@ namespace Teltazo.VPGATopLevelObjects
                 breperoo.HideEdges = false;
                 breperoo.HideVertices = false;
 
-                breperoo.SurfaceInfoDisplay = SurfaceDisplayType.Material;
+                breperoo.SurfaceInfoDisplay = SurfaceDisplayType.None;
                 breperoo.HideFaces = true; 
                 breperoo.Name = "ReferenceBrepGeometry"; 
-                breperoo.Invalidate(ValidationTypes.AllValidation);
-                breperoo.Invalidate(ValidationTypes.ScreenEdgeHasRightAttributes);
+                breperoo.Invalidate(ValidationTypes.All);
+                breperoo.Invalidate(ValidationTypes.GraphicAttributes);
             }
             else
             {
                 var brep = geoObj.ConstraintBrepObject;
                 brep.Brep = newConstraintBrep;
-                brep.Invalidate(ValidationTypes.AllValidation);
-                brep.Invalidate(ValidationTypes.ScreenEdgeHasRightAttributes);
+                brep.Invalidate(ValidationTypes.All);
+                brep.Invalidate(ValidationTypes.GraphicAttributes);
             }
 
-            geoObj.Invalidate(ValidationTypes.AllValidation);
+            geoObj.Invalidate(ValidationTypes.All);
         }
 
         public void UpdateConstraintBrep()
@@ -2194,7 +2202,7 @@ namespace Teltazo.VPGATopLevelObjects
                     }
                     else
                     {
-                        IwMergeOperationType mergeOpType = IwMergeOperationType.Union;
+                        IwMergeOperationType mergeOpType = IwMergeOperationType.CombineOnly;
 
                         result.MergeBrep(tBrep, mergeOpType, 0, true);
                         
@@ -2218,7 +2226,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 SubObjectsUnderCursor.Append(objectsInRadius);
                 InvalidateSubObjsUnderCursor();
-                Invalidate(ValidationTypes.MeshesHaveRightMaterialIDs);
+                Invalidate(ValidationTypes.MeshGraphics);
             }
         }
 
@@ -2227,7 +2235,7 @@ namespace Teltazo.VPGATopLevelObjects
 
         }
 
-        public virtual void SetSubObjectUnderCursor(IIdentifiable subObject, SelectionHit? hit, TopologyType selectionFilter)
+        public virtual void SetSubObjectUnderCursor(IIdentifiable subObject, SelectionHit? hit = null, TopologyType selectionFilter = default)
         {
             bool oldRepaintAllViewsDisabled = GlobalCore.RepaintAllViewsDisabled;
             GlobalCore.RepaintAllViewsDisabled = true;
@@ -2244,7 +2252,7 @@ namespace Teltazo.VPGATopLevelObjects
                     SubObjectsUnderCursorPerHit.Add(1);
                 }
                 InvalidateSubObjsUnderCursor();
-                Invalidate(ValidationTypes.MeshesHaveRightMaterialIDs);
+                Invalidate(ValidationTypes.MeshGraphics);
                 GlobalCore.UICallback.RefreshObjectViewerSelections();
             }
             finally
@@ -2253,7 +2261,7 @@ namespace Teltazo.VPGATopLevelObjects
             }
         }
 
-        public void SetSubObjectsUnderCursor(IwTArray<IIdentifiable> subObjects, SelectionHit? hit)
+        public void SetSubObjectsUnderCursor(IwTArray<IIdentifiable> subObjects, SelectionHit? hit = null)
         {
             bool oldRepaintAllViewsDisabled = GlobalCore.RepaintAllViewsDisabled;
             GlobalCore.RepaintAllViewsDisabled = true;
@@ -2280,7 +2288,7 @@ namespace Teltazo.VPGATopLevelObjects
                     SubObjectsUnderCursorPerHit.Add(subObjects.Size);
                 }
                 InvalidateSubObjsUnderCursor();
-                Invalidate(ValidationTypes.MeshesHaveRightMaterialIDs);
+                Invalidate(ValidationTypes.MeshGraphics);
             }
             finally
             {
@@ -2299,8 +2307,8 @@ namespace Teltazo.VPGATopLevelObjects
                     if (sibling != this && sibling.HaveSubObjectsUnderCursor(false))
                     {
                         sibling.ClearSubObjectsUnderCursor(false, false);
-                        sibling.Invalidate(ValidationTypes.MeshesHaveRightMaterialIDs);
-                        Invalidate(ValidationTypes.MeshesHaveRightMaterialIDs);
+                        sibling.Invalidate(ValidationTypes.MeshGraphics);
+                        Invalidate(ValidationTypes.MeshGraphics);
                     }
                 }
             }
@@ -2312,7 +2320,7 @@ namespace Teltazo.VPGATopLevelObjects
             SubObjectsUnderCursor.ReSet();
             SubObjectsUnderCursorHits.ReSet();
             SubObjectsUnderCursorPerHit.ReSet();
-            Invalidate(ValidationTypes.MeshesHaveRightMaterialIDs);
+            Invalidate(ValidationTypes.MeshGraphics);
             GlobalCore.UICallback.RefreshObjectViewerSelections();
         }
 
@@ -2348,7 +2356,7 @@ namespace Teltazo.VPGATopLevelObjects
 
         public virtual void SendSelection(AbstractTopologySelection selection)
         {
-            Invalidate(ValidationTypes.MeshesHaveRightMaterialIDs);
+            Invalidate(ValidationTypes.MeshGraphics);
             SelectionCmd selectionCmd = new SelectionCmd(AbsExecutive, selection);
             selectionCmd.Send();
         }
@@ -2625,7 +2633,7 @@ namespace Teltazo.VPGATopLevelObjects
             }
         }
 
-        public void AssignMeshCollection(MeshTypes meshType, ShadedGraphicsCacheMesh shadedMesh, ScreenSpaceEdgeGCM screenEdgeMesh, ScreenSpacePointGCM screenPointMesh, ScreenSpaceEdgeGCM optAuxScreenMeshEdgeGCM, ShadedGraphicsCacheMesh optAuxShadedMeshGCM)
+        public void AssignMeshCollection(MeshTypes meshType, ShadedGraphicsCacheMesh shadedMesh, ScreenSpaceEdgeGCM screenEdgeMesh, ScreenSpacePointGCM screenPointMesh, ScreenSpaceEdgeGCM optAuxScreenMeshEdgeGCM = null, ShadedGraphicsCacheMesh optAuxShadedMeshGCM = null)
         {
             MeshCollection collection = new MeshCollection(this, meshType);
             collection.ShadedMeshGCM = shadedMesh;
@@ -2830,7 +2838,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 CommandModeManager.CurrentCommandMode.RestartMode();
             }
-            Invalidate(ValidationTypes.AllValidation);
+            Invalidate(ValidationTypes.All);
             GlobalCore.UICallback.RepaintMainWindow();
         }
 
@@ -2838,14 +2846,14 @@ namespace Teltazo.VPGATopLevelObjects
         {
             AbsExecutive.Redo(Teltazo.SubCommands.CommandStack.StackChangeType.MoveForward);
             CommandModeManager.CurrentCommandMode?.RestartMode();
-            Invalidate(ValidationTypes.AllValidation);
+            Invalidate(ValidationTypes.All);
             Global.RepaintAllViews();
             GlobalCore.UICallback.RepaintMainWindow();
         }
 
         public virtual void UIEventHandler(object sender, EventArgs e)
         {
-            Invalidate(ValidationTypes.MinimumValidation);
+            Invalidate(ValidationTypes.None);
             UpdateNode();
             Global.RepaintAllViews();
         }
@@ -2854,7 +2862,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
             base.InitializeGraphRecursive();
             m_meshCollections = new Dictionary<MeshTypes, MeshCollection>();
-            Invalidate(ValidationTypes.MeshesHaveRightMaterialIDs);
+            Invalidate(ValidationTypes.MeshGraphics);
         }
 
         public virtual bool IsMeshVisible(MeshTypes meshType)
@@ -2896,16 +2904,16 @@ namespace Teltazo.VPGATopLevelObjects
         {
             // A full edit rolls the owning part back to the parent command first. Single-command
             // mode only marks the executive as in temporary edit.
-            if (options != EditOptionsFlags.UseSingleCommandMode)
+            if (options != EditOptionsFlags.None)
             {
                 AbstractTopLevelCommand topLevelCommand = Parent as AbstractTopLevelCommand;
                 topLevelCommand.OwningPart.TemporaryRollBackTo(topLevelCommand);
             }
-            Invalidate(ValidationTypes.MeshesHaveRightMaterialIDs);
+            Invalidate(ValidationTypes.MeshGraphics);
             VPGACommandModeDistributor distributor = new VPGACommandModeDistributor(this);
             if (AbsExecutive != null)
             {
-                AbsExecutive.IsInTemporaryEditMode = options == EditOptionsFlags.UseSingleCommandMode;
+                AbsExecutive.IsInTemporaryEditMode = options == EditOptionsFlags.None;
             }
             // All command modes but the base one are popped before the distributor is pushed.
             while (Global.CommandModeController.CommandStackCount > 1)
@@ -2964,31 +2972,25 @@ namespace Teltazo.VPGATopLevelObjects
             switch (subObjType)
             {
                 case TopologyType.Vertex:
-                    filter = IwSubObjectFilterType.Vertices;
+                    filter = IwSubObjectFilterType.Vertex;
                     break;
                 case TopologyType.Edge:
-                    filter = IwSubObjectFilterType.Edges;
+                    filter = IwSubObjectFilterType.Edge;
                     break;
                 case TopologyType.Face:
-                    filter = IwSubObjectFilterType.Faces;
+                    filter = IwSubObjectFilterType.Face;
                     break;
                 case TopologyType.Constraint:
-                    filter = IwSubObjectFilterType.Constraints;
+                    filter = IwSubObjectFilterType.Constraint;
                     break;
                 case TopologyType.Dimension:
-                    filter = IwSubObjectFilterType.Dimensions;
+                    filter = IwSubObjectFilterType.Dimension;
                     break;
                 case TopologyType.Primitive:
-                    filter = IwSubObjectFilterType.Primitives;
-                    break;
-                case TopologyType.Curve:
-                    filter = IwSubObjectFilterType.Curves;
-                    break;
-                case TopologyType.Point:
-                    filter = IwSubObjectFilterType.Points;
+                    filter = IwSubObjectFilterType.Primitive;
                     break;
                 default:
-                    filter = IwSubObjectFilterType.All;
+                    filter = IwSubObjectFilterType.AllSubObjectTypes;
                     break;
             }
 
@@ -2997,15 +2999,15 @@ namespace Teltazo.VPGATopLevelObjects
                 // Hidden sub-object kinds are removed from the filter. If nothing remains, the
                 // pick fails without testing anything.
                 if (HideEdges)
-                    filter &= ~IwSubObjectFilterType.Edges;
+                    filter &= ~IwSubObjectFilterType.Edge;
                 if (HideVertices)
-                    filter &= ~IwSubObjectFilterType.Vertices;
+                    filter &= ~IwSubObjectFilterType.Vertex;
                 if (HideFaces)
-                    filter &= ~IwSubObjectFilterType.Faces;
+                    filter &= ~IwSubObjectFilterType.Face;
                 if (HideConstraints)
-                    filter &= ~IwSubObjectFilterType.Constraints;
+                    filter &= ~IwSubObjectFilterType.Constraint;
                 if (HideDimensions)
-                    filter &= ~IwSubObjectFilterType.Dimensions;
+                    filter &= ~IwSubObjectFilterType.Dimension;
 
                 if (filter != IwSubObjectFilterType.None)
                     return Pick(filter, x, y);
@@ -3076,7 +3078,7 @@ namespace Teltazo.VPGATopLevelObjects
                 bool picked = false;
                 if (IsVisible && IsSelectable)
                 {
-                    picked = m_GraphicCache.Pick(screenX, screenY, objectToHilight, worldTransform, IwSubObjectFilterType.All);
+                    picked = m_GraphicCache.Pick(screenX, screenY, objectToHilight, worldTransform, IwSubObjectFilterType.AllSubObjectTypes);
                 }
                 return picked | childPicked;
             }
@@ -3125,7 +3127,7 @@ namespace Teltazo.VPGATopLevelObjects
                 Global.ClearSelectionHits();
                 bool vertexHit = false;
                 SelectionHit closestVertexHit = new SelectionHit();
-                if (subObjFilter.HasFlag(IwSubObjectFilterType.Vertices) && !skipVertices)
+                if (subObjFilter.HasFlag(IwSubObjectFilterType.Vertex) && !skipVertices)
                 {
                     // Pass 0 tests the static caches and pass 1 tests the dynamic caches, which is
                     // only done when GetCachesToPick reports that they are in use.
@@ -3157,7 +3159,7 @@ namespace Teltazo.VPGATopLevelObjects
                 Global.ClearSelectionHits();
                 bool edgeHit = false;
                 SelectionHit closestEdgeHit = new SelectionHit();
-                if (subObjFilter.HasFlag(IwSubObjectFilterType.Edges) && !skipEdges)
+                if (subObjFilter.HasFlag(IwSubObjectFilterType.Edge) && !skipEdges)
                 {
                     for (int pass = 0; pass < 2; pass++)
                     {
@@ -3186,7 +3188,7 @@ namespace Teltazo.VPGATopLevelObjects
                 if (crossHatchEdgeGCM != null && !skipCrossHatch)
                 {
                     Global.ClearSelectionHits();
-                    if (subObjFilter.HasFlag(IwSubObjectFilterType.Faces) && crossHatchEdgeGCM.Pick(x, y, 0, this, out double crossHatchDistance))
+                    if (subObjFilter.HasFlag(IwSubObjectFilterType.Face) && crossHatchEdgeGCM.Pick(x, y, 0, this, out double crossHatchDistance))
                     {
                         crossHatchHit = true;
                     }
@@ -3225,7 +3227,7 @@ namespace Teltazo.VPGATopLevelObjects
                     SelectionHit closestFaceHit = Global.GetClosestSelectionHit();
                     closestFaceHit.rayStart = rayStart;
                     closestFaceHit.rayVector = rayVector;
-                    if (subObjFilter.HasFlag(IwSubObjectFilterType.Faces))
+                    if (subObjFilter.HasFlag(IwSubObjectFilterType.Face))
                     {
                         Global.ClearSelectionHits();
                         Global.AddSelectionHit(closestFaceHit);

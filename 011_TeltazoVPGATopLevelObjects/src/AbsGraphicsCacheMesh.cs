@@ -316,7 +316,7 @@ namespace Teltazo.VPGATopLevelObjects
                 if (Mesh.ShowVertexNormals != wantNormalLines)
                 {
                     Mesh.ShowVertexNormals = wantNormalLines;
-                    if (Mesh.MeshType == Teltazo.OpenGL.MeshPrimitiveType.Triangles && Mesh.VBMesh != null)
+                    if (Mesh.MeshType == Teltazo.OpenGL.MeshPrimitiveType.MeshTriangle && Mesh.VBMesh != null)
                         Mesh.VBMesh.VerticesHaveChanged = true;
                 }
                 if (wantNormalLines)
@@ -327,7 +327,7 @@ namespace Teltazo.VPGATopLevelObjects
                 // In triangle display mode, overlay a wireframe lines pass using the node's
                 // line color (Node.Color) so that triangle edges are always visible.
                 // Hidden per-object via graphicNode.HideTriangles.
-                if (Mesh.MeshType == Teltazo.OpenGL.MeshPrimitiveType.Triangles
+                if (Mesh.MeshType == Teltazo.OpenGL.MeshPrimitiveType.MeshTriangle
                     && graphicNode != null)
                 {
                     if (!graphicNode.HideTriangles)
@@ -415,7 +415,7 @@ namespace Teltazo.VPGATopLevelObjects
             if (instance == 0)
             {
                 //a symmetry item...
-                if (sd.SymmetryType == IwSymmetryType.Mirror || sd.SymmetryType == IwSymmetryType.LinearGridDuplicate || sd.SymmetryType == IwSymmetryType.CircularGridDuplicate)
+                if (sd.SymmetryType == IwSymmetryType.ZSymmetry || sd.SymmetryType == IwSymmetryType.NoSymmetry || sd.SymmetryType == IwSymmetryType.RotationalSymmetry)
                 {
                     var t = sd.SymmetryPlane;
                     // The z scale of -1 flips the placement across the symmetry plane so the hit

@@ -54,7 +54,7 @@ namespace Teltazo.VPGATopLevelObjects
             base.Clear();
         }
 
-        public abstract void GenerateMesh(BuiltInVulkanEffects effect = BuiltInVulkanEffects.NoEffect);
+        public abstract void GenerateMesh(BuiltInVulkanEffects effect = BuiltInVulkanEffects.OrenNayer);
 
         public abstract AbsScreenSpaceMesh JoinWith(AbsScreenSpaceMesh other);
 

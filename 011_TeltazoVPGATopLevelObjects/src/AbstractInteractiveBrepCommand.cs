@@ -89,14 +89,14 @@ namespace Teltazo.VPGATopLevelObjects
 				/// </summary>
 				public override void UpdateCommandIfInvalid()
 				{
-						if(!IsValid(ValidationTypes.INPUT))
+						if(!IsValid(ValidationTypes.Geometry))
 								if(DisableCommandUpdateMethod == false)
 								{
 										// Execute is used so the internal saves and restores run;
 										// Validate comes after it so a failed run does not leave
 										// inputs marked valid first.
 										PublicExecuteInternal(); // we need to use the execute so we have the internal saves and restores
-										Validate(ValidationTypes.INPUT);
+										Validate(ValidationTypes.Geometry);
 								}
 				}
 

@@ -186,10 +186,10 @@ namespace Teltazo.VPGATopLevelObjects
 
 		public void ProcessMouseMoveInMoveMode(IwMouseData e)
 		{
-			IwSelectionType pick = IwSelectionType.Vertex;
+			IwSelectionType pick = IwSelectionType.SelfSelection;
 			if (SubDObject.ReferenceGeometry != null)
-				pick = IwSelectionType.Face;
-			IwProjectionPlaneType planes = IwProjectionPlaneType.AxisXY;
+				pick = IwSelectionType.ReferenceGeometry;
+			IwProjectionPlaneType planes = IwProjectionPlaneType.ConstructionPlane;
 			IwTArray<IwPolyFace> notSelectableFaces = null;
 			IwTArray<IwPolyEdge> notSelectableEdges = null;
 			IwTArray<IwPolyVertex> notSelectableVertices = null;
@@ -198,7 +198,7 @@ namespace Teltazo.VPGATopLevelObjects
 				// The last point's own vertices, edges and faces are made unpickable during the
 				// snap so the drag cannot snap onto the element being dragged; the finally block
 				// restores them even if picking throws.
-				SelectedPoints.LastElement.SetNoSnapArrays(ref notSelectableVertices, ref notSelectableEdges, ref notSelectableFaces);
+				SelectedPoints.LastElement.SetNoSnapArrays(out notSelectableVertices, out notSelectableEdges, out notSelectableFaces);
 				IwSelectedPoint.MakeSnapArraysNotSelectable(notSelectableVertices, notSelectableEdges, notSelectableFaces);
 			}
 			try
@@ -226,7 +226,7 @@ namespace Teltazo.VPGATopLevelObjects
 			// so the translation is always the total offset since Shift was pressed.
 			s_TransformCommand.Transform = currentDrag;
 			s_TransformCommand.UpdateCommandIfInvalid();
-			SubDObject.Invalidate(ValidationTypes.MeshValid | ValidationTypes.Render | ValidationTypes.Caches);
+			SubDObject.Invalidate(ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics | ValidationTypes.AllGraphics);
 
 			SubDModelViewManager.MeshUpdateOptions meshUpdateOptions = new SubDModelViewManager.MeshUpdateOptions();
 			meshUpdateOptions.ForceFullUpdate = true;
@@ -260,7 +260,7 @@ namespace Teltazo.VPGATopLevelObjects
 					IwAxis2Placement currentDrag = new IwAxis2Placement(false);
 					s_TransformCommand.Transform = currentDrag;
 					s_TransformCommand.Send();
-					SubDObject.Invalidate(ValidationTypes.MeshValid | ValidationTypes.Render);
+					SubDObject.Invalidate(ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics);
 
 					SubDModelViewManager.MeshUpdateOptions meshUpdateOptions = new SubDModelViewManager.MeshUpdateOptions();
 					meshUpdateOptions.ForceFullUpdate = true;
@@ -286,7 +286,7 @@ namespace Teltazo.VPGATopLevelObjects
 					selCmd.Send();
 					var delCmd = new TopoDeleteCmd(executive);
 					delCmd.Send();
-					SubDObject.Invalidate(ValidationTypes.MeshValid | ValidationTypes.Render);
+					SubDObject.Invalidate(ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics);
 
 					SubDModelViewManager.MeshUpdateOptions meshUpdateOptions = new SubDModelViewManager.MeshUpdateOptions();
 					meshUpdateOptions.ForceFullUpdate = true;
@@ -500,7 +500,7 @@ namespace Teltazo.VPGATopLevelObjects
 										// The pick is dropped onto the cage edge in node space so
 										// the marker sits on the edge itself, then mapped back to
 										// world space.
-										hitEdge.DropPoint(temp, ref edgeU, ref edgeDistance);
+										hitEdge.DropPoint(temp, out edgeU, out edgeDistance);
 										IwVector3d point = hitEdge.Evaluate(edgeU);
 										pointToDrawSymbolOn = SubDObject.PointInWorldSpace(point);
 										Global.ActiveViewport.DrawSymmetryPoint(SubDObject.SubDExec.GetSymmetryDescription(), pointToDrawSymbolOn, 6, Color.Red);

@@ -208,7 +208,7 @@ public abstract class AbstractTopAndBottomLevelCommandMode : AbsGeometricObject
     public virtual void SetSelectedGizmoValue( double value )
     {
         // Always asserts. Subclasses that accept typed values must override this.
-        IwAssert.Throw( IwThrowExceptions.eALWAYS );
+        IwAssert.Throw( IwThrowExceptions.ComputationError );
     }
 
     public virtual void SetSelectionFilters()
@@ -292,7 +292,7 @@ public abstract class AbstractTopAndBottomLevelCommandMode : AbsGeometricObject
         // An empty string is rejected at once. Null is not caught here.
         if( keyboardString == "" )
         {
-            return IwParameterStatus.eBAD_EXPRESSION;
+            return IwParameterStatus.UnknownError;
         }
 
         IwTArray< string > addedVariables = new();
@@ -314,18 +314,18 @@ public abstract class AbstractTopAndBottomLevelCommandMode : AbsGeometricObject
             // equationTable stays null unless a sketch is being edited, so this call needs a
             // sketch in edit.
             IwParameterStatus paramStatus = equationTable.SetupReferenceConstraints();
-            if( paramStatus != IwParameterStatus.eOKAY )
+            if( paramStatus != IwParameterStatus.Success )
             {
                 return paramStatus;
             }
 
 
             double parsedDouble = 0.0;
-            if( IwEquationEvaluator.EvaluateStringWithParameterTables( gotPartTable, equationTable, keyboardString, out parsedDouble ) != TokenStringStatus.eOK )
+            if( IwEquationEvaluator.EvaluateStringWithParameterTables( gotPartTable, equationTable, keyboardString, out parsedDouble ) != TokenStringStatus.ValidTokenString )
             {
                 // A bad expression also clears any pending typed text.
                 this.KeyboardInput = "";
-                return IwParameterStatus.eBAD_EXPRESSION;
+                return IwParameterStatus.UnknownError;
             }
 
             resultDouble = parsedDouble;
@@ -339,7 +339,7 @@ public abstract class AbstractTopAndBottomLevelCommandMode : AbsGeometricObject
             }
 
         }
-        return IwParameterStatus.eOKAY;
+        return IwParameterStatus.Success;
     }
 
     public virtual IwStatus SendKeyboardString( string keyboardString )
@@ -348,16 +348,16 @@ public abstract class AbstractTopAndBottomLevelCommandMode : AbsGeometricObject
         // and success is still returned.
         if( this.IsAnyGizmoSelected() == true )
         {
-            if( this.ConvertStringToDoubleValue( keyboardString, out double value ) == IwParameterStatus.eOKAY )
+            if( this.ConvertStringToDoubleValue( keyboardString, out double value ) == IwParameterStatus.Success )
             {
                 SetSelectedGizmoValue( value );
             }
             else
             {
-                return IwStatus.eFAILURE;
+                return IwStatus.Error;
             }
         }
-        return IwStatus.eSUCCESS;
+        return IwStatus.Success;
     }
 
     public virtual void KeyDownTopLevel( object sender, Avalonia.Input.KeyEventArgs e )

@@ -57,7 +57,7 @@ namespace Teltazo.VPGATopLevelObjects
             return target;
         }
 
-        [Param(ControlFlags = ParameterControlTypes.Hidden, Default = false)]
+        [Param(ControlFlags = ParameterControlTypes.NotInUserInterface, Default = false)]
         public bool PostCreationTargetCaptured
         {
             get { return GetValue<bool>(); }
@@ -73,7 +73,7 @@ namespace Teltazo.VPGATopLevelObjects
         }
         public override void PreviewCommandOn()
         {
-            Invalidate(ValidationTypes.Graphics);
+            Invalidate(ValidationTypes.AllGraphics);
             PublicExecuteInternal();
             base.SetPreview(true);
             Global.RepaintAllViews();
@@ -157,7 +157,7 @@ namespace Teltazo.VPGATopLevelObjects
 			for (int ii = 0; ii < visCurves.Size; ii++)
 			{
 				IwVector3d start_point = new IwVector3d(), end_point = new IwVector3d();
-				visCurves[ii].GetEnds(ref start_point, ref end_point);
+				visCurves[ii].GetEnds(out start_point, out end_point);
 				modelSize = Math.Max(modelSize, start_point.MaxDimension);
 				modelSize = Math.Max(modelSize, end_point.MaxDimension);
 			}
@@ -197,7 +197,7 @@ namespace Teltazo.VPGATopLevelObjects
 				returnBrep = brepsToBoolean2.FirstElement;
 				for (ii = 1; ii < brepsToBoolean2.Size; ii++)
 				{
-					IwPrimitiveCreation.Boolean2D(returnBrep, brepsToBoolean2[ii], Iw2DBooleanOperationType.UNITE, ref retBrep2);
+					IwPrimitiveCreation.Boolean2D(returnBrep, brepsToBoolean2[ii], Iw2DBooleanOperationType.Union2D, ref retBrep2);
 					returnBrep = retBrep2;
 				}
 			}
@@ -595,7 +595,7 @@ namespace Teltazo.VPGATopLevelObjects
         }
         public override void OnPropertyChange(object? sender, PropertyChangedEventArgs e)
         {
-            Invalidate(ValidationTypes.Graphics);
+            Invalidate(ValidationTypes.AllGraphics);
             UpdateCommandIfInvalid();
             Global.RepaintAllViews();
         }
@@ -626,7 +626,7 @@ namespace Teltazo.VPGATopLevelObjects
 
                     foreach (var brepRes in GetResultingBrepObjects())
                     {
-                        brepRes.InvalidateForward(ValidationTypes.Brep | ValidationTypes.Topologies | ValidationTypes.Graphics);
+                        brepRes.InvalidateForward(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.AllGraphics);
                         brepRes.RemoveAllOutputs();
                     }
 

@@ -144,7 +144,7 @@ namespace Teltazo.VPGATopLevelObjects
 
 			// Reached only when this command is not a direct child of its owning part; -1 is
 			// returned only if the assertion does not throw.
-			IwAssert.Throw(IwThrowExceptions.IW_ERROR_ASSERTION);
+			IwAssert.Throw(IwThrowExceptions.ComputationError);
 			return -1;
 		}
 
@@ -262,7 +262,7 @@ namespace Teltazo.VPGATopLevelObjects
 
 		public override void UpdateCommandIfInvalid()
 		{
-			if (!IsValid(ValidationTypes.VALID_FOR_EXECUTION))
+			if (!IsValid(ValidationTypes.Geometry))
 			{
 				// With updates disabled, the command stays invalid and is neither run nor
 				// validated.
@@ -271,7 +271,7 @@ namespace Teltazo.VPGATopLevelObjects
 
 				PublicExecuteInternal();
 				// The command is marked valid after running, whatever the execution result was.
-				Validate(ValidationTypes.VALID_FOR_EXECUTION);
+				Validate(ValidationTypes.Geometry);
 			}
 		}
 
@@ -411,7 +411,7 @@ namespace Teltazo.VPGATopLevelObjects
 
 					// The preview lines are drawn two pixels thicker than the normal edge
 					// thickness so they stand out over the edges.
-					this.Viewport.AddTemporaryGeometry(mtp, Global.PlatformSettings.EdgeThicknessPixels + 2, Color.Red, false);
+					Viewport.AddTemporaryGeometry(mtp, Global.PlatformSettings.EdgeThicknessPixels + 2, Color.Red, false);
 				}
 			}
 		}
@@ -482,8 +482,8 @@ namespace Teltazo.VPGATopLevelObjects
 						// against fresh nested results.
 						if (child is AbstractTopLevelCommand && child != this)
 						{
-							child.Invalidate(ValidationTypes.VALID_FOR_GRAPHICS | ValidationTypes.VALID_FLAG_1 | ValidationTypes.VALID_FLAG_2 | ValidationTypes.VALID_FLAG_3 | ValidationTypes.VALID_FLAG_4 | ValidationTypes.VALID_FOR_EXECUTION);
-							child.InvalidateForward(ValidationTypes.VALID_FOR_GRAPHICS | ValidationTypes.VALID_FLAG_1 | ValidationTypes.VALID_FLAG_2 | ValidationTypes.VALID_FLAG_3 | ValidationTypes.VALID_FLAG_4 | ValidationTypes.VALID_FOR_EXECUTION);
+							child.Invalidate(ValidationTypes.AllGraphics | ValidationTypes.None | ValidationTypes.None | ValidationTypes.None | ValidationTypes.None | ValidationTypes.Geometry);
+							child.InvalidateForward(ValidationTypes.AllGraphics | ValidationTypes.None | ValidationTypes.None | ValidationTypes.None | ValidationTypes.None | ValidationTypes.Geometry);
 
 
 							var cpm = child as CommandWithParameters;
@@ -498,8 +498,8 @@ namespace Teltazo.VPGATopLevelObjects
 
 					if (cmd != null)
 					{
-						cmd.Invalidate(ValidationTypes.VALID_FOR_GRAPHICS | ValidationTypes.VALID_FLAG_1 | ValidationTypes.VALID_FLAG_2 | ValidationTypes.VALID_FLAG_3 | ValidationTypes.VALID_FLAG_4 | ValidationTypes.VALID_FOR_EXECUTION);
-						cmd.InvalidateForward(ValidationTypes.VALID_FOR_GRAPHICS | ValidationTypes.VALID_FLAG_1 | ValidationTypes.VALID_FLAG_2 | ValidationTypes.VALID_FLAG_3 | ValidationTypes.VALID_FLAG_4 | ValidationTypes.VALID_FOR_EXECUTION);
+						cmd.Invalidate(ValidationTypes.AllGraphics | ValidationTypes.None | ValidationTypes.None | ValidationTypes.None | ValidationTypes.None | ValidationTypes.Geometry);
+						cmd.InvalidateForward(ValidationTypes.AllGraphics | ValidationTypes.None | ValidationTypes.None | ValidationTypes.None | ValidationTypes.None | ValidationTypes.Geometry);
 
 						cmd.UpdateCommandIfInvalid();
 						// A command that becomes the rollback node while it runs ends the update.
@@ -696,7 +696,7 @@ namespace Teltazo.VPGATopLevelObjects
 					{
 						// Tags whose object cannot be found are marked invalid rather than
 						// removed; SelectionRemoveInvalid later clears them.
-						tag.TagStatus = IwSelectionTagStatus.IW_SELECTION_TAG_INVALID;
+						tag.TagStatus = IwSelectionTagStatus.SelectedObjectNotFound;
 					}
 
 					//node is not found, and the next element in the list needs to be processed
@@ -705,12 +705,12 @@ namespace Teltazo.VPGATopLevelObjects
 				AbsGeometricObject geomObj = node as AbsGeometricObject;
 				if (geomObj == null)
 				{
-					IwAssert.Throw(IwThrowExceptions.IW_ERROR_ASSERTION);
+					IwAssert.Throw(IwThrowExceptions.ComputationError);
 					continue;
 				}
 
 				geomObj.SelectSubObjectsUsingSelectionGroup(mtg);
-				geomObj.Invalidate(ValidationTypes.VALID_FOR_GRAPHICS);
+				geomObj.Invalidate(ValidationTypes.AllGraphics);
 				GlobalCore.UICallback.RepaintMainWindow();
 
 			}
@@ -817,15 +817,15 @@ namespace Teltazo.VPGATopLevelObjects
 
 		public override void Evaluate()
 		{
-			if (!IsValid(ValidationTypes.VALID_FOR_EXECUTION))
+			if (!IsValid(ValidationTypes.Geometry))
 			{
-				Validate(ValidationTypes.VALID_FOR_EXECUTION);
+				Validate(ValidationTypes.Geometry);
 			}
 		}
 
 		public override void Notify(IwNotifyOperation theEvent, IwAObject object1, IwAObject object2)
 		{
-			if (theEvent == IwNotifyOperation.IW_NOTIFY_DELETE)
+			if (theEvent == IwNotifyOperation.DestructionNotification)
 			{
 				// On delete, the command's links to its results and its geometric inputs are
 				// removed.
@@ -883,7 +883,7 @@ namespace Teltazo.VPGATopLevelObjects
 				if (singleInput != null)
 				{
 					singleInput.SelectSubObjectsUsingSelectionGroup(selector);
-					singleInput.Invalidate(ValidationTypes.VALID_FOR_GRAPHICS);
+					singleInput.Invalidate(ValidationTypes.AllGraphics);
 					Global.RepaintAllViews();
 				}
 			}
@@ -919,7 +919,7 @@ namespace Teltazo.VPGATopLevelObjects
 			if (singleInput != null)
 			{
 				singleInput.AbsExecutive.ClearSelection();
-				singleInput.Invalidate(ValidationTypes.VALID_FOR_GRAPHICS);
+				singleInput.Invalidate(ValidationTypes.AllGraphics);
 			}
 			Global.RepaintAllViews();
 		}
@@ -934,7 +934,7 @@ namespace Teltazo.VPGATopLevelObjects
 				{
 					// Any status other than valid, including invalid, counts for removal; groups
 					// remain even when all their tags go.
-					if (tag.TagStatus != IwSelectionTagStatus.IW_SELECTION_TAG_VALID)
+					if (tag.TagStatus != IwSelectionTagStatus.SelectionObjectIsFound)
 					{
 						tag.Dispose();
 					}
@@ -999,11 +999,11 @@ namespace Teltazo.VPGATopLevelObjects
 					// everything fed by this command, for every validation flag.
 					if (parnt != null && parnt is PartHistoryContainer)
 					{
-						(parnt as PartHistoryContainer).Invalidate(ValidationTypes.VALID_FOR_GRAPHICS |
-							ValidationTypes.VALID_FLAG_1 | ValidationTypes.VALID_FLAG_2 |
-							ValidationTypes.VALID_FLAG_3 | ValidationTypes.VALID_FLAG_4 | ValidationTypes.VALID_FOR_EXECUTION);
-						InvalidateForward(ValidationTypes.VALID_FOR_GRAPHICS | ValidationTypes.VALID_FLAG_1 | ValidationTypes.VALID_FLAG_2 |
-							ValidationTypes.VALID_FLAG_3 | ValidationTypes.VALID_FLAG_4 | ValidationTypes.VALID_FOR_EXECUTION);
+						(parnt as PartHistoryContainer).Invalidate(ValidationTypes.AllGraphics |
+							ValidationTypes.None | ValidationTypes.None |
+							ValidationTypes.None | ValidationTypes.None | ValidationTypes.Geometry);
+						InvalidateForward(ValidationTypes.AllGraphics | ValidationTypes.None | ValidationTypes.None |
+							ValidationTypes.None | ValidationTypes.None | ValidationTypes.Geometry);
 					}
 
 					//Show again
@@ -1049,9 +1049,9 @@ namespace Teltazo.VPGATopLevelObjects
 		{
 			//Include info that execution was called correctly and got to this point just in case
 			//no subsequent Validate or Invalidate is called
-			return new GeomCommandExecutionResult(GeomOperationTypes.GeomExecutionWrong
-				| GeomOperationTypes.GeomExecutionOccurred | GeomOperationTypes.GeomExecutionError
-				| GeomOperationTypes.GeomExecutionAborted);
+			return new GeomCommandExecutionResult(GeomOperationTypes.Error
+				| GeomOperationTypes.None | GeomOperationTypes.Error
+				| GeomOperationTypes.Error);
 		}
 
 		public GeomCommandExecutionResult PublicExecuteInternal()
@@ -1080,18 +1080,18 @@ namespace Teltazo.VPGATopLevelObjects
 
 				// Only a result that is exactly GeomExecutionWrong stops validation; results that
 				// combine it with other flags are still validated and returned.
-				if (result.OperationTypes == GeomOperationTypes.GeomExecutionWrong)
-					return GeomOperationTypes.GeomExecutionWrong;
+				if (result.OperationTypes == GeomOperationTypes.Error)
+					return GeomOperationTypes.Error;
 
-				Validate(ValidationTypes.VALID_FOR_GRAPHICS | ValidationTypes.VALID_FLAG_1 | ValidationTypes.VALID_FLAG_2
-					| ValidationTypes.VALID_FLAG_3 | ValidationTypes.VALID_FLAG_4 | ValidationTypes.VALID_FOR_EXECUTION);
+				Validate(ValidationTypes.AllGraphics | ValidationTypes.None | ValidationTypes.None
+					| ValidationTypes.None | ValidationTypes.None | ValidationTypes.Geometry);
 
 				return result.OperationTypes;
 
 			}
 			catch (IwException)
 			{
-				return GeomOperationTypes.GeomExecutionWrong;
+				return GeomOperationTypes.Error;
 			}
 		}
 
@@ -1512,13 +1512,13 @@ namespace Teltazo.VPGATopLevelObjects
 		{
 			// A property change marks this command and everything downstream as needing execution;
 			// nothing runs until the next update.
-			Invalidate(ValidationTypes.VALID_FOR_EXECUTION);			
-			InvalidateForward(ValidationTypes.VALID_FOR_EXECUTION);
+			Invalidate(ValidationTypes.Geometry);			
+			InvalidateForward(ValidationTypes.Geometry);
 		}
 
 		public virtual void RollForward()
 		{
-			if (!IsValid(ValidationTypes.VALID_FOR_EXECUTION))
+			if (!IsValid(ValidationTypes.Geometry))
 			{
 				// Only a command that is not yet valid is executed when rolling forward.
 				Execute();
@@ -1534,7 +1534,7 @@ namespace Teltazo.VPGATopLevelObjects
 					//make visible and select the object in graph
 					input.IsNodeVisible = true;
 					input.IsNodeSelectable = true;
-					Global.OpenContext.ObjectExec.Select(input, SelectAction.IW_SELACTION_ADD);
+					Global.OpenContext.ObjectExec.Select(input, SelectAction.AddToSelectionList);
 				}
 
 			}
@@ -1563,7 +1563,7 @@ namespace Teltazo.VPGATopLevelObjects
 					//make visible and select the object in graph
 					output.IsNodeVisible = true;
 					output.IsNodeSelectable = true;
-					Global.OpenContext.ObjectExec.Select(output, SelectAction.IW_SELACTION_ADD);
+					Global.OpenContext.ObjectExec.Select(output, SelectAction.AddToSelectionList);
 				}
 
 			}
@@ -1586,7 +1586,7 @@ namespace Teltazo.VPGATopLevelObjects
 				Global.OpenContext.ObjectExec.ClearSelection();
 				foreach (var input in inputs)
 				{
-					Global.OpenContext.ObjectExec.Select(input, SelectAction.IW_SELACTION_ADD);
+					Global.OpenContext.ObjectExec.Select(input, SelectAction.AddToSelectionList);
 				}
 			}
 			else
@@ -1595,7 +1595,7 @@ namespace Teltazo.VPGATopLevelObjects
 				if (inputs.Size > 0)
 				{
 					// The first input is deselected before the whole selection is cleared.
-					Global.OpenContext.ObjectExec.Select(inputs[0], SelectAction.IW_SELACTION_REMOVE);
+					Global.OpenContext.ObjectExec.Select(inputs[0], SelectAction.ToggleSelection);
 				}
 				Global.OpenContext.ObjectExec.ClearSelection();
 				var outputs = GetResultingGeometryObjects();

@@ -116,7 +116,7 @@ public abstract class AbstractTopLevelCommandMode : AbstractTopAndBottomLevelCom
         if (InTransformEvent) {
             InTransformEvent = false;
 
-            CurrentCommand.Invalidate(ValidationTypes.ParametersInputsAndCommandUpwards);
+            CurrentCommand.Invalidate(ValidationTypes.Geometry);
             ((CommandWithParameters)CurrentCommand).UpdateCommandIfInvalid();
         }
     }
@@ -152,7 +152,7 @@ public abstract class AbstractTopLevelCommandMode : AbstractTopAndBottomLevelCom
             // executed once, so the accept or cancel steps below have a part to act on.
             if (CurrentTopLevelCommand.OwningPart == null) {
                 //Assert that we shouldn't get here ... 
-                IwAssert.Throw(IwThrowExceptions.ExpectNonNull);
+                IwAssert.Throw(IwThrowExceptions.InvalidNullObject);
                 // we haven't yet added ourselves to the part -- add ourselves and then run.
                 Global.OpenContext.ActivePart.AddCommandBeforeRollback(CurrentTopLevelCommand);
                 // Dynamic mode is switched off before the execute so the command runs as a full,
@@ -164,7 +164,7 @@ public abstract class AbstractTopLevelCommandMode : AbstractTopAndBottomLevelCom
             // Accept or cancel editing is applied only to a command that now belongs to a part;
             // selection is cleared first.
             if (CurrentCommand != null && CurrentTopLevelCommand.OwningPart != null) {
-                CurrentTopLevelCommand.NotifyForward(Notification.UpdatableStateChanged);
+                CurrentTopLevelCommand.NotifyForward(Notification.InvalidateAll);
 
                 Global.OpenContext.ObjectExec.ClearSelection();
 
@@ -186,8 +186,8 @@ public abstract class AbstractTopLevelCommandMode : AbstractTopAndBottomLevelCom
                     // Only commands that ask for it are re-executed with the restored values;
                     // outputs are invalidated first so the execute actually recomputes.
                     if (CurrentTopLevelCommand.ReexecuteAfterCancel) {
-                        CurrentTopLevelCommand.NotifyForward(Notification.UpdatableStateChanged);
-                        CurrentTopLevelCommand.Invalidate(ValidationTypes.CommandOutputs);
+                        CurrentTopLevelCommand.NotifyForward(Notification.InvalidateAll);
+                        CurrentTopLevelCommand.Invalidate(ValidationTypes.Geometry);
                         CurrentTopLevelCommand.PublicExecuteInternal();
                     }
                 }
@@ -219,7 +219,7 @@ public abstract class AbstractTopLevelCommandMode : AbstractTopAndBottomLevelCom
             // Forward invalidation plus the stack update makes commands below this one recompute
             // from the accepted or restored state.
             if (CurrentCommand != null) {
-                CurrentCommand.InvalidateForward(ValidationTypes.CommandOutputs | ValidationTypes.ParametersInputsAndCommandUpwards);
+                CurrentCommand.InvalidateForward(ValidationTypes.Geometry | ValidationTypes.Geometry);
                 (CurrentCommand as AbstractTopLevelCommand).UpdateBelowMeInCommandStack();
             }
 
@@ -246,9 +246,9 @@ public abstract class AbstractTopLevelCommandMode : AbstractTopAndBottomLevelCom
     /// </summary>
     public virtual void UpdateMyCommandByForce()
     {
-        CurrentCommand.Invalidate(ValidationTypes.CommandOutputs);
+        CurrentCommand.Invalidate(ValidationTypes.Geometry);
         ((CommandWithParameters)CurrentCommand).UpdateCommandIfInvalid();
-        CurrentCommand.NotifyForward(global::Teltazo.SolidsSharp.Core.Notification.UpdatableStateChanged);
+        CurrentCommand.NotifyForward(global::Teltazo.SolidsSharp.Core.Notification.InvalidateAll);
         Global.RepaintAllViews();
     }
 
@@ -288,7 +288,7 @@ public abstract class AbstractTopLevelCommandMode : AbstractTopAndBottomLevelCom
             }
         }
         if (toSelect.Size > 0) {
-            Global.OpenContext.ObjectExec.Select(toSelect, SelectAction.Add);
+            Global.OpenContext.ObjectExec.Select(toSelect, SelectAction.AddToSelectionList);
         }
     }
 
@@ -536,7 +536,7 @@ public abstract class AbstractTopLevelCommandMode : AbstractTopAndBottomLevelCom
                 ((CommandWithParameters)CurrentCommand)?.UpdateCommandIfInvalid();
 
             MouseButtonHeld = false;
-            CurrentCommand?.NotifyForward(global::Teltazo.SolidsSharp.Core.Notification.UpdatableStateChanged);
+            CurrentCommand?.NotifyForward(global::Teltazo.SolidsSharp.Core.Notification.InvalidateAll);
         }
         // A right-button release accepts the command and leaves the mode.
         if (mData.RightButton) {

@@ -84,9 +84,9 @@ public abstract class AbstractTopLevelPointCollectionCmdMode : AbstractTopLevelC
         mouseDownY = m.Y;
         this.MouseIsDown = true;
 
-        var projType = SubCommands.IwProjectionPlaneType.eXY_PLANE;
+        var projType = SubCommands.IwProjectionPlaneType.ConstructionPlane;
         this.FirstPoint = false;
-        var selectionType = SubCommands.IwSelectionType.eADD;
+        var selectionType = SubCommands.IwSelectionType.ExistingObjects;
         Global.ClearSelectionHits();
         var pick = new Selection( m.X, m.Y, projType, selectionType, Global.ActiveViewport );
         // Existing points go to the snapper so a new pick can snap against points already chosen.
@@ -154,20 +154,20 @@ public abstract class AbstractTopLevelPointCollectionCmdMode : AbstractTopLevelC
         mouseDownY = m.Y;
 
         IwSubObjectFilterType type =
-            IwSubObjectFilterType.eAREA |
-            IwSubObjectFilterType.eEDGE |
-            IwSubObjectFilterType.eEDGE_RING |
-            IwSubObjectFilterType.eEDGE_LOOP |
-            IwSubObjectFilterType.eVERTEX |
-            IwSubObjectFilterType.eSEGMENT |
-            IwSubObjectFilterType.ePOINT;
+            IwSubObjectFilterType.Face |
+            IwSubObjectFilterType.Edge |
+            IwSubObjectFilterType.Edge |
+            IwSubObjectFilterType.Edge |
+            IwSubObjectFilterType.Vertex |
+            IwSubObjectFilterType.Edge |
+            IwSubObjectFilterType.Vertex;
 
         this.MouseIsDown = true;
         // A new point is picked only while fewer than two points are held.
         if( this.SelectedPoints.Size < 2)
         {
             this.FirstPoint = false;
-            var selectionType = SubCommands.IwSelectionType.eADD;
+            var selectionType = SubCommands.IwSelectionType.ExistingObjects;
             Global.ClearSelectionHits();
             Selection.PickPoint( m.X, m.Y, type, selectionType, Global.ActiveViewport );
             Global.RepaintAllViews();
@@ -179,8 +179,8 @@ public abstract class AbstractTopLevelPointCollectionCmdMode : AbstractTopLevelC
         // We need to do a raw pick before we do the snap pick.
         PickingExecutive.Instance.PerformPickingAt( xPixel, yPixel );
 
-        var selectionType = SubCommands.IwSelectionType.eMOVE;
-        var projType = SubCommands.IwProjectionPlaneType.eXY_PLANE;
+        var selectionType = SubCommands.IwSelectionType.ExistingObjects;
+        var projType = SubCommands.IwProjectionPlaneType.ConstructionPlane;
 
         Global.ClearSelectionHits();
         var pick = new Selection( xPixel, yPixel, projType, selectionType, Global.ActiveViewport );

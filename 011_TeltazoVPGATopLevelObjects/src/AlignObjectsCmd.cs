@@ -196,7 +196,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             //return results
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.ResultIsDifferent | GeomOperationTypes.ResultIsDifferentId | GeomOperationTypes.ResultIsDifferentPoints | GeomOperationTypes.ResultIsDifferentTopology);
+            return new GeomCommandExecutionResult(GeomOperationTypes.All | GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Topology);
         }
 
         public override string GetTypeName()

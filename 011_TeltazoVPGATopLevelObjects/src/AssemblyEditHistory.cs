@@ -250,7 +250,7 @@ public sealed class AssemblyEditHistory : IDisposable {
         context.IsContextModified = true;
         context.ObjectExec?.CurrentObjectSelection?.Clear();
         foreach (var geometry in context.GraphicObjContainer.GetChildrenRecursive<AbsGeometricObject>())
-            geometry.Invalidate(ValidationTypes.VisualUpdate);
+            geometry.Invalidate(ValidationTypes.AllGraphics);
     }
 
     public void Dispose()

@@ -71,7 +71,7 @@ public static class AssemblyEditing {
     static AbsGeometricObject[] Geometry(GraphNode node)=>(node is AbsGeometricObject g?[g]:Array.Empty<AbsGeometricObject>()).Concat(node.GetChildrenRecursive<AbsGeometricObject>()).ToArray();
     static void Embed(GraphNode node) {
         var root=AssemblyTransforms.RootAssembly(node);
-        if(root is not null&&root.TransformLayout==AssemblyTransformLayout.Unexploded) root.ConvertTransformLayout(AssemblyTransformLayout.Hierarchical);
+        if(root is not null&&root.TransformLayout==AssemblyTransformLayout.FlattenedToLeaves) root.ConvertTransformLayout(AssemblyTransformLayout.Hierarchical);
     }
     static void Move(GraphNode node, GraphNode parent, int? index=null) {
         // This rejects a move below itself or below one of its own descendants, because that would
@@ -144,7 +144,7 @@ public static class AssemblyEditing {
                 case AssemblyEditOperation.HierarchicalTransforms:
                 case AssemblyEditOperation.FlattenTransforms:
                     foreach(var root in branches.Select(AssemblyTransforms.RootAssembly).Distinct())
-                        root.ConvertTransformLayout(operation==AssemblyEditOperation.FlattenTransforms?AssemblyTransformLayout.Unexploded:AssemblyTransformLayout.Hierarchical);
+                        root.ConvertTransformLayout(operation==AssemblyEditOperation.FlattenTransforms?AssemblyTransformLayout.FlattenedToLeaves:AssemblyTransformLayout.Hierarchical);
                     break;
                 }
             });

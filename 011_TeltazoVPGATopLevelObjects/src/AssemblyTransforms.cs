@@ -184,7 +184,7 @@ public static class AssemblyTransforms
         var values = new Mat3();
         double first = 0, second = 0, third = 0;
         Eigen3x3.SymmetricEigenDecomposition(
-            normal, ref values, ref first, ref second, ref third, 32, 1e-12, true);
+            normal, out values, out first, out second, out third, 32, 1e-12, true);
         // Max(0, …) absorbs small negative eigenvalues from rounding. Multiplying by the magnitude
         // undoes the normalisation.
         return magnitude * Math.Sqrt(Math.Max(0, first));
@@ -221,7 +221,7 @@ public static class AssemblyTransforms
     /// Returns the explicit BRep stored by the canonical occurrence. A
     /// reference node is only a mounted occurrence and cannot store shape data.
     /// </summary>
-    public static VPGABrepObject? BrepDefinition(AbsGeometricObject occurrence)
+    public static VPGABrepObject? BrepDefinition(this AbsGeometricObject occurrence)
     {
         var seen = new HashSet<AbsGeometricObject>();
         while (occurrence is VPGAReferenceObject reference)
@@ -234,7 +234,7 @@ public static class AssemblyTransforms
     }
 
     public static IwBrep? CopyBrep(
-        AbsGeometricObject occurrence,
+        this AbsGeometricObject occurrence,
         AbsGeometricObject? coordinateFrame = null)
     {
         var sourceBrep = BrepDefinition(occurrence)?.Brep;
@@ -336,7 +336,7 @@ public static class AssemblyTransforms
         var values = new Mat3();
         double first = 0, second = 0, third = 0;
         Eigen3x3.SymmetricEigenDecomposition(
-            normal, ref values, ref first, ref second, ref third, 32, 1e-15,
+            normal, out values, out first, out second, out third, 32, 1e-15,
             true);
         var scales = new[] {
             Math.Sqrt(Math.Max(0, first)) * magnitude,
@@ -410,7 +410,7 @@ public static class AssemblyTransforms
             placement.GetIwMatrixWithScale());
         // A direct assembly edit explicitly chooses a hierarchical root.
         if (node is VPGAAssemblyObject assembly
-            && assembly.TransformLayout == AssemblyTransformLayout.Directional)
+            && assembly.TransformLayout == AssemblyTransformLayout.FlattenedToLeaves)
             ConvertLayout(RootAssembly(assembly)!, AssemblyTransformLayout.Hierarchical);
         // The world is read again after a possible layout conversion, and the delta is applied to
         // that world.
@@ -448,7 +448,7 @@ public static class AssemblyTransforms
         // The directional transition stores a snapshot of each assembly's
         // local transform and resets it. The reverse transition restores
         // that hierarchical snapshot.
-        if (layout == AssemblyTransformLayout.Directional)
+        if (layout == AssemblyTransformLayout.FlattenedToLeaves)
             foreach (var component in componentAssemblies)
             {
                 component.HierarchyRestoreTransform

@@ -73,10 +73,10 @@ namespace Teltazo.VPGATopLevelObjects
 
             // The flags report both added and removed geometry and ask for an after-complete
             // message, so a post step can finish the attach and sew.
-            return new GeomCommandExecutionResult (GeomOperationTypes.AddedGeometry |
-                                                   GeomOperationTypes.RemovedGeometry |
-                                                   GeomOperationTypes.DisplayStopped |
-                                                   GeomOperationTypes.RequestingAfterCompleteMsg);
+            return new GeomCommandExecutionResult (GeomOperationTypes.Geometry |
+                                                   GeomOperationTypes.Geometry |
+                                                   GeomOperationTypes.GraphicalChangeOnly |
+                                                   GeomOperationTypes.None);
         }
 
         public override string GetTypeName()

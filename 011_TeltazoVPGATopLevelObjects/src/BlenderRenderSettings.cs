@@ -175,7 +175,7 @@ public sealed class BlenderRenderSettings
             RenderEngineId = engine,
             CyclesDirectDevice = CyclesDirectDevice is "CUDA" or "OPTIX" or "CPU" or "METAL" ? CyclesDirectDevice : "CUDA",
             CapturePreset = Enum.IsDefined(CapturePreset) && (CapturePreset != RenderCapturePreset.Production || SupportsProductionCapture(RenderEngineId))
-                ? CapturePreset : RenderCapturePreset.Interactive,
+                ? CapturePreset : RenderCapturePreset.Product,
             Quality = Enum.IsDefined(Quality) ? Quality : BlenderRenderQuality.High,
             AmbientOcclusionSamplesPercent = ValidateLayerSamplesPercent(AmbientOcclusionSamplesPercent),
             GroundShadowSamplesPercent = ValidateLayerSamplesPercent(GroundShadowSamplesPercent),

@@ -127,9 +127,9 @@ namespace Teltazo.VPGATopLevelObjects {
                 ChordHeightPercent = 0;
                 // Zero gives a ratio of 0, which does not trigger the small-edge warning.
                 MaxEdgeLengthAbsolute = 0;
-                TessellationPerformance = IwTessPerformanceType.TESSELLATION_Normal;
-                PolygonCreationType = IwPolygonCreationType.POLYGONCREATION_BestMatch;
-                BrepDisplayType = SurfaceDisplayType.eSurfacesOnly;
+                TessellationPerformance = IwTessPerformanceType.Normal;
+                PolygonCreationType = IwPolygonCreationType.QuadsIfPossible;
+                BrepDisplayType = SurfaceDisplayType.None;
             }
             finally
             {

@@ -1,6 +1,7 @@
 using System;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Mesh;
 
@@ -65,8 +66,8 @@ namespace Teltazo.VPGATopLevelObjects {
 		/// reading that stream back as a mesh.
 		/// </summary>
 		protected override GeomCommandExecutionResult ExecuteInternal() {
-			if (IsValid(ValidationTypes.TopLevelCommandExecute)) {
-				return new GeomCommandExecutionResult(GeomOperationTypes.TopLevelCommandExecute);
+			if (IsValid(ValidationTypes.Geometry)) {
+				return new GeomCommandExecutionResult(GeomOperationTypes.All);
 			}
 
 			IwTArray<AbsGeometricObject> baseObjects = GetInputGeometryObjects();
@@ -121,7 +122,7 @@ namespace Teltazo.VPGATopLevelObjects {
 				using (IwChunkedMemoryStream stream = new IwChunkedMemoryStream()) {
 					// Passed by ref to the exporter, which asks for triangles rather than quads.
 					bool meshNotQuads = true;
-					using (IwWavefrontOBJOutput exporter = new IwWavefrontOBJOutput(stream, IwFileType.Binary, ref meshNotQuads)) {
+					using (IwWavefrontOBJOutput exporter = new IwWavefrontOBJOutput(stream, IwFileType.BinaryFileType, ref meshNotQuads)) {
 						exporter.WriteObjects(brepsForObj, allMaterials, graphicsForObj, brepObj.FaceMaterialIDs, namesForObj, placementsForObj, scalesForObj, false);
 
 						exporter.DataBase.TextStreamOut.Flush();
@@ -159,14 +160,14 @@ namespace Teltazo.VPGATopLevelObjects {
 						exporter.CompletedPolygonOutput();
 						stream.Close();
 
-						mesh.Invalidate(ValidationTypes.allMask);
+						mesh.Invalidate(ValidationTypes.All);
 					}
 				}
 				// end code for export to mesh
 			}
 
-			Validate(ValidationTypes.TopLevelCommandExecute);
-			return new GeomCommandExecutionResult(GeomOperationTypes.TopLevelCommandExecute);
+			Validate(ValidationTypes.Geometry);
+			return new GeomCommandExecutionResult(GeomOperationTypes.All);
 		}
 
 		public override string ToString() {

@@ -156,8 +156,8 @@ namespace Teltazo.VPGATopLevelObjects
         {
             // When the parameters are already marked valid the previous run's outputs stand, so
             // nothing is rebuilt; the Validate call at the end of this method sets that mark.
-            if (IsValid(ValidationTypes.IV_Parameters))
-              return new GeomCommandExecutionResult(GeomOperationTypes.CommandSuccess);
+            if (IsValid(ValidationTypes.Geometry))
+              return new GeomCommandExecutionResult(GeomOperationTypes.None);
 
             IwTArray<AbsGeometricObject> baseObjects = GetInputGeometryObjects();
             IwTArray<VPGASubDObject> subDObjects = GetOutputSubDObjects();
@@ -223,7 +223,7 @@ namespace Teltazo.VPGATopLevelObjects
                         bool objOutputFlag = false;
                         using (IwChunkedMemoryStream objBackingStream = new IwChunkedMemoryStream())
                         {
-                            using (IwWavefrontOBJOutput objWriter = new IwWavefrontOBJOutput(objBackingStream, IwFileType.OBJ, ref objOutputFlag))
+                            using (IwWavefrontOBJOutput objWriter = new IwWavefrontOBJOutput(objBackingStream, IwFileType.ASCIIFileType, ref objOutputFlag))
                             {
                                 objWriter.WriteObjects(brepArray, materialsArray, containerArray, namesArray, placeArray, scaleArray, true);
                                 // Both the writer's text stream and the backing stream are flushed
@@ -304,11 +304,11 @@ namespace Teltazo.VPGATopLevelObjects
                 subDObject.SubDExec.ControlMesh = resultBrep;
                 // These flags make the SubD rebuild its refinement, drawing order, selection and
                 // execution from the new control mesh.
-                subDObject.Invalidate(ValidationTypes.IV_Refinement | ValidationTypes.IV_VisibleOrdersGraph | ValidationTypes.IV_Selectability | ValidationTypes.IV_Execution);
+                subDObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.SubObjectSelection | ValidationTypes.Geometry);
             }
 
-            Validate(ValidationTypes.IV_Parameters);
-            return new GeomCommandExecutionResult(GeomOperationTypes.CommandSuccess);
+            Validate(ValidationTypes.Geometry);
+            return new GeomCommandExecutionResult(GeomOperationTypes.None);
         }
 
 		#endregion

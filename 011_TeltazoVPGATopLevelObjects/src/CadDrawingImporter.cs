@@ -206,7 +206,7 @@ public static class CadDrawingImporter
             }
 
             IwVector3d yAxis = default;
-            normal.CrossProduct(xAxis, ref yAxis);
+            normal.CrossProduct(xAxis, out yAxis);
             if (yAxis.Length() < 1e-12)
             {
                 return false;
@@ -483,7 +483,7 @@ public static class CadDrawingImporter
                             IwKnotType.NurbsKnots,
                             weights,
                             null,
-                            ref curve);
+                            out curve);
                     }
                     catch
                     {

@@ -221,7 +221,7 @@ namespace Teltazo.VPGATopLevelObjects
             IwVector3d projected = default;
             for (int index = 0; index < 8; ++index)
             {
-                IwGeometryUtilities.PointProjectToPlane(corners[index], ptOnPlane, normal, ref projected);
+                IwGeometryUtilities.PointProjectToPlane(corners[index], ptOnPlane, normal, out projected);
                 ext.AddPoint3d(projected);
 
             }
@@ -311,7 +311,7 @@ namespace Teltazo.VPGATopLevelObjects
                 {
                     double radius = default;
                     var sBBox = cropObject.WorldSpaceBoundingBox;
-                    sBBox.ComputeSphereBound(ref glyphCenter, ref radius);
+                    sBBox.ComputeSphereBound(out glyphCenter, out radius);
                 }
 
                 IwVector3d dragStart, dragVector;
@@ -348,7 +348,7 @@ namespace Teltazo.VPGATopLevelObjects
                 var sBBox = hit.hitNode.WorldSpaceBoundingBox;
                 double radius = default;
                 IwVector3d sphereCenter = default;
-                sBBox.ComputeSphereBound(ref sphereCenter, ref radius);
+                sBBox.ComputeSphereBound(out sphereCenter, out radius);
 
                 IwVector3d dragStart, dragVector;
                 Global.ActiveViewport.CreateWorldSpaceRay(x, y, out dragStart, out dragVector);
@@ -424,7 +424,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             // Releasing an orbit with Shift held snaps the X and Y axes to their nearest world
             // axes.
-            if (dynamicMode == DynamicMode.Orbit && NativeMethods.IsKeyDown(WindowsKey.ShiftKey))
+            if (dynamicMode == DynamicMode.Rotating && NativeMethods.IsKeyDown(WindowsKey.ShiftKey))
             {
                 IwAxis2Placement place = CameraDefinition.CameraPlacement;
                 IwVector3d xvec = place.XAxis;
@@ -766,7 +766,7 @@ namespace Teltazo.VPGATopLevelObjects
                         arcBallRadius,
                         0,
                         360,
-                        IwNurbCircleParam.Uniform,
+                        IwNurbCircleParam.Quadric,
                         out double_circle_bsp_cv);
 
                 IwTArray<double> params_double_circle_bsp_cv = new IwTArray<double>();
@@ -822,7 +822,7 @@ namespace Teltazo.VPGATopLevelObjects
             this.dynamicMode = dynamicMode;
             Arcball.OnBegin(x, y, out var arcBallRatio);
 
-            if (this.dynamicMode == DynamicMode.Orbit && arcBallRatio > 1 && arcBallRatio < m_panRatio && dynamicMode == DynamicMode.Orbit)
+            if (this.dynamicMode == DynamicMode.Rotating && arcBallRatio > 1 && arcBallRatio < m_panRatio && dynamicMode == DynamicMode.Rotating)
                 this.dynamicMode = DynamicMode.Panning;
 
             // The placement at the start of the drag is copied. Panning and rotation rebuild from

@@ -60,7 +60,7 @@ public sealed class CameraContainerCmd : AbstractTopLevelCommand
         // The graphic cache is rebuilt before outputs are marked valid, so any call rebuilds it
         // regardless of prior validity.
         CameraObject.UpdateGraphicCache();
-        Validate(ValidationTypes.CommandOutputs);
+        Validate(ValidationTypes.Geometry);
     }
 
     protected override GeomCommandExecutionResult ExecuteInternal()

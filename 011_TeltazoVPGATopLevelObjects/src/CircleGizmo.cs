@@ -66,7 +66,7 @@ public class CircleGizmo : NodeSpaceGizmo
 
   #region Constructors
 
-  public CircleGizmo(string gizmoName, GraphNode owner, AbsGeometricObject displayNode, object commandMode, QueryDataCallback queryCallback, UpdatedCallback updateCallback, double? radius)
+  public CircleGizmo(string gizmoName, GraphNode owner, AbsGeometricObject displayNode, object commandMode, QueryDataCallback queryCallback = null, UpdatedCallback updateCallback = null, double? radius = null)
     : base(gizmoName, owner, displayNode, commandMode)
   {
     UpdatedEvent = updateCallback;
@@ -80,7 +80,7 @@ public class CircleGizmo : NodeSpaceGizmo
     circleMesh = ScreenSpaceEdgeGCM.CreateInFactory(ConvertColors.IwColorFromWMColor(Avalonia.Media.Colors.Blue), GraphicsCacheObjType.Gizmo, true);
     circleMesh.Owner = this;
 
-    Invalidate(ValidationTypes.MySysObjects | ValidationTypes.Graphics);
+    Invalidate(ValidationTypes.None | ValidationTypes.AllGraphics);
   }
 
   protected override void Dispose(bool disposing)
@@ -108,7 +108,7 @@ public class CircleGizmo : NodeSpaceGizmo
     // intentionally
 
     if (BaseEditingNode is AbsGeometricObject geomObj && !m_originalPlacement.Equals(geomObj))
-      Invalidate(ValidationTypes.MySysObjects | ValidationTypes.Graphics);
+      Invalidate(ValidationTypes.None | ValidationTypes.AllGraphics);
 
     IwMatrix wXformMatrix = WorldTransformMatrix;
 
@@ -122,7 +122,7 @@ public class CircleGizmo : NodeSpaceGizmo
       // The mesh is rebuilt on every render, whatever needsUpdate says.
       needsUpdate = false;
 
-      Invalidate(ValidationTypes.Graphics | ValidationTypes.LocalChildren);
+      Invalidate(ValidationTypes.AllGraphics | ValidationTypes.None);
 
       viewport.DrawMesh(this, circleMesh, wXformMatrix, false, false);
     }
@@ -148,7 +148,7 @@ public class CircleGizmo : NodeSpaceGizmo
     // world length.
     IwBSCircle.CreateCanonical(nodePlacement, OnePixelSize * Radius, out IwBSCircle circle);
     GetCircleMesh(circleMesh, circle, 8.0);
-    circleMesh.GenerateMesh(BuiltInEffect_Color_Iw2D_Circle);
+    circleMesh.GenerateMesh(BuiltInVulkanEffects.Gizmo);
 
     // The temporary circle is only needed to build the mesh.
     circle.Dispose(); //Circle has to be disposed of to release memory
@@ -159,7 +159,7 @@ public class CircleGizmo : NodeSpaceGizmo
     base.OnEnd();
 
     if (m_hasBegun)
-      Invalidate(ValidationTypes.MySysObjects | ValidationTypes.Graphics);
+      Invalidate(ValidationTypes.None | ValidationTypes.AllGraphics);
 
     m_hasBegun = false;
   }
@@ -183,7 +183,7 @@ public class CircleGizmo : NodeSpaceGizmo
           Radius != radius
          )
       {
-        Invalidate(ValidationTypes.Graphics | ValidationTypes.LocalChildren);
+        Invalidate(ValidationTypes.AllGraphics | ValidationTypes.None);
 
         Radius = radius;
         this.startAngleDeg = startAngleDeg;
@@ -201,7 +201,7 @@ public class CircleGizmo : NodeSpaceGizmo
     QueryAndUpdate();
     m_originalPlacement = m_localPlacement;
     m_originalRadius = m_radius;
-    Invalidate(ValidationTypes.MySysObjects | ValidationTypes.Graphics);
+    Invalidate(ValidationTypes.None | ValidationTypes.AllGraphics);
   }
 
   //this function handles where things go depending on an event
@@ -267,10 +267,10 @@ public class CircleGizmo : NodeSpaceGizmo
   public void Updated()
   {
     //Rebuild mesh
-    Invalidate(ValidationTypes.MySysObjects);
+    Invalidate(ValidationTypes.None);
 
     // Update the parent
-    Invalidate(ValidationTypes.Graphics | ValidationTypes.MySysObjects);
+    Invalidate(ValidationTypes.AllGraphics | ValidationTypes.None);
 
     if (UpdatedEvent is not null)
       UpdatedEvent(BaseEditingNode, this);

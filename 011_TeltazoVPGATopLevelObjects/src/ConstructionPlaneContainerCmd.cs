@@ -38,7 +38,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             // Flags report a modifier that creates geometry, has children and opens expanded in
             // the tree. No geometry is computed here.
-            returnCode = new GeomCommandExecutionResult(GeomOperationTypes.GeometryModifier | GeomOperationTypes.CreateGeometry | GeomOperationTypes.HasChildren | GeomOperationTypes.IsExpanded);
+            returnCode = new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.None | GeomOperationTypes.None);
 
             return returnCode;
         }

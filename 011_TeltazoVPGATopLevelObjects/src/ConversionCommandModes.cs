@@ -54,7 +54,7 @@ public abstract class AbstractConversionCommandMode : AbstractTopLevelCommandMod
             else
             {
                 var inputObjs = CurrentTopLevelCommand.GetInputGeometryObjects();
-                Global.OpenContext.ObjectExec.Select(inputObjs, SelectAction.AddSelect);
+                Global.OpenContext.ObjectExec.Select(inputObjs, SelectAction.AddToSelectionList);
                 CurrentTopLevelCommand.Dispose();
             }
 
@@ -65,7 +65,7 @@ public abstract class AbstractConversionCommandMode : AbstractTopLevelCommandMod
         if (!PreviewCommand)
         {
             CurrentTopLevelCommand.Invalidate(
-                ValidationTypes.IBSHierarchyTraversal | ValidationTypes.Graphics | ValidationTypes.SubObjectSelection);
+                ValidationTypes.None | ValidationTypes.AllGraphics | ValidationTypes.SubObjectSelection);
             CurrentTopLevelCommand.Send();
         }
 
@@ -76,7 +76,7 @@ public abstract class AbstractConversionCommandMode : AbstractTopLevelCommandMod
         GlobalCore.UICallback.SetPropertyGridObject(null!);
         var resultObjs = CurrentTopLevelCommand.GetResultingGeometryObjects();
         AbsGeometricObject.UpdateGraphicCachesWithProgress(resultObjs, "Conversion Graphics Creation");
-        Global.OpenContext.ObjectExec.Select(resultObjs, SelectAction.AddSelect);
+        Global.OpenContext.ObjectExec.Select(resultObjs, SelectAction.AddToSelectionList);
         base.EndMode();
         Global.RepaintAllViews();
     }
@@ -84,7 +84,7 @@ public abstract class AbstractConversionCommandMode : AbstractTopLevelCommandMod
     public override void PreviewCommandOn()
     {
         // Runs the command, then shows results in place of the inputs.
-        CurrentTopLevelCommand.Invalidate(ValidationTypes.IBSHierarchyTraversal | ValidationTypes.Graphics |
+        CurrentTopLevelCommand.Invalidate(ValidationTypes.None | ValidationTypes.AllGraphics |
                                           ValidationTypes.SubObjectSelection);
         CurrentTopLevelCommand.Send();
         foreach (var inTopLevelObj in CurrentTopLevelCommand.GetInputGeometryObjects())
@@ -98,7 +98,7 @@ public abstract class AbstractConversionCommandMode : AbstractTopLevelCommandMod
             resultObj.IsNodeVisible = true;
         }
 
-        Global.OpenContext.ObjectExec.Select(resultObjs, SelectAction.AddSelect);
+        Global.OpenContext.ObjectExec.Select(resultObjs, SelectAction.AddToSelectionList);
         Global.RepaintAllViews();
     }
 
@@ -119,7 +119,7 @@ public abstract class AbstractConversionCommandMode : AbstractTopLevelCommandMod
             resultObj.IsNodeVisible = false;
         }
 
-        Global.OpenContext.ObjectExec.Select(inTopLevelObjs, SelectAction.AddSelect);
+        Global.OpenContext.ObjectExec.Select(inTopLevelObjs, SelectAction.AddToSelectionList);
         Global.RepaintAllViews();
     }
 

@@ -143,7 +143,7 @@ namespace Teltazo.VPGATopLevelObjects
                 UpdateCurvedArrowGizmoEvent(this.BaseEditingNode, this);
             }
 
-            this.Invalidate(ValidationTypes.WorldTransform);
+            this.Invalidate(ValidationTypes.Geometry);
 
             if (UpdateCurvedArrowGizmoEvent != null)
             {
@@ -236,7 +236,7 @@ namespace Teltazo.VPGATopLevelObjects
             float thickness = (float)(Global.PlatformSettings.GizmoSize * OnePixelSize) / 2.0f;
             double percentDifferenceOfY = 0;
 
-            if (axis == IwAxisType.Y)
+            if (axis == IwAxisType.YAxis)
                 return new IwBSCircle(
                     IwVector3d.Zero + IwVector3d.UnitY * percentDifferenceOfY +
                     IwVector3d.UnitX * Radius * 3.3, -IwVector3d.UnitX, IwVector3d.UnitZ,
@@ -249,7 +249,7 @@ namespace Teltazo.VPGATopLevelObjects
         public IwBSCircle CreateSelectedRotationCircle()
         {
             if (yRotateSelected)
-                return CreateRotationCircle(IwAxisType.Y);
+                return CreateRotationCircle(IwAxisType.YAxis);
             IwAssert.Fails();
             return null;
         }
@@ -336,7 +336,7 @@ namespace Teltazo.VPGATopLevelObjects
             lastMouseX = x;
             lastMouseY = y;
 
-            Invalidate(ValidationTypes.WorldTransform);
+            Invalidate(ValidationTypes.Geometry);
 
         }
 
@@ -371,7 +371,7 @@ namespace Teltazo.VPGATopLevelObjects
             // avoids rebuilding for small zoom changes.
             if ((Math.Abs(OPS - OnePixelSize) / OnePixelSize) > 0.1)
             {
-                Invalidate(ValidationTypes.Surface);
+                Invalidate(ValidationTypes.Geometry);
                 OnePixelSize = OPS;
                 double width, height;
 
@@ -454,7 +454,7 @@ namespace Teltazo.VPGATopLevelObjects
 
         public void CreateGizmoMesh()
         {
-            Invalidate(ValidationTypes.Surface);
+            Invalidate(ValidationTypes.Geometry);
 
             float newGizmoSize = Global.PlatformSettings.GizmoThickness;
 
@@ -468,7 +468,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             if (displayRotation)
             {
-                IwBSCircle circle = CreateRotationCircle(IwAxisType.Y);
+                IwBSCircle circle = CreateRotationCircle(IwAxisType.YAxis);
                 GetRotationMesh(yRot, circle);
                 circle.Dispose();
                 yRot.DrawAsArrows(false);

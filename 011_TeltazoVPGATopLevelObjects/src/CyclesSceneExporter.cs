@@ -89,7 +89,7 @@ public static class CyclesSceneExporter
         // coordinates small near the subject.
         IwVector3d coordinateOrigin = cam.LookAtPoint; xml.Add(CreateCameraTransform(cam.CameraDefinition, settings.Width, settings.Height, coordinateOrigin));
         IwHDRIImage? hdri = context.HDRIImage; if (hdri is null) throw new InvalidOperationException("No scene HDRI is selected.");
-        XElement worlds = Node("background", ("transparent", settings.BackgroundMode != RenderBackgroundMode.Scene));
+        XElement worlds = Node("background", ("transparent", settings.BackgroundMode != BlenderBackgroundMode.Hdri));
         // Every environment texture uses the same rotation: tilt about X and the map rotation plus
         // 90 degrees about Z, in radians. Keep the copies identical or lighting and background
         // will disagree.
@@ -201,7 +201,7 @@ public static class CyclesSceneExporter
             HdriGround = settings.HdriGroundAnchor is { } anchor ? new(anchor.CenterX - cyclesOrigin.x, anchor.CenterY - cyclesOrigin.y, anchor.GroundZ - cyclesOrigin.z, anchor.CaptureHeight) : null, HdriGroundLighting = [hdri.MapTilt, hdri.MapRotation, Math.Max(0, hdri.DiffuseStrength)], HdriGroundAsset = Asset(hdri.HDRIFIleName),
             LayerFlags = (meshes.Count == 0 ? 0u : (uint)(settings.ContactOcclusionEnabled || settings.AmbientOcclusionOnly ? 1 : 0) | (uint)(settings.GroundPlaneEnabled ? 2 : 0)),
             OcclusionDistancePercent = (float)settings.ContactOcclusionDistancePercent, AmbientOcclusionSamples = settings.GetLayerSampleCount(settings.AmbientOcclusionSamplesPercent), GroundShadowSamples = settings.GetLayerSampleCount(settings.GroundShadowSamplesPercent), GroundReflectionSamples = settings.AmbientOcclusionOnly ? 0 : settings.GetLayerSampleCount(settings.GroundReflectionSamplesPercent),
-            GroundWorldXY = Global.PlatformSettings.ViewportEffects.GroundPlacement == ViewportGroundPlacement.AbsoluteWorldXY,
+            GroundWorldXY = Global.PlatformSettings.ViewportEffects.GroundPlacement == ViewportGroundPlacement.WorldXY,
             GroundOffsetPercent = (float)Global.PlatformSettings.ViewportEffects.GroundOffsetPercent,
             OriginZ = CheckedFloat(WorldVectorToCycles(coordinateOrigin).z),
             CoordinateOrigin = [coordinateOrigin.x, coordinateOrigin.y, coordinateOrigin.z] };

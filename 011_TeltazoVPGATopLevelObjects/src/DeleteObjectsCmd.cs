@@ -69,10 +69,10 @@ namespace Teltazo.VPGATopLevelObjects
             
             // The flags request an after-complete message so that removal can be handled once the
             // command finishes.
-            return new GeomCommandExecutionResult (GeomOperationTypes.AddedGeometry |
-                                                   GeomOperationTypes.RemovedGeometry |
-                                                   GeomOperationTypes.DisplayStopped |
-                                                   GeomOperationTypes.RequestingAfterCompleteMsg);
+            return new GeomCommandExecutionResult (GeomOperationTypes.Geometry |
+                                                   GeomOperationTypes.Geometry |
+                                                   GeomOperationTypes.GraphicalChangeOnly |
+                                                   GeomOperationTypes.None);
         }
 
         public override string GetTypeName()

@@ -75,7 +75,7 @@ namespace Teltazo.VPGATopLevelObjects
                 foreach (IwPolyEdge edge in edges)
                 {
                     double weight = 0.0;
-                    if (edge.IsSubDCrease(ref weight))
+                    if (edge.IsSubDCrease(out weight))
                         SelectionIsSmooth = false;
                     else
                         SelectionIsCrease = false;
@@ -95,24 +95,24 @@ namespace Teltazo.VPGATopLevelObjects
         public void SendSetCreaseCommand()
         {
             SetEdgeAttributeCmd cmd = new SetEdgeAttributeCmd(m_subdivObject.SubDExec);
-            cmd.EdgeAttribute.Style = EdgeSubDStyle.EdgeSubDCrease;
+            cmd.EdgeAttribute.Style = EdgeSubDStyle.Crease;
             cmd.Send();
             // The flags are set directly instead of being re-read from the selection.
             SelectionIsCrease = true;
             SelectionIsSmooth = false;
             // Marks the polygon display stale so the repaint shows the new edge style.
-            m_subdivObject.Invalidate(ValidationTypes.DisplayPolyAll);
+            m_subdivObject.Invalidate(ValidationTypes.AllGraphics);
             Global.RepaintAllViews();
         }
 
         public void SendSetSmoothCommand()
         {
             SetEdgeAttributeCmd cmd = new SetEdgeAttributeCmd(m_subdivObject.SubDExec);
-            cmd.EdgeAttribute.Style = EdgeSubDStyle.EdgeSubDSmooth;
+            cmd.EdgeAttribute.Style = EdgeSubDStyle.Smooth;
             cmd.Send();
             SelectionIsSmooth = true;
             SelectionIsCrease = false;
-            m_subdivObject.Invalidate(ValidationTypes.DisplayPolyAll);
+            m_subdivObject.Invalidate(ValidationTypes.AllGraphics);
             Global.RepaintAllViews();
         }
 

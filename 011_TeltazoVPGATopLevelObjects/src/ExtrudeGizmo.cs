@@ -198,7 +198,7 @@ public class ExtrudeGizmo : Gizmo
             UpdateExtrudeGizmoEvent(BaseEditingNode, this);
         }
 
-        Invalidate(ValidationTypes.GraphicsCache);
+        Invalidate(ValidationTypes.AllGraphics);
         if (UpdateExtrudeGizmoEvent != null)
         {
             UpdateExtrudeGizmoEvent(BaseEditingNode, this);
@@ -345,7 +345,7 @@ public class ExtrudeGizmo : Gizmo
         // jump.
         lastMouseX = x;
         lastMouseY = y;
-        Invalidate(ValidationTypes.Position);
+        Invalidate(ValidationTypes.Geometry);
     }
 
     public override void ValidateScreenSize(Viewport viewport)
@@ -356,7 +356,7 @@ public class ExtrudeGizmo : Gizmo
         // 0.01 to 0.0115 is a 15% change and triggers it.
         if (Math.Abs(onePixelSizeInWorldSpace - OnePixelSize) / OnePixelSize > 0.1)
         {
-            Invalidate(ValidationTypes.Position);
+            Invalidate(ValidationTypes.Geometry);
             OnePixelSize = onePixelSizeInWorldSpace;
             GlobalCore.UICallback.GetWindowSize(out var width, out var height);
             double axis2PlacementWindowWidth = (width + height) / 2.0;
@@ -388,7 +388,7 @@ public class ExtrudeGizmo : Gizmo
         AbsGeometricObject item = BaseEditingNode as AbsGeometricObject;
         if (!m_originalPlacement.Equals(item))
         {
-            Invalidate(ValidationTypes.Recalc);
+            Invalidate(ValidationTypes.Geometry);
         }
 
         IwMatrix worldTransformMatrix = WorldTransformMatrix;
@@ -438,7 +438,7 @@ public class ExtrudeGizmo : Gizmo
         // Rebuilds the arrow. With GizmoThickness 2, ThicknessScale 1 and Radius 1: shaft radius
         // 2, body radius 4, cone radius 0.4, length LengthScale.
         DisplayFlags[0] = true;
-        Invalidate(ValidationTypes.Position);
+        Invalidate(ValidationTypes.Geometry);
         float num = (float)(Global.PlatformSettings.GizmoThickness * ThicknessScale);
         double num2 = OnePixelSize * Global.PlatformSettings.GizmoSize;
         if (num2 != Radius)

@@ -209,10 +209,10 @@ namespace Teltazo.VPGATopLevelObjects
 				}
 			}
 
-			return new GeomCommandExecutionResult(GeomOperationTypes.AddedGeometry |
-												  GeomOperationTypes.RemovedGeometry |
-												  GeomOperationTypes.DisplayStopped |
-												  GeomOperationTypes.RequestingAfterCompleteMsg);
+			return new GeomCommandExecutionResult(GeomOperationTypes.Geometry |
+												  GeomOperationTypes.Geometry |
+												  GeomOperationTypes.GraphicalChangeOnly |
+												  GeomOperationTypes.None);
 		}
 
 		public override String GetTypeName()

@@ -173,7 +173,7 @@ namespace Teltazo.VPGATopLevelObjects
             if (Global.OpenContext == null) return;
             // Double-click edits the active gizmo only if one exists.
             if (Global.OpenContext.GizmoObjContainer.ActiveGizmo != null)
-                Global.OpenContext.GizmoObjContainer.ActiveGizmo.Edit(EditOptionsFlags.kNormalEdit);
+                Global.OpenContext.GizmoObjContainer.ActiveGizmo.Edit(EditOptionsFlags.None);
         }
 
         #endregion

@@ -378,7 +378,7 @@ namespace Teltazo.VPGATopLevelObjects
                 if (mode is not null)
                         return mode.CurrentSelectionType;
 
-                return TopologyType.Qualifier; // No specific sub object type
+                return TopologyType.Unknown; // No specific sub object type
             }
 
             set
@@ -750,12 +750,12 @@ namespace Teltazo.VPGATopLevelObjects
                         mesh.SubObjectsUnderCursor.ReSet();
                         mesh.SubObjectsUnderCursorHits.ReSet();
                         mesh.SubObjectsUnderCursorPerHit.ReSet();
-                        mesh.Invalidate(ValidationTypes.Validated);
+                        mesh.Invalidate(ValidationTypes.None);
                     }
                     hitNode.SubObjectsUnderCursor.ReSet();
                     hitNode.SubObjectsUnderCursorHits.ReSet();
                     hitNode.SubObjectsUnderCursorPerHit.ReSet();
-                    hitNode.Invalidate(ValidationTypes.Validated);
+                    hitNode.Invalidate(ValidationTypes.None);
                 }
 
                 hitUnderMouse = value;
@@ -770,12 +770,12 @@ namespace Teltazo.VPGATopLevelObjects
                         mesh.SubObjectsUnderCursor.ReSet();
                         mesh.SubObjectsUnderCursorHits.ReSet();
                         mesh.SubObjectsUnderCursorPerHit.ReSet();
-                        mesh.Invalidate(ValidationTypes.Validated);
+                        mesh.Invalidate(ValidationTypes.None);
                     }
                     hitNode.SubObjectsUnderCursor.ReSet();
                     hitNode.SubObjectsUnderCursorHits.ReSet();
                     hitNode.SubObjectsUnderCursorPerHit.ReSet();
-                    hitNode.Invalidate(ValidationTypes.Validated);
+                    hitNode.Invalidate(ValidationTypes.None);
                 }
                 GlobalCore.UICallback.RefreshObjectViewerSelections();
             }
@@ -957,34 +957,34 @@ namespace Teltazo.VPGATopLevelObjects
             String result;
             switch(unit)
             {
-                case IwUnits.angstroms:
+                case IwUnits.Angstroms:
                     result = "a";
                     break;
-                case IwUnits.centimeters:
+                case IwUnits.Centimeters:
                     result = "cm";
                     break;
-                case IwUnits.feet:
+                case IwUnits.Feet:
                     result = "ft";
                     break;
-                case IwUnits.inches:
+                case IwUnits.Inches:
                     result = "in";
                     break;
-                case IwUnits.meters:
+                case IwUnits.Meters:
                     result = "m";
                     break;
-                case IwUnits.microinches:
+                case IwUnits.Microinches:
                     result = "uin";
                     break;
-                case IwUnits.microns:
+                case IwUnits.Microns:
                     result = "um";
                     break;
-                case IwUnits.millimeters:
+                case IwUnits.Millimeters:
                     result = "mm";
                     break;
-                case IwUnits.mils:
+                case IwUnits.Mils:
                     result = "mil";
                     break;
-                case IwUnits.nanometers:
+                case IwUnits.Nanometers:
                     result = "nm";
                     break;
                 default:
@@ -998,31 +998,31 @@ namespace Teltazo.VPGATopLevelObjects
         {
             switch (unit)
             {
-                case IwUnits.angstroms:
+                case IwUnits.Angstroms:
                     return "angstroms";
-                case IwUnits.centimeters:
+                case IwUnits.Centimeters:
                     return "centimeters";
-                case IwUnits.feet:
+                case IwUnits.Feet:
                     return "feet";
-                case IwUnits.inches:
+                case IwUnits.Inches:
                     return "inches";
-                case IwUnits.kilometers:
+                case IwUnits.Kilometers:
                     return "kilometers";
-                case IwUnits.megameters:
+                case IwUnits.Megameters:
                     return "megameters";
-                case IwUnits.meters:
+                case IwUnits.Meters:
                     return "meters";
-                case IwUnits.microinches:
+                case IwUnits.Microinches:
                     return "microinches";
-                case IwUnits.microns:
+                case IwUnits.Microns:
                     return "microns";
-                case IwUnits.miles:
+                case IwUnits.Miles:
                     return "miles";
-                case IwUnits.millimeters:
+                case IwUnits.Millimeters:
                     return "millimeters";
-                case IwUnits.mils:
+                case IwUnits.Mils:
                     return "mils";
-                case IwUnits.nanometers:
+                case IwUnits.Nanometers:
                     return "nanometers";
                 default:
                     return "";
@@ -1034,45 +1034,45 @@ namespace Teltazo.VPGATopLevelObjects
             double conversionFactor;
             switch (unit)
             {
-                case IwUnits.angstroms:
+                case IwUnits.Angstroms:
                     conversionFactor = 1.0e-10;
                     break;
-                case IwUnits.nanometers:
+                case IwUnits.Nanometers:
                     conversionFactor = 1.0e-9;
                     break;
-                case IwUnits.microns:
+                case IwUnits.Microns:
                     conversionFactor = 1.0e-6;
                     break;
 
-                case IwUnits.millimeters:
+                case IwUnits.Millimeters:
                     conversionFactor = 1.0e-3;
                     break;
-                case IwUnits.centimeters:
+                case IwUnits.Centimeters:
                     conversionFactor = 1.0e-2;
                     break;
-                case IwUnits.meters:
+                case IwUnits.Meters:
                     conversionFactor = 1.0;
                     break;
-                case IwUnits.kilometers:
+                case IwUnits.Kilometers:
                     conversionFactor = 1.0e3;
                     break;
-                case IwUnits.megameters:
+                case IwUnits.Megameters:
                     conversionFactor = 1.0e6;
                     break;
 
-                case IwUnits.microinches:
+                case IwUnits.Microinches:
                     conversionFactor = 25.4e-9;
                     break;
-                case IwUnits.mils:
+                case IwUnits.Mils:
                     conversionFactor = 25.4e-6;
                     break;
-                case IwUnits.inches:
+                case IwUnits.Inches:
                     conversionFactor = .0254;
                     break;
-                case IwUnits.feet:
+                case IwUnits.Feet:
                     conversionFactor = 0.3048;
                     break;
-                case IwUnits.miles:
+                case IwUnits.Miles:
                     conversionFactor = 1609.344;
                     break;
 

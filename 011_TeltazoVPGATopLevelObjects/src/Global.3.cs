@@ -207,14 +207,14 @@ namespace Teltazo.VPGATopLevelObjects
             }
             else
             {
-                SelectAction action = SelectAction.SetSelection;
+                SelectAction action = SelectAction.ClearSelectionListFirst;
                 if (NativeMethods.IsKeyDown(WindowsKey.ControlKey) == true)
                 {
                     action = SelectAction.ToggleSelection;
                 }
                 if (NativeMethods.IsKeyDown(WindowsKey.ShiftKey) == true)
                 {
-                    action = SelectAction.AddTo;
+                    action = SelectAction.AddToSelectionList;
                 }
                 var closestHit = Global.GetClosestSelectionHit();
                 {
@@ -254,8 +254,8 @@ namespace Teltazo.VPGATopLevelObjects
                 }
                 else
                 {
-                    Global.OpenContext.ObjectExec.Select(editNode, SelectAction.SetSelection);
-                    editNode.Edit(EditOptionsFlags.ShowFeatures);
+                    Global.OpenContext.ObjectExec.Select(editNode, SelectAction.ClearSelectionListFirst);
+                    editNode.Edit(EditOptionsFlags.None);
                 }
             }
         }
@@ -314,7 +314,7 @@ namespace Teltazo.VPGATopLevelObjects
                 if (Global.ObjectUnderMouse != null)
                 {
                     var oldObject = Global.ObjectUnderMouse;
-                    oldObject.Invalidate(ValidationTypes.HighLightGeometry);
+                    oldObject.Invalidate(ValidationTypes.GraphicAttributes);
                     Global.HitUnderMouse = null;
                     Global.LastHitUnderMouse = null;
                     repaint = true;
@@ -333,7 +333,7 @@ namespace Teltazo.VPGATopLevelObjects
                     // must be recomputed correctly for previous object (turned off)
                     // This is why we keep only one viewport visible in edit mode.
                     var oldObject = Global.ObjectUnderMouse;
-                    oldObject.Invalidate(ValidationTypes.HighLightGeometry);
+                    oldObject.Invalidate(ValidationTypes.GraphicAttributes);
                     Global.LastHitUnderMouse = Global.HitUnderMouse;
                     Global.HitUnderMouse = null;
                     repaint = true;
@@ -348,7 +348,7 @@ namespace Teltazo.VPGATopLevelObjects
                     Global.HitUnderMouse = hit;
                     repaint = true;
                     // Invalidate the new Hit Object.
-                    Global.ObjectUnderMouse.Invalidate(ValidationTypes.HighLightGeometry);
+                    Global.ObjectUnderMouse.Invalidate(ValidationTypes.GraphicAttributes);
                 }
             }
 
@@ -401,14 +401,14 @@ namespace Teltazo.VPGATopLevelObjects
                 var obj = Global.ObjectUnderMouse;
                 if (obj != null)
                 {
-                    Global.OpenContext.ObjectExec.Select(obj, SelectAction.SetSelection);
-                    obj.Edit(EditOptionsFlags.ShowFeatures);
+                    Global.OpenContext.ObjectExec.Select(obj, SelectAction.ClearSelectionListFirst);
+                    obj.Edit(EditOptionsFlags.None);
                 }
             }
             else
             {
                 var obj = Global.OpenContext.ObjectExec.GetSingleSelectedObject();
-                obj?.Edit(EditOptionsFlags.ShowFeatures);
+                obj?.Edit(EditOptionsFlags.None);
             }
 
             IsBoxSelecting = false;
@@ -486,7 +486,7 @@ namespace Teltazo.VPGATopLevelObjects
                     Math.Abs(m_selectionBoxStart.y - m_selectionBoxEnd.y) >= 3)
                 {
                     var action = (ToggleSelectionOption) ? SelectAction.ToggleSelection :
-                            (AddToSelectionOption) ? SelectAction.AddTo : SelectAction.SetSelection;
+                            (AddToSelectionOption) ? SelectAction.AddToSelectionList : SelectAction.ClearSelectionListFirst;
 
                     // Allow the user to select groups of objects, if possible.
                     if (Global.OpenContext.ObjectExec.SelectFilteredSubObjectsInScreenBox(m_selectionBoxStart, m_selectionBoxEnd, action))
@@ -506,13 +506,13 @@ namespace Teltazo.VPGATopLevelObjects
                         // KernelNodes can be null if classIO failed on a graphical object during load.
                         if (genObj != null && genObj.IsNodeVisible && genObj.IsNodeSelectable)
                         {
-                            genObj.WorldSpaceBoundingBox.ComputeSphereBound(ref KernBndSpCenter, ref KernBndSpRadius);
-                            if (screenSpaceSelector.DistanceToPoint(KernBndSpCenter, ref nearestBoxPt) < KernBndSpRadius && genObj.IsInsideOf(screenSpaceSelector, leftToRight))
+                            genObj.WorldSpaceBoundingBox.ComputeSphereBound(out KernBndSpCenter, out KernBndSpRadius);
+                            if (screenSpaceSelector.DistanceToPoint(KernBndSpCenter, out nearestBoxPt) < KernBndSpRadius && genObj.IsInsideOf(screenSpaceSelector, leftToRight))
                                 swept.Add(genObj);
                         }
                     }
 
-                    Global.OpenContext.ObjectExec.Select(swept, SelectAction.AddTo);
+                    Global.OpenContext.ObjectExec.Select(swept, SelectAction.AddToSelectionList);
                     GlobalCore.UICallback.RefreshObjectViewer();
                 }
 
@@ -610,7 +610,7 @@ namespace Teltazo.VPGATopLevelObjects
                 {
                     var oldObject = Global.ObjectUnderMouse;
                     Global.HitUnderMouse = null;
-                    oldObject.Invalidate(ValidationTypes.HighLightGeometry);
+                    oldObject.Invalidate(ValidationTypes.GraphicAttributes);
                     Global.RepaintAllViews();
                 }
                 GlobalCore.UICallback.SetActiveViewportCursor(Cursors.Arrow);
@@ -625,11 +625,11 @@ namespace Teltazo.VPGATopLevelObjects
                     // This is why we keep only one viewport visible in edit mode.
                     var oldObject = Global.ObjectUnderMouse;
                     Global.HitUnderMouse = null;
-                    oldObject.Invalidate(ValidationTypes.HighLightGeometry);
+                    oldObject.Invalidate(ValidationTypes.GraphicAttributes);
                 }
                 Global.HitUnderMouse = hit;
                 if (Global.ObjectUnderMouse != null)
-                    Global.ObjectUnderMouse.Invalidate(ValidationTypes.HighLightGeometry);
+                    Global.ObjectUnderMouse.Invalidate(ValidationTypes.GraphicAttributes);
                 Global.RepaintAllViews();
             }
             // Even if the screen doesn't change, we still need to repaint because a kernel object gets marked dirty

@@ -418,13 +418,13 @@ namespace Teltazo.VPGATopLevelObjects
         {
             get
             {
-                return !TestFlag2(ListNodeBitFlags2.IwLNodeHideInGraphTreeViewBit);
+                return !TestFlag2(ListNodeBitFlags2.HideNodeBitFlag);
             }
             set
             {
                 if (this.IsNodeVisible != value)
                 {
-                    SetFlag2(ListNodeBitFlags2.IwLNodeHideInGraphTreeViewBit, !value);
+                    SetFlag2(ListNodeBitFlags2.HideNodeBitFlag, !value);
                 }
             }
         }
@@ -603,7 +603,7 @@ namespace Teltazo.VPGATopLevelObjects
             AngleLockTolerance = 5.0;
             AngleLockType = AngleLock.Every45Deg;
             AngleLockDivide = 45.0;
-            GizmoUnits = UICallbackClass.UnitType.Inches;
+            GizmoUnits = UICallbackClass.UnitType.Length;
         }
         private bool IsNumeric(string num, KeyEventArgs e)
         {
@@ -663,7 +663,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             if (Math.Abs(onePixelSizeInWorldSpace - OnePixelSize) / OnePixelSize > 0.1)
             {
-                Invalidate(ValidationTypes.MaterialAndEffectsBits | ValidationTypes.MeshDataBits | ValidationTypes.VertexDataBits | ValidationTypes.LocalBoxesBits | ValidationTypes.WorldBoxesBits);
+                Invalidate(ValidationTypes.Shader | ValidationTypes.MeshGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
                 OnePixelSize = onePixelSizeInWorldSpace;
             }
         }
@@ -680,7 +680,7 @@ namespace Teltazo.VPGATopLevelObjects
         /// </summary>
         public virtual void UIEventHandlerForGizmo(object sender, EventArgs e)
         {
-            Invalidate(ValidationTypes.MeshDataBits | ValidationTypes.VertexDataBits | ValidationTypes.LocalBoxesBits | ValidationTypes.WorldBoxesBits | ValidationTypes.MaterialAndEffectsBits | ValidationTypes.EffectsBits | ValidationTypes.ColorBits);
+            Invalidate(ValidationTypes.MeshGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Shader | ValidationTypes.Shader | ValidationTypes.GraphicAttributes);
 
             if (GizmoGizmoUpdateGraphicsEvent != null)
             {
@@ -935,7 +935,7 @@ namespace Teltazo.VPGATopLevelObjects
                 // the ends.
                 if (mesh.Mesh.Subsets.Size > 0)
                 {
-                    mesh.Mesh.Subsets[0].Effect = BuiltInVulkanEffects.ScreenSpaceVertexWithAuxData_Alpha2;
+                    mesh.Mesh.Subsets[0].Effect = BuiltInVulkanEffects.RoundedLine;
                 }
                 var multiplier = 0.03;
                 for (int i = 1; i < points.Size; i++)

@@ -436,8 +436,8 @@ namespace Teltazo.VPGATopLevelObjects
                 {
                     // Meshes are invalidated first, and then representations together with the
                     // cache tree, so the section geometry is rebuilt from scratch.
-                    g.Invalidate(ValidationTypes.MeshesValid);
-                    g.Invalidate(ValidationTypes.RepresentationsValid | ValidationTypes.MeshesValid | ValidationTypes.RegenerateCacheTreeIfEmpty);
+                    g.Invalidate(ValidationTypes.MeshGraphics);
+                    g.Invalidate(ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics);
                 }
             }
             Global.RepaintAllViews();
@@ -476,7 +476,7 @@ namespace Teltazo.VPGATopLevelObjects
             double edgeTol = doc.SectionBoundingBox.DiagonalVector.Length() * 1e-12;
             IwVector3d center = default;
             double radius = default;
-            doc.SectionBoundingBox.ComputeSphereBound(ref center, ref radius);
+            doc.SectionBoundingBox.ComputeSphereBound(out center, out radius);
             IwVector3d origin = doc.SectionTransformation.Origin;
             int index = 0;
             for (int a = 0; a < 3; a++)
@@ -513,7 +513,7 @@ namespace Teltazo.VPGATopLevelObjects
 
                 IwVector3d[] planeNormals = new[] { normal };
                 IwSolutionArray solutions = new IwSolutionArray(8);
-                IwGraphicsCacheSolver solver = new IwGraphicsCacheSolver(IwSolverOperationType.IntersectionCurves, IwSolutionRequestedType.SurfaceOnly, edgeTol, 0, planeNormals, solutions);
+                IwGraphicsCacheSolver solver = new IwGraphicsCacheSolver(IwSolverOperationType.Intersect, IwSolutionRequestedType.All, edgeTol, 0, planeNormals, solutions);
                 IwGCLSPointFace localSolver = new IwGCLSPointFace(solver, false);
                 solver.FaceIntersections = new IwTArray<CacheFaceIntersectionSegment>();
 
@@ -596,7 +596,7 @@ namespace Teltazo.VPGATopLevelObjects
                 IwVector3d[] planeNormals = new[] { planeNormal };
 
                 IwSolutionArray planeSolutions = new IwSolutionArray(8);
-                IwGraphicsCacheSolver planeSolver = new IwGraphicsCacheSolver(IwSolverOperationType.OverlapFaces, IwSolutionRequestedType.SurfaceOnly, edgeTol, 0, planeNormals, planeSolutions);
+                IwGraphicsCacheSolver planeSolver = new IwGraphicsCacheSolver(IwSolverOperationType.PlaneClassify, IwSolutionRequestedType.All, edgeTol, 0, planeNormals, planeSolutions);
                 IwGCLSPointFace localFaceSolver = new IwGCLSPointFace(planeSolver, false);
                 planeSolver.FacesAbovePlane = new IwTArray<CacheFacePrimitive>();
                 planeSolver.FacesOnPlane = new IwTArray<CacheFacePrimitive>();
@@ -686,7 +686,7 @@ namespace Teltazo.VPGATopLevelObjects
                         if (!parallel && parm >= 0 && parm <= 1)
                         {
                             IwVector3d lineIntersectPoint = start + parm * (startEndVec);
-                            if (IwGeometryUtilities.PlaneClassifyPoint(cutAwayPoint, planeNormal, end, 1e-12) == IwPointClassification.Below)
+                            if (IwGeometryUtilities.PlaneClassifyPoint(cutAwayPoint, planeNormal, end, 1e-12) == IwPointClassification.Inside)
                             {
                                 end = lineIntersectPoint;
                             }
@@ -802,7 +802,7 @@ namespace Teltazo.VPGATopLevelObjects
                 // In x-ray mode the section lines ignore depth and stay visible through the
                 // geometry.
                 cm.DisableZBuffer = doc.SectionXRayMode;
-                cm.GenerateMesh(BuiltInVulkanEffects.CrossSection);
+                cm.GenerateMesh(BuiltInVulkanEffects.SectionCap);
                 cm.SetAttributes(attributes);
             }
             return cm;
@@ -839,8 +839,8 @@ namespace Teltazo.VPGATopLevelObjects
                 IwVector3d nextPoint = verts[indices[nextFaceIndex]].GetVector3d();
                 IwVector3d nextNormal = normals[indices[nextFaceIndex]].GetVector3d();
 
-                bool currentPointOutSide = IwGeometryUtilities.PlaneClassifyPoint(planePoint, planeNormal, currentPoint, absTolerance) == IwPointClassification.Below;
-                bool nextPointOutSide = IwGeometryUtilities.PlaneClassifyPoint(planePoint, planeNormal, nextPoint, absTolerance) == IwPointClassification.Below;
+                bool currentPointOutSide = IwGeometryUtilities.PlaneClassifyPoint(planePoint, planeNormal, currentPoint, absTolerance) == IwPointClassification.Inside;
+                bool nextPointOutSide = IwGeometryUtilities.PlaneClassifyPoint(planePoint, planeNormal, nextPoint, absTolerance) == IwPointClassification.Inside;
 
                 if (currentPointOutSide != nextPointOutSide)
                 {
@@ -910,7 +910,7 @@ namespace Teltazo.VPGATopLevelObjects
             foreach (IwVector3d point in pointsOfLines)
             {
                 IwVector3d pointOnPlane = IwVector3d.Zero;
-                IwGeometryUtilities.PointProjectToPlane(point, planePoint, planeNormal, ref pointOnPlane);
+                IwGeometryUtilities.PointProjectToPlane(point, planePoint, planeNormal, out pointOnPlane);
                 planeSurfaceBBox.AddPoint3d(pointOnPlane);
             }
 
@@ -922,10 +922,10 @@ namespace Teltazo.VPGATopLevelObjects
             IwExtent2d surfaceDomain = surface.NaturalUVDomain;
 
             IwVector3d corner1 = default, corner2 = default, corner3 = default, corner4 = default;
-            surface.EvaluatePoint(surfaceDomain.Min, ref corner1);
-            surface.EvaluatePoint(surfaceDomain.Evaluate(1.0, 0.0), ref corner2);
-            surface.EvaluatePoint(surfaceDomain.Max, ref corner3);
-            surface.EvaluatePoint(surfaceDomain.Evaluate(0.0, 1.0), ref corner4);
+            surface.EvaluatePoint(surfaceDomain.Min, out corner1);
+            surface.EvaluatePoint(surfaceDomain.Evaluate(1.0, 0.0), out corner2);
+            surface.EvaluatePoint(surfaceDomain.Max, out corner3);
+            surface.EvaluatePoint(surfaceDomain.Evaluate(0.0, 1.0), out corner4);
 
             IwTArray<IwVector3d> corners = new IwTArray<IwVector3d>();
             corners.Add(corner1);
@@ -951,8 +951,8 @@ namespace Teltazo.VPGATopLevelObjects
                 IwVector3d end = pointsOfLines[i];
 
                 IwVector3d startProject = IwVector3d.Zero, endProject = IwVector3d.Zero;
-                IwGeometryUtilities.PointProjectToPlane(start, planePoint, planeNormal, ref startProject);
-                IwGeometryUtilities.PointProjectToPlane(end, planePoint, planeNormal, ref endProject);
+                IwGeometryUtilities.PointProjectToPlane(start, planePoint, planeNormal, out startProject);
+                IwGeometryUtilities.PointProjectToPlane(end, planePoint, planeNormal, out endProject);
 
                 // Fill in separate arrays for the call to merge.
                 lineStarts.Add(startProject);
@@ -992,7 +992,7 @@ namespace Teltazo.VPGATopLevelObjects
             }
 
             int fixCount = 0;
-            polyBrep.FixTriangulation(ref fixCount);
+            polyBrep.FixTriangulation(out fixCount);
 
             return polyBrep;
         }
@@ -1216,10 +1216,10 @@ namespace Teltazo.VPGATopLevelObjects
                 m_editObject = value;
 
                 if (oldObject is VPGASketchObject)
-                    oldObject.Invalidate(ValidationTypes.SketchHighlighted);
+                    oldObject.Invalidate(ValidationTypes.GraphicAttributes);
 
                 if (value is VPGASketchObject)
-                    value.Invalidate(ValidationTypes.SketchHighlighted);
+                    value.Invalidate(ValidationTypes.GraphicAttributes);
 
             }
         }

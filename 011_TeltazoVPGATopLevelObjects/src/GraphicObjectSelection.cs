@@ -484,7 +484,7 @@ namespace Teltazo.VPGATopLevelObjects
                     gobj.HideSpecialColors = value;
                     // The colour value is invalidated so that it is recomputed with the new flag
                     // before the repaint.
-                    gobj.Invalidate(ValidationTypes.ValidDIIL_GOBJECT_COLOR_VALUE);
+                    gobj.Invalidate(ValidationTypes.GraphicAttributes);
                 }
                 Global.RepaintAllViews();
             }

@@ -343,7 +343,7 @@ namespace Teltazo.VPGATopLevelObjects
 
                                 // The third instance is the mirror matrix multiplied by the
                                 // rotation matrix, written into a new 4x4 result.
-                                if (sd.SymmetryType == IwSymmetryType.Mirror)
+                                if (sd.SymmetryType == IwSymmetryType.ZSymmetry)
                                 {
                                     IwMatrix rotationMatrix = graphicNode.GetMirrorTransform(0);
 
@@ -466,7 +466,7 @@ namespace Teltazo.VPGATopLevelObjects
             Global.SetCurrentWorldTransform(worldTransformMatrix);
             // NoneSelectable is treated as All, so a filter with no bits still lets everything be
             // picked.
-            if (filter == IwSubObjectFilterType.NoneSelectable) filter = IwSubObjectFilterType.All;
+            if (filter == IwSubObjectFilterType.None) filter = IwSubObjectFilterType.AllSubObjectTypes;
             bool wasHit = false;
             double sd = 0.0;
             if (MeshCaches != null)
@@ -474,7 +474,7 @@ namespace Teltazo.VPGATopLevelObjects
                 for (int i = 0; i < MeshCaches.Size; i++)
                 {
                     AbsGraphicsCacheMesh mesh = MeshCaches[i];
-                    if (mesh.CacheType == GraphicsCacheObjType.Points && !hitObject.HideVertices && (filter & IwSubObjectFilterType.Vertices) != IwSubObjectFilterType.NoneSelectable)
+                    if (mesh.CacheType == GraphicsCacheObjType.Points && !hitObject.HideVertices && (filter & IwSubObjectFilterType.Vertex) != IwSubObjectFilterType.None)
                     {
                         if (mesh.Pick(screenX, screenY, i, hitObject,
                             out sd))
@@ -487,7 +487,7 @@ namespace Teltazo.VPGATopLevelObjects
                     if ((mesh.CacheType == GraphicsCacheObjType.Edges ||
                         mesh.CacheType == GraphicsCacheObjType.CrossHatch)
                         && !(hitObject.HideEdges && mesh.CacheType == GraphicsCacheObjType.Edges)
-                        && (filter & IwSubObjectFilterType.Edges) != IwSubObjectFilterType.NoneSelectable)
+                        && (filter & IwSubObjectFilterType.Edge) != IwSubObjectFilterType.None)
                     {
                         if (mesh.Pick(screenX, screenY, i, hitObject,
                             out sd))
@@ -499,7 +499,7 @@ namespace Teltazo.VPGATopLevelObjects
                     AbsGraphicsCacheMesh mesh = MeshCaches[i];
                     if ((mesh.CacheType == GraphicsCacheObjType.Faces ||
                         mesh.CacheType == GraphicsCacheObjType.ReferenceFaces)
-                        && !hitObject.HideFaces && (filter & IwSubObjectFilterType.Faces) != IwSubObjectFilterType.NoneSelectable)
+                        && !hitObject.HideFaces && (filter & IwSubObjectFilterType.Face) != IwSubObjectFilterType.None)
                     {
                         if (mesh.Pick(screenX, screenY, i, hitObject,
                             out sd))

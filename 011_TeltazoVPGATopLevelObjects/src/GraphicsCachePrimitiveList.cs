@@ -128,7 +128,7 @@ namespace Teltazo.VPGATopLevelObjects
                     // a new mesh takes its place.
                     if (wideOpenGL != null && !prim.color.AreSameColor(wideOpenGL.BaseColor))
                     {
-                        wideOpenGL.GenerateMesh(BuiltInVulkanEffects.ThickLineNoDepth);
+                        wideOpenGL.GenerateMesh(BuiltInVulkanEffects.RoundedLine);
                         wideOpenGL = null;
                     }
                     if (wideOpenGL == null)
@@ -187,7 +187,7 @@ namespace Teltazo.VPGATopLevelObjects
                     // Points use the same colour batching as lines, but in a separate mesh.
                     if (wideOpenGLPointsSurfEdges != null && !prim.color.AreSameColor(wideOpenGLPointsSurfEdges.BaseColor))
                     {
-                        wideOpenGLPointsSurfEdges.GenerateMesh(BuiltInVulkanEffects.ThickPointNoDepth);
+                        wideOpenGLPointsSurfEdges.GenerateMesh(BuiltInVulkanEffects.FlatPoint);
                         wideOpenGLPointsSurfEdges = null;
                     }
                     if (wideOpenGLPointsSurfEdges == null)
@@ -217,12 +217,12 @@ namespace Teltazo.VPGATopLevelObjects
             // Finalize the last open meshes, which no colour change has closed.
             if (wideOpenGL != null)
             {
-                wideOpenGL.GenerateMesh(BuiltInVulkanEffects.ThickLineNoDepth);
+                wideOpenGL.GenerateMesh(BuiltInVulkanEffects.RoundedLine);
             }
 
             if (wideOpenGLPointsSurfEdges != null)
             {
-                wideOpenGLPointsSurfEdges.GenerateMesh(BuiltInVulkanEffects.ThickPointNoDepth);
+                wideOpenGLPointsSurfEdges.GenerateMesh(BuiltInVulkanEffects.FlatPoint);
             }
         }
 
@@ -521,7 +521,7 @@ namespace Teltazo.VPGATopLevelObjects
                 dataBase.ReadBoolean(out prim.isTemporary);
                 dataBase.ReadBoolean(out prim.isScreenSpace);
 
-                dataBase.ReadIwVector3d(ref color);
+                dataBase.ReadIwVector3d(out color);
                 prim.color = IwColor.FromIwVector3dNormalized(color);
 
                 primitives.Add(prim);

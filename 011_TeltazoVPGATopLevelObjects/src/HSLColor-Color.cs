@@ -50,7 +50,7 @@ namespace Teltazo.VPGATopLevelObjects
             // aveEdgeLen and maxAngle are shared refs written from every iteration.
             Parallel.For(0, numberOfVertices, (i) =>
             {
-                var curv = vertArr[i].GetRadius(pMeshData, subd.curvatureDisplayType, ref aveEdgeLen, ref maxAngle);
+                var curv = vertArr[i].GetRadius(pMeshData, subd.curvatureDisplayType, out aveEdgeLen, out maxAngle);
                 curvatureValues[i] = curv;
 
                 lock (curvatureValues)

@@ -125,7 +125,7 @@ namespace Teltazo.VPGATopLevelObjects
             RGContainer.PrepareCacheTree();
             double closestDist = 0;
             IwVector3d closestPoint = default;
-            RGContainer.ClosestPoint(ssVertArray[0].m_point, boxLength, ref closestDist, ref closestPoint, ref fIdx);
+            RGContainer.ClosestPoint(ssVertArray[0].m_point, boxLength, out closestDist, out closestPoint, out fIdx);
 
             var partitioner = Partitioner.Create(0, numberOfVertices, Math.Max(1, numberOfVertices / maxDegreeOfParallelism));
             Parallel.ForEach(partitioner, (range) =>
@@ -148,7 +148,7 @@ namespace Teltazo.VPGATopLevelObjects
                     }
 
                     // fIdx is shared across threads and its returned value is not used here.
-                    RGContainer.ClosestPoint(sampleVertex, boxLength, ref distanceVal, ref closestPointVect, ref fIdx);
+                    RGContainer.ClosestPoint(sampleVertex, boxLength, out distanceVal, out closestPointVect, out fIdx);
                     var vect = sampleVertex - closestPointVect;
                     distanceVal = vect.Length();
                     if (vect.Dot(cVect) < 0.0)

@@ -33,7 +33,7 @@ public class ImagePlaneContainerCmd : AbstractTopLevelCommand
     }
     protected override GeomCommandExecutionResult ExecuteInternal()
     {
-        GeomCommandExecutionResult rc = new GeomCommandExecutionResult(GeomOperationTypes.SURFACE_PROPERTIES);
+        GeomCommandExecutionResult rc = new GeomCommandExecutionResult(GeomOperationTypes.GraphicalChangeOnly);
         return rc;
     }
 }

@@ -356,7 +356,7 @@ namespace Teltazo.VPGATopLevelObjects
             double closestDis1ToMidRay = 1.7976931348623158e+307;
 
             IwVector3d closestMidPnt = new IwVector3d();
-            IwSelectionType selectionType = IwSelectionType.kLinear;
+            IwSelectionType selectionType = IwSelectionType.None;
             IwProjectionPlaneType planeType = IwProjectionPlaneType.ViewportPlane;
             bool intersected = false;
             for (int i = 0; i < lSampleNumber + 1; i++)

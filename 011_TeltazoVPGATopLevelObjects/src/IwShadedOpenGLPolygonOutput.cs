@@ -314,7 +314,7 @@ namespace Teltazo.VPGATopLevelObjects
         }
 
         public override void OutputMesh(IwTArray<int> rPolygonVertexCounts, IwTArray<int> rPolygonVertexIndices, IwTArray<int> normalIndices, IwTArray<int> textureIndices,
-            IwTArray<IwVector3d> rPolygon3DPoints, IwTArray<IwVector3d> rSurfaceNormals, IwTArray<IwVector3d> texturePoints, IwFace face, IwTArray<bool> rEdgeVisibility,
+            IwTArray<IwVector3d> rPolygon3DPoints, IwTArray<IwVector3d> rSurfaceNormals, IwTArray<IwVector2d> texturePoints, IwFace face, IwTArray<bool> rEdgeVisibility,
             IwTArray<IwEdgeuse> optEdgeuses = null, IwTArray<IwFace> optPolyFaces = null)
         {
             if (face == null)
@@ -329,8 +329,11 @@ namespace Teltazo.VPGATopLevelObjects
 
             TextureMapping texMap = GetTextureMapping(face);
 
+            // The cache keeps texture points as 3D vectors with z = 0.
+            IwTArray<IwVector3d> texturePoints3d = texturePoints == null ? null
+                : new IwTArray<IwVector3d>(texturePoints.Select(uv => new IwVector3d(uv.x, uv.y, 0.0)));
             tempCopy.UpdateMesh(rPolygonVertexCounts, rPolygonVertexIndices, rPolygon3DPoints, rSurfaceNormals,
-                                texturePoints, rEdgeVisibility, optEdgeuses, texMap, m_objectToWorldTransform);
+                                texturePoints3d, rEdgeVisibility, optEdgeuses, texMap, m_objectToWorldTransform);
         }
 
         /// <summary>
@@ -338,7 +341,7 @@ namespace Teltazo.VPGATopLevelObjects
         /// written.
         /// </summary>
         public override void OutputPolygon(int lPolygonType, int numberOfPoints,
-                                           IwVector3d[] aPolygonPoints, IwVector3d[] aPolygonNormals, IwVector3d[] aPolygonUVPoints,
+                                           IwVector3d[] aPolygonPoints, IwVector3d[] aPolygonNormals, IwVector2d[] aPolygonUVPoints,
                                            IwSurface surface)
         {
             int points = 0;
@@ -362,7 +365,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             for (int i = 0; i < points; ++i)
             {
-                mData.AddVertex(i, (IwVector3f)aPolygonPoints[i], (IwVector3f)aPolygonNormals[i], (IwVector3f)aPolygonUVPoints[i]);
+                mData.AddVertex(i, (IwVector3f)aPolygonPoints[i], (IwVector3f)aPolygonNormals[i], new IwVector3f((float)aPolygonUVPoints[i].x, (float)aPolygonUVPoints[i].y, 0.0f));
                 mData.AddIndex(i);
             }
 

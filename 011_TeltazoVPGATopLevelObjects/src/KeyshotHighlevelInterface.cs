@@ -767,7 +767,7 @@ namespace Teltazo.VPGATopLevelObjects
             IwResolvedMaterialValues values = definition.ResolveValues();
             IwVector3d channels;
             bool sourceIsLinear;
-            if (definition.MaterialType == IwMaterialType.Lights)
+            if (definition.MaterialType == IwMaterialType.LightEmitting)
             {
                 channels = values.EmissiveFactor;
                 sourceIsLinear = definition.EmissiveFactor is not null ||
@@ -3144,9 +3144,9 @@ namespace Teltazo.VPGATopLevelObjects
                 {
                     FileName = material.baseTexture,
                     Name = Path.GetFileNameWithoutExtension(material.baseTexture),
-                    textureUse = IwTextureUse.DiffuseSurface,
-                    textureMapType = IwTextureMapType.Default,
-                    alphaSource = IwTextureAlphaSource.MapAlpha
+                    textureUse = IwTextureUse.Standard,
+                    textureMapType = IwTextureMapType.UV,
+                    alphaSource = IwTextureAlphaSource.RGBIntensity
                 };
             }
 
@@ -3261,7 +3261,7 @@ namespace Teltazo.VPGATopLevelObjects
             // Check metallic paint before its base family; both contain "paint".
             if (type.Contains("metallic_paint"))
             {
-                return IwMaterialType.MetallicPaint;
+                return IwMaterialType.FlakedCarPaint;
             }
 
             if (type.Contains("carpaint") || type.Contains("car_paint"))
@@ -3283,17 +3283,17 @@ namespace Teltazo.VPGATopLevelObjects
             // fallback, which also maps to GlassSimple.
             if (type.Contains("glass_simple") || type.Contains("solid_glass"))
             {
-                return IwMaterialType.GlassSimple;
+                return IwMaterialType.Glass;
             }
 
             if (type.Contains("window_glass"))
             {
-                return IwMaterialType.WindowGlass;
+                return IwMaterialType.Glass;
             }
 
             if (type.Contains("glass"))
             {
-                return IwMaterialType.GlassSimple;
+                return IwMaterialType.Glass;
             }
 
             if (type.Contains("metal"))
@@ -3303,16 +3303,16 @@ namespace Teltazo.VPGATopLevelObjects
 
             if (type.Contains("constant") || type.Contains("flat"))
             {
-                return IwMaterialType.ConstantFlat;
+                return IwMaterialType.Flat;
             }
 
             if (type.Contains("emissive") || type.Contains("light"))
             {
-                return IwMaterialType.Lights;
+                return IwMaterialType.LightEmitting;
             }
 
             // Materials with no semantic name are still useful as an editable author color.
-            return IwMaterialType.None;
+            return IwMaterialType.Color;
         }
 
         /// <summary>
@@ -3365,7 +3365,7 @@ namespace Teltazo.VPGATopLevelObjects
             // A new material is instantiated from the default white template when there is one, so
             // it starts with the usual defaults before being renamed.
             IwMaterial material = Global.OpenContext!.MaterialTemlateContainer
-                                           [BuiltinMaterialType.DefaultWhite]?.Instantiate() ??
+                                           [BuiltinMaterialType.HighlightedTextured]?.Instantiate() ??
                                   new IwMaterial(keyShotMaterialName, (GraphNode?)null);
             material.Name = keyShotMaterialName;
             if (material.MaterialDef is null)
@@ -3583,11 +3583,11 @@ namespace Teltazo.VPGATopLevelObjects
             materialObject.DisplayMaterials = true;
             if (materialObject is VPGABrepObject)
             {
-                materialObject.Invalidate(ValidationTypes.BrepRenderCache);
+                materialObject.Invalidate(ValidationTypes.BrepGraphicsCache);
             }
 
-            materialObject.Invalidate(ValidationTypes.GraphicCache);
-            materialObject.Invalidate(ValidationTypes.Graphic2DCache);
+            materialObject.Invalidate(ValidationTypes.AllGraphics);
+            materialObject.Invalidate(ValidationTypes.AllGraphics);
             materialObject.UpdateGraphicCache();
         }
 
@@ -3707,9 +3707,9 @@ namespace Teltazo.VPGATopLevelObjects
                     {
                         FileName = textureName,
                         Name = Path.GetFileNameWithoutExtension(textureName),
-                        textureUse = IwTextureUse.DiffuseSurface,
-                        textureMapType = IwTextureMapType.Default,
-                        alphaSource = IwTextureAlphaSource.MapAlpha
+                        textureUse = IwTextureUse.Standard,
+                        textureMapType = IwTextureMapType.UV,
+                        alphaSource = IwTextureAlphaSource.RGBIntensity
                     };
                 }
             }

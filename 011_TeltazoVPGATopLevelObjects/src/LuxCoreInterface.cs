@@ -530,7 +530,7 @@ namespace Teltazo.VPGATopLevelObjects
                 wholeDef, bcf, map => GetExistingDiffuseTexturePath(map) != null);
             // Thin-transmissive and glass car paint never take the high-IOR glossy path, because
             // they use the layered car-paint stack instead.
-            bool thinTransmissiveMaterial = wholeDef?.MaterialType is IwMaterialType.ThinTransmissiveGlass or IwMaterialType.Car_PaintGlass;
+            bool thinTransmissiveMaterial = wholeDef?.MaterialType is IwMaterialType.Glass or IwMaterialType.FlakedCarPaint;
             bool useDisneyTransmission = !thinTransmissiveMaterial
                 && ShouldUseHighIorGlossy(wholeDef, materialPlan, metallic);
             materialType = useDisneyTransmission
@@ -582,7 +582,7 @@ namespace Teltazo.VPGATopLevelObjects
             if (materialType == "disney" || materialType == "glossy2" || materialType == "matte")
             {
                 string? diffuseTextureReference = TrySendImageMapTexture(nameOfNode + "_Diffuse", diffuseTexturePath, 2.2,
-                    channel: LuxCoreSender.ImageMapChannel(IwMaterialTextureSlot.BaseColor));
+                    channel: LuxCoreSender.ImageMapChannel(IwMaterialTextureSlot.Diffuse));
                 string? ambientOcclusionTextureReference = TrySendImageMapTexture(nameOfNode + "_AO", ambientOcclusionTexturePath, 1.0,
                     channel: LuxCoreSender.ImageMapChannel(IwMaterialTextureSlot.AmbientOcclusion));
 
@@ -642,7 +642,7 @@ namespace Teltazo.VPGATopLevelObjects
                 if (materialType == "disney")
                 {
                     string? metalnessTextureReference = TrySendImageMapTexture(nameOfNode + "_Metalness", metalnessTexturePath, 1.0,
-                        channel: LuxCoreSender.ImageMapChannel(IwMaterialTextureSlot.Metallic));
+                        channel: LuxCoreSender.ImageMapChannel(IwMaterialTextureSlot.Metalness));
 
                     if (metalnessTextureReference != null)
                     {
@@ -665,7 +665,7 @@ namespace Teltazo.VPGATopLevelObjects
                     1.0,
                     normalMapGreenChannelInverted,
                     isNormalMap: true,
-                    channel: LuxCoreSender.ImageMapChannel(IwMaterialTextureSlot.Normals));
+                    channel: LuxCoreSender.ImageMapChannel(IwMaterialTextureSlot.NormalMap));
 
                 if (normalImageTexture != null)
                 {
@@ -705,7 +705,7 @@ namespace Teltazo.VPGATopLevelObjects
                 // MapDisneySurfaceMaterial or the material plan is expected to have set them.
                 parameters["specular"] = BindScalarMaterialTexture(
                     nameOfNode + "_Specular", wholeDef?.SpecularFactorTexture, parameters["specular"],
-                    IwMaterialTextureSlot.Specular);
+                    IwMaterialTextureSlot.SpecularFactor);
 
                 object clearcoat = BindScalarMaterialTexture(
                     nameOfNode + "_Clearcoat", wholeDef?.ClearcoatTexture, parameters["clearcoat"],
@@ -879,7 +879,7 @@ namespace Teltazo.VPGATopLevelObjects
         private static string CreateFlakedPaintBase(
             string objectName, string paintBaseName, IwMaterialDefinition definition)
         {
-            bool metallicFlakeMaterial = definition.MaterialType == IwMaterialType.Car_PaintGlass;
+            bool metallicFlakeMaterial = definition.MaterialType == IwMaterialType.FlakedCarPaint;
             bool flakeParametersAuthored = definition.CarPaintFlakeSize.HasValue
                 || definition.CarPaintFlakeDensity.HasValue || definition.CarPaintFlakeStrength.HasValue
                 || definition.CarPaintFlakeColor.HasValue;
@@ -1134,10 +1134,10 @@ namespace Teltazo.VPGATopLevelObjects
             // with IOR above 1.5, notably automotive paint at 1.85, need the native glossy lobe.
             bool hasUsableIor = definition?.IndexOfRefraction is double ior && double.IsFinite(ior);
             bool decoratedOrThinTransmissive = definition?.MaterialType is
-                IwMaterialType.Car_PaintColors or IwMaterialType.Car_PaintGlass
-                or IwMaterialType.ThinTransmissiveGlass or IwMaterialType.Velvet;
+                IwMaterialType.CarPaint or IwMaterialType.FlakedCarPaint
+                or IwMaterialType.Glass or IwMaterialType.Color;
             bool transmittingOrTransparent = plan.Transmission > 0.0 || plan.Opacity < 0.999
-                || plan.AlphaMode != IwGltfAlphaMode.OPAQUE;
+                || plan.AlphaMode != IwGltfAlphaMode.Opaque;
             if (!hasUsableIor || decoratedOrThinTransmissive || transmittingOrTransparent || metallic > 1e-6)
             {
                 return false;

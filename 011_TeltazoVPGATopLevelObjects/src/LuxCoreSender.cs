@@ -533,23 +533,19 @@ public static class LuxCoreSender
             IwMaterialTextureSlot.Bump => "blue",
             IwMaterialTextureSlot.SpecularFactor => "green",
             IwMaterialTextureSlot.SpecularColor => "red",
-            IwMaterialTextureSlot.SpecularFactor => "rgb",
             IwMaterialTextureSlot.Opacity => "rgb",
             IwMaterialTextureSlot.Transmission => "mean",
             IwMaterialTextureSlot.Clearcoat => "mean",
             IwMaterialTextureSlot.Metalness => "red",
             IwMaterialTextureSlot.Roughness => "green",
             IwMaterialTextureSlot.Emissive => "rgb",
-            IwMaterialTextureSlot.Emissive => "alpha",
             IwMaterialTextureSlot.Anisotropy => "rgb",
-            IwMaterialTextureSlot.Transmission => "red",
             IwMaterialTextureSlot.AmbientOcclusion => "green",
             IwMaterialTextureSlot.NormalMap => "rgb",
             IwMaterialTextureSlot.FlakeVisibility => "alpha",
             IwMaterialTextureSlot.FlakeFacing => "red",
             IwMaterialTextureSlot.FlakeSize => "green",
             IwMaterialTextureSlot.FlakeColor => "rgb",
-            IwMaterialTextureSlot.AmbientOcclusion => "mean",
             _ => throw new ArgumentOutOfRangeException(nameof(slot), slot, "Unknown material texture slot.")
         };
 

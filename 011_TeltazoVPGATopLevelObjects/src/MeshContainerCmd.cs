@@ -173,7 +173,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
             // Computed results are invalidated before re-execution so the preview reflects the
             // current inputs rather than cached results.
-            this.Invalidate( ValidationTypes.Computed );
+            this.Invalidate( ValidationTypes.Geometry );
 
             // call the public version in case it gets fancied up in derived objs
             this.PublicExecuteInternal();

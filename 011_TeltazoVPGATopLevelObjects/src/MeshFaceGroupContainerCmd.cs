@@ -191,7 +191,7 @@ namespace Teltazo.VPGATopLevelObjects
             GlobalCore.UICallback.SetBusyCursor();
             // A full invalidation comes first so the execution below rebuilds everything before
             // preview is turned on.
-            Invalidate(ValidationTypes.FullUpdate);
+            Invalidate(ValidationTypes.ForceFullGraphicsUpdate);
             PublicExecuteInternal();
             SetPreview(true);
             // Needs the current editing object to be a VPGAMeshObject with a parent, because both

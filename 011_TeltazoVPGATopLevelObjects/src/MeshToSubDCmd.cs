@@ -35,8 +35,8 @@ namespace Teltazo.VPGATopLevelObjects
 
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
-            if (IsValid(ValidationTypes.IV_Parameters))
-              return new GeomCommandExecutionResult(GeomOperationTypes.CommandSuccess);
+            if (IsValid(ValidationTypes.Geometry))
+              return new GeomCommandExecutionResult(GeomOperationTypes.None);
 
             // Builds or refreshes one SubD output per mesh input; extra outputs beyond the inputs
             // are left untouched.
@@ -115,15 +115,15 @@ namespace Teltazo.VPGATopLevelObjects
 
 
                     outputSubD.LocalBoundingBox = bb;
-                    outputSubD.Invalidate(ValidationTypes.IV_Refinement | ValidationTypes.IV_VisibleOrdersGraph | ValidationTypes.IV_Selectability | ValidationTypes.IV_Execution);
+                    outputSubD.Invalidate(ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.SubObjectSelection | ValidationTypes.Geometry);
                     // Marks this output's parameters valid after the other flags are invalidated,
                     // so that only the rebuild steps rerun.
-                    outputSubD.Validate(ValidationTypes.IV_Parameters);
+                    outputSubD.Validate(ValidationTypes.Geometry);
                 }
             }
 
-            Validate(ValidationTypes.IV_Parameters);
-            return new GeomCommandExecutionResult(GeomOperationTypes.CommandSuccess);
+            Validate(ValidationTypes.Geometry);
+            return new GeomCommandExecutionResult(GeomOperationTypes.None);
         }
 
         #endregion

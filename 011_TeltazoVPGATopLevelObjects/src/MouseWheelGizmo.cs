@@ -161,7 +161,7 @@ public class MouseWheelGizmo : Gizmo
     valueDelta = 0;
     EditValue = val;
 
-    Invalidate(ValidationTypes.MySysObjects);
+    Invalidate(ValidationTypes.None);
 
     if (UpdateEditValueEvent is not null)
       UpdateEditValueEvent(BaseEditingNode, this);     //updates the node so live scrolling works
@@ -240,7 +240,7 @@ public class MouseWheelGizmo : Gizmo
     // is non-zero.
     if (Math.Abs(newOnePixelSize - OnePixelSize) / OnePixelSize > 0.1) // 10 percent test
     {
-      Invalidate(ValidationTypes.Graphics);
+      Invalidate(ValidationTypes.AllGraphics);
       OnePixelSize = newOnePixelSize;
 
       double wheelScale = Global.PlatformSettings.GizmoSize;
@@ -310,7 +310,7 @@ public class MouseWheelGizmo : Gizmo
 
   public void CreateGizmoMesh()
   {
-    Invalidate(ValidationTypes.Graphics);
+    Invalidate(ValidationTypes.AllGraphics);
     InitMeshes();
 
     if (ToggleBall)
@@ -326,12 +326,12 @@ public class MouseWheelGizmo : Gizmo
       ball.Mesh.VBMesh.Vertices.Add(new IwVector3f(0, 0, 0));
 
       ball.UpdateVertexPositions();
-      ball.GenerateMesh(BuiltInEffect_Color_Iw2D);
+      ball.GenerateMesh(BuiltInVulkanEffects.FlatPoint);
     }
 
     if (!ToggleBall)
     {
-      Invalidate(ValidationTypes.Graphics);
+      Invalidate(ValidationTypes.AllGraphics);
 
       // This may update OnePixelSize, which must happen before the ring sizes below are computed
       // from it.
@@ -358,7 +358,7 @@ public class MouseWheelGizmo : Gizmo
 
       GetCircleMesh(wheel!, wheelWireCircleRing, 15);
 
-      wheel!.GenerateMesh(BuiltInEffect_Color_Iw2D_Circle);
+      wheel!.GenerateMesh(BuiltInVulkanEffects.Gizmo);
     }
   }
 

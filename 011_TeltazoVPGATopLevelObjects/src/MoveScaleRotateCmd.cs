@@ -273,7 +273,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             }
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.ResultIsDifferent | GeomOperationTypes.ResultIsDifferentId | GeomOperationTypes.ResultIsDifferentPoints | GeomOperationTypes.ResultIsDifferentTopology);
+            return new GeomCommandExecutionResult(GeomOperationTypes.All | GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Topology);
         }
 
         public override string GetTypeName()

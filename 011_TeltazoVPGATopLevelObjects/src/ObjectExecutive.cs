@@ -165,7 +165,7 @@ public class ObjectExecutive : AbstractExecutive
         var selectedObjects = GetSelectedGeometryObjects();
         // Under a sub-object filter, objects that actually hold sub-objects are reported. When
         // there are none, the object-level text below is used.
-        if (ActiveSelectionFilter != TopologyType.Entity)
+        if (ActiveSelectionFilter != TopologyType.Object)
         {
             var subObjectDetails = new List<(AbsGeometricObject Object, string Status)>();
 
@@ -247,7 +247,7 @@ public class ObjectExecutive : AbstractExecutive
         {
             foreach (AbsGeometricObject geoObj in objectsToInvalidate)
             {
-                geoObj.Invalidate(ValidationTypes.GRAPHIC_ATTRIBUTES);
+                geoObj.Invalidate(ValidationTypes.GraphicAttributes);
                 if(geoObj.AbsExecutive != null)
                     geoObj.AbsExecutive.ClearSelection();
             }
@@ -279,7 +279,7 @@ public class ObjectExecutive : AbstractExecutive
             {
                 if (geoObj != null)
                 {
-                    geoObj.Invalidate(ValidationTypes.GRAPHIC_ATTRIBUTES);
+                    geoObj.Invalidate(ValidationTypes.GraphicAttributes);
                 }
             }
         }
@@ -317,9 +317,9 @@ public class ObjectExecutive : AbstractExecutive
 
     public void SelectWithClosestHit(SelectionHit hit, GraphNode node, SelectAction action)
     {
-        if (ActiveSelectionFilter == TopologyType.Entity)
+        if (ActiveSelectionFilter == TopologyType.Object)
         {
-            if(node != null && action == SelectAction.ADD)
+            if(node != null && action == SelectAction.AddToSelectionList)
             {
                 node.SelectionOn(action);
             }
@@ -350,7 +350,7 @@ public class ObjectExecutive : AbstractExecutive
         {
             // RESET only clears the previous selection; each object is then added, so the list
             // becomes the whole selection.
-            if (action == SelectAction.RESET)
+            if (action == SelectAction.ClearSelectionListFirst)
                 ResetSelection();
 
             // Each SelectionOn re-enters SelectCallbackAddObject, and this flag keeps it from
@@ -361,7 +361,7 @@ public class ObjectExecutive : AbstractExecutive
             {
                 foreach (T obj in objects)
                 {
-                    obj.SelectionOn(SelectAction.ADD); // Additive selection for each object in the collection
+                    obj.SelectionOn(SelectAction.AddToSelectionList); // Additive selection for each object in the collection
                 }
             }
             finally
@@ -406,7 +406,7 @@ public class ObjectExecutive : AbstractExecutive
             }
             // RESET clears the selection again inside Select, so the result is exactly the
             // visible, selectable objects.
-            Select(visibleObjects, SelectAction.RESET);
+            Select(visibleObjects, SelectAction.ClearSelectionListFirst);
         }
         finally
         {
@@ -425,13 +425,13 @@ public class ObjectExecutive : AbstractExecutive
     /// object.
     /// </summary>
     public bool SelectFilteredSubObjects(IwPseudoBox? fence = null, bool mustBeFullyInside = false,
-                                         SelectAction action = SelectAction.RESET,
+                                         SelectAction action = SelectAction.ClearSelectionListFirst,
                                          Func<IwVector3d, IwVector3d>? projectWorldPoint = null)
     {
         TopologyType filter = ActiveSelectionFilter;
         // Only the vertex and edge filters are handled here. Returning false tells SelectAll to
         // fall back to whole-object selection.
-        if (filter != TopologyType.BrepVertex && filter != TopologyType.BrepEdge)
+        if (filter != TopologyType.Vertex && filter != TopologyType.Edge)
             return false;
 
         // Remember incoming global states and turn off immediate-refresh callbacks for the batch.
@@ -445,7 +445,7 @@ public class ObjectExecutive : AbstractExecutive
         {
             // A fresh filtered selection clears everything else. Incremental actions (Shift extend,
             // Ctrl toggle) keep the existing selection as the start set.
-            if (action == SelectAction.RESET)
+            if (action == SelectAction.ClearSelectionListFirst)
             {
                 ClearSelection();
                 // ClearSelection resets the active filter, so the captured value is written back
@@ -459,7 +459,7 @@ public class ObjectExecutive : AbstractExecutive
                     continue;
 
                 // An occurrence that hides sub-objects of the active type is skipped entirely.
-                bool hideSubObjs = filter == TopologyType.BrepVertex ? occurrence.HideVertices : occurrence.HideEdges;
+                bool hideSubObjs = filter == TopologyType.Vertex ? occurrence.HideVertices : occurrence.HideEdges;
                 if (hideSubObjs)
                     continue; // Sub-objects of this type are deliberately hidden for this occurrence.
 
@@ -514,7 +514,7 @@ public class ObjectExecutive : AbstractExecutive
                     // TOGGLE flips each sub-object against the seeded set, while RESET and ADD
                     // only ever add to it. The id passed on is the half-edge's own id, not the
                     // shared identity.
-                    if (action == SelectAction.TOGGLE)
+                    if (action == SelectAction.ToggleSelection)
                         selection.ToggleIndex(topology.UniqueId); // Extend/deselect against the seeded selection.
                     else
                         selection.Add(topology.UniqueId);
@@ -540,7 +540,7 @@ public class ObjectExecutive : AbstractExecutive
                     CurrentObjectSelection.AddObject(occurrence);
                 else
                     CurrentObjectSelection.RemoveObject(occurrence);
-                occurrence.Invalidate(ValidationTypes.GRAPHIC_ATTRIBUTES);
+                occurrence.Invalidate(ValidationTypes.GraphicAttributes);
             }
 
             SetTransformGizmo();
@@ -564,7 +564,7 @@ public class ObjectExecutive : AbstractExecutive
     /// </summary>
     public bool SelectFilteredSubObjectsInScreenBox(IwVector2d start, IwVector2d end, SelectAction action)
     {
-        if (ActiveSelectionFilter != TopologyType.BrepVertex && ActiveSelectionFilter != TopologyType.BrepEdge)
+        if (ActiveSelectionFilter != TopologyType.Vertex && ActiveSelectionFilter != TopologyType.Edge)
             return false;
 
         IwPseudoBox fence = new IwPseudoBox();
@@ -691,7 +691,7 @@ public class ObjectExecutive : AbstractExecutive
                 if (CurrentObjectSelection.IsObjectSelected(geoObj))
                     geoObj.SelectionOff();
                 else if (geoObj.IsNodeVisible)
-                    geoObj.SelectionOn(SelectAction.ADD);
+                    geoObj.SelectionOn(SelectAction.AddToSelectionList);
             }
         }
         finally
@@ -727,14 +727,14 @@ public class ObjectExecutive : AbstractExecutive
     public void SelectCallbackAddObject(GraphNode node, SelectAction action)
     {
         // RESET clears everything first, so the node becomes the only selection.
-        if (action == SelectAction.RESET)
+        if (action == SelectAction.ClearSelectionListFirst)
             ResetSelection();
         if (node != null)
         {
             // Deselecting on toggle happens only under object-level filtering. In sub-object modes
             // a toggle keeps the object selected, since its sub-objects carry the toggle.
-            if (action == SelectAction.TOGGLE && CurrentObjectSelection.IsObjectSelected(node) &&
-                CurrentSelectionType == TopologyType.Entity)
+            if (action == SelectAction.ToggleSelection && CurrentObjectSelection.IsObjectSelected(node) &&
+                CurrentSelectionType == TopologyType.Object)
                 CurrentObjectSelection.RemoveObject(node);
             else
                 CurrentObjectSelection.AddObject(node);
@@ -796,7 +796,7 @@ public class ObjectExecutive : AbstractExecutive
         if (node == null)
             return;
 
-        node.Invalidate(ValidationTypes.GRAPHIC_ATTRIBUTES);
+        node.Invalidate(ValidationTypes.GraphicAttributes);
 
         if (node.Children == null)
             return;

@@ -20,7 +20,7 @@ namespace Teltazo.VPGATopLevelObjects
         IwTArray<string> selectedObjectPaths = new IwTArray<string>();
 
         [field: PersistedField(2)]
-        public TopologyType ActiveSelectionType { get; set; } = TopologyType.Obj;
+        public TopologyType ActiveSelectionType { get; set; } = TopologyType.Object;
 
         public IReadOnlyList<AssemblyObjectPath> SelectedObjectPaths
         {
@@ -42,7 +42,7 @@ namespace Teltazo.VPGATopLevelObjects
 
         public ObjectSelection(AbstractExecutive parent) : base(parent)
         {
-            ActiveSelectionType = TopologyType.Obj;
+            ActiveSelectionType = TopologyType.Object;
         }
         public ObjectSelection(AbstractExecutive pExecutive, TopologyType selectionType) : base(pExecutive)
         {
@@ -229,6 +229,22 @@ namespace Teltazo.VPGATopLevelObjects
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Whole objects have no neighbouring rings, so growing adds nothing.
+        /// </summary>
+        public override IwTArray<IIdentifiable> GetTopologyForSelectionGrow(int numberRings, double maximumAngle)
+        {
+            return new IwTArray<IIdentifiable>();
+        }
+
+        /// <summary>
+        /// Whole objects have no boundary ring, so shrinking removes nothing.
+        /// </summary>
+        public override IwTArray<IIdentifiable> GetTopologyForSelectionShrink()
+        {
+            return new IwTArray<IIdentifiable>();
         }
     }
 }

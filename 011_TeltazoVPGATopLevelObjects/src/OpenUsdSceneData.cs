@@ -42,6 +42,19 @@ public sealed class OpenUsdNodeData
     public OpenUsdMeshData? Mesh { get; set; }
 }
 
+/// <summary>
+/// One triangle mesh in the scene's own units and up axis: xyz triples, three point indices per
+/// triangle, and per triangle an index into the scene's materials, -1 where none is bound.
+/// </summary>
+public sealed class OpenUsdMeshData
+{
+    public List<double> Points { get; set; } = new();
+
+    public List<int> TriangleIndices { get; set; } = new();
+
+    public List<int> FaceMaterials { get; set; } = new();
+}
+
 public sealed class OpenUsdMaterialData
 {
     public string? Name { get; set; }

@@ -160,10 +160,10 @@ namespace Teltazo.VPGATopLevelObjects
       protected override GeomCommandExecutionResult ExecuteInternal()
       {
          return new GeomCommandExecutionResult(
-            GeomOperationTypes.CreatedNew |
-            GeomOperationTypes.ModifiedGraph |
-            GeomOperationTypes.DeletedGeometry |
-            GeomOperationTypes.DeletedTopology );
+            GeomOperationTypes.Geometry |
+            GeomOperationTypes.Topology |
+            GeomOperationTypes.Geometry |
+            GeomOperationTypes.Topology );
       }
 
 
@@ -239,7 +239,7 @@ namespace Teltazo.VPGATopLevelObjects
       public AbstractTopLevelCommand FindBooleanCommandAboveMe( AbstractTopLevelCommand command )
       {
          AbstractTopLevelBrepCommand booleanCommand = command as AbstractTopLevelBrepCommand;
-         if( booleanCommand == null || booleanCommand.PostCreationOperation == BooleanOperationType.None )
+         if( booleanCommand == null || booleanCommand.PostCreationOperation == IwPostCreationOperation.NoOperations )
          {
             return null;
          }
@@ -261,7 +261,7 @@ namespace Teltazo.VPGATopLevelObjects
                // the way up.
                if( !candidate.HasRealBrepGeometry ) continue;
                AbstractTopLevelBrepCommand candidateBrep = candidate as AbstractTopLevelBrepCommand;
-               if( candidateBrep != null && candidateBrep.PostCreationOperation != BooleanOperationType.None )
+               if( candidateBrep != null && candidateBrep.PostCreationOperation != IwPostCreationOperation.NoOperations )
                {
                   return candidateBrep;
                }
@@ -284,7 +284,7 @@ namespace Teltazo.VPGATopLevelObjects
          // owns it, rather than scanning the list.
          if( boundaryElement?.PostCreationTargetCaptured == true )
          {
-            if( boundaryElement.PostCreationOperation == BooleanOperationType.None )
+            if( boundaryElement.PostCreationOperation == IwPostCreationOperation.NoOperations )
             {
                return results;
             }
@@ -316,7 +316,7 @@ namespace Teltazo.VPGATopLevelObjects
                if( aboveModelElement.HasRealBrepGeometry )
                {
                   //if boundary element is not a boolean element nothing is above it
-                  if( boundaryElement == null || boundaryElement.PostCreationOperation == BooleanOperationType.None )
+                  if( boundaryElement == null || boundaryElement.PostCreationOperation == IwPostCreationOperation.NoOperations )
                   {
                      break;
                   }

@@ -83,9 +83,9 @@ public class PickingExecutive
                             // Index count is turned into a primitive count: for example, 600
                             // indices give 300 line faces or 200 triangle faces.
                             uint faceIdCountInMesh = (uint)ibmesh.Indices.Size;
-                            if (ibmesh.MeshType == MeshPrimitiveType.Lines)
+                            if (ibmesh.MeshType == MeshPrimitiveType.MeshEdge)
                                 faceIdCountInMesh /= 2;
-                            else if (ibmesh.MeshType == MeshPrimitiveType.Triangles)
+                            else if (ibmesh.MeshType == MeshPrimitiveType.MeshTriangle)
                                 faceIdCountInMesh /= 3;
 
                             for(int i = 0; i < ibmesh.InstanceMatrices.Size; i++)

@@ -157,7 +157,7 @@ namespace Teltazo.VPGATopLevelObjects
 
 			// The three default materials share the built-in Color template and differ only in
 			// their definition and face colours.
-			IwMaterialTemplate materialTemplate = MaterialTemlateContainer[BuiltinMaterialType.Color];
+			IwMaterialTemplate materialTemplate = MaterialTemlateContainer[BuiltinMaterialType.HighlightedTextured];
 
 			GraphNode materialClass = new GraphNode(materialContainer) { Name = "Basic" };
 			IwMaterialDefinition materialDefinition = new IwMaterialDefinition("SubD Default", Global.PlatformSettings.SubDDefaultColor, Global.PlatformSettings.SubDDefaultBackFaceColor);
@@ -986,7 +986,7 @@ namespace Teltazo.VPGATopLevelObjects
 				// The maximum edge length is a percentage of the part's diagonal. For example, a 2
 				// percent setting on a part with a 500 diagonal gives 10.
 				part.MaxEdgeLengthAbsolute = pTessParams.m_maxEdgeLengthPercent * diagLength / 100.0;
-				part.SurfaceInfoDisplay = SurfaceDisplayType.ShadeTrimmed;
+				part.SurfaceInfoDisplay = SurfaceDisplayType.None;
 				part.HideEdges = true;
 				part.Transparency = 0.0;
 				var extent = part.LocalBoundingBox;
@@ -1026,7 +1026,7 @@ namespace Teltazo.VPGATopLevelObjects
 				
 				part.Brep = brep;
 				double diagLength = part.WorldSpaceBoundingBox.DiagonalVector.Length();
-				part.SurfaceInfoDisplay = SurfaceDisplayType.ShadeTrimmed;
+				part.SurfaceInfoDisplay = SurfaceDisplayType.None;
 				part.HideEdges = false;
 				var extent = part.LocalBoundingBox;
 				IwVector3d center = extent.Evaluate(0.5, 0.5, 0.5);
@@ -1070,7 +1070,7 @@ namespace Teltazo.VPGATopLevelObjects
 				}
 				
 				double diagLength = newPart.WorldSpaceBoundingBox.DiagonalVector.Length();
-				newPart.SurfaceInfoDisplay = SurfaceDisplayType.ShadeTrimmed;
+				newPart.SurfaceInfoDisplay = SurfaceDisplayType.None;
 				newPart.HideEdges = false;
 
 				// The node placement comes from the parent transform, with its scale kept.
@@ -1132,11 +1132,11 @@ namespace Teltazo.VPGATopLevelObjects
 					newObject.CullMode = copyFrom.CullMode;
 					newObject.SubDExec.BothSidesOfSymmetryAreVisible = copyFrom.SubDExec.BothSidesOfSymmetryAreVisible;
 					newObject.FilletPostProcessEnabled = copyFrom.FilletPostProcessEnabled;
-					newObject.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.Brep_Plane);
+					newObject.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.NoConstraints);
 				}
 				else
 				{
-					newObject.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.Brep_Plane);
+					newObject.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.NoConstraints);
 				}
 				if (hasGoodNormals)
 					newObject.AlreadyHasSmoothMesh = true;

@@ -631,25 +631,25 @@ namespace Teltazo.VPGATopLevelObjects
         // Switching theme overwrites the dialog background and text colour, so earlier custom
         // values for these are lost. The Professional branch returns early so the Standard check
         // is skipped. Any other theme value only stores the value and makes no interface call.
-        if (m_applicationColorTheme == UIColorThemeType.Professional)
+        if (m_applicationColorTheme == UIColorThemeType.Dark)
         {
           // This dark theme follows the same grey layering as Visual Studio.
           BackgroundColorOfDialogs = "#FF252526";
           TextColor = ConvertColors.IwColorFromWMColor(Colors.Yellow);
-          GlobalCore.UICallback!.SetColorTheme(UIColorThemeType.Professional);
+          GlobalCore.UICallback!.SetColorTheme(UIColorThemeType.Dark);
           RepaintAllViews();
           return;
         }
-        if (m_applicationColorTheme == UIColorThemeType.Standard)
+        if (m_applicationColorTheme == UIColorThemeType.Light)
         {
           BackgroundColorOfDialogs = "WhiteSmoke";
           TextColor = ConvertColors.IwColorFromWMColor(Colors.DimGray);
-          GlobalCore.UICallback!.SetColorTheme(UIColorThemeType.Standard);
+          GlobalCore.UICallback!.SetColorTheme(UIColorThemeType.Light);
           RepaintAllViews();
         }
       }
     }
-    private UIColorThemeType m_applicationColorTheme = UIColorThemeType.Standard;
+    private UIColorThemeType m_applicationColorTheme = UIColorThemeType.Light;
 
     #endregion
 
@@ -1465,7 +1465,7 @@ namespace Teltazo.VPGATopLevelObjects
     /// </summary>
     public void SetScriptRecordingOptions(bool memory, bool disk)
     {
-      DiagnosticRecordingMode recordingMode = (memory ? DiagnosticRecordingMode.Memory : DiagnosticRecordingMode.None) | (disk ? DiagnosticRecordingMode.File : DiagnosticRecordingMode.None);
+      DiagnosticRecordingMode recordingMode = (memory ? DiagnosticRecordingMode.MemoryStream : DiagnosticRecordingMode.None) | (disk ? DiagnosticRecordingMode.Disk : DiagnosticRecordingMode.None);
       // Only the settings instance currently installed in Global drives the live recorder and
       // raises the event; copies, such as ones being edited or loaded, just store the flags.
       bool isCurrentMachineSettings = ReferenceEquals(this, Global.PlatformSettings);
@@ -1506,8 +1506,8 @@ namespace Teltazo.VPGATopLevelObjects
     /// </summary>
     [XmlIgnore]
     public Teltazo.VPGATopLevelObjects.Diagnostics.DiagnosticRecordingMode ScriptRecordingMode =>
-      (m_memoryStreamRecording ? Teltazo.VPGATopLevelObjects.Diagnostics.DiagnosticRecordingMode.Memory : Teltazo.VPGATopLevelObjects.Diagnostics.DiagnosticRecordingMode.None) |
-      (m_diskRecording ? Teltazo.VPGATopLevelObjects.Diagnostics.DiagnosticRecordingMode.File : Teltazo.VPGATopLevelObjects.Diagnostics.DiagnosticRecordingMode.None);
+      (m_memoryStreamRecording ? Teltazo.VPGATopLevelObjects.Diagnostics.DiagnosticRecordingMode.MemoryStream : Teltazo.VPGATopLevelObjects.Diagnostics.DiagnosticRecordingMode.None) |
+      (m_diskRecording ? Teltazo.VPGATopLevelObjects.Diagnostics.DiagnosticRecordingMode.Disk : Teltazo.VPGATopLevelObjects.Diagnostics.DiagnosticRecordingMode.None);
 
     /// <summary>
     /// Maps one edition to its single product flag; an unrecognized edition gives NoProducts, which
@@ -1524,7 +1524,7 @@ namespace Teltazo.VPGATopLevelObjects
         case PowerSurfacingEdition.Studio:
           products = PlatformSettings.StandaloneProductBitFlags.PowerSurfacingStudio;
           break;
-        case PowerSurfacingEdition.REStudio:
+        case PowerSurfacingEdition.StudioRE:
           products = PlatformSettings.StandaloneProductBitFlags.PowerSurfacingREStudio;
           break;
         default:

@@ -30,7 +30,7 @@ namespace Teltazo.VPGATopLevelObjects
         /// <summary>
         /// Passed to CreateFixupPolyBrep, which does not use it.
         /// </summary>
-        [Core.Param(Title = "Fill Holes in Mesh", Default = false)]
+        [Param(Title = "Fill Holes in Mesh", Default = false)]
         [DialogDefaultable]
         public bool FillHoles
         {
@@ -111,8 +111,8 @@ namespace Teltazo.VPGATopLevelObjects
         {
             // Same early exit as the wrap command: it returns as failed when IsValid reports valid
             // parameters.
-            if (IsValid(ValidationTypes.CommandParameters))
-                return new GeomCommandExecutionResult(GeomOperationTypes.FailedAndNotUpdated);
+            if (IsValid(ValidationTypes.Geometry))
+                return new GeomCommandExecutionResult(GeomOperationTypes.Error);
 
             IwTArray<VPGASubDObject> subdObjects = GetInputSubDObjects();
             IwTArray<VPGASubDObject> outputSubD = GetOutputSubDObjects();
@@ -172,8 +172,8 @@ namespace Teltazo.VPGATopLevelObjects
                         mesh_quadSubD.CalculateBoundingBox(ref bb);
                         mesh_quadSubD.IDMappersGenerateUniqueIDs();
                         quadSubD.LocalBoundingBox = bb;
-                        quadSubD.Invalidate(ValidationTypes.AllObjects);
-                        quadSubD.Validate(ValidationTypes.CommandParameters);
+                        quadSubD.Invalidate(ValidationTypes.None);
+                        quadSubD.Validate(ValidationTypes.Geometry);
  
                        
                             // The object-level constraint flag is set here, but per-vertex
@@ -184,7 +184,7 @@ namespace Teltazo.VPGATopLevelObjects
                             quadSubD.HighlightSubDMesh = false;
                             quadSubD.HideEdges = false;
                             quadSubD.HideVertices = false;
-                            quadSubD.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.None);
+                            quadSubD.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.NoConstraints);
                             quadSubD.DrawOverReferenceMesh = true;
                             quadSubD.inRefMeshMode = true;
                             // The input's own reference mesh object is shared with the output
@@ -197,9 +197,9 @@ namespace Teltazo.VPGATopLevelObjects
                 }
 
             }
-            Validate(ValidationTypes.CommandParameters);
+            Validate(ValidationTypes.Geometry);
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.ConstructionOperation);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Geometry);
         }
         public override Uri GetURI()
         {

@@ -32,7 +32,7 @@ namespace Teltazo.VPGATopLevelObjects
         /// When true, every vertex of the new control mesh is constrained to a reference mesh built
         /// from the input, and the input is made visible again.
         /// </summary>
-        [Core.Param(Title = "Reverse Engineering", Default = false)]
+        [Param(Title = "Reverse Engineering", Default = false)]
         [DialogDefaultable]
         public bool CreateRevEngSubD
         {
@@ -130,8 +130,8 @@ namespace Teltazo.VPGATopLevelObjects
         {
             // Returns early as failed and not updated when IsValid reports the command parameters
             // as valid.
-            if (IsValid(ValidationTypes.CommandParameters))
-                return new GeomCommandExecutionResult(GeomOperationTypes.FailedAndNotUpdated);
+            if (IsValid(ValidationTypes.Geometry))
+                return new GeomCommandExecutionResult(GeomOperationTypes.Error);
 
             IwTArray<VPGASubDObject> subdObjects = GetInputSubDObjects();
             IwTArray<VPGASubDObject> outputSubD = GetOutputSubDObjects();
@@ -193,7 +193,7 @@ namespace Teltazo.VPGATopLevelObjects
                     {
                         // dIntersectionCount starts at 0 and is passed by reference so
                         // FixTriangulation can update it.
-                        meshReference.FixTriangulation(ref dIntersectionCount);
+                        meshReference.FixTriangulation(out dIntersectionCount);
                         ReferenceMesh = meshReference.CreateMeshStructureFromPolyBrep(false, false);
                         // The reference mesh's face normals are flipped after extraction.
                         ReferenceMesh.FlipAllFaceNormals();
@@ -217,8 +217,8 @@ namespace Teltazo.VPGATopLevelObjects
                     quadSubD.LocalBoundingBox = bb;
                     // Everything is invalidated first and then only the command parameters are
                     // revalidated, so the new mesh is picked up.
-                    quadSubD.Invalidate(ValidationTypes.AllObjects);
-                    quadSubD.Validate(ValidationTypes.CommandParameters);
+                    quadSubD.Invalidate(ValidationTypes.None);
+                    quadSubD.Validate(ValidationTypes.Geometry);
                     if (CreateRevEngSubD)
                     {
                         foreach (var vert in quadSubD.SubDExec.ControlMesh.GetPolyVertices())
@@ -231,7 +231,7 @@ namespace Teltazo.VPGATopLevelObjects
                         quadSubD.HideVertices = false;
                         // Snapping is turned off so that the reference constraint, not snapping,
                         // governs vertex placement.
-                        quadSubD.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.None);
+                        quadSubD.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.NoConstraints);
                         quadSubD.DrawOverReferenceMesh = true;
                         quadSubD.inRefMeshMode = true;
                         quadSubD.ReferenceGeometry = vpgaGraphicMeshReference;
@@ -247,9 +247,9 @@ namespace Teltazo.VPGATopLevelObjects
                 }
 
             }
-            Validate(ValidationTypes.CommandParameters);
+            Validate(ValidationTypes.Geometry);
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.ConstructionOperation);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Geometry);
         }
         public override Uri GetURI()
         {

@@ -98,9 +98,9 @@ public class RadiusGizmo : Gizmo
   /// </summary>
   public void Updated()
   {
-    Invalidate(ValidationTypes.MySysObjects);
+    Invalidate(ValidationTypes.None);
     // Update the parent
-    Invalidate(ValidationTypes.Graphics | ValidationTypes.MySysObjects);
+    Invalidate(ValidationTypes.AllGraphics | ValidationTypes.None);
 
     if (UpdateRadiusGizmoEvent is not null)
     {
@@ -135,7 +135,7 @@ public class RadiusGizmo : Gizmo
     if (m_hasBegun)
     {
       radiusSelected = false;
-      Invalidate(ValidationTypes.Graphics);
+      Invalidate(ValidationTypes.AllGraphics);
     }
 
     m_hasBegun = false;
@@ -159,7 +159,7 @@ public class RadiusGizmo : Gizmo
         hit.subCacheIndex == 3)   // arrow
       radiusSelected = true;
 
-    Invalidate(ValidationTypes.Graphics);
+    Invalidate(ValidationTypes.AllGraphics);
   }
 
   public bool RotationAxisIsSelected()
@@ -253,7 +253,7 @@ public class RadiusGizmo : Gizmo
     // 1.0 to 1.2 updates it.
     if ((Math.Abs(newOnePixelSize - OnePixelSize) / OnePixelSize) > 0.1) // 10% test
     {
-      Invalidate(ValidationTypes.Graphics);
+      Invalidate(ValidationTypes.AllGraphics);
       OnePixelSize = newOnePixelSize;
     }
   }
@@ -275,7 +275,7 @@ public class RadiusGizmo : Gizmo
     ValidateScreenSize(viewport);
 
     if (BaseEditingNode is AbsGeometricObject geomObj && !m_originalPlacement.Equals(geomObj))
-      Invalidate(ValidationTypes.MySysObjects | ValidationTypes.Graphics);
+      Invalidate(ValidationTypes.None | ValidationTypes.AllGraphics);
 
     IwMatrix wXformMatrix = WorldTransformMatrix;
 

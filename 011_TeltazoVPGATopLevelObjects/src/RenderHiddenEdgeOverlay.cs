@@ -95,7 +95,7 @@ public static class RenderHiddenEdgeOverlay
         // tested against it.
         foreach (AbsGeometricObject item in objects)
         {
-            if (!item.IsNodeVisible || item.HideFaces || item.GraphicCache.DisplayType == GraphicsCacheDisplayType.None) continue;
+            if (!item.IsNodeVisible || item.HideFaces || item.GraphicCache.DisplayType == GraphicsCacheDisplayType.CurveOnly) continue;
             foreach (RenderSurfaceTriangle triangle in RenderSurfaceTriangle.Capture(item.GraphicCache.MeshCaches)) raster.Surface(triangle);
         }
         // Separate layers draw only visible samples of one kind each: 0 edges, 1 silhouettes, 2

@@ -82,8 +82,8 @@ namespace Teltazo.VPGATopLevelObjects
 
         internal static bool IsSketchCurveType(GraphicsCacheObjType type)
         {
-            return type is GraphicsCacheObjType.SketchEquations or GraphicsCacheObjType.SketchArcs
-                or GraphicsCacheObjType.SketchCircles or GraphicsCacheObjType.SketchEllipses;
+            return type is GraphicsCacheObjType.SketchEdges or GraphicsCacheObjType.SketchEdges
+                or GraphicsCacheObjType.SketchEdges or GraphicsCacheObjType.SketchEdges;
         }
         internal static bool IsLineType(GraphicsCacheObjType type) =>
             type is GraphicsCacheObjType.Edges or GraphicsCacheObjType.SketchEdges

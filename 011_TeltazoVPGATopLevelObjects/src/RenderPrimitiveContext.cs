@@ -35,7 +35,7 @@ namespace Teltazo.VPGATopLevelObjects
             var touches = surfaces.At((a + b) * .5f); if (touches.Count == 0) return false;
             // A lone boundary surface counts as a 180 degree edge; otherwise the largest angle
             // between any two touching surface normals is used.
-            double angle = touches.Count == 1 && touches[0].Boundary ? 180 : 0;
+            double angle = touches.Count == 1 && touches[0].Edge ? 180 : 0;
             for (int i = 0; i < touches.Count; i++) for (int j = 0; j < i; j++) angle = Math.Max(angle, Math.Acos(Math.Clamp(Vector3.Dot(touches[i].Normal, touches[j].Normal), -1, 1)) * 180 / Math.PI);
             // The small tolerance keeps edges exactly at the limits from being rejected by
             // rounding.

@@ -82,8 +82,8 @@ namespace Teltazo.VPGATopLevelObjects
 			// Brep topology is only read from sharp or smooth meshes; otherwise the final object
 			// must be a SubD.
 			bool topologyNodeMatches = material is VPGABrepObject
-				? topologyCollection.MeshType == MeshTypes.SharpMesh ||
-					topologyCollection.MeshType == MeshTypes.SmoothMesh
+				? topologyCollection.MeshType == MeshTypes.StaticNURBSBrepMesh ||
+					topologyCollection.MeshType == MeshTypes.DynamicNURBSBrepMesh
 				: material is VPGASubDObject;
 			if (!topologyNodeMatches)
 				return null;
@@ -286,8 +286,8 @@ namespace Teltazo.VPGATopLevelObjects
 					continue;
 				}
 				if (source is not ShadedGraphicsCacheMesh shaded ||
-					source.CacheType is not GraphicsCacheObjType.PolyMesh
-					and not GraphicsCacheObjType.SubDMesh
+					source.CacheType is not GraphicsCacheObjType.Faces
+					and not GraphicsCacheObjType.Faces
 					and not GraphicsCacheObjType.ReferenceFaces)
 					continue;
 				ShaderIBMesh mesh = shaded.Mesh;

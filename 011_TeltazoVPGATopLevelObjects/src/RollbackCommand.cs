@@ -32,7 +32,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
             // Does no geometry work but still reports invalidation, selectability, tessellation
             // and tree updates so that dependent state is refreshed at this point.
-            return new GeomCommandExecutionResult(GeomOperationTypes.Invalidate | GeomOperationTypes.Selectable | GeomOperationTypes.Tessellate | GeomOperationTypes.Tree);
+            return new GeomCommandExecutionResult(GeomOperationTypes.ForceFullUpdate | GeomOperationTypes.SelectionChange | GeomOperationTypes.SubD | GeomOperationTypes.None);
         }
         /// <summary>
         /// This is supposed to be a placeholder command

@@ -96,7 +96,7 @@ namespace Teltazo.VPGATopLevelObjects
             if (m_hasBegun)
             {
                 this.zRotationSelected = false;
-                this.Invalidate(ValidationTypes.GraphicsCachesAreInsideValid);
+                this.Invalidate(ValidationTypes.AllGraphics);
                 GlobalCore.UICallback.CloseNumberWindow();//update the ui
             }
             //dont close if the selection didnt begin on the gizmo.
@@ -214,7 +214,7 @@ namespace Teltazo.VPGATopLevelObjects
             if ((UpdateRotationGizmoEvent != null)
                 && (IsNodeVisible))
                 GlobalCore.UICallback.ShowInInfoDisplayNearCursor(UpdateRotationGizmoEvent(BaseEditingNode, this),
-                UICallbackClass.UnitType.kAngle);
+                UICallbackClass.UnitType.Angle);
         }
         public override void ValidateScreenSize(Viewport viewport)
         {
@@ -228,7 +228,7 @@ namespace Teltazo.VPGATopLevelObjects
             // zoom.
             if (Math.Abs(newOnePixelSize - OnePixelSize) / OnePixelSize > 0.1)
             {
-                Invalidate(ValidationTypes.GraphicsCachesAreInsideValid);
+                Invalidate(ValidationTypes.AllGraphics);
                 OnePixelSize = newOnePixelSize;
                 // Radius is twice the gizmo size in world units, so the arcs span a fixed number
                 // of pixels.
@@ -250,10 +250,10 @@ namespace Teltazo.VPGATopLevelObjects
             AbsGeometricObject bazzat = BaseEditingNode as AbsGeometricObject;
             if (!m_originalPlacement.Equals(bazzat))
             {
-                Invalidate(ValidationTypes.GraphicsCachesAreInsideValid |
-                   ValidationTypes.GraphicsCachesAreDownstreamValid |
-                   ValidationTypes.TessellationAreInsideValid |
-                   ValidationTypes.TessellationAreDownstreamValid);
+                Invalidate(ValidationTypes.AllGraphics |
+                   ValidationTypes.AllGraphics |
+                   ValidationTypes.MeshGraphics |
+                   ValidationTypes.MeshGraphics);
 
             }
             IwMatrix worldTransform = this.WorldTransformMatrix;
@@ -336,7 +336,7 @@ namespace Teltazo.VPGATopLevelObjects
                 meshA.Mesh.VBMesh.Vertices[0] + ((meshA.Mesh.VBMesh.Vertices[0] - meshA.Mesh.VBMesh.Vertices[2])));
             meshA.Mesh.VBMesh.AuxData1f.InsertAt(0, 0);
 
-            meshA.GenerateMesh(Teltazo.OpenGL.BuiltInVulkanEffects.kGizmoEdgePass);
+            meshA.GenerateMesh(Teltazo.OpenGL.BuiltInVulkanEffects.Gizmo);
 
             //build second arch.
             curve = this.CreateRotationCircleB();
@@ -371,7 +371,7 @@ namespace Teltazo.VPGATopLevelObjects
                 meshB.Mesh.VBMesh.Vertices[0] + ((meshB.Mesh.VBMesh.Vertices[0] - meshB.Mesh.VBMesh.Vertices[2])));
             meshB.Mesh.VBMesh.AuxData1f.InsertAt(0, 0);
 
-            meshB.GenerateMesh(Teltazo.OpenGL.BuiltInVulkanEffects.kGizmoEdgePass);
+            meshB.GenerateMesh(Teltazo.OpenGL.BuiltInVulkanEffects.Gizmo);
             // Only the second curve is released here; the first curve object was replaced before
             // this point.
             curve.Dispose();

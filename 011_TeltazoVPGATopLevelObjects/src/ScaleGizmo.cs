@@ -233,8 +233,8 @@ namespace Teltazo.VPGATopLevelObjects
             CircleRadius -= differenceBetweenScaling;
 
 
-            Invalidate(ValidationTypes.WorldTransform);
-            Invalidate(ValidationTypes.Surface);
+            Invalidate(ValidationTypes.Geometry);
+            Invalidate(ValidationTypes.Geometry);
 
             if (UpdateScaleGizmoEvent != null)
             {
@@ -252,7 +252,7 @@ namespace Teltazo.VPGATopLevelObjects
             double OPS = viewport.GetOnePixelSizeInWorldSpace(Origin);
             if ((Math.Abs(OPS - OnePixelSize) / OnePixelSize) > 0.1)
             {
-                Invalidate(ValidationTypes.Surface);
+                Invalidate(ValidationTypes.Geometry);
                 OnePixelSize = OPS;
                 // The radius is reset to twice GizmoSize in pixels, so a zoom change of more than
                 // 10% discards any radius reached by dragging.
@@ -275,7 +275,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             if (!m_originalPlacement.Equals(thisAsSurface))
             {
-                Invalidate(ValidationTypes.WorldTransform | ValidationTypes.Surface | ValidationTypes.ManipTool | ValidationTypes.Normals);
+                Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.AllGraphics | ValidationTypes.NormalsGraphics);
             }
 
 
@@ -379,7 +379,7 @@ namespace Teltazo.VPGATopLevelObjects
             meshA.Mesh.VBMesh.AuxData1f.Add(0f); 
 
 
-            meshA.GenerateMesh(BuiltInVulkanEffects.ScreenLinePixelNormalShader);
+            meshA.GenerateMesh(BuiltInVulkanEffects.Gizmo);
 
 
             circle.Dispose();
@@ -424,7 +424,7 @@ namespace Teltazo.VPGATopLevelObjects
             meshB.Mesh.VBMesh.Vertices.Add(middlePointB + (middlePointB - IwVector3d.Zero) * 0.3);
             meshB.Mesh.VBMesh.AuxData1f.Add(0f);
 
-            meshB.GenerateMesh(BuiltInVulkanEffects.ScreenLinePixelNormalShader);
+            meshB.GenerateMesh(BuiltInVulkanEffects.Gizmo);
 
 
             meshA.SizeInPixelUnits = (Global.PlatformSettings.GizmoThickness);

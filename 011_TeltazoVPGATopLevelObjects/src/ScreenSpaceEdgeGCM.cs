@@ -67,7 +67,7 @@ namespace Teltazo.VPGATopLevelObjects
             // The new mesh is built over the referenced cache's mesh data rather than a copy.
             // Changes to shared vertex data therefore show in both caches. The gizmo choice
             // follows the referenced cache's type, not the cacheType argument.
-            Mesh = MeshFactory.Instance.CreateMesh(this, MeshPrimitiveType.Lines, oMesh
+            Mesh = MeshFactory.Instance.CreateMesh(this, MeshPrimitiveType.MeshEdge, oMesh
               , referencedCache.CacheType == GraphicsCacheObjType.Gizmo);
 
             // The chained constructor already created a mapper. It is released before being
@@ -117,7 +117,7 @@ namespace Teltazo.VPGATopLevelObjects
             Materials.SetSize(1);
 
             bool makeGizmo = cacheType == GraphicsCacheObjType.Gizmo;
-            Mesh = MeshFactory.Instance.CreateMesh(this, MeshPrimitiveType.Lines, null, makeGizmo);
+            Mesh = MeshFactory.Instance.CreateMesh(this, MeshPrimitiveType.MeshEdge, null, makeGizmo);
             Mesh.IsSelectable = IsSelectable;
             this.ApplyConfiguredSizeInPixelUnits();
             Mesh.Subsets[0].Color = new ColorVector4f(baseColor.RF, baseColor.GF, baseColor.BF, baseColor.AF);
@@ -378,7 +378,7 @@ namespace Teltazo.VPGATopLevelObjects
             Mesh.VBMesh.Vertices.Add(startPnt + bodyLength * direction);
             Mesh.VBMesh.AuxData1f.Add((float)bodyRadius);
 
-            Mesh.Subsets[0].Effect = BuiltInVulkanEffects.BuiltInEffectCylinders;
+            Mesh.Subsets[0].Effect = BuiltInVulkanEffects.CylindricalLine;
         }
 
         /// <summary>
@@ -425,7 +425,7 @@ namespace Teltazo.VPGATopLevelObjects
         /// Fewer than two vertices means there is not a single edge, so no indices are made and the
         /// tree is not marked for rebuild.
         /// </summary>
-        public override void GenerateMesh(BuiltInVulkanEffects effect = BuiltInVulkanEffects.BuiltInEffectRegular)
+        public override void GenerateMesh(BuiltInVulkanEffects effect = BuiltInVulkanEffects.RoundedLine)
         {
             if (Mesh.VBMesh.Vertices.Size < 2)
             {
@@ -456,7 +456,7 @@ namespace Teltazo.VPGATopLevelObjects
         /// </summary>
         public void DrawAsArrows(bool pointOnBothEnds = false)
         {
-            this.GenerateMesh(BuiltInVulkanEffects.BuiltInEffectCylinders);
+            this.GenerateMesh(BuiltInVulkanEffects.CylindricalLine);
             int sz = Mesh.VBMesh.AuxData1f.Size;
             Mesh.VBMesh.AuxData1f[sz - 1] = (0);
             Mesh.VBMesh.AuxData1f[sz - 2] = (Mesh.VBMesh.AuxData1f[sz - 2] * 2);
@@ -792,7 +792,7 @@ namespace Teltazo.VPGATopLevelObjects
                             if (sketchSection == null)
                             {
                                 sEdgePntr = sketch.GetEdgeFromID(controlID);
-                                if (sEdgePntr != null && sEdgePntr.Classification == IwSketchEdgeClassification.IwSketchBoundaryEdge)
+                                if (sEdgePntr != null && sEdgePntr.Classification == IwSketchEdgeClassification.StandardCurve)
                                 {
                                     underconstratined = true;
                                 }
@@ -817,7 +817,7 @@ namespace Teltazo.VPGATopLevelObjects
                         if (!dimensions && !showBrepEdgesAsPrimitives && sketchSection == null)
                         {
                             sEdgePntr = sketch.GetEdgeFromID(controlID);
-                            if (sEdgePntr != null && sEdgePntr.Classification == IwSketchEdgeClassification.IwSketchBoundaryEdge)
+                            if (sEdgePntr != null && sEdgePntr.Classification == IwSketchEdgeClassification.StandardCurve)
                             {
                                 underconstratined = true;
                             }
@@ -885,7 +885,7 @@ namespace Teltazo.VPGATopLevelObjects
             }
             SizeInPixelUnits = GetConfiguredSizeInPixelUnits();
             this.Mesh.SetEdgeWidth(0, (float)SizeInPixelUnits);
-            this.Mesh.SetMaterial(0, BuiltInVulkanEffects.BuiltInEffectRegular);
+            this.Mesh.SetMaterial(0, BuiltInVulkanEffects.RoundedLine);
         }
         /// <summary>
         /// Generic object overload. Only whole-object hover and selection are applied, and hidden
@@ -956,7 +956,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 this.Mesh.SetEdgeWidth(0, (float)SizeInPixelUnits);
             }
-            this.Mesh.SetMaterial(0, BuiltInVulkanEffects.BuiltInEffectRegular);
+            this.Mesh.SetMaterial(0, BuiltInVulkanEffects.RoundedLine);
         }
         /// <summary>
         /// Solid overload. The precedence matches the sketch overload, with highlight colours 8 and
@@ -986,7 +986,7 @@ namespace Teltazo.VPGATopLevelObjects
                 bool isMirrored, partOfBoundary;
                 isMirrored = partOfBoundary = false;
                 byte colorValue = 0, highlightColor = 0;
-                var edgeType = IwEdgeType.IwNoEdgeType;
+                var edgeType = IwEdgeType.Wire;
 
                 if (EdgeTypes != null && EdgeTypes.Size > i)
                 {
@@ -1042,11 +1042,11 @@ namespace Teltazo.VPGATopLevelObjects
                             }
                             else if (showColors)
                             {
-                                if (edgeType == IwEdgeType.IwBoundaryEdgeType)
+                                if (edgeType == IwEdgeType.Lamina)
                                 {
                                     colorValue = 7;
                                 }
-                                else if (edgeType == (IwEdgeType.IwNonSmoothEdgeType) || edgeType == (IwEdgeType.IwSmoothEdgeType))
+                                else if (edgeType == (IwEdgeType.Manifold) || edgeType == (IwEdgeType.Manifold))
                                 {
                                     colorValue = 8;
                                 }
@@ -1065,7 +1065,7 @@ namespace Teltazo.VPGATopLevelObjects
             }
             SizeInPixelUnits = GetConfiguredSizeInPixelUnits();
             this.Mesh.SetEdgeWidth(0, (float)SizeInPixelUnits);
-            this.Mesh.SetMaterial(0, BuiltInVulkanEffects.BuiltInEffectRegular);
+            this.Mesh.SetMaterial(0, BuiltInVulkanEffects.RoundedLine);
         }
         /// <summary>
         /// Polygon-model overload. It runs in parallel over flag ranges. Any exception is caught
@@ -1240,7 +1240,7 @@ namespace Teltazo.VPGATopLevelObjects
                                                             highlightColor = 7;
                                                         }
                                                     }
-                                                    else if (polyEdge.IsSubDCrease(ref thicknessMultiplier))
+                                                    else if (polyEdge.IsSubDCrease(out thicknessMultiplier))
                                                     {
                                                         // A crease multiplier of 100 or more gets its own
                                                         // colour, separate from softer creases.
@@ -1322,7 +1322,7 @@ namespace Teltazo.VPGATopLevelObjects
 
                     SizeInPixelUnits = GetConfiguredSizeInPixelUnits();
                     this.Mesh.SetEdgeWidth(0, (float)SizeInPixelUnits);
-                    this.Mesh.SetMaterial(0, BuiltInVulkanEffects.BuiltInEffectRegular);
+                    this.Mesh.SetMaterial(0, BuiltInVulkanEffects.RoundedLine);
                 }
 
             }
@@ -1346,7 +1346,7 @@ namespace Teltazo.VPGATopLevelObjects
             this.Mesh.ShaderFlagsModified = true;
             SizeInPixelUnits = GetConfiguredSizeInPixelUnits();
             this.Mesh.SetEdgeWidth(0, (float)SizeInPixelUnits);
-            this.Mesh.SetMaterial(0, BuiltInVulkanEffects.BuiltInEffectRegular);
+            this.Mesh.SetMaterial(0, BuiltInVulkanEffects.RoundedLine);
         }
 
         /// <summary>

@@ -44,7 +44,7 @@ namespace Teltazo.VPGATopLevelObjects
             UseBrepSizeSettings = referencedCache.UseBrepSizeSettings;
             ShaderIBMesh refMesh = referencedCache.Mesh;
             Mesh = MeshFactory.Instance.CreateMesh(this,
-                                                   MeshPrimitiveType.POINTS,
+                                                   MeshPrimitiveType.MeshVertex,
                                                    refMesh, referencedCache.CacheType == GraphicsCacheObjType.Gizmo);
             Mapper.Dispose();
             // The copied mapper covers every mesh ID of the referenced cache, so the copy keeps
@@ -81,7 +81,7 @@ namespace Teltazo.VPGATopLevelObjects
             bool isGizmoCache = cacheType == GraphicsCacheObjType.Gizmo;
 
             Mesh = MeshFactory.Instance.CreateMesh(this,
-                                                   MeshPrimitiveType.POINTS,
+                                                   MeshPrimitiveType.MeshVertex,
                                                    null, isGizmoCache);
             Mesh.IsSelectable = IsSelectable;
             ApplyConfiguredSizeInPixelUnits();
@@ -266,7 +266,7 @@ namespace Teltazo.VPGATopLevelObjects
 
 
 
-        public override void GenerateMesh(BuiltInVulkanEffects effect = BuiltInVulkanEffects.MonochromeDepthColorGouraud)
+        public override void GenerateMesh(BuiltInVulkanEffects effect = BuiltInVulkanEffects.FlatPoint)
         {
             if (Mesh == null || Mesh.VBMesh == null || Mesh.VBMesh.Vertices == null)
                 return;
@@ -372,7 +372,7 @@ namespace Teltazo.VPGATopLevelObjects
                 combined.Mesh.VBMesh.Vertices.ReSet();
                 combined.Mesh.VBMesh.Vertices.Append(verts);
 
-                combined.GenerateMesh(BuiltInVulkanEffects.MonochromeDepthColorGouraud);
+                combined.GenerateMesh(BuiltInVulkanEffects.FlatPoint);
                 // The combined mirror boundary is half the number of points written. For example,
                 // 6 kept points from this mesh and 4 from the other give k = 10, so FirstMirrorId
                 // = 5; this only lands between the halves when the points kept from each half add
@@ -407,7 +407,7 @@ namespace Teltazo.VPGATopLevelObjects
                 combined.Mesh.VBMesh.Vertices.ReSet();
                 combined.Mesh.VBMesh.Vertices.Append(verts);
 
-                combined.GenerateMesh(BuiltInVulkanEffects.MonochromeDepthColorGouraud);
+                combined.GenerateMesh(BuiltInVulkanEffects.FlatPoint);
             }
 
             // The collected flags are appended to this mesh's own ShaderFlags, not to the combined

@@ -30,7 +30,7 @@ public class ScreenSpaceTextGCM : AbsScreenSpaceMesh
         TextPosition = new IwVector3d(textPosition.x, yOrigin, 0.0);
         TextIsWorldSpace = isWorldSpace;
         // The mesh must exist before Subsets[0] and the texture fields below are touched.
-        Mesh = MeshFactory.Instance.CreateMesh(this, MeshPrimitiveType.Triangles, null, false);
+        Mesh = MeshFactory.Instance.CreateMesh(this, MeshPrimitiveType.MeshTriangle, null, false);
         Mesh.IsSelectable = IsSelectable;
         Mesh.Subsets[0].Color = new ColorVector4f(color.RF, color.GF, color.BF, color.AF);
         Transparency = 0.0;
@@ -68,7 +68,7 @@ public class ScreenSpaceTextGCM : AbsScreenSpaceMesh
         var yOrigin = Global.ActiveViewport.Height - textPosition.y - TextBitmapHeight;
         TextPosition = new IwVector3d(textPosition.x, yOrigin, 0.0);
         TextIsWorldSpace = isWorldSpace;
-        Mesh = MeshFactory.Instance.CreateMesh(this, MeshPrimitiveType.Triangles, null, false);
+        Mesh = MeshFactory.Instance.CreateMesh(this, MeshPrimitiveType.MeshTriangle, null, false);
         Mesh.IsSelectable = IsSelectable;
         Mesh.Subsets[0].Color = new ColorVector4f(color.RF, color.GF, color.BF, color.AF);
         Transparency = 0.0;
@@ -109,7 +109,7 @@ public class ScreenSpaceTextGCM : AbsScreenSpaceMesh
             Mesh.Subsets[0].StartIndex = 0;
             // This is 6 after the adds above, so the subset draws the whole quad.
             Mesh.Subsets[0].EndIndex = Mesh.Indices.Size;
-            Mesh.Subsets[0].Effect = BuiltInVulkanEffects.ScreenSpaceEffect;
+            Mesh.Subsets[0].Effect = BuiltInVulkanEffects.Text;
             Mesh.Subsets[0].Visible = true;
         }
     }
@@ -193,9 +193,59 @@ public class ScreenSpaceTextGCM : AbsScreenSpaceMesh
     /// Rebuilds from the current position and viewport size; the effect argument is not used, and
     /// subset 0 is always set to ScreenSpaceEffect.
     /// </summary>
-    public override void GenerateMesh(BuiltInVulkanEffects effect = BuiltInVulkanEffects.ScreenSpaceEffect)
+    public override void GenerateMesh(BuiltInVulkanEffects effect = BuiltInVulkanEffects.Text)
     {
         ComputeTextBitmapVertices();
         ComputeTextBitmapIndices();
+    }
+
+    /// <summary>
+    /// A label is one quad, so hiding any entity hides the whole label.
+    /// </summary>
+    public override void HideEntities(IwTArray<int> entitiesToHide)
+    {
+        if (entitiesToHide.Size > 0 && Mesh.Subsets.Size > 0)
+        {
+            Mesh.Subsets[0].Visible = false;
+        }
+    }
+
+    public override double ComputePickTolerance(IwVector3d pointOnObject)
+    {
+        return Global.PlatformSettings.PickingToleranceInPixels;
+    }
+
+    /// <summary>
+    /// A label has no highlight; only a hidden label is shown again, and only when removeHiddenAlso is true.
+    /// </summary>
+    public override void RemoveHighlights(bool removeHiddenAlso)
+    {
+        if (removeHiddenAlso && Mesh.Subsets.Size > 0)
+        {
+            Mesh.Subsets[0].Visible = true;
+        }
+    }
+
+    public override IwTArray<IwVector3d> GetPoints()
+    {
+        IwTArray<IwVector3d> pointArray = new IwTArray<IwVector3d>(Mesh.VBMesh.GetVertexCount());
+        foreach (IwVector3f point in Mesh.VBMesh.Vertices)
+        {
+            pointArray.Add(new IwVector3d(point));
+        }
+        return pointArray;
+    }
+
+    public override void UpdateVertexPositions()
+    {
+        ComputeTextBitmapVertices();
+    }
+
+    /// <summary>
+    /// Each label carries its own text bitmap, so two labels cannot share one mesh.
+    /// </summary>
+    public override AbsScreenSpaceMesh JoinWith(AbsScreenSpaceMesh other)
+    {
+        throw new NotSupportedException("Text labels are not joined.");
     }
 }

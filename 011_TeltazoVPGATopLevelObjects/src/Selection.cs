@@ -101,7 +101,7 @@ namespace Teltazo.VPGATopLevelObjects
 
 					// The construction plane is invalidated and its meshes refreshed so that its
 					// drawn self-hit marker follows the new position.
-					hitObject.Invalidate(ValidationTypes.Validation_Selfhit_Position);
+					hitObject.Invalidate(ValidationTypes.Geometry);
 					hitObject.SetAllMeshesAttributes(true);
 				}
 				else
@@ -144,7 +144,7 @@ namespace Teltazo.VPGATopLevelObjects
 								}
 
 								IwVector3d xAxis = new IwVector3d(), yAxis = new IwVector3d(), zAxis = new IwVector3d();
-								normal.MakeUnitOrthoVectorsFromZ(du, ref xAxis, ref yAxis, ref zAxis);
+								normal.MakeUnitOrthoVectorsFromZ(du, out xAxis, out yAxis, out zAxis);
 								p = new IwAxis2Placement(iwVertex.Point, xAxis, yAxis);
 								newSelHit.placement = p;
 								pickedPoint.Placement = p;
@@ -184,8 +184,8 @@ namespace Teltazo.VPGATopLevelObjects
 							// second curve to search against.
 							IwBSplineCurve.CreateLineSegment(3, firstPoint, secondPoint, out line);
 							iwEdge.Curve.GlobalCurveSolve(iwEdge.Interval, line, line.NaturalInterval,
-								IwSolverOperationType.Type_UniqueGlobalMinEssence, iwEdge.Tolerance, null, null,
-								IwSolutionRequestedType.SearchEndFlag, solutions);
+								IwSolverOperationType.Minimize, iwEdge.Tolerance, null, null,
+								IwSolutionRequestedType.Any, solutions);
 							// Starts the running minimum near the largest double, so the first
 							// solution always replaces it.
 							double minDistance = 1.7976931348623158e+307;
@@ -196,7 +196,7 @@ namespace Teltazo.VPGATopLevelObjects
 								IwSolutionEnd value = solution.StartValues;
 								double param = value[0];
 								IwVector3d resPos = new IwVector3d();
-								iwEdge.Curve.EvaluatePoint(param, ref resPos);
+								iwEdge.Curve.EvaluatePoint(param, out resPos);
 								double distance;
 								IwGeometryUtilities.LineClosestPoint(pickedPoint.RayStart, pickedPoint.RayVector, resPos, out distance);
 								// The placement origin follows the edge point whose position is
@@ -222,7 +222,7 @@ namespace Teltazo.VPGATopLevelObjects
 								pickedPoint.AddAux(startvert.Point);
 								pickedPoint.AddAux(endvert.Point);
 								IwVector3d midpoint = new IwVector3d();
-								iwEdge.Curve.EvaluatePoint(iwEdge.Interval.Evaluate(0.5), ref midpoint);
+								iwEdge.Curve.EvaluatePoint(iwEdge.Interval.Evaluate(0.5), out midpoint);
 								pickedPoint.AddAux(midpoint);
 								double startlen;
 								IwGeometryUtilities.LinePointDistance(pickedPoint.RayStart, pickedPoint.RayVector, startvert.Point, out startlen);
@@ -270,10 +270,10 @@ namespace Teltazo.VPGATopLevelObjects
 								}
 
 								IwVector3d firstArc = new IwVector3d(), secondArc = new IwVector3d();
-								bool isLine = iwEdge.Curve.IsLine(10, iwEdge.Tolerance, ref firstArc, ref secondArc);
+								bool isLine = iwEdge.Curve.IsLine(10, iwEdge.Tolerance, out firstArc, out secondArc);
 								IwAxis2Placement arcPlacement = new IwAxis2Placement(false);
 								double radius = 0, startParam = 0, endParam = 0;
-								bool isArc = iwEdge.Curve.IsArc(10, iwEdge.Tolerance, ref arcPlacement, ref radius, ref startParam, ref endParam);
+								bool isArc = iwEdge.Curve.IsArc(10, iwEdge.Tolerance, ref arcPlacement, out radius, out startParam, out endParam);
 
 								// Quarter and three-quarter points are offered as snap targets
 								// only when the edge is a line or an arc. On other curves those
@@ -281,8 +281,8 @@ namespace Teltazo.VPGATopLevelObjects
 								if (isLine || isArc)
 								{
 									IwVector3d qPointOnCurve = new IwVector3d(), hPointOnCurve = new IwVector3d();
-									iwEdge.Curve.EvaluatePoint(iwEdge.Interval.Evaluate(0.25), ref qPointOnCurve);
-									iwEdge.Curve.EvaluatePoint(iwEdge.Interval.Evaluate(0.75), ref hPointOnCurve);
+									iwEdge.Curve.EvaluatePoint(iwEdge.Interval.Evaluate(0.25), out qPointOnCurve);
+									iwEdge.Curve.EvaluatePoint(iwEdge.Interval.Evaluate(0.75), out hPointOnCurve);
 									pickedPoint.AddAux(qPointOnCurve);
 									pickedPoint.AddAux(hPointOnCurve);
 
@@ -340,7 +340,7 @@ namespace Teltazo.VPGATopLevelObjects
 									}
 
 									IwVector3d xAxis = new IwVector3d(), yAxis = new IwVector3d(), zAxis = new IwVector3d();
-									normal.MakeUnitOrthoVectorsFromZ(du, ref xAxis, ref yAxis, ref zAxis);
+									normal.MakeUnitOrthoVectorsFromZ(du, out xAxis, out yAxis, out zAxis);
 									IwAxis2Placement p = new IwAxis2Placement(newSelHit.placement.Origin, xAxis, yAxis);
 									newSelHit.placement = p;
 									pickedPoint.Placement = p;
@@ -411,7 +411,7 @@ namespace Teltazo.VPGATopLevelObjects
 								}
 							}
 							IwVector3d xAxis = new IwVector3d(), yAxis = new IwVector3d(), zAxis = new IwVector3d();
-							normal.MakeUnitOrthoVectorsFromZ(du, ref xAxis, ref yAxis, ref zAxis);
+							normal.MakeUnitOrthoVectorsFromZ(du, out xAxis, out yAxis, out zAxis);
 							IwAxis2Placement p = new IwAxis2Placement(position, xAxis, yAxis);
 							newSelHit.placement = p;
 							pickedPoint.Placement = p;
@@ -479,13 +479,13 @@ namespace Teltazo.VPGATopLevelObjects
 
 						double curveU = iwSketchEdge.Curve.ClosestPoint(inve);
 						IwVector3d du1 = new IwVector3d(), du2 = new IwVector3d();
-						iwSketchEdge.Curve.Evaluate1st(curveU, true, ref du1, ref du2);
+						iwSketchEdge.Curve.Evaluate1st(curveU, true, out du1, out du2);
 
 						IwVector3d xAxis = new IwVector3d(), yAxis = new IwVector3d(), zAxis = new IwVector3d();
 						// The frame's X axis follows the second vector from Evaluate1st at the
 						// closest parameter, with local Z as the reference. It is then mapped back
 						// to world space through the sketch plane.
-						du2.MakeUnitOrthoVectorsFromZ(IwVector3d.UnitZ, ref xAxis, ref yAxis, ref zAxis);
+						du2.MakeUnitOrthoVectorsFromZ(IwVector3d.UnitZ, out xAxis, out yAxis, out zAxis);
 						IwAxis2Placement p = new IwAxis2Placement(inve, xAxis, yAxis);
 
 						IwAxis2Placement nonTransformedP = iwSketchObj.Sketch.SketchPlane.TransformAxis2Placement(p);
@@ -546,7 +546,7 @@ namespace Teltazo.VPGATopLevelObjects
 							// tangent frame.
 							double curdist = cur.ClosestPoint(inve);
 							IwVector3d evald = new IwVector3d();
-							cur.EvaluatePoint(curdist, ref evald);
+							cur.EvaluatePoint(curdist, out evald);
 							double lendist = evald.DistanceBetween(inve);
 							if (lendist < ydist)
 							{
@@ -557,10 +557,10 @@ namespace Teltazo.VPGATopLevelObjects
 						}
 
 						IwVector3d du1 = new IwVector3d(), du2 = new IwVector3d();
-						curves[indx].Evaluate1st(ndist, true, ref du1, ref du2);
+						curves[indx].Evaluate1st(ndist, true, out du1, out du2);
 
 						IwVector3d xAxis = new IwVector3d(), yAxis = new IwVector3d(), zAxis = new IwVector3d();
-						du2.MakeUnitOrthoVectorsFromZ(IwVector3d.UnitZ, ref xAxis, ref yAxis, ref zAxis);
+						du2.MakeUnitOrthoVectorsFromZ(IwVector3d.UnitZ, out xAxis, out yAxis, out zAxis);
 						IwAxis2Placement p = new IwAxis2Placement(inve, xAxis, yAxis);
 						IwAxis2Placement nonTransformedP = sketchP.TransformAxis2Placement(p);
 						pickedPoint.Placement = nonTransformedP;
@@ -607,7 +607,7 @@ namespace Teltazo.VPGATopLevelObjects
 					}
 					else
 					{
-						polyEdge.DropPoint(nodePoint, ref edgeParam, ref edgeDistance);
+						polyEdge.DropPoint(nodePoint, out edgeParam, out edgeDistance);
 						pickedPoint.ClosestPointOnObject = polyEdge.Evaluate(edgeParam);
 					}
 					IwVector3d worldPoint = subDObject.PointInWorldSpace(pickedPoint.ClosestPointOnObject);
@@ -632,11 +632,11 @@ namespace Teltazo.VPGATopLevelObjects
 			{
 				IwCurve curve = edge.Curve;
 				IwVector3d start = new IwVector3d(), end = new IwVector3d();
-				curve.IsLine(10, edge.Tolerance, ref start, ref end);
+				curve.IsLine(10, edge.Tolerance, out start, out end);
 				IwAxis2Placement placement = new IwAxis2Placement(false);
 				double radius = 0, sectionParam1 = 0, sectionParam2 = 0;
-				if (curve.IsArc(10, edge.Tolerance, ref placement, ref radius,
-					ref sectionParam1, ref sectionParam2) == true)
+				if (curve.IsArc(10, edge.Tolerance, ref placement, out radius,
+					out sectionParam1, out sectionParam2) == true)
 				{
 					if (isPlane == true)
 						result.Add(placement.Origin);
@@ -650,7 +650,7 @@ namespace Teltazo.VPGATopLevelObjects
 			face.Surface.EvaluatePoint(midUV, ref worldPoint);
 			IwPointClass ptClass = new IwPointClass();
 			face.Point3DClassify((IwVector3d)worldPoint, face.Tolerance, true, ref ptClass);
-			if (ptClass.PointClass == IwPointClassType.ClassType_Point_In)
+			if (ptClass.PointClass == IwPointClassType.Region)
 				result.Add(worldPoint);
 			return result;
 		}
@@ -728,9 +728,9 @@ namespace Teltazo.VPGATopLevelObjects
 				IwAssert.Fails();
 			}
 
-			if (SelectionType == IwSelectionType.SelectType_Point ||
-				SelectionType == IwSelectionType.SelectType_Box ||
-				SelectionType == IwSelectionType.SelectType_Axis)
+			if (SelectionType == IwSelectionType.SelfSelection ||
+				SelectionType == IwSelectionType.ReferenceGeometry ||
+				SelectionType == IwSelectionType.ConstraintGeometry)
 			{
 				AbsGeometricObject editObject = Global.OpenContext.GraphicObjContainer.EditObject;
 				if (editObject != null &&
@@ -755,7 +755,7 @@ namespace Teltazo.VPGATopLevelObjects
 						closestPointOnObject = iwplace.InvertPoint3d(originOfConst);
 						double outt = iwSk.Curve.ClosestPoint(closestPointOnObject);
 						IwVector3d pointOut = new IwVector3d();
-						iwSk.Curve.EvaluatePoint(outt, ref pointOut);
+						iwSk.Curve.EvaluatePoint(outt, out pointOut);
 
 						hit.closestPointOnObject = pointOut;
 					}
@@ -763,7 +763,7 @@ namespace Teltazo.VPGATopLevelObjects
 					bool hitFace = false;
 					bool hitIsReferenceStuff = false;
 					bool hitIsConstructionStuff = false;
-					if (editObject.ReferenceGeometry != null && SelectionType == IwSelectionType.SelectType_Box &&
+					if (editObject.ReferenceGeometry != null && SelectionType == IwSelectionType.ReferenceGeometry &&
 						editObject.ReferenceGeometry.Pick(ScreenX, ScreenY, SubObjPickingFilter))
 					{
 						SelectionHit referenceHit = Global.GetClosestSelectionHit();
@@ -784,7 +784,7 @@ namespace Teltazo.VPGATopLevelObjects
 						}
 					}
 
-					if (editObject.ConstraintBrepObject != null && SelectionType == IwSelectionType.SelectType_Axis &&
+					if (editObject.ConstraintBrepObject != null && SelectionType == IwSelectionType.ConstraintGeometry &&
 						editObject.ConstraintBrepObject.Pick(ScreenX, ScreenY, SubObjPickingFilter))
 					{
 						SelectionHit consHit = Global.GetClosestSelectionHit();
@@ -868,7 +868,7 @@ namespace Teltazo.VPGATopLevelObjects
 			}
 			// Box selection falls back to reference geometry only when nothing on the edit object
 			// supplied a sub-object.
-			if (SelectionType == IwSelectionType.SelectType_Box && closestHitSubObject == null)
+			if (SelectionType == IwSelectionType.ReferenceGeometry && closestHitSubObject == null)
 			{
 				AbsGeometricObject editObject = Global.OpenContext.GraphicObjContainer.EditObject;
 				if (editObject != null &&
@@ -888,7 +888,7 @@ namespace Teltazo.VPGATopLevelObjects
 					}
 				}
 			}
-			if (SelectionType == IwSelectionType.SelectType_Axis && closestHitSubObject == null)
+			if (SelectionType == IwSelectionType.ConstraintGeometry && closestHitSubObject == null)
 			{
 				AbsGeometricObject editObject = Global.OpenContext.GraphicObjContainer.EditObject;
 				if (editObject != null &&
@@ -908,7 +908,7 @@ namespace Teltazo.VPGATopLevelObjects
 			}
 			// Normal selection picks across the whole scene. For poly faces the frame's Z axis is
 			// set from the face normal, using the hit's X axis as reference.
-			if (SelectionType == IwSelectionType.SelectType_Normal &&
+			if (SelectionType == IwSelectionType.ExistingObjects &&
 				Global.OpenContext.GraphicObjContainer.Pick(ScreenX, ScreenY, SubObjPickingFilter))
 			{
 				SelectionHit hit = Global.GetClosestSelectionHit();
@@ -917,8 +917,8 @@ namespace Teltazo.VPGATopLevelObjects
 				{
 					IwVector3d polyNormal = polyFace.ComputeFaceNormal(false, true);
 					IwVector3d result2 = new IwVector3d(), result3 = new IwVector3d(), result4 = new IwVector3d();
-					polyNormal.MakeUnitOrthoVectorsFromZ(hit.placement.XAxis, ref result2,
-						ref result3, ref result4);
+					polyNormal.MakeUnitOrthoVectorsFromZ(hit.placement.XAxis, out result2,
+						out result3, out result4);
 
 					IwAxis2Placement xaya = new IwAxis2Placement(hit.closestPointOnObject, result2, result3);
 					hit.placement = xaya;
@@ -942,8 +942,8 @@ namespace Teltazo.VPGATopLevelObjects
 						bool result = false;
 						double rayParam = 0;
 						IwVector3d rayPoint = new IwVector3d();
-						hitMesh.Mesh.IntersectRayWithFace(faceIndex, tempStart, tempVector, ref result,
-							ref rayParam, ref rayPoint);
+						hitMesh.Mesh.IntersectRayWithFace(faceIndex, tempStart, tempVector, out result,
+							out rayParam, out rayPoint);
 						if (result == true)
 						{
 							raystart = tempStart;

@@ -113,11 +113,11 @@ namespace Teltazo.VPGATopLevelObjects
                             // the mesh.
                             if(Executive.CurrentSelection != null && Executive.CurrentSelection is AbstractMeshSelection)
                             {
-                                Global.CurrentEditingObject.Invalidate(ValidationTypes.DRAW_OBJECT);
+                                Global.CurrentEditingObject.Invalidate(ValidationTypes.AllGraphics);
                             }
                         }
 
-                        Global.CurrentEditingObject.Invalidate(ValidationTypes.CHANGE_BOUNDING_VOLUME);
+                        Global.CurrentEditingObject.Invalidate(ValidationTypes.Geometry);
                     }
 
 
@@ -166,14 +166,14 @@ namespace Teltazo.VPGATopLevelObjects
                         {
                             Executive.SetSoftSelectionOnCurrentSelection(Executive.SoftSelectionEnabled, Executive.SoftSelectionRings);
                             Global.CurrentEditingObject.HideVertices = false;
-                            Global.CurrentEditingObject.Invalidate(ValidationTypes.CHANGE_BOUNDING_VOLUME);
+                            Global.CurrentEditingObject.Invalidate(ValidationTypes.Geometry);
                         }
                         else
                         {
                             Executive.ClearSoftSelection();
                             if (Executive.CurrentSelection != null && Executive.CurrentSelection is AbstractMeshSelection)
                             {
-                                Global.CurrentEditingObject.Invalidate(ValidationTypes.DRAW_OBJECT);
+                                Global.CurrentEditingObject.Invalidate(ValidationTypes.AllGraphics);
                             }
                         }
                         Global.RepaintAllViews();
@@ -190,8 +190,8 @@ namespace Teltazo.VPGATopLevelObjects
         /// creates a new one.
         /// </summary>
         public virtual void BeginTransform(ValidationTypes endModeValidation = 
-                ValidationTypes.CHANGE_BOUNDING_VOLUME | ValidationTypes.COMBINATION | 
-                ValidationTypes.DG_UPSTREAMDEPENDENT | ValidationTypes.DG_SIBLINGREFRESH)
+                ValidationTypes.Geometry | ValidationTypes.None | 
+                ValidationTypes.None | ValidationTypes.None)
         {
             if (SentTransformCommand != null)
             {
@@ -234,7 +234,7 @@ namespace Teltazo.VPGATopLevelObjects
                     CopyGeometryOption = true;
                 }
 
-                if (this.AddGeometryOption && CurrentSelectionType == TopologyType.EQ_IW_FACE)
+                if (this.AddGeometryOption && CurrentSelectionType == TopologyType.Face)
                 {
                     ExtrudeSelectedCmd extrudeSelCommand = new ExtrudeSelectedCmd(Executive);
 
@@ -267,9 +267,9 @@ namespace Teltazo.VPGATopLevelObjects
                     extrudeSelCommand.Send();
 
                     if (GeomObject != null)
-                        GeomObject.Invalidate(ValidationTypes.INPUT);
+                        GeomObject.Invalidate(ValidationTypes.Geometry);
                 }
-                else if (this.AddGeometryOption && CurrentSelectionType == TopologyType.EQ_IW_EDGE)
+                else if (this.AddGeometryOption && CurrentSelectionType == TopologyType.Edge)
                 {
                     CloneSelectedCmd cloneSelCommand = new CloneSelectedCmd(Executive);
 
@@ -284,10 +284,10 @@ namespace Teltazo.VPGATopLevelObjects
                         cloneSelCommand.Send();
 
                         if (GeomObject != null)
-                            GeomObject.Invalidate(ValidationTypes.INPUT);
+                            GeomObject.Invalidate(ValidationTypes.Geometry);
                     }
                 }
-                else if (this.CopyGeometryOption && CurrentSelectionType == TopologyType.EQ_IW_FACE)
+                else if (this.CopyGeometryOption && CurrentSelectionType == TopologyType.Face)
                 {
                     CloneSelectedCmd cloneSelCommand = new CloneSelectedCmd(Executive);
 
@@ -302,10 +302,10 @@ namespace Teltazo.VPGATopLevelObjects
                         cloneSelCommand.Send();
 
                         if (GeomObject != null)
-                            GeomObject.Invalidate(ValidationTypes.INPUT);
+                            GeomObject.Invalidate(ValidationTypes.Geometry);
                     }
                 }
-                else if (this.CopyGeometryOption && CurrentSelectionType == TopologyType.EQ_IW_EDGE)
+                else if (this.CopyGeometryOption && CurrentSelectionType == TopologyType.Edge)
                 {
                     CloneSelectedCmd cloneSelCommand = new CloneSelectedCmd(Executive);
 
@@ -320,7 +320,7 @@ namespace Teltazo.VPGATopLevelObjects
                         cloneSelCommand.Send();
 
                         if (GeomObject != null)
-                            GeomObject.Invalidate(ValidationTypes.INPUT);
+                            GeomObject.Invalidate(ValidationTypes.Geometry);
                     }
                 }
                 else
@@ -357,7 +357,7 @@ namespace Teltazo.VPGATopLevelObjects
 
                     
                     if (GeomObject != null)
-                        GeomObject.Invalidate(ValidationTypes.INPUT);
+                        GeomObject.Invalidate(ValidationTypes.Geometry);
                 }
             }
             else
@@ -395,7 +395,7 @@ namespace Teltazo.VPGATopLevelObjects
                 SentTransformCommand.UpdateCommandIfInvalid();
                 
                 if (GeomObject != null)
-                    GeomObject.Invalidate(ValidationTypes.INPUT);
+                    GeomObject.Invalidate(ValidationTypes.Geometry);
             }
 
             // Subscribers are told after the geometry has been invalidated.
@@ -441,7 +441,7 @@ namespace Teltazo.VPGATopLevelObjects
         /// </summary>
         public void SendSelection(AbstractTopologySelection selection)
         {
-            Global.CurrentEditingObject.Invalidate(ValidationTypes.UPDATE_DYNAMIC_MESH);
+            Global.CurrentEditingObject.Invalidate(ValidationTypes.MeshGraphics);
             SelectionCmd cmd = new SelectionCmd(Executive, selection);
             cmd.Send();
             if (selection.SoftSelectionEnabled && selection.SoftSelectionRings > 0 && selection.GetNumberOfVertices() > 0)
@@ -450,7 +450,7 @@ namespace Teltazo.VPGATopLevelObjects
                 Executive.SetSoftSelectionOnCurrentSelection(this.SoftSelectionEnabled, this.SoftSelectionRings);
                 if (selection is AbstractMeshSelection)
                 {
-                    Global.CurrentEditingObject.Invalidate(ValidationTypes.DRAW_OBJECT);
+                    Global.CurrentEditingObject.Invalidate(ValidationTypes.AllGraphics);
                     Global.RepaintAllViews();
                 }
             }

@@ -40,21 +40,21 @@ namespace Teltazo.VPGATopLevelObjects
                 //if edges are going to be selected
                 //we don't want to pop up model events and that model event had to
                 //update the selection filter to cause the model events to be popped up
-                mode.ActiveFilterOptions = SubObjectOptions.Selection | SubObjectOptions.DisableModelEvents;
-                mode.ActiveSelectionFilter = TopologyType.IwPolyEdge;
+                mode.ActiveFilterOptions = SubObjectOptions.SelectElement | SubObjectOptions.DisableModelEvents;
+                mode.ActiveSelectionFilter = TopologyType.Edge;
             }
             else if (index == 1)
             {
                 // Faces use the bare Selection option, which is the one value MouseDown tests by
                 // equality when it decides that faces take part in loop or ring picking.
-                mode.ActiveFilterOptions = SubObjectOptions.Selection;
-                mode.ActiveSelectionFilter = TopologyType.IwPolyFace;
+                mode.ActiveFilterOptions = SubObjectOptions.SelectElement;
+                mode.ActiveSelectionFilter = TopologyType.Face;
             }
             else
             {
                 // Vertex picking adds DisableOffSectionSelect on top of plain selection.
-                mode.ActiveFilterOptions = SubObjectOptions.Selection | SubObjectOptions.DisableOffSectionSelect;
-                mode.ActiveSelectionFilter = TopologyType.IwPolyVertex;
+                mode.ActiveFilterOptions = SubObjectOptions.SelectElement | SubObjectOptions.DisableOffSectionSelect;
+                mode.ActiveSelectionFilter = TopologyType.Vertex;
             }
         }
     }

@@ -36,6 +36,10 @@ namespace Teltazo.VPGATopLevelObjects
         /// </summary>
         public double rayHitParameter;
         public double curveHitParameter;
+        /// <summary>
+        /// True when the curve hit lies nearer the end of the hit edge than its start.
+        /// </summary>
+        public bool parameterIsEnd;
 
 
 

@@ -109,7 +109,7 @@ namespace Teltazo.VPGATopLevelObjects
             // mapper over every mesh id. The mapper created by the base constructor is disposed
             // first so that it is not leaked.
             var meshToCopy = referencedCache.Mesh;
-            Mesh = MeshFactory.Instance.CreateMesh(this, MeshPrimitiveType.Triangles, meshToCopy,
+            Mesh = MeshFactory.Instance.CreateMesh(this, MeshPrimitiveType.MeshTriangle, meshToCopy,
                 referencedCache.CacheType == GraphicsCacheObjType.Gizmo);
             Mesh.IsSelectable = IsSelectable;
             this.Visible = visible;
@@ -127,7 +127,7 @@ namespace Teltazo.VPGATopLevelObjects
             bool visible = true)
             : base(color, cacheType, visible)
         {
-            Mesh = MeshFactory.Instance.CreateMesh(this, MeshPrimitiveType.Triangles, null,
+            Mesh = MeshFactory.Instance.CreateMesh(this, MeshPrimitiveType.MeshTriangle, null,
                 cacheType == GraphicsCacheObjType.Gizmo);
             Mesh.IsSelectable = IsSelectable;
             Mesh.VBMesh.AddUVTriangles(vertexBuffer, normalBuffer, uvBuffer);
@@ -161,7 +161,7 @@ namespace Teltazo.VPGATopLevelObjects
             bool visible = true)
             : base(color, cacheType, visible)
         {
-            Mesh = MeshFactory.Instance.CreateMesh(this, MeshPrimitiveType.Triangles, null,
+            Mesh = MeshFactory.Instance.CreateMesh(this, MeshPrimitiveType.MeshTriangle, null,
                 cacheType == GraphicsCacheObjType.Gizmo);
             Mesh.IsSelectable = IsSelectable;
             Mesh.VBMesh.AddUVTriangles(vertexBuffer, normalBuffer, uvBuffer);
@@ -178,7 +178,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
             if (mesh == null)
             {
-                Mesh = MeshFactory.Instance.CreateMesh(this, MeshPrimitiveType.Triangles, null,
+                Mesh = MeshFactory.Instance.CreateMesh(this, MeshPrimitiveType.MeshTriangle, null,
                     cacheType == GraphicsCacheObjType.Gizmo);
                 Mesh.IsSelectable = IsSelectable;
             }
@@ -520,7 +520,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 if (graphObj != null)
                 {
-                    graphObj.Invalidate(ValidationTypes.GRAPHICS);
+                    graphObj.Invalidate(ValidationTypes.AllGraphics);
                     graphObj.UpdateMeshes();
                 }
 
@@ -669,7 +669,7 @@ namespace Teltazo.VPGATopLevelObjects
             // insert start from the node the previous insert reached.
             for (var i = 0; i < facesCount; i++)
             {
-                CacheTree.tree.AddToSpatialTree(faceBoxes[i], facesAr[i], IwNodeGeometryType.Mesh, ref cell);
+                CacheTree.tree.AddToSpatialTree(faceBoxes[i], facesAr[i], IwNodeGeometryType.Polygon, ref cell);
             }
 
             m_forceTreeRebuild = false;
@@ -698,7 +698,7 @@ namespace Teltazo.VPGATopLevelObjects
             if (Mesh == null)
             {
                 IwAssert.Fails("Null OGL Mesh");
-                return IwStatus.IW_FAILURE;
+                return IwStatus.Error;
             }
 
             attributes = GetAttributes();
@@ -707,7 +707,7 @@ namespace Teltazo.VPGATopLevelObjects
             var vertBuff = Mesh.VBMesh.GetVertices();
             if (vertBuff == null || vertBuff.Size == 0)
             {
-                return IwStatus.IW_FAILURE;
+                return IwStatus.Error;
             }
             vertices = vertBuff.CreateArrayCopy();
 

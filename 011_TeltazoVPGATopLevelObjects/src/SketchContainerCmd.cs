@@ -119,15 +119,15 @@ namespace Teltazo.VPGATopLevelObjects
             for (int i = 0; i < curves.Size; i++)
             {
                 var curve = curves[i];
-                IwSketchImportOperation importOperation = IwSketchImportOperation.ProjectToSketchPlane;
+                IwSketchImportOperation importOperation = IwSketchImportOperation.Projection;
                 var selection = curve.Item2??null;
                 if (selection is not null)
                     importOperation = (IwSketchImportOperation)selection.UserLong1;
                 else
-                    importOperation = IwSketchImportOperation.MapDirectlyToSketchPlaneCoordinates;
+                    importOperation = IwSketchImportOperation.AsWorldSpace;
 
 
-                if (importOperation == IwSketchImportOperation.ProjectToSketchPlane)
+                if (importOperation == IwSketchImportOperation.Projection)
                 {
                     // Projection builds a new curve, so the source curve is disposed and its slot
                     // is replaced; the array then holds only sketch-plane curves for the later
@@ -136,7 +136,7 @@ namespace Teltazo.VPGATopLevelObjects
                     curve.Item1.Dispose();
                     curves[i] = new Tuple<IwCurve, IwSelectionAuxData, Guid>(proj, curve.Item2, curve.Item3);
                 }
-                else if (importOperation == IwSketchImportOperation.MapDirectlyToSketchPlaneCoordinates)
+                else if (importOperation == IwSketchImportOperation.AsWorldSpace)
                 {
                     // Direct mapping works on a copy transformed by the inverse placement, so
                     // world coordinates become sketch-plane coordinates before the source curve is
@@ -146,7 +146,7 @@ namespace Teltazo.VPGATopLevelObjects
                     curve.Item1.Dispose();
                     curves[i] = new Tuple<IwCurve, IwSelectionAuxData, Guid>(crv, curve.Item2, curve.Item3);
                 }
-                else if (importOperation == IwSketchImportOperation.ConvertToNurbsMap)
+                else if (importOperation == IwSketchImportOperation.AsWorldSpace)
                 {
                     IwAssert.Fails("Not Implemented");
                     var proj = SketchObject.ProjectCurveToSketchPlane(curve.Item1);
@@ -161,17 +161,17 @@ namespace Teltazo.VPGATopLevelObjects
                 // point must carry selection data.
                 var importOperation = (IwSketchImportOperation)(point.Item2 as IwSelectionAuxData).UserLong1;
 
-                if (importOperation == IwSketchImportOperation.ProjectToSketchPlane)
+                if (importOperation == IwSketchImportOperation.Projection)
                 {
                     var proj = SketchObject.ProjectPointToSketchPlane(point.Item1);
                     points[i] = new Tuple<IwVector3d, IwSelectionAuxData, Guid>(proj, point.Item2, point.Item3);
                 }
-                else if (importOperation == IwSketchImportOperation.MapDirectlyToSketchPlaneCoordinates)
+                else if (importOperation == IwSketchImportOperation.AsWorldSpace)
                 {
                     var proj = planeInverse.TransformPoint(point.Item1);
                     points[i] = new Tuple<IwVector3d, IwSelectionAuxData, Guid>(proj, point.Item2, point.Item3);
                 }
-                else if (importOperation == IwSketchImportOperation.ConvertToNurbsMap)
+                else if (importOperation == IwSketchImportOperation.AsWorldSpace)
                 {
 
                     IwAssert.Fails("Not Implemented");
@@ -187,7 +187,7 @@ namespace Teltazo.VPGATopLevelObjects
             for (int i = 0; i < importedEdges.Size; i++)
             {
                 if (MakeConstructionGeometry)
-                    importedEdges[i].Classification = IwSketchEdgeClassification.eConstruction;
+                    importedEdges[i].Classification = IwSketchEdgeClassification.ConstructionCurve;
                 // Freezing pins each still-unconstrained vertex at its current point; vertices
                 // that already have constraints are left alone, so shared vertices get one fixed
                 // constraint at most.
@@ -271,7 +271,7 @@ namespace Teltazo.VPGATopLevelObjects
         /// </summary>
         public override void UpdateCommandIfInvalid()
         {
-            if (IsValid(ValidationTypes.eMinorUpdate) == false)
+            if (IsValid(ValidationTypes.Incremental) == false)
             {
                 if (DisableCommandUpdateMethod == true)
                     return;
@@ -281,12 +281,12 @@ namespace Teltazo.VPGATopLevelObjects
                 // Downstream nodes are invalidated first, then the sketch's cache and freeze state
                 // are dropped so that re-evaluation picks up the reimported geometry; the flags
                 // are marked valid only after evaluation.
-                InvalidateForward(ValidationTypes.eMinorUpdate);
-                SketchObject.Invalidate(ValidationTypes.eMinorUpdate);
-                SketchObject.SketchExec.Invalidate(ValidationTypes.eUpdateCache|ValidationTypes.eUpdateFreeze);
+                InvalidateForward(ValidationTypes.Incremental);
+                SketchObject.Invalidate(ValidationTypes.Incremental);
+                SketchObject.SketchExec.Invalidate(ValidationTypes.AllGraphics|ValidationTypes.None);
                 SketchObject.Evaluate();
-                SketchObject.Validate(ValidationTypes.eMinorUpdate);
-                Validate(ValidationTypes.eMinorUpdate);
+                SketchObject.Validate(ValidationTypes.Incremental);
+                Validate(ValidationTypes.Incremental);
             }
         }
 

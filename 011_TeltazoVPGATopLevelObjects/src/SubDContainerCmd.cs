@@ -86,7 +86,7 @@ namespace Teltazo.VPGATopLevelObjects
             AbstractExecutive subDExec = SubDObject.SubDExec;
 
             subDExec.GeometryModifiedDuringEdit = true;
-            Invalidate(ValidationTypes.Build);
+            Invalidate(ValidationTypes.Geometry);
             Global.RepaintAllViews();
         }
 
@@ -508,9 +508,9 @@ namespace Teltazo.VPGATopLevelObjects
             UpdateExternalReferences(out areIdenticalBreps);
 
             // Custom Data Validity Types
-            if (!areIdenticalBreps) Invalidate(ValidationTypes.CustomDataValidations | ValidationTypes.CustomDataValidation1);
+            if (!areIdenticalBreps) Invalidate(ValidationTypes.None | ValidationTypes.None);
 
-            if (!IsValid(ValidationTypes.Build))
+            if (!IsValid(ValidationTypes.Geometry))
             {
                 // With updates disabled the command stays invalid and is not validated, so it will
                 // try again on the next evaluation.
@@ -520,18 +520,18 @@ namespace Teltazo.VPGATopLevelObjects
                 // invalidate our SubDObject.  We then evaluate it and validate it (because we're
                 // just going to rely on it to persist it's own data and we don't want to bust the
                 // Global.FileVersion every time we open a Solid.)
-                InvalidateForward(ValidationTypes.Build);
+                InvalidateForward(ValidationTypes.Geometry);
                 // Invalidate, evaluate, then validate: the sub-D is rebuilt now and marked valid,
                 // so it persists its own data and does not need rebuilding on every open.
-                SubDObject.Invalidate(ValidationTypes.Build);
+                SubDObject.Invalidate(ValidationTypes.Geometry);
                 SubDObject.Evaluate();
-                SubDObject.Validate(ValidationTypes.Build);
+                SubDObject.Validate(ValidationTypes.Geometry);
 
                 // We only call this if we've got a valid SubD control mesh.
                 if (SubDObject.SubDExec.ControlMesh.GetNumberPolyFaces() > 0)
                     PublicExecuteInternal();
 
-                Validate(ValidationTypes.Build);
+                Validate(ValidationTypes.Geometry);
             }
         }
     }

@@ -145,7 +145,7 @@ public class SubDEdgePolyLine
 		for (int ii = 0; ii < segmentLengths.Size; ii++)
 		{
 			// a gets the distance to the segment, and b gets the fraction along it.
-			IwGeometryUtilities.SegmentPointDistance(points[ii], points[ii + 1], point, ref a, ref b);
+			IwGeometryUtilities.SegmentPointDistance(points[ii], points[ii + 1], point, out a, out b);
 			if (a < closestDistance)
 			{
 				closestDistance = a;

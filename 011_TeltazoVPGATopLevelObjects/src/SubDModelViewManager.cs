@@ -78,7 +78,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
             m_forceControlMeshStaticUpdate = true;
             m_forceSubdMeshStaticUpdate = true;
-            MeshModificationTypesSinceLastUpdate = GeomOperationTypes.AllOperations;
+            MeshModificationTypesSinceLastUpdate = GeomOperationTypes.All;
         }
 
         /// <summary>
@@ -115,7 +115,7 @@ namespace Teltazo.VPGATopLevelObjects
             set
             {
                 m_subdivisionLevel = value;
-                MeshModificationTypesSinceLastUpdate |= GeomOperationTypes.SubdivisionParameters;
+                MeshModificationTypesSinceLastUpdate |= GeomOperationTypes.SubD;
                 InvalidateSubDMeshes();
             }
         }
@@ -508,14 +508,14 @@ namespace Teltazo.VPGATopLevelObjects
             if (!options.UpdateControlMeshes && !m_forceControlMeshStaticUpdate)
             {
                 m_forceControlMeshStaticUpdate = true;
-                ClearMesh(MeshTypes.ControlMesh);
-                ClearMesh(MeshTypes.DynamicMesh);
+                ClearMesh(MeshTypes.StaticControlMesh);
+                ClearMesh(MeshTypes.DynamicControlMesh);
             }
             if (!options.UpdateSubdivisionMeshes && !m_forceSubdMeshStaticUpdate)
             {
                 m_forceSubdMeshStaticUpdate = true;
-                ClearMesh(MeshTypes.SubdMesh);
-                ClearMesh(MeshTypes.SplitSubdMesh);
+                ClearMesh(MeshTypes.StaticSubDMesh);
+                ClearMesh(MeshTypes.DynamicSubDMesh);
             }
         }
 
@@ -529,15 +529,15 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 // The old id sets recorded at split time are used so the join undoes exactly the
                 // split that was made. The current sets may already have changed.
-                JoinMeshes(MeshTypes.ControlMesh, MeshTypes.DynamicMesh, m_aOldDynamicFaceIds);
-                ClearMesh(MeshTypes.DynamicMesh);
+                JoinMeshes(MeshTypes.StaticControlMesh, MeshTypes.DynamicControlMesh, m_aOldDynamicFaceIds);
+                ClearMesh(MeshTypes.DynamicControlMesh);
                 m_forceControlMeshStaticUpdate = false;
             }
 
             if (options.UpdateSubdivisionMeshes)
             {
-                JoinMeshes(MeshTypes.SubdMesh, MeshTypes.SplitSubdMesh, m_aOldSplitFaceIds);
-                ClearMesh(MeshTypes.SplitSubdMesh);
+                JoinMeshes(MeshTypes.StaticSubDMesh, MeshTypes.DynamicSubDMesh, m_aOldSplitFaceIds);
+                ClearMesh(MeshTypes.DynamicSubDMesh);
                 m_forceSubdMeshStaticUpdate = false;
             }
 
@@ -589,7 +589,7 @@ namespace Teltazo.VPGATopLevelObjects
                 // The control mesh is split by DynamicFaceIds, but the set recorded for the later
                 // join is SplitFaceIds.
                 HashSet<int> aIdSet = new HashSet<int>(DynamicFaceIds);
-                SplitMeshes(MeshTypes.ControlMesh, aIdSet, MeshTypes.DynamicMesh, MeshTypes.ControlMeshRestored);
+                SplitMeshes(MeshTypes.StaticControlMesh, aIdSet, MeshTypes.DynamicControlMesh, MeshTypes.DynamicControlRestoreMesh);
                 m_aOldDynamicFaceIds = new HashSet<int>(SplitFaceIds);
             }
             if (options.UpdateSubdivisionMeshes)
@@ -597,7 +597,7 @@ namespace Teltazo.VPGATopLevelObjects
                 // Copies are passed and kept so that later changes to SplitFaceIds do not alter
                 // the group that was actually split.
                 HashSet<int> aIdSet = new HashSet<int>(SplitFaceIds);
-                SplitMeshes(MeshTypes.SubdMesh, aIdSet, MeshTypes.SplitSubdMesh, MeshTypes.SubdMeshRestored);
+                SplitMeshes(MeshTypes.StaticSubDMesh, aIdSet, MeshTypes.DynamicSubDMesh, MeshTypes.DynamicSubDRestoreMesh);
                 m_aOldSplitFaceIds = new HashSet<int>(SplitFaceIds);
             }
         }
@@ -609,7 +609,7 @@ namespace Teltazo.VPGATopLevelObjects
         /// </summary>
         private void UpdateDynamicControlMesh()
         {
-            ClearMesh(MeshTypes.DynamicMesh);
+            ClearMesh(MeshTypes.DynamicControlMesh);
 
             IwPolyBrep pControlMesh = SubDObj.SubDExec.ControlMesh;
 
@@ -630,7 +630,7 @@ namespace Teltazo.VPGATopLevelObjects
                 }
             }
 
-            CreateMesh(MeshTypes.DynamicMesh, pControlMesh, aDynamicFaces);
+            CreateMesh(MeshTypes.DynamicControlMesh, pControlMesh, aDynamicFaces);
 
             m_forceControlMeshStaticUpdate = false;
         }
@@ -685,7 +685,7 @@ namespace Teltazo.VPGATopLevelObjects
                     SymmetryDescription symmetryDescription = SubDObj.SubDExec.GetSymmetryDescription();
                     // This sets the symmetry type on the description returned by
                     // GetSymmetryDescription, just before the local subdivision.
-                    symmetryDescription.SymmetryType = IwSymmetryType.SymmetryType_None;
+                    symmetryDescription.SymmetryType = IwSymmetryType.NoSymmetry;
 
                     // for versions with 2d sections, SubdivideControlMeshReturnMirrorBrep yields a problem. The DynamicHalfSpace is
                     // not turning symmetry off when regenerating the rendering surfaces resulting in an early failure when subdividing a brep
@@ -731,11 +731,11 @@ namespace Teltazo.VPGATopLevelObjects
                 }
             }
 
-            ClearMesh(MeshTypes.SplitSubdMesh);
+            ClearMesh(MeshTypes.DynamicSubDMesh);
             IwPolyBrep pControlMesh = SubDObj.SubDExec.ControlMesh;
             // The mesh is built from the split faces only, matching the region that the static
             // subd mesh had cut out.
-            CreateMesh(MeshTypes.SplitSubdMesh, pCalcSSBrep, pControlMesh, aDynamicFaces);
+            CreateMesh(MeshTypes.DynamicSubDMesh, pCalcSSBrep, pControlMesh, aDynamicFaces);
 
             m_forceSubdMeshStaticUpdate = false;
         }
@@ -774,26 +774,26 @@ namespace Teltazo.VPGATopLevelObjects
 
             // clear dynamic mesh whether or not we are updating it, because we are now in
             // static mode
-            ClearMesh(MeshTypes.DynamicMesh);
+            ClearMesh(MeshTypes.DynamicControlMesh);
 
             // clear split mesh (see note above about clearing the dynamic mesh)
-            ClearMesh(MeshTypes.SplitSubdMesh);
+            ClearMesh(MeshTypes.DynamicSubDMesh);
 
             if (options.UpdateControlMeshes)
             {
-                ClearMesh(MeshTypes.ControlMesh);
+                ClearMesh(MeshTypes.StaticControlMesh);
                 // The control mesh is created only in these two display modes. In every other mode
                 // it stays cleared, and the force flag stays set.
                 if (SubDObj.DisplayMode == SubDDisplayMode.ControlMesh || SubDObj.DisplayMode == SubDDisplayMode.SubDCage)
                 {
-                    CreateMesh(MeshTypes.ControlMesh, pControlMesh, null, SubDObj.DisplayMode == SubDDisplayMode.ControlMesh);
+                    CreateMesh(MeshTypes.StaticControlMesh, pControlMesh, null, SubDObj.DisplayMode == SubDDisplayMode.ControlMesh);
                     m_forceControlMeshStaticUpdate = false;
                 }
             }
 
             if (options.UpdateSubdivisionMeshes)
             {
-                ClearMesh(MeshTypes.SubdMesh);
+                ClearMesh(MeshTypes.StaticSubDMesh);
 
                 // The previous subdivision brep is disposed and detached before a new one is
                 // built, so a failed build leaves no stale brep behind.
@@ -807,7 +807,7 @@ namespace Teltazo.VPGATopLevelObjects
                 if (pNewSubDBrep != null)
                 {
                     SubDObj.SubDExec.SubdivisionBrep = pNewSubDBrep;
-                    CreateMesh(MeshTypes.SubdMesh, pNewSubDBrep, pControlMesh);
+                    CreateMesh(MeshTypes.StaticSubDMesh, pNewSubDBrep, pControlMesh);
                     m_forceSubdMeshStaticUpdate = false;
                 }
             }

@@ -49,7 +49,7 @@ namespace Teltazo.VPGATopLevelObjects {
 			get { return GetValue<int>("SubdivisionLevels"); }
 			set { SetValue("SubdivisionLevels", value); }
 		}
-		[Param(Title = "Subdivision Quality", Default = IwSSExec.SubDQuality.Low)]
+		[Param(Title = "Subdivision Quality", Default = IwSSExec.SubDQuality.Coarse)]
 		[DialogDefaultable]
 		public IwSSExec.SubDQuality SubdivisionQuality {
 			get { return GetValue<IwSSExec.SubDQuality>("SubdivisionQuality"); }
@@ -64,7 +64,7 @@ namespace Teltazo.VPGATopLevelObjects {
 			get { return GetValue<bool>("OptimizeForShrinkWrap"); }
 			set { SetValue("OptimizeForShrinkWrap", value); }
 		}
-		[Param(Title = "Conversion Type", Default = SubDConversionType.Polynomial)]
+		[Param(Title = "Conversion Type", Default = SubDConversionType.StandardNurbs)]
 		[DialogDefaultable]
 		public SubDConversionType ConversionType {
 			get { return GetValue<SubDConversionType>("ConversionType"); }
@@ -90,7 +90,7 @@ namespace Teltazo.VPGATopLevelObjects {
 		public SubDToBrepCmd(PartHistoryContainer parent, VPGASubDObject subd) : base(parent) {
 			AddInput(subd);
 			PropertyChanged += OnPropertyChange;
-			Validate(ValidationTypes.allMask);
+			Validate(ValidationTypes.All);
 		}
 		#endregion
 		#region Public Methods
@@ -211,14 +211,14 @@ namespace Teltazo.VPGATopLevelObjects {
 		protected override GeomCommandExecutionResult ExecuteInternal() {
 			// Returns without recomputing while the user is editing this command's own object.
 			if (Global.CurrentEditingObject != null && Global.CurrentEditingObject.Parent == this) {
-				return new GeomCommandExecutionResult(GeomOperationTypes.TopLevelCommandExecute);
+				return new GeomCommandExecutionResult(GeomOperationTypes.All);
 			}
 			if (!DoSubDToBrepConversion) {
-				return new GeomCommandExecutionResult(GeomOperationTypes.TopLevelCommandExecute);
+				return new GeomCommandExecutionResult(GeomOperationTypes.All);
 			}
 			// An already valid command has nothing to recompute.
-			if (IsValid(ValidationTypes.TopLevelCommandExecute)) {
-				return new GeomCommandExecutionResult(GeomOperationTypes.TopLevelCommandExecute);
+			if (IsValid(ValidationTypes.Geometry)) {
+				return new GeomCommandExecutionResult(GeomOperationTypes.All);
 			}
 
 			VPGASubDObject inputObj = GetSingleChild<VPGASubDObject>();
@@ -232,7 +232,7 @@ namespace Teltazo.VPGATopLevelObjects {
 			subDToBrepTags.Dispose();
 
 			if (newBrep == null) {
-				return new GeomCommandExecutionResult(GeomOperationTypes.TopLevelCommandExecute);
+				return new GeomCommandExecutionResult(GeomOperationTypes.All);
 			}
 
 			if (inputObj.SubDExec.UsingSymmetry) {
@@ -317,18 +317,18 @@ namespace Teltazo.VPGATopLevelObjects {
 			// The new brep goes into the existing result object, so its identity and selection in
 			// the part stay the same.
 			prevResult.BrepExec.Brep = newResultBrep;
-			prevResult.Invalidate(ValidationTypes.allMask);
-			prevResult.BrepExec.Invalidate(ValidationTypes.allMask);
+			prevResult.Invalidate(ValidationTypes.All);
+			prevResult.BrepExec.Invalidate(ValidationTypes.All);
 			prevResult.BrepExec.ClearSelectionSets();
 
 			if (parentBrepForAttributes != null) {
 				parentBrepForAttributes.CopyAttributesTo(prevResult);
 			}
-			Validate(ValidationTypes.TopLevelCommandExecute);
-			InvalidateForward(ValidationTypes.TopLevelCommandExecute);
+			Validate(ValidationTypes.Geometry);
+			InvalidateForward(ValidationTypes.Geometry);
 			GlobalCore.UICallback.RefreshObjectViewer();
 
-			return new GeomCommandExecutionResult(GeomOperationTypes.TopLevelCommandExecute);
+			return new GeomCommandExecutionResult(GeomOperationTypes.All);
 		}
 
 		public override string ToString() {

@@ -71,7 +71,7 @@ namespace Teltazo.VPGATopLevelObjects {
 				for (int idx = 0; idx < subDCageProblems.Size; idx++) {
 					SubDCageProblem subDCageProblem = subDCageProblems[idx];
 
-					if (SubDCageProblem.ExistingTrianglesOn5SidedFace == subDCageProblem) {
+					if (SubDCageProblem.Triangles == subDCageProblem) {
 						stringBuilder.AppendFormat("Invalid SubD {0} faces found with more than 5 sides.\nPlease run SubD Checker in SubD editing mode to isolate problems.  Should we abort the conversion?", problemPolyFaces[idx].Size);
 						// Answering yes pops this mode and returns at once; the finally block
 						// still re-enables notifications.
@@ -107,7 +107,7 @@ namespace Teltazo.VPGATopLevelObjects {
 			// The result is selected only when the command was accepted and a result brep exists.
 			if (!cancelCommand && SubDToBrep.ResultingPartBrep != null) {
 
-				Global.OpenContext.ObjectExec.Select(SubDToBrep.ResultingPartBrep, SelectAction.Clear);
+				Global.OpenContext.ObjectExec.Select(SubDToBrep.ResultingPartBrep, SelectAction.ClearSelectionListFirst);
 				
 			}
 

@@ -71,8 +71,8 @@ namespace Teltazo.VPGATopLevelObjects
         /// </summary>
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
-            if (IsValid(ValidationTypes.IV_Parameters))
-              return new GeomCommandExecutionResult(GeomOperationTypes.CommandSuccess);
+            if (IsValid(ValidationTypes.Geometry))
+              return new GeomCommandExecutionResult(GeomOperationTypes.None);
 
             IwTArray<VPGASubDObject> subDObjects = GetInputSubDObjects();
             IwTArray<VPGAMeshObject> meshObjects = GetOutputMeshObjects();
@@ -135,7 +135,7 @@ namespace Teltazo.VPGATopLevelObjects
                             Dictionary<IwSSFace, IwPolyFace> subdToPolyFaceMapping = new Dictionary<IwSSFace, IwPolyFace>();
                             // The control mesh tolerance is reused for the conversion; the three
                             // mapping dictionaries are filled but not read afterwards.
-                            resultBrep = IwSSBrep.CreatePolyBrepFrom(subdBrep, IwSubdivisionSurfaceType.CatmullClark, subdmesh.SubDExec.ControlMesh.Tolerance, true, true,
+                            resultBrep = IwSSBrep.CreatePolyBrepFrom(subdBrep, IwSubdivisionSurfaceType.PixarCatmulClark, subdmesh.SubDExec.ControlMesh.Tolerance, true, true,
                                 subdToPolyVertexMapping, subdToPolyEdgeMapping, subdToPolyFaceMapping);
                         }
                     }
@@ -153,7 +153,7 @@ namespace Teltazo.VPGATopLevelObjects
                     }
 
                     int tessCount = 0;
-                    resultBrep.FixTriangulation(ref tessCount);
+                    resultBrep.FixTriangulation(out tessCount);
 
                     // Flipping is done after FixTriangulation, on every face, so that the
                     // triangulated faces are reversed too.
@@ -176,11 +176,11 @@ namespace Teltazo.VPGATopLevelObjects
                     resultBrep.Dispose();
                 }
 
-                outputMesh.Invalidate(ValidationTypes.IV_Refinement | ValidationTypes.IV_VisibleOrdersGraph | ValidationTypes.IV_Selectability | ValidationTypes.IV_Execution);
+                outputMesh.Invalidate(ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.SubObjectSelection | ValidationTypes.Geometry);
             }
 
-            Validate(ValidationTypes.IV_Parameters);
-            return new GeomCommandExecutionResult(GeomOperationTypes.CommandSuccess);
+            Validate(ValidationTypes.Geometry);
+            return new GeomCommandExecutionResult(GeomOperationTypes.None);
         }
 
         public override Uri GetURI()

@@ -558,7 +558,7 @@ public class TransformGizmo : Gizmo
             if (UpdateGizmoTranslationEvent != null)
                 UpdateGizmoTranslationEvent(BaseEditingNode, vec);
         }
-        Invalidate(ValidationTypes.Matrices);
+        Invalidate(ValidationTypes.Geometry);
 
         // Passes true, where OnMove passes false, to mark a one-time numeric change.
         if (UpdateTransformGizmoEvent != null)
@@ -1142,7 +1142,7 @@ public class TransformGizmo : Gizmo
 
         rotationRad = 3.5;
 
-        if (axis == IwAxisType.X)
+        if (axis == IwAxisType.XAxis)
         {
             // Each ring is drawn as a 60° arc (15° to 75°) in one quadrant. The quadrant turns 90°
             // at a time to follow which of the two other axes are shown on their negative side.
@@ -1169,7 +1169,7 @@ public class TransformGizmo : Gizmo
                                   Radius * rotationRad);
         }
 
-        if (axis == IwAxisType.Y)
+        if (axis == IwAxisType.YAxis)
         {
             double startAng = 15.0;
             double endAng = 75.0;
@@ -1193,7 +1193,7 @@ public class TransformGizmo : Gizmo
                                   Radius * rotationRad);
         }
 
-        if (axis == IwAxisType.Z)
+        if (axis == IwAxisType.ZAxis)
         {
             double startAng = 15.0;
             double endAng = 75.0;
@@ -1238,15 +1238,15 @@ public class TransformGizmo : Gizmo
     {
         if (SelectionFlags[(int)SubGizmoIndex.XRot])
         {
-            return CreateRotationCircle(IwAxisType.X);
+            return CreateRotationCircle(IwAxisType.XAxis);
         }
         if (SelectionFlags[(int)SubGizmoIndex.YRot])
         {
-            return CreateRotationCircle(IwAxisType.Y);
+            return CreateRotationCircle(IwAxisType.YAxis);
         }
         if (SelectionFlags[(int)SubGizmoIndex.ZRot])
         {
-            return CreateRotationCircle(IwAxisType.Z);
+            return CreateRotationCircle(IwAxisType.ZAxis);
         }
         IwAssert.Fails();
         return null;
@@ -1507,7 +1507,7 @@ public class TransformGizmo : Gizmo
                 UpdateGizmoTranslationEvent (BaseEditingNode, movementVector);
 
             GlobalCore.UICallback.ShowInInfoDisplayNearCursor(
-                totalAxisMove, UICallbackClass.UnitType.Generic);
+                totalAxisMove, UICallbackClass.UnitType.None);
         }
         else  if (NumberSelectedAxes() == 2)
         {
@@ -1631,7 +1631,7 @@ public class TransformGizmo : Gizmo
                 UpdateGizmoScaleEvent(BaseEditingNode, moveVec);
 
             GlobalCore.UICallback.ShowInInfoDisplayNearCursor(
-                totalScaleValue, UICallbackClass.UnitType.Multiplier);
+                totalScaleValue, UICallbackClass.UnitType.None);
 
         }
         else if (ScaleAxisIsSelected())
@@ -1689,7 +1689,7 @@ public class TransformGizmo : Gizmo
                 UpdateGizmoScaleEvent(BaseEditingNode, moveVec);
 
             GlobalCore.UICallback.ShowInInfoDisplayNearCursor(
-                totalScaleValue, UICallbackClass.UnitType.Multiplier);
+                totalScaleValue, UICallbackClass.UnitType.None);
 
         }
 
@@ -1869,7 +1869,7 @@ public class TransformGizmo : Gizmo
         // 1.05 keeps the old meshes, 1.00 to 1.12 rebuilds.
         if (System.Math.Abs(newOnePixelSize - OnePixelSize) / OnePixelSize > 0.10)
         {
-            Invalidate(ValidationTypes.GraphicsCache);
+            Invalidate(ValidationTypes.AllGraphics);
             OnePixelSize = newOnePixelSize;
             double height, width;
             GlobalCore.UICallback.GetWindowSize(
@@ -2438,7 +2438,7 @@ public class TransformGizmo : Gizmo
         IwColor green = ConvertColors.IwColorFromWMColor(Colors.LimeGreen);
         IwColor blue = ConvertColors.IwColorFromWMColor(Colors.Blue);
 
-        Invalidate(ValidationTypes.GraphicsCache);
+        Invalidate(ValidationTypes.AllGraphics);
 
         float linePixelThickness = Global.PlatformSettings.GizmoThickness;
 
@@ -2462,21 +2462,21 @@ public class TransformGizmo : Gizmo
         IwBSCircle TransCircle;
         if (displayRotation)
         {
-            TransCircle = CreateRotationCircle(IwAxisType.X);
+            TransCircle = CreateRotationCircle(IwAxisType.XAxis);
             GetRotationMesh(XRot, TransCircle);
             TransCircle.Dispose();
 
-            TransCircle = CreateRotationCircle(IwAxisType.Y);
+            TransCircle = CreateRotationCircle(IwAxisType.YAxis);
             GetRotationMesh(YRot, TransCircle);
             TransCircle.Dispose();
 
-            TransCircle = CreateRotationCircle(IwAxisType.Z);
+            TransCircle = CreateRotationCircle(IwAxisType.ZAxis);
             GetRotationMesh(ZRot, TransCircle);
             TransCircle.Dispose();
 
-            XRot.GenerateMesh(BuiltInVulkanEffects.DefaultDoubleSided_GouraudLighting);
-            YRot.GenerateMesh(BuiltInVulkanEffects.DefaultDoubleSided_GouraudLighting);
-            ZRot.GenerateMesh(BuiltInVulkanEffects.DefaultDoubleSided_GouraudLighting);
+            XRot.GenerateMesh(BuiltInVulkanEffects.OrenNayer);
+            YRot.GenerateMesh(BuiltInVulkanEffects.OrenNayer);
+            ZRot.GenerateMesh(BuiltInVulkanEffects.OrenNayer);
 
             double rotIsoCylLength = Radius * (endIsoRotPos - startIsoRotPos);
 
@@ -2490,7 +2490,7 @@ public class TransformGizmo : Gizmo
                 XRotIso.AddCylinder(IwVector3d.Zero + startIsoRotPos * Radius * IwVector3d.UnitX,
                     IwVector3d.UnitX, rotIsoCylLength, linePixelThickness);
             }
-            XRotIso.GenerateMesh(BuiltInVulkanEffects.DefaultDoubleSided_GouraudLighting);
+            XRotIso.GenerateMesh(BuiltInVulkanEffects.OrenNayer);
 
             if (displayNegYTrans)
             {
@@ -2502,7 +2502,7 @@ public class TransformGizmo : Gizmo
                 YRotIso.AddCylinder(IwVector3d.Zero + startIsoRotPos * Radius * IwVector3d.UnitY,
                     IwVector3d.UnitY, rotIsoCylLength, linePixelThickness);
             }
-            YRotIso.GenerateMesh(BuiltInVulkanEffects.DefaultDoubleSided_GouraudLighting);
+            YRotIso.GenerateMesh(BuiltInVulkanEffects.OrenNayer);
 
             if (displayNegZTrans)
             {
@@ -2514,7 +2514,7 @@ public class TransformGizmo : Gizmo
                 ZRotIso.AddCylinder(IwVector3d.Zero + startIsoRotPos * Radius * IwVector3d.UnitZ,
                     IwVector3d.UnitZ, rotIsoCylLength, linePixelThickness);
             }
-            ZRotIso.GenerateMesh(BuiltInVulkanEffects.DefaultDoubleSided_GouraudLighting);
+            ZRotIso.GenerateMesh(BuiltInVulkanEffects.OrenNayer);
         }
 
         if (displayScale)
@@ -2532,7 +2532,7 @@ public class TransformGizmo : Gizmo
                 XScale.AddCylinder(IwVector3d.Zero + IwVector3d.UnitX * startScalePos * Radius,
                                    IwVector3d.UnitX, sCylLength, linePixelThickness);
             }
-            XScale.GenerateMesh(BuiltInVulkanEffects.DefaultDoubleSided_GouraudLighting);
+            XScale.GenerateMesh(BuiltInVulkanEffects.OrenNayer);
             XScale.DrawAsArrows(false);
 
             if (displayNegYTrans)
@@ -2545,7 +2545,7 @@ public class TransformGizmo : Gizmo
                 YScale.AddCylinder(IwVector3d.Zero + IwVector3d.UnitY * startScalePos * Radius,
                                    IwVector3d.UnitY, sCylLength, linePixelThickness);
             }
-            YScale.GenerateMesh(BuiltInVulkanEffects.DefaultDoubleSided_GouraudLighting);
+            YScale.GenerateMesh(BuiltInVulkanEffects.OrenNayer);
             YScale.DrawAsArrows(false);
 
             if (displayNegZTrans)
@@ -2561,7 +2561,7 @@ public class TransformGizmo : Gizmo
                 ZScale.AddCylinder(IwVector3d.Zero + IwVector3d.UnitZ * startScalePos * Radius,
                                    IwVector3d.UnitZ, sCylLength, linePixelThickness);
             }
-            ZScale.GenerateMesh(BuiltInVulkanEffects.DefaultDoubleSided_GouraudLighting);
+            ZScale.GenerateMesh(BuiltInVulkanEffects.OrenNayer);
             ZScale.DrawAsArrows(false);
 
             // Planar scale squares start at twice startDualPos times Radius along both of their
@@ -2722,7 +2722,7 @@ public class TransformGizmo : Gizmo
             XYZScale.Mesh.VBMesh.Vertices.Add(new IwVector3f(0.0f, 0.0f, 0.0f));
             XYZScale.SizeInPixelUnits = 12;
             XYZScale.UpdateVertexPositions();
-            XYZScale.GenerateMesh(BuiltInVulkanEffects.VertexPaint);
+            XYZScale.GenerateMesh(BuiltInVulkanEffects.ColoredVertices);
 
             XYZScale.Mesh.Subsets[0].Color =
                 new ColorVector4f(XYZScale.BaseColor);
@@ -2834,7 +2834,7 @@ public class TransformGizmo : Gizmo
                 XTrans.Add3DVector(IwVector3d.Zero + startTransPos * Radius * IwVector3d.UnitX,
                     IwVector3d.UnitX, circleRadius, bandWidth, arrowSize, flippedBandWidth);
             }
-            XTrans.GenerateMesh(BuiltInVulkanEffects.DefaultDoubleSided_GouraudLighting);
+            XTrans.GenerateMesh(BuiltInVulkanEffects.OrenNayer);
         }
         if (displayTranslate)
         {
@@ -2848,7 +2848,7 @@ public class TransformGizmo : Gizmo
                 YTrans.Add3DVector(IwVector3d.Zero + startTransPos * Radius * IwVector3d.UnitY,
                     IwVector3d.UnitY, circleRadius, bandWidth, arrowSize, flippedBandWidth);
             }
-            YTrans.GenerateMesh(BuiltInVulkanEffects.DefaultDoubleSided_GouraudLighting);
+            YTrans.GenerateMesh(BuiltInVulkanEffects.OrenNayer);
         }
         if (displayTranslate)
         {
@@ -2863,7 +2863,7 @@ public class TransformGizmo : Gizmo
                 ZTrans.Add3DVector(IwVector3d.Zero + startTransPos * Radius * IwVector3d.UnitZ,
                     IwVector3d.UnitZ, circleRadius, bandWidth, arrowSize, flippedBandWidth);
             }
-            ZTrans.GenerateMesh(BuiltInVulkanEffects.DefaultDoubleSided_GouraudLighting);
+            ZTrans.GenerateMesh(BuiltInVulkanEffects.OrenNayer);
         }
 
         double radius = startDualPos;

@@ -429,7 +429,7 @@ namespace Teltazo.VPGATopLevelObjects
                     // select the input objects again
                     foreach (var graphic in MoveScaleRotate.Inputs)
                     {
-                        Global.OpenContext.ObjectExec.Select(graphic, SelectAction.Select);
+                        Global.OpenContext.ObjectExec.Select(graphic, SelectAction.ClearSelectionListFirst);
                     }
 
                     MoveScaleRotate.Dispose();
@@ -447,7 +447,7 @@ namespace Teltazo.VPGATopLevelObjects
                 }
 
                 // and make sure eveything recomputes
-                MoveScaleRotate.NotifyForward(Notification.Send);
+                MoveScaleRotate.NotifyForward(Notification.InvalidateAll);
                 // AcceptEditing comes after NotifyForward so that downstream nodes are recomputed
                 // before the edit is committed.
                 MoveScaleRotate.AcceptEditing();
@@ -645,7 +645,7 @@ namespace Teltazo.VPGATopLevelObjects
         }
 
 
-        private IwUnits m_startUnits = IwUnits.Unknown;
+        private IwUnits m_startUnits = IwUnits.NoUnitsSpecified;
         public IwUnits StartUnits
         {
             get
@@ -670,7 +670,7 @@ namespace Teltazo.VPGATopLevelObjects
         /// <summary>
         /// Property that allows user to scale objects from mm to inches, etc...
         /// </summary>
-        private IwUnits m_endUnits = IwUnits.Unknown;
+        private IwUnits m_endUnits = IwUnits.NoUnitsSpecified;
         public IwUnits EndUnits
         {
             get
@@ -693,7 +693,7 @@ namespace Teltazo.VPGATopLevelObjects
         private void UpdateUnitsAndScale()
         {
             // While either unit is Unknown the scale goes back to 1.
-            if (m_startUnits != IwUnits.Unknown && m_endUnits != IwUnits.Unknown)
+            if (m_startUnits != IwUnits.NoUnitsSpecified && m_endUnits != IwUnits.NoUnitsSpecified)
             {
                 // convert to meters
                 double start = Global.GetUnitInMeters(m_startUnits);

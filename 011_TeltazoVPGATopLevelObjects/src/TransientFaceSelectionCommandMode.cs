@@ -96,14 +96,14 @@ namespace Teltazo.VPGATopLevelObjects
         }
         public void ClearSelection(VPGABrepObject bo)
         {
-            bo.Invalidate(ValidationTypes.BREPRenderingValid);
+            bo.Invalidate(ValidationTypes.BrepGraphicsCache);
             bo.BrepExec.ClearSelection();
         }
         protected void SendSelection(VPGABrepObject bo, AbstractTopologySelection selection)
         {
             // Invalidates the current editing object, which MouseMoveTopLevel sets to the solid
             // under the cursor.
-            Global.CurrentEditingObject.Invalidate(ValidationTypes.BREPRenderingValid);
+            Global.CurrentEditingObject.Invalidate(ValidationTypes.BrepGraphicsCache);
             SelectionCmd selectionCmd = new SelectionCmd(bo.BrepExec, selection);
             selectionCmd.Send();
         }
@@ -143,7 +143,7 @@ namespace Teltazo.VPGATopLevelObjects
                     VPGABrepObject NewObject = ObjectUnderCursor;
                     ObjectUnderCursor = null;
                     NewObject.ClearSubObjectsUnderCursor();
-                    NewObject.Invalidate(ValidationTypes.BREPRenderingValid);
+                    NewObject.Invalidate(ValidationTypes.BrepGraphicsCache);
 
                 }
                 GlobalCore.UICallback.SetActiveViewportCursor(Cursors.Arrow);
@@ -158,7 +158,7 @@ namespace Teltazo.VPGATopLevelObjects
                     VPGABrepObject NewObject = ObjectUnderCursor;
                     ObjectUnderCursor = null;
                     NewObject.ClearSubObjectsUnderCursor();
-                    NewObject.Invalidate(ValidationTypes.BREPRenderingValid);
+                    NewObject.Invalidate(ValidationTypes.BrepGraphicsCache);
                     GlobalCore.UICallback.SetEditingObject(null, false);
                 }
                 
@@ -171,7 +171,7 @@ namespace Teltazo.VPGATopLevelObjects
                 {
                     IIdentifiable subObject = closest.GetHitSubObject();
                     ObjectUnderCursor.SetSubObjectUnderCursor(subObject, closest, TopologyType.Face);
-                    ObjectUnderCursor.Invalidate(ValidationTypes.BREPRenderingValid);
+                    ObjectUnderCursor.Invalidate(ValidationTypes.BrepGraphicsCache);
                 }
             }
             Global.RepaintAllViews();

@@ -67,7 +67,7 @@ namespace Teltazo.VPGATopLevelObjects
                 IwUnits? sceneSourceUnits = GetOutputs().OfType<VPGAReferenceObject>()
                     .Select(reference => AssemblyTransforms.ParentAssembly(reference)?.SourceUnits)
                     .FirstOrDefault(units => units.HasValue);
-                return sceneSourceUnits ?? FindTessellationContext()?.ModelUnits ?? IwUnits.IwUnits_mm;
+                return sceneSourceUnits ?? FindTessellationContext()?.ModelUnits ?? IwUnits.Millimeters;
             }
             internal set => m_sourceUnitCode = (int)value + 1;
         }
@@ -134,7 +134,7 @@ namespace Teltazo.VPGATopLevelObjects
             if (Math.Abs(scale - m_lastTessellationWorldScale) > 1e-12 * scale)
             {
                 m_lastTessellationWorldScale = scale;
-                Invalidate(ValidationTypes.GraphicsCache | ValidationTypes.GraphicsCache_Shaded | ValidationTypes.GraphicsCache_CrossHatch | ValidationTypes.Silhouette);
+                Invalidate(ValidationTypes.AllGraphics | ValidationTypes.MeshGraphics | ValidationTypes.CrosshatchGraphics | ValidationTypes.SilhouetteCurvesGraphics);
             }
             return scale;
         }
@@ -189,8 +189,8 @@ namespace Teltazo.VPGATopLevelObjects
                 using DiagnosticSessionRecorder.Mutation diagnosticMutation = DiagnosticSessionRecorder.Setting(this, nameof(UsingViewBasedTessellation), value ? 1 : 0);
                 SetFlag2(ListNodeBitFlags2.UsingViewBasedTessellation, value);
                 NotifyPropertyChanged(nameof(UsingViewBasedTessellation));
-                Invalidate(ValidationTypes.GraphicsCache);
-                Invalidate(ValidationTypes.GraphicsCache | ValidationTypes.GraphicsCache_Shaded);
+                Invalidate(ValidationTypes.AllGraphics);
+                Invalidate(ValidationTypes.AllGraphics | ValidationTypes.MeshGraphics);
                 diagnosticMutation?.Complete();
             }
         }
@@ -206,7 +206,7 @@ namespace Teltazo.VPGATopLevelObjects
                 m_viewBasedTessellationChordHeightToleranceScale = value;
                 NotifyPropertyChanged(nameof(ViewBasedTessellationChordHeightToleranceScale));
                 if (UsingViewBasedTessellation)
-                    Invalidate(ValidationTypes.GraphicsCache | ValidationTypes.GraphicsCache_Shaded);
+                    Invalidate(ValidationTypes.AllGraphics | ValidationTypes.MeshGraphics);
                 diagnosticMutation?.Complete();
             }
         }
@@ -224,8 +224,8 @@ namespace Teltazo.VPGATopLevelObjects
                 using DiagnosticSessionRecorder.Mutation diagnosticMutation = DiagnosticSessionRecorder.Setting(this, nameof(CreateMicroFillets), value ? 1 : 0);
                 SetFlag2(ListNodeBitFlags2.CreateMicroFillets, value);
                 NotifyPropertyChanged(nameof(CreateMicroFillets));
-                Invalidate(ValidationTypes.GraphicsCache);
-                Invalidate(ValidationTypes.GraphicsCache | ValidationTypes.GraphicsCache_Shaded);
+                Invalidate(ValidationTypes.AllGraphics);
+                Invalidate(ValidationTypes.AllGraphics | ValidationTypes.MeshGraphics);
                 diagnosticMutation?.Complete();
             }
         }
@@ -242,8 +242,8 @@ namespace Teltazo.VPGATopLevelObjects
                 NotifyPropertyChanged(nameof(MicroFilletSize));
                 if (CreateMicroFillets)
                 {
-                    Invalidate(ValidationTypes.GraphicsCache);
-                    Invalidate(ValidationTypes.GraphicsCache | ValidationTypes.GraphicsCache_Shaded);
+                    Invalidate(ValidationTypes.AllGraphics);
+                    Invalidate(ValidationTypes.AllGraphics | ValidationTypes.MeshGraphics);
                 }
                 diagnosticMutation?.Complete();
             }
@@ -265,8 +265,8 @@ namespace Teltazo.VPGATopLevelObjects
             // no longer matches it.
             Brep.CalculateBoundingBox(ref boundingBox);
             LocalBoundingBox = boundingBox;
-            Invalidate(ValidationTypes.Brep);
-            Invalidate(ValidationTypes.GraphicsCache);
+            Invalidate(ValidationTypes.Geometry);
+            Invalidate(ValidationTypes.AllGraphics);
         }
 
         public override IwExtent3d LocalBoundingBox
@@ -364,7 +364,7 @@ namespace Teltazo.VPGATopLevelObjects
             if (!GlobalCore.InsideDBOperation)
             {
                 VPGAAssemblyObject? owningAssembly = AssemblyTransforms.ParentAssembly(this);
-                SourceUnits = owningAssembly?.SourceUnits ?? Global.OpenContext?.ModelUnits ?? IwUnits.IwUnits_mm;
+                SourceUnits = owningAssembly?.SourceUnits ?? Global.OpenContext?.ModelUnits ?? IwUnits.Millimeters;
             }
             BrepExecutive be = new BrepExecutive(this, new IwBrep());
             // Both the object and its new executive start out valid, so nothing is rebuilt before
@@ -513,7 +513,7 @@ namespace Teltazo.VPGATopLevelObjects
                 Brep.EditingEnabled = false;
                 Brep.RayFire(nodeSpaceRayPoint, nodeSpaceRayVector, out pRegion, out pPointClass);
 
-                if (pPointClass.PointClass == IwPointClassType.IwPIC_none)
+                if (pPointClass.PointClass == IwPointClassType.Unknown)
                 {
                     return false;
                 }
@@ -584,14 +584,14 @@ namespace Teltazo.VPGATopLevelObjects
                     ighHit.hitSubObject = pVertex;
                 }
 
-                IwGfx.Erase();
-                IwGfx.Black();
+                Gfx.Erase();
+                Gfx.Black();
                 Brep.Draw();
-                IwGfx.Red();
-                IwGfx.Cyan();
+                Gfx.Red();
+                Gfx.Cyan();
 
                 ighHit.placement.Draw(10);
-                IwGfx.Show(false);
+                Gfx.Show(false);
                 ighHit.ScreenSpaceDistance = pPointClass.Deviation;
 
                 double rayVectorLength = nodeSpaceRayVector.Length();
@@ -620,11 +620,11 @@ namespace Teltazo.VPGATopLevelObjects
         {
             get
             {
-                return !TestFlag(ListNodeBitFlags.Invisible);
+                return !TestFlag(ListNodeBitFlags.NotVisibleBitFlag);
             }
             set
             {
-                SetFlag(ListNodeBitFlags.Invisible, !value);
+                SetFlag(ListNodeBitFlags.NotVisibleBitFlag, !value);
             }
         }
 
@@ -858,8 +858,8 @@ namespace Teltazo.VPGATopLevelObjects
                     if (mustBeCompletelyInsideBox == true)
                     {
                         // lets try to do a quick selection here first
-                        if (startPntFlags == IwPseudoBoxClassificationFlags.IwPBC_Inside &&
-                            endPntFlags == IwPseudoBoxClassificationFlags.IwPBC_Inside)
+                        if (startPntFlags == IwPseudoBoxClassificationFlags.NoBits &&
+                            endPntFlags == IwPseudoBoxClassificationFlags.NoBits)
                         {
                             objectSelected = true;
 
@@ -867,7 +867,7 @@ namespace Teltazo.VPGATopLevelObjects
                             foreach (var pnt in pntArray)
                             {
                                 if (pseudoBox.ClassifyPoint3d(pnt, selectBrep.Brep.Tolerance) !=
-                                    IwPseudoBoxClassificationFlags.IwPBC_Inside)
+                                    IwPseudoBoxClassificationFlags.NoBits)
                                 {
                                     objectSelected = false;
                                     break;
@@ -878,8 +878,8 @@ namespace Teltazo.VPGATopLevelObjects
                     else
                     {
                         if (startPntFlags ==
-                            IwPseudoBoxClassificationFlags.IwPBC_Inside ||
-                            endPntFlags == IwPseudoBoxClassificationFlags.IwPBC_Inside)
+                            IwPseudoBoxClassificationFlags.NoBits ||
+                            endPntFlags == IwPseudoBoxClassificationFlags.NoBits)
                         {
                             objectSelected = true;
                         }
@@ -936,7 +936,7 @@ namespace Teltazo.VPGATopLevelObjects
 
                         // pick all faces that has all their vertices inside the box + if front facing is
                         // flagged we also check against the face normal in comparison to the view direction
-                        if (classFlagsANDed == IwPseudoBoxClassificationFlags.IwPBC_Inside)
+                        if (classFlagsANDed == IwPseudoBoxClassificationFlags.NoBits)
                         {
                             if (frontFacingOnly == true)
                             {
@@ -977,7 +977,7 @@ namespace Teltazo.VPGATopLevelObjects
                         {
                             addFace = true;
                         }
-                        else if (firstVertexPseudoBoxFlags == IwPseudoBoxClassificationFlags.IwPBC_Inside)
+                        else if (firstVertexPseudoBoxFlags == IwPseudoBoxClassificationFlags.NoBits)
                         {
                             // vertices are not all outside on the same side, need to do an edge test
                             needEdgeFenceTest = true;
@@ -1026,8 +1026,8 @@ namespace Teltazo.VPGATopLevelObjects
 
         public override void Render(Viewport viewport)
         {
-            if (ShaderDisplay == ShaderDisplayStyle.None || ShaderDisplay == ShaderDisplayStyle.VertexNormalLines)
-                this.SetAllFacesToMaterial(BuiltInVulkanEffects.BasicColor);
+            if (ShaderDisplay == ShaderDisplayStyle.Default || ShaderDisplay == ShaderDisplayStyle.VertexNormalLines)
+                this.SetAllFacesToMaterial(BuiltInVulkanEffects.OrenNayer);
             if (ShaderDisplay == ShaderDisplayStyle.HDRI)
                 this.SetAllFacesToMaterial(BuiltInVulkanEffects.HDRI);
             if (ShaderDisplay == ShaderDisplayStyle.Phong)
@@ -1039,7 +1039,7 @@ namespace Teltazo.VPGATopLevelObjects
             if(ShaderDisplay == ShaderDisplayStyle.Occlusion)
                 this.SetAllFacesToMaterial(BuiltInVulkanEffects.Occlusion);
             if(ShaderDisplay == ShaderDisplayStyle.OrenNayerOcclusionShader)
-                this.SetAllFacesToMaterial(BuiltInVulkanEffects.BasicColor);
+                this.SetAllFacesToMaterial(BuiltInVulkanEffects.OrenNayer);
             if(ShaderDisplay == ShaderDisplayStyle.OrenNayerMaterials)
                 this.SetAllFacesToMaterial(BuiltInVulkanEffects.OrenNayerMaterials);
 
@@ -1400,9 +1400,9 @@ namespace Teltazo.VPGATopLevelObjects
         private void RefreshAssignedMaterialGraphics()
         {
             DisplayMaterials = true;
-            Invalidate(ValidationTypes.GraphicsCache);
+            Invalidate(ValidationTypes.AllGraphics);
             Invalidate(ValidationTypes.Shader);
-            Invalidate(ValidationTypes.GraphicsCache_Shaded);
+            Invalidate(ValidationTypes.MeshGraphics);
             UpdateGraphicCache();
         }
 
@@ -1523,9 +1523,9 @@ namespace Teltazo.VPGATopLevelObjects
                 return;
             }
 
-            if (selGroup.SelectionTags.Size > 0 && selGroup.SelectionTags.FirstElement.SelectionTagType == IwSelectionTagType.TopLevelObject)
+            if (selGroup.SelectionTags.Size > 0 && selGroup.SelectionTags.FirstElement.SelectionTagType == IwSelectionTagType.EntireObject)
             {
-                Global.OpenContext.ObjectExec.Select(this, SelectAction.Select);
+                Global.OpenContext.ObjectExec.Select(this, SelectAction.ClearSelectionListFirst);
             }
         }
 
@@ -1655,65 +1655,65 @@ namespace Teltazo.VPGATopLevelObjects
                 return;
             }
 
-            if (!IsValid(ValidationTypes.GraphicsCache_Shaded) || !IsValid(ValidationTypes.GraphicsCache))
+            if (!IsValid(ValidationTypes.MeshGraphics) || !IsValid(ValidationTypes.AllGraphics))
             {
-                CreateMesh(MeshTypes.StandardStatic);
+                CreateMesh(MeshTypes.StaticNURBSBrepMesh);
                 staticMeshModified = true;
 
-                Validate(ValidationTypes.GraphicsCache_Shaded);
-                Validate(ValidationTypes.GraphicsCache);
+                Validate(ValidationTypes.MeshGraphics);
+                Validate(ValidationTypes.AllGraphics);
                 // Invalidating the wireframe forces SetAllMeshesAttributes to reapply attributes
                 // to the new meshes.
-                Invalidate(ValidationTypes.Wireframe);
+                Invalidate(ValidationTypes.WireGraphics);
             }
 
-            if (!IsValid(ValidationTypes.GraphicsCache_CrossHatch))
+            if (!IsValid(ValidationTypes.CrosshatchGraphics))
             {
-                if (SurfaceInfoDisplay == SurfaceDisplayType.KnotNUB || SurfaceInfoDisplay == SurfaceDisplayType.ParameterizedUBs || SurfaceInfoDisplay == SurfaceDisplayType.CrossHatch)
+                if (SurfaceInfoDisplay == SurfaceDisplayType.SurfaceKnots || SurfaceInfoDisplay == SurfaceDisplayType.ParameterSpaceCurves || SurfaceInfoDisplay == SurfaceDisplayType.SurfaceCrossHatch)
                 {
                     CreateMesh(MeshTypes.BrepCrossHatchMesh);
-                    Validate(ValidationTypes.GraphicsCache_CrossHatch);
+                    Validate(ValidationTypes.CrosshatchGraphics);
                 }
 
-                if (SurfaceInfoDisplay == SurfaceDisplayType.No || SurfaceInfoDisplay == SurfaceDisplayType.EdgesOnly)
+                if (SurfaceInfoDisplay == SurfaceDisplayType.None || SurfaceInfoDisplay == SurfaceDisplayType.EdgesOnly)
                 {
                     DeleteMesh(MeshTypes.BrepCrossHatchMesh);
-                    Validate(ValidationTypes.GraphicsCache_CrossHatch);
+                    Validate(ValidationTypes.CrosshatchGraphics);
                 }
             }
 
             // A rebuilt standard mesh also forces the polygon preview to be rebuilt, because the
             // preview reads the refreshed face caches.
-            if (!IsValid(ValidationTypes.Polygons) || staticMeshModified)
+            if (!IsValid(ValidationTypes.MeshGraphics) || staticMeshModified)
             {
                 if (PolygonPreviewOn == true)
                 {
                     CreateMesh(MeshTypes.BrepPolygonEdges);
-                    Validate(ValidationTypes.Polygons);
+                    Validate(ValidationTypes.MeshGraphics);
                 }
                 else
                 {
                     GraphicCache.ClearPrimitives(true);
-                    Validate(ValidationTypes.Polygons);
+                    Validate(ValidationTypes.MeshGraphics);
                 }
             }
 
 
-            if (!IsValid(ValidationTypes.GraphicCurves))
+            if (!IsValid(ValidationTypes.BrepCurveGraphics))
             {
                 if (DrawBrepCurves == true)
                 {
                     CreateMesh(MeshTypes.BrepCurves);
-                    Validate(ValidationTypes.GraphicCurves);
+                    Validate(ValidationTypes.BrepCurveGraphics);
                 }
                 else
                 {
-                    Validate(ValidationTypes.GraphicCurves);
+                    Validate(ValidationTypes.BrepCurveGraphics);
                 }
             }
 
             // compute orientation information to ensure only one calc
-            if (BrepDisplayType == SurfaceDisplayType.CurveSilhouettes)
+            if (BrepDisplayType == SurfaceDisplayType.SilhouetteEdges)
                 DrawBrepSilhouetteCurves = true;
             else
                 DrawBrepSilhouetteCurves = false;
@@ -1736,29 +1736,29 @@ namespace Teltazo.VPGATopLevelObjects
                 // check for different camera angle or perspective/orthographic change/.
                 if (isPerspective != SilhouetteIsPerspective || SilhouettePointOrVector.DistanceBetween(point_or_vector[0]) > 1e-12)
                 {
-                    Invalidate(ValidationTypes.Silhouette);
+                    Invalidate(ValidationTypes.SilhouetteCurvesGraphics);
 
                     SilhouetteIsPerspective = isPerspective;
                     SilhouettePointOrVector = point_or_vector[0];
                 }
             }
 
-            if (!IsValid(ValidationTypes.Silhouette))
+            if (!IsValid(ValidationTypes.SilhouetteCurvesGraphics))
             {
                 if (DrawBrepSilhouetteCurves == true)
                 {
                     CreateMesh(MeshTypes.SilhouetteCurvesMesh);
-                    Validate(ValidationTypes.Silhouette);
+                    Validate(ValidationTypes.SilhouetteCurvesGraphics);
                 }
                 else
                 {
-                    Validate(ValidationTypes.Silhouette);
+                    Validate(ValidationTypes.SilhouetteCurvesGraphics);
                 }
             }
 
-            if (!IsValid(ValidationTypes.ControlPolygons))
+            if (!IsValid(ValidationTypes.BrepControlPolygonsGraphics))
             {
-                if (BrepDisplayType == SurfaceDisplayType.NoAndShowControlPolyEdges)
+                if (BrepDisplayType == SurfaceDisplayType.ControlPolygon)
                 {
                     // ControlPolygons is not validated on this branch, so the mesh is rebuilt on
                     // every update while this display type is active.
@@ -1767,23 +1767,23 @@ namespace Teltazo.VPGATopLevelObjects
                 else
                 {
                     DeleteMesh(MeshTypes.ControlPolygonMesh);
-                    Validate(ValidationTypes.ControlPolygons);
+                    Validate(ValidationTypes.BrepControlPolygonsGraphics);
                 }
             }
 
-            if (!IsValid(ValidationTypes.Normals))
+            if (!IsValid(ValidationTypes.NormalsGraphics))
             {
-                if (m_SurfaceDisplayType == SurfaceDisplayType.Greville || m_displayNormals)
+                if (m_SurfaceDisplayType == SurfaceDisplayType.SurfaceKnots || m_displayNormals)
                 {
                     // Normals are not validated after creation, so they are rebuilt on every
                     // update while shown.
                     CreateMesh(MeshTypes.NormalsOfBrepMesh);
                 }
                 else
-                if (m_SurfaceDisplayType == SurfaceDisplayType.No || m_SurfaceDisplayType == SurfaceDisplayType.EdgesOnly)
+                if (m_SurfaceDisplayType == SurfaceDisplayType.None || m_SurfaceDisplayType == SurfaceDisplayType.EdgesOnly)
                 {
                     DeleteMesh(MeshTypes.NormalsOfBrepMesh);
-                    Validate(ValidationTypes.Normals);
+                    Validate(ValidationTypes.NormalsGraphics);
                 }
             }
 
@@ -1832,15 +1832,15 @@ namespace Teltazo.VPGATopLevelObjects
                 BrepExec.Brep = value;
                 if (BrepExec.Brep != null)
                     UpdateMaterialsFromBrepAttributes();
-                Invalidate(ValidationTypes.GraphicsCache);
-                Invalidate(ValidationTypes.GraphicCurves);
+                Invalidate(ValidationTypes.AllGraphics);
+                Invalidate(ValidationTypes.BrepCurveGraphics);
             }
         }
 
         public void SetBrepPreservingMaterials(IwBrep brep)
         {
             BrepExec.Brep = brep;
-            Invalidate(ValidationTypes.Brep);
+            Invalidate(ValidationTypes.Geometry);
         }
 
         /// <summary>True is polygons will be displayed, false if preview off</summary>
@@ -1854,7 +1854,7 @@ namespace Teltazo.VPGATopLevelObjects
                 {
                     m_polygonPreviewOn = value;
                     NotifyPropertyChanged(nameof(PolygonPreviewOn));
-                    Invalidate(ValidationTypes.Brep);
+                    Invalidate(ValidationTypes.Geometry);
                     if (m_polygonPreviewOn)
                         HideTriangles = true;
                 }
@@ -1872,7 +1872,7 @@ namespace Teltazo.VPGATopLevelObjects
                     // The notification goes out before the field is written, so handlers still
                     // read the old value.
                     NotifyPropertyChanged(nameof(DrawBrepCurves));
-                    Invalidate(ValidationTypes.GraphicCurves);
+                    Invalidate(ValidationTypes.BrepCurveGraphics);
                 }
                 m_drawBrepCurves = value;
             }
@@ -1889,7 +1889,7 @@ namespace Teltazo.VPGATopLevelObjects
                 if (value != m_drawBrepSilhouetteCurves)
                 {
                     NotifyPropertyChanged(nameof(DrawBrepSilhouetteCurves));
-                    Invalidate(ValidationTypes.Silhouette);
+                    Invalidate(ValidationTypes.SilhouetteCurvesGraphics);
                 }
                 m_drawBrepSilhouetteCurves = value;
             }
@@ -1908,7 +1908,7 @@ namespace Teltazo.VPGATopLevelObjects
                     using DiagnosticSessionRecorder.Mutation diagnosticMutation = DiagnosticSessionRecorder.Setting(this, nameof(AngleToleranceDeg), value);
                     m_angleToleranceDeg = value;
                     NotifyPropertyChanged(nameof(AngleToleranceDeg));
-                    Invalidate(ValidationTypes.GraphicsCache);
+                    Invalidate(ValidationTypes.AllGraphics);
                     diagnosticMutation?.Complete();
                 }
             }
@@ -1933,7 +1933,7 @@ namespace Teltazo.VPGATopLevelObjects
                         value = 0.0;
                     m_chordHeightPercent = value;
                     NotifyPropertyChanged(nameof(ChordHeightPercent));
-                    Invalidate(ValidationTypes.GraphicsCache);
+                    Invalidate(ValidationTypes.AllGraphics);
                     diagnosticMutation?.Complete();
                 }
             }
@@ -1965,7 +1965,7 @@ namespace Teltazo.VPGATopLevelObjects
                     m_maxEdgeLengthAbsolute = value;
                     // The notified name differs from the property name.
                     NotifyPropertyChanged("MaxEdgeLengthPercent");
-                    Invalidate(ValidationTypes.GraphicsCache);
+                    Invalidate(ValidationTypes.AllGraphics);
                     diagnosticMutation?.Complete();
                 }
             }
@@ -1982,7 +1982,7 @@ namespace Teltazo.VPGATopLevelObjects
                     using DiagnosticSessionRecorder.Mutation diagnosticMutation = DiagnosticSessionRecorder.Setting(this, nameof(PolygonCreationType), (int)(value));
                     m_polygonCreationType = value;
                     NotifyPropertyChanged(nameof(PolygonCreationType));
-                    Invalidate(ValidationTypes.GraphicsCache);
+                    Invalidate(ValidationTypes.AllGraphics);
                     diagnosticMutation?.Complete();
                 }
             }
@@ -2006,7 +2006,7 @@ namespace Teltazo.VPGATopLevelObjects
                     using DiagnosticSessionRecorder.Mutation diagnosticMutation = DiagnosticSessionRecorder.Setting(this, nameof(TessellationPerformance), (int)(value));
                     m_tessellationPerformance = value;
                     NotifyPropertyChanged(nameof(TessellationPerformance));
-                    Invalidate(ValidationTypes.GraphicsCache);
+                    Invalidate(ValidationTypes.AllGraphics);
                     diagnosticMutation?.Complete();
                 }
             }
@@ -2021,22 +2021,22 @@ namespace Teltazo.VPGATopLevelObjects
             set
             {
                 // Only a switch into or out of No invalidates the main cache.
-                if (m_SurfaceDisplayType != SurfaceDisplayType.No && value == SurfaceDisplayType.No)
-                    Invalidate(ValidationTypes.GraphicsCache);
-                if (m_SurfaceDisplayType == SurfaceDisplayType.No && value != SurfaceDisplayType.No)
-                    Invalidate(ValidationTypes.GraphicsCache);
+                if (m_SurfaceDisplayType != SurfaceDisplayType.None && value == SurfaceDisplayType.None)
+                    Invalidate(ValidationTypes.AllGraphics);
+                if (m_SurfaceDisplayType == SurfaceDisplayType.None && value != SurfaceDisplayType.None)
+                    Invalidate(ValidationTypes.AllGraphics);
 
                 m_SurfaceDisplayType = value;
                 NotifyPropertyChanged(nameof(SurfaceDisplayType));
-                Invalidate(ValidationTypes.GraphicsCache_CrossHatch);
-                Invalidate(ValidationTypes.Normals);
+                Invalidate(ValidationTypes.CrosshatchGraphics);
+                Invalidate(ValidationTypes.NormalsGraphics);
 
                 // Normals already shown stay on for CrossHatch; otherwise only Greville turns them
                 // on.
                 if (m_displayNormals)
-                    m_displayNormals = m_SurfaceDisplayType == SurfaceDisplayType.Greville || m_SurfaceDisplayType == SurfaceDisplayType.CrossHatch;
+                    m_displayNormals = m_SurfaceDisplayType == SurfaceDisplayType.SurfaceKnots || m_SurfaceDisplayType == SurfaceDisplayType.SurfaceCrossHatch;
                 else
-                    m_displayNormals = m_SurfaceDisplayType == SurfaceDisplayType.Greville;
+                    m_displayNormals = m_SurfaceDisplayType == SurfaceDisplayType.SurfaceKnots;
             }
         }
 
@@ -2049,22 +2049,22 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 // This setter shares its field with SurfaceInfoDisplay but invalidates the shaded
                 // cache instead, and it also handles the control-polygon mode.
-                if (m_SurfaceDisplayType != SurfaceDisplayType.No && value == SurfaceDisplayType.No)
-                    Invalidate(ValidationTypes.GraphicsCache_Shaded);
-                if (m_SurfaceDisplayType == SurfaceDisplayType.No && value != SurfaceDisplayType.No)
-                    Invalidate(ValidationTypes.GraphicsCache_Shaded);
-                if (m_SurfaceDisplayType != SurfaceDisplayType.NoAndShowControlPolyEdges && value == SurfaceDisplayType.NoAndShowControlPolyEdges)
-                    Invalidate(ValidationTypes.ControlPolygons);
+                if (m_SurfaceDisplayType != SurfaceDisplayType.None && value == SurfaceDisplayType.None)
+                    Invalidate(ValidationTypes.MeshGraphics);
+                if (m_SurfaceDisplayType == SurfaceDisplayType.None && value != SurfaceDisplayType.None)
+                    Invalidate(ValidationTypes.MeshGraphics);
+                if (m_SurfaceDisplayType != SurfaceDisplayType.ControlPolygon && value == SurfaceDisplayType.ControlPolygon)
+                    Invalidate(ValidationTypes.BrepControlPolygonsGraphics);
 
                 m_SurfaceDisplayType = value;
                 NotifyPropertyChanged(nameof(SurfaceDisplayType));
-                Invalidate(ValidationTypes.GraphicsCache_CrossHatch);
-                Invalidate(ValidationTypes.Normals);
+                Invalidate(ValidationTypes.CrosshatchGraphics);
+                Invalidate(ValidationTypes.NormalsGraphics);
 
                 if (m_displayNormals)
-                    m_displayNormals = m_SurfaceDisplayType == SurfaceDisplayType.Greville || m_SurfaceDisplayType == SurfaceDisplayType.CrossHatch;
+                    m_displayNormals = m_SurfaceDisplayType == SurfaceDisplayType.SurfaceKnots || m_SurfaceDisplayType == SurfaceDisplayType.SurfaceCrossHatch;
                 else
-                    m_displayNormals = m_SurfaceDisplayType == SurfaceDisplayType.Greville;
+                    m_displayNormals = m_SurfaceDisplayType == SurfaceDisplayType.SurfaceKnots;
             }
         }
 
@@ -2077,7 +2077,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 m_UHatchLines = value;
                 NotifyPropertyChanged(nameof(UHatchLines));
-                Invalidate(ValidationTypes.GraphicsCache_CrossHatch);
+                Invalidate(ValidationTypes.CrosshatchGraphics);
             }
         }
 
@@ -2090,7 +2090,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 m_VHatchLines = value;
                 NotifyPropertyChanged(nameof(VHatchLines));
-                Invalidate(ValidationTypes.GraphicsCache_CrossHatch);
+                Invalidate(ValidationTypes.CrosshatchGraphics);
             }
         }
 
@@ -2107,7 +2107,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 m_hatchDistance = value;
                 NotifyPropertyChanged(nameof(HatchDistance));
-                Invalidate(ValidationTypes.GraphicsCache_CrossHatch);
+                Invalidate(ValidationTypes.CrosshatchGraphics);
             }
         }
 
@@ -2124,7 +2124,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 m_curveAngleToleranceDeg = value;
                 NotifyPropertyChanged(nameof(CurveAngleToleranceDeg));
-                Invalidate(ValidationTypes.GraphicsCache_CrossHatch);
+                Invalidate(ValidationTypes.CrosshatchGraphics);
             }
         }
 
@@ -2140,7 +2140,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 m_curveChordHeightPercent = value;
                 NotifyPropertyChanged(nameof(CurveChordHeightPercent));
-                Invalidate(ValidationTypes.GraphicsCache_CrossHatch);
+                Invalidate(ValidationTypes.CrosshatchGraphics);
             }
         }
 
@@ -2154,7 +2154,7 @@ namespace Teltazo.VPGATopLevelObjects
                 // invalidates.
                 if (value > 0) m_normalsBetweenKnots = value;
                 NotifyPropertyChanged(nameof(NormalsPerSpan));
-                Invalidate(ValidationTypes.Normals);
+                Invalidate(ValidationTypes.NormalsGraphics);
             }
         }
 
@@ -2209,7 +2209,7 @@ namespace Teltazo.VPGATopLevelObjects
             if (this.HideFaces && !bEditInPlace)
             {
                 IwVector3d edgeColor = ObjectColor.ToVector3d();
-                if (Global.PlatformSettings.ApplicationColorTheme == UIColorThemeType.White)
+                if (Global.PlatformSettings.ApplicationColorTheme == UIColorThemeType.Light)
                 {
                     // On the white theme a near-white object colour is halved, so that edges stay
                     // visible.
@@ -2787,29 +2787,29 @@ namespace Teltazo.VPGATopLevelObjects
             // they are applied afterwards.
             if (Global.DynamicViewingModeActive) return;
 
-            if (IsValid(ValidationTypes.Wireframe)) return;
+            if (IsValid(ValidationTypes.WireGraphics)) return;
 
-            SetScreenSpaceEdgeMeshAttributes(MeshTypes.StandardStatic);
-            SetScreenSpaceVertexMeshAttributes(MeshTypes.StandardStatic);
-            SetShadedMeshAttributes(MeshTypes.StandardStatic);
+            SetScreenSpaceEdgeMeshAttributes(MeshTypes.StaticNURBSBrepMesh);
+            SetScreenSpaceVertexMeshAttributes(MeshTypes.StaticNURBSBrepMesh);
+            SetShadedMeshAttributes(MeshTypes.StaticNURBSBrepMesh);
             SetCrossHatchMeshAttributes(MeshTypes.BrepCrossHatchMesh);
-            Validate(ValidationTypes.Wireframe);
+            Validate(ValidationTypes.WireGraphics);
         }
 
         public override bool GetCachesToPick(out ScreenSpaceEdgeGCM staticEdgeGCM, out ScreenSpacePointGCM staticPointGCM,
             out ShadedGraphicsCacheMesh staticGcmToPick, out ScreenSpaceEdgeGCM dynamicEdgeGCM,
             out ScreenSpacePointGCM dynamicPointGCM, out ShadedGraphicsCacheMesh dynamicGcmToPick)
         {
-            MeshCollection pair = GetMeshCollection(MeshTypes.StandardStatic);
+            MeshCollection pair = GetMeshCollection(MeshTypes.StaticNURBSBrepMesh);
             if (pair == null)
             {
                 UpdateMeshes();
-                pair = GetMeshCollection(MeshTypes.StandardStatic);
+                pair = GetMeshCollection(MeshTypes.StaticNURBSBrepMesh);
                 if (pair == null)
                 {
                     // Standard meshes are required for picking, so failing to build them is an
                     // error. The cross-hatch variant returns false instead.
-                    IwAssert.Throw(IwThrowExceptions.IwTeRunTime);
+                    IwAssert.Throw(IwThrowExceptions.ComputationError);
                 }
             }
             staticEdgeGCM = pair.ScreenMeshEdgeGCM;
@@ -2865,22 +2865,22 @@ namespace Teltazo.VPGATopLevelObjects
             if (BrepExec == null)
                 return;
 
-            if (IsValid(ValidationTypes.Value) == false)
+            if (IsValid(ValidationTypes.Geometry) == false)
             {
                 foreach (var inputNode in GetInputs())
                 {
-                    if (!inputNode.IsValid(ValidationTypes.Value))
+                    if (!inputNode.IsValid(ValidationTypes.Geometry))
                         inputNode.UpdateNode();
                 }
-                Validate(ValidationTypes.Value);
-                InvalidateForward(ValidationTypes.Value);
+                Validate(ValidationTypes.Geometry);
+                InvalidateForward(ValidationTypes.Geometry);
             }
             base.Evaluate();
         }
 
         public void CalculateDeviationColorsForBrepMeshVertices(ShadedGraphicsCacheMesh shadedGCM)
         {
-            if (GetMeshCollection(MeshTypes.StandardStatic) == null)
+            if (GetMeshCollection(MeshTypes.StaticNURBSBrepMesh) == null)
             {
                 IwAssert.Fails();
                 return;
@@ -3025,8 +3025,8 @@ namespace Teltazo.VPGATopLevelObjects
                 }
             }
 
-            edges.GenerateMesh(BuiltInVulkanEffects.BasicColorWithoutZBuffer2dLine);
-            vertices.GenerateMesh(BuiltInVulkanEffects.BasicColorWithoutZBuffer2dPoint);
+            edges.GenerateMesh(BuiltInVulkanEffects.RoundedLine);
+            vertices.GenerateMesh(BuiltInVulkanEffects.FlatPoint);
         }
 
         /// <summary>Creates the vertex point mesh of a brep</summary>
@@ -3078,7 +3078,7 @@ namespace Teltazo.VPGATopLevelObjects
             }
 
             pointGCM.CacheType = GraphicsCacheObjType.Points;
-            pointGCM.GenerateMesh(BuiltInVulkanEffects.BasicColorWithoutZBuffer2dPoint);
+            pointGCM.GenerateMesh(BuiltInVulkanEffects.FlatPoint);
             graphicsCacheMesh = pointGCM;
         }
 
@@ -3123,16 +3123,16 @@ namespace Teltazo.VPGATopLevelObjects
                     edge.Interval = interval;
                 }
 
-                curve.TessellateByBisection(interval, null, IwSrfParamType.IW_SP_U, 0, chordHeight, angleToleranceDeg, maxEdgeLength, false, null, tessPoints);
+                curve.TessellateByBisection(interval, null, IwSrfParamType.U, 0, chordHeight, angleToleranceDeg, maxEdgeLength, false, null, tessPoints);
 
                 if (edge.IsManifold())
-                    edgeTypes.Add(IwEdgeType.IwET_Manifold);
+                    edgeTypes.Add(IwEdgeType.Manifold);
                 else if (edge.IsLamina())
-                    edgeTypes.Add(IwEdgeType.IwET_Lamina);
+                    edgeTypes.Add(IwEdgeType.Lamina);
                 else if (edge.IsWire())
-                    edgeTypes.Add(IwEdgeType.IwET_Wire);
+                    edgeTypes.Add(IwEdgeType.Wire);
                 else
-                    edgeTypes.Add(IwEdgeType.IwET_NonManifold);
+                    edgeTypes.Add(IwEdgeType.NonManifold);
 
                 edgeIds.Add(edge.UniqueId);
                 pointCounts.Add(tessPoints.Size);
@@ -3166,7 +3166,7 @@ namespace Teltazo.VPGATopLevelObjects
                 offset += count;
             }
 
-            edgeGCM.GenerateMesh(BuiltInVulkanEffects.BasicColorWithoutZBuffer2dLine);
+            edgeGCM.GenerateMesh(BuiltInVulkanEffects.RoundedLine);
             graphicsCacheMesh = edgeGCM;
         }
 
@@ -3176,7 +3176,7 @@ namespace Teltazo.VPGATopLevelObjects
             graphicsCacheMesh = null;
             // This returns null when the silhouettes are already valid; the caller then stores a
             // null edge mesh.
-            if (brepObject.IsValid(ValidationTypes.Silhouette))
+            if (brepObject.IsValid(ValidationTypes.SilhouetteCurvesGraphics))
                 return;
 
             double scale = brepObject.RefreshTessellationWorldScale();
@@ -3217,7 +3217,7 @@ namespace Teltazo.VPGATopLevelObjects
                 foreach (IwCurve curve in silhouetteCurves)
                 {
                     IwExtent1d interval = curve.NaturalInterval;
-                    curve.TessellateByBisection(interval, null, IwSrfParamType.IW_SP_U, 0, chordHeight, angleToleranceDeg, maxEdgeLength, false, null, tessPoints);
+                    curve.TessellateByBisection(interval, null, IwSrfParamType.U, 0, chordHeight, angleToleranceDeg, maxEdgeLength, false, null, tessPoints);
                     curveIndex++;
                     for (int pointIndex = 1; pointIndex < tessPoints.Size; ++pointIndex)
                     {
@@ -3226,7 +3226,7 @@ namespace Teltazo.VPGATopLevelObjects
                         // The silhouette ids are running curve counts starting at 1, not topology
                         // ids.
                         edgeGCM.Mapper.AddMapping(curveIndex, segmentIndex++);
-                        edgeGCM.EdgeTypes.Add(IwEdgeType.IwET_Manifold);
+                        edgeGCM.EdgeTypes.Add(IwEdgeType.Manifold);
                     }
                 }
                 // Each face's curves are disposed after tessellation, because the arrays are
@@ -3235,7 +3235,7 @@ namespace Teltazo.VPGATopLevelObjects
                 otherCurves.DisposeContents<IwCurve>();
             }
 
-            edgeGCM.GenerateMesh(BuiltInVulkanEffects.BasicColorWithoutZBuffer2dLine);
+            edgeGCM.GenerateMesh(BuiltInVulkanEffects.RoundedLine);
             graphicsCacheMesh = edgeGCM;
         }
 
@@ -3313,7 +3313,7 @@ namespace Teltazo.VPGATopLevelObjects
             if (edgeGCM != null)
             {
                 edgeGCM.Mapper = mapper;
-                edgeGCM.GenerateMesh(BuiltInVulkanEffects.BasicColorWithoutZBuffer2dLine);
+                edgeGCM.GenerateMesh(BuiltInVulkanEffects.RoundedLine);
                 graphicsCacheMesh = edgeGCM;
             }
             brepObject.OnBrepGraphicsCacheContainerUpdated();
@@ -3375,8 +3375,8 @@ namespace Teltazo.VPGATopLevelObjects
 
                 uKnots.ReSet();
                 vKnots.ReSet();
-                surface.GetKnots(IwSrfParamType.IW_SP_U, uKnots);
-                surface.GetKnots(IwSrfParamType.IW_SP_V, vKnots);
+                surface.GetKnots(IwSrfParamType.U, uKnots);
+                surface.GetKnots(IwSrfParamType.V, vKnots);
                 IwExtent1d uRange = new IwExtent1d(uKnots[0], uKnots.LastElement);
                 IwExtent1d vRange = new IwExtent1d(vKnots[0], vKnots.LastElement);
 
@@ -3406,15 +3406,15 @@ namespace Teltazo.VPGATopLevelObjects
                         // when knots start at 0.
                         IwVector2d uv = new IwVector2d(u, 0);
                         IwVector3d normal = new IwVector3d(0, 0, 0);
-                        surface.EvaluateNormal(uv, true, true, ref normal);
+                        surface.EvaluateNormal(uv, true, true, out normal);
                         IwVector3d point = new IwVector3d(0, 0, 0);
-                        surface.EvaluatePoint(uv, ref point);
+                        surface.EvaluatePoint(uv, out point);
                         edgeGCM.Mesh.VBMesh.Vertices.Add((IwVector3f)point);
                         edgeGCM.Mesh.VBMesh.Vertices.Add((IwVector3f)(point + normal * normalLength));
 
                         uv = new IwVector2d(u, vRange.Max);
-                        surface.EvaluateNormal(uv, true, true, ref normal);
-                        surface.EvaluatePoint(uv, ref point);
+                        surface.EvaluateNormal(uv, true, true, out normal);
+                        surface.EvaluatePoint(uv, out point);
                         edgeGCM.Mesh.VBMesh.Vertices.Add((IwVector3f)point);
                         edgeGCM.Mesh.VBMesh.Vertices.Add((IwVector3f)(point + normal * normalLength));
                     }
@@ -3427,22 +3427,22 @@ namespace Teltazo.VPGATopLevelObjects
                         double v = vKnots[span] + sample * (vKnots[span + 1] - vKnots[span]) / samplesPerSpan;
                         IwVector2d uv = new IwVector2d(0, v);
                         IwVector3d normal = new IwVector3d(0, 0, 0);
-                        surface.EvaluateNormal(uv, true, true, ref normal);
+                        surface.EvaluateNormal(uv, true, true, out normal);
                         IwVector3d point = new IwVector3d(0, 0, 0);
-                        surface.EvaluatePoint(uv, ref point);
+                        surface.EvaluatePoint(uv, out point);
                         edgeGCM.Mesh.VBMesh.Vertices.Add((IwVector3f)point);
                         edgeGCM.Mesh.VBMesh.Vertices.Add((IwVector3f)(point + normal * normalLength));
 
                         uv = new IwVector2d(uRange.Max, v);
-                        surface.EvaluateNormal(uv, true, true, ref normal);
-                        surface.EvaluatePoint(uv, ref point);
+                        surface.EvaluateNormal(uv, true, true, out normal);
+                        surface.EvaluatePoint(uv, out point);
                         edgeGCM.Mesh.VBMesh.Vertices.Add((IwVector3f)point);
                         edgeGCM.Mesh.VBMesh.Vertices.Add((IwVector3f)(point + normal * normalLength));
                     }
                 }
             }
 
-            edgeGCM.GenerateMesh(BuiltInVulkanEffects.BasicColorWithoutZBuffer2dLine);
+            edgeGCM.GenerateMesh(BuiltInVulkanEffects.RoundedLine);
             edges = edgeGCM;
         }
 
@@ -3461,7 +3461,7 @@ namespace Teltazo.VPGATopLevelObjects
                 CreateSilhouetteCurveMeshOfBrep(brep_object, out edgeGCM);
             }
 
-            if (hMeshToCreate == MeshTypes.StandardStatic)
+            if (hMeshToCreate == MeshTypes.StaticNURBSBrepMesh)
             {
                 // Ids are regenerated before tessellation so that the mesh mappers and selections
                 // agree.
@@ -3487,9 +3487,9 @@ namespace Teltazo.VPGATopLevelObjects
 
             if (hMeshToCreate == MeshTypes.BrepCrossHatchMesh)
             {
-                if (brep_object.SurfaceInfoDisplay == SurfaceDisplayType.KnotNUB ||
-                    brep_object.SurfaceInfoDisplay == SurfaceDisplayType.ParameterizedUBs ||
-                    brep_object.SurfaceInfoDisplay == SurfaceDisplayType.CrossHatch
+                if (brep_object.SurfaceInfoDisplay == SurfaceDisplayType.SurfaceKnots ||
+                    brep_object.SurfaceInfoDisplay == SurfaceDisplayType.ParameterSpaceCurves ||
+                    brep_object.SurfaceInfoDisplay == SurfaceDisplayType.SurfaceCrossHatch
                 )
                 {
 

@@ -99,9 +99,9 @@ namespace Teltazo.VPGATopLevelObjects
                 // Both branches start the transform with the same invalidation flags, so
                 // AddGeometryOption changes nothing here.
                 if(AddGeometryOption)
-                    BeginTransform(ValidationTypes.MultipleSelTransform|ValidationTypes.MouseOverGraphics|ValidationTypes.FeatureSet|ValidationTypes.TransientMesh|ValidationTypes.CommandIndexGeometry);
+                    BeginTransform(ValidationTypes.Geometry|ValidationTypes.GraphicAttributes|ValidationTypes.Geometry|ValidationTypes.MeshGraphics|ValidationTypes.Geometry);
                 else
-                    BeginTransform(ValidationTypes.MultipleSelTransform|ValidationTypes.MouseOverGraphics|ValidationTypes.FeatureSet|ValidationTypes.TransientMesh|ValidationTypes.CommandIndexGeometry);
+                    BeginTransform(ValidationTypes.Geometry|ValidationTypes.GraphicAttributes|ValidationTypes.Geometry|ValidationTypes.MeshGraphics|ValidationTypes.Geometry);
                 // Setting this flag makes later drag events skip the setup, unless
                 // executeTransform forces it again.
                 MouseButtonHeldOnGizmo = true;
@@ -138,7 +138,7 @@ namespace Teltazo.VPGATopLevelObjects
              EndTransform();
              // Uses the same flags as BeginTransform so cached selection, hover and mesh data are
              // rebuilt after the forced transform.
-             GeomObject.Invalidate(ValidationTypes.MultipleSelTransform|ValidationTypes.MouseOverGraphics|ValidationTypes.FeatureSet|ValidationTypes.TransientMesh|ValidationTypes.CommandIndexGeometry);
+             GeomObject.Invalidate(ValidationTypes.Geometry|ValidationTypes.GraphicAttributes|ValidationTypes.Geometry|ValidationTypes.MeshGraphics|ValidationTypes.Geometry);
          }
 
         public override string[] GetCommandModeHelp()

@@ -42,7 +42,7 @@ public sealed class VPGACameraObject : VPGAGraphicalBrepObject
         // attributes such as selection or hover colour are refreshed.
         if (cachedPose == pose && GetMeshCollection(MeshTypes.CameraMesh) is not null)
         {
-            if (!IsValid(ValidationTypes.Attributes)) SetAllMeshesAttributes();
+            if (!IsValid(ValidationTypes.GraphicAttributes)) SetAllMeshesAttributes();
             return;
         }
         EnsureExecutive();
@@ -62,8 +62,8 @@ public sealed class VPGACameraObject : VPGAGraphicalBrepObject
         foreach ((var a, var b) in unitEdges) AddEdge(lines, a, b, id++);
         center.Mesh.VBMesh.Vertices.Add((IwVector3f)IwVector3d.Zero); center.Mesh.VBMesh.Vertices.Add((IwVector3f)target); center.Mesh.ShaderFlags.Add(0); center.Mesh.ShaderFlags.Add(0);
         center.Mapper.AddMapping(0,0); center.Mapper.AddMapping(1,1);
-        lines.GenerateMesh(BuiltInVulkanEffects.GraphicsCache);
-        center.GenerateMesh(BuiltInVulkanEffects.ScreenSpacePoints);
+        lines.GenerateMesh(BuiltInVulkanEffects.RoundedLine);
+        center.GenerateMesh(BuiltInVulkanEffects.FlatPoint);
         // The marker is drawn without depth testing so that geometry in front of it never hides
         // it.
         lines.DisableZBuffer = center.DisableZBuffer = true;
@@ -76,7 +76,7 @@ public sealed class VPGACameraObject : VPGAGraphicalBrepObject
         IwExtent3d box = new IwExtent3d(true); box.AddPoint3d(origin); box.AddPoint3d(pose.LookAt.ToVector());
         LocalBoundingBox = box;
         SetAllMeshesAttributes();
-        Validate(ValidationTypes.HasBeenModified | ValidationTypes.Attributes | ValidationTypes.GraphData | ValidationTypes.Geometry);
+        Validate(ValidationTypes.Geometry | ValidationTypes.GraphicAttributes | ValidationTypes.AllGraphics | ValidationTypes.Geometry);
     }
 
     private static void AddEdge(ScreenSpaceEdgeGCM mesh, IwVector3d a, IwVector3d b, int id)
@@ -88,7 +88,7 @@ public sealed class VPGACameraObject : VPGAGraphicalBrepObject
     public override void SetAllMeshesAttributes(bool staticMeshModified = true)
     {
         SetScreenSpaceEdgeMeshAttributes(MeshTypes.CameraMesh); SetScreenSpaceVertexMeshAttributes(MeshTypes.CameraMesh);
-        Validate(ValidationTypes.Attributes);
+        Validate(ValidationTypes.GraphicAttributes);
     }
     public override void SetScreenSpaceEdgeMeshAttributes(MeshTypes meshType)
     {

@@ -769,7 +769,7 @@ namespace Teltazo.VPGATopLevelObjects
                 // The preview is only rebuilt and repainted when the command shows a preview.
                 if (WorkingCommand.ShowPreview)
                 {
-                    GeomObject.Invalidate(ValidationTypes.Command);
+                    GeomObject.Invalidate(ValidationTypes.Geometry);
                     Global.RepaintAllViews();
                 }
             }
@@ -815,12 +815,12 @@ namespace Teltazo.VPGATopLevelObjects
                 }
 
                 //  Do the intital preview
-                if (result == GeomOperationTypes.NewSnapshot ||
+                if (result == GeomOperationTypes.None ||
                     result == GeomOperationTypes.None)
                 {
-                    GeomObject.Invalidate(ValidationTypes.Everything);
-                    GeomObject.Invalidate(ValidationTypes.ColoredTris);
-                    GeomObject.Invalidate(ValidationTypes.Command);
+                    GeomObject.Invalidate(ValidationTypes.All);
+                    GeomObject.Invalidate(ValidationTypes.MeshGraphics);
+                    GeomObject.Invalidate(ValidationTypes.Geometry);
                 }
 
                 Global.RepaintAllViews();

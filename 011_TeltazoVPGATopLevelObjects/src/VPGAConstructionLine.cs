@@ -237,7 +237,7 @@ namespace Teltazo.VPGATopLevelObjects
             // Mesh attributes are not updated during dynamic viewing.
             if (Global.DynamicViewingModeActive) return;
 
-            SetScreenSpaceEdgeMeshAttributes(MeshTypes.ScreenSpaceEdge);
+            SetScreenSpaceEdgeMeshAttributes(MeshTypes.ConstructionPlaneAxii);
         }
 
         /// <summary>
@@ -286,12 +286,12 @@ namespace Teltazo.VPGATopLevelObjects
 
             // Outputs are rebuilt only when the display list is stale. The remote-graphics octree
             // then has to follow.
-            if (!IsValid(ValidationTypes.DisplayList))
+            if (!IsValid(ValidationTypes.AllGraphics))
             {
                 base.GetOutputs();
 
-                Validate(ValidationTypes.DisplayList);
-                Invalidate(ValidationTypes.OctTreeForRemoteGraphics);
+                Validate(ValidationTypes.AllGraphics);
+                Invalidate(ValidationTypes.AllGraphics);
             }
         }
 

@@ -218,7 +218,7 @@ public class VPGAConstructionPlane : VPGAGraphicalBrepObject
     }
     public override void UIEventHandler(object sender, EventArgs e)
     {
-        Invalidate(ValidationTypes.AsObject);
+        Invalidate(ValidationTypes.None);
 
         if (AbsGeometricObject.UpdateGraphicsEvent != null)
         {
@@ -334,7 +334,7 @@ public class VPGAConstructionPlane : VPGAGraphicalBrepObject
 
         double newOnePixelSize = viewport.GetOnePixelSizeInWorldSpace(euclidianPt);
         _ = Math.Abs(newOnePixelSize - OnePixelSize) / OnePixelSize;
-        Invalidate(ValidationTypes.ScreenSize);
+        Invalidate(ValidationTypes.AllGraphics);
         OnePixelSize = newOnePixelSize;
 
         // The ray pixel is taken from Global.ActiveViewport's size, even though the ray itself
@@ -414,10 +414,10 @@ public class VPGAConstructionPlane : VPGAGraphicalBrepObject
         }
         // The pick face is shaded. The gray grid, the coloured axes and the pick face also get
         // screen-space edge attributes, with selection and hover state applied to each.
-        SetShadedMeshAttributes(MeshTypes.PickFace);
-        SetScreenSpaceEdgeMeshAttributes(MeshTypes.AxisGray);
-        SetScreenSpaceEdgeMeshAttributes(MeshTypes.AxisColored);
-        SetScreenSpaceEdgeMeshAttributes(MeshTypes.PickFace);
+        SetShadedMeshAttributes(MeshTypes.TriangularMesh);
+        SetScreenSpaceEdgeMeshAttributes(MeshTypes.ControlPolygonMesh);
+        SetScreenSpaceEdgeMeshAttributes(MeshTypes.ConstructionPlaneAxii);
+        SetScreenSpaceEdgeMeshAttributes(MeshTypes.TriangularMesh);
     }
 
     public override void SetScreenSpaceEdgeMeshAttributes(MeshTypes meshType)
@@ -469,14 +469,14 @@ public class VPGAConstructionPlane : VPGAGraphicalBrepObject
 
         // A missing pick mesh forces a shaded rebuild. A stale screen size or missing axis meshes
         // force the screen-space edges to be rebuilt before the base cache update.
-        if (GetMeshCollection(MeshTypes.PickFace) == null)
+        if (GetMeshCollection(MeshTypes.TriangularMesh) == null)
         {
-            Invalidate(ValidationTypes.MeshesShaded);
+            Invalidate(ValidationTypes.MeshGraphics);
         }
 
-        if (!IsValid(ValidationTypes.ScreenSize) || GetMeshCollection(MeshTypes.AxisGray) == null || GetMeshCollection(MeshTypes.AxisColored) == null)
+        if (!IsValid(ValidationTypes.AllGraphics) || GetMeshCollection(MeshTypes.ControlPolygonMesh) == null || GetMeshCollection(MeshTypes.ConstructionPlaneAxii) == null)
         {
-            Invalidate(ValidationTypes.MeshesScreenSpaceEdges);
+            Invalidate(ValidationTypes.PolygonalEdgesGraphics);
         }
 
         base.UpdateGraphicCache();
@@ -503,7 +503,7 @@ public class VPGAConstructionPlane : VPGAGraphicalBrepObject
         }
 
         //else if just the screen space edges that need updating e.g. the validation and color stuff
-        if (!IsValid(ValidationTypes.ScreenSize) || GetMeshCollection(MeshTypes.AxisGray) == null || GetMeshCollection(MeshTypes.AxisColored) == null)
+        if (!IsValid(ValidationTypes.AllGraphics) || GetMeshCollection(MeshTypes.ControlPolygonMesh) == null || GetMeshCollection(MeshTypes.ConstructionPlaneAxii) == null)
         {
             var graphNodes = GetOutputs();
             var isCmdsInConstructionPlane = false;
@@ -574,7 +574,7 @@ public class VPGAConstructionPlane : VPGAGraphicalBrepObject
             CreatePlaneCrossHatchMesh(defaultPlane, numberOfGridLines, numberOfGridLines, out gridEdgeGCM, out gridVertexGCM);
 
             AssignMeshCollection(
-                MeshTypes.AxisGray, null, gridEdgeGCM, gridVertexGCM,  null, null);
+                MeshTypes.ControlPolygonMesh, null, gridEdgeGCM, gridVertexGCM,  null, null);
 
 
             UpdateAxisMesh(defaultPlane);
@@ -582,9 +582,9 @@ public class VPGAConstructionPlane : VPGAGraphicalBrepObject
 
             defaultPlane.Dispose();
 
-            Validate(ValidationTypes.ScreenSize);
+            Validate(ValidationTypes.AllGraphics);
 
-            Invalidate(ValidationTypes.GCMesh);
+            Invalidate(ValidationTypes.MeshGraphics);
         }
     }
     /// <summary>
@@ -595,7 +595,7 @@ public class VPGAConstructionPlane : VPGAGraphicalBrepObject
     {
         CreateXAxisMesh(plane, out ScreenSpaceEdgeGCM xMesh);
         CreateYAxisMesh(plane, out ScreenSpaceEdgeGCM yMesh);
-        AssignMeshCollection(MeshTypes.AxisColored, null, xMesh, null, yMesh, null);
+        AssignMeshCollection(MeshTypes.ConstructionPlaneAxii, null, xMesh, null, yMesh, null);
     }
 
     /// <summary>
@@ -625,8 +625,8 @@ public class VPGAConstructionPlane : VPGAGraphicalBrepObject
             IwVector2d p1 = extent.Max;
             double t = (i * 1.0) / (uCount - 1.0);
             p0.x = p1.x = extent.Evaluate(t, t).x;
-            plane.EvaluatePoint(p0, ref P0);
-            plane.EvaluatePoint(p1, ref P1);
+            plane.EvaluatePoint(p0, out P0);
+            plane.EvaluatePoint(p1, out P1);
             edgeCache.Mesh.VBMesh.Vertices.Add(P0);
             edgeCache.Mesh.VBMesh.Vertices.Add(P1);
         }
@@ -638,13 +638,13 @@ public class VPGAConstructionPlane : VPGAGraphicalBrepObject
             IwVector2d p1 = extent.Max;
             double t = (j * 1.0) / (uCount - 1.0);
             p0.y = p1.y = extent.Evaluate(t, t).y;
-            plane.EvaluatePoint(p0, ref Q0);
-            plane.EvaluatePoint(p1, ref Q1);
+            plane.EvaluatePoint(p0, out Q0);
+            plane.EvaluatePoint(p1, out Q1);
             edgeCache.Mesh.VBMesh.Vertices.Add(Q0);
             edgeCache.Mesh.VBMesh.Vertices.Add(Q1);
         }
 
-        edgeCache.GenerateMesh(BuiltInVulkanEffects.Connect3DVertexStreamToFragmentShader );
+        edgeCache.GenerateMesh(BuiltInVulkanEffects.RoundedLine );
         edges = edgeCache;
     }
 
@@ -671,10 +671,10 @@ public class VPGAConstructionPlane : VPGAGraphicalBrepObject
         uvPoint3.x -= 0.2 * d;
 
 
-        plane.EvaluatePoint(uvPoint0, ref p0);
-        plane.EvaluatePoint(uvPoint1, ref p1);
-        plane.EvaluatePoint(uvPoint2, ref p2);
-        plane.EvaluatePoint(uvPoint3, ref p3);
+        plane.EvaluatePoint(uvPoint0, out p0);
+        plane.EvaluatePoint(uvPoint1, out p1);
+        plane.EvaluatePoint(uvPoint2, out p2);
+        plane.EvaluatePoint(uvPoint3, out p3);
 
         edges.Mesh.VBMesh.Vertices.Add(p0);
         edges.Mesh.VBMesh.Vertices.Add(p1);
@@ -685,7 +685,7 @@ public class VPGAConstructionPlane : VPGAGraphicalBrepObject
         edges.Mesh.VBMesh.Vertices.Add(p1);
         edges.Mesh.VBMesh.Vertices.Add(p3);
 
-        edges.GenerateMesh(BuiltInVulkanEffects.Connect3DVertexStreamToFragmentShader );
+        edges.GenerateMesh(BuiltInVulkanEffects.RoundedLine );
     }
 
     public static void CreateYAxisMesh(IwBSPlane plane, out ScreenSpaceEdgeGCM edges)
@@ -708,17 +708,17 @@ public class VPGAConstructionPlane : VPGAGraphicalBrepObject
         IwVector2d uvPoint3 = uvPoint1;
         uvPoint3.x += 0.1 * d;
         uvPoint3.y -= 0.2 * d;
-        plane.EvaluatePoint(uvPoint0, ref p0);
-        plane.EvaluatePoint(uvPoint1, ref p1);
-        plane.EvaluatePoint(uvPoint2, ref p2);
-        plane.EvaluatePoint(uvPoint3, ref p3);
+        plane.EvaluatePoint(uvPoint0, out p0);
+        plane.EvaluatePoint(uvPoint1, out p1);
+        plane.EvaluatePoint(uvPoint2, out p2);
+        plane.EvaluatePoint(uvPoint3, out p3);
         edges.Mesh.VBMesh.Vertices.Add(p0);
         edges.Mesh.VBMesh.Vertices.Add(p1);
         edges.Mesh.VBMesh.Vertices.Add(p1);
         edges.Mesh.VBMesh.Vertices.Add(p2);
         edges.Mesh.VBMesh.Vertices.Add(p1);
         edges.Mesh.VBMesh.Vertices.Add(p3);
-        edges.GenerateMesh(BuiltInVulkanEffects.Connect3DVertexStreamToFragmentShader );
+        edges.GenerateMesh(BuiltInVulkanEffects.RoundedLine );
 
     }
 

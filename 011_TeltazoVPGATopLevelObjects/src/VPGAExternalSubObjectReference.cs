@@ -57,7 +57,7 @@ namespace Teltazo.VPGATopLevelObjects
         public override void UpdateGraphicCache()
         {
              
-            Invalidate(ValidationTypes.ColoredTris);
+            Invalidate(ValidationTypes.MeshGraphics);
             DisplayMaterials = true;
             base.UpdateGraphicCache();
         }

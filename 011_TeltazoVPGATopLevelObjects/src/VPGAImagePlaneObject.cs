@@ -1,3 +1,4 @@
+using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using System;
@@ -44,7 +45,7 @@ namespace Teltazo.VPGATopLevelObjects;
     {
         // The mesh cache is rebuilt on every call, with materials switched on so the image texture
         // is shown.
-        Invalidate(ValidationTypes.GCMesh);
+        Invalidate(ValidationTypes.MeshGraphics);
         DisplayMaterials = true;
         base.UpdateGraphicCache();
     }

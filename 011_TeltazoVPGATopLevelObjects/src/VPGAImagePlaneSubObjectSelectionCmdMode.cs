@@ -11,6 +11,11 @@ namespace Teltazo.VPGATopLevelObjects
     public class VPGAImagePlaneSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
     {
         /// <summary>
+        /// What moving the image plane makes stale: its geometry and every graphic built from it.
+        /// </summary>
+        private const ValidationTypes DefaultUpdateValidationFlags = ValidationTypes.Geometry | ValidationTypes.AllGraphics;
+
+        /// <summary>
         /// Holds the single transform command for one drag. It is null until the first
         /// UpdateTransform call, which creates and sends it, and later calls update that same
         /// command.

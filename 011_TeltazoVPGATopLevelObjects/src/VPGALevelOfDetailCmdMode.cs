@@ -111,7 +111,7 @@ public class VPGALevelOfDetailCmdMode : VPGASubDSubObjectSelectionCmdMode
 
         // Each LOD face is related to the control face found under its own unique id; this must
         // run before the id mappers are cleared and regenerated below.
-        m_controlPolyToLodFaceMap = new IwRelation<IwPolyFace, IwPolyFace>(IwRelationCardinalityType.ONE_TO_ONE);
+        m_controlPolyToLodFaceMap = new IwRelation<IwPolyFace, IwPolyFace>(IwRelationCardinalityType.OneToOne);
         foreach (IwPolyFace lodPolyFace in d.GetPolyFaces())
         {
             IwPolyFace controlPolyFace = m_originalControlPoly.IDMappersGetPolyFace(lodPolyFace.UniqueId);
@@ -144,7 +144,7 @@ public class VPGALevelOfDetailCmdMode : VPGASubDSubObjectSelectionCmdMode
         }
 
         GlobalCore.UICallback.UpdateSelectionUI(this);
-        SubDObject.Invalidate(ValidationTypes.VERTICES_POSITIONS_VALID | ValidationTypes.FORCE_REGEN_DISPLAYED_VERTICES_BIT);
+        SubDObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.WireGraphics);
         LeftMouseIsDown     = false;
         CreateGizmos();
         GlobalCore.UICallback.SetPropertyGridObject(this);
@@ -202,7 +202,7 @@ public class VPGALevelOfDetailCmdMode : VPGASubDSubObjectSelectionCmdMode
         SubDObject.SubdivisionLevel = Math.Max(OldSubDLevel, SDivLevel);
 
         GlobalCore.UICallback.SetPropertyGridObject(null);
-        SubDObject.Invalidate(ValidationTypes.VERTICES_POSITIONS_VALID | ValidationTypes.FORCE_REGEN_DISPLAYED_VERTICES_BIT);
+        SubDObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.WireGraphics);
         AbsGeometricObject save = GeomObject;
         LeftMouseIsDown = false;
         if (IsAnythingSelected())

@@ -71,8 +71,8 @@ namespace Teltazo.VPGATopLevelObjects
                     var meshFaceGroup = meshFaceGroupContainer?.FindFaceGroup(GuidOfFaceGroup);
                     meshFaceGroup?.Dispose();
 
-                    vpgaMesh.Invalidate(ValidationTypes.CrossHatchMeshAttributesAreValid);
-                    vpgaMesh.Invalidate(ValidationTypes.MeshShadingInvalid);
+                    vpgaMesh.Invalidate(ValidationTypes.GraphicAttributes);
+                    vpgaMesh.Invalidate(ValidationTypes.MeshGraphics);
                 }
             }
             // Let the base class to do its part of disposal
@@ -84,7 +84,7 @@ namespace Teltazo.VPGATopLevelObjects
             if (hit.hitNode == this && hit.hitSubObject != null)
             {
                 hit.hitNode.SetSubObjectUnderCursor(hit.hitSubObject as IIdentifiable, hit, selectionFilter);
-                hit.hitNode.Invalidate(ValidationTypes.MeshShadingInvalid);
+                hit.hitNode.Invalidate(ValidationTypes.MeshGraphics);
 
                 // The owning mesh is told the face group is under the cursor so that it does not
                 // also treat the hit as landing on its own mesh faces.
@@ -140,7 +140,7 @@ namespace Teltazo.VPGATopLevelObjects
                                 // one on every iteration, so with several hits only the last group
                                 // stays selected.
                                 currentSelection = AbstractTopologySelection.CreateSelection(AbsExecutive,
-                                    TopologyType.Mesh_Face_Group) as MeshFaceGroupSelection;
+                                    TopologyType.MeshFaceGroup) as MeshFaceGroupSelection;
                                 currentSelection.Add(meshFaceGrp.UniqueId);
 
                                 AbsExecutive.CurrentSelection = currentSelection;
@@ -152,17 +152,17 @@ namespace Teltazo.VPGATopLevelObjects
                             }
                         }
 
-                        facegrpObj.Invalidate(ValidationTypes.MeshShadingInvalid);
+                        facegrpObj.Invalidate(ValidationTypes.MeshGraphics);
                     }
                     
-                    Invalidate(ValidationTypes.MeshShadingInvalid);
+                    Invalidate(ValidationTypes.MeshGraphics);
 
                     return;
                 }
                 else
                 {
                     var meshFaceGroupSelection = AbstractTopologySelection.CreateSelection(AbsExecutive,
-                        TopologyType.Mesh_Face_Group) as MeshFaceGroupSelection;
+                        TopologyType.MeshFaceGroup) as MeshFaceGroupSelection;
 
                     foreach (var subobj in subobjs)
                     {
@@ -170,12 +170,12 @@ namespace Teltazo.VPGATopLevelObjects
 					    var meshFaceGrp = facegrpObj.GetMeshFaceGroup();
 
                         meshFaceGroupSelection.Add(meshFaceGrp.UniqueId);
-                        facegrpObj.Invalidate(ValidationTypes.MeshShadingInvalid);
+                        facegrpObj.Invalidate(ValidationTypes.MeshGraphics);
                     }
 
                     AbsExecutive.CurrentSelection = meshFaceGroupSelection;
 
-                    Invalidate(ValidationTypes.MeshShadingInvalid);
+                    Invalidate(ValidationTypes.MeshGraphics);
                     return;
                 }
             }
@@ -223,19 +223,19 @@ namespace Teltazo.VPGATopLevelObjects
                 if (plane != null)
                 {
                     IwVector3d projectedVectX = default, projectedVectY = default, projectedVectZ = default;
-					IwGeometryUtilities.VectorProjectToPlane(plane.Axis, IwVector3d.UnitZ, ref projectedVectZ);
+					IwGeometryUtilities.VectorProjectToPlane(plane.Axis, IwVector3d.UnitZ, out projectedVectZ);
 					double angInPlaneZ = 90.0;
 					// A zero-length projection means the axis is parallel to that world axis, so
 					// the projection cannot be normalised and the angle keeps its default of 90.
 					if (projectedVectZ.Length() > 1e-12) // vector can not be normalized
 						angInPlaneZ = plane.Axis.AngleBetweenInDegrees(projectedVectZ);
 
-					IwGeometryUtilities.VectorProjectToPlane(plane.Axis, IwVector3d.UnitX, ref projectedVectX);
+					IwGeometryUtilities.VectorProjectToPlane(plane.Axis, IwVector3d.UnitX, out projectedVectX);
 					double angInPlaneX = 90.0;
 					if (projectedVectX.Length() > 1e-12) // vector can not be normalized
 						angInPlaneX = plane.Axis.AngleBetweenInDegrees(projectedVectX);
 
-					IwGeometryUtilities.VectorProjectToPlane(plane.Axis, IwVector3d.UnitY, ref projectedVectY);
+					IwGeometryUtilities.VectorProjectToPlane(plane.Axis, IwVector3d.UnitY, out projectedVectY);
 					double angInPlaneY = 90.0;
 					if (projectedVectY.Length() > 1e-12) // vector can not be normalized
 						angInPlaneY = plane.Axis.AngleBetweenInDegrees(projectedVectY);
@@ -630,9 +630,9 @@ namespace Teltazo.VPGATopLevelObjects
                     var inter = pSurf.NaturalUVDomain;
                     IwVector3d imPt = default, normalAtPoint = default, evalPoint = default;
 
-                    pSurf.EvaluatePoint(inter.Evaluate(0.5, 0.5), ref imPt);
-                    pSurf.EvaluateNormal(inter.Evaluate(0.5, 0.5), true, true, ref normalAtPoint);
-                    pSurf.EvaluatePoint(inter.Min, ref evalPoint);
+                    pSurf.EvaluatePoint(inter.Evaluate(0.5, 0.5), out imPt);
+                    pSurf.EvaluateNormal(inter.Evaluate(0.5, 0.5), true, true, out normalAtPoint);
+                    pSurf.EvaluatePoint(inter.Min, out evalPoint);
                     // The stub length is one tenth of the distance from the UV-domain midpoint to
                     // its Min corner. For example, a midpoint 20 units from the corner gives a
                     // normal line 2 units long.
@@ -667,8 +667,8 @@ namespace Teltazo.VPGATopLevelObjects
                 // selection IDs refer to the new topology.
                 Brep.IDMappersGenerateUniqueIDs();
             }
-            Invalidate(ValidationTypes.GraphicCacheIsValid | ValidationTypes.CrossHatchMeshAttributesAreValid |
-                ValidationTypes.GraphicCacheRenderingInvalid | ValidationTypes.MeshShadingInvalid);
+            Invalidate(ValidationTypes.AllGraphics | ValidationTypes.GraphicAttributes |
+                ValidationTypes.AllGraphics | ValidationTypes.MeshGraphics);
 
             // Dependent face group objects found among the outputs are rebuilt the same way. This
             // recursion assumes the output graph has no cycles back to this node.
@@ -748,8 +748,8 @@ namespace Teltazo.VPGATopLevelObjects
 
             Brep = primBrep;
 
-            Invalidate(ValidationTypes.GraphicCacheIsValid | ValidationTypes.GraphicCacheRenderingInvalid | ValidationTypes.MeshShadingInvalid);
-            Invalidate(ValidationTypes.GraphicCacheIsValid);
+            Invalidate(ValidationTypes.AllGraphics | ValidationTypes.AllGraphics | ValidationTypes.MeshGraphics);
+            Invalidate(ValidationTypes.AllGraphics);
         }
 
         public override string GetTypeName()
@@ -763,15 +763,15 @@ namespace Teltazo.VPGATopLevelObjects
         }
         public override void UpdateGraphicCache()
         {
-            if (IsValid(ValidationTypes.GraphicCacheIsValid) == false)
+            if (IsValid(ValidationTypes.AllGraphics) == false)
             {
                 // Let the base class execute its work
                 base.UpdateGraphicCache();
 
                 // Set the global validation bit to tell the system that cache is valid
-                Validate(ValidationTypes.GraphicCacheIsValid);
+                Validate(ValidationTypes.AllGraphics);
             }
-            if (IsValid(ValidationTypes.MeshShadingInvalid) == false)
+            if (IsValid(ValidationTypes.MeshGraphics) == false)
             {
                 SetAllMeshesAttributes(true);
             }
@@ -924,7 +924,7 @@ namespace Teltazo.VPGATopLevelObjects
 
                 // On the white theme a near-white edge colour (every channel above 0.8) is halved
                 // so edges stay visible against the background.
-                if (Global.PlatformSettings.ApplicationColorTheme == UIColorThemeType.White && diffCol.x > 0.8 && diffCol.y > 0.8 && diffCol.z > 0.8)
+                if (Global.PlatformSettings.ApplicationColorTheme == UIColorThemeType.Light && diffCol.x > 0.8 && diffCol.y > 0.8 && diffCol.z > 0.8)
                 {
                     diffCol = diffCol / 2.0;
                 }
@@ -986,7 +986,7 @@ namespace Teltazo.VPGATopLevelObjects
                 selectionList.AddIDArray(faceList);
             }
 
-			vgo.Invalidate(ValidationTypes.MeshShadingInvalid);
+			vgo.Invalidate(ValidationTypes.MeshGraphics);
 
 			Global.OpenContext.ObjectExec.SelectCallbackAddObject(this, action);
             PrintWindowStatus();
@@ -1013,7 +1013,7 @@ namespace Teltazo.VPGATopLevelObjects
                 }
             }
 
-            vgo.Invalidate(ValidationTypes.MeshShadingInvalid);
+            vgo.Invalidate(ValidationTypes.MeshGraphics);
 
 			BrepExec.ClearSelection();
         }
@@ -1109,16 +1109,16 @@ namespace Teltazo.VPGATopLevelObjects
 			{
 				return;
 			}
-			if (IsValid(ValidationTypes.MeshShadingInvalid) == true)
+			if (IsValid(ValidationTypes.MeshGraphics) == true)
 			{
 				return;
 			}
-			SetScreenSpaceEdgeMeshAttributes(MeshTypes.VISIBLE_STACKED_MESH);
-			SetScreenSpaceVertexMeshAttributes(MeshTypes.VISIBLE_STACKED_MESH);
-			SetShadedMeshAttributes(MeshTypes.VISIBLE_STACKED_MESH);
-			SetCrossHatchMeshAttributes(MeshTypes.STACKED_CROSS_HATCH);
+			SetScreenSpaceEdgeMeshAttributes(MeshTypes.TriangularMesh);
+			SetScreenSpaceVertexMeshAttributes(MeshTypes.TriangularMesh);
+			SetShadedMeshAttributes(MeshTypes.TriangularMesh);
+			SetCrossHatchMeshAttributes(MeshTypes.BrepCrossHatchMesh);
 
-			Validate(ValidationTypes.MeshShadingInvalid);
+			Validate(ValidationTypes.MeshGraphics);
 		}
 
         /// <summary>

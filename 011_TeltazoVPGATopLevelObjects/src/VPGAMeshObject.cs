@@ -168,7 +168,7 @@ namespace Teltazo.VPGATopLevelObjects
                 SetValue("ShowGeometry", value);
                 // Without this invalidation the face-group surface-point edges would keep their
                 // old visibility until something else rebuilt the mesh.
-                Invalidate(ValidationTypes.MeshAll | ValidationTypes.ObjectExtents | ValidationTypes.WorldExtents);
+                Invalidate(ValidationTypes.MeshGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry);
                 Global.RepaintAllViews();
             }
         }
@@ -251,7 +251,7 @@ namespace Teltazo.VPGATopLevelObjects
                 m_highlightSubD = value;
                 // Only the screen edge cache depends on the SubD highlight, so only that cache is
                 // invalidated.
-                Invalidate(ValidationTypes.ScreenEdge);
+                Invalidate(ValidationTypes.WireGraphics);
             }
         }
 
@@ -275,9 +275,9 @@ namespace Teltazo.VPGATopLevelObjects
 
                 // Changing the display mode affects edges, points, shaded faces and extents, so
                 // every related cache is invalidated.
-                Invalidate(ValidationTypes.ScreenEdge | ValidationTypes.MeshAll | ValidationTypes.WorldExtents);
-                Invalidate(ValidationTypes.ScreenMeshPoint);
-                Invalidate(ValidationTypes.ShadedMesh);
+                Invalidate(ValidationTypes.WireGraphics | ValidationTypes.MeshGraphics | ValidationTypes.Geometry);
+                Invalidate(ValidationTypes.WireGraphics);
+                Invalidate(ValidationTypes.MeshGraphics);
             }
         }
         #endregion
@@ -461,11 +461,11 @@ namespace Teltazo.VPGATopLevelObjects
                                 meshselection.Add(faceGroup.UniqueId);
                                 this.MeshExec.CurrentSelection = meshselection;
                             }
-                            face.Invalidate(ValidationTypes.MeshFaceGroup);
+                            face.Invalidate(ValidationTypes.MeshGraphics);
                         }
                         // Both the group object and this object are invalidated, so the group
                         // highlight and the mesh shading redraw together.
-                        Invalidate(ValidationTypes.MeshFaceGroup);
+                        Invalidate(ValidationTypes.MeshGraphics);
                     }
                     else
                     {
@@ -477,10 +477,10 @@ namespace Teltazo.VPGATopLevelObjects
                             var face = sub as VPGAMeshFaceGroupObject;
                             MeshFaceGroup faceGroup = face.GetMeshFaceGroup();
                             newSelection.Add(faceGroup.UniqueId);
-                            face.Invalidate(ValidationTypes.MeshFaceGroup);
+                            face.Invalidate(ValidationTypes.MeshGraphics);
                         }
                         this.MeshExec.CurrentSelection = newSelection;
-                        Invalidate(ValidationTypes.MeshFaceGroup);
+                        Invalidate(ValidationTypes.MeshGraphics);
                     }
                 }
                 else
@@ -511,14 +511,14 @@ namespace Teltazo.VPGATopLevelObjects
         /// </summary>
         public override void SelectObjSubObjWithClosestHit(SelectionHit hit, SelectAction action, TopologyType selectionFilter)
         {
-            if (selectionFilter == TopologyType.Mesh)
+            if (selectionFilter == TopologyType.Object)
             {
                 // ReSet clears all object selections before the node is re-selected below.
-                if (action == SelectAction.ReSet)
+                if (action == SelectAction.ClearSelectionListFirst)
                 {
                     Global.OpenContext.ObjectExec.ResetSelection();
                 }
-                if (action == SelectAction.Add)
+                if (action == SelectAction.AddToSelectionList)
                 {
                     SelectionOn(action);
                 }
@@ -543,7 +543,7 @@ namespace Teltazo.VPGATopLevelObjects
                     {
                         // The group object takes over selection, so the hit sub-object is replayed
                         // through its own cursor handling.
-                        faceGroupObject.SelectionOn(SelectAction.ReSet);
+                        faceGroupObject.SelectionOn(SelectAction.ClearSelectionListFirst);
                         faceGroupObject.SetSubObjectUnderCursor(subObject, hit, selectionFilter);
                         if (faceGroupObject.HaveSubObjectsUnderCursor())
                         {
@@ -635,15 +635,15 @@ namespace Teltazo.VPGATopLevelObjects
         public override void Render(Viewport viewport)
         {
 
-            if (this.ShaderDisplay == ShaderDisplayStyle.SolidFlatDarkBlue)
+            if (this.ShaderDisplay == ShaderDisplayStyle.Default)
             {
                 // The flat display style switches to textured Phong when a textured material
                 // exists, so textures stay visible.
-                SetAllFacesToMaterial(HasDiffuseTextureMaterial() ? BuiltInVulkanEffects.TextureShader : BuiltInVulkanEffects.SolidFacets);
+                SetAllFacesToMaterial(HasDiffuseTextureMaterial() ? BuiltInVulkanEffects.TextureShader : BuiltInVulkanEffects.OrenNayer);
             }
             else if (this.ShaderDisplay == ShaderDisplayStyle.VertexNormalLines)
             {
-                SetAllFacesToMaterial(BuiltInVulkanEffects.SolidFacets);
+                SetAllFacesToMaterial(BuiltInVulkanEffects.OrenNayer);
             }
 
             if (this.ShaderDisplay == ShaderDisplayStyle.HDRI)
@@ -674,7 +674,7 @@ namespace Teltazo.VPGATopLevelObjects
             // This style maps to the plain facet shader, not an occlusion shader.
             if (this.ShaderDisplay == ShaderDisplayStyle.OrenNayerOcclusionShader)
             {
-                SetAllFacesToMaterial(BuiltInVulkanEffects.SolidFacets);
+                SetAllFacesToMaterial(BuiltInVulkanEffects.OrenNayer);
             }
 
             if (this.ShaderDisplay == ShaderDisplayStyle.OrenNayerMaterials)
@@ -806,8 +806,8 @@ namespace Teltazo.VPGATopLevelObjects
             int faceIndex = 0;
             // bestAnswer is passed through as the search limit, so only hits closer than any
             // earlier answer are reported.
-            Mesh.RayFireOnMesh(rayPoint, rayVector, bestAnswer, pickTol, ref rayFireHit, ref intPoint,
-                               ref intNormal, ref faceIndex);
+            Mesh.RayFireOnMesh(rayPoint, rayVector, bestAnswer, pickTol, out rayFireHit, out intPoint,
+                               out intNormal, out faceIndex);
             if (rayFireHit)
             {
                 double rayHitParameter;
@@ -867,7 +867,7 @@ namespace Teltazo.VPGATopLevelObjects
                 int runner = 0;
                 for (int j = 0, loopTo = faceVertexCounts.Size - 1; j <= loopTo; j++)
                 {
-                    if (IwAObject.TestFlagStatic(mbs[j], ListNodeBitFlags.BFFaceHidden))
+                    if (IwAObject.TestFlagStatic(mbs[j], ListNodeBitFlags.HideBitFlag))
                     {
                         // Not Drawn so skip to next face.
                         runner += faceVertexCounts[j];
@@ -941,7 +941,7 @@ namespace Teltazo.VPGATopLevelObjects
             var mesh = this.Mesh;
             foreach (var faceID in faceIDs)
             {
-                mesh.FaceBitFlags[faceID] = ListNodeBitFlags.None;
+                mesh.FaceBitFlags[faceID] = ListNodeBitFlags.NoBits;
             }
             // The box is recalculated because previously hidden faces may extend the extents.
             mesh.GetOrCalculateBoundingBox(true, true);
@@ -968,7 +968,7 @@ namespace Teltazo.VPGATopLevelObjects
             var mesh = this.Mesh;
             foreach (var faceID in faceIDs)
             {
-                mesh.FaceBitFlags[faceID - 1] = ListNodeBitFlags.None;
+                mesh.FaceBitFlags[faceID - 1] = ListNodeBitFlags.NoBits;
             }
 
         }
@@ -980,7 +980,7 @@ namespace Teltazo.VPGATopLevelObjects
             var mesh = this.Mesh;
             foreach (var faceID in faceIDs)
             {
-                mesh.FaceBitFlags[faceID] = IwAObject.SetFlagStatic(mesh.FaceBitFlags[faceID], ListNodeBitFlags.BFFaceHidden);
+                mesh.FaceBitFlags[faceID] = IwAObject.SetFlagStatic(mesh.FaceBitFlags[faceID], ListNodeBitFlags.HideBitFlag);
             }
 
         }
@@ -992,7 +992,7 @@ namespace Teltazo.VPGATopLevelObjects
             var mesh = this.Mesh;
             foreach (var faceID in faceIDs)
             {
-                mesh.FaceBitFlags[faceID - 1] = IwAObject.SetFlagStatic(mesh.FaceBitFlags[faceID - 1], ListNodeBitFlags.BFFaceHidden);
+                mesh.FaceBitFlags[faceID - 1] = IwAObject.SetFlagStatic(mesh.FaceBitFlags[faceID - 1], ListNodeBitFlags.HideBitFlag);
             }
 
         }
@@ -1007,7 +1007,7 @@ namespace Teltazo.VPGATopLevelObjects
             bool vertexFound = false;
             // With the vertex filter, visible face-group objects are tested first. Any hit there
             // wins and the mesh itself is not picked.
-            if (subObjFilter.HasFlag(IwSubObjectFilterType.VertexFilter))
+            if (subObjFilter.HasFlag(IwSubObjectFilterType.Vertex))
             {
                 // This assumes the parent is a MeshContainerCmd.
                 var ffgObjects = (this.Parent as MeshContainerCmd).GetAllVisibleMeshFaceGroupObjects();
@@ -1015,7 +1015,7 @@ namespace Teltazo.VPGATopLevelObjects
                 {
                     if (ffgo.IsNodeSelectable && ffgo.IsNodeVisible && ffgo.Parent.IsNodeVisible)
                     {
-                        if (ffgo.Pick(IwSubObjectFilterType.AllFilter, x, y))
+                        if (ffgo.Pick(IwSubObjectFilterType.AllSubObjectTypes, x, y))
                             vertexFound = true;
                     }
                 }
@@ -1050,19 +1050,19 @@ namespace Teltazo.VPGATopLevelObjects
         /// </summary>
         public override void UpdateMeshes()
         {
-            if (!IsValid(ValidationTypes.ScreenMeshPoint) && Mesh != null)
+            if (!IsValid(ValidationTypes.WireGraphics) && Mesh != null)
             {
                 var extent = Mesh.GetOrCalculateBoundingBox(true, true);
                 LocalBoundingBox = extent;
                 // Rebuilding the graphics mesh also resets the local bounding box from the
                 // vertices.
-                CreateGraphicsMesh(MeshTypes.FSP, Mesh);
+                CreateGraphicsMesh(MeshTypes.TriangularMesh, Mesh);
             }
 
-            if (!IsValid(ValidationTypes.CrossSectionMesh) && Mesh != null)
+            if (!IsValid(ValidationTypes.CrossSection) && Mesh != null)
             {
-                CreateCrossSectionMesh(MeshTypes.FSP, Mesh);
-                Validate(ValidationTypes.CrossSectionMesh);
+                CreateCrossSectionMesh(MeshTypes.TriangularMesh, Mesh);
+                Validate(ValidationTypes.CrossSection);
             }
 
             // Mesh is dereferenced here without the null check used above.
@@ -1075,8 +1075,8 @@ namespace Teltazo.VPGATopLevelObjects
             }
             AbsExecutive.IdsToUpdate = new HashSet<int>(faceIds);
 
-            Validate(ValidationTypes.ScreenMeshPoint);
-            Validate(ValidationTypes.MeshAll | ValidationTypes.ObjectExtents | ValidationTypes.WorldExtents);
+            Validate(ValidationTypes.WireGraphics);
+            Validate(ValidationTypes.MeshGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry);
         }
 
         public VPGAMeshFaceGroupObject GetFaceGroupObjectOfFaceGroup(MeshFaceGroup faceGroup)
@@ -1105,7 +1105,7 @@ namespace Teltazo.VPGATopLevelObjects
                     if (faceGroupObject != null)
                     {
                         hit.hitNode = faceGroupObject;
-                        hit.hitNode.Invalidate(ValidationTypes.ScreenEdge);
+                        hit.hitNode.Invalidate(ValidationTypes.WireGraphics);
                         hit.hitSubObject = faceGroup;
                         // The group object is addressed as a whole, so its sub-cache index resets
                         // to 0.
@@ -1119,7 +1119,7 @@ namespace Teltazo.VPGATopLevelObjects
         /// Repaints stay disabled for the whole update and are re-enabled in finally even if a step
         /// throws, so partial cursor state never triggers a redraw.
         /// </summary>
-        public override void SetSubObjectUnderCursor(IIdentifiable subObject, SelectionHit? hit, TopologyType selectionFilter = default)
+        public override void SetSubObjectUnderCursor(IIdentifiable subObject, SelectionHit? hit = null, TopologyType selectionFilter = default)
         {
             GlobalCore.RepaintAllViewsDisabled = true;
             try
@@ -1129,7 +1129,7 @@ namespace Teltazo.VPGATopLevelObjects
                 // object's cursor lists stay cleared.
                 if (hit.HasValue && hit.Value.hitNode != this)
                 {
-                    hit.Value.hitNode.Invalidate(ValidationTypes.ScreenEdge);
+                    hit.Value.hitNode.Invalidate(ValidationTypes.WireGraphics);
                     Global.HitUnderMouse = hit.Value;
                     GlobalCore.UICallback.RefreshObjectViewerSelections();
                     return;
@@ -1150,7 +1150,7 @@ namespace Teltazo.VPGATopLevelObjects
                     SubObjectsUnderCursorPerHit.Add(1);
                 }
                 InvalidateSubObjsUnderCursor();
-                Invalidate(ValidationTypes.ScreenEdge);
+                Invalidate(ValidationTypes.WireGraphics);
                 GlobalCore.UICallback.RefreshObjectViewerSelections();
             }
             finally
@@ -1169,12 +1169,12 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 case SubObjectOptions.SelectAnyAnalytic:
                 case SubObjectOptions.SelectGroup:
-                case SubObjectOptions.SmoothArea:
+                case SubObjectOptions.SelectByAngle:
                 case SubObjectOptions.SelectPlane:
                 case SubObjectOptions.SelectCylinder:
                 case SubObjectOptions.SelectCone:
                 case SubObjectOptions.SelectSphere:
-                case SubObjectOptions.Faces:
+                case SubObjectOptions.SelectElement:
                     return true;
                 default:
                     return false;
@@ -1190,7 +1190,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
             var subObjects = new IwTArray<IIdentifiable>();
             double ringScale = 1.0;
-            if (selectionFilter == TopologyType.Mesh)
+            if (selectionFilter == TopologyType.Object)
             {
                 return subObjects;
             }
@@ -1249,7 +1249,7 @@ namespace Teltazo.VPGATopLevelObjects
                         }
                     }
                 }
-                else if (filterOptions == SubObjectOptions.ConnectedFaces)
+                else if (filterOptions == SubObjectOptions.SelectGroup)
                 {
                     var seedFaces = new IwTArray<int>();
                     seedFaces.Add(face.Index);
@@ -1362,7 +1362,7 @@ namespace Teltazo.VPGATopLevelObjects
                         }
                     }
                 }
-                else if (filterOptions == SubObjectOptions.SmoothArea)
+                else if (filterOptions == SubObjectOptions.SelectByAngle)
                 {
                     // Above 1 the face-angle factor grows at a third of the rate. An adjustment of
                     // 2.5 gives 1.5, while the area angle still scales by the full 2.5.
@@ -1521,11 +1521,11 @@ namespace Teltazo.VPGATopLevelObjects
         {
             ClearSubObjectsUnderCursor(false, true);
             _ = Mesh.VertexCurvaturesMinK;
-            Invalidate(ValidationTypes.ScreenEdge);
+            Invalidate(ValidationTypes.WireGraphics);
             var subObject = hit.GetHitSubObject();
             // At whole-mesh level the sub-object is dropped, so the hover refers to the object
             // alone.
-            if (selectionFilter == TopologyType.Mesh)
+            if (selectionFilter == TopologyType.Object)
             {
                 hit.hitSubObject = null;
                 Global.HitUnderMouse = hit;
@@ -1534,7 +1534,7 @@ namespace Teltazo.VPGATopLevelObjects
             if (hit.hitNode != this)
             {
                 hit.hitNode.SetSubObjectUnderCursor(subObject, hit, selectionFilter);
-                hit.hitNode.Invalidate(ValidationTypes.ScreenEdge);
+                hit.hitNode.Invalidate(ValidationTypes.WireGraphics);
                 return;
             }
 
@@ -1560,8 +1560,8 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 return;
             }
-            SetShadedMeshAttributes(MeshTypes.FSP);
-            SetScreenSpaceEdgeMeshAttributes(MeshTypes.FSP);
+            SetShadedMeshAttributes(MeshTypes.TriangularMesh);
+            SetScreenSpaceEdgeMeshAttributes(MeshTypes.TriangularMesh);
         }
 
         public void ForceFullUpdate()
@@ -1603,7 +1603,7 @@ namespace Teltazo.VPGATopLevelObjects
         public override bool GetCachesToPick(out ScreenSpaceEdgeGCM staticEdgeGCM, out ScreenSpacePointGCM staticPointGCM, out ShadedGraphicsCacheMesh staticGcmToPick,
                                              out ScreenSpaceEdgeGCM dynamicEdgeGCM, out ScreenSpacePointGCM dynamicPointGCM, out ShadedGraphicsCacheMesh dynamicGcmToPick)
         {
-            var meshColl = GetMeshCollection(MeshTypes.FSP);
+            var meshColl = GetMeshCollection(MeshTypes.TriangularMesh);
             dynamicEdgeGCM = null;
             dynamicPointGCM = null;
             dynamicGcmToPick = null;
@@ -1748,7 +1748,7 @@ namespace Teltazo.VPGATopLevelObjects
         /// </summary>
         public IwTArray<CacheFaceIntersectionSegment> CreateCrossSectionCurves(IwVector3d planeNormal, IwVector3d planeOrigin)
         {
-            var shadedMesh = GetMeshCollection(MeshTypes.FSP).ShadedMeshGCM;
+            var shadedMesh = GetMeshCollection(MeshTypes.TriangularMesh).ShadedMeshGCM;
             lock (shadedMesh)
             {
                 if (shadedMesh.CacheTree == null)
@@ -1759,7 +1759,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             var planeVectors = new IwVector3d[] { planeNormal };
             var solutions = new IwSolutionArray(8);
-            var solver = new IwGraphicsCacheSolver(IwSolverOperationType.FacePlaneIntersection, IwSolutionRequestedType.AllSolutions, Mesh.Tolerance, 0, planeVectors, solutions);
+            var solver = new IwGraphicsCacheSolver(IwSolverOperationType.PlaneIntersect, IwSolutionRequestedType.All, Mesh.Tolerance, 0, planeVectors, solutions);
             var localSolver = new IwGCLSPointFace(solver, false);
             // The solver collects segments into this array. It is detached before returning so
             // that the solver keeps no reference to the result.
@@ -1835,14 +1835,14 @@ namespace Teltazo.VPGATopLevelObjects
                 // t runs from 0 to 1 across the points, so the profile is sampled evenly by index
                 // rather than by arc length.
                 double t = i * 1.0 / (pnts.Size - 1);
-                profileCurve.EvaluatePoint(t, ref profilePoint);
+                profileCurve.EvaluatePoint(t, out profilePoint);
                 double width = profilePoint.y;
 
                 IwVector3d side = default;
                 var tangent = pnts[i + 1] - pnts[i];
                 // The side direction is perpendicular to both the surface normal and the stroke
                 // tangent, so the ribbon lies flat on the surface.
-                norms[i].CrossProduct(tangent, ref side);
+                norms[i].CrossProduct(tangent, out side);
                 side.Unitize();
 
                 IwVector3d left = pnts[i] + 10.0 * width * scaleFactor * side + 3.0 * scaleFactor * norms[i];
@@ -1895,8 +1895,8 @@ namespace Teltazo.VPGATopLevelObjects
             int faceIndex = 0;
             for (int i = 0; i < knots.Size; i++)
             {
-                curve.EvaluatePoint(knots[i], ref curvePoint);
-                mesh.ClosestPointFindFace(curvePoint, tolerance, null, ref found, ref meshPoint, ref distance, ref faceIndex);
+                curve.EvaluatePoint(knots[i], out curvePoint);
+                mesh.ClosestPointFindFace(curvePoint, tolerance, null, out found, out meshPoint, out distance, out faceIndex);
                 if (found)
                 {
                     var normal = mesh.ComputeFaceNormal(faceIndex);
@@ -2136,7 +2136,7 @@ namespace Teltazo.VPGATopLevelObjects
                     gcmEdges.Mapper.SetMapping(mypolys[m / 2], m / 2);
                 }
 
-                gcmEdges.GenerateMesh(BuiltInVulkanEffects.Lines);
+                gcmEdges.GenerateMesh(BuiltInVulkanEffects.RoundedLine);
             }
 
             var meshVertices = new IwTArray<IwVector3f>();
@@ -2201,7 +2201,7 @@ namespace Teltazo.VPGATopLevelObjects
                     {
                         var i = idxs[fidx];
                         // Hidden faces produce no triangles and no mapper entries.
-                        if (mbs[i].HasFlag(ListNodeBitFlags.BFFaceHidden))
+                        if (mbs[i].HasFlag(ListNodeBitFlags.HideBitFlag))
                         {
                             continue;
                         }
@@ -2254,7 +2254,7 @@ namespace Teltazo.VPGATopLevelObjects
                                     {
                                         IwVector3d p1 = vertexPoints[fvi[start + v]];
                                         IwPolyVertex pv = null;
-                                        brep.MakeStandalonePolyVertex(p1, brep.Tolerance, ref pv);
+                                        brep.MakeStandalonePolyVertex(p1, brep.Tolerance, out pv);
 
                                         map.Add(pv, start + v);
                                         polyvs.Add(pv);
@@ -2262,7 +2262,7 @@ namespace Teltazo.VPGATopLevelObjects
 
                                     var shell = brep.CreateEmptyShell();
                                     IwPolyFace polygon = null;
-                                    brep.CreateNGonFromVertices(shell, polyvs, null, null, ref polygon);
+                                    brep.CreateNGonFromVertices(shell, polyvs, null, null, out polygon);
                                     polygon.GetNormal(true);
 
                                     var pEdges = new Dictionary<IwPolyEdge, IwPolyEdge>();
@@ -2352,7 +2352,7 @@ namespace Teltazo.VPGATopLevelObjects
             // from all vertices, hidden ones included.
             AssignMeshCollection(hMeshToCreate, shadedCacheMesh, gcmEdges, gcmPoints, screenEdgeGCMx, shadedCacheMeshx);
             LocalBoundingBox = newLocalBox;
-            SetShadedMeshAttributes(MeshTypes.FSP);
+            SetShadedMeshAttributes(MeshTypes.TriangularMesh);
         }
 
         /// <summary>
@@ -2460,7 +2460,7 @@ namespace Teltazo.VPGATopLevelObjects
                     gcmEdges.Mapper.SetMapping(mypolys[m / 2], m / 2);
                 }
 
-                gcmEdges.GenerateMesh(BuiltInVulkanEffects.Lines);
+                gcmEdges.GenerateMesh(BuiltInVulkanEffects.RoundedLine);
 
             }
 
@@ -2529,7 +2529,7 @@ namespace Teltazo.VPGATopLevelObjects
                     for (int fidx = 0; fidx < idxs.Size; fidx++)
                     {
                         var i = idxs[fidx];
-                        if (mbs[i].HasFlag(ListNodeBitFlags.BFFaceHidden))
+                        if (mbs[i].HasFlag(ListNodeBitFlags.HideBitFlag))
                         {
                             // Hidden faces still advance runner by their corner count, keeping
                             // later faces aligned with the index arrays.
@@ -2715,14 +2715,14 @@ namespace Teltazo.VPGATopLevelObjects
                                         {
                                             IwVector3d pi = vertexPoints[ipts[runner]];
                                             IwPolyVertex pvx = null;
-                                            brep.MakeStandalonePolyVertex(pi, brep.Tolerance, ref pvx);
+                                            brep.MakeStandalonePolyVertex(pi, brep.Tolerance, out pvx);
                                             map.Add(pvx, runner);
                                             polyvs.Add(pvx);
                                             runner++;
                                         }
 
                                         var shell = brep.CreateEmptyShell();
-                                        brep.CreateNGonFromVertices(shell, polyvs, null, null, ref polygon);
+                                        brep.CreateNGonFromVertices(shell, polyvs, null, null, out polygon);
                                         var normal = polygon.GetNormal(true);
 
 
@@ -2846,7 +2846,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             AssignMeshCollection(hMeshToCreate, shadedCacheMesh, gcmEdges, gcmPoints, screenEdgeGCMx, shadedCacheMeshx);
             LocalBoundingBox = newLocalBox;
-            SetShadedMeshAttributes(MeshTypes.FSP);
+            SetShadedMeshAttributes(MeshTypes.TriangularMesh);
         }
 
         /// <summary>
@@ -2907,7 +2907,7 @@ namespace Teltazo.VPGATopLevelObjects
             for (var i = 0; i < fvsize; i++)
             {
                 // Hidden faces advance runner by their vertex count and emit nothing.
-                if (mbs[i].HasFlag(ListNodeBitFlags.BFFaceHidden))
+                if (mbs[i].HasFlag(ListNodeBitFlags.HideBitFlag))
                 {
                     if (fvcV[i] == 3)
                     {
@@ -2973,7 +2973,7 @@ namespace Teltazo.VPGATopLevelObjects
                                 IwVector3f temp = glvertices[index];
                                 var v = new IwVector3d(temp.x, temp.y, temp.z);
                                 IwPolyVertex vertex = null;
-                                brep.MakeStandalonePolyVertex(v, brep.Tolerance, ref vertex);
+                                brep.MakeStandalonePolyVertex(v, brep.Tolerance, out vertex);
                                 // map holds mesh vertex indices directly here, so triangle corners
                                 // index the shared vertex arrays.
                                 map.Add(vertex, fvi[runner]);
@@ -2982,7 +2982,7 @@ namespace Teltazo.VPGATopLevelObjects
                             }
 
                             var shell = brep.CreateEmptyShell();
-                            brep.CreateNGonFromVertices(shell, polyvs, null, null, ref polygon);
+                            brep.CreateNGonFromVertices(shell, polyvs, null, null, out polygon);
                             polygon.GetNormal(true);
                             var pEdges = new Dictionary<IwPolyEdge, IwPolyEdge>();
 

@@ -84,7 +84,7 @@ public class VPGAMeshSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
     /// the cursor unchanged. The hit is passed by ref, so FindAllSubObjectsUnderCursor may change
     /// it before it is stored together with the ids.
     /// </summary>
-    public override void AddMoreSubObjectsUnderCursor(IIdentifiable idObj, SelectionHit hit, TopologyType selectionFilter, bool chooseLoopOrRing, bool facesWereSelected, bool mouseDown, double adjustmentFactor)
+    public override void AddMoreSubObjectsUnderCursor(IIdentifiable idObj, SelectionHit hit, TopologyType selectionFilter, bool chooseLoopOrRing, bool facesWereSelected, bool mouseDown = false, double adjustmentFactor = 1)
     {
         if (hit.hitNode != GeomObject)
             return;
@@ -321,7 +321,7 @@ public class VPGAMeshSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                     }
                     if (!MouseDoubleClicking)
                     {
-                        GeomObject.Invalidate(ValidationTypes.ObjectMaskedInvalidations);
+                        GeomObject.Invalidate(ValidationTypes.None);
                         Global.RepaintAllViews();
                     }
                 }
@@ -342,7 +342,7 @@ public class VPGAMeshSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                 if (GeomObject.HaveSubObjectsUnderCursor(true))
                 {
                     GeomObject.ClearSubObjectsUnderCursor();
-                    GeomObject.Invalidate(ValidationTypes.ObjectMaskedInvalidations);
+                    GeomObject.Invalidate(ValidationTypes.None);
                     Global.RepaintAllViews();
                 }
                 ClearSelection();
@@ -372,12 +372,12 @@ public class VPGAMeshSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                 if (meshFaceGroupObject is not null)
                 {
                     meshFaceGroupObject.BrepExec!.ClearSelection();
-                    meshFaceGroupObject.Invalidate(ValidationTypes.ObjectMaskedInvalidations);
+                    meshFaceGroupObject.Invalidate(ValidationTypes.None);
                 }
             }
         }
         MeshExec!.ClearSelection();
-        MeshObject.Invalidate(ValidationTypes.ObjectMaskedInvalidations);
+        MeshObject.Invalidate(ValidationTypes.None);
     }
     public override void MouseUp(object? sender, IwMouseData mData)
     {
@@ -457,7 +457,7 @@ public class VPGAMeshSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
             if (AddedGeometryOnMouseDown)
             {
                 AddedGeometryOnMouseDown = false;
-                GeomObject!.Invalidate(ValidationTypes.ObjectMaskedInvalidations);
+                GeomObject!.Invalidate(ValidationTypes.None);
                 Global.RepaintAllViews();
                 return;
             }
@@ -560,9 +560,9 @@ public class VPGAMeshSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                             AbstractBrepSelection? brepSel = AbstractBrepSelection.CreateSelection(meshFaceGroupObject.BrepExec!, objUnderCursorInFaceGroup as IIdentifiable);
                             meshFaceGroupObject.BrepExec!.CurrentSelection = brepSel;
                         }
-                        meshFaceGroupObject.Invalidate(ValidationTypes.ObjectMaskedInvalidations);
+                        meshFaceGroupObject.Invalidate(ValidationTypes.None);
                     }
-                    MeshObject.Invalidate(ValidationTypes.ObjectMaskedInvalidations);
+                    MeshObject.Invalidate(ValidationTypes.None);
                 }
                 else
                 {
@@ -572,7 +572,7 @@ public class VPGAMeshSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                         VPGAMeshFaceGroupObject meshFaceGroupObject = (iwAObject as VPGAMeshFaceGroupObject)!;
                         MeshFaceGroup meshFaceGroup = meshFaceGroupObject.GetMeshFaceGroup();
                         meshFaceGroupSelection!.Add(meshFaceGroup.UniqueId);
-                        meshFaceGroupObject.Invalidate(ValidationTypes.ObjectMaskedInvalidations);
+                        meshFaceGroupObject.Invalidate(ValidationTypes.None);
                         HashSet<IwAObject>? objsInFaceGroup = meshFaceGroupObject.GetSubObjectsUnderCursor<IwAObject>();
                         if (objsInFaceGroup != null && objsInFaceGroup.Count > 0)
                         {
@@ -581,10 +581,10 @@ public class VPGAMeshSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                             AbstractBrepSelection? brepSel = AbstractBrepSelection.CreateSelection(meshFaceGroupObject.BrepExec!, objUnderCursorInFaceGroup as IIdentifiable);
                             meshFaceGroupObject.BrepExec!.CurrentSelection = brepSel;
                         }
-                        meshFaceGroupObject.Invalidate(ValidationTypes.ObjectMaskedInvalidations);
+                        meshFaceGroupObject.Invalidate(ValidationTypes.None);
                     }
                     MeshExec!.CurrentSelection = meshFaceGroupSelection;
-                    MeshObject.Invalidate(ValidationTypes.ObjectMaskedInvalidations);
+                    MeshObject.Invalidate(ValidationTypes.None);
                 }
             }
             else
@@ -606,7 +606,7 @@ public class VPGAMeshSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                         {
                             ptsToToggle.Add(pt - 1);
                         }
-                        if (ActiveFilterOptions != SubObjectOptions.VerticesOnly)
+                        if (ActiveFilterOptions != SubObjectOptions.None)
                         {
                             MeshObject.Mesh.FillInteriorHoles(ptsToToggle, MeshObject.SelectionFillHoleSize);
                             MeshObject.Mesh.RemoveExteriorLoops(ptsToToggle, MeshObject.StepBackRings);
@@ -788,7 +788,7 @@ public class VPGAMeshSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                     sTF = ActiveSelectionFilter;
                 }
                 // In automatic mode, painting picks the type that is already selected.
-                if (UsePaintSelection && ActiveSelectionFilter == TopologyType.Automatic)
+                if (UsePaintSelection && ActiveSelectionFilter == TopologyType.Unknown)
                 {
                     sTF = GetSubObjectTypeFromCurrentSelection(GeomObject);
                 }
@@ -852,7 +852,7 @@ public class VPGAMeshSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                             }
                             else if (ContinuousSelectionMode)
                             {
-                                TopologyType type = TopologyType.AdjacentFaces;
+                                TopologyType type = TopologyType.Face;
                                 {
                                     TopologyType typeS = GeomObject.AbsExecutive!.GetSubObjectTypeOfIIdentifiable(idObj);
                                     if (typeS == TopologyType.Face)
@@ -861,8 +861,8 @@ public class VPGAMeshSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                                         type = TopologyType.Face;
                                     if (typeS == TopologyType.Edge)
                                         type = TopologyType.Edge;
-                                    if (typeS == TopologyType.Loop)
-                                        type = TopologyType.Loop;
+                                    if (typeS == TopologyType.Edge)
+                                        type = TopologyType.Edge;
                                 }
                                 // Continuous selection gives up when the hit's type differs from
                                 // the current selection, so a stroke does not mix kinds.
@@ -960,7 +960,7 @@ public class VPGAMeshSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                         }
                     }
 
-                    GeomObject.Invalidate(ValidationTypes.ObjectMaskedInvalidations);
+                    GeomObject.Invalidate(ValidationTypes.None);
                 }
                 else
                 {
@@ -995,7 +995,7 @@ public class VPGAMeshSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                     }
                 IwAxis2Placement instanceTransform = new IwAxis2Placement(false);
                 UpdateTransform(transform, transform, instanceTransform);
-                GeomObject.Invalidate(ValidationTypes.AnyChange);
+                GeomObject.Invalidate(ValidationTypes.All);
                 Global.RepaintAllViews();
                 transform = IwAxis2Placement.Identity;
             }
@@ -1011,7 +1011,7 @@ public class VPGAMeshSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
         UpdateTransform(transform, transform, GeomObject.AbsExecutive!.CurrentSelection.FirstObjectTransform);
         transform = IwAxis2Placement.Identity;
         EndTransform();
-        GeomObject.Invalidate(ValidationTypes.AnyChange);
+        GeomObject.Invalidate(ValidationTypes.All);
     }
     public override string[] GetCommandModeHelp()
     {

@@ -62,7 +62,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
             //this routine will automatically return the default status string if the mouse is over a brep
             //but not in brep edit mode, or object selection mode
-            if (Global.OpenContext is null || Global.OpenContext.ObjectExec?.ActiveSelectionFilter != SolidsSharp.Core.TopologyType.SubObjectSelectionModeActive)
+            if (Global.OpenContext is null || Global.OpenContext.ObjectExec?.ActiveSelectionFilter != SolidsSharp.Core.TopologyType.AllSubObjects)
             {
                 var selection = AbsExecutive?.CurrentSelection as AbstractBrepSelection;
                 if (selection is not null && selection.GetSelectionCount() > 0)
@@ -173,13 +173,13 @@ namespace Teltazo.VPGATopLevelObjects
         /// </summary>
         public void UpdateMeshesInternal()
         {
-            if (!IsValid(ValidationTypes.Cacheable))
-                Invalidate(ValidationTypes.VPGABrepObjectFlags | ValidationTypes.ShadedMeshUpdated);
+            if (!IsValid(ValidationTypes.AllGraphics))
+                Invalidate(ValidationTypes.None | ValidationTypes.MeshGraphics);
 
             if (ObjectBeingReferenced == null)
                 return;
 
-            MeshCollection meshCollection = ObjectBeingReferenced.GetMeshCollection(MeshTypes.StaticMesh);
+            MeshCollection meshCollection = ObjectBeingReferenced.GetMeshCollection(MeshTypes.StaticSubDMesh);
 
             if (meshCollection == null)
             {
@@ -201,7 +201,7 @@ namespace Teltazo.VPGATopLevelObjects
                     IwAssert.Fails();
             }
 
-            var alreadyHaveShadedMesh = GetMeshCollection(MeshTypes.StaticMesh);
+            var alreadyHaveShadedMesh = GetMeshCollection(MeshTypes.StaticSubDMesh);
             if (alreadyHaveShadedMesh != null)
             {
                 var shadedMeshGCM = alreadyHaveShadedMesh.ShadedMeshGCM;
@@ -251,7 +251,7 @@ namespace Teltazo.VPGATopLevelObjects
                     newAuxEdges = new ScreenSpaceEdgeGCM(auxEdges, edges.BaseColor, edges.CacheType, IsNodeVisible);
                 }
 
-                AssignMeshCollection(MeshTypes.StaticMesh, newStaticMesh, newEdges, newPoints, newAuxEdges, newAuxShadedMesh);
+                AssignMeshCollection(MeshTypes.StaticSubDMesh, newStaticMesh, newEdges, newPoints, newAuxEdges, newAuxShadedMesh);
             }
 
             // Primitives are cleared before copying so repeated rebuilds do not stack duplicate
@@ -272,7 +272,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             // Forces SetAllMeshesAttributes to reapply selection and highlight colors to the new
             // caches.
-            Invalidate(ValidationTypes.Display);
+            Invalidate(ValidationTypes.AllGraphics);
         }
 
         public override void Render(Viewport viewport)
@@ -320,12 +320,12 @@ namespace Teltazo.VPGATopLevelObjects
 
             var selected = false;
             // Object & subobject selection
-            if (Global.OpenContext.ObjectExec.ActiveSelectionFilter == SolidsSharp.Core.TopologyType.SubObjectSelectionModeActive && Global.OpenContext.ObjectExec.IsObjectSelected(this) && this != Global.OpenContext.GraphicObjContainer.EditObject)
+            if (Global.OpenContext.ObjectExec.ActiveSelectionFilter == SolidsSharp.Core.TopologyType.AllSubObjects && Global.OpenContext.ObjectExec.IsObjectSelected(this) && this != Global.OpenContext.GraphicObjContainer.EditObject)
                 selected = true;
 
             var objectUnderCursor = false;
             if (Global.IsObjectViewerNodeOrAncestorUnderMouse(this) ||
-                (Global.OpenContext.ObjectExec.ActiveSelectionFilter == SolidsSharp.Core.TopologyType.SubObjectSelectionModeActive &&
+                (Global.OpenContext.ObjectExec.ActiveSelectionFilter == SolidsSharp.Core.TopologyType.AllSubObjects &&
                 Global.IsObjectOrAncestorUnderMouse(this))
             )
             {
@@ -367,7 +367,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             var selected = false;
             // Object & subobject selection
-            if (Global.OpenContext.ObjectExec.ActiveSelectionFilter == SolidsSharp.Core.TopologyType.SubObjectSelectionModeActive && Global.OpenContext.ObjectExec.IsObjectSelected(this) && this != Global.OpenContext.GraphicObjContainer.EditObject)
+            if (Global.OpenContext.ObjectExec.ActiveSelectionFilter == SolidsSharp.Core.TopologyType.AllSubObjects && Global.OpenContext.ObjectExec.IsObjectSelected(this) && this != Global.OpenContext.GraphicObjContainer.EditObject)
                 selected = true;
 
             var brepObject = ObjectBeingReferenced as VPGABrepObject;
@@ -385,12 +385,12 @@ namespace Teltazo.VPGATopLevelObjects
 
             var selected = false;
             // Object & subobject selection
-            if (Global.OpenContext.ObjectExec.ActiveSelectionFilter == SolidsSharp.Core.TopologyType.SubObjectSelectionModeActive && Global.OpenContext.ObjectExec.IsObjectSelected(this) && this != Global.OpenContext.GraphicObjContainer.EditObject)
+            if (Global.OpenContext.ObjectExec.ActiveSelectionFilter == SolidsSharp.Core.TopologyType.AllSubObjects && Global.OpenContext.ObjectExec.IsObjectSelected(this) && this != Global.OpenContext.GraphicObjContainer.EditObject)
                 selected = true;
 
             var objectUnderCursor = false;
             if (Global.IsObjectViewerNodeOrAncestorUnderMouse(this) ||
-                (Global.OpenContext.ObjectExec.ActiveSelectionFilter == SolidsSharp.Core.TopologyType.SubObjectSelectionModeActive &&
+                (Global.OpenContext.ObjectExec.ActiveSelectionFilter == SolidsSharp.Core.TopologyType.AllSubObjects &&
                 Global.IsObjectOrAncestorUnderMouse(this))
             )
             {
@@ -435,18 +435,18 @@ namespace Teltazo.VPGATopLevelObjects
             if (Global.DynamicViewingModeActive)
                 return;
 
-            if (IsValid(ValidationTypes.Display))
+            if (IsValid(ValidationTypes.AllGraphics))
                 return;
 
-            SetScreenSpaceEdgeMeshAttributes(MeshTypes.StaticMesh);
-            SetScreenSpaceVertexMeshAttributes(MeshTypes.StaticMesh);
-            SetShadedMeshAttributes(MeshTypes.StaticMesh);
+            SetScreenSpaceEdgeMeshAttributes(MeshTypes.StaticSubDMesh);
+            SetScreenSpaceVertexMeshAttributes(MeshTypes.StaticSubDMesh);
+            SetShadedMeshAttributes(MeshTypes.StaticSubDMesh);
 
-            SetScreenSpaceEdgeMeshAttributes(MeshTypes.AuxiliaryMesh);
-            SetScreenSpaceVertexMeshAttributes(MeshTypes.AuxiliaryMesh);
-            SetShadedMeshAttributes(MeshTypes.AuxiliaryMesh);
+            SetScreenSpaceEdgeMeshAttributes(MeshTypes.DynamicSubDMesh);
+            SetScreenSpaceVertexMeshAttributes(MeshTypes.DynamicSubDMesh);
+            SetShadedMeshAttributes(MeshTypes.DynamicSubDMesh);
 
-            Validate(ValidationTypes.Display);
+            Validate(ValidationTypes.AllGraphics);
         }
 
         /// <summary>
@@ -489,7 +489,7 @@ namespace Teltazo.VPGATopLevelObjects
             // Caches are rebuilt first so picking sees the same meshes as rendering; no dynamic
             // caches exist, and the method always returns false.
             UpdateMeshesInternal();
-            var staticCollection = GetMeshCollection(MeshTypes.StaticMesh);
+            var staticCollection = GetMeshCollection(MeshTypes.StaticSubDMesh);
             staticEdgeGCM = staticCollection?.ScreenMeshEdgeGCM;
             staticPointGCM = staticCollection?.ScreenMeshPointGCM;
             staticGcmToPick = staticCollection?.ShadedMeshGCM;

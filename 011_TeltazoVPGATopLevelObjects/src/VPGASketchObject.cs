@@ -11,6 +11,7 @@ using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Surface;
 using Teltazo.SketchingKernel;
+using IwSketchEdgeType = Teltazo.SolidsSharp.Sketch.IwSketchEdgeType;
 using Teltazo.OpenGL;
 using Avalonia;
 using Avalonia.Controls;
@@ -115,7 +116,7 @@ namespace Teltazo.VPGATopLevelObjects
           edge.IsVisible = false;
           }
         }
-      Sketch.SnapPointToEdgeOrVertex(sketchPlanePnt, tol, ref snappedVtx, ref snappedEdge, ref snappedPoint, ref snappedParam);
+      Sketch.SnapPointToEdgeOrVertex(sketchPlanePnt, tol, out snappedVtx, out snappedEdge, out snappedPoint, out snappedParam);
       if (optVert != null)
         {
         IwTArray<IwSketchEdge> incidentEdges = optVert.Edges;
@@ -189,13 +190,13 @@ namespace Teltazo.VPGATopLevelObjects
         }
       }
 
-    public IwVector3d ProjectPointToSketchPlane(IwVector3d point, bool projectToLocalSpace)
+    public IwVector3d ProjectPointToSketchPlane(IwVector3d point, bool projectToLocalSpace = true)
       {
       IwAxis2Placement sketchPlane = Sketch.SketchPlane;
       IwAxis2Placement worldToSketchPlane = sketchPlane.Invert();
 
       IwVector3d pointInSkPlane = default;
-      IwGeometryUtilities.PointProjectToPlane(point, sketchPlane.Origin, sketchPlane.ZAxis, ref pointInSkPlane);
+      IwGeometryUtilities.PointProjectToPlane(point, sketchPlane.Origin, sketchPlane.ZAxis, out pointInSkPlane);
       if (projectToLocalSpace == true)
         {
         pointInSkPlane = worldToSketchPlane.TransformPoint(pointInSkPlane);
@@ -228,13 +229,13 @@ namespace Teltazo.VPGATopLevelObjects
       return projCrv;
       }
 
-    public IwCurve ProjectCurveToSketchPlane(IwCurve curve, bool projectToLocalSpace)
+    public IwCurve ProjectCurveToSketchPlane(IwCurve curve, bool projectToLocalSpace = true)
       {
       IwAxis2Placement sketchPlane = Sketch.SketchPlane;
       IwAxis2Placement worldToSketchPlane = sketchPlane.Invert();
 
       IwCurve projectedCrv;
-      curve.CreatePlaneProjection(IwProjectionType.ParallelToSketchPlane, sketchPlane.Origin, sketchPlane.ZAxis, sketchPlane.ZAxis, out projectedCrv);
+      curve.CreatePlaneProjection(IwProjectionType.Parallel, sketchPlane.Origin, sketchPlane.ZAxis, sketchPlane.ZAxis, out projectedCrv);
 
       if (projectedCrv == null)
         {
@@ -257,7 +258,7 @@ namespace Teltazo.VPGATopLevelObjects
       {
       // After undo, the gizmo is realigned to the restored selection.
       AbsExecutive.Undo(CommandStack.StackChangeType.MoveBack);
-      Invalidate(ValidationTypes.AllGraphicsValidationFlags);
+      Invalidate(ValidationTypes.AllGraphics);
       VPGASketchSubObjectSelectionCmdMode subObjMode = CommandModeManager.CurrentCommandMode as VPGASketchSubObjectSelectionCmdMode;
       if (subObjMode != null)
         {
@@ -269,7 +270,7 @@ namespace Teltazo.VPGATopLevelObjects
       {
       AbsExecutive.Redo(CommandStack.StackChangeType.MoveForward);
       CommandModeManager.CurrentCommandMode.RestartMode();
-      Invalidate(ValidationTypes.AllGraphicsValidationFlags);
+      Invalidate(ValidationTypes.AllGraphics);
       }
 
     public override bool CanEditOnSingleClick()
@@ -316,9 +317,9 @@ namespace Teltazo.VPGATopLevelObjects
         IwVector3d orthoVec = default;
         // The edge tangent becomes X. The placement is built from yVec and zVec, so it follows the
         // curve direction at the hit.
-        edge.Curve.Evaluate1st(edgeParam, true, ref pnt, ref xVec);
+        edge.Curve.Evaluate1st(edgeParam, true, out pnt, out xVec);
         xVec.Unitize();
-        xVec.MakeUnitOrthoVectorsFromZ(IwVector3d.UnitZ, ref yVec, ref zVec, ref orthoVec);
+        xVec.MakeUnitOrthoVectorsFromZ(IwVector3d.UnitZ, out yVec, out zVec, out orthoVec);
 
         IwAxis2Placement edgePlacement = new IwAxis2Placement(pnt, yVec, zVec);
         selPnt.Placement = edgePlacement.TransformAxis2Placement(SketchExec.Sketch.SketchPlane);
@@ -336,7 +337,7 @@ namespace Teltazo.VPGATopLevelObjects
       if (primitive != null)
         {
         IwAxis2Placement mod = default;
-        SketchExec.Sketch.AddPrimitiveToSelectionGroup(selGroup, primitive, closestPnt, ref mod);
+        SketchExec.Sketch.AddPrimitiveToSelectionGroup(selGroup, primitive, closestPnt, out mod);
         selPnt.Placement = mod.TransformAxis2Placement(SketchExec.Sketch.SketchPlane);
         return selGroup;
         }
@@ -429,7 +430,7 @@ namespace Teltazo.VPGATopLevelObjects
         }
 
       // Only a whole-object tag reselects the sketch.
-      if ((selGroup.SelectionTags.Size > 0) && (selGroup.SelectionTags.FirstElement.SelectionTagType == IwSelectionTagType.GraphicsSingleObject))
+      if ((selGroup.SelectionTags.Size > 0) && (selGroup.SelectionTags.FirstElement.SelectionTagType == IwSelectionTagType.EntireObject))
         {
         // 20AUG2025: The selection group is picking the sketch but not the pickable points inside the sketch.  
         // This redisplays the group with the sketch selected.
@@ -447,7 +448,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
         SubObjectsUnderCursor.Clear();
         SubObjectsUnderCursor.Add(sketchFace);
-        Invalidate(ValidationTypes.HilightHoverPeripheral);
+        Invalidate(ValidationTypes.GraphicAttributes);
         Global.RepaintAllViews();
         return;
         }
@@ -532,7 +533,7 @@ namespace Teltazo.VPGATopLevelObjects
           {
           m_showKnots = value;
           //  Make sure that all the control points get redrawn
-          Invalidate(ValidationTypes.KnotGraphics);
+          Invalidate(ValidationTypes.SketchKnotGraphics);
           Global.RepaintAllViews();
           }
         }
@@ -550,7 +551,7 @@ namespace Teltazo.VPGATopLevelObjects
           {
           m_showControlPoints = value;
           //  Make sure that all the control points get redrawn
-          Invalidate(ValidationTypes.ControlGraphics);
+          Invalidate(ValidationTypes.BrepControlPolygonsGraphics);
           Global.RepaintAllViews();
           }
         }
@@ -591,7 +592,7 @@ namespace Teltazo.VPGATopLevelObjects
       m_angleToleranceDeg = 5.0;
       m_chordHeightPercent = 0.01;
       m_maxEdgeLengthPercent = 0.0;
-      m_SurfaceDisplayType = SurfaceDisplayType.Normals;
+      m_SurfaceDisplayType = SurfaceDisplayType.NormalsAtSurfaceKnots;
       // Unique IDs are generated before the bounding box and meshes use them.
       sketch.IDMappersGenerateUniqueIDs();
 
@@ -712,7 +713,7 @@ namespace Teltazo.VPGATopLevelObjects
           pnts.Add(edge.EndPoint);
 
           IwVector3d midPnt = default;
-          edge.EvaluatePoint(0.5, ref midPnt);
+          edge.EvaluatePoint(0.5, out midPnt);
           pnts.Add(midPnt);
 
 
@@ -725,7 +726,7 @@ namespace Teltazo.VPGATopLevelObjects
             include = true;
             foreach (IwVector3d pnt in pnts)
               {
-              if (pseudoBox.ClassifyPoint3d(pnt, 1e-12) != IwPseudoBoxClassificationFlags.None)
+              if (pseudoBox.ClassifyPoint3d(pnt, 1e-12) != IwPseudoBoxClassificationFlags.NoBits)
                 {
                 include = false;
                 break;
@@ -737,7 +738,7 @@ namespace Teltazo.VPGATopLevelObjects
             // EdgeBox must be at least partially inside selection pick box
             foreach (IwVector3d pnt in pnts)
               {
-              if (pseudoBox.ClassifyPoint3d(pnt, 1e-12) == IwPseudoBoxClassificationFlags.None)
+              if (pseudoBox.ClassifyPoint3d(pnt, 1e-12) == IwPseudoBoxClassificationFlags.NoBits)
                 {
                 include = true;
                 break;
@@ -808,7 +809,7 @@ namespace Teltazo.VPGATopLevelObjects
               include = true;
               foreach (IwVector3d pnt in pnts)
                 {
-                if (pseudoBox.ClassifyPoint3d(pnt, 1e-12) != IwPseudoBoxClassificationFlags.None)
+                if (pseudoBox.ClassifyPoint3d(pnt, 1e-12) != IwPseudoBoxClassificationFlags.NoBits)
                   {
                   include = false;
                   break;
@@ -820,7 +821,7 @@ namespace Teltazo.VPGATopLevelObjects
               // EdgeBox must be at least partially inside selection pick box
               foreach (IwVector3d pnt in pnts)
                 {
-                if (pseudoBox.ClassifyPoint3d(pnt, 1e-12) == IwPseudoBoxClassificationFlags.None)
+                if (pseudoBox.ClassifyPoint3d(pnt, 1e-12) == IwPseudoBoxClassificationFlags.NoBits)
                   {
                   include = true;
                   break;
@@ -874,7 +875,7 @@ namespace Teltazo.VPGATopLevelObjects
               include = true;
               foreach (IwVector3d pnt in pnts)
                 {
-                if (pseudoBox.ClassifyPoint3d(pnt, 1e-12) != IwPseudoBoxClassificationFlags.None)
+                if (pseudoBox.ClassifyPoint3d(pnt, 1e-12) != IwPseudoBoxClassificationFlags.NoBits)
                   {
                   include = false;
                   break;
@@ -886,7 +887,7 @@ namespace Teltazo.VPGATopLevelObjects
               // EdgeBox must be at least partially inside selection pick box
               foreach (IwVector3d pnt in pnts)
                 {
-                if (pseudoBox.ClassifyPoint3d(pnt, 1e-12) == IwPseudoBoxClassificationFlags.None)
+                if (pseudoBox.ClassifyPoint3d(pnt, 1e-12) == IwPseudoBoxClassificationFlags.NoBits)
                   {
                   include = true;
                   break;
@@ -938,7 +939,7 @@ namespace Teltazo.VPGATopLevelObjects
               include = true;
               foreach (IwVector3d pnt in pnts)
                 {
-                if (pseudoBox.ClassifyPoint3d(pnt, 1e-12) != IwPseudoBoxClassificationFlags.None)
+                if (pseudoBox.ClassifyPoint3d(pnt, 1e-12) != IwPseudoBoxClassificationFlags.NoBits)
                   {
                   include = false;
                   break;
@@ -950,7 +951,7 @@ namespace Teltazo.VPGATopLevelObjects
               // EdgeBox must be at least partially inside selection pick box
               foreach (IwVector3d pnt in pnts)
                 {
-                if (pseudoBox.ClassifyPoint3d(pnt, 1e-12) == IwPseudoBoxClassificationFlags.None)
+                if (pseudoBox.ClassifyPoint3d(pnt, 1e-12) == IwPseudoBoxClassificationFlags.NoBits)
                   {
                   include = true;
                   break;
@@ -1027,18 +1028,6 @@ namespace Teltazo.VPGATopLevelObjects
           if (clearSelection == true)
             {
             SketchExec.CurrentSelection = AbstractSketchSelection.CreateSelection(SketchExec, TopologyType.Primitive);
-            }
-          break;
-        case TopologyType.Edge:
-          if (clearSelection == true)
-            {
-            SketchExec.CurrentSelection = AbstractSketchSelection.CreateSelection(SketchExec, TopologyType.Edge);
-            }
-          break;
-        case TopologyType.Vertex:
-          if (clearSelection == true)
-            {
-            SketchExec.CurrentSelection = AbstractSketchSelection.CreateSelection(SketchExec, TopologyType.Vertex);
             }
           break;
         default:
@@ -1190,7 +1179,7 @@ namespace Teltazo.VPGATopLevelObjects
         }
       else
         {
-        SetAllFacesToMaterial(BuiltInVulkanEffects.NO_EFFECT);
+        SetAllFacesToMaterial(BuiltInVulkanEffects.OrenNayer);
         }
 
       MeshCollection meshCollection2 = GetMeshCollection(MeshTypes.SketchDimensionsAndConstraintsMesh);
@@ -1220,7 +1209,7 @@ namespace Teltazo.VPGATopLevelObjects
             }
           }
         }
-      MeshCollection meshCollection3 = GetMeshCollection(MeshTypes.SketchPointMesh);
+      MeshCollection meshCollection3 = GetMeshCollection(MeshTypes.SketchCurvesAndPointsMesh);
       if (meshCollection3 != null)
         {
         if (meshCollection3.ScreenMeshPointGCM != null)
@@ -1310,19 +1299,19 @@ namespace Teltazo.VPGATopLevelObjects
 
             uv0Low4d.x = param0;
             IwVector3d point0 = default;
-            srf.EvaluatePoint(uv0Low4d, ref point0);
+            srf.EvaluatePoint(uv0Low4d, out point0);
 
             uv0Low4d.x = param1;
             IwVector3d point1 = default;
-            srf.EvaluatePoint(uv0Low4d, ref point1);
+            srf.EvaluatePoint(uv0Low4d, out point1);
 
             uv0High4d.x = param1;
             IwVector3d point2 = default;
-            srf.EvaluatePoint(uv0High4d, ref point2);
+            srf.EvaluatePoint(uv0High4d, out point2);
 
             uv0High4d.x = param0;
             IwVector3d point3 = default;
-            srf.EvaluatePoint(uv0High4d, ref point3);
+            srf.EvaluatePoint(uv0High4d, out point3);
 
             IwPolyVertex vtx0 = null;
             IwPolyVertex vtx1 = null;
@@ -1330,10 +1319,10 @@ namespace Teltazo.VPGATopLevelObjects
             IwPolyVertex vtx3 = null;
             // Vertices are created with polyTol, so coincident corners of neighbouring quads are
             // merged before sewing.
-            result.MakeStandalonePolyVertex(point0, polyTol, ref vtx0);
-            result.MakeStandalonePolyVertex(point1, polyTol, ref vtx1);
-            result.MakeStandalonePolyVertex(point2, polyTol, ref vtx2);
-            result.MakeStandalonePolyVertex(point3, polyTol, ref vtx3);
+            result.MakeStandalonePolyVertex(point0, polyTol, out vtx0);
+            result.MakeStandalonePolyVertex(point1, polyTol, out vtx1);
+            result.MakeStandalonePolyVertex(point2, polyTol, out vtx2);
+            result.MakeStandalonePolyVertex(point3, polyTol, out vtx3);
 
             IwPolyEdge ed0out = null;
             IwPolyEdge ed1out = null;
@@ -1341,7 +1330,7 @@ namespace Teltazo.VPGATopLevelObjects
             IwPolyEdge ed3out = null;
 
             // Make the first quad:
-            result.CreateQuadPolyFromVertices(commonShell, vtx0, vtx1, vtx2, vtx3, ref ed0out, ref ed1out, ref ed2out, ref ed3out);
+            result.CreateQuadPolyFromVertices(commonShell, vtx0, vtx1, vtx2, vtx3, out ed0out, out ed1out, out ed2out, out ed3out);
             
             // The first quad creates the shell. Every later quad is added to that same shell.
             if (commonShell == null)
@@ -1423,7 +1412,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
         // we wnated to snap to a vertex
         this.SetSubObjectUnderCursor(snappedVertex, null, TopologyType.Vertex);
-        this.Invalidate(ValidationTypes.HilightHoverPeripheral);
+        this.Invalidate(ValidationTypes.GraphicAttributes);
         return true;
         }
 
@@ -1467,7 +1456,7 @@ namespace Teltazo.VPGATopLevelObjects
       foreach (IwSketchEdge curEdge in edgesToTest)
         {
         // Section curves never take part in edge snapping.
-        if (curEdge.Classification != IwSketchEdgeClassification.SectionCurve)
+        if (curEdge.Classification != IwSketchEdgeClassification.InvisibleReferenced)
           {
           IwCurve curve = curEdge.Curve;
           if (curve != null)
@@ -1481,7 +1470,7 @@ namespace Teltazo.VPGATopLevelObjects
               {
               double param = curve.ClosestPointWithInterval(point, curEdge.TrimInterval);
               IwVector3d closest = default;
-              curve.EvaluatePoint(param, ref closest);
+              curve.EvaluatePoint(param, out closest);
               double distTo = closest.DistanceBetween(point);
               if ((distTo < tol) && (distTo < bestDist))
                 {
@@ -1493,7 +1482,7 @@ namespace Teltazo.VPGATopLevelObjects
 
               // Also include the alignment with edge midpoints
               IwVector3d mp = default;
-              curve.EvaluatePoint(curEdge.TrimInterval.Evaluate(0.5), ref mp);
+              curve.EvaluatePoint(curEdge.TrimInterval.Evaluate(0.5), out mp);
               double d = mp.DistanceBetween(point);
               // A midpoint within tolerance overrides the closest-point result without being
               // compared to bestDist. A later edge's nearer closest point can still replace it.
@@ -1513,7 +1502,7 @@ namespace Teltazo.VPGATopLevelObjects
         snappedEdge = bestEdge;
         point = bestPoint;
         this.SetSubObjectUnderCursor(snappedEdge, null, TopologyType.Edge);
-        this.Invalidate(ValidationTypes.HilightHoverPeripheral);
+        this.Invalidate(ValidationTypes.GraphicAttributes);
         return true;
         }
 
@@ -1696,7 +1685,7 @@ namespace Teltazo.VPGATopLevelObjects
 
     public override void Evaluate()
       {
-      if (IsValid(ValidationTypes.Evaluation) == false)
+      if (IsValid(ValidationTypes.Geometry) == false)
         {
         IwSketchInterface interf = new IwSketchInterface(this.Sketch);
 
@@ -1718,7 +1707,7 @@ namespace Teltazo.VPGATopLevelObjects
               {
               continue;
               }
-            cmd.Invalidate(ValidationTypes.Evaluation);
+            cmd.Invalidate(ValidationTypes.Geometry);
             ((CommandWithParameters)cmd).UpdateCommandIfInvalid();
             }
           }
@@ -1735,7 +1724,7 @@ namespace Teltazo.VPGATopLevelObjects
         // but does not stop the update, so curves and meshes are still refreshed.
         try
           {
-          if (SketchExec.IsValid(ValidationTypes.CsInputMissing) == false)
+          if (SketchExec.IsValid(ValidationTypes.Geometry) == false)
             {
             SolverResultFlag status = interf.LoadConstraintsAndSolve();
             // On failure the method returns before meshes are refreshed and before Evaluation is
@@ -1747,7 +1736,7 @@ namespace Teltazo.VPGATopLevelObjects
               if (InDynamicMode == false)
                 {
                 SketchExec.Sketch.ConstraintsConverge = false;
-                if (status == SolverResultFlag.RedundantFailedSolve)
+                if (status == SolverResultFlag.Redundant)
                   {
                   SketchExec.Sketch.ConstraintsRedundant = true;
                   }
@@ -1764,9 +1753,9 @@ namespace Teltazo.VPGATopLevelObjects
               interf.FindAndMarkConstrainedEntities(LocalBoundingBox.DiagonalVector.Length());
               }
 
-            SketchExec.Validate(ValidationTypes.CsInputMissing);
+            SketchExec.Validate(ValidationTypes.Geometry);
 
-            if (SketchExec.IsValid(ValidationTypes.CsInputMissing) == false)
+            if (SketchExec.IsValid(ValidationTypes.Geometry) == false)
               {
               IwAssert.Fails();
               }
@@ -1777,7 +1766,7 @@ namespace Teltazo.VPGATopLevelObjects
           IwAssert.Message("Exception Thrown from Constraint Solver");
           }
 
-        Invalidate(ValidationTypes.MeshesAreValid);
+        Invalidate(ValidationTypes.MeshGraphics);
         SketchExec.Sketch.ConstraintsConverge = true;
         SketchExec.Sketch.UpdateCurves();
         this.UpdateMeshes();
@@ -1793,12 +1782,12 @@ namespace Teltazo.VPGATopLevelObjects
           {
           // While dragging with as-you-drag updates on this object, later commands are not
           // re-evaluated, which avoids rebuilding on each mouse move.
-          if ((Global.OpenContext.UpdatingModeForEditing != SketchUpdatingMode.AsYouDrag) || (Global.CurrentEditingObject != this))
+          if ((Global.OpenContext.UpdatingModeForEditing != EditingUpdateMode.InstantUpdate) || (Global.CurrentEditingObject != this))
             {
-            InvalidateForward(ValidationTypes.Evaluation);
+            InvalidateForward(ValidationTypes.Geometry);
             (Parent as SketchContainerCmd).TurnOnBelowMeInCommandStack();
             }
-          Validate(ValidationTypes.Evaluation);
+          Validate(ValidationTypes.Geometry);
           }
 
         }
@@ -1835,12 +1824,12 @@ namespace Teltazo.VPGATopLevelObjects
         }
 
       // Check if that mesh indcies exists in we need to update graphics cache
-      if ((GraphicCache == null) || (GetMeshCollection(MeshTypes.SketchPointMesh) == null))
+      if ((GraphicCache == null) || (GetMeshCollection(MeshTypes.SketchCurvesAndPointsMesh) == null))
         {        
-        Invalidate(ValidationTypes.AllGraphicsValidationFlags);
+        Invalidate(ValidationTypes.AllGraphics);
         }
 
-      if (IsValid(ValidationTypes.MeshesAreValid) == true)
+      if (IsValid(ValidationTypes.MeshGraphics) == true)
         {
         IwVector3d oneCorner = this.WorldSpaceBoundingBox.Evaluate(0.5, 0.5, 0.5);
         double onePxSize = GlobalCore.UICallback.GetOnePixelSizeInGetOnePixelSizeInWorldSpace(oneCorner);
@@ -1851,7 +1840,7 @@ namespace Teltazo.VPGATopLevelObjects
         if (onePxSize > 1.6 * oldOnePixelSize || onePxSize < oldOnePixelSize / 1.6)
           {
           oldOnePixelSize = onePxSize;
-          this.Invalidate(ValidationTypes.SketchEditGraphics);
+          this.Invalidate(ValidationTypes.WireGraphics);
           this.UpdateMeshes();
           }
         }
@@ -1864,10 +1853,10 @@ namespace Teltazo.VPGATopLevelObjects
       {
       // A full rebuild makes points, constraints and dimensions. When only the edit graphics are
       // invalid, only the constraint and dimension mesh is rebuilt.
-      if (IsValid(ValidationTypes.MeshesAreValid) == false)
+      if (IsValid(ValidationTypes.MeshGraphics) == false)
         {
         // Load all meshes
-        this.CreateMesh(MeshTypes.SketchPointMesh, Sketch);
+        this.CreateMesh(MeshTypes.SketchCurvesAndPointsMesh, Sketch);
         this.CreateMesh(MeshTypes.SketchDimensionsAndConstraintsMesh, Sketch);
 
         IwExtent3d box = new IwExtent3d();
@@ -1878,66 +1867,66 @@ namespace Teltazo.VPGATopLevelObjects
         IwVector3d oneCorner = this.WorldSpaceBoundingBox.Evaluate(0.5, 0.5, 0.5);
         oldOnePixelSize = GlobalCore.UICallback.GetOnePixelSizeInGetOnePixelSizeInWorldSpace(oneCorner);
 
-        this.Validate(ValidationTypes.MeshesAreValid);
+        this.Validate(ValidationTypes.MeshGraphics);
         }
-      else if (IsValid(ValidationTypes.SketchEditGraphics) == false)
+      else if (IsValid(ValidationTypes.WireGraphics) == false)
         {
         this.CreateMesh(MeshTypes.SketchDimensionsAndConstraintsMesh, Sketch);
-        this.Validate(ValidationTypes.SketchEditGraphics);
+        this.Validate(ValidationTypes.WireGraphics);
         }
 
-      if (IsValid(ValidationTypes.SectionMeshIsValid) == false)
+      if (IsValid(ValidationTypes.CrossSection) == false)
         {
         this.DeleteMesh(MeshTypes.SketchSectionMesh);
         this.CreateMesh(MeshTypes.SketchSectionMesh, Sketch);
-        this.Validate(ValidationTypes.SectionMeshIsValid);
+        this.Validate(ValidationTypes.CrossSection);
         }
 
-      if (IsValid(ValidationTypes.SketchShadingMeshIsValid) == false)
+      if (IsValid(ValidationTypes.MeshGraphics) == false)
         {
-        if((SurfaceInfoDisplay == SurfaceDisplayType.BSplineCurling) || SurfaceInfoDisplay == SurfaceDisplayType.NormalsAndBSplineCurling || SurfaceInfoDisplay == SurfaceDisplayType.ChordHeight)
+        if((SurfaceInfoDisplay == SurfaceDisplayType.CurveCurvature) || SurfaceInfoDisplay == SurfaceDisplayType.CurveCurvature || SurfaceInfoDisplay == SurfaceDisplayType.CurveCurvature)
           {
-          this.CreateMesh(MeshTypes.SketchResultMesh, Sketch);
-          this.Validate(ValidationTypes.SketchShadingMeshIsValid);
+          this.CreateMesh(MeshTypes.SketchCurvatureMesh, Sketch);
+          this.Validate(ValidationTypes.MeshGraphics);
           }
-        if ((SurfaceInfoDisplay == SurfaceDisplayType.None) || (SurfaceInfoDisplay == SurfaceDisplayType.Normals))
+        if ((SurfaceInfoDisplay == SurfaceDisplayType.None) || (SurfaceInfoDisplay == SurfaceDisplayType.NormalsAtSurfaceKnots))
           {
-          this.DeleteMesh(MeshTypes.SketchResultMesh);
-          this.Validate(ValidationTypes.SketchShadingMeshIsValid);
+          this.DeleteMesh(MeshTypes.SketchCurvatureMesh);
+          this.Validate(ValidationTypes.MeshGraphics);
           }
         }
 
-      if (IsValid(ValidationTypes.SketchNormalsMeshIsValid) == false)
+      if (IsValid(ValidationTypes.NormalsGraphics) == false)
         {
         // The normals mesh is validated only in the delete branch. After creation the flag stays
         // invalid, so the mesh is rebuilt on the next update.
-        if ((m_SurfaceDisplayType == SurfaceDisplayType.WithOnlyNormals) || m_displayNormals == true)
+        if ((m_SurfaceDisplayType == SurfaceDisplayType.NormalsAtSurfaceKnots) || m_displayNormals == true)
           {
-          this.CreateMesh(MeshTypes.SketchNormalsMesh, Sketch);
+          this.CreateMesh(MeshTypes.NormalsOfBrepMesh, Sketch);
           }
-        else if ((m_SurfaceDisplayType == SurfaceDisplayType.None) || (m_SurfaceDisplayType == SurfaceDisplayType.Normals))
+        else if ((m_SurfaceDisplayType == SurfaceDisplayType.None) || (m_SurfaceDisplayType == SurfaceDisplayType.NormalsAtSurfaceKnots))
           {
-          this.DeleteMesh(MeshTypes.SketchNormalsMesh);
-          this.Validate(ValidationTypes.SketchNormalsMeshIsValid);
+          this.DeleteMesh(MeshTypes.NormalsOfBrepMesh);
+          this.Validate(ValidationTypes.NormalsGraphics);
           }
         }
 
-      if (IsValid(ValidationTypes.SketchControlPolygonMeshIsValid) == false)
+      if (IsValid(ValidationTypes.SketchControlPointGraphics) == false)
         {
-        this.CreateMesh(MeshTypes.SketchControlPolygonMesh, Sketch);
-        this.Validate(ValidationTypes.SketchControlPolygonMeshIsValid);
+        this.CreateMesh(MeshTypes.ControlPolygonMesh, Sketch);
+        this.Validate(ValidationTypes.SketchControlPointGraphics);
         }
 
-      if (IsValid(ValidationTypes.SketchKnotMeshIsValid) == false)
+      if (IsValid(ValidationTypes.SketchKnotGraphics) == false)
         {
         this.CreateMesh(MeshTypes.SketchKnotMesh, Sketch);
-        this.Validate(ValidationTypes.SketchKnotMeshIsValid);
+        this.Validate(ValidationTypes.SketchKnotGraphics);
         }
 
-      if (IsValid(ValidationTypes.ColorAndVisibilityIsValid) == false)
+      if (IsValid(ValidationTypes.GraphicAttributes) == false)
         {
         this.SetAllMeshesAttributes(true);
-        this.Validate(ValidationTypes.ColorAndVisibilityIsValid);
+        this.Validate(ValidationTypes.GraphicAttributes);
         }
       }
 
@@ -1977,7 +1966,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
             // all current values of dimesions propagate back to equations when model loads
             IwParameterStatus ret = sketchTable.AddOrSetVariable(dim.IDName, dim.Value, dim.Equation, null /* dont need to copy comment*/);
-            if (ret != IwParameterStatus.Pass)
+            if (ret != IwParameterStatus.Success)
               {
               return ret;
               }
@@ -1987,7 +1976,7 @@ namespace Teltazo.VPGATopLevelObjects
 
         // Sketch Refernce Copy -Truely Part Part Editing
         IwParameterStatus ret2 = sketchTable.SetupReferenceConstraints();
-        if (ret2 != IwParameterStatus.Pass)
+        if (ret2 != IwParameterStatus.Success)
           {
           return ret2;
           }
@@ -2010,7 +1999,7 @@ namespace Teltazo.VPGATopLevelObjects
           }
         }
 
-      return IwParameterStatus.Pass;
+      return IwParameterStatus.Success;
 
       }
 
@@ -2137,9 +2126,9 @@ namespace Teltazo.VPGATopLevelObjects
       }
 
 
-    public override void Edit(EditOptionsFlags options = EditOptionsFlags.DefaultNormalEdit)
+    public override void Edit(EditOptionsFlags options = EditOptionsFlags.None)
       {
-      BeginModelEdit(isInitialCreationEdit, options == EditOptionsFlags.EditInPartModeObjectPlacement);
+      BeginModelEdit(isInitialCreationEdit, options == EditOptionsFlags.SkipCommandModeEdit);
 
       VPGACommandModeDistributor sketchcmdMode = new VPGACommandModeDistributor(this);
 
@@ -2149,7 +2138,7 @@ namespace Teltazo.VPGATopLevelObjects
       GlobalCore.UICallback.SetPropertyGridObject(this);
       GlobalCore.UICallback.SetEditingObject(this);
 
-      if (options == EditOptionsFlags.EditInPartModeObjectPlacement)
+      if (options == EditOptionsFlags.SkipCommandModeEdit)
         {
         AbsExecutive.IsInTemporaryEditMode = true;
         }
@@ -2223,7 +2212,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
         m_angleToleranceDeg = value;
         NotifyPropertyChanged("AngleToleranceDeg");
-        Invalidate(ValidationTypes.MeshesAreValid);
+        Invalidate(ValidationTypes.MeshGraphics);
         }
       }
 
@@ -2240,7 +2229,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
         m_chordHeightPercent = value;
         NotifyPropertyChanged("ChordHeightPercent");
-        Invalidate(ValidationTypes.MeshesAreValid);
+        Invalidate(ValidationTypes.MeshGraphics);
         }
       }
 
@@ -2257,7 +2246,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
         m_maxEdgeLengthPercent = value;
         NotifyPropertyChanged("MaxEdgeLengthPercent");
-        Invalidate(ValidationTypes.MeshesAreValid);
+        Invalidate(ValidationTypes.MeshGraphics);
         }
       }
 
@@ -2277,26 +2266,26 @@ namespace Teltazo.VPGATopLevelObjects
         // display type.
         if ((m_SurfaceDisplayType != SurfaceDisplayType.None) && (value == SurfaceDisplayType.None))
           {
-          Invalidate(ValidationTypes.MeshesAreValid);
+          Invalidate(ValidationTypes.MeshGraphics);
           }
         if ((m_SurfaceDisplayType == SurfaceDisplayType.None) && (value != SurfaceDisplayType.None))
           {
-          Invalidate(ValidationTypes.MeshesAreValid);
+          Invalidate(ValidationTypes.MeshGraphics);
           }
 
         m_SurfaceDisplayType = value;
         NotifyPropertyChanged("SurfaceDisplayType");
-        Invalidate(ValidationTypes.SketchShadingMeshIsValid);
-        Invalidate(ValidationTypes.SketchNormalsMeshIsValid);
+        Invalidate(ValidationTypes.MeshGraphics);
+        Invalidate(ValidationTypes.NormalsGraphics);
         // The normals flag stays on for NormalsAndBSplineCurling only when it was already on. It
         // turns on from off only for WithOnlyNormals.
         if (m_displayNormals == true)
           {
-          m_displayNormals = (m_SurfaceDisplayType == SurfaceDisplayType.WithOnlyNormals) || (m_SurfaceDisplayType == SurfaceDisplayType.NormalsAndBSplineCurling);
+          m_displayNormals = (m_SurfaceDisplayType == SurfaceDisplayType.NormalsAtSurfaceKnots) || (m_SurfaceDisplayType == SurfaceDisplayType.CurveCurvature);
           }
         else
           {
-          m_displayNormals = (m_SurfaceDisplayType == SurfaceDisplayType.WithOnlyNormals);
+          m_displayNormals = (m_SurfaceDisplayType == SurfaceDisplayType.NormalsAtSurfaceKnots);
           }
         }
       }
@@ -2338,15 +2327,15 @@ namespace Teltazo.VPGATopLevelObjects
           {
           if ((opType & GeomOperationTypes.GraphicalChangeOnly) == GeomOperationTypes.GraphicalChangeOnly)
             {
-            Invalidate(ValidationTypes.SketchInEditModeMeshIsValid);
+            Invalidate(ValidationTypes.MeshGraphics);
             }
           if ((opType & GeomOperationTypes.All) == GeomOperationTypes.All)
             {
-            Invalidate(ValidationTypes.AllGraphicsValidationFlags);
+            Invalidate(ValidationTypes.AllGraphics);
             }
-          if ((opType & GeomOperationTypes.GeometryEdited) == GeomOperationTypes.GeometryEdited)
+          if ((opType & GeomOperationTypes.Geometry) == GeomOperationTypes.Geometry)
             {
-            Invalidate(ValidationTypes.Evaluation);
+            Invalidate(ValidationTypes.Geometry);
             }
           };
 
@@ -2621,7 +2610,7 @@ namespace Teltazo.VPGATopLevelObjects
           Sketch.SuppressTrimming = value;
           // These suppression changes invalidate all graphics, while the section edge and vertex
           // suppressions invalidate only the editable graphics.
-          Invalidate(ValidationTypes.AllGraphicsValidationFlags);
+          Invalidate(ValidationTypes.AllGraphics);
           Global.RepaintAllViews();
           }
         }
@@ -2639,7 +2628,7 @@ namespace Teltazo.VPGATopLevelObjects
         if (Sketch.SuppressFillets != value)
           {
           Sketch.SuppressFillets = value;
-          Invalidate(ValidationTypes.AllGraphicsValidationFlags);
+          Invalidate(ValidationTypes.AllGraphics);
           Global.RepaintAllViews();
           }
         }
@@ -2657,7 +2646,7 @@ namespace Teltazo.VPGATopLevelObjects
         if (Sketch.SuppressSectionEdges != value)
           {
           Sketch.SuppressSectionEdges = value;
-          Invalidate(ValidationTypes.EditAblesGraphicFlags);
+          Invalidate(ValidationTypes.GraphicAttributes);
           Global.RepaintAllViews();
           }
         }
@@ -2675,7 +2664,7 @@ namespace Teltazo.VPGATopLevelObjects
         if (Sketch.SuppressSectionVertices != value)
           {
           Sketch.SuppressSectionVertices = value;
-          Invalidate(ValidationTypes.EditAblesGraphicFlags);
+          Invalidate(ValidationTypes.GraphicAttributes);
           Global.RepaintAllViews();
           }
         }
@@ -2693,7 +2682,7 @@ namespace Teltazo.VPGATopLevelObjects
         if (Sketch.SuppressMirrors != value)
           {
           Sketch.SuppressMirrors = value;
-          Invalidate(ValidationTypes.AllGraphicsValidationFlags);
+          Invalidate(ValidationTypes.AllGraphics);
           Global.RepaintAllViews();
           }
         }
@@ -2711,7 +2700,7 @@ namespace Teltazo.VPGATopLevelObjects
         if (Sketch.MultiFaceMode != value)
           {
           Sketch.MultiFaceMode = value;
-          Invalidate(ValidationTypes.AllGraphicsValidationFlags);
+          Invalidate(ValidationTypes.AllGraphics);
           Global.RepaintAllViews();
           }
         }
@@ -2742,7 +2731,7 @@ namespace Teltazo.VPGATopLevelObjects
           IwSketchInterface interf = new IwSketchInterface(this.Sketch);
           interf.LoadConstraintsAndSolve();
 
-          Invalidate(ValidationTypes.AllGraphicsValidationFlags);
+          Invalidate(ValidationTypes.AllGraphics);
           Global.RepaintAllViews();
           }
         }
@@ -2913,7 +2902,7 @@ namespace Teltazo.VPGATopLevelObjects
         isHovered = true;
         }
 
-      if (meshType == MeshTypes.SketchShadingWireframe)
+      if (meshType == MeshTypes.SketchPrimitivesMesh)
         {
         ScreenSpaceEdgeGCM primitiveMesh = meshCollection.ScreenMeshEdgeGCM;
         if (primitiveMesh != null)
@@ -2964,7 +2953,7 @@ namespace Teltazo.VPGATopLevelObjects
           sectionEdgeMesh.Visible = true;
           }
         }
-      else if (meshType == MeshTypes.SketchPointMesh)
+      else if (meshType == MeshTypes.SketchCurvesAndPointsMesh)
         {
         ScreenSpaceEdgeGCM edgeMesh = meshCollection.ScreenMeshEdgeGCM;
         if ((meshCollection.AuxScreenMeshEdgeGCM == null) && (edgeMesh == null))
@@ -3214,14 +3203,14 @@ namespace Teltazo.VPGATopLevelObjects
       SetScreenSpaceVertexMeshAttributes(MeshTypes.SketchSectionMesh);
       SetScreenSpaceEdgeMeshAttributes(MeshTypes.SketchSectionMesh);
       SetScreenSpaceVertexMeshAttributes(MeshTypes.SketchSectionMesh);
-      SetScreenSpaceEdgeMeshAttributes(MeshTypes.SketchShadingWireframe);
-      SetScreenSpaceEdgeMeshAttributes(MeshTypes.SketchPointMesh);
-      SetScreenSpaceVertexMeshAttributes(MeshTypes.SketchPointMesh);
-      SetShadedMeshAttributes(MeshTypes.SketchPointMesh);
+      SetScreenSpaceEdgeMeshAttributes(MeshTypes.SketchPrimitivesMesh);
+      SetScreenSpaceEdgeMeshAttributes(MeshTypes.SketchCurvesAndPointsMesh);
+      SetScreenSpaceVertexMeshAttributes(MeshTypes.SketchCurvesAndPointsMesh);
+      SetShadedMeshAttributes(MeshTypes.SketchCurvesAndPointsMesh);
       SetScreenSpaceEdgeMeshAttributes(MeshTypes.SketchDimensionsAndConstraintsMesh);
-      SetScreenSpaceEdgeMeshAttributes(MeshTypes.SketchResultMesh);
-      SetScreenSpaceVertexMeshAttributes(MeshTypes.SketchResultMesh);
-      SetShadedMeshAttributes(MeshTypes.SketchResultMesh);
+      SetScreenSpaceEdgeMeshAttributes(MeshTypes.SketchCurvatureMesh);
+      SetScreenSpaceVertexMeshAttributes(MeshTypes.SketchCurvatureMesh);
+      SetShadedMeshAttributes(MeshTypes.SketchCurvatureMesh);
       }
 
     #endregion Mesh Attributes
@@ -3294,7 +3283,7 @@ namespace Teltazo.VPGATopLevelObjects
           {
           objectToHilight = this;
           }
-        bool result = Pick(IwSubObjectFilterType.All, screenX, screenY);
+        bool result = Pick(IwSubObjectFilterType.AllSubObjectTypes, screenX, screenY);
         return result;
         }
       finally
@@ -3376,11 +3365,11 @@ namespace Teltazo.VPGATopLevelObjects
         IwTArray<IwConstraintOrDimensionAbstract> conDims = new IwTArray<IwConstraintOrDimensionAbstract>(32);//useful capacity                              
         IwTArray<IwSketchPrimitive> primitives = new IwTArray<IwSketchPrimitive>();
 
-        if ((subObjFilter.HasFlag(IwSubObjectFilterType.Edges)) && (!HideEdges))
+        if ((subObjFilter.HasFlag(IwSubObjectFilterType.Edge)) && (!HideEdges))
           {
           sketch.GetEdges(sketchEdges, false);
           }
-        if ((subObjFilter.HasFlag(IwSubObjectFilterType.Vertices)) && (!HideVertices))
+        if ((subObjFilter.HasFlag(IwSubObjectFilterType.Vertex)) && (!HideVertices))
           {
           sketch.GetVertices(vertices, false);
           }
@@ -3427,14 +3416,14 @@ namespace Teltazo.VPGATopLevelObjects
             IwSketchEdge edg = sketchEdges[i];
             // Section curves are skipped here. They are picked through the section polygon further
             // down, so each would otherwise be reported twice.
-            if (edg.IsVisible && edg.IsSelectable && edg.Classification != IwSketchEdgeClassification.SectionCurve)
+            if (edg.IsVisible && edg.IsSelectable && edg.Classification != IwSketchEdgeClassification.InvisibleReferenced)
               {
               // Look for intersection if a sketch edge was found
               IwCurve curve = edg.Curve;
               if (curve != null)
                 {
                 IwSolutionArray solArr = new IwSolutionArray(4);
-                curve.GlobalPointSolve(curve.NaturalInterval, IwSolverOperationType.MinimumWithIntervals, m_rayPoint, snapSize, null, delta, IwSolutionRequestedType.AllObjects, solArr);
+                curve.GlobalPointSolve(curve.NaturalInterval, IwSolverOperationType.Minimize, m_rayPoint, snapSize, null, delta, IwSolutionRequestedType.All, solArr);
                 foreach (IwSolution sol in solArr)
                   {
                   Global.AddSelectionHit(Hit(sol.StartValues.SolutionValue, edg));
@@ -3455,7 +3444,7 @@ namespace Teltazo.VPGATopLevelObjects
             foreach (var tag in prim.GraphicCurves)
               {
               IwSolutionArray solArr = new IwSolutionArray(4);
-              tag.GlobalPointSolve(tag.NaturalInterval, IwSolverOperationType.MinimumWithIntervals, m_rayPoint, snapSize, null, delta, IwSolutionRequestedType.AllObjects, solArr);
+              tag.GlobalPointSolve(tag.NaturalInterval, IwSolverOperationType.Minimize, m_rayPoint, snapSize, null, delta, IwSolutionRequestedType.All, solArr);
               foreach (IwSolution sol in solArr)
                 {
                 Global.AddSelectionHit(Hit(sol.StartValues.SolutionValue, prim));
@@ -3478,7 +3467,7 @@ namespace Teltazo.VPGATopLevelObjects
             foreach (var tag in conDim.GraphicCurves)
               {
               IwSolutionArray solArr = new IwSolutionArray(4);
-              tag.GlobalPointSolve(tag.NaturalInterval, IwSolverOperationType.MinimumWithIntervals, m_rayPoint, snapSize, null, delta, IwSolutionRequestedType.AllObjects, solArr);
+              tag.GlobalPointSolve(tag.NaturalInterval, IwSolverOperationType.Minimize, m_rayPoint, snapSize, null, delta, IwSolutionRequestedType.All, solArr);
               foreach (IwSolution sol in solArr)
                 {
                 Global.AddSelectionHit(Hit(sol.StartValues.SolutionValue, conDim));
@@ -3493,7 +3482,7 @@ namespace Teltazo.VPGATopLevelObjects
               IwExtent3d ext = conDim.GraphicTextBBox;
               IwVector3d center = default;
               double radius = 0.0;
-              ext.ComputeSphereBound(ref center, ref radius);
+              ext.ComputeSphereBound(out center, out radius);
               var prj = IwGeometryUtilities.LineClosestPoint(m_rayPoint, delta, center);
               if (prj.DistanceBetween(center) <= radius + snapSize * 10.0)
                 {
@@ -3508,7 +3497,7 @@ namespace Teltazo.VPGATopLevelObjects
                     double d = 0.0;
                     double t = 0.0;
                     double s = 0.0;
-                    IwGeometryUtilities.SegmentLineClosestPoint(lineSet[pl - 1], lineSet[pl], m_rayPoint, delta, ref d, ref t, ref s);
+                    IwGeometryUtilities.SegmentLineClosestPoint(lineSet[pl - 1], lineSet[pl], m_rayPoint, delta, out d, out t, out s);
                     if (d < snapSize)
                       {
                       Global.AddSelectionHit(Hit(s, conDim));
@@ -3531,13 +3520,13 @@ namespace Teltazo.VPGATopLevelObjects
           IwSolutionArray polySol = new(8);
           // Section vertices are solved first. Section edges are tried only when no vertex was
           // found, so a vertex gets priority where both are near the cursor.
-          if (hasVerts && subObjFilter.HasFlag(IwSubObjectFilterType.PolyVertex))
+          if (hasVerts && subObjFilter.HasFlag(IwSubObjectFilterType.Vertex))
             {
-            IwPolySolver.PolyBrepPointSolve(sketch.SectionPoly, m_rayPoint, IwSolverOperationType.MinimumWithIntervals, IwSolutionRequestedType.FirstObject, 2 * snapSize, 1.7976931348623158e+307, ray4d, hasVerts, false, false, polySol);
+            IwPolySolver.PolyBrepPointSolve(sketch.SectionPoly, m_rayPoint, IwSolverOperationType.Minimize, IwSolutionRequestedType.FirstOrBest, 2 * snapSize, 1.7976931348623158e+307, ray4d, hasVerts, false, false, polySol);
             }
-          if (polySol.Size == 0 && hasEdges && subObjFilter.HasFlag(IwSubObjectFilterType.PolyEdge))
+          if (polySol.Size == 0 && hasEdges && subObjFilter.HasFlag(IwSubObjectFilterType.Edge))
             {
-            IwPolySolver.PolyBrepPointSolve(sketch.SectionPoly, m_rayPoint, IwSolverOperationType.MinimumWithIntervals, IwSolutionRequestedType.FirstObject, 2 * snapSize, 1.7976931348623158e+307, ray4d, false, hasEdges, false, polySol);
+            IwPolySolver.PolyBrepPointSolve(sketch.SectionPoly, m_rayPoint, IwSolverOperationType.Minimize, IwSolutionRequestedType.FirstOrBest, 2 * snapSize, 1.7976931348623158e+307, ray4d, false, hasEdges, false, polySol);
             }
           if (polySol.Size > 0)
             {
@@ -3556,13 +3545,13 @@ namespace Teltazo.VPGATopLevelObjects
           }
 
         // fill in the subObject while we have the face properties
-        if (!found && subObjFilter.HasFlag(IwSubObjectFilterType.Faces) && (!HideFaces))
+        if (!found && subObjFilter.HasFlag(IwSubObjectFilterType.Face) && (!HideFaces))
           {
           // Two passes: per the note, a single pass can miss when the cursor is right beside the
           // model because of one-pixel rounding.
           for (int i = 0; i < 2; i++) // do two passes. The first pass does not hit when the mouse is right next to the model due to one pixel rounding errors
             {
-            MeshCollection meshCollection = GetMeshCollection(MeshTypes.SketchPointMesh);
+            MeshCollection meshCollection = GetMeshCollection(MeshTypes.SketchCurvesAndPointsMesh);
             if (meshCollection != null)
               {
               ShadedGraphicsCacheMesh meshCache = meshCollection.ShadedMeshGCM;
@@ -3671,16 +3660,16 @@ namespace Teltazo.VPGATopLevelObjects
           }
         return;
         }
-      else if (hMeshToCreate == MeshTypes.SketchPointMesh)
+      else if (hMeshToCreate == MeshTypes.SketchCurvesAndPointsMesh)
         {
         if (sketchObject.Sketch != null)
           {
           bool onlyGenerateWireframeGraphics = false;
           // These display types build wireframe graphics only, without shaded faces.
-          if (sketchObject.SurfaceInfoDisplay == SurfaceDisplayType.Normals
-            || sketchObject.SurfaceInfoDisplay == SurfaceDisplayType.BSplineCurling
-            || sketchObject.SurfaceInfoDisplay == SurfaceDisplayType.NormalsAndBSplineCurling
-            || sketchObject.SurfaceInfoDisplay == SurfaceDisplayType.ChordHeight)
+          if (sketchObject.SurfaceInfoDisplay == SurfaceDisplayType.NormalsAtSurfaceKnots
+            || sketchObject.SurfaceInfoDisplay == SurfaceDisplayType.CurveCurvature
+            || sketchObject.SurfaceInfoDisplay == SurfaceDisplayType.CurveCurvature
+            || sketchObject.SurfaceInfoDisplay == SurfaceDisplayType.CurveCurvature)
             {
             onlyGenerateWireframeGraphics = true;
             }
@@ -3693,7 +3682,7 @@ namespace Teltazo.VPGATopLevelObjects
             gcShaded.Mesh.ZPushForward = (float)vertexSize;
             }
           }
-        sketchObject.AssignMeshCollection(MeshTypes.SketchShadingWireframe, null, gcWF, null, null, null);
+        sketchObject.AssignMeshCollection(MeshTypes.SketchPrimitivesMesh, null, gcWF, null, null, null);
 
         sketchObject.AssignMeshCollection(hMeshToCreate, gcShaded, gcWireframe, gcPoints, null, null);
         return;
@@ -3709,7 +3698,7 @@ namespace Teltazo.VPGATopLevelObjects
         sketchObject.AssignMeshCollection(MeshTypes.SketchDimensionsAndConstraintsMesh, gcShaded, gcSection, gcPoints, gcSelWireframe, null);
         return;
         }
-      else if (hMeshToCreate == MeshTypes.SketchControlPolygonMesh)
+      else if (hMeshToCreate == MeshTypes.ControlPolygonMesh)
         {
         // This would be reading from what is currently on the iw side instead of from file fo rthe connection, that might not be the same thing we want when you go between modeling mode and edit mode
         // for the sketch.
@@ -3746,14 +3735,14 @@ namespace Teltazo.VPGATopLevelObjects
         // A zero filter means all.
         if (pickingFilter == 0)
           {
-          pickingFilter = IwSubObjectFilterType.All;
+          pickingFilter = IwSubObjectFilterType.AllSubObjectTypes;
           }
 
         // Get the CS ScreenSpace
 
-        MeshCollection meshCollection1 = GetMeshCollection(MeshTypes.SketchPointMesh);
+        MeshCollection meshCollection1 = GetMeshCollection(MeshTypes.SketchCurvesAndPointsMesh);
         MeshCollection meshCollection2 = GetMeshCollection(MeshTypes.SketchDimensionsAndConstraintsMesh);
-        MeshCollection meshCollection3 = GetMeshCollection(MeshTypes.SketchShadingWireframe);
+        MeshCollection meshCollection3 = GetMeshCollection(MeshTypes.SketchPrimitivesMesh);
         double dist;
         bool pickVertex;
         bool pickEdge;
@@ -3762,7 +3751,7 @@ namespace Teltazo.VPGATopLevelObjects
         bool pickConstraint;
         // With all filters, every mesh is tested. The shading wireframe's results overwrite the
         // point mesh's, and any hit returns true.
-        if (pickingFilter == IwSubObjectFilterType.All)
+        if (pickingFilter == IwSubObjectFilterType.AllSubObjectTypes)
           {
           pickVertex = false;
           pickEdge = false;
@@ -3819,7 +3808,7 @@ namespace Teltazo.VPGATopLevelObjects
 
         if (meshCollection1 != null)
           {
-          if ((pickingFilter & IwSubObjectFilterType.Vertices) == IwSubObjectFilterType.Vertices)
+          if ((pickingFilter & IwSubObjectFilterType.Vertex) == IwSubObjectFilterType.Vertex)
             {
             pickVertex = meshCollection1.ScreenMeshPointGCM.Pick(screenX, screenY, 0, this, out dist);
             if (pickVertex)
@@ -3828,7 +3817,7 @@ namespace Teltazo.VPGATopLevelObjects
               }
             }
 
-          if ((pickingFilter & IwSubObjectFilterType.Edges) == IwSubObjectFilterType.Edges)
+          if ((pickingFilter & IwSubObjectFilterType.Edge) == IwSubObjectFilterType.Edge)
             {
             // A tolerance of 1 is passed for edges, compared with 0 for points.
             pickEdge = meshCollection1.ScreenMeshEdgeGCM.Pick(screenX, screenY, 1, this, out dist);
@@ -4006,8 +3995,8 @@ namespace Teltazo.VPGATopLevelObjects
           }
         }
 
-      constraintMesh?.GenerateMesh(BuiltInVulkanEffects.NO_TEXTURE_COLOR_VARYING_LINEWIDTH);
-      dimensionMesh?.GenerateMesh(BuiltInVulkanEffects.NO_TEXTURE_COLOR_VARYING_LINEWIDTH);
+      constraintMesh?.GenerateMesh(BuiltInVulkanEffects.RoundedLine);
+      dimensionMesh?.GenerateMesh(BuiltInVulkanEffects.RoundedLine);
 
       constraintsGCM = constraintMesh;
       dimensionGCM = dimensionMesh;
@@ -4141,11 +4130,11 @@ namespace Teltazo.VPGATopLevelObjects
           }
         }
 
-      edgeMesh.GenerateMesh(BuiltInVulkanEffects.NO_TEXTURE_COLOR_VARYING_LINEWIDTH);
-      verticesMesh.GenerateMesh(BuiltInVulkanEffects.ALL_SCREEN_SPACE_SYMBOLS);
+      edgeMesh.GenerateMesh(BuiltInVulkanEffects.RoundedLine);
+      verticesMesh.GenerateMesh(BuiltInVulkanEffects.FlatPoint);
 
-      frozenEdgeMesh.GenerateMesh(BuiltInVulkanEffects.NO_TEXTURE_COLOR_VARYING_LINEWIDTH);
-      frozenVerticesMesh.GenerateMesh(BuiltInVulkanEffects.ALL_SCREEN_SPACE_SYMBOLS);
+      frozenEdgeMesh.GenerateMesh(BuiltInVulkanEffects.RoundedLine);
+      frozenVerticesMesh.GenerateMesh(BuiltInVulkanEffects.FlatPoint);
 
       edgesGCM = edgeMesh;
       verticesGCM = verticesMesh;
@@ -4289,12 +4278,12 @@ namespace Teltazo.VPGATopLevelObjects
           continue;
           }
         // Mirror edges are left out when mirrors are suppressed.
-        if (sketch.SuppressMirrors && edge.EdgeType == IwSketchEdgeType.Mirror)
+        if (sketch.SuppressMirrors && edge.EdgeType == IwSketchEdgeType.MirrorCurve)
           {
           continue;
           }
         IwSketchEdge skEdge = edge;
-        if (skEdge.Classification == IwSketchEdgeClassification.SectionCurve)
+        if (skEdge.Classification == IwSketchEdgeClassification.InvisibleReferenced)
           {
           continue;
           }
@@ -4312,7 +4301,7 @@ namespace Teltazo.VPGATopLevelObjects
           }
 
         // Hidden edges are drawn dashed. The dashes cover only the trimmed interval.
-        if (skEdge.Classification == IwSketchEdgeClassification.Hidden)
+        if (skEdge.Classification == IwSketchEdgeClassification.InvisibleReferenced)
           {
           TessellateCurveIntoMeshDashed(wireframeMesh, sketchSize, cur, skEdge.TrimInterval, chordHeightTolerance,
             angleToleranceDeg, edge.m_uniqueID, ref meshWireId);
@@ -4337,7 +4326,7 @@ namespace Teltazo.VPGATopLevelObjects
           for (int il = 0; il <= numIsolines; il++)
             {
             double t = (il * 1.0) / (numIsolines * 1.0);
-            surf.CreateIsoParametricCurve(IwSrfParamType.DirectionU, param1D.Evaluate(t), 0.000001, ref isocrv);
+            surf.CreateIsoParametricCurve(IwSrfParamType.UDirection, param1D.Evaluate(t), 0.000001, out isocrv);
             TessellateCurveIntoMesh(wireframeMesh, isocrv, chordHeightTolerance, angleToleranceDeg, edge.m_uniqueID,
               ref meshWireId);
             }
@@ -4358,9 +4347,9 @@ namespace Teltazo.VPGATopLevelObjects
           }
         }
 
-      wireframeMesh?.GenerateMesh(BuiltInVulkanEffects.NO_TEXTURE_COLOR_VARYING_LINEWIDTH);
-      verticesMesh?.GenerateMesh(BuiltInVulkanEffects.NO_TEXTURE_COLOR);
-      primitiveMesh?.GenerateMesh(BuiltInVulkanEffects.NO_TEXTURE_COLOR_VARYING_LINEWIDTH);
+      wireframeMesh?.GenerateMesh(BuiltInVulkanEffects.RoundedLine);
+      verticesMesh?.GenerateMesh(BuiltInVulkanEffects.FlatPoint);
+      primitiveMesh?.GenerateMesh(BuiltInVulkanEffects.RoundedLine);
 
       edgesGCM = wireframeMesh;
       verticesGCM = verticesMesh;
@@ -4390,7 +4379,7 @@ namespace Teltazo.VPGATopLevelObjects
           }
         }
 
-      verticesMesh.GenerateMesh(BuiltInVulkanEffects.NO_TEXTURE_COLOR);
+      verticesMesh.GenerateMesh(BuiltInVulkanEffects.FlatPoint);
       return verticesMesh;
       }
 
@@ -4412,13 +4401,13 @@ namespace Teltazo.VPGATopLevelObjects
           cv.GetKnots(knots);
           foreach (double knot in knots)
             {
-            cv.EvaluatePoint(knot, ref pnt);
+            cv.EvaluatePoint(knot, out pnt);
             verticesMesh.Mesh.VBMesh.Vertices.Add(pnt);
             }
           }
         }
 
-      verticesMesh.GenerateMesh(BuiltInVulkanEffects.NO_TEXTURE_COLOR);
+      verticesMesh.GenerateMesh(BuiltInVulkanEffects.FlatPoint);
       return verticesMesh;
       }
 
@@ -4448,7 +4437,7 @@ namespace Teltazo.VPGATopLevelObjects
         }
       // The last point comes from evaluating the curve at its normalized end, not from the
       // tessellation array.
-      cur.EvaluatePointNormalized(1.0, ref pnt);
+      cur.EvaluatePointNormalized(1.0, out pnt);
       wireframeMesh.Mesh.VBMesh.Vertices.Add(pnt);
       wireframeMesh.Mapper.AddMapping(edgeID, curEdgeId++);
       }
@@ -4491,7 +4480,7 @@ namespace Teltazo.VPGATopLevelObjects
       for (int i = 0; i <= n; i++)
         {
         double paramNorm = (1.0 * i) / (1.0 * n);
-        cur.EvaluatePoint(tessIvl.Evaluate(paramNorm), ref pnt);
+        cur.EvaluatePoint(tessIvl.Evaluate(paramNorm), out pnt);
         curveVts.Add(pnt);
         }
 

@@ -33,7 +33,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
         // An empty string is rejected before any table is touched.
         if (keyboardString == "")
         {
-            return IwParameterStatus.ParameterFails;
+            return IwParameterStatus.UnknownError;
         }
 
         IwTArray<string> addedEquationTableVariables = new IwTArray<string>();
@@ -69,9 +69,9 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
             {
                 localEquationTable.RemoveVariable(variableName);
 
-                if (localEquationTable.AddOrSetVariable(variableName, dimension.Value, keyboardString, null) != IwParameterStatus.ParameterOK)
+                if (localEquationTable.AddOrSetVariable(variableName, dimension.Value, keyboardString, null) != IwParameterStatus.Success)
                 {
-                    return IwParameterStatus.ParameterFails;
+                    return IwParameterStatus.UnknownError;
                 }
 
                 addedEquationTableVariables.AddUnique(dimension.IDName);
@@ -79,7 +79,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
 
             IwParameterStatus localStatus = localEquationTable.SetupReferenceConstraints();
 
-            if (localStatus != IwParameterStatus.ParameterOK)
+            if (localStatus != IwParameterStatus.Success)
             {
                 return localStatus;
             }
@@ -88,9 +88,9 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                 globalEquationTable,
                 localEquationTable,
                 keyboardString,
-                out double dimensionValue) != TokenStringStatus.TokenOK)
+                out double dimensionValue) != TokenStringStatus.ValidTokenString)
             {
-                return IwParameterStatus.ParameterFails;
+                return IwParameterStatus.UnknownError;
             }
             else
             {
@@ -105,7 +105,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
             }
         }
 
-        return IwParameterStatus.ParameterOK;
+        return IwParameterStatus.Success;
     }
 
     private bool IsAlphabeticCharacter(char ch)
@@ -120,7 +120,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
 
     public void RefreshAfterCommand()
     {
-        GeomObject.Invalidate(ValidationTypes.GraphFlags);
+        GeomObject.Invalidate(ValidationTypes.None);
 
         Global.RepaintAllViews();
         SnapGizmoPlacementToSelection();
@@ -139,19 +139,19 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
     {
         SketchExecutive ex = sketchObject.SketchExec;
 
-        if (dim != null && dim.ConstraintClass == IwConstraintClass.ConstraintDimension)
+        if (dim != null && dim.ConstraintClass == IwConstraintClass.OperationalConstraint)
         {
             IwParameterStatus result = ConvertStringToDoubleValueForConOrDim(dim, keyboardString, out double distance);
 
-            if (result != IwParameterStatus.ParameterOK)
+            if (result != IwParameterStatus.Success)
             {
-                if (result == IwParameterStatus.ParameterCircularDependency)
+                if (result == IwParameterStatus.CircularDependency)
                 {
                     GlobalCore.UICallback.DisplayError("Invalid Circular Dependency - Aborting Dimension Edit Operation");
-                    return IwStatus.IW_FAILURE;
+                    return IwStatus.Error;
                 }
 
-                return IwStatus.IW_FAILURE;
+                return IwStatus.Error;
             }
 
             new EditSketchDistanceDimensionCmd(ex, dim.UniqueGUID)
@@ -165,24 +165,24 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
             return IwStatus.IW_SUCCESS;
         }
 
-        if (dim != null && dim.ConstraintClass == IwConstraintClass.ConstraintConstraint)
+        if (dim != null && dim.ConstraintClass == IwConstraintClass.StandardConstraint)
         {
             IwParameterStatus result = ConvertStringToDoubleValueForConOrDim(dim, keyboardString,  out double dimensionValue);
 
-            if (result != IwParameterStatus.ParameterOK)
+            if (result != IwParameterStatus.Success)
             {
-                if (result == IwParameterStatus.ParameterCircularDependency)
+                if (result == IwParameterStatus.CircularDependency)
                 {
                     GlobalCore.UICallback.DisplayError("Invalid Circular Dependency - Aborting Dimension Edit Operation");
-                    return IwStatus.IW_FAILURE;
+                    return IwStatus.Error;
                 }
 
-                return IwStatus.IW_FAILURE;
+                return IwStatus.Error;
             }
 
             // Only distance and angle dimensions can be edited. The angle is taken to be in
             // degrees.
-            if (dim.IsDistanceDimension() && dim.ConstraintClass == IwConstraintClass.ConstraintConstraint)
+            if (dim.IsDistanceDimension() && dim.ConstraintClass == IwConstraintClass.StandardConstraint)
             {
                 new EditSketchDistanceDimensionCmd(ex, dim.UniqueGUID)
                 {
@@ -190,7 +190,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                     Distance = new Distance(dimensionValue)
                 }.Send();
             }
-            else if (dim.IsAngleDimension() && dim.ConstraintClass == IwConstraintClass.ConstraintConstraint)
+            else if (dim.IsAngleDimension() && dim.ConstraintClass == IwConstraintClass.StandardConstraint)
             {
                 new EditSketchAngleDimensionCmd(ex, dim.UniqueGUID)
                 {
@@ -201,17 +201,17 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
             else
             {
                 GlobalCore.UICallback.DisplayError("Unable to Edit Dimension  - Aborting Dimension Edit Operation");
-                return IwStatus.IW_FAILURE;
+                return IwStatus.Error;
             }
 
-            if (VPGASketchObject.SolveAllParametersAndUpdateDimensions() != IwParameterStatus.ParameterOK)
+            if (VPGASketchObject.SolveAllParametersAndUpdateDimensions() != IwParameterStatus.Success)
             {
                 IwAssert.Fails("Fails to Solve All Parameters and Update Dimensions");
             }
 
             // Parameters are solved first so the dimension values are current, then the sketch
             // constraints are loaded and solved.
-            if (GlobalLibrary.GlobalCallback.SketchLoadConstraintsAndSolve(ex.Sketch) != SolverResultFlag.SolverSatisfied)
+            if (GlobalLibrary.GlobalCallback.SketchLoadConstraintsAndSolve(ex.Sketch) != SolverResultFlag.Ok)
             {
                 IwAssert.Fails("Fails to Solve All Parameters and Update Dimensions");
             }
@@ -370,20 +370,20 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
 
             IwParameterStatus result = ConvertStringToDoubleValueForConOrDim(otherDim, keyboardString, out double dimensionValue);
 
-            if (result != IwParameterStatus.ParameterOK)
+            if (result != IwParameterStatus.Success)
             {
-                if (result == IwParameterStatus.ParameterCircularDependency)
+                if (result == IwParameterStatus.CircularDependency)
                 {
                     GlobalCore.UICallback.DisplayError("Invalid Circular Dependency - Aborting Dimension Edit Operation");
-                    return IwStatus.IW_FAILURE;
+                    return IwStatus.Error;
                 }
 
-                return IwStatus.IW_FAILURE;
+                return IwStatus.Error;
             }
 
             // The kind of edit is decided by dims[1]'s type, but the edit is applied to otherDim,
             // which may be dims[0].
-            if (dims[1].IsDistanceDimension() && dims[1].ConstraintClass == IwConstraintClass.ConstraintConstraint)
+            if (dims[1].IsDistanceDimension() && dims[1].ConstraintClass == IwConstraintClass.StandardConstraint)
             {
                 new EditSketchDistanceDimensionCmd(SketchExec, otherDim.UniqueGUID)
                 {
@@ -391,7 +391,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                     Distance = new Distance(dimensionValue)
                 }.Send();
             }
-            else if (dims[1].IsAngleDimension() && dims[1].ConstraintClass == IwConstraintClass.ConstraintConstraint)
+            else if (dims[1].IsAngleDimension() && dims[1].ConstraintClass == IwConstraintClass.StandardConstraint)
             {
                 new EditSketchAngleDimensionCmd(SketchExec, otherDim.UniqueGUID)
                 {
@@ -402,7 +402,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
             else
             {
                 GlobalCore.UICallback.DisplayError("Unable to Edit Dimension  - Aborting Dimension Edit Operation");
-                return IwStatus.IW_FAILURE;
+                return IwStatus.Error;
             }
 
             RefreshAfterCommand();
@@ -417,19 +417,19 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
 
         IwSketchConstraint cons = SketchExec.GetSingleConstraintFromSelection();
 
-        if (cons != null && (cons.ConstraintType == IwConstraintType.PointOn || cons.ConstraintType == IwConstraintType.EndPointOn))
+        if (cons != null && (cons.ConstraintType == IwConstraintType.PointOn || cons.ConstraintType == IwConstraintType.PointOn))
         {
             IwParameterStatus consResult = ConvertStringToDoubleValueForConOrDim(cons, keyboardString, out double consValue);
 
-            if (consResult != IwParameterStatus.ParameterOK)
+            if (consResult != IwParameterStatus.Success)
             {
-                if (consResult == IwParameterStatus.ParameterCircularDependency)
+                if (consResult == IwParameterStatus.CircularDependency)
                 {
                     GlobalCore.UICallback.DisplayError("Invalid Circular Dependency - Aborting Constraint Edit Operation");
-                    return IwStatus.IW_FAILURE;
+                    return IwStatus.Error;
                 }
 
-                return IwStatus.IW_FAILURE;
+                return IwStatus.Error;
             }
 
             EditSketchPointOnConstraintCmd pointOnCmd = new EditSketchPointOnConstraintCmd(SketchExec, cons.UniqueGUID);
@@ -458,15 +458,15 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
 
                 IwParameterStatus valueResult = ConvertStringToDoubleValue(keyboardString, out double value);
 
-                if (valueResult != IwParameterStatus.ParameterOK)
+                if (valueResult != IwParameterStatus.Success)
                 {
-                    if (valueResult == IwParameterStatus.ParameterCircularDependency)
+                    if (valueResult == IwParameterStatus.CircularDependency)
                     {
                         GlobalCore.UICallback.DisplayError("Invalid Circular Dependency - Aborting Constraint Edit Operation");
-                        return IwStatus.IW_FAILURE;
+                        return IwStatus.Error;
                     }
 
-                    return IwStatus.IW_FAILURE;
+                    return IwStatus.Error;
                 }
 
                 // Lines within 1e-6 of zero angle are treated as parallel and get a distance from
@@ -520,15 +520,15 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                 {
                     IwParameterStatus radiusResult = ConvertStringToDoubleValue(keyboardString, out double radiusValue);
 
-                    if (radiusResult != IwParameterStatus.ParameterOK)
+                    if (radiusResult != IwParameterStatus.Success)
                     {
-                        if (radiusResult == IwParameterStatus.ParameterCircularDependency)
+                        if (radiusResult == IwParameterStatus.CircularDependency)
                         {
                             GlobalCore.UICallback.DisplayError("Invalid Circular Dependency - Aborting Constraint Edit Operation");
-                            return IwStatus.IW_FAILURE;
+                            return IwStatus.Error;
                         }
 
-                        return IwStatus.IW_FAILURE;
+                        return IwStatus.Error;
                     }
 
                     IwTArray<IwSketchDimension> radiusDims = new IwTArray<IwSketchDimension>();
@@ -564,7 +564,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
 
                         foreach (IwSketchEdge e in equalEdges)
                         {
-                            SketchExec.SelectSubObject(e, SelectAction.Add);
+                            SketchExec.SelectSubObject(e, SelectAction.AddToSelectionList);
                         }
 
                         equalCmd.Send();
@@ -574,7 +574,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                     {
                         IwSketchDimension keptDim = radiusDims.FirstElement;
                         EditSketchDistanceDimensionCmd editCmd = new EditSketchDistanceDimensionCmd(SketchExec, keptDim.UniqueGUID);
-                        keptDim.ConstraintClass = IwConstraintClass.ConstraintConstraint;
+                        keptDim.ConstraintClass = IwConstraintClass.StandardConstraint;
                         editCmd.EquationString = keyboardString;
                         editCmd.Distance = new Distance(radiusValue);
                         editCmd.Send();
@@ -582,7 +582,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                     else
                     {
                         IwVector3d curvePoint = default;
-                        firstEdge.Curve.EvaluatePointNormalized(0.125, ref curvePoint);
+                        firstEdge.Curve.EvaluatePointNormalized(0.125, out curvePoint);
 
                         IwVector3d center = IwVector3d.Zero;
 
@@ -625,7 +625,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                         {
                             foreach (IwSketchDimension d in (dimCmd.EmbeddedSelectionCommand.Selection as SketchDimensionSelection).GetSelectedDimensions())
                             {
-                                if (d.ConstraintClass == IwConstraintClass.ConstraintReference)
+                                if (d.ConstraintClass == IwConstraintClass.ReferenceConstraint)
                                 {
                                     d.Dispose();
                                 }
@@ -701,7 +701,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                     {
                         foreach (IwSketchEdge ve in v.Edges)
                         {
-                            if (ve.EdgeType == IwSketchEdgeType.ControlEdge)
+                            if (ve.EdgeType == IwSketchEdgeType.ControlNurbs)
                             {
                                 IwTArray<IwSketchVertex> ev = ve.Vertices;
 
@@ -737,7 +737,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                     {
                         foreach (IwSketchEdge ev in v.Edges)
                         {
-                            if (ev.EdgeType == IwSketchEdgeType.ControlEdge)
+                            if (ev.EdgeType == IwSketchEdgeType.ControlNurbs)
                             {
                                 IwTArray<IwSketchVertex> evv = ev.Vertices;
 
@@ -897,7 +897,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                 string sDimType = null;
                 string sDimIDName = null;
                 double sDimValue = 0;
-                sDim.GetDisplayNameAndType(ref sDimType, ref sDimIDName, ref sDimValue);
+                sDim.GetDisplayNameAndType(out sDimType, out sDimIDName, out sDimValue);
 
                 string s2 = null;
 
@@ -937,7 +937,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                 string sDimType = null;
                 string sDimIDName = null;
                 double sDimValue = 0;
-                d.GetDisplayNameAndType(ref sDimType, ref sDimIDName, ref sDimValue);
+                d.GetDisplayNameAndType(out sDimType, out sDimIDName, out sDimValue);
 
                 string s2 = null;
 
@@ -959,7 +959,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                 string sDimType = null;
                 string sDimIDName = null;
                 double sDimValue = 0;
-                cons.GetDisplayNameAndType(ref sDimType, ref sDimIDName, ref sDimValue);
+                cons.GetDisplayNameAndType(out sDimType, out sDimIDName, out sDimValue);
 
                 DrawKeyboardNearCursor(sDimType + " " + sDimValue.ToString(), sDimIDName + " :");
             }
@@ -979,7 +979,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                     if (Math.Abs(angle) < 1e-6)
                     {
                         IwVector3d other = default;
-                        line1.ClosestPoint(line2.StartPoint, ref other, false);
+                        line1.ClosestPoint(line2.StartPoint, out other, false);
 
                         double dist = other.DistanceBetween(line2.StartPoint);
 
@@ -1139,23 +1139,23 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                     {
                         SketchObject.ClearSubObjectsUnderCursor(false, true);
 
-                        SketchObject.SketchExec.SelectSubObject(dim, SelectAction.Select);
+                        SketchObject.SketchExec.SelectSubObject(dim, SelectAction.ClearSelectionListFirst);
                         InQuickMoveMode = true;
                     }
 
                     if (quickMoveTargetAtMouseDown is IwSketchVertex v)
                     {
-                        BeginTransform(ValidationTypes.GraphFlags);
+                        BeginTransform(ValidationTypes.None);
                         SketchObject.ClearSubObjectsUnderCursor(false, true);
-                        SketchObject.SketchExec.SelectSubObject(v, SelectAction.Select);
+                        SketchObject.SketchExec.SelectSubObject(v, SelectAction.ClearSelectionListFirst);
                         InQuickMoveMode = true;
                     }
 
                     if (quickMoveTargetAtMouseDown is IwSketchEdge e)
                     {
-                        BeginTransform(ValidationTypes.GraphFlags);
+                        BeginTransform(ValidationTypes.None);
                         SketchObject.ClearSubObjectsUnderCursor(false, true);
-                        SketchObject.SketchExec.SelectSubObject(e, SelectAction.Select);
+                        SketchObject.SketchExec.SelectSubObject(e, SelectAction.ClearSelectionListFirst);
                         InQuickMoveMode = true;
                     }
                 }
@@ -1184,7 +1184,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
 
                     selDim.UpdateOffsetVector(localMouse);
 
-                    SketchObject.Validate(ValidationTypes.GraphFlags);
+                    SketchObject.Validate(ValidationTypes.None);
                     SketchObject.Invalidate(ValidationTypes.Geometry);
                 }
             }
@@ -1316,7 +1316,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
             {
                 foreach (IwSketchEdge e in startVertEdges)
                 {
-                    if (e != edge && e.Classification != IwSketchEdgeClassification.Section)
+                    if (e != edge && e.Classification != IwSketchEdgeClassification.InvisibleReferenced)
                     {
                         GetConnectedSketchEdges(e, edges);
                     }
@@ -1333,7 +1333,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
             {
                 foreach (IwSketchEdge e in endVertEdges)
                 {
-                    if (e != edge && e.Classification != IwSketchEdgeClassification.Section)
+                    if (e != edge && e.Classification != IwSketchEdgeClassification.InvisibleReferenced)
                     {
                         GetConnectedSketchEdges(e, edges);
                     }
@@ -1349,7 +1349,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
             quickMoveTargetAtMouseDown = idObj;
         }
 
-        if (ActiveSelectionFilter == TopologyType.EdgeTopology)
+        if (ActiveSelectionFilter == TopologyType.Edge)
         {
             if (chooseLoopOrRing)
             {
@@ -1369,7 +1369,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
             }
         }
 
-        if (ActiveSelectionFilter == TopologyType.Commands || ActiveSelectionFilter == TopologyType.SketchEdgeTopology)
+        if (ActiveSelectionFilter == TopologyType.Object || ActiveSelectionFilter == TopologyType.Edge)
         {
             if (idObj is IwPolyEdge)
             {
@@ -1392,7 +1392,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                     return;
                 }
 
-                if (ActiveFilterOptions == SubObjectOptions.SectionSameNormals)
+                if (ActiveFilterOptions == SubObjectOptions.SelectPlane)
                 {
                     IwTArray<IwPolyEdge> langent = SketchObject.Sketch.FindSectionConnectedEdges(idObjEdge);
                     IwTArray<IIdentifiable> d = new IwTArray<IIdentifiable>();
@@ -1408,7 +1408,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                     SketchObject.SetSubObjectsUnderCursor(d);
                 }
 
-                if (ActiveFilterOptions == SubObjectOptions.SectionSameLine)
+                if (ActiveFilterOptions == SubObjectOptions.SelectLine)
                 {
                     IwTArray<IwPolyEdge> line = SketchObject.Sketch.FindSectionLineOfEdge(idObjEdge, sectionTolerance, null, out double _);
                     IwTArray<IIdentifiable> d = new IwTArray<IIdentifiable>();
@@ -1421,7 +1421,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
 
                     SketchObject.SetSubObjectsUnderCursor(d);
                 }
-                if (ActiveFilterOptions == SubObjectOptions.SectionSameArc)
+                if (ActiveFilterOptions == SubObjectOptions.SelectCircularArc)
                 {
                     IwTArray<IwPolyEdge> arc = SketchObject.Sketch.FindSectionArcOfEdge(idObjEdge, sectionTolerance, null, out double radius);
                     IwTArray<IIdentifiable> d = new IwTArray<IIdentifiable>();
@@ -1500,7 +1500,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
         SketchObject.UseTransparency = false;
         SketchObject.Transparency = 25;
         base.BeginMode(workingCommand);
-        ActiveSelectionFilter = TopologyType.Commands;
+        ActiveSelectionFilter = TopologyType.Object;
         GlobalCore.UICallback.UpdateSubObjectSelectionWindowStatus();
     }
 
@@ -1513,7 +1513,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
         quickMoveTargetAtMouseDown = null;
         SketchObject.UseTransparency = true;
         SketchObject.Transparency = 75;
-        SketchObject.Invalidate(ValidationTypes.NURBSGraphicsCache);
+        SketchObject.Invalidate(ValidationTypes.BrepGraphicsCache);
         base.EndMode(false);
     }
 
@@ -1544,7 +1544,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
             }
 
             // With Add Geometry on and a vertex selection, no command is sent here at all.
-            if (!AddGeometryOption || CurrentSelectionType != TopologyType.SketchVertexTopology)
+            if (!AddGeometryOption || CurrentSelectionType != TopologyType.Vertex)
             {
                 // Generate base command
                 deltaDuringSingleVertexMove = deltaTransform.Origin;
@@ -1574,8 +1574,8 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
 
                 sketchXfCommand.Send();
 
-                SketchObject.Invalidate(ValidationTypes.GraphFlags); // Invalidate all for sketch commands
-                SketchObject.SketchExec.Invalidate(ValidationTypes.LocalUpdate);
+                SketchObject.Invalidate(ValidationTypes.None); // Invalidate all for sketch commands
+                SketchObject.SketchExec.Invalidate(ValidationTypes.Incremental);
                 SketchObject.Evaluate();
 
                 // The first frame is already over-constrained, so it is undone and the transform
@@ -1674,7 +1674,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                     IwSketchEdge nextEdgeToSnap = null;
                     IwVector3d nextEdgePointToSnap = default;
                     double uOnEdge = 0;
-                    SketchObject.Sketch.SnapPointToEdgeOrVertex(nextLocation, inclusionDist, ref nextVertexToSnap, ref nextEdgeToSnap, ref nextEdgePointToSnap, ref uOnEdge);
+                    SketchObject.Sketch.SnapPointToEdgeOrVertex(nextLocation, inclusionDist, out nextVertexToSnap, out nextEdgeToSnap, out nextEdgePointToSnap, out uOnEdge);
 
                     selVertex.IsVisible = true;
 
@@ -1691,7 +1691,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                     // check is gated on snapOn so that only one snap applies.
                     if (SketchObject.VertexSnapping && nextVertexToSnap != null)
                     {
-                        SketchObject.SetSubObjectUnderCursor(nextVertexToSnap, null, TopologyType.VertexTopology);
+                        SketchObject.SetSubObjectUnderCursor(nextVertexToSnap, null, TopologyType.Vertex);
                         nextLocation = nextEdgePointToSnap;
 
                         // The new origin is the local offset from the pre-drag position, turned
@@ -1707,7 +1707,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
 
                     if (!snapOn && SketchObject.EdgeSnapping && nextEdgeToSnap != null)
                     {
-                        SketchObject.SetSubObjectUnderCursor(nextEdgeToSnap, null, TopologyType.EdgeTopology);
+                        SketchObject.SetSubObjectUnderCursor(nextEdgeToSnap, null, TopologyType.Edge);
                         nextLocation = nextEdgePointToSnap;
 
                         IwVector3d worldSpaceMoveDelta = nextLocation - KVP.Value;
@@ -1747,11 +1747,11 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
 
             if (GeomObject != null)
             {
-                GeomObject.Invalidate(ValidationTypes.GraphFlags); // Invalidate all for sketch commands
+                GeomObject.Invalidate(ValidationTypes.None); // Invalidate all for sketch commands
             }
 
-            SketchExec.Invalidate(ValidationTypes.LocalUpdate);
-            SketchObject.Invalidate(ValidationTypes.GraphFlags); // Invalidate all for sketch commands
+            SketchExec.Invalidate(ValidationTypes.Incremental);
+            SketchObject.Invalidate(ValidationTypes.None); // Invalidate all for sketch commands
             SketchObject.Evaluate();
 
             // If the sketch is over-constrained, it is restored to its pre-drag state. The check
@@ -1770,8 +1770,8 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                     // the restored geometry.
                     SketchObject.Sketch.ConstraintsRedundant = false;
 
-                    SketchExec.Invalidate(ValidationTypes.LocalUpdate);
-                    SketchObject.Invalidate(ValidationTypes.GraphFlags); // Invalidate all for sketch commands
+                    SketchExec.Invalidate(ValidationTypes.Incremental);
+                    SketchObject.Invalidate(ValidationTypes.None); // Invalidate all for sketch commands
                     SketchObject.Evaluate();
 
                     if (SketchObject.Sketch.ConstraintsRedundant == true)
@@ -1928,13 +1928,13 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
 
             var textTransform = new IwAxis2Placement(selXform.Origin, np.XAxis, np.YAxis);
 
-            if (LockToggle == GizmoLockToggle.NoLock)
+            if (LockToggle == GizmoLockToggle.DynamicGizmo)
             {
                 PrevLockToggle = GizmoLockToggle.DynamicGizmo;
             }
             else if (LockToggle == GizmoLockToggle.StaticGizmo)
             {
-                if (PrevLockToggle != GizmoLockToggle.NoLock)
+                if (PrevLockToggle != GizmoLockToggle.DynamicGizmo)
                 {
                     if (PrevLockToggle == GizmoLockToggle.StaticGizmo)
                     {
@@ -1967,7 +1967,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
             }
             else if (LockToggle == GizmoLockToggle.ManipStaticGizmo)
             {
-                if (PrevLockToggle != GizmoLockToggle.NoLock)
+                if (PrevLockToggle != GizmoLockToggle.DynamicGizmo)
                 {
                     if (PrevLockToggle == GizmoLockToggle.StaticGizmo)
                     {
@@ -2020,7 +2020,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
             // The node placement is identity, so the whole placement goes in LocalPlacement.
             XFormSketchGizmo.LocalPlacement = textTransform.TransformAxis2Placement(gizmoTransform.Invert());
             XFormSketchGizmo.DeltaLocalPlacement = new IwAxis2Placement(false);
-            XFormSketchGizmo.Invalidate(ValidationTypes.GraphFlags);
+            XFormSketchGizmo.Invalidate(ValidationTypes.None);
             XFormSketchGizmo.SetComponentVisibility(false, true);
 
             if (LockToggle == GizmoLockToggle.StaticGizmo || LockToggle == GizmoLockToggle.ManipStaticGizmo)
@@ -2055,7 +2055,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
             IwAxis2Placement tempGiz = XFormSketchGizmo.LocalPlacement;
             tempGiz.Origin = newWorldLocation;
             XFormSketchGizmo.LocalPlacement = tempGiz;
-            XFormSketchGizmo.Invalidate(ValidationTypes.GraphFlags);
+            XFormSketchGizmo.Invalidate(ValidationTypes.None);
         }
     }
 
@@ -2101,7 +2101,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
             IwSketchEdge nextEdgeToSnap = null;
             IwVector3d nextPointToSnap = default;
             double uOnEdge = 0;
-            SketchObject.Sketch.SnapPointToEdgeOrVertex(selVertex.Point, inclusionDist, ref nextVertexToSnap, ref nextEdgeToSnap, ref nextPointToSnap, ref uOnEdge);
+            SketchObject.Sketch.SnapPointToEdgeOrVertex(selVertex.Point, inclusionDist, out nextVertexToSnap, out nextEdgeToSnap, out nextPointToSnap, out uOnEdge);
 
             selVertex.IsVisible = true;
 
@@ -2121,7 +2121,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
 
                 foreach (IwSketchConstraint c in getCons)
                 {
-                    if (((IwConstraintOrDimensionAbstract)c).ConstraintType == IwConstraintType.PointOn || ((IwConstraintOrDimensionAbstract)c).ConstraintType == IwConstraintType.EndPointOn)
+                    if (((IwConstraintOrDimensionAbstract)c).ConstraintType == IwConstraintType.PointOn || ((IwConstraintOrDimensionAbstract)c).ConstraintType == IwConstraintType.PointOn)
                     {
                         pointOnFound = true;
                     }
@@ -2132,7 +2132,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                     // Lines get EndPointOn. Other curves get PointOn.
                     if (nextEdgeToSnap is IwSketchLineEdge)
                     {
-                        new IwSketchConstraint(IwConstraintType.EndPointOn, SketchObject.Sketch, selVertex, nextEdgeToSnap, -1.0, false);
+                        new IwSketchConstraint(IwConstraintType.PointOn, SketchObject.Sketch, selVertex, nextEdgeToSnap, -1.0, false);
                     }
                     else
                     {
@@ -2156,8 +2156,8 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                 return;
             }
 
-            SketchExec.Invalidate(ValidationTypes.LocalUpdate);
-            SketchObject.Invalidate(ValidationTypes.GraphFlags); // Invalidate all for sketch commands
+            SketchExec.Invalidate(ValidationTypes.Incremental);
+            SketchObject.Invalidate(ValidationTypes.None); // Invalidate all for sketch commands
         }
     }
 

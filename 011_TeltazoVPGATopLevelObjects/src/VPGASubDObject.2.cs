@@ -46,7 +46,7 @@ namespace Teltazo.VPGATopLevelObjects
                 // below.
                 if (currentEditingSubD.DisplayMode == SubDDisplayMode.SubDMesh)
                     processingSubD = true;
-                else if (currentPickType == TopologyType.Point)
+                else if (currentPickType == TopologyType.Vertex)
                 {
                     if (currentEditingSubD.DisplayMode == SubDDisplayMode.SubDCage)
                         processingSubD = true;
@@ -158,14 +158,14 @@ namespace Teltazo.VPGATopLevelObjects
 
                             if (mustBeCompletelyInsideBox)
                             {
-                                if (startVertClass == IwPseudoBoxClassificationFlags.Inside &&
-                                    endVertClass == IwPseudoBoxClassificationFlags.Inside)
+                                if (startVertClass == IwPseudoBoxClassificationFlags.NoBits &&
+                                    endVertClass == IwPseudoBoxClassificationFlags.NoBits)
                                     includeEdge = true;
                             }
                             else
                             {
-                                if (startVertClass == IwPseudoBoxClassificationFlags.Inside ||
-                                    endVertClass == IwPseudoBoxClassificationFlags.Inside)
+                                if (startVertClass == IwPseudoBoxClassificationFlags.NoBits ||
+                                    endVertClass == IwPseudoBoxClassificationFlags.NoBits)
                                     includeEdge = true;
                                 else if ((startVertClass & endVertClass) != 0)
                                     includeEdge = false;
@@ -246,7 +246,7 @@ namespace Teltazo.VPGATopLevelObjects
                                 foreach (IwPolyVertex vert in vertsFacesOrEdges)
                                 {
                                     IwPseudoBoxClassificationFlags vertClass = classifyVertices[vert];
-                                    if (vertClass == IwPseudoBoxClassificationFlags.Inside)
+                                    if (vertClass == IwPseudoBoxClassificationFlags.NoBits)
                                     {
                                         partiallyOutsideFaces.Add(face);
                                         // Once any vertex is Inside the face is already queued, so
@@ -264,7 +264,7 @@ namespace Teltazo.VPGATopLevelObjects
                                     overallPBClassification &= vertClass;
                                 }
 
-                                if (overallPBClassification == IwPseudoBoxClassificationFlags.Inside)
+                                if (overallPBClassification == IwPseudoBoxClassificationFlags.NoBits)
                                 {
                                     fullyInsideFaces.Add(face);
                                 }
@@ -355,7 +355,7 @@ namespace Teltazo.VPGATopLevelObjects
                                             |= classifyVertices[aFaceVerts[vIdx]];
                                     }
 
-                                    if (overallPBClassification == IwPseudoBoxClassificationFlags.Inside)
+                                    if (overallPBClassification == IwPseudoBoxClassificationFlags.NoBits)
                                     {
                                         if (frontFacingOnly)
                                         {
@@ -393,7 +393,7 @@ namespace Teltazo.VPGATopLevelObjects
                         
                                         // A vertex classified Inside is enough for the face to
                                         // count as touching the box, so the loop stops early.
-                                        if (cf == IwPseudoBoxClassificationFlags.Inside)
+                                        if (cf == IwPseudoBoxClassificationFlags.NoBits)
                                         {
                                             anyVertexOutside = true;
                                             break;
@@ -407,7 +407,7 @@ namespace Teltazo.VPGATopLevelObjects
                                     {
                                         anySegmentIntersects = true;
                                     }
-                                    else if (overall_flags == IwPseudoBoxClassificationFlags.Inside)
+                                    else if (overall_flags == IwPseudoBoxClassificationFlags.NoBits)
                                     {
                                         face.GetPolyEdges(edges);
                                         foreach (IwPolyEdge edge in edges)

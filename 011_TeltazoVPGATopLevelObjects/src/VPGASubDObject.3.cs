@@ -33,11 +33,11 @@ public partial class VPGASubDObject :
         IwBrep brep = null;
         // FlattenedMesh builds a planar brep from a copy of the cage. IDs are mapped from the
         // existing unique IDs, and no backward tags are produced.
-        if (conversionType == SubDConversionType.FlattenedMesh)
+        if (conversionType == SubDConversionType.OneToOnePlanar)
         {
             var q = new IwPolyBrep(SubDExec.ControlMesh);
             q.IDMappersGenerateUsingExistingUniqueIDs();
-            IwSubDConversionInterface.PlanarConversion(q, tracker, ref brep);
+            IwSubDConversionInterface.PlanarConversion(q, tracker, out brep);
         }
         else
         {
@@ -114,14 +114,14 @@ public partial class VPGASubDObject :
                 levels, finerSubdivisionLevels, SubDExec.SubdivisionSurfaceType,
                 SubDExec.GetSymmetryDescription(), false, false, true, 0.0, optimizeForShrinkWrap, trimAndKnit,
                 applyThreshold, insertPointsOnCreases, SubDExec.BothSidesOfSymmetryAreVisible,
-                tracker, ref brep, ref backwardTags);
+                tracker, out brep, out backwardTags);
         }
         return brep;
     }
 
     public bool IsSubDMeshDisplayed()
     {
-        if ((DisplayMode == SubDDisplayMode.Hidden) ||
+        if ((DisplayMode == SubDDisplayMode.ControlMesh) ||
             (DisplayMode == SubDDisplayMode.SubDCage))
         {
             return false;
@@ -133,10 +133,10 @@ public partial class VPGASubDObject :
     {
         bool isControlMesh = DisplayMode == SubDDisplayMode.ControlMesh;
 
-        if (((meshType == MeshTypes.Edge) || (meshType == MeshTypes.EdgeSubD)) &&
+        if (((meshType == MeshTypes.StaticControlMesh) || (meshType == MeshTypes.DynamicControlMesh)) &&
             isControlMesh)
             return true;
-        if (((meshType == MeshTypes.Wireframe) || (meshType == MeshTypes.WireframeSubD)) &&
+        if (((meshType == MeshTypes.StaticSubDMesh) || (meshType == MeshTypes.DynamicSubDMesh)) &&
             !isControlMesh)
             return true;
 
@@ -153,7 +153,7 @@ public partial class VPGASubDObject :
         // Only hits whose normal faces against the ray are accepted.
         IwVector3d[] constraintNormals = [-rayVect];
         IwPolySolver.PolyBrepPointSolve(SubDExec.ControlMesh, initPoint,
-            IwSolverOperationType.ClosestPoint, IwSolutionRequestedType.FirstFound,
+            IwSolverOperationType.Closest, IwSolutionRequestedType.FirstOrBest,
             tol, 1.7976931348623158e+307, constraintNormals, solutions);
 
         if (solutions.Size == 0)
@@ -180,7 +180,7 @@ public partial class VPGASubDObject :
         SubDExecutive sde = SubDExec;
 
         // A hidden object never rebuilds its subdivision meshes, even when the caller asks for it.
-        if (DisplayMode == SubDDisplayMode.Hidden)
+        if (DisplayMode == SubDDisplayMode.ControlMesh)
         {
             updateSubD = false;
         }
@@ -211,23 +211,23 @@ public partial class VPGASubDObject :
 
         // The name reads backwards: this is true when the graphic vertices are not valid, and true
         // means the meshes must be rebuilt.
-        bool validMeshes = !IsValid(ValidationTypes.GraphicVerticesAreValid);
-        options.ForceJoinAndUpdate = !IsValid(ValidationTypes.JoiningAndUpdateValid);
+        bool validMeshes = !IsValid(ValidationTypes.WireGraphics);
+        options.ForceJoinAndUpdate = !IsValid(ValidationTypes.ForceJoinAndUpdateMesh);
 
         // HasFlag with a combined mask is true only when every one of these flags is set, not just
         // any one of them.
         if (sdmvm.MeshModificationTypesSinceLastUpdate.HasFlag(
-            GeomOperationTypes.PolyControlVertexChanged |
-            GeomOperationTypes.PolyEdgeChanged | GeomOperationTypes.PolyFaceChanged |
-            GeomOperationTypes.PolyMeshTopologyChanged |
-            GeomOperationTypes.PolyBrepTopologyChanged))
+            GeomOperationTypes.Geometry |
+            GeomOperationTypes.Geometry | GeomOperationTypes.Geometry |
+            GeomOperationTypes.Topology |
+            GeomOperationTypes.Topology))
         {
             options.ForceFullUpdate = true;
             options.UpdateControlMeshes = true;
             options.UpdateSubdivisionMeshes = true;
         }
 
-        if (!IsValid(ValidationTypes.RenderablesAreValid))
+        if (!IsValid(ValidationTypes.MeshGraphics))
         {
             options.ForceFullUpdate = true;
             validMeshes = true;
@@ -250,7 +250,7 @@ public partial class VPGASubDObject :
         // UpdateSubdivisionMeshes values set above. Only the display mode decides which meshes are
         // rebuilt. Hidden and SubDCage rebuild the control mesh, while SubDMesh and SubDCage
         // rebuild the subdivision mesh.
-        if ((DisplayMode ==  SubDDisplayMode.Hidden) ||
+        if ((DisplayMode ==  SubDDisplayMode.ControlMesh) ||
             (DisplayMode == SubDDisplayMode.SubDCage))
         {
             options.UpdateControlMeshes = true;
@@ -274,7 +274,7 @@ public partial class VPGASubDObject :
         // Meshes are rebuilt only after a hide change, invalid vertices or a forced join. If an
         // incremental update throws, it is retried once as a full update. A second failure only
         // raises an assert message.
-        if (sdmvm.MeshModificationTypesSinceLastUpdate.HasFlag(GeomOperationTypes.HideChanged) ||
+        if (sdmvm.MeshModificationTypesSinceLastUpdate.HasFlag(GeomOperationTypes.GraphicalChangeOnly) ||
             validMeshes || options.ForceJoinAndUpdate)
         {
             try
@@ -338,10 +338,10 @@ public partial class VPGASubDObject :
 		Global.OpenContext.GraphicObjContainer.EditObject = so;
 
 
-        so.Invalidate(ValidationTypes.RenderablesAreValid |
-            ValidationTypes.GraphicVerticesAreValid |
-            ValidationTypes.LocalBoundingBoxIsValid | 
-            ValidationTypes.SharedObjectsAreSetup);
+        so.Invalidate(ValidationTypes.MeshGraphics |
+            ValidationTypes.WireGraphics |
+            ValidationTypes.Geometry | 
+            ValidationTypes.None);
         return so;
     }
     public override void SetAllMeshesAttributes(bool staticMeshModified = true)
@@ -367,39 +367,39 @@ public partial class VPGASubDObject :
                 if (DisplayMode == SubDDisplayMode.SubDMesh)
                 {
                     if (!HideEdges)
-                        SetScreenSpaceEdgeMeshAttributes(MeshTypes.Wireframe);
+                        SetScreenSpaceEdgeMeshAttributes(MeshTypes.StaticSubDMesh);
                     if (!HideVertices)
-                        SetScreenSpaceVertexMeshAttributes(MeshTypes.Wireframe);
+                        SetScreenSpaceVertexMeshAttributes(MeshTypes.StaticSubDMesh);
                 }
-                SetShadedMeshAttributes(MeshTypes.Wireframe);
+                SetShadedMeshAttributes(MeshTypes.StaticSubDMesh);
             }
             if (DisplayMode == SubDDisplayMode.SubDMesh)
             {
                 if (!HideEdges)
-                    SetScreenSpaceEdgeMeshAttributes(MeshTypes.WireframeSubD);
+                    SetScreenSpaceEdgeMeshAttributes(MeshTypes.DynamicSubDMesh);
                 if (!HideVertices)
-                    SetScreenSpaceVertexMeshAttributes(MeshTypes.WireframeSubD);
+                    SetScreenSpaceVertexMeshAttributes(MeshTypes.DynamicSubDMesh);
             }
-            SetShadedMeshAttributes(MeshTypes.WireframeSubD);
+            SetShadedMeshAttributes(MeshTypes.DynamicSubDMesh);
         }
-        if ((DisplayMode == SubDDisplayMode.Hidden) ||
+        if ((DisplayMode == SubDDisplayMode.ControlMesh) ||
             (DisplayMode == SubDDisplayMode.SubDCage))
         {
             if (staticMeshModified)
             {
                 if (!HideEdges)
-                    SetScreenSpaceEdgeMeshAttributes(MeshTypes.Edge);
+                    SetScreenSpaceEdgeMeshAttributes(MeshTypes.StaticControlMesh);
                 if (!HideVertices)
-                    SetScreenSpaceVertexMeshAttributes(MeshTypes.Edge);
-                if (DisplayMode == SubDDisplayMode.Hidden)
-                    SetShadedMeshAttributes(MeshTypes.Edge);
+                    SetScreenSpaceVertexMeshAttributes(MeshTypes.StaticControlMesh);
+                if (DisplayMode == SubDDisplayMode.ControlMesh)
+                    SetShadedMeshAttributes(MeshTypes.StaticControlMesh);
             }
             if (!HideEdges)
-                SetScreenSpaceEdgeMeshAttributes(MeshTypes.EdgeSubD);
+                SetScreenSpaceEdgeMeshAttributes(MeshTypes.DynamicControlMesh);
             if (!HideVertices)
-                SetScreenSpaceVertexMeshAttributes(MeshTypes.EdgeSubD);
-            if (DisplayMode == SubDDisplayMode.Hidden)
-                SetShadedMeshAttributes(MeshTypes.EdgeSubD);
+                SetScreenSpaceVertexMeshAttributes(MeshTypes.DynamicControlMesh);
+            if (DisplayMode == SubDDisplayMode.ControlMesh)
+                SetShadedMeshAttributes(MeshTypes.DynamicControlMesh);
         }
        
     }
@@ -467,14 +467,14 @@ public partial class VPGASubDObject :
             // loop stops early when the edge has no radial.
             for (int i = 0; i < 2; i++)
             {
-                MeshCollection collection = GetMeshCollection(MeshTypes.WireframeSubD);
+                MeshCollection collection = GetMeshCollection(MeshTypes.DynamicSubDMesh);
                 if (collection != null)
                 {
                     SubDEdgePolyLine poly_line = GetSubDEdgePolyLineFromGCM(edge, collection.ScreenMeshEdgeGCM);
                     if ((i == 1) && (poly_line != null))
                         poly_line.ReverseOrientation();
                 }
-                collection = GetMeshCollection(MeshTypes.Wireframe);
+                collection = GetMeshCollection(MeshTypes.StaticSubDMesh);
                 if (collection != null)
                 {
                     SubDEdgePolyLine poly_line = GetSubDEdgePolyLineFromGCM(edge, collection.ScreenMeshEdgeGCM);
@@ -558,7 +558,7 @@ public partial class VPGASubDObject :
         IwPolyEdge edge = controlEdge;
         for (int i = 0; i < 2; i++)
         {
-            MeshCollection collection = GetMeshCollection(MeshTypes.WireframeSubD);
+            MeshCollection collection = GetMeshCollection(MeshTypes.DynamicSubDMesh);
             if (collection != null)
             {
                 SubDEdgePolyLine poly_line = GetSubDEdgePolyLineFromGCM(edge, collection.ScreenMeshEdgeGCM);
@@ -567,7 +567,7 @@ public partial class VPGASubDObject :
                 if (poly_line != null)
                     return poly_line;
             }
-            collection = GetMeshCollection(MeshTypes.Wireframe);
+            collection = GetMeshCollection(MeshTypes.StaticSubDMesh);
             if (collection != null)
             {
                 SubDEdgePolyLine poly_line = GetSubDEdgePolyLineFromGCM(edge, collection.ScreenMeshEdgeGCM);
@@ -592,7 +592,7 @@ public partial class VPGASubDObject :
         IwPolyVertex VertexUnderCursor = SubDExec.ControlMesh.IDMappersGetPolyVertex(vertUniqueID);
         if (VertexUnderCursor == null)
             return new IwVector3d(0, 0, 0);
-        MeshCollection collection = GetMeshCollection(MeshTypes.WireframeSubD);
+        MeshCollection collection = GetMeshCollection(MeshTypes.DynamicSubDMesh);
         IwVector3d newPnt;
         // The subdivided wireframe mesh is tried first, then the static one. If neither maps the
         // vertex, the cage vertex position is returned. The origin is returned for an unknown ID.
@@ -602,7 +602,7 @@ public partial class VPGASubDObject :
         {
             return newPnt;
         }
-        collection = GetMeshCollection(MeshTypes.Wireframe);
+        collection = GetMeshCollection(MeshTypes.StaticSubDMesh);
         if (collection != null &&
             GetSubDVertexPointFromGCM(vertUniqueID, collection.ScreenMeshPointGCM, VertexUnderCursor.Point,
                 out newPnt))
@@ -625,7 +625,7 @@ public partial class VPGASubDObject :
         facePoints.ReSet();
         MeshCollection collection;
         IwPolyFace face = controlFace;
-        collection = GetMeshCollection(MeshTypes.WireframeSubD);
+        collection = GetMeshCollection(MeshTypes.DynamicSubDMesh);
         if (collection != null && collection.ShadedMeshGCM != null)
         {
             if (triCache.m_dynamicPoints == null)
@@ -637,10 +637,10 @@ public partial class VPGASubDObject :
                 if (collection.ShadedMeshGCM.GetTriangles(out indices,
                     out triCache.m_dynamicAttributes, out triCache.m_dynamicPoints) != IwStatus.Success)
                 {
-                    Invalidate(ValidationTypes.RenderablesAreValid |
-                        ValidationTypes.GraphicVerticesAreValid |
-                        ValidationTypes.LocalBoundingBoxIsValid | 
-                        ValidationTypes.SharedObjectsAreSetup);
+                    Invalidate(ValidationTypes.MeshGraphics |
+                        ValidationTypes.WireGraphics |
+                        ValidationTypes.Geometry | 
+                        ValidationTypes.None);
                     UpdateMeshes();
                 }
                 triCache.m_dynamicIndices = indices.CreateArrayCopy();
@@ -654,7 +654,7 @@ public partial class VPGASubDObject :
                 return;
             }
         }
-        collection = GetMeshCollection(MeshTypes.Wireframe);
+        collection = GetMeshCollection(MeshTypes.StaticSubDMesh);
         if (collection != null && collection.ShadedMeshGCM != null)
         {
             if (triCache.m_staticPoints == null)
@@ -663,10 +663,10 @@ public partial class VPGASubDObject :
                 if (collection.ShadedMeshGCM.GetTriangles(out indices,
                     out triCache.m_staticAttributes, out triCache.m_staticPoints) != IwStatus.Success)
                 {
-                    Invalidate(ValidationTypes.RenderablesAreValid |
-                        ValidationTypes.GraphicVerticesAreValid |
-                        ValidationTypes.LocalBoundingBoxIsValid | 
-                        ValidationTypes.SharedObjectsAreSetup);
+                    Invalidate(ValidationTypes.MeshGraphics |
+                        ValidationTypes.WireGraphics |
+                        ValidationTypes.Geometry | 
+                        ValidationTypes.None);
                     UpdateMeshes();
                 }
                 triCache.m_staticIndices = indices.CreateArrayCopy();
@@ -732,60 +732,6 @@ public partial class VPGASubDObject :
             if (Global.IsObjectViewerNodeOrAncestorUnderMouse(this) ||
                 (Global.ObjectUnderMouse == this && type == TopologyType.Edge))
                 hoverObject = true;
-        }
-        gcm.SetAttributes(poly, selectedIds, idsUnderCursor, selected, hoverObject,
-            isEditObject, isConstrainingToSurface, !HideSpecialColors);
-    }
-
-    public override void SetScreenSpaceVertexMeshAttributes(MeshTypes meshType)
-    {
-        MeshCollection collection = GetMeshCollection(meshType);
-        if (collection == null)
-            return;
-
-        TopologyType type = Global.OpenContext.ObjectExec.ActiveSelectionFilter;
-
-        bool selected = false;
-        bool hoverObject = false;
-
-        if ((Global.OpenContext.ObjectExec as VPGAObjectExec).IsObjectSelected(this) &&
-            (this != Global.OpenContext.GraphicObjContainer.EditObject))
-        {
-            selected = true;
-        }
-
-        var objectMode = SubDExec.CurrentSelection as PolyVertexSelection;
-
-        IwPolyBrep poly = SubDExec.ControlMesh;
-
-        HashSet<int> selectedIds = null;
-        bool isEditObject = Global.OpenContext.GraphicObjContainer.EditObject == this;
-
-        if (objectMode != null)
-        {
-            selectedIds = new HashSet<int>(objectMode.GetSelectedIds());
-        }
-
-        var idsUnderCursor = GetSubObjectIdsUnderCursor<IwPolyVertex>();
-
-        var gcm = collection.ScreenMeshPointGCM;
-
-        bool isConstrainingToSurface = false;
-        if (SubDExec.ConstraintBrep != null)
-            isConstrainingToSurface = true;
-        // Unlike the edge version, the filter check comes after the hover test, so under a
-        // non-vertex filter hover is always cleared.
-        if (Global.OpenContext.GraphicObjContainer.EditObject == null)
-        {
-            if (Global.IsObjectViewerNodeOrAncestorUnderMouse(this) ||
-                (Global.ObjectUnderMouse == this && type == TopologyType.Vertex))
-                hoverObject = true;
-
-            if (type != TopologyType.Vertex)
-            {
-                hoverObject = false;
-                selected = false;
-            }
         }
         gcm.SetAttributes(poly, selectedIds, idsUnderCursor, selected, hoverObject,
             isEditObject, isConstrainingToSurface, !HideSpecialColors);

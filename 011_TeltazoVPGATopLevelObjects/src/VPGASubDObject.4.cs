@@ -36,14 +36,14 @@ public partial class VPGASubDObject : AbsGeometricObject
 
         if (null == Global.OpenContext.GraphicObjContainer.EditObject)
         {
-            if (activeSelectionFilter != TopologyType.SubDVertexType)
+            if (activeSelectionFilter != TopologyType.Vertex)
             {
                 isSoftSelect = false;
                 isSelect = false;
             }
 
             if (Global.IsObjectViewerNodeOrAncestorUnderMouse(this) ||
-                (Global.ObjectUnderMouse == this && activeSelectionFilter == TopologyType.SubDVertexType))
+                (Global.ObjectUnderMouse == this && activeSelectionFilter == TopologyType.Vertex))
             {
                 isSoftSelect = true;
             }
@@ -115,7 +115,7 @@ public partial class VPGASubDObject : AbsGeometricObject
         if (this.SubDExec == null)
             return;
 
-        if ((false == IsValid(ValidationTypes.CommonCache))
+        if ((false == IsValid(ValidationTypes.AllGraphics))
             && false == Global.DynamicModeActive)
         {
             if (null != this.SubDExec.ConstraintBrep)
@@ -134,7 +134,7 @@ public partial class VPGASubDObject : AbsGeometricObject
             IwExtent3d bbox = new IwExtent3d(true);
             this.SubDExec.ControlMesh.CalculateBoundingBox(ref bbox);
 
-            if (this.SubDExec.SymmetryType != IwSymmetryType.IwSymmetryNone &&
+            if (this.SubDExec.SymmetryType != IwSymmetryType.NoSymmetry &&
                 this.SubDExec.BothSidesOfSymmetryAreVisible == true)
             {
                 IwAxis2Placement placement = new(bbox.Min);
@@ -153,8 +153,8 @@ public partial class VPGASubDObject : AbsGeometricObject
             this.SubDModelViewManager.CheckPolyfaceBoundingBoxes();
 #endif
 
-            Validate(ValidationTypes.CommonCache);
-            InvalidateForward(ValidationTypes.CommonCache);
+            Validate(ValidationTypes.AllGraphics);
+            InvalidateForward(ValidationTypes.AllGraphics);
         }
         
         base.Evaluate();
@@ -185,7 +185,7 @@ public partial class VPGASubDObject : AbsGeometricObject
         IwTArray<int>? polyFacesUnderCursor = null;
         if (facesUnderCursor != null)
         {
-            if (isEditObject || activeSelectionFilter != TopologyType.SubDVertexType) 
+            if (isEditObject || activeSelectionFilter != TopologyType.Vertex) 
             {
                 polyFacesUnderCursor = new IwTArray<int>();
                 foreach (IwPolyFace face in facesUnderCursor)
@@ -197,14 +197,14 @@ public partial class VPGASubDObject : AbsGeometricObject
         }
         if (null == Global.OpenContext.GraphicObjContainer.EditObject)
         {
-            if (activeSelectionFilter != TopologyType.PolyVertexType)
+            if (activeSelectionFilter != TopologyType.Vertex)
             {
                 isSoftSelect = false;
                 isSelect = false;
             }
 
             if (Global.IsObjectViewerNodeOrAncestorUnderMouse(this) ||
-                (Global.ObjectUnderMouse == this && activeSelectionFilter == TopologyType.PolyVertexType))
+                (Global.ObjectUnderMouse == this && activeSelectionFilter == TopologyType.Vertex))
             {
                 isSoftSelect = true;
             }
@@ -241,7 +241,7 @@ public partial class VPGASubDObject : AbsGeometricObject
     
     public override     bool IsWireframeMeshVisible(MeshTypes meshType)
     {
-        if (meshType == MeshTypes.ControlMesh || meshType == MeshTypes.SubDControlMesh)
+        if (meshType == MeshTypes.StaticControlMesh || meshType == MeshTypes.DynamicControlMesh)
             return IsControlMeshWireframeVisible();
         else
             return IsSubdMeshWireframeVisible();
@@ -265,10 +265,10 @@ public partial class VPGASubDObject : AbsGeometricObject
     IwTArray<MeshCollection> GetControlMesheCollections()
     {
         IwTArray<MeshCollection> meshCollections = new();
-        MeshCollection? tempCollection = this.GetMeshCollection(MeshTypes.ControlMesh);
+        MeshCollection? tempCollection = this.GetMeshCollection(MeshTypes.StaticControlMesh);
         if (tempCollection != null)
             meshCollections.Add(tempCollection);
-        tempCollection = this.GetMeshCollection(MeshTypes.SubDControlMesh);
+        tempCollection = this.GetMeshCollection(MeshTypes.DynamicControlMesh);
         if (tempCollection != null)
             meshCollections.Add(tempCollection);
 
@@ -278,10 +278,10 @@ public partial class VPGASubDObject : AbsGeometricObject
     IwTArray<MeshCollection> GetSubDMeshCollections()
     {
         IwTArray<MeshCollection> meshCollections = new();
-        MeshCollection? tempCollection = this.GetMeshCollection(MeshTypes.SubDMesh);
+        MeshCollection? tempCollection = this.GetMeshCollection(MeshTypes.StaticSubDMesh);
         if (tempCollection != null)
             meshCollections.Add(tempCollection);
-        tempCollection = this.GetMeshCollection(MeshTypes.SubDTransparentMesh);
+        tempCollection = this.GetMeshCollection(MeshTypes.DynamicSubDMesh);
         if (tempCollection != null)
             meshCollections.Add(tempCollection);
 
@@ -329,31 +329,31 @@ public partial class VPGASubDObject : AbsGeometricObject
             this.SubDExec.BrepConstraintTweaker.Dispose();
             this.SubDExec.BrepConstraintTweaker = null;
             this.SubDModelViewManager.MeshModificationTypesSinceLastUpdate |=
-                GeomOperationTypes.ClearUVMap | GeomOperationTypes.ClearMesh | GeomOperationTypes.ClearAll |
-                GeomOperationTypes.ClearPolyFaceHatch | GeomOperationTypes.ClearRenderBuffer;
-            this.Invalidate(ValidationTypes.PolyFaceHatch | ValidationTypes.OffScreenImage | ValidationTypes.RelatedContentSynced |
-                            ValidationTypes.CommonCache);
+                GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.ControlAndSubD | GeomOperationTypes.All |
+                GeomOperationTypes.GraphicalChangeOnly | GeomOperationTypes.GraphicalChangeOnly;
+            this.Invalidate(ValidationTypes.CrosshatchGraphics | ValidationTypes.AllGraphics | ValidationTypes.None |
+                            ValidationTypes.AllGraphics);
         }
     }
 
     public override void Render(Viewport viewport)
     {
         if(this.ShaderDisplay == ShaderDisplayStyle.HDRI)   
-            SetAllFacesToMaterial(BuiltInVulkanEffects.ThreeInpaintLightingPbr);
+            SetAllFacesToMaterial(BuiltInVulkanEffects.HDRI);
         if(this.ShaderDisplay == ShaderDisplayStyle.Phong)
             SetAllFacesToMaterial(BuiltInVulkanEffects.Phong);
         if(this.ShaderDisplay == ShaderDisplayStyle.Normal)
-            SetAllFacesToMaterial(BuiltInVulkanEffects.NormalMapPhong);
+            SetAllFacesToMaterial(BuiltInVulkanEffects.Normal);
         if(this.ShaderDisplay == ShaderDisplayStyle.Cavity)
             SetAllFacesToMaterial(BuiltInVulkanEffects.Cavity);
-        if (this.ShaderDisplay == ShaderDisplayStyle.None || this.ShaderDisplay == ShaderDisplayStyle.VertexNormalLines)
-            SetAllFacesToMaterial(BuiltInVulkanEffects.Standard);
+        if (this.ShaderDisplay == ShaderDisplayStyle.Default || this.ShaderDisplay == ShaderDisplayStyle.VertexNormalLines)
+            SetAllFacesToMaterial(BuiltInVulkanEffects.OrenNayer);
         if(this.ShaderDisplay == ShaderDisplayStyle.Occlusion)
             SetAllFacesToMaterial(BuiltInVulkanEffects.Occlusion);
         if(this.ShaderDisplay == ShaderDisplayStyle.OrenNayerOcclusionShader)
-            SetAllFacesToMaterial(BuiltInVulkanEffects.Standard);
+            SetAllFacesToMaterial(BuiltInVulkanEffects.OrenNayer);
         if(this.ShaderDisplay == ShaderDisplayStyle.OrenNayerMaterials)
-            SetAllFacesToMaterial(BuiltInVulkanEffects.WarpSpeedPbr);
+            SetAllFacesToMaterial(BuiltInVulkanEffects.OrenNayerMaterials);
         
         if (this.ShowReferenceGeometryOutsideOfEditMode && Global.CurrentEditingObject == null)
         {
@@ -365,20 +365,20 @@ public partial class VPGASubDObject : AbsGeometricObject
                 bool wireframeEnabled = Global.ActiveViewport.DisplayWireframe;
                 Global.ActiveViewport.DisplayWireframe = false;
                 if (this.ShaderDisplay == ShaderDisplayStyle.Curvature || this.ShaderDisplay == ShaderDisplayStyle.Distance
-                    || this.ShaderDisplay == ShaderDisplayStyle.None || this.ShaderDisplay == ShaderDisplayStyle.VertexNormalLines)
-                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.Standard);
+                    || this.ShaderDisplay == ShaderDisplayStyle.Default || this.ShaderDisplay == ShaderDisplayStyle.VertexNormalLines)
+                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.OrenNayer);
                 if(this.ShaderDisplay == ShaderDisplayStyle.Phong)
                     (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.Phong);
                 if(this.ShaderDisplay == ShaderDisplayStyle.Normal)
-                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.NormalMapPhong);
+                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.Normal);
                 if(this.ShaderDisplay == ShaderDisplayStyle.Cavity)
                     (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.Cavity);
                 if (this.ShaderDisplay == ShaderDisplayStyle.HDRI)   
-                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.ThreeInpaintLightingPbr);
+                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.HDRI);
                 if (this.ShaderDisplay == ShaderDisplayStyle.OrenNayerOcclusionShader)
-                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.Standard);
+                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.OrenNayer);
                 if(this.ShaderDisplay == ShaderDisplayStyle.OrenNayerMaterials)
-                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.WarpSpeedPbr);
+                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.OrenNayerMaterials);
 
                 this.ReferenceGeometry.UpdateGraphicCache();
                 Global.ActiveViewport.DisplayWireframe = wireframeEnabled;
@@ -405,20 +405,20 @@ public partial class VPGASubDObject : AbsGeometricObject
                 Global.ActiveViewport.DisplayWireframe = false;
                 this.ReferenceGeometry.UpdateGraphicCache();
                 if (this.ShaderDisplay == ShaderDisplayStyle.Curvature || this.ShaderDisplay == ShaderDisplayStyle.Distance
-                    || this.ShaderDisplay == ShaderDisplayStyle.None || this.ShaderDisplay == ShaderDisplayStyle.VertexNormalLines)
-                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.Standard);
+                    || this.ShaderDisplay == ShaderDisplayStyle.Default || this.ShaderDisplay == ShaderDisplayStyle.VertexNormalLines)
+                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.OrenNayer);
                 if(this.ShaderDisplay == ShaderDisplayStyle.Phong)
                     (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.Phong);
                 if(this.ShaderDisplay == ShaderDisplayStyle.Normal)
-                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.NormalMapPhong);
+                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.Normal);
                 if(this.ShaderDisplay == ShaderDisplayStyle.Cavity)
                     (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.Cavity);
                 if(this.ShaderDisplay == ShaderDisplayStyle.HDRI)   
-                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.ThreeInpaintLightingPbr);
+                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.HDRI);
                 if(this.ShaderDisplay == ShaderDisplayStyle.OrenNayerOcclusionShader)
-                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.Standard);
+                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.OrenNayer);
                 if(this.ShaderDisplay == ShaderDisplayStyle.OrenNayerMaterials)
-                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.WarpSpeedPbr);
+                    (this.ReferenceGeometry as VPGAMeshObject).SetAllFacesToMaterial(BuiltInVulkanEffects.OrenNayerMaterials);
 
                 Global.ActiveViewport.DisplayWireframe = wireframeEnabled;
             } else if (this.ReferenceGeometry != null && this.HideReferenceGeometry == true)
@@ -511,10 +511,10 @@ public partial class VPGASubDObject : AbsGeometricObject
             if (m_displayMode != value)
             {
                 m_displayMode = value;
-                Invalidate(ValidationTypes.Geometry | ValidationTypes.PolyFaceHatch
-                    | ValidationTypes.CommonCache);
-                Invalidate(ValidationTypes.OffScreenImage);
-                Invalidate(ValidationTypes.RelatedContentSynced);
+                Invalidate(ValidationTypes.Geometry | ValidationTypes.CrosshatchGraphics
+                    | ValidationTypes.AllGraphics);
+                Invalidate(ValidationTypes.AllGraphics);
+                Invalidate(ValidationTypes.None);
             }
         }
     }
@@ -534,7 +534,7 @@ public partial class VPGASubDObject : AbsGeometricObject
             {
                 // Redraw the UI change
                 this.SubDModelViewManager.SubdivisionLevel = value;
-                this.Invalidate(ValidationTypes.Geometry | ValidationTypes.PolyFaceHatch | ValidationTypes.CommonCache);
+                this.Invalidate(ValidationTypes.Geometry | ValidationTypes.CrosshatchGraphics | ValidationTypes.AllGraphics);
             }
         }
     }
@@ -564,7 +564,7 @@ public partial class VPGASubDObject : AbsGeometricObject
         set
         {
             this.SubDExec.FilletPreprocessEnabled = value;
-            this.Invalidate(ValidationTypes.Geometry | ValidationTypes.PolyFaceHatch | ValidationTypes.CommonCache);
+            this.Invalidate(ValidationTypes.Geometry | ValidationTypes.CrosshatchGraphics | ValidationTypes.AllGraphics);
         }
     }
 
@@ -579,8 +579,8 @@ public partial class VPGASubDObject : AbsGeometricObject
                 if (this.SubDExec.ControlMesh != null)
                     this.SubDExec.ControlMesh.GenerateSmoothNormals();
             }
-            this.SubDModelViewManager.MeshModificationTypesSinceLastUpdate = GeomOperationTypes.ClearUVMap;
-            this.Invalidate(ValidationTypes.Geometry | ValidationTypes.PolyFaceHatch | ValidationTypes.CommonCache);
+            this.SubDModelViewManager.MeshModificationTypesSinceLastUpdate = GeomOperationTypes.GraphicalChangeOnly;
+            this.Invalidate(ValidationTypes.Geometry | ValidationTypes.CrosshatchGraphics | ValidationTypes.AllGraphics);
         }
     }
 
@@ -624,7 +624,7 @@ public partial class VPGASubDObject : AbsGeometricObject
     {
         bool readyToDraw = false;
 
-        IwSubObjectFilterType selMask = IwSubObjectFilterType.PolyVertexFilter | IwSubObjectFilterType.PolyEdgeFilter | IwSubObjectFilterType.PolyFaceFilter;
+        IwSubObjectFilterType selMask = IwSubObjectFilterType.Vertex | IwSubObjectFilterType.Edge | IwSubObjectFilterType.Face;
 
         try
         {

@@ -202,7 +202,7 @@ namespace Teltazo.VPGATopLevelObjects
                     else
                     {
                         //Get an accurate closest point
-                        if ((DisplayMode == SubDDisplayMode.PolyMesh || DisplayMode == SubDDisplayMode.SubDCage))
+                        if ((DisplayMode == SubDDisplayMode.ControlMesh || DisplayMode == SubDDisplayMode.SubDCage))
                         {
                             IwVector3d cpc = edge.ClosestRayPoint(rayStart, rayVector, closestCurveHit.placement, out double param0, out double param1);
                             closestCurveHit.curveHitParameter = param0;
@@ -353,7 +353,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             // The base reference mesh is the default set. The SubDMesh and SubDCage blocks below
             // overwrite parts of it with the control mesh.
-            bodyMsc = GetMeshCollection(MeshTypes.BaseReferenceMesh);
+            bodyMsc = GetMeshCollection(MeshTypes.StaticSubDMesh);
             if (bodyMsc is not null)
             {
                 staticGcmToPick = bodyMsc.ShadedMeshGCM;
@@ -363,7 +363,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             if (DisplayMode == SubDDisplayMode.SubDMesh)
             {
-                bodyMsc = GetMeshCollection(MeshTypes.ControlMesh);
+                bodyMsc = GetMeshCollection(MeshTypes.StaticControlMesh);
                 if (bodyMsc is not null)
                 {
                     staticGcmToPick = bodyMsc.ShadedMeshGCM;
@@ -376,7 +376,7 @@ namespace Teltazo.VPGATopLevelObjects
             // those of the base reference mesh.
             if (DisplayMode == SubDDisplayMode.SubDCage)
             {
-                bodyMsc = GetMeshCollection(MeshTypes.ControlMesh);
+                bodyMsc = GetMeshCollection(MeshTypes.StaticControlMesh);
                 if (bodyMsc is not null)
                 {
                     staticGcmToPick = bodyMsc.ShadedMeshGCM;
@@ -386,10 +386,10 @@ namespace Teltazo.VPGATopLevelObjects
 
 
             bool pickEdgesOfDynamicMesh = false;
-            if (DisplayMode == SubDDisplayMode.PolyMesh || DisplayMode == SubDDisplayMode.SubDCage)
+            if (DisplayMode == SubDDisplayMode.ControlMesh || DisplayMode == SubDDisplayMode.SubDCage)
             {
                 pickEdgesOfDynamicMesh = true;
-                bodyMsc = GetMeshCollection(MeshTypes.SubDCagePickMesh);
+                bodyMsc = GetMeshCollection(MeshTypes.StaticControlMesh);
                 if (bodyMsc is not null)
                 {
                     // In SubDCage the shaded cache from the cage pick mesh is not used. It is
@@ -404,7 +404,7 @@ namespace Teltazo.VPGATopLevelObjects
             if (DisplayMode == SubDDisplayMode.SubDMesh)
             {
                 pickEdgesOfDynamicMesh = true;
-                bodyMsc = GetMeshCollection(MeshTypes.SubDToSubDPickMesh);
+                bodyMsc = GetMeshCollection(MeshTypes.StaticSubDMesh);
                 if (bodyMsc is not null)
                 {
                     dynamicGcmToPick = bodyMsc.ShadedMeshGCM;
@@ -418,7 +418,7 @@ namespace Teltazo.VPGATopLevelObjects
             if (DisplayMode == SubDDisplayMode.SubDCage)
             {
                 pickEdgesOfDynamicMesh = true;
-                bodyMsc = GetMeshCollection(MeshTypes.SubDToSubDPickMesh);
+                bodyMsc = GetMeshCollection(MeshTypes.StaticSubDMesh);
                 if (bodyMsc is not null)
                 {
                     dynamicGcmToPick = bodyMsc.ShadedMeshGCM;

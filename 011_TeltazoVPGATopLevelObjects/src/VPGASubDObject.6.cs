@@ -363,7 +363,7 @@ namespace Teltazo.VPGATopLevelObjects
                                             var v1 = polyVertexToSSVertexMap[polyEdges[p].StartVertex];
                                             var v2 = polyVertexToSSVertexMap[polyEdges[p].EndVertex];
 
-                                            v1.IsConnectedToVertex(v2, ref pEdge1, ref pEdge2);
+                                            v1.IsConnectedToVertex(v2, out pEdge1, out pEdge2);
                                             if (pEdge1 != null)
                                             {
                                                 var id = pEdge1.ControlMeshParent.UniqueId;

@@ -103,7 +103,7 @@ namespace Teltazo.VPGATopLevelObjects
                     pMesh.Mapper.AddMapping(pMeshData.VertexIdMapper.GetGraphicID(aVertices[i].UniqueId), i);
                 }
 
-                pMesh.GenerateMesh(BuiltInVulkanEffects.ScreenSpaceVertices);
+                pMesh.GenerateMesh(BuiltInVulkanEffects.FlatPoint);
             }
 
             return pMesh;
@@ -394,14 +394,14 @@ namespace Teltazo.VPGATopLevelObjects
             // types the section slots become null.
             if (Global.OpenContext.GraphicObjContainer.SectioningActive)
             {
-                if (hBaseMesh == MeshTypes.ControlMesh)
+                if (hBaseMesh == MeshTypes.StaticControlMesh)
                 {
                     Sec_ScreenGCM = GraphicObjContainer.CreateCrossSectionMesh(shadedMeshGCM, screenMeshEdgeGCM, screenMeshPointGCM, true, out Sec_ShadedGCM, this);
                 }
             }
             if (Global.OpenContext.GraphicObjContainer.SectioningActive)
             {
-                if (hBaseMesh == MeshTypes.ReferenceMesh)
+                if (hBaseMesh == MeshTypes.StaticSubDMesh)
                 {
                     Sec_ScreenGCM = GraphicObjContainer.CreateCrossSectionMesh(shadedMeshGCM, screenMeshEdgeGCM, screenMeshPointGCM, true, out Sec_ShadedGCM, this);
                 }
@@ -542,11 +542,11 @@ namespace Teltazo.VPGATopLevelObjects
             }
             if (!bHideEdges)
             {
-                screenEdgeGCM.GenerateMesh(BuiltInVulkanEffects.ScreenSpaceEdges);
+                screenEdgeGCM.GenerateMesh(BuiltInVulkanEffects.RoundedLine);
             }
             if (!bHideVertices)
             {
-                screenPointGCM.GenerateMesh(BuiltInVulkanEffects.ScreenSpaceVertices);
+                screenPointGCM.GenerateMesh(BuiltInVulkanEffects.FlatPoint);
             }
         }
 

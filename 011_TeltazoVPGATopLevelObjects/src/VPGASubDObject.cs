@@ -449,7 +449,7 @@ namespace Teltazo.VPGATopLevelObjects
                     }
 
                     vpgaMeshObject.MeshExec.CurrentSelection = faceSelection;
-                    vpgaMeshObject.Invalidate(ValidationTypes.RefreshAll);
+                    vpgaMeshObject.Invalidate(ValidationTypes.All);
 
                     // Return to MeshManip
                     while (!DiagnosticReplayExecution.IsActive && Global.CommandModeController.CommandStackCount > 1)
@@ -514,7 +514,7 @@ namespace Teltazo.VPGATopLevelObjects
                             container.DoSubDToBrepConversion = true;
                             container.RecomputeLevels();
                             GlobalCore.UICallback.SetEditingObject(null, false);
-                            container.Invalidate(ValidationTypes.RecomputeErrorState);
+                            container.Invalidate(ValidationTypes.Geometry);
 
                             // but now lets do it here (inside op)  -- calling executeinternal to avoid any pushback
                             container.PublicExecuteInternal();
@@ -567,7 +567,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
             // The edit session starts before the command stack is cleared and this object's
             // distributor becomes the only mode on it.
-            BeginModelEdit((options == EditOptionsFlags.Temporary));
+            BeginModelEdit((options == EditOptionsFlags.TemporaryEditMode));
 
             Global.CommandModeController.ClearCommandStack();
 

@@ -251,18 +251,18 @@ namespace Teltazo.VPGATopLevelObjects
 
                         // Make our wire lines and our control point lines the same size!!!-----------------
                         GeomObject.Invalidate(
-                            ValidationTypes.WireFrameLines |
-                            ValidationTypes.BoundingInfo |
-                            ValidationTypes.ControlPointLines |
-                            ValidationTypes.Wireframe
+                            ValidationTypes.WireGraphics |
+                            ValidationTypes.Geometry |
+                            ValidationTypes.SketchControlPointGraphics |
+                            ValidationTypes.WireGraphics
                             );
 
                         // Only an actual edge insertion moves the brep curves, so only then are
                         // the brep lines rebuilt as well.
-                        if(goptype == GeomOperationTypes.INSERT_POLY_EDGE  ) // make our line curves go to the new places
+                        if(goptype == GeomOperationTypes.Topology  ) // make our line curves go to the new places
                         {
                             GeomObject.Invalidate(
-                                ValidationTypes.BrepLines
+                                ValidationTypes.WireGraphics
                              );
                         }
 
@@ -376,7 +376,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             foreach (IwPolyEdge edge in edgeArray)
             {
-                if (edge.IsSubDCrease(ref crease))
+                if (edge.IsSubDCrease(out crease))
                 {
                     sum += crease;
                     count++;
@@ -544,7 +544,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             // A connected-faces filter replaces any ring result and returns at once. The
             // constrained case is checked only when that filter is not active.
-            if (ActiveFilterOptions == SubObjectOptions.eConnected)
+            if (ActiveFilterOptions == SubObjectOptions.SelectGroup)
             {
                 IwTArray<IwPolyFace> connectedFaces = IwPolyBrep.GetAllConnectedFaces((System.Collections.IEnumerable)new IwTArray<IwPolyFace>() { startFace }, false);
                 if (connectedFaces.Size > 0)
@@ -742,8 +742,8 @@ namespace Teltazo.VPGATopLevelObjects
             if (SubDObject != null && SubDObject.SubDExec != null && SubDModelViewManager.HasVertexBrepConstraint(SubDObject.SubDExec.ControlMesh))
             {
                 SubDObject.ResetBrepTweakTable();
-                SubDObject.SubDModelViewManager.MeshModificationTypesSinceLastUpdate |= GeomOperationTypes.MOVE_POLY_VERTEX;
-                SubDObject.Invalidate(ValidationTypes.BoundingInfo);
+                SubDObject.SubDModelViewManager.MeshModificationTypesSinceLastUpdate |= GeomOperationTypes.Geometry;
+                SubDObject.Invalidate(ValidationTypes.Geometry);
             }
         }
 
@@ -1018,7 +1018,7 @@ namespace Teltazo.VPGATopLevelObjects
             // then cleared so the next end does not rebuild them again.
             if (SentTransformCommand != null)
             {
-                vso.Invalidate(ValidationTypes.BrepLines);
+                vso.Invalidate(ValidationTypes.WireGraphics);
                 vso.ResetBrepTweakTable();
                 SentTransformCommand = null;
             }
@@ -1079,7 +1079,7 @@ namespace Teltazo.VPGATopLevelObjects
                                     edgeLengthToWrite = polyEdgeAry[0].Length();
                                     str.AppendFormat(" (Length={0})", edgeLengthToWrite);
                                     double val = 0.0;
-                                    polyEdgeAry[0].IsSubDCrease(ref val);
+                                    polyEdgeAry[0].IsSubDCrease(out val);
                                     str.AppendFormat(" (Crease Strength = {0})", val);
                                     BrepConstraintAttribute bca = polyEdgeAry[0].FindAttribute(325) as BrepConstraintAttribute;
                                     if (bca != null)
@@ -1266,7 +1266,7 @@ namespace Teltazo.VPGATopLevelObjects
                             XFormGizmo.SetTransformSelections(true, false, true);
                             desiredPlaneNormal = new IwVector3d(0.0, 1.0, 0.0);
                         }
-                        else if (QuickMoveConstraint == QuickMoveConstraintType.GizmoBased)
+                        else if (QuickMoveConstraint == QuickMoveConstraintType.LastGizmoMove)
                         {
                             // Two gizmo axes selected means movement in the plane they span, using
                             // the gizmo's third axis as the normal. One axis means movement along
@@ -1452,11 +1452,11 @@ namespace Teltazo.VPGATopLevelObjects
                     // The point solve runs only when the control mesh has no brep cache yet. This
                     // builds the cache once before paint selection, with a wait cursor shown
                     // meanwhile.
-                    if (IwCacheMgr.GetObjectCache(IwObjectCacheType.eBrepCache, subd) as IwBrepCache == null)
+                    if (IwCacheMgr.GetObjectCache(IwObjectCacheType.Brep, subd) as IwBrepCache == null)
                     {
                         GlobalCore.UICallback.SetActiveViewportCursor(Cursors.Wait);
                         IwSolutionArray sa = new IwSolutionArray(4); 
-                        IwPolySolver.PolyBrepPointSolve(subd, new IwVector3d( 0, 0, 0 ), IwSolverOperationType.POINT_FILTER_PARALLEL_VERTEX_FILTER,IwSolutionRequestedType.IW_SOL_POINT, subd.Tolerance, 1.7976931348623158e+307, null, sa);
+                        IwPolySolver.PolyBrepPointSolve(subd, new IwVector3d( 0, 0, 0 ), IwSolverOperationType.FindSomething,IwSolutionRequestedType.Single, subd.Tolerance, 1.7976931348623158e+307, null, sa);
                         GlobalCore.UICallback.SetActiveViewportCursor(Cursors.Arrow);    
                     }
                 }
@@ -1680,11 +1680,11 @@ namespace Teltazo.VPGATopLevelObjects
                     {
                         CreaseStrengthGizmo.LocalPlacement = newPlace;
                         CreaseStrengthGizmo.Invalidate(
-                            ValidationTypes.BoundingInfo |
-                            ValidationTypes.WireFrameLines |
-                            ValidationTypes.ControlPointLines |
-                            ValidationTypes.Wireframe |
-                            ValidationTypes.NodeDynamicLines
+                            ValidationTypes.Geometry |
+                            ValidationTypes.WireGraphics |
+                            ValidationTypes.SketchControlPointGraphics |
+                            ValidationTypes.WireGraphics |
+                            ValidationTypes.WireGraphics
                             );
                     }
                 }
@@ -1848,7 +1848,7 @@ namespace Teltazo.VPGATopLevelObjects
                             }
                             break;
                         case EdgeSelectionFilter.KeepAllCreaseEdges:
-                            if (edge.IsSubDCrease(ref temp))
+                            if (edge.IsSubDCrease(out temp))
                             {
                                 newRelSel.Add(edge.UniqueId);
                             }
@@ -1856,13 +1856,13 @@ namespace Teltazo.VPGATopLevelObjects
                         case EdgeSelectionFilter.KeepPartialCreaseEdges:
                             // Crease strength runs from 0 to 100. Anything below 100 counts as
                             // partial, and 100 or more counts as full.
-                            if (edge.IsSubDCrease(ref temp) && temp < 100)//  < 100%)
+                            if (edge.IsSubDCrease(out temp) && temp < 100)//  < 100%)
                             {
                                 newRelSel.Add(edge.UniqueId);
                             }
                             break;
                         case EdgeSelectionFilter.KeepFullCreaseEdges:
-                            if (edge.IsSubDCrease(ref temp)&& temp >= 100)//  100%)
+                            if (edge.IsSubDCrease(out temp)&& temp >= 100)//  100%)
                             {
                                 newRelSel.Add(edge.UniqueId);
                             }

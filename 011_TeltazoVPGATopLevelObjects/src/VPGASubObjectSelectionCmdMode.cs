@@ -8,6 +8,8 @@ using Teltazo.Imaging;
 using Teltazo.OpenGL;
 
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Polygon;
+using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SubCommands;
 using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.BrepOperations;
@@ -924,12 +926,12 @@ namespace Teltazo.VPGATopLevelObjects
                     if (GeomObject.HideVertices == true)
                     {
                         GeomObject.HideVertices = false;
-                        GeomObject.Invalidate(ValidationTypes.Polynodes |
-                            ValidationTypes.PolyNodePointSizes |
-                            ValidationTypes.PolyNodeColorValues);
+                        GeomObject.Invalidate(ValidationTypes.WireGraphics |
+                            ValidationTypes.GraphicAttributes |
+                            ValidationTypes.GraphicAttributes);
                     }
-                    if (ActiveSelectionFilter != TopologyType.Unknown && ActiveSelectionFilter != TopologyType.IwPolyEdge)
-                        ActiveSelectionFilter = TopologyType.IwPolyEdge;
+                    if (ActiveSelectionFilter != TopologyType.Unknown && ActiveSelectionFilter != TopologyType.Edge)
+                        ActiveSelectionFilter = TopologyType.Edge;
                 }
                 if (sb != null)
                 {
@@ -978,7 +980,7 @@ namespace Teltazo.VPGATopLevelObjects
             }
             SetGizmoVisibility(false);
             Global.CommandModeController.PopCommandMode(false, false);
-            GeomObject.SelectionOn(SelectAction.None);
+            GeomObject.SelectionOn(SelectAction.ClearSelectionListFirst);
             CmdModeManager.PopCommandMode(false);
             Global.RepaintAllViews();
         }
@@ -1220,7 +1222,7 @@ namespace Teltazo.VPGATopLevelObjects
                 bool facesUsedInSelec = false;
                 // Loop or ring picking is only allowed when the options are exactly Selection,
                 // which is the face filter from the drop list, or on a double click.
-                if (ActiveFilterOptions == SubObjectOptions.Selection)
+                if (ActiveFilterOptions == SubObjectOptions.SelectElement)
                 {
                     facesUsedInSelec = true;
                 }
@@ -1251,9 +1253,9 @@ namespace Teltazo.VPGATopLevelObjects
                         // Edges and vertices hit on a sketch object get sketch topology types
                         // instead of the mesh types.
                         if (hit.hitNode is VPGASketchObject && obj is IwPolyEdge)
-                            CurrentSelectionType = TopologyType.IwSketchEdge;
+                            CurrentSelectionType = TopologyType.Edge;
                         else if (hit.hitNode is VPGASketchObject && obj is IwPolyVertex)
-                            CurrentSelectionType = TopologyType.IwSketchVertex;
+                            CurrentSelectionType = TopologyType.Vertex;
                         else
                             CurrentSelectionType = GeomObject.AbsExecutive.GetSubObjectTypeOfIIdentifiable(obj);
                         m_hiPerfTimer.ShowAndReStart("Step 52");
@@ -1327,7 +1329,7 @@ namespace Teltazo.VPGATopLevelObjects
                             }
                         }
                         if (MouseDoubleClicking == false)
-                            GeomObject.Invalidate(ValidationTypes.SelectionChange);
+                            GeomObject.Invalidate(ValidationTypes.SubObjectSelection);
                     }
                     m_hiPerfTimer.ShowAndReStart("Step 57");
                     SnapGizmoPlacementToSelection();
@@ -1344,7 +1346,7 @@ namespace Teltazo.VPGATopLevelObjects
                     if (GeomObject.HaveSubObjectsUnderCursor(true) == true)
                     {
                         GeomObject.ClearSubObjectsUnderCursor(false, true);
-                        GeomObject.Invalidate(ValidationTypes.SelectionChange);
+                        GeomObject.Invalidate(ValidationTypes.SubObjectSelection);
                         Global.RepaintAllViews();
                     }
                 }
@@ -1361,7 +1363,7 @@ namespace Teltazo.VPGATopLevelObjects
             return;
         }
         public virtual void AddMoreSubObjectsUnderCursor(IIdentifiable idObj, SelectionHit hit,
-            TopologyType selectionFilter, bool chooseLoopOrRing, bool facesWereSelected, bool mouseDown, double adjustmentFactor)
+            TopologyType selectionFilter, bool chooseLoopOrRing, bool facesWereSelected, bool mouseDown = false, double adjustmentFactor = 1)
         {
         }
         /// <summary>
@@ -1467,7 +1469,7 @@ namespace Teltazo.VPGATopLevelObjects
                     if (AddedGeometryOnMouseDown == true)
                     {
                         AddedGeometryOnMouseDown = false;
-                        GeomObject.Invalidate(ValidationTypes.SelectionChange);
+                        GeomObject.Invalidate(ValidationTypes.SubObjectSelection);
                         Global.RepaintAllViews();
                         return;
                     }
@@ -1585,7 +1587,7 @@ namespace Teltazo.VPGATopLevelObjects
                 {
                     if (RingExpandSoftSelGizmo.wheelSelected == true)
                     {
-                        GeomObject.Invalidate(ValidationTypes.SelectionChange);
+                        GeomObject.Invalidate(ValidationTypes.SubObjectSelection);
                         Global.RepaintAllViews();
                     }
                 }
@@ -1644,14 +1646,14 @@ namespace Teltazo.VPGATopLevelObjects
             AbstractTopologySelection selection = geomObj.AbsExecutive.CurrentSelection;
             if (selection != null && selection.GetSelectionCount() > 0)
             {
-                if (selection.SelectionType == TopologyType.IwPolyEdge)
-                    return TopologyType.IwPolyEdge;
-                else if (selection.SelectionType == TopologyType.IwPolyVertex)
-                    return TopologyType.IwPolyVertex;
-                else if (selection.SelectionType == TopologyType.IwPolyCenter)
-                    return TopologyType.IwPolyCenter;
-                else if (selection.SelectionType == TopologyType.IwPolyFace)
-                    return TopologyType.IwPolyFace;
+                if (selection.SelectionType == TopologyType.Edge)
+                    return TopologyType.Edge;
+                else if (selection.SelectionType == TopologyType.Vertex)
+                    return TopologyType.Vertex;
+                else if (selection.SelectionType == TopologyType.Face)
+                    return TopologyType.Face;
+                else if (selection.SelectionType == TopologyType.Face)
+                    return TopologyType.Face;
             }
             return TopologyType.Unknown;
         }
@@ -1766,7 +1768,7 @@ namespace Teltazo.VPGATopLevelObjects
                         case ShaderDisplayStyle.DraftAngle:
                             {
 
-                                if (GeomObject.Pick(TopologyType.IwPolyFace, x, y))
+                                if (GeomObject.Pick(TopologyType.Face, x, y))
                                 {
 
                                     CacheFacePrimitive face = Global.GetClosestSelectionHit().hitSubObject as CacheFacePrimitive;
@@ -1939,17 +1941,17 @@ namespace Teltazo.VPGATopLevelObjects
                                                 TopologyType newSelec = TopologyType.Unknown;
 
                                                 TopologyType objType = GeomObject.AbsExecutive.GetSubObjectTypeOfIIdentifiable(obj);
-                                                if (objType == TopologyType.IwPolyFace)
-                                                    newSelec = TopologyType.IwPolyFace;
+                                                if (objType == TopologyType.Face)
+                                                    newSelec = TopologyType.Face;
 
-                                                if (objType == TopologyType.IwPolyVertex)
-                                                    newSelec = TopologyType.IwPolyVertex;
+                                                if (objType == TopologyType.Vertex)
+                                                    newSelec = TopologyType.Vertex;
 
-                                                if (objType == TopologyType.IwPolyEdge)
-                                                    newSelec = TopologyType.IwPolyEdge;
+                                                if (objType == TopologyType.Edge)
+                                                    newSelec = TopologyType.Edge;
 
-                                                if (objType == TopologyType.IwPolyCenter)
-                                                    newSelec = TopologyType.IwPolyCenter;
+                                                if (objType == TopologyType.Face)
+                                                    newSelec = TopologyType.Face;
 
 
                                                 if (Executive.CurrentSelection != null &&
@@ -1976,7 +1978,7 @@ namespace Teltazo.VPGATopLevelObjects
                                             // and 2/3 of the way.
                                             double distanceDelta = currentPt.DistanceBetween(oldPt);
                                             double checkDistance = 5;
-                                            if (CurrentSelectionType == TopologyType.IwPolyFace)
+                                            if (CurrentSelectionType == TopologyType.Face)
                                                 checkDistance = 20;
 
                                             if (UsePaintSelection)
@@ -2054,7 +2056,7 @@ namespace Teltazo.VPGATopLevelObjects
                                     }
                                 }
 
-                                GeomObject.Invalidate(ValidationTypes.SelectionChange);
+                                GeomObject.Invalidate(ValidationTypes.SubObjectSelection);
                                 needsRepaint = true;
                             }
                             else
@@ -2068,7 +2070,7 @@ namespace Teltazo.VPGATopLevelObjects
                                 {
                                     GeomObject.ClearSubObjectsUnderCursor(false, true);
 
-                                    GeomObject.Invalidate(ValidationTypes.SelectionChange);
+                                    GeomObject.Invalidate(ValidationTypes.SubObjectSelection);
                                 }
                                 needsRepaint = true;
                             }
@@ -2078,7 +2080,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 if ((RingExpandSoftSelGizmo != null) && RingExpandSoftSelGizmo.IsAnythingInGizmoSelected() == true)
                 {
-                    GeomObject.Invalidate(ValidationTypes.SelectionChange);
+                    GeomObject.Invalidate(ValidationTypes.SubObjectSelection);
                     needsRepaint = true;
                 }
 
@@ -2088,7 +2090,7 @@ namespace Teltazo.VPGATopLevelObjects
                     if ((GeomObject.HaveSubObjectsUnderCursor(true) == true))
                     {
                         GeomObject.ClearSubObjectsUnderCursor(false, true);
-                        GeomObject.Invalidate(ValidationTypes.SelectionChange);
+                        GeomObject.Invalidate(ValidationTypes.SubObjectSelection);
                     }
                 }
                 needsRepaint = true;
@@ -2258,8 +2260,8 @@ namespace Teltazo.VPGATopLevelObjects
                    staticGizmoOrigin.TransformAxis2Placement(identityAxis2Placement.Invert());
 
                 XFormGizmo.DeltaLocalPlacement = new IwAxis2Placement(false);
-                XFormGizmo.Invalidate(ValidationTypes.DrawDisplayList
-                                        | ValidationTypes.Visibility);
+                XFormGizmo.Invalidate(ValidationTypes.AllGraphics
+                                        | ValidationTypes.GraphicAttributes);
 
                 // Locked gizmos always show all three dimensions. Dynamic gizmos follow the
                 // dimensionality of the selection.
@@ -2305,13 +2307,13 @@ namespace Teltazo.VPGATopLevelObjects
                 IwAxis2Placement useMe = XFormGizmo.LocalPlacement;
                 useMe.Origin = ShaderOrigin;
                 XFormGizmo.LocalPlacement = useMe;
-                XFormGizmo.Invalidate(ValidationTypes.DrawDisplayList
-                                      | ValidationTypes.Visibility);
+                XFormGizmo.Invalidate(ValidationTypes.AllGraphics
+                                      | ValidationTypes.GraphicAttributes);
                 if (RingExpandSoftSelGizmo != null)
                 {
                     RingExpandSoftSelGizmo.LocalPlacement = useMe;
-                    RingExpandSoftSelGizmo.Invalidate(ValidationTypes.DrawDisplayList
-                                          | ValidationTypes.Visibility);
+                    RingExpandSoftSelGizmo.Invalidate(ValidationTypes.AllGraphics
+                                          | ValidationTypes.GraphicAttributes);
                 }
             }
         }
@@ -2462,10 +2464,10 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 if (AddGeometryOption)
                 {
-                    BeginTransform(ValidationTypes.DeltaTransform);
+                    BeginTransform(ValidationTypes.Geometry);
                 }
                 else
-                    BeginTransform(ValidationTypes.DeltaTransform);
+                    BeginTransform(ValidationTypes.Geometry);
                 MouseButtonHeldOnGizmo = true;
             }
             IwAxis2Placement deltaPlacement = gizmo.DeltaLocalPlacement;
@@ -2686,15 +2688,15 @@ namespace Teltazo.VPGATopLevelObjects
         {
             var mesh = MeshObject;
 
-            TopologyType selSubObjFilter = TopologyType.IwPolyEdge;
+            TopologyType selSubObjFilter = TopologyType.Edge;
             if (ActiveSelectionFilter == TopologyType.Unknown)
             {
                 if (Executive.GetSelectionCount() > 0)
                     selSubObjFilter = Executive.CurrentSelection.SelectionType;
                 else
                 {
-                    CurrentSelectionType = TopologyType.IwPolyEdge;
-                    selSubObjFilter = TopologyType.IwPolyEdge;
+                    CurrentSelectionType = TopologyType.Edge;
+                    selSubObjFilter = TopologyType.Edge;
                 }
 
             }

@@ -166,7 +166,7 @@ namespace Teltazo.VPGATopLevelObjects
             MouseDownFenceDistance = 15;
             if (Global.CurrentEditingObject is VPGAMeshObject)
             {
-                ObjExecutive.ActiveSelectionFilter = TopologyType.AbstractPolyCell;
+                ObjExecutive.ActiveSelectionFilter = TopologyType.Face;
             }
         }
 
@@ -763,14 +763,14 @@ namespace Teltazo.VPGATopLevelObjects
 
                 // Shift is checked after Ctrl, so when both are held the click adds to the
                 // selection rather than toggling it.
-                SelectAction nSelectMode = SelectAction.Select;
+                SelectAction nSelectMode = SelectAction.ClearSelectionListFirst;
                 if (NativeMethods.IsKeyDown(WindowsKey.ControlKey))
                 {
                     nSelectMode = SelectAction.ToggleSelection;
                 }
                 if (NativeMethods.IsKeyDown(WindowsKey.ShiftKey))
                 {
-                    nSelectMode = SelectAction.AddToSelection;
+                    nSelectMode = SelectAction.AddToSelectionList;
                 }
 
                 SelectionHit closestHit = Global.GetClosestSelectionHit();
@@ -909,7 +909,7 @@ namespace Teltazo.VPGATopLevelObjects
                 // selected here, but IsBoxSelecting is still cleared below.
                 if (m_selectionBoxStart.x != m_selectionBoxEnd.x && m_selectionBoxStart.y != m_selectionBoxEnd.y)
                 {
-                    SelectAction mode = this.ToggleSelectionOption ? SelectAction.ToggleSelection : (this.AddToSelectionOption ? SelectAction.AddToSelection : SelectAction.Select);
+                    SelectAction mode = this.ToggleSelectionOption ? SelectAction.ToggleSelection : (this.AddToSelectionOption ? SelectAction.AddToSelectionList : SelectAction.ClearSelectionListFirst);
 
                     // Sub-objects picked directly in screen space take precedence. If that step
                     // handles the box, the world-space volume is never built.
@@ -956,7 +956,7 @@ namespace Teltazo.VPGATopLevelObjects
                                 }
                             }
                         }
-                        Global.OpenContext.ObjectExec.Select(allObjs, SelectAction.AddToSelection, null);
+                        Global.OpenContext.ObjectExec.Select(allObjs, SelectAction.AddToSelectionList, null);
                         GlobalCore.UICallback.RefreshObjectViewer();
                         
                     }
@@ -978,7 +978,7 @@ namespace Teltazo.VPGATopLevelObjects
         /// </summary>
         bool SelectTopLevelSubObjectsWithinBox(IwPseudoBox selectionBox, bool mustBeCompletelyInsideBox)
         {
-            SelectAction selectAction = this.ToggleSelectionOption ? SelectAction.ToggleSelection : (this.AddToSelectionOption ? SelectAction.AddToSelection : SelectAction.Select);
+            SelectAction selectAction = this.ToggleSelectionOption ? SelectAction.ToggleSelection : (this.AddToSelectionOption ? SelectAction.AddToSelectionList : SelectAction.ClearSelectionListFirst);
 
             if (ObjExecutive.SelectFilteredSubObjects(selectionBox, mustBeCompletelyInsideBox, selectAction))
             {
@@ -999,7 +999,7 @@ namespace Teltazo.VPGATopLevelObjects
                 AbstractTopologySelection currentSelection = absExec?.CurrentSelection;
                 // Single-cell selections are left out, so an object whose only selection is of
                 // that type is handled as a whole object.
-                if (currentSelection != null && currentSelection.GetSelectionCount() > 0 && currentSelection.SelectionType != TopologyType.AbstractPolySingleCell)
+                if (currentSelection != null && currentSelection.GetSelectionCount() > 0 && currentSelection.SelectionType != TopologyType.Face)
                 {
                     foundSubobjectSelection = true;
                     IwTArray<int> fenceFound = obj.FenceSelection(currentSelection.SelectionType, selectionBox, mustBeCompletelyInsideBox, false, default(IwVector3d), out bool bIsFirstObj, out IwAxis2Placement transform);
@@ -1059,7 +1059,7 @@ namespace Teltazo.VPGATopLevelObjects
                         // redrawn.
                         SelectionCmd selCmd = new SelectionCmd(absExec, newSelection);
                         selCmd.Send();
-                        obj.Invalidate(ValidationTypes.TopologySelectionInvalid);
+                        obj.Invalidate(ValidationTypes.SubObjectSelection);
                     }
                 }
             }
@@ -1138,7 +1138,7 @@ namespace Teltazo.VPGATopLevelObjects
                 // The previous hover object is invalidated before the new pick so its highlight is
                 // removed.
                 if (Global.ObjectUnderMouse != null)
-                    Global.ObjectUnderMouse.Invalidate(ValidationTypes.TopologySelectionInvalid);
+                    Global.ObjectUnderMouse.Invalidate(ValidationTypes.SubObjectSelection);
 
                 Global.ClearSelectionHits();
                 PickingExecutive.Instance.PerformPickingAt(screenX, screenY);
@@ -1148,7 +1148,7 @@ namespace Teltazo.VPGATopLevelObjects
                 {
                     if (topLevelCmd.IsNodeVisible &&
                         topLevelCmd.IsNodeSelectable &&
-                        topLevelCmd.Pick(screenX, screenY, IwSubObjectFilterType.All))
+                        topLevelCmd.Pick(screenX, screenY, IwSubObjectFilterType.AllSubObjectTypes))
                     {
                         foundSomething = true;
                     }
@@ -1157,7 +1157,7 @@ namespace Teltazo.VPGATopLevelObjects
                 {
                     if (Global.ObjectUnderMouse != null)
                     {
-                        Global.ObjectUnderMouse.Invalidate(ValidationTypes.TopologySelectionInvalid);
+                        Global.ObjectUnderMouse.Invalidate(ValidationTypes.SubObjectSelection);
                         AbsGeometricObject oldHit = Global.ObjectUnderMouse;
                         Global.HitUnderMouse = null;
                         Global.LastHitUnderMouse = null;
@@ -1175,7 +1175,7 @@ namespace Teltazo.VPGATopLevelObjects
                         // as LastHitUnderMouse and then cleared.
                         if (closestHit.hitNode != Global.ObjectUnderMouse)
                         {
-                            Global.ObjectUnderMouse.Invalidate(ValidationTypes.TopologySelectionInvalid);
+                            Global.ObjectUnderMouse.Invalidate(ValidationTypes.SubObjectSelection);
                             Global.LastHitUnderMouse = Global.HitUnderMouse;
                             Global.HitUnderMouse = null;
                         }
@@ -1193,12 +1193,12 @@ namespace Teltazo.VPGATopLevelObjects
                         VPGAMeshObject mesh = closestHit.hitNode as VPGAMeshObject;
                         if(mesh != null)
                         {
-                            mesh.MeshExec.ActiveFilterOptions = SubObjectOptions.Topology | SubObjectOptions.SmoothedTriangle;
+                            mesh.MeshExec.ActiveFilterOptions = SubObjectOptions.SelectGroup | SubObjectOptions.SelectByAngle;
                             closestHit.hitNode.SetHitUnderMouse(closestHit, 1, this.ActiveSelectionFilter);
                         }
                         if (Global.ObjectUnderMouse != null)
                         {
-                            Global.ObjectUnderMouse.Invalidate(ValidationTypes.TopologySelectionInvalid);
+                            Global.ObjectUnderMouse.Invalidate(ValidationTypes.SubObjectSelection);
                         }
                     }
 
@@ -1281,7 +1281,7 @@ namespace Teltazo.VPGATopLevelObjects
                 {
                     ShrinkSelection();
                 }
-                Invalidate(ValidationTypes.TopologySelectionInvalid);
+                Invalidate(ValidationTypes.SubObjectSelection);
                 Global.RepaintAllViews();
             }
         }
@@ -1301,20 +1301,20 @@ namespace Teltazo.VPGATopLevelObjects
                     AbstractTopologySelection curSel = ObjExecutive.CurrentSelection;
                     if (curSel is PolyFaceSelection || curSel is FaceSelection)
                     {
-                        this.CurrentSelectionType = TopologyType.AbstractPolyCell;
+                        this.CurrentSelectionType = TopologyType.Face;
                     }
                     else if (curSel is PolyEdgeSelection || curSel is EdgeSelection)
                     {
-                        this.CurrentSelectionType = TopologyType.AbstractPolyEdge;
+                        this.CurrentSelectionType = TopologyType.Edge;
                     }
                     else if (curSel is PolyVertexSelection || curSel is VertexSelection)
                     {
-                        this.CurrentSelectionType = TopologyType.AbstractPolyPoint;
+                        this.CurrentSelectionType = TopologyType.Vertex;
                     }
                 }
                 else
                 {
-                    this.CurrentSelectionType = TopologyType.AbstractPolyPoint;
+                    this.CurrentSelectionType = TopologyType.Vertex;
                 }
             }
             else

@@ -277,7 +277,7 @@ namespace Teltazo.VPGATopLevelObjects
             ViewingOperationType voType = Global.ActiveViewport.Camera.GetViewingOperationType(e.X, e.Y);
 
 
-            if (voType == ViewingOperationType.ArcballTrackBall)
+            if (voType == ViewingOperationType.ArcBallRotation)
             {
                 GlobalCore.UICallback.SetActiveViewportCursor(cursor1);
             }

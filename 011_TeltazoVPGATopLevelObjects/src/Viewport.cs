@@ -12,6 +12,7 @@ using System.Runtime.InteropServices;
 
 using Teltazo.OpenGL;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Brep;
 using Teltazo.SubCommands;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Polygon;
@@ -1807,9 +1808,9 @@ namespace Teltazo.VPGATopLevelObjects
 
          if (symDesc.SymmetryForAllBodies && symDesc.UsingSymmetry)
          {
-            if (symDesc.SymmetryType == IwSymmetryType.iwMirroredXY ||
-               symDesc.SymmetryType == IwSymmetryType.iwQuadXY ||
-               symDesc.SymmetryType == IwSymmetryType.iwOctXY)
+            if (symDesc.SymmetryType == IwSymmetryType.ZSymmetry ||
+               symDesc.SymmetryType == IwSymmetryType.ZXSymmetry ||
+               symDesc.SymmetryType == IwSymmetryType.ZXYSymmetry)
             {
                IwAxis2Placement tempAxis = symDesc.SymmetryPlane;
                tempAxis.Scale = new IwVector3d(1, 1, -1);
@@ -1818,7 +1819,7 @@ namespace Teltazo.VPGATopLevelObjects
                this.DrawScreenSpaceLine(pointAfterMirror, pointAfterMirror2, lineWidth, colorStruct, true);
             }
 
-            if (symDesc.SymmetryType == IwSymmetryType.iwQuadXY || symDesc.SymmetryType == IwSymmetryType.iwOctXY)
+            if (symDesc.SymmetryType == IwSymmetryType.ZXSymmetry || symDesc.SymmetryType == IwSymmetryType.ZXYSymmetry)
             {
                IwAxis2Placement tempAxis = symDesc.SymmetryPlane;
                tempAxis.Scale = new IwVector3d(-1, 1, 1);
@@ -1832,7 +1833,7 @@ namespace Teltazo.VPGATopLevelObjects
                this.DrawScreenSpaceLine(pointAfterMirror, pointAfterMirror2, lineWidth, colorStruct, true);
             }
 
-            if (symDesc.SymmetryType == IwSymmetryType.iwOctXY)
+            if (symDesc.SymmetryType == IwSymmetryType.ZXYSymmetry)
             {
                IwAxis2Placement tempAxis = symDesc.SymmetryPlane;
                tempAxis.Scale = new IwVector3d(1, 1, -1);
@@ -1864,9 +1865,9 @@ namespace Teltazo.VPGATopLevelObjects
 
          if (symDesc.SymmetryForAllBodies && symDesc.UsingSymmetry)
          {
-            if (symDesc.SymmetryType == IwSymmetryType.iwMirroredXY ||
-               symDesc.SymmetryType == IwSymmetryType.iwQuadXY ||
-               symDesc.SymmetryType == IwSymmetryType.iwOctXY)
+            if (symDesc.SymmetryType == IwSymmetryType.ZSymmetry ||
+               symDesc.SymmetryType == IwSymmetryType.ZXSymmetry ||
+               symDesc.SymmetryType == IwSymmetryType.ZXYSymmetry)
             {
                IwAxis2Placement tempAxis = symDesc.SymmetryPlane;
                tempAxis.Scale = new IwVector3d(1, 1, -1);
@@ -1874,7 +1875,7 @@ namespace Teltazo.VPGATopLevelObjects
                AddPointToPrimitiveList(pointAfterMirror, lineWidth, color, true);
             }
 
-            if (symDesc.SymmetryType == IwSymmetryType.iwQuadXY || symDesc.SymmetryType == IwSymmetryType.iwOctXY)
+            if (symDesc.SymmetryType == IwSymmetryType.ZXSymmetry || symDesc.SymmetryType == IwSymmetryType.ZXYSymmetry)
             {
                IwAxis2Placement tempAxis = symDesc.SymmetryPlane;
                tempAxis.Scale = new IwVector3d(-1, 1, 1);
@@ -1886,7 +1887,7 @@ namespace Teltazo.VPGATopLevelObjects
                AddPointToPrimitiveList(pointAfterMirror, lineWidth, color, true);
             }
 
-            if (symDesc.SymmetryType == IwSymmetryType.iwOctXY)
+            if (symDesc.SymmetryType == IwSymmetryType.ZXYSymmetry)
             {
                IwAxis2Placement tempAxis = symDesc.SymmetryPlane;
                tempAxis.Scale = new IwVector3d(1, 1, -1);
@@ -2035,7 +2036,7 @@ namespace Teltazo.VPGATopLevelObjects
                ViewportHdriBackground.DisplayTransform =
                   renderSettings.ViewTransform.ToString() + "-" +
                   (renderSettings.ViewTransform ==
-                     RenderViewTransformType.AgX ?
+                     BlenderViewTransform.Agx ?
                         renderSettings.AgxLook.ToString() :
                         "None");
             }
@@ -2084,10 +2085,10 @@ namespace Teltazo.VPGATopLevelObjects
                               nodeSuppressed = true;
                         }
                      }
-                     if (!nodeSuppressed && !node.IsValid(ValidationTypes.GraphicsCache))
+                     if (!nodeSuppressed && !node.IsValid(ValidationTypes.AllGraphics))
                      {
                         node.Evaluate();
-                        node.Validate(ValidationTypes.GraphicsCache);
+                        node.Validate(ValidationTypes.AllGraphics);
                      }
                   }
 
@@ -2183,7 +2184,7 @@ namespace Teltazo.VPGATopLevelObjects
 
                if (ShowBuildVolume)
                {
-                  if (Global.PlatformSettings.ApplicationColorTheme == UIColorThemeType.HighContrastLight)
+                  if (Global.PlatformSettings.ApplicationColorTheme == UIColorThemeType.Light)
                      AddTemporaryExtent3d(Global.OpenContext.BuildVolume, Color.DarkCyan, Color.DarkCyan, true, SelectionBoxDisplayType.FullBoxWithBottom);
                   else
                      AddTemporaryExtent3d(Global.OpenContext.BuildVolume, Color.Cyan, Color.Cyan, true, SelectionBoxDisplayType.FullBoxWithBottom);
@@ -2289,13 +2290,13 @@ namespace Teltazo.VPGATopLevelObjects
             gizmo.Mesh.SetScreenSizeInPixels(20);
             gizmo.Mesh.LineWidth = 30f;
             gizmo.Mesh.Subsets[0].Effect =
-               BuiltInVulkanEffects.OrientationAxesPoint;
+               BuiltInVulkanEffects.FlatPoint;
             gizmo.Mesh.Subsets[0].StartIndex = 0;
             gizmo.Mesh.Subsets[0].EndIndex = 1;
             gizmo.Mesh.Indices.Add(0);
             gizmo.DisableZBuffer = true;
             gizmo.GenerateMesh(
-               BuiltInVulkanEffects.OrientationAxesPoint);
+               BuiltInVulkanEffects.FlatPoint);
             _lowerLeftOrientationGizmo = gizmo;
          }
 

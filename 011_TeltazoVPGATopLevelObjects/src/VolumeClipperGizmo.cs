@@ -232,7 +232,7 @@ namespace Teltazo.VPGATopLevelObjects
                         }
                     }
                 }
-                next.GenerateMesh(BuiltInVulkanEffects.ScreenSpaceEdge);
+                next.GenerateMesh(BuiltInVulkanEffects.RoundedLine);
                 next.DisableZBuffer = true;
                 next.IsSelectable = false;
                 next.Mesh.SetScreenSizeInPixels(2);

@@ -10,7 +10,7 @@ namespace Teltazo.VPGATopLevelObjects
     [PersistedContract("psiw.vpgatoplevelobjects.volumeclippergraphicobject", 1)]
     public sealed class VolumeClipperGraphicObject : AbsGeometricObject
     {
-        private const MeshTypes OutlineMesh = MeshTypes.ScreenSpaceEdgeGCM1;
+        private const MeshTypes OutlineMesh = MeshTypes.BrepPolygonEdges;
         /// <summary>
         /// Not persisted; after loading it is null, so the first update always rebuilds the
         /// outline.
@@ -128,20 +128,20 @@ namespace Teltazo.VPGATopLevelObjects
                     bb.AddPoint3d(a);
                     bb.AddPoint3d(b);
                 }
-                c.GenerateMesh(BuiltInVulkanEffects.ScreenSpaceEdge);
+                c.GenerateMesh(BuiltInVulkanEffects.RoundedLine);
                 c.DisableZBuffer = true;
                 AssignMeshCollection(OutlineMesh, null, c, null);
                 LocalBoundingBox = bb;
                 cachedShape = current;
             }
             SetAllMeshesAttributes();
-            Validate(ValidationTypes.AllGeometryUpdatedAndTolerancesOk | ValidationTypes.Acceleration);
+            Validate(ValidationTypes.Geometry | ValidationTypes.Geometry);
         }
 
         public override void SetAllMeshesAttributes(bool staticMeshModified = true)
         {
             SetScreenSpaceEdgeMeshAttributes(OutlineMesh);
-            Validate(ValidationTypes.AllSubGraphicElementsUpdated);
+            Validate(ValidationTypes.AllGraphics);
         }
 
         public override void SetScreenSpaceEdgeMeshAttributes(MeshTypes meshType)
@@ -173,7 +173,7 @@ namespace Teltazo.VPGATopLevelObjects
         /// <summary>
         /// Any hit selects the whole clipper, never a sub-part.
         /// </summary>
-        public override void SelectObjSubObjWithClosestHit(SelectionHit? hit, SelectAction action, TopologyType selectionFilter) => SelectionOn(action);
+        public override void SelectObjSubObjWithClosestHit(SelectionHit hit, SelectAction action, TopologyType selectionFilter) => SelectionOn(action);
 
         public static (IwVector3d A, IwVector3d B)[] Wireframe(VolumeClipperShape shape, IwVector3d size, double radius)
 

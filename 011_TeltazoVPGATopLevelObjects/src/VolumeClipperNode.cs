@@ -246,7 +246,7 @@ namespace Teltazo.VPGATopLevelObjects
 			// During a database operation only the cached field is cleared; invalidation and
 			// notifications are skipped.
 			if (GlobalCore.InsideDBOperation) return;
-			Invalidate(ValidationTypes.OpenGLStateData);
+			Invalidate(ValidationTypes.AllGraphics);
 			NotifyContainerChange();
 			Context?.VolumeClippers.MarkModified();
 		}

@@ -39,8 +39,8 @@ public sealed class CreateVolumeClipperCmd : AbstractTopLevelCommand {
     Global.CommandModeController.PushCommandMode(new VolumeClipperCommandMode(this));
   }
   public override bool ShouldShowChildrenInViewer() => false;
-  public override void UpdateCommandIfInvalid() { EnsureDisplayObject(); DisplayObject?.UpdateGraphicCache(); Validate(ValidationTypes.Geometry | ValidationTypes.Label | ValidationTypes.Transform | ValidationTypes.Persistence); }
-  protected override GeomCommandExecutionResult ExecuteInternal() { EnsureDisplayObject(); DisplayObject?.UpdateGraphicCache(); Clipper?.TryCaptureField(); Validate(ValidationTypes.Geometry | ValidationTypes.Label | ValidationTypes.Transform | ValidationTypes.Persistence); return GeomCommandExecutionResult.NoChange; }
+  public override void UpdateCommandIfInvalid() { EnsureDisplayObject(); DisplayObject?.UpdateGraphicCache(); Validate(ValidationTypes.Geometry | ValidationTypes.GraphicAttributes | ValidationTypes.Geometry | ValidationTypes.None); }
+  protected override GeomCommandExecutionResult ExecuteInternal() { EnsureDisplayObject(); DisplayObject?.UpdateGraphicCache(); Clipper?.TryCaptureField(); Validate(ValidationTypes.Geometry | ValidationTypes.GraphicAttributes | ValidationTypes.Geometry | ValidationTypes.None); return GeomCommandExecutionResult.NoChange; }
   private void Changed([System.Runtime.CompilerServices.CallerMemberName] string property = null) { NotifyPropertyChanged(property); CommandManager.InvalidateRequerySuggested(); }
 
   /// <summary>
@@ -164,7 +164,7 @@ public sealed class VolumeClipperCommandMode : AbstractTopLevelInteractiveComman
     if(existing){saved=new EditState(command);m_preEditParameterValues=new Dictionary<string,object>();command.SaveAllParametersToDictionary(m_preEditParameterValues);}
     // The filter is switched to components for target picking. The previous value is kept so that
     // EndMode can put it back.
-    previousFilter=Global.OpenContext.ObjectExec.ActiveSelectionFilter; Global.OpenContext.ObjectExec.ActiveSelectionFilter=TopologyType.Component;
+    previousFilter=Global.OpenContext.ObjectExec.ActiveSelectionFilter; Global.OpenContext.ObjectExec.ActiveSelectionFilter=TopologyType.Object;
     base.BeginMode(); command.SetActiveExternalSelection(0,false); command.UpdateAllCommandSelectionLists();
     command.PropertyChanged+=Changed; GlobalCore.UICallback.SetPropertyGridObject(this); GlobalCore.UICallback.RefreshObjectViewer(); Global.RepaintAllViews();
   }
@@ -193,7 +193,7 @@ public sealed class VolumeClipperCommandMode : AbstractTopLevelInteractiveComman
     var drag=dragging||GizmoContainer.DraggingGizmo; base.MouseUp(sender,data); if(!data.LeftButton||drag||command.IsDisposed) return;
     PickingExecutive.Instance.PerformPickingAt(data.X,data.Y); Global.ClearSelectionHits(); bool hit=false;
     foreach(var item in Global.OpenContext.GraphicObjContainer.GetVisibleGeomObjectsInTree(false)) if(item.IsSelectable) hit |= item.Pick(data.X,data.Y,item);
-    if(hit)SelectExternalObject(Global.GetClosestSelectionHit().hitNode,ToggleSelectionOption?SelectAction.ToggleSelection:SelectAction.SelectOnly);
+    if(hit)SelectExternalObject(Global.GetClosestSelectionHit().hitNode,ToggleSelectionOption?SelectAction.ToggleSelection:SelectAction.ClearSelectionListFirst);
   }
   public override void EndMode(bool cancelCommand=false) {
     // The handler is detached and the gizmo disposed before any restore. Otherwise restoring the

@@ -51,7 +51,7 @@ namespace Teltazo.CommandModes
                 // Unique IDs have to exist before Validate, which works on the preview's topology.
                 tb.Brep.IDMappersGenerateUniqueIDs();
 
-                tb.Validate(ValidationTypes.Part_Created);
+                tb.Validate(ValidationTypes.Geometry);
                 tb.UpdateGraphicCache();
 
                 // This sets this node as the owner of the object.
@@ -126,12 +126,12 @@ namespace Teltazo.CommandModes
 				Global.HitUnderMouse = new SelectionHit() { hitNode = br };
 				// Invalidate followed by Validate forces the screen-space edge meshes to be
 				// rebuilt with the attributes set between them.
-				br.Invalidate(ValidationTypes.Model_Space_To_Part_Space_Nodes_Created);
+				br.Invalidate(ValidationTypes.Geometry);
 
 				br.SetScreenSpaceEdgeMeshAttributes(
-					SubCommands.MeshTypes.GraySilhouettes |
-						SubCommands.MeshTypes.BlackInlines);
-br.Validate(ValidationTypes.Model_Space_To_Part_Space_Nodes_Created);
+					SubCommands.MeshTypes.SilhouetteCurvesMesh |
+						SubCommands.MeshTypes.SilhouetteCurvesMesh);
+br.Validate(ValidationTypes.Geometry);
                 br.Render(viewport);
 
                 Global.HitUnderMouse = hitUM;
@@ -159,7 +159,7 @@ br.Validate(ValidationTypes.Model_Space_To_Part_Space_Nodes_Created);
                                             as VPGASketchObject;
 
                 tb.Brep.IDMappersGenerateUniqueIDs();
-                tb.Validate(ValidationTypes.Part_Created);
+                tb.Validate(ValidationTypes.Geometry);
 
                 tb.UpdateGraphicCache();
                 // This sets this node as the owner of the object.
@@ -197,7 +197,7 @@ br.Validate(ValidationTypes.Model_Space_To_Part_Space_Nodes_Created);
                 // In Update mode only this command is run again, and the preview stays visible.
                 // Otherwise a full update is pushed to dependants before the run, and the preview
                 // is hidden.
-                if (Global.OpenContext.UpdatingModeForEditing == EditingUpdateMode.Update)
+                if (Global.OpenContext.UpdatingModeForEditing == EditingUpdateMode.InstantUpdate)
                 {
                     if (InteractiveBrepCmd.ResultingPartBrep != null)
                     {
@@ -212,7 +212,7 @@ br.Validate(ValidationTypes.Model_Space_To_Part_Space_Nodes_Created);
                 }
                 else
                 {
-                    InteractiveBrepCmd.NotifyForward(Notification.FullUpdate);
+                    InteractiveBrepCmd.NotifyForward(Notification.InvalidateAll);
                     InteractiveBrepCmd.PublicExecuteInternal();
                     InteractiveBrepCmd.IsNodeVisible = true;
                     if (InteractiveBrepCmd.TemporaryBrepObject != null)

@@ -17,7 +17,7 @@ namespace Teltazo.CommandModes
 	public class AbstractCreateAnalyticFaceGroupCmd : AbstractDeviationFaceGroupCmd
 	{
 		#region Parameter definitions
-		[Param(Title = "Origin Modification", Default = false, ControlFlags = ParameterControlTypes.IS_SWITCH)]
+		[Param(Title = "Origin Modification", Default = false, ControlFlags = ParameterControlTypes.NameOfUIGrouping)]
 		[DialogDefaultable()]
 		public bool MoreOptions
 		{
@@ -33,7 +33,7 @@ namespace Teltazo.CommandModes
 			}
 		}
 
-		[DistanceParam(DistanceUnits.DU_CURRENT_UNITS, Title = "Origin X", Default = 100, Inc = 1)]
+		[DistanceParam(DistanceUnits.Relative, Title = "Origin X", Default = 100, Inc = 1)]
 		[DialogDefaultable()]
 		public Distance OriginX
 		{
@@ -48,7 +48,7 @@ namespace Teltazo.CommandModes
 			}
 		}
 
-		[DistanceParam(DistanceUnits.DU_CURRENT_UNITS, Title = "Origin Y", Default = 100, Inc = 1)]
+		[DistanceParam(DistanceUnits.Relative, Title = "Origin Y", Default = 100, Inc = 1)]
 		[DialogDefaultable()]
 		public Distance OriginY
 		{
@@ -61,7 +61,7 @@ namespace Teltazo.CommandModes
 			}
 		}
 
-		[DistanceParam(DistanceUnits.DU_CURRENT_UNITS, Title = "Origin Z", Default = 100, Inc = 1)]
+		[DistanceParam(DistanceUnits.Relative, Title = "Origin Z", Default = 100, Inc = 1)]
 		[DialogDefaultable()]
 		public Distance OriginZ
 		{
@@ -85,12 +85,12 @@ namespace Teltazo.CommandModes
 			}
 		}
 
-		[Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.IS_HYPERTEXT)]
+		[Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.SelectionList0)]
 		[DialogDefaultable()]
 		[field: PersistedField(1)]
 		public bool SelectionList0 { get; set; }
 
-		[Param(Title = "Axis Modification", Default = false, ControlFlags = ParameterControlTypes.IS_SWITCH)]
+		[Param(Title = "Axis Modification", Default = false, ControlFlags = ParameterControlTypes.NameOfUIGrouping)]
 		[DialogDefaultable()]
 		public bool MoreOptions2
 		{
@@ -104,7 +104,7 @@ namespace Teltazo.CommandModes
 			}
 		}
 
-		[AngleParam(AngleUnits.AU_DEGREE, Title = "Draft", Default = 1, Min = -180, Max = 180, Inc = 1)]
+		[AngleParam(AngleUnits.Degrees, Title = "Draft", Default = 1, Min = -180, Max = 180, Inc = 1)]
 		[DialogDefaultable()]
 		public Angle DraftAngle
 		{
@@ -115,7 +115,7 @@ namespace Teltazo.CommandModes
 			}
 		}
 
-		[AngleParam(AngleUnits.AU_DEGREE, Title = "Rotation From X", Default = 1, Min = -180, Max = 180, Inc = 1)]
+		[AngleParam(AngleUnits.Degrees, Title = "Rotation From X", Default = 1, Min = -180, Max = 180, Inc = 1)]
 		[DialogDefaultable()]
 		public Angle RotationAngle
 		{
@@ -137,7 +137,7 @@ namespace Teltazo.CommandModes
 			}
 		}
 
-		[Param(Title = "SelectionList1", Default = false, ControlFlags = ParameterControlTypes.IS_SELECTION_LIST)]
+		[Param(Title = "SelectionList1", Default = false, ControlFlags = ParameterControlTypes.SelectionList1)]
 		[DialogDefaultable()]
 		[field: PersistedField(2)]
 		public bool SelectionList1 { get; set; }
@@ -159,7 +159,7 @@ namespace Teltazo.CommandModes
 			filter.Add(typeof(VPGARealBrepObject));
 
 			subObjectFilterTypes = new IwTArray<IwSubObjectFilterType>();
-			var vertexOrEdgeFilter = IwSubObjectFilterType.eVertices | IwSubObjectFilterType.eEdges | IwSubObjectFilterType.eOrigin;
+			var vertexOrEdgeFilter = IwSubObjectFilterType.Vertex | IwSubObjectFilterType.Edge | IwSubObjectFilterType.Vertex;
 			subObjectFilterTypes.Add(vertexOrEdgeFilter);
 			subObjectFilterTypes.Add(vertexOrEdgeFilter);
 
@@ -177,23 +177,23 @@ namespace Teltazo.CommandModes
 			//first the easy one - get the z angle between:
 			var defaultRotaionX = axis.AngleBetweenInDegrees(IwVector3d.UnitZ);
 			var draft = 90.0 - defaultRotaionX;
-			DraftAngle = new Angle(AngleUnits.AU_DEGREE, draft);
+			DraftAngle = new Angle(AngleUnits.Degrees, draft);
 
 			//now rotation around z
 			var projected = new IwVector3d();
-			IwGeometryUtilities.VectorProjectToPlane(axis, IwVector3d.UnitZ, ref projected);
+			IwGeometryUtilities.VectorProjectToPlane(axis, IwVector3d.UnitZ, out projected);
 			// An axis parallel to Z projects to a near-zero vector with no direction, so rotation
 			// falls back to 0 rather than measuring an angle against it.
 			if (projected.Length() < 1e-12)
 			{
-				RotationAngle = new Angle(AngleUnits.AU_DEGREE, 0.0);
+				RotationAngle = new Angle(AngleUnits.Degrees, 0.0);
 				return;
 			}
 
 			// Counter-clockwise angle from +X to the projected axis, seen about +Z; for example a
 			// projection along +Y gives 90 degrees.
 			var rotation = IwVector3d.UnitZ.CCWAngleBetweenInDegrees(IwVector3d.UnitX, projected);
-			RotationAngle = new Angle(AngleUnits.AU_DEGREE, rotation);
+			RotationAngle = new Angle(AngleUnits.Degrees, rotation);
 		}
 
 		public void UpdateOriginFromRelatedFG()
@@ -244,7 +244,7 @@ namespace Teltazo.CommandModes
 								// curve extended past it.
 								var param = edge.Curve.ClosestPointWithInterval(closestPt, edge.Interval);
 								var selPt = new IwVector3d();
-								edge.Curve.EvaluatePoint(param, ref selPt);
+								edge.Curve.EvaluatePoint(param, out selPt);
 								myImplicitSurf.Origin = selPt;
 								UpdateCommandFromImplicit();
 								return;
@@ -264,9 +264,9 @@ namespace Teltazo.CommandModes
 								var theFaceGroupSurf = myParent.ImplicitSurfaceOfMFG;
 								var currentPt = myImplicitSurf.Origin;
 								var param = new IwVector2d();
-								theFaceGroupSurf.ExplicitSurface.DropPoint(currentPt, ref param);
+								theFaceGroupSurf.ExplicitSurface.DropPoint(currentPt, out param);
 								var selPt = new IwVector3d();
-								theFaceGroupSurf.ExplicitSurface.EvaluatePoint(param, ref selPt);
+								theFaceGroupSurf.ExplicitSurface.EvaluatePoint(param, out selPt);
 								myImplicitSurf.Origin = selPt;
 								UpdateCommandFromImplicit();
 
@@ -292,7 +292,7 @@ namespace Teltazo.CommandModes
 		{
 			// Reaching this means a derived class did not override ExecuteInternal.
 			IwAssert.Fails();
-			return new GeomCommandExecutionResult(GeomOperationTypes.GOT_NONE | GeomOperationTypes.GOT_LOCAL_OBJECT_CHANGED | GeomOperationTypes.GOT_PDM);
+			return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.All | GeomOperationTypes.None);
 		}
 	}
 }

@@ -105,7 +105,7 @@ namespace Teltazo.CommandModes
                     {
                         // A new face group is undone as a command deletion and then disposed, so
                         // nothing of it stays on the command stack.
-                        CurrentCommand.UndoInternal(StackChangeType.DeleteCommand);
+                        CurrentCommand.UndoInternal(StackChangeType.Remove);
                         CurrentCommand.Dispose(); // cancelling boolean operation
                     }
                     else
@@ -120,8 +120,8 @@ namespace Teltazo.CommandModes
                         // now update the surface and implicit
                         CurrentCommand.UpdateImplicitFromCommand();
                     }
-                    mobj.Invalidate(ValidationTypes.FaceGroupsAdded | ValidationTypes.DataModel | ValidationTypes.MarkForReorder |
-                        ValidationTypes.RebuildCommand | ValidationTypes.Graphics | ValidationTypes.GraphicsChild);
+                    mobj.Invalidate(ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.None |
+                        ValidationTypes.None | ValidationTypes.AllGraphics | ValidationTypes.AllGraphics);
                 }
                 else
                 {
@@ -154,7 +154,7 @@ namespace Teltazo.CommandModes
         public virtual IwStatus SendMeshCommand()
         {
             // do nothing by default
-            return IwStatus.NONE;  // need to return IwStatus
+            return IwStatus.Success;  // need to return IwStatus
         }
 
         public override void BeginMode(CommandWithParameters workingCommand)
@@ -226,7 +226,7 @@ namespace Teltazo.CommandModes
                     fgObj.HideEdges = false;
                     fgObj.ObjectColor = System.Drawing.Color.DarkGreen.ToIwColor();
                     fgObj.ObjecColorCrossHatch = Global.PlatformSettings.BrepCrossHatchColor;
-                    fgObj.SurfaceInfoDisplay = SurfaceDisplayType.GRID;
+                    fgObj.SurfaceInfoDisplay = SurfaceDisplayType.SurfaceCrossHatch;
                     fgObj.GuidOfFaceGroup = mfgrp.UniqueGUID;
                     fgObj.Name = currentCommand.Name;   // link to face group name
                     // The brep is built from the surface before the object is placed in the
@@ -235,16 +235,16 @@ namespace Teltazo.CommandModes
                     fgObj.UpdateBrepFromImplicitSurface();
                     fgObj.UpdateContainer(meshObj, mfgArray.Size);
                 }
-                fgObj.Invalidate(ValidationTypes.Selections| ValidationTypes.DataModel |
-                ValidationTypes.Graphics | ValidationTypes.GraphicsChild | ValidationTypes.MarkForReorder |
-                ValidationTypes.FaceGroupsAdded);
+                fgObj.Invalidate(ValidationTypes.SubObjectSelection| ValidationTypes.None |
+                ValidationTypes.AllGraphics | ValidationTypes.AllGraphics | ValidationTypes.None |
+                ValidationTypes.Geometry);
                 // Colour is invalidated in a separate call after the structural flags, both on the
                 // new or updated object and on the mesh.
-                fgObj.Invalidate(ValidationTypes.Color);
-                meshObj.Invalidate(ValidationTypes.Selections | ValidationTypes.DataModel |
-                ValidationTypes.Graphics | ValidationTypes.GraphicsChild | ValidationTypes.MarkForReorder |
-                ValidationTypes.FaceGroupsAdded);
-                meshObj.Invalidate(ValidationTypes.Color);
+                fgObj.Invalidate(ValidationTypes.Shader);
+                meshObj.Invalidate(ValidationTypes.SubObjectSelection | ValidationTypes.None |
+                ValidationTypes.AllGraphics | ValidationTypes.AllGraphics | ValidationTypes.None |
+                ValidationTypes.Geometry);
+                meshObj.Invalidate(ValidationTypes.Shader);
             }
         }
 
@@ -316,10 +316,10 @@ namespace Teltazo.CommandModes
                 {
                     // do the normal picking on mouse up
                     Global.ClearSelectionHits();
-                    var pickFilterType = IwSubObjectFilterType.BREP_FACES | IwSubObjectFilterType.GEOMETRIC_OBJECTS | IwSubObjectFilterType.MESH_FACEGROUPS;
+                    var pickFilterType = IwSubObjectFilterType.Face | IwSubObjectFilterType.TopLevelObject | IwSubObjectFilterType.MeshRegionFaces;
                     if (MeshObject.Parent.Pick(x, y, pickFilterType))
                     {
-                        var selTopo = TopologyType.BOTH | TopologyType.Vertex | TopologyType.Edge;
+                        var selTopo = TopologyType.AllSubObjects | TopologyType.Vertex | TopologyType.Edge;
                         var hit = Global.GetClosestSelectionHit();
                         if (hit.hitNode is VPGAMeshFaceGroupObject)
                         {
@@ -338,9 +338,9 @@ namespace Teltazo.CommandModes
                                         selList.SelectionGroups.Add(selGroup);
                                         CurrentCommand.AddNamedInput(hit.hitNode, "Related FG");
                                         CurrentCommand.UpdateAllCommandSelectionLists();
-                                        CurrentCommand.Invalidate(ValidationTypes.Selections | ValidationTypes.DataModel |
-                                            ValidationTypes.Graphics | ValidationTypes.GraphicsChild | ValidationTypes.MarkForReorder |
-                                            ValidationTypes.FaceGroupsAdded);
+                                        CurrentCommand.Invalidate(ValidationTypes.SubObjectSelection | ValidationTypes.None |
+                                            ValidationTypes.AllGraphics | ValidationTypes.AllGraphics | ValidationTypes.None |
+                                            ValidationTypes.Geometry);
 
                                         var faceGroupID = CurrentCommand.FaceGroupGUID;
                                         // An empty GUID means the command has no face group yet.
@@ -398,9 +398,9 @@ namespace Teltazo.CommandModes
                                                         selList.SelectionGroups.Add(selGroup);
                                                         CurrentCommand.AddNamedInput(hit.hitNode, "Related FG");
                                                         CurrentCommand.UpdateAllCommandSelectionLists();
-                                                        CurrentCommand.Invalidate(ValidationTypes.Selections | ValidationTypes.DataModel |
-                                                            ValidationTypes.Graphics | ValidationTypes.GraphicsChild | ValidationTypes.MarkForReorder |
-                                                            ValidationTypes.FaceGroupsAdded);
+                                                        CurrentCommand.Invalidate(ValidationTypes.SubObjectSelection | ValidationTypes.None |
+                                                            ValidationTypes.AllGraphics | ValidationTypes.AllGraphics | ValidationTypes.None |
+                                                            ValidationTypes.Geometry);
 
                                                         var faceGroupID = CurrentCommand.FaceGroupGUID;
                                                         if (faceGroupID == System.Guid.Empty)
@@ -477,10 +477,10 @@ namespace Teltazo.CommandModes
             {
                 // clear all the previous picks and start over
                 Global.ClearSelectionHits();
-                var pickFilterType = IwSubObjectFilterType.BREP_FACES | IwSubObjectFilterType.GEOMETRIC_OBJECTS | IwSubObjectFilterType.MESH_FACEGROUPS;
+                var pickFilterType = IwSubObjectFilterType.Face | IwSubObjectFilterType.TopLevelObject | IwSubObjectFilterType.MeshRegionFaces;
                 if (MeshObject.Parent.Pick(x, y, pickFilterType))
                 {
-                    var selTopo = TopologyType.BOTH | TopologyType.Vertex | TopologyType.Edge;
+                    var selTopo = TopologyType.AllSubObjects | TopologyType.Vertex | TopologyType.Edge;
                     var hit = Global.GetClosestSelectionHit();
                     // Hovering only highlights the hit; it never adds to the command's selections,
                     // which happens on mouse up.

@@ -20,36 +20,36 @@ namespace Teltazo.CommandModes
         [Param(Title = ("Top Point"), Default = false, ControlFlags = ParameterControlTypes.SelectionList0), DialogDefaultable]
         public bool TopPointOptions
         {
-            get { return GetValue<bool>(); }
+            get { return GetValue<bool>("TopPointOptions"); }
             // The value is written only when it changes, so setting the same value raises no
             // change notification.
-            set { if (TopPointOptions != value) SetValue(value); }
+            set { if (TopPointOptions != value) SetValue("TopPointOptions", value); }
         }
-        [DistanceParam(Title = ("Top Center X"), Default = 100.0, Inc = 1), DialogDefaultable]
+        [DistanceParam(DistanceUnits.Relative, Title = ("Top Center X"), Default = 100.0, Inc = 1), DialogDefaultable]
         public Distance TopCenterX
         {
-            get { return GetValue<Distance>(); }
-            set { SetValue(new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
+            get { return GetValue<Distance>("TopCenterX"); }
+            set { SetValue("TopCenterX", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
         }
-        [DistanceParam(Title = ("Top Center Y"), Default = 100.0, Inc = 1), DialogDefaultable]
+        [DistanceParam(DistanceUnits.Relative, Title = ("Top Center Y"), Default = 100.0, Inc = 1), DialogDefaultable]
         public Distance TopCenterY
         {
-            get { return GetValue<Distance>(); }
-            set { SetValue(new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
+            get { return GetValue<Distance>("TopCenterY"); }
+            set { SetValue("TopCenterY", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
         }
-        [DistanceParam(Title = ("Top Center Z"), Default = 100.0, Inc = 1), DialogDefaultable]
+        [DistanceParam(DistanceUnits.Relative, Title = ("Top Center Z"), Default = 100.0, Inc = 1), DialogDefaultable]
         public Distance TopCenterZ
         {
-            get { return GetValue<Distance>(); }
-            set { SetValue(new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
+            get { return GetValue<Distance>("TopCenterZ"); }
+            set { SetValue("TopCenterZ", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
         }
         [Param(Title = ("Top Center Definition:"), Default = IwOriginDefinitionType.ClosestPointTo), DialogDefaultable]
         public IwOriginDefinitionType TopCenterDefinition
         {
-            get { return GetValue<IwOriginDefinitionType>(); }
-            set { SetValue(value); }
+            get { return GetValue<IwOriginDefinitionType>("TopCenterDefinition"); }
+            set { SetValue("TopCenterDefinition", value); }
         }
-        [Param(Title = "TopCenterSelection", Default = false, ControlFlags = ParameterControlTypes.ChangingSelection), DialogDefaultable]
+        [Param(Title = "TopCenterSelection", Default = false, ControlFlags = ParameterControlTypes.SelectionList2), DialogDefaultable]
         [field: PersistedField(1)]
         public bool TopCenterSelection
         {
@@ -86,7 +86,7 @@ namespace Teltazo.CommandModes
             types.Add(typeof(VPGARealBrepObject));
             subObjectFilterTypes = new IwTArray<IwSubObjectFilterType>();
             // Each pick accepts a vertex, edge or face of a brep.
-            IwSubObjectFilterType flt = IwSubObjectFilterType.Vertices | IwSubObjectFilterType.Edges | IwSubObjectFilterType.Faces;
+            IwSubObjectFilterType flt = IwSubObjectFilterType.Vertex | IwSubObjectFilterType.Edge | IwSubObjectFilterType.Face;
             subObjectFilterTypes.Add(flt);
             subObjectFilterTypes.Add(flt);
             subObjectFilterTypes.Add(flt);

@@ -151,7 +151,7 @@ namespace Teltazo.CommandModes
         {
             // The base class must not be executed; each face group type overrides this.
             IwAssert.Fails();
-            return new GeomCommandExecutionResult(GeomOperationTypes.AddedFaceGroup | GeomOperationTypes.ModifiedFaceGroup | GeomOperationTypes.ChangedColor);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Topology | GeomOperationTypes.Topology | GeomOperationTypes.GraphicalChangeOnly);
         }
 
         public void CopyValuesTo(AbstractDeviationFaceGroupCmd cmd)
@@ -268,7 +268,7 @@ namespace Teltazo.CommandModes
         /// <summary>
         /// Undo disposes the face group this command made rather than restoring earlier state.
         /// </summary>
-        public virtual GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.Normal)
+        public virtual GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveBack)
         {
             var fg = GetMeshFaceGroup();
 
@@ -277,7 +277,7 @@ namespace Teltazo.CommandModes
                 fg.Dispose();
             }
            
-            return GeomOperationTypes.BeginOperations;
+            return GeomOperationTypes.None;
         }
     }
 }

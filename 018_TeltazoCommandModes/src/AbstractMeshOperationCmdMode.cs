@@ -31,7 +31,7 @@ public abstract class AbstractMeshOperationCmdMode<CMDTYPE> : AbstractTopLevelCo
     public override void BeginMode(GraphNode cmd)
     {
         base.BeginMode(cmd);
-        GlobalCore.UICallback.SetGraphicsToolbarWindowCommands(allowAccept: true, allowCancel: true);
+        GlobalCore.UICallback.SetGraphicsToolbarWindowCommands(acceptButtonOn: true, cancelButtonOn: true);
         if (MeshCommand == null)
         {
             IwAssert.Fails();
@@ -72,7 +72,7 @@ public abstract class AbstractMeshOperationCmdMode<CMDTYPE> : AbstractTopLevelCo
 
     public override void EndMode(bool cancelCommand = false)
     {
-        GlobalCore.UICallback.SetGraphicsToolbarWindowCommands(allowAccept: false, allowCancel: false);
+        GlobalCore.UICallback.SetGraphicsToolbarWindowCommands(acceptButtonOn: false, cancelButtonOn: false);
         GlobalCore.UICallback.SetPropertyGridObject(null);
         VPGAMeshObject originalMeshObject = MeshCommand.OriginalMeshObject;
         if (originalMeshObject == null)
@@ -94,7 +94,7 @@ public abstract class AbstractMeshOperationCmdMode<CMDTYPE> : AbstractTopLevelCo
             }
             else
             {
-                Global.OpenContext.ObjectExec.Select(MeshCommand.OriginalBrepObject);
+                Global.OpenContext.ObjectExec.Select(MeshCommand.OriginalBrepObject, SelectAction.ClearSelectionListFirst);
                 MeshCommand.Dispose();
                 return;
             }
@@ -105,12 +105,12 @@ public abstract class AbstractMeshOperationCmdMode<CMDTYPE> : AbstractTopLevelCo
             // preview before dependants are invalidated.
             if (!MeshCommand.PreviewCommand)
             {
-                MeshCommand.Invalidate(ValidationTypes.VALIDATION_LEVEL_ALL);
+                MeshCommand.Invalidate(ValidationTypes.All);
                 MeshCommand.PublicExecuteInternal();
                 MeshCommand.SetPreview(true);
-                MeshCommand.Invalidate(ValidationTypes.VALIDATION_LEVEL_DisplaySelf);
-                MeshCommand.MeshObject.Invalidate(ValidationTypes.VALIDATION_LEVEL_DisplaySelf);
-                MeshCommand.MeshObject.InvalidateForward(ValidationTypes.VALIDATION_LEVEL_ALL);
+                MeshCommand.Invalidate(ValidationTypes.AllGraphics);
+                MeshCommand.MeshObject.Invalidate(ValidationTypes.AllGraphics);
+                MeshCommand.MeshObject.InvalidateForward(ValidationTypes.All);
             }
 
             MeshCommand.TurnOnBelowMeInCommandStack();

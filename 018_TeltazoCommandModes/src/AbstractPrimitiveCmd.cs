@@ -17,7 +17,7 @@ namespace Teltazo.CommandModes
 		public abstract IwBrep GetPrimitiveBrep();
 
 		#region Command Param properties
-		[Param(Title = "Operation:", Default = IwPostCreationOperation.NewBRepObject)]
+		[Param(Title = "Operation:", Default = IwPostCreationOperation.NoOperations)]
 		[DialogDefaultable]
 		public override IwPostCreationOperation PostCreationOperation
 		{
@@ -61,24 +61,24 @@ namespace Teltazo.CommandModes
 			}
 		}
 
-		[Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.PickList)]
+		[Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.SelectionList0)]
 		[DialogDefaultable]
 		[field: PersistedField(1)]
 		public bool SelectionList0 { get; set; }
 
-		[Param(Title = "SelectionList1", Default = false, ControlFlags = ParameterControlTypes.PickList2)]
+		[Param(Title = "SelectionList1", Default = false, ControlFlags = ParameterControlTypes.SelectionList1)]
 		[DialogDefaultable]
 		[field: PersistedField(2)]
 		public bool SelectionList1 { get; set; }
 
-		[Param(Title = "SelectionList2", Default = false, ControlFlags = ParameterControlTypes.PickList3)]
+		[Param(Title = "SelectionList2", Default = false, ControlFlags = ParameterControlTypes.SelectionList2)]
 		[DialogDefaultable]
 		[field: PersistedField(3)]
 		public bool SelectionList2 { get; set; }
 
 		#region Origin Modification Params
 
-		[Param(Title = "Origin Modification", Default = false, ControlFlags = ParameterControlTypes.Separator)]
+		[Param(Title = "Origin Modification", Default = false, ControlFlags = ParameterControlTypes.NameOfUIGrouping)]
 		[DialogDefaultable]
 		public bool MoreOptions
 		{
@@ -160,7 +160,7 @@ namespace Teltazo.CommandModes
 
 		#region Axis Modification Params
 
-		[Param(Title = "Axis Modification", Default = false, ControlFlags = ParameterControlTypes.Separator)]
+		[Param(Title = "Axis Modification", Default = false, ControlFlags = ParameterControlTypes.NameOfUIGrouping)]
 		[DialogDefaultable]
 		public bool AxisOptions
 		{
@@ -177,7 +177,7 @@ namespace Teltazo.CommandModes
 			}
 		}
 
-		[DistanceParam(DistanceUnits.Inches, Title = "Axis X", Default = 0.0, Inc = 1.0, ControlFlags = ParameterControlTypes.ReadOnlyControl)]
+		[DistanceParam(DistanceUnits.Inches, Title = "Axis X", Default = 0.0, Inc = 1.0, ControlFlags = ParameterControlTypes.ReadOnly)]
 		[DialogDefaultable]
 		public Distance AxisX
 		{
@@ -192,7 +192,7 @@ namespace Teltazo.CommandModes
 			}
 		}
 
-		[DistanceParam(DistanceUnits.Inches, Title = "Axis Y", Default = 0.0, Inc = 1.0, ControlFlags = ParameterControlTypes.ReadOnlyControl)]
+		[DistanceParam(DistanceUnits.Inches, Title = "Axis Y", Default = 0.0, Inc = 1.0, ControlFlags = ParameterControlTypes.ReadOnly)]
 		[DialogDefaultable]
 		public Distance AxisY
 		{
@@ -207,7 +207,7 @@ namespace Teltazo.CommandModes
 			}
 		}
 
-		[DistanceParam(DistanceUnits.Inches, Title = "Axis Z", Default = 1.0, Inc = 1.0, ControlFlags = ParameterControlTypes.ReadOnlyControl)]
+		[DistanceParam(DistanceUnits.Inches, Title = "Axis Z", Default = 1.0, Inc = 1.0, ControlFlags = ParameterControlTypes.ReadOnly)]
 		[DialogDefaultable]
 		public Distance AxisZ
 		{
@@ -240,7 +240,7 @@ namespace Teltazo.CommandModes
 
 		#region Start Direction Modification Params
 
-		[Param(Title = "Start Direction Modification", Default = false, ControlFlags = ParameterControlTypes.Separator)]
+		[Param(Title = "Start Direction Modification", Default = false, ControlFlags = ParameterControlTypes.NameOfUIGrouping)]
 		[DialogDefaultable]
 		public bool StartDirectionOptions
 		{
@@ -257,7 +257,7 @@ namespace Teltazo.CommandModes
 			}
 		}
 
-		[DistanceParam(DistanceUnits.Inches, Title = "Start X", Default = 1.0, Inc = 1.0, ControlFlags = ParameterControlTypes.ReadOnlyControl)]
+		[DistanceParam(DistanceUnits.Inches, Title = "Start X", Default = 1.0, Inc = 1.0, ControlFlags = ParameterControlTypes.ReadOnly)]
 		[DialogDefaultable]
 		public Distance StartX
 		{
@@ -272,7 +272,7 @@ namespace Teltazo.CommandModes
 			}
 		}
 
-		[DistanceParam(DistanceUnits.Inches, Title = "Start Y", Default = 0.0, Inc = 1.0, ControlFlags = ParameterControlTypes.ReadOnlyControl)]
+		[DistanceParam(DistanceUnits.Inches, Title = "Start Y", Default = 0.0, Inc = 1.0, ControlFlags = ParameterControlTypes.ReadOnly)]
 		[DialogDefaultable]
 		public Distance StartY
 		{
@@ -287,7 +287,7 @@ namespace Teltazo.CommandModes
 			}
 		}
 
-		[DistanceParam(DistanceUnits.Inches, Title = "Start Z", Default = 0.0, Inc = 1.0, ControlFlags = ParameterControlTypes.ReadOnlyControl)]
+		[DistanceParam(DistanceUnits.Inches, Title = "Start Z", Default = 0.0, Inc = 1.0, ControlFlags = ParameterControlTypes.ReadOnly)]
 		[DialogDefaultable]
 		public Distance StartZ
 		{
@@ -320,7 +320,7 @@ namespace Teltazo.CommandModes
 
 		#region Fillet Parameters
 
-		[Param(Title = "Filleting Options", Default = false, ControlFlags = ParameterControlTypes.Separator)]
+		[Param(Title = "Filleting Options", Default = false, ControlFlags = ParameterControlTypes.NameOfUIGrouping)]
 		[DialogDefaultable]
 		public bool FilletOptions
 		{
@@ -434,7 +434,7 @@ namespace Teltazo.CommandModes
 					if (!edge.IsSeamEdge())
 					{
 						edgesToFillet2.Add(edge);
-						edge.EvaluatePoint(0.5, ref edgeMidpoint);
+						edge.EvaluatePoint(0.5, out edgeMidpoint);
 						IwFilletInterface.AddEdgeUniqueNew(brep, edge.UniqueId, edge.UniqueId, IwOrientationType.kForward,
 																filletGroupArray, ref filletGroupIndex, 0, 1.0, edgeMidpoint);
 					}
@@ -445,7 +445,7 @@ namespace Teltazo.CommandModes
 								3, false, false, null) != IwStatus.IW_SUCCESS)
 				{
 					IwAssert.Message("Unknown Fillet Error");
-					return IwStatus.IW_FAILURE;
+					return IwStatus.Error;
 				}
 
 				// Rounding creates new faces and edges, and those need ids as well.
@@ -583,7 +583,7 @@ namespace Teltazo.CommandModes
 
 			IwVector3d origin = default(IwVector3d);
 			AbsGeometricObject neighbor = null;
-			if (ExternalSelectionTools.CanConvertExternalSelectionToPoint(ExternalSelection, ref origin, ref neighbor, resultList))
+			if (ExternalSelectionTools.CanConvertExternalSelectionToPoint(ExternalSelection, out origin, out neighbor, resultList))
 			{
 				SetOrigin(origin);
 			}
@@ -591,7 +591,7 @@ namespace Teltazo.CommandModes
 			IwVector3d axis = default(IwVector3d);
 			IwVector3d startDirection = default(IwVector3d);
 			string statusText = null;
-			if (ExternalSelectionTools.CanConvertExternalSelectionToVectors(ExternalSelection2, ref axis, ref startDirection, ref statusText))
+			if (ExternalSelectionTools.CanConvertExternalSelectionToVectors(ExternalSelection2, out axis, out startDirection, out statusText))
 			{
 				SetAxis(axis);
 				SetStartDirection(startDirection);
@@ -604,7 +604,7 @@ namespace Teltazo.CommandModes
 			string failureReason = null;
 			// The third list sets only the start direction, and it runs after the second list. A
 			// pick here therefore overrides the start direction taken from the axis pick.
-			if (ExternalSelectionTools.CanConvertExternalSelectionToVectors(ExternalSelection3, ref x, ref secondDirection, ref failureReason))
+			if (ExternalSelectionTools.CanConvertExternalSelectionToVectors(ExternalSelection3, out x, out secondDirection, out failureReason))
 				SetStartDirection(x);
 			ExternalSelection3Status = failureReason;
 
@@ -626,7 +626,7 @@ namespace Teltazo.CommandModes
 			// The start direction is projected into the plane normal to the axis, so x stays
 			// perpendicular to the axis even when the typed start vector tilts toward it. With
 			// axis (0,0,1) and start (1,0,1), x becomes (1,0,0).
-			IwGeometryUtilities.VectorProjectToPlane(start2, axis2, ref x2);
+			IwGeometryUtilities.VectorProjectToPlane(start2, axis2, out x2);
 			x2.Unitize();
 
 			var localTransform = new IwAxis2Placement(origin2, x2, y);

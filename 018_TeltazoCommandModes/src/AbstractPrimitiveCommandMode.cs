@@ -406,7 +406,7 @@ public class AbstractPrimitiveCommandMode : AbsInteractiveBrepCmdModes
      yAxis = normal * xAxis;
      yAxis.Unitize();
 
-     IwGeometryUtilities.VectorProjectToPlane(xAxis, normal, ref dummy);
+     IwGeometryUtilities.VectorProjectToPlane(xAxis, normal, out dummy);
      dummy.Unitize();
      var placement = new IwAxis2Placement(origin, dummy, yAxis);
 
@@ -504,7 +504,7 @@ public class AbstractPrimitiveCommandMode : AbsInteractiveBrepCmdModes
        var axis = CreatePrimitiveCommand.GetAxis(); 
        var xAxis = CreatePrimitiveCommand.GetXAxis();
        var dummy = new IwVector3d();
-       IwGeometryUtilities.VectorProjectToPlane(xAxis, axis, ref dummy); 
+       IwGeometryUtilities.VectorProjectToPlane(xAxis, axis, out dummy); 
        if (dummy.Length() > 0.0)
        {
          dummy.Unitize(); 
@@ -514,7 +514,7 @@ public class AbstractPrimitiveCommandMode : AbsInteractiveBrepCmdModes
        {
          var x = new IwVector3d();
          var y = new IwVector3d();
-         axis.MakeUnitOrthoVectorsFromZ(default, ref dummy, ref x, ref y);
+         axis.MakeUnitOrthoVectorsFromZ(default, out dummy, out x, out y);
          CreatePrimitiveCommand.SetStartDirection(dummy);
        }
 
@@ -569,7 +569,7 @@ public class AbstractPrimitiveCommandMode : AbsInteractiveBrepCmdModes
        var axis = CreatePrimitiveCommand.GetAxis(); 
        var xAxis = CreatePrimitiveCommand.GetXAxis();
        var dummy = new IwVector3d();
-       IwGeometryUtilities.VectorProjectToPlane(xAxis, axis, ref dummy); 
+       IwGeometryUtilities.VectorProjectToPlane(xAxis, axis, out dummy); 
        if (dummy.Length() > 0.0)
        {
          dummy.Unitize(); 
@@ -579,7 +579,7 @@ public class AbstractPrimitiveCommandMode : AbsInteractiveBrepCmdModes
        {
          var x = new IwVector3d();
          var y = new IwVector3d();
-         axis.MakeUnitOrthoVectorsFromZ(default, ref dummy, ref x, ref y);
+         axis.MakeUnitOrthoVectorsFromZ(default, out dummy, out x, out y);
          CreatePrimitiveCommand.SetStartDirection(dummy);
        }
        SnapGizmoPlacements();

@@ -322,7 +322,7 @@ public class AlignObjectsCmdMode : ObjectSelectionCommandMode
                 Global.OpenContext.ObjectExec.ClearSelection();
                 foreach (var obj in AlignObjects.Inputs)
                 {
-                    Global.OpenContext.ObjectExec.Select(obj as AbsGeometricObject, SelectAction.ReSelect);
+                    Global.OpenContext.ObjectExec.Select(obj as AbsGeometricObject, SelectAction.ClearSelectionListFirst);
                 }
                 this.AlignObjects.Dispose();
             }
@@ -334,7 +334,7 @@ public class AlignObjectsCmdMode : ObjectSelectionCommandMode
                 AlignObjects.Send();
             }
 
-            AlignObjects.NotifyForward(Notification.Edited);
+            AlignObjects.NotifyForward(Notification.InvalidateAll);
 
             AlignObjects.AcceptEditing();
 

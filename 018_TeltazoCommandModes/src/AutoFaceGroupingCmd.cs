@@ -1,6 +1,7 @@
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Mesh;
+using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;
 
 namespace Teltazo.CommandModes;
@@ -92,7 +93,7 @@ public partial class AutoFaceGroupingCmd : AbstractCreateAnalyticFaceGroupCmd
                 // triggered during the write. The explicit PreviewCommandOn or PreviewCommandOff
                 // call below then drives the update.
                 DisablePropertyChangeNotification = true;
-                SetValue(nameof(PreviewCommand), value, doNotify: true);
+                SetValue(nameof(PreviewCommand), value, updateCommand: true);
                 DisablePropertyChangeNotification = false;
                 if (PreviewCommand)
                     PreviewCommandOn();
@@ -170,6 +171,11 @@ public partial class AutoFaceGroupingCmd : AbstractCreateAnalyticFaceGroupCmd
 
     #region constructors and initialization
 
+    public AutoFaceGroupingCmd(GraphNode meshContainerCmd)
+        : base(meshContainerCmd)
+    {
+    }
+
     /// <summary>
     /// Construct an AutoFaceGroupingCmd that takes the given VPGAMeshObject as an input.
     /// </summary>
@@ -188,12 +194,12 @@ public partial class AutoFaceGroupingCmd : AbstractCreateAnalyticFaceGroupCmd
     /// walked.
     /// </summary>
     public override GeomOperationTypes UndoInternal(
-        CommandStack.StackChangeType change = CommandStack.StackChangeType.NeitherRedoNorUndo)
+        CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
     {
         //get rid of evidence of previous group, if it exists
         foreach (var fg in GetNamedOutputs(AutomaticGroupOwner).ToArray())
             fg.Dispose();
-        return GeomOperationTypes.DidGraphicalChanges;
+        return GeomOperationTypes.GraphicalChangeOnly;
     }
 
     protected override GeomCommandExecutionResult ExecuteInternal()
@@ -201,10 +207,10 @@ public partial class AutoFaceGroupingCmd : AbstractCreateAnalyticFaceGroupCmd
         // With preview off, nothing is created. Groups are built only while PreviewCommand is
         // true.
         if (!PreviewCommand)
-            return new GeomCommandExecutionResult(GeomOperationTypes.DidNoOperation);
+            return new GeomCommandExecutionResult(GeomOperationTypes.None);
         var obj = GetSingleInput<VPGAMeshObject>();
         if (obj is null)
-            return new GeomCommandExecutionResult(GeomOperationTypes.DidNoOperation);
+            return new GeomCommandExecutionResult(GeomOperationTypes.None);
         var im = obj.Mesh;
 
         //clean up previous analytic face group creation
@@ -283,18 +289,18 @@ public partial class AutoFaceGroupingCmd : AbstractCreateAnalyticFaceGroupCmd
             mfgc.Name = Global.OpenContext.GetUniqueName(fg.Name + " ");
             vfs.Name = mfgc.Name;
             vfs.HideFaces = true;
-            vfs.SurfaceInfoDisplay = Brep.SurfaceDisplayType.Curvature;
+            vfs.SurfaceInfoDisplay = SolidsSharp.Brep.SurfaceDisplayType.CurveCurvature;
             // The counter is incremented before UpdateContainer, so the index passed there starts
             // at 1, while the hash above used the 0-based value.
             ii++;
             vfs.UpdateContainer(obj, ii);
             vfs.UpdateBrepFromImplicitSurface();
-            vfs.Invalidate(AllCascadingValidationFlags);
-            vfs.Invalidate(ValidationTypes.InternalObjectComputationRequiredFlag);
+            vfs.Invalidate(ValidationTypes.All);
+            vfs.Invalidate(ValidationTypes.None);
         }
         GlobalCore.UICallback.RefreshObjectViewer();
-        obj.Invalidate(ValidationTypes.InternalObjectComputationRequiredFlag);
-        return new GeomCommandExecutionResult(GeomOperationTypes.DidTopoAndOrGraphicalChanges);
+        obj.Invalidate(ValidationTypes.None);
+        return new GeomCommandExecutionResult(GeomOperationTypes.All);
     }
 
     #endregion Methods

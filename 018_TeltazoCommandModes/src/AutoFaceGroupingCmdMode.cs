@@ -64,7 +64,7 @@ namespace Teltazo.CommandModes
 
         public override void Accept()
         {
-            CommandModeController.PopCommandMode(false, false);
+            Global.CommandModeController.PopCommandMode(false, false);
             Global.RepaintAllViews();
         }
 
@@ -90,7 +90,7 @@ namespace Teltazo.CommandModes
             cmd.Send();
             // Grouping changes face groups as well as graphics, so both are invalidated together
             // with the top-level commands.
-            MeshObject.Invalidate(ValidationTypes.Graphics | ValidationTypes.TopLevelCommands | ValidationTypes.FaceGroups);
+            MeshObject.Invalidate(ValidationTypes.AllGraphics | ValidationTypes.None | ValidationTypes.Geometry);
             GlobalCore.UICallback.SetDefaultCursor();
             Global.RepaintAllViews();
             return IwStatus.Success;

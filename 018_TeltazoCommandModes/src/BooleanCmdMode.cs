@@ -622,7 +622,7 @@ public partial class BooleanCmdMode : ObjectSelectionCommandMode
                 if (BrepBoolean.OriginalOperand != null)
                 {
                     Global.OpenContext!.ObjectExec!.Select(
-                        BrepBoolean.OriginalOperand, SelectAction.Only);
+                        BrepBoolean.OriginalOperand, SelectAction.ClearSelectionListFirst);
                 }
 
                 BrepBoolean.Dispose();

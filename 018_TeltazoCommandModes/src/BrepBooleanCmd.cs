@@ -25,10 +25,10 @@ namespace Teltazo.CommandModes
 		public Dictionary<Guid, IwBrep>? BrepCache;
 
 		#region Persisted Fields
-		[field: PersistedField(FieldNumber: 1)]
+		[field: PersistedField(1)]
 		public CBooleanHistory BooleanHistory { get; set; }
 
-		[PersistedField(FieldNumber: 2)]
+		[PersistedField(2)]
 		private CBooleanHistory? m_savedBooleanHistory;
 		#endregion
 
@@ -147,7 +147,7 @@ namespace Teltazo.CommandModes
 		{
 			// At least two groups are needed: group 0 holds the working operand and every later
 			// group holds tools applied to it.
-			if (BooleanHistory.Groups.Size < 2) return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.InputParameterError);
+			if (BooleanHistory.Groups.Size < 2) return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.Error);
 
 			CBooleanGroup firstGroup = BooleanHistory.Groups[0];
 			IIdentifiableContainer? workingOperand = null;
@@ -169,7 +169,7 @@ namespace Teltazo.CommandModes
 				}
 			}
 
-			if (workingOperand == null) return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.InputParameterError);
+			if (workingOperand == null) return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.Error);
 
 			IwBrep workingBrep = (workingOperand as IwBrep)!;
 
@@ -194,7 +194,7 @@ namespace Teltazo.CommandModes
 
 						// A missing tool aborts the whole operation, unlike the cutter command,
 						// which skips missing bodies.
-						if (toolBody == null) return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.ValidationError);
+						if (toolBody == null) return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.Error);
 
 						if (BrepCache != null && workingOperand is IwBrep)
 						{
@@ -267,7 +267,7 @@ namespace Teltazo.CommandModes
 				ResultingGraphicObject.IsNodeVisible = true;
 			}
 
-			return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.ValidationError);
+			return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.Error);
 		}
 		#endregion
 	}

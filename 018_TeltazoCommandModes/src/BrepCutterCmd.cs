@@ -23,22 +23,34 @@ namespace Teltazo.CommandModes
 		#endregion
 
 		#region Persisted Fields
-		[field: PersistedField(FieldNumber: 1)]
+		[field: PersistedField(1)]
 		public bool StockInsideCutter { get; set; }
-		[field: PersistedField(FieldNumber: 2)]
+		[field: PersistedField(2)]
 		public bool StockOutsideCutter { get; set; }
-		[field: PersistedField(FieldNumber: 3)]
+		[field: PersistedField(3)]
 		public bool CutterOutsideStock { get; set; }
 
-		[PersistedField(FieldNumber: 4)]
+		[PersistedField(4)]
 		public IwTArray<Guid> CuttersIds = new();
 
-		[PersistedField(FieldNumber: 5)]
+		[PersistedField(5)]
 		public IwTArray<Guid> StocksIds = new();
 		#endregion
 
 		#region Constructor/Destructor
 		public BrepCutterCmd(PartHistoryContainer parent) : base(parent) { }
+
+		/// <summary>
+		/// Each stock body is listed by id and registered as an input, as cutters are when picked.
+		/// </summary>
+		public BrepCutterCmd(PartHistoryContainer parent, IwTArray<VPGABrepObject> stockObjects) : this(parent)
+		{
+			foreach (VPGABrepObject stock in stockObjects)
+			{
+				StocksIds.Add(stock.UniqueGUID);
+				AddInput(stock);
+			}
+		}
 		#endregion
 
 		#region api
@@ -59,7 +71,7 @@ namespace Teltazo.CommandModes
 		protected override GeomCommandExecutionResult ExecuteInternal()
 		{
 			// Both at least one cutter and at least one stock are required.
-			if ((CuttersIds.Size == 0) || (StocksIds.Size == 0)) return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.InputParameterError);
+			if ((CuttersIds.Size == 0) || (StocksIds.Size == 0)) return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.Error);
 
 			IwTArray<IwBrep> stocks = new();
 			IwTArray<IwBrep> cutters = new();
@@ -134,9 +146,9 @@ namespace Teltazo.CommandModes
 				outputBrep.IsNodeVisible = true;
 			}
 
-			Validate(ValidationTypes.Geometry | ValidationTypes.Display);
+			Validate(ValidationTypes.Geometry | ValidationTypes.AllGraphics);
 
-			return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.ValidationError);
+			return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.Error);
 		}
 		#endregion
 	}

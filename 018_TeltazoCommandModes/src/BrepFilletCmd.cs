@@ -76,6 +76,25 @@ namespace Teltazo.CommandModes
 
         //////////////////////////////////////////////////
         // Construction
+        public BrepFilletCmd(PartHistoryContainer parent)
+            : base(parent)
+        {
+            FilletGroups = new IwTArray<CFilletGroup>();
+        }
+
+        /// <summary>
+        /// Starts with one fillet group and one selection group holding the object's current
+        /// selection, so FilletGroups and SelectionGroups stay index-aligned.
+        /// </summary>
+        public BrepFilletCmd(PartHistoryContainer parent, AbsGeometricObject originalObject)
+            : this(parent)
+        {
+            BrepOperandTools.InitializeResult(this, originalObject, true);
+            FilletGroups.Add(new CFilletGroup());
+            ExternalSelection = new ExternalSelectionsList();
+            ExternalSelection.SelectionGroups.Add(BrepOperandTools.CreateSelectionGroup(originalObject));
+        }
+
         public BrepFilletCmd(PartHistoryContainer parent, VPGABrepObject originalObject) 
             : this(parent, (AbsGeometricObject)originalObject) 
         {
@@ -387,7 +406,7 @@ namespace Teltazo.CommandModes
             
             if (resultantBrep == null || OriginalBrepGeometry == null)
             {
-                return new GeomCommandExecutionResult(GeomOperationTypes.FailOnErrorOrSelectionOutOfDate);
+                return new GeomCommandExecutionResult(GeomOperationTypes.Error);
             }
             
             UpdateAllFilletSetsFromExternalSelection();
@@ -438,7 +457,7 @@ namespace Teltazo.CommandModes
                     // The original is hidden so that only the filleted result shows.
                     srcModelObj.IsNodeVisible = false;
                     return new GeomCommandExecutionResult(
-                        GeomOperationTypes.None | GeomOperationTypes.ResultCreated);
+                        GeomOperationTypes.None | GeomOperationTypes.All);
                 }
             }
             catch
@@ -448,7 +467,7 @@ namespace Teltazo.CommandModes
             }
 
             resultBrep.Dispose();
-            return new GeomCommandExecutionResult(GeomOperationTypes.FailOnErrorOrSelectionOutOfDate);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Error);
         }
     }
 }

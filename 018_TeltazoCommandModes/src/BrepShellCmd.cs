@@ -22,6 +22,20 @@ namespace Teltazo.CommandModes
     [PersistedContract("psiw.commandmodes.brepshellcmd", 1)]
     public class BrepShellCmd : AbstractTopLevelBrepCommand
     {
+        public BrepShellCmd(PartHistoryContainer parent)
+            : base(parent)
+        {
+        }
+
+        public BrepShellCmd(PartHistoryContainer parent, AbsGeometricObject brepObj)
+            : base(parent)
+        {
+            BrepOperandTools.InitializeResult(this, brepObj, true);
+            ExternalSelection = new ExternalSelectionsList();
+            ExternalSelection.SelectionGroups.Add(BrepOperandTools.CreateSelectionGroup(brepObj, true));
+            UpdateAllCommandSelectionLists();
+        }
+
         /// <summary>
         /// These fields are runtime state only and are excluded from serialization.
         /// </summary>
@@ -48,7 +62,7 @@ namespace Teltazo.CommandModes
         /// <summary>
         /// Stored unsigned. DoShelling negates it unless ShellOutward is set.
         /// </summary>
-        [DistanceParam(Title = "Shell Distance", Default = 1.0, Inc = 1.0)]
+        [DistanceParam(DistanceUnits.Relative, Title = "Shell Distance", Default = 1.0, Inc = 1.0)]
         [DialogDefaultable]
         public Distance ShellDistance { get { return GetValue<Distance>("ShellDistance"); } set { SetValue("ShellDistance", value, true); } }
         [SolidsSharp.Core.Param(Title = "Shell Outward", Default = false)]
@@ -127,7 +141,7 @@ namespace Teltazo.CommandModes
         {
             // Invalidating first keeps the validity check in ExecuteInternal from skipping the
             // recompute after a parameter change.
-            Invalidate(ValidationTypes.ParametricValidIfFalse);
+            Invalidate(ValidationTypes.None);
             if (PreviewCommand == true)
             {
                 PublicExecuteInternal();
@@ -182,8 +196,8 @@ namespace Teltazo.CommandModes
 		#endregion BackgroundThreadCode
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
-            if (IsValid(ValidationTypes.ParametricValidIfFalse) == true)
-                return new GeomCommandExecutionResult(GeomOperationTypes.Invalidate | GeomOperationTypes.Preview | GeomOperationTypes.Failure);
+            if (IsValid(ValidationTypes.None) == true)
+                return new GeomCommandExecutionResult(GeomOperationTypes.ForceFullUpdate | GeomOperationTypes.None | GeomOperationTypes.Error);
             VPGARealBrepObject pRealBrepObject = GetSingleInputObjectOfType<VPGARealBrepObject>();
             // This works on a copy, so sewing and normal unification never alter the input object.
             // Faces are looked up on the copy so they belong to the Brep being shelled.
@@ -213,13 +227,13 @@ namespace Teltazo.CommandModes
                 faces.ReSet();
             IwBrep pResult = DoShelling(pBrep, faces);
             if (pResult == null)
-                return new GeomCommandExecutionResult(GeomOperationTypes.Invalidate | GeomOperationTypes.Preview | GeomOperationTypes.Failure);
+                return new GeomCommandExecutionResult(GeomOperationTypes.ForceFullUpdate | GeomOperationTypes.None | GeomOperationTypes.Error);
             VPGARealBrepObject pResultObject = this.ResultingPartBrep;
-            VPGARealBrepObject pOriginalBrepObject = this.OriginalBrepObject;
+            VPGARealBrepObject pOriginalBrepObject = this.OriginalBrepObject as VPGARealBrepObject;
             if (pResultObject == null || pOriginalBrepObject == null)
             {
                 IwAssert.Fails();
-                return new GeomCommandExecutionResult(GeomOperationTypes.Invalidate | GeomOperationTypes.Preview | GeomOperationTypes.Failure);
+                return new GeomCommandExecutionResult(GeomOperationTypes.ForceFullUpdate | GeomOperationTypes.None | GeomOperationTypes.Error);
             }
             try
             {
@@ -229,15 +243,15 @@ namespace Teltazo.CommandModes
                 OriginalBrepObject.IsNodeVisible = false;
                 pResultObject.BrepExec.Brep = pResult;
                 pResultObject.IsNodeVisible = true;
-                pResultObject.Validate(ValidationTypes.ParametricValidIfFalse);
-                pResultObject.Invalidate(ValidationTypes.Reallocate | ValidationTypes.Retessellate | ValidationTypes.Bounding);
+                pResultObject.Validate(ValidationTypes.None);
+                pResultObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.MeshGraphics | ValidationTypes.Geometry);
                 // Style data is invalidated as well, on top of the render and bounds data.
-                pResultObject.Invalidate(ValidationTypes.StyleData);
+                pResultObject.Invalidate(ValidationTypes.None);
             }
             catch
             {
             }
-            return new GeomCommandExecutionResult(GeomOperationTypes.Invalidate | GeomOperationTypes.Preview | GeomOperationTypes.None);
+            return new GeomCommandExecutionResult(GeomOperationTypes.ForceFullUpdate | GeomOperationTypes.None | GeomOperationTypes.None);
         }
     }
 }

@@ -81,7 +81,7 @@ public class BrepSketchBasedCmdModes : AbsInteractiveBrepCmdModes
         {
             SelectExternalObject(
                 Global.ObjectUnderMouse,
-                ToggleSelectionOption ? SelectAction.ToggleSelect : SelectAction.Select);
+                ToggleSelectionOption ? SelectAction.ToggleSelection : SelectAction.AddToSelectionList);
         }
 
         return true;
@@ -115,7 +115,7 @@ public class BrepSketchBasedCmdModes : AbsInteractiveBrepCmdModes
         // Gizmos are re-snapped before invalidating, so the forced update below runs with
         // placements that match the new property values.
         SnapGizmoPlacements();
-        CurrentCommand.Invalidate(ValidationTypes.PropertyError);
+        CurrentCommand.Invalidate(ValidationTypes.None);
         UpdateMyCommandByForce();
     }
 
@@ -132,7 +132,7 @@ public class BrepSketchBasedCmdModes : AbsInteractiveBrepCmdModes
                 relation.Dispose();
             }
 
-            CurrentCommand.Invalidate(ValidationTypes.PropertyError);
+            CurrentCommand.Invalidate(ValidationTypes.None);
             if (!retriedAssemblyTarget.IsDisposed)
             {
                 retriedAssemblyTarget.IsNodeVisible = true;
@@ -238,7 +238,7 @@ public class BrepSketchBasedCmdModes : AbsInteractiveBrepCmdModes
         }
         else if (e.Key == Key.V)
         {
-            sketchCommand!.PostCreationOperation = IwPostCreationOperation.Assembly;
+            sketchCommand!.PostCreationOperation = IwPostCreationOperation.NoOperations;
             e.Handled = true;
         }
         else if (e.Key == Key.S)
@@ -318,12 +318,12 @@ public class BrepSketchBasedCmdModes : AbsInteractiveBrepCmdModes
             sketchContainer.IsNodeVisible = true;
             // Face selection is the default, so regions are what the user picks unless an edge or
             // vertex is hit.
-            SketchObj.SketchExec.CurrentSelectionType = TopologyType.T_face;
+            SketchObj.SketchExec.CurrentSelectionType = TopologyType.Face;
             SketchObj.SelectSubObjectsUsingSelectionGroup(
                 CurrentCommand.ExternalSelection.SelectionGroups.FirstElement
             );
             CurrentCommand.UpdateAllCommandSelectionLists();
-            SketchObj.Invalidate(ValidationTypes.SelectionOnly);
+            SketchObj.Invalidate(ValidationTypes.SubObjectSelection);
             SketchObj.Sketch!.CalculateBoundingBox(ref box);
             SketchPlacement = IwAxis2Placement.Identity;
             // The sketch placement sits at the centre of the bounding box, with the Identity
@@ -403,7 +403,7 @@ public class BrepSketchBasedCmdModes : AbsInteractiveBrepCmdModes
                         }
                         else
                         {
-                            Global.ObjectUnderMouse.Invalidate(ValidationTypes.SelectionOnly);
+                            Global.ObjectUnderMouse.Invalidate(ValidationTypes.SubObjectSelection);
 
                             // get the sub-objects under the cursor, such as sketch faces, edges and vertices.
                             HashSet<IwSketchFace>? sketchFaces = SketchObj.GetSubObjectsUnderCursor<IwSketchFace>();
@@ -414,7 +414,7 @@ public class BrepSketchBasedCmdModes : AbsInteractiveBrepCmdModes
                             // wins when several kinds are hit.
                             if (sketchFaces != null)
                             {
-                                SketchObj.SketchExec.CurrentSelectionType = TopologyType.T_face;
+                                SketchObj.SketchExec.CurrentSelectionType = TopologyType.Face;
                                 IwTArray<int> sketchFaceIds = new();
                                 foreach (IwSketchFace f in sketchFaces)
                                 {
@@ -438,7 +438,7 @@ public class BrepSketchBasedCmdModes : AbsInteractiveBrepCmdModes
 
                             if (sketchEdges != null)
                             {
-                                SketchObj.SketchExec.CurrentSelectionType = TopologyType.T_edge;
+                                SketchObj.SketchExec.CurrentSelectionType = TopologyType.Edge;
                                 IwTArray<int> sketchEdgeIds = new();
                                 foreach (IwSketchEdge e in sketchEdges)
                                 {
@@ -462,7 +462,7 @@ public class BrepSketchBasedCmdModes : AbsInteractiveBrepCmdModes
 
                             if (sketchVertices != null)
                             {
-                                SketchObj.SketchExec.CurrentSelectionType = TopologyType.T_vertex;
+                                SketchObj.SketchExec.CurrentSelectionType = TopologyType.Vertex;
                                 IwTArray<int> sketchVertexIds = new();
                                 foreach (IwSketchVertex v in sketchVertices)
                                 {

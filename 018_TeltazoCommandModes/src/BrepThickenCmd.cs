@@ -16,6 +16,20 @@ namespace Teltazo.CommandModes
 	[SolidsSharp.Core.Persistence.PersistedContract("psiw.commandmodes.brepthickencmd", 1)]
 	public class BrepThickenCmd : AbstractTopLevelBrepCommand
 	{
+		public BrepThickenCmd(PartHistoryContainer parent)
+			: base(parent)
+		{
+		}
+
+		public BrepThickenCmd(PartHistoryContainer parent, AbsGeometricObject brepObj)
+			: base(parent)
+		{
+			BrepOperandTools.InitializeResult(this, brepObj, true);
+			ExternalSelection = new ExternalSelectionsList();
+			ExternalSelection.SelectionGroups.Add(BrepOperandTools.CreateSelectionGroup(brepObj, true));
+			UpdateAllCommandSelectionLists();
+		}
+
 		#region Fields
 
 		/// <summary>
@@ -54,7 +68,7 @@ namespace Teltazo.CommandModes
 
 		#region Command Parameters
 
-		[Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.DontCreateControl)]
+		[Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.NotInUserInterface)]
 		[DialogDefaultable]
 		[field: SolidsSharp.Core.Persistence.PersistedField(1)]
 		public bool SelectionList0 { get; set; } = false;
@@ -155,7 +169,7 @@ namespace Teltazo.CommandModes
 			IwTArray<Type> testTypes = new IwTArray<Type>();
 			testTypes.Add(typeof(VPGARealBrepObject));
 			subObjectFilterTypes = new IwTArray<IwSubObjectFilterType>();
-			subObjectFilterTypes.Add(IwSubObjectFilterType.Faces);
+			subObjectFilterTypes.Add(IwSubObjectFilterType.Face);
 			return testTypes;
 		}
 		#region Command Parameter Execution Method
@@ -165,7 +179,7 @@ namespace Teltazo.CommandModes
 		/// </summary>
 		public override void OnPropertyChange(object sender, PropertyChangedEventArgs e)
 		{
-			Invalidate(SolidsSharp.Core.ValidationTypes.Operand);
+			Invalidate(SolidsSharp.Core.ValidationTypes.None);
 			if (PreviewCommand)
 			{
 				PublicExecuteInternal();
@@ -216,9 +230,9 @@ namespace Teltazo.CommandModes
 		#region ExecuteInternal Method
 		protected override GeomCommandExecutionResult ExecuteInternal()
 		{
-			if (IsValid(SolidsSharp.Core.ValidationTypes.Operand))
+			if (IsValid(SolidsSharp.Core.ValidationTypes.None))
 			{
-				return new GeomCommandExecutionResult(GeomOperationTypes.CommandExecutionFailed | GeomOperationTypes.ObjectInvalidated);
+				return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.ForceFullUpdate);
 			}
 
 			VPGARealBrepObject pDOPart = GetSingleInputObjectOfType<VPGARealBrepObject>();
@@ -237,13 +251,13 @@ namespace Teltazo.CommandModes
 
 			IwBrep pResultBrep = DoThicken(pWorkingBrep);
 			if (pResultBrep == null)
-				return new GeomCommandExecutionResult(GeomOperationTypes.CommandExecutionFailed | GeomOperationTypes.ObjectInvalidated);
+				return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.ForceFullUpdate);
 			VPGARealBrepObject pResultingPartBrep = ResultingPartBrep;
-			VPGARealBrepObject pOrigBrepPart = OriginalBrepObject;
+			VPGARealBrepObject pOrigBrepPart = OriginalBrepObject as VPGARealBrepObject;
 			if (pResultingPartBrep == null || pOrigBrepPart == null)
 			{
 				IwAssert.Fails();
-				return new GeomCommandExecutionResult(GeomOperationTypes.CommandExecutionFailed | GeomOperationTypes.ObjectInvalidated);
+				return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.ForceFullUpdate);
 			}
 			try
 			{
@@ -268,16 +282,16 @@ namespace Teltazo.CommandModes
 				// invalidated so they are rebuilt from the new Brep.
 				pResultingPartBrep.BrepExec.Brep = pResultBrep;
 				pResultingPartBrep.IsNodeVisible = true;
-				pResultingPartBrep.Validate(SolidsSharp.Core.ValidationTypes.Operand);
-				pResultingPartBrep.Invalidate(ValidationTypes.FinishedGraph_View | ValidationTypes.UniqueIDs_NoCTree);
-				pResultingPartBrep.Invalidate(ValidationTypes.BrepMesh);
+				pResultingPartBrep.Validate(SolidsSharp.Core.ValidationTypes.None);
+				pResultingPartBrep.Invalidate(ValidationTypes.AllGraphics | ValidationTypes.None);
+				pResultingPartBrep.Invalidate(ValidationTypes.MeshGraphics);
 			}
 			catch
 			{ }
-			return new GeomCommandExecutionResult(GeomOperationTypes.OptionCheckedAlwaysObjectsAreValidated |
-				GeomOperationTypes.OperationNonDestructive |
-				GeomOperationTypes.OperationSuccessful |
-				GeomOperationTypes.ObjectValidated);
+			return new GeomCommandExecutionResult(GeomOperationTypes.None |
+				GeomOperationTypes.None |
+				GeomOperationTypes.None |
+				GeomOperationTypes.None);
 		}
 		#endregion
 		public override string GetTypeName()

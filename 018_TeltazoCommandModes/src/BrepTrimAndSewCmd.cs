@@ -49,6 +49,19 @@ namespace Teltazo.CommandModes
         {
         }
 
+        /// <summary>
+        /// Each object is listed by id and consumed, as objects picked later in the mode are.
+        /// </summary>
+        public BrepTrimAndSewCmd(PartHistoryContainer parent, IEnumerable<AbsGeometricObject> objects)
+            : this(parent)
+        {
+            foreach (AbsGeometricObject obj in objects)
+            {
+                TrimmedObjectsIds.Add(obj.UniqueGUID);
+                AddNamedInput(obj, "ConsumedObject");
+            }
+        }
+
         protected override void Dispose(bool disposing)
         {
             if (!IsDisposed)
@@ -81,7 +94,7 @@ namespace Teltazo.CommandModes
                         // inputs are used.
                         if (subtractorBrepCopy == null)
                         {
-                            return new GeomCommandExecutionResult(GeomOperationTypes.FailOnErrorOrSelectionOutOfDate);
+                            return new GeomCommandExecutionResult(GeomOperationTypes.Error);
                         }
 
                         inputBreps.Add(subtractorBrepCopy);
@@ -90,14 +103,14 @@ namespace Teltazo.CommandModes
                     // No IDs means no input, so the command fails instead of calling the sew.
                     if (inputBreps.Size == 0)
                     {
-                        return new GeomCommandExecutionResult(GeomOperationTypes.FailOnErrorOrSelectionOutOfDate);
+                        return new GeomCommandExecutionResult(GeomOperationTypes.Error);
                     }
 
                     result = IwBrep.TrimAndSewBreps(inputBreps);
 
                     if (result == null)
                     {
-                        return new GeomCommandExecutionResult(GeomOperationTypes.FailOnErrorOrSelectionOutOfDate);
+                        return new GeomCommandExecutionResult(GeomOperationTypes.Error);
                     }
 
                     ResultingPartBrep.CopyBooleanAppearanceFrom(OriginalBrepOperand);
@@ -109,13 +122,13 @@ namespace Teltazo.CommandModes
                     ResultingPartBrep.IsNodeVisible = true;
 
                     return new GeomCommandExecutionResult(
-                        GeomOperationTypes.None | GeomOperationTypes.ResultCreated);
+                        GeomOperationTypes.None | GeomOperationTypes.All);
                 }
                 catch (Exception ex)
                 {
                     // Clears the result brep so no stale geometry stays shown after a failure.
                     ResultingPartBrep.BrepExec.Brep = null;
-                    return new GeomCommandExecutionResult(GeomOperationTypes.FailOnErrorOrSelectionOutOfDate);
+                    return new GeomCommandExecutionResult(GeomOperationTypes.Error);
                 }
                 finally
                 {

@@ -186,8 +186,8 @@ namespace Teltazo.CommandModes
         // 5.
         line.IntervalToDisplay = new IwExtent1d(-size / 2.0, size / 2.0);
       }
-      this.ConstructionLineCommand.Invalidate(ValidationTypes.WithPassThroughsSync);
-      this.ConstructionLineCommand.Invalidate(ValidationTypes.DisplayExtents);
+      this.ConstructionLineCommand.Invalidate(ValidationTypes.None);
+      this.ConstructionLineCommand.Invalidate(ValidationTypes.AllGraphics);
       // The command is forced to update and its dependents refreshed only when updates are not
       // disabled, which covers the property setters called from this class.
       if (!this.DisableCommandUpdateMethod)
@@ -233,7 +233,7 @@ namespace Teltazo.CommandModes
       {
         this.SetSelectionFilters();
         MouseButtonHeld = false;
-        this.CurrentCommand?.NotifyForward(Notification.UpdateForward);
+        this.CurrentCommand?.NotifyForward(Notification.InvalidateAll);
       }
 
       if (mData.RightButton)
@@ -303,7 +303,7 @@ namespace Teltazo.CommandModes
         // Execute the current Command
         this.ConstructionLineCommand.PublicExecuteInternal();
         this.ConstructionLineCommand.DynamicPlacementMode = false;
-        this.ConstructionLineCommand.GeometryObject.Invalidate(ValidationTypes.Shape);
+        this.ConstructionLineCommand.GeometryObject.Invalidate(ValidationTypes.Geometry);
         GlobalCore.UICallback.RefreshObjectViewer();
         Global.RepaintAllViews();
 
@@ -327,8 +327,8 @@ namespace Teltazo.CommandModes
       // Repaints are held off while the selection and command are rebuilt, then done once at the
       // end.
       GlobalCore.RepaintAllViewsDisabled = true;
-      IwSelectionType gSelectionModeNext = IwSelectionType.IwSelectionType_Object;
-      IwProjectionPlaneType gViewPlaneType = IwProjectionPlaneType.IwProjectionPlaneType_ModelView;
+      IwSelectionType gSelectionModeNext = IwSelectionType.ExistingObjects;
+      IwProjectionPlaneType gViewPlaneType = IwProjectionPlaneType.ViewportPlane;
 
       Global.ClearSelectionHits();
 
@@ -347,9 +347,9 @@ namespace Teltazo.CommandModes
       IwSelectedPoint newPoint = newSelect.PickAndSnap(default(IwSnappingParameters),
               this.SelectedPoints);
 
-      SelectedPoint selPt = new SelectedPoint(newPoint)
+      IwSelectedPoint selPt = new IwSelectedPoint(newPoint)
       {
-        ClosestPointOnObject = newPoint.Placement
+        ClosestPointOnObject = newPoint.Placement.Origin
       };
 
       if (this.ConstructionLineCommand.DynamicPlacementMode)
@@ -385,17 +385,17 @@ namespace Teltazo.CommandModes
         IwTArray<IIdentifiable> ids = new IwTArray<IIdentifiable>();
         Teltazo.VPGATopLevelObjects.ObjectLevel.ExternalSelectionTools.CanConvertExternalSelectionToPoint(
                 ConstructionLineCommand.ExternalSelection,
-                ref pt0,
-                ref b0,
+                out pt0,
+                out b0,
                 ids);
 
         string futureStatus = null;
         // When the second selection gives no direction, the command's current axis is kept, so a
         // preset axis survives mouse moves.
         if (Teltazo.VPGATopLevelObjects.ObjectLevel.ExternalSelectionTools.CanConvertExternalSelectionToVectors(ConstructionLineCommand.ExternalSelection2,
-                ref axis,
-                ref dummy,
-                ref futureStatus) == false)
+                out axis,
+                out dummy,
+                out futureStatus) == false)
         {
           axis = this.ConstructionLineCommand.GetAxis();
         }

@@ -100,7 +100,7 @@ namespace Teltazo.CommandModes
         CPlaneCommand.ConstructionPlane.UVDomainToDisplay = uv;
         CPlaneCommand.ConstructionPlane.UpdateBrep();
 
-        CPlaneCommand.ConstructionPlane.Invalidate(ExtendedValidationTypes.SurfaceForUsingEditor);
+        CPlaneCommand.ConstructionPlane.Invalidate(ValidationTypes.Geometry);
       }
 
       if (gizmo == ConstructionPlaneMinGizmo)
@@ -123,7 +123,7 @@ namespace Teltazo.CommandModes
         CPlaneCommand.ConstructionPlane.UVDomainToDisplay = uv;
         CPlaneCommand.ConstructionPlane.UpdateBrep();
 
-        CPlaneCommand.ConstructionPlane.Invalidate(ExtendedValidationTypes.SurfaceForUsingEditor);
+        CPlaneCommand.ConstructionPlane.Invalidate(ValidationTypes.Geometry);
       }
 
 
@@ -145,7 +145,7 @@ namespace Teltazo.CommandModes
 
         MouseButtonHeld = false;
 
-        CurrentCommand?.NotifyForward(Notification.SelectionChanged);
+        CurrentCommand?.NotifyForward(Notification.InvalidateAll);
       }
 
       // A right click accepts the plane and leaves this mode.
@@ -218,7 +218,7 @@ namespace Teltazo.CommandModes
         SnapGizmoPlacements();
         ShowGizmos();
 
-        CPlaneCommand.GeometryObject.Invalidate(ValidationTypes.GraphicCache);
+        CPlaneCommand.GeometryObject.Invalidate(ValidationTypes.AllGraphics);
         GlobalCore.UICallback.RefreshObjectViewer();
 
         Global.RepaintAllViews();
@@ -254,8 +254,8 @@ namespace Teltazo.CommandModes
       // Repaints are held back during the pick and execute, and one repaint is done at the end.
       GlobalCore.RepaintAllViewsDisabled = true;
 
-      IwSelectionType selectionType = IwSelectionType.FreeSelection;
-      IwProjectionPlaneType projectionPlaneType = IwProjectionPlaneType.SketchingPlane;
+      IwSelectionType selectionType = IwSelectionType.ExistingObjects;
+      IwProjectionPlaneType projectionPlaneType = IwProjectionPlaneType.ConstructionPlane;
 
       Global.ClearSelectionHits();
 
@@ -278,7 +278,7 @@ namespace Teltazo.CommandModes
           SelectedPoints.Add(selectedPoint);
         }
 
-        ObjectLevel.ExternalSelectionTools.AddSelectedPointForPointVectorToExternalSelections(CPlaneCommand, selectedPoint, out bool newValue);
+        VPGATopLevelObjects.ObjectLevel.ExternalSelectionTools.AddSelectedPointForPointVectorToExternalSelections(CPlaneCommand, selectedPoint, out bool newValue);
         IwAxis2Placement placement = selectedPoint.Placement;
 
         // Suppresses the command update method while this preview execute runs.
@@ -353,17 +353,17 @@ namespace Teltazo.CommandModes
 
       CPlaneCommand.ConstructionPlane.NodePlacement = placement;
 
-      Invalidate(ExtendedValidationTypes.GeometryForUsingEditor);
-      InvalidateForward(ExtendedValidationTypes.SurfaceForUsingEditor);
-      CPlaneCommand.ConstructionPlane.InvalidateForward(ExtendedValidationTypes.SurfaceForUsingEditor);
+      Invalidate(ValidationTypes.Geometry);
+      InvalidateForward(ValidationTypes.Geometry);
+      CPlaneCommand.ConstructionPlane.InvalidateForward(ValidationTypes.Geometry);
 
       // The main gizmo hides its translation, planar and scale handles.
       ConstructionPlaneGizmo.ComponentSuppressionFlags = 
-        TransformGizmo.SuppressSubGizmoFlags.Translations | 
-        TransformGizmo.SuppressSubGizmoFlags.Planar |
-        TransformGizmo.SuppressSubGizmoFlags.ScaleX |
-        TransformGizmo.SuppressSubGizmoFlags.ScaleY |
-        TransformGizmo.SuppressSubGizmoFlags.UniformScaling
+        TransformGizmo.SuppressSubGizmoFlags.SuppressTransX | TransformGizmo.SuppressSubGizmoFlags.SuppressTransY | TransformGizmo.SuppressSubGizmoFlags.SuppressTransZ | 
+        TransformGizmo.SuppressSubGizmoFlags.SuppressDualXY | TransformGizmo.SuppressSubGizmoFlags.SuppressDualYZ | TransformGizmo.SuppressSubGizmoFlags.SuppressDualZX |
+        TransformGizmo.SuppressSubGizmoFlags.SuppressScaleX |
+        TransformGizmo.SuppressSubGizmoFlags.SuppressScaleY |
+        TransformGizmo.SuppressSubGizmoFlags.SuppressScaleXYZ
         ;
 
 
@@ -375,20 +375,20 @@ namespace Teltazo.CommandModes
 
       // The corner handles only move. Rotation and per-axis scale are hidden.
       ConstructionPlaneMaxGizmo.ComponentSuppressionFlags =
-        TransformGizmo.SuppressSubGizmoFlags.Rotations |
-        TransformGizmo.SuppressSubGizmoFlags.RotationAboutAxes |
-        TransformGizmo.SuppressSubGizmoFlags.ScaleX |
-        TransformGizmo.SuppressSubGizmoFlags.ScaleY;
+        TransformGizmo.SuppressSubGizmoFlags.SuppressRotation |
+        TransformGizmo.SuppressSubGizmoFlags.SuppressIsoRotX | TransformGizmo.SuppressSubGizmoFlags.SuppressIsoRotY | TransformGizmo.SuppressSubGizmoFlags.SuppressIsoRotZ |
+        TransformGizmo.SuppressSubGizmoFlags.SuppressScaleX |
+        TransformGizmo.SuppressSubGizmoFlags.SuppressScaleY;
 
       //We use a new placement here, axes are based on construction plane
       IwVector3d min3d = placement.EvaluatePoint2d(CPlaneCommand.ConstructionPlane.UVDomainToDisplay.Min);
       ConstructionPlaneMinGizmo.LocalPlacement = new IwAxis2Placement(min3d, placement.XAxis, placement.YAxis);
 
       ConstructionPlaneMinGizmo.ComponentSuppressionFlags =
-        TransformGizmo.SuppressSubGizmoFlags.Rotations |
-        TransformGizmo.SuppressSubGizmoFlags.RotationAboutAxes |
-        TransformGizmo.SuppressSubGizmoFlags.ScaleX |
-        TransformGizmo.SuppressSubGizmoFlags.ScaleY;
+        TransformGizmo.SuppressSubGizmoFlags.SuppressRotation |
+        TransformGizmo.SuppressSubGizmoFlags.SuppressIsoRotX | TransformGizmo.SuppressSubGizmoFlags.SuppressIsoRotY | TransformGizmo.SuppressSubGizmoFlags.SuppressIsoRotZ |
+        TransformGizmo.SuppressSubGizmoFlags.SuppressScaleX |
+        TransformGizmo.SuppressSubGizmoFlags.SuppressScaleY;
     }
 
   }

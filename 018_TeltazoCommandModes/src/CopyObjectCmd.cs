@@ -92,7 +92,7 @@ public class CopyObjectCmd : AbstractTopLevelCommand
     {
         if (CopyIds.Size == 0)
         {
-            return new GeomCommandExecutionResult(GeomOperationTypes.Flag_CannotBeUndone | GeomOperationTypes.Flag_Failed);
+            return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.Error);
         }
 
         using (IwTArray<AbsGeometricObject> outputs = GetResultingGeometryObjects())
@@ -103,7 +103,7 @@ public class CopyObjectCmd : AbstractTopLevelCommand
                 AbsGeometricObject original = Global.OpenContext.GraphicObjContainer.GetNodeFromId(CopyIds[i]);
                 if (original == null)
                 {
-                    return new GeomCommandExecutionResult(GeomOperationTypes.Flag_CannotBeUndone | GeomOperationTypes.Flag_Failed);
+                    return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.Error);
                 }
 
                 VPGABrepObject originalBrepObject = original.BrepDefinition();
@@ -118,7 +118,7 @@ public class CopyObjectCmd : AbstractTopLevelCommand
 
                     if (copyObject == null)
                     {
-                        return new GeomCommandExecutionResult(GeomOperationTypes.Flag_CannotBeUndone | GeomOperationTypes.Flag_Failed);
+                        return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.Error);
                     }
 
                     // Clone Brep data rather than BrepAs'es, because BrepAs'es aren't persistable
@@ -146,7 +146,7 @@ public class CopyObjectCmd : AbstractTopLevelCommand
                 AbsGeometricObject newObject = original.Copy();
                 if (newObject == null)
                 {
-                    return new GeomCommandExecutionResult(GeomOperationTypes.Flag_CannotBeUndone | GeomOperationTypes.Flag_Failed);
+                    return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.Error);
                 }
 
                 // A non-brep copy keeps the original's authored world transform so it appears in
@@ -156,11 +156,11 @@ public class CopyObjectCmd : AbstractTopLevelCommand
                 this.AddOutput(newObject);
             }
 
-            Validate(ValidationTypes.Connectivity | ValidationTypes.InputsVisibleBrepsOnly | ValidationTypes.InputsValidSizeBox);
+            Validate(ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.None);
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.OutputVisible |
-                                                  GeomOperationTypes.OutputInvisible |
-                                                  GeomOperationTypes.ResultsModified);
+            return new GeomCommandExecutionResult(GeomOperationTypes.GraphicalChangeOnly |
+                                                  GeomOperationTypes.GraphicalChangeOnly |
+                                                  GeomOperationTypes.All);
         }
     }
 

@@ -105,7 +105,7 @@ public class CopyObjectCmdMode : AbstractTopLevelCommandMode
                 CopyObject.Send();
             }
 
-            CopyObject.NotifyForward(Notification.Edited);
+            CopyObject.NotifyForward(Notification.InvalidateAll);
 
             CopyObject.AcceptEditing();
 

@@ -47,7 +47,7 @@ namespace Teltazo.CommandModes {
           SetValue(nameof(FlipDirection), value, recompute: true);
           }}}
 
-    [Param(Title = "Relative Position", Default = IwRelativeBoxPosition.Origin)]
+    [Param(Title = "Relative Position", Default = IwRelativeBoxPosition.CenterOfTopFace)]
     [DialogDefaultable]
     public IwRelativeBoxPosition RelativeBoxPosition {
       get { return GetValue<IwRelativeBoxPosition>(nameof(RelativeBoxPosition)); }
@@ -95,7 +95,7 @@ namespace Teltazo.CommandModes {
       switch (RelativeBoxPosition) {
         case IwRelativeBoxPosition.MaximumCorner:      placement3d.Origin -= new IwVector3d(XLength.DistanceInUnits, YWidth.DistanceInUnits, ZHeight.DistanceInUnits); break;
         case IwRelativeBoxPosition.CenterOfBox:              placement3d.Origin -= new IwVector3d(XLength.DistanceInUnits/2.0, YWidth.DistanceInUnits / 2.0, ZHeight.DistanceInUnits / 2.0); break;
-        case IwRelativeBoxPosition.Origin:              placement3d.Origin -= new IwVector3d(XLength.DistanceInUnits / 2.0, YWidth.DistanceInUnits / 2.0, 0);                        break;
+        case IwRelativeBoxPosition.CenterOfTopFace:              placement3d.Origin -= new IwVector3d(XLength.DistanceInUnits / 2.0, YWidth.DistanceInUnits / 2.0, 0);                        break;
         case IwRelativeBoxPosition.CenterOfBottomFace:                placement3d.Origin -= new IwVector3d(XLength.DistanceInUnits / 2.0, YWidth.DistanceInUnits / 2.0, ZHeight.DistanceInUnits);  break;
         case IwRelativeBoxPosition.MinimumCorner:              break;
         
@@ -115,7 +115,7 @@ namespace Teltazo.CommandModes {
         case IwRelativeBoxPosition.MinimumCorner:              return IwVector3d.Zero;
         case IwRelativeBoxPosition.MaximumCorner:      return new IwVector3d(XLength.DistanceInUnits, YWidth.DistanceInUnits, ZHeight.DistanceInUnits);
         case IwRelativeBoxPosition.CenterOfBox:              return new IwVector3d(XLength.DistanceInUnits / 2.0, YWidth.DistanceInUnits / 2.0, ZHeight.DistanceInUnits / 2.0);
-        case IwRelativeBoxPosition.Origin:              return new IwVector3d(XLength.DistanceInUnits / 2.0, YWidth.DistanceInUnits / 2.0, 0);
+        case IwRelativeBoxPosition.CenterOfTopFace:              return new IwVector3d(XLength.DistanceInUnits / 2.0, YWidth.DistanceInUnits / 2.0, 0);
         case IwRelativeBoxPosition.CenterOfBottomFace:                return new IwVector3d(XLength.DistanceInUnits / 2.0, YWidth.DistanceInUnits / 2.0, ZHeight.DistanceInUnits);
 
         // Values not listed fall through to zero, which leaves the box anchored at its corner.

@@ -15,66 +15,66 @@ namespace Teltazo.CommandModes
     [PersistedContract("psiw.commandmodes.createbrepconecmd", 1)]
     public class CreateBrepConeCmd : AbstractPrimitiveCmd
     {
-        [DistanceParam(DistanceUnits.IwMilimeter, TabOrder = 1, Title = "Bottom Radius", Default = 50, Inc = 1)]
+        [DistanceParam(DistanceUnits.Millimeters, TabOrder = 1, Title = "Bottom Radius", Default = 50, Inc = 1)]
         [DialogDefaultable]
         public Distance BottomRadius
         {
-            get { return GetValue<Distance>(); }
+            get { return GetValue<Distance>("BottomRadius"); }
             // Every distance setter snaps and truncates the incoming value before storing, so the
             // stored radius can differ slightly from what was typed.
-            set { SetValue(new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
+            set { SetValue("BottomRadius", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
         }
-        [DistanceParam(DistanceUnits.IwMilimeter, TabOrder = 2, Title = "Top Radius", Default = 25, Inc = 1)]
+        [DistanceParam(DistanceUnits.Millimeters, TabOrder = 2, Title = "Top Radius", Default = 25, Inc = 1)]
         [DialogDefaultable]
         public Distance TopRadius
         {
-            get { return GetValue<Distance>(); }
-            set { SetValue(new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
+            get { return GetValue<Distance>("TopRadius"); }
+            set { SetValue("TopRadius", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
         }
-        [DistanceParam(DistanceUnits.IwMilimeter, TabOrder = 3, Title = "Height", Default = 100, Inc = 1)]
+        [DistanceParam(DistanceUnits.Millimeters, TabOrder = 3, Title = "Height", Default = 100, Inc = 1)]
         [DialogDefaultable]
         public Distance Height
         {
-            get { return GetValue<Distance>(); }
-            set { SetValue(new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
+            get { return GetValue<Distance>("Height"); }
+            set { SetValue("Height", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
         }
         /// <summary>
         /// Start and end angles are limited to 0 to 360 here, unlike the cylinder, which allows
         /// -360 to 360.
         /// </summary>
-        [AngleParam(AngleUnits.RadiansDegrees, TabOrder = 5, Title = "Start Angle", Default = 0, Min = 0, Max = 360, Inc = 5)]
+        [AngleParam(AngleUnits.Degrees, TabOrder = 5, Title = "Start Angle", Default = 0, Min = 0, Max = 360, Inc = 5)]
         [DialogDefaultable]
         public Angle StartAngleDegrees
         {
-            get { return GetValue<Angle>(); }
-            set { SetValue(value); }
+            get { return GetValue<Angle>("StartAngleDegrees"); }
+            set { SetValue("StartAngleDegrees", value); }
         }
-        [AngleParam(AngleUnits.RadiansDegrees, TabOrder = 6, Title = "End Angle", Default = 360, Min = 0, Max = 360, Inc = 5)]
+        [AngleParam(AngleUnits.Degrees, TabOrder = 6, Title = "End Angle", Default = 360, Min = 0, Max = 360, Inc = 5)]
         [DialogDefaultable]
         public Angle EndAngleDegrees
         {
-            get { return GetValue<Angle>(); }
-            set { SetValue(value); }
+            get { return GetValue<Angle>("EndAngleDegrees"); }
+            set { SetValue("EndAngleDegrees", value); }
         }
-        [DistanceParam(DistanceUnits.IwMilimeter, TabOrder = 4, Title = "Offset Distance", Default = 0, Inc = 1)]
+        [DistanceParam(DistanceUnits.Millimeters, TabOrder = 4, Title = "Offset Distance", Default = 0, Inc = 1)]
         [DialogDefaultable]
         public Distance OffsetDistance
         {
-            get { return GetValue<Distance>(); }
-            set { SetValue(new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
+            get { return GetValue<Distance>("OffsetDistance"); }
+            set { SetValue("OffsetDistance", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
         }
         [Param(Title = "Cap Ends (E)", Default = true)]
         [DialogDefaultable]
         public bool CapEnds
         {
-            get { return GetValue<bool>(); }
+            get { return GetValue<bool>("CapEnds"); }
             set
             {
                 // The value is stored only when it changes, so setting the same flag again never
                 // calls SetValue.
                 if (CapEnds != value)
                 {
-                    SetValue(value);
+                    SetValue("CapEnds", value);
                 }
             }
         }
@@ -82,12 +82,12 @@ namespace Teltazo.CommandModes
         [DialogDefaultable]
         public bool FlipDirection
         {
-            get { return GetValue<bool>(); }
+            get { return GetValue<bool>("FlipDirection"); }
             set
             {
                 if (FlipDirection != value)
                 {
-                    SetValue(value);
+                    SetValue("FlipDirection", value);
                 }
             }
         }
@@ -95,12 +95,12 @@ namespace Teltazo.CommandModes
         [DialogDefaultable]
         public bool ReverseOrientation
         {
-            get { return GetValue<bool>(); }
+            get { return GetValue<bool>("ReverseOrientation"); }
             set
             {
                 if (ReverseOrientation != value)
                 {
-                    SetValue(value);
+                    SetValue("ReverseOrientation", value);
                 }
             }
         }
@@ -108,8 +108,8 @@ namespace Teltazo.CommandModes
         [DialogDefaultable]
         public IwRelativeConicPosition RelativePosition
         {
-            get { return GetValue<IwRelativeConicPosition>(); }
-            set { SetValue(value); }
+            get { return GetValue<IwRelativeConicPosition>("RelativePosition"); }
+            set { SetValue("RelativePosition", value); }
         }
         public static string GetToolTip()
         {

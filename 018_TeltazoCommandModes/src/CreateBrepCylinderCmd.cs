@@ -14,56 +14,56 @@ namespace Teltazo.CommandModes
     [PersistedContract("psiw.commandmodes.createbrepcylindercmd", 1)]
     public class CreateBrepCylinderCmd : AbstractPrimitiveCmd
     {
-        [DistanceParam(DistanceUnits.IwMilimeter, TabOrder = 1, Title = "Radius", Default = 50, Inc = 1)]
+        [DistanceParam(DistanceUnits.Millimeters, TabOrder = 1, Title = "Radius", Default = 50, Inc = 1)]
         [DialogDefaultable]
         public Distance Radius
         {
-            get { return GetValue<Distance>(); }
+            get { return GetValue<Distance>("Radius"); }
             // The stored radius is snapped and truncated before it is kept.
-            set { SetValue(new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
+            set { SetValue("Radius", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
         }
-        [DistanceParam(DistanceUnits.IwMilimeter, TabOrder = 2, Title = "Height", Default = 100, Inc = 1)]
+        [DistanceParam(DistanceUnits.Millimeters, TabOrder = 2, Title = "Height", Default = 100, Inc = 1)]
         [DialogDefaultable]
         public Distance Height
         {
-            get { return GetValue<Distance>(); }
-            set { SetValue(new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
+            get { return GetValue<Distance>("Height"); }
+            set { SetValue("Height", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
         }
         /// <summary>
         /// This command allows negative angles down to -360, unlike the cone command.
         /// </summary>
-        [AngleParam(AngleUnits.RadiansDegrees, TabOrder = 3, Title = "Start Angle", Default = 0, Min = -360, Max = 360, Inc = 5)]
+        [AngleParam(AngleUnits.Degrees, TabOrder = 3, Title = "Start Angle", Default = 0, Min = -360, Max = 360, Inc = 5)]
         [DialogDefaultable]
         public Angle StartAngleDegrees
         {
-            get { return GetValue<Angle>(); }
-            set { SetValue(value); }
+            get { return GetValue<Angle>("StartAngleDegrees"); }
+            set { SetValue("StartAngleDegrees", value); }
         }
-        [AngleParam(AngleUnits.RadiansDegrees, TabOrder = 4, Title = "End Angle", Default = 360, Min = -360, Max = 360, Inc = 5)]
+        [AngleParam(AngleUnits.Degrees, TabOrder = 4, Title = "End Angle", Default = 360, Min = -360, Max = 360, Inc = 5)]
         [DialogDefaultable]
         public Angle EndAngleDegrees
         {
-            get { return GetValue<Angle>(); }
-            set { SetValue(value); }
+            get { return GetValue<Angle>("EndAngleDegrees"); }
+            set { SetValue("EndAngleDegrees", value); }
         }
-        [DistanceParam(DistanceUnits.IwMilimeter, TabOrder = 5, Title = "Offset Distance", Default = 0, Inc = 1)]
+        [DistanceParam(DistanceUnits.Millimeters, TabOrder = 5, Title = "Offset Distance", Default = 0, Inc = 1)]
         [DialogDefaultable]
         public Distance OffsetDistance
         {
-            get { return GetValue<Distance>(); }
-            set { SetValue(new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
+            get { return GetValue<Distance>("OffsetDistance"); }
+            set { SetValue("OffsetDistance", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
         }
         [Param(Title = "Cap Ends (E)", Default = true)]
         [DialogDefaultable]
         public bool CapEnds
         {
-            get { return GetValue<bool>(); }
+            get { return GetValue<bool>("CapEnds"); }
             set
             {
                 // SetValue is called only on an actual change.
                 if (CapEnds != value)
                 {
-                    SetValue(value);
+                    SetValue("CapEnds", value);
                 }
             }
         }
@@ -71,12 +71,12 @@ namespace Teltazo.CommandModes
         [DialogDefaultable]
         public bool FlipDirection
         {
-            get { return GetValue<bool>(); }
+            get { return GetValue<bool>("FlipDirection"); }
             set
             {
                 if (FlipDirection != value)
                 {
-                    SetValue(value);
+                    SetValue("FlipDirection", value);
                 }
             }
         }
@@ -84,12 +84,12 @@ namespace Teltazo.CommandModes
         [DialogDefaultable]
         public bool ReverseOrientation
         {
-            get { return GetValue<bool>(); }
+            get { return GetValue<bool>("ReverseOrientation"); }
             set
             {
                 if (ReverseOrientation != value)
                 {
-                    SetValue(value);
+                    SetValue("ReverseOrientation", value);
                 }
             }
         }
@@ -97,8 +97,8 @@ namespace Teltazo.CommandModes
         [DialogDefaultable]
         public IwRelativeConicPosition RelativePosition
         {
-            get { return GetValue<IwRelativeConicPosition>(); }
-            set { SetValue(value); }
+            get { return GetValue<IwRelativeConicPosition>("RelativePosition"); }
+            set { SetValue("RelativePosition", value); }
         }
         public static string GetToolTip()
         {

@@ -167,7 +167,7 @@ namespace Teltazo.CommandModes
             }
         }
 
-        [Param(Title = "Relative Position", Default = IwRelativeConicPosition.Origin)]
+        [Param(Title = "Relative Position", Default = IwRelativeConicPosition.CenterOfTop)]
         [DialogDefaultable]
         public IwRelativeConicPosition RelativePosition
         {
@@ -223,12 +223,12 @@ namespace Teltazo.CommandModes
             IwAxis2Placement ret = base.GetPrimitivePlacement();
             switch (RelativePosition)
             {
-                case IwRelativeConicPosition.Origin:
+                case IwRelativeConicPosition.CenterOfTop:
                     // Origin mode raises the origin by one radius. With the default radius 50,
                     // (0,0,0) moves to (0,0,50).
                     ret.Origin += SphereRadius.DistanceInUnits * ret.ZAxis;
                     break;
-                case IwRelativeConicPosition.XY:
+                case IwRelativeConicPosition.CenterOfMiddle:
                     ret.Origin -= SphereRadius.DistanceInUnits * ret.ZAxis;
                     break;
                 case IwRelativeConicPosition.CenterOfBottom:
@@ -247,9 +247,9 @@ namespace Teltazo.CommandModes
         {
             switch (RelativePosition)
             {
-                case IwRelativeConicPosition.Origin:
+                case IwRelativeConicPosition.CenterOfTop:
                     return -SphereRadius.DistanceInUnits * IwVector3d.UnitZ;
-                case IwRelativeConicPosition.XY:
+                case IwRelativeConicPosition.CenterOfMiddle:
                     return SphereRadius.DistanceInUnits * IwVector3d.UnitZ;
                 case IwRelativeConicPosition.CenterOfBottom:
                     return IwVector3d.Zero;

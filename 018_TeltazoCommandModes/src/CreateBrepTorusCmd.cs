@@ -179,7 +179,7 @@ namespace Teltazo.CommandModes
             }
         }
 
-        [Param(Title = "Relative Position", Default = IwRelativeTorusPosition.Origin)]
+        [Param(Title = "Relative Position", Default = IwRelativeTorusPosition.CenterOfMiddle)]
         [DialogDefaultable]
         public IwRelativeTorusPosition RelativePosition
         {
@@ -235,7 +235,7 @@ namespace Teltazo.CommandModes
             IwAxis2Placement ret = base.GetPrimitivePlacement();
             switch (RelativePosition)
             {
-                case IwRelativeTorusPosition.Origin:
+                case IwRelativeTorusPosition.CenterOfMiddle:
                     // Origin mode raises the origin by the minor radius along Z. With the default
                     // minor radius 25, a placement at (0,0,0) moves to (0,0,25).
                     ret.Origin += MinorRadius.DistanceInUnits * ret.ZAxis;
@@ -263,7 +263,7 @@ namespace Teltazo.CommandModes
         {
             switch (RelativePosition)
             {
-                case IwRelativeTorusPosition.Origin:
+                case IwRelativeTorusPosition.CenterOfMiddle:
                     return -MinorRadius.DistanceInUnits * IwVector3d.UnitZ;
                 case IwRelativeTorusPosition.XY:
                     return MinorRadius.DistanceInUnits * IwVector3d.UnitZ;

@@ -16,45 +16,45 @@ namespace Teltazo.CommandModes
         #region Parameters
 
         [DialogDefaultable]
-        [AngleParam(AngleUnits.DEGREES, Title = "Axis Snap Angle", Default = 1, Min = 0, Max = 30, Inc = 1)]
+        [AngleParam(AngleUnits.Degrees, Title = "Axis Snap Angle", Default = 1, Min = 0, Max = 30, Inc = 1)]
         public Angle AxisSnapAngle
         {
             get => GetValue<Angle>("AxisSnapAngle");
             set => SetValue("AxisSnapAngle", value);
         }
 
-        [DistanceParam(DistanceUnits.MM, Title = "Start Radius", Default = 0, Min = 0, Inc = 0.1)]
+        [DistanceParam(DistanceUnits.Millimeters, Title = "Start Radius", Default = 0, Min = 0, Inc = 0.1)]
         public Distance StartRadius
         {
             get => GetValue<Distance>("StartRadius");
             // Stored values are snapped and truncated. Code that compares them to the cone, such
             // as the modified handlers, sees the rounded value.
-            set => SetValue("StartRadius", new Distance(value.DistanceInUnits.SnapAndTruncate()));
+            set => SetValue("StartRadius", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits)));
         }
 
-        [DistanceParam(DistanceUnits.MM, Title = "End Radius", Default = 0, Min = 0, Inc = 0.1)]
+        [DistanceParam(DistanceUnits.Millimeters, Title = "End Radius", Default = 0, Min = 0, Inc = 0.1)]
         public Distance EndRadius
         {
             get => GetValue<Distance>("EndRadius");
-            set => SetValue("EndRadius", new Distance(value.DistanceInUnits.SnapAndTruncate()));
+            set => SetValue("EndRadius", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits)));
         }
 
-        [DistanceParam(DistanceUnits.MM, Title = "Cone Height", Default = 0, Min = 0, Inc = 0.1)]
+        [DistanceParam(DistanceUnits.Millimeters, Title = "Cone Height", Default = 0, Min = 0, Inc = 0.1)]
         public Distance ConeHeight
         {
             get => GetValue<Distance>("ConeHeight");
-            set => SetValue("ConeHeight", new Distance(value.DistanceInUnits.SnapAndTruncate()));
+            set => SetValue("ConeHeight", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits)));
         }
 
         [DialogDefaultable]
-        [AngleParam(AngleUnits.DEGREES, Title = "Cone Half Angle", Default = 0, Min = 0, Max = 360, ControlFlags = ParameterControlTypes.readOnly)]
+        [AngleParam(AngleUnits.Degrees, Title = "Cone Half Angle", Default = 0, Min = 0, Max = 360, ControlFlags = ParameterControlTypes.ReadOnly)]
         public Angle ConeHalfAngle
         {
             get => GetValue<Angle>("ConeHalfAngle");
-            set => SetValue("ConeHalfAngle", new Angle(AngleUnits.DEGREES, value.AngleInUnits.SnapAndTruncate()));
+            set => SetValue("ConeHalfAngle", new Angle(AngleUnits.Degrees, IwMath.SnapAndTruncate(value.AngleInUnits)));
         }
 
-        [DistanceParam(DistanceUnits.MM, Title = "Max Deviation", Default = 0, ControlFlags = ParameterControlTypes.readOnly)]
+        [DistanceParam(DistanceUnits.Millimeters, Title = "Max Deviation", Default = 0, ControlFlags = ParameterControlTypes.ReadOnly)]
         public override Distance MaxDeviation
         {
             get => GetValue<Distance>("MaxDeviation");
@@ -62,7 +62,7 @@ namespace Teltazo.CommandModes
         }
 
 
-        [DistanceParam(DistanceUnits.MM, Title = "Average Deviation", Default = 0, ControlFlags = ParameterControlTypes.readOnly)]
+        [DistanceParam(DistanceUnits.Millimeters, Title = "Average Deviation", Default = 0, ControlFlags = ParameterControlTypes.ReadOnly)]
         public override Distance AverageDeviation
         {
             get => GetValue<Distance>("AverageDeviation");
@@ -117,7 +117,7 @@ namespace Teltazo.CommandModes
             // Snap is reset to 0 degrees unless the mesh is locked for reverse engineering, in
             // which case the parameter default or dialog value is kept.
             if( !base.MeshObject.LockedDownForReverseEngineering)
-                AxisSnapAngle = new Angle(AngleUnits.DEGREES, 0);
+                AxisSnapAngle = new Angle(AngleUnits.Degrees, 0);
         }
         #endregion
 
@@ -130,7 +130,7 @@ namespace Teltazo.CommandModes
                 {
                     // The mesh is marked as no longer ready for execution, so it gets revalidated
                     // once this command goes away.
-                    this.MeshObject?.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.readyForExecution);
+                    this.MeshObject?.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.None);
                     if (this.CreateConicalRegionCMD != null)
                     {
                         this.CreateConicalRegionCMD.Dispose();
@@ -303,7 +303,7 @@ namespace Teltazo.CommandModes
             // state is changed, so nothing needs undoing.
             if (faceIndexes.Size < 10)
             {
-                return new GeomCommandExecutionResult(GeomOperationTypes.gotError);
+                return new GeomCommandExecutionResult(GeomOperationTypes.Error);
             }
             
             // Notifications are suppressed only on the first run, while the many parameters below
@@ -336,7 +336,7 @@ namespace Teltazo.CommandModes
                     {
                         // A group whose implicit surface is not a cone is reported as an error.
                         // The finally block still restores notifications.
-                        return new GeomCommandExecutionResult(GeomOperationTypes.gotError);
+                        return new GeomCommandExecutionResult(GeomOperationTypes.Error);
                     }
 
                     IwVector3d axis = ic.Axis;
@@ -352,7 +352,7 @@ namespace Teltazo.CommandModes
 
                     MaxDeviation = new Distance(ic.MaximumDistanceToSurface);
                     AverageDeviation = new Distance(ic.AverageDistanceToSurface);
-                    ConeHalfAngle = new Angle(AngleUnits.DEGREES, ic.ConicAngle);
+                    ConeHalfAngle = new Angle(AngleUnits.Degrees, ic.ConicAngle);
                     // The origin and axis are reconciled with related face groups after all
                     // parameters are populated.
                     UpdateFaceGroupGeometry();
@@ -370,10 +370,10 @@ namespace Teltazo.CommandModes
             // Outside the try block, the fit object is assumed to exist. An exception inside try
             // would skip this line.
             this.FaceGroupGUID = this.CreateConicalRegionCMD.ResultingFaceGroupGuid;
-            return new GeomCommandExecutionResult(GeomOperationTypes.gotOK);
+            return new GeomCommandExecutionResult(GeomOperationTypes.None);
         }
 
-        public override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.none)
+        public override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
         {
             if (this.CreateConicalRegionCMD != null)
             {
@@ -381,7 +381,7 @@ namespace Teltazo.CommandModes
                 // mesh. Without one there is nothing to revert, and the result is still OK.
                 this.CreateConicalRegionCMD.Undo(this.MeshObject.MeshExec.Mesh);
             }
-            return GeomOperationTypes.gotOK;
+            return GeomOperationTypes.None;
         }
 
     } // end class CreateConicalFaceGroupCmd

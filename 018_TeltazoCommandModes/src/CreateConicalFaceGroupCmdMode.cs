@@ -78,7 +78,7 @@ namespace Teltazo.CommandModes
                 // The hidden copy with command updates disabled holds the values from before the
                 // edit.
                 SavedCommandValues = CurrentCommand.Copy();
-                SavedCommandValues.IsVisible = false;
+                SavedCommandValues.IsNodeVisible = false;
                 SavedCommandValues.DisableCommandUpdateMethod = true;
             }
             else
@@ -86,7 +86,7 @@ namespace Teltazo.CommandModes
                 EditingExistingFaceGroup = false;
                 // SendMeshCommand creates the command when there is none, so CurrentCommand is set
                 // before base.BeginMode runs below.
-                if (SendMeshCommand() == IwStatus.IW_FAIL)
+                if (SendMeshCommand() == IwStatus.Error)
                 {
                     GlobalCore.UICallback.DisplayError("Unable To Create Conical Group");
                     // The mode is popped and BeginMode returns early, so base.BeginMode never runs
@@ -468,7 +468,7 @@ namespace Teltazo.CommandModes
 
                     // The snap angle is zeroed unless the mesh is locked for reverse engineering.
                     if (!mo.LockedDownForReverseEngineering)
-                        cmd.AxisSnapAngle = new Angle(AngleUnits.RADIAN, 0.00);
+                        cmd.AxisSnapAngle = new Angle(AngleUnits.Radians, 0.00);
 
                     // A command created here is subscribed once. BeginMode skips its own subscribe
                     // on this path.
@@ -480,8 +480,8 @@ namespace Teltazo.CommandModes
 
                 // On a failed send the face group and caches are left as they were, though the
                 // finally block still repaints.
-                if (result == GeomOperationTypes.OPERATION_MODE_FINISH_ERROR)
-                    return IwStatus.IW_FAIL;
+                if (result == GeomOperationTypes.Error)
+                    return IwStatus.Error;
 
                 //Get the mesh face group command results
                 MeshFaceGroup resultSkeletonCurve = cmd.GetMeshFaceGroup();
@@ -489,7 +489,7 @@ namespace Teltazo.CommandModes
                 UpdateVPGAMeshFaceGroup(MeshObject, resultSkeletonCurve, CurrentCommand);
                 // The cached operations, curves and transparency of the mesh are invalidated, so
                 // the views redraw with the new group.
-                MeshObject.Invalidate(ValidationTypes.CACHE_OPERATIONS | ValidationTypes.CACHE_CURVES | ValidationTypes.CACHE_TRANSPARENT);
+                MeshObject.Invalidate(ValidationTypes.AllGraphics | ValidationTypes.AllGraphics | ValidationTypes.Shader);
 
             }
 

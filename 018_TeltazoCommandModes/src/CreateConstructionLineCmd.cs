@@ -19,7 +19,7 @@ namespace Teltazo.CommandModes;
 public class CreateConstructionLineCmd : AbstractInteractiveBrepCommand
 {
 	
-		[DistanceParam(Units = DistanceUnits.DU_DISTANCE, TabOrder=1, Title = "Origin X", Default = 0.0, Inc=1.0)]
+		[DistanceParam(DistanceUnits.Relative, TabOrder=1, Title = "Origin X", Default = 0.0, Inc=1.0)]
 		[DialogDefaultable]
 		public Distance	OriginX { 
 		     get { return GetValue<Distance>("OriginX"); }
@@ -28,14 +28,14 @@ public class CreateConstructionLineCmd : AbstractInteractiveBrepCommand
 		     set { SetValue("OriginX", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
 		}
 	
-		[DistanceParam(Units = DistanceUnits.DU_DISTANCE, TabOrder=2, Title = "Origin Y", Default = 0.0, Inc=1.0)]
+		[DistanceParam(DistanceUnits.Relative, TabOrder=2, Title = "Origin Y", Default = 0.0, Inc=1.0)]
 		[DialogDefaultable]
 		public Distance	OriginY { 
 		     get { return GetValue<Distance>("OriginY"); }
 		     set { SetValue("OriginY", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
 		}
 	
-		[DistanceParam(Units = DistanceUnits.DU_DISTANCE, TabOrder=3, Title = "Origin Z", Default = 0.0, Inc=1.0)]
+		[DistanceParam(DistanceUnits.Relative, TabOrder=3, Title = "Origin Z", Default = 0.0, Inc=1.0)]
 		[DialogDefaultable]
 		public Distance	OriginZ { 
 		     get { return GetValue<Distance>("OriginZ"); }
@@ -45,7 +45,7 @@ public class CreateConstructionLineCmd : AbstractInteractiveBrepCommand
 		/// <summary>
 		/// Shares tab order 3 with Origin Z.
 		/// </summary>
-		[DistanceParam(Units = DistanceUnits.DU_DISTANCE, TabOrder=3, Title = "Display Size", Default = 100.0, Inc=1.0)]
+		[DistanceParam(DistanceUnits.Relative, TabOrder=3, Title = "Display Size", Default = 100.0, Inc=1.0)]
 		[DialogDefaultable]
 		public Distance	DisplaySize { 
 		     get { return GetValue<Distance>("DisplaySize"); }
@@ -59,25 +59,25 @@ public class CreateConstructionLineCmd : AbstractInteractiveBrepCommand
 		     set { SetValue("OriginDefinition", value); }
 		}
 
-		[Param(Title = "SelectionList0", ControlFlags = ParameterControlTypes.SelectionList, Default = false)]
+		[Param(Title = "SelectionList0", ControlFlags = ParameterControlTypes.SelectionList0, Default = false)]
 		[DialogDefaultable]
 		[field: PersistedField(1)] public bool SelectionList0  { get; set;}
 	
-		[DistanceParam(Units = DistanceUnits.DU_DISTANCE, Title = "Axis X", Default = 0.0, Inc=1.0, ControlFlags=ParameterControlTypes.Disabled)]
+		[DistanceParam(DistanceUnits.Relative, Title = "Axis X", Default = 0.0, Inc=1.0, ControlFlags=ParameterControlTypes.ReadOnly)]
 		[DialogDefaultable]
 		public Distance	AxisX { 
 		     get { return GetValue<Distance>("AxisX"); }
 		     set { SetValue("AxisX", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
 		}
 	
-		[DistanceParam(Units = DistanceUnits.DU_DISTANCE, Title = "Axis Y", Default = 0.0, Inc=1.0, ControlFlags=ParameterControlTypes.Disabled)]
+		[DistanceParam(DistanceUnits.Relative, Title = "Axis Y", Default = 0.0, Inc=1.0, ControlFlags=ParameterControlTypes.ReadOnly)]
 		[DialogDefaultable]
 		public Distance	AxisY { 
 		     get { return GetValue<Distance>("AxisY"); }
 		     set { SetValue("AxisY", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
 		}
 	
-		[DistanceParam(Units = DistanceUnits.DU_DISTANCE, Title = "Axis Z", Default = 1.0, Inc=1.0, ControlFlags=ParameterControlTypes.Disabled)]
+		[DistanceParam(DistanceUnits.Relative, Title = "Axis Z", Default = 1.0, Inc=1.0, ControlFlags=ParameterControlTypes.ReadOnly)]
 		[DialogDefaultable]
 		public Distance	AxisZ { 
 		     get { return GetValue<Distance>("AxisZ"); }
@@ -156,7 +156,7 @@ public class CreateConstructionLineCmd : AbstractInteractiveBrepCommand
 		};
 		subObjectFilterTypes = new IwTArray<IwSubObjectFilterType>();
 		// Picks are restricted to cylindrical faces, edges and external vertices.
-		var sfArrow = IwSubObjectFilterType.SOFT_CYLINDRICAL_FACE | IwSubObjectFilterType.SOFT_EDGE | IwSubObjectFilterType.SOFT_EXTERNAL_VERTEX;
+		var sfArrow = IwSubObjectFilterType.Face | IwSubObjectFilterType.Edge | IwSubObjectFilterType.Vertex;
 		subObjectFilterTypes.Add(sfArrow);
 		subObjectFilterTypes.Add(sfArrow);
 		subObjectFilterTypes.Add(sfArrow);
@@ -256,15 +256,15 @@ public class CreateConstructionLineCmd : AbstractInteractiveBrepCommand
 		// not-executed result and leaves the stored parameters untouched.
 		if (ExternalSelection.SelectionGroups.Size == 0 || ExternalSelection.SelectionGroups.FirstElement.SelectionTags.Size == 0)
 		{
-			return new GeomCommandExecutionResult(GeomOperationTypes.GO_NODE_PRECONDITION_1 | GeomOperationTypes.GO_NODE_PRECONDITION_2 | GeomOperationTypes.GO_NODE_IS_INVALID | GeomOperationTypes.GO_NODE_REQUIRE_EXECUTE_FLAG_OFF);
+			return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.None | GeomOperationTypes.Error | GeomOperationTypes.None);
 		}
 		// Suppressed while origin and axis are written in several steps, so listeners see only the
 		// final values once it is turned back on.
 		DisablePropertyChangeNotification = true;
 		AbsGeometricObject? updateObject = null;
 		var retrieveSubObjects = new IwTArray<IIdentifiable>();
-		var origin = IwVector3d.sc_Zero;
-		if (ExternalSelectionTools.CanConvertExternalSelectionToPoint(ExternalSelection, ref origin, ref updateObject, retrieveSubObjects))
+		var origin = IwVector3d.Zero;
+		if (ExternalSelectionTools.CanConvertExternalSelectionToPoint(ExternalSelection, out origin, out updateObject, retrieveSubObjects))
 		{
 			SetOrigin(origin);
 		}
@@ -327,9 +327,9 @@ public class CreateConstructionLineCmd : AbstractInteractiveBrepCommand
 			constructionLine.IsNodeVisible = true;
 			// Both invalidations are needed so that the line is rebuilt and redrawn from the new
 			// placement.
-			constructionLine.Invalidate(ValidationTypes.VT_VALID | ValidationTypes.VT_NODEISEXECUTED);
-			constructionLine.Invalidate(ValidationTypes.VT_DEFINITION_INVALID);
+			constructionLine.Invalidate(ValidationTypes.None | ValidationTypes.None);
+			constructionLine.Invalidate(ValidationTypes.None);
 		}
-		return new GeomCommandExecutionResult(GeomOperationTypes.GO_NODE_REQUIRE_EXECUTE_FLAG_OFF | GeomOperationTypes.GO_NODE_POSTCONDITION_TREE_VALID | GeomOperationTypes.GO_NODE_POSTCONDITION_EXECUTED | GeomOperationTypes.GO_NODE_POSTCONDITION_VALID);
+		return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.None | GeomOperationTypes.None | GeomOperationTypes.None);
 	}
 }

@@ -61,7 +61,7 @@ namespace Teltazo.CommandModes
             }
         }
 
-        [DistanceParamAttribute(DistanceUnits.Inches, Title = "Max Deviation", ControlFlags = ParameterControlTypes.READONLY, Default = 0.0)]
+        [DistanceParamAttribute(DistanceUnits.Inches, Title = "Max Deviation", ControlFlags = ParameterControlTypes.ReadOnly, Default = 0.0)]
         public override Distance MaxDeviation
         {
             get
@@ -74,7 +74,7 @@ namespace Teltazo.CommandModes
             }
         }
 
-        [DistanceParamAttribute(DistanceUnits.Inches, Title = "Average Deviation", ControlFlags = ParameterControlTypes.READONLY, Default = 0.0)]
+        [DistanceParamAttribute(DistanceUnits.Inches, Title = "Average Deviation", ControlFlags = ParameterControlTypes.ReadOnly, Default = 0.0)]
         public override Distance AverageDeviation
         {
             get
@@ -145,7 +145,7 @@ namespace Teltazo.CommandModes
                 {
                     // The mesh's geometry-creation state is invalidated before the region object
                     // it refers to is disposed.
-                    MeshObject?.Invalidate(ValidationTypes.GEOMETRY_CREATION);
+                    MeshObject?.Invalidate(ValidationTypes.Geometry);
                     if (CreateCylindricalRegionCMD != null)
                         CreateCylindricalRegionCMD.Dispose();
                 }
@@ -305,7 +305,7 @@ namespace Teltazo.CommandModes
                                 // the edge's own interval.
                                 double param = edge.Curve.ClosestPointWithInterval(pt, edge.Interval);
                                 IwVector3d dPoint = new IwVector3d();
-                                edge.Curve.EvaluatePoint(param, ref dPoint);
+                                edge.Curve.EvaluatePoint(param, out dPoint);
                                 IwVector3d dThisVec = ic.Origin + (ic.Axis * ic.Length);
                                 IwVector3d dVec = dPoint - ic.Origin;
                                 double dLen = dVec.Length();
@@ -327,8 +327,8 @@ namespace Teltazo.CommandModes
                                 // Projects the current top point onto the related surface and
                                 // evaluates it, giving the nearest surface point to use as the new
                                 // top.
-                                relatedIS.ExplicitSurface.DropPoint(pt, ref uv);
-                                relatedIS.ExplicitSurface.EvaluatePoint(uv, ref dPoint);
+                                relatedIS.ExplicitSurface.DropPoint(pt, out uv);
+                                relatedIS.ExplicitSurface.EvaluatePoint(uv, out dPoint);
 
                                 IwVector3d dVec = dPoint - ic.Origin;
                                 double dLen = dVec.Length();
@@ -406,7 +406,7 @@ namespace Teltazo.CommandModes
             // Fewer than 10 candidate faces fails validation before any region object is built, so
             // an empty or tiny selection never reaches the fitter.
             if (tToProcess.Size < 10)
-                return (new GeomCommandExecutionResult(GeomOperationTypes.VALIDATION_FAILED));
+                return (new GeomCommandExecutionResult(GeomOperationTypes.Error));
 
             // Notifications are switched off only on the first execution, so the property writes
             // made while copying the first fit back into the command happen silently; the finally
@@ -438,7 +438,7 @@ namespace Teltazo.CommandModes
                     // The fitter may leave a different implicit surface type on the group; only a
                     // cylinder is accepted.
                     if (!(resultingFg.ImplicitSurface is ImplicitCylinder))
-                        return (new GeomCommandExecutionResult(GeomOperationTypes.VALIDATION_FAILED));
+                        return (new GeomCommandExecutionResult(GeomOperationTypes.Error));
                     else
                         UpdateCommandFromImplicit();
                 }
@@ -455,16 +455,16 @@ namespace Teltazo.CommandModes
             // is missing.
             FaceGroupGUID = CreateCylindricalRegionCMD.ResultingFaceGroupGuid;
 
-            return (new GeomCommandExecutionResult(GeomOperationTypes.NONE));
+            return (new GeomCommandExecutionResult(GeomOperationTypes.None));
         }
 
-        public override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.None)
+        public override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveBack)
         {
             // Reverts the region object's change to the mesh. Does nothing if the command never
             // executed.
             CreateCylindricalRegionCMD?.Undo(MeshObject.MeshExec.Mesh);
             
-            return (GeomOperationTypes.NONE);
+            return (GeomOperationTypes.None);
         }
 
     }

@@ -36,16 +36,16 @@ namespace Teltazo.CommandModes
                 CurrentCommand.PropertyChanged -= OnCommandPropChange;
                 CurrentCommand.PropertyChanged += OnCommandPropChange;
                 SavedCommandValues = CurrentCommand.Copy();
-                SavedCommandValues.IsVisible = false;
+                SavedCommandValues.IsNodeVisible = false;
                 SavedCommandValues.DisableCommandUpdateMethod = true;
             }
             else
             {
                 EditingExistingFaceGroup = false;
-                if (SendMeshCommand() == IwStatus.IW_WARNING)
+                if (SendMeshCommand() == IwStatus.PartialSuccess)
                 {
                     GlobalCore.UICallback.DisplayError("Unable To Create Cylindrical Group");
-                    Global.CommandModeController.PopCommandMode(cancelCommand: true, revertModifications: true);
+                    Global.CommandModeController.PopCommandMode(cancelCurrentMode: true);
                     return;
                 }
             }
@@ -59,7 +59,7 @@ namespace Teltazo.CommandModes
 
         public override void Accept() //O.K. Button
         {
-            Global.CommandModeController.PopCommandMode(cancelCommand: false, revertModifications: false);
+            Global.CommandModeController.PopCommandMode(cancelCurrentMode: false);
             Global.RepaintAllViews();
         }
 
@@ -303,12 +303,12 @@ namespace Teltazo.CommandModes
                 GeomOperationTypes res;
                 CreateCylindricalFaceGroupCmd cmd = CurrentCommand as CreateCylindricalFaceGroupCmd;
                 res = cmd.Send();
-                if (res == GeomOperationTypes.GEOPERATION_NO_OP)  //DOES NOT CHANGE GEOMETRY (DELETES GROUP)
-                    return IwStatus.IW_WARNING;
+                if (res == GeomOperationTypes.None)  //DOES NOT CHANGE GEOMETRY (DELETES GROUP)
+                    return IwStatus.PartialSuccess;
                 MeshFaceGroup newMeshGroup = cmd.GetMeshFaceGroup();
                 UpdateVPGAMeshFaceGroup(MeshObject, newMeshGroup, CurrentCommand);
-                MeshObject.Invalidate((ValidationTypes)(VPGAValidationTypesExtensions.VPGAInvalidationUpdateChildren()
-                    | ValidationTypes.DISPLAY_SET | ValidationTypes.GEOMETRY));
+                MeshObject.Invalidate((ValidationTypes)(ValidationTypes.None
+                    | ValidationTypes.AllGraphics | ValidationTypes.Geometry));
             }
             finally
             {

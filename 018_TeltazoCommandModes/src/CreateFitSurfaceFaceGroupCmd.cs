@@ -22,22 +22,22 @@ namespace Teltazo.CommandModes
         [Param(Title = "Accuracy", Default = 3, Min = 1, Max = 8, Inc = 1), DialogDefaultable]
         public int Accuracy
         {
-            get { return GetValue<int>(); }
-            set { SetValue(value); }
+            get { return GetValue<int>("Accuracy"); }
+            set { SetValue("Accuracy", value); }
         }
 
 
-        [DistanceParam(Title = "Max Deviation", Default = 0.0, ControlFlags = ParameterControlTypes.NoDisplay)]
+        [DistanceParam(DistanceUnits.Relative, Title = "Max Deviation", Default = 0.0, ControlFlags = ParameterControlTypes.NotInUserInterface)]
         public override Distance MaxDeviation
         {
-            get { return GetValue<Distance>(); }
-            set { SetValue(value); }
+            get { return GetValue<Distance>("MaxDeviation"); }
+            set { SetValue("MaxDeviation", value); }
         }
-        [DistanceParam(Title = "Average Deviation", Default = 0.0, ControlFlags = ParameterControlTypes.NoDisplay)]
+        [DistanceParam(DistanceUnits.Relative, Title = "Average Deviation", Default = 0.0, ControlFlags = ParameterControlTypes.NotInUserInterface)]
         public override Distance AverageDeviation
         {
-            get { return GetValue<Distance>(); }
-            set { SetValue(value); }
+            get { return GetValue<Distance>("AverageDeviation"); }
+            set { SetValue("AverageDeviation", value); }
         }
 
         public IwCreateFitSurfaceFaceGroupMO CreateFitSurfaceFaceGroupCMD
@@ -109,7 +109,7 @@ namespace Teltazo.CommandModes
                 {
                     // The mesh is invalidated before the mesh object is disposed so that
                     // post-execution validation runs again on the changed mesh.
-                    MeshObject?.Invalidate(ValidationTypes.PostExecutionValidation);
+                    MeshObject?.Invalidate(ValidationTypes.None);
 
                     CreateFitSurfaceFaceGroupCMD?.Dispose();
                 }
@@ -157,8 +157,8 @@ namespace Teltazo.CommandModes
             // leaving the mesh and FaceGroupGUID untouched.
             if (fids.Size < 10)
                 return new GeomCommandExecutionResult(
-                    SolidsSharp.Core.GeomOperationTypes.ExecutionCanceled |
-                    SolidsSharp.Core.GeomOperationTypes.ExecutionFailed);
+                    SolidsSharp.Core.GeomOperationTypes.None |
+                    SolidsSharp.Core.GeomOperationTypes.Error);
             // Notifications are muted only on the first run, so parameter writes made while
             // reading back the fit do not fire change handlers part way through.
             if (CreateFitSurfaceFaceGroupCMD == null)
@@ -185,8 +185,8 @@ namespace Teltazo.CommandModes
                     // finally block still turns notifications back on.
                     if (surface == null)
                         return new GeomCommandExecutionResult(
-                            SolidsSharp.Core.GeomOperationTypes.ExecutionCanceled |
-                            SolidsSharp.Core.GeomOperationTypes.ExecutionFailed);
+                            SolidsSharp.Core.GeomOperationTypes.None |
+                            SolidsSharp.Core.GeomOperationTypes.Error);
 
                     MaxDeviation = new Distance(surface.MaximumDistanceToSurface);
                     AverageDeviation = new Distance(surface.AverageDistanceToSurface);
@@ -203,7 +203,7 @@ namespace Teltazo.CommandModes
             // The group GUID is taken again here so it holds even when the group lookup above
             // returned null.
             FaceGroupGUID = CreateFitSurfaceFaceGroupCMD.ResultingFaceGroupGuid;
-            return new GeomCommandExecutionResult(GeomOperationTypes.ExecutionCompleted);
+            return new GeomCommandExecutionResult(GeomOperationTypes.None);
         }
         public override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveForward)
         {
@@ -211,7 +211,7 @@ namespace Teltazo.CommandModes
             // check there is nothing to undo.
             CreateFitSurfaceFaceGroupCMD?.Undo(MeshObject.MeshExec.Mesh);
 
-            return GeomOperationTypes.ExecutionCompleted;
+            return GeomOperationTypes.None;
         }
         #endregion
     }

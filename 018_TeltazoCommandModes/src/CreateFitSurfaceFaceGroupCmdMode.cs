@@ -46,17 +46,17 @@ namespace Teltazo.CommandModes
                 SavedCommandValues = CurrentCommand.Copy();
                 // The saved copy holds values only; hiding it and turning off its update method
                 // keeps it from drawing or recomputing.
-                SavedCommandValues.IsVisible = false;
+                SavedCommandValues.IsNodeVisible = false;
                 SavedCommandValues.DisableCommandUpdateMethod = true;
             }
             else
             {
                 EditingExistingFaceGroup = false;
                 var result = SendMeshCommand();
-                if (result == IwStatus.IW_WARNING)
+                if (result == IwStatus.PartialSuccess)
                 {
                     GlobalCore.UICallback.DisplayError("Unable To Create Spherical Group");
-                    Global.CommandModeController.PopCommandMode(cancelCommand: true, revertModifications: true);
+                    Global.CommandModeController.PopCommandMode(cancelCurrentMode: true);
                     return;
                 }
             }
@@ -73,7 +73,7 @@ namespace Teltazo.CommandModes
 
         public override void Accept() //O.K. Button
         {
-            Global.CommandModeController.PopCommandMode(cancelCommand: false, revertModifications: false);
+            Global.CommandModeController.PopCommandMode(cancelCurrentMode: false);
             Global.RepaintAllViews();
         }
 
@@ -129,11 +129,11 @@ namespace Teltazo.CommandModes
                 GeomOperationTypes res;
                 CreateFitSurfaceFaceGroupCmd cmd = CurrentCommand as CreateFitSurfaceFaceGroupCmd;
                 res = cmd.Send();
-                cmd.Validate(ValidationTypes.GEOMETRY);
+                cmd.Validate(ValidationTypes.Geometry);
                 // A no-op result means the group was deleted, not changed, so the caller gets a
                 // warning and nothing below runs.
-                if (res == GeomOperationTypes.GEOPERATION_NO_OP)  //DOES NOT CHANGE GEOMETRY (DELETES GROUP)
-                    return IwStatus.IW_WARNING;
+                if (res == GeomOperationTypes.None)  //DOES NOT CHANGE GEOMETRY (DELETES GROUP)
+                    return IwStatus.PartialSuccess;
                 MeshFaceGroup newMeshGroup = cmd.GetMeshFaceGroup();
                 newMeshGroup.Name = "Fit";
                 
@@ -141,13 +141,13 @@ namespace Teltazo.CommandModes
                 // The display object for the group exists only after UpdateVPGAMeshFaceGroup, so
                 // it has to be fetched after that call.
                 VPGAMeshFaceGroupObject g = cmd.GetSingleChild<VPGAMeshFaceGroupObject>();
-                g.SurfaceInfoDisplay = SurfaceDisplayType.EDGES_AND_CURVES;
+                g.SurfaceInfoDisplay = SurfaceDisplayType.EdgesOnly;
                 g.GuidOfFaceGroup = cmd.FaceGroupGUID;
-                g.Invalidate((ValidationTypes)(VPGAValidationTypesExtensions.VPGAInvalidationUpdateChildren()
-                    | ValidationTypes.DISPLAY_SET));
-                meshObject.Validate(ValidationTypes.GEOMETRY);
-                meshObject.Invalidate((ValidationTypes)(VPGAValidationTypesExtensions.VPGAInvalidationUpdateChildren()
-                   | ValidationTypes.DISPLAY_SET));
+                g.Invalidate((ValidationTypes)(ValidationTypes.None
+                    | ValidationTypes.AllGraphics));
+                meshObject.Validate(ValidationTypes.Geometry);
+                meshObject.Invalidate((ValidationTypes)(ValidationTypes.None
+                   | ValidationTypes.AllGraphics));
                 
             }
             finally

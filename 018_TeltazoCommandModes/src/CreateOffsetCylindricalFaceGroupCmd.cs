@@ -20,40 +20,40 @@ namespace Teltazo.CommandModes
         //-------------------------------------------------------------
         #region Command Parameters
 
-        [DistanceParam(Title = "Cylinder Radius", Default = 0.0, Min = 0.0, Inc = .1)]
+        [DistanceParam(DistanceUnits.Relative, Title = "Cylinder Radius", Default = 0.0, Min = 0.0, Inc = .1)]
         public Distance CylinderRadius
         {
-            get { return GetValue<Distance>(); }
+            get { return GetValue<Distance>("CylinderRadius"); }
             // Every length parameter goes through SnapAndTruncate, so a stored value can differ
             // slightly from what was typed.
-            set { SetValue(new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
+            set { SetValue("CylinderRadius", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
         }
-        [DistanceParam(Title = "Offset Distance", Default = 0.0, Min = 0.0, Inc = .1)]
+        [DistanceParam(DistanceUnits.Relative, Title = "Offset Distance", Default = 0.0, Min = 0.0, Inc = .1)]
         public Distance OffsetDistance
         {
-            get { return GetValue<Distance>(); }
-            set { SetValue(new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
+            get { return GetValue<Distance>("OffsetDistance"); }
+            set { SetValue("OffsetDistance", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
         }
 
 
-        [DistanceParam(Title = "Cylinder Length", Default = 0.0, Min = 0.0, Inc = .1)]
+        [DistanceParam(DistanceUnits.Relative, Title = "Cylinder Length", Default = 0.0, Min = 0.0, Inc = .1)]
         public Distance CylinderLength
         {
-            get { return GetValue<Distance>(); }
-            set { SetValue(new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
+            get { return GetValue<Distance>("CylinderLength"); }
+            set { SetValue("CylinderLength", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
         }
 
-        [DistanceParam(Title = "Max Deviation", Default = 0.0, ControlFlags = ParameterControlTypes.NoDisplay)]
+        [DistanceParam(DistanceUnits.Relative, Title = "Max Deviation", Default = 0.0, ControlFlags = ParameterControlTypes.NotInUserInterface)]
         public override Distance MaxDeviation
         {
-            get { return GetValue<Distance>(); }
-            set { SetValue(value); }
+            get { return GetValue<Distance>("MaxDeviation"); }
+            set { SetValue("MaxDeviation", value); }
         }
-        [DistanceParam(Title = "Average Deviation", Default = 0.0, ControlFlags = ParameterControlTypes.NoDisplay)]
+        [DistanceParam(DistanceUnits.Relative, Title = "Average Deviation", Default = 0.0, ControlFlags = ParameterControlTypes.NotInUserInterface)]
         public override Distance AverageDeviation
         {
-            get { return GetValue<Distance>(); }
-            set { SetValue(value); }
+            get { return GetValue<Distance>("AverageDeviation"); }
+            set { SetValue("AverageDeviation", value); }
         }
 
         public IwCreateOffsetCylindricalRegionMO CreateCylindricalRegionCMD
@@ -123,7 +123,7 @@ namespace Teltazo.CommandModes
             {
                 if (disposing)
                 {
-                    MeshObject?.Invalidate(ValidationTypes.PostExecutionValidation);
+                    MeshObject?.Invalidate(ValidationTypes.None);
 
                     CreateCylindricalRegionCMD?.Dispose();
                 }
@@ -199,8 +199,8 @@ namespace Teltazo.CommandModes
 
             if (fids.Size < 10)
                 return new GeomCommandExecutionResult(
-                    SolidsSharp.Core.GeomOperationTypes.ExecutionCanceled |
-                    SolidsSharp.Core.GeomOperationTypes.ExecutionFailed);
+                    SolidsSharp.Core.GeomOperationTypes.None |
+                    SolidsSharp.Core.GeomOperationTypes.Error);
             if (CreateCylindricalRegionCMD == null)
                 DisablePropertyChangeNotification = true;
             try
@@ -220,8 +220,8 @@ namespace Teltazo.CommandModes
                     ImplicitCylinder surface = meshFG.ImplicitSurface as ImplicitCylinder;
                     if (surface == null)
                         return new GeomCommandExecutionResult(
-                            SolidsSharp.Core.GeomOperationTypes.ExecutionCanceled |
-                            SolidsSharp.Core.GeomOperationTypes.ExecutionFailed);
+                            SolidsSharp.Core.GeomOperationTypes.None |
+                            SolidsSharp.Core.GeomOperationTypes.Error);
 
                     // Axis, radius, length and origin are copied from the fitted cylinder into the
                     // parameters while notifications are muted, so the handlers do not feed them
@@ -247,13 +247,13 @@ namespace Teltazo.CommandModes
                 CylinderRadius = new Distance(CylinderRadius.DistanceInUnits);
             }
             FaceGroupGUID = CreateCylindricalRegionCMD.ResultingFaceGroupGuid;
-            return new GeomCommandExecutionResult(GeomOperationTypes.ExecutionCompleted);
+            return new GeomCommandExecutionResult(GeomOperationTypes.None);
         }
         public override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveForward)
         {
             CreateCylindricalRegionCMD?.Undo(MeshObject.MeshExec.Mesh);
 
-            return GeomOperationTypes.ExecutionCompleted;
+            return GeomOperationTypes.None;
         }
         #endregion
     }

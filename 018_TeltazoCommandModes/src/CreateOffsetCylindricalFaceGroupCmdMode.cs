@@ -50,14 +50,14 @@ namespace Teltazo.CommandModes
                 // The copy is a hidden snapshot with updates disabled, kept so the values at entry
                 // can be restored and it never redraws or recomputes by itself.
                 SavedCommandValues = CurrentCommand.Copy();
-                SavedCommandValues.IsVisible = false;
+                SavedCommandValues.IsNodeVisible = false;
                 SavedCommandValues.DisableCommandUpdateMethod = true;
             }
             else
             {
                 EditingExistingFaceGroup = false;
 
-                if (SendMeshCommand() == IwStatus.IW_FAILURE)
+                if (SendMeshCommand() == IwStatus.Error)
                 {
                     GlobalCore.UICallback.DisplayError("Unable To Create Offset Cylindrical Group");
                     // On failure the mode pops itself and returns before base.BeginMode, so no
@@ -352,14 +352,14 @@ namespace Teltazo.CommandModes
                         #endregion
                     }
 
-                    if (locCommand.Send() == GeomOperationTypes.GEOP_OPERATION_FAILED_DUE_TO_TOLERANCES)
-                        return IwStatus.IW_FAILURE;
+                    if (locCommand.Send() == GeomOperationTypes.Error)
+                        return IwStatus.Error;
 
                     MeshFaceGroup locFaceGroup = locCommand.GetMeshFaceGroup();
 
                     UpdateVPGAMeshFaceGroup(MeshObject, locFaceGroup, CurrentCommand);
 
-                    MeshObject.Invalidate(ValidationTypes.MeshNodes);
+                    MeshObject.Invalidate(ValidationTypes.MeshGraphics);
                 }
                 finally
                 {

@@ -18,7 +18,7 @@ public class CreateOffsetPlanarFaceGroupCmd : AbstractDeviationFaceGroupCmd
 {
     #region Command Inputs
 
-    [DistanceParam(DistanceUnits.IwMillimeters, Title = "Offset Distance", Default = 10, Inc = 1)]
+    [DistanceParam(DistanceUnits.Millimeters, Title = "Offset Distance", Default = 10, Inc = 1)]
     public Distance OffsetDistance
     {
         get => GetValue<Distance>("OffsetDistance");
@@ -27,7 +27,7 @@ public class CreateOffsetPlanarFaceGroupCmd : AbstractDeviationFaceGroupCmd
         set => SetValue("OffsetDistance", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits)));
     }
 
-    [Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.Hidden)]
+    [Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.NotInUserInterface)]
     [DialogDefaultable]
     [field: PersistedField(1)]
     public bool SelectionList0 { get; set; }
@@ -36,14 +36,14 @@ public class CreateOffsetPlanarFaceGroupCmd : AbstractDeviationFaceGroupCmd
     /// Read-only output shown in the dialog; it is overwritten after every geometry update or
     /// execution.
     /// </summary>
-    [DistanceParam(DistanceUnits.IwMillimeters, Title = "Max Deviation", Default = 0, ControlFlags = ParameterControlTypes.Disabled)]
+    [DistanceParam(DistanceUnits.Millimeters, Title = "Max Deviation", Default = 0, ControlFlags = ParameterControlTypes.ReadOnly)]
     public override Distance MaxDeviation
     {
         get => GetValue<Distance>("MaxDeviation");
         set => SetValue("MaxDeviation", value);
     }
 
-    [DistanceParam(DistanceUnits.IwMillimeters, Title = "Average Deviation", Default = 0, ControlFlags = ParameterControlTypes.Disabled)]
+    [DistanceParam(DistanceUnits.Millimeters, Title = "Average Deviation", Default = 0, ControlFlags = ParameterControlTypes.ReadOnly)]
     public override Distance AverageDeviation
     {
         get => GetValue<Distance>("AverageDeviation");
@@ -208,7 +208,7 @@ public class CreateOffsetPlanarFaceGroupCmd : AbstractDeviationFaceGroupCmd
         };
         subObjectFilterTypes = new IwTArray<IwSubObjectFilterType>();
         var sofT = IwSubObjectFilterType.None;
-        sofT |= IwSubObjectFilterType.Surface;
+        sofT |= IwSubObjectFilterType.Face;
         subObjectFilterTypes.Add(sofT);
         return retVal;
     }
@@ -235,7 +235,7 @@ public class CreateOffsetPlanarFaceGroupCmd : AbstractDeviationFaceGroupCmd
 
         // Fewer than 10 faces is treated as too few for a plane fit and marks the result invalid.
         if (faceGroupFaceIds.Size < 10)
-            return new GeomCommandExecutionResult(GeomOperationTypes.IwGeomOpInvalid);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Error);
 
         // Check if we're re-creating a face group
         _ = CreateOffsetPlanarRegionCMD;
@@ -264,7 +264,7 @@ public class CreateOffsetPlanarFaceGroupCmd : AbstractDeviationFaceGroupCmd
                 if (faceGroup is not null)
                 {
                     if (faceGroup.ImplicitSurface is not ImplicitPlane)
-                        return new GeomCommandExecutionResult(GeomOperationTypes.IwGeomOpInvalid);
+                        return new GeomCommandExecutionResult(GeomOperationTypes.Error);
 
                     MaxDeviation = new Distance(planeSurf.MaximumDistanceToSurface);
                     AverageDeviation = new Distance(planeSurf.AverageDistanceToSurface);
@@ -278,7 +278,7 @@ public class CreateOffsetPlanarFaceGroupCmd : AbstractDeviationFaceGroupCmd
             DisablePropertyChangeNotification = false;
         }
 
-        var execResult = new GeomCommandExecutionResult(GeomOperationTypes.IwGeomOpAllComponents);
+        var execResult = new GeomCommandExecutionResult(GeomOperationTypes.All);
         MeshObject.Invalidate(ValidationTypes.All);
         return execResult;
     }
@@ -287,7 +287,7 @@ public class CreateOffsetPlanarFaceGroupCmd : AbstractDeviationFaceGroupCmd
     /// Undo reverts the mesh and drops the operation, so the next Execute builds it fresh from the
     /// current selection.
     /// </summary>
-    public override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.CommandExecuted)
+    public override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveBack)
     {
         if (CreateOffsetPlanarRegionCMD is not null)
         {
@@ -296,7 +296,7 @@ public class CreateOffsetPlanarFaceGroupCmd : AbstractDeviationFaceGroupCmd
             CreateOffsetPlanarRegionCMD = null;
         }
 
-        return GeomOperationTypes.IwGeomOpAllComponents;
+        return GeomOperationTypes.All;
     }
     #endregion
 }

@@ -114,10 +114,10 @@ namespace Teltazo.CommandModes
             IwExtent2d uvDomain = surf.NaturalUVDomain;
 
             IwVector3d uvMinPoint = default;
-            surf.EvaluatePoint(uvDomain.Min, ref uvMinPoint);
+            surf.EvaluatePoint(uvDomain.Min, out uvMinPoint);
 
             IwVector3d uvMaxPoint = default;
-            surf.EvaluatePoint(uvDomain.Max, ref uvMaxPoint);
+            surf.EvaluatePoint(uvDomain.Max, out uvMaxPoint);
 
             IwAxis2Placement localPlacement = surf.Position;
 
@@ -125,7 +125,7 @@ namespace Teltazo.CommandModes
             {
                 // The max handle sits at the UV max corner and is aligned with the plane's axes.
                 PlanarRegionMaxGizmo.LocalPlacement = new IwAxis2Placement(uvMaxPoint, localPlacement.XAxis, localPlacement.YAxis);
-                PlanarRegionMaxGizmo.ComponentSuppressionFlags = TransformGizmo.SuppressSubGizmoFlags.ConstructionPlanes;
+                PlanarRegionMaxGizmo.ComponentSuppressionFlags = TransformGizmo.SuppressSubGizmoFlags.SuppressDualXY | TransformGizmo.SuppressSubGizmoFlags.SuppressDualYZ | TransformGizmo.SuppressSubGizmoFlags.SuppressDualZX;
 
             }
             if (PlanarRegionMinGizmo != null)
@@ -133,7 +133,7 @@ namespace Teltazo.CommandModes
                 // The min handle's frame is flipped in X and Y so that its handles point away from
                 // the region.
                 PlanarRegionMinGizmo.LocalPlacement = new IwAxis2Placement(uvMinPoint, -localPlacement.XAxis, -localPlacement.YAxis);
-                PlanarRegionMinGizmo.ComponentSuppressionFlags = TransformGizmo.SuppressSubGizmoFlags.ConstructionPlanes;
+                PlanarRegionMinGizmo.ComponentSuppressionFlags = TransformGizmo.SuppressSubGizmoFlags.SuppressDualXY | TransformGizmo.SuppressSubGizmoFlags.SuppressDualYZ | TransformGizmo.SuppressSubGizmoFlags.SuppressDualZX;
 
             }
         }
@@ -196,14 +196,14 @@ namespace Teltazo.CommandModes
 
                 // Create copy of command parameters
                 SavedCommandValues = CurrentCommand.Copy();
-                SavedCommandValues.IsVisible = false;
+                SavedCommandValues.IsNodeVisible = false;
                 SavedCommandValues.DisableCommandUpdateMethod = true;
             }
             else
             {
                 EditingExistingFaceGroup = false;
 
-                if (SendMeshCommand() == IwStatus.IW_FAILURE)
+                if (SendMeshCommand() == IwStatus.Error)
                 {
                     GlobalCore.UICallback.DisplayError("Unable To Create Offset Planar Group");
                     Global.CommandModeController.PopCommandMode(true, true);
@@ -258,8 +258,8 @@ namespace Teltazo.CommandModes
             #region Adding Face Group
             if (lFaceGroup == null)  // FaceGroup Constructor, we use the Send method which updates and adds the mesh face group to the mesh object, using the earlier coordinates info
             {
-                if (locCommand.Send() == GeomOperationTypes.GEOP_OPERATION_FAILED_DUE_TO_TOLERANCES)
-                    return IwStatus.IW_FAILURE;
+                if (locCommand.Send() == GeomOperationTypes.Error)
+                    return IwStatus.Error;
                 lFaceGroup = locCommand.GetMeshFaceGroup();
                 // Only a newly created group gets the default name. Updates keep the current name.
                 lFaceGroup.Name = "Offset Plane ";
@@ -268,8 +268,8 @@ namespace Teltazo.CommandModes
             else
             {
                 #region Updating Face Group
-                if (locCommand.Send() == GeomOperationTypes.GEOP_OPERATION_FAILED_DUE_TO_TOLERANCES)
-                    return IwStatus.IW_FAILURE;
+                if (locCommand.Send() == GeomOperationTypes.Error)
+                    return IwStatus.Error;
                 #endregion
             }
 
@@ -278,7 +278,7 @@ namespace Teltazo.CommandModes
             // breaking encapsulation
             (locCommand.GetSingleChild<VPGAMeshFaceGroupObject>() as VPGAMeshFaceGroupObject).GuidOfFaceGroup = locCommand.FaceGroupGUID;
 
-            MeshObject.Invalidate(ValidationTypes.MeshNodes);
+            MeshObject.Invalidate(ValidationTypes.MeshGraphics);
             Global.RepaintAllViews(); // visually updates
 
             return IwStatus.IW_SUCCESS;

@@ -18,7 +18,7 @@ public class CreatePlanarFaceGroupCmd : AbstractCreateAnalyticFaceGroupCmd
 {
     #region Command Inputs
 
-    [AngleParam(AngleUnits.IwDegrees, Title = "Axis Snap Angle", Default = 1, Min = 0, Max = 30, Inc = 0.25)]
+    [AngleParam(AngleUnits.Degrees, Title = "Axis Snap Angle", Default = 1, Min = 0, Max = 30, Inc = 0.25)]
     [DialogDefaultable]
     public Angle AxisSnapAngle
     {
@@ -26,14 +26,14 @@ public class CreatePlanarFaceGroupCmd : AbstractCreateAnalyticFaceGroupCmd
         set => SetValue("AxisSnapAngle", value);
     }
 
-    [DistanceParam(DistanceUnits.IwMillimeters, Title = "Max Deviation", Default = 0, ControlFlags = ParameterControlTypes.Disabled)]
+    [DistanceParam(DistanceUnits.Millimeters, Title = "Max Deviation", Default = 0, ControlFlags = ParameterControlTypes.ReadOnly)]
     public override Distance MaxDeviation
     {
         get => GetValue<Distance>("MaxDeviation");
         set => SetValue("MaxDeviation", value);
     }
 
-    [DistanceParam(DistanceUnits.IwMillimeters, Title = "Average Deviation", Default = 0, ControlFlags = ParameterControlTypes.Disabled)]
+    [DistanceParam(DistanceUnits.Millimeters, Title = "Average Deviation", Default = 0, ControlFlags = ParameterControlTypes.ReadOnly)]
     public override Distance AverageDeviation
     {
         get => GetValue<Distance>("AverageDeviation");
@@ -60,7 +60,7 @@ public class CreatePlanarFaceGroupCmd : AbstractCreateAnalyticFaceGroupCmd
         // otherwise the default snap of 1 degree applies.
         if (!MeshObject.LockedDownForReverseEngineering)      //a little confusing but necessary for files migrated across versions
         {
-            AxisSnapAngle = new Angle(AngleUnits.IwDegrees, 0.0);
+            AxisSnapAngle = new Angle(AngleUnits.Degrees, 0.0);
         }
     }
     #endregion
@@ -164,7 +164,7 @@ public class CreatePlanarFaceGroupCmd : AbstractCreateAnalyticFaceGroupCmd
             if (rotAxis.Length() > 1.0e-12)
             {
                 rotAxis.Unitize();
-                var rotate_placement = new IwAxis2Placement(anotherIsNull: false);
+                var rotate_placement = new IwAxis2Placement(false);
                 rotate_placement.RotateAboutAxisDegrees(angle, rotAxis);
                 var new_axis = rotate_placement.TransformVector(axis);
                 new_axis.Unitize();
@@ -203,7 +203,7 @@ public class CreatePlanarFaceGroupCmd : AbstractCreateAnalyticFaceGroupCmd
                 var currentAngle = IwVector3d.UnitZ.CCWAngleBetweenInDegrees(IwVector3d.UnitX, result);
                 var angle = RotationAngle.InDegrees() - currentAngle;
 
-                var rotate_placement = new IwAxis2Placement(anotherIsNull: false);
+                var rotate_placement = new IwAxis2Placement(false);
                 rotate_placement.RotateAboutAxisDegrees(angle, IwVector3d.UnitZ);
                 var new_axis = rotate_placement.TransformVector(axis);
                 new_axis.Unitize();
@@ -261,7 +261,7 @@ public class CreatePlanarFaceGroupCmd : AbstractCreateAnalyticFaceGroupCmd
         }
 
         if (faceGroupFaceIds.Size < 10)
-            return new GeomCommandExecutionResult(GeomOperationTypes.IwGeomOpInvalid);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Error);
 
         if (CreatePlanarRegionCMD is null)
         {
@@ -292,7 +292,7 @@ public class CreatePlanarFaceGroupCmd : AbstractCreateAnalyticFaceGroupCmd
                 // mesh groups created as part of boundary region mesh creation do not have
                 // a defined implicit surface
                 if (plane is null)
-                    return new GeomCommandExecutionResult(GeomOperationTypes.IwGeomOpInvalid);
+                    return new GeomCommandExecutionResult(GeomOperationTypes.Error);
 
                 var placement = plane.Placement;
                 var iwAxis = placement.ZAxis;
@@ -312,12 +312,12 @@ public class CreatePlanarFaceGroupCmd : AbstractCreateAnalyticFaceGroupCmd
             DisablePropertyChangeNotification = false;
         }
 
-        var result = new GeomCommandExecutionResult(GeomOperationTypes.IwGeomOpAllComponents);
+        var result = new GeomCommandExecutionResult(GeomOperationTypes.All);
         MeshObject.Invalidate(ValidationTypes.All);
         return result;
     }
 
-    public override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.CommandExecuted)
+    public override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveBack)
     {
         if (CreatePlanarRegionCMD is not null)
         {
@@ -326,7 +326,7 @@ public class CreatePlanarFaceGroupCmd : AbstractCreateAnalyticFaceGroupCmd
             CreatePlanarRegionCMD = null;
         }
 
-        return GeomOperationTypes.IwGeomOpAllComponents;
+        return GeomOperationTypes.All;
     }
     #endregion
 }

@@ -213,7 +213,7 @@ namespace Teltazo.CommandModes
 				CurrentCommand.PropertyChanged -= OnCommandPropChange;
 				CurrentCommand.PropertyChanged += OnCommandPropChange;
 				SavedCommandValues = CurrentCommand.Copy();
-				SavedCommandValues.IsVisible = false;
+				SavedCommandValues.IsNodeVisible = false;
 				SavedCommandValues.DisableCommandUpdateMethod = true;
 			}
 			else
@@ -221,7 +221,7 @@ namespace Teltazo.CommandModes
 				EditingExistingFaceGroup = false;
 				// New face group: the fit runs before base.BeginMode, and on failure the mode is
 				// popped and BeginMode returns before base setup.
-				if (SendMeshCommand() == IwStatus.IW_ERROR)
+				if (SendMeshCommand() == IwStatus.Error)
 				{
 					GlobalCore.UICallback.DisplayError("Unable To Create Planar Group");
 					Global.CommandModeController.PopCommandMode(true, true);
@@ -253,29 +253,29 @@ namespace Teltazo.CommandModes
 				{
 					// Axis snapping is set to zero unless the mesh is locked for reverse
 					// engineering.
-					createPlanarFaceGroupCmd.AxisSnapAngle = new Angle(AngleUnits.ANGLE_CLECS, 0.0);
+					createPlanarFaceGroupCmd.AxisSnapAngle = new Angle(AngleUnits.Degrees, 0.0);
 				}
 				CurrentCommand.PropertyChanged += OnCommandPropChange;
 			}
 			MeshFaceGroup meshFaceGroup = createPlanarFaceGroupCmd.GetMeshFaceGroup();
 			if (meshFaceGroup == null)
 			{
-				if (createPlanarFaceGroupCmd.Send() == GeomOperationTypes.GEOMOP_FAILURE)
+				if (createPlanarFaceGroupCmd.Send() == GeomOperationTypes.Error)
 				{
-					return IwStatus.IW_ERROR;
+					return IwStatus.Error;
 				}
 				meshFaceGroup = createPlanarFaceGroupCmd.GetMeshFaceGroup();
 				// A newly created face group takes the command's name; an existing group keeps its
 				// own.
 				meshFaceGroup.Name = createPlanarFaceGroupCmd.Name;
 			}
-			else if (createPlanarFaceGroupCmd.Send() == GeomOperationTypes.GEOMOP_FAILURE)
+			else if (createPlanarFaceGroupCmd.Send() == GeomOperationTypes.Error)
 			{
-				return IwStatus.IW_ERROR;
+				return IwStatus.Error;
 			}
 			UpdateVPGAMeshFaceGroup(MeshObject, meshFaceGroup, CurrentCommand);
 			createPlanarFaceGroupCmd.GetSingleChild<VPGAMeshFaceGroupObject>().GuidOfFaceGroup = createPlanarFaceGroupCmd.FaceGroupGUID;
-			MeshObject.Invalidate(ValidationTypes.VALIDATION_LEVEL_ALL);
+			MeshObject.Invalidate(ValidationTypes.All);
 			Global.RepaintAllViews();
 			return IwStatus.IW_SUCCESS;
 		}

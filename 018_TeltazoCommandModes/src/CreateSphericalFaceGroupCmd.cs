@@ -19,7 +19,7 @@ namespace Teltazo.CommandModes
 	{
 		#region Parameter Definitions
 
-		[DistanceParam(DistanceUnits.DU_CURRENT_UNITS, Title = "Sphere Radius", Default = 0.0, Min = 0, Inc = 0.1)]
+		[DistanceParam(DistanceUnits.Relative, Title = "Sphere Radius", Default = 0.0, Min = 0, Inc = 0.1)]
 		public Distance SphereRadius
 		{
 			get { return GetValue<Distance>(nameof(SphereRadius)); }
@@ -31,16 +31,16 @@ namespace Teltazo.CommandModes
 			}
 		}
 
-		[DistanceParam(DistanceUnits.DU_CURRENT_UNITS, Title = "Max Deviation", Default = 0.0,
-				ControlFlags = ParameterControlTypes.IS_READ_ONLY)]
+		[DistanceParam(DistanceUnits.Relative, Title = "Max Deviation", Default = 0.0,
+				ControlFlags = ParameterControlTypes.ReadOnly)]
 		public override Distance MaxDeviation
 		{
 			get { return GetValue<Distance>(nameof(MaxDeviation)); }
 			set { SetValue(nameof(MaxDeviation), value); }
 		}
 
-		[DistanceParam(DistanceUnits.DU_CURRENT_UNITS, Title = "Average Deviation", Default = 0.0,
-				ControlFlags = ParameterControlTypes.IS_READ_ONLY)]
+		[DistanceParam(DistanceUnits.Relative, Title = "Average Deviation", Default = 0.0,
+				ControlFlags = ParameterControlTypes.ReadOnly)]
 		public override Distance AverageDeviation
 		{
 			get { return GetValue<Distance>(nameof(AverageDeviation)); }
@@ -96,7 +96,7 @@ namespace Teltazo.CommandModes
 			{
 				if (disposing)
 				{
-					MeshObject?.Invalidate(ValidationTypes.VT_IS_VALID_WITHIN_PARENT);
+					MeshObject?.Invalidate(ValidationTypes.None);
 					CreateSphericalRegionCMD?.Dispose();
 				}
 
@@ -212,7 +212,7 @@ namespace Teltazo.CommandModes
 
 			if (sels.Size < 10)
 			{
-				return new GeomCommandExecutionResult(GeomOperationTypes.GOT_NONE | GeomOperationTypes.GOT_LOCAL_OBJECT_CHANGED | GeomOperationTypes.GOT_PDM);
+				return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.All | GeomOperationTypes.None);
 			}
 
 
@@ -244,14 +244,14 @@ namespace Teltazo.CommandModes
 				{
 					if (fg.ImplicitSurface is not ImplicitSphere mySphere)
 					{
-						return new GeomCommandExecutionResult(GeomOperationTypes.GOT_NONE | GeomOperationTypes.GOT_LOCAL_OBJECT_CHANGED | GeomOperationTypes.GOT_PDM);
+						return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.All | GeomOperationTypes.None);
 					}
 
 					var axis = mySphere.Axis;
 
 					//draft and rotation only make sense if sphere has a sensical axis - we set OK defaults here.
-					DraftAngle = new Angle(AngleUnits.AU_DEGREE, 90.0);
-					RotationAngle = new Angle(AngleUnits.AU_DEGREE, 0.0);
+					DraftAngle = new Angle(AngleUnits.Degrees, 90.0);
+					RotationAngle = new Angle(AngleUnits.Degrees, 0.0);
 
 
 					SphereRadius = new Distance(mySphere.Radius);
@@ -278,7 +278,7 @@ namespace Teltazo.CommandModes
 			// The GUID is read back from the region command after execution, because that command
 			// can assign it.
 			FaceGroupGUID = CreateSphericalRegionCMD.ResultingFaceGroupGuid;
-			return new GeomCommandExecutionResult(GeomOperationTypes.GOT_NONE);
+			return new GeomCommandExecutionResult(GeomOperationTypes.None);
 		}
 
 		public override GeomOperationTypes UndoInternal(StackChangeType change = default)
@@ -286,7 +286,7 @@ namespace Teltazo.CommandModes
 			// The null check allows undo when execution returned early before the region command
 			// was created.
 			CreateSphericalRegionCMD?.Undo(MeshObject.MeshExec.Mesh);
-			return GeomOperationTypes.GOT_NONE;
+			return GeomOperationTypes.None;
 		}
 	}
 }

@@ -75,14 +75,14 @@ namespace Teltazo.CommandModes
                 // The hidden copy with command updates disabled holds the values from before the
                 // edit.
                 SavedCommandValues = CurrentCommand.Copy();
-                SavedCommandValues.IsVisible = false;
+                SavedCommandValues.IsNodeVisible = false;
                 SavedCommandValues.DisableCommandUpdateMethod = true;
             }
             else
             {
                 EditingExistingFaceGroup = false;
                 // SendMeshCommand creates and subscribes the command when none was passed in.
-                if (SendMeshCommand() == IwStatus.IW_FAIL)
+                if (SendMeshCommand() == IwStatus.Error)
                 {
                     GlobalCore.UICallback.DisplayError("Unable To Create Spherical Group");
                     // The mode is popped and BeginMode returns early, so base.BeginMode is skipped
@@ -225,8 +225,8 @@ namespace Teltazo.CommandModes
 
                 // On a failed send the face group and caches are left as they were, though the
                 // finally block still repaints.
-                if (result == GeomOperationTypes.OPERATION_MODE_FINISH_ERROR)
-                    return IwStatus.IW_FAIL;
+                if (result == GeomOperationTypes.Error)
+                    return IwStatus.Error;
 
                 //Get the mesh face group command results
                 MeshFaceGroup resultSkeletonCurve = cmd.GetMeshFaceGroup();
@@ -234,7 +234,7 @@ namespace Teltazo.CommandModes
                 UpdateVPGAMeshFaceGroup(MeshObject, resultSkeletonCurve, CurrentCommand);
                 // The cached operations, curves and transparency of the mesh are invalidated, so
                 // the views redraw with the new group.
-                MeshObject.Invalidate(ValidationTypes.CACHE_OPERATIONS | ValidationTypes.CACHE_CURVES | ValidationTypes.CACHE_TRANSPARENT);
+                MeshObject.Invalidate(ValidationTypes.AllGraphics | ValidationTypes.AllGraphics | ValidationTypes.Shader);
 
             }
 

@@ -64,7 +64,7 @@ namespace Teltazo.CommandModes
 				{
 					// The mesh is invalidated on dispose so that its validity within the parent is
 					// checked again once this face group command is gone.
-					MeshObject?.Invalidate(ValidationTypes.VT_IS_VALID_WITHIN_PARENT);
+					MeshObject?.Invalidate(ValidationTypes.None);
 				}
 
 				base.Dispose(disposing);
@@ -78,7 +78,7 @@ namespace Teltazo.CommandModes
 			// reports a local change and creates nothing.
 			if (sels.Size < 10)
 			{
-				return new GeomCommandExecutionResult(GeomOperationTypes.GOT_NONE | GeomOperationTypes.GOT_LOCAL_OBJECT_CHANGED | GeomOperationTypes.GOT_PDM);
+				return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.All | GeomOperationTypes.None);
 			}
 
 			//the region command needs these to be zero based
@@ -100,13 +100,13 @@ namespace Teltazo.CommandModes
 			CreateUnknownRegionCMD.ExecuteCommand(MeshObject.MeshExec.Mesh);
 			// The region command can assign the GUID, so it is read back after execution.
 			FaceGroupGUID = CreateUnknownRegionCMD.ResultingFaceGroupGuid;
-			return new GeomCommandExecutionResult(GeomOperationTypes.GOT_NONE);
+			return new GeomCommandExecutionResult(GeomOperationTypes.None);
 		}
 
 		public override GeomOperationTypes UndoInternal(StackChangeType change = default)
 		{
 			CreateUnknownRegionCMD.Undo(MeshObject.MeshExec.Mesh);
-			return GeomOperationTypes.GOT_NONE;
+			return GeomOperationTypes.None;
 		}
 	}
 }

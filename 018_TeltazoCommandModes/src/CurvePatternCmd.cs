@@ -16,6 +16,14 @@ namespace Teltazo.CommandModes;
 [PersistedContract("psiw.commandmodes.curvepatterncmd", 1)]
 public class CurvePatternCmd : PatternCmd
 {
+    public CurvePatternCmd(PartHistoryContainer parent) : base(parent)
+    {
+    }
+
+    public CurvePatternCmd(PartHistoryContainer parent, AbsGeometricObject brepObj) : base(parent, brepObj)
+    {
+    }
+
     /// <summary>
     /// Unlike the rotational command, this list can be null, so it is read with null propagation
     /// and null counts as nothing being left out.
@@ -24,7 +32,7 @@ public class CurvePatternCmd : PatternCmd
     public IwTArray<Int32>? SuppressionIndices;
 
     [field: PersistedField(1)]
-    [ParamAttribute(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.ActionButton)]
+    [ParamAttribute(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.SelectionList0)]
     [DialogDefaultable]
     public bool SelectionList0 { get; set; }
 
@@ -126,13 +134,13 @@ public class CurvePatternCmd : PatternCmd
         AbsGeometricObject? originalBrepObject = OriginalBrepOperand;
         if (originalBrepObject == null)
         {
-            return new GeomCommandExecutionResult(GeomOperationTypes.UnableToCreate | GeomOperationTypes.InvalidData);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.Error);
         }
 
         using IwBrep? originalBrep = AssemblyTransforms.CopyBrep(originalBrepObject, null);
         if (originalBrep == null)
         {
-            return new GeomCommandExecutionResult(GeomOperationTypes.UnableToCreate | GeomOperationTypes.InvalidData);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.Error);
         }
 
         var resultBrep = new IwBrep();
@@ -144,16 +152,16 @@ public class CurvePatternCmd : PatternCmd
             IwSelectionGroup group = ExternalSelection.SelectionGroups.FirstElement;
             // With no curve selection, or a selection that gives no curve, the command returns an
             // update result and creates nothing.
-            if (ExternalSelectionTools.CanGetCurveFromSelectionGroup(this, group, ref curves) == false)
+            if (ExternalSelectionTools.CanGetCurveFromSelectionGroup(this, group, out curves) == false)
             {
-                return new GeomCommandExecutionResult(GeomOperationTypes.Update
-                | GeomOperationTypes.UpdateResult | GeomOperationTypes.UpdateSelf | GeomOperationTypes.UpdateDisplay);
+                return new GeomCommandExecutionResult(GeomOperationTypes.All
+                | GeomOperationTypes.All | GeomOperationTypes.All | GeomOperationTypes.GraphicalChangeOnly);
             }
         }
         else
         {
-            return new GeomCommandExecutionResult(GeomOperationTypes.Update
-            | GeomOperationTypes.UpdateResult | GeomOperationTypes.UpdateSelf | GeomOperationTypes.UpdateDisplay);
+            return new GeomCommandExecutionResult(GeomOperationTypes.All
+            | GeomOperationTypes.All | GeomOperationTypes.All | GeomOperationTypes.GraphicalChangeOnly);
         }
 
         IwExtent3d extents = new();
@@ -164,14 +172,14 @@ public class CurvePatternCmd : PatternCmd
 
         IwVector3d curveStart = new();
         IwVector3d curveEnd = new();
-        curves!.GetEnds(ref curveStart, ref curveEnd);
+        curves!.GetEnds(out curveStart, out curveEnd);
         var startDifference = curveStart.DistanceBetween(originalCenter);
         // The curve is reversed when its end lies closer to the body's centre, so 0 percent always
         // starts at the end nearest the body.
         if (curveEnd.DistanceBetween(originalCenter) < startDifference)
         {
             curves.ReverseParameterization();
-            curves.GetEnds(ref curveStart, ref curveEnd);
+            curves.GetEnds(out curveStart, out curveEnd);
         }
 
 
@@ -196,7 +204,7 @@ public class CurvePatternCmd : PatternCmd
                     IwBrep newBrep = new IwBrep(originalBrep);
                     newBrep.NestTagGuids(UniqueGUID, i);
                     IwVector3d returnedPoint = new();
-                    curves.EvaluatePoint(pointParamsReturned[i], ref returnedPoint);
+                    curves.EvaluatePoint(pointParamsReturned[i], out returnedPoint);
                     // Each copy is shifted by its curve point minus the curve start, so copy 0 at
                     // 0 percent stays in place. This applies even when the body does not lie on
                     // the curve.
@@ -236,8 +244,8 @@ public class CurvePatternCmd : PatternCmd
             resultingPartBrep.SetBrepPreservingMaterials(resultingBrep);
             resultingPartBrep.SetWorldTransformMatrix(AssemblyTransforms.Identity);
 
-            resultingPartBrep.Invalidate(ValidationTypes.WorldTransform);
-            resultingPartBrep.Invalidate(ValidationTypes.LocalTransform);
+            resultingPartBrep.Invalidate(ValidationTypes.Geometry);
+            resultingPartBrep.Invalidate(ValidationTypes.Geometry);
 
             originalBrepObject.IsNodeVisible = false;
 
@@ -248,8 +256,8 @@ public class CurvePatternCmd : PatternCmd
 
             IsNodeVisible = true;
             GlobalCore.UICallback.RefreshObjectViewer();
-            return new GeomCommandExecutionResult(GeomOperationTypes.Update
-            | GeomOperationTypes.UpdateResult | GeomOperationTypes.UpdateSelf | GeomOperationTypes.UpdateDisplay);
+            return new GeomCommandExecutionResult(GeomOperationTypes.All
+            | GeomOperationTypes.All | GeomOperationTypes.All | GeomOperationTypes.GraphicalChangeOnly);
         }
         finally
         {

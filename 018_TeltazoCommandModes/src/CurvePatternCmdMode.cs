@@ -33,7 +33,7 @@ namespace Teltazo.CommandModes
         {
             if (propChangeArg.PropertyName == "PostCreationOperation")
             {
-                if (this.CurvePattern.PostCreationOperation == IwPostCreationOperation.HideOriginal)
+                if (this.CurvePattern.PostCreationOperation == IwPostCreationOperation.NoOperations)
                 {
                     AbstractTopLevelCommand prevBrepOperand =
                         this.CurvePattern.FindPreviousBrepOperandInPart(this.CurvePattern.OwningPart);
@@ -119,7 +119,7 @@ namespace Teltazo.CommandModes
 
             // Recomputes only when the command is invalid, then notifies dependents.
             rotationalPattern.UpdateCommandIfInvalid();
-            this.CurrentCommand.NotifyForward(Notification.Value);
+            this.CurrentCommand.NotifyForward(Notification.InvalidateAll);
             Global.RepaintAllViews();
         }
 

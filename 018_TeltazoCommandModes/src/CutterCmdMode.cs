@@ -281,7 +281,7 @@ namespace Teltazo.CommandModes
         // change is accepted.
         if (PreviewCommand == false)
           BrepCutter.Send();
-        BrepCutter.NotifyForward(Notification.OperationSucceeded);
+        BrepCutter.NotifyForward(Notification.InvalidateAll);
         BrepCutter.AcceptEditing();
         Global.RepaintAllViews();
       }

@@ -16,7 +16,7 @@ namespace Teltazo.CommandModes
 	{
 		#region Command Parameters
 
-		[Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.DontCreateControl)]
+		[Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.NotInUserInterface)]
 		[DialogDefaultable]
 		[field: SolidsSharp.Core.Persistence.PersistedField(1)]
 		public bool SelectionList0 { get; set; } = false;
@@ -142,7 +142,7 @@ namespace Teltazo.CommandModes
 			Global.ClearSelectionHits();
 			Global.LastHitUnderMouse = null;
 			UpdateAllCommandSelectionLists();
-			Invalidate(ValidationTypes.Operand);
+			Invalidate(ValidationTypes.None);
 			UpdateCommandIfInvalid();
 			SetPreview(true);
 			Global.RepaintAllViews();
@@ -180,7 +180,7 @@ namespace Teltazo.CommandModes
 			IwBrep pOriginalBrep = OriginalBrepGeometry;
 			if (pOriginalBrepOperand == null || pOriginalBrep == null)
 			{
-				return new GeomCommandExecutionResult(GeomOperationTypes.CommandExecutionFailed | GeomOperationTypes.ObjectInvalidated);
+				return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.ForceFullUpdate);
 			}
 
 			// The deletion runs on a copy with editing enabled, so the original Brep keeps all its
@@ -219,15 +219,15 @@ namespace Teltazo.CommandModes
 			ResultingPartBrep.CopyBooleanAppearanceFrom(pOriginalBrepOperand);
 			ResultingPartBrep.LocalTransformMatrix = pOriginalBrepOperand.LocalTransformMatrix;
 			ResultingPartBrep.SetBrepPreservingMaterials(pWorkingBrep);
-			return new GeomCommandExecutionResult(GeomOperationTypes.OptionCheckedAlwaysObjectsAreValidated |
-				GeomOperationTypes.OperationNonDestructive |
-				GeomOperationTypes.OperationSuccessful |
-				GeomOperationTypes.ObjectValidated);
+			return new GeomCommandExecutionResult(GeomOperationTypes.None |
+				GeomOperationTypes.None |
+				GeomOperationTypes.None |
+				GeomOperationTypes.None);
 		}
 
 		public override void UpdateCommandIfInvalid()
 		{
-			if (IsValid(ValidationTypes.Operand) == false)
+			if (IsValid(ValidationTypes.None) == false)
 			{
 				if (DisableCommandUpdateMethod)
 					return;
@@ -236,13 +236,13 @@ namespace Teltazo.CommandModes
 				if (ResultingPartBrep.BrepExec != null)
 				{
 					PublicExecuteInternal();
-					ResultingPartBrep.Invalidate(ValidationTypes.FinishedGraph_View_BrepMesh);
-					ResultingPartBrep.Validate(ValidationTypes.Operand);
-					ResultingPartBrep.Invalidate(ValidationTypes.BrepMesh);
-					ResultingPartBrep.IsValid(ValidationTypes.BrepMesh);
+					ResultingPartBrep.Invalidate(ValidationTypes.MeshGraphics);
+					ResultingPartBrep.Validate(ValidationTypes.None);
+					ResultingPartBrep.Invalidate(ValidationTypes.MeshGraphics);
+					ResultingPartBrep.IsValid(ValidationTypes.MeshGraphics);
 					ResultingPartBrep.UpdateGraphicCache();
 				}
-				Validate(ValidationTypes.Operand);
+				Validate(ValidationTypes.None);
 			}
 		}
 		#endregion
@@ -252,7 +252,7 @@ namespace Teltazo.CommandModes
 			IwTArray<Type> testTypes = new IwTArray<Type>();
 			testTypes.Add(typeof(VPGARealBrepObject));
 			subObjectFilterTypes = new IwTArray<IwSubObjectFilterType>();
-			subObjectFilterTypes.Add(IwSubObjectFilterType.Faces);
+			subObjectFilterTypes.Add(IwSubObjectFilterType.Face);
 			return testTypes;
 		}
 	}

@@ -201,7 +201,7 @@ public class DeleteFacesOfBrepCmdMode : AbstractTopLevelCommandMode
          // updating the stack below and selecting the command.
          command.RefreshSelectionPreview();
          command.TurnOnBelowMeInCommandStack();
-         command.NotifyForward(Notification.OperationSucceeded);
+         command.NotifyForward(Notification.InvalidateAll);
          command.UpdateBelowMeInCommandStack();
          Global.OpenContext.ObjectExec.Select(command, SelectAction.ClearSelectionListFirst);
       }

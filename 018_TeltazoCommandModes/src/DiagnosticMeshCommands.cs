@@ -97,7 +97,7 @@ public static class DiagnosticMeshCommands
                 }));
         // All faces are selected so that TransformSelectedMeshCmd moves the whole mesh. The
         // selection is cleared afterwards so it does not stay active.
-        var selection = mesh.MeshExec.CreateSelection(TopologyType.MFace);
+        var selection = mesh.MeshExec.CreateSelection(TopologyType.Face);
         selection.SelectAll();
         mesh.MeshExec.CurrentSelection = selection;
 
@@ -113,10 +113,10 @@ public static class DiagnosticMeshCommands
         foreach (var group in removed)
             group.Dispose();
         mesh.MeshExec.ClearSelection();
-        mesh.Invalidate(ValidationTypes.MachiningGeometry);
-        mesh.Invalidate(ValidationTypes.MachiningGeometry |
-            ValidationTypes.MachiningTopoGeometry |
-            ValidationTypes.PackingGeometry);
+        mesh.Invalidate(ValidationTypes.Geometry);
+        mesh.Invalidate(ValidationTypes.Geometry |
+            ValidationTypes.Geometry |
+            ValidationTypes.Geometry);
         // Complete runs only after the transform, the disposal and the invalidation have all
         // finished. If an exception is thrown earlier, the extension is disposed without being
         // completed. When no recorder is active, composite is null and nothing is recorded.

@@ -166,7 +166,7 @@ namespace Teltazo.CommandModes
 			x = mouseX = mData.X;
 			y = mouseY = mData.Y;
 
-			Global.ActiveViewport.CreateWorldSpaceRay64(x, y, ref rayStart, ref rayDirection);
+			Global.ActiveViewport.CreateWorldSpaceRay64(x, y, out rayStart, out rayDirection);
 
 			// Starts near the largest double so the first in-range sample always wins.
 			double angleDistThreshold = 1.7976931348623158e+307;
@@ -176,7 +176,7 @@ namespace Teltazo.CommandModes
 			{
 				IwVector3d start = starts1[i];
 				IwVector3d end = ends1[i];
-				IwGeometryUtilities.SegmentLineClosestPoint(start, end, rayStart, rayDirection, ref dist, ref low, ref high);
+				IwGeometryUtilities.SegmentLineClosestPoint(start, end, rayStart, rayDirection, out dist, out low, out high);
 				// A sample counts only if the ray passes within a third of its normal line's
 				// length; among those the closest one is kept.
 				if (dist < angleDistThreshold && dist < start.DistanceBetween(end) / 3)
@@ -267,18 +267,18 @@ namespace Teltazo.CommandModes
 
 						double paramAlongEdge = interval.Evaluate(percent);
 						IwVector3d curve3dPoint = default;
-						edge.Curve.EvaluatePoint(paramAlongEdge, ref curve3dPoint);
+						edge.Curve.EvaluatePoint(paramAlongEdge, out curve3dPoint);
 
 						IwVector2d curve2dPoint = default;
 						// The edge point is projected onto each surface to get the parameters
 						// where its normal is evaluated.
-						surface1.DropPoint(curve3dPoint, ref curve2dPoint);
+						surface1.DropPoint(curve3dPoint, out curve2dPoint);
 						IwVector3d normal1 = default;
-						surface1.EvaluateNormal(curve2dPoint, true, true, ref normal1);
+						surface1.EvaluateNormal(curve2dPoint, true, true, out normal1);
 
-						surface2.DropPoint(curve3dPoint, ref curve2dPoint);
+						surface2.DropPoint(curve3dPoint, out curve2dPoint);
 						IwVector3d normal2 = default;
-						surface2.EvaluateNormal(curve2dPoint, true, true, ref normal2);
+						surface2.EvaluateNormal(curve2dPoint, true, true, out normal2);
 
 						// The angle is taken before the normals are unitized and scaled; only the
 						// direction matters for it.

@@ -18,57 +18,57 @@ namespace Teltazo.CommandModes {
     [Serializable]
     public class EditableConstructionPlaneCmd : ConstructionPlaneContainerCmd {
         [field: PersistedField(1)]
-        [Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.HiddenExpertMode)]
+        [Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.NotInUserInterface)]
         [DialogDefaultable]
         public bool SelectionList0 { get; set; } = false;
 
         [DistanceParam(DistanceUnits.Centimeters, Title = "Plane Z Offset", Default = 0.0, Inc = 1.0)]
         [DialogDefaultable]
         public Distance PlaneOffset {
-            get { return GetValue<Distance>(); }
+            get { return GetValue<Distance>("PlaneOffset"); }
             set {
                 // The value is snapped and truncated before storing, so the stored offset may
                 // differ slightly from what was typed. Listeners are notified so the command
                 // re-runs.
-                SetValue(new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits)), notifyListeners: true);
+                SetValue("PlaneOffset", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits)), updateCommand: true);
             }
         }
 
         [AngleParam(AngleUnits.Degrees, Title = "Z Rotation Angle", Default = 0.0, Min = -360.0, Max = 360.0, Inc = 5.0)]
         [DialogDefaultable]
         public Angle ZRotationAngle {
-            get { return GetValue<Angle>(); }
+            get { return GetValue<Angle>("ZRotationAngle"); }
             set {
-                SetValue(value, notifyListeners: true);
+                SetValue("ZRotationAngle", value, updateCommand: true);
             }
         }
 
         [DistanceParam(DistanceUnits.Centimeters, Title = "X Origin Offset", Default = 0.0, Inc = 1.0)]
         [DialogDefaultable]
         public Distance XOffset {
-            get { return GetValue<Distance>(); }
-            set { SetValue(new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits)), notifyListeners: true); }
+            get { return GetValue<Distance>("XOffset"); }
+            set { SetValue("XOffset", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits)), updateCommand: true); }
         }
 
         [DistanceParam(DistanceUnits.Centimeters, Title = "Y Origin Offset", Default = 0.0, Inc = 1.0)]
         [DialogDefaultable]
         public Distance YOffset {
-            get { return GetValue<Distance>(); }
-            set { SetValue(new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits)), notifyListeners: true); }
+            get { return GetValue<Distance>("YOffset"); }
+            set { SetValue("YOffset", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits)), updateCommand: true); }
         }
 
         [AngleParam(AngleUnits.Degrees, Title = "X Rotation Angle", Default = 0.0, Min = -360.0, Max = 360.0, Inc = 5.0)]
         [DialogDefaultable]
         public Angle XRotationAngle {
-            get { return GetValue<Angle>(); }
-            set { SetValue(value, notifyListeners: true); }
+            get { return GetValue<Angle>("XRotationAngle"); }
+            set { SetValue("XRotationAngle", value, updateCommand: true); }
         }
 
         [AngleParam(AngleUnits.Degrees, Title = "Y Rotation Angle", Default = 0.0, Min = -360.0, Max = 360.0, Inc = 5.0)]
         [DialogDefaultable]
         public Angle YRotationAngle {
-            get { return GetValue<Angle>(); }
-            set { SetValue(value, notifyListeners: true); }
+            get { return GetValue<Angle>("YRotationAngle"); }
+            set { SetValue("YRotationAngle", value, updateCommand: true); }
         }
 
 
@@ -89,6 +89,21 @@ namespace Teltazo.CommandModes {
         }
 
 
+
+        public EditableConstructionPlaneCmd(GraphNode parent) : base(parent) {
+        }
+
+        /// <summary>
+        /// Each selected object becomes an input with a selection group of its own, which
+        /// ExecuteInternal matches back to the object by its identifier.
+        /// </summary>
+        public EditableConstructionPlaneCmd(GraphNode parent, IwTArray<AbsGeometricObject> selectedObjects) : base(parent) {
+            ExternalSelection = new ExternalSelectionsList();
+            foreach (AbsGeometricObject selectedObject in selectedObjects) {
+                AddInput(selectedObject);
+                ExternalSelection.SelectionGroups.Add(BrepOperandTools.CreateSelectionGroup(selectedObject));
+            }
+        }
 
         #region IAToolCommand implementation
 
@@ -173,7 +188,7 @@ namespace Teltazo.CommandModes {
             // re-run in UpdateCommandIfInvalid.
             DisableCommandUpdateMethod = false;
 
-            Invalidate(ValidationTypes.DefaultCommand);
+            Invalidate(ValidationTypes.None);
 
             Global.RepaintAllViews();
         }
@@ -195,12 +210,12 @@ namespace Teltazo.CommandModes {
         /// invalidation.
         /// </summary>
         public override void UpdateCommandIfInvalid() {
-            if (!IsValid(ValidationTypes.Correctness)) {
+            if (!IsValid(ValidationTypes.None)) {
                 if (DisableCommandUpdateMethod)
                     return;
 
                 PublicExecuteInternal();
-                Validate(ValidationTypes.Correctness);
+                Validate(ValidationTypes.None);
             }
         }
 
@@ -383,7 +398,7 @@ namespace Teltazo.CommandModes {
                                     // The plane surface's own origin can lie anywhere on its
                                     // infinite plane. Projecting the face centroid onto it centres
                                     // the new frame on the face.
-                                    IwGeometryUtilities.PointProjectToPlane(centroid, placement.Origin, placement.ZAxis, ref projPoint);
+                                    IwGeometryUtilities.PointProjectToPlane(centroid, placement.Origin, placement.ZAxis, out projPoint);
                                     placement.Origin = projPoint;
                                     // For a face whose shell bounds a region other than the
                                     // infinite one, Y is negated while X is kept. The frame's
@@ -527,12 +542,12 @@ namespace Teltazo.CommandModes {
 
                 // The plane and the command are invalidated, and then everything downstream of
                 // both. Dependents therefore re-evaluate against the new frame.
-                plane.Invalidate(ValidationTypes.DefaultCommand);
-                Invalidate(ValidationTypes.SelectionInfoFlags | ValidationTypes.Correctness);
-                InvalidateForward(ValidationTypes.DefaultCommand);
-                plane.InvalidateForward(ValidationTypes.DefaultCommand);
+                plane.Invalidate(ValidationTypes.None);
+                Invalidate(ValidationTypes.SubObjectSelection | ValidationTypes.None);
+                InvalidateForward(ValidationTypes.None);
+                plane.InvalidateForward(ValidationTypes.None);
             }
-            return new GeomCommandExecutionResult(GeomOperationTypes.NONE);
+            return new GeomCommandExecutionResult(GeomOperationTypes.None);
         }
 
 

@@ -188,7 +188,7 @@ namespace Teltazo.CommandModes
                 CurrentTopLevelCommand.DisableCommandUpdateMethod = false;
                 // Updates must be re-enabled before Invalidate and UpdateCommandIfInvalid, or the
                 // rebuild would be skipped while DisableCommandUpdateMethod is still true.
-                CurrentTopLevelCommand.Invalidate(ValidationTypes.GraphRebuild);
+                CurrentTopLevelCommand.Invalidate(ValidationTypes.None);
                 CurrentTopLevelCommand.UpdateCommandIfInvalid();
                 SelectResultObjects();
             }
@@ -207,7 +207,7 @@ namespace Teltazo.CommandModes
             VPGARealBrepObject brepObject = Global.ObjectUnderMouse as VPGARealBrepObject;
             // The hit data is refreshed first so the sub-object lookups match the current cursor
             // position.
-            brepObject.Invalidate(ValidationTypes.Hit_Update);
+            brepObject.Invalidate(ValidationTypes.SubObjectSelection);
             HashSet<IwFace> selectedFaces = brepObject.GetSubObjectsUnderCursor<IwFace>();
             HashSet<IwEdge> selectedEdges = brepObject.GetSubObjectsUnderCursor<IwEdge>();
             HashSet<IwVertex> selectedVertices = brepObject.GetSubObjectsUnderCursor<IwVertex>();
@@ -258,7 +258,7 @@ namespace Teltazo.CommandModes
             }
             if (selectedFaces == null && selectedEdges == null && selectedVertices == null)
             {
-                return IwStatus.IW_INVALID;
+                return IwStatus.Error;
             }
             return IwStatus.IW_SUCCESS;
         }
@@ -270,7 +270,7 @@ namespace Teltazo.CommandModes
         public IwStatus AddToSketchSelection()
         {
             VPGASketchObject obj = Global.ObjectUnderMouse as VPGASketchObject;
-            obj.Invalidate(ValidationTypes.Hit_Update);
+            obj.Invalidate(ValidationTypes.SubObjectSelection);
             HashSet<IwSketchFace> faces = obj.GetSubObjectsUnderCursor<IwSketchFace>();
             HashSet<IwSketchEdge> edges = obj.GetSubObjectsUnderCursor<IwSketchEdge>();
             HashSet<IwSketchVertex> vertices = obj.GetSubObjectsUnderCursor<IwSketchVertex>();
@@ -320,7 +320,7 @@ namespace Teltazo.CommandModes
                 }
                 return IwStatus.IW_SUCCESS;
             }
-            return IwStatus.IW_INVALID;
+            return IwStatus.Error;
         }
 
         public override void MouseUp(object sender, IwMouseData mData)
@@ -376,7 +376,7 @@ namespace Teltazo.CommandModes
                                         // into the operations first, then the command is marked
                                         // for a graph rebuild, then rebuilt, so the rebuild sees
                                         // the new inputs.
-                                        CurrentCommand.Invalidate(ValidationTypes.GraphRebuild);
+                                        CurrentCommand.Invalidate(ValidationTypes.None);
                                         CurrentCommand.UpdateCommandIfInvalid(); 
                                         // Mesh attributes are reset after the rebuild so the part
                                         // is redrawn with its current selection state.
@@ -389,7 +389,7 @@ namespace Teltazo.CommandModes
 //Now you must update the opperations thqt use that collection
                                         CurrentCommand.UpdateAllCommandSelectionLists();
 
-                                        CurrentCommand.Invalidate(ValidationTypes.GraphRebuild);
+                                        CurrentCommand.Invalidate(ValidationTypes.None);
                                         CurrentCommand.UpdateCommandIfInvalid(); 
                                         brepObject.SetAllMeshesAttributes(true);
                                     }
@@ -413,7 +413,7 @@ namespace Teltazo.CommandModes
 //Now you must update the operations that use that collection
                                         CurrentCommand.UpdateAllCommandSelectionLists();
 
-                                        CurrentCommand.Invalidate(ValidationTypes.GraphRebuild);
+                                        CurrentCommand.Invalidate(ValidationTypes.None);
                                         CurrentCommand.UpdateCommandIfInvalid();
                                         sketchObject.SetAllMeshesAttributes(true);
                                     }
@@ -430,7 +430,7 @@ namespace Teltazo.CommandModes
 //Now you must update the operations that use that collection
                                         CurrentCommand.UpdateAllCommandSelectionLists();
 
-                                        CurrentCommand.Invalidate(ValidationTypes.GraphRebuild);
+                                        CurrentCommand.Invalidate(ValidationTypes.None);
                                         CurrentCommand.UpdateCommandIfInvalid();
                                         sketchObject.SetAllMeshesAttributes(true);
                                     }
@@ -471,7 +471,7 @@ namespace Teltazo.CommandModes
             {
                 // The object under the mouse is marked for a hit update so its highlight is
                 // recomputed for the new cursor position.
-                Global.ObjectUnderMouse.Invalidate(ValidationTypes.Hit_Update);
+                Global.ObjectUnderMouse.Invalidate(ValidationTypes.SubObjectSelection);
             }
 
 
@@ -508,7 +508,7 @@ namespace Teltazo.CommandModes
             {
                 if (Global.ObjectUnderMouse != null)
                 {
-                    Global.ObjectUnderMouse.Invalidate(ValidationTypes.Hit_Update);
+                    Global.ObjectUnderMouse.Invalidate(ValidationTypes.SubObjectSelection);
                     GraphNode UnderMouse = Global.ObjectUnderMouse;
                     Global.HitUnderMouse = null;
                     Global.LastHitUnderMouse = null;
@@ -523,11 +523,11 @@ namespace Teltazo.CommandModes
                 Global.HitUnderMouse = Global.GetClosestSelectionHit();
                 if (Global.ObjectUnderMouse != null)
                 {
-                    Global.ObjectUnderMouse.Invalidate(ValidationTypes.Hit_Update);
+                    Global.ObjectUnderMouse.Invalidate(ValidationTypes.SubObjectSelection);
                     if (Global.HitUnderMouse is SelectionHit)
                     {
                         SelectionHit hit = Global.HitUnderMouse.Value;
-                        IwSubObjectFilterType filterType = IwSubObjectFilterType.KEG_SOFILTER_NONE;
+                        IwSubObjectFilterType filterType = IwSubObjectFilterType.None;
                         // The filter stays NONE unless the hit node's exact type is one of the
                         // import types; in that case the hit keeps no sub-object, so nothing
                         // inside that object is highlighted as pickable.
@@ -543,7 +543,7 @@ namespace Teltazo.CommandModes
                                 Global.HitUnderMouse = hit;
                             }
                         }
-                        if (filterType == IwSubObjectFilterType.KEG_SOFILTER_NONE)
+                        if (filterType == IwSubObjectFilterType.None)
                         {
                             hit.hitSubObject = null;
                             Global.HitUnderMouse = hit;

@@ -15,21 +15,21 @@ namespace Teltazo.CommandModes;
 public class ExtractBrepCurvesCmd : VPGATopLevelObjects.AbstractTopLevelBrepCommand
 {
     [Param(
-        Title = "Faces", Default = false, ControlFlags = ParameterControlTypes.FaceListSelection,
+        Title = "Faces", Default = false, ControlFlags = ParameterControlTypes.SelectionList0,
         ToolTip = "Select faces whose boundary, cross-hatch, and silhouette curves should be extracted.")]
     [DialogDefaultable]
     [field: PersistedField(1)]
     public bool SelectionList0 { get; set; }
 
     [Param(
-        Title = "Edges / Whole Breps", Default = false, ControlFlags = ParameterControlTypes.EdgeListSelection,
+        Title = "Edges / Whole Breps", Default = false, ControlFlags = ParameterControlTypes.SelectionList1,
         ToolTip =
             "Select individual Brep edges. A whole Brep selected before starting this command is added here and extracts all of its edges.")]
     [DialogDefaultable]
     [field: PersistedField(2)]
     public bool SelectionList1 { get; set; }
 
-    [Param(Title = "Vertices", Default = false, ControlFlags = ParameterControlTypes.PointListSelection,
+    [Param(Title = "Vertices", Default = false, ControlFlags = ParameterControlTypes.SelectionList2,
         ToolTip = "Select Brep vertices to extract as wire vertices.")]
     [DialogDefaultable]
     [field: PersistedField(3)]
@@ -94,7 +94,7 @@ public class ExtractBrepCurvesCmd : VPGATopLevelObjects.AbstractTopLevelBrepComm
         set { SetValue(nameof(VCurveCount), value, true); }
     }
 
-    [DistanceParam(DistanceUnits.Linear, Title = "Hatch Distance", Default = 5.0, Min = 0.0001, Max = 1000000.0,
+    [DistanceParam(DistanceUnits.Relative, Title = "Hatch Distance", Default = 5.0, Min = 0.0001, Max = 1000000.0,
         Inc = 1.0,
         ToolTip =
             "Approximate model-space distance between the generated U and V curves when Hatch Mode is Distance Hatch.")]
@@ -149,14 +149,14 @@ public class ExtractBrepCurvesCmd : VPGATopLevelObjects.AbstractTopLevelBrepComm
         // With no open context or executive, the filter falls back to whole-Brep selection.
         // Unknown topology types map to shell elements.
         var filter = VPGATopLevelObjects.Global.OpenContext?.ObjectExec?.ActiveSelectionFilter ??
-                     TopologyType.kTopologyBrep;
+                     TopologyType.Object;
         var activeFilter = filter switch
         {
-            TopologyType.kTopologyBrep => IwSubObjectFilterType.kNone,
-            TopologyType.kTopologyFace => IwSubObjectFilterType.kFaceOnly,
-            TopologyType.kTopologyEdge => IwSubObjectFilterType.kEdgeOnly,
-            TopologyType.kTopologyVertex => IwSubObjectFilterType.kVertexOnly,
-            _ => IwSubObjectFilterType.kShellElements,
+            TopologyType.Object => IwSubObjectFilterType.None,
+            TopologyType.Face => IwSubObjectFilterType.Face,
+            TopologyType.Edge => IwSubObjectFilterType.Edge,
+            TopologyType.Vertex => IwSubObjectFilterType.Vertex,
+            _ => IwSubObjectFilterType.TopLevelObject,
         };
 
         subObjectFilterTypes.Add(activeFilter);
@@ -245,7 +245,7 @@ public class ExtractBrepCurvesCmd : VPGATopLevelObjects.AbstractTopLevelBrepComm
     public override void UpdateCommandIfInvalid()
     {
         // Nothing happens if topology is already valid or updates are disabled.
-        if (IsValid(ValidationTypes.kTopology) || DisableCommandUpdateMethod)
+        if (IsValid(ValidationTypes.Geometry) || DisableCommandUpdateMethod)
             return;
 
         // Recomputing and refreshing the result only happens when the result has an executive.
@@ -254,14 +254,14 @@ public class ExtractBrepCurvesCmd : VPGATopLevelObjects.AbstractTopLevelBrepComm
         {
             PublicExecuteInternal();
             ResultingPartBrep.Invalidate(
-                ValidationTypes.kBrepFullInvalid | ValidationTypes.kSecondLayerInvalidation |
-                ValidationTypes.kFirstLayerInvalidation);
-            ResultingPartBrep.Validate(ValidationTypes.kTopology);
-            ResultingPartBrep.Invalidate(ValidationTypes.kFirstLayerInvalidation);
+                ValidationTypes.Geometry | ValidationTypes.None |
+                ValidationTypes.None);
+            ResultingPartBrep.Validate(ValidationTypes.Geometry);
+            ResultingPartBrep.Invalidate(ValidationTypes.None);
             ResultingPartBrep.UpdateGraphicCache();
         }
 
-        Validate(ValidationTypes.kTopology);
+        Validate(ValidationTypes.Geometry);
     }
 
     protected override GeomCommandExecutionResult ExecuteInternal()
@@ -286,8 +286,8 @@ public class ExtractBrepCurvesCmd : VPGATopLevelObjects.AbstractTopLevelBrepComm
         }
 
         return new GeomCommandExecutionResult(
-            GeomOperationTypes.kCommandRequest | GeomOperationTypes.kTransformation |
-            GeomOperationTypes.kTopology | GeomOperationTypes.kGeometry);
+            GeomOperationTypes.None | GeomOperationTypes.Geometry |
+            GeomOperationTypes.Topology | GeomOperationTypes.Geometry);
     }
 
     private void CreateExtractedBrepGeometry(IwBrep destination)
@@ -341,7 +341,7 @@ public class ExtractBrepCurvesCmd : VPGATopLevelObjects.AbstractTopLevelBrepComm
                 // The destination gets its own copy, because the finally block below disposes
                 // every collected curve whether or not this step succeeds.
                 curve.Item1.Copy(out IwCurve copy);
-                destination.CreateWireEdgeFromCurve(copy, copy.NaturalInterval, ref wireEdge);
+                destination.CreateWireEdgeFromCurve(copy, copy.NaturalInterval, out wireEdge);
             }
         }
         finally
@@ -427,7 +427,7 @@ public class ExtractBrepCurvesCmd : VPGATopLevelObjects.AbstractTopLevelBrepComm
         // Individual edge tags in the same group are then ignored.
         foreach (var tag in selectionGroup.SelectionTags)
         {
-            if (tag.SelectionTagType != IwSelectionTagType.wholeBrepSelectionTag)
+            if (tag.SelectionTagType != IwSelectionTagType.EntireObject)
                 continue;
 
             using var edges = brep.GetEdges();
@@ -506,13 +506,13 @@ public class ExtractBrepCurvesCmd : VPGATopLevelObjects.AbstractTopLevelBrepComm
     {
         using var uKnots = new IwTArray<double>();
         using var vKnots = new IwTArray<double>();
-        face.Surface.GetKnots(IwSrfParamType.kS1, uKnots);
-        face.Surface.GetKnots(IwSrfParamType.kS2, vKnots);
+        face.Surface.GetKnots(IwSrfParamType.UDirection, uKnots);
+        face.Surface.GetKnots(IwSrfParamType.VDirection, vKnots);
 
-        using var uParameters = CreateHatchParameters(face, uKnots, IwSrfParamType.kS1, UCurveCount);
-        using var vParameters = CreateHatchParameters(face, vKnots, IwSrfParamType.kS2, VCurveCount);
-        AddTrimmedIsoCurves(face, IwSrfParamType.kS1, uParameters, placement, scale, curves);
-        AddTrimmedIsoCurves(face, IwSrfParamType.kS2, vParameters, placement, scale, curves);
+        using var uParameters = CreateHatchParameters(face, uKnots, IwSrfParamType.UDirection, UCurveCount);
+        using var vParameters = CreateHatchParameters(face, vKnots, IwSrfParamType.VDirection, VCurveCount);
+        AddTrimmedIsoCurves(face, IwSrfParamType.UDirection, uParameters, placement, scale, curves);
+        AddTrimmedIsoCurves(face, IwSrfParamType.VDirection, vParameters, placement, scale, curves);
     }
 
     private IwTArray<double> CreateHatchParameters(IwFace face, IwTArray<double> knots, IwSrfParamType direction,
@@ -520,7 +520,7 @@ public class ExtractBrepCurvesCmd : VPGATopLevelObjects.AbstractTopLevelBrepComm
     {
         var parameters = new IwTArray<double>();
         var domain = face.UVDomain;
-        var interval = direction == IwSrfParamType.kS1
+        var interval = direction == IwSrfParamType.UDirection
             ? new IwExtent1d(domain.Min.x, domain.Max.x)
             : new IwExtent1d(domain.Min.y, domain.Max.y);
         // Negative counts are treated as zero, which adds no curves between knots and no evenly
@@ -548,7 +548,7 @@ public class ExtractBrepCurvesCmd : VPGATopLevelObjects.AbstractTopLevelBrepComm
 
             case ExtractBrepCurvesHatchMode.DistanceHatch:
                 face.Surface.ApproximateUVSizeOnDomain(domain, ref uvSize);
-                var directionSize = direction == IwSrfParamType.kS1 ? uvSize.x : uvSize.y;
+                var directionSize = direction == IwSrfParamType.UDirection ? uvSize.x : uvSize.y;
                 var distance = HatchDistance.InUniversal();
                 // This gives the number of interior curves. Example: a size of 20 with a distance
                 // of 5 gives ceil(4) - 1 = 3 curves, at 1/4, 2/4 and 3/4 of the interval. The

@@ -104,8 +104,8 @@ namespace Teltazo.CommandModes
 			{
 				TopologyType.Face => 0,
 				TopologyType.Edge => 1,
-				TopologyType.Shell => 2,
-				TopologyType.Query => 1,
+				TopologyType.Object => 2,
+				TopologyType.Unknown => 1,
 				_ => -1
 			};
 
@@ -118,7 +118,7 @@ namespace Teltazo.CommandModes
 
 			// Under the Query filter, the solid's own selection is cleared, so the pick is held
 			// only by the external selection group.
-			if (filter == TopologyType.Query)
+			if (filter == TopologyType.Unknown)
 			{
 				brepObject.BrepExec.ClearSelection();
 			}

@@ -15,7 +15,7 @@ namespace Teltazo.CommandModes
 	{
 		#region Command Parameters
 
-		[Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.DontCreateControl)]
+		[Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.NotInUserInterface)]
 		[DialogDefaultable]
 		[field: SolidsSharp.Core.Persistence.PersistedField(1)]
 		public bool SelectionList0 { get; set; } = false;
@@ -82,7 +82,7 @@ namespace Teltazo.CommandModes
 			IwBrep pOriginalBrep = OriginalBrepGeometry;
 			if (pOriginalBrepOperand == null || pOriginalBrep == null)
 			{
-				return new GeomCommandExecutionResult(GeomOperationTypes.CommandExecutionFailed | GeomOperationTypes.ObjectInvalidated);
+				return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.ForceFullUpdate);
 			}
 
 			IwBrep pResultBrep = new IwBrep();
@@ -113,10 +113,10 @@ namespace Teltazo.CommandModes
 			// original.
 			ResultingPartBrep.LocalTransformMatrix = pOriginalBrepOperand.LocalTransformMatrix;
 			ResultingPartBrep.SetBrepPreservingMaterials(pResultBrep);
-			return new GeomCommandExecutionResult(GeomOperationTypes.OptionCheckedAlwaysObjectsAreValidated |
-				GeomOperationTypes.OperationNonDestructive |
-				GeomOperationTypes.OperationSuccessful |
-				GeomOperationTypes.ObjectValidated);
+			return new GeomCommandExecutionResult(GeomOperationTypes.None |
+				GeomOperationTypes.None |
+				GeomOperationTypes.None |
+				GeomOperationTypes.None);
 		}
 
 		/// <summary>
@@ -125,7 +125,7 @@ namespace Teltazo.CommandModes
 		/// </summary>
 		public override void UpdateCommandIfInvalid()
 		{
-			if (IsValid(ValidationTypes.Operand) == false)
+			if (IsValid(ValidationTypes.None) == false)
 			{
 				if (DisableCommandUpdateMethod)
 					return;
@@ -134,13 +134,13 @@ namespace Teltazo.CommandModes
 				if (ResultingPartBrep.BrepExec != null)
 				{
 					PublicExecuteInternal();
-					ResultingPartBrep.Invalidate(ValidationTypes.FinishedGraph_View_BrepMesh);
-					ResultingPartBrep.Validate(ValidationTypes.Operand);
-					ResultingPartBrep.Invalidate(ValidationTypes.BrepMesh);
-					ResultingPartBrep.IsValid(ValidationTypes.BrepMesh);
+					ResultingPartBrep.Invalidate(ValidationTypes.MeshGraphics);
+					ResultingPartBrep.Validate(ValidationTypes.None);
+					ResultingPartBrep.Invalidate(ValidationTypes.MeshGraphics);
+					ResultingPartBrep.IsValid(ValidationTypes.MeshGraphics);
 					ResultingPartBrep.UpdateGraphicCache();
 				}
-				Validate(ValidationTypes.Operand);
+				Validate(ValidationTypes.None);
 			}
 		}
 		#endregion
@@ -152,9 +152,9 @@ namespace Teltazo.CommandModes
 			testTypes.Add(typeof(VPGABrepObject));
 			testTypes.Add(typeof(VPGAReferenceObject));
 			subObjectFilterTypes = new IwTArray<IwSubObjectFilterType>();
-			subObjectFilterTypes.Add(IwSubObjectFilterType.Faces);
-			subObjectFilterTypes.Add(IwSubObjectFilterType.Faces);
-			subObjectFilterTypes.Add(IwSubObjectFilterType.Faces);
+			subObjectFilterTypes.Add(IwSubObjectFilterType.Face);
+			subObjectFilterTypes.Add(IwSubObjectFilterType.Face);
+			subObjectFilterTypes.Add(IwSubObjectFilterType.Face);
 			return testTypes;
 		}
 	}

@@ -85,13 +85,13 @@ namespace Teltazo.CommandModes
 			Global.ClearSelectionHits();
 			Global.HitUnderMouse = null;
 			Global.LastHitUnderMouse = null;
-			if (ExtractCommand.GetActiveExternalSelectionIndex() == 0 && brepOp.Pick(x, y, IwSubObjectFilterType.FilterFaceEntryType))
+			if (ExtractCommand.GetActiveExternalSelectionIndex() == 0 && brepOp.Pick(x, y, IwSubObjectFilterType.Face))
 			{
 				Global.HitUnderMouse = Global.GetClosestSelectionHit();
 				Global.LastHitUnderMouse = Global.HitUnderMouse;
 			}
 
-			brepOp.Invalidate(ValidationTypes.RenderSimple);
+			brepOp.Invalidate(ValidationTypes.Shader);
 
 			Global.RepaintAllViews();
 		}
@@ -132,18 +132,18 @@ namespace Teltazo.CommandModes
 			//select new face
 			foreach (IwFace face in faces)
 			{
-				brepOp.AbsExecutive.SelectSubObject(face, ToggleSelectionOption ? SelectAction.ToggleSelection : SelectAction.Add);
+				brepOp.AbsExecutive.SelectSubObject(face, ToggleSelectionOption ? SelectAction.ToggleSelection : SelectAction.AddToSelectionList);
 			}
 
 			//tell brep operand to grab new selection list
 			ExtractCommand.ExternalSelection.AddOrReplaceGroup(BrepOperandTools.CreateSelectionGroup(brepOp, true));
 			ExtractCommand.UpdateAllCommandSelectionLists();
 
-			ExtractCommand.Invalidate(ValidationTypes.UpdateCommandInfo);
+			ExtractCommand.Invalidate(ValidationTypes.None);
 
 			// We want to repaint at the tool level to refresh the transparency.
 			// The edge highlights would update at the part level automatically, because the data is stored in the graphics part attributes.
-			brepOp.Invalidate(ValidationTypes.RenderSimple);
+			brepOp.Invalidate(ValidationTypes.Shader);
 			Global.RepaintAllViews();
 		}
 
@@ -211,9 +211,9 @@ namespace Teltazo.CommandModes
 
 				//inform the UI
 				theCommand.TurnOnBelowMeInCommandStack();
-				theCommand.NotifyForward(Notification.PropertyChanged);
+				theCommand.NotifyForward(Notification.InvalidateAll);
 				theCommand.UpdateBelowMeInCommandStack();
-				Global.OpenContext.ObjectExec.Select(theCommand, SelectAction.Only);
+				Global.OpenContext.ObjectExec.Select(theCommand, SelectAction.ClearSelectionListFirst);
 			}
 
 			// Restored on every path, undoing the face-only filter set in BeginMode.

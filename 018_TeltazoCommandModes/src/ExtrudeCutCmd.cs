@@ -18,12 +18,12 @@ public class ExtrudeCutCmd : SketchBasedCommands
 {
   public override string BooleanResultOperationName => "Extrude Cut";
 
-  [Param(Title = "Boolean targets", Default = false, ControlFlags = ParameterControlTypes.REFERENCE_SELECTION_LIST)]
+  [Param(Title = "Boolean targets", Default = false, ControlFlags = ParameterControlTypes.None)]
   public bool BooleanTargetsSelectionList { get => false; set { } }
 
   public override IwPostCreationOperation PostCreationOperation { get => IwPostCreationOperation.Cutting; set { } }
 
-  [Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.SELECTION_LIST)]
+  [Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.SelectionList0)]
   [DialogDefaultable]
   [field: PersistedField(1)]
   public bool SelectionList0 { get; set; }
@@ -35,7 +35,7 @@ public class ExtrudeCutCmd : SketchBasedCommands
     get => GetValue<IwExtrudeCutOption>("CuttingOption");
     set => SetValue("CuttingOption", value, true);
   }
-  [DistanceParam(DistanceUnits.DISTANCE_UNITS, TabOrder = 1, Title = "Cut Depth", Default = 10d, Inc = 1d)]
+  [DistanceParam(DistanceUnits.Relative, TabOrder = 1, Title = "Cut Depth", Default = 10d, Inc = 1d)]
   [DialogDefaultable]
   public Distance CutDepth
   {

@@ -27,20 +27,20 @@ namespace Teltazo.CommandModes
 			}
 		}
 
-		[Param(Title = "Boolean targets", Default = false, ControlFlags = ParameterControlTypes.SelectionListValid )]
+		[Param(Title = "Boolean targets", Default = false, ControlFlags = ParameterControlTypes.None )]
 		public bool BooleanTargetsSelectionList { get { return false; } set { } }
 
-		[Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.SelectionListExtrudeInSketchPlane),
+		[Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.SelectionList0),
 		 DialogDefaultable]
 		[field: PersistedField(1)]
 		public bool SelectionList0 { get; set; }
 
-		[Param(Title = "SelectionList1", Default = false, ControlFlags = ParameterControlTypes.SelectionListPlanarFace0),
+		[Param(Title = "SelectionList1", Default = false, ControlFlags = ParameterControlTypes.SelectionList1),
 		 DialogDefaultable]
 		[field: PersistedField(2)]
 		public bool SelectionList1 { get; set; }
 
-		[DistanceParam(DistanceUnits.InchesPreferred, TabOrder = 1, Title = "Distance Up", Default = 10.0, Inc = 1.0),
+		[DistanceParam(DistanceUnits.Inches, TabOrder = 1, Title = "Distance Up", Default = 10.0, Inc = 1.0),
 		 DialogDefaultable]
 		public Distance DistanceUp
 		{
@@ -50,7 +50,7 @@ namespace Teltazo.CommandModes
 			set { SetValue("DistanceUp", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits)), true); }
 		}
 
-		[DistanceParam(DistanceUnits.InchesPreferred, TabOrder = 1, Title = "Offset Up", Default = 0.0, Inc = 1.0),
+		[DistanceParam(DistanceUnits.Inches, TabOrder = 1, Title = "Offset Up", Default = 0.0, Inc = 1.0),
 		 DialogDefaultable]
 		public Distance OffsetUp
 		{
@@ -58,12 +58,12 @@ namespace Teltazo.CommandModes
 			set { SetValue("OffsetUp", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits)), true); }
 		}
 
-		[Param(Title = "SelectionList2", Default = false, ControlFlags = ParameterControlTypes.SelectionListPlanarFace1),
+		[Param(Title = "SelectionList2", Default = false, ControlFlags = ParameterControlTypes.SelectionList2),
 		 DialogDefaultable]
 		[field: PersistedField(3)]
 		public bool SelectionList2 { get; set; }
 
-		[DistanceParam(DistanceUnits.InchesPreferred, TabOrder = 2, Title = "Distance Down", Default = 0.0, Inc = 1.0),
+		[DistanceParam(DistanceUnits.Inches, TabOrder = 2, Title = "Distance Down", Default = 0.0, Inc = 1.0),
 		 DialogDefaultable]
 		public Distance DistanceDown
 		{
@@ -71,7 +71,7 @@ namespace Teltazo.CommandModes
 			set { SetValue("DistanceDown", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits)), true); }
 		}
 
-		[DistanceParam(DistanceUnits.InchesPreferred, TabOrder = 2, Title = "Offset Down", Default = 0.0, Inc = 1.0),
+		[DistanceParam(DistanceUnits.Inches, TabOrder = 2, Title = "Offset Down", Default = 0.0, Inc = 1.0),
 		 DialogDefaultable]
 		public Distance OffsetDown
 		{
@@ -92,7 +92,7 @@ namespace Teltazo.CommandModes
 			}
 		}
 
-		[Param(Title = "Advanced Options", Default = false, ControlFlags = ParameterControlTypes.Tutorial),
+		[Param(Title = "Advanced Options", Default = false, ControlFlags = ParameterControlTypes.NameOfUIGrouping),
 		 DialogDefaultable]
 		public bool AdvancedOptions
 		{
@@ -114,7 +114,7 @@ namespace Teltazo.CommandModes
 			set { SetValue("DraftingAngle", new Angle(AngleUnits.Degrees, IwMath.SnapAndTruncate(value.AngleInUnits)), true); }
 		}
 
-		[DistanceParam(DistanceUnits.InchesPreferred, TabOrder = 4, Title = "Offset", Default = 0.0, Inc = 1.0),
+		[DistanceParam(DistanceUnits.Inches, TabOrder = 4, Title = "Offset", Default = 0.0, Inc = 1.0),
 		 DialogDefaultable]
 		public Distance ExtrudeOffset
 		{

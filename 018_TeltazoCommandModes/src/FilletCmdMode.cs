@@ -174,7 +174,7 @@ namespace Teltazo.CommandModes
             {
                 IwSelectionGroup selGroup = BrepFilletCommand.ExternalSelection.SelectionGroups[BrepFilletCommand.ActiveFilletGroup];
                 BrepOperandTools.RestoreSelection(origBrep, selGroup);
-                BrepFilletCommand.OriginalBrepOperand.Invalidate(ValidationTypes.Geometry | ValidationTypes.Graphic | ValidationTypes.Bounding);
+                BrepFilletCommand.OriginalBrepOperand.Invalidate(ValidationTypes.Geometry | ValidationTypes.Graphic | ValidationTypes.Geometry);
                 Global.RepaintAllViews();
             }
         }
@@ -1621,7 +1621,7 @@ namespace Teltazo.CommandModes
 
                     BrepFilletCommand.TurnOnBelowMeInCommandStack();
 
-                    Global.OpenContext.ObjectExec.Select(BrepFilletCommand.OriginalBrepOperand, SelectAction.Select);
+                    Global.OpenContext.ObjectExec.Select(BrepFilletCommand.OriginalBrepOperand, SelectAction.AddToSelectionList);
                     BrepFilletCommand.Dispose();
                 }
             }
@@ -1771,7 +1771,7 @@ namespace Teltazo.CommandModes
                                     selGroup.Dispose();
                                 }
                                 CurrentCommand.UpdateAllCommandSelectionLists();
-                                CurrentCommand.Invalidate(ValidationTypes.Graphic | ValidationTypes.Geometry | ValidationTypes.Bounding | ValidationTypes.Attribute);
+                                CurrentCommand.Invalidate(ValidationTypes.Graphic | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Attribute);
                                 BrepFilletCommand.ActiveFilletGroup = saveActiveSet;
                                 UpdateFilletDialog();
                             }

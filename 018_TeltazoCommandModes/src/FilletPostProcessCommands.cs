@@ -17,7 +17,7 @@ namespace Teltazo.CommandModes
         {
         }
 
-        [Param(Title = "Filleting Options", Default = false, ControlFlags = ParameterControlTypes.IsHidden)]
+        [Param(Title = "Filleting Options", Default = false, ControlFlags = ParameterControlTypes.NotInUserInterface)]
         [DialogDefaultable]
         public bool FilletOptions 
         { 
@@ -44,11 +44,11 @@ namespace Teltazo.CommandModes
             {
                 // The radius is snapped and truncated in units before it is stored, so reading it
                 // back can differ slightly from the value set.
-                SetValue("FilletRadius", new Distance(value.DistanceInUnits.SnapAndTruncate()));
+                SetValue("FilletRadius", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits)));
             }
         }
 
-        [Param(Title = "Fillet Profile Type:", Default = FilletCrossSectionType.Circular)]
+        [Param(Title = "Fillet Profile Type:", Default = FilletCrossSectionType.CircularArc)]
         [DialogDefaultable]
         public FilletCrossSectionType FilletProfileType
         {
@@ -104,7 +104,7 @@ namespace Teltazo.CommandModes
             }
         }
 
-        [Param(Title = "Fillet Intersection Edges", Default = false, ControlFlags = ParameterControlTypes.IsDisabled)]
+        [Param(Title = "Fillet Intersection Edges", Default = false, ControlFlags = ParameterControlTypes.ReadOnly)]
         [DialogDefaultable]
         public bool FilletIntersectinoEdges
         {
@@ -171,7 +171,7 @@ namespace Teltazo.CommandModes
                     // Faces without a tag attribute land in none of the three sets, so their edges
                     // are never rounded as cap edges and any edge touching them fails the
                     // side-edge test.
-                    IwTagAttribute tagAttribute = face.FindAttribute(IwAObject.IW_AT_tag) as IwTagAttribute;
+                    IwTagAttribute tagAttribute = face.FindAttribute(IwTagAttribute.TagEdgeIdentifier) as IwTagAttribute;
 
                     if (tagAttribute != null)
                     {
@@ -205,7 +205,7 @@ namespace Teltazo.CommandModes
                     filletGroup.CrossSectionType = FilletProfileType;
                     filletGroup.Radii = new IwTArray<double>();
                     filletGroup.Radii.Add(FilletRadius.DistanceInUnits);
-                    filletGroup.SolverType = FilletShapeType.SpanByCorner;
+                    filletGroup.SolverType = FilletShapeType.ConstantRadius;
                     filletGroup.Active = true;
 
                     IwTArray<IwFace> brepFaces = brep.GetFaces();
@@ -216,10 +216,10 @@ namespace Teltazo.CommandModes
                         foreach (IwEdge edge in capFace.GetEdges())
                         {
                             IwVector3d edgeMidPoint = new IwVector3d();
-                            edge.EvaluatePoint(0.5, ref edgeMidPoint);
+                            edge.EvaluatePoint(0.5, out edgeMidPoint);
                             // Each edge is added once from its own unique id at both ends,
                             // forward, with its parameter midpoint as the reference point.
-                            IwFilletInterface.AddEdgeUniqueNew(brep, edge.UniqueId, edge.UniqueId, IwOrientationType.IW_AZ_forward, filletGroups, ref sGrpIndex, 0.0, 1, edgeMidPoint);
+                            IwFilletInterface.AddEdgeUniqueNew(brep, edge.UniqueId, edge.UniqueId, IwOrientationType.Forward, filletGroups, ref sGrpIndex, 0.0, 1, edgeMidPoint);
                         }
                     }
                 }
@@ -234,7 +234,7 @@ namespace Teltazo.CommandModes
                     filletGroup.CrossSectionType = FilletProfileType;
                     filletGroup.Radii = new IwTArray<double>();
                     filletGroup.Radii.Add(FilletRadius.DistanceInUnits);
-                    filletGroup.SolverType = FilletShapeType.SpanByCorner;
+                    filletGroup.SolverType = FilletShapeType.ConstantRadius;
                     filletGroup.Active = true;
 
                     IwTArray<IwFace> brepFaces = brep.GetFaces();
@@ -243,10 +243,10 @@ namespace Teltazo.CommandModes
                         foreach (IwEdge edge in capFace.GetEdges())
                         {
                             IwVector3d edgeMidPoint = new IwVector3d();
-                            edge.EvaluatePoint(0.5, ref edgeMidPoint);
+                            edge.EvaluatePoint(0.5, out edgeMidPoint);
                             // An edge shared by the top cap and a side face belongs to this group
                             // only; side edges are chosen separately below.
-                            IwFilletInterface.AddEdgeUniqueNew(brep, edge.UniqueId, edge.UniqueId, IwOrientationType.IW_AZ_forward, filletGroups, ref sGrpIndex, 0.0, 1, edgeMidPoint);
+                            IwFilletInterface.AddEdgeUniqueNew(brep, edge.UniqueId, edge.UniqueId, IwOrientationType.Forward, filletGroups, ref sGrpIndex, 0.0, 1, edgeMidPoint);
                         }
                     }
                 }
@@ -260,7 +260,7 @@ namespace Teltazo.CommandModes
                     filletGroup.CrossSectionType = FilletProfileType;
                     filletGroup.Radii = new IwTArray<double>();
                     filletGroup.Radii.Add(FilletRadius.DistanceInUnits);
-                    filletGroup.SolverType = FilletShapeType.SpanByCorner;
+                    filletGroup.SolverType = FilletShapeType.ConstantRadius;
                     filletGroup.Active = true;
 
                     IwTArray<IwEdge> edgeIndices = brep.GetEdges();
@@ -285,8 +285,8 @@ namespace Teltazo.CommandModes
                         if (isSideEdge)
                         {
                             IwVector3d edgeMidPoint = new IwVector3d();
-                            edge.EvaluatePoint(0.5, ref edgeMidPoint);
-                            IwFilletInterface.AddEdgeUniqueNew(brep, edge.UniqueId, edge.UniqueId, IwOrientationType.IW_AZ_forward, filletGroups, ref sGrpIndex, 0.0, 1, edgeMidPoint);
+                            edge.EvaluatePoint(0.5, out edgeMidPoint);
+                            IwFilletInterface.AddEdgeUniqueNew(brep, edge.UniqueId, edge.UniqueId, IwOrientationType.Forward, filletGroups, ref sGrpIndex, 0.0, 1, edgeMidPoint);
                         }
                     }
                 }
@@ -309,7 +309,7 @@ namespace Teltazo.CommandModes
                 if ( error != IwStatus.IW_SUCCESS )
                 {
                     IwAssert.Message("Unknown Fillet Error");
-                    return IwStatus.IW_SILH_FATAL;
+                    return IwStatus.Error;
                 }
             }
             return IwStatus.IW_SUCCESS;

@@ -271,9 +271,9 @@ namespace Teltazo.CommandModes
             {
                 // The selection box is recomputed every frame so the drawn box follows the
                 // previewed transform.
-                Global.OpenContext.ObjectExec.ComputeSelectionBox(ref selectionBox);
+                Global.OpenContext.ObjectExec.ComputeSelectionBox(out selectionBox);
                 DrawExtent3d(selectionBox, viewport);
-                string modeNameToDisplay = Global.PlatformSettings.DisplayCommandModeName;
+                var modeNameToDisplay = Global.PlatformSettings.DisplayCommandModeName;
             }
         }
 
@@ -312,7 +312,7 @@ namespace Teltazo.CommandModes
             {
                 m_cmdMode.FitObjects.ScaleCenter = new IwVector3d(0, 0, 0);
                 IwExtent3d selectionBox = new IwExtent3d();
-                Global.OpenContext.ObjectExec.ComputeSelectionBox(ref selectionBox);
+                Global.OpenContext.ObjectExec.ComputeSelectionBox(out selectionBox);
 
                 IwExtent3d renderingWorkArea = Global.OpenContext.BuildVolume;
                 IwVector3d currentMidpoint = selectionBox.Evaluate(0.5, 0.5, 0.0);
@@ -357,7 +357,7 @@ namespace Teltazo.CommandModes
             {
                 m_cmdMode.FitObjects.ScaleCenter = new IwVector3d(0, 0, 0);
                 IwExtent3d selectionBox = new IwExtent3d();
-                Global.OpenContext.ObjectExec.ComputeSelectionBox(ref selectionBox);
+                Global.OpenContext.ObjectExec.ComputeSelectionBox(out selectionBox);
 
                 IwExtent3d renderingWorkArea = Global.OpenContext.BuildVolume;
                 IwVector3d currentMidpoint = selectionBox.Evaluate(0.5, 0.5, 0.0);
@@ -418,7 +418,7 @@ namespace Teltazo.CommandModes
                 m_cmdMode.ExtraScale = 100;
                 m_cmdMode.UpdateMyCommandByForce();
 
-                Global.OpenContext.ObjectExec.ComputeSelectionBox(ref selectionBox);
+                Global.OpenContext.ObjectExec.ComputeSelectionBox(out selectionBox);
                 IwVector3d selectionDiagonalVector = selectionBox.DiagonalVector;
 
                 IwExtent3d buildVolume = Global.OpenContext.BuildVolume;
@@ -442,7 +442,7 @@ namespace Teltazo.CommandModes
                 m_cmdMode.ExtraScale = oldextraScale;
                 m_cmdMode.UpdateMyCommandByForce();
 
-                Global.OpenContext.ObjectExec.ComputeSelectionBox(ref selectionBox);
+                Global.OpenContext.ObjectExec.ComputeSelectionBox(out selectionBox);
                 IwVector3d currentMidpoint = selectionBox.Evaluate(0.5, 0.5, 0.0);
                 IwVector3d buildVolumeMidpoint = buildVolume.Evaluate(0.5, 0.5, 0.0);
                 m_cmdMode.FitObjects.ScaleCenter = buildVolumeMidpoint;
@@ -477,7 +477,7 @@ namespace Teltazo.CommandModes
             if (FitObjects == null)
                 IwAssert.Fails();
             IwExtent3d selectionBox = new IwExtent3d();
-            Global.OpenContext.ObjectExec.ComputeSelectionBox(ref selectionBox);
+            Global.OpenContext.ObjectExec.ComputeSelectionBox(out selectionBox);
             // Saved once here and used by every preview update as the fixed pivot for rotation.
             m_savedCenterOfRotation = selectionBox.Evaluate(0.5, 0.5, 0.5);
             GlobalCore.UICallback.SetPropertyGridObject(this);
@@ -520,7 +520,7 @@ namespace Teltazo.CommandModes
                     FitObjects.RollBack();
                     Global.OpenContext.ObjectExec.ClearSelection();
                     foreach (AbsGeometricObject obj in FitObjects.Inputs)
-                        Global.OpenContext.ObjectExec.Select(obj, SelectAction.SelectInList);
+                        Global.OpenContext.ObjectExec.Select(obj, SelectAction.AddToSelectionList);
                     FitObjects.Dispose();
                 }
             }
@@ -530,7 +530,7 @@ namespace Teltazo.CommandModes
                 {
                     FitObjects.Send();
                 }
-                FitObjects.NotifyForward(Notification.Validated);
+                FitObjects.NotifyForward(Notification.InvalidateAll);
                 FitObjects.AcceptEditing();
                 SetInputObjectsSelection(true);
                 Global.RepaintAllViews();

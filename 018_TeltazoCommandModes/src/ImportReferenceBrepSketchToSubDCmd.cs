@@ -28,7 +28,7 @@ namespace Teltazo.CommandModes
         /// </summary>
         [Param(Title = "SelectionList0",
           Default = false,
-          ControlFlags = ParameterControlTypes.SelectionList)]
+          ControlFlags = ParameterControlTypes.SelectionList0)]
         [field: PersistedField(1)]
         [DialogDefaultable]
         public bool SelectionList0 { get; set; }
@@ -103,7 +103,7 @@ namespace Teltazo.CommandModes
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
             SubDContainerCmd newGraphObjs = Parent.Parent as SubDContainerCmd;
-            newGraphObjs.Invalidate(ValidationTypes.Full);
+            newGraphObjs.Invalidate(ValidationTypes.All);
 
             // The previous list is disposed before it is replaced; the container gets its own
             // copy, not this command's list.
@@ -114,9 +114,9 @@ namespace Teltazo.CommandModes
             newGraphObjs.SubDObject.SubDExec.GeometryModifiedDuringEdit = true;
             newGraphObjs.UpdateCommandIfInvalid();
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.Validated | GeomOperationTypes.UpdateBoundingBoxes |
-              GeomOperationTypes.ComputeCurvature |
-              GeomOperationTypes.ComputeTangency);
+            return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.GraphicalChangeOnly |
+              GeomOperationTypes.None |
+              GeomOperationTypes.None);
         }
 
         /// <summary>

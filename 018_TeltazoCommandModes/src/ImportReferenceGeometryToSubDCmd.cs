@@ -28,7 +28,7 @@ namespace Teltazo.CommandModes
         /// </summary>
         [Param(Title = "SelectionList0",
           Default = false,
-          ControlFlags = ParameterControlTypes.SelectionList)]
+          ControlFlags = ParameterControlTypes.SelectionList0)]
         [field: PersistedField(1)]
         [DialogDefaultable]
         public bool SelectionList0 { get; set; }
@@ -102,7 +102,7 @@ namespace Teltazo.CommandModes
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
             SubDContainerCmd newGraphObjs = Parent.Parent as SubDContainerCmd;
-            newGraphObjs.Invalidate(ValidationTypes.Full);
+            newGraphObjs.Invalidate(ValidationTypes.All);
 
             // Each old list is disposed before its replacement is assigned, so the container never
             // keeps a list that is shared with this command.
@@ -115,9 +115,9 @@ namespace Teltazo.CommandModes
             newGraphObjs.SubDObject.SubDExec.GeometryModifiedDuringEdit = true;
             newGraphObjs.UpdateCommandIfInvalid();
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.Validated | GeomOperationTypes.UpdateBoundingBoxes |
-              GeomOperationTypes.ComputeCurvature |
-              GeomOperationTypes.ComputeTangency);
+            return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.GraphicalChangeOnly |
+              GeomOperationTypes.None |
+              GeomOperationTypes.None);
         }
 
         public override IwTArray<Type> GetObjectTypesToImport(out IwTArray<IwSubObjectFilterType> subObjectFilterTypes)

@@ -55,7 +55,7 @@ namespace Teltazo.CommandModes
             // cone is never refitted.
             if (this.ImplicitCone == null)
             {
-                this.ImplicitCone = mesh.BestFitConeFromFaces(this.Faces, snapAngle: this.SnapAngle);
+                this.ImplicitCone = mesh.BestFitConeFromFaces(this.Faces, axisSnapAngle: this.SnapAngle);
             }
 
             // Looking up the group by its stored GUID first lets a repeated execute reuse the
@@ -75,7 +75,7 @@ namespace Teltazo.CommandModes
             {
                 // An existing group is refitted from its current mesh faces rather than given the
                 // stored cone.
-                fg.UpdateGeometryFromMeshFaces(mesh, snapAngle: this.SnapAngle);
+                fg.UpdateGeometryFromMeshFaces(mesh, axisSnapAngle: this.SnapAngle);
             }
 
             return IwModelerErrorCodes.Success;

@@ -93,7 +93,7 @@ namespace Teltazo.CommandModes
             {
                 // Setting Faces_Visibility marks the face hidden; the unhide operations clear the
                 // same bit.
-                mesh.FaceBitFlags[face - 1] = IwAObject.SetFlagStatic(mesh.FaceBitFlags[face - 1], ListNodeBitFlags.NotVisibleBitFlag);
+                mesh.FaceBitFlags[face - 1] = IwListNode.SetFlagStatic(mesh.FaceBitFlags[face - 1], ListNodeBitFlags.NotVisibleBitFlag);
             }
 
             // The BVH is cleared so the next query rebuilds it from the new visibility.

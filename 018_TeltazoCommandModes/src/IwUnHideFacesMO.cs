@@ -80,7 +80,7 @@ namespace Teltazo.CommandModes
             foreach (int face in m_facesToUnHide)
             {
                 // Clearing Faces_Visibility makes the face shown again; hiding sets this same bit.
-                mesh.FaceBitFlags[face - 1] = IwAObject.ClearFlagStatic(mesh.FaceBitFlags[face - 1], ListNodeBitFlags.NotVisibleBitFlag);
+                mesh.FaceBitFlags[face - 1] = IwListNode.ClearFlagStatic(mesh.FaceBitFlags[face - 1], ListNodeBitFlags.NotVisibleBitFlag);
             }
 
             // The BVH is cleared so the next query rebuilds it from the new visibility.
@@ -166,7 +166,7 @@ namespace Teltazo.CommandModes
             {
                 // Only faces that have the hidden bit set are touched and recorded; faces already
                 // visible stay out of the undo lists.
-                if (IwAObject.TestFlagStatic(mesh.FaceBitFlags[i], ListNodeBitFlags.NotVisibleBitFlag))
+                if (IwListNode.TestFlagStatic(mesh.FaceBitFlags[i], ListNodeBitFlags.NotVisibleBitFlag))
                 {
                     if (!this.UndoDisabled)
                     {
@@ -178,7 +178,7 @@ namespace Teltazo.CommandModes
                         m_visibilityUndo.Add(mesh.FaceBitFlags[i]);
                     }
 
-                    mesh.FaceBitFlags[i] = IwAObject.ClearFlagStatic(mesh.FaceBitFlags[i], ListNodeBitFlags.NotVisibleBitFlag);
+                    mesh.FaceBitFlags[i] = IwListNode.ClearFlagStatic(mesh.FaceBitFlags[i], ListNodeBitFlags.NotVisibleBitFlag);
                 }
             }
 

@@ -17,38 +17,38 @@ namespace Teltazo.CommandModes
 	[PersistedContract("psiw.commandmodes.lastshellrunresults", 1)]
 	public class LastShellRunResults : IwAObject
 	{
-		[PersistedField(FieldNumber: 1)]
+		[PersistedField(1)]
 		private MemoryStream? m_bodyBrepStream;
 
-		[PersistedField(FieldNumber: 2)]
+		[PersistedField(2)]
 		public MemoryStream? m_facesBrepStream;
 
-		[PersistedField(FieldNumber: 3)]
+		[PersistedField(3)]
 		private double m_shellDistance;
 
-		[PersistedField(FieldNumber: 4)]
+		[PersistedField(4)]
 		private double m_clearencePercentage;
 
-		[PersistedField(FieldNumber: 5)]
+		[PersistedField(5)]
 		private double m_quadSizePercentage;
 
-		[PersistedField(FieldNumber: 6)]
+		[PersistedField(6)]
 		private bool m_shellOutward;
 
-		[PersistedField(FieldNumber: 7)]
+		[PersistedField(7)]
 		private bool m_thicken;
 
-		[PersistedField(FieldNumber: 8)]
+		[PersistedField(8)]
 		private bool m_ignoreShellFaces;
 
 		public LastShellRunResults(IwBrep bodyBrep, IwBrep facesBrep, double shellDistance, double clearencePercentage, double quadSizePercentage, bool shellOutward, bool thicken, bool ignoreShellFaces)
 		{
 			// Bodies are stored serialized, so later changes to the source breps do not affect
 			// this snapshot.
-			bodyBrep.WriteToMemoryStream(ref m_bodyBrepStream);
+			bodyBrep.WriteToMemoryStream(out m_bodyBrepStream);
 			m_bodyBrepStream.Position = 0;
 
-			facesBrep.WriteToMemoryStream(ref m_facesBrepStream);
+			facesBrep.WriteToMemoryStream(out m_facesBrepStream);
 			m_facesBrepStream.Position = 0;
 
 			m_shellDistance = shellDistance;

@@ -13,22 +13,30 @@ namespace Teltazo.CommandModes;
 [PersistedContract("psiw.commandmodes.linearpatterncmd", 1)]
 public class LinearPatternCmd : PatternCmd
 {
+   public LinearPatternCmd(PartHistoryContainer parent) : base(parent)
+   {
+   }
+
+   public LinearPatternCmd(PartHistoryContainer parent, AbsGeometricObject brepObj) : base(parent, brepObj)
+   {
+   }
+
    #region Public Members
    #region Type Properties    (C# Properties for the IW Command Type)
    /// <summary>
    /// These hidden flags are persisted and stand in for the two selection lists named in
    /// GetSelectionListNames.
    /// </summary>
-   [Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.Hidden)]
+   [Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.NotInUserInterface)]
    [DialogDefaultable]
    [field: PersistedField(1)]
    public bool SelectionList0 { get; set; }
-   [Param(Title = "SelectionList1", Default = false, ControlFlags = ParameterControlTypes.HiddenSelection)]
+   [Param(Title = "SelectionList1", Default = false, ControlFlags = ParameterControlTypes.NotInUserInterface)]
    [DialogDefaultable]
    [field: PersistedField(2)]
    public bool SelectionList1 { get; set; }
 
-   [DistanceParam(DistanceUnits.Standard, TabOrder = 1, Title = "Distance Axis 1", Default = 10d, Inc = 1d)]
+   [DistanceParam(DistanceUnits.Relative, TabOrder = 1, Title = "Distance Axis 1", Default = 10d, Inc = 1d)]
    [DialogDefaultable]
    public Distance DistanceAxis1
    {
@@ -36,7 +44,7 @@ public class LinearPatternCmd : PatternCmd
       set => SetValue("DistanceAxis1", value, true);
    }
 
-   [DistanceParam(DistanceUnits.Standard, TabOrder = 2, Title = "Distance Axis 2", Default = 10d, Inc = 1d)]
+   [DistanceParam(DistanceUnits.Relative, TabOrder = 2, Title = "Distance Axis 2", Default = 10d, Inc = 1d)]
    [DialogDefaultable]
    public Distance DistanceAxis2
    {
@@ -238,7 +246,7 @@ public class LinearPatternCmd : PatternCmd
       // and the post-operation as failed.
       if (brepOperand == null)
       {
-         return new GeomCommandExecutionResult(GeomOperationTypes.RegenFailure | GeomOperationTypes.PostOpFailure);
+         return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.Error);
       }
 
       using IwBrep unitBrep = AssemblyTransforms.CopyBrep(brepOperand, null);
@@ -247,7 +255,7 @@ public class LinearPatternCmd : PatternCmd
       // is built from it.
       if (unitBrep == null)
       {
-         return new GeomCommandExecutionResult(GeomOperationTypes.RegenFailure | GeomOperationTypes.PostOpFailure);
+         return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.Error);
       }
       IwBrep result = new IwBrep();
       // The result takes the unit body's tolerance so that merging and union work at the same
@@ -260,7 +268,7 @@ public class LinearPatternCmd : PatternCmd
       {
          IwSelectionGroup firstSelectionGroup = ExternalSelection.SelectionGroups.FirstElement;
 
-         if (ExternalSelectionTools.CanGetAxisFromSelectionGoup(this, firstSelectionGroup, ref selectionAxis))
+         if (ExternalSelectionTools.CanGetAxisFromSelectionGoup(this, firstSelectionGroup, out selectionAxis))
          {
             // The first selection supplies both axes, its Z direction for axis 1 and its X
             // direction for axis 2, so a single selected axis still gives a two-axis grid. A
@@ -274,7 +282,7 @@ public class LinearPatternCmd : PatternCmd
       {
          IwSelectionGroup secondSelectionGroup = ExternalSelection2.SelectionGroups.FirstElement;
 
-         if (ExternalSelectionTools.CanGetAxisFromSelectionGoup(this, secondSelectionGroup, ref selectionAxis2))
+         if (ExternalSelectionTools.CanGetAxisFromSelectionGoup(this, secondSelectionGroup, out selectionAxis2))
          {
             Axis2 = selectionAxis2.ZAxis;
          }
@@ -498,7 +506,7 @@ public class LinearPatternCmd : PatternCmd
 
       // The geometry and extents changed, so cached bounds, validity and selection data are
       // invalidated.
-      newResultingPartBrep.Invalidate(ValidationTypes.BbExtents | ValidationTypes.ValidGeometryDuringRegen | ValidationTypes.GeometryTransformOrDown);
+      newResultingPartBrep.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
       newResultingPartBrep.Invalidate(ValidationTypes.SubObjectSelection);
 
       // The source body is hidden so that only the pattern, which already contains a copy at the
@@ -512,7 +520,7 @@ public class LinearPatternCmd : PatternCmd
       IsNodeVisible = true;
       GlobalCore.UICallback.RefreshObjectViewer();
 
-      return new GeomCommandExecutionResult(GeomOperationTypes.RegenSuccess | GeomOperationTypes.BrepPostOpSuccess);
+      return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.None);
    }
    #endregion
    #region Protected and Private Static Methods

@@ -36,7 +36,7 @@ namespace Teltazo.CommandModes
         {
             if (propChangeArg.PropertyName == "PostCreationOperation")
             {
-                if (this.LinearPattern.PostCreationOperation == IwPostCreationOperation.HideOriginal)
+                if (this.LinearPattern.PostCreationOperation == IwPostCreationOperation.NoOperations)
                 {
                     // The previous solid operand is looked up again on each change, because it
                     // depends on the part's current history. When none is found, the visibility
@@ -156,7 +156,7 @@ namespace Teltazo.CommandModes
             // Recomputes only if the command is invalid, then forwards a value notification so
             // dependent objects pick up the change.
             linearPattern.UpdateCommandIfInvalid();
-            this.CurrentCommand.NotifyForward(Notification.Value);
+            this.CurrentCommand.NotifyForward(Notification.InvalidateAll);
             Global.RepaintAllViews();
         }
 

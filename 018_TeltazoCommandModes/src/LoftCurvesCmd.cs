@@ -39,7 +39,7 @@ namespace Teltazo.CommandModes
         }
 
         [DialogDefaultable]
-        [Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.HideControl)]
+        [Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.NotInUserInterface)]
         [field: PersistedField(1)]
         public bool SelectionList0 { get; set; }
 
@@ -53,12 +53,12 @@ namespace Teltazo.CommandModes
         {
             get
             {
-                return GetValue<bool>();
+                return GetValue<bool>("CapEnds");
             }
             set
             {
                 if (CapEnds != value)
-                    SetValue(value);
+                    SetValue("CapEnds", value);
             }
         }
 
@@ -72,11 +72,11 @@ namespace Teltazo.CommandModes
         {
             get
             {
-                return GetValue<int>();
+                return GetValue<int>("Degree");
             }
             set
             {
-                SetValue(value);
+                SetValue("Degree", value);
             }
         }
 

@@ -32,20 +32,20 @@ namespace Teltazo.CommandModes
         [DialogDefaultable]
         public Percent ReductionPercentage
         {
-            get { return GetValue<Percent>(); }
-            set { SetValue(value); }
+            get { return GetValue<Percent>("ReductionPercentage"); }
+            set { SetValue("ReductionPercentage", value); }
         }
 
         [Param(Title = "Preview Command", Default = false)]
         [DialogDefaultable]
         public override bool PreviewCommand
         {
-            get { return GetValue<bool>(); }
+            get { return GetValue<bool>("PreviewCommand"); }
             set
             {
                 if (PreviewCommand != value)
                 {
-                    SetValue(value, true);
+                    SetValue("PreviewCommand", value, true);
                     if (PreviewCommand)
                         PreviewCommandOn();
                     else

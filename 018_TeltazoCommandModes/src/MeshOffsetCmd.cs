@@ -284,7 +284,7 @@ namespace Teltazo.CommandModes
             double clearence = boundingBoxSize * args.ClearencePercentage / 140.0;
 
             //Write out the input File
-            args.m_origMesh.WriteToFile(origMeshFileName, IwFileType.IW_FILE_SMA, true, IwMesh.CurrentVersion);
+            args.m_origMesh.WriteToFile(origMeshFileName, IwFileType.ASCIIFileType, true, IwMesh.CurrentVersion);
 
 
             // Progress steps follow the task ranges set on the progress printer: 2–10 for writing,
@@ -311,7 +311,7 @@ namespace Teltazo.CommandModes
             progressPrinter.SetCurrentTask("Reading Result Mesh File", 90, 100);
 
             //Read in the MeshResult File;
-            IwMesh result = IwMesh.ReadFromFile(resultMeshFileName, IwFileType.IW_FILE_SMA);
+            IwMesh result = IwMesh.ReadFromFile(resultMeshFileName, IwFileType.ASCIIFileType);
             
             args.m_resultMesh = result;
 
@@ -350,13 +350,13 @@ namespace Teltazo.CommandModes
 
             // UI actions stay blocked while the job runs; the flag is cleared only after
             // RunJobWithProgress returns.
-            CommandModeController.UIActionsTurnedOff = true;
+            Global.CommandModeController.UIActionsTurnedOff = true;
             //Generate the background worker and run with progress
             BackgroundWorker bw = new BackgroundWorker();
             bw.DoWork += bw_DoOffsetMesh;
             GlobalCore.UICallback.RunJobWithProgress(bw, args, "Offset Mesh Operation", false);
             
-            CommandModeController.UIActionsTurnedOff = false;
+            Global.CommandModeController.UIActionsTurnedOff = false;
             // This is null if the worker did not reach its last step.
             return args.m_resultMesh;
         }
@@ -372,7 +372,7 @@ namespace Teltazo.CommandModes
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
             //Since this command was previewed don't execute again.
-            if (!IsValid(ValidationTypes.VALIDATE_CUSTOM))
+            if (!IsValid(ValidationTypes.None))
             {
                 // The finally block returns the cursor to default even if the offset throws.
                 try
@@ -398,17 +398,17 @@ namespace Teltazo.CommandModes
                     GlobalCore.UICallback.SetDefaultCursor();
                 }
                 //Validate to Execute
-                Validate(ValidationTypes.VALIDATE_CUSTOM);
+                Validate(ValidationTypes.None);
                 // Marking the command valid stops a later execute from offsetting again; the
                 // graphics are then invalidated so the new mesh is drawn.
-                MeshObject.Invalidate(ValidationTypes.VALIDATE_GRAPHICS);
-                return new GeomCommandExecutionResult(GeomOperationTypes.OP_BOOL_UNION |
-                                                      GeomOperationTypes.OP_GENERATE |
-                                                      GeomOperationTypes.OP_MESH);
+                MeshObject.Invalidate(ValidationTypes.AllGraphics);
+                return new GeomCommandExecutionResult(GeomOperationTypes.Topology |
+                                                      GeomOperationTypes.Topology |
+                                                      GeomOperationTypes.ControlAndSubD);
             }
 
             // The command was already valid, so the offset is not run again.
-            return new GeomCommandExecutionResult(GeomOperationTypes.OP_NONE);
+            return new GeomCommandExecutionResult(GeomOperationTypes.None);
         }
         #endregion
         #endregion

@@ -44,8 +44,8 @@ namespace Teltazo.CommandModes
         [DialogDefaultable]
         public double CentroidSTDDev
         {
-            get { return GetValue<double>(); }
-            set { SetValue(value); }
+            get { return GetValue<double>("CentroidSTDDev"); }
+            set { SetValue("CentroidSTDDev", value); }
         }
 
         /// <summary>
@@ -55,30 +55,30 @@ namespace Teltazo.CommandModes
         [DialogDefaultable]
         public int NumberSubdivisions
         {
-            get { return GetValue<int>(); }
-            set { SetValue(value); }
+            get { return GetValue<int>("NumberSubdivisions"); }
+            set { SetValue("NumberSubdivisions", value); }
         }
 
         [Param(Title = "Normal Area", Default = 1.0, Min = 0.5, Max = 10.0, Inc=0.25, ToolTip = "How large of an area should we use to compute the normals on each point.")]
         [DialogDefaultable]
         public double NormalSTDDev
         {
-            get { return GetValue<double>(); }
-            set { SetValue(value); }
+            get { return GetValue<double>("NormalSTDDev"); }
+            set { SetValue("NormalSTDDev", value); }
         }
 
         [Param(Title = "Preview Command", Default = false)]
         [DialogDefaultable]
         public override bool PreviewCommand
         {
-            get { return GetValue<bool>(); }
+            get { return GetValue<bool>("PreviewCommand"); }
             set
             {
                 // Only a real change toggles preview, so setting the same value twice never turns
                 // preview on or off a second time.
                 if (PreviewCommand != value)
                 {
-                    SetValue(value, true);
+                    SetValue("PreviewCommand", value, true);
                     if (PreviewCommand)
                         PreviewCommandOn();
                     else
@@ -155,7 +155,7 @@ namespace Teltazo.CommandModes
             if (File.Exists(resultMeshFile))
                 File.Delete(resultMeshFile);
 
-            args.m_origMesh.WriteToFile(origMeshFile, IwFileType.Binary);
+            args.m_origMesh.WriteToFile(origMeshFile, IwFileType.BinaryFileType);
             bw.ReportProgress(10, "Writing Original Mesh File");
 
             progress.SetCurrentTask("Smoothing Mesh", 10, 90);
@@ -166,7 +166,7 @@ namespace Teltazo.CommandModes
             bw.ReportProgress(90, "Smoothing Mesh");
 
             progress.SetCurrentTask("Reading Result Mesh File", 90, 100);
-            IwMesh resultMesh = IwMesh.ReadFromFile(resultMeshFile, IwFileType.Binary);
+            IwMesh resultMesh = IwMesh.ReadFromFile(resultMeshFile, IwFileType.BinaryFileType);
             args.m_resultMesh = resultMesh;
             bw.ReportProgress(100, "Reading Result Mesh File");
 
@@ -192,11 +192,11 @@ namespace Teltazo.CommandModes
 
             // UI actions stay off for the whole job; RunJobWithProgress is expected to block until
             // the worker finishes, or the result read below would be early.
-            CommandModeController.UIActionsTurnedOff = true;
+            Global.CommandModeController.UIActionsTurnedOff = true;
             BackgroundWorker bw = new BackgroundWorker();
             bw.DoWork += new DoWorkEventHandler(bw_DoSmoothMesh);
             GlobalCore.UICallback.RunJobWithProgress(bw, args, "Smooth Mesh Operation", false);
-            CommandModeController.UIActionsTurnedOff = false;
+            Global.CommandModeController.UIActionsTurnedOff = false;
 
             return args.m_resultMesh;
         }
@@ -207,7 +207,7 @@ namespace Teltazo.CommandModes
         /// </summary>
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
-            if (!IsValid(ValidationTypes.Mesh))
+            if (!IsValid(ValidationTypes.MeshGraphics))
             {
 
                 try
@@ -231,9 +231,9 @@ namespace Teltazo.CommandModes
 
                 // The mesh is marked valid even when smoothing failed, so a failed run is not
                 // retried until something invalidates it again.
-                Validate(ValidationTypes.Mesh);
-                MeshObject.Invalidate(ValidationTypes.Graphics);
-                return new GeomCommandExecutionResult(GeomOperationTypes.CreatingNew | GeomOperationTypes.ChangingTopology);
+                Validate(ValidationTypes.MeshGraphics);
+                MeshObject.Invalidate(ValidationTypes.AllGraphics);
+                return new GeomCommandExecutionResult(GeomOperationTypes.Topology | GeomOperationTypes.Topology);
             }
             else
                 return new GeomCommandExecutionResult(GeomOperationTypes.None);
@@ -265,20 +265,20 @@ namespace Teltazo.CommandModes
         [DialogDefaultable]
         public Percent EdgeLengthPercentage
         {
-            get { return GetValue<Percent>(); }
-            set { SetValue(value); }
+            get { return GetValue<Percent>("EdgeLengthPercentage"); }
+            set { SetValue("EdgeLengthPercentage", value); }
         }
 
         [Param(Title = "Preview Command", Default = false)]
         [DialogDefaultable]
         public override bool PreviewCommand
         {
-            get { return GetValue<bool>(); }
+            get { return GetValue<bool>("PreviewCommand"); }
             set
             {
                 if (PreviewCommand != value)
                 {
-                    SetValue(value, true);
+                    SetValue("PreviewCommand", value, true);
                     if (PreviewCommand)
                         PreviewCommandOn();
                     else
@@ -384,11 +384,11 @@ namespace Teltazo.CommandModes
             args.m_origMesh = origMesh.Mesh;
             args.m_resultMesh = null;
 
-            CommandModeController.UIActionsTurnedOff = true;
+            Global.CommandModeController.UIActionsTurnedOff = true;
             BackgroundWorker bw = new BackgroundWorker();
             bw.DoWork += new DoWorkEventHandler(bw_DoRetriangulateMesh);
             GlobalCore.UICallback.RunJobWithProgress(bw, args, "Smooth Mesh Operation", false);
-            CommandModeController.UIActionsTurnedOff = false;
+            Global.CommandModeController.UIActionsTurnedOff = false;
 
             return args.m_resultMesh;
 
@@ -398,7 +398,7 @@ namespace Teltazo.CommandModes
         {
             // Runs only while the mesh is invalid and validates it afterwards, whether or not a
             // result came back.
-            if (!IsValid(ValidationTypes.Mesh))
+            if (!IsValid(ValidationTypes.MeshGraphics))
             {
                 try
                 {
@@ -417,9 +417,9 @@ namespace Teltazo.CommandModes
                     GlobalCore.UICallback.SetDefaultCursor();
                 }
 
-                Validate(ValidationTypes.Mesh);
-                MeshObject.Invalidate(ValidationTypes.Graphics);
-                return new GeomCommandExecutionResult(GeomOperationTypes.CreatingNew | GeomOperationTypes.ChangingTopology);
+                Validate(ValidationTypes.MeshGraphics);
+                MeshObject.Invalidate(ValidationTypes.AllGraphics);
+                return new GeomCommandExecutionResult(GeomOperationTypes.Topology | GeomOperationTypes.Topology);
             }
             else
                 return new GeomCommandExecutionResult(GeomOperationTypes.None);

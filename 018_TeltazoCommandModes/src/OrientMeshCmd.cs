@@ -54,11 +54,11 @@ public class OrientMeshCmd : AbstractTopLevelCommand
 
     #region Command Parameters
 
-    [Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.ShowActiveSelectionArrow)]
+    [Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.SelectionList0)]
     [DialogDefaultable]
     public bool SelectionList0 { get; set; }
 
-    [Param(Title = "SelectionList1", Default = false, ControlFlags = ParameterControlTypes.ShowActiveSelectionArrow2)]
+    [Param(Title = "SelectionList1", Default = false, ControlFlags = ParameterControlTypes.SelectionList1)]
     [DialogDefaultable]
     public bool SelectionList1 { get; set; }
 
@@ -70,7 +70,7 @@ public class OrientMeshCmd : AbstractTopLevelCommand
         set => SetValue(nameof(PrimaryOrientationDirection), value);
     }
 
-    [Param(Title = "SelectionList2", Default = false, ControlFlags = ParameterControlTypes.ShowActiveSelectionArrow3)]
+    [Param(Title = "SelectionList2", Default = false, ControlFlags = ParameterControlTypes.SelectionList2)]
     [DialogDefaultable]
     public bool SelectionList2 { get; set; }
 
@@ -119,7 +119,7 @@ public class OrientMeshCmd : AbstractTopLevelCommand
             typeof(VPGAMeshFaceGroupObject)
         ];
 
-        subObjectFilterTypes = [IwSubObjectFilterType.FaceGroup];
+        subObjectFilterTypes = [IwSubObjectFilterType.MeshRegionFaces];
         return objectTypes;
     }
 
@@ -154,8 +154,8 @@ public class OrientMeshCmd : AbstractTopLevelCommand
         }
         // Invalidation does not necessarily cascade to the parents, so the mesh itself is
         // invalidated here.
-        MeshObject?.Invalidate(ValidationTypes.ComputationRequiredFlag); //setting invalid doesn;t cascade up, necessarily, to parents
-        return new GeomCommandExecutionResult(GeomOperationTypes.DidTopoAndOrGraphicalChanges);
+        MeshObject?.Invalidate(ValidationTypes.None); //setting invalid doesn;t cascade up, necessarily, to parents
+        return new GeomCommandExecutionResult(GeomOperationTypes.All);
     }
 
     public override IwTArray<string> GetSelectionListNames()

@@ -163,12 +163,12 @@ public class OrientMeshCmdMode : ExternalSelectionCmdMode
         // The gizmo only displays the frame. Translation and free rotation are suppressed, and
         // editing is turned off in CreateGizmos.
         OriginOrientationGizmo.LocalPlacement = placementForGizmo;
-        OriginOrientationGizmo.ComponentSuppressionFlags = TransformGizmo.SuppressSubGizmoFlags.TranslationXy
-                                                       | TransformGizmo.SuppressSubGizmoFlags.TranslationXz
-                                                       | TransformGizmo.SuppressSubGizmoFlags.TranslationYz
-                                                       | TransformGizmo.SuppressSubGizmoFlags.TranslationXyz
-                                                       | TransformGizmo.SuppressSubGizmoFlags.TranslationZ
-                                                       | TransformGizmo.SuppressSubGizmoFlags.RotationXyz;
+        OriginOrientationGizmo.ComponentSuppressionFlags = TransformGizmo.SuppressSubGizmoFlags.SuppressDualXY
+                                                       | TransformGizmo.SuppressSubGizmoFlags.SuppressDualZX
+                                                       | TransformGizmo.SuppressSubGizmoFlags.SuppressDualYZ
+                                                       | TransformGizmo.SuppressSubGizmoFlags.SuppressTransX | TransformGizmo.SuppressSubGizmoFlags.SuppressTransY | TransformGizmo.SuppressSubGizmoFlags.SuppressTransZ
+                                                       | TransformGizmo.SuppressSubGizmoFlags.SuppressTransZ
+                                                       | TransformGizmo.SuppressSubGizmoFlags.SuppressIsoRotX | TransformGizmo.SuppressSubGizmoFlags.SuppressIsoRotY | TransformGizmo.SuppressSubGizmoFlags.SuppressIsoRotZ;
     }
     /// <summary>
     /// Turns the active selection into an origin point. Vertices take priority, then edge
@@ -275,7 +275,7 @@ public class OrientMeshCmdMode : ExternalSelectionCmdMode
             {
                 // Parameter 0.5 is taken as the edge midpoint. The origin is the average of those
                 // midpoints.
-                edge.Item1.EvaluatePoint(0.5, ref ignore);
+                edge.Item1.EvaluatePoint(0.5, out ignore);
                 centerPoint += ignore;
             }
 
@@ -289,12 +289,12 @@ public class OrientMeshCmdMode : ExternalSelectionCmdMode
             IwEdge edge1 = allEdges.FirstElement.Item1;
             IwFace face1 = allFaces.FirstElement.Item1;
             IwVector3d edgeStart = IwVector3d.Zero, edgeEnd = IwVector3d.Zero;
-            edge1.Curve.GetEnds(ref edgeStart, ref edgeEnd);
+            edge1.Curve.GetEnds(out edgeStart, out edgeEnd);
             IwVector3d line1Pt0 = IwVector3d.Zero, line1Pt1 = IwVector3d.Zero;
 
             // A curve is treated as a line either by its type or by the IsLine test within the
             // edge tolerance. Curved edges fall through and give no point.
-            if (edge1.Curve is IwLine || edge1.Curve.IsLine(10, edge1.Tolerance, ref line1Pt0, ref line1Pt1))
+            if (edge1.Curve is IwLine || edge1.Curve.IsLine(10, edge1.Tolerance, out line1Pt0, out line1Pt1))
             {
                 // The direction keeps its length, so intParam is measured in edge-length units
                 // from edgeStart: 0 is the start and 1 is the end.
@@ -346,7 +346,7 @@ public class OrientMeshCmdMode : ExternalSelectionCmdMode
                 IwVector3d plane3Pt = planeSurface3.Position.Origin;
                 IwVector3d plane3Normal = planeSurface3.Position.ZAxis;
                 IwVector3d intPt = IwVector3d.Zero;
-                if (IwGeometryUtilities.IntersectThreePlanes(plane1Pt, plane1Normal, plane2Pt, plane2Normal, plane3Pt, plane3Normal, ref intPt))
+                if (IwGeometryUtilities.IntersectThreePlanes(plane1Pt, plane1Normal, plane2Pt, plane2Normal, plane3Pt, plane3Normal, out intPt))
                 {
                     // The box is enlarged relative to its size before the test, so a corner
                     // slightly outside the mesh is still accepted. A point far away, where nearly
@@ -464,10 +464,10 @@ public class OrientMeshCmdMode : ExternalSelectionCmdMode
         {
             IwEdge edge1 = allEdges.FirstElement.Item1;
             IwVector3d edgeStart = IwVector3d.Zero, edgeEnd = IwVector3d.Zero;
-            edge1.Curve.GetEnds(ref edgeStart, ref edgeEnd);
+            edge1.Curve.GetEnds(out edgeStart, out edgeEnd);
             IwVector3d line1Pt0 = IwVector3d.Zero, line1Pt1 = IwVector3d.Zero;
 
-            if (edge1.Curve is IwLine || edge1.Curve.IsLine(10, edge1.Tolerance, ref line1Pt0, ref line1Pt1))
+            if (edge1.Curve is IwLine || edge1.Curve.IsLine(10, edge1.Tolerance, out line1Pt0, out line1Pt1))
             {
                 IwVector3d line1Dir = edgeEnd - edgeStart;
                 line1Dir.Unitize();
@@ -542,11 +542,11 @@ public class OrientMeshCmdMode : ExternalSelectionCmdMode
             // perpendicular axes itself, so the twist about the primary axis is arbitrary.
             if (secondaryDirection.Length() < 1e-12)
             {
-                primaryDirection.MakeUnitOrthoVectors(null, ref zTest, ref xTest, ref yTest);
+                primaryDirection.MakeUnitOrthoVectors(null, out zTest, out xTest, out yTest);
             }
             else
             {
-                primaryDirection.MakeUnitOrthoVectors(secondaryDirection, ref zTest, ref xTest, ref yTest);
+                primaryDirection.MakeUnitOrthoVectors(secondaryDirection, out zTest, out xTest, out yTest);
             }
 
             IwAxis2Placement placement = placementForGizmo;
@@ -582,7 +582,7 @@ public class OrientMeshCmdMode : ExternalSelectionCmdMode
             // The secondary direction is projected into the plane normal to the new Z axis, so
             // only its in-plane part sets the twist about the primary axis. If it is parallel to
             // that axis, the projection is zero.
-            IwGeometryUtilities.VectorProjectToPlane(secondaryDirection, placement.ZAxis, ref secondaryDirectionProjected);
+            IwGeometryUtilities.VectorProjectToPlane(secondaryDirection, placement.ZAxis, out secondaryDirectionProjected);
 
             if (secondaryDirection.Length() > 1e-12)
             {
@@ -773,7 +773,7 @@ public class OrientMeshCmdMode : ExternalSelectionCmdMode
 
         if (Global.ObjectUnderMouse != null)
         {
-            Global.ObjectUnderMouse.Invalidate(ValidationTypes.SubObjSel);
+            Global.ObjectUnderMouse.Invalidate(ValidationTypes.SubObjectSelection);
         }
 
         Global.ClearSelectionHits();
@@ -805,7 +805,7 @@ public class OrientMeshCmdMode : ExternalSelectionCmdMode
 
         if (Global.ObjectUnderMouse != null)
         {
-            Global.ObjectUnderMouse.Invalidate(ValidationTypes.SubObjSel);
+            Global.ObjectUnderMouse.Invalidate(ValidationTypes.SubObjectSelection);
             Global.HitUnderMouse = null;
             Global.LastHitUnderMouse = null;
             updated = true;
@@ -822,13 +822,13 @@ public class OrientMeshCmdMode : ExternalSelectionCmdMode
 
             if (Global.ObjectUnderMouse != null)
             {
-                Global.ObjectUnderMouse.Invalidate(ValidationTypes.SubObjSel);
+                Global.ObjectUnderMouse.Invalidate(ValidationTypes.SubObjectSelection);
                 if (Global.HitUnderMouse.HasValue)
                 {
                     SelectionHit sHit = (SelectionHit)Global.HitUnderMouse;
 
                     // Filter out hits that we don't want
-                    IwSubObjectFilterType subObjFilter = IwSubObjectFilterType.NoFilter;
+                    IwSubObjectFilterType subObjFilter = IwSubObjectFilterType.None;
 
                     // The hit keeps its sub-object only when its node type is importable.
                     // Otherwise hitSubObject is cleared, so only the whole object is highlighted.
@@ -842,7 +842,7 @@ public class OrientMeshCmdMode : ExternalSelectionCmdMode
                         }
                     }
 
-                    if (subObjFilter == IwSubObjectFilterType.NoFilter)
+                    if (subObjFilter == IwSubObjectFilterType.None)
                     {
                         sHit.hitSubObject = null;
                         Global.HitUnderMouse = sHit;

@@ -77,9 +77,9 @@ namespace Teltazo.CommandModes
             }
             base.Dispose(disposing);
         }
-        protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.Normal)
+        protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveBack)
         {
-            return GeomOperationTypes.AddedCurve | GeomOperationTypes.AddedEdge | GeomOperationTypes.AddedFace;
+            return GeomOperationTypes.Topology | GeomOperationTypes.Topology | GeomOperationTypes.Topology;
         }
 
         protected override GeomCommandExecutionResult ExecuteInternal()
@@ -152,7 +152,7 @@ namespace Teltazo.CommandModes
             // adjacency of the shared points.
             ClassifyPointsAndSegments(allTransientPoints, curveSegs);
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.AddedCurve | GeomOperationTypes.AddedEdge | GeomOperationTypes.AddedFace);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Topology | GeomOperationTypes.Topology | GeomOperationTypes.Topology);
         }
 
         protected void ClassifyPointsAndSegments(IwTArray<IwTransientPoint> allTransientPoints, IwTArray<IwCurveSegment> curveSegs)
@@ -303,7 +303,7 @@ namespace Teltazo.CommandModes
                 var param = parameters[j];
 
                 IwVector3d evaluatedPoint = new IwVector3d();
-                curve.EvaluatePoint(param, ref evaluatedPoint);
+                curve.EvaluatePoint(param, out evaluatedPoint);
                 IwTransientPoint tp;
                 CreatePolyVertAndTransientPt(evaluatedPoint, out tp, allTransientPoints, distForCurves);
                 tempPointArray.Add(tp);
@@ -344,9 +344,9 @@ namespace Teltazo.CommandModes
             IwTArray<double> parameters = new IwTArray<double>();
 
             IwVector3d pt1 = new IwVector3d();
-            bspline.EvaluatePoint(0.0, ref pt1);
+            bspline.EvaluatePoint(0.0, out pt1);
             IwVector3d pt2 = new IwVector3d();
-            bspline.EvaluatePoint(1.0, ref pt2);
+            bspline.EvaluatePoint(1.0, out pt2);
 
             cntrlPts.Add(pt1);
             cntrlPts.Add(pt2);
@@ -373,7 +373,7 @@ namespace Teltazo.CommandModes
                 var paramOfTheCurve = extentParamArray.LastElement;
                 extentParamArray.RemoveLast();
                 var mid = (paramOfTheCurve.Max + paramOfTheCurve.Min) / 2;
-                bspline.EvaluatePoint(mid, ref evalPoint);
+                bspline.EvaluatePoint(mid, out evalPoint);
                 ModifiedInsertionSort(evalPoint, mid, ref cntrlPts, ref parameters);
 
                 var left = new IwExtent1d(paramOfTheCurve.Min, mid);

@@ -155,7 +155,7 @@ namespace Teltazo.CommandModes {
                     // the command tree.  We read ResultingPartBrep but no longer touch its visibility here.
                     this.BrepCommand.RollBack();
 
-                    Global.OpenContext.ObjectExec.Select(this.BrepCommand.OriginalBrepOperand);
+                    Global.OpenContext.ObjectExec.Select(this.BrepCommand.OriginalBrepOperand, SelectAction.ClearSelectionListFirst);
 
                     this.BrepCommand.Dispose();
                 }
@@ -169,30 +169,30 @@ namespace Teltazo.CommandModes {
                 if (!this.BrepCommand.PreviewCommand)
                 {
                     this.BrepCommand.Invalidate(
-                        ValidationTypes.ExecuteDownstream |
-                        ValidationTypes.TransformFacesAndEdges |
-                        ValidationTypes.ValidateExecution);
+                        ValidationTypes.None |
+                        ValidationTypes.Geometry |
+                        ValidationTypes.None);
 
                     this.BrepCommand.PublicExecuteInternal();
                     this.BrepCommand.SetPreview(true);
 
                     this.BrepCommand.Invalidate(
-                        ValidationTypes.EvaluateSketch |
-                        ValidationTypes.EvaluateOperation |
-                        ValidationTypes.EvaluateOperation);
+                        ValidationTypes.SketchConstraints |
+                        ValidationTypes.None |
+                        ValidationTypes.None);
 
                     this.BrepCommand.ResultingPartBrep.Invalidate(
-                        ValidationTypes.EvaluateSketch |
-                        ValidationTypes.EvaluateOperation |
-                        ValidationTypes.EvaluateOperation);
+                        ValidationTypes.SketchConstraints |
+                        ValidationTypes.None |
+                        ValidationTypes.None);
 
                     this.BrepCommand.ResultingPartBrep.Invalidate(
-                     ValidationTypes.EvaluateOperation );
+                     ValidationTypes.None );
 
                     this.BrepCommand.ResultingPartBrep.InvalidateForward(
-                        ValidationTypes.ExecuteDownstream |
-                        ValidationTypes.TransformFacesAndEdges |
-                        ValidationTypes.ValidateExecution);
+                        ValidationTypes.None |
+                        ValidationTypes.Geometry |
+                        ValidationTypes.None);
                 }
 
                 VPGABrepObject res = BrepCommand.ResultingPartBrep;
@@ -217,7 +217,7 @@ namespace Teltazo.CommandModes {
                 // before lower commands are turned back on and downstream commands are notified.
                 res.Brep.IDMappersGenerateUniqueIDs();
                 this.BrepCommand.TurnOnBelowMeInCommandStack();
-                this.BrepCommand.NotifyForward(Notification.COMPLETE_CHANGE);
+                this.BrepCommand.NotifyForward(Notification.InvalidateAll);
                 this.BrepCommand.AcceptEditing();
 
                 // The base EndMode is called only on accept; the cancel path and the empty-result
@@ -249,7 +249,7 @@ namespace Teltazo.CommandModes {
             {
                 this.SetSelectionFilters();
                 this.MouseButtonHeld = false;           // don't think we need this for axis selection..   
-                this.CurrentCommand?.NotifyForward( Notification.COMPLETE_CHANGE );
+                this.CurrentCommand?.NotifyForward( Notification.InvalidateAll );
             }
 
             // A right click accepts the command and leaves the mode.
@@ -355,7 +355,7 @@ namespace Teltazo.CommandModes {
                 // Suppress Objects mode: pick only profile faces with ANT = PATTERN_PROFILE
                 if (pcCmd.ResultingPartBrep != null)
                 {
-                    pcCmd.ResultingPartBrep.Pick(xPixel, yPixel, IwSubObjectFilterType.FACE_TYPE);
+                    pcCmd.ResultingPartBrep.Pick(xPixel, yPixel, IwSubObjectFilterType.Face);
 
                     SelectionHit closestHit = Global.GetClosestSelectionHit();
                     IwFace hitFace = closestHit.hitSubObject as IwFace;
@@ -397,7 +397,7 @@ namespace Teltazo.CommandModes {
                             if (AssemblyTransforms.BrepDefinition(av) is VPGABrepObject v1 && v1.Brep != null || av is VPGASketchObject)
                             {
                                 if (av.IsNodeVisible && av.IsNodeSelectable && av.Pick(xPixel, yPixel,
-                                     IwSubObjectFilterType.EDGE_TYPE))
+                                     IwSubObjectFilterType.Edge))
                                 {
                                     axisPickHappened = true;
                                 }
@@ -436,9 +436,9 @@ namespace Teltazo.CommandModes {
             else
                 this.BrepCommand.StartEditing();
 
-            this.BrepCommand.Validate(ValidationTypes.EvaluateSketch |
-                                      ValidationTypes.ValidateOperation |
-                                      ValidationTypes.ValidateExecution);
+            this.BrepCommand.Validate(ValidationTypes.SketchConstraints |
+                                      ValidationTypes.None |
+                                      ValidationTypes.None);
 
             // Preview is always off when these modes are built, so BeginMode shows the operand and
             // EndMode executes the command on accept.
@@ -462,9 +462,9 @@ namespace Teltazo.CommandModes {
             else
                 this.BrepCommand.StartEditing();
 
-            this.BrepCommand.Validate(ValidationTypes.EvaluateSketch |
-                                      ValidationTypes.ValidateOperation |
-                                      ValidationTypes.ValidateExecution);
+            this.BrepCommand.Validate(ValidationTypes.SketchConstraints |
+                                      ValidationTypes.None |
+                                      ValidationTypes.None);
 
 
             this.PreviewCommand = false;    //Reset for production
@@ -490,9 +490,9 @@ namespace Teltazo.CommandModes {
             else
                 this.BrepCommand.StartEditing();
          
-             this.BrepCommand.Validate( ValidationTypes.EvaluateSketch |
-                                        ValidationTypes.ValidateOperation |
-                                        ValidationTypes.ValidateExecution);
+             this.BrepCommand.Validate( ValidationTypes.SketchConstraints |
+                                        ValidationTypes.None |
+                                        ValidationTypes.None);
 
 
             this.PreviewCommand = false;    //Reset for production
@@ -517,9 +517,9 @@ namespace Teltazo.CommandModes {
             else
                 this.BrepCommand.StartEditing();
 
-            this.BrepCommand.Validate(ValidationTypes.EvaluateSketch |
-                                      ValidationTypes.ValidateOperation |
-                                      ValidationTypes.ValidateExecution);
+            this.BrepCommand.Validate(ValidationTypes.SketchConstraints |
+                                      ValidationTypes.None |
+                                      ValidationTypes.None);
 
 
             this.PreviewCommand = false;    //Reset for production

@@ -15,6 +15,20 @@ namespace Teltazo.CommandModes
    [PersistedContract("psiw.commandmodes.powershellcmd", 1)]
    public class PowerShellCmd : AbstractTopLevelBrepCommand
    {
+      public PowerShellCmd(PartHistoryContainer parent)
+          : base(parent)
+      {
+      }
+
+      public PowerShellCmd(PartHistoryContainer parent, AbsGeometricObject brepObj)
+          : base(parent)
+      {
+         BrepOperandTools.InitializeResult(this, brepObj, true);
+         ExternalSelection = new ExternalSelectionsList();
+         ExternalSelection.SelectionGroups.Add(BrepOperandTools.CreateSelectionGroup(brepObj, true));
+         UpdateAllCommandSelectionLists();
+      }
+
       #region Static support methods
       public static string GetToolTip()
       {
@@ -50,7 +64,7 @@ namespace Teltazo.CommandModes
       }
 
       [SolidsSharp.Core.Param(Title = "SelectionList0", Default = false,
-          ControlFlags = ParameterControlTypes.DISPLAY_BOOL_AS_HIDDEN)]
+          ControlFlags = ParameterControlTypes.NotInUserInterface)]
       [DialogDefaultable]
       [field: PersistedField(1)]
       public bool SelectionList0
@@ -60,12 +74,12 @@ namespace Teltazo.CommandModes
       }
 
 
-      [DistanceParam(DistanceUnits.DEFAULT_UNITS, Title = "ShellDistance", Default=1.0, Inc = 1.0)]
+      [DistanceParam(DistanceUnits.Relative, Title = "ShellDistance", Default=1.0, Inc = 1.0)]
       [DialogDefaultable]
       public Distance ShellDistance
       {
          get
-         { return (Distance)GetValue("ShellDistance"); }
+         { return GetValue<Distance>("ShellDistance"); }
          set
          { SetValue("ShellDistance", value); }
       }
@@ -75,7 +89,7 @@ namespace Teltazo.CommandModes
       public Percent QuadSizePercentage
       {
          get
-         { return (Percent)GetValue("QuadSizePercentage"); }
+         { return GetValue<Percent>("QuadSizePercentage"); }
          set
          { SetValue("QuadSizePercentage", value); }
       }
@@ -84,7 +98,7 @@ namespace Teltazo.CommandModes
       public Percent ClearencePercentage
       {
          get
-         { return (Percent)GetValue("ClearencePercentage"); }
+         { return GetValue<Percent>("ClearencePercentage"); }
          set
          { SetValue("ClearencePercentage", value); }
       }
@@ -94,7 +108,7 @@ namespace Teltazo.CommandModes
       public bool ShellOutward
       {
          get
-         { return (bool)GetValue("ShellOutward"); }
+         { return GetValue<bool>("ShellOutward"); }
          set
          { SetValue("ShellOutward", value); }
       }
@@ -103,7 +117,7 @@ namespace Teltazo.CommandModes
       public bool Thicken
       {
          get
-         { return (bool)GetValue("Thicken"); }
+         { return GetValue<bool>("Thicken"); }
          set
          { SetValue("Thicken", value); }
       }
@@ -112,7 +126,7 @@ namespace Teltazo.CommandModes
       public bool AddCombine
       {
          get
-         { return (bool)GetValue("AddCombine"); }
+         { return GetValue<bool>("AddCombine"); }
          set
          { SetValue("AddCombine", value); }
       }
@@ -121,7 +135,7 @@ namespace Teltazo.CommandModes
       public bool IgnoreShellFaces
       {
          get
-         { return (bool)GetValue("IgnoreShellFaces"); }
+         { return GetValue<bool>("IgnoreShellFaces"); }
          set
          { SetValue("IgnoreShellFaces", value); }
       }
@@ -131,7 +145,7 @@ namespace Teltazo.CommandModes
       {
          get
          {
-            return (bool)GetValue("PreviewCommand");
+            return GetValue<bool>("PreviewCommand");
          }
          set
          {
@@ -152,12 +166,12 @@ namespace Teltazo.CommandModes
          }
       }
       [Param(Title = "Brep Shell Result", Default = false,
-         ControlFlags = ParameterControlTypes.DISPLAY_BOOL_AS_BUTTON)]
+         ControlFlags = ParameterControlTypes.LabelOnly)]
       [DialogDefaultable]
       public bool ResultAccuracy
       {
          get
-         { return (bool)GetValue("ResultAccuracy"); }
+         { return GetValue<bool>("ResultAccuracy"); }
          set
          {  
             if (ResultAccuracy != value)
@@ -166,30 +180,30 @@ namespace Teltazo.CommandModes
             }
          }
       }
-      [DistanceParam(DistanceUnits.DEFAULT_UNITS, Title = "Minimum Distance", Default = 0.00)]
+      [DistanceParam(DistanceUnits.Relative, Title = "Minimum Distance", Default = 0.00)]
       [DialogDefaultable]
       public Distance MinimumDistance
       {
          get
-         { return (Distance)GetValue("MinimumDistance"); }
+         { return GetValue<Distance>("MinimumDistance"); }
          set
          { SetValue("MinimumDistance", value); }
       }
-      [DistanceParam(DistanceUnits.DEFAULT_UNITS, Title = "Average Distance", Default = 0.00)]
+      [DistanceParam(DistanceUnits.Relative, Title = "Average Distance", Default = 0.00)]
       [DialogDefaultable]
       public Distance AverageDistance
       {
          get
-         { return (Distance)GetValue("AverageDistance"); }
+         { return GetValue<Distance>("AverageDistance"); }
          set
          { SetValue("AverageDistance", value); }
       }
-      [DistanceParam(DistanceUnits.DEFAULT_UNITS, Title = "Maximum Distance", Default = 0.00)]
+      [DistanceParam(DistanceUnits.Relative, Title = "Maximum Distance", Default = 0.00)]
       [DialogDefaultable]
       public Distance MaximumDistance
       {
          get
-         { return (Distance)GetValue("MaximumDistance"); }
+         { return GetValue<Distance>("MaximumDistance"); }
          set
          { SetValue("MaximumDistance", value); }
       }
@@ -261,7 +275,7 @@ namespace Teltazo.CommandModes
       {
          IwTArray<Type> types = [typeof(VPGARealBrepObject)];
          // Initialize the subObjectFilterTypes
-         subObjectFilterTypes = [IwSubObjectFilterType.FACE];
+         subObjectFilterTypes = [IwSubObjectFilterType.Face];
 
          return types;
       }
@@ -434,10 +448,10 @@ namespace Teltazo.CommandModes
             File.Delete(resultFilePath);
          }
 
-         brep.WriteToFile(brepFilePath, IwFileType.BINARY, true);
+         brep.WriteToFile(brepFilePath, IwFileType.BinaryFileType, true);
          // facesInBrep is only created when at least one face is selected, so with an empty
          // selection this call has no Brep to write to.
-         facesInBrep.WriteToFile(facesFilePath, IwFileType.BINARY, true);
+         facesInBrep.WriteToFile(facesFilePath, IwFileType.BinaryFileType, true);
 
          // Break out for background processing
 
@@ -472,7 +486,7 @@ namespace Teltazo.CommandModes
          IwBrep shellBrep = new();
          // The shell comes back only through the result file written by the background job; if
          // that job did not write it, this Brep is read from a missing file.
-         shellBrep.ReadFromFile(resultFilePath, IwFileType.BINARY, false);
+         shellBrep.ReadFromFile(resultFilePath, IwFileType.BinaryFileType, false);
          return shellBrep;
       }
 
@@ -480,10 +494,10 @@ namespace Teltazo.CommandModes
       {
          // The geometry is already valid here, so there is nothing to recompute and the command
          // returns without executing.
-         if (IsValid(ValidationTypes.GEOM_SPECIFICATION))
+         if (IsValid(ValidationTypes.Geometry))
          {
             return new GeomCommandExecutionResult(
-                  GeomOperationTypes.NONVALID_EXECUTION_MASK);
+                  GeomOperationTypes.Error);
          }
 
          IwBrep brep = GetSingleInputObjectOfType<VPGARealBrepObject>().Brep;
@@ -508,7 +522,7 @@ namespace Teltazo.CommandModes
          if (results == null)
          {
             return new GeomCommandExecutionResult(
-                  GeomOperationTypes.NONVALID_EXECUTION_MASK);
+                  GeomOperationTypes.Error);
          }
 
          VPGABrepObject resultingObject = ResultingPartBrep;
@@ -517,7 +531,7 @@ namespace Teltazo.CommandModes
          {
             IwAssert.Fails();
             return new GeomCommandExecutionResult(
-               GeomOperationTypes.NONVALID_EXECUTION_MASK);
+               GeomOperationTypes.Error);
          }
 
          // Prepare for ManifoldBoolean operation
@@ -562,9 +576,9 @@ namespace Teltazo.CommandModes
 
             // Validation since this first validation is complete after Preview Stream update
             // otherwise a 2nd execute is the initial state of the Preview
-            resultingObject.Validate(ValidationTypes.GEOM_SPECIFICATION);
-            resultingObject.Invalidate(ValidationTypes.OVERALL_BOUNDING_VOLUMES
-               | ValidationTypes.PREVIEW_DISPLAY_STREAM | ValidationTypes.FEATURE_TOLERANCE);
+            resultingObject.Validate(ValidationTypes.Geometry);
+            resultingObject.Invalidate(ValidationTypes.Geometry
+               | ValidationTypes.AllGraphics | ValidationTypes.None);
          
          } catch
          {
@@ -573,7 +587,7 @@ namespace Teltazo.CommandModes
          }
 
          return new GeomCommandExecutionResult(
-            GeomOperationTypes.BREP_BOOLEAN);
+            GeomOperationTypes.Topology);
       }
       #endregion // virtuals
 

@@ -24,6 +24,20 @@ namespace Teltazo.CommandModes
     [PersistedContract("psiw.commandmodes.powerthickencmd", 1)]
     public class PowerThickenCmd : AbstractTopLevelBrepCommand
     {
+        public PowerThickenCmd(PartHistoryContainer parent)
+            : base(parent)
+        {
+        }
+
+        public PowerThickenCmd(PartHistoryContainer parent, AbsGeometricObject brepObj)
+            : base(parent)
+        {
+            BrepOperandTools.InitializeResult(this, brepObj, true);
+            ExternalSelection = new ExternalSelectionsList();
+            ExternalSelection.SelectionGroups.Add(BrepOperandTools.CreateSelectionGroup(brepObj, true));
+            UpdateAllCommandSelectionLists();
+        }
+
         /// <summary>
         /// These fields are runtime state only and are excluded from serialization. Of the members
         /// here, only SelectionList0 and LastRunResults carry persisted field numbers.
@@ -52,7 +66,7 @@ namespace Teltazo.CommandModes
         /// Stored unsigned. DoThicken applies the sign from ShellOutward, so the default direction
         /// is inward.
         /// </summary>
-        [DistanceParam(Title = "ShellDistance", Default = 1.0, Inc = 1.0)]
+        [DistanceParam(DistanceUnits.Relative, Title = "ShellDistance", Default = 1.0, Inc = 1.0)]
         [DialogDefaultable]
         public Distance ShellDistance { get { return GetValue<Distance>("ShellDistance"); } set { SetValue("ShellDistance", value, true); } }
         [PercentParam(Title = "Quad ScreenSizeInPixels", Default = 1.0, Min = 0.125, Max = 8.0, Inc = 0.25)]
@@ -93,7 +107,7 @@ namespace Teltazo.CommandModes
                 }
             }
         }
-        [SolidsSharp.Core.Param(Title = "Brep Thicken Result", Default = false, ControlFlags = ParameterControlTypes.Accuracy)]
+        [SolidsSharp.Core.Param(Title = "Brep Thicken Result", Default = false, ControlFlags = ParameterControlTypes.LabelOnly)]
         [DialogDefaultable]
         public bool ResultAccuracy
         {
@@ -106,13 +120,13 @@ namespace Teltazo.CommandModes
                 }
             }
         }
-        [DistanceParam(Title = "Minimum Distance", Default = 0.0)]
+        [DistanceParam(DistanceUnits.Relative, Title = "Minimum Distance", Default = 0.0)]
         [DialogDefaultable]
         public Distance MinimumDistance { get { return GetValue<Distance>("MinimumDistance"); } set { SetValue("MinimumDistance", value, true); } }
-        [DistanceParam(Title = "Average Distance", Default = 0.0)]
+        [DistanceParam(DistanceUnits.Relative, Title = "Average Distance", Default = 0.0)]
         [DialogDefaultable]
         public Distance AverageDistance { get { return GetValue<Distance>("AverageDistance"); } set { SetValue("AverageDistance", value, true); } }
-        [DistanceParam(Title = "Maximum Distance", Default = 0.0)]
+        [DistanceParam(DistanceUnits.Relative, Title = "Maximum Distance", Default = 0.0)]
         [DialogDefaultable]
         public Distance MaximumDistance { get { return GetValue<Distance>("MaximumDistance"); } set { SetValue("MaximumDistance", value, true); } }
         [field: PersistedField(2)]
@@ -261,8 +275,8 @@ namespace Teltazo.CommandModes
             if (System.IO.File.Exists(originalBrepFile)) System.IO.File.Delete(originalBrepFile);
             if (System.IO.File.Exists(otherBrepFile)) System.IO.File.Delete(otherBrepFile);
             if (System.IO.File.Exists(resultBrepFile)) System.IO.File.Delete(resultBrepFile);
-            pInputBrep.WriteToFile(originalBrepFile, IwFileType.Native, true);
-            pFacesBrep.WriteToFile(otherBrepFile, IwFileType.Native, true);
+            pInputBrep.WriteToFile(originalBrepFile, IwFileType.BinaryFileType, true);
+            pFacesBrep.WriteToFile(otherBrepFile, IwFileType.BinaryFileType, true);
             PowerShellArguments args = new PowerShellArguments();
             args.originalBrep = originalBrepFile;
             args.shellFaces = otherBrepFile;
@@ -282,7 +296,7 @@ namespace Teltazo.CommandModes
             // The result file is read right after RunJobWithProgress returns, so this step depends
             // on that call waiting for the job to finish.
             IwBrep pResultBrep = new IwBrep();
-            pResultBrep.ReadFromFile(resultBrepFile, IwFileType.Native, false);
+            pResultBrep.ReadFromFile(resultBrepFile, IwFileType.BinaryFileType, false);
             return pResultBrep;
         }
         #endregion BackgroundThreadCode
@@ -290,8 +304,8 @@ namespace Teltazo.CommandModes
         {
             // When this validity check reports true, the command returns Failure without
             // recomputing anything.
-            if (IsValid(ValidationTypes.ParametricValidIfFalse) == true)
-                return new GeomCommandExecutionResult(GeomOperationTypes.Invalidate | GeomOperationTypes.Preview | GeomOperationTypes.Failure);
+            if (IsValid(ValidationTypes.None) == true)
+                return new GeomCommandExecutionResult(GeomOperationTypes.ForceFullUpdate | GeomOperationTypes.None | GeomOperationTypes.Error);
             VPGARealBrepObject pRealBrepObject = GetSingleInputObjectOfType<VPGARealBrepObject>();
             IwBrep pBrep = pRealBrepObject.Brep;
             IwTArray<IwFace> faces = new IwTArray<IwFace>();
@@ -308,15 +322,15 @@ namespace Teltazo.CommandModes
             }
             IwBrep pResult = DoThicken(faces);
             if (pResult == null)
-                return new GeomCommandExecutionResult(GeomOperationTypes.Invalidate | GeomOperationTypes.Preview | GeomOperationTypes.Failure);
+                return new GeomCommandExecutionResult(GeomOperationTypes.ForceFullUpdate | GeomOperationTypes.None | GeomOperationTypes.Error);
             // The result goes into ResultingPartBrep. The original object is only hidden, never
             // modified.
             VPGARealBrepObject pResultObject = ResultingPartBrep;
-            VPGARealBrepObject pOriginalBrepObject = OriginalBrepObject;
+            VPGARealBrepObject pOriginalBrepObject = OriginalBrepObject as VPGARealBrepObject;
             if (pResultObject == null || pOriginalBrepObject == null)
             {
                 IwAssert.Fails();
-                return new GeomCommandExecutionResult(GeomOperationTypes.Invalidate | GeomOperationTypes.Preview | GeomOperationTypes.Failure);
+                return new GeomCommandExecutionResult(GeomOperationTypes.ForceFullUpdate | GeomOperationTypes.None | GeomOperationTypes.Error);
             }
             IwBrep pOldBrep = pOriginalBrepObject.Brep;
             // This copy is disposed only on the exception path below.
@@ -331,14 +345,14 @@ namespace Teltazo.CommandModes
                 OriginalBrepObject.IsNodeVisible = false;
                 pResultObject.BrepExec.Brep = pResult;
                 pResultObject.IsNodeVisible = true;
-                pResultObject.Validate(ValidationTypes.ParametricValidIfFalse);
-                pResultObject.Invalidate(ValidationTypes.Reallocate | ValidationTypes.Retessellate | ValidationTypes.Bounding);
+                pResultObject.Validate(ValidationTypes.None);
+                pResultObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.MeshGraphics | ValidationTypes.Geometry);
             }
             catch
             {
                 pNewBrep.Dispose();
             }
-            return new GeomCommandExecutionResult(GeomOperationTypes.Invalidate | GeomOperationTypes.Preview | GeomOperationTypes.None);
+            return new GeomCommandExecutionResult(GeomOperationTypes.ForceFullUpdate | GeomOperationTypes.None | GeomOperationTypes.None);
         }
     }
 }

@@ -32,7 +32,7 @@ namespace Teltazo.CommandModes
                 saved = this.SubDObject.SubDExec.ControlMesh.CopyWithStream();
                 // Caps the display level at 2 so the preview stays responsive.
                 SubDObject.SubdivisionLevel = Math.Min(2, SubDObject.SubdivisionLevel);
-                SubDObject.DisplayMode = SubDDisplayMode.Original;
+                SubDObject.DisplayMode = SubDDisplayMode.ControlMesh;
                 this.SubDObject.HideVertices = true;
                 this.SubDObject.HideFaces = false;
                 this.SubDObject.HideEdges = false;
@@ -40,7 +40,7 @@ namespace Teltazo.CommandModes
                 // Assumes the parent is a SubDContainerCmd; any other parent gives a null
                 // reference here.
                 container.SubdivisionLevels = 2;
-                container.SubdivisionQuality = IwSSExec.SubDQuality.Better;
+                container.SubdivisionQuality = IwSSExec.SubDQuality.Fine;
                 GlobalCore.UICallback.SetPropertyGridObject(workingCommand);
                 base.BeginMode(workingCommand);
             }
@@ -51,8 +51,8 @@ namespace Teltazo.CommandModes
                 // Cleared after restoring, so the restored mesh is never disposed through this
                 // field.
                 saved = null;
-                this.GeomObject.Invalidate(ValidationTypes.IwsObjectChange | ValidationTypes.RepObjectChange | ValidationTypes.ForceTriangluation);
-                this.GeomObject.Invalidate(ValidationTypes.Tessellation);
+                this.GeomObject.Invalidate(ValidationTypes.None | ValidationTypes.None | ValidationTypes.MeshGraphics);
+                this.GeomObject.Invalidate(ValidationTypes.MeshGraphics);
             }
 
             public override void EndMode(bool cancelCommand = false)
@@ -75,7 +75,7 @@ namespace Teltazo.CommandModes
                             v.ShowPreview = true;
                         }
                         // On accept, the object is shown as its control mesh.
-                        SubDObject.SubdivisionType = IwSubdivisionSurfaceType.ControlMesh;
+                        SubDObject.SubdivisionType = IwSubdivisionSurfaceType.None;
                     }
                 }
                 base.EndMode(false);
@@ -89,7 +89,7 @@ namespace Teltazo.CommandModes
             public override void Accept()
             {
                 QuadWrapSubDMeshCmd quad = WorkingCommand;
-                SubDObject.SubdivisionType = IwSubdivisionSurfaceType.ControlMesh;
+                SubDObject.SubdivisionType = IwSubdivisionSurfaceType.None;
                 base.Accept();
             }
         }

@@ -37,7 +37,7 @@ namespace Teltazo.CommandModes
         /// </summary>
         [Param(Title = "Boolean targets",
             Default = false,
-            ControlFlags = ParameterControlTypes.BooleanTargetList)]
+            ControlFlags = ParameterControlTypes.None)]
         public bool BooleanTargetsSelectionList
         {
             get { return false; }
@@ -71,57 +71,57 @@ namespace Teltazo.CommandModes
             }
         }
 
-        [Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.HideControl)]
+        [Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.NotInUserInterface)]
         [DialogDefaultable]
         [field: PersistedField(1)]
         public bool SelectionList0 { get; set; }
 
-        [AngleParam(AngleUnits.Deg, TabOrder = 1, Title = "Start Angle", Default = 0.0, Min = -360, Max = 360, Inc = 5)]
+        [AngleParam(AngleUnits.Degrees, TabOrder = 1, Title = "Start Angle", Default = 0.0, Min = -360, Max = 360, Inc = 5)]
         [DialogDefaultable]
         public Angle StartAngleDegrees
         {
             get
             {
-                return GetValue<Angle>();
+                return GetValue<Angle>("StartAngleDegrees");
             }
             set
             {
-                SetValue(value);
+                SetValue("StartAngleDegrees", value);
             }
         }
 
-        [AngleParam(AngleUnits.Deg, TabOrder = 2, Title = "End Angle", Default = 360, Min = -360, Max = 360, Inc = 5)]
+        [AngleParam(AngleUnits.Degrees, TabOrder = 2, Title = "End Angle", Default = 360, Min = -360, Max = 360, Inc = 5)]
         [DialogDefaultable]
         public Angle EndAngleDegrees
         {
             get
             {
-                return GetValue<Angle>();
+                return GetValue<Angle>("EndAngleDegrees");
             }
             set
             {
-                SetValue(value);
+                SetValue("EndAngleDegrees", value);
             }
         }
 
-        [Param(Title = "SelectionList1", Default = false, ControlFlags = ParameterControlTypes.SelectionList)]
+        [Param(Title = "SelectionList1", Default = false, ControlFlags = ParameterControlTypes.SelectionList1)]
         [DialogDefaultable]
         [field: PersistedField(2)]
         public bool SelectionList1 { get; set; }
 
         [DialogDefaultable]
-        [Param(Title = "Operation:", Default = IwPostCreationOperation.NewBrep)]
+        [Param(Title = "Operation:", Default = IwPostCreationOperation.NoOperations)]
         public override IwPostCreationOperation PostCreationOperation
         {
             get
             {
-                return GetValue<IwPostCreationOperation>();
+                return GetValue<IwPostCreationOperation>("PostCreationOperation");
             }
             set
             {
                 // The object viewer is refreshed on every assignment, because the operation
                 // changes the boolean name shown there.
-                SetValue(value);
+                SetValue("PostCreationOperation", value);
                 GlobalCore.UICallback.RefreshObjectViewer();
                 return;
             }
@@ -141,12 +141,12 @@ namespace Teltazo.CommandModes
         {
             get
             {
-                return GetValue<bool>();
+                return GetValue<bool>("CapEnds");
             }
             set
             {
                 if (CapEnds != value)
-                    SetValue(value);
+                    SetValue("CapEnds", value);
             }
         }
 
@@ -156,11 +156,11 @@ namespace Teltazo.CommandModes
         {
             get
             {
-                return GetValue<bool>();
+                return GetValue<bool>("ReverseDirection");
             }
             set
             {
-                SetValue(value);
+                SetValue("ReverseDirection", value);
             }
         }
 

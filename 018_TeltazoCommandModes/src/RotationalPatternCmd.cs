@@ -15,6 +15,14 @@ namespace Teltazo.CommandModes;
 [PersistedContract("psiw.commandmodes.rotationalpatterncmd", 1)]
 public class RotationalPatternCmd : PatternCmd
 {
+    public RotationalPatternCmd(PartHistoryContainer parent) : base(parent)
+    {
+    }
+
+    public RotationalPatternCmd(PartHistoryContainer parent, AbsGeometricObject brepObj) : base(parent, brepObj)
+    {
+    }
+
     /// <summary>
     /// Copy indices that are left out of the pattern. Mirrored copies are stored as negative
     /// indices, so index i and index -i are two different copies.
@@ -22,7 +30,7 @@ public class RotationalPatternCmd : PatternCmd
     [PersistedField(2)]
     protected IwTArray<Int32>? m_suppressionIndices;
 
-    [ParamAttribute(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.ActionButton)]
+    [ParamAttribute(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.SelectionList0)]
     [DialogDefaultable]
     [field: PersistedField(1)]
     public bool SelectionList0 { get; set; }
@@ -167,13 +175,13 @@ public class RotationalPatternCmd : PatternCmd
         AbsGeometricObject? originalBrepObject = OriginalBrepOperand;
         if (originalBrepObject == null)
         {
-            return new GeomCommandExecutionResult(GeomOperationTypes.UnableToCreate | GeomOperationTypes.InvalidData);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.Error);
         }
 
         using IwBrep? originalBrep = AssemblyTransforms.CopyBrep(originalBrepObject, null);
         if (originalBrep == null)
         {
-            return new GeomCommandExecutionResult(GeomOperationTypes.UnableToCreate | GeomOperationTypes.InvalidData);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.Error);
         }
 
         var resultBrep = new IwBrep();
@@ -186,7 +194,7 @@ public class RotationalPatternCmd : PatternCmd
         {
             IwSelectionGroup group = ExternalSelection.SelectionGroups.FirstElement;
             IwAxis2Placement axis2Placement = default!;
-            if (ExternalSelectionTools.CanGetAxisFromSelectionGoup(this, group, ref axis2Placement))
+            if (ExternalSelectionTools.CanGetAxisFromSelectionGoup(this, group, out axis2Placement))
             {
                 axis = axis2Placement;
             }
@@ -333,8 +341,8 @@ public class RotationalPatternCmd : PatternCmd
         // to identity to avoid applying a transform twice.
         resultingPartBrep.SetWorldTransformMatrix(AssemblyTransforms.Identity);
 
-        resultingPartBrep.Invalidate(ValidationTypes.WorldTransform);
-        resultingPartBrep.Invalidate(ValidationTypes.LocalTransform);
+        resultingPartBrep.Invalidate(ValidationTypes.Geometry);
+        resultingPartBrep.Invalidate(ValidationTypes.Geometry);
 
         originalBrepObject.IsNodeVisible = false;
 
@@ -346,7 +354,7 @@ public class RotationalPatternCmd : PatternCmd
         IsNodeVisible = true;
         GlobalCore.UICallback.RefreshObjectViewer();
 
-        return new GeomCommandExecutionResult(GeomOperationTypes.Update
-        | GeomOperationTypes.UpdateResult | GeomOperationTypes.UpdateSelf | GeomOperationTypes.UpdateDisplay);
+        return new GeomCommandExecutionResult(GeomOperationTypes.All
+        | GeomOperationTypes.All | GeomOperationTypes.All | GeomOperationTypes.GraphicalChangeOnly);
     }
 }

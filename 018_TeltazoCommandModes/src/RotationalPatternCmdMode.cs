@@ -29,7 +29,7 @@ namespace Teltazo.CommandModes
         {
             if (propChangeArg.PropertyName == "PostCreationOperation")
             {
-                if (this.RotationalPattern.PostCreationOperation == IwPostCreationOperation.HideOriginal)
+                if (this.RotationalPattern.PostCreationOperation == IwPostCreationOperation.NoOperations)
                 {
                     AbstractTopLevelCommand prevBrepOperand =
                         this.RotationalPattern.FindPreviousBrepOperandInPart(this.RotationalPattern.OwningPart);
@@ -132,7 +132,7 @@ namespace Teltazo.CommandModes
             RotationalPatternCmd rotationalPattern = this.RotationalPattern;
 
             rotationalPattern.UpdateCommandIfInvalid();
-            this.CurrentCommand.NotifyForward(Notification.Value);
+            this.CurrentCommand.NotifyForward(Notification.InvalidateAll);
             Global.RepaintAllViews();
         }
 

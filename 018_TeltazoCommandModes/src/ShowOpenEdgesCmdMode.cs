@@ -129,14 +129,14 @@ namespace Teltazo.CommandModes
                 // arc-length midpoint.
                 double parameter = 0.5;
                 IwVector3d edgepnt = new IwVector3d();
-                edge.Curve.EvaluatePoint(interval.Evaluate(parameter), ref edgepnt);
+                edge.Curve.EvaluatePoint(interval.Evaluate(parameter), out edgepnt);
 
                 IwVector2d uvpnt = new IwVector2d();
                 // Projects the 3D point to UV on the face surface because the normal can only be
                 // evaluated at a surface parameter.
-                surf.DropPoint(edgepnt, ref uvpnt);
+                surf.DropPoint(edgepnt, out uvpnt);
                 IwVector3d normal = new IwVector3d();
-                surf.EvaluateNormal(uvpnt, true, true, ref normal);
+                surf.EvaluateNormal(uvpnt, true, true, out normal);
                 normal.Unitize();
                 // Unitizing first makes the marker length depend only on model size, not on the
                 // surface parameterisation.
@@ -163,12 +163,12 @@ namespace Teltazo.CommandModes
                     IwExtent1d interval = edge.Interval;
                     double parameter = 0.5;
                     IwVector3d edgepnt = new IwVector3d();
-                    edge.Curve.EvaluatePoint(interval.Evaluate(parameter), ref edgepnt);
+                    edge.Curve.EvaluatePoint(interval.Evaluate(parameter), out edgepnt);
 
                     IwVector2d uvpnt = new IwVector2d();
-                    surf.DropPoint(edgepnt, ref uvpnt);
+                    surf.DropPoint(edgepnt, out uvpnt);
                     IwVector3d normal = new IwVector3d();
-                    surf.EvaluateNormal(uvpnt, true, true, ref normal);
+                    surf.EvaluateNormal(uvpnt, true, true, out normal);
                     normal.Unitize();
                     // Twice the lamina length so an edge that would match both kinds is still
                     // visible.

@@ -49,7 +49,7 @@ namespace Teltazo.CommandModes
             }
         }
 
-        [Param(Title="Sketch Offsets", Default=false, ControlFlags = ParameterControlTypes.CheckBox), DialogDefaultable]
+        [Param(Title="Sketch Offsets", Default=false, ControlFlags = ParameterControlTypes.None), DialogDefaultable]
         public bool MoreOptions
         {
             get { return GetValue<bool>("MoreOptions"); }
@@ -85,7 +85,7 @@ namespace Teltazo.CommandModes
             set { SetValue("SketchInset", new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits))); }
         }
 
-        [Param(Title = "Corner Type:", Default = IwOffsetCornerType.Round), DialogDefaultable]
+        [Param(Title = "Corner Type:", Default = IwOffsetCornerType.FilletCorner), DialogDefaultable]
         public IwOffsetCornerType OffsetCorner
         {
             get { return GetValue<IwOffsetCornerType>("OffsetCorner"); }
@@ -397,7 +397,7 @@ namespace Teltazo.CommandModes
                     if (Global.OpenContext.UpdatingModeForEditing == EditingUpdateMode.NeedsUpdatesEndEditingTurnOff)
                     {
                         IsNodeVisible = false;
-                        partBrepObj.NotifyForward(Notification.Validated);
+                        partBrepObj.NotifyForward(Notification.InvalidateAll);
                         partBrepObj.InvalidateForward(ValidationTypes.Push);
                         TurnOnBelowMeInCommandStack();
                     }
@@ -463,8 +463,8 @@ namespace Teltazo.CommandModes
                 VPGASketchObject sketchObj = GetSingleInputObjectOfType(typeof(VPGASketchObject)) as VPGASketchObject;
                 if (sketchObj != null)
                 {
-                    SketchSelectionList list = GetExternalSelection(listIndex);
-                    SketchSelection sel = list.SelectionGroups.FirstElement;
+                    ExternalSelectionsList list = GetExternalSelection(listIndex);
+                    IwSelectionGroup sel = list.SelectionGroups.FirstElement;
                     sketchObj.UnHoverObjectsUsingSelectionGroup(sel, selectionIndex);
                 }
             }

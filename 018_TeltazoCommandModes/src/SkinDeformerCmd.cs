@@ -98,7 +98,7 @@ namespace Teltazo.CommandModes
                     if(originalPolyVertices.Size != deformerVertices.Size || updatedPolyVertices.Size != deformerVertices.Size)
                     {
                         IwAssert.Fails();
-                        return new GeomCommandExecutionResult(GeomOperationTypes.ForceModified);
+                        return new GeomCommandExecutionResult(GeomOperationTypes.ForceFullUpdate);
                     }
                     for (int i = 0; i < updatedPolyVertices.Size; i++)
                     {
@@ -116,8 +116,8 @@ namespace Teltazo.CommandModes
                 OriginalSubDObject.IsNodeVisible = false;
             }
             
-            return new GeomCommandExecutionResult(GeomOperationTypes.NotModified |
-                                                  GeomOperationTypes.ControlVertexModified |
+            return new GeomCommandExecutionResult(GeomOperationTypes.None |
+                                                  GeomOperationTypes.ControlAndSubD |
                                                   GeomOperationTypes.Topology);
         }
 

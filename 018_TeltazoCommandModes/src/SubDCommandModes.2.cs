@@ -85,9 +85,9 @@ namespace Teltazo.CommandModes
                     WorkingCommand.ExtensionDistance = new Distance(val);
                 }
 
-                GeomObject.Invalidate(ValidationTypes.MeshPolyface | ValidationTypes.MeshNormalBuffers | ValidationTypes.MeshEdgeConnectivity
-                                                                   | ValidationTypes.MeshPointBuffer | ValidationTypes.SilhouetteEdges
-                                                                   | ValidationTypes.MeshGroupEndID);
+                GeomObject.Invalidate(ValidationTypes.MeshGraphics | ValidationTypes.NormalsGraphics | ValidationTypes.MeshGraphics
+                                                                   | ValidationTypes.MeshGraphics | ValidationTypes.SilhouetteCurvesGraphics
+                                                                   | ValidationTypes.MeshGraphics);
                 UpdateCommandIfInvalid();
                 
                 SnapGizmoPlacements();
@@ -230,7 +230,7 @@ namespace Teltazo.CommandModes
                         IwGeometryUtilities.LineClosestPoint(currPoint, currVec,
                                                              otherPoint, out extDist);
 
-                        if (WorkingCommand.MagnitudeType == IwMagnitudeType.Normalized)
+                        if (WorkingCommand.MagnitudeType == IwMagnitudeType.Relative)
                         {
                             // In normalized mode the distance is expressed in hundredths of the
                             // average edge length. For example, an average length of 2 and a drag
@@ -244,9 +244,9 @@ namespace Teltazo.CommandModes
                         WorkingCommand.ExtensionDistance = new Distance(WorkingCommand.ExtensionDistance,
                                                                         extDist);
                         SnapExtrudeGizmoToSelection();
-                        GeomObject.Invalidate(ValidationTypes.MeshPolyface | ValidationTypes.MeshNormalBuffers | ValidationTypes.MeshEdgeConnectivity
-                                                                           | ValidationTypes.MeshPointBuffer | ValidationTypes.SilhouetteEdges
-                                                                           | ValidationTypes.MeshGroupEndID);
+                        GeomObject.Invalidate(ValidationTypes.MeshGraphics | ValidationTypes.NormalsGraphics | ValidationTypes.MeshGraphics
+                                                                           | ValidationTypes.MeshGraphics | ValidationTypes.SilhouetteCurvesGraphics
+                                                                           | ValidationTypes.MeshGraphics);
                         GeomObject.Invalidate(ValidationTypes.All);
 
                         // The command only re-runs once the distance is above the minimum.

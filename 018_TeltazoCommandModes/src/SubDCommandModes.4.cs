@@ -58,8 +58,8 @@ namespace Teltazo.CommandModes
                 EndWeightGizmo = new ExtrudeGizmo("EndWeight", Global.OpenContext.GizmoObjContainer, GeomObject,
                                                   this, UpdateEndWeightGizmo);
 
-                StartWeightGizmo.GizmoUnits = UICallbackClass.UnitType.Weight;
-                EndWeightGizmo.GizmoUnits = UICallbackClass.UnitType.Weight;
+                StartWeightGizmo.GizmoUnits = UICallbackClass.UnitType.None;
+                EndWeightGizmo.GizmoUnits = UICallbackClass.UnitType.None;
 
                 // With a single section there is no interior, so both weight handles are hidden.
                 if (WorkingCommand.NumberSegments == 1)
@@ -93,9 +93,9 @@ namespace Teltazo.CommandModes
                     WorkingCommand.EndWeight = val;
                 }
 
-                GeomObject.Invalidate(ValidationTypes.MeshPolyface | ValidationTypes.MeshNormalBuffers | ValidationTypes.MeshEdgeConnectivity
-                                                                   | ValidationTypes.MeshPointBuffer | ValidationTypes.SilhouetteEdges
-                                                                   | ValidationTypes.MeshGroupEndID);
+                GeomObject.Invalidate(ValidationTypes.MeshGraphics | ValidationTypes.NormalsGraphics | ValidationTypes.MeshGraphics
+                                                                   | ValidationTypes.MeshGraphics | ValidationTypes.SilhouetteCurvesGraphics
+                                                                   | ValidationTypes.MeshGraphics);
                 UpdateCommandIfInvalid();
 
                 SnapGizmoPlacements();
@@ -155,12 +155,12 @@ namespace Teltazo.CommandModes
 
                     if (StartWeightGizmo.zTransformSelected)
                     {
-                        GlobalCore.UICallback.ShowInInfoDisplayNearCursor(WorkingCommand.StartWeight, UICallbackClass.UnitType.Unitless);
+                        GlobalCore.UICallback.ShowInInfoDisplayNearCursor(WorkingCommand.StartWeight, UICallbackClass.UnitType.None);
                     }
 
                     if (EndWeightGizmo.zTransformSelected)
                     {
-                        GlobalCore.UICallback.ShowInInfoDisplayNearCursor(WorkingCommand.EndWeight, UICallbackClass.UnitType.Unitless);
+                        GlobalCore.UICallback.ShowInInfoDisplayNearCursor(WorkingCommand.EndWeight, UICallbackClass.UnitType.None);
                     }
 
                     if (valueText.Length > 0)
@@ -198,20 +198,20 @@ namespace Teltazo.CommandModes
                     direction.Unitize();
 
                     // Avoid a degenerate side vector when the bridge runs along the X axis
-                    direction.CrossProduct(IwVector3d.UnitX, ref crossTest);
+                    direction.CrossProduct(IwVector3d.UnitX, out crossTest);
                     // A cross product with X close to zero means the direction is parallel to X,
                     // so Y is used instead. A zero-length direction would fail to unitize.
                     if (crossTest.Length() > 1e-6)
                     {
-                        direction.CrossProduct(IwVector3d.UnitX, ref side);
+                        direction.CrossProduct(IwVector3d.UnitX, out side);
                     }
                     else
                     {
-                        direction.CrossProduct(IwVector3d.UnitY, ref side);
+                        direction.CrossProduct(IwVector3d.UnitY, out side);
                     }
 
                     side.Unitize();
-                    side.CrossProduct(direction, ref up);
+                    side.CrossProduct(direction, out up);
 
                     var placementAtCenter = new IwAxis2Placement(center, up, side);
                     // The placement is computed in object space and carried into world space

@@ -42,9 +42,9 @@ namespace Teltazo.CommandModes
 
                 // Shrink wrap works on the SubD surface type, so any other type is forced to SubD
                 // before the command runs.
-                if (SubDExec.SubdivisionSurfaceType != SubD)
+                if (SubDExec.SubdivisionSurfaceType != IwSubdivisionSurfaceType.PixarCatmulClark)
                 {
-                    SubDExec.SubdivisionSurfaceType = SubD;
+                    SubDExec.SubdivisionSurfaceType = IwSubdivisionSurfaceType.PixarCatmulClark;
                 }
 
                 ///////////////////////////////////////////////////////////////////////////
@@ -69,7 +69,7 @@ namespace Teltazo.CommandModes
                     {
                         SubDObject.SubdivisionLevel = Math.Max(SubDObject.SubdivisionLevel,
                                                                cmd.NumberLevels + 1);
-                        SubDObject.DisplayMode = SubDDisplayMode.Polygon;
+                        SubDObject.DisplayMode = SubDDisplayMode.ControlMesh;
                     }
                 }
 
@@ -146,12 +146,12 @@ namespace Teltazo.CommandModes
                 if (showFaces)
                 {
                     referenceGeometry.ShowFaces(faceSelection);
-                    referenceGeometry.Invalidate(ValidationTypes.MeshPolyface 
-                                               | ValidationTypes.MeshNormalBuffers 
-                                               | ValidationTypes.MeshEdgeConnectivity
-                                               | ValidationTypes.MeshPointBuffer
-                                               | ValidationTypes.SilhouetteEdges
-                                               | ValidationTypes.MeshGroupEndID);
+                    referenceGeometry.Invalidate(ValidationTypes.MeshGraphics 
+                                               | ValidationTypes.NormalsGraphics 
+                                               | ValidationTypes.MeshGraphics
+                                               | ValidationTypes.MeshGraphics
+                                               | ValidationTypes.SilhouetteCurvesGraphics
+                                               | ValidationTypes.MeshGraphics);
                 }
 
 
@@ -161,7 +161,7 @@ namespace Teltazo.CommandModes
                     if (WorkingCommand.ShowPreview)
                     {
                         WorkingCommand.UpdateCommandIfInvalid();
-                        return GeomOperationTypes.UpdateAllAffectedObjectsAndRecordMemoryHistory | GeomOperationTypes.ProgressiveFillFromCommandParams | GeomOperationTypes.DontRecomputePreviousSiblingObjectsInTicket | GeomOperationTypes.Repaint;
+                        return GeomOperationTypes.ForceFullUpdate | GeomOperationTypes.None | GeomOperationTypes.None | GeomOperationTypes.GraphicalChangeOnly;
                     }
                 }
 
@@ -201,17 +201,17 @@ namespace Teltazo.CommandModes
                         if (showFaces)
                         {
                             referenceGeometry.ShowFaces(faceSelection);
-                            referenceGeometry.Invalidate(ValidationTypes.MeshPolyface
-                                                       | ValidationTypes.MeshNormalBuffers
-                                                       | ValidationTypes.MeshEdgeConnectivity
-                                                       | ValidationTypes.MeshPointBuffer
-                                                       | ValidationTypes.SilhouetteEdges
-                                                       | ValidationTypes.MeshGroupEndID);
+                            referenceGeometry.Invalidate(ValidationTypes.MeshGraphics
+                                                       | ValidationTypes.NormalsGraphics
+                                                       | ValidationTypes.MeshGraphics
+                                                       | ValidationTypes.MeshGraphics
+                                                       | ValidationTypes.SilhouetteCurvesGraphics
+                                                       | ValidationTypes.MeshGraphics);
                         }
 
                         // Undo must come before execute, otherwise the new result would stack on
                         // the previous preview.
-                        WorkingCommand.PublicUndoInternal(CommandStack.StackChangeType.RemoveNodesOnUndo);
+                        WorkingCommand.PublicUndoInternal(CommandStack.StackChangeType.Remove);
                         WorkingCommand.PublicExecuteInternal();
                     }
                 }
@@ -235,10 +235,10 @@ namespace Teltazo.CommandModes
                         f.MaterialID = 0;
                     }
 
-                    cmd.PublicUndoInternal(CommandStack.StackChangeType.RemoveNodesOnUndo);
-                    GeomObject.Invalidate(ValidationTypes.MeshNormalBuffers | ValidationTypes.MeshPolyface | ValidationTypes.MeshEdgeConnectivity
-                                                                            | ValidationTypes.MeshPointBuffer | ValidationTypes.SilhouetteEdges
-                                                                            | ValidationTypes.MeshGroupEndID);
+                    cmd.PublicUndoInternal(CommandStack.StackChangeType.Remove);
+                    GeomObject.Invalidate(ValidationTypes.NormalsGraphics | ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics
+                                                                            | ValidationTypes.MeshGraphics | ValidationTypes.SilhouetteCurvesGraphics
+                                                                            | ValidationTypes.MeshGraphics);
                     GeomObject.Invalidate(ValidationTypes.All);
                 }
                 finally
@@ -353,9 +353,9 @@ namespace Teltazo.CommandModes
                     }
                 }
 
-                GeomObject.Invalidate(ValidationTypes.MeshNormalBuffers | ValidationTypes.MeshPolyface | ValidationTypes.MeshEdgeConnectivity
-                                                                        | ValidationTypes.MeshPointBuffer | ValidationTypes.SilhouetteEdges
-                                                                        | ValidationTypes.MeshGroupEndID);
+                GeomObject.Invalidate(ValidationTypes.NormalsGraphics | ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics
+                                                                        | ValidationTypes.MeshGraphics | ValidationTypes.SilhouetteCurvesGraphics
+                                                                        | ValidationTypes.MeshGraphics);
                 GeomObject.Invalidate(ValidationTypes.All);
 
                 base.EndMode();

@@ -40,20 +40,20 @@ namespace Teltazo.CommandModes {
                     faceNormal.Unitize();
 
                     IwVector3d xAxisCand = default;
-                    faceNormal.CrossProduct(IwVector3d.UnitX, ref xAxisCand);
+                    faceNormal.CrossProduct(IwVector3d.UnitX, out xAxisCand);
                     IwVector3d yAxis = default;
                     // If the normal is almost parallel to UnitX, the cross product with UnitX
                     // nearly vanishes, so UnitY is used to build the Y axis instead.
                     if (xAxisCand.Length() > 1.0e-6)
-                        faceNormal.CrossProduct(IwVector3d.UnitX, ref yAxis);
+                        faceNormal.CrossProduct(IwVector3d.UnitX, out yAxis);
                     else
-                        faceNormal.CrossProduct(IwVector3d.UnitY, ref yAxis);
+                        faceNormal.CrossProduct(IwVector3d.UnitY, out yAxis);
                     yAxis.Unitize();
 
                     IwVector3d xAxis = default;
                     // X = Y × N completes the frame, keeping the axes orthogonal before the
                     // placement is moved into the node's frame.
-                    yAxis.CrossProduct(faceNormal, ref xAxis);
+                    yAxis.CrossProduct(faceNormal, out xAxis);
 
                     IwAxis2Placement placement = new IwAxis2Placement(position, xAxis, yAxis);
 
@@ -77,16 +77,16 @@ namespace Teltazo.CommandModes {
                     faceNormal.Unitize();
 
                     IwVector3d xAxisCand = default;
-                    faceNormal.CrossProduct(IwVector3d.UnitX, ref xAxisCand);
+                    faceNormal.CrossProduct(IwVector3d.UnitX, out xAxisCand);
                     IwVector3d yAxis = default;
                     if (xAxisCand.Length() > 1.0e-6)
-                        faceNormal.CrossProduct(IwVector3d.UnitX, ref yAxis);
+                        faceNormal.CrossProduct(IwVector3d.UnitX, out yAxis);
                     else
-                        faceNormal.CrossProduct(IwVector3d.UnitY, ref yAxis);
+                        faceNormal.CrossProduct(IwVector3d.UnitY, out yAxis);
                     yAxis.Unitize();
 
                     IwVector3d xAxis = default;
-                    yAxis.CrossProduct(faceNormal, ref xAxis);
+                    yAxis.CrossProduct(faceNormal, out xAxis);
 
                     IwAxis2Placement placement = new IwAxis2Placement(position, xAxis, yAxis);
 
@@ -129,7 +129,7 @@ namespace Teltazo.CommandModes {
                 // The XOR clears ExtraRenderData from the AllSubd mask, so that data is left valid
                 // while the rest of the surface is marked for re-evaluation. The bounding box is
                 // invalidated separately on the next line.
-                GeomObject.Invalidate(ValidationTypes.AllSubd ^ ValidationTypes.ExtraRenderData);
+                GeomObject.Invalidate(ValidationTypes.All ^ ValidationTypes.Shader);
                 GeomObject.Invalidate(ValidationTypes.Geometry);
                 UpdateCommandIfInvalid();
                 return WorkingCommand.StartWeight;
@@ -159,7 +159,7 @@ namespace Teltazo.CommandModes {
                 WorkingCommand.EndWeight += (25.0 * (t - lastLineParam) / radius);
                 lastLineParam = t;
 
-                GeomObject.Invalidate(ValidationTypes.AllSubd ^ ValidationTypes.ExtraRenderData);
+                GeomObject.Invalidate(ValidationTypes.All ^ ValidationTypes.Shader);
                 GeomObject.Invalidate(ValidationTypes.Geometry);
                 UpdateCommandIfInvalid();
                 return WorkingCommand.EndWeight;
@@ -195,7 +195,7 @@ namespace Teltazo.CommandModes {
                     EndWeightGizmo.IsNodeVisible = true;
                 }
 
-                GeomObject.Invalidate(ValidationTypes.AllSubd ^ ValidationTypes.ExtraRenderData);
+                GeomObject.Invalidate(ValidationTypes.All ^ ValidationTypes.Shader);
                 GeomObject.Invalidate(ValidationTypes.Geometry);
                 UpdateCommandIfInvalid();
             }
@@ -208,7 +208,7 @@ namespace Teltazo.CommandModes {
                 SubDExec.Undo();
                 WorkingCommand.extendedBridge = ExtendedBridgeMode;
                 WorkingCommand.Send();
-                SubDObject.Invalidate(ValidationTypes.AllSubd);
+                SubDObject.Invalidate(ValidationTypes.All);
                 GlobalCore.UICallback.RepaintMainWindow();
             }
 
@@ -218,7 +218,7 @@ namespace Teltazo.CommandModes {
             public void SendCommand() {
                 WorkingCommand.PublicUndoInternal();
                 SendNewCommand();
-                SubDObject.Invalidate(ValidationTypes.AllSubd);
+                SubDObject.Invalidate(ValidationTypes.All);
             }
 
             /// <summary>
@@ -231,7 +231,7 @@ namespace Teltazo.CommandModes {
                     WorkingCommand.extendedBridge = true;
                 }
                 GeomOperationTypes returnType = WorkingCommand.Send();
-                SubDObject.Invalidate(ValidationTypes.AllSubd);
+                SubDObject.Invalidate(ValidationTypes.All);
                 GlobalCore.UICallback.RepaintMainWindow();
                 return returnType;
             }
@@ -324,7 +324,7 @@ namespace Teltazo.CommandModes {
                 int numSections = System.Math.Max(1, (int)gizmo.EditValue);
                 WorkingCommand.NumberSections = numSections;
 
-                GeomObject.Invalidate(ValidationTypes.AllSubd ^ ValidationTypes.ExtraRenderData);
+                GeomObject.Invalidate(ValidationTypes.All ^ ValidationTypes.Shader);
                 GeomObject.Invalidate(ValidationTypes.Geometry);
                 UpdateCommandIfInvalid();
             }
@@ -350,7 +350,7 @@ namespace Teltazo.CommandModes {
                 Distance inCurrentUnits = WorkingCommand.InsetDistance;
                 WorkingCommand.InsetDistance = new Distance(inCurrentUnits.Unit, inCurrentUnits.DistanceInUnits + radiusDiff);
 
-                GeomObject.Invalidate(ValidationTypes.AllSubd ^ ValidationTypes.ExtraRenderData);
+                GeomObject.Invalidate(ValidationTypes.All ^ ValidationTypes.Shader);
                 GeomObject.Invalidate(ValidationTypes.Geometry);
                 UpdateCommandIfInvalid();
                 return WorkingCommand.InsetDistance.DistanceInUnits;
@@ -363,7 +363,7 @@ namespace Teltazo.CommandModes {
                     IwVector3d center = default;
                     IwAxis2Placement xform;
 
-                    xform = SubDExec.CurrentSelection.GetSelectionTransform(GeomObject.NodePlacement, ref centerCount, ref center);
+                    xform = SubDExec.CurrentSelection.GetSelectionTransform(GeomObject.NodePlacement, out centerCount, out center);
                     SectionNumberGizmo.LocalPlacement = xform;
                     // Lifts the wheel gizmo along its Z axis by one gizmo size so it does not
                     // overlap the scale gizmo at the same placement.
@@ -378,7 +378,7 @@ namespace Teltazo.CommandModes {
                     IwVector3d center = default;
                     IwAxis2Placement xform;
 
-                    xform = SubDExec.CurrentSelection.GetSelectionTransform(GeomObject.NodePlacement, ref centerCount, ref center);
+                    xform = SubDExec.CurrentSelection.GetSelectionTransform(GeomObject.NodePlacement, out centerCount, out center);
                     ScaleGizmo.LocalPlacement = xform;
 
                     IwExtent3d extent3d = SubDExec.CurrentSelection.GetSelectionLocalBoundingBox();
@@ -417,7 +417,7 @@ namespace Teltazo.CommandModes {
                 base.BeginMode(workingCommand);
                 if (WorkingCommand != null)
                     WorkingCommand.UpdateCommandIfInvalid();
-                GeomObject.Invalidate(ValidationTypes.AllSubd ^ ValidationTypes.ExtraRenderData);
+                GeomObject.Invalidate(ValidationTypes.All ^ ValidationTypes.Shader);
                 Global.RepaintAllViews();
             }
 
@@ -436,7 +436,7 @@ namespace Teltazo.CommandModes {
                     WorkingCommand.TangencyStrength = val;
                 }
 
-                GeomObject.Invalidate(ValidationTypes.AllSubd ^ ValidationTypes.ExtraRenderData);
+                GeomObject.Invalidate(ValidationTypes.All ^ ValidationTypes.Shader);
                 UpdateCommandIfInvalid();
             }
 
@@ -533,7 +533,7 @@ namespace Teltazo.CommandModes {
                     IwVector3d center = default;
                     IwAxis2Placement xform;
 
-                    xform = SubDExec.CurrentSelection.GetSelectionTransform(GeomObject.NodePlacement, ref centerCount, ref center);
+                    xform = SubDExec.CurrentSelection.GetSelectionTransform(GeomObject.NodePlacement, out centerCount, out center);
                     ScaleGizmo.LocalPlacement = xform;
 
                     double radius = RecomputeGizmoRadius();
@@ -547,7 +547,7 @@ namespace Teltazo.CommandModes {
                     IwVector3d center = default;
                     IwAxis2Placement xform;
 
-                    xform = SubDExec.CurrentSelection.GetSelectionTransform(GeomObject.NodePlacement, ref centerCount, ref center);
+                    xform = SubDExec.CurrentSelection.GetSelectionTransform(GeomObject.NodePlacement, out centerCount, out center);
                     RotationGizmo.LocalPlacement = xform;
                     RotationGizmo.CircleRadius = RecomputeGizmoRadius();
                 }
@@ -576,7 +576,7 @@ namespace Teltazo.CommandModes {
 
                     IwVector3d rayOrigin1 = default;
                     IwVector3d rayDirection1 = default;
-                    Global.ActiveViewport.CreateWorldSpaceRay64(gizmo.CurrentX, gizmo.CurrentY, ref rayOrigin1, ref rayDirection1);
+                    Global.ActiveViewport.CreateWorldSpaceRay64(gizmo.CurrentX, gizmo.CurrentY, out rayOrigin1, out rayDirection1);
 
                     double t4;
                     bool isParalell4;
@@ -596,7 +596,7 @@ namespace Teltazo.CommandModes {
 
                     IwVector3d rayOrigin = default;
                     IwVector3d rayDirection = default;
-                    Global.ActiveViewport.CreateWorldSpaceRay64(gizmo.CurrentX, gizmo.CurrentY, ref rayOrigin, ref rayDirection);
+                    Global.ActiveViewport.CreateWorldSpaceRay64(gizmo.CurrentX, gizmo.CurrentY, out rayOrigin, out rayDirection);
 
 
                     double t2;
@@ -624,7 +624,7 @@ namespace Teltazo.CommandModes {
 
                     lastRotPoint = intersect2;
 
-                    GeomObject.Invalidate(ValidationTypes.AllSubd ^ ValidationTypes.ExtraRenderData);
+                    GeomObject.Invalidate(ValidationTypes.All ^ ValidationTypes.Shader);
                     GeomObject.Invalidate(ValidationTypes.Geometry);
                     UpdateCommandIfInvalid();
                 }
@@ -659,7 +659,7 @@ namespace Teltazo.CommandModes {
 
                         WorkingCommand.TangencyStrength = WorkingCommand.TangencyStrength * r / (gizmo.CircleRadius);
 
-                        GeomObject.Invalidate(ValidationTypes.AllSubd ^ ValidationTypes.ExtraRenderData);
+                        GeomObject.Invalidate(ValidationTypes.All ^ ValidationTypes.Shader);
                         GeomObject.Invalidate(ValidationTypes.Geometry);
                         UpdateCommandIfInvalid();
                     }

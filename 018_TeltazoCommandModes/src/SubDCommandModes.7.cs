@@ -57,14 +57,14 @@ namespace Teltazo.CommandModes
                         // The reference B-rep caches are marked stale only when the reference
                         // geometry really is a VPGABrepObject. Any other reference type is left
                         // alone.
-                        bObj.Invalidate(ValidationTypes.kBRepDataCurvature |
-                        ValidationTypes.kBRepDataExtent |
-                            ValidationTypes.kSurfaceTriangulation);
+                        bObj.Invalidate(ValidationTypes.Geometry |
+                        ValidationTypes.Geometry |
+                            ValidationTypes.MeshGraphics);
                     }
-                    GeomObject.Invalidate(ValidationTypes.kMeshData |
-                        ValidationTypes.kPolygonTriangulationGraphics |
-                        ValidationTypes.kGeometricExtentData);
-                    GeomObject.Invalidate(ValidationTypes.kGeometricPropertyData);
+                    GeomObject.Invalidate(ValidationTypes.MeshGraphics |
+                        ValidationTypes.MeshGraphics |
+                        ValidationTypes.Geometry);
+                    GeomObject.Invalidate(ValidationTypes.Geometry);
                     // The stale flags must be set before this call, because it rebuilds the
                     // command only when something is marked invalid.
                     UpdateCommandIfInvalid();
@@ -108,8 +108,8 @@ namespace Teltazo.CommandModes
                             // vector from where the vertex is now to its nearest point on the
                             // cone, not the gizmo motion. For example, a vertex at (1,0,0) whose
                             // closest cone point becomes (1.2,0,0.1) gets a delta of (0.2,0,0.1).
-                            m_cone.DropPoint(kvp.Key.Point, ref paramOut);
-                            m_cone.EvaluatePoint(paramOut, ref XYZOut);
+                            m_cone.DropPoint(kvp.Key.Point, out paramOut);
+                            m_cone.EvaluatePoint(paramOut, out XYZOut);
                             IwVector3d delta = XYZOut - kvp.Key.Point;
                             vertexMovementsCopy.Add(kvp.Key, delta);
                         }
@@ -118,14 +118,14 @@ namespace Teltazo.CommandModes
                         VPGABrepObject bObj = SubDObject.ReferenceGeometry as VPGABrepObject;
                         if (bObj != null)
                         {
-                            bObj.Invalidate(ValidationTypes.kBRepDataCurvature |
-                                ValidationTypes.kBRepDataExtent |
-                                ValidationTypes.kSurfaceTriangulation);
+                            bObj.Invalidate(ValidationTypes.Geometry |
+                                ValidationTypes.Geometry |
+                                ValidationTypes.MeshGraphics);
                         }
-                        GeomObject.Invalidate(ValidationTypes.kMeshData |
-                            ValidationTypes.kPolygonTriangulationGraphics |
-                            ValidationTypes.kGeometricExtentData);
-                        GeomObject.Invalidate(ValidationTypes.kGeometricPropertyData);
+                        GeomObject.Invalidate(ValidationTypes.MeshGraphics |
+                            ValidationTypes.MeshGraphics |
+                            ValidationTypes.Geometry);
+                        GeomObject.Invalidate(ValidationTypes.Geometry);
                         UpdateCommandIfInvalid();
                     }
                 }
@@ -208,8 +208,8 @@ namespace Teltazo.CommandModes
                         double paramOut = 0;
                         double distanceOut = 0;
                         // drop points onto attached circle
-                        m_circleToEdit.DropPoint(vertex.Point, vertex.Tolerance * 100, ref isOn,
-                            ref paramOut, ref distanceOut);
+                        m_circleToEdit.DropPoint(vertex.Point, vertex.Tolerance * 100, out isOn,
+                            out paramOut, out distanceOut);
                         // A vertex that lies outside the widened tolerance (100 times the vertex
                         // tolerance) still gets a movement entry but no parameter.
                         // SnapVerticesToCurve then asserts on that vertex and drops it.
@@ -218,7 +218,7 @@ namespace Teltazo.CommandModes
                             // check to make sure EvaluatePoint gives
                             // answer close under tolerance
                             IwVector3d pointOut = new IwVector3d();
-                            m_circleToEdit.EvaluatePoint(paramOut, ref pointOut);
+                            m_circleToEdit.EvaluatePoint(paramOut, out pointOut);
                             if (pointOut.DistanceBetween(vertex.Point) > 1e-6)
                             {
                                 IwAssert.Fails();
@@ -231,7 +231,7 @@ namespace Teltazo.CommandModes
                 // from circle
                 WorkingCommand.CircleRadius = new Distance(m_circleToEdit.Radius);
                 WorkingCommand.TangencyConstraint = m_constraintToEdit.TypeOfOneOffConstraint;
-                WorkingCommand.TangencyAngle = new Angle(AngleUnits.kDegrees,
+                WorkingCommand.TangencyAngle = new Angle(AngleUnits.Degrees,
                     m_constraintToEdit.TangentAngle);
                 PropChangeNotificationDisabled = false;
             }
@@ -247,8 +247,8 @@ namespace Teltazo.CommandModes
                 {
                     RadiusGizmo.IsAnythingInGizmoSelected();
                 }
-                GeomObject.Invalidate(ValidationTypes.kGeometricPropertyData |
-                    ValidationTypes.kMeshData);
+                GeomObject.Invalidate(ValidationTypes.Geometry |
+                    ValidationTypes.MeshGraphics);
                 UpdateCommandIfInvalid();
             }
 
@@ -324,7 +324,7 @@ namespace Teltazo.CommandModes
                     IwAxis2Placement objectPlacement = GeomObject.NodePlacement;
                     IwAxis2Placement circPlacement = new IwAxis2Placement(false);
                     double radius = 0;
-                    m_circleToEdit.GetCanonical(ref circPlacement, ref radius);
+                    m_circleToEdit.GetCanonical(ref circPlacement, out radius);
                     int viewportWidth = 0;
                     int viewportHeight = 0;
                     IwVector3d unused = new IwVector3d();
@@ -332,7 +332,7 @@ namespace Teltazo.CommandModes
                     // A zero width and height are passed in. Only the ray direction, normal, is
                     // used below.
                     Global.ActiveViewport.CreateWorldSpaceRay64(viewportWidth, viewportHeight,
-                        ref unused, ref normal);
+                        out unused, out normal);
 
                     if (CirclePlacementGizmo != null)
                     {
@@ -387,7 +387,7 @@ namespace Teltazo.CommandModes
                     {
                         IwVector3d p1 = new IwVector3d();
                         m_circleToEdit.EvaluatePoint(WorkingCommand.vertexParameters[kvp.Key],
-                            ref p1);
+                            out p1);
                         pointsToMove.Add(kvp.Key);
                         translations.Add(p1 - kvp.Key.Point);
                     }
@@ -426,14 +426,14 @@ namespace Teltazo.CommandModes
                     VPGABrepObject bObj = SubDObject.ReferenceGeometry as VPGABrepObject;
                     if (bObj != null)
                     {
-                        bObj.Invalidate(ValidationTypes.kBRepDataCurvature |
-                        ValidationTypes.kBRepDataExtent |
-                            ValidationTypes.kSurfaceTriangulation);
+                        bObj.Invalidate(ValidationTypes.Geometry |
+                        ValidationTypes.Geometry |
+                            ValidationTypes.MeshGraphics);
                     }
-                    GeomObject.Invalidate(ValidationTypes.kMeshData |
-                        ValidationTypes.kPolygonTriangulationGraphics |
-                        ValidationTypes.kGeometricExtentData);
-                    GeomObject.Invalidate(ValidationTypes.kGeometricPropertyData);
+                    GeomObject.Invalidate(ValidationTypes.MeshGraphics |
+                        ValidationTypes.MeshGraphics |
+                        ValidationTypes.Geometry);
+                    GeomObject.Invalidate(ValidationTypes.Geometry);
                     UpdateCommandIfInvalid();
                 }
             }
@@ -473,14 +473,14 @@ namespace Teltazo.CommandModes
                         VPGABrepObject bObj = SubDObject.ReferenceGeometry as VPGABrepObject;
                         if (bObj != null)
                         {
-                            bObj.Invalidate(ValidationTypes.kBRepDataCurvature |
-                                ValidationTypes.kBRepDataExtent |
-                                ValidationTypes.kSurfaceTriangulation);
+                            bObj.Invalidate(ValidationTypes.Geometry |
+                                ValidationTypes.Geometry |
+                                ValidationTypes.MeshGraphics);
                         }
-                        GeomObject.Invalidate(ValidationTypes.kMeshData |
-                            ValidationTypes.kPolygonTriangulationGraphics |
-                            ValidationTypes.kGeometricExtentData);
-                        GeomObject.Invalidate(ValidationTypes.kGeometricPropertyData);
+                        GeomObject.Invalidate(ValidationTypes.MeshGraphics |
+                            ValidationTypes.MeshGraphics |
+                            ValidationTypes.Geometry);
+                        GeomObject.Invalidate(ValidationTypes.Geometry);
                         UpdateCommandIfInvalid();
                     }
                 }
@@ -617,8 +617,8 @@ namespace Teltazo.CommandModes
                 {
                     WorkingCommand.ExtrudeWidthParameter = new Percent(val);
                 }
-                GeomObject.Invalidate(ValidationTypes.kGeometricPropertyData |
-                    ValidationTypes.kMeshData);
+                GeomObject.Invalidate(ValidationTypes.Geometry |
+                    ValidationTypes.MeshGraphics);
                 UpdateCommandIfInvalid();
                 SnapGizmoPlacements();
             }

@@ -46,7 +46,7 @@ namespace Teltazo.CommandModes
                 }
                 subDContainer.ExternalSelection2 = new(CurrentCommand.ExternalSelection);
                 // Pointer invalidation makes the container rebuild from the new selection.
-                subDContainer.Invalidate(ValidationTypes.VDPointers);
+                subDContainer.Invalidate(ValidationTypes.Geometry);
                 subDContainer.UpdateCommandIfInvalid();
             }
             base.EndMode(cancelCommand);

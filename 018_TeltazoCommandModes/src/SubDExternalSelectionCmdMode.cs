@@ -45,7 +45,7 @@ namespace Teltazo.CommandModes
                 subDContainer.ExternalSelection = new(CurrentCommand.ExternalSelection);
                 // The container is rebuilt from the new selection only when cancelCommand is
                 // false.
-                subDContainer.Invalidate(ValidationTypes.VDPointers);
+                subDContainer.Invalidate(ValidationTypes.Geometry);
                 subDContainer.UpdateCommandIfInvalid();
             }
             base.EndMode(cancelCommand);

@@ -45,7 +45,7 @@ namespace Teltazo.CommandModes
             set => SetValue(nameof(Projection), value);
         }
 
-        [Param(Title = "Coordinate Space", Default = TextureCoordinateSpace.WorldTriplanar)]
+        [Param(Title = "Coordinate Space", Default = TextureCoordinateSpace.World)]
         [DialogDefaultable]
         public TextureCoordinateSpace CoordinateSpace
         {
@@ -62,7 +62,7 @@ namespace Teltazo.CommandModes
         }
 
         [DistanceParam(DistanceUnits.Centimeters, TabOrder = 1, Title = "Origin X",
-            Default = 0, Inc = 1, ControlFlags = ParameterControlTypes.Shade)]
+            Default = 0, Inc = 1, ControlFlags = ParameterControlTypes.None)]
         [DialogDefaultable]
         public Distance OriginX
         {
@@ -71,7 +71,7 @@ namespace Teltazo.CommandModes
         }
 
         [DistanceParam(DistanceUnits.Centimeters, TabOrder = 2, Title = "Origin Y",
-            Default = 0, Inc = 1, ControlFlags = ParameterControlTypes.Shade)]
+            Default = 0, Inc = 1, ControlFlags = ParameterControlTypes.None)]
         [DialogDefaultable]
         public Distance OriginY
         {
@@ -80,7 +80,7 @@ namespace Teltazo.CommandModes
         }
 
         [DistanceParam(DistanceUnits.Centimeters, TabOrder = 3, Title = "Origin Z",
-            Default = 0, Inc = 1, ControlFlags = ParameterControlTypes.Shade)]
+            Default = 0, Inc = 1, ControlFlags = ParameterControlTypes.None)]
         [DialogDefaultable]
         public Distance OriginZ
         {
@@ -89,7 +89,7 @@ namespace Teltazo.CommandModes
         }
 
         [Param(Title = "Axis X", Default = 0.0, Inc = 1.0,
-            ControlFlags = ParameterControlTypes.Shade)]
+            ControlFlags = ParameterControlTypes.None)]
         [DialogDefaultable]
         public double AxisX
         {
@@ -98,7 +98,7 @@ namespace Teltazo.CommandModes
         }
 
         [Param(Title = "Axis Y", Default = 0.0, Inc = 1.0,
-            ControlFlags = ParameterControlTypes.Shade)]
+            ControlFlags = ParameterControlTypes.None)]
         [DialogDefaultable]
         public double AxisY
         {
@@ -107,7 +107,7 @@ namespace Teltazo.CommandModes
         }
 
         [Param(Title = "Axis Z", Default = 1.0, Inc = 1.0,
-            ControlFlags = ParameterControlTypes.Shade)]
+            ControlFlags = ParameterControlTypes.None)]
         [DialogDefaultable]
         public double AxisZ
         {
@@ -116,7 +116,7 @@ namespace Teltazo.CommandModes
         }
 
         [Param(Title = "Start X", Default = 1.0, Inc = 1.0,
-            ControlFlags = ParameterControlTypes.Shade)]
+            ControlFlags = ParameterControlTypes.None)]
         [DialogDefaultable]
         public double StartX
         {
@@ -125,7 +125,7 @@ namespace Teltazo.CommandModes
         }
 
         [Param(Title = "Start Y", Default = 0.0, Inc = 1.0,
-            ControlFlags = ParameterControlTypes.Shade)]
+            ControlFlags = ParameterControlTypes.None)]
         [DialogDefaultable]
         public double StartY
         {
@@ -134,7 +134,7 @@ namespace Teltazo.CommandModes
         }
 
         [Param(Title = "Start Z", Default = 0.0, Inc = 1.0,
-            ControlFlags = ParameterControlTypes.Shade)]
+            ControlFlags = ParameterControlTypes.None)]
         [DialogDefaultable]
         public double StartZ
         {
@@ -294,7 +294,7 @@ namespace Teltazo.CommandModes
                 if (!bounds.IsValid() || bounds.IsEmpty)
                     return;
 
-                CoordinateSpace = TextureCoordinateSpace.WorldTriplanar;
+                CoordinateSpace = TextureCoordinateSpace.World;
                 SetPlacementParameters(new IwAxis2Placement((bounds.Min + bounds.Max) * 0.5));
                 var diagonal = bounds.DiagonalVector;
                 // An axis along which the bounds are flat takes the largest extent instead. For
@@ -312,7 +312,7 @@ namespace Teltazo.CommandModes
         /// Only these coordinate spaces are expressed relative to the owning object.
         /// </summary>
         private bool UsesObjectFrame =>
-            CoordinateSpace is TextureCoordinateSpace.ObjectTriplanar or TextureCoordinateSpace.SurfaceUv;
+            CoordinateSpace is TextureCoordinateSpace.Object or TextureCoordinateSpace.UV0;
 
         public IwMatrix GetMappingToWorldTransform()
         {
@@ -362,12 +362,12 @@ namespace Teltazo.CommandModes
             IwVector3d xAxis = default;
             // The start vector is projected onto the plane perpendicular to the axis, so X is
             // orthogonal to Z even when the stored start vector is not.
-            IwGeometryUtilities.VectorProjectToPlane(xSeed, zAxis, ref xAxis);
+            IwGeometryUtilities.VectorProjectToPlane(xSeed, zAxis, out xAxis);
             IwVector3d spareFirst = default, spareThird = default;
             // When the start vector is parallel to the axis its projection onto the plane is zero,
             // so any unit vector perpendicular to the axis is used as the X direction instead.
             if (xAxis.LengthSquared() < 1e-24)
-                zAxis.MakeUnitOrthoVectorsFromZ(null, ref spareFirst, ref xAxis, ref spareThird);
+                zAxis.MakeUnitOrthoVectorsFromZ(null, out spareFirst, out xAxis, out spareThird);
             xAxis.Unitize();
             var yAxis = zAxis * xAxis;
             // This is normalized again to absorb rounding from the two unit inputs.
@@ -468,7 +468,7 @@ namespace Teltazo.CommandModes
             base.CancelEditing();
             // Graphics are revalidated after the base cancel, once the mappings are back in their
             // earlier state.
-            Validate(ValidationTypes.GraphicsData);
+            Validate(ValidationTypes.AllGraphics);
         }
 
         public override void AcceptEditing()
@@ -534,10 +534,10 @@ namespace Teltazo.CommandModes
 
             InvalidateTargetGraphics();
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.Executed
-                                                | GeomOperationTypes.Updated
-                                                | GeomOperationTypes.GraphicsDataUpdated
-                                                | GeomOperationTypes.ResetView);
+            return new GeomCommandExecutionResult(GeomOperationTypes.None
+                                                | GeomOperationTypes.All
+                                                | GeomOperationTypes.GraphicalChangeOnly
+                                                | GeomOperationTypes.GraphicalChangeOnly);
         }
 
         private void InvalidateTargetGraphics(IEnumerable<IwMaterialInstance> targets = null)
@@ -546,7 +546,7 @@ namespace Teltazo.CommandModes
             {
                 if (!instance.IsDisposed)
                     ((instance.Parent as IwMaterialInstanceContainer)?.Parent as AbsGeometricObject)
-                        ?.Invalidate(ValidationTypes.MaterialAssigned);
+                        ?.Invalidate(ValidationTypes.Shader);
             }
         }
     }

@@ -174,8 +174,8 @@ namespace Teltazo.CommandModes
                 // With object-based coordinate spaces the curves come in the owner's local space
                 // and are moved into world space in place.
                 bool drawInWorldSpace = command.MappingOwner != null &&
-                    (command.CoordinateSpace == TextureCoordinateSpace.ObjectPoints ||
-                    command.CoordinateSpace == TextureCoordinateSpace.ObjectRange);
+                    (command.CoordinateSpace == TextureCoordinateSpace.Object ||
+                    command.CoordinateSpace == TextureCoordinateSpace.Object);
                 if (drawInWorldSpace)
                 {
                     var worldTransform = command.MappingOwner.WorldTransformMatrix;

@@ -66,7 +66,7 @@ public class TopoFlipAllNormalsMeshCmd : AbstractSubObjectCommand
       return result;
    }
 
-   protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.None)
+   protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveBack)
    {
       // Assumes ExecuteInternal ran first; if it did not, the field is null and this throws.
       m_flipNormalsCMD.Undo(MeshExec.Mesh);

@@ -68,7 +68,7 @@ public class TopoFlipSpecifiedNormalsMeshCmd : AbstractSubObjectCommand
       return result;
    }
 
-   protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.None)
+   protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveBack)
    {
       // Depends on ExecuteInternal having set the field; undo before execute throws on null.
       m_flipSpecifiedNormalsCMD.Undo(MeshExec.Mesh);

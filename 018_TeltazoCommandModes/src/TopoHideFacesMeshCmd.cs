@@ -47,7 +47,7 @@ public class TopoHideFacesMeshCmd : AbstractSubObjectCommand
         m_hideFacesCMD = new IwHideFacesMO(selectedFaces);
         m_hideFacesCMD.ExecuteCommand(MeshExec.Mesh);
 
-        var result = new GeomCommandExecutionResult(GeomOperationTypes.IwGeomOpAllComponents);
+        var result = new GeomCommandExecutionResult(GeomOperationTypes.All);
         // The selection is replaced with a new selection so the hidden faces are not left
         // selected.
         var sel = new MeshFaceSelection(MeshExec);
@@ -55,11 +55,11 @@ public class TopoHideFacesMeshCmd : AbstractSubObjectCommand
         return result;
     }
 
-    protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.CommandExecuted)
+    protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveBack)
     {
         // Assumes Execute ran first; m_hideFacesCMD is null before that.
         m_hideFacesCMD.Undo(MeshExec.Mesh);
-        return GeomOperationTypes.IwGeomOpAllComponents;
+        return GeomOperationTypes.All;
     }
 
     #endregion

@@ -62,7 +62,7 @@ public class TopoRebuildAllNormalsMeshCmd : AbstractSubObjectCommand
       return result;
    }
 
-   protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.None)
+   protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveBack)
    {
       // Relies on the operation kept by ExecuteInternal; if execute never ran, the field is null.
       m_rebuildNormalsCMD.Undo(MeshExec.Mesh);

@@ -45,14 +45,14 @@ namespace Teltazo.CommandModes
             m_unHideFacesCMD.ExecuteCommand(MeshExec.Mesh);
 
             // Only BeginOperations is reported here, unlike the unhide-all command.
-            return new GeomCommandExecutionResult(GeomOperationTypes.BeginOperations);
+            return new GeomCommandExecutionResult(GeomOperationTypes.None);
         }
 
-        protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.Normal)
+        protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveBack)
         {
             // Undo needs Execute to have run first; otherwise the field is null.
             m_unHideFacesCMD.Undo(MeshExec.Mesh);
-            return GeomOperationTypes.BeginOperations;
+            return GeomOperationTypes.None;
         }
 
         public override string GetName()
@@ -94,14 +94,14 @@ namespace Teltazo.CommandModes
             m_unHideAllFacesCMD = new IwUnHideAllFacesMO();
             m_unHideAllFacesCMD.ExecuteCommand(MeshExec.Mesh);
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.AddedFace | GeomOperationTypes.AddedEdge | GeomOperationTypes.AddedCurve | GeomOperationTypes.AddedVertex | GeomOperationTypes.MovedMesh);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Topology | GeomOperationTypes.Topology | GeomOperationTypes.Topology | GeomOperationTypes.Topology | GeomOperationTypes.ControlAndSubD);
         }
 
-        protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.Normal)
+        protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveBack)
         {
             m_unHideAllFacesCMD.Undo(MeshExec.Mesh);
             // MovedMesh is reported on execute but not on undo.
-            return GeomOperationTypes.AddedFace | GeomOperationTypes.AddedEdge | GeomOperationTypes.AddedCurve | GeomOperationTypes.AddedVertex;
+            return GeomOperationTypes.Topology | GeomOperationTypes.Topology | GeomOperationTypes.Topology | GeomOperationTypes.Topology;
         }
 
         public override string GetName()

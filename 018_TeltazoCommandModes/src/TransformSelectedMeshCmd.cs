@@ -18,37 +18,37 @@ public class TransformSelectedMeshCmd : InteractiveSubDCommand
     public override bool IsGeometricOnly => true;
     #endregion
 
-    [field: PersistedField(field: 1)]
+    [field: PersistedField(1)]
     public bool SoftSelectionEnabled { get; set; }
 
-    [field: PersistedField(field: 2)]
+    [field: PersistedField(2)]
     public double SoftSelectionRings { get; set; }
 
-    [field: PersistedField(field: 3)]
+    [field: PersistedField(3)]
     public IwAxis2Placement NodeTransformWithScale { get; set; }
 
-    [field: PersistedField(field: 4)]
+    [field: PersistedField(4)]
     public IwAxis2Placement Transform { get; set; }
 
-    [field: PersistedField(field: 5)]
+    [field: PersistedField(5)]
     public IwAxis2Placement InstanceOrMirrorTransform { get; set; }
 
-    [field: PersistedField(field: 6)]
+    [field: PersistedField(6)]
     public IwVector3d Scale { get; set; }
 
-    [field: PersistedField(field: 7)]
+    [field: PersistedField(7)]
     public bool ConstrainedMove { get; set; }
 
-    [field: PersistedField(field: 8)]
+    [field: PersistedField(8)]
     public bool CopyMode { get; set; }
 
-    [field: PersistedField(field: 9)]
+    [field: PersistedField(9)]
     public bool ScaleByGroups { get; set; }
 
-    [field: PersistedField(field: 10)]
+    [field: PersistedField(10)]
     protected IwMoveVerticesMO MeshMoveOperation { get; set; }
 
-    [field: PersistedField(field: 11)]
+    [field: PersistedField(11)]
     public bool HaveScale { get; set; }
 
     public TransformSelectedMeshCmd(AbstractExecutive executive)
@@ -95,17 +95,17 @@ public class TransformSelectedMeshCmd : InteractiveSubDCommand
         }
 
 
-        AbsExec!.Invalidate(ValidationTypes.ComputationRequiredFlag);
-        return new GeomCommandExecutionResult(GeomOperationTypes.DidTopoAndOrGraphicalChanges);
+        AbsExec!.Invalidate(ValidationTypes.None);
+        return new GeomCommandExecutionResult(GeomOperationTypes.All);
     }
 
-    protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.NeitherRedoNorUndo)
+    protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
     {
         if (MeshMoveOperation is not null)
         {
             _ = MeshMoveOperation.Undo(MeshExec!.Mesh);
         }
-        return GeomOperationTypes.DidTopoAndOrGraphicalChanges;
+        return GeomOperationTypes.All;
     }
 
     protected override GeomOperationTypes UpdateInPlace()
@@ -128,7 +128,7 @@ public class TransformSelectedMeshCmd : InteractiveSubDCommand
 
             MeshMoveOperation.Update(MeshExec.Mesh);
         }
-        return GeomOperationTypes.DidTopoAndOrGraphicalChanges;
+        return GeomOperationTypes.All;
     }
 
     protected override bool CanUpdateInPlace()

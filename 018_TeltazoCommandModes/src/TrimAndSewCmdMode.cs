@@ -108,7 +108,7 @@ namespace Teltazo.CommandModes
             if (BrepTrimAndSew is null)
             {
                 var parentCommand = (stockObjects.FirstOrDefault()?.Parent as AbstractTopLevelCommand);
-                Part activePart   = parentCommand?.OwningPart ?? Global.OpenContext.ActivePart;
+                PartHistoryContainer activePart = parentCommand?.OwningPart ?? Global.OpenContext.ActivePart;
 
                 BrepTrimAndSew = new BrepTrimAndSewCmd(activePart, stockObjects);
             }
@@ -297,7 +297,7 @@ namespace Teltazo.CommandModes
                     }
                 }
 
-                BrepTrimAndSew.NotifyForward(Notification.CommandMesh);
+                BrepTrimAndSew.NotifyForward(Notification.InvalidateMesh);
                 BrepTrimAndSew.AcceptEditing();
             }
 
@@ -415,7 +415,7 @@ namespace Teltazo.CommandModes
 
                 // The removed body no longer feeds this command, so anything that depended on it
                 // as an input is invalidated.
-                inputObj.Invalidate(ValidationTypes.CommandInputDepends);
+                inputObj.Invalidate(ValidationTypes.None);
 
                 Global.RepaintAllViews();
             }
@@ -466,7 +466,7 @@ namespace Teltazo.CommandModes
 
                     Global.OpenContext.ObjectExec.RemoveObject(inputObj);
 
-                    inputObj.Invalidate(ValidationTypes.CommandInputDepends);
+                    inputObj.Invalidate(ValidationTypes.None);
 
                 }
 

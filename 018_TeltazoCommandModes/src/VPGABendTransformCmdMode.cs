@@ -75,7 +75,7 @@ namespace Teltazo.CommandModes
             double distance = 0.0;
             foreach (IwVector3d snapDirectionVector in this.snapDirectionVectors)
             {
-                IwGeometryUtilities.LinePointDistance(IwVector3d.Zero, snapDirectionVector, bendSpacePnt, ref distance);
+                IwGeometryUtilities.LinePointDistance(IwVector3d.Zero, snapDirectionVector, bendSpacePnt, out distance);
                 if (distance < minDistance)
                 {
                     minDistance = distance;
@@ -169,7 +169,7 @@ namespace Teltazo.CommandModes
                 GlobalCore.UICallback.SetActiveViewportCursor(Cursors.Arrow);
                 IwVector3d pnt1 = this.SubDObject.PointInWorldSpace(selectedPoint.ClosestPointOnObject);
                 IwPolyVertex subObjectHit = selectedPoint.SubObjectHit as IwPolyVertex;
-                if (subObjectHit != null && (this.SubDObject.DisplayMode == SubDDisplayMode.Point || this.SubDObject.DisplayMode == SubDDisplayMode.PointAndWire) && this.SubDObject == selectedPoint.ObjectHit)
+                if (subObjectHit != null && (this.SubDObject.DisplayMode == SubDDisplayMode.SubDCage || this.SubDObject.DisplayMode == SubDDisplayMode.SubDCage) && this.SubDObject == selectedPoint.ObjectHit)
                 {
                     IwVector3d wVert = this.SubDObject.GetSubDVertexPoint(subObjectHit.UniqueId);
                     pnt1 = this.SubDObject.PointInWorldSpace(wVert);
@@ -229,14 +229,14 @@ namespace Teltazo.CommandModes
             try
             {
                 GlobalCore.RepaintAllViewsDisabled = true;
-                IwSubObjectFilterType filterType = IwSubObjectFilterType.IW_SO_NONE;
+                IwSubObjectFilterType filterType = IwSubObjectFilterType.None;
                 IwMouseData iwMouseData = mData;
                 int x = iwMouseData.X;
                 iwMouseData = mData;
                 int y = iwMouseData.Y;
-                IwSelectionType selectionType = IwSelectionType.Standard;
+                IwSelectionType selectionType = IwSelectionType.ExistingObjects;
                 IwSelectedPoint selectedPoint = Selection.PickPoint(x, y, filterType, selectionType, Global.ActiveViewport);
-                Global.ActiveViewport.CreateWorldSpaceRay64(mData.X, mData.Y, ref origin, ref dir);
+                Global.ActiveViewport.CreateWorldSpaceRay64(mData.X, mData.Y, out origin, out dir);
                 double parameter;
                 bool paraLineOut;
                 // Before the first pick there is no work plane yet, so the ray is cut with a plane
@@ -261,14 +261,14 @@ namespace Teltazo.CommandModes
                             selectedPoint.ScreenX = SelectedPoints[0].ScreenX;
                             // The ray is rebuilt from the locked screen coordinate so the stored
                             // point lies exactly on the base point's screen column.
-                            Global.ActiveViewport.CreateNodeSpaceRay(selectedPoint.ScreenX, iwMouseData.Y, SubDObject, ref origin, ref dir);
+                            Global.ActiveViewport.CreateNodeSpaceRay(selectedPoint.ScreenX, iwMouseData.Y, SubDObject, out origin, out dir);
                             IwGeometryUtilities.LinePlaneIntersect(origin, dir, SubDObject.NodePlacement.Origin, -dir, out parameter, out paraLineOut);
                             selectedPoint.ClosestPointOnObject = origin + parameter * dir;
                         }
                         else if (selectedPoint.ScreenY <= (SelectedPoints[0].ScreenY + 10) && selectedPoint.ScreenY >= (SelectedPoints[0].ScreenY - 10))
                         {
                             selectedPoint.ScreenY = SelectedPoints[0].ScreenY;
-                            Global.ActiveViewport.CreateNodeSpaceRay(iwMouseData.X, selectedPoint.ScreenY, SubDObject, ref origin, ref dir);
+                            Global.ActiveViewport.CreateNodeSpaceRay(iwMouseData.X, selectedPoint.ScreenY, SubDObject, out origin, out dir);
                             IwGeometryUtilities.LinePlaneIntersect(origin, dir, SubDObject.NodePlacement.Origin, -dir, out parameter, out paraLineOut);
                             selectedPoint.ClosestPointOnObject = origin + parameter * dir;
                         }
@@ -313,8 +313,8 @@ namespace Teltazo.CommandModes
                             bendSelectedCmd.UpdateCommandIfInvalid();
                             hasExecutedCount++;
                         }
-                        SubDExec.OnMeshModified(GeomOperationTypes.Geometry | GeomOperationTypes.Gizmo);
-                        SubDObject.Invalidate(ValidationTypes.ALL_NODE_PROPERTIES);
+                        SubDExec.OnMeshModified(GeomOperationTypes.Geometry | GeomOperationTypes.GraphicalChangeOnly);
+                        SubDObject.Invalidate(ValidationTypes.All);
                     }
                 }
                 // After all three picks, a gizmo under the cursor takes the move, and
@@ -332,8 +332,8 @@ namespace Teltazo.CommandModes
 
         public override void MouseDown(object sender, IwMouseData mData)
         {
-            IwSelectionType selectionType = IwSelectionType.Standard;
-            IwSubObjectFilterType filterType = IwSubObjectFilterType.IW_SO_ALL;
+            IwSelectionType selectionType = IwSelectionType.ExistingObjects;
+            IwSubObjectFilterType filterType = IwSubObjectFilterType.AllSubObjectTypes;
             IwMouseData iwMouseData = mData;
             // A press may start a drag on a gizmo, and it is released in MouseUp.
             if (arcPointGizmo != null)
@@ -346,7 +346,7 @@ namespace Teltazo.CommandModes
                 IwSelectedPoint selectedPoint = Selection.PickPoint(iwMouseData.X, iwMouseData.Y, filterType, selectionType, Global.ActiveViewport);
                 IwVector3d origin = default(IwVector3d);
                 IwVector3d dir = default(IwVector3d);
-                Global.ActiveViewport.CreateWorldSpaceRay64(iwMouseData.X, iwMouseData.Y, ref origin, ref dir);
+                Global.ActiveViewport.CreateWorldSpaceRay64(iwMouseData.X, iwMouseData.Y, out origin, out dir);
                 // The first click defines the work plane: it passes through the clicked point and
                 // faces the camera. Every later pick is cut with this plane.
                 IwGeometryUtilities.LinePlaneIntersect(origin, dir, this.SubDObject.NodePlacement.Origin, -dir, out double parameter, out bool _);
@@ -371,7 +371,7 @@ namespace Teltazo.CommandModes
                 IwSelectedPoint selectedPoint = Selection.PickPoint(mData.X, mData.Y, filterType, selectionType, Global.ActiveViewport);
                 IwVector3d origin = default(IwVector3d);
                 IwVector3d dir = default(IwVector3d);
-                Global.ActiveViewport.CreateWorldSpaceRay64(mData.X, mData.Y, ref origin, ref dir);
+                Global.ActiveViewport.CreateWorldSpaceRay64(mData.X, mData.Y, out origin, out dir);
                 IwGeometryUtilities.LinePlaneIntersect(origin, dir, this.planePoint, this.planeNormal, out double parameter, out bool _);
                 IwVector3d p2 = origin + parameter * dir;
                 selectedPoint.ClosestPointOnObject = p2;
@@ -412,7 +412,7 @@ namespace Teltazo.CommandModes
                 UpdateSnapDirectionVectors();
             }
             bendSelectedCmd.UpdateCommandIfInvalid();
-            SubDObject.Invalidate(ValidationTypes.ALL_NODE_PROPERTIES);
+            SubDObject.Invalidate(ValidationTypes.All);
             Global.RepaintAllViews();
         }
 
@@ -478,13 +478,13 @@ namespace Teltazo.CommandModes
                 basePointGizmo = new TransformGizmo("BasePointGizmo", (GraphNode)Global.OpenContext.GizmoObjContainer, (object)this.SubDObject, (object)this, new TransformGizmo.UpdateTransformGizmoCallback(this.UpdateBasePointGizmo), (TransformGizmo.UpdateGizmoRotationCallback)null);
                 // Both handles are limited to free movement; plane moves, rotation and scaling are
                 // suppressed.
-                basePointGizmo.ComponentSuppressionFlags = TransformGizmo.SuppressSubGizmoFlags.SUPPRESS_PLANE_MOVE_X | TransformGizmo.SuppressSubGizmoFlags.SUPPRESS_PLANE_MOVE_Y | TransformGizmo.SuppressSubGizmoFlags.SUPPRESS_PLANE_MOVE_Z | TransformGizmo.SuppressSubGizmoFlags.SUPPRESS_ROTATE | TransformGizmo.SuppressSubGizmoFlags.SUPRESSS_SCALE_SINGLE | TransformGizmo.SuppressSubGizmoFlags.SUPPRESS_SCALE_TRIPLE;
+                basePointGizmo.ComponentSuppressionFlags = TransformGizmo.SuppressSubGizmoFlags.SuppressDualYZ | TransformGizmo.SuppressSubGizmoFlags.SuppressDualZX | TransformGizmo.SuppressSubGizmoFlags.SuppressDualXY | TransformGizmo.SuppressSubGizmoFlags.SuppressRotation | TransformGizmo.SuppressSubGizmoFlags.SuppressScaleX | TransformGizmo.SuppressSubGizmoFlags.SuppressScaleY | TransformGizmo.SuppressSubGizmoFlags.SuppressScaleZ | TransformGizmo.SuppressSubGizmoFlags.SuppressScaleXYZ;
                 basePointGizmo.LocalPlacement = new IwAxis2Placement(this.bendSpace.Origin, this.bendSpace.XAxis, this.bendSpace.YAxis);
                 
                 IwAxis2Placement gizmoOrientation = new IwAxis2Placement(this.SelectedPoints[2].ClosestPointOnObject, this.bendSpace.XAxis, this.bendSpace.YAxis);
                 
                 arcPointGizmo = new TransformGizmo("ArcPointGizmo", (GraphNode) Global.OpenContext.GizmoObjContainer, (object) this.SubDObject, (object) this, new TransformGizmo.UpdateTransformGizmoCallback(this.UpdateArcPointGizmo), (TransformGizmo.UpdateGizmoRotationCallback) null);
-                arcPointGizmo.ComponentSuppressionFlags = TransformGizmo.SuppressSubGizmoFlags.SUPPRESS_PLANE_MOVE_X | TransformGizmo.SuppressSubGizmoFlags.SUPPRESS_PLANE_MOVE_Y | TransformGizmo.SuppressSubGizmoFlags.SUPPRESS_PLANE_MOVE_Z | TransformGizmo.SuppressSubGizmoFlags.SUPPRESS_ROTATE | TransformGizmo.SuppressSubGizmoFlags.SUPRESSS_SCALE_SINGLE | TransformGizmo.SuppressSubGizmoFlags.SUPPRESS_SCALE_TRIPLE;
+                arcPointGizmo.ComponentSuppressionFlags = TransformGizmo.SuppressSubGizmoFlags.SuppressDualYZ | TransformGizmo.SuppressSubGizmoFlags.SuppressDualZX | TransformGizmo.SuppressSubGizmoFlags.SuppressDualXY | TransformGizmo.SuppressSubGizmoFlags.SuppressRotation | TransformGizmo.SuppressSubGizmoFlags.SuppressScaleX | TransformGizmo.SuppressSubGizmoFlags.SuppressScaleY | TransformGizmo.SuppressSubGizmoFlags.SuppressScaleZ | TransformGizmo.SuppressSubGizmoFlags.SuppressScaleXYZ;
                 arcPointGizmo.LocalPlacement = gizmoOrientation;
             }
         }
@@ -516,8 +516,8 @@ namespace Teltazo.CommandModes
             // Moves the arc handle to the snapped arc point so it does not stay where the drag
             // left it.
             SnapGizmoPlacements();
-            SubDExec.OnMeshModified(GeomOperationTypes.Geometry | GeomOperationTypes.Gizmo);
-            this.SubDObject.Invalidate(ValidationTypes.ALL_NODE_PROPERTIES);
+            SubDExec.OnMeshModified(GeomOperationTypes.Geometry | GeomOperationTypes.GraphicalChangeOnly);
+            this.SubDObject.Invalidate(ValidationTypes.All);
         }
 
         public void UpdateBasePointGizmo(
@@ -552,8 +552,8 @@ namespace Teltazo.CommandModes
                 hasExecutedCount++;
             }
             SnapGizmoPlacements();
-            SubDExec.OnMeshModified(GeomOperationTypes.Geometry | GeomOperationTypes.Gizmo);
-            this.SubDObject.Invalidate(ValidationTypes.ALL_NODE_PROPERTIES);
+            SubDExec.OnMeshModified(GeomOperationTypes.Geometry | GeomOperationTypes.GraphicalChangeOnly);
+            this.SubDObject.Invalidate(ValidationTypes.All);
         }
 
         public override void SnapGizmoPlacements()

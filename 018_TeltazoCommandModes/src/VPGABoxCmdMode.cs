@@ -130,7 +130,7 @@ namespace Teltazo.CommandModes
 			IwVector3d iwVector3d = axis * xAxis;
 			iwVector3d.Unitize();
 			IwVector3d vector = default(IwVector3d);
-			IwGeometryUtilities.VectorProjectToPlane(xAxis, axis, ref vector);
+			IwGeometryUtilities.VectorProjectToPlane(xAxis, axis, out vector);
 			vector.Unitize();
 			XFormGizmo.LocalPlacement = new IwAxis2Placement(origin, xAxis, iwVector3d);
 		}

@@ -83,7 +83,7 @@ namespace Teltazo.CommandModes
                     if (association != null && association == constraint)
                     {
                         WorkingCommand.vertexMovements.Add(vertex, new IwVector3d(0.0, 0.0, 0.0));
-                        m_cone.DropPoint(vertex.Point, ref outVec);
+                        m_cone.DropPoint(vertex.Point, out outVec);
                         WorkingCommand.vertexParameters.Add(vertex, outVec);
 
                         // Set per matched vertex but always from the same cone, so the values are
@@ -144,15 +144,15 @@ namespace Teltazo.CommandModes
                 if (m_cone != null)
                 {
                     IwAxis2Placement globalPl = this.GeomObject.NodePlacement;
-                    IwAxis2Placement coneAxis = new IwAxis2Placement(isExternal: false);
+                    IwAxis2Placement coneAxis = new IwAxis2Placement(false);
                     double dummyFirst = 0.0;
                     double dummySecond = 0.0;
-                    m_cone.GetCanonical(ref coneAxis, ref dummyFirst, ref dummySecond);
+                    m_cone.GetCanonical(ref coneAxis, out dummyFirst, out dummySecond);
                     int viewportX = 0;
                     int viewportY = 0;
                     IwVector3d rayDir = default;
                     IwVector3d rayDest = default;
-                    Global.ActiveViewport.CreateWorldSpaceRay64(viewportX, viewportY, ref rayDir, ref rayDest);
+                    Global.ActiveViewport.CreateWorldSpaceRay64(viewportX, viewportY, out rayDir, out rayDest);
 
                     if (ConePlacementGizmo != null)
                     {
@@ -205,7 +205,7 @@ namespace Teltazo.CommandModes
                 {
                     if (WorkingCommand.vertexParameters.ContainsKey(entry.Key))
                     {
-                        m_cone.EvaluatePoint(WorkingCommand.vertexParameters[entry.Key], ref solvedPoint);
+                        m_cone.EvaluatePoint(WorkingCommand.vertexParameters[entry.Key], out solvedPoint);
                         curveVertices.Add(entry.Key);
                         curveVertexTransformVec.Add(solvedPoint - entry.Key.Point);
                     }

@@ -63,7 +63,7 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 				}
 				// The undo runs on the command itself with the CommandModeEditting change type
 				// before it is removed from the list, so the list and the mesh stay in step.
-				this.polyEdgeCommands.LastElement.PublicUndoInternal(CommandStack.StackChangeType.CommandModeEditting);
+				this.polyEdgeCommands.LastElement.PublicUndoInternal(CommandStack.StackChangeType.MoveBack);
 				this.polyEdgeCommands.RemoveLast();
 			} else if (this.SelectedPoints.Size == 2){
 				this.SelectedPoints.ReSet();
@@ -71,7 +71,7 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 		}
 		// Runs on every key press, not only Backspace, so the mesh display is refreshed after any
 		// key.
-		this.SubDExec.OnMeshModified(GeomOperationTypes.IsNotAGeometricEdit);
+		this.SubDExec.OnMeshModified(GeomOperationTypes.None);
 		this.SubDObject.Invalidate();
 		GlobalCore.UICallback.RepaintMainWindow();
 	}
@@ -247,9 +247,9 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 			}
 			// Each group closes its outline with one extra line. Its endpoint depends on which end
 			// of the loop the implied position reports as not lying on a vertex.
-			if (impliedEdges[i] == ImpliedEdgePosition.LAST_EDGE_END_UNALIGNED){
+			if (impliedEdges[i] == ImpliedEdgePosition.BeforeEndVertex){
 				viewport.DrawScreenSpaceLine(edges.LastElement.EndPoint,startPnt,1,ConvertColors.IwColorFromWMColor(Colors.Yellow));
-			} else if (impliedEdges[i] == ImpliedEdgePosition.FIRST_EDGE_START_UNALIGNED){
+			} else if (impliedEdges[i] == ImpliedEdgePosition.AfterStartVertex){
 				viewport.DrawScreenSpaceLine(edges[0].StartPoint,endPnt,1,ConvertColors.IwColorFromWMColor(Colors.Yellow));
 			} else {
 				// This branch reads edges[1], so it assumes every such group has at least two
@@ -267,7 +267,7 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 		SelectedPoints.ReSet();
 		this.SubDExec.ControlMesh.IDMappersGenerateUniqueIDs();
 		this.SubDObject.HideEdges = false;
-		this.SubDObject.DisplayMode = SubDDisplayMode.PlainMesh;
+		this.SubDObject.DisplayMode = SubDDisplayMode.ControlMesh;
 		this.SubDObject.SubdivisionLevel = 0;
 		this.SubDObject.HighlightSubDMesh = false;
 		this.SubDObject.Invalidate();
@@ -305,7 +305,7 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 		// ReferenceGeometry, so a constraint brep takes priority when both exist.
 		if (SelectedPoints.Size == 1){
 			this.FirstPoint = false;
-			IwSelectionType selectionType = IwSelectionType.DEFAULT;
+			IwSelectionType selectionType = IwSelectionType.ExistingObjects;
 			Global.ClearSelectionHits();
 			if (this.SubDObject.ReferenceGeometry != null){
 				selectionType = IwSelectionType.ReferenceGeometry;
@@ -349,16 +349,16 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 		}
 		// A left release that ends move mode re-picks under the cursor and puts the result into
 		// the last slot, adding a slot only if the count allows it.
-		if (VPGASubDPointCmdMode.s_InMoveMode){
-			VPGASubDPointCmdMode.s_InMoveMode = false;
-			VPGASubDPointCmdMode.s_TempMovePoint = null;
-			VPGASubDPointCmdMode.s_TransformCommand = null;
+		if (this.s_InMoveMode){
+			this.s_InMoveMode = false;
+			this.s_TempMovePoint = null;
+			this.s_TransformCommand = null;
 			this.SubDObject.SubDExec.CurrentSelection = null;
 			IwProjectionPlaneType projectionType = default;
 			if (this.createPolyEdgeCommand.SketchInViewPlane){
 				projectionType = IwProjectionPlaneType.ViewportPlane;
 			}
-			IwSelectionType selectionType = IwSelectionType.DEFAULT;
+			IwSelectionType selectionType = IwSelectionType.ExistingObjects;
 			Global.ClearSelectionHits();
 			if (this.SubDObject.ReferenceGeometry != null){
 				selectionType = IwSelectionType.ReferenceGeometry;
@@ -379,15 +379,15 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 	/// filter is NONE.
 	/// </summary>
 	public IwSubObjectFilterType GetSubObjectFilter (){
-		IwSubObjectFilterType subFilter = IwSubObjectFilterType.NONE;
+		IwSubObjectFilterType subFilter = IwSubObjectFilterType.None;
 		if (this.createPolyEdgeCommand.VertexSnapping){
-			subFilter |= IwSubObjectFilterType.VERTEX;
+			subFilter |= IwSubObjectFilterType.Vertex;
 		}
 		if (this.createPolyEdgeCommand.EdgeSnapping){
-			subFilter |= IwSubObjectFilterType.EDGE;
+			subFilter |= IwSubObjectFilterType.Edge;
 		}
 		if (this.createPolyEdgeCommand.FaceSnapping){
-			subFilter |= IwSubObjectFilterType.FACE;
+			subFilter |= IwSubObjectFilterType.Face;
 		}
 		return subFilter;
 	}
@@ -399,7 +399,7 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 			projectionType = IwProjectionPlaneType.ViewportPlane;
 		}
 		// Move mode has its own handler; none of the snapping below applies.
-		if (VPGASubDPointCmdMode.s_InMoveMode){
+		if (this.s_InMoveMode){
 			this.ProcessMouseMoveInMoveMode(mouseData);
 			return;
 		}
@@ -408,13 +408,13 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 			point.ClearAux();
 		}
 		IwSelectedPoint snappedPoint;
-		IwSelectionType selectionType = IwSelectionType.DEFAULT;
+		IwSelectionType selectionType = IwSelectionType.ExistingObjects;
 		Global.ClearSelectionHits();
 		if (this.SubDObject.ReferenceGeometry != null){
 			IwSnappingParameters snappingParameters = this.SubDObject.SnappingParameters;
 			// Reference geometry is picked only while a snapping constraint is active. A
 			// constraint brep always takes over.
-			if (snappingParameters.SnappingConstraint != IwSnappingConstraintType.NO_CONSTRAINT){
+			if (snappingParameters.SnappingConstraint != IwSnappingConstraintType.NoConstraints){
 				selectionType = IwSelectionType.ReferenceGeometry;
 			}
 		}
@@ -574,7 +574,7 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 										// The end point moves to where the plane through the
 										// start, normal to the reference edge, crosses the hit
 										// edge. aNull reports when there is no crossing.
-										if(edgeToAt1.IntersectPlane(firstPoint, unitizedVec, ref dUNull, ref aNull) && aNull == false){
+										if(edgeToAt1.IntersectPlane(firstPoint, unitizedVec, out dUNull, out aNull) && aNull == false){
 											this.SelectedPoints[1].ClosestPointOnObject = edgeToAt1.Evaluate(dUNull);
 											didSnap = true;
 											this.SelectedPoints[0].AddAux(edge.Evaluate(0.5));
@@ -590,7 +590,7 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 									if (faceToAt1 != null){
 										IwVector3d p1 = default;
 										IwVector3d v1 = default;
-										IwGeometryUtilities.IntersectTwoPlanes(faceToAt1.GetPoint(),faceToAt1.GetNormal(),firstPoint,unitizedVec,ref p1,ref v1);
+										IwGeometryUtilities.IntersectTwoPlanes(faceToAt1.GetPoint(),faceToAt1.GetNormal(),firstPoint,unitizedVec,out p1,out v1);
 										this.SelectedPoints[1].ClosestPointOnObject = IwGeometryUtilities.LineClosestPoint(p1,v1,this.SelectedPoints[1].ClosestPointOnObject);
 										this.SelectedPoints[0].AddAux(edge.Evaluate(0.5));
 										this.SelectedPoints[0].AddAux((this.SelectedPoints[1].ClosestPointOnObject + this.SelectedPoints[0].ClosestPointOnObject)/2);
@@ -623,7 +623,7 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 										if (edgeToAt1 != null){
 											double dUNull = 0;
 											bool aNull = false;
-											if(edgeToAt1.IntersectPlane(firstPoint, unitizedVec, ref dUNull, ref aNull) && aNull == false){
+											if(edgeToAt1.IntersectPlane(firstPoint, unitizedVec, out dUNull, out aNull) && aNull == false){
 												this.SelectedPoints[1].ClosestPointOnObject = edgeToAt1.Evaluate(dUNull);
 												didSnap = true;
 												this.SelectedPoints[0].AddAux(edge.Evaluate(0.5));
@@ -636,7 +636,7 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 										if (faceToAt1 != null){
 											IwVector3d p1 = default;
 											IwVector3d v1 = default;
-											IwGeometryUtilities.IntersectTwoPlanes(faceToAt1.GetPoint(),faceToAt1.GetNormal(),firstPoint,unitizedVec,ref p1,ref v1);
+											IwGeometryUtilities.IntersectTwoPlanes(faceToAt1.GetPoint(),faceToAt1.GetNormal(),firstPoint,unitizedVec,out p1,out v1);
 											this.SelectedPoints[1].ClosestPointOnObject = IwGeometryUtilities.LineClosestPoint(p1,v1,this.SelectedPoints[1].ClosestPointOnObject);
 											this.SelectedPoints[0].AddAux(edge.Evaluate(0.5));
 											this.SelectedPoints[0].AddAux((this.SelectedPoints[1].ClosestPointOnObject + this.SelectedPoints[0].ClosestPointOnObject)/2);
@@ -679,7 +679,7 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 							if (angleFromX < tempAngleToUse){
 								stubbornEdgeVec = screenPlacement.YAxis;
 							}
-							if (edgeToSnap.IntersectPlane(this.SelectedPoints[0].ClosestPointOnObject,stubbornEdgeVec,ref strangleFreeU, ref aNull) && aNull == false){
+							if (edgeToSnap.IntersectPlane(this.SelectedPoints[0].ClosestPointOnObject,stubbornEdgeVec,out strangleFreeU, out aNull) && aNull == false){
 								IwVector3d freedPointFromEdge = edgeToSnap.Evaluate(strangleFreeU);
 								double maximumChangeInLocation = edgeToSnap.Tolerance*10;
 								// A snap that would move the end within ten tolerances of the
@@ -697,7 +697,7 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 							if (angleFromX < tempAngleToUse){
 								IwVector3d p1 = default;
 								IwVector3d v1 = default;
-								IwGeometryUtilities.IntersectTwoPlanes(faceHit.GetPoint(),faceHit.GetNormal(),this.SelectedPoints[0].ClosestPointOnObject,screenPlacement.YAxis,ref p1,ref v1);
+								IwGeometryUtilities.IntersectTwoPlanes(faceHit.GetPoint(),faceHit.GetNormal(),this.SelectedPoints[0].ClosestPointOnObject,screenPlacement.YAxis,out p1,out v1);
 								IwGeometryUtilities.LinePlaneIntersect(p1,v1,this.SelectedPoints[1].ClosestPointOnObject,screenPlacement.XAxis,out strangleFreeU,out bool aNull);
 								if (!aNull){
 									double maximumChangeInLocation = faceHit.Tolerance*10;
@@ -710,7 +710,7 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 							} else if (angleFromY < tempAngleToUse){
 								IwVector3d p1 = default;
 								IwVector3d v1 = default;
-								IwGeometryUtilities.IntersectTwoPlanes(faceHit.GetPoint(),faceHit.GetNormal(),this.SelectedPoints[0].ClosestPointOnObject,screenPlacement.XAxis,ref p1,ref v1);
+								IwGeometryUtilities.IntersectTwoPlanes(faceHit.GetPoint(),faceHit.GetNormal(),this.SelectedPoints[0].ClosestPointOnObject,screenPlacement.XAxis,out p1,out v1);
 								IwGeometryUtilities.LinePlaneIntersect(p1,v1,this.SelectedPoints[1].ClosestPointOnObject,screenPlacement.YAxis,out strangleFreeU,out bool aNull);
 								if (!aNull){
 									double maximumChangeInLocation = faceHit.Tolerance*10;
@@ -820,7 +820,7 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 										if (hitEdge != null){//project onto line
 											double anotherCoord = 0;
 											bool aNull = false;
-											if (hitEdge.IntersectPlane(vert.Point,anotherDirection,ref anotherCoord,ref aNull) && aNull == false && projDist < toBeat){
+											if (hitEdge.IntersectPlane(vert.Point,anotherDirection,out anotherCoord,out aNull) && aNull == false && projDist < toBeat){
 												toBeat = projDist;
 												closestPoint = hitEdge.Evaluate(anotherCoord);
 												this.SelectedPoints[1].ClearAux();
@@ -895,12 +895,12 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 				IwPolyEdge edgeToSnap = this.SelectedPoints[1].SubObjectHit as IwPolyEdge;
 				double a0 = 0;
 				double a1 = 0;
-				IwGeometryUtilities.LineLineClosestPoint(this.SelectedPoints[0].ClosestPointOnObject,temporary,edgeToSnap.StartPoint,edgeToSnap.CCWVector,ref a0,ref a1);
+				IwGeometryUtilities.LineLineClosestPoint(this.SelectedPoints[0].ClosestPointOnObject,temporary,edgeToSnap.StartPoint,edgeToSnap.CCWVector,out a0,out a1);
 				IwVector3d temporary1 = new IwVector3d();
 				// The axis line is used only if it meets the hit edge ahead of the start (a0 > 0)
 				// and within the edge's span (0 to 1).
 				if (a0 > 0 && a1 >= 0 && a1 <= 1){
-					edgeToSnap.EvaluatePoint(a1,ref temporary1);
+					edgeToSnap.EvaluatePoint(a1,out temporary1);
 					double maximumChangeInLocation = edgeToSnap.Tolerance*100;
 					if (temporary1.DistanceBetween(this.SelectedPoints[0].ClosestPointOnObject) > maximumChangeInLocation){
 						this.SelectedPoints[1].ClosestPointOnObject = temporary1;
@@ -1000,10 +1000,10 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 							IwVector3d rotatedVector = placement.TransformVector(modelUnitParallel);
 							double d0 = 0;
 							double d1 = 0;
-							IwGeometryUtilities.LineLineClosestPoint(this.SelectedPoints[0].ClosestPointOnObject,rotatedVector,edgeHit.StartPoint,edgeHit.CCWVector,ref d0,ref d1);
+							IwGeometryUtilities.LineLineClosestPoint(this.SelectedPoints[0].ClosestPointOnObject,rotatedVector,edgeHit.StartPoint,edgeHit.CCWVector,out d0,out d1);
 							IwVector3d testVec = new IwVector3d();
 							if (d0 > 0 && d1 >= 0 && d1 <= 1){
-								edgeHit.EvaluatePoint(d1,ref testVec);
+								edgeHit.EvaluatePoint(d1,out testVec);
 								this.SelectedPoints[1].ClosestPointOnObject = testVec;
 								this.AngleSnapEdge = edgeHit;
 							}
@@ -1110,7 +1110,7 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 	/// </summary>
 	public override void UndoMultiCommandCommandMode(){
 		while(polyEdgeCommands.Size > 1){
-			this.SubDObject.SubDExec.Undo(CommandStack.StackChangeType.CommandModeEditting);
+			this.SubDObject.SubDExec.Undo(CommandStack.StackChangeType.MoveBack);
 			polyEdgeCommands.RemoveLast();
 			((AbstractExecutive)this.SubDObject.SubDExec).CommandStack.RemoveAllRedoCommands();
 		}

@@ -115,11 +115,11 @@ namespace Teltazo.CommandModes
             // are pending, a line from it to the last pending point, are drawn instead.
             if (s_InMoveMode && (s_TempMovePoint != null))
             {
-                Viewport.DrawStringOnScreen("Move Mode", (20 + s_TempMovePoint.ScreenX), (25 + s_TempMovePoint.ScreenY), PlatformSettings.TextColor, 16, ViewportFontStyle.Regular);
+                Viewport.DrawStringOnScreen("Move Mode", (20 + s_TempMovePoint.ScreenX), (25 + s_TempMovePoint.ScreenY), Global.PlatformSettings.TextColor, 16, ViewportFontStyle.Regular);
                 if (SelectedPoints.Size > 0)
                 {
-                    viewport.DrawScreenSpacePoint(s_TempMovePoint.ClosestPointOnObject, PlatformSettings.VertexSizePixels + 3.0, ConvertColors.IwColorFromWMColor(Colors.Red), false);
-                    viewport.DrawScreenSpacePoint(SelectedPoints.LastElement.ClosestPointOnObject, PlatformSettings.VertexSizePixels + 3.0, ConvertColors.IwColorFromWMColor(Colors.LightGray), false);
+                    viewport.DrawScreenSpacePoint(s_TempMovePoint.ClosestPointOnObject, Global.PlatformSettings.VertexSizePixels + 3.0, ConvertColors.IwColorFromWMColor(Colors.Red), false);
+                    viewport.DrawScreenSpacePoint(SelectedPoints.LastElement.ClosestPointOnObject, Global.PlatformSettings.VertexSizePixels + 3.0, ConvertColors.IwColorFromWMColor(Colors.LightGray), false);
                     viewport.DrawScreenSpaceLine(s_TempMovePoint.ClosestPointOnObject, SelectedPoints.LastElement.ClosestPointOnObject, 1.0, ConvertColors.IwColorFromWMColor(Colors.LightGray), false);
                 }
                 return;
@@ -142,7 +142,7 @@ namespace Teltazo.CommandModes
             SubDObject.HideEdges = false;
             // These display settings return the object to a plain control-mesh view at subdivision
             // level 0 before leaving the tool.
-            SubDObject.DisplayMode = SubDDisplayMode.SubDNone;
+            SubDObject.DisplayMode = SubDDisplayMode.ControlMesh;
             SubDObject.SubdivisionLevel = 0;
             SubDObject.HighlightSubDMesh = false;
             SubDObject.Invalidate(ValidationTypes.Geometry);
@@ -190,13 +190,13 @@ namespace Teltazo.CommandModes
         /// </summary>
         public IwSubObjectFilterType GetSubObjectFilter()
         {
-            IwSubObjectFilterType subObjPickingFilter = IwSubObjectFilterType.Null;
+            IwSubObjectFilterType subObjPickingFilter = IwSubObjectFilterType.None;
             if (createPolyVertexCommand.VertexSnapping)
-                subObjPickingFilter = subObjPickingFilter | IwSubObjectFilterType.Vertices;
+                subObjPickingFilter = subObjPickingFilter | IwSubObjectFilterType.Vertex;
             if (createPolyVertexCommand.EdgeSnapping)
-                subObjPickingFilter = subObjPickingFilter | IwSubObjectFilterType.Edges;
+                subObjPickingFilter = subObjPickingFilter | IwSubObjectFilterType.Edge;
             if (createPolyVertexCommand.FaceSnapping)
-                subObjPickingFilter = subObjPickingFilter | IwSubObjectFilterType.Faces;
+                subObjPickingFilter = subObjPickingFilter | IwSubObjectFilterType.Face;
             return subObjPickingFilter;
         }
 
@@ -210,7 +210,7 @@ namespace Teltazo.CommandModes
             // The projection plane stays Null unless sketching in the view plane is on, in which
             // case picks project onto the current construction plane.
             IwMouseData localData = mData;
-            IwProjectionPlaneType projPlane = IwProjectionPlaneType.Null;
+            IwProjectionPlaneType projPlane = IwProjectionPlaneType.ConstructionPlane;
             if (createPolyVertexCommand.SketchInViewPlane)
                 projPlane = IwProjectionPlaneType.ConstructionPlane;
 
@@ -221,11 +221,11 @@ namespace Teltazo.CommandModes
             else
             {
                 Global.ClearSelectionHits();
-                IwSelectionType selectType = IwSelectionType.ExistingSubDSelectExisting;
+                IwSelectionType selectType = IwSelectionType.ExistingObjects;
                 // With reference geometry present, picks may also snap to that geometry, not only
                 // to the existing SubD.
                 if (SubDObject.ReferenceGeometry != null)
-                    selectType = IwSelectionType.ExistingSelectExistingReferenceGeometry;
+                    selectType = IwSelectionType.ReferenceGeometry;
 
                 Selection sel = new Selection(localData.X, localData.Y, projPlane, selectType, Global.ActiveViewport);
                 sel.SubObjPickingFilter = GetSubObjectFilter();

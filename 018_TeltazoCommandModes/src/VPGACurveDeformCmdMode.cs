@@ -88,7 +88,7 @@ namespace Teltazo.CommandModes
         if (modifiedNurb)
         {
           // we need to undo previous step because this process will keep stacking up new moves
-          CurveDeform.PublicUndoInternal(StackChangeType.PERMANENT_CHANGE);
+          CurveDeform.PublicUndoInternal(StackChangeType.MoveBack);
           for (int i = 0; i < map.CurveParameters.Size; i++)
           {
             double curveParameter = map.CurveParameters[i];
@@ -101,7 +101,7 @@ namespace Teltazo.CommandModes
 
             // save off the current control points and the new position they should be moved to
             IwVector3d pointOnNurbs = IwVector3d.Zero;
-            map.NurbToEdit.EvaluatePoint(curveParameter, ref pointOnNurbs);
+            map.NurbToEdit.EvaluatePoint(curveParameter, out pointOnNurbs);
             // The shift is the target point (curve point plus the saved offset) minus where the
             // vertex is now; with snapping on, the offset is zero and the vertex lands on the
             // curve itself.
@@ -122,7 +122,7 @@ namespace Teltazo.CommandModes
           CurveDeform.CurrentVertexMove = newVertices;
 
           CurveDeform.Send();
-          SubDObject.Invalidate(ValidationTypes.VALIDATE_GRAPHICS);
+          SubDObject.Invalidate(ValidationTypes.AllGraphics);
         }
       }
     }
@@ -151,13 +151,13 @@ namespace Teltazo.CommandModes
           {
             IwVector3d nurbControlPointNew = map.NurbControlEdges[controlIndex].StartPoint;
             double weight = 0.0;
-            map.UnClampedNurbToEdit.GetControlPoint(IwControlPointFormType.RATIONAL, controlIndex, ref controlPoint, ref weight);
+            map.UnClampedNurbToEdit.GetControlPoint(IwControlPointFormType.EuclidianRational, controlIndex, ref controlPoint, out weight);
 
             // has the nurb control point moved?
             if (controlPoint.DistanceBetween(nurbControlPointNew) > 1e-6)
             {
               normalizeNurb = true;
-              map.UnClampedNurbToEdit.SetControlPoint(IwControlPointFormType.RATIONAL, controlIndex, nurbControlPointNew);
+              map.UnClampedNurbToEdit.SetControlPoint(IwControlPointFormType.EuclidianRational, controlIndex, nurbControlPointNew);
 
               // The unclamped periodic curve repeats its first three control points as its last
               // three; only the first copy is tracked by a control-net edge.
@@ -168,7 +168,7 @@ namespace Teltazo.CommandModes
                 // For the first three control points, the matching point among the last three is
                 // moved too, so the duplicated wrap-around points stay equal and the closed curve
                 // stays smooth at its seam.
-                map.UnClampedNurbToEdit.SetControlPoint(IwControlPointFormType.RATIONAL, numControls - 3 + controlIndex, nurbControlPointNew);
+                map.UnClampedNurbToEdit.SetControlPoint(IwControlPointFormType.EuclidianRational, numControls - 3 + controlIndex, nurbControlPointNew);
               }
             }
           }
@@ -179,7 +179,7 @@ namespace Teltazo.CommandModes
           map.NurbToEdit.Dispose();
 
           map.NurbToEdit = new IwBSplineCurve(map.UnClampedNurbToEdit);
-          map.NurbToEdit.ClampCurve(IwCurveEnd.BOTH);
+          map.NurbToEdit.ClampCurve(IwCurveEnd.Both);
         }
         else
         {
@@ -187,13 +187,13 @@ namespace Teltazo.CommandModes
           {
             IwVector3d nurbControlPointNew = map.NurbControlEdges[controlIndex].StartPoint;
             double weight = 0.0;
-            map.NurbToEdit.GetControlPoint(IwControlPointFormType.RATIONAL, controlIndex, ref controlPoint, ref weight);
+            map.NurbToEdit.GetControlPoint(IwControlPointFormType.EuclidianRational, controlIndex, ref controlPoint, out weight);
 
             // has the nurb control point moved?
             if (controlPoint.DistanceBetween(nurbControlPointNew) > 1e-6)
             {
               normalizeNurb = true;
-              map.NurbToEdit.SetControlPoint(IwControlPointFormType.RATIONAL, controlIndex, nurbControlPointNew);
+              map.NurbToEdit.SetControlPoint(IwControlPointFormType.EuclidianRational, controlIndex, nurbControlPointNew);
             }
           }
 
@@ -203,13 +203,13 @@ namespace Teltazo.CommandModes
           double weight2 = 0.0;
           // Index NurbControlEdges.Size is the last control point: with n edges there are n + 1
           // control points, indexed 0 to n.
-          map.NurbToEdit.GetControlPoint(IwControlPointFormType.RATIONAL, map.NurbControlEdges.Size, ref controlPoint, ref weight2);
+          map.NurbToEdit.GetControlPoint(IwControlPointFormType.EuclidianRational, map.NurbControlEdges.Size, ref controlPoint, out weight2);
 
           // has the nurb control point moved?
           if (controlPoint.DistanceBetween(nurbControlPointNew2) > 1e-6)
           {
             normalizeNurb = true;
-            map.NurbToEdit.SetControlPoint(IwControlPointFormType.RATIONAL, map.NurbControlEdges.Size, nurbControlPointNew2);
+            map.NurbToEdit.SetControlPoint(IwControlPointFormType.EuclidianRational, map.NurbControlEdges.Size, nurbControlPointNew2);
           }
         }
 
@@ -217,7 +217,7 @@ namespace Teltazo.CommandModes
         IwTArray<IwVector3d> pointsForPolylines = new IwTArray<IwVector3d>();
         map.NurbToEdit.Tessellate(map.NurbToEdit.NaturalInterval, 0.0, 5.0, 4, null, pointsForPolylines);
 
-        viewport.DrawScreenSpacePolyline(pointsForPolylines, radius * 2, ConvertColors.IwColorFromWMColor(Colors.Green), allowGPU: true);
+        viewport.DrawScreenSpacePolyline(pointsForPolylines, radius * 2, ConvertColors.IwColorFromWMColor(Colors.Green));
       }
 
       // this will move the vertices according to the shape and position of the new curve
@@ -292,7 +292,7 @@ namespace Teltazo.CommandModes
         }
 
         Global.ClearSelectionHits();
-        IwSubObjectFilterType pickType = IwSubObjectFilterType.PolyEdge;
+        IwSubObjectFilterType pickType = IwSubObjectFilterType.Edge;
 
         NurbControlSubD.ClearSubObjectsUnderCursor(false, true);
         if (NurbControlSubD.Pick(mData.X, mData.Y, pickType))
@@ -302,7 +302,7 @@ namespace Teltazo.CommandModes
           NurbControlSubD.SubObjectsUnderCursorHits.Add(hit);
         }
 
-        NurbControlSubD.Invalidate(ValidationTypes.VALIDATE_ALL_SUBOBJECT_SELECTION_GRAPHICS);
+        NurbControlSubD.Invalidate(ValidationTypes.SubObjectSelection);
       }
       finally
       {
@@ -334,17 +334,17 @@ namespace Teltazo.CommandModes
       }
       else
       {
-        SelectAction selectfunction = SelectAction.INVALIDATE;
+        SelectAction selectfunction = SelectAction.ClearSelectionListFirst;
 
         // Shift is checked after Control, so pressing both inverts the selection.
         if (NativeMethods.IsKeyDown(WindowsKey.ControlKey))
         {
-          selectfunction = SelectAction.ADD;
+          selectfunction = SelectAction.AddToSelectionList;
         }
 
         if (NativeMethods.IsKeyDown(WindowsKey.ShiftKey))
         {
-          selectfunction = SelectAction.INVERT;
+          selectfunction = SelectAction.ToggleSelection;
         }
 
         HashSet<IwPolyVertex> newlySelectedVtx = NurbControlSubD.GetSubObjectsUnderCursor<IwPolyVertex>();
@@ -353,7 +353,7 @@ namespace Teltazo.CommandModes
         {
           NurbControlSubD.SubDExec.ClearSelection();
 
-          NurbControlSubD.Invalidate(ValidationTypes.VALIDATE_ALL_SUBOBJECT_SELECTION_GRAPHICS);
+          NurbControlSubD.Invalidate(ValidationTypes.SubObjectSelection);
         }
         else
         {
@@ -375,7 +375,7 @@ namespace Teltazo.CommandModes
 
           NurbControlSubD.ClearSubObjectsUnderCursor(false, true);
 
-          NurbControlSubD.Invalidate(ValidationTypes.VALIDATE_ALL_SUBOBJECT_SELECTION_GRAPHICS);
+          NurbControlSubD.Invalidate(ValidationTypes.SubObjectSelection);
           SnapGizmoPlacements();
           Global.RepaintAllViews();
         }
@@ -398,7 +398,7 @@ namespace Teltazo.CommandModes
       // move the vertices so that the mesh conforms to the new nurb shape
       RefreshSubdVertices(true);
 
-      SubDObject.Invalidate(ValidationTypes.ALL_BITS);
+      SubDObject.Invalidate(ValidationTypes.All);
       Global.RepaintAllViews();
     }
 
@@ -430,7 +430,7 @@ namespace Teltazo.CommandModes
       IwPolyBrep controlSubD = new IwPolyBrep(1.0E-12);
 
       // Get a set of edges that are all connected together
-      IwTGroups<IwPolyEdge> selectedGroups = IwPolyModelerFunctions.GetAdjacentEdgeGroups(edgesToNurb, IwPolyEdgeGroupingType.ANY);
+      IwTGroups<IwPolyEdge> selectedGroups = IwPolyModelerFunctions.GetAdjacentEdgeGroups(edgesToNurb, IwPolyEdgeGroupingType.NoGrouping);
 
       // nurbs used for the newly created edge control net
       IwTArray<IwBSplineCurve> newCurves = new IwTArray<IwBSplineCurve>();
@@ -467,13 +467,13 @@ namespace Teltazo.CommandModes
         {
           // Fit of a degree-3 curve with the requested number of control points, using
           // chord-length parameters over the edge vertices.
-          IwBSplineCurve.CreateApproximatingCurve(controlPoints, IwCurveParameterizationType.CHORD_LENGTH, 3, 3, nurbVertices, null, null, null, out nurbToEdit);
+          IwBSplineCurve.CreateApproximatingCurve(controlPoints, IwCurveParameterizationType.ChordLength, 3, 3, nurbVertices, null, null, null, out nurbToEdit);
         }
         else
         {
           // if the edges form a closed loop, call the periodic CreateApproximatingCurvePeriodic
-          IwBSplineCurve.CreateApproximatingCurvePeriodic(controlPoints + 3, IwCurveParameterizationType.CHORD_LENGTH, 3, 3, nurbVertices, ref nurbToEdit);
-          nurbToEdit.UnClampCurve(IwCurveEnd.BOTH);
+          IwBSplineCurve.CreateApproximatingCurvePeriodic(controlPoints + 3, IwCurveParameterizationType.ChordLength, 3, 3, nurbVertices, out nurbToEdit);
+          nurbToEdit.UnClampCurve(IwCurveEnd.Both);
           int numControlPoints = nurbToEdit.NumberControlPoints;
 
           // apply the first and last 2 points to the start and end to make t periodic
@@ -485,12 +485,12 @@ namespace Teltazo.CommandModes
           IwVector3d pos5 = IwVector3d.Zero;
 
           double dummyWeight = 0.0;
-          nurbToEdit.GetControlPoint(IwControlPointFormType.RATIONAL, 0, ref pos0, ref dummyWeight);
-          nurbToEdit.GetControlPoint(IwControlPointFormType.RATIONAL, 1, ref pos1, ref dummyWeight);
-          nurbToEdit.GetControlPoint(IwControlPointFormType.RATIONAL, 2, ref pos2, ref dummyWeight);
-          nurbToEdit.GetControlPoint(IwControlPointFormType.RATIONAL, numControlPoints - 1, ref pos3, ref dummyWeight);
-          nurbToEdit.GetControlPoint(IwControlPointFormType.RATIONAL, numControlPoints - 2, ref pos4, ref dummyWeight);
-          nurbToEdit.GetControlPoint(IwControlPointFormType.RATIONAL, numControlPoints - 3, ref pos5, ref dummyWeight);
+          nurbToEdit.GetControlPoint(IwControlPointFormType.EuclidianRational, 0, ref pos0, out dummyWeight);
+          nurbToEdit.GetControlPoint(IwControlPointFormType.EuclidianRational, 1, ref pos1, out dummyWeight);
+          nurbToEdit.GetControlPoint(IwControlPointFormType.EuclidianRational, 2, ref pos2, out dummyWeight);
+          nurbToEdit.GetControlPoint(IwControlPointFormType.EuclidianRational, numControlPoints - 1, ref pos3, out dummyWeight);
+          nurbToEdit.GetControlPoint(IwControlPointFormType.EuclidianRational, numControlPoints - 2, ref pos4, out dummyWeight);
+          nurbToEdit.GetControlPoint(IwControlPointFormType.EuclidianRational, numControlPoints - 3, ref pos5, out dummyWeight);
 
           // The first three control points are made equal to the last three in the same order
           // (index 0 with n-3, 1 with n-2, 2 with n-1), so the unclamped curve closes up. Point 1
@@ -499,17 +499,17 @@ namespace Teltazo.CommandModes
           pos0 = pos5;
           pos1 = (pos1 + pos4) / 2;
 
-          nurbToEdit.SetControlPoint(IwControlPointFormType.RATIONAL, 0, pos0, dummyWeight);
-          nurbToEdit.SetControlPoint(IwControlPointFormType.RATIONAL, 1, pos1, dummyWeight);
-          nurbToEdit.SetControlPoint(IwControlPointFormType.RATIONAL, 2, pos2, dummyWeight);
-          nurbToEdit.SetControlPoint(IwControlPointFormType.RATIONAL, numControlPoints - 1, pos2, dummyWeight);
-          nurbToEdit.SetControlPoint(IwControlPointFormType.RATIONAL, numControlPoints - 2, pos1, dummyWeight);
-          nurbToEdit.SetControlPoint(IwControlPointFormType.RATIONAL, numControlPoints - 3, pos0, dummyWeight);
+          nurbToEdit.SetControlPoint(IwControlPointFormType.EuclidianRational, 0, pos0, dummyWeight);
+          nurbToEdit.SetControlPoint(IwControlPointFormType.EuclidianRational, 1, pos1, dummyWeight);
+          nurbToEdit.SetControlPoint(IwControlPointFormType.EuclidianRational, 2, pos2, dummyWeight);
+          nurbToEdit.SetControlPoint(IwControlPointFormType.EuclidianRational, numControlPoints - 1, pos2, dummyWeight);
+          nurbToEdit.SetControlPoint(IwControlPointFormType.EuclidianRational, numControlPoints - 2, pos1, dummyWeight);
+          nurbToEdit.SetControlPoint(IwControlPointFormType.EuclidianRational, numControlPoints - 3, pos0, dummyWeight);
 
           // A copy is kept unclamped for editing the periodic control points; the clamped curve is
           // used for evaluating and drawing.
           unClampedNurb = new IwBSplineCurve(nurbToEdit);
-          nurbToEdit.ClampCurve(IwCurveEnd.BOTH);
+          nurbToEdit.ClampCurve(IwCurveEnd.Both);
         }
 
         NurbsToVertexMap map = new NurbsToVertexMap();
@@ -521,8 +521,8 @@ namespace Teltazo.CommandModes
 
           // Get closest point on NURB to this vertex
           double paramOnNurb = nurbToEdit.ClosestPoint(coordinate);
-          IwVector3d pointOnNurb = IwVector3d.PositiveInfinity;
-          nurbToEdit.EvaluatePoint(paramOnNurb, ref pointOnNurb);
+          IwVector3d pointOnNurb = new IwVector3d(double.PositiveInfinity, double.PositiveInfinity, double.PositiveInfinity);
+          nurbToEdit.EvaluatePoint(paramOnNurb, out pointOnNurb);
 
           map.CurveParameters.Add(paramOnNurb);
 
@@ -545,12 +545,12 @@ namespace Teltazo.CommandModes
             IwVector3d endPoint = IwVector3d.Zero;
 
             double nurbCoordinateWeight = 0.0;
-            unClampedNurb.GetControlPoint(IwControlPointFormType.RATIONAL, controlPointIndex - 1, ref startPoint, ref nurbCoordinateWeight);
-            unClampedNurb.GetControlPoint(IwControlPointFormType.RATIONAL, controlPointIndex, ref endPoint, ref nurbCoordinateWeight);
+            unClampedNurb.GetControlPoint(IwControlPointFormType.EuclidianRational, controlPointIndex - 1, ref startPoint, out nurbCoordinateWeight);
+            unClampedNurb.GetControlPoint(IwControlPointFormType.EuclidianRational, controlPointIndex, ref endPoint, out nurbCoordinateWeight);
 
             IwPolyEdge newEdge = null;
             IwPolyEdge extraEdge = null;
-            controlSubD.CreateWireEdge(startPoint, endPoint, cv0, null, ref newEdge, ref extraEdge);
+            controlSubD.CreateWireEdge(startPoint, endPoint, cv0, null, out newEdge, out extraEdge);
 
             map.NurbControlEdges.Add(newEdge);
             cv0 = newEdge.EndVertex;
@@ -569,7 +569,7 @@ namespace Teltazo.CommandModes
           // The closing edge joins the end of the chain to its first vertex, so the control net is
           // a loop. It is not added to NurbControlEdges, which keeps the edge index equal to the
           // control point index.
-          controlSubD.CreateWireEdge(cv0.Point, cvLast.Point, cv0, cvLast, ref newEdge0, ref extraEdge0);
+          controlSubD.CreateWireEdge(cv0.Point, cvLast.Point, cv0, cvLast, out newEdge0, out extraEdge0);
         }
         else
         {
@@ -580,12 +580,12 @@ namespace Teltazo.CommandModes
             IwVector3d endPoint = IwVector3d.Zero;
 
             double nurbCoordinateWeight = 0.0;
-            nurbToEdit.GetControlPoint(IwControlPointFormType.RATIONAL, controlPointIndex - 1, ref startPoint, ref nurbCoordinateWeight);
-            nurbToEdit.GetControlPoint(IwControlPointFormType.RATIONAL, controlPointIndex, ref endPoint, ref nurbCoordinateWeight);
+            nurbToEdit.GetControlPoint(IwControlPointFormType.EuclidianRational, controlPointIndex - 1, ref startPoint, out nurbCoordinateWeight);
+            nurbToEdit.GetControlPoint(IwControlPointFormType.EuclidianRational, controlPointIndex, ref endPoint, out nurbCoordinateWeight);
 
             IwPolyEdge newEdge = null;
             IwPolyEdge extraEdge = null;
-            controlSubD.CreateWireEdge(startPoint, endPoint, cv0, null, ref newEdge, ref extraEdge);
+            controlSubD.CreateWireEdge(startPoint, endPoint, cv0, null, out newEdge, out extraEdge);
 
             map.NurbControlEdges.Add(newEdge);
             cv0 = newEdge.EndVertex;
@@ -670,7 +670,7 @@ namespace Teltazo.CommandModes
         }
       }
 
-      NurbControlSubD.Validate(ValidationTypes.VALIDATE_ALL_SUBOBJECT_SELECTION_GRAPHICS);
+      NurbControlSubD.Validate(ValidationTypes.SubObjectSelection);
     }
 
     public override void RestartMode()
@@ -715,7 +715,7 @@ namespace Teltazo.CommandModes
     //
     // Transform functions
     //
-    public virtual void BeginTransform(ValidationTypes endModeValidation = ValidationTypes.ALL_BITS)
+    public virtual void BeginTransform(ValidationTypes endModeValidation = ValidationTypes.All)
     {
       if (SentTransformCommand != null)
       {
@@ -770,14 +770,14 @@ namespace Teltazo.CommandModes
 
         if (NurbControlSubD != null)
         {
-          NurbControlSubD.Invalidate(ValidationTypes.VALIDATE_GEOM);
+          NurbControlSubD.Invalidate(ValidationTypes.Geometry);
         }
       }
       else
       {
         // Later updates in the same drag undo the last dynamic step and apply the combined
         // transform again, so the result matches the whole drag rather than piling up steps.
-        SentTransformCommand.PublicUndoInternal(StackChangeType.DYNAMIC_CHANGE);
+        SentTransformCommand.PublicUndoInternal(StackChangeType.MoveBack);
 
         // To more accurately represent the current transform,
         // we have to combine the previous tranform with this one.
@@ -807,7 +807,7 @@ namespace Teltazo.CommandModes
 
         if (NurbControlSubD != null)
         {
-          NurbControlSubD.Invalidate(ValidationTypes.VALIDATE_GEOM);
+          NurbControlSubD.Invalidate(ValidationTypes.Geometry);
         }
       }
 
@@ -824,7 +824,7 @@ namespace Teltazo.CommandModes
         NurbControlSubD?.EndDynamicMode();
       }
 
-      SubDObject?.Invalidate(ValidationTypes.VALIDATE_CTRLPOINT_SUBOBJECT_SELECTION_GRAPHICS);
+      SubDObject?.Invalidate(ValidationTypes.SubObjectSelection);
       // Clearing the command means the next drag starts a new transform command in
       // UpdateTransform.
       SentTransformCommand = null;
@@ -844,7 +844,7 @@ namespace Teltazo.CommandModes
       IwAxis2Placement transform = XFormGizmo.LocalPlacement;
       int oTransformCount = 0;
       IwVector3d testNormal = IwVector3d.Zero;
-      transform = NurbControlSubD.SubDExec.CurrentSelection.GetSelectionTransform(NurbControlSubD.NodePlacement, ref oTransformCount, ref testNormal);
+      transform = NurbControlSubD.SubDExec.CurrentSelection.GetSelectionTransform(NurbControlSubD.NodePlacement, out oTransformCount, out testNormal);
 
       // The gizmo takes the selection's origin but is kept aligned to the world X and Y axes.
       transform.XAxis = IwVector3d.UnitX;

@@ -68,12 +68,12 @@ namespace Teltazo.CommandModes {
                     int entityIndex = 0;    // Reference geometry is single object.
 
                     if (SubDExec.ReferenceGeometry.ClosestPoint(SelectedPoints[0].ClosestPointOnObject,
-                        1.7976931348623158e+307, ref closestParam, ref closestPoint, ref entityIndex)) {
+                        1.7976931348623158e+307, out closestParam, out closestPoint, out entityIndex)) {
                         ReferenceSurfaceNormal = SubDExec.ReferenceGeometry.ComputeReferenceNormal(entityIndex);
                     }
 
                     if (SubDExec.ReferenceGeometry.ClosestPoint(SelectedPoints[1].ClosestPointOnObject,
-                        1.7976931348623158e+307, ref closestParam, ref closestPoint, ref entityIndex)) {
+                        1.7976931348623158e+307, out closestParam, out closestPoint, out entityIndex)) {
                         // The two end normals are summed, then unitized below, giving their
                         // average direction.
                         ReferenceSurfaceNormal += SubDExec.ReferenceGeometry.ComputeReferenceNormal(entityIndex);
@@ -138,7 +138,7 @@ namespace Teltazo.CommandModes {
                 }
                 SubDObject.SubDExec.ControlMesh.CreateWireEdgesOnLaminas();
             }
-            return IwStatus.SOLIDS_OK;
+            return IwStatus.Success;
         }
     }
 }

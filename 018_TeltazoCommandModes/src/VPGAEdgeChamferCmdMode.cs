@@ -82,7 +82,7 @@ namespace Teltazo.CommandModes
 
 				// Base setup runs after the centre is known, since snapping the handles reads it.
 				base.BeginMode(workingCommand);
-				SubDObject.Invalidate(ValidationTypes.kSelected | ValidationTypes.kUpdateVisual);
+				SubDObject.Invalidate(ValidationTypes.SubObjectSelection | ValidationTypes.AllGraphics);
 				Global.RepaintAllViews();
 			}
 
@@ -93,7 +93,7 @@ namespace Teltazo.CommandModes
 				if ((ExtrudeWidthGizmo != null) && (ExtrudeWidthGizmo.zScaleSelected))
 				{
 					GlobalCore.UICallback.ShowInInfoDisplayNearCursor(WorkingCommand.ExtrudeWidthParameter.PercentValue,
-						UICallbackClass.UnitType.kPercent);
+						UICallbackClass.UnitType.Percentage);
 				}
 
 				if (viewport == Global.ActiveViewport)
@@ -111,7 +111,7 @@ namespace Teltazo.CommandModes
 					WorkingCommand.ExtrudeWidthParameter = new Percent(val);
 				}
 
-				GeomObject.Invalidate(ValidationTypes.kAllNonSizeDependant);
+				GeomObject.Invalidate(ValidationTypes.All);
 				UpdateCommandIfInvalid();
 				(this as AbstractTopAndBottomLevelCommandMode).SnapGizmoPlacements();
 			}
@@ -198,8 +198,8 @@ namespace Teltazo.CommandModes
 						{
 							WorkingCommand.ExtrudeWidthParameter = new Percent(95.0);
 						}
-						GeomObject.Invalidate(ValidationTypes.kAllNonSizeDependant);
-						GeomObject.Invalidate(ValidationTypes.kUpdateVisual);
+						GeomObject.Invalidate(ValidationTypes.All);
+						GeomObject.Invalidate(ValidationTypes.AllGraphics);
 						UpdateCommandIfInvalid();
 					}
 					return WorkingCommand.ExtrudeWidthParameter.PercentValue;

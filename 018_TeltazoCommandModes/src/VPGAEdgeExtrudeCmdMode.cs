@@ -48,8 +48,8 @@ namespace Teltazo.CommandModes
 
 					WorkingCommand.ExtrudeHeightDistance = new Distance(WorkingCommand.ExtrudeHeightDistance, lineDistFromGizmo);
 
-					GeomObject.Invalidate(ValidationTypes.kAllNonSizeDependant);
-					GeomObject.Invalidate(ValidationTypes.kUpdateVisual);
+					GeomObject.Invalidate(ValidationTypes.All);
+					GeomObject.Invalidate(ValidationTypes.AllGraphics);
 					UpdateCommandIfInvalid();
 				}
 				return WorkingCommand.ExtrudeHeightDistance.InUniversal();
@@ -95,8 +95,8 @@ namespace Teltazo.CommandModes
 						{
 							WorkingCommand.ExtrudeWidthParameter = new Percent(95.0);
 						}
-						GeomObject.Invalidate(ValidationTypes.kAllNonSizeDependant);
-						GeomObject.Invalidate(ValidationTypes.kUpdateVisual);
+						GeomObject.Invalidate(ValidationTypes.All);
+						GeomObject.Invalidate(ValidationTypes.AllGraphics);
 						UpdateCommandIfInvalid();
 					}
 					return WorkingCommand.ExtrudeWidthParameter.PercentValue;
@@ -120,7 +120,7 @@ namespace Teltazo.CommandModes
 				// A border edge has no radial, so only its own face is grouped.
 				if (edge.Radial != null) { fGroup.AddObjectToCurrentGroup(edge.Radial.PolyFace); }
 
-				IwVertexMovementDescription vMove = new IwVertexMovementDescription(IwMovementType.kNormal);
+				IwVertexMovementDescription vMove = new IwVertexMovementDescription(IwMovementType.NormalPush);
 				vMove.FirstMovementDistance = 1.0;
 				vMove.MagnitudeType = WorkingCommand.ExtrudeEdgeType;
 				Dictionary<IwPolyEdge, IwVector3d> vecs1 = new Dictionary<IwPolyEdge, IwVector3d>();

@@ -59,7 +59,7 @@ namespace Teltazo.CommandModes
         public override void Accept()
         {
             Global.CommandModeController.PopCommandMode(false, false);
-            SubDObject.Invalidate(ValidationTypes.VDRecursive);
+            SubDObject.Invalidate(ValidationTypes.None);
             GlobalCore.UICallback.RepaintMainWindow();
         }
 
@@ -82,7 +82,7 @@ namespace Teltazo.CommandModes
             }
             UpdateTransform(gizmo.LocalPlacement, gizmo.NodePlacement);
             SnapVertices();
-            SubDObject.Invalidate(ValidationTypes.VDRecursive);
+            SubDObject.Invalidate(ValidationTypes.None);
         }
 
         public void BeginTransform()
@@ -136,7 +136,7 @@ namespace Teltazo.CommandModes
                     SnapGizmoToSymmetryPlane();
                     SnapVertices();
                 }
-                SubDObject.Invalidate(ValidationTypes.VDRecursive);
+                SubDObject.Invalidate(ValidationTypes.None);
                 Global.RepaintAllViews();
                 if (lastPickType != editSymmetryPlaneCmd.PickType)
                 {
@@ -166,9 +166,9 @@ namespace Teltazo.CommandModes
                 angleX = IwMath.SnapAndTruncate(angleX);
                 angleY = IwMath.SnapAndTruncate(angleY);
                 angleZ = IwMath.SnapAndTruncate(angleZ);
-                editSymmetryPlaneCmd.XRotate = new Angle(AngleUnits.RADIAN, angleX);
-                editSymmetryPlaneCmd.YRotate = new Angle(AngleUnits.RADIAN, angleY);
-                editSymmetryPlaneCmd.ZRotate = new Angle(AngleUnits.RADIAN, angleZ);
+                editSymmetryPlaneCmd.XRotate = new Angle(AngleUnits.Radians, angleX);
+                editSymmetryPlaneCmd.YRotate = new Angle(AngleUnits.Radians, angleY);
+                editSymmetryPlaneCmd.ZRotate = new Angle(AngleUnits.Radians, angleZ);
             }
             finally
             {
@@ -181,7 +181,7 @@ namespace Teltazo.CommandModes
             IwAxis2Placement localPlacement = transHD.TransformAxis2PlacementWithScale(transformMatrix);
             SubDExec.SymmetryPlane = localPlacement;
             SnapVertices();
-            SubDObject.Invalidate(ValidationTypes.VDRecursive);
+            SubDObject.Invalidate(ValidationTypes.None);
             Global.RepaintAllViews();
         }
 
@@ -243,7 +243,7 @@ namespace Teltazo.CommandModes
                     // for building the orthonormal frame.
                     IwVector3d XVec = transformMatrix.TransformPoint(SelectedPoints[1].ClosestPointOnObject) - transformMatrix.TransformPoint(SelectedPoints[0].ClosestPointOnObject);
                     IwVector3d YVec = default, ZVec = default;
-                    XVec.MakeUnitOrthoVectors(SubDExec.SymmetryPlane.XAxis, ref XVec, ref YVec, ref ZVec);
+                    XVec.MakeUnitOrthoVectors(SubDExec.SymmetryPlane.XAxis, out XVec, out YVec, out ZVec);
                     // The frame is built from the second and third vectors, so the picked
                     // direction becomes the plane normal.
                     IwAxis2Placement newPlacement = new(
@@ -254,9 +254,9 @@ namespace Teltazo.CommandModes
                     disableUpdate = true;
                     try
                     {
-                        editSymmetryPlaneCmd.XRotate = new Angle(AngleUnits.RADIAN, angleX);
-                        editSymmetryPlaneCmd.YRotate = new Angle(AngleUnits.RADIAN, angleY);
-                        editSymmetryPlaneCmd.ZRotate = new Angle(AngleUnits.RADIAN, angleZ);
+                        editSymmetryPlaneCmd.XRotate = new Angle(AngleUnits.Radians, angleX);
+                        editSymmetryPlaneCmd.YRotate = new Angle(AngleUnits.Radians, angleY);
+                        editSymmetryPlaneCmd.ZRotate = new Angle(AngleUnits.Radians, angleZ);
                     }
                     finally
                     {
@@ -265,7 +265,7 @@ namespace Teltazo.CommandModes
                     IwAxis2Placement localPlacement = newPlacement.TransformAxis2PlacementWithScale(transformMatrix);
                     SubDExec.SymmetryPlane = localPlacement;
                     SnapVertices();
-                    SubDObject.Invalidate(ValidationTypes.VDRecursive);
+                    SubDObject.Invalidate(ValidationTypes.None);
                     Global.RepaintAllViews();
                     SelectedPoints.ReSet();
                 }
@@ -276,7 +276,7 @@ namespace Teltazo.CommandModes
                     IwVector3d XVec = transformMatrix.TransformPoint(SelectedPoints[1].ClosestPointOnObject) - transformMatrix.TransformPoint(SelectedPoints[0].ClosestPointOnObject);
                     IwVector3d ZVec = transformMatrix.TransformPoint(SelectedPoints[2].ClosestPointOnObject) - transformMatrix.TransformPoint(SelectedPoints[0].ClosestPointOnObject);
                     IwVector3d YVec = default;
-                    XVec.MakeUnitOrthoVectors(ZVec, ref XVec, ref ZVec, ref YVec);
+                    XVec.MakeUnitOrthoVectors(ZVec, out XVec, out ZVec, out YVec);
                     IwAxis2Placement newPlacement = new(
                         SubDExec.SymmetryPlane.Origin,
                         XVec,
@@ -285,9 +285,9 @@ namespace Teltazo.CommandModes
                     disableUpdate = true;
                     try
                     {
-                        editSymmetryPlaneCmd.XRotate = new Angle(AngleUnits.RADIAN, angleX);
-                        editSymmetryPlaneCmd.YRotate = new Angle(AngleUnits.RADIAN, angleY);
-                        editSymmetryPlaneCmd.ZRotate = new Angle(AngleUnits.RADIAN, angleZ);
+                        editSymmetryPlaneCmd.XRotate = new Angle(AngleUnits.Radians, angleX);
+                        editSymmetryPlaneCmd.YRotate = new Angle(AngleUnits.Radians, angleY);
+                        editSymmetryPlaneCmd.ZRotate = new Angle(AngleUnits.Radians, angleZ);
                     }
                     finally
                     {
@@ -296,7 +296,7 @@ namespace Teltazo.CommandModes
                     IwAxis2Placement localPlacement = newPlacement.TransformAxis2PlacementWithScale(transformMatrix);
                     SubDExec.SymmetryPlane = localPlacement;
                     SnapVertices();
-                    SubDObject.Invalidate(ValidationTypes.VDRecursive);
+                    SubDObject.Invalidate(ValidationTypes.None);
                     Global.RepaintAllViews();
                     SelectedPoints.ReSet();
                 }
@@ -304,8 +304,8 @@ namespace Teltazo.CommandModes
                 {
                     // While too few points are picked, each click adds one; the XAXIS and PLANE
                     // branches then need 2 and 3 points.
-                    IwSelectionType selectionType = IwSelectionType.SELECT;
-                    IwSelectedPoint selectedPoint = Selection.PickPoint(eventArgs.X, eventArgs.Y, IwSubObjectFilterType.VERTEX, selectionType, Global.ActiveViewport);
+                    IwSelectionType selectionType = IwSelectionType.ExistingObjects;
+                    IwSelectedPoint selectedPoint = Selection.PickPoint(eventArgs.X, eventArgs.Y, IwSubObjectFilterType.Vertex, selectionType, Global.ActiveViewport);
                     SelectedPoints.Add(selectedPoint);
                 }
             }
@@ -330,13 +330,13 @@ namespace Teltazo.CommandModes
                 }
             }
 
-            IwSelectionType selectionType = IwSelectionType.SELECT;
+            IwSelectionType selectionType = IwSelectionType.ExistingObjects;
 
             // Clear any previous highlight
             Global.ClearSelectionHits();
             if (editSymmetryPlaneCmd.PickType != SymmetryPlanePickType.None)
             {
-                IwSelectedPoint hitPoint = Selection.PickPoint(eventArgs.X, eventArgs.Y, IwSubObjectFilterType.VERTEX, selectionType, Global.ActiveViewport);
+                IwSelectedPoint hitPoint = Selection.PickPoint(eventArgs.X, eventArgs.Y, IwSubObjectFilterType.Vertex, selectionType, Global.ActiveViewport);
 
                 // The last entry is a hover preview that each move replaces; a click appends a new
                 // one, so earlier picks stay fixed.
@@ -388,9 +388,9 @@ namespace Teltazo.CommandModes
             editSymmetryPlaneCmd.YOrigin = new Distance(originalSymmetryPlane.Origin.y);
             editSymmetryPlaneCmd.ZOrigin = new Distance(originalSymmetryPlane.Origin.z);
             originalSymmetryPlane.DecomposeToAngles(out var angleX, out var angleY, out var angleZ);
-            editSymmetryPlaneCmd.XRotate = new Angle(AngleUnits.RADIAN, angleX);
-            editSymmetryPlaneCmd.YRotate = new Angle(AngleUnits.RADIAN, angleY);
-            editSymmetryPlaneCmd.ZRotate = new Angle(AngleUnits.RADIAN, angleZ);
+            editSymmetryPlaneCmd.XRotate = new Angle(AngleUnits.Radians, angleX);
+            editSymmetryPlaneCmd.YRotate = new Angle(AngleUnits.Radians, angleY);
+            editSymmetryPlaneCmd.ZRotate = new Angle(AngleUnits.Radians, angleZ);
 
             GlobalCore.UICallback.SetPropertyGridObject(editSymmetryPlaneCmd);
             disableUpdate = false;
@@ -409,7 +409,7 @@ namespace Teltazo.CommandModes
 
             // Vertices are re-snapped in both cases so they match the final plane.
             SnapVertices();
-            SubDObject.Invalidate(ValidationTypes.VDRecursive);
+            SubDObject.Invalidate(ValidationTypes.None);
             Global.RepaintAllViews();
         }
 

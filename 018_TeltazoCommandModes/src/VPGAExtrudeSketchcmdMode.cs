@@ -120,7 +120,7 @@ public partial class VPGAExtrudeSketchCmdMode : BrepSketchBasedCmdModes
                             selection2.Clear();
                             ExternalSelectionTools.AddHitUnderMouseToSelectionGroup(selection2, CurrentCommand, out _);
 
-                            CurrentCommand.Invalidate(ValidationTypes.Recalc | ValidationTypes.Display | ValidationTypes.ModifiableValues);
+                            CurrentCommand.Invalidate(ValidationTypes.Recalc | ValidationTypes.AllGraphics | ValidationTypes.ModifiableValues);
                             CurrentCommand.UpdateCommandIfInvalid();
                         }
                     }
@@ -211,7 +211,7 @@ public partial class VPGAExtrudeSketchCmdMode : BrepSketchBasedCmdModes
                                     selectionList.SelectionGroups.Add(selGroup);
 
                                     CurrentCommand.UpdateAllCommandSelectionLists();
-                                    CurrentCommand.Invalidate(ValidationTypes.Recalc | ValidationTypes.Display | ValidationTypes.ModifiableValues);
+                                    CurrentCommand.Invalidate(ValidationTypes.Recalc | ValidationTypes.AllGraphics | ValidationTypes.ModifiableValues);
                                     
                                     CurrentCommand.UpdateCommandIfInvalid();
                                 }
@@ -602,12 +602,12 @@ public partial class VPGAExtrudeSketchCmdMode : BrepSketchBasedCmdModes
             var selPlacement = new IwAxis2Placement();
             int numObjs = 0;
             IwVector3d nodeNormal = new();
-            xy = SketchObj.SketchExec.CurrentSelection.GetSelectionCenter(selPlacement, ref numObjs, ref nodeNormal);
+            xy = SketchObj.SketchExec.CurrentSelection.GetSelectionCenter(selPlacement, out numObjs, out nodeNormal);
         }
         else
         {
             IwVector3d normal = new(0, 1, 0);
-            SketchObj.SketchExec.Sketch.CalculateCenterAndNormalInSketchSpace(ref xy, ref normal);
+            SketchObj.SketchExec.Sketch.CalculateCenterAndNormalInSketchSpace(out xy, out normal);
         }
         
         double sideFlag = 1.0;

@@ -59,8 +59,8 @@ namespace Teltazo.CommandModes
                     // used; input of 0.7 becomes 1.
                     SectionNumberGizmo.SetValue(WorkingCommand.NumberSections);
                 }
-                GeomObject.Invalidate(ValidationTypes.IwsObjectChange |
-                    ValidationTypes.RepObjectChange | ValidationTypes.ForceTriangluation);
+                GeomObject.Invalidate(ValidationTypes.None |
+                    ValidationTypes.None | ValidationTypes.MeshGraphics);
                 UpdateCommandIfInvalid();
             }
 
@@ -102,7 +102,7 @@ namespace Teltazo.CommandModes
                     if (SectionNumberGizmo.wheelSelected)
                     {
                         GlobalCore.UICallback.ShowInInfoDisplayNearCursor((double)WorkingCommand.NumberSections,
-                            UICallbackClass.UnitType.Universal);
+                            UICallbackClass.UnitType.Length);
                     }
 
                     if (gizDispString.Length > 0)
@@ -155,11 +155,11 @@ namespace Teltazo.CommandModes
                 // transform gizmo placement
                 if (SubDExec.CurrentSelection != null)
                 {
-                    IwVector3d refDir = IwVector3d.Construct(0, 0, 0);
+                    IwVector3d refDir = new IwVector3d(0, 0, 0);
                     int mirrorCount = 0;
 
                     IwAxis2Placement placement = SubDExec.CurrentSelection.GetSelectionTransform(GeomObject.NodePlacement,
-                        ref mirrorCount, ref refDir);
+                        out mirrorCount, out refDir);
 
                     //flip z axis BACK to get it back to what the face normals are
                     if (SubDExec.CurrentSelection.FirstObjectTransform.IsMirror)
@@ -202,10 +202,10 @@ namespace Teltazo.CommandModes
                 // transform gizmo placement
                 if (SubDExec.CurrentSelection != null)
                 {
-                    IwVector3d refDir = IwVector3d.Construct(0, 0, 0);
+                    IwVector3d refDir = new IwVector3d(0, 0, 0);
                     int mirrorCount = 0;
 
-                    IwAxis2Placement localPlacement = SubDExec.CurrentSelection.GetSelectionTransform(GeomObject.NodePlacement, ref mirrorCount, ref refDir);
+                    IwAxis2Placement localPlacement = SubDExec.CurrentSelection.GetSelectionTransform(GeomObject.NodePlacement, out mirrorCount, out refDir);
                     ScaleGizmo.LocalPlacement = localPlacement;
 
                     // recompute Diameter independent of viewport zoom (gizmo.ScreenSpaceScaleFactor)
@@ -263,8 +263,8 @@ namespace Teltazo.CommandModes
                         else if (NewDistance > 49.999)
                             WorkingCommand.OffsetDistance = new Distance(49.999);
 
-                        GeomObject.Invalidate(ValidationTypes.IwsObjectChange | ValidationTypes.RepObjectChange | ValidationTypes.ForceTriangluation);
-                        GeomObject.Invalidate(ValidationTypes.Tessellation);
+                        GeomObject.Invalidate(ValidationTypes.None | ValidationTypes.None | ValidationTypes.MeshGraphics);
+                        GeomObject.Invalidate(ValidationTypes.MeshGraphics);
                         UpdateCommandIfInvalid();
                     }
                     return WorkingCommand.OffsetDistance.DistanceInUnits;
@@ -297,8 +297,8 @@ namespace Teltazo.CommandModes
                     int NewNumber = Math.Max(1, (int)gizmo.EditValue);
                     WorkingCommand.NumberSections = NewNumber;
 
-                    GeomObject.Invalidate(ValidationTypes.IwsObjectChange | ValidationTypes.RepObjectChange | ValidationTypes.ForceTriangluation);
-                    GeomObject.Invalidate(ValidationTypes.Tessellation);
+                    GeomObject.Invalidate(ValidationTypes.None | ValidationTypes.None | ValidationTypes.MeshGraphics);
+                    GeomObject.Invalidate(ValidationTypes.MeshGraphics);
                     UpdateCommandIfInvalid();
 
                 }
@@ -341,8 +341,8 @@ namespace Teltazo.CommandModes
                         //snap gizmos back at the end of the drag.
                         SnapGizmoPlacementToSelection();
 
-                        GeomObject.Invalidate(ValidationTypes.IwsObjectChange | ValidationTypes.RepObjectChange | ValidationTypes.ForceTriangluation);
-                        GeomObject.Invalidate(ValidationTypes.Tessellation);
+                        GeomObject.Invalidate(ValidationTypes.None | ValidationTypes.None | ValidationTypes.MeshGraphics);
+                        GeomObject.Invalidate(ValidationTypes.MeshGraphics);
                         UpdateCommandIfInvalid();
                     }
 

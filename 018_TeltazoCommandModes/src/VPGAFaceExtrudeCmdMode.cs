@@ -51,7 +51,7 @@ namespace Teltazo.CommandModes
                 }
 
                 // We want to recompute the results by setting the GeometricObject to be validated.
-                GeomObject.Invalidate(ValidationTypes.MeshTopologyModified | ValidationTypes.PolyMeshQuantitiesModified | ValidationTypes.BrepShellContentsChanged | ValidationTypes.EdgeTopologyChanged | ValidationTypes.VertexTopologyChanged | ValidationTypes.PolygonTopologyChanged  | ValidationTypes.FaceTopologyChanged | ValidationTypes.BrepachievedValidState);
+                GeomObject.Invalidate(ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry  | ValidationTypes.Geometry | ValidationTypes.Geometry);
 
                 // Invoke the command to change the geom object.
                 UpdateCommandIfInvalid();
@@ -174,7 +174,7 @@ namespace Teltazo.CommandModes
                 IwVector3d dummyPickPoint = default;
                 if (SubDExec.CurrentSelection != null)
                 {
-                    IwAxis2Placement selectionTransform = SubDExec.CurrentSelection.GetSelectionTransform(GeomObject.NodePlacement, ref dummySelType, ref dummyPickPoint);
+                    IwAxis2Placement selectionTransform = SubDExec.CurrentSelection.GetSelectionTransform(GeomObject.NodePlacement, out dummySelType, out dummyPickPoint);
                     IwAxis2Placement firstObjectTransform = SubDExec.CurrentSelection.FirstObjectTransform;
                     // For a mirrored first object, the Z axis is mirrored and a new axis is built
                     // from its cross product with X, so the extrude handle keeps a consistent
@@ -210,7 +210,7 @@ namespace Teltazo.CommandModes
                 IwVector3d dummyPickPoint = default;
                 if (SubDExec.CurrentSelection != null)
                 {
-                    IwAxis2Placement selectionTransform = SubDExec.CurrentSelection.GetSelectionTransform(GeomObject.NodePlacement, ref dummySelType, ref dummyPickPoint);
+                    IwAxis2Placement selectionTransform = SubDExec.CurrentSelection.GetSelectionTransform(GeomObject.NodePlacement, out dummySelType, out dummyPickPoint);
                     this.ScaleGizmo.LocalPlacement = selectionTransform;
                     this.ScaleGizmo.CircleRadius = gizmoRadius;
                 }
@@ -222,7 +222,7 @@ namespace Teltazo.CommandModes
                 IwVector3d dummyPickPoint = default;
                 if(SubDExec.CurrentSelection != null)
                 {
-                    IwAxis2Placement selectionTransform = SubDExec.CurrentSelection.GetSelectionTransform(GeomObject.NodePlacement, ref dummySelType, ref dummyPickPoint);
+                    IwAxis2Placement selectionTransform = SubDExec.CurrentSelection.GetSelectionTransform(GeomObject.NodePlacement, out dummySelType, out dummyPickPoint);
                     this.RotationGizmo.LocalPlacement = selectionTransform;
                     this.RotationGizmo.CircleRadius = gizmoRadius;
                 }
@@ -242,9 +242,9 @@ namespace Teltazo.CommandModes
                 WorkingCommand.RotationAngle = updAng;
 
                 // We want to recompute the results by setting the GeometricObject to be validated.
-                GeomObject.Invalidate(ValidationTypes.MeshTopologyModified | ValidationTypes.PolyMeshQuantitiesModified | ValidationTypes.BrepShellContentsChanged | ValidationTypes.EdgeTopologyChanged | ValidationTypes.VertexTopologyChanged | ValidationTypes.PolygonTopologyChanged | ValidationTypes.FaceTopologyChanged | ValidationTypes.BrepachievedValidState);
+                GeomObject.Invalidate(ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
                 // Normalization is invalidated in a separate call on top of the topology flags.
-                GeomObject.Invalidate(ValidationTypes.NormalizationDone);
+                GeomObject.Invalidate(ValidationTypes.None);
 
                 // Invoke the command to change the geom object.
                 UpdateCommandIfInvalid();
@@ -282,8 +282,8 @@ namespace Teltazo.CommandModes
                     WorkingCommand.ScaleFactor = WorkingCommand.ScaleFactor * radius / gizmo.CircleRadius;
 
                     // We want to recompute the results by setting the GeometricObject to be validated.
-                    GeomObject.Invalidate(ValidationTypes.MeshTopologyModified | ValidationTypes.PolyMeshQuantitiesModified | ValidationTypes.BrepShellContentsChanged | ValidationTypes.EdgeTopologyChanged | ValidationTypes.VertexTopologyChanged | ValidationTypes.PolygonTopologyChanged | ValidationTypes.FaceTopologyChanged | ValidationTypes.BrepachievedValidState);
-                    GeomObject.Invalidate(ValidationTypes.NormalizationDone);
+                    GeomObject.Invalidate(ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
+                    GeomObject.Invalidate(ValidationTypes.None);
 
                     // Invoke the command to change the geom object.
                     UpdateCommandIfInvalid();
@@ -348,8 +348,8 @@ namespace Teltazo.CommandModes
 
 
                     // We want to recompute the results by setting the GeometricObject to be validated.
-                    GeomObject.Invalidate(ValidationTypes.MeshTopologyModified | ValidationTypes.PolyMeshQuantitiesModified | ValidationTypes.BrepShellContentsChanged | ValidationTypes.EdgeTopologyChanged | ValidationTypes.VertexTopologyChanged | ValidationTypes.PolygonTopologyChanged | ValidationTypes.FaceTopologyChanged | ValidationTypes.BrepachievedValidState);
-                    GeomObject.Invalidate(ValidationTypes.NormalizationDone);
+                    GeomObject.Invalidate(ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
+                    GeomObject.Invalidate(ValidationTypes.None);
                     
                     // Invoke the command to change the geom object.
                     UpdateCommandIfInvalid();
@@ -388,8 +388,8 @@ namespace Teltazo.CommandModes
                 WorkingCommand.NumberSections = value;
 
                 // We want to recompute the results by setting the GeometricObject to be validated.
-                GeomObject.Invalidate(ValidationTypes.MeshTopologyModified | ValidationTypes.PolyMeshQuantitiesModified | ValidationTypes.BrepShellContentsChanged | ValidationTypes.EdgeTopologyChanged | ValidationTypes.VertexTopologyChanged | ValidationTypes.PolygonTopologyChanged | ValidationTypes.FaceTopologyChanged | ValidationTypes.BrepachievedValidState);
-                GeomObject.Invalidate(ValidationTypes.NormalizationDone);
+                GeomObject.Invalidate(ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
+                GeomObject.Invalidate(ValidationTypes.None);
 
                 // Invoke the command to change the geom object.
                 UpdateCommandIfInvalid();

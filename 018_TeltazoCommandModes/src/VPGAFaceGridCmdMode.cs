@@ -63,9 +63,9 @@ namespace Teltazo.CommandModes
         }
         public virtual void OnCommandPropChange(object sender, PropertyChangedEventArgs propChangeArg)
         {
-            SubDObject.Invalidate(ValidationTypes.kValidationAll
-                & ~ValidationTypes.kValidationIsEditInstanceList
-                & ~ValidationTypes.kValidationSelectedPointArray);
+            SubDObject.Invalidate(ValidationTypes.All
+                & ~ValidationTypes.None
+                & ~ValidationTypes.SubObjectSelection);
         }
 
         /// <summary>
@@ -173,7 +173,7 @@ namespace Teltazo.CommandModes
             // If there are three or fewer, then we just have one curve.
             if (pntIndices.Size % 2 != 0)
             {
-                return IwStatus.ERROR;
+                return IwStatus.Error;
             }
 
             {   // Scope
@@ -194,7 +194,7 @@ namespace Teltazo.CommandModes
                             tempPolyline.Add(Pnts[goThroughpolyLine]);
                         }
                         IwBSplineCurve bSpline = null;
-                        IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.UNIFORM, 3, 3,
+                        IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.Uniform, 3, 3,
                             tempPolyline, null, null, true, out bSpline);
                         segmentedCurveArray.Add(bSpline);
 
@@ -208,10 +208,10 @@ namespace Teltazo.CommandModes
                     resultCrv = segmentedCurveArray[0];
                     return IwStatus.Success;
                 }
-                IwBSplineCurve.CreateByJoining(segmentedCurveArray, null, ref resultCrv);
+                IwBSplineCurve.CreateByJoining(segmentedCurveArray, null, out resultCrv);
                 if (resultCrv == null)
                 {
-                    return IwStatus.ERROR;
+                    return IwStatus.Error;
                 }
                 return IwStatus.Success;
             }
@@ -375,9 +375,9 @@ namespace Teltazo.CommandModes
             IwTArray<IwVector3d> resultPts = new IwTArray<IwVector3d>();
             IwTArray<double> resultParams = new IwTArray<double>();
             IwVector3d temp = default;
-            bspline.EvaluatePoint(0.0, ref temp);
+            bspline.EvaluatePoint(0.0, out temp);
             IwVector3d temp2 = default;
-            bspline.EvaluatePoint(1.0, ref temp2);
+            bspline.EvaluatePoint(1.0, out temp2);
             resultPts.Add(temp);
             resultPts.Add(temp2);
 
@@ -418,7 +418,7 @@ namespace Teltazo.CommandModes
                 double newT = (curXtnt.Min + curXtnt.Max) / 2.0;
 
                 IwVector3d vecEval = default;
-                bspline.EvaluatePoint(newT, ref vecEval);
+                bspline.EvaluatePoint(newT, out vecEval);
 
                 // Find the closest point between the new evaluated points on the mesh
                 // and on the reference boundary.  If that is in the boundary of the surface, take it.
@@ -431,9 +431,9 @@ namespace Teltazo.CommandModes
                 SubDObject.SubDExec.ReferenceGeometry.ClosestPoint(
                     vecEval,
                     1.7976931348623158e+307,
-                    ref distFound,
-                    ref breakPoint,
-                    ref ptAttachedTo);
+                    out distFound,
+                    out breakPoint,
+                    out ptAttachedTo);
                 
                     // Keeps resultPts in the same order as their parameters, so the fitted curve
                     // follows the original curve's direction even though extents are processed out
@@ -481,7 +481,7 @@ namespace Teltazo.CommandModes
 
             IwBSplineCurve.CreateApproximatingCurve(
                 resultPts.Size,
-                IwCurveParameterizationType.UNIFORM,
+                IwCurveParameterizationType.Uniform,
                 3, 3,
                 resultPts,
                 null,                   // result params.
@@ -519,14 +519,14 @@ namespace Teltazo.CommandModes
             // No curves have been drawn yet, so there is nothing to build.
             if (bSplineCurves.Size == 0)
             {
-                return IwStatus.ERROR;
+                return IwStatus.Error;
             }
 
 
             // The view ray at the last screen position becomes the axis about which angles between
             // segments are measured. It is made unit length before use.
             Global.ActiveViewport.CreateWorldSpaceRay64(lastScreenX,lastScreenY,
-                ref rayPoint, ref rayVector);
+                out rayPoint, out rayVector);
             rayVector.Unitize();
 
             faceGridCmd.rayVector = rayVector;
@@ -543,16 +543,16 @@ namespace Teltazo.CommandModes
             // Tells the mesh that vertices, edges and faces were added or changed, so dependent
             // data is rebuilt.
             SubDExec.OnMeshModified(
-                GeomOperationTypes.kGeomOperationModifyVertexGeometry |
-                    GeomOperationTypes.kGeomOperationAddVertices |
-                    GeomOperationTypes.kGeomOperationAddEdges |
-                    GeomOperationTypes.kGeomOperationAddFaces |
-                    GeomOperationTypes.kGeomOperationSplitFaces);
+                GeomOperationTypes.Geometry |
+                    GeomOperationTypes.Topology |
+                    GeomOperationTypes.Topology |
+                    GeomOperationTypes.Topology |
+                    GeomOperationTypes.Topology);
             // Invalidates everything except the edit instance list and the selected point array.
             // The points being collected by this mode are therefore kept.
-            SubDObject.Invalidate(ValidationTypes.kValidationAll 
-                & ~ValidationTypes.kValidationIsEditInstanceList
-                & ~ValidationTypes.kValidationSelectedPointArray);
+            SubDObject.Invalidate(ValidationTypes.All 
+                & ~ValidationTypes.None
+                & ~ValidationTypes.SubObjectSelection);
 
             return IwStatus.Success;
         }
@@ -943,7 +943,7 @@ namespace Teltazo.CommandModes
                 }
             }
 
-            brepToCreate.MakeStandalonePolyVertex(point, 1E-12, ref pV);
+            brepToCreate.MakeStandalonePolyVertex(point, 1E-12, out pV);
             pV.IsConstrainedToReference = true;
 
 
@@ -979,7 +979,7 @@ namespace Teltazo.CommandModes
                 
                 double t = parameters[ii];
                 IwVector3d point = default;
-                curve.EvaluatePoint(t, ref point);
+                curve.EvaluatePoint(t, out point);
                 
                 CreatePolyVertAndTransientPt(point, out IwTransientPoint tp, out IwPolyVertex pV);
                 
@@ -1027,18 +1027,18 @@ namespace Teltazo.CommandModes
                 
                 MouseIsDown = true;                      // primarily used in drawing routines to avoid object sliding
 
-                IwProjectionPlaneType plane = IwProjectionPlaneType.CURRENT;
+                IwProjectionPlaneType plane = IwProjectionPlaneType.ConstructionPlane;
 
                 FirstPoint = false;                      // primarily used in drawing routines.
 
-                IwSelectionType selectType = IwSelectionType.IWSELECT_PICK_VERTICES_AND_EDGES;
+                IwSelectionType selectType = IwSelectionType.ExistingObjects;
 
                 Global.ClearSelectionHits();             // clear the current hit list
 
                 // If we have a refererence mesh, update the selection type.
                 if (SubDObject.ReferenceGeometry != null)
                 {
-                    selectType = IwSelectionType.IWSELECT_PICK_REF_MESH_FACES_AND_EDGES;
+                    selectType = IwSelectionType.ReferenceGeometry;
                 }
 
                 // Snap the point down into a 2D work plane
@@ -1150,7 +1150,7 @@ namespace Teltazo.CommandModes
             mouseDownX = locMData.X;
             mouseDownY = locMData.Y;
             
-            IwSubObjectFilterType activeFilter = IwSubObjectFilterType.VALIDS;
+            IwSubObjectFilterType activeFilter = IwSubObjectFilterType.AllSubObjectTypes;
 
             MouseIsDown = true;                      // primarily used in drawing routines to avoid object sliding
 
@@ -1159,14 +1159,14 @@ namespace Teltazo.CommandModes
             {
                 FirstPoint = false;                      // primarily used in drawing routines.
 
-                IwSelectionType selectType = IwSelectionType.IWSELECT_PICK_VERTICES_AND_EDGES;
+                IwSelectionType selectType = IwSelectionType.ExistingObjects;
 
                 Global.ClearSelectionHits();             // clear the current hit list
 
                 // If we have a refererence mesh, update the selection type.
                 if (SubDObject.ReferenceGeometry != null)
                 {
-                    selectType = IwSelectionType.IWSELECT_PICK_REF_MESH_FACES_AND_EDGES;
+                    selectType = IwSelectionType.ReferenceGeometry;
                 }
 
                 var mouseHit = Selection.PickPoint(locMData.X, locMData.Y, activeFilter, selectType, Global.ActiveViewport);
@@ -1193,12 +1193,12 @@ namespace Teltazo.CommandModes
                 currentCurve = null;
                 faceGridCmd.newCurves.RemoveLast();
                 faceGridCmd.Send();
-                SubDExec.OnMeshModified(GeomOperationTypes.kGeomOperationModifyVertexGeometry|
-                    GeomOperationTypes.kGeomOperationAddVertices|GeomOperationTypes.kGeomOperationAddEdges|
-                    GeomOperationTypes.kGeomOperationAddFaces|GeomOperationTypes.kGeomOperationSplitFaces);
-                SubDObject.Invalidate(ValidationTypes.kValidationAll 
-                                                                     & ~ValidationTypes.kValidationIsEditInstanceList
-                                                                     & ~ValidationTypes.kValidationSelectedPointArray);
+                SubDExec.OnMeshModified(GeomOperationTypes.Geometry|
+                    GeomOperationTypes.Topology|GeomOperationTypes.Topology|
+                    GeomOperationTypes.Topology|GeomOperationTypes.Topology);
+                SubDObject.Invalidate(ValidationTypes.All 
+                                                                     & ~ValidationTypes.None
+                                                                     & ~ValidationTypes.SubObjectSelection);
                 GlobalCore.UICallback.RepaintMainWindow();
                 faceGridCmd.m_onDelete = false;
             }
@@ -1211,16 +1211,16 @@ namespace Teltazo.CommandModes
         public override void MouseMove(object sender, IwMouseData mData)
         {
             IwMouseData locMData = mData;
-            IwSelectionType selectType = IwSelectionType.IWSELECT_PICK_VERTICES_AND_EDGES;
+            IwSelectionType selectType = IwSelectionType.ExistingObjects;
 
             // If we have a refererence mesh, update the selection type.
             if (SubDObject.ReferenceGeometry != null)
             {
-                selectType = IwSelectionType.IWSELECT_PICK_REF_MESH_FACES_AND_EDGES;
+                selectType = IwSelectionType.ReferenceGeometry;
             }
 
             //  We can only select planar points that are on a plane.
-            IwProjectionPlaneType plane = IwProjectionPlaneType.CURRENT;
+            IwProjectionPlaneType plane = IwProjectionPlaneType.ConstructionPlane;
             // In move mode the pointer is handled elsewhere and no curve is built.
             if (s_InMoveMode)
             {
@@ -1327,7 +1327,7 @@ namespace Teltazo.CommandModes
                         
                         IwBSplineCurve.CreateApproximatingCurve(
                             4 + finalPoints.Size / 3,
-                            IwCurveParameterizationType.UNIFORM,
+                            IwCurveParameterizationType.Uniform,
                             3, 3,
                             finalPoints,
                             null,
@@ -1336,7 +1336,7 @@ namespace Teltazo.CommandModes
                     else if (finalPoints.Size > 2)
                     {
                         IwBSplineCurve.CreateInterpolatingCurve(
-                            IwCurveParameterizationType.UNIFORM,
+                            IwCurveParameterizationType.Uniform,
                             3, 3, finalPoints,
                             null, null,
                             true, out temp);

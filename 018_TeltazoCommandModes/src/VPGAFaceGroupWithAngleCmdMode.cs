@@ -38,17 +38,17 @@ namespace Teltazo.CommandModes {
                 } else if (ctrlDown) {
                     faceGAObject.selMode = FaceGroupWithAngleCmd.SelectionMode.Subtract;
                 } else {
-                    faceGAObject.selMode = FaceGroupWithAngleCmd.SelectionMode.New;
+                    faceGAObject.selMode = FaceGroupWithAngleCmd.SelectionMode.Default;
                 }
                 faceGAObject.Send();
             }
             // The topology notice and invalidation run even with no command, so a repaint still
             // follows.
-            SubDExec.OnMeshModified(GeomOperationTypes.MeshTopology);
-            SubDObject.Invalidate(ValidationTypes.DisplayListInvalid + ValidationTypes.ObjectTransformInvalid + ValidationTypes.GeometryInvalid);
+            SubDExec.OnMeshModified(GeomOperationTypes.Topology);
+            SubDObject.Invalidate(ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry);
             GlobalCore.UICallback.RepaintMainWindow();
 
-            return IwStatus.SOLIDS_OK;
+            return IwStatus.Success;
         }
 
         /// <summary>
@@ -86,7 +86,7 @@ namespace Teltazo.CommandModes {
             IwMouseData thisMouseData = mData;
             Global.ClearSelectionHits();
 
-            IwSelectedPoint selPoint = Selection.PickPoint(thisMouseData.X, thisMouseData.Y, IwSubObjectFilterType.PolyFace, IwSelectionType.PolyFace, Global.ActiveViewport);
+            IwSelectedPoint selPoint = Selection.PickPoint(thisMouseData.X, thisMouseData.Y, IwSubObjectFilterType.Face, IwSelectionType.ExistingObjects, Global.ActiveViewport);
             // Slot 0 holds the hover point; it is replaced, not appended, so hovering never adds
             // points.
             if (SelectedPoints.Size == 0) {
@@ -104,7 +104,7 @@ namespace Teltazo.CommandModes {
         /// <param name="mData"></param>
         public override void MouseDown(object sender, IwMouseData mData) {
             IwMouseData mMouseData = mData;
-            IwSubObjectFilterType SelectionFilter = IwSubObjectFilterType.PolyFace;
+            IwSubObjectFilterType SelectionFilter = IwSubObjectFilterType.Face;
             SetSelectionFilters();
             if (mMouseData.RightButton) {
                 Accept();
@@ -118,7 +118,7 @@ namespace Teltazo.CommandModes {
 
             MouseIsDown = true;
 
-            IwSelectionType selType = IwSelectionType.PolyFace;
+            IwSelectionType selType = IwSelectionType.ExistingObjects;
             // With reference geometry, picks hit the reference rather than control mesh faces.
             if (SubDObject.ReferenceGeometry != null) {
                 selType = IwSelectionType.ReferenceGeometry;
@@ -146,7 +146,7 @@ namespace Teltazo.CommandModes {
                     SendPointCollectionCommand();
                 }
 
-                SubDExec.Invalidate(ValidationTypes.DisplayListInvalid + ValidationTypes.ObjectTransformInvalid + ValidationTypes.GeometryInvalid);
+                SubDExec.Invalidate(ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry);
                 Global.RepaintAllViews();
             }
         }
@@ -199,8 +199,8 @@ namespace Teltazo.CommandModes {
             // This line ensures that the PropertyGrid uses the active command rather an inactive
             // command that was previously cached.
             GlobalCore.UICallback.SetPropertyGridObject(faceGAObject);
-            SubDExec.OnMeshModified(GeomOperationTypes.MeshTopology + GeomOperationTypes.MeshPoints);
-            SubDObject.Invalidate(ValidationTypes.DisplayListInvalid + ValidationTypes.ObjectTransformInvalid + ValidationTypes.GeometryInvalid);
+            SubDExec.OnMeshModified(GeomOperationTypes.Topology | GeomOperationTypes.Geometry);
+            SubDObject.Invalidate(ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry);
             GlobalCore.UICallback.RepaintMainWindow();
         }
     }

@@ -108,7 +108,7 @@ public class VPGAFaceHingeCmdMode : VPGASubDPointCollectionCmdMode
         var rotation = FaceHingeCommand.RotationAngle.InDegrees();
         rotation += HingeAngleGizmo.RotationAngle;
 
-        var newRotationAngle = new Angle(AngleUnits.DEGREES, rotation);
+        var newRotationAngle = new Angle(AngleUnits.Degrees, rotation);
         FaceHingeCommand.RotationAngle = newRotationAngle;   
 
         // The hinged faces have moved, so the gizmo frame is rebuilt around their new center.
@@ -123,12 +123,12 @@ public class VPGAFaceHingeCmdMode : VPGASubDPointCollectionCmdMode
 
         if (NumSegmentsGizmo != null && NumSegmentsGizmo.wheelSelected)
         {
-            Global.UICallback.ShowInInfoDisplayNearCursor(FaceHingeCommand.NumberSections, UICallbackClass.UnitType.INTEGER);
+            Global.UICallback.ShowInInfoDisplayNearCursor(FaceHingeCommand.NumberSections, UICallbackClass.UnitType.IntegerValue);
         }
 
         if (HingeAngleGizmo != null && HingeAngleGizmo.yRotateSelected)
         {
-            Global.UICallback.ShowInInfoDisplayNearCursor(FaceHingeCommand.RotationAngle.AngleInUnits, UICallbackClass.UnitType.ANGLE);
+            Global.UICallback.ShowInInfoDisplayNearCursor(FaceHingeCommand.RotationAngle.AngleInUnits, UICallbackClass.UnitType.Angle);
         }
 
         if (viewport == Global.ActiveViewport)
@@ -152,7 +152,7 @@ public class VPGAFaceHingeCmdMode : VPGASubDPointCollectionCmdMode
             SelectedPoints.ReSet();
             FirstPoint = true;
 
-            SubDObject.Invalidate(FirstOrderValidation);
+            SubDObject.Invalidate(ValidationTypes.All);
 
             Global.RepaintAllViews();
 
@@ -249,7 +249,7 @@ public class VPGAFaceHingeCmdMode : VPGASubDPointCollectionCmdMode
 
 
         IwSelectedPoint pickedPt;
-        IwSelectionType st = IwSelectionType.SKIN;
+        IwSelectionType st = IwSelectionType.ExistingObjects;
 
         Global.ClearSelectionHits();
 
@@ -257,7 +257,7 @@ public class VPGAFaceHingeCmdMode : VPGASubDPointCollectionCmdMode
         {
             pickedPt = Selection.PickPoint(
                 mouseData.X, mouseData.Y,
-                    IwSubObjectFilterType.EDGES, st, Global.ActiveViewport);
+                    IwSubObjectFilterType.Edge, st, Global.ActiveViewport);
 
             // At most one point is kept. Each move replaces it with whatever is under the cursor,
             // which may be no hit at all.
@@ -302,9 +302,9 @@ public class VPGAFaceHingeCmdMode : VPGASubDPointCollectionCmdMode
         // Reset because this runs on every snap and would otherwise keep accumulating.
         normalVectorSelectedFaces = IwVector3d.Zero;
 
-        placement = ts.GetSelectionCenter(GeomObject.NodePlacement, ref index, ref normal);
+        placement = ts.GetSelectionCenter(GeomObject.NodePlacement, out index, out normal);
 
-        ts.GetSelectionTransform(GeomObject.NodePlacement, ref index, ref normal);
+        ts.GetSelectionTransform(GeomObject.NodePlacement, out index, out normal);
 
         for (int i = 0; i < selectedFaces.Size; i++)
         {
@@ -388,7 +388,7 @@ public class VPGAFaceHingeCmdMode : VPGASubDPointCollectionCmdMode
         }
 
 
-        SubDObject.Invalidate(FirstOrderValidation);
+        SubDObject.Invalidate(ValidationTypes.All);
         Global.RepaintAllViews();
     }
 
@@ -402,11 +402,11 @@ public class VPGAFaceHingeCmdMode : VPGASubDPointCollectionCmdMode
         CalculateNormalSelectedFaces();
 
         IwVector3d yAxis = new IwVector3d();
-        edgeVector.CrossProduct(normalVectorSelectedFaces, ref yAxis);
+        edgeVector.CrossProduct(normalVectorSelectedFaces, out yAxis);
 
         IwVector3d correctedXAxis;
         correctedXAxis = new IwVector3d();
-        normalVectorSelectedFaces.CrossProduct(yAxis, ref correctedXAxis);
+        normalVectorSelectedFaces.CrossProduct(yAxis, out correctedXAxis);
 
         var alignment = new IwAxis2Placement(placement, yAxis, correctedXAxis);
         NumSegmentsGizmo.LocalPlacement = alignment;

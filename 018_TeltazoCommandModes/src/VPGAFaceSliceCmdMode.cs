@@ -368,7 +368,7 @@ namespace Teltazo.CommandModes
 
                     else
                     {
-                        return IwStatus.IW_STATUS_OPERATION_FAILED;
+                        return IwStatus.Error;
                     }
                 }
             }
@@ -380,7 +380,7 @@ namespace Teltazo.CommandModes
             FacesSliceCommand.LoadData(faceCutIDs, tgtPnts, finPnts, directions, false);
             FacesSliceCommand.Send();
 
-            return IwStatus.IW_STATUS_OK;
+            return IwStatus.Success;
         }
 
         /// <summary>
@@ -420,7 +420,7 @@ namespace Teltazo.CommandModes
                 // Resetting FirstPoint makes MouseMove treat the next position as the start of a
                 // new path.
                 FirstPoint = true;
-                SubDObject.Invalidate(ValidationTypes.GeomGraph);
+                SubDObject.Invalidate(ValidationTypes.Geometry);
                 Global.RepaintAllViews();
             }
             else
@@ -458,19 +458,19 @@ namespace Teltazo.CommandModes
                 return;
             }
 
-            IwSelectionType type = IwSelectionType.IW_ST_SOLID;
+            IwSelectionType type = IwSelectionType.ExistingObjects;
             IwSelectedPoint selected_point = Selection.PickPoint(mData.X, mData.Y, (IwSubObjectFilterType)
                 (
-                    IwSubObjectFilterType.FLT_REGIONS |
-                    IwSubObjectFilterType.FLT_FACES |
-                    IwSubObjectFilterType.FLT_EDGES |
-                    IwSubObjectFilterType.FLT_VERTICES |
-                    IwSubObjectFilterType.FLT_LOOPS |
-                    IwSubObjectFilterType.FLT_2DSURFACES |
-                    IwSubObjectFilterType.FLT_2DCURVES |
-                    IwSubObjectFilterType.FLT_MESH |
-                    IwSubObjectFilterType.FLT_3DCURVES |
-                    IwSubObjectFilterType.FLT_SURFACES),
+                    IwSubObjectFilterType.MeshRegionFaces |
+                    IwSubObjectFilterType.Face |
+                    IwSubObjectFilterType.Edge |
+                    IwSubObjectFilterType.Vertex |
+                    IwSubObjectFilterType.Edge |
+                    IwSubObjectFilterType.Face |
+                    IwSubObjectFilterType.Edge |
+                    IwSubObjectFilterType.MeshRegionGeometry |
+                    IwSubObjectFilterType.Edge |
+                    IwSubObjectFilterType.Face),
                 type, Global.ActiveViewport);
 
             // With one point only the hover sample exists; a click on the object fixes it as the
@@ -507,7 +507,7 @@ namespace Teltazo.CommandModes
         public override void MouseMove(object sender, IwMouseData mData)
         {
             IwSelectedPoint selected_point;
-            IwSelectionType type = IwSelectionType.IW_ST_SOLID;
+            IwSelectionType type = IwSelectionType.ExistingObjects;
             IwProjectionPlaneType plane = IwProjectionPlaneType.ViewportPlane;
 
             Global.ClearSelectionHits();

@@ -75,10 +75,10 @@ namespace Teltazo.CommandModes {
                         valueString = "# Sections: " + WorkingCommand.NumberSegments.ToString();
                     }
                     if (SlideGizmo.zTransformSelected) {
-                        GlobalCore.UICallback.ShowInInfoDisplayNearCursor(WorkingCommand.SlideParameter, UnitType.Unitless);
+                        GlobalCore.UICallback.ShowInInfoDisplayNearCursor(WorkingCommand.SlideParameter, UnitType.None);
                     }
                     if (PinchGizmo.wheelSelected) {
-                        GlobalCore.UICallback.ShowInInfoDisplayNearCursor(WorkingCommand.PinchParameter, UnitType.Unitless);
+                        GlobalCore.UICallback.ShowInInfoDisplayNearCursor(WorkingCommand.PinchParameter, UnitType.None);
                     }
                     // Only the segment count goes through the keyboard readout; slide and pinch
                     // values go straight to the near-cursor display above.
@@ -112,19 +112,19 @@ namespace Teltazo.CommandModes {
                 IwVector3d XAxis = default;
                 IwVector3d YAxis = default, irrelvar = default;
                 if (SubDExec.CurrentSelection != null) {
-                    WorkingCommand.EdgesNormal.CrossProduct(IwVector3d.UnitX, ref irrelvar);
+                    WorkingCommand.EdgesNormal.CrossProduct(IwVector3d.UnitX, out irrelvar);
                     // When the normal is parallel to UnitX the cross product is near zero, so
                     // UnitY supplies the reference axis instead.
                     if (irrelvar.Length() > 0.000001) {
                         // If the edge normal is already UnitX, then YAxis will be flush with normal and cause problems with Placement, if so use UnitY instead.
-                        WorkingCommand.EdgesNormal.CrossProduct(IwVector3d.UnitX, ref XAxis);
+                        WorkingCommand.EdgesNormal.CrossProduct(IwVector3d.UnitX, out XAxis);
                     } else {
-                        WorkingCommand.EdgesNormal.CrossProduct(IwVector3d.UnitY, ref XAxis);
+                        WorkingCommand.EdgesNormal.CrossProduct(IwVector3d.UnitY, out XAxis);
                     }
                     XAxis.Unitize();
                     // Crossing the unit X axis with the normal gives a Y axis at right angles to
                     // both, so the placement gets an orthogonal frame.
-                    XAxis.CrossProduct(WorkingCommand.EdgesNormal, ref YAxis);
+                    XAxis.CrossProduct(WorkingCommand.EdgesNormal, out YAxis);
                     YAxis.Unitize();
                     Place = new IwAxis2Placement(WorkingCommand.EdgesCenterPt, YAxis, XAxis);
                     NumSegmentsGizmo.LocalPlacement = Place;
@@ -185,7 +185,7 @@ namespace Teltazo.CommandModes {
                 }
                 // Invalidation must come before UpdateCommandIfInvalid so the preview is rebuilt
                 // with the new count.
-                GeomObject.Invalidate(ValidationTypes.GeometryInvalid + (int)GeomOperationTypes.SculptType);
+                GeomObject.Invalidate(ValidationTypes.Geometry + (int)GeomOperationTypes.Geometry);
                 UpdateCommandIfInvalid();
             }
 
@@ -203,7 +203,7 @@ namespace Teltazo.CommandModes {
                 int parameter = (int)gizmo.EditValue;
 
                 WorkingCommand.PinchParameter = parameter;
-                GeomObject.Invalidate(ValidationTypes.GeometryInvalid + (int)GeomOperationTypes.SculptType);
+                GeomObject.Invalidate(ValidationTypes.Geometry + (int)GeomOperationTypes.Geometry);
                 UpdateCommandIfInvalid();
             }
 
@@ -239,7 +239,7 @@ namespace Teltazo.CommandModes {
                 // callback.
                 lastLineParam = closestOne;
 
-                GeomObject.Invalidate(ValidationTypes.GeometryInvalid + (int)GeomOperationTypes.SculptType);
+                GeomObject.Invalidate(ValidationTypes.Geometry + (int)GeomOperationTypes.Geometry);
                 UpdateCommandIfInvalid();
                 return (WorkingCommand.SlideParameter);
             }
@@ -353,7 +353,7 @@ namespace Teltazo.CommandModes {
                 // already sent.
                 WorkingCommand.Send();
                 WorkingCommand = new SetAttributesAutoCmd(SubDExec);
-                SubDObject.Invalidate(ValidationTypes.ObjectTransformInvalid);
+                SubDObject.Invalidate(ValidationTypes.Geometry);
                 Global.RepaintAllViews();
             }
 
@@ -379,7 +379,7 @@ namespace Teltazo.CommandModes {
             public override void MouseClick(object sender, IwMouseData mData) {
                 Global.ClearSelectionHits();
 
-                if (SubDObject.Pick(IwSubObjectFilterType.All, mData.X, mData.Y)) {
+                if (SubDObject.Pick(IwSubObjectFilterType.AllSubObjectTypes, mData.X, mData.Y)) {
                     Global.GetClosestSelectionHit();
                 }
             }

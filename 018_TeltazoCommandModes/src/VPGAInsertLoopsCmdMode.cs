@@ -71,8 +71,8 @@ namespace Teltazo.CommandModes
 						Global.OpenContext.GizmoObjContainer, GeomObject, this,
 						MouseWheelGizmo.GizmoType.kPinchSegments, UpdatePinchGizmo, continuous: true);
 
-				SlideGizmo.GizmoUnits = UICallbackClass.UnitType.kPercent;
-				PinchGizmo.GizmoUnits = UICallbackClass.UnitType.kPercent;
+				SlideGizmo.GizmoUnits = UICallbackClass.UnitType.Percentage;
+				PinchGizmo.GizmoUnits = UICallbackClass.UnitType.Percentage;
 
 				// Pinch only means something with more than one segment, so its handle starts
 				// hidden.
@@ -111,7 +111,7 @@ namespace Teltazo.CommandModes
 					PinchGizmo.SetValue(WorkingCommand.PinchParameter);
 				}
 
-				GeomObject.Invalidate(ValidationTypes.kAllNonSizeDependant);
+				GeomObject.Invalidate(ValidationTypes.All);
 				UpdateCommandIfInvalid();
 				(this as AbstractTopAndBottomLevelCommandMode).SnapGizmoPlacements();
 			}

@@ -215,8 +215,8 @@ public class VPGAMeshSectionCmdMode : AbstractSubObjectCommandMode
     };
     var intersectArray = new IwSolutionArray(8);
 
-    var loc = new IwGraphicsCacheSolver(IwSolverOperationType.EdgeIntersectTriangleEdge,
-          IwSolutionRequestedType.PointsAndFaceIntersections, tolerance,
+    var loc = new IwGraphicsCacheSolver(IwSolverOperationType.Intersect,
+          IwSolutionRequestedType.All, tolerance,
           0.0, refinementVectors, intersectArray);
 
     var ptData = new IwGCLSPointFace(loc, false);
@@ -232,7 +232,7 @@ public class VPGAMeshSectionCmdMode : AbstractSubObjectCommandMode
 
     ptData.SetPoint(point);
 
-    var meshCollection = MeshObject.GetMeshCollection(MeshTypes.Shaded);
+    var meshCollection = MeshObject.GetMeshCollection(MeshTypes.StaticSubDMesh);
     var graphic = meshCollection.ShadedMeshGCM;
 
     // The shaded mesh's cache tree is built on first use and reused by later calls.

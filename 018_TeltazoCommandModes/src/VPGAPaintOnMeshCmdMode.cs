@@ -111,12 +111,12 @@ namespace Teltazo.CommandModes
         {
             if (bSplineCurves.Size <= 0 )
             {
-                return IwStatus.INCOMPLETE;
+                return IwStatus.PartialSuccess;
             }
 
             // The ray comes from the last recorded mouse position and is handed to the paint
             // command as the projection direction.
-            Global.ActiveViewport.CreateWorldSpaceRay64(lastScreenX, lastScreenY, ref rayPoint, ref rayVector);
+            Global.ActiveViewport.CreateWorldSpaceRay64(lastScreenX, lastScreenY, out rayPoint, out rayVector);
             rayVector.Unitize();
 
             m_PaintCmd.rayVector = rayVector;
@@ -127,8 +127,8 @@ namespace Teltazo.CommandModes
 
             m_PaintCmd.PropertyChanged += OnCommandPropChange;
 
-            MeshExec.OnMeshModified(GeomOperationTypes.OP_VERTEX_MOVE | GeomOperationTypes.OP_STROKE_PAINT);
-            MeshExec.Invalidate(ValidationTypes.VALIDATE_RENDER_DATA | ValidationTypes.VALIDATE_ALL_DATA_MINUS_GEOMETRY);
+            MeshExec.OnMeshModified(GeomOperationTypes.Geometry | GeomOperationTypes.GraphicalChangeOnly);
+            MeshExec.Invalidate(ValidationTypes.Shader | ValidationTypes.AllGraphics);
 
             return IwStatus.Success;
         }
@@ -150,7 +150,7 @@ namespace Teltazo.CommandModes
         }
         public void OnCommandPropChange(object sender, PropertyChangedEventArgs propChangeArg)
         {
-            MeshObject.Invalidate(ValidationTypes.VALIDATE_RENDER_DATA | ValidationTypes.VALIDATE_ALL_DATA_MINUS_GEOMETRY);
+            MeshObject.Invalidate(ValidationTypes.Shader | ValidationTypes.AllGraphics);
         }
 
         /// <summary>
@@ -189,13 +189,13 @@ namespace Teltazo.CommandModes
             mouseDownX = mData.X;
             mouseDownY = mData.Y;
             MouseIsDown = true;
-            IwProjectionPlaneType projectionType = IwProjectionPlaneType.NONE;
+            IwProjectionPlaneType projectionType = IwProjectionPlaneType.ConstructionPlane;
             FirstPoint = false;
-            IwSelectionType selectionType = IwSelectionType.ACTIVE_OBJECT;
+            IwSelectionType selectionType = IwSelectionType.ExistingObjects;
             Global.ClearSelectionHits();
             if (MeshObject.ReferenceGeometry != null)
             {
-                selectionType = IwSelectionType.ACTIVE_AND_REFERENCE;
+                selectionType = IwSelectionType.ReferenceGeometry;
             }
             IwSelectedPoint selPoint = new Selection(mData.X, mData.Y, projectionType, selectionType, Global.ActiveViewport).PickAndSnap(MeshObject.SnappingParameters, SelectedPoints);
             SelectedPoints.Add(selPoint);
@@ -256,7 +256,7 @@ namespace Teltazo.CommandModes
 
             IwVector3d rayDirection = new IwVector3d();
             IwVector3d rayOrigin = new IwVector3d();
-            Global.ActiveViewport.CreateWorldSpaceRay64(lastScreenX, lastScreenY, ref rayOrigin, ref rayDirection);
+            Global.ActiveViewport.CreateWorldSpaceRay64(lastScreenX, lastScreenY, out rayOrigin, out rayDirection);
             rayDirection.Unitize();
 
             // The curve is projected along the current view direction, matching the plane it was
@@ -267,7 +267,7 @@ namespace Teltazo.CommandModes
                 MeshObject.Strokes = new IwTArray<IwCurve>();
             }
             MeshObject.Strokes.Add(projectedCurve);
-            MeshObject.Invalidate(ValidationTypes.VALIDATE_STROKE_DATA);
+            MeshObject.Invalidate(ValidationTypes.None);
 
             bSplineCurveIdx.Add(bSplineCurves.Size - 1);
             SelectedPoints.ReSet();
@@ -291,16 +291,16 @@ namespace Teltazo.CommandModes
             AxisSnapped = false;
             mouseDownX = mData.X;
             mouseDownY = mData.Y;
-            IwSubObjectFilterType filter = IwSubObjectFilterType.ALL;
+            IwSubObjectFilterType filter = IwSubObjectFilterType.AllSubObjectTypes;
             MouseIsDown = true;
             if (SelectedPoints.Size < 2)
             {
                 FirstPoint = false;
-                IwSelectionType selectionType = IwSelectionType.ACTIVE_OBJECT;
+                IwSelectionType selectionType = IwSelectionType.ExistingObjects;
                 Global.ClearSelectionHits();
                 if (MeshObject.ReferenceGeometry != null)
                 {
-                    selectionType = IwSelectionType.ACTIVE_AND_REFERENCE;
+                    selectionType = IwSelectionType.ReferenceGeometry;
                 }
                 Selection.PickPoint(mData.X, mData.Y, filter, selectionType, Global.ActiveViewport);
                 Global.RepaintAllViews();
@@ -309,10 +309,10 @@ namespace Teltazo.CommandModes
 
         public override void MouseMove(object sender, IwMouseData mData)
         {
-            IwSelectionType selectionType = IwSelectionType.ACTIVE_OBJECT;
+            IwSelectionType selectionType = IwSelectionType.ExistingObjects;
             if (MeshObject.ReferenceGeometry != null)
             {
-                selectionType = IwSelectionType.ACTIVE_AND_REFERENCE;
+                selectionType = IwSelectionType.ReferenceGeometry;
             }
             IwProjectionPlaneType projectionType = IwProjectionPlaneType.ViewportPlane;
             if (s_InMoveMode)
@@ -327,7 +327,7 @@ namespace Teltazo.CommandModes
             IwVector3d projectedPoint = new IwVector3d();
             IwVector3d rayOrigin = new IwVector3d();
             IwVector3d rayDirection = new IwVector3d();
-            Global.ActiveViewport.CreateWorldSpaceRay64(lastScreenX, lastScreenY, ref rayOrigin, ref rayDirection);
+            Global.ActiveViewport.CreateWorldSpaceRay64(lastScreenX, lastScreenY, out rayOrigin, out rayDirection);
             rayDirection.Unitize();
             // A ray direction is stored on every mouse move, so this list grows for as long as the
             // mode runs.
@@ -399,7 +399,7 @@ namespace Teltazo.CommandModes
                     // Each picked point is flattened onto a plane perpendicular to the view ray.
                     // The plane sits half a mesh diagonal in front of the mesh centre, so the
                     // whole mesh lies behind it and the later ray fire toward the mesh can hit it.
-                    IwGeometryUtilities.PointProjectToPlane(point.ClosestPointOnObject, meshCenter - 0.5 * meshDiagonal * rayDirection, rayDirection, ref projectedPoint);
+                    IwGeometryUtilities.PointProjectToPlane(point.ClosestPointOnObject, meshCenter - 0.5 * meshDiagonal * rayDirection, rayDirection, out projectedPoint);
                     projectedPoints.Add(projectedPoint);
                 }
 
@@ -417,23 +417,23 @@ namespace Teltazo.CommandModes
                     // are interpolated exactly.
                     if (projectedPoints.Size > 6)
                     {
-                        IwBSplineCurve.CreateApproximatingCurve(4, IwCurveParameterizationType.CHORDLENGTH, 3, 3, projectedPoints, null, null, null, out fitCurve, false);
+                        IwBSplineCurve.CreateApproximatingCurve(4, IwCurveParameterizationType.ChordLength, 3, 3, projectedPoints, null, null, null, out fitCurve, false);
                         // Each rejected fit is disposed before being replaced, because
                         // currentCurve only ever owns the last fit.
                         if (IsGapTooBig(fitCurve, projectedPoints, 0.03))
                         {
                             fitCurve.Dispose();
-                            IwBSplineCurve.CreateApproximatingCurve(5, IwCurveParameterizationType.CHORDLENGTH, 3, 3, projectedPoints, null, null, null, out fitCurve, false);
+                            IwBSplineCurve.CreateApproximatingCurve(5, IwCurveParameterizationType.ChordLength, 3, 3, projectedPoints, null, null, null, out fitCurve, false);
                             if (IsGapTooBig(fitCurve, projectedPoints, 0.03))
                             {
                                 fitCurve.Dispose();
-                                IwBSplineCurve.CreateApproximatingCurve(6, IwCurveParameterizationType.CHORDLENGTH, 3, 3, projectedPoints, null, null, null, out fitCurve, false);
+                                IwBSplineCurve.CreateApproximatingCurve(6, IwCurveParameterizationType.ChordLength, 3, 3, projectedPoints, null, null, null, out fitCurve, false);
                             }
                         }
                     }
                     else
                     {
-                        IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.CHORDLENGTH, 3, 3, projectedPoints, null, null, true, out fitCurve);
+                        IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.ChordLength, 3, 3, projectedPoints, null, null, true, out fitCurve);
                     }
                     currentCurve = fitCurve;
                 }
@@ -456,7 +456,7 @@ namespace Teltazo.CommandModes
             for (int i = 1; i < pnts.Size - 1; i++)
             {
                 double param = bsCurve.ClosestPoint(pnts[i]);
-                bsCurve.EvaluatePoint(param, ref curvePoint);
+                bsCurve.EvaluatePoint(param, out curvePoint);
                 if (curvePoint.DistanceBetween(pnts[i]) > curveLength * ratio)
                 {
                     return true;
@@ -499,14 +499,14 @@ namespace Teltazo.CommandModes
                 // the parameters are 0, 0.25, 0.5, 0.75 and 1. A single point divides by zero
                 // here.
                 double param = v * 1.0 / (pnts.Size - 1);
-                profileCurve.EvaluatePoint(param, ref profilePoint);
+                profileCurve.EvaluatePoint(param, out profilePoint);
                 double width = profilePoint.y;
 
                 IwVector3d side = new IwVector3d();
                 // The last point has no successor, so it reuses the direction of the segment
                 // before it. This needs at least two points.
                 IwVector3d tangent = v < pnts.Size - 1 ? pnts[v + 1] - pnts[v] : pnts[v] - pnts[v - 1];
-                norms[v].CrossProduct(tangent, ref side);
+                norms[v].CrossProduct(tangent, out side);
                 side.Unitize();
 
                 // The ribbon half-width is 10 * width * scaleFactor, and the ribbon is lifted 3 *
@@ -559,7 +559,7 @@ namespace Teltazo.CommandModes
             {
                 // Samples whose ray misses a mesh face are skipped, so the projected curve
                 // interpolates only the hits and can shorten or cut across gaps.
-                if (MeshObject.RayFire(samplePoints[i], planeNormal, ref hit))
+                if (MeshObject.RayFire(samplePoints[i], planeNormal, out hit))
                 {
                     IwMeshFace face = hit.hitSubObject as IwMeshFace;
                     if (face != null)
@@ -577,7 +577,7 @@ namespace Teltazo.CommandModes
                 }
             }
 
-            IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.UNIFORM, 3, 3, projectedPoints, null, null, true, out bsCurve);
+            IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.Uniform, 3, 3, projectedPoints, null, null, true, out bsCurve);
         }
 
         public override void BeginMode(CommandWithParameters workingCommand)
@@ -618,7 +618,7 @@ namespace Teltazo.CommandModes
 
             new SnapEdgesCmd(SubDObject.SubDExec, edgeToModify, snapEdge, sameDirection);
             s_TransformCommand.Send();
-            SubDObject.Invalidate(ValidationTypes.VALIDATE_GEOMETRY);
+            SubDObject.Invalidate(ValidationTypes.Geometry);
 
             MeshUpdateOptions updateOptions = new MeshUpdateOptions();
             updateOptions.ForceFullUpdate = true;

@@ -133,10 +133,10 @@ namespace Teltazo.CommandModes {
 			SelectedPoints.ReSet();
 			SubDExec.ControlMesh.IDMappersGenerateUniqueIDs();
 			SubDObject.HideEdges = false;
-			SubDObject.DisplayMode = SubDDisplayMode.Shaded;
+			SubDObject.DisplayMode = SubDDisplayMode.SubDMesh;
 			SubDObject.SubdivisionLevel = 0;
 			SubDObject.HighlightSubDMesh = false;
-			SubDObject.Invalidate(ValidationTypes.AllMeshValid | ValidationTypes.SubDMeshValid);
+			SubDObject.Invalidate(ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics);
 			SelectedPoints.ReSet();
 			Global.CommandModeController.PopCommandMode(false);
 			Global.RepaintAllViews();
@@ -164,7 +164,7 @@ namespace Teltazo.CommandModes {
 			MouseIsDown = true;
 			if(SelectedPoints.Size < 2) {
 				FirstPoint = false;
-				IwSelectionType selType = IwSelectionType.Subd;
+				IwSelectionType selType = IwSelectionType.ExistingObjects;
 				Global.ClearSelectionHits();
 				IwSelectedPoint ssp = Selection.PickPoint(e.X, e.Y, subObjFilter, selType, Global.ActiveViewport);
 				IwPolyFace? face = ssp.SubObjectHit as IwPolyFace;
@@ -268,10 +268,10 @@ namespace Teltazo.CommandModes {
 				if(createPolyFaceCommand.SketchInViewPlane == false) {
 					planeType = IwProjectionPlaneType.ConstructionPlane;
 				}
-				IwSelectionType selType = IwSelectionType.Subd;
+				IwSelectionType selType = IwSelectionType.ExistingObjects;
 				Global.ClearSelectionHits();
 				if(SubDObject.ReferenceGeometry != null) {
-					selType = IwSelectionType.SubdRef;
+					selType = IwSelectionType.ReferenceGeometry;
 				}
 				IwSelectedPoint ssp = new Selection(e.X, e.Y, planeType, selType, Global.ActiveViewport) {
 					SubObjPickingFilter = GetSubObjectFilter(),
@@ -291,19 +291,19 @@ namespace Teltazo.CommandModes {
 						adjacentSnap = true;
 					}
 				}
-				IwSubObjectFilterType subObjFilter = IwSubObjectFilterType.All;
+				IwSubObjectFilterType subObjFilter = IwSubObjectFilterType.AllSubObjectTypes;
 				if(SelectedPoints.Size == 2 && SelectedPoints.LastElement.SubObjectHit is not IwPolyEdge && adjacentSnap == false) {
 					Global.ClearSelectionHits();
-					IwSelectionType selType = IwSelectionType.Subd;
+					IwSelectionType selType = IwSelectionType.ExistingObjects;
 					if(SubDObject.ReferenceGeometry != null) {
-						selType = IwSelectionType.SubdRef;
+						selType = IwSelectionType.ReferenceGeometry;
 					}
 					SelectedPoints.Add(Selection.PickPoint(e.X, e.Y, subObjFilter, selType, Global.ActiveViewport));
 					Global.RepaintAllViews();
 				}else if(SelectedPoints.Size >= 3 || SelectedPoints.LastElement.SubObjectHit is IwPolyEdge || (adjacentSnap == true)) {
 					ClearAlternateSelections(SubDObject);
 					SendPointCollectionCommand();
-					SubDObject.Invalidate(ValidationTypes.AllMeshValid | ValidationTypes.SubDMeshValid);
+					SubDObject.Invalidate(ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics);
 					SubDModelViewManager.MeshUpdateOptions meshParms = new SubDModelViewManager.MeshUpdateOptions();
 					meshParms.ForceFullUpdate = true;
 					meshParms.UpdateSubdivisionMeshes = false;
@@ -317,9 +317,9 @@ namespace Teltazo.CommandModes {
 						SelectedPoints.RemoveAt(0, 1);
 					}
 					Global.ClearSelectionHits();
-					IwSelectionType selType = IwSelectionType.Subd;
+					IwSelectionType selType = IwSelectionType.ExistingObjects;
 					if(SubDObject.ReferenceGeometry != null) {
-						selType = IwSelectionType.SubdRef;
+						selType = IwSelectionType.ReferenceGeometry;
 					}
 					IwSelectedPoint? sp0 = SelectedPoints[0];
 					IwProjectionPlaneType planeType = IwProjectionPlaneType.ConstructionPlane;
@@ -730,7 +730,7 @@ namespace Teltazo.CommandModes {
 						// Vertices of the edge where the drag ends are skipped, because that edge
 						// closes the last face itself.
 						if(finalEdge == null ||(edge.EndVertex != finalEdge.StartVertex && edge.EndVertex != finalEdge.EndVertex)) {
-							sketchCurve.GlobalPointSolve(curveIvl, IwSolverOperationType.PerpendicularCurvePoint, testP3d, 1e-6, null, referenceNormal, IwSolutionRequestedType.ClosestToStart, solutions);
+							sketchCurve.GlobalPointSolve(curveIvl, IwSolverOperationType.Minimize, testP3d, 1e-6, null, referenceNormal, IwSolutionRequestedType.FirstOrBest, solutions);
 							if(solutions.Size != 0) {
 								double distance = solutions[0].StartValues.SolutionValue;
 								double param = solutions[0].StartValues[0];
@@ -821,7 +821,7 @@ namespace Teltazo.CommandModes {
 					if(edge.IsManifold() == false) {
 						IwVector3d testP3d = edge.EndPoint;
 						if(finalEdge == null || (edge.EndVertex != finalEdge.StartVertex && edge.EndVertex != finalEdge.EndVertex)) {
-							sketchCurve.GlobalPointSolve(curveIvl, IwSolverOperationType.PerpendicularCurvePoint, testP3d, 1e-6, null, referenceNormal, IwSolutionRequestedType.ClosestToStart, solutions);
+							sketchCurve.GlobalPointSolve(curveIvl, IwSolverOperationType.Minimize, testP3d, 1e-6, null, referenceNormal, IwSolutionRequestedType.FirstOrBest, solutions);
 							if(solutions.Size != 0) {
 								double distance = solutions[0].StartValues.SolutionValue;
 								double param = solutions[0].StartValues[0];
@@ -941,9 +941,9 @@ namespace Teltazo.CommandModes {
 		}
 		public override void MouseMove(object? sender, IwMouseData mData) {
 			IwMouseData e = mData;
-			IwSelectionType selType = IwSelectionType.Subd;
+			IwSelectionType selType = IwSelectionType.ExistingObjects;
 			if(SubDObject.ReferenceGeometry != null) {
-				selType = IwSelectionType.SubdRef;
+				selType = IwSelectionType.ReferenceGeometry;
 			}
 			IwProjectionPlaneType planeType = IwProjectionPlaneType.ConstructionPlane;
 			if(createPolyFaceCommand.SketchInViewPlane == true) {
@@ -1064,10 +1064,10 @@ namespace Teltazo.CommandModes {
 					// smooths the drag. From three to six points it is interpolated. Fewer than
 					// three points leave sketchCurve null.
 					if(allPoints.Size > 6) {
-						IwBSplineCurve.CreateApproximatingCurve(4 + allPoints.Size / 3, IwCurveParameterizationType.IwCurveParameterizationChord, 3, 3, allPoints, null, null, null, out IwBSplineCurve? newSketchCurve);
+						IwBSplineCurve.CreateApproximatingCurve(4 + allPoints.Size / 3, IwCurveParameterizationType.ChordLength, 3, 3, allPoints, null, null, null, out IwBSplineCurve? newSketchCurve);
 						sketchCurve = newSketchCurve;
 					}else if(allPoints.Size > 2) {
-						IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.IwCurveParameterizationChord, 3, 3, allPoints, null, null, true, out IwBSplineCurve? newSketchCurve);
+						IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.ChordLength, 3, 3, allPoints, null, null, true, out IwBSplineCurve? newSketchCurve);
 						sketchCurve = newSketchCurve;
 					} else {
 						IwBSplineCurve.CreateLineSegment(3, allPoints[0], allPoints[1], out IwBSplineCurve? newSketchCurve);

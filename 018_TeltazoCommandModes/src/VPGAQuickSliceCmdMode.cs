@@ -37,7 +37,7 @@ public class VPGAQuickSliceCmdMode : VPGASubDPointCollectionCmdMode
         {
             SelectedPoints.ReSet();
             FirstPoint = true;
-            SubDObject.Invalidate(ValidationTypes.ValidateAllGeom);
+            SubDObject.Invalidate(ValidationTypes.Geometry);
             Global.CommandModeController.PopCommandMode();
             Global.RepaintAllViews();
         }
@@ -256,8 +256,8 @@ public class VPGAQuickSliceCmdMode : VPGASubDPointCollectionCmdMode
 
         if (SelectedPoints.Size == 1)
         {
-            IwSelectionType temp = IwSelectionType.TYPE_FACE;
-            SelectedPoints.Add(Selection.PickPoint(iwArgs.X, iwArgs.Y, IwSubObjectFilterType.kAllTypes, temp, Global.ActiveViewport));
+            IwSelectionType temp = IwSelectionType.ExistingObjects;
+            SelectedPoints.Add(Selection.PickPoint(iwArgs.X, iwArgs.Y, IwSubObjectFilterType.AllSubObjectTypes, temp, Global.ActiveViewport));
             Global.RepaintAllViews();
         }        
         else if (SelectedPoints.Size == 2)
@@ -280,13 +280,13 @@ public class VPGAQuickSliceCmdMode : VPGASubDPointCollectionCmdMode
     public override void MouseMove(object sender, IwMouseData mData)
     {
         var iwArgs = mData;
-        IwSelectionType temp = IwSelectionType.TYPE_FACE;
+        IwSelectionType temp = IwSelectionType.ExistingObjects;
 
         m_mouseCoord = new IwVector3d(iwArgs.X, iwArgs.Y, 0.0);
 
-        IwSelectedPoint newPoint = Selection.PickPoint(iwArgs.X, iwArgs.Y, IwSubObjectFilterType.kAllTypes, temp, Global.ActiveViewport);
+        IwSelectedPoint newPoint = Selection.PickPoint(iwArgs.X, iwArgs.Y, IwSubObjectFilterType.AllSubObjectTypes, temp, Global.ActiveViewport);
         IwVector3d rayBasePoint = default, rayDirection = default;
-        Global.ActiveViewport.CreateNodeSpaceRay(iwArgs.X, iwArgs.Y, this.SubDObject, ref rayBasePoint, ref rayDirection);
+        Global.ActiveViewport.CreateNodeSpaceRay(iwArgs.X, iwArgs.Y, this.SubDObject, out rayBasePoint, out rayDirection);
         double dParam;
         bool bParallel;
         // The cursor ray is intersected with a plane through the object's origin facing the
@@ -299,7 +299,7 @@ public class VPGAQuickSliceCmdMode : VPGASubDPointCollectionCmdMode
 
         if (this.SubDObject.ReferenceGeometry != null)
         {
-            temp = IwSelectionType.TYPE_VERTEX;
+            temp = IwSelectionType.ExistingObjects;
         }
 
         if (SelectedPoints.Size == 0)
@@ -321,7 +321,7 @@ public class VPGAQuickSliceCmdMode : VPGASubDPointCollectionCmdMode
                 {
                     newPoint.ScreenX = SelectedPoints[0].ScreenX;
 
-                    Global.ActiveViewport.CreateNodeSpaceRay(newPoint.ScreenX, iwArgs.Y, this.SubDObject, ref rayBasePoint, ref rayDirection);
+                    Global.ActiveViewport.CreateNodeSpaceRay(newPoint.ScreenX, iwArgs.Y, this.SubDObject, out rayBasePoint, out rayDirection);
                     IwGeometryUtilities.LinePlaneIntersect(rayBasePoint, rayDirection, this.SubDObject.NodePlacement.Origin, -rayDirection, out dParam, out bParallel);
                     newPoint.ClosestPointOnObject = rayBasePoint + (dParam * rayDirection);
                 }
@@ -330,7 +330,7 @@ public class VPGAQuickSliceCmdMode : VPGASubDPointCollectionCmdMode
                 {
                     newPoint.ScreenY = SelectedPoints[0].ScreenY;
 
-                    Global.ActiveViewport.CreateNodeSpaceRay(iwArgs.X, newPoint.ScreenY, this.SubDObject, ref rayBasePoint, ref rayDirection);
+                    Global.ActiveViewport.CreateNodeSpaceRay(iwArgs.X, newPoint.ScreenY, this.SubDObject, out rayBasePoint, out rayDirection);
                     IwGeometryUtilities.LinePlaneIntersect(rayBasePoint, rayDirection, this.SubDObject.NodePlacement.Origin, -rayDirection, out dParam, out bParallel);
                     newPoint.ClosestPointOnObject = rayBasePoint + (dParam * rayDirection);
                 }

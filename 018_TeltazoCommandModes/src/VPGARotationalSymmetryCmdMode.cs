@@ -89,14 +89,14 @@ public class VPGARotationalSymmetryCmdMode : VPGAEditableSubDCommandCmdMode<Topo
         // From here on, option changes undo and resend instead of only storing the flag.
         m_sentCommand = true;
 
-        SubDObject.Invalidate(FirstOrderValidation);
+        SubDObject.Invalidate(ValidationTypes.All);
         Global.UICallback.RepaintMainWindow();
     }
 
     public override void Accept()
     {
         Global.CommandModeController.PopCommandMode();
-        SubDObject.Invalidate(FirstOrderValidation);
+        SubDObject.Invalidate(ValidationTypes.All);
         Global.UICallback.RepaintMainWindow();
     }
     #endregion Commands
@@ -278,11 +278,11 @@ public class VPGARotationalSymmetryCmdMode : VPGAEditableSubDCommandCmdMode<Topo
                 foundSymCommand = false;
                 break;
             }
-            SubDExec.Undo(CommandStack.StackChangeType.ModifyingEdit);
+            SubDExec.Undo(CommandStack.StackChangeType.Update);
             numTimesUndone++;
         }
 
-        SubDObject.Invalidate(FirstOrderValidation);
+        SubDObject.Invalidate(ValidationTypes.All);
         SubDExec.CommandStack.RemoveAllRedoCommands();
     }
 
@@ -354,12 +354,12 @@ public class VPGARotationalSymmetryCmdMode : VPGAEditableSubDCommandCmdMode<Topo
             IwVector3d transformOrigin = new IwVector3d();
 
             // to visualize, draw the outside edges of the construction plane.  Create a rectangle from the plane.
-            iwPlane.EvaluatePoint(extent.Evaluate(0, 0), ref p1);
-            iwPlane.EvaluatePoint(extent.Evaluate(1, 0), ref p2);
-            iwPlane.EvaluatePoint(extent.Evaluate(1, 1), ref p3);
-            iwPlane.EvaluatePoint(extent.Evaluate(0, 1), ref p4);
+            iwPlane.EvaluatePoint(extent.Evaluate(0, 0), out p1);
+            iwPlane.EvaluatePoint(extent.Evaluate(1, 0), out p2);
+            iwPlane.EvaluatePoint(extent.Evaluate(1, 1), out p3);
+            iwPlane.EvaluatePoint(extent.Evaluate(0, 1), out p4);
 
-            iwPlane.EvaluatePoint(new IwVector2d(0, 0), ref transformOrigin);
+            iwPlane.EvaluatePoint(new IwVector2d(0, 0), out transformOrigin);
 
             var color = System.Drawing.Color.Cyan.ToIwColor();
             vp.DrawScreenSpaceLine(p1, p2, Global.PlatformSettings.EdgeThicknessPixels, color);

@@ -277,7 +277,7 @@ namespace Teltazo.CommandModes
       {
         if (this.SubDObject != null)
         {
-          this.SubDObject.Invalidate(ValidationTypes.DefaultVal | ValidationTypes.HighResHTM | ValidationTypes.LowResPolyBreps | ValidationTypes.HighResPolyBreps | ValidationTypes.Drawable);
+          this.SubDObject.Invalidate(ValidationTypes.None | ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics);
           this.CreateBoxCommand.UpdateCommandIfInvalid();
           Global.RepaintAllViews();
         }
@@ -320,7 +320,7 @@ namespace Teltazo.CommandModes
 
       CreateBoxCommand.Send();
 
-      this.SubDObject.Invalidate(ValidationTypes.DefaultVal | ValidationTypes.HighResHTM | ValidationTypes.LowResPolyBreps | ValidationTypes.HighResPolyBreps | ValidationTypes.Drawable);
+      this.SubDObject.Invalidate(ValidationTypes.None | ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics);
 
       this.SubDExec.OnMeshModified();
 
@@ -362,7 +362,7 @@ namespace Teltazo.CommandModes
         CreateBoxCommand.Send();
 
 
-        this.SubDObject.Invalidate(ValidationTypes.DefaultVal | ValidationTypes.HighResHTM | ValidationTypes.LowResPolyBreps | ValidationTypes.HighResPolyBreps | ValidationTypes.Drawable);
+        this.SubDObject.Invalidate(ValidationTypes.None | ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics);
 
         this.SubDExec.OnMeshModified();
 
@@ -387,8 +387,8 @@ namespace Teltazo.CommandModes
       if (HitGizmoOnMove(x, y))
         return;
 
-      IwSelectionType iselection = IwSelectionType.Object;
-      IwProjectionPlaneType aplane_type = IwProjectionPlaneType.Objects;
+      IwSelectionType iselection = IwSelectionType.ExistingObjects;
+      IwProjectionPlaneType aplane_type = IwProjectionPlaneType.ConstructionPlane;
       if (this.CreateBoxCommand.InteractiveCreation)
       {
         this.HideGizmos();
@@ -458,7 +458,7 @@ namespace Teltazo.CommandModes
           {
             SubDObject.SubDExec.CurrentSelection = previousSelection;
           }
-          SubDObject.Invalidate(ValidationTypes.Drawable);
+          SubDObject.Invalidate(ValidationTypes.MeshGraphics);
         }
         else
         {

@@ -160,8 +160,8 @@ namespace Teltazo.CommandModes
             this.SubDExec.ControlMesh.IDMappersGenerateUniqueIDs();
             this.SubDObject.HideEdges = false;
             this.SubDObject.HighlightSubDMesh = false;
-            this.SubDObject.ObjectOffset = ObjectOffsetType.SubdOffset;
-            this.SubDObject.Invalidate(ValidationTypes.GraphicsEditPoint | ValidationTypes.ClassSpecificValidChange | ValidationTypes.CoordinateSystemBB);
+            this.SubDObject.ObjectOffset = ObjectOffsetType.UserDefined;
+            this.SubDObject.Invalidate(ValidationTypes.AllGraphics | ValidationTypes.None | ValidationTypes.Geometry);
             this.SelectedPoints.ReSet();
             this.PropertyChangeDisabled = false;
             Global.RepaintAllViews();
@@ -179,7 +179,7 @@ namespace Teltazo.CommandModes
             // the cone.
             if (!this.PropertyChangeDisabled && this.SubDObject != null)
             {
-                this.SubDObject.Invalidate(ValidationTypes.GraphicsEditPoint | ValidationTypes.ClassSpecificValidChange | ValidationTypes.CoordinateSystemBB);
+                this.SubDObject.Invalidate(ValidationTypes.AllGraphics | ValidationTypes.None | ValidationTypes.Geometry);
                 // The command is rebuilt only if the invalidation above has marked it invalid, so
                 // the invalidate must come first.
                 this.CreateConeCommand.UpdateCommandIfInvalid();
@@ -199,23 +199,23 @@ namespace Teltazo.CommandModes
             // default case.
             var rad = 5.0;
 
-            if (Global.OpenContext.ModelUnits == IwUnits.IW_U_INCH)
+            if (Global.OpenContext.ModelUnits == IwUnits.Inches)
             {
                 rad = 50;
             }
 
             this.CreateConeCommand = new CreateConeCmd(this.SubDExec);
-            this.CreateConeCommand.BottomRadius = new Distance(DistanceUnits.IW_DU_MODEL, rad);
-            this.CreateConeCommand.TopRadius = new Distance(DistanceUnits.IW_DU_MODEL, rad/2);
-            this.CreateConeCommand.ZHeight = new Distance(DistanceUnits.IW_DU_MODEL, rad * 2);
+            this.CreateConeCommand.BottomRadius = new Distance(DistanceUnits.Relative, rad);
+            this.CreateConeCommand.TopRadius = new Distance(DistanceUnits.Relative, rad/2);
+            this.CreateConeCommand.ZHeight = new Distance(DistanceUnits.Relative, rad * 2);
             this.CreateConeCommand.ConcentricSegments = 2;
             this.CreateConeCommand.ZSegments = 4;
             this.CreateConeCommand.NumSides = 8;
-            this.CreateConeCommand.StartAngle = new Angle(AngleUnits.IW_AU_DEGREES, 0);
-            this.CreateConeCommand.EndAngle = new Angle(AngleUnits.IW_AU_DEGREES, 360);
-            this.CreateConeCommand.XPosition = new Distance(DistanceUnits.IW_DU_MODEL, 0);
-            this.CreateConeCommand.YPosition = new Distance(DistanceUnits.IW_DU_MODEL, 0);
-            this.CreateConeCommand.ZPosition = new Distance(DistanceUnits.IW_DU_MODEL, 0);
+            this.CreateConeCommand.StartAngle = new Angle(AngleUnits.Degrees, 0);
+            this.CreateConeCommand.EndAngle = new Angle(AngleUnits.Degrees, 360);
+            this.CreateConeCommand.XPosition = new Distance(DistanceUnits.Relative, 0);
+            this.CreateConeCommand.YPosition = new Distance(DistanceUnits.Relative, 0);
+            this.CreateConeCommand.ZPosition = new Distance(DistanceUnits.Relative, 0);
             this.CreateConeCommand.RelativePosition = IwRelativePrimitivePosition.CenterOfBottom;
             // Placement starts as a default axis placement; it is replaced by the picked surface
             // point on the first mouse move or click.
@@ -302,7 +302,7 @@ namespace Teltazo.CommandModes
                 currentDistance *= 2;
             }
 
-            this.CreateConeCommand.ZHeight = new Distance(DistanceUnits.IW_DU_MODEL, currentDistance);
+            this.CreateConeCommand.ZHeight = new Distance(DistanceUnits.Relative, currentDistance);
 
             // Snap gizmo to top.
             this.SnapGizmoPlacementToSelection();
@@ -320,7 +320,7 @@ namespace Teltazo.CommandModes
         public void UpdateChangeTopRadiusGizmo(object node, RadiusGizmo gizmo)
         {
             var topRadius = this.ChangeTopRadiusGizmo.Radius;
-            this.CreateConeCommand.TopRadius = new Distance(DistanceUnits.IW_DU_MODEL, topRadius);
+            this.CreateConeCommand.TopRadius = new Distance(DistanceUnits.Relative, topRadius);
 
         }
 
@@ -332,7 +332,7 @@ namespace Teltazo.CommandModes
         public void UpdateChangeBottomRadiusGizmo(object node, RadiusGizmo gizmo)
         {
             var bottomRadius = this.ChangeBottomRadiusGizmo.Radius;
-            this.CreateConeCommand.BottomRadius = new Distance(DistanceUnits.IW_DU_MODEL, bottomRadius);
+            this.CreateConeCommand.BottomRadius = new Distance(DistanceUnits.Relative, bottomRadius);
 
         }
         #endregion
@@ -422,17 +422,17 @@ namespace Teltazo.CommandModes
                 // selected they all receive it.
                 if (this.ChangeTopRadiusGizmo.radiusSelected)
                 {
-                    this.CreateConeCommand.TopRadius = new Distance(DistanceUnits.IW_DU_MODEL, value);
+                    this.CreateConeCommand.TopRadius = new Distance(DistanceUnits.Relative, value);
                 }
 
                 if (this.ChangeBottomRadiusGizmo.radiusSelected)
                 {
-                    this.CreateConeCommand.BottomRadius = new Distance(DistanceUnits.IW_DU_MODEL, value);
+                    this.CreateConeCommand.BottomRadius = new Distance(DistanceUnits.Relative, value);
                 }
 
                 if (this.ChangeZHeightGizmo.zTransformSelected)
                 {
-                    this.CreateConeCommand.ZHeight = new Distance(DistanceUnits.IW_DU_MODEL, value);
+                    this.CreateConeCommand.ZHeight = new Distance(DistanceUnits.Relative, value);
                 }
             }
         }
@@ -471,11 +471,11 @@ namespace Teltazo.CommandModes
                 this.CreateConeCommand.Placement = this.SelectedPoints.FirstElement.Placement;
                 this.CreateConeCommand.InteractiveCreation = false;
                 // The undo entry is recorded before the final send.
-                this.CreateConeCommand.PublicUndoInternal(CommandStack.StackChangeType.CommandCompleted);
+                this.CreateConeCommand.PublicUndoInternal(CommandStack.StackChangeType.MoveBack);
                 this.CreateConeCommand.Send();
               
-                this.SubDObject.Invalidate(ValidationTypes.GraphicsEditPoint | ValidationTypes.ClassSpecificValidChange | ValidationTypes.CoordinateSystemBB);
-                this.SubDExec.OnMeshModified(GeomOperationTypes.GlobalGeomChange);
+                this.SubDObject.Invalidate(ValidationTypes.AllGraphics | ValidationTypes.None | ValidationTypes.Geometry);
+                this.SubDExec.OnMeshModified(GeomOperationTypes.All);
                 // The gizmos are snapped after the final send so they match the committed
                 // placement and sizes.
                 this.SnapGizmoPlacementToSelection();
@@ -501,8 +501,8 @@ namespace Teltazo.CommandModes
             // move.
             blend = 1.0 - IwMath.ComputeBlend(blend, 2, 1.0, 1.0);
             Global.OpenContext.GizmoObjContainer.OnMove(mouseX, mouseY, blend);
-            var selectionType = IwSelectionType.IW_SEL_FACE;
-            var projectionType = IwProjectionPlaneType.IW_PPT_BACK_OF_BREP;
+            var selectionType = IwSelectionType.ExistingObjects;
+            var projectionType = IwProjectionPlaneType.ConstructionPlane;
 
             if (this.CreateConeCommand.InteractiveCreation)
             {
@@ -586,13 +586,13 @@ namespace Teltazo.CommandModes
             {
                 if (!cancelCommand)
                 {
-                    this.SubDObject.Edit(EditOptionsFlags.AttributeModification);
+                    this.SubDObject.Edit(EditOptionsFlags.None);
                     if (saveSelection != null)
                     {
                         this.SubDObject.SubDExec.CurrentSelection = saveSelection;
                     }
 
-                    this.SubDObject.Invalidate(ValidationTypes.GraphicsEditPoint);
+                    this.SubDObject.Invalidate(ValidationTypes.AllGraphics);
                 }
                 else
                 {

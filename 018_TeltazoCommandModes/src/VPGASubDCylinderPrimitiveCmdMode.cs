@@ -131,8 +131,8 @@ public class VPGASubDCylinderPrimitiveCmdMode : AbstractSubObjectPointCollection
 
         SubDObject.HideEdges = false;
         SubDObject.HighlightSubDMesh = false;
-        SubDObject.ObjectOffset = ObjectOffsetType.OFFSET_IN_CAMERA_Z;
-        SubDObject.Invalidate(ValidationTypes.GEOMETRY_VALID);
+        SubDObject.ObjectOffset = ObjectOffsetType.UserDefined;
+        SubDObject.Invalidate(ValidationTypes.Geometry);
         PropertyChangeDisabled = false;
     }
 
@@ -144,7 +144,7 @@ public class VPGASubDCylinderPrimitiveCmdMode : AbstractSubObjectPointCollection
         {
             if (SubDObject != null)
             {
-                SubDObject.Invalidate(ValidationTypes.GEOMETRY_VALID);
+                SubDObject.Invalidate(ValidationTypes.Geometry);
                 CreateCylinderCommand.UpdateCommandIfInvalid();
                 Global.RepaintAllViews();
             }
@@ -177,11 +177,11 @@ public class VPGASubDCylinderPrimitiveCmdMode : AbstractSubObjectPointCollection
             Global.ClearSelectionHits();
             CreateCylinderCommand.Placement = SelectedPoints.FirstElement.Placement;
             CreateCylinderCommand.InteractiveCreation = false;
-            CreateCylinderCommand.PublicUndoInternal(CommandStack.StackChangeType.NORMAL_UNDO);
+            CreateCylinderCommand.PublicUndoInternal(CommandStack.StackChangeType.MoveBack);
             CreateCylinderCommand.Send();
 
-            SubDObject.Invalidate(ValidationTypes.GEOMETRY_VALID);
-            SubDExec.OnMeshModified(GeomOperationTypes.TOPO_CREATE_RIND);
+            SubDObject.Invalidate(ValidationTypes.Geometry);
+            SubDExec.OnMeshModified(GeomOperationTypes.Topology);
 
             SnapGizmoPlacementToSelection();
             Global.RepaintAllViews();
@@ -227,8 +227,8 @@ public class VPGASubDCylinderPrimitiveCmdMode : AbstractSubObjectPointCollection
                 return;
             }
 
-            var selectionType = IwSelectionType.SELECTION_POLYGON;
-            var projectionPlaneType = IwProjectionPlaneType.POSITIVE_XY;
+            var selectionType = IwSelectionType.ExistingObjects;
+            var projectionPlaneType = IwProjectionPlaneType.ConstructionPlane;
             if (CreateCylinderCommand.InteractiveCreation == true)
             {
                 HideGizmos();
@@ -273,22 +273,22 @@ public class VPGASubDCylinderPrimitiveCmdMode : AbstractSubObjectPointCollection
         // of 10.
         var defaultSnapdistance = 10.0;
 
-        if (Global.OpenContext.ModelUnits == IwUnits.INCHES)
+        if (Global.OpenContext.ModelUnits == IwUnits.Inches)
         {
             defaultSnapdistance = 1 * 100.0;
         }
 
-        CreateCylinderCommand.Radius = new Distance(DistanceUnits.UNIVERSAL_UNITS, defaultSnapdistance / 2.0);
-        CreateCylinderCommand.InnerRadius = new Distance(DistanceUnits.UNIVERSAL_UNITS, 0.0);
-        CreateCylinderCommand.ZHeight = new Distance(DistanceUnits.UNIVERSAL_UNITS, defaultSnapdistance);
+        CreateCylinderCommand.Radius = new Distance(DistanceUnits.Universal, defaultSnapdistance / 2.0);
+        CreateCylinderCommand.InnerRadius = new Distance(DistanceUnits.Universal, 0.0);
+        CreateCylinderCommand.ZHeight = new Distance(DistanceUnits.Universal, defaultSnapdistance);
         CreateCylinderCommand.ConcentricSegments = 2;
         CreateCylinderCommand.ZSegments = 4;
         CreateCylinderCommand.NumSides = 8;
-        CreateCylinderCommand.StartAngle = new Angle(AngleUnits.DEGREES, 0.0);
-        CreateCylinderCommand.EndAngle = new Angle(AngleUnits.DEGREES, 360.0);
-        CreateCylinderCommand.XPosition = new Distance(DistanceUnits.UNIVERSAL_UNITS, 0.0);
-        CreateCylinderCommand.YPosition = new Distance(DistanceUnits.UNIVERSAL_UNITS, 0.0);
-        CreateCylinderCommand.ZPosition = new Distance(DistanceUnits.UNIVERSAL_UNITS, 0.0);
+        CreateCylinderCommand.StartAngle = new Angle(AngleUnits.Degrees, 0.0);
+        CreateCylinderCommand.EndAngle = new Angle(AngleUnits.Degrees, 360.0);
+        CreateCylinderCommand.XPosition = new Distance(DistanceUnits.Universal, 0.0);
+        CreateCylinderCommand.YPosition = new Distance(DistanceUnits.Universal, 0.0);
+        CreateCylinderCommand.ZPosition = new Distance(DistanceUnits.Universal, 0.0);
         CreateCylinderCommand.RelativePosition = IwRelativePrimitivePosition.CenterOfBottom;
         CreateCylinderCommand.Placement = new IwAxis2Placement(false);
 
@@ -338,7 +338,7 @@ public class VPGASubDCylinderPrimitiveCmdMode : AbstractSubObjectPointCollection
                     SubDObject.SubDExec.CurrentSelection = oldSelection;
                 }
 
-                SubDObject.Invalidate(ValidationTypes.SELECTION_CHANGE);
+                SubDObject.Invalidate(ValidationTypes.SubObjectSelection);
             }
             else
             {
@@ -420,7 +420,7 @@ public class VPGASubDCylinderPrimitiveCmdMode : AbstractSubObjectPointCollection
             newZHeight *= 2.0;
         }
 
-        CreateCylinderCommand.ZHeight = new Distance(DistanceUnits.UNIVERSAL_UNITS, newZHeight);
+        CreateCylinderCommand.ZHeight = new Distance(DistanceUnits.Universal, newZHeight);
         // Re-snapping after each drag keeps both gizmos on the new top of the cylinder. Otherwise
         // the radius gizmo would stay at the old height.
         SnapGizmoPlacementToSelection();
@@ -431,7 +431,7 @@ public class VPGASubDCylinderPrimitiveCmdMode : AbstractSubObjectPointCollection
     public void UpdateChangeRadiusGizmo(object node, RadiusGizmo gizmo)
     {
         var newSnapdist = ChangeRadiusGizmo.Radius;
-        CreateCylinderCommand.Radius = new Distance(DistanceUnits.UNIVERSAL_UNITS, newSnapdist);
+        CreateCylinderCommand.Radius = new Distance(DistanceUnits.Universal, newSnapdist);
     }
 
     public void SnapGizmoPlacementToSelection()
@@ -485,12 +485,12 @@ public class VPGASubDCylinderPrimitiveCmdMode : AbstractSubObjectPointCollection
         {
             if (ChangeRadiusGizmo.radiusSelected)
             {
-                CreateCylinderCommand.Radius = new Distance(DistanceUnits.UNIVERSAL_UNITS, value);
+                CreateCylinderCommand.Radius = new Distance(DistanceUnits.Universal, value);
             }
 
             if (ChangeZHeightGizmo.zTransformSelected)
             {
-                CreateCylinderCommand.ZHeight = new Distance(DistanceUnits.UNIVERSAL_UNITS, value);
+                CreateCylinderCommand.ZHeight = new Distance(DistanceUnits.Universal, value);
             }
         }
     }

@@ -56,7 +56,7 @@ namespace Teltazo.CommandModes {
             // The mesh update below skips the subdivision meshes and only forces a full update of
             // the rest.
             s_TransformCommand.Send();
-            SubDObject.Invalidate(ValidationTypes.GeometryInvalid);
+            SubDObject.Invalidate(ValidationTypes.Geometry);
             SubDModelViewManager.MeshUpdateOptions options = new SubDModelViewManager.MeshUpdateOptions();
             options.ForceFullUpdate = true;
             options.UpdateSubdivisionMeshes = false;

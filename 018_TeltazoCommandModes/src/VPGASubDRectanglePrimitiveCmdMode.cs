@@ -219,8 +219,8 @@ public class VPGASubDRectanglePrimitiveCmdMode :
         SubDObject.HideEdges = false;
         SubDObject.HideVertices = false;
         SubDObject.HighlightSubDMesh = false;
-        SubDObject.ObjectOffset = ObjectOffsetType.Outward;
-        SubDObject.Invalidate(ValidationTypes.GeometricData);
+        SubDObject.ObjectOffset = ObjectOffsetType.UserDefined;
+        SubDObject.Invalidate(ValidationTypes.Geometry);
         // Property changes are handled again only after the initial send has finished.
         PropertyChangeDisabled = false;
         Global.RepaintAllViews();
@@ -232,7 +232,7 @@ public class VPGASubDRectanglePrimitiveCmdMode :
         // the invalidation and the update need the object.
         if ((PropertyChangeDisabled == false) && (SubDObject != null))
         {
-            SubDObject.Invalidate(ValidationTypes.GeometricData);
+            SubDObject.Invalidate(ValidationTypes.Geometry);
             CreateRectangleCommand.UpdateCommandIfInvalid();
             Global.RepaintAllViews();
         }
@@ -307,7 +307,7 @@ public class VPGASubDRectanglePrimitiveCmdMode :
                 CreateRectangleCommand.InteractiveCreation = false;
                 CreateRectangleCommand.PublicUndoInternal(CommandStack.StackChangeType.MoveBack);
                 CreateRectangleCommand.Send();
-                SubDObject.Invalidate(ValidationTypes.GeometricData);
+                SubDObject.Invalidate(ValidationTypes.Geometry);
                 SubDExec.OnMeshModified(GeomOperationTypes.All);
            
                 SnapGizmoPlacementToSelection();
@@ -334,8 +334,8 @@ public class VPGASubDRectanglePrimitiveCmdMode :
         factor = 1.0 - IwMath.ComputeBlend(factor, 2, exp, 1.0);
         Global.OpenContext.GizmoObjContainer.OnMove(xCoord, yCoord, factor);
 
-        IwSelectionType incomingSelectionType = IwSelectionType.Vertex;
-        IwProjectionPlaneType incomingProjectionPlaneType = IwProjectionPlaneType.NONE;
+        IwSelectionType incomingSelectionType = IwSelectionType.ExistingObjects;
+        IwProjectionPlaneType incomingProjectionPlaneType = IwProjectionPlaneType.ConstructionPlane;
 
         // While placing, the rectangle follows the cursor; the last picked point is replaced on
         // each move, so the list holds at most one point.

@@ -40,7 +40,7 @@ namespace Teltazo.CommandModes
 			IwExtent3d ext = ((AbstractExecutive)SubDExec).LocalBoundingBox;
 			// The box is evaluated at its middle (0.5, 0.5, 0.5), and that point gives the depth
 			// at which pixel size is measured.
-			double diag = ext.Evaluate(0.5, 0.5, 0.5);
+			IwVector3d diag = ext.Evaluate(0.5, 0.5, 0.5);
 			return Global.ActiveViewport.GetOnePixelSizeInWorldSpace(diag);
 		}
 
@@ -56,7 +56,7 @@ namespace Teltazo.CommandModes
 			SubDExec.CurrentSelection.Clear();
 			// Smoothing moves vertices, so the cached bounding box and sub-object data must be
 			// rebuilt before the next pick or draw.
-			SubDObject.Invalidate((ValidationTypes)(IwGeometryCacheValidationTypes.BoundingBox | IwGeometryCacheValidationTypes.Topology | IwGeometryCacheValidationTypes.SubObjectEdges | IwGeometryCacheValidationTypes.SubObjectVertices));
+			SubDObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.SubObjectSelection);
 			return IwStatus.IW_SUCCESS;
 		}
 
@@ -109,12 +109,12 @@ namespace Teltazo.CommandModes
 			DraggingMouse = true;
 			IwMouseData m_MouseMsg = mData;
 			Global.ClearSelectionHits();
-			IwSelectionType selType = IwSelectionType.FACE;
+			IwSelectionType selType = IwSelectionType.ExistingObjects;
 			// PICK starts the ray from under the object rather than from the camera.
-			IwProjectionPlaneType plane = IwProjectionPlaneType.PICK;//start the pick ray from under the object.
+			IwProjectionPlaneType plane = IwProjectionPlaneType.ConstructionPlane;//start the pick ray from under the object.
 			IwSelectedPoint pointData = new Selection(m_MouseMsg.X, m_MouseMsg.Y, plane, selType, Global.ActiveViewport)
 			{
-				SubObjPickingFilter = IwSubObjectFilterType.ALL
+				SubObjPickingFilter = IwSubObjectFilterType.AllSubObjectTypes
 			}.PickAndSnap(SubDObject.SnappingParameters, SelectedPoints);
 
 			SelectionHit ptrHit = Global.GetClosestSelectionHit();
@@ -193,7 +193,7 @@ namespace Teltazo.CommandModes
 
 			IwMouseData m_MouseMsg = mData;
 
-			IwProjectionPlaneType plane = IwProjectionPlaneType.PICK;
+			IwProjectionPlaneType plane = IwProjectionPlaneType.ConstructionPlane;
 
 			// In move mode the drag is handled elsewhere and no brush placement or smoothing
 			// happens.
@@ -213,13 +213,13 @@ namespace Teltazo.CommandModes
 
 			//reset to blank slate
 			//clear SelectionHit data
-			IwSelectionType selType = IwSelectionType.FACE;
+			IwSelectionType selType = IwSelectionType.ExistingObjects;
 			Global.ClearSelectionHits();
 			IwSelectedPoint pointData;
 			Selection selObj = new Selection(m_MouseMsg.X, m_MouseMsg.Y, plane, selType, Global.ActiveViewport);
 
 			// Hover picks only faces, unlike MouseDown, which accepts any sub-object.
-			selObj.SubObjPickingFilter = IwSubObjectFilterType.FACE_ONLY;
+			selObj.SubObjPickingFilter = IwSubObjectFilterType.Face;
 			pointData = selObj.PickAndSnap(SubDObject.SnappingParameters, SelectedPoints);
 
 			IwPolyFace polyFace = pointData.SubObjectHit as IwPolyFace;
@@ -355,7 +355,7 @@ namespace Teltazo.CommandModes
 		{
 			this.originalDisplayMode = SubDObject.DisplayMode;
 			// Remembered so EndMode can put it back.
-			SubDObject.DisplayMode = SubDDisplayMode.PaintSubdivMode;
+			SubDObject.DisplayMode = SubDDisplayMode.SubDMesh;
 			m_SmoothCmd = new FaceSmoothCmd(SubDExec);
             m_SmoothCmd.RadiusInPixels = Global.OpenContext.SmoothCmdRadius;
 			m_SmoothCmd.Strength = Global.OpenContext.SmoothCmdStrength;
@@ -370,11 +370,11 @@ namespace Teltazo.CommandModes
 			brush.IsVisible = true;
 			brush.needsUpdate = true;
 			GlobalCore.UICallback.SetPropertyGridObject(m_SmoothCmd);//props to edit in properties window
-            ((AbstractExecutive)SubDExec).OnMeshModified(GeomOperationTypes.COMMAND_PARAMETERS_CHANGED
-            | GeomOperationTypes.TOPOLOGY_DATA
-			| GeomOperationTypes.GEOMETRY_DATA
-			| GeomOperationTypes.ATTRIBUTE_DATA);
-            SubDObject.Invalidate((ValidationTypes)(IwGeometryCacheValidationTypes.BoundingBox | IwGeometryCacheValidationTypes.Topology | IwGeometryCacheValidationTypes.SubObjectEdges | IwGeometryCacheValidationTypes.SubObjectVertices));
+            ((AbstractExecutive)SubDExec).OnMeshModified(GeomOperationTypes.All
+            | GeomOperationTypes.Topology
+			| GeomOperationTypes.Geometry
+			| GeomOperationTypes.GraphicalChangeOnly);
+            SubDObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.SubObjectSelection);
             GlobalCore.UICallback.RepaintMainWindow();
         }
 	}

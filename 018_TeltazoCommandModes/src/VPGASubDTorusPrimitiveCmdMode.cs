@@ -57,8 +57,8 @@ namespace Teltazo.CommandModes
 
             // RESOLVE together with the full invalidation forces the mesh and point data to be
             // rebuilt from the new control mesh.
-            SubDObject.ObjectOffset = ObjectOffsetType.RESOLVE;
-            SubDObject.Invalidate(ValidationTypes.INV_GL_MESH | ValidationTypes.INV_PT_SETTINGS | ValidationTypes.INV_PT_MESH | ValidationTypes.INV_SUBD_VERTEX_TABLE | ValidationTypes.INV_GL_ALL);
+            SubDObject.ObjectOffset = ObjectOffsetType.ResetToDefault;
+            SubDObject.Invalidate(ValidationTypes.MeshGraphics | ValidationTypes.None | ValidationTypes.MeshGraphics | ValidationTypes.Geometry | ValidationTypes.AllGraphics);
 
             
 
@@ -75,7 +75,7 @@ namespace Teltazo.CommandModes
             // waits for gizmosInit, because the gizmos do not exist before CreateGizmos.
             if (!PropertyChangeDisabled && SubDObject != null)
             {
-                SubDObject.Invalidate(ValidationTypes.INV_GL_MESH | ValidationTypes.INV_PT_SETTINGS | ValidationTypes.INV_PT_MESH | ValidationTypes.INV_SUBD_VERTEX_TABLE | ValidationTypes.INV_GL_ALL);
+                SubDObject.Invalidate(ValidationTypes.MeshGraphics | ValidationTypes.None | ValidationTypes.MeshGraphics | ValidationTypes.Geometry | ValidationTypes.AllGraphics);
 
                 // The invalidate must come before UpdateCommandIfInvalid so the command sees the
                 // mesh as stale and rebuilds it.
@@ -120,11 +120,11 @@ namespace Teltazo.CommandModes
 
                 // The undo entry is pushed before Send so the placed torus is recorded as its own
                 // step.
-                CreateTorusCommand.PublicUndoInternal(CommandStack.StackChangeType.OK);
+                CreateTorusCommand.PublicUndoInternal(CommandStack.StackChangeType.MoveBack);
                 CreateTorusCommand.Send();
 
-                SubDObject.Invalidate(ValidationTypes.INV_GL_MESH | ValidationTypes.INV_PT_SETTINGS | ValidationTypes.INV_PT_MESH | ValidationTypes.INV_SUBD_VERTEX_TABLE | ValidationTypes.INV_GL_ALL);
-                SubDExec.OnMeshModified(GeomOperationTypes.OP_GV_ALL);
+                SubDObject.Invalidate(ValidationTypes.MeshGraphics | ValidationTypes.None | ValidationTypes.MeshGraphics | ValidationTypes.Geometry | ValidationTypes.AllGraphics);
+                SubDExec.OnMeshModified(GeomOperationTypes.All);
                 SnapGizmoPlacementToSelection();
 
                 Global.RepaintAllViews();
@@ -161,8 +161,8 @@ namespace Teltazo.CommandModes
                 return;
             }
 
-            IwSelectionType selectionType = IwSelectionType.SEL_DEFAULT;
-            IwProjectionPlaneType projectionPlaneType = IwProjectionPlaneType.PLANE_DEFAULT;
+            IwSelectionType selectionType = IwSelectionType.ExistingObjects;
+            IwProjectionPlaneType projectionPlaneType = IwProjectionPlaneType.ConstructionPlane;
 
             if (CreateTorusCommand.InteractiveCreation)
             {
@@ -206,7 +206,7 @@ namespace Teltazo.CommandModes
             // minor) is 6.
             double majorRadius = 5 - minorRadius / 2.0;
 
-            if (Global.OpenContext.ModelUnits == IwUnits.Centimeter)
+            if (Global.OpenContext.ModelUnits == IwUnits.Centimeters)
             {
                 minorRadius = 20;
                 // Centimetre models use ten times the defaults: minor 20, major 50 − 10 = 40,
@@ -214,20 +214,20 @@ namespace Teltazo.CommandModes
                 majorRadius = 50 - minorRadius / 2.0;
             }
 
-            CreateTorusCommand.MajorRadius = new Distance(DistanceUnits.DISTANCE_UNIVERSAL, majorRadius);
-            CreateTorusCommand.MinorRadius = new Distance(DistanceUnits.DISTANCE_UNIVERSAL, minorRadius);
+            CreateTorusCommand.MajorRadius = new Distance(DistanceUnits.Universal, majorRadius);
+            CreateTorusCommand.MinorRadius = new Distance(DistanceUnits.Universal, minorRadius);
 
             CreateTorusCommand.SmallRadiusSegments = 4;
             CreateTorusCommand.LargeRadiusSegments = 8;
             CreateTorusCommand.ConcentricSegments = 4;
-            CreateTorusCommand.MajorStartAngle = new Angle(AngleUnits.ANGLE_DEGREES, 0.0);
-            CreateTorusCommand.MajorEndAngle = new Angle(AngleUnits.ANGLE_DEGREES, 360.0);
-            CreateTorusCommand.MinorStartAngle = new Angle(AngleUnits.ANGLE_DEGREES, 0.0);
-            CreateTorusCommand.MinorEndAngle = new Angle(AngleUnits.ANGLE_DEGREES, 360.0);
+            CreateTorusCommand.MajorStartAngle = new Angle(AngleUnits.Degrees, 0.0);
+            CreateTorusCommand.MajorEndAngle = new Angle(AngleUnits.Degrees, 360.0);
+            CreateTorusCommand.MinorStartAngle = new Angle(AngleUnits.Degrees, 0.0);
+            CreateTorusCommand.MinorEndAngle = new Angle(AngleUnits.Degrees, 360.0);
 
-            CreateTorusCommand.XPosition = new Distance(DistanceUnits.DISTANCE_UNIVERSAL, 0.0);
-            CreateTorusCommand.YPosition = new Distance(DistanceUnits.DISTANCE_UNIVERSAL, 0.0);
-            CreateTorusCommand.ZPosition = new Distance(DistanceUnits.DISTANCE_UNIVERSAL, 0.0);
+            CreateTorusCommand.XPosition = new Distance(DistanceUnits.Universal, 0.0);
+            CreateTorusCommand.YPosition = new Distance(DistanceUnits.Universal, 0.0);
+            CreateTorusCommand.ZPosition = new Distance(DistanceUnits.Universal, 0.0);
             CreateTorusCommand.RelativePosition = IwRelativePrimitivePosition.CenterOfPrimitive;
             CreateTorusCommand.Placement = new IwAxis2Placement(false);
 
@@ -270,18 +270,18 @@ namespace Teltazo.CommandModes
             {
                 if (!cancelCommand)
                 {
-                    SubDObject.Edit(EditOptionsFlags.EDIT_DEFAULT);
+                    SubDObject.Edit(EditOptionsFlags.None);
 
                     if (oldInfo != null)
                     {
                         SubDObject.SubDExec.CurrentSelection = oldInfo;
                     }
 
-                    SubDObject.Invalidate(ValidationTypes.INV_GL_ALL);
+                    SubDObject.Invalidate(ValidationTypes.AllGraphics);
                 }
                 else
                 {
-                    IwRemoteCallbackBridge uiCallback = GlobalCore.UICallback;
+                    UICallbackClass uiCallback = GlobalCore.UICallback;
                     uiCallback.EndEditing(false);
                 }
             }
@@ -376,7 +376,7 @@ namespace Teltazo.CommandModes
 
                         if (tempBrep != null)
                         {
-                            List<IwPolyEdge> edges = tempBrep.GetUniquePolyEdges();
+                            IwTArray<IwPolyEdge> edges = tempBrep.GetUniquePolyEdges();
 
                             foreach (var edge in edges)
                             {
@@ -445,13 +445,13 @@ namespace Teltazo.CommandModes
             double majorRad = ChangeMajorRadiusGizmo.Radius;
             // The gizmo radius is the outer radius, so the minor radius is subtracted to get the
             // centreline radius. For example, gizmo 6 with minor 2 gives major 4.
-            CreateTorusCommand.MajorRadius = new Distance(DistanceUnits.DISTANCE_UNIVERSAL, majorRad - CreateTorusCommand.MinorRadius.InUniversal());
+            CreateTorusCommand.MajorRadius = new Distance(DistanceUnits.Universal, majorRad - CreateTorusCommand.MinorRadius.InUniversal());
         }
 
         public void UpdateChangeMinorRadiusGizmo(object node, RadiusGizmo gizmo)
         {
             double minorRad = ChangeMinorRadiusGizmo.Radius;
-            CreateTorusCommand.MinorRadius = new Distance(DistanceUnits.DISTANCE_UNIVERSAL, minorRad);
+            CreateTorusCommand.MinorRadius = new Distance(DistanceUnits.Universal, minorRad);
         }
 
         public void SnapGizmoPlacementToSelection()
@@ -521,12 +521,12 @@ namespace Teltazo.CommandModes
             {
                 if (ChangeMajorRadiusGizmo.radiusSelected)
                 {
-                    CreateTorusCommand.MajorRadius = new Distance(DistanceUnits.DISTANCE_UNIVERSAL, value);
+                    CreateTorusCommand.MajorRadius = new Distance(DistanceUnits.Universal, value);
                 }
 
                 if (ChangeMinorRadiusGizmo.radiusSelected)
                 {
-                    CreateTorusCommand.MinorRadius = new Distance(DistanceUnits.DISTANCE_UNIVERSAL, value);
+                    CreateTorusCommand.MinorRadius = new Distance(DistanceUnits.Universal, value);
                 }
             }
         }

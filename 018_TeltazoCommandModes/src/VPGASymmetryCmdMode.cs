@@ -89,7 +89,7 @@ namespace Teltazo.CommandModes
             // Once this is set, each option change undoes and re-sends the mirror instead of only
             // storing the flag.
             m_sentCommand = true;
-            SubDObject.Invalidate(ValidationTypes.ViewUpdateFlags);
+            SubDObject.Invalidate(ValidationTypes.AllGraphics);
             GlobalCore.UICallback.RepaintMainWindow();
         }
 
@@ -97,7 +97,7 @@ namespace Teltazo.CommandModes
         {
             Global.CommandModeController.PopCommandMode();
             
-            SubDObject.Invalidate(ValidationTypes.ViewUpdateFlags);
+            SubDObject.Invalidate(ValidationTypes.AllGraphics);
             GlobalCore.UICallback.RepaintMainWindow();
 
         }
@@ -136,7 +136,7 @@ namespace Teltazo.CommandModes
                 {
                     if (SubDExec.CommandStack.CurrentCommand.GetType() == typeof(TopoSymmetryCmd))
                         keepUndoing = false;
-                    SubDExec.Undo(SubCommands.CommandStack.StackChangeType.APPLY);
+                    SubDExec.Undo(SubCommands.CommandStack.StackChangeType.MoveBack);
 
                     undoCount++;
                 }
@@ -160,7 +160,7 @@ namespace Teltazo.CommandModes
                 {
                     if (SubDExec.CommandStack.CurrentCommand.GetType() == typeof(TopoSymmetryCmd))
                         keepUndoing = false;
-                    SubDExec.Undo(SubCommands.CommandStack.StackChangeType.APPLY);
+                    SubDExec.Undo(SubCommands.CommandStack.StackChangeType.MoveBack);
 
                     undoCount++;
                 }
@@ -182,7 +182,7 @@ namespace Teltazo.CommandModes
                 {
                     if (SubDExec.CommandStack.CurrentCommand.GetType() == typeof(TopoSymmetryCmd))
                         keepUndoing = false;
-                    SubDExec.Undo(SubCommands.CommandStack.StackChangeType.APPLY);
+                    SubDExec.Undo(SubCommands.CommandStack.StackChangeType.MoveBack);
 
                     undoCount++;
                 }
@@ -205,7 +205,7 @@ namespace Teltazo.CommandModes
                 {
                     if (SubDExec.CommandStack.CurrentCommand.GetType() == typeof(TopoSymmetryCmd))
                         keepUndoing = false;
-                    SubDExec.Undo(SubCommands.CommandStack.StackChangeType.APPLY);
+                    SubDExec.Undo(SubCommands.CommandStack.StackChangeType.MoveBack);
                     undolCount++;
                 }
 
@@ -248,7 +248,7 @@ namespace Teltazo.CommandModes
             {
                 // With no usable edge or face selection, a datum plane is tried as the mirror
                 // plane.
-                GlobalCore.UICallback.GetConstructionPlane(ref m_constructionPlaneSelected, ref l_constructionDatum, null);
+                GlobalCore.UICallback.GetConstructionPlane(out m_constructionPlaneSelected, out l_constructionDatum, null);
 
                 if (m_constructionPlaneSelected)
                 {
@@ -296,11 +296,11 @@ namespace Teltazo.CommandModes
                 if (SubDExec.CommandStack.CurrentCommand.GetType() == typeof(TopoSymmetryCmd))
                     break;
 
-                SubDExec.Undo(CommandStack.StackChangeType.UNSELECT);
+                SubDExec.Undo(CommandStack.StackChangeType.MoveBack);
                 undo_count++;
             }
 
-            SubDObject.Invalidate(ValidationTypes.ViewUpdateFlags);
+            SubDObject.Invalidate(ValidationTypes.AllGraphics);
             // The undone commands are dropped as redo entries, so they cannot be reapplied on top
             // of the mirror.
             SubDExec.CommandStack.RemoveAllRedoCommands();
@@ -386,13 +386,13 @@ namespace Teltazo.CommandModes
                 // The four corners come from the normalised corners (0,0), (1,0), (1,1) and (0,1)
                 // of the plane's UV domain. They are listed in order around the rectangle so that
                 // the four lines below form a closed outline.
-                planeSurface.EvaluatePoint(uvExtents.Evaluate(0, 0), ref topLeft_pt);
-                planeSurface.EvaluatePoint(uvExtents.Evaluate(1, 0), ref topRight_pt);
-                planeSurface.EvaluatePoint(uvExtents.Evaluate(1, 1), ref bottomRight_pt);
-                planeSurface.EvaluatePoint(uvExtents.Evaluate(0, 1), ref bottomLeft_pt);
+                planeSurface.EvaluatePoint(uvExtents.Evaluate(0, 0), out topLeft_pt);
+                planeSurface.EvaluatePoint(uvExtents.Evaluate(1, 0), out topRight_pt);
+                planeSurface.EvaluatePoint(uvExtents.Evaluate(1, 1), out bottomRight_pt);
+                planeSurface.EvaluatePoint(uvExtents.Evaluate(0, 1), out bottomLeft_pt);
                 // origin_pt is evaluated at raw UV (0,0), not through uvExtents, and none of the
                 // drawing below uses it.
-                planeSurface.EvaluatePoint(new IwVector2d(0, 0), ref origin_pt);
+                planeSurface.EvaluatePoint(new IwVector2d(0, 0), out origin_pt);
 
                 IwColor planeColor = System.Drawing.Color.Cyan.ToIwColor();
                 vp.DrawScreenSpaceLine(topLeft_pt, topRight_pt, Global.PlatformSettings.EdgeThicknessPixels, planeColor, false);

@@ -64,7 +64,7 @@ namespace Teltazo.CommandModes
             // Every toggle for one axis uses the same positive unit vector and starts from the
             // box's minimum face. Reversal comes only from SwitchTaperDirection further down.
             IwVector3d taper = IwVector3d.UnitX;
-            if (TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_PosX)
+            if (TaperCmd.TaperDirection == IwTaperAxisToggle.XAxisYTaper)
             {
                 taper = new IwVector3d(1, 0, 0);
                 placement.x = m_savedSelectionBox.Min.x;
@@ -73,7 +73,7 @@ namespace Teltazo.CommandModes
                 height = m_savedSelectionBox.Max.x - m_savedSelectionBox.Min.x;
                 taper *= height;
             }
-            if (TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_NegX)
+            if (TaperCmd.TaperDirection == IwTaperAxisToggle.XAxisZTaper)
             {
                 taper = new IwVector3d(1, 0, 0);
                 placement.x = m_savedSelectionBox.Min.x;
@@ -82,7 +82,7 @@ namespace Teltazo.CommandModes
                 height = m_savedSelectionBox.Max.x - m_savedSelectionBox.Min.x;
                 taper *= height;
             }
-            if (TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_ASymmetrical)
+            if (TaperCmd.TaperDirection == IwTaperAxisToggle.XAxisYZTaper)
             {
                 taper = new IwVector3d(1, 0, 0);
                 placement.x = m_savedSelectionBox.Min.x;
@@ -92,7 +92,7 @@ namespace Teltazo.CommandModes
                 taper *= height;
             }
 
-            if (TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_PosY)
+            if (TaperCmd.TaperDirection == IwTaperAxisToggle.YAxisXTaper)
             {
                 taper = new IwVector3d(0, 1, 0);
                 placement.y = m_savedSelectionBox.Min.y;
@@ -101,7 +101,7 @@ namespace Teltazo.CommandModes
                 height = m_savedSelectionBox.Max.y - m_savedSelectionBox.Min.y;
                 taper *= height;
             }
-            if (TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_NegY)
+            if (TaperCmd.TaperDirection == IwTaperAxisToggle.YAxisZTaper)
             {
                 taper = new IwVector3d(0, 1, 0);
                 placement.y = m_savedSelectionBox.Min.y;
@@ -110,7 +110,7 @@ namespace Teltazo.CommandModes
                 height = m_savedSelectionBox.Max.y - m_savedSelectionBox.Min.y;
                 taper *= height;
             }
-            if (TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_BSymmetrical)
+            if (TaperCmd.TaperDirection == IwTaperAxisToggle.YAxisXZTaper)
             {
                 taper = new IwVector3d(0, 1, 0);
                 placement.y = m_savedSelectionBox.Min.y;
@@ -119,7 +119,7 @@ namespace Teltazo.CommandModes
                 height = m_savedSelectionBox.Max.y - m_savedSelectionBox.Min.y;
                 taper *= height;
             }
-            if (TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_PosZ)
+            if (TaperCmd.TaperDirection == IwTaperAxisToggle.ZAxisXTaper)
             {
                 taper = new IwVector3d(0, 0, 1);
                 placement.x = (m_savedSelectionBox.Max.x + m_savedSelectionBox.Min.x) / 2;
@@ -128,7 +128,7 @@ namespace Teltazo.CommandModes
                 height = m_savedSelectionBox.Max.z - m_savedSelectionBox.Min.z;
                 taper *= height;
             }
-            if (TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_CSymmetrical)
+            if (TaperCmd.TaperDirection == IwTaperAxisToggle.ZAxisXYTaper)
             {
                 taper = new IwVector3d(0, 0, 1);
                 placement.x = (m_savedSelectionBox.Max.x + m_savedSelectionBox.Min.x) / 2;
@@ -137,7 +137,7 @@ namespace Teltazo.CommandModes
                 height = m_savedSelectionBox.Max.z - m_savedSelectionBox.Min.z;
                 taper *= height;
             }
-            if (TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_NegZ)
+            if (TaperCmd.TaperDirection == IwTaperAxisToggle.ZAxisYTaper)
             {
                 taper = new IwVector3d(0, 0, 1);
                 placement.x = (m_savedSelectionBox.Max.x + m_savedSelectionBox.Min.x) / 2;
@@ -189,8 +189,8 @@ namespace Teltazo.CommandModes
 
             // This runs on every render, so the mesh redraws with the current deformer while
             // handles are dragged.
-            SubDExec.OnMeshModified(GeomOperationTypes.GeomOperationTypes_TaperDeform);
-            SubDObject.Invalidate(ValidationTypes.TopologyObjectCleared | ValidationTypes.DisplayMesh | ValidationTypes.DisplayMeshLogical | ValidationTypes.FaceEdgesDisplay | ValidationTypes.FaceDisplay);
+            SubDExec.OnMeshModified(GeomOperationTypes.Geometry);
+            SubDObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics | ValidationTypes.AllGraphics | ValidationTypes.AllGraphics);
             // origin is refreshed from the node each frame. The next deformer build therefore uses
             // the object's current placement.
             origin = SubDObject.NodePlacement;
@@ -240,15 +240,15 @@ namespace Teltazo.CommandModes
         {
             IwVector3d taperDirection = new IwVector3d();
 
-            if (TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_CSymmetrical || TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_NegZ || TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_PosZ)
+            if (TaperCmd.TaperDirection == IwTaperAxisToggle.ZAxisXYTaper || TaperCmd.TaperDirection == IwTaperAxisToggle.ZAxisYTaper || TaperCmd.TaperDirection == IwTaperAxisToggle.ZAxisXTaper)
             {
                 taperDirection = gizmo.LocalPlacement.ZAxis;
             }
-            if (TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_ASymmetrical || TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_NegX || TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_PosX)
+            if (TaperCmd.TaperDirection == IwTaperAxisToggle.XAxisYZTaper || TaperCmd.TaperDirection == IwTaperAxisToggle.XAxisZTaper || TaperCmd.TaperDirection == IwTaperAxisToggle.XAxisYTaper)
             {
                 taperDirection = gizmo.LocalPlacement.XAxis;
             }
-            if (TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_BSymmetrical || TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_NegY || TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_PosY)
+            if (TaperCmd.TaperDirection == IwTaperAxisToggle.YAxisXZTaper || TaperCmd.TaperDirection == IwTaperAxisToggle.YAxisZTaper || TaperCmd.TaperDirection == IwTaperAxisToggle.YAxisXTaper)
             {
                 taperDirection = gizmo.LocalPlacement.YAxis;
             }
@@ -282,7 +282,7 @@ namespace Teltazo.CommandModes
             SendPointCollectionCommand();
             // The mesh display caches are invalidated before the repaint so the new parameters
             // show immediately.
-            SubDObject.Invalidate(ValidationTypes.TopologyObjectCleared | ValidationTypes.DisplayMesh | ValidationTypes.DisplayMeshLogical | ValidationTypes.FaceEdgesDisplay | ValidationTypes.FaceDisplay);
+            SubDObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.MeshGraphics | ValidationTypes.MeshGraphics | ValidationTypes.AllGraphics | ValidationTypes.AllGraphics);
             Global.RepaintAllViews();
         }
         public override void SnapGizmoPlacements()
@@ -300,25 +300,25 @@ namespace Teltazo.CommandModes
             IwAxis2Placement placement = new IwAxis2Placement();
             IwVector3d yAxis = new IwVector3d();
             IwVector3d zAxis = new IwVector3d();
-            if (TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_CSymmetrical || TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_NegZ || TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_PosZ)
+            if (TaperCmd.TaperDirection == IwTaperAxisToggle.ZAxisXYTaper || TaperCmd.TaperDirection == IwTaperAxisToggle.ZAxisYTaper || TaperCmd.TaperDirection == IwTaperAxisToggle.ZAxisXTaper)
             {
                 // Each cross product writes into the ref argument. The vectors declared above are
                 // only meaningful after these calls.
-                taperDirection.CrossProduct(PivotPointGizmo.LocalPlacement.XAxis, ref zAxis);
-                taperDirection.CrossProduct(PivotPointGizmo.LocalPlacement.YAxis, ref yAxis);
+                taperDirection.CrossProduct(PivotPointGizmo.LocalPlacement.XAxis, out zAxis);
+                taperDirection.CrossProduct(PivotPointGizmo.LocalPlacement.YAxis, out yAxis);
                 placement = new IwAxis2Placement(endPoint, yAxis, zAxis);
             }
-            if (TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_ASymmetrical || TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_NegX || TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_PosX)
+            if (TaperCmd.TaperDirection == IwTaperAxisToggle.XAxisYZTaper || TaperCmd.TaperDirection == IwTaperAxisToggle.XAxisZTaper || TaperCmd.TaperDirection == IwTaperAxisToggle.XAxisYTaper)
             {
                 IwVector3d xAxis = new IwVector3d();
-                taperDirection.CrossProduct(PivotPointGizmo.LocalPlacement.YAxis, ref xAxis);
-                taperDirection.CrossProduct(PivotPointGizmo.LocalPlacement.ZAxis, ref zAxis);
+                taperDirection.CrossProduct(PivotPointGizmo.LocalPlacement.YAxis, out xAxis);
+                taperDirection.CrossProduct(PivotPointGizmo.LocalPlacement.ZAxis, out zAxis);
                 
                 placement = new IwAxis2Placement(endPoint, taperDirection, zAxis);
             }
-            if (TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_BSymmetrical || TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_NegY || TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_PosY)
+            if (TaperCmd.TaperDirection == IwTaperAxisToggle.YAxisXZTaper || TaperCmd.TaperDirection == IwTaperAxisToggle.YAxisZTaper || TaperCmd.TaperDirection == IwTaperAxisToggle.YAxisXTaper)
             {
-                taperDirection.CrossProduct(PivotPointGizmo.LocalPlacement.ZAxis, ref yAxis);
+                taperDirection.CrossProduct(PivotPointGizmo.LocalPlacement.ZAxis, out yAxis);
                 placement = new IwAxis2Placement(endPoint, yAxis, taperDirection);
             }
             taperGizmo.LocalPlacement = placement;
@@ -333,21 +333,21 @@ namespace Teltazo.CommandModes
             // construction as the other handles.
             IwVector3d taperDirection = endPoint - startPoint;
             IwVector3d midPoint = startPoint + 0.5 * (endPoint - startPoint);
-            if (TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_CSymmetrical || TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_NegZ || TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_PosZ)
+            if (TaperCmd.TaperDirection == IwTaperAxisToggle.ZAxisXYTaper || TaperCmd.TaperDirection == IwTaperAxisToggle.ZAxisYTaper || TaperCmd.TaperDirection == IwTaperAxisToggle.ZAxisXTaper)
             {
-                taperDirection.CrossProduct(PivotPointGizmo.LocalPlacement.XAxis, ref yAxis);
-                PivotPointGizmo.LocalPlacement.YAxis.CrossProduct(taperDirection, ref xAxis);
+                taperDirection.CrossProduct(PivotPointGizmo.LocalPlacement.XAxis, out yAxis);
+                PivotPointGizmo.LocalPlacement.YAxis.CrossProduct(taperDirection, out xAxis);
                 placement = new IwAxis2Placement(midPoint, xAxis, yAxis);
             }
-            if (TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_ASymmetrical || TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_NegX || TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_PosX)
+            if (TaperCmd.TaperDirection == IwTaperAxisToggle.XAxisYZTaper || TaperCmd.TaperDirection == IwTaperAxisToggle.XAxisZTaper || TaperCmd.TaperDirection == IwTaperAxisToggle.XAxisYTaper)
             {
-                taperDirection.CrossProduct(PivotPointGizmo.LocalPlacement.YAxis, ref zAxis);
-                PivotPointGizmo.LocalPlacement.ZAxis.CrossProduct(taperDirection, ref yAxis);
+                taperDirection.CrossProduct(PivotPointGizmo.LocalPlacement.YAxis, out zAxis);
+                PivotPointGizmo.LocalPlacement.ZAxis.CrossProduct(taperDirection, out yAxis);
                 placement = new IwAxis2Placement(midPoint, taperDirection, yAxis);
             }
-            if (TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_BSymmetrical || TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_NegY || TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_PosY)
+            if (TaperCmd.TaperDirection == IwTaperAxisToggle.YAxisXZTaper || TaperCmd.TaperDirection == IwTaperAxisToggle.YAxisZTaper || TaperCmd.TaperDirection == IwTaperAxisToggle.YAxisXTaper)
             {
-                taperDirection.CrossProduct(PivotPointGizmo.LocalPlacement.ZAxis, ref xAxis);
+                taperDirection.CrossProduct(PivotPointGizmo.LocalPlacement.ZAxis, out xAxis);
                 placement = new IwAxis2Placement(midPoint, xAxis, taperDirection);
             }
             curvatureGizmo.LocalPlacement = placement;
@@ -361,21 +361,21 @@ namespace Teltazo.CommandModes
             // The pivot handle sits at startPoint, so dragging it moves the axis origin in
             // UpdateAxisGizmo.
             IwVector3d taperDirection = endPoint - startPoint;
-            if (TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_CSymmetrical || TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_NegZ || TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_PosZ)
+            if (TaperCmd.TaperDirection == IwTaperAxisToggle.ZAxisXYTaper || TaperCmd.TaperDirection == IwTaperAxisToggle.ZAxisYTaper || TaperCmd.TaperDirection == IwTaperAxisToggle.ZAxisXTaper)
             {
-                taperDirection.CrossProduct(PivotPointGizmo.LocalPlacement.XAxis, ref yAxis);
-                PivotPointGizmo.LocalPlacement.YAxis.CrossProduct(taperDirection, ref xAxis);
+                taperDirection.CrossProduct(PivotPointGizmo.LocalPlacement.XAxis, out yAxis);
+                PivotPointGizmo.LocalPlacement.YAxis.CrossProduct(taperDirection, out xAxis);
                 placement = new IwAxis2Placement(startPoint, xAxis, yAxis);
             }
-            if (TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_ASymmetrical || TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_NegX || TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_PosX)
+            if (TaperCmd.TaperDirection == IwTaperAxisToggle.XAxisYZTaper || TaperCmd.TaperDirection == IwTaperAxisToggle.XAxisZTaper || TaperCmd.TaperDirection == IwTaperAxisToggle.XAxisYTaper)
             {
-                taperDirection.CrossProduct(PivotPointGizmo.LocalPlacement.YAxis, ref zAxis);
-                PivotPointGizmo.LocalPlacement.ZAxis.CrossProduct(taperDirection, ref yAxis);
+                taperDirection.CrossProduct(PivotPointGizmo.LocalPlacement.YAxis, out zAxis);
+                PivotPointGizmo.LocalPlacement.ZAxis.CrossProduct(taperDirection, out yAxis);
                 placement = new IwAxis2Placement(startPoint, taperDirection, yAxis);
             }
-            if (TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_BSymmetrical || TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_NegY || TaperCmd.TaperDirection == IwTaperAxisToggle.IwTaperAxisToggle_PosY)
+            if (TaperCmd.TaperDirection == IwTaperAxisToggle.YAxisXZTaper || TaperCmd.TaperDirection == IwTaperAxisToggle.YAxisZTaper || TaperCmd.TaperDirection == IwTaperAxisToggle.YAxisXTaper)
             {
-                taperDirection.CrossProduct(PivotPointGizmo.LocalPlacement.ZAxis, ref xAxis);
+                taperDirection.CrossProduct(PivotPointGizmo.LocalPlacement.ZAxis, out xAxis);
                 placement = new IwAxis2Placement(startPoint, xAxis, taperDirection);
             }
             PivotPointGizmo.LocalPlacement = placement;
@@ -390,7 +390,7 @@ namespace Teltazo.CommandModes
             else
             {
                 TaperCmd = new TaperSelectedCmd(SubDExec);
-                TaperCmd.TaperDirection = IwTaperAxisToggle.IwTaperAxisToggle_PosZ;
+                TaperCmd.TaperDirection = IwTaperAxisToggle.ZAxisXTaper;
                 TaperCmd.PropertyChanged += OnCommandPropChange;
                  
             }
@@ -403,9 +403,9 @@ namespace Teltazo.CommandModes
             IwVector3d taper = new IwVector3d(0, 0, 1);
             double length = 1;
             CreateGizmos();
-            if (taperAxis == IwAxisType.IwAxisType_Z)
+            if (taperAxis == IwAxisType.ZAxis)
             {
-                TaperCmd.TaperDirection = IwTaperAxisToggle.IwTaperAxisToggle_PosZ;
+                TaperCmd.TaperDirection = IwTaperAxisToggle.ZAxisXTaper;
                 taper = IwVector3d.UnitZ;
                 length = m_savedSelectionBox.Max.z - m_savedSelectionBox.Min.z;
                 // The Evaluate parameters are fractions of the box. (0.5, 0.5, 0) is the centre of
@@ -413,17 +413,17 @@ namespace Teltazo.CommandModes
                 placement = m_savedSelectionBox.Evaluate(0.5, 0.5, 0);
             }
             
-            if (taperAxis == IwAxisType.IwAxisType_Y)
+            if (taperAxis == IwAxisType.YAxis)
             {
-                TaperCmd.TaperDirection = IwTaperAxisToggle.IwTaperAxisToggle_PosY;
+                TaperCmd.TaperDirection = IwTaperAxisToggle.YAxisXTaper;
                 taper = IwVector3d.UnitY;
                 length = m_savedSelectionBox.Max.y - m_savedSelectionBox.Min.y;
                 placement = m_savedSelectionBox.Evaluate(0.5, 0, 0.5);
             }
 
-            if (taperAxis == IwAxisType.IwAxisType_X)
+            if (taperAxis == IwAxisType.XAxis)
             {
-                TaperCmd.TaperDirection = IwTaperAxisToggle.IwTaperAxisToggle_PosX;
+                TaperCmd.TaperDirection = IwTaperAxisToggle.XAxisYTaper;
                 taper = IwVector3d.UnitX;
                 length = m_savedSelectionBox.Max.x - m_savedSelectionBox.Min.x;
                 placement = m_savedSelectionBox.Evaluate(0, 0.5, 0.5);

@@ -125,7 +125,7 @@ namespace Teltazo.CommandModes
             // A squared length under 1e-24 means the two end points coincide, so there is no
             // direction to unitize and no twist is sent.
             if (diff1.LengthSquared() < 1e-12 * 1e-12)
-                return IwStatus.NOT_OK;
+                return IwStatus.Error;
 
             diff1.Unitize();
 
@@ -139,7 +139,7 @@ namespace Teltazo.CommandModes
             TwistCommand.m_twistDeform.m_twistZLimits = axisBounds;
 
             TwistCommand.m_twistDeform.m_twistBoundary = new IwExtent1d(0.0, 1.0);
-            SubDObject.Invalidate(ValidationTypes.All & ~(ValidationTypes.Geometry | ValidationTypes.Node));
+            SubDObject.Invalidate(ValidationTypes.All & ~(ValidationTypes.Geometry | ValidationTypes.None));
 
             if (TwistCommand != null)
             {
@@ -213,13 +213,13 @@ namespace Teltazo.CommandModes
 
             viewport.DrawScreenSpacePolyline(lengthenedPoints, 1.5, ConvertColors.IwColorFromWMColor(Colors.Red), true);
 
-            SubDExec.OnMeshModified(GeomOperationTypes.ForceModified |
-                                    GeomOperationTypes.ControlVertexModified |
-                                    GeomOperationTypes.NormalModified);
+            SubDExec.OnMeshModified(GeomOperationTypes.ForceFullUpdate |
+                                    GeomOperationTypes.ControlAndSubD |
+                                    GeomOperationTypes.Geometry);
             
             // Every Render call marks the mesh modified and invalidates everything except bounding
             // box and node.
-            SubDObject.Invalidate(ValidationTypes.All & ~(ValidationTypes.Geometry | ValidationTypes.Node));
+            SubDObject.Invalidate(ValidationTypes.All & ~(ValidationTypes.Geometry | ValidationTypes.None));
         }
 
         public override void MouseDown(object sender, IwMouseData mData)
@@ -274,7 +274,7 @@ namespace Teltazo.CommandModes
             SendPointCollectionCommand();
             if (gizmosInit)
                 SnapGizmoPlacements();
-            SubDObject.Invalidate(ValidationTypes.All & ~(ValidationTypes.Geometry | ValidationTypes.Node));
+            SubDObject.Invalidate(ValidationTypes.All & ~(ValidationTypes.Geometry | ValidationTypes.None));
             Global.RepaintAllViews();
         }
 
@@ -437,17 +437,17 @@ namespace Teltazo.CommandModes
 
                     // The placement's X is the twist axis, and Y is made perpendicular to it by
                     // crossing twice with a world axis.
-                    pivotPointVector.CrossProduct(IwVector3d.UnitY, ref cross2);
+                    pivotPointVector.CrossProduct(IwVector3d.UnitY, out cross2);
                     // the cross product may be zero if the twist axis is aligned with the Y axis,
                     // in that case use the z axis to compute the gizmo's orientation
                     if (cross2.Length() > 1.0e-6)
                     {
-                        cross2.CrossProduct(pivotPointVector, ref yAxis);
+                        cross2.CrossProduct(pivotPointVector, out yAxis);
                     }
                     else
                     {
-                        pivotPointVector.CrossProduct(IwVector3d.UnitZ, ref cross2);
-                        cross2.CrossProduct(pivotPointVector, ref yAxis);
+                        pivotPointVector.CrossProduct(IwVector3d.UnitZ, out cross2);
+                        cross2.CrossProduct(pivotPointVector, out yAxis);
                     }
 
                     orientation = new(UserOrigin, pivotPointVector, yAxis);
@@ -462,17 +462,17 @@ namespace Teltazo.CommandModes
                     IwVector3d xAxis = new IwVector3d();
                     IwVector3d cross2 = new IwVector3d();
 
-                    pivotPointVector.CrossProduct(IwVector3d.UnitZ, ref xAxis);
+                    pivotPointVector.CrossProduct(IwVector3d.UnitZ, out xAxis);
                     // the cross product may be zero if the twist axis is aligned with the Z axis,
                     // in that case use the x axis to compute the gizmo's orientation
                     if (xAxis.Length() > 1.0e-6)
                     {
-                        xAxis.CrossProduct(pivotPointVector, ref cross2);
+                        xAxis.CrossProduct(pivotPointVector, out cross2);
                     }
                     else
                     {
-                        pivotPointVector.CrossProduct(IwVector3d.UnitX, ref xAxis);
-                        xAxis.CrossProduct(pivotPointVector, ref cross2);
+                        pivotPointVector.CrossProduct(IwVector3d.UnitX, out xAxis);
+                        xAxis.CrossProduct(pivotPointVector, out cross2);
                     }
                     // The placement's Y is the twist axis, with X taken from the cross product
                     // with world Z, or world X when the two are parallel.
@@ -488,19 +488,19 @@ namespace Teltazo.CommandModes
                     IwVector3d cross = new IwVector3d();
 
                     // compare cross product to 0
-                    pivotPointVector.CrossProduct(IwVector3d.UnitX, ref cross);
+                    pivotPointVector.CrossProduct(IwVector3d.UnitX, out cross);
                     // World X is used to build the frame unless the twist axis is parallel to it,
                     // in which case world Y is used; X is then rebuilt perpendicular to both.
                     if (cross.Length() > 1.0e-6)
                     {
-                        pivotPointVector.CrossProduct(IwVector3d.UnitX, ref yAxis);
+                        pivotPointVector.CrossProduct(IwVector3d.UnitX, out yAxis);
                     }
                     else
                     {
-                        pivotPointVector.CrossProduct(IwVector3d.UnitY, ref yAxis);
+                        pivotPointVector.CrossProduct(IwVector3d.UnitY, out yAxis);
                     }
 
-                    yAxis.CrossProduct(pivotPointVector, ref xAxis);
+                    yAxis.CrossProduct(pivotPointVector, out xAxis);
                     orientation = new(UserOrigin, xAxis, yAxis);
                     pivotPointGizmo.LocalPlacement = orientation;
                 }

@@ -87,7 +87,7 @@ namespace Teltazo.CommandModes
     public override void OnCommandPropChange(object sender, PropertyChangedEventArgs propChangeArg)
     {
       this.autoFillCmd.UpdateCommandIfInvalid();
-      this.SubDObject.Invalidate(ValidationTypes.CommandParameters);
+      this.SubDObject.Invalidate(ValidationTypes.None);
       Global.RepaintAllViews();
     }
 
@@ -114,8 +114,8 @@ namespace Teltazo.CommandModes
           this.autoFillCmd = new Teltazo.SubCommands.WrapAroundCmd(base.SubDExec);
         }
       }
-      base.SubDExec.OnMeshModified(GeomOperationTypes.ControlMeshAndBaseMesh);
-      this.SubDObject.Invalidate(ValidationTypes.CommandParameters);
+      base.SubDExec.OnMeshModified(GeomOperationTypes.ControlAndSubD);
+      this.SubDObject.Invalidate(ValidationTypes.None);
       // Once set, surfaceCreated makes MouseClick, MouseUp, MouseDown and MouseMove return at
       // once.
       if (this.autoFillCmd.surfaceCreated)
@@ -150,7 +150,7 @@ namespace Teltazo.CommandModes
       this.MouseIsDown = true;
       IwProjectionPlaneType projectionPlane = IwProjectionPlaneType.ViewportPlane;
       this.FirstPoint = false;
-      IwSelectionType selectionType = IwSelectionType.Polygons;
+      IwSelectionType selectionType = IwSelectionType.ExistingObjects;
       Global.ClearSelectionHits();
       if (this.SubDObject.ReferenceGeometry != null)
         selectionType = IwSelectionType.ReferenceGeometry;
@@ -176,7 +176,7 @@ namespace Teltazo.CommandModes
         origin = new IwVector3d();
         IwVector3d direction;
         direction = new IwVector3d();
-        Global.ActiveViewport.CreateWorldSpaceRay64(iwMouseData.X, iwMouseData.Y, ref origin, ref direction);
+        Global.ActiveViewport.CreateWorldSpaceRay64(iwMouseData.X, iwMouseData.Y, out origin, out direction);
         this.viewVector = direction;
         this.viewPoint = origin;
         int mouseX = iwMouseData.X;
@@ -250,7 +250,7 @@ namespace Teltazo.CommandModes
             this.wrapAroundGeomFlag = false;
             // The previous preview result is undone before the resend, so the command rebuilds
             // from the full curve list instead of stacking results.
-            this.autoFillCmd.PublicUndoInternal(CommandStack.StackChangeType.UndoRedo);
+            this.autoFillCmd.PublicUndoInternal(CommandStack.StackChangeType.MoveBack);
             this.SendPointCollectionCommand();
             this.currentCurve = (IwBSplineCurve)null;
             Global.RepaintAllViews();
@@ -326,7 +326,7 @@ namespace Teltazo.CommandModes
               this.bSplineCurves.Add(this.currentCurve);
             this.SelectedPoints.ReSet();
           }
-          this.autoFillCmd.PublicUndoInternal(CommandStack.StackChangeType.UndoRedo);
+          this.autoFillCmd.PublicUndoInternal(CommandStack.StackChangeType.MoveBack);
           this.SendPointCollectionCommand();
           this.currentCurve = (IwBSplineCurve)null;
           Global.RepaintAllViews();
@@ -339,8 +339,8 @@ namespace Teltazo.CommandModes
       if (this.surfaceCreated)
         return;
       IwMouseData iwMouseData = mData;
-      this.ParallelSnapEdge = (DalviReldge)null;
-      this.AngleSnapEdge = (DalviReldge)null;
+      this.ParallelSnapEdge = (IwPolyEdge)null;
+      this.AngleSnapEdge = (IwPolyEdge)null;
       this.ParallelAndPerpendicular = false;
       this.AxisSnapped = false;
       IwProjectionPlaneType projectionPlane = IwProjectionPlaneType.ViewportPlane;
@@ -351,7 +351,7 @@ namespace Teltazo.CommandModes
       if (this.SelectedPoints.Size >= 2)
         return;
       this.FirstPoint = false;
-      IwSelectionType selectionType = IwSelectionType.Polygons;
+      IwSelectionType selectionType = IwSelectionType.ExistingObjects;
       Global.ClearSelectionHits();
       if (this.SubDObject.ReferenceGeometry != null)
         selectionType = IwSelectionType.ReferenceGeometry;
@@ -377,12 +377,12 @@ namespace Teltazo.CommandModes
           // Backspace resends after removing the last curve, and surfaceCreated then follows the
           // command's state.
           this.bSplineCurves.RemoveLast();
-          this.autoFillCmd.PublicUndoInternal(CommandStack.StackChangeType.UndoRedo);
+          this.autoFillCmd.PublicUndoInternal(CommandStack.StackChangeType.MoveBack);
           this.autoFillCmd.Send();
           this.surfaceCreated = this.autoFillCmd.surfaceCreated;
         }
-        base.SubDExec.OnMeshModified(GeomOperationTypes.ControlMeshAndBaseMesh);
-        this.SubDObject.Invalidate(ValidationTypes.CommandParameters);
+        base.SubDExec.OnMeshModified(GeomOperationTypes.ControlAndSubD);
+        this.SubDObject.Invalidate(ValidationTypes.None);
         GlobalCore.UICallback.RepaintMainWindow();
       }
     }
@@ -396,7 +396,7 @@ namespace Teltazo.CommandModes
       if (this.surfaceCreated)
         return;
       IwMouseData iwMouseData = mData;
-      IwSelectionType selectionType = IwSelectionType.Polygons;
+      IwSelectionType selectionType = IwSelectionType.ExistingObjects;
       if (this.SubDObject.ReferenceGeometry != null)
         selectionType = IwSelectionType.ReferenceGeometry;
       IwProjectionPlaneType projectionPlaneType = IwProjectionPlaneType.ViewportPlane;

@@ -68,7 +68,7 @@ namespace Teltazo.CommandModes
 					NumSegmentsGizmo.SetValue(WorkingCommand.NumberOfRings);
 				}
 
-				GeomObject.Invalidate(ValidationTypes.kAllNonSizeDependant);
+				GeomObject.Invalidate(ValidationTypes.All);
 				UpdateCommandIfInvalid();
 				(this as AbstractTopAndBottomLevelCommandMode).SnapGizmoPlacements();
 			}
@@ -183,7 +183,7 @@ namespace Teltazo.CommandModes
 				int val = (int)Math.Max(1, (int)gizmo.EditValue);
 
 				WorkingCommand.NumberOfRings = val;
-				GeomObject.Invalidate(ValidationTypes.kAllNonSizeDependant);
+				GeomObject.Invalidate(ValidationTypes.All);
 				UpdateCommandIfInvalid();
 			}
 

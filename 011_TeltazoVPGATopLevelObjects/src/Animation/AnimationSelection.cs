@@ -103,7 +103,7 @@ public sealed class AnimationSelection
       if (action == SelectAction.ClearSelectionListFirst) ids.Clear();
       // Remove of an unselected node falls through and adds it; Changed fires even when nothing
       // changed.
-      if (action == SelectAction.Remove && ids.Contains(node.UniqueGUID)) ids.Remove(node.UniqueGUID);
+      if (action == SelectAction.ToggleSelection && ids.Contains(node.UniqueGUID)) ids.Remove(node.UniqueGUID);
       else if (!ids.Contains(node.UniqueGUID)) ids.Add(node.UniqueGUID);
       Changed?.Invoke();
       return true;

@@ -81,7 +81,7 @@ namespace Teltazo.VPGATopLevelObjects.Animation
                 ArgumentNullException.ThrowIfNull(value);value.Validate();
                 (GetChildren().OfType<IwCameraKeyframe>().SingleOrDefault()??new IwCameraKeyframe(this)).View=value;
                 // The marker is redrawn so the new view shows at once.
-                CameraObject?.Invalidate(ValidationTypes.CameraObjectPeriod|ValidationTypes.Container|ValidationTypes.Widget);
+                CameraObject?.Invalidate(ValidationTypes.AllGraphics|ValidationTypes.None|ValidationTypes.AllGraphics);
             }
         }
     }

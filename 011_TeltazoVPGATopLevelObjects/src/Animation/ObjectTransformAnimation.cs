@@ -197,7 +197,7 @@ namespace Teltazo.VPGATopLevelObjects.Animation;
              // Rigid tracks with a shared pivot evaluate once per track, so the cache key uses
              // Guid.Empty; every other mode depends on the member, so the key carries the item's
              // id.
-             var pivotId = track.TransformMode != IwObjectTransformMode.Rigid || individual
+             var pivotId = track.TransformMode != IwObjectTransformMode.Shared || individual
                  ? item.UniqueGUID
                  : Guid.Empty;
              var key = (track.Id, pivotId);
@@ -211,7 +211,7 @@ namespace Teltazo.VPGATopLevelObjects.Animation;
                  : Evaluate(Keys(track), sampleTime?.Invoke(track, time) ?? time, forced) ??
                    IwObjectTransformPose.Identity;
 
-             if (track.TransformMode == IwObjectTransformMode.String)
+             if (track.TransformMode == IwObjectTransformMode.StringMovement)
              {
                  var ids = Members(track);
                  if (!stringMovements.TryGetValue(track.Id, out var movements))
@@ -276,7 +276,7 @@ namespace Teltazo.VPGATopLevelObjects.Animation;
                      driverOffset,
                      memberOffset));
              }
-             else if (track.TransformMode == IwObjectTransformMode.Mirror)
+             else if (track.TransformMode == IwObjectTransformMode.MirrorExplode)
              {
                  var movement = MirrorPreviewPerObject(track, item, pose.Translation.ToVector(), Pivot(track));
                  // Passing a unit vector yields only the per-axis mirror factors (-1, 0 or 1),
@@ -460,7 +460,7 @@ namespace Teltazo.VPGATopLevelObjects.Animation;
              // the pivot.
              foreach (var id in Members(track).Take(
                           track.ObjectTransformSettings?.CenterSource ==
-                          IwAnimationBoxSource.TrackObject
+                          IwAnimationBoxSource.FirstSelected
                               ? 1
                               : int.MaxValue))
              {

@@ -20,7 +20,7 @@ namespace Teltazo.VPGATopLevelObjects.Animation
 
         public static IReadOnlyList<IwVector3d> Evaluate(IwAnimationTrack track,IReadOnlyList<IwVector3d> centers,double time)
         {
-            if(!double.IsFinite(time)||track.TransformMode!=IwObjectTransformMode.ObjectTransformKeyframes||centers.Count!=track.ObjectIds.Count)
+            if(!double.IsFinite(time)||track.TransformMode!=IwObjectTransformMode.Shared||centers.Count!=track.ObjectIds.Count)
                 throw new InvalidDataException("Invalid String Object Movement evaluation.");
             // An empty string has nothing to move, and Path needs at least one member.
             if(centers.Count==0)return [];

@@ -12,9 +12,9 @@ public static class DiagnosticCommandCoverage
         ["OrientMeshCmd"] = "Separate replay: OrientMesh placement and fitted-surface removal.",
         ["SketchContainerCmd"] = "Separate replay: sketch creation, edits and End Editing.",
         ["SubDContainerCmd"] = "Separate replay: Sub-D creation, edits and End Editing.",
-        ["CameraContainerCmd"] = "Separate replay: authored AnimationChanges."},
-        Containers = new(StringComparer.Ordinal){"AbstractTopLevelBrepCommand","BrepContainerCmd","RealBrepContainer","ReferenceContainerCmd","ConstructionPlaneContainerCmd","ConstructionLineContainerCmd","ImagePlaneContainerCmd","MeshContainerCmd","MeshFaceGroupContainerCmd","AbstractDeviationFaceGroupCmd","AbstractCreateAnalyticFaceGroupCmd","AbstractCylConeFaceGroupCmd","PartHistoryContainer","CollectionContainer","RollbackCommand"},
-        Inactive = new(StringComparer.Ordinal){["SkinDeformerCmd"] = "Inactive: unfinished skin-deformer UI entry points are commented out.", ["MeshDecimateCmd"] = "Inactive: VCGLib decimation implementation was explicitly removed from the product."};
+        ["CameraContainerCmd"] = "Separate replay: authored AnimationChanges."};
+    static readonly HashSet<string> Containers = new(StringComparer.Ordinal){"AbstractTopLevelBrepCommand","BrepContainerCmd","RealBrepContainer","ReferenceContainerCmd","ConstructionPlaneContainerCmd","ConstructionLineContainerCmd","ImagePlaneContainerCmd","MeshContainerCmd","MeshFaceGroupContainerCmd","AbstractDeviationFaceGroupCmd","AbstractCreateAnalyticFaceGroupCmd","AbstractCylConeFaceGroupCmd","PartHistoryContainer","CollectionContainer","RollbackCommand"};
+    static readonly Dictionary<string,string> Inactive = new(StringComparer.Ordinal){["SkinDeformerCmd"] = "Inactive: unfinished skin-deformer UI entry points are commented out.", ["MeshDecimateCmd"] = "Inactive: VCGLib decimation implementation was explicitly removed from the product."};
 
     /// <summary>
     /// Order matters: journal support wins over the separate, container and inactive tables.

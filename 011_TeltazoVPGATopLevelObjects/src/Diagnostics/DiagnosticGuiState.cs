@@ -1,4 +1,5 @@
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Brep;
 
 using System;
 using System.Collections.Generic;

@@ -121,8 +121,8 @@ public static class DiagnosticMaterialAssignment {
     }
     private static void MarkChanged(AbsGeometricObject body) {
         body.DisplayMaterials = true;
-        body.Invalidate(ValidationTypes.Material);
-        body.Invalidate(ValidationTypes.GraphicsData);
+        body.Invalidate(ValidationTypes.Shader);
+        body.Invalidate(ValidationTypes.AllGraphics);
     }
     private static void Replay(PlatformContext context, DiagnosticSessionEvent entry) {
         var input = Read(entry);

@@ -238,7 +238,7 @@ public sealed class DiagnosticSessionRecorder : IDisposable
    {
       ArgumentNullException.ThrowIfNull(document);
       ValidateMode(mode);
-      if (mode == DiagnosticRecordingMode.Off) throw new InvalidOperationException(
+      if (mode == DiagnosticRecordingMode.None) throw new InvalidOperationException(
          "Enable Memory Stream Recording or Disk Recording in Platform Settings first.");
       if (Current != null) throw new InvalidOperationException("A diagnostic recording is already active.");
       // The path is normalised first, so the existence check and later file writes refer to the
@@ -281,7 +281,7 @@ public sealed class DiagnosticSessionRecorder : IDisposable
       {
          if (!IsRecording) throw new InvalidOperationException("The recording is no longer active.");
          if (mode == recordingMode) return;
-         if (mode == DiagnosticRecordingMode.Off) { Stop(); return; }
+         if (mode == DiagnosticRecordingMode.None) { Stop(); return; }
          try
          {
             // When disk mode is turned on, the whole existing journal is copied to disk first.
@@ -679,7 +679,7 @@ public sealed class DiagnosticSessionRecorder : IDisposable
 
    private static SketchCommandDiagnostics.IOperation BeginSketchParameter(
       AbstractSubObjectCommand command, string name, object value) =>
-      Current?.BeginSketch(command, "Parameter", CommandStack.StackChangeType.Coincident, name, value);
+      Current?.BeginSketch(command, "Parameter", CommandStack.StackChangeType.Update, name, value);
 
    private SketchCommandDiagnostics.IOperation BeginSketch(AbstractSubObjectCommand command, string action,
       CommandStack.StackChangeType change, string parameter = null, object value = null)

@@ -43,7 +43,7 @@ public sealed class DiagnosticSketchCheckpoint
                 for (var i = 0; i <= 4; i++)
                 {
                     e.Curve.EvaluatePoint(
-                        e.TrimInterval.Evaluate(i / 4.0), ref q);
+                        e.TrimInterval.Evaluate(i / 4.0), out q);
                     Point(q);
                 }
             }

@@ -64,7 +64,7 @@ public static class DiagnosticSketchReplay
                 // will be saved are rebuilt.
                 if (!body.IsNodeVisible || body.InDynamicMode || body.HideFaces)
                     continue;
-                if (!body.IsValid(ValidationTypes.EOregen) || body.GetMeshCollection(MeshTypes.FACE_ALL) == null)
+                if (!body.IsValid(ValidationTypes.Geometry) || body.GetMeshCollection(MeshTypes.SketchCurvesAndPointsMesh) == null)
                     UpdateFaceCache(body);
             }
         }
@@ -85,18 +85,18 @@ public static class DiagnosticSketchReplay
     {
         // Already converged sketches are not solved again; only a successful solve marks the state
         // valid, so redundant or failed results are retried next time.
-        if (body.SketchExec.IsValid(ValidationTypes.EOConstraintsConverge)) return;
+        if (body.SketchExec.IsValid(ValidationTypes.SketchConstraints)) return;
         var result = new IwSketchInterface(body.Sketch).LoadConstraintsAndSolve();
         body.Sketch.ConstraintsConverge = result == SolverResultFlag.Ok;
         body.Sketch.ConstraintsRedundant = result == SolverResultFlag.Redundant;
         if (result == SolverResultFlag.Ok)
-            body.SketchExec.Validate(ValidationTypes.EOConstraintsConverge);
+            body.SketchExec.Validate(ValidationTypes.SketchConstraints);
     }
     private static void UpdateFaceCache(VPGASketchObject body)
     {
         // Curves are rebuilt before the face mesh, which is built from them.
         body.Sketch.UpdateCurves();
-        body.CreateMesh(MeshTypes.FACE_ALL, body.Sketch);
+        body.CreateMesh(MeshTypes.SketchCurvesAndPointsMesh, body.Sketch);
     }
     public static void Apply(PlatformContext context, DiagnosticSessionEvent entry)
     {
@@ -150,7 +150,7 @@ public static class DiagnosticSketchReplay
             {
                 case "Send": actual = command.Send(); break;
                 case "Preview": actual = command.PublicExecuteInternal().OperationTypes; break;
-                case "Update": command.UpdateCommandIfInvalid(); actual = GeomOperationTypes.Sketched | GeomOperationTypes.Updated; break;
+                case "Update": command.UpdateCommandIfInvalid(); actual = GeomOperationTypes.Geometry | GeomOperationTypes.None; break;
                 case "Parameter":
                     // Only parameters captured with the command may be edited, so a property named
                     // in the record always exists on the command type.
@@ -158,14 +158,14 @@ public static class DiagnosticSketchReplay
                         throw new InvalidDataException("Missing or unknown sketch parameter edit.");
                     var property = command.GetType().GetProperty(commandRecord.ParameterName)!;
                     property.SetValue(command, DiagnosticSketchCodec.Decode(commandRecord.ParameterValue.Value, property.PropertyType, MapId));
-                    actual = GeomOperationTypes.Sketched | GeomOperationTypes.Updated; break;
+                    actual = GeomOperationTypes.Geometry | GeomOperationTypes.None; break;
                 case "Undo": actual = command.PublicUndoInternal(stackChange); break;
                 case "HistoryUndo": actual = body.SketchExec.UndoWithResult(stackChange); break;
                 case "HistoryRedo": actual = body.SketchExec.RedoWithResult(stackChange); break;
                 case "RestoreDrag" when command is TransformSelectedSketchCmd restore:
-                    restore.RestoreFromDynamicUndoStream(); actual = GeomOperationTypes.Sketched | GeomOperationTypes.Updated; break;
+                    restore.RestoreFromDynamicUndoStream(); actual = GeomOperationTypes.Geometry | GeomOperationTypes.None; break;
                 case "ForgetDrag" when command is TransformSelectedSketchCmd forget:
-                    forget.RemoveDynamicUndoStream(); actual = GeomOperationTypes.Sketched | GeomOperationTypes.Updated; break;
+                    forget.RemoveDynamicUndoStream(); actual = GeomOperationTypes.Geometry | GeomOperationTypes.None; break;
                 default: throw new NotSupportedException("Unknown sketch command action: " + commandRecord.Action);
             }
             // Leftover answers mean the replay took a shorter path than the recording did.
@@ -183,11 +183,11 @@ public static class DiagnosticSketchReplay
         // so the next step re-solves.
         if (command is CreateSketchGenericDimensionCmd && commandRecord.Action is "Update" or "Preview" or "Parameter")
         {
-            body.Validate(ValidationTypes.EOConstraintsConverge | ValidationTypes.EOCurves | ValidationTypes.EOregen);
-            body.Invalidate(ValidationTypes.EOClosestPointToBackupCurves | ValidationTypes.EOPointOnCurveIntersectionList | ValidationTypes.EOTangentConstraint);
+            body.Validate(ValidationTypes.SketchConstraints | ValidationTypes.Geometry | ValidationTypes.Geometry);
+            body.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.SketchConstraints);
         }
         else
-            body.Invalidate(ValidationTypes.EOConstraintsConverge | ValidationTypes.EOCurves | ValidationTypes.EOregen);
+            body.Invalidate(ValidationTypes.SketchConstraints | ValidationTypes.Geometry | ValidationTypes.Geometry);
 
         // Per-entry ObjectIdMap wins over the accumulated state; if the entry has no map or lacks
         // the id, the state mapping is used, then the id itself.

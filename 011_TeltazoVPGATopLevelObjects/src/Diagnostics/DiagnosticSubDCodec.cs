@@ -202,7 +202,7 @@ internal static class DiagnosticSubDCodec
                 return JsonSerializer.SerializeToElement(dict.Keys.Cast<IwPolyVertex>().OrderBy(v => v.UniqueId).Select(v => new { Id = v.UniqueId, Value = Encode(dict[v]) })); case IwBSplineCurve curve:
             { using var p = new IwTArray<IwVector3d>(); using var m = new IwTArray<int>(); using var k = new IwTArray<double>(); using var w = new IwTArray<double>();
               int dim = 0, deg = 0; IwBSplineCurveForm form = default; IwKnotType type = default;
-              curve.GetCanonical(ref dim, ref deg, p, ref form, m, k, ref type, w);
+              curve.GetCanonical(out dim, out deg, p, out form, m, k, out type, w);
               return JsonSerializer.SerializeToElement(new { Kind = "BSpline", Dimension = dim, Degree = deg, Form = (int)form, Points = Encode(p), Multiplicities = m.ToArray(), Knots = k.ToArray(), Weights = w.ToArray(), KnotType = (int)type, Interval = Encode(curve.NaturalInterval) }); }
             case IwLinearLawCurve or IwBSplineLawCurve: return JsonSerializer.SerializeToElement(LawFields(value.GetType()).ToDictionary(f => f.Name, f => Encode(f.GetValue(value))));
             // The brep is stored as base64 of its binary memory stream; Decode reads it back into
@@ -211,7 +211,7 @@ internal static class DiagnosticSubDCodec
             case Dictionary<int, IwVector3d> table: return JsonSerializer.SerializeToElement(table.OrderBy(p => p.Key).Select(p => new { Id = p.Key, Point = new[] { p.Value.x, p.Value.y, p.Value.z } }));
             case IwSubdivisionTweaker tweaker: return JsonSerializer.SerializeToElement(tweaker.m_tweakTable.OrderBy(p => p.Key, System.StringComparer.Ordinal).Select(p => new { Key = p.Key, Point = new[] { p.Value.x, p.Value.y, p.Value.z } }));
             case IwExtent1d extent: return JsonSerializer.SerializeToElement(new[] { extent.Min, extent.Max });
-            case IwCircle circle: { var placement = IwAxis2Placement.Identity; double radius = 0; circle.GetCanonical(ref placement, ref radius);
+            case IwCircle circle: { var placement = IwAxis2Placement.Identity; double radius = 0; circle.GetCanonical(ref placement, out radius);
               return JsonSerializer.SerializeToElement(new { Kind = "Circle", Placement = DiagnosticSketchCodec.Encode(placement), Radius = radius, Min = circle.AnalyticInterval.Min, Max = circle.AnalyticInterval.Max, Dimension = circle.Dimension }); }
             // This test comes before the IEnumerable case, so listed value types are written
             // member by member even if they are enumerable.
@@ -249,7 +249,7 @@ internal static class DiagnosticSubDCodec
             if (dim is < 1 or > 3 || degree < 1 || degree >= points.Size || knots.Size != mults.Size || knots.Any(k => !double.IsFinite(k)) || weights.Any(w => !double.IsFinite(w)))
                 throw new InvalidDataException("Invalid Sub-D spline input.");
             IwBSplineCurve? curve = null;
-            IwBSplineCurve.CreateCanonical(dim, degree, points, (IwBSplineCurveForm)value.GetProperty("Form").GetInt32(), mults, knots, (IwKnotType)value.GetProperty("KnotType").GetInt32(), weights, (IwExtent1d)Decode(value.GetProperty("Interval"), typeof(IwExtent1d), map, exec), ref curve);
+            IwBSplineCurve.CreateCanonical(dim, degree, points, (IwBSplineCurveForm)value.GetProperty("Form").GetInt32(), mults, knots, (IwKnotType)value.GetProperty("KnotType").GetInt32(), weights, (IwExtent1d)Decode(value.GetProperty("Interval"), typeof(IwExtent1d), map, exec), out curve);
             return curve ?? throw new InvalidDataException("Could not construct Sub-D spline input.");
         }
         if (type == typeof(IwLinearLawCurve) || type == typeof(IwBSplineLawCurve))

@@ -102,7 +102,7 @@ public class ExternalSelectionTools
             // The tag stores a normalized edge parameter. Interval.Evaluate maps it into the
             // edge's own curve interval before the curve is evaluated.
             u = tuple.Item2.Parameters.x;
-            tuple.Item1.Curve.EvaluatePoint(tuple.Item1.Interval.Evaluate(u), ref pnt4);
+            tuple.Item1.Curve.EvaluatePoint(tuple.Item1.Interval.Evaluate(u), out pnt4);
             pnt52 = pnt52 + pnt4;
           }
           // The result is the average of one evaluated point per selected edge. Every selected
@@ -171,7 +171,7 @@ public class ExternalSelectionTools
         subObjects.Add(e);
         IwVector3d parameters = edges.FirstElement.Item2.Parameters;
         IwVector3d pnt2 = IwVector3d.Zero;
-        e.Curve.EvaluatePoint(parameters.x, ref pnt2);
+        e.Curve.EvaluatePoint(parameters.x, out pnt2);
         point = sketchObj.Sketch.SketchPlane.EvaluatePoint3d(pnt2);
         edges.Dispose();
         return true;
@@ -183,7 +183,7 @@ public class ExternalSelectionTools
         IwVector3d parameters = faces.FirstElement.Item2.Parameters;
         IwVector2d uv = new IwVector2d(parameters.x, parameters.y);
         IwVector3d pnt52 = IwVector3d.Zero;
-        f.Surface.EvaluatePoint(uv, ref pnt52);
+        f.Surface.EvaluatePoint(uv, out pnt52);
         point = sketchObj.Sketch.SketchPlane.EvaluatePoint3d(pnt52);
         faces.Dispose();
         return true;
@@ -210,7 +210,7 @@ public class ExternalSelectionTools
             return false;
           }
           IwVector3d pnt54 = IwVector3d.Zero;
-          curves[tmp].EvaluatePoint(s, ref pnt54);
+          curves[tmp].EvaluatePoint(s, out pnt54);
           point = sketchObj.Sketch.SketchPlane.EvaluatePoint3d(pnt54);
           return true;
         }
@@ -318,7 +318,7 @@ public class ExternalSelectionTools
           IwVector3d pnt = IwVector3d.Zero, dPdU = IwVector3d.Zero, d2PdU2 = IwVector3d.Zero;
           // Evaluate2nd yields the tangent and second derivative at the mapped edge parameter.
           // Across several edges these are summed, not averaged, before being unitized.
-          entry.Item1.Curve.Evaluate2nd(edgeParameter, true, ref pnt, ref dPdU, ref d2PdU2);
+          entry.Item1.Curve.Evaluate2nd(edgeParameter, true, out pnt, out dPdU, out d2PdU2);
           unnormalizedAxis += dPdU;
           unnormalizedXAxis += d2PdU2;
         }
@@ -330,7 +330,7 @@ public class ExternalSelectionTools
         IwVector3d localXAxis = IwVector3d.Zero;
         IwVector3d ignored = IwVector3d.Zero;
         IwVector3d localAxis = IwVector3d.Zero;
-        unnormalizedAxis.MakeUnitOrthoVectorsFromZ(unnormalizedXAxis, ref localXAxis, ref ignored, ref localAxis);
+        unnormalizedAxis.MakeUnitOrthoVectorsFromZ(unnormalizedXAxis, out localXAxis, out ignored, out localAxis);
         IwAxis2Placement place = brepObj.NodePlacement;
         axis = place.TransformVector(localAxis);
         place = brepObj.NodePlacement;
@@ -362,7 +362,7 @@ public class ExternalSelectionTools
         IwVector3d localAxis = IwVector3d.Zero;
         // Same frame construction as for edges: Z comes from the summed normals, X is made
         // orthogonal to it from the summed dPdU.
-        unnormalizedAxis.MakeUnitOrthoVectorsFromZ(unnormalizedXAxis, ref localXAxis, ref ignored, ref localAxis);
+        unnormalizedAxis.MakeUnitOrthoVectorsFromZ(unnormalizedXAxis, out localXAxis, out ignored, out localAxis);
         IwAxis2Placement place = brepObj.NodePlacement;
         axis = place.TransformVector(localAxis);
         place = brepObj.NodePlacement;
@@ -381,7 +381,7 @@ public class ExternalSelectionTools
         // pick any X perpendicular to it.
         IwVector3d normal = meshObj1.Mesh.ComputeFaceNormal(mf.Index);
         IwVector3d xax = IwVector3d.Zero, yax = IwVector3d.Zero, zax = IwVector3d.Zero;
-        normal.MakeUnitOrthoVectorsFromZ(null, ref xax, ref yax, ref zax);
+        normal.MakeUnitOrthoVectorsFromZ(null, out xax, out yax, out zax);
         axis = zax;
         xaxis = xax;
         return true;
@@ -404,13 +404,13 @@ public class ExternalSelectionTools
           // in sketch-local coordinates.
           IwVector3d p = vertices[1].Item1.Point - t.Item1.Point;
           IwVector3d xax = IwVector3d.Zero, yax = IwVector3d.Zero, zax = IwVector3d.Zero;
-          p.MakeUnitOrthoVectorsFromZ(null, ref xax, ref yax, ref zax);
+          p.MakeUnitOrthoVectorsFromZ(null, out xax, out yax, out zax);
           // A third vertex, taken relative to the first, is used as the X hint. This replaces the
           // frame just built with an unconstrained X.
           if (vertices.Size > 2)
           {
             IwVector3d p2 = vertices[2].Item1.Point - t.Item1.Point;
-            p.MakeUnitOrthoVectorsFromZ(p2, ref xax, ref yax, ref zax);
+            p.MakeUnitOrthoVectorsFromZ(p2, out xax, out yax, out zax);
           }
           IwAxis2Placement place = sketchObj.Sketch.SketchPlane;
           axis = place.TransformVector(zax);
@@ -436,11 +436,11 @@ public class ExternalSelectionTools
          IwSketchEdge e = edges.FirstElement.Item1;
          IwVector3d parameters = edges.FirstElement.Item2.Parameters;
          IwVector3d pnt = IwVector3d.Zero, firstDerivative = IwVector3d.Zero, secondDerivative = IwVector3d.Zero;
-         e.Curve.Evaluate2nd(parameters.x, true, ref pnt, ref firstDerivative, ref secondDerivative);
+         e.Curve.Evaluate2nd(parameters.x, true, out pnt, out firstDerivative, out secondDerivative);
          IwVector3d xax = IwVector3d.Zero, yax = IwVector3d.Zero, zax = IwVector3d.Zero;
          // For a sketch edge, the tangent gives the axis and the second derivative the X hint.
          // Unlike the brep case, the tag's x is passed to the curve without interval mapping.
-         firstDerivative.MakeUnitOrthoVectorsFromZ(secondDerivative, ref xax, ref yax, ref zax);
+         firstDerivative.MakeUnitOrthoVectorsFromZ(secondDerivative, out xax, out yax, out zax);
          IwAxis2Placement place = sketchObj.Sketch.SketchPlane;
          // The frame is built in sketch-local space and moved to 3D with the sketch plane
          // placement.
@@ -456,10 +456,10 @@ public class ExternalSelectionTools
         IwVector3d parameters = faces.FirstElement.Item2.Parameters;
         IwVector2d uv = new IwVector2d(parameters.x, parameters.y);
         IwVector3d pnt = IwVector3d.Zero, dPdU = IwVector3d.Zero, dPdV = IwVector3d.Zero, normal = IwVector3d.Zero;
-        f.Surface.Evaluate1stDerivatives(uv, true, true, ref pnt, ref dPdU, ref dPdV);
-        f.Surface.EvaluateNormal(uv, true, true, ref normal);
+        f.Surface.Evaluate1stDerivatives(uv, true, true, out pnt, out dPdU, out dPdV);
+        f.Surface.EvaluateNormal(uv, true, true, out normal);
         IwVector3d xax = IwVector3d.Zero, yax = IwVector3d.Zero, zax = IwVector3d.Zero;
-        normal.MakeUnitOrthoVectorsFromZ(dPdU, ref xax, ref yax, ref zax);
+        normal.MakeUnitOrthoVectorsFromZ(dPdU, out xax, out yax, out zax);
         IwAxis2Placement place = sketchObj.Sketch.SketchPlane;
         axis = place.TransformVector(zax);
         place = sketchObj.Sketch.SketchPlane;
@@ -485,9 +485,9 @@ public class ExternalSelectionTools
           }
 
           IwVector3d pnt = IwVector3d.Zero, firstDerivative = IwVector3d.Zero, secondDerivative = IwVector3d.Zero;
-          tmpData[tmp].Evaluate2nd(s, true, ref pnt, ref firstDerivative, ref secondDerivative);
+          tmpData[tmp].Evaluate2nd(s, true, out pnt, out firstDerivative, out secondDerivative);
           IwVector3d xax = IwVector3d.Zero, yax = IwVector3d.Zero, zax = IwVector3d.Zero;
-          firstDerivative.MakeUnitOrthoVectorsFromZ(secondDerivative, ref xax, ref yax, ref zax);
+          firstDerivative.MakeUnitOrthoVectorsFromZ(secondDerivative, out xax, out yax, out zax);
           IwAxis2Placement place = sketchObj.Sketch.SketchPlane;
           axis = place.TransformVector(zax);
           place = sketchObj.Sketch.SketchPlane;
@@ -552,7 +552,7 @@ public class ExternalSelectionTools
     IwVector3d yAxis = IwVector3d.Zero;
     // The pnt1→pnt2 direction is passed as the Z input of MakeUnitOrthoVectorsFromZ. Its Z result
     // becomes axis, and the optional orientation is the X hint.
-    xAxis.MakeUnitOrthoVectorsFromZ(orientationDir, ref xaxis, ref yAxis, ref axis);
+    xAxis.MakeUnitOrthoVectorsFromZ(orientationDir, out xaxis, out yAxis, out axis);
     return true;
   }
 
@@ -923,7 +923,7 @@ public class ExternalSelectionTools
           {
             command.ExternalSelection2.Clear();
             // Here the face is also selected on the brep itself before its group is created.
-            brepObj.BrepExec.SelectSubObject(face2, SelectAction.Select);
+            brepObj.BrepExec.SelectSubObject(face2, SelectAction.ClearSelectionListFirst);
             var selgrp2 = brepObj.CreateSelectionGroupFromFace(face2, selPnt.Placement.Origin);
             command.ExternalSelection2.SelectionGroups.Add(selgrp2);
           }          
@@ -1012,7 +1012,7 @@ public class ExternalSelectionTools
     SelectionHit hit = Global.HitUnderMouse.Value;
     if (Global.ObjectUnderMouse is VPGAConstructionLine line)
     {
-      Global.OpenContext.ObjectExec.Select(line, SelectAction.Select);
+      Global.OpenContext.ObjectExec.Select(line, SelectAction.ClearSelectionListFirst);
       currentCommand.AddInput(line);
       var selgrp = new IwSelectionGroup(line.UniqueGUID);
       line.AddTopLevelObjectToSelectionGroup(selgrp);
@@ -1025,7 +1025,7 @@ public class ExternalSelectionTools
 
     if (Global.ObjectUnderMouse is VPGAConstructionPlane plane)
     {
-      Global.OpenContext.ObjectExec.Select(plane, SelectAction.Select);
+      Global.OpenContext.ObjectExec.Select(plane, SelectAction.ClearSelectionListFirst);
       currentCommand.AddInput(plane);
       var selgrp = new IwSelectionGroup(plane.UniqueGUID);
       plane.AddTopLevelObjectToSelectionGroup(selgrp);
@@ -1038,7 +1038,7 @@ public class ExternalSelectionTools
     {
       if (hit.hitSubObject is IwMeshFace mf)
       {
-        meshObj1.MeshExec.SelectSubObject(mf, SelectAction.Select);
+        meshObj1.MeshExec.SelectSubObject(mf, SelectAction.ClearSelectionListFirst);
         var selgrp = meshObj1.CreateSelectionGroupFromMeshFace(mf, hit.placement.Origin);
         externalSelection.AddOrReplaceGroup(selgrp);
       }
@@ -1047,21 +1047,21 @@ public class ExternalSelectionTools
     {
       if (hit.hitSubObject is IwEdge edge)
       {
-        brepObj.BrepExec.SelectSubObject(edge, SelectAction.Select);
+        brepObj.BrepExec.SelectSubObject(edge, SelectAction.ClearSelectionListFirst);
         var selgrp = brepObj.CreateSelectionGroupFromEdge(edge, hit.placement.Origin);
         externalSelection.AddOrReplaceGroup(selgrp);
         didSomething = true;
       }
       if (hit.hitSubObject is IwVertex vertex)
       {
-        brepObj.BrepExec.SelectSubObject(vertex, SelectAction.Select);
+        brepObj.BrepExec.SelectSubObject(vertex, SelectAction.ClearSelectionListFirst);
         var selgrp = brepObj.CreateSelectionGroupFromVertex(vertex, hit.placement.Origin);
         externalSelection.AddOrReplaceGroup(selgrp);
         didSomething = true;
       }
       if (hit.hitSubObject is IwFace face)
       {
-        brepObj.BrepExec.SelectSubObject(face, SelectAction.Select);
+        brepObj.BrepExec.SelectSubObject(face, SelectAction.ClearSelectionListFirst);
         var selgrp = brepObj.CreateSelectionGroupFromFace(face, hit.placement.Origin);
         externalSelection.AddOrReplaceGroup(selgrp);
         didSomething = true;
@@ -1072,7 +1072,7 @@ public class ExternalSelectionTools
     {
       if (hit.hitSubObject is IwSketchEdge edge)
       {
-        sketchObj.SketchExec.SelectSubObject(edge, SelectAction.Select);
+        sketchObj.SketchExec.SelectSubObject(edge, SelectAction.ClearSelectionListFirst);
         // The sketch group is built from the sketch's current sub-object selection, after the
         // hovered sub-object has been selected.
         var selgrp = sketchObj.CreateSelectionGroupFromSubObjectSelection();
@@ -1081,7 +1081,7 @@ public class ExternalSelectionTools
       }
       if (hit.hitSubObject is IwSketchVertex vertex)
       {
-        sketchObj.SketchExec.SelectSubObject(vertex, SelectAction.Select);
+        sketchObj.SketchExec.SelectSubObject(vertex, SelectAction.ClearSelectionListFirst);
         var selgrp = sketchObj.CreateSelectionGroupFromSubObjectSelection();
         externalSelection.AddOrReplaceGroup(selgrp);
         didSomething = true;
@@ -1170,7 +1170,7 @@ public class ExternalSelectionTools
         IwVector3d pnt = IwVector3d.Zero, vec = IwVector3d.Zero;
         // The tag's x is passed straight to the edge curve. The point and tangent found there
         // define the placement.
-        edge.Curve.Evaluate1st(edgePar, true, ref pnt, ref vec);
+        edge.Curve.Evaluate1st(edgePar, true, out pnt, out vec);
         axis = new(pnt, vec);
         return true;
       }
@@ -1188,7 +1188,7 @@ public class ExternalSelectionTools
         face.Surface.Evaluate1stDerivatives(uv, true, true, ref pnt, ref dPdU, ref dPdV);
         face.Surface.EvaluateNormal(uv, true, true, ref normal);
         IwVector3d xax = IwVector3d.Zero, yax = IwVector3d.Zero, zax = IwVector3d.Zero;
-        normal.MakeUnitOrthoVectorsFromZ(dPdU, ref xax, ref yax, ref zax);
+        normal.MakeUnitOrthoVectorsFromZ(dPdU, out xax, out yax, out zax);
         // The placement sits at the surface point. Its X and Y axes are orthogonal to the normal,
         // with X taken from dPdU.
         axis = new IwAxis2Placement(pnt, xax, yax);
@@ -1211,7 +1211,7 @@ public class ExternalSelectionTools
         IwCurve crv = edges.FirstElement.Item1.Curve;
         double edgePar = edges.FirstElement.Item2.Parameters.x;
         IwVector3d pnt2 = IwVector3d.Zero, vec = IwVector3d.Zero;
-        crv.Evaluate1st(edgePar, true, ref pnt2, ref vec);
+        crv.Evaluate1st(edgePar, true, out pnt2, out vec);
 
         // The sketch edge point and tangent are moved to 3D with the sketch plane before building
         // the placement.

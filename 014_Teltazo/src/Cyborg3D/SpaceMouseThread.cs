@@ -1,5 +1,6 @@
 using System;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Brep;
 
 namespace Teltazo.Cyborg3D {
 

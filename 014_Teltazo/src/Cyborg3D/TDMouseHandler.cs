@@ -5,6 +5,7 @@ using Teltazo.AvaloniaUI;
 using Teltazo.OpenGL;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
+using Matrix = TDx.SpaceMouse.Navigation3D.Matrix;
 
 namespace Teltazo.Cyborg3D;
 

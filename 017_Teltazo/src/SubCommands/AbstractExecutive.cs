@@ -646,7 +646,7 @@ namespace Teltazo.SubCommands
         public void PrepareConstraints()
         {
             //  we need to work on a bunch of constraints so that they are in a 'prepared' state for modeling - re-setup samples and coincident surfaces - but this should only have to be done once
-            BrepConstraintAttribute.PrepareBrepConstraints(GetTopLevelObject(), this.ConstraintBrep, false);
+            BrepConstraintAttribute.PrepareBrepConstraints((IwPolyBrep)GetTopLevelObject(), this.ConstraintBrep, false);
         }
 
         /// <summary>

@@ -352,7 +352,7 @@ namespace Teltazo.SubCommands
 
                 IwPolyFace primaryFace = faces[0];
                 IwTArray<IwPolyVertex> verts = new IwTArray<IwPolyVertex>();
-                primaryFace.GetPolyVerticesFaster(verts);
+                primaryFace.GetPolyVertices(verts);
 
                 foreach (IwPolyVertex vert in verts)
                 {
@@ -380,7 +380,7 @@ namespace Teltazo.SubCommands
                             if (!usedAvFacesHash.Contains(newFace))
                             {
                                 IwTArray<IwPolyVertex> newFaceVerts = new IwTArray<IwPolyVertex>();
-                                newFace.GetPolyVerticesFaster(newFaceVerts);
+                                newFace.GetPolyVertices(newFaceVerts);
                                 // A neighbour counts as constrained only if all of its vertices
                                 // are constrained, the same rule used for the first face.
                                 bool newFaceisFunct = true;
@@ -554,7 +554,7 @@ namespace Teltazo.SubCommands
                     for (int i = 1; i < tempArray.Size; i++)
                     {
                         IwVector3d pointTemp = nodeTransform.TransformPoint(tempArray[i].Point);
-                        IwGeometryUtilities.PlanePointDistance(focalPoint, aggregatedCross, pointTemp, ref dist);
+                        IwGeometryUtilities.PlanePointDistance(focalPoint, aggregatedCross, pointTemp, out dist);
                         if (dist > toleranceScaled)
                         {
                             return GetMirroredPoint(retPoint / cnt);

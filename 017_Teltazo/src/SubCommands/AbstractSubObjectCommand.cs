@@ -169,7 +169,7 @@ namespace Teltazo.SubCommands {
           this.EmbeddedSelectionCommand?.Dispose();
           this.NewGraphicalObjects?.Dispose();
           this.NewObjects?.Dispose();
-          this.CameraDuringCommandExecution = (core.IwCamera) null;
+          this.CameraDuringCommandExecution = (Teltazo.SolidsSharp.Brep.IwCamera) null;
         }
         base.Dispose(disposing);
       }

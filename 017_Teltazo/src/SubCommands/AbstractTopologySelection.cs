@@ -917,7 +917,7 @@ namespace Teltazo.SubCommands
                 double distance = 0.0;
                 for (int r = 1; r < selectedVertexIds.Size; ++r)
                 {
-                    IwGeometryUtilities.PlanePointDistance(firstVector, faceNormal, faceArray[r], ref distance);
+                    IwGeometryUtilities.PlanePointDistance(firstVector, faceNormal, faceArray[r], out distance);
                     if (distance > residueTolerance)
                     {
                         // An off-plane point leaves dimension at 3 and the axis at (1,1,1) but

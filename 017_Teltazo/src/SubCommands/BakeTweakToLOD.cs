@@ -54,7 +54,7 @@ public class BakeTweakToLOD : SubDCommand {
             }
 
             // Make a subvidion brep from the current mesh, this has ref geom and constraints .
-            ssbrep = SubDExec.CreateSubdivisionBrep(maxLevel: 5, createQuadGrid: true, makeBody: true);
+            ssbrep = SubDExec.CreateSubdivisionBrep(5, true, true);
         } finally {
             SubDExec.SymmetryType = symmetryType;
         }
@@ -77,7 +77,7 @@ public class BakeTweakToLOD : SubDCommand {
             }
 
             // Brep Constraints Overrides
-            attribute = face.FindAttribute(BrepConstraintFaceOverRideAttribute.BrepConstraintFaceOverRideAttributeId);
+            attribute = face.FindAttribute(BrepTangencyOverrideAttribute.BrepTangencyOverrideAttributeID);
             if (attribute != null) {
                 face.RemoveAttribute(attribute);
             }
@@ -91,7 +91,7 @@ public class BakeTweakToLOD : SubDCommand {
             }
 
             // Brep Overrides
-            attribute = edge.FindAttribute(BrepConstraintEdgeOverRideAttribute.BrepConstraintEdgeOverRideAttributeId);
+            attribute = edge.FindAttribute(BrepTangencyOverrideAttribute.BrepTangencyOverrideAttributeID);
             if (attribute != null) {
                 edge.RemoveAttribute(attribute);
             }
@@ -109,7 +109,7 @@ public class BakeTweakToLOD : SubDCommand {
             }
 
             // Brep Constraints Overrides
-            attribute = vertex.FindAttribute(BrepConstraintVertexOverRideAttribute.BrepConstraintVertexOverRideAttributeId);
+            attribute = vertex.FindAttribute(BrepTangencyOverrideAttribute.BrepTangencyOverrideAttributeID);
             if (attribute != null) {
                 vertex.RemoveAttribute(attribute);
             }
@@ -170,16 +170,14 @@ public class BakeTweakToLOD : SubDCommand {
         //*** Loop through levels
         for (int levelNumber = 1; levelNumber <= 5; levelNumber++) {
             // Subdivide once
-            IwSSBrep subdividedBrep = IwSSExec.SubdivideControlMesh(inputSSBrep: null,
-                                                                     subLevel: levelNumber,
-                                                   subdivisionSurfaceType: IwSubdivisionSurfaceType.PixarCatmulClark,
-                                                                       polyBrep: SubDExec.ControlMesh,
-                                                             symmetryDescription: symmetryDescription,
-                                                            addLoopJoinToTweakers: false,
-                                                                       faceSet1: null,
-                                                                       faceSet2: null,
-                                                                 inputTweakTable: tweakTable,
-                                                                   borderCrease: false
+            IwSSBrep subdividedBrep = IwSSExec.SubdivideControlMesh(level: levelNumber,
+                                                                   subdivisionType: IwSubdivisionSurfaceType.PixarCatmulClark,
+                                                                       pControlMesh: SubDExec.ControlMesh,
+                                                                                sym: symmetryDescription,
+                                                                     useLimitPoints: false,
+                                                                     aOptSplitFaces: null,
+                                                             aOptComputationalFaces: null,
+                                                                         tweakTable: tweakTable
                                                                  );
 
             // Compare the Ssbris, this could be the smart way to do this.
@@ -199,7 +197,7 @@ public class BakeTweakToLOD : SubDCommand {
 
                 // Tweaks added at one level feed into the next level's subdivision, since the same
                 // table is passed back in.
-                tweakTable.AddTweakInLocalCoordinates(subdividedNewSSVert.ControlMeshParent, subdividedNewSSVert.History, tweak);
+                tweakTable.AddTweakInLocalCoordinates(subdividedNewSSVert.ControlMeshParent, subdividedNewSSVert.m_history, tweak);
             }// end loop through SSVerts
 
             // cleanup subdivded ssbrep

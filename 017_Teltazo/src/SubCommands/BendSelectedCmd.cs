@@ -118,7 +118,7 @@ namespace Teltazo.SubCommands
             bool isArc = false;
             // Fits a circle through the points with the given start tangent and returns radius,
             // swept angle in degrees and whether a real arc exists.
-            IwGeometryUtilities.CircleArcFromPointsAndTangent(chosenPoints, ref outCircle, ref radius, ref arcDeg, ref isArc);
+            IwGeometryUtilities.CircleArcFromPointsAndTangent(chosenPoints, out outCircle, out radius, out arcDeg, out isArc);
 
             // Collinear points give no arc; a null arc makes execute do nothing.
             if (!isArc)
@@ -178,7 +178,7 @@ namespace Teltazo.SubCommands
                 {
                     IwVector3d temp = new IwVector3d();
                     angleDeg = arcDeg;
-                    BendDeform.m_arc.EvaluatePoint(angleDeg, ref temp);
+                    BendDeform.m_arc.EvaluatePoint(angleDeg, out temp);
                     BendDeform.m_arcPoint = temp;
 
                 }
@@ -187,7 +187,7 @@ namespace Teltazo.SubCommands
             IwVector3d arcPoint = new IwVector3d(), tanVect = new IwVector3d();
             // The tangent at the arc end, scaled to the original reference-line length, gives the
             // straight extension beyond the arc.
-            BendDeform.m_arc.Evaluate1st(BendDeform.m_arc.NaturalInterval.Max, true, ref arcPoint, ref tanVect);
+            BendDeform.m_arc.Evaluate1st(BendDeform.m_arc.NaturalInterval.Max, true, out arcPoint, out tanVect);
             tanVect.Unitize();
             tanVect = BendDeform.m_refLineVector.Length() * tanVect;
             BendDeform.m_extendedLineVector = tanVect;

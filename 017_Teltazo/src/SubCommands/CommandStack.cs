@@ -351,7 +351,7 @@ public class CommandStack : GraphNode {
           return;
         }
         if (this.LastCommand == null) {
-          IwTrace.TraceMessage("PushCommand: Last Command is NULL");
+          IwAssert.Message("PushCommand: Last Command is NULL");
         }
         // When the new command cannot merge into the tail, the tail absorbs its own mergeable
         // predecessors instead. The loop repeatedly folds the next-to-last command into it and
@@ -359,7 +359,7 @@ public class CommandStack : GraphNode {
         if (!command.CanMergeWithPreviousCommand(this.LastCommand)) {
           AbstractSubObjectCommand cmd = this.LastCommand;
           if (NextToLastCommand == null) {
-            IwTrace.TraceMessage("PushCommand: Next to Last Command is NULL");
+            IwAssert.Message("PushCommand: Next to Last Command is NULL");
           }
           while (this.NextToLastCommand != null && cmd.CanMergeWithPreviousCommand(this.NextToLastCommand)) {
             this.Commands.RemoveLast();

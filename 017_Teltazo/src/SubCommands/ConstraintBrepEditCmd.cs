@@ -278,7 +278,7 @@ namespace Teltazo.SubCommands
 									{
 										IwSurface surface2 = oldSurfaceIDToUpdateSurfaceMap[faceFound.UniqueId];
 										IwVector3d pntNew = new IwVector3d();
-										IwPlacementUpdater.GetRelativeDistancePointFromNewSurface(iwPolyVertex2.Point, surface, surface2, retainUV: false, ref pntNew);
+										IwPlacementUpdater.GetRelativeDistancePointFromNewSurface(iwPolyVertex2.Point, surface, surface2, false, out pntNew);
 										rbMultiSurfaceConstraint = true;
 										// Falloff scales the move by this vertex's weight, so the
 										// full offset move applies near the Brep and fades to
@@ -346,7 +346,7 @@ namespace Teltazo.SubCommands
 					// A vertex that already got an offset point above would make this Add throw on
 					// a duplicate key. The code relies on multi-surface vertices never taking the
 					// RetainOffset path.
-					dictionary[iwPolyVertex3].GetUpdatedPoint(oldSurfaceIDToUpdateSurfaceMap, iwPolyVertex3.Point, ref pntNew2);
+					dictionary[iwPolyVertex3].GetUpdatedPoint(oldSurfaceIDToUpdateSurfaceMap, iwPolyVertex3.Point, out pntNew2);
 					vertToNewPntMap.Add(iwPolyVertex3, pntNew2);
 					rbMultiSurfaceConstraint = true;
 				}
@@ -449,7 +449,7 @@ namespace Teltazo.SubCommands
 							dictionary3.Add(item3, item);
 							IwVector3d point = default;
 							IwVector3d derivative = default;
-							curveConstraint.Evaluate1st(item, true, ref point, ref derivative);
+							curveConstraint.Evaluate1st(item, true, out point, out derivative);
 							// The old parameter and tangent are kept so the later pass can choose
 							// between two candidate points on the new curve by tangent direction.
 							dictionary4.Add(item3, derivative);
@@ -460,7 +460,7 @@ namespace Teltazo.SubCommands
 						IwVector3d projectedPoint = default;
 						IwSurface surface2 = null;
 						IwVector2d uvOut = default;
-						if (brepConstraintAttribute.CanProjectPointToGetUV(item3.Point, null, ref projectedPoint, ref surface2, ref uvOut))
+						if (brepConstraintAttribute.CanProjectPointToGetUV(item3.Point, null, out projectedPoint, out surface2, out uvOut))
 						{
 							dictionary.Add(item3, uvOut);
 							IwFace iwFace = surface2.SurfaceOwner as IwFace;
@@ -615,11 +615,11 @@ namespace Teltazo.SubCommands
 						{
 							double param = dictionary3[item7];
 							IwVector3d derivative2 = default;
-							curveConstraint2.Evaluate1st(param, true, ref iwVector3d, ref derivative2);
+							curveConstraint2.Evaluate1st(param, true, out iwVector3d, out derivative2);
 							double t = curveConstraint2.ClosestPoint(item7.Point);
 							IwVector3d point2 = default;
 							IwVector3d derivative3 = default;
-							curveConstraint2.Evaluate1st(t, true, ref point2, ref derivative3);
+							curveConstraint2.Evaluate1st(t, true, out point2, out derivative3);
 							IwVector3d iwVector3d2 = dictionary4[item7];
 							// The point at the old parameter is replaced by the closest point when
 							// the closest point's tangent is nearer in angle to the old tangent.
@@ -636,7 +636,7 @@ namespace Teltazo.SubCommands
 							double t2 = curveConstraint2.ClosestPoint(item7.Point);
 							IwVector3d point3 = default;
 							IwVector3d derivative4 = default;
-							curveConstraint2.Evaluate1st(t2, true, ref point3, ref derivative4);
+							curveConstraint2.Evaluate1st(t2, true, out point3, out derivative4);
 							iwVector3d = point3;
 						}
 					}
@@ -645,7 +645,7 @@ namespace Teltazo.SubCommands
 						IwVector3d pntSrf = default;
 						IwSurface projectedSurface = null;
 						IwVector2d projectedUV = default;
-						if (brepConstraintAttribute5.CanProjectPointToGetUV(iwVector3d, null, ref pntSrf, ref projectedSurface, ref projectedUV))
+						if (brepConstraintAttribute5.CanProjectPointToGetUV(iwVector3d, null, out pntSrf, out projectedSurface, out projectedUV))
 						{
 							iwVector3d = pntSrf;
 						}

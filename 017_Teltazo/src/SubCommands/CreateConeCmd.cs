@@ -34,13 +34,13 @@ namespace Teltazo.SubCommands
         [DialogDefaultable]
         public Distance TopRadius
         {
-            get => GetValue<Distance>();
+            get => GetValue<Distance>("TopRadius");
             set
             {
                 // Every distance setter snaps and truncates the value in its own units before
                 // storing it, so dialog and persisted values stay on the same grid.
                 var val = new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits));
-                SetValue(val);
+                SetValue("TopRadius", val);
             }
         }
 
@@ -53,11 +53,11 @@ namespace Teltazo.SubCommands
         [DialogDefaultable]
         public Distance BottomRadius
         {
-            get => GetValue<Distance>();
+            get => GetValue<Distance>("BottomRadius");
             set
             {
                 var val = new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits));
-                SetValue(val);
+                SetValue("BottomRadius", val);
             }
         }
 
@@ -70,11 +70,11 @@ namespace Teltazo.SubCommands
         [DialogDefaultable]
         public Distance ZHeight
         {
-            get => GetValue<Distance>();
+            get => GetValue<Distance>("ZHeight");
             set
             {
                 var val = new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits));
-                SetValue(val);
+                SetValue("ZHeight", val);
             }
         }
 
@@ -87,8 +87,8 @@ namespace Teltazo.SubCommands
         [DialogDefaultable]
         public int NumSides
         {
-            get => GetValue<int>();
-            set => SetValue(value);
+            get => GetValue<int>("NumSides");
+            set => SetValue("NumSides", value);
         }
 
         [Param(
@@ -100,8 +100,8 @@ namespace Teltazo.SubCommands
         [DialogDefaultable]
         public int ConcentricSegments
         {
-            get => GetValue<int>();
-            set => SetValue(value);
+            get => GetValue<int>("ConcentricSegments");
+            set => SetValue("ConcentricSegments", value);
         }
 
         [Param(
@@ -113,8 +113,8 @@ namespace Teltazo.SubCommands
         [DialogDefaultable]
         public int ZSegments
         {
-            get => GetValue<int>();
-            set => SetValue(value);
+            get => GetValue<int>("ZSegments");
+            set => SetValue("ZSegments", value);
         }
 
         [AngleParam(
@@ -128,8 +128,8 @@ namespace Teltazo.SubCommands
         [DialogDefaultable]
         public Angle StartAngle
         {
-            get => GetValue<Angle>();
-            set => SetValue(value);
+            get => GetValue<Angle>("StartAngle");
+            set => SetValue("StartAngle", value);
         }
 
         [AngleParam(
@@ -143,8 +143,8 @@ namespace Teltazo.SubCommands
         [DialogDefaultable]
         public Angle EndAngle
         {
-            get => GetValue<Angle>();
-            set => SetValue(value);
+            get => GetValue<Angle>("EndAngle");
+            set => SetValue("EndAngle", value);
         }
 
         [Param(
@@ -153,8 +153,8 @@ namespace Teltazo.SubCommands
         [DialogDefaultable]
         public IwRelativePrimitivePosition RelativePosition
         {
-            get => GetValue<IwRelativePrimitivePosition>();
-            set => SetValue(value);
+            get => GetValue<IwRelativePrimitivePosition>("RelativePosition");
+            set => SetValue("RelativePosition", value);
         }
 
         [DistanceParam(
@@ -166,11 +166,11 @@ namespace Teltazo.SubCommands
         [DialogDefaultable]
         public Distance XPosition
         {
-            get => GetValue<Distance>();
+            get => GetValue<Distance>("XPosition");
             set
             {
                 var val = new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits));
-                SetValue(val);
+                SetValue("XPosition", val);
             }
         }
 
@@ -183,11 +183,11 @@ namespace Teltazo.SubCommands
         [DialogDefaultable]
         public Distance YPosition
         {
-            get => GetValue<Distance>();
+            get => GetValue<Distance>("YPosition");
             set
             {
                 var val = new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits));
-                SetValue(val);
+                SetValue("YPosition", val);
             }
         }
 
@@ -200,11 +200,11 @@ namespace Teltazo.SubCommands
         [DialogDefaultable]
         public Distance ZPosition
         {
-            get => GetValue<Distance>();
+            get => GetValue<Distance>("ZPosition");
             set
             {
                 var val = new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits));
-                SetValue(val);
+                SetValue("ZPosition", val);
             }
         }
 

@@ -200,7 +200,7 @@ namespace Teltazo.SubCommands
                         // The huge search distance means the closest point is accepted however far
                         // away it lies. Only a failed search leaves the vertex where it is and not
                         // constrained.
-                        if(SubDExec.ReferenceGeometry.ClosestPoint(v1.Point, 1.7976931348623158e+307, ref vDist, ref vOut, ref uIndex))
+                        if(SubDExec.ReferenceGeometry.ClosestPoint(v1.Point, 1.7976931348623158e+307, out vDist, out vOut, out uIndex))
                         {
                             v1.Point = vOut;
                             v1.IsConstrainedToReference = true;
@@ -208,7 +208,7 @@ namespace Teltazo.SubCommands
                     }
                     if (v2 != null)
                     {
-                        if (SubDExec.ReferenceGeometry.ClosestPoint(v2.Point, 1.7976931348623158e+307, ref vDist, ref vOut, ref uIndex))
+                        if (SubDExec.ReferenceGeometry.ClosestPoint(v2.Point, 1.7976931348623158e+307, out vDist, out vOut, out uIndex))
                         {
                             v2.Point = vOut;
                             v2.IsConstrainedToReference = true;
@@ -216,7 +216,7 @@ namespace Teltazo.SubCommands
                     }
                     if (v3 != null)
                     {
-                        if (SubDExec.ReferenceGeometry.ClosestPoint(v3.Point, 1.7976931348623158e+307, ref vDist, ref vOut, ref uIndex))
+                        if (SubDExec.ReferenceGeometry.ClosestPoint(v3.Point, 1.7976931348623158e+307, out vDist, out vOut, out uIndex))
                         {
                             v3.Point = vOut;
                             v3.IsConstrainedToReference = true;
@@ -224,7 +224,7 @@ namespace Teltazo.SubCommands
                     }
                     if (v4 != null)
                     {
-                        if (SubDExec.ReferenceGeometry.ClosestPoint(v4.Point, 1.7976931348623158e+307, ref vDist, ref vOut, ref uIndex))
+                        if (SubDExec.ReferenceGeometry.ClosestPoint(v4.Point, 1.7976931348623158e+307, out vDist, out vOut, out uIndex))
                         {
                             v4.Point = vOut;
                             v4.IsConstrainedToReference = true;

@@ -116,7 +116,7 @@ namespace Teltazo.SubCommands
                 double pDist = 0;
                 int uIndex = 0;
 
-                if (SubDExec.ReferenceGeometry.ClosestPoint(Point, 1.7976931348623158e+307, ref pDist, ref pnt, ref uIndex))
+                if (SubDExec.ReferenceGeometry.ClosestPoint(Point, 1.7976931348623158e+307, out pDist, out pnt, out uIndex))
                 {
                     m_createPolyVertexPMO.newVertex.Point = pnt;
                 }

@@ -224,7 +224,7 @@ namespace Teltazo.SubCommands
 
                     // Unlike SmoothFacesCmd, only the expanded group's vertices are fitted, with
                     // arguments false and 6.
-                    var createdSurface = vertexArray.CreateReferenceSurfaceFromVertices(false, 6);
+                    var createdSurface = IwPolyBrep.CreateReferenceSurfaceFromVertices(vertexArray, false, 6);
                     foreach (var vertex in vertexArray)
                     {
                         RingPoints.Add(vertex.Point);
@@ -297,7 +297,7 @@ namespace Teltazo.SubCommands
                     // Ring count plus one, so with one ring the surface is fitted to the selection
                     // and two rings of neighbours.
                     IwPolyBrep.GetAdjacentVertexRings(vertices, NumberOfRings + 1, createVertices);
-                    var createdSurface = createVertices.CreateReferenceSurfaceFromVertices(false, 6);
+                    var createdSurface = IwPolyBrep.CreateReferenceSurfaceFromVertices(createVertices, false, 6);
                     if (createdSurface is not null)
                     {
                         foreach (var vertex in createVertices)

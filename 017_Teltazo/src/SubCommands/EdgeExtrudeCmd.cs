@@ -21,8 +21,8 @@ public class EdgeExtrudeCmd : EdgeExtrudeOrChamfer
     [DialogDefaultable]
     [DistanceParam(DistanceUnits.Relative, Title = "Distance", Default = 0, Min = 0, Inc = 1)]
     public override Distance ExtrudeHeightDistance { 
-        get => GetValue<Distance>();
-        set => SetValue(value); 
+        get => GetValue<Distance>("ExtrudeHeightDistance");
+        set => SetValue("ExtrudeHeightDistance", value); 
     }
 
     public override string GetTypeName() => "Edge Extrude";

@@ -37,8 +37,8 @@ public class EdgeExtrudeOrChamfer : InteractiveSubDCommand
     [PercentParam(Title = "Relative Width", Default = 10, Min = 0.01, Max = 95, Inc = 1)]
     public Percent ExtrudeWidthParameter
     {
-        get => GetValue<Percent>();
-        set => SetValue(value);
+        get => GetValue<Percent>("ExtrudeWidthParameter");
+        set => SetValue("ExtrudeWidthParameter", value);
     }
 
     public EdgeExtrudeOrChamfer(SubDExecutive executive) : base(executive)

@@ -149,11 +149,11 @@ namespace Teltazo.SubCommands
                 edge0 = control_pairs[i];
                 IwPolyEdge edge1 = control_pairs[i + 1];
 
-                edge0.EvaluatePoint(totalLength, ref point0);
+                edge0.EvaluatePoint(totalLength, out point0);
                 // The second edge is evaluated at the complementary parameter. The two edges of a
                 // face run in opposite directions around it, so 0.3 on the first matches 0.7 on
                 // the second and the cut line stays across the face rather than diagonal.
-                edge1.EvaluatePoint(1.0 - totalLength, ref point1);
+                edge1.EvaluatePoint(1.0 - totalLength, out point1);
                 //
                 // extract polygonal coordinates  and store the corresponding geometry
                 //

@@ -88,12 +88,12 @@ public class EditCircleConstraintCommand: InteractiveSubDCommand
             {
                 // Vertices without parameters, or whose constraint attribute is missing or
                 // invalid, are left where they are.
-                if (v.FindAttribute((int) EdgeSubDStyle.Crease) is BrepConstraintAttribute constraintAttr && constraintAttr.IsValid())
+                if (v.FindAttribute(BrepConstraintAttribute.BrepConstraintAttributeID) is BrepConstraintAttribute constraintAttr && constraintAttr.IsValid(true))
                 {
                     IwVector3d newPoint = default;
                     // The curve is evaluated at the stored parameter and the movement is the
                     // offset from the current point, not the absolute position.
-                    constraintAttr.CurveConstraint.EvaluatePoint(vertexParameters[v], ref newPoint);
+                    constraintAttr.CurveConstraint.EvaluatePoint(vertexParameters[v], out newPoint);
                     // Movements are keyed by the vertex's first edge, so each vertex must have at
                     // least one edge to be moved.
                     vertexMovements.Add(v.FirstPolyEdge, newPoint - v.Point);

@@ -52,12 +52,12 @@ public abstract class EditSurfaceConstraintCmd : InteractiveSubDCommand
             {
                 // Surface-constrained vertices are looked up under the same attribute id as the
                 // edgewise constraint.
-                if (v.FindAttribute((int) EdgeSubDStyle.Crease) is BrepConstraintAttribute constraintAttr && constraintAttr.IsValid())
+                if (v.FindAttribute(BrepConstraintAttribute.BrepConstraintAttributeID) is BrepConstraintAttribute constraintAttr && constraintAttr.IsValid(true))
                 {
                     IwVector3d newPoint = default;
                     // The stored two-dimensional parameter is evaluated on the surface; the
                     // movement is its offset from the vertex's current point.
-                    constraintAttr.SurfaceConstraint.EvaluatePoint(vertexParameters[v], ref newPoint);
+                    constraintAttr.SurfaceConstraint.EvaluatePoint(vertexParameters[v], out newPoint);
                     // Keyed by the first edge of each vertex, which snapping expects; a vertex
                     // with no edge cannot be represented.
                     vertexMovements.Add(v.FirstPolyEdge, newPoint - v.Point);

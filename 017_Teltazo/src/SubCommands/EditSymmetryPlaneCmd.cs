@@ -127,7 +127,7 @@ namespace Teltazo.SubCommands
         {
             // Builds the same placement as ExecuteInternal, so changes to one must be matched in
             // the other.
-            IwAxis2Placement result = new IwAxis2Placement(isRightHanded: false);
+            IwAxis2Placement result = new IwAxis2Placement(false);
             // rotate the location if there is a ration
             if (XRotate.AngleInUnits != 0.0)
             {
@@ -154,7 +154,7 @@ namespace Teltazo.SubCommands
             m_originalPlane = SubDExec.SymmetryPlane;
             // set the plane for the mesh 
             // rotate the location it if there is a ration
-            IwAxis2Placement plane = new IwAxis2Placement(isRightHanded: false);
+            IwAxis2Placement plane = new IwAxis2Placement(false);
             // Rotations are applied about the world origin in X, then Y, then Z order, and only
             // then translated; changing the order gives a different plane. For example, X 90 then
             // Z 90 differs from Z 90 then X 90.

@@ -249,7 +249,7 @@ namespace Teltazo.SubCommands
                 var cornerVs = new IwTArray<IwPolyVertex>();
                 foreach (IwPolyVertex polyVertex in selectedVertices)
                 {
-                    if (polyVertex.IsSubDCorner(ref t))
+                    if (polyVertex.IsSubDCorner(out t))
                     {
                         cornerVs.Add(polyVertex);
                     }
@@ -357,7 +357,7 @@ namespace Teltazo.SubCommands
             SubDExec.SnapVerticesToReferenceOrSymmetryPlane(vertexMovements);
             SubDExec.ControlMesh.UpdateNormalInformation();
 
-            SubDExec.Invalidate();
+            SubDExec.Invalidate(ValidationTypes.All);
             SubDExec.ControlMesh.DeleteStandalonePolyVertices();
 
             return GeomOperationTypes.Topology | GeomOperationTypes.ControlAndSubD | GeomOperationTypes.Geometry | GeomOperationTypes.GraphicalChangeOnly;

@@ -310,7 +310,7 @@ public class FaceGridCmd : InteractiveSubDCommand
     protected void CreateNewBSplineCurveOnSurface(double tol, IwTArray<IwBSplineCurve> newCurves)
     {
         // The value assigned here is overwritten on the next line.
-        IwBSplineCurve temp = new IwBSplineCurve(3);
+        IwBSplineCurve temp = new IwBSplineCurve();
         // Only the last old curve is refined, so newCurves gains a single curve per execution.
         temp = CreateNewBSplineCurvesOnSurface(oldCurves.LastElement, tol);
 
@@ -364,7 +364,7 @@ public class FaceGridCmd : InteractiveSubDCommand
         {
             double val = parameters[i];
             IwVector3d eval = new IwVector3d();
-            curve.EvaluatePoint(val, ref eval);
+            curve.EvaluatePoint(val, out eval);
             // Create a new transient point object if val is not close to an existing point. Otherwise
             // reuse existing objects.
             IwTransientPoint temp;
@@ -412,11 +412,11 @@ public class FaceGridCmd : InteractiveSubDCommand
         IwTArray<double> parameters = new IwTArray<double>();
         IwVector3d low = new IwVector3d();
 
-        bspline.EvaluatePoint(0.0, ref low);
+        bspline.EvaluatePoint(0.0, out low);
         // Created second point for the line that is created in case the bounding values are the same.
         IwVector3d high = new IwVector3d();
 
-        bspline.EvaluatePoint(1.0, ref high);
+        bspline.EvaluatePoint(1.0, out high);
 
         pts.Add(low);
         pts.Add(high);
@@ -437,7 +437,7 @@ public class FaceGridCmd : InteractiveSubDCommand
             intervalList.RemoveLast();
             double average = (current.Min + current.Max) / 2.0;
             IwVector3d eval = new IwVector3d();
-            bspline.EvaluatePoint(average, ref eval);
+            bspline.EvaluatePoint(average, out eval);
             // Get projection to the surface
             double t = 0.0;
             IwVector3d closestPoint = new IwVector3d();
@@ -446,7 +446,7 @@ public class FaceGridCmd : InteractiveSubDCommand
 
             // The midpoint is replaced by its closest point on the reference geometry. The search
             // distance is close to double.MaxValue, so no distance limit is applied.
-            SubDExec.ReferenceGeometry.ClosestPoint(eval, 1.7976931348623158e+307, ref t, ref closestPoint, ref type, null, null);
+            SubDExec.ReferenceGeometry.ClosestPoint(eval, 1.7976931348623158e+307, out t, out closestPoint, out type, null, null);
             // pts and parameters must stay the same length and stay ordered by parameter, because
             // the approximating curve takes the points in that order.
             ModifiedInsertionSort(closestPoint, average, ref pts, ref parameters);
@@ -466,7 +466,7 @@ public class FaceGridCmd : InteractiveSubDCommand
                 }
             }
         }
-        IwBSplineCurve temp = new IwBSplineCurve(3);
+        IwBSplineCurve temp = new IwBSplineCurve();
         // The refined points are fitted with a degree 3 chord-parameterised curve. This curve
         // replaces the original for intersection and segmentation.
         IwBSplineCurve.CreateApproximatingCurve(pts.Size, IwCurveParameterizationType.ChordLength, 3,
@@ -474,7 +474,7 @@ public class FaceGridCmd : InteractiveSubDCommand
                                                 null,
                                                 null,
                                                 null,
-                                                ref temp, false);
+                                                out temp, false);
         return temp;
 
     }

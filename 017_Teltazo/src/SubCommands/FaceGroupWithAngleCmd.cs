@@ -107,8 +107,8 @@ namespace Teltazo.SubCommands
         [Param(Title = "Angle", Default = 0), DialogDefaultable]
         public int Angle
         {
-            get => GetValue<int>();
-            set => SetValue(value);
+            get => GetValue<int>("Angle");
+            set => SetValue("Angle", value);
         }
 
         public static string GetCommandName()
@@ -218,7 +218,7 @@ namespace Teltazo.SubCommands
                  potentialFaces.ReSet();
                 IwPolyFace selFace = selectedFaces.LastElement;
                 selectedFaces.RemoveLast();
-                selFace.GetAdjacentPolyFaces(keepWithinCoincinSegs: false, maxCreaseAngle: 0, retFaces: potentialFaces);
+                selFace.GetAdjacentPolyFaces(false, 0, potentialFaces);
                 foreach (IwPolyFace newFace in potentialFaces)
                 {
                     // Each neighbour is compared with the group's fixed normal, not with the face

@@ -112,7 +112,7 @@ namespace Teltazo.SubCommands
 
             var arbitraryY = new IwVector3d();
             var arbitraryX = new IwVector3d();
-            assumedStartDirection.MakeUnitOrthoVectors(null, ref assumedStartDirection, ref arbitraryY, ref arbitraryX);
+            assumedStartDirection.MakeUnitOrthoVectors(null, out assumedStartDirection, out arbitraryY, out arbitraryX);
             // The origin is the bounding-box center, which also sets the dimension outputs.
             return new IwAxis2Placement(GetSelectionCenter(nodeTransform, out dimension, out dimensionVector),
                 arbitraryY, arbitraryX);

@@ -143,7 +143,7 @@ namespace Teltazo.SubCommands
             bool hasReferenceSurface = false;
             foreach (IwPolyFace polyFace in facesToThicken)
             {
-                if (polyFace.FindAttribute((int)IwSolidsSharpSetupHandler.IwCustomAttributeType.BelongsToMeshConstraint) is BrepConstraintAttribute)
+                if (polyFace.FindAttribute(BrepConstraintAttribute.BrepConstraintAttributeID) is BrepConstraintAttribute)
                 {
                     hasReferenceSurface = true;
                 }
@@ -177,7 +177,7 @@ namespace Teltazo.SubCommands
             {
                 IwVector3d point = kvp.Key.StartPoint + kvp.Value;
                 double dist = kvp.Value.Length();
-                polyBrep.ClosestPoint(point, dist * 1.5, ref closestDistance, ref closestPt);
+                polyBrep.ClosestPoint(point, dist * 1.5, out closestDistance, out closestPt);
             }
 
             // When no edge produced a move, the command reports Noop and the mesh is left

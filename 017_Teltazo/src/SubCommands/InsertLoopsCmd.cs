@@ -230,8 +230,8 @@ public class InsertLoopsCmd : InteractiveSubDCommand
         SetupTweakUndo(selectedStartEdges);
 
         IwTArray<IwPolyFace> faces = new IwTArray<IwPolyFace>();
-        IwTArray<IwPoint3d> startPoints = new IwTArray<IwPoint3d>();
-        IwTArray<IwPoint3d> endPoints = new IwTArray<IwPoint3d>();
+        IwTArray<IwVector3d> startPoints = new IwTArray<IwVector3d>();
+        IwTArray<IwVector3d> endPoints = new IwTArray<IwVector3d>();
         IwTArray<int> numSegments = new IwTArray<int>();
         IwTArray<IwPolyEdge> anchorsToYouArray = new IwTArray<IwPolyEdge>();
         IwVector3d currentVector = new IwVector3d(0, 0, 0);
@@ -429,10 +429,10 @@ public class InsertLoopsCmd : InteractiveSubDCommand
                             CheckParameterBoundaries(initialSecondValues, tempIndex);
 
 
-                            IwPoint3d temp1 = new IwPoint3d();
-                            IwPoint3d temp2 = new IwPoint3d();
-                            sampleEdgeStart.EvaluatePoint(initialFirstValues[tempIndex], ref temp1);
-                            sampleEdgeEnd!.EvaluatePoint(initialSecondValues[tempIndex], ref temp2);
+                            IwVector3d temp1 = new IwVector3d();
+                            IwVector3d temp2 = new IwVector3d();
+                            sampleEdgeStart.EvaluatePoint(initialFirstValues[tempIndex], out temp1);
+                            sampleEdgeEnd!.EvaluatePoint(initialSecondValues[tempIndex], out temp2);
 
                             startPoints.Add(temp1);
                             endPoints.Add(temp2);

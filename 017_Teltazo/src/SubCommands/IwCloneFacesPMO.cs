@@ -171,7 +171,7 @@ namespace Teltazo.SubCommands
                             // clone boundaries wired.
                             if ( edge.IsLamina() )
                             {
-                                polyBrep.CreateWireEdgeOnLamina( edge, ref dummy );
+                                polyBrep.CreateWireEdgeOnLamina( edge, out dummy );
                             }
                         }
                     }

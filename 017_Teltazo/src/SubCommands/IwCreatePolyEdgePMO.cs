@@ -141,11 +141,11 @@ public class IwCreatePolyEdgePMO : IwPolyModelingOperation
                     IwVector3d  faceNormal = default;
                     // The point is projected onto the face plane so the new vertex lies in the
                     // face, not off it.
-                    startFace.GetNormal(true, false, ref faceNormal);
+                    startFace.GetNormal(true, false, out faceNormal);
                     IwVector3d  ptOnFace = startFace.GetPoint();
                     IwVector3d  ptOnFacePlane = default;
                     IwGeometryUtilities.PointProjectToPlane(
-                        m_startPoint, ptOnFace, faceNormal, ref ptOnFacePlane);
+                        m_startPoint, ptOnFace, faceNormal, out ptOnFacePlane);
                     MakeSingleVertexLoopInFace(startFace, ptOnFacePlane, out startVertex);
                 }
             }
@@ -176,11 +176,11 @@ public class IwCreatePolyEdgePMO : IwPolyModelingOperation
                 else
                 {
                     IwVector3d  faceNormal = default;
-                    endFace.GetNormal(true, false, ref faceNormal);
+                    endFace.GetNormal(true, false, out faceNormal);
                     IwVector3d  ptOnFace = endFace.GetPoint();
                     IwVector3d  ptOnFacePlane = default;
                     IwGeometryUtilities.PointProjectToPlane(
-                        m_endPoint, ptOnFace, faceNormal, ref ptOnFacePlane);
+                        m_endPoint, ptOnFace, faceNormal, out ptOnFacePlane);
                     MakeSingleVertexLoopInFace(endFace, ptOnFacePlane, out endVertex);
                 }
             }
@@ -262,8 +262,8 @@ public class IwCreatePolyEdgePMO : IwPolyModelingOperation
         IwPolyFace preExistingFace = null;
         // An existing edge means nothing new is needed. A shared face without an edge means that
         // face is split.
-        startVertex.FindPolyEdgeOrFaceBetween(endVertex, ref preExistingEdge,
-            ref preExistingFace, true);
+        startVertex.FindPolyEdgeOrFaceBetween(endVertex, out preExistingEdge,
+            out preExistingFace, true);
 
         if (preExistingEdge is null && preExistingFace is not null)
         {
@@ -435,7 +435,7 @@ public class IwCreatePolyEdgePMO : IwPolyModelingOperation
                 }
                 double dist = 0;
                 // Only vertices within maxDist of the cut plane are candidates.
-                IwGeometryUtilities.PlanePointDistance(v, rightExpandingPlaneNormal, vertex.Point, ref dist);
+                IwGeometryUtilities.PlanePointDistance(v, rightExpandingPlaneNormal, vertex.Point, out dist);
                 if (dist < maxDist)
                 {
                     double candidateDist;
@@ -475,7 +475,7 @@ public class IwCreatePolyEdgePMO : IwPolyModelingOperation
                 }
                 double trans = 0;
                 bool isPointInPlane = false;
-                IwGeometryUtilities.LinePlaneIntersect(p1, p2, v, rightExpandingPlaneNormal, ref trans, ref isPointInPlane);
+                IwGeometryUtilities.LinePlaneIntersect(p1, p2, v, rightExpandingPlaneNormal, out trans, out isPointInPlane);
                 // Intersections too close to either end of the edge
                 // would give poor topology.
                 if (trans < toleratedClearance || trans > 1 - toleratedClearance)
@@ -521,7 +521,7 @@ public class IwCreatePolyEdgePMO : IwPolyModelingOperation
         IwPolyFace candidateFace = null;
         // After snapping, the two vertices must share an edge or a face, since the candidate came
         // from one of their common faces.
-        currentVertex.FindPolyEdgeOrFaceBetween(snappedOnAsVertex, ref candidateEdge, ref candidateFace, true);
+        currentVertex.FindPolyEdgeOrFaceBetween(snappedOnAsVertex, out candidateEdge, out candidateFace, true);
         if (candidateEdge is null && candidateFace is null)
         {
             IwAssert.Fails();

@@ -74,7 +74,7 @@ public class IwCreatePolyFacePMO : IwPolyModelingOperation
         {
             // An existing edge between the gap vertices is reused before a new wire edge is made,
             // so no duplicate edge is created.
-            e.EndVertex.FindPolyEdgeBetween(i.StartVertex, ref f);
+            e.EndVertex.FindPolyEdgeBetween(i.StartVertex, out f);
             if (f is null)
             {
                 MakeWireEdgeBetweenTwoVertices(
@@ -84,7 +84,7 @@ public class IwCreatePolyFacePMO : IwPolyModelingOperation
         if (e.StartVertex != i.EndVertex)
         {
             // This is the closing gap, from i's end back to e's start, which completes the loop.
-            i.EndVertex.FindPolyEdgeBetween(e.StartVertex, ref v);
+            i.EndVertex.FindPolyEdgeBetween(e.StartVertex, out v);
             if (v is null)
             {
                 MakeWireEdgeBetweenTwoVertices(

@@ -46,7 +46,7 @@ namespace Teltazo.SubCommands
                 // Curves are copied so the stored input is not consumed by the sweep.
                 foreach (IwCurve curveOriginal in curves)
                 {
-                    curveOriginal.Copy(ref curve);
+                    curveOriginal.Copy(out curve);
                     iwCurves.Add(curve);
                 }
                 // Only an exact zero angle takes the straight sweep; any other value, however

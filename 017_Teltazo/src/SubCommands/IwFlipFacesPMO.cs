@@ -13,7 +13,7 @@ namespace Teltazo.SubCommands
         #region Protected Properties
         // Not used by SWs
         [NonSerialized]
-        protected IwAxis2Placement m_symmetryPlane = null;
+        protected IwAxis2Placement m_symmetryPlane = default;
 
         [NonSerialized]
         protected IwTArray<IwPolyFace> m_facesToFlip = null;

@@ -128,7 +128,7 @@ namespace Teltazo.SubCommands
                 newPnt /= 2;
                 vertex1.Point = newPnt;
                 vertex2.Point = newPnt;
-                polyBrep.GlueVertices(vertex1, vertex2);
+                polyBrep.GlueVertices(vertex1, vertex2, null, null);
             }
 
             for (int i = 0; i < m_EdgeList2.Size; i++)

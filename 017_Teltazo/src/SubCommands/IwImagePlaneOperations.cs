@@ -115,7 +115,7 @@ public abstract class IwImagePlaneOperation: IDisposable
     IwExtent2d uvdomain = plane.NaturalUVDomain;
     IwVector2d uv = new IwVector2d();
     foreach (IwVertex vertex in vertices) {
-      plane.ProjectPointToUVDomain(vertex.Point, ref uv);
+      plane.ProjectPointToUVDomain(vertex.Point, out uv);
       uvdomain.AddPoint2d(uv);
     }
     plane.AdjustSTEPUVDomain(uvdomain);
@@ -131,11 +131,11 @@ public abstract class IwImagePlaneOperation: IDisposable
       // ordered to match the primary edgeuse orientation.
       if (edgeuse.Orientation == IwOrientationType.Forward) {
         IwBSplineCurve.CreateLineSegment(3, edgeuse.Vertexuse.Vertex.Point, edgeuse.Mate.Vertexuse.Vertex.Point,
-          ref forwardCurve);
+          out forwardCurve);
         edge.Replace3DCurve(forwardCurve);
       } else {
         IwBSplineCurve.CreateLineSegment(3, edgeuse.Mate.Vertexuse.Vertex.Point, edgeuse.Vertexuse.Vertex.Point,
-          ref reverseCurve);
+          out reverseCurve);
         edge.Replace3DCurve(reverseCurve);
       }
     }
@@ -208,7 +208,7 @@ public class IwMoveFaceIPO : IwImagePlaneOperation {
     // A scale component of 1 means no change. Each world-axis factor is applied to whichever plane
     // axis is mostly aligned with that world axis.
     if (this.m_scale.x != 1.0 || this.m_scale.y != 1.0 || this.m_scale.z != 1) {
-      surf.GetCanonical(ref placement, ref uvdomain, ref scale);
+      surf.GetCanonical(out placement, out uvdomain, out scale);
       IwVector3d xaxis = placement.XAxis;
       IwVector3d yaxis = placement.YAxis;
       if (this.m_scale.x != 1.0) {
@@ -234,7 +234,7 @@ public class IwMoveFaceIPO : IwImagePlaneOperation {
       }
       surf.SetCanonical(placement, uvdomain, scale);
     }
-    surf.Transform(this.m_movement);
+    surf.Transform(this.m_movement, null);
     this.UpdateImagePlane(brep);
     return IwModelerErrorCodes.Success;
   }
@@ -253,7 +253,7 @@ public class IwMoveFaceIPO : IwImagePlaneOperation {
     IwVector2d scale = default;
     if (originalPlane != null) {
       // Only the canonical form is restored, which also reverts the movement applied by Transform.
-      originalPlane.GetCanonical(ref placement, ref uvdomain, ref scale);
+      originalPlane.GetCanonical(out placement, out uvdomain, out scale);
       surf.SetCanonical(placement, uvdomain, scale);
     }
     this.UpdateImagePlane(brep); // Added this line to get topolgoy updates done in topology window, may have created new problems

@@ -52,7 +52,7 @@ namespace Teltazo.SubCommands
             {
                 // The copy is passed by ref and added each pass, so the array holds one entry per
                 // input curve.
-                curveOriginal.Copy(ref curveCopy);
+                curveOriginal.Copy(out curveCopy);
                 iwCurves.Add(curveCopy);
             }
             // Every curve gets degree 1, one entry per curve, so the degree array and curve array

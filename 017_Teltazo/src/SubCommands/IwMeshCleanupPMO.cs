@@ -52,8 +52,8 @@ namespace Teltazo.SubCommands
         IwSurface surface = null;
         // A null surface is passed, so the cleaner has no surface to work against.
         var meshCleaner = new IwQuadMeshTopoCleaner(clone, surface, null);
-        // A warning is raised if any vertex becomes non-manifold during cleanup.
-        meshCleaner.CleanupMesh(issueWarningIfAnyPolyVertexBecomesNonManifold: true);
+        // The cleaned mesh is smoothed afterwards.
+        meshCleaner.CleanupMesh(true);
       }
       return IwModelerErrorCodes.Success;
     }

@@ -227,7 +227,7 @@ namespace Teltazo.SubCommands
             }
             catch (IwException)
             {
-                return IwModelerErrorCodesError;
+                return IwModelerErrorCodes.UnknownError;
             }
         }
 
@@ -239,7 +239,7 @@ namespace Teltazo.SubCommands
         {
             if (UndoDisabled)
             {
-                return IwModelerNoError;
+                return IwModelerErrorCodes.Success;
             }
 
             if (BrepInStream != null)
@@ -263,7 +263,7 @@ namespace Teltazo.SubCommands
                 BrepInStream = null;
             }
 
-            return IwModelerNoError;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -278,7 +278,7 @@ namespace Teltazo.SubCommands
             if (BrepInStream == null)
             {
                 IwAssert.Fails();
-                return IwModelerErrorCodesError;
+                return IwModelerErrorCodes.UnknownError;
             }
             BrepInStream.Position = 0;
 
@@ -290,12 +290,12 @@ namespace Teltazo.SubCommands
             }
             else
             {
-                IwDatabaseIO dbIO = new(new StreamReader(BrepInStream));
+                IwDatabaseIO dbIO = new(IwIOType.ReadFromDatabase, BrepInStream);
                 brep = IwBrep.ReadFromDB(dbIO);
             }
             BrepInStream.Dispose();
             BrepInStream = null;
-            return IwModelerNoError;
+            return IwModelerErrorCodes.Success;
         }
 
         /// <summary>
@@ -305,7 +305,7 @@ namespace Teltazo.SubCommands
         public virtual IwModelerErrorCodes Undo(out IwBrep? brep)
         {
             brep = null;
-            return IwModelerNoError;
+            return IwModelerErrorCodes.Success;
         }
     };
 

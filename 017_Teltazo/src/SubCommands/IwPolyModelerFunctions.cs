@@ -821,7 +821,7 @@ public class IwPolyModelerFunctions
         {
             IwVector3d evaluatedVertices = new IwVector3d();
             IwSolution solverStart = new IwSolution();
-            vbCurve.LocalPointSolve(vbCurve.NaturalInterval, IwSolverOperationType.Minimize, curvaturePoint, null, null, null, edgeParameter, out bool openSolverPointWithDistanceConstraint, out solverStart);
+            vbCurve.LocalPointSolve(vbCurve.NaturalInterval, IwSolverOperationType.Minimize, curvaturePoint, null, null, null, edgeParameter, out bool openSolverPointWithDistanceConstraint, ref solverStart);
 
             if (openSolverPointWithDistanceConstraint)
             {
@@ -3248,7 +3248,7 @@ public class IwPolyModelerFunctions
                                     IwPolyEdge? endEdge = null;
                                     if (endVertex != null)
                                     {
-                                        endVertex.FindPolyEdgeBetween(matchEnd.StartVertex, out endEdge, false);
+                                        endVertex.FindPolyEdgeBetween(matchEnd.StartVertex, out endEdge);
                                     }
                                     // When no edge already closes the last side, the missing
                                     // side's direction must also be within tolerance of 90 degrees
@@ -3339,7 +3339,7 @@ public class IwPolyModelerFunctions
                                     IwPolyEdge? beforeEdge = null;
                                     if (startVertex != null)
                                     {
-                                        startVertex.FindPolyEdgeBetween(matchEnd.EndVertex, out beforeEdge, false);
+                                        startVertex.FindPolyEdgeBetween(matchEnd.EndVertex, out beforeEdge);
                                     }
                                     if (beforeEdge is null)
                                     {

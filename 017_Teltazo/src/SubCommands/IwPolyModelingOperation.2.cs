@@ -536,7 +536,7 @@ namespace Teltazo.SubCommands
                         vertex.GetPolyFaces(adjacentFaces);
                         foreach (IwPolyFace adjacentFace in adjacentFaces)
                         {
-                            adjacentFace.Notify(IwNotifyOperation.VertexMoved, null, null);
+                            adjacentFace.Notify(IwNotifyOperation.ModificationNotification, null, null);
                         }
                     }
                 }
@@ -682,7 +682,7 @@ namespace Teltazo.SubCommands
                     IwPolyEdge polyEdge = polyBrep.IDMappersGetPolyEdge(RemoveWiresFromLaminasUndo[ii].Key);
                     if (polyEdge != null && polyEdge.IsLamina())
                     {
-                        polyBrep.CreateWireEdgeOnLaminaWithID(polyEdge, RemoveWiresFromLaminasUndo[ii].Value, ref wireEdge);
+                        polyBrep.CreateWireEdgeOnLaminaWithID(polyEdge, RemoveWiresFromLaminasUndo[ii].Value, out wireEdge);
                     }
                 }
 

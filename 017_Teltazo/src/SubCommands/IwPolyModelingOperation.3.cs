@@ -23,7 +23,7 @@ public abstract partial class IwPolyModelingOperation : IwUndoableOperation
             {
                 if (edge.IsLamina() && (edge.Radial == null))
                 {
-                    polyBrep.CreateWireEdgeOnLamina(edge, ref wireEdge);
+                    polyBrep.CreateWireEdgeOnLamina(edge, out wireEdge);
                     if ((wireEdge != null) && !UndoDisabled)
                     {
                         NewWireEdgeHalfsUndoGet().Add(wireEdge.UniqueId);
@@ -540,7 +540,7 @@ public abstract partial class IwPolyModelingOperation : IwUndoableOperation
                 if ((weight1 <= 0.01) && (weight2 < 0.01))
                 {
                     IwBSplineCurve? tempcurve = null;
-                    IwBSplineCurve.CreateLineSegment(3, tempip1, tempip2, ref tempcurve);
+                    IwBSplineCurve.CreateLineSegment(3, tempip1, tempip2, out tempcurve);
                 }
                 else
                 {
@@ -551,8 +551,8 @@ public abstract partial class IwPolyModelingOperation : IwUndoableOperation
                 // create middle verts
                 controlPoints.ReSet();
                 IwVector3d curveStart = default, curveEnd = default, tempn1 = default, tempn2 = default, te1 = default, te2 = default;
-                controlPointsCurve.Evaluate1stNormalized(0.0, true, ref curveStart, ref te1);
-                controlPointsCurve.Evaluate1stNormalized(1.0, true, ref curveEnd, ref te2);
+                controlPointsCurve.Evaluate1stNormalized(0.0, true, out curveStart, out te1);
+                controlPointsCurve.Evaluate1stNormalized(1.0, true, out curveEnd, out te2);
 
                 // Parameters are j/numSegments. For numSegments = 3 these are 1/3 and 2/3, and the
                 // ends 0 and 1 are never used because they are the existing row vertices.
@@ -560,7 +560,7 @@ public abstract partial class IwPolyModelingOperation : IwUndoableOperation
                 {
                     double edgeProportion = 1.0 * j / (numSegments * 1.0);
 
-                    controlPointsCurve.Evaluate1stNormalized(edgeProportion, true, ref tempn1, ref tempn2);
+                    controlPointsCurve.Evaluate1stNormalized(edgeProportion, true, out tempn1, out tempn2);
                     IwVector3d axis1 = te1 * tempn2;
                     axis1.Unitize();
                     IwVector3d axis2 = tempn2 * te2;

@@ -376,7 +376,7 @@ namespace Teltazo.SubCommands
 			return IwModelerErrorCodes.Success;
 		}
 
-		public IwModelerErrorCodes MoveVertices(Dictionary<IwPolyEdge, IwVector3d> vertexMovements, IwTArray<IwPolyFace>? optFacesToMove, bool constrainedMove = false)
+		public IwModelerErrorCodes MoveVertices(Dictionary<IwPolyEdge, IwVector3d> vertexMovements, IwTArray<IwPolyFace>? optFacesToMove = null, bool constrainedMove = false)
 		{
 			IwTArray<IwPolyFace> polyFaces = new();
 			HashSet<IwPolyVertex> movedVertexSet = new();
@@ -463,7 +463,7 @@ namespace Teltazo.SubCommands
 						startVertex.GetPolyFaces(polyFaces);
 						foreach (IwPolyFace polyFaceInList in polyFaces)
 						{
-							polyFaceInList.Notify(IwNotifyOperation.NOTIFY_OP_UPDATE);
+							polyFaceInList.Notify(IwNotifyOperation.ModificationNotification, null, null);
 						}
 					}
 				}

@@ -122,7 +122,7 @@ namespace Teltazo.SubCommands
             }
 
             // makefacefromwireedges
-            polyBrep.MakePolyFaceFromWireEdges(wireEdges, region, outerShell, ref newFace);
+            polyBrep.MakePolyFaceFromWireEdges(wireEdges, region, outerShell, out newFace);
 
             // Only the face id is recorded, so undo can find and remove the face later even after
             // object references change.
@@ -199,7 +199,7 @@ namespace Teltazo.SubCommands
         public IwModelerErrorCodes MakeVertexSplitEdge(Teltazo.SolidsSharp.Polygon.IwPolyBrep polyBrep, Teltazo.SolidsSharp.Polygon.IwPolyEdge edgeToCut, double cutParameter, out Teltazo.SolidsSharp.Polygon.IwPolyEdge newEdge, out Teltazo.SolidsSharp.Polygon.IwPolyVertex newVertex, bool useCurvature = false)
         {
             IwVector3d pointOnEdge = default;
-            edgeToCut.EvaluatePoint(cutParameter, ref pointOnEdge);
+            edgeToCut.EvaluatePoint(cutParameter, out pointOnEdge);
 
             // With curvature on, the split point moves off the straight edge onto the computed
             // curve, so the new vertex may leave the line of the original edge.
@@ -513,7 +513,7 @@ namespace Teltazo.SubCommands
 
                 // edge and facebetween are passed by ref and never reset, so a value from a
                 // previous pair can carry over when this call finds nothing.
-                startVertex.FindPolyEdgeOrFaceBetween(endVertex, ref edge, ref facebetween, false);
+                startVertex.FindPolyEdgeOrFaceBetween(endVertex, out edge, out facebetween, false);
 
                 if (facebetween != null && facesAffected.DoesContainElement(facebetween))
                 {

@@ -99,7 +99,7 @@ namespace Teltazo.SubCommands
             {
                 // Undo is recorded before the ID mappers are regenerated, so the stream describes
                 // the faces as they were moved.
-                base.DeleteFacesUndoStreamsAddBrep(iwPolyBrep);
+                this.DeleteFacesUndoStreamsAddBrep(iwPolyBrep);
             }
             extractedBrep = iwPolyBrep;
             extractedBrep.IDMappersRegenerate();
@@ -127,7 +127,7 @@ namespace Teltazo.SubCommands
             {
                 if (item.Radial == null)
                 {
-                    polyBrep.CreateWireEdgeOnLamina(item, ref edgeNew);
+                    polyBrep.CreateWireEdgeOnLamina(item, out edgeNew);
                 }
             }
             return IwModelerErrorCodes.Success;
@@ -178,7 +178,7 @@ namespace Teltazo.SubCommands
                 {
                     if (item3.Radial == null)
                     {
-                        polyBrep.CreateWireEdgeOnLamina(item3, ref edgeNew);
+                        polyBrep.CreateWireEdgeOnLamina(item3, out edgeNew);
                     }
                 }
             }
@@ -255,7 +255,7 @@ namespace Teltazo.SubCommands
                 {
                     if (item2.Radial == null)
                     {
-                        polyBrep.CreateWireEdgeOnLamina(item2, ref edgeNew);
+                        polyBrep.CreateWireEdgeOnLamina(item2, out edgeNew);
                     }
                 }
             }
@@ -294,7 +294,7 @@ namespace Teltazo.SubCommands
                 {
                     if (item.Radial == null)
                     {
-                        item.PolyBrep.CreateWireEdgeOnLamina(item, ref edgeNew);
+                        item.PolyBrep.CreateWireEdgeOnLamina(item, out edgeNew);
                     }
                 }
             }
@@ -335,7 +335,7 @@ namespace Teltazo.SubCommands
                         {
                             // Undo records (edge, radial) pairs by UniqueId, so the pair can be
                             // rejoined later.
-                            base.MakeLaminaEdgesUndoGet().Add(new KeyValuePair<int, int>(iwPolyEdge.UniqueId, adjacentEdges[i].UniqueId));
+                            this.MakeLaminaEdgesUndoGet().Add(new KeyValuePair<int, int>(iwPolyEdge.UniqueId, adjacentEdges[i].UniqueId));
                         }
                     }
                     else
@@ -343,10 +343,10 @@ namespace Teltazo.SubCommands
                         IwAssert.Fails();
                     }
 
-                    iwPolyEdge.MakeLamina(leaveWireEdgesOnLaminas, ref edgeNew2);
+                    iwPolyEdge.MakeLamina(leaveWireEdgesOnLaminas, out edgeNew2);
                     if (edgeNew2 != null && !base.UndoDisabled)
                     {
-                        base.NewWireEdgeHalfsUndoGet().Add(edgeNew2.UniqueId);
+                        this.NewWireEdgeHalfsUndoGet().Add(edgeNew2.UniqueId);
                     }
                 }
             }
@@ -412,7 +412,7 @@ namespace Teltazo.SubCommands
                             newToOldVertexMap.Add(item3, startVertex);
                             if (!base.UndoDisabled)
                             {
-                                base.SplitVerticesUndoGet().Add(new KeyValuePair<int, int>(item3.UniqueId, startVertex.UniqueId));
+                                this.SplitVerticesUndoGet().Add(new KeyValuePair<int, int>(item3.UniqueId, startVertex.UniqueId));
                             }
                         }
                     }
@@ -449,7 +449,7 @@ namespace Teltazo.SubCommands
                             }
                             if (!base.UndoDisabled)
                             {
-                                base.SplitVerticesUndoGet().Add(new KeyValuePair<int, int>(item4.UniqueId, endVertex.UniqueId));
+                                this.SplitVerticesUndoGet().Add(new KeyValuePair<int, int>(item4.UniqueId, endVertex.UniqueId));
                             }
                         }
                     }
@@ -467,7 +467,7 @@ namespace Teltazo.SubCommands
             polyBrep.MakePolyFaceFromLaminaAndWireEdges(shell, edgeLoop, out IwPolyFace polyFaceNew);
             if (!base.UndoDisabled && polyFaceNew != null)
             {
-                base.MakeFacesUndoGet().Add(polyFaceNew.UniqueId);
+                this.MakeFacesUndoGet().Add(polyFaceNew.UniqueId);
             }
             return IwModelerErrorCodes.Success;
         }
@@ -501,7 +501,7 @@ namespace Teltazo.SubCommands
             polyBrep.MakePolyFaceFromLaminaAndWireEdges(shell, edgeLoop, out IwPolyFace polyFaceNew);
             if (!base.UndoDisabled && polyFaceNew != null)
             {
-                base.MakeFacesUndoFirstGet().Add(polyFaceNew.UniqueId);
+                this.MakeFacesUndoFirstGet().Add(polyFaceNew.UniqueId);
             }
             return IwModelerErrorCodes.Success;
         }
@@ -573,10 +573,10 @@ namespace Teltazo.SubCommands
                 }
                 // The quad runs old start, old end, new end, new start. This ties the side of the
                 // cut to the original side.
-                polyBrep.CreateQuadPolyFromVertices(iwPolyEdge.PolyFace.PolyShell, value, value2, endVertex, startVertex, ref newWireEdge, ref folderWireEdge, ref face1Edge, ref face2Edge);
+                polyBrep.CreateQuadPolyFromVertices(iwPolyEdge.PolyFace.PolyShell, value, value2, endVertex, startVertex, out newWireEdge, out folderWireEdge, out face1Edge, out face2Edge);
                 if (newWireEdge != null && newWireEdge.PolyFace != null)
                 {
-                    base.MakeFacesUndoGet().Add(newWireEdge.PolyFace.UniqueId);
+                    this.MakeFacesUndoGet().Add(newWireEdge.PolyFace.UniqueId);
                 }
                 if (face1Edge != null && iwPolyEdge != null)
                 {

@@ -32,12 +32,12 @@ namespace Teltazo.SubCommands
                 foreach (var edge in starting)
                 {
                     // don't have to deal with lamina or non-manifolds for corners since they cannot happen
-                    if (edge.IsSubDCrease(ref sharpness))
+                    if (edge.IsSubDCrease(out sharpness))
                     {
                         // The name says ccw but the value is the clockwise neighbour; its start
                         // point anchors the first cut.
                         var ccw = edge.CWPolyEdge;
-                        if (ccw != null && !ccw.IsSubDCrease(ref sharpness))
+                        if (ccw != null && !ccw.IsSubDCrease(out sharpness))
                         {
                             var cw = edge.Radial;
                             if (cw != null)
@@ -45,7 +45,7 @@ namespace Teltazo.SubCommands
                                 // Reached through the radial twin, so it lies on the other side of
                                 // the crease from ccw; its end point anchors the second cut.
                                 var cw2 = cw.CCWPolyEdge;
-                                if (cw2 != null && !cw2.IsSubDCrease(ref sharpness))
+                                if (cw2 != null && !cw2.IsSubDCrease(out sharpness))
                                 {
                                     // found good starting edge, now add to it
                                     var size = (cw2.Length() + ccw.Length()) / 2;
@@ -99,7 +99,7 @@ namespace Teltazo.SubCommands
                 vertex.GetStartingPolyEdges(starting);
                 foreach (var edge in starting)
                 {
-                    if (!edge.IsSubDCrease(ref sharpness))
+                    if (!edge.IsSubDCrease(out sharpness))
                     {
                         newStartingEdges.Add(edge);
                     }
@@ -169,7 +169,7 @@ namespace Teltazo.SubCommands
                 // Set after the first computation, so later sections repeat the first section's
                 // movements.
                 movementDescription.UsePreviousMovements = true;
-                extrudeDistance = (extrudeDistance + movementDescription.PreviousFirstMovement).CleanUpNoise();
+                extrudeDistance = IwMath.CleanUpNoise(extrudeDistance + movementDescription.PreviousFirstMovement);
 
                 // Checked after UsePreviousMovements and extrudeDistance are updated, so an error
                 // still leaves extrudeDistance holding this round.
@@ -248,7 +248,7 @@ namespace Teltazo.SubCommands
                     vertexMap.Add(vertexStart, newStartVertex);
                     // Crease data is copied to only the first new vertex made from a creased
                     // original, and the originals are kept for stripping later.
-                    if (vertexStart.IsSubDCrease(ref sharp))
+                    if (vertexStart.IsSubDCrease(out sharp))
                     {
                         if (!mixedVertices.Contains(vertexStart))
                         {
@@ -263,7 +263,7 @@ namespace Teltazo.SubCommands
                     var endPoint = vertexEnd.Point + extensionDirections[vertexEnd];
                     polyBrep.MakeStandalonePolyVertex(endPoint, polyBrep.Tolerance, out newEndVertex);
                     vertexMap.Add(vertexEnd, newEndVertex);
-                    if (vertexEnd.IsSubDCrease(ref sharp))
+                    if (vertexEnd.IsSubDCrease(out sharp))
                     {
                         if (!mixedVertices.Contains(vertexEnd))
                         {
@@ -301,7 +301,7 @@ namespace Teltazo.SubCommands
                 }
 
                 // construct incident face and connect up edges
-                polyBrep.CreateQuadPolyFromVertices(edge.PolyFace.PolyShell, newStartVertex, newEndVertex, vertexEnd, vertexStart, ref buildEdgeBottom, ref buildEdgeLeft, ref buildEdgeTop, ref buildEdgeRight);
+                polyBrep.CreateQuadPolyFromVertices(edge.PolyFace.PolyShell, newStartVertex, newEndVertex, vertexEnd, vertexStart, out buildEdgeBottom, out buildEdgeLeft, out buildEdgeTop, out buildEdgeRight);
                 // A null bottom edge means no quad was created, so this edge adds no face, wires
                 // or glue edges.
                 if (buildEdgeBottom != null)
@@ -325,17 +325,17 @@ namespace Teltazo.SubCommands
                     }
                     // The single newWireEdgeHalf variable is reused by all three calls, so each id
                     // must be stored before the next call replaces it.
-                    polyBrep.CreateWireEdgeOnLamina(buildEdgeBottom, ref newWireEdgeHalf);
+                    polyBrep.CreateWireEdgeOnLamina(buildEdgeBottom, out newWireEdgeHalf);
                     if (!UndoDisabled)
                     {
                         NewWireEdgeHalfsUndoGet().Add(newWireEdgeHalf.UniqueId);
                     }
-                    polyBrep.CreateWireEdgeOnLamina(buildEdgeRight, ref newWireEdgeHalf);
+                    polyBrep.CreateWireEdgeOnLamina(buildEdgeRight, out newWireEdgeHalf);
                     if (!UndoDisabled)
                     {
                         NewWireEdgeHalfsUndoGet().Add(newWireEdgeHalf.UniqueId);
                     }
-                    polyBrep.CreateWireEdgeOnLamina(buildEdgeLeft, ref newWireEdgeHalf);
+                    polyBrep.CreateWireEdgeOnLamina(buildEdgeLeft, out newWireEdgeHalf);
                     if (!UndoDisabled)
                     {
                         NewWireEdgeHalfsUndoGet().Add(newWireEdgeHalf.UniqueId);

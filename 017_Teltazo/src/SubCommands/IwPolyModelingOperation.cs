@@ -427,7 +427,7 @@ public abstract partial class IwPolyModelingOperation : IwUndoableOperation
         destination.GetPolyVertices(polyVertexArray);
         foreach (var poly in polyVertexArray)
             if (cornerIds.Contains(poly.UniqueId))
-                ((IwAObject)poly).IsSubDCorner = true;
+                ((IwListNode)poly).IsSubDCorner = true;
     }
 
     public virtual IwModelerErrorCodes UndoVertexMovement(IwPolyBrep polyBrep)

@@ -74,12 +74,12 @@ namespace Teltazo.SubCommands
 
                 IwTArray<IwPolyFace> faceToDel = polyBrep.GetPolyFaces();
                 // The batch notifications group the per-face deletions into a single update.
-                polyBrep.Notify(IwNotifyOperation.BeginBatchUpdate, null, null);
+                polyBrep.Notify(IwNotifyOperation.PreEditNotification, null, null);
                 foreach (var face in faceToDel)
                 {
                     polyBrep.DeletePolyFace(face, false, true, true);
                 }
-                polyBrep.Notify(IwNotifyOperation.EndBatchUpdate, null, null);
+                polyBrep.Notify(IwNotifyOperation.PostEditNotification, null, null);
 
                 IwTArray<IwPolyFace> allFaces = new IwTArray<IwPolyFace>();
                 complexBrep.GetPolyFaces(allFaces);

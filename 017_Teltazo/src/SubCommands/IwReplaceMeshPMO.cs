@@ -62,7 +62,7 @@ namespace Teltazo.SubCommands
       int nDeleteEdges;
       // The copied faces are sewn at ten times the model tolerance, the same as the subdivision
       // steps.
-      var result = polyBrep.Sew(polyBrep.Tolerance * 10, true, true, true,
+      polyBrep.Sew(polyBrep.Tolerance * 10, true, true, true,
         out nDeleteFaces, out nDeleteEdges);
 
 

@@ -87,10 +87,10 @@ namespace Teltazo.SubCommands
            
             // The sweep always starts at 0 and covers the span. The rotation below then moves it
             // to the start angle, so with start 30 and end 90 a 60-degree sweep is turned by 30.
-            primCreation.CreateRotationalSweep(curves, revolvePoint, revolveAxis, 0, totalRevolveAngle, IwPCurveFittingMethod.IW_PFM_CUBIC_APPROX,capEnds);
+            primCreation.CreateRotationalSweep(curves, revolvePoint, revolveAxis, totalRevolveAngle, 1, capEnds);
             IwAxis2Placement transformation = new IwAxis2Placement(false);
             transformation.RotateAboutAxisAtPointDegrees(startRevolveAngle, revolvePoint, revolveAxis);
-            brep.Transform(transformation);
+            brep.Transform(transformation, null);
             
             return IwModelerErrorCodes.Success;
         }

@@ -122,7 +122,7 @@ namespace Teltazo.SubCommands
                 if (description.SubObjectUniqueID > 0 && description.ObjectGuid != Guid.Empty)
                 {
                     //first find the actual edge when dealing with visible edges
-                    Teltazo.SolidsSharp.Core.GlobalCore.UICallback.ImportEdgeIntoSketch(description.ObjectGuid, description.SubObjectUniqueID, true, true, ref edge);
+                    Teltazo.SolidsSharp.Core.GlobalCore.UICallback.ImportEdgeIntoSketch(description.ObjectGuid, description.SubObjectUniqueID, true, true, out edge);
                 }
 
                 //if the edge comes from a reference object then the edge SubObjectGuid is set using JGxReferenceListManager::buildAttributeId(jgxSketchedEdgeId);
@@ -183,7 +183,7 @@ namespace Teltazo.SubCommands
                 // midway along the trimmed edge.
                 Teltazo.SolidsSharp.Core.IwExtent1d interval = edge.TrimInterval;
                 double t0 = interval.Evaluate(0.5);
-                edge.Curve.EvaluatePoint(t0, ref point);
+                edge.Curve.EvaluatePoint(t0, out point);
 
                 sketchVertex = new Teltazo.SolidsSharp.Sketch.IwSketchVertex(sketch, description.Point);
                 // Only a point at the exact midpoint gets a coincident constraint at parameter

@@ -205,7 +205,7 @@ namespace Teltazo.SubCommands
                     double angle = 0;
                     // Crease edges sharper than 99 degrees mark corners. Their end vertices keep
                     // the reference constraint.
-                    if (pEdge.IsSubDCrease(ref angle) && angle > 99)
+                    if (pEdge.IsSubDCrease(out angle) && angle > 99)
                     {
                         pCornersAroundEdges.Add(pEdge.StartVertex);
                         pCornersAroundEdges.Add(pEdge.EndVertex);

@@ -138,7 +138,7 @@ public class IwSubDFilletUntangler
     private bool IntersectSideEdgeVsSideEdge()
     {
         // The root box covers every side edge, so this query returns the whole set.
-        var bbox = m_sideEdgesTree.TopNode.m_boundingBox;
+        var bbox = m_sideEdgesTree.TopNode.m_sBBox;
 
         bool intersected = false;
         var filters = new IwTArray<IwPolyEdge>();
@@ -260,7 +260,7 @@ public class IwSubDFilletUntangler
         IwTArray<IwVector3d> intersectionPoints = new IwTArray<IwVector3d>();
         foreach (IwBoxedNode<IwPolyEdge> floatingEdgeNode in m_floatingEdgesTree.GetObjectList())
         {
-            var floatingEdge = floatingEdgeNode.m_object;
+            var floatingEdge = floatingEdgeNode.m_pObject;
             // Two steps around the face of the opposite half-edge, this is the guide edge that the
             // gap is measured along.
             var guideEdge = floatingEdge.Radial.CCWPolyEdge.CCWPolyEdge;

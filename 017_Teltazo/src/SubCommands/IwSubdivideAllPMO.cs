@@ -71,7 +71,7 @@ namespace Teltazo.SubCommands
       IwPolyBrep dummyMirror;
       // Passing null face lists subdivides every face, and the mirror mesh this returns is used
       // here only to be disposed.
-      var newSSBrep = IwSSExec.SubdivideControlMeshRemoveMirrors(null,
+      var newSSBrep = IwSSExec.SubdivideControlMeshRemoveMirrors(
         SubdivisionLevel, m_subdivisionSurfaceType, polyBrep, m_sym, false, out dummyMirror, null, null, m_tweakTable);
 
       var vertexMap = new Dictionary<IwSSVertex, IwPolyVertex>();
@@ -91,13 +91,13 @@ namespace Teltazo.SubCommands
 
       // Attributes are copied by unique ID while the old faces still exist; after the deletes
       // below there is nothing left to copy from.
-      polyBrep.CopyAttributesUsingIDs(newPolyBrep, SubdivisionLevel);
+      ExtensionMethodsForSubDModeling.CopyAttributesUsingIDs(polyBrep, newPolyBrep, SubdivisionLevel);
 
       var facesToDelete = polyBrep.GetPolyFaces();
 
       // The delete loop is wrapped in Before and After notifications so listeners see one bulk
       // change instead of one per face.
-      polyBrep.Notify(IwNotifyOperation.BeforeDeleteSubScene, null, null);
+      polyBrep.Notify(IwNotifyOperation.PreEditNotification, null, null);
 
       foreach (var polyFace in facesToDelete)
       {
@@ -105,7 +105,7 @@ namespace Teltazo.SubCommands
         // collection being walked.
         polyBrep.DeletePolyFace(polyFace, false, true, true);
       }
-      polyBrep.Notify(IwNotifyOperation.AfterDeleteSubScene, null, null);
+      polyBrep.Notify(IwNotifyOperation.PostEditNotification, null, null);
       var listOfNewFaces = new IwTArray<IwPolyFace>();
       newPolyBrep.GetPolyFaces(listOfNewFaces);
 
@@ -119,7 +119,7 @@ namespace Teltazo.SubCommands
       int nDeleteEdges;
       // A tolerance ten times the mesh tolerance joins the copied faces back into one shell; the
       // result and counts are not checked.
-      var result = polyBrep.Sew(polyBrep.Tolerance * 10, true, true, true,
+      polyBrep.Sew(polyBrep.Tolerance * 10, true, true, true,
         out nDeleteFaces, out nDeleteEdges);
 
       try

@@ -72,7 +72,7 @@ namespace Teltazo.SubCommands
         IwPolyBrep dummyMirror;
 
         // Level 1 subdivides only m_facesToSubdivide, one level deep.
-        var newSSBrep = IwSSExec.SubdivideControlMeshRemoveMirrors(null, 
+        var newSSBrep = IwSSExec.SubdivideControlMeshRemoveMirrors(
           1, m_subdivisionSurfaceType, polyBrep, m_sym, false, out dummyMirror, m_facesToSubdivide, newFaceList);
 
         var vertexMap = new Dictionary<IwSSVertex, IwPolyVertex>();
@@ -139,7 +139,7 @@ namespace Teltazo.SubCommands
         int nDeleteFaces;
         int nDeleteEdges;
         // Sewing at ten times the tolerance stitches the subdivided patch to the faces around it.
-        var result = polyBrep.Sew(polyBrep.Tolerance * 10, true, true, true,
+        polyBrep.Sew(polyBrep.Tolerance * 10, true, true, true,
           out nDeleteFaces, out nDeleteEdges);
 
         try

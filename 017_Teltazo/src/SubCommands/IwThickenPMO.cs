@@ -68,7 +68,7 @@ namespace Teltazo.SubCommands
                 // strength of 100 gives a hard edge along the shell rim.
                 EdgeSubDAttr attr = new();
                 attr.CreaseStrength = 100;
-                attr.Style = (EdgeSubDStyle)IwEdgeSubDStyle.eSurface;
+                attr.Style = EdgeSubDStyle.Crease;
 
                 IwTArray<IwPolyEdge> filletableEdges = new IwTArray<IwPolyEdge>();
 
@@ -123,8 +123,8 @@ namespace Teltazo.SubCommands
                     HashSet<IwPolyVertex> existingVerts = new HashSet<IwPolyVertex>();
                     foreach (var toThickenFace in facesInThisMesh)
                     {
-                        BrepConstraintAttribute origConstraint = toThickenFace.FindAttribute(IwBrepAttrib.eBrepConstraint) as BrepConstraintAttribute;
-                        BrepTangencyOverrideAttribute origTangency = toThickenFace.FindAttribute(IwBrepAttrib.eBrepTangencyOverride) as BrepTangencyOverrideAttribute;
+                        BrepConstraintAttribute origConstraint = toThickenFace.FindAttribute(BrepConstraintAttribute.BrepConstraintAttributeID) as BrepConstraintAttribute;
+                        BrepTangencyOverrideAttribute origTangency = toThickenFace.FindAttribute(BrepTangencyOverrideAttribute.BrepTangencyOverrideAttributeID) as BrepTangencyOverrideAttribute;
                         if (origConstraint != null)
                         {
                             BrepTangencyOverrideAttribute tangencyOverrideAttrib = null;
@@ -155,16 +155,16 @@ namespace Teltazo.SubCommands
                             toThickenFace.GetPolyEdges(edges);
                             foreach (var edge in edges)
                             {
-                                BrepConstraintAttribute oldConstraint = edge.FindAttribute(IwBrepAttrib.eBrepConstraint) as BrepConstraintAttribute;
-                                BrepTangencyOverrideAttribute oldTangency = edge.FindAttribute(IwBrepAttrib.eBrepTangencyOverride) as BrepTangencyOverrideAttribute;
+                                BrepConstraintAttribute oldConstraint = edge.FindAttribute(BrepConstraintAttribute.BrepConstraintAttributeID) as BrepConstraintAttribute;
+                                BrepTangencyOverrideAttribute oldTangency = edge.FindAttribute(BrepTangencyOverrideAttribute.BrepTangencyOverrideAttributeID) as BrepTangencyOverrideAttribute;
                                 if (oldTangency != null) { edge.RemoveAttribute(oldTangency); }
                                 if (oldConstraint != null) { edge.RemoveAttribute(oldConstraint); }
                                 edge.AddAttribute(constraint);
                                 if (tangencyOverrideAttrib != null) { edge.AddAttribute(tangencyOverrideAttrib); }
                                 if (edge.Radial != null)
                                 {
-                                    BrepConstraintAttribute radOldConstraint = edge.Radial.FindAttribute(IwBrepAttrib.eBrepConstraint) as BrepConstraintAttribute;
-                                    BrepTangencyOverrideAttribute radOldTangency = edge.Radial.FindAttribute(IwBrepAttrib.eBrepTangencyOverride) as BrepTangencyOverrideAttribute;
+                                    BrepConstraintAttribute radOldConstraint = edge.Radial.FindAttribute(BrepConstraintAttribute.BrepConstraintAttributeID) as BrepConstraintAttribute;
+                                    BrepTangencyOverrideAttribute radOldTangency = edge.Radial.FindAttribute(BrepTangencyOverrideAttribute.BrepTangencyOverrideAttributeID) as BrepTangencyOverrideAttribute;
 
                                     if (radOldTangency != null) { edge.Radial.RemoveAttribute(radOldTangency); }
                                     if (radOldConstraint != null) { edge.Radial.RemoveAttribute(radOldConstraint); }
@@ -173,22 +173,22 @@ namespace Teltazo.SubCommands
                                     if (tangencyOverrideAttrib != null) { edge.Radial.AddAttribute(tangencyOverrideAttrib); }
                                 }
 
-                                var startVertConstr = edge.StartVertex.FindAttribute(IwBrepAttrib.eBrepConstraint) as BrepConstraintAttribute;
+                                var startVertConstr = edge.StartVertex.FindAttribute(BrepConstraintAttribute.BrepConstraintAttributeID) as BrepConstraintAttribute;
 
                                 if (startVertConstr != null) { edge.StartVertex.RemoveAttribute(startVertConstr); }
 
                                 edge.StartVertex.AddAttribute(constraint);
                                 
-                                var startVertTangency = edge.StartVertex.FindAttribute(IwBrepAttrib.eBrepTangencyOverride) as BrepTangencyOverrideAttribute;
+                                var startVertTangency = edge.StartVertex.FindAttribute(BrepTangencyOverrideAttribute.BrepTangencyOverrideAttributeID) as BrepTangencyOverrideAttribute;
                                 
                                 if (startVertTangency != null) { edge.StartVertex.RemoveAttribute(startVertTangency); }
                                 if (tangencyOverrideAttrib != null) { edge.StartVertex.AddAttribute(tangencyOverrideAttrib); }
                                 
-                                var endVertConstraint = edge.EndVertex.FindAttribute(IwBrepAttrib.eBrepConstraint) as BrepConstraintAttribute;
+                                var endVertConstraint = edge.EndVertex.FindAttribute(BrepConstraintAttribute.BrepConstraintAttributeID) as BrepConstraintAttribute;
                                 if (endVertConstraint != null) 
                                 { edge.EndVertex.RemoveAttribute(endVertConstraint); }
                                 edge.EndVertex.AddAttribute(constraint);
-                                BrepTangencyOverrideAttribute endVertTangency = edge.EndVertex.FindAttribute(IwBrepAttrib.eBrepTangencyOverride) as BrepTangencyOverrideAttribute;
+                                BrepTangencyOverrideAttribute endVertTangency = edge.EndVertex.FindAttribute(BrepTangencyOverrideAttribute.BrepTangencyOverrideAttributeID) as BrepTangencyOverrideAttribute;
                                 if (endVertTangency != null) { edge.EndVertex.RemoveAttribute(endVertTangency); }
                                 if (tangencyOverrideAttrib != null) { edge.EndVertex.AddAttribute(tangencyOverrideAttrib); }
                             }
@@ -331,7 +331,7 @@ namespace Teltazo.SubCommands
                         // A vertex crease is moved onto the edges that run between the old and new
                         // vertex. The vertex strength is then zeroed so the crease is not applied
                         // twice.
-                        if (oldVertex.IsSubDCrease(ref startVertCreaseVal))
+                        if (oldVertex.IsSubDCrease(out startVertCreaseVal))
                         {
                             oldVertex.GetSubDAttribute().CreaseStrength = 0;
                             // FindPolyEdgesBetween fills the reused array with the current pair's
@@ -339,7 +339,7 @@ namespace Teltazo.SubCommands
                             newVertex.FindPolyEdgesBetween(oldVertex, modifiedEdgesArray);
                             EdgeSubDAttr attr1 = new();
                             attr1.CreaseStrength = startVertCreaseVal;
-                            attr1.Style = (EdgeSubDStyle)IwEdgeSubDStyle.eSurface;
+                            attr1.Style = EdgeSubDStyle.Crease;
                             foreach (var creaseEdge in modifiedEdgesArray)
                             {
                                 creaseEdge.AddSubDAttribute(attr1);
@@ -348,13 +348,13 @@ namespace Teltazo.SubCommands
                         // endVertCreaseVal starts from the old vertex's value. It is only used
                         // when the new vertex reports a crease of its own.
                         double endVertCreaseVal = startVertCreaseVal;
-                        if (newVertex.IsSubDCrease(ref endVertCreaseVal))
+                        if (newVertex.IsSubDCrease(out endVertCreaseVal))
                         {
                             newVertex.GetSubDAttribute().CreaseStrength = 0;
                             newVertex.FindPolyEdgesBetween(oldVertex, modifiedEdgesArray);
                             EdgeSubDAttr attr1 = new();
                             attr1.CreaseStrength = endVertCreaseVal;
-                            attr1.Style = (EdgeSubDStyle)IwEdgeSubDStyle.eSurface;
+                            attr1.Style = EdgeSubDStyle.Crease;
                             foreach (var creaseEdge in modifiedEdgesArray)
                             {
                                 creaseEdge.AddSubDAttribute(attr1);
@@ -454,11 +454,11 @@ namespace Teltazo.SubCommands
                 {
                     if (!edge.IsDisposed && edge.ListOwner != null)
                     {
-                        BrepConstraintAttribute constraint = edge.FindAttribute(IwBrepAttrib.eBrepConstraint) as BrepConstraintAttribute;
+                        BrepConstraintAttribute constraint = edge.FindAttribute(BrepConstraintAttribute.BrepConstraintAttributeID) as BrepConstraintAttribute;
 
                         if (constraint != null)
                         {
-                            BrepTangencyOverrideAttribute oldTangency = edge.FindAttribute(IwBrepAttrib.eBrepTangencyOverride) as BrepTangencyOverrideAttribute;
+                            BrepTangencyOverrideAttribute oldTangency = edge.FindAttribute(BrepTangencyOverrideAttribute.BrepTangencyOverrideAttributeID) as BrepTangencyOverrideAttribute;
                             // Every constrained seam edge gets a Fixed tangency override. When
                             // none exists, one is built from the edge constraint's offset,
                             // strength and angle.
@@ -485,20 +485,20 @@ namespace Teltazo.SubCommands
                             IwPolyEdge radialEdge = edge.Radial;
                             if (radialEdge != null)
                             {
-                                oldTangency = radialEdge.FindAttribute(IwBrepAttrib.eBrepTangencyOverride) as BrepTangencyOverrideAttribute;
+                                oldTangency = radialEdge.FindAttribute(BrepTangencyOverrideAttribute.BrepTangencyOverrideAttributeID) as BrepTangencyOverrideAttribute;
                                 if (oldTangency != null)
                                 {
                                     radialEdge.RemoveAttribute(oldTangency);
                                 }
                                 radialEdge.AddAttribute(tangencyOverrideAttrib);
                             }
-                            oldTangency = edge.StartVertex.FindAttribute(IwBrepAttrib.eBrepTangencyOverride) as BrepTangencyOverrideAttribute;
+                            oldTangency = edge.StartVertex.FindAttribute(BrepTangencyOverrideAttribute.BrepTangencyOverrideAttributeID) as BrepTangencyOverrideAttribute;
                             if (oldTangency != null)
                             {
                                 edge.StartVertex.RemoveAttribute(oldTangency);
                             }
                             edge.StartVertex.AddAttribute(tangencyOverrideAttrib);
-                            oldTangency = edge.EndVertex.FindAttribute(IwBrepAttrib.eBrepTangencyOverride) as BrepTangencyOverrideAttribute;
+                            oldTangency = edge.EndVertex.FindAttribute(BrepTangencyOverrideAttribute.BrepTangencyOverrideAttributeID) as BrepTangencyOverrideAttribute;
                             if (oldTangency != null)
                             {
                                 edge.EndVertex.RemoveAttribute(oldTangency);

@@ -166,7 +166,7 @@ namespace Teltazo.SubCommands
           try
           {
             bool intersectDidSucceed = IwGeometryUtilities.IntersectThreePlanes(pVoHalfSpace.m_planeOrigin, pVoHalfSpace.m_planeNormal,
-              pBisectSpace.m_planeOrigin, pBisectSpace.m_planeNormal, guessPoint, normalA, ref commonPoint);
+              pBisectSpace.m_planeOrigin, pBisectSpace.m_planeNormal, guessPoint, normalA, out commonPoint);
 
             // Parallel planes will not intersect
             if (!intersectDidSucceed)
@@ -184,7 +184,7 @@ namespace Teltazo.SubCommands
           int intersect = 0;
           // Intersect this new VoHalfSpace's hyper-plane with the Cell to form 
           // two points along the axis defined by normalA
-          m_cellBox.IntersectLine(commonPoint, normalA, ref intersect, ref near, ref far);
+          m_cellBox.IntersectLine(commonPoint, normalA, out intersect, out near, out far);
           if (intersect != 0)
           {
             // Pretty tough to have near==far in this situation, but just in case...

@@ -209,7 +209,7 @@ namespace Teltazo.SubCommands
 
             IwVector3d xVector = default;
             IwVector3d yVector = default;
-            vTotalNormal.MakeUnitOrthoVectors(null, ref vTotalNormal, ref xVector, ref yVector);
+            vTotalNormal.MakeUnitOrthoVectors(null, out vTotalNormal, out xVector, out yVector);
             return new IwAxis2Placement(GetSelectionCenter(nodeTransform, out dimension, out dimensionVector), xVector, yVector);
         }
 

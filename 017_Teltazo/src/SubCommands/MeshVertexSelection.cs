@@ -110,14 +110,14 @@ namespace Teltazo.SubCommands
                         zAxis.Set(1, 0, 0);
                         zAxis = v * zAxis * v;
                     }
-                    zAxis.MakeUnitOrthoVectors(v, ref zAxis, ref xAxis, ref yAxis);
+                    zAxis.MakeUnitOrthoVectors(v, out zAxis, out xAxis, out yAxis);
                 }
             }
 
             // Used when there are not two vertices or the two coincide.
             if (!bTangentVectorFoundInLoop)
             {
-                zAxis.MakeUnitOrthoVectors(null, ref zAxis, ref xAxis, ref yAxis);
+                zAxis.MakeUnitOrthoVectors(null, out zAxis, out xAxis, out yAxis);
             }
 
             IwVector3d origin = GetSelectionCenter(nodeTransform, out dimension, out dimensionVector);

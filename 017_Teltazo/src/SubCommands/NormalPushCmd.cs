@@ -196,7 +196,7 @@ namespace Teltazo.SubCommands
             {
                 IwVector3d coordTest = edgemove.Key.StartPoint + edgemove.Value;
                 double limit = edgemove.Value.Length();
-                oldMesh.ClosestPoint(coordTest, limit * 1.5, ref closestDistance, ref closestPoint);
+                oldMesh.ClosestPoint(coordTest, limit * 1.5, out closestDistance, out closestPoint);
             }
 
             // No movement vectors means nothing can be thickened; return before any mesh edit so

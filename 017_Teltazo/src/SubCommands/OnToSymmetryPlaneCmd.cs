@@ -56,7 +56,7 @@ namespace Teltazo.SubCommands
 				{
 					polyVertex.IsOnSymmetryZPlane = true;
 					m_undoUniqueIDs.Add(polyVertex.UniqueId);
-					IwGeometryUtilities.PointProjectToPlane(polyVertex.Point, SubDExec.SymmetryPlane.Origin, SubDExec.SymmetryPlane.ZAxis, ref projectedPoint);
+					IwGeometryUtilities.PointProjectToPlane(polyVertex.Point, SubDExec.SymmetryPlane.Origin, SubDExec.SymmetryPlane.ZAxis, out projectedPoint);
 					// The move is keyed by the vertex's first edge, so each vertex gets exactly
 					// one vector: the offset from its point to its projection on the plane.
 					edgeMovementVectors.Add(polyVertex.FirstPolyEdge, projectedPoint - polyVertex.Point);

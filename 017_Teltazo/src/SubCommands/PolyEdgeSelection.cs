@@ -263,7 +263,7 @@ namespace Teltazo.SubCommands
             {
                 zAcum.Set(0, 0, 1);
             }
-            zAcum.MakeUnitOrthoVectors(yAcum, ref zAcum, ref x, ref yAcum);
+            zAcum.MakeUnitOrthoVectors(yAcum, out zAcum, out x, out yAcum);
 
             return new IwAxis2Placement(GetSelectionCenter(nodeTransform, out dimension, out dimensionVector), x, yAcum);
 

@@ -148,11 +148,11 @@ namespace Teltazo.SubCommands
             // the orientation about unitZ is left to MakeUnitOrthoVectors.
             if (flowDirection.LengthSquared() > 0)
             {
-                unitZ.MakeUnitOrthoVectors(flowDirection, ref unitZ, ref xVec, ref yVec);
+                unitZ.MakeUnitOrthoVectors(flowDirection, out unitZ, out xVec, out yVec);
             }
             else
             {
-                unitZ.MakeUnitOrthoVectors(null, ref unitZ, ref xVec, ref yVec);
+                unitZ.MakeUnitOrthoVectors(null, out unitZ, out xVec, out yVec);
             }
 
             // The out parameters set above are overwritten here by the values GetSelectionCenter

@@ -226,12 +226,12 @@ namespace Teltazo.SubCommands
                     zAcum.Set(1, 0, 0);
                     zAcum = yAcum * zAcum * yAcum;
                 }
-                zAcum.MakeUnitOrthoVectors(yAcum, ref zAcum, ref xVector, ref yVector);
+                zAcum.MakeUnitOrthoVectors(yAcum, out zAcum, out xVector, out yVector);
             }
 
             if (!needsPerpendicularPlacement)
             {
-                zAcum.MakeUnitOrthoVectors(null, ref zAcum, ref xVector, ref yVector);
+                zAcum.MakeUnitOrthoVectors(null, out zAcum, out xVector, out yVector);
             }
 
             IwVector3d sizeCenter = default(IwVector3d);
@@ -240,7 +240,7 @@ namespace Teltazo.SubCommands
             IwVector3d edgeCenter = default(IwVector3d);
 
             //checking to see if we are not at origin center
-            if (polyVertices.Size == 1 && GlobalCore.UICallback.GetSubDSelectionCenter(SubDExecutive.Parent, ref sizeCenter, ref localDimension, ref localDimensionCheck))
+            if (polyVertices.Size == 1 && GlobalCore.UICallback.GetSubDSelectionCenter(SubDExecutive.Parent, out sizeCenter, out localDimension, out localDimensionCheck))
             {
                 sizeCenter = nodeTransform.TransformPoint(sizeCenter);
                 dimension = localDimension;
@@ -252,7 +252,7 @@ namespace Teltazo.SubCommands
                 // Otherwise the computed center is kept. A UI result only changes the dimension
                 // when it reports fewer than 3 dimensions, but any success applies the node
                 // transform to the center again.
-                if (GlobalCore.UICallback.GetSubDSelectionCenter(SubDExecutive.Parent, ref edgeCenter, ref localDimension, ref localDimensionCheck))
+                if (GlobalCore.UICallback.GetSubDSelectionCenter(SubDExecutive.Parent, out edgeCenter, out localDimension, out localDimensionCheck))
                 {
                     sizeCenter = nodeTransform.TransformPoint(sizeCenter);
                     if (localDimension < 3)

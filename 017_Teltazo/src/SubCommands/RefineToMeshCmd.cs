@@ -49,8 +49,8 @@ namespace Teltazo.SubCommands
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
             GeomCommandExecutionResult result = new GeomCommandExecutionResult(
-                Geometry.GeomOperationTypes.Topology | Geometry.GeomOperationTypes.Geometry |
-                Geometry.GeomOperationTypes.Topology);
+                GeomOperationTypes.Topology | GeomOperationTypes.Geometry |
+                GeomOperationTypes.Topology);
 
             // Save an undo stream.
             m_saveToUndoPMD = new IwSavePolyBrepIntoUNDOStreamPMO();

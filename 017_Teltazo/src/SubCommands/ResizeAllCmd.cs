@@ -54,7 +54,7 @@ namespace Teltazo.SubCommands
                 SubDExec.ControlMesh.GetPolyVertices(selectedVertices);
                 Dictionary<IwPolyEdge, IwVector3d> vertMovements = null;
                 // The transform is turned into per-vertex offsets keyed by polygon edge.
-                vertMovements = IwPolyModelerFunctions.ComputeVertexMovementsFromTransform(selectedVertices, Transform);
+                vertMovements = IwPolyModelerFunctions.ComputeVertexMovementsFromTransform(selectedVertices, Transform, null);
 
                 MoveOperation = new IwMoveVerticesPMO(vertMovements, ConstrainedMove);
                 MoveOperation.ExecuteCommand(SubDExec.ControlMesh);
@@ -81,7 +81,7 @@ namespace Teltazo.SubCommands
                 MoveOperation.UndoVertexMovement(SubDExec.ControlMesh);
                 IwTArray<IwPolyVertex> selectedVertices = SubDExec.CurrentSelection.GetPolyVertices();
                 Dictionary<IwPolyEdge, IwVector3d> vertMovements = null;
-                vertMovements = IwPolyModelerFunctions.ComputeVertexMovementsFromTransform(selectedVertices, Transform);
+                vertMovements = IwPolyModelerFunctions.ComputeVertexMovementsFromTransform(selectedVertices, Transform, null);
 
                 // Reuses the same operation object, so undo reverts the latest offsets.
                 MoveOperation.m_vertexMovements = vertMovements;

@@ -74,7 +74,7 @@ public class SetEdgeAttributeCmd(SubDExecutive executive) : SubDCommand(executiv
             // instead of setting a zero weight.
             if (EdgeAttribute.Style == 0 || EdgeAttribute.CreaseStrength == 0)
             {
-                RemoveVertexAttributePMO = new IwRemoveVerticesAttributePMO(vertices);
+                RemoveVertexAttributePMO = new IwRemoveVerticesAttributePMO(vertices, (int)IwPolyAttributeIDs.VertexSubD);
                 RemoveVertexAttributePMO.ExecuteCommand(SubDExec.ControlMesh);
                 
                 // not worth adding additional code to remove edge attributes if this vertex is something that should be crease but

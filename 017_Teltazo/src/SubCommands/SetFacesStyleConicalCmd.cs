@@ -206,9 +206,9 @@ namespace Teltazo.SubCommands
 
         IwBSplineSurface coneSurface = null;
         if (equalCorners)
-          IwBSplineSurface.CreateConePatch(placement, topCornerRadius, bottomCornerRadius, 0, 360, height2, 0, 0, ref coneSurface);
+          IwBSplineSurface.CreateConePatch(placement, topCornerRadius, bottomCornerRadius, 0, 360, height2, 0, 0, out coneSurface);
         else
-          IwBSplineSurface.CreateConePatch(placement, topCornerRadius, bottomCornerRadius, 0, 360, height2, 0, 0, ref coneSurface);
+          IwBSplineSurface.CreateConePatch(placement, topCornerRadius, bottomCornerRadius, 0, 360, height2, 0, 0, out coneSurface);
 
         surfaces.Add(coneSurface);
         IwTArray<IwFace> facesFromSurfaces = new IwTArray<IwFace>();
@@ -312,7 +312,7 @@ namespace Teltazo.SubCommands
           IwBSplineSurface coneSurface = null;
           // A 90 to 270 degree sweep gives a half cone; radii are enlarged by 1.2 so the patch
           // covers the edge ends.
-          IwBSplineSurface.CreateConePatch(placement, topCornerRadius * 1.2, bottomCornerRadius * 1.2, 90, 270, height2, 0, 0, ref coneSurface);
+          IwBSplineSurface.CreateConePatch(placement, topCornerRadius * 1.2, bottomCornerRadius * 1.2, 90, 270, height2, 0, 0, out coneSurface);
 
           surfaces.Add(coneSurface);
           IwTArray<IwFace> facesFromSurfaces = new IwTArray<IwFace>();

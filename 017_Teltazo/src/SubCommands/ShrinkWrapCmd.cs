@@ -262,7 +262,6 @@ namespace Teltazo.SubCommands
                             IwSSExec.CreatePreciseBrepConstraintTweakTables(levelsToSmooth, maxSteps, tweakPolicy, false,
                                 combinedTweakers,
                                 0xf,
-                                symmetry,
                                 SubDExec.ControlMesh, curSubDType, preciseConvergePoints, null, null,
                                 holePardsWithConstraintFlags, SubDExec.ReferenceGeometry,
                                 meshWithOpenEdgeParentsWithConstraintFlags);
@@ -281,7 +280,6 @@ namespace Teltazo.SubCommands
                     IwSubdivisionTweaker newTweaker =
                         IwSSExec.CreatePreciseBrepConstraintTweakTables(levelsToSmooth, maxLevels, tweakPolicy, true,
                             SubDExec.GetCombinedTweakers(), 0xf,
-                            symmetry,
                             SubDExec.ControlMesh, curSubDType,
                             IwSSExec.GetPreciseConvergePoints(SubDExec.ControlMesh, true), null, null,
                             holePardsWithConstraintFlags, SubDExec.ReferenceGeometry,

@@ -51,7 +51,7 @@ namespace Teltazo.SubCommands
                 {
                     // The curve point is evaluated in local space, so it is transformed into node
                     // space just after.
-                    constraint.GraphicCurves.FirstElement.EvaluatePointNormalized(0.5, ref newCenter);
+                    constraint.GraphicCurves.FirstElement.EvaluatePointNormalized(0.5, out newCenter);
                     newCenter = nodeTransform.TransformPoint(newCenter);
                 }
 
@@ -72,7 +72,7 @@ namespace Teltazo.SubCommands
 
         public void Add(IwSketchConstraint constraintToAdd)
         {
-            base.Add(constraintToAdd);
+            base.Add(constraintToAdd.UniqueId);
         }
 
         /// <summary>

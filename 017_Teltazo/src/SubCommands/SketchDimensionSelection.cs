@@ -50,7 +50,7 @@ namespace Teltazo.SubCommands
 
                if(constraint.GraphicCurves.Size > 0)
                 {
-                    constraint.GraphicCurves.FirstElement.EvaluatePointNormalized(0.5, ref newCenter);
+                    constraint.GraphicCurves.FirstElement.EvaluatePointNormalized(0.5, out newCenter);
                     newCenter = nodeTransform.TransformPoint(newCenter);
                 }
                 
@@ -70,7 +70,7 @@ namespace Teltazo.SubCommands
 
         public void Add(IwSketchDimension constraintToAdd)
         {
-            base.Add(constraintToAdd);
+            base.Add(constraintToAdd.UniqueId);
         }
 
         /// <summary>

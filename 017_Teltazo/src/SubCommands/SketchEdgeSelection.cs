@@ -66,8 +66,8 @@ namespace Teltazo.SubCommands
                 IwVector3d pt2 = default;
                 // Ends come from the trim interval, not the curve's natural interval, so a trimmed
                 // edge reports its visible extent.
-                curve.EvaluatePoint(trimInterval.Min, ref pt1);
-                curve.EvaluatePoint(trimInterval.Max, ref pt2);
+                curve.EvaluatePoint(trimInterval.Min, out pt1);
+                curve.EvaluatePoint(trimInterval.Max, out pt2);
                 pt1 = nodeTransform.TransformPoint(pt1);
                 pt2 = nodeTransform.TransformPoint(pt2);
                 dimensionVector = pt2 - pt1;

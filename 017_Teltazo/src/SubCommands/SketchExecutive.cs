@@ -243,7 +243,7 @@ public override TopologyType GetSubObjectTypeOfIIdentifiable(IIdentifiable idObj
         if (boatselect == null) return null;
         var vertices = boatselect.GetSelectedVertices();
         IwTArray<int> vids = new();
-        foreach (var vert in vertices) vids.Add(vert.m_uniqueID);
+        foreach (var vert in vertices) vids.Add(vert.UniqueId);
 
         return vids;
     }
@@ -265,7 +265,7 @@ public IwTArray<Guid>? GetSelectedSketchEdgeGuids()
         if (boatselect == null) return null;
         var edges = boatselect.GetSelectedEdges();
         IwTArray<int> vids = new();
-        foreach (var edge in edges) vids.Add(edge.m_uniqueID);
+        foreach (var edge in edges) vids.Add(edge.UniqueId);
 
         return vids;
     }
@@ -739,7 +739,7 @@ public IwTArray<IwTArray<IwPolyEdge>>? GetOrderedSectionEdges()
                                 IwMath.SnapAndTruncate(verts.LastElement.Point),
                                 IwMath.SnapAndTruncate(verts.FirstElement.Get3DPoint()),
                                 IwMath.SnapAndTruncate(verts.LastElement.Get3DPoint()),
-                                edge.m_uniqueID,
+                                edge.UniqueId,
                                 sGUID);
                         }
                     }

@@ -108,7 +108,7 @@ namespace Teltazo.SubCommands
             {
                 // CalculateCenter writes the face area into weightArea; the same variable is
                 // reused for every face.
-                IwVector3d centroid = face.CalculateCenter(ref weightArea);
+                IwVector3d centroid = face.CalculateCenter(out weightArea);
                 weightedSum += centroid * weightArea;
                 totalWeight += weightArea;
             }

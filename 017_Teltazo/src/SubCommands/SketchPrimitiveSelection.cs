@@ -48,7 +48,7 @@ namespace Teltazo.SubCommands
 
                 if(primitive.GraphicCurves.Size > 0)
                 {
-                    primitive.GraphicCurves.FirstElement.EvaluatePointNormalized(0.5, ref newCenter);
+                    primitive.GraphicCurves.FirstElement.EvaluatePointNormalized(0.5, out newCenter);
                     newCenter = nodeTransform.TransformPoint(newCenter);
                 }
                
@@ -63,7 +63,7 @@ namespace Teltazo.SubCommands
 
         public void Add(IwSketchDimension constraintToAdd)
         {
-            base.Add(constraintToAdd);
+            base.Add(constraintToAdd.UniqueId);
         }
 
         /// <summary>

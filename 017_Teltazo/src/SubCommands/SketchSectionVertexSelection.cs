@@ -30,7 +30,7 @@ namespace Teltazo.SubCommands
         {
             get
             {
-                return TopologyTypes.SketchEntities.SectionVertex;
+                return TopologyType.SectionVertex;
             }
         }
 
@@ -116,7 +116,7 @@ namespace Teltazo.SubCommands
                 }
 
                 IwVector3d xAxis = default(IwVector3d), yAxis = default(IwVector3d);
-                unitNormal.MakeUnitOrthoVectors( null, ref unitNormal, ref xAxis, ref yAxis );
+                unitNormal.MakeUnitOrthoVectors( null, out unitNormal, out xAxis, out yAxis );
 
                 // The centre call overwrites dimension and dimensionVector, so those outputs
                 // reflect the selection's point, segment or box.

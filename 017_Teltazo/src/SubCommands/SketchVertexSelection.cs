@@ -70,7 +70,7 @@ namespace Teltazo.SubCommands
             IwVector3d vtY = default;
             // Derives two unit vectors orthogonal to the normal; they become the placement's X and
             // Y.
-            selectionCenter.MakeUnitOrthoVectors(null, ref selectionCenter, ref vtX, ref vtY);
+            selectionCenter.MakeUnitOrthoVectors(null, out selectionCenter, out vtX, out vtY);
 
             // The origin and the final dimension values come from GetSelectionCenter, overriding
             // those set above.

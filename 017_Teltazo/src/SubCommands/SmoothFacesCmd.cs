@@ -202,7 +202,7 @@ namespace Teltazo.SubCommands
 
                     // A null result means no surface could be fitted; the group is then skipped
                     // but its ring points are still recorded.
-                    var createdSurface = vertexArray.CreateReferenceSurfaceFromVertices();
+                    var createdSurface = IwPolyBrep.CreateReferenceSurfaceFromVertices(vertexArray);
                     foreach (var vertex in vertexArray)
                     {
                         RingPoints.Add(vertex.Point);
@@ -276,7 +276,7 @@ namespace Teltazo.SubCommands
                     // Ring count plus one, so with one ring the surface is fitted to the selection
                     // and two rings of neighbours.
                     IwPolyBrep.GetAdjacentVertexRings(vertices, NumberOfRings + 1, additionalVertices);
-                    var createdSurface = additionalVertices.CreateReferenceSurfaceFromVertices();
+                    var createdSurface = IwPolyBrep.CreateReferenceSurfaceFromVertices(additionalVertices);
                     if (createdSurface is not null)
                     {
                         foreach (var vertex in additionalVertices)

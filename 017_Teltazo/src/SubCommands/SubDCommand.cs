@@ -175,7 +175,7 @@ namespace Teltazo.SubCommands {
     /// null, all three tables are snapshotted, and an absent table is recorded as null so undo
     /// restores it.
     /// </summary>
-    protected void SetupTweakUndo<TYPE>( IwTArray<TYPE> optObjectsToClearTweaks ) where TYPE : IIdentifiable
+    protected void SetupTweakUndo<TYPE>( IwTArray<TYPE> optObjectsToClearTweaks = null ) where TYPE : IIdentifiable
     {
       if ( optObjectsToClearTweaks != null )
       {

@@ -557,7 +557,7 @@ namespace Teltazo.SubCommands
 
       this.CurrentSelection = null;
       m_subDQuality = IwSSExec.SubDQuality.Medium;
-      m_subDConversionType = IwSSExec.SubDConversionType.StandardNurbs;
+      m_subDConversionType = IwSSExec.SubDConversionType.Normal;
     }
     /// <summary>
     /// Constructor taking a model and an entity as a parameter.
@@ -993,13 +993,13 @@ namespace Teltazo.SubCommands
           IwSubdivisionTweaker tweakTable =
             IwSSExec.UpdateTweakTableFromStartLevel(
               pushRange, 0, brepWorkLevel, brepWorkLevel, false, 15,
-              sdes, subdIwPolyBrep, type, null, null,
+              subdIwPolyBrep, type, null, null,
               constraints, preciseConvergedPts, parents, this.ReferenceGeometry, meshOpenEdges) as IwSubdivisionTweaker;
           this.BrepConstraintTweaker = tweakTable;
         }
       }
       // This is read before the try block because only the unmirrored branch uses it.
-      bool useShrinkWrap = (this.SubDConversionType == IwSSExec.SubDConversionType.StandardNurbs);
+      bool useShrinkWrap = (this.SubDConversionType == IwSSExec.SubDConversionType.Normal);
       // Subdivide the mesh and get the output body.
       IwSSBrep subdivBrep = null;
       try
@@ -1022,7 +1022,7 @@ namespace Teltazo.SubCommands
             subdIwPolyBrep.SetIsMirroredFlagsForAllElements(SymmetryForAllBodies);
 
             subdivBrep = IwSSExec.SubdivideControlMeshPartialSymmetry(
-              subdivisionLevel, this.SubdivisionSurfaceType, subdIwPolyBrep, sdes, false, null, null, tweaks, hasConstraints);
+              subdivisionLevel, this.SubdivisionSurfaceType, subdIwPolyBrep, sdes, false, null, null, tweaks);
           }
           // Mirroring only half for symmetry, because the user wants only to see the symmetry half.
           else if (UsingSymmetry && !BothSidesOfSymmetryAreVisible)
@@ -1030,13 +1030,13 @@ namespace Teltazo.SubCommands
             subdIwPolyBrep.SetIsMirroredFlagsForAllElements(SymmetryForAllBodies);
 
             subdivBrep = IwSSExec.SubdivideControlMeshPartialSymmetry(
-              subdivisionLevel, this.SubdivisionSurfaceType, subdIwPolyBrep, sdes, false, null, null, tweaks, hasConstraints);
+              subdivisionLevel, this.SubdivisionSurfaceType, subdIwPolyBrep, sdes, false, null, null, tweaks);
           }
           // Noting mirrored.
           else
           {
             subdivBrep = IwSSExec.SubdivideControlMesh(
-              null, subdivisionLevel, this.SubdivisionSurfaceType, subdIwPolyBrep, sdes, false, null, null, tweaks, hasConstraints);
+              subdivisionLevel, this.SubdivisionSurfaceType, subdIwPolyBrep, sdes, false, null, null, tweaks);
 
             // Curvature blends are applied only in the unmirrored path.
             IwSSExec.ApplyCurvatureBlendsToSubD(subdivBrep, useShrinkWrap);
@@ -1064,7 +1064,7 @@ namespace Teltazo.SubCommands
       // set of points than the selection alone.
       selectedVertices.Append(adjoiningVertices);//add in the one extra for corner calc for subd vertices
 
-      return IwPolyBrep.CreateReferenceSurfaceFromVertices(selectedVertices, true, PlaneAndNormalFittingType.CalculateCenterWithTwoNormalApproximation, null, null);
+      return IwPolyBrep.CreateReferenceSurfaceFromVertices(selectedVertices, true);
     }
 
     /// <summary>
@@ -1211,7 +1211,7 @@ namespace Teltazo.SubCommands
             {
               IwVector3d currentPoint = polyEdge.StartPoint;
               IwVector3d snappedPoint = new IwVector3d();
-              IwGeometryUtilities.PointProjectToPlane(currentPoint, this.SymmetryPlane.Origin, this.SymmetryPlane.ZAxis, ref snappedPoint);
+              IwGeometryUtilities.PointProjectToPlane(currentPoint, this.SymmetryPlane.Origin, this.SymmetryPlane.ZAxis, out snappedPoint);
 
               if (Math.Abs(currentPoint.DistanceBetween(snappedPoint)) > GlobalCore.GeometricTolerance)
                 polyEdge.StartVertex.Point = snappedPoint;
@@ -1221,7 +1221,7 @@ namespace Teltazo.SubCommands
             {
               IwVector3d currentPoint = polyEdge.StartPoint;
               IwVector3d snappedPoint = new IwVector3d();
-              IwGeometryUtilities.PointProjectToPlane(currentPoint, this.SymmetryPlane.Origin, this.SymmetryPlane.XAxis, ref snappedPoint);
+              IwGeometryUtilities.PointProjectToPlane(currentPoint, this.SymmetryPlane.Origin, this.SymmetryPlane.XAxis, out snappedPoint);
 
               if (Math.Abs(currentPoint.DistanceBetween(snappedPoint)) > GlobalCore.GeometricTolerance)
                 polyEdge.StartVertex.Point = snappedPoint;
@@ -1231,7 +1231,7 @@ namespace Teltazo.SubCommands
             {
               IwVector3d currentPoint = polyEdge.StartPoint;
               IwVector3d snappedPoint = new IwVector3d();
-              IwGeometryUtilities.PointProjectToPlane(currentPoint, this.SymmetryPlane.Origin, this.SymmetryPlane.YAxis, ref snappedPoint);
+              IwGeometryUtilities.PointProjectToPlane(currentPoint, this.SymmetryPlane.Origin, this.SymmetryPlane.YAxis, out snappedPoint);
 
               if (Math.Abs(currentPoint.DistanceBetween(snappedPoint)) > GlobalCore.GeometricTolerance)
                 polyEdge.StartVertex.Point = snappedPoint;
@@ -1244,7 +1244,7 @@ namespace Teltazo.SubCommands
             {
               IwVector3d currentPoint = polyEdge.StartPoint;
               IwVector3d snappedPoint = new IwVector3d();
-              IwGeometryUtilities.PointProjectToPlane(currentPoint, this.SymmetryPlane.Origin, this.SymmetryPlane.ZAxis, ref snappedPoint);
+              IwGeometryUtilities.PointProjectToPlane(currentPoint, this.SymmetryPlane.Origin, this.SymmetryPlane.ZAxis, out snappedPoint);
 
               if (Math.Abs(currentPoint.DistanceBetween(snappedPoint)) > GlobalCore.GeometricTolerance)
                 polyEdge.StartVertex.Point = snappedPoint;
@@ -1325,7 +1325,7 @@ namespace Teltazo.SubCommands
 
       int len = keys.Size;
 
-      IwReferenceGeometry refData = this.ReferenceGeometry;
+      IwReferenceGeometryContainer refData = this.ReferenceGeometry;
       IwMeshClassReferenceGeometryContainer geomDataWrapper = refData as IwMeshClassReferenceGeometryContainer;
       IwMesh mesh = geomDataWrapper.Mesh;
       if (mesh == null)
@@ -1393,7 +1393,7 @@ namespace Teltazo.SubCommands
                                      double dist = iterValues.Length();
                                      IwVector3d projectedvec = new IwVector3d();
                                      IwVector3d diffVec = projectedPosition - smoothPoint;
-                                     IwGeometryUtilities.VectorProjectToPlane(diffVec, this.SymmetryPlane.ZAxis, ref projectedvec);
+                                     IwGeometryUtilities.VectorProjectToPlane(diffVec, this.SymmetryPlane.ZAxis, out projectedvec);
                                      IwVector3d snapnorm = new IwVector3d();
                                      IwVector3d snapsym = new IwVector3d();
                                      bool fired1 = this.ReferenceGeometry.NormalFire(edgeKeys.StartVertex.Point, GlobalCore.GeometricTolerance, projectedvec, ref closestDist, ref snapnorm);
@@ -1490,14 +1490,14 @@ namespace Teltazo.SubCommands
           int faceIndex = 0;
           // The huge distance limit makes the search unbounded, and the search is limited to
           // reference edges.
-          this.ReferenceGeometry.ClosestPoint(smoothPoint, 1.7976931348623158e+307, ref dist, ref point, ref faceIndex, null, IwConstraintObjectType.IW_EDGE_CONSTRAINT);
+          this.ReferenceGeometry.ClosestPoint(smoothPoint, 1.7976931348623158e+307, out dist, out point, out faceIndex, null, IwConstraintObjectType.IW_EDGE_CONSTRAINT);
           // On the Z symmetry plane, this uses the same two-direction in-plane fire as the
           // reference snap, choosing the nearer hit or the closest point when neither fires.
           if (this.UsingSymmetry && edges.StartVertex.IsOnSymmetryZPlane && Math.Abs(dist) > GlobalCore.GeometricTolerance)
           {
             IwVector3d projectedvec = new IwVector3d();
             IwVector3d diffVec = point - smoothPoint;
-            IwGeometryUtilities.VectorProjectToPlane(diffVec, this.SymmetryPlane.ZAxis, ref projectedvec);
+            IwGeometryUtilities.VectorProjectToPlane(diffVec, this.SymmetryPlane.ZAxis, out projectedvec);
             IwVector3d snapnorm = new IwVector3d();
             bool fired1 = this.ReferenceGeometry.NormalFire(edges.StartVertex.Point, GlobalCore.GeometricTolerance, projectedvec, ref dist, ref snapnorm);
             projectedvec = -projectedvec;
@@ -1563,7 +1563,7 @@ namespace Teltazo.SubCommands
 
         // Each move is replaced by the vector from the edge's start point to the reference point
         // nearest the moved position.
-        this.ReferenceGeometry.ClosestPoint(seedPosition, 1.7976931348623158e+307, ref dist, ref pointOnSurf, ref faceID, null, null);
+        this.ReferenceGeometry.ClosestPoint(seedPosition, 1.7976931348623158e+307, out dist, out pointOnSurf, out faceID, null, null);
 
         IwVector3d finalDirection = pointOnSurf - edge.StartPoint;
 
@@ -1601,7 +1601,7 @@ namespace Teltazo.SubCommands
         IwTArray<IwPolyFace> foundFaces = faceSelection.GetSelectedFaces();
         foreach (IwPolyFace face in foundFaces)
         {
-          BrepConstraintAttribute attrib = face.FindAttribute(IwSSSurfaceAttributesReferenceData.IwAType.BrepConstraintAttribute) as BrepConstraintAttribute;
+          BrepConstraintAttribute attrib = face.FindAttribute(BrepConstraintAttribute.BrepConstraintAttributeID) as BrepConstraintAttribute;
           if (attrib != null)
           {
             // The list is created only when a constraint is found, so the caller gets null rather
@@ -1617,7 +1617,7 @@ namespace Teltazo.SubCommands
       {
         foreach (IwPolyEdge edge in edgeSelection.GetSelectedEdges(false))
         {
-          BrepConstraintAttribute attrib = edge.FindAttribute(IwSSSurfaceAttributesReferenceData.IwAType.BrepConstraintAttribute) as BrepConstraintAttribute;
+          BrepConstraintAttribute attrib = edge.FindAttribute(BrepConstraintAttribute.BrepConstraintAttributeID) as BrepConstraintAttribute;
           if (attrib != null)
           {
             if (constraits == null) constraits = new IwTArray<BrepConstraintAttribute>();
@@ -1631,7 +1631,7 @@ namespace Teltazo.SubCommands
       {
         foreach (IwPolyVertex vert in vertexSelection.GetSelectedVertices())
         {
-          BrepConstraintAttribute attrib = vert.FindAttribute(IwSSSurfaceAttributesReferenceData.IwAType.BrepConstraintAttribute) as BrepConstraintAttribute;
+          BrepConstraintAttribute attrib = vert.FindAttribute(BrepConstraintAttribute.BrepConstraintAttributeID) as BrepConstraintAttribute;
           if (attrib != null)
           {
             if (constraits == null) constraits = new IwTArray<BrepConstraintAttribute>();
@@ -1658,7 +1658,7 @@ namespace Teltazo.SubCommands
 
         for (int i = 0, cnt = vertices.Size; i < cnt; ++i)
         {
-          MultiSurfacesConstraintAttribute attrib = vertices[i].FindAttribute(IwSSSurfaceAttributesReferenceData.IwAType.MultiSurfacesConstraintAttribute) as MultiSurfacesConstraintAttribute;
+          MultiSurfacesConstraintAttribute attrib = vertices[i].FindAttribute(MultiSurfacesConstraintAttribute.SubdMultiFacesConstraintId) as MultiSurfacesConstraintAttribute;
           if (attrib != null)
           {
             constraints.AddUnique(attrib);
@@ -1750,13 +1750,13 @@ namespace Teltazo.SubCommands
       }
 
       IwPolyBrepData testdata = new IwPolyBrepData();
-      Dictionary<IwAttribute, int> attributeIndexTable = new Dictionary<IwAttribute, int>();
-      testdata.FromPolyBrep(this.ControlMesh, attributeIndexTable);
+      IwTArray<IwAttribute> attributes = new IwTArray<IwAttribute>();
+      testdata.FromPolyBrep(this.ControlMesh, attributes);
 
       m_initialControlPolygonSaved = new MemoryStream();
       IwDatabaseIO db = new IwDatabaseIO(IwIOType.WriteToDatabase, m_initialControlPolygonSaved);
-      testdata.WriteToDB(IwPolyBrepData.CurrentVersion, db);
-      IwAttribute.WriteAllAttributesToDB(50, attributeIndexTable, db);
+      testdata.WriteToDB(IwPolyBrepData.CurrentVersion, attributes, db);
+      Teltazo.SolidsSharp.Brep.IwBrepData.WriteAllAttributesToDB(attributes, db);
       m_initialControlPolygonSaved.Flush();
       // The stream is left at position 0 so it can be read back directly.
       m_initialControlPolygonSaved.Position = 0;//in case this is used multiple times.

@@ -70,8 +70,8 @@ namespace Teltazo.SubCommands
             m_subdivideAroundHolePMO = new SubdivideAroundHolePMO(allEdges);
             m_subdivideAroundHolePMO.ExecuteCommand(SubDExec.ControlMesh);
 
-            return new GeomCommandExecutionResult(Geometry.GeomOperationTypes.Topology | Geometry.GeomOperationTypes.Geometry |
-                Geometry.GeomOperationTypes.Topology);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Topology | GeomOperationTypes.Geometry |
+                GeomOperationTypes.Topology);
         }
 
         protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveBack)

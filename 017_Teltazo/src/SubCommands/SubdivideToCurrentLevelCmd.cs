@@ -80,10 +80,9 @@ namespace Teltazo.SubCommands
 
                 // Subdivides the untweaked control mesh with the combined tweaker; the tweaker is
                 // disposed when the using block ends, so it must not be used after the call.
-                smoothBrep = IwSSExec.SubdivideControlMeshReturnMirrorBrep(null, CurrentLODLevel, SubDExec.SubdivisionSurfaceType,
+                smoothBrep = IwSSExec.SubdivideControlMeshReturnMirrorBrep(CurrentLODLevel, SubDExec.SubdivisionSurfaceType,
                     SubDExec.ControlMesh, SubDExec.GetSymmetryDescription(), false,
-                    ref mirrorPolyBrep, null, null, combinedTweaker,  // tweaker may be null
-                    false);
+                    out mirrorPolyBrep, null, null, combinedTweaker);  // tweaker may be null
             }
 
             SubDExec.LevelOfDetailTweaker = null;

@@ -165,8 +165,8 @@ namespace Teltazo.SubCommands
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
             GeomCommandExecutionResult result = new GeomCommandExecutionResult(
-                Geometry.GeomOperationTypes.Topology | Geometry.GeomOperationTypes.Geometry |
-                Geometry.GeomOperationTypes.Topology);
+                GeomOperationTypes.Topology | GeomOperationTypes.Geometry |
+                GeomOperationTypes.Topology);
 
             result.NewSelection = new PolyFaceSelection(SubDExec);
 
@@ -216,14 +216,14 @@ namespace Teltazo.SubCommands
                         // patch, so the whole command stops before anything is deleted.
                         if (!face1LaminaEdge.IsManifold())
                         {
-                            return new GeomCommandExecutionResult(Geometry.GeomOperationTypes.eInvalidation);
+                            return new GeomCommandExecutionResult(GeomOperationTypes.Error);
                         }
                     }
                     foreach (IwPolyEdge face2LaminaEdge in face2LaminaEdges)
                     {
                         if (!face2LaminaEdge.IsManifold())
                         {
-                            return new GeomCommandExecutionResult(Geometry.GeomOperationTypes.eInvalidation);
+                            return new GeomCommandExecutionResult(GeomOperationTypes.Error);
                         }
                     }
 
@@ -315,7 +315,7 @@ namespace Teltazo.SubCommands
                 SubDExec.CurrentSelection as PolyEdgeSelection;
             if (edgeSelection != null)
             {
-                IwTArray<IwPolyEdge> selEdges = edgeSelection.GetSelectedEdgesCWCCW();
+                IwTArray<IwPolyEdge> selEdges = edgeSelection.GetSelectedEdges();
                 SetupTweakUndo(selEdges);
 
                 IwTGroups<IwPolyEdge> tweakGroups = new IwTGroups<IwPolyEdge>();
@@ -330,7 +330,7 @@ namespace Teltazo.SubCommands
                     // These replace the commands built in the constructor; the earlier instances
                     // are not disposed here.
                     extendCmd1 = new TopoExtendCmd(SubDExec);
-                    extendCmd1.ExtensionDistance = 1;
+                    extendCmd1.ExtensionDistance = new Distance(1);
                     extendCmd1.edgesToExtend = selectedG1;
                     extendCmd1.Execute();
 
@@ -339,7 +339,7 @@ namespace Teltazo.SubCommands
                     IwTArray<IwPolyEdge> selectedG2 = new IwTArray<IwPolyEdge>();
                     {
                         extendCmd2 = new TopoExtendCmd(SubDExec);
-                        extendCmd2.ExtensionDistance = 1;
+                        extendCmd2.ExtensionDistance = new Distance(1);
                         tweakGroups.GetObjectsInGroup(1, selectedG2);
                         extendCmd2.edgesToExtend = selectedG2;
                         extendCmd2.Execute();
@@ -407,7 +407,7 @@ namespace Teltazo.SubCommands
                                
                                     double t1 = 0;
                                     double t2 = 0;
-                                    IwGeometryUtilities.LineLineClosestPoint(p1, v1, p2, v2, ref t1, ref t2);
+                                    IwGeometryUtilities.LineLineClosestPoint(p1, v1, p2, v2, out t1, out t2);
                                     // The midpoint is the fallback; the line intersection is used
                                     // only when both parameters are positive, meaning it lies
                                     // ahead along both neighbouring edges.
@@ -444,7 +444,7 @@ namespace Teltazo.SubCommands
 
                                     double t1 = 0;
                                     double t2 = 0;
-                                    IwGeometryUtilities.LineLineClosestPoint(p1, v1, p2, v2, ref t1, ref t2);
+                                    IwGeometryUtilities.LineLineClosestPoint(p1, v1, p2, v2, out t1, out t2);
                                     IwVector3d inter = (p1 + p2) / 2;
                                     if ((t1 > 0) && (t2 > 0))
                                     {
@@ -476,7 +476,7 @@ namespace Teltazo.SubCommands
                     // Reads the selection again and regroups the edges, repeating the grouping
                     // done before the branch.
                     edgeSelection = SubDExec.CurrentSelection as PolyEdgeSelection;
-                    selEdges = edgeSelection.GetSelectedEdgesCWCCW();
+                    selEdges = edgeSelection.GetSelectedEdges();
                     tweakGroups = new IwTGroups<IwPolyEdge>();
                     IwPolyModelerFunctions.GroupEdgesIfConnected(selEdges, tweakGroups);
                     if (tweakGroups.Size == 1 && SubDExec.UsingSymmetry)
@@ -490,7 +490,7 @@ namespace Teltazo.SubCommands
                         ComputeFaceCentersFromEdgeGroups(tweakGroups);
 
                         m_bridgeEdgesCMD = new IwBridgeEdgesPMO(tweakGroups, Rotation1,
-                            Rotation2, NumberSegments, StartWeight, EndWeight);
+                            Rotation2, NumberSegments, StartWeight, EndWeight, null, null);
                         m_bridgeEdgesCMD.ExecuteCommand(SubDExec.ControlMesh);
 
                         normal1 = m_bridgeEdgesCMD.Normal1;

@@ -140,13 +140,13 @@ namespace Teltazo.SubCommands
               // The score for each brep edge is the sum of three distances: from the mid sample,
               // the start and the end of the poly edge. The edge with the lowest sum is closest
               // along the whole span, not just at one point.
-              edge.ClosestPoint(mid, ref bInside, ref edgeT, ref dist);
+              edge.ClosestPoint(mid, out bInside, out edgeT, out dist);
 
               double frontDist = 0.0;
-              edge.ClosestPoint(s, ref bInside, ref edgeT, ref frontDist);
+              edge.ClosestPoint(s, out bInside, out edgeT, out frontDist);
               dist += frontDist;
               double backDist = 0.0;
-              edge.ClosestPoint(e, ref bInside, ref edgeT, ref backDist);
+              edge.ClosestPoint(e, out bInside, out edgeT, out backDist);
               dist += backDist;
 
               // Two candidates whose summed distances differ by less than 1% of their combined
@@ -156,7 +156,7 @@ namespace Teltazo.SubCommands
               if (System.Math.Abs(dist - closeDist) < (dist + closeDist) / 100)
               {
                 //take shorter edge
-                if (edge.Curve.ApproximateLength(edge.Interval) < closest.Curve.ApproximateLength(closest.Interval))
+                if (edge.Curve.ApproximateLength(edge.Interval, 4) < closest.Curve.ApproximateLength(closest.Interval, 4))
                 {
                   closeDist = dist;
                   closest = edge;
@@ -333,14 +333,14 @@ namespace Teltazo.SubCommands
                   bool bInside = false;
                   double edgeT = 0.0;
                   double closeDist = 0.0;
-                  edge.ClosestPoint(currentVertex.Point, ref bInside, ref edgeT, ref closeDist);
+                  edge.ClosestPoint(currentVertex.Point, out bInside, out edgeT, out closeDist);
 
                   // The same 1% tie rule as in the edge pass applies here, using only the distance
                   // from the vertex point.
                   if (System.Math.Abs(closeDist - dist) < (closeDist + dist) / 100)
                   {
                     //take shorter edge
-                    if (edge.Curve.ApproximateLength(edge.Interval) < closest.Curve.ApproximateLength(closest.Interval))
+                    if (edge.Curve.ApproximateLength(edge.Interval, 4) < closest.Curve.ApproximateLength(closest.Interval, 4))
                     {
                       dist = closeDist;
                       closest = edge;

@@ -74,7 +74,7 @@ namespace Teltazo.SubCommands
 
                     // The attribute is registered with the executive before its IDs are filled in,
                     // so the constraint is already known when its fields are set.
-                    BrepConstraintAttribute bca = new BrepConstraintAttribute(ConstraintType.General);
+                    BrepConstraintAttribute bca = new BrepConstraintAttribute(ConstraintType.General, OneOffConstraintType.None);
                     SubDExec.AddConstraint(bca);
                     bca.PointVertexID = closestVert.UniqueId;
                     IwTArray<IwFace> facesOnClosestVert = new IwTArray<IwFace>();

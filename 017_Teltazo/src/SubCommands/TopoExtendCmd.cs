@@ -36,8 +36,8 @@ public class TopoExtendCmd : InteractiveSubDCommand
   [DialogDefaultable]
   public virtual Distance ExtensionDistance
   {
-    get => GetValue<Distance>();
-    set => SetValue(value: value, validateOnSet: true);
+    get => GetValue<Distance>("ExtensionDistance");
+    set => SetValue("ExtensionDistance", value);
   }
 
   public static string GetCommandName()
@@ -149,8 +149,8 @@ public class TopoExtendCmd : InteractiveSubDCommand
 
     IwTGroups<IwPolyEdge> boundaryGroups =
       IwPolyModelerFunctions.GetAdjacentEdgeGroups(
-                                                   edges: laminaEdges,
-                                                   edgeGroupingType: IwPolyEdgeGroupingType.VertexAdjacencyByTypeGrouping);
+                                                   edgesToGroup: laminaEdges,
+                                                   groupingType: IwPolyEdgeGroupingType.VertexAdjacencyByTypeGrouping);
 
     // Tangent extension is the fallback for any extension type not matched below.
     IwMovementType movementType = IwMovementType.ExtendTangent;

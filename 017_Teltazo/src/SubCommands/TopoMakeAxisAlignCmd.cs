@@ -53,7 +53,7 @@ namespace Teltazo.SubCommands
                 foreach (IwPolyEdge edge in EdgeSelection.GetSelectedEdges(true))
                 {
                     IwVector3d midEdgePoint = new IwVector3d();
-                    edge.EvaluatePoint(0.5, ref midEdgePoint);
+                    edge.EvaluatePoint(0.5, out midEdgePoint);
                     IwVector3d startLineClosestPoint = IwGeometryUtilities.LineClosestPoint(midEdgePoint, axisToUse, edge.StartPoint);
                     IwVector3d endLineClosestPoint = IwGeometryUtilities.LineClosestPoint(midEdgePoint, axisToUse, edge.EndPoint);
 

@@ -83,7 +83,7 @@ public class TopoMakeCoPlanarAlignCmd : SubDCommand
                                     polyVertex.Point,
                                     point,
                                     normal,
-                                    ref projPt
+                                    out projPt
                                 );
 
                                 if (!movedVertices.ContainsKey(polyVertex))

@@ -213,7 +213,7 @@ namespace Teltazo.SubCommands
 
                             // Make an orthogonal vector to complete the space, using the rotational vector as the reference vector
                             // The final vector is what we are after
-                            vertexLine.MakeUnitOrthoVectors(nextVertexLine, ref dummyX, ref dummyY, ref rotationalVector);
+                            vertexLine.MakeUnitOrthoVectors(nextVertexLine, out dummyX, out dummyY, out rotationalVector);
 
                             // Summing the per-pair orthogonal vectors gives an averaged normal for
                             // the loop, used to orient the circle plane.
@@ -230,7 +230,7 @@ namespace Teltazo.SubCommands
                         IwVector3d orthoC = cumulativeRotationalVector * orthoA;
 
                         // C as reference vector
-                        orthoA.MakeUnitOrthoVectors(orthoC, ref dummyX, ref dummyY, ref rotationalVector);
+                        orthoA.MakeUnitOrthoVectors(orthoC, out dummyX, out dummyY, out rotationalVector);
 
                         // Finally, make the circle for the loop
                         IwCircle loopCircle = new IwCircle(centerPoint, dummyX, dummyY, new IwPeriodicExtent1d(0.0, 360.0), meanPolyMagnitude, 3);
@@ -242,7 +242,7 @@ namespace Teltazo.SubCommands
                         IwVector3d nextPoint = new IwVector3d();
                         foreach (IwPolyVertex orderedVertex in orderedVertices)
                         {
-                            loopCircle.EvaluatePoint(cycleSpeed, ref nextPoint);
+                            loopCircle.EvaluatePoint(cycleSpeed, out nextPoint);
                             // Add throws if a vertex is already in the map, for example a vertex
                             // shared by two selected loops.
                             vertexMovements.Add(orderedVertex, nextPoint - orderedVertex.Point);

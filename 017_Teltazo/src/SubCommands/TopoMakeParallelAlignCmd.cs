@@ -119,7 +119,7 @@ namespace Teltazo.SubCommands
             // An edge with no placed vertex, or with both placed, is projected onto a line through
             // its own midpoint; the ContainsKey checks keep any existing offsets.
             IwVector3d selfPoint = new IwVector3d();
-            curEdge.EvaluatePoint(0.5, ref selfPoint);
+            curEdge.EvaluatePoint(0.5, out selfPoint);
 
             IwVector3d intPoint2 = IwGeometryUtilities.LineClosestPoint(selfPoint, desiredVector, curEdge.StartPoint);
             IwVector3d intPoint1 = IwGeometryUtilities.LineClosestPoint(selfPoint, desiredVector, curEdge.EndPoint);
@@ -177,7 +177,7 @@ namespace Teltazo.SubCommands
             foreach (IwPolyVertex curVert in allVerts)
             {
               var newPoint = new IwVector3d();
-              IwGeometryUtilities.PointProjectToPlane(curVert.Point, avgPoint, faceNormal, ref newPoint);
+              IwGeometryUtilities.PointProjectToPlane(curVert.Point, avgPoint, faceNormal, out newPoint);
 
               // Add throws if allVerts overlaps a key already set by the edge branch; the two
               // branches only meet when the selection is both kinds.
@@ -195,7 +195,7 @@ namespace Teltazo.SubCommands
 
       SubDExec.SnapVerticesToReferenceOrSymmetryPlane(moveToOffsetMap);
 
-      return new GeomCommandExecutionResult(GeomOperationTypes.All | GeomOperationTypesHelper.AffectsUndoHistory | GeomOperationTypesHelper.AffectsDataModeling);
+      return new GeomCommandExecutionResult(GeomOperationTypes.All);
     }
 
     protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
@@ -207,7 +207,7 @@ namespace Teltazo.SubCommands
         m_moveVerticesCMD.Undo(SubDExec.ControlMesh);
         m_moveVerticesCMD = null;
       }
-      return GeomOperationTypes.All | GeomOperationTypesHelper.AffectsUndoHistory | GeomOperationTypesHelper.AffectsDataModeling;
+      return GeomOperationTypes.All;
     }
 
     public override string GetName()

@@ -108,7 +108,7 @@ namespace Teltazo.SubCommands
 
                 // The end point is projected onto the perpendicular plane through the placed
                 // start, which makes the edge perpendicular to the reference.
-                IwGeometryUtilities.PointProjectToPlane(edge.EndPoint, start, lastStartVertex, ref newPos);
+                IwGeometryUtilities.PointProjectToPlane(edge.EndPoint, start, lastStartVertex, out newPos);
 
                 // A projection that lands on the start would collapse the edge to zero length, so
                 // the vertex is left unmoved and unmarked.
@@ -122,7 +122,7 @@ namespace Teltazo.SubCommands
               {
                 IwVector3d end = edge.EndPoint;
 
-                IwGeometryUtilities.PointProjectToPlane(edge.StartPoint, end, lastStartVertex, ref newPos);
+                IwGeometryUtilities.PointProjectToPlane(edge.StartPoint, end, lastStartVertex, out newPos);
 
                 if (newPos.DistanceBetween(edge.EndPoint) > 0.000000000001)
                 {
@@ -136,9 +136,9 @@ namespace Teltazo.SubCommands
                 // midpoint, so the edge pivots about its centre.
                 IwVector3d mid = edge.Evaluate(0.5);
 
-                IwGeometryUtilities.PointProjectToPlane(edge.EndPoint, mid, lastStartVertex, ref newPos); // newPos used for endpoint of CCW
+                IwGeometryUtilities.PointProjectToPlane(edge.EndPoint, mid, lastStartVertex, out newPos); // newPos used for endpoint of CCW
                 IwVector3d newPos2 = new IwVector3d();
-                IwGeometryUtilities.PointProjectToPlane(edge.StartPoint, mid, lastStartVertex, ref newPos2);
+                IwGeometryUtilities.PointProjectToPlane(edge.StartPoint, mid, lastStartVertex, out newPos2);
 
                 // If both ends project to the same point, the edge lies along the reference
                 // direction and would collapse, so it is left as it is.
@@ -211,7 +211,7 @@ namespace Teltazo.SubCommands
                 // stays where it is.
                 if (!updatedVertices.Contains(curVert))
                 {
-                  IwGeometryUtilities.PointProjectToPlane(curVert.Point, intersectionPoint, crossNormal, ref newPos);
+                  IwGeometryUtilities.PointProjectToPlane(curVert.Point, intersectionPoint, crossNormal, out newPos);
 
                   // A vertex shared by two selected faces keeps the offset from the first face
                   // that reached it.
@@ -234,7 +234,7 @@ namespace Teltazo.SubCommands
 
       SubDExec.SnapVerticesToReferenceOrSymmetryPlane(moveToOffsetMap);
 
-      return new GeomCommandExecutionResult(GeomOperationTypes.All | GeomOperationTypesHelper.AffectsUndoHistory | GeomOperationTypesHelper.AffectsDataModeling);
+      return new GeomCommandExecutionResult(GeomOperationTypes.All);
     }
 
     /// <summary>
@@ -244,7 +244,7 @@ namespace Teltazo.SubCommands
     {
       m_moveVerticesCMD.Undo(SubDExec.ControlMesh);
 
-      return GeomOperationTypes.All | GeomOperationTypesHelper.AffectsUndoHistory | GeomOperationTypesHelper.AffectsDataModeling;
+      return GeomOperationTypes.All;
     }
 
     public override string GetName()

@@ -179,7 +179,7 @@ namespace Teltazo.SubCommands
             IwVector3d projectedPoint = default;
             foreach (IwPolyVertex v in selectedVertices)
             {
-                IwGeometryUtilities.PointProjectToPlane(v.Point, orgin, axis, ref projectedPoint);
+                IwGeometryUtilities.PointProjectToPlane(v.Point, orgin, axis, out projectedPoint);
                 IwVector3d result = projectedPoint - v.Point;
                 moveVertices.Add(v, result);
             }

@@ -165,7 +165,7 @@ namespace Teltazo.SubCommands
                             double distance = 0;
                             IwVector3d closestPoint = default;
                             int closestIndex = 0;
-                            if (SubDExec.ReferenceGeometry.ClosestPoint(halfwayPoint, 1.7976931348623158E+307, ref distance, ref closestPoint, ref closestIndex))
+                            if (SubDExec.ReferenceGeometry.ClosestPoint(halfwayPoint, 1.7976931348623158E+307, out distance, out closestPoint, out closestIndex))
                             {
                                 halfwayPoint = closestPoint;
                             }
@@ -201,7 +201,7 @@ namespace Teltazo.SubCommands
                     double distance = 0;
                     IwVector3d closestPoint = default;
                     int closestIndex = 0;
-                    if (SubDExec.ReferenceGeometry.ClosestPoint(averagePosition, 1.7976931348623158E+307, ref distance, ref closestPoint, ref closestIndex))
+                    if (SubDExec.ReferenceGeometry.ClosestPoint(averagePosition, 1.7976931348623158E+307, out distance, out closestPoint, out closestIndex))
                     {
                         averagePosition = closestPoint;
                     }

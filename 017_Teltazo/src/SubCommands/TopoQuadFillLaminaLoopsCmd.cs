@@ -203,7 +203,7 @@ namespace Teltazo.SubCommands
 
                 // This paves the new faces against the reference mesh. The result comes back in pb
                 // and is copied into the control mesh below.
-                IwQuadPaving.QuadFillFacesWithPaving(SubDExec.ControlMesh, referenceMesh, NumberRings, 2.0, newFaces, false, true, ref fail, ref success, ref pb, ref new_faces, false, false);
+                IwQuadPaving.QuadFillFacesWithPaving(SubDExec.ControlMesh, referenceMesh, NumberRings, 2.0, newFaces, false, true, out fail, out success, out pb, out new_faces, false, false);
 
                 if (fail || success)
                 {
@@ -229,7 +229,7 @@ namespace Teltazo.SubCommands
 
                     // fusedIdObjectDictionary maps each pb face to its copy in the control mesh.
                     // The selection loop below relies on that mapping.
-                    SubDExec.ControlMesh.CopyFacesFrom(pb, usedFaceSet, copyTags:true, copyGeometry:true, null, fusedIdObjectDictionary, keepSrcObjControlMesh:true);
+                    SubDExec.ControlMesh.CopyFacesFrom(pb, usedFaceSet, true, true, null, fusedIdObjectDictionary, true);
 
 
                     // Sewing joins the copied patch to the surrounding open boundary. IDs are
@@ -314,7 +314,7 @@ namespace Teltazo.SubCommands
                                     if (Triangulate)
                                     {
                                         int debugCount = 0;
-                                        tookbrep.FixTriangulation(ref debugCount);
+                                        tookbrep.FixTriangulation(out debugCount);
                                     }
 
                                     // Returning here ends the whole loop. Later new faces are left

@@ -169,7 +169,7 @@ public class TopoRemoveBrepConstraints : SubDCommand {
 
                     // The override attribute is removed from the same face list in its own PMO,
                     // giving each removal its own undo record.
-                    m_removeFacesOverrideAttributePMO = new IwRemoveFacesAttributePMO(facesToUnTweak, BrepConstraintFaceOverRideAttribute.BrepConstraintFaceOverRideAttributeId);
+                    m_removeFacesOverrideAttributePMO = new IwRemoveFacesAttributePMO(facesToUnTweak, BrepTangencyOverrideAttribute.BrepTangencyOverrideAttributeID);
                     m_removeFacesOverrideAttributePMO.ExecuteCommand(SubDExec.ControlMesh);
 
                 }
@@ -179,7 +179,7 @@ public class TopoRemoveBrepConstraints : SubDCommand {
                     m_removeEdgesAttributePMO.ExecuteCommand(SubDExec.ControlMesh);
 
 
-                    m_removeEdgesOverrideAttributePMO = new IwRemoveEdgesAttributePMO(edgesToUnTweak, BrepConstraintEdgeOverRideAttribute.BrepConstraintEdgeOverRideAttributeId);
+                    m_removeEdgesOverrideAttributePMO = new IwRemoveEdgesAttributePMO(edgesToUnTweak, BrepTangencyOverrideAttribute.BrepTangencyOverrideAttributeID);
                     m_removeEdgesOverrideAttributePMO.ExecuteCommand(SubDExec.ControlMesh);
 
 
@@ -190,7 +190,7 @@ public class TopoRemoveBrepConstraints : SubDCommand {
                     m_removeVerticesAttributePMO.ExecuteCommand(SubDExec.ControlMesh);
 
 
-                    m_removeVerticesOverrideAttributePMO = new IwRemoveVerticesAttributePMO(vertsToUnTweak, BrepConstraintVertexOverRideAttribute.BrepConstraintVertexOverRideAttributeId);
+                    m_removeVerticesOverrideAttributePMO = new IwRemoveVerticesAttributePMO(vertsToUnTweak, BrepTangencyOverrideAttribute.BrepTangencyOverrideAttributeID);
                     m_removeVerticesOverrideAttributePMO.ExecuteCommand(SubDExec.ControlMesh);
 
                 }
@@ -205,12 +205,12 @@ public class TopoRemoveBrepConstraints : SubDCommand {
         IwTArray<IwPolyVertex> multiSurfaceVertsToUnTweak = new IwTArray<IwPolyVertex>();
         for (int index = 0; index < sizeOfselectedVertices; index++) {
             IwPolyVertex vertex = selectedVertices[index];
-            if (vertex.FindAttribute(MultiSurfacesConstraintAttribute.MultiSurfacesConstraintAttributeID) is MultiSurfacesConstraintAttribute) {
+            if (vertex.FindAttribute(MultiSurfacesConstraintAttribute.SubdMultiFacesConstraintId) is MultiSurfacesConstraintAttribute) {
                 multiSurfaceVertsToUnTweak.Add(vertex);
             }
         }
         // Created even when the list is empty, so this PMO is never null after Execute.
-        m_removeMultiSurfaceVerticesConstraintPMO = new IwRemoveVerticesAttributePMO(multiSurfaceVertsToUnTweak, MultiSurfacesConstraintAttribute.MultiSurfacesConstraintAttributeID);
+        m_removeMultiSurfaceVerticesConstraintPMO = new IwRemoveVerticesAttributePMO(multiSurfaceVertsToUnTweak, MultiSurfacesConstraintAttribute.SubdMultiFacesConstraintId);
         m_removeMultiSurfaceVerticesConstraintPMO.ExecuteCommand(SubDExec.ControlMesh);
 
 

@@ -139,7 +139,7 @@ namespace Teltazo.SubCommands
 
       SubDExec.SnapVerticesToReferenceOrSymmetryPlane(moveToOffsetMap);
 
-      return new GeomCommandExecutionResult(GeomOperationTypes.All | GeomOperationTypesHelper.AffectsUndoHistory | GeomOperationTypesHelper.AffectsDataModeling);
+      return new GeomCommandExecutionResult(GeomOperationTypes.All);
     }
 
     protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
@@ -147,7 +147,7 @@ namespace Teltazo.SubCommands
       // Assumes ExecuteInternal has run, because m_moveVerticesCMD is created there.
       m_moveVerticesCMD.Undo(SubDExec.ControlMesh);
 
-      return GeomOperationTypes.All | GeomOperationTypesHelper.AffectsUndoHistory | GeomOperationTypesHelper.AffectsDataModeling;
+      return GeomOperationTypes.All;
     }
 
 

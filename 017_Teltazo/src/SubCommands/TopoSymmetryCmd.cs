@@ -22,7 +22,7 @@ namespace Teltazo.SubCommands
         public bool ForceAxisAlignment
         {
             get { return GetValue<bool>(nameof(ForceAxisAlignment)); }
-            set { SetValue(nameof(ForceAxisAlignment), value, suppressBroadcast: true); }
+            set { SetValue(nameof(ForceAxisAlignment), value, updateCommand: false); }
         }
 
         [Param(Title = "Keep Larger  Portion", Default = true)]
@@ -30,7 +30,7 @@ namespace Teltazo.SubCommands
         public bool KeepLargerPortion
         {
             get { return GetValue<bool>(nameof(KeepLargerPortion)); }
-            set { SetValue(nameof(KeepLargerPortion), value, suppressBroadcast: true); }
+            set { SetValue(nameof(KeepLargerPortion), value, updateCommand: false); }
         }
 
         [Param(Title = "Constrain Vertices", Default = true)]
@@ -38,7 +38,7 @@ namespace Teltazo.SubCommands
         public bool ConstrainVertices
         {
             get { return GetValue<bool>(nameof(ConstrainVertices)); }
-            set { SetValue(nameof(ConstrainVertices), value, suppressBroadcast: true); }
+            set { SetValue(nameof(ConstrainVertices), value, updateCommand: false); }
         }
 
         [Param(Title = "Mirror All Bodies", Default = true)]
@@ -46,7 +46,7 @@ namespace Teltazo.SubCommands
         public bool MirrorAllBodies
         {
             get { return GetValue<bool>(nameof(MirrorAllBodies)); }
-            set { SetValue(nameof(MirrorAllBodies), value, suppressBroadcast: true); }
+            set { SetValue(nameof(MirrorAllBodies), value, updateCommand: false); }
         }
 
         public override string GetTypeName()
@@ -152,7 +152,7 @@ namespace Teltazo.SubCommands
                     {
                         return new GeomCommandExecutionResult(GeomOperationTypes.None);
                     }
-                    polyFace.GetPolyVerticesFaster(tempVertices);
+                    polyFace.GetPolyVertices(tempVertices);
                     foreach (IwPolyVertex vertex in tempVertices)
                     {
                         if (!verticesToBeMirroredDic.Contains(vertex))
@@ -216,7 +216,7 @@ namespace Teltazo.SubCommands
             IwPolyBrep controlMesh = SubDExec.ControlMesh;
 
             IwExtent3d boundingBox = new IwExtent3d();
-            SubDExec.ControlMesh.CalculateBoundingBox(out boundingBox);
+            SubDExec.ControlMesh.CalculateBoundingBox(ref boundingBox);
             IwVector3d diag = boundingBox.DiagonalVector;
             double diagonal = diag.Length();
             // The on-plane tolerance scales with model size. A 200-unit bounding-box diagonal

@@ -116,7 +116,7 @@ public class TwistSelectedCmd : InteractiveSubDCommand
             // Soft selection is cleared, so only the selected vertices move.
             SubDExec.ClearSoftSelection();
 
-            m_twistDeform.m_twistAngleDeg = TwistAngle.AngleInUnits;
+            m_twistDeform.m_dTwistAngleDeg = TwistAngle.AngleInUnits;
 
             Dictionary<IwPolyEdge, IwVector3d> movements = new Dictionary<IwPolyEdge, IwVector3d>();
             // Each vertex's movement is keyed by its first edge and is the difference between its

@@ -98,7 +98,7 @@ namespace Teltazo.SubCommands
             normal = new IwVector3d(0, 0, 1);
             // Builds two axes perpendicular to world Z, so the placement always faces Z regardless
             // of the picked vertices.
-            normal.MakeUnitOrthoVectors(null, ref normal, ref vX, ref vY);
+            normal.MakeUnitOrthoVectors(null, out normal, out vX, out vY);
             return new IwAxis2Placement(GetSelectionCenter(nodeTransform, out dimension, out dimensionVector), vX, vY);
         }
 

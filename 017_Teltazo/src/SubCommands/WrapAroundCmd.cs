@@ -249,7 +249,7 @@ namespace Teltazo.SubCommands
         /// </summary>
         private IwBSplineCurve CreateReparametrizedClosedCurve(IwBSplineCurve curve, IwVector3d ptToStartFrom, bool reverseParams = false)
         {
-            IwBSplineCurve newCurve = new IwBSplineCurve(curve.Degree);
+            IwBSplineCurve newCurve = new IwBSplineCurve();
             int divisions = 100;
             double delta = 1.0 / (double)divisions;
             double position = 0.0;
@@ -260,7 +260,7 @@ namespace Teltazo.SubCommands
             while (position < 1.0)
             {
                 IwVector3d pt = new IwVector3d();
-                curve.EvaluatePoint(position, ref pt);
+                curve.EvaluatePoint(position, out pt);
                 points.Add(pt);
 
                 position += delta;
@@ -298,7 +298,7 @@ namespace Teltazo.SubCommands
             }
 
             IwBSplineCurve.CreateApproximatingCurve(newpoints.Size, IwCurveParameterizationType.Uniform, 3, 3,
-                newpoints, null, null, null, ref newCurve);
+                newpoints, null, null, null, out newCurve);
 
             return newCurve;
         }
@@ -346,7 +346,7 @@ namespace Teltazo.SubCommands
                     double split = sol.StartValues[0];
 
                     IwCurve splitRes = null;
-                    closedCrv.CreateBySplitAndJoinClosed(split, ref splitRes);
+                    closedCrv.CreateBySplitAndJoinClosed(split, out splitRes);
 
                     trimmedCurves[ci] = splitRes as IwBSplineCurve;
                     numTrimmed++;
@@ -374,13 +374,13 @@ namespace Teltazo.SubCommands
                 // The midpoint of a curve that now starts on the rail lies roughly across from it.
                 double midParam = curveInterval.Evaluate(0.5);
                 IwVector3d midMatPt = new IwVector3d();
-                closedCurve.EvaluatePoint(midParam, ref midMatPt);
+                closedCurve.EvaluatePoint(midParam, out midMatPt);
                 points[i] = midMatPt;
             }
 
             IwBSplineCurve railOtherCurve = null;
             IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.ChordLength, 3, 3, points,
-                null, null, true, ref railOtherCurve);
+                null, null, true, out railOtherCurve);
             return railOtherCurve;
         }
 
@@ -562,7 +562,7 @@ namespace Teltazo.SubCommands
             {
                 IwVector3d pt = new IwVector3d(), deriv = new IwVector3d();
                 pCrv.Evaluate1st(dStartpoint + i * dIvlDelt,
-                    true, ref pt, ref deriv);
+                    true, out pt, out deriv);
                 // Near-zero derivatives are added unnormalised so a degenerate spot does not
                 // distort the average.
                 if (deriv.Length() > 1e-12)
@@ -830,9 +830,9 @@ namespace Teltazo.SubCommands
             foreach (var sweeptofit in openCurves)
             {
                 IwVector3d pt = new IwVector3d();
-                sweeptofit.EvaluatePoint((sweeptofit.NaturalInterval.Max + sweeptofit.NaturalInterval.Min) / 2.0, ref pt);
+                sweeptofit.EvaluatePoint((sweeptofit.NaturalInterval.Max + sweeptofit.NaturalInterval.Min) / 2.0, out pt);
                 IwVector2d param = new IwVector2d();
-                surf.DropPoint(pt, ref param);
+                surf.DropPoint(pt, out param);
                 uvParamsOfRails.Add(param);
             }
 

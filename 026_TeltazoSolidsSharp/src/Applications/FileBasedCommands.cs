@@ -424,7 +424,7 @@ public class FileBasedCommands
                 IwSSExec.GetParentsWithMeshOpenEdgeConstraintFlags(postQuad, ref peopleOpenEdges);
                 var meshRefContainer = new IwMeshClassReferenceGeometryContainer(finalOffSetMesh);
 
-                IwSubdivisionTweakerVersion2? tweaker = new IwSubdivisionTweakerVersion2();
+                IwSubdivisionTweaker? tweaker = new IwSubdivisionTweakerVersion2();
 
                 IwBrep? convertedBrep = null;
                 IwSubDToBrepTags? outTags = null;
@@ -436,7 +436,7 @@ public class FileBasedCommands
                     var mySymmetry = new SymmetryDescription(IwSymmetryType.NoSymmetry);
 
                     tweaker = IwSSExec.CreatePreciseBrepConstraintTweakTables(shrinkWrapLevel, shrinkWrapLevel, 1.0e-6,
-                                            doTweakingUsingScaledQuadWrap, null, 15, mySymmetry,  postQuad,
+                                            doTweakingUsingScaledQuadWrap, null, 15, postQuad,
                                             IwSubdivisionSurfaceType.WrappedQuadTriMesh, preciseModelPoints, null, null, people, meshRefContainer, peopleOpenEdges);
 
                     IwSSExec.SetupMaterialIDAndRemoveTweaks(postQuad, tweaker, IwSubdivisionSurfaceType.WrappedQuadTriMesh, shrinkWrapLevel, false, false);
@@ -529,7 +529,7 @@ public class FileBasedCommands
                             var v = arr2[j];
                             IwVector2d uv = new IwVector2d { x = u, y = v };
                             fSurface.EvaluatePoint(uv, out IwVector3d fsPoint);
-                            IwVector3d? holdout = null;
+                            IwVector3d[] holdout = null;
                             IwTopologySolver.BrepPointSolve(exec.OriginalBrep, fsPoint, IwSolverOperationType.Minimize, IwSolutionRequestedType.Single, exec.OriginalBrep.Tolerance, 1.7976931348623158e+307, holdout, solutions);
                             if (solutions.Size == 0)
                             {
@@ -641,7 +641,7 @@ public class FileBasedCommands
         // Records whether the input was faceted, so the output gets the same style of normals.
         bool maintainFacetedNormals = mesh.DoesMeshHaveAllFlatFaceNormals();
 
-        var exec = new IwShellingExec(mesh, offsetDistance, clearenceDistance, quadSizePercent);
+        var exec = new IwShellingExec(mesh, offsetDistance, clearenceDistance, quadSizePercent, maintainFacetedNormals);
 
         exec.Tracker = tracker;
 
@@ -790,7 +790,7 @@ public class FileBasedCommands
 
         bool maintainFacetedNormals = mesh.DoesMeshHaveAllFlatFaceNormals();
 
-        var offSetMesh = mesh.SubdivideAndSmoothMesh(tracker, extraSubdivideAndSmoothLevels, standardDeviationCentroids, standardDeviationNormals);
+        var offSetMesh = mesh.SubdivideAndSmoothMesh(extraSubdivideAndSmoothLevels, standardDeviationCentroids, standardDeviationNormals);
         if (maintainFacetedNormals)
         {
             offSetMesh.CreateManyToOneFlatNormals();

@@ -253,7 +253,7 @@ internal class IwHardSurfaceMeshQuadWrap : IwMeshToNurbs
 		{
 			using (IwPolyBrep pavedBrep = new IwPolyBrep(OriginalInputPolyBrep.Tolerance))
 			{
-				pavedBrep.CopyFacesFrom(OriginalInputPolyBrep, cf.FacesOfComposite);
+				pavedBrep.CopyFacesFrom(OriginalInputPolyBrep, cf.FacesOfComposite, true, true);
 				using (IwMesh cfMesh = pavedBrep.CreateMeshStructureFromPolyBrep())
 				{
 					var polyFace = GetReTopoFaceOfCF(cf);
@@ -339,7 +339,7 @@ internal class IwHardSurfaceMeshQuadWrap : IwMeshToNurbs
 		pavingBrep = new IwPolyBrep(polyBrep.Tolerance);
 		Dictionary<object, object> mapOfFaces = new Dictionary<object, object>();
 		// The copy records the link from the source face to its copy in mapOfFaces.
-		pavingBrep.CopyFacesFrom(polyBrep, faces, true, true, mapOfFaces);
+		pavingBrep.CopyFacesFrom(polyBrep, faces, true, true, null, mapOfFaces);
 		IwExtent3d extent3d = new IwExtent3d();
 		pavingBrep.CalculateBoundingBox(ref extent3d);
 		extent3d.ExpandRelative(0.2);
@@ -1401,12 +1401,12 @@ internal class IwHardSurfaceMeshQuadWrap : IwMeshToNurbs
 			// Closed curves are matched by closest points first so the ruling lines run straight
 			// across; the copies are then disposed.
 			IwBSplineCurve.SyncronizeByClosestPoints(syncCurve, 20, syncCurves);
-			IwBSplineCurve.SyncronizeKnotsOfCurves(syncCurves);
+			IwBSplineCurve.SyncronizeKnotsOfCurves(syncCurves, 1e-06, 0.0);
 			syncCurve.DisposeContents();
 		}
 		else
 		{
-			IwBSplineCurve.SyncronizeKnotsOfCurves(syncCurve);
+			IwBSplineCurve.SyncronizeKnotsOfCurves(syncCurve, 1e-06, 0.0);
 			syncCurves.Append(syncCurve);
 		}
 

@@ -1505,9 +1505,9 @@ namespace Teltazo.SolidsSharp.Applications {
 						vCurves.Add(compositeEdgeArray[2].Curve as IwBSplineCurve);
 					}
 
-					var newSurf1 = IwSurfaceSweeper.CreateBasicTwoRailSweepWith3DTol(uCurves,
+					var newSurf1 = CreateTwoRailSweep(uCurves,
 						vCurves[0], vCurves[1],
-						MeshToNurbs.BrepGeometryTolerance, 0, 0);
+						MeshToNurbs.BrepGeometryTolerance);
 
 					// The sweep used a trace that ignored neighbours; the edges are rebuilt to
 					// match neighbours so trimming and adjacency stay consistent.
@@ -2411,10 +2411,7 @@ namespace Teltazo.SolidsSharp.Applications {
 				}
 
 				GetOriginalFaces(tMTNCompResultFaces);
-				var appearance =
-					new IwFaceGraphicsAttribute(tMTNCompResultFaces[0].MaterialID,
-						IwAttributeBehaviorType.Copy);
-				newFace.AddAttribute(appearance);
+				newFace.MaterialID = tMTNCompResultFaces[0].MaterialID;
 				var edges2 = new IwTArray<IwEdge>();
 				var polyEdgesBuild = new IwTArray<IwPolyEdge>();
 				newFace.GetEdges(edges2);
@@ -3051,9 +3048,8 @@ namespace Teltazo.SolidsSharp.Applications {
 			placement.ZAxis.MakeUnitOrthoVectorsFromZ(placement.XAxis,
 				out var axis2X, out var axis2Y, out var axis2Z);
 
-			IwBSplineSurface.CreateConePatch(
+			IwBSplineSurface.CreateCylinderPatch(
 				new IwAxis2Placement(newPosition, axis2X, axis2Y),
-				cyl.RadiusOfCylinder,
 				cyl.RadiusOfCylinder,
 				0,
 				360,
@@ -3927,6 +3923,60 @@ namespace Teltazo.SolidsSharp.Applications {
 				rBBox.AddPoint3d(tempMin);
 				rBBox.AddPoint3d(tempMax);
 			}
+		}
+
+		/// <summary>
+		/// Surface spanning two profiles and the two rails that join their ends (a bilinearly
+		/// blended Coons patch of the four curves, each turned to run from the first profile's
+		/// start corner), interpolated on a grid that is doubled until the profile sides lie within
+		/// tolerance of the profiles (up to a 65 x 65 grid). Null when a curve is missing.
+		/// </summary>
+		private static IwBSplineSurface CreateTwoRailSweep(IwTArray<IwBSplineCurve> profiles, IwBSplineCurve rail0, IwBSplineCurve rail1, double tolerance) {
+			if (profiles.Size < 2 || profiles[0] == null || profiles[1] == null || rail0 == null || rail1 == null)
+				return null;
+			IwBSplineCurve p0 = profiles[0], p1 = profiles[1];
+			IwVector3d At(IwBSplineCurve c, double t, bool reversed) {
+				c.EvaluatePoint(c.NaturalInterval.Evaluate(reversed ? 1.0 - t : t), out IwVector3d pt);
+				return pt;
+			}
+			IwVector3d c00 = At(p0, 0, false), c10 = At(p0, 1, false);
+			bool r0Rev = At(rail0, 1, false).DistanceBetween(c00) < At(rail0, 0, false).DistanceBetween(c00);
+			bool r1Rev = At(rail1, 1, false).DistanceBetween(c10) < At(rail1, 0, false).DistanceBetween(c10);
+			IwVector3d c01 = At(rail0, 1, r0Rev);
+			bool p1Rev = At(p1, 1, false).DistanceBetween(c01) < At(p1, 0, false).DistanceBetween(c01);
+			IwVector3d c11 = At(p1, 1, p1Rev);
+
+			IwBSplineSurface result = null;
+			for (int n = 9; n <= 65; n = 2 * n - 1) {
+				result?.Dispose();
+				var points = new IwTArray<IwVector3d>();
+				for (int i = 0; i < n; i++) {
+					double u = i / (double)(n - 1);
+					for (int j = 0; j < n; j++) {
+						double v = j / (double)(n - 1);
+						IwVector3d pt = At(p0, u, false) * (1 - v) + At(p1, u, p1Rev) * v
+							+ At(rail0, v, r0Rev) * (1 - u) + At(rail1, v, r1Rev) * u
+							- (c00 * ((1 - u) * (1 - v)) + c10 * (u * (1 - v)) + c01 * ((1 - u) * v) + c11 * (u * v));
+						points.Add(pt);
+					}
+				}
+				IwBSplineSurface.InterpolatePoints(points, n, n, 3, 3, null, null, null, IwCurveParameterizationType.ChordLength, out result);
+				if (result == null)
+					return null;
+				double maxDeviation = 0.0;
+				IwExtent2d domain = result.NaturalUVDomain;
+				for (int k = 0; k <= 2 * n; k++) {
+					double t = k / (2.0 * n);
+					result.EvaluatePoint(domain.Evaluate(t, 0.0), out IwVector3d s0);
+					result.EvaluatePoint(domain.Evaluate(t, 1.0), out IwVector3d s1);
+					p0.EvaluatePoint(p0.ClosestPoint(s0), out IwVector3d q0);
+					p1.EvaluatePoint(p1.ClosestPoint(s1), out IwVector3d q1);
+					maxDeviation = Math.Max(maxDeviation, Math.Max(s0.DistanceBetween(q0), s1.DistanceBetween(q1)));
+				}
+				if (maxDeviation <= tolerance)
+					break;
+			}
+			return result;
 		}
 		#endregion functions
 	}

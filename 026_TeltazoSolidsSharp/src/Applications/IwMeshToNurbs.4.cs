@@ -574,8 +574,9 @@ SortCompositeFacesByNumberOfPolygon(
         IwFace? matchingFace = cfSurface.SurfaceOwner as IwFace;
         if (matchingFace!=null)
         {
-          // Every call runs on the same tempBrep and appends to the same edge and interior face
-          // arrays.
+          // The edges bounding the face are merged into the constraint brep copy; the faces
+          // they enclose there replace the face.
+          matchingFace.GetEdges(edgeArray);
           if (tempBrep.MergeEdgesAndFindInteriorFaces(edgeArray, interiorFaceArray) != IwStatus.Success)
           {
             IwAssert.Message("Fails to find coincident face");

@@ -175,7 +175,7 @@ namespace Teltazo.SolidsSharp.Applications
 
       double sTol = 0.001;
       bool fitFailed;
-      result = IwSurfaceFitting.CreateFittedSurfaceFromPointsAndNormals(points, vertexNormals, 6, 0.1, sTol, 0.01, 1.0, true, true, out fitFailed, null, null);
+      result = IwSurfaceFitting.CreateFittedSurfaceFromPointsAndNormals(points, vertexNormals, 6, 0.1, sTol, 0.01, 1.0, true, true, out fitFailed);
       if (result == null)
       {
         return null;
@@ -299,7 +299,7 @@ namespace Teltazo.SolidsSharp.Applications
       // tolerance.
       double sTol = BrepGeometryTolerance * 10;
       bool fitFailed;
-      result = IwSurfaceFitting.CreateFittedSurfaceFromPointsAndNormals(points, vertexNormals, 6, 0.1, sTol, 0.01, 1.0, true, true, out fitFailed, null, null);
+      result = IwSurfaceFitting.CreateFittedSurfaceFromPointsAndNormals(points, vertexNormals, 6, 0.1, sTol, 0.01, 1.0, true, true, out fitFailed);
       if (result == null)
       {
         return null;

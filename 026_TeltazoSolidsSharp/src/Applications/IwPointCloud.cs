@@ -117,8 +117,8 @@ namespace Teltazo.SolidsSharp.Applications
             IwBVHTreeNode topNode = new IwBVHTreeNode();
             this.m_boundingVolumeHierarchyTree.TopNode = topNode;
             topNode.m_tree = this.m_boundingVolumeHierarchyTree;
-            topNode.m_boundingBox = new IwExtent3d();
-            topNode.m_boundingBox.Init();
+            topNode.m_bBox = new IwExtent3d();
+            topNode.m_bBox.Init();
 
             int numPts = this.NumberOfVertices;
             IwVector3d[] points = this.VertexPoints.DataArray;
@@ -594,7 +594,7 @@ new IwDoubleBucketSort<WeightedEdge>(new IwExtent1d(0, radiusToCollapse), 1000);
                 int setIndex = mergeDisjointSets.FindPath(setIndices[i]);
                 IwVector3d avgPoint = mergeDisjointSets.GetAveragePoint(setIndex);
                 collapsedPoints[i] = avgPoint;
-                pointWeights[i] = mergeDisjointSets.GetPointWeight(setIndex);
+                pointWeights[i] = mergeDisjointSets.GetPointWeigtht(setIndex);
                 IwTArray<IwVector3d> vectorList = new IwTArray<IwVector3d>();
                 collapsedVectorsToOffset[i] = null;
                 mergeDisjointSets.FindAllInSet(setIndex, setArray);

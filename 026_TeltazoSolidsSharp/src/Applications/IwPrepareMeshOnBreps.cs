@@ -79,7 +79,7 @@ namespace Teltazo.SolidsSharp.Applications
           // The polybrep tolerance is diagonal * 1e-8. For a 1000-unit brep that is 1e-5, finer
           // than the tessellation tolerance, so tessellated vertices are not merged.
           outPb.SetTolerance(brepDiagonal * 0.000001 / 100.0, true);
-          outPb.RemoveCoPlanarEdges(null);
+          outPb.RemoveCoPlanarEdges();
           PolyBrepsForTrimming.Add(outPb);
 
         }

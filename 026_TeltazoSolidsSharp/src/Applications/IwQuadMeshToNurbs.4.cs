@@ -24,9 +24,9 @@ namespace Teltazo.SolidsSharp.Applications
             bool rbFound = false;
             rFineEdge = null;
              IwTArray<IwPolyVertex> tPVerts = new IwTArray<IwPolyVertex>();
-            PolyBrepStatus pStatus = FindClosestVertex(FinerPolyBrep, tPnt, tPVerts);
+            IwStatus pStatus = FindClosestVertex(FinerPolyBrep, tPnt, tPVerts);
             // A failed search or an empty closest-vertex list gives false with a null edge.
-            if (pStatus != PolyBrepStatus.Success || tPVerts.Size == 0)
+            if (pStatus != IwStatus.Success || tPVerts.Size == 0)
             {
                 return rbFound;
             }

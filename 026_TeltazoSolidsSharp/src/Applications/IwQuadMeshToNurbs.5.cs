@@ -270,7 +270,7 @@ public partial class IwQuadMeshToNurbs : IwMeshToNurbs
                 BuildAllCompositeFaces();
                 // Composites are rebuilt from the original mesh once the composite faces exist, so
                 // that the merge step sees up-to-date edges.
-                BuildOrUpdateComposites(true);
+                BuildOrUpdateComposites(-1, true, false);
 
                 if (drawSurfaces)
                 {
@@ -306,7 +306,7 @@ public partial class IwQuadMeshToNurbs : IwMeshToNurbs
                 MergeSquareFacesWithSharedCompositeEdge();
                 // The merge changes faces, so composites are rebuilt again before the curves are
                 // created.
-                BuildOrUpdateComposites(true);
+                BuildOrUpdateComposites(-1, true, false);
 
                 CreateSubDCurves();
                 ProgressTracker.UpdateCurrentTaskPercentage(1);
@@ -324,7 +324,7 @@ public partial class IwQuadMeshToNurbs : IwMeshToNurbs
                 // creation is the step that follows.
                 ComputeMeshTwistVectors();
                 // STEP 5: Create surfaces for the mesh.
-                CreateSurfaces();
+                CreateSurfaces(-1, false);
                 ProgressTracker.UpdateCurrentTaskPercentage(1);
                 ProgressTracker.ItterateToTaskEnd();
 

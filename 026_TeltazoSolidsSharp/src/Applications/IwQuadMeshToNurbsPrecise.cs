@@ -17,6 +17,11 @@ namespace Teltazo.SolidsSharp.Applications
   {
     private const int ConstraintAttributeKey = 325;
 
+    /// <summary>
+    /// True when every composite face is frozen, so no surface may be rebuilt.
+    /// </summary>
+    internal bool IsFrozen => GetCompositeFaces().All(face => face.Frozen);
+
     #region persisted  fields
 
     [PersistedField(1)]
@@ -665,7 +670,7 @@ namespace Teltazo.SolidsSharp.Applications
                 var newSplitFaces = new IwTArray<IwFace>();
                 // Trim curves are rebuilt on the owner face and on every face split off at seams,
                 // because the underlying surface changed.
-                IwTrimmingTools.SplitAtSeams(ownerFace.Tolerance, ownerFace, newSplitFaces, false, false, true);
+                IwTrimmingTools.SplitAtSeams(ownerFace.Tolerance, ownerFace, newSplitFaces, false);
                 IwTrimmingTools.ClearUVTrimCurves(ownerFace);
                 foreach (var newFace in newSplitFaces)
                   IwTrimmingTools.ClearUVTrimCurves(newFace);
@@ -1869,7 +1874,7 @@ namespace Teltazo.SolidsSharp.Applications
       var symm = Symmetry;
       // The symmetry plane is moved with the mesh, so mirrored ghost points are computed in scaled
       // coordinates.
-      if (Symmetry.SymmetryType != SymmetryDescription.Type.None)
+      if (Symmetry.SymmetryType != IwSymmetryType.NoSymmetry)
       {
         symm.SymmetryPlane = Symmetry.SymmetryPlane.TransformAxis2PlacementWithScale(TimmyTheTransformer);
         Symmetry = symm;
@@ -2003,7 +2008,7 @@ namespace Teltazo.SolidsSharp.Applications
               var splitFace = new IwTArray<IwFace>();
               face.Brep.EditingEnabled = true;
               face.Brep.MakeComposites = true;
-              face.Brep.SplitSurfaceAtSeam(face.Surface, false, splitFace);
+              face.Brep.SplitSurfaceAtSeam(face.Surface, false, splitFace, false, false);
               IwTrimmingTools.CreateUVTrimCurves(face);
               foreach (var face2 in splitFace)
               {

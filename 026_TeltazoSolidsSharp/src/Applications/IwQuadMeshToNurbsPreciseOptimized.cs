@@ -436,10 +436,10 @@ namespace Teltazo.SolidsSharp.Applications
             IwQuadMeshToNurbsPrecise.ClampKnots(controlPoints, rowCount, colCount, true, true);
             // The four corners are set to the subdivision limit positions so that neighbouring
             // patches meet at identical points.
-            controlPoints[0, 0] = IwSSExec.EvaluatePointOnLimitOptimized(firstLine[0].StartVertex, sym);
-            controlPoints[0, colCount - 1] = IwSSExec.EvaluatePointOnLimitOptimized(firstLine.LastElement.EndVertex, sym);
-            controlPoints[rowCount - 1, 0] = IwSSExec.EvaluatePointOnLimitOptimized(lastLine[0].EndVertex, sym);
-            controlPoints[rowCount - 1, colCount - 1] = IwSSExec.EvaluatePointOnLimitOptimized(lastLine.LastElement.StartVertex, sym);
+            controlPoints[0, 0] = IwSSExec.EvaluatePointOnLimit(firstLine[0].StartVertex, sym);
+            controlPoints[0, colCount - 1] = IwSSExec.EvaluatePointOnLimit(firstLine.LastElement.EndVertex, sym);
+            controlPoints[rowCount - 1, 0] = IwSSExec.EvaluatePointOnLimit(lastLine[0].EndVertex, sym);
+            controlPoints[rowCount - 1, colCount - 1] = IwSSExec.EvaluatePointOnLimit(lastLine.LastElement.StartVertex, sym);
             return IwQuadMeshToNurbsPrecise.BuildSurface(controlPoints, rowCount, colCount, knotRemoveTol, true);
         }
 
@@ -625,7 +625,7 @@ namespace Teltazo.SolidsSharp.Applications
             IwAxis2Placement fromOrigin = new IwAxis2Placement(center / scale);
             IwAxis2Placement scaledPlacement = toOrigin;
             scaledPlacement.Scale = scaleFactor;
-            if (sym.SymmetryType != SymmetryDescription.SymmetryTypeOptions.NoSymmetry)
+            if (sym.SymmetryType != IwSymmetryType.NoSymmetry)
             {
                 // The symmetry plane must be moved into the same normalized space as the mesh, or
                 // the limit-point evaluation would mirror about the wrong plane.
@@ -666,7 +666,7 @@ namespace Teltazo.SolidsSharp.Applications
                 // traces as patch boundaries.
                 foreach (IwPolyEdge polyEdge in polyBrep.GetPolyEdges())
                 {
-                    MeshToNurbsAttr meshToNurbsAttr = polyEdge.Attr();
+                    IwPolyEdgeMTNAttributes meshToNurbsAttr = polyEdge.Attr();
                     meshToNurbsAttr.IsSmooth = true;
                 }
                 this.ComputeVertexValences(false);

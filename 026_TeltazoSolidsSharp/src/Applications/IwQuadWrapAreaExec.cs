@@ -316,7 +316,7 @@ namespace Teltazo.SolidsSharp.Applications
         {
             SymmetryDescription symmetry = new SymmetryDescription();
             symmetry.SymmetryType = IwSymmetryType.NoSymmetry;
-            IwSSBrep iwSSBrep = IwSSExec.SubdivideControlMeshRemoveMirrors(null, subdivisions, IwSubdivisionSurfaceType.PixarCatmulClark, OrigPoly, symmetry, false, out _);
+            IwSSBrep iwSSBrep = IwSSExec.SubdivideControlMeshRemoveMirrors(subdivisions, IwSubdivisionSurfaceType.PixarCatmulClark, OrigPoly, symmetry, false, out _);
             Dictionary<IwSSVertex, IwPolyVertex> vertexMap = new Dictionary<IwSSVertex, IwPolyVertex>();
             Dictionary<IwSSEdge, IwPolyEdge> polyEdgeMap = new Dictionary<IwSSEdge, IwPolyEdge>();
             Dictionary<IwSSFace, IwPolyFace> faceMap = new Dictionary<IwSSFace, IwPolyFace>();

@@ -123,7 +123,7 @@ namespace Teltazo.SolidsSharp.Applications
 
             SymmetryDescription symmetryDesc = new SymmetryDescription(IwSymmetryType.NoSymmetry);
 
-            var TweakTable1 = IwSSExec.CreatePreciseBrepConstraintTweakTables(brepTweakLevels, brepTweakLevels, 0.00001, false, null, 15, symmetryDesc, WrappedPoly, IwSubdivisionSurfaceType.PixarCatmulClark, convergePoints);
+            var TweakTable1 = IwSSExec.CreatePreciseBrepConstraintTweakTables(brepTweakLevels, brepTweakLevels, 0.00001, false, null, 15, WrappedPoly, IwSubdivisionSurfaceType.PixarCatmulClark, convergePoints);
 
             BrepTweaker = TweakTable1;
             return IwStatus.Success;
@@ -147,7 +147,7 @@ namespace Teltazo.SolidsSharp.Applications
             // Without analytics the mesh is used as given, with no hole closing or preparation.
             if (convertWithAnalytics)
             {
-                qwa.MeshPrep.PrepareForQuadWrapWithAnalytics(performCloseMesh);
+                qwa.MeshPrep.PrepareForQuadWrapWithAnalytics(performCloseMesh, false);
                 Mesh = qwa.Mesh;
             }
             else
@@ -222,12 +222,12 @@ namespace Teltazo.SolidsSharp.Applications
             var tweakPoints = IwSSExec.GetPreciseConvergePoints(WrappedPoly, true);
             IwAxis2Placement symAx = new IwAxis2Placement(false);
             SymmetryDescription symmetryDesc = new SymmetryDescription(IwSymmetryType.NoSymmetry);
-            RefMeshTweaker = IwSSExec.CreatePreciseBrepConstraintTweakTables(0, 0, 0.001, true, tweakTable, 15, symmetryDesc, WrappedPoly, IwSubdivisionSurfaceType.DyadicTMesh, tweakPoints, null, null, laminaVerticesWithConstraints, meshRefObject, meshOpenEdgesWithConstraints);
+            RefMeshTweaker = IwSSExec.CreatePreciseBrepConstraintTweakTables(0, 0, 0.001, true, tweakTable, 15, WrappedPoly, IwSubdivisionSurfaceType.DyadicTMesh, tweakPoints, null, null, laminaVerticesWithConstraints, meshRefObject, meshOpenEdgesWithConstraints);
 
             Console.WriteLine("Doing Shrink Wrap - SetupMaterialIDAndRemoveTweaks");
 
             //Material ID tagging
-            IwSSExec.SetupMaterialIDAndRemoveTweaks(WrappedPoly, RefMeshTweaker, IwSubdivisionSurfaceType.DyadicTMesh, 0, true);
+            IwSSExec.SetupMaterialIDAndRemoveTweaks(WrappedPoly, RefMeshTweaker, IwSubdivisionSurfaceType.DyadicTMesh, 0, true, false);
             // Brep tweaks and reference-mesh tweaks are combined only when the analytics path
             // produced a brep tweak table.
             if (tweakTable != null)
@@ -337,7 +337,7 @@ namespace Teltazo.SolidsSharp.Applications
                         IwTArray<IwFace> oppositeSurfaces = new IwTArray<IwFace>();
                         IwTArray<IwEdge> oppositeEdges = new IwTArray<IwEdge>();
                         splineSurf.Copy(out var origSurface);
-                        convertedResult1.MergeSeamCurveOnSurface(splineSurf, IwSrfParamType.VDirection, true, oppositeSurfaces, oppositeEdges, false, origSurface);
+                        convertedResult1.MergeSeamCurveOnSurface(splineSurf, IwSrfParamType.VDirection, true, oppositeSurfaces, oppositeEdges, false, false, origSurface);
 
                     }
 
@@ -350,7 +350,7 @@ namespace Teltazo.SolidsSharp.Applications
                         IwTArray<IwFace> oppositeSurfaces = new IwTArray<IwFace>();
                         IwTArray<IwEdge> oppositeEdges = new IwTArray<IwEdge>();
                         splineSurf.Copy(out var origSurface);
-                        convertedResult1.MergeSeamCurveOnSurface(splineSurf, IwSrfParamType.UDirection, true, oppositeSurfaces, oppositeEdges, false, origSurface);
+                        convertedResult1.MergeSeamCurveOnSurface(splineSurf, IwSrfParamType.UDirection, true, oppositeSurfaces, oppositeEdges, false, false, origSurface);
 
                     }
                 }

@@ -327,7 +327,7 @@ public class IwShellingExec : IwAObject
         // 4, so 4 is used.
         var maxEdgeLength = Math.Max(MaximumEdgeLengthAbsolute / 2.00, targetEdgeLength);
         var chordHeight = ChordHeightPercent * ObjectSize / 100.00;
-        IwOffsetTess.ConvertToPolyBrepUsingOffset(Tracker, OriginalBrep, OffsetSurfaces, chordHeight, angleTolerance, maxEdgeLength, 0, false, false, out var converted, out var poly, out var resultCount);
+        IwOffsetTess.ConvertToPolyBrepUsingOffset(OriginalBrep, OffsetSurfaces, chordHeight, angleTolerance, maxEdgeLength, 0, false, false, out var converted, out var poly, out var resultCount);
 
         var allEdges = poly.GetPolyEdges();
         int numTooLarge = 0;
@@ -2864,7 +2864,7 @@ public class IwShellingExec : IwAObject
             }
         }
         // The strips are sewn to each other in their own brep before being copied into the offset.
-        var ok = poly.Sew(poly.Tolerance, true, false, false, out var att, out var acc, true, false, null, false);
+        poly.Sew(poly.Tolerance, true, false, false, out var att, out var acc, true, false, null, false);
         OffsetPoly.CopyFacesFrom(poly, null, false, true, null, null, false, false);
     }
 

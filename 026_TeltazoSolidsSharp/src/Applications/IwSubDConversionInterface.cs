@@ -253,7 +253,6 @@ namespace Teltazo.SolidsSharp.Applications
                   false,
                   refMeshAndLODTweaker,
                   30,
-                  sym,
                   polyBrepOrig,
                   subdSurfaceType,
                   preciseConvergePoints,
@@ -308,7 +307,6 @@ namespace Teltazo.SolidsSharp.Applications
             // this doesn't need to be a t-spline (with weight) when tweaker is used. Additionally, if sym only subd one side. Other unmirrored brep creation,
             // is reconstructed from original polyBrep "polyBrepOrig" and a matrix which is pretty cheap compared to ssBreps.
             ssbrep = IwSSExec.SubdivideControlMeshReturnMirrorBrep(
-              null, // hardware_graphics_manager
               subdivisionLevel,
               subdivisionSurfaceType,
               polyBrepOrig,
@@ -317,7 +315,7 @@ namespace Teltazo.SolidsSharp.Applications
               out mirrorPolyBrep,
               mirrorPolyFaces,
               mirroredFaces,
-              finalTweakTable, false);
+              finalTweakTable);
             // Curvature blends are applied to the subdivided brep before it is turned into a
             // polyBrep. The three maps record which new element came from which subdivided
             // element, and the finer pass needs them.
@@ -331,14 +329,14 @@ namespace Teltazo.SolidsSharp.Applications
             // Otherwise just the subdivided side is converted.
             if (sym.SymmetryType != IwSymmetryType.NoSymmetry && bothSidesOfSymmetryVisible == true)
             {
-              IwSubdivisionTweaker.ExplodeSymmetry(polyBrepResultingSubd, sym, null, null, true);
+              IwSubdivisionTweaker.ExplodeSymmetry(polyBrepResultingSubd, sym, null, null);
             }
           }
           else
           {
             if (sym.SymmetryType != IwSymmetryType.NoSymmetry && bothSidesOfSymmetryVisible == true)
             {
-              IwSubdivisionTweaker.ExplodeSymmetry(polyBrepOrig, sym, null, finalTweakTable, true);
+              IwSubdivisionTweaker.ExplodeSymmetry(polyBrepOrig, sym, null, finalTweakTable);
             }
 
             polyBrepResultingSubd = polyBrepOrig;
@@ -374,7 +372,7 @@ namespace Teltazo.SolidsSharp.Applications
               var symNone = sym;
               symNone.SymmetryType = IwSymmetryType.NoSymmetry;
 
-              using (ssbrepFiner = IwSSExec.SubdivideControlMeshReturnMirrorBrep(null, subdivisionLevel + finerSubdivisionLevel, subdivisionSurfaceType, polyBrepOrig, symNone, true, out var finerMirrorPolyBrep, mirrorPolyFaces, mirroredFaces, finalTweakTable, false))
+              using (ssbrepFiner = IwSSExec.SubdivideControlMeshReturnMirrorBrep(subdivisionLevel + finerSubdivisionLevel, subdivisionSurfaceType, polyBrepOrig, symNone, true, out var finerMirrorPolyBrep, mirrorPolyFaces, mirroredFaces, finalTweakTable))
               {
                 IwSSExec.ApplyCurvatureBlendsToSubD(ssbrepFiner, preciseConversion);
                 // The finer mesh is linked to the coarse mesh through the coarse maps filled
@@ -889,7 +887,6 @@ namespace Teltazo.SolidsSharp.Applications
       var aaLoopNext = new IwTArray<IwTArray<int>>();
       var aaEdgeLoops = new IwTArray<IwTArray<int>>();
       var aaEdgeSpans = new IwTArray<IwTArray<int>>();
-      var aaEdgeCurvaturesPerSpan = new IwTArray<IwTArray<int>>();
       var astEdgeCurvatures = new IwTArray<Dictionary<IwIntPair, double>>();
       var astVertexStrSharpness = new IwTArray<Dictionary<int, double>>();
 
@@ -906,7 +903,6 @@ namespace Teltazo.SolidsSharp.Applications
         aaLoopNext,
         aaEdgeLoops,
         aaEdgeSpans,
-        aaEdgeCurvaturesPerSpan,
         astEdgeCurvatures,
         astVertexStrSharpness);
 
@@ -917,22 +913,21 @@ namespace Teltazo.SolidsSharp.Applications
         if (aaLoopNext[Index].Size > 0)
         {
           var polyBrepSubd = IwPolyBrep.CreateUsingWavefrontObjFormat(
-            linearTolerance: 1e-6,
-            strVertexCoords: strVertexCoords,
-            nVertexEvalCoordsSize: nVertexEvalCoordsSize,
-            strVertexEvalCoords: strVertexEvalCoords,
-            aVertexPoints: aVertexPoints,
-            aVertexWeights: aVertexWeights,
-            aVertexNormals: aVertexNormals,
-            aaVertexIdx: aaVertexIdx[Index],
-            aaVertexIdxNorm: aaVertexIdxNorm[Index],
-            aaLoopCoedge: aaLoopCoedge[Index],
-            aaLoopNext: aaLoopNext[Index],
-            aaEdgeLoops: aaEdgeLoops[Index],
-            aaEdgeSpans: aaEdgeSpans[Index],
-            aaEdgeCurvaturesPerSpan: aaEdgeCurvaturesPerSpan[Index],
-            astEdgeCurvatures: astEdgeCurvatures[Index],
-            astVertexStrSharpness: astVertexStrSharpness[Index]);
+            1e-6,
+            strVertexCoords,
+            nVertexEvalCoordsSize,
+            strVertexEvalCoords,
+            aVertexPoints,
+            aVertexWeights,
+            aVertexNormals,
+            aaVertexIdx[Index],
+            aaVertexIdxNorm[Index],
+            aaLoopCoedge[Index],
+            aaLoopNext[Index],
+            aaEdgeLoops[Index],
+            aaEdgeSpans[Index],
+            astEdgeCurvatures[Index],
+            astVertexStrSharpness[Index]);
 
           if (polyBrepSubd != null)
           {
@@ -997,13 +992,13 @@ namespace Teltazo.SolidsSharp.Applications
         sbLabelName.Clear();
         // At one coarse level, a history below 1000 gets a leading "0" in its label, so the label
         // has the same form as a finer history once its leading characters are removed.
-        if (origSubdivisions == 1 && ssVertex.History < 1000)
+        if (origSubdivisions == 1 && ssVertex.m_history < 1000)
         {
-          sbLabelName.AppendFormat("{0} 0{1}", ssVertex.ControlMeshParent.UniqueId, ssVertex.History);
+          sbLabelName.AppendFormat("{0} 0{1}", ssVertex.ControlMeshParent.UniqueId, ssVertex.m_history);
         }
         else
         {
-          sbLabelName.AppendFormat("{0} {1}", ssVertex.ControlMeshParent.UniqueId, ssVertex.History);
+          sbLabelName.AppendFormat("{0} {1}", ssVertex.ControlMeshParent.UniqueId, ssVertex.m_history);
         }
         var strIdx = sbLabelName.ToString();
         if (!jointVertStrToVert.ContainsKey(strIdx))
@@ -1024,13 +1019,13 @@ namespace Teltazo.SolidsSharp.Applications
         var origEdge = origEdgeMap[ssedge];
         edgePointMap.Add(origEdge, new IwTArray<IwVector3d>());
         sbLabelName.Clear();
-        if (origSubdivisions == 1 && ssedge.History < 1000)
+        if (origSubdivisions == 1 && ssedge.m_history < 1000)
         {
-          sbLabelName.AppendFormat("{0} 0{1}", ssedge.ControlMeshParent.UniqueId, ssedge.History);
+          sbLabelName.AppendFormat("{0} 0{1}", ssedge.ControlMeshParent.UniqueId, ssedge.m_history);
         }
         else
         {
-          sbLabelName.AppendFormat("{0} {1}", ssedge.ControlMeshParent.UniqueId, ssedge.History);
+          sbLabelName.AppendFormat("{0} {1}", ssedge.ControlMeshParent.UniqueId, ssedge.m_history);
         }
         var strIdx = sbLabelName.ToString();
         // A repeated edge label is skipped without an assert; only the first edge with that label
@@ -1048,13 +1043,13 @@ namespace Teltazo.SolidsSharp.Applications
         var origFace = origFaceMap[ssface];
         facePointMap.Add(origFace, new IwTArray<IwVector3d>());
         sbLabelName.Clear();
-        if (origSubdivisions == 1 && ssface.History < 1000)
+        if (origSubdivisions == 1 && ssface.m_history < 1000)
         {
-          sbLabelName.AppendFormat("{0} 0{1}", ssface.ControlMeshParent.UniqueId, ssface.History);
+          sbLabelName.AppendFormat("{0} 0{1}", ssface.ControlMeshParent.UniqueId, ssface.m_history);
         }
         else
         {
-          sbLabelName.AppendFormat("{0} {1}", ssface.ControlMeshParent.UniqueId, ssface.History);
+          sbLabelName.AppendFormat("{0} {1}", ssface.ControlMeshParent.UniqueId, ssface.m_history);
         }
         var strIdx = sbLabelName.ToString();
         if (!jointFaceStrToFace.ContainsKey(strIdx))
@@ -1078,7 +1073,7 @@ namespace Teltazo.SolidsSharp.Applications
       foreach (var ssVertex in ssBrepFiner.GetSSVertexArray())
       {
         sbLabelNameHist.Clear();
-        sbLabelNameHist.AppendFormat("{0}", ssVertex.History);
+        sbLabelNameHist.AppendFormat("{0}", ssVertex.m_history);
         var strHist = sbLabelNameHist.ToString();
         strHist = strHist.Remove(0, nHistoryOffSet);
 
@@ -1755,7 +1750,7 @@ namespace Teltazo.SolidsSharp.Applications
 
           if(solutionArray.Size == 1)
           {
-            ProjectToBrep2DGridMaker.my_get_point_normal_from_sol(solutionArray[0], out var matchPoint, out var matchNrm);
+            GetPointAndNormalFromSolution(solutionArray[0], out var matchPoint, out var matchNrm);
             // now we have the point and matching normal from the brep.
 
             dataFace.DropPoint(evalPosTest, out var uv);
@@ -1842,6 +1837,31 @@ namespace Teltazo.SolidsSharp.Applications
       }
 
       Gfx.Show(false);
+    }
+
+    /// <summary>
+    /// The point of a brep point-solve solution and the surface normal there: on the face found,
+    /// or for an edge or vertex on the first face around it.
+    /// </summary>
+    private static void GetPointAndNormalFromSolution(IwSolution solution, out IwVector3d point, out IwVector3d normal)
+    {
+      point = IwTopologySolver.GetPointFromSolution(solution, 0);
+      normal = IwVector3d.Zero;
+      object found = solution.m_apObjects[0];
+      IwFace face = found as IwFace;
+      if (face == null)
+      {
+        var faces = new IwTArray<IwFace>();
+        if (found is IwEdge edge)
+          edge.GetFaces(faces);
+        else if (found is IwVertex vertex)
+          vertex.GetFaces(faces);
+        face = faces.Size > 0 ? faces[0] : null;
+      }
+      if (face == null)
+        return;
+      face.Surface.DropPoint(point, out IwVector2d uv);
+      face.Surface.EvaluateNormal(uv, true, true, out _, out normal);
     }
   }
 }

@@ -223,7 +223,7 @@ class SubDDataStream
         // Only a flag of exactly 1 means a tweaker follows. WriteToDB only ever writes 0 or 1.
         if(hasLodTweaker == 1)
         {
-            subDStream.m_lodTweaker = IwSubdivisionTweakerVersion2.ReadFromDBAndCreate(sDB);
+            subDStream.m_lodTweaker = IwSubdivisionTweakerVersion2.ReadFromDB(sDB);
         }
         else
         {
@@ -234,7 +234,7 @@ class SubDDataStream
         sDB.ReadInt(out hasRefMeshTweaker);
         if (hasRefMeshTweaker == 1)
         {
-            subDStream.m_refMeshTweaker = IwSubdivisionTweakerVersion2.ReadFromDBAndCreate(sDB);
+            subDStream.m_refMeshTweaker = IwSubdivisionTweakerVersion2.ReadFromDB(sDB);
         }
         else
         {

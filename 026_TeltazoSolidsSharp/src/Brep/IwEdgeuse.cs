@@ -451,6 +451,47 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			return dDot < 0.0;
 		}
+		/// <summary>
+		/// Builds, with the derivative-surface definition, the surface that leaves the base curve
+		/// (this edgeuse's curve, already running along the edgeuse) across the edge, tangent to
+		/// the face: its cross direction is the edgeuse binormal turned out of the face, reversed
+		/// when that points away from crOtherCurve (the other side of the blend), and reversed
+		/// again when bReverse is set. The direction is set at both ends of the curve in the
+		/// surface's parameters (m_vUVTanStart/End) and, at the middle, in space (m_vVector).
+		/// </summary>
+		public void CreateDirectedDerivativeSurface(Teltazo.SolidsSharp.Construction.IwDerivSurfDefinition def,
+			IwBSplineCurve crBaseCurve, IwBSplineCurve crOtherCurve, bool bReverse, out IwBSplineSurface rpSurface)
+		{
+			IwSurface pSurface = Face.Surface;
+			IwExtent1d interval = Edge.Interval;
+			bool bSame = m_eOrientation != IwOrientationType.OppositeOrientation;
+			double dStart = bSame ? interval.Min : interval.Max;
+			double dEnd = bSame ? interval.Max : interval.Min;
+
+			EvaluateBinormal(interval.Evaluate(0.5), true, out IwVector3d midPoint, out IwVector3d midBinormal);
+			crOtherCurve.EvaluatePoint(crOtherCurve.NaturalInterval.Evaluate(0.5), out IwVector3d otherMid);
+			double dSign = -1.0;
+			if ((-midBinormal).Dot(otherMid - midPoint) < 0.0)
+			{
+				dSign = 1.0;
+			}
+			if (bReverse)
+			{
+				dSign = -dSign;
+			}
+
+			EvaluateBinormal(dStart, true, out IwVector3d _, out IwVector3d startBinormal, out IwVector3d _, out IwVector3d _, out IwVector2d startUV);
+			EvaluateBinormal(dEnd, true, out IwVector3d _, out IwVector3d endBinormal, out IwVector3d _, out IwVector3d _, out IwVector2d endUV);
+			pSurface.DropVector(startUV, true, true, startBinormal * dSign, out IwVector2d startUVDirection);
+			pSurface.DropVector(endUV, true, true, endBinormal * dSign, out IwVector2d endUVDirection);
+			def.m_vUVTanStart = startUVDirection;
+			def.m_vUVTanEnd = endUVDirection;
+			def.m_vVector = midBinormal * dSign;
+
+			IwBSplineSurface derivativeSurface = null;
+			def.CreateDerivativeSurface(crBaseCurve, pSurface, IwOrientationType.SameOrientation, Edge.Tolerance, derivativeSurface);
+			rpSurface = derivativeSurface;
+		}
 		#endregion Evaluation
 
 		#region Trim curve creation

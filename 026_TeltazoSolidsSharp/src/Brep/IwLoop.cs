@@ -192,5 +192,20 @@ namespace Teltazo.SolidsSharp.Brep
         else
           return false;
       }
+
+      /// <summary>
+      /// Re-checks each edge of the loop against its curve pair (3D curve and trim curves) with
+      /// <see cref="IwEdge.ValidateGeometry"/>: trim curves are put on the edge interval and
+      /// vertex tolerances are widened over small end gaps.
+      /// </summary>
+      public void UpdateEdgePairStatus()
+      {
+        IwTArray<IwEdge> edges = new IwTArray<IwEdge>();
+        GetEdges(edges);
+        for (int i = 0; i < edges.Size; i++)
+        {
+          edges[i].ValidateGeometry(true);
+        }
+      }
     }
 }

@@ -48,6 +48,19 @@ namespace Teltazo.SolidsSharp.BrepOperations
         private IwTArray<IwCurveClass> curveClasses = new IwTArray<IwCurveClass>();
         private HashSet<IwSurface> intersectedSurfaces = new HashSet<IwSurface>();
         private IwTArray<IwSurfaceIntervals> surfaceIntervals = new IwTArray<IwSurfaceIntervals>();
+        /// <summary>
+        /// Vertex loops left in faces by the curve insertion (DetermineSeveredVertexuses); their
+        /// vertices are deleted when the subsets are built.
+        /// </summary>
+        private readonly HashSet<IwVertexuse> severedVertexuses = new HashSet<IwVertexuse>();
+        /// <summary>
+        /// The merge maps of closed (cylindrical or conical) surfaces: the faces on each such
+        /// surface, the duplicate lamina edges on them (merged edge to surviving edge) and the
+        /// end vertices of those duplicates (merged vertex to surviving vertex).
+        /// </summary>
+        private readonly Dictionary<IwSurface, IwTArray<IwFace>> mergeFaceMap = new Dictionary<IwSurface, IwTArray<IwFace>>();
+        private readonly Dictionary<IwEdge, IwEdge> mergeEdgeMap = new Dictionary<IwEdge, IwEdge>();
+        private readonly Dictionary<IwVertex, IwVertex> mergeVertexMap = new Dictionary<IwVertex, IwVertex>();
 
         public IwBrepMergeInfo()
         {
@@ -454,8 +467,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
         /// <summary>
         /// Classifies faces of OrigBrep against the other operand, using temp edges that lie on
-        /// edges of this brep. The parallel pass (gj.dan, not shown here) fills dak, dal and dam at
-        /// matching indices. At each index, dam holds the coincident faceuse on the other solid, or
+        /// edges of this brep. The parallel pass (gj.dan) fills dak, dal and dam at matching
+        /// indices. At each index, dam holds the coincident faceuse on the other solid, or
         /// else dal holds a faceuse that sets the inside or outside side.
         /// </summary>
         internal void ClassifyOnFaces(IwBooleanOperationType type, bool onFaceTypeIsStarter)
@@ -476,8 +489,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
             state.dal = new IwTArray<IwEdgeuse>();
             state.dam = new IwTArray<IwFaceuse>();
             state.daj = OrigBrep.GetFaces();
-            // UserIndex1 is set to each face's position in daj. The parallel pass presumably
-            // relies on this index, so this must run before Parallel.ForEach.
+            // UserIndex1 is set to each face's position in daj. The parallel pass uses this index
+            // to enter each face once, so this must run before Parallel.ForEach.
             for (int i = 0; i < state.daj.Size; i++)
             {
                 state.daj[i].UserIndex1 = i;
@@ -1607,6 +1620,352 @@ namespace Teltazo.SolidsSharp.BrepOperations
             }
         }
 
+        /// <summary>
+        /// Gives this operand its own copy of each intersection curve. After the surface pass the
+        /// class of a curve and its mate class share one curve object; with a copy each, the steps
+        /// that run on the two records at the same time never use one curve object from two tasks.
+        /// The copy keeps the parameterisation, so the intervals stay valid. The intervals' back
+        /// pointers are set as well.
+        /// </summary>
+        internal void ExtractCurveReps()
+        {
+            foreach (IwCurveClass cc in CurveClasses)
+            {
+                cc.Curve.Copy(out IwCurve curveCopy);
+                cc.Curve = curveCopy;
+                cc.SetBackPointersFromIntervals();
+            }
+        }
+
+        /// <summary>
+        /// The brep edge a point class lies on (an Edge or Edgeuse class), or null.
+        /// </summary>
+        private static IwEdge EdgeOfPointClass(IwPointClass pc)
+        {
+            switch (pc.PointClass)
+            {
+                case IwPointClassType.Edge:
+                    return pc.ObjectUsed as IwEdge;
+                case IwPointClassType.Edgeuse:
+                    return (pc.ObjectUsed as IwEdgeuse)?.Edge;
+                default:
+                    return null;
+            }
+        }
+
+        /// <summary>
+        /// Relates each temp edge to the brep edge made or found for it: an interval whose middle
+        /// lies on an edge or edgeuse of OrigBrep is snapped to the (sub-)edge under it. Only this
+        /// record's intervals are written, so both records run at once.
+        /// </summary>
+        internal void BuildRelationshipDataStructures()
+        {
+            foreach (IwEdge tempEdge in TempBrep.GetEdges())
+            {
+                IwCurveInterval ci = EdgeGetInterval[tempEdge];
+                if (EdgeOfPointClass(ci.MidPointClass) != null)
+                {
+                    SnapMidPointClassToEdge(ci, ci.OwningCurveClass.Curve);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Deletes the temp edges (intersection curve uses) whose interval or mate interval did not
+        /// end up on an edge of its brep: the insertion left them in a face or unclassified, so they
+        /// can neither bound the face classification nor be sewn. Mate intervals are only read, so
+        /// both records run at once and drop the same pairs.
+        /// </summary>
+        internal void DeleteIntersectionCurveUsesEvaluatingNotClassified()
+        {
+            foreach (IwEdge tempEdge in TempBrep.GetEdges())
+            {
+                IwCurveInterval ci = EdgeGetInterval[tempEdge];
+                if (EdgeOfPointClass(ci.MidPointClass) != null && ci.MateInterval != null
+                    && EdgeOfPointClass(ci.MateInterval.MidPointClass) != null)
+                {
+                    continue;
+                }
+
+                EdgeGetInterval.Remove(tempEdge);
+                IntervalGetEdge.Remove(ci);
+                TempBrep.DeleteWireEdgeSimple(tempEdge);
+            }
+        }
+
+        /// <summary>
+        /// Finishes the faces split by the curve networks: the edgeuses of every loopuse are linked
+        /// to it again, and the middle classes of both intervals of each temp edge are turned into
+        /// edges for sewing. The mate intervals belong to the other record, so the two records run
+        /// this one after the other.
+        /// </summary>
+        internal void MergeFacesAndCurveNetworksPostProcess()
+        {
+            CollectLoopEdgeuses();
+            ConvertMidEdgeusesToEdges();
+        }
+
+        /// <summary>
+        /// Sectioning keeps the coincident faces of both operands, so the inside and outside
+        /// subsets are filled in here without the operation's coincident-face rule (the switch in
+        /// ClassifyOnFaces has no sectioning case).
+        /// </summary>
+        internal void FillInSectioningOperation()
+        {
+            ClassifyOnFaces(IwBooleanOperationType.Sectioning, true);
+        }
+
+        /// <summary>
+        /// Collects the vertex loops left in the faces of OrigBrep: end points made in a face whose
+        /// edge was never inserted, or where a cut only touches the face. A difference would leave
+        /// them as stray vertices in the result.
+        /// </summary>
+        internal void DetermineSeveredVertexuses()
+        {
+            severedVertexuses.Clear();
+            IwTArray<IwVertexuse> vertexuses = new IwTArray<IwVertexuse>();
+            foreach (IwVertex v in OrigBrep.GetVertices())
+            {
+                v.GetVertexuses(vertexuses);
+                foreach (IwVertexuse vu in vertexuses)
+                {
+                    if (vu.IsLoopVertexuse())
+                    {
+                        severedVertexuses.Add(vu);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// For an intersection, deletes the face-connected pieces of OrigBrep that no intersection
+        /// edge bounds: the flood fill of ClassifyOnFaces never reaches them, and they do not meet
+        /// the other operand, so they lie outside it.
+        /// </summary>
+        internal void RemoveUnconnectedOrExtraPLanarFaces()
+        {
+            HashSet<IwEdge> intersectionEdges = new HashSet<IwEdge>();
+            foreach (IwEdge tempEdge in TempBrep.GetEdges())
+            {
+                IwEdge e = EdgeOfPointClass(EdgeGetInterval[tempEdge].MidPointClass);
+                if (e != null)
+                {
+                    intersectionEdges.Add(e);
+                }
+            }
+
+            HashSet<IwFace> seen = new HashSet<IwFace>();
+            List<IwFace> unconnected = new List<IwFace>();
+            IwTArray<IwFace> piece = new IwTArray<IwFace>();
+            IwTArray<IwEdge> faceEdges = new IwTArray<IwEdge>();
+            foreach (IwFace f in OrigBrep.GetFaces())
+            {
+                if (seen.Contains(f))
+                {
+                    continue;
+                }
+
+                piece.ReSet();
+                IwTopologyTraverser.CollectFacesWithHash(f, null, piece);
+                bool connected = false;
+                foreach (IwFace pf in piece)
+                {
+                    seen.Add(pf);
+                    pf.GetEdges(faceEdges);
+                    connected = connected || faceEdges.Any(intersectionEdges.Contains);
+                }
+
+                if (!connected)
+                {
+                    unconnected.AddRange(piece);
+                }
+            }
+
+            OrigBrep.DeleteFacesAdvanced(unconnected, true);
+        }
+
+        /// <summary>
+        /// Classifies the faces of both operands (this one is the starter), deletes the subsets the
+        /// operation drops and the severed vertex loops, and keeps in the merge map (the temp edges
+        /// read by SewCoincidentEdges) only pairs whose two brep edges survived.
+        /// </summary>
+        internal void BuildSubsetsAndMergeMaps(IwBrepMergeInfo other, IwBooleanOperationType type)
+        {
+            // Sectioning filled the subsets in already (FillInSectioningOperation).
+            if (type != IwBooleanOperationType.Sectioning)
+            {
+                ClassifyOnFaces(type, true);
+                other.ClassifyOnFaces(type, false);
+            }
+
+            switch (type)
+            {
+                case IwBooleanOperationType.Union:
+                    DeleteInsideFaces();
+                    other.DeleteInsideFaces();
+                    break;
+                case IwBooleanOperationType.Intersection:
+                    DeleteOutsideFaces();
+                    other.DeleteOutsideFaces();
+                    break;
+                case IwBooleanOperationType.Difference:
+                    DeleteInsideFaces();
+                    other.DeleteOutsideFaces();
+                    break;
+                case IwBooleanOperationType.InverseDifference:
+                    DeleteOutsideFaces();
+                    other.DeleteInsideFaces();
+                    break;
+                case IwBooleanOperationType.Sectioning:
+                    // The cut operand closes the pieces with its faces inside this one.
+                    other.DeleteOutsideFaces();
+                    break;
+            }
+
+            foreach (IwBrepMergeInfo info in new[] { this, other })
+            {
+                foreach (IwVertexuse vu in info.severedVertexuses)
+                {
+                    IwVertex v = vu.Vertex;
+                    if (!vu.IsDisposed && v != null && !v.IsDisposed)
+                    {
+                        info.OrigBrep.DeleteVertex(v);
+                    }
+                }
+
+                info.severedVertexuses.Clear();
+            }
+
+            foreach (IwEdge tempEdge in TempBrep.GetEdges())
+            {
+                IwCurveInterval ci = EdgeGetInterval[tempEdge];
+                IwEdge e1 = ci.MidPointClass.ObjectUsed as IwEdge;
+                IwEdge e2 = ci.MateInterval.MidPointClass.ObjectUsed as IwEdge;
+                if (e1 == null || e2 == null || e1.IsDisposed || e2.IsDisposed)
+                {
+                    EdgeGetInterval.Remove(tempEdge);
+                    IntervalGetEdge.Remove(ci);
+                    TempBrep.DeleteWireEdgeSimple(tempEdge);
+                }
+            }
+        }
+
+        internal Dictionary<IwEdge, IwEdge> MergeEdgeMap => mergeEdgeMap;
+
+        internal Dictionary<IwVertex, IwVertex> MergeVertexMap => mergeVertexMap;
+
+        /// <summary>
+        /// Face merge map: the faces of OrigBrep on each surface closed in U or V (cylinders,
+        /// cones), whose split pieces meet again across the seam.
+        /// </summary>
+        internal void BuildMergeMapCylindrical()
+        {
+            mergeFaceMap.Clear();
+            foreach (IwFace f in OrigBrep.GetFaces())
+            {
+                IwSurface s = f.Surface;
+                if (!s.IsClosed(s.NaturalUVDomain, IwSrfParamType.UDirection)
+                    && !s.IsClosed(s.NaturalUVDomain, IwSrfParamType.VDirection))
+                {
+                    continue;
+                }
+
+                if (!mergeFaceMap.TryGetValue(s, out IwTArray<IwFace> faces))
+                {
+                    faces = new IwTArray<IwFace>();
+                    mergeFaceMap.Add(s, faces);
+                }
+
+                faces.Add(f);
+            }
+        }
+
+        /// <summary>
+        /// Edge merge map: on each closed surface of the face map, a lamina edge (at most two
+        /// edgeuses) that runs between the same end points as an earlier one, with its middle on
+        /// it, is mapped to that earlier edge.
+        /// </summary>
+        internal void BuildMergeEdgeMapCylindrical()
+        {
+            mergeEdgeMap.Clear();
+            IwTArray<IwEdge> faceEdges = new IwTArray<IwEdge>();
+            foreach (IwTArray<IwFace> faces in mergeFaceMap.Values)
+            {
+                List<IwEdge> lamina = new List<IwEdge>();
+                foreach (IwFace f in faces)
+                {
+                    f.GetEdges(faceEdges);
+                    foreach (IwEdge e in faceEdges)
+                    {
+                        if (e.ListCount <= 2 && !lamina.Contains(e))
+                        {
+                            lamina.Add(e);
+                        }
+                    }
+                }
+
+                for (int i = 0; i < lamina.Count; i++)
+                {
+                    IwEdge e2 = lamina[i];
+                    for (int j = 0; j < i; j++)
+                    {
+                        IwEdge e1 = lamina[j];
+                        if (!mergeEdgeMap.ContainsKey(e1) && AreDuplicateEdges(e1, e2))
+                        {
+                            mergeEdgeMap.Add(e2, e1);
+                            break;
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// True when e2 runs between e1's end points (either way round) within vertex tolerance and
+        /// its middle lies on e1's middle within edge tolerance.
+        /// </summary>
+        private static bool AreDuplicateEdges(IwEdge e1, IwEdge e2)
+        {
+            e1.EvaluatePoint(0.0, out IwVector3d s1);
+            e1.EvaluatePoint(1.0, out IwVector3d t1);
+            e2.EvaluatePoint(0.0, out IwVector3d s2);
+            e2.EvaluatePoint(1.0, out IwVector3d t2);
+            double tol = Math.Max(e1.Vertex.Tolerance, e2.Vertex.Tolerance);
+            bool ends = (s1.DistanceBetween(s2) <= tol && t1.DistanceBetween(t2) <= tol)
+                || (s1.DistanceBetween(t2) <= tol && t1.DistanceBetween(s2) <= tol);
+            if (!ends)
+            {
+                return false;
+            }
+
+            e1.EvaluatePoint(0.5, out IwVector3d m1);
+            e2.EvaluatePoint(0.5, out IwVector3d m2);
+            return m1.DistanceBetween(m2) <= Math.Max(e1.Tolerance, e2.Tolerance);
+        }
+
+        /// <summary>
+        /// Vertex merge map: each end vertex of a mapped edge goes to the nearer end vertex of the
+        /// edge it is merged into, when they are different vertices.
+        /// </summary>
+        internal void BuildMergeVertexMapCylindrical()
+        {
+            mergeVertexMap.Clear();
+            foreach (KeyValuePair<IwEdge, IwEdge> pair in mergeEdgeMap)
+            {
+                IwVertex a1 = pair.Value.Vertex;
+                IwVertex b1 = pair.Value.GetOtherVertex(a1);
+                IwVertex a2 = pair.Key.Vertex;
+                foreach (IwVertex v in new[] { a2, pair.Key.GetOtherVertex(a2) })
+                {
+                    IwVertex target = v.Point.DistanceBetween(a1.Point) <= v.Point.DistanceBetween(b1.Point) ? a1 : b1;
+                    if (!ReferenceEquals(v, target) && !mergeVertexMap.ContainsKey(v))
+                    {
+                        mergeVertexMap.Add(v, target);
+                    }
+                }
+            }
+        }
+
         private sealed partial class gj
         {
             public IwTArray<IwEdge> dah;
@@ -1615,6 +1974,79 @@ namespace Teltazo.SolidsSharp.BrepOperations
             public IwTArray<IwEdgeuse> dak;
             public IwTArray<IwEdgeuse> dal;
             public IwTArray<IwFaceuse> dam;
+            /// <summary>
+            /// Faces already entered, by their UserIndex1 position in daj; made on first use.
+            /// </summary>
+            private bool[] dao;
+
+            /// <summary>
+            /// The parallel pass of ClassifyOnFaces over the temp edges dah[range]. For each face
+            /// of OrigBrep along the brep edge under a temp edge, the other operand's edge under
+            /// the mate interval gives the radial sector the face lies in (FindRadialSector, as in
+            /// IwMerge.ManifoldBoolean): the face's edgeuse goes to dak, the other's sector edgeuse
+            /// to dal and, when the faces coincide, the other's faceuse to dam. Each face is
+            /// entered once; the three arrays are appended together under one lock.
+            /// </summary>
+            public void dan(Tuple<int, int> range)
+            {
+                IwTArray<IwEdgeuse> edgeuses = new IwTArray<IwEdgeuse>();
+                for (int i = range.Item1; i < range.Item2; i++)
+                {
+                    IwCurveInterval ci = dai.EdgeGetInterval[dah[i]];
+                    IwEdge myEdge = EdgeOfPointClass(ci.MidPointClass);
+                    IwEdge otherEdge = ci.MateInterval == null ? null : EdgeOfPointClass(ci.MateInterval.MidPointClass);
+                    if (myEdge == null || otherEdge == null)
+                    {
+                        continue;
+                    }
+
+                    myEdge.GetEdgeuses(edgeuses);
+                    // Every other edgeuse of the radial list: one per face side, not its mate.
+                    for (int j = 0; j < edgeuses.Size; j += 2)
+                    {
+                        IwEdgeuse eu = edgeuses[j];
+                        if (eu.IsShellEdgeuse())
+                        {
+                            continue;
+                        }
+
+                        int faceIndex = eu.Face.UserIndex1;
+                        bool indexed = faceIndex >= 0 && faceIndex < daj.Size && ReferenceEquals(daj[faceIndex], eu.Face);
+                        lock (dak)
+                        {
+                            if (indexed && dao != null && dao[faceIndex])
+                            {
+                                continue;
+                            }
+                        }
+
+                        if (otherEdge.FindRadialSector(eu, null, IwOrientationType.SameOrientation,
+                                out IwEdgeuse sectorEdgeuse, out IwFaceuse coincidentFaceuse) != IwStatus.Success
+                            || sectorEdgeuse == null)
+                        {
+                            continue;
+                        }
+
+                        lock (dak)
+                        {
+                            if (indexed)
+                            {
+                                dao ??= new bool[daj.Size];
+                                if (dao[faceIndex])
+                                {
+                                    continue;
+                                }
+
+                                dao[faceIndex] = true;
+                            }
+
+                            dak.Add(eu);
+                            dal.Add(coincidentFaceuse == null ? sectorEdgeuse : null);
+                            dam.Add(coincidentFaceuse);
+                        }
+                    }
+                }
+            }
         }
     }
 }

@@ -242,6 +242,125 @@ namespace Teltazo.SolidsSharp.BrepOperations
         }
 
         /// <summary>
+        /// Turns the classified curve pairs into wire edges of the two temp breps and prepares the
+        /// breps for their insertion: each record gets its own curve copies, the valid intervals
+        /// become temp edges, the temp edges are grouped by surface and the intersected faces are
+        /// unsewn. Unsewing links new edges and vertices into the brep lists, so this runs before
+        /// the breps are set up for parallel processing.
+        /// </summary>
+        public void InsertIntersectionCurves()
+        {
+            ExtractCurveReps();
+
+            DetermineValidSectionsOfIntersectionCurves();
+
+            Parallel.Invoke(new ParallelOptions { MaxDegreeOfParallelism = IwParallelBoolean.NumberOfThreadsToUse },
+                () => { BrepInfo.BuildSurfaceIntervals(); BrepInfo.UnsewIntersectedFaces(); },
+                () => { OtherInfo.BuildSurfaceIntervals(); OtherInfo.UnsewIntersectedFaces(); });
+        }
+
+        /// <summary>
+        /// Inserts the temp edges into the faces of each body, splitting them into the pieces
+        /// bounded by the intersection; both bodies at once.
+        /// </summary>
+        public void CalculateIntersectionVolumes()
+        {
+            Parallel.Invoke(new ParallelOptions { MaxDegreeOfParallelism = IwParallelBoolean.NumberOfThreadsToUse },
+                () => BrepInfo.InsertSurfaceIntervals(),
+                () => OtherInfo.InsertSurfaceIntervals());
+        }
+
+        /// <summary>
+        /// Closes each body again after the insertion: the unsewn faces are sewn back to their
+        /// neighbours, the side (void or not) of every surface is recorded, and duplicate lamina
+        /// edges and vertices on closed surfaces are merged through the cylindrical merge maps.
+        /// </summary>
+        public void CalculateBrepVolumes()
+        {
+            ParallelOptions sParOpt = new ParallelOptions()
+            {
+                MaxDegreeOfParallelism = IwParallelBoolean.NumberOfThreadsToUse
+            };
+            Parallel.Invoke(sParOpt,
+                () => { BrepInfo.ResewUnsewnCurves(); BrepInfo.ClassifySurfaces(); },
+                () => { OtherInfo.ResewUnsewnCurves(); OtherInfo.ClassifySurfaces(); });
+
+            ProcessCurveClassesConical();
+
+            Parallel.Invoke(sParOpt,
+                () => MergeMappedTopology(BrepInfo),
+                () => MergeMappedTopology(OtherInfo));
+        }
+
+        /// <summary>
+        /// Merges the vertices, then the edges, of a record's cylindrical merge maps; pairs whose
+        /// members an earlier merge already disposed are skipped.
+        /// </summary>
+        private static void MergeMappedTopology(IwBrepMergeInfo info)
+        {
+            foreach (KeyValuePair<IwVertex, IwVertex> pair in info.MergeVertexMap)
+            {
+                if (!pair.Key.IsDisposed && !pair.Value.IsDisposed)
+                {
+                    info.MergeVertices(pair.Value, pair.Key);
+                }
+            }
+
+            foreach (KeyValuePair<IwEdge, IwEdge> pair in info.MergeEdgeMap)
+            {
+                if (!pair.Key.IsDisposed && !pair.Value.IsDisposed)
+                {
+                    info.MergeEdges(pair.Value, pair.Key);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Keeps the regions the operation asks for: the faces of both bodies are classified and
+        /// the dropped subsets deleted (ProcessCurveClassesPlanarAndCurvedSurfaces), then the other
+        /// body's faces are moved into this brep and sewn along the intersection edges. The other
+        /// brep is disposed by the merge.
+        /// </summary>
+        public void ExtractRegions(IwBooleanOperationType eOperation)
+        {
+            ProcessCurveClassesPlanarAndCurvedSurfaces(eOperation);
+
+            BrepInfo.MergeWith(OtherInfo, eOperation);
+        }
+
+        /// <summary>
+        /// pEdgeClass was filled from an edgeuse (SetEdgeuseClass), so both ends of its curve are
+        /// known. Where pOtherClass leaves the start of its first interval or the end of its last
+        /// one unknown while that interval's middle lies in a face (the end of the edge lies just
+        /// off the other face), the end is put in that face too.
+        /// </summary>
+        private static void FixupEdgeClassification(IwCurveClass pEdgeClass, IwCurveClass pOtherClass)
+        {
+            if (pEdgeClass.Size == 0 || pOtherClass.Size == 0)
+            {
+                return;
+            }
+
+            IwCurveInterval first = pOtherClass[0];
+            if (first.StartPointClass.PointClass == IwPointClassType.Unknown
+                && pEdgeClass[0].StartPointClass.PointClass != IwPointClassType.Unknown
+                && first.MidPointClass.PointClass == IwPointClassType.Face)
+            {
+                first.StartPointClass.PointClass = IwPointClassType.Face;
+                first.StartPointClass.ObjectUsed = first.MidPointClass.ObjectUsed;
+            }
+
+            IwCurveInterval last = pOtherClass[pOtherClass.Size - 1];
+            if (last.EndPointClass.PointClass == IwPointClassType.Unknown
+                && pEdgeClass[pEdgeClass.Size - 1].EndPointClass.PointClass != IwPointClassType.Unknown
+                && last.MidPointClass.PointClass == IwPointClassType.Face)
+            {
+                last.EndPointClass.PointClass = IwPointClassType.Face;
+                last.EndPointClass.ObjectUsed = last.MidPointClass.ObjectUsed;
+            }
+        }
+
+        /// <summary>
         /// Finds the candidate face-surface pairs of the two bodies and classifies the intersection
         /// curves of each pair into the two records' curve-class arrays. It returns early, doing
         /// nothing, when the grown body boxes do not meet.
@@ -368,11 +487,17 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 // First classification sweep over all pairs, clipped to the overall shared region.
                 Parallel.For(0, surfsBrep.Size, new ParallelOptions { MaxDegreeOfParallelism = IwParallelBoolean.NumberOfThreadsToUse }, (i) =>
                 {
-                    // Every pair passes the same two shared curve-class arrays. Each call resets
-                    // them and adds to them, so calls running at the same time write into the same
-                    // arrays.
-                    IIRSurfsClassify(surfsBrep[i], surfsOther[i], sIntersectionBBox,
-                                                        BrepInfo.CurveClasses, OtherInfo.CurveClasses);
+                    // Each pair classifies into its own arrays (IIRSurfsClassify resets them), which
+                    // are appended to the two records' arrays together under one lock, so class k
+                    // of one record stays the mate of class k of the other.
+                    IwTArray<IwCurveClass> pairClasses1 = new IwTArray<IwCurveClass>();
+                    IwTArray<IwCurveClass> pairClasses2 = new IwTArray<IwCurveClass>();
+                    IIRSurfsClassify(surfsBrep[i], surfsOther[i], sIntersectionBBox, pairClasses1, pairClasses2);
+                    lock (BrepInfo.CurveClasses)
+                    {
+                        BrepInfo.CurveClasses.Append(pairClasses1);
+                        OtherInfo.CurveClasses.Append(pairClasses2);
+                    }
                 });
 
                 // Second sweep over the same pairs, this time clipped to each pair's own box
@@ -386,10 +511,16 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     // threads gives chunks of 1.
                     Parallel.ForEach(Partitioner.Create(0, iterashys, System.Math.Max(1, iterashys / opers)), (range) =>
                     {
+                        IwTArray<IwCurveClass> pairClasses1 = new IwTArray<IwCurveClass>();
+                        IwTArray<IwCurveClass> pairClasses2 = new IwTArray<IwCurveClass>();
                         for (int i = range.Item1; i < range.Item2; i++)
                         {
-                            IIRSurfsClassify(surfsBrep[i], surfsOther[i], sBBoxInts[i],
-                                                           BrepInfo.CurveClasses, OtherInfo.CurveClasses);
+                            IIRSurfsClassify(surfsBrep[i], surfsOther[i], sBBoxInts[i], pairClasses1, pairClasses2);
+                            lock (BrepInfo.CurveClasses)
+                            {
+                                BrepInfo.CurveClasses.Append(pairClasses1);
+                                OtherInfo.CurveClasses.Append(pairClasses2);
+                            }
                         }
                     });
                 }

@@ -54,7 +54,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
         //  depending on the individual node's type set the classification accordingly
         public void Classify()
         {
-            // Rule: any node classed above RebalancedConnected makes the row Complex at once.
+            // Rule: any node classed above RowSideOrCorner (a corner or reversal) makes the row Complex at once.
             // Otherwise exactly one RowEndOrSide node makes it Split, and all other cases stay
             // Simple.
             RowClass = RowClassification.Simple; // initialized
@@ -66,7 +66,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     numLevelExits = numLevelExits + 1; // could be start node ofr other criteria
                 }
 
-                if (node.NodeClass > NodeClassification.RebalancedConnected)
+                if (node.NodeClass > NodeClassification.RowSideOrCorner)
                 {
                     RowClass = RowClassification.Complex;// complex automatically become a complex row
                     return;

@@ -182,6 +182,80 @@ namespace Teltazo.SolidsSharp.BrepOperations
         }
 
         /// <summary>
+        /// Inserts pCurve, a curve lying on pBrepSurface of the primary brep, into the faces on that
+        /// surface and relates the edges made with their counterparts in the other brep: the given
+        /// edge pOptOtherEdge (the curve runs along it) or else the faces on pOptOtherSurface.
+        /// pOptBrepEdgeuse, when given, is the edgeuse of the primary brep the curve runs along
+        /// instead of the faces. rbMerged tells whether anything was inserted.
+        /// </summary>
+        public void MergeCurveOnSurfaces(IwSurface pBrepSurface, IwSurface pOptOtherSurface, double dTolerance,
+            IwCurve pCurve, IwExtent3d crCurveBox, IwCurve pOptBrepUVCurve, IwCurve pOptOtherUVCurve,
+            IwEdgeuse pOptBrepEdgeuse, IwEdge pOptOtherEdge, out bool rbMerged)
+        {
+            rbMerged = false;
+            bool bBrepEditing = m_brep.EditingEnabled;
+            bool bOtherEditing = m_otherBrep.EditingEnabled;
+            m_brep.EditingEnabled = true;
+            m_otherBrep.EditingEnabled = true;
+            try
+            {
+                IwTArray<IwFace> brepFaces = new IwTArray<IwFace>();
+                if (pOptBrepEdgeuse == null)
+                    IwBrep.GetFacesOfSurface(pBrepSurface, brepFaces);
+                else
+                    brepFaces.Add(null);
+                IwTArray<IwFace> otherFaces = new IwTArray<IwFace>();
+                if (pOptOtherEdge == null && pOptOtherSurface != null)
+                    IwBrep.GetFacesOfSurface(pOptOtherSurface, otherFaces);
+                else
+                    otherFaces.Add(null);
+                for (int i = 0; i < brepFaces.Size; i++)
+                {
+                    for (int j = 0; j < otherFaces.Size; j++)
+                    {
+                        IwCurveClass pClass1 = new IwCurveClass(pCurve, pCurve.NaturalInterval, crCurveBox, pOptBrepUVCurve, dTolerance);
+                        IwCurveClass pClass2 = new IwCurveClass(pCurve, pCurve.NaturalInterval, crCurveBox, pOptOtherUVCurve, dTolerance);
+                        if (m_bIgnoreTangency)
+                        {
+                            pClass1.SetIgnoreTangency(true);
+                            pClass2.SetIgnoreTangency(true);
+                        }
+                        if (brepFaces[i] != null)
+                            brepFaces[i].CurveOnClassify(true, pClass1);
+                        else
+                            SetEdgeuseClass(pClass1, pOptBrepEdgeuse);
+                        if (otherFaces[j] != null)
+                            otherFaces[j].CurveOnClassify(true, pClass2);
+                        else if (pOptOtherEdge != null)
+                            SetEdgeuseClass(pClass2, pOptOtherEdge.PrimaryEdgeuse);
+                        else
+                            continue;
+                        if (MergeAndRelate(pClass1, pClass2))
+                            rbMerged = true;
+                    }
+                }
+            }
+            finally
+            {
+                m_brep.EditingEnabled = bBrepEditing;
+                m_otherBrep.EditingEnabled = bOtherEditing;
+            }
+        }
+
+        /// <summary>
+        /// Inserts the curve of a fillet edge, lying on pSurface of the primary brep, into the faces
+        /// on that surface and relates what was made with pFilletEdge of the other brep (see
+        /// MergeCurveOnSurfaces).
+        /// </summary>
+        public void MergeFilletEdgeOnSurfaces(IwSurface pSurface, double dTolerance, IwCurve pCurve, IwCurve pOptUVCurve,
+            IwEdge pFilletEdge, out bool rbMerged)
+        {
+            IwExtent3d sBox = new IwExtent3d();
+            pCurve.CalculateBoundingBox(ref sBox);
+            MergeCurveOnSurfaces(pSurface, null, dTolerance, pCurve, sBox, pOptUVCurve, null, null, pFilletEdge, out rbMerged);
+        }
+
+        /// <summary>
         /// Imprints the faces on two coincident surfaces on each other: every boundary edge of a
         /// face on one surface is inserted into the faces on the other surface that it crosses, and
         /// the coinciding edges and vertices are related. rBrepFaces[i] and rOtherFaces[i] are then

@@ -317,7 +317,7 @@ namespace Teltazo.SolidsSharp.Construction
         /// when cleanup or rail creation fails. The morph settings are copied into local arrays
         /// before they are passed on.
         /// </summary>
-        public IwStatus SetUpNRailSweepCurves(IwTArray<IwBSplineCurve> crRails, IwTArray<IwSurface> crRailDerivSurfs, int lRailRotationType, IwVector3d crRailRotationAxis, IwTArray<int> crMorphTypes, IwTArray<int> crMorphControlPoints, IwTArray<int> crMorphFallOffs, IwTArray<double> crMorphStrengths, IwTArray<int> crRailUsages, IwTArray<IwBSplineCurve> crProfiles, IwTArray<double> crBackwardBias, IwTArray<double> crForwardBias, int lProfileContinuity, bool bClampProfileEndsToRails)
+        public IwStatus SetUpNRailSweepCurves(IwTArray<IwBSplineCurve> crRails, IwTArray<IwSurface> crRailDerivSurfs, IwRailRotationType eRailRotationType, IwVector3d crRailRotationAxis, IwTArray<IwRailMorphingType> crMorphTypes, IwTArray<int> crMorphControlPoints, IwTArray<int> crMorphFallOffs, IwTArray<double> crMorphStrengths, IwTArray<int> crRailUsages, IwTArray<IwBSplineCurve> crProfiles, IwTArray<double> crBackwardBias, IwTArray<double> crForwardBias, int lProfileContinuity, bool bClampProfileEndsToRails)
         // Used to actually set up the sweeper with information, call before doing any sweeps.
         {
             if (crRails.Size < 1)
@@ -338,7 +338,10 @@ namespace Teltazo.SolidsSharp.Construction
             IwTArray<int> vRailUsages = new IwTArray<int>();
 
             int lNew = vStrengths.Append(crMorphStrengths);
-            lNew = vTypes.Append(crMorphTypes);
+            for (int m = 0; m < crMorphTypes.Size; m++)
+            {
+                vTypes.Add((int)crMorphTypes[m]);
+            }
             lNew = vControlPts.Append(crMorphControlPoints);
             lNew = vFallOffs.Append(crMorphFallOffs);
             lNew = vRailUsages.Append(crRailUsages);
@@ -371,7 +374,7 @@ namespace Teltazo.SolidsSharp.Construction
 
             // The profile domain is taken from the first cleaned profile, so every profile is
             // swept over that interval.
-            rc = CreateSweptRails(vRails, vProfiles, vEnvelopeSurfaces, vProfiles.FirstElement.NaturalInterval, vNormalizedRailParameters, vProfileParameters, lRailRotationType, crRailRotationAxis, vTypes, vControlPts, vFallOffs, vStrengths, vRailUsages, vBackwardBias, vForwardBias, lProfileContinuity);
+            rc = CreateSweptRails(vRails, vProfiles, vEnvelopeSurfaces, vProfiles.FirstElement.NaturalInterval, vNormalizedRailParameters, vProfileParameters, (int)eRailRotationType, crRailRotationAxis, vTypes, vControlPts, vFallOffs, vStrengths, vRailUsages, vBackwardBias, vForwardBias, lProfileContinuity);
 
             if (rc != IwStatus.Success)
             {

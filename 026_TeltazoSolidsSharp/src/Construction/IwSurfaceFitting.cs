@@ -11,7 +11,7 @@ namespace Teltazo.SolidsSharp.Construction
     /// </summary>
     /// @webref boundary_representations:sufaces_fitting
     /// @brief Object used to create a fitted surface.    
-        public class IwSurfaceFitting : IwAObject
+        public partial class IwSurfaceFitting : IwAObject
     {
         /// <summary>
         /// Ratio by which the fitted surface is extended.

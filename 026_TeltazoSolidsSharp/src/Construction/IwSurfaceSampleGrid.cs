@@ -17,6 +17,11 @@ namespace Teltazo.SolidsSharp.Construction
         public int m_iNumULines;
         /// <summary>Number of lines of constant u: the number of u parameters.</summary>
         public int m_iNumVLines;
+        /// <summary>
+        /// The 3D tolerance given to ApproximateWithPoints (0 when none was), for samplers that
+        /// test segments against the grid's tolerance.
+        /// </summary>
+        public double m_d3DTolerance;
 
         private IwSurfSampler m_pSampler;
         // Normalized parameters, ascending from 0 to 1.
@@ -87,11 +92,12 @@ namespace Teltazo.SolidsSharp.Construction
 
         /// <summary>
         /// Samples the grid and halves each span whose segment the sampler rejects, along either
-        /// parameter, until every segment passes. Spans whose end samples lie closer than
-        /// dMinSegmentLength in 3D are not split further.
+        /// parameter, until every segment passes (or a direction reaches its line limit).
+        /// d3DTolerance is kept in m_d3DTolerance for the sampler's tests.
         /// </summary>
-        public void ApproximateWithPoints(double dMinSegmentLength)
+        public void ApproximateWithPoints(double d3DTolerance)
         {
+            m_d3DTolerance = d3DTolerance;
             IwTArray<double> aTestParams = new IwTArray<double>();
             foreach (double t in s_aTestFractions)
                 aTestParams.Add(t);
@@ -106,9 +112,9 @@ namespace Teltazo.SolidsSharp.Construction
                     for (int iv = 0; iv < m_aV.Count; iv++)
                     {
                         if (iu + 1 < m_aU.Count && !aSplitU[iu] && m_aU.Count < MaxLines)
-                            bSplit |= aSplitU[iu] = FailsTest(IwSrfParamType.UDirection, iu, iv, iu + 1, iv, aTestParams, dMinSegmentLength);
+                            bSplit |= aSplitU[iu] = FailsTest(IwSrfParamType.UDirection, iu, iv, iu + 1, iv, aTestParams);
                         if (iv + 1 < m_aV.Count && !aSplitV[iv] && m_aV.Count < MaxLines)
-                            bSplit |= aSplitV[iv] = FailsTest(IwSrfParamType.VDirection, iu, iv, iu, iv + 1, aTestParams, dMinSegmentLength);
+                            bSplit |= aSplitV[iv] = FailsTest(IwSrfParamType.VDirection, iu, iv, iu, iv + 1, aTestParams);
                     }
                 }
                 if (!bSplit)
@@ -118,12 +124,10 @@ namespace Teltazo.SolidsSharp.Construction
             }
         }
 
-        private bool FailsTest(IwSrfParamType eIsoline, int iu1, int iv1, int iu2, int iv2, IwTArray<double> aTestParams, double dMinSegmentLength)
+        private bool FailsTest(IwSrfParamType eIsoline, int iu1, int iv1, int iu2, int iv2, IwTArray<double> aTestParams)
         {
             IwSurfacePointData sP1 = m_aSamples[iu1, iv1];
             IwSurfacePointData sP2 = m_aSamples[iu2, iv2];
-            if (sP1.m_vP.DistanceBetween(sP2.m_vP) < dMinSegmentLength)
-                return false;
             m_pSampler.TestSegment(eIsoline, ref sP1, ref sP2, this, iu1, iv1, aTestParams, out bool bPass);
             return !bPass;
         }

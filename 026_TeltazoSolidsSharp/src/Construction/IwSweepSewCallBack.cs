@@ -19,9 +19,10 @@ namespace Teltazo.SolidsSharp.Construction {
 			mpTopologySweep = pTopologySweep;
 		}
 
-		public void SelectTopologyToKeep(IwTopology pTopologyElement1, IwTopology pTopologyElement2,
-													bool rbKeepElement1) {
+		public override void SelectTopologyToKeep(IwTopology pTopologyElement1, IwTopology pTopologyElement2,
+													double dDistBetween, out double rdMaxDistance, out bool rbKeepElement1) {
 			rbKeepElement1 = true;
+			rdMaxDistance = dDistBetween;
 
 			IwTopology paOldTopology1 = pTopologyElement1;
 			IwTopology paOldTopology2 = pTopologyElement2;

@@ -10,7 +10,7 @@ namespace Teltazo.SolidsSharp.Core;
 /// The Global structure with global externally accessible functions and variables
 /// /// </summary>
 [CLSCompliant(false)]
-public static class GlobalCore
+public static partial class GlobalCore
 {
 
 	public static bool InsideDBOperation { get; set; }

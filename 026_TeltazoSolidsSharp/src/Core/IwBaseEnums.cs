@@ -943,6 +943,10 @@ namespace Teltazo.SolidsSharp.Core
 		/// <summary>
 		/// Marks a planar polygon face.
 		/// </summary>
-		Planar = 333
+		Planar = 333,
+		/// <summary>
+		/// Alignment preference of a polygon edge, carried to the edges that replace it.
+		/// </summary>
+		AlignmentPreference = 334
 	}
 }

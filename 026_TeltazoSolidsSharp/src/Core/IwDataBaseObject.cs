@@ -14,7 +14,7 @@ namespace Teltazo.SolidsSharp.Core
 	[PersistedContract("psiw.solidsharp.core.iwdatabaseobject", 1)]
 	[PersistedCustomData(1)]
 	[Serializable]
-	public class IwDataBaseObject : IwListNode
+	public class IwDataBaseObject : IwListNode, IIdentifiable
 	{
 		/// <summary>
 		/// Version of the record <see cref="WriteToDB"/> writes.

@@ -8,7 +8,7 @@ namespace Teltazo.SolidsSharp.Core
 	/// Unset optional colours, factors and textures are left out.
 	/// </summary>
 	[Serializable]
-	public class IwMaterialDefinition : IwAObject
+	public partial class IwMaterialDefinition : IwAObject
 		{
 		public string MaterialName;
 		public IwVector3d? AmbientColor;
@@ -135,6 +135,7 @@ namespace Teltazo.SolidsSharp.Core
 
 		public void NotifyChanged()
 			{
+			AdvanceRevision();
 			if (m_lDeferDepth > 0)
 				{
 				m_bChangePending = true;
@@ -247,6 +248,7 @@ namespace Teltazo.SolidsSharp.Core
 			this.Unlit = orig.Unlit;
 			this.DoubleSided = orig.DoubleSided;
 			this.DoubleSidedExplicitlyAuthored = orig.DoubleSidedExplicitlyAuthored;
+			CopyExtendedValues(orig);
 			this.AmbientTexture = null;
 			this.DiffuseTexture = null;
 			this.SpecularTexture = null;

@@ -17,5 +17,6 @@ public enum IwMaterialType
     LightEmitting,
     Flat,
     SolidGlass,
-    FlakedCarPaint
+    FlakedCarPaint,
+    MicrofacetSubsurface
 }

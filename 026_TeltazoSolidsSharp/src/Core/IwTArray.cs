@@ -127,7 +127,10 @@ namespace Teltazo.SolidsSharp.Core
 
         /// <summary>
         /// Sets the number of elements in use, growing the backing array when needed. Elements
-        /// that come into use get the default value; shrinking keeps the capacity.
+        /// that come into use keep what the backing array holds, so callers such as
+        /// IwList.GetListObjects can write into DataArray first and then set the size; shrinking
+        /// clears the slots it gives up (so they read as default when they come back) and keeps the
+        /// capacity.
         /// </summary>
         public void SetSize(int size)
         {
@@ -135,9 +138,9 @@ namespace Teltazo.SolidsSharp.Core
             {
                 Grow(size);
             }
-            if (size > m_lSize)
+            if (size < m_lSize)
             {
-                Array.Clear(m_pData, m_lSize, size - m_lSize);
+                Array.Clear(m_pData, size, m_lSize - size);
             }
             m_lSize = size;
         }

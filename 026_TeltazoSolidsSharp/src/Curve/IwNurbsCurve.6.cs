@@ -72,7 +72,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// </summary>
         /// <param name="points">Points to parameterize.</param>
         /// <param name="parameters">Receives one parameter per point.</param>
-        private static void ComputeChordLengthParameters(IwVector4d[] points, ref double[] parameters)
+        internal static void ComputeChordLengthParameters(IwVector4d[] points, ref double[] parameters)
         {
             // The ends are pinned to exactly 0 and 1 so that rounding in the running sum cannot
             // move them.

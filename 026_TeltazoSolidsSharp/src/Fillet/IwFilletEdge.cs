@@ -415,12 +415,12 @@ namespace Teltazo.SolidsSharp.Fillet
         //!     Points taken along the chord from pStart to pEnd are moved onto both surfaces by
         //!   alternately dropping them on each until they lie on both within dTolerance; a cubic
         //!   through them gives the 3D curve and, on the same parameters, the uv curves.
-        //!     IN      vSeedVector:    The direction of the intersection at pStart; the points
+        //!     IN      vSeedVector:    The direction of the intersection at pStart (none when null); the points
         //!                             taken at pStart go along it before bending to pEnd.
         //!     IN      dAngleTolerance: Most angle turned between two points; sets their number.
         //!     IN      bReserved:      Every caller passes false.
         //!
-        public static void my_srf_srf_intersection(IwVertex pStart, IwVertex pEnd, IwVector3d vSeedVector,
+        public static void my_srf_srf_intersection(IwVertex pStart, IwVertex pEnd, IwVector3d? vSeedVector,
                                                    IwSurface pSurface1, IwSurface pSurface2,
                                                    double dTolerance, double dAngleTolerance,
                                                    out IwCurve rp3DCurve, out IwCurve rpUVCurve1, out IwCurve rpUVCurve2,
@@ -438,7 +438,7 @@ namespace Teltazo.SolidsSharp.Fillet
                 return;
 
             // The seed gives a parabola leaving pStart along it and arriving at pEnd.
-            IwVector3d vSeed = vSeedVector;
+            IwVector3d vSeed = vSeedVector ?? new IwVector3d(0.0, 0.0, 0.0);
             bool bUseSeed = vSeed.Length() > IwMath.ZeroTolerance;
             if (bUseSeed)
             {

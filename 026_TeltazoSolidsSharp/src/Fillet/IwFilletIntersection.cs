@@ -27,9 +27,9 @@ namespace Teltazo.SolidsSharp.Fillet
         /// <summary>
         /// Every path returns false, so callers read the outcome from bEnd, bTerminatedStepSolve
         /// and the contents of rNewTsectPnt rather than from the return value. Note that the out
-        /// parameter angleRad is overwritten by EndPointClip once a step gets that far.
+        /// parameter angleRad is overwritten by computeAngle once a step gets that far.
         /// </summary>
-        internal override bool PerformStepAndCheckIt( IwTsectPnt rLastTsectPnt, double dStepSize, IwTsectPnt rNewTsectPnt, out bool bEnd, out double deviationRad, out double angleRad, out bool bIsMinRadiusExceeded, out bool bTerminatedStepSolve )
+        internal override bool computeAnotherTracePoint( IwTsectPnt rLastTsectPnt, double dStepSize, IwTsectPnt rNewTsectPnt, out bool bEnd, out double deviationRad, out double angleRad, out bool bIsMinRadiusExceeded, out bool bTerminatedStepSolve )
         {
             bTerminatedStepSolve = false;
 
@@ -98,9 +98,9 @@ namespace Teltazo.SolidsSharp.Fillet
             IwVector2d[] newUVPoint = new IwVector2d[2];
             newUVPoint[0] = rNewTsectPnt.m_vUVCurvePV[0, 0];
             newUVPoint[1] = rNewTsectPnt.m_vUVCurvePV[1, 0];
-            // ValuatePoints returns true on failure, so true here means the new point could not be
+            // evaluateIntersectionPoint returns true on failure, so true here means the new point could not be
             // evaluated and the trace is marked as terminated.
-            if ( this.ValuatePoints( newUVPoint, rNewTsectPnt, rLastTsectPnt, dStepSize, null ) )
+            if ( this.evaluateIntersectionPoint( newUVPoint, rNewTsectPnt, rLastTsectPnt, dStepSize, null ) )
             {
                 bTerminatedStepSolve = true;
                 return false;
@@ -160,8 +160,8 @@ namespace Teltazo.SolidsSharp.Fillet
             // later relies on these values being strictly increasing.
             rNewTsectPnt.m_dCurveParameter = rLastTsectPnt.m_dCurveParameter + dStepSize;
 
-            EndPointClip( rLastTsectPnt, rNewTsectPnt, null, out bEnd, out deviationRad, out angleRad );
-            // EndPointClip switches the solver surfaces to zero offset, so the offsets must be
+            computeAngle( rLastTsectPnt, rNewTsectPnt, null, out bEnd, out deviationRad, out angleRad );
+            // computeAngle switches the solver surfaces to zero offset, so the offsets must be
             // reloaded before the next StepSolve.
             m_pFilletSolver.ReloadSurfaceOffsets();
             // Reaching a valid end clears the tangent-point guard, so a later trace starts
@@ -178,7 +178,7 @@ namespace Teltazo.SolidsSharp.Fillet
         /// The result is inverted: false means success and true means ComputePointValues threw an
         /// exception.
         /// </summary>
-        internal override bool ValuatePoints( IwVector2d[] newUVPoint, IwTsectPnt rNewTsectPnt, IwTsectPnt rLastTsectPnt, double? dStepSize, IwTArray<IwTsectPnt> rTsectPnts )
+        internal override bool evaluateIntersectionPoint( IwVector2d[] newUVPoint, IwTsectPnt rNewTsectPnt, IwTsectPnt rLastTsectPnt, double? dStepSize, IwTArray<IwTsectPnt> rTsectPnts )
         {
             try
             {
@@ -196,7 +196,7 @@ namespace Teltazo.SolidsSharp.Fillet
         /// be derived from them. Otherwise the direction is oriented from the point with the lower
         /// curve parameter toward the higher one.
         /// </summary>
-        internal override bool ValuateStartPoints( IwVector2d[] firstUVPoint, IwVector2d[] secondUVPoint, IwTsectPnt rFirstTsectPnt, IwTsectPnt rSecondTsectPnt )
+        internal override bool getTangentPoint( IwVector2d[] firstUVPoint, IwVector2d[] secondUVPoint, IwTsectPnt rFirstTsectPnt, IwTsectPnt rSecondTsectPnt )
         {
             m_pFilletSolver.ComputeSurfaceValues( firstUVPoint, rFirstTsectPnt );
             m_pFilletSolver.ComputeSurfaceValues( secondUVPoint, rSecondTsectPnt );
@@ -332,7 +332,7 @@ namespace Teltazo.SolidsSharp.Fillet
         }
 
 
-        internal override void MakeSurfaceIntersectionCurves( IwTArray<IwCurve> rCurves, IwTArray<IwCurve> rPCurves1, IwTArray<IwCurve> rPCurves2, IwTArray<IwTsectCurveType> rCurveTypeArray, IwTArray<double> rDeviationArray )
+        internal override void CleanupUp( IwTArray<IwCurve> rCurves, IwTArray<IwCurve> rPCurves1, IwTArray<IwCurve> rPCurves2, IwTArray<IwTsectCurveType> rCurveTypeArray, IwTArray<double> rDeviationArray )
         {
             IwTArray<IwTsectPnt> aCurvePoints = new IwTArray<IwTsectPnt>( 200 );
 
@@ -954,7 +954,7 @@ namespace Teltazo.SolidsSharp.Fillet
             return;
         }
 
-        internal override void Make3DStep( double actualRelativeTolerance, IwVector2d rUVGuess, IwVector2d rUVGuessDir, IwLawCurve pStepEstimator, bool bMakeNewTan, IwExtent1d vDomainSpaceUV, double[] step, IwVector3d rPt, IwVector3d rNormal, out double rParameter, IwVector2d[] dirUV )
+        internal override void getDist3DTo2D( double actualRelativeTolerance, IwVector2d rUVGuess, IwVector2d rUVGuessDir, IwLawCurve pStepEstimator, bool bMakeNewTan, IwExtent1d vDomainSpaceUV, double[] step, IwVector3d rPt, IwVector3d rNormal, out double rParameter, IwVector2d[] dirUV )
         {
             IwTsectPnt t = new IwTsectPnt();
             // Of the inputs, only rPt, rNormal and the UV guesses reach the solve. The out
@@ -1044,7 +1044,7 @@ namespace Teltazo.SolidsSharp.Fillet
         /// every sample. Every early return leaves bEnd false, and all returns except the one after
         /// the angle test reload the surface offsets.
         /// </summary>
-        internal override void EndPointClip( IwTsectPnt rLastTsectPnt, IwTsectPnt rNewTsectPnt, IwTsectPnt rClippedPnt, out bool bEnd, out double maxDeviationRad, out double maxAngleRad )
+        internal override void computeAngle( IwTsectPnt rLastTsectPnt, IwTsectPnt rNewTsectPnt, IwTsectPnt rClippedPnt, out bool bEnd, out double maxDeviationRad, out double maxAngleRad )
         {
             bEnd = false;
             maxDeviationRad = 0.0;
@@ -1104,7 +1104,7 @@ namespace Teltazo.SolidsSharp.Fillet
                         IwVector2d[] newUVPoint = new IwVector2d[2];
                         newUVPoint[0] = rNewTsectPnt.m_vUVCurvePV[0, 0];
                         newUVPoint[1] = rNewTsectPnt.m_vUVCurvePV[1, 0];
-                        if ( this.ValuatePoints( newUVPoint, uSltPnt, null, null, null ) )
+                        if ( this.evaluateIntersectionPoint( newUVPoint, uSltPnt, null, null, null ) )
                         {
                             break;
                         }
@@ -1353,7 +1353,7 @@ namespace Teltazo.SolidsSharp.Fillet
 
         public static void my_flush_curve( int lDimension, IwTArray<IwVector3d> rCntrlPoly, IwTArray<double> rKnots, IwTArray<IwBSplineCurve> crCurves )
         {
-            // With no knots no curve is added. The pops in MakeSurfaceIntersectionCurves expect
+            // With no knots no curve is added. The pops in CleanupUp expect
             // every call to add one.
             if ( rKnots.Size == 0 )
             {

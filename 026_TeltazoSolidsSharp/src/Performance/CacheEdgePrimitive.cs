@@ -5,24 +5,24 @@ namespace Teltazo.SolidsSharp.Performance
     /// <summary>
     /// A line segment of the graphics cache (an edge polyline piece), stored in its spatial tree.
     /// </summary>
-    public class CacheEdgePrimitive : IwAObject
+    public class CacheEdgePrimitive : CachePrimitive
     {
-        private readonly bool m_bVisible;
-
         public IwVector3d Start { get; }
 
         public IwVector3d End { get; }
 
-        public CacheEdgePrimitive(IwVector3d sStart, IwVector3d sEnd, bool bVisible)
+        public CacheEdgePrimitive(SolverCacheBase pSolverBase, IwVector3d sStart, IwVector3d sEnd, int lMeshId)
+            : base(pSolverBase, lMeshId)
         {
             Start = sStart;
             End = sEnd;
-            m_bVisible = bVisible;
         }
 
-        public bool IsVisible()
+        public override void CalculateBoundingBox(ref IwExtent3d rBox)
         {
-            return m_bVisible;
+            rBox.Init();
+            rBox.AddPoint3d(Start);
+            rBox.AddPoint3d(End);
         }
     }
 }

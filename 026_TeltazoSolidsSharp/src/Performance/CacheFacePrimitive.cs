@@ -4,23 +4,28 @@ namespace Teltazo.SolidsSharp.Performance
 {
     /// <summary>
     /// A triangle (or polygon) of the graphics cache, stored in its spatial tree: indices into
-    /// a shared point array, the visibility, and the squared radius around the first point that
-    /// holds the whole face.
+    /// the cache's shared point array, and the squared radius around the first point that holds
+    /// the whole face.
     /// </summary>
-    public class CacheFacePrimitive : IwAObject
+    public class CacheFacePrimitive : CachePrimitive
     {
-        private readonly IwVector3d[] m_aPoints;
-        private readonly bool m_bVisible;
-
         public int[] Indices { get; }
 
         public double RadiusFromFirstPointSquared { get; }
 
-        public CacheFacePrimitive(IwVector3d[] aPoints, int[] aIndices, bool bVisible)
+        /// <summary>
+        /// The face with the given point indices; without dRadiusFromFirstPointSquared the radius
+        /// is measured from the cache's points.
+        /// </summary>
+        public CacheFacePrimitive(SolverCacheBase pSolverBase, int[] aIndices, int lMeshId, double? dRadiusFromFirstPointSquared)
+            : base(pSolverBase, lMeshId)
         {
-            m_aPoints = aPoints;
             Indices = aIndices;
-            m_bVisible = bVisible;
+            if (dRadiusFromFirstPointSquared.HasValue)
+            {
+                RadiusFromFirstPointSquared = dRadiusFromFirstPointSquared.Value;
+                return;
+            }
             for (int i = 1; i < aIndices.Length; i++)
             {
                 double dDistSq = GetPoint(0).DistanceBetweenSquared(GetPoint(i));
@@ -33,12 +38,16 @@ namespace Teltazo.SolidsSharp.Performance
 
         public IwVector3d GetPoint(int lIndex)
         {
-            return m_aPoints[Indices[lIndex]];
+            return SolverBase.points[Indices[lIndex]].GetVector3d();
         }
 
-        public bool IsVisible()
+        public override void CalculateBoundingBox(ref IwExtent3d rBox)
         {
-            return m_bVisible;
+            rBox.Init();
+            for (int i = 0; i < Indices.Length; i++)
+            {
+                rBox.AddPoint3d(GetPoint(i));
+            }
         }
     }
 }

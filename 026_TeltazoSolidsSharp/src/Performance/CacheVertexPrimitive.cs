@@ -3,23 +3,23 @@ using Teltazo.SolidsSharp.Core;
 namespace Teltazo.SolidsSharp.Performance
 {
     /// <summary>
-    /// A point of the graphics cache (a model vertex), stored in its spatial tree.
+    /// A point of the graphics cache (a model vertex), stored in its spatial tree; also used
+    /// standalone (no cache) as the query point of a solve.
     /// </summary>
-    public class CacheVertexPrimitive : IwAObject
+    public class CacheVertexPrimitive : CachePrimitive
     {
-        private readonly bool m_bVisible;
-
         public IwVector3d Point { get; }
 
-        public CacheVertexPrimitive(IwVector3d sPoint, bool bVisible)
+        public CacheVertexPrimitive(SolverCacheBase pSolverBase, IwVector3d sPoint, int lMeshId)
+            : base(pSolverBase, lMeshId)
         {
             Point = sPoint;
-            m_bVisible = bVisible;
         }
 
-        public bool IsVisible()
+        public override void CalculateBoundingBox(ref IwExtent3d rBox)
         {
-            return m_bVisible;
+            rBox.Init();
+            rBox.AddPoint3d(Point);
         }
     }
 }

@@ -172,8 +172,19 @@ namespace Teltazo.SolidsSharp.Performance
 						{
 							return null;
 						}
+						// The surface's own box is read from this cache, so the size is sampled here.
 						IwExtent3d sBox = new IwExtent3d();
-						pSurface.CalculateBoundingBox(pSurface.NaturalUVDomain, ref sBox);
+						sBox.Init();
+						IwExtent2d sDomain = pSurface.NaturalUVDomain;
+						for (int i = 0; i <= 8; i++)
+						{
+							for (int j = 0; j <= 8; j++)
+							{
+								IwVector3d vPoint;
+								pSurface.EvaluatePoint(sDomain.Evaluate(i / 8.0, j / 8.0), out vPoint);
+								sBox.AddPoint3d(vPoint);
+							}
+						}
 						double dChordHeight = m_dSolverChordHeightRatio * sBox.DiagonalVector.Length();
 						double dAngle = m_dSolverAngleToleranceDeg * Math.PI / 180.0;
 						if (eType == IwObjectCacheType.Surface)

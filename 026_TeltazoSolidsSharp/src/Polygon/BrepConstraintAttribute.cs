@@ -13,7 +13,7 @@ namespace Teltazo.SolidsSharp.Polygon
     /// set again after loading (PrepareBrepConstraints).
     /// </summary>
     [Serializable]
-    public class BrepConstraintAttribute : IwAttribute
+    public partial class BrepConstraintAttribute : IwAttribute
     {
         /// <summary>
         /// This attribute's type identifier. Reference behaviour is always used.
@@ -23,7 +23,7 @@ namespace Teltazo.SolidsSharp.Polygon
         /// <summary>
         /// Written after the behavior value and checked on read.
         /// </summary>
-        const int DatabaseVersion = 1;
+        const int DatabaseVersion = 2;
 
         #region Constructors
         public BrepConstraintAttribute() : base(BrepConstraintAttributeID, IwAttributeBehaviorType.Reference)
@@ -49,6 +49,9 @@ namespace Teltazo.SolidsSharp.Polygon
             ProjectionDirection = source.ProjectionDirection;
             TagString = source.TagString;
             ConstraintTarget = source.ConstraintTarget;
+            ConstraintOffset = source.ConstraintOffset;
+            TangencyStrength = source.TangencyStrength;
+            TangentAngle = source.TangentAngle;
         }
         #endregion
 
@@ -319,7 +322,8 @@ namespace Teltazo.SolidsSharp.Polygon
 
         /// <summary>
         /// Reads what DirectWrite wrote after the id and behaviour, which the caller has read.
-        /// A different version leaves the values at their defaults.
+        /// An unknown version leaves the values at their defaults; version 1 has no offset,
+        /// strength and angle.
         /// </summary>
         public static BrepConstraintAttribute DirectRead(IwDatabaseIO rDB, int id, IwAttributeBehaviorType behavior)
         {
@@ -327,21 +331,30 @@ namespace Teltazo.SolidsSharp.Polygon
             at.m_eBehavior = behavior;
             at.m_lAttributeId = id;
             int[] values = new int[5];
+            double[] doubles = { at.ConstraintOffset, at.TangencyStrength, at.TangentAngle };
             if (rDB.FileType == IwFileType.ASCIIFileType)
             {
-                if (Convert.ToInt32(rDB.ReadNextTextToken()) != DatabaseVersion)
+                int lVersion = Convert.ToInt32(rDB.ReadNextTextToken());
+                if (lVersion < 1 || lVersion > DatabaseVersion)
                     return at;
                 for (int i = 0; i < values.Length; i++)
                     values[i] = Convert.ToInt32(rDB.ReadNextTextToken());
+                for (int i = 0; lVersion >= 2 && i < doubles.Length; i++)
+                    doubles[i] = Convert.ToDouble(rDB.ReadNextTextToken(), System.Globalization.CultureInfo.InvariantCulture);
             }
             else
             {
                 rDB.ReadInt(out int lVersion);
-                if (lVersion != DatabaseVersion)
+                if (lVersion < 1 || lVersion > DatabaseVersion)
                     return at;
                 for (int i = 0; i < values.Length; i++)
                     rDB.ReadInt(out values[i]);
+                for (int i = 0; lVersion >= 2 && i < doubles.Length; i++)
+                    rDB.ReadDouble(out doubles[i]);
             }
+            at.ConstraintOffset = doubles[0];
+            at.TangencyStrength = doubles[1];
+            at.TangentAngle = doubles[2];
             at.TypeOfConstraint = (ConstraintType)values[0];
             at.TypeOfOneOffConstraint = (OneOffConstraintType)values[1];
             at.SurfaceFaceID = values[2];
@@ -351,19 +364,23 @@ namespace Teltazo.SolidsSharp.Polygon
         }
 
         /// <summary>
-        /// Writes id, behaviour, version, the two types and the three ids.
+        /// Writes id, behaviour, version, the two types, the three ids, then offset, strength and
+        /// angle.
         /// </summary>
         public override bool DirectWrite(IwDatabaseIO database)
         {
             int[] values = { AttributeId, (int)Behavior, DatabaseVersion, (int)TypeOfConstraint, (int)TypeOfOneOffConstraint, SurfaceFaceID, CurveEdgeID, PointVertexID };
             if (database.FileType == IwFileType.ASCIIFileType)
             {
-                database.OutStreamPtr.WriteLine(string.Join(" ", values));
+                database.OutStreamPtr.WriteLine(string.Join(" ", values) + FormattableString.Invariant($" {ConstraintOffset:R} {TangencyStrength:R} {TangentAngle:R}"));
             }
             else
             {
                 foreach (int value in values)
                     database.WriteInt(value);
+                database.WriteDouble(ConstraintOffset);
+                database.WriteDouble(TangencyStrength);
+                database.WriteDouble(TangentAngle);
             }
             return true;
         }

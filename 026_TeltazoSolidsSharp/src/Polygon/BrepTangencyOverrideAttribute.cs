@@ -8,7 +8,7 @@ namespace Teltazo.SolidsSharp.Polygon
     /// record.
     /// </summary>
     [Serializable]
-    public class BrepTangencyOverrideAttribute : IwAttribute
+    public partial class BrepTangencyOverrideAttribute : IwAttribute
     {
         /// <summary>
         /// Format version written with every record. Raise it when a field is added, and add a

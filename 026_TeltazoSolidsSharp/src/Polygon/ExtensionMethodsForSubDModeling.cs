@@ -642,7 +642,7 @@ namespace Teltazo.SolidsSharp.Polygon
         /// <param name="original">The original polyBrep that holds the edge, face, and vertex IDs.</param>
         /// <param name="destination">The destination polyBrep, that requires neighbor checking.</param>
         /// <param name="subdivisionLevel">Level of subdivision.</param>
-        public static void CopyAttributesUsingIDs(IwPolyBrep original, IwPolyBrep destination, int subdivisionLevel)
+        public static void CopyAttributesUsingIDs(this IwPolyBrep original, IwPolyBrep destination, int subdivisionLevel)
         {
             // By adding IDMappers to initial polybrep using appendWithIDMappers() this function looks up
             // all of the new polybrep's IDs, and finds their old edge, vertex and face, which include the attributes.
@@ -1526,6 +1526,26 @@ namespace Teltazo.SolidsSharp.Polygon
         }
 
         /// <summary>
+        /// Makes the edge a SubD crease of the given strength.
+        /// </summary>
+        /// <param name="edge">The edge.</param>
+        /// <param name="creaseStrength">The crease strength.</param>
+        public static void SetSubDCrease(this IwPolyEdge edge, double creaseStrength)
+        {
+            EdgeSubDAttr subdAttr = GetSubDAttribute(edge);
+
+            // As for vertices, an existing attribute is updated in place.
+            if (subdAttr == null)
+            {
+                subdAttr = new EdgeSubDAttr();
+                AddSubDAttribute(edge, subdAttr);
+            }
+
+            subdAttr.Style = EdgeSubDStyle.Crease;
+            subdAttr.CreaseStrength = creaseStrength;
+        }
+
+        /// <summary>
         /// Determines if the vertex is a corner.
         /// </summary>
         /// <param name="vert">The vertex.</param>
@@ -1697,5 +1717,40 @@ namespace Teltazo.SolidsSharp.Polygon
         }
 
         #endregion
+
+        /// <summary>
+        /// Fairing target from the ring of edge end points around a vertex: the centroid of the
+        /// closed perimeter through them.
+        /// </summary>
+        private static IwVector3d fairByEdgePerimeter(IwVector3d[] perimeter, IwVector3d point)
+        {
+            return PerimeterCentroid(perimeter, point);
+        }
+
+        /// <summary>
+        /// Fairing target from the ring of alternating edge and face points around a vertex: the
+        /// centroid of the closed perimeter through them.
+        /// </summary>
+        private static IwVector3d fairByVertexAndEdgePerimeter(IwVector3d[] perimeter, IwVector3d point)
+        {
+            return PerimeterCentroid(perimeter, point);
+        }
+
+        // Centroid of the closed polygon's perimeter (segment midpoints weighted by segment
+        // length); the given point when the perimeter has no length.
+        private static IwVector3d PerimeterCentroid(IwVector3d[] perimeter, IwVector3d point)
+        {
+            IwVector3d sum = IwVector3d.Zero;
+            double totalLength = 0.0;
+            for (int k = 0; k < perimeter.Length; k++)
+            {
+                IwVector3d a = perimeter[k];
+                IwVector3d b = perimeter[(k + 1) % perimeter.Length];
+                double length = a.DistanceBetween(b);
+                sum += (a + b) * (0.5 * length);
+                totalLength += length;
+            }
+            return totalLength > 1e-12 ? sum / totalLength : point;
+        }
     }
 }

@@ -36,6 +36,93 @@ namespace Teltazo.SolidsSharp.Polygon
         }
 
         /// <summary>
+        /// Breaks a set of possibly overlapping solids into pieces that are disjoint, as
+        /// IwMerge.VolumeDecompose does for breps: each volume is split against every piece found
+        /// so far into piece-minus-volume and piece-and-volume, and is itself reduced by each
+        /// overlapping piece; what is left of it becomes a piece too. The inputs are copied, not
+        /// changed. The coplanar cleanup flags are passed to each merge as in PolygonalCutter.
+        /// </summary>
+        public static void VolumeDecompose(IwTArray<IwPolyBrep> sVolumes, bool bCleanupCoplanarOperands,
+            bool bCleanupCoplanarResults, IwTArray<IwPolyBrep> rResults)
+        {
+            rResults.ReSet();
+            if (sVolumes.Size == 0)
+            {
+                return;
+            }
+            double dAngleTolerance = 20.0 * (Math.PI / 180.0);
+            IwTArray<IwPolyBrep> pieces = new IwTArray<IwPolyBrep>();
+            pieces.Add(new IwPolyBrep(sVolumes[0], null, false, true));
+            for (int idx = 1; idx < sVolumes.Size; idx++)
+            {
+                IwPolyBrep volume = new IwPolyBrep(sVolumes[idx], null, false, true);
+                IwExtent3d volumeBox = new IwExtent3d();
+                volume.CalculateBoundingBox(ref volumeBox);
+                IwTArray<IwPolyBrep> nextPieces = new IwTArray<IwPolyBrep>();
+                for (int jdx = 0; jdx < pieces.Size; jdx++)
+                {
+                    IwPolyBrep piece = pieces[jdx];
+                    IwExtent3d pieceBox = new IwExtent3d();
+                    piece.CalculateBoundingBox(ref pieceBox);
+                    if (volume == null || pieceBox.AreDisjoint(volumeBox))
+                    {
+                        nextPieces.Add(piece);
+                        continue;
+                    }
+                    double dTolerance = Math.Max(piece.Tolerance, volume.Tolerance);
+                    AddIfNotEmpty(VolumeBoolean(piece, volume, dTolerance, dAngleTolerance, IwPolyBooleanOperationType.Difference,
+                        bCleanupCoplanarOperands, bCleanupCoplanarResults), nextPieces);
+                    if (AddIfNotEmpty(VolumeBoolean(piece, volume, dTolerance, dAngleTolerance, IwPolyBooleanOperationType.Intersection,
+                        bCleanupCoplanarOperands, bCleanupCoplanarResults), nextPieces))
+                    {
+                        IwPolyBrep rest = VolumeBoolean(volume, piece, dTolerance, dAngleTolerance, IwPolyBooleanOperationType.Difference,
+                            bCleanupCoplanarOperands, bCleanupCoplanarResults);
+                        volume.Dispose();
+                        volume = rest.GetPolyFaces().Size > 0 ? rest : null;
+                        if (volume == null)
+                        {
+                            rest.Dispose();
+                        }
+                    }
+                    piece.Dispose();
+                }
+                if (volume != null)
+                {
+                    nextPieces.Add(volume);
+                }
+                pieces = nextPieces;
+            }
+            rResults.Append(pieces);
+        }
+
+        // One boolean of two solids for VolumeDecompose.
+        private static IwPolyBrep VolumeBoolean(IwPolyBrep first, IwPolyBrep second, double dTolerance, double dAngleTolerance,
+            IwPolyBooleanOperationType eOperation, bool bCleanupCoplanarOperands, bool bCleanupCoplanarResults)
+        {
+            IwPolyMerge merge = new IwPolyMerge(first, second, dTolerance, dAngleTolerance, false);
+            if (bCleanupCoplanarOperands)
+            {
+                merge.SetRemoveOnlyInvisibleEdges(true);
+                merge.CleanupCoPlanarFaces();
+            }
+            merge.SetRemoveCoPlanarEdges(bCleanupCoplanarResults);
+            merge.ManifoldBoolean(eOperation, out IwPolyBrep result);
+            return result;
+        }
+
+        // Adds the brep when it has faces (true), else disposes it (false).
+        private static bool AddIfNotEmpty(IwPolyBrep brep, IwTArray<IwPolyBrep> rBreps)
+        {
+            if (brep.GetPolyFaces().Size > 0)
+            {
+                rBreps.Add(brep);
+                return true;
+            }
+            brep.Dispose();
+            return false;
+        }
+
+        /// <summary>
         /// Removes the edges of the face whose end points are no farther apart than the tolerance
         /// (0: coincident points) with <see cref="RemoveDegenerateEdges"/>. Calls from parallel
         /// loops are run one at a time, because they change shared topology.

@@ -455,7 +455,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 {
                     vertClass = IwPolyVertexClass.Unknown;
 #if DEBUG
-					Console.WriteLine("Fails (boundary_size: {0} , is manifold: {1}, lamina edges exist: {2})", cRetFeatureOrBoundaryEdges.Size, cpPolyVertex.IsManifold(), cpPolyVertex.LaminaExists());
+					Console.WriteLine("Fails (boundary_size: {0} , is manifold: {1}, lamina edges exist: {2})", cRetFeatureOrBoundaryEdges.Size, !cpPolyVertex.HasNonManifoldEdges(), cpPolyVertex.IsLaminaVertex());
 #endif
                     bProblemNonManifoldConnections = true;
                 }

@@ -1179,14 +1179,14 @@ namespace Teltazo.SolidsSharp.Polygon
                 {
                     var pLoop = head as IwPolyLoop;
 
-                    // Grows the buffer before each loop is walked so the indexed writes below
-                    // never run past the backing array; DataArray is re-read because SetSize may
-                    // replace it.
+                    // Sizes the array before each loop is walked so the indexed writes below
+                    // never run past the backing array and are not cleared by a later SetSize;
+                    // DataArray is re-read because SetSize may replace it.
                     int iUsedSize = count + pLoop.ListCount;
+                    rPolyEdges.SetSize(iUsedSize);
+                    edges = rPolyEdges.DataArray;
                     if (iUsedSize > allocSize)
                     {
-                        rPolyEdges.SetSize(iUsedSize);
-                        edges = rPolyEdges.DataArray;
                         allocSize = rPolyEdges.DataSize;
 
                         // Caps the edge count at ten million; past that the output is cleared and

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 using Teltazo.SolidsSharp.Core;
 
@@ -43,6 +44,58 @@ namespace Teltazo.SolidsSharp.Polygon
             CalculateBoundingBox(ref box);
             rMin = box.Min;
             rMax = box.Max;
+        }
+
+        /// <summary>
+        /// The area of the face, as a positive number (the weight of the face's normal when
+        /// normals are averaged).
+        /// </summary>
+        public double ComputeNormalizedArea()
+        {
+            return Math.Abs(ComputeArea());
+        }
+
+        /// <summary>
+        /// Feature-blind averaged normal: the unit normals of this face and of the faces reached
+        /// through shared vertices whose centres lie within 3 * dWidth of this face's centre,
+        /// weighted by area and by a Gaussian of that distance (standard deviation dWidth).
+        /// rdNormalizedArea is this face's <see cref="ComputeNormalizedArea"/>.
+        /// </summary>
+        public void ComputeAverageNormal(double dWidth, out IwVector3d rNormal, out double rdNormalizedArea)
+        {
+            rdNormalizedArea = ComputeNormalizedArea();
+            IwVector3d centre = GetPoint();
+            double dReach = 3.0 * dWidth;
+            HashSet<IwPolyFace> visited = new HashSet<IwPolyFace> { this };
+            Queue<IwPolyFace> front = new Queue<IwPolyFace>();
+            front.Enqueue(this);
+            IwTArray<IwPolyEdge> faceEdges = new IwTArray<IwPolyEdge>();
+            IwTArray<IwPolyFace> vertexFaces = new IwTArray<IwPolyFace>();
+            IwVector3d sum = IwVector3d.Zero;
+            while (front.Count > 0)
+            {
+                IwPolyFace face = front.Dequeue();
+                double d = face.GetPoint().DistanceBetween(centre);
+                double weight = dWidth > 0.0 ? Math.Exp(-0.5 * (d / dWidth) * (d / dWidth)) : 1.0;
+                IwVector3d normal = face.GetNormal();
+                normal.UnitizeIfNonZero();
+                sum += normal * (weight * face.ComputeNormalizedArea());
+                face.GetPolyEdges(faceEdges);
+                for (int i = 0; i < faceEdges.Size; i++)
+                {
+                    faceEdges[i].StartVertex.GetPolyFaces(vertexFaces);
+                    for (int j = 0; j < vertexFaces.Size; j++)
+                    {
+                        IwPolyFace next = vertexFaces[j];
+                        if (visited.Add(next) && next.GetPoint().DistanceBetween(centre) <= dReach)
+                        {
+                            front.Enqueue(next);
+                        }
+                    }
+                }
+            }
+            sum.UnitizeIfNonZero();
+            rNormal = sum;
         }
 
         /// <summary>

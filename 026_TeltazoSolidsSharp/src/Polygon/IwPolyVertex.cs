@@ -2571,6 +2571,56 @@ namespace Teltazo.SolidsSharp.Polygon
 
 		#endregion
 
+		/// <summary>
+		/// The faces around the vertex.
+		/// </summary>
+		public Core.IwTArray<IwPolyFace> Faces
+		{
+			get
+			{
+				Core.IwTArray<IwPolyFace> faces = new Core.IwTArray<IwPolyFace>();
+				GetPolyFaces(faces);
+				return faces;
+			}
+		}
 
-    }
+		/// <summary>
+		/// Gaussian-weighted centroid of this vertex and the connected vertices within
+		/// maxDistance. The standard deviation is standardDeviationConstant times the mean length
+		/// of the edges at this vertex; the vertex's own point when it has no edges.
+		/// </summary>
+		public IwVector3d GetSmoothedNeighborhoodPoint(double maxDistance, double standardDeviationConstant)
+		{
+			Core.IwTArray<IwPolyEdge> starts = new Core.IwTArray<IwPolyEdge>();
+			GetStartingPolyEdges(starts);
+			if (starts.Size == 0)
+			{
+				return Point;
+			}
+			double meanEdgeLength = 0.0;
+			for (int i = 0; i < starts.Size; i++)
+			{
+				meanEdgeLength += starts[i].Length();
+			}
+			meanEdgeLength /= starts.Size;
+			double sigma = standardDeviationConstant * meanEdgeLength;
+			Core.IwTArray<IwPolyVertex> neighbourhood = new Core.IwTArray<IwPolyVertex>();
+			GetAdjacentVertexRingsInDistance(maxDistance, neighbourhood);
+			IwVector3d sum = Point;
+			double weightSum = 1.0;
+			for (int i = 0; i < neighbourhood.Size; i++)
+			{
+				IwPolyVertex other = neighbourhood[i];
+				if (other == this)
+				{
+					continue;
+				}
+				double d = other.Point.DistanceBetween(Point);
+				double weight = sigma > 0.0 ? Math.Exp(-0.5 * (d / sigma) * (d / sigma)) : 1.0;
+				sum += other.Point * weight;
+				weightSum += weight;
+			}
+			return sum / weightSum;
+		}
+	}
 }

@@ -360,6 +360,36 @@ namespace Teltazo.SolidsSharp.Polygon
 			}
 		}
 
+		/// <summary>
+		/// Removes the faces that come from the mirrored copies in mirrorBrep, the control mesh
+		/// with its symmetry exploded: ExplodeSymmetry negates the persistent ids of the copied
+		/// faces. The half-edges that were mated to removed faces become boundary edges.
+		/// </summary>
+		public void RemoveFacesNotOnOriginal(IwPolyBrep mirrorBrep)
+		{
+			IwTArray<IwSSFace> faces = new IwTArray<IwSSFace>();
+			IwTArray<IwSSEdge> faceEdges = new IwTArray<IwSSEdge>();
+			GetSSFaces(faces);
+			foreach (IwSSFace face in faces)
+			{
+				if (!(face.ControlMeshParent is IwPolyFace controlFace) || controlFace.PolyBrep != mirrorBrep
+					|| controlFace.PersistentID >= 0)
+				{
+					continue;
+				}
+				face.GetSSEdges(faceEdges);
+				foreach (IwSSEdge edge in faceEdges)
+				{
+					if (edge.m_mateEdge != null)
+					{
+						edge.m_mateEdge.m_mateEdge = null;
+						edge.m_mateEdge = null;
+					}
+				}
+				face.m_SSShell.m_faces.RemoveElement(face);
+			}
+		}
+
 		/// <summary>Fills edges with every half-edge of every face (inner loops included).</summary>
 		public void GetSSEdges(IwTArray<IwSSEdge> edges)
 		{

@@ -34,6 +34,18 @@ namespace Teltazo.SolidsSharp.Polygon
 
 		public static double CreaseSubdivisionInterval = 20.0;
 
+		/// <summary>
+		/// Factor on the mesh tolerance giving the search radius when a faired vertex is pulled
+		/// onto the tessellated surface.
+		/// </summary>
+		public static double fAbs_Tolerance = 10.0;
+
+		/// <summary>
+		/// A surface point farther from the vertex than this many times the fairing move is
+		/// rejected and the plain faired point is used.
+		/// </summary>
+		public static double AbsFairingRadiusFactor = 3.0;
+
 		private IwSSEvaluator m_evaluator;
 
 		protected IwSSBrep m_sSSBrep;

@@ -123,6 +123,15 @@ namespace Teltazo.SolidsSharp.Polygon
 
         public double CreaseStrength { get; set; }
 
+        /// <summary>
+        /// True for a full-strength crease (100), which makes the vertex sharp like an edge;
+        /// weaker creases are only partial.
+        /// </summary>
+        public bool IsCreaseAnEdge
+        {
+            get { return CreaseStrength >= 100.0; }
+        }
+
         public override IwAttribute MakeCopy() { return new VertexSubDAttr(this); }
 
         public static VertexSubDAttr DirectRead(IwDatabaseIO rDB, int id, IwAttributeBehaviorType behavior)

@@ -1674,7 +1674,7 @@ namespace Teltazo.SolidsSharp.Polygon
             {
                // vertices and tweaks are indexed in parallel, so tweaks must be at least as long
                // as vertices.
-               this.AddTweakInGlobalCoordinates(vertices[ii], vertices[ii].m_history, tweaks[ii]);
+               this.AddTweakInGlobalCoordinates(vertices[ii].ControlMeshParent, vertices[ii].m_history, tweaks[ii]);
             }
          });
       }

@@ -624,6 +624,42 @@ namespace Teltazo.SolidsSharp.Polygon
             return projectedPoint;
         }
 
+        /// <summary>
+        /// Measures the midpoint of the edge against the tessellated mesh into its slider.
+        /// </summary>
+        public void MeasureEdgeToTessellated(IwPolyEdge edge, IwMesh mesh, double shellDistanceSigned, bool thicken,
+            IwOffsetDistanceSlider slider, double searchTolerance)
+        {
+            MeasurePointToTessellated((edge.StartPoint + edge.EndPoint) * 0.5, mesh, shellDistanceSigned, thicken, slider, searchTolerance);
+        }
+
+        /// <summary>
+        /// Measures the vertex against the tessellated mesh into its slider.
+        /// </summary>
+        public void MeasureVertexToTessellated(IwPolyVertex vertex, IwMesh mesh, double shellDistanceSigned, bool thicken,
+            IwOffsetDistanceSlider slider, double searchTolerance)
+        {
+            MeasurePointToTessellated(vertex.Point, mesh, shellDistanceSigned, thicken, slider, searchTolerance);
+        }
+
+        // Stores the closest mesh point and its distance in the slider and clears NeedsUpdating.
+        // The point is on the wrong side when it lies against its sliding vector for an outward
+        // (positive) shell distance, or along it for an inward one; a thickened shell has no wrong
+        // side. A point with no closest point leaves the slider to be updated again.
+        private static void MeasurePointToTessellated(IwVector3d point, IwMesh mesh, double shellDistanceSigned, bool thicken,
+            IwOffsetDistanceSlider slider, double searchTolerance)
+        {
+            mesh.ClosestPoint(point, searchTolerance, out bool found, out IwVector3d closest);
+            if (!found)
+            {
+                return;
+            }
+            slider.PointOnOriginal = closest;
+            slider.DistanceToOriginal = point.DistanceBetween(closest);
+            slider.OnWrongSideOfMesh = !thicken && (point - closest).Dot(slider.SlidingVector) * Math.Sign(shellDistanceSigned) < 0.0;
+            slider.NeedsUpdating = false;
+        }
+
         public void ComputeFaceAreas()
         {
             this.FaceArea.Clear();

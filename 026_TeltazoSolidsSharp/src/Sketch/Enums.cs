@@ -110,7 +110,7 @@ namespace Teltazo.SolidsSharp.Sketch
     }
 
     /// <summary>
-    /// Values 0 to 5 run without gaps, and TextStringPrimitive is the default.
+    /// Values 0 to 7 run without gaps, and TextStringPrimitive is the default.
     /// </summary>
     [PersistedEnum("psiw.solidsharp.sketch.iwsketchprimitivetype")]
     public enum IwSketchPrimitiveType
@@ -121,6 +121,8 @@ namespace Teltazo.SolidsSharp.Sketch
         CircularPatternPrimitive = 3,
         OffsetCurvePrimitive = 4,
         MirrorPrimitivesPrimitive = 5,
+        Rectangle = 6,
+        Triangle = 7,
     }
 
     /// <summary>

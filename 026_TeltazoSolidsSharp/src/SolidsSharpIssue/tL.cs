@@ -60,5 +60,12 @@ namespace SolidsSharpIssue
         internal SimpleHandler(IwTopologySolver solver, bool flag) : base(solver, flag)
         {
         }
+
+        /// <summary>
+        /// The simple handler holds no vertex or edge data, so a pair needs no treatment.
+        /// </summary>
+        internal override void Process(IwAObject first, IwAObject second)
+        {
+        }
     }
 }

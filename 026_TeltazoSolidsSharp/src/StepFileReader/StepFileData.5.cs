@@ -10,6 +10,7 @@ using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Surface;
 using System.Text.Json;
+using System.Threading;
 
 namespace Teltazo.SolidsSharp.StepFileReader;
 
@@ -77,7 +78,37 @@ public partial class StepFileData
         public IReadOnlyDictionary<string, int> SurfaceCounts { get; }
     }
 
-    sealed record ImportPart (StepImportPart Info, ShapeRepresentation Shape, StepEntity Body);
+    sealed record ImportPart (StepImportPart Info, ShapeRepresentation Shape, StepEntity Body)
+    {
+        /// <summary>The scene items this part refers to, by key; none unless set.</summary>
+        public IReadOnlyDictionary<string, object> SceneReferences { get; init; }
+        /// <summary>The key under which the part refers to itself; null unless set.</summary>
+        public string SelfReferenceKey { get; init; }
+    }
+
+    static readonly AsyncLocal<(IReadOnlyDictionary<string, object> References, string SelfKey)> sceneReferenceScope = new ();
+
+    /// <summary>The scene references of the part being converted on this flow, if any.</summary>
+    internal static IReadOnlyDictionary<string, object> CurrentSceneReferences => sceneReferenceScope.Value.References;
+
+    /// <summary>The self-reference key of the part being converted on this flow, if any.</summary>
+    internal static string CurrentSelfReferenceKey => sceneReferenceScope.Value.SelfKey;
+
+    /// <summary>
+    /// Makes a part's scene references current for the code run inside the scope (one part's
+    /// conversion); disposing the scope restores the previous ones.
+    /// </summary>
+    static IDisposable UseSceneReferenceScope (IReadOnlyDictionary<string, object> references, string selfReferenceKey)
+    {
+        var previous = sceneReferenceScope.Value;
+        sceneReferenceScope.Value = (references, selfReferenceKey);
+        return new SceneReferenceScope (previous);
+    }
+
+    sealed class SceneReferenceScope ((IReadOnlyDictionary<string, object> References, string SelfKey) previous) : IDisposable
+    {
+        public void Dispose () => sceneReferenceScope.Value = previous;
+    }
 
     List<ImportPart> GetImportItems ()
     {

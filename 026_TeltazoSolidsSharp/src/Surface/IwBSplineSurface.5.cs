@@ -127,7 +127,7 @@ namespace Teltazo.SolidsSharp.Surface
                 if (pRail == null)
                 {
                     riRealKnotVector = new double[number_of_crosssections];
-                    IwNurbsCurve.SyncronizeKnotsOfCurves(pointToInterp, ref riRealKnotVector);
+                    IwNurbsCurve.ComputeChordLengthParameters(pointToInterp, ref riRealKnotVector);
                 }
 
                 // A knot vector for n points of degree p has n + p + 1 entries; 5 cross sections
@@ -136,19 +136,19 @@ namespace Teltazo.SolidsSharp.Surface
                 var infinitnessApproxKnotArray = new double[knotArraySize];
                 if (pRail != null)
                 {
-                    IwNurbsCurve.CreateNoninterpolatingKnotVectorCC(dKnotVector, degreeVrational, false, false, ref infinitnessApproxKnotArray);
+                    IwNurbsCurve.AverageKnots(dKnotVector, degreeVrational, false, false, ref infinitnessApproxKnotArray);
                 }
                 else
                 {
-                    IwNurbsCurve.CreateNoninterpolatingKnotVectorCC(riRealKnotVector, degreeVrational, false, false, ref infinitnessApproxKnotArray);
+                    IwNurbsCurve.AverageKnots(riRealKnotVector, degreeVrational, false, false, ref infinitnessApproxKnotArray);
                 }
                 if (pRail != null)
                 {
-                    var status1 = IwNurbsCurve.Create(pointToInterp, degreeVrational, dKnotVector, infinitnessApproxKnotArray, out rational_crosssection_nurbs_base);
+                    IwNurbsCurve.InterpolateRational(pointToInterp, degreeVrational, dKnotVector, infinitnessApproxKnotArray, out rational_crosssection_nurbs_base);
                 }
                 else
                 {
-                    var status2 = IwNurbsCurve.Create(pointToInterp, degreeVrational, riRealKnotVector, infinitnessApproxKnotArray, out rational_crosssection_nurbs_base);
+                    IwNurbsCurve.InterpolateRational(pointToInterp, degreeVrational, riRealKnotVector, infinitnessApproxKnotArray, out rational_crosssection_nurbs_base);
                 }
 
                 rational_crosssection = new IwBSplineCurve(3, rational_crosssection_nurbs_base);
@@ -287,6 +287,71 @@ namespace Teltazo.SolidsSharp.Surface
                 var getRowStatus = IwNurbsSurface.GetRowOfControlPoints(surface.NurbPointer.m_controlPoints, IwSrfParamType.UDirection, 0, controlPointPerRow);
                 var removeDupeStatus = IwNurbsSurface.RemoveClosedControlPoints(controlPointPerRow, IwSrfParamType.UDirection, maxControlPointRowIndex, surface.NurbPointer.m_controlPoints);
             }
+            return IwStatus.Success;
+        }
+
+        /// <summary>
+        /// As below, for a curve that is not a rational cross section.
+        /// </summary>
+        private static IwStatus CreateIsoMatchingCurve(IwBSplineCurve crCurve, int lNumControlPoints, out IwBSplineCurve rpNewCurve,
+            IwTArray<double> cpOptKnots, IwTArray<double> rpOptNewKnots, IwTArray<double> rFractions)
+        {
+            return CreateIsoMatchingCurve(crCurve, lNumControlPoints, false, out rpNewCurve, cpOptKnots, rpOptNewKnots, rFractions);
+        }
+
+        /// <summary>
+        /// Approximates the curve by a cubic with lNumControlPoints control points that passes
+        /// through its end points, fitted to samples taken at the same fractions (rFractions,
+        /// filled with evenly spaced ones when empty) of every curve's interval. Curves matched
+        /// with the same knots (cpOptKnots) are therefore compatible; without them the knots are
+        /// computed from the fractions and returned in rpOptNewKnots. bRational does not change
+        /// the fit.
+        /// </summary>
+        private static IwStatus CreateIsoMatchingCurve(IwBSplineCurve crCurve, int lNumControlPoints, bool bRational, out IwBSplineCurve rpNewCurve,
+            IwTArray<double> cpOptKnots, IwTArray<double> rpOptNewKnots, IwTArray<double> rFractions)
+        {
+            rpNewCurve = null;
+            const int lDegree = 3;
+            if (lNumControlPoints < lDegree + 1)
+                return IwStatus.Error;
+            if (rFractions.Size == 0)
+            {
+                int lSamples = 4 * lNumControlPoints;
+                for (int i = 0; i <= lSamples; i++)
+                    rFractions.Add((double)i / lSamples);
+            }
+            int lCount = rFractions.Size;
+            IwExtent1d interval = crCurve.NaturalInterval;
+            IwVector4d[] aPoints = new IwVector4d[lCount];
+            double[] aWeights = new double[lCount];
+            double[] aParams = rFractions.CreateArrayCopy();
+            for (int i = 0; i < lCount; i++)
+            {
+                crCurve.EvaluatePoint(interval.Evaluate(aParams[i]), out IwVector3d vPoint);
+                aPoints[i] = new IwVector4d(vPoint.x, vPoint.y, vPoint.z, 1.0);
+                // A weight of 0 holds a point exactly: the ends are interpolated.
+                aWeights[i] = (i == 0 || i == lCount - 1) ? 0.0 : 1.0;
+            }
+            double[] aKnots;
+            if (cpOptKnots != null)
+            {
+                aKnots = cpOptKnots.CreateArrayCopy();
+            }
+            else
+            {
+                aKnots = new double[lNumControlPoints + lDegree + 1];
+                IwNurbsCurve.ComputeFitKnots(lNumControlPoints, lDegree, aParams, lCount - 1, ref aKnots);
+                if (rpOptNewKnots != null)
+                {
+                    rpOptNewKnots.ReSet();
+                    foreach (double dKnot in aKnots)
+                        rpOptNewKnots.Add(dKnot);
+                }
+            }
+            IwNurbsCurve.FitWeightedConstrained(aPoints, aWeights, null, null, null, lNumControlPoints, lDegree, aParams, aKnots, out IwNurbsCurve pNurbs);
+            if (pNurbs == null)
+                return IwStatus.Error;
+            rpNewCurve = new IwBSplineCurve(crCurve.Dimension, pNurbs);
             return IwStatus.Success;
         }
 

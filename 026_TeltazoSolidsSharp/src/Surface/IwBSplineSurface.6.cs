@@ -197,6 +197,27 @@ namespace Teltazo.SolidsSharp.Surface
             Notify(IwNotifyOperation.PostEditNotification, null, null);
         }
 
+        /// <summary>
+        /// Replaces the boundary row of control points at the start (bAtStart) or end of
+        /// eSurfParam by those of the curve (IwNurbsSurface.replaceBoundaryCurve).
+        /// </summary>
+        public void AdjustBoundaryCurve(IwBSplineCurve pBoundaryCurve, IwSrfParamType eSurfParam, bool bAtStart, double dTolerance)
+        {
+            ResetKnotTypes();
+            Notify(IwNotifyOperation.PreEditNotification, null, null);
+            m_pNurb.replaceBoundaryCurve(pBoundaryCurve.NurbsCurve, eSurfParam, bAtStart, dTolerance);
+            Notify(IwNotifyOperation.PostEditNotification, null, null);
+        }
+
+        /// <summary>
+        /// Evaluates the point, extending the surface with G1 continuity where the parameter lies
+        /// outside the domain (IwNurbsSurface.evaluatePointExtended).
+        /// </summary>
+        public void EvaluatePointOnExtendedSurface(IwVector2d crUV, out IwVector3d rPoint)
+        {
+            m_pNurb.evaluatePointExtended(crUV, out rPoint);
+        }
+
         public void DegreeElevate(IwSrfParamType eSurfParam, int lNewDegree)
         {
             Notify(IwNotifyOperation.PreEditNotification, null, null);

@@ -798,18 +798,19 @@ namespace Teltazo.SolidsSharp.Surface
         }
 
         /// <summary>
-        /// Extend this surface so that its domain contains crUV, with the given continuity at the joins.
+        /// Extend this surface so that its domain contains crUV, with the given continuity at the
+        /// joins (IwNurbsSurface.extendToParameters). A periodic direction is not extended: the
+        /// parameter is clamped into the domain. crDomainDiagonal is not used.
         /// </summary>
         private void CreateUVExtendedSurface(IwVector2d crUV, IwContinuityType eExtensionContinuity, bool bUDirPeriodic, bool bVDirPeriodic, IwVector2d crDomainDiagonal, out IwBSplineSurface rpResult)
         {
             rpResult = null;
             IwExtent2d domain = NaturalUVDomain;
-            // A periodic direction is not extended: the parameter is kept within one period.
             IwVector2d uv = crUV;
             if (bUDirPeriodic)
-                uv.x = domain.Min.x <= uv.x && uv.x <= domain.Max.x ? uv.x : (uv.x < domain.Min.x ? domain.Min.x : domain.Max.x);
+                uv.x = Math.Min(Math.Max(uv.x, domain.Min.x), domain.Max.x);
             if (bVDirPeriodic)
-                uv.y = domain.Min.y <= uv.y && uv.y <= domain.Max.y ? uv.y : (uv.y < domain.Min.y ? domain.Min.y : domain.Max.y);
+                uv.y = Math.Min(Math.Max(uv.y, domain.Min.y), domain.Max.y);
             IwNurbsSurface pExtended;
             m_pNurb.extendToParameters(uv, eExtensionContinuity, true, false, out pExtended);
             if (pExtended != null)

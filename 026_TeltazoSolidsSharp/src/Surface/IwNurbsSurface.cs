@@ -684,6 +684,39 @@ namespace Teltazo.SolidsSharp.Surface
         }
 
         /// <summary>
+        /// Copies the row of a control net that runs along rowDirection at the given index of the
+        /// other direction (points[index, j] for V, points[i, index] for U).
+        /// </summary>
+        internal static IwStatus GetRowOfControlPoints(IwVector3d[,] points, IwSrfParamType rowDirection, int index, IwTArray<IwVector3d> row)
+        {
+            row.ReSet();
+            bool alongV = rowDirection == IwSrfParamType.VDirection;
+            int count = points.GetLength(alongV ? 1 : 0);
+            for (int k = 0; k < count; k++)
+                row.Add(alongV ? points[index, k] : points[k, index]);
+            return IwStatus.Success;
+        }
+
+        /// <summary>
+        /// Overwrites the closing row of a control net (the row along rowDirection at index) with
+        /// the given row, so that a closed net meets itself exactly.
+        /// </summary>
+        internal static IwStatus RemoveClosedControlPoints(IwTArray<IwVector3d> row, IwSrfParamType rowDirection, int index, IwVector3d[,] points)
+        {
+            bool alongV = rowDirection == IwSrfParamType.VDirection;
+            if (row.Size != points.GetLength(alongV ? 1 : 0))
+                return IwStatus.Error;
+            for (int k = 0; k < row.Size; k++)
+            {
+                if (alongV)
+                    points[index, k] = row[k];
+                else
+                    points[k, index] = row[k];
+            }
+            return IwStatus.Success;
+        }
+
+        /// <summary>
         /// Creates a non-rational Bezier patch with numU x numV control points (degrees numU-1 and
         /// numV-1) on the unit domain.
         /// </summary>

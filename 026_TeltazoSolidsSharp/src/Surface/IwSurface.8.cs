@@ -421,6 +421,33 @@ namespace Teltazo.SolidsSharp.Surface
 			return new IwExtent2d(new IwVector2d(u.Min, v.Min), new IwVector2d(u.Max, v.Max));
 		}
 
+		/// <summary>
+		/// The knots in u and in v at which the surface is less continuous than eContinuity; the
+		/// ends of the domain only with bIncludeEnds.
+		/// </summary>
+		public void FindKnotsByMaxContinuity(IwContinuityType eContinuity, bool bIncludeEnds, IwTArray<double> rUKnots, IwTArray<double> rVKnots)
+		{
+			IwExtent2d domain = NaturalUVDomain;
+			FindKnotsByMaxContinuity(IwSrfParamType.UDirection, eContinuity, bIncludeEnds, domain.Min.x, domain.Max.x, rUKnots);
+			FindKnotsByMaxContinuity(IwSrfParamType.VDirection, eContinuity, bIncludeEnds, domain.Min.y, domain.Max.y, rVKnots);
+		}
+
+		private void FindKnotsByMaxContinuity(IwSrfParamType eSurfParam, IwContinuityType eContinuity, bool bIncludeEnds, double dMin, double dMax, IwTArray<double> rKnots)
+		{
+			rKnots.ReSet();
+			IwTArray<double> knots = new IwTArray<double>();
+			IwTArray<IwContinuityType> continuities = new IwTArray<IwContinuityType>();
+			GetKnots(eSurfParam, knots);
+			IwContinuityType eMinContinuity;
+			CalculateContinuities(eSurfParam, out eMinContinuity, continuities);
+			for (int i = 0; i < knots.Size && i < continuities.Size; i++)
+			{
+				bool bEnd = knots[i] <= dMin || knots[i] >= dMax;
+				if (continuities[i] < eContinuity && (bIncludeEnds || !bEnd))
+					rKnots.Add(knots[i]);
+			}
+		}
+
 		private IwExtent1d GetIntervalWithContinuity(IwSrfParamType eSurfParam, IwContinuityType eContinuity, double dParam, double dDirection, double dMin, double dMax)
 		{
 			IwTArray<double> knots = new IwTArray<double>();

@@ -51,9 +51,9 @@ namespace Teltazo.SolidsSharp.Tessellation
         }
 
         /// <summary>
-        /// Adds one node per edge, in the order the edges are given, before djn and cje run. Both
-        /// calls therefore see the complete node list. SeedDefect stays null here. An empty edge
-        /// array still reaches djn and cje with no nodes.
+        /// Adds one node per edge, in the order the edges are given, before LinkNodes and
+        /// BuildSides run. Both calls therefore see the complete node list. SeedDefect stays null
+        /// here. An empty edge array still reaches them with no nodes.
         /// </summary>
         public QuadMeshLoop(IwQuadMeshTopoCleaner cleaner, IwTArray<IwPolyEdge> edges)
         {
@@ -66,8 +66,8 @@ namespace Teltazo.SolidsSharp.Tessellation
             {
                 this.Nodes.Add(new QuadMeshLoopNode(edge));
             }
-            this.djn();
-            this.cje();
+            this.LinkNodes();
+            this.BuildSides();
         }
 
         /// <summary>
@@ -85,6 +85,49 @@ namespace Teltazo.SolidsSharp.Tessellation
                 this.FacesInsideLoop.Add(face);
             }
             this.Radius = 0;
+        }
+
+        /// <summary>
+        /// Links the nodes into a closed ring in list order.
+        /// </summary>
+        private void LinkNodes()
+        {
+            int count = this.Nodes.Size;
+            for (int i = 0; i < count; i++)
+            {
+                this.Nodes[i].NextNode = this.Nodes[(i + 1) % count];
+                this.Nodes[i].PrevNode = this.Nodes[(i + count - 1) % count];
+            }
+        }
+
+        /// <summary>
+        /// Splits the ring into sides at its corners, each side starting at a corner node; a ring
+        /// without corners is one side.
+        /// </summary>
+        private void BuildSides()
+        {
+            int count = this.Nodes.Size;
+            int first = 0;
+            while (first < count && !this.Nodes[first].IsCorner)
+            {
+                first++;
+            }
+            if (first == count)
+            {
+                first = 0;
+            }
+            QuadMeshLoopSide side = null;
+            for (int k = 0; k < count; k++)
+            {
+                QuadMeshLoopNode node = this.Nodes[(first + k) % count];
+                if (side == null || node.IsCorner)
+                {
+                    side = new QuadMeshLoopSide(this);
+                    this.Sides.Add(side);
+                }
+                side.Add(node);
+                node.Side = side;
+            }
         }
 
         internal IwTArray<QuadMeshLoopSide> Sides
@@ -400,6 +443,24 @@ namespace Teltazo.SolidsSharp.Tessellation
             get
             {
                 return this.Side.Loop;
+            }
+        }
+
+        /// <summary>
+        /// A node is a corner when the loop turns at its start vertex, from the previous node's
+        /// edge to its own, by more than CornerMinOuterAngle (radians).
+        /// </summary>
+        public bool IsCorner
+        {
+            get
+            {
+                if (this.PrevNode == null)
+                {
+                    return false;
+                }
+                IwVector3d incoming = this.PrevNode.PolyEdge.EndVertex.Point - this.PrevNode.PolyEdge.StartVertex.Point;
+                IwVector3d outgoing = this.PolyEdge.EndVertex.Point - this.PolyEdge.StartVertex.Point;
+                return incoming.AngleBetweenInRadians(outgoing) > QuadMeshLoopNode.CornerMinOuterAngle;
             }
         }
 

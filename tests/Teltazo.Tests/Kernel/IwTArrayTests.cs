@@ -41,7 +41,7 @@ namespace Teltazo.Tests.Kernel
 
 			var indices = Of(1, 2, 3, 4);
 			indices.SetSize(1);
-			indices.SetSize(3);                  // elements coming back into use are cleared
+			indices.SetSize(3);                  // slots given up by shrinking come back cleared
 			Assert.Equal(new[] { 1, 0, 0 }, indices.CreateArrayCopy());
 			indices.SetSizeExact(3);             // buffers handed on use DataArray.Length
 			Assert.Equal(3, indices.DataArray.Length);

@@ -54,7 +54,7 @@ public sealed class AssemblyEditCommand : AbstractTopLevelCommand
         set => SetValue(value ?? "");
     }
 
-    [Param(Title = "Status", Default = "", ControlFlags = ParameterControlTypes.ReadonlyProperty)]
+    [Param(Title = "Status", Default = "", ControlFlags = ParameterControlTypes.ReadOnly)]
     public string Message
     {
         get => GetValue<string>();

@@ -31,8 +31,8 @@ namespace Teltazo.Cyborg3D.Animation {
             SetValue("TrackName", track.Name);
             // A track without transform settings falls back to the object box for the pivot and
             // the selection box for orientation, matching the parameter defaults.
-            CenterSource = track.ObjectTransformSettings?.CenterSource ?? IwAnimationBoxSource.ObjectBox;
-            OrientationSource = track.ObjectTransformSettings?.OrientationSource ?? IwAnimationBoxSource.SelectionBox;
+            CenterSource = track.ObjectTransformSettings?.CenterSource ?? IwAnimationBoxSource.FirstSelected;
+            OrientationSource = track.ObjectTransformSettings?.OrientationSource ?? IwAnimationBoxSource.Combined;
         }
         protected AddToTrackAnimationCmd(PlatformContext context, AnimationEditor editor, IEnumerable<Guid> members) : base(null) {
             this.context = context; this.editor = editor; ExternalSelection = new ExternalSelectionsList();
@@ -47,13 +47,13 @@ namespace Teltazo.Cyborg3D.Animation {
         public override Uri GetURI() => new(GetURI32Resource());
         public override IwTArray<string> GetSelectionListNames() => new() { "Objects in track" };
         protected override GeomCommandExecutionResult ExecuteInternal() => GeomCommandExecutionResult.NoChange;
-        [Param(Title = "Track", Default = "", ControlFlags = ParameterControlTypes.COMBOBOX)]
+        [Param(Title = "Track", Default = "", ControlFlags = ParameterControlTypes.None)]
         public string TrackName { get => GetValue<string>("TrackName"); set => SetValue("TrackName", value); }
-        [Param(Title = "Objects", Default = false, ControlFlags = ParameterControlTypes.EXTERNALSELECTIONS_COMMANDSELECTIONLIST, ToolTip = "Existing track members are included. Pick whole objects to add them, or remove entries here. Accept applies this list; Cancel leaves the track unchanged.")]
+        [Param(Title = "Objects", Default = false, ControlFlags = ParameterControlTypes.SelectionList0, ToolTip = "Existing track members are included. Pick whole objects to add them, or remove entries here. Accept applies this list; Cancel leaves the track unchanged.")]
         public bool SelectionList0 { get; set; }
-        [Param(Title = "Center", Default = IwAnimationBoxSource.ObjectBox, ToolTip = "Choose the first selected object's bounding-box center or the combined bounding-box center of every object in this track. This sets the rotation and scale pivot; keyframe values are unchanged.")]
+        [Param(Title = "Center", Default = IwAnimationBoxSource.FirstSelected, ToolTip = "Choose the first selected object's bounding-box center or the combined bounding-box center of every object in this track. This sets the rotation and scale pivot; keyframe values are unchanged.")]
         public IwAnimationBoxSource CenterSource { get => GetValue<IwAnimationBoxSource>("CenterSource"); set => SetValue("CenterSource", value); }
-        [Param(Title = "Orientation", Default = IwAnimationBoxSource.SelectionBox, ToolTip = "Orient the gizmo from the first selected object's box, or from the combined world-aligned box (world X/Y/Z axes). This changes the editing reference frame, not the saved object placements or rotation keyframes.")]
+        [Param(Title = "Orientation", Default = IwAnimationBoxSource.Combined, ToolTip = "Orient the gizmo from the first selected object's box, or from the combined world-aligned box (world X/Y/Z axes). This changes the editing reference frame, not the saved object placements or rotation keyframes.")]
         public IwAnimationBoxSource OrientationSource { get => GetValue<IwAnimationBoxSource>("OrientationSource"); set => SetValue("OrientationSource", value); }
         internal void FormatBoxSourceControls(StackPanel panel, bool visible = true) {
             foreach(var property in new[] { "CenterSource", "OrientationSource" }) {
@@ -67,7 +67,7 @@ namespace Teltazo.Cyborg3D.Animation {
                         // value assigned above is never used for them.
                         var source = item.Tag is IwAnimationBoxSource value ? value : default(IwAnimationBoxSource);
                         if(item.Tag is IwAnimationBoxSource)
-                            item.Content = source == IwAnimationBoxSource.SelectionBox ? "First selected object" : "Combined bounding box";
+                            item.Content = source == IwAnimationBoxSource.Combined ? "First selected object" : "Combined bounding box";
                     }
                 }
             }

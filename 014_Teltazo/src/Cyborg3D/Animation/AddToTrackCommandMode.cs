@@ -267,7 +267,7 @@ internal sealed class AddToTrackCommandMode: TopLevelCore.AbstractTopLevelIntera
   /// <summary>
   /// This rebinds Delete to a no-op so the key cannot delete scene objects during the mode.
   /// </summary>
-  [CoreCommon.UICommand(CoreCommon.UICommandType.Pop, "Delete Operation", "Delete", Key.Delete,
+  [CoreCommon.UICommand(CoreCommon.UICommandType.Method, "Delete Operation", "Delete", Key.Delete,
                  "Remove entries from the External Selection list instead of deleting scene objects")]
   public void DeleteObjectsOrSubObjects() { }
 

@@ -105,7 +105,7 @@ internal sealed class AnimationEditingCommandMode : VPGATopLevelSelectionCmdMode
 
   public override void Undo(out bool handled) { handled = true; UndoAnimationCmd.Execute(editor()); }
 
-  [UICommand(UICommandType.eDISPATCH, "Animation", "Delete animation selection", Key.Delete,
+  [UICommand(UICommandType.Method, "Animation", "Delete animation selection", Key.Delete,
       "Delete selected animation keys or tracks, not model objects")]
   public void DeleteObjectsOrSubObjects() => DeleteSelectionAnimationCmd.Execute(editor());
 

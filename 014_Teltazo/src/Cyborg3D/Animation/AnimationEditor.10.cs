@@ -62,7 +62,7 @@ public sealed partial class AnimationEditor
     /// A channel's segments refer to its keyframes by Id through StartKeyframeId and EndKeyframeId,
     /// so both lists travel together in one transfer.
     /// </summary>
-    private sealed record ChannelTransfer(
+    private sealed partial record ChannelTransfer(
         Guid Id,
         string Name,
         IwAnimationChannelKind Kind,

@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 using System.Collections.Generic;
 
 using Teltazo.VPGATopLevelObjects.Animation;
-using ActiproSoftware.Avalonia.Bars;
+using ActiproSoftware.UI.Avalonia.Controls.Bars;
 
 namespace Teltazo.Cyborg3D.Animation;
 

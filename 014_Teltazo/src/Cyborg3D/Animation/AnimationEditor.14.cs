@@ -2,6 +2,7 @@ using System.Xml.Serialization;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Animation;
+using Teltazo.SolidsSharp.Brep;
 
 namespace Teltazo.Cyborg3D.Animation;
 

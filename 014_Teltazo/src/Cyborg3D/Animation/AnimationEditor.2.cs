@@ -137,7 +137,7 @@ namespace Teltazo.Cyborg3D.Animation
     };
 
     private bool OwnsScalarChannel(IwAnimationChannel? channel) => channel?.IsScalar == true && channel.Track?.Parent == Sequence;
-    private static bool IsScalarKind(IwAnimationChannelKind kind) => kind is IwAnimationChannelKind.Transparency or IwAnimationChannelKind.FocalLength or IwAnimationChannelKind.FocusDistance or IwAnimationChannelKind.Aperture or IwAnimationChannelKind.TimelineOpacity;
+    private static bool IsScalarKind(IwAnimationChannelKind kind) => kind is IwAnimationChannelKind.Transparency or IwAnimationChannelKind.FocalLength or IwAnimationChannelKind.FocusDistance or IwAnimationChannelKind.Aperture or IwAnimationChannelKind.Opacity;
 
     internal static double DefaultScalarValue(IwAnimationChannelKind kind) => kind switch
     {
@@ -152,7 +152,7 @@ namespace Teltazo.Cyborg3D.Animation
     /// Other kinds use double.Epsilon as the floor, so zero and negative focal length, focus
     /// distance or aperture become the smallest positive double.
     /// </summary>
-    internal static double ClampScalarValue(IwAnimationChannelKind kind, double value) => kind is IwAnimationChannelKind.Transparency or IwAnimationChannelKind.TimelineOpacity
+    internal static double ClampScalarValue(IwAnimationChannelKind kind, double value) => kind is IwAnimationChannelKind.Transparency or IwAnimationChannelKind.Opacity
       ? Math.Clamp(value, 0, 1)
       : Math.Max(double.Epsilon, value);
 
@@ -206,7 +206,7 @@ namespace Teltazo.Cyborg3D.Animation
           var time = TrackKeyInsertionTime(track, playhead);
           var sampleTime = TrackKeySampleTime(track, time);
           return (Track: track, Time: time,
-                  ObjectView: track.Kind == IwAnimationTrackKind.Object ? ObjectTransformAnimation.Evaluate(track.ObjectTransformKeys, sampleTime) : default,
+                  ObjectView: track.Kind == IwAnimationTrackKind.Objects ? ObjectTransformAnimation.Evaluate(track.ObjectTransformKeys, sampleTime) : default,
                   CameraView: track.Kind == IwAnimationTrackKind.Camera ? IwCameraAnimation.Evaluate(Sequence!.CameraKeys, sampleTime) : default);
         })
         .Where(s => (s.ObjectView is not null || s.CameraView is not null) &&
@@ -231,7 +231,7 @@ namespace Teltazo.Cyborg3D.Animation
     {
       // Refused unless an edit is in progress with no timing edit or command running, and the
       // object track has transform keys.
-      if (Node.IsDisposed || editStart is null || timingEdit is not null || executingCommand || track is null || track.IsDisposed || track.Kind != IwAnimationTrackKind.Object || track.Parent != Sequence || !double.IsFinite(playhead) || playhead < 0 || playhead > MaximumTime || track.ObjectTransformKeys.Count == 0) return false;
+      if (Node.IsDisposed || editStart is null || timingEdit is not null || executingCommand || track is null || track.IsDisposed || track.Kind != IwAnimationTrackKind.Objects || track.Parent != Sequence || !double.IsFinite(playhead) || playhead < 0 || playhead > MaximumTime || track.ObjectTransformKeys.Count == 0) return false;
       var at = TrackKeyInsertionTime(track, playhead);
       var frame = 1 / Sequence!.FramesPerSecond;
       return !track.ObjectTransformKeys.Any(key => Math.Abs(key.Time - at) < frame - 1e-9) && FitsTrackPlayback(track, time: at);
@@ -258,7 +258,7 @@ namespace Teltazo.Cyborg3D.Animation
         || !double.IsFinite(at) || at < 0 || at > MaximumTime || track.Keyframes.Count == 0)
         return false;
       var authoredTime = TrackKeyInsertionTime(track, at);
-      if (track.Kind == IwAnimationTrackKind.Object)
+      if (track.Kind == IwAnimationTrackKind.Objects)
         return InsertKeyframeAnimationCmd.CanExecute(this, track, authoredTime);
       // Among non-object tracks only the sequence's own camera track can take keys; an existing
       // key within one frame is passed so the playback check treats the insert as a move of that
@@ -274,7 +274,7 @@ namespace Teltazo.Cyborg3D.Animation
       RequestPause();
       var time = TrackKeyInsertionTime(track, at);
       var sampleTime = TrackKeySampleTime(track, time);
-      if (track.Kind == IwAnimationTrackKind.Object)
+      if (track.Kind == IwAnimationTrackKind.Objects)
       {
         var pose = ObjectTransformAnimation.Evaluate(track.ObjectTransformKeys, sampleTime);
         if (pose is null)

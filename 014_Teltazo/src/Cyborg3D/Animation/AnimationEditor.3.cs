@@ -48,7 +48,7 @@ public sealed partial class AnimationEditor {
         foreach (GraphNode child in track.GetChildren().ToArray()) child.Dispose();
         if (t.ObjectNames!=null) track.SetObjectNames(t.ObjectNames);
         track.Enabled=t.Enabled;
-        if (track.Kind==IwAnimationTrackKind.Object) {
+        if (track.Kind==IwAnimationTrackKind.Objects) {
           track.SetGizmoPlacement(t.GizmoX, t.GizmoY, t.GizmoZ); track.SetBoxSources(t.CenterSource, t.OrientationSource);
           // Explode, Mirror Explode and String modes each need a saved pivot and throw without
           // one.
@@ -66,7 +66,7 @@ public sealed partial class AnimationEditor {
           foreach (SegmentTransfer sg in c.Segments) { if(sg==null) throw new InvalidDataException("Invalid animation segment."); channel.AddChild(new IwAnimationSegment { Id=sg.Id, Name=sg.Name, StartKeyframeId=sg.StartKeyframeId, EndKeyframeId=sg.EndKeyframeId, IsNodeVisible=sg.Visible }); }
         }
         // Mirror timing is set after channels exist, since it depends on the keyframes.
-        if (track.Kind==IwAnimationTrackKind.Object) {
+        if (track.Kind==IwAnimationTrackKind.Objects) {
           track.SetMirrorTiming(t.MirrorOffset, t.MirrorDuration); track.MirrorPlayback=t.MirrorPlayback;
         }
         track.SetRepeat(t.RepeatPlayback, t.RepeatCount, t.RepeatDelay);
@@ -190,7 +190,7 @@ public sealed partial class AnimationEditor {
   /// </summary>
   internal IwAnimationTrack? SelectedTrackToMirror =>
     !Node.IsDisposed && Selection.SelectedNodes.Select(AnimationSelection.TrackOf).Distinct().ToArray() is { Length: 1 } nodes
-    && nodes[0] is { IsDisposed: false, Kind: IwAnimationTrackKind.Object, Parent: { } parent } && ReferenceEquals(parent, Sequence)
+    && nodes[0] is { IsDisposed: false, Kind: IwAnimationTrackKind.Objects, Parent: { } parent } && ReferenceEquals(parent, Sequence)
       ? nodes[0] : null;
   internal bool MirrorSelectedTrackAtPlayhead() =>
     MirrorTracksAtPlayhead(Selection.SelectedNodes.Select(AnimationSelection.TrackOf));
@@ -205,5 +205,5 @@ public sealed partial class AnimationEditor {
   /// Null input gives an empty array; duplicates and tracks from other sequences are dropped.
   /// </summary>
   private IwAnimationTrack[] MirrorTargets(IEnumerable<IwAnimationTrack>? tracks) =>
-    tracks?.Where(t=>t!=null && !t.IsDisposed && t.Kind==IwAnimationTrackKind.Object && ReferenceEquals(t.Parent,Sequence)).Distinct().ToArray()??[];
+    tracks?.Where(t=>t!=null && !t.IsDisposed && t.Kind==IwAnimationTrackKind.Objects && ReferenceEquals(t.Parent,Sequence)).Distinct().ToArray()??[];
 }

@@ -28,7 +28,7 @@ public sealed partial class AnimationEditor
         // sequence becomes empty and is rejected below.
         IwAnimationTrack[] requested = tracks?.Distinct().ToArray() ?? [];
         if (!AnimationEditCommand.CanEdit(this) || requested.Length == 0 ||
-            requested.Any(t => t == null || t.IsDisposed || t.Kind != IwAnimationTrackKind.Object || t.Parent != Sequence))
+            requested.Any(t => t == null || t.IsDisposed || t.Kind != IwAnimationTrackKind.Objects || t.Parent != Sequence))
         {
             return false;
         }

@@ -292,7 +292,7 @@ public sealed partial class AnimationEditor
 		return AnimationEditCommand.CanEdit(this) &&
 			TrackEditRequested is not null &&
 			(tracks.Length > 1 ||
-				tracks.Length == 1 && tracks[0].Kind == IwAnimationTrackKind.Object);
+				tracks.Length == 1 && tracks[0].Kind == IwAnimationTrackKind.Objects);
 	}
 
 	internal void RequestTrackEdit(IwAnimationTrack? track)
@@ -596,7 +596,7 @@ public sealed partial class AnimationEditor
 	}
 
 	internal bool CanSetSelectedObjectPositionInterpolation =>
-		SelectedAnimationNode is IwAnimationTrack { Kind: IwAnimationTrackKind.Object } ||
+		SelectedAnimationNode is IwAnimationTrack { Kind: IwAnimationTrackKind.Objects } ||
 		SelectedAnimationNode is IwObjectTransformKeyframe;
 
 	internal string? SelectedObjectPositionInterpolation
@@ -651,14 +651,14 @@ public sealed partial class AnimationEditor
 
 	private IwObjectTransformKeyframe[] SelectedObjectPositionSegmentStarts()
 	{
-		if (SelectedAnimationNode is IwAnimationTrack { Kind: IwAnimationTrackKind.Object } track) {
+		if (SelectedAnimationNode is IwAnimationTrack { Kind: IwAnimationTrackKind.Objects } track) {
 			// Every key except the last starts a segment. An empty track gives an empty array.
 			return track.ObjectTransformKeys.Take(
 				Math.Max(0, track.ObjectTransformKeys.Count - 1)).ToArray();
 		}
 
 		if (SelectedAnimationNode is not IwObjectTransformKeyframe keyframe ||
-			keyframe.Track?.Kind != IwAnimationTrackKind.Object ||
+			keyframe.Track?.Kind != IwAnimationTrackKind.Objects ||
 			!ReferenceEquals(keyframe.Track.Parent, Sequence)) {
 			return [];
 		}

@@ -113,9 +113,9 @@ public sealed partial class AnimationEditor
    private IwAnimationTrack CreateObjectTrack(
          System.Collections.Generic.IEnumerable<Guid> ids,
          IwVector3d? pivot,
-       IwObjectTransformMode mode = IwObjectTransformMode.Translate,
+       IwObjectTransformMode mode = IwObjectTransformMode.Shared,
       Guid driverId = default,
-      IwMirrorExplodeAxes axes = IwMirrorExplodeAxes.XYZ)
+      IwMirrorExplodeAxes axes = IwMirrorExplodeAxes.All)
    {
       ArgumentNullException.ThrowIfNull(ids);
       // Empty ids and duplicates are dropped before counting, so Mirror Explode needs two distinct
@@ -177,7 +177,7 @@ public sealed partial class AnimationEditor
 
    private void RequireObjectTrack(IwAnimationTrack? track)
    {
-      if (track is null || track.Kind != IwAnimationTrackKind.Object || !Sequence.ObjectTracks.Contains(track))
+      if (track is null || track.Kind != IwAnimationTrackKind.Objects || !Sequence.ObjectTracks.Contains(track))
          throw new ArgumentException("Choose an object animation track in this sequence.", nameof(track));
    }
 
@@ -231,7 +231,7 @@ public sealed partial class AnimationEditor
    {
       // Only a live object track of this sequence can be the source; any other request is dropped
       // without an error.
-      if (!ReferenceEquals(source?.Parent, Sequence) || source!.IsDisposed || source.Kind != IwAnimationTrackKind.Object)
+      if (!ReferenceEquals(source?.Parent, Sequence) || source!.IsDisposed || source.Kind != IwAnimationTrackKind.Objects)
          return;
 
       RequestedMotionSource = source;
@@ -339,7 +339,7 @@ public sealed partial class AnimationEditor
    internal static IwVector3d MotionObjectCenter(
        PlatformContext? context,
        System.Collections.Generic.IEnumerable<Guid> ids,
-       IwAnimationBoxSource source = IwAnimationBoxSource.Union)
+       IwAnimationBoxSource source = IwAnimationBoxSource.Combined)
    {
       var box = new IwExtent3d(expanded: true);
       // Pivot mode measures only the first object; Union covers every object.

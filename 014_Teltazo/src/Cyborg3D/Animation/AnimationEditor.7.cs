@@ -78,7 +78,7 @@ public sealed partial class AnimationEditor
 		if (!Selection.Owns(key)) return;
 		if (key.Track?.Kind == IwAnimationTrackKind.Camera) EnableCameraFollowingForOperation();
 		BeginEdit();
-		IwAnimationPathHandles.Set(key, eye ? IwAnimationPathPoint.Eye : IwAnimationPathPoint.Target, outgoing, offset);
+		IwAnimationPathHandles.Set(key, eye ? IwAnimationPathPoint.Position : IwAnimationPathPoint.CameraTarget, outgoing, offset);
 		Notify();
 	}
 
@@ -144,7 +144,7 @@ public sealed partial class AnimationEditor
 	/// </summary>
 	internal IwAnimationTrack[] SelectedObjectTracks => CameraTrackSelected ? [] :
 		Selection.SelectedNodes.Select(AnimationSelection.TrackOf).Where(
-			t => t?.Kind == IwAnimationTrackKind.Object && AnimationSelection.IsVisible(t.PrimaryChannel))
+			t => t?.Kind == IwAnimationTrackKind.Objects && AnimationSelection.IsVisible(t.PrimaryChannel))
 		.Distinct().ToArray();
 
 	/// <summary>
@@ -213,7 +213,7 @@ public sealed partial class AnimationEditor
 			var editable = EditableObjectPathTracks;
 			var hovered = HoveredTrack;
 			// The hovered object track is added for display only. It does not become editable.
-			return editable.Concat(hovered?.Kind == IwAnimationTrackKind.Object &&
+			return editable.Concat(hovered?.Kind == IwAnimationTrackKind.Objects &&
 				IsPathNodeVisible(hovered.PrimaryChannel) ? [hovered] : [])
 				.Distinct().ToArray();
 		}
@@ -242,7 +242,7 @@ public sealed partial class AnimationEditor
 		// Returns an empty array for a missing or non-object track, a track outside a sequence, or
 		// a null context.
 		if (track?.Parent is not IwAnimationSequence sequence || context is null ||
-			track.Kind != IwAnimationTrackKind.Object) return [];
+			track.Kind != IwAnimationTrackKind.Objects) return [];
 		var affected = new HashSet<Guid> { track.Id };
 		bool changed;
 		// Repeats until a full pass adds no track, so relative chains are found in any order of
@@ -323,6 +323,6 @@ public sealed partial class AnimationEditor
 	internal IwAnimationTrack[] SpatialMirrorTracks =>
 		Selection.SelectedNodes.Where(node => node is IwAnimationTrack or IwAnimationSegment)
 		.Select(AnimationSelection.TrackOf)
-		.Where(t => t is not null && !t.IsDisposed && t.Kind == IwAnimationTrackKind.Object && t.Parent == Sequence)
+		.Where(t => t is not null && !t.IsDisposed && t.Kind == IwAnimationTrackKind.Objects && t.Parent == Sequence)
 		.Distinct().ToArray();
 }

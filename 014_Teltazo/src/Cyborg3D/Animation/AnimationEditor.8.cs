@@ -57,7 +57,7 @@ public sealed partial class AnimationEditor
             // while it is being enumerated.
             foreach (GraphNode node in ((GraphNode)draft).GetChildren().ToArray())
                 if (node is not IwAnimationTrack track ||
-                    track.Kind != IwAnimationTrackKind.Object || !importIds.Contains(track.Id))
+                    track.Kind != IwAnimationTrackKind.Objects || !importIds.Contains(track.Id))
                     ((IwAObject)node).Dispose();
             var copies = draft.ObjectTracks.ToArray();
             var selectedCopies = tracks.Select(SourceMotion).ToArray();
@@ -89,7 +89,7 @@ public sealed partial class AnimationEditor
                 // The copies start with no objects. Radial and Mirror modes are reconfigured with
                 // Guid.Empty as their driver.
                 copy.ObjectIds = new List<Guid>();
-                if (copy.TransformMode == IwObjectTransformMode.Radial)
+                if (copy.TransformMode == IwObjectTransformMode.RadialExplode)
                     copy.ConfigureRadialExplode(Guid.Empty, pivot, copy.ObjectTransformSettings.ExplodeStagger);
                 else if (copy.TransformMode == IwObjectTransformMode.Mirror)
                     copy.ConfigureMirrorExplode(Guid.Empty, pivot, copy.MirrorAxes);
@@ -305,7 +305,7 @@ public sealed partial class AnimationEditor
         var channel = track.PrimaryChannel;
         if (channel?.IsDisposed != false || !channel.IsNodeVisible)
             return false;
-        return track.Kind == IwAnimationTrackKind.Object
+        return track.Kind == IwAnimationTrackKind.Objects
             ? sequence.IsNodeVisible : AnimationSelection.IsVisible(track.PrimaryChannel);
     }
 

@@ -178,8 +178,6 @@ public sealed partial class AnimationEditor
 		Notify();
 	}
 
-	private sealed partial record CameraLinkTransfer(Guid Id, Guid CompositionId);
-
 	private static KeyframeTransfer Capture(IwAnimationKeyframe k) =>
 		new(k.Id, k.Name, k.Time, k.EaseIn, k.EaseOut, k.PathToNext,
 			(k as IwCameraKeyframe)?.StoredView, k.GetChildren().OfType<IwCameraCompositionReference>()

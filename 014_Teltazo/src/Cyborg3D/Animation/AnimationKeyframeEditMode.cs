@@ -313,7 +313,7 @@ internal sealed class AnimationKeyframeEditMode : AbstractTopLevelInteractiveCom
         handled = true;
     }
 
-    [UICommand(UICommandType.Button, "Delete Operation", "Delete animation selection", Key.Delete,
+    [UICommand(UICommandType.Method, "Delete Operation", "Delete animation selection", Key.Delete,
         "Delete selected tracks, the whole tracks of selected segments, or a selected keyframe")]
     public void DeleteObjectsOrSubObjects()
     {

@@ -275,7 +275,7 @@ namespace Teltazo.Cyborg3D.Animation
                 // Camera tangents read their control points directly, so those points are hashed;
                 // object tangents follow from f.
                 if (segment.StartKeyframe is IwCameraKeyframe)
-                { tangentHash.Add(IwAnimationPathInterpolation.Controls(segment, IwAnimationPathPoint.Position)); tangentHash.Add(IwAnimationPathInterpolation.Controls(segment, IwAnimationPathPoint.Target)); }
+                { tangentHash.Add(IwAnimationPathInterpolation.Controls(segment, IwAnimationPathPoint.Position)); tangentHash.Add(IwAnimationPathInterpolation.Controls(segment, IwAnimationPathPoint.CameraTarget)); }
             }
             int t = tangentHash.ToHashCode();
             if (tangentFingerprint != t) { tangentHandles = BuildTangentHandles().ToArray(); tangentFingerprint = t; }

@@ -69,7 +69,7 @@ public sealed class AnimationTimeline : Control
         get
         {
             var track = Editor.HoveredTrack;
-            if (track is null || track.Kind != IwAnimationTrackKind.Object || !ReferenceEquals(track.Parent, Editor.Sequence)) return null;
+            if (track is null || track.Kind != IwAnimationTrackKind.Objects || !ReferenceEquals(track.Parent, Editor.Sequence)) return null;
             return track.Id;
         }
     }
@@ -533,7 +533,7 @@ public sealed class AnimationTimeline : Control
         var filteredKeyframe = HitTestFilteredKeyframe(point);
         if (filteredKeyframe is not null)
         {
-            SetHover(filteredKeyframe.Track is { Kind: IwAnimationTrackKind.Object } ? filteredKeyframe.Track : null, cameraKey: filteredKeyframe as IwCameraKeyframe,
+            SetHover(filteredKeyframe.Track is { Kind: IwAnimationTrackKind.Objects } ? filteredKeyframe.Track : null, cameraKey: filteredKeyframe as IwCameraKeyframe,
                 objectKey: filteredKeyframe is IwObjectTransformKeyframe ? filteredKeyframe : null);
             Cursor = new(StandardCursorType.SizeWestEast);
             return;
@@ -551,7 +551,7 @@ public sealed class AnimationTimeline : Control
         var lineNode = HitTestLineNode(point);
         var lineTrack = AnimationSelection.TrackOf(lineNode);
         // For a camera segment, the transition is the key the segment ends at.
-        SetHover(lineTrack is { Kind: IwAnimationTrackKind.Object } ? lineTrack : null, transition: (lineNode as IwAnimationSegment)?.EndKeyframe as IwCameraKeyframe);
+        SetHover(lineTrack is { Kind: IwAnimationTrackKind.Objects } ? lineTrack : null, transition: (lineNode as IwAnimationSegment)?.EndKeyframe as IwCameraKeyframe);
         // This overrides the node SetHover chose, so the exact segment or channel under the
         // pointer is the one highlighted.
         hoveredAnimationNode = lineNode;
@@ -737,7 +737,7 @@ public sealed class AnimationTimeline : Control
             {
                 // A mirror on a shared track, or a press on the playhead, swallows the click
                 // without arming a drag.
-                if (doubleMirror.Track is null && sharedTrack.Kind == IwAnimationTrackKind.Object && !HitTestPlayhead(p))
+                if (doubleMirror.Track is null && sharedTrack.Kind == IwAnimationTrackKind.Objects && !HitTestPlayhead(p))
                 {
                     pendingTrackDrag = sharedTrack;
                     originX = p.X;
@@ -878,7 +878,7 @@ public sealed class AnimationTimeline : Control
         if (!playheadPart && lineNode is not null and not IwAnimationTrack)
         {
             Editor.SelectAnimationNode(lineNode, SelectionAction(e.KeyModifiers));
-            if (e.KeyModifiers == KeyModifiers.None && AnimationSelection.TrackOf(lineNode) is { Kind: IwAnimationTrackKind.Object } curveTrack)
+            if (e.KeyModifiers == KeyModifiers.None && AnimationSelection.TrackOf(lineNode) is { Kind: IwAnimationTrackKind.Objects } curveTrack)
             {
                 pendingTrackDrag = curveTrack;
                 originX = p.X;
@@ -926,7 +926,7 @@ public sealed class AnimationTimeline : Control
             Editor.SelectAnimationNode(lineNode!, SelectionAction(e.KeyModifiers));
             // Only unmodified presses on object tracks start a retime. Camera and look tracks are
             // only selected.
-            if (e.KeyModifiers != KeyModifiers.None || lineNode is not IwAnimationTrack { Kind: IwAnimationTrackKind.Object } track) { e.Handled = true; return; }
+            if (e.KeyModifiers != KeyModifiers.None || lineNode is not IwAnimationTrack { Kind: IwAnimationTrackKind.Objects } track) { e.Handled = true; return; }
             dragging = track;
             // Lanes stay frozen while the timing gesture is live.
             originX = p.X;
@@ -1081,7 +1081,7 @@ public sealed class AnimationTimeline : Control
                 Editor.MoveKeyframe(key, key.Time + amount);
                 Editor.Seek(key.Time);
             });
-            else if (Editor.SelectedAnimationNode is IwAnimationTrack motion && motion.Kind == IwAnimationTrackKind.Object) Editor.ChangeTiming(motion, () => Editor.Move(motion, motion.Start + amount));
+            else if (Editor.SelectedAnimationNode is IwAnimationTrack motion && motion.Kind == IwAnimationTrackKind.Objects) Editor.ChangeTiming(motion, () => Editor.Move(motion, motion.Start + amount));
             else Editor.Seek(Editor.Time + amount);
             e.Handled = true;
         }

@@ -1083,7 +1083,7 @@ internal sealed class AnimationWorkspace : IDisposable
         }
         // Single-track mode can change shared object membership. Normalizing singles makes it
         // available for any selection; multi-track remains intentionally generic-only.
-        if (track.Kind != IwAnimationTrackKind.Object) return;
+        if (track.Kind != IwAnimationTrackKind.Objects) return;
         // Only the id is kept across Stop. The track is then looked up again in the owner, so a
         // track removed in the meantime is skipped.
         Guid id = track.Id;
@@ -1359,7 +1359,7 @@ internal sealed class AnimationWorkspace : IDisposable
         }
         // Every object track in the animation selection contributes its members to the scene
         // selection, each object once.
-        var nodes = editor.Selection.SelectedNodes.Select(AnimationSelection.TrackOf).Where(track => track?.Kind == IwAnimationTrackKind.Object).Distinct()
+        var nodes = editor.Selection.SelectedNodes.Select(AnimationSelection.TrackOf).Where(track => track?.Kind == IwAnimationTrackKind.Objects).Distinct()
             .SelectMany(Resolve).DistinctBy(node => node.UniqueGUID).ToArray();
         var selection = new IwTArray<GraphNode>();
         foreach (GraphNode item in nodes) selection.Add(item);
@@ -1647,7 +1647,7 @@ internal sealed class AnimationWorkspace : IDisposable
             && track.PrimaryChannel.Keyframes.Any(key => !createdKeys[track.Id].Contains(key.Id))).ToArray();
         // Posing follows only when an object track with members received a key. Other insertions
         // end here.
-        if (!affectedTracks.Any(track => track.Kind == IwAnimationTrackKind.Object && track.ObjectIds.Count > 0)) return;
+        if (!affectedTracks.Any(track => track.Kind == IwAnimationTrackKind.Objects && track.ObjectIds.Count > 0)) return;
         // Keyframe insertion deliberately remains an ordinary timeline operation. Create every
         // member track's key at the captured time, then pose every member track from that time.
         editor.Seek(time, false);

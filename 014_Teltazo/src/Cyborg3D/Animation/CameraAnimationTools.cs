@@ -1,5 +1,5 @@
 using Teltazo.VPGATopLevelObjects.Animation;
-using ActiproSoftware.Avalonia.Bars;
+using ActiproSoftware.UI.Avalonia.Controls.Bars;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;

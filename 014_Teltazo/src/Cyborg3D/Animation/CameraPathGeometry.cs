@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects.Animation;
+using Teltazo.SolidsSharp.Brep;
 namespace Teltazo.Cyborg3D.Animation
 {
     internal sealed class CameraPathGeometry

@@ -3,6 +3,7 @@ using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Animation;
 using System;
 using Teltazo.PelsaVia.Animation;
+using Teltazo.SolidsSharp.Brep;
 
 namespace Teltazo.Cyborg3D.Animation;
 

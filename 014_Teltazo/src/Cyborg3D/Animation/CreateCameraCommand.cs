@@ -63,7 +63,7 @@ namespace Teltazo.Cyborg3D.Animation
 		[Param(Title = "Lock distance", Default = true, ToolTip = "Orbit the eye around the fixed target. Zoom sets a new distance.")]
 		public bool LockDistance { get => GetValue<bool>(); set => SetValue(value); }
 
-		[DistanceParam(DistanceUnits.WorldCoord, Title = "Distance", Default = 10, Min = 0.000001, Max = 1.0e15, Inc = 1, ToolTip = "Move the target along the sight line, keeping the eye in place.")]
+		[DistanceParam(DistanceUnits.Relative, Title = "Distance", Default = 10, Min = 0.000001, Max = 1.0e15, Inc = 1, ToolTip = "Move the target along the sight line, keeping the eye in place.")]
 		public Distance TargetDistance { get => GetValue<Distance>(); set => SetValue(value); }
 
 		[Param(Title = "Lock up axis", Default = CameraUpAxis.Free)]
@@ -72,37 +72,37 @@ namespace Teltazo.Cyborg3D.Animation
 		[Param(Title = "Keep eye height", Default = false, ToolTip = "Maintain height along the selected up axis (Y when free).")]
 		public bool KeepHeight { get => GetValue<bool>(); set => SetValue(value); }
 
-		[DistanceParam(DistanceUnits.WorldCoord, Title = "Eye height", Default = 0, Min = -1.0e15, Max = 1.0e15, Inc = 1)]
+		[DistanceParam(DistanceUnits.Relative, Title = "Eye height", Default = 0, Min = -1.0e15, Max = 1.0e15, Inc = 1)]
 		public Distance EyeHeight { get => GetValue<Distance>(); set => SetValue(value); }
 
 		[Param(Title = "Edit points in 3D", Default = false, ToolTip = "Show and move the camera eye and target using the transform gizmo.")]
 		public bool EditPoints { get => GetValue<bool>(); set => SetValue(value); }
 
-		[Param(Title = "Status", Default = "", ControlFlags = ParameterControlTypes.Label)]
+		[Param(Title = "Status", Default = "", ControlFlags = ParameterControlTypes.LabelOnly)]
 		public string Message { get => GetValue<string>(); set => SetValue(value ?? ""); }
 
-		[Param(Title = "Eye position", Default = false, ControlFlags = ParameterControlTypes.Section)]
+		[Param(Title = "Eye position", Default = false, ControlFlags = ParameterControlTypes.NameOfUIGrouping)]
 		public bool EyeGroup { get => GetValue<bool>(); set => SetValue(value); }
 
-		[DistanceParam(DistanceUnits.WorldCoord, Title = "X", Default = 0, Min = -1.0e15, Max = 1.0e15, Inc = 1)]
+		[DistanceParam(DistanceUnits.Relative, Title = "X", Default = 0, Min = -1.0e15, Max = 1.0e15, Inc = 1)]
 		public Distance EyeX { get => GetValue<Distance>(); set => SetValue(value); }
 
-		[DistanceParam(DistanceUnits.WorldCoord, Title = "Y", Default = 0, Min = -1.0e15, Max = 1.0e15, Inc = 1)]
+		[DistanceParam(DistanceUnits.Relative, Title = "Y", Default = 0, Min = -1.0e15, Max = 1.0e15, Inc = 1)]
 		public Distance EyeY { get => GetValue<Distance>(); set => SetValue(value); }
 
-		[DistanceParam(DistanceUnits.WorldCoord, Title = "Z", Default = 0, Min = -1.0e15, Max = 1.0e15, Inc = 1)]
+		[DistanceParam(DistanceUnits.Relative, Title = "Z", Default = 0, Min = -1.0e15, Max = 1.0e15, Inc = 1)]
 		public Distance EyeZ { get => GetValue<Distance>(); set => SetValue(value); }
 
-		[Param(Title = "Target position", Default = false, ControlFlags = ParameterControlTypes.Section)]
+		[Param(Title = "Target position", Default = false, ControlFlags = ParameterControlTypes.NameOfUIGrouping)]
 		public bool TargetGroup { get => GetValue<bool>(); set => SetValue(value); }
 
-		[DistanceParam(DistanceUnits.WorldCoord, Title = "X", Default = 0, Min = -1.0e15, Max = 1.0e15, Inc = 1)]
+		[DistanceParam(DistanceUnits.Relative, Title = "X", Default = 0, Min = -1.0e15, Max = 1.0e15, Inc = 1)]
 		public Distance TargetX { get => GetValue<Distance>(); set => SetValue(value); }
 
-		[DistanceParam(DistanceUnits.WorldCoord, Title = "Y", Default = 0, Min = -1.0e15, Max = 1.0e15, Inc = 1)]
+		[DistanceParam(DistanceUnits.Relative, Title = "Y", Default = 0, Min = -1.0e15, Max = 1.0e15, Inc = 1)]
 		public Distance TargetY { get => GetValue<Distance>(); set => SetValue(value); }
 
-		[DistanceParam(DistanceUnits.WorldCoord, Title = "Z", Default = 0, Min = -1.0e15, Max = 1.0e15, Inc = 1)]
+		[DistanceParam(DistanceUnits.Relative, Title = "Z", Default = 0, Min = -1.0e15, Max = 1.0e15, Inc = 1)]
 		public Distance TargetZ { get => GetValue<Distance>(); set => SetValue(value); }
 
 		/// <summary>
@@ -130,19 +130,19 @@ namespace Teltazo.Cyborg3D.Animation
 			switch (e.PropertyName)
 			{
 				case nameof(LockDistance): definition.LockDistance = LockDistance; break;
-				case nameof(TargetDistance): definition.SetDistance(TargetDistance.ConvertTo(DistanceUnits.WorldCoord)); break;
+				case nameof(TargetDistance): definition.SetDistance(TargetDistance.ConvertTo(DistanceUnits.Relative)); break;
 				case nameof(UpAxis): definition.SetUpLock(Axis(UpAxis)); break;
 				case nameof(KeepHeight): definition.SetHeightLock(KeepHeight); break;
-				case nameof(EyeHeight): definition.SetHeight(EyeHeight.ConvertTo(DistanceUnits.WorldCoord)); break;
+				case nameof(EyeHeight): definition.SetHeight(EyeHeight.ConvertTo(DistanceUnits.Relative)); break;
 				case nameof(EditPoints): definition.Inspect(EditPoints); break;
 				case nameof(EyeX):
 				case nameof(EyeY):
 				// Changing any one coordinate moves the whole eye point, built from all three
 				// current values converted to world units.
-				case nameof(EyeZ): definition.MovePoint(true, new(EyeX.ConvertTo(DistanceUnits.WorldCoord), EyeY.ConvertTo(DistanceUnits.WorldCoord), EyeZ.ConvertTo(DistanceUnits.WorldCoord))); break;
+				case nameof(EyeZ): definition.MovePoint(true, new(EyeX.ConvertTo(DistanceUnits.Relative), EyeY.ConvertTo(DistanceUnits.Relative), EyeZ.ConvertTo(DistanceUnits.Relative))); break;
 				case nameof(TargetX):
 				case nameof(TargetY):
-				case nameof(TargetZ): definition.MovePoint(false, new(TargetX.ConvertTo(DistanceUnits.WorldCoord), TargetY.ConvertTo(DistanceUnits.WorldCoord), TargetZ.ConvertTo(DistanceUnits.WorldCoord))); break;
+				case nameof(TargetZ): definition.MovePoint(false, new(TargetX.ConvertTo(DistanceUnits.Relative), TargetY.ConvertTo(DistanceUnits.Relative), TargetZ.ConvertTo(DistanceUnits.Relative))); break;
 				default: return;
 			}
 			// Reads back the pose afterwards because the definition may adjust the request. For
@@ -160,19 +160,19 @@ namespace Teltazo.Cyborg3D.Animation
 			try
 			{
 				LockDistance = definition.LockDistance;
-				TargetDistance = new(DistanceUnits.WorldCoord, pose.TargetDistance);
+				TargetDistance = new(DistanceUnits.Relative, pose.TargetDistance);
 				// Finds the enum value whose vector equals the current up lock. A null lock
 				// matches the first enum value that maps to null, such as Free.
 				UpAxis = Enum.GetValues<CameraUpAxis>().FirstOrDefault(a => Axis(a) == definition.UpLock);
 				KeepHeight = definition.LockHeight;
-				EyeHeight = new(DistanceUnits.WorldCoord, definition.Height);
+				EyeHeight = new(DistanceUnits.Relative, definition.Height);
 				EditPoints = definition.Inspecting;
-				EyeX = new(DistanceUnits.WorldCoord, pose.Eye.X);
-				EyeY = new(DistanceUnits.WorldCoord, pose.Eye.Y);
-				EyeZ = new(DistanceUnits.WorldCoord, pose.Eye.Z);
-				TargetX = new(DistanceUnits.WorldCoord, pose.LookAt.X);
-				TargetY = new(DistanceUnits.WorldCoord, pose.LookAt.Y);
-				TargetZ = new(DistanceUnits.WorldCoord, pose.LookAt.Z);
+				EyeX = new(DistanceUnits.Relative, pose.Eye.X);
+				EyeY = new(DistanceUnits.Relative, pose.Eye.Y);
+				EyeZ = new(DistanceUnits.Relative, pose.Eye.Z);
+				TargetX = new(DistanceUnits.Relative, pose.LookAt.X);
+				TargetY = new(DistanceUnits.Relative, pose.LookAt.Y);
+				TargetZ = new(DistanceUnits.Relative, pose.LookAt.Z);
 				Message = editor.Status;
 			}
 			finally { synchronizing = false; }

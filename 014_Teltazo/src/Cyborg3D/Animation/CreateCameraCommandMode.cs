@@ -6,6 +6,7 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Animation;
 using Teltazo.PelsaVia.Animation;
+using Teltazo.SolidsSharp.Brep;
 
 namespace Teltazo.Cyborg3D.Animation
 {
@@ -128,7 +129,7 @@ namespace Teltazo.Cyborg3D.Animation
 		public override void Undo(out bool handled)
 		{ handled = true; if (points is not null) points.Undo(out handled); }
 
-		[UICommand(UICommandType.Operation, "Delete Operation", "Delete", key: Key.Delete, toolTip: "Finish the camera command before deleting scene objects")]
+		[UICommand(UICommandType.Method, "Delete Operation", "Delete", key: Key.Delete, description: "Finish the camera command before deleting scene objects")]
 		public new void DeleteObjectsOrSubObjects()
 		{
 			// Swallow VPGA's default Delete during draft editing.

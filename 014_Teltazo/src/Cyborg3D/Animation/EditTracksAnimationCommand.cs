@@ -40,7 +40,7 @@ internal sealed class EditTracksAnimationCommand:AbstractTopLevelCommand
 
     internal double? CommonNumber(Func<IwAnimationTrack,double> read,bool objectsOnly=false)
     {
-        var values=Targets.Where(t=>!objectsOnly||t.Kind==IwAnimationTrackKind.Object).Select(read).ToArray();
+        var values=Targets.Where(t=>!objectsOnly||t.Kind==IwAnimationTrackKind.Objects).Select(read).ToArray();
         // Values within 1e-9 of the first count as equal; an empty set or any larger spread gives
         // null for a mixed field.
         return values.Length>0&&values.All(v=>Math.Abs(v-values[0])<1e-9)?values[0]:null;
@@ -48,12 +48,12 @@ internal sealed class EditTracksAnimationCommand:AbstractTopLevelCommand
 
     internal bool? CommonBoolean(Func<IwAnimationTrack,bool> read,bool objectsOnly=false)
     {
-        var values=Targets.Where(t=>!objectsOnly||t.Kind==IwAnimationTrackKind.Object).Select(read).Distinct().ToArray();
+        var values=Targets.Where(t=>!objectsOnly||t.Kind==IwAnimationTrackKind.Objects).Select(read).Distinct().ToArray();
         return values.Length==1?values[0]:null;
     }
 
     internal bool? Enabled=>CommonBoolean(editor.IsTrackActive);
-    internal bool HasObjectTracks=>Targets.Any(t=>t.Kind==IwAnimationTrackKind.Object);
+    internal bool HasObjectTracks=>Targets.Any(t=>t.Kind==IwAnimationTrackKind.Objects);
     /// <summary>
     /// Mirror settings exist only on object tracks, so other kinds are ignored when reading the
     /// shared value.
@@ -73,7 +73,7 @@ internal sealed class EditTracksAnimationCommand:AbstractTopLevelCommand
 
     private void SetMirrorProperties(bool? enabled,double? offset)
     {
-        var objects=RequireTargets().Where(t=>t.Kind==IwAnimationTrackKind.Object).ToArray();
+        var objects=RequireTargets().Where(t=>t.Kind==IwAnimationTrackKind.Objects).ToArray();
         if(!editor.TrySetObjectMirrors(objects,enabled,offset,out var message)) throw new InvalidDataException(message);
     }
 

@@ -64,7 +64,7 @@ namespace Teltazo.Cyborg3D.Animation
                 return;
             // A hash set, so that duplicate (track, member) pairs get only one gizmo.
             var targets = Parameters.Targets
-                .Where(track => track.Kind == IwAnimationTrackKind.Object)
+                .Where(track => track.Kind == IwAnimationTrackKind.Objects)
                 .SelectMany(track => ObjectPathGeometry.PathMembers(context, track)
                     .Select(members => (track.Id, members.Length == 1
                         ? new Guid?(members[0].UniqueGUID) : null)))
@@ -302,7 +302,7 @@ namespace Teltazo.Cyborg3D.Animation
         /// Takes the Delete key and does nothing, so scene objects cannot be deleted while tracks
         /// are being edited.
         /// </summary>
-        [UICommand(UICommandType.BackMenu, "Delete Operation", "Delete", Key.Delete,
+        [UICommand(UICommandType.Method, "Delete Operation", "Delete", Key.Delete,
             "Finish editing tracks before deleting scene objects")]
         public void DeleteObjectsOrSubObjects()
         {

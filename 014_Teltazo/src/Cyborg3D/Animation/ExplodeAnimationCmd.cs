@@ -24,7 +24,7 @@ internal sealed class ExplodeAnimationCmd : AddToTrackAnimationCmd {
 
     public override IwTArray<string> GetSelectionListNames() => new() { "Objects to explode" };
 
-    [DistanceParam(DistanceUnits.Model, Title = "Explode distance", Default = 20, Min = 0, Max = 1e12, Inc = 1, ToolTip = "Outward travel of each object in model units. An object exactly at the explosion center remains stationary.")]
+    [DistanceParam(DistanceUnits.Relative, Title = "Explode distance", Default = 20, Min = 0, Max = 1e12, Inc = 1, ToolTip = "Outward travel of each object in model units. An object exactly at the explosion center remains stationary.")]
     public Distance ExplodeDistance { get => GetValue<Distance>(nameof(ExplodeDistance)); set => SetValue(nameof(ExplodeDistance), value, true); }
 
     [Param(Title = "Center", Default = ExplosionCenter.EntireModel, ToolTip = "Use the bounds center of the entire model (including hidden parts), or only the selected objects.")]
@@ -45,7 +45,7 @@ internal sealed class ExplodeAnimationCmd : AddToTrackAnimationCmd {
     internal override bool ValidateMembers(out string error) {
         // The distance is tested in model units, the same units that are passed to
         // CreateExplosion.
-        error = null; double distance = ExplodeDistance.ConvertTo(DistanceUnits.Model);
+        error = null; double distance = ExplodeDistance.ConvertTo(DistanceUnits.Relative);
         // Delay only counts in Sequential mode, so a large leftover delay value cannot fail
         // validation while Simultaneous is chosen.
         double delay = Timing == ExplosionTiming.Sequential ? Delay.Seconds : 0;
@@ -62,7 +62,7 @@ internal sealed class ExplodeAnimationCmd : AddToTrackAnimationCmd {
 
     internal override bool Apply() {
         if (!ValidateMembers(out string error)) { editor.SetStatus(error); return false; }
-        try { editor.CreateExplosion(context, MemberIds, ExplodeDistance.ConvertTo(DistanceUnits.Model), Duration.Seconds,
+        try { editor.CreateExplosion(context, MemberIds, ExplodeDistance.ConvertTo(DistanceUnits.Relative), Duration.Seconds,
             Timing == ExplosionTiming.Sequential ? Delay.Seconds : 0, Center == ExplosionCenter.SelectedObjects, Tracks == ExplosionTracks.TrackPerObject); return true; }
         catch (Exception e) when (e is InvalidDataException or ArgumentException) { editor.SetStatus(e.Message); return false; }
     }

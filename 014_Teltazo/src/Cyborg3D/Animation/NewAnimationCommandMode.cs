@@ -110,7 +110,7 @@ internal sealed class NewAnimationCommandMode : AbstractTopLevelInteractiveComma
     /// </summary>
     public override void Undo(out bool handled) => handled = true;
 
-    [UICommand(UICommandType.Operation, "Delete Operation", "Delete", Key.Delete,
+    [UICommand(UICommandType.Method, "Delete Operation", "Delete", Key.Delete,
         "Finish the animation command before deleting scene objects")]
     public void DeleteObjectsOrSubObjects()
     {

@@ -1,7 +1,7 @@
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Animation;
 using Teltazo.SolidsSharp.Core;
-using ActiproSoftware.Avalonia.Docking;
+using ActiproSoftware.UI.Avalonia.Controls.Docking;
 using System;
 using System.ComponentModel;
 using System.IO;
@@ -85,7 +85,7 @@ internal class ObjectAnimationCommand : AddToTrackAnimationCmd
 
     [Param(
         Title = "Gizmo X",
-        Default = IwGizmoBoxPosition.Minimum,
+        Default = IwGizmoBoxPosition.Min,
         ToolTip = "Place the gizmo at the minimum, center, or maximum X of the objects' bounding box. " +
                   "Existing keyframes are unchanged.")]
     public IwGizmoBoxPosition GizmoX
@@ -96,7 +96,7 @@ internal class ObjectAnimationCommand : AddToTrackAnimationCmd
 
     [Param(
         Title = "Gizmo Y",
-        Default = IwGizmoBoxPosition.Minimum,
+        Default = IwGizmoBoxPosition.Min,
         ToolTip = "Place the gizmo at the minimum, center, or maximum Y of the objects' bounding box.")]
     public IwGizmoBoxPosition GizmoY
     {
@@ -106,7 +106,7 @@ internal class ObjectAnimationCommand : AddToTrackAnimationCmd
 
     [Param(
         Title = "Gizmo Z",
-        Default = IwGizmoBoxPosition.Minimum,
+        Default = IwGizmoBoxPosition.Min,
         ToolTip = "Place the gizmo at the minimum, center, or maximum Z of the objects' bounding box.")]
     public IwGizmoBoxPosition GizmoZ
     {
@@ -267,7 +267,7 @@ internal class ObjectAnimationCommand : AddToTrackAnimationCmd
         Min = 0d,
         Max = 100d,
         Inc = 5d,
-        ControlFlags = ParameterControlTypes.Slider,
+        ControlFlags = ParameterControlTypes.None,
         ToolTip = "Percentage of the first interval used for acceleration. 20% " +
                   "of two seconds is 0.4 seconds; 0 removes start easing.")]
     public double StartEaseIn
@@ -282,7 +282,7 @@ internal class ObjectAnimationCommand : AddToTrackAnimationCmd
         Min = 0d,
         Max = 100d,
         Inc = 5d,
-        ControlFlags = ParameterControlTypes.Slider,
+        ControlFlags = ParameterControlTypes.None,
         ToolTip = "Percentage of the last interval used for deceleration. 20% " +
                   "of two seconds is 0.4 seconds; 0 removes end easing.")]
     public double EndEaseOut
@@ -556,9 +556,9 @@ internal class ObjectAnimationCommand : AddToTrackAnimationCmd
                            default;
             OrientationSource = track?.ObjectTransformSettings?.OrientationSource ??
                                 IwAnimationBoxSource.First;
-            GizmoX = track?.ObjectTransformSettings?.GizmoX ?? IwGizmoBoxPosition.Minimum;
-            GizmoY = track?.ObjectTransformSettings?.GizmoY ?? IwGizmoBoxPosition.Minimum;
-            GizmoZ = track?.ObjectTransformSettings?.GizmoZ ?? IwGizmoBoxPosition.Minimum;
+            GizmoX = track?.ObjectTransformSettings?.GizmoX ?? IwGizmoBoxPosition.Min;
+            GizmoY = track?.ObjectTransformSettings?.GizmoY ?? IwGizmoBoxPosition.Min;
+            GizmoZ = track?.ObjectTransformSettings?.GizmoZ ?? IwGizmoBoxPosition.Min;
             Duration = new Time(track?.Duration ?? 0d);
             MirrorPlayback = track?.MirrorPlayback ?? false;
             MirrorOffset = new Time(track?.MirrorOffset ?? 0d);

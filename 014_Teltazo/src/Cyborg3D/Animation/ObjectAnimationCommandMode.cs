@@ -497,7 +497,7 @@ namespace Teltazo.Cyborg3D.Animation
             handled = true;
         }
 
-        [UICommand(UICommandType.Delete, "Delete Operation", "Delete", Key.Delete,
+        [UICommand(UICommandType.Method, "Delete Operation", "Delete", Key.Delete,
             "Finish animating objects before deleting scene objects")]
         public new void DeleteObjectsOrSubObjects() { }
 

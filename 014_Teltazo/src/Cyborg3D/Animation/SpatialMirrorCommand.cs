@@ -55,7 +55,7 @@ internal sealed class SpatialMirrorCommand : AbstractTopLevelCommand
   [Param(Title = "Offset", Default = 0.0, Min = -1e12, Max = 1e12, Inc = 1.0, ToolTip = "Signed distance in model units along the plane normal. X with offset 10 mirrors about x = 10.")]
   public double Offset { get => GetValue<double>("Offset"); set => SetValue("Offset", value); }
 
-  [Param(Title = "Status", Default = "", ControlFlags = ParameterControlTypes.GroupBox | ParameterControlTypes.ReadOnly)]
+  [Param(Title = "Status", Default = "", ControlFlags = ParameterControlTypes.NameOfUIGrouping | ParameterControlTypes.ReadOnly)]
   public string Message { get => GetValue<string>("Message"); set => SetValue("Message", value ?? ""); }
 
   internal IwAnimationTrack[] CreateCopies()
@@ -109,7 +109,7 @@ internal sealed class SpatialMirrorCommandMode : AbstractTopLevelInteractiveComm
   /// Undo is marked handled without action so it cannot reach scene history while the mode is open.
   /// </summary>
   public override void Undo(out bool handled) => handled = true;
-  [UICommand(UICommandType.Default, "Delete Operation", "Delete", Avalonia.Input.Key.Delete, "Finish the mirror command before deleting scene objects")]
+  [UICommand(UICommandType.Method, "Delete Operation", "Delete", Avalonia.Input.Key.Delete, "Finish the mirror command before deleting scene objects")]
   public void DeleteObjectsOrSubObjects() { }
   /// <summary>
   /// Only the current mode is popped through the controller; otherwise it is ended as cancelled

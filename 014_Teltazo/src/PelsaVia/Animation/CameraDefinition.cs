@@ -3,6 +3,7 @@ using System.IO;
 using Teltazo.SolidsSharp.Core;
 using IwAnimation = Teltazo.VPGATopLevelObjects.Animation;
 using Teltazo.Cyborg3D.Animation;
+using Teltazo.SolidsSharp.Brep;
 
 namespace Teltazo.PelsaVia.Animation
 {

@@ -190,7 +190,7 @@ internal sealed class CameraSketchEditMode(AnimationEditor editor, PlatformConte
         if (definition == null && !value) editor.Undo();
         handled = true;
     }
-    [UICommand(UICommandType.CmdAction, "Delete Operation", "Delete camera keyframe", Key.Delete, "Delete the selected camera keyframe")]
+    [UICommand(UICommandType.Method, "Delete Operation", "Delete camera keyframe", Key.Delete, "Delete the selected camera keyframe")]
     public void DeleteObjectsOrSubObjects()
     {
         if (definition != null) return;

@@ -45,7 +45,7 @@ internal sealed class CopyMotionAnimationCmd : AnimationEditCommand {
         => AnimationEditCommand.CanEdit(editor)
            && source is not null
            && !source.IsDisposed
-           && source.Kind == IwAnimationTrackKind.Object
+           && source.Kind == IwAnimationTrackKind.Objects
            && source.Parent is IwAnimationSequence sequence
            && !sequence.IsDisposed
            && ReferenceEquals(sequence.Parent, editor.Sequence.Parent);
@@ -62,7 +62,7 @@ internal sealed class CopyMotionAnimationCmd : AnimationEditCommand {
             throw new InvalidDataException("Finish the current edit and select an object motion from this document.");
         var sourceSequence = (IwAnimationSequence)source.Parent!;
         var draft = editor.Sequence;
-        if (source.IsDisposed || source.Kind != IwAnimationTrackKind.Object || source.Parent is not IwAnimationSequence sourceParent
+        if (source.IsDisposed || source.Kind != IwAnimationTrackKind.Objects || source.Parent is not IwAnimationSequence sourceParent
             || sourceParent.IsDisposed || !sourceParent.ObjectTracks.Contains(source)
             || !ReferenceEquals(sourceParent.Parent, draft.Parent))
             throw new InvalidDataException("Choose an object motion from this document.");
@@ -119,8 +119,8 @@ internal sealed class CopyMotionAnimationCmd : AnimationEditCommand {
                 else
                     copiedTrack.TransformPivot = center;
                 if (centerOnTargets) {
-                    copiedTrack.SetGizmoPlacement(IwGizmoBoxPosition.CenterOfObjects, IwGizmoBoxPosition.CenterOfObjects,
-                        IwGizmoBoxPosition.CenterOfObjects);
+                    copiedTrack.SetGizmoPlacement(IwGizmoBoxPosition.Center, IwGizmoBoxPosition.Center,
+                        IwGizmoBoxPosition.Center);
                     // With no targets, a centred Move track has no objects to pivot on, so its
                     // pivot flag is cleared.
                     if (members.Length == 0 && copiedTrack.TransformMode == IwObjectTransformMode.Move)

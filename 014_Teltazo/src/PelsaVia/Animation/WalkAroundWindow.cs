@@ -230,7 +230,7 @@ internal sealed class WalkAroundWindow : AbstractTopLevelInteractiveCommandMode
 	/// Reports undo as handled so it does nothing while the mode is active.
 	/// </summary>
 	public override void Undo(out bool handled)=>handled=true;
-	[UICommand(UICommandType.ObjectsOrSubObjects,"Delete Operation","Delete",Key.Delete,"Finish Walk Around before deleting scene objects")]
+	[UICommand(UICommandType.Method,"Delete Operation","Delete",Key.Delete,"Finish Walk Around before deleting scene objects")]
 	public void DeleteObjectsOrSubObjects()
 	{
 	}
@@ -241,7 +241,7 @@ internal sealed class WalkAroundWindow : AbstractTopLevelInteractiveCommandMode
 		public override string GetTypeName()=>"Walk Around";
 		public override Uri GetURI()=>new(WalkAroundAnimationCmd.GetURI32Resource());
 		protected override GeomCommandExecutionResult ExecuteInternal()=>GeomCommandExecutionResult.NoChange;
-		[Param(Title = "Camera animation", Default = "Edit camera count, duration and times below. Cameras are evenly spaced around the model.", ControlFlags = ParameterControlTypes.READONLY_TEXT_BOX)]
+		[Param(Title = "Camera animation", Default = "Edit camera count, duration and times below. Cameras are evenly spaced around the model.", ControlFlags = ParameterControlTypes.ReadOnly)]
 		public string Message{get=>GetValue<string>();set=>SetValue(value);}
 	}
 	internal void Close()

@@ -18,7 +18,7 @@ namespace Teltazo.SolidsSharp.Sketch
 #if !CCD || SERIALIZE
         [PersistedField(1)]
 #endif
-        IwVector3d m_position = null;
+        IwVector3d m_position = default;
 
         #endregion
 

@@ -78,7 +78,7 @@ namespace Teltazo.SolidsSharp.Sketch
                          // Each kept edge is unlinked from the primitive before the primitive is
                          // disposed, so that disposing the primitive does not take the kept curves
                          // with it.
-                         prim.UnlinkOutputDependentObjects(edgesToReturn[j], true);
+                         prim.UnlinkObjects(edgesToReturn[j], IwObjectRelationType.OutputDependent);
                          edgesCreated.Add(edgesToReturn[j]);
                      }
 
@@ -90,7 +90,7 @@ namespace Teltazo.SolidsSharp.Sketch
                  {
                      for (int j = 0; j < edgesToReturn.Size; j++)
                      {
-                         prim.UnlinkOutputDependentObjects(edgesToReturn[j], true);
+                         prim.UnlinkObjects(edgesToReturn[j], IwObjectRelationType.OutputDependent);
 
                          edgesCreated.Add(edgesToReturn[j]);
                      }
@@ -105,7 +105,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
                      for (int j = 0; j < edgesToReturn.Size; j++)
                      {
-                         prim.UnlinkOutputDependentObjects(edgesToReturn[j], true);
+                         prim.UnlinkObjects(edgesToReturn[j], IwObjectRelationType.OutputDependent);
 
                          edgesCreated.Add(edgesToReturn[j]);
                      }
@@ -404,7 +404,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 if (prim == null)
                     return;
 
-                PrimitiveID = prim.m_uniqueID;
+                PrimitiveID = prim.UniqueId;
                 // The primitive's current data is copied before any parameter is changed, so undo
                 // can fall back to these values.
                 this.SavedPrimitiveValues = new IwDataBaseObject();
@@ -582,7 +582,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 // The new ID is stored before exploding so that undo and later re-runs can find
                 // the primitive. After an explode the primitive is disposed, and undo then finds
                 // nothing under this ID.
-                PrimitiveID = text_prim.m_uniqueID;
+                PrimitiveID = text_prim.UniqueId;
 
                 if (ExplodeToCurves)
                 {

@@ -292,11 +292,11 @@ namespace Teltazo.SolidsSharp.Sketch
             double angle = 0;
             // The line's angle is later compared directly with the arc's sweep to judge which run
             // covers the edges more naturally.
-            SketchExec.Sketch.CreateLineFromSectionEdges(lineEdges, IwVector3d.Zero, IwVector3d.UnitZ, ref center, ref axis, ref angle);
+            SketchExec.Sketch.CreateLineFromSectionEdges(lineEdges, IwVector3d.Zero, IwVector3d.UnitZ, out center, out axis, out angle);
 
             IwVector3d acenter = default, aaxis = default;
             double aradius = 0, startangle = 0, sweepangle = 0;
-            SketchExec.Sketch.CreateArcFromSectionEdges(arcEdges, IwVector3d.Zero, IwVector3d.UnitZ, ref acenter, ref aradius, ref aaxis, ref startangle, ref sweepangle);
+            SketchExec.Sketch.CreateArcFromSectionEdges(arcEdges, IwVector3d.Zero, IwVector3d.UnitZ, out acenter, out aradius, out aaxis, out startangle, out sweepangle);
 
             // An arc whose radius is larger than the whole sketch size is treated as a straight
             // run, so the line wins outright.
@@ -375,9 +375,9 @@ namespace Teltazo.SolidsSharp.Sketch
                     keepLine = false;
                     return;
                 }
-                SketchExec.Sketch.CreateLineFromSectionEdges(tmpline, IwVector3d.Zero, IwVector3d.UnitZ, ref center, ref axis, ref angle);
-                SketchExec.Sketch.CreateArcFromSectionEdges(tmparc, IwVector3d.Zero, IwVector3d.UnitZ, ref acenter,
-                    ref aradius, ref aaxis, ref startangle, ref sweepangle);
+                SketchExec.Sketch.CreateLineFromSectionEdges(tmpline, IwVector3d.Zero, IwVector3d.UnitZ, out center, out axis, out angle);
+                SketchExec.Sketch.CreateArcFromSectionEdges(tmparc, IwVector3d.Zero, IwVector3d.UnitZ, out acenter,
+                    out aradius, out aaxis, out startangle, out sweepangle);
                 // Each pass removes one edge, so the loop always ends. The first disputed edge is
                 // tested against the refitted arc by the gap between radius and centre distance,
                 // and the last one against the refitted line. The edge with the smaller error goes
@@ -438,9 +438,9 @@ namespace Teltazo.SolidsSharp.Sketch
                     keepLine = false;
                     return;
                 }
-                SketchExec.Sketch.CreateLineFromSectionEdges(tmpline, IwVector3d.Zero, IwVector3d.UnitZ, ref center, ref axis, ref angle);
-                SketchExec.Sketch.CreateArcFromSectionEdges(tmparc, IwVector3d.Zero, IwVector3d.UnitZ, ref acenter,
-                    ref aradius, ref aaxis, ref startangle, ref sweepangle);
+                SketchExec.Sketch.CreateLineFromSectionEdges(tmpline, IwVector3d.Zero, IwVector3d.UnitZ, out center, out axis, out angle);
+                SketchExec.Sketch.CreateArcFromSectionEdges(tmparc, IwVector3d.Zero, IwVector3d.UnitZ, out acenter,
+                    out aradius, out aaxis, out startangle, out sweepangle);
                 while (extraarc.Size > 0)
                 {
                     IwPolyEdge fedge = extraarc.FirstElement;
@@ -518,9 +518,9 @@ namespace Teltazo.SolidsSharp.Sketch
                     if( seedEdge.IsVisible && !allUsed.Contains(seedEdge) )
                     {
                         double linedeviation = 0;
-                        IwTArray<IwPolyEdge> newline = sketch.FindSectionLineOfEdge(seedEdge, fitEdgeSize, allUsed, ref linedeviation);
+                        IwTArray<IwPolyEdge> newline = sketch.FindSectionLineOfEdge(seedEdge, fitEdgeSize, allUsed, out linedeviation);
                         double arcdeviation = 0;
-                        IwTArray<IwPolyEdge> newarc = sketch.FindSectionArcOfEdge(seedEdge, fitEdgeSize, allUsed, ref arcdeviation);
+                        IwTArray<IwPolyEdge> newarc = sketch.FindSectionArcOfEdge(seedEdge, fitEdgeSize, allUsed, out arcdeviation);
                         var start1 = newline.FirstElement.StartPoint;
                         double lod = start1.DistanceBetween(newline.LastElement.EndPoint);
                         double aod = FindTotalEdgesLength(newarc);
@@ -556,16 +556,16 @@ namespace Teltazo.SolidsSharp.Sketch
                             {
                                 var ctr = newline[newline.Size / 2 - 1];
                                 newarc.Dispose();
-                                newarc = sketch.FindSectionArcOfEdge(ctr, fitEdgeSize, allUsed, ref arcdeviation);
+                                newarc = sketch.FindSectionArcOfEdge(ctr, fitEdgeSize, allUsed, out arcdeviation);
                                 aod = FindTotalEdgesLength(newarc);
                                 if( aod < minEdgeSize)
                                 {
-                                    newarc = sketch.FindSectionArcOfEdge(newline.LastElement, fitEdgeSize, allUsed, ref arcdeviation);
+                                    newarc = sketch.FindSectionArcOfEdge(newline.LastElement, fitEdgeSize, allUsed, out arcdeviation);
                                     aod = FindTotalEdgesLength(newarc);
                                 }
                                 if( aod < minEdgeSize)
                                 {
-                                    newarc = sketch.FindSectionArcOfEdge(newline.FirstElement, fitEdgeSize, allUsed, ref arcdeviation);
+                                    newarc = sketch.FindSectionArcOfEdge(newline.FirstElement, fitEdgeSize, allUsed, out arcdeviation);
                                     aod = FindTotalEdgesLength(newarc);
                                 }
                             }
@@ -653,14 +653,14 @@ namespace Teltazo.SolidsSharp.Sketch
                     // gap.
                     IwSketchVertex fvtx = sketch.FindVertexWithinRadius(pt1, sewingEdgeSize);
                     IwSketchVertex lvtx = sketch.FindVertexWithinRadius(pt2, sewingEdgeSize);
-                    IwSketchVertexCreationInfo f = new IwSketchVertexCreationInfo(pt1);
+                    IwSketchVertexCreationInfo f = new IwSketchVertexCreationInfo(pt1, Guid.Empty);
                     if (fvtx != null)
                     {
                         f.SubObjectGuid = fvtx.UniqueGUID;
                         f.SubObjectType = TopologyType.Vertex;
                         f.Point = fvtx.Point;
                     }
-                    IwSketchVertexCreationInfo l = new IwSketchVertexCreationInfo(pt2);
+                    IwSketchVertexCreationInfo l = new IwSketchVertexCreationInfo(pt2, Guid.Empty);
                     if (lvtx != null)
                     {
                         l.SubObjectGuid = lvtx.UniqueGUID;
@@ -696,7 +696,7 @@ namespace Teltazo.SolidsSharp.Sketch
             {
                 GetOrderedPointsAndHideEdges(arc, pts);
                 if( sketch.CreateArcFromSectionEdges(arc, IwVector3d.Zero, IwVector3d.UnitZ,
-                    ref cen, ref rad, ref axis, ref sa, ref sweep) == IwStatus.Success)
+                    out cen, out rad, out axis, out sa, out sweep) == IwStatus.Success)
                 {
                     // A sweep of a full turn or more becomes a circle. Its centre is fixed and it
                     // has no end vertices, so the sewing used for lines and arcs does not apply to
@@ -757,14 +757,14 @@ namespace Teltazo.SolidsSharp.Sketch
                             var end = cen + dirf;
                             IwSketchVertex fvtx = sketch.FindVertexWithinRadius(start, sewingEdgeSize);
                             IwSketchVertex lvtx = sketch.FindVertexWithinRadius(end, sewingEdgeSize);
-                            IwSketchVertexCreationInfo f = new IwSketchVertexCreationInfo(start);
+                            IwSketchVertexCreationInfo f = new IwSketchVertexCreationInfo(start, Guid.Empty);
                             if (fvtx != null)
                             {
                                 f.SubObjectGuid = fvtx.UniqueGUID;
                                 f.SubObjectType = TopologyType.Vertex;
                                 f.Point = fvtx.Point;
                             }
-                            IwSketchVertexCreationInfo l = new IwSketchVertexCreationInfo(end);
+                            IwSketchVertexCreationInfo l = new IwSketchVertexCreationInfo(end, Guid.Empty);
                             if (lvtx != null)
                             {
                                 l.SubObjectGuid = lvtx.UniqueGUID;
@@ -849,7 +849,7 @@ namespace Teltazo.SolidsSharp.Sketch
                             {
                                 bool fixedPt = false;
                                 IwSketchVertex newCorner = null;
-                                sketch.ExtendAndIntersectEdges(psedge, nsedge, otherSection, ref fixedPt, ref newCorner);
+                                sketch.ExtendAndIntersectEdges(psedge, nsedge, otherSection, out fixedPt, out newCorner);
                                 if (newCorner != null)
                                 {
                                     // Rounded corners are added only for a positive fillet radius.

@@ -88,7 +88,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 
                 // The circle is fitted in the XY plane with normal UnitZ, which is why only the z
                 // of the cross product is checked below.
-                if (IwGeometryUtilities.BestFitCircle(pointData, null, IwVector3d.Zero, IwVector3d.UnitZ, ref centerPoint, ref radius))  
+                if (IwGeometryUtilities.BestFitCircle(pointData, null, IwVector3d.Zero, IwVector3d.UnitZ, out centerPoint, out radius))  
                 {
                     IwSketchEdge edge = new IwSketchArcEdge(sketch, IwSketchEdgeClassification.StandardCurve);
            
@@ -111,7 +111,7 @@ namespace Teltazo.SolidsSharp.Sketch
                     IwSketchVertex endVertex = sketch.FindVertexWithinRadius(pt2, radius / 30);
 
                     // deal with start vertex
-                    var creationInfo = new IwSketchVertexCreationInfo(pt1);
+                    var creationInfo = new IwSketchVertexCreationInfo(pt1, Guid.Empty);
                     if (startVertex != null)
                     {
                         creationInfo.SubObjectGuid = startVertex.UniqueGUID;
@@ -127,14 +127,14 @@ namespace Teltazo.SolidsSharp.Sketch
                     }
 
                     // deal with center
-                    var center = new IwSketchVertexCreationInfo(centerPoint);
+                    var center = new IwSketchVertexCreationInfo(centerPoint, Guid.Empty);
                     // The center always gets a fresh creation info with no sub-object, so it is
                     // recorded as new every time.
                     var centerVertex = GetOrCreateSketchVertex(sketch, center);
                     NewEdgeIDs.Add(centerVertex.UniqueGUID);
 
                     // deal with end vertex 
-                    var creationInfo2 = new IwSketchVertexCreationInfo(pt2);
+                    var creationInfo2 = new IwSketchVertexCreationInfo(pt2, Guid.Empty);
                     if (endVertex != null)
                     {
                         creationInfo2.SubObjectGuid = endVertex.UniqueGUID;

@@ -85,7 +85,7 @@ namespace Teltazo.SolidsSharp.Sketch
       double fitCircleRadius = 0;
       // The circle is fitted with the origin and the Z axis, so the arcs lie in the XY plane of
       // the sketch.
-      IwGeometryUtilities.BestFitCircle(allPoints, default, IwVector3d.Zero, IwVector3d.UnitZ, ref fitCircleCenter, ref fitCircleRadius);
+      IwGeometryUtilities.BestFitCircle(allPoints, default, IwVector3d.Zero, IwVector3d.UnitZ, out fitCircleCenter, out fitCircleRadius);
 
       //Create edge(s)
       var newArcs = new IwTArray<IwSketchEdge>();
@@ -113,7 +113,7 @@ namespace Teltazo.SolidsSharp.Sketch
         var endVertex = sketch.FindVertexWithinRadius(endPointOnCircle, searchDist);
 
         //Create or modify start
-        var startPointInfo = new IwSketchVertexCreationInfo(startPointOnCircle);
+        var startPointInfo = new IwSketchVertexCreationInfo(startPointOnCircle, Guid.Empty);
         if (startVertex != null)
         {
           startPointInfo.SubObjectGuid = startVertex.UniqueGUID;
@@ -129,13 +129,13 @@ namespace Teltazo.SolidsSharp.Sketch
         //Create center
         if (circleCenterVertex == null)
         {
-          var circleCenterInfo = new IwSketchVertexCreationInfo(fitCircleCenter);
+          var circleCenterInfo = new IwSketchVertexCreationInfo(fitCircleCenter, Guid.Empty);
           circleCenterVertex = GetOrCreateSketchVertex(sketch, circleCenterInfo);
         }
         NewEdgeIDs.Add(circleCenterVertex.UniqueGUID);
 
         //Create or modify End
-        var endPointInfo = new IwSketchVertexCreationInfo(endPointOnCircle);
+        var endPointInfo = new IwSketchVertexCreationInfo(endPointOnCircle, Guid.Empty);
         if (endVertex != null)
         {
           endPointInfo.SubObjectGuid = endVertex.UniqueGUID;

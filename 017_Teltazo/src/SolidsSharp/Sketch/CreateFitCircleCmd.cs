@@ -58,11 +58,11 @@ namespace Teltazo.SolidsSharp.Sketch
         [DialogDefaultable]
         public Distance CircleRadius
         {
-            get { return GetValue<Distance>(); }
+            get { return GetValue<Distance>("CircleRadius"); }
             set
             {
                 Distance newVal = new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits));
-                SetValue(newVal);
+                SetValue("CircleRadius", newVal);
             }
         }
 

@@ -20,39 +20,39 @@ namespace Teltazo.SolidsSharp.Sketch
         [DialogDefaultable]
         public bool HorizVertConstraint
         {
-            get { return GetValue<bool>(); }
-            set { SetValue(value); }
+            get { return GetValue<bool>("HorizVertConstraint"); }
+            set { SetValue("HorizVertConstraint", value); }
         }
 
         [AngleParam(AngleUnits.Degrees, Title = "Snap Angle", Default = 2, Min = .1, Max = 360, Inc = 1, ToolTip = "Set the snapping angle for horizontal vertical constraints.")]
         [DialogDefaultable]
         public Angle HorizVertAngle
         {
-            get { return GetValue<Angle>(); }
-            set { SetValue(value); }
+            get { return GetValue<Angle>("HorizVertAngle"); }
+            set { SetValue("HorizVertAngle", value); }
         }
 
         [Param(Title = "Lock Orientation", Default = false)]
         [DialogDefaultable]
         public bool LockLine
         {
-            get { return GetValue<bool>(); }
-            set { SetValue(value); }
+            get { return GetValue<bool>("LockLine"); }
+            set { SetValue("LockLine", value); }
         }
 
         [PercentParam(Title = "Sewing Dist %", Default = .2, Min = .01, Max = 100, Inc = 0.1, ToolTip = "The this defines the maximum radius to look for sketch edges matching geometry.")]
         [DialogDefaultable]
         public Percent SewingDistance
         {
-            get { return GetValue<Percent>(); }
-            set { SetValue(value); }
+            get { return GetValue<Percent>("SewingDistance"); }
+            set { SetValue("SewingDistance", value); }
         }
 
         [DistanceParam(DistanceUnits.Relative, Title = "Length", Default = 1, Min = 0.001, Inc = 1)]
         [DialogDefaultable]
         public Distance Length
         {
-            get { return GetValue<Distance>(); }
+            get { return GetValue<Distance>("Length"); }
             set
             {
                 // Save the caller's notification setting, suppress it for this write, then restore
@@ -60,7 +60,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 // change.
                 bool disablePropertyChangeNotification = DisablePropertyChangeNotification;
                 DisablePropertyChangeNotification = true;
-                SetValue(value);
+                SetValue("Length", value);
                 DisablePropertyChangeNotification = disablePropertyChangeNotification;
             }
         }

@@ -110,14 +110,14 @@ namespace Teltazo.SolidsSharp.Sketch
         if (Periodic)
         {
           IwBSplineCurve.CreateApproximatingCurvePeriodic(NumberVertices, IwCurveParameterizationType.ChordLength, 3,
-                                                          DegreeOfCurve, tempPoints, ref nurbSpline, false);
+                                                          DegreeOfCurve, tempPoints, out nurbSpline, false);
         }
         else
         {
           IwBSplineCurve.CreateApproximatingCurve(NumberVertices, IwCurveParameterizationType.ChordLength, 3,
                                                       DegreeOfCurve, tempPoints, (IwTArray<double>)null,
                                                       (IwTArray<IwVector3d>)null, (IwTArray<IwVector3d>)null,
-                                                      ref nurbSpline, false);
+                                                      out nurbSpline, false);
         }
         var newControlPoints = new IwTArray<IwVector3d>();
         // The end control points of the fit are used only to search for nearby vertices. New
@@ -127,7 +127,7 @@ namespace Teltazo.SolidsSharp.Sketch
         IwSketchVertex startVertex = sketch.FindVertexWithinRadius(newControlPoints.FirstElement, searchDist);
         IwSketchVertex endVertex = sketch.FindVertexWithinRadius(newControlPoints.LastElement, searchDist);
         //Create or modify the start and end vertices and add to the new arc
-        var startPointInfo = new IwSketchVertexCreationInfo(start_pt);
+        var startPointInfo = new IwSketchVertexCreationInfo(start_pt, Guid.Empty);
         if (startVertex != null)
         {
           startPointInfo.SubObjectGuid = startVertex.UniqueGUID;
@@ -135,7 +135,7 @@ namespace Teltazo.SolidsSharp.Sketch
           startPointInfo.Point = startVertex.Point;
         }
         var startVert = GetOrCreateSketchVertex(sketch, startPointInfo);
-        var endPointInfo = new IwSketchVertexCreationInfo(end_pt);
+        var endPointInfo = new IwSketchVertexCreationInfo(end_pt, Guid.Empty);
         if (endVertex != null)
         {
           endPointInfo.SubObjectGuid = endVertex.UniqueGUID;
@@ -148,7 +148,7 @@ namespace Teltazo.SolidsSharp.Sketch
         // existing sketch vertices.
         for (var j = 1; j < (newControlPoints.Size - 1); j++)
         {
-          var vertInfo = new IwSketchVertexCreationInfo(newControlPoints[j]);
+          var vertInfo = new IwSketchVertexCreationInfo(newControlPoints[j], Guid.Empty);
           var vert = GetOrCreateSketchVertex(sketch, vertInfo);
           newEdge.AddSketchVertex(vert);
         }

@@ -235,7 +235,7 @@ namespace Teltazo.SolidsSharp.Sketch
                     // (30,0,0) gives a handle of (10,0,0).
                     vDrop = normalOnCurve / 3.0;
                 }
-                bezier.InsertPoint( pt, i, vertexRho: vDrop );
+                bezier.InsertPoint( pt, i, cpTangent: vDrop );
             }
             // The Bezier does not go through FinishExecuteInternal(edge), so its points come
             // straight from VertexInfos and ProcessClosedCurveVertices is not applied.

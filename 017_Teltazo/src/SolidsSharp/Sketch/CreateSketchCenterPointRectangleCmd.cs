@@ -129,14 +129,14 @@ namespace Teltazo.SolidsSharp.Sketch
                 NewEdgeIDs.Add(li.UniqueGUID);
 
             // Unique IDs are generated before the selection is built, because the selection adds
-            // the remaining edges by m_uniqueID.
+            // the remaining edges by UniqueId.
             cS.IDMappersGenerateUniqueIDs();
             Core.GeomCommandExecutionResult result = new Core.GeomCommandExecutionResult(Core.GeomOperationTypes.Topology);
             // The selection starts from the first edge and the other three are added, so all four
             // sides are selected after the command runs.
             Teltazo.SubCommands.AbstractSketchSelection selection = Teltazo.SubCommands.AbstractSketchSelection.CreateSelection(SketchExec, rectEdges[0]);
             for (int i = 1; i < rectEdges.Size; i++)
-                selection.Add(rectEdges[i].m_uniqueID, null);
+                selection.Add(rectEdges[i].UniqueId, null);
 
             result.NewSelection = selection;
             return (result);

@@ -90,7 +90,7 @@ namespace Teltazo.SolidsSharp.Sketch
 			{
 				// Each edge is unlinked from the primitive before the primitive is disposed, so
 				// the edges outlive it as plain curves.
-				prim.UnlinkOutputDependentObjects( dependentEdges[i], true );
+				prim.UnlinkObjects(dependentEdges[i], IwObjectRelationType.OutputDependent);
 				edgesCreated.Add( dependentEdges[i] );
 			}
 			// The primitive is disposed once its curves are taken, so an exploded pattern leaves
@@ -144,7 +144,7 @@ namespace Teltazo.SolidsSharp.Sketch
 			var patternID = new IwCircularPatternPrimitive( sketch, center, curves, Count, Angle.InDegrees(), Mirror, ReverseDirection );
 			// The ID is stored so a later execute finds this primitive and takes the edit branch
 			// instead of creating again.
-			PrimitiveID = patternID.m_uniqueID;
+			PrimitiveID = patternID.UniqueId;
 			if( ExplodeToCurves )
 			{
 				return ExplodeAndCreateResult( patternID );

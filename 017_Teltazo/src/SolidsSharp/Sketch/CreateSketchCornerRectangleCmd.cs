@@ -127,7 +127,7 @@ namespace Teltazo.SolidsSharp.Sketch
             Core.GeomCommandExecutionResult result = new Core.GeomCommandExecutionResult(Core.GeomOperationTypes.Topology);
             Teltazo.SubCommands.AbstractSketchSelection selection = Teltazo.SubCommands.AbstractSketchSelection.CreateSelection(SketchExec, edgesToSelect[0]);
             for (int i = 1; i < edgesToSelect.Size; i++)
-                selection.Add(edgesToSelect[i].m_uniqueID, null);
+                selection.Add(edgesToSelect[i].UniqueId, null);
 
             result.NewSelection = selection;
             return (result);

@@ -131,7 +131,7 @@ namespace Teltazo.SolidsSharp.Sketch
             {
                 var edge = edges[n];
                 // Each edge is unlinked first so that disposing the primitive does not remove it.
-                prim.UnlinkOutputDependentObjects(edge, true);
+                prim.UnlinkObjects(edge, IwObjectRelationType.OutputDependent);
 
                 edgesCreated.Add(edge);
             }
@@ -181,7 +181,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 var prim = new IwCurvePatternPrimitive(sketch, line, selectedSubObjects, Count, CurveUsed.PercentValue, CurvePatternType, ReverseCurveDirection);
 
                 // The ID is recorded before exploding so later lookups can find the primitive.
-                PrimitiveID = prim.m_uniqueID;
+                PrimitiveID = prim.UniqueId;
 
                 if (ExplodeToCurves)
                 {

@@ -148,14 +148,14 @@ namespace Teltazo.SolidsSharp.Sketch
                 // dimensions.
                 IwSketchConstraint newDimConstraint = new IwSketchConstraint(IwConstraintType.EdgeLengthDimension, sk, dimensionsToLink);
 
-                newConstraintIds.Add(newDimConstraint.m_uniqueID);
+                newConstraintIds.Add(newDimConstraint.UniqueId);
             }
             else
             {
                 IwSketchDimension firstDim = dimensionsToLink.FirstElement;
                 // In this branch the reported id is the first dimension's id, not a constraint's
                 // id.
-                newConstraintIds.Add(firstDim.m_uniqueID);
+                newConstraintIds.Add(firstDim.UniqueId);
                 foreach (var dim in dimensionsToLink)
                 {
                     dim.Value = firstDim.Value;

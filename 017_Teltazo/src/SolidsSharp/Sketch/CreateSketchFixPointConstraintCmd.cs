@@ -122,9 +122,9 @@ namespace Teltazo.SolidsSharp.Sketch
 			// just above.
 			var resultConstraint = new IwSketchConstraint(sketch, thisVertex, thisVertex.Point);
 
-			FixedPointID = resultConstraint.m_uniqueID;
+			FixedPointID = resultConstraint.UniqueId;
 
-			return FinishExecuteInternal(resultConstraint.m_uniqueID, TopologyType.Vertex);
+			return FinishExecuteInternal(resultConstraint.UniqueId, TopologyType.Vertex);
 		}
 		public override void UpdateCommandIfInvalid()
 		{

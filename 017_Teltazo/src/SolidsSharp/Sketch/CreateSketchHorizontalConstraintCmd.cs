@@ -84,7 +84,7 @@ namespace Teltazo.SolidsSharp.Sketch
                     IwSketchConstraint newHorizontalConstraint = new IwSketchConstraint(IwConstraintType.HorizontalConstraint, sk,
                         sk.GetVertexFromGuid(VertIDs[0]), sk.GetVertexFromGuid(VertIDs[i]));
 
-                    newConstraintIds.Add(newHorizontalConstraint.m_uniqueID);
+                    newConstraintIds.Add(newHorizontalConstraint.UniqueId);
                 }
             }
             else
@@ -94,7 +94,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 for (int i = 0; i < EdgeIDs.Size; i++)
                 {                    
                     IwSketchConstraint newHorizontalConstraint = new IwSketchConstraint(IwConstraintType.HorizontalConstraint, sk, sk.GetEdgeFromGuid(EdgeIDs[i]));
-                    newConstraintIds.Add(newHorizontalConstraint.m_uniqueID);
+                    newConstraintIds.Add(newHorizontalConstraint.UniqueId);
                 }
             }
 

@@ -149,7 +149,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 // time. Width and Height are passed in universal units.
                 var prim = new IwLinearPatternPrimitive(sketch, line, selectedSubObjects, Width.InUniversal(), Height.InUniversal(), WidthCount, HeightCount, AlternatingOffsetPercent.PercentValue, SkipLastOffsetElement, MirrorWidth, MirrorHeight);
                 // The ID is stored before any explode, so redo and undo can look the primitive up.
-                PrimitiveID = prim.m_uniqueID;
+                PrimitiveID = prim.UniqueId;
                 if (ExplodeToCurves)
                 {
                     var edgesCreated = new IwTArray<IwSketchEdge>();

@@ -88,7 +88,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 // Existing locks on the edge are not checked, so locking an edge twice adds a
                 // second constraint.
                 IwSketchConstraint newLDCL = new IwSketchConstraint(IwConstraintType.LockDown, sk, edge);
-                newConstraintIds.Add(newLDCL.m_uniqueID);
+                newConstraintIds.Add(newLDCL.UniqueId);
             }
             // All the new constraint ids are passed on together as one result.
             return FinishExecuteInternal(newConstraintIds, TopologyType.Object);

@@ -107,7 +107,7 @@ namespace Teltazo.SolidsSharp.Sketch
          constraint.Value = 0.5;
          constraint.ValueIsConstant = true;
 
-         return FinishExecuteInternal(constraint.m_uniqueID, TopologyType.Vertex);
+         return FinishExecuteInternal(constraint.UniqueId, TopologyType.Vertex);
       }
    }
 }

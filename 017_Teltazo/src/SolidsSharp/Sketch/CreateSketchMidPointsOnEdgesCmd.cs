@@ -109,7 +109,7 @@ namespace Teltazo.SolidsSharp.Sketch
             // An existing vertex at this position may be reused rather than duplicated.
             IwSketchVertex vertex = GetOrCreateSketchVertex(sketch, vertexInfo);
 
-            newSelIDs.Add(vertex.m_uniqueID);
+            newSelIDs.Add(vertex.UniqueId);
 
             // A fixed parameter of 0.5 holds the vertex at the middle of the edge.
             new IwSketchConstraint(IwConstraintType.PointOn,

@@ -88,7 +88,7 @@ namespace Teltazo.SolidsSharp.Sketch
                     sk.GetEdgeFromGuid(EdgeIDs.FirstElement),
                     sk.GetEdgeFromGuid(EdgeIDs[i]));
 
-                newConstraintIds.Add(newTangentConstraint.m_uniqueID);
+                newConstraintIds.Add(newTangentConstraint.UniqueId);
             }
 
             // All the new constraint ids are passed on together as one result.

@@ -92,7 +92,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 sk.GetEdgeFromGuid(EdgeIDs.FirstElement), sk.GetEdgeFromGuid(EdgeIDs.LastElement));
 
 
-            return FinishExecuteInternal(newSketchConstraint.m_uniqueID, TopologyType.Object);
+            return FinishExecuteInternal(newSketchConstraint.UniqueId, TopologyType.Object);
         }
         #endregion
 

@@ -114,7 +114,7 @@ namespace Teltazo.SolidsSharp.Sketch
                                       sketch.GetVertexFromGuid(vertexId));
 
             // The new constraints become the selection, not the vertices.
-            newSelIds.Add(constraint.m_uniqueID);
+            newSelIds.Add(constraint.UniqueId);
          }
 
          return FinishExecuteInternal(newSelIds, TopologyType.Vertex);

@@ -150,7 +150,7 @@ namespace Teltazo.SolidsSharp.Sketch
             AbstractSketchSelection selection = AbstractSketchSelection.CreateSelection( SketchExec, NewEdges[0] );
             for (int i = 1; i < NewEdges.Size; i++)
             {
-                selection.Add( NewEdges[i].m_uniqueID );
+                selection.Add( NewEdges[i].UniqueId );
             }
             returnVal.NewSelection = selection;
             return returnVal;

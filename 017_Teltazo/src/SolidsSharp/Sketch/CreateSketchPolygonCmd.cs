@@ -183,7 +183,7 @@ namespace Teltazo.SolidsSharp.Sketch
             var newselection = AbstractSketchSelection.CreateSelection(SketchExec, edges.FirstElement);
             for (int i = 1; i < edges.Size; ++i)
             {
-                newselection.Add(edges[i].m_uniqueID, null);
+                newselection.Add(edges[i].UniqueId, null);
             }
 
             foreach (var edge in edges)

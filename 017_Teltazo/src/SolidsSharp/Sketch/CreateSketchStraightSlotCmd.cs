@@ -191,7 +191,7 @@ namespace Teltazo.SolidsSharp.Sketch
             var newselection = AbstractSketchSelection.CreateSelection(SketchExec, curves[0]);
             for (int i = 1; i < curves.Size; ++i)
             {
-                newselection.Add(curves[i].m_uniqueID, null);
+                newselection.Add(curves[i].UniqueId, null);
             }
 
             result.NewSelection = newselection;

@@ -106,7 +106,7 @@ namespace Teltazo.SolidsSharp.Sketch
                                       sketch.GetEdgeFromGuid(this.EdgeIDs[0]),
                                       sketch.GetEdgeFromGuid(this.EdgeIDs[1]));
 
-            newSelIds.Add(constraint.m_uniqueID);
+            newSelIds.Add(constraint.UniqueId);
          }
 
          else if (this.VertIDs.Size > 0)
@@ -177,7 +177,7 @@ namespace Teltazo.SolidsSharp.Sketch
                                             sketch,
                                             sketch.GetVertexFromGuid(vertexId));
 
-                  newSelIds.Add(tangentConstraint.m_uniqueID);
+                  newSelIds.Add(tangentConstraint.UniqueId);
                }
             }
          }

@@ -120,7 +120,7 @@ namespace Teltazo.SolidsSharp.Sketch
             IwVector3d FitCenter = default;
             // Fails for collinear or coincident points, where no circle passes through all three.
             IwGeometryUtilities.CircleCenterFrom3Points3D(StartPoint.Point, MiddlePoint.Point, EndPoint.Point,
-                ref FitOk, ref FitCenter);
+                out FitOk, out FitCenter);
 
             if (!FitOk)
             {
@@ -164,7 +164,7 @@ namespace Teltazo.SolidsSharp.Sketch
             //Also try getting the closest point parametrically
             var testclosestpar = curve.ClosestPoint(MiddlePoint.Point);
             IwVector3d testclospt = default;
-            curve.EvaluatePoint(testclosestpar, ref testclospt);
+            curve.EvaluatePoint(testclosestpar, out testclospt);
             var testErr = MiddlePoint.Point.DistanceBetween(testclospt);
             if (!testhit)
             {

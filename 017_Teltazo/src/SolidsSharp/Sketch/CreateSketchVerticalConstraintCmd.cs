@@ -83,7 +83,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 {                    
                     IwSketchConstraint newVerticalConstraint = new IwSketchConstraint(IwConstraintType.VerticalConstraint, sk,
                         sk.GetVertexFromGuid(VertIDs[0]), sk.GetVertexFromGuid(VertIDs[i]));
-                    newConstraintIds.Add(newVerticalConstraint.m_uniqueID);
+                    newConstraintIds.Add(newVerticalConstraint.UniqueId);
                 }
             }
             else
@@ -93,7 +93,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 for (int i = 0; i < EdgeIDs.Size; i++)
                 {                    
                     IwSketchConstraint newVerticalConstraint = new IwSketchConstraint(IwConstraintType.VerticalConstraint, sk, sk.GetEdgeFromGuid(EdgeIDs[i]));
-                    newConstraintIds.Add(newVerticalConstraint.m_uniqueID);
+                    newConstraintIds.Add(newVerticalConstraint.UniqueId);
                 }
             }
 

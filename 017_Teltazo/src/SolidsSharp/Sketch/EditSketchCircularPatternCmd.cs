@@ -87,7 +87,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 return;
             }
 
-            PrimitiveID = prim.m_uniqueID;
+            PrimitiveID = prim.UniqueId;
 
             // Snapshot of the primitive's state at the moment editing began, taken before the
             // setters below can change it.

@@ -92,7 +92,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 return;
             }
 
-            PrimitiveID = prim.m_uniqueID;
+            PrimitiveID = prim.UniqueId;
 
             SavedPrimitiveValues = new IwDataBaseObject();
             // Snapshot of the primitive's state at the moment editing began, taken before the

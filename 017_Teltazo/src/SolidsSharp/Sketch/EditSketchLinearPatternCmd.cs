@@ -129,7 +129,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
             // The primitive is found again by this ID on update and undo, so it must be captured
             // before any property setter can trigger a rebuild.
-            PrimitiveID = prim.m_uniqueID;
+            PrimitiveID = prim.UniqueId;
 
             // Snapshot of the primitive's state at the moment editing began, kept apart from the
             // live primitive that the setters below will change.
@@ -239,7 +239,7 @@ namespace Teltazo.SolidsSharp.Sketch
                     var edge = edges[n];
                     // Each copy is unlinked before the primitive is disposed, so it survives as an
                     // ordinary sketch edge.
-                    prim.UnlinkOutputDependentObjects(edge, true);
+                    prim.UnlinkObjects(edge, IwObjectRelationType.OutputDependent);
 
                     edgesCreated.Add(edge);
                 }

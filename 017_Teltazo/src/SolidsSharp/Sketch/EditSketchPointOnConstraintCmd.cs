@@ -87,7 +87,7 @@ namespace Teltazo.SolidsSharp.Sketch
       IwVector3d outpt = new IwVector3d();
       // The last argument is passed as false. Whatever ClosestPoint returns is used as the
       // constraint value.
-      dist = elemedge.ClosestPoint(pt, ref outpt, false);
+      dist = elemedge.ClosestPoint(pt, out outpt, false);
       pointonCstr.Value = dist;
       CurveParameter = pointonCstr.Value;
       FixedParameter = pointonCstr.ValueIsConstant;

@@ -154,8 +154,8 @@ namespace Teltazo.SolidsSharp.Sketch
               return new GeomCommandExecutionResult(GeomOperationTypes.Error);
             }
 
-            SketchExec.Sketch.ExtendAndIntersectEdges(firstEdge, lastSectionEdge, sectionEdges, ref predicted,
-              ref predictVertex);
+            SketchExec.Sketch.ExtendAndIntersectEdges(firstEdge, lastSectionEdge, sectionEdges, out predicted,
+              out predictVertex);
             if (predicted)
             {
               predictTrimmingPoints.Add(predictVertex);
@@ -240,8 +240,8 @@ namespace Teltazo.SolidsSharp.Sketch
                 continue;
               }
               
-              SketchExec.Sketch.ExtendAndIntersectEdges(firstEdge, lastEdge, polyEdges, ref predicted,
-                ref predictVertex);
+              SketchExec.Sketch.ExtendAndIntersectEdges(firstEdge, lastEdge, polyEdges, out predicted,
+                out predictVertex);
               if (predicted)
               {
                 predictTrimmingPoints.Add(predictVertex);

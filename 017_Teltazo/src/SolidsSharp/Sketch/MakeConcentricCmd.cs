@@ -85,7 +85,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
             // The first centre's id is read before the merge and is reported as the result, so
             // every arc ends up sharing one centre.
-            int resultingVertexId = verticesToMerge.FirstElement.m_uniqueID;
+            int resultingVertexId = verticesToMerge.FirstElement.UniqueId;
             sk.MergeVertices(verticesToMerge);
             return FinishExecuteInternal(resultingVertexId, TopologyType.Vertex);
         }

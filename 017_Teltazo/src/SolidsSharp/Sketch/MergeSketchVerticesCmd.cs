@@ -88,7 +88,7 @@ namespace Teltazo.SolidsSharp.Sketch
             }
 
             // The first vertex's id is read before the merge and is reported as the result.
-            int resultingVertexId = vertices.FirstElement.m_uniqueID;
+            int resultingVertexId = vertices.FirstElement.UniqueId;
             sk.MergeVertices(vertices);
             return FinishExecuteInternal(resultingVertexId, TopologyType.Vertex);
 

@@ -115,12 +115,12 @@ namespace Teltazo.SolidsSharp.Sketch
                                 // end.
                                 if (direction == 0)
                                 {
-                                    edge.Curve.EvaluatePoint(edge.TrimInterval.Min, ref pToKeep);
+                                    edge.Curve.EvaluatePoint(edge.TrimInterval.Min, out pToKeep);
 
                                 }
                                 else
                                 {
-                                    edge.Curve.EvaluatePoint(edge.TrimInterval.Max, ref pToKeep);
+                                    edge.Curve.EvaluatePoint(edge.TrimInterval.Max, out pToKeep);
                                 }
 
                                 // Each straight edge gets a fresh vertex at its own end, detaching
@@ -178,14 +178,14 @@ namespace Teltazo.SolidsSharp.Sketch
 
                         // Only a curve that really is an arc yields the centre, radius and angles
                         // that the tangent arc and label layout rely on.
-                        if (curve.IsArc(10, 1e-06, ref sPlane, ref radius, ref sAngle, ref eAngle))
+                        if (curve.IsArc(10, 1e-06, ref sPlane, out radius, out sAngle, out eAngle))
                         {
 
                             var vertData = new IwTArray<IwSketchVertexCreationInfo>();
                             vertData.Add(new IwSketchVertexCreationInfo(TPoints[0].Point, TPoints[0].UniqueGUID, TopologyType.Vertex));
                             vertData.Add(new IwSketchVertexCreationInfo(TPoints[1].Point, TPoints[1].UniqueGUID, TopologyType.Vertex));
                             IwVector3d midPoint = IwVector3d.Zero;
-                            curve.EvaluatePointNormalized(0.5, ref midPoint);
+                            curve.EvaluatePointNormalized(0.5, out midPoint);
                             // The third point is the midpoint of the old arc, so the new
                             // three-point arc follows the same curve between the two new
                             // endpoints.

@@ -92,7 +92,7 @@ namespace Teltazo.SolidsSharp.Sketch
 			if( prim == null )
 				return;
 
-			PrimitiveID = prim.m_uniqueID;
+			PrimitiveID = prim.UniqueId;
 
 			// Keeps a copy of the primitive's values as they were before the edit.
 			SavedPrimitiveValues = new IwDataBaseObject();
@@ -269,7 +269,7 @@ namespace Teltazo.SolidsSharp.Sketch
 			var offsetID = new IwOffsetCurvePrimitive( sketch, curves, OffsetDistance.DistanceInUnits, OffsetDirection, OffsetCorner );
 			// The ID is stored so a later execute takes the edit branch instead of creating a
 			// duplicate offset.
-			PrimitiveID = offsetID.m_uniqueID;
+			PrimitiveID = offsetID.UniqueId;
 
 			if( ExplodeToCurves )
 			{

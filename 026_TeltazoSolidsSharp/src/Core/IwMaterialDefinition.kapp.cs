@@ -1,0 +1,151 @@
+using System;
+
+namespace Teltazo.SolidsSharp.Core
+	{
+	public partial class IwMaterialDefinition
+		{
+		// Further PBR values (glTF extension style); null means not set, like the ones above.
+		public double? AmbientMultiplier;
+		public double? Dispersion;
+		public double? ClearcoatNormalScale;
+		public IwVector3d? SheenColorFactor;
+		public double? SheenRoughnessFactor;
+		public double? IridescenceFactor;
+		public double? IridescenceIndexOfRefraction;
+		/// <summary>
+		/// Thin-film thickness range in nanometres.
+		/// </summary>
+		public double? IridescenceThicknessMinimum;
+		public double? IridescenceThicknessMaximum;
+		public double? AnisotropyStrength;
+		/// <summary>
+		/// Rotation of the anisotropy direction in radians.
+		/// </summary>
+		public double? AnisotropyRotation;
+		/// <summary>
+		/// The normal maps store green pointing down (DirectX convention).
+		/// </summary>
+		public bool NormalMapGreenChannelInverted;
+		public IwTextureMap AmbientOcclusionTexture;
+		public IwTextureMap ClearcoatTexture;
+		public IwTextureMap ClearcoatRoughnessTexture;
+		public IwTextureMap ClearcoatNormalTexture;
+		public IwTextureMap SpecularFactorTexture;
+		public IwTextureMap TransmissionTexture;
+		public IwTextureMap VolumeThicknessTexture;
+		public IwTextureMap SheenColorTexture;
+		public IwTextureMap SheenRoughnessTexture;
+		public IwTextureMap IridescenceTexture;
+		public IwTextureMap IridescenceThicknessTexture;
+		public IwTextureMap AnisotropyTexture;
+
+		/// <summary>
+		/// The opacity map is the MTL "map_d" (dissolve) texture.
+		/// </summary>
+		public IwTextureMap OpacityTexture { get { return AlphaTexture; } set { AlphaTexture = value; } }
+
+		/// <summary>
+		/// The specular colour map is the MTL "map_Ks" texture.
+		/// </summary>
+		public IwTextureMap SpecularColorTexture { get { return SpecularTexture; } set { SpecularTexture = value; } }
+
+		/// <summary>
+		/// Advanced by every NotifyChanged, so consumers can tell an edited definition from the one
+		/// they last applied. Not stored.
+		/// </summary>
+		public long Revision { get; private set; }
+
+		/// <summary>
+		/// UTC time of the last NotifyChanged; it always strictly increases. Not stored.
+		/// </summary>
+		public DateTime LastEditedUtc { get; private set; } = DateTime.MinValue;
+
+		public static readonly IwMaterialTextureSlot[] AllTextureSlots = (IwMaterialTextureSlot[])Enum.GetValues(typeof(IwMaterialTextureSlot));
+
+		public IwMaterialDefinition() : this((string)null)
+			{
+			}
+
+		/// <summary>
+		/// A material with the given front (diffuse) and back face colours.
+		/// </summary>
+		public IwMaterialDefinition(string materialName, IwColor diffuseColor, IwColor backFaceColor) : this(materialName, diffuseColor.ToVector3d())
+			{
+			BackFaceColor = backFaceColor.ToVector3d();
+			}
+
+		/// <summary>
+		/// The values used for rendering (see IwMaterialEvaluator).
+		/// </summary>
+		public IwResolvedMaterialValues ResolveValues()
+			{
+			return IwMaterialEvaluator.Resolve(this);
+			}
+
+		public IwTextureMap GetTexture(IwMaterialTextureSlot eSlot)
+			{
+			return TextureOfSlot(eSlot);
+			}
+
+		public void SetTexture(IwMaterialTextureSlot eSlot, IwTextureMap pTexture)
+			{
+			TextureOfSlot(eSlot) = pTexture;
+			}
+
+		private ref IwTextureMap TextureOfSlot(IwMaterialTextureSlot eSlot)
+			{
+			switch (eSlot)
+				{
+				case IwMaterialTextureSlot.Diffuse: return ref DiffuseTexture;
+				case IwMaterialTextureSlot.Metalness: return ref Metalness;
+				case IwMaterialTextureSlot.Opacity: return ref AlphaTexture;
+				case IwMaterialTextureSlot.Displacement: return ref DisplacementTexture;
+				case IwMaterialTextureSlot.Bump: return ref BumpTexture;
+				case IwMaterialTextureSlot.NormalMap: return ref NormalMap;
+				case IwMaterialTextureSlot.Roughness: return ref RoughnessTexture;
+				case IwMaterialTextureSlot.AmbientOcclusion: return ref AmbientOcclusionTexture;
+				case IwMaterialTextureSlot.Emissive: return ref EmissiveTexture;
+				case IwMaterialTextureSlot.Clearcoat: return ref ClearcoatTexture;
+				case IwMaterialTextureSlot.ClearcoatRoughness: return ref ClearcoatRoughnessTexture;
+				case IwMaterialTextureSlot.ClearcoatNormal: return ref ClearcoatNormalTexture;
+				case IwMaterialTextureSlot.SpecularFactor: return ref SpecularFactorTexture;
+				case IwMaterialTextureSlot.SpecularColor: return ref SpecularTexture;
+				case IwMaterialTextureSlot.Transmission: return ref TransmissionTexture;
+				case IwMaterialTextureSlot.VolumeThickness: return ref VolumeThicknessTexture;
+				case IwMaterialTextureSlot.SheenColor: return ref SheenColorTexture;
+				case IwMaterialTextureSlot.SheenRoughness: return ref SheenRoughnessTexture;
+				case IwMaterialTextureSlot.Iridescence: return ref IridescenceTexture;
+				case IwMaterialTextureSlot.IridescenceThickness: return ref IridescenceThicknessTexture;
+				case IwMaterialTextureSlot.Anisotropy: return ref AnisotropyTexture;
+				default: throw new ArgumentOutOfRangeException(nameof(eSlot));
+				}
+			}
+
+		/// <summary>
+		/// Copy-constructor part for the values above; like the others, textures are not copied.
+		/// </summary>
+		private void CopyExtendedValues(IwMaterialDefinition orig)
+			{
+			AmbientMultiplier = orig.AmbientMultiplier;
+			Dispersion = orig.Dispersion;
+			ClearcoatNormalScale = orig.ClearcoatNormalScale;
+			SheenColorFactor = orig.SheenColorFactor;
+			SheenRoughnessFactor = orig.SheenRoughnessFactor;
+			IridescenceFactor = orig.IridescenceFactor;
+			IridescenceIndexOfRefraction = orig.IridescenceIndexOfRefraction;
+			IridescenceThicknessMinimum = orig.IridescenceThicknessMinimum;
+			IridescenceThicknessMaximum = orig.IridescenceThicknessMaximum;
+			AnisotropyStrength = orig.AnisotropyStrength;
+			AnisotropyRotation = orig.AnisotropyRotation;
+			NormalMapGreenChannelInverted = orig.NormalMapGreenChannelInverted;
+			}
+
+		private void AdvanceRevision()
+			{
+			Revision++;
+			long lPrevious = LastEditedUtc.Ticks;
+			long lNow = DateTime.UtcNow.Ticks;
+			LastEditedUtc = new DateTime(lNow > lPrevious ? lNow : lPrevious + 1L, DateTimeKind.Utc);
+			}
+		}
+	}
