@@ -857,8 +857,8 @@ namespace Teltazo.Imaging
         {
             // Equirectangular lookup: angle from +Z (0..180) picks the scanline, angle around Z
             // from +X (0..360) picks the column.
-            double aa = IwVector3d.UnitZ.AngleBetweenInDegreesUnitizedVectors((IwVector3d)vector) / 180;
-            double polarAngle = IwVector3d.UnitZ.CCWAngleBetweenInDegrees(IwVector3d.UnitX, (IwVector3d)vector);
+            double aa = IwVector3d.UnitZ.AngleBetweenInDegreesUnitizedVectors(new IwVector3d(vector)) / 180;
+            double polarAngle = IwVector3d.UnitZ.CCWAngleBetweenInDegrees(IwVector3d.UnitX, new IwVector3d(vector));
             if (polarAngle < 0)
             {
                 polarAngle = 360 + polarAngle;
@@ -890,7 +890,7 @@ namespace Teltazo.Imaging
                     {
                         for (int i = 0; i < WidthOfScanLine; i++)
                         {
-                            IwVector3d col = (IwVector3d)GetFullColorPixelWithData(i, j, WidthOfScanLine, data);
+                            IwVector3d col = new IwVector3d(GetFullColorPixelWithData(i, j, WidthOfScanLine, data));
                             if (col.x > 1)
                             {
                                 col.x = 1;

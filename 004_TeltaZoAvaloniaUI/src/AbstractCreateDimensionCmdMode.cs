@@ -141,7 +141,7 @@ namespace Teltazo.AvaloniaUI
                     // just near the cursor ray.
                     double t = e.Curve.ClosestPoint(selPnt.ClosestPointOnObject);
                     IwVector3d pnt = default;
-                    e.Curve.EvaluatePoint(t, ref pnt);
+                    e.Curve.EvaluatePoint(t, out pnt);
                     selPnt.ClosestPointOnObject = pnt;
                 }
             }
@@ -211,8 +211,8 @@ namespace Teltazo.AvaloniaUI
 
             // Text that does not parse as a number fails right away, before the sketch or the
             // command is touched.
-            if (ConvertStringToDoubleValue(keyboardString, out theValue) != IwParameterStatus.Successful)
-                return IwStatus.ReturnFailure;
+            if (ConvertStringToDoubleValue(keyboardString, out theValue) != IwParameterStatus.Success)
+                return IwStatus.Error;
 
             if (CurrentCommand != null)
             {
@@ -231,7 +231,7 @@ namespace Teltazo.AvaloniaUI
                 }
 
                 GlobalCore.UICallback.RefreshObjectViewer();
-                GeomObject.Invalidate(ValidationTypes.SketchTypes);
+                GeomObject.Invalidate(ValidationTypes.SketchConstraints);
                 Global.RepaintAllViews();
             }
             else
@@ -296,9 +296,9 @@ namespace Teltazo.AvaloniaUI
                     // The command is refreshed only if it is invalid, then the sketch is validated
                     // so the moved dimension appears on the following repaint.
                     CurrentCommand.UpdateCommandIfInvalid();
-                    SketchObject.Validate(ValidationTypes.SketchTypes);
+                    SketchObject.Validate(ValidationTypes.SketchConstraints);
 
-                    SketchObject.Invalidate(ValidationTypes.RepaintSubObjects);
+                    SketchObject.Invalidate(ValidationTypes.SubObjectSelection);
                 }
             }
             finally
@@ -318,7 +318,7 @@ namespace Teltazo.AvaloniaUI
             lastMouseX = screenX;
             lastMouseY = screenY;
             IwSelectedPoint pnt;
-            IwSelectionType selType = IwSelectionType.End;
+            IwSelectionType selType = IwSelectionType.None;
             // Old selection hits are cleared before the pick, so the new result is not mixed with
             // the previous frame's hits.
             Teltazo.VPGATopLevelObjects.Global.ClearSelectionHits();
@@ -370,7 +370,7 @@ namespace Teltazo.AvaloniaUI
                 // next dimension from scratch without being left.
                 SelectedPoints.ReSet();
                 FirstPoint = true;
-                SketchObject.Invalidate(ValidationTypes.SketchTypes);
+                SketchObject.Invalidate(ValidationTypes.SketchConstraints);
                 Global.RepaintAllViews();
             }
             else
@@ -415,7 +415,7 @@ namespace Teltazo.AvaloniaUI
                 // Undo happens only when cancel was requested, nothing was accepted, and a command
                 // exists. It must run before base.EndMode and before CurrentCommand is cleared,
                 // because the undo goes through the command itself.
-                CurrentCommand.PublicUndoInternal(CommandStack.StackChangeType.Normal);
+                CurrentCommand.PublicUndoInternal(CommandStack.StackChangeType.MoveBack);
             }
 
             ((AbstractTopAndBottomLevelCommandMode)Global.GetSelectionCmdMode()).ExternalAddToSelectionOption = false;
@@ -436,7 +436,7 @@ namespace Teltazo.AvaloniaUI
             if (origCancelCommand)
             {
                 if(SavedSketchStream != null)
-                    SketchObject.Invalidate(ValidationTypes.SketchTypes);
+                    SketchObject.Invalidate(ValidationTypes.SketchConstraints);
             }
         }
 

@@ -107,7 +107,7 @@ namespace Teltazo.AvaloniaUI
                         // parameter then evaluation at that parameter.
                         var par = edgeHit.Curve.ClosestPoint(selPnt.ClosestPointOnObject);
                         IwVector3d ptClosest = new IwVector3d(); ;
-                        edgeHit.Curve.EvaluatePoint(par, ref ptClosest);
+                        edgeHit.Curve.EvaluatePoint(par, out ptClosest);
                         selPnt.ClosestPointOnObject = ptClosest;
                     }
                 }
@@ -156,8 +156,8 @@ namespace Teltazo.AvaloniaUI
 
                 // Critical and graphics state is validated now for the redraw, then marked stale
                 // so the command runs again.
-                this.SketchObject.Validate(ValidationTypes.MASK_ONLY_CRITICAL | ValidationTypes.Graphics);
-                this.SketchObject.Invalidate(ValidationTypes.ExecCommand | ValidationTypes.Graphics);
+                this.SketchObject.Validate(ValidationTypes.None | ValidationTypes.AllGraphics);
+                this.SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.AllGraphics);
             }
 
             Global.RepaintAllViews();
@@ -166,7 +166,7 @@ namespace Teltazo.AvaloniaUI
         {
             PickingExecutive.Instance.PerformPickingAt(screenX, screenY);
             IwSelectionType selectionOption;
-            selectionOption = IwSelectionType.SmartSelection;
+            selectionOption = IwSelectionType.ExistingObjects;
             Global.ClearSelectionHits();
 
             IwSelectedPoint selPoint = Selection.PickPoint(screenX, screenY, this.SubObjectPickingFilter, selectionOption, Global.ActiveViewport);
@@ -212,7 +212,7 @@ namespace Teltazo.AvaloniaUI
             {
                 this.SelectedPoints.ReSet();
                 this.FirstPoint = true;
-                this.SketchObject.Invalidate(ValidationTypes.MASK_ONLY_CRITICAL | ValidationTypes.Graphics);
+                this.SketchObject.Invalidate(ValidationTypes.None | ValidationTypes.AllGraphics);
                 Global.RepaintAllViews();
             }
             else
@@ -226,8 +226,8 @@ namespace Teltazo.AvaloniaUI
             // The value must be calculated before Send so the command carries it.
             CalculateValue();
             this.CurrentCommand.Send();
-            SketchExec.Invalidate(ValidationTypes.MASK_ONLY_CRITICAL | ValidationTypes.Graphics);
-            this.SketchObject.Invalidate(ValidationTypes.MASK_ONLY_CRITICAL | ValidationTypes.Graphics);
+            SketchExec.Invalidate(ValidationTypes.None | ValidationTypes.AllGraphics);
+            this.SketchObject.Invalidate(ValidationTypes.None | ValidationTypes.AllGraphics);
             Global.RepaintAllViews();
             this.MouseIsDown = false;
             return IwStatus.Success;

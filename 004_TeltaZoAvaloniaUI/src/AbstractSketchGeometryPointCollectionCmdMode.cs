@@ -183,13 +183,13 @@ namespace Teltazo.AvaloniaUI
                 ActivePermanentCommand = cmd;
 
                 CurrentCommand = cmd;
-                SketchObject.Invalidate(ValidationOptions.AllCurvesAndCompositeCurves | ValidationOptions.Predecessors | ValidationOptions.Successors );
+                SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.None );
                 // Only the first point is kept, so the next command starts from it.
                 m_selectedPoints.SetSize(1);
 
                 // Silently undoes the preview in the temporary sketch so the preview geometry is
                 // not drawn on top of the permanent result.
-                TempSketchExec.Undo( Teltazo.SubCommands.CommandStack.StackChangeType.Silent);
+                TempSketchExec.Undo( Teltazo.SubCommands.CommandStack.StackChangeType.Update);
                 Global.RepaintAllViews();
                 MouseIsDown = false;
             }
@@ -222,8 +222,8 @@ namespace Teltazo.AvaloniaUI
                 CurrentCommand.Send();                
                 return;
             }
-                TempSketchExec.Undo(CommandStack.StackChangeType.Silent);
-                TempSketchExec.Redo(CommandStack.StackChangeType.Normal);
+                TempSketchExec.Undo(CommandStack.StackChangeType.Update);
+                TempSketchExec.Redo(CommandStack.StackChangeType.MoveBack);
                 if (SketchExec.CurrentSelection != null)
                 {
                     // The selection is copied so that changes made while previewing do not touch
@@ -234,7 +234,7 @@ namespace Teltazo.AvaloniaUI
                 // Curves and breps are rebuilt after the redo so that Render draws the updated
                 // preview.
                 TempSketchExec.Sketch.UpdateCurves();
-                TempSketchExec.OnMeshModified(GeomOperationTypes.CreateBreps);
+                TempSketchExec.OnMeshModified(GeomOperationTypes.Geometry);
 
 
         }
@@ -251,7 +251,7 @@ namespace Teltazo.AvaloniaUI
             if (CurrentCommand == null)
                 return;
             ((CommandWithParameters)this.CurrentCommand).UpdateCommandIfInvalid();
-            SketchObject.Invalidate(ValidationOptions.AllCurvesAndCompositeCurves | ValidationOptions.Predecessors | ValidationOptions.Successors);
+            SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.None);
             Global.RepaintAllViews();
         }
 
@@ -279,7 +279,7 @@ namespace Teltazo.AvaloniaUI
         public override IwStatus SendPointCollectionCommand()
         {
             SendTemporaryCommand();
-            return IwStatus.SOLUTION_SUCCESS;
+            return IwStatus.Success;
         }
 
         public override bool IsStickyCommand() { return true; }
@@ -335,12 +335,12 @@ namespace Teltazo.AvaloniaUI
             if (sketchPrimitiveSubObjectHit is not null && !sketchPrimitiveSubObjectHit.IsDisposed )
             {
                 return new IwSketchVertexCreationInfo(selPoint.ClosestPointOnObject, sketchPrimitiveSubObjectHit.UniqueGUID,
-                     TopologyType.PRIMITIVE);
+                     TopologyType.Primitive);
             }
 
             // A point with no usable hit still yields an info, with an empty GUID and UNKNOWN
             // topology.
-            return new IwSketchVertexCreationInfo(selPoint.ClosestPointOnObject, Guid.Empty, TopologyType.UNKNOWN);
+            return new IwSketchVertexCreationInfo(selPoint.ClosestPointOnObject, Guid.Empty, TopologyType.Unknown);
         }
 
         /// <summary>
@@ -456,7 +456,7 @@ namespace Teltazo.AvaloniaUI
             PreviousSelectedPoints.ReSet();
 
             SketchObject.HideEdges = false;
-            SketchObject.Invalidate(ValidationOptions.AllCurvesAndCompositeCurves | ValidationOptions.Predecessors | ValidationOptions.Successors );
+            SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.None );
             SelectedPoints.ReSet();
             PreviousSelectedPoints.ReSet();
             // Popping while the selection mode is current would remove the selection mode instead
@@ -501,11 +501,11 @@ namespace Teltazo.AvaloniaUI
                 
                 // The preview step is undone silently, and the preview is then rebuilt from the
                 // shortened list by SendPointCollectionCommand.
-                TempSketchExec.Undo(CommandStack.StackChangeType.Silent);
-                TempSketchExec.Invalidate(ValidationOptions.AllCurvesAndCompositeCurves | ValidationOptions.Predecessors | ValidationOptions.Successors);
+                TempSketchExec.Undo(CommandStack.StackChangeType.Update);
+                TempSketchExec.Invalidate(ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.None);
 
                 SendPointCollectionCommand();
-                SketchObject.Invalidate(ValidationOptions.AllCurvesAndCompositeCurves | ValidationOptions.Predecessors | ValidationOptions.Successors);
+                SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.None);
                 Global.RepaintAllViews();
             }
             else
@@ -550,14 +550,14 @@ namespace Teltazo.AvaloniaUI
                 //set current selection of sketch exec without undo/redo:
                 ((SketchExecutive)(((VPGASketchObject)SketchObject).AbsExecutive)).CurrentSelection = null;
                 IwMouseData mouseData = mData;
-                IwProjectionPlaneType selectionProjectionPlaneType = IwProjectionPlaneType.NONE;
+                IwProjectionPlaneType selectionProjectionPlaneType = IwProjectionPlaneType.ConstructionPlane;
                 // Pick a vertex to map into the sketch plane
 
                 if (CurrentCommand is AbstractSnappingCmd new_cmd && new_cmd.SketchInViewPlane)
                 {
                     selectionProjectionPlaneType = IwProjectionPlaneType.ViewportPlane;
                 }
-                IwSelectionType selectionType = IwSelectionType.SKETCH_OR_FACE;
+                IwSelectionType selectionType = IwSelectionType.ExistingObjects;
                 Global.ClearSelectionHits();
                 // When reference geometry is present, picking targets it instead of sketch or face
                 // geometry.
@@ -565,7 +565,7 @@ namespace Teltazo.AvaloniaUI
                     selectionType = IwSelectionType.ReferenceGeometry;
                 Selection vertexSelection = new Selection(mouseData.X, mouseData.Y, selectionProjectionPlaneType, selectionType, Global.ActiveViewport);
                 vertexSelection.SubObjPickingFilter = GetSubObjectFilter();
-                IwSnappingParameters snappingParameters = new IwSnappingParameters(IwSnappingConstraintType.POINT);
+                IwSnappingParameters snappingParameters = new IwSnappingParameters(IwSnappingConstraintType.AdjacentToPreviousPoint);
                 var sketchVertex = PickAndSnap(vertexSelection, snappingParameters, SelectedPoints);
                 sketchVertex.MouseUpOnPoint = true;
                 if (SelectedPoints.Size == 0)
@@ -608,20 +608,20 @@ namespace Teltazo.AvaloniaUI
         /// <returns>Bit mask of filter combinations</returns>
         public IwSubObjectFilterType GetSubObjectFilter()
         {
-            IwSubObjectFilterType subObjectFilter = IwSubObjectFilterType.NONE;
+            IwSubObjectFilterType subObjectFilter = IwSubObjectFilterType.None;
             if (SketchObject != null)
             {
                 if (SketchObject.VertexSnapping)
                 {
-                    subObjectFilter |= IwSubObjectFilterType.CPVERTEX;
+                    subObjectFilter |= IwSubObjectFilterType.Vertex;
                 }
                 if (SketchObject.EdgeSnapping)
                 {
-                    subObjectFilter |= IwSubObjectFilterType.EDGE;
+                    subObjectFilter |= IwSubObjectFilterType.Edge;
                 }
                 if (SketchObject.FaceSnapping)
                 {
-                    subObjectFilter |= IwSubObjectFilterType.FACE;
+                    subObjectFilter |= IwSubObjectFilterType.Face;
                 }
             }
 
@@ -630,7 +630,7 @@ namespace Teltazo.AvaloniaUI
 
         public IwSelectedPoint PickSketchPlanePoint(int screenX, int screenY, IwSubObjectFilterType subObjectFilter, IwSelectionType selType, Viewport viewport)
         {
-            Selection vertexSelection = new Selection(screenX, screenY, IwProjectionPlaneType.NONE, selType, viewport);
+            Selection vertexSelection = new Selection(screenX, screenY, IwProjectionPlaneType.ConstructionPlane, selType, viewport);
             vertexSelection.SubObjPickingFilter = subObjectFilter;
             return vertexSelection.PickPoint();
         }
@@ -641,9 +641,9 @@ namespace Teltazo.AvaloniaUI
         /// </summary>
         public IwSelectedPoint PickAndSnap(Selection selection, IwSnappingParameters snappingParameters, IwTArray<IwSelectedPoint> optPreviouslySelectedPoints)
         {
-            IwSubObjectFilterType subObjectFilter = IwSubObjectFilterType.VERTEX_AND_EDGE;
+            IwSubObjectFilterType subObjectFilter = IwSubObjectFilterType.AllSubObjectTypes;
 
-            IwSelectedPoint pickedPoint = PickSketchPlanePoint(selection.ScreenX, selection.ScreenY, subObjectFilter, IwSelectionType.SKETCH_OR_FACE, selection.InViewport);
+            IwSelectedPoint pickedPoint = PickSketchPlanePoint(selection.ScreenX, selection.ScreenY, subObjectFilter, IwSelectionType.ExistingObjects, selection.InViewport);
             // With projected snapping, a miss, a construction plane or a sketch face is retried
             // against model geometry. The model hit replaces the original only if it hits an
             // object.
@@ -653,7 +653,7 @@ namespace Teltazo.AvaloniaUI
                     pickedPoint.ObjectHit is VPGAConstructionPlane ||
                     pickedPoint.SubObjectHit is IwSketchFace)
                 {
-                    IwSelectedPoint pickedPoint2 = PickSketchPlanePoint(selection.ScreenX, selection.ScreenY, subObjectFilter, IwSelectionType.MODEL, selection.InViewport);
+                    IwSelectedPoint pickedPoint2 = PickSketchPlanePoint(selection.ScreenX, selection.ScreenY, subObjectFilter, IwSelectionType.ExistingObjects, selection.InViewport);
                     if (pickedPoint2 != null && pickedPoint2.ObjectHit != null)
                     {
                         return pickedPoint2;
@@ -704,7 +704,7 @@ namespace Teltazo.AvaloniaUI
                 //
 
                 // This mode does not allow projection into cp space
-                IwProjectionPlaneType selectionProjectionPlaneType = IwProjectionPlaneType.NONE;
+                IwProjectionPlaneType selectionProjectionPlaneType = IwProjectionPlaneType.ConstructionPlane;
 
                 // In move mode only process the move
                 if (s_InMoveMode)
@@ -713,14 +713,14 @@ namespace Teltazo.AvaloniaUI
                     return;
                 }
 
-                IwSelectionType selectionType = IwSelectionType.SKETCH_OR_FACE;
+                IwSelectionType selectionType = IwSelectionType.ExistingObjects;
                 Global.ClearSelectionHits();
                 if (SketchObject.ReferenceGeometry != null)
                     selectionType = IwSelectionType.ReferenceGeometry;
                 Selection selection = new Selection(mData.X, mData.Y, selectionProjectionPlaneType, selectionType, Global.ActiveViewport);// selection with the view filter
                 selection.SubObjPickingFilter = GetSubObjectFilter();
 
-                IwSnappingParameters snappingParameters = new IwSnappingParameters(IwSnappingConstraintType.POINT);
+                IwSnappingParameters snappingParameters = new IwSnappingParameters(IwSnappingConstraintType.AdjacentToPreviousPoint);
                 // Pick the projected onto the view and snap to an object,  only to the preset position.
                 IwSelectedPoint pickedPoint = PickAndSnap(selection, snappingParameters, SelectedPoints);
 
@@ -795,18 +795,18 @@ namespace Teltazo.AvaloniaUI
                         if (hitVertex != null)
                         {
                             //temporarily the same as next command:
-                            snapAvailable = SketchObject.OnVertexSnapping(ref updatedPoint, null, TempSketchExec, ref outSnapSketchVertex);
+                            snapAvailable = SketchObject.OnVertexSnapping(ref updatedPoint, null, TempSketchExec, out outSnapSketchVertex);
                         }
                         // without this check self snapping will not happen, while here it is not wanted, if we want self snapping during BarMesh on a per sketch base, we need to be able to determine it via UI Setting.
                         else if (!SelfSnappingEnabled)
                         {
                             // Passing null instead of TempSketchExec leaves the preview's own
                             // vertices out of the snap candidates.
-                            snapAvailable = SketchObject.OnVertexSnapping(ref updatedPoint, null, null, ref outSnapSketchVertex);
+                            snapAvailable = SketchObject.OnVertexSnapping(ref updatedPoint, null, null, out outSnapSketchVertex);
                         }
                         else
                         {
-                            snapAvailable = SketchObject.OnVertexSnapping(ref updatedPoint, null, TempSketchExec, ref outSnapSketchVertex);
+                            snapAvailable = SketchObject.OnVertexSnapping(ref updatedPoint, null, TempSketchExec, out outSnapSketchVertex);
                         }
                         if (snapAvailable)
                         {
@@ -833,7 +833,7 @@ namespace Teltazo.AvaloniaUI
                             sketchEdge = hitSketchEdge;
                         }
                         IwSketchEdge outSketchEdge = null;
-                        EdgeSnapAvailable = SketchObject.OnEdgeSnapping(ref updatedPoint, sketchEdge, ref outSketchEdge);
+                        EdgeSnapAvailable = SketchObject.OnEdgeSnapping(ref updatedPoint, sketchEdge, out outSketchEdge);
 
                         if (EdgeSnapAvailable)
                         {
@@ -897,7 +897,7 @@ namespace Teltazo.AvaloniaUI
                                     IwVector3d sketchPointFromScreen = SketchObject.Sketch.SketchPlane.TransformPoint(pickedPoint.ClosestPointOnObject);
                                     double t = projectedSketchEdge.ClosestPoint(sketchPointFromScreen);
                                     IwVector3d P1 = new IwVector3d();
-                                    projectedSketchEdge.EvaluatePoint(t, ref P1);
+                                    projectedSketchEdge.EvaluatePoint(t, out P1);
                                     CurveSnap(ref P1, projectedSketchEdge);
                                     updatedPoint = SketchObject.ProjectPointToSketchPlane(P1);
                                     hitVertexSketch.SetSubObjectUnderCursor(hitSketchEdge,
@@ -920,7 +920,7 @@ namespace Teltazo.AvaloniaUI
                                         SketchObject.Sketch.SketchPlane.TransformPoint(pickedPoint.ClosestPointOnObject);
                                     double t = projectedSketchEdge.ClosestPoint(sketchPointFromScreen);
                                     IwVector3d P1 = new IwVector3d();
-                                    projectedSketchEdge.EvaluatePoint(t, ref P1);
+                                    projectedSketchEdge.EvaluatePoint(t, out P1);
                                     CurveSnap(ref P1, projectedSketchEdge);
                                     updatedPoint = SketchObject.ProjectPointToSketchPlane(P1);
                                     eitherHitBrep.SetSubObjectUnderCursor(hitBrepEdge,
@@ -975,7 +975,7 @@ namespace Teltazo.AvaloniaUI
                                             // originalPoint, with a tolerance of 1e-12. Of all
                                             // solutions, the one closest to the axis-snapped point
                                             // is kept.
-                                            hit_curve.GlobalPointSolve(hit_curve.NaturalInterval, IwSolverOperationType.MINIMIZE_ALONG_DIRECTION, originalPoint, 1E-12, null, dir, IwSolutionRequestedType.REQUEST_ENDPOINTS, solutionArray);
+                                            hit_curve.GlobalPointSolve(hit_curve.NaturalInterval, IwSolverOperationType.DirectedMinimize, originalPoint, 1E-12, null, dir, IwSolutionRequestedType.REQUEST_ENDPOINTS, solutionArray);
                                             if (solutionArray.Size > 0)
                                             {
                                                 double currentDistance = Double.MaxValue;
@@ -983,7 +983,7 @@ namespace Teltazo.AvaloniaUI
                                                 foreach (IwSolution solution in solutionArray)
                                                 {
                                                     IwVector3d tempCurvePoint = new IwVector3d();
-                                                    hit_curve.EvaluatePoint(solution.StartValues[0], ref tempCurvePoint);
+                                                    hit_curve.EvaluatePoint(solution.StartValues[0], out tempCurvePoint);
                                                     double tempDist = tempCurvePoint.DistanceBetween(updatedPoint);
                                                     if (tempDist < currentDistance)
                                                     {
@@ -1040,7 +1040,7 @@ namespace Teltazo.AvaloniaUI
         {
             if (TempSketchExec.CommandStack.CurrentCommand != null)
             {
-                TempSketchExec.Undo(Teltazo.SubCommands.CommandStack.StackChangeType.Silent);
+                TempSketchExec.Undo(Teltazo.SubCommands.CommandStack.StackChangeType.Update);
             }
 
             if (m_selectedPoints.Size > 1)
@@ -1049,9 +1049,9 @@ namespace Teltazo.AvaloniaUI
             }
             else if (m_selectedPoints.Size == 1)
             {
-                SketchExec.Undo(Teltazo.SubCommands.CommandStack.StackChangeType.Silent);
-                SketchExec.Invalidate(ValidationOptions.AllCurvesAndCompositeCurves | ValidationOptions.Predecessors | ValidationOptions.Successors);
-                SketchObject.Invalidate(ValidationOptions.AllCurvesAndCompositeCurves | ValidationOptions.Predecessors | ValidationOptions.Successors);
+                SketchExec.Undo(Teltazo.SubCommands.CommandStack.StackChangeType.Update);
+                SketchExec.Invalidate(ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.None);
+                SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.None);
             }
         }
 
@@ -1222,7 +1222,7 @@ namespace Teltazo.AvaloniaUI
             double width = Global.ActiveViewport.GetOnePixelSizeInWorldSpace(point);
             double goal = SketchObject.SnappingTolerance * width;
             IwVector3d start = default, end = default;
-            curve.GetEnds(ref start, ref end);
+            curve.GetEnds(out start, out end);
             if (point.DistanceBetween(start) < goal)
             {
                 point = (start);
@@ -1234,7 +1234,7 @@ namespace Teltazo.AvaloniaUI
                 return true;
             }
             IwVector3d mid = new IwVector3d();
-            curve.EvaluatePoint(curve.NaturalInterval.Evaluate(0.5), ref mid);
+            curve.EvaluatePoint(curve.NaturalInterval.Evaluate(0.5), out mid);
             if (point.DistanceBetween(mid) < goal)
             {
                 point = (mid);
@@ -1242,7 +1242,7 @@ namespace Teltazo.AvaloniaUI
             }
             double t2 = curve.ClosestPoint(point);
             IwVector3d closestPointOnCurve = new IwVector3d();
-            curve.EvaluatePoint(t2, ref closestPointOnCurve);
+            curve.EvaluatePoint(t2, out closestPointOnCurve);
             point = closestPointOnCurve;
             return true;
         }

@@ -42,7 +42,7 @@ namespace Teltazo.AvaloniaUI
         {
             // Text that does not parse returns FAIL and leaves the command untouched.
             IwParameterStatus status = ConvertStringToDoubleValue(keyboardString, out double value);
-            if(status != IwParameterStatus.OK)
+            if(status != IwParameterStatus.Success)
             {
                 return IwStatus.Error;
             }
@@ -52,13 +52,13 @@ namespace Teltazo.AvaloniaUI
                 // that order, so the redraw shows the new value.
                 CurrentCommand.SetValue(value);
                 CurrentCommand.PublicExecuteInternal();
-                GeomObject.Invalidate( ValidationTypes.MeshChanged | 
-                                                    ValidationTypes.GraphicsChanged |
-                                                    ValidationTypes.BRepChanged | 
-                                                    ValidationTypes.CurvesChanged | 
-                                                    ValidationTypes.ModeChange | 
-                                                    ValidationTypes.ParametersChanged | 
-                                                    ValidationTypes.ExtendedHLRChanged) ;
+                GeomObject.Invalidate( ValidationTypes.MeshGraphics | 
+                                                    ValidationTypes.AllGraphics |
+                                                    ValidationTypes.Geometry | 
+                                                    ValidationTypes.Geometry | 
+                                                    ValidationTypes.AllGraphics | 
+                                                    ValidationTypes.Geometry | 
+                                                    ValidationTypes.SilhouetteCurvesGraphics) ;
                 Global.RepaintAllViews();
             }
             else
@@ -97,13 +97,13 @@ namespace Teltazo.AvaloniaUI
             if (PropertyChangeNotificationTurnedOff) return;
             if(CurrentCommand is null) return;
             CurrentCommand.UpdateCommandIfInvalid();
-            SketchObject.Invalidate(ValidationTypes.MeshChanged | 
-                                                    ValidationTypes.GraphicsChanged |
-                                                    ValidationTypes.BRepChanged | 
-                                                    ValidationTypes.CurvesChanged | 
-                                                    ValidationTypes.ModeChange | 
-                                                    ValidationTypes.ParametersChanged | 
-                                                    ValidationTypes.ExtendedHLRChanged);
+            SketchObject.Invalidate(ValidationTypes.MeshGraphics | 
+                                                    ValidationTypes.AllGraphics |
+                                                    ValidationTypes.Geometry | 
+                                                    ValidationTypes.Geometry | 
+                                                    ValidationTypes.AllGraphics | 
+                                                    ValidationTypes.Geometry | 
+                                                    ValidationTypes.SilhouetteCurvesGraphics);
             Global.RepaintAllViews();
         }
 

@@ -55,7 +55,7 @@ namespace Teltazo.AvaloniaUI
         public virtual void SendCommand()
         {
             (CurrentCommand as AbstractSketchSubObjectCmd).Send();
-            SketchObject.Invalidate(ValidationTypes.CMD_VALIDATION_TYPES | ValidationTypes.GEOMETRY);
+            SketchObject.Invalidate(ValidationTypes.All | ValidationTypes.Geometry);
             Global.RepaintAllViews();
         }
 

@@ -176,7 +176,7 @@ namespace Teltazo.AvaloniaUI
 				// the second pass, each parameter is shown exactly once, with the command's own
 				// parameters above the inherited ones. ObjectForTopInTreeParameters entries are
 				// skipped in both passes.
-				if (template.ControlTypes.HasFlag(ParameterControlTypes.ObjectForTopInTreeParameters) || template.OwnerType != objWithParam.GetType())
+				if (template.ControlTypes.HasFlag(ParameterControlTypes.None) || template.OwnerType != objWithParam.GetType())
 				{
 					continue;
 				}
@@ -193,7 +193,7 @@ namespace Teltazo.AvaloniaUI
 				ParameterTemplate template = ParameterTemplate.FindParameterTemplate(objWithParam.GetType(), param.Key);
 				// Second pass: only parameters whose template owner is a base type. It keeps the
 				// Values enumeration order within that group.
-				if (template.ControlTypes.HasFlag(ParameterControlTypes.ObjectForTopInTreeParameters) || template.OwnerType == objWithParam.GetType())
+				if (template.ControlTypes.HasFlag(ParameterControlTypes.None) || template.OwnerType == objWithParam.GetType())
 				{
 					continue;
 				}
@@ -220,7 +220,7 @@ namespace Teltazo.AvaloniaUI
 			const int fixedWidth = 175;
 
 			// An expander starts a new collapsible group; the following parameters are added to its panel.
-			if (template.ControlTypes.HasFlag(ParameterControlTypes.ExpanderStart))
+			if (template.ControlTypes.HasFlag(ParameterControlTypes.NameOfUIGrouping))
 			{
 				Expander expander = new Expander();
 				expander.Header = template.ParameterDescription;
@@ -339,7 +339,7 @@ namespace Teltazo.AvaloniaUI
 			}
 
 			// Special selection list for the targets of boolean operations.
-			if (template.ControlTypes.HasFlag(ParameterControlTypes.SpecialSelectionListBoolean))
+			if (template.ControlTypes.HasFlag(ParameterControlTypes.None))
 			{
 				// If the command is not an AbstractTopLevelBrepCommand, execution falls through to
 				// the generic handling below.
@@ -405,7 +405,7 @@ namespace Teltazo.AvaloniaUI
 						{
 						}
 						// textbox is for user editing, text block for display.
-						else if (template.ControlTypes.HasFlag(ParameterControlTypes.DisplayText))
+						else if (template.ControlTypes.HasFlag(ParameterControlTypes.LabelOnly))
 						{
 							TextBlock tb = new TextBlock
 							{
@@ -462,7 +462,7 @@ namespace Teltazo.AvaloniaUI
 							hSP.Children.Add(unitNumberParamType);
 
 							// if our parameter is identified as a display only, blocks clicks and display highlights on the box.
-							if (template.ControlTypes.HasFlag(ParameterControlTypes.DisplayText))
+							if (template.ControlTypes.HasFlag(ParameterControlTypes.LabelOnly))
 							{
 								// A read-only box still shows the bound value. The hover brush
 								// marks it as display-only.
@@ -495,7 +495,7 @@ namespace Teltazo.AvaloniaUI
 							Binding b = new Binding(template.ParameterName) { Mode = BindingMode.TwoWay, Converter = new DoubleConverter() };
 							angleParam.Bind(WpfParsedAngleNumberBox.ValueProperty, b);
 							hSP.Children.Add(angleParam);
-							if (template.ControlTypes.HasFlag(ParameterControlTypes.DisplayText))
+							if (template.ControlTypes.HasFlag(ParameterControlTypes.LabelOnly))
 							{
 								angleParam.MyTextBox.IsReadOnly = true;
 								angleParam.MyTextBox.SetResourceReference(TemplatedControl.BackgroundProperty, "CommandPanelControlHoverBrush");
@@ -527,7 +527,7 @@ namespace Teltazo.AvaloniaUI
 							};
 							timeTabType.Bind(WpfParsedTimeNumberBox.ValueProperty, b);
 							hSP.Children.Add(timeTabType);
-							if (template.ControlTypes.HasFlag(ParameterControlTypes.DisplayText))
+							if (template.ControlTypes.HasFlag(ParameterControlTypes.LabelOnly))
 							{
 								timeTabType.MyTextBox.IsReadOnly = true;
 								// Time is the only numeric type that also disables its spinner
@@ -561,7 +561,7 @@ namespace Teltazo.AvaloniaUI
 							Binding b = new Binding(template.ParameterName) { Mode = BindingMode.TwoWay, Converter = new DoubleConverter() };
 							theTabType.Bind(WpfParsedPercentNumberBox.ValueProperty, b);
 							hSP.Children.Add(theTabType);
-							if (template.ControlTypes.HasFlag(ParameterControlTypes.DisplayText))
+							if (template.ControlTypes.HasFlag(ParameterControlTypes.LabelOnly))
 							{
 								theTabType.MyTextBox.IsReadOnly = true;
 								theTabType.MyTextBox.SetResourceReference(TemplatedControl.BackgroundProperty, "CommandPanelControlHoverBrush");
@@ -612,7 +612,7 @@ namespace Teltazo.AvaloniaUI
 							Binding b = new Binding(template.ParameterName) { Mode = BindingMode.TwoWay };
 							numberTabType1.Bind(WpfParsedNumberBox.ValueProperty, b);
 							hSP.Children.Add(numberTabType1);
-							if (template.ControlTypes.HasFlag(ParameterControlTypes.DisplayText))
+							if (template.ControlTypes.HasFlag(ParameterControlTypes.LabelOnly))
 							{
 								numberTabType1.MyTextBox.IsReadOnly = true;
 								numberTabType1.MyTextBox.SetResourceReference(TemplatedControl.BackgroundProperty, "CommandPanelControlHoverBrush");
@@ -644,7 +644,7 @@ namespace Teltazo.AvaloniaUI
 							Binding b = new Binding(template.ParameterName) { Mode = BindingMode.TwoWay };
 							numberTabType2.Bind(WpfParsedNumberBox.ValueProperty, b);
 							hSP.Children.Add(numberTabType2);
-							if (template.ControlTypes.HasFlag(ParameterControlTypes.DisplayText))
+							if (template.ControlTypes.HasFlag(ParameterControlTypes.LabelOnly))
 							{
 								numberTabType2.MyTextBox.IsReadOnly = true;
 								numberTabType2.MyTextBox.SetResourceReference(TemplatedControl.BackgroundProperty, "CommandPanelControlHoverBrush");
@@ -2255,7 +2255,7 @@ namespace Teltazo.AvaloniaUI
 			// shared customization. Without one, an empty context is used.
 			CustomizationOfContext customContext = rcmForContext == null ? new CustomizationOfContext(context) : new CustomizationOfContext(rcmForContext);
 
-			if (context == CustomizationUIContextType.SceneObjects)
+			if (context == CustomizationUIContextType.GlobalContext)
 			{
 				AbsGeometricObject? absObj = Global.GetSingleEditingSelectedOrHoveredObject<AbsGeometricObject>();
 				// The selected or hovered object is the target only when no node was clicked.

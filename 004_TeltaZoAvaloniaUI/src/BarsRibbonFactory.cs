@@ -98,16 +98,16 @@ public static class BarsRibbonFactory
 
         // Icons and IconsAndLabels use large items, Labels uses medium, and any other mode uses
         // small.
-        bool showLarge = displayMode is RibbonItemDisplayMode.Icons or RibbonItemDisplayMode.IconsAndLabels;
-        bool showLabels = displayMode is RibbonItemDisplayMode.IconsAndLabels or RibbonItemDisplayMode.Labels;
+        bool showLarge = displayMode is RibbonItemDisplayMode.LargeWithoutText or RibbonItemDisplayMode.LargeWithText;
+        bool showLabels = displayMode is RibbonItemDisplayMode.LargeWithText or RibbonItemDisplayMode.MediumWithText;
 
         button.VariantSize = showLarge ? VariantSize.Large
-            : displayMode is RibbonItemDisplayMode.Labels ? VariantSize.Medium
+            : displayMode is RibbonItemDisplayMode.MediumWithText ? VariantSize.Medium
             : VariantSize.Small;
 
         button.ToolBarItemVariantBehavior = showLarge
             ? ItemVariantBehavior.AlwaysLarge
-            : displayMode is RibbonItemDisplayMode.Labels
+            : displayMode is RibbonItemDisplayMode.MediumWithText
                 ? ItemVariantBehavior.AlwaysMedium
                 : ItemVariantBehavior.AlwaysSmall;
 
@@ -124,16 +124,16 @@ public static class BarsRibbonFactory
         if (button == null)
             return;
 
-        bool showLarge = displayMode is RibbonItemDisplayMode.Icons or RibbonItemDisplayMode.IconsAndLabels;
-        bool showLabels = displayMode is RibbonItemDisplayMode.IconsAndLabels or RibbonItemDisplayMode.Labels;
+        bool showLarge = displayMode is RibbonItemDisplayMode.LargeWithoutText or RibbonItemDisplayMode.LargeWithText;
+        bool showLabels = displayMode is RibbonItemDisplayMode.LargeWithText or RibbonItemDisplayMode.MediumWithText;
 
         button.VariantSize = showLarge ? VariantSize.Large
-            : displayMode is RibbonItemDisplayMode.Labels ? VariantSize.Medium
+            : displayMode is RibbonItemDisplayMode.MediumWithText ? VariantSize.Medium
             : VariantSize.Small;
 
         button.ToolBarItemVariantBehavior = showLarge
             ? ItemVariantBehavior.AlwaysLarge
-            : displayMode is RibbonItemDisplayMode.Labels
+            : displayMode is RibbonItemDisplayMode.MediumWithText
                 ? ItemVariantBehavior.AlwaysMedium
                 : ItemVariantBehavior.AlwaysSmall;
 

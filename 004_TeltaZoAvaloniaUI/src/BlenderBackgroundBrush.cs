@@ -13,7 +13,7 @@ internal static class BlenderBackgroundBrush
     public static IBrush Create(BlenderRenderSettings settings) => settings.BackgroundMode switch
     {
         BlenderBackgroundMode.Transparent => Brushes.Transparent,
-        BlenderBackgroundMode.ThreePointGradient => CreateVerticalGradient(
+        BlenderBackgroundMode.VerticalGradient => CreateVerticalGradient(
             ToColor(settings.GradientTopRed, settings.GradientTopGreen, settings.GradientTopBlue),
             ToColor(settings.GradientBottomRed, settings.GradientBottomGreen, settings.GradientBottomBlue)),
         _ => new SolidColorBrush(

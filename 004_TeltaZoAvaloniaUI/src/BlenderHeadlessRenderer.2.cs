@@ -42,7 +42,7 @@ internal static partial class BlenderHeadlessRenderer
         bool activePrimitiveTubes =
             renderSettings.RenderLinesAsTubes &&
             (primitiveOptions.EdgeSizeSpace == RenderPrimitiveSizeSpace.Screen ||
-             primitiveOptions.HiddenEdgeMode != RenderHiddenEdgeMode.None ||
+             primitiveOptions.HiddenEdgeMode != RenderHiddenEdgeMode.Off ||
              primitiveOptions.SeparateEdgeLayers);
         // Screen-space primitives and edge layers are rejected up front, before any output
         // directory is created.
@@ -239,7 +239,7 @@ internal static partial class BlenderHeadlessRenderer
                         }
                         else if (prepared.Settings.AmbientOcclusionOnly ||
                                  (!prepared.Settings.GroundPlaneEnabled &&
-                                  prepared.Settings.BackgroundMode != BlenderBackgroundMode.WorldBackground))
+                                  prepared.Settings.BackgroundMode != BlenderBackgroundMode.Hdri))
                         {
                             // Background compositing applies only when post-processing is off.
                             // Otherwise the post-process step produces the final image.

@@ -22,7 +22,7 @@ public static class CommandSubsystemCatalog
         int firstAddedIndex,
         CommandSubsystem subsystems)
     {
-        if (bindings == null || subsystems == CommandSubsystem.None)
+        if (bindings == null || subsystems == CommandSubsystem.All)
             return;
         // A negative start index is clamped to 0. Only bindings from the start index onward are
         // scanned.
@@ -42,7 +42,7 @@ public static class CommandSubsystemCatalog
     public static bool Matches(UiCommand command, CommandSubsystem subsystem)
     {
         // None matches every command, including null.
-        if (subsystem == CommandSubsystem.None)
+        if (subsystem == CommandSubsystem.All)
             return true;
         return command != null &&
                subsystemByCommandName.TryGetValue(command.Name, out CommandSubsystem subsystems) &&

@@ -133,27 +133,27 @@ namespace Teltazo.AvaloniaUI
             {
 				// Text, the three pattern types and offset curves are edited by reopening the mode
 				// that created them.
-				if (sketchPrimitive.PrimitiveType == IwSketchPrimitiveType.kSketchPrimitiveTypeText)
+				if (sketchPrimitive.PrimitiveType == IwSketchPrimitiveType.TextStringPrimitive)
 				{
 					FindCommandMode(typeof(VPGAEditTextCmdMode)).StartCommandModeWithSubObject(objectToEdit as IwListNode);
 					return;
 				}
-				else if (sketchPrimitive.PrimitiveType == IwSketchPrimitiveType.kSketchPrimitiveTypeLinearPattern)
+				else if (sketchPrimitive.PrimitiveType == IwSketchPrimitiveType.LinearPatternPrimitive)
 				{
 					FindCommandMode(typeof(VPGACreateLinearPatternCmdMode)).StartCommandModeWithSubObject(objectToEdit as IwListNode);
 					return;
 				}
-				else if (sketchPrimitive.PrimitiveType == IwSketchPrimitiveType.kSketchPrimitiveTypeCircularPattern)
+				else if (sketchPrimitive.PrimitiveType == IwSketchPrimitiveType.CircularPatternPrimitive)
 				{
 					FindCommandMode(typeof(VPGACreateCircularPatternCmdMode)).StartCommandModeWithSubObject(objectToEdit as IwListNode);
 					return;
 				}
-				else if (sketchPrimitive.PrimitiveType == IwSketchPrimitiveType.kSketchPrimitiveTypeCurvePattern)
+				else if (sketchPrimitive.PrimitiveType == IwSketchPrimitiveType.CurvePatternPrimitive)
 				{
 					FindCommandMode(typeof(VPGACreateCurvePatternCmdMode)).StartCommandModeWithSubObject(objectToEdit as IwListNode);
 					return;
 				}
-				else if (sketchPrimitive.PrimitiveType == IwSketchPrimitiveType.kSketchPrimitiveTypeOffsetCurves)
+				else if (sketchPrimitive.PrimitiveType == IwSketchPrimitiveType.OffsetCurvePrimitive)
 				{
 					FindCommandMode(typeof(VPGACreateOffsetCurveCmdMode)).StartCommandModeWithSubObject(objectToEdit as IwListNode);
 					return;
@@ -172,22 +172,22 @@ namespace Teltazo.AvaloniaUI
 					EditSubObject(primitives[0]);
 					return;
 				}
-				else if (edge.EdgeType == IwSketchEdgeType.kSketchEdgeTypeControlNurbs)
+				else if (edge.EdgeType == IwSketchEdgeType.ControlNurbs)
 				{
 					FindCommandMode(typeof(VPGACreateSketchControlNurbsCmdMode)).StartCommandModeWithSubObject(edge as IwListNode);
 				}
 				
 				// These are independent ifs rather than an else-if chain. Each edge type maps to
 				// at most one mode, so at most one of them starts.
-				if (edge.EdgeType == IwSketchEdgeType.kSketchEdgeTypeInterpolatingCurve)
+				if (edge.EdgeType == IwSketchEdgeType.Interpolate)
 				{
 					FindCommandMode(typeof(VPGACreateSketchInterpolatingNurbsCmdMode)).StartCommandModeWithSubObject(edge as IwListNode);
 				}
-				if (edge.EdgeType == IwSketchEdgeType.kSketchEdgeTypeMeshInterp)
+				if (edge.EdgeType == IwSketchEdgeType.MeshInterpolate)
 				{
 					FindCommandMode(typeof(VPGACreateMeshInterpolatingNurbsCmdMode)).StartCommandModeWithSubObject(edge as IwListNode);
 				}
-				if (edge.EdgeType == IwSketchEdgeType.kSketchEdgeTypeBezier)
+				if (edge.EdgeType == IwSketchEdgeType.Bezier)
 				{
 					FindCommandMode(typeof(VPGACreateSketchBezierCmdMode)).StartCommandModeWithSubObject(edge as IwListNode);
 				}

@@ -31,7 +31,7 @@ namespace Teltazo.AvaloniaUI
             if (cancelCommand)
             {
                 (CurrentCommand as AbstractSketchSubObjectCmd).PublicUndoInternal();
-                SketchObject.Invalidate(ValidationTypes.CMD_VALIDATION_TYPES | ValidationTypes.GEOMETRY);
+                SketchObject.Invalidate(ValidationTypes.All | ValidationTypes.Geometry);
             }
             base.EndMode(cancelCommand);
         }

@@ -41,28 +41,28 @@ namespace Teltazo.AvaloniaUI
             double arcRadius = 0, arcAngle = 0, arcPointDist = 0;
             var arcStatus = sketch.CreateArcFromSectionEdges(section,
             IwVector3d.Zero, IwVector3d.UnitZ,
-            ref arcCenter, ref arcRadius, ref arcRadiusPoint, ref arcAngle, ref arcPointDist);
+            out arcCenter, out arcRadius, out arcRadiusPoint, out arcAngle, out arcPointDist);
             if (arcRadius > distLength)
             {
                 // A huge fit distance combined with FAILURE makes the line win the comparison
                 // below.
                 arcPointDist = 1.7976931348623158e+307;
-                arcStatus = IwStatus.FAILURE;
+                arcStatus = IwStatus.Error;
             }
             IwVector3d lineStartPoint = default, lineEndPoint = default;
             double lineFitDist = 0;
             var lineStatus = sketch.CreateLineFromSectionEdges(section, IwVector3d.Zero, IwVector3d.UnitZ,
-                ref lineStartPoint, ref lineEndPoint, ref lineFitDist);
+                out lineStartPoint, out lineEndPoint, out lineFitDist);
             // Determine the best fit
 
-            if (arcStatus == IwStatus.FAILURE && lineStatus == IwStatus.FAILURE)
+            if (arcStatus == IwStatus.Error && lineStatus == IwStatus.Error)
             {
                 return; // Neither an arc nor a line could be fitted.
 
             }
 
             // Arc best fit if it is closer or no line exists
-            if (arcPointDist < lineFitDist || lineStatus == IwStatus.FAILURE)
+            if (arcPointDist < lineFitDist || lineStatus == IwStatus.Error)
             {
                 // An arc sweeping more than 350 degrees in either direction is created as a full
                 // circle.
@@ -72,7 +72,7 @@ namespace Teltazo.AvaloniaUI
                     cmd.Send();
                     // Constrain the fitted edge
                     var datumEdge = this.SketchExec.GetSingleEdgeFromSelection();
-                    new IwSketchConstraint(IwConstraintType.DISTANCE_CONSTRAINT, sketch, datumEdge);
+                    new IwSketchConstraint(IwConstraintType.PointsDistanceDimension, sketch, datumEdge);
                 }
                 else
                 {
@@ -87,7 +87,7 @@ namespace Teltazo.AvaloniaUI
                 cmd.Send();
                 // Constrain the fitted edge
                 var datumEdge = this.SketchExec.GetSingleEdgeFromSelection();
-                new IwSketchConstraint(IwConstraintType.DISTANCE_CONSTRAINT, sketch, datumEdge);
+                new IwSketchConstraint(IwConstraintType.PointsDistanceDimension, sketch, datumEdge);
             }
 
             // Add tangency at the ends of the generated edge unless it is a circle
@@ -119,7 +119,7 @@ namespace Teltazo.AvaloniaUI
             // The filter is set before base.BeginMode so the mode starts with single sketch-edge
             // selection.
             ActiveSelectionFilter = TopologyType.Edge;
-            ActiveFilterOptions = SubObjectOptions.SelectSingle;
+            ActiveFilterOptions = SubObjectOptions.None;
             base.BeginMode(workingCommand);
             GlobalCore.UICallback.SetPropertyGridObject(this);
             GlobalCore.UICallback.UpdateSubObjectSelectionWindowStatus();

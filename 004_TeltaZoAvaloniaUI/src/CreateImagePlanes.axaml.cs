@@ -96,7 +96,7 @@ public partial class CreateImagePlanes : ApplicationWindow
         using IwTArray<AbsGeometricObject> sceneObjects = WpfGraphicsToolbarWindow.GetSceneObjectsToShade();
         // The current style comes from the first scene object. An empty scene counts as
         // Oren-Nayar, so the user is offered the textured style.
-        ShaderDisplayStyle currentStyle = sceneObjects.Size > 0 ? sceneObjects[0].ShaderDisplay : ShaderDisplayStyle.OrenNayar;
+        ShaderDisplayStyle currentStyle = sceneObjects.Size > 0 ? sceneObjects[0].ShaderDisplay : ShaderDisplayStyle.OrenNayerMaterials;
 
         VPGAImagePlaneObject planeObj;
         try
@@ -116,7 +116,7 @@ public partial class CreateImagePlanes : ApplicationWindow
                 "The viewport is using Oren-Nayar, which does not display image textures.\n\nSwitch the viewport to Textured Oren-Nayar to see the image plane?",
                 "Image Plane Display", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) == MessageBoxResult.Yes);
         planeObj.ShaderDisplay = displayStyle;
-        planeObj.Invalidate(ValidationTypes.SubGraph);
+        planeObj.Invalidate(ValidationTypes.None);
         // The scene style changes only when the user accepted the switch. Otherwise the new plane
         // just matches the existing style.
         if (displayStyle != currentStyle)
@@ -135,10 +135,10 @@ public partial class CreateImagePlanes : ApplicationWindow
     {
         // The && short-circuits, so confirm (the question box) is only shown for the two styles
         // that cannot display textures. For any other style it is never called.
-        if ((currentStyle == ShaderDisplayStyle.OrenNayar || currentStyle == ShaderDisplayStyle.HalfTone)
+        if ((currentStyle == ShaderDisplayStyle.OrenNayerMaterials || currentStyle == ShaderDisplayStyle.Default)
             && confirm())
         {
-            return ShaderDisplayStyle.TexturedOrenNayar;
+            return ShaderDisplayStyle.OrenNayerMaterials;
         }
 
         return currentStyle;

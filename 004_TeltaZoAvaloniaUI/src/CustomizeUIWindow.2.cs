@@ -395,13 +395,13 @@ namespace Teltazo.AvaloniaUI {
                         Rows = rows
                     };
                     TreeViewItem itemTreeNode = CreateRibbonTreeItem(
-                        item.Kind == RibbonItemKind.DropDown ? $"Drop-down: {item.Label}" : DescribeRibbonCommand(item),
+                        item.Kind == RibbonItemKind.Popup ? $"Drop-down: {item.Label}" : DescribeRibbonCommand(item),
                         itemNode);
                     _ = rowItem.Items.Add(itemTreeNode);
 
                     // Drop-down popup rows are nested under the drop-down's node, recursively,
                     // with the same row and item structure.
-                    if (item.Kind == RibbonItemKind.DropDown) {
+                    if (item.Kind == RibbonItemKind.Popup) {
                         AddRibbonRows(itemTreeNode, item.PopupRows);
                     }
                 }
@@ -586,7 +586,7 @@ namespace Teltazo.AvaloniaUI {
                         return true;
                     }
 
-                    if (item?.Kind == RibbonItemKind.DropDown &&
+                    if (item?.Kind == RibbonItemKind.Popup &&
                         TryFindRibbonItem(item.PopupRows, itemId, out itemRow, out itemDefinition)) {
                         return true;
                     }
@@ -605,7 +605,7 @@ namespace Teltazo.AvaloniaUI {
             destinationIndex = 0;
 
             if (target.Kind == RibbonEditorNodeKind.Item) {
-                if (target.Item?.Kind == RibbonItemKind.DropDown) {
+                if (target.Item?.Kind == RibbonItemKind.Popup) {
                     // A drop-down target receives the item at the end of its last popup row, not
                     // beside the drop-down itself.
                     return TryGetLastRibbonRow(target.Item.PopupRows, createRow, out destinationRow, out destinationIndex);

@@ -52,7 +52,7 @@ namespace Teltazo.AvaloniaUI
             else
                 RibbonDisplayModeSelector.SelectedIndex = -1;
             AddRibbonRowButton.IsEnabled = selectedNode?.Kind == RibbonEditorNodeKind.Group ||
-                selectedNode?.Item?.Kind == RibbonItemKind.DropDown;
+                selectedNode?.Item?.Kind == RibbonItemKind.Popup;
             // Only an empty row can be removed, so removing a row never throws away the commands
             // in it. RemoveRibbonRow_Click checks the same condition.
             RemoveRibbonRowButton.IsEnabled = selectedNode?.Kind == RibbonEditorNodeKind.Row &&
@@ -80,7 +80,7 @@ namespace Teltazo.AvaloniaUI
                     return row is not null;
 
                 case RibbonEditorNodeKind.Item:
-                    if (node.Item?.Kind == RibbonItemKind.DropDown)
+                    if (node.Item?.Kind == RibbonItemKind.Popup)
                         return TryGetLastRibbonRow(node.Item.PopupRows, true, out row, out _);
                     row = node.Row;
                     return row is not null;
@@ -124,7 +124,7 @@ namespace Teltazo.AvaloniaUI
                     Kind = RibbonItemKind.Command,
                     CommandName = commandName,
                     Label = ResolveCommandLabel(commandName),
-                    DisplayMode = RibbonItemDisplayMode.Button
+                    DisplayMode = RibbonItemDisplayMode.LargeWithText
                 };
                 // A row may have a null item list, so the list is created before the first command
                 // is added.
@@ -189,7 +189,7 @@ namespace Teltazo.AvaloniaUI
             var selectedNode = SelectedRibbonNode;
             List<RibbonControlRowDefinition>? targetRows =
                 selectedNode?.Kind == RibbonEditorNodeKind.Group ? selectedNode.Group?.Rows :
-                selectedNode?.Item?.Kind == RibbonItemKind.DropDown ? selectedNode.Item.PopupRows : null;
+                selectedNode?.Item?.Kind == RibbonItemKind.Popup ? selectedNode.Item.PopupRows : null;
             if (targetRows is null)
                 return;
 

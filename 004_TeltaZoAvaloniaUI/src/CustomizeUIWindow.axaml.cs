@@ -33,8 +33,8 @@ public partial class CustomizeUIWindow : ApplicationWindow
             // Only the selected context and the Any context are searched. When the selected
             // context is Any, every context can clash with it, so none is skipped.
             if (context.Context != SelectedContext &&
-                context.Context != CustomizationUIContextType.Any &&
-                SelectedContext != CustomizationUIContextType.Any)
+                context.Context != CustomizationUIContextType.GlobalContext &&
+                SelectedContext != CustomizationUIContextType.GlobalContext)
             {
                 continue;
             }

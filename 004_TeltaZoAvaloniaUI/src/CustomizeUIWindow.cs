@@ -311,7 +311,7 @@ public partial class CustomizeUIWindow : ApplicationWindow
             foreach (CustomizationUIContextType contextType in Enum.GetValues<CustomizationUIContextType>())
             {
                 // This enum member is never offered, so it cannot be chosen for editing here.
-                if (contextType == CustomizationUIContextType.Piping_DoNot_Use)
+                if (contextType == CustomizationUIContextType.Unknown)
                     continue;
 
                 ContextSelector.Items.Add(new ComboBoxItem { Content = DescribeContext(contextType), Tag = contextType });
@@ -340,18 +340,18 @@ public partial class CustomizeUIWindow : ApplicationWindow
     {
         return context switch
         {
-            CustomizationUIContextType.Global => "Global",
-            CustomizationUIContextType.ObjectSelection => "Object selection",
-            CustomizationUIContextType.ObjectSelectedOrHovered => "Object selected or hovered",
-            CustomizationUIContextType.SubD_Control_Mesh => "SubD editing",
-            CustomizationUIContextType.SubD_Curve_Network_Or_Mesh => "SubD reverse engineering",
-            CustomizationUIContextType.Brep => "Brep editing",
-            CustomizationUIContextType.Mesh => "Mesh editing",
-            CustomizationUIContextType.SketchAndRail => "Sketch editing",
-            CustomizationUIContextType.Reference_Mesh => "SubD of reference mesh",
-            CustomizationUIContextType.Mesh_Face_Groups => "Mesh face-group editing",
-            CustomizationUIContextType.Locked_Mesh => "Locked mesh editing",
-            CustomizationUIContextType.SketchContoursAndCap => "Sketch with section",
+            CustomizationUIContextType.GlobalContext => "Global",
+            CustomizationUIContextType.ObjectSelectionContext => "Object selection",
+            CustomizationUIContextType.ObjectIsSelectedOrHoveredContext => "Object selected or hovered",
+            CustomizationUIContextType.SubDEditing => "SubD editing",
+            CustomizationUIContextType.SubDREEditing => "SubD reverse engineering",
+            CustomizationUIContextType.BrepEditing => "Brep editing",
+            CustomizationUIContextType.MeshEditing => "Mesh editing",
+            CustomizationUIContextType.SketchEditing => "Sketch editing",
+            CustomizationUIContextType.SubdOfRefMeshEditing => "SubD of reference mesh",
+            CustomizationUIContextType.MeshFaceGroupEditing => "Mesh face-group editing",
+            CustomizationUIContextType.LockedMeshEditing => "Locked mesh editing",
+            CustomizationUIContextType.SketchWithSectionEditing => "Sketch with section",
             _ => context.ToString()
         };
     }
@@ -363,7 +363,7 @@ public partial class CustomizeUIWindow : ApplicationWindow
             // Falls back to Global when nothing is selected or the Tag is not a context value.
             return ContextSelector.SelectedItem is ComboBoxItem item && item.Tag is CustomizationUIContextType context
                 ? context
-                : CustomizationUIContextType.Global;
+                : CustomizationUIContextType.GlobalContext;
         }
     }
 

@@ -140,13 +140,13 @@ internal static class CyclesHeadlessRenderer
                 // maps to 2, gradient to 3, anything else non-HDRI to 1.
                 if (defaults.BackgroundMode == 0 && settings.BackgroundMode != BlenderBackgroundMode.Hdri)
                 {
-                    defaults.BackgroundMode = settings.BackgroundMode == BlenderBackgroundMode.Image ? 2 : settings.BackgroundMode == BlenderBackgroundMode.Gradient ? 3 : 1;
+                    defaults.BackgroundMode = settings.BackgroundMode == BlenderBackgroundMode.Image ? 2 : settings.BackgroundMode == BlenderBackgroundMode.VerticalGradient ? 3 : 1;
                     defaults.BackgroundImagePath = settings.BackgroundImagePath;
-                    defaults.BackgroundTop = settings.BackgroundMode == BlenderBackgroundMode.Gradient ? [settings.GradientTopRed, settings.GradientTopGreen, settings.GradientTopBlue] : [settings.BackgroundRed, settings.BackgroundGreen, settings.BackgroundBlue];
+                    defaults.BackgroundTop = settings.BackgroundMode == BlenderBackgroundMode.VerticalGradient ? [settings.GradientTopRed, settings.GradientTopGreen, settings.GradientTopBlue] : [settings.BackgroundRed, settings.BackgroundGreen, settings.BackgroundBlue];
                 }
                 // Capture files are only used for final, non-FullLighting renders, and only if the
                 // host actually wrote Capture.exr.
-                var hasCaptureFile = !preview && settings.CapturePreset != RenderCapturePreset.FullLighting && File.Exists(capturePath);
+                var hasCaptureFile = !preview && settings.CapturePreset != RenderCapturePreset.Production && File.Exists(capturePath);
                 var cache = new BlenderPostProcessCache
                 {
                     ShadedEdges = AssetPath("ShadedEdges"), ShadedVertices = AssetPath("ShadedVertices"),

@@ -12,7 +12,6 @@ using Teltazo.AvaloniaUI;
 using System.ComponentModel;
 using System.Threading;
 using Teltazo.SolidsSharp.Core;
-using PARTS = Teltazo.VPGATopLevelObjects.Global.VPGAConstants;
 using Teltazo.SolidsSharp.StepFileReader;
 using GlobalCore = Teltazo.SolidsSharp.Core.GlobalCore;
 using Avalonia.Controls;
@@ -456,7 +455,7 @@ namespace Teltazo.AvaloniaUI
                     header.SchemaIdentifiers.Add(@"AP203_CONFIGURATION_CONTROLLED_3D_DESIGN_OF_MECHANICAL_PARTS_AND_ASSEMBLIES_MIM_LF { 1 0 10303 403 2 1 2}");
                     sfData.Header = header;
                     sfData.CreateEntities(curves, surfaces, asyInstList, shells,
-                        IwUnits.IW_DU_MODEL); // all unit conversion is done above
+                        IwUnits.NoUnitsSpecified); // all unit conversion is done above
                     stpp.WriteStepFile(sfData, filename);
                     myProgressBar.Value = 100;
                     (GlobalCore.UICallback.ExportTrackerWindow as ExportTracker).myProgressBar.Refresh();
@@ -549,7 +548,7 @@ namespace Teltazo.AvaloniaUI
             VPGAExportGeom vpgaExpGeom = GetNodeFromTVItem(tvi);
             vpgaExpGeom.ExportNode = !vpgaExpGeom.ExportNode;
             if (vpgaExpGeom.ExportNode)
-                Global.OpenContext.ObjectExec.Select(vpgaExpGeom.geomObject, SelectAction.SELECT);
+                Global.OpenContext.ObjectExec.Select(vpgaExpGeom.geomObject, SelectAction.AddToSelectionList);
             else
                 vpgaExpGeom.geomObject.SelectionOff();
             Global.RepaintAllViews();

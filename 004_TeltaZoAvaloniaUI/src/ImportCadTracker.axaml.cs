@@ -166,7 +166,7 @@ namespace Teltazo.AvaloniaUI
 			m_canceledTranslation = false;
 			JobDone = false;
 			AddJob(info);
-			info.MyStatus = TranslationJobStatus.Running;
+			info.MyStatus = TranslationJobStatus.Translating;
 			GlobalCore.UICallback.TrackerWindow = this;
 			controller.UIActionsTurnedOff = true;
 			GlobalCore.RepaintAllViewsDisabled = true;
@@ -256,7 +256,7 @@ namespace Teltazo.AvaloniaUI
 			m_canceledTranslation = false;
 			JobDone = false;
 			Job = info;
-			info.MyStatus = TranslationJobStatus.Running;
+			info.MyStatus = TranslationJobStatus.Translating;
 			controller.UIActionsTurnedOff = true;
 			GlobalCore.RepaintAllViewsDisabled = true;
 			owner.IsEnabled = false;
@@ -296,7 +296,7 @@ namespace Teltazo.AvaloniaUI
 
 			GlobalCore.UICallback.RefreshObjectViewer();
 			if (translationSucceeded)
-				Global.ActiveViewport?.SetPredefinedView(PredefinedViews.eAxoIso);
+				Global.ActiveViewport?.SetPredefinedView(PredefinedViews.Iso);
 			Global.RepaintAllViews();
 			var failures = new List<string>();
 			if (translationError != null) failures.Add("Error importing file: " + translationError.Message);
@@ -371,8 +371,8 @@ namespace Teltazo.AvaloniaUI
 
 			// By convention, progress 0 marks the job as failed and 100 marks it as succeeded. Any
 			// other value leaves the status unchanged.
-			if (e.ProgressPercentage == 0) job.MyStatus = TranslationJobStatus.Failed;
-			else if (e.ProgressPercentage == 100) job.MyStatus = TranslationJobStatus.Succeeded;
+			if (e.ProgressPercentage == 0) job.MyStatus = TranslationJobStatus.Error;
+			else if (e.ProgressPercentage == 100) job.MyStatus = TranslationJobStatus.Success;
 
 			te.myProgressBar.Value = e.ProgressPercentage;
 			te.myProgressBar.Refresh();
@@ -470,7 +470,7 @@ namespace Teltazo.AvaloniaUI
 		/// </summary>
 		static double GetStepUnitScale(IwUnits sourceUnits, IwUnits modelUnits)
 		{
-			if (sourceUnits == IwUnits.eUnknownLengthUnits || modelUnits == IwUnits.eUnknownLengthUnits)
+			if (sourceUnits == IwUnits.NoUnitsSpecified || modelUnits == IwUnits.NoUnitsSpecified)
 			{
 				Console.WriteLine($"[STEP import] Units: {sourceUnits} -> {modelUnits}; no conversion because units are unspecified.");
 				return 1.0;
@@ -508,7 +508,7 @@ namespace Teltazo.AvaloniaUI
 				foreach (var (graphicObject, placement) in original)
 				{
 					graphicObject.NodePlacement = placement.TransformAxis2PlacementWithScale(uniformScale);
-					graphicObject.Invalidate(ValidationTypes.TransformationalAttachments);
+					graphicObject.Invalidate(ValidationTypes.Geometry);
 				}
 				context.BuildVolume = new IwExtent3d(originalVolume.Min * scale, originalVolume.Max * scale);
 				context.ModelUnits = units;
@@ -967,7 +967,7 @@ namespace Teltazo.AvaloniaUI
 						selectedOptions = tracker.automatedOptions;
 						if (selectedOptions.UseFileUnits)
 						{
-							var imported = fileUnits.Where(unit => unit != IwUnits.eUnknownLengthUnits).Distinct().ToArray();
+							var imported = fileUnits.Where(unit => unit != IwUnits.NoUnitsSpecified).Distinct().ToArray();
 							// Automated runs that ask for file units need exactly one known length
 							// unit. If the file declares none, or several, the run stops instead
 							// of guessing.
@@ -1011,7 +1011,7 @@ namespace Teltazo.AvaloniaUI
 					}
 					if (!HasTranslatedGeometry(tr))
 					{
-						info.MyStatus = TranslationJobStatus.Failed;
+						info.MyStatus = TranslationJobStatus.Error;
 						worker.ReportProgress(75, "[No solids imported] " + info.ShortName);
 						continue;
 					}
@@ -1023,7 +1023,7 @@ namespace Teltazo.AvaloniaUI
 
 					if (info != null)
 					{
-						info.MyStatus = TranslationJobStatus.Succeeded;
+						info.MyStatus = TranslationJobStatus.Success;
 						info.TranslationResults ??= new IwTArray<FileTranslationResult>();
 						info.TranslationResults.Add(tr);
 						var brepSources = stepData.GetBrepSources().ToDictionary(source => source.Brep);
@@ -1042,7 +1042,7 @@ namespace Teltazo.AvaloniaUI
 				}
 				catch (Exception exception)
 				{
-					info.MyStatus = TranslationJobStatus.Failed;
+					info.MyStatus = TranslationJobStatus.Error;
 					throw new InvalidOperationException("Unable to import " + info.ShortName + ": " + exception.Message, exception);
 				}
 				finally
@@ -1053,7 +1053,7 @@ namespace Teltazo.AvaloniaUI
 					(info.m_importCmd as ImportObjectsCmd)?.StepSelections?.Remove(Path.GetFullPath(fileName));
 				}
 			}
-			info.MyStatus = importedIntoMainWindow ? TranslationJobStatus.Succeeded : TranslationJobStatus.Failed;
+			info.MyStatus = importedIntoMainWindow ? TranslationJobStatus.Success : TranslationJobStatus.Error;
 		}
 
 		/// <summary>
@@ -1085,7 +1085,7 @@ namespace Teltazo.AvaloniaUI
 			{
 				translationError = e.Error;
 				translationSucceeded = !ImportCadTracker.m_canceledTranslation && !e.Cancelled
-					&& e.Error == null && Job.MyStatus == TranslationJobStatus.Succeeded;
+					&& e.Error == null && Job.MyStatus == TranslationJobStatus.Success;
 				if (translationSucceeded)
 				{
 					Global.OpenContext.GraphicObjContainer.ConsolidateRollbacksAtEnd(AssemblyTraversal.UsesLegacyImportHistory ? null : Global.OpenContext.ActivePart);

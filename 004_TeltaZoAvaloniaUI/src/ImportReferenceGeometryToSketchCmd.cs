@@ -26,22 +26,22 @@ namespace Teltazo.AvaloniaUI
 		[DialogDefaultable]
 		public IwSketchImportOperation ImportOperation
 		{
-			get => GetValue<IwSketchImportOperation>(); 
-			set	=> SetValue(value);
+			get => GetValue<IwSketchImportOperation>(nameof(ImportOperation)); 
+			set	=> SetValue(nameof(ImportOperation), value);
 		}
 		[Param(Title="Make Construction Geometry", Default=true, ToolTip="Make imported geometry construction geometry")]
 		[DialogDefaultable]
 		public bool MakeConstructionGeometry
 		{
-			get => GetValue<bool>(); 
-			set	=> SetValue(value);
+			get => GetValue<bool>(nameof(MakeConstructionGeometry)); 
+			set	=> SetValue(nameof(MakeConstructionGeometry), value);
 		}
 		[Param(Title="Keep Ref. (Freezes Geometry)", Default=true, ToolTip="If checked the imported geometry remains frozen and is a reference to the original")]
 		[DialogDefaultable]
 		public bool ImportAsFrozen
 		{
-			get => GetValue<bool>(); 
-			set	=> SetValue(value);
+			get => GetValue<bool>(nameof(ImportAsFrozen)); 
+			set	=> SetValue(nameof(ImportAsFrozen), value);
 		}
 
 		static public string	GetToolTip() => "Import External Reference Geometry Into Sketch";
@@ -70,7 +70,7 @@ namespace Teltazo.AvaloniaUI
 			// SketchContainerCmd.
 			SketchContainerCmd	skcmd=((Parent as VPGASketchObject).Parent) as SketchContainerCmd;			//? must have this sketch on the command stack somewhere
 
-			skcmd.Invalidate(ValidationTypes.RecomputeGeometry|ValidationTypes.UpdateSketch|ValidationTypes.RecomputeTopologyMap|ValidationTypes.RecomputeDrawing);
+			skcmd.Invalidate(ValidationTypes.Geometry|ValidationTypes.SketchConstraints|ValidationTypes.Geometry|ValidationTypes.AllGraphics);
 			// The container gets a copy of this command's selection, so later changes here do not
 			// alter it.
 			skcmd.ExternalSelection=new (ExternalSelection);
@@ -82,7 +82,7 @@ namespace Teltazo.AvaloniaUI
 			skcmd.SketchObject.SketchExec.GeometryModifiedDuringEdit=true;
 
 			skcmd.UpdateCommandIfInvalid();
-			return new GeomCommandExecutionResult(GeomOperationTypes.AddGeometry | GeomOperationTypes.RemoveGeometry | GeomOperationTypes.TransformGeometry | GeomOperationTypes.RecomputeTopologyMap);
+			return new GeomCommandExecutionResult(GeomOperationTypes.Topology | GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Topology);
 		}
 
 		public void	Finish(bool cancel)
@@ -96,7 +96,7 @@ namespace Teltazo.AvaloniaUI
 					// forced recompute, so that the recompute can take effect.
 					TurnOnBelowMeInCommandStack();
 					DisableCommandUpdateMethod=false;
-					Invalidate(ValidationTypes.RecomputeGeometry | ValidationTypes.UpdateSketch | ValidationTypes.RecomputeTopologyMap | ValidationTypes.RecomputeDrawing);
+					Invalidate(ValidationTypes.Geometry | ValidationTypes.SketchConstraints | ValidationTypes.Geometry | ValidationTypes.AllGraphics);
 					// The result is discarded; the call is made only for its side effect on the
 					// sketch.
 					_=PublicExecuteInternal();
@@ -117,7 +117,7 @@ namespace Teltazo.AvaloniaUI
 			selectionTypes.Add(typeof(VPGASketchObject));
 
 			subObjectFilterTypes=new IwTArray<IwSubObjectFilterType>();
-			IwSubObjectFilterType	ssubtype=IwSubObjectFilterType.Geometric;
+			IwSubObjectFilterType	ssubtype=IwSubObjectFilterType.AllSubObjectTypes;
 			subObjectFilterTypes.Add(ssubtype);		// for VPGARealBrepOjbect
 			subObjectFilterTypes.Add(ssubtype);		// for VPGASketchObject
 			return selectionTypes;

@@ -128,7 +128,7 @@ namespace Teltazo.AvaloniaUI
 								parentSketch.Sketch.SectionPoly=null;
 							}
 							parentSketch.SketchExec.GeometryModifiedDuringEdit=true;
-							parentSketch.Invalidate(ValidationTypes.RecomputeTopologyMap);
+							parentSketch.Invalidate(ValidationTypes.Geometry);
 						}
 					}
 				}
@@ -142,8 +142,8 @@ namespace Teltazo.AvaloniaUI
 		[DialogDefaultable]
 		public bool	RemoveOldSection
 		{
-			get => GetValue<bool>(); 
-			set	=> SetValue(value);
+			get => GetValue<bool>(nameof(RemoveOldSection)); 
+			set	=> SetValue(nameof(RemoveOldSection), value);
 		}
 		/// <summary>
 		/// These fields are persisted from version 2; older files load the defaults, a unit plane
@@ -189,10 +189,10 @@ namespace Teltazo.AvaloniaUI
 			// null and the next line throws.
 			SketchContainerCmd	skcmd=((Parent as VPGASketchObject).Parent) as SketchContainerCmd;			//? must have this sketch on the command stack somewhere
 
-			skcmd.Invalidate(ValidationTypes.RecomputeGeometry|ValidationTypes.UpdateSketch|ValidationTypes.RecomputeTopologyMap|ValidationTypes.RecomputeDrawing);
+			skcmd.Invalidate(ValidationTypes.Geometry|ValidationTypes.SketchConstraints|ValidationTypes.Geometry|ValidationTypes.AllGraphics);
 			skcmd.SketchObject.SketchExec.GeometryModifiedDuringEdit=true;
 			skcmd.UpdateCommandIfInvalid();
-			return new GeomCommandExecutionResult(GeomOperationTypes.AddGeometry | GeomOperationTypes.RemoveGeometry | GeomOperationTypes.TransformGeometry | GeomOperationTypes.RecomputeTopologyMap);
+			return new GeomCommandExecutionResult(GeomOperationTypes.Topology | GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Topology);
 		}
 		public override IwTArray<Type>	GetObjectTypesToImport(out IwTArray<IwSubObjectFilterType>	subObjectFilterTypes)
 		{

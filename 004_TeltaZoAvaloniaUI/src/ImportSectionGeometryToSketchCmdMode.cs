@@ -25,19 +25,19 @@ namespace Teltazo.AvaloniaUI
 
             // Every cached aspect of the sketch is invalidated so it redraws from scratch while
             // the section is being picked.
-            sketch.Invalidate(              ValidationTypes.MeshChanged | 
-                                                                            ValidationTypes.GraphicsChanged |
-                                                                            ValidationTypes.BRepChanged | 
-                                                                            ValidationTypes.DrawingListChanged | 
-                                                                            ValidationTypes.StatusChange |
-                                                                            ValidationTypes.DrawingModeChange | 
-                                                                            ValidationTypes.VisibilityFlagChange | 
-                                                                            ValidationTypes.ConvertNURBSChanged | 
-                                                                            ValidationTypes.DormantChange | 
-                                                                            ValidationTypes.LocalToWorldChange | 
-                                                                            ValidationTypes.CurvesChanged | 
-                                                                            ValidationTypes.MassPropertiesChanged | 
-                                                                            ValidationTypes.UnitsChanged);
+            sketch.Invalidate(              ValidationTypes.MeshGraphics | 
+                                                                            ValidationTypes.AllGraphics |
+                                                                            ValidationTypes.Geometry | 
+                                                                            ValidationTypes.AllGraphics | 
+                                                                            ValidationTypes.StatusBarString |
+                                                                            ValidationTypes.AllGraphics | 
+                                                                            ValidationTypes.GraphicAttributes | 
+                                                                            ValidationTypes.Geometry | 
+                                                                            ValidationTypes.None | 
+                                                                            ValidationTypes.Geometry | 
+                                                                            ValidationTypes.Geometry | 
+                                                                            ValidationTypes.Geometry | 
+                                                                            ValidationTypes.All);
 
 
             // The cut plane is a new child of the command, seeded from the sketch's plane so the
@@ -47,7 +47,7 @@ namespace Teltazo.AvaloniaUI
             newPlane.UVDomainToDisplay = existingPlane.UVDomainToDisplay;
             newPlane.NodePlacement = existingPlane.NodePlacement;
             newPlane.OriginalPlanePlacement = newPlane.NodePlacement;
-            newPlane.Invalidate(ValidationTypes.MeshChanged | ValidationTypes.GraphicsChanged | ValidationTypes.BRepChanged | ValidationTypes.CurvesChanged | ValidationTypes.ModeChange | ValidationTypes.ParametersChanged | ValidationTypes.ExtendedHLRChanged);
+            newPlane.Invalidate(ValidationTypes.MeshGraphics | ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.SilhouetteCurvesGraphics);
             newPlane.UpdateGraphicCache();
 
             // If the plane's owner has no mesh input, the first mesh in the active part locked for

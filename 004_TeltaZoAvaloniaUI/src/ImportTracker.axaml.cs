@@ -92,7 +92,7 @@ namespace Teltazo.AvaloniaUI
 
             // Status is set before the worker starts, so the grid shows Started even if the first
             // progress report is slow.
-            info.MyStatus = TranslationJobStatus.Started;
+            info.MyStatus = TranslationJobStatus.Translating;
 
             // The handler is chosen by direction; both workers read the same Translation.xml
             // written above.
@@ -133,7 +133,7 @@ namespace Teltazo.AvaloniaUI
                     if (e.ProgressPercentage == 0)
                         job.MyStatus = TranslationJobStatus.Error;
                     else if (e.ProgressPercentage == 100)
-                        job.MyStatus = TranslationJobStatus.Completed;
+                        job.MyStatus = TranslationJobStatus.Done;
 
                     // Percentage and the log entry are updated for every report, including the
                     // ones that set Error or Completed.
@@ -313,7 +313,7 @@ namespace Teltazo.AvaloniaUI
 
             if (Job != null)
             {
-                if (Job.MyStatus == TranslationJobStatus.Completed && !Job.IsExport)
+                if (Job.MyStatus == TranslationJobStatus.Done && !Job.IsExport)
                 {
                     // Passes the worker to the job before opening, so OpenWrapper gets the job
                     // together with the worker that translated it.
@@ -478,7 +478,7 @@ namespace Teltazo.AvaloniaUI
 
                         // The action only works on a finished translation, so it stays disabled
                         // until the job is Completed.
-                        if (selCtx.MyStatus == TranslationJobStatus.Completed)
+                        if (selCtx.MyStatus == TranslationJobStatus.Done)
                             item.IsEnabled = true;
                         else item.IsEnabled = false;
 

@@ -82,7 +82,7 @@ internal static class KeyShotPassPreview
             bgra,
             width,
             height,
-            trial && pass.PreviewKind == KeyShotPassPreviewKind.Beauty &&
+            trial && pass.PreviewKind == KeyShotPassPreviewKind.Color &&
                 TrialWatermark.SelectsPass(pass.ExrLayerName));
         var bitmap = BitmapSource.Create(width, height, 96, 96, PixelFormat.Bgra32, null, bgra, width * 4);
         bitmap.Freeze();

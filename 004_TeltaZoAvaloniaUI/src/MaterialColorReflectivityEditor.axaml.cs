@@ -224,7 +224,7 @@ public partial class MaterialColorReflectivityEditor : UserControl
         {
             // The finish only applies when every selected material is powder coating, because the
             // presets write that type's fields.
-            if (_refreshing || !HasDefinitions || !_definitions.All(d => d.MaterialType == IwMaterialType.PowderCoating)) return;
+            if (_refreshing || !HasDefinitions || !_definitions.All(d => d.MaterialType == IwMaterialType.Paint)) return;
             if (_coatingFinishComboBox.SelectedItem is not ComboBoxItem { Tag: PowderCoatingPresets.FinishPreset gloss }) return;
             // Reselecting the gloss every material already matches does nothing, so no empty undo
             // step is pushed.
@@ -263,7 +263,7 @@ public partial class MaterialColorReflectivityEditor : UserControl
     private void RefreshCoatingFinishRow()
     {
         if (_coatingFinishRow == null || _coatingFinishComboBox == null) return;
-        _coatingFinishRow.IsVisible = HasDefinitions && _definitions.All(d => d.MaterialType == IwMaterialType.PowderCoating);
+        _coatingFinishRow.IsVisible = HasDefinitions && _definitions.All(d => d.MaterialType == IwMaterialType.Paint);
         _coatingFinishComboBox.IsEnabled = _coatingFinishRow.IsVisible;
         bool common = TryGetCommonValue(PowderCoatingPresets.MatchGloss, out var gloss);
         // "Mixed" only makes sense with several materials. A single material with no matching

@@ -22,23 +22,23 @@ internal static class MaterialEditorValues
     {
         if (definition is null)
         {
-            return IwMaterialType.Auto;
+            return IwMaterialType.Color;
         }
 
-        if (definition.MaterialType != IwMaterialType.Auto)
+        if (definition.MaterialType != IwMaterialType.Color)
         {
             return definition.MaterialType;
         }
 
         if (definition.MetallicFactor is null && definition.IlluminationModel == 3)
         {
-            return IwMaterialType.BlinnPhongAnisotropic;
+            return IwMaterialType.Metal;
         }
 
         if (definition.TransmissionFactor is null &&
             definition.IlluminationModel is 4 or 6 or 7 or 9)
         {
-            return IwMaterialType.BlinnPhongLayered;
+            return IwMaterialType.CarPaint;
         }
 
         return definition.MaterialType;
@@ -50,7 +50,7 @@ internal static class MaterialEditorValues
     {
         ArgumentNullException.ThrowIfNull(definition);
         definition.IlluminationModel =
-            materialType is IwMaterialType.BlinnPhongLayered or IwMaterialType.Layered
+            materialType is IwMaterialType.CarPaint
                 ? 7
                 : 2;
     }

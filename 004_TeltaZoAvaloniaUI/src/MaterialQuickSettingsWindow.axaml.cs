@@ -163,29 +163,25 @@ public partial class MaterialQuickSettingsWindow : ApplicationWindow
         reflectiveness = materialType switch
         {
             IwMaterialType.Metal => 1.0,
-            IwMaterialType.Chrome => 5.0,
             IwMaterialType.Glass => 1.5,
             IwMaterialType.SolidGlass => 1.5,
-            IwMaterialType.Phong => 1.0,
+            IwMaterialType.Plastic => 1.0,
             IwMaterialType.Paint => 2.0,
             IwMaterialType.CarPaint => 1.52,
             IwMaterialType.FlakedCarPaint => 1.52,
-            IwMaterialType.Hair => 0.0,
-            IwMaterialType.OrenNayar => 0.0,
+            IwMaterialType.Color => 0.0,
             _ => 1.0
         };
         roughness = materialType switch
         {
             IwMaterialType.Metal => 0.50,
-            IwMaterialType.Chrome => 0.50,
             IwMaterialType.Glass => 0.20,
             IwMaterialType.SolidGlass => 0.0,
-            IwMaterialType.Phong => 0.0,
+            IwMaterialType.Plastic => 0.0,
             IwMaterialType.Paint => 0.20,
             IwMaterialType.CarPaint => 0.0,
             IwMaterialType.FlakedCarPaint => 0.0,
-            IwMaterialType.Hair => 0.50,
-            IwMaterialType.OrenNayar => 1.0,
+            IwMaterialType.Color => 0.50,
             _ => 0.50
         };
     }
@@ -198,7 +194,7 @@ public partial class MaterialQuickSettingsWindow : ApplicationWindow
     {
         var sphereColor = materialType switch
         {
-            IwMaterialType.Phong => new IwVector4d(0.06, 0.28, 0.86, 1.0),
+            IwMaterialType.Plastic => new IwVector4d(0.06, 0.28, 0.86, 1.0),
             IwMaterialType.Paint => new IwVector4d(0.05, 0.62, 0.22, 1.0),
             IwMaterialType.CarPaint or IwMaterialType.FlakedCarPaint => new IwVector4d(0.68, 0.72, 0.78, 1.0),
             IwMaterialType.Glass or IwMaterialType.SolidGlass => new IwVector4d(0.78, 0.81, 0.84, 1.0),
@@ -206,17 +202,17 @@ public partial class MaterialQuickSettingsWindow : ApplicationWindow
         };
         var previewStyle = materialType switch
         {
-            IwMaterialType.Phong => SpherePreviewStyle.Plastic,
+            IwMaterialType.Plastic => SpherePreviewStyle.Plastic,
             IwMaterialType.Paint => SpherePreviewStyle.Paint,
             IwMaterialType.CarPaint => SpherePreviewStyle.CarPaint,
             IwMaterialType.FlakedCarPaint => SpherePreviewStyle.FlakedCarPaint,
             IwMaterialType.Glass or IwMaterialType.SolidGlass => SpherePreviewStyle.Glass,
-            IwMaterialType.Chrome => SpherePreviewStyle.Chrome,
+            IwMaterialType.Metal => SpherePreviewStyle.Chrome,
             _ => SpherePreviewStyle.Standard
         };
         // Chrome is drawn at 0.90 mirror strength, not the 1.0 that reflectiveness 5 / 5 would
         // give.
-        double? visualReflectivity = materialType == IwMaterialType.Chrome ? 0.90 : null;
+        double? visualReflectivity = materialType == IwMaterialType.Metal ? 0.90 : null;
         return CreateSpherePreview(
             sphereColor,
             materialType,
@@ -240,7 +236,7 @@ public partial class MaterialQuickSettingsWindow : ApplicationWindow
         };
         return CreateSpherePreview(
             tintedColor,
-            IwMaterialType.Chrome,
+            IwMaterialType.Metal,
             IwMaterialPresets.GetValue(reflectiveness),
             chromeRoughness,
             SpherePreviewStyle.Chrome,
@@ -390,18 +386,18 @@ public partial class MaterialQuickSettingsWindow : ApplicationWindow
                                 rim += Math.Pow(1.0 - normalZ, 1.45) * 0.42;
                                 highlight *= 1.55;
                             }
-                            else if (materialType == IwMaterialType.Chrome)
+                            else if (materialType == IwMaterialType.Metal)
                             {
                                 diffuseWeight = 0.08 + diffuse * 0.48;
                                 highlight *= 1.25;
                             }
-                            else if (materialType == IwMaterialType.Hair)
+                            else if (materialType == IwMaterialType.Color)
                             {
                                 diffuseWeight = 0.92 + diffuse * 0.16;
                                 highlight = 0.05;
                                 rim += 0.08;
                             }
-                            else if (materialType == IwMaterialType.OrenNayar)
+                            else if (materialType == IwMaterialType.Color)
                             {
                                 diffuseWeight = 0.82 + normalZ * 0.12;
                                 highlight = 0.0;
@@ -772,7 +768,7 @@ public partial class MaterialQuickSettingsWindow : ApplicationWindow
 
         // Hair and OrenNayar use neither reflectiveness nor roughness, so both lists are disabled
         // and cleared.
-        var applicable = option.Value != IwMaterialType.Hair && option.Value != IwMaterialType.OrenNayar;
+        var applicable = option.Value != IwMaterialType.Color && option.Value != IwMaterialType.Color;
         var glassMaterialType = option.Value == IwMaterialType.Glass || option.Value == IwMaterialType.SolidGlass;
         var floorReflectivenessMaterialType = option.Value == IwMaterialType.CarPaint || option.Value == IwMaterialType.FlakedCarPaint;
         // Glass and car paint take their IOR from the number box. The reflectiveness list stays

@@ -98,11 +98,11 @@ internal static class MaterialReferenceInteraction {
 		}
 		foreach (AbsGeometricObject topologyObject in faceVisibilityUpdated) {
 			if (topologyObject != null && !topologyObject.IsDisposed)
-				topologyObject.Invalidate(ValidationTypes.F);
+				topologyObject.Invalidate(ValidationTypes.None);
 		}
 		foreach (AbsGeometricObject displayObject in invalidatedDisplayObjects)
 			if (displayObject != null && !displayObject.IsDisposed)
-				displayObject.Invalidate(ValidationTypes.F);
+				displayObject.Invalidate(ValidationTypes.None);
 		if (changedOwners.Count > 0) {
 			SolidsSharp.Core.GlobalCore.UICallback.RefreshObjectViewer();
 			Global.RepaintAllViews();
@@ -171,11 +171,11 @@ internal static class MaterialReferenceInteraction {
 				continue;
 
 			SetFaceVisibility(usage.TopologyObject, FindAllFaces(usage.TopologyObject), true);
-			usage.TopologyObject.Invalidate(ValidationTypes.F);
+			usage.TopologyObject.Invalidate(ValidationTypes.None);
 		}
 		foreach (AbsGeometricObject displayObject in invalidatedDisplayObjects) {
 			if (displayObject != null && !displayObject.IsDisposed)
-				displayObject.Invalidate(ValidationTypes.F);
+				displayObject.Invalidate(ValidationTypes.None);
 		}
 
 		if (ownerVisibility.Count > 0) {
@@ -349,8 +349,8 @@ internal static class MaterialReferenceInteraction {
 			else if (face is IwMeshFace meshFace && mesh != null && meshFace.Index >= 0 && meshFace.Index < mesh.FaceBitFlags.Size) {
 				var bits = mesh.FaceBitFlags[meshFace.Index];
 				mesh.FaceBitFlags[meshFace.Index] = visible
-					? IwAObject.ClearFlagStatic(bits, ListNodeBitFlags.Invisible)
-					: IwAObject.SetFlagStatic(bits, ListNodeBitFlags.Invisible);
+					? IwAObject.ClearFlagStatic(bits, ListNodeBitFlags.NotVisibleBitFlag)
+					: IwAObject.SetFlagStatic(bits, ListNodeBitFlags.NotVisibleBitFlag);
 			}
 		}
 		// The mesh's BVH tree is cleared whenever a mesh was involved, after its face flags may

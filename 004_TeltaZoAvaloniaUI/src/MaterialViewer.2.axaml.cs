@@ -217,7 +217,7 @@ namespace Teltazo.AvaloniaUI
             string baseName = GetUniqueMaterialName(materialContainer, "Color", null);
             // The solid color template is preferred. A plain IwMaterial is used only when the
             // template is missing or returns null.
-            IwMaterial material = context.MaterialTemlateContainer[BuiltinMaterialType.SolidColorMaterial]?.Instantiate() ?? new IwMaterial(baseName);
+            IwMaterial material = context.MaterialTemlateContainer[BuiltinMaterialType.HighlightedTextured]?.Instantiate() ?? new IwMaterial(baseName);
             material.Name = baseName;
             material.MaterialDef ??= new IwMaterialDefinition(baseName);
             material.MaterialDef.MaterialName = baseName;
@@ -362,7 +362,7 @@ namespace Teltazo.AvaloniaUI
                         // The unique name is written back into the definition, so the definition
                         // and the material always show the same name.
                         materialDefinition.MaterialName = materialName;
-                        material = context.MaterialTemlateContainer[BuiltinMaterialType.SolidColorMaterial]?.Instantiate()
+                        material = context.MaterialTemlateContainer[BuiltinMaterialType.HighlightedTextured]?.Instantiate()
                                    ?? new IwMaterial(materialName);
                         material.Name = materialName;
                         material.MaterialDef = materialDefinition;
@@ -472,7 +472,7 @@ namespace Teltazo.AvaloniaUI
                                     : psmatDefinition.MaterialName);
                             psmatDefinition.MaterialName = psmatName;
 
-                            psmatMaterial = context.MaterialTemlateContainer[BuiltinMaterialType.SolidColorMaterial]?.Instantiate()
+                            psmatMaterial = context.MaterialTemlateContainer[BuiltinMaterialType.HighlightedTextured]?.Instantiate()
                                             ?? new IwMaterial(psmatName);
                             psmatMaterial.Name = psmatName;
                             psmatMaterial.MaterialDef = psmatDefinition;
@@ -538,7 +538,7 @@ namespace Teltazo.AvaloniaUI
 
                             createdDefinition.MaterialName = materialName;
 
-                            IwMaterial createdMaterial = context.MaterialTemlateContainer[BuiltinMaterialType.SolidColorMaterial]?.Instantiate()
+                            IwMaterial createdMaterial = context.MaterialTemlateContainer[BuiltinMaterialType.HighlightedTextured]?.Instantiate()
                                                         ?? new IwMaterial(materialName);
                             createdMaterial.Name = materialName;
                             createdMaterial.MaterialDef = createdDefinition;
@@ -637,7 +637,7 @@ namespace Teltazo.AvaloniaUI
                     string materialName = GetPbrMaterialName(selectedDirectory);
                     // The template copy is reused only when the folder holds a texture set.
                     // Otherwise it is disposed before it reaches the document.
-                    IwMaterial material = context.MaterialTemlateContainer[BuiltinMaterialType.SolidColorMaterial]?.Instantiate();
+                    IwMaterial material = context.MaterialTemlateContainer[BuiltinMaterialType.HighlightedTextured]?.Instantiate();
                     if (material == null)
                     {
                         material = new IwMaterial(materialName);

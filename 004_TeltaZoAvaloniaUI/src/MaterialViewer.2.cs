@@ -328,7 +328,7 @@ public partial class MaterialViewer : ToolWindow
         if (MaterialPreviewImages.Get(material) != null)
             return "PBR material preview";
 
-        var diffuseTexture = material?.MaterialDef?.GetTexture(IwMaterialTextureSlot.kColorPBR);
+        var diffuseTexture = material?.MaterialDef?.GetTexture(IwMaterialTextureSlot.Diffuse);
         if (diffuseTexture != null)
         {
             if (!string.IsNullOrWhiteSpace(diffuseTexture.FileName))
@@ -351,7 +351,7 @@ public partial class MaterialViewer : ToolWindow
         if (CreateBitmapSource(MaterialPreviewImages.Get(material)) is { } previewImage)
             return previewImage;
 
-        if (CreateTextureBitmapSource(definition?.GetTexture(IwMaterialTextureSlot.kColorPBR)) is { } diffuseImage)
+        if (CreateTextureBitmapSource(definition?.GetTexture(IwMaterialTextureSlot.Diffuse)) is { } diffuseImage)
             return diffuseImage;
 
         return CreateColorBitmap(GetPrimaryDisplayColor(definition));

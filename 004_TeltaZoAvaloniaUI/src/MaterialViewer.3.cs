@@ -657,8 +657,8 @@ namespace Teltazo.AvaloniaUI
         {
             materialObject.DisplayMaterials = true;
             materialObject.Invalidate(ValidationTypes.Shader);
-            materialObject.Invalidate(ValidationTypes.CachedData);
-            materialObject.Invalidate(ValidationTypes.Every);
+            materialObject.Invalidate(ValidationTypes.AllGraphics);
+            materialObject.Invalidate(ValidationTypes.All);
             materialObject.UpdateGraphicCache();
         }
 

@@ -279,7 +279,7 @@ namespace Teltazo.AvaloniaUI
                             }
                             // The plastic template is used as the base when one exists. Its name
                             // and definition are then overwritten with the imported ones.
-                            IwMaterial material = capturedContext.MaterialTemlateContainer[BuiltinMaterialType.Plastic]?.Instantiate()
+                            IwMaterial material = capturedContext.MaterialTemlateContainer[BuiltinMaterialType.HighlightedTextured]?.Instantiate()
                                 ?? new IwMaterial(materialName, null);
                             material.Name = materialName;
                             material.MaterialDef = materialDefinition;

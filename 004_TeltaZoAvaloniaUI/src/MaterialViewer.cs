@@ -76,8 +76,8 @@ namespace Teltazo.AvaloniaUI
                 // Without an edit object the object executive's filter applies, defaulting to
                 // Solid; inside an edit session it defaults to Surface.
                 if (editObject is null)
-                    return Global.OpenContext?.ObjectExec?.ActiveSelectionFilter ?? TopologyType.Solid;
-                return editObject.AbsExecutive?.ActiveSelectionFilter ?? TopologyType.Surface;
+                    return Global.OpenContext?.ObjectExec?.ActiveSelectionFilter ?? TopologyType.Object;
+                return editObject.AbsExecutive?.ActiveSelectionFilter ?? TopologyType.Face;
             }
         }
 
@@ -175,10 +175,10 @@ namespace Teltazo.AvaloniaUI
 
             // Solid accepts any live target regardless of face, because the material goes to the
             // object-level slot.
-            if (filter == TopologyType.Solid)
+            if (filter == TopologyType.Object)
                 return true;
             // None is treated like Surface and needs a face whose type matches the object kind.
-            if (filter == TopologyType.Surface || filter == TopologyType.Unknown)
+            if (filter == TopologyType.Face || filter == TopologyType.Unknown)
             {
                 return (materialTarget is VPGABrepObject && face is IwFace)
                     || (materialTarget is VPGASubDObject && face is Teltazo.SolidsSharp.Polygon.IwPolyFace)
@@ -235,7 +235,7 @@ namespace Teltazo.AvaloniaUI
             if (material is null || !CanAssignMaterialToViewportTarget(target, face, filter))
                 return false;
 
-            if (filter == TopologyType.Solid)
+            if (filter == TopologyType.Object)
                 return AssignMaterialToDropTarget(target, material);
 
             var materialTarget = ResolveMaterialObject(target);
@@ -278,7 +278,7 @@ namespace Teltazo.AvaloniaUI
 
             // Solid drops are object-level, so the face is dropped before comparing. This keeps a
             // moving pointer over different faces of one solid from re-highlighting it.
-            if (filter == TopologyType.Solid)
+            if (filter == TopologyType.Object)
                 face = null;
             // The same target, face and filter as the current hover returns early, which avoids
             // clearing and repainting on every drag-move event.
@@ -336,7 +336,7 @@ namespace Teltazo.AvaloniaUI
                 materialDropHoverObject.SubObjectsUnderCursor.ReSet();
                 materialDropHoverObject.SubObjectsUnderCursorHits.ReSet();
                 materialDropHoverObject.SubObjectsUnderCursorPerHit.ReSet();
-                materialDropHoverObject.Invalidate(ValidationTypes.InvalidSubObject);
+                materialDropHoverObject.Invalidate(ValidationTypes.SubObjectSelection);
             }
 
             materialDropHoverObject = null;

@@ -94,7 +94,7 @@ internal static class McpDocumentService
                 // The journal is completed, and the file added to recent imports, only on success.
                 recording?.Complete();
                 GlobalCore.UICallback.AddRecentImportedDocument(fullPath);
-                Global.ActiveViewport?.SetPredefinedView(PredefinedViews.Isometric);
+                Global.ActiveViewport?.SetPredefinedView(PredefinedViews.Iso);
                 Global.ActiveViewport?.Zoom(false, false);
                 job.Finish("completed", "STEP import complete", snapshot);
             }

@@ -416,7 +416,7 @@ public sealed class McpPresentationService : IDisposable
                     definition.MaterialName = uniqueName;
                     // A material comes from the document template when one exists, with a plain
                     // IwMaterial as fallback.
-                    IwMaterial material = context.MaterialTemlateContainer[BuiltinMaterialType.IwMaterial]?.Instantiate()
+                    IwMaterial material = context.MaterialTemlateContainer[BuiltinMaterialType.HighlightedTextured]?.Instantiate()
                         ?? new IwMaterial(uniqueName);
                     added.Add(material);
                     material.Name = uniqueName;
@@ -515,7 +515,7 @@ public sealed class McpPresentationService : IDisposable
         {
             throw new ArgumentException("Choose a supported RenderEngineId.");
         }
-        if (renderSettings.CapturePreset == RenderCapturePreset.ProductionRaw &&
+        if (renderSettings.CapturePreset == RenderCapturePreset.Production &&
             !BlenderRenderSettings.SupportsProductionCapture(renderSettings.RenderEngineId))
         {
             throw new ArgumentException("Production capture is unsupported by this engine.");

@@ -314,20 +314,20 @@ public sealed class McpSketchService
                 }
                 if (id == "delete" && !(values.TryGetProperty("confirm", out var confirm) && McpSketchInputs.Bool(confirm)))
                     throw new ArgumentException("Deleting sketch entities requires confirm:true.");
-                if (command.Send() == GeomOperationTypes.Abort) throw new InvalidOperationException("Native sketch command could not satisfy the requested operation/constraints.");
+                if (command.Send() == GeomOperationTypes.Error) throw new InvalidOperationException("Native sketch command could not satisfy the requested operation/constraints.");
             }
             else switch (id)
             {
                 case "undo":
                     McpSketchInputs.Fields(values, "sketchId");
                     if (!stack.HasCommandsToUndo()) throw new ArgumentException("No sketch command to undo.");
-                    if (executive.UndoWithResult(CommandStack.StackChangeType.NormalStackNavigation) == GeomOperationTypes.Abort) throw new InvalidOperationException("Sketch undo failed.");
+                    if (executive.UndoWithResult(CommandStack.StackChangeType.MoveBack) == GeomOperationTypes.Error) throw new InvalidOperationException("Sketch undo failed.");
                     break;
                 case "redo":
                     McpSketchInputs.Fields(values, "sketchId");
                     // This mirrors the redoRecorded test in Info.
                     if (stack.CurrentCommandNode == null ? stack.Commands.Count == 0 : stack.CurrentCommandNode.Next == null) throw new ArgumentException("No sketch command to redo.");
-                    if (executive.RedoWithResult(CommandStack.StackChangeType.MoveForward) == GeomOperationTypes.Abort) throw new InvalidOperationException("Sketch redo failed.");
+                    if (executive.RedoWithResult(CommandStack.StackChangeType.MoveForward) == GeomOperationTypes.Error) throw new InvalidOperationException("Sketch redo failed.");
                     break;
                 case "select": McpSketchInputs.Fields(values, "sketchId", "selection"); break;
                 case "finish": McpSketchInputs.Fields(values, "sketchId"); break;
@@ -346,7 +346,7 @@ public sealed class McpSketchService
                     var other = Sketches.SingleOrDefault(s => s.UniqueGUID == ArgumentId(values, "sourceSketchId")) ?? throw new ArgumentException("Choose a different source sketch in this document.");
                     if (other == body) throw new ArgumentException("Choose a different source sketch in this document.");
                     var copy = new MemoryStream(); IwSketch.WriteSketchToMemoryStream(other.Sketch, copy); copy.Position = 0;
-                    if (new InsertSketchFromStream(executive, copy).Send() == GeomOperationTypes.Abort) throw new InvalidOperationException("Copy failed.");
+                    if (new InsertSketchFromStream(executive, copy).Send() == GeomOperationTypes.Error) throw new InvalidOperationException("Copy failed.");
                     break;
                 case "import_file": ImportFile(body, values); break;
                 case "import_reference": ImportReference(body, values); break;
@@ -386,7 +386,7 @@ public sealed class McpSketchService
             // Settings are reverted as well, because the settings operation writes them directly
             // and not through the sketch command stack.
             foreach (var setting in settings) typeof(VPGASketchObject).GetProperty(setting.Key)!.SetValue(body, setting.Value);
-            body.Invalidate(ValidationTypes.Stale | ValidationTypes.Shape | ValidationTypes.Mesh | ValidationTypes.Surface);
+            body.Invalidate(ValidationTypes.All | ValidationTypes.Geometry | ValidationTypes.MeshGraphics | ValidationTypes.Geometry);
             throw;
         }
         finally
@@ -451,10 +451,10 @@ public sealed class McpSketchService
         {
             var body = new VPGASketchObject(container, sketch, plane) { Name = Global.OpenContext.GetUniqueName(name), HideEdges = false, HideVertices = false };
             part.AddCommandBeforeRollback(container);
-            body.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.All);
+            body.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.NoConstraints);
             DiagnosticPrimitiveCommands.RecordSketchCreated(body, plane, firstNestedSketch: false);
             Finalize(body, geometry: true);
-            Global.OpenContext.ObjectExec.Select(body, SelectAction.Exclusive);
+            Global.OpenContext.ObjectExec.Select(body, SelectAction.ClearSelectionListFirst);
             GlobalCore.UICallback?.RefreshObjectViewer(); Global.RepaintAllViews();
             return Info(body);
         }
@@ -471,8 +471,8 @@ public sealed class McpSketchService
             {
                 var status = new Teltazo.SketchingKernel.IwSketchInterface(body.Sketch).LoadConstraintsAndSolve();
                 body.Sketch.ConstraintsConverge = status == SolverResultFlag.Ok;
-                body.Sketch.ConstraintsRedundant = status == SolverResultFlag.WellConstrainedButRedundant;
-                if (status is not SolverResultFlag.Ok and not SolverResultFlag.WellConstrainedButRedundant) throw new InvalidOperationException("Sketch solver did not converge: " + status);
+                body.Sketch.ConstraintsRedundant = status == SolverResultFlag.Redundant;
+                if (status is not SolverResultFlag.Ok and not SolverResultFlag.Redundant) throw new InvalidOperationException("Sketch solver did not converge: " + status);
                 body.SketchExec.Validate(ValidationTypes.Geometry);
             }
             body.Sketch.UpdateCurves();
@@ -480,7 +480,7 @@ public sealed class McpSketchService
             body.SketchExec.GeometryModifiedDuringEdit = true;
             ((SketchContainerCmd)body.Parent!).UpdateBelowMeInCommandStack();
         }
-        body.Invalidate(ValidationTypes.Stale | ValidationTypes.Shape | ValidationTypes.Mesh | ValidationTypes.Surface);
+        body.Invalidate(ValidationTypes.All | ValidationTypes.Geometry | ValidationTypes.MeshGraphics | ValidationTypes.Geometry);
     }
 
     private static string SketchFilePath(JsonElement values, bool existing)
@@ -512,7 +512,7 @@ public sealed class McpSketchService
         var temporary = filePath + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
-            using (var io = new IwDatabaseIO(temporary, IwFileType.PowerSurfacingFile, IwIOType.WriteToDatabase, true))
+            using (var io = new IwDatabaseIO(temporary, IwFileType.BinaryFileType, IwIOType.WriteToDatabase, true))
             {
                 try { body.Sketch.WriteSketchToDB(io); }
                 finally { io.CloseFile(); }
@@ -628,7 +628,7 @@ public sealed class McpSketchService
             var payload = new MemoryStream();
             IwSketch.WriteSketchToMemoryStream(replacement, payload);
             payload.Position = 0;
-            if (new InsertSketchFromStream(body.SketchExec, payload).Send() == GeomOperationTypes.Abort) throw new InvalidOperationException("Native sketch origin update failed.");
+            if (new InsertSketchFromStream(body.SketchExec, payload).Send() == GeomOperationTypes.Error) throw new InvalidOperationException("Native sketch origin update failed.");
         }
         finally { replacement.Dispose(); }
     }
@@ -639,7 +639,7 @@ public sealed class McpSketchService
             throw new ArgumentException("Importing sketch geometry requires confirm:true.");
         var filePath = SketchFilePath(values, true);
         var source = new IwSketch();
-        using (var io = new IwDatabaseIO(filePath, IwFileType.PowerSurfacingFile, IwIOType.ReadFromDatabase, false))
+        using (var io = new IwDatabaseIO(filePath, IwFileType.BinaryFileType, IwIOType.ReadFromDatabase, false))
         {
             try { source.ReadSketchFromDB(io); }
             finally { io.CloseFile(); }
@@ -648,7 +648,7 @@ public sealed class McpSketchService
         var payload = new MemoryStream();
         IwSketch.WriteSketchToMemoryStream(source, payload);
         payload.Position = 0;
-        if (new InsertSketchFromStream(body.SketchExec, payload).Send() == GeomOperationTypes.Abort)
+        if (new InsertSketchFromStream(body.SketchExec, payload).Send() == GeomOperationTypes.Error)
             throw new InvalidOperationException("Native sketch import failed.");
     }
 

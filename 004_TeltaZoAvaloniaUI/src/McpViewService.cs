@@ -198,7 +198,7 @@ internal static class McpViewService
             // objects keep their style and each changed object is marked dirty to rebuild its
             // graphics.
             foreach (var g in Global.OpenContext.GraphicObjContainer.GetVisibleGeomObjectsInTree()
-                .OfType<AbsGeometricObject>()) { g.ShaderDisplay = style; g.Invalidate(ValidationTypes.DirtyGraphics); }
+                .OfType<AbsGeometricObject>()) { g.ShaderDisplay = style; g.Invalidate(ValidationTypes.AllGraphics); }
         }
         Global.OpenContext.IsContextModified = true;
         Global.RepaintAllViews();

@@ -71,7 +71,7 @@ internal static class ParameterButtonControl
 
         // Invisible immediate-command parameters stay disabled, and EnabledProperty is then
         // ignored.
-        if (template.ControlTypes.HasFlag(ParameterControlTypes.ImmediateCommandInvisibleParameter))
+        if (template.ControlTypes.HasFlag(ParameterControlTypes.NotInUserInterface))
             button.IsEnabled = false;
         else if (!string.IsNullOrWhiteSpace(metadata?.EnabledProperty))
         {

@@ -87,11 +87,11 @@ namespace Teltazo.AvaloniaUI
             // A background is mapped only when the recipe leaves it at 0 and the scene does not
             // use the HDRI. A background image becomes 2, a gradient becomes 3, and everything
             // else becomes 1.
-            if (recipe.BackgroundMode == 0 && settings.BackgroundMode != BlenderBackgroundMode.HDRIEnvironment)
+            if (recipe.BackgroundMode == 0 && settings.BackgroundMode != BlenderBackgroundMode.Hdri)
             {
-                recipe.BackgroundMode = settings.BackgroundMode switch { BlenderBackgroundMode.BackgroundImage => 2, BlenderBackgroundMode.GradientImage => 3, _ => 1 };
+                recipe.BackgroundMode = settings.BackgroundMode switch { BlenderBackgroundMode.Image => 2, BlenderBackgroundMode.VerticalGradient => 3, _ => 1 };
                 recipe.BackgroundImagePath = settings.BackgroundImagePath;
-                recipe.BackgroundTop = settings.BackgroundMode == BlenderBackgroundMode.GradientImage
+                recipe.BackgroundTop = settings.BackgroundMode == BlenderBackgroundMode.VerticalGradient
                     ? [settings.GradientTopRed, settings.GradientTopGreen, settings.GradientTopBlue]
                     : [settings.BackgroundRed, settings.BackgroundGreen, settings.BackgroundBlue];
             }
@@ -116,7 +116,7 @@ namespace Teltazo.AvaloniaUI
                 Recipe = new JsonObject
                 {
                     ["Defaults"] = JsonSerializer.SerializeToNode(recipe),
-                    ["HdriBackground"] = settings.BackgroundMode == BlenderBackgroundMode.HDRIEnvironment,
+                    ["HdriBackground"] = settings.BackgroundMode == BlenderBackgroundMode.Hdri,
                     ["RenderPasses"] = JsonSerializer.SerializeToNode(RenderCapturePassCatalog.Create(settings.RenderEngineId, settings.CapturePreset, "Capture.exr")),
                     ["LuxCoreGround"] = settings.GroundPlaneEnabled,
                     ["LuxCoreAO"] = settings.ContactOcclusionEnabled || settings.AmbientOcclusionOnly,

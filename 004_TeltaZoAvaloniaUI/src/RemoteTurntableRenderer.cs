@@ -44,12 +44,12 @@ internal sealed partial class RemoteTurntableRenderer
     private async Task<string> RunAsync(Action<TurntableRenderProgress> progress,Action<string> outputReady,Action<string,int> frameCompleted,Action<string> previewUpdated,CancellationToken token)
     {RemoteBatchReceiver? receiver=null;
         try{return await HeadlessTurntableRenderer.RenderAsync(settings,animation,"Remote "+RenderEngineChoices.ResultLabel(settings.RenderEngineId),
-                async(_,report,cancel)=>{if(jobs==null){await SubmitBatchAsync(report,cancel);var directory=Path.Combine(scratch,"results");void BatchProgress(RemoteBatchProgress batch)=>progress?.Invoke(new TurntableRenderProgress(batch.OverallPercent,0,animation.FrameCount,0,batch.Detail,"Remote "+RenderEngineChoices.ResultLabel(settings.RenderEngineId)){RemoteBatch=batch});receiver=new RemoteBatchReceiver(queue,jobs!,directory,BatchProgress,cancel,preferences.Delivery==RenderDeliveryMode.PreviewThenOriginal?previewUpdated:null);}
+                async(_,report,cancel)=>{if(jobs==null){await SubmitBatchAsync(report,cancel);var directory=Path.Combine(scratch,"results");void BatchProgress(RemoteBatchProgress batch)=>progress?.Invoke(new TurntableRenderProgress(batch.CompletedFrames,animation.FrameCount,batch.OverallPercent,"Remote "+RenderEngineChoices.ResultLabel(settings.RenderEngineId),batch.Detail){RemoteBatch=batch});receiver=new RemoteBatchReceiver(queue,jobs!,directory,BatchProgress,cancel,preferences.Delivery==RenderDeliveryMode.PreviewThenOriginal?previewUpdated:null);}
                     // The callback runs once per frame and motion-blur sample; the first call
                     // submits the whole batch and builds the receiver, and later calls only take
                     // the next sample in order via nextSample.
                     return await receiver!.ReceiveAsync(nextSample++,cancel);},
-                update=>{if(receiver==null){progress?.Invoke(update);return;}receiver.Report(update.Status,true);},
+                update=>{if(receiver==null){progress?.Invoke(update);return;}receiver.Report(update.Detail,true);},
                 directory=>{outputDirectory=directory;outputReady?.Invoke(directory);},
                 (image,count)=>{frameCompleted?.Invoke(image,count);receiver?.Report($"Saved local frame {count}/{animation.FrameCount}.",count<animation.FrameCount);},token);}
         catch(Exception cause)

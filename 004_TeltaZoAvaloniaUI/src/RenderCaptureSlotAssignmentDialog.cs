@@ -46,7 +46,7 @@ internal static class RenderCapturePassCatalog
             StringComparison.OrdinalIgnoreCase);
         if (!cycles && !luxCore)
             throw new ArgumentException("Unsupported retained-capture renderer.", nameof(engine));
-        if (preset == RenderCapturePreset.DisplayBeauty)
+        if (preset == RenderCapturePreset.Basic)
             return [];
 
         // Checked once, so every supported pass shares the same availability and the same
@@ -96,7 +96,7 @@ internal static class RenderCapturePassCatalog
             Pass("Object ID", "ObjectID", "Basic", KeyShotPassPreviewKind.Identifier,
                 false, null, labels: "I", storage: "UInt")
         ];
-        if (preset == RenderCapturePreset.BeautyDepthId)
+        if (preset == RenderCapturePreset.Product)
             return passes;
 
         passes.AddRange(
@@ -149,7 +149,7 @@ internal static class RenderCapturePassCatalog
                 storage: "Float"));
         }
 
-        if (preset != RenderCapturePreset.KeyShotLike)
+        if (preset != RenderCapturePreset.Product)
             return passes;
 
         passes.Add(Pass("Diffuse Direct", "Diffuse.Direct", "Production",

@@ -557,7 +557,7 @@ public static class RenderCompanionHost
         startInfo.ArgumentList.Add(readyFile);
         startInfo.ArgumentList.Add("--dark-mode");
         startInfo.ArgumentList.Add(
-            (Global.PlatformSettings?.ApplicationColorTheme == UIColorThemeType.DARK)
+            (Global.PlatformSettings?.ApplicationColorTheme == UIColorThemeType.Dark)
             .ToString());
         using Process process = Process.Start(startInfo)
             ?? throw new IOException("Unable to start Render Monitor.");
@@ -1091,7 +1091,7 @@ public static class RenderCompanionHost
     private static void ApplyMonitorTheme(bool dark)
     {
         ApplicationTheme.ApplyPalette(dark
-            ? UIColorThemeType.DARK : UIColorThemeType.LIGHT);
+            ? UIColorThemeType.Dark : UIColorThemeType.Light);
         ApplicationTheme.ApplyToOpenWindows();
     }
 

@@ -102,7 +102,7 @@ namespace Teltazo.AvaloniaUI
             {
                 int selectedItemCount = 0;
                 Teltazo.SolidsSharp.Core.IwVector3d normal = new();
-                point = m_subdivObject.SubDExec.CurrentSelection.GetSelectionCenter(m_subdivObject.NodePlacement, ref selectedItemCount, ref normal);
+                point = m_subdivObject.SubDExec.CurrentSelection.GetSelectionCenter(m_subdivObject.NodePlacement, out selectedItemCount, out normal);
             }
             else
             {
@@ -142,12 +142,12 @@ namespace Teltazo.AvaloniaUI
 
             // The geometry moved, so the cached graph, topology, shadows and bounding box are
             // marked stale before the views repaint.
-            m_subdivObject.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.ObjGraph
-                            | Teltazo.SolidsSharp.Core.ValidationTypes.TopologyGraph
+            m_subdivObject.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.None
                             | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry
-                            | Teltazo.SolidsSharp.Core.ValidationTypes.SubDShadow
-                            | Teltazo.SolidsSharp.Core.ValidationTypes.GraphicsShadow 
-                            | Teltazo.SolidsSharp.Core.ValidationTypes.ObjBoundingBox);
+                            | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry
+                            | Teltazo.SolidsSharp.Core.ValidationTypes.MeshGraphics
+                            | Teltazo.SolidsSharp.Core.ValidationTypes.AllGraphics 
+                            | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry);
 
             // Only with a selection does the gizmo follow the moved parts.
             if (m_subdivObject.SubDExec.HasAnySelection)

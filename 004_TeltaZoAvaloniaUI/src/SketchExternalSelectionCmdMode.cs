@@ -58,13 +58,13 @@ namespace Teltazo.AvaloniaUI
                     if (brepObj != null)
                     {
                         brepObj.BrepExec.ClearSelection();
-                        brepObj.Invalidate(ValidationTypes.Gizmo_Was_Moved);
+                        brepObj.Invalidate(ValidationTypes.Geometry);
                     }
                     VPGASketchObject sketchObj = node as VPGASketchObject;
                     if (sketchObj != null)
                     {
                         sketchObj.SketchExec.ClearSelection();
-                        sketchObj.Invalidate(ValidationTypes.Gizmo_Was_Moved);
+                        sketchObj.Invalidate(ValidationTypes.Geometry);
                     }
                 }
             }
@@ -121,12 +121,12 @@ namespace Teltazo.AvaloniaUI
                                 selGroup.SelectionTags[0].AuxillaryData = selTagData;
                                 // Both outcomes add the group; a failed part-selection add also
                                 // clears the part's own selection first.
-                                if (AddToPartSelection() != IwStatus.Ok)
+                                if (AddToPartSelection() != IwStatus.Success)
                                 {
                                     brepObj.BrepExec.ClearSelection(); // remove the selection from the part
                                     extSelList.AddOrReplaceGroup(selGroup);
                                     CurrentCommand.UpdateAllCommandSelectionLists();
-                                    CurrentCommand.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Mesh_Curves_Drawn);
+                                    CurrentCommand.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.PolygonalEdgesGraphics);
                                     CurrentCommand.UpdateCommandIfInvalid();
                                     brepObj.SetAllMeshesAttributes(true);
                                 }
@@ -134,7 +134,7 @@ namespace Teltazo.AvaloniaUI
                                 {
                                     extSelList.AddOrReplaceGroup(selGroup);
                                     CurrentCommand.UpdateAllCommandSelectionLists();
-                                    CurrentCommand.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Mesh_Curves_Drawn);
+                                    CurrentCommand.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.PolygonalEdgesGraphics);
                                     CurrentCommand.UpdateCommandIfInvalid();
                                     brepObj.SetAllMeshesAttributes(true);
                                 }
@@ -144,7 +144,7 @@ namespace Teltazo.AvaloniaUI
                         {
                             // When adding to the sketch selection fails, the source sketch's
                             // selection is cleared before its group is stored.
-                            if (AddToSketchSelection() != IwStatus.Ok)
+                            if (AddToSketchSelection() != IwStatus.Success)
                             {
                                 VPGATopLevelObjects.VPGASketchObject sketchObj = Teltazo.VPGATopLevelObjects.Global.ObjectUnderMouse as VPGATopLevelObjects.VPGASketchObject;
                                 sketchObj.SketchExec.ClearSelection();
@@ -159,7 +159,7 @@ namespace Teltazo.AvaloniaUI
                                     // the same source again replaces its group.
                                     extSelList.AddOrReplaceGroup(selGroup);
                                     CurrentCommand.UpdateAllCommandSelectionLists();
-                                    CurrentCommand.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Mesh_Curves_Drawn);
+                                    CurrentCommand.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.PolygonalEdgesGraphics);
                                     CurrentCommand.UpdateCommandIfInvalid();
                                     sketchObj.SetAllMeshesAttributes(true);
                                 }
@@ -176,7 +176,7 @@ namespace Teltazo.AvaloniaUI
                                     selGroup.SelectionTags[0].AuxillaryData = selTagData;
                                     extSelList.AddOrReplaceGroup(selGroup);
                                     CurrentCommand.UpdateAllCommandSelectionLists();
-                                    CurrentCommand.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Mesh_Curves_Drawn);
+                                    CurrentCommand.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.PolygonalEdgesGraphics);
                                     CurrentCommand.UpdateCommandIfInvalid();
                                     sketchObj.SetAllMeshesAttributes(true);
                                 }

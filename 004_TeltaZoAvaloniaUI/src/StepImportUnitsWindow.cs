@@ -35,7 +35,7 @@ internal sealed class StepImportUnitsWindow : ApplicationWindow
       SelectedUnits = modelUnits;
       // Undefined entries and duplicates are removed because only known units can be adopted. For
       // example, [Millimeter, Undefined, Millimeter] becomes [Millimeter].
-      var distinct = fileUnits.Where(unit => unit != Teltazo.SolidsSharp.Core.IwUnits.Undefined).Distinct().ToArray();
+      var distinct = fileUnits.Where(unit => unit != Teltazo.SolidsSharp.Core.IwUnits.NoUnitsSpecified).Distinct().ToArray();
       var panel = new StackPanel { Margin = new Avalonia.Thickness(20), Spacing = 14 };
       panel.Children.Add(Wrapped("File units: " + (fileUnits.Count == 0 ? "Not specified" : string.Join(", ", fileUnits.Select(UnitLabel)))));
       panel.Children.Add(Wrapped("Current document units: " + UnitLabel(modelUnits)));
@@ -43,7 +43,7 @@ internal sealed class StepImportUnitsWindow : ApplicationWindow
                                       Content = Wrapped("Convert imported geometry to document units (" + UnitLabel(modelUnits) + ")") };
       // Adopting is offered only when the file names a known unit and the document has one, since
       // a conversion needs both sides defined.
-      var adopt = new RadioButton { Name = "AdoptStepUnits", GroupName = "StepUnitMode", IsEnabled = distinct.Length != 0 && modelUnits != Teltazo.SolidsSharp.Core.IwUnits.Undefined,
+      var adopt = new RadioButton { Name = "AdoptStepUnits", GroupName = "StepUnitMode", IsEnabled = distinct.Length != 0 && modelUnits != Teltazo.SolidsSharp.Core.IwUnits.NoUnitsSpecified,
                                     Content = Wrapped(distinct.Length == 1 ? "Use file units (" + UnitLabel(distinct[0]) + ") for the document" : "Use a file unit for the document") };
       ToolTip.SetTip(convert, "Keep the document's units and convert the imported sizes and assembly positions.");
       ToolTip.SetTip(adopt, "Change this document's units. Existing objects, including hidden objects and instances, are converted to preserve their physical size. Application defaults are not changed.");
@@ -59,8 +59,8 @@ internal sealed class StepImportUnitsWindow : ApplicationWindow
       panel.Children.Add(explanation);
       // This warning appears when any unit on either side is unknown, including a file that lists
       // no units at all.
-      if (distinct.Length == 0 || fileUnits.Contains(Teltazo.SolidsSharp.Core.IwUnits.Undefined) ||
-          modelUnits == Teltazo.SolidsSharp.Core.IwUnits.Undefined)
+      if (distinct.Length == 0 || fileUnits.Contains(Teltazo.SolidsSharp.Core.IwUnits.NoUnitsSpecified) ||
+          modelUnits == Teltazo.SolidsSharp.Core.IwUnits.NoUnitsSpecified)
          panel.Children.Add(Wrapped("Some units are unspecified. Coordinates without known units will be kept unchanged; no conversion can be inferred for them."));
       panel.Children.Add(new Separator());
       var keepHierarchy = new CheckBox { Name = "KeepStepAssemblyHierarchy", IsChecked = true,
@@ -107,7 +107,7 @@ internal sealed class StepImportUnitsWindow : ApplicationWindow
       Refresh();
    }
    private static string UnitLabel(Teltazo.SolidsSharp.Core.IwUnits units)
-      => units == Teltazo.SolidsSharp.Core.IwUnits.Undefined ? "Not specified" : units.ToString();
+      => units == Teltazo.SolidsSharp.Core.IwUnits.NoUnitsSpecified ? "Not specified" : units.ToString();
    private static TextBlock Wrapped(string text)
        => new() { Text = text, TextWrapping = TextWrapping.Wrap };
 }

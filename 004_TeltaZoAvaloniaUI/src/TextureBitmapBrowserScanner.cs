@@ -97,7 +97,7 @@ internal static class TextureBitmapBrowserScanner
             switch (match.MapType)
             {
                // Unknown and thumbnail maps alone do not make a folder a material.
-               case TextureMapType.Unknown or TextureMapType.Thumbnail:
+               case TextureMapType.Unknown or TextureMapType.Unknown:
                   continue;
                default:
                   hasSupported = true;

@@ -40,7 +40,7 @@ namespace Teltazo.AvaloniaUI
                 TextureBitmapBrowserSelectionMode.PbrMaterial => AllowMultipleMaterialSelection ? "Select PBR Material Folders" : "Select PBR Material Folder",
                 _ => "Texture and Bitmap Browser"
             };
-            if (selectionMode == TextureBitmapBrowserSelectionMode.None)
+            if (selectionMode == TextureBitmapBrowserSelectionMode.Browse)
             {
                 selectButton.IsVisible = false;
             }

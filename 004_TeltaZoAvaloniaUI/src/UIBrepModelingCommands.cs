@@ -856,7 +856,7 @@ namespace Teltazo.AvaloniaUI
                 // loops keep setting true and never reset it, so one match is enough.
                 foreach (var edge in sketch.Sketch.GetEdges())
                 {
-                    if (edge.IsVisible && edge.Classification == IwSketchEdgeClassification.eOpenEdge)
+                    if (edge.IsVisible && edge.Classification == IwSketchEdgeClassification.StandardCurve)
                     {
                         e.Handled = true;
                         e.CanExecute = true;
@@ -1547,7 +1547,7 @@ namespace Teltazo.AvaloniaUI
             // Merges faces in place on the edited brep. The object is then invalidated so
             // dependent data is rebuilt before the repaint.
             obj.Brep.MergeFacesWhenPossible();
-            obj.Invalidate(ValidationTypes.eAllNecessary);
+            obj.Invalidate(ValidationTypes.All);
             Global.RepaintAllViews();
         }
 
@@ -1881,7 +1881,7 @@ namespace Teltazo.AvaloniaUI
             }
 
             // Written as XML with attributes included, to the path chosen in the dialog.
-            sceneObj.BrepExec.Brep.WriteToFile(filePath, IwFileType.eXml, writeAttributes: true);
+            sceneObj.BrepExec.Brep.WriteToFile(filePath, IwFileType.ASCIIFileType, writeAttributes: true);
         }
 
 

@@ -90,7 +90,7 @@ namespace Teltazo.AvaloniaUI
 
 			if (selectionCmdMode != null)
 			{
-				if (selectionCmdMode.ActiveFilterOptions == SubObjectOptions.MESH_FACE_CLUSTER)
+				if (selectionCmdMode.ActiveFilterOptions == SubObjectOptions.SelectGroup)
 				{
 					return true;
 				}
@@ -147,7 +147,7 @@ namespace Teltazo.AvaloniaUI
 						int selectionId = 0;
 						IwVector3d selectionPoint = default(IwVector3d);
 
-						selectionMeshPlane = MeshObject.AbsExecutive.CurrentSelection.GetSelectionTransform(MeshObject.NodePlacement, ref selectionId, ref selectionPoint);
+						selectionMeshPlane = MeshObject.AbsExecutive.CurrentSelection.GetSelectionTransform(MeshObject.NodePlacement, out selectionId, out selectionPoint);
 					}
 				}
 				else
@@ -155,7 +155,7 @@ namespace Teltazo.AvaloniaUI
 					int selectionId = 0;
 					IwVector3d selectionPoint = default(IwVector3d);
 
-					selectionMeshPlane = MeshObject.AbsExecutive.CurrentSelection.GetSelectionTransform(MeshObject.NodePlacement, ref selectionId, ref selectionPoint);
+					selectionMeshPlane = MeshObject.AbsExecutive.CurrentSelection.GetSelectionTransform(MeshObject.NodePlacement, out selectionId, out selectionPoint);
 				}
 
 				return selectionMeshPlane;
@@ -496,7 +496,7 @@ namespace Teltazo.AvaloniaUI
 					// switching from any other filter clears them.
 					bool deselect = true;
 
-					if (selectionCmdMode.ActiveSelectionFilter == TopologyType.MESH_FACE)
+					if (selectionCmdMode.ActiveSelectionFilter == TopologyType.Face)
 					{
 						deselect = false;
 					}
@@ -507,14 +507,14 @@ namespace Teltazo.AvaloniaUI
 					selectionCmdMode.SetGizmoVisibility(false);
 					// The filter option is reset to GENERAL_ONLY before the branches. A command
 					// that matches no branch below leaves it at GENERAL_ONLY.
-					selectionCmdMode.ActiveFilterOptions = SubObjectOptions.GENERAL_ONLY;
+					selectionCmdMode.ActiveFilterOptions = SubObjectOptions.None;
 
 					// The face and body branches are separate ifs. The face group branch starts an
 					// else-if chain covering the remaining face group modes.
 					if (ReferenceEquals(e.Command, MeshFaceSelectionRibbonCmd))
 					{
-						selectionCmdMode.ActiveSelectionFilter = TopologyType.MESH_FACE;
-						selectionCmdMode.ActiveFilterOptions = SubObjectOptions.MESH_FACE_CLUSTER;
+						selectionCmdMode.ActiveSelectionFilter = TopologyType.Face;
+						selectionCmdMode.ActiveFilterOptions = SubObjectOptions.SelectGroup;
 
 						mesh.OnCurrentSubobjectSelectionTypeChanged(selectionCmdMode.ActiveSelectionFilter, deselect);
 
@@ -524,8 +524,8 @@ namespace Teltazo.AvaloniaUI
 					}
 					if (ReferenceEquals(e.Command, MeshElementSelectionRibbonCmd))
 					{
-						selectionCmdMode.ActiveSelectionFilter = TopologyType.MESH_FACE;
-						selectionCmdMode.ActiveFilterOptions = SubObjectOptions.MESH_SELECT_BODY;
+						selectionCmdMode.ActiveSelectionFilter = TopologyType.Face;
+						selectionCmdMode.ActiveFilterOptions = SubObjectOptions.SelectElement;
 
 						mesh.OnCurrentSubobjectSelectionTypeChanged(selectionCmdMode.ActiveSelectionFilter, deselect);
 
@@ -534,7 +534,7 @@ namespace Teltazo.AvaloniaUI
 					}
 					if (ReferenceEquals(e.Command, MeshFaceGroupSelectionRibbonCmd))
 					{
-						selectionCmdMode.ActiveSelectionFilter = TopologyType.MESH_FACE;
+						selectionCmdMode.ActiveSelectionFilter = TopologyType.Face;
 						selectionCmdMode.ActiveFilterOptions = SubObjectOptions.SelectGroup;
 
 						mesh.OnCurrentSubobjectSelectionTypeChanged(selectionCmdMode.ActiveSelectionFilter, deselect);
@@ -544,7 +544,7 @@ namespace Teltazo.AvaloniaUI
 					}
 					else if (ReferenceEquals(e.Command, MeshPlanarFaceGroupSelectionRibbonCmd))
 					{
-						selectionCmdMode.ActiveSelectionFilter = TopologyType.MESH_FACE;
+						selectionCmdMode.ActiveSelectionFilter = TopologyType.Face;
 						selectionCmdMode.ActiveFilterOptions = SubObjectOptions.SelectPlane;
 
 						mesh.OnCurrentSubobjectSelectionTypeChanged(selectionCmdMode.ActiveSelectionFilter, deselect);
@@ -554,7 +554,7 @@ namespace Teltazo.AvaloniaUI
 					}
 					else if (ReferenceEquals(e.Command, MeshCylindricalFaceGroupSelectionRibbonCmd))
 					{
-						selectionCmdMode.ActiveSelectionFilter = TopologyType.MESH_FACE;
+						selectionCmdMode.ActiveSelectionFilter = TopologyType.Face;
 						selectionCmdMode.ActiveFilterOptions = SubObjectOptions.SelectCylinder;
 
 						mesh.OnCurrentSubobjectSelectionTypeChanged(selectionCmdMode.ActiveSelectionFilter, deselect);
@@ -564,7 +564,7 @@ namespace Teltazo.AvaloniaUI
 					}
 					else if (ReferenceEquals(e.Command, MeshSphericalFaceGroupSelectionRibbonCmd))
 					{
-						selectionCmdMode.ActiveSelectionFilter = TopologyType.MESH_FACE;
+						selectionCmdMode.ActiveSelectionFilter = TopologyType.Face;
 						selectionCmdMode.ActiveFilterOptions = SubObjectOptions.SelectSphere;
 
 						mesh.OnCurrentSubobjectSelectionTypeChanged(selectionCmdMode.ActiveSelectionFilter, deselect);
@@ -574,7 +574,7 @@ namespace Teltazo.AvaloniaUI
 					}
 					else if (ReferenceEquals(e.Command, MeshConicalFaceGroupSelectionRibbonCmd))
 					{
-						selectionCmdMode.ActiveSelectionFilter = TopologyType.MESH_FACE;
+						selectionCmdMode.ActiveSelectionFilter = TopologyType.Face;
 						selectionCmdMode.ActiveFilterOptions = SubObjectOptions.SelectCone;
 
 						mesh.OnCurrentSubobjectSelectionTypeChanged(selectionCmdMode.ActiveSelectionFilter, deselect);
@@ -584,7 +584,7 @@ namespace Teltazo.AvaloniaUI
 					}
 					else if (ReferenceEquals(e.Command, MeshPlaneCylSphereFaceGroupSelectionRibbonCmd))
 					{
-						selectionCmdMode.ActiveSelectionFilter = TopologyType.MESH_FACE;
+						selectionCmdMode.ActiveSelectionFilter = TopologyType.Face;
 						selectionCmdMode.ActiveFilterOptions = SubObjectOptions.SelectAnyAnalytic;
 
 						mesh.OnCurrentSubobjectSelectionTypeChanged(selectionCmdMode.ActiveSelectionFilter, deselect);
@@ -633,49 +633,49 @@ namespace Teltazo.AvaloniaUI
 							{
 								// This button shows as checked only while the filter option is
 								// GENERAL_ONLY and the filter is mesh faces.
-								if (selectionCmdMode.ActiveFilterOptions == SubObjectOptions.GENERAL_ONLY)
-									CheckableCommandState.SetIsChecked(checkablePara, selectionCmdMode.ActiveSelectionFilter == TopologyType.MESH_FACE);
+								if (selectionCmdMode.ActiveFilterOptions == SubObjectOptions.None)
+									CheckableCommandState.SetIsChecked(checkablePara, selectionCmdMode.ActiveSelectionFilter == TopologyType.Face);
 								else
 									CheckableCommandState.SetIsChecked(checkablePara, false);
 							}
 							else if (ReferenceEquals(e.Command, MeshFaceClusterSelectionRibbonCmd))
 							{
-								CheckableCommandState.SetIsChecked(checkablePara, (selectionCmdMode.ActiveSelectionFilter == TopologyType.MESH_FACE) && 
-									(selectionCmdMode.ActiveFilterOptions == SubObjectOptions.MESH_FACE_CLUSTER));
+								CheckableCommandState.SetIsChecked(checkablePara, (selectionCmdMode.ActiveSelectionFilter == TopologyType.Face) && 
+									(selectionCmdMode.ActiveFilterOptions == SubObjectOptions.SelectGroup));
 							}
 							else if (ReferenceEquals(e.Command, MeshElementSelectionRibbonCmd))
 							{
-								CheckableCommandState.SetIsChecked(checkablePara, (selectionCmdMode.ActiveSelectionFilter == TopologyType.MESH_FACE)
-									&& (selectionCmdMode.ActiveFilterOptions == SubObjectOptions.MESH_SELECT_BODY));
+								CheckableCommandState.SetIsChecked(checkablePara, (selectionCmdMode.ActiveSelectionFilter == TopologyType.Face)
+									&& (selectionCmdMode.ActiveFilterOptions == SubObjectOptions.SelectElement));
 							}
 							else if (ReferenceEquals(e.Command, MeshFaceGroupSelectionRibbonCmd))
 							{
-								CheckableCommandState.SetIsChecked(checkablePara, (selectionCmdMode.ActiveSelectionFilter == TopologyType.MESH_FACE) && 
+								CheckableCommandState.SetIsChecked(checkablePara, (selectionCmdMode.ActiveSelectionFilter == TopologyType.Face) && 
 									(selectionCmdMode.ActiveFilterOptions == SubObjectOptions.SelectGroup));
 							}
 							else if (ReferenceEquals(e.Command, MeshPlanarFaceGroupSelectionRibbonCmd))
 							{
-								CheckableCommandState.SetIsChecked(checkablePara, (selectionCmdMode.ActiveSelectionFilter == TopologyType.MESH_FACE) &&
+								CheckableCommandState.SetIsChecked(checkablePara, (selectionCmdMode.ActiveSelectionFilter == TopologyType.Face) &&
 									(selectionCmdMode.ActiveFilterOptions == SubObjectOptions.SelectPlane));
 							}
 							else if (ReferenceEquals(e.Command, MeshCylindricalFaceGroupSelectionRibbonCmd))
 							{
-								CheckableCommandState.SetIsChecked(checkablePara, (selectionCmdMode.ActiveSelectionFilter == TopologyType.MESH_FACE) && 
+								CheckableCommandState.SetIsChecked(checkablePara, (selectionCmdMode.ActiveSelectionFilter == TopologyType.Face) && 
 									(selectionCmdMode.ActiveFilterOptions == SubObjectOptions.SelectCylinder));
 							}
 							else if (ReferenceEquals(e.Command, MeshConicalFaceGroupSelectionRibbonCmd))
 							{
-								CheckableCommandState.SetIsChecked(checkablePara, (selectionCmdMode.ActiveSelectionFilter == TopologyType.MESH_FACE) 
+								CheckableCommandState.SetIsChecked(checkablePara, (selectionCmdMode.ActiveSelectionFilter == TopologyType.Face) 
 									&& (selectionCmdMode.ActiveFilterOptions == SubObjectOptions.SelectCone));
 							}
 							else if (ReferenceEquals(e.Command, MeshSphericalFaceGroupSelectionRibbonCmd))
 							{
-								CheckableCommandState.SetIsChecked(checkablePara, (selectionCmdMode.ActiveSelectionFilter == TopologyType.MESH_FACE) 
+								CheckableCommandState.SetIsChecked(checkablePara, (selectionCmdMode.ActiveSelectionFilter == TopologyType.Face) 
 									&& (selectionCmdMode.ActiveFilterOptions == SubObjectOptions.SelectSphere));
 							}
 							else if (ReferenceEquals(e.Command, MeshPlaneCylSphereFaceGroupSelectionRibbonCmd))
 							{
-								CheckableCommandState.SetIsChecked(checkablePara, (selectionCmdMode.ActiveSelectionFilter == TopologyType.MESH_FACE) 
+								CheckableCommandState.SetIsChecked(checkablePara, (selectionCmdMode.ActiveSelectionFilter == TopologyType.Face) 
 									&& (selectionCmdMode.ActiveFilterOptions == SubObjectOptions.SelectAnyAnalytic));
 							}
 						}
@@ -811,7 +811,7 @@ namespace Teltazo.AvaloniaUI
 			MeshObject.HideEdges = false;
 			MeshObject.DisplayOpenEdge = true;
 			// Vertex and topology caches are invalidated so the new edge strings are drawn.
-			MeshObject.Invalidate(ValidationTypes.VERTICES | ValidationTypes.ALL_TOPOLOGY | ValidationTypes.ALL_TOPOPROGRAM);
+			MeshObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 		}
 
 		//
@@ -838,7 +838,7 @@ namespace Teltazo.AvaloniaUI
 			// editing object is still the same mesh.
 			MeshObject.CommandModeManager.PushCommandMode<VPGAPaintOnMeshCmdMode>();
 
-			((VPGAMeshObject)Global.CurrentEditingObject).SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.NONE);
+			((VPGAMeshObject)Global.CurrentEditingObject).SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.NoConstraints);
 
 		}
 
@@ -1272,7 +1272,7 @@ namespace Teltazo.AvaloniaUI
 			vpgaMesh.Mesh.ComputeNormals(30.0);
 
 			// Vertex, normal and topology caches are all invalidated so the flipped faces redraw.
-			vpgaMesh.Invalidate(ValidationTypes.VERTICES | ValidationTypes.NORMALS | ValidationTypes.ALL_TOPOLOGY | ValidationTypes.ALL_TOPOPROGRAM);
+			vpgaMesh.Invalidate(ValidationTypes.Geometry | ValidationTypes.NormalsGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -1300,7 +1300,7 @@ namespace Teltazo.AvaloniaUI
 			flipCmd.Send();
 
 			// Vertex, normal and topology caches are all invalidated so the flipped faces redraw.
-			vpgaMesh.Invalidate(ValidationTypes.VERTICES | ValidationTypes.NORMALS | ValidationTypes.ALL_TOPOLOGY | ValidationTypes.ALL_TOPOPROGRAM);
+			vpgaMesh.Invalidate(ValidationTypes.Geometry | ValidationTypes.NormalsGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -1360,7 +1360,7 @@ namespace Teltazo.AvaloniaUI
 			// to existing faces.
 			curMeshObj.MeshExec.ClearSelection();
 
-			curMeshObj.Invalidate(ValidationTypes.VERTICES | ValidationTypes.NORMALS | ValidationTypes.ALL_TOPOLOGY | ValidationTypes.ALL_TOPOPROGRAM);
+			curMeshObj.Invalidate(ValidationTypes.Geometry | ValidationTypes.NormalsGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry);
 
 			// Cached under-cursor sub-objects are dropped because they may point at deleted faces.
 			curMeshObj.ClearSubObjectsUnderCursor(false, true);
@@ -1457,7 +1457,7 @@ namespace Teltazo.AvaloniaUI
 
 			// The entire mesh is moved through a temporary select-all cluster selection. The
 			// translation brings the selection plane origin to the world origin.
-			MeshObject.MeshExec.CurrentSelection = AbstractTopologySelection.CreateSelection(MeshObject.MeshExec, TopologyType.MESH_FACE_CLUSTER);
+			MeshObject.MeshExec.CurrentSelection = AbstractTopologySelection.CreateSelection(MeshObject.MeshExec, TopologyType.MeshFaceGroup);
 
 			MeshObject.MeshExec.CurrentSelection.SelectAll();
 
@@ -1470,7 +1470,7 @@ namespace Teltazo.AvaloniaUI
 
 			MeshObject.MeshExec.CurrentSelection = oldSelection;
 
-			MeshObject.Invalidate(ValidationTypes.VERTICES | ValidationTypes.NORMALS | ValidationTypes.ALL_TOPOLOGY | ValidationTypes.ALL_TOPOPROGRAM);
+			MeshObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.NormalsGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry);
 
 			Global.RepaintAllViews();
 			// The handler is marked handled even though no result is checked.
@@ -1511,7 +1511,7 @@ namespace Teltazo.AvaloniaUI
 
 			// This uses a face selection, unlike the cluster selection in CenterSelection and
 			// AlignToAxis. In both cases SelectAll makes the whole mesh move.
-			MeshObject.MeshExec.CurrentSelection = AbstractTopologySelection.CreateSelection(MeshObject.MeshExec, TopologyType.MESH_FACE);
+			MeshObject.MeshExec.CurrentSelection = AbstractTopologySelection.CreateSelection(MeshObject.MeshExec, TopologyType.Face);
 
 			MeshObject.MeshExec.CurrentSelection.SelectAll();
 
@@ -1524,7 +1524,7 @@ namespace Teltazo.AvaloniaUI
 
 			MeshObject.MeshExec.CurrentSelection = oldSelection;
 
-			MeshObject.Invalidate(ValidationTypes.VERTICES | ValidationTypes.NORMALS | ValidationTypes.ALL_TOPOLOGY | ValidationTypes.ALL_TOPOPROGRAM);
+			MeshObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.NormalsGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry);
 
 			Global.RepaintAllViews();
 		}
@@ -1536,7 +1536,7 @@ namespace Teltazo.AvaloniaUI
 			IwAxis2Placement readPlane = default(IwAxis2Placement);
 
 			// The command does nothing if no construction plane can be read.
-			GlobalCore.UICallback.GetConstructionPlane(ref readPlaneOk, ref readPlane, null);
+			GlobalCore.UICallback.GetConstructionPlane(out readPlaneOk, out readPlane, null);
 
 			if (!readPlaneOk)
 				return;
@@ -1560,7 +1560,7 @@ namespace Teltazo.AvaloniaUI
 
 			AbstractTopologySelection oldSelection = MeshObject.MeshExec.CurrentSelection;
 
-			MeshObject.MeshExec.CurrentSelection = AbstractTopologySelection.CreateSelection(MeshObject.MeshExec, TopologyType.MESH_FACE);
+			MeshObject.MeshExec.CurrentSelection = AbstractTopologySelection.CreateSelection(MeshObject.MeshExec, TopologyType.Face);
 
 			MeshObject.MeshExec.CurrentSelection.SelectAll();
 
@@ -1573,7 +1573,7 @@ namespace Teltazo.AvaloniaUI
 
 			MeshObject.MeshExec.CurrentSelection = oldSelection;
 
-			MeshObject.Invalidate(ValidationTypes.VERTICES | ValidationTypes.NORMALS | ValidationTypes.ALL_TOPOLOGY | ValidationTypes.ALL_TOPOPROGRAM);
+			MeshObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.NormalsGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry);
 
 			Global.RepaintAllViews();
 			e.Handled = true;
@@ -1600,7 +1600,7 @@ namespace Teltazo.AvaloniaUI
 			bool readPlaneOk = false;
 			IwAxis2Placement readPlane = default(IwAxis2Placement);
 
-			GlobalCore.UICallback.GetConstructionPlane(ref readPlaneOk, ref readPlane, null);
+			GlobalCore.UICallback.GetConstructionPlane(out readPlaneOk, out readPlane, null);
 
 			if (!readPlaneOk)
 				return;
@@ -1633,7 +1633,7 @@ namespace Teltazo.AvaloniaUI
 				
 				AbstractTopologySelection oldSelection = MeshObject.MeshExec.CurrentSelection;
 
-				MeshObject.MeshExec.CurrentSelection = AbstractTopologySelection.CreateSelection(MeshObject.MeshExec, TopologyType.MESH_FACE);
+				MeshObject.MeshExec.CurrentSelection = AbstractTopologySelection.CreateSelection(MeshObject.MeshExec, TopologyType.Face);
 				MeshObject.MeshExec.CurrentSelection.SelectAll();
 
 				TransformSelectedMeshCmd transCmd = new TransformSelectedMeshCmd(MeshObject.MeshExec);
@@ -1645,7 +1645,7 @@ namespace Teltazo.AvaloniaUI
 
 				MeshObject.MeshExec.CurrentSelection = oldSelection;
 
-				MeshObject.Invalidate(ValidationTypes.VERTICES | ValidationTypes.NORMALS | ValidationTypes.ALL_TOPOLOGY | ValidationTypes.ALL_TOPOPROGRAM);
+				MeshObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.NormalsGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry);
 
 				Global.RepaintAllViews();
 			}
@@ -2057,7 +2057,7 @@ namespace Teltazo.AvaloniaUI
 
 			// A whole-mesh cluster selection is used, so the entire mesh is rotated, not just the
 			// faces that were picked.
-			MeshObject.MeshExec.CurrentSelection = AbstractTopologySelection.CreateSelection(MeshObject.MeshExec, TopologyType.MESH_FACE_CLUSTER);
+			MeshObject.MeshExec.CurrentSelection = AbstractTopologySelection.CreateSelection(MeshObject.MeshExec, TopologyType.MeshFaceGroup);
 
 			MeshObject.MeshExec.CurrentSelection.SelectAll();
 			
@@ -2070,7 +2070,7 @@ namespace Teltazo.AvaloniaUI
 
 			MeshObject.MeshExec.CurrentSelection = oldSelection;
 
-			MeshObject.Invalidate(ValidationTypes.VERTICES | ValidationTypes.NORMALS | ValidationTypes.ALL_TOPOLOGY | ValidationTypes.ALL_TOPOPROGRAM);
+			MeshObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.NormalsGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry);
 
 			Global.RepaintAllViews();
 			GlobalCore.UICallback.SetDefaultCursor();
@@ -2120,7 +2120,7 @@ namespace Teltazo.AvaloniaUI
 
 			flipCmd.Send();
 
-			vpgaMesh.Invalidate(ValidationTypes.VERTICES | ValidationTypes.NORMALS | ValidationTypes.ALL_TOPOLOGY | ValidationTypes.ALL_TOPOPROGRAM);
+			vpgaMesh.Invalidate(ValidationTypes.Geometry | ValidationTypes.NormalsGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -2150,7 +2150,7 @@ namespace Teltazo.AvaloniaUI
 			unHideCmd.Send();
 
 			// Vertex, normal and topology caches are invalidated so the restored faces redraw.
-			MeshObject.Invalidate(ValidationTypes.VERTICES | ValidationTypes.NORMALS | ValidationTypes.ALL_TOPOLOGY | ValidationTypes.ALL_TOPOPROGRAM);
+			MeshObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.NormalsGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 	}

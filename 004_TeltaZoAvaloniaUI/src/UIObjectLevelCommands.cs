@@ -167,7 +167,7 @@ namespace Teltazo.AvaloniaUI
 
                 TopoSelectAllCmd command = new TopoSelectAllCmd(geomExec);
                 command.Send();
-                geomObject.Invalidate(ValidationTypes.Destinations);
+                geomObject.Invalidate(ValidationTypes.None);
             }
         }
 
@@ -190,7 +190,7 @@ namespace Teltazo.AvaloniaUI
 
                 TopoSelectInvertCmd command = new TopoSelectInvertCmd(geomExec);
                 command.Send();
-                geomObject.Invalidate(ValidationTypes.Destinations);
+                geomObject.Invalidate(ValidationTypes.None);
             }
         }
 
@@ -226,7 +226,7 @@ namespace Teltazo.AvaloniaUI
 
                     SelectionCmd command = new SelectionCmd(geomExec, combinedSelection);
                     command.Send();
-                    geomObject.Invalidate(ValidationTypes.Destinations);
+                    geomObject.Invalidate(ValidationTypes.None);
                 }
             }
         }
@@ -262,7 +262,7 @@ namespace Teltazo.AvaloniaUI
 
                     SelectionCmd command = new SelectionCmd(geomExec, reducedSelection);
                     command.Send();
-                    geomObject.Invalidate(ValidationTypes.Destinations);
+                    geomObject.Invalidate(ValidationTypes.None);
                 }
             }
         }
@@ -907,7 +907,7 @@ namespace Teltazo.AvaloniaUI
 
             // The build volume is replaced by the selection's bounding box. If nothing is
             // selected, it gets whatever ComputeSelectionBox leaves in a default extent.
-            Global.OpenContext.ObjectExec.ComputeSelectionBox(ref boundingbox);
+            Global.OpenContext.ObjectExec.ComputeSelectionBox(out boundingbox);
             Global.OpenContext.BuildVolume = boundingbox;
             Global.RepaintAllViews();
         }
@@ -1305,7 +1305,7 @@ namespace Teltazo.AvaloniaUI
                     // Brep mass is computed with 2 as the first behaviour argument, and SubD mass
                     // with 1, so the two can give different mass results.
                     IwMassPropertyBehavior brepMassBehavior = new IwMassPropertyBehavior((double)2, 0, 0, 0, MassPropertyBehaviorOptions.None, 0);
-                    brepObject.Brep.ComputePreciseProperties(brepTol, brepPosition, brepMassBehavior, bPreciseComputation, ref iArea, ref iVolume, ref iMass, ref result, regpoints);
+                    brepObject.Brep.ComputePreciseProperties(brepTol, brepPosition, brepMassBehavior, bPreciseComputation, out iArea, out iVolume, out iMass, out result, regpoints);
                     sbMass.AppendFormat("Mass = {0:0.000}\n\n", iMass);
                 }
                 else if (geomObject.GetType() == typeof(VPGASubDObject))
@@ -1313,15 +1313,15 @@ namespace Teltazo.AvaloniaUI
                     VPGASubDObject subdObject = geomObject as VPGASubDObject;
                     meshConversionQuality = subdObject.SubDExec.SubDConversionQuality;
 
-                    subdObject.ComputeSubdivisionLevels(subdObject.SubDExec.SubDConversionQuality, ref numSubdivLevelsRequired);
+                    subdObject.ComputeSubdivisionLevels(subdObject.SubDExec.SubDConversionQuality, out numSubdivLevelsRequired);
                     // A SubD is measured by converting it to a quad Brep at its own conversion
                     // quality and the subdivision level that quality needs.
-                    brep = subdObject.CreateBrepFromSubDWithProgress(aConversionType, meshConversionQuality, numSubdivLevelsRequired, false, ref outTags);
+                    brep = subdObject.CreateBrepFromSubDWithProgress(aConversionType, meshConversionQuality, numSubdivLevelsRequired, false, out outTags);
 
                     double brepTol = 0.010;
                     IwVector3d brepPosition = geomObject.WorldSpaceBoundingBox.Center();
                     IwMassPropertyBehavior brepMassBehavior = new IwMassPropertyBehavior((double)1, 0, 0, 0, MassPropertyBehaviorOptions.None, 0);
-                    brep.ComputePreciseProperties(brepTol, brepPosition, brepMassBehavior, bPreciseComputation, ref iArea, ref iVolume, ref iSubDMass, ref result, regpoints);
+                    brep.ComputePreciseProperties(brepTol, brepPosition, brepMassBehavior, bPreciseComputation, out iArea, out iVolume, out iSubDMass, out result, regpoints);
 
                     sbMass.AppendFormat("Mass = {0:0.000}\n\n", iSubDMass);
                 }
@@ -2498,7 +2498,7 @@ namespace Teltazo.AvaloniaUI
                 else if (e.Command == AllSelectionRibbonCmd)
                 {
                     // Select Any sets the filter to Point.
-                    cmdMode.ActiveSelectionFilter = TopologyType.Point;
+                    cmdMode.ActiveSelectionFilter = TopologyType.Vertex;
                 }
                 else if (e.Command == EdgeLoopSelectionRibbonCmd)
                 {
@@ -2582,7 +2582,7 @@ namespace Teltazo.AvaloniaUI
                 {
                     TopoSelectAllCmd command = new TopoSelectAllCmd(AbsExecutive);
                     command.Send();
-                    GeomObject.Invalidate(ValidationTypes.Destinations);
+                    GeomObject.Invalidate(ValidationTypes.None);
                 }
                 else
                 {
@@ -2652,7 +2652,7 @@ namespace Teltazo.AvaloniaUI
             {
                 TopoSelectInvertCmd command = new TopoSelectInvertCmd(AbsExecutive);
                 command.Send();
-                GeomObject.Invalidate(ValidationTypes.Destinations);
+                GeomObject.Invalidate(ValidationTypes.None);
             }
             else if (HasTopLevelSubObjectSelection)
             {
@@ -2697,14 +2697,14 @@ namespace Teltazo.AvaloniaUI
             {
                 TopoHideFacesCmd command = new TopoHideFacesCmd(SubdExecutive);
                 command.Send();
-                SubdObject.Invalidate(ValidationTypes.None | ValidationTypes.Destinations);
+                SubdObject.Invalidate(ValidationTypes.None | ValidationTypes.None);
             }
 
             if (BrepExecutive != null)
             {
                 TopoHideFacesCmd commandBrep = new TopoHideFacesCmd(BrepExecutive);
                 commandBrep.Send();
-                BrepObject.Invalidate(ValidationTypes.None | ValidationTypes.Destinations);
+                BrepObject.Invalidate(ValidationTypes.None | ValidationTypes.None);
             }
 
             Global.RepaintAllViews();
@@ -2793,7 +2793,7 @@ namespace Teltazo.AvaloniaUI
             // the same current editing object.
             TopoUnHideFacesCmd command = new TopoUnHideFacesCmd(SubdExecutive);
             command.Send();
-            SubdObject.Invalidate(ValidationTypes.None | ValidationTypes.Subscribers | ValidationTypes.AllDataTypes);
+            SubdObject.Invalidate(ValidationTypes.None | ValidationTypes.None | ValidationTypes.All);
 
             Global.RepaintAllViews();
         }
@@ -2822,7 +2822,7 @@ namespace Teltazo.AvaloniaUI
                         faces.Add(i);
                     }
                     mesh.ShowFaces(faces);
-                    mesh.Invalidate(ValidationTypes.None | ValidationTypes.Subscribers | ValidationTypes.AllDataTypes);
+                    mesh.Invalidate(ValidationTypes.None | ValidationTypes.None | ValidationTypes.All);
                 }
 
                 SubdObject.SubDExec.IsolatedOpenEdges = false;
@@ -2832,7 +2832,7 @@ namespace Teltazo.AvaloniaUI
 
                 SubDUnHideAllFaces(sender, e);
                 // To regenerate the markings
-                SubdObject.Invalidate(ValidationTypes.GeometricData);
+                SubdObject.Invalidate(ValidationTypes.Geometry);
 
                 Global.RepaintAllViews();
                 return;
@@ -2843,8 +2843,8 @@ namespace Teltazo.AvaloniaUI
             // GeometricData is invalidated separately after the combined invalidate, so the
             // markings are rebuilt.
             command.Send();
-            SubdObject.Invalidate(ValidationTypes.None | ValidationTypes.Subscribers | ValidationTypes.AllDataTypes);
-            SubdObject.Invalidate(ValidationTypes.GeometricData);
+            SubdObject.Invalidate(ValidationTypes.None | ValidationTypes.None | ValidationTypes.All);
+            SubdObject.Invalidate(ValidationTypes.Geometry);
 
             Global.RepaintAllViews();
         }
@@ -2864,7 +2864,7 @@ namespace Teltazo.AvaloniaUI
                 // Inside an edit, expanding is left to the sub-object selection mode. With no such
                 // mode, nothing happens and there is no repaint.
                 cmdMode.ExpandSelection();
-                GeomObject.Invalidate(ValidationTypes.Destinations);
+                GeomObject.Invalidate(ValidationTypes.None);
             }
             else if (HasTopLevelSubObjectSelection)
             {
@@ -2887,7 +2887,7 @@ namespace Teltazo.AvaloniaUI
                     return;
                 }
                 cmdMode.ShrinkSelection();
-                GeomObject.Invalidate(ValidationTypes.Destinations);
+                GeomObject.Invalidate(ValidationTypes.None);
             }
             else if (HasTopLevelSubObjectSelection)
             {
@@ -3059,12 +3059,12 @@ namespace Teltazo.AvaloniaUI
 
         private static void geomOrientRibbonCmd_CanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            CanExecuteGizmoOrientCmd(e, GizmoOrientation.Geometric);
+            CanExecuteGizmoOrientCmd(e, GizmoOrientation.ToGeometry);
         }
 
         private static void geomOrientRibbonCmd_Execute(object sender, ExecutedRoutedEventArgs e)
         {
-            OrientGizmos(GizmoOrientation.Geometric);
+            OrientGizmos(GizmoOrientation.ToGeometry);
         }
 
         private static void screenOrientRibbonCmd_CanExecute(object sender, CanExecuteRoutedEventArgs e)
@@ -3080,13 +3080,13 @@ namespace Teltazo.AvaloniaUI
 
         private static void lockOrientRibbonCmd_CanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            CanExecuteGizmoOrientCmd(e, GizmoOrientation.Lock);
+            CanExecuteGizmoOrientCmd(e, GizmoOrientation.Locked);
         }
 
 
         private static void lockOrientRibbonCmd_Execute(object sender, ExecutedRoutedEventArgs e)
         {
-            OrientGizmos(GizmoOrientation.Lock);
+            OrientGizmos(GizmoOrientation.Locked);
         }
 
         private static void worldOrientRibbonCmd_CanExecute(object sender, CanExecuteRoutedEventArgs e)

@@ -288,7 +288,7 @@ namespace Teltazo.AvaloniaUI
             };
             IwMaterialDefinition definition = material.MaterialDef;
             definition.MaterialName = name;
-            definition.MaterialType = IwMaterialType.Diffuse;
+            definition.MaterialType = IwMaterialType.Color;
             definition.DiffuseColor = definition.BackFaceColor = new IwVector3d(1, 1, 1);
             definition.BaseColorFactor = new IwVector4d(1, 1, 1, 1);
             definition.MetallicFactor = 0;
@@ -298,7 +298,7 @@ namespace Teltazo.AvaloniaUI
             // Masked is chosen only when some pixel is not fully opaque, and MakeSingleImagePlane
             // reads this same value to turn on transparency for the plane object.
             definition.AlphaMode = hasAlpha
-                ? IwGltfAlphaMode.Masked
+                ? IwGltfAlphaMode.Mask
                 : IwGltfAlphaMode.Opaque;
             return material;
         }
@@ -380,7 +380,7 @@ namespace Teltazo.AvaloniaUI
             displayParameters.m_curveChordHeight = 0.0;
 
             planeObject = Global.OpenContext.AddImagePlane(brep, displayParameters);
-            planeObject.UseTransparency = material.MaterialDef.AlphaMode == IwGltfAlphaMode.Masked;
+            planeObject.UseTransparency = material.MaterialDef.AlphaMode == IwGltfAlphaMode.Mask;
             // This color is overwritten with white a few lines below, which leaves the texture's
             // colors untinted.
             planeObject.ObjectColor = Global.PlatformSettings.BrepDefaultColor;
@@ -397,7 +397,7 @@ namespace Teltazo.AvaloniaUI
             else
                 planeObject.CullMode = CullDirectionMode.CullBackFacing;
 
-            planeObject.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.None);
+            planeObject.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.NoConstraints);
             Global.ActiveViewport.DisplayWireframe = true;
             planeObject.ObjectColor = ConvertColors.IwColorFromWMColor(Colors.White);
             Global.OpenContext.GraphicObjContainer.NotifyContainerChange();
@@ -454,7 +454,7 @@ namespace Teltazo.AvaloniaUI
             // Reads a fixed file path, so this only runs on a machine that has that file. The
             // surface at index 2 is assumed to exist.
             IwBrep theBrep = new IwBrep();
-            theBrep.ReadFromFile("C:/Temp/Cylinder_Clean.IWBREP", IwFileType.Json, false);
+            theBrep.ReadFromFile("C:/Temp/Cylinder_Clean.IWBREP", IwFileType.ASCIIFileType, false);
             theBrep.Dump();
 
             IwTArray<IwSurface> theSurfaces = new IwTArray<IwSurface>();
@@ -471,7 +471,7 @@ namespace Teltazo.AvaloniaUI
             theNormal.MakeUnitOrthoVectors(null, out vSmallest, out vIntermediate, out vLargest);
 
             IwExtent3d theBox = new IwExtent3d();
-            theBrep.CalculateBoundingBox(out theBox);
+            theBrep.CalculateBoundingBox(ref theBox);
             double diag = theBox.DiagonalVector.Length();
 
             // The grid spans one twentieth of the bounding-box diagonal across and one fortieth
@@ -502,7 +502,7 @@ namespace Teltazo.AvaloniaUI
         private static void TestProjectPolyToBrep()
         {
             IwBrep theBrep = new IwBrep();
-            theBrep.ReadFromFile("C:/Temp/Cylinder_Clean.IWBREP", IwFileType.Json, false);
+            theBrep.ReadFromFile("C:/Temp/Cylinder_Clean.IWBREP", IwFileType.ASCIIFileType, false);
 
             IwPolyBrep? thePolyBrep;
             IwPolyBrep.ReadFromWavefrontObjFile("C:/Temp/ring.obj", 0.00001, out thePolyBrep);

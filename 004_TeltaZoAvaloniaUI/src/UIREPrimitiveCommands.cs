@@ -378,20 +378,20 @@ public class UIREPrimitiveCommands
             // graphics cache drops stale hover and colour data.
             meshObject.ObjectColor = ConvertColors.IwColorFromWMColor(Colors.Gray);
             Global.HitUnderMouse = null;
-            meshObject.Invalidate(ValidationTypes.Rebuild);
+            meshObject.Invalidate(ValidationTypes.Geometry);
             meshObject.UpdateNodeGraphicsCache();
         }
         
         subDObject.SubDExec.IsConstrainedToReferenceGeometry = true;
         subDObject.ZBufferEnabled = true;
-        subDObject.DisplayMode = SubDDisplayMode.Drafting;
+        subDObject.DisplayMode = SubDDisplayMode.ControlMesh;
         subDObject.HighlightSubDMesh = false;
         subDObject.HideEdges = false;
         subDObject.HideVertices = false;
         subDObject.SnappingParameters = new IwSnappingParameters();
         subDObject.DrawOverReferenceMesh = true;
         subDObject.inRefMeshMode = true;
-        subDObject.SubdivisionType = IwSubdivisionSurfaceType.kIwSubdivisionSurfaceType_CatmullClark;
+        subDObject.SubdivisionType = IwSubdivisionSurfaceType.PixarCatmulClark;
                         
         Global.ActiveViewport.DisplayWireframe = true;
 
@@ -429,7 +429,7 @@ public class UIREPrimitiveCommands
                         
         subDObject.SubDExec.IsConstrainedToReferenceGeometry = false;
         subDObject.ZBufferEnabled = true;
-        subDObject.DisplayMode = SubDDisplayMode.Drafting;
+        subDObject.DisplayMode = SubDDisplayMode.ControlMesh;
         subDObject.HighlightSubDMesh = false;
         subDObject.HideEdges = false;
         subDObject.HideVertices = false;
@@ -488,13 +488,13 @@ public class UIREPrimitiveCommands
             Global.OpenContext.ObjectExec.ClearSelection();
             refObject.ObjectColor = ConvertColors.IwColorFromWMColor(Colors.Gray);
             Global.HitUnderMouse = null;
-            refObject.Invalidate(ValidationTypes.Rebuild);
+            refObject.Invalidate(ValidationTypes.Geometry);
             refObject.UpdateNodeGraphicsCache();
         }
         
         subDObject.SubDExec.IsConstrainedToReferenceGeometry = true;
         subDObject.ZBufferEnabled = true;
-        subDObject.DisplayMode = SubDDisplayMode.Drafting;
+        subDObject.DisplayMode = SubDDisplayMode.ControlMesh;
         subDObject.HighlightSubDMesh = false;
         subDObject.HideEdges = false;
         subDObject.HideVertices = false;
@@ -579,7 +579,7 @@ public class UIREPrimitiveCommands
         VPGASubDObject subdObject = Global.CurrentEditingObject as VPGASubDObject;
         
         //Close the curvature window if it is open
-        if (subdObject.ShaderDisplay == ShaderDisplayStyle.Gaussian)
+        if (subdObject.ShaderDisplay == ShaderDisplayStyle.Curvature)
         {
             GlobalCore.UICallback.CloseCurvatureDisplayWindow();
         }
@@ -592,7 +592,7 @@ public class UIREPrimitiveCommands
             
         // Resets shading after any curvature or distance window is closed, so neither window is
         // left showing data for a SubD that is about to be removed.
-        subdObject.ShaderDisplay = ShaderDisplayStyle.None;
+        subdObject.ShaderDisplay = ShaderDisplayStyle.Default;
 
         IwPolyBrep currentControlMesh = subdObject.SubDExec.ControlMesh;
         // The mesh has to be built from the control mesh before the SubD is removed from the
@@ -612,7 +612,7 @@ public class UIREPrimitiveCommands
         
         subDObject.SubDExec.IsConstrainedToReferenceGeometry = true;
         subDObject.ZBufferEnabled = true;
-        subDObject.DisplayMode = SubDDisplayMode.Drafting;
+        subDObject.DisplayMode = SubDDisplayMode.ControlMesh;
         subDObject.HighlightSubDMesh = false;
         subDObject.HideEdges = false;
         subDObject.HideVertices = false;
@@ -663,7 +663,7 @@ public class UIREPrimitiveCommands
                 // selection kinds are skipped and not carried over to the mesh.
                 if (selectionSet.GetType() == typeof(PolyFaceSelection))
                 {
-                    MeshFaceSelection meshFaceSelection = (MeshFaceSelection)AbstractMeshSelection.CreateSelection(mesh.MeshExec, TopologyType.FaceType);
+                    MeshFaceSelection meshFaceSelection = (MeshFaceSelection)AbstractMeshSelection.CreateSelection(mesh.MeshExec, TopologyType.Face);
                     meshFaceSelection.Name = selectionSet.Name;
                     
                     int[] polyFaceArray = polyFaceIndices.ToArray();
@@ -829,8 +829,8 @@ public class UIREPrimitiveCommands
         
         // Sets the modification flags before the invalidate so the rebuild picks up the changed
         // geometry and topology.
-        subdObject.SubDModelViewManager.MeshModificationTypesSinceLastUpdate |= GeomOperationTypes.Undefined | GeomOperationTypes.Translate | GeomOperationTypes.Transform | GeomOperationTypes.Topology | GeomOperationTypes.Rebuild;
-        subdObject.Invalidate(ValidationTypes.Rebuild | ValidationTypes.PolyBrep);
+        subdObject.SubDModelViewManager.MeshModificationTypesSinceLastUpdate |= GeomOperationTypes.None | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.Topology | GeomOperationTypes.All;
+        subdObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry);
     
         Global.RepaintAllViews();
     }

@@ -434,7 +434,7 @@ namespace Teltazo.AvaloniaUI {
             }
 
             SubdObject.CommandModeManager.PushCommandMode<QuadWrapMeshCmdMode>();
-            SubdObject.Invalidate(ValidationTypes.AllValidation);
+            SubdObject.Invalidate(ValidationTypes.All);
             Global.RepaintAllViews();
         }
 
@@ -497,8 +497,8 @@ namespace Teltazo.AvaloniaUI {
                 return;
             var command = new TopoRemoveReferenceMeshConstraint(SubdExecutive);
             command.Send();
-            SubdObject.Invalidate(ValidationTypes.FaceAttributeListValidation | ValidationTypes.EdgeAttributeListValidation | ValidationTypes.VertexAttributeListValidation |
-                                  ValidationTypes.ReferenceGeoValidation);
+            SubdObject.Invalidate(ValidationTypes.GraphicAttributes | ValidationTypes.GraphicAttributes | ValidationTypes.GraphicAttributes |
+                                  ValidationTypes.Geometry);
             Global.RepaintAllViews();
         }
 
@@ -517,7 +517,7 @@ namespace Teltazo.AvaloniaUI {
                 return;
             var command = new TopoRemoveAllReferenceMeshConstraint(SubdExecutive);
             command.Send();
-            SubdObject.Invalidate(ValidationTypes.AllValidation);
+            SubdObject.Invalidate(ValidationTypes.All);
             Global.RepaintAllViews();
         }
 
@@ -536,7 +536,7 @@ namespace Teltazo.AvaloniaUI {
                 return;
             var command = new TopoSetReferenceMeshConstraint(SubdExecutive);
             command.Send();
-            SubdObject.Invalidate(ValidationTypes.AllValidation);
+            SubdObject.Invalidate(ValidationTypes.All);
             Global.RepaintAllViews();
         }
 
@@ -569,7 +569,7 @@ namespace Teltazo.AvaloniaUI {
             // the plain subD mesh since there is nothing to interpolate.
             cmd.NewBrepTweakTable = null;
             cmd.Send();
-            SubdObject.Invalidate(ValidationTypes.AllValidation);
+            SubdObject.Invalidate(ValidationTypes.All);
             SubdObject.DisplayMode = SubDDisplayMode.SubDMesh;
             Global.RepaintAllViews();
         }
@@ -621,7 +621,7 @@ namespace Teltazo.AvaloniaUI {
             subDObj.HideEdges = false;
             // snap to reference geometry, parallel to planar faces, perpendicular to planar faces, snap to Brep Edge, snap to Brep Vertex, snap to Brep
 
-            subDObj.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.None);
+            subDObj.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.NoConstraints);
             Global.ActiveViewport.DisplayWireframe = true;
             if (subDObj != null) {
                 subDObj.CommandModeManager.PushCommandMode<VPGADrawPolyEdgesCmdMode>();
@@ -647,7 +647,7 @@ namespace Teltazo.AvaloniaUI {
             subDObj.HideEdges = false;
             // snap to reference geometry, parallel to planar faces, perpendicular to planar faces, snap to Brep Edge, snap to Brep Vertex, snap to Brep
 
-            subDObj.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.None);
+            subDObj.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.NoConstraints);
             Global.ActiveViewport.DisplayWireframe = true;
             if (subDObj != null) {
                 subDObj.CommandModeManager.PushCommandMode<VPGACreatePolyEdgesCmdMode>();
@@ -721,7 +721,7 @@ namespace Teltazo.AvaloniaUI {
             if(toolFaces.Size == 0) // polyCube has no faces, set tolerance to new box size
                 mainTol = tol;
 
-            IwPolyBrep.CreateBox(mainTol, width, height, length, newBoxPlacement, ref newBrep, null);
+            IwPolyBrep.CreateBox(mainTol, width, height, length, newBoxPlacement, out newBrep, null);
 
             // move all new box faces into the subD mesh
             var newBoxFaces = newBrep.GetPolyFaces();
@@ -736,8 +736,8 @@ namespace Teltazo.AvaloniaUI {
             }
             
             // set the graphics to be updated
-            subDObj.Invalidate(ValidationTypes.FaceGraphicsValidation | ValidationTypes.EdgeGraphicsValidation | ValidationTypes.VertexGraphicsValidation);
-            subDObj.SubDExec.Invalidate(ValidationTypes.FaceGraphicsValidation | ValidationTypes.EdgeGraphicsValidation | ValidationTypes.VertexGraphicsValidation);
+            subDObj.Invalidate(ValidationTypes.MeshGraphics | ValidationTypes.WireGraphics | ValidationTypes.WireGraphics);
+            subDObj.SubDExec.Invalidate(ValidationTypes.MeshGraphics | ValidationTypes.WireGraphics | ValidationTypes.WireGraphics);
             Global.UICallback.RepaintMainWindow();
         }
 
@@ -756,7 +756,7 @@ namespace Teltazo.AvaloniaUI {
             if (subDObj != null) {
                 IwSnapAllVerticesToReferenceGeometry command = new IwSnapAllVerticesToReferenceGeometry(subDObj.SubDExec);
                 command.Send();
-                subDObj.Invalidate(ValidationTypes.AllValidation);
+                subDObj.Invalidate(ValidationTypes.All);
                 GlobalCore.UICallback.RepaintMainWindow();
             }
         }
@@ -831,25 +831,25 @@ namespace Teltazo.AvaloniaUI {
             }
 
             meshObj.Mesh.AddToMesh(polyFaceSel);
-            meshObj.Invalidate(ValidationTypes.AllValidation);
+            meshObj.Invalidate(ValidationTypes.All);
 
             // The faces copied into the reference mesh are deleted from the subD; the delete acts
             // on the current selection, which is still the face selection read above.
             TopoDeleteCmd cmd = new TopoDeleteCmd(subDObj.SubDExec);
             cmd.Send();
-            subDObj.Invalidate(ValidationTypes.AllValidation);
+            subDObj.Invalidate(ValidationTypes.All);
 
             // Once the last subD face is gone, a curvature or distance shader has nothing to
             // colour, so its window is closed and shading is turned off; prevDisplay was captured
             // before the delete for this check.
             if (subDObj.SubDExec.ControlMesh.GetPolyFaces().Size == 0) {
-                if (prevDisplay == ShaderDisplayStyle.RecalcOnDemand) {
+                if (prevDisplay == ShaderDisplayStyle.Default) {
                     GlobalCore.UICallback.CloseCurvatureDisplayWindow();
-                    subDObj.ShaderDisplay = ShaderDisplayStyle.Off;
+                    subDObj.ShaderDisplay = ShaderDisplayStyle.Default;
                 }
                 else if (prevDisplay == ShaderDisplayStyle.Distance) {
                     GlobalCore.UICallback.CloseDistanceDisplayWindow();
-                    subDObj.ShaderDisplay = ShaderDisplayStyle.Off;
+                    subDObj.ShaderDisplay = ShaderDisplayStyle.Default;
                 }
             }
             Global.UICallback.RepaintMainWindow();
@@ -873,7 +873,7 @@ namespace Teltazo.AvaloniaUI {
             subDObj.HideEdges = false;
             // snap to reference geometry, parallel to planar faces, perpendicular to planar faces, snap to Brep Edge, snap to Brep Vertex, snap to Brep
 
-            subDObj.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.None);
+            subDObj.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.NoConstraints);
             Global.ActiveViewport.DisplayWireframe = true;
             if (subDObj != null) {
                 subDObj.CommandModeManager.PushCommandMode<VPGAPaintPolyFacesCmdMode>();
@@ -896,7 +896,7 @@ namespace Teltazo.AvaloniaUI {
             subDObj.HighlightSubDMesh = false;
             subDObj.HideEdges = false;
             // snap to reference geometry, parallel to planar faces, perpendicular to planar faces, snap to Brep Edge, snap to Brep Vertex, snap to Brep
-            subDObj.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.None);
+            subDObj.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.NoConstraints);
             Global.ActiveViewport.DisplayWireframe = true;
             if (subDObj != null) {
                 subDObj.CommandModeManager.PushCommandMode<VPGACreatePolyVerticesCmdMode>();
@@ -981,7 +981,7 @@ namespace Teltazo.AvaloniaUI {
 
             var command = new TopoSetReferenceMeshEdgeConstraint(SubdExecutive);
             command.Send();
-            SubdObject.Invalidate(ValidationTypes.AllValidation);
+            SubdObject.Invalidate(ValidationTypes.All);
             Global.RepaintAllViews();
         }
 

@@ -618,7 +618,7 @@ namespace Teltazo.AvaloniaUI
 
 			//if we don't have a face, then check for a planar edge (that's on a surface created by this object)
 
-			IwEdge curve = Global.GetSingleSelectedOrHoveredEdge(ref parentBrepObject);
+			IwEdge curve = Global.GetSingleSelectedOrHoveredEdge(out parentBrepObject);
 			if (curve != null)
 			{
 				IwCurve? analyticCurve;
@@ -761,7 +761,7 @@ namespace Teltazo.AvaloniaUI
 						// The parent brep is selected and the face made its current sub-selection.
 						// CreateSelectionGroupFromSubObjectSelection later reads that
 						// sub-selection to record which face the plane was built from.
-						Global.OpenContext.ObjectExec.Select(parentBrepObject, SelectAction.Select);
+						Global.OpenContext.ObjectExec.Select(parentBrepObject, SelectAction.AddToSelectionList);
 						parentBrepObject.BrepExec.CurrentSelection = AbstractBrepSelection.CreateSelection(parentBrepObject.BrepExec, face);
 					}
 
@@ -789,13 +789,13 @@ namespace Teltazo.AvaloniaUI
 							// tolerance and curve-list outputs are thrown away. The centroid is
 							// used so the sketch origin sits on the face rather than at the
 							// plane's own origin.
-							face.ComputeProperties(new IwVector3d(0, 0, 0), ref EmptyArea, ref EmptyTolerance, ref CentroidIn3DSpace, ref centroid, EmptyCurveList, 0.0, 10.0);
+							face.ComputeProperties(new IwVector3d(0, 0, 0), out EmptyArea, out EmptyTolerance, out CentroidIn3DSpace, out centroid, EmptyCurveList, 0.0, 10.0);
 
 							IwVector3d projectedCentroid = new IwVector3d();
 							// The centroid is projected back onto the plane along its Z axis, so
 							// the origin lies exactly in the face's plane even if the centroid
 							// computation drifts off it.
-							IwGeometryUtilities.PointProjectToPlane(centroid, placement.Origin, placement.ZAxis, ref projectedCentroid);
+							IwGeometryUtilities.PointProjectToPlane(centroid, placement.Origin, placement.ZAxis, out projectedCentroid);
 							placement.Origin = projectedCentroid;
 
 							// When the face's outward shell bounds a region other than the brep's
@@ -816,10 +816,10 @@ namespace Teltazo.AvaloniaUI
 						//
 						// Check for BrepEdge
 						//
-						IwEdge curve = Global.GetSingleSelectedOrHoveredEdge(ref parentBrepObject);
+						IwEdge curve = Global.GetSingleSelectedOrHoveredEdge(out parentBrepObject);
 						if (curve != null)
 						{
-							Global.OpenContext.ObjectExec.Select(parentBrepObject, SelectAction.Select);
+							Global.OpenContext.ObjectExec.Select(parentBrepObject, SelectAction.AddToSelectionList);
 							parentBrepObject.BrepExec.CurrentSelection = AbstractBrepSelection.CreateSelection(parentBrepObject.BrepExec, curve);
 
 							IwCurve? analyticCurve;
@@ -952,7 +952,7 @@ namespace Teltazo.AvaloniaUI
 			sketchObject.HideVertices = false;
 
 			// Snapping is off for the new sketch.
-			sketchObject.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.None);
+			sketchObject.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.NoConstraints);
 
 			Global.ActiveViewport!.DisplayWireframe = true;
 
@@ -967,7 +967,7 @@ namespace Teltazo.AvaloniaUI
 			DiagnosticPrimitiveCommands.RecordSketchCreated(sketchObject, constructionPlane, createConstructionPlane);
 
 			//select it
-			Global.OpenContext.ObjectExec.Select(sketchObject, SelectAction.Select);
+			Global.OpenContext.ObjectExec.Select(sketchObject, SelectAction.AddToSelectionList);
 
 			//make sketch editable
 			sketchObject.BeginCreationEdit();
@@ -1166,7 +1166,7 @@ namespace Teltazo.AvaloniaUI
 				bool ok = false;
 				foreach (IwSketchEdge sketchEdge in edges)
 				{
-					if (sketchEdge.Classification == IwSketchEdgeClassification.Construction_Geometry)
+					if (sketchEdge.Classification == IwSketchEdgeClassification.ConstructionCurve)
 					{
 						ok = true;
 					}
@@ -1204,7 +1204,7 @@ namespace Teltazo.AvaloniaUI
 				bool ok = false;
 				foreach (IwSketchEdge sketchEdge in edges)
 				{
-					if (sketchEdge.Classification != IwSketchEdgeClassification.Construction_Geometry)
+					if (sketchEdge.Classification != IwSketchEdgeClassification.ConstructionCurve)
 					{
 						ok = true;
 					}
@@ -1349,7 +1349,7 @@ namespace Teltazo.AvaloniaUI
 
 							foreach (IwSketchConstraint constraint in sketchVertex.Constraints)
 							{
-								if (constraint.ConstraintType == IwConstraintType.On_Edge || constraint.ConstraintType == IwConstraintType.On_Edge_Pierce)
+								if (constraint.ConstraintType == IwConstraintType.PointOn || constraint.ConstraintType == IwConstraintType.PointOn)
 								{
 									IwTArray<IwSketchEdge> edgeArray = new IwTArray<IwSketchEdge>();
 									edgeArray.Add(sketchVertex.Edges.FirstElement);
@@ -1987,7 +1987,7 @@ namespace Teltazo.AvaloniaUI
 
 			command.Send();
 
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -2024,7 +2024,7 @@ namespace Teltazo.AvaloniaUI
 					bool isKnown = false;
 					foreach (IwSketchConstraint constraint in constraints)
 					{
-						if (constraint.ConstraintType == IwConstraintType.On_Edge || constraint.ConstraintType == IwConstraintType.On_Edge_Pierce)
+						if (constraint.ConstraintType == IwConstraintType.PointOn || constraint.ConstraintType == IwConstraintType.PointOn)
 						{
 							isKnown = true;
 							break;
@@ -2146,7 +2146,7 @@ namespace Teltazo.AvaloniaUI
 			SketchFilletToArcsCmd command = new SketchFilletToArcsCmd(SketchExecutive!, null!);
 			command.Send();
 
-			SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -2348,7 +2348,7 @@ namespace Teltazo.AvaloniaUI
 
 			// Invalidating after pushing a mode refreshes the section and fit display straight
 			// away, before the mode does any work.
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -2380,7 +2380,7 @@ namespace Teltazo.AvaloniaUI
 		{
 			SketchObject!.CommandModeManager.PushCommandMode<VPGASketchFitNurbCmdMode>();
 
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -2413,7 +2413,7 @@ namespace Teltazo.AvaloniaUI
 			CreateFitArcsToCircleCmd command = new CreateFitArcsToCircleCmd(SketchObject!.SketchExec);
 			command.Send();
 
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 
 		}
@@ -2446,7 +2446,7 @@ namespace Teltazo.AvaloniaUI
 		{
 			SketchObject!.CommandModeManager.PushCommandMode<CreateFitLineCmdMode>();
 
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -2478,7 +2478,7 @@ namespace Teltazo.AvaloniaUI
 		{
 			SketchObject!.CommandModeManager.PushCommandMode<CreateAutoFitCurvesCmdMode>();
 
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -2510,7 +2510,7 @@ namespace Teltazo.AvaloniaUI
 		{
 			SketchObject!.CommandModeManager.PushCommandMode<CreateFitCircleCmdMode>();
 
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -2543,7 +2543,7 @@ namespace Teltazo.AvaloniaUI
 			CreateFitSingleCircleCmd command = new CreateFitSingleCircleCmd(SketchObject!.SketchExec);
 			command.Send();
 
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -2928,13 +2928,13 @@ namespace Teltazo.AvaloniaUI
 			// A non-fatal failure shows an error and undoes the partial change through the
 			// executive. The sketch is invalidated and repainted whether or not the command
 			// succeeded.
-			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.GeomOpFail_NonFatal)
+			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.Error)
 			{
 				GlobalCore.UICallback.DisplayError("Invalid Constraint - Failed to add Mid Point Constraint");
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -3184,13 +3184,13 @@ namespace Teltazo.AvaloniaUI
 		public static void SketchCollinear(System.Object sender, ExecutedRoutedEventArgs e)
 		{
 			CreateCollinearLinesConstraintCmd command = new CreateCollinearLinesConstraintCmd(SketchExecutive!);
-			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.GeomOpFail_NonFatal)
+			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.Error)
 			{
 				GlobalCore.UICallback.DisplayError("Invalid Constraint - Failed to add Equal Value Constraint");
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 
 		}
@@ -3222,13 +3222,13 @@ namespace Teltazo.AvaloniaUI
 		public static void SketchTwinLines(System.Object sender, ExecutedRoutedEventArgs e)
 		{
 			CreateTwinLinesConstraintCmd command = new CreateTwinLinesConstraintCmd(SketchExecutive!);
-			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.GeomOpFail_NonFatal)
+			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.Error)
 			{
 				GlobalCore.UICallback.DisplayError("Invalid Constraint - Failed to add Equal Value Constraint");
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -3259,13 +3259,13 @@ namespace Teltazo.AvaloniaUI
 		public static void SketchMergeVertices(System.Object sender, ExecutedRoutedEventArgs e)
 		{
 			MergeSketchVerticesCmd command = new MergeSketchVerticesCmd(SketchExecutive!);
-			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.GeomOpFail_NonFatal)
+			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.Error)
 			{
 				GlobalCore.UICallback.DisplayError("Invalid Constraint - Failed to add Equal Value Constraint");
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -3296,13 +3296,13 @@ namespace Teltazo.AvaloniaUI
 		public static void SketchMakeConcentric(System.Object sender, ExecutedRoutedEventArgs e)
 		{
 			MakeConcentricCmd command = new MakeConcentricCmd(SketchExecutive!);
-			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.GeomOpFail_NonFatal)
+			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.Error)
 			{
 				GlobalCore.UICallback.DisplayError("Invalid Constraint - Failed to add Equal Value Constraint");
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -3333,13 +3333,13 @@ namespace Teltazo.AvaloniaUI
 		public static void SketchExtendEdges(System.Object sender, ExecutedRoutedEventArgs e)
 		{
 			ExtendEdgesCmd command = new ExtendEdgesCmd(SketchExecutive!);
-			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.GeomOpFail_NonFatal)
+			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.Error)
 			{
 				GlobalCore.UICallback.DisplayError("Invalid Constraint - Failed to add Equal Value Constraint");
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -3543,13 +3543,13 @@ namespace Teltazo.AvaloniaUI
 		public static void SketchPerpendicularConstraint(System.Object sender, ExecutedRoutedEventArgs e)
 		{
 			CreateSketchPerpendicularConstraintCmd command = new CreateSketchPerpendicularConstraintCmd(SketchExecutive!);
-			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.GeomOpFail_NonFatal)
+			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.Error)
 			{
 				GlobalCore.UICallback.DisplayError("Invalid Constraint - Failed to add Perpendicular Constraint");
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -3580,13 +3580,13 @@ namespace Teltazo.AvaloniaUI
 		public static void SketchEqualConstraint(System.Object sender, ExecutedRoutedEventArgs e)
 		{
 			CreateSketchEqualConstraintCmd command = new CreateSketchEqualConstraintCmd(SketchExecutive!);
-			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.GeomOpFail_NonFatal)
+			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.Error)
 			{
 				GlobalCore.UICallback.DisplayError("Invalid Constraint - Failed to add Equal Constraint");
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -3704,13 +3704,13 @@ namespace Teltazo.AvaloniaUI
 		public static void SketchEqualValueConstraint(System.Object sender, ExecutedRoutedEventArgs e)
 		{
 			CreateSketchEqualValueConstraintCmd command = new CreateSketchEqualValueConstraintCmd(SketchExecutive!);
-			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.GeomOpFail_NonFatal)
+			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.Error)
 			{
 				GlobalCore.UICallback.DisplayError("Invalid Constraint - Failed to add Equal Value Constraint");
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -3741,13 +3741,13 @@ namespace Teltazo.AvaloniaUI
 		public static void SketchParallelConstraint(System.Object sender, ExecutedRoutedEventArgs e)
 		{
 			CreateSketchParallelConstraintCmd command = new CreateSketchParallelConstraintCmd(SketchExecutive!);
-			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.GeomOpFail_NonFatal)
+			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.Error)
 			{
 				GlobalCore.UICallback.DisplayError("Invalid Constraint - Failed to add Parallel Constraint");
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -3778,13 +3778,13 @@ namespace Teltazo.AvaloniaUI
 		public static void SketchVerticalConstraint(System.Object sender, ExecutedRoutedEventArgs e)
 		{
 			CreateSketchVerticalConstraintCmd command = new CreateSketchVerticalConstraintCmd(SketchExecutive!);
-			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.GeomOpFail_NonFatal)
+			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.Error)
 			{
 				GlobalCore.UICallback.DisplayError("Invalid Constraint - Failed to add Vertical Constraint");
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -3815,13 +3815,13 @@ namespace Teltazo.AvaloniaUI
 		public static void SketchUnLockCurveConstraint(System.Object sender, ExecutedRoutedEventArgs e)
 		{
 			Teltazo.SolidsSharp.Sketch.UnLockCurveConstraintCmd command = new Teltazo.SolidsSharp.Sketch.UnLockCurveConstraintCmd(SketchExecutive!);
-			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.GeomOpFail_NonFatal)
+			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.Error)
 			{
 				GlobalCore.UICallback.DisplayError("Invalid Constraint - Failed to add Horizontal Constraint");
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -3852,13 +3852,13 @@ namespace Teltazo.AvaloniaUI
 		public static void SketchLockDownCurveConstraint(System.Object sender, ExecutedRoutedEventArgs e)
 		{
 			Teltazo.SolidsSharp.Sketch.CreateSketchLockDownCurveConstraintCmd command = new Teltazo.SolidsSharp.Sketch.CreateSketchLockDownCurveConstraintCmd(SketchExecutive!);
-			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.GeomOpFail_NonFatal)
+			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.Error)
 			{
 				GlobalCore.UICallback.DisplayError("Invalid Constraint - Failed to add Horizontal Constraint");
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -3889,13 +3889,13 @@ namespace Teltazo.AvaloniaUI
 		public static void SketchHorizontalConstraint(System.Object sender, ExecutedRoutedEventArgs e)
 		{
 			CreateSketchHorizontalConstraintCmd command = new CreateSketchHorizontalConstraintCmd(SketchExecutive!);
-			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.GeomOpFail_NonFatal)
+			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.Error)
 			{
 				GlobalCore.UICallback.DisplayError("Invalid Constraint - Failed to add Horizontal Constraint");
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -3961,13 +3961,13 @@ namespace Teltazo.AvaloniaUI
 			// Built from SketchExec on the sketch object instead of SketchExecutive; on failure
 			// the undo still goes through SketchExecutive.
 			CreateSketchPointCoincidenceConstraintCmd command = new CreateSketchPointCoincidenceConstraintCmd(SketchObject!.SketchExec);
-			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.GeomOpFail_NonFatal)
+			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.Error)
 			{
 				GlobalCore.UICallback.DisplayError("Invalid Constraint - Failed to add Point Coincidence Constraint");
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -3998,13 +3998,13 @@ namespace Teltazo.AvaloniaUI
 		public static void SketchTangentConstraint(System.Object sender, ExecutedRoutedEventArgs e)
 		{
 			CreateSketchTangentConstraintCmd command = new CreateSketchTangentConstraintCmd(SketchExecutive!);
-			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.GeomOpFail_NonFatal)
+			if (command.Send() == Teltazo.SolidsSharp.Core.GeomOperationTypes.Error)
 			{
 				GlobalCore.UICallback.DisplayError("Invalid Constraint - Failed to add Tangent Constraint");
 				SketchExecutive!.Undo();
 			}
 
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -4174,7 +4174,7 @@ namespace Teltazo.AvaloniaUI
 			SketchMakeConstructionEdgesCmd command = new SketchMakeConstructionEdgesCmd(SketchExecutive!);
 			command.Send();
 
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -4207,11 +4207,11 @@ namespace Teltazo.AvaloniaUI
 			SketchMakeNonConstructionEdgesCmd command = new SketchMakeNonConstructionEdgesCmd(SketchExecutive!);
 			command.Send();
 
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 
 			// A second invalidate and repaint run after the first.
-			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+			SketchObject!.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 
@@ -4318,7 +4318,7 @@ namespace Teltazo.AvaloniaUI
 			if (e.Command == ShowFilletsCmd)
 			{
 				SketchObject!.SuppressFillets = (bool)commandParameter.IsChecked;
-				SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+				SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 				Global.RepaintAllViews();
 			}
 		}
@@ -4331,7 +4331,7 @@ namespace Teltazo.AvaloniaUI
 				SketchObject!.SuppressSectionEdges = (bool)commandParameter.IsChecked;
 				// Section-edge visibility invalidates MajorTopologyMask rather than just Topology,
 				// unlike the other display toggles.
-				SketchObject.Invalidate(ValidationTypes.MajorTopologyMask | ValidationTypes.Geometry | ValidationTypes.Inputs);
+				SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 				Global.RepaintAllViews();
 			}
 		}
@@ -4342,7 +4342,7 @@ namespace Teltazo.AvaloniaUI
 			if (e.Command == ShowSectionVerticesCmd)
 			{
 				SketchObject!.SuppressSectionVertices = (bool)commandParameter.IsChecked;
-				SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+				SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 				Global.RepaintAllViews();
 			}
 		}
@@ -4353,7 +4353,7 @@ namespace Teltazo.AvaloniaUI
 			if (e.Command == ShowTrimmingCmd)
 			{
 				SketchObject!.SuppressTrimming = (bool)commandParameter.IsChecked;
-				SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+				SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 				Global.RepaintAllViews();
 			}
 		}
@@ -4364,7 +4364,7 @@ namespace Teltazo.AvaloniaUI
 			if (e.Command == ShowMirrorEdgesCmd)
 			{
 				SketchObject!.SuppressMirrors = (bool)commandParameter.IsChecked;
-				SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Inputs);
+				SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 				Global.RepaintAllViews();
 			}
 		}

@@ -42,11 +42,11 @@ namespace Teltazo.AvaloniaUI
                         for (int i = 0; i < pMesh.NumberOfFaces; i++)
                             pFaceArray.Add(i);
                         pAsMesh.ShowFaces(pFaceArray);
-                        pAsMesh.Invalidate((ValidationTypes.eVisibilityValid |
-                            ValidationTypes.eGraphicsValid |
-                            ValidationTypes.eConsumableGraphicsValid |
-                            ValidationTypes.eRenderingValid |
-                            ValidationTypes.eGraphicsValid));
+                        pAsMesh.Invalidate((ValidationTypes.GraphicAttributes |
+                            ValidationTypes.AllGraphics |
+                            ValidationTypes.AllGraphics |
+                            ValidationTypes.Shader |
+                            ValidationTypes.AllGraphics));
                     }
 
                     pLoopGuard = true;
@@ -58,13 +58,13 @@ namespace Teltazo.AvaloniaUI
 
                     SubdObject.SubDExec.ClearCommandStack();
 
-                    SubdObject.Invalidate((ValidationTypes.eVisibilityValid |
-                    ValidationTypes.eGraphicsValid |
-                    ValidationTypes.eConsumableGraphicsValid |
-                    ValidationTypes.eRenderingValid |
-                    ValidationTypes.eGraphicsValid));
+                    SubdObject.Invalidate((ValidationTypes.GraphicAttributes |
+                    ValidationTypes.AllGraphics |
+                    ValidationTypes.AllGraphics |
+                    ValidationTypes.Shader |
+                    ValidationTypes.AllGraphics));
 
-                    SubdObject.Invalidate(ValidationTypes.eGraphicsValid);
+                    SubdObject.Invalidate(ValidationTypes.AllGraphics);
                     Global.RepaintAllViews();
 
                     GC.Collect();
@@ -265,11 +265,11 @@ namespace Teltazo.AvaloniaUI
                         for (int i = 0; i < pMesh.NumberOfFaces; i++)
                             pFaceArray.Add(i);
                         pAsMesh.ShowFaces(pFaceArray);
-                        pAsMesh.Invalidate((ValidationTypes.eVisibilityValid |
-                            ValidationTypes.eGraphicsValid |
-                            ValidationTypes.eConsumableGraphicsValid |
-                            ValidationTypes.eRenderingValid |
-                            ValidationTypes.eGraphicsValid));
+                        pAsMesh.Invalidate((ValidationTypes.GraphicAttributes |
+                            ValidationTypes.AllGraphics |
+                            ValidationTypes.AllGraphics |
+                            ValidationTypes.Shader |
+                            ValidationTypes.AllGraphics));
                     }
 
                     // Cleared before un-isolating, so the command's CanExecute gates, such as the
@@ -280,13 +280,13 @@ namespace Teltazo.AvaloniaUI
 
                     SubdObject.SubDExec.ClearCommandStack();
 
-                    SubdObject.Invalidate((ValidationTypes.eVisibilityValid |
-                    ValidationTypes.eGraphicsValid |
-                    ValidationTypes.eConsumableGraphicsValid |
-                    ValidationTypes.eRenderingValid |
-                    ValidationTypes.eGraphicsValid));
+                    SubdObject.Invalidate((ValidationTypes.GraphicAttributes |
+                    ValidationTypes.AllGraphics |
+                    ValidationTypes.AllGraphics |
+                    ValidationTypes.Shader |
+                    ValidationTypes.AllGraphics));
 
-                    SubdObject.Invalidate(ValidationTypes.eGraphicsValid);
+                    SubdObject.Invalidate(ValidationTypes.AllGraphics);
                     Global.RepaintAllViews();
 
                     GC.Collect();
@@ -327,7 +327,7 @@ namespace Teltazo.AvaloniaUI
                 // Groups the remaining visible control faces into connected sheets. Each sheet
                 // gets its own bounding box, so reference faces between two distant sheets stay
                 // hidden.
-                IwPolyModelerFunctions.GetAdjacentFaceGroups(pCleanPFaceArray, IwPolyFaceGroupingType.BY_ADJACENCY,
+                IwPolyModelerFunctions.GetAdjacentFaceGroups(pCleanPFaceArray, IwPolyFaceGroupingType.EdgeGrouping,
                     pPolygonalSurfaceGroups);
 
                 IwTArray<IwExtent3d> pExtents = new IwTArray<IwExtent3d>();
@@ -393,11 +393,11 @@ namespace Teltazo.AvaloniaUI
 
                     pAsMesh.ShowFaces(pShowFaces);
 
-                    pAsMesh.Invalidate((ValidationTypes.eVisibilityValid |
-                            ValidationTypes.eGraphicsValid |
-                            ValidationTypes.eConsumableGraphicsValid |
-                            ValidationTypes.eRenderingValid |
-                            ValidationTypes.eGraphicsValid));
+                    pAsMesh.Invalidate((ValidationTypes.GraphicAttributes |
+                            ValidationTypes.AllGraphics |
+                            ValidationTypes.AllGraphics |
+                            ValidationTypes.Shader |
+                            ValidationTypes.AllGraphics));
                 }
 
                 PolyFaceSelection pSelection = new PolyFaceSelection(SubdObject.SubDExec);
@@ -409,13 +409,13 @@ namespace Teltazo.AvaloniaUI
                 pSelection.AddIDArray(pFaceIds.DataArray);
                 SubdObject.SubDExec.CurrentSelection = pSelection;
 
-                SubdObject.Invalidate((ValidationTypes.eVisibilityValid |
-                    ValidationTypes.eGraphicsValid |
-                    ValidationTypes.eConsumableGraphicsValid |
-                    ValidationTypes.eRenderingValid |
-                    ValidationTypes.eGraphicsValid));
+                SubdObject.Invalidate((ValidationTypes.GraphicAttributes |
+                    ValidationTypes.AllGraphics |
+                    ValidationTypes.AllGraphics |
+                    ValidationTypes.Shader |
+                    ValidationTypes.AllGraphics));
 
-                SubdObject.Invalidate(ValidationTypes.eGraphicsValid);
+                SubdObject.Invalidate(ValidationTypes.AllGraphics);
 
                 GlobalCore.UICallback.ZoomToFit();
 
@@ -480,11 +480,11 @@ namespace Teltazo.AvaloniaUI
                     for (int i = 0; i < pMesh.NumberOfFaces; i++)
                         pFaceArray.Add(i);
                     pAsMesh.ShowFaces(pFaceArray);
-                    pAsMesh.Invalidate((ValidationTypes.eVisibilityValid |
-                        ValidationTypes.eGraphicsValid |
-                        ValidationTypes.eConsumableGraphicsValid |
-                        ValidationTypes.eRenderingValid |
-                        ValidationTypes.eGraphicsValid));
+                    pAsMesh.Invalidate((ValidationTypes.GraphicAttributes |
+                        ValidationTypes.AllGraphics |
+                        ValidationTypes.AllGraphics |
+                        ValidationTypes.Shader |
+                        ValidationTypes.AllGraphics));
                 }
                 SubdObject.SubDExec.UnisolateVisibleFaces();
                 SubDUnHideAllFaces(sender, e);
@@ -525,11 +525,11 @@ namespace Teltazo.AvaloniaUI
                     for (int i = 0; i < pMesh.NumberOfFaces; i++)
                         pFaceArray.Add(i);
                     pAsMesh.ShowFaces(pFaceArray);
-                    pAsMesh.Invalidate((ValidationTypes.eVisibilityValid |
-                        ValidationTypes.eGraphicsValid |
-                        ValidationTypes.eConsumableGraphicsValid |
-                        ValidationTypes.eRenderingValid |
-                        ValidationTypes.eGraphicsValid));
+                    pAsMesh.Invalidate((ValidationTypes.GraphicAttributes |
+                        ValidationTypes.AllGraphics |
+                        ValidationTypes.AllGraphics |
+                        ValidationTypes.Shader |
+                        ValidationTypes.AllGraphics));
                 }
 
                 SubDUnHideAllFaces(sender, e);
@@ -560,7 +560,7 @@ namespace Teltazo.AvaloniaUI
             // Groups are built after IsolateVisibleFaces, so they cover only the faces kept by the
             // open-edge isolation.
             foreach (var pItem in SubdObject.SubDExec.ControlMesh.GetPolyFaces()) pCleanPFaceArray.Add(pItem);
-            IwPolyModelerFunctions.GetAdjacentFaceGroups(pCleanPFaceArray, IwPolyFaceGroupingType.BY_ADJACENCY, pGroups);
+            IwPolyModelerFunctions.GetAdjacentFaceGroups(pCleanPFaceArray, IwPolyFaceGroupingType.EdgeGrouping, pGroups);
             //accumulate the 3d extents of the 3d points involved in every polygonal surface
             for (int i = 0; i < pGroups.Size; i++)
             {
@@ -615,22 +615,22 @@ namespace Teltazo.AvaloniaUI
 
                 pAsMesh.ShowFaces(pShowFaces);
 
-                pAsMesh.Invalidate((ValidationTypes.eVisibilityValid |
-                        ValidationTypes.eGraphicsValid |
-                        ValidationTypes.eConsumableGraphicsValid |
-                        ValidationTypes.eRenderingValid |
-                        ValidationTypes.eGraphicsValid));
+                pAsMesh.Invalidate((ValidationTypes.GraphicAttributes |
+                        ValidationTypes.AllGraphics |
+                        ValidationTypes.AllGraphics |
+                        ValidationTypes.Shader |
+                        ValidationTypes.AllGraphics));
 
             }
 
-            SubdObject.Invalidate((ValidationTypes.eVisibilityValid |
-                ValidationTypes.eGraphicsValid |
-                ValidationTypes.eConsumableGraphicsValid |
-                ValidationTypes.eRenderingValid |
-                ValidationTypes.eGraphicsValid));
+            SubdObject.Invalidate((ValidationTypes.GraphicAttributes |
+                ValidationTypes.AllGraphics |
+                ValidationTypes.AllGraphics |
+                ValidationTypes.Shader |
+                ValidationTypes.AllGraphics));
 
 
-            SubdObject.Invalidate(ValidationTypes.eGraphicsValid);
+            SubdObject.Invalidate(ValidationTypes.AllGraphics);
 
             GlobalCore.UICallback.ZoomToFit();
 
@@ -644,11 +644,11 @@ namespace Teltazo.AvaloniaUI
             // PublicExecuteInternal and then clear the stack. It stays on the command stack, so it
             // can be undone.
             new TopoUnHideFacesCmd(SubdExecutive).Send();
-            SubdObject.Invalidate((ValidationTypes.eVisibilityValid |
-                ValidationTypes.eGraphicsValid |
-                ValidationTypes.eConsumableGraphicsValid |
-                ValidationTypes.eRenderingValid |
-                ValidationTypes.eGraphicsValid));
+            SubdObject.Invalidate((ValidationTypes.GraphicAttributes |
+                ValidationTypes.AllGraphics |
+                ValidationTypes.AllGraphics |
+                ValidationTypes.Shader |
+                ValidationTypes.AllGraphics));
             Global.RepaintAllViews();
         }
 

@@ -35,7 +35,7 @@ namespace Teltazo.AvaloniaUI
                         faces.Add(i);
                     }
                     mesh.ShowFaces(faces);
-                    mesh.Invalidate(ValidationTypes.Valid);
+                    mesh.Invalidate(ValidationTypes.None);
                 }
                 SubdObject.SubDExec.IsolatedOpenEdges = false;
                 SubdObject.SubDExec.IsolatedSelfIntersections = false;
@@ -44,15 +44,15 @@ namespace Teltazo.AvaloniaUI
                 // above. On that second pass it takes the normal path and sends the unhide
                 // command. Clearing the flags after this call would recurse without end.
                 SubDUnHideAllFaces(sender, e);
-                SubdObject.Invalidate(ValidationTypes.TesselationNew);
+                SubdObject.Invalidate(ValidationTypes.MeshGraphics);
                 Global.RepaintAllViews();
                 return;
             }
 
             var cCmd = new TopoUnHideAllFacesCmd(SubdExecutive);
             cCmd.Send();
-            SubdObject.Invalidate(ValidationTypes.Valid);
-            SubdObject.Invalidate(ValidationTypes.TesselationNew);
+            SubdObject.Invalidate(ValidationTypes.None);
+            SubdObject.Invalidate(ValidationTypes.MeshGraphics);
             Global.RepaintAllViews();
         }
         public static void RemoveBrepConstraintsFromSelected(object sender, ExecutedRoutedEventArgs e)
@@ -75,7 +75,7 @@ namespace Teltazo.AvaloniaUI
                     face.MaterialID = 1000 + constraintBrep.SurfaceFaceID;
             }
 
-            SubdObject.Invalidate(ValidationTypes.NewObject | ValidationTypes.BackupRequired | ValidationTypes.ReferenceData);
+            SubdObject.Invalidate(ValidationTypes.All | ValidationTypes.None | ValidationTypes.Geometry);
             Global.RepaintAllViews();
         }
 
@@ -100,7 +100,7 @@ namespace Teltazo.AvaloniaUI
                 return;
             var cCmd = new TopoConstrainToFace(SubdExecutive);
             cCmd.Send();
-            SubdObject.Invalidate(ValidationTypes.NewObject | ValidationTypes.BackupRequired | ValidationTypes.ReferenceData);
+            SubdObject.Invalidate(ValidationTypes.All | ValidationTypes.None | ValidationTypes.Geometry);
             Global.RepaintAllViews();
         }
         public static UiCommand ConstrainToFaceCommand
@@ -123,7 +123,7 @@ namespace Teltazo.AvaloniaUI
                 return;
             var cCmd = new TopoConstrainToTwoFaces(SubdExecutive);
             cCmd.Send();
-            SubdObject.Invalidate(ValidationTypes.NewObject | ValidationTypes.BackupRequired | ValidationTypes.ReferenceData);
+            SubdObject.Invalidate(ValidationTypes.All | ValidationTypes.None | ValidationTypes.Geometry);
             Global.RepaintAllViews();
         }
         public static UiCommand ConstrainToTwoFacesCommand
@@ -146,7 +146,7 @@ namespace Teltazo.AvaloniaUI
                 return;
             var cCmd = new TopoConstrainToOneFace(SubdExecutive);
             cCmd.Send();
-            SubdObject.Invalidate(ValidationTypes.NewObject | ValidationTypes.BackupRequired | ValidationTypes.ReferenceData);
+            SubdObject.Invalidate(ValidationTypes.All | ValidationTypes.None | ValidationTypes.Geometry);
             Global.RepaintAllViews();
         }
         public static UiCommand ConstrainToOneFaceCommand
@@ -169,7 +169,7 @@ namespace Teltazo.AvaloniaUI
                 return;
             var cCmd = new TopoConstrainToParallelPlanes(SubdExecutive);
             cCmd.Send();
-            SubdObject.Invalidate(ValidationTypes.NewObject | ValidationTypes.BackupRequired | ValidationTypes.ReferenceData);
+            SubdObject.Invalidate(ValidationTypes.All | ValidationTypes.None | ValidationTypes.Geometry);
             Global.RepaintAllViews();
         }
 
@@ -193,7 +193,7 @@ namespace Teltazo.AvaloniaUI
                 return;
             var cCmd = new TopoConstrainToEdge(SubdExecutive);
             cCmd.Send();
-            SubdObject.Invalidate(ValidationTypes.NewObject | ValidationTypes.BackupRequired | ValidationTypes.ReferenceData);
+            SubdObject.Invalidate(ValidationTypes.All | ValidationTypes.None | ValidationTypes.Geometry);
             Global.RepaintAllViews();
         }
         public static UiCommand ConstrainToEdgeCommand
@@ -215,7 +215,7 @@ namespace Teltazo.AvaloniaUI
                 return;
             var cCmd = new TopoConstrainToVertex(SubdExecutive);
             cCmd.Send();
-            SubdObject.Invalidate(ValidationTypes.NewObject | ValidationTypes.BackupRequired | ValidationTypes.ReferenceData);
+            SubdObject.Invalidate(ValidationTypes.All | ValidationTypes.None | ValidationTypes.Geometry);
             Global.RepaintAllViews();
         }
 
@@ -274,8 +274,8 @@ namespace Teltazo.AvaloniaUI
                 // The tweaker is reset and compute is invalidated before the removal command, so
                 // the remove-all command works on a subD no longer tied to the old reference.
                 subD.SubDExec.BrepConstraintTweakerReset();
-                subD.SubDExec.Invalidate(ValidationTypes.Compute);
-                subD.SubDExec.Invalidate(ValidationTypes.ComputeOps);
+                subD.SubDExec.Invalidate(ValidationTypes.Geometry);
+                subD.SubDExec.Invalidate(ValidationTypes.Geometry);
                 var remBreps = new TopoRemoveBrepConstraints(SubdExecutive);
                 remBreps.RemoveAllConstriants = true;
                 remBreps.Send();
@@ -334,7 +334,7 @@ namespace Teltazo.AvaloniaUI
                 }
             }
             // The null-conditional keeps the repaint working when no subD is active.
-            SubdObject?.Invalidate(ValidationTypes.LastValue);
+            SubdObject?.Invalidate(ValidationTypes.None);
             Global.RepaintAllViews();
         }
         public static UiCommand SubDClearReferenceSurfacesCommand
@@ -400,7 +400,7 @@ namespace Teltazo.AvaloniaUI
                     constraintBrep = vertex.FindAttribute(AttributeType.BrepConstraint) as BrepConstraintAttribute;
                 }
             }
-            SubdObject.Invalidate(ValidationTypes.NewObject | ValidationTypes.BackupRequired | ValidationTypes.ReferenceData);
+            SubdObject.Invalidate(ValidationTypes.All | ValidationTypes.None | ValidationTypes.Geometry);
             Global.RepaintAllViews();
         }
         public static UiCommand SubDRemoveAllBrepConstraintsCommand
@@ -425,7 +425,7 @@ namespace Teltazo.AvaloniaUI
             if (go != null && constraintBrep != null)
             {
                 constraintBrep.IsNodeVisible = !constraintBrep.IsNodeVisible;
-                SubdObject.Invalidate(ValidationTypes.NewObject | ValidationTypes.BackupRequired | ValidationTypes.ReferenceData);
+                SubdObject.Invalidate(ValidationTypes.All | ValidationTypes.None | ValidationTypes.Geometry);
                 // The object viewer is refreshed only when a UI callback is registered, so the
                 // visibility change also shows in the object tree.
                 if (GlobalCore.UICallback != null)
@@ -478,7 +478,7 @@ namespace Teltazo.AvaloniaUI
                 // Clearing the selection and the hover hit keeps the picked brep from staying
                 // highlighted after the pick.
                 Global.HitUnderMouse = null;
-                otherNode.Invalidate(ValidationTypes.ReferenceData);
+                otherNode.Invalidate(ValidationTypes.Geometry);
                 Global.RepaintAllViews();
             }
         }
@@ -496,7 +496,7 @@ namespace Teltazo.AvaloniaUI
             var brepObject = brepObjects[i];
             brepObject.BrepExec.ClearSelection();
             brepObject.ClearSubObjectsUnderCursor(false, true);
-            brepObject.Invalidate(ValidationTypes.ReferenceData);
+            brepObject.Invalidate(ValidationTypes.Geometry);
 
             // faces is read in step with brepObjects, so it must hold at least as many entries.
             // Each picked brep contributes exactly one face.
@@ -523,13 +523,13 @@ namespace Teltazo.AvaloniaUI
               int index = default;
               // The brep is added to the parent's inputs only when not already present, so
               // repeated picks do not duplicate inputs.
-              if (!p.GetInputs().FindElement(brepObject, ref index))
+              if (!p.GetInputs().FindElement(brepObject, out index))
               {
                 p.AddInput(brepObject);
               }
               // Each single-face brep is unioned into one combined constraint brep for this pick.
               newConstraintBrep.MergeBrep(b,
-                  IwMergeOperationType.Union);
+                  IwMergeOperationType.CombineOnly);
             }
           }
           if (m_savedSubD.SubDExec.ConstraintBrep == null)
@@ -544,7 +544,7 @@ namespace Teltazo.AvaloniaUI
             IwBrep newOldConstraintBrep = new IwBrep(m_savedSubD.SubDExec.ConstraintBrep);
             m_savedSubD.SetConstraintBrep(null);
             newOldConstraintBrep.MergeBrep(newConstraintBrep,
-                IwMergeOperationType.Union);
+                IwMergeOperationType.CombineOnly);
             m_savedSubD.SetConstraintBrep(newOldConstraintBrep);
           }
           Global.RepaintAllViews();

@@ -122,7 +122,7 @@ public partial class UISubDModelingCommands
         Teltazo.SolidsSharp.Core.IwAxis2Placement resultingPlacement = default;
         // The curves and placement come back through ref but are not used further in this handler.
         // Only the success flag decides whether the model is invalidated and redrawn.
-        Teltazo.SolidsSharp.Core.GlobalCore.UICallback.GetCurvesForConstraint(ref result, ref curves, ref resultingPlacement);
+        Teltazo.SolidsSharp.Core.GlobalCore.UICallback.GetCurvesForConstraint(out result, out curves, out resultingPlacement);
         // A false result (for example, when the user cancels) leaves the model untouched and skips
         // the redraw.
         if (!result)
@@ -132,7 +132,7 @@ public partial class UISubDModelingCommands
         Teltazo.VPGATopLevelObjects.VPGASubDObject subdob = SubdObject;
         // This is the same set of validation flags used by every editing command in this file.
         // Keep them in step if one changes.
-        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions_1 | Teltazo.SolidsSharp.Core.ValidationTypes.Assembly | Teltazo.SolidsSharp.Core.ValidationTypes.AppearanceIndex | Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions);
+        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Shader | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry);
         Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
     }
 
@@ -166,7 +166,7 @@ public partial class UISubDModelingCommands
         Teltazo.SolidsSharp.Core.GlobalCore.UICallback.UpdateSurfaceConstraints(subdob, out update);
         if (!update)
         {
-            subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions_1 | Teltazo.SolidsSharp.Core.ValidationTypes.Assembly | Teltazo.SolidsSharp.Core.ValidationTypes.AppearanceIndex | Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions);
+            subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Shader | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry);
             Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
         }
     }
@@ -199,13 +199,13 @@ public partial class UISubDModelingCommands
         Teltazo.SolidsSharp.Core.IwAxis2Placement resultingPlacement = default;
         // This uses the same curve query as SubDAddCurveAsConstraint. As there, only the result
         // flag is acted on.
-        Teltazo.SolidsSharp.Core.GlobalCore.UICallback.GetCurvesForConstraint(ref result, ref curves, ref resultingPlacement);
+        Teltazo.SolidsSharp.Core.GlobalCore.UICallback.GetCurvesForConstraint(out result, out curves, out resultingPlacement);
         if (!result)
         {
             return;
         }
         Teltazo.VPGATopLevelObjects.VPGASubDObject subdob = SubdObject;
-        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions_1 | Teltazo.SolidsSharp.Core.ValidationTypes.Assembly | Teltazo.SolidsSharp.Core.ValidationTypes.AppearanceIndex | Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions);
+        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Shader | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry);
         Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
     }
 
@@ -236,7 +236,7 @@ public partial class UISubDModelingCommands
         Teltazo.SolidsSharp.Core.IwAxis2Placement plane = default;
         // The construction plane is requested with null for the last argument. When no plane is
         // chosen, result stays false and nothing is changed.
-        Teltazo.SolidsSharp.Core.GlobalCore.UICallback.GetConstructionPlane(ref result, ref plane, null);
+        Teltazo.SolidsSharp.Core.GlobalCore.UICallback.GetConstructionPlane(out result, out plane, null);
         if (!result)
         {
             return;
@@ -255,7 +255,7 @@ public partial class UISubDModelingCommands
         Teltazo.VPGATopLevelObjects.VPGASubDObject subdob = SubdObject;
         // The model is invalidated after both the geometry change and the gizmo update, so the
         // repaint shows both.
-        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions_1 | Teltazo.SolidsSharp.Core.ValidationTypes.Assembly | Teltazo.SolidsSharp.Core.ValidationTypes.AppearanceIndex | Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions);
+        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Shader | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry);
         Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
     }
 
@@ -288,7 +288,7 @@ public partial class UISubDModelingCommands
         Teltazo.SubCommands.TopoMakePlanarCmd cmd = new Teltazo.SubCommands.TopoMakePlanarCmd(SubdExecutive);
         cmd.Send();
         Teltazo.VPGATopLevelObjects.VPGASubDObject subdob = SubdObject;
-        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions_1 | Teltazo.SolidsSharp.Core.ValidationTypes.Assembly | Teltazo.SolidsSharp.Core.ValidationTypes.AppearanceIndex | Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions);
+        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Shader | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry);
         Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
     }
 
@@ -343,7 +343,7 @@ public partial class UISubDModelingCommands
         SubdObject.SubDExec.SymmetryType = Teltazo.SolidsSharp.Core.IwSymmetryType.NoSymmetry;
 
         Teltazo.VPGATopLevelObjects.VPGASubDObject subdob = SubdObject;
-        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions_1 | Teltazo.SolidsSharp.Core.ValidationTypes.Assembly | Teltazo.SolidsSharp.Core.ValidationTypes.AppearanceIndex | Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions);
+        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Shader | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry);
         Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
     }
 
@@ -365,7 +365,7 @@ public partial class UISubDModelingCommands
         // constraint act on the unified vertices.
         SubdExecutive.IsConstrainedToReferenceGeometry = savedConstrainValue;
         Teltazo.VPGATopLevelObjects.VPGASubDObject subdob = SubdObject;
-        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions_1 | Teltazo.SolidsSharp.Core.ValidationTypes.Assembly | Teltazo.SolidsSharp.Core.ValidationTypes.AppearanceIndex | Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions);
+        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Shader | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry);
         Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
     }
 
@@ -378,7 +378,7 @@ public partial class UISubDModelingCommands
         // Only the display changes here. No sub-command is sent, so the model geometry is
         // untouched.
         Teltazo.VPGATopLevelObjects.VPGASubDObject subdob = SubdObject;
-        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions_1 | Teltazo.SolidsSharp.Core.ValidationTypes.Assembly | Teltazo.SolidsSharp.Core.ValidationTypes.AppearanceIndex | Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions);
+        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Shader | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry);
         // The visibility flag is flipped after the invalidation but before the repaint, so the
         // redraw that follows uses the new value. Each call inverts the current state, so two
         // calls restore it.
@@ -429,7 +429,7 @@ public partial class UISubDModelingCommands
         Teltazo.SubCommands.OnToSymmetryPlaneCmd cmd = new Teltazo.SubCommands.OnToSymmetryPlaneCmd(SubdExecutive);
         cmd.Send();
         Teltazo.VPGATopLevelObjects.VPGASubDObject subdob = SubdObject;
-        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions_1 | Teltazo.SolidsSharp.Core.ValidationTypes.Assembly | Teltazo.SolidsSharp.Core.ValidationTypes.AppearanceIndex | Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions);
+        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Shader | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry);
         Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
         // The symmetry plane commands also repaint the main window, in addition to the views.
         Teltazo.SolidsSharp.Core.GlobalCore.UICallback.RepaintMainWindow();
@@ -444,7 +444,7 @@ public partial class UISubDModelingCommands
         Teltazo.SubCommands.OffSymmetryPlaneCmd cmd = new Teltazo.SubCommands.OffSymmetryPlaneCmd(SubdExecutive);
         cmd.Send();
         Teltazo.VPGATopLevelObjects.VPGASubDObject subdob = SubdObject;
-        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions_1 | Teltazo.SolidsSharp.Core.ValidationTypes.Assembly | Teltazo.SolidsSharp.Core.ValidationTypes.AppearanceIndex | Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions);
+        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Shader | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry);
         Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
         // As in SubDOnToSymmetryPlane, the main window is repainted after the views.
         Teltazo.SolidsSharp.Core.GlobalCore.UICallback.RepaintMainWindow();
@@ -491,7 +491,7 @@ public partial class UISubDModelingCommands
         Teltazo.SubCommands.TopoMakeXPlanarCmd cmd = new Teltazo.SubCommands.TopoMakeXPlanarCmd(SubdExecutive);
         cmd.Send();
         Teltazo.VPGATopLevelObjects.VPGASubDObject subdob = SubdObject;
-        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions_1 | Teltazo.SolidsSharp.Core.ValidationTypes.Assembly | Teltazo.SolidsSharp.Core.ValidationTypes.AppearanceIndex | Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions);
+        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Shader | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry);
         Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
     }
 
@@ -524,7 +524,7 @@ public partial class UISubDModelingCommands
         Teltazo.SubCommands.TopoMakeYPlanarCmd cmd = new Teltazo.SubCommands.TopoMakeYPlanarCmd(SubdExecutive);
         cmd.Send();
         Teltazo.VPGATopLevelObjects.VPGASubDObject subdob = SubdObject;
-        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions_1 | Teltazo.SolidsSharp.Core.ValidationTypes.Assembly | Teltazo.SolidsSharp.Core.ValidationTypes.AppearanceIndex | Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions);
+        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Shader | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry);
         Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
     }
 
@@ -557,7 +557,7 @@ public partial class UISubDModelingCommands
         Teltazo.SubCommands.TopoMakeZPlanarCmd cmd = new Teltazo.SubCommands.TopoMakeZPlanarCmd(SubdExecutive);
         cmd.Send();
         Teltazo.VPGATopLevelObjects.VPGASubDObject subdob = SubdObject;
-        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions_1 | Teltazo.SolidsSharp.Core.ValidationTypes.Assembly | Teltazo.SolidsSharp.Core.ValidationTypes.AppearanceIndex | Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions);
+        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Shader | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry);
         Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
     }
 
@@ -592,7 +592,7 @@ public partial class UISubDModelingCommands
         Teltazo.SubCommands.TopoMakeLinearAlignCmd cmd = new Teltazo.SubCommands.TopoMakeLinearAlignCmd(SubdExecutive);
         cmd.Send();
         Teltazo.VPGATopLevelObjects.VPGASubDObject subdob = SubdObject;
-        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions_1 | Teltazo.SolidsSharp.Core.ValidationTypes.Assembly | Teltazo.SolidsSharp.Core.ValidationTypes.AppearanceIndex | Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions);
+        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Shader | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry);
         Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
     }
 
@@ -628,7 +628,7 @@ public partial class UISubDModelingCommands
         Teltazo.SubCommands.TopoMakeParallelAlignCmd cmd = new Teltazo.SubCommands.TopoMakeParallelAlignCmd(SubdExecutive);
         cmd.Send();
         Teltazo.VPGATopLevelObjects.VPGASubDObject subdob = SubdObject;
-        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions_1 | Teltazo.SolidsSharp.Core.ValidationTypes.Assembly | Teltazo.SolidsSharp.Core.ValidationTypes.AppearanceIndex | Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions);
+        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Shader | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry);
         Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
     }
 
@@ -663,7 +663,7 @@ public partial class UISubDModelingCommands
         Teltazo.SubCommands.TopoMakePerpendicularAlignCmd cmd = new Teltazo.SubCommands.TopoMakePerpendicularAlignCmd(SubdExecutive);
         cmd.Send();
         Teltazo.VPGATopLevelObjects.VPGASubDObject subdob = SubdObject;
-        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions_1 | Teltazo.SolidsSharp.Core.ValidationTypes.Assembly | Teltazo.SolidsSharp.Core.ValidationTypes.AppearanceIndex | Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions);
+        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Shader | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry);
         Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
     }
 
@@ -695,7 +695,7 @@ public partial class UISubDModelingCommands
         Teltazo.SubCommands.TopoMakeEqualLengthAlignCmd cmd = new Teltazo.SubCommands.TopoMakeEqualLengthAlignCmd(SubdExecutive);
         cmd.Send();
         Teltazo.VPGATopLevelObjects.VPGASubDObject subdob = SubdObject;
-        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions_1 | Teltazo.SolidsSharp.Core.ValidationTypes.Assembly | Teltazo.SolidsSharp.Core.ValidationTypes.AppearanceIndex | Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions);
+        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Shader | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry);
         Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
     }
 
@@ -790,7 +790,7 @@ public partial class UISubDModelingCommands
         Teltazo.SubCommands.TopoMakeCoPlanarAlignCmd cmd = new Teltazo.SubCommands.TopoMakeCoPlanarAlignCmd(SubdExecutive);
         cmd.Send();
         Teltazo.VPGATopLevelObjects.VPGASubDObject subdob = SubdObject;
-        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions_1 | Teltazo.SolidsSharp.Core.ValidationTypes.Assembly | Teltazo.SolidsSharp.Core.ValidationTypes.AppearanceIndex | Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions);
+        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Shader | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry);
         Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
     }
 
@@ -804,7 +804,7 @@ public partial class UISubDModelingCommands
         Teltazo.SubCommands.TopoMakeXAxisAlignCmd cmd = new Teltazo.SubCommands.TopoMakeXAxisAlignCmd(SubdExecutive);
         cmd.Send();
         Teltazo.VPGATopLevelObjects.VPGASubDObject subdob = SubdObject;
-        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions_1 | Teltazo.SolidsSharp.Core.ValidationTypes.Assembly | Teltazo.SolidsSharp.Core.ValidationTypes.AppearanceIndex | Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions);
+        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Shader | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry);
         Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
     }
 
@@ -834,7 +834,7 @@ public partial class UISubDModelingCommands
         Teltazo.SubCommands.TopoMakeYAxisAlignCmd cmd = new Teltazo.SubCommands.TopoMakeYAxisAlignCmd(SubdExecutive);
         cmd.Send();
         Teltazo.VPGATopLevelObjects.VPGASubDObject subdob = SubdObject;
-        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions_1 | Teltazo.SolidsSharp.Core.ValidationTypes.Assembly | Teltazo.SolidsSharp.Core.ValidationTypes.AppearanceIndex | Teltazo.SolidsSharp.Core.ValidationTypes.SubDOptions);
+        subdob.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry | Teltazo.SolidsSharp.Core.ValidationTypes.Shader | Teltazo.SolidsSharp.Core.ValidationTypes.Geometry);
         Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
     }
     #endregion

@@ -59,7 +59,7 @@ namespace Teltazo.AvaloniaUI
 
             // All validation bits except Recalculate are invalidated. The geometry is redrawn from
             // the edited mesh without rebuilding the graph.
-            subdObject.Invalidate(ValidationTypes.GeometricObjectValidation & ~ValidationTypes.Recalculate);
+            subdObject.Invalidate(ValidationTypes.Geometry & ~ValidationTypes.Geometry);
 
             Global.RepaintAllViews();
         }
@@ -178,7 +178,7 @@ namespace Teltazo.AvaloniaUI
             AbstractExecutive.IconsNeedUpdate = true;
 
             // Geometric object needs recalculation but graph does not need to rebuild...
-            GeomObject.Invalidate(ValidationTypes.GeometricObjectValidation & ~ValidationTypes.Recalculate);
+            GeomObject.Invalidate(ValidationTypes.Geometry & ~ValidationTypes.Geometry);
 
             // Make sure any active selection mode gizmo is hidden - the selections will have cleared and the
             // gizmo needs to hide.
@@ -219,7 +219,7 @@ namespace Teltazo.AvaloniaUI
             TopoGlueEdgeGroupsCmd cmd = new TopoGlueEdgeGroupsCmd(SubdExecutive);
             cmd.Send();
 
-            subdObject.Invalidate(ValidationTypes.GeometricObjectValidation & ~ValidationTypes.Recalculate);
+            subdObject.Invalidate(ValidationTypes.Geometry & ~ValidationTypes.Geometry);
 
             Global.RepaintAllViews();
         }
@@ -262,7 +262,7 @@ namespace Teltazo.AvaloniaUI
             // result.
             activeCmdMode?.SnapGizmoPlacementToSelection(false, false);
 
-            subdObject.Invalidate(ValidationTypes.GeometricObjectValidation & ~ValidationTypes.Recalculate);
+            subdObject.Invalidate(ValidationTypes.Geometry & ~ValidationTypes.Geometry);
 
             Global.RepaintAllViews();
         }
@@ -392,7 +392,7 @@ namespace Teltazo.AvaloniaUI
 
                 cmd.Send();
 
-                subdObject.Invalidate(ValidationTypes.GeometricObjectValidation & ~ValidationTypes.Recalculate);
+                subdObject.Invalidate(ValidationTypes.Geometry & ~ValidationTypes.Geometry);
             }
             Global.RepaintAllViews();
         }
@@ -427,7 +427,7 @@ namespace Teltazo.AvaloniaUI
             setFacesStyleCmd.FaceStyle = FaceSubDStyle.Planar;
             setFacesStyleCmd.Send();
 
-            subdObject.Invalidate(ValidationTypes.GeometricObjectValidation & ~ValidationTypes.Recalculate);
+            subdObject.Invalidate(ValidationTypes.Geometry & ~ValidationTypes.Geometry);
 
             Global.RepaintAllViews();
         }
@@ -449,7 +449,7 @@ namespace Teltazo.AvaloniaUI
             };
             setEdgeAttributeCmd.Send();
 
-            subdObject.Invalidate(ValidationTypes.GeometricObjectValidation & ~ValidationTypes.Recalculate);
+            subdObject.Invalidate(ValidationTypes.Geometry & ~ValidationTypes.Geometry);
 
             Global.RepaintAllViews();
         } // end SubDMakeCreaseEdge
@@ -471,7 +471,7 @@ namespace Teltazo.AvaloniaUI
             };
             setEdgeAttributeCmd.Send();
 
-            subdObject.Invalidate(ValidationTypes.GeometricObjectValidation & ~ValidationTypes.Recalculate);
+            subdObject.Invalidate(ValidationTypes.Geometry & ~ValidationTypes.Geometry);
 
             Global.RepaintAllViews();
         }
@@ -492,7 +492,7 @@ namespace Teltazo.AvaloniaUI
             };
             setEdgeAttributeCmd.Send();
 
-            subdObject.Invalidate(ValidationTypes.GeometricObjectValidation & ~ValidationTypes.Recalculate);
+            subdObject.Invalidate(ValidationTypes.Geometry & ~ValidationTypes.Geometry);
 
             Global.RepaintAllViews();
         } // end SubDMakeSmoothEdge
@@ -528,7 +528,7 @@ namespace Teltazo.AvaloniaUI
 
             setFacesStyleCmd.Send();
 
-            subdObject.Invalidate(ValidationTypes.GeometricObjectValidation & ~ValidationTypes.Recalculate);
+            subdObject.Invalidate(ValidationTypes.Geometry & ~ValidationTypes.Geometry);
 
             Global.RepaintAllViews();
         }
@@ -575,7 +575,7 @@ namespace Teltazo.AvaloniaUI
                 }
             }
 
-            subdObject.Invalidate(ValidationTypes.GeometricObjectValidation & ~ValidationTypes.Recalculate);
+            subdObject.Invalidate(ValidationTypes.Geometry & ~ValidationTypes.Geometry);
 
             Global.RepaintAllViews();
 
@@ -623,7 +623,7 @@ namespace Teltazo.AvaloniaUI
                             GlobalCore.UICallback.CloseDraftAnalysisDisplayWindow();
                             // Remove draft angle plot windows
                         } // end if draft angle shader selected already... should close the draft angle UI window
-                        geomObj2.ShaderDisplay = ShaderDisplayStyle.PlainShader;
+                        geomObj2.ShaderDisplay = ShaderDisplayStyle.Default;
                         // Reset shader display
                     } // end if shader display default
                     else if (e.Command == ShaderDisplaySubDZebraCmd)
@@ -672,7 +672,7 @@ namespace Teltazo.AvaloniaUI
                             // Remove distance plot windows
                         } // end if distance shader selected already... should close the distance UI window
                           //  Examine our construction plane and set a center point and a normal so that lined lines can be computed...
-                        GlobalCore.UICallback.GetConstructionPlane(ref cPlane_isSelected, ref cPlane, "Orient To Plane");
+                        GlobalCore.UICallback.GetConstructionPlane(out cPlane_isSelected, out cPlane, "Orient To Plane");
 
                         if (cPlane_isSelected == true)
                         {
@@ -744,7 +744,7 @@ namespace Teltazo.AvaloniaUI
                             GlobalCore.UICallback.CloseDraftAnalysisDisplayWindow();
                             // Remove draft angle plot windows
                         } // end if draft angle shader selected already... should close the draft angle UI window
-                        geomObj2.ShaderDisplay = ShaderDisplayStyle.ShaderLit;
+                        geomObj2.ShaderDisplay = ShaderDisplayStyle.Phong;
                         // Reset shader display
                     } // end if shader phong
                     else if (e.Command == ShaderDisplayNormalCmd)
@@ -804,7 +804,7 @@ namespace Teltazo.AvaloniaUI
                             GlobalCore.UICallback.CloseDraftAnalysisDisplayWindow();
                             // Remove draft angle plot windows
                         } // end if draft angle shader selected already... should close the draft angle UI window
-                        geomObj2.ShaderDisplay = ShaderDisplayStyle.ShaderCavityZebra;
+                        geomObj2.ShaderDisplay = ShaderDisplayStyle.Cavity;
                         // Reset shader display
                     } // end if shader cavity
                       // HDRI
@@ -840,7 +840,7 @@ namespace Teltazo.AvaloniaUI
                     } // end
                     // Only a redisplay is requested, because changing the shader does not alter
                     // any geometry.
-                    geomObj2.Invalidate(ValidationTypes.Redisplay);
+                    geomObj2.Invalidate(ValidationTypes.AllGraphics);
                 }
             } // end for all geometric objects in tree visible
             Global.RepaintAllViews();

@@ -32,9 +32,9 @@ namespace Teltazo.AvaloniaUI
             // Vertices, mesh and placement are invalidated before the repaint, so the redraw
             // rebuilds the selection highlight instead of drawing cached data. Dropping a bit here
             // leaves that part of the display stale.
-            GeomObject.Invalidate(ValidationTypes.VerticesBit |
-                                        ValidationTypes.MeshBit |
-                                            ValidationTypes.PlacementBit);
+            GeomObject.Invalidate(ValidationTypes.Geometry |
+                                        ValidationTypes.MeshGraphics |
+                                            ValidationTypes.Geometry);
             Global.RepaintAllViews();
         }
 
@@ -54,9 +54,9 @@ namespace Teltazo.AvaloniaUI
 
             // Uses the same three bits as the expand command. Keep the two in step so growing and
             // shrinking refresh the same cached data.
-            GeomObject.Invalidate(ValidationTypes.VerticesBit |
-                                        ValidationTypes.MeshBit |
-                                            ValidationTypes.PlacementBit);
+            GeomObject.Invalidate(ValidationTypes.Geometry |
+                                        ValidationTypes.MeshGraphics |
+                                            ValidationTypes.Geometry);
             Global.RepaintAllViews();
         }
 
@@ -239,12 +239,12 @@ namespace Teltazo.AvaloniaUI
             // the mesh, every constraint set, the control-point tessellation and the host meshes,
             // so all of their cached data is marked stale together.
             SubdObject.Invalidate(
-                        ValidationTypes.MeshBit |
-                        ValidationTypes.ConstraintsBit |
-                        ValidationTypes.DependentConstraintsBit |
-                        ValidationTypes.SlaveConstraintsBit |
-                        ValidationTypes.CpTessellationBit |
-                        ValidationTypes.MeshesForHostBit);
+                        ValidationTypes.MeshGraphics |
+                        ValidationTypes.SketchConstraints |
+                        ValidationTypes.SketchConstraints |
+                        ValidationTypes.SketchConstraints |
+                        ValidationTypes.MeshGraphics |
+                        ValidationTypes.MeshGraphics);
 
             // This is the single repaint for the whole bake. It only has an effect because the
             // flag was reset in the finally block above.
@@ -265,7 +265,7 @@ namespace Teltazo.AvaloniaUI
             VPGASubDObject subD = (VPGASubDObject)VPGATopLevelObjects.Global.CurrentEditingObject;
 
             // Turn off SubD Mesh Display.
-            subD.DisplayMode = SubDDisplayMode.DisplayNone;
+            subD.DisplayMode = SubDDisplayMode.ControlMesh;
 
             // This is called after the display mode change and before the flags below are set.
             GlobalCore.UICallback.ConnectDuplicateUI("Control");
@@ -276,7 +276,7 @@ namespace Teltazo.AvaloniaUI
             subD.HideEdges = false;
             // Snapping is replaced with a parameter object of type None, which clears any snapping
             // set up earlier on this object.
-            subD.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.None);
+            subD.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.NoConstraints);
             // The wireframe is set on the active viewport only, not on every view.
             VPGATopLevelObjects.Global.ActiveViewport.DisplayWireframe = true;
 
@@ -785,37 +785,37 @@ namespace Teltazo.AvaloniaUI
         /// </summary>
         private static void frontViewCmd_Execute(object sender, ExecutedRoutedEventArgs e)
         {
-            Global.ActiveViewport.SetPredefinedView(PredefinedViews.IwFrontView);
+            Global.ActiveViewport.SetPredefinedView(PredefinedViews.Front);
         }
 
         private static void topViewCmd_Execute(object sender, ExecutedRoutedEventArgs e)
         {
-            Global.ActiveViewport.SetPredefinedView(PredefinedViews.IwTopView);
+            Global.ActiveViewport.SetPredefinedView(PredefinedViews.Top);
         }
 
         private static void rightViewCmd_Execute(object sender, ExecutedRoutedEventArgs e)
         {
-            Global.ActiveViewport.SetPredefinedView(PredefinedViews.IwRightView);
+            Global.ActiveViewport.SetPredefinedView(PredefinedViews.Right);
         }
 
         private static void bottomViewCmd_Execute(object sender, ExecutedRoutedEventArgs e)
         {
-            Global.ActiveViewport.SetPredefinedView(PredefinedViews.IwBottomView);
+            Global.ActiveViewport.SetPredefinedView(PredefinedViews.Bottom);
         }
 
         private static void backViewCmd_Execute(object sender, ExecutedRoutedEventArgs e)
         {
-            Global.ActiveViewport.SetPredefinedView(PredefinedViews.IwBackView);
+            Global.ActiveViewport.SetPredefinedView(PredefinedViews.Back);
         }
 
         private static void leftViewCmd_Execute(object sender, ExecutedRoutedEventArgs e)
         {
-            Global.ActiveViewport.SetPredefinedView(PredefinedViews.IwLeftView);
+            Global.ActiveViewport.SetPredefinedView(PredefinedViews.Left);
         }
 
         private static void isoViewCmd_Execute(object sender, ExecutedRoutedEventArgs e)
         {
-            Global.ActiveViewport.SetPredefinedView(PredefinedViews.IwIsoView);
+            Global.ActiveViewport.SetPredefinedView(PredefinedViews.Iso);
         }
 
         /// <summary>

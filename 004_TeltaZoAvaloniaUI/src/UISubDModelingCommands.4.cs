@@ -95,7 +95,7 @@ public partial class UISubDModelingCommands
             tVPGASubDObject.HideEdges = false;
             // Snapping is reset to unconstrained, so settings left over from a previous mode do
             // not constrain the slice picks.
-            tVPGASubDObject.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.Unconstrained);
+            tVPGASubDObject.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.NoConstraints);
             // The slice modes turn the viewport wireframe on. FaceHinge sets it to false instead.
             VPGATopLevelObjects.Global.ActiveViewport.DisplayWireframe = true;
             // The mode is pushed last, after display and snapping are prepared, so it starts with
@@ -119,7 +119,7 @@ public partial class UISubDModelingCommands
         removeCoplanarFacesCommand.Send();
         // Faces are removed, so everything cached on the object is invalidated before the repaint.
         // Otherwise the views would draw stale topology.
-        gObj.Invalidate(ValidationTypes.VT_Everything);
+        gObj.Invalidate(ValidationTypes.All);
         VPGATopLevelObjects.Global.RepaintAllViews();
     }
 
@@ -138,7 +138,7 @@ public partial class UISubDModelingCommands
         flipFacesCommand.Send();
         // Flipping changes face orientation, so all cached data is invalidated, not just the draw
         // manager.
-        gObj.Invalidate(ValidationTypes.VT_Everything);
+        gObj.Invalidate(ValidationTypes.All);
         VPGATopLevelObjects.Global.RepaintAllViews();
     }
 
@@ -155,7 +155,7 @@ public partial class UISubDModelingCommands
         }
         var flipAllFacesCommand = new FlipAllFacesCmd(gObj.SubDExec);
         flipAllFacesCommand.Send();
-        gObj.Invalidate(ValidationTypes.VT_Everything);
+        gObj.Invalidate(ValidationTypes.All);
         VPGATopLevelObjects.Global.RepaintAllViews();
     }
 
@@ -170,7 +170,7 @@ public partial class UISubDModelingCommands
         {
             vpgaSubDObject.HighlightSubDMesh = false;
             vpgaSubDObject.HideEdges = false;
-            vpgaSubDObject.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.Unconstrained);
+            vpgaSubDObject.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.NoConstraints);
             VPGATopLevelObjects.Global.ActiveViewport.DisplayWireframe = true;
             vpgaSubDObject.CommandModeManager.PushCommandMode<VPGAQuickSliceCmdMode>();
         }
@@ -187,7 +187,7 @@ public partial class UISubDModelingCommands
         {
             gObj.HighlightSubDMesh = false;
             gObj.HideEdges = false;
-            gObj.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.Unconstrained);
+            gObj.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.NoConstraints);
             VPGATopLevelObjects.Global.ActiveViewport.DisplayWireframe = false;
             gObj.CommandModeManager.PushCommandMode<VPGAFaceHingeCmdMode>();
         }
@@ -833,7 +833,7 @@ public partial class UISubDModelingCommands
                 // Only the draw manager is invalidated here. Selecting changes what is
                 // highlighted, not the mesh itself, unlike the face edits above, which invalidate
                 // everything.
-                GeomObject.Invalidate(ValidationTypes.VT_DrawManager);
+                GeomObject.Invalidate(ValidationTypes.AllGraphics);
             }
             else
             {

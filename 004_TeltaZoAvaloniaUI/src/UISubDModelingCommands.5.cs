@@ -76,35 +76,35 @@ namespace Teltazo.AvaloniaUI
 
         private static void geomOrientRibbonCmd_CanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            CanExecuteGizmoOrientCmd(e, GizmoOrientation.Orientation_GEOMETRY);
+            CanExecuteGizmoOrientCmd(e, GizmoOrientation.ToGeometry);
         }
         private static void geomOrientRibbonCmd_Execute(object sender, ExecutedRoutedEventArgs e)
         {
-            OrientGizmos(GizmoOrientation.Orientation_GEOMETRY);
+            OrientGizmos(GizmoOrientation.ToGeometry);
         }
         private static void screenOrientRibbonCmd_CanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            CanExecuteGizmoOrientCmd(e, GizmoOrientation.Orientation_SCREEN);
+            CanExecuteGizmoOrientCmd(e, GizmoOrientation.Screen);
         }
         private static void screenOrientRibbonCmd_Execute(object sender, ExecutedRoutedEventArgs e)
         {
-            OrientGizmos(GizmoOrientation.Orientation_SCREEN);
+            OrientGizmos(GizmoOrientation.Screen);
         }
         private static void lockOrientRibbonCmd_CanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            CanExecuteGizmoOrientCmd(e, GizmoOrientation.Orientation_SELECTION_SPACE);
+            CanExecuteGizmoOrientCmd(e, GizmoOrientation.ToGeometry);
         }
         private static void lockOrientRibbonCmd_Execute(object sender, ExecutedRoutedEventArgs e)
         {
-            OrientGizmos(GizmoOrientation.Orientation_SELECTION_SPACE);
+            OrientGizmos(GizmoOrientation.ToGeometry);
         }
         private static void worldOrientRibbonCmd_CanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            CanExecuteGizmoOrientCmd(e, GizmoOrientation.Orientation_WORLD);
+            CanExecuteGizmoOrientCmd(e, GizmoOrientation.World);
         }
         private static void worldOrientRibbonCmd_Execute(object sender, ExecutedRoutedEventArgs e)
         {
-            OrientGizmos(GizmoOrientation.Orientation_WORLD);
+            OrientGizmos(GizmoOrientation.World);
         }
 
 
@@ -121,7 +121,7 @@ namespace Teltazo.AvaloniaUI
 
             subDObj.HideEdges = false;
             subDObj.HideVertices = false;
-            subDObj.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.IW_SAPPING_CONSTRAINT_TYPE_CURVE);
+            subDObj.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.NoConstraints);
 
             Global.ActiveViewport.DisplayWireframe = true;
             // The null-conditional comes after subDObj has already been dereferenced above, so it
@@ -478,7 +478,7 @@ namespace Teltazo.AvaloniaUI
                     {
                         if (e.Command == DisplaySubdRibbonCmd)
                         {
-                            CheckableCommandState.SetIsChecked(param, mode == SubDDisplayMode.SUBD_CHARACTER_MODE);
+                            CheckableCommandState.SetIsChecked(param, mode == SubDDisplayMode.SubDMesh);
                             return;
                         }
                         else if (e.Command == DisplayControlRibbonCmd)
@@ -523,7 +523,7 @@ namespace Teltazo.AvaloniaUI
             {
                 if (e.Command == DisplaySubdRibbonCmd)
                 {
-                    obj.DisplayMode = SubDDisplayMode.SUBD_CHARACTER_MODE;
+                    obj.DisplayMode = SubDDisplayMode.SubDMesh;
                     obj.HighlightSubDMesh = true;
                     Global.ActiveViewport.DisplayWireframe = true;
                 }
@@ -546,7 +546,7 @@ namespace Teltazo.AvaloniaUI
                 {
                     // The toggle moves only between the smooth mode and the cage mode. An object
                     // in control mode goes to the smooth mode, never to the cage mode.
-                    if (obj.DisplayMode == SubDDisplayMode.SUBD_CHARACTER_MODE)
+                    if (obj.DisplayMode == SubDDisplayMode.SubDMesh)
                     {
                         obj.DisplayMode = SubDDisplayMode.SubDCage;
                         obj.HighlightSubDMesh = false;
@@ -554,14 +554,14 @@ namespace Teltazo.AvaloniaUI
                     }
                     else
                     {
-                        obj.DisplayMode = SubDDisplayMode.SUBD_CHARACTER_MODE;
+                        obj.DisplayMode = SubDDisplayMode.SubDMesh;
                         obj.HighlightSubDMesh = true;
                         Global.ActiveViewport.DisplayWireframe = true;
                     }
                 }
                 // Invalidation and repaint run inside the loop, once per object; an empty set
                 // skips both and nothing is redrawn.
-                obj.Invalidate(ValidationTypes.Graphic | ValidationTypes.Waterline | ValidationTypes.MiscAspects);
+                obj.Invalidate(ValidationTypes.AllGraphics | ValidationTypes.None | ValidationTypes.None);
                 Global.RepaintAllViews();
             }
         }

@@ -169,7 +169,7 @@ public partial class UISubDModelingCommands
             }
             else if (e.Command == AllSelectionRibbonCmd)
             {
-                selectionCmd.ActiveSelectionFilter = TopologyType.All;
+                selectionCmd.ActiveSelectionFilter = TopologyType.AllSubObjects;
                 selectionCmd.ActiveFilterOptions = SubObjectOptions.None;
             }
             else if (e.Command == EdgeLoopSelectionRibbonCmd)
@@ -316,7 +316,7 @@ public partial class UISubDModelingCommands
 
                     if (e.Command == AllSelectionRibbonCmd)
                     {
-                        CheckableCommandState.SetIsChecked(checkableItem, selectCmd.ActiveSelectionFilter == TopologyType.All);
+                        CheckableCommandState.SetIsChecked(checkableItem, selectCmd.ActiveSelectionFilter == TopologyType.AllSubObjects);
                         return;
                     }
 

@@ -431,21 +431,21 @@ namespace Teltazo.AvaloniaUI
                 return;
 
             if (SubdExecutive.CurrentSelection.SelectionType ==
-                TopologyType.MESH_FACE)
+                TopologyType.Face)
             {
                 SubdObject.CommandModeManager.PushCommandMode<VPGAFaceExtrudeCmdMode>();
                 return;
             }
 
             if (SubdExecutive.CurrentSelection.SelectionType ==
-                TopologyType.MESH_VERTEX)
+                TopologyType.Vertex)
             {
                 SubdObject.CommandModeManager.PushCommandMode<VPGAVertexExtrudeCmdMode>();
                 return;
             }
 
             if (SubdExecutive.CurrentSelection.SelectionType ==
-                TopologyType.MESH_HALFEDGE)
+                TopologyType.Edge)
             {
                 SubdObject.CommandModeManager.PushCommandMode<VPGAEdgeExtrudeCmdMode>();
             }
@@ -552,9 +552,9 @@ namespace Teltazo.AvaloniaUI
 
             SubdObject.CommandModeManager.PushCommandMode<VPGAFaceThickenCmdMode>();
 
-            SubdObject.Invalidate(ValidationTypes.CURVATURE_GRAPHIC |
-                                 ValidationTypes.POLYGON_MESH |
-                   ValidationTypes.BREP_MODEL);
+            SubdObject.Invalidate(ValidationTypes.Shader |
+                                 ValidationTypes.MeshGraphics |
+                   ValidationTypes.Geometry);
 
         }
 
@@ -565,9 +565,9 @@ namespace Teltazo.AvaloniaUI
 
             SubdObject.CommandModeManager.PushCommandMode<VPGANormalPushCmdMode>();
 
-            SubdObject.Invalidate(ValidationTypes.CURVATURE_GRAPHIC |
-                                 ValidationTypes.POLYGON_MESH |
-                   ValidationTypes.BREP_MODEL);
+            SubdObject.Invalidate(ValidationTypes.Shader |
+                                 ValidationTypes.MeshGraphics |
+                   ValidationTypes.Geometry);
 
         }
 
@@ -599,9 +599,9 @@ namespace Teltazo.AvaloniaUI
             MakeEdgeCornerCmd cmd = new MakeEdgeCornerCmd(SubdExecutive);
             cmd.Send();
 
-            SubdObject.Invalidate(ValidationTypes.CURVATURE_GRAPHIC |
-                             ValidationTypes.POLYGON_MESH |
-               ValidationTypes.BREP_MODEL);
+            SubdObject.Invalidate(ValidationTypes.Shader |
+                             ValidationTypes.MeshGraphics |
+               ValidationTypes.Geometry);
 
            Global.RepaintAllViews();
         }
@@ -650,9 +650,9 @@ namespace Teltazo.AvaloniaUI
             SubdivideFacesCmd cmd = new SubdivideFacesCmd(SubdExecutive);
             cmd.Send();
 
-            SubdObject.Invalidate(ValidationTypes.CURVATURE_GRAPHIC |
-                                 ValidationTypes.POLYGON_MESH |
-                   ValidationTypes.BREP_MODEL);
+            SubdObject.Invalidate(ValidationTypes.Shader |
+                                 ValidationTypes.MeshGraphics |
+                   ValidationTypes.Geometry);
 
              Global.RepaintAllViews();
         }
@@ -680,9 +680,9 @@ namespace Teltazo.AvaloniaUI
 
             SubdObject.SubDModelViewManager.SubdivisionLevel = savedLevel;
 
-            SubdObject.Invalidate(ValidationTypes.CURVATURE_GRAPHIC |
-                                 ValidationTypes.POLYGON_MESH |
-                   ValidationTypes.BREP_MODEL);
+            SubdObject.Invalidate(ValidationTypes.Shader |
+                                 ValidationTypes.MeshGraphics |
+                   ValidationTypes.Geometry);
 
             Global.RepaintAllViews();       
         }
@@ -759,9 +759,9 @@ namespace Teltazo.AvaloniaUI
                 cmd.Send();
 
                 AbstractExecutive.IconsNeedUpdate = true;
-                GeomObject.Invalidate(ValidationTypes.CURVATURE_GRAPHIC | 
-                                      ValidationTypes.POLYGON_MESH |
-                                  ValidationTypes.BREP_MODEL);
+                GeomObject.Invalidate(ValidationTypes.Shader | 
+                                      ValidationTypes.MeshGraphics |
+                                  ValidationTypes.Geometry);
 
                 VPGASubObjectSelectionCmdMode selMode = Global.GetSelectionCmdMode();
 

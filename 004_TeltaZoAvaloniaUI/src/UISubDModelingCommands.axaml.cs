@@ -39,7 +39,7 @@ public partial class UISubDModelingCommands
                     absGeomObj.NodePlacement = subdParentPlacement;
                 }
             }
-            subdObj.Invalidate(ValidationTypes.TransformationValidation | ValidationTypes.GeometryValidation | ValidationTypes.LoadData);
+            subdObj.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
             GlobalCore.UICallback.RefreshObjectViewer();
             VPGATopLevelObjects.Global.RepaintAllViews();
         }
@@ -58,7 +58,7 @@ public partial class UISubDModelingCommands
             { DeleteFaces = true };
             command.Send();
 
-            GeomObject.Invalidate(ValidationTypes.TransformationValidation | ValidationTypes.GeometryValidation | ValidationTypes.LoadData);
+            GeomObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
 
             GeomObject.UpdateGraphicCache();
             // The command-mode stack is cleared and the selection reset, so the new extracted
@@ -74,7 +74,7 @@ public partial class UISubDModelingCommands
 
                     if (absGeomObj != null)
                     {
-                        Global.OpenContext.ObjectExec.Select(absGeomObj, SelectAction.ADD_TO_SELECTION_SET);
+                        Global.OpenContext.ObjectExec.Select(absGeomObj, SelectAction.AddToSelectionList);
                     }
                 }
             }
@@ -142,7 +142,7 @@ public partial class UISubDModelingCommands
         try
         {
             Global.CommandModeController.PopCommandMode(false, false);
-            SubdObject.Invalidate(ValidationTypes.TransformationValidation | ValidationTypes.GeometryValidation | ValidationTypes.LoadData);
+            SubdObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
         }
         finally
         {
@@ -211,7 +211,7 @@ public partial class UISubDModelingCommands
         LevelOfDetailEditCmd command = new(SubdObject.SubDExec)
         { NewLODTweakTable = newTable };
         command.Send();
-        SubdObject.Invalidate(VPGASubDObject.SUBD_REFRESH | ValidationTypes.LoadData);
+        SubdObject.Invalidate(VPGASubDObject.SUBD_REFRESH | ValidationTypes.Geometry);
         VPGATopLevelObjects.Global.RepaintAllViews();
     }
 
@@ -234,7 +234,7 @@ public partial class UISubDModelingCommands
             LevelOfDetailEditCmd command = new(SubdObject.SubDExec)
             { NewLODTweakTable = newTable };
             command.Send();
-            SubdObject.Invalidate(VPGASubDObject.SUBD_REFRESH | ValidationTypes.LoadData);
+            SubdObject.Invalidate(VPGASubDObject.SUBD_REFRESH | ValidationTypes.Geometry);
             VPGATopLevelObjects.Global.RepaintAllViews();
         }
         // The mode is pushed again even when there is no tweak table, so this command always
@@ -270,7 +270,7 @@ public partial class UISubDModelingCommands
         // After baking, the view is reset to three subdivisions, whatever level was baked.
         SubdObject.SubDModelViewManager.SubdivisionLevel = 3;
 
-        SubdObject.Invalidate(ValidationTypes.TransformationValidation | ValidationTypes.GeometryValidation | ValidationTypes.LoadData);
+        SubdObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
         VPGATopLevelObjects.Global.RepaintAllViews();
     }
 
@@ -290,7 +290,7 @@ public partial class UISubDModelingCommands
             LevelOfDetailEditCmd command = new(SubdObject.SubDExec)
             { NewLODTweakTable = tweakerTable };
             command.Send();
-            SubdObject.Invalidate(VPGASubDObject.SUBD_REFRESH | ValidationTypes.LoadData);
+            SubdObject.Invalidate(VPGASubDObject.SUBD_REFRESH | ValidationTypes.Geometry);
             VPGATopLevelObjects.Global.RepaintAllViews();
         }
 
@@ -360,7 +360,7 @@ public partial class UISubDModelingCommands
             // insertion consumes it.
             go.Dispose();
 
-            subD.Invalidate(ValidationTypes.TransformationValidation | ValidationTypes.GeometryValidation | ValidationTypes.LoadData);
+            subD.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
             VPGATopLevelObjects.Global.RepaintAllViews();
         }
     }
@@ -449,7 +449,7 @@ public partial class UISubDModelingCommands
         }
         TopoSewCmd command = new(SubdExecutive);
         command.Send();
-        SubdObject.Invalidate(ValidationTypes.TransformationValidation | ValidationTypes.GeometryValidation | ValidationTypes.LoadData);
+        SubdObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
         Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
 
     }
@@ -490,7 +490,7 @@ public partial class UISubDModelingCommands
             command.Triangulate = true;
         }
         command.Send();
-        SubdObject.Invalidate(ValidationTypes.TransformationValidation | ValidationTypes.GeometryValidation | ValidationTypes.LoadData);
+        SubdObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Geometry);
         Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
     }
     #endregion   "-Obsolete-"

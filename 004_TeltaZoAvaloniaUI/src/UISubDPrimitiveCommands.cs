@@ -352,7 +352,7 @@ namespace Teltazo.AvaloniaUI
                 // The hover hit is cleared before the mesh's graphics cache is rebuilt, so nothing
                 // keeps pointing at the pre-update display state of the mesh.
                 Global.HitUnderMouse = null;
-                refMesh.Invalidate(ValidationTypes.FlagArray3);
+                refMesh.Invalidate(ValidationTypes.None);
                 refMesh.UpdateNodeGraphicsCache();
 
 
@@ -363,14 +363,14 @@ namespace Teltazo.AvaloniaUI
 
             tempSubDObj.SubDExec.IsConstrainedToReferenceGeometry = true;
             tempSubDObj.ZBufferEnabled = true;
-            tempSubDObj.DisplayMode = SubDDisplayMode.FreeForm;
+            tempSubDObj.DisplayMode = SubDDisplayMode.SubDMesh;
             tempSubDObj.HighlightSubDMesh = false;
             tempSubDObj.HideEdges = false;
             tempSubDObj.HideVertices = false;
-            tempSubDObj.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.None);
+            tempSubDObj.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.NoConstraints);
             tempSubDObj.DrawOverReferenceMesh = true;
             tempSubDObj.inRefMeshMode = true;
-            tempSubDObj.SubdivisionType = IwSubdivisionSurfaceType.Catmull_Clark;
+            tempSubDObj.SubdivisionType = IwSubdivisionSurfaceType.PixarCatmulClark;
 
             #region push command modes
             Global.ActiveViewport.DisplayWireframe = true;
@@ -415,11 +415,11 @@ namespace Teltazo.AvaloniaUI
                 SubDContainerCmd tempContainer = new SubDContainerCmd(Global.OpenContext.ActivePart, newSubDObj);
                 newSubDObj.SubDExec.IsConstrainedToReferenceGeometry = false;
                 newSubDObj.ZBufferEnabled = true;
-                newSubDObj.DisplayMode = SubDDisplayMode.FreeForm;
+                newSubDObj.DisplayMode = SubDDisplayMode.SubDMesh;
                 newSubDObj.HighlightSubDMesh = false;
                 newSubDObj.HideEdges = false;
                 newSubDObj.HideVertices = false;
-                newSubDObj.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.None);
+                newSubDObj.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.NoConstraints);
                 newSubDObj.DrawOverReferenceMesh = true;
                 // This SubD starts unconstrained, with no reference mesh. That is the difference
                 // between it and the reference-mesh paths, which set both flags to true.
@@ -486,7 +486,7 @@ namespace Teltazo.AvaloniaUI
                 refMesh.ObjectColor = ConvertColors.IwColorFromWMColor(Avalonia.Media.Colors.Gray);
 
                 Global.HitUnderMouse = null;
-                refMesh.Invalidate(ValidationTypes.FlagArray3);
+                refMesh.Invalidate(ValidationTypes.None);
                 refMesh.UpdateNodeGraphicsCache();
 
 
@@ -497,11 +497,11 @@ namespace Teltazo.AvaloniaUI
 
             newSubDObj.SubDExec.IsConstrainedToReferenceGeometry = true;
             newSubDObj.ZBufferEnabled = true;
-            newSubDObj.DisplayMode = SubDDisplayMode.FreeForm;
+            newSubDObj.DisplayMode = SubDDisplayMode.SubDMesh;
             newSubDObj.HighlightSubDMesh = false;
             newSubDObj.HideEdges = false;
             newSubDObj.HideVertices = false;
-            newSubDObj.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.None);
+            newSubDObj.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.NoConstraints);
             newSubDObj.DrawOverReferenceMesh = true;
             newSubDObj.inRefMeshMode = true;
 
@@ -536,7 +536,7 @@ namespace Teltazo.AvaloniaUI
                 Global.OpenContext.CleanupBeforeNewCommand();
                 IwPolyBrep mesh = new IwPolyBrep(1e-6);
                 VPGASubDObject newPrimitive = new VPGASubDObject(null, mesh, null, /* addToCommand */true, /* propDrawn */ true);
-                newPrimitive.DisplayMode = SubDDisplayMode.FreeForm;
+                newPrimitive.DisplayMode = SubDDisplayMode.SubDMesh;
                 newPrimitive.HighlightSubDMesh = false;
                 newPrimitive.HideEdges = false;
 
@@ -655,7 +655,7 @@ namespace Teltazo.AvaloniaUI
                 Global.OpenContext.CleanupBeforeNewCommand();
                 IwPolyBrep mesh = new IwPolyBrep(1e-6);
                 VPGASubDObject newPrimitive = new VPGASubDObject(null, mesh, null, /* addToCommand */true, /* propDrawn */ true);
-                newPrimitive.DisplayMode = SubDDisplayMode.StandardSubD;
+                newPrimitive.DisplayMode = SubDDisplayMode.SubDMesh;
                 newPrimitive.SubdivisionLevel = 3;
                 newPrimitive.HighlightSubDMesh = false;
                 newPrimitive.HideEdges = false;
@@ -753,7 +753,7 @@ namespace Teltazo.AvaloniaUI
                 Global.OpenContext.CleanupBeforeNewCommand();
                 IwPolyBrep mesh = new IwPolyBrep(1e-6);
                 VPGASubDObject newPrimitive = new VPGASubDObject(null, mesh, null, /* addToCommand */ true, /* propDrawn */ true);
-                newPrimitive.DisplayMode = SubDDisplayMode.StandardSubD;
+                newPrimitive.DisplayMode = SubDDisplayMode.SubDMesh;
                 newPrimitive.SubdivisionLevel = 3;
                 newPrimitive.HighlightSubDMesh = false;
                 newPrimitive.HideEdges = false;
@@ -839,8 +839,8 @@ namespace Teltazo.AvaloniaUI
             // The modification flag is added with a bitwise OR so that flags already recorded
             // since the last update are kept. The invalidation then makes the view rebuild from
             // the moved cage.
-            subD.SubDModelViewManager.MeshModificationTypesSinceLastUpdate |= GeomOperationTypes.CommandFilter;
-            subD.Invalidate(ValidationTypes.CommandDistributor_Object | ValidationTypes.FlagArray5);
+            subD.SubDModelViewManager.MeshModificationTypesSinceLastUpdate |= GeomOperationTypes.None;
+            subD.Invalidate(ValidationTypes.None | ValidationTypes.None);
             Global.RepaintAllViews();
         }
 

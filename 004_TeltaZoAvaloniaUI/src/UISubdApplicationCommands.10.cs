@@ -92,7 +92,7 @@ namespace Teltazo.AvaloniaUI
                         // The dialog may change scaleFactor through ref; at 1 nothing is
                         // transformed. A factor of 25.4 with a diagonal of (2, 1, 0.5) scales
                         // every selected object about the origin to (50.8, 25.4, 12.7).
-                        GlobalCore.UICallback.OpenImportOptionsWindow(diagVector, ref scaleFactor);
+                        GlobalCore.UICallback.OpenImportOptionsWindow(diagVector, out scaleFactor);
                         if (scaleFactor != 1)
                         {
                             IwAxis2Placement axis = new(false);
@@ -115,7 +115,7 @@ namespace Teltazo.AvaloniaUI
                                         IwAxis2Placement axis2Plac2 = graphicObject.ReferenceGeometry.NodePlacement;
                                         graphicObject.ReferenceGeometry.NodePlacement = axis2Plac2.TransformAxis2PlacementWithScale(axis);
                                     }
-                                    graphicObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.RefGeometry);
+                                    graphicObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry);
                                 }
                             }
 
@@ -268,7 +268,7 @@ namespace Teltazo.AvaloniaUI
                             // A subdivision object's reference mesh that is neither visible in the
                             // tree nor parented is added to the container so it is not left
                             // detached after the load.
-                            if (sub.ReferenceGeometry is VPGAMeshObject mesh && !visibleGraphObjs.FindElement(mesh, ref index) && mesh.Parent == null)
+                            if (sub.ReferenceGeometry is VPGAMeshObject mesh && !visibleGraphObjs.FindElement(mesh, out index) && mesh.Parent == null)
                                 Global.OpenContext.GraphicObjContainer.AddChild(mesh);
                         }
                     }
@@ -466,20 +466,20 @@ namespace Teltazo.AvaloniaUI
                 sweepRegionBrep.SetTolerance(brep.Tolerance * 1000, false);
                 // Copy the curve first
                 IwCurve edgeCrv = default;
-                edge.Curve.Copy(ref edgeCrv);
+                edge.Curve.Copy(out edgeCrv);
                 IwExtent1d edgeInterval = edgeCrv.NaturalInterval;
 
                 // Evaluate the curve end points
                 IwVector3d p0 = default, p1 = default;
-                edgeCrv.EvaluatePoint(edgeInterval.Min, ref p0);
-                edgeCrv.EvaluatePoint(edgeInterval.Max, ref p1);
+                edgeCrv.EvaluatePoint(edgeInterval.Min, out p0);
+                edgeCrv.EvaluatePoint(edgeInterval.Max, out p1);
 
                 IwShell shell = default;
                 IwVertex vertex0 = default, vertex1 = default;
-                sweepRegionBrep.MakeShellVertex(sweepRegionBrep.InfiniteRegion, p0, ref shell, ref vertex0);
-                sweepRegionBrep.MakeShellVertex(sweepRegionBrep.InfiniteRegion, p1, ref shell, ref vertex1);
+                sweepRegionBrep.MakeShellVertex(sweepRegionBrep.InfiniteRegion, p0, out shell, out vertex0);
+                sweepRegionBrep.MakeShellVertex(sweepRegionBrep.InfiniteRegion, p1, out shell, out vertex1);
                 IwEdge outEdge = default;
-                sweepRegionBrep.MakeWireEdge(sweepRegionBrep.InfiniteRegion, vertex0, vertex1, edgeCrv, edgeInterval, IwOrientationType.SameSense, ref outEdge);
+                sweepRegionBrep.MakeWireEdge(sweepRegionBrep.InfiniteRegion, vertex0, vertex1, edgeCrv, edgeInterval, IwOrientationType.SameOrientation, out outEdge);
                 // Each edge becomes its own one-wire brep, merged into the running combined brep
                 // with an angle tolerance of 20 degrees.
                 IwMerge merge = new IwMerge(combinedBrep, sweepRegionBrep, combinedBrep.Tolerance, IwMath.DegreesToRadians(20));

@@ -47,7 +47,7 @@ namespace Teltazo.AvaloniaUI
                 {
                     // Each material is a fresh instance of the raytrace template, so imported
                     // definitions never modify the shared template.
-                    var material = md.MaterialTemlateContainer[BuiltinMaterialType.Raytrace].Instantiate();
+                    var material = md.MaterialTemlateContainer[BuiltinMaterialType.ViewDependent].Instantiate();
                     material.MaterialDef = OpenUsdSceneFile.CreateMaterial(materialDefinition, scene.Warnings);
                     material.Name = materialDefinition.Name ?? "USD Material";
                     materialGroup.AddChild(material);
@@ -211,33 +211,22 @@ namespace Teltazo.AvaloniaUI
         };
 
         /// <summary>
-        /// Category nodes built so far (keyed by cumulative path) and the KeyShot materials and
-        /// miscellaneous nodes that new categories hang under.
-        /// </summary>
-        private struct MaterialCategoryState
-        {
-            public Dictionary<string, GraphNode> categoryNodes;
-            public GraphNode keyshotMaterials;
-            public GraphNode keyshotMiscellaneous;
-        }
-
-        /// <summary>
         /// The parent path must already be a key in categoryNodes, otherwise the indexer throws.
         /// The new node is stored under parentPath + "/" + name.
         /// </summary>
-        private static GraphNode AddCategoryNode(string parentPath, string name, ref MaterialCategoryState state)
+        private static GraphNode AddLibraryCategoryChild(string parentPath, string name, Dictionary<string, GraphNode> categoryNodes, GraphNode keyshotMaterials)
         {
             string path = parentPath + "/" + name;
-            var n = new GraphNode(state.categoryNodes[parentPath]);
+            var n = new GraphNode(categoryNodes[parentPath]);
             n.Name = name;
-            state.categoryNodes[path] = n;
+            categoryNodes[path] = n;
             return n;
         }
-        private static void AddCategoryNodes(string parentPath, string[] names, ref MaterialCategoryState state)
+        private static void AddLibraryCategoryChildren(string parentPath, string[] names, Dictionary<string, GraphNode> categoryNodes, GraphNode keyshotMaterials)
         {
             foreach (string name in names)
             {
-                AddCategoryNode(parentPath, name, ref state);
+                AddLibraryCategoryChild(parentPath, name, categoryNodes, keyshotMaterials);
             }
         }
 
@@ -247,24 +236,24 @@ namespace Teltazo.AvaloniaUI
         /// then "Metals/Steel" under the KeyShot materials node. A null, empty or all-slash path
         /// returns the miscellaneous node instead of the materials root.
         /// </summary>
-        private static GraphNode GetOrCreateCategoryNode(string requestedPath, ref MaterialCategoryState state)
+        private static GraphNode EnsureLibraryCategoryNode(string requestedPath, Dictionary<string, GraphNode> categoryNodes, GraphNode keyshotMaterials, GraphNode keyshotMiscellaneous)
         {
             // Normalize the slash convention and create one category node per
             // missing path segment below the KeyShot materials node.
             string normalized = (requestedPath ?? string.Empty).Replace('\\', '/').Trim('/');
             if (string.IsNullOrWhiteSpace(normalized))
-                return state.keyshotMiscellaneous;
+                return keyshotMiscellaneous;
 
-            GraphNode parent = state.keyshotMaterials;
+            GraphNode parent = keyshotMaterials;
             string cumulative = string.Empty;
             foreach (string part in normalized.Split('/', StringSplitOptions.RemoveEmptyEntries))
             {
                 cumulative = string.IsNullOrEmpty(cumulative) ? part : cumulative + "/" + part;
-                if (!state.categoryNodes.TryGetValue(cumulative, out GraphNode node))
+                if (!categoryNodes.TryGetValue(cumulative, out GraphNode node))
                 {
                     node = new GraphNode(parent);
                     node.Name = part;
-                    state.categoryNodes[cumulative] = node;
+                    categoryNodes[cumulative] = node;
                 }
                 parent = node;
             }
@@ -713,7 +702,7 @@ namespace Teltazo.AvaloniaUI
                     {
                         // The cleanup flag is shared across ranges through the ref argument, but
                         // it is local to this range.
-                        pNewEbo.Brep.PostTranslationCleanup(false, ref cleanupChanged);
+                        pNewEbo.Brep.PostTranslationCleanup(false, out cleanupChanged);
                     }
                     if (graphicsState.importState.worker != null)
                     {

@@ -47,7 +47,7 @@ namespace Teltazo.AvaloniaUI
             // Every imported material is instantiated from the built-in Plastic template and then
             // has its definition replaced. The template only supplies the base object, not the
             // look.
-            var materialTemplate = Global.OpenContext.MaterialTemlateContainer[BuiltinMaterialType.Plastic];
+            var materialTemplate = Global.OpenContext.MaterialTemlateContainer[BuiltinMaterialType.HighlightedTextured];
 
             // The fixed folders below are all built before any material is placed.
             // EnsureLibraryCategoryNode can then find them by path instead of creating loose

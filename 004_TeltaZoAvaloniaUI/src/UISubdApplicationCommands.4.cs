@@ -112,7 +112,7 @@ namespace Teltazo.AvaloniaUI
                         return;
 
                     lastProgress = progress;
-                    progressWindow.UpdateProgress(progress, message);
+                    progressWindow.SetPercentage(progress, message);
                 }
 
                 async Task PublishRenderProgressAsync(BlenderRenderProgress renderProgress)
@@ -122,7 +122,7 @@ namespace Teltazo.AvaloniaUI
                         try
                         {
                             await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(
-                                () => progressWindow.UpdateRenderProgress(renderProgress),
+                                () => progressWindow.SetRenderProgress(renderProgress),
                                 Avalonia.Threading.DispatcherPriority.Background);
                         }
                         catch (TaskCanceledException)

@@ -164,7 +164,7 @@ namespace Teltazo.AvaloniaUI
 
 							if (subd != null)
 							{
-								subd.SubDExec.ControlMesh.WriteToFile(file_name, IwFileType.Binary, true, 50);
+								subd.SubDExec.ControlMesh.WriteToFile(file_name, IwFileType.BinaryFileType, true, 50);
 								return file_name;
 							}
 						}
@@ -194,7 +194,7 @@ namespace Teltazo.AvaloniaUI
 
 							if (mesh != null)
 							{
-								mesh.Mesh.WriteToFile(file_name, IwFileType.Binary, true, IwMesh.CurrentVersion);
+								mesh.Mesh.WriteToFile(file_name, IwFileType.BinaryFileType, true, IwMesh.CurrentVersion);
 								return file_name;
 							}
 						}
@@ -283,7 +283,7 @@ namespace Teltazo.AvaloniaUI
 									// is skipped, so each shared edge contributes one crease
 									// weight.
 									foreach (IwPolyEdge edge in edges)
-										if (edge.IsSubDCrease(ref weight))
+										if (edge.IsSubDCrease(out weight))
 											if (edge.Radial == null || !lE_Weight.ContainsKey(edge.Radial))
 												lE_Weight.Add(edge, weight);
 
@@ -297,11 +297,11 @@ namespace Teltazo.AvaloniaUI
 									// gathered above are not used for it.
 									if(file_name.Contains(".stl"))
 									{
-										subd.SubDExec.ControlMesh.WriteToSTLFile(file_name, IwFileType.Ascii);
+										subd.SubDExec.ControlMesh.WriteToSTLFile(file_name, IwFileType.ASCIIFileType);
 										return file_name;
 									}
 									bool ok = false;
-									subd.SubDExec.ControlMesh.WriteToOBJFile(file_name, IwFileType.Ascii, true, ref ok, null, null, lE_Weight, lV_Weight);
+									subd.SubDExec.ControlMesh.WriteToOBJFile(file_name, IwFileType.ASCIIFileType, true, ref ok, null, null, lE_Weight, lV_Weight);
 									return file_name;
 								}
 							}
@@ -348,7 +348,7 @@ namespace Teltazo.AvaloniaUI
 							bool mergeFeatures = exportDialog.SewFaceGroups;
 
 							bool completed = false;
-							IwWavefrontOBJOutput objOut = new IwWavefrontOBJOutput(file_name, IwFileType.Ascii, true, ref completed);
+							IwWavefrontOBJOutput objOut = new IwWavefrontOBJOutput(file_name, IwFileType.ASCIIFileType, true, out completed);
 
 							// Every ".obj" in the path is replaced. For example "C:\\a\\part.obj"
 							// gives "C:\\a\\part.mtl".
@@ -370,7 +370,7 @@ namespace Teltazo.AvaloniaUI
 						else if (file_name.Contains(".stl"))
 						{
 							bool printProgress = false;
-							IwPolygonSLAOutput objOut = new IwPolygonSLAOutput(file_name, IwFileType.Ascii, 0, ref printProgress);
+							IwPolygonSLAOutput objOut = new IwPolygonSLAOutput(file_name, IwFileType.ASCIIFileType, 0, out printProgress);
 							objOut.WriteStartOfSolid(file_name);
 							objOut.WriteObjects(objects, mats, containers, names, placements, scales);
 							objOut.CompletedPolygonOutput();
@@ -405,14 +405,14 @@ namespace Teltazo.AvaloniaUI
 					// in the same folder. With no breps, no file is written.
 					if (brepCollection.Size == 1)
 					{
-						brepCollection[0].WriteToFile(file_name, IwFileType.Ascii, true);
+						brepCollection[0].WriteToFile(file_name, IwFileType.ASCIIFileType, true);
 					}
 					else
 					{
 						for (int i = 0; i < brepCollection.Size; ++i)
 						{
 							string numberedName = Path.Combine(Path.GetDirectoryName(file_name) ?? "", i.ToString() + "_" + Path.GetFileName(file_name));
-							brepCollection[i].WriteToFile(numberedName, IwFileType.Ascii, true);
+							brepCollection[i].WriteToFile(numberedName, IwFileType.ASCIIFileType, true);
 						}
 					}
 				}
@@ -439,7 +439,7 @@ namespace Teltazo.AvaloniaUI
 					IwTArray<int> breps = new IwTArray<int>();
 					// Only breps are passed in. The curve, surface, index and instance arrays are
 					// empty, and units are fixed to millimetres.
-					IwBrepData.WritePartToFile(file_name, curves, surfaces, breps, instance, brepCollection, IwUnits.eMillimeters,IwFileType.Ascii, 0, (int)IwActFacetOptions.eBestPosAndParams);
+					IwBrepData.WritePartToFile(file_name, curves, surfaces, breps, instance, brepCollection, IwUnits.Millimeters,IwFileType.ASCIIFileType, 0, (int)IwActFacetOptions.eBestPosAndParams);
 				}
 				else if (file_name.Contains(".pbp"))
 				{
@@ -451,7 +451,7 @@ namespace Teltazo.AvaloniaUI
 							IwPolyBrep controlMesh = subdObj.SubDExec.ControlMesh;
 							if (controlMesh != null)
 							{
-								controlMesh.WriteToFile(file_name, IwFileType.Ascii, true, 44);
+								controlMesh.WriteToFile(file_name, IwFileType.ASCIIFileType, true, 44);
 								return file_name;
 							}
 						}
@@ -478,7 +478,7 @@ namespace Teltazo.AvaloniaUI
 					string lastDirectory = file_name.Split(new string[] { "\\", "//", "\\\\", "////" }, StringSplitOptions.None).Last();
 				
 					var convert = new FileTransInfo(expandedFileName, lastDirectory, true);
-					convert.units = (int)IwUnits.eMillimeters;
+					convert.units = (int)IwUnits.Millimeters;
 
 					if (file_name.ToLower().EndsWith(".sat"))
 						convert.OutputType = ExportType.e_SAT;
@@ -501,7 +501,7 @@ namespace Teltazo.AvaloniaUI
 						foreach (AbsGeometricObject obj in visableGeom)
 						{
 							if (obj != null && obj.IsNodeVisible)
-								Global.OpenContext.ObjectExec.Select(obj, SelectAction.e_Selection);
+								Global.OpenContext.ObjectExec.Select(obj, SelectAction.ClearSelectionListFirst);
 						}
 					}
 					// The tracker window is reused while it is loaded. If it was never created or

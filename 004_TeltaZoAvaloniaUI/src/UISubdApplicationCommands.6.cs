@@ -288,7 +288,7 @@ namespace Teltazo.AvaloniaUI {
                     sketchObject.HideVertices = false;
                     sketchObject.ZBufferEnabled = true;
                     // Snapping is turned off for the imported sketch.
-                    sketchObject.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.None);
+                    sketchObject.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.NoConstraints);
                     importCommand.AddOutput(sketchObject);
                 }
 

@@ -78,7 +78,7 @@ namespace Teltazo.AvaloniaUI
 								// Concrete_Aggregate_Rough template, and the template's definition
 								// is then replaced. The materials list keeps the same order as
 								// materialDefs.
-								IwMaterial mymaterial = Global.OpenContext.MaterialTemlateContainer[BuiltinMaterialType.Concrete_Aggregate_Rough].Instantiate();
+								IwMaterial mymaterial = Global.OpenContext.MaterialTemlateContainer[BuiltinMaterialType.HighlightedTextured].Instantiate();
 								mymaterial.MaterialDef = mat;
 								materials.Add (mymaterial);
 							}
@@ -185,7 +185,7 @@ namespace Teltazo.AvaloniaUI
 						
 						foreach(IwMaterialDefinition mat in materialDefs)
 						{
-							IwMaterial mymaterial = Global.OpenContext.MaterialTemlateContainer[BuiltinMaterialType.Concrete_Aggregate_Rough].Instantiate();
+							IwMaterial mymaterial = Global.OpenContext.MaterialTemlateContainer[BuiltinMaterialType.HighlightedTextured].Instantiate();
 							mymaterial.MaterialDef = mat;
 							materials.Add (mymaterial);
 						}

@@ -92,7 +92,7 @@ namespace Teltazo.AvaloniaUI
                     // type.
                     if (filename.EndsWith(".IwProd", StringComparison.OrdinalIgnoreCase))
                     {
-                        IwFileKind = IwFileType.IwProd;
+                        IwFileKind = IwFileType.ASCIIFileType;
                     }
 
                     IwTArray<VPGAReferenceObject> curveObjs;

@@ -132,13 +132,13 @@ namespace Teltazo.AvaloniaUI
                 // Binary is the default. .IwBrepASCII, IwBrepASCIISMS and .iwb are read as text.
                 // The IwBrepASCIISMS test has no leading dot, so any name ending in those letters
                 // matches.
-                IwFileType ft = IwFileType.BINARY;
+                IwFileType ft = IwFileType.BinaryFileType;
 
                 if (inputFile.EndsWith(".IwBrepASCII", StringComparison.OrdinalIgnoreCase)
                         || inputFile.EndsWith("IwBrepASCIISMS", StringComparison.OrdinalIgnoreCase)
                         || inputFile.EndsWith(".iwb", StringComparison.OrdinalIgnoreCase))
                 {
-                    ft = IwFileType.TEXT;
+                    ft = IwFileType.ASCIIFileType;
                 };
 
                 brep.ReadFromFile(inputFile, ft, false);
@@ -158,9 +158,9 @@ namespace Teltazo.AvaloniaUI
                 // The graphic container is marked valid, while the cached bitmap and the overall
                 // valid state are marked stale. This forces a redraw when the cache is next
                 // updated.
-                vib.Validate(ValidationTypes.GRAPHICOBJECTCONTAINER);
-                vib.Invalidate(ValidationTypes.ACTIVERENDERABLEBITMAP);
-                vib.Invalidate(ValidationTypes.VALID);
+                vib.Validate(ValidationTypes.None);
+                vib.Invalidate(ValidationTypes.Shader);
+                vib.Invalidate(ValidationTypes.None);
 
                 // Editing is turned off and both edges and faces are shown before the graphic
                 // cache is rebuilt, so the cache is built from these settings.
@@ -182,14 +182,14 @@ namespace Teltazo.AvaloniaUI
                 // The polygonal brep is created with a tolerance of 1e-12, the same value as the
                 // .IwPoly branch.
                 IwPolyBrep pbrep = new IwPolyBrep(1e-12);
-                IwFileType ft = IwFileType.BINARY;
+                IwFileType ft = IwFileType.BinaryFileType;
 
                 // The outer test already guarantees the .pbp suffix, so .pbp is always read as
                 // text. It is also the only polygon format read with the third ReadFromFile
                 // argument set to true.
                 if (inputFile.EndsWith(".pbp", StringComparison.OrdinalIgnoreCase))
                 {
-                    ft = IwFileType.TEXT;
+                    ft = IwFileType.ASCIIFileType;
                 }
 
                 pbrep.ReadFromFile(inputFile, ft, true);
@@ -201,7 +201,7 @@ namespace Teltazo.AvaloniaUI
 
                 // The new subdivision body replaces the current selection, the same as the mesh
                 // and .IwPoly branches.
-                Global.OpenContext.ObjectExec.Select(subd, SelectAction.REPLACE);
+                Global.OpenContext.ObjectExec.Select(subd, SelectAction.ClearSelectionListFirst);
             }
             else if (inputFile.EndsWith(".IwPoly", StringComparison.OrdinalIgnoreCase)
                   || inputFile.EndsWith(".IwPolyASCII", StringComparison.OrdinalIgnoreCase))
@@ -210,11 +210,11 @@ namespace Teltazo.AvaloniaUI
                 reloadMesh = true;
 
                 IwPolyBrep brep = new IwPolyBrep(1e-12);
-                IwFileType ft = IwFileType.BINARY;
+                IwFileType ft = IwFileType.BinaryFileType;
 
                 if (inputFile.EndsWith(".IwPolyASCII", StringComparison.OrdinalIgnoreCase))
                 {
-                    ft = IwFileType.TEXT;
+                    ft = IwFileType.ASCIIFileType;
                 }
 
                 brep.ReadFromFile(inputFile, ft, false);
@@ -224,7 +224,7 @@ namespace Teltazo.AvaloniaUI
                        false,
                        false);
 
-                Global.OpenContext.ObjectExec.Select(subd, SelectAction.REPLACE);
+                Global.OpenContext.ObjectExec.Select(subd, SelectAction.ClearSelectionListFirst);
             }
             else if (inputFile.EndsWith(".IwMesh", StringComparison.OrdinalIgnoreCase)
                   || inputFile.EndsWith(".IwMeshASCII", StringComparison.OrdinalIgnoreCase))
@@ -232,17 +232,17 @@ namespace Teltazo.AvaloniaUI
 
                 reloadMesh = true;
 
-                IwFileType ft = IwFileType.BINARY;
+                IwFileType ft = IwFileType.BinaryFileType;
 
                 if (inputFile.EndsWith(".IwMeshASCII", StringComparison.OrdinalIgnoreCase))
                 {
-                    ft = IwFileType.TEXT;
+                    ft = IwFileType.ASCIIFileType;
                 }
 
                 IwMesh mesh = IwMesh.ReadFromFile(inputFile, ft);
 
                 VPGAMeshObject vobj = Global.OpenContext.AddMeshObjectToGraphicObjContainer(mesh);
-                Global.OpenContext.ObjectExec.Select(vobj, SelectAction.REPLACE);
+                Global.OpenContext.ObjectExec.Select(vobj, SelectAction.ClearSelectionListFirst);
             }
             else if (inputFile.EndsWith(".IwProdASCII", StringComparison.OrdinalIgnoreCase)
                   || inputFile.EndsWith(".IwProd", StringComparison.OrdinalIgnoreCase))
@@ -286,7 +286,7 @@ namespace Teltazo.AvaloniaUI
                 if (bw == null)
                 {
                     if (reloadMesh || (cmd != null && cmd.GetResultingGeometryObjects().Size > 0))
-                        Global.ActiveViewport?.SetPredefinedView(PredefinedViews.SWISOMETRIC_VIEW);
+                        Global.ActiveViewport?.SetPredefinedView(PredefinedViews.Iso);
 
                 }
             }
@@ -395,7 +395,7 @@ namespace Teltazo.AvaloniaUI
                 if (stepFiles.Size > 0)
                 {
                     // Mixed selection: STEP runs through the WPF panel for multi-file/partial import
-                    var wpfStepDlg = new WpfImportSTEPWindow(Teltazo.VPGATopLevelObjects.WorldUpAxis.Z_UP_RHS);
+                    var wpfStepDlg = new WpfImportSTEPWindow(Teltazo.VPGATopLevelObjects.WorldUpAxis.Z);
                     // Partial import lets the user pick a subset of each file. Each file gets its
                     // own selection dialog, and cancelling any one of them aborts the whole
                     // import.
@@ -475,7 +475,7 @@ namespace Teltazo.AvaloniaUI
                         {
                             // 2D drawings default to Y-up in the axis dialog, while STEP defaults
                             // to Z-up. Cancelling stops the remaining files from importing.
-                            var cadDlg = new WpfImportSTEPWindow(Teltazo.VPGATopLevelObjects.WorldUpAxis.Y_UP_RHS);
+                            var cadDlg = new WpfImportSTEPWindow(Teltazo.VPGATopLevelObjects.WorldUpAxis.Y);
                             result = cadDlg.ShowDialog();
                             if (result != true)
                                 return;

@@ -90,16 +90,16 @@ public class VPGACreateCircularPatternCmdMode : AbstractSketchGeometryPointColle
             {
                 // Undo then redo as temporary swaps the committed result for a preview built from
                 // the new VertexInfos.
-                SketchExec.Undo(CommandStack.StackChangeType.Permanent);
-                SketchExec.Redo(CommandStack.StackChangeType.Temporary);
+                SketchExec.Undo(CommandStack.StackChangeType.Add);
+                SketchExec.Redo(CommandStack.StackChangeType.Update);
                 SketchExec.Sketch.UpdateCurves();
                 SketchExec.OnMeshModified();
             }
             SketchObject.Invalidate(
-                    ValidationTypes.ValidationGeometry |
-                    ValidationTypes.ValidationSubObjects |
-                    ValidationTypes.ValidationTransform |
-                    ValidationTypes.ValidationTopologicalMesh);
+                    ValidationTypes.Geometry |
+                    ValidationTypes.SubObjectSelection |
+                    ValidationTypes.Geometry |
+                    ValidationTypes.MeshGraphics);
             Global.RepaintAllViews();
             // Exploding to curves ends the mode at once.
             if (CurrentCommand.ExplodeToCurves)
@@ -142,7 +142,7 @@ public class VPGACreateCircularPatternCmdMode : AbstractSketchGeometryPointColle
             {
                 // A placeholder info at the origin with no topology lets the command exist before
                 // the first pick.
-                IwSketchVertexCreationInfo controlPointInfo = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.NoType);
+                IwSketchVertexCreationInfo controlPointInfo = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.Unknown);
 
                 IwTArray<IwSketchVertexCreationInfo> controlVertexCreationInfoArray = new IwTArray<IwSketchVertexCreationInfo>();
                 controlVertexCreationInfoArray.Add(controlPointInfo);

@@ -81,7 +81,7 @@ public class VPGACreateCurvePatternCmdMode : AbstractEditCreatePrimitiveCmdMode<
             }
             
             // The first info must lie on a curve; any other first pick leaves the command unsent.
-            if (controlVertexCreationInfoArray[0].SubObjectType != TopologyType.Curve)
+            if (controlVertexCreationInfoArray[0].SubObjectType != TopologyType.Edge)
             {
                 return;
             }
@@ -98,18 +98,18 @@ public class VPGACreateCurvePatternCmdMode : AbstractEditCreatePrimitiveCmdMode<
                 // Once created, the permanent step is undone and the temporary one redone so the
                 // preview is rebuilt with the new VertexInfos; UpdateCurves and OnMeshModified
                 // follow so the mesh matches.
-                SketchExec.Undo(CommandStack.StackChangeType.Permanent);
-                SketchExec.Redo(CommandStack.StackChangeType.Temporary);
+                SketchExec.Undo(CommandStack.StackChangeType.Add);
+                SketchExec.Redo(CommandStack.StackChangeType.Update);
                 SketchExec.Sketch.UpdateCurves();
                 SketchExec.OnMeshModified();
             }
             // Geometry, subobjects, transform and topology are all invalidated so the sketch is
             // rebuilt before the views repaint.
             SketchObject.Invalidate(
-                    ValidationTypes.ValidationGeometry |
-                    ValidationTypes.ValidationSubObjects |
-                    ValidationTypes.ValidationTransform |
-                    ValidationTypes.ValidationTopologicalMesh);
+                    ValidationTypes.Geometry |
+                    ValidationTypes.SubObjectSelection |
+                    ValidationTypes.Geometry |
+                    ValidationTypes.MeshGraphics);
             Global.RepaintAllViews();
             // Exploding to curves ends the mode right after the send.
             if (CurrentCommand.ExplodeToCurves)
@@ -161,7 +161,7 @@ public class VPGACreateCurvePatternCmdMode : AbstractEditCreatePrimitiveCmdMode<
             {
                 // A single placeholder info at the origin with no topology lets the command be
                 // built before any pick.
-                IwSketchVertexCreationInfo controlPointInfo = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.NoType);
+                IwSketchVertexCreationInfo controlPointInfo = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.Unknown);
 
                 IwTArray<IwSketchVertexCreationInfo> controlVertexCreationInfoArray = new IwTArray<IwSketchVertexCreationInfo>();
                 controlVertexCreationInfoArray.Add(controlPointInfo);

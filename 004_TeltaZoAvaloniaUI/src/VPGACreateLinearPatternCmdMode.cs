@@ -98,18 +98,18 @@ public class VPGACreateLinearPatternCmdMode : AbstractEditCreatePrimitiveCmdMode
             {
                 // For an existing primitive the permanent step is undone and redone as temporary
                 // so the preview uses the new VertexInfos.
-                SketchExec.Undo(CommandStack.StackChangeType.Permanent);
-                SketchExec.Redo(CommandStack.StackChangeType.Temporary);
+                SketchExec.Undo(CommandStack.StackChangeType.Add);
+                SketchExec.Redo(CommandStack.StackChangeType.Update);
                 SketchExec.Sketch.UpdateCurves();
                 SketchExec.OnMeshModified();
             }
             // Geometry, subobjects, transform and topology are invalidated so the rebuilt pattern
             // is drawn.
             SketchObject.Invalidate(
-                    ValidationTypes.ValidationGeometry |
-                    ValidationTypes.ValidationSubObjects |
-                    ValidationTypes.ValidationTransform |
-                    ValidationTypes.ValidationTopologicalMesh);
+                    ValidationTypes.Geometry |
+                    ValidationTypes.SubObjectSelection |
+                    ValidationTypes.Geometry |
+                    ValidationTypes.MeshGraphics);
             Global.RepaintAllViews();
             // Exploding to curves ends the mode right after the send.
             if (CurrentCommand.ExplodeToCurves)
@@ -163,7 +163,7 @@ public class VPGACreateLinearPatternCmdMode : AbstractEditCreatePrimitiveCmdMode
             {
                 // A placeholder origin info with no topology lets the command exist before the
                 // first pick.
-                IwSketchVertexCreationInfo controlPointInfo = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.NoType);
+                IwSketchVertexCreationInfo controlPointInfo = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.Unknown);
 
                 IwTArray<IwSketchVertexCreationInfo> controlVertexCreationInfoArray = new IwTArray<IwSketchVertexCreationInfo>();
                 controlVertexCreationInfoArray.Add(controlPointInfo);

@@ -56,10 +56,10 @@ namespace Teltazo.AvaloniaUI
             {
                 // Undo must come before the re-execute, otherwise the previous curve would stay in
                 // the sketch next to the new one.
-                CurrentCommand.PublicUndoInternal(CommandStack.StackChangeType.ONE_TIME_USE_COMMAND_UNDO);
+                CurrentCommand.PublicUndoInternal(CommandStack.StackChangeType.Remove);
                 CurrentCommand.PublicExecuteInternal();
             }
-            SketchExec.Invalidate(ValidationTypes.SketchOutputValidationFlags | ValidationTypes.DisplayListValidationFlag);
+            SketchExec.Invalidate(ValidationTypes.Geometry | ValidationTypes.AllGraphics);
             Global.RepaintAllViews();
         }
 
@@ -99,8 +99,8 @@ namespace Teltazo.AvaloniaUI
                 // The preview lives in TempSketchExec; undoing it after the real command is sent
                 // keeps a ghost copy from being drawn over the result.
                 TempSketchExec.Undo();
-                base.SketchExec.Invalidate(ValidationTypes.SketchOutputValidationFlags | ValidationTypes.DisplayListValidationFlag);
-                base.SketchObject.Invalidate(ValidationTypes.SketchOutputValidationFlags | ValidationTypes.DisplayListValidationFlag);
+                base.SketchExec.Invalidate(ValidationTypes.Geometry | ValidationTypes.AllGraphics);
+                base.SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.AllGraphics);
             }
         }
 
@@ -115,7 +115,7 @@ namespace Teltazo.AvaloniaUI
             if (CurrentCommand == null)
             {
                 // make an null temporary command to show up in temporary mode
-                IwSketchVertexCreationInfo null_point = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.UNKNOWN);
+                IwSketchVertexCreationInfo null_point = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.Unknown);
                 IwTArray<IwSketchVertexCreationInfo> pointList = new IwTArray<IwSketchVertexCreationInfo>();
                 pointList.Add(null_point);
                 CurrentCommand = new CreateMeshInterpolatingNurbsCmd(TempSketchExec, pointList);

@@ -20,7 +20,7 @@ namespace Teltazo.AvaloniaUI
         public override Teltazo.SolidsSharp.Core.IwStatus SendPointCollectionCommand()
         {
             this.SendTemporaryCommand();
-            return Teltazo.SolidsSharp.Core.IwStatus.Ok;
+            return Teltazo.SolidsSharp.Core.IwStatus.Success;
         }
 
         /// <summary>
@@ -45,13 +45,13 @@ namespace Teltazo.AvaloniaUI
             {
                 // Later updates undo the temporary state and redo the permanent one, then rebuild
                 // the curves with the new parameters.
-                SketchExec.Undo(Teltazo.SubCommands.CommandStack.StackChangeType.Temporary);
-                SketchExec.Redo(Teltazo.SubCommands.CommandStack.StackChangeType.Permanent);
+                SketchExec.Undo(Teltazo.SubCommands.CommandStack.StackChangeType.Update);
+                SketchExec.Redo(Teltazo.SubCommands.CommandStack.StackChangeType.Add);
                 this.SketchExec.Sketch.UpdateCurves();
-                SketchExec.OnMeshModified(Teltazo.SolidsSharp.Core.GeomOperationTypes.SettingParameters);
+                SketchExec.OnMeshModified(Teltazo.SolidsSharp.Core.GeomOperationTypes.Geometry);
             }
 
-            SketchObject.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Mesh_Curves_Drawn);
+            SketchObject.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.PolygonalEdgesGraphics);
             Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
             // Once exploded, the result is plain curves, so the mode closes.
             if (CurrentCommand.ExplodeToCurves)

@@ -25,7 +25,7 @@ namespace Teltazo.AvaloniaUI
 		{ 
 			get 
 			{
-				return IwSubObjectFilterType.Edges;
+				return IwSubObjectFilterType.Edge;
 			} 
 		}
 		public VPGACreateSketchArcAngleDimensionCmdMode()
@@ -47,8 +47,8 @@ namespace Teltazo.AvaloniaUI
 				GlobalCore.UICallback.DisplayError("Invalid Zero Angle Dimension.  Aborting Command.");
 			}		
 	
-			SketchExec.Invalidate(ValidationTypes.RebuildGraphNode | ValidationTypes.RecalculateComplex | ValidationTypes.RebuildPublicData | ValidationTypes.RebuildGeometry | ValidationTypes.UpdateDisplayList | ValidationTypes.UpdateBoundingBox | ValidationTypes.RebuildPickData | ValidationTypes.DependencyResolutionRequired);
-			SketchObject.Invalidate(ValidationTypes.RebuildGraphNode | ValidationTypes.RecalculateComplex | ValidationTypes.RebuildPublicData | ValidationTypes.RebuildGeometry | ValidationTypes.UpdateDisplayList | ValidationTypes.UpdateBoundingBox | ValidationTypes.RebuildPickData | ValidationTypes.DependencyResolutionRequired);
+			SketchExec.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.Geometry | ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.SubObjectSelection | ValidationTypes.None);
+			SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.Geometry | ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.SubObjectSelection | ValidationTypes.None);
 			Global.RepaintAllViews();
 
 			MouseIsDown = false;
@@ -73,7 +73,7 @@ namespace Teltazo.AvaloniaUI
 			if(propChangeArg.PropertyName == "AngleDegree")
 			{
 				CreateSketchAngleDimensionCmd.UpdateCommandIfInvalid();
-				SketchObject.Invalidate(ValidationTypes.RebuildGraphNode | ValidationTypes.RecalculateComplex | ValidationTypes.RebuildPublicData | ValidationTypes.RebuildGeometry | ValidationTypes.UpdateDisplayList | ValidationTypes.UpdateBoundingBox | ValidationTypes.RebuildPickData | ValidationTypes.DependencyResolutionRequired);
+				SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.Geometry | ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.SubObjectSelection | ValidationTypes.None);
 				Global.RepaintAllViews();
 			}
 		}
@@ -173,7 +173,7 @@ namespace Teltazo.AvaloniaUI
 				PropertyChangeNotificationTurnedOff = true;
 				try
 				{
-					CreateSketchAngleDimensionCmd.AngleDegree = new Angle(AngleUnits.IW_DEGREES,vec1.AngleBetweenInDegrees(vec2));
+					CreateSketchAngleDimensionCmd.AngleDegree = new Angle(AngleUnits.Degrees,vec1.AngleBetweenInDegrees(vec2));
 				}
 				finally
 				{

@@ -58,7 +58,7 @@ namespace Teltazo.AvaloniaUI
 					CurrentCommand.PublicExecuteInternal();
 				}
 			}
-			SketchExec.Invalidate((ValidationTypes)(int)(ValidationTypes.display | ValidationTypes.topology | ValidationTypes.geometry));
+			SketchExec.Invalidate((ValidationTypes)(int)(ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry));
 			Global.RepaintAllViews();
 		}
 
@@ -97,8 +97,8 @@ namespace Teltazo.AvaloniaUI
 				// the spline mode the committed command gets no property-change subscription.
 				TempSketchExec.Undo(new SubCommands.CommandStack.StackChangeType());
 
-				SketchExec.Invalidate((ValidationTypes)(int)(ValidationTypes.display | ValidationTypes.topology | ValidationTypes.geometry));
-				SketchObject.Invalidate((ValidationTypes)(int)(ValidationTypes.display | ValidationTypes.topology | ValidationTypes.geometry));
+				SketchExec.Invalidate((ValidationTypes)(int)(ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry));
+				SketchObject.Invalidate((ValidationTypes)(int)(ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry));
 			}
 		}
 
@@ -109,7 +109,7 @@ namespace Teltazo.AvaloniaUI
 			base.BeginMode(null);
 			if (CurrentCommand == null)
 			{
-				IwSketchVertexCreationInfo creationInfo = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.invalidType);
+				IwSketchVertexCreationInfo creationInfo = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.Unknown);
 				var vertexInfo = new IwTArray<IwSketchVertexCreationInfo>();
 				vertexInfo.Add(creationInfo);
 

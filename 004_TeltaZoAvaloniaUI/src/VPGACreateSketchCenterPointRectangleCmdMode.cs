@@ -49,7 +49,7 @@ namespace Teltazo.AvaloniaUI
             }
             // After a width or height edit the selection always returns to the centre point alone.
             m_selectedPoints.SetSize(1);
-            ((GraphNode)SketchObject).Invalidate(ValidationTypes.RequireAll);
+            ((GraphNode)SketchObject).Invalidate(ValidationTypes.All);
             Global.RepaintAllViews();
         }
 
@@ -179,7 +179,7 @@ namespace Teltazo.AvaloniaUI
 
             if (CurrentCommand == null)
             {
-                new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.NotSpecified);
+                new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.Unknown);
                 CurrentCommand = new CreateSketchCenterPointRectangleCmd(TempSketchExec, null);
             }
         }
@@ -223,8 +223,8 @@ namespace Teltazo.AvaloniaUI
                 if (NativeMethods.IsKeyDown(WindowsKey.ShiftKey))
                     cmd.RemoveConstraints = true;
                 cmd.Send();
-                ((GraphNode)SketchExec).Invalidate(ValidationTypes.RequireAll);
-                ((GraphNode)SketchObject).Invalidate(ValidationTypes.RequireAll);
+                ((GraphNode)SketchExec).Invalidate(ValidationTypes.All);
+                ((GraphNode)SketchObject).Invalidate(ValidationTypes.All);
                 // The preview is undone after the commit, and the centre is kept as the start of
                 // the next rectangle.
                 TempSketchExec.Undo();

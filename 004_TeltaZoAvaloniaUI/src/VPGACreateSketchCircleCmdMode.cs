@@ -40,8 +40,8 @@ namespace Teltazo.AvaloniaUI
             double dbl;
             // Text that does not parse as a number is ignored, and the returned status leaves the
             // mode unchanged.
-            if (ConvertStringToDoubleValue(keyboardString, out dbl) != IwParameterStatus.ParameterSetSuccessfully)
-                return IwStatus.ALREADY_SUCCESSFUL;
+            if (ConvertStringToDoubleValue(keyboardString, out dbl) != IwParameterStatus.Success)
+                return IwStatus.Success;
             keyboardString = null;
             // Notifications are turned off so the direct CircleRadius assignment does not start a
             // second AdjustRadius from OnCommandPropChange. CreateDimension stays on for the whole
@@ -141,7 +141,7 @@ namespace Teltazo.AvaloniaUI
 
 
             CurrentCommand.UpdateCommandIfInvalid();
-            ((GraphNode)SketchObject).Invalidate(ValidationTypes.RequireAll);
+            ((GraphNode)SketchObject).Invalidate(ValidationTypes.All);
             Global.RepaintAllViews();
             // A new circle is committed only when no committed command is active; otherwise the
             // active one is simply updated in place.

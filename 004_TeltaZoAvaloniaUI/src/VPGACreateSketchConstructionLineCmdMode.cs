@@ -37,8 +37,8 @@ namespace Teltazo.AvaloniaUI
 				InactiveTemporaryCommand = CurrentCommand;
 				ActivePermanentCommand = permCommand;
 				CurrentCommand = permCommand;
-				SketchExec.Invalidate((ValidationTypes)(int)(ValidationTypes.display | ValidationTypes.topology | ValidationTypes.geometry));
-				SketchObject.Invalidate((ValidationTypes)(int)(ValidationTypes.display | ValidationTypes.topology | ValidationTypes.geometry));
+				SketchExec.Invalidate((ValidationTypes)(int)(ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry));
+				SketchObject.Invalidate((ValidationTypes)(int)(ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry));
 				// Dropping back to one point makes the end of this segment the start of the next.
 				m_selectedPoints.SetSize(1);
 				// Removes the preview geometry from the temporary sketch now that the real segment

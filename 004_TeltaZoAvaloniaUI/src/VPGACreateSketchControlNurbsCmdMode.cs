@@ -75,7 +75,7 @@ namespace Teltazo.AvaloniaUI
 				}
 			}
 			// The sketch is invalidated and repainted even when no command is active.
-			SketchExec.Invalidate((ValidationTypes)(int)(ValidationTypes.display | ValidationTypes.topology | ValidationTypes.geometry));
+			SketchExec.Invalidate((ValidationTypes)(int)(ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry));
 			Global.RepaintAllViews();
 		}
 
@@ -115,8 +115,8 @@ namespace Teltazo.AvaloniaUI
 				TempSketchExec.Undo(new SubCommands.CommandStack.StackChangeType());
 				CurrentCommand = cmd;
 
-				SketchExec.Invalidate((ValidationTypes)(int)(ValidationTypes.display | ValidationTypes.topology | ValidationTypes.geometry));
-				SketchObject.Invalidate((ValidationTypes)(int)(ValidationTypes.display | ValidationTypes.topology | ValidationTypes.geometry));
+				SketchExec.Invalidate((ValidationTypes)(int)(ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry));
+				SketchObject.Invalidate((ValidationTypes)(int)(ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry));
 			}
 		}
 
@@ -130,7 +130,7 @@ namespace Teltazo.AvaloniaUI
 			{
 				// The preview command starts with one placeholder vertex of zero point, empty ID
 				// and invalid type.
-				IwSketchVertexCreationInfo creationInfo = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.invalidType);
+				IwSketchVertexCreationInfo creationInfo = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.Unknown);
 				var vertexInfo = new IwTArray<IwSketchVertexCreationInfo>();
 				vertexInfo.Add(creationInfo);
 

@@ -19,7 +19,7 @@ namespace Teltazo.AvaloniaUI
         {
             get
             {
-                return IwSubObjectFilterType.SelectCurves;
+                return IwSubObjectFilterType.Edge;
             }
         }
 
@@ -75,8 +75,8 @@ namespace Teltazo.AvaloniaUI
             }
             else
                 GlobalCore.UICallback.DisplayError("Invalid Zero Length Dimension.  Aborting Command.");
-            SketchExec.Invalidate(ValidationTypes.Sketch);
-            SketchObject.Invalidate(ValidationTypes.Sketch);
+            SketchExec.Invalidate(ValidationTypes.SketchConstraints);
+            SketchObject.Invalidate(ValidationTypes.SketchConstraints);
             Global.RepaintAllViews();
             MouseIsDown = false;
             return IwStatus.IW_SUCCESS;
@@ -223,8 +223,8 @@ namespace Teltazo.AvaloniaUI
                             SkipDrawingLinesBetweenPoints = true;
                             SketchDiameterConstraintCmd.Position = SelectedPoints.LastElement.ClosestPointOnObject;
                             SketchDiameterConstraintCmd.UpdateCommandIfInvalid();
-                            SketchObject.Validate(ValidationTypes.Sketch);
-                            SketchObject.Invalidate(ValidationTypes.GraphicsData);
+                            SketchObject.Validate(ValidationTypes.SketchConstraints);
+                            SketchObject.Invalidate(ValidationTypes.AllGraphics);
                             Global.RepaintAllViews();
                         }
                     }

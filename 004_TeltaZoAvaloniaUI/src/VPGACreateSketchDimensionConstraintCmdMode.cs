@@ -46,7 +46,7 @@ public class VPGACreateSketchDimensionConstraintCmdMode : AbstractCreateDimensio
         }
 
         // The solver only runs when the sketch is not already marked as needing solving.
-        if (!SketchExec.IsValid(ValidationTypes.SKETCH_NEEDS_SOLVING))
+        if (!SketchExec.IsValid(ValidationTypes.SketchConstraints))
         {
             IwSketchInterface interfaceSketch = new(SketchExec.Sketch);
             interfaceSketch.LoadConstraintsAndSolve();
@@ -77,8 +77,8 @@ public class VPGACreateSketchDimensionConstraintCmdMode : AbstractCreateDimensio
                     // click.
                     SelectedPoints.SetSize(1);
                     GlobalCore.UICallback.DisplayError("Constraint Solver Failed to Converge - Removing Dimension.");
-                    SketchExec.Invalidate(ValidationTypes.LINK_CHANGE | ValidationTypes.VERIFY | ValidationTypes.COPY_NAMES | ValidationTypes.BUILD);
-                    SketchObject.Invalidate(ValidationTypes.LINK_CHANGE | ValidationTypes.VERIFY | ValidationTypes.COPY_NAMES | ValidationTypes.BUILD);
+                    SketchExec.Invalidate(ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.None | ValidationTypes.Geometry);
+                    SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.None | ValidationTypes.Geometry);
                     Global.RepaintAllViews();
                     MouseIsDown = false;
                     return IwStatus.IW_SUCCESS;
@@ -98,8 +98,8 @@ public class VPGACreateSketchDimensionConstraintCmdMode : AbstractCreateDimensio
             GlobalCore.UICallback.DisplayError("Invalid Zero Length Dimension.  Aborting Command.");
         }
 
-        SketchExec.Invalidate(ValidationTypes.LINK_CHANGE | ValidationTypes.VERIFY | ValidationTypes.COPY_NAMES | ValidationTypes.BUILD);
-        SketchObject.Invalidate(ValidationTypes.LINK_CHANGE | ValidationTypes.VERIFY | ValidationTypes.COPY_NAMES | ValidationTypes.BUILD);
+        SketchExec.Invalidate(ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.None | ValidationTypes.Geometry);
+        SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.None | ValidationTypes.Geometry);
         Global.RepaintAllViews();
         MouseIsDown = false;
         return IwStatus.IW_SUCCESS;
@@ -136,7 +136,7 @@ public class VPGACreateSketchDimensionConstraintCmdMode : AbstractCreateDimensio
         {
             SketchDimensionConstraintCmd.UpdateCommandIfInvalid();
             VPGASketchObject.SolveAllParametersAndUpdateDimensions();
-            GeomObject.Invalidate(ValidationTypes.LINK_CHANGE | ValidationTypes.VERIFY | ValidationTypes.COPY_NAMES | ValidationTypes.BUILD);
+            GeomObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.None | ValidationTypes.Geometry);
             Global.RepaintAllViews();
         }
 
@@ -498,10 +498,10 @@ public class VPGACreateSketchDimensionConstraintCmdMode : AbstractCreateDimensio
 
                 // The sketch is rebuilt for the preview and then marked stale again, including
                 // UNDO, so the committed build still happens later.
-                SketchObject.Validate(ValidationTypes.LINK_CHANGE | ValidationTypes.VERIFY | ValidationTypes.COPY_NAMES |
-                                      ValidationTypes.BUILD);
-                SketchObject.Invalidate(ValidationTypes.LINK_CHANGE | ValidationTypes.VERIFY |
-                                        ValidationTypes.COPY_NAMES | ValidationTypes.UNDO);
+                SketchObject.Validate(ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.None |
+                                      ValidationTypes.Geometry);
+                SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.None |
+                                        ValidationTypes.None | ValidationTypes.All);
             }
         }
         finally

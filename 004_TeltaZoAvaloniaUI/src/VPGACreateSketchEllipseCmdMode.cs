@@ -190,8 +190,8 @@ namespace Teltazo.AvaloniaUI
                 UpdateThirdInfoPoint(infos);
                 CreateSketchEllipseCmd command = new CreateSketchEllipseCmd(SketchExec, infos);
                 command.Send();
-                base.SketchExec.Invalidate(ValidationTypes.SketchOutputValidationFlags | ValidationTypes.DisplayListValidationFlag);
-                base.SketchObject.Invalidate(ValidationTypes.SketchOutputValidationFlags | ValidationTypes.DisplayListValidationFlag);
+                base.SketchExec.Invalidate(ValidationTypes.Geometry | ValidationTypes.AllGraphics);
+                base.SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.AllGraphics);
                 // After committing, one point is kept to follow the mouse as the next centre.
                 m_selectedPoints.SetSize(1);
                 Global.RepaintAllViews();

@@ -29,7 +29,7 @@ namespace Teltazo.AvaloniaUI
         {
             get
             {
-                return IwSubObjectFilterType.FeaturePoint;
+                return IwSubObjectFilterType.Vertex;
             }
         }// SubObjectPickingFilter
 
@@ -59,7 +59,7 @@ namespace Teltazo.AvaloniaUI
             {
                 // Tessellation, real-time preview and value computation are masked out of the full
                 // set, so only the remaining validations rerun once edits finish.
-                GeomObject.Invalidate((ValidationTypes.All & ~ValidationTypes.Tessellation & ~ValidationTypes.RealTimePreview & ~ValidationTypes.ComputeValue));
+                GeomObject.Invalidate((ValidationTypes.All & ~ValidationTypes.MeshGraphics & ~ValidationTypes.Incremental & ~ValidationTypes.Geometry));
                 Global.RepaintAllViews();
             }
         } // OnCommandPropChange

@@ -21,7 +21,7 @@ namespace Teltazo.AvaloniaUI
         {
             get
             {
-                return IwSubObjectFilterType.SelectCurvesAndPoints;
+                return IwSubObjectFilterType.AllSubObjectTypes;
             }
         }
 
@@ -208,8 +208,8 @@ namespace Teltazo.AvaloniaUI
                     SkipDrawingLinesBetweenPoints = true;
                     createSketchHorizontalDimensionCmd.Position = SelectedPoints.LastElement.ClosestPointOnObject;
                     createSketchHorizontalDimensionCmd.UpdateCommandIfInvalid();
-                    SketchObject.Validate(ValidationTypes.Sketch);
-                    SketchObject.Invalidate(ValidationTypes.GraphicsData);
+                    SketchObject.Validate(ValidationTypes.SketchConstraints);
+                    SketchObject.Invalidate(ValidationTypes.AllGraphics);
                 }
             }
             finally { GlobalCore.RepaintAllViewsDisabled = false; Global.RepaintAllViews(); }
@@ -227,8 +227,8 @@ namespace Teltazo.AvaloniaUI
             }
             else
                 GlobalCore.UICallback.DisplayError("Invalid Zero Length Horizontal Dimension.  Aborting Command.");
-            SketchExec.Invalidate(ValidationTypes.Sketch);
-            SketchObject.Invalidate(ValidationTypes.Sketch);
+            SketchExec.Invalidate(ValidationTypes.SketchConstraints);
+            SketchObject.Invalidate(ValidationTypes.SketchConstraints);
             Global.RepaintAllViews();
             MouseIsDown = false;
             return IwStatus.IW_SUCCESS;

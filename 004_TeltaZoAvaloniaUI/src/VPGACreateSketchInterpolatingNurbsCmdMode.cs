@@ -55,10 +55,10 @@ namespace Teltazo.AvaloniaUI
             {
                 // Undo comes first so the old curve is removed before the new one is built;
                 // reversing them would leave two curves.
-                CurrentCommand.PublicUndoInternal(CommandStack.StackChangeType.ONE_TIME_USE_COMMAND_UNDO);
+                CurrentCommand.PublicUndoInternal(CommandStack.StackChangeType.Remove);
                 CurrentCommand.PublicExecuteInternal();
             }
-            SketchExec.Invalidate(ValidationTypes.SketchOutputValidationFlags | ValidationTypes.DisplayListValidationFlag);
+            SketchExec.Invalidate(ValidationTypes.Geometry | ValidationTypes.AllGraphics);
             Global.RepaintAllViews();
         }
 
@@ -95,8 +95,8 @@ namespace Teltazo.AvaloniaUI
                 // Removes the preview from the temporary sketch once the real curve exists, so it
                 // is not drawn twice.
                 TempSketchExec.Undo();
-                base.SketchExec.Invalidate(ValidationTypes.SketchOutputValidationFlags | ValidationTypes.DisplayListValidationFlag);
-                base.SketchObject.Invalidate(ValidationTypes.SketchOutputValidationFlags | ValidationTypes.DisplayListValidationFlag);
+                base.SketchExec.Invalidate(ValidationTypes.Geometry | ValidationTypes.AllGraphics);
+                base.SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.AllGraphics);
             }
         }
 
@@ -110,7 +110,7 @@ namespace Teltazo.AvaloniaUI
             if (CurrentCommand == null)
             {
                 // make an null temporary command to show up in temporary mode
-                IwSketchVertexCreationInfo null_point = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.UNKNOWN);
+                IwSketchVertexCreationInfo null_point = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.Unknown);
                 IwTArray<IwSketchVertexCreationInfo> pointList = new IwTArray<IwSketchVertexCreationInfo>();
                 pointList.Add(null_point);
                 CurrentCommand = new CreateSketchInterpolatingNurbsCmd(TempSketchExec, pointList);

@@ -17,7 +17,7 @@ namespace Teltazo.AvaloniaUI
 		{ 
 			get 
 			{
-				return IwSubObjectFilterType.Edges;
+				return IwSubObjectFilterType.Edge;
 			} 
 		}
 
@@ -55,24 +55,24 @@ namespace Teltazo.AvaloniaUI
 			// Both the sketch executive and the sketch object are invalidated with the full flag
 			// set, so graph, geometry, display and pick data are all rebuilt before the repaint.
 			SketchExec.Invalidate(
-				ValidationTypes.RebuildGraphNode |
-				ValidationTypes.RecalculateComplex |
-				ValidationTypes.RebuildPublicData |
-				ValidationTypes.RebuildGeometry |
-				ValidationTypes.UpdateDisplayList |
-				ValidationTypes.UpdateBoundingBox |
-				ValidationTypes.RebuildPickData |
-				ValidationTypes.DependencyResolutionRequired);
+				ValidationTypes.Geometry |
+				ValidationTypes.Geometry |
+				ValidationTypes.None |
+				ValidationTypes.Geometry |
+				ValidationTypes.AllGraphics |
+				ValidationTypes.Geometry |
+				ValidationTypes.SubObjectSelection |
+				ValidationTypes.None);
 
 			SketchObject.Invalidate(
-				ValidationTypes.RebuildGraphNode |
-				ValidationTypes.RecalculateComplex |
-				ValidationTypes.RebuildPublicData |
-				ValidationTypes.RebuildGeometry |
-				ValidationTypes.UpdateDisplayList |
-				ValidationTypes.UpdateBoundingBox |
-				ValidationTypes.RebuildPickData |
-				ValidationTypes.DependencyResolutionRequired);
+				ValidationTypes.Geometry |
+				ValidationTypes.Geometry |
+				ValidationTypes.None |
+				ValidationTypes.Geometry |
+				ValidationTypes.AllGraphics |
+				ValidationTypes.Geometry |
+				ValidationTypes.SubObjectSelection |
+				ValidationTypes.None);
 
 
 			Global.RepaintAllViews();
@@ -145,14 +145,14 @@ namespace Teltazo.AvaloniaUI
 				createSketchLengthConstraintCmd.UpdateCommandIfInvalid();
 			
 				GeomObject.Invalidate(
-					ValidationTypes.RebuildGraphNode |
-					ValidationTypes.RecalculateComplex |
-					ValidationTypes.RebuildPublicData |
-					ValidationTypes.RebuildGeometry |
-					ValidationTypes.UpdateDisplayList |
-					ValidationTypes.UpdateBoundingBox |
-					ValidationTypes.RebuildPickData |
-					ValidationTypes.DependencyResolutionRequired);
+					ValidationTypes.Geometry |
+					ValidationTypes.Geometry |
+					ValidationTypes.None |
+					ValidationTypes.Geometry |
+					ValidationTypes.AllGraphics |
+					ValidationTypes.Geometry |
+					ValidationTypes.SubObjectSelection |
+					ValidationTypes.None);
 				Global.RepaintAllViews();
 			}
 		}
@@ -242,8 +242,8 @@ namespace Teltazo.AvaloniaUI
 
 					// Validate rebuilds everything now, then a few flags are invalidated again so
 					// the dimension is redrawn at the cursor on the next repaint.
-					SketchObject.Validate(ValidationTypes.RebuildGraphNode | ValidationTypes.RecalculateComplex | ValidationTypes.RebuildPublicData | ValidationTypes.RebuildGeometry | ValidationTypes.UpdateDisplayList | ValidationTypes.UpdateBoundingBox | ValidationTypes.RebuildPickData | ValidationTypes.DependencyResolutionRequired);
-					SketchObject.Invalidate(ValidationTypes.RebuildGraphNode | ValidationTypes.UpdateDisplayList | ValidationTypes.UpdateBoundingBox);
+					SketchObject.Validate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.Geometry | ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.SubObjectSelection | ValidationTypes.None);
+					SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.AllGraphics | ValidationTypes.Geometry);
 				}
 
 				

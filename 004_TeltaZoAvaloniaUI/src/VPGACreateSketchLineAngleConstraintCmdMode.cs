@@ -17,7 +17,7 @@ namespace Teltazo.AvaloniaUI
 		{ 
 			get 
 			{
-				return IwSubObjectFilterType.Edges;
+				return IwSubObjectFilterType.Edge;
 			} 
 		}
 
@@ -63,8 +63,8 @@ namespace Teltazo.AvaloniaUI
 				GlobalCore.UICallback.DisplayError("Invalid Zero Angle Dimension.  Aborting Command.");
 			}
 	
-			SketchExec.Invalidate(ValidationTypes.RebuildGraphNode | ValidationTypes.RecalculateComplex | ValidationTypes.RebuildPublicData | ValidationTypes.RebuildGeometry | ValidationTypes.UpdateDisplayList | ValidationTypes.UpdateBoundingBox | ValidationTypes.RebuildPickData | ValidationTypes.DependencyResolutionRequired);
-			SketchObject.Invalidate(ValidationTypes.RebuildGraphNode | ValidationTypes.RecalculateComplex | ValidationTypes.RebuildPublicData | ValidationTypes.RebuildGeometry | ValidationTypes.UpdateDisplayList | ValidationTypes.UpdateBoundingBox | ValidationTypes.RebuildPickData | ValidationTypes.DependencyResolutionRequired);
+			SketchExec.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.Geometry | ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.SubObjectSelection | ValidationTypes.None);
+			SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.Geometry | ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.SubObjectSelection | ValidationTypes.None);
 			Global.RepaintAllViews();
 
 			MouseIsDown = false;
@@ -87,7 +87,7 @@ namespace Teltazo.AvaloniaUI
 			if(propChangeArg.PropertyName == "AngleDegree")
 			{
 				CreateSketchAngleDimensionCmd.UpdateCommandIfInvalid();
-				SketchObject.Invalidate( ValidationTypes.RebuildGraphNode | ValidationTypes.RecalculateComplex | ValidationTypes.RebuildPublicData | ValidationTypes.RebuildGeometry | ValidationTypes.UpdateDisplayList | ValidationTypes.UpdateBoundingBox | ValidationTypes.RebuildPickData | ValidationTypes.DependencyResolutionRequired);
+				SketchObject.Invalidate( ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.Geometry | ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.SubObjectSelection | ValidationTypes.None);
 				Global.RepaintAllViews();
 			}
 		}
@@ -239,7 +239,7 @@ namespace Teltazo.AvaloniaUI
 			PropertyChangeNotificationTurnedOff = true;
 			try
 			{
-				Angle angle = new Angle(AngleUnits.IW_DEGREES,IwMath.RadiansToDegrees(angleRadians));
+				Angle angle = new Angle(AngleUnits.Degrees,IwMath.RadiansToDegrees(angleRadians));
 				// A negative angle swaps the edge order and stores the absolute value, so the
 				// stored angle is never negative; e.g. -30 becomes 30 with the edges reversed.
 				if(angle.InDegrees() < 0.0)
@@ -248,7 +248,7 @@ namespace Teltazo.AvaloniaUI
 					Guid gid = EdgeIDs[0];
 					EdgeIDs[0] = EdgeIDs[1];
 					EdgeIDs[1] = gid;
-					AngleDegree = new Angle(AngleUnits.IW_DEGREES,Math.Abs(angle.InDegrees()));
+					AngleDegree = new Angle(AngleUnits.Degrees,Math.Abs(angle.InDegrees()));
 				}
 				else
 				{		

@@ -31,9 +31,9 @@ namespace Teltazo.AvaloniaUI
 		public override IwStatus SendKeyboardString(string keyboardString)
 		{
 			double length = 0;
-			if (ConvertStringToDoubleValue(keyboardString, out length) != IwParameterStatus.noErrors)
+			if (ConvertStringToDoubleValue(keyboardString, out length) != IwParameterStatus.Success)
 			{
-				return IwStatus.unsuccessful;
+				return IwStatus.Error;
 			}
 			LineLength = new Distance(length);
 			// The dimension flag is raised only around this adjustment, so a length dimension is
@@ -42,7 +42,7 @@ namespace Teltazo.AvaloniaUI
 			AdjustLength(true);
 			CreateDimension = false;
 
-			return IwStatus.success;
+			return IwStatus.Success;
 		}
 
 		public override void Render(Viewport viewport)
@@ -116,7 +116,7 @@ namespace Teltazo.AvaloniaUI
 			SavingPreviousKeyboardString = true;
 			CurrentCommand.UpdateCommandIfInvalid();
 
-			SketchObject.Invalidate((ValidationTypes)(ValidationTypes.display | ValidationTypes.topology | ValidationTypes.geometry));
+			SketchObject.Invalidate((ValidationTypes)(ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry));
 			Global.RepaintAllViews();
 
 			// update selected point for perm cmd

@@ -72,8 +72,8 @@ namespace Teltazo.AvaloniaUI
         {
             this.CurrentCommand.Send();
             this.CurrentCommand = null;
-            this.SketchExec.Invalidate(ValidationTypes.MASK_ONLY_CRITICAL | ValidationTypes.Graphics);
-            this.SketchObject.Invalidate(ValidationTypes.MASK_ONLY_CRITICAL | ValidationTypes.Graphics);
+            this.SketchExec.Invalidate(ValidationTypes.None | ValidationTypes.AllGraphics);
+            this.SketchObject.Invalidate(ValidationTypes.None | ValidationTypes.AllGraphics);
             Global.RepaintAllViews();
             Global.CommandModeController.PopCommandMode(cancelCommand: false, validateSelectionCommand: false);
 

@@ -80,8 +80,8 @@ namespace Teltazo.AvaloniaUI
             // The command is dropped right after sending, so the popped mode's EndMode finds
             // nothing to dispose or cancel.
             this.CurrentCommand = null;
-            this.SketchExec.Invalidate(ValidationTypes.MASK_ONLY_CRITICAL | ValidationTypes.Graphics);
-            this.SketchObject.Invalidate(ValidationTypes.MASK_ONLY_CRITICAL | ValidationTypes.Graphics);
+            this.SketchExec.Invalidate(ValidationTypes.None | ValidationTypes.AllGraphics);
+            this.SketchObject.Invalidate(ValidationTypes.None | ValidationTypes.AllGraphics);
             Global.RepaintAllViews();
             Global.CommandModeController.PopCommandMode(cancelCommand: false, validateSelectionCommand: false);
 

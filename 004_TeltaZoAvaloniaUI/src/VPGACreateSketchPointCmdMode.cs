@@ -93,8 +93,8 @@ namespace Teltazo.AvaloniaUI
                 IwTArray<IwSketchVertexCreationInfo> infoPoints = CreateInfoPointsFromSelectedPoints(false);
                 CreateSketchPointCmd cmd = new CreateSketchPointCmd(this.SketchExec, infoPoints);
                 cmd.Send();
-                this.SketchExec.Invalidate(ValidationTypes.Curves);
-                this.SketchObject.Invalidate(ValidationTypes.Curves);
+                this.SketchExec.Invalidate(ValidationTypes.BrepCurveGraphics);
+                this.SketchObject.Invalidate(ValidationTypes.BrepCurveGraphics);
 
                 // SetSize(1) keeps the list at one point; the new click replaces it on the next
                 // pass.

@@ -55,8 +55,8 @@ namespace Teltazo.AvaloniaUI
                 // Removes the preview from the temporary sketch after the real polyline has been
                 // sent.
                 TempSketchExec.Undo();
-                base.SketchExec.Invalidate(ValidationTypes.SketchOutputValidationFlags | ValidationTypes.DisplayListValidationFlag);
-                base.SketchObject.Invalidate(ValidationTypes.SketchOutputValidationFlags | ValidationTypes.DisplayListValidationFlag);
+                base.SketchExec.Invalidate(ValidationTypes.Geometry | ValidationTypes.AllGraphics);
+                base.SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.AllGraphics);
             }
         }
 
@@ -109,7 +109,7 @@ namespace Teltazo.AvaloniaUI
             if (CurrentCommand == null)
             {
                 // make an null temporary command to show up in temporary mode
-                IwSketchVertexCreationInfo null_point = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.UNKNOWN);
+                IwSketchVertexCreationInfo null_point = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.Unknown);
                 IwTArray<IwSketchVertexCreationInfo> pointList = new IwTArray<IwSketchVertexCreationInfo>();
                 pointList.Add(null_point);
                 CurrentCommand = new CreateSketchPolyLineCmd(TempSketchExec, pointList);

@@ -145,8 +145,8 @@ namespace Teltazo.AvaloniaUI
                 CreateSketchPolygonCmd cmd = new CreateSketchPolygonCmd(this.SketchExec, NumberOfSides, CreateInfoPointsFromSelectedPoints(false));
                 if (NativeMethods.IsKeyDown(WindowsKey.ShiftKey)) cmd.RemoveConstraints = true;
                 cmd.Send();
-                this.SketchExec.Invalidate(ValidationTypes.Curves);
-                this.SketchObject.Invalidate(ValidationTypes.Curves);
+                this.SketchExec.Invalidate(ValidationTypes.BrepCurveGraphics);
+                this.SketchObject.Invalidate(ValidationTypes.BrepCurveGraphics);
                 this.TempSketchExec.Undo();
 
                 // One point is kept so the last click can start the next polygon; vertex snapping

@@ -19,7 +19,7 @@ namespace Teltazo.AvaloniaUI
         {
             get
             {
-                return IwSubObjectFilterType.SelectCurves;
+                return IwSubObjectFilterType.Edge;
             }
         }
 
@@ -73,8 +73,8 @@ namespace Teltazo.AvaloniaUI
             }
             else
                 GlobalCore.UICallback.DisplayError("Invalid Zero Length Dimension.  Aborting Command.");
-            SketchExec.Invalidate(ValidationTypes.Sketch);
-            SketchObject.Invalidate(ValidationTypes.Sketch);
+            SketchExec.Invalidate(ValidationTypes.SketchConstraints);
+            SketchObject.Invalidate(ValidationTypes.SketchConstraints);
             Global.RepaintAllViews();
             MouseIsDown = false;
             return IwStatus.IW_SUCCESS;
@@ -213,8 +213,8 @@ namespace Teltazo.AvaloniaUI
                             SkipDrawingLinesBetweenPoints = true;
                             SketchRadiusConstraintCmd.Position = SelectedPoints.LastElement.ClosestPointOnObject;
                             SketchRadiusConstraintCmd.UpdateCommandIfInvalid();
-                            SketchObject.Validate(ValidationTypes.Sketch);
-                            SketchObject.Invalidate(ValidationTypes.GraphicsData);
+                            SketchObject.Validate(ValidationTypes.SketchConstraints);
+                            SketchObject.Invalidate(ValidationTypes.AllGraphics);
                             Global.RepaintAllViews();
                         }
                     }

@@ -247,8 +247,8 @@ namespace Teltazo.AvaloniaUI
                 var cmd = new CreateSketchStraightSlotCmd(this.SketchExec, createSketchStraightSlotCmd.Height, CreateInfoPointsFromSelectedPoints(false));
                 if (NativeMethods.IsKeyDown(WindowsKey.ShiftKey)) cmd.RemoveConstraints = true;
                 cmd.Send();
-                this.SketchExec.Invalidate(ValidationTypes.Curves);
-                this.SketchObject.Invalidate(ValidationTypes.Curves);
+                this.SketchExec.Invalidate(ValidationTypes.BrepCurveGraphics);
+                this.SketchObject.Invalidate(ValidationTypes.BrepCurveGraphics);
                 this.TempSketchExec.Undo();
 
                 // Size 1 is kept instead of 0, so the next slot begins from the last point of this

@@ -90,7 +90,7 @@ namespace Teltazo.AvaloniaUI
             // The current circle centre is used only as a reference. It picks which of the two
             // possible new centres to use and which side the middle point belongs on.
             IwGeometryUtilities.CircleCenterFrom3Points3D(
-                startPoint, middlePoint, endPoint, ref circleFound, ref circleCenter);
+                startPoint, middlePoint, endPoint, out circleFound, out circleCenter);
 
             // This vector records which side of the centre the arc bulges towards now, so that
             // side is kept after resizing.
@@ -187,7 +187,7 @@ namespace Teltazo.AvaloniaUI
             // The curve's parametric midpoint is checked against normalTemp. If it faces the other
             // way, the middle point is reflected through the new centre, which flips the arc back
             // to its original bulge.
-            crv.EvaluatePoint(natInt.Evaluate((double)0.5), ref midPt);
+            crv.EvaluatePoint(natInt.Evaluate((double)0.5), out midPt);
             IwVector3d mp = midPt - newCenterPoint;
 
             //The middle point got on the wrong side of the plane.  
@@ -198,7 +198,7 @@ namespace Teltazo.AvaloniaUI
                 CurrentCommand.UpdateCommandIfInvalid();
             }
 
-            SketchObject.Invalidate(ValidationTypes.VT_SketchUpdate);
+            SketchObject.Invalidate(ValidationTypes.SketchConstraints);
 
             Global.RepaintAllViews();
 
@@ -223,8 +223,8 @@ namespace Teltazo.AvaloniaUI
         {
             double dValue;
 
-            if (ConvertStringToDoubleValue(keyboardString, out dValue) != IwParameterStatus.PS_StringOk)
-                return IwStatus.PARAM_VALUE_IS_INCORRECT;
+            if (ConvertStringToDoubleValue(keyboardString, out dValue) != IwParameterStatus.Success)
+                return IwStatus.Error;
 
             keyboardString = null;
 
@@ -332,7 +332,7 @@ namespace Teltazo.AvaloniaUI
 
                 var info =
                     new IwSketchVertexCreationInfo(startPoint, vertId,
-                                TopologyType.TT_Unspecified);
+                                TopologyType.Unknown);
 
                 CurrentCommand = new CreateSketchThreePointArcCmd(TempSketchExec);
             }

@@ -20,7 +20,7 @@ namespace Teltazo.AvaloniaUI
         {
             // Edges are pickable as well as vertices so one edge pick can supply both ends of the
             // dimension.
-            get { return IwSubObjectFilterType.SKETCH_VERTEX | IwSubObjectFilterType.SKETCH_EDGE; }
+            get { return IwSubObjectFilterType.Vertex | IwSubObjectFilterType.Edge; }
         }
 
         [SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of publicly visible methods")]
@@ -74,7 +74,7 @@ namespace Teltazo.AvaloniaUI
             if (propChangeArg.PropertyName == "Distance")
             {
                 createSketchVerticalDimensionCmd.UpdateCommandIfInvalid();
-                GeomObject.Invalidate(ValidationTypes.CMD_VALIDATION_TYPES | ValidationTypes.GEOMETRY);
+                GeomObject.Invalidate(ValidationTypes.All | ValidationTypes.Geometry);
             }
 
             Global.RepaintAllViews();
@@ -188,8 +188,8 @@ namespace Teltazo.AvaloniaUI
                     SkipDrawingLinesBetweenPoints = true;
                     createSketchVerticalDimensionCmd.Position = SelectedPoints.LastElement.ClosestPointOnObject;
                     createSketchVerticalDimensionCmd.UpdateCommandIfInvalid();
-                    SketchObject.Validate(ValidationTypes.CMD_VALIDATION_TYPES | ValidationTypes.GEOMETRY);
-                    SketchObject.Invalidate(ValidationTypes.CURVEEX_DISPLAY | ValidationTypes.CMD_VALIDATION_TYPES);
+                    SketchObject.Validate(ValidationTypes.All | ValidationTypes.Geometry);
+                    SketchObject.Invalidate(ValidationTypes.BrepCurveGraphics | ValidationTypes.All);
                 }
             }
             finally
@@ -209,8 +209,8 @@ namespace Teltazo.AvaloniaUI
             else
                 GlobalCore.UICallback.DisplayError("Invalid Zero Length Vertical Dimension.  Aborting Command.");
 
-            SketchExec.Invalidate(ValidationTypes.CMD_VALIDATION_TYPES | ValidationTypes.GEOMETRY);
-            SketchObject.Invalidate(ValidationTypes.CMD_VALIDATION_TYPES | ValidationTypes.GEOMETRY);
+            SketchExec.Invalidate(ValidationTypes.All | ValidationTypes.Geometry);
+            SketchObject.Invalidate(ValidationTypes.All | ValidationTypes.Geometry);
             Global.RepaintAllViews();
             MouseIsDown = false;
             return IwStatus.Success;

@@ -44,7 +44,7 @@ namespace Teltazo.AvaloniaUI
         [DialogDefaultable]
         public IwTextStyleType SelectedTextStyle
         {
-            get { return GetValue<IwTextStyleType>(); }
+            get { return GetValue<IwTextStyleType>(nameof(SelectedTextStyle)); }
             set { SetValue<IwTextStyleType>(value); }
         }
 
@@ -52,7 +52,7 @@ namespace Teltazo.AvaloniaUI
         [DialogDefaultable]
         public IwTextFeatureType SelectedTextFeature
         {
-            get { return GetValue<IwTextFeatureType>(); }
+            get { return GetValue<IwTextFeatureType>(nameof(SelectedTextFeature)); }
             set { SetValue<IwTextFeatureType>(value); }
         }
 
@@ -60,7 +60,7 @@ namespace Teltazo.AvaloniaUI
         [DialogDefaultable]
         public int SelectedTextFont
         {
-            get { return GetValue<int>(); }
+            get { return GetValue<int>(nameof(SelectedTextFont)); }
             set { SetValue<int>(value); }
         }
 
@@ -68,23 +68,23 @@ namespace Teltazo.AvaloniaUI
         [DialogDefaultable]
         public string TextString
         {
-            get { return GetValue<string>(); }
-            set { SetValue(value); }
+            get { return GetValue<string>(nameof(TextString)); }
+            set { SetValue(nameof(TextString), value); }
         }
 
         [Param(Title = "Scale Factor", Default = 1.0d, Min = 0.001, Inc = 0.1)]
         [DialogDefaultable]
         public double ScaleFactor
         {
-            get { return GetValue<double>(); }
-            set { SetValue(value); }
+            get { return GetValue<double>(nameof(ScaleFactor)); }
+            set { SetValue(nameof(ScaleFactor), value); }
         }
 
         [DistanceParam(DistanceUnits.Relative, Title = "TextHeight", Default = 10.0, Inc = 1.0)]
         [DialogDefaultable]
         public virtual Distance TextHeight
         {
-            get { return GetValue<Distance>(); }
+            get { return GetValue<Distance>(nameof(TextHeight)); }
             set { SetValue<Distance>(value); }
         }
 
@@ -92,16 +92,16 @@ namespace Teltazo.AvaloniaUI
         [DialogDefaultable]
         public bool CreateDependentCurves
         {
-            get { return GetValue<bool>(); }
-            set { SetValue(value); }
+            get { return GetValue<bool>(nameof(CreateDependentCurves)); }
+            set { SetValue(nameof(CreateDependentCurves), value); }
         }
 
         [Param(Title = "Explode To Curves", Default = false)]
         [DialogDefaultable]
         public bool ExplodeToCurves
         {
-            get { return GetValue<bool>(); }
-            set { SetValue(value); }
+            get { return GetValue<bool>(nameof(ExplodeToCurves)); }
+            set { SetValue(nameof(ExplodeToCurves), value); }
         }
 
         /// <summary>
@@ -177,13 +177,13 @@ namespace Teltazo.AvaloniaUI
             int textStyleFlag = 0;
             switch (SelectedTextStyle)
             {
-                case IwTextStyleType.kBold:
+                case IwTextStyleType.BoldText:
                     textStyleFlag = 1;
                     break;
-                case IwTextStyleType.kItalic:
+                case IwTextStyleType.ItalicText:
                     textStyleFlag = 2;
                     break;
-                case IwTextStyleType.kBoldItalic:
+                case IwTextStyleType.BoldAndItalicText:
                     textStyleFlag = 3;
                     break;
                 default:
@@ -194,10 +194,10 @@ namespace Teltazo.AvaloniaUI
 
             switch (SelectedTextFeature)
             {
-                case IwTextFeatureType.kUnderline:
+                case IwTextFeatureType.Underline:
                     textStyleFlag += 4;
                     break;
-                case IwTextFeatureType.kStrikeOut:
+                case IwTextFeatureType.StrikeOut:
                     textStyleFlag += 8;
                     break;
             }

@@ -91,18 +91,18 @@ public class VPGAEditCircularPatternCmdMode : AbstractEditCreatePrimitiveCmdMode
             {
                 // For an existing primitive the permanent step is swapped for a temporary replay
                 // so the preview follows the new VertexInfos.
-                SketchExec.Undo(CommandStack.StackChangeType.Permanent);
-                SketchExec.Redo(CommandStack.StackChangeType.Temporary);
+                SketchExec.Undo(CommandStack.StackChangeType.Add);
+                SketchExec.Redo(CommandStack.StackChangeType.Update);
                 SketchExec.Sketch.UpdateCurves();
                 SketchExec.OnMeshModified();
             }
             // Every cached part of the sketch is invalidated so the views show the rebuilt
             // pattern.
             SketchObject.Invalidate(
-                    ValidationTypes.ValidationGeometry |
-                    ValidationTypes.ValidationSubObjects |
-                    ValidationTypes.ValidationTransform |
-                    ValidationTypes.ValidationTopologicalMesh);
+                    ValidationTypes.Geometry |
+                    ValidationTypes.SubObjectSelection |
+                    ValidationTypes.Geometry |
+                    ValidationTypes.MeshGraphics);
             Global.RepaintAllViews();
             // Exploding to curves ends the mode right after the send.
             if (CurrentCommand.ExplodeToCurves)
@@ -154,7 +154,7 @@ public class VPGAEditCircularPatternCmdMode : AbstractEditCreatePrimitiveCmdMode
             {
                 // A placeholder origin info with no topology lets the command be built before any
                 // pick.
-                IwSketchVertexCreationInfo controlPointInfo = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.NoType);
+                IwSketchVertexCreationInfo controlPointInfo = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.Unknown);
 
                 IwTArray<IwSketchVertexCreationInfo> controlVertexCreationInfoArray = new IwTArray<IwSketchVertexCreationInfo>();
                 controlVertexCreationInfoArray.Add(controlPointInfo);

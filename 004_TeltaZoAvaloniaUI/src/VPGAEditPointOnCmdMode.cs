@@ -98,7 +98,7 @@ namespace Teltazo.AvaloniaUI
                     // constraint value.
                     curve.EvaluateSTEP(EditSketchDPointOnConstraint.CurveParameter, 0, true, ref point);
                     vert.Point = point;
-                    GeomObject.Invalidate(ValidationTypes.CurvesChanged | ValidationTypes.GraphicsChanged | ValidationTypes.BRepChanged);
+                    GeomObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.AllGraphics | ValidationTypes.Geometry);
                     
                     Global.RepaintAllViews();
                 }
@@ -133,7 +133,7 @@ namespace Teltazo.AvaloniaUI
                     // The start parameter is the vertex's closest point on the edge. The raw value
                     // is stored on the constraint, and a snapped and truncated copy goes to the
                     // grid.
-                    var t = edge.ClosestPoint(pt, ref ptOnCurve);
+                    var t = edge.ClosestPoint(pt, out ptOnCurve);
                     pointOnCons.Value = t;
                     cmdParam.CurveParameter = IwMath.SnapAndTruncate(t);
                     cmdParam.FixedParameter = pointOnCons.ValueIsConstant;

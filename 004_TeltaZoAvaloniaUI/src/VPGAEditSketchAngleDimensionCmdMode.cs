@@ -71,14 +71,14 @@ namespace Teltazo.AvaloniaUI
                 // The dimension stores the angle in degrees.
                 dim.Value = EditSketchAngleDimensionCmd.AngleDegree.InDegrees();
 
-                GeomObject.Invalidate(ValidationTypes.MeshChanged | 
-                                      ValidationTypes.GraphicsChanged |
-                                      ValidationTypes.BRepChanged | 
-                                      ValidationTypes.CurvesChanged | 
-                                      ValidationTypes.ModeChange | 
-                                      ValidationTypes.ParametersChanged | 
-                                      ValidationTypes.ExtendedHLRChanged); 
-                GeomObject.Invalidate(ValidationTypes.BRepChanged); 
+                GeomObject.Invalidate(ValidationTypes.MeshGraphics | 
+                                      ValidationTypes.AllGraphics |
+                                      ValidationTypes.Geometry | 
+                                      ValidationTypes.Geometry | 
+                                      ValidationTypes.AllGraphics | 
+                                      ValidationTypes.Geometry | 
+                                      ValidationTypes.SilhouetteCurvesGraphics); 
+                GeomObject.Invalidate(ValidationTypes.Geometry); 
                 Global.RepaintAllViews(); 
                 Global.RepaintAllViews(); 
             }

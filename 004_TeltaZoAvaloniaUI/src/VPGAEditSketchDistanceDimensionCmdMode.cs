@@ -69,14 +69,14 @@ namespace Teltazo.AvaloniaUI
                 var dim = SketchExec.Sketch.GetDimensionFromGuid(DimensionID);
                 // The value is stored in model units, from DistanceInUnits.
                 dim.Value = EditSketchDistanceDimensionCmd.Distance.DistanceInUnits;
-                GeomObject.Invalidate(ValidationTypes.MeshChanged | 
-                                      ValidationTypes.GraphicsChanged |
-                                      ValidationTypes.BRepChanged | 
-                                      ValidationTypes.CurvesChanged | 
-                                      ValidationTypes.ModeChange | 
-                                      ValidationTypes.ParametersChanged | 
-                                      ValidationTypes.ExtendedHLRChanged); 
-                GeomObject.Invalidate(ValidationTypes.BRepChanged); 
+                GeomObject.Invalidate(ValidationTypes.MeshGraphics | 
+                                      ValidationTypes.AllGraphics |
+                                      ValidationTypes.Geometry | 
+                                      ValidationTypes.Geometry | 
+                                      ValidationTypes.AllGraphics | 
+                                      ValidationTypes.Geometry | 
+                                      ValidationTypes.SilhouetteCurvesGraphics); 
+                GeomObject.Invalidate(ValidationTypes.Geometry); 
                 Global.RepaintAllViews(); 
             }
         }

@@ -51,7 +51,7 @@ namespace Teltazo.AvaloniaUI
             IwTextStringPrimitive? textDim = sketchTextDim as IwTextStringPrimitive;
 
             //is text string
-            if (textDim == null || textDim.PrimitiveType != IwSketchPrimitiveType.kTextString)
+            if (textDim == null || textDim.PrimitiveType != IwSketchPrimitiveType.TextStringPrimitive)
             {
                 IwAssert.Fails();
                 return;
@@ -114,13 +114,13 @@ namespace Teltazo.AvaloniaUI
             int textStyleFlag = 0;
             switch (SelectedTextStyle)
             {
-                case IwTextStyleType.kBold:
+                case IwTextStyleType.BoldText:
                     textStyleFlag = 1;
                     break;
-                case IwTextStyleType.kItalic:
+                case IwTextStyleType.ItalicText:
                     textStyleFlag = 2;
                     break;
-                case IwTextStyleType.kBoldItalic:
+                case IwTextStyleType.BoldAndItalicText:
                     textStyleFlag = 3;
                     break;
                 default:
@@ -131,10 +131,10 @@ namespace Teltazo.AvaloniaUI
 
             switch (SelectedTextFeature)
             {
-                case IwTextFeatureType.kUnderline:
+                case IwTextFeatureType.Underline:
                     textStyleFlag += 4;
                     break;
-                case IwTextFeatureType.kStrikeOut:
+                case IwTextFeatureType.StrikeOut:
                     textStyleFlag += 8;
                     break;
             }

@@ -107,7 +107,7 @@ namespace Teltazo.AvaloniaUI
 			CurrentCommand = null;
 			// A zero point with an empty ID and invalid topology type serves as the no-vertex
 			// placeholder for the next insertion.
-			IwSketchVertexCreationInfo creationInfo = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.invalidType);
+			IwSketchVertexCreationInfo creationInfo = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.Unknown);
 			var tempCmd = new InsertSketchVertexIntoEdgeCmd(TempSketchExec)
 			{
 				EdgeUniqueId = tempEdgeID,
@@ -115,8 +115,8 @@ namespace Teltazo.AvaloniaUI
 			};
 			CurrentCommand = tempCmd;
 
-			SketchExec.Invalidate((ValidationTypes)(int)(ValidationTypes.display | ValidationTypes.topology | ValidationTypes.geometry));
-			SketchObject.Invalidate((ValidationTypes)(int)(ValidationTypes.display | ValidationTypes.topology | ValidationTypes.geometry));
+			SketchExec.Invalidate((ValidationTypes)(int)(ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry));
+			SketchObject.Invalidate((ValidationTypes)(int)(ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry));
 		}
 
 		public override void SendPermanentCommandIfNecessary()
@@ -202,7 +202,7 @@ namespace Teltazo.AvaloniaUI
 
 			if (CurrentCommand == null)
 			{
-				IwSketchVertexCreationInfo creationInfo = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.invalidType);
+				IwSketchVertexCreationInfo creationInfo = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.Unknown);
 				var workingCmd = new InsertSketchVertexIntoEdgeCmd(TempSketchExec)
 				{
 					EdgeUniqueId = tempEdgeID,

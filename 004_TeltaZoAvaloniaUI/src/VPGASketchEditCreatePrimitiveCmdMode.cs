@@ -38,15 +38,15 @@ namespace Teltazo.AvaloniaUI
                 if (CreateCommand != null)
                 {
                     SendTemporaryCommand();
-                    SketchObject.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Mesh_Curves_Drawn);
-                    SketchExec.OnMeshModified(GeomOperationTypes.SettingParameters);
+                    SketchObject.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.PolygonalEdgesGraphics);
+                    SketchExec.OnMeshModified(GeomOperationTypes.Geometry);
                     Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
                 }
                 if (EditCommand != null)
                 {
                     SendEditCommand();
-                    SketchObject.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Mesh_Curves_Drawn);
-                    SketchExec.OnMeshModified(GeomOperationTypes.SettingParameters);
+                    SketchObject.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.PolygonalEdgesGraphics);
+                    SketchExec.OnMeshModified(GeomOperationTypes.Geometry);
                     Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
 
                     // Exploding turns the primitive into plain curves, so there is nothing left to

@@ -24,12 +24,12 @@ namespace Teltazo.AvaloniaUI
         {
             double valueData;
             // Input that does not parse leaves the radius unchanged and reports failure.
-            if (ConvertStringToDoubleValue(keyboardString, out valueData) != Teltazo.SolidsSharp.Core.IwParameterStatus.Ok)
+            if (ConvertStringToDoubleValue(keyboardString, out valueData) != Teltazo.SolidsSharp.Core.IwParameterStatus.Success)
             {
-                return Teltazo.SolidsSharp.Core.IwStatus.Failure;
+                return Teltazo.SolidsSharp.Core.IwStatus.Error;
             }
             CurrentFilletCommand.FilletRadius = new Teltazo.SolidsSharp.Core.Distance(valueData);
-            return Teltazo.SolidsSharp.Core.IwStatus.Ok;
+            return Teltazo.SolidsSharp.Core.IwStatus.Success;
         }
 
         public override string ValueName()
@@ -44,7 +44,7 @@ namespace Teltazo.AvaloniaUI
             if (PropertyChangeNotificationTurnedOff == false && CurrentFilletCommand != null)
             {
                 CurrentFilletCommand.UpdateCommandIfInvalid();
-                SketchObject.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Mesh_Curves_Drawn);
+                SketchObject.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.PolygonalEdgesGraphics);
 
                 Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
             }
@@ -71,7 +71,7 @@ namespace Teltazo.AvaloniaUI
             // them.
             SketchObject.SuppressFillets = false;
             CurrentFilletCommand.Send();
-            SketchObject.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Mesh_Curves_Drawn);
+            SketchObject.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.PolygonalEdgesGraphics);
             Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
         }
 
@@ -109,7 +109,7 @@ namespace Teltazo.AvaloniaUI
                 {
                     SketchFilletToArcsCmd fillerToArcsCmd = new SketchFilletToArcsCmd(SketchExec, filletConstraint);
                     fillerToArcsCmd.Send();
-                    GeomObject.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Mesh_Curves_Drawn);
+                    GeomObject.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.PolygonalEdgesGraphics);
                     Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
                     Teltazo.VPGATopLevelObjects.Global.GetSelectionCmdMode().SnapGizmoPlacementToSelection(false, false);
                     Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();

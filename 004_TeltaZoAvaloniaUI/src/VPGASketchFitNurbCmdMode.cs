@@ -23,7 +23,7 @@ namespace Teltazo.AvaloniaUI
             if (PropertyChangeNotificationTurnedOff == false && FitNurbCommand != null)
             {
                 FitNurbCommand.UpdateCommandIfInvalid();
-                SketchObject.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Mesh_Curves_Drawn);
+                SketchObject.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.PolygonalEdgesGraphics);
 
                 Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
             }
@@ -46,7 +46,7 @@ namespace Teltazo.AvaloniaUI
             // Subscribed here and removed in EndMode so no handler lingers after the mode closes.
             FitNurbCommand.PropertyChanged += new PropertyChangedEventHandler(OnCommandPropChange);
             FitNurbCommand.Send();
-            SketchObject.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Mesh_Curves_Drawn);
+            SketchObject.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.PolygonalEdgesGraphics);
             Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
         }
 
@@ -66,7 +66,7 @@ namespace Teltazo.AvaloniaUI
             {
                 // On cancel the temporary change is undone before the command is disposed, so the
                 // sketch returns to its earlier state.
-                FitNurbCommand.PublicUndoInternal(Teltazo.SubCommands.CommandStack.StackChangeType.Temporary);
+                FitNurbCommand.PublicUndoInternal(Teltazo.SubCommands.CommandStack.StackChangeType.Update);
                 FitNurbCommand.Dispose();
             }
             // FitNurbCommand itself is not cleared, so the next BeginMode without a working

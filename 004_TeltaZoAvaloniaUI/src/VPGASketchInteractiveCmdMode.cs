@@ -77,15 +77,15 @@ namespace Teltazo.AvaloniaUI
         public virtual void SendCommand()
         {
             CurrentCommand.Send();
-            this.SketchExec.Invalidate(ValidationTypes.Curves);
-            this.SketchObject.Invalidate(ValidationTypes.Curves);
+            this.SketchExec.Invalidate(ValidationTypes.BrepCurveGraphics);
+            this.SketchObject.Invalidate(ValidationTypes.BrepCurveGraphics);
             Global.RepaintAllViews();
         }
         #region IAcceptCommand Members
 
         public override void Accept()
         {
-            this.SketchObject.Invalidate(ValidationTypes.Curves);
+            this.SketchObject.Invalidate(ValidationTypes.BrepCurveGraphics);
             Global.RepaintAllViews();
         }
 

@@ -11,9 +11,6 @@ using Teltazo.SolidsSharp.Surface;
 using Teltazo.VPGATopLevelObjects;
 using Global = Teltazo.VPGATopLevelObjects.Global; //enables easier use of classname for its static functions.
 
-using PackedChars = System.Collections.Generic.List<Teltazo.VPGATopLevelObjects.VPGAPackedLetterCharacter>;
-using Point = Teltazo.VPGATopLevelObjects.Point;
-using Size = Teltazo.VPGATopLevelObjects.Size;
 
 namespace Teltazo.AvaloniaUI
 {
@@ -174,7 +171,7 @@ namespace Teltazo.AvaloniaUI
             {
                 IwVector3d startPoint = new IwVector3d();
                 Guid vertId = new Guid();
-                var info = new IwSketchVertexCreationInfo(startPoint, vertId, TopologyType.TT_Unspecified);
+                var info = new IwSketchVertexCreationInfo(startPoint, vertId, TopologyType.Unknown);
                 CurrentCommand = new CreateSketchCornerRectangleCmd(TempSketchExec);
             }
         }
@@ -243,8 +240,8 @@ namespace Teltazo.AvaloniaUI
 
                 cmd.Send();
 
-                SketchExec.Invalidate(ValidationTypes.VT_SketchUpdate);
-                SketchObject.Invalidate(ValidationTypes.VT_SketchUpdate);
+                SketchExec.Invalidate(ValidationTypes.SketchConstraints);
+                SketchObject.Invalidate(ValidationTypes.SketchConstraints);
 
                 // Keeping the first point lets the next click start a new rectangle that ties on
                 // to the last one. This is what makes the command sticky.
@@ -363,7 +360,7 @@ namespace Teltazo.AvaloniaUI
 
             createSketchCenterpointArcCmd.UpdateCommandIfInvalid();
 
-            SketchObject.Invalidate(ValidationTypes.VT_SketchUpdate);
+            SketchObject.Invalidate(ValidationTypes.SketchConstraints);
 
             Global.RepaintAllViews();
 
@@ -383,8 +380,8 @@ namespace Teltazo.AvaloniaUI
         {
             double dValue;
 
-            if (ConvertStringToDoubleValue(keyboardString, out dValue) != IwParameterStatus.PS_StringOk)
-                return IwStatus.PARAM_VALUE_IS_INCORRECT;
+            if (ConvertStringToDoubleValue(keyboardString, out dValue) != IwParameterStatus.Success)
+                return IwStatus.Error;
 
             keyboardString = null;
 
@@ -467,7 +464,7 @@ namespace Teltazo.AvaloniaUI
                 ActivePermanentCommand = command;
                 CurrentCommand = command;
 
-                SketchObject.Invalidate(ValidationTypes.VT_SketchUpdate);
+                SketchObject.Invalidate(ValidationTypes.SketchConstraints);
                 m_selectedPoints.SetSize(1);
                 TempSketchExec.Undo(CommandStack.StackChangeType.MoveBack);
                 Global.RepaintAllViews();

@@ -53,8 +53,8 @@ namespace Teltazo.AvaloniaUI
 
                     // Both the executive and the sketch object are invalidated so the trimmed
                     // curves are redrawn.
-                    SketchExec.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Mesh_Curves_Drawn);
-                    SketchObject.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.Mesh_Curves_Drawn);
+                    SketchExec.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.PolygonalEdgesGraphics);
+                    SketchObject.Invalidate(Teltazo.SolidsSharp.Core.ValidationTypes.PolygonalEdgesGraphics);
                 }
             }
         }

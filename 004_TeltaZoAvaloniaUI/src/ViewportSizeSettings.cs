@@ -23,7 +23,7 @@ public sealed record ViewportSizeSettings
     {
         return this with
         {
-            Mode = Enum.IsDefined(Mode) ? Mode : ViewportSizeMode.FitWindow,
+            Mode = Enum.IsDefined(Mode) ? Mode : ViewportSizeMode.FillWindow,
             Width = Math.Clamp(Width, 64, 16384),
             Height = Math.Clamp(Height, 64, 16384)
         };
@@ -94,11 +94,11 @@ public sealed record ViewportSizeSettings
     internal BlenderRenderSettings ApplyToRenderSettings(BlenderRenderSettings previous)
     {
         var updated = previous.ValidatedCopy();
-        updated.ResolutionMode = Mode == ViewportSizeMode.FitWindow
+        updated.ResolutionMode = Mode == ViewportSizeMode.FillWindow
             ? BlenderResolutionMode.ViewResolution
             : BlenderResolutionMode.FixedResolution;
         // Fit-window mode keeps the previous width and height untouched.
-        if (Mode != ViewportSizeMode.FitWindow)
+        if (Mode != ViewportSizeMode.FillWindow)
         {
             updated.Width = Width;
             updated.Height = Height;
@@ -136,7 +136,7 @@ public sealed record ViewportSizeSettings
             scaling = 1.0;
         }
 
-        if (Mode == ViewportSizeMode.FitWindow)
+        if (Mode == ViewportSizeMode.FillWindow)
         {
             return new(available);
         }

@@ -82,7 +82,7 @@ public partial class WpfSketchControlGroup : WpfGroup
         IwDatabaseIO? DBIO = null;
         try
         {
-            DBIO = new IwDatabaseIO(strFileSelected, IwFileType.SQLite, IwIOType.WriteToDatabase, true);
+            DBIO = new IwDatabaseIO(strFileSelected, IwFileType.BinaryFileType, IwIOType.WriteToDatabase, true);
         }
         catch
         {
@@ -127,7 +127,7 @@ public partial class WpfSketchControlGroup : WpfGroup
         {
             try
             {
-                IwDatabaseIO DBIO = new IwDatabaseIO(strFileSelected, IwFileType.SQLite, IwIOType.ReadFromDatabase,false);
+                IwDatabaseIO DBIO = new IwDatabaseIO(strFileSelected, IwFileType.BinaryFileType, IwIOType.ReadFromDatabase,false);
 
                 IwSketch sketch = new IwSketch();
                 sketch.ReadSketchFromDB(DBIO);
@@ -149,9 +149,9 @@ public partial class WpfSketchControlGroup : WpfGroup
                 // Invalidates control parameters, exec setup and states so the inserted geometry
                 // is re-evaluated before views repaint.
                 sketchAdapter.Invalidate(
-                    ValidationTypes.ControlParameters |
-                    ValidationTypes.ExecSetup |
-                    ValidationTypes.States);
+                    ValidationTypes.Geometry |
+                    ValidationTypes.None |
+                    ValidationTypes.None);
 
                 Global.RepaintAllViews();
             }

@@ -20,85 +20,13 @@ namespace Teltazo.AvaloniaUI
     using Avalonia.Controls.Shapes;
     using Avalonia.Media;
 
-    public class WPFTabBrepModeling : ActiproSoftware.UI.Avalonia.Controls.Bars.RibbonTabItem
+    public partial class WPFTabBrepModeling : ActiproSoftware.UI.Avalonia.Controls.Bars.RibbonTabItem
     {
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal ActiproSoftware.UI.Avalonia.Controls.Bars.RibbonTabItem BrepTab;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal ActiproSoftware.UI.Avalonia.Controls.Bars.RibbonGroup Operations;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton EndEditingButton;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton UndoButton;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton RedoButton;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton DeleteButton;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal ActiproSoftware.UI.Avalonia.Controls.Bars.RibbonGroup CADSelection;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton ShowOpenEdgesButton;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton FilletBrepButton;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton BrepBooleanButton;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton BrepTrimAndSewButton;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton PowerShellButton;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton PowerThickenButton;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton BrepShellButton;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton BrepThickenButton;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton ExtrudeSketchButton;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton RevolveSketchButton;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton ExtrudeCutButton;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton CopyFacesButton;
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton DeleteFacesButton;
         protected override Type StyleKeyOverride => typeof(ActiproSoftware.UI.Avalonia.Controls.Bars.RibbonTabItem);
 
         public WPFTabBrepModeling()
         {
             InitializeComponent(true);
-        }
-
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        [ExcludeFromCodeCoverage]
-        public void InitializeComponent([global::System.Diagnostics.CodeAnalysis.SuppressMessage("Performance", "CA1822:Mark members as static", Justification = "Generated Code")]bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-            }
-
-            var nameScope = global::Avalonia.Controls.NameScopeExtensions.FindNameScope(this);
-            BrepTab = nameScope?.Find<ActiproSoftware.UI.Avalonia.Controls.Bars.RibbonTabItem>("BrepTab");
-            Operations = nameScope?.Find<ActiproSoftware.UI.Avalonia.Controls.Bars.RibbonGroup>("Operations");
-            EndEditingButton = nameScope?.Find<ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton>("EndEditingButton");
-            UndoButton = nameScope?.Find<ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton>("UndoButton");
-            RedoButton = nameScope?.Find<ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton>("RedoButton");
-            DeleteButton = nameScope?.Find<ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton>("DeleteButton");
-            CADSelection = nameScope?.Find<ActiproSoftware.UI.Avalonia.Controls.Bars.RibbonGroup>("CADSelection");
-            ShowOpenEdgesButton = nameScope?.Find<ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton>("ShowOpenEdgesButton");
-            FilletBrepButton = nameScope?.Find<ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton>("FilletBrepButton");
-            BrepBooleanButton = nameScope?.Find<ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton>("BrepBooleanButton");
-            BrepTrimAndSewButton = nameScope?.Find<ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton>("BrepTrimAndSewButton");
-            PowerShellButton = nameScope?.Find<ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton>("PowerShellButton");
-            PowerThickenButton = nameScope?.Find<ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton>("PowerThickenButton");
-            BrepShellButton = nameScope?.Find<ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton>("BrepShellButton");
-            BrepThickenButton = nameScope?.Find<ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton>("BrepThickenButton");
-            ExtrudeSketchButton = nameScope?.Find<ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton>("ExtrudeSketchButton");
-            RevolveSketchButton = nameScope?.Find<ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton>("RevolveSketchButton");
-            ExtrudeCutButton = nameScope?.Find<ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton>("ExtrudeCutButton");
-            CopyFacesButton = nameScope?.Find<ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton>("CopyFacesButton");
-            DeleteFacesButton = nameScope?.Find<ActiproSoftware.UI.Avalonia.Controls.Bars.BarButton>("DeleteFacesButton");
         }
     }
 }

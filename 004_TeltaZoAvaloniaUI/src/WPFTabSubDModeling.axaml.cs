@@ -8,7 +8,7 @@ using ActiproSoftware.UI.Avalonia.Controls.Bars;
 
 namespace Teltazo.AvaloniaUI
 {
-    public class WPFTabSubDModeling : ActiproSoftware.UI.Avalonia.Controls.Bars.RibbonTabItem
+    public partial class WPFTabSubDModeling : ActiproSoftware.UI.Avalonia.Controls.Bars.RibbonTabItem
     {
         /// <summary>
         /// Reports the base RibbonTabItem as the style key so the theme's RibbonTabItem template

@@ -11,7 +11,7 @@ namespace Teltazo.AvaloniaUI;
 /// <summary>
 /// Interaction logic for WpfAdvancedGroup.axaml
 /// </summary>
-public class WpfAdvancedGroup : WpfGroup
+public partial class WpfAdvancedGroup : WpfGroup
 {
 	public WpfAdvancedGroup()
 	{
@@ -82,11 +82,5 @@ public class WpfAdvancedGroup : WpfGroup
 		// becomes null.
 		floater.Owner = Teltazo.SolidsSharp.Core.GlobalCore.UICallback.GetMainWindow() as Window;
 		floater.Show();
-	}
-
-	public void InitializeComponent(bool loadXaml = true)
-	{
-		if (loadXaml)
-			AvaloniaXamlLoader.Load(this);
 	}
 }

@@ -206,10 +206,10 @@ namespace Teltazo.AvaloniaUI
                 if ((bool)this.ObjXSize.IsChecked)
                 {
                     this.ObjXSize.IsChecked = true;
-                    a.MatchSize = MatchSizeType.kMatchX;
+                    a.MatchSize = MatchSizeType.MatchX;
                 }
                 else
-                    a.MatchSize = MatchSizeType.kOff;
+                    a.MatchSize = MatchSizeType.MatchNone;
             }
             if (sender == this.ObjYSize)
             {
@@ -218,10 +218,10 @@ namespace Teltazo.AvaloniaUI
                 if ((bool)this.ObjYSize.IsChecked)
                 {
                     this.ObjYSize.IsChecked = true;
-                    a.MatchSize = MatchSizeType.kMatchY;
+                    a.MatchSize = MatchSizeType.MatchY;
                 }
                 else
-                    a.MatchSize = MatchSizeType.kOff;
+                    a.MatchSize = MatchSizeType.MatchNone;
             }
             if (sender == this.ObjZSize)
             {
@@ -230,10 +230,10 @@ namespace Teltazo.AvaloniaUI
                 if ((bool)this.ObjZSize.IsChecked)
                 {
                     this.ObjZSize.IsChecked = true;
-                    a.MatchSize = MatchSizeType.kMatchZ;
+                    a.MatchSize = MatchSizeType.MatchZ;
                 }
                 else
-                    a.MatchSize = MatchSizeType.kOff;
+                    a.MatchSize = MatchSizeType.MatchNone;
             }
 
         }
@@ -354,13 +354,13 @@ namespace Teltazo.AvaloniaUI
             // above.
             switch (objectAlignmentObj.MatchSize)
             {
-                case MatchSizeType.kMatchX:
+                case MatchSizeType.MatchX:
                     this.ObjXSize.IsChecked = true;
                     break;
-                case MatchSizeType.kMatchY:
+                case MatchSizeType.MatchY:
                     this.ObjYSize.IsChecked = true;
                     break;
-                case MatchSizeType.kMatchZ:
+                case MatchSizeType.MatchZ:
                     this.ObjZSize.IsChecked = true;
                     break;
             }

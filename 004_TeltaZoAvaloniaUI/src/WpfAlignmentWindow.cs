@@ -11,7 +11,7 @@ namespace Teltazo.AvaloniaUI;
 /// <summary>
 /// Interaction logic for WpfAlignmentWindow.axaml
 /// </summary>
-public class WpfAlignmentWindow : ApplicationWindow
+public partial class WpfAlignmentWindow : ApplicationWindow
 {
 	public WpfAlignmentWindow()
 	{
@@ -20,11 +20,5 @@ public class WpfAlignmentWindow : ApplicationWindow
 		// window is first shown.
 		Left = GlobalCore.UICallback.NewWindowLeft();
 		Top = GlobalCore.UICallback.NewWindowTop();
-	}
-
-	public void InitializeComponent(bool loadXaml = true)
-	{
-		if (loadXaml)
-			AvaloniaXamlLoader.Load(this);
 	}
 }

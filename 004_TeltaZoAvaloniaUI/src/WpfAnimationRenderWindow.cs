@@ -1136,8 +1136,8 @@ internal sealed class WpfAnimationRenderWindow : ApplicationWindow
         // A negative frame count is treated as 0. The fallback overall then stays 0, avoiding
         // division by zero.
         int total = Math.Max(0, update.FrameCount);
-        if (update.Stage is RemoteAnimationProgressStage.Preparing or
-            RemoteAnimationProgressStage.Uploading)
+        if (update.Stage is RemoteAnimationProgressStage.UploadingSharedScene or
+            RemoteAnimationProgressStage.UploadingFrames)
         {
             Avalonia.Threading.Dispatcher.UIThread.Post(() =>
             {

@@ -28,7 +28,7 @@ namespace Teltazo.AvaloniaUI
 
             // Cancelling, or confirming with a blank path, leaves the stored folder and the text
             // box as they are.
-            if (folderDialog.ShowDialog(this) != DialogResult.OK
+            if (folderDialog.ShowDialog(this) != Teltazo.AvaloniaUI.DialogResult.OK
                 || string.IsNullOrWhiteSpace(folderDialog.SelectedPath))
             {
                 return;
@@ -90,7 +90,7 @@ namespace Teltazo.AvaloniaUI
             };
 
             // As with the material folder, a cancelled dialog or a blank path changes nothing.
-            if (folderDialog.ShowDialog(this) != DialogResult.OK
+            if (folderDialog.ShowDialog(this) != Teltazo.AvaloniaUI.DialogResult.OK
                 || string.IsNullOrWhiteSpace(folderDialog.SelectedPath))
             {
                 return;
@@ -156,7 +156,7 @@ namespace Teltazo.AvaloniaUI
             // A fresh 256-entry array of zeros is assigned on every open, so custom swatches
             // picked in one session are not carried into the next.
             dialog.CustomColors = new int[256];
-            if (dialog.ShowDialog(this) == DialogResult.OK )
+            if (dialog.ShowDialog(this) == Teltazo.AvaloniaUI.DialogResult.OK )
             {
                 var selectedColor = dialog.Color.ToIwColor();
                 Global.PlatformSettings.SketchVertexDefaultColor = selectedColor;
@@ -175,7 +175,7 @@ namespace Teltazo.AvaloniaUI
             dialog.Color = Global.PlatformSettings.SketchSectionEdgeDefaultColor.ToSystemDrawing();
             dialog.FullOpen = true;
             dialog.CustomColors = new int[256];
-            if (dialog.ShowDialog(this) == DialogResult.OK)
+            if (dialog.ShowDialog(this) == Teltazo.AvaloniaUI.DialogResult.OK)
             {
                 var selectedColor = dialog.Color.ToIwColor();
                 Global.PlatformSettings.SketchSectionEdgeDefaultColor = selectedColor;
@@ -192,7 +192,7 @@ namespace Teltazo.AvaloniaUI
             dialog.Color = Global.PlatformSettings.SketchSectionVertexDefaultColor.ToSystemDrawing();
             dialog.FullOpen = true;
             dialog.CustomColors = new int[256];
-            if (dialog.ShowDialog(this) == DialogResult.OK)
+            if (dialog.ShowDialog(this) == Teltazo.AvaloniaUI.DialogResult.OK)
             {
                 var selectedColor = dialog.Color.ToIwColor();
                 Global.PlatformSettings.SketchSectionVertexDefaultColor = selectedColor;
@@ -209,7 +209,7 @@ namespace Teltazo.AvaloniaUI
             dialog.Color = Global.PlatformSettings.SketchConstrainedEdgeDefaultColor.ToSystemDrawing();
             dialog.FullOpen = true;
             dialog.CustomColors = new int[256];
-            if (dialog.ShowDialog(this) == DialogResult.OK)
+            if (dialog.ShowDialog(this) == Teltazo.AvaloniaUI.DialogResult.OK)
             {
                 var selectedColor = dialog.Color.ToIwColor();
                 Global.PlatformSettings.SketchConstrainedEdgeDefaultColor = selectedColor;
@@ -226,7 +226,7 @@ namespace Teltazo.AvaloniaUI
             dialog.Color = Global.PlatformSettings.SketchConstrainedVertexDefaultColor.ToSystemDrawing();
             dialog.FullOpen = true;
             dialog.CustomColors = new int[256];
-            if (dialog.ShowDialog(this) == DialogResult.OK)
+            if (dialog.ShowDialog(this) == Teltazo.AvaloniaUI.DialogResult.OK)
             {
                 var selectedColor = dialog.Color.ToIwColor();
                 Global.PlatformSettings.SketchConstrainedVertexDefaultColor = selectedColor;
@@ -243,7 +243,7 @@ namespace Teltazo.AvaloniaUI
             dialog.Color = Global.PlatformSettings.MeshDefaultColor.ToSystemDrawing();
             dialog.FullOpen = true;
             dialog.CustomColors = new int[256];
-            if (dialog.ShowDialog(this) == DialogResult.OK)
+            if (dialog.ShowDialog(this) == Teltazo.AvaloniaUI.DialogResult.OK)
             {
                 var selectedColor = dialog.Color.ToIwColor();
                 Global.PlatformSettings.MeshDefaultColor = selectedColor;
@@ -259,7 +259,7 @@ namespace Teltazo.AvaloniaUI
                     label.ObjectColor = Global.PlatformSettings.MeshDefaultColor;
                     // DisplayMinusFacets is used so the display is rebuilt with the new color
                     // while the facet data is kept. A color change does not alter geometry.
-                    label.Invalidate(ValidationTypes.DisplayMinusFacets);
+                    label.Invalidate(ValidationTypes.AllGraphics);
                 }
 
                 UpdateDialogColors();
@@ -275,7 +275,7 @@ namespace Teltazo.AvaloniaUI
             dialog.Color = Global.PlatformSettings.MeshDefaultBackFaceColor.ToSystemDrawing();
             dialog.FullOpen = true;
             dialog.CustomColors = new int[256];
-            if (dialog.ShowDialog(this) == DialogResult.OK)
+            if (dialog.ShowDialog(this) == Teltazo.AvaloniaUI.DialogResult.OK)
             {
                 var selectedColor = dialog.Color.ToIwColor();
                 Global.PlatformSettings.MeshDefaultBackFaceColor = selectedColor;
@@ -286,7 +286,7 @@ namespace Teltazo.AvaloniaUI
                 foreach (var label in meshes)
                 {
                     label.ObjectColorBackFaces = Global.PlatformSettings.MeshDefaultBackFaceColor;
-                    label.Invalidate(ValidationTypes.DisplayMinusFacets);
+                    label.Invalidate(ValidationTypes.AllGraphics);
                 }
 
                 UpdateDialogColors();
@@ -302,7 +302,7 @@ namespace Teltazo.AvaloniaUI
             dialog.Color = Global.PlatformSettings.SubDDefaultColor.ToSystemDrawing();
             dialog.FullOpen = true;
             dialog.CustomColors = new int[256];
-            if (dialog.ShowDialog(this) == DialogResult.OK)
+            if (dialog.ShowDialog(this) == Teltazo.AvaloniaUI.DialogResult.OK)
             {
                 var selectedColor = dialog.Color.ToIwColor();
 
@@ -318,7 +318,7 @@ namespace Teltazo.AvaloniaUI
                 foreach (var sub in subDObjects)
                 {
                     sub.ObjectColor = selectedColor;
-                    sub.Invalidate(ValidationTypes.DisplayMinusFacets);
+                    sub.Invalidate(ValidationTypes.AllGraphics);
                     subDObjectsExist = true;
                 }
                 if(subDObjectsExist == false )
@@ -338,7 +338,7 @@ namespace Teltazo.AvaloniaUI
             dialog.Color = Global.PlatformSettings.SubDDefaultBackFaceColor.ToSystemDrawing();
             dialog.FullOpen = true;
             dialog.CustomColors = new int[256];
-            if (dialog.ShowDialog(this) == DialogResult.OK)
+            if (dialog.ShowDialog(this) == Teltazo.AvaloniaUI.DialogResult.OK)
             {
                 var selectedColor = dialog.Color.ToIwColor();
                 // Back faces use the same split as the front SubD color. Selected or hovered
@@ -348,7 +348,7 @@ namespace Teltazo.AvaloniaUI
                 foreach (var sub in subDObjects)
                 {
                     sub.ObjectColorBackFaces = selectedColor;
-                    sub.Invalidate(ValidationTypes.DisplayMinusFacets);
+                    sub.Invalidate(ValidationTypes.AllGraphics);
                     subDObjectsExist = true;
                 }
                 if( subDObjectsExist == false )
@@ -368,7 +368,7 @@ namespace Teltazo.AvaloniaUI
             dialog.Color = Global.PlatformSettings.SketchDimensionDefaultColor.ToSystemDrawing();
             dialog.FullOpen = true;
             dialog.CustomColors = new int[256];
-            if (dialog.ShowDialog(this) == DialogResult.OK)
+            if (dialog.ShowDialog(this) == Teltazo.AvaloniaUI.DialogResult.OK)
             {
                 var selectedColor = dialog.Color.ToIwColor();
                 Global.PlatformSettings.SketchDimensionDefaultColor = selectedColor;
@@ -385,7 +385,7 @@ namespace Teltazo.AvaloniaUI
             dialog.Color = Global.PlatformSettings.SketchConstraintDefaultColor.ToSystemDrawing();
             dialog.FullOpen = true;
             dialog.CustomColors = new int[256];
-            if (dialog.ShowDialog(this) == DialogResult.OK)
+            if (dialog.ShowDialog(this) == Teltazo.AvaloniaUI.DialogResult.OK)
             {
                 var selectedColor = dialog.Color.ToIwColor();
                 Global.PlatformSettings.SketchConstraintDefaultColor = selectedColor;
@@ -402,7 +402,7 @@ namespace Teltazo.AvaloniaUI
             dialog.Color = Global.PlatformSettings.SketchReferenceDimensionDefaultColor.ToSystemDrawing();
             dialog.FullOpen = true;
             dialog.CustomColors = new int[256];
-            if (dialog.ShowDialog(this) == DialogResult.OK)
+            if (dialog.ShowDialog(this) == Teltazo.AvaloniaUI.DialogResult.OK)
             {
                 var selectedColor = dialog.Color.ToIwColor();
                 Global.PlatformSettings.SketchReferenceDimensionDefaultColor = selectedColor;
@@ -419,7 +419,7 @@ namespace Teltazo.AvaloniaUI
             dialog.Color = Global.PlatformSettings.SketchFaceDefaultColor.ToSystemDrawing();
             dialog.FullOpen = true;
             dialog.CustomColors = new int[256];
-            if (dialog.ShowDialog(this) == DialogResult.OK)
+            if (dialog.ShowDialog(this) == Teltazo.AvaloniaUI.DialogResult.OK)
             {
                 var selectedColor = dialog.Color.ToIwColor();
                 Global.PlatformSettings.SketchFaceDefaultColor = selectedColor;
@@ -436,7 +436,7 @@ namespace Teltazo.AvaloniaUI
             dialog.Color = Global.PlatformSettings.BrepDefaultColor.ToSystemDrawing();
             dialog.FullOpen = true;
             dialog.CustomColors = new int[256];
-            if (dialog.ShowDialog(this) == DialogResult.OK)
+            if (dialog.ShowDialog(this) == Teltazo.AvaloniaUI.DialogResult.OK)
             {
                 var selectedColor = dialog.Color.ToIwColor();
                 // Brep color uses the same split as SubD. Objects under selection or hover are
@@ -447,7 +447,7 @@ namespace Teltazo.AvaloniaUI
                 foreach (var brep in breps)
                 {
                     brep.ObjectColor = selectedColor;
-                    brep.Invalidate(ValidationTypes.DisplayMinusFacets);
+                    brep.Invalidate(ValidationTypes.AllGraphics);
                     breperSelected = true;
                 }
                 if(breperSelected == false )
@@ -467,7 +467,7 @@ namespace Teltazo.AvaloniaUI
             dialog.Color = Global.PlatformSettings.BrepDefaultBackFaceColor.ToSystemDrawing();
             dialog.FullOpen = true;
             dialog.CustomColors = new int[256];
-            if (dialog.ShowDialog(this) == DialogResult.OK)
+            if (dialog.ShowDialog(this) == Teltazo.AvaloniaUI.DialogResult.OK)
             {
                 var selectedColor = dialog.Color.ToIwColor();
                 // The same split applies to Brep back faces. With no brep selected or hovered, the
@@ -477,7 +477,7 @@ namespace Teltazo.AvaloniaUI
                 foreach (var brep in breps)
                 {
                     brep.ObjectColorBackFaces = selectedColor;
-                    brep.Invalidate(ValidationTypes.DisplayMinusFacets);
+                    brep.Invalidate(ValidationTypes.AllGraphics);
                     breperSelected = true;
                 }
                 if(breperSelected == false )
@@ -497,7 +497,7 @@ namespace Teltazo.AvaloniaUI
             dialog.Color = Global.PlatformSettings.BrepCrossHatchColor.ToSystemDrawing();
             dialog.FullOpen = true;
             dialog.CustomColors = new int[256];
-            if (dialog.ShowDialog(this) == DialogResult.OK)
+            if (dialog.ShowDialog(this) == Teltazo.AvaloniaUI.DialogResult.OK)
             {
                 var selectedColor = dialog.Color.ToIwColor();
                 Global.PlatformSettings.BrepCrossHatchColor = selectedColor;
@@ -507,7 +507,7 @@ namespace Teltazo.AvaloniaUI
                 foreach (var brep in breps)
                 {
                     brep.ObjecColorCrossHatch = Global.PlatformSettings.BrepCrossHatchColor;
-                    brep.Invalidate(ValidationTypes.DisplayMinusFacets);
+                    brep.Invalidate(ValidationTypes.AllGraphics);
                 }
                 UpdateDialogColors();
             }
@@ -522,7 +522,7 @@ namespace Teltazo.AvaloniaUI
             dialog.Color = Global.PlatformSettings.BackgroundColorBottom.ToSystemDrawing();
             dialog.FullOpen = true;
             dialog.CustomColors = new int[256];
-            if (dialog.ShowDialog(this) == DialogResult.OK)
+            if (dialog.ShowDialog(this) == Teltazo.AvaloniaUI.DialogResult.OK)
             {
                 var selectedColor = dialog.Color.ToIwColor();
                 Global.PlatformSettings.BackgroundColorBottom = selectedColor;
@@ -539,7 +539,7 @@ namespace Teltazo.AvaloniaUI
             dialog.Color = Global.PlatformSettings.BackgroundColorTop.ToSystemDrawing();
             dialog.FullOpen = true;
             dialog.CustomColors = new int[256];
-            if (dialog.ShowDialog(this) == DialogResult.OK)
+            if (dialog.ShowDialog(this) == Teltazo.AvaloniaUI.DialogResult.OK)
             {
                 var selectedColor = dialog.Color.ToIwColor();
                 Global.PlatformSettings.BackgroundColorTop = selectedColor;
@@ -557,7 +557,7 @@ namespace Teltazo.AvaloniaUI
             dialog.AnyColor = true;
             dialog.FullOpen = true;
             dialog.Color = Global.PlatformSettings.ViewportEffects.ShadowColor.ToSystemDrawing();
-            if (dialog.ShowDialog(this) == DialogResult.OK)
+            if (dialog.ShowDialog(this) == Teltazo.AvaloniaUI.DialogResult.OK)
             {
                 Global.PlatformSettings.ViewportEffects.ShadowColor = dialog.Color.ToIwColor();
                 UpdateDialogColors();
@@ -573,7 +573,7 @@ namespace Teltazo.AvaloniaUI
             dialog.Color = Global.PlatformSettings.SectionColor.ToSystemDrawing();
             dialog.FullOpen = true;
             dialog.CustomColors = new int[256];
-            if (dialog.ShowDialog(this) == DialogResult.OK)
+            if (dialog.ShowDialog(this) == Teltazo.AvaloniaUI.DialogResult.OK)
             {
                 var selectedColor = dialog.Color.ToIwColor();
                 Global.PlatformSettings.SectionColor = selectedColor;
@@ -593,7 +593,7 @@ namespace Teltazo.AvaloniaUI
             dialog.Color = Global.PlatformSettings.HoverColor.ToSystemDrawing();
             dialog.FullOpen = true;
             dialog.CustomColors = new int[256];
-            if (dialog.ShowDialog(this) == DialogResult.OK)
+            if (dialog.ShowDialog(this) == Teltazo.AvaloniaUI.DialogResult.OK)
             {
                 var selectedColor = dialog.Color.ToIwColor();
                 Global.PlatformSettings.HoverColor = selectedColor;

@@ -443,7 +443,7 @@ namespace Teltazo.AvaloniaUI
             dlg.FullOpen = true;
             // Starts with 256 empty custom colour slots each time it opens.
             dlg.CustomColors = new int[256];
-            if (dlg.ShowDialog(this) == DialogResult.OK)
+            if (dlg.ShowDialog(this) == Teltazo.AvaloniaUI.DialogResult.OK)
             {
                 IwColor icolor = dlg.Color.ToIwColor();
                 Global.PlatformSettings.SketchEdgeDefaultColor = icolor;
@@ -461,7 +461,7 @@ namespace Teltazo.AvaloniaUI
                 ShowNewFolderButton = false
             };
 
-            if (dialog.ShowDialog(this) != DialogResult.OK ||
+            if (dialog.ShowDialog(this) != Teltazo.AvaloniaUI.DialogResult.OK ||
                 string.IsNullOrWhiteSpace(dialog.SelectedPath))
             {
                 return;
@@ -573,7 +573,7 @@ namespace Teltazo.AvaloniaUI
                 ShowNewFolderButton = true,
                 SelectedPath = MdlMaterialDirectoryStore.DirectoryPath ?? string.Empty
             };
-            if (dialog.ShowDialog(this) != DialogResult.OK ||
+            if (dialog.ShowDialog(this) != Teltazo.AvaloniaUI.DialogResult.OK ||
                 string.IsNullOrWhiteSpace(dialog.SelectedPath))
             {
                 return;

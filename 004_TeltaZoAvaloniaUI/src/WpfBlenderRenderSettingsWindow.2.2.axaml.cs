@@ -240,10 +240,10 @@ internal static class HeadlessTurntableRenderer
         // A null PrimitiveOptions is checked as default options.
         var primitives = (settings.PrimitiveOptions ?? new RenderPrimitiveOptions()).ValidatedCopy();
         if ((settings.RenderLinesAsTubes &&
-                (primitives.EdgeSizeSpace == RenderPrimitiveSizeSpace.ScreenPixels ||
-                 primitives.HiddenEdgeMode != RenderHiddenEdgeMode.Solid ||
+                (primitives.EdgeSizeSpace == RenderPrimitiveSizeSpace.Screen ||
+                 primitives.HiddenEdgeMode != RenderHiddenEdgeMode.OnTop ||
                  primitives.SeparateEdgeLayers)) ||
-            (settings.RenderVerticesAsSpheres && primitives.VertexSizeSpace == RenderPrimitiveSizeSpace.ScreenPixels))
+            (settings.RenderVerticesAsSpheres && primitives.VertexSizeSpace == RenderPrimitiveSizeSpace.Screen))
         {
             throw new InvalidOperationException("Screen-space sizes and edge display layers support still renders only. Use model-space sizes and turn off separate edge layers and hidden-edge overlays before rendering a turntable.");
         }

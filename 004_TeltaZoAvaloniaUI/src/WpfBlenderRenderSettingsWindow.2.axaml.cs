@@ -113,7 +113,7 @@ public partial class WpfBlenderRenderSettingsWindow : ApplicationWindow
             Green = current.Green,
             Blue = current.Blue,
             MaterialType = materialType.SelectedValue is IwMaterialType material
-                ? material : IwMaterialType.None
+                ? material : IwMaterialType.Color
         };
 
     /// <summary>
@@ -128,7 +128,7 @@ public partial class WpfBlenderRenderSettingsWindow : ApplicationWindow
             Red = color.R / 255d,
             Green = color.G / 255d,
             Blue = color.B / 255d,
-            MaterialType = IwMaterialType.None
+            MaterialType = IwMaterialType.Color
         };
 
     private void ChooseGradientBottomColorButton_Click(object sender, RoutedEventArgs e)
@@ -416,7 +416,7 @@ public partial class WpfBlenderRenderSettingsWindow : ApplicationWindow
             RenderEngineId = (RenderEngineComboBox.SelectedItem as BlenderRenderEngineInfo)?.Id
                 ?? "CYCLES_DIRECT",
             CapturePreset = CapturePresetComboBox.SelectedValue is RenderCapturePreset presetValue
-                ? presetValue : RenderCapturePreset.Custom,
+                ? presetValue : RenderCapturePreset.Basic,
             Quality = QualityComboBox.SelectedValue is BlenderRenderQuality quality
                 ? quality : BlenderRenderQuality.Refine,
             ResolutionMode = (BlenderResolutionMode)Math.Clamp(ResolutionComboBox.SelectedIndex, 0,

@@ -152,7 +152,7 @@ namespace Teltazo.AvaloniaUI
                 && CapturePresetComboBox.SelectedValue is RenderCapturePreset selectedPreset
                 && selectedPreset == RenderCapturePreset.Production)
             {
-                CapturePresetComboBox.SelectedValue = RenderCapturePreset.WhiteCarCaptureTest;
+                CapturePresetComboBox.SelectedValue = RenderCapturePreset.Production;
             }
         }
 

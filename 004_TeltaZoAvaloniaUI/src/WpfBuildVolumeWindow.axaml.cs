@@ -41,7 +41,7 @@ namespace Teltazo.AvaloniaUI
                     // is chosen.
                     case PrinterPresetsType.SelectedObjects:
                         IwExtent3d bbox = default;
-                        Global.OpenContext.ObjectExec.ComputeSelectionBox(ref bbox);
+                        Global.OpenContext.ObjectExec.ComputeSelectionBox(out bbox);
                         SetBuildVolumeFromBox(bbox);
                         break;
                     case PrinterPresetsType.FlashForge3dPinterCreatorPro:

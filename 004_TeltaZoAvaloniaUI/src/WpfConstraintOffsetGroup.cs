@@ -8,7 +8,7 @@ namespace Teltazo.AvaloniaUI
     /// Code-behind for the offset panel; its number box binds OffsetDistance on the inherited data
     /// context.
     /// </summary>
-    public class WpfConstraintOffsetGroup : WpfGroup
+    public partial class WpfConstraintOffsetGroup : WpfGroup
     {
         public WpfConstraintOffsetGroup()
         {

@@ -9,7 +9,7 @@ namespace Teltazo.AvaloniaUI
   /// <summary>
   /// Code-behind for the copy-objects panel; layout and bindings live in the matching axaml.
   /// </summary>
-  public class WpfCopyObjectsGroup : WpfGroup
+  public partial class WpfCopyObjectsGroup : WpfGroup
   {
     public WpfCopyObjectsGroup()
     {

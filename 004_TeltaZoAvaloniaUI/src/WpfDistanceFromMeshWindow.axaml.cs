@@ -8,7 +8,7 @@ using Avalonia.Markup.Xaml;
 
 namespace Teltazo.AvaloniaUI
 {
-    public class WpfDistanceFromMeshWindow : ApplicationWindow, INotifyPropertyChanged
+    public partial class WpfDistanceFromMeshWindow : ApplicationWindow, INotifyPropertyChanged
     {
         Distance m_minDist;
         Distance m_maxDist;
@@ -19,10 +19,6 @@ namespace Teltazo.AvaloniaUI
 
         static WpfDistanceFromMeshWindow currentOpenWindow = null;
 
-        [GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal WpfParsedUnitNumberBox MinimumDistance;
-        [GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal WpfParsedUnitNumberBox MaximumDistance;
 
         void AvaloniaEvent1(object sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
@@ -49,14 +45,14 @@ namespace Teltazo.AvaloniaUI
                     if (HSLColor.globalCurvatureMin != m_minDist.DistanceInUnits)
                     {
                         HSLColor.globalCurvatureMin = m_minDist.DistanceInUnits;
-                        m_graphicObject.Invalidate(ValidationTypes.Graphics);
+                        m_graphicObject.Invalidate(ValidationTypes.AllGraphics);
                         Global.RepaintAllViews();
                     }
                 }
                 else if (HSLColor.globalDistanceMin != m_minDist.DistanceInUnits)
                 {
                     HSLColor.globalDistanceMin = m_minDist.DistanceInUnits; 
-                    m_graphicObject.Invalidate(ValidationTypes.Graphics);
+                    m_graphicObject.Invalidate(ValidationTypes.AllGraphics);
                     Global.RepaintAllViews();
                 }
                 OnPropertyChanged("MinDist");
@@ -73,14 +69,14 @@ namespace Teltazo.AvaloniaUI
                     if (HSLColor.globalCurvatureMax != m_maxDist.DistanceInUnits)
                     {
                         HSLColor.globalCurvatureMax = m_maxDist.DistanceInUnits; 
-                        m_graphicObject.Invalidate(ValidationTypes.Graphics);
+                        m_graphicObject.Invalidate(ValidationTypes.AllGraphics);
                         Global.RepaintAllViews();
                     }
                 }
                 else if (HSLColor.globalDistanceMax != m_maxDist.DistanceInUnits)
                 {
                     HSLColor.globalDistanceMax = m_maxDist.DistanceInUnits; 
-                    m_graphicObject.Invalidate(ValidationTypes.Graphics);
+                    m_graphicObject.Invalidate(ValidationTypes.AllGraphics);
                     Global.RepaintAllViews();
                 }
                 OnPropertyChanged("MaxDist");
@@ -110,7 +106,7 @@ namespace Teltazo.AvaloniaUI
 
             if (m_curvatureDisplay)
             {
-                m_graphicObject.ShaderDisplay = ShaderDisplayStyle.PerVertexCurvature;  
+                m_graphicObject.ShaderDisplay = ShaderDisplayStyle.Curvature;  
             }
             else
             {
@@ -119,13 +115,13 @@ namespace Teltazo.AvaloniaUI
 
             if (m_graphicObject is VPGASubDObject subD)
             {
-                if (subD.DisplayMode == SubDDisplayMode.None)
+                if (subD.DisplayMode == SubDDisplayMode.ControlMesh)
                 {
-                    subD.DisplayMode = SubDDisplayMode.Wireframe;
+                    subD.DisplayMode = SubDDisplayMode.SubDCage;
                 }
             }
 
-            m_graphicObject.Invalidate(ValidationTypes.Graphics);
+            m_graphicObject.Invalidate(ValidationTypes.AllGraphics);
                 Global.RepaintAllViews();
 
             if (m_curvatureDisplay)
@@ -146,9 +142,9 @@ namespace Teltazo.AvaloniaUI
 
         public void OnWindowClosing(object sender, CancelEventArgs e)
         {
-            m_graphicObject.ShaderDisplay = ShaderDisplayStyle.None;
+            m_graphicObject.ShaderDisplay = ShaderDisplayStyle.Default;
             currentOpenWindow = null;  
-            m_graphicObject.Invalidate(ValidationTypes.Graphics);
+            m_graphicObject.Invalidate(ValidationTypes.AllGraphics);
             Global.RepaintAllViews();
         }
 
@@ -157,9 +153,9 @@ namespace Teltazo.AvaloniaUI
             var subD = m_graphicObject as VPGASubDObject;
             if (subD != null)
             {
-                if (subD.DisplayMode == SubDDisplayMode.None)
+                if (subD.DisplayMode == SubDDisplayMode.ControlMesh)
                 {
-                    subD.DisplayMode = SubDDisplayMode.Wireframe;
+                    subD.DisplayMode = SubDDisplayMode.SubDCage;
                 }
             }
 
@@ -173,7 +169,7 @@ namespace Teltazo.AvaloniaUI
                 HSLColor.globalDistanceMax = -1.7976931348623158e+307;  
                 HSLColor.globalDistanceMin = 1.7976931348623158e+307; 
             }
-            m_graphicObject.Invalidate(ValidationTypes.Graphics);
+            m_graphicObject.Invalidate(ValidationTypes.AllGraphics);
             Global.RepaintAllViews();
             if (m_curvatureDisplay)
             {
@@ -186,19 +182,6 @@ namespace Teltazo.AvaloniaUI
                 MaxDist = new Distance(HSLColor.globalDistanceMax);  
             }
 
-        }
-
-        [GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverageAttribute]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
-            var scope = this.FindNameScope();
-            MinimumDistance = scope?.Find<Teltazo.AvaloniaUI.WpfParsedUnitNumberBox>("MinimumDistance");
-            MaximumDistance = scope?.Find<Teltazo.AvaloniaUI.WpfParsedUnitNumberBox>("MaximumDistance");
         }
     }
 }

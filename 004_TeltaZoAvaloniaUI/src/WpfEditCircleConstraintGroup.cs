@@ -9,7 +9,7 @@ namespace Teltazo.AvaloniaUI
     /// Code-behind for the circle panel, binding radius, tangency angle and tangency choice by
     /// name.
     /// </summary>
-    public class WpfEditCircleConstraintGroup : WpfGroup
+    public partial class WpfEditCircleConstraintGroup : WpfGroup
     {
         public WpfEditCircleConstraintGroup()
         {

@@ -53,7 +53,7 @@ public partial class WpfGraphicsToolbarWindow : ApplicationWindow
         // closed before the new shader takes effect.
         CloseAllExtraShaderWindows();
         foreach (var geomObject in GetObjectsToShade())
-            SetShaderDisplay(geomObject, Covs.ShaderDisplayStyle.PHONG_INDEXED_COLORS);
+            SetShaderDisplay(geomObject, Covs.ShaderDisplayStyle.Phong);
         SetDisplayPopupIcon(DefaultShader, "Default Shader");
         DisplayPopup.Close();
         // The repaint is issued twice here and in DistanceShader_Click, while the other shaders
@@ -69,7 +69,7 @@ public partial class WpfGraphicsToolbarWindow : ApplicationWindow
     {
         CloseAllExtraShaderWindows();
         foreach (var geomObject in GetObjectsToShade())
-            SetShaderDisplay(geomObject, Covs.ShaderDisplayStyle.PHONG_WHITE_AMBIENT);
+            SetShaderDisplay(geomObject, Covs.ShaderDisplayStyle.Phong);
         // The icon is set on the effects button, not on a shader entry, and the text names ambient
         // occlusion rather than the white ambient shader.
         SetDisplayPopupIcon(ViewportEffectsButton, "Ambient Occlusion");
@@ -135,7 +135,7 @@ public partial class WpfGraphicsToolbarWindow : ApplicationWindow
     {
         CloseAllExtraShaderWindows();
         foreach (var geomObject in GetObjectsToShade())
-            SetShaderDisplay(geomObject, Covs.ShaderDisplayStyle.PLASTIC);
+            SetShaderDisplay(geomObject, Covs.ShaderDisplayStyle.Phong);
         SetDisplayPopupIcon(PhoneShader, "Phong Shader");
         DisplayPopup.Close();
         Covs.Global.RepaintAllViews();
@@ -162,7 +162,7 @@ public partial class WpfGraphicsToolbarWindow : ApplicationWindow
     {
         CloseAllExtraShaderWindows();
         foreach (var geomObject in GetObjectsToShade())
-            SetShaderDisplay(geomObject, Covs.ShaderDisplayStyle.NORMAL_COLORS_NO_LIGHT);
+            SetShaderDisplay(geomObject, Covs.ShaderDisplayStyle.Normal);
         SetDisplayPopupIcon(NormalShader, "Normal Shader");
         DisplayPopup.Close();
         Covs.Global.RepaintAllViews();
@@ -252,7 +252,7 @@ public partial class WpfGraphicsToolbarWindow : ApplicationWindow
         if (graphicObject.ShaderDisplay == shaderDisplay)
             return;
         graphicObject.ShaderDisplay = shaderDisplay;
-        graphicObject.Invalidate(ValidationTypes.Graphics);
+        graphicObject.Invalidate(ValidationTypes.AllGraphics);
     }
 
     /// <summary>
@@ -378,7 +378,7 @@ public partial class WpfGraphicsToolbarWindow : ApplicationWindow
     public void IsoView_Click(object? sender, RoutedEventArgs e)
     {
         ViewsPopup.Close();
-        Covs.Global.ActiveViewport.SetPredefinedView(Covs.PredefinedViews.ISO);
+        Covs.Global.ActiveViewport.SetPredefinedView(Covs.PredefinedViews.Iso);
     }
 
     /// <summary>
@@ -397,7 +397,7 @@ public partial class WpfGraphicsToolbarWindow : ApplicationWindow
     public void FrontView_Click(object? sender, RoutedEventArgs e)
     {
         ViewsPopup.Close();
-        Covs.Global.ActiveViewport.SetPredefinedView(Covs.PredefinedViews.FRONT);
+        Covs.Global.ActiveViewport.SetPredefinedView(Covs.PredefinedViews.Front);
     }
 
     /// <summary>
@@ -406,7 +406,7 @@ public partial class WpfGraphicsToolbarWindow : ApplicationWindow
     public void TopView_Click(object? sender, RoutedEventArgs e)
     {
         ViewsPopup.Close();
-        Covs.Global.ActiveViewport.SetPredefinedView(Covs.PredefinedViews.TOP);
+        Covs.Global.ActiveViewport.SetPredefinedView(Covs.PredefinedViews.Top);
     }
 
     /// <summary>
@@ -415,7 +415,7 @@ public partial class WpfGraphicsToolbarWindow : ApplicationWindow
     public void RightView_Click(object? sender, RoutedEventArgs e)
     {
         ViewsPopup.Close();
-        Covs.Global.ActiveViewport.SetPredefinedView(Covs.PredefinedViews.RIGHT);
+        Covs.Global.ActiveViewport.SetPredefinedView(Covs.PredefinedViews.Right);
     }
 
     /// <summary>
@@ -433,7 +433,7 @@ public partial class WpfGraphicsToolbarWindow : ApplicationWindow
     public void BackView_Click(object? sender, RoutedEventArgs e)
     {
         ViewsPopup.Close();
-        Covs.Global.ActiveViewport.SetPredefinedView(Covs.PredefinedViews.REAR);
+        Covs.Global.ActiveViewport.SetPredefinedView(Covs.PredefinedViews.Back);
     }
 
     /// <summary>
@@ -442,7 +442,7 @@ public partial class WpfGraphicsToolbarWindow : ApplicationWindow
     public void BottomView_Click(object? sender, RoutedEventArgs e)
     {
         ViewsPopup.Close();
-        Covs.Global.ActiveViewport.SetPredefinedView(Covs.PredefinedViews.BOTTOM);
+        Covs.Global.ActiveViewport.SetPredefinedView(Covs.PredefinedViews.Bottom);
     }
 
     /// <summary>
@@ -451,7 +451,7 @@ public partial class WpfGraphicsToolbarWindow : ApplicationWindow
     public void LeftView_Click(object? sender, RoutedEventArgs e)
     {
         ViewsPopup.Close();
-        Covs.Global.ActiveViewport.SetPredefinedView(Covs.PredefinedViews.LEFT);
+        Covs.Global.ActiveViewport.SetPredefinedView(Covs.PredefinedViews.Left);
     }
 
     /// <summary>

@@ -78,7 +78,7 @@ namespace Teltazo.AvaloniaUI
             int pickIndex = unitsBox.SelectedIndex;
             // -1 means nothing selected and IW_UNIT_SIZE is not a real unit; either way FinalScale
             // keeps its last value (1.0, or whatever the settings button computed).
-            if (pickIndex >= 0 && pickIndex != (int)IwUnits.IW_UNIT_SIZE)
+            if (pickIndex >= 0 && pickIndex != (int)IwUnits.NoUnitsSpecified)
             {
                 FinalScale = ScaleFromUnitsToUnits((IwUnits)pickIndex, originalUnits);
             }
@@ -98,7 +98,7 @@ namespace Teltazo.AvaloniaUI
         {
             int pickIndex = unitsBox.SelectedIndex;
             IwUnits selectedUnits =
-                pickIndex == (int)IwUnits.IW_UNIT_SIZE
+                pickIndex == (int)IwUnits.NoUnitsSpecified
                 ? originalUnits
                 : (IwUnits)pickIndex;
 

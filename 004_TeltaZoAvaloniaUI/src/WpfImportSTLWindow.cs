@@ -10,7 +10,7 @@ namespace Teltazo.AvaloniaUI
     /// Modal STL import dialog; callers read ImportAsMesh, MoveToFloor, UpDirection and Cancel
     /// after it closes.
     /// </summary>
-    public class WpfImportSTLWindow : ApplicationWindow
+    public partial class WpfImportSTLWindow : ApplicationWindow
     {
         public bool ImportAsMesh;
         /// <summary>
@@ -20,10 +20,6 @@ namespace Teltazo.AvaloniaUI
         public bool Cancel;
         public bool YAxisUP;
         public bool MoveToFloor;
-
-        internal CheckBox ImportAsMeshCB;
-        internal CheckBox ImportAsSubDCB;
-        internal ComboBox UpDirectionCombo;
 
         /// <summary>
         /// Works because the combo's SelectedValueBinding reads each item's Tag, which holds a
@@ -43,17 +39,6 @@ namespace Teltazo.AvaloniaUI
             ImportAsSubDCB.IsChecked = false;
             ImportAsMeshCB.IsChecked = true;
             UpDirectionCombo.SelectedValue = Global.EffectiveUpDirection;
-        }
-
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
-            ImportAsMeshCB = this.FindControl<CheckBox>("ImportAsMeshCB");
-            ImportAsSubDCB = this.FindControl<CheckBox>("ImportAsSubDCB");
-            UpDirectionCombo = this.FindControl<ComboBox>("UpDirectionCombo");
         }
 
         public void Mesh_Click(object sender, RoutedEventArgs e)

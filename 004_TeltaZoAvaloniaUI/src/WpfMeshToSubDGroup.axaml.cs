@@ -7,7 +7,7 @@ namespace Teltazo.AvaloniaUI
     /// Panel content and command bindings come from the paired axaml, resolved by reflection at
     /// runtime.
     /// </summary>
-    public class WpfMeshToSubDGroup : WpfGroup
+    public partial class WpfMeshToSubDGroup : WpfGroup
     {
         public WpfMeshToSubDGroup()
         {

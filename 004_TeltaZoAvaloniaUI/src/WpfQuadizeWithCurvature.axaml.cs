@@ -317,7 +317,7 @@ public partial class WpfQuadizeWithCurvature : ApplicationWindow
                 IwTArray<IwMaterialDefinition> materialTable = new IwTArray<IwMaterialDefinition>();
                 // The mesh has to be on disk before the tool starts, because the tool reads its
                 // input only from the file.
-                info.m_meshToQuadize.WriteToOBJFile(input, IwFileType.iwFileFormatted, true, materialTable, out isMetric, null, null);
+                info.m_meshToQuadize.WriteToOBJFile(input, IwFileType.ASCIIFileType, true, materialTable, out isMetric, null, null);
 
                 worker.ReportProgress(6, input);
 
@@ -429,7 +429,7 @@ public partial class WpfQuadizeWithCurvature : ApplicationWindow
             {
                 bool isMetric;
                 IwTArray<IwMaterialDefinition> materialTable = new IwTArray<IwMaterialDefinition>();
-                info.m_meshToQuadize.WriteToOBJFile(input, IwFileType.iwFileFormatted, true, materialTable, out isMetric, null, null);
+                info.m_meshToQuadize.WriteToOBJFile(input, IwFileType.ASCIIFileType, true, materialTable, out isMetric, null, null);
 
                 worker.ReportProgress(6, input);
 

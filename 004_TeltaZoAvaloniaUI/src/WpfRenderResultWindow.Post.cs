@@ -122,7 +122,7 @@ namespace Teltazo.AvaloniaUI
                     (int)(color[0] * 255), (int)(color[1] * 255), (int)(color[2] * 255))
             })
             {
-                if (dialog.ShowDialog(null) != DialogResult.OK)
+                if (dialog.ShowDialog(null) != Teltazo.AvaloniaUI.DialogResult.OK)
                     return;
                 // The dialog returns 0..255 bytes, which are stored back as 0..1 fractions; for
                 // example, 128 becomes about 0.502.

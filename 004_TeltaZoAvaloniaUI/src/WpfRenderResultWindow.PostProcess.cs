@@ -42,7 +42,7 @@ public partial class WpfRenderResultWindow
 			Color = System.Drawing.Color.FromArgb(
 				(int)(current[0] * 255), (int)(current[1] * 255), (int)(current[2] * 255)),
 		};
-		if (dialog.ShowDialog(null) != DialogResult.OK)
+		if (dialog.ShowDialog(null) != Teltazo.AvaloniaUI.DialogResult.OK)
 			return;
 		// Converts back to 0..1, so 127 returns as about 0.498 rather than 0.5 after a round trip.
 		var color = new[] { dialog.Color.R / 255.0, dialog.Color.G / 255.0, dialog.Color.B / 255.0 };

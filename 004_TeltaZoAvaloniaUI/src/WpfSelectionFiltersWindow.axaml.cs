@@ -123,7 +123,7 @@ namespace Teltazo.AvaloniaUI
 
             // Selection caches are invalidated before repainting so the views draw the new
             // selection.
-            subD.Invalidate(ValidationTypes.Selections);
+            subD.Invalidate(ValidationTypes.SubObjectSelection);
             Global.RepaintAllViews();
         }
 

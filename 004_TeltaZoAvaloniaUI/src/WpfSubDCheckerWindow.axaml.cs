@@ -21,7 +21,7 @@ namespace Teltazo.AvaloniaUI
         private VPGASubDObject m_subdObject = null;
         private bool m_xyCentered = false;
 
-        public SubDCageProblem CheckOptions { get; set; } = SubDCageProblem.None;
+        public SubDCageProblem CheckOptions { get; set; } = SubDCageProblem.CheckEveryThing;
 
         /// <summary>
         /// Raises PropertyChanged for the given property
@@ -66,7 +66,7 @@ namespace Teltazo.AvaloniaUI
             }
             CurrentDialog = this;
 
-            CheckOptions = SubDCageProblem.None;
+            CheckOptions = SubDCageProblem.CheckEveryThing;
 
             InitializeComponent();
         }
@@ -115,7 +115,7 @@ namespace Teltazo.AvaloniaUI
                 var problem = badLocations[i];
                 // None in CheckOptions means every problem kind is logged and selected; otherwise
                 // only entries whose kind equals the chosen option are kept.
-                if (CheckOptions == SubDCageProblem.None || CheckOptions == problem)
+                if (CheckOptions == SubDCageProblem.CheckEveryThing || CheckOptions == problem)
                 {
                     sb.AppendLine($"{problem} - {badFaces[i].Size} problem faces selected");
 

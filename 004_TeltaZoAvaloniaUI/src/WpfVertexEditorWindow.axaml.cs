@@ -33,8 +33,8 @@ namespace Teltazo.AvaloniaUI
         {
             // Only vertex moves or removals change the shown ranges, so other mesh edits skip the
             // refresh.
-            if ((opType & GeomOperationTypes.kGOVertexPointChange) > 0 ||
-                                (opType & GeomOperationTypes.kGOVertexRemoved) > 0)
+            if ((opType & GeomOperationTypes.Geometry) > 0 ||
+                                (opType & GeomOperationTypes.Topology) > 0)
             {
                 UpdateSelection();
             }
@@ -101,17 +101,17 @@ namespace Teltazo.AvaloniaUI
 
         private void OnApplyXClick(object sender, RoutedEventArgs e)
         {
-            MoveVertices(XBox.Value.Value, Teltazo.SolidsSharp.Core.IwAxisType.IwAxisType_X);
+            MoveVertices(XBox.Value.Value, Teltazo.SolidsSharp.Core.IwAxisType.XAxis);
         }
 
         private void OnApplyYClick(object sender, RoutedEventArgs e)
         {
-            MoveVertices(YBox.Value.Value, Teltazo.SolidsSharp.Core.IwAxisType.IwAxisType_Y);
+            MoveVertices(YBox.Value.Value, Teltazo.SolidsSharp.Core.IwAxisType.YAxis);
         }
 
         private void OnApplyZClick(object sender, RoutedEventArgs e)
         {
-            MoveVertices(ZBox.Value.Value, Teltazo.SolidsSharp.Core.IwAxisType.IwAxisType_Z);
+            MoveVertices(ZBox.Value.Value, Teltazo.SolidsSharp.Core.IwAxisType.ZAxis);
         }
 
         private void MoveVertices(double location, IwAxisType axis)
@@ -129,14 +129,14 @@ namespace Teltazo.AvaloniaUI
             {
                 var v = m_selection[i];
                 IwVector3d offset;
-                if (axis == Teltazo.SolidsSharp.Core.IwAxisType.IwAxisType_X)
+                if (axis == Teltazo.SolidsSharp.Core.IwAxisType.XAxis)
                 {
                     // The offset is the target minus the current coordinate, so each vertex lands
                     // exactly on the typed value; for example, x = 3.5 with a target of 10 gives
                     // an offset of 6.5.
                     offset = new IwVector3d(location - v.Point.x, 0.0, 0.0);
                 }
-                else if (axis == Teltazo.SolidsSharp.Core.IwAxisType.IwAxisType_Y)
+                else if (axis == Teltazo.SolidsSharp.Core.IwAxisType.YAxis)
                 {
                     offset = new IwVector3d(0.0, location - v.Point.y, 0.0);
                 }

@@ -402,7 +402,7 @@ namespace Teltazo.VPGATopLevelObjects
             CullMode = CullDirectionMode.Clockwise;
             // Unlike the owner constructor, copying always resets these fields and takes the
             // current drawing colour. Any flags inherited from the source are overwritten.
-            ObjectColor = Gfx.CurrentColor;
+            ObjectColor = IwColor.FromArgb(Gfx.CurrentColor.A, Gfx.CurrentColor.R, Gfx.CurrentColor.G, Gfx.CurrentColor.B);
             DepthMode = DepthMode.NoDepthOffset;
         }
 
@@ -477,7 +477,7 @@ namespace Teltazo.VPGATopLevelObjects
             // serialization index in collection order, the executive is forced to index 0, and the
             // last-index counter is reset before writing.
             StateBeforeEditing = new MemoryStream();
-            IwDatabaseIO io = new IwDatabaseIO(StateBeforeEditing, IwIOType.WriteToDatabase, IwFileType.BinaryFileType);
+            IwDatabaseIO io = new IwDatabaseIO(IwIOType.WriteToDatabase, StateBeforeEditing);
 
             //Set all the indices in the graph
             IwTArray<GraphNode> nodes = new IwTArray<GraphNode>();
@@ -506,7 +506,7 @@ namespace Teltazo.VPGATopLevelObjects
             // Rebuilds the executive from the snapshot and replaces the current one. The snapshot
             // can be used only once, because it is disposed and cleared afterwards, and everything
             // is then invalidated.
-            AbstractExecutive exec = IwAObject.ReadObjectFromDB(new IwDatabaseIO(StateBeforeEditing, IwIOType.ReadFromDatabase, IwFileType.BinaryFileType)) as AbstractExecutive;
+            AbstractExecutive exec = IwAObject.ReadObjectFromDB(new IwDatabaseIO(IwIOType.ReadFromDatabase, StateBeforeEditing)) as AbstractExecutive;
 
             AbsExecutive.Dispose();
             AddChild(exec);
@@ -1691,7 +1691,7 @@ namespace Teltazo.VPGATopLevelObjects
         }
 
         [field: PersistedField(20)]
-        public IwSnappingParameters SnappingParameters { get; set; } = null;
+        public IwSnappingParameters SnappingParameters { get; set; }
 
         public virtual AbsGeometricObject Copy()
         {

@@ -153,7 +153,7 @@ namespace Teltazo.VPGATopLevelObjects
         protected bool m_forceTreeRebuild = false;
         protected bool disposed;
 
-        IwColor m_baseColor = null;
+        IwColor m_baseColor;
         public IwColor BaseColor
         {
             get

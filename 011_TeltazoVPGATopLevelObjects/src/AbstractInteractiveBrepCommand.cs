@@ -38,6 +38,25 @@ namespace Teltazo.VPGATopLevelObjects
 				}
 
 				/// <summary>
+				/// The operand's brep after its own mirror and fillet steps, still in the command's local
+				/// space; null when the command builds none.
+				/// </summary>
+				public virtual IwBrep GetBrepAfterMirrorAndFIlletInLocalSpace()
+				{
+						return null;
+				}
+
+				/// <summary>
+				/// Takes the local-space operand to world space; commands built in world space keep the identity.
+				/// </summary>
+				public virtual IwMatrix BooleanOperandToWorldTransform => AssemblyTransforms.Identity;
+
+				/// <summary>
+				/// The name the boolean result is given after this operation.
+				/// </summary>
+				public virtual string BooleanResultOperationName => GetType().Name;
+
+				/// <summary>
 				/// Toggling moves the rollback command: before this command while placing live,
 				/// after it once placement ends. Setting the same value again does nothing, so the
 				/// marker is never moved twice.

@@ -144,7 +144,7 @@ public abstract class AbstractTopAndBottomLevelCommandMode : AbsGeometricObject
     public virtual bool IsAnyGizmoSelected()
     {
         // Only gizmos that the container lists for this mode are used.
-        List<Gizmo> gizmos = Global.OpenContext.GizmoObjContainer.GetGizmosOfCommandMode( this );
+        IwTArray<Gizmo> gizmos = Global.OpenContext.GizmoObjContainer.GetGizmosOfCommandMode( this );
         foreach( Gizmo g in gizmos )
         {
             if( g.IsAnythingInGizmoSelected() == true )
@@ -157,7 +157,7 @@ public abstract class AbstractTopAndBottomLevelCommandMode : AbsGeometricObject
 
     public virtual void ShowGizmos()
     {
-        List<Gizmo> gizmos = Global.OpenContext.GizmoObjContainer.GetGizmosOfCommandMode( this );
+        IwTArray<Gizmo> gizmos = Global.OpenContext.GizmoObjContainer.GetGizmosOfCommandMode( this );
         foreach( Gizmo g in gizmos )
         {
             if( g.IsNodeVisible == false )
@@ -169,7 +169,7 @@ public abstract class AbstractTopAndBottomLevelCommandMode : AbsGeometricObject
 
     public void HideGizmos()
     {
-        List<Gizmo> gizmos = Global.OpenContext.GizmoObjContainer.GetGizmosOfCommandMode( this );
+        IwTArray<Gizmo> gizmos = Global.OpenContext.GizmoObjContainer.GetGizmosOfCommandMode( this );
         foreach( Gizmo g in gizmos )
         {
             g.IsNodeVisible = false;
@@ -178,7 +178,7 @@ public abstract class AbstractTopAndBottomLevelCommandMode : AbsGeometricObject
 
     public void DeleteGizmos()
     {
-        List<Gizmo> gizmos = Global.OpenContext.GizmoObjContainer.GetGizmosOfCommandMode( this );
+        IwTArray<Gizmo> gizmos = Global.OpenContext.GizmoObjContainer.GetGizmosOfCommandMode( this );
         foreach( Gizmo g in gizmos )
         {
             g.Dispose();

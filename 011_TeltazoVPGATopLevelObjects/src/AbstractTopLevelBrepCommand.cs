@@ -18,6 +18,63 @@ namespace Teltazo.VPGATopLevelObjects
 	public class AbstractTopLevelBrepCommand : BrepContainerCmd
 	{
         public const string PostCreationBooleanTargetRelation = "PostCreationBooleanTarget";
+        public const string BooleanTargetRelation = "BooleanTarget";
+
+        [NonSerialized]
+        private BooleanTargetSelection? m_booleanTargetSelector;
+
+        /// <summary>
+        /// Picks the explicit boolean targets; its Items feed the command's selection list.
+        /// </summary>
+        public BooleanTargetSelection BooleanTargetSelector => m_booleanTargetSelector ??= new BooleanTargetSelection(this);
+
+        /// <summary>
+        /// The commands chosen as boolean targets, in the order they were chosen.
+        /// </summary>
+        public IwTArray<AbstractTopLevelCommand> SelectedBooleanTargets
+        {
+            get
+            {
+                var targets = new IwTArray<AbstractTopLevelCommand>();
+                foreach (GraphNode input in GetNamedInputs(BooleanTargetRelation))
+                {
+                    if (input is AbstractTopLevelCommand command && !command.IsDisposed)
+                        targets.Add(command);
+                }
+                return targets;
+            }
+        }
+
+        public bool HasSelectedBooleanTargets => SelectedBooleanTargets.Size > 0;
+
+        /// <summary>
+        /// Replaces the explicit boolean targets and marks the result for rebuilding.
+        /// </summary>
+        public void SetBooleanTargets(IwTArray<AbstractTopLevelCommand> targets)
+        {
+            RemoveNamedInputs(BooleanTargetRelation);
+            foreach (AbstractTopLevelCommand target in targets)
+            {
+                if (!ReferenceEquals(target, this))
+                    AddNamedInputUnique(target, BooleanTargetRelation);
+            }
+            m_booleanTargetSelector?.Refresh();
+            Invalidate(ValidationTypes.Geometry);
+        }
+
+        /// <summary>
+        /// The bodies of the explicit boolean targets.
+        /// </summary>
+        public IwTArray<AbsGeometricObject> GetBooleanReferenceTargets()
+        {
+            var bodies = new IwTArray<AbsGeometricObject>();
+            foreach (AbstractTopLevelCommand target in SelectedBooleanTargets)
+            {
+                if (target.GeometryObject is not null)
+                    bodies.Add(target.GeometryObject);
+            }
+            return bodies;
+        }
 
         protected void CaptureVisiblePostCreationTarget()
         {
@@ -60,7 +117,7 @@ namespace Teltazo.VPGATopLevelObjects
         [Param(ControlFlags = ParameterControlTypes.NotInUserInterface, Default = false)]
         public bool PostCreationTargetCaptured
         {
-            get { return GetValue<bool>(); }
+            get { return GetValue<bool>(nameof(PostCreationTargetCaptured)); }
             set { SetValue(nameof(PostCreationTargetCaptured), value, false); }
         }
 
@@ -197,7 +254,7 @@ namespace Teltazo.VPGATopLevelObjects
 				returnBrep = brepsToBoolean2.FirstElement;
 				for (ii = 1; ii < brepsToBoolean2.Size; ii++)
 				{
-					IwPrimitiveCreation.Boolean2D(returnBrep, brepsToBoolean2[ii], Iw2DBooleanOperationType.Union2D, ref retBrep2);
+					IwPrimitiveCreation.Boolean2D(returnBrep, brepsToBoolean2[ii], Iw2DBooleanOperationType.Union2D, out retBrep2);
 					returnBrep = retBrep2;
 				}
 			}
@@ -255,33 +312,33 @@ namespace Teltazo.VPGATopLevelObjects
 			}
 			// 15 degrees is the angle tolerance given to the merge.
 			IwMerge mergeBrep = new IwMerge(prevBrep, operand, prevBrep.Tolerance, IwMath.DegreesToRadians(15.0));
-			IwBooleanOperationType booleanType = IwBooleanOperationType.UNITE;
+			IwBooleanOperationType booleanType = IwBooleanOperationType.Union;
 			if (operation == IwPostCreationOperation.Combine)
-				booleanType = IwBooleanOperationType.UNITE;
+				booleanType = IwBooleanOperationType.Union;
 			if (operation == IwPostCreationOperation.Cutting)
-				booleanType = IwBooleanOperationType.SUBTRACT;
+				booleanType = IwBooleanOperationType.Difference;
 			if (operation == IwPostCreationOperation.Intersection)
-				booleanType = IwBooleanOperationType.INTERSECT;
+				booleanType = IwBooleanOperationType.Intersection;
 			// The operand roles are swapped, so the result is the new operand minus the previous
 			// solid.
 			if (operation == IwPostCreationOperation.InverseCutting)
 			{
-				booleanType = IwBooleanOperationType.SUBTRACT;
+				booleanType = IwBooleanOperationType.Difference;
 				mergeBrep.TopologyIntersector.m_otherBrep = prevBrep;
 				mergeBrep.TopologyIntersector.m_brep = operand;
 			}
 			if (operation == IwPostCreationOperation.Merge)
-				booleanType = IwBooleanOperationType.MERGE;
+				booleanType = IwBooleanOperationType.Merge;
 			// Split and Imprint both use MERGE. The extra flag chooses cutting the solid into
 			// pieces or only imprinting edges.
 			if (operation == IwPostCreationOperation.Split)
 			{
-				booleanType = IwBooleanOperationType.MERGE;
+				booleanType = IwBooleanOperationType.Merge;
 				mergeBrep.SetCookieCutter(true);
 			}
 			if (operation == IwPostCreationOperation.Imprint)
 			{
-				booleanType = IwBooleanOperationType.MERGE;
+				booleanType = IwBooleanOperationType.Merge;
 				mergeBrep.SetImprinting(true);
 			}
 			try

@@ -721,6 +721,11 @@ namespace Teltazo.VPGATopLevelObjects
 
 		#region Properties
 
+		/// <summary>
+		/// The part history whose children this command is ordered among (its owning part).
+		/// </summary>
+		public PartHistoryContainer HistoryContainer => OwningPart;
+
 		public PartHistoryContainer OwningPart
 		{
 			get

@@ -622,8 +622,8 @@ public abstract class AbstractTopLevelCommandMode : AbstractTopAndBottomLevelCom
                 }
             }
         }
-        if (false == bbox.IsEmpty()) {
-            Global.ActiveViewport.Camera.CenterAndFillView(bbox);
+        if (false == bbox.IsEmpty) {
+            Global.ActiveViewport.Camera.CenterAndFillView(bbox, 1.0);
         }
         Global.RepaintAllViews();
     }

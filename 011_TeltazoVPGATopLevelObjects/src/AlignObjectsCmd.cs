@@ -96,6 +96,15 @@ namespace Teltazo.VPGATopLevelObjects
             this.PropertyChanged += OnPropertyChange;
         }
 
+        /// <summary>
+        /// Adds an object to be moved, keeping its current placement for RollBack at the same index.
+        /// </summary>
+        public void AddAlignObject(AbsGeometricObject alignObject)
+        {
+            AlignObjectIds.Add(alignObject.UniqueGUID);
+            originalPlacements.Add(alignObject.NodePlacement);
+        }
+
         protected override void Dispose(bool disposing)
         {
             if (!IsDisposed)
@@ -115,7 +124,15 @@ namespace Teltazo.VPGATopLevelObjects
         /// </summary>
         public override void RollBack()
         {
+            RestoreOriginalTransforms();
+            base.RollBack();
+        }
 
+        /// <summary>
+        /// Puts every align object back at the placement it had when it was added.
+        /// </summary>
+        public void RestoreOriginalTransforms()
+        {
             for (int i = 0; i < AlignObjectIds.Size; i++)
             {
                 Guid currentId = AlignObjectIds[i];
@@ -127,8 +144,6 @@ namespace Teltazo.VPGATopLevelObjects
                     realObject.NodePlacement = originalPlacement;
                 }
             }
-
-            base.RollBack();
         }
 
         protected override GeomCommandExecutionResult ExecuteInternal()

@@ -381,7 +381,7 @@ public static class AssemblyTransforms
         brep.Transform(new IwAxis2Placement(
             IwVector3d.Zero,
             new IwVector3d(values[0, 0], values[0, 1], values[0, 2]),
-            new IwVector3d(values[1, 0], values[1, 1], values[1, 2])));
+            new IwVector3d(values[1, 0], values[1, 1], values[1, 2])), null);
 
         var editingPlacement = EditingPlacement(qr);
         ApplyWithScale(

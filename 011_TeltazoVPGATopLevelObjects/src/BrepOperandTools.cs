@@ -41,7 +41,7 @@ public static class BrepOperandTools
         // after it, keeping history order next to its operand.
         if (ReferenceEquals(inputCommand.Parent, owningPart))
         {
-            _ = owningPart.RemoveChild(command);
+            owningPart.RemoveChild(command);
             owningPart.InsertChildAfter(command, inputCommand);
         }
     }

@@ -113,17 +113,17 @@ namespace Teltazo.VPGATopLevelObjects {
 				IwTArray<IwMaterialDefinition> materialDefs = new IwTArray<IwMaterialDefinition>();
 
 				foreach (IwMaterialInstance matInst in baseObj.MaterialInstances.GetChildren<IwMaterialInstance>()) {
-					VPGAMaterial mat = matInst.BaseMaterial as VPGAMaterial;
+					IwMaterial mat = matInst.BaseMaterial;
 					materialDefs.Add(mat.MaterialDef);
 				}
 
 				allMaterials.Add(materialDefs);
 			
-				using (IwChunkedMemoryStream stream = new IwChunkedMemoryStream()) {
+				using (System.IO.MemoryStream stream = new System.IO.MemoryStream()) {
 					// Passed by ref to the exporter, which asks for triangles rather than quads.
 					bool meshNotQuads = true;
-					using (IwWavefrontOBJOutput exporter = new IwWavefrontOBJOutput(stream, IwFileType.BinaryFileType, ref meshNotQuads)) {
-						exporter.WriteObjects(brepsForObj, allMaterials, graphicsForObj, brepObj.FaceMaterialIDs, namesForObj, placementsForObj, scalesForObj, false);
+					using (IwWavefrontOBJOutput exporter = new IwWavefrontOBJOutput(stream, IwFileType.BinaryFileType, out meshNotQuads)) {
+						exporter.WriteObjects(brepsForObj, allMaterials, graphicsForObj, namesForObj, placementsForObj, scalesForObj, false);
 
 						exporter.DataBase.TextStreamOut.Flush();
 						stream.Flush();
@@ -132,7 +132,7 @@ namespace Teltazo.VPGATopLevelObjects {
 
 						IwTArray<IwMaterialDefinition> materials = new IwTArray<IwMaterialDefinition>();
 						IwMesh triMesh = new IwMesh();
-						IwMesh.ReadFromWavefrontObjFile(null, Global.MESH_TOLERANCE, false, ref triMesh, materials, stream);
+						IwMesh.ReadFromWavefrontObjFile(null, Global.MESH_TOLERANCE, false, out triMesh, materials, stream);
 						VPGAMeshObject mesh = null;
 						// Existing output meshes are reused in input order; new ones are created
 						// only when there are more inputs than outputs.

@@ -221,9 +221,9 @@ namespace Teltazo.VPGATopLevelObjects
                     //Write the brep as an OBJ file and then read it back in as a Polygonal Brep
                     {
                         bool objOutputFlag = false;
-                        using (IwChunkedMemoryStream objBackingStream = new IwChunkedMemoryStream())
+                        using (System.IO.MemoryStream objBackingStream = new System.IO.MemoryStream())
                         {
-                            using (IwWavefrontOBJOutput objWriter = new IwWavefrontOBJOutput(objBackingStream, IwFileType.ASCIIFileType, ref objOutputFlag))
+                            using (IwWavefrontOBJOutput objWriter = new IwWavefrontOBJOutput(objBackingStream, IwFileType.ASCIIFileType, out objOutputFlag))
                             {
                                 objWriter.WriteObjects(brepArray, materialsArray, containerArray, namesArray, placeArray, scaleArray, true);
                                 // Both the writer's text stream and the backing stream are flushed
@@ -236,7 +236,7 @@ namespace Teltazo.VPGATopLevelObjects
 
                                 // The reader is called while the writer is still open, so
                                 // CompletedPolygonOutput comes after the read.
-                                IwPolyBrep.ReadFromWavefrontObjFile(null, 1, ref resultBrep, objBackingStream);
+                                IwPolyBrep.ReadFromWavefrontObjFile(null, 1, out resultBrep, objBackingStream);
                                 objWriter.CompletedPolygonOutput();
                                 objBackingStream.Close();
                             }

@@ -1096,7 +1096,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             if (IsPerspectiveProjection)
             {
-                return Matrix.PerspectiveFovRH(CameraDefinition.ViewSize, IwMath.DegreesToRadians(CameraDefinition.ViewAngleDeg), CameraDefinition.AspectRatio, GetNearClip(), GetFarClip());
+                return Matrix.PerspectiveFovRH(IwMath.DegreesToRadians(CameraDefinition.ViewAngleDeg), CameraDefinition.AspectRatio, GetNearClip(), GetFarClip());
             }
             GetWidthAndHeightFloat(out var screenWidth, out var screenHeight);
             return Matrix.OrthoRH(screenWidth * 2f, screenHeight * 2f, GetNearClip(), GetFarClip());

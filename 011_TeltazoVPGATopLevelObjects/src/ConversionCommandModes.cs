@@ -69,7 +69,7 @@ public abstract class AbstractConversionCommandMode : AbstractTopLevelCommandMod
             CurrentTopLevelCommand.Send();
         }
 
-        CurrentTopLevelCommand.NotifyForward();
+        CurrentTopLevelCommand.NotifyForward(Notification.InvalidateAll);
         CurrentTopLevelCommand.AcceptEditing();
         // The property grid is cleared before result graphics are built and the results are
         // selected.
@@ -228,7 +228,7 @@ public class QuadWrapHardSurfaceCmdMode : AbstractConversionCommandMode
         set
         {
             m_CreateRevEngSubD = value;
-            NotifyPropertyChanged();
+            NotifyPropertyChanged(nameof(CreateRevEngSubD));
         }
     }
 
@@ -239,7 +239,7 @@ public class QuadWrapHardSurfaceCmdMode : AbstractConversionCommandMode
         set
         {
             m_NotASolid = value;
-            NotifyPropertyChanged();
+            NotifyPropertyChanged(nameof(NotASolid));
         }
     }
 
@@ -256,7 +256,7 @@ public class QuadWrapHardSurfaceCmdMode : AbstractConversionCommandMode
                 if (value < .05)
                     value = .05;
                 m_QuadWrapSizePercentage = value;
-                NotifyPropertyChanged();
+                NotifyPropertyChanged(nameof(QuadWrapSizePercentage));
             }
         }
     }
@@ -334,7 +334,7 @@ public class QuadWrapHardSurfaceCmdMode : AbstractConversionCommandMode
             try
             {
                 QuadWrapHardSurface.Send();
-                QuadWrapHardSurface.NotifyForward();
+                QuadWrapHardSurface.NotifyForward(Notification.InvalidateAll);
             }
             finally
             {
@@ -402,7 +402,7 @@ public class QuadWrapFixupCmdMode : AbstractConversionCommandMode
                 if (value < .05)
                     value = .05;
                 m_QuadWrapSizePercentage = value;
-                NotifyPropertyChanged();
+                NotifyPropertyChanged(nameof(QuadWrapSizePercentage));
             }
         }
     }
@@ -462,7 +462,7 @@ public class QuadWrapFixupCmdMode : AbstractConversionCommandMode
             try
             {
                 FixupCommand.Send();
-                FixupCommand.NotifyForward();
+                FixupCommand.NotifyForward(Notification.InvalidateAll);
             }
             finally
             {
@@ -530,7 +530,7 @@ public class MeshToSubDCmdMode : AbstractConversionCommandMode
             try
             {
                 MeshToSubD.Send();
-                MeshToSubD.NotifyForward();
+                MeshToSubD.NotifyForward(Notification.InvalidateAll);
             }
             finally
             {
@@ -582,7 +582,7 @@ public class BrepToSubDCmdMode : AbstractConversionCommandMode
         set
         {
             m_QuadTessellation = value;
-            NotifyPropertyChanged();
+            NotifyPropertyChanged(nameof(QuadTessellation));
         }
     }
 
@@ -594,7 +594,7 @@ public class BrepToSubDCmdMode : AbstractConversionCommandMode
             if (m_quadSizePercentage != value)
             {
                 m_quadSizePercentage = value;
-                NotifyPropertyChanged();
+                NotifyPropertyChanged(nameof(QuadSizePercentage));
             }
         }
     }
@@ -636,7 +636,7 @@ public class BrepToSubDCmdMode : AbstractConversionCommandMode
         {
             // This mode sends without turning UI actions off, unlike the quad-wrap modes.
             BrepToSubD.Send();
-            BrepToSubD.NotifyForward();
+            BrepToSubD.NotifyForward(Notification.InvalidateAll);
         }
 
         Global.RepaintAllViews();
@@ -695,7 +695,7 @@ public class BrepToMeshCmdMode : AbstractConversionCommandMode
         if (PreviewCommand)
         {
             BrepToMesh.Send();
-            BrepToMesh.NotifyForward();
+            BrepToMesh.NotifyForward(Notification.InvalidateAll);
         }
 
         Global.RepaintAllViews();

@@ -1017,7 +1017,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 string commandName = co.KeyboardShortCutMap[keyString];
 
-                iGeomUICommand uiCmd = GlobalCore.UICallback.GetCommandByName(commandName);
+                object uiCmd = GlobalCore.UICallback.GetCommandByName(commandName);
                 // A known command that cannot run now returns false, so the key can still be
                 // handled elsewhere.
                 if (uiCmd != null && GlobalCore.UICallback.CanExecuteCommand(commandName))

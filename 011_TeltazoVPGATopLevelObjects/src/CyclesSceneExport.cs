@@ -140,7 +140,7 @@ namespace Teltazo.VPGATopLevelObjects
             // version 1 below is written only when no animation opacities are passed.
             WriteFramePoses(directory, 2, poses);
             VolumeClippers.Write(Path.Combine(directory, "volume-clipper-frame.bin"), ClipperTargets,
-                includeTransforms: false, replaceRotation: rotation);
+                includeGrids: false, turntable: rotation);
         }
 
         public void WriteRemoteFrame(string directory, IwCamera camera, int width, int height) =>
@@ -167,7 +167,7 @@ namespace Teltazo.VPGATopLevelObjects
                     (animationOpacities?.GetValueOrDefault(mesh.SourceObjectId, 1) ?? 1))).ToArray();
             WriteFramePoses(directory, animationOpacities == null ? 1 : 2, poses);
             VolumeClippers.Write(Path.Combine(directory, "volume-clipper-frame.bin"), ClipperTargets,
-                includeTransforms: false, animationDeltas: animationDeltas);
+                includeGrids: false, animation: animationDeltas);
         }
         private double[] FrameTransform(CyclesMeshSnapshot mesh, IReadOnlyDictionary<Guid, IwAxis2Placement>? animationDeltas)
         {
@@ -249,7 +249,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
             Directory.CreateDirectory(directory);
             VolumeClippers.Write(Path.Combine(directory, "volume-clippers.bin"), ClipperTargets,
-                includeTransforms: true, replaceRotation: ClipperTurntable);
+                includeGrids: true, turntable: ClipperTurntable);
             // The file is written only when some mesh uses a non-zero layer. Otherwise a stale
             // copy from an earlier export is removed; File.Delete does not throw when the file is
             // absent.

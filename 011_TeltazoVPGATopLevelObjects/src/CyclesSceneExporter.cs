@@ -18,7 +18,7 @@ public static class CyclesSceneExporter
     /// Formats values with "R" and the invariant culture so each double reads back exactly and
     /// always with a dot decimal separator; one NaN or infinity anywhere rejects the whole scene.
     /// </summary>
-    internal static string Numbers(IEnumerable<double> values)
+    internal static string Numbers(params IEnumerable<double> values)
     {
         return string.Join(" ", values.Select(v =>
         {

@@ -132,7 +132,7 @@ public class ExtrudeGizmo : Gizmo
         UpdateExtrudeGizmoEvent = gizmoCallback;
         m_localPlacement.Translate(new IwVector3d(0.0, 0.0, 0.0));
         Radius = OnePixelSize * Global.PlatformSettings.GizmoSize;
-        zTrans = ScreenSpaceEdgeGCM.CreateInFactory(ConvertColors.IwColorFromWMColor(Colors.Yellow), GraphicsCacheObjType.Gizmo, isTransparent: true);
+        zTrans = ScreenSpaceEdgeGCM.CreateInFactory(ConvertColors.IwColorFromWMColor(Colors.Yellow), GraphicsCacheObjType.Gizmo);
         zTrans.Owner = this;
     }
 
@@ -144,7 +144,7 @@ public class ExtrudeGizmo : Gizmo
         UpdateExtrudeGizmoEvent = gizmoCallback;
         m_localPlacement.Translate(new IwVector3d(0.0, 0.0, 0.0));
         Radius = OnePixelSize * Global.PlatformSettings.GizmoSize;
-        zTrans = ScreenSpaceEdgeGCM.CreateInFactory(ConvertColors.IwColorFromWMColor(Colors.Yellow), GraphicsCacheObjType.Gizmo, isTransparent: true);
+        zTrans = ScreenSpaceEdgeGCM.CreateInFactory(ConvertColors.IwColorFromWMColor(Colors.Yellow), GraphicsCacheObjType.Gizmo);
         zTrans.Owner = this;
     }
 
@@ -410,7 +410,7 @@ public class ExtrudeGizmo : Gizmo
                 zTrans.BaseColor = ConvertColors.IwColorFromWMColor(Colors.Blue);
             }
 
-            viewport.DrawMesh(this, zTrans, worldTransformMatrix, flatShading: false, showOpaque: false);
+            viewport.DrawMesh(this, zTrans, worldTransformMatrix);
         }
         finally
         {

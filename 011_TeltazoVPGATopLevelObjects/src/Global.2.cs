@@ -25,6 +25,22 @@ namespace Teltazo.VPGATopLevelObjects
 {
     public static class Global
     {
+        /// <summary>
+        /// Relative tolerance from which vertices are snapped together when a mesh is read back
+        /// from OBJ.
+        /// </summary>
+        public const double MESH_TOLERANCE = 1e-6;
+
+        /// <summary>
+        /// The validity a command has once its result has been evaluated.
+        /// </summary>
+        public static ValidationTypes EvaluateFlags => ValidationTypes.Geometry;
+
+        /// <summary>
+        /// The validity of everything drawn for an object.
+        /// </summary>
+        public static ValidationTypes RenderStyleFlags => ValidationTypes.AllGraphics;
+
         public static UICallbackClass UICallback => GlobalCore.UICallback;
         private static string m_saveFileName;
         public static string SaveFileName

@@ -22,7 +22,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
             int tempWidth = 0;
             int tempHeight = 0;
-            VulkanTextureInfo retval = Graphics.AddTextureFromStream(memStream, ref tempWidth, ref tempHeight);
+            VulkanTextureInfo retval = Graphics.AddTextureFromStream(memStream, out tempWidth, out tempHeight);
             width = tempWidth;
             height = tempHeight;
             return retval;

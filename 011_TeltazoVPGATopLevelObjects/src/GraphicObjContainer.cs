@@ -680,7 +680,7 @@ namespace Teltazo.VPGATopLevelObjects
                         IwVector3d startEndVec = end - start;
                         double parm;
                         bool parallel;
-                        IwGeometryUtilities.LinePlaneIntersect(start, startEndVec, planePoint: cutAwayPoint, planeNormal: planeNormal, out parm, out parallel);
+                        IwGeometryUtilities.LinePlaneIntersect(start, startEndVec, cutAwayPoint, planeNormal, out parm, out parallel);
                         // An edge that crosses the plane is clipped to the part below it. The
                         // endpoint that is not below is replaced by the crossing point.
                         if (!parallel && parm >= 0 && parm <= 1)
@@ -854,7 +854,7 @@ namespace Teltazo.VPGATopLevelObjects
 
                     double parm;
                     bool parallel;
-                    if (IwGeometryUtilities.LinePlaneIntersect(aStart: currentPoint, through: nextPoint - currentPoint, planePoint: planePoint, planeNormal: planeNormal, parm: out parm, parallel: out parallel))
+                    if (IwGeometryUtilities.LinePlaneIntersect(currentPoint, nextPoint - currentPoint, planePoint, planeNormal, out parm, out parallel))
                     {
                         if (!parallel)
                         {
@@ -934,7 +934,7 @@ namespace Teltazo.VPGATopLevelObjects
             corners.Add(corner4);
 
             // Create polygonal faces interior to the quad.
-            IwPolyBrep polyBrep = new IwPolyBrep(resAbsTol: 1e-8);
+            IwPolyBrep polyBrep = new IwPolyBrep(1e-8);
             polyBrep.CreatePoly(null, corners, null, out IwPolyFace _);
 
             IwPolyFace face = polyBrep.GetFirstPolyFace();

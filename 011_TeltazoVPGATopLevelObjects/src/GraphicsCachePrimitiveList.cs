@@ -136,7 +136,7 @@ namespace Teltazo.VPGATopLevelObjects
                         wideOpenGL = ScreenSpaceEdgeGCM.CreateInFactory(prim.color, GraphicsCacheObjType.Edges, false);
                         // Width comes from the platform setting. The primitive's own lineWidth is
                         // not used here.
-                        wideOpenGL.Mesh.LineWidth = Global.PlatformSettings.EdgeThicknessPixels;
+                        wideOpenGL.Mesh.LineWidth = (float)Global.PlatformSettings.EdgeThicknessPixels;
                         // Cleared because one flag is appended per emitted segment below.
                         wideOpenGL.Mesh.ShaderFlags.ReSet();
                         wideOpenGL.DisableZBuffer = true;
@@ -195,7 +195,7 @@ namespace Teltazo.VPGATopLevelObjects
                         //Point list for graphics cache super confusing, surface edges and free points across ScreenSpaceEdge and ScreenSpacePointGCM respecitvely
                         wideOpenGLPointsSurfEdges = ScreenSpacePointGCM.CreateInFactory(prim.color, GraphicsCacheObjType.Points);
                         wideOpenGLPointsSurfEdges.BaseColor = prim.color;
-                        wideOpenGLPointsSurfEdges.Mesh.LineWidth = Global.PlatformSettings.VertexSizePixels;
+                        wideOpenGLPointsSurfEdges.Mesh.LineWidth = (float)Global.PlatformSettings.VertexSizePixels;
                         wideOpenGLPointsSurfEdges.DisableZBuffer = true;
                         Meshes.Add(wideOpenGLPointsSurfEdges);
                     }

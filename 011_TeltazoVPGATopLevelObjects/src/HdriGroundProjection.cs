@@ -22,7 +22,7 @@ public sealed record HdriGroundProjection(
 	public static HdriGroundProjection? Capture()
 	{
 		IwTArray<AbsGeometricObject>? visible = Global.OpenContext?.GraphicObjContainer?
-			.GetVisibleGeomObjectsInTree(includeHiddenChildren: false);
+			.GetVisibleGeomObjectsInTree();
 		if (visible == null)
 		{
 			return null;
@@ -104,6 +104,69 @@ public sealed record HdriGroundProjection(
 		double centerY = minY + ((maxY - minY) * 0.5);
 
 		return new HdriGroundProjection(centerX, centerY, minZ, height);
+	}
+
+	/// <summary>
+	/// Estimates how many degrees below the horizon the photographed floor begins in an
+	/// equirectangular map seen with the given tilt and rotation (degrees). Each degree of
+	/// elevation from 1 to 80 below the horizon is averaged over 64 directions round the
+	/// horizon; the boundary is the step with the largest change in log luminance. Returns false
+	/// when the map is empty or no step changes the luminance by at least a quarter.
+	/// </summary>
+	public static bool TryEstimateFloorBoundary(int width, int height, Func<int, int, IwVector3f> pixel,
+		double tiltDegrees, double rotationDegrees, out double boundaryDegrees)
+	{
+		boundaryDegrees = 0.0;
+		if (width <= 0 || height <= 0 || pixel == null)
+		{
+			return false;
+		}
+
+		const int Azimuths = 64;
+		double tilt = tiltDegrees * Math.PI / 180.0;
+		double rotation = rotationDegrees * Math.PI / 180.0;
+		double[] bands = new double[82];
+		for (int band = 0; band < bands.Length; band++)
+		{
+			double elevation = -band * Math.PI / 180.0;
+			double sum = 0.0;
+			for (int a = 0; a < Azimuths; a++)
+			{
+				double azimuth = a * 2.0 * Math.PI / Azimuths;
+				double x = Math.Cos(elevation) * Math.Cos(azimuth);
+				double y = Math.Cos(elevation) * Math.Sin(azimuth);
+				double z = Math.Sin(elevation);
+				// The view direction is taken back into the map: first undo the tilt about X,
+				// then the rotation about the vertical axis.
+				double ty = (y * Math.Cos(tilt)) + (z * Math.Sin(tilt));
+				double tz = (-y * Math.Sin(tilt)) + (z * Math.Cos(tilt));
+				double mapAzimuth = Math.Atan2(ty, x) - rotation;
+				double mapElevation = Math.Asin(Math.Clamp(tz, -1.0, 1.0));
+				double u = mapAzimuth / (2.0 * Math.PI);
+				u -= Math.Floor(u);
+				int column = Math.Min(width - 1, (int)(u * width));
+				int row = Math.Clamp((int)((0.5 - (mapElevation / Math.PI)) * height), 0, height - 1);
+				IwVector3f color = pixel(column, row);
+				double luminance = (0.2126 * color.x) + (0.7152 * color.y) + (0.0722 * color.z);
+				sum += double.IsFinite(luminance) ? Math.Max(luminance, 0.0) : 0.0;
+			}
+
+			bands[band] = Math.Log((sum / Azimuths) + 1e-6);
+		}
+
+		double bestStep = 0.0;
+		for (int band = 1; band <= 80; band++)
+		{
+			// The step between the bands just above and just below this elevation.
+			double step = Math.Abs(bands[band + 1] - bands[band - 1]);
+			if (step > bestStep)
+			{
+				bestStep = step;
+				boundaryDegrees = band;
+			}
+		}
+
+		return bestStep >= Math.Log(1.25);
 	}
 
 	public IwVector3d ProjectDirection(IwVector3d eye, IwVector3d direction)

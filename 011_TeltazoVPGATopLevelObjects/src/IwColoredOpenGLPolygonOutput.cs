@@ -88,10 +88,10 @@ namespace Teltazo.VPGATopLevelObjects
                 currentIndexOffset += threadData.vertexBuffer.Size;
             }
 
-            ShaderIBMesh resultMesh = MeshFactory.Instance.CreateMesh(this);
+            ShaderIBMesh resultMesh = MeshFactory.Instance.CreateMesh(this, MeshPrimitiveType.MeshTriangle, null, false);
 
             // The color buffer is passed in the texture channel.
-            resultMesh.VBMesh.AddUVTriangles(combinedPoints, textures: combinedColors);
+            resultMesh.VBMesh.AddUVTriangles(combinedPoints, null, combinedColors);
             resultMesh.SetIndices(combinedIndices);
             CurrentMesh = resultMesh;
         }

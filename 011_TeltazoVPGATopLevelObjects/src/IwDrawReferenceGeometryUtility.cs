@@ -368,7 +368,7 @@ namespace Teltazo.VPGATopLevelObjects
                 // visible geometry.
                 IwVector3d rScreenv3 = Global.ActiveViewport.ProjectWorldToScreen(rPnt);
                 Selection selection = new Selection((int)rScreenv3.x, (int)rScreenv3.y, planeType, selectionType, Global.ActiveViewport);
-                IwSelectedPoint selectPnt = selection.PickAndSnap(snapParameters);
+                IwSelectedPoint selectPnt = selection.PickAndSnap(snapParameters, null);
                 if (selectPnt.ObjectHit == null)
                 {
                     continue;

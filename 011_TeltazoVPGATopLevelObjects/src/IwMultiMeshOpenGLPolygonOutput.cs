@@ -22,6 +22,11 @@ namespace Teltazo.VPGATopLevelObjects
 
         public IwTArray<ScreenSpaceEdgeGCM> wireMeshes;
 
+        public IwMultiMeshOpenGLPolygonOutput(IwBrepGraphicsCacheContainer cacheOwner, IwBrep origBrep)
+            : base(cacheOwner, origBrep)
+        {
+        }
+
         /// <summary>
         /// Merges a brep's cached face meshes into one shaded mesh, with index ranges split by
         /// material, and optionally into one deduplicated wire-edge mesh. Both outputs stay null

@@ -96,8 +96,8 @@ namespace Teltazo.VPGATopLevelObjects
                 currentIndexOffset += threadData.vertexBuffer.Size;
             }
 
-            ShaderIBMesh resultMesh = MeshFactory.Instance.CreateMesh(this);
-            resultMesh.VBMesh.AddUVTriangles(combinedPoints, combinedNormals);
+            ShaderIBMesh resultMesh = MeshFactory.Instance.CreateMesh(this, MeshPrimitiveType.MeshTriangle, null, false);
+            resultMesh.VBMesh.AddUVTriangles(combinedPoints, combinedNormals, null);
             resultMesh.SetIndices(combinedIndices);
             CurrentMesh = new ShadedGraphicsCacheMesh(resultMesh, Global.PlatformSettings.MeshDefaultColor,
                                                       GraphicsCacheObjType.Faces, true);
@@ -193,9 +193,9 @@ namespace Teltazo.VPGATopLevelObjects
                 // the previous Y axis so the frame does not twist along the tube.
                 if (i == 0)
                 {
-                    kHat.MakeUnitOrthoVectors(null, ref xAxis, ref yAxis, ref zAxis);
+                    kHat.MakeUnitOrthoVectors(null, out xAxis, out yAxis, out zAxis);
                 }
-                kHat.MakeUnitOrthoVectors(yAxisPlus, ref xAxis, ref yAxis, ref zAxis);
+                kHat.MakeUnitOrthoVectors(yAxisPlus, out xAxis, out yAxis, out zAxis);
 
                 yAxisPlus = yAxis;
 
@@ -304,7 +304,7 @@ namespace Teltazo.VPGATopLevelObjects
 
 
             // Built as a line list, so the triangle indices are drawn as edges.
-            ShaderIBMesh meshData = MeshFactory.Instance.CreateMesh(mode: MeshPrimitiveType.LineList);
+            ShaderIBMesh meshData = MeshFactory.Instance.CreateMesh(null, MeshPrimitiveType.MeshEdge, null, false);
 
             meshData.VBMesh.AddEdges(vertices, normals);
 
@@ -345,11 +345,11 @@ namespace Teltazo.VPGATopLevelObjects
                                            IwSurface surface)
         {
             int points = 0;
-            if (lPolygonType == (int)IwPolygonType.IW_PT_QUAD)
+            if (lPolygonType == 1) // the tessellator numbers a quadrilateral 1
             {
                 points = 4;
             }
-            else if (lPolygonType == (int)IwPolygonType.IW_PT_TRI)
+            else if (lPolygonType == 0) // and a single triangle 0
             {
                 points = 3;
             }

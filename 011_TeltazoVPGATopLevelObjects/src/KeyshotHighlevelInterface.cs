@@ -374,7 +374,7 @@ namespace Teltazo.VPGATopLevelObjects
             }
 
             // Camera updates do not require scene updates.
-            if (!KeyShotProvider.KeyShotCanBeginUpdate(requireSceneUpdates: false))
+            if (!KeyShotProvider.KeyShotCanBeginUpdate(false))
             {
                 // If KeyShot rejects the update, cancel it and report the failure.
                 AbortRejectedKeyShotLiveLinkUpdate("camera-connect");
@@ -2179,20 +2179,26 @@ namespace Teltazo.VPGATopLevelObjects
                                 string? materialBinding = GetMaterialBindingForObject(
                                     exportPlan, material, geometry.PathKey, sendMaterials, bindingNeeded);
 
-                                // The comma expressions log the placement first and then begin the
-                                // object, so the log line appears even when the begin call fails.
-                                bool objectStarted = referenceSourceId.HasValue
-                                    ? (LogKeyShotPlacement("PROTOTYPE", objectName, geometryNode.UniqueGUID,
-                                        referenceSourceId.Value, referencePartId, exportPlacement),
-                                       KeyShotProvider.KeyShotBeginObject(
-                                           objectName,
-                                           materialNode.ObjectColor.ToVector3f(),
-                                           referencePartId,
-                                           installObjects))
-                                    : (LogKeyShotPlacement("OBJECT", objectName, geometryNode.UniqueGUID,
-                                        materialNode.UniqueGUID, null, exportPlacement),
-                                       KeyShotProvider.KeyShotBeginObject(
-                                           objectName, materialNode.ObjectColor.ToVector3f()));
+                                // The placement is logged first and then the object begun, so the
+                                // log line appears even when the begin call fails.
+                                bool objectStarted;
+                                if (referenceSourceId.HasValue)
+                                {
+                                    LogKeyShotPlacement("PROTOTYPE", objectName, geometryNode.UniqueGUID,
+                                        referenceSourceId.Value, referencePartId, exportPlacement);
+                                    objectStarted = KeyShotProvider.KeyShotBeginObject(
+                                        objectName,
+                                        materialNode.ObjectColor.ToVector3f(),
+                                        referencePartId,
+                                        installObjects);
+                                }
+                                else
+                                {
+                                    LogKeyShotPlacement("OBJECT", objectName, geometryNode.UniqueGUID,
+                                        materialNode.UniqueGUID, null, exportPlacement);
+                                    objectStarted = KeyShotProvider.KeyShotBeginObject(
+                                        objectName, materialNode.ObjectColor.ToVector3f());
+                                }
 
                                 if (!objectStarted)
                                 {
@@ -2330,7 +2336,7 @@ namespace Teltazo.VPGATopLevelObjects
                 if (KeyShotProvider.KeyShotBeginInstance(objectName, partIds[index]))
                 {
                     if (KeyShotProvider.KeyShotEndObject(
-                        objectName, occurrence.NodePlacement, bindToInstancePrototype: false))
+                        objectName, occurrence.NodePlacement, false))
                     {
                         exportPlan.ObjectNamesSentThisUpdate.Add(objectName);
                     }

@@ -313,7 +313,7 @@ namespace Teltazo.VPGATopLevelObjects
                 }
                 else
                 {
-                    transformedNormals[i] = (IwVector3f)RenderCoordinateSystem.ToZUp(IwVector3f.UnitZ);
+                    transformedNormals[i] = (IwVector3f)RenderCoordinateSystem.ToZUp(new IwVector3f(0, 0, 1));
                 }
             }
 
@@ -846,7 +846,7 @@ namespace Teltazo.VPGATopLevelObjects
                     coatingParameters["displacementtex"] = displacementTexture;
                 }
                 LuxCoreSender.SendMaterial(objectName, objectMaterialName, "glossycoating",
-                    coatingParameters, underlyingMaterial: paintBaseName,
+                    coatingParameters, baseMaterial: paintBaseName,
                     displacementScale: displacementScale);
                 return;
             }
@@ -854,7 +854,7 @@ namespace Teltazo.VPGATopLevelObjects
             // A partial or textured coat amount mixes the uncoated base with the coated version of
             // the same base.
             LuxCoreSender.SendMaterial(null, clearcoatName, "glossycoating",
-                coatingParameters, underlyingMaterial: paintBaseName);
+                coatingParameters, baseMaterial: paintBaseName);
 
             Dictionary<string, object> mixParameters = new()
             {

@@ -78,9 +78,28 @@ public class MouseWheelGizmo : Gizmo
 
   private Cursor? myCursor;
 
+  /// <summary>
+  /// What a wheel edits: a whole number of segments, or a continuous pinch amount.
+  /// </summary>
+  public enum GizmoType
+  {
+    kNumberOfSegments,
+    kPinchSegments
+  }
+
   #endregion
 
   #region Constructors
+
+  /// <summary>
+  /// A segment count moves one step per 20 pixels; a continuous value takes 100 pixels per unit
+  /// and is not truncated.
+  /// </summary>
+  public MouseWheelGizmo(string gizmoName, GraphNode owner, AbsGeometricObject nodeToEdit, object commandMode, GizmoType gizmoType, UpdatedCallback? gizmoCallback, bool continuous)
+    : this(gizmoName, owner, nodeToEdit, commandMode, continuous ? 100 : 20, gizmoCallback)
+  {
+    isIntegerValue = !continuous;
+  }
 
   public MouseWheelGizmo(string gizmoName, GraphNode owner, AbsGeometricObject nodeToEdit, object commandMode, int pixelsPerOneUnit, UpdatedCallback? gizmoCallback = null, bool toggleBall = false)
     : base(gizmoName, owner, nodeToEdit, commandMode)

@@ -1170,7 +1170,7 @@ public class ObjectExecutive : AbstractExecutive
 
     private void OrientGizmoToScreen(Gizmo gizmo)
     {
-        IwAxis2Placement alignedToScreen = Global.ActiveViewport.CreateScreenSpacePlacement();
+        IwAxis2Placement alignedToScreen = Global.ActiveViewport.CreateScreenSpacePlacement((int)(Global.ActiveViewport.Width / 2), (int)(Global.ActiveViewport.Height / 2));
         gizmo.LocalPlacement = new IwAxis2Placement(gizmo.LocalPlacement.Origin, alignedToScreen.XAxis, alignedToScreen.YAxis);
     }
 
@@ -1248,7 +1248,7 @@ public class ObjectExecutive : AbstractExecutive
                 // node placement is reset to identity.
                 transGizmo.LocalPlacement = node.NodePivotPlacement.TransformAxis2Placement(node.NodePlacement);
                 transGizmo.NodePlacement = new IwAxis2Placement(false);
-                transGizmo.Invalidate();
+                transGizmo.Invalidate(ValidationTypes.AllGraphics);
             }
         }
     }

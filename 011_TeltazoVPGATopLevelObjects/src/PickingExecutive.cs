@@ -167,7 +167,7 @@ public class PickingExecutive
         // receives the UI coordinates.
         if (Graphics.Vulkan is not null)
         {
-            Graphics.Vulkan.UiToFramebuffer(x, y, ref pickX, ref pickY);
+            Graphics.Vulkan.UiToFramebuffer(x, y, out pickX, out pickY);
             pickTol = Graphics.Vulkan.UiSizeToFramebuffer(tol);
         }
         PickedPoint = new IwIntVector2d(pickX, pickY);

@@ -702,6 +702,24 @@ namespace Teltazo.VPGATopLevelObjects
 				return m_animationContainer;
 			}
 		}
+		/// <summary>
+		/// The document's parameter table, made with the context.
+		/// </summary>
+		public IwEquationTable PartParameterTable => GetSingleChild<IwEquationTable>();
+
+		/// <summary>
+		/// A length given in the stated units, as a distance in the model's units.
+		/// </summary>
+		public Distance ConvertToModelUnits(double value, IwUnits units)
+		{
+			return new Distance(value * IwMath.ConversionScale(units, ModelUnits));
+		}
+
+		/// <summary>
+		/// The short label of the model units ("mm", "in").
+		/// </summary>
+		public string ModelUnitsAbreviation => Global.GetUnitLabel(ModelUnits);
+
 		public VolumeClipperContainer VolumeClippers
 		{
 			get
@@ -783,10 +801,11 @@ namespace Teltazo.VPGATopLevelObjects
 		}
 		public ViewportEffectsOptions ApplyViewportAmbientOcclusion(ViewportEffectsOptions options)
 		{
-			ViewportEffectsOptions effects = options;
-			effects.AoStrength = AmbientOcclusionDarkness;
-			effects.AoRadiusModelPercent = AmbientOcclusionRayDistanceModelPercent;
-			return effects;
+			return options with
+			{
+				AoStrength = AmbientOcclusionDarkness,
+				AoRadiusModelPercent = AmbientOcclusionRayDistanceModelPercent
+			};
 		}
 
 		private void ViewportAmbientOcclusionChanged(string propertyName)
@@ -1103,7 +1122,7 @@ namespace Teltazo.VPGATopLevelObjects
 		#endregion
 
 		#region Read / Write
-		public VPGASubDObject AddSubDObjectFromPolyBrep(IwPolyBrep pPolyBrep, GraphicObjContainer container, bool showWireframe, bool hasGoodNormals, VPGASubDObject copyFrom = null)
+		public VPGASubDObject AddSubDObjectFromPolyBrep(IwPolyBrep pPolyBrep, GraphicObjContainer container, bool showWireframe = false, bool hasGoodNormals = false, VPGASubDObject copyFrom = null)
 		{
 			VPGASubDObject newObject = null;
 			if (pPolyBrep != null)

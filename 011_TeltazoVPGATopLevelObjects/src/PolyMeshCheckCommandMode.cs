@@ -148,7 +148,7 @@ public class PolyMeshCheckCommandMode : AbstractSubObjectCommandMode
 		}
 		set
 		{
-			checkElements ^= TopologyToCheck.SelfIntersectingFaces;
+			checkElements ^= TopologyToCheck.SelfintersectingFaces;
 			UpDateTopologyToCheck(checkElements);
 			m_selfIntersectingFaces = value;
 			if (!m_selfIntersectingFaces || m_execute)
@@ -177,7 +177,7 @@ public class PolyMeshCheckCommandMode : AbstractSubObjectCommandMode
 		{
 			// The coincident-faces option toggles the OverlappingEdges bit, the same flag
 			// MeshCheck uses to select faces sharing an overlapping edge.
-			checkElements ^= TopologyToCheck.OverlappingEdges;
+			checkElements ^= TopologyToCheck.OverlappingFaces;
 			UpDateTopologyToCheck(checkElements);
 			m_overLappingFaces = value;
 			if (!m_overLappingFaces || m_execute)
@@ -285,7 +285,7 @@ public class PolyMeshCheckCommandMode : AbstractSubObjectCommandMode
 
 		// line holds segment endpoints in pairs, so drawing steps by two; lines show only when
 		// Display is exactly SelfIntersectingFaces, not combined with other flags.
-		if (line.Size > 1 && m_topToCheck == TopologyToCheck.SelfIntersectingFaces)
+		if (line.Size > 1 && m_topToCheck == TopologyToCheck.SelfintersectingFaces)
 		{
 			for (int i = 0; i < line.Size; i += 2)
 			{
@@ -335,7 +335,7 @@ public class PolyMeshCheckCommandMode : AbstractSubObjectCommandMode
 			SubDExec.CurrentSelection.Clear();
 		}
 
-		if ((m_topToCheck & TopologyToCheck.SelfIntersectingFaces) != 0)
+		if ((m_topToCheck & TopologyToCheck.SelfintersectingFaces) != 0)
 		{
 			foreach (IwPolyFace face in intersectingFaces)
 			{
@@ -359,7 +359,7 @@ public class PolyMeshCheckCommandMode : AbstractSubObjectCommandMode
 					// Only interval parts lying on a face are drawn. The point is start + vec * t;
 					// for example start (0,0,0), vec (2,0,0) and interval [0.25,0.5] give
 					// (0.5,0,0) to (1,0,0).
-					if (pType == IwPolyPointClassType.IntersectionOnFace || pType == IwPolyPointClassType.PartialLineOnFace)
+					if (pType == IwPolyPointClassType.OnFace || pType == IwPolyPointClassType.OnFace)
 					{
 						IwExtent1d ext = interval.Interval;
 
@@ -404,7 +404,7 @@ public class PolyMeshCheckCommandMode : AbstractSubObjectCommandMode
 			SubDExec.CurrentSelection = currentSelectionEdge;
 		}
 
-		if ((m_topToCheck & TopologyToCheck.OverlappingEdges) != 0)
+		if ((m_topToCheck & TopologyToCheck.OverlappingFaces) != 0)
 		{
 			foreach (IwPolyEdge edge in edgesWithOverLappingFaces)
 			{
@@ -438,7 +438,7 @@ public class PolyMeshCheckCommandMode : AbstractSubObjectCommandMode
 		}
 
 		SubDExec.OnMeshModified(GeomOperationTypes.All);
-		SubDObject.Invalidate(ValidationTypes.Bounds | ValidationTypes.Rendering | ValidationTypes.Geometry);
+		SubDObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.AllGraphics | ValidationTypes.Geometry);
 		Global.RepaintAllViews();
 	}
 
@@ -464,7 +464,7 @@ public class PolyMeshCheckCommandMode : AbstractSubObjectCommandMode
 			}
 		}
 
-		SubDObject.Invalidate(ValidationTypes.Bounds | ValidationTypes.Rendering | ValidationTypes.Geometry);
+		SubDObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.AllGraphics | ValidationTypes.Geometry);
 		Global.RepaintAllViews();
 	}
 
@@ -478,7 +478,7 @@ public class PolyMeshCheckCommandMode : AbstractSubObjectCommandMode
 			face.IsVisible = true;
 		}
 
-		SubDObject.Invalidate(ValidationTypes.Bounds | ValidationTypes.Rendering | ValidationTypes.Geometry);
+		SubDObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.AllGraphics | ValidationTypes.Geometry);
 		Global.RepaintAllViews();
 	}
 
@@ -518,7 +518,7 @@ public class PolyMeshCheckCommandMode : AbstractSubObjectCommandMode
 
 		GlobalCore.UICallback.SetPropertyGridObject(null);
 		SubDExec.OnMeshModified(GeomOperationTypes.All);
-		SubDObject.Invalidate(ValidationTypes.Bounds | ValidationTypes.Rendering | ValidationTypes.Geometry);
+		SubDObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.AllGraphics | ValidationTypes.Geometry);
 
 		m_numErrors = 0;
 		m_topToCheck = TopologyToCheck.None;

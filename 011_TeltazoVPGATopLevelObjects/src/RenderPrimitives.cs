@@ -141,19 +141,19 @@ namespace Teltazo.VPGATopLevelObjects
 			}
 			else if (topologyNode is VPGASubDObject subD)
 			{
-				IwPolyBrep brep = subD.SubDExec?.ControlMesh;
-				if (brep == null)
+				IwPolyBrep polyBrep = subD.SubDExec?.ControlMesh;
+				if (polyBrep == null)
 					return false;
 				if (edge)
 				{
-					IwPolyEdge item = brep.IDMappersGetPolyEdge(id);
+					IwPolyEdge item = polyBrep.IDMappersGetPolyEdge(id);
 					if (item == null)
 						return false;
 					materialId = item.MaterialID;
 				}
 				else
 				{
-					IwPolyVertex item = brep.IDMappersGetPolyVertex(id);
+					IwPolyVertex item = polyBrep.IDMappersGetPolyVertex(id);
 					if (item == null)
 						return false;
 					materialId = item.MaterialID;

@@ -55,7 +55,7 @@ namespace Teltazo.VPGATopLevelObjects
                 // A hidden-face/surface-curve mode deliberately replaces the body
                 // with physical curves even when faces are hidden. Otherwise an
                 // otherwise invisible shell would silently retain edge ownership.
-                if (!node.HideFaces && cache.DisplayType != GraphicsCacheObjType.Unknown
+                if (!node.HideFaces && cache.DisplayType != GraphicsCacheDisplayType.CurveOnly
                     && RenderSurfaceTriangle.Capture(cache.MeshCaches).Any())
                 {
                     return resolved;

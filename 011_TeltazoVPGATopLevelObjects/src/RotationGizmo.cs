@@ -129,7 +129,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             // Adding scale/1000 grows the radius by a thousandth of the gizmo size, e.g. radius
             // 2.0 and scale 1.0 give 2.001.
-            IwStatus status = IwBSCircle.CreateCanonical(xAxPlace, CircleRadius + (scale / 1000), out IwBSCircle circle);
+            IwBSCircle.CreateCanonical(xAxPlace, CircleRadius + (scale / 1000), out IwBSCircle circle);
             return circle;
         }
 

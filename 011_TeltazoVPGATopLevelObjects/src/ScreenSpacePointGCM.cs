@@ -782,7 +782,7 @@ namespace Teltazo.VPGATopLevelObjects
                             }
 
                             double creaseLen = 0;
-                            bool isCrease = vertex.IsSubDCrease(ref creaseLen);
+                            bool isCrease = vertex.IsSubDCrease(out creaseLen);
 
                             if (hoveredVertices != null && hoveredVertices.Contains(vertex.UniqueId))
                             {

@@ -125,14 +125,14 @@ namespace Teltazo.VPGATopLevelObjects
 							// The frame is rebuilt from the face's surface only when ClosestPoint
 							// reports success. Otherwise the vertex keeps the earlier axes with
 							// only its origin moved.
-							closestFace.Surface.ClosestPoint(iwVertex.Point, ref inValid, ref pointLength, ref domainUV);
+							closestFace.Surface.ClosestPoint(iwVertex.Point, out inValid, out pointLength, out domainUV);
 							if (inValid == true)
 							{
 								IwVector3d position = new IwVector3d(), du = new IwVector3d(), dv = new IwVector3d();
 
-								closestFace.Surface.Evaluate1stDerivatives(domainUV, true, true, ref position, ref du, ref dv);
+								closestFace.Surface.Evaluate1stDerivatives(domainUV, true, true, out position, out du, out dv);
 								IwVector3d normal = new IwVector3d();
-								closestFace.Surface.EvaluateNormal(domainUV, true, true, ref normal);
+								closestFace.Surface.EvaluateNormal(domainUV, true, true, out normal);
 								// When the face's upward faceuse bounds a finite region and its
 								// opposite faceuse bounds the infinite region, the surface normal
 								// is flipped, so the frame's Z axis follows the solid's
@@ -322,14 +322,14 @@ namespace Teltazo.VPGATopLevelObjects
 								bool inValid = false;
 								IwVector2d domainUV = new IwVector2d();
 								double distance = 0;
-								hitFace.Surface.ClosestPoint(position, ref inValid, ref distance, ref domainUV);
+								hitFace.Surface.ClosestPoint(position, out inValid, out distance, out domainUV);
 								if (inValid == true)
 								{
 									IwVector3d pos = new IwVector3d(), du = new IwVector3d(), dv = new IwVector3d();
 
-									hitFace.Surface.Evaluate1stDerivatives(domainUV, true, true, ref pos, ref du, ref dv);
+									hitFace.Surface.Evaluate1stDerivatives(domainUV, true, true, out pos, out du, out dv);
 									IwVector3d normal = new IwVector3d();
-									hitFace.Surface.EvaluateNormal(domainUV, true, true, ref normal);
+									hitFace.Surface.EvaluateNormal(domainUV, true, true, out normal);
 									// The same faceuse region test as the vertex case flips the
 									// normal so that the edge-snapped frame agrees with the
 									// orientation used for vertex and face snaps.
@@ -383,9 +383,9 @@ namespace Teltazo.VPGATopLevelObjects
 								break;
 							}
 							IwVector3d position = new IwVector3d(), du = new IwVector3d(), dv = new IwVector3d();
-							iwFace.Surface.Evaluate1stDerivatives(uv, true, true, ref position, ref du, ref dv);
+							iwFace.Surface.Evaluate1stDerivatives(uv, true, true, out position, out du, out dv);
 							IwVector3d normal = new IwVector3d();
-							iwFace.Surface.EvaluateNormal(uv, true, true, ref normal);
+							iwFace.Surface.EvaluateNormal(uv, true, true, out normal);
 							// The normal is flipped by the same faceuse region rule used for
 							// vertices and edges, so all three snap kinds give a consistent Z
 							// direction on one face.
@@ -647,7 +647,7 @@ namespace Teltazo.VPGATopLevelObjects
 			// kept only when classification reports it as inside.
 			IwVector2d midUV = uv.Evaluate(0.5, 0.5);
 			IwVector3d worldPoint = new IwVector3d();
-			face.Surface.EvaluatePoint(midUV, ref worldPoint);
+			face.Surface.EvaluatePoint(midUV, out worldPoint);
 			IwPointClass ptClass = new IwPointClass();
 			face.Point3DClassify((IwVector3d)worldPoint, face.Tolerance, true, ref ptClass);
 			if (ptClass.PointClass == IwPointClassType.Region)

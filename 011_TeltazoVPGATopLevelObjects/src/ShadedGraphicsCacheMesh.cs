@@ -270,17 +270,17 @@ namespace Teltazo.VPGATopLevelObjects
                                 if (vertices != null && vertices.Size > originalIdx)
                                     subVertices.Add(vertices[originalIdx]);
                                 else
-                                    subVertices.Add(IwVector3f.Zero);
+                                    subVertices.Add(new IwVector3f(0, 0, 0));
 
                                 if (normals != null && normals.Size > originalIdx)
                                     subNormals.Add(normals[originalIdx]);
                                 else
-                                    subNormals.Add(IwVector3f.UnitZ); // Default normal
+                                    subNormals.Add(new IwVector3f(0, 0, 1)); // Default normal
 
                                 if (uvs != null && uvs.Size > originalIdx)
                                     subUvs.Add(uvs[originalIdx]);
                                 else
-                                    subUvs.Add(IwVector3f.Zero); // Default UV
+                                    subUvs.Add(new IwVector3f(0, 0, 0)); // Default UV
                             }
 
                             subIndices.Add(map[originalIdx]);
@@ -789,7 +789,7 @@ namespace Teltazo.VPGATopLevelObjects
         /// </summary>
         public void GenerateJoinedMesh(ShaderIBMesh mesh1, ShaderIBMesh mesh2, IwTArray<int> indices)
         {
-            Mesh.CopyVerticesIntoFrom(mesh1);
+            Mesh.CopyVerticesIntoFrom(mesh1, false);
             Mesh.CopyVerticesIntoFrom(mesh2, true);
             Mesh.SetIndices(indices);
             Mesh.ShaderFlags.ReSet();
@@ -1471,7 +1471,7 @@ namespace Teltazo.VPGATopLevelObjects
 
                                 if (showColors && hasBrepConstraint)
                                 {
-                                    var face = subd.SubDExec.ControlMesh.IDMappersGetPolyFace((int)copyUniqueId);
+                                    var face = ((VPGASubDObject)go).SubDExec.ControlMesh.IDMappersGetPolyFace((int)copyUniqueId);
                                     if (face == null)
                                     {
                                         continue;

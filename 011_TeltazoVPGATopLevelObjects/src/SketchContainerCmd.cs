@@ -141,7 +141,7 @@ namespace Teltazo.VPGATopLevelObjects
                     // Direct mapping works on a copy transformed by the inverse placement, so
                     // world coordinates become sketch-plane coordinates before the source curve is
                     // disposed.
-                    curve.Item1.Copy<IwCurve>(out var crv);
+                    curve.Item1.Copy(out IwCurve crv);
                     crv.Transform(planeInverse);
                     curve.Item1.Dispose();
                     curves[i] = new Tuple<IwCurve, IwSelectionAuxData, Guid>(crv, curve.Item2, curve.Item3);

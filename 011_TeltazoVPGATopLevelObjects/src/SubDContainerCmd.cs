@@ -378,7 +378,7 @@ namespace Teltazo.VPGATopLevelObjects
                                 // Faces are copied out in the solid's own space and then moved to
                                 // global space with the full scale before merging.
                                 faceBrep.Transform(solidPlacement, solidScale);
-                                brep.MergeBrep(faceBrep);
+                                brep.MergeBrep(faceBrep, IwMergeOperationType.CombineOnly, 0, false);
                                 faceBrep.Dispose();
                                 areIdenticalBreps = false;
                             }
@@ -428,7 +428,7 @@ namespace Teltazo.VPGATopLevelObjects
                         // We use Brep.
                         IwBrep solidBrep = new IwBrep(solid.Brep);
                         solidBrep.Transform(sketchPlacement, sketchScale);
-                        brep.MergeBrep(solidBrep);
+                        brep.MergeBrep(solidBrep, IwMergeOperationType.CombineOnly, 0, false);
                         solidBrep.Dispose();
                         areIdenticalBreps = false;
                     }

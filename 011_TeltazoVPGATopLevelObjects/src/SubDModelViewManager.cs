@@ -742,6 +742,25 @@ namespace Teltazo.VPGATopLevelObjects
 
 
         /// <summary>
+        /// Debug check that every control-mesh face still has a finite bounding box.
+        /// </summary>
+        public void CheckPolyfaceBoundingBoxes()
+        {
+            IwPolyBrep mesh = SubDObj?.SubDExec?.ControlMesh;
+            if (mesh == null)
+                return;
+            using var faces = mesh.GetPolyFaces();
+            foreach (IwPolyFace face in faces)
+            {
+                IwExtent3d box = new IwExtent3d(true);
+                face.CalculateBoundingBox(ref box);
+                if (!double.IsFinite(box.Min.x) || !double.IsFinite(box.Min.y) || !double.IsFinite(box.Min.z)
+                    || !double.IsFinite(box.Max.x) || !double.IsFinite(box.Max.y) || !double.IsFinite(box.Max.z))
+                    IwAssert.Fails();
+            }
+        }
+
+        /// <summary>
         /// This stops at the first vertex that has a brep constraint. A mesh with no vertices
         /// returns false.
         /// </summary>

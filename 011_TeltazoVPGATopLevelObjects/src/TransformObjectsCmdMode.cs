@@ -340,7 +340,6 @@ namespace Teltazo.VPGATopLevelObjects
             Global.OpenContext.ObjectExec.ComputeSelectionBox(out selectionBox);
 
             DrawExtent3d(selectionBox, viewport);
-            string modeString = Global.PlatformSettings.DisplayCommandModeName;
 
             // write the dimensions near the cursor,
             if (CommandWithParameters.InfoDisplayNearCursor != null)

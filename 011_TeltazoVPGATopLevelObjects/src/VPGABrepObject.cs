@@ -511,7 +511,7 @@ namespace Teltazo.VPGATopLevelObjects
                 nodeSpaceRayVector.Unitize();
 
                 Brep.EditingEnabled = false;
-                Brep.RayFire(nodeSpaceRayPoint, nodeSpaceRayVector, out pRegion, out pPointClass);
+                Brep.RayFire(nodeSpaceRayPoint, nodeSpaceRayVector, out pRegion, ref pPointClass);
 
                 if (pPointClass.PointClass == IwPointClassType.Unknown)
                 {
@@ -529,13 +529,13 @@ namespace Teltazo.VPGATopLevelObjects
                     var srf = pFace.Surface;
 
                     srf.Evaluate1stDerivatives(
-                        pPointClass.SurfUVParameter,
+                        pPointClass.SurfUVParameter, true, true,
                         out var point,
                         out var du,
                         out var dv
                     );
 
-                    srf.EvaluateNormal(pPointClass.SurfUVParameter, out var normal);
+                    srf.EvaluateNormal(pPointClass.SurfUVParameter, true, true, out var normal);
 
                     // For a face whose own side bounds a finite region while the opposite side is
                     // the infinite region, the normal is flipped.
@@ -561,7 +561,7 @@ namespace Teltazo.VPGATopLevelObjects
                 if (pPointClass.ObjectUsed is IwEdge pEdge)
                 {
                     pEdge.Curve.Evaluate1st(
-                        pPointClass.CrvParameter,
+                        pPointClass.CrvParameter, true,
                         out var point, out var dt);
 
                     IwAxis2Placement ax2p = new IwAxis2Placement(
@@ -800,7 +800,7 @@ namespace Teltazo.VPGATopLevelObjects
                                                      out IwAxis2Placement firstObjectTransform)
         {
             firstObjectFound = false;
-            firstObjectTransform = new IwAxis2Placement(doInitialize: false);
+            firstObjectTransform = new IwAxis2Placement(false);
 
             // Vertices are classified once and the results are reused by the edge and face tests,
             // since vertices are shared between them.
@@ -838,7 +838,8 @@ namespace Teltazo.VPGATopLevelObjects
 
                 foreach (var sEdge in sEdges)
                 {
-                    sEdge.Curve.CalculateBoundingBox(sEdge.Interval, out IwExtent3d bb);
+                    IwExtent3d bb = new IwExtent3d();
+                    sEdge.Curve.CalculateBoundingBox(sEdge.Interval, ref bb);
                     bb.ComputeSphereBound(out var sphereOrigin, out var sphereRadius);
                     // Edges whose bounding sphere lies wholly beyond the box are skipped before
                     // tessellation. The box is closer than the radius whenever the edge could
@@ -1799,7 +1800,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 DisplayParameters p = new DisplayParameters
                 {
-                    m_curveDisplay = SurfaceInfoDisplay
+                    m_curveDisplay = (CurveDisplayType)SurfaceInfoDisplay
                 };
                 // Hatch and curve settings are percentages of the local diagonal. Example: a
                 // diagonal of 200 with a hatch distance of 5 gives 10.
@@ -2398,7 +2399,8 @@ namespace Teltazo.VPGATopLevelObjects
                     else
                     {
                         // we need to break down the precircle edge type into its actual faces
-                        var faces = curEdge.GetFaces();
+                        var faces = new IwTArray<IwFace>();
+                        curEdge.GetFaces(faces);
                         foreach (var face in faces)
                         {
                             var cTag = face.FindAttribute((int)IwAttributeType.BrepTag) as IwTagAttribute;
@@ -2438,7 +2440,8 @@ namespace Teltazo.VPGATopLevelObjects
                     else
                     {
                         // we need to breakdown the precircle vertex type into its actual faces
-                        var faces = curVert.GetFaces();
+                        var faces = new IwTArray<IwFace>();
+                        curVert.GetFaces(faces);
                         foreach (var face in faces)
                         {
                             var cTag = face.FindAttribute((int)IwAttributeType.BrepTag) as IwTagAttribute;
@@ -2930,7 +2933,7 @@ namespace Teltazo.VPGATopLevelObjects
                 IwVector3d pt = transform.TransformPoint(vtx3d);
 
                 bool foundPt = false;
-                double lastDev = ConsoleTools.IwConstants.MAXDOUBLE;
+                double lastDev = double.MaxValue;
                 double deviation = 0.0;
                 for (int mIndex = 0; mIndex < meshes.Size; ++mIndex)
                 {
@@ -3255,7 +3258,7 @@ namespace Teltazo.VPGATopLevelObjects
             DisplayParameters displayParam = new DisplayParameters();
             displayParam.m_curveAngleTolDeg = angleToleranceDeg;
             displayParam.m_curveChordHeight = chordHeightTolerance;
-            displayParam.m_curveDisplay = SurfaceDisplayType;
+            displayParam.m_curveDisplay = (CurveDisplayType)SurfaceDisplayType;
             displayParam.m_hatchDistance = hatchDistance;
 
             // Editing is disabled before the parallel loop, since faces are read concurrently.

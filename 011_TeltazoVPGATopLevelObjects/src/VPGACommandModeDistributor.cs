@@ -655,6 +655,15 @@ namespace Teltazo.VPGATopLevelObjects
             }
 
             /// <summary>
+            /// A new command of the mode's type on the edited Sub-D's executive, through the
+            /// command's executive constructor; it is not sent.
+            /// </summary>
+            protected virtual TCommand CreateCommand()
+            {
+                return (TCommand)Activator.CreateInstance(typeof(TCommand), SubDExec)!;
+            }
+
+            /// <summary>
             /// The working command is assigned to this method, but the command
             /// is not created.  You need send command method to create the command.
             /// This will update the command if need arises.

@@ -73,7 +73,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             // Placement is set before the brep is built, because the line geometry is local and
             // this placement puts it in the world.
-            NodePlacement = placement;
+            NodePlacement = placement ?? IwAxis2Placement.Identity;
 
             IwLine baseLine = CreateBaseLine();
 

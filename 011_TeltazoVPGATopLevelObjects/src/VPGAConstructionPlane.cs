@@ -103,6 +103,11 @@ public class VPGAConstructionPlane : VPGAGraphicalBrepObject
     }
     [field: PersistedField(8)]
     public IwAxis2Placement OriginalPlanePlacement { get; set; }
+    /// <summary>
+    /// Set once a picked plane, face or point has fixed the placement, so later selection groups
+    /// (a mesh best-fit) leave it alone.
+    /// </summary>
+    public bool IsFrozen { get; set; }
     public VPGAConstructionPlane(GraphNode container)
         : base(container)
     {

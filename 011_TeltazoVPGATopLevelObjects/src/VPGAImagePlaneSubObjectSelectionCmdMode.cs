@@ -116,7 +116,7 @@ namespace Teltazo.VPGATopLevelObjects
         public override void UpdateRibbonStatusForSelection()
         {
             int selectionCount = Executive.GetSelectionCount();
-            SelectionCmdMode localSelectionCommandMode = Global.GetSelectionCmdMode();
+            VPGASubObjectSelectionCmdMode localSelectionCommandMode = Global.GetSelectionCmdMode();
 
             if (selectionCount > 0)
             {
@@ -180,7 +180,7 @@ namespace Teltazo.VPGATopLevelObjects
                     // separately. A non-scaling delta resets Scale to 1, 1, 1.
                     var newDelta = new IwAxis2Placement();  // Build basic like old style child commands expected
 
-                    SendTransformImagePlaneCommand.Transform.TransformAxis2Placement(deltaTransform, out newDelta);
+                    SendTransformImagePlaneCommand.Transform.TransformAxis2Placement(deltaTransform, ref newDelta);
 
                     if (deltaTransform.IsScaling)
                     {

@@ -1179,7 +1179,7 @@ namespace Teltazo.VPGATopLevelObjects
                 }
 
                 // Set the mesh attributes for this type of mesh
-                meshCollection.ShadedMeshGCM.SetAttributes(this, BrepExec.Brep, iwMatInst, selSubobj, selected, null, highlighted);
+                meshCollection.ShadedMeshGCM.SetAttributes(this, BrepExec.Brep, iwMatInst, selSubobj, selected, null, highlighted, false, false);
 
 				if (highlighted | selected)
 				{

@@ -2157,7 +2157,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 // The V coordinate is flipped from the mesh's texture convention to the one the
                 // renderer samples with.
-                var pvw = new IwVector3f(uv.x, 1.0 - uv.y, uv.z);
+                var pvw = new IwVector3f((float)uv.x, (float)(1.0 - uv.y), (float)uv.z);
                 meshVertexUvs.Add(pvw);
             }
 
@@ -2610,7 +2610,7 @@ namespace Teltazo.VPGATopLevelObjects
                                             if (haveUvs && runner < mesh.FaceTextureIndicies.Size)
                                             {
                                                 var uv = textures[ti[runner]];
-                                                var pv = new IwVector3f(uv.x, 1.0 - uv.y, uv.z);
+                                                var pv = new IwVector3f((float)uv.x, (float)(1.0 - uv.y), (float)uv.z);
                                                 meshVertexUvs.Add(pv);
                                             }
                                             else if (haveUvs)
@@ -2670,7 +2670,7 @@ namespace Teltazo.VPGATopLevelObjects
                                             if (haveUvs && runner < mesh.FaceTextureIndicies.Size)
                                             {
                                                 var uv = textures[ti[runner]];
-                                                var pv = new IwVector3f(uv.x, 1.0 - uv.y, uv.z);
+                                                var pv = new IwVector3f((float)uv.x, (float)(1.0 - uv.y), (float)uv.z);
                                                 meshVertexUvs.Add(pv);
                                             }
                                             else if (haveUvs)
@@ -2785,7 +2785,7 @@ namespace Teltazo.VPGATopLevelObjects
                                                         if (haveUvs && runner < mesh.FaceTextureIndicies.Size)
                                                         {
                                                             var uv = textures[ti[counter]];
-                                                            var pv = new IwVector3f(uv.x, 1.0 - uv.y, uv.z);
+                                                            var pv = new IwVector3f((float)uv.x, (float)(1.0 - uv.y), (float)uv.z);
                                                             meshVertexUvs.Add(pv);
                                                         }
                                                         else if (haveUvs)

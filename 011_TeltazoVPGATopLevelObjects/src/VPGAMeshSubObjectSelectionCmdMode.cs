@@ -157,7 +157,7 @@ public class VPGAMeshSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
     public override void UpdateRibbonStatusForSelection()
     {
         int selectionCount = Executive!.GetSelectionCount();
-        SelectionCmdMode selectionCmdMode = Global.GetSelectionCmdMode()!;
+        VPGASubObjectSelectionCmdMode selectionCmdMode = Global.GetSelectionCmdMode()!;
         if (selectionCount > 0)
         {
             StringBuilder sb = new StringBuilder();
@@ -677,7 +677,7 @@ public class VPGAMeshSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                 IwVector2d lastMouseDragPt = LastMouseDragPoint;
                 IwVector2d mouseMove = new IwVector2d(x, y);
                 bool isCurrent = false;
-                if (GeomObject.CommandModeManager!.CurrentCommandMode == (this as CommandMode))
+                if (ReferenceEquals(GeomObject.CommandModeManager!.CurrentCommandMode, this))
                     isCurrent = true;
                 if (leftButtonPressed)
                 {

@@ -782,7 +782,7 @@ namespace Teltazo.VPGATopLevelObjects
           {
           if (pseudoBox.ContainsPoint3d(sv.Point, 1e-12) == true)
             {
-            pickedIds.Add(sv.m_uniqueID);
+            pickedIds.Add(sv.UniqueId);
             }
           }
         return pickedIds;
@@ -848,7 +848,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             if (include == true)
               {
-              pickedIds.Add(edge.m_uniqueID);
+              pickedIds.Add(edge.UniqueId);
               }
             }
           }
@@ -914,7 +914,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             if (include == true)
               {
-              pickedIds.Add(curConstraint.m_uniqueID);
+              pickedIds.Add(curConstraint.UniqueId);
               }
             }
           }
@@ -978,7 +978,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             if (include == true)
               {
-              pickedIds.Add(curDimension.m_uniqueID);
+              pickedIds.Add(curDimension.UniqueId);
               }
             }
           }
@@ -1273,7 +1273,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
         IwCurve curve = curEdge.Curve;
         BrepConstraintAttribute edgeAttributes = new BrepConstraintAttribute(ConstraintType.None, OneOffConstraintType.None);
-        edgeAttributes.CurveEdgeID = curEdge.m_uniqueID;
+        edgeAttributes.CurveEdgeID = curEdge.UniqueId;
         // do this just to get the end points:
         IwTArray<double> t = new IwTArray<double>();
         // This call keeps only parameters (t), no points. Each consecutive pair of parameters
@@ -4192,8 +4192,8 @@ namespace Teltazo.VPGATopLevelObjects
         // repeated.
         if (sketchCurves.Size == 0)
           {
-          var edges = sketch.GetEdges();
-          foreach (var e in edges)
+          var sketchEdges = sketch.GetEdges();
+          foreach (var e in sketchEdges)
             {
             e.UpdateCurve();
             }
@@ -4264,7 +4264,7 @@ namespace Teltazo.VPGATopLevelObjects
           {
           var pnt = skVert.Point;
           verticesMesh.Mesh.VBMesh.Vertices.Add(pnt);
-          verticesMesh.Mapper.AddMapping(skVert.m_uniqueID, meshVertexId++);
+          verticesMesh.Mapper.AddMapping(skVert.UniqueId, meshVertexId++);
           }
         }
 
@@ -4304,11 +4304,11 @@ namespace Teltazo.VPGATopLevelObjects
         if (skEdge.Classification == IwSketchEdgeClassification.InvisibleReferenced)
           {
           TessellateCurveIntoMeshDashed(wireframeMesh, sketchSize, cur, skEdge.TrimInterval, chordHeightTolerance,
-            angleToleranceDeg, edge.m_uniqueID, ref meshWireId);
+            angleToleranceDeg, edge.UniqueId, ref meshWireId);
           }
         else
           {
-          TessellateCurveIntoMesh(wireframeMesh, cur, chordHeightTolerance, angleToleranceDeg, edge.m_uniqueID,
+          TessellateCurveIntoMesh(wireframeMesh, cur, chordHeightTolerance, angleToleranceDeg, edge.UniqueId,
             ref meshWireId);
           }
 
@@ -4327,7 +4327,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
             double t = (il * 1.0) / (numIsolines * 1.0);
             surf.CreateIsoParametricCurve(IwSrfParamType.UDirection, param1D.Evaluate(t), 0.000001, out isocrv);
-            TessellateCurveIntoMesh(wireframeMesh, isocrv, chordHeightTolerance, angleToleranceDeg, edge.m_uniqueID,
+            TessellateCurveIntoMesh(wireframeMesh, isocrv, chordHeightTolerance, angleToleranceDeg, edge.UniqueId,
               ref meshWireId);
             }
           }
@@ -4343,7 +4343,7 @@ namespace Teltazo.VPGATopLevelObjects
           }
         foreach (IwCurve tagCurve in primitive.GraphicCurves)
           {
-          TessellateCurveIntoMesh(primitiveMesh, tagCurve, chordHeightTolerance, angleToleranceDeg, primitive.m_uniqueID, ref meshPrimitiveId);
+          TessellateCurveIntoMesh(primitiveMesh, tagCurve, chordHeightTolerance, angleToleranceDeg, primitive.UniqueId, ref meshPrimitiveId);
           }
         }
 
@@ -4537,11 +4537,11 @@ namespace Teltazo.VPGATopLevelObjects
           for (int i = 1; i < curveVts.Size - 1; i++)
             {
             constraintMesh.Mesh.VBMesh.Vertices.Add(curveVts[i]);
-            constraintMesh.Mapper.AddMapping(constraint.m_uniqueID, curEdgeId++);
+            constraintMesh.Mapper.AddMapping(constraint.UniqueId, curEdgeId++);
             constraintMesh.Mesh.VBMesh.Vertices.Add(curveVts[i]);
             }
           constraintMesh.Mesh.VBMesh.Vertices.Add(curveVts.LastElement);
-          constraintMesh.Mapper.AddMapping(constraint.m_uniqueID, curEdgeId++);
+          constraintMesh.Mapper.AddMapping(constraint.UniqueId, curEdgeId++);
           }
         }
 
@@ -4554,11 +4554,11 @@ namespace Teltazo.VPGATopLevelObjects
           {
           constraintMesh.Mesh.VBMesh.Vertices.Add(skvList[i]);
 
-          constraintMesh.Mapper.AddMapping(constraint.m_uniqueID, curEdgeId++);
+          constraintMesh.Mapper.AddMapping(constraint.UniqueId, curEdgeId++);
           constraintMesh.Mesh.VBMesh.Vertices.Add(skvList[i]);
           }
         constraintMesh.Mesh.VBMesh.Vertices.Add(skvList.LastElement);
-        constraintMesh.Mapper.AddMapping(constraint.m_uniqueID, curEdgeId++);
+        constraintMesh.Mapper.AddMapping(constraint.UniqueId, curEdgeId++);
         }
       }
 

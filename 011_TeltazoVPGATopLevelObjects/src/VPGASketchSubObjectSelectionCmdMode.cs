@@ -363,7 +363,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
 
             IwSketchDimension otherDim = dims[1];
 
-            if (otherDim.m_uniqueID == selId)
+            if (otherDim.UniqueId == selId)
             {
                 otherDim = dims[0];
             }
@@ -886,7 +886,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                     return;
                 }
 
-                if (dims[1].m_uniqueID == selId)
+                if (dims[1].UniqueId == selId)
                 {
                     dims.ReverseArray();
                 }

@@ -44,7 +44,7 @@ public partial class VPGASubDObject :
             var pb = SubDExec.ControlMesh;
             int levels = subdivisionLevels;
 
-            if (conversionType == SubDConversionType.PartitionByMaterial)
+            if (conversionType == SubDConversionType.OneToOneNurbs)
             {
                 // Each cage face gets its own material ID, starting at 1, so that the conversion
                 // keeps one region per face. This writes into the live control mesh.
@@ -91,7 +91,7 @@ public partial class VPGASubDObject :
             }
 
             bool applyThreshold = false;
-            if (conversionType == SubDConversionType.PartitionByMaterial)
+            if (conversionType == SubDConversionType.OneToOneNurbs)
             {
                 applyThreshold = true;
             }

@@ -399,7 +399,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             foreach (IwPolyVertex vertex in vertexArray)
             {
-                if (vertex.IsSubDCrease(ref crease))
+                if (vertex.IsSubDCrease(out crease))
                 {
                     sum += crease;
                     count++;
@@ -546,7 +546,7 @@ namespace Teltazo.VPGATopLevelObjects
             // constrained case is checked only when that filter is not active.
             if (ActiveFilterOptions == SubObjectOptions.SelectGroup)
             {
-                IwTArray<IwPolyFace> connectedFaces = IwPolyBrep.GetAllConnectedFaces((System.Collections.IEnumerable)new IwTArray<IwPolyFace>() { startFace }, false);
+                IwTArray<IwPolyFace> connectedFaces = IwPolyBrep.GetAllConnectedFaces(new IwTArray<IwPolyFace>() { startFace }, false);
                 if (connectedFaces.Size > 0)
                 {
                     IwTArray<IIdentifiable> faces = new IwTArray<IIdentifiable>();
@@ -1034,7 +1034,7 @@ namespace Teltazo.VPGATopLevelObjects
             // update status based on what is in our selection set------------------
             int selCount = Executive.GetSelectionCount();
 
-            ModeType cmdModeType = Global.GetSelectionCmdMode();
+            VPGASubObjectSelectionCmdMode cmdModeType = Global.GetSelectionCmdMode();
 
                 if (selCount > 0)
                 {
@@ -1134,7 +1134,7 @@ namespace Teltazo.VPGATopLevelObjects
                                     }
                                     if (pva.Size == 1)
                                     {
-                                        pva[0].IsSubDCrease(ref creaseAngle);
+                                        pva[0].IsSubDCrease(out creaseAngle);
                                     }
                                 }
 

@@ -1780,12 +1780,12 @@ namespace Teltazo.VPGATopLevelObjects
                                             IwTArray<IwVector3d> pts = new IwTArray<IwVector3d>();
                                             IwTArray<IwVector3d> vts = new IwTArray<IwVector3d>();
 
-                                            IwVector3d n1 = (IwVector3d)mesh.Mesh.VBMesh.GetVertexNormal(face.Indices[0]);
-                                            IwVector3d n2 = (IwVector3d)mesh.Mesh.VBMesh.GetVertexNormal(face.Indices[1]);
-                                            IwVector3d n3 = (IwVector3d)mesh.Mesh.VBMesh.GetVertexNormal(face.Indices[2]);
-                                            IwVector3d p1 = (IwVector3d)mesh.Mesh.VBMesh.GetVertexPosition(face.Indices[0]);
-                                            IwVector3d p2 = (IwVector3d)mesh.Mesh.VBMesh.GetVertexPosition(face.Indices[1]);
-                                            IwVector3d p3 = (IwVector3d)mesh.Mesh.VBMesh.GetVertexPosition(face.Indices[2]);
+                                            IwVector3d n1 = mesh.Mesh.VBMesh.GetVertexNormal(face.Indices[0]);
+                                            IwVector3d n2 = mesh.Mesh.VBMesh.GetVertexNormal(face.Indices[1]);
+                                            IwVector3d n3 = mesh.Mesh.VBMesh.GetVertexNormal(face.Indices[2]);
+                                            IwVector3d p1 = mesh.Mesh.VBMesh.GetVertexPosition(face.Indices[0]);
+                                            IwVector3d p2 = mesh.Mesh.VBMesh.GetVertexPosition(face.Indices[1]);
+                                            IwVector3d p3 = mesh.Mesh.VBMesh.GetVertexPosition(face.Indices[2]);
                                             pts.Add(p1);
                                             pts.Add(p2);
                                             pts.Add(p3);
@@ -2653,7 +2653,7 @@ namespace Teltazo.VPGATopLevelObjects
             if (face != null)
             {
                 ((VPGAMeshObject)hit.hitNode).Mesh.IntersectRayWithFace(face.Index, hit.rayStart, hit.rayVector,
-                   ref hitFound, ref rayHitParameter, ref closestPointOnObject);
+                   out hitFound, out rayHitParameter, out closestPointOnObject);
                 if (hitFound)
                 {
                     hit.rayHitParameter = rayHitParameter;

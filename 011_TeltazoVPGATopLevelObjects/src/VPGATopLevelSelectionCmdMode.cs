@@ -602,7 +602,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
             if (viewport == Global.ActiveViewport)
             {
-                int top = Global.ActiveViewport.Height;
+                int top = (int)Global.ActiveViewport.Height;
                 Viewport.DrawHelpStringsOnScreen(new string[]
                 {
                     "   Object Selection Mode:",
@@ -826,11 +826,11 @@ namespace Teltazo.VPGATopLevelObjects
                 if (selectedObjs != null && selectedObjs.Size > 0)
                 {
                     AbsGeometricObject geomObj = selectedObjs[0];
-                    GlobalCore.UICallback.LoadNodeContextMenu(geomObj, screenX, screenY);
+                    GlobalCore.UICallback.LoadNodeContextMenu(geomObj, screenX, screenY, null);
                 }
                 else
                 {
-                    GlobalCore.UICallback.LoadNodeContextMenu(null, screenX, screenY);
+                    GlobalCore.UICallback.LoadNodeContextMenu(null, screenX, screenY, null);
                 }
             }
             else if (this.IsBoxSelecting)
@@ -956,7 +956,7 @@ namespace Teltazo.VPGATopLevelObjects
                                 }
                             }
                         }
-                        Global.OpenContext.ObjectExec.Select(allObjs, SelectAction.AddToSelectionList, null);
+                        Global.OpenContext.ObjectExec.Select(allObjs, SelectAction.AddToSelectionList);
                         GlobalCore.UICallback.RefreshObjectViewer();
                         
                     }
@@ -1239,7 +1239,7 @@ namespace Teltazo.VPGATopLevelObjects
         public void ExpandSelection()
         {
             IwTArray<int> newPolyVerts = new IwTArray<int>();
-            foreach (IIdentifiable selectedItem in ObjExecutive.CurrentSelection.GetTopologyForSelectionGrow())
+            foreach (IIdentifiable selectedItem in ObjExecutive.CurrentSelection.GetTopologyForSelectionGrow(1, 90.0))
             {
                 newPolyVerts.Add(selectedItem.UniqueId);
             }

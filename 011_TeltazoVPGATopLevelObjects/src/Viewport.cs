@@ -266,7 +266,7 @@ namespace Teltazo.VPGATopLevelObjects
          // The count is recorded before drawing, so only the primitives appended from originalSize
          // onward are re-flagged.
          int originalSize = TempPrimitiveLists.LastElement.primitives.Size;
-         Gfx.SetColor(curveColor.ToIwColor());
+         Gfx.SetColor(curveColor);
          curve.DrawWithTolerances(5.0, 0.05);
 
          for (int i = originalSize; i < TempPrimitiveLists.LastElement.primitives.Size; i++)
@@ -326,11 +326,11 @@ namespace Teltazo.VPGATopLevelObjects
 
             if (drawDimensions)
             {
-               Teltazo.SolidsSharp.Core.Gfx.SetColor(dimensionColor.ToIwColor());
+               Teltazo.SolidsSharp.Core.Gfx.SetColor(dimensionColor);
                extent.DrawDimensions(Camera.CameraPlacement.ZAxis, Camera.UpVector, Global.OpenContext.ModelUnitsAbreviation);
             }
 
-            Gfx.SetColor(curveColor.ToIwColor());
+            Gfx.SetColor(curveColor);
             if (displayType == SelectionBoxDisplayType.BoxCorners)
             {
                extent.DrawOutline();
@@ -806,7 +806,7 @@ namespace Teltazo.VPGATopLevelObjects
                DebugGraphicPrimitive dgp = temp[i];
                GraphicPrimitive gp = new GraphicPrimitive();
 
-               gp.primitiveType = dgp.primitiveType;
+               gp.primitiveType = (PrimitiveType)dgp.primitiveType;
                gp.startVertex = dgp.startVertex;
                gp.primitiveCount = dgp.primitiveCount;
                gp.color = new IwColor(dgp.color.A, dgp.color.R, dgp.color.G, dgp.color.B);
@@ -2286,7 +2286,7 @@ namespace Teltazo.VPGATopLevelObjects
             var gizmo = new ScreenSpacePointGCM(
                Color.Black.ToIwColor(),
                GraphicsCacheObjType.Gizmo);
-            gizmo.Mesh.VBMesh.Vertices.Add(IwVector3f.Zero);
+            gizmo.Mesh.VBMesh.Vertices.Add(new IwVector3f(0, 0, 0));
             gizmo.Mesh.SetScreenSizeInPixels(20);
             gizmo.Mesh.LineWidth = 30f;
             gizmo.Mesh.Subsets[0].Effect =
@@ -2594,7 +2594,7 @@ namespace Teltazo.VPGATopLevelObjects
             HdriGroundProjection projection =
                render.ViewportHdriGround.Placement;
             if (projection != null)
-               options.FixedGroundHeight = (float)projection.GroundZ;
+               options = options with { FixedGroundHeight = (float)projection.GroundZ };
          }
          return context?.ApplyViewportAmbientOcclusion(options) ??
             options;

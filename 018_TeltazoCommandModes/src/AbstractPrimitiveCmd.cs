@@ -421,7 +421,7 @@ namespace Teltazo.CommandModes
 				filletGroup.CrossSectionType = FilletProfileType;
 				filletGroup.Radii = new IwTArray<double>();
 				filletGroup.Radii.Add(FilletRadius.DistanceInUnits);
-				filletGroup.SolverType = FilletShapeType.Circular;
+				filletGroup.SolverType = FilletShapeType.ConstantRadius;
 				filletGroup.Active = true;
 
 				IwTArray<IwEdge> edgesToFillet = brep.GetEdges();
@@ -435,7 +435,7 @@ namespace Teltazo.CommandModes
 					{
 						edgesToFillet2.Add(edge);
 						edge.EvaluatePoint(0.5, out edgeMidpoint);
-						IwFilletInterface.AddEdgeUniqueNew(brep, edge.UniqueId, edge.UniqueId, IwOrientationType.kForward,
+						IwFilletInterface.AddEdgeUniqueNew(brep, edge.UniqueId, edge.UniqueId, IwOrientationType.Forward,
 																filletGroupArray, ref filletGroupIndex, 0, 1.0, edgeMidpoint);
 					}
 				}
@@ -558,7 +558,7 @@ namespace Teltazo.CommandModes
 			// Each of the three pick lists (origin, axis, start direction) accepts vertices, edges
 			// and faces. There is one filter entry per list, in the same order as
 			// GetSelectionListNames.
-			var filterTypes = IwSubObjectFilterType.kVertices | IwSubObjectFilterType.kEdges | IwSubObjectFilterType.kFaces;
+			var filterTypes = IwSubObjectFilterType.Vertex | IwSubObjectFilterType.Edge | IwSubObjectFilterType.Face;
 			subObjectFilterTypes.Add(filterTypes);
 			subObjectFilterTypes.Add(filterTypes);
 			subObjectFilterTypes.Add(filterTypes);
@@ -736,8 +736,8 @@ namespace Teltazo.CommandModes
 
 				// Particular to commands that create new breps, invalidate the graphic cache
 				// so that it will be created with proper options (tessellation).
-				resultBrep.Validate(ValidationTypes.kTriangulationValid);
-				resultBrep.Invalidate(ValidationTypes.kGraphicCacheValid | ValidationTypes.kDistanceToParentValid);
+				resultBrep.Validate(ValidationTypes.MeshGraphics);
+				resultBrep.Invalidate(ValidationTypes.AllGraphics | ValidationTypes.Geometry);
 				resultBrep.IsNodeVisible = true;
 			}
 
@@ -757,12 +757,12 @@ namespace Teltazo.CommandModes
 				TemporaryBrepObject.Brep.IDMappersGenerateUniqueIDs();
 
 				// Have to do more than just dirty the graphic cache to get it recreated
-				TemporaryBrepObject.Validate(ValidationTypes.kTriangulationValid);
-				TemporaryBrepObject.Invalidate(ValidationTypes.kDistanceToParentValid);
-				TemporaryBrepObject.Invalidate(ValidationTypes.kGraphicCacheValid | ValidationTypes.kDistanceToParentValid);
+				TemporaryBrepObject.Validate(ValidationTypes.MeshGraphics);
+				TemporaryBrepObject.Invalidate(ValidationTypes.Geometry);
+				TemporaryBrepObject.Invalidate(ValidationTypes.AllGraphics | ValidationTypes.Geometry);
 				TemporaryBrepObject.UpdateGraphicCache();
 			}
-			return new GeomCommandExecutionResult(GeomOperationTypes.kSolid | GeomOperationTypes.kGraphicNeedsRenderCache);
+			return new GeomCommandExecutionResult(GeomOperationTypes.Geometry | GeomOperationTypes.GraphicalChangeOnly);
 		}
 		#endregion
 	}

@@ -63,7 +63,7 @@ public class AbstractPrimitiveCommandMode : AbsInteractiveBrepCmdModes
 
 
                         // Alert that an OPERAND is being added 
-   CurrentCommand?.NotifyForward(Notification.LeftMouseUp);
+   CurrentCommand?.NotifyForward(Notification.InvalidateAll);
    }
 
  
@@ -189,7 +189,7 @@ public class AbstractPrimitiveCommandMode : AbsInteractiveBrepCmdModes
    // end.
    GlobalCore.RepaintAllViewsDisabled = true; 
    
-   var selType = IwSelectionType.AllBRepComponents;
+   var selType = IwSelectionType.ExistingObjects;
    var projectionType = IwProjectionPlaneType.ViewportPlane;
    Global.ClearSelectionHits();
    
@@ -286,7 +286,7 @@ public class AbstractPrimitiveCommandMode : AbsInteractiveBrepCmdModes
    }
    else if (e.Key == Key.A)
    {
-     CreatePrimitiveCommand.PostCreationOperation = IwPostCreationOperation.Copy;
+     CreatePrimitiveCommand.PostCreationOperation = IwPostCreationOperation.NoOperations;
      e.Handled = true;
    }
    else if (e.Key == Key.W)
@@ -296,7 +296,7 @@ public class AbstractPrimitiveCommandMode : AbsInteractiveBrepCmdModes
    }
    else if (e.Key == Key.M)
    {
-     CreatePrimitiveCommand.PostCreationOperation = IwPostCreationOperation.Hide; 
+     CreatePrimitiveCommand.PostCreationOperation = IwPostCreationOperation.NoOperations; 
      e.Handled = true;
    }
    else if (e.Key == Key.N)
@@ -306,12 +306,12 @@ public class AbstractPrimitiveCommandMode : AbsInteractiveBrepCmdModes
    }
    else if (e.Key == Key.I)
    {
-     CreatePrimitiveCommand.PostCreationOperation = IwPostCreationOperation.Move;
+     CreatePrimitiveCommand.PostCreationOperation = IwPostCreationOperation.NoOperations;
      e.Handled = true;
    }
    else if (e.Key == Key.V)
    {
-     CreatePrimitiveCommand.PostCreationOperation = IwPostCreationOperation.CopyAndMove;
+     CreatePrimitiveCommand.PostCreationOperation = IwPostCreationOperation.NoOperations;
      e.Handled = true;
    }
    else if (e.Key == Key.U)
@@ -586,7 +586,7 @@ public class AbstractPrimitiveCommandMode : AbsInteractiveBrepCmdModes
        
        DisableCommandUpdateMethod = storeDisable;
      }
-     CreatePrimitiveCommand.Invalidate(ValidationTypes.Render | ValidationTypes.ChangeData);
+     CreatePrimitiveCommand.Invalidate(ValidationTypes.Shader | ValidationTypes.Geometry);
      // Only edits made outside a batched placement update trigger a forced update of the command
      // and the commands below it in the stack.
      if (!DisableCommandUpdateMethod)

@@ -25,7 +25,7 @@ public partial class BooleanCmdMode : ObjectSelectionCommandMode
     public bool SelectedBooleanGroupUpdatingDisabled = false;
     public int m_selectedBooleanGroup = -1;
 
-    private OperationGeometryType m_geometryType = OperationGeometryType.BrepOperationGeometry;
+    private OperationGeometryType m_geometryType = OperationGeometryType.NURBSBrep;
     private IwBooleanOperationType m_booleanOperation;
     private BooleanModeType m_booleanMode;
 
@@ -62,6 +62,34 @@ public partial class BooleanCmdMode : ObjectSelectionCommandMode
     private void OrientGizmoToWorld(Gizmo gizmo)
     {
         gizmo.LocalPlacement = new IwAxis2Placement(gizmo.LocalPlacement.Origin, IwVector3d.UnitX, IwVector3d.UnitY);
+    }
+
+    /// <summary>
+    /// Puts a new transform gizmo on the selected operand's pivot in world space; with no operand
+    /// the current gizmo is left as it is.
+    /// </summary>
+    private void SetTransformGizmo()
+    {
+        if (SelectedOperand == null)
+            return;
+
+        ClearTransformGizmo();
+
+        IwAxis2Placement gizmoPlace = SelectedOperand.NodePivotPlacement.TransformAxis2Placement(SelectedOperand.NodePlacement);
+        TransGizmo = new TransformGizmo("ObjectGizmo", Global.OpenContext.GizmoObjContainer, SelectedOperand, this,
+                                        UpdateTransformGizmo);
+        TransGizmo.GizmoOnBeginEvent += BeginTransformEvent;
+        TransGizmo.GizmoOnEndEvent += EndTransformEvent;
+        TransGizmo.LocalPlacement = gizmoPlace;
+        // The gizmo's own node placement is the identity, so its local placement alone carries
+        // position and orientation.
+        TransGizmo.NodePlacement = new IwAxis2Placement(false);
+        TransGizmo.displayScale = true;
+
+        if (Orientation == GizmoOrientation.World)
+            OrientGizmoToWorld(TransGizmo);
+        else if (Orientation == GizmoOrientation.Screen)
+            OrientGizmoToScreen(TransGizmo);
     }
 
     private void OrientGizmoToScreen(Gizmo gizmo)
@@ -783,7 +811,7 @@ public partial class BooleanCmdMode : ObjectSelectionCommandMode
             CBooleanGroup group = new CBooleanGroup();
             // New groups default to a normal union.
             group.m_booleanOperation = IwBooleanOperationType.Union;
-            group.m_booleanMode = BooleanModeType.Normal;
+            group.m_booleanMode = BooleanModeType.Standard;
             history.Groups.Add(group);
             // The new group is appended last and made current, so picked operands go into it.
             m_cmdMode.SelectedBooleanGroup = history.Groups.Size - 1;

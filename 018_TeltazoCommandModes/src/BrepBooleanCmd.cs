@@ -35,7 +35,23 @@ namespace Teltazo.CommandModes
 		#region Constructor/Destructor
 		public BrepBooleanCmd(PartHistoryContainer parent) : base(parent) { }
 
-		public BrepBooleanCmd(PartHistoryContainer parent, VPGABrepObject originalObject) : this(parent, (AbsGeometricObject)originalObject) { }
+		/// <summary>
+		/// Group 0 holds the original object as the base and group 1 starts empty for the operators
+		/// the user adds, so a new command already has the two groups Execute needs.
+		/// </summary>
+		public BrepBooleanCmd(PartHistoryContainer parent, AbsGeometricObject originalObject) : base(parent, originalObject as VPGABrepObject)
+		{
+			BooleanHistory = new CBooleanHistory();
+			CBooleanGroup group = new CBooleanGroup();
+			group.m_operatorsUniqueIDs.Add(originalObject.UniqueGUID);
+			group.m_booleanOperation = IwBooleanOperationType.Union;
+			group.m_booleanMode = BooleanModeType.Standard;
+			BooleanHistory.Groups.Add(group);
+			CBooleanGroup group2 = new CBooleanGroup();
+			group2.m_booleanOperation = IwBooleanOperationType.Union;
+			group2.m_booleanMode = BooleanModeType.Standard;
+			BooleanHistory.Groups.Add(group2);
+		}
 		#endregion
 
 		/**

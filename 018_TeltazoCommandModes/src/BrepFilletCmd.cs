@@ -203,11 +203,11 @@ namespace Teltazo.CommandModes
 
                     // The brep cache flag is masked out of these invalidations so the newly set
                     // geometry is not thrown away again before it is drawn.
-                    ResultingPartBrep.Invalidate((Global.RenderStyleFlags & ~ValidationTypes.BrepCache));
-                    ResultingPartBrep.InvalidateForward((Global.RenderStyleFlags & ~ValidationTypes.BrepCache));
+                    ResultingPartBrep.Invalidate((Global.RenderStyleFlags & ~ValidationTypes.BrepGraphicsCache));
+                    ResultingPartBrep.InvalidateForward((Global.RenderStyleFlags & ~ValidationTypes.BrepGraphicsCache));
                     ResultingPartBrep.Validate(Global.EvaluateFlags);
-                    ResultingPartBrep.Invalidate(ValidationTypes.DrawEnabled);
-                    ResultingPartBrep.IsValid(ValidationTypes.DrawEnabled);
+                    ResultingPartBrep.Invalidate(ValidationTypes.None);
+                    ResultingPartBrep.IsValid(ValidationTypes.None);
                    
                     // the model needs to update it's graphic cache. (A model is a TopLevelObject that doesn't have a brep,
                     // but has a graph of objects.
@@ -288,11 +288,11 @@ namespace Teltazo.CommandModes
                         // Edge target
                         var target = new CFilletTarget
                         {
-                            m_objectType = FilletObjectType.CurveOnNonParametricSkin,  // used for edges,
+                            m_objectType = FilletObjectType.Edge,  // used for edges,
                             m_edgeOrFaceID  = targetItem.Item1.UniqueId,
                             m_vertexID = 0,
                             m_selectionPoint = ignore, // we don't need this at this point.
-                            m_eEdgeOrientationInString = IwOrientationType.IwSame,
+                            m_eEdgeOrientationInString = IwOrientationType.SameOrientation,
                             m_startLaw = 0,
                             m_endLaw = 1,
                         };
@@ -315,7 +315,7 @@ namespace Teltazo.CommandModes
                             m_edgeOrFaceID = targetFace.Item1.UniqueId,
                             m_vertexID = 0,
                             m_selectionPoint = facePoint,
-                            m_eEdgeOrientationInString = IwOrientationType.IwSame,
+                            m_eEdgeOrientationInString = IwOrientationType.SameOrientation,
                             m_startLaw = 0,
                             m_endLaw = 1
                         };
@@ -447,7 +447,7 @@ namespace Teltazo.CommandModes
                 // unique IDs.
                 resultBrep.IDMappersGenerateUniqueIDs();
                 
-                if (filletErrorInfo.m_errorCode == 0)
+                if (filletErrorInfo.m_lErrorCode == 0)
                 {
                     resultantBrep.CopyBooleanAppearanceFrom(srcModelObj);
                     resultantBrep.LocalTransformMatrix = srcModelObj.LocalTransformMatrix;

@@ -266,7 +266,7 @@ namespace Teltazo.CommandModes
 					// A fresh copy of the original is merged, because pWorkingBrep was already
 					// consumed by the shelling.
 					IwBrep pDupBrep = new IwBrep(pOriginalBrep);
-					pResultBrep.MergeBrep(pDupBrep, IwMergeOperationType.Unite, 0, true);
+					pResultBrep.MergeBrep(pDupBrep, IwMergeOperationType.CombineOnly, 0, true);
 					// Lamina edges are joined within eight times the distance, with the sign
 					// dropped by Math.Abs. For example, -0.5 gives 4.0.
 					pResultBrep.ConnectLaminaEdges(Math.Abs(ThickenDistance.DistanceInUnits) * 8.0);

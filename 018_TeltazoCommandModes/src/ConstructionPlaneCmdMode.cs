@@ -25,6 +25,15 @@ namespace Teltazo.CommandModes
       set { CurrentCommand = value; }
     }
 
+    public ConstructionPlaneCmdMode(EditableConstructionPlaneCmd optExistingCPlaneCommand)
+      : base(optExistingCPlaneCommand)
+    {
+      if (optExistingCPlaneCommand != null)
+      {
+        this.CPlaneCommand = optExistingCPlaneCommand;
+      }
+    }
+
     /// <summary>
     /// Records the main gizmo's placement at the start of a drag. The corner gizmos are not
     /// recorded.

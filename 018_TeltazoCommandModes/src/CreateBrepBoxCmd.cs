@@ -18,7 +18,7 @@ namespace Teltazo.CommandModes {
       set {
         // Each size is snapped and truncated before it is stored, and a change triggers a
         // recompute of the box.
-        SetValue(nameof(XLength), new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits)), recompute: true);
+        SetValue(nameof(XLength), new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits)), updateCommand: true);
       }
     }
 
@@ -26,14 +26,14 @@ namespace Teltazo.CommandModes {
     public Distance YWidth {
       get { return GetValue<Distance>(nameof(YWidth)); }
       set {
-        SetValue(nameof(YWidth), new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits)), recompute: true);
+        SetValue(nameof(YWidth), new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits)), updateCommand: true);
       }
     }
 
     [DistanceParam(DistanceUnits.Inches, TabOrder = 3, Title = "Height (Z)", Default = 100, Inc = 1), DialogDefaultable]
     public Distance ZHeight {
       get { return GetValue<Distance>(nameof(ZHeight)); }
-      set { SetValue(nameof(ZHeight), new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits)), recompute: true); }
+      set { SetValue(nameof(ZHeight), new Distance(IwMath.SnapAndTruncate(value.DistanceInUnits)), updateCommand: true); }
     }
 
     [Param(Title = "Flip Direction (F)", Default = false)]
@@ -44,14 +44,14 @@ namespace Teltazo.CommandModes {
         // The value is written only when it changes, so setting the same value again causes no
         // recompute.
         if (FlipDirection != value) {
-          SetValue(nameof(FlipDirection), value, recompute: true);
+          SetValue(nameof(FlipDirection), value, updateCommand: true);
           }}}
 
     [Param(Title = "Relative Position", Default = IwRelativeBoxPosition.CenterOfTopFace)]
     [DialogDefaultable]
     public IwRelativeBoxPosition RelativeBoxPosition {
       get { return GetValue<IwRelativeBoxPosition>(nameof(RelativeBoxPosition)); }
-      set { SetValue(nameof(RelativeBoxPosition), value, recompute: true); }
+      set { SetValue(nameof(RelativeBoxPosition), value, updateCommand: true); }
     }
 
 

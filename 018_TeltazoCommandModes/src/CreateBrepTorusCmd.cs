@@ -240,10 +240,10 @@ namespace Teltazo.CommandModes
                     // minor radius 25, a placement at (0,0,0) moves to (0,0,25).
                     ret.Origin += MinorRadius.DistanceInUnits * ret.ZAxis;
                     break;
-                case IwRelativeTorusPosition.XY:
+                case IwRelativeTorusPosition.CenterOfTop:
                     ret.Origin -= MinorRadius.DistanceInUnits * ret.ZAxis;
                     break;
-                case IwRelativeTorusPosition.XYZ:
+                case IwRelativeTorusPosition.CenterOfStartFace:
                     // XYZ mode shifts along the X axis by the major radius. It is the only case
                     // that uses X, and Base falls through unchanged.
                     ret.Origin -= MajorRadius.DistanceInUnits * ret.XAxis;
@@ -265,11 +265,11 @@ namespace Teltazo.CommandModes
             {
                 case IwRelativeTorusPosition.CenterOfMiddle:
                     return -MinorRadius.DistanceInUnits * IwVector3d.UnitZ;
-                case IwRelativeTorusPosition.XY:
+                case IwRelativeTorusPosition.CenterOfTop:
                     return MinorRadius.DistanceInUnits * IwVector3d.UnitZ;
                 case IwRelativeTorusPosition.CenterOfBottom:
                     return IwVector3d.Zero;
-                case IwRelativeTorusPosition.XYZ:
+                case IwRelativeTorusPosition.CenterOfStartFace:
                     // XYZ moves along Z by the major radius here, while the placement above moves
                     // along X by the same amount.
                     return MajorRadius.DistanceInUnits * IwVector3d.UnitZ;

@@ -228,7 +228,7 @@ public class CreateConstructionLineCmd : AbstractInteractiveBrepCommand
 				var placement = new IwAxis2Placement(true);
 				// Sketch curves lie in sketch-plane coordinates, so results go through SketchPlane
 				// rather than a node placement.
-				if (curve.IsArc(10, Resabs.ResNor, ref placement, out _, out _, out _))
+				if (curve.IsArc(10, IwMath.ZeroTolerance, ref placement, out _, out _, out _))
 				{
 					point = sketchObject.Sketch.SketchPlane.TransformPoint(placement.Origin);
 					axis = sketchObject.Sketch.SketchPlane.TransformVector(placement.ZAxis);

@@ -11,8 +11,8 @@ namespace Teltazo.CommandModes
     public class CreateCylindricalFaceGroupCmdMode : AbstractCreateFaceGroupCmdMode<CreateCylindricalFaceGroupCmd>
     {
         #region cylinder application
-        IwAxis2Placement LastTransformExtrude { get; set; } = null;
-        IwAxis2Placement LastTransformOffset { get; set; } = null;
+        IwAxis2Placement LastTransformExtrude { get; set; } = default;
+        IwAxis2Placement LastTransformOffset { get; set; } = default;
 
         ExtrudeGizmo ExtrudeDistanceGizmo { get; set; } = null;
         ExtrudeGizmo ExtrudeOffsetGizmo { get; set; } = null;

@@ -12,8 +12,8 @@ namespace Teltazo.CommandModes
     public class CreateFitSurfaceFaceGroupCmdMode : AbstractCreateFaceGroupCmdMode<CreateFitSurfaceFaceGroupCmd>
     {
         #region cylinder application
-        IwAxis2Placement LastTransformExtrude { get; set; } = null;
-        IwAxis2Placement LastTransformOffset { get; set; } = null;
+        IwAxis2Placement LastTransformExtrude { get; set; } = default;
+        IwAxis2Placement LastTransformOffset { get; set; } = default;
 
         ExtrudeGizmo ExtrudeDistanceGizmo { get; set; } = null;
         ExtrudeGizmo ExtrudeOffsetGizmo { get; set; } = null;

@@ -230,7 +230,7 @@ namespace Teltazo.CommandModes
 				//on which one is more parallel. The details of the implementation are here.
 				if (CreateSphericalRegionCMD == null)
 				{
-					CreateSphericalRegionCMD = new IwCreateSphericalRegionMO(sels);
+					CreateSphericalRegionCMD = new IwCreateSphericalRegionMO(sels, null, 0);
 					CreateSphericalRegionCMD.ResultingFaceGroupGuid = FaceGroupGUID;
 				}
 

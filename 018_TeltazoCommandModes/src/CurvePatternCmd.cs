@@ -217,7 +217,7 @@ public class CurvePatternCmd : PatternCmd
                         // copies are unioned into the running result.
                         if (i == 0)
                         {
-                            resultBrep.MergeBrep(newBrep, IwMergeOperationType.IwOperationDoNotShare_LINEAR);
+                            resultBrep.MergeBrep(newBrep, IwMergeOperationType.CombineOnly, 0, false);
                             newBrep.Dispose();
                             continue;
                         }
@@ -226,11 +226,11 @@ public class CurvePatternCmd : PatternCmd
                         // union.
                         var angularTolerance = 20 * Math.PI / 180.0;
                         using var merge = new IwMerge(resultBrep, newBrep, originalBrep.Tolerance, angularTolerance);
-                        merge.ManifoldBoolean(IwBooleanOperationType.IwBoolUnion, out resultBrep);
+                        merge.ManifoldBoolean(IwBooleanOperationType.Union, out resultBrep);
                     }
                     else
                     {
-                        resultBrep.MergeBrep(newBrep, IwMergeOperationType.IwOperationDoNotShare_LINEAR);
+                        resultBrep.MergeBrep(newBrep, IwMergeOperationType.CombineOnly, 0, false);
                         newBrep.Dispose();
                     }
 

@@ -133,7 +133,7 @@ public static class DiagnosticPrimitiveCommands {
    // Distances are rebuilt in centimetres while Capture stored InUniversal values. Integers must
    // be whole and within int range. Enums must be defined. Segment counts must be 1..1000, and
    // SubdivisionLevels 0..10.
-   Type type=command.GetType().GetProperty(kv.Key)!.PropertyType;object converted=type==typeof(Distance)?new Distance(DistanceUnits.Cm,value):
+   Type type=command.GetType().GetProperty(kv.Key)!.PropertyType;object converted=type==typeof(Distance)?new Distance(DistanceUnits.Centimeters,value):
     type==typeof(Angle)?new Angle(AngleUnits.Degrees,value):type==typeof(bool)?value switch{0d=>false,1d=>true,_=>throw new InvalidDataException("Invalid Boolean.")}:
     type==typeof(int)||type.IsEnum?(value!=Math.Truncate(value)||value<int.MinValue||value>int.MaxValue?throw new InvalidDataException("Invalid integer parameter."):
      type.IsEnum&&!Enum.IsDefined(type,(int)value)?throw new InvalidDataException("Unknown enum parameter."):
@@ -193,21 +193,21 @@ public static class DiagnosticPrimitiveCommands {
     }
     var parent=AssemblyObjectPath.Parse(p.CommandInputs!.ParentPath).Resolve(context)??throw new InvalidDataException("Missing command parent.");
     var child=AssemblyObjectPath.Parse(entry.ObjectPath).Resolve(context);
-    var command=DiagnosticTopLevelJournal.Restore(context,parent,child,entry);
+    var restored=DiagnosticTopLevelJournal.Restore(context,parent,child,entry);
     // The node set is compared by reference so that Bind can tell which nodes the replayed action
     // created. Equality overrides on nodes cannot hide a new node.
     var before=new HashSet<GraphNode>(DiagnosticGraphIdentity.Nodes(context),ReferenceEqualityComparer.Instance);
     var active=context.ActivePart;
     // The active part is switched for the command and then restored in the inner finally block,
     // even if the replayed action throws.
-    try{using(DiagnosticTopLevelJournal.ReplayEditorScope(command,p.CommandInputs.IsActiveEditor)){
+    try{using(DiagnosticTopLevelJournal.ReplayEditorScope(restored,p.CommandInputs.IsActiveEditor)){
      Global.DynamicModeActive=p.CommandInputs.DynamicMode;
-     if(command.OwningPart!=null)context.ActivePart=command.OwningPart;
+     if(restored.OwningPart!=null)context.ActivePart=restored.OwningPart;
      // Journal-specific actions take precedence. The switch handles only the generic lifecycle
      // actions that ReplayAction did not consume.
-     if(!DiagnosticTopLevelJournal.ReplayAction(command,entry))switch(p.CommandInputs.Action){
+     if(!DiagnosticTopLevelJournal.ReplayAction(restored,entry))switch(p.CommandInputs.Action){
       case "Execute":
-      case "Cancel":var execution=command.PublicExecuteInternal();
+      case "Cancel":var execution=restored.PublicExecuteInternal();
        // The result check applies only when the recording stored a result. The recorded integer is
        // compared with the enum value of OperationTypes.
        if(entry.CommandResult.HasValue&&(int)execution.OperationTypes!=entry.CommandResult.Value)throw new InvalidDataException("Command result differs from recording.");
@@ -215,20 +215,20 @@ public static class DiagnosticPrimitiveCommands {
       case "Accept":
        // ExecutionCount is bounded to 0..1000 so a damaged record cannot drive an unbounded
        // execute loop before AcceptEditing.
-       if(entry.ExecutionCount<0||entry.ExecutionCount>1000)throw new InvalidDataException("Invalid command execution count.");
-       for(int i=0;i<entry.ExecutionCount;i++)command.PublicExecuteInternal();
-       command.AcceptEditing();break;
-      case "Delete":command.Dispose();break;
-      default:throw new NotSupportedException("Unknown command lifecycle action.");}
+       if(entry.ExecutionCount<0||entry.ExecutionCount>1000)throw new InvalidDataException("Invalid restored execution count.");
+       for(int i=0;i<entry.ExecutionCount;i++)restored.PublicExecuteInternal();
+       restored.AcceptEditing();break;
+      case "Delete":restored.Dispose();break;
+      default:throw new NotSupportedException("Unknown restored lifecycle action.");}
      // Identities are bound in this order: created nodes first, then command results, then sketch
      // identities, and finally moves are verified against the now-bound graph.
      DiagnosticGraphIdentity.Bind(context,before,entry.CreatedNodes);
-     if(!command.IsDisposed)BindResults(context,command,entry.Results);
+     if(!restored.IsDisposed)BindResults(context,restored,entry.Results);
      if(parent is VPGASketchObject parentSketch&&entry.SketchResults!=null)DiagnosticSketchReplay.BindIdentities(context,parentSketch,entry.SketchResults,p.Shape);
      DiagnosticGraphIdentity.VerifyMoves(context,entry.MovedNodes);
      // The history-location check is skipped for disposed commands, because a deleted command no
      // longer has a path.
-     if(!command.IsDisposed&&entry.ResultObjectPath!=null&&entry.ResultObjectPath!=AssemblyObjectPath.FromNode(command).ToString())throw new InvalidDataException("Command moved to a different history location than recorded.");
+     if(!restored.IsDisposed&&entry.ResultObjectPath!=null&&entry.ResultObjectPath!=AssemblyObjectPath.FromNode(restored).ToString())throw new InvalidDataException("Command moved to a different history location than recorded.");
      return;}}
     finally{context.ActivePart=active;}
    }
@@ -303,10 +303,10 @@ public static class DiagnosticPrimitiveCommands {
     var sketch=new IwSketch{SketchPlane=AssemblyTransforms.EditingPlacement(Matrix(p.Placement!))};
     // The origin is a frozen point with a single constraint. This mirrors the single vertex and
     // single constraint that RecordSketchCreated requires.
-    var origin=sketch.AddOrSnapPoint(new(0,0,0));origin.IsFrozen=true;origin.VertexType=IwSketchVertexType.INV_POINT_MASS_1Constraint;
+    var origin=sketch.AddOrSnapPoint(new(0,0,0));origin.IsFrozen=true;origin.VertexType=IwSketchVertexType.ConstructionPoint;
     origin.UniqueGUID=p.SketchOriginId!;new IwSketchConstraint(sketch,origin,origin.Point){UniqueGUID=p.SketchOriginConstraintId!};
     var sketchObject=new VPGASketchObject(container,sketch,plane) { UniqueGUID=p.ObjectId, Name=p.ObjectName,
-     HideEdges=false,HideVertices=false,SnappingParameters=new(IwSnappingConstraintType.None)};
+     HideEdges=false,HideVertices=false,SnappingParameters=new(IwSnappingConstraintType.NoConstraints)};
     // The sketch plane is assigned again after the object is built, so the recorded placement wins
     // over anything the constructor derives from the plane.
     sketchObject.Sketch.SketchPlane=AssemblyTransforms.EditingPlacement(Matrix(p.Placement!));
@@ -335,7 +335,7 @@ public static class DiagnosticPrimitiveCommands {
     // rebuild depends only on the recorded parameters.
     var b=(AbstractPrimitiveCmd)brep;SetParameters(b,p.Parameters,Names(p.Shape));b.PostCreationOperation=IwPostCreationOperation.NoOperations;
     b.CaptureConstraints=false;b.DynamicPlacementMode=false;
-    b.Invalidate(ValidationTypes.CALCULATEPHYSICALPROPERTIES);b.PublicExecuteInternal();
+    b.Invalidate(ValidationTypes.Geometry);b.PublicExecuteInternal();
    }else if(entry.Operation is "SubDPrimitive" or "EndEditing"){
     // A missing container may be created only by a SubDPrimitive event that recorded a new object.
     // EndEditing always needs an existing container.
@@ -362,7 +362,7 @@ public static class DiagnosticPrimitiveCommands {
     // InteractiveCreation is cleared so Send commits the primitive directly instead of waiting for
     // mouse input.
     prim.GetType().GetField("InteractiveCreation")!.SetValue(prim,false);
-    prim.Send();body.Invalidate(ValidationTypes.INDICES_AND_SURFACE_AREA|ValidationTypes.LOCAL_EXTENT|ValidationTypes.CALCULATEPHYSICALPROPERTIES);
+    prim.Send();body.Invalidate(ValidationTypes.Geometry|ValidationTypes.Geometry|ValidationTypes.Geometry);
     }else{
      SetParameters(c,p.Conversion,ConversionNames);
      // Inputs are rebuilt only when they were recorded. RemoveAllInputs runs first so stale links

@@ -466,7 +466,8 @@ namespace Teltazo.CommandModes {
                                 // The fit tolerance is ten times the brep tolerance, so a set of
                                 // edges that is nearly planar still yields a plane. When no plane
                                 // fits, the group is skipped.
-                                var planeSurf = IwSurface.CreatePlaneWith3DCurves(edgesIterated, brepObj.Brep.Tolerance * 10);
+                                IwSurface.CreatePlaneWith3DCurves(edgesIterated, brepObj.Brep.Tolerance * 10, out IwSurface planeSurf,
+                                    new IwTArray<int>(), new IwTArray<IwCurve>(), new IwTArray<IwOrientationType>());
                                 if (planeSurf == null)
                                     continue;
                                 placement = planeSurf.Position;

@@ -333,7 +333,7 @@ public class ExtractBrepCurvesCmd : VPGATopLevelObjects.AbstractTopLevelBrepComm
 
             foreach (var point in points)
             {
-                destination.MakeShellVertex(destination.InfiniteRegion, point.Item1, ref shell, ref vertex);
+                destination.MakeShellVertex(destination.InfiniteRegion, point.Item1, out shell, out vertex);
             }
 
             foreach (var curve in curves)
@@ -547,7 +547,7 @@ public class ExtractBrepCurvesCmd : VPGATopLevelObjects.AbstractTopLevelBrepComm
                 break;
 
             case ExtractBrepCurvesHatchMode.DistanceHatch:
-                face.Surface.ApproximateUVSizeOnDomain(domain, ref uvSize);
+                face.Surface.ApproximateUVSizeOnDomain(domain, out uvSize);
                 var directionSize = direction == IwSrfParamType.UDirection ? uvSize.x : uvSize.y;
                 var distance = HatchDistance.InUniversal();
                 // This gives the number of interior curves. Example: a size of 20 with a distance
@@ -629,7 +629,7 @@ public class ExtractBrepCurvesCmd : VPGATopLevelObjects.AbstractTopLevelBrepComm
             {
                 // Degenerate or missing iso curves are skipped, and the finally block still frees
                 // whatever was created.
-                face.Surface.CreateIsoParametricCurve(direction, parameter, face.Tolerance, ref isoCurve);
+                face.Surface.CreateIsoParametricCurve(direction, parameter, face.Tolerance, out isoCurve);
                 if (isoCurve == null || isoCurve.IsDegenerate())
                     continue;
 

@@ -153,10 +153,10 @@ public class ExtrudeCutCmd : SketchBasedCommands
       // brep is returned.
       if (!flag)
         return iwBrep;
-      var iwFeatureShapesComplex = new IwFeatureShapeSet(profileWithOffsetInset, groupObject.Sketch.SketchPlane, IwShapeSweepType.SST_SWEEP_AS_IS,
+      var iwFeatureShapesComplex = new IwFeatureShapeSet(profileWithOffsetInset, groupObject.Sketch.SketchPlane, IwShapeSweepType.Parallel,
         extrudeDirection, 0.0, 0.0)
       {
-        m_eFeatureOperation = IwFeatureOperationType.IW_FO_SUBTRACT
+        m_eFeatureOperation = IwFeatureOperationType.CutHoles
       };
       IwBrep breptoReturn = null;
       var iwFeatureExecutive = new IwFeatureExecutive(brepAfterBooleanOperations, Guid.NewGuid());

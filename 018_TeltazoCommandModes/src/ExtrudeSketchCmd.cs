@@ -419,7 +419,7 @@ namespace Teltazo.CommandModes
 				// The intersect returns a new brep, which replaces the result. Faces built from
 				// the clipping surface are then found by their tag type and deleted, leaving only
 				// the trimmed extrusion.
-				new IwMerge(resultBrep, extSelTopBrep, resultBrep.Tolerance, IwMath.DegreesToRadians(15.0)).ManifoldBoolean(IwBooleanOperationType.IwBooleanIntersect, out editedResultOfIntersectWithExtSel);
+				new IwMerge(resultBrep, extSelTopBrep, resultBrep.Tolerance, IwMath.DegreesToRadians(15.0)).ManifoldBoolean(IwBooleanOperationType.Intersection, out editedResultOfIntersectWithExtSel);
 
 				resultBrep = editedResultOfIntersectWithExtSel;
 
@@ -475,7 +475,7 @@ namespace Teltazo.CommandModes
 
 				IwBrep editedResultOfIntersectWithExtSel;
 
-				new IwMerge(resultBrep, extSelBottomBrep, resultBrep.Tolerance, IwMath.DegreesToRadians(15.0)).ManifoldBoolean(IwBooleanOperationType.IwBooleanIntersect, out editedResultOfIntersectWithExtSel);
+				new IwMerge(resultBrep, extSelBottomBrep, resultBrep.Tolerance, IwMath.DegreesToRadians(15.0)).ManifoldBoolean(IwBooleanOperationType.Intersection, out editedResultOfIntersectWithExtSel);
 
 				resultBrep = editedResultOfIntersectWithExtSel;
 
@@ -616,7 +616,7 @@ namespace Teltazo.CommandModes
 			// When the tag cache is valid, a copy of the stored part brep is returned. This skips
 			// a rebuild and keeps the cached brep unchanged. If no part exists yet, the code falls
 			// through and rebuilds.
-			if( IsValid(ValidationTypes.CommandTagCache) )
+			if( IsValid(ValidationTypes.None) )
 			{
 				prevBrepObj = null;
 

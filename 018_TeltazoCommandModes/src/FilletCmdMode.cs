@@ -114,7 +114,7 @@ namespace Teltazo.CommandModes
                             // For variable-radius groups the dragged value replaces just the
                             // radius at that circle's index. Other shape types take it through the
                             // Radius setter, which rebuilds both end radii.
-                            if (filletSet.SolverType == FilletShapeType.VariableRadiusLaw)
+                            if (filletSet.SolverType == FilletShapeType.VariableRadius)
                             {
                                 filletSet.Radii[m_selectedVariableRadius] = radius;
                             }
@@ -174,7 +174,7 @@ namespace Teltazo.CommandModes
             {
                 IwSelectionGroup selGroup = BrepFilletCommand.ExternalSelection.SelectionGroups[BrepFilletCommand.ActiveFilletGroup];
                 BrepOperandTools.RestoreSelection(origBrep, selGroup);
-                BrepFilletCommand.OriginalBrepOperand.Invalidate(ValidationTypes.Geometry | ValidationTypes.Graphic | ValidationTypes.Geometry);
+                BrepFilletCommand.OriginalBrepOperand.Invalidate(ValidationTypes.Geometry | ValidationTypes.AllGraphics | ValidationTypes.Geometry);
                 Global.RepaintAllViews();
             }
         }
@@ -204,7 +204,7 @@ namespace Teltazo.CommandModes
                             IwCircle currCircle = target.DisplayCurves[r];
                             IwAxis2Placement outPlacement = new IwAxis2Placement();
                             double radius = 0;
-                            currCircle.GetCanonical(ref outPlacement, ref radius);
+                            currCircle.GetCanonical(ref outPlacement, out radius);
                             ChangeFilletRadiusGizmo.NodePlacement = outPlacement;
                             ChangeFilletRadiusGizmo.Radius = radius;
                             ChangeFilletRadiusGizmo.StartAngleDeg = 0;
@@ -1059,7 +1059,7 @@ namespace Teltazo.CommandModes
                         // Every non-variable shape is stored as two equal radii at parameters 0
                         // and 100. This discards any variable-radius points when the shape type
                         // changes away from the law.
-                        if (ShapeType != FilletShapeType.VariableRadiusLaw)
+                        if (ShapeType != FilletShapeType.VariableRadius)
                         {
                             filletSet.Radii.ReSet();
                             filletSet.Parameters.ReSet();
@@ -1299,7 +1299,7 @@ namespace Teltazo.CommandModes
             //--Update the current fillet for pick
             IwVector3d rayOrigin = default;
             IwVector3d rayDirection = default;
-            Global.ActiveViewport.CreateNodeSpaceRay((int)LastMouseMove.x, (int)LastMouseMove.y, origBrep, ref rayOrigin, ref rayDirection);
+            Global.ActiveViewport.CreateNodeSpaceRay((int)LastMouseMove.x, (int)LastMouseMove.y, origBrep, out rayOrigin, out rayDirection);
 
             // This starts the search at an effectively infinite distance.
             double closestDist = 1.7976931348623158e+307;
@@ -1325,7 +1325,7 @@ namespace Teltazo.CommandModes
                         for (int p = 0; p < 10; p++)
                         {
                             double parameter = (p * 1.0) / 10.0;
-                            currCircle.EvaluatePoint(dom.Evaluate(parameter), ref pt);
+                            currCircle.EvaluatePoint(dom.Evaluate(parameter), out pt);
                             double unusedParameter;
                             IwGeometryUtilities.LineClosestPoint(rayOrigin, rayDirection, pt, out unusedParameter);
                             IwVector3d closestPomt = rayOrigin + unusedParameter * rayDirection;
@@ -1645,7 +1645,7 @@ namespace Teltazo.CommandModes
 				// Unique IDs are generated before the forward notification, so later commands see
 				// the new IDs.
 				AbsGeometricObject.Brep.IDMappersGenerateUniqueIDs();
-				BrepFilletCommand.NotifyForward(Notification.Invalidate);
+				BrepFilletCommand.NotifyForward(Notification.InvalidateAll);
                 BrepFilletCommand.AcceptEditing();
                 BrepFilletCommand.SetPreview(true);
 
@@ -1679,7 +1679,7 @@ namespace Teltazo.CommandModes
                         //--Make sure we did not have a key on fillet
                         bool toUpdate = false;
 
-                        Global.ObjectUnderMouse.Invalidate(ValidationTypes.Attribute);
+                        Global.ObjectUnderMouse.Invalidate(ValidationTypes.GraphicAttributes);
 
                         HashSet<IwFace> faces = BrepFilletCommand.OriginalBrepOperand.GetSubObjectsUnderCursor<IwFace>();
                         HashSet<IwEdge> edges = BrepFilletCommand.OriginalBrepOperand.GetSubObjectsUnderCursor<IwEdge>();
@@ -1695,7 +1695,7 @@ namespace Teltazo.CommandModes
                                 }
                                 else
                                 {
-                                    BrepFilletCommand.OriginalBrepOperand.AbsExecutive.SelectSubObject(face, SelectAction.SelectOnly);
+                                    BrepFilletCommand.OriginalBrepOperand.AbsExecutive.SelectSubObject(face, SelectAction.ClearSelectionListFirst);
                                 }
                             }
                         }
@@ -1710,7 +1710,7 @@ namespace Teltazo.CommandModes
                                 }
                                 else
                                 {
-                                    BrepFilletCommand.OriginalBrepOperand.AbsExecutive.SelectSubObject(edge, SelectAction.SelectOnly);
+                                    BrepFilletCommand.OriginalBrepOperand.AbsExecutive.SelectSubObject(edge, SelectAction.ClearSelectionListFirst);
                                 }
                             }
                         }
@@ -1771,7 +1771,7 @@ namespace Teltazo.CommandModes
                                     selGroup.Dispose();
                                 }
                                 CurrentCommand.UpdateAllCommandSelectionLists();
-                                CurrentCommand.Invalidate(ValidationTypes.Graphic | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.Attribute);
+                                CurrentCommand.Invalidate(ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.GraphicAttributes);
                                 BrepFilletCommand.ActiveFilletGroup = saveActiveSet;
                                 UpdateFilletDialog();
                             }
@@ -1805,7 +1805,7 @@ namespace Teltazo.CommandModes
             VPGATopLevelObjects.Global.ClearSelectionHits();
             if (VPGATopLevelObjects.Global.ObjectUnderMouse != null)
             {
-                Global.ObjectUnderMouse.Invalidate(ValidationTypes.Attribute);
+                Global.ObjectUnderMouse.Invalidate(ValidationTypes.GraphicAttributes);
             }
 
             VPGATopLevelObjects.Global.ClearSelectionHits();
@@ -1813,17 +1813,17 @@ namespace Teltazo.CommandModes
 
             // Once faces or edges are selected, picking is limited to that kind. Selections then
             // never mix faces and edges.
-            IwSubObjectFilterType filterRequest = IwSubObjectFilterType.SOFAllTopo;
+            IwSubObjectFilterType filterRequest = IwSubObjectFilterType.AllSubObjectTypes;
             AbstractTopologySelection currSelection = BrepFilletCommand.OriginalBrepOperand.AbsExecutive.CurrentSelection;
             if ((currSelection != null) && (currSelection.GetSelectionCount() > 0))
             {
                 if (currSelection is FaceSelection)
                 {
-                    filterRequest = IwSubObjectFilterType.SOFFace;
+                    filterRequest = IwSubObjectFilterType.Face;
                 }
                 else if (currSelection is EdgeSelection)
                 {
-                    filterRequest = IwSubObjectFilterType.SOFEdge;
+                    filterRequest = IwSubObjectFilterType.Edge;
                 }
             }
 
@@ -1838,7 +1838,7 @@ namespace Teltazo.CommandModes
             {
                 if (Global.ObjectUnderMouse != null)
                 {
-                    Global.ObjectUnderMouse.Invalidate(ValidationTypes.Attribute);
+                    Global.ObjectUnderMouse.Invalidate(ValidationTypes.GraphicAttributes);
                     GraphNode saveNode = Global.ObjectUnderMouse;
                     Global.HitUnderMouse = null;
                     Global.LastHitUnderMouse = null;
@@ -1854,7 +1854,7 @@ namespace Teltazo.CommandModes
 
                 if ((Global.ObjectUnderMouse != null) && (Global.ObjectUnderMouse != hitUnder.hitNode))
                 {
-                    Global.ObjectUnderMouse.Invalidate(ValidationTypes.Attribute);
+                    Global.ObjectUnderMouse.Invalidate(ValidationTypes.GraphicAttributes);
 
                     Global.LastHitUnderMouse = Global.HitUnderMouse;
                     Global.HitUnderMouse = null;
@@ -1884,7 +1884,7 @@ namespace Teltazo.CommandModes
                                                                 edgesString,
                                                                 orientationArray,
                                                                 anchorLengths,
-                                                                ref maxDistFromCorner);
+                                                                out maxDistFromCorner);
                         Global.ObjectUnderMouse.SubObjectsUnderCursor.Clear();
                         foreach (var tangEdge in edgesString)
                         {
@@ -1893,7 +1893,7 @@ namespace Teltazo.CommandModes
                     }
 
                     toinv = true;
-                    Global.ObjectUnderMouse.Invalidate(ValidationTypes.Attribute);
+                    Global.ObjectUnderMouse.Invalidate(ValidationTypes.GraphicAttributes);
                 }
             }
 

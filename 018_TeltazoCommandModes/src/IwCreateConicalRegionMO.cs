@@ -55,7 +55,7 @@ namespace Teltazo.CommandModes
             // cone is never refitted.
             if (this.ImplicitCone == null)
             {
-                this.ImplicitCone = mesh.BestFitConeFromFaces(this.Faces, axisSnapAngle: this.SnapAngle);
+                this.ImplicitCone = mesh.BestFitConeFromFaces(this.Faces, snapAngle: this.SnapAngle);
             }
 
             // Looking up the group by its stored GUID first lets a repeated execute reuse the

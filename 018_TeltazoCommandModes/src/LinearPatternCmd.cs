@@ -228,9 +228,9 @@ public class LinearPatternCmd : PatternCmd
    /// resolved directions.
    /// </summary>
    [PersistedField(3)]
-   protected IwVector3d Axis1 = null;
+   protected IwVector3d Axis1 = default;
    [PersistedField(4)]
-   protected IwVector3d Axis2 = null;
+   protected IwVector3d Axis2 = default;
    [PersistedField(5)]
    IwTArray<int> m_suppressionIndices1 = null;
    [PersistedField(6)]
@@ -339,7 +339,7 @@ public class LinearPatternCmd : PatternCmd
                   // through its out parameter.
                   if (ii == 0)
                   {
-                     result.MergeBrep(newBrep, IwMergeOperationType.TransferAttributesOnly);
+                     result.MergeBrep(newBrep, IwMergeOperationType.CombineOnly, 0, false);
                      newBrep.Dispose();
                   }
                   else
@@ -349,13 +349,13 @@ public class LinearPatternCmd : PatternCmd
                      double mergeTolerance = (20d / 180d) * Math.PI;
                      using (IwMerge newMergeObject = new IwMerge(result, newBrep, unitBrep.Tolerance, mergeTolerance))
                      {
-                        newMergeObject.ManifoldBoolean(IwBooleanOperationType.UnionAB, out result);
+                        newMergeObject.ManifoldBoolean(IwBooleanOperationType.Union, out result);
                      }
                   }
                }
                else
                {
-                  result.MergeBrep(newBrep, IwMergeOperationType.TransferAttributesOnly);
+                  result.MergeBrep(newBrep, IwMergeOperationType.CombineOnly, 0, false);
                   newBrep.Dispose();
                }
             }
@@ -379,7 +379,7 @@ public class LinearPatternCmd : PatternCmd
                {
                   if (ii == 0)
                   {
-                     result.MergeBrep(newBrep2, IwMergeOperationType.TransferAttributesOnly);
+                     result.MergeBrep(newBrep2, IwMergeOperationType.CombineOnly, 0, false);
                      newBrep2.Dispose();
                   }
                   else
@@ -387,13 +387,13 @@ public class LinearPatternCmd : PatternCmd
                      double mergeTolerance = (20d / 180d) * Math.PI;
                      using (IwMerge newMergeObject = new IwMerge(result, newBrep2, unitBrep.Tolerance, mergeTolerance))
                      {
-                        newMergeObject.ManifoldBoolean(IwBooleanOperationType.UnionAB, out result);
+                        newMergeObject.ManifoldBoolean(IwBooleanOperationType.Union, out result);
                      }
                   }
                }
                else
                {
-                  result.MergeBrep(newBrep2, IwMergeOperationType.TransferAttributesOnly);
+                  result.MergeBrep(newBrep2, IwMergeOperationType.CombineOnly, 0, false);
                   newBrep2.Dispose();
                }
             }
@@ -438,7 +438,7 @@ public class LinearPatternCmd : PatternCmd
                   {
                      if (ii == 0)
                      {
-                        result.MergeBrep(newBrep, IwMergeOperationType.TransferAttributesOnly);
+                        result.MergeBrep(newBrep, IwMergeOperationType.CombineOnly, 0, false);
                         newBrep.Dispose();
                      }
                      else
@@ -446,13 +446,13 @@ public class LinearPatternCmd : PatternCmd
                         double mergeTolerance = (20d / 180d) * Math.PI;
                         using (IwMerge newMergeObject = new IwMerge(result, newBrep, unitBrep.Tolerance, mergeTolerance))
                         {
-                           newMergeObject.ManifoldBoolean(IwBooleanOperationType.UnionAB, out result);
+                           newMergeObject.ManifoldBoolean(IwBooleanOperationType.Union, out result);
                         }
                      }
                   }
                   else
                   {
-                     result.MergeBrep(newBrep, IwMergeOperationType.TransferAttributesOnly);
+                     result.MergeBrep(newBrep, IwMergeOperationType.CombineOnly, 0, false);
                      newBrep.Dispose();
                   }
                }
@@ -470,7 +470,7 @@ public class LinearPatternCmd : PatternCmd
                   {
                      if (ii == 0)
                      {
-                        result.MergeBrep(newBrep2, IwMergeOperationType.TransferAttributesOnly);
+                        result.MergeBrep(newBrep2, IwMergeOperationType.CombineOnly, 0, false);
                         newBrep2.Dispose();
                      }
                      else
@@ -478,13 +478,13 @@ public class LinearPatternCmd : PatternCmd
                         double mergeTolerance = (20d / 180d) * Math.PI;
                         using (IwMerge newMergeObject = new IwMerge(result, newBrep2, unitBrep.Tolerance, mergeTolerance))
                         {
-                           newMergeObject.ManifoldBoolean(IwBooleanOperationType.UnionAB, out result);
+                           newMergeObject.ManifoldBoolean(IwBooleanOperationType.Union, out result);
                         }
                      }
                   }
                   else
                   {
-                     result.MergeBrep(newBrep2, IwMergeOperationType.TransferAttributesOnly);
+                     result.MergeBrep(newBrep2, IwMergeOperationType.CombineOnly, 0, false);
                      newBrep2.Dispose();
                   }
                }

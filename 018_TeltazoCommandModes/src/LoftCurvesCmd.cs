@@ -115,7 +115,7 @@ namespace Teltazo.CommandModes
             typesToImport.Add(typeof(VPGARealBrepObject));
             typesToImport.Add(typeof(VPGASketchObject));
             subObjectFilterTypes = new IwTArray<IwSubObjectFilterType>();
-            IwSubObjectFilterType edgeCurveFilter = IwSubObjectFilterType.eEdgeCurveFilter;
+            IwSubObjectFilterType edgeCurveFilter = IwSubObjectFilterType.Edge;
             subObjectFilterTypes.Add(edgeCurveFilter);
             subObjectFilterTypes.Add(edgeCurveFilter);
 
@@ -145,7 +145,7 @@ namespace Teltazo.CommandModes
         /// </summary>
         public override void UpdateCommandIfInvalid()
         {
-            if (!IsValid(ValidationTypes.OutputValidator))
+            if (!IsValid(ValidationTypes.None))
             {
                 if (DisableCommandUpdateMethod)
                 {
@@ -153,7 +153,7 @@ namespace Teltazo.CommandModes
                 }
 
                 PublicExecuteInternal();
-                Validate(ValidationTypes.OutputValidator);
+                Validate(ValidationTypes.None);
             }
         }
 
@@ -166,10 +166,10 @@ namespace Teltazo.CommandModes
             VPGABrepObject prevBrepObj;
             IwBrep resultingBrep = GetBrepAfterOperationsInWorldSpace(out prevBrepObj);
             ResultingPartBrep.Brep = resultingBrep;
-            ResultingPartBrep.Validate(ValidationTypes.OutputValidator);
-            ResultingPartBrep.Invalidate(ValidationTypes.ClearGraphicCache);
+            ResultingPartBrep.Validate(ValidationTypes.None);
+            ResultingPartBrep.Invalidate(ValidationTypes.AllGraphics);
             ResultingPartBrep.UpdateGraphicCache();
-            GeomCommandExecutionResult successResult = new GeomCommandExecutionResult(GeomOperationTypes.BRepSheetFlag | GeomOperationTypes.BRepSolidFlag | GeomOperationTypes.BRepWireFlag | GeomOperationTypes.BRepGeneralFlag);
+            GeomCommandExecutionResult successResult = new GeomCommandExecutionResult(GeomOperationTypes.Topology | GeomOperationTypes.Topology | GeomOperationTypes.Topology | GeomOperationTypes.Topology);
             return successResult;
         }
 
@@ -241,7 +241,7 @@ namespace Teltazo.CommandModes
         public IwBrep GetBrepAfterFillets()
         {
             IwBrep resultingBrep = GetLoftBrep();   // logic for loft
-            resultingBrep.PopulateIDMappers(edges: true, faces: true, loops: true);
+            resultingBrep.PopulateIDMappers(true, true, true);
             PostProcessSweepFillets(resultingBrep);
             return resultingBrep;
         }

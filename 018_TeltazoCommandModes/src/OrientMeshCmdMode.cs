@@ -674,17 +674,17 @@ public class OrientMeshCmdMode : ExternalSelectionCmdMode
         if (vertHitIDs.Count > 0)
         {
             IwVertex vertex = meshObj.Brep.GetVertexFromID(vertHitIDs.First());
-            meshObj.BrepExec.SelectSubObject(vertex);
+            meshObj.BrepExec.SelectSubObject(vertex, SelectAction.AddToSelectionList);
         }
         else if (edgeHitIDs.Count > 0)
         {
             IwEdge edge = meshObj.Brep.GetEdgeFromID(edgeHitIDs.First());
-            meshObj.BrepExec.SelectSubObject(edge);
+            meshObj.BrepExec.SelectSubObject(edge, SelectAction.AddToSelectionList);
         }
         else if (faceHitIDs.Count > 0)
         {
             IwFace face = meshObj.Brep.GetFaceFromID(faceHitIDs.First());
-            meshObj.BrepExec.SelectSubObject(face);
+            meshObj.BrepExec.SelectSubObject(face, SelectAction.AddToSelectionList);
         }
 
         IwSelectionGroup newSelGrp = meshObj.CreateSelectionGroupFromSubObjectSelection();

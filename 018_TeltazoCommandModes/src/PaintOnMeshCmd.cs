@@ -260,7 +260,7 @@ namespace Teltazo.CommandModes
         protected void CreateNewBSplineCurveOnSurface(double tol, IwTArray<IwBSplineCurve> newCurves)
         {
             // This curve is replaced on the next line; only the resampled curve is added.
-            IwBSplineCurve ur = new IwBSplineCurve(3);
+            IwBSplineCurve ur = new IwBSplineCurve();
             // Only the last drawn curve is resampled, so each execute adds at most one new curve.
             ur = CreateNewBSplineCurvesOnSurface(OldCurves.LastElement, tol);
             newCurves.Add(ur);
@@ -396,7 +396,7 @@ namespace Teltazo.CommandModes
                 }
             }
 
-            var xash = new IwBSplineCurve(3);
+            var xash = new IwBSplineCurve();
 
             // The fit uses uniform parameterisation, not the bisection parameters, so sample
             // spacing along the curve is not preserved.

@@ -85,7 +85,7 @@ namespace Teltazo.CommandModes {
                 // Selection groups whose object id is not found in the container are skipped.
                 foreach ( IwSelectionGroup sg in BrepCommand.ExternalSelection.SelectionGroups) 
                 {
-                    AbstractTopLevelObject sgObject = Global.OpenContext.GraphicObjContainer.GetNodeFromId(sg.TopLevelObjectUniqueGUID);
+                    AbsGeometricObject sgObject = Global.OpenContext.GraphicObjContainer.GetNodeFromId(sg.TopLevelObjectUniqueGUID);
 
                     sgObject?.SelectSubObjectsUsingSelectionGroup(sg);
                 }

@@ -559,7 +559,7 @@ namespace Teltazo.CommandModes
                // Add/Combine the shell Brep to the non-shelled Brep
 
                boolenForShell.ManifoldBoolean(
-                  IwBooleanOperationType.UNION, out IwBrep resultBrep);
+                  IwBooleanOperationType.Union, out IwBrep resultBrep);
 
                // Make visible resulting Brep
                resultingObject.BrepExec.Brep = resultBrep;

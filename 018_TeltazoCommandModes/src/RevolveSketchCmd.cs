@@ -59,7 +59,7 @@ namespace Teltazo.CommandModes
             {
                 IwMatrix worldXform = BooleanOperandToWorldTransform;
                 AssemblyTransforms.TransformBrep(revolveBrep, worldXform);
-                revolveBrep.PopulateIDMappers(edges: true, faces: true, loops: true);
+                revolveBrep.PopulateIDMappers(true, true, true);
                 PostProcessSweepFillets(revolveBrep);
                 AssemblyTransforms.TransformBrep(revolveBrep, AssemblyTransforms.Inverse(worldXform));
                 return revolveBrep;
@@ -204,7 +204,7 @@ namespace Teltazo.CommandModes
             foreach (IwCurve crv in sketchObj.Sketch.GetCopiesOfConstructionCurves())
             {
                 IwVector3d end0, end1;
-                if (crv.IsLine(10, GlobalCore.GeometryTolerance, out end0, out end1))
+                if (crv.IsLine(10, GlobalCore.GeometricTolerance, out end0, out end1))
                 {
                     IwExtent3d lineExtent = new IwExtent3d();
                     lineExtent.Init();
@@ -312,7 +312,7 @@ namespace Teltazo.CommandModes
                 if (axisSelectGroup.SelectionTags.Size > 0)
                 {
                     IwSelectionTag lastTag = axisSelectGroup.SelectionTags.LastElement;
-                    if (lastTag.SelectionTagType == IwSelectionTagType.eSketch_CurveEdge)
+                    if (lastTag.SelectionTagType == IwSelectionTagType.CurvesByTag)
                     {
                         IwSketchEdge edge = sketchObj.Sketch.GetEdgeFromGuid(lastTag.GuidIdentifier);
                         this.RevolvePoint = edge.StartPoint;
@@ -327,7 +327,7 @@ namespace Teltazo.CommandModes
                             keepLastTag = true;
                         }
                     }
-                    else if (lastTag.SelectionTagType == IwSelectionTagType.eSketch_Vertex && axisSelectGroup.SelectionTags.Size > 1)
+                    else if (lastTag.SelectionTagType == IwSelectionTagType.VertexByVertexTag && axisSelectGroup.SelectionTags.Size > 1)
                     {
                         IwSketchVertex vertex = sketchObj.Sketch.GetVertexFromGuid(lastTag.GuidIdentifier);
                         // Two vertices make the axis: from the second-to-last pick to the last
@@ -352,7 +352,7 @@ namespace Teltazo.CommandModes
                     // The trimmed selection is applied to the sketch again so the highlight
                     // matches the kept tags.
                     sketchObj.SelectSubObjectsUsingSelectionGroup(this.GetExternalSelection(1).SelectionGroups.FirstElement);
-                    sketchObj.Invalidate(ValidationTypes.AnimationValidator);
+                    sketchObj.Invalidate(ValidationTypes.None);
                 }
             }
         }
@@ -417,7 +417,7 @@ namespace Teltazo.CommandModes
             try
             {
                 revolveCmd.ExecuteCommand(resultBrep);  // this is where it executes the command, result is resultBrep
-                resultBrep.PopulateIDMappers(edges: true, faces: true, loops: true);
+                resultBrep.PopulateIDMappers(true, true, true);
                 return resultBrep;
             }
             finally
@@ -443,7 +443,7 @@ namespace Teltazo.CommandModes
             // returned as null without being disposed.
             IwMatrix xform = sketchObj.AuthoredGeometryTransformMatrix; //applies the transform to get back to world space
             AssemblyTransforms.TransformBrep(resultBrep, xform);
-            resultBrep.PopulateIDMappers(edges: true, faces: true, loops: true);
+            resultBrep.PopulateIDMappers(true, true, true);
             PostProcessSweepFillets(resultBrep);
             resultBrep = DoPostCreationAndBooleanOperations(resultBrep, out prevBrepObj);
             return resultBrep;

@@ -249,7 +249,7 @@ public class RotationalPatternCmd : PatternCmd
                     // to union it with.
                     if (i == 0)
                     {
-                        resultBrep.MergeBrep(newBrep, IwMergeOperationType.IwOperationDoNotShare_LINEAR);
+                        resultBrep.MergeBrep(newBrep, IwMergeOperationType.CombineOnly, 0, false);
                         newBrep.Dispose();
                         continue;
                     }
@@ -260,11 +260,11 @@ public class RotationalPatternCmd : PatternCmd
                     using var merge = new IwMerge(resultBrep, newBrep, originalBrep.Tolerance, angularTolerance);
                     // The union output replaces resultBrep, so every following copy is unioned
                     // with everything merged so far.
-                    merge.ManifoldBoolean(IwBooleanOperationType.IwBoolUnion, out resultBrep);
+                    merge.ManifoldBoolean(IwBooleanOperationType.Union, out resultBrep);
                 }
                 else
                 {
-                    resultBrep.MergeBrep(newBrep, IwMergeOperationType.IwOperationDoNotShare_LINEAR);
+                    resultBrep.MergeBrep(newBrep, IwMergeOperationType.CombineOnly, 0, false);
                     newBrep.Dispose();
                 }
 
@@ -311,18 +311,18 @@ public class RotationalPatternCmd : PatternCmd
                     {
                         if (i == 0)
                         {
-                            resultBrep.MergeBrep(newBrep, IwMergeOperationType.IwOperationDoNotShare_LINEAR);
+                            resultBrep.MergeBrep(newBrep, IwMergeOperationType.CombineOnly, 0, false);
                             newBrep.Dispose();
                             continue;
                         }
 
                         var angularTolerance = 20 * Math.PI / 180.0;
                         using var merge = new IwMerge(resultBrep, newBrep, originalBrep.Tolerance, angularTolerance);
-                        merge.ManifoldBoolean(IwBooleanOperationType.IwBoolUnion, out resultBrep);
+                        merge.ManifoldBoolean(IwBooleanOperationType.Union, out resultBrep);
                     }
                     else
                     {
-                        resultBrep.MergeBrep(newBrep, IwMergeOperationType.IwOperationDoNotShare_LINEAR);
+                        resultBrep.MergeBrep(newBrep, IwMergeOperationType.CombineOnly, 0, false);
                         newBrep.Dispose();
                     }
 

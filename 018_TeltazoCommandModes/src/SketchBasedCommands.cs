@@ -349,7 +349,7 @@ namespace Teltazo.CommandModes
             if (sketchObj == null)
             {
                 // Need to complain that this operation failed somehow!
-                return new GeomCommandExecutionResult(GeomOperationTypes.EntireOperationFailed);
+                return new GeomCommandExecutionResult(GeomOperationTypes.Error);
             }
 
             // Only the command currently being edited builds the temporary preview brep. Other
@@ -376,10 +376,10 @@ namespace Teltazo.CommandModes
                     
                     SetPostCreationResultBrep(partBrepObj, resultBrep, targetBrepObj);
                     
-                    partBrepObj.Validate(ValidationTypes.Push);
+                    partBrepObj.Validate(ValidationTypes.None);
                     // Every refresh flag except RefreshParable is invalidated on the new part
                     // brep.
-                    partBrepObj.Invalidate(ValidationTypes.RefreshAll & ~(ValidationTypes.RefreshParable));
+                    partBrepObj.Invalidate(ValidationTypes.All & ~(ValidationTypes.AllGraphics));
 
                     var sketchContainer = sketchObj.Parent as SketchContainerCmd;
                     var partContainer = partBrepObj.Parent;
@@ -394,11 +394,11 @@ namespace Teltazo.CommandModes
 
                     // In this update mode the command hides itself and pushes the validated brep
                     // downstream before the lower commands are turned back on.
-                    if (Global.OpenContext.UpdatingModeForEditing == EditingUpdateMode.NeedsUpdatesEndEditingTurnOff)
+                    if (Global.OpenContext.UpdatingModeForEditing == EditingUpdateMode.UpdateOnEndEditing)
                     {
                         IsNodeVisible = false;
                         partBrepObj.NotifyForward(Notification.InvalidateAll);
-                        partBrepObj.InvalidateForward(ValidationTypes.Push);
+                        partBrepObj.InvalidateForward(ValidationTypes.None);
                         TurnOnBelowMeInCommandStack();
                     }
                 }
@@ -413,7 +413,7 @@ namespace Teltazo.CommandModes
                     // Unique IDs are regenerated on each preview brep, so the IDs from one preview
                     // to the next are not stable.
                     TemporaryBrepObject.Brep.IDMappersGenerateUniqueIDs();
-                    TemporaryBrepObject.Invalidate(ValidationTypes.Validated);
+                    TemporaryBrepObject.Invalidate(ValidationTypes.None);
                     TemporaryBrepObject.UpdateGraphicCache();
                 }
             }
@@ -437,14 +437,14 @@ namespace Teltazo.CommandModes
                 
                 SetPostCreationResultBrep(partBrepObj, resultBrep, targetBrepObj);
                 
-                partBrepObj.Validate(ValidationTypes.Push);
-                partBrepObj.Invalidate(ValidationTypes.RefreshAll & ~(ValidationTypes.RefreshParable));
+                partBrepObj.Validate(ValidationTypes.None);
+                partBrepObj.Invalidate(ValidationTypes.All & ~(ValidationTypes.AllGraphics));
             }
 
-            return new GeomCommandExecutionResult(GeomOperationTypes.ModificationOperation |
-                GeomOperationTypes.BooleanOperation |
-                GeomOperationTypes.CreateOrModifyFace |
-                GeomOperationTypes.CreateOrModifySolid);
+            return new GeomCommandExecutionResult(GeomOperationTypes.Geometry |
+                GeomOperationTypes.Topology |
+                GeomOperationTypes.Topology |
+                GeomOperationTypes.Topology);
         }
 
         /// <summary>
@@ -525,7 +525,7 @@ namespace Teltazo.CommandModes
             // Cases where SketchInset is > 0 double check the draft here
             if (SketchOffset.DistanceInUnits == 0 && SketchInset.DistanceInUnits == 0)
             {
-                offsetCorner = IwOffsetCornerType.MiterCorner;
+                offsetCorner = IwOffsetCornerType.LinearExtension;
                 makeHollow = false;
             }
 
@@ -541,8 +541,8 @@ namespace Teltazo.CommandModes
             if (outputOffset > 0 || outputInset > 0)
             {
                 // Create arrays to hold offset and inset curves
-                IwTArray<IwCurve> offsetCurves = new IwTArray<IwCurve>();
-                IwTArray<IwCurve> insetCurves = new IwTArray<IwCurve>();
+                IwTArray<IwBSplineCurve> offsetCurves = new IwTArray<IwBSplineCurve>();
+                IwTArray<IwBSplineCurve> insetCurves = new IwTArray<IwBSplineCurve>();
                 
                 // Get edges from the sketch and build composite curves
                 IwTArray<IwCompositeCurve> bodyCurves = new IwTArray<IwCompositeCurve>();
@@ -586,7 +586,7 @@ namespace Teltazo.CommandModes
                                     newCurve.Trim(ref repInterval);
                                     loopComponentCurves.Add(newCurve);
 
-                                    if (edgeUse.Orientation == IwOrientationType.SameSenseAsEdge)
+                                    if (edgeUse.Orientation == IwOrientationType.SameOrientation)
                                     {
                                         dirs.Add(true);
                                     }

@@ -367,7 +367,7 @@ namespace Teltazo.CommandModes
             // When the start vector is parallel to the axis its projection onto the plane is zero,
             // so any unit vector perpendicular to the axis is used as the X direction instead.
             if (xAxis.LengthSquared() < 1e-24)
-                zAxis.MakeUnitOrthoVectorsFromZ(null, out spareFirst, out xAxis, out spareThird);
+                zAxis.MakeUnitOrthoVectorsFromZ(default, out spareFirst, out xAxis, out spareThird);
             xAxis.Unitize();
             var yAxis = zAxis * xAxis;
             // This is normalized again to absorb rounding from the two unit inputs.

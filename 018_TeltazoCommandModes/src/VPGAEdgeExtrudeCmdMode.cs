@@ -144,7 +144,7 @@ namespace Teltazo.CommandModes
 						}
 					}
 				}
-				if (avgAvgNorm.LengthSquared() < IwTol.LenSquaredTol)
+				if (avgAvgNorm.LengthSquared() < IwMath.ZeroTolerance)
 				{
 					IwAssert.Fails();
 				}

@@ -96,7 +96,7 @@ namespace Teltazo.CommandModes
             // The else branch dereferences the preview even when it is null, so a null preview
             // throws here.
             if (ExtrudeCutCommand.TemporaryBrepObject != null &&
-                ExtrudeCutCommand.CuttingOption != CutPostOperation.None)
+                ExtrudeCutCommand.CuttingOption != IwExtrudeCutOption.BlindCut)
                 ExtrudeCutCommand.TemporaryBrepObject.IsNodeVisible = false;
             else
                 ExtrudeCutCommand.TemporaryBrepObject.IsNodeVisible = true;
@@ -127,7 +127,7 @@ namespace Teltazo.CommandModes
             if (ExtrudeTopGizmo.zTransformSelected == true)
             {
                 // A typed value is always taken as millimetres, whatever the model units are.
-                ExtrudeCutCommand.CutDepth = new Distance(DistanceUnits.MillimeterDistanceUnit,
+                ExtrudeCutCommand.CutDepth = new Distance(DistanceUnits.Millimeters,
                     value);
             }
             UpdateMyCommandByForce();
@@ -136,7 +136,7 @@ namespace Teltazo.CommandModes
         public void UpdateUI()
         {
             GlobalCore.UICallback.HideNamedParameter(ExtrudeCutCommand, "PostCreationOperation");
-            if (ExtrudeCutCommand.CuttingOption == CutPostOperation.None)
+            if (ExtrudeCutCommand.CuttingOption == IwExtrudeCutOption.BlindCut)
             {
                 GlobalCore.UICallback.ShowNamedParameter(ExtrudeCutCommand, "CutDepth");
                 GlobalCore.UICallback.ShowNamedParameter(ExtrudeCutCommand, "FlipSide");
@@ -173,7 +173,7 @@ namespace Teltazo.CommandModes
                 base.BeginMode();
 
                 if (ExtrudeCutCommand.TemporaryBrepObject != null &&
-                    ExtrudeCutCommand.CuttingOption != CutPostOperation.None)
+                    ExtrudeCutCommand.CuttingOption != IwExtrudeCutOption.BlindCut)
                     ExtrudeCutCommand.TemporaryBrepObject.IsNodeVisible = false;
 
                 UpdateUI();
@@ -199,7 +199,7 @@ namespace Teltazo.CommandModes
                 // Gizmos are only shown here, never hidden. SnapGizmoPlacements hides the top
                 // handle when a cutting option is set.
                 if (gz.IsNodeVisible == false &&
-                    ExtrudeCutCommand.CuttingOption == CutPostOperation.None)
+                    ExtrudeCutCommand.CuttingOption == IwExtrudeCutOption.BlindCut)
                     gz.IsNodeVisible = true;
             }
         }
@@ -209,7 +209,7 @@ namespace Teltazo.CommandModes
             if (ExtrudeTopGizmo == null)
                 return;
 
-            IwVector3d center = IwVector3d.ZeroVector;
+            IwVector3d center = IwVector3d.Zero;
 
             // The handle is centred on the selected sketch entities if there are any. Otherwise it
             // uses the sketch's centre.
@@ -219,7 +219,7 @@ namespace Teltazo.CommandModes
                 var p1 = new IwAxis2Placement();
                 p1.UniformScale = false;
                 int size = -1;
-                IwVector3d extents = IwVector3d.ZeroVector;
+                IwVector3d extents = IwVector3d.Zero;
 
                 center = SketchObj.SketchExec.CurrentSelection.GetSelectionCenter(
                                                                   p1, out size, out extents);
@@ -254,7 +254,7 @@ namespace Teltazo.CommandModes
 
             ExtrudeTopGizmo.LocalPlacement = p.TransformAxis2Placement(SketchObj.NodePlacement);
 
-            if (ExtrudeCutCommand.CuttingOption == CutPostOperation.None)
+            if (ExtrudeCutCommand.CuttingOption == IwExtrudeCutOption.BlindCut)
             {
                 ExtrudeTopGizmo.IsNodeVisible = true;
             }

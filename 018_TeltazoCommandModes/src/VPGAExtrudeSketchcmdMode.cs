@@ -120,7 +120,7 @@ public partial class VPGAExtrudeSketchCmdMode : BrepSketchBasedCmdModes
                             selection2.Clear();
                             ExternalSelectionTools.AddHitUnderMouseToSelectionGroup(selection2, CurrentCommand, out _);
 
-                            CurrentCommand.Invalidate(ValidationTypes.Recalc | ValidationTypes.AllGraphics | ValidationTypes.ModifiableValues);
+                            CurrentCommand.Invalidate(ValidationTypes.Geometry | ValidationTypes.AllGraphics | ValidationTypes.None);
                             CurrentCommand.UpdateCommandIfInvalid();
                         }
                     }
@@ -128,7 +128,7 @@ public partial class VPGAExtrudeSketchCmdMode : BrepSketchBasedCmdModes
                     {
                         if (Global.ObjectUnderMouse is VPGASketchObject sketch)
                         {
-                            Global.ObjectUnderMouse.Invalidate(ValidationTypes.SubObjectsAreHilited);
+                            Global.ObjectUnderMouse.Invalidate(ValidationTypes.SubObjectSelection);
                             HashSet<IwSketchFace> faces = sketch.GetSubObjectsUnderCursor<IwSketchFace>();
                             HashSet<IwSketchEdge> edges = sketch.GetSubObjectsUnderCursor<IwSketchEdge>();
                             HashSet<IwSketchVertexU> verts = sketch.GetSubObjectsUnderCursor<IwSketchVertexU>();
@@ -137,7 +137,7 @@ public partial class VPGAExtrudeSketchCmdMode : BrepSketchBasedCmdModes
                             // flips membership; otherwise ids are added.
                             if (faces != null)
                             {
-                                sketch.SketchExec.CurrentSelectionType = TopologyType.SketchFace;
+                                sketch.SketchExec.CurrentSelectionType = TopologyType.Face;
                                 var setIds = new IwTArray<int>();
                                 foreach (var f in faces)
                                 {
@@ -211,7 +211,7 @@ public partial class VPGAExtrudeSketchCmdMode : BrepSketchBasedCmdModes
                                     selectionList.SelectionGroups.Add(selGroup);
 
                                     CurrentCommand.UpdateAllCommandSelectionLists();
-                                    CurrentCommand.Invalidate(ValidationTypes.Recalc | ValidationTypes.AllGraphics | ValidationTypes.ModifiableValues);
+                                    CurrentCommand.Invalidate(ValidationTypes.Geometry | ValidationTypes.AllGraphics | ValidationTypes.None);
                                     
                                     CurrentCommand.UpdateCommandIfInvalid();
                                 }

@@ -476,7 +476,7 @@ namespace Teltazo.CommandModes
                         }
                     }
             }
-            IwBSplineCurve outCurve = new IwBSplineCurve(3);
+            IwBSplineCurve outCurve = new IwBSplineCurve();
 
 
             IwBSplineCurve.CreateApproximatingCurve(
@@ -495,7 +495,7 @@ namespace Teltazo.CommandModes
             newBSplineCurves.ReSet();
             foreach (IwBSplineCurve curve in bSplineCurves)
             {
-                IwBSplineCurve newCurve = new IwBSplineCurve(3);
+                IwBSplineCurve newCurve = new IwBSplineCurve();
                 newCurve = CreateNewBSplineCurvesOnSurface(curve, tol);
                 newBSplineCurves.Add(newCurve);
             }
@@ -1173,7 +1173,7 @@ namespace Teltazo.CommandModes
                 if (mouseHit.SubObjectHit is IwPolyFace polyFace)
                 {
 
-                    IwTArray<IwSelectionItem> selectedObjects = SubDObject.SubDExec.CurrentSelection;
+                    var selectedObjects = SubDObject.SubDExec.CurrentSelection;
                     // We have to have some set of selected objects, otherwise there's nothing to move.
                 }
 
@@ -1346,7 +1346,7 @@ namespace Teltazo.CommandModes
                         IwBSplineCurve.CreateLineSegment(3, finalPoints[0],
                             finalPoints[1], out temp);
                     }
-                    currentCurve = new IwBSplineCurve(3);
+                    currentCurve = new IwBSplineCurve();
                     currentCurve = temp;
                 }
 

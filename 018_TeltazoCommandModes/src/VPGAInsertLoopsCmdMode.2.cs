@@ -309,10 +309,10 @@ namespace Teltazo.CommandModes {
                 // Resetting the drag state makes the next drag start fresh instead of adding to a
                 // stale line parameter.
                 lastLineParam = 0.0;
-                LastTransform = null;
-                ((Gizmo)NumSegmentsGizmo).LocalPlacement = null;
-                ((Gizmo)SlideGizmo).LocalPlacement = null;
-                ((Gizmo)PinchGizmo).LocalPlacement = null;
+                LastTransform = default;
+                ((Gizmo)NumSegmentsGizmo).LocalPlacement = default;
+                ((Gizmo)SlideGizmo).LocalPlacement = default;
+                ((Gizmo)PinchGizmo).LocalPlacement = default;
                 // Clearing the error flag lets a later BeginMode check the selection again.
                 ErrorStartingMode = false;
                 gizmosInit = false;

@@ -550,7 +550,7 @@ namespace Teltazo.CommandModes {
 				for(int ix = 0; ix < crossPointCount; ix++) {
 					double distanceBetwen = dist[ix];
 					if(distanceBetwen < minDistance) {
-						if(firstCrossXParam[ix] > IwSolverTolerances.Instance.ParametricTolerance) {
+						if(firstCrossXParam[ix] > IwMath.ZeroTolerance) {
 							minDistance = distanceBetwen;
 							crossingEdge = edge;
 							crossingEdgeParameter = firstCrossEdgeParam[ix];

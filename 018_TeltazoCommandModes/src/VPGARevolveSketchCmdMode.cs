@@ -62,9 +62,9 @@ namespace Teltazo.CommandModes
         {
             // Parameters, execution and query are all invalidated so the update that follows
             // rebuilds the revolve even when nothing looks stale.
-            RevolveSketch.Invalidate(ValidationTypes.NeedsParametersUpdated | ValidationTypes.NeedsExecute | ValidationTypes.NeedsQuery);
+            RevolveSketch.Invalidate(ValidationTypes.None | ValidationTypes.None | ValidationTypes.None);
             RevolveSketch.UpdateCommandIfInvalid();
-            CurrentCommand.NotifyForward(Notification.RECALCULATE_EH);
+            CurrentCommand.NotifyForward(Notification.InvalidateAll);
             Global.RepaintAllViews();
         }
 

@@ -16,7 +16,7 @@ public class VPGARotationalSymmetryCmdMode : VPGAEditableSubDCommandCmdMode<Topo
 
     #region Members
     private bool                        m_constructionPlaneSelected = false;
-    private IwAxis2Placement            m_constructionPlaneTransform = null;
+    private IwAxis2Placement            m_constructionPlaneTransform = default;
     private bool m_sentCommand = false;
     private IwTArray<IwPolyVertex>      m_selectedVerts     = new IwTArray<IwPolyVertex>();
     private IwTArray<IwPolyEdge>        m_selectedEdges     = new IwTArray<IwPolyEdge>();

@@ -249,7 +249,7 @@ public class VPGASubDRectanglePrimitiveCmdMode :
 
         // Default size of 10 universal units, raised to 100 when the model works in meters.
         double sp = 10.0;
-        if (Global.OpenContext.ModelUnits == UnitConstants.Distance_Meters)
+        if (Global.OpenContext.ModelUnits == IwUnits.Meters)
         {
             sp = 100.0;
         }

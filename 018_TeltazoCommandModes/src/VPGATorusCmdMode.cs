@@ -35,13 +35,13 @@ namespace Teltazo.CommandModes
 			e.Handled = false;
 			if (e.Key == Key.B)
 			{
-				cmd.RelativePosition = IwRelativeTorusPosition.CentreTopRim;
+				cmd.RelativePosition = IwRelativeTorusPosition.CenterOfBottom;
 				e.Handled = true;
 				return;
 			}
 			if (e.Key == Key.T)
 			{
-				cmd.RelativePosition = IwRelativeTorusPosition.OriginAtBottomRim;
+				cmd.RelativePosition = IwRelativeTorusPosition.CenterOfTop;
 				e.Handled = true;
 				return;
 			}
@@ -53,7 +53,7 @@ namespace Teltazo.CommandModes
 			}
 			if (e.Key == Key.S)
 			{
-				cmd.RelativePosition = IwRelativeTorusPosition.OriginAtRightRim;
+				cmd.RelativePosition = IwRelativeTorusPosition.CenterOfStartFace;
 				e.Handled = true;
 				return;
 			}

@@ -134,11 +134,11 @@ namespace Teltazo.CommandModes
             // The twist runs from the pivot (0) to the far end point; with end points 10 units
             // apart the limits are 0 to 10.
             axisBounds.Max = ReversePivotPoint.DistanceBetween(PivotPoint);
-            TwistCommand.m_twistDeform.m_twistZAxis = diff1;
-            TwistCommand.m_twistDeform.m_origin = PivotPoint;
-            TwistCommand.m_twistDeform.m_twistZLimits = axisBounds;
+            TwistCommand.m_twistDeform.m_vTwistZAxis = diff1;
+            TwistCommand.m_twistDeform.m_vOrigin = PivotPoint;
+            TwistCommand.m_twistDeform.m_vTwistZLimits = axisBounds;
 
-            TwistCommand.m_twistDeform.m_twistBoundary = new IwExtent1d(0.0, 1.0);
+            TwistCommand.m_twistDeform.m_vTwistBoundary = new IwExtent1d(0.0, 1.0);
             SubDObject.Invalidate(ValidationTypes.All & ~(ValidationTypes.Geometry | ValidationTypes.None));
 
             if (TwistCommand != null)

@@ -2359,6 +2359,8 @@ namespace Fillet
                     {
                         FilletExecErr(IwFilletErrorType.ExecErrorSewingToOriginalBrep);
                         IwAssert.Fails();
+                        // A failed pass leaves the tolerance as it was, so the loop stops here.
+                        break;
                     }
                 }
                 TInt.SetPrimaryBrep(m_pTargetBrep);

@@ -419,7 +419,7 @@ namespace Teltazo.VPGATopLevelObjects.Animation;
              if (mirrorTolerances.TryGetValue(track.Id, out var cached))
                  return cached;
 
-             var bounds = new IwExtent3d(moveCloned: true);
+             var bounds = new IwExtent3d(true);
              foreach (var id in Members(track))
              {
                  if (Resolve(id) is not AbsGeometricObject item ||
@@ -454,7 +454,7 @@ namespace Teltazo.VPGATopLevelObjects.Animation;
              if (track.HasTransformPivot)
                  return track.TransformPivot;
 
-             var bounds = new IwExtent3d(moveCloned: true);
+             var bounds = new IwExtent3d(true);
              IwVector3d? fallback = null;
              // When the center source is the track object, only the first member contributes to
              // the pivot.

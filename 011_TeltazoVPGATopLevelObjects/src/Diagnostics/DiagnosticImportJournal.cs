@@ -87,7 +87,7 @@ public static class DiagnosticImportJournal
             var choices = Choices.GetOrCreateValue(command);
             Source[] sources = command.FileNames.Select(file =>
             {
-                string full = Path.GetFullPath(file);
+                string full = System.IO.Path.GetFullPath(file);
                 StepImportSelection selection = null;
                 command.StepSelections?.TryGetValue(full, out selection);
                 return new Source
@@ -143,7 +143,7 @@ public static class DiagnosticImportJournal
     public static void SelectedStepOptions(ImportObjectsCmd command, string file, IwUnits units, bool hierarchy)
     {
         if (command is not null && Choices.TryGetValue(command, out var choices))
-            choices.Add(new StepOptions(Path.GetFullPath(file), units, hierarchy));
+            choices.Add(new StepOptions(System.IO.Path.GetFullPath(file), units, hierarchy));
     }
 
     private static T Data<T>(JsonElement? data) where T : class =>
@@ -158,8 +158,8 @@ public static class DiagnosticImportJournal
         // A null or empty source list, or any entry with a blank path, rejects the whole entry.
         if (input.Sources == null || input.Sources.Length == 0 || input.Sources.Any(source => string.IsNullOrWhiteSpace(source?.File)))
             throw new InvalidDataException("Import script has no valid source files.");
-        static bool IsStep(Source source) => Path.GetExtension(source.File).Equals(".step", StringComparison.OrdinalIgnoreCase)
-            || Path.GetExtension(source.File).Equals(".stp", StringComparison.OrdinalIgnoreCase);
+        static bool IsStep(Source source) => System.IO.Path.GetExtension(source.File).Equals(".step", StringComparison.OrdinalIgnoreCase)
+            || System.IO.Path.GetExtension(source.File).Equals(".stp", StringComparison.OrdinalIgnoreCase);
         // Imports of only STEP files or only non-STEP files pass. A mix of the two is refused.
         if (input.Sources.Any(IsStep) && !input.Sources.All(IsStep))
             throw new InvalidDataException("An import command cannot mix STEP and non-STEP files. Split the script into separate import commands.");
@@ -238,7 +238,7 @@ public static class DiagnosticImportJournal
         // the same bytes match whatever their letter case.
         if (!string.Equals(Hash(file), source.Sha256, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("The selected import source differs from the recorded file: " + file);
-        return Path.GetFullPath(file);
+        return System.IO.Path.GetFullPath(file);
     }
 
     private static void Replay(PlatformContext context, DiagnosticSessionEvent entry)

@@ -60,8 +60,8 @@ public static class DiagnosticSessionReplay
         var timer = Stopwatch.StartNew();
         // Only installs the reader when none is set. The previous value is saved so the finally
         // block can put it back, even if that value was null.
-        IwAttribute.DirectAttributeReaderCallback? previousReader = IwAttribute.DirectAttributeReaderEvent;
-        IwAttribute.DirectAttributeReaderEvent ??= IwPolyBrep.DirectAttributeReader;
+        Teltazo.SolidsSharp.Brep.IwBrepData.DirectAttributeReaderCallback? previousReader = Teltazo.SolidsSharp.Brep.IwBrepData.DirectAttributeReaderEvent;
+        Teltazo.SolidsSharp.Brep.IwBrepData.DirectAttributeReaderEvent ??= IwPolyBrep.DirectAttributeReader;
         try
         {
             DiagnosticSessionManifest manifest = DiagnosticSessionFiles.Read<DiagnosticSessionManifest>(Path.Combine(sessionDirectory, "manifest.json"));
@@ -87,7 +87,7 @@ public static class DiagnosticSessionReplay
             if (journal.InitialViewport is null)
                 throw new InvalidDataException("Missing session start viewport state.");
             var service = new DocumentFileService();
-            PlatformContext context = service.Load(start, saveLog: null).Context;
+            PlatformContext context = service.Load(start, debugOutput: null).Context;
             // Counts a snapshot only when the state actually held viewports. An empty state is
             // still restored but is not counted.
             void RestoreView(DiagnosticViewportState view)
@@ -163,7 +163,7 @@ public static class DiagnosticSessionReplay
                 // that the comparison sees the same state a later load would give.
                 if (referenceModel is not null && result.Status == "ReplayCompleted")
                 {
-                    using PlatformContext loaded = service.Load(replayed, saveLog: null).Context;
+                    using PlatformContext loaded = service.Load(replayed, debugOutput: null).Context;
                     string? difference = CompareDocuments(referenceModel, loaded);
                     // Any difference text starting with "Unverified geometry:" is reported as a
                     // separate status, not as a mismatch.
@@ -194,7 +194,7 @@ public static class DiagnosticSessionReplay
         }
         finally
         {
-            IwAttribute.DirectAttributeReaderEvent = previousReader;
+            Teltazo.SolidsSharp.Brep.IwBrepData.DirectAttributeReaderEvent = previousReader;
             result.ElapsedSeconds = timer.Elapsed.TotalSeconds;
             // WriteNew runs in the finally block, so a result file is written for failures as
             // well. It refers to the newly created output directory.
@@ -220,10 +220,10 @@ public static class DiagnosticSessionReplay
 
         DiagnosticReplayResult result = new();
         var timer = Stopwatch.StartNew();
-        IwAttribute.DirectAttributeReaderCallback? previousReader = IwAttribute.DirectAttributeReaderEvent;
+        Teltazo.SolidsSharp.Brep.IwBrepData.DirectAttributeReaderCallback? previousReader = Teltazo.SolidsSharp.Brep.IwBrepData.DirectAttributeReaderEvent;
         // Run saves and restores the reader again in its own frame, so nested use leaves the outer
         // value intact.
-        IwAttribute.DirectAttributeReaderEvent ??= IwPolyBrep.DirectAttributeReader;
+        Teltazo.SolidsSharp.Brep.IwBrepData.DirectAttributeReaderEvent ??= IwPolyBrep.DirectAttributeReader;
         try
         {
             string reference = Path.Combine(outputDirectory, "reference.PwrSrf");
@@ -251,7 +251,7 @@ public static class DiagnosticSessionReplay
         }
         finally
         {
-            IwAttribute.DirectAttributeReaderEvent = previousReader;
+            Teltazo.SolidsSharp.Brep.IwBrepData.DirectAttributeReaderEvent = previousReader;
             result.ElapsedSeconds = timer.Elapsed.TotalSeconds;
             DiagnosticSessionFiles.WriteNew(Path.Combine(outputDirectory, "result.json"), result);
         }
@@ -274,8 +274,8 @@ public static class DiagnosticSessionReplay
         // in the result.
         DiagnosticReplayResult result = new() { Status = "ComparisonFailed" };
         var timer = Stopwatch.StartNew();
-        IwAttribute.DirectAttributeReaderCallback? previousReader = IwAttribute.DirectAttributeReaderEvent;
-        IwAttribute.DirectAttributeReaderEvent ??= IwPolyBrep.DirectAttributeReader;
+        Teltazo.SolidsSharp.Brep.IwBrepData.DirectAttributeReaderCallback? previousReader = Teltazo.SolidsSharp.Brep.IwBrepData.DirectAttributeReaderEvent;
+        Teltazo.SolidsSharp.Brep.IwBrepData.DirectAttributeReaderEvent ??= IwPolyBrep.DirectAttributeReader;
         try
         {
             string reference = Path.Combine(outputDirectory, "reference.PwrSrf");
@@ -300,7 +300,7 @@ public static class DiagnosticSessionReplay
         }
         finally
         {
-            IwAttribute.DirectAttributeReaderEvent = previousReader;
+            Teltazo.SolidsSharp.Brep.IwBrepData.DirectAttributeReaderEvent = previousReader;
             result.ElapsedSeconds = timer.Elapsed.TotalSeconds;
             DiagnosticSessionFiles.WriteNew(Path.Combine(outputDirectory, "result.json"), result);
         }

@@ -19,17 +19,17 @@ public sealed class DiagnosticSubDCheckpoint
         var values = new List<double>();
         void Attributes(IwAObject obj)
         {
-            if (obj.FindAttribute((int)VGAttributeDataBaseTypes.FaceSubDAttribute) is FaceSubDAttr f)
+            if (obj.FindAttribute((int)Teltazo.SolidsSharp.Polygon.IwPolyAttributeIDs.FaceSubD) is FaceSubDAttr f)
             {
                 structure.Add($"face-style:{(int)f.Style}:{f.CutOutLevel}:{(int)f.FilletMagnitudeType}");
                 values.Add(f.FilletOffsetDistance);
             }
-            if (obj.FindAttribute((int)VGAttributeDataBaseTypes.EdgeSubDAttribute) is EdgeSubDAttr e)
+            if (obj.FindAttribute((int)Teltazo.SolidsSharp.Polygon.IwPolyAttributeIDs.EdgeSubD) is EdgeSubDAttr e)
             {
                 structure.Add($"edge-style:{(int)e.Style}:{e.CutOutLevel}");
                 values.Add(e.CreaseStrength);
             }
-            if (obj.FindAttribute((int)VGAttributeDataBaseTypes.VertexSubDAttribute) is VertexSubDAttr v)
+            if (obj.FindAttribute((int)Teltazo.SolidsSharp.Polygon.IwPolyAttributeIDs.VertexSubD) is VertexSubDAttr v)
             {
                 structure.Add("vertex-crease");
                 values.Add(v.CreaseStrength);

@@ -142,6 +142,61 @@ internal static class DiagnosticSubDCodec
         if (!fields.Keys.ToHashSet(System.StringComparer.Ordinal).SetEquals(payload.Fields.Keys)) throw new InvalidDataException("Unknown or missing Sub-D input fields.");
         foreach (var field in fields) field.Value.SetValue(command, Decode(payload.Fields[field.Key], field.Value.FieldType, map, command.SubDExec));
     }
+    /// <summary>
+    /// The recorded input fields of a command, keyed as Capture keys them.
+    /// </summary>
+    internal static JsonElement CaptureFields(AbstractSubObjectCommand command)
+        => JsonSerializer.SerializeToElement(Fields(command.GetType()).ToDictionary(Key, f => Encode(f.GetValue(command)), System.StringComparer.Ordinal));
+    /// <summary>
+    /// Sets only the parameters and fields named in the two JSON objects (either may be absent);
+    /// a name the command does not have is rejected before that value is set.
+    /// </summary>
+    internal static void SetInputs(AbstractSubObjectCommand command, JsonElement parameters, JsonElement fields)
+    {
+        if (parameters.ValueKind == JsonValueKind.Object)
+        {
+            using IwTArray<string> parameterNames = [];
+            using var values = ((CommandWithParameters)command).GetAllParameters(parameterNames);
+            var index = Enumerable.Range(0, parameterNames.Size).ToDictionary(i => parameterNames[i], System.StringComparer.Ordinal);
+            foreach (var item in parameters.EnumerateObject())
+            {
+                if (!index.TryGetValue(item.Name, out int i)) throw new ArgumentException("Unknown Sub-D parameter: " + item.Name);
+                var parameter = values[i];
+                parameter.Value = Decode(item.Value, parameter.Value?.GetType() ?? command.GetType().GetProperty(item.Name)?.PropertyType, id => id, command.SubDExec);
+            }
+        }
+        if (fields.ValueKind == JsonValueKind.Object)
+        {
+            var known = Fields(command.GetType()).ToDictionary(Key);
+            foreach (var item in fields.EnumerateObject())
+            {
+                if (!known.TryGetValue(item.Name, out var field)) throw new ArgumentException("Unknown Sub-D input field: " + item.Name);
+                field.SetValue(command, Decode(item.Value, field.FieldType, id => id, command.SubDExec));
+            }
+        }
+    }
+    /// <summary>
+    /// The parameters ([Param] properties with title, type, enum values and default) and input
+    /// fields of a cataloged command, read from its type without creating it.
+    /// </summary>
+    internal static object Describe(string name)
+    {
+        var type = name is not null && AdditionalCommands.TryGetValue(name, out var additional) ? additional.Type
+            : name is not null && Commands.TryGetValue(name, out var builtIn) ? builtIn
+            : throw new ArgumentException("Unknown Sub-D command: " + name);
+        static string[]? EnumValues(System.Type t) => (Nullable.GetUnderlyingType(t) ?? t).IsEnum ? Enum.GetNames(Nullable.GetUnderlyingType(t) ?? t) : null;
+        return new
+        {
+            commandId = type.Name,
+            parameters = type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
+                .Select(p => (Property: p, Param: p.GetCustomAttribute<ParamAttribute>()))
+                .Where(p => p.Param is not null)
+                .OrderBy(p => p.Property.Name, System.StringComparer.Ordinal)
+                .Select(p => new { name = p.Property.Name, title = p.Param!.Title, type = p.Property.PropertyType.Name, enumValues = EnumValues(p.Property.PropertyType), defaultValue = p.Param.Default?.ToString() })
+                .ToArray(),
+            fields = Fields(type).Select(f => new { name = Key(f), type = f.FieldType.Name, enumValues = EnumValues(f.FieldType) }).ToArray()
+        };
+    }
     internal static void RestoreSelection(AbstractExecutive exec, DiagnosticSubDData data)
     {
         var payload = data.Inputs;

@@ -79,7 +79,7 @@ internal static class DiagnosticTopologyCheckpoint
         foreach (var face in faces) {
             Name(face, $"Face[{face.UniqueId}]");
             IwFaceuse front = default!, rear = default!;
-            face.GetFaceuses(ref front, ref rear);
+            face.GetFaceuses(out front, out rear);
             Name(front, FaceuseName(front));
             Name(rear, FaceuseName(rear));
         }
@@ -185,7 +185,7 @@ internal static class DiagnosticTopologyCheckpoint
         foreach (var face in faces) {
             string faceRef = Ref(face);
             IwFaceuse front = default!, rear = default!;
-            face.GetFaceuses(ref front, ref rear);
+            face.GetFaceuses(out front, out rear);
             foreach (var faceuse in new[] { front, rear }) {
                 using var owned = new IwTArray<IwLoopuse>();
                 faceuse.GetLoopuses(owned);
@@ -364,7 +364,8 @@ internal static class DiagnosticTopologyCheckpoint
         using var vertices = mesh.GetPolyVertices();
         using var edges = mesh.GetPolyEdges();
         using var faces = mesh.GetPolyFaces();
-        using var regions = mesh.GetPolyRegions();
+        using var regions = new IwTArray<IwPolyRegion>();
+        mesh.GetPolyRegions(regions);
         using var shells = mesh.GetPolyShells();
         r.Text("Count/Vertices", vertices.Count);
         r.Text("Count/DirectedEdges", edges.Count);
@@ -394,7 +395,8 @@ internal static class DiagnosticTopologyCheckpoint
             int index = 0;
             foreach (var loop in faceLoops) {
                 string name = $"Face[{face.UniqueId}]/Loop[{index++}]";
-                using var boundary = loop.GetPolyEdges();
+                using var boundary = new IwTArray<IwPolyEdge>();
+                loop.GetPolyEdges(boundary);
                 r.Text(name + "/Boundary", CanonicalCycle(boundary.Select(e => e.UniqueId.ToString()).ToArray()));
                 r.Text(name + "/Orientation", loop.Orientation);
                 r.Text(name + "/Closed", loop.m_closed);

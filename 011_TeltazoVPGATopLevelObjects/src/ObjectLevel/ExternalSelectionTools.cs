@@ -124,7 +124,7 @@ public class ExternalSelectionTools
             pnt = new IwVector2d(u, v);
             // Each face is evaluated at the tag's (u, v). The averaged point is then transformed
             // into world space like the other brep cases.
-            tuple.Item1.Surface.EvaluatePoint(pnt, ref pnt2);
+            tuple.Item1.Surface.EvaluatePoint(pnt, out pnt2);
             pnt52 = pnt52 + pnt2;
           }
           point = pnt52 / faces.Size;
@@ -350,8 +350,8 @@ public class ExternalSelectionTools
           IwVector3d pnt = IwVector3d.Zero, dPdU = IwVector3d.Zero, dPdV = IwVector3d.Zero, normal = IwVector3d.Zero;
           // For faces, the surface normal is accumulated as the axis and dPdU as the x-axis hint.
           // dPdV is evaluated but not used.
-          entry.Item1.Surface.Evaluate1stDerivatives(uv, true, true, ref pnt, ref dPdU, ref dPdV);
-          entry.Item1.Surface.EvaluateNormal(uv, true, true, ref normal);
+          entry.Item1.Surface.Evaluate1stDerivatives(uv, true, true, out pnt, out dPdU, out dPdV);
+          entry.Item1.Surface.EvaluateNormal(uv, true, true, out normal);
           unnormalizedAxis += normal;
           unnormalizedXAxis += dPdU;
         }
@@ -381,7 +381,7 @@ public class ExternalSelectionTools
         // pick any X perpendicular to it.
         IwVector3d normal = meshObj1.Mesh.ComputeFaceNormal(mf.Index);
         IwVector3d xax = IwVector3d.Zero, yax = IwVector3d.Zero, zax = IwVector3d.Zero;
-        normal.MakeUnitOrthoVectorsFromZ(null, out xax, out yax, out zax);
+        normal.MakeUnitOrthoVectorsFromZ(IwVector3d.UnitX, out xax, out yax, out zax);
         axis = zax;
         xaxis = xax;
         return true;
@@ -404,7 +404,7 @@ public class ExternalSelectionTools
           // in sketch-local coordinates.
           IwVector3d p = vertices[1].Item1.Point - t.Item1.Point;
           IwVector3d xax = IwVector3d.Zero, yax = IwVector3d.Zero, zax = IwVector3d.Zero;
-          p.MakeUnitOrthoVectorsFromZ(null, out xax, out yax, out zax);
+          p.MakeUnitOrthoVectorsFromZ(IwVector3d.UnitX, out xax, out yax, out zax);
           // A third vertex, taken relative to the first, is used as the X hint. This replaces the
           // frame just built with an unconstrained X.
           if (vertices.Size > 2)
@@ -552,7 +552,7 @@ public class ExternalSelectionTools
     IwVector3d yAxis = IwVector3d.Zero;
     // The pnt1→pnt2 direction is passed as the Z input of MakeUnitOrthoVectorsFromZ. Its Z result
     // becomes axis, and the optional orientation is the X hint.
-    xAxis.MakeUnitOrthoVectorsFromZ(orientationDir, out xaxis, out yAxis, out axis);
+    xAxis.MakeUnitOrthoVectorsFromZ(orientationDir ?? IwVector3d.UnitX, out xaxis, out yAxis, out axis);
     return true;
   }
 
@@ -1185,8 +1185,8 @@ public class ExternalSelectionTools
           return false;
         }
         IwVector3d pnt = IwVector3d.Zero, dPdU = IwVector3d.Zero, dPdV = IwVector3d.Zero, normal = IwVector3d.Zero;
-        face.Surface.Evaluate1stDerivatives(uv, true, true, ref pnt, ref dPdU, ref dPdV);
-        face.Surface.EvaluateNormal(uv, true, true, ref normal);
+        face.Surface.Evaluate1stDerivatives(uv, true, true, out pnt, out dPdU, out dPdV);
+        face.Surface.EvaluateNormal(uv, true, true, out normal);
         IwVector3d xax = IwVector3d.Zero, yax = IwVector3d.Zero, zax = IwVector3d.Zero;
         normal.MakeUnitOrthoVectorsFromZ(dPdU, out xax, out yax, out zax);
         // The placement sits at the surface point. Its X and Y axes are orthogonal to the normal,

@@ -123,7 +123,7 @@ namespace Teltazo.Cyborg3D
 			AbstractSubObjectCommand ac = this.Stack.CurrentCommand;
 
 			this.Stack.RollTo(cmd);
-			_ = GeomObject.Invalidate(ValidationTypes.GeometricObject | ValidationTypes.AbsExecutive);
+			GeomObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 		}
 

@@ -219,7 +219,7 @@ internal sealed class CustomizationUIRuntime : IDisposable
                 if (row.Items.Count > 0)
                     definition.Rows.Add(row);
             }
-            else if (CaptureItem(candidate, groupId + "/row" + rowIndex, 0, VPGAUI.RibbonItemDisplayMode.SmallImageAndText)
+            else if (CaptureItem(candidate, groupId + "/row" + rowIndex, 0, VPGAUI.RibbonItemDisplayMode.MediumWithText)
                      is { } item)
             {
                 definition.Rows.Add(new VPGAUI.RibbonControlRowDefinition
@@ -346,10 +346,10 @@ internal sealed class CustomizationUIRuntime : IDisposable
         {
             ItemVariantBehavior.AlwaysLarge => VPGAUI.RibbonItemDisplayMode.LargeWithText,
             ItemVariantBehavior.LargeAndMedium => VPGAUI.RibbonItemDisplayMode.LargeWithText,
-            ItemVariantBehavior.AlwaysSmall => VPGAUI.RibbonItemDisplayMode.TextOnly,
-            ItemVariantBehavior.AlwaysMedium => VPGAUI.RibbonItemDisplayMode.SmallImageAndText,
-            ItemVariantBehavior.MediumAndSmall => VPGAUI.RibbonItemDisplayMode.SmallImageAndText,
-            _ => VPGAUI.RibbonItemDisplayMode.SmallImageAndText
+            ItemVariantBehavior.AlwaysSmall => VPGAUI.RibbonItemDisplayMode.MediumWithText,
+            ItemVariantBehavior.AlwaysMedium => VPGAUI.RibbonItemDisplayMode.MediumWithText,
+            ItemVariantBehavior.MediumAndSmall => VPGAUI.RibbonItemDisplayMode.MediumWithText,
+            _ => VPGAUI.RibbonItemDisplayMode.MediumWithText
         };
 
     private void RebuildRibbon(VPGAUI.CustomizeUI profile)
@@ -500,9 +500,9 @@ internal sealed class CustomizationUIRuntime : IDisposable
 
         return global::Teltazo.AvaloniaUI.BarsRibbonFactory.CreateControlGroup(
             displayMode == VPGAUI.RibbonItemDisplayMode.LargeWithText ||
-            displayMode == VPGAUI.RibbonItemDisplayMode.NoImage
+            displayMode == VPGAUI.RibbonItemDisplayMode.MediumWithText
                 ? VariantSize.Large
-                : displayMode == VPGAUI.RibbonItemDisplayMode.SmallImageAndText
+                : displayMode == VPGAUI.RibbonItemDisplayMode.MediumWithText
                     ? VariantSize.Medium
                     : VariantSize.Small);
     }
@@ -875,7 +875,7 @@ internal sealed class CustomizationUIRuntime : IDisposable
                     Kind = VPGAUI.RibbonItemKind.Command,
                     CommandName = commandName,
                     Label = ResolveCommandLabel(commandName),
-                    DisplayMode = VPGAUI.RibbonItemDisplayMode.SmallImageAndText
+                    DisplayMode = VPGAUI.RibbonItemDisplayMode.MediumWithText
                 };
             }
 

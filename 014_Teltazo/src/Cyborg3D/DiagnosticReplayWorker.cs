@@ -115,7 +115,7 @@ internal static class DiagnosticReplayWorker
         ];
         foreach (IwMaterialDefinition definition in definitions)
         {
-            IwMaterial material = context.MaterialTemlateContainer[BuiltinMaterialType.Custom].Instantiate();
+            IwMaterial material = context.MaterialTemlateContainer[BuiltinMaterialType.HighlightedTextured].Instantiate();
             material.Name = definition.MaterialName;
             material.MaterialDef = definition;
             materials.AddChild(material);

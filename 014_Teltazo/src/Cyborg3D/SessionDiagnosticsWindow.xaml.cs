@@ -340,7 +340,7 @@ internal sealed class SessionDiagnosticsWindow : Window
       ObserveRecording();
       if (recorder == null) return;
       RefreshScript();
-      status.Text = (recorder.RecordingMode == DiagnosticRecordingMode.DiskToDiskRecording ? "Disk Recording: " : recorder.RecordingMode == DiagnosticRecordingMode.MemoryStreamAndDiskRecording ? "Memory Stream + Disk Recording: " : "Memory Stream Recording: ") + recorder.CommandCount + (recorder.CommandCount == 1 ? " command." : " commands.");
+      status.Text = (recorder.RecordingMode == DiagnosticRecordingMode.Disk ? "Disk Recording: " : recorder.RecordingMode == DiagnosticRecordingMode.Both ? "Memory Stream + Disk Recording: " : "Memory Stream Recording: ") + recorder.CommandCount + (recorder.CommandCount == 1 ? " command." : " commands.");
     };
     // Closing cancels a running worker so it is killed rather than left running. The Closed flag
     // then suppresses UI updates after the await.

@@ -250,7 +250,7 @@ public sealed class TDMouseHandler : IDisposable, INavigation3D1
 
 			case Key.Isometric:
 			case Key.FrontRightTopIso:
-				viewport.SetPredefinedView(PredefinedViews.Isometric);
+				viewport.SetPredefinedView(PredefinedViews.Iso);
 				return true;
 
 			default:

@@ -689,7 +689,7 @@ namespace Teltazo.Cyborg3D
                 settingsStream.Close();
                 bool materialsWritten;
                 IwTArray<IwMaterialDefinition> materials = new IwTArray<IwMaterialDefinition>();
-                info.m_meshToQuadize.WriteToOBJFile(inputPath, IwFileType.Ascii, true, materials, out materialsWritten, null, null);
+                info.m_meshToQuadize.WriteToOBJFile(inputPath, IwFileType.ASCIIFileType, true, materials, out materialsWritten, null, null);
                 // Only the file's existence is checked, not its content. The remesher is never
                 // started without an input file.
                 if (!File.Exists(inputPath))
@@ -1337,7 +1337,7 @@ namespace Teltazo.Cyborg3D
         {
             int textureWidth = 0;
             int textureHeight = 0;
-            VulkanTextureInfo texture = Graphics.AddTextureFromStream(memStream, ref textureWidth, ref textureHeight);
+            VulkanTextureInfo texture = Graphics.AddTextureFromStream(memStream, out textureWidth, out textureHeight);
             width = textureWidth;
             height = textureHeight;
             return texture;
@@ -1737,7 +1737,7 @@ namespace Teltazo.Cyborg3D
             {
                 display.Append("Deg.");
             }
-            else if (unitType == UnitType.Percent)
+            else if (unitType == UnitType.Percentage)
             {
                 display.Append("%");
             }
@@ -1869,7 +1869,7 @@ namespace Teltazo.Cyborg3D
                 }
                 else if (Global.OpenContext.ObjectExec.ActiveSelectionFilter == TopologyType.Object)
                 {
-                    Global.OpenContext.ObjectExec.Select(objectToSelect, SelectAction.Select);
+                    Global.OpenContext.ObjectExec.Select(objectToSelect, SelectAction.AddToSelectionList);
                 }
                 GlobalCore.UICallback.RefreshObjectViewer();
                 Global.RepaintAllViews();

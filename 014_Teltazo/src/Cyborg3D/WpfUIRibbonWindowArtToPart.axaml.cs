@@ -328,12 +328,12 @@ namespace Teltazo.Cyborg3D
 				if (!licensed)
 					MessageBox.Show("No valid Power Surfacing license.  Setting Power Surfacing to Demo Mode - Export Disabled.",
 						"Power Surfacing", MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None, 520);
-				bool knownEdition = PowerSurfacingProducts.TryGetEdition(GlobalCore.ProductBitFields, ref edition);
+				bool knownEdition = PowerSurfacingProducts.TryGetEdition(GlobalCore.ProductBitFields, out edition);
 				// An unknown edition counts as demo even with a valid license. In demo mode the
 				// product set becomes None.
 				Global.IsDemoVersion = !licensed || !knownEdition;
 				products = Global.IsDemoVersion
-					? PlatformSettings.StandaloneProductBitFlags.None
+					? PlatformSettings.StandaloneProductBitFlags.NoProducts
 					: PlatformSettings.GetProductsForEdition(edition);
 				ApplicationName = Global.IsDemoVersion
 					? "Power Surfacing Studio (Demo)"

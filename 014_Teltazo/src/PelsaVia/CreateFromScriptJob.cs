@@ -25,7 +25,7 @@ internal sealed class CreateFromScriptJob
     /// </summary>
     internal static string NewDirectory() { return Path.Combine(RegressionPlaybackWindow.OutputRoot, "CreateFromScript-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N")); }
     internal static bool HasInternalScript => !string.IsNullOrEmpty(Global.OpenContext?.RecordedScript) ||
-                                              DiagnosticSessionRecorder.Current is { HasCommands: true } recorder && recorder.RecordingMode.HasFlag(DiagnosticRecordingMode.InternalModel);
+                                              DiagnosticSessionRecorder.Current is { HasCommands: true } recorder && recorder.RecordingMode.HasFlag(DiagnosticRecordingMode.MemoryStream);
 
     // This retains the canonical start.PwrSrf from a chosen script.
     internal static CreateFromScriptJob Prepare(string? externalScript, bool compare, string? directory = null)

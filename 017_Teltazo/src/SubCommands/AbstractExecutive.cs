@@ -910,9 +910,10 @@ namespace Teltazo.SubCommands
         public event System.Action<GeomOperationTypes> MeshModified;
 
         /// <summary>
-        /// Listeners are not notified when the operation left the object unchanged.
+        /// Listeners are not notified when the operation left the object unchanged; with no argument
+        /// everything counts as changed.
         /// </summary>
-        public void OnMeshModified(GeomOperationTypes operationTypes)
+        public void OnMeshModified(GeomOperationTypes operationTypes = GeomOperationTypes.All)
         {
             if (MeshModified != null && operationTypes != GeomOperationTypes.None)
                 MeshModified(operationTypes);

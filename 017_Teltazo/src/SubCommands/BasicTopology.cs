@@ -402,7 +402,7 @@ namespace Teltazo.SubCommands
                 // follows. Without it, a missing body could not be told apart from the next
                 // record.
                 db.WriteBoolean(true);
-                m_brep.WriteToTopLevelDB(db);
+                m_brep.WriteToDB(db);
             }
             else
             {

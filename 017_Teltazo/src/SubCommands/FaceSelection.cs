@@ -83,7 +83,7 @@ namespace Teltazo.SubCommands
                 var dirUAtPoint = new IwVector3d();
                 // Sampling at (0.5, 0.5) of the UV domain gives one normal per face, so a curved
                 // face counts as a single direction.
-                surface.EvaluateNormal(extent.Evaluate(0.5, 0.5), true, true, ref dirUAtPoint);
+                surface.EvaluateNormal(extent.Evaluate(0.5, 0.5), true, true, out dirUAtPoint);
                 dirUAtPoint = nodeTransform.TransformVector(dirUAtPoint);
                 iwTArray.Add(dirUAtPoint);
                 assumedStartDirection += dirUAtPoint;

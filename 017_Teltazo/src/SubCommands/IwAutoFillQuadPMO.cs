@@ -26,6 +26,19 @@ namespace Teltazo.SubCommands
     [PersistedField(5)]
     public SubDExecutive subd;
 
+    /// <summary>
+    /// Changes nothing: the grid fill itself is made by the caller, this operation only records it for undo.
+    /// </summary>
+    protected override IwModelerErrorCodes ExecuteCommandInternal(IwPolyBrep polyBrep)
+    {
+      return IwModelerErrorCodes.Success;
+    }
+
+    public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
+    {
+      return IwModelerErrorCodes.Success;
+    }
+
     public override IwModelerErrorCodes Undo(IwPolyBrep polyBrep)
     {
       return UpdatePolyBrepFromUndoStream(polyBrep);

@@ -429,11 +429,11 @@ namespace Teltazo.SubCommands
                 {
                     // start
                     var startPointClass = vertices[0].StartPointClass;
-                    if (startPointClass.PointClass == IwPolyPointClassType.Vertex)
+                    if (startPointClass.PointClass == IwPolyPointClassType.OnVertex)
                     {
                         allStartVertices.Add(startPointClass.ObjectUsed as IwPolyVertex);
                     }
-                    else if (startPointClass.PointClass == IwPolyPointClassType.Edge)
+                    else if (startPointClass.PointClass == IwPolyPointClassType.OnEdge)
                     {
                         var edgeToCheck = startPointClass.ObjectUsed as IwPolyEdge;
                         var tParam = startPointClass.TParam;
@@ -446,7 +446,7 @@ namespace Teltazo.SubCommands
                         if (newVertex != null)
                             allStartVertices.Add(newVertex);
                     }
-                    else if (startPointClass.PointClass == IwPolyPointClassType.Face)
+                    else if (startPointClass.PointClass == IwPolyPointClassType.OnFace)
                     {
                         IwPolyVertex newVertex;
                         MakeSingleVertexLoopInFace(startPointClass.ObjectUsed as IwPolyFace, startPoints[i], out newVertex);
@@ -465,11 +465,11 @@ namespace Teltazo.SubCommands
 
                     // end 
                     var endPointClass = vertices[0].EndPointClass;
-                    if (endPointClass.PointClass == IwPolyPointClassType.Vertex)
+                    if (endPointClass.PointClass == IwPolyPointClassType.OnVertex)
                     {
                         allEndVertices.Add(endPointClass.ObjectUsed as IwPolyVertex);
                     }
-                    else if (endPointClass.PointClass == IwPolyPointClassType.Edge)
+                    else if (endPointClass.PointClass == IwPolyPointClassType.OnEdge)
                     {
                         var edgeToCheck = endPointClass.ObjectUsed as IwPolyEdge;
                         var tParam = endPointClass.TParam;
@@ -479,7 +479,7 @@ namespace Teltazo.SubCommands
 
                         allEndVertices.Add(newVertex);
                     }
-                    else if (endPointClass.PointClass == IwPolyPointClassType.Face)
+                    else if (endPointClass.PointClass == IwPolyPointClassType.OnFace)
                     {
                         IwPolyVertex newVertex;
 

@@ -79,7 +79,7 @@ namespace Teltazo.SubCommands
                     targetModel.GetFaces(outputFaces);
                     using (IwMerge merge = new IwMerge(targetModel, surfaceModel, targetModel.Tolerance, IwMath.DegreesToRadians(10.0)))
                     {
-                        merge.ManifoldBoolean(IwBooleanOperationType.iwBooleanUnion, out targetModel);
+                        merge.ManifoldBoolean(IwBooleanOperationType.Union, out targetModel);
                     }
                     targetModel.GetFaces(outputFaces);
                     foreach (var f in outputFaces)

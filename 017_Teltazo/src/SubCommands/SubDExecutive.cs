@@ -1338,7 +1338,7 @@ namespace Teltazo.SubCommands
       double alpha = 0;
       if (mesh != null)
       {
-        mesh.PerpendicularProjectVertex(fvert, GlobalCore.GeometricTolerance * 1000.0, 0, ref onGeom, ref position, ref alpha);
+        mesh.PerpendicularProjectVertex(fvert, GlobalCore.GeometricTolerance * 1000.0, 0, out onGeom, out position, out alpha);
       }
 
       // Parallel this code the new logic is one vert on two triangles can't fire at once
@@ -1379,7 +1379,7 @@ namespace Teltazo.SubCommands
                              {
                                if (mesh != null)
                                {
-                                 mesh.PerpendicularProjectVertex(edgeKeys.StartVertex, GlobalCore.GeometricTolerance * 1000.0, 0, ref projectedOnGeom, ref projectedPosition, ref projectedAlpha);
+                                 mesh.PerpendicularProjectVertex(edgeKeys.StartVertex, GlobalCore.GeometricTolerance * 1000.0, 0, out projectedOnGeom, out projectedPosition, out projectedAlpha);
                                  double distMove = projectedPosition.DistanceBetween(edgeKeys.StartPoint);
                                  // When the perpendicular projection misses the reference, the
                                  // vertex is left where it is.
@@ -1396,12 +1396,12 @@ namespace Teltazo.SubCommands
                                      IwGeometryUtilities.VectorProjectToPlane(diffVec, this.SymmetryPlane.ZAxis, out projectedvec);
                                      IwVector3d snapnorm = new IwVector3d();
                                      IwVector3d snapsym = new IwVector3d();
-                                     bool fired1 = this.ReferenceGeometry.NormalFire(edgeKeys.StartVertex.Point, GlobalCore.GeometricTolerance, projectedvec, ref closestDist, ref snapnorm);
+                                     bool fired1 = this.ReferenceGeometry.NormalFire(edgeKeys.StartVertex.Point, GlobalCore.GeometricTolerance, projectedvec, out closestDist, out snapnorm);
                                      // The opposite direction is tried too, because the reference
                                      // may lie on either side of the vertex within the plane.
                                      projectedvec = -projectedvec;
 
-                                     bool fired2 = this.ReferenceGeometry.NormalFire(edgeKeys.StartVertex.Point, GlobalCore.GeometricTolerance, projectedvec, ref closestDist, ref snapsym);
+                                     bool fired2 = this.ReferenceGeometry.NormalFire(edgeKeys.StartVertex.Point, GlobalCore.GeometricTolerance, projectedvec, out closestDist, out snapsym);
                                      if (fired2 == false && fired1 == false)
                                      {
                                        snap = projectedPosition;
@@ -1499,10 +1499,10 @@ namespace Teltazo.SubCommands
             IwVector3d diffVec = point - smoothPoint;
             IwGeometryUtilities.VectorProjectToPlane(diffVec, this.SymmetryPlane.ZAxis, out projectedvec);
             IwVector3d snapnorm = new IwVector3d();
-            bool fired1 = this.ReferenceGeometry.NormalFire(edges.StartVertex.Point, GlobalCore.GeometricTolerance, projectedvec, ref dist, ref snapnorm);
+            bool fired1 = this.ReferenceGeometry.NormalFire(edges.StartVertex.Point, GlobalCore.GeometricTolerance, projectedvec, out dist, out snapnorm);
             projectedvec = -projectedvec;
             IwVector3d snapsym = new IwVector3d();
-            bool fired2 = this.ReferenceGeometry.NormalFire(edges.StartVertex.Point, GlobalCore.GeometricTolerance, projectedvec, ref dist, ref snapsym);
+            bool fired2 = this.ReferenceGeometry.NormalFire(edges.StartVertex.Point, GlobalCore.GeometricTolerance, projectedvec, out dist, out snapsym);
             if (fired2 == false && fired1 == false)
             {
               edges.StartVertex.Point = point;

@@ -360,6 +360,9 @@ namespace Teltazo.SolidsSharp.Brep
                         // all faceuses have copies.
                         pOurLU.ListOwner = GetTopologyCopy((IwTopology)pLU.ListOwner, aTopArray);
                         pOurLULT.ListOwner = GetTopologyCopy((IwTopology)pLULT.ListOwner, aTopArray);
+                        // Each loopuse's first edgeuse (or vertexuse) is copied across as well.
+                        pOurLU.m_pChild = GetTopologyCopy(pLU.m_pChild, aTopArray);
+                        pOurLULT.m_pChild = GetTopologyCopy(pLULT.m_pChild, aTopArray);
 
                     } // per Loop
                 } // per Face

@@ -559,8 +559,8 @@ namespace Teltazo.SolidsSharp.Brep {
         /// This function remove all those edges that interfere with global/body-wide topology of this object
         /// Also removes non-topological vertices between two topological entities. 
         /// </summary>
-        /// <param name="removeSeamEdges">Should edges between faces that have the same surface be removed?</param>
-        public void RemoveTopologicalEdgesAndVertices(bool removeSeamEdges) {
+        /// <param name="removeSeamEdges">Should edges between faces that have the same surface be removed? (No by default.)</param>
+        public void RemoveTopologicalEdgesAndVertices(bool removeSeamEdges = false) {
             IwTArray<IwEdge> pEdges = new IwTArray<IwEdge>(64);
             IwTArray<IwVertex> pPotentialVerticesToDelete = new IwTArray<IwVertex>(64);
 

@@ -18,7 +18,7 @@ namespace Teltazo.SolidsSharp.Brep
         /// curve, surface and tolerance of the body. Null scale means rotate and move only, and
         /// every tolerance is left unchanged.
         /// </summary>
-        public void Transform(IwAxis2Placement crRotateNMove, IwVector3d? cpOptScale)
+        public void Transform(IwAxis2Placement crRotateNMove, IwVector3d? cpOptScale = null)
         {
             Notify(IwNotifyOperation.PreEditNotification, null, null);
 

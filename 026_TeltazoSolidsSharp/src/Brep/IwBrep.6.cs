@@ -579,9 +579,11 @@ namespace Teltazo.SolidsSharp.Brep
 		/// <summary>
 		/// Builds a face over the whole surface and cuts it with the 3D curves. It then deletes the
 		/// faces reached at even depth from the original boundary and returns the survivors. UV
-		/// curves and loop points are not accepted.
+		/// curves and loop points are not accepted. In multiFaceMode only the outer face is
+		/// deleted, so every closed region the curves bound (nested ones too) is kept as a face.
+		/// useProjection is passed on to MergeCurvesOnSurface.
 		/// </summary>
-		public static void my_make_faces_with_curves(IwRegion pRegionArg, IwTArray<int> crCurveLoopsArg, IwTArray<IwCurve> cpOpt3DCurvesArg, IwTArray<IwBSplineCurve> cpOptUVCurvesArg, IwTArray<IwOrientationType> crCurveOrientations, IwTArray<IwVector3d> crLoopPointsArg, IwSurface pSurfaceArg, out IwShell rpNewShellArg, IwTArray<IwFace> rResultingFaces)
+		public static void my_make_faces_with_curves(IwRegion pRegionArg, IwTArray<int> crCurveLoopsArg, IwTArray<IwCurve> cpOpt3DCurvesArg, IwTArray<IwBSplineCurve> cpOptUVCurvesArg, IwTArray<IwOrientationType> crCurveOrientations, IwTArray<IwVector3d> crLoopPointsArg, IwSurface pSurfaceArg, out IwShell rpNewShellArg, IwTArray<IwFace> rResultingFaces, bool useProjection = false, bool multiFaceMode = false)
 		{
 			IwBrep pBrep = pRegionArg.Brep;
 			rResultingFaces.ReSet();
@@ -620,14 +622,17 @@ namespace Teltazo.SolidsSharp.Brep
 			pBrep.MakeComposites = true;
 
 			pBrep.MergeCurvesOnSurface(pNewFace.Surface, pBrep.Tolerance, cpOpt3DCurvesArg, null,
-				aNewFaces, aNewEdges, false, false, false);
+				aNewFaces, aNewEdges, useProjection, false, false);
 
 			// capFaces holds the uncut face followed by every face the merge created, and it is
 			// the set the deletions are matched against.
 			var rv = capFaces.Append(aNewFaces);
 
 			IwTArray<IwFace> arrayFacesToDelete = new IwTArray<IwFace>();
-			my_mark_faces_to_delete(arrayFacesToDelete, pBoundingLoop, 0);
+			if (multiFaceMode)
+				arrayFacesToDelete.Add(pBoundingLoop.Face);
+			else
+				my_mark_faces_to_delete(arrayFacesToDelete, pBoundingLoop, 0);
 
 			int nNumKeptFaces = capFaces.Size;
 			pBrep.DeleteFacesAndSurroundingWireEdgesVertices(arrayFacesToDelete, false, true);
@@ -658,10 +663,13 @@ namespace Teltazo.SolidsSharp.Brep
 
 		/// <summary>
 		/// Fits a plane through the curves and builds faces from the closed regions they bound.
-		/// Every exception maps to Error, and so does an empty result.
+		/// Every exception maps to Error, and so does an empty result. useProjection and
+		/// multiFaceMode are passed on to my_make_faces_with_curves; with optOrientNormal the plane
+		/// is turned (before flipSurface) so its normal points along that direction.
 		/// </summary>
 		public IwStatus CreatePlanarFacesWith3DCurves(IwRegion pRegionArg, IwTArray<IwCurve> cr3DCurvesArg,
-															  double d3DToleranceArg, IwTArray<IwFace> rNewFaces, bool flipSurface = false)
+															  double d3DToleranceArg, IwTArray<IwFace> rNewFaces, bool flipSurface = false,
+															  bool useProjection = false, bool multiFaceMode = false, IwVector3d? optOrientNormal = null)
 		{
 			IwBrep pBrep = this;
 			try
@@ -694,12 +702,18 @@ namespace Teltazo.SolidsSharp.Brep
 
 				// Swapping U and V exchanges the parameter directions of the plane before faces
 				// are built on it.
+				if (optOrientNormal.HasValue)
+				{
+					pSurf.EvaluateNormal(pSurf.NaturalUVDomain.Evaluate(0.5, 0.5), false, false, out _, out IwVector3d planeNormal);
+					if (planeNormal.Dot(optOrientNormal.Value) < 0.0)
+						pSurf.SwapUV();
+				}
 				if (flipSurface)
 					pSurf.SwapUV();
 
 				IwShell rpNewShell;
 				my_make_faces_with_curves(pRegionArg, aLoopPoints, wireCrvs, uvCrvs, aOrientations,
-					aLoopPts, pSurf, out rpNewShell, rNewFaces);
+					aLoopPts, pSurf, out rpNewShell, rNewFaces, useProjection, multiFaceMode);
 
 				if (rNewFaces.Size == 0)
 				{
@@ -712,6 +726,18 @@ namespace Teltazo.SolidsSharp.Brep
 				return IwStatus.Error;
 			}
 			return IwStatus.Success;
+		}
+
+		/// <summary>
+		/// CreatePlanarFacesWith3DCurves with the plane's normal pointing along normal (a sketch
+		/// plane's Z axis), so the faces face the same way as the sketch.
+		/// </summary>
+		public IwStatus CreateOrientedPlanarFacesWith3DCurves(IwRegion pRegionArg, IwVector3d normal, IwTArray<IwCurve> cr3DCurvesArg,
+																	double d3DToleranceArg, IwTArray<IwFace> rNewFaces, bool flipSurface = false,
+																	bool useProjection = false, bool multiFaceMode = false)
+		{
+			return CreatePlanarFacesWith3DCurves(pRegionArg, cr3DCurvesArg, d3DToleranceArg, rNewFaces, flipSurface,
+				useProjection, multiFaceMode, normal);
 		}
 
 		/// <summary>

@@ -58,6 +58,15 @@ namespace Teltazo.SolidsSharp.Brep
           get { return m_uniqueId; }
       }
       /// <summary>
+      /// Gets/Sets the material ID associated with this edge.
+      /// </summary>
+      public int MaterialID
+      {
+          // MaterialID is stored in UserIndex2, so writing either one changes the other.
+          get { return UserIndex2; }
+          set { UserIndex2 = value; }
+      }
+      /// <summary>
       /// End vertex derived from the start vertex; it equals StartVertex when the edge is closed.
       /// </summary>
       public IwVertex EndVertex

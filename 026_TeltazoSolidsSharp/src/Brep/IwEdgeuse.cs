@@ -245,34 +245,27 @@ namespace Teltazo.SolidsSharp.Brep
 
 		#region Evaluation
 		/// <summary>
-		/// Maps a normalized parameter (0 at the start of this edgeuse, 1 at its end, or the
-		/// fraction of arc length when bParamIsArcLength) to a parameter of the edge's curve.
+		/// Maps a normalized parameter (0 at the start of this edgeuse, 1 at its end) to a
+		/// parameter of the edge's curve, which the trim curve shares.
 		/// </summary>
-		private double EdgeParameter(double dNormalizedParameter, bool bParamIsArcLength)
+		private double EdgeParameter(double dNormalizedParameter)
 		{
-			IwEdge pEdge = Edge;
-			IwExtent1d vInterval = pEdge.Interval;
 			if (m_eOrientation == IwOrientationType.OppositeOrientation)
 			{
 				dNormalizedParameter = 1.0 - dNormalizedParameter;
 			}
-			if (!bParamIsArcLength)
-			{
-				return vInterval.Evaluate(dNormalizedParameter);
-			}
-			pEdge.Curve.Length(vInterval, pEdge.Tolerance, out double dLength);
-			pEdge.Curve.FindEndParameterByLength(vInterval.Min, dNormalizedParameter * dLength, out double dParam);
-			return dParam;
+			return Edge.Interval.Evaluate(dNormalizedParameter);
 		}
 		/// <summary>
 		/// Evaluates the point of this edgeuse at a normalized parameter (0 at its start, 1 at
-		/// its end).
+		/// its end), in 3D or in the face's parameter space (u and v in x and y).
 		/// </summary>
 		/// <param name="dNormalizedParameter">The normalized parameter.</param>
-		/// <param name="bParamIsArcLength">True if the parameter is a fraction of arc length.</param>
+		/// <param name="bParameterSpace">True for the point in the face's UV space: from the trim
+		/// curve, or without one from dropping the 3D point onto the surface.</param>
 		/// <param name="rPoint">The point.</param>
 		/// <returns>Success, or failure if the edgeuse has no edge curve.</returns>
-		public IwStatus NormalizedEvaluate(double dNormalizedParameter, bool bParamIsArcLength, out IwVector3d rPoint)
+		public IwStatus NormalizedEvaluate(double dNormalizedParameter, bool bParameterSpace, out IwVector3d rPoint)
 		{
 			rPoint = new IwVector3d();
 			IwEdge pEdge = Edge;
@@ -281,7 +274,18 @@ namespace Teltazo.SolidsSharp.Brep
 				IwAssert.Fails();
 				return IwStatus.Error;
 			}
-			pEdge.Curve.EvaluatePoint(EdgeParameter(dNormalizedParameter, bParamIsArcLength), out rPoint);
+			double dParameter = EdgeParameter(dNormalizedParameter);
+			if (bParameterSpace && m_pUVTrimCurve != null)
+			{
+				m_pUVTrimCurve.EvaluatePoint(dParameter, out rPoint);
+				return IwStatus.Success;
+			}
+			pEdge.Curve.EvaluatePoint(dParameter, out rPoint);
+			if (bParameterSpace)
+			{
+				Face.Surface.DropPoint(rPoint, out IwVector2d vUV);
+				rPoint = new IwVector3d(vUV.x, vUV.y, 0.0);
+			}
 			return IwStatus.Success;
 		}
 		/// <summary>
@@ -289,10 +293,11 @@ namespace Teltazo.SolidsSharp.Brep
 		/// derivative points along the edgeuse (reversed for an opposite edgeuse).
 		/// </summary>
 		/// <param name="dNormalizedParameter">The normalized parameter.</param>
-		/// <param name="bParamIsArcLength">True if the parameter is a fraction of arc length.</param>
+		/// <param name="bParameterSpace">True for the point and derivative of the trim curve (in
+		/// the face's UV space), when there is one.</param>
 		/// <param name="rPoint">The point.</param>
 		/// <param name="rFirstDerivative">The first derivative along the edgeuse.</param>
-		public void NormalizedEvaluate(double dNormalizedParameter, bool bParamIsArcLength, ref IwVector3d rPoint, ref IwVector3d rFirstDerivative)
+		public void NormalizedEvaluate(double dNormalizedParameter, bool bParameterSpace, ref IwVector3d rPoint, ref IwVector3d rFirstDerivative)
 		{
 			IwEdge pEdge = Edge;
 			if (pEdge == null || pEdge.Curve == null)
@@ -300,7 +305,8 @@ namespace Teltazo.SolidsSharp.Brep
 				IwAssert.Fails();
 				return;
 			}
-			pEdge.Curve.Evaluate1st(EdgeParameter(dNormalizedParameter, bParamIsArcLength), true, out rPoint, out rFirstDerivative);
+			IwCurve pCurve = bParameterSpace && m_pUVTrimCurve != null ? m_pUVTrimCurve : pEdge.Curve;
+			pCurve.Evaluate1st(EdgeParameter(dNormalizedParameter), true, out rPoint, out rFirstDerivative);
 			if (m_eOrientation == IwOrientationType.OppositeOrientation)
 			{
 				rFirstDerivative = -rFirstDerivative;

@@ -136,11 +136,19 @@ namespace Teltazo.SolidsSharp.Brep
         }
 
         /// <summary>
-        /// Gathers the faces connected to pFace through shared edges (pFace included).
+        /// Gathers the faces connected to pFace through shared unmarked edges (pFace included).
         /// </summary>
         public void CollectFaces(IwFace pFace, IwTArray<IwFace> rFaces)
         {
-            CollectFacesWithHash(pFace, null, rFaces);
+            // The callers mark the edges that bound the piece (intersection edges) before they
+            // collect, so marked edges are not crossed; rFaces holds only this call's faces.
+            rFaces.ReSet();
+            var markedEdges = new HashSet<IwTopology>();
+            foreach (IwEdge pEdge in pFace.Brep.GetEdges())
+            {
+                if (pEdge.IsMarked()) markedEdges.Add(pEdge);
+            }
+            CollectFacesWithHash(pFace, markedEdges, rFaces);
         }
 
         /// <summary>

@@ -68,6 +68,15 @@ namespace Teltazo.SolidsSharp.Brep
         /// operation.
         /// </summary>
         public int UniqueId { get { return nodeNumber; } set { nodeNumber = value; } }
+        /// <summary>
+        /// Gets/Sets the material ID associated with this vertex.
+        /// </summary>
+        public int MaterialID
+        {
+            // MaterialID is stored in UserIndex2, so writing either one changes the other.
+            get { return UserIndex2; }
+            set { UserIndex2 = value; }
+        }
 
         /// <summary> always need to do this if you declare your own the serialization constructor.</summary>
         [System.Runtime.Serialization.OnSerializing]

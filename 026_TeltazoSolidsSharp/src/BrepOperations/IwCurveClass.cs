@@ -3335,15 +3335,16 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 
 
-            // After MergePointClass both ends should be vertices. An edge with the same vertex at
-            // both ends is made only for a closed interval.
+            // After MergePointClass both ends should be vertices (or vertexuses, as Merge leaves a
+            // split edge's new vertex). An edge with the same vertex at both ends is made only for a
+            // closed interval.
             Brep.IwVertex startVertex;
 
-            startVertex = (Brep.IwVertex)(curveInterval.StartPointClass.ObjectUsed);
+            startVertex = curveInterval.StartPointClass.ObjectUsed as Brep.IwVertex ?? ((Brep.IwVertexuse)curveInterval.StartPointClass.ObjectUsed).Vertex;
 
             Brep.IwVertex endVertex;
 
-            endVertex = (Brep.IwVertex)(curveInterval.EndPointClass.ObjectUsed);
+            endVertex = curveInterval.EndPointClass.ObjectUsed as Brep.IwVertex ?? ((Brep.IwVertexuse)curveInterval.EndPointClass.ObjectUsed).Vertex;
 
             if (((startVertex == endVertex) && !(bClosedInterval)))
             {

@@ -189,11 +189,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
 							}
 							IwOrientationType iwOrientationType = IwOrientationType.Unknown;
 							double num1 = 0;
-							// A loop whose orientation comes out as anything other than Unknown
-							// marks this attempt for a retry. On the second pass that same result
-							// is treated as an invalid loop.
+							// A piece whose loop is not counter-clockwise about +Z (clockwise or of
+							// unresolved orientation) marks this attempt for a retry. On the second
+							// pass that same result is treated as an invalid loop.
 							polyLoops1[0].ComputeLoopOrientation(IwVector3d.UnitZ, out iwOrientationType, out num1);
-							if (iwOrientationType != IwOrientationType.Unknown)
+							if (iwOrientationType != IwOrientationType.CounterClockwise)
 							{
 								flag = true;
 							}

@@ -210,21 +210,19 @@ namespace Teltazo.SolidsSharp.BrepOperations
 		}
 
 		/// <summary>
-		/// A node that a trim edge passes through is on the boundary, and its children are
-		/// classed with only the edges that reach it; any other node is inside or outside as its
-		/// centre is, and so is its whole subtree.
+		/// A node that a trim edge passes through or touches is on the boundary, and its children
+		/// are classed with only the edges that reach it; any other node is inside or outside as
+		/// its centre is, and so is its whole subtree. An inside node thus never shares a side
+		/// with the trim loop, which leaves room between the loop and the interior rectangles.
 		/// </summary>
 		private void ClassifyNode(int lNode, IwTArray<IwPolyEdge> aEdges)
 		{
 			int lAux = m_pTree.GetNodeData(lNode);
 			IwExtent2d sDomain = GetAuxUVDomain(lAux);
-			IwExtent2d sInner = sDomain;
-			IwVector2d vSize = sDomain.DiagonalVector;
-			sInner.ExpandAbsolute(-1e-9 * vSize.x, -1e-9 * vSize.y);
 			IwTArray<IwPolyEdge> aCrossing = new IwTArray<IwPolyEdge>();
 			foreach (IwPolyEdge pEdge in aEdges)
 			{
-				if (SegmentCrossesBox(pEdge.StartPoint, pEdge.EndPoint, sInner))
+				if (SegmentCrossesBox(pEdge.StartPoint, pEdge.EndPoint, sDomain))
 					aCrossing.Add(pEdge);
 			}
 			IwNodeClassType eClass = IwNodeClassType.OnBoundary;

@@ -114,10 +114,21 @@ namespace Teltazo.SolidsSharp.Construction
             {
                 return IwStatus.Error;
             }
-            if (vRails.Size > 1 && vRailParams[0] > vRailParams[1])
+            // The rails in order across the first profile, each with its rotation type and derivative surface.
+            bool bSwapRails = vRails.Size > 1 && vRailParams[0] > vRailParams[1];
+            if (bSwapRails)
             {
                 vRails.ReverseArray();
                 vRailParams.ReverseArray();
+            }
+            IwTArray<IwSurface> vDerivSurfs = new IwTArray<IwSurface>();
+            IwTArray<int> vRotation = new IwTArray<int>();
+            for (int i = 0; i < vRails.Size; i++)
+            {
+                int lInput = bSwapRails ? vRails.Size - 1 - i : i;
+                vDerivSurfs.Add(lInput < crDerivSurfs.Size ? crDerivSurfs[lInput] : null);
+                IwRailRotationType eType = lInput < crRotationTypes.Size ? crRotationTypes[lInput] : IwRailRotationType.WithCurve;
+                vRotation.Add((int)(m_bRotationalSweep ? IwRailRotationType.UseRotationAxis : eType));
             }
             if (vRails.Size > 1)
             {
@@ -161,14 +172,8 @@ namespace Teltazo.SolidsSharp.Construction
                 vForward.InsertAt(j, i < crForwardBias.Size ? crForwardBias[i] : 1.0);
             }
 
-            IwTArray<int> vRotation = new IwTArray<int>();
-            for (int i = 0; i < vRails.Size; i++)
-            {
-                IwRailRotationType eType = i < crRotationTypes.Size ? crRotationTypes[i] : IwRailRotationType.WithCurve;
-                vRotation.Add((int)(m_bRotationalSweep ? IwRailRotationType.UseRotationAxis : eType));
-            }
             IwTArray<int> vNone = new IwTArray<int>();
-            CreateRails(vRails, crDerivSurfs, vSorted[0].NaturalInterval, vRailParams, vRotation[0], crRotationAxis, vNone, vNone, vNone, new IwTArray<double>(), vNone);
+            CreateRails(vRails, vDerivSurfs, vSorted[0].NaturalInterval, vRailParams, vRotation[0], crRotationAxis, vNone, vNone, vNone, new IwTArray<double>(), vNone);
             for (int i = 0; i < m_vSweepRails.Size; i++)
             {
                 m_vSweepRails[i].m_eRotationType = (IwRailRotationType)vRotation[i];

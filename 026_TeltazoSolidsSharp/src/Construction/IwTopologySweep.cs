@@ -18,7 +18,7 @@ namespace Teltazo.SolidsSharp.Construction
     public class IwTopologySweep
     {
         private IwSweepGeometryCreation m_pGeometry;
-        private bool m_bDoSewing = true;
+        private bool m_bDoSewing;
         private bool m_bTagging;
         private int m_lTagID;
         private int m_nRepetitions = 1;
@@ -35,7 +35,7 @@ namespace Teltazo.SolidsSharp.Construction
             m_pGeometry = pGeometry;
         }
 
-        /// <summary>With sewing on (the default), DoSweep sews the brep after building the new faces.</summary>
+        /// <summary>With sewing on (off by default), DoSweep sews the brep after building the new faces.</summary>
         public void SetDoSewing(bool bDoSewing) { m_bDoSewing = bDoSewing; }
 
         /// <summary>Tags new faces and edges with lTagID; see TagProfile.</summary>

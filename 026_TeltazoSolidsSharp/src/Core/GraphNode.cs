@@ -32,7 +32,7 @@ namespace Teltazo.SolidsSharp.Core
     [PersistedCustomData(1)]
     [PersistedContract("psiw.solidsharp.core.graphnode", 1)]
     [CLSCompliant(true)]
-    public class GraphNode : CommandWithParameters
+    public partial class GraphNode : CommandWithParameters
     {
         /// <summary>
         /// The minimum number of nodes needed to make a Guid map
@@ -1779,7 +1779,7 @@ namespace Teltazo.SolidsSharp.Core
                 }
             }
         }
-        public void NotifyForward(Notification notification) {
+        public void NotifyForward(Notification notification = Notification.InvalidateAll) {
             if (Outputs != null) {
                 foreach (GraphNode node in Outputs) {
                     // Every output is fully invalidated and the notice passed on. Like

@@ -150,8 +150,14 @@ namespace Teltazo.SolidsSharp.Core
 				}
 
 				IsDisposed = true;
+				Disposed?.Invoke(this, EventArgs.Empty);
 			}
 		}
+
+		/// <summary>
+		/// Raised once, when the object is disposed (caches keyed by the object drop their entry).
+		/// </summary>
+		public event EventHandler Disposed;
 
 		/// <summary>
 		/// Disposes the associated resources.

@@ -18,6 +18,12 @@ namespace Teltazo.SolidsSharp.Core
 		public const double IW_RES = IwMath.IW_RESABS * IwMath.IW_RESABS;
 
 		/// <summary>
+		/// Distances (and vector lengths) at or below this count as zero: the absolute length
+		/// resolution.
+		/// </summary>
+		public const double distanceEPS = IwMath.IW_RESABS;
+
+		/// <summary>
 		/// Cosine of a tiny angle (1e-4 radians): unit vectors whose dot product exceeds it count as
 		/// parallel.
 		/// </summary>
@@ -37,5 +43,16 @@ namespace Teltazo.SolidsSharp.Core
 		/// An angle in degrees below which two directions count as the same.
 		/// </summary>
 		public const double kdSmallAngleD = 0.01;
+
+		/// <summary>
+		/// Tolerances by what they compare.
+		/// </summary>
+		public static class Tolerances
+		{
+			/// <summary>
+			/// Two point coordinates closer than this are the same (the absolute resolution).
+			/// </summary>
+			public const double PointEpsilon = IwMath.IW_RESABS;
+		}
 	}
 }

@@ -41,7 +41,7 @@ namespace Teltazo.SolidsSharp.Core
         /// <summary>
         /// All relations between the nodes of this model.
         /// </summary>
-        public IwRelationContainer RelationContainer => m_relationContainer;
+        public IwRelationContainer RelationContainer { get => m_relationContainer; set => m_relationContainer = value; }
 
         /// <summary>
         /// The child that holds the model's graphic objects; null before one is made.

@@ -411,7 +411,8 @@ namespace Teltazo.SolidsSharp.Core
         /// <param name="dNormalizedY">The d normalized y.</param>
         /// <param name="dNormalizedZ">The d normalized z.</param>
         /// <returns></returns>
-        public IwVector3d Evaluate(double dNormalizedX, double dNormalizedY, double dNormalizedZ)
+        /// <remarks>With no arguments it gives the center of the box.</remarks>
+        public IwVector3d Evaluate(double dNormalizedX = 0.5, double dNormalizedY = 0.5, double dNormalizedZ = 0.5)
         {
             IwVector3d rPoint;
             // A value of 0 gives min and 1 gives max on each axis. Values outside 0..1 extrapolate

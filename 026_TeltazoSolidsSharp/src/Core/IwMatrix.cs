@@ -174,6 +174,15 @@ namespace Teltazo.SolidsSharp.Core
 		}
 
 		/// <summary>
+		/// Adds the value to every element on the main diagonal.
+		/// </summary>
+		public void AddValueToDiagonal(double dValue)
+		{
+			for (int i = 0; i < Math.Min(m_lNumberRows, m_lNumColumns); i++)
+				m_ppdM[i][i] += dValue;
+		}
+
+		/// <summary>
 		/// this + other as a new matrix.
 		/// </summary>
 		public IwMatrix CreateAdd(IwMatrix crOther)

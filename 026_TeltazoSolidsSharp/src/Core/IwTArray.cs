@@ -326,6 +326,24 @@ namespace Teltazo.SolidsSharp.Core
         {
             CopyFromFast(source);
         }
+
+        /// <summary>
+        /// Makes this array a copy of source's elements from start up to, not including, end.
+        /// </summary>
+        public void Copy(IwTArray<T> source, int start, int end)
+        {
+            int count = end - start;
+            if (count > m_pData.Length)
+            {
+                m_pData = new T[count];
+            }
+            else
+            {
+                Array.Clear(m_pData, 0, m_lSize);
+            }
+            Array.Copy(source.m_pData, start, m_pData, 0, count);
+            m_lSize = count;
+        }
         #endregion
 
         #region Removing

@@ -203,6 +203,25 @@ namespace Teltazo.SolidsSharp.Core
 		}
 
 		/// <summary>
+		/// GUID tag with a secondary level: the secondary ID type and GUID name the sub-object
+		/// (for example the SubD face a brep face came from).
+		/// </summary>
+		public IwTagAttribute
+		(
+			int				lTagType,
+			Guid			primaryGUID,
+			int				lPrimaryOrdinal,
+			int				lSecondaryIDType,
+			Guid			secondaryGUID
+		)
+		:
+			this (lTagType, primaryGUID, lPrimaryOrdinal)
+		{
+			m_lSecondaryIDType					= lSecondaryIDType;
+			m_gSecondaryGUID					= secondaryGUID;
+		}
+
+		/// <summary>
 		/// Tag naming a whole object by its GUID (primary ordinal 0).
 		/// </summary>
 		public IwTagAttribute

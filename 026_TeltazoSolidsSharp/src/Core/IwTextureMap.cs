@@ -51,6 +51,18 @@ namespace Teltazo.SolidsSharp.Core
         /// </summary>
         public static bool ValidConstruction = true;
         /// <summary>
+        /// An empty map with the defaults the file constructor starts from, for callers that fill
+        /// the fields themselves (material files read back from JSON).
+        /// </summary>
+        public IwTextureMap()
+            {
+            textureUse = IwTextureUse.Standard;
+            textureID = -1;
+            rotation = new IwVector3d(0, 0, 0);
+            swapuv = false;
+            }
+
+        /// <summary>
         /// The argument is used both as a file path to load and as the option string that gets
         /// split on spaces. The load must succeed before any options are parsed.
         /// </summary>

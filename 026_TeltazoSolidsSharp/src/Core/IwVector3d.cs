@@ -24,6 +24,13 @@ namespace Teltazo.SolidsSharp.Core
             this.z = z;
         }
 
+        /// <summary>
+        /// A point in the XY plane: z is 0, as for the IwVector2d form.
+        /// </summary>
+        public IwVector3d(double x, double y) : this(x, y, 0.0)
+        {
+        }
+
         public IwVector3d(IwVector2d s2DVec)
         {
             x = s2DVec.x;

@@ -8,7 +8,11 @@ namespace Teltazo.SolidsSharp.Core
         /// </summary>
         InvalidateAll,
         InvalidateMesh,
-        InvalidateWireframe
+        InvalidateWireframe,
+        /// <summary>
+        /// The node's data was accepted and changed; later nodes update from it.
+        /// </summary>
+        UpdateData
 
     }
 }

@@ -7,8 +7,9 @@ namespace Teltazo.SolidsSharp.Curve
 {
     public abstract partial class IwCurve : IwAObject, ITreeObject, IDisposable
     {
-        // Per-instance local solver of the point drop below, made on first use.
-        [NonSerialized] private IwLocalSolve1d bdx;
+        // Local solver of the point drop below, made on first use; one per thread, like the
+        // extrema function object it evaluates.
+        [ThreadStatic] private static IwLocalSolve1d bdx;
         /// <summary>
         /// Solves for one parameter on this curve near dGuessParameter, inside crInterval, for the
         /// given solver operation. rbFoundAnswer is false on every early return. When it is true,
@@ -589,9 +590,9 @@ namespace Teltazo.SolidsSharp.Curve
                 }
             }
 
-            // If the first and last parameters coincide, the last one is pushed to Max so the list
-            // spans the whole closed range.
-            if (IwMath.AreSame(parameters.FirstElement, parameters.LastElement))
+            // If the first and last of several parameters coincide, the last one is pushed to Max so
+            // the list spans the whole closed range.
+            if (parameters.Size > 1 && IwMath.AreSame(parameters.FirstElement, parameters.LastElement))
                 parameters[parameters.Size - 1] = naturalInterval.Max;
             rCurvesParameters.Append(parameters);
         }

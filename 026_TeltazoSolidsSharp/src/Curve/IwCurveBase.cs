@@ -688,9 +688,9 @@ namespace Teltazo.SolidsSharp.Curve
         /// Returns an approximate length of the curve.
         /// </summary>
         /// <param name="crInterval">The dimensionality is the curve Dimension.</param>
-        /// <param name="lNumberOfSamplePoints">The density. Pass a larger parameter for a denser sampling.</param>
+        /// <param name="lNumberOfSamplePoints">The density. Pass a larger parameter for a denser sampling; 20 when not given.</param>
         /// <returns>the approximate length</returns>
-        public virtual double ApproximateLength(IwExtent1d crInterval, int lNumberOfSamplePoints)
+        public virtual double ApproximateLength(IwExtent1d crInterval, int lNumberOfSamplePoints = 20)
         {
             IwVector3d vOldEval;
             vOldEval =  new IwVector3d();

@@ -106,7 +106,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// The sample count is not used: on a straight line the chord between the two ends is the
         /// exact length.
         /// </summary>
-        public override double ApproximateLength(IwExtent1d crInterval, int lNumberOfSamplePoints)
+        public override double ApproximateLength(IwExtent1d crInterval, int lNumberOfSamplePoints = 20)
         {
             IwVector3d point;
             EvaluatePoint(crInterval.Min, out point);

@@ -1394,7 +1394,7 @@ namespace Teltazo.SolidsSharp.Curve
                     rowWeights[weightedRow] = weights[index];
                     // The weighted rows are placed at span - degree, so every row lines up with
                     // the control points it affects.
-                    for (int column = 0; column < basisValues[0].Length; column++)
+                    for (int column = 0; column <= degree; column++)
                     {
                         weightedRows[weightedRow][span - degree + column] = basisValues[0][column];
                     }
@@ -1406,7 +1406,7 @@ namespace Teltazo.SolidsSharp.Curve
                 {
                     // The constrained rows are copied into columns 0 through degree, not at span -
                     // degree.
-                    for (int column = 0; column < basisValues[0].Length; column++)
+                    for (int column = 0; column <= degree; column++)
                     {
                         constrainedRows[constrainedRow][column] = basisValues[0][column];
                     }
@@ -1420,7 +1420,7 @@ namespace Teltazo.SolidsSharp.Curve
                     if (derivativeWeights[derivative] > 0.0)
                     {
                         rowWeights[weightedRow] = derivativeWeights[derivative];
-                        for (int column = 0; column < basisValues[1].Length; column++)
+                        for (int column = 0; column <= degree; column++)
                         {
                             weightedRows[weightedRow][span - degree + column] = basisValues[1][column];
                         }
@@ -1430,7 +1430,7 @@ namespace Teltazo.SolidsSharp.Curve
                     }
                     else
                     {
-                        for (int column = 0; column < basisValues[1].Length; column++)
+                        for (int column = 0; column <= degree; column++)
                         {
                             constrainedRows[constrainedRow][column] = basisValues[1][column];
                         }

@@ -213,6 +213,10 @@ public class IwFilletErrorInfo
 		this.m_pBrep = null;
 		this.m_pFilletBrep = null;
 		this.m_eStage = IwFilletStageType.None;
+		this.m_vProblemEdges = new IwTArray<int>();
+		this.m_vEdgeProblems = new IwTArray<int>();
+		this.m_vProblemVertices = new IwTArray<int>();
+		this.m_vVertexProblems = new IwTArray<int>();
 	}
 }
 }

@@ -3462,6 +3462,8 @@ namespace Teltazo.SolidsSharp.Fillet
                     try
                     {
                         r3EC.Trim(ref myLimit);
+                        // The rail edge spans only the trimmed curve.
+                        pFEGoingAway.Interval = myLimit;
 
 
                         if (pCrvtr != null)
@@ -3507,6 +3509,7 @@ namespace Teltazo.SolidsSharp.Fillet
                             myLimit.SetMinMax(dStart, dStart);
                             myLimit.AddValue(dCurveEnd);
                             r3EC.Trim(ref myLimit);
+                            pFEGoingAway.Interval = myLimit;
 
                             if (pCrvtr != null)
                             {

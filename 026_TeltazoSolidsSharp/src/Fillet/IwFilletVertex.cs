@@ -1,5 +1,6 @@
 using System;
 using Teltazo.SolidsSharp.Brep;
+using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Surface;
@@ -241,6 +242,44 @@ namespace Teltazo.SolidsSharp.Fillet
             m_eStatusOfVertex = IwFilStatus.Processed;
         }
 
+        //!<  A rail ending on a side edgeuse at a corner: the fillet cross section in the plane
+        //!   through the corner vertex normal to the filleted edge gives the uv on both faces (the
+        //!   seed the solver traces from); the vertex is the contact point on its rail's face.
+        void CalcRailEndAtCorner()
+        {
+            IwTArray<IwVertexuse> vUses = new IwTArray<IwVertexuse>();
+            GetVertexuses(vUses);
+            IwVertex pCornerVertex = m_pFilletCorner.FilletedVertex;
+            for (int i = 0; i < vUses.Size; i++)
+            {
+                IwFilletVertexuse pVU = vUses[i] as IwFilletVertexuse;
+                IwFilletGeom pFG = (pVU?.Edgeuse as IwFilletEdgeuse)?.FilletGeom;
+                if (pFG == null)
+                    continue;
+                IwFilletSolver pSolver = pFG.FilletSolver;
+                IwEdge pFilletedEdge = pSolver.GetEdgeuse(0).Edge;
+                IwExtent1d sInterval = pFilletedEdge.Interval;
+                IwVector3d[] aDerivs = new IwVector3d[2];
+                pFilletedEdge.Curve.Evaluate(pFilletedEdge.Vertex == pCornerVertex ? sInterval.Min : sInterval.Max, 1, true, aDerivs);
+                IwTsectPnt pTsect = new IwTsectPnt();
+                IwFilletSolver.my_find_fillet_tsect_pnt(pSolver, pSolver.GetSurface(0).BaseSurface, pSolver.GetSurface(1).BaseSurface,
+                                                        pCornerVertex.Point, aDerivs[1], pTsect);
+                pVU.IntersectionPoint = pTsect;
+                int lRail = pFG.GetRail(0) == pVU.Edgeuse.Edge ? 0 : 1;
+                IwVector3d vPoint;
+                pSolver.GetSurface(lRail).BaseSurface.EvaluatePoint(pTsect.m_vUVCurvePV[lRail, 0], out vPoint);
+                Point = vPoint;
+                IwEdge pEdge = AnchorEdge();
+                pEdge.Curve.DropPoint(pEdge.Interval, vPoint, null, pSolver.ApproximationTol, null, out bool bFound, out double dParam, out double dDist);
+                if (bFound)
+                    m_sPointClass.CrvParameter = dParam;
+                m_eStatusOfVertex = IwFilStatus.Processed;
+                return;
+            }
+            m_eStatusOfVertex = IwFilStatus.SolverNotConverge;
+            IwAssert.Fails();
+        }
+
         //!<  Point of a corner vertex from what it is anchored to.
         public void CalcCornerVertGeom()
         {
@@ -253,6 +292,11 @@ namespace Teltazo.SolidsSharp.Fillet
                     break;
                 case IwPointClassType.Edge:
                 case IwPointClassType.Edgeuse:
+                    if (m_eTypeOfVertex == IwFilletVertexType.IW_FV_RAIL_X_EDGEUSE && m_pFilletCorner != null)
+                    {
+                        CalcRailEndAtCorner();
+                        return;
+                    }
                     {
                         IwVector3d vPoint;
                         AnchorEdge().Curve.EvaluatePoint(m_sPointClass.CrvParameter, out vPoint);

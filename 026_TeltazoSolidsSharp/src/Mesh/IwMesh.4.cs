@@ -717,13 +717,13 @@ namespace Teltazo.SolidsSharp.Mesh
 		/// <param name="createNewFile">Not used by this method.</param>
 		/// <param name="versionNumber">A number specifying whether or not we wish to write to a paticular version number.
 		/// In the case of an IwMesh it is 1 or 2. If you set this to 2, then the values for String Edges will also be
-		/// written.</param>
-		public void WriteToFile(string meshFileName, IwFileType fileType, bool createNewFile, int versionNumber)
+		/// written. A negative number (the default) writes <see cref="CurrentVersion"/>.</param>
+		public void WriteToFile(string meshFileName, IwFileType fileType, bool createNewFile = true, int versionNumber = -1)
 		{
 			// createNewFile is ignored. The file is closed only if WriteToDB returns without
 			// throwing.
 			IwDatabaseIO myIO = new IwDatabaseIO(meshFileName, fileType, IwIOType.WriteToDatabase, true);
-			WriteToDB(versionNumber, myIO);
+			WriteToDB(versionNumber < 0 ? CurrentVersion : versionNumber, myIO);
 			myIO.CloseFile();
 		}
 

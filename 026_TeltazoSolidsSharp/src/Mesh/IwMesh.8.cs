@@ -392,23 +392,78 @@ namespace Teltazo.SolidsSharp.Mesh
         #region best fit
 
         /// <summary>
-        /// The distinct vertex points of the faces, in first-seen order.
+        /// The distinct vertex indices of the faces, in first-seen order.
         /// </summary>
-        IwTArray<IwVector3d> GetPointsOfFaces(IEnumerable<int> faces)
+        public IwTArray<int> GetVertexIndicesOfFaceIndices(IEnumerable<int> faces)
         {
             HashSet<int> seen = new HashSet<int>();
             IwTArray<int> indices = new IwTArray<int>();
-            IwTArray<IwVector3d> points = new IwTArray<IwVector3d>();
+            IwTArray<int> result = new IwTArray<int>();
             foreach (int face in faces)
             {
                 GetVertexIndicesOfFaceIndex(face, indices);
                 foreach (int index in indices)
                 {
                     if (seen.Add(index))
-                        points.Add(m_vertexPoints[index]);
+                        result.Add(index);
                 }
             }
+            return result;
+        }
+
+        /// <summary>
+        /// The distinct vertex points of the faces, in first-seen order.
+        /// </summary>
+        public IwTArray<IwVector3d> GetUniquePointsOfFaces(IEnumerable<int> faces)
+        {
+            IwTArray<IwVector3d> points = new IwTArray<IwVector3d>();
+            foreach (int index in GetVertexIndicesOfFaceIndices(faces))
+                points.Add(m_vertexPoints[index]);
             return points;
+        }
+
+        /// <summary>
+        /// The unit mean of the faces' unit normals (+Z when they cancel out).
+        /// </summary>
+        public IwVector3d GetAverageNormalOfFaces(IEnumerable<int> faces)
+        {
+            IwVector3d sum = IwVector3d.Zero;
+            foreach (int face in faces)
+                sum += ComputeFaceNormal(face);
+            if (sum.Length() < 1e-12)
+                return IwVector3d.UnitZ;
+            sum.Unitize();
+            return sum;
+        }
+
+        /// <summary>
+        /// Shifts each face ID down by one, in place: selection IDs are 1-based, face indices
+        /// 0-based.
+        /// </summary>
+        public static void ConvertIDsToIndices(IwTArray<int> faceIds)
+        {
+            for (int i = 0; i < faceIds.Size; i++)
+                faceIds[i] = faceIds[i] - 1;
+        }
+
+        /// <summary>
+        /// Sets the surface's AverageDistanceToSurface and MaximumDistanceToSurface from the
+        /// distinct vertices of the faces.
+        /// </summary>
+        public void ComputeImplicitSurfaceDeviations(ImplicitSurfaceDefinition surface, IEnumerable<int> faces)
+        {
+            surface.ComputeShiftAndParameters(GetUniquePointsOfFaces(faces), out double average, out double maximum, out _, out _);
+            surface.AverageDistanceToSurface = average;
+            surface.MaximumDistanceToSurface = maximum;
+        }
+
+        /// <summary>
+        /// Sets the plane's average and maximum distances to the distinct vertices of the faces;
+        /// the plane itself (origin, axes, domain) is left as it is.
+        /// </summary>
+        public void ComputePlaneDeviations(ImplicitPlane plane, IEnumerable<int> faces)
+        {
+            ComputeImplicitSurfaceDeviations(plane, faces);
         }
 
         /// <summary>
@@ -418,7 +473,7 @@ namespace Teltazo.SolidsSharp.Mesh
         /// </summary>
         public ImplicitPlane BestFitPlaneWithDomainForFaces(IEnumerable<int> faces, double snapAngle, IwTArray<IwVector3d> optFittedPoints = null)
         {
-            IwTArray<IwVector3d> points = GetPointsOfFaces(faces);
+            IwTArray<IwVector3d> points = GetUniquePointsOfFaces(faces);
             optFittedPoints?.Append(points);
             if (points.Size < 3 || IwGeometryUtilities.BestFitPlane(points, null, out IwVector3d normal, out IwVector3d origin))
                 return null;
@@ -443,7 +498,7 @@ namespace Teltazo.SolidsSharp.Mesh
         /// </summary>
         public ImplicitSphere BestFitSphereFromFaces(IEnumerable<int> faces, double maxRadius, IwTArray<IwVector3d> optFittedPoints = null)
         {
-            IwTArray<IwVector3d> points = GetPointsOfFaces(faces);
+            IwTArray<IwVector3d> points = GetUniquePointsOfFaces(faces);
             optFittedPoints?.Append(points);
             if (points.Size < 4)
                 return null;
@@ -469,7 +524,7 @@ namespace Teltazo.SolidsSharp.Mesh
         /// </summary>
         public ImplicitCylinder BestFitCylinderFromFaces(IEnumerable<int> faces, double maxRadius, double maxDistance, double snapAngle, IwTArray<IwVector3d> optFittedPoints = null)
         {
-            IwTArray<IwVector3d> points = GetPointsOfFaces(faces);
+            IwTArray<IwVector3d> points = GetUniquePointsOfFaces(faces);
             optFittedPoints?.Append(points);
             IwTArray<IwVector3d> normals = new IwTArray<IwVector3d>();
             foreach (int face in faces)
@@ -538,7 +593,7 @@ namespace Teltazo.SolidsSharp.Mesh
         /// </summary>
         public ImplicitCone BestFitConeFromFaces(IEnumerable<int> faces, double maxRadius = double.MaxValue, double maxDistance = double.MaxValue, double snapAngle = 0.0, IwTArray<IwVector3d> optFittedPoints = null)
         {
-            IwTArray<IwVector3d> points = GetPointsOfFaces(faces);
+            IwTArray<IwVector3d> points = GetUniquePointsOfFaces(faces);
             optFittedPoints?.Append(points);
             IwTArray<IwVector3d> normals = new IwTArray<IwVector3d>();
             IwTArray<IwVector3d> centers = new IwTArray<IwVector3d>();

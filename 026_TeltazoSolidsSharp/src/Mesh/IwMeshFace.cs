@@ -11,7 +11,7 @@ namespace Teltazo.SolidsSharp.Mesh
     /// </summary>
     [Serializable]
     public class IwMeshFace
-        :  IIdentifiable
+        : IwAObject, IIdentifiable
     {
         private IwMesh mesh;
         private int index;

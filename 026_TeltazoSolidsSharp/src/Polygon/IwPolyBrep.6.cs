@@ -318,10 +318,10 @@ namespace Teltazo.SolidsSharp.Polygon
         aFaces[i].ComputeProperties(crOriginOfComputation, dFaceThickness, out dTriArea, out dTriVolume, out vTriBarycenter, aTriMoments);
         rdArea = rdArea + dTriArea;
         rdVolume = rdVolume + dTriVolume;
-        // Each triangle adds a barycenter weighted by its volume, so dividing by the total volume
-        // gives the centroid. For example, two pieces of volume 1 with weighted sums (0,0,0) and
-        // (2,0,0) give (1,0,0).
-        rBarycenter = rBarycenter + vTriBarycenter;
+        // Each face returns its own centroid, which is weighted here by the face's volume, so
+        // dividing by the total volume gives the centroid. For example, two pieces of volume 1
+        // with centroids (0,0,0) and (2,0,0) give (1,0,0).
+        rBarycenter = rBarycenter + vTriBarycenter * dTriVolume;
 
         for (int m = 0; m < iNumMoments; m++)
         {

@@ -570,10 +570,11 @@ namespace Teltazo.SolidsSharp.Polygon
 		/// <summary>
 		/// This function basically takes the face and all the points and create a set of minimal
 		/// triangles from the supplied face. Use this to create traingles from a non planar set of points.
+		/// A null face is created on pShell and handed back through rpPolyFace.
 		/// </summary>
 		public void CreateNonPlanarPoly(IwPolyShell pShell,
 										IwTArray<IwVector3d> rPnts,
-										IwPolyFace rpPolyFace)
+										ref IwPolyFace rpPolyFace)
 		{
 			double vTol = Tolerance;
 			IwPolyFace face = rpPolyFace;

@@ -145,6 +145,11 @@ namespace Teltazo.SolidsSharp.Polygon
         public int PersistentID { get; set; }
 
         /// <summary>
+        /// Gets or sets the material ID associated with this edge.
+        /// </summary>
+        public int MaterialID { get; set; }
+
+        /// <summary>
         /// Gets or sets the user index.
         /// </summary>
         public int UserIndex1
@@ -231,6 +236,7 @@ namespace Teltazo.SolidsSharp.Polygon
             m_lUniqueId = 0;
             SetMark(0);
             PersistentID = 0;
+            MaterialID = 0;
             m_pAuxData = null;
             // Base reset runs last so the list links are cleared after this class's own fields.
             base.Initialize();

@@ -266,6 +266,8 @@ namespace Teltazo.SolidsSharp.Polygon
 			m_pBrep.DeletePolyFaces(new HashSet<IwPolyFace>(m_pBrep.GetPolyFaces()), false, true, true);
 			result.MoveFaces(result.GetPolyFaces(), m_pBrep);
 			result.Dispose();
+			// Faces are moved one at a time; sewing joins any edges the move left apart.
+			m_pBrep.Sew(m_dTolerance, true, true, true, out int _, out int _, false, false);
 			rpResult = m_pBrep;
 		}
 
@@ -340,29 +342,118 @@ namespace Teltazo.SolidsSharp.Polygon
 		// intersection on both faces.
 		private void Intersect(Solid first, Solid second)
 		{
+			// The second solid's triangles are binned on a uniform grid (cells about the mean
+			// triangle size, at least a sixteenth of the largest) so that each triangle of the
+			// first meets only its neighbours; a triangle spanning very many cells is tested
+			// against all.
+			List<(int face, IwVector3d[] tri, IwExtent3d box)> others = new List<(int, IwVector3d[], IwExtent3d)>();
+			double dSizeSum = 0.0, dMaxSize = 0.0;
+			for (int j = 0; j < second.Faces.Size; j++)
+			{
+				foreach (IwVector3d[] triB in second.Triangles[j])
+				{
+					IwExtent3d box = TriangleBox(triB);
+					others.Add((j, triB, box));
+					double dSize = box.DiagonalVector.Length();
+					dSizeSum += dSize;
+					dMaxSize = Math.Max(dMaxSize, dSize);
+				}
+			}
+			if (others.Count == 0)
+			{
+				return;
+			}
+			double dCell = Math.Max(Math.Max(dSizeSum / others.Count, dMaxSize / 16.0), 1e-9);
+			Dictionary<(long, long, long), List<int>> grid = new Dictionary<(long, long, long), List<int>>();
+			for (int k = 0; k < others.Count; k++)
+			{
+				foreach ((long, long, long) key in Cells(others[k].box, dCell))
+				{
+					if (!grid.TryGetValue(key, out List<int> list))
+					{
+						list = new List<int>();
+						grid.Add(key, list);
+					}
+					list.Add(k);
+				}
+			}
+			int[] stamp = new int[others.Count];
+			int query = 0;
 			for (int i = 0; i < first.Faces.Size; i++)
 			{
 				foreach (IwVector3d[] triA in first.Triangles[i])
 				{
 					IwExtent3d boxA = TriangleBox(triA);
-					for (int j = 0; j < second.Faces.Size; j++)
+					query++;
+					IEnumerable<List<int>> candidates = CellCount(boxA, dCell) > 4096
+						? new[] { AllIndices(others.Count) }
+						: CellLists(grid, boxA, dCell);
+					foreach (List<int> list in candidates)
 					{
-						if (first.Brep == second.Brep && i == j)
+						foreach (int k in list)
 						{
-							continue;
-						}
-						foreach (IwVector3d[] triB in second.Triangles[j])
-						{
-							if (boxA.AreDisjoint(TriangleBox(triB)))
+							if (stamp[k] == query)
 							{
 								continue;
 							}
-							if (TriangleIntersection(triA, triB, out IwVector3d p, out IwVector3d q))
+							stamp[k] = query;
+							int j = others[k].face;
+							if ((first.Brep == second.Brep && i == j) || boxA.AreDisjoint(others[k].box))
+							{
+								continue;
+							}
+							if (TriangleIntersection(triA, others[k].tri, out IwVector3d p, out IwVector3d q))
 							{
 								first.Segments[i].Add(new[] { p, q });
 								second.Segments[j].Add(new[] { p, q });
 							}
 						}
+					}
+				}
+			}
+		}
+
+		private static IEnumerable<List<int>> CellLists(Dictionary<(long, long, long), List<int>> grid, IwExtent3d box, double dCell)
+		{
+			foreach ((long, long, long) key in Cells(box, dCell))
+			{
+				if (grid.TryGetValue(key, out List<int> list))
+				{
+					yield return list;
+				}
+			}
+		}
+
+		private static List<int> AllIndices(int count)
+		{
+			List<int> all = new List<int>(count);
+			for (int k = 0; k < count; k++)
+			{
+				all.Add(k);
+			}
+			return all;
+		}
+
+		private static double CellCount(IwExtent3d box, double dCell)
+		{
+			return (Math.Floor(box.Max.x / dCell) - Math.Floor(box.Min.x / dCell) + 1)
+				* (Math.Floor(box.Max.y / dCell) - Math.Floor(box.Min.y / dCell) + 1)
+				* (Math.Floor(box.Max.z / dCell) - Math.Floor(box.Min.z / dCell) + 1);
+		}
+
+		// The grid cells a box overlaps.
+		private static IEnumerable<(long, long, long)> Cells(IwExtent3d box, double dCell)
+		{
+			long x0 = (long)Math.Floor(box.Min.x / dCell), x1 = (long)Math.Floor(box.Max.x / dCell);
+			long y0 = (long)Math.Floor(box.Min.y / dCell), y1 = (long)Math.Floor(box.Max.y / dCell);
+			long z0 = (long)Math.Floor(box.Min.z / dCell), z1 = (long)Math.Floor(box.Max.z / dCell);
+			for (long x = x0; x <= x1; x++)
+			{
+				for (long y = y0; y <= y1; y++)
+				{
+					for (long z = z0; z <= z1; z++)
+					{
+						yield return (x, y, z);
 					}
 				}
 			}

@@ -164,6 +164,10 @@ namespace Teltazo.SolidsSharp.Polygon
                 this.m_lUserIndex1 = value;;
 			}
 		}
+		/// <summary>
+		/// Gets or sets the material ID associated with this vertex.
+		/// </summary>
+		public int MaterialID { get; set; }
 
 		// Geometry accessing methods:
 		public IwVector3d Point {
@@ -220,6 +224,7 @@ namespace Teltazo.SolidsSharp.Polygon
 		{
             m_pEdgeList = null;
 			this.m_lUserIndex1=this.m_lUniqueID=0;
+			MaterialID = 0;
 			base.Initialize();
 		}
 

@@ -23,6 +23,9 @@ namespace Teltazo.SolidsSharp.Polygon
 		/// <summary>Vertex normals from CalculateVertexNormals, indexed by IwSSVertex.LongValue.</summary>
 		public IwTArray<IwVector3d> m_sVertexNormals = new IwTArray<IwVector3d>();
 
+		/// <summary>The vertex normals (m_sVertexNormals) under the name the display code uses.</summary>
+		public IwTArray<IwVector3d> m_vertexNormals { get => m_sVertexNormals; set => m_sVertexNormals = value; }
+
 		private double m_dTolerance;
 		private int m_lSplitLevel;
 
@@ -423,15 +426,21 @@ namespace Teltazo.SolidsSharp.Polygon
 		/// Numbers the vertices (LongValue) and stores a normal for each in m_sVertexNormals: the
 		/// mean of the normals of the faces around it, weighted by face area when bAreaWeighted.
 		/// Normals of vertices whose attribute puts them on a symmetry plane (x, y or z = 0, as
-		/// set up from sym) are kept in that plane.
+		/// set up from sym) are kept in that plane. With optFaces (a partial rebuild) only those
+		/// faces are summed and only their vertices' normals are replaced; the others are kept.
 		/// </summary>
-		public void CalculateVertexNormals(bool bAreaWeighted, SymmetryDescription sym)
+		public void CalculateVertexNormals(bool bAreaWeighted, SymmetryDescription sym, IwTArray<IwSSFace> optFaces = null)
 		{
 			IwTArray<IwSSVertex> vertices = GetSSVertexArray();
 			Dictionary<IwSSVertex, IwVector3d> sums = new Dictionary<IwSSVertex, IwVector3d>();
 			IwTArray<IwSSFace> faces = new IwTArray<IwSSFace>();
 			IwTArray<IwSSEdge> edges = new IwTArray<IwSSEdge>();
-			GetSSFaces(faces);
+			// A partial rebuild needs the earlier full list to keep the untouched normals.
+			bool partial = optFaces != null && m_sVertexNormals != null && m_sVertexNormals.Size == vertices.Size;
+			if (partial)
+				faces.Append(optFaces);
+			else
+				GetSSFaces(faces);
 			foreach (IwSSFace face in faces)
 			{
 				IwVector3d normal = face.CalculateNormal();
@@ -457,11 +466,17 @@ namespace Teltazo.SolidsSharp.Polygon
 					sums[edge.m_vertex] = sum + normal;
 				}
 			}
+			IwTArray<IwVector3d> oldNormals = m_sVertexNormals;
 			m_sVertexNormals = new IwTArray<IwVector3d>();
 			for (int i = 0; i < vertices.Size; i++)
 			{
 				IwSSVertex vertex = vertices[i];
 				vertex.LongValue = i;
+				if (partial && !sums.ContainsKey(vertex))
+				{
+					m_sVertexNormals.Add(oldNormals[i]);
+					continue;
+				}
 				sums.TryGetValue(vertex, out IwVector3d normal);
 				if (vertex.m_pAttr != null)
 				{

@@ -1268,7 +1268,23 @@ namespace Teltazo.SolidsSharp.Polygon
 			return null;
 		}
 
-		public static IwSSBrep SubdivideControlMeshReturnMirrorBrep(int level, IwSubdivisionSurfaceType subdivisionType, IwPolyBrep pControlMesh, SymmetryDescription sym, bool useLimitPoints, out IwPolyBrep mirroredBrep, IwTArray<IwPolyFace> aOptSplitFaces = null, IwTArray<IwPolyFace> aOptComputationalFaces = null, IwSubdivisionTweaker tweakTable = null)
+		/// <summary>
+		/// The same with an optional progress tracker, which is told the subdivision task and
+		/// stepped to its end.
+		/// </summary>
+		public static IwSSBrep SubdivideControlMeshReturnMirrorBrep(IwProgressTracker optTracker, int level, IwSubdivisionSurfaceType subdivisionType, IwPolyBrep pControlMesh, SymmetryDescription sym, bool useLimitPoints, out IwPolyBrep mirroredBrep, IwTArray<IwPolyFace> aOptSplitFaces = null, IwTArray<IwPolyFace> aOptComputationalFaces = null, IwSubdivisionTweaker tweakTable = null, bool setMirroredFlags = false)
+		{
+			optTracker?.SetCurrentTask("Subdivide", 0.0, 100.0);
+			IwSSBrep result = SubdivideControlMeshReturnMirrorBrep(level, subdivisionType, pControlMesh, sym, useLimitPoints, out mirroredBrep, aOptSplitFaces, aOptComputationalFaces, tweakTable, setMirroredFlags);
+			optTracker?.ItterateToTaskEnd();
+			return result;
+		}
+
+		/// <summary>
+		/// setMirroredFlags sets the mirrored flags of the exploded copy (ExplodeSymmetry) before
+		/// the symmetry is expanded; by default they are left as they are.
+		/// </summary>
+		public static IwSSBrep SubdivideControlMeshReturnMirrorBrep(int level, IwSubdivisionSurfaceType subdivisionType, IwPolyBrep pControlMesh, SymmetryDescription sym, bool useLimitPoints, out IwPolyBrep mirroredBrep, IwTArray<IwPolyFace> aOptSplitFaces = null, IwTArray<IwPolyFace> aOptComputationalFaces = null, IwSubdivisionTweaker tweakTable = null, bool setMirroredFlags = false)
 		{
 			mirroredBrep = null;
 			IwTArray<IwPolyFace> faces = null;
@@ -1312,7 +1328,7 @@ namespace Teltazo.SolidsSharp.Polygon
 					{
 						explodedBrep = pControlMesh.CopyWithStream();
 					}
-					IwSubdivisionTweaker.ExplodeSymmetryNoSettingMirrorFlag(explodedBrep, sym, null, tweakTable);
+					IwSubdivisionTweaker.ExplodeSymmetry(explodedBrep, sym, null, tweakTable, setMirroredFlags);
 					ssBrep = IwSSBrep.CreateFromPolyBrep(explodedBrep, null);
 				}
 				finally

@@ -83,10 +83,12 @@ namespace Teltazo.SolidsSharp.Polygon
 		/**********************************************************************************/
 		/// <summary>	Gets SS edges. </summary>
 		/// <param name="ssEdges">	[out] The ss edges. </param>
-		public void GetSSEdges(IwTArray<IwSSEdge> ssEdges)
+		/// <param name="appendMode">	True to add to ssEdges rather than replace its contents. </param>
+		public void GetSSEdges(IwTArray<IwSSEdge> ssEdges, bool appendMode = false)
 		{
 			int numberOfLoops = NumberOfLoops;
-			ssEdges.ReSet();
+			if (!appendMode)
+				ssEdges.ReSet();
 
 			for (int loopIndex = 0; loopIndex < numberOfLoops; loopIndex++)
 			{

@@ -158,6 +158,11 @@ namespace Teltazo.SolidsSharp.Polygon {
 				return m_pOwner.m_pFace.m_SSShell.ListOwner.ListOwner as IwSSBrep;
 			}
 		}
+		/// <summary>Index of this vertex's normal in IwSSBrep.m_vertexNormals (its LongValue, set by CalculateVertexNormals).</summary>
+		public int NormIndex { get => m_longValue; set => m_longValue = value; }
+
+		public double Sharpness { get => sharpness; set => sharpness = value; }
+
 		public int LongValue
 		{
 			get

@@ -273,9 +273,11 @@ namespace Teltazo.SolidsSharp.Polygon
       /// <param name="sym"></param>
       /// <param name="faceIds"></param>
       /// <param name="tweaker"></param>
-      public static void ExplodeSymmetry(IwPolyBrep controlPoly, SymmetryDescription sym, HashSet<int> faceIds, IwSubdivisionTweaker tweaker)
+      /// <param name="setMirroredFlags">False leaves the mirrored flags as they are (ExplodeSymmetryNoSettingMirrorFlag).</param>
+      public static void ExplodeSymmetry(IwPolyBrep controlPoly, SymmetryDescription sym, HashSet<int> faceIds, IwSubdivisionTweaker tweaker, bool setMirroredFlags = true)
       {
-         controlPoly.SetIsMirroredFlagsForAllElements(sym.SymmetryForAllBodies);
+         if (setMirroredFlags)
+            controlPoly.SetIsMirroredFlagsForAllElements(sym.SymmetryForAllBodies);
 
          ExplodeSymmetryNoSettingMirrorFlag(controlPoly, sym, faceIds, tweaker);
       }

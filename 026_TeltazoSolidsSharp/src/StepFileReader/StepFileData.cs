@@ -908,19 +908,20 @@ namespace Teltazo.SolidsSharp.StepFileReader {
 
                 ShapeRepresentation representation;
                 List<StepEntity> bodies = [];
+                // The bodies are added before the representation takes its id.
                 if (solid) {
-                    representation = new AdvancedBrepShapeRepresentation(TotalEntities);
                     foreach (Shell shell in shells) {
                         ManifoldSolidBrep body = new(TotalEntities) { Outer = shell };
                         AddEntity(body, bodies.Count == 0 ? brep : null);
                         bodies.Add(body);
                     }
+                    representation = new AdvancedBrepShapeRepresentation(TotalEntities);
                 }
                 else {
-                    representation = new ManifoldSurfaceShapeRepresentation(TotalEntities);
                     ShellBasedSurfaceModel body = new(TotalEntities) { SbsmBoundary = shells };
                     AddEntity(body, brep);
                     bodies.Add(body);
+                    representation = new ManifoldSurfaceShapeRepresentation(TotalEntities);
                 }
                 string name = bodies.Count > 0 && !string.IsNullOrEmpty(bodies[0].Name) ? bodies[0].Name! : $"Part{++partNumber}";
                 CreateProductEntities(name, representation, bodies, context, productContext, definitionContext);
@@ -928,13 +929,13 @@ namespace Teltazo.SolidsSharp.StepFileReader {
 
             if (curves.Size + surfaces.Size > 0) {
                 GeometricSet set = new(TotalEntities) { Name = "" };
+                AddEntity(set);
                 foreach (IwCurve curve in curves) {
                     set.Elements.Add(CreateStepCurve(curve));
                 }
                 foreach (IwSurface surface in surfaces) {
                     set.Elements.Add(CreateStepSurface(surface));
                 }
-                AddEntity(set);
                 CreateProductEntities("Geometry", new ShapeRepresentation(TotalEntities), [set], context, productContext, definitionContext);
             }
         }   // Method CreateEntities

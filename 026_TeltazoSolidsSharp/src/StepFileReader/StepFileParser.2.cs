@@ -578,6 +578,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
                 case "GEOMETRIC_SET":
                     var gset = new GeometricSet(id);
                     if (parameters.Count > 0) gset.Name = ParseString(parameters[0]);
+                    if (parameters.Count > 1) gset.SetReferences(ParseEntityReferenceList(parameters[1]));
                     return gset;
 
                 case "SHELL_BASED_SURFACE_MODEL":
@@ -1601,6 +1602,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
                 case "GEOMETRIC_CURVE_SET":
                     var gcs = new GeometricCurveSet(id);
                     if (parameters.Count > 0) gcs.Name = ParseString(parameters[0]);
+                    if (parameters.Count > 1) gcs.SetReferences(ParseEntityReferenceList(parameters[1]));
                     return gcs;
 
                 case "MEASURE_REPRESENTATION_ITEM":

@@ -2064,7 +2064,7 @@ namespace Teltazo.SolidsSharp.Surface
         /// <summary>
         /// Transforms the cone and restores its analytic form. Only uniform scaling is supported.
         /// </summary>
-        public override void Transform(IwAxis2Placement crRotateNMove, IwVector3d? cpOptScale)
+        public override void Transform(IwAxis2Placement crRotateNMove, IwVector3d? cpOptScale = null)
         {
             // Get the current scaling vector.
             if (cpOptScale != null)

@@ -1278,7 +1278,7 @@ namespace Teltazo.SolidsSharp.Surface
       return this.m_pNurb == null ? 1 : base.GetDegree(eSurfParam);
     }
 
-    public override void Transform(IwAxis2Placement crRotateNMove, IwVector3d? cpOptScale)
+    public override void Transform(IwAxis2Placement crRotateNMove, IwVector3d? cpOptScale = null)
     {
       // The spline copy is dropped before the placement changes and rebuilt by MakeNurb
       // afterwards, so the two stay in sync.

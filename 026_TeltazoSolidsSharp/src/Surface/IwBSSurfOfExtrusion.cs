@@ -1881,7 +1881,7 @@ namespace Teltazo.SolidsSharp.Surface
         /// Non-uniform scale asserts, because stretching axes by different amounts can leave the
         /// control net outside what IsNurbSurfaceSurfOfExtrusion recognises.
         /// </summary>
-        public override void Transform(IwAxis2Placement crRotateNMove, IwVector3d? cpOptScale)
+        public override void Transform(IwAxis2Placement crRotateNMove, IwVector3d? cpOptScale = null)
         {
             // Only uniform scaling is supported
             if (cpOptScale.HasValue)

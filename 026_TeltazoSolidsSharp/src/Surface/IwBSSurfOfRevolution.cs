@@ -2189,7 +2189,7 @@ namespace Teltazo.SolidsSharp.Surface
         }
 
 
-        public override void Transform(IwAxis2Placement crRotateNMove, IwVector3d? cpOptScale) {
+        public override void Transform(IwAxis2Placement crRotateNMove, IwVector3d? cpOptScale = null) {
 
             if (cpOptScale.HasValue) {
                 // Only uniform scaling keeps a surface of revolution, so differing scale

@@ -6,6 +6,20 @@ namespace Teltazo.SolidsSharp.Surface
 {
     public partial class IwBSplineSurface : IwSurface
     {
+        /// <summary>
+        /// Over the whole surface the boxes come from the control net (convex hull property), as
+        /// the surface cache reads its leaf boxes from here; a smaller domain is read from the cache.
+        /// </summary>
+        public override void CalculateBoundingBox(IwExtent2d crUVDomain, bool bDoNormalBox, ref IwExtent3d pNormalBox, bool bDoPseudoBox, ref IwPseudoBox pPseudoBox, bool bDoPolarBox, ref IwPolarBox pPolarBox)
+        {
+            if (!NaturalUVDomain.IsContainedBy(crUVDomain))
+            {
+                base.CalculateBoundingBox(crUVDomain, bDoNormalBox, ref pNormalBox, bDoPseudoBox, ref pPseudoBox, bDoPolarBox, ref pPolarBox);
+                return;
+            }
+            m_pNurb.ComputeBoundingVolumes(bDoNormalBox, ref pNormalBox, bDoPseudoBox, ref pPseudoBox, bDoPolarBox, ref pPolarBox);
+        }
+
         public void SetControlPoint(IwControlPointFormType eCtrlPointForm, int lUIndex, int lVIndex, IwVector3d crControlPoint, double dWeight)
         {
             m_pNurb.SetControlPoint(eCtrlPointForm, lUIndex, lVIndex, crControlPoint, dWeight);
@@ -466,7 +480,7 @@ namespace Teltazo.SolidsSharp.Surface
             return ToString();
         }
 
-        public override void Transform(IwAxis2Placement crRotateNMove, IwVector3d? cpOptScale)
+        public override void Transform(IwAxis2Placement crRotateNMove, IwVector3d? cpOptScale = null)
         {
             Notify(IwNotifyOperation.PreEditNotification, null, null);
             m_pNurb.Scale(crRotateNMove, cpOptScale);

@@ -787,7 +787,7 @@ namespace Teltazo.SolidsSharp.Surface
         /// The NURBS revolution gives the quadric (rational quadratic) form of the circles; eCircleDirection
         /// is the surface direction along which the circles run.
         /// </summary>
-        private static void CreateConePatch(IwAxis2Placement crBottomFrame, double dBottomRadius, double dTopRadius, double dStartAngleDeg, double dEndAngleDeg, double dHeight,
+        public static void CreateConePatch(IwAxis2Placement crBottomFrame, double dBottomRadius, double dTopRadius, double dStartAngleDeg, double dEndAngleDeg, double dHeight,
                                             IwNurbCircleParam eParameterization, IwSrfParamType eCircleDirection, out IwBSplineSurface rpNewBSplineSurface)
         {
             IwNurbsSurface pNurb;

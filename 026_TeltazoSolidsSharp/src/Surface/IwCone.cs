@@ -2195,7 +2195,7 @@ namespace Teltazo.SolidsSharp.Surface
             rpNewCone.AdjustSTEPUVDomain(STEPUVDomain);
         }
 
-        public override void Transform(IwAxis2Placement crRotateNMove, IwVector3d? cpOptScale)
+        public override void Transform(IwAxis2Placement crRotateNMove, IwVector3d? cpOptScale = null)
         {
             // Scale radius, as well, but assume uniform scale.
             if (cpOptScale.HasValue

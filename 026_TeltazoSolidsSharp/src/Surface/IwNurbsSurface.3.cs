@@ -27,11 +27,11 @@ namespace Teltazo.SolidsSharp.Surface
             double[] right = new double[2];
             uvOut = uvIn;
             int iter = 0;
-            IwVector3d[][] Su = new IwVector3d[2][] { new IwVector3d[2], new IwVector3d[2] };
+            IwVector3d[][] Su = new IwVector3d[3][] { new IwVector3d[3], new IwVector3d[3], new IwVector3d[3] };
             while (iter < 100)  /* While it is not too many iterations. */
             {
                 /* Get the evaluation at the specified point. */
-                this.EvaluateDerivatives(uvOut, 1, Su);
+                this.EvaluateDerivatives(uvOut, 2, Su);
                 /* Test for exact equality or for vector near
                  * perpendicular to the normal. */
                 if (Su[0][0].DistanceBetween(pt) < 1e-12)

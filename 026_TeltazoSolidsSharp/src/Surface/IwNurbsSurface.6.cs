@@ -251,7 +251,7 @@ namespace Teltazo.SolidsSharp.Surface
             int numCtrlPts = a_vLocalIPtCurves[0].NumberControlPoints;//per each curve
 
             //!create knots if params empty
-            if (a_vGlobalParameters.Size == 0)
+            if (a_vGlobalParameters == null || a_vGlobalParameters.Size == 0)
             {
                 ParameterizeSurfaceAvgdChordLength(a_vLocalIPtCurves, out a_vGlobalParameters);
             }
@@ -387,11 +387,9 @@ namespace Teltazo.SolidsSharp.Surface
                 for (int j = 0; j < num; j++)//for each input curve
                 {
                     IwVector4d originalPt = a_vCrv[j].GetHomogeneousPoint(i);//our weighted start and end points
-                    // The weight is divided out so interpolation works on Euclidean points; the
-                    // weight is carried in w.
-                    IwVector4d euclideanPt = new IwVector4d(originalPt.x / originalPt.w, originalPt.y / originalPt.w,
-                        originalPt.z / originalPt.w, originalPt.w);
-                    vCurveCtrlPts[j] = euclideanPt;
+                    // The weighted point is passed as it is: InterpolateWithEndTangents divides the
+                    // weight out itself and carries it in w.
+                    vCurveCtrlPts[j] = originalPt;
                 }
 
                 IwVector3d startTangent = new IwVector3d();
@@ -737,9 +735,10 @@ namespace Teltazo.SolidsSharp.Surface
                     {
                         return;
                     }
-                    // If no knot could be removed this degree has no slack; the next starting
-                    // degree is tried.
-                    if (numRemoved == 0)
+                    // If no knot could be removed this degree has no slack, and one control point
+                    // fewer than the reduced surface must still leave degree + 1 for the fit; else
+                    // the next starting degree is tried.
+                    if (numRemoved == 0 || numApproxCtrlPts <= approxDegree)
                     {
                         break;
                     }

@@ -73,7 +73,7 @@ namespace Teltazo.SolidsSharp.Surface
                 IwExtent2d domain = pBSpline.NaturalUVDomain;
                 IwVector2d diagonal = domain.DiagonalVector;
                 domain.ExpandAbsolute(diagonal.x, diagonal.y);
-                pBSpline.CreateExtendedTrimmedSurface(domain, IwContinuityType.MathContinuity2, out m_pExtendedBaseSurface);
+                pBSpline.CreateExtendedTrimmedSurface(domain, IwContinuityType.MathContinuityInfinity, out m_pExtendedBaseSurface);
             }
             return m_pExtendedBaseSurface;
         }

@@ -1323,7 +1323,7 @@ namespace Teltazo.SolidsSharp.Surface
     /// Only uniform scaling is accepted, because a non-uniform scale would turn the circles of
     /// revolution into ellipses.
     /// </summary>
-    public override void Transform(IwAxis2Placement crRotateNMove, IwVector3d? cpOptScale)
+    public override void Transform(IwAxis2Placement crRotateNMove, IwVector3d? cpOptScale = null)
     {
       if (cpOptScale.HasValue == true)
       {

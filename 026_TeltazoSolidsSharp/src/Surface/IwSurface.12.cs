@@ -858,7 +858,7 @@ namespace Teltazo.SolidsSharp.Surface
 	        /// Apply a transformation to the surface. The optional arguments crRotateNMove and cpOptScale can 
 	        /// be specified to rotate and move or schew the surface respectively.
 	        /// </summary>
-	        public virtual void Transform(IwAxis2Placement crRotateNMove, Nullable<IwVector3d> cpOptScale)
+	        public virtual void Transform(IwAxis2Placement crRotateNMove, Nullable<IwVector3d> cpOptScale = null)
 	        {
 		        IwAssert.Fails();
 	        }

@@ -41,7 +41,7 @@ public sealed class AssemblyEditCommand : AbstractTopLevelCommand
     [Param(Title = "New assembly name", Default = "Assembly")]
     public string AssemblyName
     {
-        get => GetValue<string>();
+        get => GetValue<string>(nameof(AssemblyName));
         set => SetValue(value ?? "");
     }
 
@@ -50,14 +50,14 @@ public sealed class AssemblyEditCommand : AbstractTopLevelCommand
     [ParameterChoices(nameof(Destinations))]
     public string Destination
     {
-        get => GetValue<string>();
+        get => GetValue<string>(nameof(Destination));
         set => SetValue(value ?? "");
     }
 
     [Param(Title = "Status", Default = "", ControlFlags = ParameterControlTypes.ReadOnly)]
     public string Message
     {
-        get => GetValue<string>();
+        get => GetValue<string>(nameof(Message));
         set => SetValue(value ?? "");
     }
 

@@ -80,7 +80,7 @@ namespace Teltazo.Cyborg3D.Animation {
         void AddMember(Guid id) {
             var group = new IwSelectionGroup(id);
             if(context.GetChildByGuid(id) is AbsGeometricObject obj && !obj.IsDisposed) obj.AddTopLevelObjectToSelectionGroup(group);
-            else group.SelectionTags.Add(new() { SelectionTagType=IwSelectionTagType.TopLevelObject, SelectedObjectName="Missing object "+id, TagStatus=IwSelectionTagStatus.NotFound });
+            else group.SelectionTags.Add(new() { SelectionTagType=IwSelectionTagType.EntireObject, SelectedObjectName="Missing object "+id, TagStatus=IwSelectionTagStatus.SelectedObjectNotFound });
             ExternalSelection.SelectionGroups.Add(group);
         }
         /// <summary>
@@ -111,8 +111,8 @@ namespace Teltazo.Cyborg3D.Animation {
                 // Rows are renumbered from 1 on every rebuild, and tag status is refreshed from
                 // the live object each time. Any unresolved tag makes the whole list report
                 // failure.
-                foreach(var tag in group.SelectionTags) { bool found=obj!=null && !obj.IsDisposed; tag.TagStatus=found?IwSelectionTagStatus.Valid:IwSelectionTagStatus.NotFound; if(found) tag.SelectedObjectName=obj.Name; CommandSelectionList.Add($"{CommandSelectionList.Count+1}) {tag.SelectedObjectName}{(found?"":" (NOT FOUND!)")}"); missing|=!found; } }
-            return missing ? IwStatus.IW_FAILURE : IwStatus.IW_SUCCESS;
+                foreach(var tag in group.SelectionTags) { bool found=obj!=null && !obj.IsDisposed; tag.TagStatus=found?IwSelectionTagStatus.SelectionObjectIsFound:IwSelectionTagStatus.SelectedObjectNotFound; if(found) tag.SelectedObjectName=obj.Name; CommandSelectionList.Add($"{CommandSelectionList.Count+1}) {tag.SelectedObjectName}{(found?"":" (NOT FOUND!)")}"); missing|=!found; } }
+            return missing ? IwStatus.Error : IwStatus.IW_SUCCESS;
         }
         /// <summary>
         /// Only list 0 exists, so any other index deactivates external selection (-1).

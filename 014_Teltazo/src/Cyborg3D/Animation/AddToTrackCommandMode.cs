@@ -79,7 +79,7 @@ internal sealed class AddToTrackCommandMode: TopLevelCore.AbstractTopLevelIntera
     this.previousSelection = this.context.ObjectExec.GetSelectedNodes().Select(n => n.UniqueGUID).ToArray();
     this.editor.RequestPause();
     this.editor.Selection.Filter = AnimationSelectionFilter.None;
-    this.context.ObjectExec.ActiveSelectionFilter = CoreCommon.TopologyType.Part;
+    this.context.ObjectExec.ActiveSelectionFilter = CoreCommon.TopologyType.Object;
 
     AddToTrackAnimationCmd command = this.rotating
       ? new RotateObjectAnimationCmd(this.context, this.editor)
@@ -126,7 +126,7 @@ internal sealed class AddToTrackCommandMode: TopLevelCore.AbstractTopLevelIntera
 
     // The Part filter is set again on every refresh because other code may change it while the
     // mode is active.
-    this.context.ObjectExec.ActiveSelectionFilter = CoreCommon.TopologyType.Part;
+    this.context.ObjectExec.ActiveSelectionFilter = CoreCommon.TopologyType.Object;
     var selectedNodes = new CoreCommon.IwTArray<CoreCommon.GraphNode>();
 
     foreach (var id in this.Parameters.MemberIds)
@@ -168,7 +168,7 @@ internal sealed class AddToTrackCommandMode: TopLevelCore.AbstractTopLevelIntera
     if (!this.Current || this.Parameters is null || CyborgGraphics.Global.ActiveViewport is null)
       return null;
 
-    this.context.ObjectExec.ActiveSelectionFilter = CoreCommon.TopologyType.Part;
+    this.context.ObjectExec.ActiveSelectionFilter = CoreCommon.TopologyType.Object;
     CyborgGraphics.PickingExecutive.Instance.PerformPickingAt(x, y);
     CyborgGraphics.Global.ClearSelectionHits();
     bool hit = false;
@@ -222,7 +222,7 @@ internal sealed class AddToTrackCommandMode: TopLevelCore.AbstractTopLevelIntera
     var node = this.PickObject(data.X, data.Y);
 
     if (node is not null)
-      this.SelectExternalObject(node, this.ToggleSelectionOption ? CoreCommon.SelectAction.ToggleSelection : CoreCommon.SelectAction.Add);
+      this.SelectExternalObject(node, this.ToggleSelectionOption ? CoreCommon.SelectAction.ToggleSelection : CoreCommon.SelectAction.AddToSelectionList);
     }
 
   public override void KeyDownTopLevel(object? sender, KeyEventArgs args)
@@ -301,7 +301,7 @@ internal sealed class AddToTrackCommandMode: TopLevelCore.AbstractTopLevelIntera
       this.context.ObjectExec.ActiveSelectionFilter = this.previousObjectFilter;
 
       if (!this.editor.Node.IsDisposed)
-        this.editor.Selection.Filter = this.rotating && this.accepted ? AnimationSelectionFilter.Key : this.previousAnimationFilter;
+        this.editor.Selection.Filter = this.rotating && this.accepted ? AnimationSelectionFilter.Keyframes : this.previousAnimationFilter;
 
       var selection = new CoreCommon.IwTArray<CoreCommon.GraphNode>();
 
@@ -359,7 +359,7 @@ internal sealed class AddToTrackCommandMode: TopLevelCore.AbstractTopLevelIntera
       return;
       }
 
-    this.context.ObjectExec.ActiveSelectionFilter = CoreCommon.TopologyType.Part;
+    this.context.ObjectExec.ActiveSelectionFilter = CoreCommon.TopologyType.Object;
     CoreCommon.GlobalCore.UICallback.SetPropertyGridObject(this);
     this.FormatBoxSources();
     }

@@ -30,6 +30,7 @@ public sealed partial class AnimationBar:UserControl,System.IDisposable{
  System.IDisposable? effectsPlayback;
  readonly ComboBox fps;
  readonly CheckBox loop,snap;
+ readonly Button play,playBackward,insertKey;
  readonly ScrollViewer scroll,toolbarScroll;
  internal AnimationDurationControl DurationControl{get;}=new("Timeline");
  internal System.Action? InsertKeyCommand{get;set;}

@@ -124,7 +124,7 @@ internal sealed class DisableAllTracksAnimationCmd : TrackStateAnimationCommand
     private DisableAllTracksAnimationCmd(AnimationEditor editor) : base(editor, editor.Sequence.Tracks, false, false, true) { }
 
     internal static bool CanExecute(AnimationEditor editor) =>
-        Teltazo.Cyborg3D.Animation.TrackStateAnimationCommand.CanSet(editor, editor?.Sequence.Tracks, false, false, true);
+        Teltazo.PelsaVia.Animation.TrackStateAnimationCommand.CanSet(editor, editor?.Sequence.Tracks, false, false, true);
 
     internal static bool Execute(AnimationEditor editor) =>
         CanExecute(editor) && editor.ExecuteCommand(new DisableAllTracksAnimationCmd(editor));
@@ -145,7 +145,7 @@ internal sealed class DisableTrackAnimationCmd : TrackStateAnimationCommand
         Execute(editor, new[] { track });
 
     internal static bool CanExecute(AnimationEditor editor, IwAnimationTrack[] tracks) =>
-        Teltazo.Cyborg3D.Animation.TrackStateAnimationCommand.CanSet(editor, tracks, false, false, false);
+        Teltazo.PelsaVia.Animation.TrackStateAnimationCommand.CanSet(editor, tracks, false, false, false);
 
     internal static bool Execute(AnimationEditor editor, IwAnimationTrack[] tracks)
     {

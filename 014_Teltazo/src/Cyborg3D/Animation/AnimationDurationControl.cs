@@ -29,6 +29,8 @@ internal sealed partial class AnimationDurationControl : UserControl, IDisposabl
 
     internal TextBox Input { get; }
     internal TextBlock Warning { get; }
+    internal Button? ApplyButton { get; }
+    internal Button? ScaleButton { get; }
 
     internal AnimationDurationControl(string prefix, bool stackActions = false, bool showActions = true)
     {

@@ -57,7 +57,7 @@ internal sealed class AnimationEditingCommandMode : VPGATopLevelSelectionCmdMode
     if (!ReferenceEquals(context, Global.OpenContext) || context.IsDisposed) {
       Close(); return;
     }
-    context.ObjectExec.ActiveSelectionFilter = TopologyType.eFACE;
+    context.ObjectExec.ActiveSelectionFilter = TopologyType.Face;
     controller.ClearAuxillaryCommandModes();
     GlobalCore.UICallback.ClearContextMenu(false);
     GlobalCore.UICallback.SetGraphicsToolbarWindowCommands(false, false);
@@ -84,7 +84,7 @@ internal sealed class AnimationEditingCommandMode : VPGATopLevelSelectionCmdMode
   public override void MouseDownTopLevel(object sender, IwMouseData data) {
     // The face filter is reasserted on every press, so a filter changed while the mode was active
     // does not affect the pick.
-    context.ObjectExec.ActiveSelectionFilter = TopologyType.eFACE;
+    context.ObjectExec.ActiveSelectionFilter = TopologyType.Face;
     selection.MouseDownTopLevel(sender, data);
   }
   public override void MouseMoveTopLevel(object sender, IwMouseData data) => selection.MouseMoveTopLevel(sender, data);
@@ -130,8 +130,8 @@ internal sealed class AnimationEditingCommandMode : VPGATopLevelSelectionCmdMode
     var selected = context.ObjectExec.GetSelectedNodes().Select(n => n.UniqueGUID).ToHashSet();
     var nodes = new IwTArray<GraphNode>(); foreach (AbsGeometricObject obj in context.GraphicObjContainer.GetVisibleGeomObjectsInTree(false))
       if (obj.IsSelectable && (!invert || !selected.Contains(obj.UniqueGUID))) nodes.Add(obj);
-    context.ObjectExec.ActiveSelectionFilter = TopologyType.eFACE;
-    context.ObjectExec.Select(nodes, SelectAction.eADD);
+    context.ObjectExec.ActiveSelectionFilter = TopologyType.Face;
+    context.ObjectExec.Select(nodes, SelectAction.AddToSelectionList);
     GlobalCore.UICallback.RefreshObjectViewerSelections(); Global.RepaintAllViews();
   }
 

@@ -46,7 +46,7 @@ namespace Teltazo.Cyborg3D.Animation
           return;
         // If the new key would push the mirrored playback past the limit, the status is set and
         // result stays null, so the caller receives null despite the non-nullable return type.
-        if (!FitsTrackPlayback(track, time: SnapTime(Time)))
+        if (!FitsTrackPlayback(track, null, SnapTime(Time)))
         {
           SetStatus("That keyframe would put the mirrored return beyond the 24-hour animation limit.");
           return;
@@ -234,7 +234,7 @@ namespace Teltazo.Cyborg3D.Animation
       if (Node.IsDisposed || editStart is null || timingEdit is not null || executingCommand || track is null || track.IsDisposed || track.Kind != IwAnimationTrackKind.Objects || track.Parent != Sequence || !double.IsFinite(playhead) || playhead < 0 || playhead > MaximumTime || track.ObjectTransformKeys.Count == 0) return false;
       var at = TrackKeyInsertionTime(track, playhead);
       var frame = 1 / Sequence!.FramesPerSecond;
-      return !track.ObjectTransformKeys.Any(key => Math.Abs(key.Time - at) < frame - 1e-9) && FitsTrackPlayback(track, time: at);
+      return !track.ObjectTransformKeys.Any(key => Math.Abs(key.Time - at) < frame - 1e-9) && FitsTrackPlayback(track, null, at);
     }
 
     internal IwObjectTransformKeyframe? InsertObjectTrackKeyDuringEdit(IwAnimationTrack track, double playhead)

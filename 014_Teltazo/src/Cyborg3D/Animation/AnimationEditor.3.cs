@@ -40,7 +40,7 @@ public sealed partial class AnimationEditor {
         // Mirror axes use only the low three bits. Mirror offset must be finite and not negative,
         // and a given mirror duration must be positive. Camera tracks must be absolute with no
         // mirror settings.
-        if (!Enum.IsDefined(t.Kind) || !Enum.IsDefined(t.TransformMode) || ((int)t.MirrorAxes&~7)!=0 || !double.IsFinite(t.MirrorOffset) || t.MirrorOffset<0 || (t.MirrorDuration is { } md && (!double.IsFinite(md) || md<=0)) || (t.Kind==IwAnimationTrackKind.Camera && (t.TransformMode!=IwObjectTransformMode.Absolute || t.MirrorPlayback || t.MirrorOffset!=0 || t.MirrorDuration!=null)))
+        if (!Enum.IsDefined(t.Kind) || !Enum.IsDefined(t.TransformMode) || ((int)t.MirrorAxes&~7)!=0 || !double.IsFinite(t.MirrorOffset) || t.MirrorOffset<0 || (t.MirrorDuration is { } md && (!double.IsFinite(md) || md<=0)) || (t.Kind==IwAnimationTrackKind.Camera && (t.TransformMode!=IwObjectTransformMode.Shared || t.MirrorPlayback || t.MirrorOffset!=0 || t.MirrorDuration!=null)))
           throw new InvalidDataException("Invalid animation track mode.");
         IwAnimationTrack track = new(null!, t.Kind) { Id=t.Id, Name=t.Name, ColorIndex=t.ColorIndex, RelativeTo=t.RelativeTo, ObjectIds=t.ObjectIds, IsNodeVisible=t.Visible };
         result.AddChild(track);
@@ -52,9 +52,9 @@ public sealed partial class AnimationEditor {
           track.SetGizmoPlacement(t.GizmoX, t.GizmoY, t.GizmoZ); track.SetBoxSources(t.CenterSource, t.OrientationSource);
           // Explode, Mirror Explode and String modes each need a saved pivot and throw without
           // one.
-          if (t.TransformMode==IwObjectTransformMode.Explode) track.ConfigureRadialExplode(t.MirrorExplodeDriverId, new IwVector3d((t.TransformPivot ?? throw new InvalidDataException("An explosion is missing its center.")).X,(t.TransformPivot ?? throw new InvalidDataException("An explosion is missing its center.")).Y,(t.TransformPivot ?? throw new InvalidDataException("An explosion is missing its center.")).Z), t.ExplodeStagger);
+          if (t.TransformMode==IwObjectTransformMode.RadialExplode) track.ConfigureRadialExplode(t.MirrorExplodeDriverId, new IwVector3d((t.TransformPivot ?? throw new InvalidDataException("An explosion is missing its center.")).X,(t.TransformPivot ?? throw new InvalidDataException("An explosion is missing its center.")).Y,(t.TransformPivot ?? throw new InvalidDataException("An explosion is missing its center.")).Z), t.ExplodeStagger);
           else if (t.TransformMode==IwObjectTransformMode.MirrorExplode) track.ConfigureMirrorExplode(t.MirrorExplodeDriverId, new IwVector3d((t.TransformPivot ?? throw new InvalidDataException("A Mirror Explode track is missing its selection center.")).X,(t.TransformPivot ?? throw new InvalidDataException("A Mirror Explode track is missing its selection center.")).Y,(t.TransformPivot ?? throw new InvalidDataException("A Mirror Explode track is missing its selection center.")).Z), t.MirrorAxes);
-          else if (t.TransformMode==IwObjectTransformMode.String) track.ConfigureStringMovement(new IwVector3d((t.TransformPivot ?? throw new InvalidDataException("A string movement is missing its leader center.")).X,(t.TransformPivot ?? throw new InvalidDataException("A string movement is missing its leader center.")).Y,(t.TransformPivot ?? throw new InvalidDataException("A string movement is missing its leader center.")).Z), t.StringSpacing, t.StringFollowing, t.StringDelay, t.StringDistance);
+          else if (t.TransformMode==IwObjectTransformMode.StringMovement) track.ConfigureStringMovement(new IwVector3d((t.TransformPivot ?? throw new InvalidDataException("A string movement is missing its leader center.")).X,(t.TransformPivot ?? throw new InvalidDataException("A string movement is missing its leader center.")).Y,(t.TransformPivot ?? throw new InvalidDataException("A string movement is missing its leader center.")).Z), t.StringSpacing, t.StringFollowing, t.StringDelay, t.StringDistance);
           else { track.HasTransformPivot=false; if (t.TransformPivot is { } p) track.TransformPivot=new IwVector3d(p.X,p.Y,p.Z); }
         }
         foreach (ChannelTransfer c in t.Channels) {
@@ -62,7 +62,7 @@ public sealed partial class AnimationEditor {
           IwAnimationChannel channel = new(null!, c.Kind) { Id=c.Id, Name=c.Name, Enabled=c.Enabled, IsNodeVisible=c.Visible };
           track.AddChild(channel);
           // Keyframes are added before segments so segment keyframe ids can refer to them.
-          foreach (KeyframeTransfer k in c.Keyframes) Add(channel, k, c.Kind==IwAnimationChannelKind.Camera, channel.IsScalar, c.Kind==IwAnimationChannelKind.Object);
+          foreach (KeyframeTransfer k in c.Keyframes) Add(channel, k, c.Kind==IwAnimationChannelKind.CameraView, channel.IsScalar, c.Kind==IwAnimationChannelKind.Transform);
           foreach (SegmentTransfer sg in c.Segments) { if(sg==null) throw new InvalidDataException("Invalid animation segment."); channel.AddChild(new IwAnimationSegment { Id=sg.Id, Name=sg.Name, StartKeyframeId=sg.StartKeyframeId, EndKeyframeId=sg.EndKeyframeId, IsNodeVisible=sg.Visible }); }
         }
         // Mirror timing is set after channels exist, since it depends on the keyframes.

@@ -177,15 +177,15 @@ public sealed partial class AnimationEditor
         }
         pose.Validate();
         // Any kind other than NewView revises the selected composition and requires one to exist.
-        IwCameraComposition? source = kind == CompositionCaptureKind.NewView ? null : SelectedComposition;
-        if (kind != CompositionCaptureKind.NewView && source == null)
+        IwCameraComposition? source = kind == CompositionCaptureKind.Save ? null : SelectedComposition;
+        if (kind != CompositionCaptureKind.Save && source == null)
         {
             SetStatus("Select a saved view first.");
             return null;
         }
         // The name is resolved before Change so a duplicate or overlong name throws before
         // anything is recorded.
-        string nextName = kind == CompositionCaptureKind.NewView
+        string nextName = kind == CompositionCaptureKind.Save
             ? CompositionName(name)
             : source!.Name;
         Change(() =>
@@ -204,7 +204,7 @@ public sealed partial class AnimationEditor
             Sequence.Version = Math.Max(Sequence.Version, 3);
         });
         SelectComposition(source);
-        SetStatus(kind == CompositionCaptureKind.NewView
+        SetStatus(kind == CompositionCaptureKind.Save
             ? "Saved " + source!.Name + ". Add it to the camera sequence when ready."
             : "Updated " + source!.Name + "; all linked camera transitions use this composition.");
         return source;

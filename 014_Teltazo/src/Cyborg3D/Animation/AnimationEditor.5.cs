@@ -175,7 +175,7 @@ public sealed partial class AnimationEditor
 		}
 		else {
 			foreach (IwAnimationTrack track in tracks) {
-				if (track.Kind == IwAnimationTrackKind.CameraPath) {
+				if (track.Kind == IwAnimationTrackKind.Camera) {
 					FollowCamera = enabled;
 				}
 				else if (enabled) {
@@ -527,7 +527,7 @@ public sealed partial class AnimationEditor
 		IwAnimationTrack track = CreateObjectTrack(
 			ids,
 			pivot,
-			IwObjectTransformMode.MoveTogether,
+			IwObjectTransformMode.Shared,
 			Guid.Empty,
 			IwMirrorExplodeAxes.All);
 		Activate(track);
@@ -578,7 +578,7 @@ public sealed partial class AnimationEditor
 		IwAnimationTrack track = CreateObjectTrack(
 			numberedIds,
 			leaderCenter,
-			IwObjectTransformMode.MoveTogether,
+			IwObjectTransformMode.Shared,
 			Guid.Empty,
 			IwMirrorExplodeAxes.All);
 		track.Name = "String Movement " +
@@ -586,8 +586,8 @@ public sealed partial class AnimationEditor
 				candidate.TransformMode == IwObjectTransformMode.StringMovement) + 1);
 		track.ConfigureStringMovement(
 			leaderCenter,
-			IwStringSpacingMode.ByTimingPlan,
-			IwStringFollowMode.Direct,
+			IwStringSpacingMode.TimeDelay,
+			IwStringFollowMode.FollowString,
 			Math.Min(0.2, (MaximumTime - track.End) / (numberedIds.Length - 1)),
 			5.0);
 		Sequence.Length = Math.Max(Sequence.Length, track.PlaybackEnd);

@@ -343,7 +343,7 @@ public sealed partial class AnimationEditor
    {
       var box = new IwExtent3d(expanded: true);
       // Pivot mode measures only the first object; Union covers every object.
-      foreach (var id in source == IwAnimationBoxSource.Pivot ? ids.Take(1) : ids)
+      foreach (var id in source == IwAnimationBoxSource.FirstSelected ? ids.Take(1) : ids)
       {
          if (context?.GetChildByGuid(id) is not AbsGeometricObject ao || ao.IsDisposed)
             continue;

@@ -12,11 +12,11 @@ public sealed partial class AnimationEditor
 {
 	internal IwAnimationSegment SelectedPathSegment => Selection.Count == 1 && SelectedAnimationNode is IwAnimationSegment s && IwAnimationPathInterpolation.IsSpatial(s) ? s : null;
 
-	internal IwAnimationTrack SelectedPathTrack => Selection.Count == 1 && SelectedAnimationNode is IwAnimationTrack t && t.PrimaryChannel?.Kind is IwAnimationChannelKind.TransformMatrix or IwAnimationChannelKind.CameraTransform ? t : null;
+	internal IwAnimationTrack SelectedPathTrack => Selection.Count == 1 && SelectedAnimationNode is IwAnimationTrack t && t.PrimaryChannel?.Kind is IwAnimationChannelKind.Transform or IwAnimationChannelKind.CameraView ? t : null;
 
 	internal IReadOnlyList<IwAnimationTrack> SelectedPathTracks =>
 		Selection.SelectedNodes.OfType<IwAnimationTrack>()
-		.Where(t => t.PrimaryChannel?.Kind is IwAnimationChannelKind.TransformMatrix or IwAnimationChannelKind.CameraTransform)
+		.Where(t => t.PrimaryChannel?.Kind is IwAnimationChannelKind.Transform or IwAnimationChannelKind.CameraView)
 		.ToArray();
 
 	internal IReadOnlyList<IwAnimationSegment> SelectedPathSegments =>

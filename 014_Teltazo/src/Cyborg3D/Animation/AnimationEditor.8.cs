@@ -65,7 +65,7 @@ public sealed partial class AnimationEditor
             // must have a magnitude of at least 0.999999999999, so a unit normal of (0.6,0.8,0) is
             // rejected.
             if (Math.Max(Math.Abs(planeNormal.x), Math.Max(Math.Abs(planeNormal.y), Math.Abs(planeNormal.z))) <= 0.999999999999 &&
-                copies.Any(t => t.TransformMode == IwObjectTransformMode.Mirror))
+                copies.Any(t => t.TransformMode == IwObjectTransformMode.MirrorExplode))
                 throw new InvalidDataException("Mirror Explode tracks require an X-, Y- or Z-normal mirror plane. Ordinary object motion tracks support any construction plane.");
             var document = Sequence.Parent?.Parent as PlatformContext;
             // Names are compared without regard to case, so a new copy never clashes with an
@@ -85,13 +85,13 @@ public sealed partial class AnimationEditor
                 // A track with no explicit pivot uses the bounds center of its objects. The center
                 // is read before ObjectIds is cleared on the next line.
                 var pivot = MirroredPivot(copy.HasTransformPivot ? copy.TransformPivot
-                    : MotionObjectCenter(document, copy.ObjectIds, IwAnimationBoxSource.ObjectBounds));
+                    : MotionObjectCenter(document, copy.ObjectIds, IwAnimationBoxSource.Combined));
                 // The copies start with no objects. Radial and Mirror modes are reconfigured with
                 // Guid.Empty as their driver.
                 copy.ObjectIds = new List<Guid>();
                 if (copy.TransformMode == IwObjectTransformMode.RadialExplode)
                     copy.ConfigureRadialExplode(Guid.Empty, pivot, copy.ObjectTransformSettings.ExplodeStagger);
-                else if (copy.TransformMode == IwObjectTransformMode.Mirror)
+                else if (copy.TransformMode == IwObjectTransformMode.MirrorExplode)
                     copy.ConfigureMirrorExplode(Guid.Empty, pivot, copy.MirrorAxes);
                 else copy.TransformPivot = pivot;
                 // Each key's pose and endpoint flag are captured first, because the automatic
@@ -129,7 +129,7 @@ public sealed partial class AnimationEditor
             // returned copies selected.
             Activate(selectedCopies[0]);
             foreach (var track in selectedCopies.Skip(1))
-                Selection.Select(track, SelectAction.Add);
+                Selection.Select(track, SelectAction.AddToSelectionList);
             SetStatus(
                 $"Created {copies.Length} mirrored motion track(s) with no objects assigned. " +
                 (copies.Length > tracks.Length ? "Required parent motions were copied too. " : "") +
@@ -380,7 +380,7 @@ public sealed partial class AnimationEditor
             Selection.Clear();
             return;
         }
-        Selection.Select(motion, SelectAction.ReplaceThisNode);
+        Selection.Select(motion, SelectAction.ClearSelectionListFirst);
     }
     public void BeginEdit()
     {
@@ -470,7 +470,7 @@ public sealed partial class AnimationEditor
         if (add)
             AddObjectsToTrack(track, ids);
         else if (!RemoveFromTrackAnimationCmd.Execute(this, track, ids) &&
-            track.TransformMode == IwObjectTransformMode.Mirror)
+            track.TransformMode == IwObjectTransformMode.MirrorExplode)
             SetStatus("Mirror Explode must retain its first-selected driver and at least one other object.");
     }
 }

@@ -234,7 +234,7 @@ public sealed partial class AnimationEditor
 		parent.GetChildren().SelectMany(c => new[] { c }.Concat(Descendants(c)));
 
 	private bool IsPath(IwAnimationTrack? t) =>
-		t?.Kind == IwAnimationTrackKind.ObjectTransform && IsPathNodeVisible(t.PrimaryChannel);
+		t?.Kind == IwAnimationTrackKind.Objects && IsPathNodeVisible(t.PrimaryChannel);
 
 	internal IwCameraKeyframe? DropSceneCamera(SceneCamera camera, double? time = null)
 	{

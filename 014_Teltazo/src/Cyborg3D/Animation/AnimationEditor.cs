@@ -187,7 +187,7 @@ public sealed partial class AnimationEditor {
      var factor=radial<=Math.Max(ExplosionLength(item.LocalBoundingBox.GetSize()),1e-6)?context.ModelBoundingBoxDiagonalLength:radial;
      var end=offset/Math.Max(factor,1e-6)*distance;
      Sequence.PreviewPose=false;
-     var track=Sequence.AddTrack(IwAnimationBoxSource.Unmoved);
+     var track=Sequence.AddTrack(IwAnimationBoxSource.Combined);
      track.TargetId=item.UniqueGUID;track.TargetName=item.NodeName?.Value;
      track.Start=animationStart;track.Duration=duration;track.HoldUntilPlay=true;
      // Default values are changed on each of the three position channels before keys are added, so
@@ -209,7 +209,7 @@ public sealed partial class AnimationEditor {
      var m=selected.TakeWhile(o=>!ReferenceEquals(o,item)).Count();
      double animationStart=item==driver?start:start+delay*m;
      Sequence.PreviewPose=false;
-     var track=Sequence.AddTrack(IwAnimationBoxSource.Unmoved);
+     var track=Sequence.AddTrack(IwAnimationBoxSource.Combined);
      // Here only the non-driver tracks hold until play; the driver track begins moving at once.
      track.TargetId=item.UniqueGUID;track.TargetName=item.NodeName?.Value;track.Start=animationStart;track.Duration=duration;track.HoldUntilPlay=item!=driver;
      track.AddChannelMotionSegment(IwAnimationChannel.Object,IwAnimationMotionMode.Transform,animationStart,duration,new[]{end.x,end.y,end.z},new[]{1.0,1.0,1.0});

@@ -82,9 +82,9 @@ internal sealed class AnimationKeyframeEditMode : AbstractTopLevelInteractiveCom
                 selected.ObjectId)
             : null;
         gizmo.ComponentSuppressionFlags = orientation
-            ? TransformGizmo.SuppressSubGizmoFlags.SuppressScaling
+            ? TransformGizmo.SuppressSubGizmoFlags.SuppressScale
             : TransformGizmo.SuppressSubGizmoFlags.SuppressRotation |
-              TransformGizmo.SuppressSubGizmoFlags.SuppressScaling;
+              TransformGizmo.SuppressSubGizmoFlags.SuppressScale;
         // Visibility changes from playback or pause/recover do not otherwise force an immediate gizmo redraw.
         gizmo.NeedsUpdate = true;
         var keyPlacement = rotationFrame is null
@@ -155,7 +155,7 @@ internal sealed class AnimationKeyframeEditMode : AbstractTopLevelInteractiveCom
                 MoveSegment(position - handle.Position, handle);
                 return;
             }
-            if (handle.Kind != AnimationPathOverlay.HandleKind.Node)
+            if (handle.Kind != AnimationPathOverlay.HandleKind.Keyframe)
             {
                 // Tangent points may move independently from their node and other tangent.
                 IwCameraVector pointDelta;

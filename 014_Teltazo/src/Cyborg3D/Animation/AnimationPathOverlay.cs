@@ -117,7 +117,7 @@ namespace Teltazo.Cyborg3D.Animation
         internal bool Visible =>
             !context.IsDisposed && !editor.Node.IsDisposed &&
             ReferenceEquals(context, Global.OpenContext) && visible() &&
-            (editor.ShowCameraPoints || editor.HoveredTrack?.Kind == IwAnimationTrackKind.ObjectTransform);
+            (editor.ShowCameraPoints || editor.HoveredTrack?.Kind == IwAnimationTrackKind.Objects);
 
         private readonly AnimationEditor editor;
         private readonly PlatformContext context;

@@ -19,16 +19,16 @@ internal static class AnimationSelectionIcons
 		});
 		var outline = new SolidColorBrush(Color.Parse("#344554"));
 
-		if (type == AnimationSelectionFilter.Segment)
+		if (type == AnimationSelectionFilter.Segments)
 		{
 			Path(drawing, "M 3,4 H 24 V 9 H 3 Z M 7,13 H 29 V 18 H 7 Z M 3,22 H 24 V 27 H 3 Z", "#9B8DE2", true, outline);
 		}
-		else if (type == AnimationSelectionFilter.Track)
+		else if (type == AnimationSelectionFilter.Tracks)
 		{
 			Path(drawing, "M 3,7 H 29 M 3,16 H 29 M 3,25 H 29", null, true, outline);
 			Path(drawing, "M 8,3 H 13 V 11 H 8 Z M 20,12 H 25 V 20 H 20 Z M 11,21 H 16 V 29 H 11 Z", "#74C7EE", true, outline);
 		}
-		else if (type == AnimationSelectionFilter.Keyframe)
+		else if (type == AnimationSelectionFilter.Keyframes)
 		{
 			Diamond(drawing, 16, 16, 12, "#FFCA65", outline);
 			// These two triangles are unstroked shading on the diamond; leaving the pen off keeps

@@ -283,7 +283,7 @@ public sealed class AnimationTimeline : Control
     /// Ctrl or Meta takes priority over Shift, so Ctrl+Shift toggles rather than adds.
     /// </summary>
     private static SelectAction SelectionAction(KeyModifiers modifiers) => (modifiers & (KeyModifiers.Control | KeyModifiers.Meta)) != 0
-        ? SelectAction.ToggleSelection : (modifiers & KeyModifiers.Shift) != 0 ? SelectAction.Add : SelectAction.ClearSelectionListFirst;
+        ? SelectAction.ToggleSelection : (modifiers & KeyModifiers.Shift) != 0 ? SelectAction.AddToSelectionList : SelectAction.ClearSelectionListFirst;
     private IBrush ForegroundBrush => this.TryFindResource("ApplicationForegroundBrush", out var brush) && brush is IBrush themed ? themed : Brushes.DimGray;
     /// <summary>
     /// Inactive tracks and tracks with a disabled primary channel are drawn grey. Look tracks have
@@ -291,7 +291,7 @@ public sealed class AnimationTimeline : Control
     /// </summary>
     internal Color TrackColor(IwAnimationTrack track) => !Editor.IsTrackActive(track) || track.PrimaryChannel?.Enabled == false ? Color.Parse("#888888") : track.Kind switch
     {
-        IwAnimationTrackKind.Look => Color.Parse("#D29312"),
+        IwAnimationTrackKind.Camera => Color.Parse("#D29312"),
         _ => MotionColors[track.ColorIndex % MotionColors.Length],
     };
     public override void Render(DrawingContext context)
@@ -423,7 +423,7 @@ public sealed class AnimationTimeline : Control
         {
             var color = TrackColor(motion);
             var brush = new SolidColorBrush(color);
-            foreach (var (key, point) in motion.Keyframes.Select(key => (key, ObjectKeyPoint(motion, key)))
+            foreach (var (key, point) in motion.Keyframes.Select(key => (key, point: ObjectKeyPoint(motion, key)))
                 .Where(item => AnimationSelection.IsVisible(item.key) && item.point.X + rowHit >= left && item.point.X - rowHit <= right))
             {
                 var selected = Editor.Selection.Contains(key);
@@ -1126,10 +1126,10 @@ public sealed class AnimationTimeline : Control
         {
             if (!AnimationSelection.IsVisible(motion.PrimaryChannel) || motion.Keyframes.Count == 0) continue;
             // Look tracks lie on the camera row, not in a lane.
-            var y = motion.Kind == IwAnimationTrackKind.Look ? FirstRowY : Y(motion);
+            var y = motion.Kind == IwAnimationTrackKind.Camera ? FirstRowY : Y(motion);
             // Only one node kind is collected: tracks when Objects is set, else channels, else
             // keys and segments.
-            if ((Editor.Selection.Filter & AnimationSelectionFilter.Objects) != 0)
+            if ((Editor.Selection.Filter & AnimationSelectionFilter.Tracks) != 0)
             {
                 if (CanPick(motion) && Touches(motion.Start, motion.PlaybackEnd, y)) hit.Add(motion);
             }
@@ -1161,7 +1161,7 @@ public sealed class AnimationTimeline : Control
             var selected = fenceAction switch
             {
                 SelectAction.ClearSelectionListFirst => hit,
-                SelectAction.Add => existing.Concat(hit),
+                SelectAction.AddToSelectionList => existing.Concat(hit),
                 _ => existing.Except(hit).Concat(hit.Except(existing)),
             };
             Editor.Selection.Replace([.. selected]);

@@ -24,6 +24,7 @@ public sealed partial class AnimationToolsPanel : UserControl, IDisposable {
     private readonly AnimationEaseDurationRow easeInRow, easeOutRow;
     private readonly ComboBox path, relative;
     private readonly StackPanel fields;
+    private readonly Button addMembers, removeMembers, delete, undo, redo;
     private readonly TextBlock memberCount = new(), status = new();
     private readonly EasingPreview curve;
     private Control? library;
@@ -56,7 +57,7 @@ public sealed partial class AnimationToolsPanel : UserControl, IDisposable {
             () => Animation.ObjectAnimationCommand.CanExecute(editor));
         animate.Name="AnimateObjects"; fields.Children.Add(animate); fields.Children.Add(memberCount);
         fields.Children.Add(Button(UIAnimationCommands.CopyMotion, editor.RequestCopyMotion,
-            () => Animation.CopyMotionAnimationCmd.CanExecute(editor, editor.Selected)));
+            () => Teltazo.PelsaVia.Animation.CopyMotionAnimationCmd.CanExecute(editor, editor.Selected)));
         addMembers = Button(UIAnimationCommands.AddToTrack, editor.RequestAddObjectsToTrack,
             () => Animation.MembershipAnimationCommand.CanTarget(editor, editor.Selected));
         // Remove is offered only when the track already has objects. The null-forgiving operator
@@ -139,7 +140,7 @@ public sealed partial class AnimationToolsPanel : UserControl, IDisposable {
         // steps. The finally block makes sure it is cleared even if a refresh step throws.
         updating = true;
         try {
-            var m = editor.Selected; fields.IsEnabled = m is not null && Animation.AnimationEditCommand.CanEdit(editor); fields.IsVisible=m is not null;
+            var m = editor.Selected; fields.IsEnabled = m is not null && Teltazo.PelsaVia.Animation.AnimationEditCommand.CanEdit(editor); fields.IsVisible=m is not null;
             // With nothing selected, the fields show defaults (0 to 2 s, 20 ease) but are hidden.
             // The ease rows get a one-element array holding null in that case.
             start.Value = (decimal)(m?.Start??0); end.Value=(decimal)(m?.End??2); easeIn.Value=(decimal)(m?.EaseIn??20); easeOut.Value=(decimal)(m?.EaseOut??20);easeInRow.Refresh(new[]{m?.Segments.FirstOrDefault()},true);easeOutRow.Refresh(new[]{m?.Segments.LastOrDefault()},false);

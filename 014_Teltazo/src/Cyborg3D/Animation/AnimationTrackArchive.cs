@@ -52,7 +52,7 @@ internal sealed record AnimationTrackArchive(Guid Id, int Index, byte[] Data)
     private GraphNode? ReadNode()
     {
         using MemoryStream stream = new(Data, false);
-        using IwDatabaseIO io = new(IwIOType.Read, stream);
+        using IwDatabaseIO io = new(IwIOType.ReadFromDatabase, stream);
         bool previousDbOperation = GlobalCore.InsideDBOperation;
         try
         {

@@ -124,7 +124,7 @@ internal static class AnimationTrackMenu
         // Copy and Add-to-track are offered only for channel tracks, judged by the track as it is
         // when the menu is built.
         var trackForMenu = resolve();
-        if (trackForMenu is not null && trackForMenu.Kind == IwAnimationTrackKind.Channel && assignMotion is not null)
+        if (trackForMenu is not null && trackForMenu.Kind == IwAnimationTrackKind.Objects && assignMotion is not null)
         {
             items.Add(Item("CopyAnimationTrack", resolve, editable,
                 UIAnimationCommands.CopyMotion, () => assignMotion(true), static () => true));

@@ -2,6 +2,7 @@ using Teltazo.AvaloniaUI;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Animation;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Brep;
 using Teltazo.SubCommands;
 using ActiproSoftware.UI.Avalonia.Controls.Docking;
 using Avalonia;
@@ -1363,7 +1364,7 @@ internal sealed class AnimationWorkspace : IDisposable
             .SelectMany(Resolve).DistinctBy(node => node.UniqueGUID).ToArray();
         var selection = new IwTArray<GraphNode>();
         foreach (GraphNode item in nodes) selection.Add(item);
-        context?.ObjectExec.Select(selection, SelectAction.Select);
+        context?.ObjectExec.Select(selection, SelectAction.AddToSelectionList);
     }
 
     private void Hover(IwAnimationTrack? motion)
@@ -1748,7 +1749,7 @@ internal sealed class AnimationWorkspace : IDisposable
                 selectingSceneObjects = true;
                 capturedEditor.Selection.Filter = AnimationSelectionFilter.None;
                 capturedContext.ObjectExec.ClearSelection();
-                capturedContext.ObjectExec.ActiveSelectionFilter = TopologyType.IwAObject;
+                capturedContext.ObjectExec.ActiveSelectionFilter = TopologyType.Object;
                 capturedEditor.SetStatus("Select objects in the viewport or Object Browser, then choose Add To Track.");
                 Global.SetAnimationHoveredNodes(Array.Empty<GraphNode>());
                 Global.RepaintAllViews();
@@ -1776,7 +1777,7 @@ internal sealed class AnimationWorkspace : IDisposable
                     var selection = new IwTArray<GraphNode>();
                     foreach (Guid id in priorSceneSelection)
                         if (capturedContext.GetChildByGuid(id) is GraphNode node && !node.IsDisposed) selection.Add(node);
-                    capturedContext.ObjectExec.Select(selection, SelectAction.Select);
+                    capturedContext.ObjectExec.Select(selection, SelectAction.AddToSelectionList);
                 }
             }
             bar!.IsEnabled = !CommandActive && editor.Node.Parent is AnimationContainer;

@@ -22,6 +22,7 @@ public sealed partial class CameraAnimationTools : UserControl, IDisposable
 	private readonly AnimationEaseDurationRow easeInRow, easeOutRow;
 	private readonly ComboBox path, keys;
 	private readonly StackPanel fields;
+	private readonly Button initial, capture, discardDraft, inspect, editPoints, replace;
 	private List<KeyChoice> choices = new();
 
 	public CameraAnimationTools(AnimationEditor editor)

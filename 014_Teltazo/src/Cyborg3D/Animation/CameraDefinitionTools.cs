@@ -17,6 +17,7 @@ internal sealed partial class CameraDefinitionTools : UserControl,IDisposable{
 	private static readonly IwCameraVector[] Directions=[ new(0,1,0),new(0,0,1),new(1,0,0),new(0,-1,0),new(0,0,-1),new(-1,0,0) ];
 	private readonly CameraDefinition definition;
 	private readonly StackPanel fields;
+	private readonly Button start, inspect;
 	private readonly NumericUpDown distance;
 	private readonly NumericUpDown height;
 	private readonly TextBlock heightLabel;

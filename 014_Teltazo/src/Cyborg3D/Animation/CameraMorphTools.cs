@@ -31,6 +31,7 @@ namespace Teltazo.Cyborg3D.Animation
         private readonly AnimationEaseDurationRow departureRow;
         private readonly AnimationEaseDurationRow arrivalRow;
         private readonly StackPanel selected;
+        private readonly Button save, show, update, add, insert, animate;
         private readonly StackPanel transition;
         private readonly TextBlock route = new() { FontSize = 11, TextWrapping = TextWrapping.Wrap };
         private readonly TextBlock sourceStatus = new() { FontSize = 11 };

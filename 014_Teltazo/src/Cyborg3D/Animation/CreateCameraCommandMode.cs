@@ -47,7 +47,7 @@ namespace Teltazo.Cyborg3D.Animation
 			if (!Definition.Active) { this.CancelAndPopCommandMode(); return; }
 			Parameters = new(Definition, editor, EditingCamera is not null);
 			// A new camera gets a generated unique name.
-			if (EditingCamera is null) Parameters.CameraName = library.Container.CameraName();
+			if (EditingCamera is null) Parameters.CameraName = library.Container.CameraName(null);
 			CurrentCommand = Parameters;
 			Definition.Changed += UpdatePoints;
 			editor.SetStatus("Orbit or zoom, then Accept to save the camera.");
@@ -91,7 +91,7 @@ namespace Teltazo.Cyborg3D.Animation
 			createdCamera = true;
 			EditingCamera = null;
 			Parameters!.Editing = false;
-			Parameters.CameraName = library.Container.CameraName();
+			Parameters.CameraName = library.Container.CameraName(null);
 			editor.SetStatus("Camera saved. Move to the next view and choose Create Camera again, or Accept to finish.");
 			ShowParameters();
 		}

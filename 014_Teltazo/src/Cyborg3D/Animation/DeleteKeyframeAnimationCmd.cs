@@ -19,7 +19,7 @@ namespace Teltazo.Cyborg3D.Animation
 			: base(editor, key.Track!) { keyId = key.Id; this.removeEmptyCamera = removeEmptyCamera; }
 
 		internal static bool CanExecute(AnimationEditor editor, IwAnimationKeyframe key) => AnimationEditCommand.CanEdit(editor) && editor.Selection.Owns(key)
-			&& key.Channel is not null && key.Track is not null && (key.Channel.Kind != 0 || key.Track.Kind != IwAnimationTrackKind.Body || key.Channel.Keyframes.Count > 2);
+			&& key.Channel is not null && key.Track is not null && (key.Channel.Kind != 0 || key.Track.Kind != IwAnimationTrackKind.Objects || key.Channel.Keyframes.Count > 2);
 
 		internal static bool Execute(AnimationEditor editor, IwAnimationKeyframe key, bool removeEmptyCamera = true)
 		{

@@ -19,6 +19,7 @@ internal sealed partial class FCurveEditorWindow : ApplicationWindow
     private readonly AnimationEditor editor;
     private readonly ListBox properties;
     private readonly ComboBox propertyToAdd;
+    private readonly Button addProperty, addKey, deleteKey;
     private readonly ComboBox interpolation;
     private readonly TextBlock valueLabel;
     private readonly NumericUpDown keyValue;
@@ -153,7 +154,7 @@ internal sealed partial class FCurveEditorWindow : ApplicationWindow
             foreach (IwAnimationTrack track in editor.Sequence.ObjectTracks.Where(track => track.Channels.All(channel => channel.Kind != IwAnimationChannelKind.Opacity)))
                 choices.Add(new(track, IwAnimationChannelKind.Opacity));
             IwAnimationTrack? cameraTrack = editor.Sequence.CameraTrack;
-            foreach (IwAnimationChannelKind kind in new[] { IwAnimationChannelKind.FieldOfView, IwAnimationChannelKind.OrthographicWidth, IwAnimationChannelKind.Roll })
+            foreach (IwAnimationChannelKind kind in new[] { IwAnimationChannelKind.FieldOfView, IwAnimationChannelKind.FieldOfView, IwAnimationChannelKind.CameraView })
                 if (cameraTrack is null || cameraTrack.Channels.All(channel => channel.Kind != kind)) choices.Add(new(cameraTrack!, kind));
             propertyToAdd.ItemsSource = choices;
             propertyToAdd.SelectedItem = choices.FirstOrDefault();
@@ -179,7 +180,7 @@ internal sealed partial class FCurveEditorWindow : ApplicationWindow
             keyValue.Minimum = 0;
             // The range depends on the channel kind: 0 to 100 for opacity, 0 to 1 for path
             // progress, and otherwise unbounded above. Negative values are never enterable.
-            keyValue.Maximum = opacity ? 100 : graph.Channel?.Kind == IwAnimationChannelKind.PathProgress ? 1 : decimal.MaxValue;
+            keyValue.Maximum = opacity ? 100 : graph.Channel?.Kind == IwAnimationChannelKind.Transform ? 1 : decimal.MaxValue;
             // Opacity is stored as a fraction and shown as a percent, so 0.35 displays as 35. The
             // value is clamped to decimal.MaxValue because casting a larger double to decimal
             // throws.

@@ -48,7 +48,7 @@ sealed class FCurveGraph:Control
   if(key is not null&&!ReferenceEquals(key.Channel,channel))return;if(ReferenceEquals(selectedKey,key))return;selectedKey=key;
   // Pushing the selection into the editor raises editor.Changed, which calls
   // SyncAnimationSelection back into here; the identity checks above and here end that loop.
-  if(key is not null&&editor.Selection.Allows(key)&&!ReferenceEquals(editor.SelectedAnimationNode,key))editor.SelectAnimationNode(key,SelectAction.Add);
+  if(key is not null&&editor.Selection.Allows(key)&&!ReferenceEquals(editor.SelectedAnimationNode,key))editor.SelectAnimationNode(key,SelectAction.AddToSelectionList);
   SelectionChanged?.Invoke();InvalidateVisual();
  }
  Rect Plot=>new(Left,Top,Math.Max(1,Bounds.Width-Left-Right),Math.Max(1,Bounds.Height-Top-Bottom));

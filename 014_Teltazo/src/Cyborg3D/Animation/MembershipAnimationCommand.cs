@@ -99,7 +99,7 @@ internal abstract class MembershipAnimationCommand :
                     : before.Pivot,
             created
                 && track.TransformMode is IwObjectTransformMode
-                    .Mirrored
+                    .MirrorExplode
                         or
                     IwObjectTransformMode
                         .MirrorExplode
@@ -107,15 +107,15 @@ internal abstract class MembershipAnimationCommand :
                     : before.Driver,
             created
                 ? IwGizmoBoxPosition
-                    .Auto
+                    .Center
                 : before.GizmoX,
             created
                 ? IwGizmoBoxPosition
-                    .Auto
+                    .Center
                 : before.GizmoY,
             created
                 ? IwGizmoBoxPosition
-                    .Auto
+                    .Center
                 : before.GizmoZ,
             center,
             orientation,
@@ -140,23 +140,23 @@ internal abstract class MembershipAnimationCommand :
             track.ObjectTransformSettings?
                 .GizmoX
             ?? IwGizmoBoxPosition
-                .Auto,
+                .Center,
             track.ObjectTransformSettings?
                 .GizmoY
             ?? IwGizmoBoxPosition
-                .Auto,
+                .Center,
             track.ObjectTransformSettings?
                 .GizmoZ
             ?? IwGizmoBoxPosition
-                .Auto,
+                .Center,
             track.ObjectTransformSettings?
                 .CenterSource
             ?? IwAnimationBoxSource
-                .Unit,
+                .Combined,
             track.ObjectTransformSettings?
                 .OrientationSource
             ?? IwAnimationBoxSource
-                .World,
+                .Combined,
             track.ObjectNames);
     }
 
@@ -182,7 +182,7 @@ internal abstract class MembershipAnimationCommand :
             && !track.IsDisposed
             && track.Kind
                 is IwAnimationTrackKind
-                    .Motion
+                    .Objects
             && track.Parent ==
                 editor.Sequence;
     }
@@ -215,11 +215,11 @@ internal abstract class MembershipAnimationCommand :
             - track.StringPlaybackTail
             + (track.TransformMode
                     == IwObjectTransformMode
-                        .String
+                        .StringMovement
                 && track.ObjectTransformSettings
                     .StringSpacing
                     == IwStringSpacingMode
-                        .WorldTime
+                        .TimeDelay
                     ? track.ObjectTransformSettings
                         .StringDelay
                         * Math.Max(
@@ -255,7 +255,7 @@ internal abstract class MembershipAnimationCommand :
                 || track is null
                 || track.IsDisposed
                 || track.Kind
-                    != IwAnimationTrackKind.Motion
+                    != IwAnimationTrackKind.Objects
                 || track.Parent !=
                     editor.Sequence
             )
@@ -337,7 +337,7 @@ internal abstract class MembershipAnimationCommand :
         // no further limit.
         return track.TransformMode
                 != IwObjectTransformMode
-                    .Mirrored
+                    .MirrorExplode
                || next.Length >= 2
                    && (UsesNewObjectGroup(
                        track,
@@ -361,7 +361,7 @@ internal abstract class MembershipAnimationCommand :
             || track is null
             || track.IsDisposed
             || track.Kind
-                != IwAnimationTrackKind.Motion
+                != IwAnimationTrackKind.Objects
             || track.Parent !=
                 editor.Sequence
         )

@@ -22,6 +22,8 @@ internal sealed partial class MotionAssignmentWindow : ApplicationWindow
     private readonly Action? selectObjects;
     private readonly Guid[] copyObjectIds;
     private bool applying;
+    private readonly Button ApplyButton;
+    private readonly Button? SelectObjectsButton;
     private ApplicationWindow? objectConfirmation;
     private readonly TextBlock summary = new() { TextWrapping = Avalonia.Media.TextWrapping.Wrap };
 

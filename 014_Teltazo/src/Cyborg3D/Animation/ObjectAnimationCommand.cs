@@ -555,7 +555,7 @@ internal class ObjectAnimationCommand : AddToTrackAnimationCmd
             CenterSource = track?.ObjectTransformSettings?.CenterSource ??
                            default;
             OrientationSource = track?.ObjectTransformSettings?.OrientationSource ??
-                                IwAnimationBoxSource.First;
+                                IwAnimationBoxSource.FirstSelected;
             GizmoX = track?.ObjectTransformSettings?.GizmoX ?? IwGizmoBoxPosition.Min;
             GizmoY = track?.ObjectTransformSettings?.GizmoY ?? IwGizmoBoxPosition.Min;
             GizmoZ = track?.ObjectTransformSettings?.GizmoZ ?? IwGizmoBoxPosition.Min;

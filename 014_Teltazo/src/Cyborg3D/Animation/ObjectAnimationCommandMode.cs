@@ -82,8 +82,8 @@ namespace Teltazo.Cyborg3D.Animation
 
             Parameters = Track.TransformMode switch
             {
-                IwObjectTransformMode.Mirror => new MirrorExplodeCommand(editor, () => Track),
-                IwObjectTransformMode.Position => new StringObjectMovementAnimationCmd(editor, () => Track),
+                IwObjectTransformMode.MirrorExplode => new MirrorExplodeCommand(editor, () => Track),
+                IwObjectTransformMode.Shared => new StringObjectMovementAnimationCmd(editor, () => Track),
                 _ => new ObjectAnimationCommand(editor, () => Track)
             };
             Parameters.EditingTrack = editingTrack;
@@ -206,7 +206,7 @@ namespace Teltazo.Cyborg3D.Animation
         /// </summary>
         private IwCameraRotation ReferenceBoxRotation(IwAnimationTrack track, IwObjectTransformPose pose)
         {
-            if (track.ObjectTransformSettings?.OrientationSource == IwAnimationBoxSource.User)
+            if (track.ObjectTransformSettings?.OrientationSource == IwAnimationBoxSource.Combined)
             {
                 var rotation = track.TransformMode == default
                     ? pose.Rotation
@@ -448,7 +448,7 @@ namespace Teltazo.Cyborg3D.Animation
             if (PickingTrackMembers && data.LeftButton)
             {
                 var picked = PickTrackObject(data.X, data.Y);
-                if (picked is not null) SelectExternalObject(picked, ToggleSelectionOption ? SelectAction.ToggleSelectAction : SelectAction.AddSelectionAction);
+                if (picked is not null) SelectExternalObject(picked, ToggleSelectionOption ? SelectAction.ToggleSelection : SelectAction.AddToSelectionList);
                 return;
             }
             if (context.GizmoObjContainer.ActiveGizmo == gizmo) context.GizmoObjContainer.OnEnd();
@@ -461,7 +461,7 @@ namespace Teltazo.Cyborg3D.Animation
         {
             if (!PickingTrackMembers) return base.SelectExternalObject(node, action);
             if (node is AbstractTopLevelCommand command) node = command.GeometryObject;
-            if (Parameters!.CanSelect(node)) Parameters.SelectObject(node!, action == SelectAction.ToggleSelectAction);
+            if (Parameters!.CanSelect(node)) Parameters.SelectObject(node!, action == SelectAction.ToggleSelection);
             else editor.SetStatus("Select a movable whole object, not a face, edge, vertex or animation item.");
             return true;
         }
@@ -676,7 +676,7 @@ namespace Teltazo.Cyborg3D.Animation
             // Ends any drag first, committing its step before the final EndEdit or CancelEdit.
             EndDrag(false);
             double final = keepPlayhead ? editor.Time
-                : (Track?.TransformMode == IwObjectTransformMode.Position ? Track.PlaybackEnd
+                : (Track?.TransformMode == IwObjectTransformMode.Shared ? Track.PlaybackEnd
                 : Track?.End ?? editor.Time);
             if (cancelCommand) { editor.CancelEdit(); editor.Seek(entryTime, updateBaseline: false); }
             else { editor.EndEdit(); editor.Seek(final, updateBaseline: false); }

@@ -50,11 +50,11 @@ internal sealed class ObjectAnimationController : IDisposable
 
     private void EditTrack(IwAnimationTrack track, bool keepPlayhead)
     {
-        if (!CurrentContext || mode != null || track == null || track.IsDisposed || track.Kind != IwAnimationTrackKind.Transform || track.Parent != editor.Node) return;
+        if (!CurrentContext || mode != null || track == null || track.IsDisposed || track.Kind != IwAnimationTrackKind.Objects || track.Parent != editor.Node) return;
         editor.RequestPause();
         editor.Activate(track);
         editor.BeginEdit();
-        StartEditing(track, track.TransformMode == IwObjectTransformMode.Explode, true, keepPlayhead);
+        StartEditing(track, track.TransformMode == IwObjectTransformMode.RadialExplode, true, keepPlayhead);
     }
 
     private void EditObjects(bool mirrorExplode, bool stringMovement = false)
@@ -70,10 +70,10 @@ internal sealed class ObjectAnimationController : IDisposable
         // A non-empty selection wins over the selected track unless it names exactly the track's
         // objects; Mirror Explode also needs an Explode track. With nothing selected, the selected
         // track is kept.
-        if (memberIds.Count != 0 && (track == null || !memberIds.SetEquals(track.ObjectIds) || (mirrorExplode && track.TransformMode != IwObjectTransformMode.Explode)))
+        if (memberIds.Count != 0 && (track == null || !memberIds.SetEquals(track.ObjectIds) || (mirrorExplode && track.TransformMode != IwObjectTransformMode.RadialExplode)))
             track = null;
         // Runs even when nothing is selected, so Mirror Explode never reopens a non-Explode track.
-        if (mirrorExplode && track?.TransformMode != IwObjectTransformMode.Explode) track = null;
+        if (mirrorExplode && track?.TransformMode != IwObjectTransformMode.RadialExplode) track = null;
         var existingTrack = track != null;
         if (track == null)
         {
@@ -115,7 +115,7 @@ internal sealed class ObjectAnimationController : IDisposable
         // Selection is rebuilt from the resolved members so the gizmo acts on exactly the track's
         // objects.
         context.ObjectExec.ClearSelection();
-        foreach (var member in members) context.ObjectExec.Select(member, SelectAction.Add);
+        foreach (var member in members) context.ObjectExec.Select(member, SelectAction.AddToSelectionList);
         try
         {
             editor.ReleaseObjectTrackHold(track);
@@ -127,9 +127,9 @@ internal sealed class ObjectAnimationController : IDisposable
             EditingChanged?.Invoke();
             editor.SetStatus(members.Length == 0
                 ? "This track has no objects. Pick movable objects in Objects in track, then Accept to assign them. You can edit its timing and keys now."
-                : track.TransformMode == IwObjectTransformMode.Path
+                : track.TransformMode == IwObjectTransformMode.StringMovement
                 ? "Move the first-picked object's gizmo to create the leader path. Choose time or distance spacing and keep-offsets or string following."
-                : track.TransformMode == IwObjectTransformMode.Explode
+                : track.TransformMode == IwObjectTransformMode.RadialExplode
                 ? "Move the first-picked object's gizmo. Enabled axes mirror that movement for objects across the selection center."
                 : "Drag the transform gizmo to set a keyframe at the playhead. Change Keyframe to type an exact time in seconds.");
         }
@@ -154,7 +154,7 @@ internal sealed class ObjectAnimationController : IDisposable
     }
 
     private IwVector3d ComputePivot(IwAnimationTrack track)
-        => AnimationEditor.MotionObjectCenter(context, track.ObjectIds, track.ObjectTransformSettings?.CenterSource ?? IwAnimationBoxSource.Selection);
+        => AnimationEditor.MotionObjectCenter(context, track.ObjectIds, track.ObjectTransformSettings?.CenterSource ?? IwAnimationBoxSource.Combined);
 
     private static IwVector3d ComputePivot(IEnumerable<AbsGeometricObject> members, IwObjectTransformTrackSettings settings = null)
     {
@@ -179,9 +179,9 @@ internal sealed class ObjectAnimationController : IDisposable
     private IwVector3d ComputeGizmoOrigin(IwAnimationTrack track)
     {
         // Path tracks put the gizmo on the leader, the first id in the track.
-        if (track?.TransformMode == IwObjectTransformMode.Path && context.GetChildByGuid(track.ObjectIds.FirstOrDefault()) is AbsGeometricObject member && !member.IsDisposed)
+        if (track?.TransformMode == IwObjectTransformMode.StringMovement && context.GetChildByGuid(track.ObjectIds.FirstOrDefault()) is AbsGeometricObject member && !member.IsDisposed)
             return AuthoredCenter(member);
-        if (track?.TransformMode is IwObjectTransformMode.Explode or IwObjectTransformMode.Wave
+        if (track?.TransformMode is IwObjectTransformMode.RadialExplode or IwObjectTransformMode.StringMovement
             && context.GetChildByGuid(track.MirrorExplodeDriverId) is AbsGeometricObject driver
             && !driver.IsDisposed)
             return AuthoredCenter(driver);
@@ -205,12 +205,12 @@ internal sealed class ObjectAnimationController : IDisposable
         // Path leader, or every member otherwise.
         var members = ResolveMembers(track).Where(item => track.TransformMode switch
         {
-            IwObjectTransformMode.Explode or IwObjectTransformMode.Wave => item.UniqueGUID == track.MirrorExplodeDriverId,
-            IwObjectTransformMode.Path => item.UniqueGUID == track.ObjectIds.FirstOrDefault(),
+            IwObjectTransformMode.RadialExplode => item.UniqueGUID == track.MirrorExplodeDriverId,
+            IwObjectTransformMode.StringMovement => item.UniqueGUID == track.ObjectIds.FirstOrDefault(),
             _ => true,
         }).ToArray();
         // Node center mode takes only the first resolved member.
-        if (track.ObjectTransformSettings?.CenterSource == IwAnimationBoxSource.Node) members = members.Take(1).ToArray();
+        if (track.ObjectTransformSettings?.CenterSource == IwAnimationBoxSource.FirstSelected) members = members.Take(1).ToArray();
         var basePivot = ComputePivot(members, track.ObjectTransformSettings);
         if (members.Length == 0) return basePivot;
         // The final argument is true here and false for the scene preview, so the gizmo and scene

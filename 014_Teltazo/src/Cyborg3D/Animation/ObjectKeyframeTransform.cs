@@ -18,10 +18,10 @@ internal static class ObjectKeyframeTransform
     internal static bool CanRotate(AnimationPathOverlay.Handle handle) =>
         handle is
         {
-            Kind: AnimationPathOverlay.HandleKind.Object,
+            Kind: AnimationPathOverlay.HandleKind.Keyframe,
             Key: IwObjectTransformKeyframe
             {
-                Track.TransformMode: IwObjectTransformMode.Transform or IwObjectTransformMode.Rotate
+                Track.TransformMode: IwObjectTransformMode.Shared
             }
         };
 

@@ -46,7 +46,7 @@ internal sealed class ObjectPathGeometry
             .Where(id =>
                 track.TransformMode != IwObjectTransformMode.MirrorExplode ||
                 id == track.MirrorExplodeDriverId)
-            .Take(track.TransformMode == IwObjectTransformMode.Single ? 1 : int.MaxValue)
+            .Take(track.TransformMode == IwObjectTransformMode.Shared ? 1 : int.MaxValue)
             .Select(id => context.GetChildByGuid(id))
             .OfType<AbsGeometricObject>()
             .Where(item => !item.IsDisposed && item.IsMoveable && item.IsNodeVisible)];
@@ -56,7 +56,7 @@ internal sealed class ObjectPathGeometry
         var members = Members(context, track);
         // Individual mode yields one path per member; other modes yield one combined path, or none
         // when empty.
-        if (track.TransformMode == IwObjectTransformMode.Individual)
+        if (track.TransformMode == IwObjectTransformMode.Shared)
             foreach (var member in members)
                 yield return [member];
         else if (members.Length != 0)
@@ -213,7 +213,7 @@ internal sealed class ObjectPathGeometry
             var spanStarts = Enumerable.Range(0, times.Count)
                 .Where(i => starts.Contains(times[i]))
                 .ToHashSet();
-            foreach (var pathMembers in track.TransformMode == IwObjectTransformMode.Individual
+            foreach (var pathMembers in track.TransformMode == IwObjectTransformMode.Shared
                          ? members.Select(item => new[] { item })
                          : [members])
             {
@@ -264,7 +264,7 @@ internal sealed class ObjectPathGeometry
                         ? at
                         : editor.ObjectPreviewTime(sample, at),
                     true)),
-            allowFixedAxes: objectId is not null && key.Track.TransformMode == IwObjectTransformMode.Individual);
+            allowFixedAxes: objectId is not null && key.Track.TransformMode == IwObjectTransformMode.Shared);
     }
 
     internal static IwObjectTransformPose MovedPose(
@@ -319,9 +319,9 @@ internal sealed class ObjectPathGeometry
         // Three axes: Cramer's rule via cross products, so translation component i equals target
         // dotted with the opposite cross product over the triple product.
         IwVector3d yz = default, zx = default, xy = default;
-        y.CrossProduct(z, ref yz);
-        z.CrossProduct(x, ref zx);
-        x.CrossProduct(y, ref xy);
+        y.CrossProduct(z, out yz);
+        z.CrossProduct(x, out zx);
+        x.CrossProduct(y, out xy);
         var determinant = x.Dot(yz);
         var scale = x.Length() * y.Length() * z.Length();
         // Rejects a determinant tiny relative to the product of axis lengths, i.e. nearly coplanar

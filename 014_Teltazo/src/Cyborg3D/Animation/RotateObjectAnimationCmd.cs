@@ -105,7 +105,7 @@ internal sealed class RotateTrackAnimationCommand : TrackStructureAnimationComma
         degrees = (clockwise ? -angle : angle) * this.duration / duration;
         // The combined center uses the automatic box of all members; the other choices start from
         // the current object's box.
-        pivot = AnimationEditor.MotionObjectCenter(context, members, center == RotationCenter.Combined ? IwAnimationBoxSource.Automatic : IwAnimationBoxSource.CurrentObject);
+        pivot = AnimationEditor.MotionObjectCenter(context, members, center == RotationCenter.Combined ? IwAnimationBoxSource.Combined : IwAnimationBoxSource.FirstSelected);
         name = AnimationEditor.CopyMotionName("Rotate Object", editor.Sequence.Tracks.Select(t => t.Name).ToHashSet(StringComparer.OrdinalIgnoreCase));
     }
 
@@ -184,7 +184,7 @@ internal sealed class RotateTrackAnimationCommand : TrackStructureAnimationComma
         }
         var track = new IwAnimationTrack { Id = TrackId, Name = name, ObjectIds = [.. members], TransformPivot = pivot, ColorIndex = Editor.Sequence.ObjectTracks.Count % 8 };
         Editor.Sequence.AddChild(track);
-        track.SetBoxSources(center == RotationCenter.Combined ? IwAnimationBoxSource.Automatic : IwAnimationBoxSource.CurrentObject, IwAnimationBoxSource.Automatic);
+        track.SetBoxSources(center == RotationCenter.Combined ? IwAnimationBoxSource.Combined : IwAnimationBoxSource.FirstSelected, IwAnimationBoxSource.Combined);
         track.SetRange(start, start + duration);
         foreach (var key in track.ObjectTransformKeys)
         {

@@ -45,7 +45,7 @@ internal sealed class SceneCameraLibrary
         // selected there.
         if (context?.ObjectExec is { } executive && Selected is { } selected && !executive.IsObjectSelected(selected))
         {
-            executive.SelectCallbackAddObject(selected, Teltazo.SolidsSharp.Core.SelectAction.Clear);
+            executive.SelectCallbackAddObject(selected, Teltazo.SolidsSharp.Core.SelectAction.ClearSelectionListFirst);
         }
 
         Changed?.Invoke();

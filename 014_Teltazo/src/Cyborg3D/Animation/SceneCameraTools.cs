@@ -16,6 +16,7 @@ namespace Teltazo.Cyborg3D.Animation
     {
         private readonly SceneCameraLibrary library;
         private readonly StackPanel saved = new() { Spacing = 4 };
+        private readonly Button show, edit, use, delete, undo, redo;
         private readonly ComboBox cameras = new()
         { Name = "SceneCameraSelector", HorizontalAlignment = HorizontalAlignment.Stretch };
         private readonly Action<IwCameraPose> preview;

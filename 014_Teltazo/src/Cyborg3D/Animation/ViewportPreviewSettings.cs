@@ -15,19 +15,19 @@ internal sealed record ViewportPreviewSettings
 	/// <summary>Selectable viewport-relative or fixed-resolution output sizes.</summary>
 	internal static readonly Choice[] Choices =
 	[
-		new(BlenderResolutionMode.QuarterViewport, "Viewport ×¼"),
-		new(BlenderResolutionMode.ThirdViewport, "Viewport ×⅓"),
-		new(BlenderResolutionMode.HalfViewport, "Viewport ×½"),
-		new(BlenderResolutionMode.ViewportSize, "Viewport size"),
+		new(BlenderResolutionMode.ViewportQuarter, "Viewport ×¼"),
+		new(BlenderResolutionMode.ViewportThird, "Viewport ×⅓"),
+		new(BlenderResolutionMode.ViewportHalf, "Viewport ×½"),
+		new(BlenderResolutionMode.Viewport, "Viewport size"),
 		new(BlenderResolutionMode.Hd720, "HD — 1280 × 720"),
-		new(BlenderResolutionMode.Hd1080, "Full HD — 1920 × 1080"),
+		new(BlenderResolutionMode.FullHd1080, "Full HD — 1920 × 1080"),
 		new(BlenderResolutionMode.Qhd1440, "QHD — 2560 × 1440"),
-		new(BlenderResolutionMode.Uhd4K2160, "4K UHD — 3840 × 2160"),
+		new(BlenderResolutionMode.UltraHd4K, "4K UHD — 3840 × 2160"),
 		new(BlenderResolutionMode.Custom, "Custom size")
 	];
 
 	/// <summary>Resolution strategy.</summary>
-	public BlenderResolutionMode Resolution { get; init; } = BlenderResolutionMode.HalfViewport;
+	public BlenderResolutionMode Resolution { get; init; } = BlenderResolutionMode.ViewportHalf;
 
 	/// <summary>Custom preview width in pixels.</summary>
 	public int Width { get; init; } = 1280;
@@ -41,10 +41,10 @@ internal sealed record ViewportPreviewSettings
 		Validate();
 		double factor = Resolution switch
 		{
-			BlenderResolutionMode.QuarterViewport => 0.25,
-			BlenderResolutionMode.ThirdViewport => 1.0 / 3.0,
-			BlenderResolutionMode.HalfViewport => 0.5,
-			BlenderResolutionMode.ViewportSize => 1.0,
+			BlenderResolutionMode.ViewportQuarter => 0.25,
+			BlenderResolutionMode.ViewportThird => 1.0 / 3.0,
+			BlenderResolutionMode.ViewportHalf => 0.5,
+			BlenderResolutionMode.Viewport => 1.0,
 			_ => 0
 		};
 		double width, height;

@@ -157,7 +157,7 @@ internal sealed class AnimationEasingPanel : StackPanel
             strength.IsEnabled = preset.IsEnabled && selected is not null and not "Linear";
             // A non-finite strength cannot be converted to decimal, so the box is left empty for
             // it.
-            strength.Value = values.Length == 1 && double.IsFinite(values[0].Strength) ? (decimal)values[0].Strength : null;
+            strength.Value = values.Length == 1 && double.IsFinite(values[0].Percent) ? (decimal)values[0].Percent : null;
             bool spatial = intervals.All(IwAnimationPathInterpolation.IsSpatial);
             // The strength row appears only when every channel is scalar. The duration rows appear
             // only when every interval is spatial, so a mixed selection shows neither.

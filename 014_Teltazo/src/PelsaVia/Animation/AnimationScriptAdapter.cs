@@ -58,7 +58,7 @@ sealed class AnimationScriptAdapter : IDiagnosticAnimationAdapter
             // Each node is keyed by its type's full name plus its index among nodes of that type
             // in traversal order, such as "T#0" and "T#1". Apply rebuilds keys the same way to
             // match them.
-            foreach (var group in camera.GetChildrenRecursive().GroupBy(n => n.GetType().FullName!))
+            foreach (var group in camera.GetChildrenRecursive<GraphNode>().GroupBy(n => n.GetType().FullName!))
             {
                 int i = 0;
                 foreach (GraphNode node in group)
@@ -95,7 +95,7 @@ sealed class AnimationScriptAdapter : IDiagnosticAnimationAdapter
                 IwAnimationSequence sequence = AnimationEditor.Parse(js); drafts.Add(id, sequence); sequence.UniqueGUID = id; sequence.Name = Name(record); sequence.IsNodeVisible = record["Visible"]!.GetValue<bool>();
                 // A sequence recorded from another document is refused.
                 if (sequence.DocumentId != context.UniqueGUID) throw new InvalidDataException("Animation belongs to a different document.");
-                foreach (var child in sequence.GetChildrenRecursive()) if (!allIds.Add(child.UniqueGUID)) throw new InvalidDataException("Duplicate animation child identity.");
+                foreach (var child in sequence.GetChildrenRecursive<GraphNode>()) if (!allIds.Add(child.UniqueGUID)) throw new InvalidDataException("Duplicate animation child identity.");
             }
             foreach (var pair in cameras)
             {
@@ -114,8 +114,8 @@ sealed class AnimationScriptAdapter : IDiagnosticAnimationAdapter
             AnimationContainer container = context.AnimationContainer; CameraContainer cameraContainer = context.CameraContainer;
             // Reference equality is used because only these existing nodes may already carry an
             // incoming id. The same id on any other model node is a collision.
-            HashSet<GraphNode> owned = new(container.GetChildrenRecursive().Concat(cameraContainer.GetChildrenRecursive()), ReferenceEqualityComparer.Instance);
-            if (context.GetChildrenRecursive().Any(n => !owned.Contains(n) && allIds.Contains(n.UniqueGUID))) throw new InvalidDataException("Animation identity collides with another model object.");
+            HashSet<GraphNode> owned = new(container.GetChildrenRecursive<GraphNode>().Concat(cameraContainer.GetChildrenRecursive<GraphNode>()), ReferenceEqualityComparer.Instance);
+            if (context.GetChildrenRecursive<GraphNode>().Any(n => !owned.Contains(n) && allIds.Contains(n.UniqueGUID))) throw new InvalidDataException("Animation identity collides with another model object.");
             // Snapshot taken before any change, so records identical to the current state are
             // skipped below and left untouched.
             JsonObject current = Capture(context);
@@ -139,7 +139,7 @@ sealed class AnimationScriptAdapter : IDiagnosticAnimationAdapter
                 else foreach (CameraContainerCmd old in camera.GetChildren().OfType<CameraContainerCmd>().ToArray()) old.Dispose();
                 if (draft.map.Any(p => p.Key.StartsWith(typeof(SceneCameraConstraints).FullName + "#", StringComparison.Ordinal))) camera.LockSettings = draft.locks;
                 else foreach (SceneCameraConstraints old in camera.GetChildren().OfType<SceneCameraConstraints>().ToArray()) old.Dispose();
-                var nodes = new Dictionary<string, GraphNode>(); foreach (var group in camera.GetChildrenRecursive().GroupBy(n => n.GetType().FullName!)) { int i = 0; foreach (GraphNode n in group) nodes.Add($"{group.Key}#{i++}", n); }
+                var nodes = new Dictionary<string, GraphNode>(); foreach (var group in camera.GetChildrenRecursive<GraphNode>().GroupBy(n => n.GetType().FullName!)) { int i = 0; foreach (GraphNode n in group) nodes.Add($"{group.Key}#{i++}", n); }
                 // After the edits above, the camera's node keys must equal the recorded keys
                 // exactly before any ids are reassigned.
                 if (!nodes.Keys.ToHashSet().SetEquals(draft.map.Select(p => p.Key))) throw new InvalidDataException("Scene camera structure differs.");

@@ -221,7 +221,7 @@ internal static class AnimationSelectionMenu
             (AnimationSelectionFilter.Keyframes, UIAnimationCommands.FilterKeyframes),
             (AnimationSelectionFilter.Segments, UIAnimationCommands.FilterSegments),
             (AnimationSelectionFilter.All, UIAnimationCommands.FilterAll),
-            (AnimationSelectionFilter.Objects, UIAnimationCommands.FilterObjects),
+            (AnimationSelectionFilter.Tracks, UIAnimationCommands.FilterObjects),
         };
         void SetSelectionFilter(UiCommand command)
         {

@@ -41,7 +41,7 @@ internal sealed class AnimationSelectionPanel : StackPanel, IDisposable
 		AddFilter(filters, AnimationSelectionFilter.Keyframes, "Keyframes", UIAnimationCommands.FilterKeyframes);
 		AddFilter(filters, AnimationSelectionFilter.Segments, "Segments", UIAnimationCommands.FilterSegments);
 		AddFilter(filters, AnimationSelectionFilter.All, "All", UIAnimationCommands.FilterAll);
-		AddFilter(filters, AnimationSelectionFilter.Objects, "SceneObjects", UIAnimationCommands.FilterObjects);
+		AddFilter(filters, AnimationSelectionFilter.Tracks, "SceneObjects", UIAnimationCommands.FilterObjects);
 		Children.Add(filters);
 		Label toolLabel = new() { Content = "Selection Tools:", Padding = new(0) };
 		Grid.SetColumnSpan(toolLabel, 4);
@@ -61,7 +61,7 @@ internal sealed class AnimationSelectionPanel : StackPanel, IDisposable
 	{
 		// Executing a filter command both changes the editor's filter and refreshes this panel, so
 		// button states and the count stay in step.
-		bindings.Add(new CommandBinding(command.Command, (_, _) => { editor.Selection.Filter = value; Refresh(); },
+		bindings.Add(new CommandBinding(command, (_, _) => { editor.Selection.Filter = value; Refresh(); },
 				(_, args) =>
 				{
 					args.Handled = true;
@@ -74,7 +74,7 @@ internal sealed class AnimationSelectionPanel : StackPanel, IDisposable
 					CheckableCommandState.SetHandled(parameter);
 					CheckableCommandState.SetIsChecked(parameter, editor.Selection.Filter == value);
 				}));
-		VPGAButton button = new() { Name = "AnimationFilter" + name, Width = 32, Height = 32, Command = command.Command };
+		VPGAButton button = new() { Name = "AnimationFilter" + name, Width = 32, Height = 32, Command = command };
 		UiCommand theme = command;
 		// The command's colour theme is reapplied on theme change, on attach and once now, so the
 		// icon matches the variant the button currently resolves to.

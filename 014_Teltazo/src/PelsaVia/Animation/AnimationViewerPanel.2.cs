@@ -844,7 +844,7 @@ internal sealed class AnimationViewerPanel : UserControl
             .Select(AnimationSelection.TrackOf)
             .Where(track => track is
             {
-                Kind: IwAnimationTrackKind.Channel,
+                Kind: IwAnimationTrackKind.Objects,
                 IsDisposed: false
             } && ReferenceEquals(
                 ((GraphNode)track).Parent,
@@ -1172,7 +1172,7 @@ internal sealed class AnimationViewerPanel : UserControl
                                 : owner.CameraTrack;
                         }
 
-                        if (track?.Kind == IwAnimationTrackKind.Channel)
+                        if (track?.Kind == IwAnimationTrackKind.Objects)
                         {
                             ToolTip.SetTip(
                                 itemHeader,

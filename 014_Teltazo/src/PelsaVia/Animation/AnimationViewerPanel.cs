@@ -841,7 +841,7 @@ internal sealed class AnimationViewerPanel : UserControl
             .Select(AnimationSelection.TrackOf)
             .Where(track => track is
             {
-                Kind: IwAnimationTrackKind.Channel,
+                Kind: IwAnimationTrackKind.Objects,
                 IsDisposed: false
             } && ReferenceEquals(
                 ((GraphNode)track).Parent,
@@ -1169,7 +1169,7 @@ internal sealed class AnimationViewerPanel : UserControl
                                 : owner.CameraTrack;
                         }
 
-                        if (track?.Kind == IwAnimationTrackKind.Channel)
+                        if (track?.Kind == IwAnimationTrackKind.Objects)
                         {
                             ToolTip.SetTip(
                                 itemHeader,

@@ -322,7 +322,7 @@ namespace Teltazo.PelsaVia.Animation
                 // unless the overview is on screen.
                 if (!Inspecting) { ViewChanged(); }
                 if (saveCamera != null) { saveCamera(Pose!, name, LockSettings); }
-                else editor.CaptureComposition(Pose!, Teltazo.PelsaVia.Animation.CompositionCaptureKind.Save, name: name);
+                else editor.CaptureComposition(Pose!, Teltazo.Cyborg3D.Animation.CompositionCaptureKind.Save, name: name);
                 if (keepCreating)
                 {
                     IwCamera? device = read();

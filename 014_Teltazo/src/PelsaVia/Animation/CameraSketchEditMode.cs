@@ -34,9 +34,9 @@ internal sealed class CameraSketchEditMode(AnimationEditor editor, PlatformConte
     {
         gizmo = new TransformGizmo("CameraPointMove", context!.GizmoObjContainer, this, this, TransformPoint)
         {
-            ComponentSuppressionFlags = TransformGizmo.SuppressSubGizmoFlags.SuppressGizmoHoverEvents
-                | TransformGizmo.SuppressSubGizmoFlags.SuppressPlacementChangedEvents
-                | TransformGizmo.SuppressSubGizmoFlags.SuppressSubCommandExecutions,
+            ComponentSuppressionFlags = TransformGizmo.SuppressSubGizmoFlags.None
+                | TransformGizmo.SuppressSubGizmoFlags.None
+                | TransformGizmo.SuppressSubGizmoFlags.None,
             IsNodeVisible = false
         };
         gizmo.GizmoOnBeginEvent += (_, _, _) => BeginDrag();
@@ -66,7 +66,7 @@ internal sealed class CameraSketchEditMode(AnimationEditor editor, PlatformConte
             state = currentState; geometry?.Dispose();
             // With a definition the path is just eye then target, drawing the sight line of the
             // one pose.
-            IEnumerable<IwCameraVector> path = definition == null ? CameraPathGeometry.Create(editor.Sequence.CameraKeys).EyePath : currentState.SelectMany(p => new[] { p.Pose.Eye, p.Pose.LookAt });
+            IEnumerable<IwCameraVector> path = definition == null ? CameraPathGeometry.Create(editor.Sequence.CameraKeys).EyePath : currentState.SelectMany(p => new[] { p.View.Eye, p.View.LookAt });
             geometry = new CameraSketchGeometry(currentState, path);
         }
         if (definition == null && editor.SelectedCameraKey?.Id != selectedId) selectedId = editor.SelectedCameraKey?.Id;

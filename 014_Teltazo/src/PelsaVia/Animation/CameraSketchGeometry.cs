@@ -41,7 +41,7 @@ internal sealed class CameraSketchGeometry : IDisposable
             if (previous != null && (previous.Point - CameraPathGeometry.Vector(value)).Length() < 1e-10)
                 continue;
             var vertex = new IwSketchVertex(pathSketch, CameraPathGeometry.Vector(value));
-            if (previous != null) _ = new IwSketchLineEdge(pathSketch, previous, vertex, topologyEdgeClassification: IwSketchEdgeClassification.Regular);
+            if (previous != null) _ = new IwSketchLineEdge(pathSketch, previous, vertex, topologyEdgeClassification: IwSketchEdgeClassification.StandardCurve);
             previous = vertex;
         }
         Path = Create(pathOwner, pathSketch, true);
@@ -73,7 +73,7 @@ internal sealed class CameraSketchGeometry : IDisposable
         Global.ClearSelectionHits();
         try
         {
-            if (!Points.Pick(x, y, IwSubObjectFilterType.Vertices)) return null;
+            if (!Points.Pick(x, y, IwSubObjectFilterType.Vertex)) return null;
             var hits = Global.GetSortedSelectionHits()
                 .Where(h => h.hitNode == Points)
                 .Select(h => h.ConvertUniqueID() as IwSketchVertex)

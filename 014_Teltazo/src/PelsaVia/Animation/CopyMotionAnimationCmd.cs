@@ -79,7 +79,7 @@ internal sealed class CopyMotionAnimationCmd : AnimationEditCommand {
             IwAnimationTrack[] copiedTracks = copy.ObjectTracks.ToArray();
             // A single target is rejected, but zero targets are still allowed, which leaves an
             // empty motion to assign later.
-            if (copiedTracks.Any(t => t.TransformMode == IwObjectTransformMode.Mirror) && members.Length == 1)
+            if (copiedTracks.Any(t => t.TransformMode == IwObjectTransformMode.MirrorExplode) && members.Length == 1)
                 throw new InvalidDataException("Copying Mirror Explode requires at least two target objects. The first selected object becomes its driver.");
             double shift = startTime - source.Start;
             IwAnimationKeyframe[] copiedKeyframes = copiedTracks.SelectMany(t => t.AllKeyframes).ToArray();
@@ -114,7 +114,7 @@ internal sealed class CopyMotionAnimationCmd : AnimationEditCommand {
                 if (copiedTrack.TransformMode == IwObjectTransformMode.RadialExplode)
                     copiedTrack.ConfigureRadialExplode(members.FirstOrDefault(), center,
                         copiedTrack.ObjectTransformSettings.ExplodeStagger);
-                else if (copiedTrack.TransformMode == IwObjectTransformMode.Mirror)
+                else if (copiedTrack.TransformMode == IwObjectTransformMode.MirrorExplode)
                     copiedTrack.ConfigureMirrorExplode(members.FirstOrDefault(), center, copiedTrack.MirrorAxes);
                 else
                     copiedTrack.TransformPivot = center;
@@ -123,7 +123,7 @@ internal sealed class CopyMotionAnimationCmd : AnimationEditCommand {
                         IwGizmoBoxPosition.Center);
                     // With no targets, a centred Move track has no objects to pivot on, so its
                     // pivot flag is cleared.
-                    if (members.Length == 0 && copiedTrack.TransformMode == IwObjectTransformMode.Move)
+                    if (members.Length == 0 && copiedTrack.TransformMode == IwObjectTransformMode.Shared)
                         copiedTrack.HasTransformPivot = false;
                 }
             }
@@ -151,8 +151,8 @@ internal sealed class CopyMotionAnimationCmd : AnimationEditCommand {
             // The copy is looked up by the source's id, which the archived capture keeps, inside
             // the live sequence that the command restored it into.
             IwAnimationTrack copied = draft.ObjectTracks.Single(t => t.Id == copiedId);
-            if ((editor.Selection.Filter & AnimationSelectionFilter.Objects) == 0)
-                editor.Selection.Filter = AnimationSelectionFilter.Objects;
+            if ((editor.Selection.Filter & AnimationSelectionFilter.Tracks) == 0)
+                editor.Selection.Filter = AnimationSelectionFilter.Tracks;
             editor.Activate(copied);
             editor.Seek(startTime, false);
             editor.SetStatus($"Copied {source.Name} to {members.Length} object(s). The copy is independent; the original is unchanged.");

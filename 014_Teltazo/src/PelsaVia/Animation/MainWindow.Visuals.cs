@@ -589,8 +589,8 @@ namespace Teltazo.PelsaVia.Animation
             return button;
         }
 
-        internal static MenuItem BindMenu(MenuItem item, Teltazo.AvaloniaUI.UiCommand command,
-            Action action, Func<bool> canExecute)
+        internal static T BindMenu<T>(T item, Teltazo.AvaloniaUI.UiCommand command,
+            Action action, Func<bool> canExecute) where T : MenuItem
         {
             var bindings = new Teltazo.AvaloniaUI.CommandBindingCollection(item);
             bindings.Add(new(command,
@@ -606,7 +606,7 @@ namespace Teltazo.PelsaVia.Animation
                 if (item.IsEffectivelyEnabled && canExecute() && command.CanExecute(item.CommandParameter))
                     command.Execute(item.CommandParameter);
             };
-            return MenuAppearance(item, command);
+            return (T)MenuAppearance(item, command);
         }
 
         internal static MenuItem MenuAppearance(MenuItem item, Teltazo.AvaloniaUI.UiCommand command)

@@ -159,7 +159,7 @@ internal sealed class WalkAroundWindow : AbstractTopLevelInteractiveCommandMode
 			editor.EnableCameraFollowingForOperation();
 			var track=editor.Sequence.CameraTrack;
 			if(track is not null)
-				editor.Selection.Select(track,SelectAction.SelectNew,false);
+				editor.Selection.Select(track,SelectAction.ClearSelectionListFirst,false);
 			editor.Seek(preview.Start,true);
 		}
 		GlobalCore.UICallback.RefreshObjectViewer();
@@ -198,7 +198,7 @@ internal sealed class WalkAroundWindow : AbstractTopLevelInteractiveCommandMode
 			editor.Selection.Clear();
 			foreach(var id in initialSelection)
 				if(editor.Selection.Nodes.FirstOrDefault(node=>node.UniqueGUID==id) is {} node)
-					editor.Selection.Select(node,SelectAction.Deselect,false);
+					editor.Selection.Select(node,SelectAction.ToggleSelection,false);
 			editor.Seek(initialTime,false);
 			// The viewport camera is restored only if it is still the live, undisposed camera of
 			// the same open context.
@@ -207,7 +207,7 @@ internal sealed class WalkAroundWindow : AbstractTopLevelInteractiveCommandMode
 		}
 		else
 		{
-			editor.Selection.Select(editor.Sequence.CameraTrack,SelectAction.SelectNew,false);
+			editor.Selection.Select(editor.Sequence.CameraTrack,SelectAction.ClearSelectionListFirst,false);
 			editor.Seek(preview!.Start,true);
 		}
 		// Set before disposing and raising Ended so reentrant calls return early and UpdatePreview

@@ -640,7 +640,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 IwVector3d start = default, dir = default;
                 bool horiz = false, vert = false;
                 bool ok = IwGeometryUtilities.BestFitLine2DWithHorizVertSnap(HorizVertAngle.InDegrees(),
-                    pts, ref start, ref dir, ref horiz, ref vert);
+                    pts, out start, out dir, out horiz, out vert);
                 if( ok)
                 {
                     IwSketchLineEdge l1 = new IwSketchLineEdge(sketch, IwSketchEdgeClassification.StandardCurve);

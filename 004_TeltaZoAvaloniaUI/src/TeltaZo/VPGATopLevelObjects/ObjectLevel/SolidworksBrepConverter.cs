@@ -25,7 +25,7 @@ namespace Teltazo.VPGATopLevelObjects.ObjectLevel
         {
             IwSurface myIWSurface = face.Surface;
             IwVector3d StartPoint = new IwVector3d();
-            myIWSurface.EvaluatePoint(myIWSurface.PeriodicUVDomain.Evaluate(0.5, 0.5), ref StartPoint);
+            myIWSurface.EvaluatePoint(myIWSurface.PeriodicUVDomain.Evaluate(0.5, 0.5), out StartPoint);
             return StartPoint;
         }
 
@@ -668,8 +668,8 @@ namespace Teltazo.VPGATopLevelObjects.ObjectLevel
             if (line != null)
             {
                 IwVector3d start = default, end = default;
-                line.GetEnds(ref start, ref end);
-                IwBSplineCurve.CreateLineSegment(3, start, end, ref nurbs);
+                line.GetEnds(out start, out end);
+                IwBSplineCurve.CreateLineSegment(3, start, end, out nurbs);
             }
             if (nurbs != null)
             {
@@ -788,8 +788,8 @@ namespace Teltazo.VPGATopLevelObjects.ObjectLevel
                 if (line != null)
                 {
                     IwVector3d start = default, end = default;
-                    line.GetEnds(ref start, ref end);
-                    IwBSplineCurve.CreateLineSegment(3, start, end, ref nurbs);
+                    line.GetEnds(out start, out end);
+                    IwBSplineCurve.CreateLineSegment(3, start, end, out nurbs);
                 }
                 if (nurbs != null)
                 {
@@ -922,9 +922,9 @@ namespace Teltazo.VPGATopLevelObjects.ObjectLevel
                     if (tempLine != null)
                     {
                         IwVector3d start = default, end = default;
-                        tempLine.GetEnds(ref start, ref end);
+                        tempLine.GetEnds(out start, out end);
                         // A UV line is rebuilt as a degree-2 B-spline.
-                        IwBSplineCurve.CreateLineSegment(2, start, end, ref tempCurve);
+                        IwBSplineCurve.CreateLineSegment(2, start, end, out tempCurve);
                     }
                     else
                     {
@@ -1063,8 +1063,8 @@ namespace Teltazo.VPGATopLevelObjects.ObjectLevel
                 if (tempLine != null)
                 {
                     IwVector3d start = default, end = default;
-                    tempLine.GetEnds(ref start, ref end);
-                    IwBSplineCurve.CreateLineSegment(3, start, end, ref tempCurve);
+                    tempLine.GetEnds(out start, out end);
+                    IwBSplineCurve.CreateLineSegment(3, start, end, out tempCurve);
                 }
                 else
                 {
@@ -1202,12 +1202,12 @@ namespace Teltazo.VPGATopLevelObjects.ObjectLevel
                                 topoSense.Add(0);
                                 topoValues.Add(3); // loop
                                 loops[k].GetEdges(edges);
-                                loops[k].GetLoopuses(ref skinLoopUse, ref outerLoopUse);
+                                loops[k].GetLoopuses(out skinLoopUse, out outerLoopUse);
 
                                 // Edges in a loop whose skin loopuse runs opposite to its surface
                                 // are marked with sense -1.
                                 int loopSense = 1;
-                                if (skinLoopUse.Orientation == IwOrientationType.IW_OT_OPPOSITE)
+                                if (skinLoopUse.Orientation == IwOrientationType.OppositeOrientation)
                                 {
                                     loopSense = -1;
                                 }

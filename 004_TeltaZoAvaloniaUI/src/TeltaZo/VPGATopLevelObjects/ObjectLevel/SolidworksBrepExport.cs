@@ -74,7 +74,7 @@ public static class SolidworksFaceConverter
             // after this the original empty body is no longer referenced by wholeBody.
             wholeBody = saved.FirstElement;
             for (int j = 1; j < saved.Size; j++)
-            { var next = saved[j]; wholeBody.MergeBrep(next, IwMergeOperationType.iwMergeAppend, j == saved.Size - 1 ? 0 : j + 1, true); }
+            { var next = saved[j]; wholeBody.MergeBrep(next, IwMergeOperationType.CombineOnly, j == saved.Size - 1 ? 0 : j + 1, true); }
             progress?.Report(new SolidworksImportProgress("Simplifying body geometry", swFaces.Size, swFaces.Size));
             // Merged faces can share duplicate geometry; shrinking first gives the sewing step
             // less to compare.
@@ -200,13 +200,13 @@ public static class SolidworksFaceConverter
                         for (int sample = 0; sample <= 3; sample++)
                         {
                             var point = new IwVector3d();
-                            curve.EvaluatePointNormalized(sample / 64.0, ref point);
+                            curve.EvaluatePointNormalized(sample / 64.0, out point);
                             if (!expectedBounds.ContainsPoint3d(point, brep.Tolerance * 10.0))
                                 throw new InvalidOperationException($"Converted source curve leaves its face bounds: {point}; box {expectedBounds.Min} to {expectedBounds.Max}; curve type {((SolidWorks.Interop.sldworks.Curve)edge.GetCurve()).Identity()}.");
                         }
                         // A coedge's sense gives the direction the edge curve is walked within
                         // this loop.
-                        orientations.Add(edgeUse.GetSense() ? IwOrientationType.iwOrientationTypeForward : IwOrientationType.iwOrientationTypeReverse);
+                        orientations.Add(edgeUse.GetSense() ? IwOrientationType.Forward : IwOrientationType.OppositeOrientation);
                 // Edge tolerances from SolidWorks are copied onto the new edges after trimming so
                 // that sewing can accept the looser fit.
                 double tolerance = 0; if (edge.IsTolerant(ref tolerance)) tolerantCurves.Add(curve, tolerance);
@@ -226,7 +226,7 @@ public static class SolidworksFaceConverter
         var sourcePoint = new IwVector3d(samplePoint[0], samplePoint[1], samplePoint[2]);
         var sourceNormal = new IwVector3d(samplePoint[3], samplePoint[4], samplePoint[5]);
         IwVector3d convertedPoint = default, convertedNormal = default;
-        data.Surface.EvaluateNormal(data.Surface.NaturalUVDomain.Evaluate(0.5, 0.5), true, true, ref convertedPoint, ref convertedNormal);
+        data.Surface.EvaluateNormal(data.Surface.NaturalUVDomain.Evaluate(0.5, 0.5), true, true, out convertedPoint, out convertedNormal);
         // The normal is compared only when both surfaces map the domain middle to nearly the same
         // point; otherwise the normals could belong to different spots.
         if (convertedPoint.DistanceBetween(sourcePoint) <= Math.Max(brep.Tolerance * 100, sourcePoint.Length() * 1e-6 * 100)
@@ -244,7 +244,7 @@ public static class SolidworksFaceConverter
         }
         cancellation.ThrowIfCancellationRequested();
         IwTrimmingTools.TrimSurfaceWithModelSpaceCurves(brep.InfiniteRegion, brep.Tolerance, counts, curves, orientations,
-            new IwTArray<IwVector3d>(), data.Surface, data.Surface.NaturalUVDomain, IwOrientationType.iwOrientationTypeForward,
+            new IwTArray<IwVector3d>(), data.Surface, data.Surface.NaturalUVDomain, IwOrientationType.Forward,
             true, true, true, false);
         foreach (var tolerantCurve in tolerantCurves)
         {
@@ -280,8 +280,8 @@ public static class SolidworksFaceConverter
             if (count > 1) for (int i = 0; i < count; i++)
             {
                 int a = first + i, b = first + (i + 1) % count;
-                bool aForward = orientations[a] == IwOrientationType.iwOrientationTypeForward;
-                bool bForward = orientations[b] == IwOrientationType.iwOrientationTypeForward;
+                bool aForward = orientations[a] == IwOrientationType.Forward;
+                bool bForward = orientations[b] == IwOrientationType.Forward;
                 var aEnd = aForward ? curves[a].EndPoint : curves[a].StartPoint;
                 var bStart = bForward ? curves[b].StartPoint : curves[b].EndPoint;
                 var bEnd = bForward ? curves[b].EndPoint : curves[b].StartPoint;

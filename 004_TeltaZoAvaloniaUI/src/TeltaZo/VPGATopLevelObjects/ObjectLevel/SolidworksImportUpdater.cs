@@ -95,7 +95,7 @@ internal static class SolidworksImportUpdater {
                 if(!added) brepObject.DisplayMaterials = displayMaterials;
                 if(body.Color is IwColor bodyColor) brepObject.ObjectColor = bodyColor;
                 if(added) {
-                    brepObject.SurfaceInfoDisplay = SurfaceDisplayType.CurvaturePlot;
+                    brepObject.SurfaceInfoDisplay = SurfaceDisplayType.CurveCurvature;
                     brepObject.HideEdges = false;
                     IwAxis2Placement placement = IwAxis2Placement.Identity;
                     // The pivot of a new container starts at the centre of its bounding box.
