@@ -626,7 +626,7 @@ namespace Teltazo.VPGATopLevelObjects
 			// The result is built in the frame's local space and moved back out with the frame's
 			// authored transform.
 			if (returnBrep is not null && coordinateFrame is not null)
-				returnBrep.TransformBrep(coordinateFrame.AuthoredGeometryTransformMatrix);
+				AssemblyTransforms.TransformBrep(returnBrep, coordinateFrame.AuthoredGeometryTransformMatrix);
             return returnBrep;
         }
         public virtual IwBrep? GetBrepAfterOperationsInWorldSpace(out VPGABrepObject? prevBrepObj)

@@ -78,7 +78,7 @@ public sealed class AssemblyEditHistory : IDisposable {
         container.EditObject = state.EditObject;
         container.PersistentEditObject = state.PersistentEditObject;
         if (editChanged && context == Global.OpenContext)
-            GlobalCore.UICallback?.SetEditingObject(state.EditObject, transient: true);
+            GlobalCore.UICallback?.SetEditingObject(state.EditObject, skipModeChange: true);
     }
 
     static Link[] InputLinks(GraphNode node)

@@ -125,7 +125,7 @@ namespace Teltazo.VPGATopLevelObjects {
 					using (IwWavefrontOBJOutput exporter = new IwWavefrontOBJOutput(stream, IwFileType.BinaryFileType, out meshNotQuads)) {
 						exporter.WriteObjects(brepsForObj, allMaterials, graphicsForObj, namesForObj, placementsForObj, scalesForObj, false);
 
-						exporter.DataBase.TextStreamOut.Flush();
+						exporter.DataBase.OutStreamPtr.Flush();
 						stream.Flush();
 						// The stream is rewound so the reader starts at the first byte written.
 						stream.Seek(0, System.IO.SeekOrigin.Begin);

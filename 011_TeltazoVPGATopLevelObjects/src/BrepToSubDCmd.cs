@@ -228,7 +228,7 @@ namespace Teltazo.VPGATopLevelObjects
                                 objWriter.WriteObjects(brepArray, materialsArray, containerArray, namesArray, placeArray, scaleArray, true);
                                 // Both the writer's text stream and the backing stream are flushed
                                 // before the seek, so that the reader sees all written data.
-                                objWriter.DataBase.TextStreamOut.Flush();
+                                objWriter.DataBase.OutStreamPtr.Flush();
                                 objBackingStream.Flush();
                                 // The stream is rewound so the reader starts at the first written
                                 // byte and not at the end.

@@ -19,7 +19,7 @@ public static class GlbExporter
         GltfExportFormat format,
         GltfMaterialCompatibility materialCompatibility = GltfMaterialCompatibility.Standard)
     {
-        var geometries = Global.OpenContext.GraphicObjContainer.GetVisibleGeomObjectsInTree(includeVertices: false);
+        var geometries = Global.OpenContext.GraphicObjContainer.GetVisibleGeomObjectsInTree(false);
         ExportGeometry(filePath, geometries, format, materialCompatibility);
     }
 
@@ -32,7 +32,7 @@ public static class GlbExporter
             Path.GetFullPath(filePath),
             GltfExportFormat.BinaryGlb,
             GltfMaterialCompatibility.BlenderVisible,
-            Global.OpenContext.GraphicObjContainer.GetVisibleGeomObjectsInTree(includeVertices: true),
+            Global.OpenContext.GraphicObjContainer.GetVisibleGeomObjectsInTree(true),
             validated.RenderLinesAsTubes ? validated.LineTubeRadius : 0,
             validated.RenderVerticesAsSpheres ? validated.VertexSphereRadius : 0,
             validated.LineAppearance,

@@ -576,7 +576,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 // Hide the faces that are above or in the plane of the cutaway section so the
                 // inside can be seen.
-                uint hideFilter = PrimitiveFlags.MakeFlags(false, false, 0, true, true, false, false, (int)CachePrimitiveType.FacesSilhouette);
+                uint hideFilter = PrimitiveFlags.MakeFlags(false, false, 0, true, true, false, false);
                 // The cutaway uses the first enabled axis in Z, X, Y order. If Z and X are both
                 // off, Y is used, which the early return at the top guarantees is on.
                 IwVector3d planeNormal = doc.SectionTransformation.ZAxis;

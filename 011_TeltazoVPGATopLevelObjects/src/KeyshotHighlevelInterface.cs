@@ -2027,9 +2027,9 @@ namespace Teltazo.VPGATopLevelObjects
                     int extractedDisposeIndex = 0;
                     try
                     {
-                        // Subsets are ordered by material id, which makes the sending order
-                        // deterministic.
-                        extractedSubsets = cachedMesh.Mesh.ExtractSubsetMeshes(orderByMaterialID: true);
+                        // Subsets come in source order, which makes the sending order
+                        // deterministic; empty ones are included so their geometry is observed.
+                        extractedSubsets = cachedMesh.Mesh.ExtractSubsetMeshes(includeEmptySubsets: true);
                         for (int extractedIndex = 0; extractedIndex < extractedSubsets.Size;
                              extractedIndex++)
                         {
@@ -3051,7 +3051,7 @@ namespace Teltazo.VPGATopLevelObjects
         public static List<KeyShotPythonMaterial> GetAllKeyShotMaterialsFromLibrary(
             out string? warning)
         {
-            return KeyShotMaterialLibraryReader.ReadAll(out warning);
+            return GetAllKeyShotMaterialsThroughPython(out warning);
         }
 
         /// <summary>

@@ -1427,8 +1427,8 @@ namespace Teltazo.VPGATopLevelObjects
                     * Matrix4x4.CreateTranslation(center3D);
                 try
                 {
-                    volumeClippers.Write(hostPath, subsetOwners, moveToHardware: true,
-                        positionToWorld: positionToWorld);
+                    volumeClippers.Write(hostPath, subsetOwners, includeGrids: true,
+                        turntable: positionToWorld);
                     LuxCoreSender.SendControlCommand(new Dictionary<string, object?>
                     {
                         ["cmd"] = "volume_clippers",

@@ -490,7 +490,7 @@ public class ObjectExecutive : AbstractExecutive
                     // never qualify.
                     if (candidates.IsSubObjectHidden(topology.UniqueId))
                         continue; // Individually hidden by the current selection mode.
-                    IwAObject? iwObject = topology as IwAObject;
+                    IwListNode? iwObject = topology as IwListNode;
                     if (iwObject != null && !iwObject.IsVisible)
                         continue;
                     if (fence != null && !SubObjectIntersectsFence(occurrence, topology, fence.Value,

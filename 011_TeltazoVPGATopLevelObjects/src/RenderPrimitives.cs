@@ -203,6 +203,33 @@ namespace Teltazo.VPGATopLevelObjects
 			(uint)Math.Round((double.IsFinite(value) ? Math.Clamp(value, 0.0, 1.0) : 0.0) * 255.0);
 	}
 
+	/// <summary>
+	/// Writes each topology primitive's material viewport color into the cache's viewport mesh;
+	/// 0 (no override) where no material resolves, and no colors at all when none can differ.
+	/// </summary>
+	internal static class TopologyViewportMaterials
+	{
+		internal static void Update(AbsGraphicsCacheMesh cache, bool edges = false)
+		{
+			ShaderIBMesh mesh = cache?.Mesh;
+			if (mesh?.VBMesh == null)
+				return;
+			RenderTopologyMaterialSource source = edges
+				? RenderTopologyMaterialSource.ForEdges(cache)
+				: RenderTopologyMaterialSource.ForVertices(cache);
+			if (source == null || !source.HasViewportColors)
+			{
+				mesh.SetPrimitiveColorCount(0);
+				return;
+			}
+			// Edge meshes hold two vertices per primitive, point meshes one.
+			int count = edges ? mesh.VBMesh.Vertices.Size / 2 : mesh.VBMesh.Vertices.Size;
+			mesh.SetPrimitiveColorCount(count);
+			for (int index = 0; index < count; index++)
+				mesh.SetPrimitiveColor(index, source.ViewportColor(index, edges));
+		}
+	}
+
 	internal sealed class RenderPrimitiveCamera
 	{
 		internal Vector3 Eye;

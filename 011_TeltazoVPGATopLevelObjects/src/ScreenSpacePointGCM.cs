@@ -803,9 +803,9 @@ namespace Teltazo.VPGATopLevelObjects
                             {
                                 pres = (byte)materialShadingPreset.symmetryBrep; //Magenta, variable intensity.
                             }
-                            else if (showColors && hasBrepConstraint && vertex.FindAttribute(IwAttribute.AttributeType.BrepConstraintAttribute) != null)
+                            else if (showColors && hasBrepConstraint && vertex.FindAttribute(BrepConstraintAttribute.BrepConstraintAttributeID) != null)
                             {
-                                BrepConstraintAttribute a = vertex.FindAttribute(IwAttribute.AttributeType.BrepConstraintAttribute) as BrepConstraintAttribute;
+                                BrepConstraintAttribute a = vertex.FindAttribute(BrepConstraintAttribute.BrepConstraintAttributeID) as BrepConstraintAttribute;
 
                                 // The constraint type is chosen in this order: a point ID above
                                 // zero comes first, then a curve edge ID, and otherwise the vertex

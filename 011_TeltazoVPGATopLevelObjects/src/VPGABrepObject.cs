@@ -2988,6 +2988,51 @@ namespace Teltazo.VPGATopLevelObjects
                 out shadedGCM, out edgeGCM);
         }
 
+        /// <summary>
+        /// Tessellates every face of the brep into the object's face caches and merges them into
+        /// the shaded mesh (and the edge mesh when asked). Chord height and edge length are world
+        /// sizes divided by the world scale. A face that fails is left out of the mesh and kept in
+        /// TessellationFailures; the name and import ordinal label the warning.
+        /// </summary>
+        public static void CreateMeshesOfBrep(VPGABrepObject brepObject, string name, int importOrdinal, bool bOutputEdges,
+            out ShadedGraphicsCacheMesh shadedGCM, out ScreenSpaceEdgeGCM edgeGCM)
+        {
+            IwBrep brep = brepObject.Brep;
+            double worldScale = brepObject.RefreshTessellationWorldScale();
+            double chordHeight = brepObject.TessellationReferenceSize * brepObject.ChordHeightPercent / 100.0 / worldScale;
+            double maxEdgeLength = brepObject.MaxEdgeLengthAbsolute / worldScale;
+            IwTess tess = brepObject.CreateBrepTessellator(
+                new IwCurveTessDriver(0, chordHeight, brepObject.AngleToleranceDeg, maxEdgeLength, .0001, false),
+                new IwSurfaceTessDriver(chordHeight, brepObject.AngleToleranceDeg, maxEdgeLength, 0.0, .001, 0.0));
+            tess.TessellationPerformance = brepObject.TessellationPerformance;
+
+            IwBrepGraphicsCacheContainer container = brepObject.BrepGraphicsCacheContainer;
+            container.Clear();
+            IwTArray<IwMaterialInstance> materials = brepObject.MaterialInstances?.GetChildren<IwMaterialInstance>();
+            var output = new IwShadedOpenGLPolygonOutput(container, brep, materials);
+
+            var options = new ParallelOptions { MaxDegreeOfParallelism = Global.PlatformSettings.ParallelProcessingOn ? tess.NumberThreads + 1 : 1 };
+            tess.Phase1SetupBrepMT(brep, options, out _, null);
+            IwTArray<IwFace> faces = new IwTArray<IwFace>();
+            brep.GetFaces(faces);
+            var failures = new System.Collections.Concurrent.ConcurrentBag<BrepFaceTessellationFailure>();
+            Parallel.For(0, faces.Size, options, index =>
+            {
+                IwFace face = faces[index];
+                bool success = tess.Phase2CreateFacePolygons(face) == IwStatus.Success
+                    && tess.OutputFacePolygons(face, output) == IwStatus.Success;
+                tess.Phase3DeleteFacePolygons(face);
+                if (!success)
+                    failures.Add(new BrepFaceTessellationFailure(index + 1, face.UniqueId, "The face could not be tessellated."));
+            });
+            brepObject.m_tessellationFailures = failures.OrderBy(failure => failure.FaceNumber).ToList().AsReadOnly();
+            if (!failures.IsEmpty)
+                IwAssert.Warning($"{failures.Count} face(s) of {name} (import {importOrdinal}) could not be tessellated.");
+
+            IwMultiMeshOpenGLPolygonOutput.GenerateMeshsFromFGC(brepObject, container.m_faceCaches, bOutputEdges, out shadedGCM, out edgeGCM);
+            brepObject.OnBrepGraphicsCacheContainerUpdated();
+        }
+
         /// <summary>Creates the control polygon mesh of a brep</summary>
         public static void CreateControlPolygonMeshOfBrep(VPGABrepObject brepObject, IwBrep? brep,
             out ScreenSpaceEdgeGCM edges, out ScreenSpacePointGCM vertices)
@@ -3108,7 +3153,7 @@ namespace Teltazo.VPGATopLevelObjects
             for (int index = 0; index < edgeCount; ++index)
             {
                 IwEdge edge = edges[index];
-                if (!((IwAObject)edge).IsVisible || edge.IsSeamEdge())
+                if (!edge.IsVisible || edge.IsSeamEdge())
                     continue;
 
                 IwCurve curve = edge.Curve;

@@ -179,7 +179,7 @@ public class VPGALevelOfDetailCmdMode : VPGASubDSubObjectSelectionCmdMode
                 // 0.001 a 0.0005 shift is dropped.
                 if (delta.Length() > m_originalControlPoly.Tolerance)
                 {
-                    m_deltaLODTweaker.AddTweakInLocalCoordinates(subDVertex.ControlMeshParent, subDVertex.History, delta);
+                    m_deltaLODTweaker.AddTweakInLocalCoordinates(subDVertex.ControlMeshParent, subDVertex.m_history, delta);
                 }
             }
         }

@@ -577,7 +577,7 @@ public partial class VPGASubDObject : AbsGeometricObject
             if (m_smoothMesh == true)
             {
                 if (this.SubDExec.ControlMesh != null)
-                    this.SubDExec.ControlMesh.GenerateSmoothNormals();
+                    this.SubDExec.ControlMesh.UpdateNormalInformation();
             }
             this.SubDModelViewManager.MeshModificationTypesSinceLastUpdate = GeomOperationTypes.GraphicalChangeOnly;
             this.Invalidate(ValidationTypes.Geometry | ValidationTypes.CrosshatchGraphics | ValidationTypes.AllGraphics);

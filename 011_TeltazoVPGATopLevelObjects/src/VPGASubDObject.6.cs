@@ -273,7 +273,7 @@ namespace Teltazo.VPGATopLevelObjects
                                     }
                                     else
                                     {
-                                        tempBrep.CreatePolyInnerLoop(loopPoints, (IwTArray<IwPolyVertex>)null, ref myPolyFace);
+                                        tempBrep.CreatePolyInnerLoop(loopPoints, (IwTArray<IwPolyVertex>)null, myPolyFace);
                                     }
 
                                     IwTArray<IwPolyLoop> polyLoops = new IwTArray<IwPolyLoop>();

@@ -7,6 +7,7 @@ using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SubCommands;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.ComponentModel;
 
 namespace Teltazo.VPGATopLevelObjects
@@ -107,6 +108,70 @@ namespace Teltazo.VPGATopLevelObjects
             }
 
             return pMesh;
+        }
+
+        /// <summary>
+        /// Creates the flat-shaded face cache of the given control mesh faces. Hidden faces are
+        /// skipped; each visible face is fanned into triangles from its first vertex, grouped by
+        /// material as in CreateShadedFaceGCMForSSBrep, and every triangle maps back to its face.
+        /// </summary>
+        public ShadedGraphicsCacheMesh CreateShadedFaceGCM(MeshTypes hMeshToCreate,
+            IwPolyBrep pMeshData, IwTArray<IwPolyFace> aFacesToDraw)
+        {
+            var facesByMaterial = new SortedDictionary<int, List<IwPolyFace>>();
+            foreach (IwPolyFace face in aFacesToDraw)
+            {
+                if (!face.IsVisible)
+                    continue;
+                if (!facesByMaterial.TryGetValue(face.MaterialID, out List<IwPolyFace> faces))
+                    facesByMaterial[face.MaterialID] = faces = new List<IwPolyFace>();
+                faces.Add(face);
+            }
+
+            var points = new IwTArray<IwVector3f>();
+            var normals = new IwTArray<IwVector3f>();
+            var indices = new IwTArray<int>();
+            var materialStartIndices = new IwTArray<int>();
+            var meshMapper = new MeshMapper();
+            var faceVertices = new IwTArray<IwPolyVertex>();
+            int maxMaterial = facesByMaterial.Count == 0 ? 0 : facesByMaterial.Keys.Max();
+            for (int material = 0; material <= maxMaterial; material++)
+            {
+                // One start entry per material slot, empty slots included.
+                materialStartIndices.Add(indices.Size);
+                if (!facesByMaterial.TryGetValue(material, out List<IwPolyFace> faces))
+                    continue;
+                foreach (IwPolyFace face in faces)
+                {
+                    face.GetPolyVertices(faceVertices);
+                    var normal = (IwVector3f)face.GetNormal();
+                    int first = points.Size;
+                    foreach (IwPolyVertex vertex in faceVertices)
+                    {
+                        points.Add((IwVector3f)vertex.Point);
+                        normals.Add(normal);
+                    }
+                    for (int i = 1; i + 1 < faceVertices.Size; i++)
+                    {
+                        meshMapper.AddMapping(face.UniqueId, indices.Size / 3);
+                        indices.Add(first);
+                        indices.Add(first + i);
+                        indices.Add(first + i + 1);
+                    }
+                }
+            }
+            // The closing entry ends the range of the last material.
+            materialStartIndices.Add(indices.Size);
+            meshMapper.CompactMappping();
+
+            var shadedMesh = new ShadedGraphicsCacheMesh(MaterialInstances.GetChildren<IwMaterialInstance>(), materialStartIndices,
+                indices, points, normals, null, ObjectColor, GraphicsCacheObjType.Faces, true)
+            {
+                Mapper = meshMapper,
+            };
+            shadedMesh.Mesh.Subsets[0].Color = new ColorVector4f(ObjectColor.RF, ObjectColor.GF, ObjectColor.BF, ObjectColor.AF);
+            shadedMesh.Mesh.Subsets[0].ColorBack = new ColorVector4f(ObjectColorBackFaces.RF, ObjectColorBackFaces.GF, ObjectColorBackFaces.BF, ObjectColorBackFaces.AF);
+            return shadedMesh;
         }
 
         /// <summary>

@@ -283,7 +283,7 @@ namespace Teltazo.CommandModes
                         // The edge midpoint (parameter 0.5) is evaluated, but the target does not
                         // rely on it.
                         var ignore = new IwVector3d();
-                        targetItem.Item1.EvaluatePoint(0.5, ref ignore);
+                        targetItem.Item1.EvaluatePoint(0.5, out ignore);
 
                         // Edge target
                         var target = new CFilletTarget
@@ -307,7 +307,7 @@ namespace Teltazo.CommandModes
                         var facePoint = new IwVector3d();
                         // The selection point is the face surface evaluated at the middle of its
                         // UV domain. For example, a domain of 0..2 by 0..4 gives uv (1, 2).
-                        targetFace.Item1.Surface.EvaluatePoint(targetFace.Item1.UVDomain.Evaluate(0.5, 0.5), ref facePoint);
+                        targetFace.Item1.Surface.EvaluatePoint(targetFace.Item1.UVDomain.Evaluate(0.5, 0.5), out facePoint);
 
                         var target = new CFilletTarget
                         {

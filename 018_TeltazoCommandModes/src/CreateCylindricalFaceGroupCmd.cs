@@ -260,16 +260,16 @@ namespace Teltazo.CommandModes
         public void UpdateTopPointFromRelatedFG()
         {
             ImplicitCylinder ic = ImplicitSurfaceOfMFG as ImplicitCylinder;
-            ExternalSelectionsList esl = GetExternalSelection((int)ExternalSelectionTags.IN_SELECTION);
+            ExternalSelectionsList esl = GetExternalSelection(0);
             int count = esl.SelectionGroups.Size;
             IwTArray<GraphNode> relatedFGs = GetNamedInputs("Related FG");
             // Only acts when there is an input selection and the origin is defined by the input
             // face group's implicit surface. Only the first selection group and its first tag are
             // used.
-            if (count > 0 && OriginDefinition == InputSurfaceModificationType.USE_INPUT_FACE_GROUP_IMPLICIT)
+            if (count > 0 && OriginDefinition == IwOriginDefinitionType.ClosestPointTo)
             {
                 IwSelectionGroup selGroup = esl.SelectionGroups.FirstElement;
-                int id = selGroup.SelectionTags.FirstElement;
+                IwSelectionTag id = selGroup.SelectionTags.FirstElement;
 
                 foreach (GraphNode node in relatedFGs)
                 {

@@ -393,7 +393,7 @@ namespace Teltazo.CommandModes {
                                     double isSolid = 0, area = 0;
                                     IwVector3d normal = default;
                                     IwVector3d centroid = default;
-                                    face.ComputeProperties(new IwVector3d(0, 0, 0), ref isSolid, ref area, ref normal, ref centroid, polygon2);
+                                    face.ComputeProperties(new IwVector3d(0, 0, 0), out isSolid, out area, out normal, out centroid, polygon2, 0.0, 10.0);
                                     IwVector3d projPoint = default;
                                     // The plane surface's own origin can lie anywhere on its
                                     // infinite plane. Projecting the face centroid onto it centres
@@ -418,7 +418,7 @@ namespace Teltazo.CommandModes {
                             var uv = sg.SelectionTags.FirstElement.Parameters;
                             IwVector2d where = new IwVector2d(uv.x, uv.y);
                             IwVector3d pt = default, uderiv = default, vderiv = default;
-                            face2.Evaluate1stDerivatives(where, true, true, ref pt, ref uderiv, ref vderiv);
+                            face2.Evaluate1stDerivatives(where, true, true, out pt, out uderiv, out vderiv);
                             success = true;
 
                             placement = new IwAxis2Placement(pt, uderiv, vderiv);
@@ -441,7 +441,7 @@ namespace Teltazo.CommandModes {
                                         break;
                                     }
                                     IwCurve newCurve = null;
-                                    curve.CreateAnalyticCurve(edge.Interval, ref newCurve);
+                                    curve.CreateAnalyticCurve(edge.Interval, out newCurve);
                                     if (newCurve != null) {
                                         IwBSEllipse e = newCurve as IwBSEllipse;
                                         if (e != null) {

@@ -293,7 +293,7 @@ namespace Teltazo.CommandModes {
 
                         if (hitFace != null)
                         {
-                            IwTagAttribute antAttr = hitFace.FindAttribute((int)IwDefaultAttributeIndexes.ANT) as IwTagAttribute;
+                            IwTagAttribute antAttr = hitFace.FindAttribute((int)IwAttributeType.BrepTag) as IwTagAttribute;
 
                             // Only faces tagged as pattern profiles toggle suppression; their two
                             // tag ordinals are passed as the suppression indices.
@@ -363,7 +363,7 @@ namespace Teltazo.CommandModes {
                     if (hitFace != null)
                     {
                         axisPickHappened = true;
-                        IwTagAttribute antAttr = hitFace.FindAttribute((int)IwDefaultAttributeIndexes.ANT) as IwTagAttribute;
+                        IwTagAttribute antAttr = hitFace.FindAttribute((int)IwAttributeType.BrepTag) as IwTagAttribute;
                         // A face without the pattern-profile tag does not count, so HitUnderMouse
                         // keeps its previous value.
                         if (antAttr == null || antAttr.FirstTagType != (int)ProfileTypes.PATTERN_PROFILE) {

@@ -72,7 +72,7 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 		// Runs on every key press, not only Backspace, so the mesh display is refreshed after any
 		// key.
 		this.SubDExec.OnMeshModified(GeomOperationTypes.None);
-		this.SubDObject.Invalidate();
+		this.SubDObject.Invalidate(ValidationTypes.All);
 		GlobalCore.UICallback.RepaintMainWindow();
 	}
 	/// <summary>
@@ -270,7 +270,7 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 		this.SubDObject.DisplayMode = SubDDisplayMode.ControlMesh;
 		this.SubDObject.SubdivisionLevel = 0;
 		this.SubDObject.HighlightSubDMesh = false;
-		this.SubDObject.Invalidate();
+		this.SubDObject.Invalidate(ValidationTypes.All);
 		SelectedPoints.ReSet();
 		PreviousSelectedPoints.ReSet();
 		Global.CommandModeController.PopCommandMode(false,false);
@@ -324,7 +324,7 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 			this.ClearAlternateSelections(this.SubDObject);
 			this.ConvertSelectedPointsToControlPolygon();
 			this.SendPointCollectionCommand();
-			this.SubDObject.Invalidate();
+			this.SubDObject.Invalidate(ValidationTypes.All);
 			SubDModelViewManager.MeshUpdateOptions options = new SubDModelViewManager.MeshUpdateOptions();
 			options.ForceFullUpdate = true;
 			options.UpdateSubdivisionMeshes = false;

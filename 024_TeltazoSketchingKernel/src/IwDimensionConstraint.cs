@@ -2,6 +2,8 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Surface;
 
+using IwSketch = Teltazo.SolidsSharp.Sketch.IwSketch;
+
 namespace Teltazo.SketchingKernel
 {
 	/// <summary>
@@ -211,8 +213,8 @@ namespace Teltazo.SketchingKernel
 							// Crossing the radial direction with Z gives the tangent of the
 							// dimension arc at that end. The two tangent lines meet at the point
 							// the arrows are aimed from.
-							vect2.CrossProduct(IwVector3d.UnitZ, ref arrow0);
-							vect3.CrossProduct(IwVector3d.UnitZ, ref arrow1);
+							vect2.CrossProduct(IwVector3d.UnitZ, out arrow0);
+							vect3.CrossProduct(IwVector3d.UnitZ, out arrow1);
 
 							arrow0.Unitize();
 							arrow1.Unitize();
@@ -250,8 +252,8 @@ namespace Teltazo.SketchingKernel
 							IwVector3d vect3 = dimEndPnt0 - center;
 							IwVector3d arrow0 = new IwVector3d();
 							IwVector3d arrow1 = new IwVector3d();
-							vect2.CrossProduct(IwVector3d.UnitZ, ref arrow0);
-							vect3.CrossProduct(IwVector3d.UnitZ, ref arrow1);
+							vect2.CrossProduct(IwVector3d.UnitZ, out arrow0);
+							vect3.CrossProduct(IwVector3d.UnitZ, out arrow1);
 
 							arrow0.Unitize();
 							arrow1.Unitize();
@@ -288,7 +290,7 @@ namespace Teltazo.SketchingKernel
 						bool isOnLine = false;
 						// Centre comes from the three arc points; isOnLine is set when they are
 						// collinear and is not checked afterwards.
-						IwGeometryUtilities.CircleCenterFrom3Points3D(startPos, thirdPos, endPos, ref isOnLine, ref center);
+						IwGeometryUtilities.CircleCenterFrom3Points3D(startPos, thirdPos, endPos, out isOnLine, out center);
 
 						IwVector3d vect0 = startPos - center;
 						IwVector3d vect1 = endPos - center;
@@ -310,8 +312,8 @@ namespace Teltazo.SketchingKernel
 						IwVector3d vect3 = dimEndPnt0 - center;
 						IwVector3d arrow0 = new IwVector3d();
 						IwVector3d arrow1 = new IwVector3d();
-						vect2.CrossProduct(IwVector3d.UnitZ, ref arrow0);
-						vect3.CrossProduct(IwVector3d.UnitZ, ref arrow1);
+						vect2.CrossProduct(IwVector3d.UnitZ, out arrow0);
+						vect3.CrossProduct(IwVector3d.UnitZ, out arrow1);
 
 						arrow0.Unitize();
 						arrow1.Unitize();
@@ -395,8 +397,8 @@ namespace Teltazo.SketchingKernel
 						IwVector3d vect3 = dimEndPnt0 - commonVertex;
 						IwVector3d arrow0 = new IwVector3d();
 						IwVector3d arrow1 = new IwVector3d();
-						vect2.CrossProduct(IwVector3d.UnitZ, ref arrow0);
-						vect3.CrossProduct(IwVector3d.UnitZ, ref arrow1);
+						vect2.CrossProduct(IwVector3d.UnitZ, out arrow0);
+						vect3.CrossProduct(IwVector3d.UnitZ, out arrow1);
 
 						arrow0.Unitize();
 						arrow1.Unitize();
@@ -413,13 +415,13 @@ namespace Teltazo.SketchingKernel
 						double uu0 = 0.0, uu1 = 0.0;
 						// An extension line is only added when the arc end falls off the edge. The
 						// tolerance is one pixel.
-						if(!IwGeometryUtilities.IsPointOnSegment(startPos, endPos,dimStartPnt0, pixelSize, ref uu1, ref uu0))
+						if(!IwGeometryUtilities.IsPointOnSegment(startPos, endPos,dimStartPnt0, pixelSize, out uu1, out uu0))
 						{
 							IwBSplineCurve curve;
 							IwBSplineCurve.CreateLineSegment(3,dimStartPnt0, endEnd0, out curve);
 							Curves.Add(curve);
 						}
-						if (!IwGeometryUtilities.IsPointOnSegment(startPos1, endPos1, dimEndPnt0, pixelSize, ref uu0, ref uu1))
+						if (!IwGeometryUtilities.IsPointOnSegment(startPos1, endPos1, dimEndPnt0, pixelSize, out uu0, out uu1))
 						{
 							IwBSplineCurve curve;
 							IwBSplineCurve.CreateLineSegment(3,dimEndPnt0, endEnd1, out curve);
@@ -482,11 +484,11 @@ namespace Teltazo.SketchingKernel
 					// Each intersection is expected to give two parameters. Points 0 and 1 are on
 					// the big circle and 2 and 3 on the small one, and the indexing below relies
 					// on that count.
-					IwGeometryUtilities.LineCoPlanarCircleIntersect(bigCenter, dir, bigCenter, normal, bigRadius, pixelSize, ref count0, params0);
+					IwGeometryUtilities.LineCoPlanarCircleIntersect(bigCenter, dir, bigCenter, normal, bigRadius, pixelSize, out count0, params0);
 
 					int count1 = 0;
 					double[] params1 = new double[2];
-					IwGeometryUtilities.LineCoPlanarCircleIntersect(bigCenter, dir, smallCenter, normal, smallRadius, pixelSize, ref count1, params1);
+					IwGeometryUtilities.LineCoPlanarCircleIntersect(bigCenter, dir, smallCenter, normal, smallRadius, pixelSize, out count1, params1);
 
 					IwTArray<IwVector3d> points = new IwTArray<IwVector3d>();
 					for (int i = 0; i < count0; i++)
@@ -598,7 +600,7 @@ namespace Teltazo.SketchingKernel
 					double u = 0.0, u1 = 0.0;
 					// An extension line runs to the nearer end of the line only when the shifted
 					// foot point falls off the segment.
-					if (!IwGeometryUtilities.IsPointOnSegment(line.StartPoint, line.EndPoint, lineClosestPnt + this.offsetVector, pixelSize, ref u, ref u1))
+					if (!IwGeometryUtilities.IsPointOnSegment(line.StartPoint, line.EndPoint, lineClosestPnt + this.offsetVector, pixelSize, out u, out u1))
 					{
 						IwBSplineCurve lineExtDim;
 						IwBSplineCurve.CreateLineSegment(3, dimEndPoint, lineClosestPnt + this.offsetVector, out lineExtDim);
@@ -691,7 +693,7 @@ namespace Teltazo.SketchingKernel
 					double u = 0.0, u1 = 0.0;
 					// Same rule as for the circle: the line is only extended when the dimension
 					// foot lies off the edge.
-					if (!IwGeometryUtilities.IsPointOnSegment(Edges[0].StartPoint, Edges[0].EndPoint, closestPnt + this.offsetVector, pixelSize, ref u1, ref u))
+					if (!IwGeometryUtilities.IsPointOnSegment(Edges[0].StartPoint, Edges[0].EndPoint, closestPnt + this.offsetVector, pixelSize, out u1, out u))
 					{
 						IwBSplineCurve curveExtension;
 						IwBSplineCurve.CreateLineSegment(3, dimPoint, closestPnt + this.offsetVector, out curveExtension);

@@ -2,6 +2,8 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Surface;
 
+using IwSketch = Teltazo.SolidsSharp.Sketch.IwSketch;
+
 namespace Teltazo.SketchingKernel
 {
 	/// <summary>

@@ -2,6 +2,8 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using System;
 
+using IwSketch = Teltazo.SolidsSharp.Sketch.IwSketch;
+
 namespace Teltazo.SketchingKernel
 {
   /// <summary>
@@ -210,9 +212,9 @@ namespace Teltazo.SketchingKernel
       // The side direction comes from crossing the start position vector with the direction, then
       // crossing again. It is only rescaled when nonzero, because a start point at the origin or
       // on the line's axis gives a zero vector.
-      startPointVector.CrossProduct(dirVec, ref normalVec);
+      startPointVector.CrossProduct(dirVec, out normalVec);
       IwVector3d dirVec2 = new IwVector3d();
-      normalVec.CrossProduct(dirVec, ref dirVec2);
+      normalVec.CrossProduct(dirVec, out dirVec2);
       if (dirVec2.Length() > 1.0E-12)
         dirVec2.Unitize();
 
@@ -310,11 +312,11 @@ namespace Teltazo.SketchingKernel
 
                 IwVector3d perpDir = new IwVector3d();
                 IwVector3d startPointVector = newPoint - center2;
-                startPointVector.CrossProduct(IwVector3d.UnitZ, ref perpDir);
+                startPointVector.CrossProduct(IwVector3d.UnitZ, out perpDir);
 
                 IwVector3d perpDir2 = new IwVector3d();
                 IwVector3d startPointVector2 = newPoint2 - center2;
-                startPointVector2.CrossProduct(IwVector3d.UnitZ, ref perpDir2);
+                startPointVector2.CrossProduct(IwVector3d.UnitZ, out perpDir2);
                 perpDir.Unitize();
                 perpDir2.Unitize();
 
@@ -347,10 +349,10 @@ namespace Teltazo.SketchingKernel
 
               IwVector3d perpDir3 = new IwVector3d();
               IwVector3d startPointVector3 = newPoint3 - center2;
-              startPointVector3.CrossProduct(IwVector3d.UnitZ, ref perpDir3);
+              startPointVector3.CrossProduct(IwVector3d.UnitZ, out perpDir3);
               IwVector3d perpDir4 = new IwVector3d();
               IwVector3d startPointVector4 = newPoint4 - center2;
-              startPointVector4.CrossProduct(IwVector3d.UnitZ, ref perpDir4);
+              startPointVector4.CrossProduct(IwVector3d.UnitZ, out perpDir4);
               perpDir3.Unitize();
               perpDir4.Unitize();
 
@@ -380,7 +382,7 @@ namespace Teltazo.SketchingKernel
 
               bool isCollinear = false;
               IwVector3d center2 = new IwVector3d();
-              IwGeometryUtilities.CircleCenterFrom3Points3D(startPoint, intPoint, endPoint, ref isCollinear, ref center2);
+              IwGeometryUtilities.CircleCenterFrom3Points3D(startPoint, intPoint, endPoint, out isCollinear, out center2);
 
               IwVector3d dirVec = startPoint - center2;
               IwVector3d dirVec2 = endPoint - center2;
@@ -396,11 +398,11 @@ namespace Teltazo.SketchingKernel
 
               IwVector3d perpDir = new IwVector3d();
               IwVector3d startPointVector = newPoint - center2;
-              startPointVector.CrossProduct(IwVector3d.UnitZ, ref perpDir);
+              startPointVector.CrossProduct(IwVector3d.UnitZ, out perpDir);
 
               IwVector3d perpDir2 = new IwVector3d();
               IwVector3d startPointVector2 = newPoint2 - center2;
-              startPointVector2.CrossProduct(IwVector3d.UnitZ, ref perpDir2);
+              startPointVector2.CrossProduct(IwVector3d.UnitZ, out perpDir2);
               perpDir.Unitize();
               perpDir2.Unitize();
 
@@ -474,11 +476,11 @@ namespace Teltazo.SketchingKernel
 
               IwVector3d perpDir = new IwVector3d();
               IwVector3d startPointVector = newPoint - intPoint;
-              startPointVector.CrossProduct(IwVector3d.UnitZ, ref perpDir);
+              startPointVector.CrossProduct(IwVector3d.UnitZ, out perpDir);
 
               IwVector3d perpDir2 = new IwVector3d();
               IwVector3d startPointVector2 = newPoint2 - intPoint;
-              startPointVector2.CrossProduct(IwVector3d.UnitZ, ref perpDir2);
+              startPointVector2.CrossProduct(IwVector3d.UnitZ, out perpDir2);
               perpDir.Unitize();
               perpDir2.Unitize();
 
@@ -495,14 +497,14 @@ namespace Teltazo.SketchingKernel
               // An extension line is drawn only when the arc end falls off the edge, using
               // pixelSize as the tolerance. param5 and param6 are reused in swapped order as
               // scratch outputs.
-              if (!IwGeometryUtilities.IsPointOnSegment(startPoint, endPoint, newPoint, pixelSize, ref param5, ref param6))
+              if (!IwGeometryUtilities.IsPointOnSegment(startPoint, endPoint, newPoint, pixelSize, out param5, out param6))
               {
                 IwBSplineCurve curve2;
                 IwBSplineCurve.CreateLineSegment(3, newPoint, adjustStartPoint, out curve2);
                 Curves.Add(curve2);
               }
 
-              if (!IwGeometryUtilities.IsPointOnSegment(startPoint2, endPoint2, newPoint2, pixelSize, ref param6, ref param5))
+              if (!IwGeometryUtilities.IsPointOnSegment(startPoint2, endPoint2, newPoint2, pixelSize, out param6, out param5))
               {
                 IwBSplineCurve curve3;
                 IwBSplineCurve.CreateLineSegment(3, newPoint2, adjustEndPoint, out curve3);
@@ -542,7 +544,7 @@ namespace Teltazo.SketchingKernel
             IwVector3d offsetDir = new IwVector3d();
             // The offset direction is perpendicular to the edge within the sketch plane, and is
             // only rescaled when nonzero so a zero-length edge keeps a zero offset.
-            placeDir.CrossProduct(dirVec, ref offsetDir);
+            placeDir.CrossProduct(dirVec, out offsetDir);
             if (offsetDir.Length() > 1.0E-12)
               offsetDir.Unitize();
             IwVector3d offset = 10.0 * pixelSize * offsetDir;
@@ -633,7 +635,7 @@ namespace Teltazo.SketchingKernel
                 dirVector.Unitize();
 
                 IwVector3d normalVector = new IwVector3d();
-                placeDir.CrossProduct(dirVector, ref normalVector);
+                placeDir.CrossProduct(dirVector, out normalVector);
                 normalVector.Unitize();
 
                 IwVector3d labelPoint = startPoint + (scale / 2.0) * dirVector;
@@ -664,7 +666,7 @@ namespace Teltazo.SketchingKernel
               dirVector.Unitize();
 
               IwVector3d normalVector = new IwVector3d();
-              placeDir.CrossProduct(dirVector, ref normalVector);
+              placeDir.CrossProduct(dirVector, out normalVector);
               normalVector.Unitize();
 
               IwVector3d labelPoint = startPoint + (scale / 2.0) * dirVector;
@@ -696,7 +698,7 @@ namespace Teltazo.SketchingKernel
 
 
               IwVector3d normalVector = new IwVector3d();
-              placeDir.CrossProduct(dirVector, ref normalVector);
+              placeDir.CrossProduct(dirVector, out normalVector);
               normalVector.Unitize();
 
               double labelSize = 5.0 * pixelSize;
@@ -754,7 +756,7 @@ namespace Teltazo.SketchingKernel
 
                 int intCount = 0;
                 double[] intParameters = new double[2];
-                IwGeometryUtilities.LineCoPlanarCircleIntersect(edgeStartPoint, edgeDir, center, coPlanarAxis, coPlanarRadius, pixelSize, ref intCount, intParameters);
+                IwGeometryUtilities.LineCoPlanarCircleIntersect(edgeStartPoint, edgeDir, center, coPlanarAxis, coPlanarRadius, pixelSize, out intCount, intParameters);
                 // With no intersection, the method returns before Curves.ReSet, so the previous
                 // symbol stays.
                 if (intCount == 0)
@@ -787,7 +789,7 @@ namespace Teltazo.SketchingKernel
 
               int intCount = 0;
               double[] pLineParams2 = new double[2];
-              IwGeometryUtilities.LineCoPlanarCircleIntersect(edgeStartPoint, edgeDir, coPlanarCircleCenter, coPlanarCircleAxis, coPlanarCircleRadius, pixelSize, ref intCount, pLineParams2);
+              IwGeometryUtilities.LineCoPlanarCircleIntersect(edgeStartPoint, edgeDir, coPlanarCircleCenter, coPlanarCircleAxis, coPlanarCircleRadius, pixelSize, out intCount, pLineParams2);
 
               if (intCount <= 0)
                 return;

@@ -8,6 +8,8 @@ using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Surface;
 
+using IwSketch = Teltazo.SolidsSharp.Sketch.IwSketch;
+
 namespace Teltazo.SketchingKernel
 {
   // IwSketchEdge represents the sketch object that is geometric and can be interlocked with other curves
@@ -346,7 +348,7 @@ namespace Teltazo.SketchingKernel
             if (crSource.Curve != null)
             {
                 // A deep copy, so that later edits to the source curve do not affect this edge.
-                crSource.Curve.Copy(ref m_curve);
+                crSource.Curve.Copy(out m_curve);
             }
             else
             {
@@ -1426,7 +1428,7 @@ namespace Teltazo.SketchingKernel
                 pSKPoint = new IwSketchVertex(SketchExecutive);
             }
 
-            pSKPoint.SetPoint(crPoint, ListNodeBitFlags.None);
+            pSKPoint.SetPoint(crPoint, ListNodeBitFlags.NoBits);
 
             if (CurveType == IwSketchEdgeType.Bezier)
             {
@@ -1475,10 +1477,10 @@ namespace Teltazo.SketchingKernel
                     pDerivCurve.LongData[0] = 1;
                     // The handles are placed symmetrically at point ± tangent, so the in and out
                     // tangents match.
-                    pDeriv.SetPoint(crPoint + (IwVector3d)cpTangent, ListNodeBitFlags.None);
+                    pDeriv.SetPoint(crPoint + (IwVector3d)cpTangent, ListNodeBitFlags.NoBits);
                     pDeriv.PointType = IwSketchVertexType.FirstDeriv;
 
-                    pDerivIn.SetPoint(crPoint - (IwVector3d)cpTangent, ListNodeBitFlags.None);
+                    pDerivIn.SetPoint(crPoint - (IwVector3d)cpTangent, ListNodeBitFlags.NoBits);
                     pDerivIn.PointType = IwSketchVertexType.FirstDerivIn;
 
                 }
@@ -1489,7 +1491,7 @@ namespace Teltazo.SketchingKernel
                     IwSketchVertex pSecondDeriv = new IwSketchVertex(SketchExecutive);
                     // The second-derivative handle is placed at one tenth of the supplied vector
                     // from the point.
-                    pSecondDeriv.SetPoint(crPoint + (IwVector3d)cpSecond / 10.0, ListNodeBitFlags.None);
+                    pSecondDeriv.SetPoint(crPoint + (IwVector3d)cpSecond / 10.0, ListNodeBitFlags.NoBits);
                     pSecondDeriv.PointType = IwSketchVertexType.SecondDeriv;
 
                     pDerivCurve.AddSketchPoint(pSecondDeriv);
@@ -1726,7 +1728,7 @@ namespace Teltazo.SketchingKernel
                         IwVector3d temp;
                         temp = new IwVector3d();
 
-                        tempTransform.TransformPoint(pDerivPoint.Point, ref temp);
+                        tempTransform.TransformPoint(pDerivPoint.Point, out temp);
                         pDerivPoint.Point = temp;
                         if (SketchExecutive.SketchNotify != null)
                         {
@@ -1766,7 +1768,7 @@ namespace Teltazo.SketchingKernel
             IwVector3d z = new IwVector3d(0.0, 0.0, 1.0);
 
             IwVector3d cross = new IwVector3d();
-            baseVec.CrossProduct(angleVec, ref cross);
+            baseVec.CrossProduct(angleVec, out cross);
 
             // Returns an angle in [0, 2π) measured clockwise about +Z from baseVec to angleVec.
             // Equal vectors give 0 and a quarter turn counter-clockwise gives 3π/2.
@@ -1982,9 +1984,9 @@ namespace Teltazo.SketchingKernel
                                         double dParam1 = solutions[i].m_vStart[1];
 
                                         IwVector3d point = new IwVector3d();
-                                        curve0.EvaluatePoint(dParam0, ref point);
+                                        curve0.EvaluatePoint(dParam0, out point);
 
-                                        SketchVertices[i].SetPoint(point,ListNodeBitFlags.None);
+                                        SketchVertices[i].SetPoint(point,ListNodeBitFlags.NoBits);
 
                                         DoubleData[i * 2] = dParam0;
                                         DoubleData[i * 2 + 1] = dParam1;
@@ -2011,7 +2013,7 @@ namespace Teltazo.SketchingKernel
                                         double dParam1 = solutions[i].m_vStart[1];
 
                                         IwVector3d point = new IwVector3d();
-                                        curve0.EvaluatePoint(dParam0, ref point);
+                                        curve0.EvaluatePoint(dParam0, out point);
 
                                         double len = point.DistanceBetween(oldPoint);
 
@@ -2028,8 +2030,8 @@ namespace Teltazo.SketchingKernel
                                         DoubleData[1] = bestParam1;
 
                                         var temp = new IwVector3d();
-                                        curve0.EvaluatePoint(bestParam0, ref temp);
-                                        SKPoint.SetPoint(temp,ListNodeBitFlags.None);
+                                        curve0.EvaluatePoint(bestParam0, out temp);
+                                        SKPoint.SetPoint(temp,ListNodeBitFlags.NoBits);
 
                                     }
                                 }
@@ -2069,9 +2071,9 @@ namespace Teltazo.SketchingKernel
                                 dLength = interval.Evaluate(DoubleData[0]);
 
                                 IwVector3d p = new IwVector3d();
-                                refCurve.EvaluatePoint(dLength, ref p);
+                                refCurve.EvaluatePoint(dLength, out p);
 
-                                pSKPoints[0].SetPoint(p, ListNodeBitFlags.None);
+                                pSKPoints[0].SetPoint(p, ListNodeBitFlags.NoBits);
 
                                 return;
 
@@ -2175,14 +2177,14 @@ namespace Teltazo.SketchingKernel
 
                                             pointNdx.x = soln.m_vStart[0];
                                             var endPoint = new IwVector3d();
-                                            crv0.EvaluatePoint(pointNdx.x, ref endPoint);
+                                            crv0.EvaluatePoint(pointNdx.x, out endPoint);
 
                                             // Vertices are moved only when the change exceeds
                                             // 1/1000 of the tolerance, which avoids needless
                                             // update events.
                                             if (endPoint.DistanceBetween(point0.Point) > accuracy * 0.001)
                                             {
-                                                point0.SetPoint(endPoint,ListNodeBitFlags.None);
+                                                point0.SetPoint(endPoint,ListNodeBitFlags.NoBits);
                                                 point0.PointData = pointNdx;
 
                                             }
@@ -2191,11 +2193,11 @@ namespace Teltazo.SketchingKernel
 
                                             pointNdx2.x = soln.m_vStart[1];
 
-                                            crv1.EvaluatePoint(pointNdx2.x, ref endPoint);
+                                            crv1.EvaluatePoint(pointNdx2.x, out endPoint);
 
                                             if (endPoint.DistanceBetween(point1.Point) > accuracy * 0.001)
                                             {
-                                                point1.SetPoint(endPoint,ListNodeBitFlags.None);
+                                                point1.SetPoint(endPoint,ListNodeBitFlags.NoBits);
                                                 point1.PointData = pointNdx2;
 
                                             }
@@ -2236,7 +2238,7 @@ namespace Teltazo.SketchingKernel
                                         }
 
                                         bool bFound = false;
-                                        crv0.LocalPropertyAnalysis(crv0.NaturalInterval, prop, param0, 1.7976931348623158e+307, guess, ref bFound, ref soln);
+                                        crv0.LocalPropertyAnalysis(crv0.NaturalInterval, prop, param0, 1.7976931348623158e+307, guess, out bFound, ref soln);
 
                                         if (bFound) // then replace points position
                                         {
@@ -2244,11 +2246,11 @@ namespace Teltazo.SketchingKernel
 
                                             pointNdx.x = soln.m_vStart[0];
                                             var endPoint = new IwVector3d();
-                                            crv0.EvaluatePoint(pointNdx.x, ref endPoint);
+                                            crv0.EvaluatePoint(pointNdx.x, out endPoint);
 
                                             if (endPoint.DistanceBetween(point0.Point) > accuracy * 0.001)
                                             {
-                                                point0.SetPoint(endPoint, ListNodeBitFlags.None);
+                                                point0.SetPoint(endPoint, ListNodeBitFlags.NoBits);
                                                 point0.PointData = pointNdx;
 
                                             }
@@ -2289,7 +2291,7 @@ namespace Teltazo.SketchingKernel
                                         }
 
                                         bool bFound = false;
-                                        crv1.LocalPropertyAnalysis(crv1.NaturalInterval, prop, param1, 1.7976931348623158e+307, guess, ref bFound, ref soln);
+                                        crv1.LocalPropertyAnalysis(crv1.NaturalInterval, prop, param1, 1.7976931348623158e+307, guess, out bFound, ref soln);
 
                                         if (bFound) // then replace points position
                                         {
@@ -2297,11 +2299,11 @@ namespace Teltazo.SketchingKernel
 
                                             pointNdx.x = soln.m_vStart[0];
                                             var endPoint = new IwVector3d();
-                                            crv1.EvaluatePoint(pointNdx.x, ref endPoint);
+                                            crv1.EvaluatePoint(pointNdx.x, out endPoint);
 
                                             if (endPoint.DistanceBetween(point1.Point) > accuracy * 0.001)
                                             {
-                                                point1.SetPoint(endPoint, ListNodeBitFlags.None);
+                                                point1.SetPoint(endPoint, ListNodeBitFlags.NoBits);
                                                 point1.PointData = pointNdx;
 
                                             }
@@ -2368,7 +2370,7 @@ namespace Teltazo.SketchingKernel
                                 vMinorAxisNew.Unitize();
 
                                 // snap the major axis to this new location
-                                pSKPoints[2].SetPoint(majorLen * vMinorAxisNew + vCenter, ListNodeBitFlags.None);
+                                pSKPoints[2].SetPoint(majorLen * vMinorAxisNew + vCenter, ListNodeBitFlags.NoBits);
                                 placement.SetCanonical(vCenter, vAvgZ, vMinorAxisNew);
 
                                 IwBSplineCurve pCircle = null;
@@ -2423,12 +2425,12 @@ namespace Teltazo.SketchingKernel
                             var vEval0 = new IwVector3d();
                             var vEval1 = new IwVector3d();
 
-                            pParabola.EvaluatePoint(hull.Min, ref vEval0);
-                            pParabola.EvaluatePoint(hull.Max, ref vEval1);
+                            pParabola.EvaluatePoint(hull.Min, out vEval0);
+                            pParabola.EvaluatePoint(hull.Max, out vEval1);
 
                             // snap the given points to the parabola points
-                            pSKPoints[2].SetPoint(vEval0, ListNodeBitFlags.None);
-                            pSKPoints[3].SetPoint(vEval1, ListNodeBitFlags.None);
+                            pSKPoints[2].SetPoint(vEval0, ListNodeBitFlags.NoBits);
+                            pSKPoints[3].SetPoint(vEval1, ListNodeBitFlags.NoBits);
 
                             // Trimming to a zero-length interval is skipped, leaving the parabola
                             // at its full -100..100 range.
@@ -2488,7 +2490,7 @@ namespace Teltazo.SketchingKernel
 
                                 double[] parms = new double[2];
                                 int lResult = 0;
-                                IwGeometryUtilities.LineSegmentIntersect(vOff, X, vApex, vStart, 1.0e-12, ref lResult, parms);
+                                IwGeometryUtilities.LineSegmentIntersect(vOff, X, vApex, vStart, 1.0e-12, out lResult, parms);
 
                                 // further construct basis with a 2d-placement
                                 IwAxis2Placement placement;
@@ -2548,7 +2550,7 @@ namespace Teltazo.SketchingKernel
                                 X.Unitize();
 
                                 double distance = 0.0;
-                                IwGeometryUtilities.LinePointDistance(vStart, Y, vOff, ref distance);
+                                IwGeometryUtilities.LinePointDistance(vStart, Y, vOff, out distance);
 
                                 // Pre transform the nurb's basis.
                                 var vZ = vOff - vCenter;
@@ -2775,7 +2777,7 @@ namespace Teltazo.SketchingKernel
                                 // Note - the uTest variable is the second of the segment parameters..
                                 // the parameters are simultaneously zero iff points are coincident.
 
-                                IwGeometryUtilities.SegmentPointDistanceSquared(points[0], points[1], points[2], ref param1, ref param2);
+                                IwGeometryUtilities.SegmentPointDistanceSquared(points[0], points[1], points[2], out param1, out param2);
 
                                 // Collinear or near-collinear points cannot define a circle, so
                                 // the previous curve is kept.
@@ -2789,7 +2791,7 @@ namespace Teltazo.SketchingKernel
                                 {
                                     bool bOk = false;
                                     IwGeometryUtilities.CircleCenterFrom3Points3D(points[0], points[1], points[2],
-                                        ref bOk, ref vCenter);
+                                        out bOk, out vCenter);
 
                                     var vRadius = vCenter - points[0];
                                     var radius = vRadius.Length();
@@ -2855,7 +2857,7 @@ namespace Teltazo.SketchingKernel
                                 // Handle Degenerate case - slope of two angles the same - just compare to angle of start<=>Mid; mid <=> end. Must be not 0 or PI.
                                 // Note - the uTest variable is the second of the segment parameters..
                                 // the parameters are simultaneously zero iff points are coincident.
-                                IwGeometryUtilities.SegmentPointDistanceSquared(points[0], points[1], points[2], ref param1, ref param2);
+                                IwGeometryUtilities.SegmentPointDistanceSquared(points[0], points[1], points[2], out param1, out param2);
 
                                 if (param1 < 0.000000000001 && param2 != 1.0)
                                 {
@@ -2867,7 +2869,7 @@ namespace Teltazo.SketchingKernel
                                 {
                                     bool bOk = false;
                                     IwGeometryUtilities.CircleCenterFrom3Points3D(points[0], points[1], points[2],
-                                        ref bOk, ref vCenter);
+                                        out bOk, out vCenter);
                                 }
 
                                 var vRadius = points[0] - vCenter;
@@ -2999,7 +3001,7 @@ namespace Teltazo.SketchingKernel
 
                                 double t1 = 0.0, t2 = 0.0;
                                 IwGeometryUtilities.SegmentPointDistance(start, end, mid,
-                                    ref t1, ref t2);
+                                    out t1, out t2);
 
                                 var tol = 0.000001 * (1.0 + start.MaxDimension);
 
@@ -3054,11 +3056,11 @@ namespace Teltazo.SketchingKernel
 
                                     if (pArc != null)
                                     {
-                                        pArc.GetEnds(ref start, ref end);
+                                        pArc.GetEnds(out start, out end);
 
                                         // Vertex 2 is snapped to the actual arc end, because only
                                         // start and centre define the arc.
-                                        pSKPoints[2].SetPoint(end, ListNodeBitFlags.None);
+                                        pSKPoints[2].SetPoint(end, ListNodeBitFlags.NoBits);
 
                                         Curve = pArc;
                                         TrimInterval = pArc.NaturalInterval;
@@ -3124,9 +3126,9 @@ namespace Teltazo.SketchingKernel
 
                                     if (pArc != null)
                                     {
-                                        pArc.GetEnds(ref start, ref end);
+                                        pArc.GetEnds(out start, out end);
 
-                                        pSKPoints[2].SetPoint(end, ListNodeBitFlags.None);
+                                        pSKPoints[2].SetPoint(end, ListNodeBitFlags.NoBits);
 
                                         Curve = pArc;
 
@@ -3192,7 +3194,7 @@ namespace Teltazo.SketchingKernel
                                 var mid = points[1];
 
                                 double t1 = 0.0, t2 = 0.0;
-                                IwGeometryUtilities.SegmentPointDistance(start, mid, end, ref t1, ref t2);
+                                IwGeometryUtilities.SegmentPointDistance(start, mid, end, out t1, out t2);
 
                                 var tol = 0.000001 * (1.0 + start.MaxDimension);
 
@@ -3244,11 +3246,11 @@ namespace Teltazo.SketchingKernel
 
                                     if (pArc != null)
                                     {
-                                        pArc.GetEnds(ref start, ref end);
+                                        pArc.GetEnds(out start, out end);
 
                                         // Vertex 2 is placed at the chord midpoint of the built
                                         // semicircle.
-                                        pSKPoints[2].SetPoint((end + start)/ 2.0,ListNodeBitFlags.None);
+                                        pSKPoints[2].SetPoint((end + start)/ 2.0,ListNodeBitFlags.NoBits);
 
                                         Curve = pArc;
                                         TrimInterval = pArc.NaturalInterval;
@@ -3281,9 +3283,9 @@ namespace Teltazo.SketchingKernel
 
                                         if (pArc != null)
                                         {
-                                            pArc.GetEnds(ref start, ref mid);
+                                            pArc.GetEnds(out start, out mid);
 
-                                            pSKPoints[2].SetPoint(end, ListNodeBitFlags.None);
+                                            pSKPoints[2].SetPoint(end, ListNodeBitFlags.NoBits);
 
                                             Curve = pArc;
                                             TrimInterval = pArc.NaturalInterval;
@@ -3356,7 +3358,7 @@ namespace Teltazo.SketchingKernel
 
                                             if (vTestPointEval.DistanceBetween(ctrlPoint) > accuracy * 0.001)
                                             {
-                                                pSKPoints[1].SetPoint(vTestPointEval, ListNodeBitFlags.None);
+                                                pSKPoints[1].SetPoint(vTestPointEval, ListNodeBitFlags.NoBits);
 
                                                 points[1] = vTestPointEval;
                                             }
@@ -3398,7 +3400,7 @@ namespace Teltazo.SketchingKernel
 
                                         if (vOtherPointEval.DistanceBetween(vOtherPoint) > accuracy * 0.001)
                                         {
-                                            pSKPoints[pSKPoints.Size - 2].SetPoint(vOtherPointEval, ListNodeBitFlags.None);
+                                            pSKPoints[pSKPoints.Size - 2].SetPoint(vOtherPointEval, ListNodeBitFlags.NoBits);
 
                                             points[points.Size - 2] = vOtherPointEval;
                                         }
@@ -3442,7 +3444,7 @@ namespace Teltazo.SketchingKernel
 
                                                 if (vTestPointEval.DistanceBetween(ctrlPoint) > accuracy * 0.001)
                                                 {
-                                                    pSKPoints[pSKPoints.Size - 2].SetPoint(vTestPointEval, ListNodeBitFlags.None);
+                                                    pSKPoints[pSKPoints.Size - 2].SetPoint(vTestPointEval, ListNodeBitFlags.NoBits);
 
                                                     points[points.Size - 2] = vTestPointEval;
                                                 }
@@ -3505,7 +3507,7 @@ namespace Teltazo.SketchingKernel
                                 order,
                                 points, null,
                                 bLastClosed,
-                                ref pSplineCurve);
+                                out pSplineCurve);
 
                             TrimInterval = pSplineCurve.NaturalInterval;
                             Curve = pSplineCurve;
@@ -3690,7 +3692,7 @@ namespace Teltazo.SketchingKernel
                                    null,
                                    cpoints,
                                    null,
-                                   ref pSplineCurve,
+                                   out pSplineCurve,
                                    false);
 
                             TrimInterval = pSplineCurve.NaturalInterval;
@@ -3727,7 +3729,7 @@ namespace Teltazo.SketchingKernel
                             vKnots.InsertAt(0, 0.0, points.Size);
 
                             IwBSplineCurve pCardinal = null;
-                            IwBSplineCurve.CreateCardinalSpline(points, vKnots, bClosed, ref pCardinal);
+                            IwBSplineCurve.CreateCardinalSpline(points, vKnots, bClosed, out pCardinal);
 
                             TrimInterval = pCardinal.NaturalInterval;
                             Curve = pCardinal;
@@ -3771,7 +3773,7 @@ namespace Teltazo.SketchingKernel
                             }
 
                             IwBSplineCurve pInterpolate = null;
-                            IwBSplineCurve.InterpolatePoints(points, null, order, null, null, closed, (IwCurveParameterizationType)param, ref pInterpolate);
+                            IwBSplineCurve.InterpolatePoints(points, null, order, null, null, closed, (IwCurveParameterizationType)param, out pInterpolate);
 
                             if (pInterpolate == null)
                             {
@@ -3823,7 +3825,7 @@ namespace Teltazo.SketchingKernel
 
                             // The rebuild passes through positions and tangents at the found
                             // parameters, so stored points match the curve exactly.
-                            IwCurve.CreateByInterpolateWithKnots(3, vNewPoints, tangent, vkNewParameters, ref pNewCurve1);
+                            IwCurve.CreateByInterpolateWithKnots(3, vNewPoints, tangent, vkNewParameters, out pNewCurve1);
 
                             TrimInterval = pNewCurve1.NaturalInterval;
                             Curve = pNewCurve1;
@@ -3967,11 +3969,11 @@ namespace Teltazo.SketchingKernel
                                     {
                                         if (!needPointForHull)
                                         {
-                                            pCurve.GetEnds(ref start, ref end);
+                                            pCurve.GetEnds(out start, out end);
 
                                             // The second vertex is moved to the semicircle's far
                                             // diameter point, and its other edges are updated.
-                                            pSKPoints[1].SetPoint(center, ListNodeBitFlags.None);
+                                            pSKPoints[1].SetPoint(center, ListNodeBitFlags.NoBits);
                                             pSKPoints[1].UpdateCurves(this);
                                         }
 
@@ -4057,14 +4059,14 @@ namespace Teltazo.SketchingKernel
 
                                     if (!needPointForHull)
                                     {
-                                        pCurve.GetEnds(ref start, ref end);
+                                        pCurve.GetEnds(out start, out end);
 
                                         // The corner vertex is moved only when the fillet ends at
                                         // a real neighbour, not at the executive's in-progress
                                         // point.
                                         if (bEndPoint)
                                         {
-                                            pSKPoints[1].SetPoint(vMid, ListNodeBitFlags.None);
+                                            pSKPoints[1].SetPoint(vMid, ListNodeBitFlags.NoBits);
                                             pSKPoints[1].UpdateCurves(this);
                                         }
                                     }
@@ -4209,13 +4211,13 @@ namespace Teltazo.SketchingKernel
                                     // add in extra points needed to support blend
 
                                     IwSketchVertex pInsertStart = new IwSketchVertex(SketchExecutive);
-                                    pInsertStart.SetPoint(vStart[0], ListNodeBitFlags.None);
+                                    pInsertStart.SetPoint(vStart[0], ListNodeBitFlags.NoBits);
                                     pInsertStart.PointType = IwSketchVertexType.Derived;
                                     pInsertStart.SketchEdges.Add(this);
                                     SketchVertices.InsertAt(1, pInsertStart);
 
                                     IwSketchVertex pInsertEnd = new IwSketchVertex(SketchExecutive);
-                                    pInsertEnd.SetPoint(vEnd[0], ListNodeBitFlags.None);
+                                    pInsertEnd.SetPoint(vEnd[0], ListNodeBitFlags.NoBits);
                                     pInsertEnd.PointType =IwSketchVertexType.Derived;
                                     SketchVertices.InsertAt(2, pInsertEnd);
                                     pInsertEnd.SketchEdges.Add(this);
@@ -4224,9 +4226,9 @@ namespace Teltazo.SketchingKernel
                                 else
                                 {
                                     pSKPoints[1].SetPoint(vStart[0],
-                                                       ListNodeBitFlags.None);
+                                                       ListNodeBitFlags.NoBits);
                                     pSKPoints[2].SetPoint(vEnd[0],
-                                                       ListNodeBitFlags.None);
+                                                       ListNodeBitFlags.NoBits);
                                 }
 
                                 Curve = pOut;
@@ -4290,7 +4292,7 @@ namespace Teltazo.SketchingKernel
                             // current geometry.
                             mainCurve.UpdateCurve();
                             IwCurve curve = null;
-                            mainCurve.Curve.Copy(ref curve);
+                            mainCurve.Curve.Copy(out curve);
 
                             // The parent's tag attribute is removed from the copy, because this
                             // edge adds its own tag at the end.
@@ -4339,7 +4341,7 @@ namespace Teltazo.SketchingKernel
                                     {
                                         IwSketchVertex nextPoint = SketchVertices[1];
                                         IwVector3d firstCurvePoint = new IwVector3d();
-                                        curve.EvaluatePoint(SnapTrim.Min, ref firstCurvePoint);
+                                        curve.EvaluatePoint(SnapTrim.Min, out firstCurvePoint);
                                         var temp2 = firstCurvePoint.DistanceBetween(nextPoint.Point);
 
                                     }
@@ -4349,9 +4351,9 @@ namespace Teltazo.SketchingKernel
 
                                 // Parameters within 0.01% of the interval of a knot are snapped to
                                 // it, so ends land exactly on segment breaks.
-                                curve.SnapToKnots(lclParameter, 0.0001 * SnapTrim.Length, ref lclParameter);
+                                curve.SnapToKnots(lclParameter, 0.0001 * SnapTrim.Length, out lclParameter);
 
-                                curve.EvaluatePoint(lclParameter, ref curvePoint);
+                                curve.EvaluatePoint(lclParameter, out curvePoint);
 
                                 // On a closed parent, a seam parameter becomes Max for later
                                 // points and Min for the first point, which keeps the interval
@@ -4370,7 +4372,7 @@ namespace Teltazo.SketchingKernel
                                 }
 
                                 dropParameters.Add(lclParameter);
-                                pSketchPoint.SetPoint(curvePoint,ListNodeBitFlags.None);
+                                pSketchPoint.SetPoint(curvePoint,ListNodeBitFlags.NoBits);
 
                                 // Other edges at the moved vertex are rebuilt; subsets and joined
                                 // curves are skipped to avoid recursion.
@@ -4481,7 +4483,7 @@ namespace Teltazo.SketchingKernel
                                     IwVector3d temp3;
                                     temp3 = new IwVector3d();
 
-                                    vx.MakeUnitOrthoVectors(vZ, ref temp, ref vy, ref temp3);
+                                    vx.MakeUnitOrthoVectors(vZ, out temp, out vy, out temp3);
                                     axis.SetCanonical(a0, vx, vy);
 
                                 }
@@ -4516,7 +4518,7 @@ namespace Teltazo.SketchingKernel
                                 return;
                             }
                             IwCurve p_TempCurve = null;
-                            refCurvePtr.CreateMirrorCurve(axis, ref p_TempCurve);
+                            refCurvePtr.CreateMirrorCurve(axis, out p_TempCurve);
                             Curve = p_TempCurve;
                             TrimInterval = Curve.NaturalInterval;
 
@@ -4540,7 +4542,7 @@ namespace Teltazo.SketchingKernel
                                 }
 
                                 IwCurve temp = null;
-                                curve.Copy(ref temp);
+                                curve.Copy(out temp);
                                 pExtractInput.Add(temp);
                             }
 
@@ -4576,7 +4578,7 @@ namespace Teltazo.SketchingKernel
                             }
 
                             IwBSplineCurve pNurb = null;
-                            resultCurves[0].MakeCompositeNurb(ref pNurb);
+                            resultCurves[0].MakeCompositeNurb(out pNurb);
                             if (pNurb == null)
                             {
                                 Curve = pSavedCurve;
@@ -4801,7 +4803,7 @@ namespace Teltazo.SketchingKernel
             {
                 IwTArray<IwAttribute> pParentAttribs = new IwTArray<IwAttribute>();
                 // Curves are read as 3D.
-                IwBrepData.ReadCurveFromDB(3, lDBVersionNumber, pParentAttribs, ref m_curve, rDB);
+                IwBrepData.ReadCurveFromDB(3, lDBVersionNumber, pParentAttribs, out m_curve, rDB);
 
             }
 
@@ -4813,7 +4815,7 @@ namespace Teltazo.SketchingKernel
             {
                 IwTArray<IwAttribute> pParentAttribs = new IwTArray<IwAttribute>();
 
-                IwBrepData.ReadSurfaceFromDB(lDBVersionNumber, pParentAttribs, ref m_derivativeSurface, rDB);
+                IwBrepData.ReadSurfaceFromDB(lDBVersionNumber, pParentAttribs, out m_derivativeSurface, rDB);
 
             }
 
@@ -4942,7 +4944,7 @@ namespace Teltazo.SketchingKernel
             IwKnotType knotType = 0;
             IwTArray<double> weights = new IwTArray<double>();
 
-            curve.GetCanonical(ref iKnots, ref iOrder, points, ref curveForm, lengths, knots, ref knotType, weights);
+            curve.GetCanonical(out iKnots, out iOrder, points, out curveForm, lengths, knots, out knotType, weights);
 
             // Curves below order 2 are elevated to order 3 before their data is read.
             if (iOrder < 2)
@@ -4950,7 +4952,7 @@ namespace Teltazo.SketchingKernel
                 // elevate it.
                 IwBSplineCurve newCurve = new IwBSplineCurve(curve);
                 newCurve.DegreeElevate(3);
-                newCurve.GetCanonical(ref iKnots, ref iOrder, points, ref curveForm, lengths, knots, ref knotType, weights);
+                newCurve.GetCanonical(out iKnots, out iOrder, points, out curveForm, lengths, knots, out knotType, weights);
             }
 
             var accuracy = 0.000001 * (1.0 + curve.ApproximateLength(curve.NaturalInterval, 5));
@@ -4986,12 +4988,12 @@ namespace Teltazo.SketchingKernel
                     IwVector3d p1 = new IwVector3d();
 
                     IwExtent1d interval = curve.NaturalInterval;
-                    curve.EvaluatePoint(interval.Min, ref p0);
-                    curve.EvaluatePoint(interval.Max, ref p1);
+                    curve.EvaluatePoint(interval.Min, out p0);
+                    curve.EvaluatePoint(interval.Max, out p1);
 
-                    oldSKPts[0].SetPoint(p0,ListNodeBitFlags.None);
+                    oldSKPts[0].SetPoint(p0,ListNodeBitFlags.NoBits);
 
-                    oldSKPts.LastElement.SetPoint(p1, ListNodeBitFlags.None);
+                    oldSKPts.LastElement.SetPoint(p1, ListNodeBitFlags.NoBits);
 
                     // A circle's first vertex is its centre. It is removed and vertex 1 is
                     // appended, so the rim point is both start and end.
@@ -5071,7 +5073,7 @@ namespace Teltazo.SketchingKernel
                 for (int i = 1; i < points.Size - 1; i++)
                 {
                     IwSketchVertex pNewSKPt = new IwSketchVertex(SketchExecutive);
-                    pNewSKPt.SetPoint(points[i],ListNodeBitFlags.None);
+                    pNewSKPt.SetPoint(points[i],ListNodeBitFlags.NoBits);
 
                     // Each new vertex goes just before the last one, keeping the end vertex last.
                     InsertSketchVertex(pNewSKPt, SketchVertices.Size - 1);
@@ -5086,7 +5088,7 @@ namespace Teltazo.SketchingKernel
                     // than the tolerance.
                     if (ptr.Point.DistanceBetween(points[i]) > accuracy)
                     {
-                        ptr.SetPoint(points[i],ListNodeBitFlags.None);
+                        ptr.SetPoint(points[i],ListNodeBitFlags.NoBits);
                     }
                 }
             }
@@ -5127,8 +5129,8 @@ namespace Teltazo.SketchingKernel
                 IwVector3d ceval = new IwVector3d();
                 IwVector3d ceval2 = new IwVector3d();
 
-                pBSTrim.EvaluatePoint(fullDomain.Min, ref ceval);
-                pBSTrim.EvaluatePoint(fullDomain.Max, ref ceval2);
+                pBSTrim.EvaluatePoint(fullDomain.Min, out ceval);
+                pBSTrim.EvaluatePoint(fullDomain.Max, out ceval2);
 
                 IwSketchEdge intersectCurve = new IwSketchEdge(IwSketchEdgeType.SubsetCurve, IwSKCClassType.StandardCurve, SketchExecutive);
 
@@ -5200,7 +5202,7 @@ namespace Teltazo.SketchingKernel
 
                     // A line gets new end vertices, snapped to existing sketch points where
                     // possible.
-                    pBSTrim.GetEnds(ref p0, ref p1);
+                    pBSTrim.GetEnds(out p0, out p1);
                     end0 = SketchExecutive.AddOrSnapPoint(p0);
                     end1 = SketchExecutive.AddOrSnapPoint(p1);
 

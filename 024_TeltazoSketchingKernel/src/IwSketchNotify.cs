@@ -1,5 +1,7 @@
 using System;
 
+using IwSketch = Teltazo.SolidsSharp.Sketch.IwSketch;
+
 namespace Teltazo.SketchingKernel
 {
     /// <summary>

@@ -4,6 +4,8 @@ using Teltazo.SolidsSharp.Construction;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 
+using IwSketch = Teltazo.SolidsSharp.Sketch.IwSketch;
+
 namespace Teltazo.SketchingKernel
 {
     public class IwSketchVertex: IwTopology, IIdentifiable
@@ -111,7 +113,7 @@ namespace Teltazo.SketchingKernel
 
             SketchExecutive = pExec;
 
-            m_pointData=new IwVector3d(0);
+            m_pointData=new IwVector3d(0, 0, 0);
             SketchExecutive.InsertSketchVertex(this, null);
             if (SketchExecutive.SketchNotify != null)
                 SketchExecutive.SketchNotify.NotifyMe(IwSketchNotifyMessage.AddSketchPoint, SketchExecutive, this, null);
@@ -138,7 +140,7 @@ namespace Teltazo.SketchingKernel
 
             SketchExecutive = pExec;
 
-            m_pointData = new IwVector3d(0);
+            m_pointData = new IwVector3d(0, 0, 0);
             SketchExecutive.InsertSketchVertex(this, null);
             if (SketchExecutive.SketchNotify != null)
                 SketchExecutive.SketchNotify.NotifyMe(IwSketchNotifyMessage.AddSketchPoint, SketchExecutive, this, null);
@@ -233,7 +235,7 @@ namespace Teltazo.SketchingKernel
 
             Curve = null;
             if (crSource.Curve != null)
-                crSource.Curve.Copy(ref m_curve);
+                crSource.Curve.Copy(out m_curve);
 
             SketchEdges.Append(crSource.SketchEdges);
 
@@ -367,7 +369,7 @@ namespace Teltazo.SketchingKernel
         /// bConnectedAlso set, an attached edge that comes earlier in sketch order than
         /// pNotThisCurve is returned instead.
         /// </summary>
-        public IwSketchEdge GetDependentCurve(IwSketchEdge pNotThisCurve, bool bConnectedAlso)
+        public IwSketchEdge GetDependentCurve(IwSketchEdge pNotThisCurve, bool bConnectedAlso = false)
         {
             if (!bConnectedAlso && PointType != IwSketchVertexType.Derived)
                 return null;
@@ -523,7 +525,7 @@ namespace Teltazo.SketchingKernel
         /// </summary>
         public void GetAccelOffsetPointAndDeriv(out IwVector3d rLinePoint, out IwVector3d rLineVec, IwSketchEdge pOnThisCurve)
         {
-            rLinePoint = rLineVec = new IwVector3d(0);
+            rLinePoint = rLineVec = new IwVector3d(0, 0, 0);
 
             IwSketchVertex smoothPoint = GetAssocBezierPoint(IwSketchVertexType.Smooth, pOnThisCurve);
 
@@ -645,12 +647,12 @@ namespace Teltazo.SketchingKernel
                             // end tangent, so both vectors point away from the vertex.
                             if ((stemp.SketchVertices[0] == this) && (pLast != stemp))
                             {
-                                pCurve.Evaluate(pCurve.NaturalInterval.Min, 1, doParams:true, results:cDeriv);
+                                pCurve.Evaluate(pCurve.NaturalInterval.Min, 1, bFromLeft: true, aPointAndDerivatives: cDeriv);
                                 vec = cDeriv[1];
                             }
                             else
                             {
-                                pCurve.Evaluate(pCurve.NaturalInterval.Max, 1, doParams:true, results:cDeriv);
+                                pCurve.Evaluate(pCurve.NaturalInterval.Max, 1, bFromLeft: true, aPointAndDerivatives: cDeriv);
                                 vec = -cDeriv[1];
                             }
                             if ((bLast) && (vec.LengthSquared() > 1e-12 * 1e-12) &&
@@ -811,7 +813,7 @@ namespace Teltazo.SketchingKernel
         /// edge, it rotates and scales the other non-secondary points of that edge about the
         /// opposite end.
         /// </summary>
-        public void SetPoint(IwVector3d sNewPoint, ListNodeBitFlags flags = ListNodeBitFlags.None)
+        public void SetPoint(IwVector3d sNewPoint, ListNodeBitFlags flags = ListNodeBitFlags.NoBits)
         {
             if ((Point.x == sNewPoint.x) && (Point.y == sNewPoint.y) && (Point.z == sNewPoint.z))
                 return;
@@ -891,7 +893,7 @@ namespace Teltazo.SketchingKernel
                             if ((scaleFactor != 1.0) || (dAng != 1e300))
                             {
                                 IwAxis2Placement ap = new IwAxis2Placement();
-                                ap.SetCanonical(new IwVector3d(0), new IwVector3d(1, 0, 0), new IwVector3d(0, 1, 0));
+                                ap.SetCanonical(new IwVector3d(0, 0, 0), new IwVector3d(1, 0, 0), new IwVector3d(0, 1, 0));
 
                                 if (dAng != 1e300)
                                     ap.RotateAboutAxisDegrees(dAng, rotAxis);
@@ -903,7 +905,7 @@ namespace Teltazo.SketchingKernel
                                     {
                                         IwVector3d v = pMoved.Point - pCenterOld;
                                         var outVector = new IwVector3d();
-                                        ap.TransformVector(v, ref outVector);
+                                        ap.TransformVector(v, out outVector);
                                         v = outVector;
                                         if (scaleFactor != 1.0)
                                         {
@@ -1182,7 +1184,7 @@ namespace Teltazo.SketchingKernel
                     // around the end point of the first edge is tried. Its result is packed into
                     // the layout the fillet solve uses: two parameters, then the corner centre x,
                     // y and z.
-                    if ((!bPresult) && (CornerType != IwVertexCornerType.ArcCorner))
+                    if ((!bPresult) && (CornerType != IwVertexCornerType.CircularArc))
                     {
                         double RadiusTol = prad;
 
@@ -1191,7 +1193,7 @@ namespace Teltazo.SketchingKernel
                         if (p1 > 0.5)
                             param = crv1Rng.Evaluate(1.0);
 
-                        pCrv1.Curve.EvaluatePoint(param, ref pRefPoint);
+                        pCrv1.Curve.EvaluatePoint(param, out pRefPoint);
 
                         double pDist = (1e-12 * 1e6) * (1 + RadiusTol);
                         bool btemp = false;
@@ -1224,11 +1226,11 @@ namespace Teltazo.SketchingKernel
                             IwVector3d cnpt = new IwVector3d(psol.m_vStart[2], psol.m_vStart[3], psol.m_vStart[4]);
 
                             IwVector3d pTemp1 = new IwVector3d(), pTemp2 = new IwVector3d();
-                            pCrv1.Curve.EvaluatePoint(psol.m_vStart[0], ref pTemp1);
-                            pCrv2.Curve.EvaluatePoint(psol.m_vStart[1], ref pTemp2);
+                            pCrv1.Curve.EvaluatePoint(psol.m_vStart[0], out pTemp1);
+                            pCrv2.Curve.EvaluatePoint(psol.m_vStart[1], out pTemp2);
                             IwBSplineCurve pContourCurve = null;
 
-                            if (CornerType == IwVertexCornerType.ArcCorner)
+                            if (CornerType == IwVertexCornerType.CircularArc)
                             {
                                 IwVector3d vTemp1 = pTemp1 - cnpt, vTemp2 = pTemp2 - cnpt;
                                 double dSweepAngle = vTemp1.AngleBetweenInDegrees(vTemp2);
@@ -1272,8 +1274,8 @@ namespace Teltazo.SketchingKernel
                             {
                                 var bezpts1 = new IwVector3d[4];
                                 var bezpts2 = new IwVector3d[4];
-                                pCrv1.Curve.Evaluate(psol.m_vStart[0], 3, doParams:true, results:bezpts1);
-                                pCrv2.Curve.Evaluate(psol.m_vStart[1], 3, doParams:true, results:bezpts2);
+                                pCrv1.Curve.Evaluate(psol.m_vStart[0], 3, bFromLeft: true, aPointAndDerivatives: bezpts1);
+                                pCrv2.Curve.Evaluate(psol.m_vStart[1], 3, bFromLeft: true, aPointAndDerivatives: bezpts2);
 
                                 var pbsBezK1 = new IwTArray<IwVector3d>();
                                 var pbsBezK2 = new IwTArray<IwVector3d>();
@@ -1537,16 +1539,16 @@ namespace Teltazo.SketchingKernel
         {
             rDB.ReadInt(out m_identifier);
 
-            rDB.ABReadVector3d(ref m_point);
+            rDB.ABReadVector3d(out m_point);
 
-            rDB.ABReadVector3d(ref m_pointData);
+            rDB.ABReadVector3d(out m_pointData);
 
             int verderive;
             rDB.ReadInt(out verderive);
             for (int loop = 0; loop < verderive; loop++)
             {
                 IwVector3d vec = new IwVector3d();
-                rDB.ABReadVector3d(ref vec);
+                rDB.ABReadVector3d(out vec);
                 Derivatives.Add(vec);
             }
 

@@ -399,7 +399,7 @@ internal static class DiagnosticTopologyCheckpoint
                 loop.GetPolyEdges(boundary);
                 r.Text(name + "/Boundary", CanonicalCycle(boundary.Select(e => e.UniqueId.ToString()).ToArray()));
                 r.Text(name + "/Orientation", loop.Orientation);
-                r.Text(name + "/Closed", loop.m_closed);
+                r.Text(name + "/Closed", loop.m_bClosed);
                 r.Text(name + "/VertexLoop", loop.IsVertexLoop());
                 if (loop.IsVertexLoop())
                     r.Text(name + "/Vertex", loop.GetSingleLoopVertex()?.UniqueId);

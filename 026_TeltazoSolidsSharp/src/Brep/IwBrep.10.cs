@@ -495,6 +495,11 @@ namespace Teltazo.SolidsSharp.Brep
 		}
 
 		/// <summary>
+		/// True if the brep has at least one face.
+		/// </summary>
+		public bool HasFaces => m_pFaceListHead != null || GetFaces().Size > 0;
+
+		/// <summary>
 		/// Retrieves the list of all CEdges containted in the brep.
 		/// </summary>
 		/// <param name="rCEdges">List of CEdges.</param>

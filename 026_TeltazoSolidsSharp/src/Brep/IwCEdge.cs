@@ -116,6 +116,18 @@ namespace Teltazo.SolidsSharp.Brep
             int n = rEdges.Append(m_pEdges);
         }
 
+        /// <summary>
+        /// The member edges in a new array, ordered along the shared curve by the start of each
+        /// member's interval.
+        /// </summary>
+        public IwTArray<IwEdge> GetSortedEdges()
+        {
+            IwTArray<IwEdge> sorted = new IwTArray<IwEdge>();
+            foreach (IwEdge pEdge in m_pEdges.OrderBy(e => e.m_vInterval.Min))
+                sorted.Add(pEdge);
+            return sorted;
+        }
+
         public override IwBrep Brep
         {
             get

@@ -42,6 +42,17 @@ namespace Teltazo.SolidsSharp.Brep
 		}
 
 		/// <summary>
+		/// Silhouette curves of the face's surface over the face's UV domain, seen from the eye
+		/// point (perspective) or along the view vector in pointOrVector[0]: the 3D curves, made
+		/// to dTolerance, go to silhouetteCurves and their UV curves to uvCurves.
+		/// </summary>
+		public void ComputeSilhouettesOfFace(IwVector3d[] pointOrVector, bool bPerspective, double dTolerance,
+			IwTArray<IwCurve> silhouetteCurves, IwTArray<IwCurve> uvCurves)
+		{
+			Surface.CreateSilhouetteCurves(UVDomain, pointOrVector[0], bPerspective, dTolerance, null, silhouetteCurves, uvCurves);
+		}
+
+		/// <summary>
 		/// The natural parameterization of the untrimmed surface
 		/// </summary>
 

@@ -47,6 +47,11 @@ namespace Teltazo.SolidsSharp.Core
         /// The child that holds the model's graphic objects; null before one is made.
         /// </summary>
         public GraphNode CoreGraphicObjContainer => GetSingleChild<IwCoreGraphicObjContainer>();
+
+        /// <summary>
+        /// The child that hands out unique names; reading it creates the child if there is none.
+        /// </summary>
+        public IwUniqueNameManager UniqueNameManager => GetSingleChild<IwUniqueNameManager>() ?? new IwUniqueNameManager(this);
     }
 
     /// <summary>

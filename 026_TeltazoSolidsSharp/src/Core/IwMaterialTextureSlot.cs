@@ -28,5 +28,9 @@ public enum IwMaterialTextureSlot
     SheenRoughness,
     Iridescence,
     IridescenceThickness,
-    Anisotropy
+    Anisotropy,
+    FlakeVisibility,
+    FlakeFacing,
+    FlakeSize,
+    FlakeColor
 }

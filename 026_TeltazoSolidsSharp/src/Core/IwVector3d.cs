@@ -570,6 +570,23 @@ namespace Teltazo.SolidsSharp.Core
         }
 
         /// <summary>
+        /// The projection of this vector onto the world axis it is closest to: the coordinate of
+        /// largest magnitude is kept with its sign and the other two are set to 0. Ties go to X,
+        /// then Y.
+        /// </summary>
+        public IwVector3d ProjectVectorToClosestAxis()
+        {
+            double ax = Math.Abs(x), ay = Math.Abs(y), az = Math.Abs(z);
+            if (ax >= ay && ax >= az) {
+                return new IwVector3d(x, 0.0, 0.0);
+            }
+            if (ay >= az) {
+                return new IwVector3d(0.0, y, 0.0);
+            }
+            return new IwVector3d(0.0, 0.0, z);
+        }
+
+        /// <summary>
         /// This vector with each coordinate set to 0 whose coordinate plane (x = 0, y = 0, z = 0)
         /// the vector lies within the angle (degrees) of, keeping its length. A vector that would
         /// become zero is returned unchanged.

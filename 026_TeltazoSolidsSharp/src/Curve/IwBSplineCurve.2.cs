@@ -239,6 +239,35 @@ namespace Teltazo.SolidsSharp.Curve
             }
         }
 
+        /// <summary>
+        /// A closed periodic cubic through the points (a repeated closing point is dropped), with
+        /// uniform knots; the curve is always cubic with uniform parameterization, whatever
+        /// eParameterization and lDegree say. The control points solve the cyclic system
+        /// (P[i-1] + 4 P[i] + P[i+1]) / 6 = Q[i] by Gauss-Seidel iteration (the system is
+        /// diagonally dominant, so it converges); the curve starts at the first point.
+        /// </summary>
+        public static void CreateInterpolatingCurvePeriodic(IwCurveParameterizationType eParameterization,
+            int lDimension, int lDegree, IwTArray<IwVector3d> crPointsToInterpolate, out IwBSplineCurve rpNewBSplineCurve)
+        {
+            int n = crPointsToInterpolate.Size;
+            if (n > 1 && crPointsToInterpolate[0].DistanceBetween(crPointsToInterpolate[n - 1]) <= 1e-06)
+                n--;
+            IwVector3d[] p = new IwVector3d[n];
+            for (int i = 0; i < n; i++)
+                p[i] = crPointsToInterpolate[i];
+            for (int iteration = 0; iteration < 200; iteration++)
+            {
+                for (int i = 0; i < n; i++)
+                    p[i] = (crPointsToInterpolate[i] * 6.0 - p[(i + n - 1) % n] - p[(i + 1) % n]) * 0.25;
+            }
+            // The closed control polygon starts one point early, so the first span begins at the
+            // first point to interpolate; the last point repeats the first to close it.
+            IwTArray<IwVector3d> controlPoints = new IwTArray<IwVector3d>();
+            for (int i = 0; i <= n; i++)
+                controlPoints.Add(p[(i + n - 1) % n]);
+            CreateControlPointCurve(lDimension, 3, controlPoints, null, true, out rpNewBSplineCurve);
+        }
+
         public static void CreateControlPointCurve(int lDimension, int lDegree,
                 IwTArray<IwVector3d> crControlPointsList,
                 IwTArray<double> cpOptWeights,

@@ -14,6 +14,15 @@ namespace Teltazo.SolidsSharp.Curve
         }
 
         /// <summary>
+        /// Draws the whole curve as a polyline tessellated to the given angle (degrees) and chord
+        /// height tolerances.
+        /// </summary>
+        public void DrawWithTolerances(double dAngleToleranceDeg, double dChordHeightTolerance)
+        {
+            Draw(NaturalInterval, dChordHeightTolerance, dAngleToleranceDeg);
+        }
+
+        /// <summary>
         /// Draws the part of the curve over crInterval as a polyline, tessellated to a chord
         /// height of a thousandth of its approximate length and 10 degrees.
         /// </summary>

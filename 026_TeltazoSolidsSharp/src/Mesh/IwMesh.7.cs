@@ -240,6 +240,20 @@ namespace Teltazo.SolidsSharp.Mesh
             }
         }
 
+        /// <summary>
+        /// Fills indices with the texture coordinate index of each corner of the face.
+        /// </summary>
+        public void GetFaceTextureIndices(int faceIndex, IwTArray<int> indices)
+        {
+            indices.ReSet();
+            if (m_faceVertexStarts == null)
+                SetupFaceVertexStarts();
+            var start = m_faceVertexStarts[faceIndex];
+            var end = start + m_faceVertexCounts[faceIndex];
+            for (var ti = start; ti < end; ++ti)
+                indices.Add(m_faceTextureIndices[ti]);
+        }
+
         public void GetFacePoints(int faceIndex, IwTArray<IwVector3d> vertices)
         {
             vertices.ReSet();

@@ -387,6 +387,117 @@ namespace Teltazo.SolidsSharp.Mesh
             return result;
         }
 
+
+        /// <summary>
+        /// Every face reachable from the seed faces through shared edges, each once, the seeds
+        /// included.
+        /// </summary>
+        public IwTArray<int> GetAllConnectedFaces(IwTArray<int> seedFaces)
+        {
+            IwTArray<int> result = new IwTArray<int>();
+            HashSet<int> inResult = new HashSet<int>();
+            Stack<int> toVisit = new Stack<int>();
+            foreach (int face in seedFaces)
+                toVisit.Push(face);
+            IwTArray<int> adjacent = new IwTArray<int>();
+            while (toVisit.Count > 0)
+            {
+                int face = toVisit.Pop();
+                if (!inResult.Add(face))
+                    continue;
+                result.Add(face);
+                GetAdjacentFaceIndices(face, adjacent);
+                foreach (int a in adjacent)
+                {
+                    if (!inResult.Contains(a))
+                        toVisit.Push(a);
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The faces grown ring by ring round the seed faces (the seeds not included): a face
+        /// joins when its normal is within maxFaceAngleDeg of the face it is reached from and
+        /// within maxAreaAngleDeg of the seeds' mean normal. Growth stops after maxFaces faces.
+        /// </summary>
+        public List<int> GetSurroundingFaceRings(IwTArray<int> seedFaces, int maxFaces, double maxFaceAngleDeg, double maxAreaAngleDeg)
+        {
+            List<int> result = new List<int>();
+            HashSet<int> reached = new HashSet<int>();
+            List<int> ring = new List<int>();
+            IwVector3d areaNormal = IwVector3d.Zero;
+            foreach (int face in seedFaces)
+            {
+                if (reached.Add(face))
+                {
+                    ring.Add(face);
+                    areaNormal = areaNormal + ComputeFaceNormal(face);
+                }
+            }
+            areaNormal.UnitizeIfNonZero();
+            IwTArray<int> adjacent = new IwTArray<int>();
+            while (ring.Count > 0 && result.Count < maxFaces)
+            {
+                List<int> nextRing = new List<int>();
+                foreach (int face in ring)
+                {
+                    IwVector3d normal = ComputeFaceNormal(face);
+                    GetAdjacentFaceIndices(face, adjacent);
+                    foreach (int a in adjacent)
+                    {
+                        if (reached.Contains(a) || result.Count >= maxFaces)
+                            continue;
+                        IwVector3d adjacentNormal = ComputeFaceNormal(a);
+                        if (normal.AngleBetweenInDegrees(adjacentNormal) > maxFaceAngleDeg
+                            || areaNormal.AngleBetweenInDegrees(adjacentNormal) > maxAreaAngleDeg)
+                            continue;
+                        reached.Add(a);
+                        result.Add(a);
+                        nextRing.Add(a);
+                    }
+                }
+                ring = nextRing;
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Adds a tag for the face to the group: the face is found again by its UniqueId (index
+        /// plus one), and the point, when given, is kept in Parameters.
+        /// </summary>
+        public void AddMeshFaceToSelectionGroup(IwSelectionGroup selGroup, IwMeshFace face, IwVector3d? point)
+        {
+            IwSelectionTag newSelTag = new IwSelectionTag();
+            newSelTag.SelectedObjectName = "Mesh Face " + face.UniqueId.ToString();
+            newSelTag.SelectionTagType = IwSelectionTagType.FacesByOrdinal;
+            newSelTag.UniqueID = face.UniqueId;
+            if (point != null)
+                newSelTag.Parameters = point.Value;
+            newSelTag.TagStatus = IwSelectionTagStatus.SelectionObjectIsFound;
+            selGroup.SelectionTags.Add(newSelTag);
+        }
+
+        /// <summary>
+        /// The face of the first face tag of the group that names a face of this mesh, or null.
+        /// Each face tag's status is set to found or not found.
+        /// </summary>
+        public IwMeshFace GetMeshFaceInSelectionGroup(IwSelectionGroup selGroup)
+        {
+            foreach (IwSelectionTag tag in selGroup.SelectionTags)
+            {
+                if (tag.SelectionTagType != IwSelectionTagType.FacesByOrdinal)
+                    continue;
+                int index = tag.UniqueID - 1;
+                if (index >= 0 && index < NumberOfFaces)
+                {
+                    tag.TagStatus = IwSelectionTagStatus.SelectionObjectIsFound;
+                    return new IwMeshFace(this, index);
+                }
+                tag.TagStatus = IwSelectionTagStatus.SelectedObjectNotFound;
+            }
+            return null;
+        }
         #endregion
 
         #region best fit

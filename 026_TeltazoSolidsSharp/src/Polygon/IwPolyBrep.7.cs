@@ -94,7 +94,7 @@ namespace Teltazo.SolidsSharp.Polygon
         /// along the Z axis by ZSize.
         /// </summary>
         static public void CreateBox(double dTolerance, double dXSize, double dYSize, double dZSize, IwAxis2Placement crPosition,
-                                  out IwPolyBrep rpNewBrep, IwTArray<IwPolyFace> pOptPolyFaces)
+                                  out IwPolyBrep rpNewBrep, IwTArray<IwPolyFace> pOptPolyFaces = null)
         {
             // Any size below the tolerance would give a degenerate face or edge.
             if ((dXSize < dTolerance) || (dYSize < dTolerance) || (dZSize < dTolerance))

@@ -1835,6 +1835,21 @@ namespace Teltazo.SolidsSharp.Polygon
         }
 
         /// <summary>
+        /// The point of the edge segment, taken into the ray's space by the placement (mirrored
+        /// when it is a mirror), closest to the ray. edgeParameter is the clamped fraction along
+        /// the edge from its start, rayParameter the unclamped parameter along rayVec.
+        /// </summary>
+        public IwVector3d ClosestRayPoint(IwVector3d rayStart, IwVector3d rayVec, IwAxis2Placement mirrorOrInstanceTransform, out double edgeParameter, out double rayParameter)
+        {
+            IwVector3d start = mirrorOrInstanceTransform.IsMirror ? mirrorOrInstanceTransform.MirrorPoint(StartPoint) : mirrorOrInstanceTransform.TransformPoint(StartPoint);
+            IwVector3d end = mirrorOrInstanceTransform.IsMirror ? mirrorOrInstanceTransform.MirrorPoint(EndPoint) : mirrorOrInstanceTransform.TransformPoint(EndPoint);
+            IwVector3d direction = end - start;
+            IwGeometryUtilities.LineLineClosestPoint(start, direction, rayStart, rayVec, out edgeParameter, out rayParameter);
+            edgeParameter = Math.Clamp(edgeParameter, 0.0, 1.0);
+            return start + edgeParameter * direction;
+        }
+
+        /// <summary>
         /// Determines whether an edge is a silhouette edge based on a silhouette vector
         /// or point.
         /// This version takes more than just the edge because we also need to know whether

@@ -58,6 +58,71 @@ namespace Teltazo.SolidsSharp.Polygon
                 rVertices.Add(pEdge.StartVertex);
         }
 
+        /// <summary>
+        /// Same result as GetPolyVertices, but walks the loops' circular edge lists directly
+        /// instead of gathering the edges into a temporary array first.
+        /// </summary>
+        public void GetPolyVerticesFaster(IwTArray<IwPolyVertex> rVertices)
+        {
+            rVertices.ReSet();
+            var head = ListHead;
+            if (head == null)
+                return;
+            do
+            {
+                var pLoop = head as IwPolyLoop;
+                var pEdge = pLoop.ListHead;
+                if (pEdge != null)
+                {
+                    do
+                    {
+                        rVertices.Add(((IwPolyEdge)pEdge).StartVertex);
+                        pEdge = pEdge.NextListNode;
+                    } while (pEdge != pLoop.ListHead);
+                }
+                head = head.NextListNode;
+            } while (head != ListHead);
+        }
+
+        /// <summary>
+        /// Intersects the ray with the face, its points taken into the ray's space by the
+        /// placement (mirrored when it is a mirror). The ray meets the plane of the outer loop at
+        /// rayParameter along rayVec; hitExists tells whether that point lies inside the outer
+        /// loop, counted over the fan of triangles from its first vertex (an odd count is inside,
+        /// so concave outlines are handled).
+        /// </summary>
+        public void ComputeFaceRayIntersection(IwVector3d rayStart, IwVector3d rayVec, IwAxis2Placement mirrorOrInstanceTransform, out bool hitExists, out double rayParameter)
+        {
+            hitExists = false;
+            rayParameter = 0.0;
+            IwTArray<IwVector3d> points = new IwTArray<IwVector3d>();
+            IwPolyLoop pLoop = ListHead as IwPolyLoop;
+            for (IwListNode pNode = pLoop?.ListHead; pNode != null; pNode = pNode.NextListNode == pLoop.ListHead ? null : pNode.NextListNode)
+            {
+                IwVector3d point = ((IwPolyEdge)pNode).StartPoint;
+                points.Add(mirrorOrInstanceTransform.IsMirror ? mirrorOrInstanceTransform.MirrorPoint(point) : mirrorOrInstanceTransform.TransformPoint(point));
+            }
+            if (points.Size < 3)
+                return;
+            IwVector3d normal = IwVector3d.Zero;
+            for (int i = 0; i < points.Size; i++)
+                normal = normal + (points[i] - points[0]) * (points[(i + 1) % points.Size] - points[0]);
+            double denominator = normal.Dot(rayVec);
+            if (Math.Abs(denominator) < 1E-24)
+                return;
+            rayParameter = normal.Dot(points[0] - rayStart) / denominator;
+            IwVector3d hit = rayStart + rayParameter * rayVec;
+            int count = 0;
+            for (int i = 1; i + 1 < points.Size; i++)
+            {
+                IwVector3d a = points[0], b = points[i], c = points[i + 1];
+                double s1 = ((b - a) * (hit - a)).Dot(normal), s2 = ((c - b) * (hit - b)).Dot(normal), s3 = ((a - c) * (hit - c)).Dot(normal);
+                if ((s1 >= 0 && s2 >= 0 && s3 >= 0) || (s1 <= 0 && s2 <= 0 && s3 <= 0))
+                    count++;
+            }
+            hitExists = count % 2 == 1;
+        }
+
         public IwTArray<IwPolyVertex> GetPolyVertices()
         {
             IwTArray<IwPolyVertex> vertices = new IwTArray<IwPolyVertex>();

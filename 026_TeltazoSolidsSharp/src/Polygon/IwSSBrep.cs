@@ -393,6 +393,79 @@ namespace Teltazo.SolidsSharp.Polygon
 			}
 		}
 
+		/// <summary>
+		/// Removes the given faces. The half-edges that were mated to removed faces become boundary
+		/// edges.
+		/// </summary>
+		public void DeleteSSFaces(HashSet<IwSSFace> facesToDelete)
+		{
+			IwTArray<IwSSEdge> faceEdges = new IwTArray<IwSSEdge>();
+			foreach (IwSSFace face in facesToDelete)
+			{
+				face.GetSSEdges(faceEdges);
+				foreach (IwSSEdge edge in faceEdges)
+				{
+					if (edge.m_mateEdge != null)
+					{
+						edge.m_mateEdge.m_mateEdge = null;
+						edge.m_mateEdge = null;
+					}
+				}
+				face.m_SSShell.m_faces.RemoveElement(face);
+			}
+		}
+
+		/// <summary>
+		/// Re-points the control-mesh parents of faces, edges and vertices that lie in mirrorBrep
+		/// (the exploded copy) to the element with the same UniqueId in original. Parents with no
+		/// such element in original (the mirrored copies) are left as they are.
+		/// </summary>
+		public void MoveParentsToOriginal(IwPolyBrep mirrorBrep, IwPolyBrep original)
+		{
+			Dictionary<int, IIdentifiable> faces = new Dictionary<int, IIdentifiable>();
+			Dictionary<int, IIdentifiable> edges = new Dictionary<int, IIdentifiable>();
+			Dictionary<int, IIdentifiable> vertices = new Dictionary<int, IIdentifiable>();
+			foreach (IwPolyFace face in original.GetPolyFaces()) faces[face.UniqueId] = face;
+			foreach (IwPolyEdge edge in original.GetPolyEdges()) edges[edge.UniqueId] = edge;
+			foreach (IwPolyVertex vertex in original.GetPolyVertices()) vertices[vertex.UniqueId] = vertex;
+			HashSet<IwPolyVertex> mirrorVertices = mirrorBrep.GetPolyVertices().CreateHashSet();
+			IIdentifiable Match(IIdentifiable parent)
+			{
+				Dictionary<int, IIdentifiable> map = parent switch
+				{
+					IwPolyFace f when f.PolyBrep == mirrorBrep => faces,
+					IwPolyEdge e when e.PolyBrep == mirrorBrep => edges,
+					IwPolyVertex v when mirrorVertices.Contains(v) => vertices,
+					_ => null
+				};
+				return map != null && map.TryGetValue(parent.UniqueId, out IIdentifiable found) ? found : parent;
+			}
+			IwTArray<IwSSFace> ssFaces = new IwTArray<IwSSFace>();
+			IwTArray<IwSSEdge> ssEdges = new IwTArray<IwSSEdge>();
+			GetSSFaces(ssFaces);
+			foreach (IwSSFace face in ssFaces)
+				face.ControlMeshParent = Match(face.ControlMeshParent);
+			GetSSEdges(ssEdges);
+			foreach (IwSSEdge edge in ssEdges)
+				edge.ControlMeshParent = Match(edge.ControlMeshParent);
+			foreach (IwSSVertex vertex in GetSSVertexArray())
+				vertex.ControlMeshParent = Match(vertex.ControlMeshParent);
+		}
+
+		/// <summary>The faces whose control-mesh parent is one of controlFaces.</summary>
+		public IwTArray<IwSSFace> GetPartialSSFaces(HashSet<IwPolyFace> controlFaces)
+		{
+			IwTArray<IwSSFace> faces = new IwTArray<IwSSFace>();
+			IwTArray<IwSSFace> partial = new IwTArray<IwSSFace>();
+			GetSSFaces(faces);
+			foreach (IwSSFace face in faces)
+			{
+				if (face.ControlMeshParent is IwPolyFace parent && controlFaces.Contains(parent))
+					partial.Add(face);
+			}
+			return partial;
+		}
+
 		/// <summary>Fills edges with every half-edge of every face (inner loops included).</summary>
 		public void GetSSEdges(IwTArray<IwSSEdge> edges)
 		{

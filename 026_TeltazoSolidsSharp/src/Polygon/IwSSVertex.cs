@@ -486,6 +486,25 @@ namespace Teltazo.SolidsSharp.Polygon {
 			   return (smallest);
 		}
 
+		/// <summary>
+		/// The minimum radius from GetRadius, signed by the side the neighbours lie on: positive
+		/// at a peak (neighbours below the tangent plane of the vertex normal), negative at a
+		/// valley, and 0 when they lie in the plane or the vertex has no edges.
+		/// </summary>
+		public double GetPeaksAndValleys(IwSSBrep pMeshData)
+		{
+			double radius = GetRadius(pMeshData, CurvatureDisplayType.Minimum, out _, out _);
+			IwVector3d normal = pMeshData.m_sVertexNormals[LongValue];
+			IwTArray<IwSSEdge> edges = new IwTArray<IwSSEdge>();
+			GetEdgesStartingHere(edges);
+			double side = 0;
+			foreach (IwSSEdge edge in edges)
+				side += (edge.EndVertex.m_point - m_point).Dot(normal);
+			if (side == 0 || double.IsNaN(radius))
+				return 0;
+			return side < 0 ? radius : -radius;
+		}
+
 		public bool IsTVertex() 
 		{
 			if (m_pAttr != null)
