@@ -154,10 +154,7 @@ namespace Teltazo.SolidsSharp.Construction
             bPassSegment = true;
             bool bU = eIsolineType == IwSrfParamType.UDirection;
             IwVector2d vDiff = sP2.m_vUV - sP1.m_vUV;
-            double dStep = bU ? vDiff.x : vDiff.y;
-            IwHermiteCurve hermCurve = bU
-                ? new IwHermiteCurve(sP1.m_vP, dStep * sP1.m_vDU, sP2.m_vP, dStep * sP2.m_vDU, 3)
-                : new IwHermiteCurve(sP1.m_vP, dStep * sP1.m_vDV, sP2.m_vP, dStep * sP2.m_vDV, 3);
+            IwHermiteCurve hermCurve = CreateSegmentCurve(eIsolineType, sP1, sP2);
             double dAngle = IwMath.DegreesToRadians(m_dAngleToleranceDeg);
             double dMaxDistance = sP1.m_vP.DistanceBetween(sP2.m_vP) * Math.Sin(dAngle);
             IwExtent1d sInterval = hermCurve.NaturalInterval;

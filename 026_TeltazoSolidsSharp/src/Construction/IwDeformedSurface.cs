@@ -67,12 +67,8 @@ namespace Teltazo.SolidsSharp.Construction
         public override void TestSegment(IwSrfParamType eIsolineType, ref IwSurfacePointData sP1, ref IwSurfacePointData sP2, IwSurfaceSampleGrid sSampleGrid, int iP1UIndex, int iP1VIndex, IwTArray<double> aTestParams, out bool bPassSegment)
         {
             bPassSegment = true;
-            bool bU = eIsolineType == IwSrfParamType.UDirection;
             IwVector2d vDiff = sP2.m_vUV - sP1.m_vUV;
-            double dStep = bU ? vDiff.x : vDiff.y;
-            IwHermiteCurve hermCurve = bU
-                ? new IwHermiteCurve(sP1.m_vP, dStep * sP1.m_vDU, sP2.m_vP, dStep * sP2.m_vDU, 3)
-                : new IwHermiteCurve(sP1.m_vP, dStep * sP1.m_vDV, sP2.m_vP, dStep * sP2.m_vDV, 3);
+            IwHermiteCurve hermCurve = CreateSegmentCurve(eIsolineType, sP1, sP2);
             double dTolerance = sSampleGrid != null && sSampleGrid.m_d3DTolerance > 0.0
                 ? sSampleGrid.m_d3DTolerance : 1e-3 * sP1.m_vP.DistanceBetween(sP2.m_vP);
             IwExtent1d sInterval = hermCurve.NaturalInterval;

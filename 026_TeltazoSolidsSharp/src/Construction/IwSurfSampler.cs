@@ -72,6 +72,21 @@ namespace Teltazo.SolidsSharp.Construction
         public abstract void GetKnots(IwSrfParamType eDir, IwTArray<Double> sKnots);
 
         public abstract void DrawSurf();
+
+        /// <summary>
+        /// The cubic Hermite segment between two samples along an isoline. Tangents are scaled by
+        /// the UV step so that the curve's tangents match the surface's tangents over the segment;
+        /// for a U isoline only the u step matters.
+        /// </summary>
+        protected static IwHermiteCurve CreateSegmentCurve(IwSrfParamType eIsolineType, IwSurfacePointData sP1, IwSurfacePointData sP2)
+        {
+            IwVector2d vDiff = sP2.m_vUV - sP1.m_vUV;
+            if (eIsolineType == IwSrfParamType.VDirection)
+            {
+                return new IwHermiteCurve(sP1.m_vP, sP1.m_vDV * vDiff.y, sP2.m_vP, sP2.m_vDV * vDiff.y, 3);
+            }
+            return new IwHermiteCurve(sP1.m_vP, sP1.m_vDU * vDiff.x, sP2.m_vP, sP2.m_vDU * vDiff.x, 3);
+        }
     }
 
     public class IwDefSurfSampler : IwSurfSampler
@@ -124,15 +139,7 @@ namespace Teltazo.SolidsSharp.Construction
         {
             bPassSegment = true;
 
-            IwVector2d vDiff = sP2.m_vUV - sP1.m_vUV;
-
-            // Tangents are scaled by the UV step so that the curve's tangents match the surface's
-            // tangents over the segment. For a U isoline only the u step matters.
-            IwHermiteCurve hermCurve = new IwHermiteCurve(sP1.m_vP, sP1.m_vDU * vDiff.x, sP2.m_vP, sP2.m_vDU * vDiff.x, 3);
-            if (eIsolineType == IwSrfParamType.VDirection)
-            {
-                hermCurve = new IwHermiteCurve(sP1.m_vP, sP1.m_vDV * vDiff.y, sP2.m_vP, sP2.m_vDV * vDiff.y, 3);
-            }
+            IwHermiteCurve hermCurve = CreateSegmentCurve(eIsolineType, sP1, sP2);
 
             Double dEvalPar;
             Double dLocalPar;

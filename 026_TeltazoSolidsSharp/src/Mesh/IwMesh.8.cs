@@ -667,9 +667,20 @@ namespace Teltazo.SolidsSharp.Mesh
             cylinder.AverageDistanceToSurface = average;
             cylinder.MaximumDistanceToSurface = maximum;
 
-            // The arc covered is the full turn less the widest gap between the vertices' angles;
-            // XAxis is turned to where the arc starts.
-            IwVector3d yAxis = cylinder.YAxis;
+            // XAxis is turned to where the covered arc starts.
+            cylinder.XAxis = ComputeCoveredArc(points, center, xAxis, cylinder.YAxis, out double span);
+            cylinder.AngleSpan = span;
+            return cylinder;
+        }
+
+        /// <summary>
+        /// The arc the points cover about the axis through center, in the plane of xAxis and yAxis:
+        /// the full turn less the widest gap between the points' angles. Returns the direction where
+        /// the arc starts; spanDegrees is its span.
+        /// </summary>
+        private static IwVector3d ComputeCoveredArc(IwTArray<IwVector3d> points, IwVector3d center, IwVector3d xAxis,
+            IwVector3d yAxis, out double spanDegrees)
+        {
             List<double> angles = new List<double>();
             foreach (IwVector3d point in points)
             {
@@ -688,9 +699,8 @@ namespace Teltazo.SolidsSharp.Mesh
                 }
             }
             double startRadians = IwMath.DegreesToRadians(arcStart);
-            cylinder.XAxis = Math.Cos(startRadians) * xAxis + Math.Sin(startRadians) * yAxis;
-            cylinder.AngleSpan = 360.0 - widestGap;
-            return cylinder;
+            spanDegrees = 360.0 - widestGap;
+            return Math.Cos(startRadians) * xAxis + Math.Sin(startRadians) * yAxis;
         }
 
         /// <summary>
@@ -818,27 +828,8 @@ namespace Teltazo.SolidsSharp.Mesh
             cone.AverageDistanceToSurface = average;
             cone.MaximumDistanceToSurface = maximum;
 
-            // The arc covered is the full turn less the widest gap between the vertices' angles.
-            List<double> angles = new List<double>();
-            foreach (IwVector3d point in points)
-            {
-                IwVector3d radial = point - axisPoint;
-                angles.Add(IwMath.RadiansToDegrees(Math.Atan2(radial.Dot(yAxis), radial.Dot(xAxis))));
-            }
-            angles.Sort();
-            double widestGap = angles[0] + 360.0 - angles[angles.Count - 1];
-            double arcStart = angles[0];
-            for (int i = 1; i < angles.Count; i++)
-            {
-                if (angles[i] - angles[i - 1] > widestGap)
-                {
-                    widestGap = angles[i] - angles[i - 1];
-                    arcStart = angles[i];
-                }
-            }
-            double startRadians = IwMath.DegreesToRadians(arcStart);
-            cone.StartDirection = Math.Cos(startRadians) * xAxis + Math.Sin(startRadians) * yAxis;
-            cone.EndAngle = 360.0 - widestGap;
+            cone.StartDirection = ComputeCoveredArc(points, axisPoint, xAxis, yAxis, out double span);
+            cone.EndAngle = span;
             return cone;
         }
 
