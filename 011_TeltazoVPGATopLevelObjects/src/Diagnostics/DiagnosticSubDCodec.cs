@@ -244,7 +244,7 @@ internal static class DiagnosticSubDCodec
     /// </summary>
     static IEnumerable<MemberInfo> Members(System.Type type) => type.GetFields(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly).Cast<MemberInfo>()
         .Concat(type.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly)
-            .Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0 && p.Name != nameof(IwEdgeBuildDescriptor.NewFace))).OrderBy(m => m.Name, System.StringComparer.Ordinal);
+            .Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0 && p.Name != nameof(IwFaceBuildDescriptor.NewFace))).OrderBy(m => m.Name, System.StringComparer.Ordinal);
     static JsonElement Encode(object? value)
     {
         switch (value)
@@ -314,7 +314,7 @@ internal static class DiagnosticSubDCodec
             // match the live set exactly. The constructor arguments here are only placeholders
             // that the loop overwrites.
             if (!fields.Select(f => f.Name).ToHashSet().SetEquals(value.EnumerateObject().Select(p => p.Name))) throw new InvalidDataException("Invalid Sub-D law curve.");
-            var law = type == typeof(IwLinearLawCurve) ? (object)new IwLinearLawCurve(0, 0, null) : new IwBSplineLawCurve(null, new IwExtent1d(0, 1));
+            var law = type == typeof(IwLinearLawCurve) ? (object)new IwLinearLawCurve(0, 0, null) : new IwBSplineLawCurve(0, 0, 0, 0, 0, 0, null);
             foreach (var field in fields) field.SetValue(law, Decode(value.GetProperty(field.Name), field.FieldType, map, exec)); return law;
         }
         if (type == typeof(IwPolyBrep)) { using var stream = new System.IO.MemoryStream(value.GetBytesFromBase64(), false); var brep = new IwPolyBrep(1e-6); try { brep.ReadPolyBrepFromMemoryStream(stream); return brep; } catch { brep.Dispose(); throw; } }
