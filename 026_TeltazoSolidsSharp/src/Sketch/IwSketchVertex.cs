@@ -128,7 +128,7 @@ namespace Teltazo.SolidsSharp.Sketch
         {
 			// Storage layout: Point in Vectors[0], CornerRadius in Doubles[0], IsFullyConstrained
 			// in Booleans[0], and the type fields in Integers 1 to 3.
-			AllocateDataArrays(1, 3, 1, 1, 0);
+			AllocateDataArrays(4, 3, 1, 1, 0);
         }
 		public IwSketchVertex(IwSketch pExec): this()
 		{
