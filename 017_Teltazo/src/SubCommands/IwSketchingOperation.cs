@@ -186,12 +186,12 @@ namespace Teltazo.SubCommands
                 edge.Curve.EvaluatePoint(t0, out point);
 
                 sketchVertex = new Teltazo.SolidsSharp.Sketch.IwSketchVertex(sketch, description.Point);
-                // Only a point at the exact midpoint gets a coincident constraint at parameter
+                // Only a point at the exact midpoint gets a point-on constraint at parameter
                 // 0.5. Any other point uses -1.0 with the flag false, so the solver places it on
                 // the edge.
                 if (point.DistanceBetween(description.Point) < 1e-12)
                 {
-                    new Teltazo.SolidsSharp.Sketch.IwSketchConstraint(Teltazo.SolidsSharp.Sketch.IwConstraintType.PointsCoincident, sketch, sketchVertex, edge, 0.5, true);
+                    new Teltazo.SolidsSharp.Sketch.IwSketchConstraint(Teltazo.SolidsSharp.Sketch.IwConstraintType.PointOn, sketch, sketchVertex, edge, 0.5, true);
                 }
                 else if (edge is Teltazo.SolidsSharp.Sketch.IwSketchLineEdge)
                 {
@@ -200,7 +200,7 @@ namespace Teltazo.SubCommands
                 }
                 else
                 {
-                    new Teltazo.SolidsSharp.Sketch.IwSketchConstraint(Teltazo.SolidsSharp.Sketch.IwConstraintType.PointsCoincident, sketch, sketchVertex, edge, -1.0, false);
+                    new Teltazo.SolidsSharp.Sketch.IwSketchConstraint(Teltazo.SolidsSharp.Sketch.IwConstraintType.PointOn, sketch, sketchVertex, edge, -1.0, false);
                 }
             }
             else
@@ -249,7 +249,7 @@ namespace Teltazo.SubCommands
                         }
                         else
                         {
-                            new Teltazo.SolidsSharp.Sketch.IwSketchConstraint(Teltazo.SolidsSharp.Sketch.IwConstraintType.PointsCoincident, sketch, vertex, refEdge, -1.0, false);
+                            new Teltazo.SolidsSharp.Sketch.IwSketchConstraint(Teltazo.SolidsSharp.Sketch.IwConstraintType.PointOn, sketch, vertex, refEdge, -1.0, false);
                         }
                     }
                 }

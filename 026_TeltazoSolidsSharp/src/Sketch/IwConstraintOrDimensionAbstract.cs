@@ -421,7 +421,6 @@ namespace Teltazo.SolidsSharp.Sketch
 			switch (ConstraintType) 
 			{
 				case IwConstraintType.RadialDimension:	// Circle/Arc radius dimension
-					// Both radius and diameter dimensions store the radius, not twice it.
 					if ((Edges.Size == 1) && (Edges[0].IsCircleOrArc))
 						Value = (Edges[0]).Radius;
 					else
@@ -430,7 +429,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
 				case IwConstraintType.DiameterDimension:	// Circle/Arc diameter dimension
 					if ((Edges.Size==1) && ((Edges[0]).IsCircleOrArc))
-						Value = (Edges[0]).Radius;
+						Value = (Edges[0]).Radius * 2.0;
 					else
 						IwAssert.Fails();
 					break;

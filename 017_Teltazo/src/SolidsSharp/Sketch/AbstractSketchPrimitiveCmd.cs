@@ -241,7 +241,7 @@ namespace Teltazo.SolidsSharp.Sketch
                                  {
                                      // The constraint is built for its effect on the sketch; the
                                      // new object is not kept here.
-                                     new IwSketchConstraint(IwConstraintType.PointsCoincident, sketch, vertex);
+                                     new IwSketchConstraint(IwConstraintType.Tangent, sketch, vertex);
                                  }
                              }
                          }

@@ -96,7 +96,7 @@ namespace Teltazo.SolidsSharp.Sketch
             }
 
             var newConstraintIds = new IwTArray<int>();
-            // existing holds the first LinearDimension constraint found on any selected dimension,
+            // existing holds the first EqualValue constraint found on any selected dimension,
             // and every selected dimension then joins that group.
             IwConstraintOrDimensionAbstract existing = null;
             var dimensionsToLink = new IwTArray<IwSketchDimension>();
@@ -107,7 +107,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 // unlink any existing dimension linear constraints to this sketchdim
                 foreach (var constraint in sketchDimension.Constraints)
                 {
-                    if (constraint.ConstraintType == IwConstraintType.EdgeLengthDimension)
+                    if (constraint.ConstraintType == IwConstraintType.EqualValue)
                     {
                         if (existing == null)
                         {
@@ -115,7 +115,7 @@ namespace Teltazo.SolidsSharp.Sketch
                         }
                         else
                         {
-                            // Any further LinearDimension constraints are detached from this
+                            // Any further EqualValue constraints are detached from this
                             // dimension. A constraint left linking fewer than two objects ties
                             // nothing together, so it is disposed.
                             constraint.UnlinkObjects(sketchDimension);
@@ -146,7 +146,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 }
                 // No group existed yet, so one new constraint is created that covers all the
                 // dimensions.
-                IwSketchConstraint newDimConstraint = new IwSketchConstraint(IwConstraintType.EdgeLengthDimension, sk, dimensionsToLink);
+                IwSketchConstraint newDimConstraint = new IwSketchConstraint(IwConstraintType.EqualValue, sk, dimensionsToLink);
 
                 newConstraintIds.Add(newDimConstraint.UniqueId);
             }

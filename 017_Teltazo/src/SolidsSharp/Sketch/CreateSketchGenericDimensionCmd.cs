@@ -235,10 +235,10 @@ namespace Teltazo.SolidsSharp.Sketch
         {
           case IwConstraintType.AngleDimension:
           case IwConstraintType.EdgeLengthDimension:
-          case IwConstraintType.VerticalDimension:
+          case IwConstraintType.PointLineDistanceDimension:
           case IwConstraintType.PointsDistanceDimension:
-          case IwConstraintType.VerticalConstraint:
           case IwConstraintType.HorizontalDimension:
+          case IwConstraintType.VerticalDimension:
             {
               IwVector3d pt1 = IwVector3d.Zero;
               IwVector3d pt2 = IwVector3d.Zero;
@@ -276,7 +276,7 @@ namespace Teltazo.SolidsSharp.Sketch
                   {
                     if (dim.Edges.Size > 0)
                     {
-                      dim.ConstraintType = IwConstraintType.VerticalDimension;
+                      dim.ConstraintType = IwConstraintType.PointLineDistanceDimension;
                       if (dim.Edges.Size == 1)
                       {
                         dim.LinkToToOtherObject(line1);
@@ -310,7 +310,7 @@ namespace Teltazo.SolidsSharp.Sketch
                     {
                       dim.LinkToToOtherObject(LastSubObjectHit as IwSketchVertex);
                     }
-                    dim.ConstraintType = IwConstraintType.VerticalDimension;
+                    dim.ConstraintType = IwConstraintType.PointLineDistanceDimension;
                     dim.UpdateOffsetVector(position);
                     return;
                   }
@@ -322,7 +322,7 @@ namespace Teltazo.SolidsSharp.Sketch
 
                 }
                 // Reached only for a single edge measured by its own end points; this turns the
-                // in-extent case into a LINEAR dimension rather than DISTANCE.
+                // in-extent case into an edge length dimension rather than a points distance.
                 radial = true;
               }
               else
@@ -333,7 +333,7 @@ namespace Teltazo.SolidsSharp.Sketch
                   {
                     dim.LinkToToOtherObject(LastSubObjectHit as IwSketchEdge);
                   }
-                  dim.ConstraintType = IwConstraintType.VerticalDimension;
+                  dim.ConstraintType = IwConstraintType.PointLineDistanceDimension;
                   dim.UpdateOffsetVector(position);
                 }
                 else
@@ -398,13 +398,13 @@ namespace Teltazo.SolidsSharp.Sketch
                 IwVector3d vec = position - segMidpoint;
              
                 // Cursor mostly to the side of the midpoint, with end points at different heights,
-                // gives XDISTANCE measuring the y difference. Example: points (0,0) and (3,4) give
-                // 4. Equal heights fall through to the other branch.
+                // gives a vertical dimension measuring the y difference. Example: points (0,0) and
+                // (3,4) give 4. Equal heights fall through to the other branch.
                 if (Math.Abs(vec.x) > Math.Abs(vec.y) && Math.Abs(pt1.y - pt2.y) > 1e-6)
                 {
-                  if (dim.ConstraintType != IwConstraintType.HorizontalDimension)
+                  if (dim.ConstraintType != IwConstraintType.VerticalDimension)
                   {
-                    dim.ConstraintType = IwConstraintType.HorizontalDimension;
+                    dim.ConstraintType = IwConstraintType.VerticalDimension;
                     double dist = Math.Abs(pt1.y - pt2.y);
 
                     dim.Value = IwMath.SnapAndTruncate(dist);
@@ -416,14 +416,14 @@ namespace Teltazo.SolidsSharp.Sketch
 
                 else
                 {
-                  // Otherwise VERTICAL measures the x difference; with points (0,0) and (3,4) the
-                  // value is 3. If both the x and y differences are tiny the type is left
-                  // unchanged.
+                  // Otherwise a horizontal dimension measures the x difference; with points (0,0)
+                  // and (3,4) the value is 3. If both the x and y differences are tiny the type is
+                  // left unchanged.
                   if (Math.Abs(pt1.x - pt2.x) > 1e-6)
                   {
-                    if (dim.ConstraintType != IwConstraintType.VerticalConstraint)
+                    if (dim.ConstraintType != IwConstraintType.HorizontalDimension)
                     {
-                      dim.ConstraintType = IwConstraintType.VerticalConstraint;
+                      dim.ConstraintType = IwConstraintType.HorizontalDimension;
                       double dist = Math.Abs(pt1.x - pt2.x);
 
                       dim.Value = IwMath.SnapAndTruncate(dist);
@@ -530,7 +530,7 @@ namespace Teltazo.SolidsSharp.Sketch
             }
             else
             {
-              type = IwConstraintType.CirclesDistanceDimension;
+              type = IwConstraintType.PointCircleDistanceDimension;
               verts.Add(vert1);
               edges.Add(otherEdge);
             }
@@ -545,14 +545,14 @@ namespace Teltazo.SolidsSharp.Sketch
             }
             else
             {
-              type = IwConstraintType.CirclesDistanceDimension;
+              type = IwConstraintType.PointCircleDistanceDimension;
               verts.Add(vert1);
               edges.Add(otherEdge);
             }
           }
           else if (otherEdge.IsLine)
           {
-            type = IwConstraintType.VerticalDimension;
+            type = IwConstraintType.PointLineDistanceDimension;
             verts.Add(vert1);
             edges.Add(otherEdge);
           }
@@ -663,7 +663,7 @@ namespace Teltazo.SolidsSharp.Sketch
           // and a parallel constraint is added when none exists.
           if (angle < 1e-6)
           {
-            type = IwConstraintType.VerticalDimension;
+            type = IwConstraintType.PointLineDistanceDimension;
 
             IwVector3d dir = line1.EndPoint - line1.StartPoint;
             dir.Unitize();
@@ -732,13 +732,13 @@ namespace Teltazo.SolidsSharp.Sketch
             dimValue = 1;
           }
 
-          type = IwConstraintType.MirrorPoints;
+          type = IwConstraintType.LineCircleDistanceDimension;
 
 
         }
         else if (edge1.IsCircle && edge2.IsCircle)
         {
-          type = IwConstraintType.PointsCoincident;
+          type = IwConstraintType.CirclesDistanceDimension;
           double centerDist = edge1.CenterOfCircleOrArc.DistanceBetween(edge2.CenterOfCircleOrArc);
           double sumOfRadii = edge1.RadiusOfCirOrArc + edge2.RadiusOfCirOrArc;
           double maxRadii = Math.Max(edge1.RadiusOfCirOrArc, edge2.RadiusOfCirOrArc);

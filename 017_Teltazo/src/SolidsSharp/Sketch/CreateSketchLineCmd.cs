@@ -159,7 +159,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 // The new dimension is kept by the sketch through its constructor, but its id is
                 // not recorded in NewEdgeIDs, so undo removes it only by cleaning up invalid
                 // objects.
-                IwSketchDimension newDim = new IwSketchDimension(IwConstraintType.PointsDistanceDimension, sketch, newEdge, dimensionvalue, textPosition);
+                IwSketchDimension newDim = new IwSketchDimension(IwConstraintType.EdgeLengthDimension, sketch, newEdge, dimensionvalue, textPosition);
             }
 
             if (CreateHorizontalVerticalConstraint)

@@ -129,7 +129,7 @@ namespace Teltazo.SolidsSharp.Sketch
                         dist = length / 5.0;
                     }
                     IwVector3d location = avg + dist * dir;
-                    IwSketchDimension newDimension = new IwSketchDimension( IwConstraintType.PointsDistanceDimension, sketch, NewEdge, length, location );
+                    IwSketchDimension newDimension = new IwSketchDimension( IwConstraintType.EdgeLengthDimension, sketch, NewEdge, length, location );
                 }
                 // Uses the possibly rounded length from above; a segment that is exactly
                 // horizontal or vertical within 1e-12 gets that constraint.
