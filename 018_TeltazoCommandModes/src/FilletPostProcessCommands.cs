@@ -10,6 +10,10 @@ namespace Teltazo.CommandModes
     [PersistedContract("psiw.commandmodes.filletpostprocesscommands", 1)]
     public abstract class FilletPostProcessCommands : AbstractInteractiveBrepCommand
     {
+        // Tag types of a swept solid's end caps (IwLoftCurvesNMO tags bottom caps 15 and top caps 11).
+        private const int IW_TAG_end_bottom = 15;
+        private const int IW_TAG_end_top = 11;
+
         /// <summary>
         /// The base command is attached to the given graph parent.
         /// </summary>

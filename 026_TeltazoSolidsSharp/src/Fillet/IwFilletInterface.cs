@@ -17,7 +17,7 @@ namespace Teltazo.SolidsSharp.Fillet
         /// set as modified. Only targets of Edge type are matched. Only one match per set is
         /// removed, because of the break.
         /// </summary>
-        public static void RemoveEdge(int lEdgeIndex, IwTArray<CFilletSet> rFilletSet, ref int riSelectedFilletSet)
+        public static void RemoveEdge(int lEdgeIndex, IwTArray<CFilletGroup> rFilletSet, ref int riSelectedFilletSet)
         {
             // When the index is 99999999 nothing is removed.
             if (lEdgeIndex == 99999999)
@@ -30,21 +30,21 @@ namespace Teltazo.SolidsSharp.Fillet
             {
                 if (riSelectedFilletSet < rFilletSet.Size)
                 {
-                    CFilletSet pFS = rFilletSet[riSelectedFilletSet];
+                    CFilletGroup pFS = rFilletSet[riSelectedFilletSet];
                 }
             }
             for (int i = 0; i < rFilletSet.Size; i++)
             {
-                CFilletSet pFS = rFilletSet[i];
-                for (int j = 0; j < pFS.m_vTargets.Size; j++)
+                CFilletGroup pFS = rFilletSet[i];
+                for (int j = 0; j < pFS.Targets.Size; j++)
                 {
-                    CFilletTarget pT = pFS.m_vTargets[j];
+                    CFilletTarget pT = pFS.Targets[j];
                     if (pT.m_objectType == FilletObjectType.Edge)
                     {
                         if (pT.m_edgeOrFaceID == lEdgeIndex)
                         {
-                            pFS.m_vTargets.RemoveAt(j, 1);
-                            pFS.m_bModified = true;
+                            pFS.Targets.RemoveAt(j, 1);
+                            pFS.Modified = true;
                             break;
                         }
                     }
@@ -61,13 +61,13 @@ namespace Teltazo.SolidsSharp.Fillet
         //     OUTPUT:
         //
         //-----------------------------------------------------------------------------
-        public static bool IsEdgeUsed(int lEdgeIndex, IwTArray<CFilletSet> rFilletSet)
+        public static bool IsEdgeUsed(int lEdgeIndex, IwTArray<CFilletGroup> rFilletSet)
         {
             bool bUsed = false;
 
-            foreach (CFilletSet pFilletSet in rFilletSet)
+            foreach (CFilletGroup pFilletSet in rFilletSet)
             {
-                foreach (CFilletTarget pT in pFilletSet.m_vTargets)
+                foreach (CFilletTarget pT in pFilletSet.Targets)
                 {
                     if (pT.m_edgeOrFaceID == lEdgeIndex)
                     {
@@ -88,7 +88,7 @@ namespace Teltazo.SolidsSharp.Fillet
         //     OUTPUT:
         //
         //-----------------------------------------------------------------------------
-        public static bool AreAllEdgesUsed(IwTArray<IwEdge> edges, IwTArray<CFilletSet> rFilletSet)
+        public static bool AreAllEdgesUsed(IwTArray<IwEdge> edges, IwTArray<CFilletGroup> rFilletSet)
         {
             foreach (IwEdge pEdge in edges)
             {
@@ -109,7 +109,7 @@ namespace Teltazo.SolidsSharp.Fillet
         //     OUTPUT:
         //
         //-----------------------------------------------------------------------------
-        public static bool AreAnyEdgesUsed(IwTArray<IwEdge> edges, IwTArray<CFilletSet> rFilletSet)
+        public static bool AreAnyEdgesUsed(IwTArray<IwEdge> edges, IwTArray<CFilletGroup> rFilletSet)
         {
             foreach (IwEdge pEdge in edges)
             {
@@ -136,7 +136,7 @@ namespace Teltazo.SolidsSharp.Fillet
             int lEdgeIndex,
             int lSelectedEdgeIndex,
             IwOrientationType edgeOrientationInString,
-            IwTArray<CFilletSet> rFilletSet,
+            IwTArray<CFilletGroup> rFilletSet,
             ref int riSelectedFilletSet,
             double dStartLawMap,
             double dEndLawMap,
@@ -151,7 +151,7 @@ namespace Teltazo.SolidsSharp.Fillet
 
             // riSelectedFilletSet must be a valid index into rFilletSet here; it is not
             // range-checked.
-            CFilletSet pFS = rFilletSet[riSelectedFilletSet];
+            CFilletGroup pFS = rFilletSet[riSelectedFilletSet];
 
 
             CFilletTarget pT = new CFilletTarget();
@@ -166,7 +166,7 @@ namespace Teltazo.SolidsSharp.Fillet
             pT.m_endLaw = dEndLawMap;
             if (lEdgeIndex != 99999999)
             {
-                pFS.m_vTargets.Add(pT);
+                pFS.Targets.Add(pT);
             }
 
             return IwStatus.Success;
@@ -264,7 +264,7 @@ namespace Teltazo.SolidsSharp.Fillet
         public static IwStatus AddEdgeStringNew(
         IwBrep pBrep,
         int lEdgeID,
-        IwTArray<CFilletSet> rFilletSet,
+        IwTArray<CFilletGroup> rFilletSet,
         int riSelectedFilletSet,
         IwVector3d rEdgePoint)
         {
@@ -298,7 +298,7 @@ namespace Teltazo.SolidsSharp.Fillet
                 pE.Curve.EvaluatePoint(dParam, out pntOnEdge);
                 // The user's actual pick point replaces the sampled point only on the picked edge.
                 // For variable-radius sets this happens only when the chain has a single edge.
-                if (rFilletSet[riSelectedFilletSet].m_lSolverType != FilletShapeType.VariableRadius || edgeString.Size == 1)
+                if (rFilletSet[riSelectedFilletSet].SolverType != FilletShapeType.VariableRadius || edgeString.Size == 1)
                 {
                     if (lEdgeIndex == lEdgeID)
                     {
@@ -637,7 +637,7 @@ namespace Teltazo.SolidsSharp.Fillet
             IwBrep pBrep,
             bool bDoGlobalMerge,
             bool bDoPartialMerge, //*If bDoGlobalMerge == false, attempt to merge individual fillets
-            IwTArray<CFilletSet> rFilletSet,
+            IwTArray<CFilletGroup> rFilletSet,
             int lStartFilletSet,
             int lNumFilletSet,
             int iAccuracy,
@@ -659,7 +659,7 @@ namespace Teltazo.SolidsSharp.Fillet
                 brepFile.AppendFormat(A.ac.ij(1521));
 
                 pBrep.WriteToFile(brepFile.ToString(), IwFileType.ASCIIFileType, true);
-                CFilletSet.WriteToFile(filletFile.ToString(), rFilletSet, lStartFilletSet, lNumFilletSet, bDoGlobalMerge, bDoPartialMerge, iAccuracy, bBevelCorners);
+                CFilletGroup.WriteToFile(pBrep, filletFile.ToString(), rFilletSet, lStartFilletSet, lNumFilletSet, bDoGlobalMerge, bDoPartialMerge, iAccuracy, bBevelCorners);
             }
 
             // The minimum radius scales with the brep tolerance. For a tolerance of 0.001 it is
@@ -738,15 +738,15 @@ namespace Teltazo.SolidsSharp.Fillet
                         continue;
                     }
 
-                    CFilletSet pFS = rFilletSet[j];
-                    if (!pFS.m_bActive)
+                    CFilletGroup pFS = rFilletSet[j];
+                    if (!pFS.Active)
                     {
                         continue;
                     }
                     // Load all the filleting targets
-                    for (int jj = 0; jj < pFS.m_vTargets.Size; jj++)
+                    for (int jj = 0; jj < pFS.Targets.Size; jj++)
                     {
-                        CFilletTarget pT = pFS.m_vTargets[jj];
+                        CFilletTarget pT = pFS.Targets[jj];
                         if (pT.m_objectType == FilletObjectType.None)
                         {
                             IwAssert.Fails();
@@ -764,33 +764,33 @@ namespace Teltazo.SolidsSharp.Fillet
                                 if (phET != null)
                                 {
                                     bool bForceArcOverride = false;
-                                    if (pFS.m_lCrossSectionType == FilletCrossSectionType.ApproxArc)
+                                    if (pFS.CrossSectionType == FilletCrossSectionType.ApproxArc)
                                     {
                                         bForceArcOverride = true;
                                     }
 
                                     IwFilletSurfaceGenerator pCS = null;
-                                    if (pFS.m_lCrossSectionType == FilletCrossSectionType.CircularArc || pFS.m_lCrossSectionType == FilletCrossSectionType.ApproxArc)
+                                    if (pFS.CrossSectionType == FilletCrossSectionType.CircularArc || pFS.CrossSectionType == FilletCrossSectionType.ApproxArc)
                                     {
                                         // The arc generator is given 100 times the minimum radius.
                                         // ApproxArc differs from Arc only by the override flag.
                                         pCS = new IwCircularCrossSectionFSG(bForceArcOverride, 100.0 * dMinRad, false, false);
                                     }
-                                    else if (pFS.m_lCrossSectionType == FilletCrossSectionType.Chamfer)
+                                    else if (pFS.CrossSectionType == FilletCrossSectionType.Chamfer)
                                     {
                                         pCS = new IwLinearCrossSectionFSG();
                                     }
-                                    else if (pFS.m_lCrossSectionType == FilletCrossSectionType.G1Continuity)
+                                    else if (pFS.CrossSectionType == FilletCrossSectionType.G1Continuity)
                                     {
-                                        pCS = new IwBlendCurveCrossSectionFSG(pFS.m_dBlendScale, 1);
+                                        pCS = new IwBlendCurveCrossSectionFSG(pFS.BlendScale, 1);
                                     }
-                                    else if (pFS.m_lCrossSectionType == FilletCrossSectionType.G2Continuity)
+                                    else if (pFS.CrossSectionType == FilletCrossSectionType.G2Continuity)
                                     {
-                                        pCS = new IwBlendCurveCrossSectionFSG(pFS.m_dBlendScale, 2);
+                                        pCS = new IwBlendCurveCrossSectionFSG(pFS.BlendScale, 2);
                                     }
-                                    else if (pFS.m_lCrossSectionType == FilletCrossSectionType.G3Continuity)
+                                    else if (pFS.CrossSectionType == FilletCrossSectionType.G3Continuity)
                                     {
-                                        pCS = new IwBlendCurveCrossSectionFSG(pFS.m_dBlendScale, 3);
+                                        pCS = new IwBlendCurveCrossSectionFSG(pFS.BlendScale, 3);
                                     }
                                     else
                                     {
@@ -799,24 +799,24 @@ namespace Teltazo.SolidsSharp.Fillet
 
                                     rLargeMemoryLossPleaseDel_2.Add(pCS);
 
-                                    if (pFS.m_vRadii.Size == 0)
+                                    if (pFS.Radii.Size == 0)
                                     {
                                         IwAssert.Fails();
                                     }
                                     IwFilletSolver pFSSolv = null;
-                                    if (pFS.m_lSolverType == FilletShapeType.ConstantRadius)
+                                    if (pFS.SolverType == FilletShapeType.ConstantRadius)
                                     {
                                         // The constant solvers use only the first radius. An empty
                                         // radius list asserts, then fails at this index.
-                                        double dRadius = pFS.m_vRadii[0];
+                                        double dRadius = pFS.Radii[0];
                                         pFSSolv = new IwConstantRadiusFS(dMinRad, dMinAng, dMinTanAng, dRadius, phET, null);
                                     }
-                                    else if (pFS.m_lSolverType == FilletShapeType.ConstantDistance)
+                                    else if (pFS.SolverType == FilletShapeType.ConstantDistance)
                                     {
-                                        double dDistance = pFS.m_vRadii[0];
+                                        double dDistance = pFS.Radii[0];
                                         pFSSolv = new IwConstantDistanceFS(dMinRad, dMinAng, dMinTanAng, dDistance, phET);
                                     }
-                                    else if (pFS.m_lSolverType == FilletShapeType.VariableRadius)
+                                    else if (pFS.SolverType == FilletShapeType.VariableRadius)
                                     {
                                         IwEdge pPickedEdge = phET.Edge;
                                         IwCurve pC = pPickedEdge.Curve;
@@ -844,11 +844,11 @@ namespace Teltazo.SolidsSharp.Fillet
                                         // A single control value is widened to a flat law from 0
                                         // to 1, with the same radius at both ends. This changes
                                         // the fillet set itself.
-                                        if (pFS.m_vParameters.Size == 1)
+                                        if (pFS.Parameters.Size == 1)
                                         {
-                                            pFS.m_vParameters[0] = 0.0;
-                                            pFS.m_vParameters.Add(1.0);
-                                            pFS.m_vRadii.Add(pFS.m_vRadii[0]);
+                                            pFS.Parameters[0] = 0.0;
+                                            pFS.Parameters.Add(1.0);
+                                            pFS.Radii.Add(pFS.Radii[0]);
                                         }
                                         IwLawCurve lC = null;
                                         bool bError = false;
@@ -857,24 +857,24 @@ namespace Teltazo.SolidsSharp.Fillet
                                         // continuous radius law.
                                         IwExtent1d sIntvl = new IwExtent1d(pT.m_startLaw, pT.m_endLaw);
 
-                                        if (pFS.m_vParameters.Size == 2 && pFS.m_lLawBlendingType == FilletLawBlending.InterpolateRadii)
+                                        if (pFS.Parameters.Size == 2 && pFS.LawBlendingType == FilletLawBlending.InterpolateRadii)
                                         {
-                                            lC = new IwLinearLawCurve(pFS.m_vRadii[0], pFS.m_vRadii[1], sIntvl);
+                                            lC = new IwLinearLawCurve(pFS.Radii[0], pFS.Radii[1], sIntvl);
                                         }
                                         else
                                         {
                                             //Auto-Detect closed edge loops
-                                            if (pFS.m_lLawBlendingType == FilletLawBlending.InterpolateRadii)
+                                            if (pFS.LawBlendingType == FilletLawBlending.InterpolateRadii)
                                             {
                                                 if (pPickedEdge.IsClosed())
                                                 {
                                                     // Closed edges switch the set to cubic blending
                                                     // permanently, because this writes into the fillet
                                                     // set.
-                                                    pFS.m_lLawBlendingType = FilletLawBlending.CubicBlendRadii;
+                                                    pFS.LawBlendingType = FilletLawBlending.CubicBlendRadii;
                                                 }
                                             }
-                                            lC = new IwBSplineLawCurve(pFS.m_vParameters, pFS.m_vRadii, (int)pFS.m_lLawBlendingType, sIntvl, out bError);
+                                            lC = new IwBSplineLawCurve(pFS.Parameters, pFS.Radii, (int)pFS.LawBlendingType, sIntvl, out bError);
                                         }
                                         if (lC == null)
                                         {
@@ -921,7 +921,7 @@ namespace Teltazo.SolidsSharp.Fillet
         //     OUTPUT:
         //
         //-----------------------------------------------------------------------------
-        private static bool FindProblemFilletSets(IwBrep pBrep, IwTArray<CFilletSet> rFilletSet, IwFilletErrorInfo errorInfo, IwTArray<CFilletSet> rNewFilletSets)
+        private static bool FindProblemFilletSets(IwBrep pBrep, IwTArray<CFilletGroup> rFilletSet, IwFilletErrorInfo errorInfo, IwTArray<CFilletGroup> rNewFilletSets)
         {
             bool bFound = false;
             double dMinTanAng;
@@ -947,8 +947,8 @@ namespace Teltazo.SolidsSharp.Fillet
                             if (IwFilletExecutive.GetFilletEdgeuse(pEdge, dMinTanAng) != null)
                             {
 
-                                CFilletSet pNewFS = null;
-                                var rc = CFilletSet.FindAndExtractLoopEdges(pBrep, pEdge, rFilletSet, usedEdges, out pNewFS);
+                                CFilletGroup pNewFS = null;
+                                var rc = CFilletGroup.FindAndExtractLoopEdges(pBrep, pEdge, rFilletSet, usedEdges, out pNewFS);
 
                                 if (pNewFS != null)
                                 {
@@ -977,8 +977,8 @@ namespace Teltazo.SolidsSharp.Fillet
                     {
                         if (IwFilletExecutive.GetFilletEdgeuse(pEdge, dMinTanAng) != null)
                         {
-                            CFilletSet pNewFS = null;
-                            var rc = CFilletSet.FindAndExtractLoopEdges(pBrep, pEdge, rFilletSet, usedEdges, out pNewFS);
+                            CFilletGroup pNewFS = null;
+                            var rc = CFilletGroup.FindAndExtractLoopEdges(pBrep, pEdge, rFilletSet, usedEdges, out pNewFS);
                             if (pNewFS != null)
                             {
                                 bFound = true;
@@ -999,14 +999,14 @@ namespace Teltazo.SolidsSharp.Fillet
         //     OUTPUT:
         //
         //-----------------------------------------------------------------------------
-        private static IwStatus ResolveTaggedEdges(IwBrep pBrep, CFilletSet pFS)
+        private static IwStatus ResolveTaggedEdges(IwBrep pBrep, CFilletGroup pFS)
         {
             // step through all targets
             IwTArray<IwEdge> edges = pBrep.GetEdges();
-            for (int d = pFS.m_vTargets.Size; d > 0; d--)
+            for (int d = pFS.Targets.Size; d > 0; d--)
             {
                 // Get the i'th target
-                CFilletTarget pT = pFS.m_vTargets[d - 1];
+                CFilletTarget pT = pFS.Targets[d - 1];
 
                 IwAttribute pTag = pT.GetTagAttribute();
 
@@ -1017,7 +1017,7 @@ namespace Teltazo.SolidsSharp.Fillet
                 {
                     // Should no longer occur given -120 corrections.  This
                     // should have been removed because of a boolean edge merge.
-                    pFS.m_vTargets.RemoveAt(d - 1);
+                    pFS.Targets.RemoveAt(d - 1);
                 }
                 else
                 {
@@ -1048,17 +1048,17 @@ namespace Teltazo.SolidsSharp.Fillet
         //     OUTPUT:
         //
         //-----------------------------------------------------------------------------
-        private static void RemoveUnfilletableTargets(IwBrep pBrep, IwTArray<CFilletSet> rFilletSet)
+        private static void RemoveUnfilletableTargets(IwBrep pBrep, IwTArray<CFilletGroup> rFilletSet)
         {
             IwTArray<IwEdge> edges = pBrep.GetEdges();
             for (int d = 0; d < rFilletSet.Size; d++)
             {
-                CFilletSet pFS = rFilletSet[d];
-                if (pFS.m_bActive)
+                CFilletGroup pFS = rFilletSet[d];
+                if (pFS.Active)
                 {
-                    for (int f = pFS.m_vTargets.Size; f > 0; f--)
+                    for (int f = pFS.Targets.Size; f > 0; f--)
                     {
-                        CFilletTarget pT = pFS.m_vTargets[f - 1];
+                        CFilletTarget pT = pFS.Targets[f - 1];
                         if (pT.m_objectType == FilletObjectType.None)
                         {
                             IwAssert.Fails();
@@ -1075,7 +1075,7 @@ namespace Teltazo.SolidsSharp.Fillet
                         }
                         if (bRemove)
                         {
-                            pFS.m_vTargets.RemoveAt(f - 1);
+                            pFS.Targets.RemoveAt(f - 1);
                         }
 
                     }
@@ -1089,7 +1089,7 @@ namespace Teltazo.SolidsSharp.Fillet
         /// fails. Finally, if anything failed or a manifold solid lost manifoldness, it tries again
         /// from the original with global and partial merge.
         /// </summary>
-        private static IwStatus RoundBrepEdgesWithRetry(IwBrep pBrep, IwTArray<CFilletSet> rFilletSet, int iAccuracy, bool bBevelCorners, bool bWriteDebug, IwFilletErrorInfo pOptFilletErrorInfo)
+        private static IwStatus RoundBrepEdgesWithRetry(IwBrep pBrep, IwTArray<CFilletGroup> rFilletSet, int iAccuracy, bool bBevelCorners, bool bWriteDebug, IwFilletErrorInfo pOptFilletErrorInfo)
         {
             RemoveUnfilletableTargets(pBrep, rFilletSet);
             bool bFailed = false;
@@ -1105,7 +1105,7 @@ namespace Teltazo.SolidsSharp.Fillet
             // pCopy keeps the unfilleted state, so every attempt starts from the same geometry.
             IwBrep pCopy = new IwBrep(pBrep);
 
-            IwTArray<CFilletSet> newFilletSets = new IwTArray<CFilletSet>();
+            IwTArray<CFilletGroup> newFilletSets = new IwTArray<CFilletGroup>();
 
             int lAttempt = 0;
             while (true)
@@ -1143,7 +1143,7 @@ namespace Teltazo.SolidsSharp.Fillet
                     int lSucceeded = 0;
                     for (int s = 0; s < newFilletSets.Size; s++)
                     {
-                        CFilletSet pFS = newFilletSets[s];
+                        CFilletGroup pFS = newFilletSets[s];
                         if (ResolveTaggedEdges(pResult, pFS) == IwStatus.Success)
                         {
                             // pCopy is a snapshot taken before each loop fillet. On failure it
@@ -1224,37 +1224,37 @@ namespace Teltazo.SolidsSharp.Fillet
         //     OUTPUT:
         //
         //-----------------------------------------------------------------------------
-        private static IwStatus FilletEdgeLoop(IwBrep pBrep, CFilletSet pFS, int iAccuracy, bool bWriteDebug, IwFilletErrorInfo pErrorInfo)
+        private static IwStatus FilletEdgeLoop(IwBrep pBrep, CFilletGroup pFS, int iAccuracy, bool bWriteDebug, IwFilletErrorInfo pErrorInfo)
         {
             double dTolerance = pBrep.Tolerance;
             IwFilletExecutive pFillet = new IwFilletExecutive(pBrep, false);
-            if (!pFS.m_bActive)
+            if (!pFS.Active)
             {
                 IwAssert.Fails();
                 return IwStatus.Success;//*Should not get here!
             }
 
-            FilletCrossSectionType crossSection = pFS.m_lCrossSectionType;
-            double dRadius = pFS.m_vRadii[0];
-            double dBlendScale = pFS.m_dBlendScale;
+            FilletCrossSectionType crossSection = pFS.CrossSectionType;
+            double dRadius = pFS.Radii[0];
+            double dBlendScale = pFS.BlendScale;
 
             IwTArray<IwEdge> edges = pBrep.GetEdges();
             IwTArray<IwEdge> loopEdges = new IwTArray<IwEdge>();
 
-            for (int n = 0; n < pFS.m_vTargets.Size; n++)
+            for (int n = 0; n < pFS.Targets.Size; n++)
             {
-                int lEdgeID = pFS.m_vTargets[n].m_edgeOrFaceID;
+                int lEdgeID = pFS.Targets[n].m_edgeOrFaceID;
                 IwEdge pEdge = edges[lEdgeID];
                 loopEdges.Add(pEdge);
             }
 
-            FilletShapeType shapeType = pFS.m_lSolverType;
+            FilletShapeType shapeType = pFS.SolverType;
 
             switch (shapeType)
             {
                 case FilletShapeType.ConstantRadius:
                 case FilletShapeType.ConstantDistance:
-                    pFillet.EdgeLoopFilleting(loopEdges, dRadius, (int)pFS.m_lSolverType, IwBoundaryTrimmingType.IW_BT_BLEND, (int)crossSection, dTolerance, dBlendScale);
+                    pFillet.EdgeLoopFilleting(loopEdges, dRadius, (int)pFS.SolverType, IwBoundaryTrimmingType.IW_BT_BLEND, (int)crossSection, dTolerance, dBlendScale);
                     break;
                 case FilletShapeType.VariableRadius:
                     break;
@@ -1290,12 +1290,12 @@ namespace Teltazo.SolidsSharp.Fillet
         /// refilled in step, so index k refers to the same circle in each. Circles for the previous
         /// preview are disposed first.
         /// </summary>
-        public static void CreateCirclesForFilletSet(IwBrep pBrep, CFilletSet pFS)
+        public static void CreateCirclesForFilletSet(IwBrep pBrep, CFilletGroup pFS)
         {
             IwVector3d[] ppoints = new IwVector3d[2];
-            for (int j = 0; j < pFS.m_vTargets.Size; j++)
+            for (int j = 0; j < pFS.Targets.Size; j++)
             {
-                CFilletTarget pT = pFS.m_vTargets[j];
+                CFilletTarget pT = pFS.Targets[j];
                 pT.DisplayCurves.DisposeContents<IwCircle>();
                 pT.DisplayCurves.ReSet();
                 pT.VariableRadiusIndex.ReSet();
@@ -1317,19 +1317,19 @@ namespace Teltazo.SolidsSharp.Fillet
                             bReverse = true;
                         }
 
-                        if (pFS.m_vParameters.Size > 0)
+                        if (pFS.Parameters.Size > 0)
                         {
                             // Parameters are stored as percentages. Each one is mapped onto the
                             // first-to-last range; with parameters 0, 50 and 100, xMag is 0, 0.5
                             // and 1.
-                            IwExtent1d fVal = new IwExtent1d(pFS.m_vParameters[0] / 100.0, pFS.m_vParameters.LastElement / 100.0);
+                            IwExtent1d fVal = new IwExtent1d(pFS.Parameters[0] / 100.0, pFS.Parameters.LastElement / 100.0);
 
                             bool bFoundOne = false;
 
-                            for (int i = 0; i < pFS.m_vRadii.Size; i++)
+                            for (int i = 0; i < pFS.Radii.Size; i++)
                             {
                                 double xMag;
-                                fVal.Inversion(pFS.m_vParameters[i] / 100.0, out xMag);
+                                fVal.Inversion(pFS.Parameters[i] / 100.0, out xMag);
 
                                 IwExtent1d mapInterval = new IwExtent1d(pT.m_startLaw, pT.m_endLaw);
 
@@ -1347,12 +1347,12 @@ namespace Teltazo.SolidsSharp.Fillet
                                     }
 
                                     // Not variable so just add the first one
-                                    if (pFS.m_lSolverType != FilletShapeType.VariableRadius)
+                                    if (pFS.SolverType != FilletShapeType.VariableRadius)
                                     {
                                         double dEdgeParam = edgeInterval.Evaluate(0.5);
                                         edgeCurve.Evaluate(dEdgeParam, 1, true, ppoints);
 
-                                        IwCircle circle = MakeCircleFromData(ppoints[0], ppoints[1], pFS.m_vRadii[i]);
+                                        IwCircle circle = MakeCircleFromData(ppoints[0], ppoints[1], pFS.Radii[i]);
                                         pT.DisplayCurves.Add(circle);
                                         pT.VariableRadiusIndex.Add(i);
                                         pT.Colors.Add(new IwVector3d(0.0, 0.0, 0.0));
@@ -1369,12 +1369,12 @@ namespace Teltazo.SolidsSharp.Fillet
 
 
                                     // The last control point's circle uses the reversed tangent.
-                                    if (i == pFS.m_vRadii.Size - 1)
+                                    if (i == pFS.Radii.Size - 1)
                                     {
                                         ppoints[1] = -ppoints[1];
                                     }
 
-                                    IwCircle pCircle = MakeCircleFromData(ppoints[0], ppoints[1], pFS.m_vRadii[i]);
+                                    IwCircle pCircle = MakeCircleFromData(ppoints[0], ppoints[1], pFS.Radii[i]);
 
                                     pT.DisplayCurves.Add(pCircle);
                                     pT.VariableRadiusIndex.Add(i);
@@ -1386,12 +1386,12 @@ namespace Teltazo.SolidsSharp.Fillet
                             }
                             // A non-variable target whose slice holds no control point still gets
                             // a circle at mid-edge with the first radius.
-                            if (!bFoundOne && pFS.m_lSolverType != FilletShapeType.VariableRadius)
+                            if (!bFoundOne && pFS.SolverType != FilletShapeType.VariableRadius)
                             {
                                 double dEdgeParam = edgeInterval.Evaluate(0.5);
                                 edgeCurve.Evaluate(dEdgeParam, 1, true, ppoints);
 
-                                IwCircle circle = MakeCircleFromData(ppoints[0], ppoints[1], pFS.m_vRadii[0]);
+                                IwCircle circle = MakeCircleFromData(ppoints[0], ppoints[1], pFS.Radii[0]);
                                 pT.DisplayCurves.Add(circle);
                                 pT.VariableRadiusIndex.Add(0);
                                 pT.Colors.Add(new IwVector3d(0.0, 0.0, 0.0));
@@ -1414,7 +1414,7 @@ namespace Teltazo.SolidsSharp.Fillet
         /// <param name="rEdgePoints"></param>
         /// <param name="rRadii"></param>
         /// <param name="rEdgeTangents"></param>
-        public static void GetCirclesFromFilletSet(IwBrep pBrep, CFilletSet pFS, IwTArray<IwVector3d> rEdgePoints, IwTArray<double> rRadii, IwTArray<IwVector3d> rEdgeTangents)
+        public static void GetCirclesFromFilletSet(IwBrep pBrep, CFilletGroup pFS, IwTArray<IwVector3d> rEdgePoints, IwTArray<double> rRadii, IwTArray<IwVector3d> rEdgeTangents)
         {
 
             rEdgePoints.ReSet();
@@ -1422,9 +1422,9 @@ namespace Teltazo.SolidsSharp.Fillet
             rEdgeTangents.ReSet();
             IwVector3d[] ppoints = new IwVector3d[2];
 
-            for (int j = 0; j < pFS.m_vTargets.Size; j++)
+            for (int j = 0; j < pFS.Targets.Size; j++)
             {
-                CFilletTarget pT = pFS.m_vTargets[j];
+                CFilletTarget pT = pFS.Targets[j];
 
                 if (pT.m_objectType == FilletObjectType.Edge)
                 {
@@ -1441,16 +1441,16 @@ namespace Teltazo.SolidsSharp.Fillet
                             bReverse = true;
                         }
 
-                        if (pFS.m_vParameters.Size > 0)
+                        if (pFS.Parameters.Size > 0)
                         {
-                            IwExtent1d fVal = new IwExtent1d(pFS.m_vParameters[0] / 100.0, pFS.m_vParameters.LastElement / 100.0);
+                            IwExtent1d fVal = new IwExtent1d(pFS.Parameters[0] / 100.0, pFS.Parameters.LastElement / 100.0);
 
                             bool bFoundOne = false;
 
-                            for (int i = 0; i < pFS.m_vRadii.Size; i++)
+                            for (int i = 0; i < pFS.Radii.Size; i++)
                             {
                                 double xMag;
-                                fVal.Inversion(pFS.m_vParameters[i] / 100.0, out xMag);
+                                fVal.Inversion(pFS.Parameters[i] / 100.0, out xMag);
 
                                 IwExtent1d mapInterval = new IwExtent1d(pT.m_startLaw, pT.m_endLaw);
 
@@ -1463,14 +1463,14 @@ namespace Teltazo.SolidsSharp.Fillet
                                         mappedMag = 1 - mappedMag;
                                     }
 
-                                    if (pFS.m_lSolverType != FilletShapeType.VariableRadius)
+                                    if (pFS.SolverType != FilletShapeType.VariableRadius)
                                     {
                                         double dEdgeParam = edgeInterval.Evaluate(0.5);
                                         edgeCurve.Evaluate(dEdgeParam, 1, true, ppoints);
 
                                         rEdgePoints.Add(ppoints[0]);
                                         rEdgeTangents.Add(ppoints[1]);
-                                        rRadii.Add(pFS.m_vRadii[i]);
+                                        rRadii.Add(pFS.Radii[i]);
 
                                         bFoundOne = true;
 
@@ -1484,12 +1484,12 @@ namespace Teltazo.SolidsSharp.Fillet
 
                                     rEdgePoints.Add(ppoints[0]);
                                     rEdgeTangents.Add(ppoints[1]);
-                                    rRadii.Add(pFS.m_vRadii[i]);
+                                    rRadii.Add(pFS.Radii[i]);
 
                                     bFoundOne = true;
                                 }
                             }
-                            if (!bFoundOne && pFS.m_lSolverType != FilletShapeType.VariableRadius)
+                            if (!bFoundOne && pFS.SolverType != FilletShapeType.VariableRadius)
                             {
 
                                 double dEdgeParam = edgeInterval.Evaluate(0.5);
@@ -1497,7 +1497,7 @@ namespace Teltazo.SolidsSharp.Fillet
 
                                 rEdgePoints.Add(ppoints[0]);
                                 rEdgeTangents.Add(ppoints[1]);
-                                rRadii.Add(pFS.m_vRadii[0]);
+                                rRadii.Add(pFS.Radii[0]);
 
                                 bFoundOne = true;
                             }
