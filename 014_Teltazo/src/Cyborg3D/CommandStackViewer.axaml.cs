@@ -13,13 +13,8 @@ using Teltazo.VPGATopLevelObjects;
 
 namespace Teltazo.Cyborg3D
 {
-	public class CommandStackViewer : ActiproSoftware.UI.Avalonia.Controls.Docking.ToolWindow
+	public partial class CommandStackViewer : ActiproSoftware.UI.Avalonia.Controls.Docking.ToolWindow
 	{
-		[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-		internal ActiproSoftware.UI.Avalonia.Controls.Docking.ToolWindow myViewer;
-		[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-		internal TreeView myTree;
-
 		protected override Type StyleKeyOverride => typeof(ActiproSoftware.UI.Avalonia.Controls.Docking.ToolWindow);
 
 		public AbsGeometricObject GeomObject { get; set; }
@@ -190,16 +185,6 @@ namespace Teltazo.Cyborg3D
 			return (AbstractSubObjectCommand)((System.Collections.Generic.KeyValuePair<object, object>)enumerator1.Current).Value;
 		}
 
-
-		[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-		[ExcludeFromCodeCoverage]
-		public void InitializeComponent(bool loadXaml = true)
-		{
-			if (loadXaml) { Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this); }
-			var nameScope = this.FindNameScope();
-			myViewer = nameScope?.Find<ActiproSoftware.UI.Avalonia.Controls.Docking.ToolWindow>("myViewer");
-			myTree = nameScope?.Find<TreeView>("myTree");
-		}
 
 		private void AvaloniaEvent1(object? sender, Avalonia.Controls.SelectionChangedEventArgs e) => myTree_SelectedItemChanged(sender, new Teltazo.AvaloniaUI.RoutedPropertyChangedEventArgs<object>(e.RemovedItems.Count > 0 ? e.RemovedItems[0] : null, e.AddedItems.Count > 0 ? e.AddedItems[0] : null));
 	}
