@@ -58,6 +58,11 @@ public sealed class AnimationSelection
       }
    }
    public GraphNode? ActiveNode => SelectedNodes.LastOrDefault();
+   /// <summary>
+   /// The camera track, which drives the view rather than objects; null when the sequence has
+   /// none.
+   /// </summary>
+   public IwAnimationTrack? Driver => Sequence.IsDisposed ? null : Sequence.CameraTrack;
    public int Count => SelectedNodes.Count;
 
    public bool Contains(GraphNode node) => Owns(node) && ids.Contains(node.UniqueGUID);

@@ -15,5 +15,11 @@ public enum AnimationSelectionFilter
     Channels  = 1 << 1,
     Keyframes = 1 << 2,
     Segments  = 1 << 3,
-    All       = Tracks | Channels | Keyframes | Segments
+    All       = Tracks | Channels | Keyframes | Segments,
+    /// <summary>Picks scene objects instead of animation nodes, so no animation kind passes.</summary>
+    Scene     = None,
+    KeyframesAndSegments = Keyframes | Segments,
+    /// <summary>Path handles of spatial keyframes; they are not nodes the selection holds, so
+    /// no filter takes this bit.</summary>
+    Handle    = 1 << 4
 }

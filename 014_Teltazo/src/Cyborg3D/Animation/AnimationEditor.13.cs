@@ -10,13 +10,8 @@ public sealed partial class AnimationEditor
 {
     private sealed partial record SequenceTransfer
     {
-        public SequenceTransfer()
+        public SequenceTransfer() : this(6, Guid.Empty, 30, 12.0, [], [], null)
         {
-            auo = 6;
-            auq = 30;
-            aur = 12.0;
-            aus = [];
-            aut = [];
         }
     }
     internal sealed class TrackEndStretch

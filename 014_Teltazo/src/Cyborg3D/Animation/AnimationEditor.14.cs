@@ -8,47 +8,19 @@ namespace Teltazo.Cyborg3D.Animation;
 
 public sealed partial class AnimationEditor
 {
-    private void CreateExplosionTracks(double start,
+    /// <summary>
+    /// Builds the explosion tracks for members ordered farthest-first from center, with driver
+    /// first; each member ends distance away from center along its own direction.
+    /// </summary>
+    private List<IwAnimationTrack> CreateExplosionTracks(double start,
         double delay,
         double duration,
-        bool separateTracks)
+        bool separateTracks,
+        AbsGeometricObject[] members,
+        AbsGeometricObject driver,
+        IwVector3d center,
+        double distance)
     {
-        PlatformContext context = document.Context;
-        AbsGeometricObject[] members =
-            [.. (from id in document.SelectedIwObjectIds
-                 select context.GetChildByGuid(id))
-                .OfType<AbsGeometricObject>()
-                .Where(item => item.CanExplode)
-                .DistinctBy(item => item.UniqueGUID)];
-        if (members.Length < 2)
-        {
-            SetStatus("Select at least two geometric actors to explode.");
-            return;
-        }
-
-        IwVector3d selectedCenter =
-            ExplosionObjectCenter(document.SelectedGeometricObject!);
-        double distance =
-            members.Max(m => ExplosionLength(ExplosionObjectCenter(m) - selectedCenter));
-        // When every part shares the selected object's centre, that centre gives no direction, so
-        // the centre falls back to the driver's and is rechecked below.
-        IwVector3d? defaultCenter =
-            distance > 1e-12 ? selectedCenter : null;
-        AbsGeometricObject driver =
-            document.SelectedGeometricObject is { CanExplode: true } candidate
-            && defaultCenter is not null
-            ? candidate
-            : members[0];
-        IwVector3d center = defaultCenter ?? ExplosionObjectCenter(driver);
-        // Fails when no part lies away from the centre, since every offset would be zero and
-        // nothing would move.
-        if (driver is null
-            || !members.Any(m => ExplosionLength(ExplosionObjectCenter(m) - center) > 1e-12))
-        {
-            SetStatus("The selected actors have no explosion direction.");
-            return;
-        }
-
         IwVector3d ExplosionOffset(AbsGeometricObject item)
         {
             IwVector3d offset = ExplosionObjectCenter(item) - center;
@@ -116,6 +88,7 @@ public sealed partial class AnimationEditor
         // Only extends the sequence, so earlier content beyond the new tracks is kept.
         Sequence.Length = Math.Max(Sequence.Length, start + total);
         Sequence.Validate();
+        return created;
     }
 }
 internal sealed class CameraAnimationController : IDisposable

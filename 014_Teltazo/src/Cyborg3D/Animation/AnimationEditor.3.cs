@@ -16,12 +16,12 @@ public sealed partial class AnimationEditor {
       Version=sequence.Version, DocumentId=sequence.DocumentId,
       CameraUpLock=sequence.CameraUpLock is { } up ? new(up.UniqueGUID, up.Direction) : null,
       FramesPerSecond=sequence.FramesPerSecond, Length=sequence.Length,
-      Tracks=[.. sequence.Tracks.Select(t => new TrackTransfer(t.Kind, t.Id, t.Name, t.ColorIndex, t.RelativeTo, t.ObjectIds, t.IsNodeVisible, t.ObjectNames, t.Enabled, t.TransformPivot, t.TransformMode, t.MirrorAxes, t.MirrorOffset, t.MirrorDuration, t.MirrorPlayback, t.RepeatPlayback, t.RepeatCount, t.RepeatDelay, t.RotationCycle is { } r ? new(r.UniqueGUID, r.Axis, r.Degrees, r.IndividualCenters) : null, t.ExplodeStagger, t.MirrorExplodeDriverId, t.GizmoX, t.GizmoY, t.GizmoZ, t.CenterSource, t.OrientationSource, t.StringSpacing, t.StringFollowing, t.StringDelay, t.StringDistance,
-        [.. t.Channels.Select(c => new ChannelTransfer(c.Kind, c.Id, c.Name, c.Visible, c.Enabled,
-          [.. c.Keyframes.Select(k => new KeyframeTransfer(k.UniqueGUID, k.Time, k.PathToNext, k.X, k.Y, k.Z, k.Scalar, k.CameraTarget, k.CameraUp, k.Is3DSpline, false, k.TangentIn, k.TangentOut, null))],
-          [.. c.Segments.Select(sg => new SegmentTransfer(sg.Id, sg.Name, sg.StartKeyframeId, sg.EndKeyframeId, sg.IsNodeVisible))]))]))],
-      CameraCompositions=[.. sequence.CameraCompositions.Select(c => new CompositionTransfer(c.UniqueGUID, c.Name, [.. c.Keys.Select(k => new KeyframeTransfer(k.UniqueGUID, k.Time, k.PathToNext, k.X, k.Y, k.Z, k.Scalar, k.CameraTarget, k.CameraUp, k.Is3DSpline, false, k.TangentIn, k.TangentOut, null))],
-        c.SceneCamera is { } sc ? new(sc.UniqueGUID, sc.DocumentId, sc.CameraId) : null))]};
+      Tracks=[.. sequence.Tracks.Select(t => new TrackTransfer(Kind: t.Kind, Id: t.Id, Name: t.Name, ColorIndex: t.ColorIndex, RelativeTo: t.RelativeTo, ObjectIds: t.ObjectIds, Visible: t.IsNodeVisible, ObjectNames: new(t.ObjectNames), Enabled: t.Enabled, TransformPivot: t.HasTransformPivot ? IwCameraVector.From(t.TransformPivot) : null, TransformMode: t.TransformMode, MirrorAxes: t.MirrorAxes, MirrorOffset: t.MirrorOffset, MirrorDuration: t.HasCustomMirrorDuration ? t.MirrorDuration : null, MirrorPlayback: t.MirrorPlayback, RepeatPlayback: t.RepeatPlayback, RepeatCount: t.RepeatCount, RepeatDelay: t.RepeatDelay, RotationCycle: t.RotationCycle is { } r ? new(r.UniqueGUID, IwCameraVector.From(r.Axis), r.Degrees, r.IndividualCenters) : null, ExplodeStagger: t.ExplodeStagger, MirrorExplodeDriverId: t.MirrorExplodeDriverId, GizmoX: t.GizmoX, GizmoY: t.GizmoY, GizmoZ: t.GizmoZ, CenterSource: t.CenterSource, OrientationSource: t.OrientationSource, StringSpacing: t.StringSpacing, StringFollowing: t.StringFollowing, StringDelay: t.StringDelay, StringDistance: t.StringDistance,
+        Channels: [.. t.Channels.Select(c => new ChannelTransfer(Kind: c.Kind, Id: c.Id, Name: c.Name, Visible: c.IsNodeVisible, Enabled: c.Enabled,
+          Keyframes: [.. c.Keyframes.Select(Capture)],
+          Segments: [.. c.Segments.Select(sg => new SegmentTransfer(sg.Id, sg.Name, sg.StartKeyframeId, sg.EndKeyframeId, sg.IsNodeVisible))]))]))],
+      CameraCompositions=[.. sequence.CameraCompositions.Select(c => new CompositionTransfer(c.UniqueGUID, c.Name, [.. c.Keys.Select(Capture)],
+        c.GetChildren().OfType<IwSceneCameraReference>().SingleOrDefault() is { } sc ? new(sc.UniqueGUID, sc.DocumentId, sc.CameraId) : null))]};
     // Line endings are normalized to CRLF first, then one trailing CRLF is added, so output is the
     // same on every platform.
     return string.Concat(JsonSerializer.Serialize(data, JsonOptions).Replace("\r\n", "\n").Replace("\n", "\r\n"), "\r\n");
@@ -62,7 +62,7 @@ public sealed partial class AnimationEditor {
           IwAnimationChannel channel = new(null!, c.Kind) { Id=c.Id, Name=c.Name, Enabled=c.Enabled, IsNodeVisible=c.Visible };
           track.AddChild(channel);
           // Keyframes are added before segments so segment keyframe ids can refer to them.
-          foreach (KeyframeTransfer k in c.Keyframes) Add(channel, k, c.Kind==IwAnimationChannelKind.CameraView, channel.IsScalar, c.Kind==IwAnimationChannelKind.Transform);
+          foreach (KeyframeTransfer k in c.Keyframes) Restore(channel, k, c.Kind==IwAnimationChannelKind.CameraView, channel.IsScalar, c.Kind==IwAnimationChannelKind.Transform);
           foreach (SegmentTransfer sg in c.Segments) { if(sg==null) throw new InvalidDataException("Invalid animation segment."); channel.AddChild(new IwAnimationSegment { Id=sg.Id, Name=sg.Name, StartKeyframeId=sg.StartKeyframeId, EndKeyframeId=sg.EndKeyframeId, IsNodeVisible=sg.Visible }); }
         }
         // Mirror timing is set after channels exist, since it depends on the keyframes.
@@ -75,7 +75,7 @@ public sealed partial class AnimationEditor {
       foreach (CompositionTransfer c in data.CameraCompositions) {
         if (c?.Keys==null || c.Keys.Count>10000) throw new InvalidDataException("Invalid saved camera view.");
         IwCameraComposition composition = new() { UniqueGUID=c.Id, Name=c.Name }; result.AddChild(composition);
-        foreach (KeyframeTransfer k in c.Keys) Add(composition, k, true, false, false);
+        foreach (KeyframeTransfer k in c.Keys) Restore(composition, k, true, false, false);
         if (c.SceneCamera is { } sc) composition.AddChild(new IwSceneCameraReference { UniqueGUID=sc.Id, DocumentId=sc.DocumentId, CameraId=sc.CameraId });
       }
       // Validate runs last over the whole tree. Any failure disposes the partial result before

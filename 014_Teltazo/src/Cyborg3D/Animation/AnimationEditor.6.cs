@@ -112,7 +112,7 @@ public sealed partial class AnimationEditor
    /// <summary>Creates a track without changing playback time or keyframes.</summary>
    private IwAnimationTrack CreateObjectTrack(
          System.Collections.Generic.IEnumerable<Guid> ids,
-         IwVector3d? pivot,
+         IwVector3d? pivot = null,
        IwObjectTransformMode mode = IwObjectTransformMode.Shared,
       Guid driverId = default,
       IwMirrorExplodeAxes axes = IwMirrorExplodeAxes.All)

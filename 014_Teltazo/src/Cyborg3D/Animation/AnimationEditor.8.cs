@@ -45,6 +45,25 @@ public sealed partial class AnimationEditor
         planeOrigin += offset * planeNormal;
         if (!Finite(planeOrigin) || planeOrigin.Length() > 1e15)
             throw new InvalidDataException("The plane offset is outside the supported coordinate range.");
+        // A direction loses twice its component along the unit normal; a point is reflected the
+        // same way about planeOrigin.
+        IwCameraVector MirrorVector(IwCameraVector v)
+        {
+            double along = v.X * planeNormal.x + v.Y * planeNormal.y + v.Z * planeNormal.z;
+            return new IwCameraVector(v.X - 2 * along * planeNormal.x, v.Y - 2 * along * planeNormal.y, v.Z - 2 * along * planeNormal.z);
+        }
+        IwVector3d MirroredPivot(IwVector3d point)
+        {
+            var mirrored = MirrorVector(new IwCameraVector(point.x - planeOrigin.x, point.y - planeOrigin.y, point.z - planeOrigin.z));
+            return new IwVector3d(planeOrigin.x + mirrored.X, planeOrigin.y + mirrored.Y, planeOrigin.z + mirrored.Z);
+        }
+        // A reflected rotation keeps its angle but turns the other way about the reflected axis, so
+        // the quaternion's vector part becomes its negated reflection. Scale and transparency stay.
+        IwObjectTransformPose MirrorMotionPose(IwObjectTransformPose pose)
+        {
+            var axis = MirrorVector(new IwCameraVector(pose.Rotation.X, pose.Rotation.Y, pose.Rotation.Z));
+            return pose with { Translation = MirrorVector(pose.Translation), Rotation = new IwCameraRotation(-axis.X, -axis.Y, -axis.Z, pose.Rotation.W) };
+        }
         // The import set can be larger than the selection when tracks depend on parent motions.
         // This is why the status message compares copies.Length with tracks.Length.
         var importIds = ImportMotionIds(Sequence, tracks.Select(t => t.Id));
@@ -60,6 +79,9 @@ public sealed partial class AnimationEditor
                     track.Kind != IwAnimationTrackKind.Objects || !importIds.Contains(track.Id))
                     ((IwAObject)node).Dispose();
             var copies = draft.ObjectTracks.ToArray();
+            // Parsing keeps the source ids until RemapImportedNodes, so each selected track finds
+            // its copy by id.
+            IwAnimationTrack SourceMotion(IwAnimationTrack track) => copies.First(copy => copy.Id == track.Id);
             var selectedCopies = tracks.Select(SourceMotion).ToArray();
             // A Mirror Explode track can only take an axis-aligned plane. One normal component
             // must have a magnitude of at least 0.999999999999, so a unit normal of (0.6,0.8,0) is
@@ -452,6 +474,28 @@ public sealed partial class AnimationEditor
         BeginEdit();
         try { action(); EndEdit(); }
         catch { CancelEdit(); throw; }
+    }
+    /// <summary>
+    /// Moves the object tracks of an imported draft into this sequence; the draft keeps the rest.
+    /// </summary>
+    private void MergeImportedObjectTracks(IwAnimationSequence source)
+    {
+        foreach (var track in source.ObjectTracks)
+        {
+            source.RemoveChild(track);
+            Sequence.AddChild(track);
+        }
+    }
+    /// <summary>
+    /// Finishes a change to the object tracks: the sequence grows to hold every track's playback,
+    /// saved object names are brought up to date and the result is validated.
+    /// </summary>
+    private void CompleteObjectTrackAssociation()
+    {
+        Sequence.Length = Math.Max(Sequence.Length, Sequence.ObjectTracks.Select(t => t.PlaybackEnd).DefaultIfEmpty(0).Max());
+        if (Sequence.Parent?.Parent is PlatformContext context)
+            AnimationObjectReferences.Refresh(Sequence, context, true);
+        Sequence.Validate();
     }
     public IwAnimationTrack Add(IEnumerable<Guid> ids)
     {

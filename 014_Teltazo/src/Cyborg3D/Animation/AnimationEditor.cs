@@ -151,7 +151,7 @@ public sealed partial class AnimationEditor {
  }
  internal IwAnimationTrack[]CreateExplosion(PlatformContext context,IEnumerable<Guid>ids,double distance,double duration,double delay,bool selectionCenter,bool separateTracks){
   if(!AnimationEditCommand.CanEdit(this))throw new InvalidOperationException("Finish the current animation edit first.");
-  var selected=ids.Distinct().Select(id=>Node.SearchFor(id)).OfType<AbsGeometricObject>().Where(o=>!o.IsDisposed&&o.IsMoveable&&o is not VPGAMeshFaceGroupObject).ToArray();
+  var selected=ids.Distinct().Select(id=>context.GetChildByGuid(id)).OfType<AbsGeometricObject>().Where(o=>!o.IsDisposed&&o.IsMoveable&&o is not VPGAMeshFaceGroupObject).ToArray();
   // Total span = duration + delay × (count − 1). Example: 4 objects, 1 s duration, 0.25 s delay
   // gives 1.75 s.
   double start=Time,total=duration+delay*Math.Max(0,selected.Length-1);
@@ -170,54 +170,9 @@ public sealed partial class AnimationEditor {
 	  if(driver==null)throw new InvalidDataException("All selected object centers coincide with the explosion center; there is no outward direction.");
   var created=new List<IwAnimationTrack>();
   RequestPause();
-  Change(()=>{
-   // Separate keyframe tracks are built only while no track in the sequence uses channel motion;
-   // otherwise the explosion uses channel-motion segments so it matches the existing tracks.
-   if(separateTracks&&!Sequence.Tracks.Any(t=>t.IsChannelMotion)){
-    foreach(var item in selected){
-	     // The driver starts at the playhead and every other object waits delay times its rank.
-	     // With a delay of 0.5 s, the third object in the order starts 1 s after the playhead.
-	     var animationStart=item==driver?start:start+delay*selected.TakeWhile(o=>!ReferenceEquals(o,item)).Count();
-     var offset=ExplosionObjectCenter(item)-origin;
-     var radial=ExplosionLength(offset);
-     // An object whose center lies within its own bounding-box size of the origin would barely
-     // move, so the model diagonal is used instead. Otherwise the offset is normalized to unit
-     // length. Example: offset length 10, distance 5, so the end point lies 5 units out along the
-     // offset.
-     var factor=radial<=Math.Max(ExplosionLength(item.LocalBoundingBox.GetSize()),1e-6)?context.ModelBoundingBoxDiagonalLength:radial;
-     var end=offset/Math.Max(factor,1e-6)*distance;
-     Sequence.PreviewPose=false;
-     var track=Sequence.AddTrack(IwAnimationBoxSource.Combined);
-     track.TargetId=item.UniqueGUID;track.TargetName=item.NodeName?.Value;
-     track.Start=animationStart;track.Duration=duration;track.HoldUntilPlay=true;
-     // Default values are changed on each of the three position channels before keys are added, so
-     // every new key gets the same interpolation settings.
-     track.PositionKeys.ChangeDefaultValue(0,0,2);track.PositionKeys.ChangeDefaultValue(0,1,2);track.PositionKeys.ChangeDefaultValue(1,0,2);track.PositionKeys.ChangeDefaultValue(1,1,2);track.PositionKeys.ChangeDefaultValue(2,0,2);track.PositionKeys.ChangeDefaultValue(2,1,2);
-     track.PositionKeys.Add(0,0,0);track.PositionKeys.Add(1,0,0);
-     // The base pose is set before the end keys are added, so the end offsets are relative to
-     // where the object currently sits.
-     track.SetBasePose(item);track.PositionKeys.Add(duration,0,end.x);track.PositionKeys.Add(duration,1,end.y);track.PositionKeys.Add(duration,2,end.z);
-     track.PositionKeys.OrderKeysByTime();track.Relearn();track.Version=6;created.Add(track);
-	    }
-    Sequence.Length=Math.Max(Sequence.Length,start+total);InvalidateFraming();
-   }else{
-	    foreach(var item in selected){
-	     var offset=ExplosionObjectCenter(item)-origin;
-	     var radial=ExplosionLength(offset);
-	     var factor=radial<=Math.Max(ExplosionLength(item.LocalBoundingBox.GetSize()),1e-6)?context.ModelBoundingBoxDiagonalLength:radial;
-	     var end=offset/Math.Max(factor,1e-6)*distance;
-     var m=selected.TakeWhile(o=>!ReferenceEquals(o,item)).Count();
-     double animationStart=item==driver?start:start+delay*m;
-     Sequence.PreviewPose=false;
-     var track=Sequence.AddTrack(IwAnimationBoxSource.Combined);
-     // Here only the non-driver tracks hold until play; the driver track begins moving at once.
-     track.TargetId=item.UniqueGUID;track.TargetName=item.NodeName?.Value;track.Start=animationStart;track.Duration=duration;track.HoldUntilPlay=item!=driver;
-     track.AddChannelMotionSegment(IwAnimationChannel.Object,IwAnimationMotionMode.Transform,animationStart,duration,new[]{end.x,end.y,end.z},new[]{1.0,1.0,1.0});
-     track.PositionKeys.OrderKeysByTime();track.Relearn();track.Version=6;created.Add(track);
-	    }
-	    Sequence.Length=Math.Max(Sequence.Length,start+total);InvalidateFraming();
-	  }
-  });
+  // The tracks are built farthest-first, so the driver starts at the playhead and every other
+  // object waits one delay step more than the one before it.
+  Change(()=>created.AddRange(CreateExplosionTracks(start,delay,duration,separateTracks,selected,driver,origin,distance)));
   // Seeks to the end of the explosion so the fully exploded state shows right away. created is
   // never empty here, because selected was checked earlier.
   Activate(created[0]);Seek(start+total,false);return created.ToArray();

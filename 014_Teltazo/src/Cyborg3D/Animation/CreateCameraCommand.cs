@@ -58,52 +58,52 @@ namespace Teltazo.Cyborg3D.Animation
 		protected override GeomCommandExecutionResult ExecuteInternal() => GeomCommandExecutionResult.NoChange;
 
 		[Param(Title = "Name", Default = "", ToolTip = "A unique name in the scene's Cameras list.")]
-		public string CameraName { get => GetValue<string>(); set => SetValue(value ?? ""); }
+		public string CameraName { get => GetValue<string>(nameof(CameraName)); set => SetValue(nameof(CameraName), value ?? ""); }
 
 		[Param(Title = "Lock distance", Default = true, ToolTip = "Orbit the eye around the fixed target. Zoom sets a new distance.")]
-		public bool LockDistance { get => GetValue<bool>(); set => SetValue(value); }
+		public bool LockDistance { get => GetValue<bool>(nameof(LockDistance)); set => SetValue(nameof(LockDistance), value); }
 
 		[DistanceParam(DistanceUnits.Relative, Title = "Distance", Default = 10, Min = 0.000001, Max = 1.0e15, Inc = 1, ToolTip = "Move the target along the sight line, keeping the eye in place.")]
-		public Distance TargetDistance { get => GetValue<Distance>(); set => SetValue(value); }
+		public Distance TargetDistance { get => GetValue<Distance>(nameof(TargetDistance)); set => SetValue(nameof(TargetDistance), value); }
 
 		[Param(Title = "Lock up axis", Default = CameraUpAxis.Free)]
-		public CameraUpAxis UpAxis { get => GetValue<CameraUpAxis>(); set => SetValue(value); }
+		public CameraUpAxis UpAxis { get => GetValue<CameraUpAxis>(nameof(UpAxis)); set => SetValue(nameof(UpAxis), value); }
 
 		[Param(Title = "Keep eye height", Default = false, ToolTip = "Maintain height along the selected up axis (Y when free).")]
-		public bool KeepHeight { get => GetValue<bool>(); set => SetValue(value); }
+		public bool KeepHeight { get => GetValue<bool>(nameof(KeepHeight)); set => SetValue(nameof(KeepHeight), value); }
 
 		[DistanceParam(DistanceUnits.Relative, Title = "Eye height", Default = 0, Min = -1.0e15, Max = 1.0e15, Inc = 1)]
-		public Distance EyeHeight { get => GetValue<Distance>(); set => SetValue(value); }
+		public Distance EyeHeight { get => GetValue<Distance>(nameof(EyeHeight)); set => SetValue(nameof(EyeHeight), value); }
 
 		[Param(Title = "Edit points in 3D", Default = false, ToolTip = "Show and move the camera eye and target using the transform gizmo.")]
-		public bool EditPoints { get => GetValue<bool>(); set => SetValue(value); }
+		public bool EditPoints { get => GetValue<bool>(nameof(EditPoints)); set => SetValue(nameof(EditPoints), value); }
 
 		[Param(Title = "Status", Default = "", ControlFlags = ParameterControlTypes.LabelOnly)]
-		public string Message { get => GetValue<string>(); set => SetValue(value ?? ""); }
+		public string Message { get => GetValue<string>(nameof(Message)); set => SetValue(nameof(Message), value ?? ""); }
 
 		[Param(Title = "Eye position", Default = false, ControlFlags = ParameterControlTypes.NameOfUIGrouping)]
-		public bool EyeGroup { get => GetValue<bool>(); set => SetValue(value); }
+		public bool EyeGroup { get => GetValue<bool>(nameof(EyeGroup)); set => SetValue(nameof(EyeGroup), value); }
 
 		[DistanceParam(DistanceUnits.Relative, Title = "X", Default = 0, Min = -1.0e15, Max = 1.0e15, Inc = 1)]
-		public Distance EyeX { get => GetValue<Distance>(); set => SetValue(value); }
+		public Distance EyeX { get => GetValue<Distance>(nameof(EyeX)); set => SetValue(nameof(EyeX), value); }
 
 		[DistanceParam(DistanceUnits.Relative, Title = "Y", Default = 0, Min = -1.0e15, Max = 1.0e15, Inc = 1)]
-		public Distance EyeY { get => GetValue<Distance>(); set => SetValue(value); }
+		public Distance EyeY { get => GetValue<Distance>(nameof(EyeY)); set => SetValue(nameof(EyeY), value); }
 
 		[DistanceParam(DistanceUnits.Relative, Title = "Z", Default = 0, Min = -1.0e15, Max = 1.0e15, Inc = 1)]
-		public Distance EyeZ { get => GetValue<Distance>(); set => SetValue(value); }
+		public Distance EyeZ { get => GetValue<Distance>(nameof(EyeZ)); set => SetValue(nameof(EyeZ), value); }
 
 		[Param(Title = "Target position", Default = false, ControlFlags = ParameterControlTypes.NameOfUIGrouping)]
-		public bool TargetGroup { get => GetValue<bool>(); set => SetValue(value); }
+		public bool TargetGroup { get => GetValue<bool>(nameof(TargetGroup)); set => SetValue(nameof(TargetGroup), value); }
 
 		[DistanceParam(DistanceUnits.Relative, Title = "X", Default = 0, Min = -1.0e15, Max = 1.0e15, Inc = 1)]
-		public Distance TargetX { get => GetValue<Distance>(); set => SetValue(value); }
+		public Distance TargetX { get => GetValue<Distance>(nameof(TargetX)); set => SetValue(nameof(TargetX), value); }
 
 		[DistanceParam(DistanceUnits.Relative, Title = "Y", Default = 0, Min = -1.0e15, Max = 1.0e15, Inc = 1)]
-		public Distance TargetY { get => GetValue<Distance>(); set => SetValue(value); }
+		public Distance TargetY { get => GetValue<Distance>(nameof(TargetY)); set => SetValue(nameof(TargetY), value); }
 
 		[DistanceParam(DistanceUnits.Relative, Title = "Z", Default = 0, Min = -1.0e15, Max = 1.0e15, Inc = 1)]
-		public Distance TargetZ { get => GetValue<Distance>(); set => SetValue(value); }
+		public Distance TargetZ { get => GetValue<Distance>(nameof(TargetZ)); set => SetValue(nameof(TargetZ), value); }
 
 		/// <summary>
 		/// Maps a locked up axis to a unit vector. Free, or any other value, gives null, which

@@ -90,8 +90,8 @@ internal class ObjectAnimationCommand : AddToTrackAnimationCmd
                   "Existing keyframes are unchanged.")]
     public IwGizmoBoxPosition GizmoX
     {
-        get => GetValue<IwGizmoBoxPosition>();
-        set => SetValue(value, true);
+        get => GetValue<IwGizmoBoxPosition>(nameof(GizmoX));
+        set => SetValue(nameof(GizmoX), value, true);
     }
 
     [Param(
@@ -100,8 +100,8 @@ internal class ObjectAnimationCommand : AddToTrackAnimationCmd
         ToolTip = "Place the gizmo at the minimum, center, or maximum Y of the objects' bounding box.")]
     public IwGizmoBoxPosition GizmoY
     {
-        get => GetValue<IwGizmoBoxPosition>();
-        set => SetValue(value, true);
+        get => GetValue<IwGizmoBoxPosition>(nameof(GizmoY));
+        set => SetValue(nameof(GizmoY), value, true);
     }
 
     [Param(
@@ -110,8 +110,8 @@ internal class ObjectAnimationCommand : AddToTrackAnimationCmd
         ToolTip = "Place the gizmo at the minimum, center, or maximum Z of the objects' bounding box.")]
     public IwGizmoBoxPosition GizmoZ
     {
-        get => GetValue<IwGizmoBoxPosition>();
-        set => SetValue(value, true);
+        get => GetValue<IwGizmoBoxPosition>(nameof(GizmoZ));
+        set => SetValue(nameof(GizmoZ), value, true);
     }
 
     public override Uri GetURI() => new(
@@ -139,10 +139,10 @@ internal class ObjectAnimationCommand : AddToTrackAnimationCmd
                   "the original motion.")]
     public Time Duration
     {
-        get => GetValue<Time>();
+        get => GetValue<Time>(nameof(Duration));
         // Durations are snapped before storing so that values typed or dragged off the increment
         // grid match the stored track time.
-        set => SetValue(new Time(IwMath.SnapAndTruncate(value.Seconds)), true);
+        set => SetValue(nameof(Duration), new Time(IwMath.SnapAndTruncate(value.Seconds)), true);
     }
 
     [Param(
@@ -152,8 +152,8 @@ internal class ObjectAnimationCommand : AddToTrackAnimationCmd
                   "backward to return to its starting pose. The original keyframes are unchanged.")]
     public bool MirrorPlayback
     {
-        get => GetValue<bool>();
-        set => SetValue(value, true);
+        get => GetValue<bool>(nameof(MirrorPlayback));
+        set => SetValue(nameof(MirrorPlayback), value, true);
     }
 
     [TimeParam(
@@ -166,8 +166,8 @@ internal class ObjectAnimationCommand : AddToTrackAnimationCmd
                   "return starts.")]
     public Time MirrorOffset
     {
-        get => GetValue<Time>();
-        set => SetValue(new Time(IwMath.SnapAndTruncate(value.Seconds)), true);
+        get => GetValue<Time>(nameof(MirrorOffset));
+        set => SetValue(nameof(MirrorOffset), new Time(IwMath.SnapAndTruncate(value.Seconds)), true);
     }
 
     [Param(
@@ -176,8 +176,8 @@ internal class ObjectAnimationCommand : AddToTrackAnimationCmd
         ToolTip = "Repeat the whole track, including its mirrored return when enabled.")]
     public bool RepeatPlayback
     {
-        get => GetValue<bool>();
-        set => SetValue(value, true);
+        get => GetValue<bool>(nameof(RepeatPlayback));
+        set => SetValue(nameof(RepeatPlayback), value, true);
     }
 
     [Param(
@@ -190,8 +190,8 @@ internal class ObjectAnimationCommand : AddToTrackAnimationCmd
                   "0 repeats until the animation ends.")]
     public int RepeatCount
     {
-        get => GetValue<int>();
-        set => SetValue(value, true);
+        get => GetValue<int>(nameof(RepeatCount));
+        set => SetValue(nameof(RepeatCount), value, true);
     }
 
     [TimeParam(
@@ -204,9 +204,9 @@ internal class ObjectAnimationCommand : AddToTrackAnimationCmd
                   "cycle begins.")]
     public Time RepeatDelay
     {
-        get => GetValue<Time>();
+        get => GetValue<Time>(nameof(RepeatDelay));
         // Unlike the other time parameters, the repeat delay is stored without snapping.
-        set => SetValue(value, true);
+        set => SetValue(nameof(RepeatDelay), value, true);
     }
 
     [TimeParam(
@@ -219,8 +219,8 @@ internal class ObjectAnimationCommand : AddToTrackAnimationCmd
                   "times and poses are preserved. This does not stretch the whole motion.")]
     public Time ExtensionDuration
     {
-        get => GetValue<Time>();
-        set => SetValue(new Time(IwMath.SnapAndTruncate(value.Seconds)), true);
+        get => GetValue<Time>(nameof(ExtensionDuration));
+        set => SetValue(nameof(ExtensionDuration), new Time(IwMath.SnapAndTruncate(value.Seconds)), true);
     }
 
     [TimeParam(
@@ -236,8 +236,8 @@ internal class ObjectAnimationCommand : AddToTrackAnimationCmd
                   "to add another segment.")]
     public Time KeyframeTime
     {
-        get => GetValue<Time>();
-        set => SetValue(new Time(IwMath.SnapAndTruncate(value.Seconds)), true);
+        get => GetValue<Time>(nameof(KeyframeTime));
+        set => SetValue(nameof(KeyframeTime), new Time(IwMath.SnapAndTruncate(value.Seconds)), true);
     }
 
     [Param(
@@ -251,13 +251,13 @@ internal class ObjectAnimationCommand : AddToTrackAnimationCmd
                   "interpolate between keyframes without changing the saved material.")]
     public double TransparencyPercent
     {
-        get => GetValue<double>();
+        get => GetValue<double>(nameof(TransparencyPercent));
         set
         {
             // NaN and infinity are dropped and the previous value is kept; finite values are
             // clamped to 0 to 100.
             if (!double.IsFinite(value)) return;
-            SetValue(Math.Clamp(value, 0d, 100d), true);
+            SetValue(nameof(TransparencyPercent), Math.Clamp(value, 0d, 100d), true);
         }
     }
 
@@ -272,8 +272,8 @@ internal class ObjectAnimationCommand : AddToTrackAnimationCmd
                   "of two seconds is 0.4 seconds; 0 removes start easing.")]
     public double StartEaseIn
     {
-        get => GetValue<double>();
-        set => SetValue(IwMath.SnapAndTruncate(value), true);
+        get => GetValue<double>(nameof(StartEaseIn));
+        set => SetValue(nameof(StartEaseIn), IwMath.SnapAndTruncate(value), true);
     }
 
     [Param(
@@ -287,8 +287,8 @@ internal class ObjectAnimationCommand : AddToTrackAnimationCmd
                   "of two seconds is 0.4 seconds; 0 removes end easing.")]
     public double EndEaseOut
     {
-        get => GetValue<double>();
-        set => SetValue(IwMath.SnapAndTruncate(value), true);
+        get => GetValue<double>(nameof(EndEaseOut));
+        set => SetValue(nameof(EndEaseOut), IwMath.SnapAndTruncate(value), true);
     }
 
     internal string? CurveType

@@ -34,11 +34,11 @@ internal sealed class RotateObjectAnimationCmd : AddToTrackAnimationCmd
     public override IwTArray<string> GetSelectionListNames() => new() { "Objects to rotate (first object sets center)" };
     [Param(Title = "Axis", Default = "Z", ToolTip = "World axis through the chosen center.")]
     [ParameterChoices("AxisChoices")]
-    public string Axis { get => GetValue<string>(); set => SetValue(nameof(Axis), value); }
+    public string Axis { get => GetValue<string>(nameof(Axis)); set => SetValue(nameof(Axis), value); }
     public IReadOnlyList<ParameterChoice> AxisChoices => [new("X", "X"), new("Y", "Y"), new("Z", "Z")];
     [Param(Title = "Rotate about", Default = nameof(RotationCenter.FirstSelected), ToolTip = "Use the first object in the selection list, the combined bounding-box center, or spin every object around its own center.")]
     [ParameterChoices("CenterChoices")]
-    public string Center { get => GetValue<string>(); set => SetValue(nameof(Center), value); }
+    public string Center { get => GetValue<string>(nameof(Center)); set => SetValue(nameof(Center), value); }
     public IReadOnlyList<ParameterChoice> CenterChoices =>
     [
         new(nameof(RotationCenter.FirstSelected), "First selected object"),
@@ -46,15 +46,15 @@ internal sealed class RotateObjectAnimationCmd : AddToTrackAnimationCmd
         new(nameof(RotationCenter.EachObject), "Each object's center"),
     ];
     [Param(Title = "Angle (degrees)", Default = 180d, Min = 0.001, Max = 36000d, Inc = 15d, ToolTip = "Angle traveled in each duration. For example, 180 degrees in 1 second. Whole turns and multiple turns are supported.")]
-    public double Angle { get => GetValue<double>(); set => SetValue(nameof(Angle), value); }
+    public double Angle { get => GetValue<double>(nameof(Angle)); set => SetValue(nameof(Angle), value); }
     [TimeParam(Title = "Duration", Default = 1d, Min = 0, Max = 86400d, Inc = 0.1, ToolTip = "Seconds per rotation. Angular speed is angle divided by duration; the speed stays constant through repeats.")]
-    public Time Duration { get => GetValue<Time>(); set => SetValue(nameof(Duration), value); }
+    public Time Duration { get => GetValue<Time>(nameof(Duration)); set => SetValue(nameof(Duration), value); }
     [Param(Title = "Direction", Default = "Counterclockwise", ToolTip = "Direction as seen looking toward the center from the positive end of the chosen world axis.")]
     [ParameterChoices("DirectionChoices")]
-    public string Direction { get => GetValue<string>(); set => SetValue(nameof(Direction), value); }
+    public string Direction { get => GetValue<string>(nameof(Direction)); set => SetValue(nameof(Direction), value); }
     public IReadOnlyList<ParameterChoice> DirectionChoices => [new("Counterclockwise", "Counterclockwise"), new("Clockwise", "Clockwise")];
     [Param(Title = "Repeats (0 = to end)", Default = 1, Min = 0, Max = 100000, Inc = 1, ToolTip = "Total number of rotations: 1 performs the angle once, 2 twice. 0 keeps rotating until the animation ends, including later duration changes.")]
-    public int Repeats { get => GetValue<int>(); set => SetValue(nameof(Repeats), value); }
+    public int Repeats { get => GetValue<int>(nameof(Repeats)); set => SetValue(nameof(Repeats), value); }
 
     internal override bool ValidateMembers(out string? error)
     {

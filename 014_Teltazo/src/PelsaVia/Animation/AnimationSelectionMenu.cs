@@ -221,7 +221,7 @@ internal static class AnimationSelectionMenu
             (AnimationSelectionFilter.Keyframes, UIAnimationCommands.FilterKeyframes),
             (AnimationSelectionFilter.Segments, UIAnimationCommands.FilterSegments),
             (AnimationSelectionFilter.All, UIAnimationCommands.FilterAll),
-            (AnimationSelectionFilter.Tracks, UIAnimationCommands.FilterObjects),
+            (AnimationSelectionFilter.Scene, UIAnimationCommands.FilterObjects),
         };
         void SetSelectionFilter(UiCommand command)
         {

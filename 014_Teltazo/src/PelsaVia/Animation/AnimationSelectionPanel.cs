@@ -41,7 +41,7 @@ internal sealed class AnimationSelectionPanel : StackPanel, IDisposable
 		AddFilter(filters, AnimationSelectionFilter.Keyframes, "Keyframes", UIAnimationCommands.FilterKeyframes);
 		AddFilter(filters, AnimationSelectionFilter.Segments, "Segments", UIAnimationCommands.FilterSegments);
 		AddFilter(filters, AnimationSelectionFilter.All, "All", UIAnimationCommands.FilterAll);
-		AddFilter(filters, AnimationSelectionFilter.Tracks, "SceneObjects", UIAnimationCommands.FilterObjects);
+		AddFilter(filters, AnimationSelectionFilter.Scene, "SceneObjects", UIAnimationCommands.FilterObjects);
 		Children.Add(filters);
 		Label toolLabel = new() { Content = "Selection Tools:", Padding = new(0) };
 		Grid.SetColumnSpan(toolLabel, 4);

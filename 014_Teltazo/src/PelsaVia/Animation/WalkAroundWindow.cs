@@ -242,7 +242,7 @@ internal sealed class WalkAroundWindow : AbstractTopLevelInteractiveCommandMode
 		public override Uri GetURI()=>new(WalkAroundAnimationCmd.GetURI32Resource());
 		protected override GeomCommandExecutionResult ExecuteInternal()=>GeomCommandExecutionResult.NoChange;
 		[Param(Title = "Camera animation", Default = "Edit camera count, duration and times below. Cameras are evenly spaced around the model.", ControlFlags = ParameterControlTypes.ReadOnly)]
-		public string Message{get=>GetValue<string>();set=>SetValue(value);}
+		public string Message{get=>GetValue<string>(nameof(Message));set=>SetValue(nameof(Message), value);}
 	}
 	internal void Close()
 	{

@@ -74,6 +74,20 @@ namespace Teltazo.VPGATopLevelObjects.Animation
 			}
 		}
 		public Guid MirrorExplodeDriverId => ObjectTransformSettings?.MirrorExplodeDriverId ?? Guid.Empty;
+		/// <summary>
+		/// The object transform settings as the track shows them; a track without settings reads
+		/// the settings' defaults.
+		/// </summary>
+		public double ExplodeStagger => ObjectTransformSettings?.ExplodeStagger ?? 0;
+		public IwGizmoBoxPosition GizmoX => ObjectTransformSettings?.GizmoX ?? IwGizmoBoxPosition.Center;
+		public IwGizmoBoxPosition GizmoY => ObjectTransformSettings?.GizmoY ?? IwGizmoBoxPosition.Center;
+		public IwGizmoBoxPosition GizmoZ => ObjectTransformSettings?.GizmoZ ?? IwGizmoBoxPosition.Center;
+		public IwAnimationBoxSource CenterSource => ObjectTransformSettings?.CenterSource ?? IwAnimationBoxSource.Combined;
+		public IwAnimationBoxSource OrientationSource => ObjectTransformSettings?.OrientationSource ?? IwAnimationBoxSource.FirstSelected;
+		public IwStringSpacingMode StringSpacing => ObjectTransformSettings?.StringSpacing ?? IwStringSpacingMode.TimeDelay;
+		public IwStringFollowMode StringFollowing => ObjectTransformSettings?.StringFollowing ?? IwStringFollowMode.KeepOffsets;
+		public double StringDelay => ObjectTransformSettings?.StringDelay ?? 0.2;
+		public double StringDistance => ObjectTransformSettings?.StringDistance ?? 5;
 
 		public void ConfigureRadialExplode(Guid driverId, IwVector3d center, double stagger)
 		{
