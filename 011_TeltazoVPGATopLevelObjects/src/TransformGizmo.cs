@@ -131,6 +131,12 @@ public class TransformGizmo : Gizmo
         /// </summary>
         Planar2dXYPlusZ = Planar2dXY ^ SuppressTransZ,
 
+        /// <summary>
+        /// Every axis, plane, rotation and scale handle; only the center handle stays.
+        /// </summary>
+        All = SuppressDualXY | SuppressDualYZ | SuppressDualZX | SuppressTransX | SuppressTransY | SuppressTransZ |
+              SuppressRotation | SuppressScale | SuppressIsoRotX | SuppressIsoRotY | SuppressIsoRotZ,
+
     }
 
     #endregion

@@ -11,5 +11,10 @@ public enum DiagnosticRecordingMode
     None         = 0,
     MemoryStream = 1,
     Disk         = 2,
-    Both         = MemoryStream | Disk
+    Both         = MemoryStream | Disk,
+    /// <summary>
+    /// Recording off: no automatic recording runs, and the next one starts a fresh script instead
+    /// of continuing the model's embedded one.
+    /// </summary>
+    FreshStart   = None
 }

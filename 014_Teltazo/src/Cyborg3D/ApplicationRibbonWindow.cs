@@ -39,7 +39,7 @@ namespace Teltazo.Cyborg3D
 			}
 		}
 
-		public CommandBindingCollection CommandBindings => ControlExtensions.GetCommandBindings(this);
+		public CommandBindingCollection CommandBindings => Teltazo.AvaloniaUI.ControlExtensions.GetCommandBindings(this);
 		public static Window GetWindow(Visual visual) => TopLevel.GetTopLevel(visual) as Window;
 		internal void ConfigureCenteredTitleBarHeader()
 		{

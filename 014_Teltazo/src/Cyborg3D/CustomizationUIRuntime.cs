@@ -640,7 +640,7 @@ internal sealed class CustomizationUIRuntime : IDisposable
         {
             if (source is Control control && controlItemIds.ContainsKey(control))
                 return control;
-            source = source is Visual visual ? VisualExtensions.GetVisualParent(visual) : null;
+            source = source is Visual visual ? Avalonia.VisualTree.VisualExtensions.GetVisualParent(visual) : null;
         }
 
         return null;

@@ -81,7 +81,7 @@ public sealed class DockableToolBar : UserControl
         var pop = new MenuItem { Header = "Float" };
         // Floating starts at the toolbar's current top-left screen position, so it does not jump
         // when undocked.
-        pop.Click += (s, e) => { var p = PointToScreen(new global::Avalonia.Point(0, 0)); FloatingLocation = new global::Avalonia.Point(p.X, p.Y); IsFloating = true; };
+        pop.Click += (s, e) => { var p = this.PointToScreen(new global::Avalonia.Point(0, 0)); FloatingLocation = new global::Avalonia.Point(p.X, p.Y); IsFloating = true; };
         menu.Items.Add(pop);
         var hide = new MenuItem { Header = "Hide toolbar" };
         hide.Click += (s, e) => IsVisible = false;

@@ -447,7 +447,7 @@ internal sealed class SessionDiagnosticsWindow : Window
         SetNextScriptName();
       }
       recorder = DiagnosticSessionRecorder.Start(context, directory ?? RecordingDirectory(scriptDirectory.Text, scriptName.Text),
-        SessionRecording.RecordingMode, checkpointStart: true);
+        SessionRecording.RecordingMode, continueModelScript: false);
       // Later recordings default to the same parent folder as this one.
       SessionRecording.DirectoryRoot = Path.GetDirectoryName(recorder.DirectoryPath);
       scriptRevision = -1; RefreshScript();

@@ -212,7 +212,7 @@ namespace Teltazo.Cyborg3D {
         }
 
         internal static string DescribeBasis(IwVector3d right, IwVector3d up, IwVector3d back) =>
-            System.FormattableString.Invariant(
+            string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"basis right=({right.x:G17},{right.y:G17},{right.z:G17}) up=({up.x:G17},{up.y:G17},{up.z:G17}) " +
                 $"back=({back.x:G17},{back.y:G17},{back.z:G17}) dots=({right.Dot(up):G17},{right.Dot(back):G17},{up.Dot(back):G17}) " +
                 $"lengths=({right.Length():G17},{up.Length():G17},{back.Length():G17}) det={(right * up).Dot(back):G17}");
@@ -325,7 +325,7 @@ namespace Teltazo.Cyborg3D {
         }
 
         internal string Describe() =>
-            System.FormattableString.Invariant(
+            string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"columnMajor=[{RightX:G17},{RightY:G17},{RightZ:G17},{RightW:G17};{UpX:G17},{UpY:G17},{UpZ:G17},{UpW:G17};{BackX:G17},{BackY:G17},{BackZ:G17},{BackW:G17};{EyeX:G17},{EyeY:G17},{EyeZ:G17},{EyeW:G17}]");
     }
 } // namespace Teltazo.Cyborg3D

@@ -209,7 +209,7 @@ public sealed class TDMouseHandler : IDisposable, INavigation3D1
 			case Key.Fit:
 				// Zooming out without updating the camera is what serves as the driver's fit
 				// command.
-				viewport.Zoom(zoomIn: false, updateCamera: false);
+				viewport.Zoom(selectedOnly: false);
 				return true;
 
 			case Key.TopView:
@@ -240,12 +240,12 @@ public sealed class TDMouseHandler : IDisposable, INavigation3D1
 			// degrees.
 			case Key.RollCW:
 			case Key.Free1:
-				viewport.RotateAboutZ(degrees: 10.0, transform: false);
+				viewport.RotateAboutZ(10.0, false);
 				return true;
 
 			case Key.RollCCW:
 			case Key.Free2:
-				viewport.RotateAboutZ(degrees: -10.0, transform: false);
+				viewport.RotateAboutZ(-10.0, false);
 				return true;
 
 			case Key.Isometric:
@@ -286,7 +286,7 @@ public sealed class TDMouseHandler : IDisposable, INavigation3D1
 	{
 		return InvokeOnUi(() =>
 		{
-			StandardViewOrientation orientation = StandardViewOrientation.Create(
+			IwAxis2Placement orientation = StandardViewOrientation.Create(
 				PredefinedViews.Front,
 				IwVector3d.Zero,
 				Global.EffectiveUpDirection);

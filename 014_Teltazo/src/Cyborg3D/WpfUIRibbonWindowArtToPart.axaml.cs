@@ -314,13 +314,11 @@ namespace Teltazo.Cyborg3D
 				}
 			}
 
-			// The demo flag starts false and all three products are enabled; only when license
-			// enforcement is on can these be narrowed below.
+			// The demo flag starts false and the full Studio product is enabled; only when license
+			// enforcement is on can this be narrowed below.
 			Global.IsDemoVersion = false;
 			PlatformSettings.StandaloneProductBitFlags products =
-				PlatformSettings.StandaloneProductBitFlags.SubD |
-				PlatformSettings.StandaloneProductBitFlags.Mesh |
-				PlatformSettings.StandaloneProductBitFlags.Brep;
+				PlatformSettings.StandaloneProductBitFlags.PowerSurfacingStudio;
 			ApplicationName = "Power Surfacing Studio";
 			PowerSurfacingEdition edition = default;
 			if (ApplicationLicensePolicy.EnforcementEnabled) {
@@ -403,7 +401,7 @@ namespace Teltazo.Cyborg3D
 			Global.OpenContextContainer = new PlatformContextContainer("Open Context");
 			Global.OpenContext = new PlatformContext("Open Context", Global.OpenContextContainer);
 			GlobalCore.RepaintAllViewsDisabled = false;
-			IwAttribute.DirectAttributeReaderEvent = IwPolyBrep.DirectAttributeReader;
+			Teltazo.SolidsSharp.Brep.IwBrepData.DirectAttributeReaderEvent = IwPolyBrep.DirectAttributeReader;
 
 			InitializeGraphics();
 
@@ -434,10 +432,11 @@ namespace Teltazo.Cyborg3D
 			LoadModelFromCommandString();
 			Global.SaveFileName = "";
 
-			// Without license enforcement, a RevEng flag already stored in the settings is kept.
+			// Without license enforcement, a reverse-engineering (Pilet) flag already stored in the
+			// settings is kept.
 			// Under enforcement, the products come only from the edition.
 			if (!ApplicationLicensePolicy.EnforcementEnabled)
-				products |= Global.PlatformSettings.Products & PlatformSettings.StandaloneProductBitFlags.RevEng;
+				products |= Global.PlatformSettings.Products & PlatformSettings.StandaloneProductBitFlags.Pilet;
 			// The platform settings file is read earlier, and the stored product set is then
 			// replaced by this result before the file is written back.
 			Global.PlatformSettings.Products = products;
@@ -1182,7 +1181,7 @@ namespace Teltazo.Cyborg3D
 		private void myRibbonWindow_Drop(object sender, DragEventArgs e)
 		{
 			{
-				var filenameArray = e.DataTransfer.TryGetFiles()?.Select(file => file.TryGetLocalPath())
+				var filenameArray = e.DataTransfer.TryGetFiles()?.Select(file => Avalonia.Platform.Storage.StorageProviderExtensions.TryGetLocalPath(file))
 					.Where(path => path != null).ToArray() ?? Array.Empty<string>();
 				// The ?? above already turns null into an empty array, so this check never
 				// returns.
@@ -1200,15 +1199,15 @@ namespace Teltazo.Cyborg3D
 						bool importMaterial = false;
 						bool moveToFloor = false;
 						bool ignoreTextures = false;
-						// DWG, DXF and SVG files import through the STEP dialog with the up-axis
-						// choice that allows either sign.
+						// DWG, DXF and SVG drawings import through the STEP dialog with their
+						// vertical (Y) axis as the default up; either sign can be chosen there.
 						bool negScale = (name.EndsWith(".dwg", true, null) || name.EndsWith(".dxf", true, null) || name.EndsWith(".svg", true, null)) ? true : false;
 						if (name.EndsWith(".stp", true, null) || name.EndsWith(".step", true, null) ||
                             name.EndsWith(".sat", true, null) || name.EndsWith(".igs", true, null) ||
                             name.EndsWith(".iges", true, null) || name.EndsWith(".3dm", true, null) ||
                             name.EndsWith(".x_t", true, null) || name.EndsWith(".x_b", true, null) || negScale) {
 							WpfImportSTEPWindow wd = negScale ?
-								new WpfImportSTEPWindow(WorldUpAxis.VertEitherSign) : new WpfImportSTEPWindow();
+								new WpfImportSTEPWindow(WorldUpAxis.Y) : new WpfImportSTEPWindow();
 							// Cancelling a dialog returns from the whole drop, so the remaining
 							// dropped files are not imported either.
 							if (!wd.ShowDialog().GetValueOrDefault())

@@ -227,7 +227,7 @@ internal sealed class RegressionPlaybackWindow : Teltazo.AvaloniaUI.ApplicationW
     internal static string CopyStartingModel(DiagnosticSessionInput input, string output)
     {
         // Called for its checks on the session folder; its result is not used here.
-        input.ReadPreview(writable: true);
+        input.ReadPreview(requireStartingModel: true);
         var source = Path.TrimEndingDirectorySeparator(Path.GetFullPath(input.DirectoryPath));
         output = Path.TrimEndingDirectorySeparator(Path.GetFullPath(output));
         // The copy must land outside the session folder and in a path that does not exist yet, so

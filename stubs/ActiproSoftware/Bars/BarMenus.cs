@@ -220,6 +220,11 @@ namespace ActiproSoftware.UI.Avalonia.Controls.Bars
 		}
 
 		public int MaxDocumentCount { get => GetValue(MaxDocumentCountProperty); set => SetValue(MaxDocumentCountProperty, value); }
+
+		public static readonly StyledProperty<bool> UseLargeSizeProperty = AvaloniaProperty.Register<RecentDocumentControl, bool>(nameof(UseLargeSize));
+
+		/// <summary>Whether entries take the large layout; the stand-in draws every entry the same way.</summary>
+		public bool UseLargeSize { get => GetValue(UseLargeSizeProperty); set => SetValue(UseLargeSizeProperty, value); }
 		public ICommand OpenCommand { get => GetValue(OpenCommandProperty); set => SetValue(OpenCommandProperty, value); }
 	}
 

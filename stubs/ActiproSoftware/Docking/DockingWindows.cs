@@ -63,6 +63,11 @@ namespace ActiproSoftware.UI.Avalonia.Controls.Docking
 
 		public string Title { get => GetValue(TitleProperty); set => SetValue(TitleProperty, value); }
 
+		public static readonly StyledProperty<Color?> TabTintColorProperty = AvaloniaProperty.Register<DockingWindow, Color?>(nameof(TabTintColor));
+
+		/// <summary>The colour the window's tab is tinted with; null leaves the theme's colour.</summary>
+		public Color? TabTintColor { get => GetValue(TabTintColorProperty); set => SetValue(TabTintColorProperty, value); }
+
 		public bool IsOpen
 		{
 			get => isOpen;

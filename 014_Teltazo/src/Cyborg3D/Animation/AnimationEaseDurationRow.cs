@@ -60,7 +60,7 @@ internal sealed class AnimationEaseDurationRow : Grid
         if (chosen == 0 && authored > 0) return "off";
         var fractions = IwAnimationTiming.DurationFractions(effective.EaseIn, effective.EaseOut);
         // Example: with a 2 s interval and an in fraction of 0.2, this gives 0.4 s.
-        var duration = segment.Duration * (atStart ? fractions.In : fractions.Out);
+        var duration = segment.Duration * (atStart ? fractions.EaseIn : fractions.EaseOut);
         // Over 100% in total the fractions are scaled down, so the text is marked fitted.
         return $"{duration:0.###} s" + (effective.EaseIn + effective.EaseOut > 100 ? " fitted" : "");
     }

@@ -179,7 +179,7 @@ namespace Teltazo.Cyborg3D.Animation
     {
       var isInsideTrack = playhead >= track.Start && playhead <= track.PlaybackEnd;
       // A playhead outside the track's playback span is used as is, only snapped.
-      return SnapTime(isInsideTrack ? track.MapPlaybackTime(playhead, preserveMirroredLoop: true) : playhead);
+      return SnapTime(isInsideTrack ? track.MapPlaybackTime(playhead, includeRepeat: true) : playhead);
     }
 
     /// <summary>

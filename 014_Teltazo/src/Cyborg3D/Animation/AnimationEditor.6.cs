@@ -85,7 +85,7 @@ public sealed partial class AnimationEditor
                                  .LastOrDefault(candidate => candidate.Time < keyTime)
                                  ?.PathToNext
                                  ?? keys.FirstOrDefault(candidate => candidate.Time > keyTime)?.PathToNext
-                                 ?? nameof(IwPathKind.Linear);
+                                 ?? "Linear";
          existing = new IwObjectTransformKeyframe
          {
             Time = keyTime,
@@ -341,7 +341,7 @@ public sealed partial class AnimationEditor
        System.Collections.Generic.IEnumerable<Guid> ids,
        IwAnimationBoxSource source = IwAnimationBoxSource.Combined)
    {
-      var box = new IwExtent3d(expanded: true);
+      var box = new IwExtent3d(bMakeEmpty: true);
       // Pivot mode measures only the first object; Union covers every object.
       foreach (var id in source == IwAnimationBoxSource.FirstSelected ? ids.Take(1) : ids)
       {

@@ -230,7 +230,7 @@ internal sealed class AnimationKeyframeEditMode : AbstractTopLevelInteractiveCom
                 var gizmoPose = IwObjectTransformPose.FromPlacement(transform.LocalPlacement);
                 // The authored pose keeps the drag-start translation and other fields, replacing
                 // only the rotation converted back out of the world frame.
-                var authored = dragPose.Value with
+                var authored = dragPose with
                 {
                     Rotation = dragRotationFrame!.AuthoredRotation(gizmoPose.Rotation)
                 };

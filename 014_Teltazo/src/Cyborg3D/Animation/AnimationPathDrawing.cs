@@ -57,8 +57,8 @@ internal static class AnimationPathDrawing {
             if (delta.Length() < 1e-12) continue;
             // Length is measured in screen pixels when both ends project, so dashes keep a
             // constant size on screen; otherwise model length is used.
-            double length = AnimationPathOverlay.Project(view, start, out var projectedStart, log: false) &&
-                            AnimationPathOverlay.Project(view, points[i], out var projectedEnd, log: false)
+            double length = AnimationPathOverlay.Project(view, start, out var projectedStart, clip: false) &&
+                            AnimationPathOverlay.Project(view, points[i], out var projectedEnd, clip: false)
                 ? Math.Sqrt(Math.Pow(projectedEnd.x - projectedStart.x, 2) + Math.Pow(projectedEnd.y - projectedStart.y, 2))
                 : delta.Length();
             // Caps the work for a very long projected edge; beyond the cap, dashes are stretched

@@ -217,7 +217,7 @@ namespace Teltazo.Cyborg3D.Animation
                 templateHash.Add(track.RepeatPlayback); templateHash.Add(track.RepeatCount); templateHash.Add(track.RepeatDelay);
                 // Hold state and preview time change the sampled poses, so they take part in the
                 // hash too.
-                templateHash.Add(editor.IsObjectTrackHeld(track)); templateHash.Add(editor.ObjectPreviewTime(track));
+                templateHash.Add(editor.IsObjectTrackHeld(track)); templateHash.Add(editor.ObjectPreviewTime(track, editor.Time));
                 templateHash.Add(track.ColorIndex); templateHash.Add(track.PrimaryChannel.Enabled); templateHash.Add(track.Enabled);
                 foreach (IwObjectTransformKeyframe key in track.ObjectTransformKeys)
                 {

@@ -474,7 +474,7 @@ public sealed class AnimationTimeline : Control
         if (ReferenceEquals(hovered, motion) && playheadHovered == onPlayhead && ReferenceEquals(hoveredCamera, cameraKey) && ReferenceEquals(hoveredTransition, transition) && ReferenceEquals(hoveredObjectKey, objectKey)) return;
         // Priority for the highlighted node is object key, then camera key, then the transition's
         // segment, then the track. The playhead has no node.
-        hoveredAnimationNode = objectKey ?? (GraphNode?)cameraKey ?? transition?.IncomingSegment ?? motion;
+        hoveredAnimationNode = objectKey ?? (GraphNode?)cameraKey ?? (GraphNode?)transition?.IncomingSegment ?? motion;
         hovered = motion;
         playheadHovered = onPlayhead;
         hoveredCamera = cameraKey;
@@ -622,7 +622,7 @@ public sealed class AnimationTimeline : Control
                 if (!scrubMoved) { scrubMoved = true; Editor.BeginScrub(); }
                 // Subtracting the grab offset keeps the playhead from jumping to the pointer when
                 // it is grabbed off-centre.
-                Editor.Seek(Editor.SnapTime((point.X - LeftMargin - scrubOffset) / PixelsPerSecond), snap: true);
+                Editor.Seek(Editor.SnapTime((point.X - LeftMargin - scrubOffset) / PixelsPerSecond));
                 e.Handled = true;
             }
             else if (dragging is not null)
@@ -685,7 +685,7 @@ public sealed class AnimationTimeline : Control
             scrubOffset = 0;
             rulerHoverTime = null;
             Editor.BeginScrub();
-            Editor.Seek(RulerTime(p), snap: true);
+            Editor.Seek(RulerTime(p));
             ToolTip.SetIsOpen(this, false);
             capturedPointer = e.Pointer;
             e.Pointer.Capture(this);
@@ -813,7 +813,7 @@ public sealed class AnimationTimeline : Control
         {
             // The selected node is the first pickable one of the key's track, channel and outgoing
             // segment. If none of those is pickable, the incoming segment is used.
-            var selectedNode = !CanPick(filteredKey.Track) ? !CanPick(filteredKey.Channel) ? !CanPick(filteredKey.OutgoingSegment) ? filteredKey.IncomingSegment : filteredKey.OutgoingSegment : filteredKey.Channel : filteredKey.Track;
+            GraphNode? selectedNode = !CanPick(filteredKey.Track) ? !CanPick(filteredKey.Channel) ? !CanPick(filteredKey.OutgoingSegment) ? filteredKey.IncomingSegment : filteredKey.OutgoingSegment : filteredKey.Channel : filteredKey.Track;
             // Camera keys open a scrub, so the view previews the camera while the key is moved.
             if (filteredKey is IwCameraKeyframe) Editor.BeginScrub();
             Editor.SelectAnimationNode(selectedNode!, SelectionAction(e.KeyModifiers));

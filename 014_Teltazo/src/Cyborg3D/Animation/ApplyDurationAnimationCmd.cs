@@ -14,12 +14,12 @@ internal sealed class ApplyDurationAnimationCmd : DurationAnimationCommand
   /// <summary>
   /// A null plan counts as not executable here, even though Execute treats it as success.
   /// </summary>
-  internal static bool CanExecute(AnimationEditor editor, double seconds, out string error) { Plan plan; return TryPlan(editor, seconds, allowExclusive: false, out plan, out error) && plan != null; }
+  internal static bool CanExecute(AnimationEditor editor, double seconds, out string error) { Plan plan; return TryPlan(editor, seconds, scaleTiming: false, out plan, out error) && plan != null; }
 
   internal static bool Execute(AnimationEditor editor, double seconds, out string error)
   {
     Plan plan;
-    if (!TryPlan(editor, seconds, allowExclusive: false, out plan, out error)) return false;
+    if (!TryPlan(editor, seconds, scaleTiming: false, out plan, out error)) return false;
     // A null plan with no error means the requested duration needs no edit, so this reports
     // success without pushing a command or changing the status.
     if (plan == null) return true;

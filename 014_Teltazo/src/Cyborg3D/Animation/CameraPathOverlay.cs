@@ -100,7 +100,7 @@ internal sealed class CameraPathOverlay : IDisposable
         if (editor.IsPlaying || editor.EditingCameraPoints || !editor.ShowCameraPoints || editor.Node.IsDisposed || !visible(view))
             return;
         var playhead = editor.DisplayCameraPath
-            ? IwCameraAnimation.Evaluate(editor.Sequence.CameraKeys, editor.Time, allowPost: true)
+            ? IwCameraAnimation.Evaluate(editor.Sequence.CameraKeys, editor.Time, ignorePlaybackState: true)
             : null;
         // When the edited sequence's own camera track is hovered, its path is drawn once in hover
         // style, with the playhead, instead of twice.

@@ -79,7 +79,7 @@ namespace Teltazo.Cyborg3D.Animation
 		{
 			if (!CanExecuteCommand()) return;
 			if (createdCamera) Definition.Finish();
-			else if (!Definition.Accept(Parameters!.CameraName, makeActive: false)) return;
+			else if (!Definition.Accept(Parameters!.CameraName, keepCreating: false)) return;
 			base.AcceptAndPopCommandMode();
 		}
 
@@ -87,7 +87,7 @@ namespace Teltazo.Cyborg3D.Animation
 		{
 			// The draft stays active after saving, so the next view can be saved as another camera
 			// in the same session.
-			if (!ValidateDraft() || !Definition.Accept(Parameters!.CameraName, makeActive: true)) return;
+			if (!ValidateDraft() || !Definition.Accept(Parameters!.CameraName, keepCreating: true)) return;
 			createdCamera = true;
 			EditingCamera = null;
 			Parameters!.Editing = false;
@@ -151,7 +151,7 @@ namespace Teltazo.Cyborg3D.Animation
 			if (!cancelCommand && Definition.Active && CanExecuteCommand())
 			{
 				if (createdCamera) Definition.Finish();
-				else Definition.Accept(Parameters!.CameraName, makeActive: false);
+				else Definition.Accept(Parameters!.CameraName, keepCreating: false);
 			}
 			ended = true;
 			Definition.Changed -= UpdatePoints;

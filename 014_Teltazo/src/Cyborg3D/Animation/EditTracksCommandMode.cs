@@ -113,7 +113,7 @@ namespace Teltazo.Cyborg3D.Animation
                     {
                         var placement = new IwAxis2Placement(
                             ObjectPathGeometry.Evaluate(editor, context, track, editor.Time,
-                                pathMemberId: pair.Value.Item2));
+                                objectId: pair.Value.Item2));
                         pair.Key.LocalPlacement = placement;
                         // Both placements are set to the same value, so a new drag starts from the
                         // evaluated pose.

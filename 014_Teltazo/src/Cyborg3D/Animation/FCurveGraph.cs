@@ -53,7 +53,7 @@ sealed class FCurveGraph:Control
  }
  Rect Plot=>new(Left,Top,Math.Max(1,Bounds.Width-Left-Right),Math.Max(1,Bounds.Height-Top-Bottom));
  IReadOnlyList<IwAnimationScalarKeyframe> Keys=>channel?.Keyframes.OfType<IwAnimationScalarKeyframe>().ToArray()??Array.Empty<IwAnimationScalarKeyframe>();
- IBrush ForegroundBrush=>TryFindResource("ApplicationForegroundBrush",out object? resource)&&resource is IBrush brush?brush:Brushes.DimGray;
+ IBrush ForegroundBrush=>this.TryFindResource("ApplicationForegroundBrush",out object? resource)&&resource is IBrush brush?brush:Brushes.DimGray;
  (double Low,double High) ValueRange()
  {
   // Enum and Boolean channels always use a fixed 0 to 1 range.
@@ -178,7 +178,7 @@ sealed class FCurveGraph:Control
   if(draggingKey!=null)
   {
    // The playhead follows the dragged key, so the scene previews the key's new time.
-   editor.MoveScalarKey(draggingKey,ToTime(point),ToValue(point));editor.Seek(draggingKey.Time,loop:false);e.Handled=true;return;
+   editor.MoveScalarKey(draggingKey,ToTime(point),ToValue(point));editor.Seek(draggingKey.Time);e.Handled=true;return;
   }
   if(draggingTangentKey!=null){SetDraggedTangent(point);e.Handled=true;return;}
   Cursor=HitKey(point)!=null?new Cursor(StandardCursorType.SizeAll):HitTangent(point)!=null?new Cursor(StandardCursorType.SizeNorthSouth):new Cursor(StandardCursorType.Arrow);

@@ -77,7 +77,7 @@ namespace Teltazo.Cyborg3D.Animation
             // appended.
             if (!keepPlayhead)
             {
-                editor.Seek(Track.End, updateBaseline: false);
+                editor.Seek(Track.End);
             }
 
             Parameters = Track.TransformMode switch
@@ -89,7 +89,7 @@ namespace Teltazo.Cyborg3D.Animation
             Parameters.EditingTrack = editingTrack;
             // Index 0 activates picking of track members, but only when editing a track that has
             // no objects yet. -1 leaves picking off.
-            Parameters.SetActiveExternalSelection(editingTrack && Track.ObjectIds.Count == 0 ? 0 : -1, raiseChanged: false);
+            Parameters.SetActiveExternalSelection(editingTrack && Track.ObjectIds.Count == 0 ? 0 : -1, onlySetIndex: true);
             CurrentCommand = Parameters;
             // While dragging, the A key belongs to the transform.
             Parameters.InsertKeyframeRequested += () => { if (CurrentContext && !dragging) Parameters?.InsertKeyframe(); };
@@ -126,7 +126,7 @@ namespace Teltazo.Cyborg3D.Animation
             if (!CanInsertKeyAtPlayhead) return false;
             var key = editor.InsertObjectTrackKeyDuringEdit(Track!, editor.Time);
             if (key is null) return false;
-            editor.Seek(key.Time, updateBaseline: false);
+            editor.Seek(key.Time);
             SnapGizmoPlacements();
             editor.SetStatus($"Inserted a key at {AnimationTime.Duration(key.Time)}. Move the track gizmo to set its pose.");
             return true;
@@ -239,7 +239,7 @@ namespace Teltazo.Cyborg3D.Animation
             if (dragging || !CurrentContext || Track is null) return;
             // Holding A when the drag starts means append. The playhead jumps to the track end, so
             // the sampled time is the end, not an inner key.
-            if (AddKeyHeld) editor.Seek(Track.End, updateBaseline: false);
+            if (AddKeyHeld) editor.Seek(Track.End);
             dragSampleTime = editor.Time;
             dragging = true;
             Parameters!.AnimationActionsEnabled = false;
@@ -276,7 +276,7 @@ namespace Teltazo.Cyborg3D.Animation
                 dragExtension = editor.PrepareObjectDragExtension(Track!);
                 inputAnchor = lastGizmoPose;
                 outputAnchor = dragExtension.StartPose;
-                editor.Seek(dragExtension.StartTime, updateBaseline: false);
+                editor.Seek(dragExtension.StartTime);
                 editor.SetStatus("ADD: drag to append a segment at the first segment's speed. Release A to keep its time and edit only the pose.");
             }
             else editor.SetStatus("Position editing: keyframe time is fixed. Hold A again to append another segment.");
@@ -332,8 +332,7 @@ namespace Teltazo.Cyborg3D.Animation
             // cursor.
             double sampleTime = dragging ? dragSampleTime : editor.Time;
             return ObjectPathGeometry.MovedPose(pose, translation,
-                candidate => computeGizmoPosition(track, pose with { Translation = candidate }, sampleTime),
-                transferVelocity: false);
+                candidate => computeGizmoPosition(track, pose with { Translation = candidate }, sampleTime));
         }
 
         /// <summary>
@@ -396,7 +395,7 @@ namespace Teltazo.Cyborg3D.Animation
                         editor.SetStatus(status);
                     else if (timeChanged) entryTime = dragExtension!.StartTime;
                 }
-                else editor.SetObjectKeyframeDuringEdit(track, editedPose, time: editor.Time);
+                else editor.SetObjectKeyframeDuringEdit(track, editedPose, at: editor.Time);
                 // Updated only after a successful edit. If an InvalidDataException is thrown, the
                 // previous pose stays as the anchor for the next A press.
                 lastGizmoPose = pose;
@@ -527,7 +526,7 @@ namespace Teltazo.Cyborg3D.Animation
             // Rearranges the parameter panel only when it is the expected stack. Rows are found by
             // their Name, so a missing row is skipped.
             if (Parameters?.AttachedUIComponent is not WpfGroup { Content: StackPanel panel }) return;
-            Parameters.FormatBoxSourceControls(panel, includeExternalSelection: true);
+            Parameters.FormatBoxSourceControls(panel, visible: true);
             if (panel.Children.FirstOrDefault(child => child.Name == "TrackName") is Control trackName)
                 panel.Children.Remove(trackName);
             if (panel.Children.FirstOrDefault(child => child.Name == "SelectionList0") is Control selectionList)
@@ -658,8 +657,8 @@ namespace Teltazo.Cyborg3D.Animation
                 // 20 is used when there is no track.
                 startEase.PercentNumber.Value = Track?.EaseIn ?? 20;
                 endEase.PercentNumber.Value = Track?.EaseOut ?? 20;
-                startEase.Refresh(new[] { Track?.Segments.FirstOrDefault() }, startAtSegmentStart: true);
-                endEase.Refresh(new[] { Track?.Segments.LastOrDefault() }, startAtSegmentStart: false);
+                startEase.Refresh(new[] { Track?.Segments.FirstOrDefault() }, atStart: true);
+                endEase.Refresh(new[] { Track?.Segments.LastOrDefault() }, atStart: false);
             }
             finally { refreshingEasing = false; }
         }
@@ -678,8 +677,8 @@ namespace Teltazo.Cyborg3D.Animation
             double final = keepPlayhead ? editor.Time
                 : (Track?.TransformMode == IwObjectTransformMode.Shared ? Track.PlaybackEnd
                 : Track?.End ?? editor.Time);
-            if (cancelCommand) { editor.CancelEdit(); editor.Seek(entryTime, updateBaseline: false); }
-            else { editor.EndEdit(); editor.Seek(final, updateBaseline: false); }
+            if (cancelCommand) { editor.CancelEdit(); editor.Seek(entryTime); }
+            else { editor.EndEdit(); editor.Seek(final); }
             ended = true;
             // Unsubscribing stops Refresh from running on a mode that has been torn down.
             editor.Changed -= Refresh;

@@ -68,7 +68,7 @@ internal static class ObjectKeyframeTransform
                 key.Track,
                 key.Pose with { Rotation = rotation },
                 (track, at) => track == key.Track ? at : editor.ObjectPreviewTime(track, at),
-                initialRest: true);
+                ignoreOverridePlaybackState: true);
             var placement = AssemblyTransforms.EditingPlacement(AssemblyTransforms.WorldAt(member, deltas));
             return IwObjectTransformPose.FromPlacement(new IwAxis2Placement(
                 IwVector3d.Zero,

@@ -250,7 +250,7 @@ internal sealed class ObjectPathGeometry
         var members = EditingMembers(context, key.Track, objectId);
         pose ??= key.Pose;
         return MovedPose(
-            pose.Value,
+            pose,
             position,
             translation => GroupCenter(
                 members,
@@ -259,7 +259,7 @@ internal sealed class ObjectPathGeometry
                     context,
                     key.Time,
                     key.Track,
-                    pose.Value with { Translation = translation },
+                    pose with { Translation = translation },
                     (sample, at) => ReferenceEquals(sample, key.Track)
                         ? at
                         : editor.ObjectPreviewTime(sample, at),

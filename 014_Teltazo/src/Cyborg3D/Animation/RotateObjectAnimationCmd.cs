@@ -162,7 +162,7 @@ internal sealed class RotateTrackAnimationCommand : TrackStructureAnimationComma
         if (!AnimationEditCommand.CanEdit(editor))
             throw new InvalidOperationException("Finish the current animation edit first.");
         Validate(editor, axis, angle, duration, repeats, center);
-        var command = new RotateTrackAnimationCommand(editor, context, editor.CheckedMotionMembers(members, persistent: false), axis, angle, duration, repeats, clockwise, center);
+        var command = new RotateTrackAnimationCommand(editor, context, editor.CheckedMotionMembers(members), axis, angle, duration, repeats, clockwise, center);
         // Returns null when the editor refuses the command, for example during another edit.
         if (!editor.ExecuteCommand(command)) return null;
         var track = editor.Sequence.ObjectTracks.Single(t => t.Id == command.TrackId);
@@ -172,7 +172,7 @@ internal sealed class RotateTrackAnimationCommand : TrackStructureAnimationComma
         return track;
     }
 
-    protected override void ExecuteFirst(IwAnimationTrack _)
+    protected override void ExecuteFirst(IwAnimationTrack existing)
     {
         // Builds a quaternion from half the angle. Sine times the unit axis gives the vector part,
         // so 180 degrees gives (axis, 0).

@@ -33,6 +33,7 @@ internal sealed partial class ViewportPreviewPlayer : Window
     private readonly Avalonia.Controls.Image image;
     private readonly Slider position;
     private readonly TextBlock error;
+    private readonly Button play;
     private readonly DispatcherTimer timer;
     private readonly System.Diagnostics.Stopwatch clock;
     private Bitmap bitmap;
@@ -44,6 +45,59 @@ internal sealed partial class ViewportPreviewPlayer : Window
     private bool loading;
     private bool updatingPosition;
     private Task pendingFrame = Task.CompletedTask;
+
+    /// <summary>
+    /// Plays the numbered PNG frames in directory at framesPerSecond. The first frame is read
+    /// here, so a missing or wrongly sized frame fails before the window is shown. releaseFrames
+    /// runs once the window has closed and no frame is being read.
+    /// </summary>
+    internal ViewportPreviewPlayer(string directory, int pixelWidth, int pixelHeight, int frameCount,
+        int framesPerSecond, string name, string outputPath, Action releaseFrames)
+    {
+        if (pixelWidth <= 0 || pixelHeight <= 0 || frameCount <= 0 || framesPerSecond <= 0)
+            throw new ArgumentOutOfRangeException(nameof(frameCount));
+        this.directory = directory;
+        this.pixelWidth = pixelWidth;
+        this.pixelHeight = pixelHeight;
+        this.frameCount = frameCount;
+        this.framesPerSecond = framesPerSecond;
+        this.releaseFrames = releaseFrames;
+        bitmap = ReadFrame(0);
+        Title = $"{name} preview - {Path.GetFileName(outputPath)}";
+        MinWidth = 320;
+        image = new Avalonia.Controls.Image { Source = bitmap, Stretch = Stretch.Uniform };
+        ToolTip.SetTip(image, outputPath);
+        play = new Button { Content = "Play", Width = 64, VerticalAlignment = VerticalAlignment.Center };
+        play.Click += (_, _) => { if (timer.IsEnabled) Pause(); else Play(); };
+        position = new Slider { Minimum = 0, Maximum = frameCount - 1, SmallChange = 1, LargeChange = framesPerSecond,
+            IsSnapToTickEnabled = true, TickFrequency = 1, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0) };
+        position.PropertyChanged += (_, e) =>
+        {
+            // A user seek pauses playback; the slider moved by playback itself is ignored.
+            if (e.Property != RangeBase.ValueProperty || updatingPosition) return;
+            Pause();
+            seekRevision++;
+            RequestFrame((int)Math.Round(position.Value));
+        };
+        ToolTip.SetTip(position, $"Frame 1 of {frameCount} • {framesPerSecond} fps");
+        error = new TextBlock { IsVisible = false, Foreground = Brushes.OrangeRed, TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(8), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        clock = new Stopwatch();
+        timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.0 / framesPerSecond) };
+        // The frame follows the clock rather than counting ticks, so a slow read skips frames
+        // instead of slowing playback; the preview loops until paused.
+        timer.Tick += (_, _) => RequestFrame((startFrame + (int)(clock.Elapsed.TotalSeconds * framesPerSecond)) % frameCount);
+        var controls = new DockPanel { Height = ControlsHeight, Margin = new Thickness(4, 0) };
+        DockPanel.SetDock(play, Dock.Left);
+        controls.Children.Add(play);
+        controls.Children.Add(position);
+        var root = new DockPanel();
+        DockPanel.SetDock(controls, Dock.Bottom);
+        root.Children.Add(controls);
+        root.Children.Add(new Grid { Children = { image, error } });
+        Content = root;
+        Opened += (_, _) => { FitToResolution(center: true); Play(); };
+    }
 
     /// <summary>
     /// Sizes are in device-independent units. fit is at most 1, so the image is never shown larger

@@ -174,7 +174,7 @@ internal sealed class AnimationEasingPanel : StackPanel
             bool anySpatial = intervals.Any(IwAnimationPathInterpolation.IsSpatial);
             // If the effective easing differs from the stored ease-in or ease-out, the help text
             // says matching tangents bypass easing.
-            bool anyDuration = intervals.Any(s => { var e = s.EffectiveEasing; return e.In != s.EaseIn || e.Out != s.EaseOut; });
+            bool anyDuration = intervals.Any(s => { var e = s.EffectiveEasing; return e.EaseOut != s.EaseIn || e.EaseIn != s.EaseOut; });
             help.Text = step ? "Step holds do not ease. Change interpolation first." :
                 anySpatial ? (anyDuration ? "Matching tangents bypass easing. Percentages follow interval length." :
                     "Percentages follow interval length. Durations totaling over 100% are fitted to the interval.") :

@@ -156,15 +156,15 @@ internal static class AnimationSelectionMenu
                 (e, t) => t.Any(track => MembershipAnimationCommand.CanTarget(e, track))),
             (UIAnimationCommands.MirrorTrack, (e, t) => e!.MirrorTracksAtPlayhead(t),
                 (e, t) => e!.CanMirrorTracksAtPlayhead(t)),
-            (UIAnimationCommands.HideTrack, HideTrackAnimationCmd.Execute,
+            (UIAnimationCommands.HideTrack, (e, t) => HideTrackAnimationCmd.Execute(e, t),
                 HideTrackAnimationCmd.CanExecute),
-            (UIAnimationCommands.ShowTrack, ShowTrackAnimationCmd.Execute,
+            (UIAnimationCommands.ShowTrack, (e, t) => ShowTrackAnimationCmd.Execute(e, t),
                 ShowTrackAnimationCmd.CanExecute),
-            (UIAnimationCommands.EnableTrack, EnableTrackAnimationCmd.Execute,
+            (UIAnimationCommands.EnableTrack, (e, t) => EnableTrackAnimationCmd.Execute(e, t),
                 EnableTrackAnimationCmd.CanExecute),
-            (UIAnimationCommands.DisableTrack, DisableTrackAnimationCmd.Execute,
+            (UIAnimationCommands.DisableTrack, (e, t) => DisableTrackAnimationCmd.Execute(e, t),
                 DisableTrackAnimationCmd.CanExecute),
-            (UIAnimationCommands.DeleteTrack, DeleteTrackAnimationCmd.Execute,
+            (UIAnimationCommands.DeleteTrack, (e, t) => DeleteTrackAnimationCmd.Execute(e, t),
                 DeleteTrackAnimationCmd.CanExecute),
         };
         // Contributed actions whose command matches a track action are promoted
@@ -321,7 +321,14 @@ internal static class AnimationSelectionMenu
             foreach (MenuItem old in menu.Items.OfType<MenuItem>()
                          .Where(i => i.Name == "AnimationSelectionTypes").ToArray())
                 menu.Items.Remove(old);
-            VariantSize selectionSize = PlatformSettings.ContextMenuSize;
+            // The settings' menu sizes map to the bar variants by name.
+            VariantSize selectionSize = PlatformSettings.ContextMenuSize switch
+            {
+                Teltazo.VPGATopLevelObjects.ContextMenuSizeType.Collapsed => VariantSize.Collapsed,
+                Teltazo.VPGATopLevelObjects.ContextMenuSizeType.Small => VariantSize.Small,
+                Teltazo.VPGATopLevelObjects.ContextMenuSizeType.Medium => VariantSize.Medium,
+                _ => VariantSize.Large
+            };
             // Collapsed size uses nested radio submenus; every other size uses an inline gallery
             // of the same filters.
             if (selectionSize == VariantSize.Collapsed)

@@ -186,10 +186,10 @@ internal sealed class AnimationViewerPanel : UserControl
         noControlledObjects = Empty("No objects assigned to the selected tracks.");
         controlledObjects = Array.Empty<ControlledObject>();
         Styles.Add(
-            new StyleInclude(new Uri("avares://PowerSurfacing.UI/"))
+            new StyleInclude(new Uri("avares://PowerSurfacingStudio/"))
             {
                 Source = new Uri(
-                    "avares://PowerSurfacing.UI/ObjectLevel/History/ObjectViewerTreeStyles.axaml")
+                    "avares://PowerSurfacingStudio/Resources/ObjectViewerTreeStyles.axaml")
             });
         TreeView tree = AnimationTree;
         TreeView cameraTree = CameraList;
@@ -1158,7 +1158,7 @@ internal sealed class AnimationViewerPanel : UserControl
                     {
                         // Motion rows here belong to an animation, so the track's parent is cast
                         // to its sequence.
-                        IwAnimationSequence owner = cameraTimeline
+                        IwAnimationSequence ownerSequence = cameraTimeline
                             ? (IwAnimationSequence)entry.Node
                             : (IwAnimationSequence)((GraphNode)track!).Parent;
                         Guid? trackId = track?.Id;
@@ -1168,8 +1168,8 @@ internal sealed class AnimationViewerPanel : UserControl
                         IwAnimationTrack? TargetTrack()
                         {
                             return !cameraTimeline
-                                ? owner.Tracks.FirstOrDefault(t => t.Id == trackId)
-                                : owner.CameraTrack;
+                                ? ownerSequence.Tracks.FirstOrDefault(t => t.Id == trackId)
+                                : ownerSequence.CameraTrack;
                         }
 
                         if (track?.Kind == IwAnimationTrackKind.Objects)
@@ -1217,7 +1217,7 @@ internal sealed class AnimationViewerPanel : UserControl
                                     IwAnimationTrack? affected = TargetTrack();
                                     // The editor decides activity for its own sequence. Tracks of
                                     // other sequences fall back to their stored Enabled flag.
-                                    if (playbackEditor?.Sequence != owner)
+                                    if (playbackEditor?.Sequence != ownerSequence)
                                     {
                                         return affected?.Enabled == true;
                                     }

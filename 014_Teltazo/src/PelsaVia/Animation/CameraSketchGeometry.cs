@@ -41,7 +41,7 @@ internal sealed class CameraSketchGeometry : IDisposable
             if (previous != null && (previous.Point - CameraPathGeometry.Vector(value)).Length() < 1e-10)
                 continue;
             var vertex = new IwSketchVertex(pathSketch, CameraPathGeometry.Vector(value));
-            if (previous != null) _ = new IwSketchLineEdge(pathSketch, previous, vertex, topologyEdgeClassification: IwSketchEdgeClassification.StandardCurve);
+            if (previous != null) _ = new IwSketchLineEdge(pathSketch, previous, vertex, classType: IwSketchEdgeClassification.StandardCurve);
             previous = vertex;
         }
         Path = Create(pathOwner, pathSketch, true);

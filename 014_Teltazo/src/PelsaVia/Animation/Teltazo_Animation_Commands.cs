@@ -117,6 +117,50 @@ internal sealed class MakeNurbsAnimationCmd:SetPathAnimationCommand {
  internal static bool Execute(AnimationEditor editor)
   =>CanExecute(editor)&&editor.ExecuteCommand(new MakeNurbsAnimationCmd(editor));
 }
+/// <summary>
+/// Drops the dragged path handles inside the selected path segments, the start key's outgoing
+/// side and the end key's incoming side, so those segments follow their automatic tangents again.
+/// The handles are kept by key id and point, so undo puts the same offsets back.
+/// </summary>
+internal sealed class ResetHandlesAnimationCmd:AnimationEditCommand {
+ private sealed record Side(Guid Key,IwAnimationPathPoint Point,bool Outgoing,IwCameraVector Offset);
+ private readonly Side[] removed;
+ private readonly bool camera;
+ public static string GetCommandName(){return "Reset Handles";}
+ public static string GetToolTip()
+  {return "Remove the dragged tangent handles from the selected path segments so they follow the automatic path again.";}
+ public static string GetURI24Resource()
+  {return "avares://PowerSurfacingStudio/Resources/Animation/ResetHandles_24.png";}
+ public static string GetURI32Resource()
+  {return "avares://PowerSurfacingStudio/Resources/Animation/ResetHandles_32.png";}
+ private ResetHandlesAnimationCmd(AnimationEditor editor):base(editor)
+ {
+  removed=Sides(editor);
+  camera=editor.SelectedPathSegments.Any(s=>s.Track?.Kind==IwAnimationTrackKind.Camera);
+ }
+ private static Side[] Sides(AnimationEditor editor)=>
+  editor.SelectedPathSegments.Where(s=>s.StartKeyframe is not null&&s.EndKeyframe is not null)
+   .SelectMany(s=>new[]{(Key:s.StartKeyframe,Outgoing:true),(Key:s.EndKeyframe,Outgoing:false)})
+   .SelectMany(side=>new[]{IwAnimationPathPoint.Position,IwAnimationPathPoint.CameraTarget}
+    .Select(point=>IwAnimationPathHandles.Offset(side.Key,point,side.Outgoing) is { } offset
+     ?new Side(side.Key.Id,point,side.Outgoing,offset):null))
+   .Where(side=>side is not null).Distinct().ToArray();
+ internal static bool CanExecute(AnimationEditor editor)
+  =>CanEdit(editor)&&Sides(editor).Length!=0;
+ internal static bool Execute(AnimationEditor editor)
+  =>CanExecute(editor)&&editor.ExecuteCommand(new ResetHandlesAnimationCmd(editor));
+ protected override void ExecuteInternal()
+ {
+  var keys=ResolveKeys();
+  foreach(var side in removed)IwAnimationPathHandles.Set(keys[side.Key],side.Point,side.Outgoing,null);
+  if(camera)Editor.EnableCameraFollowingForOperation();
+ }
+ protected override void UndoInternal()
+ {
+  var keys=ResolveKeys();
+  foreach(var side in removed)IwAnimationPathHandles.Set(keys[side.Key],side.Point,side.Outgoing,side.Offset);
+ }
+}
 internal sealed class InsertKeyframeAnimationCmd:TrackStructureAnimationCommand {
  private readonly IwObjectTransformPose pose;
  private readonly double at;

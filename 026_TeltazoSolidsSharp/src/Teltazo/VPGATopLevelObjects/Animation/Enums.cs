@@ -54,7 +54,10 @@ namespace Teltazo.VPGATopLevelObjects.Animation
         FocusDistance,
         Aperture,
         Opacity,
-        FieldOfView
+        FieldOfView,
+        /// <summary>Discrete channels: a value holds until the next key, plotted from 0 to 1.</summary>
+        Enum,
+        Boolean
     }
 
     [PersistedEnum("psiw.animation-path-point")]
