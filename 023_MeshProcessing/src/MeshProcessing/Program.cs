@@ -14,7 +14,7 @@ using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Performance;
 
-using Teltazo.SolidsApplications;
+using Teltazo.SolidsSharp.Applications;
 
 namespace MeshProcessing
 {
@@ -65,7 +65,7 @@ namespace MeshProcessing
 
             Console.Write(str.ToString());
 
-            IwMesh mesh = IwMesh.ReadFromFile(inFile, IwFileType.Tekbin);
+            IwMesh mesh = IwMesh.ReadFromFile(inFile, IwFileType.BinaryFileType);
 
             // A mesh stored without normals gets a one-to-one normal-to-point mapping built here,
             // before the shelling exec is constructed from it.
@@ -113,11 +113,11 @@ namespace MeshProcessing
 
 
             int nTrys = 0;
-            shellExec.OffsetPoly.FixTriangulation(ref nTrys);
+            shellExec.OffsetPoly.FixTriangulation(out nTrys);
 
            
             IwMesh OutMesh = outPolyBrep.CreateMeshStructureFromPolyBrep(true, true);
-            OutMesh.WriteToFile(outFile, IwFileType.Tekbin, true);
+            OutMesh.WriteToFile(outFile, IwFileType.BinaryFileType, true);
         }
 
         #endregion
@@ -158,22 +158,22 @@ namespace MeshProcessing
             {
                 IwTArray<IwMaterialDefinition> materials = new IwTArray<IwMaterialDefinition>();
                 IwMesh mesh = null;
-                IwMesh.ReadFromWavefrontObjFile(inFile, 1e-06, true, ref mesh, materials, null);
+                IwMesh.ReadFromWavefrontObjFile(inFile, 1e-06, true, out mesh, materials, null);
                 polyBrep = mesh.CreatePolyBrepFromMesh(false);
             }
             else if (inFile.Contains(".stl") == true)
             {
                 IwProgressPrinter progress = new IwProgressPrinter();
-                IwPolyBrep.ReadFromSTLFile(inFile, ref polyBrep, false, 1, progress);                
+                IwPolyBrep.ReadFromSTLFile(inFile, out polyBrep, false, 1, progress);                
             }
             else if(inFile.Contains(".bin") == true)
             {
-                IwMesh mesh = IwMesh.ReadFromFile(inFile, IwFileType.Tekbin);
+                IwMesh mesh = IwMesh.ReadFromFile(inFile, IwFileType.BinaryFileType);
                 polyBrep = mesh.CreatePolyBrepFromMesh(false);
             }
             else if(inFile.Contains(".pbbin") == true)
             {
-                polyBrep = IwPolyBrep.ReadFromFile(inFile, IwFileType.Tekbin);
+                polyBrep = IwPolyBrep.ReadFromFile(inFile, IwFileType.BinaryFileType);
             }
 
             Console.WriteLine("Read File done"); 
@@ -183,7 +183,7 @@ namespace MeshProcessing
             IwStatus statdecimate = new IwPolyDecimate(polyBrep, minReconstructionToolRadiusRelative, 0.0, false, 30, 1, 1).DoQuadricDecimation();
 
             IwMesh meshOut = polyBrep.CreateMeshStructureFromPolyBrep(false, false);
-            meshOut.WriteToFile(outFile, IwFileType.Tekbin, true);
+            meshOut.WriteToFile(outFile, IwFileType.BinaryFileType, true);
         }
 
         #endregion
@@ -230,9 +230,9 @@ namespace MeshProcessing
                 polyBrep = polyBreps[0];
             }
 
-            new IwShellingExec(target_edge_length).PointCloudToPoly(polyBrep, ref polyOut);
+            new IwShellingExec(target_edge_length).PointCloudToPoly(polyBrep, out polyOut);
 
-            polyOut.WriteToFile(outFile, IwFileType.Tekbin, true, 49);
+            polyOut.WriteToFile(outFile, IwFileType.BinaryFileType, true, 49);
         }
         
 
@@ -280,11 +280,11 @@ namespace MeshProcessing
             if (inFile.Contains(".obj") == true)
             {
                 IwTArray<IwMaterialDefinition> materials = new IwTArray<IwMaterialDefinition>();
-                IwMesh.ReadFromWavefrontObjFile(inFile, 1e-06, true, ref mesh, materials, null);
+                IwMesh.ReadFromWavefrontObjFile(inFile, 1e-06, true, out mesh, materials, null);
             }
             else if (inFile.Contains(".bin") == true)
             {
-                mesh = IwMesh.ReadFromFile(inFile, IwFileType.Tekbin);
+                mesh = IwMesh.ReadFromFile(inFile, IwFileType.BinaryFileType);
             }
 
             Console.WriteLine("Read File done");
@@ -308,7 +308,7 @@ namespace MeshProcessing
 
             MeshOut.CreateManyToOneFlatNormals();
 
-            MeshOut.WriteToFile(outFile, IwFileType.Tekbin, true);
+            MeshOut.WriteToFile(outFile, IwFileType.BinaryFileType, true);
         }
         #endregion
 
@@ -612,7 +612,7 @@ namespace MeshProcessing
                     {
                         Console.WriteLine("bbrep ", brepInFile);
                         IwBrep BrepIn = new IwBrep();
-                        BrepIn.ReadFromFile(brepInFile, IwFileType.Tekbin, false);
+                        BrepIn.ReadFromFile(brepInFile, IwFileType.BinaryFileType, false);
 
                         IwExtent3d ebox = new IwExtent3d();
                         ebox.Init();
@@ -646,7 +646,7 @@ namespace MeshProcessing
                         {
 
                             SurfaceOut = new IwBrep();
-                            SurfaceOut.ReadFromFile(surfaceFile, IwFileType.Tekbin, false);
+                            SurfaceOut.ReadFromFile(surfaceFile, IwFileType.BinaryFileType, false);
                             // The surface brep gets the same transform as the input brep so that
                             // face coincidences can be found in one coordinate space.
                             SurfaceOut.Transform(local, toScaled);
@@ -788,7 +788,7 @@ namespace MeshProcessing
                         }
 
                         int nTrys = 0;
-                        context.Shelling.OffsetPoly.FixTriangulation(ref nTrys);
+                        context.Shelling.OffsetPoly.FixTriangulation(out nTrys);
 
                         outMesh = outPolyBrep.CreateMeshStructureFromPolyBrep(true, true);
 
@@ -799,7 +799,7 @@ namespace MeshProcessing
                         if (mode == "brepshell" || mode == "brepshellpacked") 
                         {
                             outMesh.Transform(backToLocal, scaleFactor);
-                            outMesh.WriteToFile(outFile, IwFileType.Tekbin, true);
+                            outMesh.WriteToFile(outFile, IwFileType.BinaryFileType, true);
                         }
                     }
 
@@ -823,7 +823,7 @@ namespace MeshProcessing
                         {
                             if (outFile.Contains(".bin") == true)
                             {
-                                outMesh = IwMesh.ReadFromFile(outFile, IwFileType.Tekbin);
+                                outMesh = IwMesh.ReadFromFile(outFile, IwFileType.BinaryFileType);
                                 meshes.Add(outMesh);
                             }
                             else if (outFile.Contains(".obj") == true || outFile.Contains(".bbobj") == true)
@@ -842,7 +842,7 @@ namespace MeshProcessing
                                     // triangulation repair runs on the cleaned poly.
                                     readPoly.RemoveDegenerateEdges(readPoly.GetPolyEdges(), readPoly.Tolerance, false, true, removedEdges, removedFaces);
 
-                                    readPoly.FixTriangulation(ref trysFixingTri);
+                                    readPoly.FixTriangulation(out trysFixingTri);
 
                                     IwMesh readMesh = readPoly.CreateMeshStructureFromPolyBrep(true, true);
                                     if (readMesh != null)
@@ -856,7 +856,7 @@ namespace MeshProcessing
                             {
                                 IwProgressPrinter progress = new IwProgressPrinter();
                                 IwPolyBrep stlPoly = null;
-                                IwPolyBrep.ReadFromSTLFile(outFile, ref stlPoly, false, 1, progress);
+                                IwPolyBrep.ReadFromSTLFile(outFile, out stlPoly, false, 1, progress);
                                 outMesh = stlPoly.CreateMeshStructureFromPolyBrep(true, true);
                                 stlPoly.Dispose();
                                 meshes.Add(outMesh);
@@ -994,7 +994,7 @@ namespace MeshProcessing
 
                         for (int i = 1; i < nPolyBreps.Size; i++)
                         {
-                            fromArray.CopyFacesFrom(nPolyBreps[i]);
+                            fromArray.CopyFacesFrom(nPolyBreps[i], null, false, false, null, null, false, false);
                         }
 
                         int laminaCount = fromArray.GetNumberLaminaEdges();
@@ -1031,7 +1031,7 @@ namespace MeshProcessing
                                 double crv;
                                 if (edge.IsSubDCrease(out crv))
                                 {
-                                    edge.SetFlag(ListNodeBitFlags.CreaseBoundaryMeshEdge);
+                                    edge.SetFlag(ListNodeBitFlags.SubDCornerBitFlag);
                                 }
                             }
                             foreach (IwPolyVertex vert in vertsOut)
@@ -1039,11 +1039,11 @@ namespace MeshProcessing
                                 double crv;
                                 if (vert.IsSubDCrease(out crv))
                                 {
-                                    vert.SetFlag(ListNodeBitFlags.CreaseBoundaryMeshEdge);
+                                    vert.SetFlag(ListNodeBitFlags.SubDCornerBitFlag);
                                 }
                             }
 
-                            fromArray.WriteToFile(polyOutFile, IwFileType.Tekbin, true, 48);
+                            fromArray.WriteToFile(polyOutFile, IwFileType.BinaryFileType, true, 48);
                         }
 
                         stepTimer.ShowAndReStart("rest");
@@ -1067,14 +1067,14 @@ namespace MeshProcessing
 
                             if (outMesh == null)
                             {
-                                sampler.Context.Shelling.OffsetPoly = IwPolyBrep.ReadFromFile(outFile, IwFileType.Tekbin);
+                                sampler.Context.Shelling.OffsetPoly = IwPolyBrep.ReadFromFile(outFile, IwFileType.BinaryFileType);
                                 outMesh = sampler.Context.Shelling.OffsetPoly.CreateMeshStructureFromPolyBrep(true, true);
                                 outMesh.CreateOneToOneNormalPointMapping();
                             }
 
                             if (quadPoly == null)
                             {
-                                quadPoly = IwPolyBrep.ReadFromFile(polyOutFile, IwFileType.Tekbin);
+                                quadPoly = IwPolyBrep.ReadFromFile(polyOutFile, IwFileType.BinaryFileType);
                             }
 
                             double offsetTolerance = sampler.Context.Shelling.QuadSizeAbsolute / 100.0;
@@ -1107,8 +1107,8 @@ namespace MeshProcessing
                                 // The cast throws InvalidCastException if the returned tweaker is
                                 // not an IwSubdivisionTweakerVersion2.
                                 customSubdTweak = (IwSubdivisionTweakerVersion2)IwSSExec.CreatePreciseBrepConstraintTweakTables(subdLevel, subdLevel, 0.001, true, null, 15, quadPoly,
-                                    IwSubdivisionSurfaceType.IW_SST_CUSTOM, convergePoints, null, null, constrainedParents, referenceGeometry, openEdgeParents);
-                                IwSSExec.SetupMaterialIDAndRemoveTweaks(quadPoly, customSubdTweak, IwSubdivisionSurfaceType.IW_SST_CUSTOM, subdLevel, true, true);
+                                    IwSubdivisionSurfaceType.WrappedQuadTriMesh, convergePoints, null, null, constrainedParents, referenceGeometry, openEdgeParents);
+                                IwSSExec.SetupMaterialIDAndRemoveTweaks(quadPoly, customSubdTweak, IwSubdivisionSurfaceType.WrappedQuadTriMesh, subdLevel, true, true);
 
                                 if (subdLevel == 0)
                                 {
@@ -1126,8 +1126,8 @@ namespace MeshProcessing
                                 // runs at level 1.
                                 subdLevel = 1;
                                 customSubdTweak = (IwSubdivisionTweakerVersion2)IwSSExec.UpdateOffsetTweakTableFromStartLevel(sampler.Context.Shelling.OriginalBrep.Tolerance, subdLevel, subdLevel, 3, quadPoly,
-                                    IwSubdivisionSurfaceType.IW_SST_CUSTOM, shellOffsetDistance, offsetTolerance, thicken, sampler.Context.Shelling.OriginalBrep, sampler.Context.Shelling.TessellatedMesh);
-                                IwSSExec.SetupMaterialIDAndRemoveTweaks(quadPoly, customSubdTweak, IwSubdivisionSurfaceType.IW_SST_CUSTOM, subdLevel, false, false);
+                                    IwSubdivisionSurfaceType.WrappedQuadTriMesh, shellOffsetDistance, offsetTolerance, thicken, sampler.Context.Shelling.OriginalBrep, sampler.Context.Shelling.TessellatedMesh);
+                                IwSSExec.SetupMaterialIDAndRemoveTweaks(quadPoly, customSubdTweak, IwSubdivisionSurfaceType.WrappedQuadTriMesh, subdLevel, false, false);
 
                                 foreach (IwPolyVertex pv in quadPoly.GetPolyVertices())
                                 {
@@ -1137,11 +1137,11 @@ namespace MeshProcessing
                                 subdLevel = 1;
                             }
 
-                            SymmetryDescription symmetry = new SymmetryDescription(IwSymmetryType.IW_SYM_NONE);
+                            SymmetryDescription symmetry = new SymmetryDescription(IwSymmetryType.NoSymmetry);
                             IwBrep OutputBrep = null;
-                            IwBrepTags brepTags = default(IwBrepTags);
+                            IwSubDToBrepTags brepTags = null;
                             IwSubDConversionInterface.ConvertSubDMeshToBrep(quadPoly, customSubdTweak, false, null, null, null, subdLevel, 0,
-                                IwSubdivisionSurfaceType.IW_SST_CATMULL_CLARK, symmetry, false, false, true, 0.0, true, true, true, bShowProgress, progressPrinter, ref OutputBrep, ref brepTags);
+                                IwSubdivisionSurfaceType.PixarCatmulClark, symmetry, false, false, true, 0.0, true, true, true, bShowProgress, true, progressPrinter, out OutputBrep, out brepTags);
 
                             IwTArray<IwEdge> laminaEdges = new IwTArray<IwEdge>();
                             OutputBrep.GetLaminaEdges(laminaEdges);
@@ -1216,7 +1216,7 @@ namespace MeshProcessing
 
                             if (outFile != null)
                             {
-                                outMesh.WriteToFile(outFile, IwFileType.Tekbin, true);
+                                outMesh.WriteToFile(outFile, IwFileType.BinaryFileType, true);
                             }
 
                             quadPoly.Transform(backToLocal, scaleFactor);
@@ -1226,7 +1226,7 @@ namespace MeshProcessing
                                 // The tweak table is scaled to input units only after the poly is
                                 // written, and it is saved beside it as
                                 // <poly>_customsubtweak.tekbin.
-                                quadPoly.WriteToFile(polyOutFile, IwFileType.Tekbin, true, 48);
+                                quadPoly.WriteToFile(polyOutFile, IwFileType.BinaryFileType, true, 48);
 
                                 ((IwSubdivisionTweaker)customSubdTweak).Scale(scaleFactor.x);
 
@@ -1238,7 +1238,7 @@ namespace MeshProcessing
                             // transform back comes after.
                             if (distOnly && thicken)
                             {
-                                OutputBrep.MergeBrep(sampler.Context.Shelling.OriginalBrep, IwMergeOperationType.IW_MO_UNION, 0, true);
+                                OutputBrep.MergeBrep(sampler.Context.Shelling.OriginalBrep, IwMergeOperationType.CombineOnly, 0, true);
                                 OutputBrep.ConnectLaminaEdges(Math.Abs(sampler.Context.Shelling.ShellDistance) * 8);
                                 if (OutputBrep.IsManifoldSolid() == false)
                                 {
@@ -1248,7 +1248,7 @@ namespace MeshProcessing
 
                             OutputBrep.Transform(backToLocal, scaleFactor);
 
-                            OutputBrep.WriteToFile(brepOutFile, IwFileType.Tekbin, true);
+                            OutputBrep.WriteToFile(brepOutFile, IwFileType.BinaryFileType, true);
 
                             Thread.Sleep(1000);
                         }
@@ -1317,8 +1317,8 @@ namespace MeshProcessing
                 IwTArray<double> tempDiff = new IwTArray<double>();
 
                 IwSurface os = face.Surface;
-                os.GetKnots(IwSrfParamType.IW_SP_U, uKnots);
-                os.GetKnots(IwSrfParamType.IW_SP_V, vKnots);
+                os.GetKnots(IwSrfParamType.UDirection, uKnots);
+                os.GetKnots(IwSrfParamType.VDirection, vKnots);
 
                 for (int u = 0; u < uKnots.Size; u++)
                 {
@@ -1328,8 +1328,8 @@ namespace MeshProcessing
                         double vv = vKnots[v];
                         IwVector2d point2d = new IwVector2d(uu, vv);
                         IwVector3d point3d = new IwVector3d();
-                        os.EvaluatePoint(point2d, ref point3d);
-                        IwTopologySolver.BrepPointSolve(Context.Shelling.OriginalBrep, point3d, IwSolverOperationType.IW_SO_NEAR_PART, IwSolutionRequestedType.IW_SRT_MINIMUM_DISTANCE, Context.Shelling.OriginalBrep.Tolerance, 1.7976931348623158e+307, null, sarray);
+                        os.EvaluatePoint(point2d, out point3d);
+                        IwTopologySolver.BrepPointSolve(Context.Shelling.OriginalBrep, point3d, IwSolverOperationType.Minimize, IwSolutionRequestedType.SingleMinimum, Context.Shelling.OriginalBrep.Tolerance, 1.7976931348623158e+307, null, sarray);
                         // A point with no solution is not recorded.
                         if (sarray.Size == 0)
                         {

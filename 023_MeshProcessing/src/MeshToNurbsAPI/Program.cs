@@ -6,7 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 
-using Teltazo.SolidsApplications;
+using Teltazo.SolidsSharp.Applications;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.BrepOperations;

@@ -8,15 +8,15 @@ using Teltazo.SolidsSharp.Performance;
 
 namespace Teltazo.SolidsSharp.Applications;
 
-internal class IwMeshStats
+public class IwMeshStats
 {
-    internal IwExtent3d MeshBox { get; set; }
+    public IwExtent3d MeshBox { get; set; }
     internal IwVector3d WeightedCenter { get; set; }
-    internal double AverageEdgeLength { get; set; }
-    internal double MaximumEdgeLength { get; set; }
+    public double AverageEdgeLength { get; set; }
+    public double MaximumEdgeLength { get; set; }
     internal double SurfaceArea { get; set; }
 
-    internal static IwMeshStats ComputeMeshStats(IwMesh mesh)
+    public static IwMeshStats ComputeMeshStats(IwMesh mesh)
     {
         var timer = new HiPerfTimer();
         timer.Start();

@@ -8,9 +8,9 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SolidsSharp.Polygon;
 
-class IwQuadWrapRemovePoles
+public class IwQuadWrapRemovePoles
 {
-    internal static void RemovePoles(IwPolyBrep result, IwMesh mesh)
+    public static void RemovePoles(IwPolyBrep result, IwMesh mesh)
     {
         HashSet<IwPolyEdge> tVertexEdges = [];
         result.FindTVertices(tVertexEdges);

@@ -130,7 +130,7 @@ public class IwShellingExec : IwAObject
         BrepBoundingBox = meshToOffset.GetOrCalculateBoundingBox(true, false);
         QuadSizePercentage = quadSizePercent;
     }
-    internal IwShellingExec(double quadSizePercent)
+    public IwShellingExec(double quadSizePercent)
     {
         QuadSizePercentage = quadSizePercent;
     }
@@ -1247,7 +1247,7 @@ public class IwShellingExec : IwAObject
     /// Replaces BrepBoundingBox with the cloud's box before CollapseSize is set. This changes
     /// ObjectSize and every size derived from it for later calls.
     /// </summary>
-    internal void PointCloudToPoly(IwPolyBrep pointCloud, out IwPolyBrep result)
+    public void PointCloudToPoly(IwPolyBrep pointCloud, out IwPolyBrep result)
     {
 
         result = null;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
@@ -35,6 +36,30 @@ namespace Teltazo.SolidsSharp.Performance
 		private static readonly object s_lock = new object();
 
 		/// <summary>
+		/// The most caches of each type kept at once (0: no limit, the default), and, for a type
+		/// with a limit, its caches in the order they were made with the object each belongs to.
+		/// </summary>
+		private static readonly int[] s_alMaxCaches = new int[Enum.GetValues(typeof(IwObjectCacheType)).Length];
+		private static readonly Queue<(WeakReference<IwAObject> Owner, IwCacheObj Cache)>[] s_aMadeCaches = new Queue<(WeakReference<IwAObject>, IwCacheObj)>[Enum.GetValues(typeof(IwObjectCacheType)).Length];
+
+		/// <summary>
+		/// Sets how many caches of the given type are kept at once (IwCacheMgrBrep sets all four).
+		/// Making one more drops the oldest of that type, the way DeleteObjectsCache does; 0 means
+		/// no limit.
+		/// </summary>
+		public static void SetMaximumCaches(IwObjectCacheType eType, int lMaxCaches)
+		{
+			lock (s_lock)
+			{
+				s_alMaxCaches[(int)eType] = Math.Max(0, lMaxCaches);
+				if (s_aMadeCaches[(int)eType] == null)
+				{
+					s_aMadeCaches[(int)eType] = new Queue<(WeakReference<IwAObject>, IwCacheObj)>();
+				}
+			}
+		}
+
+		/// <summary>
 		/// The cache of the given type that the object has, or null.
 		/// </summary>
 		public static IwCacheObj GetObjectCache(IwObjectCacheType eType, IwAObject pObject)
@@ -65,15 +90,61 @@ namespace Teltazo.SolidsSharp.Performance
 			{
 				return null;
 			}
+			List<IwCacheObj> apDropped = null;
+			IwCacheObj pResult;
 			lock (s_lock)
 			{
 				IwCacheObj[] apCaches = s_caches.GetValue(pObject, o => new IwCacheObj[Enum.GetValues(typeof(IwObjectCacheType)).Length]);
 				if (apCaches[(int)eType] == null)
 				{
 					apCaches[(int)eType] = CreateCache(eType, pObject);
+					if (apCaches[(int)eType] != null && s_alMaxCaches[(int)eType] > 0)
+					{
+						apDropped = DropOldestCaches(eType, pObject, apCaches[(int)eType]);
+					}
 				}
-				return apCaches[(int)eType];
+				pResult = apCaches[(int)eType];
 			}
+			if (apDropped != null)
+			{
+				foreach (IwCacheObj pCache in apDropped)
+				{
+					pCache.Dispose();
+				}
+			}
+			return pResult;
+		}
+
+		/// <summary>
+		/// Records a cache just made and takes the oldest ones of its type out of the table until
+		/// no more than the limit are left. Entries whose object is gone or whose cache was
+		/// already deleted leave without dropping anything. Returns the caches to dispose; a
+		/// checked-out one is only marked, and is disposed at its last check-in. Called under
+		/// s_lock.
+		/// </summary>
+		private static List<IwCacheObj> DropOldestCaches(IwObjectCacheType eType, IwAObject pObject, IwCacheObj pNewCache)
+		{
+			Queue<(WeakReference<IwAObject> Owner, IwCacheObj Cache)> sMade = s_aMadeCaches[(int)eType];
+			sMade.Enqueue((new WeakReference<IwAObject>(pObject), pNewCache));
+			List<IwCacheObj> apDropped = null;
+			while (sMade.Count > s_alMaxCaches[(int)eType])
+			{
+				(WeakReference<IwAObject> sOwner, IwCacheObj pOldCache) = sMade.Dequeue();
+				IwAObject pOwner;
+				IwCacheObj[] apCaches;
+				if (!sOwner.TryGetTarget(out pOwner) || !s_caches.TryGetValue(pOwner, out apCaches) || apCaches[(int)eType] != pOldCache)
+				{
+					continue;
+				}
+				apCaches[(int)eType] = null;
+				if (pOldCache.IsCheckedOut)
+				{
+					pOldCache.m_bDropped = true;
+					continue;
+				}
+				(apDropped ??= new List<IwCacheObj>()).Add(pOldCache);
+			}
+			return apDropped;
 		}
 
 		/// <summary>

@@ -9,7 +9,7 @@ using Teltazo.SolidsSharp.Core;
 
 namespace Teltazo.SolidsSharp.Polygon
 {
-	class IwPolyDecimate
+	public class IwPolyDecimate
     {
         IwPolyBrep m_polyBrep;
 
@@ -22,7 +22,7 @@ namespace Teltazo.SolidsSharp.Polygon
         IwVector3d? m_eyeOrViewVector;
         bool m_parallelProjection;
 
-        internal IwPolyDecimate
+        public IwPolyDecimate
         (
             IwPolyBrep pPolyBrep,
             double percentOfReduction = 0.0,
@@ -1136,7 +1136,7 @@ namespace Teltazo.SolidsSharp.Polygon
             return retObj;
         }
 
-        internal IwStatus DoQuadricDecimation()
+        public IwStatus DoQuadricDecimation()
         {
             // Basic structures for this algorithm.
             IwQuadricEdgeSorter mySorter = SetupAttributes(out int iTotalHeadVertices);
