@@ -37,7 +37,7 @@ namespace MeshToNurbsAPI
 
             try
             {
-                IwAttribute.DirectAttributeReaderEvent = new IwAttribute.DirectAttributeReaderCallback(IwPolyBrep.DirectAttributeReader);
+                IwBrepData.DirectAttributeReaderEvent = new IwBrepData.DirectAttributeReaderCallback(IwPolyBrep.DirectAttributeReader);
 
                 String conversionType = null;
                 String inputBrepFileName = null;
@@ -274,7 +274,7 @@ namespace MeshToNurbsAPI
                         Console.WriteLine("1 - started - Shell Brep Input File Reading {0}", inputBrepFileName);
 
                         IwBrep originalBrep = new IwBrep();
-                        originalBrep.ReadFromFile(inputBrepFileName, IwFileType.IwBinary);
+                        originalBrep.ReadFromFile(inputBrepFileName, IwFileType.BinaryFileType, false);
                         IwExtent3d boundingBox = new IwExtent3d();
                         boundingBox.Init();
                         originalBrep.CalculateBoundingBox(ref boundingBox);
@@ -319,7 +319,7 @@ namespace MeshToNurbsAPI
                         if (inputShellFacesFileName != null)
                         {
                             shellFacesBrep = new IwBrep();
-                            shellFacesBrep.ReadFromFile(inputShellFacesFileName, IwFileType.IwBinary);
+                            shellFacesBrep.ReadFromFile(inputShellFacesFileName, IwFileType.BinaryFileType, false);
                             // The shell-faces brep gets exactly the same transform as the
                             // original, so FindFaceCoincidences compares both in one coordinate
                             // space.
@@ -470,7 +470,7 @@ namespace MeshToNurbsAPI
                         if (conversionType == "OffsetMeshOnly" || conversionType == "OffsetPreview")
                         {
                             targetMesh.Transform(transformAxis, scaleVector);
-                            targetMesh.WriteToFile(inputMeshOffsetFileName, IwFileType.IwBinary, true, IwMesh.CurrentVersion);
+                            targetMesh.WriteToFile(inputMeshOffsetFileName, IwFileType.BinaryFileType, true, IwMesh.CurrentVersion);
                         }
                     }
 
@@ -493,7 +493,7 @@ namespace MeshToNurbsAPI
                         {
                             if (inputMeshOffsetFileName.Contains("IwMesh"))
                             {
-                                targetMesh = IwMesh.ReadFromFile(inputMeshOffsetFileName, IwFileType.IwBinary);
+                                targetMesh = IwMesh.ReadFromFile(inputMeshOffsetFileName, IwFileType.BinaryFileType);
                                 targetMeshArray.Add(targetMesh);
                             }
                             else if (inputMeshOffsetFileName.Contains(".obj") || inputMeshOffsetFileName.Contains(".OBJ"))
@@ -682,7 +682,7 @@ namespace MeshToNurbsAPI
                         quadWrapResult = quadPolys.FirstElement;
                         for (int i = 1; i < quadPolys.Size; i++)
                         {
-                            quadWrapResult.CopyFacesFrom(quadPolys[i]);
+                            quadWrapResult.CopyFacesFrom(quadPolys[i], null, false, false, null, null, false, false);
                         }
 
                         int numLaminaEdges = quadWrapResult.GetNumberLaminaEdges();
@@ -722,7 +722,7 @@ namespace MeshToNurbsAPI
                                     v.IsSubDCorner = true;
                             }
 
-                            quadWrapResult.WriteToFile(inputQuadWrapFileName, IwFileType.IwBinary, true, 48);
+                            quadWrapResult.WriteToFile(inputQuadWrapFileName, IwFileType.BinaryFileType, true, 48);
                         }
 
                         smallTimer.ShowAndReStart("Total Time of QuadWrap");
@@ -741,7 +741,7 @@ namespace MeshToNurbsAPI
                             if (targetMesh == null)
                             {
                                 // must have previously been made
-                                exec.OffsetPoly = IwPolyBrep.ReadFromFile(inputMeshOffsetFileName, IwFileType.IwBinary);
+                                exec.OffsetPoly = IwPolyBrep.ReadFromFile(inputMeshOffsetFileName, IwFileType.BinaryFileType);
 
                                 targetMesh = exec.OffsetPoly.CreateMeshStructureFromPolyBrep(true, true);
                                 targetMesh.CreateOneToOneNormalPointMapping();
@@ -749,7 +749,7 @@ namespace MeshToNurbsAPI
 
                             if (quadWrapResult == null)
                             {
-                                quadWrapResult = IwPolyBrep.ReadFromFile(inputQuadWrapFileName, IwFileType.IwBinary);
+                                quadWrapResult = IwPolyBrep.ReadFromFile(inputQuadWrapFileName, IwFileType.BinaryFileType);
                             }   
 
                             // The multiplier is 1% of the absolute quad size.
@@ -787,14 +787,14 @@ namespace MeshToNurbsAPI
                             if (shrinkWrapLevel >= 0) // 0 means to do one shrink wrap, 1 means two. Default should be not to shrink wrap, or shrinkwrap 0
                             {
 
-                                sDescription = new SymmetryDescription(IwSymmetryType.None);
-                                surfTweaks = (IwSubdivisionTweakerVersion2)(IwSSExec.CreatePreciseBrepConstraintTweakTables(shrinkWrapLevel, shrinkWrapLevel, .001, true, null, 15, sDescription, quadWrapResult, IwSubdivisionSurfaceType.LoopSubdivision, preciseConvergePoints, null, null, paramChangedEntities, iwReferenceMeshToSurfaces, paramChangedOpenEdgeEntities));
+                                sDescription = new SymmetryDescription(IwSymmetryType.NoSymmetry);
+                                surfTweaks = (IwSubdivisionTweakerVersion2)(IwSSExec.CreatePreciseBrepConstraintTweakTables(shrinkWrapLevel, shrinkWrapLevel, .001, true, null, 15, quadWrapResult, IwSubdivisionSurfaceType.PixarCatmulClark, preciseConvergePoints, null, null, paramChangedEntities, iwReferenceMeshToSurfaces, paramChangedOpenEdgeEntities));
 
                                 //
                                 // before the next operation make sure the material IDs are synced. They were created in above operation but usually not synced properly
                                 // to positive and negative material ids cuz they are newly generated. Set them all up with no tweaks, no setting tweaks for the new control points
                                 // and no removing tweaks for the old control points since they dont have any.
-                                IwSSExec.SetupMaterialIDAndRemoveTweaks(quadWrapResult, surfTweaks, IwSubdivisionSurfaceType.LoopSubdivision, shrinkWrapLevel, true, true);
+                                IwSSExec.SetupMaterialIDAndRemoveTweaks(quadWrapResult, surfTweaks, IwSubdivisionSurfaceType.PixarCatmulClark, shrinkWrapLevel, true, true);
 
                                 if (shrinkWrapLevel == 0)
                                     shrinkWrapLevel = 1; // go to limit next
@@ -810,7 +810,7 @@ namespace MeshToNurbsAPI
                                 surfTweaks = (IwSubdivisionTweakerVersion2)IwSSExec.UpdateOffsetTweakTableFromStartLevel(
                                                             exec.OriginalBrep.Tolerance, shrinkWrapLevel,
                                                             shrinkWrapLevel, 3, quadWrapResult,
-                                                            IwSubdivisionSurfaceType.LoopSubdivision,
+                                                            IwSubdivisionSurfaceType.PixarCatmulClark,
                                                             offsetDistance, multiplierFactor, followBoundaryFlag,
                                                             exec.OriginalBrep, exec.TessellatedMesh
                                                             );
@@ -819,7 +819,7 @@ namespace MeshToNurbsAPI
                                 // before the next operation make sure the material IDs are synced. They were created in above operation but usually not synced properly
                                 // to positive and negative material ids cuz they are newly generated. Set them all up with no tweaks, no setting tweaks for the new control points
                                 // and no removing tweaks for the old control points since they dont have any.
-                                IwSSExec.SetupMaterialIDAndRemoveTweaks(quadWrapResult, surfTweaks, IwSubdivisionSurfaceType.LoopSubdivision, shrinkWrapLevel, false, false);
+                                IwSSExec.SetupMaterialIDAndRemoveTweaks(quadWrapResult, surfTweaks, IwSubdivisionSurfaceType.PixarCatmulClark, shrinkWrapLevel, false, false);
 
                                 foreach (IwPolyVertex v in quadWrapResult.GetPolyVertices())
                                     v.IsConstrainedToReference = false;
@@ -830,10 +830,10 @@ namespace MeshToNurbsAPI
 
 
 
-                            sDescription = new SymmetryDescription(IwSymmetryType.None);
+                            sDescription = new SymmetryDescription(IwSymmetryType.NoSymmetry);
 
                             IwBrep resultBrep;
-                            IwBrepTags resultTags;
+                            IwSubDToBrepTags resultTags;
 
                             IwSubDConversionInterface.ConvertSubDMeshToBrep(    quadWrapResult,
                                                                                 surfTweaks,
@@ -843,7 +843,7 @@ namespace MeshToNurbsAPI
                                                                                 null, 
                                                                                 shrinkWrapLevel, 
                                                                                 0, 
-                                                                                IwSubdivisionSurfaceType.CatmullClarkSubdivision,
+                                                                                IwSubdivisionSurfaceType.PixarCatmulClark,
                                                                                 sDescription,
                                                                                 false, 
                                                                                 false, 
@@ -867,8 +867,8 @@ namespace MeshToNurbsAPI
                             {
                                 IwSew sewDepotPoleBrep = new IwSew(new IwSewCallBack(), resultBrep.Tolerance * 100, true, false); // or give call back for progrss
                                 ParallelOptions parallelOptions = new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount };
-                                sewDepotPoleBrep.m_makingManifoldSolid = true;
-                                sewDepotPoleBrep.m_splitEdgesWithVertices = true;
+                                sewDepotPoleBrep.m_bMakingManifoldSolid = true;
+                                sewDepotPoleBrep.m_bSplitEdgesWithVertices = true;
                                 sewDepotPoleBrep.DoSewing(resultBrep, parallelOptions,
                                                                                             null,
                                                                                             null,
@@ -901,8 +901,8 @@ namespace MeshToNurbsAPI
 
                                 IwSurface surf = f.Surface;
 
-                                surf.GetKnots(IwSrfParamType.iwSrfParamTypeU, knots);
-                                surf.GetKnots(IwSrfParamType.iwSrfParamTypeV, vKnots);
+                                surf.GetKnots(IwSrfParamType.UDirection, knots);
+                                surf.GetKnots(IwSrfParamType.VDirection, vKnots);
 
                                 // visit at sisoplanr or other special case knots and check those pts
                                 for (int i = 0; i < knots.Size; i++)
@@ -913,10 +913,10 @@ namespace MeshToNurbsAPI
                                         double v = vKnots[j];
                                         IwVector2d uv = new IwVector2d(u, v);
                                         IwVector3d pt = new IwVector3d();
-                                        surf.EvaluatePoint(uv, ref pt);
+                                        surf.EvaluatePoint(uv, out pt);
                                         IwTopologySolver.BrepPointSolve(exec.OriginalBrep, pt,
-                                                                    IwSolverOperationType.EdgesAndFacesOnly,
-                                                                    IwSolutionRequestedType.One,
+                                                                    IwSolverOperationType.Minimize,
+                                                                    IwSolutionRequestedType.OnlyOne,
                                                                     exec.OriginalBrep.Tolerance,
                                                                     1.7976931348623158e+307,
                                                                     null,
@@ -986,7 +986,7 @@ namespace MeshToNurbsAPI
 
                             if (inputMeshOffsetFileName != null)
                             {
-                                targetMesh.WriteToFile(inputMeshOffsetFileName, IwFileType.IwBinary, true, IwMesh.CurrentVersion);
+                                targetMesh.WriteToFile(inputMeshOffsetFileName, IwFileType.BinaryFileType, true, IwMesh.CurrentVersion);
                             }
 
                             quadWrapResult.Transform(transformAxis, scaleVector);
@@ -994,7 +994,7 @@ namespace MeshToNurbsAPI
 
                             if (inputQuadWrapFileName != null)
                             {
-                                quadWrapResult.WriteToFile(inputQuadWrapFileName, IwFileType.IwBinary, true, 48);
+                                quadWrapResult.WriteToFile(inputQuadWrapFileName, IwFileType.BinaryFileType, true, 48);
                                 surfTweaks.Scale(scaleVector.x);
                                 surfTweaks.WriteToFile(inputQuadWrapFileName + "TweakTable", false);
                             }
@@ -1003,7 +1003,7 @@ namespace MeshToNurbsAPI
 
                             if (notClosedSolidFlag && followBoundaryFlag)
                             {
-                                resultBrep.MergeBrep(exec.OriginalBrep, IwMergeOperationType.MakeLike);
+                                resultBrep.MergeBrep(exec.OriginalBrep, IwMergeOperationType.CombineOnly, 0, true);
                                 resultBrep.ConnectLaminaEdges(Math.Abs(exec.ShellDistance) * 8);
 
                                 if (resultBrep.IsManifoldSolid() == false)
@@ -1012,7 +1012,7 @@ namespace MeshToNurbsAPI
 
                             resultBrep.Transform(transformAxis, scaleVector);
 
-                            resultBrep.WriteToFile(outputBrepFileName, IwFileType.IwBinary, true);
+                            resultBrep.WriteToFile(outputBrepFileName, IwFileType.BinaryFileType, true);
                             Thread.Sleep(1000);
                         }
                     }
@@ -1072,7 +1072,7 @@ namespace MeshToNurbsAPI
 
             IwMesh targetMesh = null;
 
-            IwMesh mesh = IwMesh.ReadFromFile(inputMeshFileName, IwFileType.IwBinary);
+            IwMesh mesh = IwMesh.ReadFromFile(inputMeshFileName, IwFileType.BinaryFileType);
 
             // A mesh read without normals gets them built before the offset runs.
             if (mesh.NormalVectors.Size == 0)
@@ -1119,7 +1119,7 @@ namespace MeshToNurbsAPI
             // must have vertex normals for the next part - quad wrapping using cubic hermite
             targetMesh = offsetPoly.CreateMeshStructureFromPolyBrep(true, true);
 
-            targetMesh.WriteToFile(outputMeshOffsetReaultFileName, IwFileType.IwBinary, true, IwMesh.CurrentVersion);
+            targetMesh.WriteToFile(outputMeshOffsetReaultFileName, IwFileType.BinaryFileType, true, IwMesh.CurrentVersion);
         }
 
         /// <summary>
@@ -1156,11 +1156,11 @@ namespace MeshToNurbsAPI
             }
             else if (inputMeshFileName.Contains(".IwMesh"))
             {
-                p = IwMesh.ReadFromFile(inputMeshFileName, IwFileType.IwBinary).CreatePolyBrepFromMesh();
+                p = IwMesh.ReadFromFile(inputMeshFileName, IwFileType.BinaryFileType).CreatePolyBrepFromMesh();
             }
             else if (inputMeshFileName.Contains(".IwPoly"))
             {
-                p = IwPolyBrep.ReadFromFile(inputMeshFileName, IwFileType.IwBinary);
+                p = IwPolyBrep.ReadFromFile(inputMeshFileName, IwFileType.BinaryFileType);
             }
 
             Console.WriteLine("Read Mesh in SmoothMesh");
@@ -1168,7 +1168,7 @@ namespace MeshToNurbsAPI
             // do less decimation / more smooth calculations
             IwPolyDecimate polyDecimate = new IwPolyDecimate(p, quadSizePercent, 0, false, 30, 1, 1);
             polyDecimate.DoQuadricDecimation();
-            p.CreateMeshStructureFromPolyBrep(false, false).WriteToFile(outputMeshOffsetReaultFileName, IwFileType.IwBinary, true, IwMesh.CurrentVersion);
+            p.CreateMeshStructureFromPolyBrep(false, false).WriteToFile(outputMeshOffsetReaultFileName, IwFileType.BinaryFileType, true, IwMesh.CurrentVersion);
         }
 
         /// <summary>
@@ -1204,7 +1204,7 @@ namespace MeshToNurbsAPI
             IwShellingExec exec = new IwShellingExec(quadSizePercent);
 
             exec.PointCloudToPoly(originalPolyBrep, out IwPolyBrep outPoly);
-            outPoly.WriteToFile(outputMeshOffsetReaultFileName, IwFileType.IwBinary, true, 49);
+            outPoly.WriteToFile(outputMeshOffsetReaultFileName, IwFileType.BinaryFileType, true, 49);
         }
 
         /// <summary>
@@ -1238,7 +1238,7 @@ namespace MeshToNurbsAPI
             }
             else if (inputMeshFileName.Contains(".IwMesh"))
             {
-                mesh = IwMesh.ReadFromFile(inputMeshFileName, IwFileType.IwBinary);
+                mesh = IwMesh.ReadFromFile(inputMeshFileName, IwFileType.BinaryFileType);
             }
 
             Console.WriteLine("Read Mesh in SmoothMesh");
@@ -1259,7 +1259,7 @@ namespace MeshToNurbsAPI
             IwMesh newMesh = mesh.SubdivideAndSmoothMesh(extraSubdivideAndSmoothLevels, standardDeviationCentroids, standardDeviationNormals);
             newMesh.CreateManyToOneFlatNormals();
 
-            newMesh.WriteToFile(outputMeshOffsetReaultFileName, IwFileType.IwBinary, true, IwMesh.CurrentVersion);
+            newMesh.WriteToFile(outputMeshOffsetReaultFileName, IwFileType.BinaryFileType, true, IwMesh.CurrentVersion);
         }
 
         /// <summary>
@@ -1348,7 +1348,7 @@ namespace MeshToNurbsAPI
 
                 // interpolate it with closed curve
                 IwBSplineCurve.InterpolatePoints(ptArray, null, 3, null, null, true, IwCurveParameterizationType.Uniform, out IwBSplineCurve interPolatedCrv);
-                IwBSplineCurve.CreateApproximatingCurvePeriodic(numPointsToInterpolate, IwCurveParameterizationType.Equidistant, 3, 3, ptArray, out IwBSplineCurve approximatingCrv, false);
+                IwBSplineCurve.CreateApproximatingCurvePeriodic(numPointsToInterpolate, IwCurveParameterizationType.ChordLength, 3, 3, ptArray, out IwBSplineCurve approximatingCrv, false);
 
                 Gfx.Black();
                 interPolatedCrv.Draw();
@@ -1371,7 +1371,7 @@ namespace MeshToNurbsAPI
 
                 // interpolate it with closed curve
                 IwBSplineCurve.InterpolatePoints(ptArray, null, 3, null, null, true, IwCurveParameterizationType.Uniform, out IwBSplineCurve interPolatedCrv);
-                IwBSplineCurve.CreateApproximatingCurvePeriodic(numPointsToInterpolate, IwCurveParameterizationType.Equidistant, 3, 3, ptArray, out IwBSplineCurve approximatingCrv, false);
+                IwBSplineCurve.CreateApproximatingCurvePeriodic(numPointsToInterpolate, IwCurveParameterizationType.ChordLength, 3, 3, ptArray, out IwBSplineCurve approximatingCrv, false);
 
                 Gfx.Cyan();
                 interPolatedCrv.Draw();
@@ -1402,16 +1402,16 @@ namespace MeshToNurbsAPI
 
             // first make top surface. We wish to treat the first/ last curve in this particular
             // circular example as closed - doesnt affect the open U surface shape
-            IwBSplineSurface.CreateSkinnedSurface(coneCurves, false, IwSrfParamType.iwSrfParamTypeU, approximationTolerance, null, null, false, null, null, out IwBSplineSurface skinnedSrfTop);
+            IwBSplineSurface.CreateSkinnedSurface(coneCurves, false, IwSrfParamType.UDirection, approximationTolerance, null, null, false, null, null, out IwBSplineSurface skinnedSrfTop);
 
             // do contour at the bottom place going along the V so we can graft those to it and find the right coincidence check
             topCurves.RemoveAt(0);
             // The last cone curve replaces the first top curve so that the bottom surface starts
             // on the top surface's edge.
             topCurves.InsertAt(0, coneCurves.LastElement);
-            IwBSplineSurface.CreateSkinnedSurface(topCurves, false, IwSrfParamType.iwSrfParamTypeU, approximationTolerance, null, null, false, null, null, out IwBSplineSurface skinnedSrfBot);
+            IwBSplineSurface.CreateSkinnedSurface(topCurves, false, IwSrfParamType.UDirection, approximationTolerance, null, null, false, null, null, out IwBSplineSurface skinnedSrfBot);
 
-            skinnedSrfTop.CreateIsoParametricCurve(IwSrfParamType.iwSrfParamTypeV, 0.0, 1E-6, out IwCurve vDirCrv);
+            skinnedSrfTop.CreateIsoParametricCurve(IwSrfParamType.VDirection, 0.0, 1E-6, out IwCurve vDirCrv);
 
             // along the V means the surface will be periodic in the V - add it to the shoulderaray
             shoulderCurves.RemoveLast();
@@ -1429,14 +1429,14 @@ namespace MeshToNurbsAPI
                 // Each shoulder curve is resampled at 1000 equal spacings and interpolated again
                 // with equidistant parameters, so all rows are parameterised the same way before
                 // skinning.
-                shoulderCurve.EquallySpacedPoints(range.Min, range.Max, 1000, 9.999999999999999E-05,  pnts );
-                IwBSplineCurve.InterpolatePoints(pnts, null, 3, null, null, true, IwCurveParameterizationType.Equidistant, out IwBSplineCurve reBuildBSplineRow);
+                shoulderCurve.EquallySpacedPoints(range.Min, range.Max, 1000, 9.999999999999999E-05,  pnts, null );
+                IwBSplineCurve.InterpolatePoints(pnts, null, 3, null, null, true, IwCurveParameterizationType.ChordLength, out IwBSplineCurve reBuildBSplineRow);
                 reinterPolatedCrvs.Add(reBuildBSplineRow);
             }
 
             // we create it periodic and make the first and last edge of the top surface coincident later
-            IwBSplineSurface.CreateSkinnedSurface(reinterPolatedCrvs, true, IwSrfParamType.iwSrfParamTypeV, 0.0, null, null, false, null, null, out IwBSplineSurface skinnedSrfRings);
-            skinnedSrfRings.Reverse(IwSrfParamType.iwSrfParamTypeU);
+            IwBSplineSurface.CreateSkinnedSurface(reinterPolatedCrvs, true, IwSrfParamType.VDirection, 0.0, null, null, false, null, null, out IwBSplineSurface skinnedSrfRings);
+            skinnedSrfRings.Reverse(IwSrfParamType.UDirection);
 
             IwBrep outBrep = new IwBrep();
             outBrep.SetTolerance(1e-6, false);
@@ -1453,17 +1453,17 @@ namespace MeshToNurbsAPI
             IwTArray<IwEdge> edges = outBrep.GetEdges();
 
             IwEdgeEdgeBlend blendObject = new IwEdgeEdgeBlend();
-            blendObject.m_blendType = 2; // constant rho
-            blendObject.m_approximationTol = .0001;
-            blendObject.m_skipSyncronizations = true; // dont attempt to lock up the edge of the base and the top in this case
-            blendObject.m_blendScale = .8;
-            blendObject.m_strengthEdge1 = 1.0 / 3.0;
-            blendObject.m_strengthEdge2 = 1.0 / 3.0;
-            blendObject.m_preventInflection = false;
+            blendObject.m_lBlendType = 2; // constant rho
+            blendObject.m_dApproximationTol = .0001;
+            blendObject.m_bSkipSyncronizations = true; // dont attempt to lock up the edge of the base and the top in this case
+            blendObject.m_dBlendScale = .8;
+            blendObject.m_dStrengthEdge1 = 1.0 / 3.0;
+            blendObject.m_dStrengthEdge2 = 1.0 / 3.0;
+            blendObject.m_bPreventInflection = false;
             // The blend uses edges by fixed index, so it depends on the order in which the three
             // faces above were created.
             outBrep.CreateEdgeEdgeBlend(blendObject, edges[5].PrimaryEdgeuse.Radial, edges[7].PrimaryEdgeuse.Radial, out IwSurface ratSurface);
-            ratSurface.Reverse(IwSrfParamType.iwSrfParamTypeU); // to match the right curvature when its done
+            ratSurface.Reverse(IwSrfParamType.UDirection); // to match the right curvature when its done
 
             outBrep.CreateFaceFromSurface(ratSurface, ratSurface.NaturalUVDomain, out IwFace blendFace);
 
@@ -1474,7 +1474,7 @@ namespace MeshToNurbsAPI
             // debugging only
             Gfx.Erase();
             outBrep.Draw(2);
-            outBrep.WriteToPartFile("C://Temp/ToothBrepRings.IwProdASCII", IwFileType.IwProdASCII);
+            outBrep.WriteToPartFile("C://Temp/ToothBrepRings.IwProdASCII", IwFileType.ASCIIFileType);
 
             Gfx.Show(false);
 

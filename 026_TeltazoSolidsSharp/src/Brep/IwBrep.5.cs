@@ -829,6 +829,7 @@ namespace Teltazo.SolidsSharp.Brep
             blendSrf.SetTwoSidedEndSize(crEEBlend.m_dTwoSidedEndSize);
             blendSrf.SetFadeOutTwoSided(false);
             blendSrf.SetProportionalBlending(false);
+            blendSrf.set_poor_blend_quality(crEEBlend.m_bPreventInflection);
 
             int lExactDegree = 1;
             int lRailUsage = crEEBlend.m_lRailUsage;

@@ -24,6 +24,7 @@ namespace Teltazo.SolidsSharp.Brep
 			m_dTwoSidedMiddleBulge = 0.0;
 			m_dTwoSidedStartSize = 10.0;
 			m_dTwoSidedEndSize = 10.0;
+			m_bPreventInflection = false;
 		}
 		#endregion
 
@@ -46,6 +47,8 @@ namespace Teltazo.SolidsSharp.Brep
 		public double m_dTwoSidedMiddleBulge;
 		public double m_dTwoSidedStartSize;
 		public double m_dTwoSidedEndSize;
+
+		public bool m_bPreventInflection;
 		#endregion
 	}
 }

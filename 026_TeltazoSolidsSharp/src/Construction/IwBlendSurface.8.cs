@@ -414,7 +414,7 @@ namespace Teltazo.SolidsSharp.Construction
             }
         }
 
-        private void set_poor_blend_quality(bool value)
+        internal void set_poor_blend_quality(bool value)
         {
             m_bPreventInflection = value;
         }
