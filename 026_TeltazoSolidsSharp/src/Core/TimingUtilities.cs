@@ -48,10 +48,10 @@ namespace Teltazo.SolidsSharp.Core
 		private static extern int GetGuiResources(IntPtr hProcess, int uiFlags);
         static bool firstTime = true;
         static DateTime timeOfFirstTimer = DateTime.Now;
-		[System.Runtime.InteropServices.DllImport("Kernel32.dll", SetLastError=true, CharSet=CharSet.Auto)]
-		private static extern bool QueryPerformanceCounter(out long perfcount); 
-		[System.Runtime.InteropServices.DllImport("Kernel32.dll", SetLastError=true, CharSet=CharSet.Auto)]
-		private static extern bool QueryPerformanceFrequency(out long perffreq); 
+		// The high-resolution counter through Stopwatch, which reads QueryPerformanceCounter on Windows
+		// and the monotonic clock elsewhere (Kernel32 is not there).
+		private static bool QueryPerformanceCounter(out long perfcount) { perfcount = Stopwatch.GetTimestamp(); return true; }
+		private static bool QueryPerformanceFrequency(out long perffreq) { perffreq = Stopwatch.Frequency; return true; }
         
         public static void PrintGDIResources(string displayString) {
 			using (Process p = System.Diagnostics.Process.GetCurrentProcess()) {

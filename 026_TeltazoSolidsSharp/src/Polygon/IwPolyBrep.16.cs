@@ -127,9 +127,9 @@ namespace Teltazo.SolidsSharp.Polygon
                                                         }
                                                     }
                                                     else {
-                                                        if (line.StartsWith("f ")) {
+                                                        if (line.StartsWith("p ")) {
                                                             line = line.Remove(0, 2);
-                                                            // A trailing backslash continues the face on the
+                                                            // A trailing backslash continues the record on the
                                                             // next line. The backslash is dropped and the lines
                                                             // are joined with a space, e.g. "1 2 \" followed by
                                                             // "3 4" gives "1 2  3 4".
@@ -147,8 +147,8 @@ namespace Teltazo.SolidsSharp.Polygon
                                                             int numVertIndices = 0;
                                                             int numTexIndices = 0;
                                                             int numNormIndices = 0;
-                                                            // Only the counts of each kind of index are parsed
-                                                            // here, and no face is stored.
+                                                            // A point record: its indices are parsed here and
+                                                            // not stored. Face records are read below.
                                                             bool bOK = ParseVertexIndices(line, textureCoordsRequired, normalVectorsRequired, out numVertIndices, out numTexIndices, out numNormIndices, vertexPoints.Size, normalVectors.Size, textureCoordinates.Size);
                                                         }
                                                         else {

@@ -102,14 +102,11 @@ namespace Teltazo.SolidsSharp.Polygon
 									}
 									lNumLinesRead++;
 									//Check if "end solid" was found in the line
-									if(pLine.Contains("endsolid"))
+									if(pLine.Contains("endsolid") || pLine.Contains("end solid"))
 									{
-										if(pLine.Contains("end solid"))
-										{
-											//Yes! We're done  
-											ReadAsciiFileStream.Close();
-											break;
-										}
+										//Yes! We're done  
+										ReadAsciiFileStream.Close();
+										break;
 									}
 
 									bool bStale = false;
@@ -269,14 +266,11 @@ namespace Teltazo.SolidsSharp.Polygon
 							}
 							lNumLinesRead++;
 							//Check if "end solid" was found in the line
-							if(pLine.Contains("endsolid"))
+							if(pLine.Contains("endsolid") || pLine.Contains("end solid"))
 							{
-								if(pLine.Contains("end solid"))
-								{
-									//Yes! We're done  
-									ReadAsciiFileStream.Close();
-									bDone = true;
-								}
+								//Yes! We're done  
+								ReadAsciiFileStream.Close();
+								bDone = true;
 							}
 						}
 						else
