@@ -756,8 +756,10 @@ namespace Teltazo.SolidsSharp.Polygon
             // For each vertex, get average centroid and then set the new points...
             var centroidsInPar = new IwTArray<IwVector3d>();
             centroidsInPar.SetSize(verticesArray.Size);
-            var normalsInPar = new IwTArray<IwVector3d>();
-            normalsInPar.SetSize(verticesArray.Size);
+            // The points are smoothed only for the normals: the original points are kept and put
+            // back once AveragedNormals is filled.
+            var originalPointsInPar = new IwTArray<IwVector3d>();
+            originalPointsInPar.SetSize(verticesArray.Size);
             var partitions = Partitioner.Create(0, verticesArray.Size, 
                 Math.Max(1, verticesArray.Size / Environment.ProcessorCount));
             Parallel.ForEach(partitions, (i, state) =>
@@ -767,10 +769,9 @@ namespace Teltazo.SolidsSharp.Polygon
                     var vertex = verticesArray[k];
                     var newCentroid = vertex.GetSmoothedNeighborhoodPoint(
                         distanceToSmooth, stdev1);
-                    var normalOnFaceCentroid = vertex.ComputeAverageNormal();
 
                     centroidsInPar[k] = newCentroid;
-                    normalsInPar[k] = normalOnFaceCentroid;
+                    originalPointsInPar[k] = vertex.Point;
                 }
             });
 
@@ -805,7 +806,7 @@ namespace Teltazo.SolidsSharp.Polygon
 
             for (var i = 0; i < verticesArray.Size; i++)
             {
-                verticesArray[i].Point = normalsInPar[i];
+                verticesArray[i].Point = originalPointsInPar[i];
             }
             TriangleBrep.UpdateNormalsAndPoints();
 
