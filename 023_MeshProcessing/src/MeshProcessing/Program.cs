@@ -75,7 +75,7 @@ namespace MeshProcessing
                 mesh.CreateOneToOneNormalPointMapping();
             }
 
-            IwShellingExec shellExec = new IwShellingExec(mesh, distance, quadsize, targetEdgeLength, false);
+            IwShellingExec shellExec = new IwShellingExec(mesh, distance, quadsize, targetEdgeLength, false) { Tracker = new IwProgressPrinter() };
 
             shellExec.BuildOffsetPoly();
 
@@ -598,7 +598,7 @@ namespace MeshProcessing
 
                     // The exec starts without a brep. OriginalBrep is only assigned in the brep
                     // branch, so it stays null in quadwrap and subdtobrep modes.
-                    context.Shelling = new IwShellingExec((IwBrep)null, shellOffsetDistance, targetEdgeLength, subdLevel);
+                    context.Shelling = new IwShellingExec((IwBrep)null, shellOffsetDistance, targetEdgeLength, subdLevel) { Tracker = new IwProgressPrinter() };
 
                     if (thicken)
                     {

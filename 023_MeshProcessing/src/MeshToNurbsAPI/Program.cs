@@ -264,7 +264,7 @@ namespace MeshToNurbsAPI
 
                     // exec.Thicken mirrors the follow-boundary flag, including the case forced on
                     // just above.
-                    IwShellingExec exec = new IwShellingExec(null, offsetDistance, quadSizePercent, shrinkWrapLevel);
+                    IwShellingExec exec = new IwShellingExec(null, offsetDistance, quadSizePercent, shrinkWrapLevel) { Tracker = new IwProgressPrinter() };
                     if (followBoundaryFlag)
                         exec.Thicken = true;
 
@@ -1082,7 +1082,7 @@ namespace MeshToNurbsAPI
             }
 
 
-            IwShellingExec exec = new IwShellingExec(mesh, offsetDistance, clearenceDistance, quadSizePercent, false);
+            IwShellingExec exec = new IwShellingExec(mesh, offsetDistance, clearenceDistance, quadSizePercent, false) { Tracker = new IwProgressPrinter() };
 
             exec.BuildOffsetPoly();
 
