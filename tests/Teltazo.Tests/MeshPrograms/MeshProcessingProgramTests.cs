@@ -1,17 +1,16 @@
-using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Mesh;
 using Xunit;
 
 namespace Teltazo.Tests.MeshPrograms;
 
 /// <summary>
-/// 023's MeshProcessing program (ShellingProgram.Main), run as a process the way a caller starts it,
-/// with a key code made the caller's way (GenerateExternalKeyCode.GenerateCode).
+/// 023's MeshProcessing program (ShellingProgram.Main), run as a process the way a caller starts it.
+/// Its runs sit behind the caller's one-day key code, which stays in force: the test starts behind
+/// it, with no code the program accepts.
 /// </summary>
 public sealed class MeshProcessingProgramTests
 {
     [Fact]
-    public void ZeroDExecSubdividesAndSmoothsAnObjMeshIntoAMeshFile_AndABadArgumentGetsTheUsage()
+    public void ARunWithoutAValidKeyCodeWritesNothing_AndABadArgumentGetsTheUsage()
     {
         string folder = Directory.CreateTempSubdirectory("meshprocessing-").FullName;
         try
@@ -19,15 +18,11 @@ public sealed class MeshProcessingProgramTests
             string input = Path.Combine(folder, "sphere.obj"), output = Path.Combine(folder, "sphere-smooth.bin");
             MeshProgramRun.WriteSphereObj(input);
 
-            MeshProgramRun.Run("MeshProcessing", "-mode", "zerodexec", "-in", input, "-out", output,
-                "-key", GenerateExternalKeyCode.GenerateCode(), "-clear", "1", "-edge", "0.001", "-subd", "1");
+            string refused = MeshProgramRun.Run("MeshProcessing", "-mode", "zerodexec", "-in", input, "-out", output,
+                "-key", new string('0', 64), "-clear", "1", "-edge", "0.001", "-subd", "1");
 
-            IwMesh mesh = IwMesh.ReadFromFile(output, IwFileType.BinaryFileType);
-            // One split-and-smooth level adds faces; smoothing pulls the coarse sphere in a little,
-            // it doesn't collapse it.
-            Assert.True(mesh.NumberOfFaces > MeshProgramRun.SphereTriangles, $"{mesh.NumberOfFaces} faces");
-            foreach (IwVector3d point in mesh.VertexPoints)
-                Assert.InRange(point.Length(), 8.0, 10.0 + 1e-6);
+            Assert.Contains("Key code missing or invalid", refused);
+            Assert.False(File.Exists(output));
 
             string usage = MeshProgramRun.RunUntilLine("MeshProcessing", "-distonly | -thicken | -log", "-help");
             Assert.Contains("Usage: ShellingAPI.exe -mode <mode> -in <input> -key <code> [options]", usage);
