@@ -44,7 +44,7 @@ namespace Teltazo.AvaloniaUI
                     return commandMode;
             }
             // Reached only when no part has a mode of this exact type.
-            IwAssert.Throw(IwThrowExceptions.queryFailed);
+            IwAssert.Throw(IwThrowExceptions.UnhandledCase);
             return null;
         }
 

@@ -224,7 +224,7 @@ namespace Teltazo.AvaloniaUI
                 VPGASketchSubObjectSelectionCmdMode.SendStringToDimension(SketchObject, dim, keyboardString);
                 // A failed solve only raises an assertion. The views are still refreshed and
                 // Success is still returned, so the typed value stays applied to the dimension.
-                if (GlobalCore.GlobalLibrary.GlobalCallback.SketchLoadConstraintsAndSolve(this.SketchExec.Sketch) !=
+                if (GlobalLibrary.GlobalCallback.SketchLoadConstraintsAndSolve(this.SketchExec.Sketch) !=
                     SolverResultFlag.Ok)
                 {// throw up error dialog
                     IwAssert.Fails("Fails to Solve All Parameters and Update Dimensions");
@@ -1224,11 +1224,9 @@ namespace Teltazo.AvaloniaUI
             int i = 0;
             foreach (IwSketchDimension dim in dimensions)
             {
-                // Only these length and radius kinds of dimension count as size dimensions. The
+                // Only distance dimensions (lengths and radii) count as size dimensions. The
                 // loop stops as soon as a second one is found, because only "exactly one" matters.
-                if (dim.ConstraintType == IwConstraintType.DistanceBetweenPoints || dim.ConstraintType == IwConstraintType.DistanceBetweenLines || dim.ConstraintType == IwConstraintType.ShortestDistanceFromApointOnALine ||
-                (dim.ConstraintType == IwConstraintType.ShortestDistanceBetweenAppointToAPoint || dim.ConstraintType == IwConstraintType.ShortestDistanceBetweenAppointToALine ||
-                                                            dim.ConstraintType == IwConstraintType.ShortestDistanceBetweenAppointToAPlane) || dim.ConstraintType == IwConstraintType.CircleRadius || dim.ConstraintType == IwConstraintType.EllipseSemiMinorAxiss || dim.ConstraintType == IwConstraintType.EllipseSemiMajorAxis || dim.ConstraintType == IwConstraintType.ArcRadius)
+                if (dim.IsDistanceDimension())
                 {
                     i++;
                     if (i > 1)

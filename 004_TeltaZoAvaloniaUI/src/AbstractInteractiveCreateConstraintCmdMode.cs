@@ -193,7 +193,7 @@ namespace Teltazo.AvaloniaUI
             if (mData.RightButton)
             {
                 // Cancel if the right button is pressed.
-                Global.CommandModeController.PopCommandMode(cancelCommand: false, validateSelectionCommand: true);
+                Global.CommandModeController.PopCommandMode(cancelCurrentMode: false);
                 return;
             }
         }

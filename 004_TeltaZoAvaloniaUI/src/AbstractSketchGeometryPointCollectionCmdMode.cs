@@ -473,7 +473,7 @@ namespace Teltazo.AvaloniaUI
             base.MouseDoubleClick(sender, mData);
 
             // A double click ends the mode in every case.
-            CmdModeManager.PopCommandMode();
+            CmdModeManager.PopCommandMode(false);
             Global.RepaintAllViews();
         }
 
@@ -686,7 +686,7 @@ namespace Teltazo.AvaloniaUI
                 if (HoveredBrepObject is not null)
                 {
                     HoveredBrepObject.ClearSubObjectsUnderCursor(false, true);
-                    HoveredBrepObject.Invalidate();
+                    HoveredBrepObject.Invalidate(ValidationTypes.GraphicAttributes);
                     HoveredBrepObject = null;
                 }
 
@@ -860,7 +860,7 @@ namespace Teltazo.AvaloniaUI
                                 hitVertexSketch.SetSubObjectUnderCursor(hitVertex,
                                     null,
                                     TopologyType.Vertex);
-                                hitVertexSketch.Invalidate();
+                                hitVertexSketch.Invalidate(ValidationTypes.GraphicAttributes);
                             }
 
                         }
@@ -877,7 +877,7 @@ namespace Teltazo.AvaloniaUI
                                 hitVertexBrep.SetSubObjectUnderCursor(hitBrepVertex,
                                             null,
                                             TopologyType.Vertex);
-                                hitVertexBrep.Invalidate();
+                                hitVertexBrep.Invalidate(ValidationTypes.GraphicAttributes);
                                 HoveredBrepObject = hitVertexBrep;
                             }
                         }
@@ -903,7 +903,7 @@ namespace Teltazo.AvaloniaUI
                                     hitVertexSketch.SetSubObjectUnderCursor(hitSketchEdge,
                                         null,
                                         TopologyType.Edge);
-                                    hitVertexSketch.Invalidate();
+                                    hitVertexSketch.Invalidate(ValidationTypes.GraphicAttributes);
                                     pickedPoint.SubObjectHit = hitSketchEdge;
                                     pickedPoint.ClosestPointOnObject = updatedPoint;
                                 }
@@ -926,7 +926,7 @@ namespace Teltazo.AvaloniaUI
                                     eitherHitBrep.SetSubObjectUnderCursor(hitBrepEdge,
                                         null,
                                         TopologyType.Edge);
-                                    eitherHitBrep.Invalidate();
+                                    eitherHitBrep.Invalidate(ValidationTypes.GraphicAttributes);
                                     HoveredBrepObject = eitherHitBrep;
 
                                     pickedPoint.SubObjectHit = hitBrepEdge;
@@ -975,7 +975,7 @@ namespace Teltazo.AvaloniaUI
                                             // originalPoint, with a tolerance of 1e-12. Of all
                                             // solutions, the one closest to the axis-snapped point
                                             // is kept.
-                                            hit_curve.GlobalPointSolve(hit_curve.NaturalInterval, IwSolverOperationType.DirectedMinimize, originalPoint, 1E-12, null, dir, IwSolutionRequestedType.REQUEST_ENDPOINTS, solutionArray);
+                                            hit_curve.GlobalPointSolve(hit_curve.NaturalInterval, IwSolverOperationType.DirectedMinimize, originalPoint, 1E-12, null, dir, IwSolutionRequestedType.All, solutionArray);
                                             if (solutionArray.Size > 0)
                                             {
                                                 double currentDistance = Double.MaxValue;

@@ -2191,7 +2191,7 @@ namespace Teltazo.AvaloniaUI
 		{
 			// A null menu or name list adds nothing.
 			if (contextMenu == null || commandNames == null) { return; }
-			VariantSize variantSize = Global.PlatformSettings.ContextMenuSize;
+			VariantSize variantSize = Enum.Parse<VariantSize>(Global.PlatformSettings.ContextMenuSize.ToString());
 			BarMenuGallery gallery = CreateContextMenuGallery(commandNames, variantSize);
 			if (gallery.Items.Count == 0) { return; }
 			// A separator is added only when something precedes the new row.
@@ -2203,7 +2203,7 @@ namespace Teltazo.AvaloniaUI
 		{
 			BarMenuFlyout contextMenu = new BarMenuFlyout();
 
-			VariantSize variantSize = Global.PlatformSettings.ContextMenuSize;
+			VariantSize variantSize = Enum.Parse<VariantSize>(Global.PlatformSettings.ContextMenuSize.ToString());
 			// With Collapsed, the menu is empty, including any object-level commands.
 			if (variantSize == VariantSize.Collapsed) { return contextMenu; }
 			// Toolbar galleries come first, then context menu galleries. Empty ones are skipped
@@ -2327,7 +2327,7 @@ namespace Teltazo.AvaloniaUI
 						.Any(item => item.Tag == UISketchingCommands.NewSketchCommand));
 				if (!hasPlaneSketchCommand)
 				{
-					VariantSize variantSize = Global.PlatformSettings.ContextMenuSize;
+					VariantSize variantSize = Enum.Parse<VariantSize>(Global.PlatformSettings.ContextMenuSize.ToString());
 					// Collapsed is raised to Small, so a plane menu always shows the sketch
 					// command even when other icons are hidden.
 					if (variantSize == VariantSize.Collapsed)

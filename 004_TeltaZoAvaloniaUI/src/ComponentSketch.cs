@@ -90,14 +90,14 @@ namespace Teltazo.AvaloniaUI
 		/// </summary>
 		public override void EditSubObject(object objectToEdit)
 		{
-			IwTransaction currEditingTransaction = Teltazo.VPGATopLevelObjects.Global.CurrentEditingObject;
+			AbsGeometricObject currEditingTransaction = Teltazo.VPGATopLevelObjects.Global.CurrentEditingObject;
 
 			IwSketchDimension dimension = objectToEdit as IwSketchDimension;
 			if (dimension != null)
 			{
 				// The radius check has to come before the angle and distance checks, because a
 				// radius dimension is edited with the fillet tool.
-				if (dimension.ConstraintType == IwConstraintType.kConstraintTypeRadius)
+				if (dimension.ConstraintType == IwConstraintType.RadialDimension)
 				{
 					// There is no UI currently that will create Radius Dimensions (other than fillets). For now, this handles editing a fillet
 					FindCommandMode(typeof(VPGASketchFilletCmdMode)).StartCommandModeWithSubObject(objectToEdit as IwListNode);

@@ -71,7 +71,7 @@ internal static class McpDocumentService
             // The GUIDs existing before the import let the new nodes be found afterwards by set
             // difference.
             var before = ctx.GetChildrenRecursive<GraphNode>().Select(n => n.UniqueGUID).ToHashSet();
-            using var command = new ImportObjectsCmd(null, fullPath, false, false, false, floor) { ImportUpDirection = axis };
+            using var command = new ImportObjectsCmd(null, fullPath, false, false, false, floor, false) { ImportUpDirection = axis };
             using var recording = Teltazo.VPGATopLevelObjects.Diagnostics.DiagnosticImportJournal.Begin(command);
             var tracker = new ImportCadTracker();
             var transInfo = new Teltazo.SolidsSharp.BrepOperations.FileTransInfo(command.FileNames, false) { m_importCmd = command, units = (int)units };
@@ -86,11 +86,11 @@ internal static class McpDocumentService
                 var created = added.OfType<AbsGeometricObject>().ToArray();
                 // At most 250 objects are listed; with 300 created, objectsTruncated is true and
                 // topLevelGeometry still reports 300.
-                var snapshot = new { sourcePath = fullPath, documentId = ctx.UniqueGUID, units = ctx.ModelUnits.ToString(), upDirection = axis.ToString(), keepAssemblyHierarchy = hierarchy, dropToGround = floor, warnings = result.Item4, addedNodes = added.Length, topLevelGeometry = created.Length, objects = created.Take(250).Select(n => new { id = n.UniqueGUID, name = n.Name, type = n.GetType().Name }).ToArray(), objectsTruncated = created.Length > 250, partialGeometry = !result.success && created.Length > 0 };
+                var snapshot = new { sourcePath = fullPath, documentId = ctx.UniqueGUID, units = ctx.ModelUnits.ToString(), upDirection = axis.ToString(), keepAssemblyHierarchy = hierarchy, dropToGround = floor, warnings = result.Item4, addedNodes = added.Length, topLevelGeometry = created.Length, objects = created.Take(250).Select(n => new { id = n.UniqueGUID, name = n.Name, type = n.GetType().Name }).ToArray(), objectsTruncated = created.Length > 250, partialGeometry = !result.Succeeded && created.Length > 0 };
                 // A cancelled run can leave geometry already added, so the snapshot is returned
                 // for inspection.
-                if (result.cancelled) { job.Finish("cancelled", "STEP import cancelled; inspect partialGeometry before retrying.", snapshot); return; }
-                if (!result.success) { job.Finish("failed", result.errorMessage ?? "STEP import produced no usable geometry.", snapshot); return; }
+                if (result.Canceled) { job.Finish("cancelled", "STEP import cancelled; inspect partialGeometry before retrying.", snapshot); return; }
+                if (!result.Succeeded) { job.Finish("failed", result.Error ?? "STEP import produced no usable geometry.", snapshot); return; }
                 // The journal is completed, and the file added to recent imports, only on success.
                 recording?.Complete();
                 GlobalCore.UICallback.AddRecentImportedDocument(fullPath);

@@ -3,6 +3,7 @@ using System.Threading;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.StepFileReader;
+using Path = System.IO.Path;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Diagnostics;
 using System.Text.Json;
@@ -126,11 +127,11 @@ internal static class McpImportService
                             // the flag that lets the reader use the file's own units.
                             var unit = unitText is "Document" or "File" ? context.ModelUnits : Enum.Parse<IwUnits>(unitText);
                             var icr = new ImportCadTracker(); var seeded = await icr.TranslateForAutomationAsync(info, new StepImportOptions(unit, Flag("keepAssemblyHierarchy", true), unitText == "File"), Report, job.Cancellation.Token);
-                            reports.AddRange(seeded.Reports);
+                            reports.AddRange(seeded.Warnings);
                             // A cancelled STEP translation is turned into the same exception as a
                             // token cancel, so it is reported as "cancelled" and not as "failed".
-                            if (seeded.Cancelled) throw new OperationCanceledException(job.Cancellation.Token);
-                            if (!seeded.Success) throw new InvalidDataException(seeded.Error ?? "STEP import produced no usable geometry.");
+                            if (seeded.Canceled) throw new OperationCanceledException(job.Cancellation.Token);
+                            if (!seeded.Succeeded) throw new InvalidDataException(seeded.Error ?? "STEP import produced no usable geometry.");
                         }
                         else if (usd)
                         {

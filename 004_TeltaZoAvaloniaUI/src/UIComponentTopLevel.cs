@@ -71,9 +71,9 @@ namespace Teltazo.AvaloniaUI
 
             OLATPTab.SaveAndIncrementButton.Command = UISubdApplicationCommands.SaveAndIncrementFileRibbonCmd;
             OLATPTab.SaveAndIncrementButton.IsVisible = false;
-            // The bitwise test hides scripting and save-and-increment unless the RenderCheck
+            // The bitwise test hides scripting and save-and-increment unless the DebugTools
             // product flag is set.
-            if ((Global.PlatformSettings.Products & UserProduct.RenderCheck) == 0)
+            if ((Global.PlatformSettings.Products & PlatformSettings.StandaloneProductBitFlags.DebugTools) == 0)
             {
                 OLATPTab.Scripting.IsVisible = false;
                 OLATPTab.SaveAndIncrementButton.IsVisible = false;
@@ -228,7 +228,7 @@ namespace Teltazo.AvaloniaUI
                 // A reference container is read through its ReferenceObject, and a bare reference
                 // object through itself. Fillet and face commands are offered only when that
                 // resolves to a B-rep with a non-null Brep.
-                IwBrep? refBrep = AssemblyTransforms.BrepDefinition((go as ReferenceContainerCmd)?.ReferenceObject ?? go as AbsGeometricObject);
+                VPGABrepObject? refBrep = AssemblyTransforms.BrepDefinition((go as ReferenceContainerCmd)?.ReferenceObject ?? go as AbsGeometricObject);
                 if (refBrep?.Brep != null)
                 {
                     commands.Add("BrepFilletCommand");

@@ -282,7 +282,7 @@ namespace Teltazo.AvaloniaUI
 
             // The name is set both through the constructor and on the definition so that lookups
             // by either see the same unique name.
-            IwMaterial material = new(name)
+            IwMaterial material = new(name, null)
             {
                 Name = name
             };
@@ -393,9 +393,9 @@ namespace Teltazo.AvaloniaUI
             // Two-sided planes disable culling so the image can be seen from behind; otherwise
             // back faces are hidden.
             if (twoSided)
-                planeObject.CullMode = CullDirectionMode.NoCullDirection;
+                planeObject.CullMode = CullDirectionMode.None;
             else
-                planeObject.CullMode = CullDirectionMode.CullBackFacing;
+                planeObject.CullMode = CullDirectionMode.Clockwise;
 
             planeObject.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.NoConstraints);
             Global.ActiveViewport.DisplayWireframe = true;

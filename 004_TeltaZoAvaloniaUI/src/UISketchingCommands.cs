@@ -505,7 +505,7 @@ namespace Teltazo.AvaloniaUI
 						bool ok = true;
 						foreach (IwSketchDimension dimension in dimensions)
 						{
-							if (dimension.ConstraintType != IwConstraintType.Circular_Radius)
+							if (dimension.ConstraintType != IwConstraintType.RadialDimension)
 							{
 								ok = false;
 							}

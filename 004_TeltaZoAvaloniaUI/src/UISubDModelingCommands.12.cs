@@ -70,7 +70,7 @@ namespace Teltazo.AvaloniaUI
                 if(face.MaterialID > 1000)
                     face.MaterialID = 0;
 
-                var constraintBrep = face.FindAttribute(AttributeType.BrepConstraint) as BrepConstraintAttribute;
+                var constraintBrep = face.FindAttribute((int)IwAttributeType.BrepConstraint) as BrepConstraintAttribute;
                 if (constraintBrep != null)
                     face.MaterialID = 1000 + constraintBrep.SurfaceFaceID;
             }
@@ -247,7 +247,7 @@ namespace Teltazo.AvaloniaUI
           for (int j = 0, n = brepConstraints.Size; j < n; j++)
           {
             var constraint = brepConstraints[j];
-              var id = Surf.FindAttribute(AttributeType.VPGASubDReference) as IwGenericAttribute;
+              var id = Surf.FindAttribute((int)IwAttributeType.VPGASubDReference) as IwGenericAttribute;
               if(id != null && id.GetString() == constraint.TagString)
               {
                 hasConstraintAlready = true;
@@ -285,33 +285,33 @@ namespace Teltazo.AvaloniaUI
                     if(face.MaterialID > 1000)
                         face.MaterialID = 0;
 
-                    var constraintBrep = face.FindAttribute(AttributeType.BrepConstraint) as BrepConstraintAttribute;
+                    var constraintBrep = face.FindAttribute((int)IwAttributeType.BrepConstraint) as BrepConstraintAttribute;
                     // A component can carry several constraint attributes, and FindAttribute
                     // returns one at a time. So this loops until none is left rather than removing
                     // just the first.
                     while (constraintBrep != null)
                     {
                         face.RemoveAttribute(constraintBrep as IwAttribute);
-                        constraintBrep = face.FindAttribute(AttributeType.BrepConstraint) as BrepConstraintAttribute;
+                        constraintBrep = face.FindAttribute((int)IwAttributeType.BrepConstraint) as BrepConstraintAttribute;
                     }
                 }
 
                 foreach (var edge in SubdObject.SubDExec.ControlMesh.GetPolyEdges())
                 {
-                    var constraintBrep = edge.FindAttribute(AttributeType.BrepConstraint) as BrepConstraintAttribute;
+                    var constraintBrep = edge.FindAttribute((int)IwAttributeType.BrepConstraint) as BrepConstraintAttribute;
                     while (constraintBrep != null)
                     {
                         edge.RemoveAttribute(constraintBrep as IwAttribute);
-                        constraintBrep = edge.FindAttribute(AttributeType.BrepConstraint) as BrepConstraintAttribute;
+                        constraintBrep = edge.FindAttribute((int)IwAttributeType.BrepConstraint) as BrepConstraintAttribute;
                     }
                 }
                 foreach (var vertex in SubdObject.SubDExec.ControlMesh.GetPolyVertices())
                 {
-                    var constraintBrep = vertex.FindAttribute(AttributeType.BrepConstraint) as BrepConstraintAttribute;
+                    var constraintBrep = vertex.FindAttribute((int)IwAttributeType.BrepConstraint) as BrepConstraintAttribute;
                     while (constraintBrep != null)
                     {
                         vertex.RemoveAttribute(constraintBrep as IwAttribute);
-                        constraintBrep = vertex.FindAttribute(AttributeType.BrepConstraint) as BrepConstraintAttribute;
+                        constraintBrep = vertex.FindAttribute((int)IwAttributeType.BrepConstraint) as BrepConstraintAttribute;
                     }
                 }
                 if (subD.SubDExec.ConstraintBrep != null)
@@ -374,30 +374,30 @@ namespace Teltazo.AvaloniaUI
                 if (face.MaterialID > 1000)
                     face.MaterialID = 0;
 
-                var constraintBrep = face.FindAttribute(AttributeType.BrepConstraint) as BrepConstraintAttribute;
+                var constraintBrep = face.FindAttribute((int)IwAttributeType.BrepConstraint) as BrepConstraintAttribute;
                 while (constraintBrep != null)
                 {
                     face.RemoveAttribute(constraintBrep as IwAttribute);
-                    constraintBrep = face.FindAttribute(AttributeType.BrepConstraint) as BrepConstraintAttribute;
+                    constraintBrep = face.FindAttribute((int)IwAttributeType.BrepConstraint) as BrepConstraintAttribute;
                 }
             }
 
             foreach (var edge in SubdObject.SubDExec.ControlMesh.GetPolyEdges())
             {
-                var constraintBrep = edge.FindAttribute(AttributeType.BrepConstraint) as BrepConstraintAttribute;
+                var constraintBrep = edge.FindAttribute((int)IwAttributeType.BrepConstraint) as BrepConstraintAttribute;
                 while (constraintBrep != null)
                 {
                     edge.RemoveAttribute(constraintBrep as IwAttribute);
-                    constraintBrep = edge.FindAttribute(AttributeType.BrepConstraint) as BrepConstraintAttribute;
+                    constraintBrep = edge.FindAttribute((int)IwAttributeType.BrepConstraint) as BrepConstraintAttribute;
                 }
             }
             foreach (var vertex in SubdObject.SubDExec.ControlMesh.GetPolyVertices())
             {
-                var constraintBrep = vertex.FindAttribute(AttributeType.BrepConstraint) as BrepConstraintAttribute;
+                var constraintBrep = vertex.FindAttribute((int)IwAttributeType.BrepConstraint) as BrepConstraintAttribute;
                 while (constraintBrep != null)
                 {
                     vertex.RemoveAttribute(constraintBrep as IwAttribute);
-                    constraintBrep = vertex.FindAttribute(AttributeType.BrepConstraint) as BrepConstraintAttribute;
+                    constraintBrep = vertex.FindAttribute((int)IwAttributeType.BrepConstraint) as BrepConstraintAttribute;
                 }
             }
             SubdObject.Invalidate(ValidationTypes.All | ValidationTypes.None | ValidationTypes.Geometry);

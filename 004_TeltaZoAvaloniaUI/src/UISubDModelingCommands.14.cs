@@ -524,7 +524,7 @@ namespace Teltazo.AvaloniaUI
 
             // Send the command to the executive
             SetFacesStyleCmd setFacesStyleCmd = new SetFacesStyleCmd(SubdExecutive);
-            setFacesStyleCmd.FaceStyle = FaceSubDStyle.Triangle;
+            setFacesStyleCmd.FaceStyle = FaceSubDStyle.TriDominant;
 
             setFacesStyleCmd.Send();
 

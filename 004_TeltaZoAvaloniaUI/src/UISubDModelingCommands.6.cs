@@ -595,9 +595,8 @@ public partial class UISubDModelingCommands
         if (SubdObject == null)
             return;
 
-        if (SubdExecutive.SymmetryType == IwSymmetryType.kSymmetricXYZ ||
-            SubdExecutive.SymmetryType == IwSymmetryType.kSymmetricXY ||
-            SubdExecutive.SymmetryType == IwSymmetryType.kSymmetricXZ)
+        if (SubdExecutive.SymmetryType == IwSymmetryType.ZXYSymmetry ||
+            SubdExecutive.SymmetryType == IwSymmetryType.ZXSymmetry)
             return;
 
         if (InSubDSelectionMode() == false)

@@ -611,7 +611,7 @@ namespace Teltazo.AvaloniaUI
             if (SubdObject == null)
                 return;
 
-            SubdObject.ClearSubObjectsUnderCursor(acquireSurface: false);
+            SubdObject.ClearSubObjectsUnderCursor(false);
 
             SubdObject.CommandModeManager.PushCommandMode<VPGAInsertLoopsCmdMode>();
 
@@ -667,9 +667,7 @@ namespace Teltazo.AvaloniaUI
 
             SubdObject.SubDExec.DeleteSubdivisionBrep();
 
-            SubdObject.SubDExec.CreateSubdivisionBrep(level: 1, 
-                                                    recomputeAllPlanes: true, 
-                                                    displayStatusMsg: true);
+            SubdObject.SubDExec.CreateSubdivisionBrep(1, true, true);
 
             SubdivideAllCmd cmd = new SubdivideAllCmd(SubdExecutive)
             {
@@ -768,7 +766,7 @@ namespace Teltazo.AvaloniaUI
                 if (selMode != null)
                     selMode.SetGizmoVisibility(false);
 
-                GeomObject.ClearSubObjectsUnderCursor(acquireSurface: true);
+                GeomObject.ClearSubObjectsUnderCursor(true);
 
                Global.RepaintAllViews();
 

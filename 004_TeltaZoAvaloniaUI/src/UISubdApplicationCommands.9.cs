@@ -15,6 +15,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.StepFileReader;
+using Path = System.IO.Path;
 
 
 namespace Teltazo.AvaloniaUI

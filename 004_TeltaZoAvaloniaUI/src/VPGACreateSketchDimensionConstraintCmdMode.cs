@@ -192,7 +192,7 @@ public class VPGACreateSketchDimensionConstraintCmdMode : AbstractCreateDimensio
                 IwVector3d lineEndPoint = useEdge.EndPoint;
                 IwVector3d lineVector = lineEndPoint - lineStartPoint;
                 double shortestDistanceToLine;
-                _ = IwGeometryUtilities.LinePointDistance(lineStartPoint, lineVector, firstPoint, out shortestDistanceToLine);
+                IwGeometryUtilities.LinePointDistance(lineStartPoint, lineVector, firstPoint, out shortestDistanceToLine);
                 Distance = new Distance(shortestDistanceToLine);
                 return;
             }
@@ -331,7 +331,7 @@ public class VPGACreateSketchDimensionConstraintCmdMode : AbstractCreateDimensio
                     IwVector3d lineStart = secondEdge.Vertices[0].Point;
                     IwVector3d lineVector = secondEdge.Vertices[1].Point - lineStart;
                     double distanceToLine;
-                    _ = IwGeometryUtilities.LinePointDistance(lineStart, lineVector, firstCenter, out distanceToLine);
+                    IwGeometryUtilities.LinePointDistance(lineStart, lineVector, firstCenter, out distanceToLine);
                     // Gap from the line to the curve is the center's distance to the line minus
                     // the radius, so a line crossing the curve gives a negative value.
                     Distance = new Distance(distanceToLine - firstRadius);
@@ -359,7 +359,7 @@ public class VPGACreateSketchDimensionConstraintCmdMode : AbstractCreateDimensio
                 IwVector3d lineStart = firstEdge.Vertices[0].Point;
                 IwVector3d lineVector = firstEdge.Vertices[1].Point - lineStart;
                 double distanceToLine;
-                _ = IwGeometryUtilities.LinePointDistance(lineStart, lineVector, secondCenter, out distanceToLine);
+                IwGeometryUtilities.LinePointDistance(lineStart, lineVector, secondCenter, out distanceToLine);
                 Distance = new Distance(distanceToLine - secondRadius);
                 return;
             }
@@ -370,7 +370,7 @@ public class VPGACreateSketchDimensionConstraintCmdMode : AbstractCreateDimensio
                 IwSketchDimension actualDimension = SketchExec.Sketch.GetDimensionFromGuid(dimensionCommand.DimensionID);
                 // Parallel lines take their value from the dimension's own geometry instead of an
                 // angle.
-                if (actualDimension.ConstraintType == IwConstraintType.ParallelLineDistance)
+                if (actualDimension.ConstraintType == Teltazo.SolidsSharp.Sketch.IwConstraintType.VerticalDimension)
                 {
                     actualDimension.UpdateValueFromGeometry();
                     Distance = new Distance(IwMath.SnapAndTruncate(actualDimension.Value));
@@ -386,12 +386,12 @@ public class VPGACreateSketchDimensionConstraintCmdMode : AbstractCreateDimensio
                     (EdgeIDs[1], EdgeIDs[0]) = (EdgeIDs[0], EdgeIDs[1]);
                     foreach (IwSketchEdge edge in actualDimension.Edges)
                     {
-                        _ = actualDimension.UnlinkObjects(edge);
+                        actualDimension.UnlinkObjects(edge);
                     }
 
                     foreach (System.Guid edgeGuid in EdgeIDs)
                     {
-                        _ = actualDimension.LinkToToOtherObject(SketchExec.Sketch.GetEdgeFromGuid(edgeGuid));
+                        actualDimension.LinkToToOtherObject(SketchExec.Sketch.GetEdgeFromGuid(edgeGuid));
                     }
                 }
 

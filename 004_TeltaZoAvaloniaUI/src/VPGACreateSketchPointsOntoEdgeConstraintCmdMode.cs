@@ -81,7 +81,7 @@ namespace Teltazo.AvaloniaUI
             this.SketchExec.Invalidate(ValidationTypes.None | ValidationTypes.AllGraphics);
             this.SketchObject.Invalidate(ValidationTypes.None | ValidationTypes.AllGraphics);
             Global.RepaintAllViews();
-            Global.CommandModeController.PopCommandMode(cancelCommand: false, validateSelectionCommand: false);
+            Global.CommandModeController.PopCommandMode(cancelCurrentMode: false);
 
             return IwStatus.Success;
         }

@@ -14,13 +14,13 @@ namespace Teltazo.AvaloniaUI
         private IwSketchConstraint constraintToEdit;
 
         /// <summary>
-        /// Only POINT_ON or POINT_IN constraints are accepted; anything else asserts and pushes no
+        /// Only PointOn or PointOnLine constraints are accepted; anything else asserts and pushes no
         /// mode.
         /// </summary>
         public override void StartCommandModeWithSubObject(IwListNode dimension)
         {
             if (dimension is not IwSketchConstraint cons 
-                || (cons.ConstraintType != IwConstraintType.PointOn && cons.ConstraintType != IwConstraintType.POINT_IN))
+                || (cons.ConstraintType != IwConstraintType.PointOn && cons.ConstraintType != IwConstraintType.PointOnLine))
             {
                 IwAssert.Fails();
                 return;

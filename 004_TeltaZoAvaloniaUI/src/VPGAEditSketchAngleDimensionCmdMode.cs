@@ -14,9 +14,9 @@ namespace Teltazo.AvaloniaUI
 
         public override void StartCommandModeWithSubObject(IwListNode dimension)
         {
-            // Only dimensions whose ConstraintType is DIMENSION are accepted; anything else
+            // Only dimensions whose ConstraintType is AngleDimension are accepted; anything else
             // asserts and pushes no mode.
-            if(dimension is not IwSketchDimension dim || dim.ConstraintType != IwConstraintType.DIMENSION)
+            if(dimension is not IwSketchDimension dim || dim.ConstraintType != IwConstraintType.AngleDimension)
             { 
                 IwAssert.Fails();
                 return;

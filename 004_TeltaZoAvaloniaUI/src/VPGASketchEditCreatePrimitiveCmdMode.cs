@@ -23,6 +23,11 @@ namespace Teltazo.AvaloniaUI
         /// The current command is also the edit command, so they are the same object.
         /// </summary>
         protected EDITCMDTYPE EditCommand { get => CurrentCommand; }
+        /// <summary>
+        /// The current command while it is a create command (each create command derives from its
+        /// edit command); null while an existing primitive is edited.
+        /// </summary>
+        protected CREATECMDTYPE CreateCommand { get => CurrentCommand as AbstractSketchPrimitiveCmd as CREATECMDTYPE; }
 
         public AbstractEditCreatePrimitiveCmdMode()
         { }

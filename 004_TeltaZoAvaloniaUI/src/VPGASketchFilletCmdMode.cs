@@ -79,7 +79,7 @@ namespace Teltazo.AvaloniaUI
         {
             Teltazo.SolidsSharp.Sketch.IwSketchDimension constraint = filletDim as Teltazo.SolidsSharp.Sketch.IwSketchDimension;
             // Only a fillet dimension can start this mode; anything else asserts and does nothing.
-            if (constraint == null || constraint.ConstraintType != Teltazo.SolidsSharp.Sketch.IwConstraintType.Fillet)
+            if (constraint == null || constraint.ConstraintType != Teltazo.SolidsSharp.Sketch.IwConstraintType.FilletVertexOperation)
             {
                 Teltazo.SolidsSharp.Core.IwAssert.Fails();
                 return;

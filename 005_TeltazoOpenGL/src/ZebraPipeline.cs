@@ -7,6 +7,16 @@ using System.IO;
 namespace Teltazo.OpenGL
 {
     /// <summary>
+    /// Stripe orientation codes for Graphics.ZebraOrientation, which the zebra pipeline pushes to
+    /// its shader (horizontal is the default 0).
+    /// </summary>
+    public static class Zebra
+    {
+        public const int Horizontal = 0;
+        public const int Vertical = 1;
+    }
+
+    /// <summary>
     /// Zebra stripe surface analysis pipeline.
     /// </summary>
     internal sealed class ZebraPipeline : VulkanPipeline

@@ -43,6 +43,12 @@ namespace Teltazo.VPGATopLevelObjects
 
       /// <summary> The Power Surfacing Viz product. </summary>
       PowerSurfacingViz = 8,
+
+      /// <summary> The pilot product that shows the reverse-engineering tabs; no edition grants it. </summary>
+      Pilet = 16,
+
+      /// <summary> The SubD-only product, which hides the brep loft; no edition grants it. </summary>
+      SubDOnly = 32,
     }
 
     #region Printer Settings

@@ -929,6 +929,10 @@ namespace Teltazo.SolidsSharp.Core
 		/// </summary>
 		BrepTag = 106,
 		/// <summary>
+		/// Constraint of a polygon face, edge or vertex to a reference brep (BrepConstraintAttribute).
+		/// </summary>
+		BrepConstraint = Polygon.BrepConstraintAttribute.BrepConstraintAttributeID,
+		/// <summary>
 		/// Tag of a brep face naming the SubD face it was made from (IwTagAttribute).
 		/// </summary>
 		FaceToSubDFaceTag = 330,
@@ -947,6 +951,11 @@ namespace Teltazo.SolidsSharp.Core
 		/// <summary>
 		/// Alignment preference of a polygon edge, carried to the edges that replace it.
 		/// </summary>
-		AlignmentPreference = 334
+		AlignmentPreference = 334,
+		/// <summary>
+		/// Reference string of a surface that SubD brep constraints name in their TagString
+		/// (IwGenericAttribute).
+		/// </summary>
+		VPGASubDReference = 335
 	}
 }

@@ -51,6 +51,11 @@ namespace Teltazo.SolidsSharp.Core
         /// </summary>
         public static bool ValidConstruction = true;
         /// <summary>
+        /// True when this map was read from its file and its options parsed (what
+        /// ValidConstruction tells of the latest construction only).
+        /// </summary>
+        public bool IsValid { get; private set; }
+        /// <summary>
         /// An empty map with the defaults the file constructor starts from, for callers that fill
         /// the fields themselves (material files read back from JSON).
         /// </summary>
@@ -280,6 +285,7 @@ namespace Teltazo.SolidsSharp.Core
                     FileName = mtlFileString;
                     }
                 ValidConstruction = true;
+                IsValid = true;
                 }
             catch
                 {

@@ -8,6 +8,7 @@ using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Globalization;
 using System.Threading;
+using System.Text;
 
 // Solids#
 using Teltazo.SolidsSharp;
@@ -541,6 +542,217 @@ namespace Teltazo.SolidsSharp.Mesh
             finally
             {
                 Thread.CurrentThread.CurrentCulture = tempCulture;
+            }
+        }
+
+        /// <summary>
+        /// Reads a Stanford PLY file (ascii, binary_little_endian or binary_big_endian): the
+        /// vertex element's x, y, z (and nx, ny, nz when all three are present) and the face
+        /// element's vertex index list. Other elements and properties are read past. Faces keep
+        /// their vertex counts unless triangulate is set; without normals in the file, normals
+        /// are computed as the OBJ reader does.
+        /// </summary>
+        public static void ReadFromStanfordPLYFile(
+            string cInputFileName,
+            double relativeTolerance,    // used to compute vertex snap tolerance
+            bool triangulate,
+            out IwMesh newMesh)
+        {
+            using FileStream stream = new FileStream(cInputFileName, FileMode.Open, FileAccess.Read);
+            // The header is ASCII, one line at a time, up to and including "end_header".
+            List<string> header = new List<string>();
+            StringBuilder line = new StringBuilder();
+            while (true)
+            {
+                int b = stream.ReadByte();
+                if (b < 0)
+                    throw new InvalidDataException("PLY header has no end_header: " + cInputFileName);
+                if (b == '\n')
+                {
+                    string text = line.ToString().Trim();
+                    line.Clear();
+                    header.Add(text);
+                    if (text == "end_header")
+                        break;
+                }
+                else
+                    line.Append((char)b);
+            }
+            if (header.Count == 0 || header[0] != "ply")
+                throw new InvalidDataException("Not a PLY file: " + cInputFileName);
+
+            string format = null;
+            // Each element: name, count, and its properties (name, type, list count type or null).
+            List<(string name, int count, List<(string name, string type, string countType)> props)> elements =
+                new List<(string, int, List<(string, string, string)>)>();
+            foreach (string text in header)
+            {
+                string[] words = text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length == 0)
+                    continue;
+                if (words[0] == "format" && words.Length > 1)
+                    format = words[1];
+                else if (words[0] == "element" && words.Length > 2)
+                    elements.Add((words[1], int.Parse(words[2], CultureInfo.InvariantCulture), new List<(string, string, string)>()));
+                else if (words[0] == "property" && elements.Count > 0)
+                {
+                    if (words[1] == "list" && words.Length > 4)
+                        elements[elements.Count - 1].props.Add((words[4], words[3], words[2]));
+                    else if (words.Length > 2)
+                        elements[elements.Count - 1].props.Add((words[2], words[1], null));
+                }
+            }
+            if (format != "ascii" && format != "binary_little_endian" && format != "binary_big_endian")
+                throw new InvalidDataException("Unsupported PLY format " + format + ": " + cInputFileName);
+
+            PlyValueReader reader = new PlyValueReader(stream, format);
+            IwTArray<IwVector3d> vertexPoints = new IwTArray<IwVector3d>();
+            IwTArray<IwVector3d> normalVectors = new IwTArray<IwVector3d>();
+            IwTArray<int> faceVertexCounts = new IwTArray<int>();
+            IwTArray<int> faceVertexIndicies = new IwTArray<int>();
+            IwTArray<int> faceNormalIndicies = new IwTArray<int>();
+            foreach (var element in elements)
+            {
+                bool hasNormals = element.name == "vertex" &&
+                    element.props.Exists(p => p.name == "nx") && element.props.Exists(p => p.name == "ny") && element.props.Exists(p => p.name == "nz");
+                for (int i = 0; i < element.count; i++)
+                {
+                    double x = 0, y = 0, z = 0, nx = 0, ny = 0, nz = 0;
+                    foreach (var prop in element.props)
+                    {
+                        if (prop.countType != null)
+                        {
+                            int n = (int)reader.Read(prop.countType);
+                            bool isFaceList = element.name == "face" && (prop.name == "vertex_indices" || prop.name == "vertex_index");
+                            for (int k = 0; k < n; k++)
+                            {
+                                int index = (int)reader.Read(prop.type);
+                                if (isFaceList)
+                                    faceVertexIndicies.Add(index + 1);    // one-based, as CreateUsingWavefrontObjFormat takes them
+                            }
+                            if (isFaceList)
+                                faceVertexCounts.Add(n);
+                            continue;
+                        }
+                        double value = reader.Read(prop.type);
+                        switch (prop.name)
+                        {
+                            case "x": x = value; break;
+                            case "y": y = value; break;
+                            case "z": z = value; break;
+                            case "nx": nx = value; break;
+                            case "ny": ny = value; break;
+                            case "nz": nz = value; break;
+                        }
+                    }
+                    if (element.name == "vertex")
+                    {
+                        vertexPoints.Add(new IwVector3d(x, y, z));
+                        if (hasNormals)
+                            normalVectors.Add(new IwVector3d(nx, ny, nz));
+                    }
+                }
+            }
+
+            // Normals in a PLY file are per vertex, so each face corner takes its vertex's normal.
+            if (normalVectors.Size == vertexPoints.Size && normalVectors.Size > 0)
+            {
+                foreach (int index in faceVertexIndicies)
+                    faceNormalIndicies.Add(index);
+            }
+            else
+                normalVectors.ReSet();
+
+            IwTArray<int> faceMaterialIDs = new IwTArray<int>();
+            IwTArray<int> faceSmoothingGroups = new IwTArray<int>();
+            for (int i = 0; i < faceVertexCounts.Size; i++)
+            {
+                faceMaterialIDs.Add(0);
+                faceSmoothingGroups.Add(0);
+            }
+
+            IwMesh mesh = IwMesh.CreateUsingWavefrontObjFormat(relativeTolerance,
+                new IwTArray<string>(),
+                new IwTArray<int>(),
+                new IwTArray<string>(),
+                vertexPoints,
+                new IwTArray<IwVector3d>(), normalVectors,
+                faceVertexCounts, faceMaterialIDs, faceSmoothingGroups,
+                faceVertexIndicies, new IwTArray<int>(), faceNormalIndicies);
+
+            if (triangulate)
+            {
+                mesh.TriangulateMeshWithTessellator();
+            }
+
+            if (faceNormalIndicies.Size == 0)
+            {
+                mesh.ComputeNormals(20d);
+            }
+
+            newMesh = mesh;
+        }
+
+        /// <summary>
+        /// Reads the scalar values of a PLY body, as text words or as binary numbers of the
+        /// header's types in the file's byte order.
+        /// </summary>
+        private sealed class PlyValueReader
+        {
+            private readonly Stream m_stream;
+            private readonly bool m_ascii;
+            private readonly bool m_bigEndian;
+            private readonly byte[] m_buffer = new byte[8];
+
+            public PlyValueReader(Stream stream, string format)
+            {
+                m_stream = stream;
+                m_ascii = format == "ascii";
+                m_bigEndian = format == "binary_big_endian";
+            }
+
+            public double Read(string type)
+            {
+                if (m_ascii)
+                    return double.Parse(NextWord(), CultureInfo.InvariantCulture);
+                switch (type)
+                {
+                    case "char": case "int8": return (sbyte)Fill(1)[0];
+                    case "uchar": case "uint8": return Fill(1)[0];
+                    case "short": case "int16": return BitConverter.ToInt16(Fill(2), 0);
+                    case "ushort": case "uint16": return BitConverter.ToUInt16(Fill(2), 0);
+                    case "int": case "int32": return BitConverter.ToInt32(Fill(4), 0);
+                    case "uint": case "uint32": return BitConverter.ToUInt32(Fill(4), 0);
+                    case "float": case "float32": return BitConverter.ToSingle(Fill(4), 0);
+                    case "double": case "float64": return BitConverter.ToDouble(Fill(8), 0);
+                    default: throw new InvalidDataException("Unknown PLY property type " + type);
+                }
+            }
+
+            private byte[] Fill(int size)
+            {
+                if (m_stream.Read(m_buffer, 0, size) != size)
+                    throw new EndOfStreamException("PLY body ends early.");
+                // BitConverter reads the machine's byte order, so a body in the other order is
+                // turned round first.
+                if (size > 1 && m_bigEndian == BitConverter.IsLittleEndian)
+                    Array.Reverse(m_buffer, 0, size);
+                return m_buffer;
+            }
+
+            private string NextWord()
+            {
+                StringBuilder word = new StringBuilder();
+                int b;
+                while ((b = m_stream.ReadByte()) >= 0 && char.IsWhiteSpace((char)b)) { }
+                while (b >= 0 && !char.IsWhiteSpace((char)b))
+                {
+                    word.Append((char)b);
+                    b = m_stream.ReadByte();
+                }
+                if (word.Length == 0)
+                    throw new EndOfStreamException("PLY body ends early.");
+                return word.ToString();
             }
         }
 

@@ -159,6 +159,31 @@ namespace Teltazo.SolidsSharp.Mesh
         }
 
         /// <summary>
+        /// Sum of ComputeFaceArea over every face: the surface area of the mesh.
+        /// </summary>
+        public double ComputeFacesArea()
+        {
+            double area = 0;
+            int nFaces = m_faceVertexCounts.Size;
+            for (int face = 0; face < nFaces; face++)
+                area += ComputeFaceArea(face);
+            return area;
+        }
+
+        /// <summary>
+        /// Estimates the principal curvatures at every vertex (MeshCurvature with its default
+        /// filter) and keeps them in VertexCurvaturesMinK and VertexCurvaturesMaxK.
+        /// </summary>
+        public void CalculateCurvaturesForMeshVertices()
+        {
+            MeshCurvature meshCurvature = new MeshCurvature(this);
+            meshCurvature.ComputeCurvatures(out IwTArray<double> minKs, out IwTArray<double> maxKs,
+                out IwTArray<IwVector3d> _, out IwTArray<IwVector3d> _);
+            VertexCurvaturesMinK = minKs;
+            VertexCurvaturesMaxK = maxKs;
+        }
+
+        /// <summary>
         /// Vertex and normal lists share one corner index, so both outputs come out corner by
         /// corner in the same order. Both are cleared first.
         /// </summary>

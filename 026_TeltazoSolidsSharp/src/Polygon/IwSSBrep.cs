@@ -151,6 +151,44 @@ namespace Teltazo.SolidsSharp.Polygon
 		}
 
 		/// <summary>
+		/// Makes a polybrep of triangles from ssBrep: the outer loop of each face is split into a
+		/// fan from its first corner (a quad gives two triangles), vertices are shared and edges
+		/// glued as in ssBrep.
+		/// </summary>
+		public static IwPolyBrep CreateTriangularPolyBrepFrom(IwSSBrep ssBrep, double dTolerance)
+		{
+			IwPolyBrep polyBrep = new IwPolyBrep(dTolerance);
+			Dictionary<IwSSVertex, IwPolyVertex> vertexMap = new Dictionary<IwSSVertex, IwPolyVertex>();
+			IwTArray<IwSSFace> faces = new IwTArray<IwSSFace>();
+			IwTArray<IwSSEdge> edges = new IwTArray<IwSSEdge>();
+			IwTArray<IwPolyEdge> polyEdges = new IwTArray<IwPolyEdge>();
+			ssBrep.GetSSFaces(faces, false);
+			foreach (IwSSFace face in faces)
+			{
+				face.GetSSEdgesInLoop(0, edges);
+				for (int i = 1; i + 1 < edges.Size; i++)
+				{
+					IwSSEdge[] corners = { edges[0], edges[i], edges[i + 1] };
+					IwTArray<IwVector3d> points = new IwTArray<IwVector3d>();
+					IwTArray<IwPolyVertex> vertices = new IwTArray<IwPolyVertex>();
+					foreach (IwSSEdge corner in corners)
+					{
+						points.Add(corner.StartPoint);
+						vertexMap.TryGetValue(corner.m_vertex, out IwPolyVertex vertex);
+						vertices.Add(vertex);
+					}
+					IwPolyFace polyFace = polyBrep.CreateFaceAndGlueEdges(points, vertices, out IwTArray<IwPolyEdge> _);
+					if (polyFace == null)
+						continue;
+					polyFace.GetPolyEdges(polyEdges);
+					for (int j = 0; j < corners.Length && j < polyEdges.Size; j++)
+						vertexMap[corners[j].m_vertex] = polyEdges[j].StartVertex;
+				}
+			}
+			return polyBrep;
+		}
+
+		/// <summary>
 		/// Splits every face Catmull-Clark fashion and returns the new brep: each n-sided face
 		/// becomes n quads meeting at a new face vertex, each edge is halved at a new edge vertex,
 		/// and each old vertex is carried over. New points come from m_facePoints,
