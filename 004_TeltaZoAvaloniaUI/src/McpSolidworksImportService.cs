@@ -70,7 +70,7 @@ internal static class McpSolidworksImportService
             if(decisions.Keys.Except(missing.Select(item=>item.ObjectId)).Any())throw new ArgumentException("unavailableActions contains a body that is not missing from this import.");
             // changed is set before Apply, so a failure partway through Apply reports
             // updated=true.
-            changed=true;var counts=SolidworksImportUpdater.Apply(context,part,result,decisions);Global.ActiveViewport?.Zoom();
+            changed=true;var counts=SolidworksImportUpdater.Apply(context,part,result,decisions);Global.ActiveViewport?.Zoom(false);
             job.Finish("completed","SolidWorks import complete",new{result.SourcePath,document=context.UniqueGUID,counts,result.Warnings});
         }catch(OperationCanceledException){job.Finish("cancelled","SolidWorks import cancelled after native work stopped.",new{updated=changed});}
         catch(Exception error){job.Finish("failed",error.GetBaseException().Message,new{updated=changed});}

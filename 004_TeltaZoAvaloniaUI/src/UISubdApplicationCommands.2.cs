@@ -314,7 +314,7 @@ namespace Teltazo.AvaloniaUI
             // below. One node with IsNodeVisible false is enough to enable the command, and the
             // loop stops at the first match. A null context or a list with no hidden node leaves
             // the command disabled.
-            List<AbsGeometricObject> geomObjs = Global.OpenContext.GraphicObjContainer.GetVisibleGeomObjectsInTree(false);
+            IwTArray<AbsGeometricObject> geomObjs = Global.OpenContext.GraphicObjContainer.GetVisibleGeomObjectsInTree(false);
             foreach (AbsGeometricObject iGeomObj in geomObjs)
             {
                 if (iGeomObj.IsNodeVisible == false)

@@ -126,8 +126,8 @@ namespace Teltazo.AvaloniaUI
 					{
 						// A ".glb" name gives binary glTF, and any other name reaching here
 						// (".gltf") gives the JSON package.
-						GltfExportFormat format = file_name.EndsWith(".glb", StringComparison.OrdinalIgnoreCase) ? GltfExportFormat.Glb : GltfExportFormat.GltfJsonPackage;
-						GlbExporter.ExportGeometry(file_name, visableGeom, format, GltfMaterialCompatibility.Rich);
+						GltfExportFormat format = file_name.EndsWith(".glb", StringComparison.OrdinalIgnoreCase) ? GltfExportFormat.BinaryGlb : GltfExportFormat.PortableGltfPackage;
+						GlbExporter.ExportGeometry(file_name, visableGeom, format, GltfMaterialCompatibility.Standard);
 						return file_name;
 					}
 					catch (Exception error)
@@ -290,7 +290,7 @@ namespace Teltazo.AvaloniaUI
 									double weightV = 0.0;
 									IwTArray<IwPolyVertex> vertices = cm.GetPolyVertices();
 									foreach (IwPolyVertex vert in vertices)
-										if (vert.IsSubDCrease(ref weightV))
+										if (vert.IsSubDCrease(out weightV))
 											lV_Weight.Add(vert, weightV);
 
 									// The STL path writes the control mesh alone. The crease maps
@@ -439,7 +439,7 @@ namespace Teltazo.AvaloniaUI
 					IwTArray<int> breps = new IwTArray<int>();
 					// Only breps are passed in. The curve, surface, index and instance arrays are
 					// empty, and units are fixed to millimetres.
-					IwBrepData.WritePartToFile(file_name, curves, surfaces, breps, instance, brepCollection, IwUnits.Millimeters,IwFileType.ASCIIFileType, 0, (int)IwActFacetOptions.eBestPosAndParams);
+					IwBrepData.WritePartToFile(file_name, curves, surfaces, breps, instance, brepCollection, IwUnits.Millimeters,IwFileType.ASCIIFileType, 0, IwBrepData.CurrentVersion);
 				}
 				else if (file_name.Contains(".pbp"))
 				{
@@ -481,13 +481,13 @@ namespace Teltazo.AvaloniaUI
 					convert.units = (int)IwUnits.Millimeters;
 
 					if (file_name.ToLower().EndsWith(".sat"))
-						convert.OutputType = ExportType.e_SAT;
+						convert.OutputType = ExportType.SAT;
 					else if (file_name.ToLower().EndsWith(".stp") || file_name.ToLower().EndsWith(".step"))
-						convert.OutputType = ExportType.e_STEP;
+						convert.OutputType = ExportType.STEP;
 					else if (file_name.ToLower().EndsWith(".igs") || file_name.ToLower().EndsWith(".iges"))
-						convert.OutputType = ExportType.e_IGES;
+						convert.OutputType = ExportType.IGES;
 					else if (file_name.ToLower().EndsWith("3dm"))
-						convert.OutputType = ExportType.e_3DM;
+						convert.OutputType = ExportType.RHINO;
 					else
 					{
 						MessageBox.Show(mainWindow, "Unknown Export type, Please try again.", "Error", MessageBoxButton.OK);

@@ -653,7 +653,7 @@ namespace Teltazo.AvaloniaUI
             }
             catch (Exception ex)
             {
-                DocumentFileDiagnostics.Write("command-failed", exception: ex);
+                DocumentFileDiagnostics.Write("command-failed", error: ex);
                 GlobalCore.UICallback.DisplayError("Could not open the file. "
                     + ex.Message);
             }

@@ -566,7 +566,7 @@ namespace Teltazo.AvaloniaUI
                 GlobalCore.UICallback.RefreshObjectViewer();
                 // Single camera fit / alignment / repaint after the whole import,
                 // instead of per-body pass-throughs.
-                Global.ActiveViewport?.Zoom(fixCameraToObject: false, acceptLimits: false);
+                Global.ActiveViewport?.Zoom(false, false);
                 // Warnings are shown only after the geometry is in place and the view fitted, so
                 // the user sees the result behind the message box.
                 if (imported.Warnings.Count != 0)

@@ -684,6 +684,38 @@ namespace Teltazo.VPGATopLevelObjects
 				return m_gizmoObjContainer;
 			}
 		}
+		/// <summary>
+		/// The active viewport for showing this context, built as a new context builds it when
+		/// the context was read without one: the viewport container, its single-view layout and a
+		/// camera are each made only where missing.
+		/// </summary>
+		public Viewport EnsureViewportForPresentation()
+		{
+			ViewportContainer viewportContainer = ViewportContainer;
+			if (viewportContainer == null)
+			{
+				viewportContainer = new ViewportContainer(this);
+				viewportContainer.Name = "ViewPort Container";
+				m_viewportContainer = viewportContainer;
+			}
+			Viewport viewport = viewportContainer.ActiveViewport;
+			if (viewport == null)
+			{
+				ViewportLayout viewportLayout = viewportContainer.ActiveChild as ViewportLayout;
+				if (viewportLayout == null)
+				{
+					viewportLayout = new ViewportLayout(viewportContainer, "Layout1", ViewportLayoutType.SingleViewport);
+					viewportContainer.ActiveChild = viewportLayout;
+				}
+				else
+					viewportLayout.MakeViewport(0, 0, 0, 0);
+				viewport = viewportContainer.ActiveViewport;
+			}
+			if (viewport.Camera == null)
+				new Camera(true, viewport);
+			return viewport;
+		}
+
 		public ViewportContainer ViewportContainer
 		{
 			get

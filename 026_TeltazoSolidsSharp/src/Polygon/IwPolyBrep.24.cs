@@ -307,6 +307,45 @@ namespace Teltazo.SolidsSharp.Polygon
         }
 
         /// <summary>
+        /// Writes this polybrep as OBJ to a file, followed by the SubD crease weights of the given
+        /// edges and vertices, numbered as the OBJ numbers the vertices (one-based, in
+        /// GetPolyVertices order). rbFailure is set when the file cannot be opened.
+        /// </summary>
+        public void WriteToOBJFile(string cOutputFileName, IwFileType eFileType, bool createNewFile, ref bool rbFailure,
+            IwTArray<IwMaterialDefinition> materials = null, MemoryStream memStream = null,
+            Dictionary<IwPolyEdge, double> edgeWeights = null, Dictionary<IwPolyVertex, double> vertexWeights = null)
+        {
+            IwWavefrontOBJOutput objOut = memStream != null
+                ? new IwWavefrontOBJOutput(memStream, eFileType, out rbFailure)
+                : new IwWavefrontOBJOutput(cOutputFileName, eFileType, createNewFile, out rbFailure);
+            if (rbFailure)
+                return;
+            objOut.WritePoly(this, materials ?? new IwTArray<IwMaterialDefinition>(), 0, IwAxis2Placement.Identity, new IwVector3d(1.0, 1.0, 1.0));
+
+            IwTArray<IwPolyVertex> vertices = new IwTArray<IwPolyVertex>();
+            GetPolyVertices(vertices);
+            Dictionary<IwPolyVertex, int> objIndex = new Dictionary<IwPolyVertex, int>();
+            for (int i = 0; i < vertices.Size; i++)
+                objIndex[vertices[i]] = i + 1;
+            Dictionary<IwIntPair, double> edgeCreases = null;
+            if (edgeWeights != null)
+            {
+                edgeCreases = new Dictionary<IwIntPair, double>();
+                foreach (KeyValuePair<IwPolyEdge, double> pair in edgeWeights)
+                    edgeCreases[new IwIntPair(objIndex[pair.Key.StartVertex], objIndex[pair.Key.EndVertex])] = pair.Value;
+            }
+            Dictionary<int, double> vertexCreases = null;
+            if (vertexWeights != null)
+            {
+                vertexCreases = new Dictionary<int, double>();
+                foreach (KeyValuePair<IwPolyVertex, double> pair in vertexWeights)
+                    vertexCreases[objIndex[pair.Key]] = pair.Value;
+            }
+            objOut.OutputCreaseInformation(edgeCreases, vertexCreases);
+            objOut.CompletedPolygonOutput();
+        }
+
+        /// <summary>
         /// Writes this polybrep as OBJ, either to a named file with a material library or to
         /// memStream. At least one of the two must be given.
         /// </summary>

@@ -15,6 +15,7 @@ namespace ActiproSoftware.UI.Avalonia.Controls.Docking
 	{
 		Docked,
 		Document,
+		Floating,
 	}
 
 	public enum TabLayoutKind
@@ -97,7 +98,41 @@ namespace ActiproSoftware.UI.Avalonia.Controls.Docking
 		public void Close()
 		{
 			DockSite?.Remove(this);
+			floatingHost?.Close();
 			IsOpen = false;
+		}
+
+		/// <summary>The top-level window that holds the window while it floats, else null.</summary>
+		private Window floatingHost;
+
+		/// <summary>
+		/// Takes the window out of its dock site and shows it alone in a top-level window of the
+		/// given size, at the given screen point or where the system places it.
+		/// </summary>
+		public void Float(Point? location, Size size)
+		{
+			if (IsOpen)
+				DockSite?.Remove(this);
+			floatingHost?.Close();
+			Window host = new Window { Title = Title, Width = size.Width, Height = size.Height, Content = this };
+			if (location is Point point)
+			{
+				host.WindowStartupLocation = WindowStartupLocation.Manual;
+				host.Position = new PixelPoint((int)point.X, (int)point.Y);
+			}
+			host.Closed += (_, _) =>
+			{
+				host.Content = null;
+				if (floatingHost == host)
+				{
+					floatingHost = null;
+					IsOpen = false;
+				}
+			};
+			floatingHost = host;
+			State = DockingWindowState.Floating;
+			IsOpen = true;
+			host.Show();
 		}
 
 		public void Activate() => Activate(true);
