@@ -1020,7 +1020,7 @@ namespace Teltazo.AvaloniaUI
                     ((Avalonia.Visual)previewWindow).IsVisible)
                 {
                     previewWindow.UpdateImage(result.ImageFilePath,
-                        Teltazo.VPGATopLevelObjects.RenderEngineChoices.ResultLabel("LUXCORE_HEADLESS"));
+                        RenderEngineChoices.ResultLabel("LUXCORE_HEADLESS"));
                     resultWindow = previewWindow;
                 }
                 else

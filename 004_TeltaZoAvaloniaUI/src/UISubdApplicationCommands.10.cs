@@ -483,7 +483,7 @@ namespace Teltazo.AvaloniaUI
                 // Each edge becomes its own one-wire brep, merged into the running combined brep
                 // with an angle tolerance of 20 degrees.
                 IwMerge merge = new IwMerge(combinedBrep, sweepRegionBrep, combinedBrep.Tolerance, IwMath.DegreesToRadians(20));
-                merge.ManifoldBoolean(IwBooleanOperationType.Merge, ref combinedBrep);
+                merge.ManifoldBoolean(IwBooleanOperationType.Merge, out combinedBrep);
             }
             combinedBrep.Draw(2);
             IwExtent3d combinedBrepBox = new IwExtent3d();

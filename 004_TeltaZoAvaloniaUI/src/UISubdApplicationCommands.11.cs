@@ -588,6 +588,38 @@ namespace Teltazo.AvaloniaUI
             }
         }
 
+        /// <summary>
+        /// The shared state of one CAD import's two parallel phases: validating the translated
+        /// breps (CreateEbo over newEbos) and then building their graphics (CreateGraphics over
+        /// the validated ebos), with the cancellation test both phases poll (BUI).
+        /// </summary>
+        private sealed class UIEditableGeometryContext
+        {
+            private readonly GeometryValidationState validation;
+            private readonly GraphicsCacheState graphics;
+
+            public UIEditableGeometryContext(IwTArray<VPGABrepObject> ebos, IwTArray<int> ebosNumFaces,
+                System.ComponentModel.BackgroundWorker worker, bool automatedImport, bool brepsNeedCleanup)
+            {
+                BUI = new ImportCancellationState { worker = worker, automatedImport = automatedImport, brepsNeedCleanup = brepsNeedCleanup };
+                graphics = new GraphicsCacheState { ebos = ebos, ebosNumFaces = ebosNumFaces, importState = BUI };
+                validation = new GeometryValidationState { graphicsState = graphics };
+            }
+
+            public ImportCancellationState BUI { get; }
+
+            public IwTArray<VPGABrepObject> newEbos { get => validation.newEbos; set => validation.newEbos = value; }
+            public int totalProcessed { get => validation.totalProcessed; set => validation.totalProcessed = value; }
+            public int numEbos { get => validation.numEbos; set => validation.numEbos = value; }
+            public System.Threading.CancellationTokenSource cts { get => validation.cts; set => validation.cts = value; }
+            public int lNumB { get => graphics.lNumB; set => graphics.lNumB = value; }
+            public int numProcessed { get => graphics.numProcessed; set => graphics.numProcessed = value; }
+
+            internal void CreateEbo(Tuple<int, int> range, ParallelLoopState loopState) => validation.ValidateRange(range, loopState);
+
+            internal void CreateGraphics(Tuple<int, int> range, ParallelLoopState loopState) => graphics.UpdateGraphicsRange(range, loopState);
+        }
+
         private sealed class ImportCancellationState
         {
             public bool automatedImport;

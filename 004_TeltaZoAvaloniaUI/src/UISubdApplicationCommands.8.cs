@@ -300,7 +300,7 @@ namespace Teltazo.AvaloniaUI
                                 // Assembly path: when cancelled, every object built so far is
                                 // disposed and the method returns before any output reaches the
                                 // command.
-                                if (cxt.BUI.testAbort())
+                                if (cxt.BUI.IsCanceled())
                                 {
                                     for (int i = 0; i < refArray.Size; i++)
                                         refArray[i].Dispose();
@@ -390,7 +390,7 @@ namespace Teltazo.AvaloniaUI
                         }
                     }
 
-                    if (cxt.BUI.testAbort())
+                    if (cxt.BUI.IsCanceled())
                     {
                         for (int i = 0; i < curveObjs.Size; i++)
                             curveObjs[i].Dispose();
@@ -466,7 +466,7 @@ namespace Teltazo.AvaloniaUI
                         System.Threading.Tasks.Parallel.ForEach(System.Collections.Concurrent.Partitioner.Create(0, cxt.lNumB, Math.Max(1, cxt.lNumB / divFactor)), cxt.CreateGraphics);
                     }
 
-                    if (cxt.BUI.testAbort())
+                    if (cxt.BUI.IsCanceled())
                     {
                         for (int i = 0; i < curveObjs.Size; i++)
                             curveObjs[i].Dispose();
@@ -484,7 +484,7 @@ namespace Teltazo.AvaloniaUI
                         // Cancellation is checked between curves, so a cancel can leave some curve
                         // caches unbuilt. Objects already added to the command are not disposed on
                         // this path.
-                        if (cxt.BUI.testAbort())
+                        if (cxt.BUI.IsCanceled())
                             return;
                         curveObjs[i].UpdateGraphicCache();
                     }
