@@ -52,7 +52,7 @@ public static class DiagnosticImportCommands
         }
         else
         {
-            IwSurface.ReadFromFile(file, out IwSurface surface, 0);
+            IwBSplineSurface.ReadFromFile(file, out IwBSplineSurface surface, 0);
             if (surface == null)
                 throw new InvalidDataException($"Cannot read the imported surface: {file}");
 

@@ -20,17 +20,17 @@ namespace Teltazo.AvaloniaUI
             DiagnosticTopLevelJournal.Register(
                 parent => new ImportReferenceGeometryToSketchCmd(parent as VPGASketchObject
                     ?? throw new InvalidDataException("Sketch import parent is not a sketch.")),
-                commandFinished: null,
-                commandCanceled: null,
-                matcher: (command, entry) => entry.Primitive.CommandInputs.Action is "CommitAndDispose" or "Delete"
+                prepareReplay: null,
+                completeExecution: null,
+                replayAction: (command, entry) => entry.Primitive.CommandInputs.Action is "CommitAndDispose" or "Delete"
                     ? AcceptReferenceImport(command, entry)
                     : false);
             DiagnosticTopLevelJournal.Register(
                 parent => new ImportSectionGeometryToSketchCmd(parent as VPGASketchObject
                     ?? throw new InvalidDataException("Sketch section parent is not a sketch.")),
-                commandFinished: null,
-                commandCanceled: null,
-                matcher: (command, entry) => entry.Primitive.CommandInputs.Action is "CommitAndDispose" or "Delete"
+                prepareReplay: null,
+                completeExecution: null,
+                replayAction: (command, entry) => entry.Primitive.CommandInputs.Action is "CommitAndDispose" or "Delete"
                     ? AcceptSectionImport(command, entry)
                     : false);
         }
@@ -39,9 +39,9 @@ namespace Teltazo.AvaloniaUI
             ImportReferenceGeometryToSketchCmd command,
             DiagnosticSessionEvent entry)
         {
-            // A "Delete" entry finishes the whole feature; "CommitAndDispose" finishes only the
-            // command.
-            command.Finish(wholeFeature: entry.Primitive.CommandInputs.Action == "Delete");
+            // A "Delete" entry was recorded by a cancelled import, "CommitAndDispose" by an accepted
+            // one.
+            command.Finish(cancel: entry.Primitive.CommandInputs.Action == "Delete");
             return true;
         }
 
@@ -49,7 +49,7 @@ namespace Teltazo.AvaloniaUI
             ImportSectionGeometryToSketchCmd command,
             DiagnosticSessionEvent entry)
         {
-            command.Finish(wholeFeature: entry.Primitive.CommandInputs.Action == "Delete");
+            command.Finish(cancel: entry.Primitive.CommandInputs.Action == "Delete");
             return true;
         }
     }

@@ -240,7 +240,7 @@ public sealed class McpPresentationService : IDisposable
         {
             throw new ArgumentException("Invalid material page; limit is 1..250.");
         }
-        IwTArray<IwMaterial> source = ((IwCoreContext?)Global.OpenContext)?.MaterialContainer?.GetAllMaterials()
+        IwTArray<IwMaterial> source = Global.OpenContext?.MaterialContainer?.GetAllMaterials()
             ?? throw new InvalidOperationException("No document material library is available.");
         // One extra item beyond the limit is taken so that nextOffset can be set without a
         // separate count. With offset 0 and limit 100, 101 items mean nextOffset 100, while 100 or
@@ -417,7 +417,7 @@ public sealed class McpPresentationService : IDisposable
                     // A material comes from the document template when one exists, with a plain
                     // IwMaterial as fallback.
                     IwMaterial material = context.MaterialTemlateContainer[BuiltinMaterialType.HighlightedTextured]?.Instantiate()
-                        ?? new IwMaterial(uniqueName);
+                        ?? new IwMaterial(uniqueName, null);
                     added.Add(material);
                     material.Name = uniqueName;
                     material.MaterialDef = definition;
@@ -577,13 +577,13 @@ public sealed class McpPresentationService : IDisposable
     {
         if (settings.RenderEngineId == "CYCLES_DIRECT")
         {
-            return (await CyclesHeadlessRenderer.RenderAsync(settings, progress, null, cancellation)).ImageFilePath;
+            return (await CyclesHeadlessRenderer.RenderAsync(settings, progress, null, cancellation, null)).ImageFilePath;
         }
         if (settings.RenderEngineId == "LUXCORE_HEADLESS")
         {
             return (await LuxCoreHeadlessRenderer.RenderAsync(settings, progress, null, cancellation)).ImageFilePath;
         }
-        return (await BlenderHeadlessRenderer.RenderAsync(settings, progress, null, cancellation))
+        return (await BlenderHeadlessRenderer.RenderAsync(settings, progress, null, cancellation, null))
             .ImageFilePath;
     }
     private object Cancel(JsonElement args)

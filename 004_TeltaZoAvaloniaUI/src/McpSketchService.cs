@@ -476,7 +476,7 @@ public sealed class McpSketchService
                 body.SketchExec.Validate(ValidationTypes.Geometry);
             }
             body.Sketch.UpdateCurves();
-            body.CreateMesh(MeshTypes.SketchProfile | MeshTypes.ROMeshWihoutMaterials, body.Sketch);
+            body.CreateMesh(MeshTypes.SketchCurvesAndPointsMesh, body.Sketch);
             body.SketchExec.GeometryModifiedDuringEdit = true;
             ((SketchContainerCmd)body.Parent!).UpdateBelowMeInCommandStack();
         }
@@ -594,8 +594,7 @@ public sealed class McpSketchService
         undo.Position = 0;
         // The new origin is built on a deserialized copy, and the copy is then inserted through
         // InsertSketchFromStream. That way the change is one native command the user can undo.
-        IwSketch replacement = new();
-        IwSketch.ReadSketchFromMemoryStream(undo, ref replacement);
+        IwSketch.ReadSketchFromMemoryStream(undo, out IwSketch replacement);
         try
         {
             var moved = oldMarker is null ? null : replacement.GetVertexFromGuid(oldMarker.UniqueGUID)!;

@@ -26,7 +26,7 @@ namespace Teltazo.AvaloniaUI
             // and three decimal places are used.
             if(Global.OpenContext!=null)
             {
-                unitAbreviation = ((IwCoreContext)Global.OpenContext).ModelUnitsAbreviation;
+                unitAbreviation = Global.OpenContext.ModelUnitsAbreviation;
                 decimalPlacesToDisplay = Global.OpenContext.DecimalPlacesToDisplay;
             }
             // A precision outside 0 to 12 matches no case and yields an empty string.

@@ -32,7 +32,7 @@ namespace Teltazo.AvaloniaUI
 
                 // Import options are copied from the container so each new import matches the
                 // earlier settings.
-                actualSketchCmd.ImportOperation = Teltazo.SolidsSharp.Core.IwSketchImportOperation.NormalCurveSurface;
+                actualSketchCmd.ImportOperation = Teltazo.SolidsSharp.Core.IwSketchImportOperation.Projection;
                 actualSketchCmd.ImportAsFrozen = cmd.ImportAsFrozen;
                 actualSketchCmd.MakeConstructionGeometry = cmd.MakeConstructionGeometry;
                 // Makes the first external selection list the one that receives clicks.

@@ -35,9 +35,9 @@ namespace Teltazo.AvaloniaUI
             var commands = new[] { Create, Reparent, Dissolve, Copy, Delete, Hierarchical, Flatten };
             var operations = new[] {
                 AssemblyEditOperation.Create, AssemblyEditOperation.Reparent,
-                AssemblyEditOperation.Dissolve, AssemblyEditOperation.Copy,
-                AssemblyEditOperation.Delete, AssemblyEditOperation.Hierarchical,
-                AssemblyEditOperation.Flatten };
+                AssemblyEditOperation.Dissolve, AssemblyEditOperation.CopyInstance,
+                AssemblyEditOperation.Delete, AssemblyEditOperation.HierarchicalTransforms,
+                AssemblyEditOperation.FlattenTransforms };
             for (var i = 0; i < commands.Length; i++)
             {
                 // Copy the operation into a per-iteration local: a for loop shares one `i` across

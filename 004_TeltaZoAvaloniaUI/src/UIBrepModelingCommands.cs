@@ -1746,7 +1746,7 @@ namespace Teltazo.AvaloniaUI
 
             // The null-forgiving cast relies on GetBrepEditingTarget having already verified the
             // parent is a top-level command.
-            ExtractFacesOfBrepCmdMode mode = new ExtractFacesOfBrepCmdMode(new ExtractFacesOfBrepCmd(((brepTarget.Parent as AbstractTopLevelCommand)!).OwningPart, brepTarget), beginDrag: true);
+            ExtractFacesOfBrepCmdMode mode = new ExtractFacesOfBrepCmdMode(new ExtractFacesOfBrepCmd(((brepTarget.Parent as AbstractTopLevelCommand)!).OwningPart, brepTarget), isNewCommand: true);
             Global.CommandModeController.PushCommandMode(mode);
             Global.RepaintAllViews();
         }
@@ -1783,7 +1783,7 @@ namespace Teltazo.AvaloniaUI
 
             // The parent is known to be a top-level command, because GetBrepEditingTarget rejects
             // anything else.
-            DeleteFacesOfBrepCmdMode mode = new DeleteFacesOfBrepCmdMode(new DeleteFacesOfBrepCmd(((brepTarget.Parent as AbstractTopLevelCommand)!).OwningPart, brepTarget), beginDrag: true);
+            DeleteFacesOfBrepCmdMode mode = new DeleteFacesOfBrepCmdMode(new DeleteFacesOfBrepCmd(((brepTarget.Parent as AbstractTopLevelCommand)!).OwningPart, brepTarget), isNewCommand: true);
             Global.CommandModeController.PushCommandMode(mode);
             Global.RepaintAllViews();
         }
@@ -1880,8 +1880,8 @@ namespace Teltazo.AvaloniaUI
                 Console.WriteLine(ex.Message);
             }
 
-            // Written as XML with attributes included, to the path chosen in the dialog.
-            sceneObj.BrepExec.Brep.WriteToFile(filePath, IwFileType.ASCIIFileType, writeAttributes: true);
+            // Written as ASCII to a new file at the path chosen in the dialog.
+            sceneObj.BrepExec.Brep.WriteToFile(filePath, IwFileType.ASCIIFileType, bNewFile: true);
         }
 
 

@@ -1288,7 +1288,7 @@ namespace Teltazo.AvaloniaUI
 
             double iSubDMass = 0;
 
-            SubDConversionType aConversionType = SubDConversionType.Quads;
+            SubDConversionType aConversionType = SubDConversionType.StandardNurbs;
             IwSSExec.SubDQuality meshConversionQuality;
             int numSubdivLevelsRequired = 0;
             IwSubDToBrepTags outTags = default;
@@ -1333,7 +1333,7 @@ namespace Teltazo.AvaloniaUI
                     IwVector3d referencePointToMeasureAbout = geomObject.WorldSpaceBoundingBox.Center();
                     double precisionFactor = 0;
 
-                    polyBrep.ComputeProperties(referencePointToMeasureAbout, ref iArea, ref iVolume, ref result, ref meshMoments, regpoints, precisionFactor);
+                    polyBrep.ComputeProperties(referencePointToMeasureAbout, out iArea, out iVolume, out result, regpoints, precisionFactor);
 
                     sbMass.AppendFormat("Barycenter: \n X: {0:0.000}\n Y: {1:0.000} \n Z: {2:0.000}\n",
                         result.x, result.y, result.z);
@@ -1463,7 +1463,7 @@ namespace Teltazo.AvaloniaUI
             if (sceneSketchDeleteTarget == null &&
                 Global.OpenContext.ObjectExec.GetSelectedNodes().Any(node => node is VPGAAssemblyObject))
             {
-                UIAssemblyCommands.Start(AssemblyEditOperation.DeleteObjects);
+                UIAssemblyCommands.Start(AssemblyEditOperation.Delete);
                 return;
             }
 
@@ -1918,7 +1918,7 @@ namespace Teltazo.AvaloniaUI
                 VPGAReferenceObject newObject = new VPGAReferenceObject(Global.OpenContext.GraphicObjContainer, geomObject);
                 newObjects.Add(newObject);
                 geomObject.SelectionOff();
-                newObject.SelectionOn();
+                newObject.SelectionOn(SelectAction.AddToSelectionList);
             }
             Global.RepaintAllViews();
         }
@@ -2103,7 +2103,7 @@ namespace Teltazo.AvaloniaUI
                     {
                         // The command is enabled only when exactly one SubD is selected and its
                         // control mesh has at least one face.
-                        PolyFace firstFace = subD.SubDExec.ControlMesh.GetFirstPolyFace();
+                        IwPolyFace firstFace = subD.SubDExec.ControlMesh.GetFirstPolyFace();
                         if (firstFace != null)
                         {
                             e.Handled = true;
@@ -2936,7 +2936,7 @@ namespace Teltazo.AvaloniaUI
         private static void toggleSketchVisibiity_Execute(object sender, ExecutedRoutedEventArgs e)
         {
             // Only sketch commands above the rollback marker in the active part are affected.
-            IwTArray<AbstractTopLevelCommand> commands = Global.OpenContext.ActivePart.GetOrderedCommandsAboveRollback(null);
+            IwTArray<AbstractTopLevelCommand> commands = Global.OpenContext.ActivePart.GetOrderedCommandsAboveRollback();
             foreach (AbstractTopLevelCommand iwA in commands)
             {
                 if (iwA is SketchContainerCmd sk)

@@ -530,8 +530,8 @@ namespace Teltazo.AvaloniaUI
             if (selectedPart == null)
                 return;
 
-            // Unlike CreateNewPart, this call passes createIfMissing false.
-            PlatformContext.CreateInitialConstructionPlanes (selectedPart, createIfMissing: false);
+            // Unlike CreateNewPart, this call leaves the active construction plane as it is.
+            PlatformContext.CreateInitialConstructionPlanes (selectedPart, activateTopPlane: false);
             // The active part is assigned only when it actually changes.
             if (selectedPart != Global.OpenContext.ActivePart)
                 Global.OpenContext.ActivePart = selectedPart;
@@ -558,7 +558,7 @@ namespace Teltazo.AvaloniaUI
                 var part = new PartHistoryContainer (Global.OpenContext.GraphicObjContainer);
                 // The new part is made active before its construction planes are created.
                 Global.OpenContext.ActivePart = part;
-                PlatformContext.CreateInitialConstructionPlanes (part, createIfMissing: true);
+                PlatformContext.CreateInitialConstructionPlanes (part, activateTopPlane: true);
                 GlobalCore.UICallback.RefreshObjectViewer ();
                 Global.RepaintAllViews ();
                 }

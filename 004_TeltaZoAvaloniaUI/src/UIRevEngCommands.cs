@@ -355,7 +355,7 @@ namespace Teltazo.AvaloniaUI {
             brepObjSel.HideFaces = false;
             brepObjSel.HideEdges = false;
             brepObjSel.HideVertices = false;
-            brepObjSel.SurfaceInfoDisplay = SurfaceDisplayType.AllFaces;
+            brepObjSel.SurfaceInfoDisplay = SurfaceDisplayType.None;
             brepObjSel.HideFaces = true;
 
             // set up constraint to the brep

@@ -607,7 +607,7 @@ namespace Teltazo.AvaloniaUI
 			// an IwBSPlane face, and otherwise tries an edge.
 			if (face != null)
 			{
-				Debug.WriteLine("Planar Face Selected on " + parentBrepObject?.Name + " face " + face.Name);
+				Debug.WriteLine("Planar Face Selected on " + parentBrepObject?.Name + " face " + face.UniqueId);
 
 
 				e.Handled = true;
@@ -627,7 +627,7 @@ namespace Teltazo.AvaloniaUI
 				curve.Curve.CreateAnalyticCurve(curve.Curve.NaturalInterval, out analyticCurve);
 				if (analyticCurve != null && analyticCurve is IwBSEllipse)
 				{
-					Debug.WriteLine("Planar Edge selected on Brep " + parentBrepObject?.Name + "  Edge " + curve.Name);
+					Debug.WriteLine("Planar Edge selected on Brep " + parentBrepObject?.Name + "  Edge " + curve.UniqueId);
 					e.Handled = true;
 					e.CanExecute = true;
 					return;
@@ -931,7 +931,7 @@ namespace Teltazo.AvaloniaUI
 			// point constraint. It gives the solver a fixed reference for dimensions.
 			IwSketchVertex center = sketch.AddOrSnapPoint(new IwVector3d(0, 0, 0));
 			center.IsFrozen = true;
-			center.VertexType = IwSketchVertexType.Base;
+			center.VertexType = IwSketchVertexType.ConstructionPoint;
 			IwSketchConstraint centerPointConstraint = new IwSketchConstraint(sketch, center, center.Point);
 
 			//

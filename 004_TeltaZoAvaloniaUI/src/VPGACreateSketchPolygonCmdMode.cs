@@ -176,7 +176,7 @@ namespace Teltazo.AvaloniaUI
             if (CurrentCommand == null)
             {
                 IwSketchVertexCreationInfo kInfo = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.Unknown);
-                CurrentCommand = new CreateSketchPolygonCmd(TempSketchExec, 6);
+                CurrentCommand = new CreateSketchPolygonCmd(TempSketchExec, 6, null);
             }
         }
         #endregion

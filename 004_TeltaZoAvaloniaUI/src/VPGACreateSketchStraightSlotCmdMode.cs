@@ -285,7 +285,7 @@ namespace Teltazo.AvaloniaUI
                 IwSketchVertexCreationInfo kInfo = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.Unknown);
                 // The preview command runs on the temporary sketch; only
                 // SendPermanentCommandIfNecessary writes to the real sketch.
-                CurrentCommand = new CreateSketchStraightSlotCmd(TempSketchExec,0.0);
+                CurrentCommand = new CreateSketchStraightSlotCmd(TempSketchExec, 0.0, null);
             }
         }
         #endregion

@@ -45,7 +45,7 @@ namespace Teltazo.AvaloniaUI
         public IwTextStyleType SelectedTextStyle
         {
             get { return GetValue<IwTextStyleType>(nameof(SelectedTextStyle)); }
-            set { SetValue<IwTextStyleType>(value); }
+            set { SetValue(nameof(SelectedTextStyle), value); }
         }
 
         [Param(Title = "SelectedTextFeature", Default = IwTextFeatureType.None)]
@@ -53,7 +53,7 @@ namespace Teltazo.AvaloniaUI
         public IwTextFeatureType SelectedTextFeature
         {
             get { return GetValue<IwTextFeatureType>(nameof(SelectedTextFeature)); }
-            set { SetValue<IwTextFeatureType>(value); }
+            set { SetValue(nameof(SelectedTextFeature), value); }
         }
 
         [Param(Title = "SelectedTextFont", Default = 0)]
@@ -61,7 +61,7 @@ namespace Teltazo.AvaloniaUI
         public int SelectedTextFont
         {
             get { return GetValue<int>(nameof(SelectedTextFont)); }
-            set { SetValue<int>(value); }
+            set { SetValue(nameof(SelectedTextFont), value); }
         }
 
         [Param(Title = "TextString", Default = "")]
@@ -85,7 +85,7 @@ namespace Teltazo.AvaloniaUI
         public virtual Distance TextHeight
         {
             get { return GetValue<Distance>(nameof(TextHeight)); }
-            set { SetValue<Distance>(value); }
+            set { SetValue(nameof(TextHeight), value); }
         }
 
         [Param(Title = "Create Dependent Curves", Default = false)]
@@ -295,7 +295,7 @@ namespace Teltazo.AvaloniaUI
             {
                 // Placeholder command with a single point at the origin. SendTemporaryCommand
                 // needs two distinct points, so it sends nothing until the user has picked them.
-                IwSketchVertexCreationInfo info = new IwSketchVertexCreationInfo(IwVector3d.Zero);
+                IwSketchVertexCreationInfo info = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty);
                 IwTArray<IwSketchVertexCreationInfo> infos = new IwTArray<IwSketchVertexCreationInfo>();
                 infos.Add(info);
 

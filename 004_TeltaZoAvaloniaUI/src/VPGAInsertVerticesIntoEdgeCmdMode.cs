@@ -174,7 +174,7 @@ namespace Teltazo.AvaloniaUI
 				var foundEdge = edges[foundIndex];
 				// The target edge is taken out of the list so that only the other edges are
 				// disposed below.
-				foundEdge.m_uniqueID = 1;
+				foundEdge.UniqueId = 1;
 				edges.RemoveAt(foundIndex);
 
 				// remove other edges from sketch

@@ -95,8 +95,8 @@ public sealed record ViewportSizeSettings
     {
         var updated = previous.ValidatedCopy();
         updated.ResolutionMode = Mode == ViewportSizeMode.FillWindow
-            ? BlenderResolutionMode.ViewResolution
-            : BlenderResolutionMode.FixedResolution;
+            ? BlenderResolutionMode.Viewport
+            : BlenderResolutionMode.Custom;
         // Fit-window mode keeps the previous width and height untouched.
         if (Mode != ViewportSizeMode.FillWindow)
         {

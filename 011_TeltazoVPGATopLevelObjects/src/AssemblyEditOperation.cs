@@ -1,6 +1,6 @@
 namespace Teltazo.VPGATopLevelObjects;
 /// <summary>
-/// The values are implicit, Create through FlattenTransforms as 0 to 6. New operations belong at
+/// The values are implicit, Create through ParentDeleteConfirmed as 0 to 7. New operations belong at
 /// the end so existing numbers stay the same.
 /// </summary>
 [PersistedEnum("psiw.vpgatoplevelobjects.assemblyeditoperation")]
@@ -33,5 +33,10 @@ public enum AssemblyEditOperation {
    /// <summary>
    /// Each moved item receive a new leaf relative transformation.
    /// </summary>
-   FlattenTransforms
+   FlattenTransforms,
+   /// <summary>
+   /// Delete the selected part or assembly rows once the user has confirmed it; unlike Delete,
+   /// part containers may be among them.
+   /// </summary>
+   ParentDeleteConfirmed
 }

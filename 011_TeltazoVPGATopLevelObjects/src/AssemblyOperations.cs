@@ -132,6 +132,7 @@ public static class AssemblyEditing {
                     }
                     break;
                 case AssemblyEditOperation.Delete:
+                case AssemblyEditOperation.ParentDeleteConfirmed:
                     foreach(var n in branches) n.Parent!.RemoveChild(n);
                     break;
                 case AssemblyEditOperation.CopyInstance:

@@ -10,6 +10,7 @@ namespace SolidWorks.Interop.sldworks
 		bool Visible { get; set; }
 		object ActiveDoc { get; }
 		object GetOpenDocumentByName(string documentName);
+		object NewPart();
 		ModelDoc2 OpenDoc6(string fileName, int type, int options, string configuration, ref int errors, ref int warnings);
 		object GetModeler();
 		int SendMsgToUser2(string message, int icon, int buttons);
@@ -23,6 +24,7 @@ namespace SolidWorks.Interop.sldworks
 		FeatureManager FeatureManager { get; }
 		SketchManager SketchManager { get; }
 		string GetTitle();
+		string GetPathName();
 		void ClearSelection2(bool all);
 		void EditSketch();
 		void EditSketchOrSingleSketchFeature();
@@ -34,6 +36,8 @@ namespace SolidWorks.Interop.sldworks
 	{
 		object GetMaterialPropertyValues(int configurationOption, object configurationNames);
 		bool DeleteSelection2(int options);
+		object GetPersistReference3(object dispatch);
+		int IsSamePersistentID(object persistId1, object persistId2);
 	}
 
 	public interface ModelDocExtension : IModelDocExtension { }
@@ -42,9 +46,17 @@ namespace SolidWorks.Interop.sldworks
 	{
 		object CreateNewBody();
 		object CreateFeatureFromBody3(Body2 body, bool makeRefSurface, int options);
+		object GetBodies2(int bodyType, bool visibleOnly);
 	}
 
 	public interface PartDoc : IPartDoc { }
+
+	public interface IAssemblyDoc
+	{
+		object GetComponents(bool topLevelOnly);
+	}
+
+	public interface AssemblyDoc : IAssemblyDoc { }
 
 	public interface IBody2
 	{
@@ -53,6 +65,7 @@ namespace SolidWorks.Interop.sldworks
 		object Copy();
 		bool ApplyTransform(MathTransform transform);
 		object GetFaces();
+		int GetFaceCount();
 		object GetBodyBox();
 		object GetSheetBody(int index);
 		bool CreateTrimmedSurface();
@@ -207,6 +220,10 @@ namespace SolidWorks.Interop.sldworks
 	{
 		string Name2 { get; set; }
 		string ReferencedConfiguration { get; set; }
+		MathTransform Transform2 { get; set; }
+		bool IsSuppressed();
+		bool IsHidden(bool considerSuppressed);
+		object GetBodies3(int bodyType, out object bodiesInfo);
 		object GetParent();
 		int GetID();
 		object GetModelDoc2();

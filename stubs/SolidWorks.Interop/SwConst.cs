@@ -21,4 +21,6 @@ namespace SolidWorks.Interop.swconst
 	public enum swMacroFeatureOptions_e { swMacroFeatureByDefault = 0 }
 
 	public enum swNameType_e { swFeatureName = 0 }
+
+	public enum swBodyType_e { swSolidBody = 0 }
 }

@@ -46,6 +46,12 @@ namespace Teltazo.SubCommands
         public bool SoftSelectionEnabled { get; set; }
         [field: PersistedField(3)]
         public double SoftSelectionRings { get; set; }
+        /// <summary>
+        /// Whether the selection set's sub-objects are shown; the selection set manager sets it once
+        /// it has shown or hidden them.
+        /// </summary>
+        [field: PersistedField(14)]
+        public bool IsVisible { get; set; } = true;
         #endregion
         #region Properties (Serialized)
         /// <summary>

@@ -17,9 +17,10 @@ namespace Teltazo.SolidsSharp.Brep
         /// Copies every region, shell, face, loop, edge, vertex and their uses from crBrepToMerge
         /// into this brep, then fills in the cross pointers in later passes. The cross pointers are
         /// deferred because each one must resolve through aTopArray to a copy that already exists.
-        /// aTopArray is indexed by the numbering of the merged brep.
+        /// aTopArray is indexed by the numbering of the merged brep. Left out, the operation is
+        /// CombineOnly, the merged brep is numbered here and its items are notified of their copies.
         /// </summary>
-        public void MergeBrep(IwBrep crBrepToMerge, IwMergeOperationType eMergeOperation, int lNumberedCount, bool bSkipNotify)
+        public void MergeBrep(IwBrep crBrepToMerge, IwMergeOperationType eMergeOperation = IwMergeOperationType.CombineOnly, int lNumberedCount = 0, bool bSkipNotify = false)
         {
             int lCnt;
             if (crBrepToMerge == null)

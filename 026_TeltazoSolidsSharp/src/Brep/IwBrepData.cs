@@ -2469,6 +2469,26 @@ namespace Teltazo.SolidsSharp.Brep
 				IwAssert.Fails();
 			}
 		}
+		/// <summary>
+		/// Reads one 3D curve record, as WriteCurveToDB writes it, from an ASCII database file.
+		/// A file that can't be read gives a null curve.
+		/// </summary>
+		public static void ReadCurveFromASCIIFile(string sInputFileName, out IwCurve rpNewCurve)
+		{
+			rpNewCurve = null;
+			try
+			{
+				IwDatabaseIO rDB = new IwDatabaseIO(sInputFileName, IwFileType.ASCIIFileType, IwIOType.ReadFromDatabase, false);
+				IwTArray<IwAttribute> rAllAttributes = new IwTArray<IwAttribute>();
+				IwBrepData.ReadCurveFromDB(3, IwBrepData.CurrentVersion, rAllAttributes, out rpNewCurve, rDB);
+				rDB.CloseFile();
+			}
+			catch
+			{
+				IwAssert.Message("\nError reading curve.");
+				rpNewCurve = null;
+			}
+		}
 		public void WriteToFile(string sOutputFileName, IwFileType eType, bool bNewFile)
 		{
 			IwDatabaseIO iwDatabaseIO = null;

@@ -54,4 +54,14 @@ namespace Teltazo.SolidsSharp.Core
 			this.m_lFaceVolumeBehavior = lFaceVolumeBehavior;
 		}
 	}
+
+	/// <summary>
+	/// Values for the face area behaviour of an IwMassPropertyBehavior. None (0) counts only the
+	/// faceuses on the solid side of a solid/void boundary, with no one-sided or two-sided sheet
+	/// handling.
+	/// </summary>
+	public static class MassPropertyBehaviorOptions
+	{
+		public const int None = 0;
+	}
 }

@@ -42,7 +42,7 @@ public sealed class AssemblyEditCommand : AbstractTopLevelCommand
     public string AssemblyName
     {
         get => GetValue<string>(nameof(AssemblyName));
-        set => SetValue(value ?? "");
+        set => SetValue(nameof(AssemblyName), value ?? "");
     }
 
     [Param(Title = "Destination", Default = "",
@@ -51,14 +51,14 @@ public sealed class AssemblyEditCommand : AbstractTopLevelCommand
     public string Destination
     {
         get => GetValue<string>(nameof(Destination));
-        set => SetValue(value ?? "");
+        set => SetValue(nameof(Destination), value ?? "");
     }
 
     [Param(Title = "Status", Default = "", ControlFlags = ParameterControlTypes.ReadOnly)]
     public string Message
     {
         get => GetValue<string>(nameof(Message));
-        set => SetValue(value ?? "");
+        set => SetValue(nameof(Message), value ?? "");
     }
 
     /// <summary>

@@ -78,7 +78,7 @@ public static class SolidworksFaceConverter
             progress?.Report(new SolidworksImportProgress("Simplifying body geometry", swFaces.Size, swFaces.Size));
             // Merged faces can share duplicate geometry; shrinking first gives the sewing step
             // less to compare.
-            wholeBody.ShrinkGeometry(false);
+            wholeBody.ShrinkGeometry();
             var parallelOptions = new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount };
             // Sewing joins matching edges across the separately trimmed faces into one solid; the
             // out results are not used.
@@ -165,7 +165,7 @@ public static class SolidworksFaceConverter
         }
         for (int column = 0; column < samples; column++) for (int row = 0; row < samples; row++)
         { var value = (double[])surface.Evaluate(uParams[column], vParams[row], 0, 0); supportPoints.Add(new(value[0], value[1], value[2])); }
-        IwBSplineSurface.InterpolatePoints(supportPoints, samples, samples, 3, 3, null, uParams, vParams, IwCurveParameterizationType.iwCurveParameterizationTypeInterpolScaled, out var converted);
+        IwBSplineSurface.InterpolatePoints(supportPoints, samples, samples, 3, 3, null, uParams, vParams, IwCurveParameterizationType.ChordLength, out var converted);
         if (converted is null) throw new InvalidOperationException("Surface interpolation failed.");
         return new SolidworksSurfaceData { Surface = converted, SourceDomain = domain, FaceSenseOpposite = oppositeFaceSense };
     }

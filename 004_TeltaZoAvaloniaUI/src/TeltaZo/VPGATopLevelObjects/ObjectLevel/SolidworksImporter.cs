@@ -250,11 +250,11 @@ public sealed class SolidworksImportedBody : IDisposable
 			? (IwColor?)IwColor.FromIwVector3dNormalized(sourceAttribute.GetValue()) : null);
 		Brep = brep;
 		// Only an explicit colour is written back to the body, so a colour that came from the body
-		// is not rewritten; OnCopyInherit keeps it on copies of the body.
+		// is not rewritten; Copy behaviour keeps it on copies of the body.
 		if (color is not null)
 			Brep.AddOrReplaceAttribute(new IwVector3dAttribute(100,
 				new IwVector3d(color.Value.ScR, color.Value.ScG, color.Value.ScB),
-				IwAttributeBehaviorType.OnCopyInherit));
+				IwAttributeBehaviorType.Copy));
 	}
 
 	/// <summary>

@@ -30,8 +30,8 @@ internal static class SolidworksSplineData {
         // A dimension of 4 means a rational 3D curve, so the kernel gets dimension 3 plus the
         // weights.
         IwBSplineCurve.CreateCanonical(dimension == 4 ? 3 : dimension, degree, points,
-            IwBSplineCurveForm.NonUniform, multiplicities, knots,
-            IwKnotType.Unspecified, weights, null, out IwBSplineCurve result);
+            IwBSplineCurveForm.Unspecified, multiplicities, knots,
+            IwKnotType.UnspecifiedKnots, weights, null, out IwBSplineCurve result);
         if(result == null) throw new InvalidOperationException("The kernel could not create an edge curve.");
         return result;
     }

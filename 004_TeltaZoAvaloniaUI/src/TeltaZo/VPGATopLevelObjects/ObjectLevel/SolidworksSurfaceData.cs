@@ -32,15 +32,15 @@ internal sealed class SolidworksSurfaceData : IDisposable
 				uDegree,
 				vDegree,
 				points,
-				IwBSplineSurfaceForm.iwBCS_FreeForm,
+				IwBSplineSurfaceForm.Unspecified,
 				uMultiplicities,
 				vMultiplicities,
 				uKnots,
 				vKnots,
-				IwKnotType.iwKT_Standard,
+				IwKnotType.UnspecifiedKnots,
 				weights,
 				null,
-				ref surface);
+				out surface);
 			if (surface == null)
 			{
 				throw new InvalidOperationException(
