@@ -72,8 +72,23 @@ namespace Teltazo.AvaloniaUI
 			}
 			catch (Exception ) {}
 
+			if (resault != true)
+			{
+				GlobalCore.UICallback.SetDefaultCursor();
+				return file_name;
+			}
+			return ExportToFile(file_name, selectedOnly);
+		}
+
+		/// <summary>
+		/// Exports the visible geometry, or only the selected geometry when selectedOnly is set, to
+		/// file_name in the format its extension names: the Export commands' work once their save
+		/// dialog is answered. Returns the file name, or null when a warning is cancelled or an
+		/// export error is reported.
+		/// </summary>
+		internal static String ExportToFile(String file_name, bool selectedOnly)
+		{
 			Window mainWindow = GlobalCore.UICallback.GetMainWindow() as Window;
-			if (resault == true)
 			{
 				 IwTArray<AbsGeometricObject> visableGeom = Global.OpenContext.GraphicObjContainer.GetVisibleGeomObjectsInTree(false);
 				if (selectedOnly)

@@ -768,7 +768,7 @@ namespace Teltazo.VPGATopLevelObjects
 			}
 		}
 		public IwMaterialContainer MaterialContainer => GetSingleChild<IwMaterialContainer>();
-		public IwMaterialTemplateContainer MaterialTemlateContainer => GetSingleChild<IwMaterialTemplateContainer>();
+		public IwMaterialTemplateContainer MaterialTemlateContainer => GetSingleChild<IwMaterialTemplateContainer>() ?? new IwMaterialTemplateContainer(this);
 		public string GetUniqueName(string baseName) => GlobalCore.GetUniqueName(baseName);
 		public VPGAAssemblyDefinitionContainer AssemblyDefinitions
 		{

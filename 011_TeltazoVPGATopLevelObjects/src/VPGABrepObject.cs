@@ -3009,7 +3009,9 @@ namespace Teltazo.VPGATopLevelObjects
             IwBrepGraphicsCacheContainer container = brepObject.BrepGraphicsCacheContainer;
             container.Clear();
             IwTArray<IwMaterialInstance> materials = brepObject.MaterialInstances?.GetChildren<IwMaterialInstance>();
-            var output = new IwShadedOpenGLPolygonOutput(container, brep, materials);
+            // Each face is output as a mesh, which the output keeps as that face's cache in the
+            // container; the shaded mesh below is built from those caches.
+            var output = new IwShadedOpenGLPolygonOutput(container, brep, materials) { m_eOutputType = IwPolygonOutputType.TriangleMesh };
 
             var options = new ParallelOptions { MaxDegreeOfParallelism = Global.PlatformSettings.ParallelProcessingOn ? tess.NumberThreads + 1 : 1 };
             tess.Phase1SetupBrepMT(brep, options, out _, null);

@@ -75,6 +75,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
             StreamWriter stream = new StreamWriter(memStream);
             m_dataBase = new IwDatabaseIO(stream);
+            m_dataBase.WritesPlainText = true;
             // The output type is always TriangleMesh, whatever file type was chosen.
             m_eOutputType = IwPolygonOutputType.TriangleMesh;
             rbFailure = false;
@@ -111,6 +112,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
             m_pOutputFileName = cOutputFileName;
             m_eFileType = eType;
             m_dataBase = new IwDatabaseIO(cOutputFileName, eType, IwIOType.WriteToDatabase, createNewFile);
+            // The polygon files (OBJ, MTL, STL) are plain text, not a database of records.
+            m_dataBase.WritesPlainText = true;
             m_eOutputType = IwPolygonOutputType.TriangleMesh;
             rbFailure = false;
             // As in the stream constructor, a failed open only sets rbFailure, so callers must

@@ -32,7 +32,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
       m_eFileType = eType;
       m_dataBase = new IwDatabaseIO( cOutputFileName,
                                      eType,
-                                     IwIOType.WriteToDatabase, true );
+                                     IwIOType.WriteToDatabase, true ) { WritesPlainText = true };
 
       // This writer only ever reports triangle mesh output, whatever file type it was given.
       m_eOutputType = IwPolygonOutputType.TriangleMesh;

@@ -1352,7 +1352,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
         /// </summary>
         public void WriteMaterialLib(string materialLibName, IwTArray<IwTArray<IwMaterialDefinition>> materials)
         {
-            IwDatabaseIO iwDatabaseIO = new IwDatabaseIO(materialLibName, IwFileType.ASCIIFileType, IwIOType.WriteToDatabase, true);
+            IwDatabaseIO iwDatabaseIO = new IwDatabaseIO(materialLibName, IwFileType.ASCIIFileType, IwIOType.WriteToDatabase, true) { WritesPlainText = true };
             if (!iwDatabaseIO.IsValidAndReadyForWriting())
             {
                 return;
@@ -1415,7 +1415,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
         /// </summary>
         public void WriteMaterialLib(string materialLibName, IwTArray<IwTArray<IwMaterialDefinition>> materialsPerObject, out bool rbFailure)
         {
-            IwDatabaseIO iwDatabaseIO = new IwDatabaseIO(materialLibName, IwFileType.ASCIIFileType, IwIOType.WriteToDatabase, true);
+            IwDatabaseIO iwDatabaseIO = new IwDatabaseIO(materialLibName, IwFileType.ASCIIFileType, IwIOType.WriteToDatabase, true) { WritesPlainText = true };
             this.m_eOutputType = IwPolygonOutputType.TriangleMesh;
             this.m_pMaterials = null;
             rbFailure = false;

@@ -160,8 +160,26 @@ namespace Teltazo.SolidsSharp.Construction
             }
 
             // A swept wire edge is a boundary of the face it made, which carries its own edge.
+            IwTArray<IwShell> aWireShells = new IwTArray<IwShell>();
             for (int i = 0; i < aWireEdgesSwept.Size; i++)
+            {
+                if (aWireEdgesSwept[i].PrimaryEdgeuse.m_pSorLU is IwShell pWireShell && !aWireShells.Contains(pWireShell))
+                    aWireShells.Add(pWireShell);
                 pBrep.DeleteWireEdgeSimple(aWireEdgesSwept[i]);
+            }
+            // A wire shell left with no wire edges goes too, so that no shell keeps a deleted
+            // edgeuse as its head.
+            IwTArray<IwEdge> aRemainingWires = new IwTArray<IwEdge>();
+            for (int i = 0; i < aWireShells.Size; i++)
+            {
+                IwShell pWireShell = aWireShells[i];
+                pWireShell.GetWireEdges(aRemainingWires);
+                if (aRemainingWires.Size > 0)
+                    continue;
+                pWireShell.ListHead = null;
+                pWireShell.Region.Remove(pWireShell);
+                pWireShell.Dispose();
+            }
 
             if (rpOptNewFaces != null)
                 rpOptNewFaces.Append(aNewFaces);

@@ -111,6 +111,13 @@ namespace Teltazo.SolidsSharp.Core
 		public StreamWriter OutStreamPtr { get { return m_pOutStream; } }
 
 		/// <summary>
+		/// Set for a plain text file written through the database (polygon file outputs): the
+		/// strings given to ABWriteStringNatural are then written as they are, with no length
+		/// before them and no line end after them.
+		/// </summary>
+		public bool WritesPlainText { get; set; }
+
+		/// <summary>
 		/// The text reader of an ASCII database being read.
 		/// </summary>
 		public StreamReader InStreamPtr { get { return m_pInStream; } }
@@ -625,10 +632,16 @@ namespace Teltazo.SolidsSharp.Core
 		}
 
 		/// <summary>
-		/// The whole string, as <see cref="ABWriteString"/> with its own length.
+		/// The whole string, as <see cref="ABWriteString"/> with its own length; in a plain text
+		/// file (<see cref="WritesPlainText"/>) just its characters.
 		/// </summary>
 		public void ABWriteStringNatural(string value)
 		{
+			if (WritesPlainText && IsText)
+			{
+				m_pOutStream.Write(value);
+				return;
+			}
 			ABWriteString(value == null ? -1 : value.Length, value);
 		}
 

@@ -1,0 +1,164 @@
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Themes.Fluent;
+using Teltazo.AvaloniaUI;
+using Teltazo.Cyborg3D;
+using Teltazo.SolidsSharp.Brep;
+using Teltazo.SolidsSharp.BrepOperations;
+using Teltazo.SolidsSharp.Construction;
+using Teltazo.SolidsSharp.Core;
+using Teltazo.VPGATopLevelObjects;
+using Xunit;
+using Path = System.IO.Path;
+
+namespace Teltazo.Tests.ImportExport;
+
+/// <summary>
+/// The Export commands' work once their file is chosen (UISubdApplicationCommands.ExportToFile),
+/// and the STEP round trip through the export tracker's writer and the CAD import tracker's
+/// automated import, on a 2 x 3 x 4 box brought into the document by the program's own import of
+/// a native brep file, with the program's UI callback, in a headless Avalonia session.
+/// </summary>
+[Collection(nameof(ImportCommandTests))]
+public sealed class ExportCommandTests
+{
+    public sealed class TestApp : Application
+    {
+        public override void Initialize() => Styles.Add(new FluentTheme());
+
+        public static AppBuilder BuildAvaloniaApp()
+            => AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });
+    }
+
+    private static string TempFile(string extension) => Path.Combine(Path.GetTempPath(), "h24-box-" + Path.GetRandomFileName() + extension);
+
+    /// <summary>
+    /// A new document holding a box with corners (0,0,0) and (2,3,4), imported from a binary
+    /// .IwBrep file as a user's import does.
+    /// </summary>
+    private static VPGABrepObject BoxInNewDocument()
+    {
+        GlobalCore.UICallback = new WPFUICallbackClass();
+        Global.OpenContextContainer = new PlatformContextContainer("Open Context");
+        Global.OpenContext = new PlatformContext("Open Context", Global.OpenContextContainer);
+        string path = TempFile(".IwBrep");
+        IwBrep box = new IwBrep();
+        new IwPrimitiveCreation(box.InfiniteRegion).CreateBox(2.0, 3.0, 4.0, new IwAxis2Placement(new IwVector3d(0, 0, 0)));
+        box.WriteToFile(path, IwFileType.BinaryFileType, true);
+        try
+        {
+            var command = new ImportObjectsCmd(null, path, false, false, false, false, false);
+            using var worker = new BackgroundWorker { WorkerReportsProgress = true };
+            UISubdApplicationCommands.ReadImportForAutomation(new FileTransInfo(command.FileNames, false) { m_importCmd = command }, worker);
+        }
+        finally { File.Delete(path); }
+        return Assert.Single(Global.OpenContext.GraphicObjContainer.GetVisibleGeomObjectsInTree(false).OfType<VPGABrepObject>());
+    }
+
+    private static bool IsBoxCorner(double x, double y, double z)
+    {
+        static bool Either(double value, double far) => Math.Abs(value) < 1e-5 || Math.Abs(value - far) < 1e-5;
+        return Either(x, 2.0) && Either(y, 3.0) && Either(z, 4.0);
+    }
+
+    [Fact]
+    public void BoxExportedToStlIsItsTwelveTriangles()
+    {
+        using var session = HeadlessUnitTestSession.StartNew(typeof(TestApp));
+        string path = TempFile(".stl");
+        try
+        {
+            string written = session.Dispatch(() =>
+            {
+                BoxInNewDocument();
+                return UISubdApplicationCommands.ExportToFile(path, false);
+            }, CancellationToken.None).GetAwaiter().GetResult();
+
+            Assert.Equal(path, written);
+            string[] lines = File.ReadAllLines(path).Select(line => line.Trim()).ToArray();
+            Assert.Equal(12, lines.Count(line => line.StartsWith("facet normal")));
+            double[][] vertices = lines.Where(line => line.StartsWith("vertex "))
+                .Select(line => line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(double.Parse).ToArray()).ToArray();
+            Assert.Equal(36, vertices.Length);
+            Assert.All(vertices, v => Assert.True(IsBoxCorner(v[0], v[1], v[2]), string.Join(" ", v)));
+            Assert.Equal(8, vertices.Select(v => string.Join(" ", v)).Distinct().Count());
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void BoxExportedToBinaryGltfIsOneMeshOfTwelveTrianglesWithTheBoxExtent()
+    {
+        using var session = HeadlessUnitTestSession.StartNew(typeof(TestApp));
+        string path = TempFile(".glb");
+        try
+        {
+            double metersPerUnit = session.Dispatch(() =>
+            {
+                BoxInNewDocument();
+                Assert.Equal(path, UISubdApplicationCommands.ExportToFile(path, false));
+                return Global.GetUnitInMeters(GlobalCore.ModelUnits);
+            }, CancellationToken.None).GetAwaiter().GetResult();
+
+            byte[] glb = File.ReadAllBytes(path);
+            Assert.Equal(0x46546C67u, BitConverter.ToUInt32(glb, 0));
+            using JsonDocument json = JsonDocument.Parse(glb.AsMemory(20, BitConverter.ToInt32(glb, 12)));
+            JsonElement accessors = json.RootElement.GetProperty("accessors");
+            JsonElement primitive = Assert.Single(Assert.Single(json.RootElement.GetProperty("meshes").EnumerateArray().ToArray())
+                .GetProperty("primitives").EnumerateArray().ToArray());
+            Assert.Equal(36, accessors[primitive.GetProperty("indices").GetInt32()].GetProperty("count").GetInt32());
+            JsonElement positions = accessors[primitive.GetProperty("attributes").GetProperty("POSITION").GetInt32()];
+            double[] min = positions.GetProperty("min").EnumerateArray().Select(value => value.GetDouble()).ToArray();
+            double[] max = positions.GetProperty("max").EnumerateArray().Select(value => value.GetDouble()).ToArray();
+            // glTF turns the document's axes to its Y-up frame, so the box's sides are compared
+            // without their order.
+            double[] sides = max.Zip(min, (high, low) => (high - low) / metersPerUnit).Order().ToArray();
+            Assert.Equal(new[] { 2.0, 3.0, 4.0 }, sides.Select(side => Math.Round(side, 4)));
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void BoxExportedToStepAndImportedAgainKeepsItsSixFaces()
+    {
+        using var session = HeadlessUnitTestSession.StartNew(typeof(TestApp));
+        string path = TempFile(".step");
+        try
+        {
+            var (result, imported) = session.Dispatch(async () =>
+            {
+                VPGABrepObject box = BoxInNewDocument();
+                PlatformContext context = Global.OpenContext;
+                // As the Export command does for a STEP file: a tracker holding the job, which
+                // writes the breps it is given in the document's units.
+                var exporter = new ExportTracker();
+                GlobalCore.UICallback.ExportTrackerWindow = exporter;
+                exporter.AddJob(new FileTransInfo(path, Path.GetFileName(path), true) { units = (int)context.ModelUnits, OutputType = ExportType.STEP });
+                IwAxis2Placement placement = box.NodePlacement;
+                placement.Scale = new IwVector3d(1.0, 1.0, 1.0);
+                exporter.StartExport(context.ModelUnits, false, false, new IwTArray<IwBrep> { box.Brep },
+                    new IwTArray<string> { "Box" }, new IwTArray<IwAxis2Placement> { placement });
+
+                var before = context.GraphicObjContainer.GetVisibleGeomObjectsInTree(false).ToHashSet();
+                var command = new ImportObjectsCmd(null, path, false, false, false, false, false);
+                var info = new FileTransInfo(command.FileNames, false) { m_importCmd = command, units = (int)context.ModelUnits };
+                var translated = await new ImportCadTracker().TranslateForAutomationAsync(info,
+                    new StepImportOptions(context.ModelUnits, true, false), (_, _) => { }, CancellationToken.None);
+                var added = context.GraphicObjContainer.GetVisibleGeomObjectsInTree(false)
+                    .Where(geometry => !before.Contains(geometry)).OfType<VPGABrepObject>().ToArray();
+                return (translated, added);
+            }, CancellationToken.None).GetAwaiter().GetResult();
+
+            Assert.True(result.Succeeded, result.Error);
+            IwBrep brep = Assert.Single(imported).Brep;
+            Assert.Equal(6, brep.GetFaces().Size);
+            Assert.All(brep.GetVertices(), vertex => Assert.True(IsBoxCorner(vertex.Point.x, vertex.Point.y, vertex.Point.z)));
+            Assert.Equal(8, brep.GetVertices().Size);
+        }
+        finally { File.Delete(path); }
+    }
+}
