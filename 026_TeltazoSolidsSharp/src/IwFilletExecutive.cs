@@ -2157,6 +2157,11 @@ namespace Fillet
                 FilletExecErr(IwFilletErrorType.ExecErrorCreatingFilletBrep);
                 IwAssert.Fails();
             }
+            // Without a whole fillet brep the target is left as it was.
+            if (m_pFilletErrors != null && m_pFilletErrors.m_lErrorCode != 0)
+            {
+                return;
+            }
 
             if (pOptFilletErrorInfo != null)
             {

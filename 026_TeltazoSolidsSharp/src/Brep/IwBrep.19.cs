@@ -82,6 +82,8 @@ namespace Teltazo.SolidsSharp.Brep
                         IwShell pOurShell = new();
                         CopyTopologyItem(pShell, pOurShell, aTopArray);
                         pOurRegion.PostInsert(pOurShell);
+                        // The shell keeps the type of its source (faceuse, wire or vertex shell).
+                        pOurShell.m_tShellType = pShell.m_tShellType;
                         if (!bSkipNotify) pShell.Notify(IwNotifyOperation.CopyNotification, pOurShell, null);
                     }
                 }
@@ -195,10 +197,11 @@ namespace Teltazo.SolidsSharp.Brep
                         pOurLU.m_pOtherLoopuse = pOurLULT;
                         pOurLULT.m_pOtherLoopuse = pOurLU;
 
-                        // Each loopuse goes into the faceuse on its own side: the primary one into
-                        // pOurFU and its twin into pOurFUlt.
-                        pOurFU.PostInsert(pOurLU);
-                        pOurFUlt.PostInsert(pOurLULT);
+                        // Each loopuse goes into the copy of the faceuse holding its source (the
+                        // loop's primary loopuse need not be on the face's primary faceuse).
+                        bool bOnPrimary = pLU.ListOwner == pFU;
+                        (bOnPrimary ? pOurFU : pOurFUlt).PostInsert(pOurLU);
+                        (bOnPrimary ? pOurFUlt : pOurFU).PostInsert(pOurLULT);
 
                         pOurLU.m_eChildType = pLU.m_eChildType;
                         pOurLULT.m_eChildType = pLULT.m_eChildType;
@@ -299,6 +302,7 @@ namespace Teltazo.SolidsSharp.Brep
                         // This lookup resolves because all edgeuses were copied in the edge pass
                         // above.
                         pOurVertexuse.m_pOwner = (IwEdgeuse)GetTopologyCopy(pVertexuse.m_pOwner, aTopArray);
+                        pOurVertexuse.m_eTopologyType = pVertexuse.m_eTopologyType;
 
                     } // per VertexUse
                 } // per Vertex

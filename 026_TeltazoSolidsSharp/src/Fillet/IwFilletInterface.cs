@@ -630,8 +630,8 @@ namespace Teltazo.SolidsSharp.Fillet
 
         /// <summary>
         /// Fillets the active sets from lStartFilletSet for lNumFilletSet sets into pBrep in place.
-        /// An empty set list returns Success without touching the brep. Filleting results are not
-        /// turned into an Error status here: Error comes only from a target with object type None.
+        /// An empty set list returns Success without touching the brep. Error comes from a target
+        /// with object type None or from a filleting error, which pOptFilletErrorInfo then holds.
         /// </summary>
         public static IwStatus RoundBrepEdges(
             IwBrep pBrep,
@@ -903,11 +903,16 @@ namespace Teltazo.SolidsSharp.Fillet
                         }
                     }
                 }
-                IwFilletErrorInfo feiFilleting = new IwFilletErrorInfo();
+                IwFilletErrorInfo feiFilleting = pOptFilletErrorInfo ?? new IwFilletErrorInfo();
                 // Corners are created before the fillets are run, on the same executive. Errors go
-                // into a local info object, not into pOptFilletErrorInfo.
+                // into the caller's info object (a local one when none is given) and make the
+                // rounding return Error.
                 pFillet.CreateFilletCorners(bBevelCorners, feiFilleting);
                 pFillet.DoFilleting(feiFilleting);
+                if (feiFilleting.m_lErrorCode != 0)
+                {
+                    return IwStatus.Error;
+                }
             }
             return IwStatus.Success;
         }

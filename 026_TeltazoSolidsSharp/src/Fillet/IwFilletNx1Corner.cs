@@ -303,6 +303,7 @@ namespace Teltazo.SolidsSharp.Fillet
                 pFilXFEdge.SetFilletEdgeType(IwFilletEdgeType.IW_FE_FILLET_X_SIDE_FACE);
                 var pPrimaryEdgeuse = (IwFilletEdgeuse)pFilXFEdge.PrimaryEdgeuse;
                 pPrimaryEdgeuse.FilletGeom = pDefiningGeom;
+                pDefiningGeom.AddSideFilletEdgeuse(pPrimaryEdgeuse);
 
                 // CAUTION: You can NEVER have the same face for both original faces!
                 // In this strange nx1 case, the normal faces were originally the two

@@ -572,9 +572,11 @@ namespace Teltazo.SolidsSharp.Fillet
                     out bStatus,
                     rNewTsectPnt);
 
+                // No fillet cross section lies in the plane (e.g. the radius does not fit the
+                // surfaces): there is no point to give.
                 if (bStatus == false)
                 {
-                    IwAssert.Fails();
+                    IwAssert.Throw(IwThrowExceptions.ComputationError);
                 }
 
                 // The curve direction of the tsect point is overwritten with the given trace

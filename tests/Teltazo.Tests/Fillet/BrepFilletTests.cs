@@ -1,0 +1,134 @@
+using System;
+using Teltazo.SolidsSharp.Brep;
+using Teltazo.SolidsSharp.Construction;
+using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Fillet;
+using Xunit;
+
+namespace Teltazo.Tests.Fillet
+{
+	/// <summary>
+	/// Rounding box edges through the kernel calls the fillet command (018 BrepFilletCmd) makes:
+	/// the command fillets a copy of the operand with the groups its dialog fills (radius stored at
+	/// law parameters 0 and 100, targets by edge unique id) and takes the result only when the
+	/// error info stays clear.
+	/// </summary>
+	public class BrepFilletTests
+	{
+		// A 2 x 3 x 4 box at the origin, with the unique ids the program's breps carry.
+		static IwBrep Box()
+		{
+			IwBrep brep = new IwBrep();
+			new IwPrimitiveCreation(brep.InfiniteRegion).CreateBox(2.0, 3.0, 4.0, new IwAxis2Placement(new IwVector3d(0, 0, 0)));
+			brep.IDMappersGenerateUniqueIDs();
+			return brep;
+		}
+
+		static IwStatus Round(IwBrep brep, double radius, IwFilletErrorInfo info, params IwEdge[] edges)
+		{
+			CFilletGroup group = new CFilletGroup();
+			group.Active = true;
+			group.CrossSectionType = FilletCrossSectionType.CircularArc;
+			group.SolverType = FilletShapeType.ConstantRadius;
+			group.Radii.Add(radius);
+			group.Parameters.Add(0.0);
+			group.Radii.Add(radius);
+			group.Parameters.Add(100);
+			foreach (IwEdge edge in edges)
+			{
+				edge.EvaluatePoint(0.5, out IwVector3d mid);
+				group.Targets.Add(new CFilletTarget
+				{
+					m_objectType = FilletObjectType.Edge,
+					m_edgeOrFaceID = edge.UniqueId,
+					m_selectionPoint = mid,
+					m_eEdgeOrientationInString = IwOrientationType.SameOrientation,
+					m_startLaw = 0,
+					m_endLaw = 1,
+				});
+			}
+			IwTArray<CFilletGroup> groups = new IwTArray<CFilletGroup> { group };
+			brep.EditingEnabled = true;
+			brep.IDMappersGenerateUsingExistingUniqueIDs();
+			IwStatus status = IwFilletInterface.RoundBrepEdges(brep, false, false, groups, 0, groups.Size, 1, false, false, info);
+			brep.IDMappersGenerateUniqueIDs();
+			return status;
+		}
+
+		// The tessellated volume, as KernelJobTests measures it.
+		static double Volume(IwBrep brep)
+		{
+			brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 1.0, out double _, out double volume, out IwVector3d _, new IwTArray<IwVector3d>());
+			return volume;
+		}
+
+		// One closed solid: manifold, and each side of its faces is a single shell.
+		static void AssertOneClosedSolid(IwBrep brep)
+		{
+			Assert.True(brep.IsManifoldSolid());
+			int faceShells = 0;
+			foreach (IwRegion region in brep.GetRegions())
+			{
+				IwTArray<IwShell> shells = new IwTArray<IwShell>();
+				region.GetShells(shells);
+				foreach (IwShell shell in shells)
+				{
+					if (shell.GetFirstFaceuse() == null)
+						continue;
+					IwTArray<IwFaceuse> faceuses = new IwTArray<IwFaceuse>();
+					shell.GetFaceuses(faceuses);
+					Assert.Equal(brep.GetFaces().Size, faceuses.Size);
+					faceShells++;
+				}
+			}
+			Assert.Equal(2, faceShells);
+		}
+
+		static IwEdge EdgeBetween(IwBrep brep, IwVector3d a, IwVector3d b)
+		{
+			foreach (IwEdge edge in brep.GetEdges())
+			{
+				IwVector3d p = edge.Vertex.Point, q = edge.GetOtherVertex(edge.Vertex).Point;
+				if (p.DistanceBetween(a) + q.DistanceBetween(b) < 1e-6 || p.DistanceBetween(b) + q.DistanceBetween(a) < 1e-6)
+					return edge;
+			}
+			throw new InvalidOperationException("no such edge");
+		}
+
+		[Fact]
+		public void OneEdge_GivesSevenFacesFifteenEdges_AndTheBoxVolumeLessTheRoundedCorner()
+		{
+			IwBrep original = Box();
+			IwBrep brep = new IwBrep(original);
+			IwFilletErrorInfo info = new IwFilletErrorInfo();
+
+			IwStatus status = Round(brep, 0.5, info, EdgeBetween(brep, new IwVector3d(0, 0, 0), new IwVector3d(0, 3, 0)));
+
+			Assert.Equal(IwStatus.Success, status);
+			Assert.Equal(0, info.m_lErrorCode);
+			Assert.Equal(7, brep.GetFaces().Size);
+			Assert.Equal(15, brep.GetEdges().Size);
+			AssertOneClosedSolid(brep);
+			// The tessellation's chords cut inside the rounded edge (at most 20 degrees of arc each), which
+			// takes at most 0.025 off; a chamfer would leave 23.625, the sharp box 24.
+			double rounded = 24.0 - (1.0 - Math.PI / 4.0) * 0.5 * 0.5 * 3.0;
+			Assert.InRange(Volume(brep), rounded - 0.025, rounded + 1e-6);
+		}
+
+		[Fact]
+		public void RadiusLargerThanTheAdjoiningFaces_ReturnsTheError_AndLeavesTheBox()
+		{
+			IwBrep brep = Box();
+			IwFilletErrorInfo info = new IwFilletErrorInfo();
+
+			IwStatus status = Round(brep, 2.5, info, EdgeBetween(brep, new IwVector3d(0, 0, 0), new IwVector3d(0, 3, 0)));
+
+			Assert.Equal(IwStatus.Error, status);
+			Assert.NotEqual(0, info.m_lErrorCode);
+			Assert.Equal(6, brep.GetFaces().Size);
+			Assert.Equal(12, brep.GetEdges().Size);
+			AssertOneClosedSolid(brep);
+			Assert.Equal(24.0, Volume(brep), 6);
+		}
+	}
+}
