@@ -60,6 +60,13 @@ namespace Teltazo.SolidsSharp.Brep
             {
                 IwEdgeuse pOut = aCandidates[i];
                 IwEdgeuse pIn = pOut.CWEdgeuse;
+                // At the tip of an edge that ends inside the face the loop turns straight back:
+                // the sector goes all the way round.
+                if (pIn.Edge == pOut.Edge)
+                {
+                    rpVertexuse = pOut.Vertexuse;
+                    return;
+                }
                 IwExtent1d sOutInt = pOut.Edge.Interval;
                 IwExtent1d sInInt = pIn.Edge.Interval;
                 // The leaving edgeuse is walked along itself, the arriving one backwards from its end.

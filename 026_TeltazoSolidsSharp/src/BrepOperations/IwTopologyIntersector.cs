@@ -148,7 +148,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
             rInOther.ReSet();
             foreach (KeyValuePair<IwAObject, IwAObject> pair in m_pBToO)
             {
-                if (pair.Key is T inBrep && pair.Value is T inOther)
+                // Topology glued away since it was related (sewing disposes the vertex or edge it
+                // deletes) has no pair any more.
+                if (pair.Key is T inBrep && pair.Value is T inOther && !inBrep.IsDisposed && !inOther.IsDisposed)
                 {
                     rInBrep.Add(inBrep);
                     rInOther.Add(inOther);

@@ -1057,6 +1057,8 @@ namespace Teltazo.SolidsSharp.Fillet
             // The edge's primary side uses the A rail geom and its mate the B rail geom.
             pFilletEU.FilletGeom = pHostFGToAddARails;
             ((IwFilletEdgeuse)pFilletEU.Mate).FilletGeom = pHostFGToAddBRails;
+            pHostFGToAddARails.AddSideFilletEdgeuse(pFilletEU);
+            pHostFGToAddBRails.AddSideFilletEdgeuse((IwFilletEdgeuse)pFilletEU.Mate);
             if (m_bBlending == true)
             {
                 pFilletEdge.SetFilletEdgeType(IwFilletEdgeType.IW_FE_CROSS_SECTION);

@@ -412,8 +412,8 @@ namespace Teltazo.SolidsSharp.Fillet
 
         //!<  Intersection curve of two surfaces from one vertex to another.
         //!
-        //!     Points taken along the chord from pStart to pEnd are moved onto both surfaces by
-        //!   alternately dropping them on each until they lie on both within dTolerance; a cubic
+        //!     Points taken along the chord from pStart to pEnd are moved, each in its plane normal
+        //!   to the chord, onto both surfaces until they lie on both within dTolerance; a cubic
         //!   through them gives the 3D curve and, on the same parameters, the uv curves.
         //!     IN      vSeedVector:    The direction of the intersection at pStart (none when null); the points
         //!                             taken at pStart go along it before bending to pEnd.
@@ -462,19 +462,39 @@ namespace Teltazo.SolidsSharp.Fillet
                 if (bUseSeed)
                     vPnt = vPnt + (vSeed - vChord) * (t * (1.0 - t));
 
+                // Newton steps on both surfaces at once, held to the plane through the point
+                // normal to the chord: dropping on each surface in turn barely moves where the
+                // surfaces meet almost tangentially.
+                uv1 = pSurface1.DropPointLocally(vPnt, uv1, out double d1);
+                uv2 = pSurface2.DropPointLocally(vPnt, uv2, out double d2);
                 IwVector3d vOn1 = vPnt, vOn2 = vPnt;
-                for (int lIter = 0; lIter < 100; lIter++)
+                for (int lIter = 0; lIter < 50; lIter++)
                 {
-                    uv1 = pSurface1.DropPointLocally(vPnt, uv1, out double d1);
-                    pSurface1.EvaluatePoint(uv1, out vOn1);
-                    uv2 = pSurface2.DropPointLocally(vOn1, uv2, out double d2);
-                    pSurface2.EvaluatePoint(uv2, out vOn2);
-                    vPnt = (vOn1 + vOn2) * 0.5;
-                    if (vOn1.DistanceBetween(vOn2) <= dTolerance)
+                    pSurface1.Evaluate1stDerivatives(uv1, true, true, out vOn1, out IwVector3d vU1, out IwVector3d vV1);
+                    pSurface2.Evaluate1stDerivatives(uv2, true, true, out vOn2, out IwVector3d vU2, out IwVector3d vV2);
+                    IwVector3d vGap = vOn1 - vOn2;
+                    double dOff = vChord.Dot(vOn1 - vPnt) / dLength;
+                    if (vGap.Length() <= 0.1 * dTolerance && Math.Abs(dOff) <= 0.1 * dTolerance)
                         break;
+                    IwMatrix sJacobian = new IwMatrix(4, 4);
+                    double[][] aRows = { new[] { vU1.x, vV1.x, -vU2.x, -vV2.x }, new[] { vU1.y, vV1.y, -vU2.y, -vV2.y },
+                                         new[] { vU1.z, vV1.z, -vU2.z, -vV2.z },
+                                         new[] { vChord.Dot(vU1) / dLength, vChord.Dot(vV1) / dLength, 0.0, 0.0 } };
+                    for (int r = 0; r < 4; r++)
+                        for (int c = 0; c < 4; c++)
+                            sJacobian.SetAt(r, c, aRows[r][c]);
+                    IwTArray<double> vRHS = new IwTArray<double> { -vGap.x, -vGap.y, -vGap.z, -dOff };
+                    IwTArray<double> vStep = new IwTArray<double>();
+                    if (sJacobian.SolveLinearSystem(vRHS, vStep) != IwStatus.Success)
+                        break;
+                    uv1 = new IwVector2d(uv1.x + vStep[0], uv1.y + vStep[1]);
+                    uv2 = new IwVector2d(uv2.x + vStep[2], uv2.y + vStep[3]);
                 }
+                pSurface1.EvaluatePoint(uv1, out vOn1);
+                pSurface2.EvaluatePoint(uv2, out vOn2);
                 if (vOn1.DistanceBetween(vOn2) > dTolerance)
                     return;
+                vPnt = (vOn1 + vOn2) * 0.5;
 
                 v3DPoints.Add(vPnt);
                 vUV1Points.Add(new IwVector3d(uv1));

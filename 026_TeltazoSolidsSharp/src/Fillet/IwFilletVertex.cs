@@ -207,7 +207,8 @@ namespace Teltazo.SolidsSharp.Fillet
             IntersectAnchorEdge(pSurface, dTolerance, GetVUAtRailEnd(pFilletGeom, null));
         }
 
-        //!<  Two rails crossing here: the middle of their nearest points.
+        //!<  Two rails crossing here: the middle of their nearest points. Left unprocessed while
+        //!   the rails have no curves yet.
         public void CalcRailIntRail()
         {
             IwTArray<IwEdge> vEdges = new IwTArray<IwEdge>();
@@ -223,8 +224,8 @@ namespace Teltazo.SolidsSharp.Fillet
                 else if (pRail2 == null)
                     pRail2 = pFE;
             }
-            IwAssert.NotNull(pRail1);
-            IwAssert.NotNull(pRail2);
+            if (pRail2 == null)
+                return;
 
             IwSolutionArray vSolutions = new IwSolutionArray(4);
             pRail1.Curve.GlobalCurveSolve(pRail1.Interval, pRail2.Curve, pRail2.Interval,
@@ -244,13 +245,14 @@ namespace Teltazo.SolidsSharp.Fillet
 
         //!<  A rail ending on a side edgeuse at a corner: the fillet cross section in the plane
         //!   through the corner vertex normal to the filleted edge gives the uv on both faces (the
-        //!   seed the solver traces from); the vertex is the contact point on its rail's face.
+        //!   seed the solver traces from), for each fillet whose rail ends here; the vertex is the
+        //!   contact point on the first one's rail face.
         void CalcRailEndAtCorner()
         {
             IwTArray<IwVertexuse> vUses = new IwTArray<IwVertexuse>();
             GetVertexuses(vUses);
             IwVertex pCornerVertex = m_pFilletCorner.FilletedVertex;
-            for (int i = 0; i < vUses.Size; i++)
+            for (int i = vUses.Size - 1; i >= 0; i--)
             {
                 IwFilletVertexuse pVU = vUses[i] as IwFilletVertexuse;
                 IwFilletGeom pFG = (pVU?.Edgeuse as IwFilletEdgeuse)?.FilletGeom;
@@ -274,10 +276,12 @@ namespace Teltazo.SolidsSharp.Fillet
                 if (bFound)
                     m_sPointClass.CrvParameter = dParam;
                 m_eStatusOfVertex = IwFilStatus.Processed;
-                return;
             }
-            m_eStatusOfVertex = IwFilStatus.SolverNotConverge;
-            IwAssert.Fails();
+            if (!IsProcessed())
+            {
+                m_eStatusOfVertex = IwFilStatus.SolverNotConverge;
+                IwAssert.Fails();
+            }
         }
 
         //!<  Point of a corner vertex from what it is anchored to.
@@ -304,6 +308,11 @@ namespace Teltazo.SolidsSharp.Fillet
                     }
                     break;
                 case IwPointClassType.Face:
+                    if (m_eTypeOfVertex == IwFilletVertexType.IW_FV_RAIL_X_RAIL)
+                    {
+                        CalcRailIntRail();
+                        return;
+                    }
                     {
                         IwVector3d vPoint;
                         ((IwFace)m_sPointClass.ObjectUsed).Surface.EvaluatePoint(m_sPointClass.SurfUVParameter, out vPoint);

@@ -116,6 +116,23 @@ namespace Teltazo.Tests.Fillet
 		}
 
 		[Fact]
+		public void AllFourEdgesOfTheTopFace_GiveOneClosedSolid()
+		{
+			IwBrep brep = new IwBrep(Box());
+			IwFilletErrorInfo info = new IwFilletErrorInfo();
+			IwVector3d a = new IwVector3d(0, 0, 4), b = new IwVector3d(2, 0, 4), c = new IwVector3d(2, 3, 4), d = new IwVector3d(0, 3, 4);
+
+			IwStatus status = Round(brep, 0.5, info, EdgeBetween(brep, a, b), EdgeBetween(brep, b, c), EdgeBetween(brep, c, d), EdgeBetween(brep, d, a));
+
+			Assert.Equal(IwStatus.Success, status);
+			Assert.Equal(0, info.m_lErrorCode);
+			// Six trimmed box faces and four fillets meeting in mitres at the top corners.
+			Assert.Equal(10, brep.GetFaces().Size);
+			Assert.Equal(20, brep.GetEdges().Size);
+			AssertOneClosedSolid(brep);
+		}
+
+		[Fact]
 		public void RadiusLargerThanTheAdjoiningFaces_ReturnsTheError_AndLeavesTheBox()
 		{
 			IwBrep brep = Box();
