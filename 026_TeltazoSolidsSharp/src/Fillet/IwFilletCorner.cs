@@ -1197,7 +1197,9 @@ namespace Teltazo.SolidsSharp.Fillet
                     m_pExecutive.m_pAttributeE.GetUsers(pAllAttributeUsers);
                     if (pAllAttributeUsers.FindElement(pBrepEdge, out int lIndex))
                     {
-                        if (!pBrepEdge.IsManifold())
+                        // An edge its fillet geom already merged (as a side edge) is not merged
+                        // a second time.
+                        if (!pBrepEdge.IsManifold() && pTopoInters.GetBrep(pBrepEdge) == null)
                         {
                             var pParentFaces = new IwTArray<IwFace>();
                             pBrepEdge.GetFaces(pParentFaces);
