@@ -60,6 +60,13 @@ namespace Teltazo.SolidsSharp.Brep
             {
                 IwEdgeuse pOut = aCandidates[i];
                 IwEdgeuse pIn = pOut.CWEdgeuse;
+                // Where the loop turns back along the same edge (the free end of an edge inside
+                // the face), the sector is the whole turn about the vertex.
+                if (pIn.Edge == pOut.Edge)
+                {
+                    rpVertexuse = pOut.Vertexuse;
+                    return;
+                }
                 IwExtent1d sOutInt = pOut.Edge.Interval;
                 IwExtent1d sInInt = pIn.Edge.Interval;
                 // The leaving edgeuse is walked along itself, the arriving one backwards from its end.

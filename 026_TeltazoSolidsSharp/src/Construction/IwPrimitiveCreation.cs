@@ -18,11 +18,19 @@ namespace Teltazo.SolidsSharp.Construction
 
         private int m_lTagID;
 
+        // The GUID of the command that creates the primitive: its faces are tagged with it.
+        private Guid m_gTagGUID;
+
         public IwPrimitiveCreation() { }
         public IwPrimitiveCreation(IwRegion pRegion, int lTagID)
         {
             m_pRegion = pRegion;
             m_lTagID = lTagID;
+        }
+        public IwPrimitiveCreation(IwRegion pRegion, Guid gTagGUID)
+        {
+            m_pRegion = pRegion;
+            m_gTagGUID = gTagGUID;
         }
         public IwPrimitiveCreation(IwRegion pRegion)
         {
@@ -120,10 +128,20 @@ namespace Teltazo.SolidsSharp.Construction
             // Sewing is needed only on the last sweep, which closes the solid.
             pRadialSweep3.SetDoSewing(true);
             pRadialSweep3.DoSweep(brep, m_pRegion, faces, null, null, null, null, null);
+
+            TagFacesWithGUID();
         }
 
+        /// <summary>
+        /// Creates a cone (a cylinder when both radii are equal) by revolving its profile from
+        /// dStartAngle to dEndAngle about the frame's Z axis. A partial turn is closed by its two
+        /// end faces only with bCapEnds. dOffsetDistance offsets the profile's outer curves
+        /// (outwards when positive) before the revolution, and bReverseOrientation turns the
+        /// faces to point into the solid.
+        /// </summary>
         public void CreateCone(double dHeight, double dBaseRadius, double dTopRadius,
-            double dStartAngle, double dEndAngle, IwAxis2Placement rRefFrame)
+            double dStartAngle, double dEndAngle, bool bReverseOrientation, double dOffsetDistance,
+            IwAxis2Placement rRefFrame, bool bCapEnds)
         {
             // A height below 1e-12 would place the top centre on the base centre, leaving no axis
             // segment to revolve.
@@ -207,24 +225,54 @@ namespace Teltazo.SolidsSharp.Construction
             }
 
             double dRotationAngle = dEndAngle - dStartAngle;
-            bool bCapEnds = false;
+            bool bFullTurn = false;
             // A sweep counts as a full turn when the span differs from 360 by less than 360 *
-            // 1e-12 degrees. Only a full turn is capped, which means passing false for "cap ends",
-            // since the flag is inverted below.
+            // 1e-12 degrees.
             if (Math.Abs(dRotationAngle - 360.0) < 360 * 1E-12)
             {
-                bCapEnds = true;
+                bFullTurn = true;
             }
 
-            // The last argument is !bCapEnds. A full turn is swept as an open edge sweep and sewn,
-            // because its seam closes on itself. A partial turn sweeps the planar face, which
-            // gives capped end faces.
-            CreateRotationalSweep(pInSweepCurves, cvCenter, cvZAxis, dRotationAngle, 1, !bCapEnds);
+            // An offset cone is revolved from the offset of its outer profile, the base line, the
+            // slant and the top line, which run from the axis round to the axis.
+            if (dOffsetDistance != 0.0)
+            {
+                IwTArray<IwCurve> pOuterCurves = new IwTArray<IwCurve>();
+                IwCurve pOuterCurve;
+                if (cvCenter.DistanceBetween(pt1) > ILengthTol)
+                {
+                    IwCurve.CreateLineSegment(3, false, cvCenter, pt1, out pOuterCurve);
+                    pOuterCurves.Add(pOuterCurve);
+                }
+                IwCurve.CreateLineSegment(3, false, pt1, pt2, out pOuterCurve);
+                pOuterCurves.Add(pOuterCurve);
+                if (pt2.DistanceBetween(TopCenter) > ILengthTol)
+                {
+                    IwCurve.CreateLineSegment(3, false, pt2, TopCenter, out pOuterCurve);
+                    pOuterCurves.Add(pOuterCurve);
+                }
+                pInSweepCurves = OffsetRevolvedProfile(pOuterCurves, false, cvCenter, cvZAxis, cvZAxis * cvUpAxis, dOffsetDistance);
+            }
+
+            // A full turn is swept as an open edge sweep and sewn, because its seam closes on
+            // itself. A partial turn sweeps the planar face, which gives capped end faces, unless
+            // its ends are to stay open.
+            CreateRotationalSweep(pInSweepCurves, cvCenter, cvZAxis, dRotationAngle, 1, !bFullTurn && bCapEnds);
+
+            FinishRevolvedPrimitive(bReverseOrientation);
 
             pInBrep.EditingEnabled = false;
         }
 
-        public void CreateSphere(double dRadius, double dStartAngle, double dEndAngle, IwAxis2Placement rRefFrame)
+        /// <summary>
+        /// Creates a sphere by revolving a half circle about the frame's Z axis from dStartAngle
+        /// to dEndAngle. dBottomAngle and dTopAngle (degrees from the bottom and top poles) cut the
+        /// sphere flat at either pole. A partial turn is closed by its two end faces only with
+        /// bCapEnds. dOffsetDistance offsets the profile (outwards when positive) before the
+        /// revolution, and bReverseOrientation turns the faces to point into the solid.
+        /// </summary>
+        public void CreateSphere(double dRadius, double dStartAngle, double dEndAngle, double dTopAngle, double dBottomAngle,
+            bool bReverseOrientation, double dOffsetDistance, IwAxis2Placement rRefFrame, bool bCapEnds)
         {
             IwBrep pInBrep = m_pRegion.Brep;
             pInBrep.EditingEnabled = true;
@@ -257,23 +305,65 @@ namespace Teltazo.SolidsSharp.Construction
             // a complete circle.
             IwNurbCircleParam eParam = IwNurbCircleParam.Quadric;
             IwBSplineCurve pPathCurve;
-            // Only half a circle is built. Revolving it about the axis through the poles produces
-            // the sphere surface.
-            IwBSplineCurve.CreateCircleSegment(3, pOper, dRadius, 0.0, 180.0, eParam, out pPathCurve);
+            // Only half a circle is built, from the bottom pole (0 degrees) to the top pole (180
+            // degrees), cut short by the bottom and top angles. Revolving it about the axis through
+            // the poles produces the sphere surface.
+            double dArcStart = dBottomAngle;
+            double dArcEnd = 180.0 - dTopAngle;
+            if (dArcEnd - dArcStart < 1e-6)
+            {
+                IwAssert.Fails();
+            }
+            IwBSplineCurve.CreateCircleSegment(3, pOper, dRadius, dArcStart, dArcEnd, eParam, out pPathCurve);
 
-            IwTArray<IwCurve> pCurves = new IwTArray<IwCurve> { pPathCurve };
+            // The profile is closed along the axis; where the arc is cut short, a line from its
+            // end to the axis sweeps into the flat face there.
+            IwVector3d sArcStart, sArcEnd;
+            pPathCurve.EvaluatePoint(pPathCurve.NaturalInterval.Min, out sArcStart);
+            pPathCurve.EvaluatePoint(pPathCurve.NaturalInterval.Max, out sArcEnd);
+            IwVector3d sAxisStart = cvCenter + (sArcStart - cvCenter).Dot(pInZAxis) * pInZAxis;
+            IwVector3d sAxisEnd = cvCenter + (sArcEnd - cvCenter).Dot(pInZAxis) * pInZAxis;
+            double dLengthTol = 1.0e-12 * (1 + cvCenter.MaxDimension + dRadius);
+
+            IwTArray<IwCurve> pOuterCurves = new IwTArray<IwCurve>();
+            IwCurve pLine;
+            if (sAxisStart.DistanceBetween(sArcStart) > dLengthTol)
+            {
+                IwCurve.CreateLineSegment(3, false, sAxisStart, sArcStart, out pLine);
+                pOuterCurves.Add(pLine);
+            }
+            pOuterCurves.Add(pPathCurve);
+            if (sArcEnd.DistanceBetween(sAxisEnd) > dLengthTol)
+            {
+                IwCurve.CreateLineSegment(3, false, sArcEnd, sAxisEnd, out pLine);
+                pOuterCurves.Add(pLine);
+            }
+
+            IwTArray<IwCurve> pCurves;
+            if (dOffsetDistance != 0.0)
+            {
+                pCurves = OffsetRevolvedProfile(pOuterCurves, false, cvCenter, pInZAxis, pInZAxis * pInXAxis, dOffsetDistance);
+            }
+            else
+            {
+                pCurves = new IwTArray<IwCurve>(pOuterCurves);
+                IwCurve.CreateLineSegment(3, false, sAxisEnd, sAxisStart, out pLine);
+                pCurves.Add(pLine);
+            }
 
             // Try to determine how much to sweep by and how many repeticitions.
             double pSweepAngleTol = 360.0 * 1e-12;
 
             double dRotationAngle = dEndAngle - dStartAngle;
-            bool bCapEnds = false;
+            bool bFullTurn = false;
             if (Math.Abs(dRotationAngle - 360.0) < pSweepAngleTol)
             {
-                bCapEnds = true;
+                bFullTurn = true;
             }
 
-            CreateRotationalSweep(pCurves, cvCenter, pInZAxis, dRotationAngle, 1, !bCapEnds);
+            CreateRotationalSweep(pCurves, cvCenter, pInZAxis, dRotationAngle, 1, !bFullTurn && bCapEnds);
+
+            FinishRevolvedPrimitive(bReverseOrientation);
 
             pInBrep.EditingEnabled = false;
         }
@@ -285,10 +375,16 @@ namespace Teltazo.SolidsSharp.Construction
         /// <param name="dMinorRadius">The minor radius.</param>
         /// <param name="dStartAngle">The major start angle.</param>
         /// <param name="dEndAngle">The major end angle.</param>
+        /// <param name="dMinorStartAngle">The minor start angle: where the cross-section begins.</param>
+        /// <param name="dMinorEndAngle">The minor end angle. A partial cross-section is closed by
+        /// two lines through the centre of the minor circle.</param>
+        /// <param name="bReverseOrientation">If true, the faces point into the solid.</param>
+        /// <param name="dOffsetDistance">Offset of the cross-section (outwards when positive).</param>
         /// <param name="rRefFrame">The reference frame.</param>
         /// <param name="bOpenEnds">If true, the torus will be swept as a tube.</param>
         public void CreateTorus(double dMajorRadius, double dMinorRadius, double dStartAngle,
-            double dEndAngle, IwAxis2Placement rRefFrame, bool bOpenEnds)
+            double dEndAngle, double dMinorStartAngle, double dMinorEndAngle, bool bReverseOrientation,
+            double dOffsetDistance, IwAxis2Placement rRefFrame, bool bOpenEnds)
         {
             IwBrep pInBrep = m_pRegion.Brep;
             pInBrep.EditingEnabled = true;
@@ -336,28 +432,48 @@ namespace Teltazo.SolidsSharp.Construction
             // a complete circle.
             IwNurbCircleParam eParam = IwNurbCircleParam.Quadric;
             IwBSplineCurve pPriPathCurve;
-            IwBSplineCurve.CreateCircleSegment(3, pOper, dMinorRadius, 0.0, 360, eParam, out pPriPathCurve);
+            double fSweepAngleTol = 360.0 * 1e-12;
+            if (Math.Abs(dMinorEndAngle - dMinorStartAngle - 360.0) < fSweepAngleTol)
+            {
+                // A full cross-section is made of two half circles, so that each edge of the
+                // profile has two distinct vertices.
+                IwBSplineCurve.CreateCircleSegment(3, pOper, dMinorRadius, dMinorStartAngle, dMinorStartAngle + 180.0, eParam, out pPriPathCurve);
+                pCurves.Add(pPriPathCurve);
+                IwBSplineCurve.CreateCircleSegment(3, pOper, dMinorRadius, dMinorStartAngle + 180.0, dMinorEndAngle, eParam, out pPriPathCurve);
+                pCurves.Add(pPriPathCurve);
+            }
+            else
+            {
+                IwBSplineCurve.CreateCircleSegment(3, pOper, dMinorRadius, dMinorStartAngle, dMinorEndAngle, eParam, out pPriPathCurve);
+                pCurves.Add(pPriPathCurve);
+                IwVector3d sArcStart, sArcEnd;
+                pPriPathCurve.EvaluatePoint(pPriPathCurve.NaturalInterval.Min, out sArcStart);
+                pPriPathCurve.EvaluatePoint(pPriPathCurve.NaturalInterval.Max, out sArcEnd);
+                IwCurve pLine;
+                IwCurve.CreateLineSegment(3, false, sArcEnd, pCircleCenter, out pLine);
+                pCurves.Add(pLine);
+                IwCurve.CreateLineSegment(3, false, pCircleCenter, sArcStart, out pLine);
+                pCurves.Add(pLine);
+            }
 
-            pCurves.Add(pPriPathCurve);
+            if (dOffsetDistance != 0.0)
+            {
+                pCurves = OffsetRevolvedProfile(pCurves, true, cvCenter, cvZAxis, cvZAxis * cvXAxis, dOffsetDistance);
+            }
 
             // Try to determine how much sewwp by and how many repeticitions.
-            double fSweepAngleTol = 360.0 * 1e-12;
-
             double dRotationAngle = dEndAngle - dStartAngle;
-            bool bCapEnds = false;
+            bool bFullTurn = false;
             if (Math.Abs(dRotationAngle - 360.0) < fSweepAngleTol)
             {
-                bCapEnds = true;
+                bFullTurn = true;
             }
 
-            // bOpenEnds overrides the full-turn check. A 360 degree torus is then built as an open
-            // tube and not as a closed solid.
-            if (bOpenEnds)
-            {
-                bCapEnds = false;
-            }
+            // With bOpenEnds a partial torus is swept from the edges of its cross-section alone,
+            // as a tube without end faces.
+            CreateRotationalSweep(pCurves, cvCenter, cvZAxis, dRotationAngle, 1, !bFullTurn && !bOpenEnds);
 
-            CreateRotationalSweep(pCurves, cvCenter, cvZAxis, dRotationAngle, 1, !bCapEnds);
+            FinishRevolvedPrimitive(bReverseOrientation);
 
             pInBrep.EditingEnabled = false;
         }
@@ -365,7 +481,123 @@ namespace Teltazo.SolidsSharp.Construction
         public void CreateTorus(double dMajorRadius, double dMinorRadius,
             double dStartAngle, double dEndAngle, IwAxis2Placement rRefFrame)
         {
-            CreateTorus(dMajorRadius, dMinorRadius, dStartAngle, dEndAngle, rRefFrame, false);
+            CreateTorus(dMajorRadius, dMinorRadius, dStartAngle, dEndAngle, 0.0, 360.0, false, 0.0, rRefFrame, false);
+        }
+
+        /// <summary>
+        /// The profile of an offset solid of revolution: crOuterCurves, a chain that runs from the
+        /// axis round to the axis (or, with bClosed, a loop away from the axis), offset in its plane
+        /// by dOffsetDistance (outwards, away from the region the chain bounds, when positive) with
+        /// the corners extended. An open chain is closed along the axis.
+        /// </summary>
+        private IwTArray<IwCurve> OffsetRevolvedProfile(IwTArray<IwCurve> crOuterCurves, bool bClosed,
+            IwVector3d crAxisPoint, IwVector3d crAxis, IwVector3d crPlaneNormal, double dOffsetDistance)
+        {
+            double dTolerance = m_pRegion.Brep.Tolerance;
+            IwTArray<IwCurve> aNURBS = new IwTArray<IwCurve>();
+            IwTArray<IwVector3d> aLoopPoints = new IwTArray<IwVector3d>();
+            for (int i = 0; i < crOuterCurves.Size; i++)
+            {
+                IwCurve pCurve = crOuterCurves[i];
+                aNURBS.Add(pCurve.GetNURBS(false));
+                IwExtent1d sInterval = pCurve.NaturalInterval;
+                for (int j = 0; j < 8; j++)
+                {
+                    IwVector3d sPoint;
+                    pCurve.EvaluatePoint(sInterval.Evaluate(j / 8.0), out sPoint);
+                    aLoopPoints.Add(sPoint);
+                }
+            }
+
+            // The chain's ends projected onto the axis close the loop (open chain).
+            IwVector3d sFirst, sLast;
+            aNURBS[0].EvaluatePoint(aNURBS[0].NaturalInterval.Min, out sFirst);
+            aNURBS[aNURBS.Size - 1].EvaluatePoint(aNURBS[aNURBS.Size - 1].NaturalInterval.Max, out sLast);
+            aLoopPoints.Add(sLast);
+            if (!bClosed)
+            {
+                aLoopPoints.Add(crAxisPoint + (sLast - crAxisPoint).Dot(crAxis) * crAxis);
+                aLoopPoints.Add(crAxisPoint + (sFirst - crAxisPoint).Dot(crAxis) * crAxis);
+            }
+
+            // Side 1 of the offset lies outside a loop that turns clockwise about the plane normal.
+            double dTurn = 0.0;
+            for (int i = 0; i < aLoopPoints.Size; i++)
+            {
+                dTurn += (aLoopPoints[i] * aLoopPoints[(i + 1) % aLoopPoints.Size]).Dot(crPlaneNormal);
+            }
+            int lOutside = dTurn < 0.0 ? 1 : 2;
+
+            IwTArray<IwCompositeCurve> aComposites = new IwTArray<IwCompositeCurve>();
+            aComposites.Add(new IwCompositeCurve(3, aNURBS, bClosed, null, null));
+            IwTArray<int> aDirections = new IwTArray<int>();
+            aDirections.Add(dOffsetDistance > 0.0 ? lOutside : 3 - lOutside);
+            IwTArray<IwBSplineCurve> aOffsets = new IwTArray<IwBSplineCurve>();
+            IwCompositeCurve.CreateOffsetsOfManyCurves(aComposites, aDirections, dTolerance, crPlaneNormal,
+                IwOffsetCornerType.LinearExtension, true, Math.Abs(dOffsetDistance), aOffsets);
+
+            IwTArray<IwCurve> aProfile = new IwTArray<IwCurve>();
+            for (int i = 0; i < aOffsets.Size; i++)
+            {
+                aProfile.Add(aOffsets[i]);
+            }
+            if (!bClosed && aOffsets.Size > 0)
+            {
+                // end -> its foot on the axis -> the start's foot -> start
+                aOffsets[0].EvaluatePoint(aOffsets[0].NaturalInterval.Min, out sFirst);
+                aOffsets[aOffsets.Size - 1].EvaluatePoint(aOffsets[aOffsets.Size - 1].NaturalInterval.Max, out sLast);
+                IwVector3d[] aClosing = {
+                    sLast,
+                    crAxisPoint + (sLast - crAxisPoint).Dot(crAxis) * crAxis,
+                    crAxisPoint + (sFirst - crAxisPoint).Dot(crAxis) * crAxis,
+                    sFirst };
+                for (int i = 0; i < 3; i++)
+                {
+                    if (aClosing[i].DistanceBetween(aClosing[i + 1]) > dTolerance)
+                    {
+                        IwCurve pLine;
+                        IwCurve.CreateLineSegment(3, false, aClosing[i], aClosing[i + 1], out pLine);
+                        aProfile.Add(pLine);
+                    }
+                }
+            }
+            return aProfile;
+        }
+
+        /// <summary>
+        /// The steps after a cone, sphere or torus is swept: with bReverseOrientation the faces
+        /// are turned to point into the solid, and the faces are tagged with the creating
+        /// command's GUID.
+        /// </summary>
+        private void FinishRevolvedPrimitive(bool bReverseOrientation)
+        {
+            IwBrep pBrep = m_pRegion.Brep;
+            if (bReverseOrientation)
+            {
+                IwTArray<IwFace> aFaces = new IwTArray<IwFace>();
+                pBrep.GetFaces(aFaces);
+                pBrep.FlipFacesOrientation(aFaces);
+            }
+            TagFacesWithGUID();
+        }
+
+        // Tags each face with the GUID of the command that creates the primitive (the tag's
+        // ordinal is the face's 1-based index); the app finds a face's command by this tag.
+        private void TagFacesWithGUID()
+        {
+            if (m_gTagGUID == Guid.Empty)
+            {
+                return;
+            }
+            IwTArray<IwFace> aFaces = new IwTArray<IwFace>();
+            m_pRegion.Brep.GetFaces(aFaces);
+            for (int i = 0; i < aFaces.Size; i++)
+            {
+                if (aFaces[i].FindAttribute(IwTagAttribute.TagEdgeIdentifier) == null)
+                {
+                    aFaces[i].AddAttribute(new IwTagAttribute(IwTagAttribute.TypeTag.CreatedBy, m_gTagGUID, i + 1));
+                }
+            }
         }
 
         public void CreateLinearSweep(IwTArray<IwCurve> cr3DCurves, IwVector3d crSweepVect, double dSweepDist, int nRepetitions, bool bCapEnds)
@@ -778,6 +1010,9 @@ namespace Teltazo.SolidsSharp.Construction
                 // finish the tube
                 pRotationalSweep.SetRepetitions(nRepetitions);
 
+                // The side faces and the caps are made apart; the sweep sews them into the solid.
+                pRotationalSweep.SetDoSewing(true);
+
                 pRotationalSweep.DoSweep(brep, this.m_pRegion, pFaces, null, null, null, null, null);
             }
             else
@@ -795,6 +1030,14 @@ namespace Teltazo.SolidsSharp.Construction
                 // The planar profile face served only to order the edges. In an open sweep it
                 // would remain as a loose face, so it is removed.
                 pDeleteFaces.DeleteFaces(pFaces, false);
+                // Its edges, which the side faces were made beside, are left as wire edges.
+                for (int iIndex = 0; iIndex < pEdges.Size; ++iIndex)
+                {
+                    if (pEdges[iIndex].IsWire())
+                    {
+                        brep.DeleteWireEdgeSimple(pEdges[iIndex]);
+                    }
+                }
 
                 // This callback is bound to the sweep object and receives the sweep's data for the
                 // sew pass.

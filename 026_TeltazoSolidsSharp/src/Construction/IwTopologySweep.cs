@@ -288,15 +288,17 @@ namespace Teltazo.SolidsSharp.Construction
         private IwFace SweepFace(IwBrep pBrep, IwRegion pRegion, IwTArray<IwFace> aProfile, IwFace pFace, int lRep,
             bool bNoCap, IwTArray<IwFace> rNewFaces)
         {
-            // The profile face must face against the sweep direction at its first vertex.
+            // The profile face must face against the sweep direction at its first vertex that
+            // moves (a vertex on a rotation axis has no path).
             IwTArray<IwVertex> aFaceVertices = new IwTArray<IwVertex>();
             pFace.GetVertices(aFaceVertices);
             bool bFlipProfile = false;
-            if (aFaceVertices.Size > 0)
+            IwCurve pPath = null;
+            double dPathTol;
+            for (int v = 0; v < aFaceVertices.Size && pPath == null; v++)
+                m_pGeometry.VertexSweepHigher(aFaceVertices[v], out pPath, out dPathTol);
+            if (pPath != null)
             {
-                IwCurve pPath;
-                double dPathTol;
-                m_pGeometry.VertexSweepHigher(aFaceVertices[0], out pPath, out dPathTol);
                 IwVector3d sPathPt, sDir, sSrfPt, sNormal;
                 pPath.Evaluate1st(pPath.NaturalInterval.Min, false, out sPathPt, out sDir);
                 pFace.Surface.EvaluateNormal(pFace.UVDomain.Evaluate(0.5, 0.5), false, false, out sSrfPt, out sNormal);
