@@ -1145,6 +1145,17 @@ namespace Teltazo.VPGATopLevelObjects
             return sceneExtent;
         }
         
+        /// <summary>
+        /// Recomputes the extent of every part (PartHistoryContainer.RecomputeExtent).
+        /// </summary>
+        public void UpdatePartExtent()
+        {
+            foreach (PartHistoryContainer part in GetChildrenRecursive<PartHistoryContainer>())
+            {
+                part.RecomputeExtent();
+            }
+        }
+
         public IwTArray<TYPE> GetObjectsOfType<TYPE>() where TYPE : GraphNode
         {
             IwTArray<TYPE> objects = new IwTArray<TYPE>();

@@ -124,6 +124,27 @@ namespace Teltazo.VPGATopLevelObjects
          base.AddChild( marker );
       }
 
+      /// <summary>
+      /// The world-space bounding box of the part's visible geometric objects, as RecomputeExtent
+      /// last found it (empty before).
+      /// </summary>
+      public IwExtent3d Extent { get; private set; }
+
+      /// <summary>
+      /// Recomputes Extent from the part's visible geometric objects where they are now.
+      /// </summary>
+      public void RecomputeExtent()
+      {
+         IwExtent3d extent = new IwExtent3d();
+         extent.Init();
+         foreach ( AbsGeometricObject obj in GetChildrenRecursive<AbsGeometricObject>() )
+         {
+            if ( obj.IsNodeVisible )
+               extent.Union( obj.WorldSpaceBoundingBox, ref extent );
+         }
+         Extent = extent;
+      }
+
       public RollbackCommand EnsureRollbackForEditing()
       {
          RollbackCommand existing = RollbackNode;

@@ -235,12 +235,12 @@ namespace Teltazo.SolidsSharp.Brep
         /// <summary>
         /// Nests the tag of every face, edge and vertex inside a tag naming the pattern command
         /// (guid) and the copy's grid indices, so each copy of a patterned body gets its own tags.
-        /// Both indices go into the one ordinal, the first stepped by IW_TI_SWEEP_STEP_DELTA.
+        /// The tag's type becomes ProfileTypes.PATTERN_PROFILE, its first ordinal firstIndex and
+        /// its second ordinal secondIndex (the index pair a picked copy is suppressed by); the
+        /// element's own tag moves to the third level.
         /// </summary>
         public void NestTagGuids(Guid guid, int firstIndex, int secondIndex = 0)
         {
-            int ordinal = firstIndex * IwTagAttribute.IW_TI_SWEEP_STEP_DELTA + secondIndex;
-
             IwTArray<IwAObject> items = new(256);
             IwTArray<IwFace> faces = new(64);
             IwTArray<IwEdge> edges = new(128);
@@ -255,7 +255,8 @@ namespace Teltazo.SolidsSharp.Brep
             foreach (IwAObject item in items)
             {
                 IwTagAttribute tag = item.FindAttribute(IwTagAttribute.TagEdgeIdentifier) as IwTagAttribute;
-                tag?.AddNestingToTag(guid, ordinal, IwTagAttribute.IW_TI_ORDINAL);
+                tag?.AddNestingToTag(guid, secondIndex, (int)ProfileTypes.PATTERN_PROFILE);
+                tag?.AddNestingToTag(guid, firstIndex, (int)ProfileTypes.PATTERN_PROFILE);
             }
         }
     }

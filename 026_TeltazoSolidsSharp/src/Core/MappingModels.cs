@@ -125,5 +125,10 @@ namespace Teltazo.SolidsSharp.Core
         /// Optional transform applied after the natural gizmo frame is built.
         /// </summary>
         public IwAxis2Placement MappingToOutputTransform { get; init; } = IwAxis2Placement.Identity;
+
+        /// <summary>
+        /// The up axis of the mapping the gizmo shows (TextureMapping.UpAxis).
+        /// </summary>
+        public SignedMappingAxis UpAxis { get; init; } = SignedMappingAxis.PositiveZ;
     }
 }

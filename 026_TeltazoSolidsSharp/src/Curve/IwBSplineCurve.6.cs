@@ -879,6 +879,14 @@ namespace Teltazo.SolidsSharp.Curve
 
         }
 
+        /// Sets the indicated control point to the given control point, keeping its weight.
+        public void SetControlPoint(IwControlPointFormType eCtrlPointForm, int lIndex, IwVector3d crControlPoint)
+        {
+            IwVector3d sOldPoint = new IwVector3d();
+            GetControlPoint(eCtrlPointForm, lIndex, ref sOldPoint, out double dWeight);
+            SetControlPoint(eCtrlPointForm, lIndex, crControlPoint, dWeight);
+        }
+
         /// Sets the underlying representation of this curve based on the given flat lists. 
 
         public void SetExpert(int lDimension, int lDegree, IwBSplineCurveForm eBSplineCurveForm,

@@ -151,6 +151,18 @@ namespace Teltazo.SolidsSharp.Polygon
 		}
 
 		/// <summary>
+		/// A polybrep of triangles only, made from the faces of ssBrep (CreatePolyBrepFrom without
+		/// the computation-only faces, then triangulated).
+		/// </summary>
+		public static IwPolyBrep CreateTriangularPolyBrepFrom(IwSSBrep ssBrep, double dTolerance)
+		{
+			IwPolyBrep polyBrep = CreatePolyBrepFrom(ssBrep, IwSubdivisionSurfaceType.PixarCatmulClark, dTolerance, true, false,
+				new Dictionary<IwSSVertex, IwPolyVertex>(), new Dictionary<IwSSEdge, IwPolyEdge>(), new Dictionary<IwSSFace, IwPolyFace>());
+			polyBrep.FixTriangulation(out int _);
+			return polyBrep;
+		}
+
+		/// <summary>
 		/// Splits every face Catmull-Clark fashion and returns the new brep: each n-sided face
 		/// becomes n quads meeting at a new face vertex, each edge is halved at a new edge vertex,
 		/// and each old vertex is carried over. New points come from m_facePoints,
