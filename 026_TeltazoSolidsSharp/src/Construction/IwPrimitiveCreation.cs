@@ -332,7 +332,13 @@ namespace Teltazo.SolidsSharp.Construction
                 IwCurve.CreateLineSegment(3, false, sAxisStart, sArcStart, out pLine);
                 pOuterCurves.Add(pLine);
             }
-            pOuterCurves.Add(pPathCurve);
+            // The arc goes in as its two halves, so that the surface swept from each reaches
+            // at most one pole.
+            IwBSplineCurve pHalfArc;
+            IwBSplineCurve.CreateCircleSegment(3, pOper, dRadius, dArcStart, 0.5 * (dArcStart + dArcEnd), eParam, out pHalfArc);
+            pOuterCurves.Add(pHalfArc);
+            IwBSplineCurve.CreateCircleSegment(3, pOper, dRadius, 0.5 * (dArcStart + dArcEnd), dArcEnd, eParam, out pHalfArc);
+            pOuterCurves.Add(pHalfArc);
             if (sArcEnd.DistanceBetween(sAxisEnd) > dLengthTol)
             {
                 IwCurve.CreateLineSegment(3, false, sArcEnd, sAxisEnd, out pLine);
@@ -870,8 +876,9 @@ namespace Teltazo.SolidsSharp.Construction
 
             // If the curves do not bound a planar region, the profile falls back to wire edges
             // with no face. pFaces is emptied so the later checks treat the input as an open
-            // profile.
-            if (brep.CreatePlanarFacesWith3DCurves(this.m_pRegion, r3DCurves, dTolerance, pFaces) != IwStatus.IW_SUCCESS)
+            // profile. An uncapped sweep sweeps the curves themselves as wire edges (the planar
+            // face would join smoothly meeting curves into one edge).
+            if (!bCapEnds || brep.CreatePlanarFacesWith3DCurves(this.m_pRegion, r3DCurves, dTolerance, pFaces) != IwStatus.IW_SUCCESS)
             {
                 // Store edges.
                 for (int iIndex = 0; iIndex < r3DCurves.Size; ++iIndex)
@@ -1030,14 +1037,6 @@ namespace Teltazo.SolidsSharp.Construction
                 // The planar profile face served only to order the edges. In an open sweep it
                 // would remain as a loose face, so it is removed.
                 pDeleteFaces.DeleteFaces(pFaces, false);
-                // Its edges, which the side faces were made beside, are left as wire edges.
-                for (int iIndex = 0; iIndex < pEdges.Size; ++iIndex)
-                {
-                    if (pEdges[iIndex].IsWire())
-                    {
-                        brep.DeleteWireEdgeSimple(pEdges[iIndex]);
-                    }
-                }
 
                 // This callback is bound to the sweep object and receives the sweep's data for the
                 // sew pass.

@@ -135,7 +135,12 @@ namespace Teltazo.SolidsSharp.Construction
                     IwCurve pNewEdgeCurve;
                     IwFace pSide = SweepEdge(pBrep, pRegion, pEdge, pAdjacentFace, false, i + 1, lRep, out pNewEdgeCurve);
                     if (pSide == null)
+                    {
+                        // A wire edge that sweeps into no face (one on a rotation axis) goes too.
+                        if (pEdge.IsWire())
+                            aWireEdgesSwept.Add(pEdge);
                         continue;
+                    }
                     aNewFaces.Add(pSide);
                     IwEdge pCopy = FindEdgeOfCurve(pSide, pNewEdgeCurve);
                     if (pCopy != null)
