@@ -696,13 +696,14 @@ namespace Teltazo.SolidsSharp.Brep
             // so that observers see a single edit.
             this.Notify(IwNotifyOperation.PreEditNotification, null, null);
 
-            IwTrimmingTools.RedropUVTrimCurves(this);
-
             // Swapping U and V reverses the surface normal. The faceuse orientations are therefore
             // exchanged so the face keeps its outward side.
             UpwardFaceuse.orientation = IwOrientationType.OppositeOrientation;
-            m_pFU = UpwardFaceuse.OtherFaceuse;
+            m_pFU = m_pFU.OtherFaceuse;
             m_pFU.orientation = IwOrientationType.SameOrientation;
+
+            // The trim curves are made again for the new upward faceuse.
+            IwTrimmingTools.RedropUVTrimCurves(this);
 
             Notify(IwNotifyOperation.PostEditNotification, null, null);
 

@@ -629,9 +629,12 @@ namespace Teltazo.SolidsSharp.Construction
                 edges[ii].GetEdgeuses(edgeuses);
                 for (int jj = 0; jj < edgeuses.Size; jj++)
                 {
-                    // Clearing goes through every edgeuse of every edge, so uv trims belonging to
-                    // neighbouring faces that share those edges are also cleared.
-                    edgeuses[jj].SetUVTrimCurve(null, 0.0);
+                    // Only this face's uses of the edge are cleared: the trims of neighbouring
+                    // faces that share the edge stay, as only this face's are made again.
+                    if (edgeuses[jj].Face == pFace)
+                    {
+                        edgeuses[jj].SetUVTrimCurve(null, 0.0);
+                    }
                 }
             }
         }
