@@ -60,8 +60,8 @@ namespace Teltazo.SolidsSharp.Brep
             {
                 IwEdgeuse pOut = aCandidates[i];
                 IwEdgeuse pIn = pOut.CWEdgeuse;
-                // Where the loop turns back along the same edge (the free end of an edge inside
-                // the face), the sector is the whole turn about the vertex.
+                // At the tip of an edge that ends inside the face the loop turns straight back:
+                // the sector goes all the way round.
                 if (pIn.Edge == pOut.Edge)
                 {
                     rpVertexuse = pOut.Vertexuse;
