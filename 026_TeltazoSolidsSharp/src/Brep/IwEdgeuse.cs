@@ -548,6 +548,7 @@ namespace Teltazo.SolidsSharp.Brep
 				aParameters.Add(dParameter);
 			}
 			IwBSplineCurve.InterpolatePoints(aUVPoints, aParameters, 3, null, null, false, IwCurveParameterizationType.ChordLength, out IwBSplineCurve pUVCurve);
+			pUVCurve?.EditParameterization(vInterval);
 			rpUVCurve = pUVCurve;
 		}
 		#endregion Trim curve creation

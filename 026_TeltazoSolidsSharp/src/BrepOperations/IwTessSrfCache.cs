@@ -219,10 +219,13 @@ namespace Teltazo.SolidsSharp.BrepOperations
 		{
 			int lAux = m_pTree.GetNodeData(lNode);
 			IwExtent2d sDomain = GetAuxUVDomain(lAux);
+			// An edge within the UV tolerance of a side touches it.
+			IwExtent2d sTouchDomain = sDomain;
+			sTouchDomain.ExpandAbsolute(m_pUVPolyBrep.Tolerance, m_pUVPolyBrep.Tolerance);
 			IwTArray<IwPolyEdge> aCrossing = new IwTArray<IwPolyEdge>();
 			foreach (IwPolyEdge pEdge in aEdges)
 			{
-				if (SegmentCrossesBox(pEdge.StartPoint, pEdge.EndPoint, sDomain))
+				if (SegmentCrossesBox(pEdge.StartPoint, pEdge.EndPoint, sTouchDomain))
 					aCrossing.Add(pEdge);
 			}
 			IwNodeClassType eClass = IwNodeClassType.OnBoundary;

@@ -101,77 +101,65 @@ namespace Teltazo.SolidsSharp.Core
         }
 
         /// <summary>
-        /// Solves this x = b for the three right-hand sides by BiCGStab, starting from zero, into
-        /// the three solutions (resized to fit). True when all three reach a residual of 1e-12
-        /// times their right-hand side.
+        /// Solves this x = b for the three right-hand sides into the three solutions (resized to
+        /// fit). True when all three are solved. The variational fits this serves add their
+        /// constraints as penalties ten orders above the other entries, which Krylov iterations
+        /// (BiCGStab) do not resolve, so the banded system is solved by elimination.
         /// </summary>
         public bool SolveBiCGStab(IwTArray<double> crBX, IwTArray<double> crBY, IwTArray<double> crBZ,
             IwTArray<double> rX, IwTArray<double> rY, IwTArray<double> rZ)
         {
-            bool bSolvedX = SolveBiCGStab(crBX, rX);
-            bool bSolvedY = SolveBiCGStab(crBY, rY);
-            bool bSolvedZ = SolveBiCGStab(crBZ, rZ);
+            bool bSolvedX = SolveBanded(crBX, rX);
+            bool bSolvedY = SolveBanded(crBY, rY);
+            bool bSolvedZ = SolveBanded(crBZ, rZ);
             return bSolvedX && bSolvedY && bSolvedZ;
         }
 
-        private bool SolveBiCGStab(IwTArray<double> crB, IwTArray<double> rX)
+        /// <summary>
+        /// Gaussian elimination within the band of the rows' entries, without pivoting (the
+        /// fitting matrices are symmetric positive definite).
+        /// </summary>
+        private bool SolveBanded(IwTArray<double> crB, IwTArray<double> rX)
         {
             int n = _size;
-            rX.ReSet();
-            rX.SetSize(n);
-            IwTArray<double> r = new IwTArray<double>(n, n);
-            IwTArray<double> rHat = new IwTArray<double>(n, n);
-            IwTArray<double> p = new IwTArray<double>(n, n);
-            IwTArray<double> v = new IwTArray<double>(n, n);
-            IwTArray<double> s = new IwTArray<double>(n, n);
-            IwTArray<double> t = new IwTArray<double>(n, n);
+            int w = 0;
+            for (int i = 0; i < n; i++)
+                for (int j = 0; j < Rows[i].Data.Size; j++)
+                    w = Math.Max(w, Math.Abs(Rows[i].Data[j].Col - i));
+            // Row i holds columns i - w .. i + w at offsets 0 .. 2w.
+            double[,] band = new double[n, 2 * w + 1];
+            double[] b = new double[n];
             for (int i = 0; i < n; i++)
             {
-                rX[i] = 0.0;
-                r[i] = crB[i];
-                rHat[i] = crB[i];
+                b[i] = crB[i];
+                for (int j = 0; j < Rows[i].Data.Size; j++)
+                    band[i, Rows[i].Data[j].Col - i + w] += Rows[i].Data[j].Entry;
             }
-            double bNorm = Math.Sqrt(Multiply(r, r));
-            if (bNorm == 0.0)
-                return true;
-            double tolerance = 1e-12 * bNorm;
-            double rho = 1.0, alpha = 1.0, omega = 1.0;
-            for (int iteration = 0; iteration < 10 * n + 100; iteration++)
+            for (int k = 0; k < n; k++)
             {
-                double rhoNew = Multiply(rHat, r);
-                if (rhoNew == 0.0)
+                double pivot = band[k, w];
+                if (pivot == 0.0)
                     return false;
-                double beta = (rhoNew / rho) * (alpha / omega);
-                rho = rhoNew;
-                for (int i = 0; i < n; i++)
-                    p[i] = r[i] + beta * (p[i] - omega * v[i]);
-                Multiply(v, this, p);
-                double rHatV = Multiply(rHat, v);
-                if (rHatV == 0.0)
-                    return false;
-                alpha = rho / rHatV;
-                for (int i = 0; i < n; i++)
-                    s[i] = r[i] - alpha * v[i];
-                if (Math.Sqrt(Multiply(s, s)) <= tolerance)
+                for (int i = k + 1; i <= Math.Min(n - 1, k + w); i++)
                 {
-                    for (int i = 0; i < n; i++)
-                        rX[i] += alpha * p[i];
-                    return true;
+                    double factor = band[i, k - i + w] / pivot;
+                    if (factor == 0.0)
+                        continue;
+                    for (int j = k; j <= Math.Min(n - 1, k + w); j++)
+                        band[i, j - i + w] -= factor * band[k, j - k + w];
+                    b[i] -= factor * b[k];
                 }
-                Multiply(t, this, s);
-                double tt = Multiply(t, t);
-                omega = tt == 0.0 ? 0.0 : Multiply(t, s) / tt;
-                for (int i = 0; i < n; i++)
-                {
-                    rX[i] += alpha * p[i] + omega * s[i];
-                    r[i] = s[i] - omega * t[i];
-                }
-                if (Math.Sqrt(Multiply(r, r)) <= tolerance)
-                    return true;
-                if (omega == 0.0)
-                    return false;
             }
-            return false;
+            rX.ReSet();
+            rX.SetSize(n);
+            for (int i = n - 1; i >= 0; i--)
+            {
+                double sum = b[i];
+                for (int j = i + 1; j <= Math.Min(n - 1, i + w); j++)
+                    sum -= band[i, j - i + w] * rX[j];
+                rX[i] = sum / band[i, w];
+            }
+            return true;
         }
 
         public void Init(int size)

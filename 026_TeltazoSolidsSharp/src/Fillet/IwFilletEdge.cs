@@ -501,22 +501,24 @@ namespace Teltazo.SolidsSharp.Fillet
                 vUV2Points.Add(new IwVector3d(uv2));
             }
 
-            // The chord-length parameters of the 3D points serve all three curves.
+            // The chord-length parameters of the uv points on the first surface serve all three
+            // curves, so that where those points run along an iso line their curve is that line.
             IwTArray<double> vParams = new IwTArray<double>();
             double dSum = 0.0;
             vParams.Add(0.0);
             for (int i = 1; i < v3DPoints.Size; i++)
             {
-                dSum += v3DPoints[i].DistanceBetween(v3DPoints[i - 1]);
+                dSum += vUV1Points[i].DistanceBetween(vUV1Points[i - 1]);
                 vParams.Add(dSum);
             }
             if (dSum <= 0.0)
                 return;
 
             IwBSplineCurve p3D, pUV1, pUV2;
-            IwBSplineCurve.InterpolatePoints(v3DPoints, vParams, 3, null, null, false, IwCurveParameterizationType.ChordLength, out p3D);
+            IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.ChordLength, 3, 3, v3DPoints, vParams, null, null, false, out p3D);
             IwBSplineCurve.InterpolatePoints(vUV1Points, vParams, 3, null, null, false, IwCurveParameterizationType.ChordLength, out pUV1);
-            IwBSplineCurve.InterpolatePoints(vUV2Points, vParams, 3, null, null, false, IwCurveParameterizationType.ChordLength, out pUV2);
+            pUV1.EditParameterization(new IwExtent1d(0.0, dSum));
+            IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.ChordLength, 3, 3, vUV2Points, vParams, null, null, false, out pUV2);
             rp3DCurve = p3D;
             rpUVCurve1 = pUV1;
             rpUVCurve2 = pUV2;

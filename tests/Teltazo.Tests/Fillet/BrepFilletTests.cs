@@ -55,10 +55,12 @@ namespace Teltazo.Tests.Fillet
 			return status;
 		}
 
-		// The tessellated volume, as KernelJobTests measures it.
+		// The tessellated volume, as KernelJobTests measures it, with facets at most 0.1 long: each
+		// facet across a rounded edge cuts a sliver off the round, together well under 0.001 per
+		// unit of edge length at r = 0.5 (a chamfer would take 0.08 more per unit at r = 0.5).
 		static double Volume(IwBrep brep)
 		{
-			brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 1.0, out double _, out double volume, out IwVector3d _, new IwTArray<IwVector3d>());
+			brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.1, out double _, out double volume, out IwVector3d _, new IwTArray<IwVector3d>());
 			return volume;
 		}
 
@@ -96,23 +98,26 @@ namespace Teltazo.Tests.Fillet
 		}
 
 		[Fact]
-		public void OneEdge_GivesSevenFacesFifteenEdges_AndTheBoxVolumeLessTheRoundedCorner()
+		public void EachEdge_GivesSevenFacesFifteenEdges_AndTheBoxVolumeLessTheRoundedCorner()
 		{
-			IwBrep original = Box();
-			IwBrep brep = new IwBrep(original);
-			IwFilletErrorInfo info = new IwFilletErrorInfo();
+			int edges = Box().GetEdges().Size;
+			Assert.Equal(12, edges);
+			for (int i = 0; i < edges; i++)
+			{
+				IwBrep brep = new IwBrep(Box());
+				IwEdge edge = brep.GetEdges()[i];
+				double length = edge.Vertex.Point.DistanceBetween(edge.GetOtherVertex(edge.Vertex).Point);
+				IwFilletErrorInfo info = new IwFilletErrorInfo();
 
-			IwStatus status = Round(brep, 0.5, info, EdgeBetween(brep, new IwVector3d(0, 0, 0), new IwVector3d(0, 3, 0)));
+				IwStatus status = Round(brep, 0.5, info, edge);
 
-			Assert.Equal(IwStatus.Success, status);
-			Assert.Equal(0, info.m_lErrorCode);
-			Assert.Equal(7, brep.GetFaces().Size);
-			Assert.Equal(15, brep.GetEdges().Size);
-			AssertOneClosedSolid(brep);
-			// The tessellation's chords cut inside the rounded edge (at most 20 degrees of arc each), which
-			// takes at most 0.025 off; a chamfer would leave 23.625, the sharp box 24.
-			double rounded = 24.0 - (1.0 - Math.PI / 4.0) * 0.5 * 0.5 * 3.0;
-			Assert.InRange(Volume(brep), rounded - 0.025, rounded + 1e-6);
+				Assert.Equal(IwStatus.Success, status);
+				Assert.Equal(0, info.m_lErrorCode);
+				Assert.Equal(7, brep.GetFaces().Size);
+				Assert.Equal(15, brep.GetEdges().Size);
+				AssertOneClosedSolid(brep);
+				Assert.Equal(24.0 - (1.0 - Math.PI / 4.0) * 0.5 * 0.5 * length, Volume(brep), 0.004);
+			}
 		}
 
 		[Fact]
@@ -121,8 +126,9 @@ namespace Teltazo.Tests.Fillet
 			IwBrep brep = new IwBrep(Box());
 			IwFilletErrorInfo info = new IwFilletErrorInfo();
 			IwVector3d a = new IwVector3d(0, 0, 4), b = new IwVector3d(2, 0, 4), c = new IwVector3d(2, 3, 4), d = new IwVector3d(0, 3, 4);
+			double r = 0.8;
 
-			IwStatus status = Round(brep, 0.5, info, EdgeBetween(brep, a, b), EdgeBetween(brep, b, c), EdgeBetween(brep, c, d), EdgeBetween(brep, d, a));
+			IwStatus status = Round(brep, r, info, EdgeBetween(brep, a, b), EdgeBetween(brep, b, c), EdgeBetween(brep, c, d), EdgeBetween(brep, d, a));
 
 			Assert.Equal(IwStatus.Success, status);
 			Assert.Equal(0, info.m_lErrorCode);
@@ -130,6 +136,10 @@ namespace Teltazo.Tests.Fillet
 			Assert.Equal(10, brep.GetFaces().Size);
 			Assert.Equal(20, brep.GetEdges().Size);
 			AssertOneClosedSolid(brep);
+			// Each round takes its cross section times its length, less what the mitres leave at its
+			// two ends: the section's first moment about the side face, r^3 (5/6 - pi/4), each.
+			double removed = 10.0 * (1.0 - Math.PI / 4.0) * r * r - 8.0 * r * r * r * (5.0 / 6.0 - Math.PI / 4.0);
+			Assert.Equal(24.0 - removed, Volume(brep), 0.015);
 		}
 
 		[Fact]
