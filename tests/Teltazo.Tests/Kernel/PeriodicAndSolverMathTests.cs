@@ -1,4 +1,5 @@
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Curve;
 using Xunit;
 
 namespace Teltazo.Tests.Kernel
@@ -98,6 +99,26 @@ namespace Teltazo.Tests.Kernel
 				Assert.Equal(0, z[i], 9);
 			}
 			Assert.Equal(1, y[0], 9);
+		}
+
+		[Fact]
+		public void InterpolatingCurve_ThroughPointsOfAPlane_StaysInTheirPlaneAndOnTheirArc()
+		{
+			// The variational fit behind the interpolation weighs its point constraints ten orders
+			// above its bending terms; ten points of a quarter circle in the plane x = 2.
+			var points = new IwTArray<IwVector3d>();
+			for (int i = 0; i < 10; i++)
+			{
+				double a = System.Math.PI / 2 * i / 9.0;
+				points.Add(new IwVector3d(2, 0.5 * System.Math.Sin(a), 0.5 * System.Math.Cos(a)));
+			}
+			IwBSplineCurve.InterpolatePoints(points, null, 3, null, null, false, IwCurveParameterizationType.ChordLength, out IwBSplineCurve curve);
+			for (int k = 0; k <= 16; k++)
+			{
+				curve.EvaluatePoint(curve.NaturalInterval.Evaluate(k / 16.0), out IwVector3d p);
+				Assert.Equal(2, p.x, 9);
+				Assert.Equal(0.5, System.Math.Sqrt(p.y * p.y + p.z * p.z), 0.001);
+			}
 		}
 
 		[Fact]
