@@ -102,9 +102,9 @@ namespace Teltazo.SolidsSharp.Core
 
         /// <summary>
         /// Solves this x = b for the three right-hand sides into the three solutions (resized to
-        /// fit). True when all three are solved. The variational fits this serves add their
-        /// constraints as penalties ten orders above the other entries, which Krylov iterations
-        /// (BiCGStab) do not resolve, so the banded system is solved by elimination.
+        /// fit). True when all three are solved. The variational fits this serves weigh their
+        /// constraints as penalties ten orders above the other entries, so the banded system is
+        /// solved directly, by elimination.
         /// </summary>
         public bool SolveBiCGStab(IwTArray<double> crBX, IwTArray<double> crBY, IwTArray<double> crBZ,
             IwTArray<double> rX, IwTArray<double> rY, IwTArray<double> rZ)
