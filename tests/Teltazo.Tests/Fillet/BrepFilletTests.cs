@@ -57,7 +57,7 @@ namespace Teltazo.Tests.Fillet
 
 		// The tessellated volume, as KernelJobTests measures it, with facets at most 0.1 long: each
 		// facet across a rounded edge cuts a sliver off the round, together well under 0.001 per
-		// unit of edge length at r = 0.5 (a chamfer would take 0.08 more per unit at r = 0.5).
+		// unit of edge length at r = 0.5 (a chamfer would take 0.07 more per unit).
 		static double Volume(IwBrep brep)
 		{
 			brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.1, out double _, out double volume, out IwVector3d _, new IwTArray<IwVector3d>());
@@ -137,7 +137,8 @@ namespace Teltazo.Tests.Fillet
 			Assert.Equal(20, brep.GetEdges().Size);
 			AssertOneClosedSolid(brep);
 			// Each round takes its cross section times its length, less what the mitres leave at its
-			// two ends: the section's first moment about the side face, r^3 (5/6 - pi/4), each.
+			// two ends: the section's first moment about the side face, r^3 (5/6 - pi/4), each. The
+			// facets' slivers take under 0.015 off it (extruding the sections to the corners, 0.2).
 			double removed = 10.0 * (1.0 - Math.PI / 4.0) * r * r - 8.0 * r * r * r * (5.0 / 6.0 - Math.PI / 4.0);
 			Assert.Equal(24.0 - removed, Volume(brep), 0.015);
 		}
