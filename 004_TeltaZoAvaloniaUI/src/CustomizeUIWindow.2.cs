@@ -99,7 +99,7 @@ namespace Teltazo.AvaloniaUI {
         }
         #endregion
         #region toolbars
-        private void RefreshToolbarList(string selectedToolbarId) {
+        private void RefreshToolbarList(string selectedToolbarId = null) {
             refreshing = true;
             try {
                 ToolbarList.Items.Clear();
@@ -320,7 +320,7 @@ namespace Teltazo.AvaloniaUI {
         /// followed by a call to this to show it. The refreshing flag is set while items are
         /// replaced so selection handlers ignore the churn.
         /// </summary>
-        private void RefreshRibbonLayout(string selectedItemId) {
+        private void RefreshRibbonLayout(string selectedItemId = null) {
             refreshing = true;
             try {
                 RibbonLayoutTree.Items.Clear();

@@ -7,6 +7,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
+using Avalonia.VisualTree;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.SolidsSharp.Core;
 
@@ -26,7 +27,7 @@ namespace Teltazo.AvaloniaUI
             // row, until it reaches the TreeViewItem that holds it. Returns null if no such item
             // exists.
             while (source is not null && source is not TreeViewItem)
-                    source = source.GetVisualParent();
+                    source = (source as Visual)?.GetVisualParent();
             return source as TreeViewItem;
         }
 
@@ -525,7 +526,7 @@ namespace Teltazo.AvaloniaUI
             if (conflicts.Count > 0)
             {
                 var details = string.Join(Environment.NewLine, conflicts.ConvertAll(conflict =>
-                    $"{DescribeContext(conflict.Context.Context)}: {DescribeCommand(conflict.Shortcut.CommandName)}"));
+                    $"{DescribeContext(conflict.Context.Context)}: {DescribeCommand(conflict.Conflict.CommandName)}"));
                 var result = MessageBox.Show(this,
                     $"{replacement} is already assigned to:{Environment.NewLine}{details}{Environment.NewLine}{Environment.NewLine}Replace the existing assignment(s)?",
                     Title, MessageBoxButton.YesNo, MessageBoxImage.Warning);
@@ -533,7 +534,7 @@ namespace Teltazo.AvaloniaUI
                 // removed yet at this point.
                 if (result != MessageBoxResult.Yes) return;
                 foreach (var conflict in conflicts)
-                    RemoveShortcut(conflict.Context, conflict.Shortcut);
+                    RemoveShortcut(conflict.Context, conflict.Conflict);
             }
 
             // The old entry is dropped only after the user accepts any conflicts, so answering No

@@ -201,20 +201,21 @@ public partial class CustomizeUIWindow : ApplicationWindow
         CustomizeUI.IsCustomizeModeActive = false;
     }
 
-    private static void SelectItemByTag(ListBox listBox, string tag,
+    private static bool SelectItemByTag(ListBox listBox, string tag,
         Func<ListBoxItem, string>? tagSelector = null)
     {
         // A null tag selects nothing. When no item matches, the current selection is left as it
-        // was.
-        if (tag == null) return;
+        // was. Returns whether an item was selected.
+        if (tag == null) return false;
         tagSelector ??= item => (string)item.Tag!;
         foreach (ListBoxItem item in listBox.Items.Cast<ListBoxItem>())
         {
             if (tagSelector(item) == tag)
             {
                 listBox.SelectedItem = item;
-                break;
+                return true;
             }
         }
+        return false;
     }
 }

@@ -13,6 +13,7 @@ using System.ComponentModel;
 using System.Threading;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.StepFileReader;
+using Path = System.IO.Path;
 using GlobalCore = Teltazo.SolidsSharp.Core.GlobalCore;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;

@@ -9,6 +9,7 @@ using Avalonia.Threading;
 using Teltazo.Imaging;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.StepFileReader;
+using Path = System.IO.Path;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Diagnostics;

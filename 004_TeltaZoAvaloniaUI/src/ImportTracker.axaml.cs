@@ -421,13 +421,13 @@ namespace Teltazo.AvaloniaUI
                     // ".stp" and ".step" both map to Step, and ".igs" and ".iges" both map to
                     // Iges.
                     if (path.ToLower().EndsWith(".sat"))
-                        data.OutputType = ExportType.Acis;
+                        data.OutputType = ExportType.SAT;
                     else if (path.ToLower().EndsWith(".stp") || path.ToLower().EndsWith(".step"))
-                        data.OutputType = ExportType.Step;
+                        data.OutputType = ExportType.STEP;
                     else if (path.ToLower().EndsWith(".igs") || path.ToLower().EndsWith(".iges"))
-                        data.OutputType = ExportType.Iges;
+                        data.OutputType = ExportType.IGES;
                     else if (path.ToLower().EndsWith("3dm"))
-                        data.OutputType = ExportType.OpenNurb;
+                        data.OutputType = ExportType.RHINO;
                     else
                     {
                         MessageBox.Show("Unknown Export type, Please try again.", "Error", MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None, 520);

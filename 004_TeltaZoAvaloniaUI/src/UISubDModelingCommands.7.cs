@@ -1,4 +1,3 @@
-#if STUDIO_AVALONIA
 using Avalonia.Controls;
 using System.Windows;
 
@@ -890,4 +889,3 @@ public partial class UISubDModelingCommands
     #endregion
 
 }
-#endif

@@ -251,7 +251,7 @@ public partial class WpfApplicationSettingsWindow : ApplicationWindow
         object sender,
         Avalonia.Interactivity.RoutedEventArgs e)
     {
-        BrepBackFaceColorPicker_ItemClick(sender, e);
+        MeshBackFaceColorPicker_ItemClick(sender, e);
     }
 
     private void AvaloniaEvent30(

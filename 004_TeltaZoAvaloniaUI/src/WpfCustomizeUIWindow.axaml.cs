@@ -16,6 +16,55 @@ namespace Teltazo.AvaloniaUI
    /// </summary>
    public partial class CustomizeUIWindow : ApplicationWindow
    {
+      // The named controls, filled from the name scope once the window is built (what a markup
+      // file's generated code would declare).
+      private ComboBox ContextSelector;
+      private ListBox ProfileList;
+      private Button LoadProfileButton;
+      private Button OverwriteProfileButton;
+      private Button DeleteProfileButton;
+      private TextBlock CurrentProfileDescription;
+      private Button SaveAsProfileButton;
+      private ListBox QuickAccessCommands;
+      private Button RemoveQuickAccessButton;
+      private Button MoveQuickAccessUpButton;
+      private Button MoveQuickAccessDownButton;
+      private ListBox ToolbarList;
+      private Button DuplicateToolbarButton;
+      private Button DeleteToolbarButton;
+      private TextBox ToolbarTitle;
+      private ComboBox ToolbarPlacement;
+      private CheckBox ToolbarVisible;
+      private Button AddToolbarCommandsButton;
+      private Button RemoveToolbarCommandButton;
+      private Button MoveToolbarCommandUpButton;
+      private Button MoveToolbarCommandDownButton;
+      private ListBox ToolbarCommands;
+      private TreeView RibbonLayoutTree;
+      private TextBlock RibbonSelectionDescription;
+      private ComboBox RibbonDisplayModeSelector;
+      private Button AddRibbonCommandButton;
+      private Button RemoveRibbonItemButton;
+      private Button AddRibbonRowButton;
+      private Button RemoveRibbonRowButton;
+      private ListBox ContextToolbarRows;
+      private Button RemoveContextToolbarRowButton;
+      private ListBox ContextToolbarCommands;
+      private Button AddContextToolbarCommandButton;
+      private Button RemoveContextToolbarCommandButton;
+      private Button MoveContextToolbarCommandUpButton;
+      private Button MoveContextToolbarCommandDownButton;
+      private ListBox ContextMenuRows;
+      private Button RemoveContextMenuRowButton;
+      private ListBox ContextMenuCommands;
+      private Button AddContextMenuCommandButton;
+      private Button RemoveContextMenuCommandButton;
+      private Button MoveContextMenuCommandUpButton;
+      private Button MoveContextMenuCommandDownButton;
+      private ListBox ShortcutList;
+      private Button SetShortcutButton;
+      private Button RemoveShortcutButton;
+
       /// <summary>
       /// Builds the whole window in code. Every Register call adds to one NameScope, and that scope
       /// is attached to the window and sealed only after all three parts are built. The named
@@ -51,6 +100,52 @@ namespace Teltazo.AvaloniaUI
 
          NameScope.SetNameScope(this, nameScope);
          nameScope.Complete();
+         ContextSelector = nameScope.Find<ComboBox>("ContextSelector");
+         ProfileList = nameScope.Find<ListBox>("ProfileList");
+         LoadProfileButton = nameScope.Find<Button>("LoadProfileButton");
+         OverwriteProfileButton = nameScope.Find<Button>("OverwriteProfileButton");
+         DeleteProfileButton = nameScope.Find<Button>("DeleteProfileButton");
+         CurrentProfileDescription = nameScope.Find<TextBlock>("CurrentProfileDescription");
+         SaveAsProfileButton = nameScope.Find<Button>("SaveAsProfileButton");
+         QuickAccessCommands = nameScope.Find<ListBox>("QuickAccessCommands");
+         RemoveQuickAccessButton = nameScope.Find<Button>("RemoveQuickAccessButton");
+         MoveQuickAccessUpButton = nameScope.Find<Button>("MoveQuickAccessUpButton");
+         MoveQuickAccessDownButton = nameScope.Find<Button>("MoveQuickAccessDownButton");
+         ToolbarList = nameScope.Find<ListBox>("ToolbarList");
+         DuplicateToolbarButton = nameScope.Find<Button>("DuplicateToolbarButton");
+         DeleteToolbarButton = nameScope.Find<Button>("DeleteToolbarButton");
+         ToolbarTitle = nameScope.Find<TextBox>("ToolbarTitle");
+         ToolbarPlacement = nameScope.Find<ComboBox>("ToolbarPlacement");
+         ToolbarVisible = nameScope.Find<CheckBox>("ToolbarVisible");
+         AddToolbarCommandsButton = nameScope.Find<Button>("AddToolbarCommandsButton");
+         RemoveToolbarCommandButton = nameScope.Find<Button>("RemoveToolbarCommandButton");
+         MoveToolbarCommandUpButton = nameScope.Find<Button>("MoveToolbarCommandUpButton");
+         MoveToolbarCommandDownButton = nameScope.Find<Button>("MoveToolbarCommandDownButton");
+         ToolbarCommands = nameScope.Find<ListBox>("ToolbarCommands");
+         RibbonLayoutTree = nameScope.Find<TreeView>("RibbonLayoutTree");
+         RibbonSelectionDescription = nameScope.Find<TextBlock>("RibbonSelectionDescription");
+         RibbonDisplayModeSelector = nameScope.Find<ComboBox>("RibbonDisplayModeSelector");
+         AddRibbonCommandButton = nameScope.Find<Button>("AddRibbonCommandButton");
+         RemoveRibbonItemButton = nameScope.Find<Button>("RemoveRibbonItemButton");
+         AddRibbonRowButton = nameScope.Find<Button>("AddRibbonRowButton");
+         RemoveRibbonRowButton = nameScope.Find<Button>("RemoveRibbonRowButton");
+         ContextToolbarRows = nameScope.Find<ListBox>("ContextToolbarRows");
+         RemoveContextToolbarRowButton = nameScope.Find<Button>("RemoveContextToolbarRowButton");
+         ContextToolbarCommands = nameScope.Find<ListBox>("ContextToolbarCommands");
+         AddContextToolbarCommandButton = nameScope.Find<Button>("AddContextToolbarCommandButton");
+         RemoveContextToolbarCommandButton = nameScope.Find<Button>("RemoveContextToolbarCommandButton");
+         MoveContextToolbarCommandUpButton = nameScope.Find<Button>("MoveContextToolbarCommandUpButton");
+         MoveContextToolbarCommandDownButton = nameScope.Find<Button>("MoveContextToolbarCommandDownButton");
+         ContextMenuRows = nameScope.Find<ListBox>("ContextMenuRows");
+         RemoveContextMenuRowButton = nameScope.Find<Button>("RemoveContextMenuRowButton");
+         ContextMenuCommands = nameScope.Find<ListBox>("ContextMenuCommands");
+         AddContextMenuCommandButton = nameScope.Find<Button>("AddContextMenuCommandButton");
+         RemoveContextMenuCommandButton = nameScope.Find<Button>("RemoveContextMenuCommandButton");
+         MoveContextMenuCommandUpButton = nameScope.Find<Button>("MoveContextMenuCommandUpButton");
+         MoveContextMenuCommandDownButton = nameScope.Find<Button>("MoveContextMenuCommandDownButton");
+         ShortcutList = nameScope.Find<ListBox>("ShortcutList");
+         SetShortcutButton = nameScope.Find<Button>("SetShortcutButton");
+         RemoveShortcutButton = nameScope.Find<Button>("RemoveShortcutButton");
       }
 
       private static object Resource(string key)

@@ -15,6 +15,127 @@ using Covs = Teltazo.VPGATopLevelObjects;
 public partial class WpfGraphicsToolbarWindow : ApplicationWindow
 {
     /// <summary>
+    /// The viewport control the toolbar floats over; null until AttachToViewport is called.
+    /// </summary>
+    private Control m_viewportHost;
+
+    public WpfGraphicsToolbarWindow()
+    {
+        InitializeComponent();
+        RefreshDisplayPopupIcon();
+    }
+
+    /// <summary>
+    /// Remembers the viewport the toolbar belongs to; ShowForViewport places the toolbar over its
+    /// top-left corner.
+    /// </summary>
+    public void AttachToViewport(Control viewportHost)
+    {
+        m_viewportHost = viewportHost;
+    }
+
+    /// <summary>
+    /// Shows the toolbar owned by the viewport's window, at the viewport's top-left corner, and
+    /// keeps it there while that window moves or the viewport changes size.
+    /// </summary>
+    public void ShowForViewport()
+    {
+        if (TopLevel.GetTopLevel(m_viewportHost) is Window owner)
+        {
+            owner.PositionChanged += (_, _) => PlaceOverViewport();
+            m_viewportHost.SizeChanged += (_, _) => PlaceOverViewport();
+            Show(owner);
+            PlaceOverViewport();
+            return;
+        }
+        Show();
+    }
+
+    private void PlaceOverViewport()
+    {
+        // A closed toolbar stays subscribed to its owner's moves; it is no longer placed.
+        if (!IsVisible || m_viewportHost == null || TopLevel.GetTopLevel(m_viewportHost) == null)
+            return;
+        Position = Avalonia.VisualExtensions.PointToScreen(m_viewportHost, new Avalonia.Point(4, 4));
+    }
+
+    /// <summary>
+    /// Every object visible in the scene tree, plus the object being edited (which the tree may
+    /// hide). The caller disposes the list; the objects themselves stay alive.
+    /// </summary>
+    internal static IwTArray<Covs.AbsGeometricObject> GetSceneObjectsToShade()
+    {
+        IwTArray<Covs.AbsGeometricObject> objects = new IwTArray<Covs.AbsGeometricObject>();
+        Covs.GraphicObjContainer container = Covs.Global.OpenContext?.GraphicObjContainer;
+        if (container == null)
+            return objects;
+        foreach (Covs.AbsGeometricObject geomObject in container.GetVisibleGeomObjectsInTree(false))
+            if (geomObject != null)
+                objects.Add(geomObject);
+        if (container.EditObject != null && !objects.Contains(container.EditObject))
+            objects.Add(container.EditObject);
+        return objects;
+    }
+
+    /// <summary>
+    /// While an object is being edited only that object is shaded; otherwise every object of the
+    /// scene.
+    /// </summary>
+    private IwTArray<Covs.AbsGeometricObject> GetObjectsToShade()
+    {
+        if (Covs.Global.CurrentEditingObject is Covs.AbsGeometricObject editObject)
+        {
+            IwTArray<Covs.AbsGeometricObject> objects = new IwTArray<Covs.AbsGeometricObject>();
+            objects.Add(editObject);
+            return objects;
+        }
+        return GetSceneObjectsToShade();
+    }
+
+    /// <summary>
+    /// Closes the side windows that the curvature, distance and draft-angle shaders open.
+    /// </summary>
+    private static void CloseAllExtraShaderWindows()
+    {
+        GlobalCore.UICallback.CloseCurvatureDisplayWindow();
+        GlobalCore.UICallback.CloseDistanceDisplayWindow();
+        GlobalCore.UICallback.CloseDraftAnalysisDisplayWindow();
+    }
+
+    /// <summary>
+    /// Shows the chosen entry on the display button, so the button names the shading in use.
+    /// </summary>
+    private void SetDisplayPopupIcon(ContentControl item, string name)
+    {
+        DisplayButton.Content = item?.Content ?? name;
+        ToolTip.SetTip(DisplayButton, name);
+    }
+
+    /// <summary>
+    /// Sets the display button from the shading of the scene's first object; styles without an
+    /// entry of their own (clay, chrome) leave the button as it is.
+    /// </summary>
+    internal void RefreshDisplayPopupIcon()
+    {
+        using var objectList = GetSceneObjectsToShade();
+        if (objectList.Size == 0)
+            return;
+        switch (objectList[0].ShaderDisplay)
+        {
+            case Covs.ShaderDisplayStyle.Default: SetDisplayPopupIcon(DefaultShader, "Default Shader"); break;
+            case Covs.ShaderDisplayStyle.Phong: SetDisplayPopupIcon(PhoneShader, "Phong Shader"); break;
+            case Covs.ShaderDisplayStyle.Zebra: SetDisplayPopupIcon(ZebraShader, "Zebra Shader"); break;
+            case Covs.ShaderDisplayStyle.Curvature: SetDisplayPopupIcon(CurvatureShader, "Curvature Shader"); break;
+            case Covs.ShaderDisplayStyle.Distance: SetDisplayPopupIcon(DistanceShader, "Distance Shader"); break;
+            case Covs.ShaderDisplayStyle.OrenNayerMaterials: SetDisplayPopupIcon(OrenNayerMaterialsShader, "Oren-Nayer materials"); break;
+            case Covs.ShaderDisplayStyle.Normal: SetDisplayPopupIcon(NormalShader, "Normal Shader"); break;
+            case Covs.ShaderDisplayStyle.VertexNormalLines: SetDisplayPopupIcon(VertexNormalLinesShader, "Oren-Nayer + Vertex Normals"); break;
+            case Covs.ShaderDisplayStyle.Cavity: SetDisplayPopupIcon(CavityShader, "Cavity Shader"); break;
+            case Covs.ShaderDisplayStyle.HDRI: SetDisplayPopupIcon(HDRIShader, "HDRI Shader"); break;
+        }
+    }
+
+    /// <summary>
     /// Applies the given shader to every suitable object in the open graphics
     /// container, then refreshes the display popup icon in every open window.
     /// </summary>

@@ -12,6 +12,14 @@ public partial class WpfSketchViewingGroup : WpfGroup
         InitializeComponent();
     }
 
+    private void Trans_IsCheckedChanged(object sender, RoutedEventArgs e)
+    {
+        if (((CheckBox)sender).IsChecked == true)
+            Trans_Checked(sender, e);
+        else
+            Trans_Unchecked(sender, e);
+    }
+
     private void Trans_Checked(object sender, RoutedEventArgs e)
     {
         // The number box starts hidden in markup, so only a checked state reveals it; unchecking

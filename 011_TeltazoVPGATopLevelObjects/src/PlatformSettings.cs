@@ -1557,5 +1557,16 @@ namespace Teltazo.VPGATopLevelObjects
       get => m_units;
       set => m_units = value;
     }
+
+    /// <summary>
+    /// The AI Connection switch: whether this instance may serve the MCP bridge and its tunnel.
+    /// </summary>
+    public bool McpEnabled { get; set; }
+
+    /// <summary>
+    /// The last status line the MCP bridge reported for the settings window; not saved.
+    /// </summary>
+    [XmlIgnore]
+    public string McpStatus { get; set; } = "Stopped";
   }
 }

@@ -9,7 +9,7 @@ using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Animation;
 
 
-namespace Teltazo.Cyborg3D
+namespace Teltazo.AvaloniaUI
 {
     /// <summary>
     /// The scene tree: one row per object of the open context's GraphicObjContainer, with a
@@ -46,6 +46,17 @@ namespace Teltazo.Cyborg3D
         public bool ShowGeomObjects { get; set; } = true;
 
         public bool CanStandardMdiMinimize { get; set; } = true;
+
+        /// <summary>The node of the row clicked last (null until a row is clicked).</summary>
+        public static GraphNode? SelectedNode { get; private set; }
+
+        /// <summary>Puts the theme's scene-tree brushes into this window's resources and paints the list with them.</summary>
+        public void ApplyColorTheme(UIColorThemeType colorTheme)
+        {
+            ObjectViewerRow.ApplyColorTheme(Resources, colorTheme);
+            list.Background = ObjectViewerRow.GetThemeAwareBrush(Resources, "White");
+            list.Foreground = ObjectViewerRow.GetThemeAwareBrush(Resources, "Black");
+        }
 
         public void ContainerChanged(bool nothing)
         {
@@ -132,6 +143,7 @@ namespace Teltazo.Cyborg3D
 
         private void RowClicked(GraphNode node, bool control)
         {
+            SelectedNode = node;
             if (node is AbsGeometricObject)
             {
                 // A plain click replaces the selection; with Ctrl held the object is added to it.
