@@ -30,7 +30,7 @@ public partial class CreateImagePlanes : ApplicationWindow
 
     }
 
-    private void OnClosing(object sender, System.ComponentModel.CancelEventArgs e)
+    private void OnClosing(object sender, WindowClosingEventArgs e)
     {
         // Clears the static so a later dialog doesn't try to close a window that is already
         // closed.

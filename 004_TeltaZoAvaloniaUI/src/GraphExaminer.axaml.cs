@@ -46,6 +46,9 @@ public partial class GraphExaminer : ApplicationWindow
 
     private void FollowSelectionCheckBox_Checked(object? sender, RoutedEventArgs e)
     {
+        // Raised on every change of the check box; only checking it follows the selection.
+        if (sender is CheckBox { IsChecked: not true })
+            return;
         if (IsVisible && pendingObjectViewerSelection is not null)
         {
             Examine(pendingObjectViewerSelection);

@@ -616,7 +616,7 @@ namespace Teltazo.AvaloniaUI
 											foreach (var nonSolid in cbs)
 											{
 												var merged = new IwBrep(nonSolid.Brep);
-												container.MergeBrep(merged);
+												container.MergeBrep(merged, IwMergeOperationType.CombineOnly, 0, false);
 											}
 											foreach (var b in cbs)
 												Global.OpenContext.GraphicObjContainer.RemoveChild(b);

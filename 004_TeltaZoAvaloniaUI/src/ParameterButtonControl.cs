@@ -14,7 +14,7 @@ using Teltazo.SolidsSharp.Core;
 namespace Teltazo.AvaloniaUI;
 
 /// <summary>
-/// Builds a button for a ButtonParameter property. A click writes ButtonParameter.Click into that
+/// Builds a button for a ButtonParameter property. A click writes ButtonParameter.Pressed into that
 /// property.
 /// </summary>
 internal static class ParameterButtonControl
@@ -98,7 +98,7 @@ internal static class ParameterButtonControl
                 return;
             try
             {
-                property.SetValue(command, ButtonParameter.Click);
+                property.SetValue(command, ButtonParameter.Pressed);
             }
             catch (TargetInvocationException ex) when (ex.InnerException is not null)
             {

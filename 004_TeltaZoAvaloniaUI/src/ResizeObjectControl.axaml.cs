@@ -130,6 +130,15 @@ namespace Teltazo.AvaloniaUI
 
 		#endregion
 
+		/// <summary>
+		/// The markup loader's constructor: the window without an object to resize.
+		/// </summary>
+		public ResizeObjectControl()
+		{
+			this.DataContext = this;
+			InitializeComponent();
+		}
+
 		public ResizeObjectControl(VPGASubDObject subDObject)
 		{
 			m_subdivObject = subDObject;

@@ -35,7 +35,7 @@ public partial class UISubDModelingCommands
                 AbsGeometricObject absGeomObj = obj as AbsGeometricObject;
                 if (absGeomObj != null)
                 {
-                    absGeomObj.Parent.IsVisible = true;
+                    absGeomObj.Parent.IsNodeVisible = true;
                     absGeomObj.NodePlacement = subdParentPlacement;
                 }
             }
@@ -318,7 +318,7 @@ public partial class UISubDModelingCommands
     {
         if (AbsExecutive != null)
         {
-            Global.CommandModeController.PushCommandMode(new TransientObjectSelectionCommandMode(GeomInsertAfterPick));
+            Global.CommandModeController.PushCommandMode(new TransientObjectSelectionCommandMode(GeomInsertAfterPick, null));
         }
     }
 

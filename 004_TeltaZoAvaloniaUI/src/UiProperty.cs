@@ -29,6 +29,15 @@ public static class UiProperty
     }
 
     /// <summary>
+    /// Typed form: the owner and value types as type arguments, the default value, and whether
+    /// bindings to the property are two-way by default.
+    /// </summary>
+    public static AvaloniaProperty Register<TOwner, T>(string name, T defaultValue, bool bindsTwoWayByDefault) where TOwner : AvaloniaObject
+    {
+        return RegisterCore<TOwner, T>(name, new FrameworkPropertyMetadata { DefaultValue = defaultValue, BindsTwoWayByDefault = bindsTwoWayByDefault }, null);
+    }
+
+    /// <summary>
     /// Attached properties register against AvaloniaObject, so any object can carry the value;
     /// ownerType only names the owner.
     /// </summary>

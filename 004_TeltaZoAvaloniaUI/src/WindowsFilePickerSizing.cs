@@ -123,7 +123,7 @@ internal sealed class WindowsFilePickerSizing : IDisposable
 		}
 		catch (Exception e)
 		{
-		DocumentFileDiagnostics.Write("picker-size-observation-failed", exception:e);
+		DocumentFileDiagnostics.Write("picker-size-observation-failed", error:e);
 		Dispose();
 		}
 	}
@@ -179,7 +179,7 @@ internal sealed class WindowsFilePickerSizing : IDisposable
 		}
 		catch (Exception e)
 		{
-		DocumentFileDiagnostics.Write("picker-size-recovery-failed", exception:e);
+		DocumentFileDiagnostics.Write("picker-size-recovery-failed", error:e);
 		return;
 		}
 		finally

@@ -28,12 +28,15 @@ namespace Teltazo.AvaloniaUI
 
             InitializeComponent();
 
-            this.Left = UICallback.NewWindowLeft();
-            this.Top = UICallback.NewWindowTop();
+            this.Left = GlobalCore.UICallback.NewWindowLeft();
+            this.Top = GlobalCore.UICallback.NewWindowTop();
         }
 
         private void OnRadioChecked(object sender, RoutedEventArgs e)
         {
+            // Raised for the radio that is unchecked as well; only the newly checked one acts.
+            if (((RadioButton)sender).IsChecked != true)
+                return;
             // Only the "Static - Change Position" radio, matched by its x:Name, shows the origin;
             // renaming it in the XAML silently turns this off.
             SelectionMode.SetOriginVisibility(((RadioButton)sender).Name == "tempRadio" ? true : false);
@@ -56,10 +59,10 @@ namespace Teltazo.AvaloniaUI
             Global.RepaintAllViews();
         }
 
-        private void Window_Closing(object sender, CancelEventArgs e)
+        private void Window_Closing(object sender, WindowClosingEventArgs e)
         {
             // Clears the shared reference so a closed window is not reused.
-            UICallback.AdvancedTriadWindow = null;
+            GlobalCore.UICallback.AdvancedTriadWindow = null;
         }
     }
 }

@@ -103,7 +103,7 @@ public partial class WpfAngleTextBox : TextBox
         {
             // With no open context the unit text falls back to "cm".
             if (Global.OpenContext != null)
-                return ((IwCoreContext)Global.OpenContext).ModelUnitsAbreviation;
+                return Global.OpenContext.ModelUnitsAbreviation;
 
             return "cm";
         }

@@ -477,7 +477,7 @@ namespace Teltazo.AvaloniaUI
         /// This runs on every close, including the window's own close button, so closing without
         /// Cancel also keeps the edited volume.
         /// </summary>
-        void OnClosing(object sender, System.ComponentModel.CancelEventArgs e)
+        void OnClosing(object sender, WindowClosingEventArgs e)
         {
             CurrentDialog = null;
             Global.ActiveViewport.ShowBuildVolume = oldShowBuildVolume;

@@ -78,7 +78,7 @@ namespace Teltazo.AvaloniaUI
                         SketchObj.SketchExec.CommandStack.Clear(true);
                         memSt1.Position = 0;
                         IwSketch.ReadIntoSketchFromMemoryStream(SketchObj.Sketch, memSt1);
-                        SketchObj.Invalidate();
+                        SketchObj.Invalidate(ValidationTypes.All);
                         Global.RepaintAllViews();
                     }
                 }

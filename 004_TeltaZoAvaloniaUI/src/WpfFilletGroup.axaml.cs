@@ -73,7 +73,6 @@ namespace Teltazo.AvaloniaUI
                         }
                     }
 
-                    IwAssert.Throw(IwThrowExceptions.All);
                     foreach (var edge in removeEdges)
                     {
                         // Each crease edge goes into the active group only. Any other group stays

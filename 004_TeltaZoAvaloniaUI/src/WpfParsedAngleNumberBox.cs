@@ -209,13 +209,21 @@ public partial class WpfParsedAngleNumberBox : UserControl, IWpfParsedNumberBox
 		}
 	}
 
-	public void OnSpinnerMouseDown(object sender, PointerEventArgs e)
+	public void OnSpinnerMouseDown(object sender, Avalonia.Input.PointerPressedEventArgs e)
 	{
 		m_mouseXDown = e.GetPosition(this).X;
 		m_mouseYDown = e.GetPosition(this).Y;
 		m_mouseDownOnSpinner = true;
 		// An empty value is taken as 0 at the start of a drag.
 		m_prevValue = Value.GetValueOrDefault();
+	}
+
+	/// <summary>
+	/// The spinner buttons' pointer-release handler; the wheel handler calls OnSpinnerMouseUp itself.
+	/// </summary>
+	private void OnSpinnerPointerReleased(object sender, Avalonia.Input.PointerReleasedEventArgs e)
+	{
+		OnSpinnerMouseUp(sender, e);
 	}
 
 	public void OnSpinnerMouseUp(object sender, PointerEventArgs e)

@@ -183,7 +183,7 @@ namespace Teltazo.AvaloniaUI
     {
       MyTextBox.DecreaseValue();
     }
-    public void OnSpinnerMouseDown( object sender, PointerEventArgs e )
+    public void OnSpinnerMouseDown( object sender, Avalonia.Input.PointerPressedEventArgs e)
     {
       m_mouseXDown = e.GetPosition( this ).X;
       m_mouseYDown = e.GetPosition( this ).Y;
@@ -192,6 +192,14 @@ namespace Teltazo.AvaloniaUI
       // arithmetic always has a number.
       m_prevValue = Value ?? Minimum ?? 0.0;
     }
+    /// <summary>
+    /// The spinner buttons' pointer-release handler; the wheel handler calls OnSpinnerMouseUp itself.
+    /// </summary>
+    private void OnSpinnerPointerReleased(object sender, Avalonia.Input.PointerReleasedEventArgs e)
+    {
+        OnSpinnerMouseUp(sender, e);
+    }
+
     public void OnSpinnerMouseUp( object sender, PointerEventArgs e )
     {
       e.Pointer.Capture( null );

@@ -211,13 +211,21 @@ namespace Teltazo.AvaloniaUI
 
         public void OnSpinnerMouseDown(
             object sender,
-            Avalonia.Input.PointerEventArgs e)
+            Avalonia.Input.PointerPressedEventArgs e)
         {
             m_mouseXDown = e.GetPosition(this).X;
             m_mouseYDown = e.GetPosition(this).Y;
             m_mouseDownOnSpinner = true;
             // The drag offsets from the value at press time; an empty value counts as 0.
             m_prevValue = Value ?? 0d;
+        }
+
+        /// <summary>
+        /// The spinner buttons' pointer-release handler; the wheel handler calls OnSpinnerMouseUp itself.
+        /// </summary>
+        private void OnSpinnerPointerReleased(object sender, Avalonia.Input.PointerReleasedEventArgs e)
+        {
+            OnSpinnerMouseUp(sender, e);
         }
 
         public void OnSpinnerMouseUp(

@@ -262,7 +262,7 @@ namespace Teltazo.AvaloniaUI
             MyTextBox.DecreaseValue();
         }
 
-        public void OnSpinnerMouseDown(object sender, PointerEventArgs e)
+        public void OnSpinnerMouseDown(object sender, Avalonia.Input.PointerPressedEventArgs e)
         {
             // A read-only editor never arms dragging, so the spinner only clicks.
             if (MyTextBox.IsReadOnly)
@@ -276,6 +276,14 @@ namespace Teltazo.AvaloniaUI
             // Drag offsets are applied to this start value; with no Value it starts from Minimum,
             // else 0.
             m_prevValue=Value ?? Minimum ?? 0.0;
+        }
+
+        /// <summary>
+        /// The spinner buttons' pointer-release handler; the wheel handler calls OnSpinnerMouseUp itself.
+        /// </summary>
+        private void OnSpinnerPointerReleased(object sender, Avalonia.Input.PointerReleasedEventArgs e)
+        {
+            OnSpinnerMouseUp(sender, e);
         }
 
         public void OnSpinnerMouseUp(object sender, PointerEventArgs e)

@@ -247,7 +247,7 @@ namespace Teltazo.AvaloniaUI
         //
         // user clicked down on the mouse
         //
-        public void OnSpinnerMouseDown(object sender, Avalonia.Input.PointerEventArgs e)
+        public void OnSpinnerMouseDown(object sender, Avalonia.Input.PointerPressedEventArgs e)
         {
             m_mouseXDown = e.GetPosition(this).X;
             m_mouseYDown = e.GetPosition(this).Y;
@@ -259,6 +259,14 @@ namespace Teltazo.AvaloniaUI
         //
         // user releases the mouse button
         //
+        /// <summary>
+        /// The spinner buttons' pointer-release handler; the wheel handler calls OnSpinnerMouseUp itself.
+        /// </summary>
+        private void OnSpinnerPointerReleased(object sender, Avalonia.Input.PointerReleasedEventArgs e)
+        {
+            OnSpinnerMouseUp(sender, e);
+        }
+
         public void OnSpinnerMouseUp(object sender, Avalonia.Input.PointerEventArgs e)
         {
             // Releasing the capture hands pointer events back to normal routing.

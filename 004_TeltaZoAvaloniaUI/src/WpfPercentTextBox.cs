@@ -41,7 +41,7 @@ public partial class WpfPercentTextBox : TextBox
             RoutingStrategies.Tunnel);
     }
 
-    public static readonly AvaloniaProperty ValueWithUnitProperty = UiProperty.Register(nameof(ValueWithUnit), typeof(string), typeof(WpfPercentTextBox),
+    public static readonly AvaloniaProperty ValueWithUnitProperty = UiProperty.Register("ValueWithUnit", typeof(string), typeof(WpfPercentTextBox),
         new FrameworkPropertyMetadata { BindsTwoWayByDefault = true });
 
     public static readonly AvaloniaProperty ValueProperty = UiProperty.Register(nameof(Value), typeof(double?), typeof(WpfPercentTextBox), 

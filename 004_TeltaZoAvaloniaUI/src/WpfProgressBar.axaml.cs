@@ -75,6 +75,19 @@ public partial class WpfProgressBar : ApplicationWindow
     myProgressBar.Refresh();
   }
 
+  /// <summary>
+  /// Shows a message in the label under the bar, leaving the bar as it is; callable from any thread.
+  /// </summary>
+  public void UpdateMessage(string message)
+  {
+    Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+    {
+      if (cancellingRender || detailsClosed)
+        return;
+      fileLabel.Content = message;
+    });
+  }
+
   internal void EnableRenderDetails()
   {
     // Width grows to fit the details panel; height follows content again.

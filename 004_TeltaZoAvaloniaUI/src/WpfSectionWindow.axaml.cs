@@ -44,7 +44,7 @@ public partial class WpfSectionWindow : ApplicationWindow
         GraphicContainer.SectionZAxis = true;
     }
 
-    private void Window_Closing(object? sender, CancelEventArgs e)
+    private void Window_Closing(object? sender, WindowClosingEventArgs e)
     {
         // Drops the reference kept in UICallback once this window closes.
         GlobalCore.UICallback.SectionOptionsWindow = null;

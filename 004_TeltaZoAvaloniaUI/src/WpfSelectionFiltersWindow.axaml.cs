@@ -36,55 +36,55 @@ namespace Teltazo.AvaloniaUI
         void KeepCoplanar(object sender, RoutedEventArgs e)
         {
             if (null != SelectionMode)
-                SelectionMode.EdgeFilter = EdgeSelectionFilter.CoplanarOnly;
+                SelectionMode.EdgeFilter = EdgeSelectionFilter.KeepCoplanarEdges;
         }
 
         void RemoveCoplanar(object sender, RoutedEventArgs e)
         {
             if (null != SelectionMode)
-                SelectionMode.EdgeFilter = EdgeSelectionFilter.CoplanarExcluded;
+                SelectionMode.EdgeFilter = EdgeSelectionFilter.RemoveCoplanarEdges;
         }
 
         void KeepAll(object sender, RoutedEventArgs e)
         {
             if (null != SelectionMode)
-                SelectionMode.EdgeFilter = EdgeSelectionFilter.Weighted;
+                SelectionMode.EdgeFilter = EdgeSelectionFilter.KeepAllCreaseEdges;
         }
 
         void KeepFull(object sender, RoutedEventArgs e)
         {
             if (null != SelectionMode)
-                SelectionMode.EdgeFilter = EdgeSelectionFilter.FullyWeighted;
+                SelectionMode.EdgeFilter = EdgeSelectionFilter.KeepFullCreaseEdges;
         }
 
         void KeepPartial(object sender, RoutedEventArgs e)
         {
             if (null != SelectionMode)
-                SelectionMode.EdgeFilter = EdgeSelectionFilter.PartialWeighted;
+                SelectionMode.EdgeFilter = EdgeSelectionFilter.KeepPartialCreaseEdges;
         }
 
         void KeepQuads(object sender, RoutedEventArgs e)
         {
             if (null != SelectionMode)
-                SelectionMode.FaceFilter = FaceSelectionFilter.Quads;
+                SelectionMode.FaceFilter = FaceSelectionFilter.KeepQuads;
         }
 
         void KeepNonQuads(object sender, RoutedEventArgs e)
         {
             if (null != SelectionMode)
-                SelectionMode.FaceFilter = FaceSelectionFilter.NonQuads;
+                SelectionMode.FaceFilter = FaceSelectionFilter.KeepNonQuads;
         }
 
         void KeepMoreThan5Sided(object sender, RoutedEventArgs e)
         {
             if (null != SelectionMode)
-                SelectionMode.FaceFilter = FaceSelectionFilter.MoreThan5Sided;
+                SelectionMode.FaceFilter = FaceSelectionFilter.KeepMoreThan5Sided;
         }
 
         void KeepWithOpenEdges(object sender, RoutedEventArgs e)
         {
             if (null != SelectionMode)
-                SelectionMode.FaceFilter = FaceSelectionFilter.OpenEdged;
+                SelectionMode.FaceFilter = FaceSelectionFilter.KeepWithOpenEdges;
         }
 
         void SelectWithinBoundary(object sender, RoutedEventArgs e)
@@ -127,7 +127,7 @@ namespace Teltazo.AvaloniaUI
             Global.RepaintAllViews();
         }
 
-        void OnClosing(object sender, CancelEventArgs e)
+        void OnClosing(object sender, WindowClosingEventArgs e)
         {
             // Clearing the host's reference lets it create a fresh window next time instead of
             // reusing this closed one.

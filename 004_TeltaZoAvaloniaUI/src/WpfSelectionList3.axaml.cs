@@ -113,6 +113,15 @@ namespace Teltazo.AvaloniaUI
             };
         }
 
+        /// <summary>
+        /// The markup loader's constructor: a list not yet tied to a command.
+        /// </summary>
+        public WpfSelectionList3()
+        {
+            InitializeComponent();
+            AttachAvaloniaEvents();
+        }
+
         public WpfSelectionList3(AbstractTopLevelCommand objWithParam, int indexOfSelection)
         {
             mySelectionListIndex = indexOfSelection;
@@ -195,9 +204,9 @@ namespace Teltazo.AvaloniaUI
 
         private void menu_deactivate_selection(object sender, EventArgs e)
         {
-            // An index of -1 together with bActive false clears the active external selection for
+            // An index of -1 clears the active external selection for
             // the whole command, not only for this list.
-            myCommand.SetActiveExternalSelection(-1, bActive: false);
+            myCommand.SetActiveExternalSelection(-1, false);
         }
 
         private void my_leftMouseUp(object sender, PointerEventArgs args)
@@ -205,7 +214,7 @@ namespace Teltazo.AvaloniaUI
             // SelectedIndex is read before calling SetActiveExternalSelection, so the preview uses
             // the row that was clicked even if that call changes the list.
             int selectedIndex = commandSelectionListBox.SelectedIndex;
-            myCommand.SetActiveExternalSelection(mySelectionListIndex, bActive: false);
+            myCommand.SetActiveExternalSelection(mySelectionListIndex, false);
             myCommand.SelectionPreview(mySelectionListIndex, selectedIndex);
             Global.RepaintAllViews();
         }
@@ -226,7 +235,7 @@ namespace Teltazo.AvaloniaUI
         private void my_leftMouseUpItem(object sender, PointerEventArgs args)
         {
             int selectedIndex = commandSelectionListBox.SelectedIndex;
-            myCommand.SetActiveExternalSelection(mySelectionListIndex, bActive: false);
+            myCommand.SetActiveExternalSelection(mySelectionListIndex, false);
             myCommand.SelectionPreview(mySelectionListIndex, selectedIndex);
             Global.RepaintAllViews();
         }

@@ -142,7 +142,7 @@ namespace Teltazo.AvaloniaUI
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void OnClosing(object? sender, CancelEventArgs e)
+        private void OnClosing(object? sender, WindowClosingEventArgs e)
         {
         }
     }

@@ -91,9 +91,9 @@ namespace Teltazo.AvaloniaUI
         public virtual void Cancel_Click(object sender, RoutedEventArgs e)
         {
 
-            // Cancel pops the mode with cancelOperation false and oneShot true, then clears redo
-            // history on the object being edited.
-            Global.CommandModeController.PopCommandMode(cancelOperation: false, oneShot: true);
+            // Cancel pops the mode without a full escape, cancelling the current mode, then clears
+            // redo history on the object being edited.
+            Global.CommandModeController.PopCommandMode(false, true);
 
             //if we finish editing, clear all the redo commands.
             if (Global.CurrentEditingObject != null)

@@ -40,7 +40,7 @@ namespace Teltazo.AvaloniaUI
             }
         }
 
-        private void VertexEditor_Closing(object sender, CancelEventArgs e)
+        private void VertexEditor_Closing(object sender, WindowClosingEventArgs e)
         {
             // These must remove the same handlers added in the constructor, or the closed window
             // keeps receiving events.

@@ -20,6 +20,12 @@ namespace Teltazo.VPGATopLevelObjects
     public partial class VPGASubDObject : AbsGeometricObject
     {
         /// <summary>
+        /// What a level-of-detail or tweak edit invalidates: everything but the shader, as the SubD
+        /// edit modes do after a change.
+        /// </summary>
+        public const ValidationTypes SUBD_REFRESH = ValidationTypes.All ^ ValidationTypes.Shader;
+
+        /// <summary>
         /// Keeps a match of the names of points in the subd to the cloth problem...
         /// </summary>
         [PersistedField(1)]

@@ -103,6 +103,12 @@ namespace ActiproSoftware.UI.Avalonia.Controls.Docking
 
 		internal void Remove(DockingWindow window)
 		{
+			if (window.FloatingHost is { } host)
+			{
+				window.FloatingHost = null;
+				host.Content = null;
+				host.Close();
+			}
 			if (window.ParentContainer is TabControl container)
 			{
 				var tab = container.Items.OfType<TabItem>().FirstOrDefault(item => ReferenceEquals(item.Content, window));

@@ -80,6 +80,9 @@ namespace ActiproSoftware.UI.Avalonia.Controls.Docking
 		/// <summary>The tab container the window is shown in, or null while it is closed.</summary>
 		public Control ParentContainer { get; internal set; }
 
+		/// <summary>The window of its own the window is shown in while it floats, or null.</summary>
+		internal Window FloatingHost { get; set; }
+
 		public bool CanClose { get; set; } = true;
 		public bool CanBecomeDocument { get; set; } = true;
 		public TabLayoutKind TabbedMdiLayoutKind { get; set; }
@@ -107,6 +110,7 @@ namespace ActiproSoftware.UI.Avalonia.Controls.Docking
 		{
 			if (!IsOpen)
 				Open();
+			FloatingHost?.Activate();
 			DockSite?.Activate(this);
 			if (focus)
 				Focus();
@@ -174,6 +178,42 @@ namespace ActiproSoftware.UI.Avalonia.Controls.Docking
 				dockSite.ToolWindows.Add(this);
 			DockSide = side;
 			dockSite.DockToSide(this, side);
+		}
+
+		/// <summary>
+		/// Shows the window in a window of its own, of the given size, at the given screen point (centred
+		/// on the dock site's window when there is none), owned by the dock site's window.
+		/// </summary>
+		public void Float(Point? location, Size size)
+		{
+			DockSite?.Remove(this);
+			var host = new Window { Width = size.Width, Height = size.Height, ShowInTaskbar = false };
+			host[!Window.TitleProperty] = this[!TitleProperty];
+			if (location is { } at)
+			{
+				host.WindowStartupLocation = WindowStartupLocation.Manual;
+				host.Position = new PixelPoint((int)at.X, (int)at.Y);
+			}
+			else
+			{
+				host.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+			}
+			host.Content = this;
+			// Closing the floating window closes the tool window; Open docks it again.
+			host.Closed += (_, _) =>
+			{
+				if (!ReferenceEquals(FloatingHost, host))
+					return;
+				host.Content = null;
+				FloatingHost = null;
+				IsOpen = false;
+			};
+			FloatingHost = host;
+			IsOpen = true;
+			if (DockSite != null && TopLevel.GetTopLevel(DockSite) is Window owner)
+				host.Show(owner);
+			else
+				host.Show();
 		}
 
 		/// <summary>Puts the window in the same container as the target, as another tab.</summary>
