@@ -15,6 +15,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.StepFileReader;
+using Path = System.IO.Path;
 
 
 namespace Teltazo.AvaloniaUI
@@ -652,7 +653,7 @@ namespace Teltazo.AvaloniaUI
             }
             catch (Exception ex)
             {
-                DocumentFileDiagnostics.Write("command-failed", exception: ex);
+                DocumentFileDiagnostics.Write("command-failed", error: ex);
                 GlobalCore.UICallback.DisplayError("Could not open the file. "
                     + ex.Message);
             }

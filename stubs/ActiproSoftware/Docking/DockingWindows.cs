@@ -15,6 +15,7 @@ namespace ActiproSoftware.UI.Avalonia.Controls.Docking
 	{
 		Docked,
 		Document,
+		Floating,
 	}
 
 	public enum TabLayoutKind
@@ -63,6 +64,11 @@ namespace ActiproSoftware.UI.Avalonia.Controls.Docking
 
 		public string Title { get => GetValue(TitleProperty); set => SetValue(TitleProperty, value); }
 
+		public static readonly StyledProperty<Color?> TabTintColorProperty = AvaloniaProperty.Register<DockingWindow, Color?>(nameof(TabTintColor));
+
+		/// <summary>The colour the window's tab is tinted with; null leaves the theme's colour.</summary>
+		public Color? TabTintColor { get => GetValue(TabTintColorProperty); set => SetValue(TabTintColorProperty, value); }
+
 		public bool IsOpen
 		{
 			get => isOpen;
@@ -79,9 +85,6 @@ namespace ActiproSoftware.UI.Avalonia.Controls.Docking
 
 		/// <summary>The tab container the window is shown in, or null while it is closed.</summary>
 		public Control ParentContainer { get; internal set; }
-
-		/// <summary>The window of its own the window is shown in while it floats, or null.</summary>
-		internal Window FloatingHost { get; set; }
 
 		public bool CanClose { get; set; } = true;
 		public bool CanBecomeDocument { get; set; } = true;
@@ -100,7 +103,41 @@ namespace ActiproSoftware.UI.Avalonia.Controls.Docking
 		public void Close()
 		{
 			DockSite?.Remove(this);
+			floatingHost?.Close();
 			IsOpen = false;
+		}
+
+		/// <summary>The top-level window that holds the window while it floats, else null.</summary>
+		private Window floatingHost;
+
+		/// <summary>
+		/// Takes the window out of its dock site and shows it alone in a top-level window of the
+		/// given size, at the given screen point or where the system places it.
+		/// </summary>
+		public void Float(Point? location, Size size)
+		{
+			if (IsOpen)
+				DockSite?.Remove(this);
+			floatingHost?.Close();
+			Window host = new Window { Title = Title, Width = size.Width, Height = size.Height, Content = this };
+			if (location is Point point)
+			{
+				host.WindowStartupLocation = WindowStartupLocation.Manual;
+				host.Position = new PixelPoint((int)point.X, (int)point.Y);
+			}
+			host.Closed += (_, _) =>
+			{
+				host.Content = null;
+				if (floatingHost == host)
+				{
+					floatingHost = null;
+					IsOpen = false;
+				}
+			};
+			floatingHost = host;
+			State = DockingWindowState.Floating;
+			IsOpen = true;
+			host.Show();
 		}
 
 		public void Activate() => Activate(true);
@@ -110,7 +147,6 @@ namespace ActiproSoftware.UI.Avalonia.Controls.Docking
 		{
 			if (!IsOpen)
 				Open();
-			FloatingHost?.Activate();
 			DockSite?.Activate(this);
 			if (focus)
 				Focus();
@@ -178,42 +214,6 @@ namespace ActiproSoftware.UI.Avalonia.Controls.Docking
 				dockSite.ToolWindows.Add(this);
 			DockSide = side;
 			dockSite.DockToSide(this, side);
-		}
-
-		/// <summary>
-		/// Shows the window in a window of its own, of the given size, at the given screen point (centred
-		/// on the dock site's window when there is none), owned by the dock site's window.
-		/// </summary>
-		public void Float(Point? location, Size size)
-		{
-			DockSite?.Remove(this);
-			var host = new Window { Width = size.Width, Height = size.Height, ShowInTaskbar = false };
-			host[!Window.TitleProperty] = this[!TitleProperty];
-			if (location is { } at)
-			{
-				host.WindowStartupLocation = WindowStartupLocation.Manual;
-				host.Position = new PixelPoint((int)at.X, (int)at.Y);
-			}
-			else
-			{
-				host.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-			}
-			host.Content = this;
-			// Closing the floating window closes the tool window; Open docks it again.
-			host.Closed += (_, _) =>
-			{
-				if (!ReferenceEquals(FloatingHost, host))
-					return;
-				host.Content = null;
-				FloatingHost = null;
-				IsOpen = false;
-			};
-			FloatingHost = host;
-			IsOpen = true;
-			if (DockSite != null && TopLevel.GetTopLevel(DockSite) is Window owner)
-				host.Show(owner);
-			else
-				host.Show();
 		}
 
 		/// <summary>Puts the window in the same container as the target, as another tab.</summary>
