@@ -535,7 +535,7 @@ namespace Teltazo.AvaloniaUI
         private void BrowseTextureBitmapLibrary_Click(object sender, RoutedEventArgs e)
         {
             TextureBitmapBrowserWindow browser = new TextureBitmapBrowserWindow(
-                TextureBitmapBrowserSelectionMode.Browse, monochromeOnly: false)
+                TextureBitmapBrowserSelectionMode.Browse)
             {
                 Owner = this
             };
