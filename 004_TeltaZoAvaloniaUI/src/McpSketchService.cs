@@ -452,7 +452,7 @@ public sealed class McpSketchService
             var body = new VPGASketchObject(container, sketch, plane) { Name = Global.OpenContext.GetUniqueName(name), HideEdges = false, HideVertices = false };
             part.AddCommandBeforeRollback(container);
             body.SnappingParameters = new IwSnappingParameters(IwSnappingConstraintType.NoConstraints);
-            DiagnosticPrimitiveCommands.RecordSketchCreated(body, plane, firstNestedSketch: false);
+            DiagnosticPrimitiveCommands.RecordSketchCreated(body, plane, createdPlane: false);
             Finalize(body, geometry: true);
             Global.OpenContext.ObjectExec.Select(body, SelectAction.ClearSelectionListFirst);
             GlobalCore.UICallback?.RefreshObjectViewer(); Global.RepaintAllViews();

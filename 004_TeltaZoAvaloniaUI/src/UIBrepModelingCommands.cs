@@ -392,7 +392,7 @@ namespace Teltazo.AvaloniaUI
             // GetPatternTarget guarantees the parent is a top-level command with an owning part
             // only on the editing-target path. The inferred path takes the object from a history
             // command's GeometryObject.
-            CurvePatternCmdMode curvePatternCmdMode = new CurvePatternCmdMode(new CurvePatternCmd(((AbstractTopLevelCommand)selectedGeometryObject.Parent).OwningPart, selectedGeometryObject), beginDrag: true);
+            CurvePatternCmdMode curvePatternCmdMode = new CurvePatternCmdMode(new CurvePatternCmd(((AbstractTopLevelCommand)selectedGeometryObject.Parent).OwningPart, selectedGeometryObject), isNewCommand: true);
             Global.CommandModeController.PushCommandMode(curvePatternCmdMode);
             Global.RepaintAllViews();
         }
@@ -404,7 +404,7 @@ namespace Teltazo.AvaloniaUI
             {
                 return;
             }
-            LinearPatternCmdMode linearPatternCmdMode = new LinearPatternCmdMode(new LinearPatternCmd(((AbstractTopLevelCommand)selectedGeometryObject.Parent).OwningPart, selectedGeometryObject), beginDrag: true);
+            LinearPatternCmdMode linearPatternCmdMode = new LinearPatternCmdMode(new LinearPatternCmd(((AbstractTopLevelCommand)selectedGeometryObject.Parent).OwningPart, selectedGeometryObject), isNewCommand: true);
             Global.CommandModeController.PushCommandMode(linearPatternCmdMode);
             Global.RepaintAllViews();
         }
@@ -416,7 +416,7 @@ namespace Teltazo.AvaloniaUI
             {
                 return;
             }
-            RotationalPatternCmdMode rotationalPatternCmdMode = new RotationalPatternCmdMode(new RotationalPatternCmd(((AbstractTopLevelCommand)selectedGeometryObject.Parent).OwningPart, selectedGeometryObject), beginDrag: true);
+            RotationalPatternCmdMode rotationalPatternCmdMode = new RotationalPatternCmdMode(new RotationalPatternCmd(((AbstractTopLevelCommand)selectedGeometryObject.Parent).OwningPart, selectedGeometryObject), isNewCommand: true);
             Global.CommandModeController.PushCommandMode(rotationalPatternCmdMode);
             Global.RepaintAllViews();
         }

@@ -18,6 +18,27 @@ public class AlignObjectsCmdMode : ObjectSelectionCommandMode
     public ObservableCollection<string> ReferenceObjectList { get; set; }
     public ObservableCollection<string> AlignObjectList { get; set; }
 
+    /// <summary>
+    /// With no existing align command a new one is made in the active part with the reference
+    /// objects; an existing command is put back into edit state instead, keeping its own objects.
+    /// The preview is on from the start, so each change re-aligns the objects at once.
+    /// </summary>
+    public AlignObjectsCmdMode(IwTArray<AbsGeometricObject> referenceObjects, AlignObjectsCmd optExistingAlignCommand)
+        : base(false, null)
+    {
+        AlignObjects = optExistingAlignCommand;
+        ReferenceObjectList = new ObservableCollection<string>();
+        AlignObjectList = new ObservableCollection<string>();
+        if (AlignObjects is null)
+            AlignObjects = new AlignObjectsCmd(Global.OpenContext.ActivePart, referenceObjects);
+        else
+            AlignObjects.StartEditing();
+        PreviewCommand = true;
+        SetInputObjectsSelection(false);
+        SetOutputObjectsSelection(false);
+        UpdateDialogBox();
+    }
+
     public AlignmentPositionType RefXAlignment
     {
         get { return m_refXAlignment; }
