@@ -1004,13 +1004,15 @@ namespace Teltazo.AvaloniaUI
                         if (progress > lastProgress)
                         {
                             lastProgress = progress;
-                            progressWindow?.UpdateProgress(progress);
+                            progressWindow?.SetPercentage(progress, message);
                         }
-                        progressWindow?.UpdateTitle("LuxCore Render Engine — " + message);
+                        if (progressWindow != null)
+                            progressWindow.Title = "LuxCore Render Engine — " + message;
                     }
                 }), (phase, progress) => Dispatcher.UIThread.Post(() =>
                 {
-                    progressWindow?.UpdateTitle("LuxCore Render Engine — " + phase);
+                    if (progressWindow != null)
+                        progressWindow.Title = "LuxCore Render Engine — " + phase;
                 }), renderCancellation.Token);
 
                 WpfRenderResultWindow? resultWindow;

@@ -165,17 +165,33 @@ namespace Teltazo.AvaloniaUI
 
                     await PublishRenderProgressAsync(renderProgress);
                 }
+                // Each progressive preview opens the preview window, with Stop Rendering, or
+                // shows in the one already open; the final image replaces it below.
+                void ReportPreview(string previewPath, int samples)
+                {
+                    Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                    {
+                        string previewLabel = renderLabel + " — " + samples + " samples";
+                        if (previewWindow != null && previewWindow.IsVisible)
+                        {
+                            previewWindow.UpdateImage(previewPath, previewLabel);
+                            return;
+                        }
+                        previewWindow = new WpfRenderProgressWindow(previewPath, previewLabel, renderCancellation.Cancel);
+                        previewWindow.Show();
+                    });
+                }
                 BlenderRenderResult renderResult = useBundledCycles
                     ? await CyclesHeadlessRenderer.RenderAsync(
                         settings,
                         ReportProgress,
-                        progressWindow.UpdateMessage,
+                        ReportPreview,
                         renderCancellation.Token,
                         ReportRenderProgress)
                     : await BlenderHeadlessRenderer.RenderAsync(
                         settings,
                         ReportProgress,
-                        progressWindow.UpdateMessage,
+                        ReportPreview,
                         renderCancellation.Token,
                         ReportRenderProgress);
                 WpfRenderResultWindow? resultWindow;

@@ -172,18 +172,19 @@ namespace Teltazo.SolidsSharp.Construction
                     aWireShells.Add(pWireShell);
                 pBrep.DeleteWireEdgeSimple(aWireEdgesSwept[i]);
             }
-            // A wire shell left with no wire edges goes too, so that no shell keeps a deleted
-            // edgeuse as its head.
+            // A wire shell left with no wire edges is emptied, so that no shell keeps a deleted
+            // edgeuse as its head (a copy of the brep would map that head to another item). The
+            // shell itself stays in its region.
             IwTArray<IwEdge> aRemainingWires = new IwTArray<IwEdge>();
             for (int i = 0; i < aWireShells.Size; i++)
             {
                 IwShell pWireShell = aWireShells[i];
-                pWireShell.GetWireEdges(aRemainingWires);
-                if (aRemainingWires.Size > 0)
+                // A shell that took the swept faces is no longer a wire shell.
+                if (!pWireShell.IsWireShell())
                     continue;
-                pWireShell.ListHead = null;
-                pWireShell.Region.Remove(pWireShell);
-                pWireShell.Dispose();
+                pWireShell.GetWireEdges(aRemainingWires);
+                if (aRemainingWires.Size == 0)
+                    pWireShell.ListHead = null;
             }
 
             if (rpOptNewFaces != null)

@@ -10,10 +10,12 @@ namespace Teltazo.SolidsSharp.StepFileReader {
         public IReadOnlyList<StepBrepSource> GetBrepSources() {
             // This maps each kernel face back to the id of the first STEP face that referenced it.
             // When several faces share one kernel face, only the lowest-listed id is kept.
+            // The kernel face is the face entity's own reference; its geometry entity refers to
+            // the face's surface.
             Dictionary<IwFace, long> originalFaces = Entities
                 .OfType<Face>()
-                .Where(face => face.FaceGeometry.IwObjectReference != null)
-                .GroupBy(face => (IwFace)face.FaceGeometry.IwObjectReference!)
+                .Where(face => face.IwObjectReference is IwFace)
+                .GroupBy(face => (IwFace)face.IwObjectReference!)
                 .ToDictionary(group => group.Key, group => group.First().Id);
 
             List<StepBrepSource> sources = [];
@@ -25,6 +27,9 @@ namespace Teltazo.SolidsSharp.StepFileReader {
                     continue;
                 }
 
+                // A brep just read has no face ids yet; the faces get them here, keeping any they
+                // hold, so the map below has one key per face.
+                brep.IDMappersGenerateUsingExistingUniqueIDs();
                 using IwTArray<IwFace> brepFaces = brep.GetFaces();
                 sources.Add(new StepBrepSource(
                     brep,
@@ -737,7 +742,12 @@ namespace Teltazo.SolidsSharp.StepFileReader {
             IwTArray<IwEdgeuse> edgeuses = [];
             IwTArray<IwLoopuse> loopuses = [];
             iwShell.GetFaceuses(faceuses);
-            foreach (IwFaceuse faceuse in faceuses) {
+            // A solid region's shell holds the faceuses that face into the solid, while a STEP
+            // face of a closed shell faces out of it, so those faces are written through their
+            // other faceuse.
+            bool bOutOfSolid = !iwShell.Region.IsVoidRegion;
+            foreach (IwFaceuse shellFaceuse in faceuses) {
+                IwFaceuse faceuse = bOutOfSolid ? shellFaceuse.OtherFaceuse : shellFaceuse;
                 IwFace face = faceuse.Face;
                 // A face can appear in more than one face use. Only the first use is converted,
                 // and its orientation decides SameSense.

@@ -27,9 +27,8 @@ public sealed class ImportCommandTests
         var info = new FileTransInfo(command.FileNames, false) { m_importCmd = command };
         using var worker = new BackgroundWorker { WorkerReportsProgress = true };
         UISubdApplicationCommands.ReadImportForAutomation(info, worker);
-        var outputs = command.GetResultingGeometryObjects();
-        Assert.Equal(1, outputs.Size);
-        return Assert.IsType<VPGAMeshObject>(outputs[0]).Mesh;
+        // The reader links the mesh object it made to the command as the command's output.
+        return Assert.IsType<VPGAMeshObject>(Assert.Single(command.GetOutputs())).Mesh;
     }
 
     [Fact]
