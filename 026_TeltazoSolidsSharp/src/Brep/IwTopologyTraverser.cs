@@ -136,7 +136,8 @@ namespace Teltazo.SolidsSharp.Brep
         }
 
         /// <summary>
-        /// Gathers the faces connected to pFace through shared unmarked edges (pFace included).
+        /// Gathers the faces connected to pFace through shared unmarked edges (pFace included) and
+        /// marks them.
         /// </summary>
         public void CollectFaces(IwFace pFace, IwTArray<IwFace> rFaces)
         {
@@ -149,6 +150,13 @@ namespace Teltazo.SolidsSharp.Brep
                 if (pEdge.IsMarked()) markedEdges.Add(pEdge);
             }
             CollectFacesWithHash(pFace, markedEdges, rFaces);
+            // The faces gathered are marked too: the boolean skips marked faces as classified
+            // already. Left unmarked, one piece was gathered again from each of its intersection
+            // edges and listed for deletion several times.
+            for (int i = 0; i < rFaces.Size; i++)
+            {
+                rFaces[i].Mark();
+            }
         }
 
         /// <summary>
