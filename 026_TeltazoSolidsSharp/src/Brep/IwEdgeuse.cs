@@ -548,6 +548,13 @@ namespace Teltazo.SolidsSharp.Brep
 				aParameters.Add(dParameter);
 			}
 			IwBSplineCurve.InterpolatePoints(aUVPoints, aParameters, 3, null, null, false, IwCurveParameterizationType.ChordLength, out IwBSplineCurve pUVCurve);
+			// The interpolation takes its own parameters (a line comes back on [0,1]); its knots
+			// are mapped onto the edge's interval so that the trim curve shares the edge's
+			// parameters (a trim of a part of a split edge was evaluated at the wrong places).
+			if (pUVCurve != null && vInterval.Max > vInterval.Min)
+			{
+				pUVCurve.NurbsCurve.ScaleKnotVector(vInterval);
+			}
 			rpUVCurve = pUVCurve;
 		}
 		#endregion Trim curve creation
