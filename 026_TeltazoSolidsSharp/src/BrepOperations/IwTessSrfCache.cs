@@ -210,19 +210,23 @@ namespace Teltazo.SolidsSharp.BrepOperations
 		}
 
 		/// <summary>
-		/// A node that a trim edge passes through or touches is on the boundary, and its children
-		/// are classed with only the edges that reach it; any other node is inside or outside as
-		/// its centre is, and so is its whole subtree. An inside node thus never shares a side
+		/// A node that a trim edge passes through or touches (within the UV polygon's tolerance)
+		/// is on the boundary, and its children are classed with only the edges that reach it;
+		/// any other node is inside or outside as its centre is, and so is its whole subtree. An inside node thus never shares a side
 		/// with the trim loop, which leaves room between the loop and the interior rectangles.
 		/// </summary>
 		private void ClassifyNode(int lNode, IwTArray<IwPolyEdge> aEdges)
 		{
 			int lAux = m_pTree.GetNodeData(lNode);
 			IwExtent2d sDomain = GetAuxUVDomain(lAux);
+			// Touching is tested within the UV polygon's tolerance: a trim edge on a node's side,
+			// off it by rounding, left the node inside and the loop was paved twice along that side.
+			IwExtent2d sTouchDomain = sDomain;
+			sTouchDomain.ExpandAbsolute(m_pUVPolyBrep.Tolerance, m_pUVPolyBrep.Tolerance);
 			IwTArray<IwPolyEdge> aCrossing = new IwTArray<IwPolyEdge>();
 			foreach (IwPolyEdge pEdge in aEdges)
 			{
-				if (SegmentCrossesBox(pEdge.StartPoint, pEdge.EndPoint, sDomain))
+				if (SegmentCrossesBox(pEdge.StartPoint, pEdge.EndPoint, sTouchDomain))
 					aCrossing.Add(pEdge);
 			}
 			IwNodeClassType eClass = IwNodeClassType.OnBoundary;
