@@ -212,8 +212,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
 		/// <summary>
 		/// A node that a trim edge passes through or touches (within the UV polygon's tolerance)
 		/// is on the boundary, and its children are classed with only the edges that reach it;
-		/// any other node is inside or outside as its centre is, and so is its whole subtree. An inside node thus never shares a side
-		/// with the trim loop, which leaves room between the loop and the interior rectangles.
+		/// any other node is inside or outside as its centre is, and so is its whole subtree. An
+		/// inside node thus never shares a side with the trim loop, which leaves room between the
+		/// loop and the interior rectangles.
 		/// </summary>
 		private void ClassifyNode(int lNode, IwTArray<IwPolyEdge> aEdges)
 		{

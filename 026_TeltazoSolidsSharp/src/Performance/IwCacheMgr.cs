@@ -269,12 +269,13 @@ namespace Teltazo.SolidsSharp.Performance
 						{
 							return null;
 						}
+						IwTrimSrfCacheRef pTrimCache = new IwTrimSrfCacheRef(pFace, dChordHeight, dAngle, 0.0, 0.0, 0.0,
+							m_dSolverMinSideLengthRatioUV);
 						// The cache counts as trimmed only once its tree holds the trim implants
 						// (IwTrimSrfCacheRef.BuildTree sets the flag; a tree built while the brep is
 						// being edited has none). Marked trimmed here, a cache made during a boolean
 						// had an empty trim tree, and its face classified every UV point as Unknown.
-						return new IwTrimSrfCacheRef(pFace, dChordHeight, dAngle, 0.0, 0.0, 0.0,
-							m_dSolverMinSideLengthRatioUV);
+						return pTrimCache;
 					}
 				case IwObjectCacheType.Brep:
 					{
