@@ -271,7 +271,10 @@ namespace Teltazo.SolidsSharp.Performance
 						}
 						IwTrimSrfCacheRef pTrimCache = new IwTrimSrfCacheRef(pFace, dChordHeight, dAngle, 0.0, 0.0, 0.0,
 							m_dSolverMinSideLengthRatioUV);
-						pTrimCache.HaveTrimmedSurfaceCache = true;
+						// The cache counts as trimmed only once its tree holds the trim implants
+						// (IwTrimSrfCacheRef.BuildTree sets the flag; a tree built while the brep is
+						// being edited has none). Marked trimmed here, a cache made during a boolean
+						// had an empty trim tree, and its face classified every UV point as Unknown.
 						return pTrimCache;
 					}
 				case IwObjectCacheType.Brep:
