@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
+using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Animation;
@@ -127,8 +128,7 @@ internal sealed class AnimationFrameRenderer
                     token,
                     opacityFrames.Any(frame => frame.Count != 0) ? opacityFrames : null,
                     request.Range,
-                    request.TemporalSamples,
-                    includeCaptureFiles: true);
+                    request.TemporalSamples);
                 SaveStatus("Remote rendering");
                 return document;
             }

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Media;
 using System;
 using Teltazo.VPGATopLevelObjects;

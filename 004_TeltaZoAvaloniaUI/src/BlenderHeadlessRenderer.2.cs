@@ -225,12 +225,12 @@ internal static partial class BlenderHeadlessRenderer
                                 File.ReadAllText(cachePath))!;
                             renderedPath = Path.Combine(workDirectory, "Composited.png");
                             string postProcessPath = Path.Combine(workDirectory, "PostProcess.json");
-                            WriteCrLfText(postProcessPath, JsonSerializer.Serialize(new
+                            WriteCrLfText(postProcessPath, JsonSerializer.Serialize(new BlenderPostProcessJob
                             {
-                                cache = cachePath,
-                                defaults = cache.Defaults,
-                                output = renderedPath,
-                                trialWatermarkScript = Path.Combine(
+                                ManifestPath = cachePath,
+                                Settings = cache.Defaults,
+                                ImageFilePath = renderedPath,
+                                WatermarkScript = Path.Combine(
                                     Path.GetDirectoryName(job.CaptureScript)!,
                                     "trial_watermark.py")
                             }) + "\n");

@@ -44,7 +44,7 @@ internal static class CyclesHeadlessRenderer
 
     internal static async Task<BlenderRenderResult> RenderAsync(
         BlenderRenderSettings settings, Action<int, string?> reportProgress,
-        Action<string, int> reportPreview, CancellationToken token, Action<BlenderRenderProgress>? reportDetailedProgress)
+        Action<string, int> reportPreview, CancellationToken token, Action<BlenderRenderProgress>? reportDetailedProgress = null)
     {
         token.ThrowIfCancellationRequested();
         // In occlusion-only mode the sample count comes from the occlusion setting, raised to at
@@ -52,8 +52,7 @@ internal static class CyclesHeadlessRenderer
         var renderingSamples = settings.AmbientOcclusionOnly ? Math.Max(settings.AmbientOcclusionSamples, 1) : settings.Samples;
         var snapshot = CyclesSceneSnapshot.Create(settings, renderingSamples, text => reportProgress?.Invoke(2, text));
         // A random folder per render keeps concurrent renders from overwriting each other's EXR
-        // files; the finally block deletes it, so any returned path inside it is only valid until
-        // this method returns.
+        // files; the finally block deletes it.
         var assetDirectory = Path.Combine(Path.GetTempPath(), "PowerSurfacingRender", Path.GetRandomFileName());
         Directory.CreateDirectory(assetDirectory);
         try
@@ -126,7 +125,12 @@ internal static class CyclesHeadlessRenderer
             if (process.ExitCode != 0) throw new InvalidOperationException(stderr);
             reportProgress(99, "Exact Cycles post-processing");
             var output = await ComposeRawAsync(raw, renderingSamples, false);
-            return new(output, stdout, stderr);
+            // The asset folder is deleted below, so the finished image is kept in a folder of its
+            // own.
+            var kept = Path.Combine(Path.GetTempPath(), "PowerSurfacingRender", "Cycles_" + Guid.NewGuid().ToString("N"), "Render.png");
+            Directory.CreateDirectory(Path.GetDirectoryName(kept)!);
+            File.Copy(output, kept);
+            return new(kept, stdout, stderr);
 
             // Shared by previews and the final image: it writes a post-process manifest beside the
             // raw EXR and composites it, so a preview and the final output land at the same .png

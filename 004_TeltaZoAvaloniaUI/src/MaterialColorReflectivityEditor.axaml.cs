@@ -335,7 +335,7 @@ public partial class MaterialColorReflectivityEditor : UserControl
         Grid.SetColumn(labelBlock, 0); grid.Children.Add(labelBlock);
         var swatchHost = new Border { Width = 32, Height = 20, BorderThickness = new Avalonia.Thickness(1), CornerRadius = new Avalonia.CornerRadius(2), Margin = new Avalonia.Thickness(4,0,4,0), BorderBrush = Brushes.Gray };
         var swatch = new Button { Background = Brushes.Transparent, BorderThickness = new Avalonia.Thickness(0) };
-        swatch.SetResourceReference(StyledElement.ThemeProperty, "MaterialColorSwatchButtonStyle");
+        swatch.SetResourceReference(Avalonia.StyledElement.ThemeProperty, "MaterialColorSwatchButtonStyle");
         swatchHost.Child = swatch;
         Grid.SetColumn(swatchHost, 1); grid.Children.Add(swatchHost);
         var clear = new Button { Content = "Clear", Width = 50, Height = 22, IsVisible = allowClear };
@@ -481,7 +481,7 @@ public partial class MaterialColorReflectivityEditor : UserControl
                 PlaceholderText = "Custom",
                 ItemsSource = roughnessPresets
                     ? Enum.GetValues<IwMaterialRoughness>().Select(value => new ComboBoxItem { Content = IwMaterialPresets.GetDisplayName(value), Tag = IwMaterialPresets.GetValue(value) }).ToArray()
-                    : Enum.GetValues<IwMaterialReflectiveness>().Select(value => new ComboBoxItem { Content = value == IwMaterialReflectiveness.LowReflectivity ? "Low Reflectivity" : IwMaterialPresets.GetDisplayName(value), Tag = IwMaterialPresets.GetValue(value) }).ToArray()
+                    : Enum.GetValues<IwMaterialReflectiveness>().Select(value => new ComboBoxItem { Content = value == IwMaterialReflectiveness.Low ? "Low Reflectivity" : IwMaterialPresets.GetDisplayName(value), Tag = IwMaterialPresets.GetValue(value) }).ToArray()
             };
             Avalonia.Automation.AutomationProperties.SetName(presets, roughnessPresets ? "Roughness preset" : "Reflectiveness preset");
             ToolTip.SetTip(presets, roughnessPresets

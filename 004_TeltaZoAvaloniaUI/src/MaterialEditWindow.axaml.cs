@@ -235,9 +235,9 @@ public partial class MaterialEditWindow : ApplicationWindow
                 this,
                 "The material could not be saved." + Environment.NewLine +
                     Environment.NewLine + exception.Message,
-                title: "Save Material",
+                caption: "Save Material",
                 buttons: MessageBoxButton.OK,
-                icon: MessageBoxImage.Error);
+                image: MessageBoxImage.Error);
         }
     }
 
@@ -259,11 +259,11 @@ public partial class MaterialEditWindow : ApplicationWindow
         _refreshingMaterialPresetControls = true;
         try
         {
-            // None is never offered as a choice. A definition whose finish is None therefore shows
-            // no selection.
+            // Default, the finish of types without one, is never offered as a choice. A
+            // definition whose finish is Default therefore shows no selection.
             foreach (IwMaterialFinish finish in Enum.GetValues<IwMaterialFinish>())
             {
-                if (finish == IwMaterialFinish.None)
+                if (finish == IwMaterialFinish.Default)
                     continue;
 
                 materialFinishComboBox.Items.Add(new ComboBoxItem
@@ -476,7 +476,7 @@ public partial class MaterialEditWindow : ApplicationWindow
 
         var browser = new TextureBitmapBrowserWindow(
             TextureBitmapBrowserSelectionMode.PbrMaterial,
-            allowTextureFileSelection: false)
+            allowMultipleMaterialSelection: false)
         {
             Owner = this
         };
@@ -493,9 +493,9 @@ public partial class MaterialEditWindow : ApplicationWindow
             MessageBox.Show(
                 this,
                 "The selected folder does not contain recognized PBR texture maps.",
-                title: "Load PBR Texture Folder",
+                caption: "Load PBR Texture Folder",
                 buttons: MessageBoxButton.OK,
-                icon: MessageBoxImage.Information);
+                image: MessageBoxImage.Information);
             return;
         }
 

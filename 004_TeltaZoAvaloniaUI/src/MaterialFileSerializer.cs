@@ -107,7 +107,8 @@ namespace Teltazo.AvaloniaUI
             else
             {
                 // Non-PNG sources are decoded and only the first frame is re-encoded as PNG.
-                BitmapDecoder decoder = BitmapDecoder.Create(new Uri(Path.GetFullPath(sourceBitmapPath)), BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+                using Stream input = File.OpenRead(Path.GetFullPath(sourceBitmapPath));
+                BitmapDecoder decoder = BitmapDecoder.Create(input, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
                 var encoder = new PngBitmapEncoder();
                 encoder.Frames.Add(BitmapFrame.Create(decoder.Frames[0]));
                 using (Stream stream = File.Create(target))

@@ -61,6 +61,22 @@ public sealed partial class MaterialHelpIllustration : Control
         }
     }
 
+    /// <summary>
+    /// Draws one example into a Resolution-sized square: a checkerboard behind examples that show
+    /// see-through surfaces (transmission and opacity), then the cached sphere, faded by the
+    /// example's opacity for the opacity topic.
+    /// </summary>
+    private void DrawExample(DrawingContext dc, int index)
+    {
+        double v = _topic.Examples.Length > 1 ? index / (double)(_topic.Examples.Length - 1) : 1.0;
+        bool seeThrough = _topic.Visual is "Transmission" or "TransmissionRoughness" or "MultipleScattering" or "Opacity"
+            || _topic.Visual == "Preset" && index == 2;
+        if (seeThrough)
+            Checker(dc);
+        using (dc.PushOpacity(_topic.Visual == "Opacity" ? v : 1.0))
+            dc.DrawImage(_spheres[index], new Rect(0, 0, Resolution, Resolution));
+    }
+
     private IImage CreateSphere(int index)
     {
         const int size = 224;

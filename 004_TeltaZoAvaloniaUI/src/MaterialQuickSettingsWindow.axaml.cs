@@ -228,9 +228,9 @@ public partial class MaterialQuickSettingsWindow : ApplicationWindow
         // comes from the preset's own value.
         var (tintedColor, chromeRoughness, visualReflectivity) = reflectiveness switch
         {
-            IwMaterialReflectiveness.Black => (new IwVector4d(0.80, 0.82, 0.85, 1.0), 0.02, 1.00),
-            IwMaterialReflectiveness.WeaklyReflective => (new IwVector4d(0.74, 0.76, 0.79, 1.0), 0.20, 0.82),
-            IwMaterialReflectiveness.ModeratelyReflective => (new IwVector4d(0.68, 0.70, 0.73, 1.0), 0.42, 0.56),
+            IwMaterialReflectiveness.NotReflective => (new IwVector4d(0.80, 0.82, 0.85, 1.0), 0.02, 1.00),
+            IwMaterialReflectiveness.Low => (new IwVector4d(0.74, 0.76, 0.79, 1.0), 0.20, 0.82),
+            IwMaterialReflectiveness.MediumReflective => (new IwVector4d(0.68, 0.70, 0.73, 1.0), 0.42, 0.56),
             IwMaterialReflectiveness.HighlyReflective => (new IwVector4d(0.63, 0.65, 0.68, 1.0), 0.68, 0.28),
             _ => (new IwVector4d(0.58, 0.60, 0.63, 1.0), 0.92, 0.0)
         };

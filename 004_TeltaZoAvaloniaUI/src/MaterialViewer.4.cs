@@ -34,7 +34,7 @@ namespace Teltazo.AvaloniaUI
             string modulePath = MdlMaterialDirectoryStore.EnsureDirectoryExists();
             if (string.IsNullOrWhiteSpace(modulePath) || !Directory.Exists(modulePath))
             {
-                MessageBox.Show(UICallback.GetMainWindow() as Avalonia.Controls.Window, "The configured MDL Materials folder is unavailable. Choose it in Application Settings > Folders Used > MDL Materials.", "Browse MDL Materials", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, dipWidth: 520);
+                MessageBox.Show(UICallback.GetMainWindow() as Avalonia.Controls.Window, "The configured MDL Materials folder is unavailable. Choose it in Application Settings > Folders Used > MDL Materials.", "Browse MDL Materials", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, width: 520);
                 return;
             }
 
@@ -92,7 +92,7 @@ namespace Teltazo.AvaloniaUI
                 : null;
             if (modulePathWillBeImported && string.IsNullOrWhiteSpace(destinationDirectory))
             {
-                MessageBox.Show(UICallback.GetMainWindow() as Avalonia.Controls.Window, "The Created Materials folder is unavailable. Choose it in Application Settings > Folders Used > Created Materials.", "Import MDL Materials", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, dipWidth: 520);
+                MessageBox.Show(UICallback.GetMainWindow() as Avalonia.Controls.Window, "The Created Materials folder is unavailable. Choose it in Application Settings > Folders Used > Created Materials.", "Import MDL Materials", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, width: 520);
                 return;
             }
 
@@ -334,7 +334,7 @@ namespace Teltazo.AvaloniaUI
             }
             if (failures.Count > 0)
             {
-                MessageBox.Show(UICallback.GetMainWindow() as Avalonia.Controls.Window, $"Some material files could not be loaded:{Environment.NewLine}{Environment.NewLine}{string.Join(Environment.NewLine, failures)}", "Load MDL Material", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, dipWidth: 520);
+                MessageBox.Show(UICallback.GetMainWindow() as Avalonia.Controls.Window, $"Some material files could not be loaded:{Environment.NewLine}{Environment.NewLine}{string.Join(Environment.NewLine, failures)}", "Load MDL Material", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, width: 520);
             }
             if (modulePathWillBeImported)
             {
@@ -348,7 +348,7 @@ namespace Teltazo.AvaloniaUI
                     MessageBoxButton.OK,
                     MessageBoxImage.Information,
                     MessageBoxResult.None,
-                    dipWidth: 520);
+                    width: 520);
             }
         }
 

@@ -312,6 +312,8 @@ internal sealed partial class RemoteAnimationRenderer
         return $"Remote renders on {machines}: {active} active / {allowed} allowed" + (ceiling > 0 ? $" ({mode} ceiling {ceiling})" : string.Empty);
     }
 
+    private List<string> CancelUnfinishedJobs() => RemoteQueueCancellation.CancelUnfinished(queue, submitted);
+
     private static string WorkerGroup(RenderWorkerInfo worker) => string.IsNullOrWhiteSpace(worker.WorkerGroupId) ? worker.Id : worker.WorkerGroupId!;
 
     private void DeleteScratch()

@@ -166,7 +166,7 @@ namespace Teltazo.AvaloniaUI
                 // only after its scene files are published.
                 await Task.Run(async () =>
                 {
-                    snapshot.WriteRemoteScene(scenePath);
+                    snapshot.WriteRemoteScene(scenePath, CancellationToken.None);
                     job.SceneFiles = await queue.PublishSceneAsync(job.SceneId, scenePath);
                     await queue.SubmitAsync(job, framePath);
                 });

@@ -34,7 +34,7 @@ sealed internal class RemoteRenderQueueWindow : ApplicationWindow
     }
     private static async Task LaunchMonitorAsync()
     {
-        try { await RenderCompanionHost.LaunchAsync(monitor: true); }
+        try { await RenderCompanionHost.LaunchAsync(showWindow: true); }
         catch (Exception ex) { GlobalCore.UICallback?.DisplayError(ex.Message); }
     }
 

@@ -77,5 +77,6 @@ internal sealed partial class RemoteTurntableRenderer
     /// Deletion happens only when the resolved path still lies under the app's RemoteTurntable temp
     /// root. IO and access errors are swallowed so cleanup cannot hide the real outcome.
     /// </summary>
+    private List<string> CancelUnfinishedJobs()=>RemoteQueueCancellation.CancelUnfinished(queue,submitted);
     private void DeleteScratch(){try{var root=Path.GetFullPath(Path.Combine(Path.GetTempPath(),"PowerSurfacingStudio","RemoteTurntable"))+Path.DirectorySeparatorChar;var path=Path.GetFullPath(scratch);if(path.StartsWith(root,StringComparison.OrdinalIgnoreCase)&&Directory.Exists(path))Directory.Delete(path,true);}catch(Exception cause)when(cause is IOException or UnauthorizedAccessException){}}
 }

@@ -72,6 +72,68 @@ internal static class RenderPostProcessor
            new RenderPostProcessorSession(manifestPath);
   }
 
+  /// <summary>
+  /// Post-processes a cached render into outputPath and returns the numeric statistics the
+  /// compositor wrote beside it. Interactive requests use the same compositor; the window shows
+  /// them as previews only.
+  /// </summary>
+  internal static async Task<Dictionary<string, double>> ApplyAsync(
+    string manifestPath,
+    BlenderPostProcessCache cache,
+    BlenderPostProcessSettings settings,
+    string outputPath,
+    CancellationToken cancellationToken,
+    bool interactive = false)
+  {
+    ArgumentNullException.ThrowIfNull(cache);
+    string preview = await PostProcessAsync(manifestPath, settings, null, false, cancellationToken);
+    return MoveResult(preview, outputPath);
+  }
+
+  /// <summary>
+  /// Moves a compositor result with its statistics and clipping sidecars to outputPath and reads
+  /// the statistics' numeric values.
+  /// </summary>
+  internal static Dictionary<string, double> MoveResult(string preview, string outputPath)
+  {
+    CleanupDerivedImages(outputPath);
+    File.Move(preview, outputPath, true);
+    foreach (string suffix in DerivedSuffixes)
+    {
+      if (File.Exists(preview + suffix))
+        File.Move(preview + suffix, outputPath + suffix, true);
+    }
+    Dictionary<string, double> statistics = new(StringComparer.Ordinal);
+    if (!File.Exists(outputPath + ".json"))
+      return statistics;
+    using JsonDocument document = JsonDocument.Parse(File.ReadAllText(outputPath + ".json"));
+    foreach (JsonProperty property in document.RootElement.EnumerateObject())
+    {
+      if (property.Value.ValueKind == JsonValueKind.Number)
+        statistics[property.Name] = property.Value.GetDouble();
+    }
+    return statistics;
+  }
+
+  /// <summary>Sidecars the compositor writes beside an image.</summary>
+  private static readonly string[] DerivedSuffixes = [".json", ".clipping.png"];
+
+  /// <summary>
+  /// Deletes the statistics and clipping files that belong to an image; missing or locked files
+  /// are left.
+  /// </summary>
+  internal static void CleanupDerivedImages(string imagePath)
+  {
+    if (string.IsNullOrWhiteSpace(imagePath))
+      return;
+    foreach (string suffix in DerivedSuffixes)
+    {
+      try { File.Delete(imagePath + suffix); }
+      catch (IOException) { }
+      catch (UnauthorizedAccessException) { }
+    }
+  }
+
   internal static string FindStandaloneScript(string controllerDirectory)
   {
     // The script lives in a RenderPostProcess folder that is a sibling of the runtime folder.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
@@ -111,6 +112,20 @@ internal sealed class RenderPostProcessorSession : IDisposable
         StopWorker();
       throw;
     }
+  }
+
+  /// <summary>
+  /// Runs one request and moves its image and sidecars to outputPath. Interactive requests are
+  /// composited at half size.
+  /// </summary>
+  internal async Task<Dictionary<string, double>> ApplyAsync(
+    BlenderPostProcessSettings settings,
+    string outputPath,
+    CancellationToken cancellationToken,
+    bool interactive = false)
+  {
+    string preview = await PostProcessAsync(settings, interactive ? 0.5 : 1.0, cancellationToken);
+    return RenderPostProcessor.MoveResult(preview, outputPath);
   }
 
   private Process StartWorker()

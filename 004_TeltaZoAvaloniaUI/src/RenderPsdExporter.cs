@@ -227,7 +227,7 @@ internal static class RenderPsdExporter
         return new(rawPath, settings);
     }
 
-    private static void Prepare(IMagickImage<ushort> image, string? name, CompositeOperator blend)
+    private static void Prepare(IMagickImage<byte> image, string? name, CompositeOperator blend)
     {
         image.ColorType = ColorType.TrueColorAlpha;
         image.Depth = 16;

@@ -67,7 +67,7 @@ namespace Teltazo.AvaloniaUI
             // pass is copied straight into Layers.
             foreach (var pass in cache.RenderPasses ?? [])
             {
-                if (pass is not null && pass.PreviewKind == RenderPassPreviewKind.Image
+                if (pass is not null && pass.PreviewKind == KeyShotPassPreviewKind.Color
                     && TrialWatermark.SelectsPass(pass.ExrLayerName))
                     Protect(pass.FilePath, pass.ExrLayerName);
             }

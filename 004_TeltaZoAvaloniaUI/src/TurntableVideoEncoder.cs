@@ -356,5 +356,111 @@ namespace Teltazo.AvaloniaUI
             try { if (File.Exists(path)) File.Delete(path); }
             catch (Exception) { /* Best-effort cleanup. */ }
         }
+
+        /// <summary>
+        /// What a turntable folder's Turntable.json says about the sequence: the fraction of the
+        /// requested frames that finished, and the frame size. Both are null when the manifest is
+        /// missing or lacks them.
+        /// </summary>
+        internal static TurntableQuality QualityReport(string directory)
+        {
+            string path = Path.Combine(directory ?? string.Empty, "Turntable.json");
+            if (!File.Exists(path))
+                return new TurntableQuality(null, null);
+            try
+            {
+                using var document = System.Text.Json.JsonDocument.Parse(File.ReadAllText(path));
+                var root = document.RootElement;
+                double? fraction = root.TryGetProperty("totalFrames", out var total) && total.TryGetInt32(out int completed)
+                    && root.TryGetProperty("requestedFrames", out var requested) && requested.TryGetInt32(out int count) && count > 0
+                        ? Math.Clamp(completed / (double)count, 0.0, 1.0)
+                        : null;
+                string? resolution = root.TryGetProperty("width", out var width) && width.TryGetInt32(out int pixelsWide)
+                    && root.TryGetProperty("height", out var height) && height.TryGetInt32(out int pixelsHigh)
+                        ? pixelsWide + "×" + pixelsHigh
+                        : null;
+                return new TurntableQuality(fraction, resolution);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+            {
+                return new TurntableQuality(null, null);
+            }
+        }
+
+        /// <summary>
+        /// Encodes the folder's frames at the frame rate its Turntable.json records (30 without
+        /// one). The displayed frame, when given, becomes the folder's thumbnail once the MP4 is
+        /// saved. Cancellation is reported as the "Cancelling" phase before it is thrown.
+        /// </summary>
+        internal static async Task<string> EncodeAsync(
+            string sourceDirectory,
+            string outputPath,
+            CancellationToken cancellationToken,
+            Action<TurntableEncodingProgress>? reportProgress,
+            BitmapSource? displayedFrame = null)
+        {
+            int frameCount = FindFrames(sourceDirectory).Length;
+            using var cancelling = cancellationToken.Register(
+                () => reportProgress?.Invoke(new TurntableEncodingProgress("Cancelling", 0, 0)));
+            string saved = await CreateMp4AtPathAsync(
+                sourceDirectory, outputPath, ReadFrameRate(sourceDirectory),
+                (percent, text) => reportProgress?.Invoke(new TurntableEncodingProgress(
+                    text, (int)Math.Round(percent / 100.0 * frameCount), percent / 100.0)),
+                cancellationToken);
+            if (displayedFrame != null)
+            {
+                var encoder = new PngBitmapEncoder();
+                encoder.Frames.Add(BitmapFrame.Create(displayedFrame));
+                using var stream = File.Create(Path.Combine(sourceDirectory, ThumbnailFileName));
+                encoder.Save(stream);
+            }
+            return saved;
+        }
+
+        /// <summary>Whether a complete MP4 of this folder sits at outputPath.</summary>
+        internal static bool IsBuilt(string sourceDirectory, string outputPath)
+        {
+            if (string.IsNullOrWhiteSpace(outputPath))
+                return false;
+            string path = string.Equals(Path.GetExtension(outputPath), ".mp4", StringComparison.OrdinalIgnoreCase)
+                ? outputPath : outputPath + ".mp4";
+            return File.Exists(path) && new FileInfo(path).Length > 0 && Directory.Exists(sourceDirectory);
+        }
+
+        /// <summary>
+        /// Copies the frame at frameIndex (clamped to the sequence) to the folder's thumbnail.
+        /// </summary>
+        internal static void SaveThumbnail(string directory, int frameIndex)
+        {
+            string[] frames = FindFrames(directory);
+            string frame = frames[Math.Clamp(frameIndex, 0, frames.Length - 1)];
+            File.Copy(frame, Path.Combine(directory, ThumbnailFileName), true);
+        }
+
+        /// <summary>Not a frame_*.png name, so a turntable folder's frames never include it.</summary>
+        private const string ThumbnailFileName = "Thumbnail.png";
+
+        private static int ReadFrameRate(string directory)
+        {
+            try
+            {
+                string path = Path.Combine(directory, "Turntable.json");
+                if (File.Exists(path))
+                {
+                    using var document = System.Text.Json.JsonDocument.Parse(File.ReadAllText(path));
+                    if (document.RootElement.TryGetProperty("frameRate", out var rate) && rate.TryGetInt32(out int value)
+                        && value is >= 1 and <= 120)
+                        return value;
+                }
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException) { }
+            return 30;
+        }
     }
+
+    /// <summary>Completed fraction of the requested frames and the frame size label.</summary>
+    internal sealed record TurntableQuality(double? Fraction, string? ResolutionLabel);
+
+    /// <summary>One encoding step: its phase text, the frames done and the fraction done.</summary>
+    internal sealed record TurntableEncodingProgress(string Phase, int Frame, double Fraction);
 }

@@ -890,7 +890,7 @@ internal sealed class WpfAnimationRenderWindow : ApplicationWindow
                             "queue directory is configured.");
                     // The queue object is built only so any exception from an unusable directory
                     // shows as a status message before the render starts.
-                    _ = new Rendering.RenderQueue(preferences.QueueDirectory);
+                    _ = new RenderQueue(preferences.QueueDirectory);
                     remote = preferences;
                 }
             }

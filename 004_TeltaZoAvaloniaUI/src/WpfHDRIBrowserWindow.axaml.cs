@@ -274,7 +274,7 @@ public partial class WpfHDRIBrowserWindow : ApplicationWindow
 
         // The window closes with a positive result only when the environment was actually applied;
         // on failure it stays open and the feedback is shown by the settings window.
-        if ( WpfHDRISettingsWindow.TryApplyEnvironmentFile( item.EnvironmentPath, showDialogFeedback: true ) )
+        if ( WpfHDRISettingsWindow.TryApplyEnvironmentFile( item.EnvironmentPath, reportErrors: true ) )
         {
             DialogResult = true;
         }

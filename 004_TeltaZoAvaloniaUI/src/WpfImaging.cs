@@ -53,6 +53,13 @@ namespace Teltazo.AvaloniaUI
             IsFrozen = true;
         }
 
+        /// <summary>
+        /// Freezing only records the request, so every image can be frozen.
+        /// </summary>
+        public bool CanFreeze => true;
+
+        public PixelSize PixelSize => new PixelSize(PixelWidth, PixelHeight);
+
         public Size Size => new Size(Width, Height);
 
         public void Draw(DrawingContext context, Rect sourceRect, Rect destRect)

@@ -287,7 +287,7 @@ public partial class WpfRenderResultWindow : ApplicationWindow
 			// without one.
 			await RenderCaptureExporter.CopyPassAsync(pass.FilePath, dialog.FileName,
 				postCache?.TrialWatermark ?? false,
-				pass.PreviewKind == RenderPassPreviewKind.Beauty ? pass.ExrLayerName : null, CancellationToken.None);
+				pass.PreviewKind == KeyShotPassPreviewKind.Color ? pass.ExrLayerName : null, CancellationToken.None);
 			PostProcessStatus.Text = "Saved " + pass.Name + ": " + dialog.FileName;
 		}
 		catch (Exception ex)

@@ -143,6 +143,14 @@ public sealed class BlenderRenderSettings
         _ => 64
     };
 
+    /// <summary>Beauty samples of the selected quality.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public int Samples => GetSampleCount();
+
+    /// <summary>Samples of the ambient-occlusion pass; zero when that pass is off.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public int AmbientOcclusionSamples => GetLayerSampleCount(AmbientOcclusionSamplesPercent);
+
     /// <summary>Renderer capture passes require 0%, 25%, 50%, or 100%.</summary>
     public static int ValidateLayerSamplesPercent(int percent) =>
         percent is 0 or 25 or 50 or 100 ? percent : 25;

@@ -24,3 +24,16 @@ public enum BlenderResolutionMode {
    /// </summary>
    Custom   //13
 }
+
+/// <summary>
+/// The names the viewport size settings give the two kinds of mode: the viewport's own resolution
+/// and a fixed size.
+/// </summary>
+public static class BlenderResolutionModeNames
+{
+   extension(BlenderResolutionMode)
+   {
+      public static BlenderResolutionMode ViewResolution => BlenderResolutionMode.Viewport;
+      public static BlenderResolutionMode FixedResolution => BlenderResolutionMode.Custom;
+   }
+}

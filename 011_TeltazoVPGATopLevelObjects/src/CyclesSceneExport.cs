@@ -245,6 +245,26 @@ namespace Teltazo.VPGATopLevelObjects
         private static void WriteJson(string file, object value) => File.WriteAllText(file,
             JsonSerializer.Serialize(value, new JsonSerializerOptions { WriteIndented = true })
                 .Replace("\r\n", "\n").Replace("\n", "\r\n") + "\r\n", new UTF8Encoding(false));
+        /// <summary>
+        /// Captures the open scene for one direct Cycles render of the given sample count; the
+        /// capture's warnings go to report.
+        /// </summary>
+        public static CyclesSceneSnapshot Create(BlenderRenderSettings settings, int samples, Action<string>? report = null)
+        {
+            ArgumentNullException.ThrowIfNull(settings);
+            CyclesSceneSnapshot snapshot = CyclesSceneExporter.Capture(settings);
+            XElement integrator = snapshot.Scene.Root!.Element("integrator");
+            if (integrator == null)
+            {
+                integrator = new XElement("integrator");
+                snapshot.Scene.Root.AddFirst(integrator);
+            }
+            integrator.SetAttributeValue("aa_samples", Math.Max(1, samples));
+            foreach (string warning in snapshot.Warnings)
+                report?.Invoke(warning);
+            return snapshot;
+        }
+
         public void Write(string directory, CancellationToken token)
         {
             Directory.CreateDirectory(directory);

@@ -675,6 +675,38 @@ namespace Teltazo.VPGATopLevelObjects
             GlobalCore.UICallback?.RefreshObjectViewerSelections();
         }
 
+        private static HashSet<GraphNode> materialBrowserHoveredObjects = new();
+
+        /// <summary>
+        /// The objects the material browser highlights while the pointer rests on a material; they
+        /// draw like an object under the mouse. Returns whether the set changed, so the caller
+        /// repaints only then.
+        /// </summary>
+        public static bool SetMaterialBrowserHoveredObjects(IEnumerable<AbsGeometricObject> objects)
+        {
+            var newObjects = new HashSet<GraphNode>();
+            foreach (AbsGeometricObject node in objects)
+            {
+                if (node is not null && !node.IsDisposed)
+                    newObjects.Add(node);
+            }
+
+            if (materialBrowserHoveredObjects.SetEquals(newObjects))
+                return false;
+
+            var changedObjects = new HashSet<GraphNode>(materialBrowserHoveredObjects);
+            changedObjects.UnionWith(newObjects);
+            materialBrowserHoveredObjects = newObjects;
+
+            ObjectExecutive objExec = OpenContext?.ObjectExec;
+            foreach (GraphNode node in changedObjects)
+            {
+                if (!node.IsDisposed)
+                    objExec?.InvalidateGraphicAttributesIncludingDescendants(node);
+            }
+            return true;
+        }
+
         public static GraphNode? ObjectViewerNodeUnderMouse
         {
             get { return objectViewerNodeUnderMouse; }
@@ -711,13 +743,14 @@ namespace Teltazo.VPGATopLevelObjects
                 return false;
 
             GraphNode mouseNode = ObjectViewerNodeUnderMouse;
-            if (mouseNode is null && animationHoveredNodes.Count == 0)
+            if (mouseNode is null && animationHoveredNodes.Count == 0 && materialBrowserHoveredObjects.Count == 0)
                 return false;
 
             GraphNode ancestor = node;
             while (ancestor is not null)
             {
-                if (ReferenceEquals(ancestor, mouseNode) || animationHoveredNodes.Contains(ancestor))
+                if (ReferenceEquals(ancestor, mouseNode) || animationHoveredNodes.Contains(ancestor) ||
+                    materialBrowserHoveredObjects.Contains(ancestor))
                     return true;
                 ancestor = ancestor.Parent;
             }

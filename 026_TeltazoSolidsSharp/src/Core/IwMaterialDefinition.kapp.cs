@@ -122,6 +122,68 @@ namespace Teltazo.SolidsSharp.Core
 			}
 
 		/// <summary>
+		/// Whether MaterialType is one of the given type numbers.
+		/// </summary>
+		public bool IsOneOf(params int[] aMaterialTypes)
+			{
+			return aMaterialTypes != null && Array.IndexOf(aMaterialTypes, (int)MaterialType) >= 0;
+			}
+
+		/// <summary>
+		/// Loads the maps of a PBR texture folder (base colour, normal, roughness, metallic, AO,
+		/// height, emission, opacity) into their slots by the folder's naming convention. Slots the
+		/// folder has no map for keep their texture. Returns false, changing nothing, when the
+		/// folder holds no recognised map.
+		/// </summary>
+		public bool LoadPbrTextureSet(string sDirectory)
+			{
+			if (string.IsNullOrWhiteSpace(sDirectory) || !System.IO.Directory.Exists(sDirectory))
+				return false;
+			PBRTextures.PBRTexture pMaterial = new PBRTextures.PBRTextureLoader().LoadMaterial(sDirectory);
+			(PBRTextures.TextureMap pMap, IwMaterialTextureSlot eSlot)[] aMaps =
+				{
+				(pMaterial.BaseColor, IwMaterialTextureSlot.Diffuse),
+				(pMaterial.Normal, IwMaterialTextureSlot.NormalMap),
+				(pMaterial.Roughness, IwMaterialTextureSlot.Roughness),
+				(pMaterial.Metallic, IwMaterialTextureSlot.Metalness),
+				(pMaterial.AmbientOcclusion, IwMaterialTextureSlot.AmbientOcclusion),
+				(pMaterial.Height, IwMaterialTextureSlot.Displacement),
+				(pMaterial.Emissive, IwMaterialTextureSlot.Emissive),
+				(pMaterial.Opacity, IwMaterialTextureSlot.Opacity)
+				};
+			bool bLoaded = false;
+			using (DeferChangeNotifications())
+				{
+				foreach ((PBRTextures.TextureMap pMap, IwMaterialTextureSlot eSlot) in aMaps)
+					{
+					if (pMap == null || !pMap.Exists)
+						continue;
+					IwTextureMap pTexture = new IwTextureMap(pMap.FilePath);
+					if (!pTexture.IsValid)
+						{
+						pTexture.Dispose();
+						continue;
+						}
+					SetTexture(eSlot, pTexture);
+					bLoaded = true;
+					}
+				if (bLoaded)
+					{
+					// The maps carry the surface now, so the base colour and metal factors stop
+					// tinting them.
+					if (pMaterial.BaseColor != null)
+						BaseColorFactor = new IwVector4d(1.0, 1.0, 1.0, 1.0);
+					if (pMaterial.Roughness != null)
+						RoughnessFactor = 1.0;
+					if (pMaterial.Metallic != null)
+						MetallicFactor = 1.0;
+					NotifyChanged();
+					}
+				}
+			return bLoaded;
+			}
+
+		/// <summary>
 		/// Copy-constructor part for the values above; like the others, textures are not copied.
 		/// </summary>
 		private void CopyExtendedValues(IwMaterialDefinition orig)

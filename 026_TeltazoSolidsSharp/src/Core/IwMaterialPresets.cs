@@ -433,6 +433,76 @@ namespace Teltazo.SolidsSharp.Core
             }
         }
 
+        /// <summary>
+        /// Ages copper: 0 is clean copper, 0.5 brown tarnish and 1 green patina. Color, roughness,
+        /// metallic and the index of refraction move together; the amount is kept on the
+        /// definition so the editor can show it again.
+        /// </summary>
+        public static void ApplyCopperOxidation(IwMaterialDefinition definition, double amount)
+        {
+            ApplyAging(definition, amount,
+                new[] { new IwVector3d(0.955, 0.637, 0.538), new IwVector3d(0.45, 0.26, 0.17), new IwVector3d(0.34, 0.60, 0.50) },
+                new[] { 0.22, 0.48, 0.78 },
+                new[] { 1.0, 0.75, 0.05 },
+                (d, value) => d.CopperOxidation = value);
+        }
+
+        /// <summary>
+        /// Ages brass from bright brass (0) toward dark, dull antique hardware (1).
+        /// </summary>
+        public static void ApplyBrassPatina(IwMaterialDefinition definition, double amount)
+        {
+            ApplyAging(definition, amount,
+                new[] { new IwVector3d(0.910, 0.778, 0.423), new IwVector3d(0.62, 0.50, 0.27), new IwVector3d(0.33, 0.26, 0.14) },
+                new[] { 0.20, 0.38, 0.62 },
+                new[] { 1.0, 0.95, 0.80 },
+                (d, value) => d.BrassPatina = value);
+        }
+
+        /// <summary>
+        /// Rusts steel from bare steel (0) toward brown, rough, mostly non-metallic rust (1).
+        /// </summary>
+        public static void ApplySteelRust(IwMaterialDefinition definition, double amount)
+        {
+            ApplyAging(definition, amount,
+                new[] { new IwVector3d(0.562, 0.565, 0.578), new IwVector3d(0.50, 0.33, 0.22), new IwVector3d(0.41, 0.19, 0.08) },
+                new[] { 0.30, 0.62, 0.90 },
+                new[] { 1.0, 0.55, 0.10 },
+                (d, value) => d.SteelRust = value);
+        }
+
+        /// <summary>
+        /// Interpolates between three stops at amounts 0, 0.5 and 1 (clamped). The color goes to
+        /// DiffuseColor and the back face, with BaseColorFactor cleared so it takes effect; once
+        /// the surface is no longer fully metallic its non-metal part reflects like a mineral
+        /// coating (index 1.5).
+        /// </summary>
+        private static void ApplyAging(IwMaterialDefinition definition, double amount,
+            IwVector3d[] colors, double[] roughness, double[] metallic,
+            Action<IwMaterialDefinition, double> storeAmount)
+        {
+            if (definition == null)
+                throw new ArgumentNullException(nameof(definition));
+            double clamped = double.IsFinite(amount) ? Math.Clamp(amount, 0.0, 1.0) : 0.0;
+            int segment = clamped < 0.5 ? 0 : 1;
+            double t = (clamped - 0.5 * segment) / 0.5;
+            IwVector3d from = colors[segment], to = colors[segment + 1];
+            using (definition.DeferChangeNotifications())
+            {
+                storeAmount(definition, clamped);
+                definition.DiffuseColor = new IwVector3d(
+                    from.x + (to.x - from.x) * t,
+                    from.y + (to.y - from.y) * t,
+                    from.z + (to.z - from.z) * t);
+                definition.BackFaceColor = definition.DiffuseColor;
+                definition.BaseColorFactor = null;
+                definition.RoughnessFactor = roughness[segment] + (roughness[segment + 1] - roughness[segment]) * t;
+                definition.MetallicFactor = metallic[segment] + (metallic[segment + 1] - metallic[segment]) * t;
+                definition.IndexOfRefraction = definition.MetallicFactor >= 1.0 ? (double?)null : 1.5;
+                definition.NotifyChanged();
+            }
+        }
+
         private static IwMaterialFinish NormalizeFinish(IwMaterialType materialType, IwMaterialFinish finish)
         {
             if (!SupportsFinish(materialType))
