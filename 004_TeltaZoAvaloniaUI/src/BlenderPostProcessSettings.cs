@@ -103,6 +103,22 @@ internal sealed class BlenderPostProcessSettings
     }
 
     /// <summary>
+    /// Exposure is stored in stops, so this is the same value under the name the result window
+    /// reads.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    internal double ExposureEv => Exposure;
+
+    /// <summary>
+    /// Stores a pass strength clamped to 0..300 percent; a non-finite value resets it to 100.
+    /// </summary>
+    internal void SetRenderPassStrengthPercent(string key, double strength)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(key);
+        RenderPassStrengthPercent[key] = double.IsFinite(strength) ? Math.Clamp(strength, 0.0, 300.0) : 100.0;
+    }
+
+    /// <summary>
     /// A pass missing from the map counts as enabled.
     /// </summary>
     internal bool IsRenderPassEnabled(string key) =>

@@ -154,6 +154,8 @@ namespace Teltazo.VPGATopLevelObjects
 			ObjectExecutive objectExecutive = new ObjectExecutive(this);
 
 			IwMaterialContainer materialContainer = new IwMaterialContainer(this);
+			// The template registry is read below and through MaterialTemlateContainer.
+			IwMaterialTemplateContainer materialTemplates = new IwMaterialTemplateContainer(this);
 
 			// The three default materials share the built-in Color template and differ only in
 			// their definition and face colours.

@@ -1,0 +1,45 @@
+using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Polygon;
+using Teltazo.VPGATopLevelObjects;
+using Xunit;
+
+namespace Teltazo.Tests.Rendering;
+
+/// <summary>
+/// Points the render code at the built render host stand-ins and opens a document holding one
+/// box, as the application has one open when it renders.
+/// </summary>
+public sealed class RenderHostFixture : IDisposable
+{
+    readonly PlatformContextContainer documents;
+
+    public RenderHostFixture()
+    {
+        string root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "Teltazo.slnx")))
+            root = Path.GetDirectoryName(root) ?? throw new DirectoryNotFoundException("The repository root was not found.");
+        string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
+        Environment.SetEnvironmentVariable("BLENDER_EXECUTABLE",
+            Path.Combine(root, "stubs", "BlenderHost", "bin", configuration, "net10.0", OperatingSystem.IsWindows() ? "blender.exe" : "blender"));
+        Environment.SetEnvironmentVariable("VPGA_RENDER_RUNTIME",
+            Path.Combine(root, "stubs", "LuxCoreController", "bin", configuration, "runtime", "LuxCoreController"));
+
+        Global.PlatformSettings ??= new PlatformSettings();
+        documents = new PlatformContextContainer("Rendering tests");
+        var document = new PlatformContext("Render test", documents);
+        Global.OpenContext = document;
+        document.RenderCamera ??= new Camera(true, null);
+        var box = new IwPolyBrep(0.001);
+        new IwPolyModelerPrimitives(box).CreateBox(2, 3, 4, 1, 1, 1, new IwAxis2Placement(false));
+        // The viewport builds display caches as it draws; without one, they are built here.
+        new VPGAMeshObject(document.GraphicObjContainer, box.CreateMeshStructureFromPolyBrep(false, false)).UpdateGraphicCache();
+    }
+
+    public void Dispose() => documents.Dispose();
+}
+
+[CollectionDefinition(Name)]
+public sealed class RenderHostCollection : ICollectionFixture<RenderHostFixture>
+{
+    public const string Name = "Render hosts";
+}
