@@ -498,7 +498,7 @@ namespace Teltazo.AvaloniaUI
                         // When a module cannot be inspected, the file is skipped and its message
                         // recorded. Only exceptions thrown by the material loop below are per
                         // material.
-                        moduleDefinitions = MdlModuleInspector.GetModuleInfo(filename);
+                        moduleDefinitions = MdlMaterialImporter.GetModuleInfo(filename);
                     }
                     catch (MdlException ex)
                     {
@@ -529,7 +529,7 @@ namespace Teltazo.AvaloniaUI
                                 loadedMaterials.RemoveAll(material => ReferenceEquals(material, existingMaterial));
                             }
 
-                            createdDefinition = IwMaterialImport.CreateMdlMaterialDefinition(filename, moduleMaterial);
+                            createdDefinition = MdlMaterialImporter.CreateMaterialDefinition(filename, moduleMaterial);
                             string materialName = GetUniqueMaterialName(
                                 materialContainer,
                                 string.IsNullOrWhiteSpace(createdDefinition.MaterialName)

@@ -535,7 +535,9 @@ public partial class MdlMaterialBrowserWindow : ApplicationWindow
   private void MaterialList_MouseDoubleClick(object? sender, TappedEventArgs e)
   {
     // A double-click only confirms when it lands on a tile, not on empty space or the scroll bar.
-    if (e.Source is AvaloniaObject source && materialList.ContainerFromElement(source) is ListBoxItem)
+    if (e.Source is Visual source &&
+        Avalonia.VisualTree.VisualExtensions.FindAncestorOfType<ListBoxItem>(source, true) is { } item &&
+        materialList.IndexFromContainer(item) >= 0)
     {
       ConfirmSelection();
     }

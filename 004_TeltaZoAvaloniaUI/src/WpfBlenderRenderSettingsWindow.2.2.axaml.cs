@@ -135,11 +135,11 @@ internal static class HeadlessTurntableRenderer
                         // Overall percent is frame index plus the fraction done in this frame; 10
                         // frames, index 3 at 50% gives 35%.
                         reportProgress?.Invoke(new TurntableRenderProgress(
-                            100.0 * (index + maximumFramePercent / 100.0) / animation.FrameCount,
-                            currentFrame,
+                            completed,
                             animation.FrameCount,
-                            maximumFramePercent,
-                            text,
+                            100.0 * (index + maximumFramePercent / 100.0) / animation.FrameCount,
+                            "Rendering",
+                            $"Frame {currentFrame}/{animation.FrameCount} — {text}",
                             engineLabel));
                     }
                 }

@@ -418,7 +418,7 @@ public partial class WpfBlenderRenderSettingsWindow : ApplicationWindow
             CapturePreset = CapturePresetComboBox.SelectedValue is RenderCapturePreset presetValue
                 ? presetValue : RenderCapturePreset.Basic,
             Quality = QualityComboBox.SelectedValue is BlenderRenderQuality quality
-                ? quality : BlenderRenderQuality.Refine,
+                ? quality : BlenderRenderQuality.High,
             ResolutionMode = (BlenderResolutionMode)Math.Clamp(ResolutionComboBox.SelectedIndex, 0,
                 Enum.GetValues<BlenderResolutionMode>().Length - 1),
             Width = width,
@@ -511,12 +511,12 @@ public partial class WpfBlenderRenderSettingsWindow : ApplicationWindow
             // degrees qualifies.
             double creaseAngle = 0d;
             if (CreaseEdgesCheckBox.IsChecked == true &&
-                !TryParseRange(CreaseEdgeAngleTextBox, 0d, 180d,
+                !TryReadInclusiveDoubleRange(CreaseEdgeAngleTextBox, 0d, 180d,
                     "Crease edge angle", out creaseAngle))
             {
                 return false;
             }
-            if (!TryParseRange(HiddenEdgeOpacityTextBox, 0d, 100d,
+            if (!TryReadInclusiveDoubleRange(HiddenEdgeOpacityTextBox, 0d, 100d,
                 "Hidden overlay opacity", out double hiddenPercent))
             {
                 return false;

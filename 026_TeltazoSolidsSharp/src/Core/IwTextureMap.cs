@@ -294,11 +294,6 @@ namespace Teltazo.SolidsSharp.Core
             }
 
         /// <summary>
-        /// Whether this map holds a loaded image file: the file constructor read it and named it.
-        /// </summary>
-        public bool IsValid => MemStreamOfFile != null && !string.IsNullOrEmpty(FileName);
-
-        /// <summary>
         /// Strips leading space characters only; tabs and other whitespace are kept.
         /// </summary>
         static public string RemoveLeadingSpaces(string origString)
