@@ -86,7 +86,7 @@ namespace Teltazo.AvaloniaUI
                 IsEnabled = false
             });
             ToolTip.SetTip(quickSettingsButton, "Set material type, reflectiveness, and roughness");
-            quickSettingsButton.Click += QuickSettings_Click;
+            quickSettingsButton.Click += QuickMaterialSettingsButton_Click;
             firstRow.Children.Add(quickSettingsButton);
 
             var secondRow = CreateToolbarRow(1);
@@ -117,7 +117,7 @@ namespace Teltazo.AvaloniaUI
                 VerticalAlignment = VerticalAlignment.Center
             });
             ToolTip.SetTip(loadMdlMaterialButton, "Browse NVIDIA MDL materials by category and thumbnail. Each color or finish preset can be selected individually; Ctrl-click or Shift-click imports several presets.");
-            loadMdlMaterialButton.Click += LoadMdlMaterialButton_Click;
+            loadMdlMaterialButton.Click += ImportMdlMaterial_Click;
             secondRow.Children.Add(loadMdlMaterialButton);
 
             var thirdRow = CreateToolbarRow(2);
@@ -133,7 +133,7 @@ namespace Teltazo.AvaloniaUI
                 VerticalAlignment = VerticalAlignment.Center
             };
             ToolTip.SetTip(loadPbrButton, "Create a material from a PBR texture folder");
-            loadPbrButton.Click += PBR_Click;
+            loadPbrButton.Click += LoadPbrTextureFolder_Click;
             thirdRow.Children.Add(loadPbrButton);
 
             thirdRow.Children.Add(CreateSpacer());
@@ -147,7 +147,7 @@ namespace Teltazo.AvaloniaUI
                 VerticalAlignment = VerticalAlignment.Center
             };
             ToolTip.SetTip(removeUnusedButton, "Delete materials that are not assigned to any face");
-            removeUnusedButton.Click += RemoveUnusedMaterials_Click;
+            removeUnusedButton.Click += RemoveUnusedMaterialsButton_Click;
             thirdRow.Children.Add(removeUnusedButton);
 
             uvMapButton = Register(nameScope, "uvMapButton", new Button
@@ -192,7 +192,7 @@ namespace Teltazo.AvaloniaUI
                 FontWeight = FontWeight.SemiBold
             };
             BindResource(libraryTitle, TextBlock.ForegroundProperty, "ApplicationForegroundBrush");
-            libraryPanel.Children.Add(CreateHeaderBorder(Dock.Top, new Thickness(8, 6, 8, 6), new Thickness(0, 0, 0, 1), libraryTitle));
+            libraryPanel.Children.Add(CreateHeaderBorder(Avalonia.Controls.Dock.Top, new Thickness(8, 6, 8, 6), new Thickness(0, 0, 0, 1), libraryTitle));
 
             myMaterialTree = Register(nameScope, "myMaterialTree", new TreeView
             {
@@ -200,7 +200,7 @@ namespace Teltazo.AvaloniaUI
                 BorderThickness = new Thickness(0)
             });
             BindResource(myMaterialTree, TemplatedControl.ForegroundProperty, "ApplicationForegroundBrush");
-            myMaterialTree.SelectionChanged += MaterialTree_SelectionChanged;
+            myMaterialTree.SelectionChanged += OnFolderSelectionChanged;
             myMaterialTree.Styles.Add(new Style(x => x.OfType<TreeViewItem>().Template().OfType<Border>().Name("PART_LayoutRoot"))
             {
                 Setters =
@@ -239,7 +239,7 @@ namespace Teltazo.AvaloniaUI
                 Text = "Scene Materials",
                 FontWeight = FontWeight.SemiBold
             };
-            scenePanel.Children.Add(CreateHeaderBorder(Dock.Top, new Thickness(8, 6, 8, 6), new Thickness(0, 0, 0, 1), sceneTitle));
+            scenePanel.Children.Add(CreateHeaderBorder(Avalonia.Controls.Dock.Top, new Thickness(8, 6, 8, 6), new Thickness(0, 0, 0, 1), sceneTitle));
 
             var iconSizePanel = new DockPanel();
 
@@ -259,7 +259,7 @@ namespace Teltazo.AvaloniaUI
                 VerticalAlignment = VerticalAlignment.Center,
                 HorizontalAlignment = HorizontalAlignment.Right
             });
-            DockPanel.SetDock(iconSizeLabel, Dock.Right);
+            DockPanel.SetDock(iconSizeLabel, Avalonia.Controls.Dock.Right);
             BindResource(iconSizeLabel, TextBlock.ForegroundProperty, "ApplicationForegroundBrush");
             iconSizePanel.Children.Add(iconSizeLabel);
 
@@ -272,10 +272,10 @@ namespace Teltazo.AvaloniaUI
                 IsSnapToTickEnabled = true,
                 VerticalAlignment = VerticalAlignment.Center
             });
-            iconSizeSlider.ValueChanged += IconSizeSlider_ValueChanged;
+            iconSizeSlider.ValueChanged += (sender, e) => OnIconSizeChanged(sender, new RoutedPropertyChangedEventArgs<double>(e.OldValue, e.NewValue));
             iconSizePanel.Children.Add(iconSizeSlider);
 
-            scenePanel.Children.Add(CreateHeaderBorder(Dock.Bottom, new Thickness(8, 4, 8, 4), new Thickness(0, 1, 0, 0), iconSizePanel));
+            scenePanel.Children.Add(CreateHeaderBorder(Avalonia.Controls.Dock.Bottom, new Thickness(8, 4, 8, 4), new Thickness(0, 1, 0, 0), iconSizePanel));
 
             var materialScrollViewer = new ScrollViewer
             {

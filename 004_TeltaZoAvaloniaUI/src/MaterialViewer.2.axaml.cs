@@ -217,7 +217,7 @@ namespace Teltazo.AvaloniaUI
             string baseName = GetUniqueMaterialName(materialContainer, "Color", null);
             // The solid color template is preferred. A plain IwMaterial is used only when the
             // template is missing or returns null.
-            IwMaterial material = context.MaterialTemlateContainer[BuiltinMaterialType.HighlightedTextured]?.Instantiate() ?? new IwMaterial(baseName);
+            IwMaterial material = context.MaterialTemlateContainer[BuiltinMaterialType.HighlightedTextured]?.Instantiate() ?? new IwMaterial(baseName, null);
             material.Name = baseName;
             material.MaterialDef ??= new IwMaterialDefinition(baseName);
             material.MaterialDef.MaterialName = baseName;
@@ -363,7 +363,7 @@ namespace Teltazo.AvaloniaUI
                         // and the material always show the same name.
                         materialDefinition.MaterialName = materialName;
                         material = context.MaterialTemlateContainer[BuiltinMaterialType.HighlightedTextured]?.Instantiate()
-                                   ?? new IwMaterial(materialName);
+                                   ?? new IwMaterial(materialName, null);
                         material.Name = materialName;
                         material.MaterialDef = materialDefinition;
                         // Ownership of the definition passes to the material here. Setting the
@@ -438,7 +438,8 @@ namespace Teltazo.AvaloniaUI
 
             OpenFileDialog fileDialog = CreateLoadMdlMaterialDialog();
 
-            if (await fileDialog.ShowAsync(GlobalCore.UICallback.GetMainWindow() as Window) is not string[] filenames || filenames.Length == 0)
+            if (await fileDialog.ShowDialogAsync(GlobalCore.UICallback.GetMainWindow() as Window) != true ||
+                fileDialog.FileNames is not string[] filenames || filenames.Length == 0)
             {
                 return;
             }
@@ -473,7 +474,7 @@ namespace Teltazo.AvaloniaUI
                             psmatDefinition.MaterialName = psmatName;
 
                             psmatMaterial = context.MaterialTemlateContainer[BuiltinMaterialType.HighlightedTextured]?.Instantiate()
-                                            ?? new IwMaterial(psmatName);
+                                            ?? new IwMaterial(psmatName, null);
                             psmatMaterial.Name = psmatName;
                             psmatMaterial.MaterialDef = psmatDefinition;
                             psmatDefinition = null;
@@ -523,7 +524,7 @@ namespace Teltazo.AvaloniaUI
                             // selection.
                             if (moduleMaterialsByKey.TryGetValue(moduleMaterialKey, out IwMaterial existingMaterial))
                             {
-                                materialContainer.Remove(existingMaterial);
+                                existingMaterial.Parent?.RemoveChild(existingMaterial);
                                 existingMaterial.Dispose();
                                 moduleMaterialsByKey.Remove(moduleMaterialKey);
                                 loadedMaterials.RemoveAll(material => ReferenceEquals(material, existingMaterial));
@@ -539,7 +540,7 @@ namespace Teltazo.AvaloniaUI
                             createdDefinition.MaterialName = materialName;
 
                             IwMaterial createdMaterial = context.MaterialTemlateContainer[BuiltinMaterialType.HighlightedTextured]?.Instantiate()
-                                                        ?? new IwMaterial(materialName);
+                                                        ?? new IwMaterial(materialName, null);
                             createdMaterial.Name = materialName;
                             createdMaterial.MaterialDef = createdDefinition;
                             // The definition now belongs to createdMaterial. Setting the local to
@@ -640,7 +641,7 @@ namespace Teltazo.AvaloniaUI
                     IwMaterial material = context.MaterialTemlateContainer[BuiltinMaterialType.HighlightedTextured]?.Instantiate();
                     if (material == null)
                     {
-                        material = new IwMaterial(materialName);
+                        material = new IwMaterial(materialName, null);
                     }
                     material.Name = materialName;
 
