@@ -258,37 +258,16 @@ public partial class MaterialViewer : ToolWindow
             materialDragSource = null;
             e.Handled = true;
 
+            // The tile carries the material the same way the library tiles do: the format the
+            // viewport and the scene tree read on drop (MaterialDragFormat), holding the material's
+            // GUID. A scene tile is not a library entry, so no variant travels with it.
+            if (materialDragPress is null)
+                return;
             var dataObject = new DataTransfer();
             dataObject.Add(DataTransferItem.Create(
-                PowerSurfacingMaterialTransfer.MaterialPointerInfoType,
-                new PowerSurfacingMaterialTransferItem
-                {
-                    MaterialName = material is { } namedMaterial &&
-                    !string.IsNullOrWhiteSpace(namedMaterial.MaterialDef?.MaterialName)
-                        ? (namedMaterial as IwSWObject)?.Name
-                        : material.Name,
-                    SolidWorksMaterialPath = (ModulePowerSurfacing.Instance.CurrentModel as ComponentManager)?.GetSolidWorksMaterialPath(material) ??
-                                             (ModulePowerSurfacing.Instance.CurrentModel as IwPart)?.getSolidWorksMaterialPath(material)
-                }));
-            // The index is sent as text; -1 means the current model is neither a ComponentManager
-            // nor an IwPart, or the material was not found in it.
-            dataObject.Add(DataTransferItem.Create(
-                PowerSurfacingMaterialTransfer.MaterialIndexDataFormat,
-                ((ModulePowerSurfacing.Instance.CurrentModel as ComponentManager)?.getMaterialIndex(material) ??
-                 (ModulePowerSurfacing.Instance.CurrentModel as IwPart)?.getMaterialIndex(material) ??
-                 -1).ToString()));
-
-            await DragDrop.DoDragDropAsync(
-                new PointerEventArgs(
-                    DragDrop.DragEvent,
-                    pointer,
-                    source,
-                    materialDragPress.GetPosition(source),
-                    e.Timestamp,
-                    materialDragPress.Properties,
-                    e.KeyModifiers),
-                dataObject,
-                DragDropEffects.Copy);
+                MaterialDragFormat,
+                CreateMaterialDragIdentifier(material, fromLibrary: false)));
+            await DragDrop.DoDragDropAsync(materialDragPress, dataObject, DragDropEffects.Copy);
         }
     }
 
@@ -411,6 +390,26 @@ public partial class MaterialViewer : ToolWindow
             UpdateThumbnails(sender);
         else
             Dispatcher.Post(() => UpdateThumbnails(sender));
+    }
+
+
+    /// <summary>
+    /// Refreshes the tiles that show the changed definition (all tiles when the sender is not a
+    /// definition): preview image and its tool tip, and the label.
+    /// </summary>
+    private void UpdateThumbnails(object? sender)
+    {
+        var changedDefinition = sender as IwMaterialDefinition;
+        foreach (var thumbnail in materialThumbnails)
+        {
+            var material = thumbnail.Material;
+            if (material is null ||
+                changedDefinition is not null && !ReferenceEquals(material.MaterialDef, changedDefinition))
+                continue;
+            thumbnail.Image.Source = CreateDiffusePreviewSource(material);
+            ToolTip.SetTip(thumbnail.PreviewBorder, GetDiffusePreviewToolTip(material));
+            thumbnail.Label.Text = GetMaterialName(material);
+        }
     }
 
 

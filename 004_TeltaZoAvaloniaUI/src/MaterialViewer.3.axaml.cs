@@ -68,12 +68,12 @@ namespace Teltazo.AvaloniaUI
                 return;
             }
             MaterialReferenceInteraction.ClearHover();
-            // Instances on visible objects come first, then those with parts not fully visible.
-            // The first instance seeds the command, so it prefers visible geometry.
+            // Instances on visible objects come first. The first instance seeds the command, so it
+            // prefers visible geometry. (An instance keeps no list of the parts it covers, so
+            // visibility is judged by the object that owns its container.)
             var visibleOwners = Context.GraphicObjContainer.GetVisibleGeomObjectsInTree().ToHashSet();
             materialInstances = materialInstances
-                .OrderByDescending(instance => visibleOwners.Contains(instance.Parent.Parent as AbsGeometricObject))
-                .ThenByDescending(instance => instance.Parts.Any(part => !part.AreFullyVisible()))
+                .OrderByDescending(instance => visibleOwners.Contains(instance.Parent?.Parent as AbsGeometricObject))
                 .ToArray();
             var edit = new TextureMappingCmd(Context.ActivePart, materialInstances[0]);
             foreach (var additionalInstance in materialInstances.Skip(1)) edit.AddInput(additionalInstance);

@@ -394,12 +394,7 @@ namespace Teltazo.AvaloniaUI
 
             if (targetObject is VPGABrepObject brepObject)
             {
-                if (selectedFacesOnly)
-                {
-                    using IwTArray<IwFace> selectedFaces = (selectedObject.AbsExecutive?.CurrentSelection as FaceSelection)?.GetSelectedFaces();
-                    return brepObject.AssignMaterialToFaces(material, selectedFaces);
-                }
-
+                // The B-rep reads its own current face selection when only selected faces are asked for.
                 return brepObject.AssignMaterialToFaces(material, selectedFacesOnly);
             }
 
@@ -441,7 +436,7 @@ namespace Teltazo.AvaloniaUI
             if (brepObject?.BrepExec == null || material == null)
                 return false;
 
-            if (selectionType == MaterialTopologySelection.Edges)
+            if (selectionType == MaterialTopologySelection.Edge)
             {
                 using IwTArray<IwEdge> selectedEdges = (selection as EdgeSelection)?.GetSelectedEdges();
                 return brepObject.AssignMaterialToEdges(material, selectedEdges);
@@ -460,9 +455,9 @@ namespace Teltazo.AvaloniaUI
                 return false;
             bool changedMaterial = false;
 
-            if (selectionType == MaterialTopologySelection.Edges)
+            if (selectionType == MaterialTopologySelection.Edge)
             {
-                IwTArray<IwPolyEdge> selectedEdges = (subDObject.SubDExec.CurrentSelection as PolyEdgeSelection)?.GetSelectedEdges(dereferenceLimitMode: false);
+                IwTArray<IwPolyEdge> selectedEdges = (subDObject.SubDExec.CurrentSelection as PolyEdgeSelection)?.GetSelectedEdges();
                 if (selectedEdges == null || selectedEdges.Size == 0)
                     return false;
 

@@ -288,7 +288,8 @@ namespace Teltazo.AvaloniaUI
                             string materialIconPath = fileName.EndsWith(".psmat", StringComparison.OrdinalIgnoreCase)
                                 ? MaterialFileSerializer.GetPreviewBitmapPath(fileName)
                                 : previewPath;
-                            LoadMaterialIconFile(material, materialIconPath);
+                            LoadMaterialIconFile(material, materialIconPath,
+                                fileName.EndsWith(".psmat", StringComparison.OrdinalIgnoreCase) ? "saved material" : "MDL material");
 
                             DiagnosticMaterialJournal.AddToDocument(parent, material);
                             importedMaterials.Add(material);

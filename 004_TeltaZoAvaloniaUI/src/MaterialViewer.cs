@@ -257,7 +257,7 @@ namespace Teltazo.AvaloniaUI
             {
                 using var faces = new IwTArray<Teltazo.SolidsSharp.Mesh.IwMeshFace>();
                 faces.Add((Teltazo.SolidsSharp.Mesh.IwMeshFace)face);
-                return AssignMaterialToMeshFaces(mesh, material, faces);
+                return AssignMaterialToMeshFaces(mesh, material, faces, selectedFacesOnly: true);
             }
 
             return false;
@@ -299,7 +299,7 @@ namespace Teltazo.AvaloniaUI
             {
                 hitNode = target,
                 hitSubObject = face,
-                cacheType = GraphicsCacheObjType.RenderAretes
+                cacheType = GraphicsCacheObjType.Faces
             };
             target.SetSubObjectUnderCursor(face, hit, filter);
             Global.SetHitUnderMousePointer(hit);
@@ -413,7 +413,7 @@ namespace Teltazo.AvaloniaUI
             // occurrence-only material container mutation and tree rebuild.
             using var assignment = Teltazo.VPGATopLevelObjects.Diagnostics
                 .DiagnosticMaterialAssignment.Begin(
-                    reference, material, "Occurrence");
+                    reference, material, "Occurrence", null);
             // The container is built with the reference as its owner and the result is discarded;
             // the next lines read reference.MaterialInstances instead.
             if (reference.MaterialInstances is null)
@@ -521,7 +521,7 @@ namespace Teltazo.AvaloniaUI
             if (title != null)
                 Title = title;
             ResetContainer();
-            myMaterialViewer.DataContext = this;
+            DataContext = this;
             this.Unloaded += MaterialViewer_Unloaded;
             // The container is observed again on load, because the open document may change
             // between construction and attachment.

@@ -1084,6 +1084,36 @@ namespace Teltazo.VPGATopLevelObjects
             return true;
         }
 
+        /// <summary>
+        /// Assigns the material to the given faces only (a material dropped on one face passes a
+        /// one-element array); the other faces keep theirs. An empty or null array changes nothing.
+        /// </summary>
+        public bool AssignMaterialToFaces(IwMaterial material, IwTArray<IwFace>? faces)
+        {
+            if (material is null || Brep is null || faces is null || faces.Size == 0)
+                return false;
+
+            using DiagnosticSessionRecorder.Mutation diagnosticMutation = DiagnosticMaterialAssignment.Begin(this, material, "Face",
+                faces.Where(face => face != null).Select(face => face.UniqueId));
+            int materialIndex = FindOrAddAssignedMaterial(material, false);
+            bool assigned = false;
+            foreach (IwFace face in faces)
+            {
+                if (face != null)
+                {
+                    face.MaterialID = materialIndex;
+                    assigned = true;
+                }
+            }
+            if (assigned)
+            {
+                CompactUnusedMaterialInstances();
+                RefreshAssignedMaterialGraphics();
+            }
+            diagnosticMutation?.Complete();
+            return assigned;
+        }
+
         public bool AssignDefaultMaterial(IwMaterial material)
         {
             if (material is null || Brep is null)
