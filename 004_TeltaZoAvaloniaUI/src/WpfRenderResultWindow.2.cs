@@ -19,7 +19,7 @@ namespace Teltazo.AvaloniaUI
 {
 	public partial class WpfRenderResultWindow
 	{
-		private static ComboBox PostCombo(Panel parent, string title, string[] items)
+		private static ComboBox PostCombo(Panel parent, string title, params string[] items)
 		{
 			parent.Children.Add(new TextBlock { Text = title, Margin = new Thickness(0, 5, 0, 2) });
 			var result = new ComboBox { ItemsSource = items, Margin = new Thickness(0, 0, 0, 3) };
@@ -98,6 +98,9 @@ namespace Teltazo.AvaloniaUI
 				if (!loadingPostControls && postSettings != null)
 				{
 					valueBox.Value = e.NewValue;
+					// The settings object holds the value the next pass composites with; the
+					// property name matches a double property of BlenderPostProcessSettings.
+					typeof(BlenderPostProcessSettings).GetProperty(property)!.SetValue(postSettings, e.NewValue);
 					// For percent sliders the stored value is seeded once from OldValue/100 and
 					// then grows by each delta/100. Example: 30 to 40 then 40 to 55 gives 0.30 +
 					// 0.10 + 0.15 = 0.55.
@@ -108,7 +111,7 @@ namespace Teltazo.AvaloniaUI
 					// Without real-time preview every change is queued with the second flag set.
 					// While a thumb drag is in progress the work stays limited to the current
 					// viewer. Otherwise a live adjustment runs without a cancellation token.
-					if (!WpfResultsOptions.Default.RealTimePostProcessingPreview)
+					if (!RealTimePostProcessingPreview)
 						QueuePostProcessing(false, true);
 					else if (constrainPostPreviewToCurrentViewer)
 						QueuePostProcessing(false, false);

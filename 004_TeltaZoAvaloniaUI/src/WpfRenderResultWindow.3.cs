@@ -45,6 +45,7 @@ public partial class WpfRenderResultWindow : ApplicationWindow
         {
             return new[] { turntableSourceFrames[turntableDisplayIndex] };
         }
+        turntableCompositionCacheKey = key;
 
         // The cache is keyed by the request, so a repeated adjustment reuses frames already
         // written. The key lookup needs to come before any new composition starts.
@@ -269,6 +270,12 @@ public partial class WpfRenderResultWindow : ApplicationWindow
     private void CancelTurntableWork()
     {
         turntableCloseAfterSave = false;
+        // An MP4 export stopped here is reported as cancelled by the user.
+        if (turntableCancellation != null)
+        {
+            turntableManuallyCancelling = true;
+            turntableCancellation.Cancel();
+        }
         turntableSaveCancellation?.Cancel();
         turntableCompositionCancellation?.Cancel();
         turntableStopButton.IsEnabled = false;
@@ -960,7 +967,7 @@ public partial class WpfRenderResultWindow : ApplicationWindow
         ImageScrollViewer.ScrollToVerticalOffset(0);
     }
 
-    private void SetZoom(double value, Point? anchor)
+    private void SetZoom(double value, Point? anchor = null)
     {
         fitToWindow = false;
         ApplyZoom(value, anchor);

@@ -64,6 +64,11 @@ namespace Teltazo.AvaloniaUI{
             int loadedFrame = -1;
             List<CryptomatteSource>? sources = null;
             postRenderPassPanel.Children.Add(section);
+            Button refresh = Button("Refresh", "RefreshCryptomatteButton");
+            Button pick = Button("+ Object/material", "CryptomattePickIDButton");
+            Button view = Button("View mask", "ViewCryptomatteMaskButton");
+            Button clear = Button("Clear", "ClearCryptomatteNamesButton");
+            Button save = Button("Save mask", "SaveCryptomatteMaskButton");
             // Names are loaded lazily on the first expand; later expands reuse them until Refresh
             // is pressed.
             section.Expanded += async (_, _) =>
@@ -72,11 +77,6 @@ namespace Teltazo.AvaloniaUI{
                     await LoadCryptomatte();
             };
             section.Collapsed += (_, _) => CancelCryptomattePick();
-            Button refresh = Button("Refresh", "RefreshCryptomatteButton");
-            Button pick = Button("+ Object/material", "CryptomattePickIDButton");
-            Button view = Button("View mask", "ViewCryptomatteMaskButton");
-            Button clear = Button("Clear", "ClearCryptomatteNamesButton");
-            Button save = Button("Save mask", "SaveCryptomatteMaskButton");
             refresh.Click += async (_, _) => await LoadCryptomatte();
             view.Click += async (_, _) => await PickAt();
             pick.Click += (_, _) =>
@@ -353,84 +353,6 @@ namespace Teltazo.AvaloniaUI{
                 scroll,
                 status}};
             groupPicker.SelectionChanged += (_,_) => RebuildNames();
-        }
-        void ConfigureRenderPassTab()
-        {
-            Expander section = new()
-            {
-                Header = "Passes",
-                Margin = new Thickness(0, 0, 0, 8),
-                IsExpanded = true
-            };
-            StackPanel list = new();
-            postRenderPassPanel.Children.Add(section);
-            StackPanel EditorPanel(RenderPassInfo pass)
-            {
-                Button preview = new()
-                {
-                    Content = "Preview"
-                };
-                preview.Click += (_, _) => PreviewRendererPass(pass);
-                Button save = new()
-                {
-                    Content = "Save"
-                };
-                save.Click += (_, _) => SaveRendererPass(pass);
-                return new()
-                {
-                    Margin = new Thickness(12, 8, 12, 12),
-                    Children =
-                    {
-                        new WrapPanel
-                        {
-                            Margin = new Thickness(0, 4, 0, 0),
-                            Children = { preview, save }
-                        }
-                    }
-                };
-            }
-            void Show()
-            {
-                list.Children.Clear();
-                // Cryptomatte passes have their own panel and are left out here; passes with no
-                // category fall under "Passes". Grouping is ordinal, so categories differing only
-                // in case stay separate.
-                foreach (IGrouping<string, RenderPassInfo> group in RenderPasses
-                             .Where(pass => !RenderCryptomatte.IsCryptomatte(pass))
-                             .GroupBy(pass => string.IsNullOrWhiteSpace(pass.Category)
-                                 ? "Passes"
-                                 : pass.Category,
-                                 StringComparer.Ordinal))
-                {
-                    list.Children.Add(new TextBlock
-                    {
-                        Margin = new Thickness(8, 8, 8, 3),
-                        FontWeight = FontWeight.SemiBold,
-                        Opacity = .68,
-                        Text = group.Key.ToUpperInvariant()
-                    });
-                    foreach (RenderPassInfo pass in group)
-                    {
-                        Expander item = new()
-                        {
-                            Header = pass.Label,
-                            Margin = new Thickness(0, 0, 0, 4),
-                            IsExpanded = false
-                        };
-                        item.Content = new Border
-                        {
-                            Padding = new Thickness(0, 0, 0, 8),
-                            Child = EditorPanel(pass)
-                        };
-                        list.Children.Add(item);
-                    }
-                }
-            }
-            // The whole list is rebuilt on any change to RenderPasses, so the expanded state of
-            // the items is lost.
-            RenderPasses.CollectionChanged += (_, _) => Show();
-            Show();
-            section.Content = list;
         }
         RenderPassAdjustmentControls RegisterAdjustment(
             string key,

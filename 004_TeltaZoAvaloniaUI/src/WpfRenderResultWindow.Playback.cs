@@ -215,7 +215,7 @@ public partial class WpfRenderResultWindow
 			Title = "Export MP4",
 			Filter = "MP4 video (*.mp4)|*.mp4",
 			DefaultExt = ".mp4", AddExtension = true,
-			FileName = $"{EtabsPageHistoryState.FirstNonWhiteSpace(Title == null ? null : global::System.Text.RegularExpressions.Regex.Replace(Title, @"[\\/:*?""<>|]", "_").Trim(), "Power Surfacing")} {DateTime.Now:yyyy-MM-dd HH_mm_ss}.mp4",
+			FileName = $"{SafeTitleForFileName(Title)} {DateTime.Now:yyyy-MM-dd HH_mm_ss}.mp4",
 			InitialDirectory = Directory.Exists(RenderFilesDirectoryStore.DirectoryPath) ? RenderFilesDirectoryStore.DirectoryPath : turntableSourceDirectory
 		};
 		if (dialog.ShowDialog(this) != true)
@@ -326,6 +326,16 @@ public partial class WpfRenderResultWindow
 		}
 	}
 
+
+	/// <summary>
+	/// The window title with the characters a file name may not hold replaced by '_'; a blank title
+	/// gives "Power Surfacing".
+	/// </summary>
+	private static string SafeTitleForFileName(string? title)
+	{
+		string safe = title == null ? string.Empty : global::System.Text.RegularExpressions.Regex.Replace(title, @"[\\/:*?""<>|]", "_").Trim();
+		return string.IsNullOrWhiteSpace(safe) ? "Power Surfacing" : safe;
+	}
 
 	private void OpenRenderFolder_Click(object? sender, RoutedEventArgs e)
 	{

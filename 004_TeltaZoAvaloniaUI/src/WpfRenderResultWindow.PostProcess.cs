@@ -161,17 +161,27 @@ public partial class WpfRenderResultWindow
 				postProcessTimer.Start();
 				return;
 			}
-			// The path being loaded is the image's .json sidecar; stripping the extension gives
-			// the image file itself.
-			var currentPath = sourceImageFilePath[..^".json".Length];
-			// Derived files are removed before the move so none from the previous image remain
-			// beside the new one.
-			RenderPostProcessor.CleanupDerivedImages(currentPath);
-			try { File.Delete(currentPath); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
-			File.Move(previewPath, currentPath, overwrite: true);
-			if (File.Exists(previewPath + ".clipping.png"))
-				File.Move(previewPath + ".clipping.png", currentPath + ".clipping.png", overwrite: true);
-			sourceImageFilePath = currentPath;
+			// The final image replaces the rendered image whose layer cache is loaded. Turntable
+			// source frames are never replaced: the sequence composition reads them, and the
+			// adjusted frame stays in its own file while the sequence is composed.
+			var currentPath = postResultImagePath;
+			if (turntableSourceDirectory != null || string.IsNullOrEmpty(currentPath))
+			{
+				sourceImageFilePath = previewPath;
+				TurntablePostProcessApplied(settings);
+			}
+			else
+			{
+				// Derived files are removed before the move so none from the previous image remain
+				// beside the new one.
+				RenderPostProcessor.CleanupDerivedImages(currentPath);
+				try { File.Delete(currentPath); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+				File.Move(previewPath, currentPath, overwrite: true);
+				foreach (var suffix in new[] { ".clipping.png", ".json" })
+					if (File.Exists(previewPath + suffix))
+						File.Move(previewPath + suffix, currentPath + suffix, overwrite: true);
+				sourceImageFilePath = currentPath;
+			}
 			rendererSupportsBrighten = statistics.ContainsKey("AverageLogIntensity");
 			PostProcessStatus.Text = Math.Abs(settings.ExposureEv) > 0.0001 || rendererSupportsBrighten
 				? postCache.FlattenedImage ? $"Average log {statistics["AverageLogIntensity"]:0.000}." : $"Average log {statistics["AverageLogIntensity"]:0.000} remembered. Actual brightening requires flattened-image preview."
@@ -248,7 +258,13 @@ public partial class WpfRenderResultWindow
 		if (dlg.ShowDialog(this) != true || postProcessCancellation.IsCancellationRequested) return;
 		try
 		{
-			StatusTextBlock.Text = $"Saved OpenEXR ({(await RenderImageExporter.ExportExrAsync(dlg.FileName, sourceImageFilePath, postCache)).Layers.Count} channel groups): {dlg.FileName}";
+			// The compositor writes the scene-linear image (before exposure and tone mapping) to
+			// the chosen file, with the clean background beside it when asked for.
+			var settings = GetCurrentPostProcessSettings();
+			var exportBackground = postExportBackground?.IsChecked == true;
+			var preview = await RenderPostProcessor.PostProcessAsync(postManifestPath!, settings, dlg.FileName, exportBackground, postProcessCancellation.Token);
+			try { File.Delete(preview); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+			StatusTextBlock.Text = $"Saved OpenEXR: {dlg.FileName}" + (exportBackground ? " (with background)" : "");
 		}
 		catch (OperationCanceledException) { }
 		catch (Exception ex){ StatusTextBlock.Text = $"EXR export failed: {ex.Message}"; if (!postProcessCancellation.IsCancellationRequested) MessageBox.Show(this, $"Unable to export the frame as OpenEXR.\n{ex.Message}", "Export OpenEXR", MessageBoxButton.OK, MessageBoxImage.Error); }

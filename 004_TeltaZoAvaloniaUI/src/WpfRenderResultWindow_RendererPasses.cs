@@ -45,7 +45,10 @@ public partial class WpfRenderResultWindow : ApplicationWindow
 		Button viewBeauty = new() { Content = "View Beauty", Margin = new Thickness(0, 2, 0, 5) };
 		viewBeauty.Click += (_, _) => ViewRendererBeauty();
 		postRenderPassPanel.Children.Add(viewBeauty);
-		AddCryptomatteControls(postCache.RenderPasses);
+		// Cryptomatte passes get one selection section (names, pick in image, mask), decoded by the
+		// bundled cryptomatte_selection.py through RenderCryptomatte.
+		if (postCache.RenderPasses.Any(RenderCryptomatte.IsCryptomatte))
+			ConfigureCryptomatteTab();
 		// Cryptomatte passes get their own controls and are left out of the category groups.
 		// Passes with a blank category go under "Passes".
 		foreach (IGrouping<string, RenderPassInfo> group in postCache.RenderPasses
@@ -187,7 +190,7 @@ public partial class WpfRenderResultWindow : ApplicationWindow
 		slider.IsEnabled = enabled;
 		if (loadingPostControls || postSettings is null) return;
 		postSettings.RenderPassEnabled[key] = enabled;
-		QueuePostProcessing(invalidateComposite: true, showStatus: true);
+		QueuePostProcessing(interactivePreview: true, finishPreviewAtFullResolution: true);
 	}
 
 	private async void PreviewRendererPass(RenderPassInfo pass)
@@ -203,7 +206,7 @@ public partial class WpfRenderResultWindow : ApplicationWindow
 				postSettings.PreviewRenderPass = string.IsNullOrWhiteSpace(pass.AdjustmentKey)
 					? pass.ExrLayerName
 					: pass.AdjustmentKey;
-				QueuePostProcessing(invalidateComposite: true, showStatus: true);
+				QueuePostProcessing(interactivePreview: true, finishPreviewAtFullResolution: true);
 				return;
 			}
 			bool isBeauty = string.Equals(pass.ExrLayerName, "Beauty", StringComparison.OrdinalIgnoreCase);
@@ -382,7 +385,7 @@ public partial class WpfRenderResultWindow : ApplicationWindow
 			ConstrainPostSettingsToCache(settings);
 			postSettings = settings;
 			LoadPostControls();
-			QueuePostProcessing(invalidateComposite: true, showStatus: true);
+			QueuePostProcessing(interactivePreview: true, finishPreviewAtFullResolution: true);
 			postPresetStatus!.Text = "Loaded preset: " + name;
 		}
 		catch (JsonException ex) { postPresetStatus!.Text = "Unable to load preset: " + ex.Message; }
