@@ -462,7 +462,7 @@ namespace Teltazo.AvaloniaUI
             this.Top = GlobalCore.UICallback.NewWindowTop();
         }
 
-        private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        private void Window_Closing(object sender, Avalonia.Controls.WindowClosingEventArgs e)
         {
             // The reference is cleared so that later loads do not refresh a closed window, and a
             // new window can be opened.
