@@ -16,6 +16,9 @@ internal sealed class CyclesEventServer : IDisposable
     /// <summary>Names the pipe the host connects to.</summary>
     internal const string PipeNameEnvironmentVariable = "VPGA_CYCLES_EVENT_PIPE";
 
+    /// <summary>Names the folder the scene was written to, where the host writes its frame.</summary>
+    internal const string SceneDirectoryEnvironmentVariable = "VPGA_CYCLES_SCENE_DIRECTORY";
+
     /// <summary>"1" tells the host to send its events over the pipe instead of its console.</summary>
     internal const string PipeTransportEnvironmentVariable = "VPGA_CYCLES_PIPE_TRANSPORT";
 

@@ -61,11 +61,15 @@ internal static class CyclesHeadlessRenderer
             var host = FindHost();
             var pipeName = "VPGACycles_" + Guid.NewGuid().ToString("N");
             using var server = new Teltazo.Rendering.CyclesEventServer(pipeName);
-            var startInfo = new ProcessStartInfo(host, pipeName)
+            var startInfo = new ProcessStartInfo(host)
             { WorkingDirectory = Path.GetDirectoryName(host)!, UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, CreateNoWindow = true };
-            // The pipe name goes both on the command line and in the environment, so the host can
-            // pick it up either way.
+            // The pipe name and the scene folder (scene.xml, geometry.bin, ...; the host writes
+            // Foreground.exr there) go both on the command line and in the environment, so the
+            // host can pick them up either way.
+            startInfo.ArgumentList.Add(pipeName);
+            startInfo.ArgumentList.Add(assetDirectory);
             startInfo.Environment[Teltazo.Rendering.CyclesEventServer.PipeNameEnvironmentVariable] = pipeName;
+            startInfo.Environment[Teltazo.Rendering.CyclesEventServer.SceneDirectoryEnvironmentVariable] = assetDirectory;
             startInfo.Environment[Teltazo.Rendering.CyclesEventServer.PipeTransportEnvironmentVariable] = "1";
             var process = new Process { StartInfo = startInfo };
             process.Start();

@@ -21,6 +21,10 @@ public sealed class RenderHostFixture : IDisposable
         string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
         Environment.SetEnvironmentVariable("BLENDER_EXECUTABLE",
             Path.Combine(root, "stubs", "BlenderHost", "bin", configuration, "net10.0", OperatingSystem.IsWindows() ? "blender.exe" : "blender"));
+        Environment.SetEnvironmentVariable("VPGA_CYCLES_HOST",
+            Path.Combine(root, "stubs", "CyclesHost", "bin", configuration, "net10.0", OperatingSystem.IsWindows() ? "CyclesHeadlessHost.exe" : "CyclesHeadlessHost"));
+        Environment.SetEnvironmentVariable("KEYSHOT_EXECUTABLE",
+            Path.Combine(root, "stubs", "KeyShotHost", "bin", configuration, "net10.0", OperatingSystem.IsWindows() ? "keyshot.exe" : "keyshot"));
         Environment.SetEnvironmentVariable("VPGA_RENDER_RUNTIME",
             Path.Combine(root, "stubs", "LuxCoreController", "bin", configuration, "runtime", "LuxCoreController"));
 
