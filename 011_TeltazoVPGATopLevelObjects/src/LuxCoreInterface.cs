@@ -143,7 +143,7 @@ namespace Teltazo.VPGATopLevelObjects
             double cameraHeight = heightOverride ?? Global.ActiveViewport!.Height;
             // Scaling the viewport size keeps the render at device-pixel resolution on scaled
             // displays. For example, at scale 1.5 a 1000x600 viewport is sent as 1500x900.
-            double applicationRenderScale = GlobalCore.UICallback.GetApplicationRenderScale();
+            double applicationRenderScale = GlobalCore.UICallback?.GetApplicationRenderScale() ?? 1.0;
 
             if (applicationRenderScale != 1.0)
             {

@@ -25,6 +25,8 @@ public sealed class RenderHostFixture : IDisposable
             Path.Combine(root, "stubs", "CyclesHost", "bin", configuration, "net10.0", OperatingSystem.IsWindows() ? "CyclesHeadlessHost.exe" : "CyclesHeadlessHost"));
         Environment.SetEnvironmentVariable("KEYSHOT_EXECUTABLE",
             Path.Combine(root, "stubs", "KeyShotHost", "bin", configuration, "net10.0", OperatingSystem.IsWindows() ? "keyshot.exe" : "keyshot"));
+        Environment.SetEnvironmentVariable("VPGA_LUXCORE_CONTROLLER",
+            Path.Combine(root, "stubs", "LuxCoreController", "bin", configuration, "runtime", "LuxCoreController"));
         Environment.SetEnvironmentVariable("VPGA_RENDER_RUNTIME",
             Path.Combine(root, "stubs", "LuxCoreController", "bin", configuration, "runtime", "LuxCoreController"));
 

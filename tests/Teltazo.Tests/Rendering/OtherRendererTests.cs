@@ -6,13 +6,15 @@ using Xunit;
 namespace Teltazo.Tests.Rendering;
 
 /// <summary>
-/// The other two renderer hosts, each through the program's own renderer class: a direct Cycles
+/// The other renderer hosts, each through the program's own renderer class: a direct Cycles
 /// render through CyclesHeadlessRenderer (scene written, host on its event pipe, the frame
-/// composited by the standalone post-processor) against stubs/CyclesHost, and a KeyShot render
+/// composited by the standalone post-processor) against stubs/CyclesHost, a LuxCore render through
+/// LuxCoreHeadlessRenderer (controller on a loopback port) against stubs/LuxCoreController, and a
+/// KeyShot render
 /// through KeyShotRenderer (scene saved, render script run) against stubs/KeyShotHost.
 /// </summary>
 [Collection(RenderHostCollection.Name)]
-public sealed class CyclesAndKeyShotRenderTests
+public sealed class OtherRendererTests
 {
     static BlenderRenderSettings Settings(string engine, RenderCapturePreset preset) => new()
     {
@@ -44,6 +46,20 @@ public sealed class CyclesAndKeyShotRenderTests
         // The host's progress events arrived over the pipe before the post-processing step.
         Assert.Contains(5, progress);
         Assert.Contains(99, progress);
+    }
+
+    [Fact]
+    public async Task LuxCoreRenderThroughItsControllerWritesTheImage()
+    {
+        string environment = Path.Combine(Path.GetTempPath(), "VpgaRenderTests_environment.hdr");
+        File.WriteAllText(environment, "#?RADIANCE\n");
+        Global.OpenContext!.m_HDRIImage ??= new Teltazo.Imaging.IwHDRIImage(environment);
+
+        LuxCoreRenderResult result = await LuxCoreHeadlessRenderer.RenderAsync(
+            Settings("LUXCORE", RenderCapturePreset.Basic), null, null, CancellationToken.None);
+
+        using SKBitmap image = SKBitmap.Decode(result.ImageFilePath);
+        Assert.Equal((144, 80), (image.Width, image.Height));
     }
 
     [Fact]
