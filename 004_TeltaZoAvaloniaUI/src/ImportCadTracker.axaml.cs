@@ -9,6 +9,7 @@ using Avalonia.Threading;
 using Teltazo.Imaging;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.StepFileReader;
+using Path = System.IO.Path;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Diagnostics;
@@ -615,7 +616,7 @@ namespace Teltazo.AvaloniaUI
 											foreach (var nonSolid in cbs)
 											{
 												var merged = new IwBrep(nonSolid.Brep);
-												container.MergeBrep(merged);
+												container.MergeBrep(merged, IwMergeOperationType.CombineOnly, 0, false);
 											}
 											foreach (var b in cbs)
 												Global.OpenContext.GraphicObjContainer.RemoveChild(b);
