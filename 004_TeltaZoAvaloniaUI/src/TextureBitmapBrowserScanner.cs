@@ -34,43 +34,6 @@ internal static class TextureBitmapBrowserScanner
    }
 
    /// <summary>
-   /// True when the image carries no colour: every sampled pixel (on a grid of about 64 × 64 over a
-   /// downscaled decode) has red, green and blue within 3 of each other, as bump, roughness and
-   /// mask maps do. Files that cannot be decoded here (HDR, EXR, DDS, TGA) count as monochrome, so a
-   /// monochrome-only listing never hides a map it cannot judge.
-   /// </summary>
-   public static bool IsMonochromeImage(string path)
-   {
-      try
-      {
-         using var codec = SkiaSharp.SKCodec.Create(path);
-         if (codec is null)
-            return true;
-         var size = codec.GetScaledDimensions(Math.Min(1f, 256f / Math.Max(1, Math.Max(codec.Info.Width, codec.Info.Height))));
-         var info = new SkiaSharp.SKImageInfo(size.Width, size.Height, SkiaSharp.SKColorType.Rgba8888, SkiaSharp.SKAlphaType.Unpremul);
-         using var bitmap = new SkiaSharp.SKBitmap(info);
-         var result = codec.GetPixels(info, bitmap.GetPixels());
-         if (result is not (SkiaSharp.SKCodecResult.Success or SkiaSharp.SKCodecResult.IncompleteInput))
-            return true;
-         int stepX = Math.Max(1, bitmap.Width / 64), stepY = Math.Max(1, bitmap.Height / 64);
-         for (int y = 0; y < bitmap.Height; y += stepY)
-            for (int x = 0; x < bitmap.Width; x += stepX)
-            {
-               var pixel = bitmap.GetPixel(x, y);
-               int high = Math.Max(pixel.Red, Math.Max(pixel.Green, pixel.Blue));
-               int low = Math.Min(pixel.Red, Math.Min(pixel.Green, pixel.Blue));
-               if (high - low > 3)
-                  return false;
-            }
-         return true;
-      }
-      catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException)
-      {
-         return true;
-      }
-   }
-
-   /// <summary>
    /// Bitmap mode selects only files. PbrMaterial mode selects only folders that were recognised as
    /// materials. Any other mode selects nothing.
    /// </summary>

@@ -28,12 +28,9 @@ namespace Teltazo.AvaloniaUI
         private bool synchronizingTree;
         private bool closed;
 
-        /// <param name="monochromeOnly">List only images without colour (bump, roughness and mask
-        /// maps); folders are always listed.</param>
-        public TextureBitmapBrowserWindow(TextureBitmapBrowserSelectionMode selectionMode, bool allowMultipleMaterialSelection = false, bool monochromeOnly = false)
+        public TextureBitmapBrowserWindow(TextureBitmapBrowserSelectionMode selectionMode, bool allowMultipleMaterialSelection = false)
         {
             SelectionMode = selectionMode;
-            MonochromeOnly = monochromeOnly;
             // Multi-select only applies in PbrMaterial mode; in other modes the flag is ignored.
             AllowMultipleMaterialSelection = selectionMode == TextureBitmapBrowserSelectionMode.PbrMaterial && allowMultipleMaterialSelection;
             InitializeComponent();
@@ -70,9 +67,6 @@ namespace Teltazo.AvaloniaUI
 
         public TextureBitmapBrowserSelectionMode SelectionMode { get; }
         public bool AllowMultipleMaterialSelection { get; }
-
-        /// <summary>Only images without colour are listed.</summary>
-        public bool MonochromeOnly { get; }
         public string? SelectedBitmapPath { get; private set; }
         public string? SelectedMaterialDirectory { get; private set; }
         public IReadOnlyList<string> SelectedMaterialDirectories { get; private set; } = [];
@@ -202,7 +196,6 @@ namespace Teltazo.AvaloniaUI
                     .Select(CreateDirectoryEntry)
                     .Concat(Directory.EnumerateFiles(directoryPath)
                         .Where(TextureBitmapBrowserScanner.IsSupportedImageFile)
-                        .Where(file => !MonochromeOnly || TextureBitmapBrowserScanner.IsMonochromeImage(file))
                         .OrderBy(file => file, StringComparer.OrdinalIgnoreCase)
                         .Select(file => new BrowserEntry { Path = file, Name = Path.GetFileName(file), IsDirectory = false }))
                     .ToArray();
