@@ -13,6 +13,8 @@ namespace Teltazo.Tests.Rendering;
 [Collection(RenderHostCollection.Name)]
 public sealed class BlenderRenderTests
 {
+    public BlenderRenderTests(RenderHostFixture host) => host.MakeCurrent();
+
     static BlenderRenderSettings Settings(RenderCapturePreset preset) => new()
     {
         RenderEngineId = BlenderRenderSettings.BlenderCyclesRenderEngineId,

@@ -16,6 +16,8 @@ namespace Teltazo.Tests.Rendering;
 [Collection(RenderHostCollection.Name)]
 public sealed class OtherRendererTests
 {
+    public OtherRendererTests(RenderHostFixture host) => host.MakeCurrent();
+
     static BlenderRenderSettings Settings(string engine, RenderCapturePreset preset) => new()
     {
         RenderEngineId = engine,

@@ -12,6 +12,7 @@ namespace Teltazo.Tests.Rendering;
 public sealed class RenderHostFixture : IDisposable
 {
     readonly PlatformContextContainer documents;
+    readonly PlatformContext document;
 
     public RenderHostFixture()
     {
@@ -32,19 +33,33 @@ public sealed class RenderHostFixture : IDisposable
 
         Global.PlatformSettings ??= new PlatformSettings();
         documents = new PlatformContextContainer("Rendering tests");
-        var document = new PlatformContext("Render test", documents);
-        Global.OpenContext = document;
-        document.RenderCamera ??= new Camera(true, null);
+        document = new PlatformContext("Render test", documents);
+        MakeCurrent();
         var box = new IwPolyBrep(0.001);
         new IwPolyModelerPrimitives(box).CreateBox(2, 3, 4, 1, 1, 1, new IwAxis2Placement(false));
         // The viewport builds display caches as it draws; without one, they are built here.
         new VPGAMeshObject(document.GraphicObjContainer, box.CreateMeshStructureFromPolyBrep(false, false)).UpdateGraphicCache();
     }
 
+    /// <summary>
+    /// Makes the box's document the open one again (other tests open documents of their own
+    /// through the same global), with its render camera.
+    /// </summary>
+    public PlatformContext MakeCurrent()
+    {
+        Global.OpenContext = document;
+        document.RenderCamera ??= new Camera(true, null);
+        return document;
+    }
+
     public void Dispose() => documents.Dispose();
 }
 
-[CollectionDefinition(Name)]
+/// <summary>
+/// The rendering tests share the open document (a global), so they do not run beside tests that
+/// open documents of their own.
+/// </summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
 public sealed class RenderHostCollection : ICollectionFixture<RenderHostFixture>
 {
     public const string Name = "Render hosts";
