@@ -44,7 +44,7 @@ internal static class CyclesHeadlessRenderer
 
     internal static async Task<BlenderRenderResult> RenderAsync(
         BlenderRenderSettings settings, Action<int, string?> reportProgress,
-        Action<string, int> reportPreview, CancellationToken token, Action<BlenderRenderProgress>? reportDetailedProgress)
+        Action<string, int> reportPreview, CancellationToken token, Action<BlenderRenderProgress>? reportDetailedProgress = null)
     {
         token.ThrowIfCancellationRequested();
         // In occlusion-only mode the sample count comes from the occlusion setting, raised to at
@@ -52,8 +52,7 @@ internal static class CyclesHeadlessRenderer
         var renderingSamples = settings.AmbientOcclusionOnly ? Math.Max(settings.AmbientOcclusionSamples, 1) : settings.Samples;
         var snapshot = CyclesSceneSnapshot.Create(settings, renderingSamples, text => reportProgress?.Invoke(2, text));
         // A random folder per render keeps concurrent renders from overwriting each other's EXR
-        // files; the finally block deletes it, so any returned path inside it is only valid until
-        // this method returns.
+        // files; the finally block deletes it.
         var assetDirectory = Path.Combine(Path.GetTempPath(), "PowerSurfacingRender", Path.GetRandomFileName());
         Directory.CreateDirectory(assetDirectory);
         try
@@ -62,11 +61,15 @@ internal static class CyclesHeadlessRenderer
             var host = FindHost();
             var pipeName = "VPGACycles_" + Guid.NewGuid().ToString("N");
             using var server = new Teltazo.Rendering.CyclesEventServer(pipeName);
-            var startInfo = new ProcessStartInfo(host, pipeName)
+            var startInfo = new ProcessStartInfo(host)
             { WorkingDirectory = Path.GetDirectoryName(host)!, UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, CreateNoWindow = true };
-            // The pipe name goes both on the command line and in the environment, so the host can
-            // pick it up either way.
+            // The pipe name and the scene folder (scene.xml, geometry.bin, ...; the host writes
+            // Foreground.exr there) go both on the command line and in the environment, so the
+            // host can pick them up either way.
+            startInfo.ArgumentList.Add(pipeName);
+            startInfo.ArgumentList.Add(assetDirectory);
             startInfo.Environment[Teltazo.Rendering.CyclesEventServer.PipeNameEnvironmentVariable] = pipeName;
+            startInfo.Environment[Teltazo.Rendering.CyclesEventServer.SceneDirectoryEnvironmentVariable] = assetDirectory;
             startInfo.Environment[Teltazo.Rendering.CyclesEventServer.PipeTransportEnvironmentVariable] = "1";
             var process = new Process { StartInfo = startInfo };
             process.Start();
@@ -126,7 +129,12 @@ internal static class CyclesHeadlessRenderer
             if (process.ExitCode != 0) throw new InvalidOperationException(stderr);
             reportProgress(99, "Exact Cycles post-processing");
             var output = await ComposeRawAsync(raw, renderingSamples, false);
-            return new(output, stdout, stderr);
+            // The asset folder is deleted below, so the finished image is kept in a folder of its
+            // own.
+            var kept = Path.Combine(Path.GetTempPath(), "PowerSurfacingRender", "Cycles_" + Guid.NewGuid().ToString("N"), "Render.png");
+            Directory.CreateDirectory(Path.GetDirectoryName(kept)!);
+            File.Copy(output, kept);
+            return new(kept, stdout, stderr);
 
             // Shared by previews and the final image: it writes a post-process manifest beside the
             // raw EXR and composites it, so a preview and the final output land at the same .png
