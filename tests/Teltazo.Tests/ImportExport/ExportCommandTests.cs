@@ -79,7 +79,10 @@ public sealed class ExportCommandTests
             }, CancellationToken.None).GetAwaiter().GetResult();
 
             Assert.Equal(path, written);
-            string[] lines = File.ReadAllLines(path).Select(line => line.Trim()).ToArray();
+            string[] lines = File.ReadAllLines(path).Select(line => line.Trim()).Where(line => line.Length > 0).ToArray();
+            // An ASCII STL file: every line is one of its records, as text.
+            string[] records = { "solid ", "facet normal ", "outer loop", "vertex ", "endloop", "endfacet", "end" };
+            Assert.All(lines, line => Assert.Contains(records, record => line.StartsWith(record)));
             Assert.Equal(12, lines.Count(line => line.StartsWith("facet normal")));
             double[][] vertices = lines.Where(line => line.StartsWith("vertex "))
                 .Select(line => line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(double.Parse).ToArray()).ToArray();
