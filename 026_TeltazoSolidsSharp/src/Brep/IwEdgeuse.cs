@@ -538,14 +538,42 @@ namespace Teltazo.SolidsSharp.Brep
 			IwExtent1d vInterval = pEdge.Interval;
 			IwTArray<IwVector3d> aUVPoints = new IwTArray<IwVector3d>(lNumSamples);
 			IwTArray<double> aParameters = new IwTArray<double>(lNumSamples);
+			// A closed direction of a surface not periodic by itself has its domain's width for period.
+			IwPeriodicUVDomain vPeriods = pSurface.PeriodicUVDomain;
+			IwExtent2d vDomain = pSurface.NaturalUVDomain;
+			if (!vPeriods.IsPeriodicU && pSurface.IsClosed(vDomain, IwSrfParamType.UDirection, pEdge.Tolerance))
+				vPeriods.SetPeriodicU(true, vDomain.DiagonalVector.x);
+			if (!vPeriods.IsPeriodicV && pSurface.IsClosed(vDomain, IwSrfParamType.VDirection, pEdge.Tolerance))
+				vPeriods.SetPeriodicV(true, vDomain.DiagonalVector.y);
+			IwVector2d[] aUV = new IwVector2d[lNumSamples];
 			for (int i = 0; i < lNumSamples; i++)
 			{
 				double dParameter = vInterval.Evaluate(i / (double)(lNumSamples - 1));
 				pEdge.Curve.EvaluatePoint(dParameter, out IwVector3d vPoint);
 				pSurface.DropPoint(vPoint, out IwVector2d vUV, out double dDistance);
 				rdMaxDistanceToSurface = Math.Max(rdMaxDistanceToSurface, dDistance);
-				aUVPoints.Add(new IwVector3d(vUV));
+				// Each sample is taken in the period of the one before, so the trim does not jump a seam.
+				aUV[i] = i == 0 ? vUV : vPeriods.FindClosest(aUV[i - 1], vUV);
 				aParameters.Add(dParameter);
+			}
+			// Whole periods move the trim into the domain. A trim along a seam goes to the side this
+			// edgeuse bounds: the face lies on the left of the edgeuses of a same-oriented faceuse.
+			double dSense = (Orientation == IwOrientationType.OppositeOrientation ? -1.0 : 1.0) *
+				(m_pSorLU is IwLoopuse && Faceuse.Orientation == IwOrientationType.OppositeOrientation ? -1.0 : 1.0);
+			IwVector2d vMid = aUV[lNumSamples / 2], vShift = new IwVector2d(0.0, 0.0);
+			for (int d = 0; d < 2; d++)
+			{
+				IwPeriodicExtent1d vPeriod = d == 0 ? vPeriods.UInterval : vPeriods.VInterval;
+				if (!vPeriod.IsPeriodic)
+					continue;
+				double dTarget = 0.5 * (vPeriod.Min + vPeriod.Max);
+				if (Math.Abs(vPeriod.FindClosest(vPeriod.Min, vMid[d]) - vPeriod.Min) < 1e-6 * vPeriod.Period)
+					dTarget = (d == 0) == (dSense * (aUV[lNumSamples - 1][1 - d] - aUV[0][1 - d]) > 0.0) ? vPeriod.Max : vPeriod.Min;
+				vShift[d] = vPeriod.FindClosest(dTarget, vMid[d]) - vMid[d];
+			}
+			for (int i = 0; i < lNumSamples; i++)
+			{
+				aUVPoints.Add(new IwVector3d(aUV[i] + vShift));
 			}
 			IwBSplineCurve.InterpolatePoints(aUVPoints, aParameters, 3, null, null, false, IwCurveParameterizationType.ChordLength, out IwBSplineCurve pUVCurve);
 			pUVCurve?.EditParameterization(vInterval);

@@ -83,6 +83,26 @@ namespace Teltazo.Tests.Commands
 		}
 
 		/// <summary>
+		/// A quarter turn of the torus, capped: the side face runs once round its periodic minor
+		/// circle, so the two uses of its seam edge need trims a period apart.
+		/// </summary>
+		[Fact]
+		public void PartialTorus_IsClosedByItsEndCapsWithItsFractionOfTheVolume()
+		{
+			var torus = new CreateBrepTorusCmd(OpenPart())
+			{
+				MajorRadius = new Distance(10), MinorRadius = new Distance(2),
+				EndAngleDegrees = new Angle(AngleUnits.Degrees, 90)
+			};
+
+			IwBrep brep = torus.GetPrimitiveBrep();
+
+			Assert.True(brep.IsManifoldSolid());
+			double dExpected = 2 * Math.PI * Math.PI * 10 * 4 / 4;
+			Assert.Equal(dExpected, Volume(brep), 0.003 * dExpected);
+		}
+
+		/// <summary>
 		/// Without cap ends a partial cone is the open sheet of its surfaces: the sector faces at
 		/// top and bottom and the slanted face, and no faces where the turn starts and ends.
 		/// </summary>
