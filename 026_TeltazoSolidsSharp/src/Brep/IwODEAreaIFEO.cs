@@ -9,11 +9,11 @@ namespace Teltazo.SolidsSharp.Brep
   /// Integrand along one parameter-space boundary curve of a face for its area and moment
   /// properties (IwFace.ComputePreciseProperties). By Green's theorem the integral of f over the
   /// face domain equals the boundary integral of -F du, with F(u, v) the integral of f(u, s) for
-  /// s from dVMin to v; F is integrated numerically here. Slots as in IwODEEdgeLengthIFEO: 1 the
-  /// 3D boundary length, 2 the area, 3 the volume of the face thickened by dFaceThickness, 4..15
-  /// first and second moments, products and inertia of the area about the origin, 16..27 the same
-  /// of the volume. dAccuracy is the relative accuracy of the inner integral; dParams, the error
-  /// scales of the outer integration, are not needed by the integrand.
+  /// s from dVMin to v; F is integrated numerically here. Slots: 1 the area again, the slot whose
+  /// error scale (the caller's area estimate) steers the outer steps, 2 the area, 3 the volume
+  /// (see Integrand), 4..15 first and second moments, products and inertia of the area about the
+  /// origin, 16..27 the same of the volume. dAccuracy is the relative accuracy of the inner
+  /// integral; dParams, the error scales of the outer integration, are not needed by the integrand.
   /// </summary>
   public class IwODEAreaIFEO : IwODEIntegFuncEvalObj
   {
@@ -38,19 +38,15 @@ namespace Teltazo.SolidsSharp.Brep
       double u = vPos[0].x;
       double v = vPos[0].y;
 
-      IwVector3d[,] aDeriv = new IwVector3d[2, 2];
-      _surface.Evaluate(new IwVector2d(u, v), 1, 1, true, true, false, aDeriv);
-      rDyDxValues[1] = (aDeriv[1, 0] * vPos[1].x + aDeriv[0, 1] * vPos[1].y).Length();
-
       // Only the u component of the boundary direction contributes to -F du.
       if (vPos[1].x == 0.0 || v == _dVMin)
         return;
       double[] inner = IntegrateAlongV(u, _dVMin, v);
-      for (int i = 2; i <= 27; i++)
+      for (int i = 1; i <= 27; i++)
         rDyDxValues[i] = -vPos[1].x * inner[i];
     }
 
-    // The 27 integrand values (index 1 unused) at (u, s).
+    // The 27 integrand values at (u, s).
     private double[] Integrand(double u, double s)
     {
       double[] g = new double[28];
@@ -58,10 +54,15 @@ namespace Teltazo.SolidsSharp.Brep
       _surface.Evaluate(new IwVector2d(u, s), 1, 1, true, true, false, aDeriv);
       double dArea = (aDeriv[1, 0] * aDeriv[0, 1]).Length();
       IwVector3d p = aDeriv[0, 0] - _vOrigin;
-      g[2] = dArea;
-      g[3] = dArea * _dThickness;
+      // Without a thickness the volume is that of the cone from the origin over the element,
+      // signed by the surface normal; its centroid lies at 3/4 of p and its second moments at 3/5.
+      double dVolume = _dThickness == 0.0 ? p.Dot(aDeriv[1, 0] * aDeriv[0, 1]) / 3.0 : dArea * _dThickness;
+      g[1] = g[2] = dArea;
+      g[3] = dVolume;
       AddMoments(g, 4, p, dArea);
-      AddMoments(g, 16, p, dArea * _dThickness);
+      AddMoments(g, 16, p, dVolume);
+      for (int i = 16; i < 28 && _dThickness == 0.0; i++)
+        g[i] *= i < 19 ? 0.75 : 0.6;
       return g;
     }
 
