@@ -165,8 +165,27 @@ namespace Teltazo.SolidsSharp.Construction
             }
 
             // A swept wire edge is a boundary of the face it made, which carries its own edge.
+            IwTArray<IwShell> aWireShells = new IwTArray<IwShell>();
             for (int i = 0; i < aWireEdgesSwept.Size; i++)
+            {
+                if (aWireEdgesSwept[i].PrimaryEdgeuse.m_pSorLU is IwShell pWireShell && !aWireShells.Contains(pWireShell))
+                    aWireShells.Add(pWireShell);
                 pBrep.DeleteWireEdgeSimple(aWireEdgesSwept[i]);
+            }
+            // A wire shell left with no wire edges is emptied, so that no shell keeps a deleted
+            // edgeuse as its head (a copy of the brep would map that head to another item). The
+            // shell itself stays in its region.
+            IwTArray<IwEdge> aRemainingWires = new IwTArray<IwEdge>();
+            for (int i = 0; i < aWireShells.Size; i++)
+            {
+                IwShell pWireShell = aWireShells[i];
+                // A shell that took the swept faces is no longer a wire shell.
+                if (!pWireShell.IsWireShell())
+                    continue;
+                pWireShell.GetWireEdges(aRemainingWires);
+                if (aRemainingWires.Size == 0)
+                    pWireShell.ListHead = null;
+            }
 
             if (rpOptNewFaces != null)
                 rpOptNewFaces.Append(aNewFaces);
