@@ -2225,8 +2225,8 @@ public class IwShellingExec : IwAObject
     }
 
     /// <summary>
-    /// Vertices move against their sliding vector, and each moved slider is flagged for
-    /// remeasurement.
+    /// Vertices move the way FindOptimalSliderDistance tried them (their sliding vector times the
+    /// sign of the shell distance), and each moved slider is flagged for remeasurement.
     /// </summary>
     internal void ApplyMovements(Dictionary<IwPolyVertex, double> movements, IwDictionary<object, IwOffsetDistanceSlider> distanceSliders)
     {
@@ -2235,9 +2235,9 @@ public class IwShellingExec : IwAObject
             var vert = move.Key;
             var dist = move.Value;
             var slider = distanceSliders[vert];
-            var direction = slider.SlidingVector;
+            var direction = slider.SlidingVector * Math.Sign(ShellDistance);
 
-            var newPoint = vert.Point - (dist * direction);
+            var newPoint = vert.Point + (dist * direction);
             vert.Point = newPoint;
             slider.NeedsUpdating = true;
         }

@@ -143,8 +143,7 @@ namespace Teltazo.SolidsSharp.Polygon
 		}
 
 		/// <summary>
-		/// Fills rPolyEdges with the edges of every face loop; wire edges are not included (see
-		/// <see cref="GetWirePolyEdges"/>).
+		/// Fills rPolyEdges with the edges of every face loop, then the wire edges.
 		/// </summary>
 		public void GetPolyEdges(IwTArray<IwPolyEdge> rPolyEdges)
 		{
@@ -155,6 +154,8 @@ namespace Teltazo.SolidsSharp.Polygon
 				face.GetPolyEdges(faceEdges);
 				rPolyEdges.Append(faceEdges);
 			}
+			GetWirePolyEdges(faceEdges);
+			rPolyEdges.Append(faceEdges);
 		}
 
 		public IwTArray<IwPolyEdge> GetPolyEdges()

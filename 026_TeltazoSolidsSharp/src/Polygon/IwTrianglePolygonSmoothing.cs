@@ -642,20 +642,21 @@ namespace Teltazo.SolidsSharp.Polygon
             MeasurePointToTessellated(vertex.Point, mesh, shellDistanceSigned, thicken, slider, searchTolerance);
         }
 
-        // Stores the closest mesh point and its distance in the slider and clears NeedsUpdating.
+        // Stores the closest mesh point and its signed distance (negative behind the normal of the
+        // face hit, as MeasurePointForSlider gives it) in the slider and clears NeedsUpdating.
         // The point is on the wrong side when it lies against its sliding vector for an outward
         // (positive) shell distance, or along it for an inward one; a thickened shell has no wrong
         // side. A point with no closest point leaves the slider to be updated again.
         private static void MeasurePointToTessellated(IwVector3d point, IwMesh mesh, double shellDistanceSigned, bool thicken,
             IwOffsetDistanceSlider slider, double searchTolerance)
         {
-            mesh.ClosestPoint(point, searchTolerance, out bool found, out IwVector3d closest);
+            mesh.ClosestPointFindFaceNormal(point, searchTolerance, null, out bool found, out IwVector3d closest, out _, out _, out IwVector3d faceNormal);
             if (!found)
             {
                 return;
             }
             slider.PointOnOriginal = closest;
-            slider.DistanceToOriginal = point.DistanceBetween(closest);
+            slider.DistanceToOriginal = (point - closest).Dot(faceNormal) < 0.0 ? -point.DistanceBetween(closest) : point.DistanceBetween(closest);
             slider.OnWrongSideOfMesh = !thicken && (point - closest).Dot(slider.SlidingVector) * Math.Sign(shellDistanceSigned) < 0.0;
             slider.NeedsUpdating = false;
         }
