@@ -1,15 +1,22 @@
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Threading;
+using PowerSurfacing.Automation;
+using Teltazo.AIBridge;
+using Teltazo.VPGATopLevelObjects;
 
 namespace Teltazo.AvaloniaUI;
 
 /// <summary>
 /// Sets IsShuttingDown once the main window closes or the desktop lifetime exits, whichever comes
-/// first.
+/// first. While the application runs it serves the MCP bridge for its own process id and holds
+/// the tunnel controller the settings window shows; both stop at shutdown.
 /// </summary>
 public static class ApplicationLifecycle
 {
     private static bool registered;
+    private static BridgeServer bridge;
+    private static McpPresentationService presentation;
 
     public static bool IsShuttingDown { get; private set; }
 
@@ -21,11 +28,59 @@ public static class ApplicationLifecycle
             return;
         }
         registered = true;
-        mainWindow.Closed += (_, _) => IsShuttingDown = true;
+        mainWindow.Closed += (_, _) => ShutDown();
         if (Avalonia.Application.Current.ApplicationLifetime
             is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            desktop.Exit += (_, _) => IsShuttingDown = true;
+            desktop.Exit += (_, _) => ShutDown();
         }
+        StartBridge();
+    }
+
+    /// <summary>
+    /// The MCP helper (016) reaches this instance through a BridgeServer named by the process id.
+    /// Requests are served on the UI thread, where the document lives; edits need the AI Connection
+    /// setting, reads don't.
+    /// </summary>
+    private static void StartBridge()
+    {
+        McpModelService model = null;
+        presentation = new McpPresentationService(() => model?.UserInteracted());
+        var sketch = new McpSketchService();
+        model = new McpModelService(
+            canEdit: () => Global.PlatformSettings.McpEnabled,
+            isIdle: IsModelEditIdle,
+            presentation: presentation.Execute,
+            presentationBusy: () => presentation.IsBusy,
+            documentBusy: () => presentation.IsDocumentBusy,
+            sketch: sketch.Execute,
+            sketchState: sketch.State);
+        bridge = new BridgeServer(
+            Environment.ProcessId,
+            (request, _) => Dispatcher.UIThread.InvokeAsync(() => model.Execute(request)).GetTask(),
+            status => Global.PlatformSettings.McpStatus = status);
+        McpTunnelController.Current = new McpTunnelController(AppContext.BaseDirectory, Environment.ProcessId);
+        _ = McpTunnelController.Current.SetBridgeEnabledAsync(Global.PlatformSettings.McpEnabled);
+    }
+
+    /// <summary>
+    /// The open model takes an edit only from the plain selection mode, with nothing under edit
+    /// and no drag in progress (the rule a script run checks too).
+    /// </summary>
+    private static bool IsModelEditIdle()
+    {
+        PlatformContext context = Global.OpenContext;
+        return context != null && context.GraphicObjContainer.EditObject == null && !Global.DynamicModeActive &&
+            context.ExistingCommandModeController?.CurrentCommandMode is null or VPGATopLevelSelectionCmdMode;
+    }
+
+    private static void ShutDown()
+    {
+        IsShuttingDown = true;
+        bridge?.Dispose();
+        bridge = null;
+        presentation?.Dispose();
+        presentation = null;
+        McpTunnelController.Current?.Dispose();
     }
 }

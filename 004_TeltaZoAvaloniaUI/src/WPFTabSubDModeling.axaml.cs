@@ -25,7 +25,8 @@ namespace Teltazo.AvaloniaUI
 
         private void InitializeComponent()
         {
-            AvaloniaXamlLoader.Load(this);
+            // The generated loader also binds the named groups and buttons to their fields.
+            InitializeComponent(true);
         }
     }
 }

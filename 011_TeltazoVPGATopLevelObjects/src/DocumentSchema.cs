@@ -27,8 +27,8 @@ public static class DocumentSchema
     /// <summary>Assemblies whose explicit attributes make up the current experimental generation.</summary>
     private static readonly string[] Assemblies =
     {
-        "SolidsSharp", "SketchingKernel", "SubCommands", "VPGATopLevelObjects", "CommandModes",
-        "PowerSurfacing.UI", "SkeletonAndSkin"
+        "Teltazo.SolidsSharp", "Teltazo.SketchingKernel", "Teltazo.SubCommands", "Teltazo.VPGATopLevelObjects",
+        "Teltazo.CommandModes", "Teltazo.AvaloniaUI", "Teltazo.Kinematics"
     };
 
     /// <summary>Discovers explicit schema contributions; unmarked runtime types are never persisted.</summary>

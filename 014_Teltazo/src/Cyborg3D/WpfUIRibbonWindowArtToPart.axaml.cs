@@ -323,9 +323,11 @@ namespace Teltazo.Cyborg3D
 			PowerSurfacingEdition edition = default;
 			if (ApplicationLicensePolicy.EnforcementEnabled) {
 				bool licensed = Global.CheckLicenseCyborg();
+				// The message is posted: a modal box inside the constructor would run the window's
+				// Loaded event (raised on the next dispatcher pass) before its handler is attached.
 				if (!licensed)
-					MessageBox.Show("No valid Power Surfacing license.  Setting Power Surfacing to Demo Mode - Export Disabled.",
-						"Power Surfacing", MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None, 520);
+					Dispatcher.UIThread.Post(() => MessageBox.Show("No valid Power Surfacing license.  Setting Power Surfacing to Demo Mode - Export Disabled.",
+						"Power Surfacing", MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None, 520));
 				bool knownEdition = PowerSurfacingProducts.TryGetEdition(GlobalCore.ProductBitFields, out edition);
 				// An unknown edition counts as demo even with a valid license. In demo mode the
 				// product set becomes None.

@@ -5,6 +5,7 @@ using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Styling;
 using ActiproSoftware.UI.Avalonia.Controls.Bars;
 using ActiproSoftware.UI.Avalonia.Themes.Generation;
@@ -33,6 +34,12 @@ namespace ActiproSoftware.UI.Avalonia.Themes
 			Add(new Style(selector => selector.OfType<BarButton>()) { Setters = { new Setter(TemplatedControl.PaddingProperty, padding) } });
 			Add(new Style(selector => selector.OfType<BarToggleButton>()) { Setters = { new Setter(TemplatedControl.PaddingProperty, padding) } });
 			Add(new Style(selector => selector.OfType<BarPopupButton>()) { Setters = { new Setter(TemplatedControl.PaddingProperty, padding) } });
+			// A control that names an Actipro type as its style key (a ribbon tab subclass keyed as
+			// RibbonTabItem) gets the Avalonia theme that type stands on here.
+			Add(new Style(selector => selector.Is<RibbonTabItem>())
+			{
+				Setters = { new Setter(StyledElement.ThemeProperty, new DynamicResourceExtension(typeof(TabItem))) }
+			});
 		}
 	}
 }
