@@ -14,6 +14,8 @@ namespace Teltazo.Cyborg3D
     /// Embeds the native window the Vulkan viewport presents to (an HWND on Windows, an NSView on
     /// macOS) and hands its surface to Graphics. Other platforms have no viewport surface: the host
     /// keeps the plain child window Avalonia makes, never becomes ready, and the viewport stays empty.
+    /// That branch (Linux) is the renderer's stand-in: the Vulkan renderer and its compiled shaders
+    /// are not in this source, and commands, panels and files work without a picture.
     /// </summary>
     public class NativeGraphicsHost : NativeControlHost, IDisposable
     {
