@@ -128,6 +128,7 @@ namespace Teltazo.VPGATopLevelObjects
       /// The world-space bounding box of the part's visible geometric objects, as RecomputeExtent
       /// last found it (empty before).
       /// </summary>
+      [field: NonSerialized]
       public IwExtent3d Extent { get; private set; }
 
       /// <summary>

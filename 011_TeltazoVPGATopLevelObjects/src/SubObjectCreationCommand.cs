@@ -8,7 +8,7 @@ using System.Net.NetworkInformation;
 namespace Teltazo.VPGATopLevelObjects
 {
     [Serializable]
-    [PersistedContract("psiw.vpgatoplevelobjects.SubObjectCreationCommand", 1)]
+    [PersistedContract("psiw.vpgatoplevelobjects.subobjectcreationcommand", 1)]
     public class SubObjectCreationCommand : GraphNode
     {
         [field: PersistedField(1)]

@@ -107,6 +107,7 @@ public class VPGAConstructionPlane : VPGAGraphicalBrepObject
     /// Set once a picked plane, face or point has fixed the placement, so later selection groups
     /// (a mesh best-fit) leave it alone.
     /// </summary>
+    [field: PersistedField(9)]
     public bool IsFrozen { get; set; }
     public VPGAConstructionPlane(GraphNode container)
         : base(container)

@@ -10,23 +10,33 @@ using Teltazo.SolidsSharp.Core;
 namespace Teltazo.SolidsSharp.Brep
 {
     [Serializable]
+    [PersistedContract("psiw.solidsharp.brep.iwbrepgraphicscachecontainer", 1)]
     public class IwBrepGraphicsCacheContainer : IwAObject, ISerializable
     {
+        [PersistedField(1)]
         public IwTArray<IwVector3f> m_vertexPoints = new IwTArray<IwVector3f>();
+        [PersistedField(2)]
         public IwTArray<int> m_vertexIDs = new IwTArray<int>();
 
+        [PersistedField(3)]
         public IwTArray<int> m_edgeIDS = new IwTArray<int>();
+        [PersistedField(4)]
         public IwTArray<IwEdgeType> m_edgeTypes = new IwTArray<IwEdgeType>();
+        [PersistedField(5)]
         public IwTArray<int> m_edgePointCounts = new IwTArray<int>();
+        [PersistedField(6)]
         public IwTArray<IwVector3f> m_edgePoints = new IwTArray<IwVector3f>();
+        [PersistedField(7)]
         public IwTArray<IwFaceGraphicsCacheAttribute> m_faceCaches = new IwTArray<IwFaceGraphicsCacheAttribute>();
 
+        [PersistedField(8)]
         public Dictionary<int, int> m_mapFaceToCache = new Dictionary<int, int>();
 
         public IwBrepGraphicsCacheContainer() {}
 
         #region Serialization
 
+        [PersistedIgnore]
         bool m_serialized = false;
         /// <summary>
         /// Rebuilds only the face-to-cache map from the stored bytes. The face-to-cache map points

@@ -6,7 +6,8 @@ using Teltazo.SolidsSharp.Core;
 namespace Teltazo.SolidsSharp.Brep
 {
     [Serializable]
-    public class IwCamera
+    [PersistedValueContract("psiw.solidsharp.brep.iwcamera", 1)]
+    public class IwCamera : IPersistedDatabaseValue
     {
         /// <summary>
         /// Default view is orthographic, 25 units from the target, a 90-degree view angle, a 3:2
@@ -66,5 +67,38 @@ namespace Teltazo.SolidsSharp.Brep
             str.AppendFormat(",CameraPlacement=({0})", CameraPlacement);
             return str.ToString();
         }
+
+        #region IPersistedDatabaseValue Members
+
+        void IPersistedDatabaseValue.WriteSchemaValue(IwDatabaseIO db)
+        {
+            db.ABWriteAxis2PlacementFull(CameraPlacement);
+            db.WriteDouble(TargetDistance);
+            db.WriteBoolean(IsPerspectiveProjection);
+            db.WriteDouble(ViewAngleDeg);
+            db.WriteDouble(AspectRatio);
+            db.WriteDouble(ViewSize);
+            db.ABWriteExtent1d(ClipPlanes);
+        }
+
+        void IPersistedDatabaseValue.ReadSchemaValue(IwDatabaseIO db)
+        {
+            db.ABReadAxis2PlacementFull(out IwAxis2Placement placement);
+            db.ReadDouble(out double targetDistance);
+            db.ReadBoolean(out bool perspective);
+            db.ReadDouble(out double viewAngle);
+            db.ReadDouble(out double aspectRatio);
+            db.ReadDouble(out double viewSize);
+            db.ABReadExtent1d(out IwExtent1d clipPlanes);
+            CameraPlacement = placement;
+            TargetDistance = targetDistance;
+            IsPerspectiveProjection = perspective;
+            ViewAngleDeg = viewAngle;
+            AspectRatio = aspectRatio;
+            ViewSize = viewSize;
+            ClipPlanes = clipPlanes;
+        }
+
+        #endregion
     }
 }

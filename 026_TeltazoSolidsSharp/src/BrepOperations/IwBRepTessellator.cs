@@ -11,6 +11,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
     /// No explicit values, so members are numbered from 0 in declaration order. Inserting a member
     /// shifts every later value, which matters wherever the number is stored.
     /// </summary>
+    [PersistedEnum("psiw.solidsharp.brepoperations.iwbooleanoperationtype")]
     public enum IwBooleanOperationType
     {
         Union,

@@ -9,7 +9,7 @@ namespace Teltazo.SolidsSharp.BrepOperations;
 [PersistedContract("psiw.solidsharp.brepoperations.iwfacegraphicscacheattribute", 1)]
 public class IwFaceGraphicsCacheAttribute : IwAObject
 {
-    [PersistedField(1)]
+    [PersistedIgnore]
     private IwBrepGraphicsCacheContainer owner;
     [PersistedField(2)]
     public int m_faceId;
@@ -23,7 +23,7 @@ public class IwFaceGraphicsCacheAttribute : IwAObject
     public int m_mark;
     [PersistedField(7)]
     public bool m_needsUpdating;
-    [PersistedField(8)]
+    [PersistedIgnore]
     IwTArray<IwCurvatureData> m_vertexCurvatures;
     /// <summary>
     /// Counts of vertices per polygon.

@@ -202,6 +202,7 @@ namespace Teltazo.SolidsSharp.Core
 	}
 
 	[Serializable]
+	[PersistedEnum("psiw.solidsharp.core.iwsymmetrytype")]
 	public enum IwSymmetryType
 	{
 		NoSymmetry,
@@ -220,6 +221,7 @@ namespace Teltazo.SolidsSharp.Core
 	}
 
 	[Serializable]
+	[PersistedEnum("psiw.solidsharp.core.iwtexturealphasource")]
 	public enum IwTextureAlphaSource
 	{
 		None, 
@@ -228,6 +230,7 @@ namespace Teltazo.SolidsSharp.Core
 	}
 
 	[Serializable]
+	[PersistedEnum("psiw.solidsharp.core.iwtexturemaptype")]
 	public enum IwTextureMapType
 	{
 		None, 
@@ -241,6 +244,7 @@ namespace Teltazo.SolidsSharp.Core
 	}
 
 	[Serializable]
+	[PersistedEnum("psiw.solidsharp.core.iwtextureuse")]
 	public enum IwTextureUse
 	{
 		Standard = 0, 
@@ -268,6 +272,7 @@ namespace Teltazo.SolidsSharp.Core
 	/// each one fixed.
 	/// </summary>
 	[Serializable]
+	[PersistedEnum("psiw.solidsharp.core.iwtopologytype")]
 	public enum IwTopologyType
 	{
 		IwFace = 16002,
@@ -297,6 +302,7 @@ namespace Teltazo.SolidsSharp.Core
 	/// set.
 	/// </summary>
 	[Flags, Serializable]
+	[PersistedEnum("psiw.solidsharp.core.listnodebitflags")]
 	public enum ListNodeBitFlags
 	{
 		NoBits = 0,

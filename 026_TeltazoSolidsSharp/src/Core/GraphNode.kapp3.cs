@@ -4,6 +4,7 @@ namespace Teltazo.SolidsSharp.Core
 {
     public partial class GraphNode
     {
+        [PersistedField(9)]
         private ListNodeBitFlags m_lFlags = ListNodeBitFlags.NoBits; // selection, visibility and SubD bits, as on IwListNode
 
         /// <summary>

@@ -157,6 +157,7 @@ namespace Teltazo.SolidsSharp.Core
 		/// <summary>
 		/// Raised once, when the object is disposed (caches keyed by the object drop their entry).
 		/// </summary>
+		[field: NonSerialized]
 		public event EventHandler Disposed;
 
 		/// <summary>

@@ -12,6 +12,7 @@ namespace Teltazo.SolidsSharp.Core
 	/// attribute without knowing its class.
 	/// </summary>
 	[Serializable]
+	[PersistedContract("psiw.solidsharp.core.iwattribute", 1)]
 	public partial class IwAttribute : IwAObject
 	{
 		#region Well known ids
@@ -47,10 +48,12 @@ namespace Teltazo.SolidsSharp.Core
 		/// <summary>
 		/// The attribute id.
 		/// </summary>
+		[PersistedField(1)]
 		internal protected int m_lAttributeId;
 		/// <summary>
 		/// What happens to the attribute when its users are copied, split or merged.
 		/// </summary>
+		[PersistedField(2)]
 		internal protected IwAttributeBehaviorType m_eBehavior;
 		/// <summary>
 		/// The objects using this attribute. Not kept for StandaloneReferenceNoBackpointers.

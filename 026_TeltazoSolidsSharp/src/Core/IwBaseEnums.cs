@@ -181,6 +181,7 @@ namespace Teltazo.SolidsSharp.Core
 	/// Defines how attributes are handled when their owners are copied.
 	/// </summary>
 	[Serializable]
+	[PersistedEnum("psiw.solidsharp.core.iwattributebehaviortype")]
 	public enum IwAttributeBehaviorType
 	{
 		/// <summary>
@@ -881,6 +882,7 @@ namespace Teltazo.SolidsSharp.Core
 	/// <summary>
 	/// Orientation of one BOUNDARY_TOLERANCE_TYPE to another.
 	/// </summary>
+	[PersistedEnum("psiw.solidsharp.core.iworientationtype")]
 	public enum IwOrientationType
 	{
 		/// <summary>

@@ -8,13 +8,20 @@ namespace Teltazo.SolidsSharp.Core
 	/// Unset optional colours, factors and textures are left out.
 	/// </summary>
 	[Serializable]
+	[PersistedContract("psiw.solidsharp.core.iwmaterialdefinition", 1)]
 	public partial class IwMaterialDefinition : IwAObject
 		{
+		[PersistedField(1)]
 		public string MaterialName;
+		[PersistedField(2)]
 		public IwVector3d? AmbientColor;
+		[PersistedField(3)]
 		public IwVector3d? DiffuseColor;
+		[PersistedField(4)]
 		public IwVector3d? SpecularColor;
+		[PersistedField(5)]
 		public IwVector3d? EmissiveColor;
+		[PersistedField(6)]
 		public IwVector3d? TransmissionFilter;
 		//0	 Color on and Ambient off
 		// 1	 Color on and Ambient on
@@ -28,82 +35,146 @@ namespace Teltazo.SolidsSharp.Core
 		// 8	 Reflection on and Ray trace off
 		// 9	 Transparency: Glass on, Reflection: Ray trace off
 		// 10	 Casts shadows onto invisible surfaces
+		[PersistedField(7)]
 		public int IlluminationModel;
+		[PersistedField(8)]
 		public double? TransparencyFactor;  // As in one is 100 percent
+		[PersistedField(9)]
 		public double? SpecularExponent;    // Power to which to raise the specular component of light. 
+		[PersistedField(10)]
 		public double? Sharpness;// 60 Value which sharpens the reflect on map, the larger the number the sharper the reflection. Range of 0 to 1000 with a default of 60.
+		[PersistedField(11)]
 		public double? IndexOfRefraction;  //0.1 1 2.5 Optical density, the value at which light bend as it enters the surface.  
+		[PersistedField(12)]
 		public IwTextureMap AmbientTexture;
+		[PersistedField(13)]
 		public IwTextureMap DiffuseTexture;
+		[PersistedField(14)]
 		public IwTextureMap SpecularTexture;
+		[PersistedField(15)]
 		public IwTextureMap SpecularExponentTexture;
+		[PersistedField(16)]
 		public IwTextureMap AlphaTexture;
+		[PersistedField(17)]
 		public IwTextureMap StencilDecalTexture;
+		[PersistedField(18)]
 		public IwTextureMap DisplacementTexture;
+		[PersistedField(19)]
 		public IwTextureMap BumpTexture;
 		/// <summary>
 		/// Normal map.  Not standard as of this version of obj (version 2.0)
 		/// </summary>
+		[PersistedField(20)]
 		public IwTextureMap NormalMap;
 		/// <summary>
 		/// Kind of material (Color is the default, 0).
 		/// </summary>
+		[PersistedField(21)]
 		public IwMaterialType MaterialType;
 		/// <summary>
 		/// PBR roughness, 0 (mirror) to 1; null when not set.
 		/// </summary>
+		[PersistedField(22)]
 		public double? RoughnessFactor;
 		// PBR values (glTF-style) beside the MTL ones; null means not set.
+		[PersistedField(23)]
 		public IwVector4d? BaseColorFactor;
+		[PersistedField(24)]
 		public IwVector3d? BackFaceColor;
+		[PersistedField(25)]
 		public double? MetallicFactor;
+		[PersistedField(26)]
 		public IwTextureMap RoughnessTexture;
+		[PersistedField(27)]
 		public IwTextureMap Metalness;
+		[PersistedField(28)]
 		public IwTextureMap EmissiveTexture;
+		[PersistedField(29)]
 		public IwVector3d? EmissiveFactor;
+		[PersistedField(30)]
 		public double? EmissiveStrength;
+		[PersistedField(31)]
 		public double? NormalScale;
+		[PersistedField(32)]
 		public double? AmbientOcclusionStrength;
+		[PersistedField(33)]
 		public IwGltfAlphaMode AlphaMode;
+		[PersistedField(34)]
 		public double? AlphaCutoff;
+		[PersistedField(35)]
 		public double? DisplacementDistance;
+		[PersistedField(36)]
 		public IwMaterialFinish MaterialFinish;
+		[PersistedField(37)]
 		public double? CopperOxidation;
+		[PersistedField(38)]
 		public double? BrassPatina;
+		[PersistedField(39)]
 		public double? SteelRust;
+		[PersistedField(40)]
 		public double? SpecularFactor;
+		[PersistedField(41)]
 		public IwVector3d? SpecularColorFactor;
+		[PersistedField(42)]
 		public double? SpecularTint;
+		[PersistedField(43)]
 		public double? DiffuseSaturation;
+		[PersistedField(44)]
 		public double? ClearcoatFactor;
+		[PersistedField(45)]
 		public IwVector3d? ClearcoatColor;
+		[PersistedField(46)]
 		public double? ClearcoatThickness;
+		[PersistedField(47)]
 		public double? ClearcoatRoughnessFactor;
+		[PersistedField(48)]
 		public double? CarPaintFlakeSize;
+		[PersistedField(49)]
 		public double? CarPaintFlakeDensity;
+		[PersistedField(50)]
 		public double? CarPaintFlakeStrength;
+		[PersistedField(51)]
 		public IwVector3d? CarPaintFlakeColor;
+		[PersistedField(52)]
 		public double? CarPaintMetalCoverage;
+		[PersistedField(53)]
 		public double? CarPaintMetalRoughness;
+		[PersistedField(54)]
 		public double? TransmissionFactor;
+		[PersistedField(55)]
 		public double? TransmissionRoughness;
+		[PersistedField(56)]
 		public double? ExteriorIndexOfRefraction;
+		[PersistedField(57)]
 		public IwVector3d? ExteriorTransmissionColor;
+		[PersistedField(58)]
 		public bool? MultipleScattering;
+		[PersistedField(59)]
 		public double? SubsurfaceFactor;
+		[PersistedField(60)]
 		public IwVector3d? SubsurfaceColor;
+		[PersistedField(61)]
 		public double? ScatteringAnisotropy;
+		[PersistedField(62)]
 		public double? SheenFactor;
+		[PersistedField(63)]
 		public double? SheenTint;
+		[PersistedField(64)]
 		public double? ThinFilmExtinction;
+		[PersistedField(65)]
 		public double? VolumeThicknessFactor;
+		[PersistedField(66)]
 		public double? VolumeAttenuationDistance;
+		[PersistedField(67)]
 		public IwVector3d? VolumeAttenuationColor;
+		[PersistedField(68)]
 		public bool Unlit;
 		/// <summary>
 		/// Used for rendering only when DoubleSidedExplicitlyAuthored is set.
 		/// </summary>
+		[PersistedField(69)]
 		public bool DoubleSided;
+		[PersistedField(70)]
 		public bool DoubleSidedExplicitlyAuthored;
 
 		/// <summary>

@@ -5,38 +5,62 @@ namespace Teltazo.SolidsSharp.Core
 	public partial class IwMaterialDefinition
 		{
 		// Further PBR values (glTF extension style); null means not set, like the ones above.
+		[PersistedField(71)]
 		public double? AmbientMultiplier;
+		[PersistedField(72)]
 		public double? Dispersion;
+		[PersistedField(73)]
 		public double? ClearcoatNormalScale;
+		[PersistedField(74)]
 		public IwVector3d? SheenColorFactor;
+		[PersistedField(75)]
 		public double? SheenRoughnessFactor;
+		[PersistedField(76)]
 		public double? IridescenceFactor;
+		[PersistedField(77)]
 		public double? IridescenceIndexOfRefraction;
 		/// <summary>
 		/// Thin-film thickness range in nanometres.
 		/// </summary>
+		[PersistedField(78)]
 		public double? IridescenceThicknessMinimum;
+		[PersistedField(79)]
 		public double? IridescenceThicknessMaximum;
+		[PersistedField(80)]
 		public double? AnisotropyStrength;
 		/// <summary>
 		/// Rotation of the anisotropy direction in radians.
 		/// </summary>
+		[PersistedField(81)]
 		public double? AnisotropyRotation;
 		/// <summary>
 		/// The normal maps store green pointing down (DirectX convention).
 		/// </summary>
+		[PersistedField(82)]
 		public bool NormalMapGreenChannelInverted;
+		[PersistedField(83)]
 		public IwTextureMap AmbientOcclusionTexture;
+		[PersistedField(84)]
 		public IwTextureMap ClearcoatTexture;
+		[PersistedField(85)]
 		public IwTextureMap ClearcoatRoughnessTexture;
+		[PersistedField(86)]
 		public IwTextureMap ClearcoatNormalTexture;
+		[PersistedField(87)]
 		public IwTextureMap SpecularFactorTexture;
+		[PersistedField(88)]
 		public IwTextureMap TransmissionTexture;
+		[PersistedField(89)]
 		public IwTextureMap VolumeThicknessTexture;
+		[PersistedField(90)]
 		public IwTextureMap SheenColorTexture;
+		[PersistedField(91)]
 		public IwTextureMap SheenRoughnessTexture;
+		[PersistedField(92)]
 		public IwTextureMap IridescenceTexture;
+		[PersistedField(93)]
 		public IwTextureMap IridescenceThicknessTexture;
+		[PersistedField(94)]
 		public IwTextureMap AnisotropyTexture;
 
 		/// <summary>
@@ -53,11 +77,13 @@ namespace Teltazo.SolidsSharp.Core
 		/// Advanced by every NotifyChanged, so consumers can tell an edited definition from the one
 		/// they last applied. Not stored.
 		/// </summary>
+		[field: NonSerialized]
 		public long Revision { get; private set; }
 
 		/// <summary>
 		/// UTC time of the last NotifyChanged; it always strictly increases. Not stored.
 		/// </summary>
+		[field: NonSerialized]
 		public DateTime LastEditedUtc { get; private set; } = DateTime.MinValue;
 
 		public static readonly IwMaterialTextureSlot[] AllTextureSlots = (IwMaterialTextureSlot[])Enum.GetValues(typeof(IwMaterialTextureSlot));

@@ -15,6 +15,7 @@ namespace Teltazo.SolidsSharp.Core
         /// <summary>
         /// Creation number of this group (from the shared counter).
         /// </summary>
+        [field: NonSerialized]
         public int InstanceCount { get; private set; }
 
         [field: PersistedField(1)]

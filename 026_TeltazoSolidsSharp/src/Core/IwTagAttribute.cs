@@ -8,6 +8,7 @@ namespace Teltazo.SolidsSharp.Core
 	/// Solid modeling may allow it to become attached to autonomous objects that then may be transform saved or restored.
 	/// </summary>
 	[Serializable]
+	[PersistedContract("psiw.solidsharp.core.iwtagattribute", 1)]
 	public class IwTagAttribute : IwAttribute
 	{
 	//#region Constants
@@ -581,16 +582,27 @@ namespace Teltazo.SolidsSharp.Core
 
 	//#region Fields
 
+		[PersistedField(1)]
 		public int							m_lPrimaryID;
+		[PersistedField(2)]
 		public int							m_lPrimaryOrdinal;
+		[PersistedField(3)]
 		public int							m_lSecondaryIDType;
+		[PersistedField(4)]
 		public int							m_lSecondaryID;
+		[PersistedField(5)]
 		public int							m_lSecondaryOrdinal;
+		[PersistedField(6)]
 		public int							m_lThirdIDType;
+		[PersistedField(7)]
 		public int							m_lThirdID;
+		[PersistedField(8)]
 		public int							m_lThirdOrdinal;
+		[PersistedField(9)]
 		public Guid							m_gPrimaryGUID;
+		[PersistedField(10)]
 		public Guid							m_gSecondaryGUID;
+		[PersistedField(11)]
 		public Guid							m_gThirdGUID;
 
 	//#endregion

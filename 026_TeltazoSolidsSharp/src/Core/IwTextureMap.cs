@@ -10,6 +10,7 @@ namespace Teltazo.SolidsSharp.Core
     /// as nullable values so that unset options are not written out.
     /// </summary>
     [Serializable]
+    [PersistedContract("psiw.solidsharp.core.iwtexturemap", 1)]
     public class IwTextureMap : IwAObject
         {
         /// <summary>
@@ -19,30 +20,52 @@ namespace Teltazo.SolidsSharp.Core
         private int bmo;
         public int textureID { get { return bmo; } set { bmo = value; } }
 
+        [field: PersistedField(1)]
         public MemoryStream MemStreamOfFile { get; set; }
+        [PersistedField(2)]
         public int width;
+        [PersistedField(3)]
         public int height;
 
+        [PersistedField(4)]
         public String Name;
+        [PersistedField(5)]
         public IwTextureAlphaSource alphaSource;
+        [PersistedField(6)]
         public IwTextureMapType textureMapType;
+        [PersistedField(7)]
         public IwTextureUse textureUse;
 
+        [PersistedField(8)]
         public String FileName;
 
+        [PersistedField(9)]
         public double? bm;  // Bump map multipier
+        [PersistedField(10)]
         public double? boost;  // Mip-map boost level
+        [PersistedField(11)]
         public bool? cc;  // Color Correction on or off
+        [PersistedField(12)]
         public bool? clamp;  // Texure clamp on or off
+        [PersistedField(13)]
         public bool? blendu;
+        [PersistedField(14)]
         public bool? blendv;
+        [PersistedField(15)]
         public char? imfchan;  //Channel for imf bump map specification r, g, b, l, z, or m
+        [PersistedField(16)]
         public IwVector2d? mm;  // Color curve adjustment
+        [PersistedField(17)]
         public IwVector3d? origin;  // pattern location
+        [PersistedField(18)]
         public IwVector3d? scale;  // pattern size
+        [PersistedField(19)]
         public IwVector3d? turbulence;  // Perterbation of texture
+        [PersistedField(20)]
         public double? textres; //Requested texturei size x pixels by x pixels
+        [PersistedField(21)]
         public IwVector3d? rotation;
+        [PersistedField(22)]
         public bool? swapuv;
 
         /// <summary>
@@ -54,6 +77,7 @@ namespace Teltazo.SolidsSharp.Core
         /// True when this map was read from its file and its options parsed (what
         /// ValidConstruction tells of the latest construction only).
         /// </summary>
+        [field: PersistedField(23)]
         public bool IsValid { get; private set; }
         /// <summary>
         /// An empty map with the defaults the file constructor starts from, for callers that fill

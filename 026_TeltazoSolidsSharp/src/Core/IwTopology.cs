@@ -11,6 +11,7 @@ namespace Teltazo.SolidsSharp.Core
 	/// <see cref="IwListOwner"/>. Two user indices are kept for numbering and mapping passes.
 	/// </summary>
 	[Serializable]
+	[PersistedContract("psiw.solidsharp.core.iwtopology", 1)]
 	public class IwTopology : IwListOwner
 	{
 		#region Fields
@@ -18,14 +19,17 @@ namespace Teltazo.SolidsSharp.Core
 		/// The type of the children held in this element's list (shells and loopuses can hold
 		/// more than one kind).
 		/// </summary>
+		[PersistedField(1)]
 		internal IwTopologyType m_tListType;
 		/// <summary>
 		/// First user index.
 		/// </summary>
+		[PersistedIgnore]
 		protected int m_lUserIndex1;
 		/// <summary>
 		/// Second user index.
 		/// </summary>
+		[PersistedIgnore]
 		protected int m_lUserIndex2;
 		#endregion Fields
 

@@ -6,6 +6,7 @@ namespace Teltazo.SolidsSharp.Curve
     /// <summary>
     /// IwCurve is a base class for all curve types.
     /// </summary>
+    [PersistedContract("psiw.solidsharp.curve.iwcurve", 1)]
     public abstract partial class IwCurve : IwAObject, ITreeObject, IDisposable
     {
         /// <summary>

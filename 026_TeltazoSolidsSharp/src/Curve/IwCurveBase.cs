@@ -57,10 +57,12 @@ namespace Teltazo.SolidsSharp.Curve
         // -------------------------------------------------------------------------
         // Protected member variables
         //
+        [PersistedField(1)]
         protected int m_lDim = 3;
         //
         // ------------------------------------------- End Protected member variables
 
+        [PersistedIgnore]
         private object m_pOwner;
 
 

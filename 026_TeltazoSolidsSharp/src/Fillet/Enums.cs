@@ -7,6 +7,7 @@ namespace Teltazo.SolidsSharp.Fillet
     /// back.
     /// </summary>
     [Serializable]
+	[PersistedEnum("psiw.solidsharp.fillet.filletcrosssectiontype")]
 	public enum FilletCrossSectionType
 	{
 		CircularArc = 0, 
@@ -18,6 +19,7 @@ namespace Teltazo.SolidsSharp.Fillet
 	}
 
     [Serializable]
+	[PersistedEnum("psiw.solidsharp.fillet.filletlawblending")]
 	public enum FilletLawBlending
 	{
 		InterpolateRadii, 
@@ -25,6 +27,7 @@ namespace Teltazo.SolidsSharp.Fillet
 	}
 
     [Serializable]
+	[PersistedEnum("psiw.solidsharp.fillet.filletobjecttype")]
 	public enum FilletObjectType
 	{
 		None = -1, 
@@ -34,6 +37,7 @@ namespace Teltazo.SolidsSharp.Fillet
 	}
 
     [Serializable]
+	[PersistedEnum("psiw.solidsharp.fillet.filletshapetype")]
 	public enum FilletShapeType
 	{
 		ConstantRadius = 0, 

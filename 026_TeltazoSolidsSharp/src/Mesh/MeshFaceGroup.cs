@@ -31,6 +31,7 @@ namespace Teltazo.SolidsSharp.Mesh
         /// <summary>
         /// Count of groups made in this run when this one was made.
         /// </summary>
+        [field: NonSerialized]
         public int InstanceCount { get; private set; }
         public FaceGroupType TypeOfFaceGroup { get => (FaceGroupType)m_faceGroupType; set => m_faceGroupType = (int)value; }
 

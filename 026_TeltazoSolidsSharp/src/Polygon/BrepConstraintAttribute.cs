@@ -13,6 +13,7 @@ namespace Teltazo.SolidsSharp.Polygon
     /// set again after loading (PrepareBrepConstraints).
     /// </summary>
     [Serializable]
+    [PersistedContract("psiw.solidsharp.polygon.brepconstraintattribute", 1)]
     public partial class BrepConstraintAttribute : IwAttribute
     {
         /// <summary>
@@ -56,18 +57,25 @@ namespace Teltazo.SolidsSharp.Polygon
         #endregion
 
         #region Properties
+        [field: PersistedField(1)]
         public ConstraintType TypeOfConstraint { get; set; }
 
+        [field: PersistedField(2)]
         public OneOffConstraintType TypeOfOneOffConstraint { get; set; }
 
+        [field: PersistedField(3)]
         public int SurfaceFaceID { get; set; }
 
+        [field: PersistedField(4)]
         public int CurveEdgeID { get; set; }
 
+        [field: PersistedField(5)]
         public int PointVertexID { get; set; }
 
+        [field: PersistedField(6)]
         public IwVector3d ProjectionDirection { get; set; }
 
+        [field: PersistedField(7)]
         public string TagString { get; set; }
 
         /// <summary>

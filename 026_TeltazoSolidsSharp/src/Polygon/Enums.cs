@@ -5,6 +5,7 @@ namespace Teltazo.SolidsSharp.Polygon
 {
 
 	[Serializable]
+	[PersistedEnum("psiw.solidsharp.polygon.constrainttype")]
 	public enum ConstraintType
 	{
 		[Description("Perpendicular")]
@@ -29,6 +30,7 @@ namespace Teltazo.SolidsSharp.Polygon
 		k_InfinitelySharp = 10
 	}
 
+	[PersistedEnum("psiw.solidsharp.polygon.edgesubdstyle")]
 	public enum EdgeSubDStyle
 	{
 		Smooth, 
@@ -36,6 +38,7 @@ namespace Teltazo.SolidsSharp.Polygon
 	}
 
 	[Serializable]
+	[PersistedEnum("psiw.solidsharp.polygon.facesubdstyle")]
 	public enum FaceSubDStyle
 	{
 		QuadDominant,
@@ -50,6 +53,7 @@ namespace Teltazo.SolidsSharp.Polygon
 	}
 
 	[Serializable]
+	[PersistedEnum("psiw.solidsharp.polygon.iwmagnitudetype")]
 	public enum IwMagnitudeType
 	{
 		Natural, 
@@ -202,6 +206,7 @@ namespace Teltazo.SolidsSharp.Polygon
 		LOD = 2
 	}
 
+	[PersistedEnum("psiw.solidsharp.polygon.iwsubdivisionsurfacetype")]
 	public enum IwSubdivisionSurfaceType
 	{
 		PixarCatmulClark,
@@ -222,6 +227,7 @@ namespace Teltazo.SolidsSharp.Polygon
 	/// Description strings need not match member names, e.g. Nothing is described as "CheckNone".
 	/// </summary>
 	[Serializable]
+	[PersistedEnum("psiw.solidsharp.polygon.oneoffconstrainttype")]
 	public enum OneOffConstraintType
 	{
 		[Description("CheckNone")]

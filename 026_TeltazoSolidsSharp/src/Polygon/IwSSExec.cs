@@ -14,6 +14,7 @@ namespace Teltazo.SolidsSharp.Polygon
 {
 	public partial class IwSSExec : IDisposable
 	{
+		[PersistedEnum("psiw.solidsharp.polygon.iwssexec.subdconversiontype")]
 		public enum SubDConversionType
 		{
 			Normal,
@@ -23,6 +24,7 @@ namespace Teltazo.SolidsSharp.Polygon
 			Proxy
 		}
 
+		[PersistedEnum("psiw.solidsharp.polygon.iwssexec.subdquality")]
 		public enum SubDQuality
 		{
 			Coarse,

@@ -197,6 +197,7 @@ namespace Teltazo.SolidsSharp.Polygon
     }
 
     [Serializable]
+    [PersistedContract("psiw.solidsharp.polygon.edgesubdattr", 1)]
     public class EdgeSubDAttr : IwAttribute
     {
         public EdgeSubDAttr()
@@ -219,14 +220,19 @@ namespace Teltazo.SolidsSharp.Polygon
             FilletOffsetEndDistance = source.FilletOffsetEndDistance;
         }
 
+        [field: PersistedField(1)]
         public EdgeSubDStyle Style { get; set; }
 
+        [field: PersistedField(2)]
         public Distance FilletOffsetStartDistance { get; set; }
 
+        [field: PersistedField(3)]
         public Distance FilletOffsetEndDistance { get; set; }
 
+        [field: PersistedField(4)]
         public int CutOutLevel { get; set; }
 
+        [field: PersistedField(5)]
         public double CreaseStrength { get; set; }
 
         public override IwAttribute MakeCopy() { return new EdgeSubDAttr(this); }

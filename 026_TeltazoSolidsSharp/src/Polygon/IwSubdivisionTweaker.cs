@@ -17,12 +17,14 @@ namespace Teltazo.SolidsSharp.Polygon
    /// This is used to decouple the permanent Polybrep from history data used for tweaking subdivisions.
    /// </summary>
    [Serializable]
+   [PersistedContract("psiw.solidsharp.polygon.iwsubdivisiontweaker", 1)]
    public class IwSubdivisionTweaker : IwAObject
    {
       /// <summary>
       /// A local-coordinate based tweak table that maps
       /// the unique ID (local parent ID) and history to local-coordinate tweak vectors.
       /// </summary>
+      [PersistedField(1)]
       public Dictionary<string, IwVector3d> m_tweakTable = new Dictionary<string, IwVector3d>();
 
       /// <summary>

@@ -17,6 +17,7 @@ namespace Teltazo.SolidsSharp.Surface
 		/// <summary>
 		/// Entity id of the STEP face this surface was made from, or 0.
 		/// </summary>
+		[field: PersistedField(1)]
 		public long StepSourceFaceEntityId { get; set; }
 
 		/// <summary>

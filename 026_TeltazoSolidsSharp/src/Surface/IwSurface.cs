@@ -8,6 +8,7 @@ using System;
 namespace Teltazo.SolidsSharp.Surface
 {
 	[Serializable]
+	[PersistedContract("psiw.solidsharp.surface.iwsurface", 1)]
 	public abstract partial class IwSurface : IwAObject
 	{
 		/// <summary>
@@ -15,6 +16,7 @@ namespace Teltazo.SolidsSharp.Surface
 		/// between threads. A shared scratch buffer would need locking, so evaluations on different
 		/// threads can run concurrently.
 		/// </summary>
+		[PersistedIgnore]
 		private object m_pOwner;
 
 		[ThreadStatic] private static IwVector3d[] s_aScratchPoints3d;
