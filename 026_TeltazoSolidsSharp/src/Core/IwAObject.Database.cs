@@ -13,6 +13,7 @@ namespace Teltazo.SolidsSharp.Core
 	/// object, and <see cref="ReadFromDB"/> reads the rest. Subclasses override
 	/// <see cref="WriteToDB"/> and <see cref="ReadFromDB"/>, calling the base first.
 	/// </summary>
+	[PersistedCustomData(1)]
 	[PersistedContract("psiw.solidsharp.core.iwaobject", 1)]
 	public partial class IwAObject
 	{

@@ -149,5 +149,52 @@ namespace Teltazo.SolidsSharp.Core
                 return true;
             }
         }
+
+        /// <summary>
+        /// The written form's version.
+        /// </summary>
+        public const int VersionNumber = 1;
+
+        public void WriteToDB(IwDatabaseIO db)
+        {
+            // The field order must match ReadFromDB exactly; a null relation map is written as
+            // count -1.
+            db.WriteInt(VersionNumber);
+            db.ABWriteAxis2PlacementFull(m_symmetryPlane);
+            db.WriteInt((int)m_symmetryType);
+            db.WriteBoolean(m_symmetryForAllBodies);
+            db.WriteBoolean(m_allPartsOfSymmetryAreVisible);
+            db.WriteDouble(m_symmetryRotationalAngle);
+            db.WriteInt(m_numberSymmetryRotations);
+            db.WriteInt(m_rotationalVertexRelations?.Count ?? -1);
+            if (m_rotationalVertexRelations != null)
+            {
+                foreach (KeyValuePair<int, int> relation in m_rotationalVertexRelations)
+                {
+                    db.WriteInt(relation.Key);
+                    db.WriteInt(relation.Value);
+                }
+            }
+        }
+
+        public void ReadFromDB(IwDatabaseIO db)
+        {
+            db.ReadInt(out int versionNumber);
+            db.ABReadAxis2PlacementFull(out m_symmetryPlane);
+            db.ReadInt(out int symmetryType);
+            m_symmetryType = (IwSymmetryType)symmetryType;
+            db.ReadBoolean(out m_symmetryForAllBodies);
+            db.ReadBoolean(out m_allPartsOfSymmetryAreVisible);
+            db.ReadDouble(out m_symmetryRotationalAngle);
+            db.ReadInt(out m_numberSymmetryRotations);
+            db.ReadInt(out int relationCount);
+            m_rotationalVertexRelations = relationCount < 0 ? null : new Dictionary<int, int>(relationCount);
+            for (int i = 0; i < relationCount; i++)
+            {
+                db.ReadInt(out int key);
+                db.ReadInt(out int value);
+                m_rotationalVertexRelations.Add(key, value);
+            }
+        }
     }
 }

@@ -1,0 +1,97 @@
+using System.IO;
+using System.Linq;
+using Teltazo.CommandModes;
+using Teltazo.Cyborg3D;
+using Teltazo.SolidsSharp.Brep;
+using Teltazo.SolidsSharp.Core;
+using Teltazo.VPGATopLevelObjects;
+using Teltazo.VPGATopLevelObjects.Diagnostics;
+using Xunit;
+
+namespace Teltazo.Tests.Documents
+{
+	/// <summary>
+	/// The program's own document file (.PwrSrf): DocumentFileService writes the open document
+	/// through the kernel's explicit-schema persistence and opens it again into a fresh context,
+	/// and the diagnostic session recorder snapshots the open document when it starts.
+	/// </summary>
+	public class DocumentFileTests
+	{
+		/// <summary>
+		/// A new open document as the program makes one (a named context under the open-context
+		/// container, with its viewports, graphic object container and default materials), with
+		/// the program's UI callback and repaints off as in the headless workers.
+		/// </summary>
+		private static PlatformContext OpenDocument()
+		{
+			GlobalCore.UICallback = new WPFUICallbackClass();
+			GlobalCore.RepaintAllViewsDisabled = true;
+			Global.OpenContextContainer = new PlatformContextContainer("Open Context");
+			Global.OpenContext = new PlatformContext("Open Context", Global.OpenContextContainer);
+			return Global.OpenContext;
+		}
+
+		private static double Volume(IwBrep brep)
+		{
+			brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25, out double _, out double dVolume, out IwVector3d _,
+				new IwTArray<IwVector3d>());
+			return dVolume;
+		}
+
+		private static string TempPath(string extension) => Path.Combine(Path.GetTempPath(), "p27-" + Path.GetRandomFileName() + extension);
+
+		[Fact]
+		public void BoxDocumentSavedAndOpenedAgainHoldsTheBox()
+		{
+			PlatformContext context = OpenDocument();
+			// A 10 x 20 x 30 box made by its command in the document's part, placed in the
+			// command's result object as the command tests do.
+			var box = new CreateBrepBoxCmd(context.GetPartForGeometryCreation())
+			{
+				XLength = new Distance(10), YWidth = new Distance(20), ZHeight = new Distance(30)
+			};
+			var boxObject = new VPGARealBrepObject(box);
+			boxObject.SetWorldTransformMatrix(AssemblyTransforms.Identity);
+			boxObject.SetBrepPreservingMaterials(box.GetPrimitiveBrep());
+			string path = TempPath(".PwrSrf");
+			try
+			{
+				var service = new DocumentFileService();
+				service.Save(path, context, new DocumentSaveOptions { ProductName = "Tests" });
+
+				using PlatformContext loaded = service.Load(path).Context;
+
+				Assert.NotSame(context, loaded);
+				VPGARealBrepObject opened = Assert.Single(loaded.GetChildrenRecursive<VPGARealBrepObject>());
+				Assert.Equal(6, opened.Brep.GetFaces().Size);
+				Assert.Equal(6000.0, Volume(opened.Brep), 6);
+			}
+			finally { File.Delete(path); }
+		}
+
+		[Fact]
+		public void RecorderStartsOnAnEmptyDocumentWithItsStartSnapshot()
+		{
+			PlatformContext context = OpenDocument();
+			string directory = TempPath("");
+
+			using DiagnosticSessionRecorder recorder = DiagnosticSessionRecorder.Start(context, directory, DiagnosticRecordingMode.Disk);
+
+			Assert.Same(recorder, DiagnosticSessionRecorder.Current);
+			Assert.Null(recorder.Error);
+		}
+
+		[Fact]
+		public void AFileThatIsNotADocumentIsRefused()
+		{
+			string path = TempPath(".PwrSrf");
+			File.WriteAllText(path, "solid box\nendsolid box\n");
+			try
+			{
+				var error = Assert.Throws<InvalidDataException>(() => new DocumentFileService().Load(path));
+				Assert.StartsWith("Unsupported Power Surfacing document format.", error.Message);
+			}
+			finally { File.Delete(path); }
+		}
+	}
+}
