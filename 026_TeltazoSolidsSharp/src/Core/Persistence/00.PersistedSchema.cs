@@ -322,7 +322,7 @@ internal static class PersistedFieldWireTypes
         [typeof(IwPeriodicUVDomain)] = "periodic-uv-v1", [typeof(IwPolarBox)] = "polar-box-v1", [typeof(Distance)] = "distance-v1", [typeof(Angle)] = "angle-v1",
         [typeof(Percent)] = "percent-v1", [typeof(Time)] = "time-v1", [typeof(SymmetryDescription)] = "symmetry-v1", [typeof(IwDraftAngleDisplayInformation)] = "draft-display-v1",
         [typeof(IwSnappingParameters)] = "snapping-v1", [typeof(IwSketchVertexCreationInfo)] = "sketch-vertex-creation-v1", [typeof(IwSectionDescription)] = "section-description-v1",
-        // Kernel geometry and topology carry their own database records rather than declared contracts.
+        // Kernel geometry, topology and deformers that persisted fields name; they declare no contracts.
         [typeof(Brep.IwBrep)] = "brep-v1", [typeof(Polygon.IwPolyBrep)] = "poly-brep-v1", [typeof(Polygon.IwPolyEdge)] = "poly-edge-v1",
         [typeof(Polygon.IwPolyFace)] = "poly-face-v1", [typeof(Polygon.IwPolyVertex)] = "poly-vertex-v1", [typeof(Brep.IwEdgeuse)] = "edgeuse-v1", [typeof(Curve.IwBSplineCurve)] = "bspline-curve-v1",
         [typeof(Surface.IwBSplineSurface)] = "bspline-surface-v1", [typeof(Construction.IwBendDeformer)] = "bend-deformer-v1",
