@@ -14,7 +14,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
     /// </summary>
     [Serializable]
     [PersistedValueContract("psiw.solidsharp.brepoperations.iwsubdtobreptags", 1)]
-    public class IwSubDToBrepTags : IDisposable
+    public class IwSubDToBrepTags : IDisposable, IPersistedDatabaseValue
     {
         [NonSerialized]
         public IwTArray<IwFace> Faces;
@@ -38,6 +38,19 @@ namespace Teltazo.SolidsSharp.BrepOperations
             db.WriteInt(this.BackFaceTags.Size);
             for (int i = 0; i < this.BackFaceTags.Size; ++i)
                 this.BackFaceTags[i].WriteToDB(db);
+        }
+
+        void IPersistedDatabaseValue.WriteSchemaValue(IwDatabaseIO db) => WriteToDB(db);
+
+        /// <summary>
+        /// Reads the tags WriteToDB wrote; the brep faces they pair with are not stored.
+        /// </summary>
+        void IPersistedDatabaseValue.ReadSchemaValue(IwDatabaseIO db)
+        {
+            db.ReadInt(out int count);
+            this.BackFaceTags = new IwTArray<FaceToSubDFaceTag>();
+            for (int i = 0; i < count; ++i)
+                this.BackFaceTags.Add((FaceToSubDFaceTag)IwAObject.ReadObjectFromDB(db));
         }
 
         public virtual void Dispose()

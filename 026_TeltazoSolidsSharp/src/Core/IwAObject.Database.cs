@@ -151,10 +151,11 @@ namespace Teltazo.SolidsSharp.Core
 				value = PersistedCollectionLeaves.ReadWrite(type, value, db, writing);
 			else
 			{
-				// Values with their own WriteToDB(db) and ReadFromDB(db); a class value is
-				// preceded by whether it is there.
+				// Values with their own WriteToDB(db) and ReadFromDB(db), the reader either filling
+				// a new value or (as IwBrep's) a static one returning it; a class value is preceded
+				// by whether it is there.
 				MethodInfo write = type.GetMethod("WriteToDB", BindingFlags.Instance | BindingFlags.Public, null, new[] { typeof(IwDatabaseIO) }, null);
-				MethodInfo read = type.GetMethod("ReadFromDB", BindingFlags.Instance | BindingFlags.Public, null, new[] { typeof(IwDatabaseIO) }, null);
+				MethodInfo read = type.GetMethod("ReadFromDB", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public, null, new[] { typeof(IwDatabaseIO) }, null);
 				if (write == null || read == null)
 					throw new NotSupportedException($"No database codec for {field.DeclaringType}.{field.Name}: {type}.");
 				bool present = type.IsValueType || value != null;
@@ -170,6 +171,8 @@ namespace Teltazo.SolidsSharp.Core
 					if (present)
 						write.Invoke(value, new object[] { db });
 				}
+				else if (present && read.IsStatic)
+					value = read.Invoke(null, new object[] { db });
 				else if (present)
 				{
 					value = Activator.CreateInstance(type, true);

@@ -1,9 +1,13 @@
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using Teltazo.AvaloniaUI;
 using Teltazo.CommandModes;
 using Teltazo.Cyborg3D;
 using Teltazo.SolidsSharp.Brep;
+using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Diagnostics;
 using Xunit;
@@ -67,6 +71,35 @@ namespace Teltazo.Tests.Documents
 				Assert.Equal(6000.0, Volume(opened.Brep), 6);
 			}
 			finally { File.Delete(path); }
+		}
+
+		/// <summary>
+		/// A SubD cube brought in by the program's import of an OBJ file (not as a reference
+		/// mesh) is saved with its converted brep and face tags and opens with its six control
+		/// faces.
+		/// </summary>
+		[Fact]
+		public void SubDDocumentSavedAndOpenedAgainHoldsItsControlMesh()
+		{
+			PlatformContext context = OpenDocument();
+			string obj = TempPath(".obj"), path = Path.ChangeExtension(obj, ".PwrSrf");
+			File.WriteAllText(obj, string.Join("\n", "o cube",
+				"v 0 0 0", "v 1 0 0", "v 1 1 0", "v 0 1 0", "v 0 0 1", "v 1 0 1", "v 1 1 1", "v 0 1 1",
+				"f 1 4 3 2", "f 5 6 7 8", "f 1 2 6 5", "f 2 3 7 6", "f 3 4 8 7", "f 4 1 5 8", ""));
+			try
+			{
+				var command = new ImportObjectsCmd(null, obj, false, false, false, false, false);
+				using (var worker = new BackgroundWorker { WorkerReportsProgress = true })
+					UISubdApplicationCommands.ReadImportForAutomation(new FileTransInfo(command.FileNames, false) { m_importCmd = command }, worker);
+				var service = new DocumentFileService();
+				service.Save(path, context, new DocumentSaveOptions { ProductName = "Tests" });
+
+				using PlatformContext loaded = service.Load(path).Context;
+
+				VPGASubDObject opened = Assert.Single(loaded.GetChildrenRecursive<VPGASubDObject>());
+				Assert.Equal(6, Assert.IsType<SubDExecutive>(opened.AbsExecutive).ControlMesh.GetPolyFaces().Size);
+			}
+			finally { File.Delete(obj); File.Delete(path); }
 		}
 
 		[Fact]
