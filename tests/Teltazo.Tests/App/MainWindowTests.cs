@@ -107,10 +107,10 @@ public sealed class MainWindowTests
                 Ribbon ribbon = window.FindControl<Ribbon>("ribbon");
                 string[] labels = ribbon.Items.OfType<RibbonTabItem>().Where(tab => tab.IsVisible).Select(tab => tab.Label).ToArray();
                 var graphics = GlobalCore.UICallback.GetGraphicsWindow() as GraphicsDockingWindow;
-                int count = Global.OpenContext.GraphicObjContainer.GetChildrenRecursive<AbsGeometricObject>().Count();
+                string[] scene = Global.OpenContext.GraphicObjContainer.GetChildrenRecursive<AbsGeometricObject>().Select(item => item.GetType().Name).ToArray();
                 // Closing the main window ends the process (the program exits from its Closing
                 // handler), so the window is left to the session.
-                return (window.Title, labels, (ribbon.SelectedItem as RibbonTabItem)?.Label, graphics?.IsOpen, count);
+                return (window.Title, labels, (ribbon.SelectedItem as RibbonTabItem)?.Label, graphics?.IsOpen, scene);
             }, System.Threading.CancellationToken.None).GetAwaiter().GetResult();
         });
 
@@ -119,8 +119,9 @@ public sealed class MainWindowTests
         Assert.StartsWith("Power Surfacing Studio (Demo)", title);
         Assert.Subset(tabs.ToHashSet(), new[] { "Viewing", "Creation", "Object", "Animate" }.ToHashSet());
         Assert.Equal("Creation", selected);
-        // The document: its graphics window is open in the dock site and its scene is empty.
+        // The document: its graphics window is open in the dock site and its scene holds only the
+        // three construction planes a new document starts with.
         Assert.True(document);
-        Assert.Equal(0, objects);
+        Assert.Equal(new[] { "VPGAConstructionPlane", "VPGAConstructionPlane", "VPGAConstructionPlane" }, objects);
     }
 }
