@@ -205,6 +205,19 @@ namespace Teltazo.AvaloniaUI
                 McpTunnelAutoReconnect.IsChecked == true));
         }
 
+        private async void McpEnabledChanged(object sender, RoutedEventArgs e)
+        {
+            // The tunnel follows the AI Connection checkbox: it may start only while that is on.
+            // Changes made while the controls load are skipped.
+            if (m_updatingTunnelControls || McpTunnelController.Current is not McpTunnelController tunnel)
+            {
+                return;
+            }
+
+            await tunnel.SetBridgeEnabledAsync(((CheckBox)sender).IsChecked == true);
+            UpdateTunnelStatus();
+        }
+
         private async void McpTunnelAutoReconnectChanged(object sender, RoutedEventArgs e)
         {
             // Skips changes made by code, so only a user toggle saves. An empty key keeps the

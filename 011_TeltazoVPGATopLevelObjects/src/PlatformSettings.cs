@@ -1565,7 +1565,8 @@ namespace Teltazo.VPGATopLevelObjects
     }
 
     /// <summary>
-    /// The AI Connection switch: whether this instance may serve the MCP bridge and its tunnel.
+    /// The AI Connection switch: whether the MCP bridge may edit the model (it answers reads
+    /// either way) and whether its tunnel may run.
     /// </summary>
     public bool McpEnabled { get; set; }
 
