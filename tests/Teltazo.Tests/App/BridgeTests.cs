@@ -43,6 +43,7 @@ public sealed class BridgeTests
                 {
                     Global.PlatformSettings.McpEnabled = false;
                     BridgeResponse read = Response(await tools.GetDocument(CancellationToken.None));
+                    Assert.True(read.Success, read.Message);
                     JsonElement context = read.Data;
                     Task<CallToolResult> Box() => tools.CreatePrimitive("brep.create_box",
                         JsonSerializer.SerializeToElement(new { XLength = 10, YWidth = 20, ZHeight = 30 }),
@@ -68,7 +69,6 @@ public sealed class BridgeTests
         });
 
         // get_document describes the window's open document: read-only while AI Connection is off.
-        Assert.True(document.Success, document.Message);
         Assert.Equal(System.Environment.ProcessId, document.Data.GetProperty("processId").GetInt32());
         Assert.False(document.Data.GetProperty("editingEnabled").GetBoolean());
         Assert.True(document.Data.GetProperty("modelEditIdle").GetBoolean());
