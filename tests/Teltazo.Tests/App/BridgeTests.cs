@@ -25,6 +25,9 @@ public sealed class BridgeTests
     [Fact]
     public void HelperReadsTheOpenDocumentAndAddsABoxOnceAiConnectionIsOn()
     {
+        // The program makes one main window per process (its components register their command
+        // bindings once, process-wide); a second one in this test process fails in its constructor.
+        Assert.True(GlobalUI.RibbonWindowArtToPart == null, "A main window was already built in this test process.");
         var boxes = new System.Collections.Generic.List<string>();
         var (document, open, refused, created, breps) = HeadlessApp.KeepingUserFiles(() =>
         {
