@@ -2,8 +2,15 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using Avalonia.Headless;
 using Teltazo.CommandModes;
+using Teltazo.Cyborg3D;
+using Teltazo.PelsaVia;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.Tests.App;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Diagnostics;
 using Xunit;
@@ -11,9 +18,9 @@ using Xunit;
 namespace Teltazo.Tests.Workers;
 
 /// <summary>
-/// The program's worker modes on a recorded script: a document in which the session recorder
-/// records one box command (created and executed as the program's command catalog does), saved
-/// with its embedded script, then handed to the program's own executable.
+/// The program's worker modes on a recorded script: a new document in which the session recorder
+/// records one box command (made and executed as the program's command catalog does), kept both as
+/// the recording's folder and as the document saved with the script the recorder embeds in it.
 /// </summary>
 public sealed class ScriptWorkerTests
 {
@@ -21,17 +28,17 @@ public sealed class ScriptWorkerTests
         Path.Combine(Path.GetTempPath(), "w27-" + name + "-" + Guid.NewGuid().ToString("N"));
 
     /// <summary>
-    /// A new document in which a recording is running while a 2 x 3 x 4 box command executes; the
-    /// recording stops and the document, with the script the recorder embedded, is saved.
+    /// Records a 2 x 3 x 4 box command in a new open document, to disk and into the document; the
+    /// recording stops and the document is saved. Returns the recording folder and the model.
     /// </summary>
-    internal static string RecordBoxModel()
+    private static (string Recording, string Model) RecordBox()
     {
         GlobalCore.RepaintAllViewsDisabled = true;
         Global.OpenContextContainer = new PlatformContextContainer("Open Context");
         var context = new PlatformContext("Open Context", Global.OpenContextContainer);
         Global.OpenContext = context;
         string recording = NewPath("recording");
-        var recorder = DiagnosticSessionRecorder.Start(context, recording);
+        var recorder = DiagnosticSessionRecorder.Start(context, recording, DiagnosticRecordingMode.Both);
         try
         {
             var box = new CreateBrepBoxCmd(context.GetPartForGeometryCreation())
@@ -42,14 +49,13 @@ public sealed class ScriptWorkerTests
         }
         finally { recorder.Stop(); }
         Assert.Null(recorder.Error);
-        Assert.False(string.IsNullOrEmpty(context.RecordedScript));
         string model = NewPath("model") + ".PwrSrf";
         new DocumentFileService().Save(model, context, new DocumentSaveOptions { ProductName = "Worker test" });
-        return model;
+        return (recording, model);
     }
 
-    /// <summary>The program's executable, run as its own processes run the workers, under Xvfb.</summary>
-    internal static (int ExitCode, string Output) RunProgram(params string[] arguments)
+    /// <summary>The program's executable, started as the program starts its own workers, under Xvfb.</summary>
+    private static (int ExitCode, string Output) RunProgram(params string[] arguments)
     {
         var start = new ProcessStartInfo("xvfb-run") { RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add("-a");
@@ -62,10 +68,18 @@ public sealed class ScriptWorkerTests
         return (process.ExitCode, output.Result + error);
     }
 
-    [Fact]
-    public void RegressScriptModel_ReplaysTheRecordedBoxAndVerifiesIt()
+    private static VPGABrepObject SingleBox(string model)
     {
-        string model = RecordBoxModel();
+        PlatformContext context = new DocumentFileService().Load(model, null).Context;
+        VPGABrepObject box = Assert.Single(context.GetChildrenRecursive<VPGABrepObject>());
+        Assert.Equal(6, box.Brep.GetFaces().Size);
+        return box;
+    }
+
+    [Fact]
+    public void RegressScriptModel_ReplaysTheRecordedBoxAndVerifiesItAgainstTheModel()
+    {
+        string model = RecordBox().Model;
         string output = NewPath("regression");
 
         var (exitCode, log) = RunProgram("--regress-script-model", model, output);
@@ -73,8 +87,53 @@ public sealed class ScriptWorkerTests
         string result = File.ReadAllText(Path.Combine(output, "result.json"));
         Assert.True(exitCode == 0, log + result);
         Assert.Contains("\"CoveredStateVerified\"", result);
-        using PlatformContext replayed = new DocumentFileService().Load(Path.Combine(output, "replay", "replayed.PwrSrf"), null).Context;
-        VPGABrepObject box = Assert.Single(replayed.GetChildrenRecursive<VPGABrepObject>());
-        Assert.Equal(6, box.Brep.GetFaces().Size);
+        SingleBox(Path.Combine(output, "replay", "replayed.PwrSrf"));
+    }
+
+    /// <summary>
+    /// A regression worker started with a missing or extra argument runs nothing and says 2.
+    /// </summary>
+    [Fact]
+    public void RegressScriptModel_WithAnotherArgumentCount_Returns2()
+    {
+        Assert.Equal(2, RunProgram("--regress-script-model", NewPath("model")).ExitCode);
+        Assert.Equal(2, RunProgram("--compare-script-models", NewPath("a"), NewPath("b")).ExitCode);
+    }
+
+    /// <summary>
+    /// The job folder prepared from the recording is what the job's command line accepts; the app
+    /// it starts goes through the licence check first, so here the main window is built as App
+    /// builds it once the check has passed, and that window runs the job when it is loaded.
+    /// </summary>
+    [Fact]
+    public void CreateFromScript_BuildsTheScriptsModelInTheAppItStarts()
+    {
+        string recording = RecordBox().Recording;
+        string directory = NewPath("create-from-script");
+        CreateFromScriptJob.Prepare(recording, compare: false, directory);
+        CreateFromScriptJob.ConfigureStartup([CreateFromScriptJob.Argument, directory]);
+        string outcome = Path.Combine(directory, $"outcome-{Environment.ProcessId}.json");
+        try
+        {
+            HeadlessApp.KeepingUserFiles(() =>
+            {
+                using var session = HeadlessUnitTestSession.StartNew(typeof(HeadlessApp));
+                return session.Dispatch(async () =>
+                {
+                    using var answering = HeadlessApp.AnswerMessageBoxes(new());
+                    new WpfUIRibbonWindowArtToPart().Show();
+                    for (int i = 0; i < 600 && !File.Exists(outcome); i++) await Task.Delay(100);
+                    return 0;
+                }, CancellationToken.None).GetAwaiter().GetResult();
+            });
+        }
+        finally
+        {
+            typeof(CreateFromScriptJob).GetProperty(nameof(CreateFromScriptJob.StartupDirectory),
+                BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, null);
+        }
+
+        Assert.Contains("\"ReplayCompleted\"", File.ReadAllText(outcome));
+        SingleBox(Path.Combine(directory, "Created.PwrSrf"));
     }
 }
