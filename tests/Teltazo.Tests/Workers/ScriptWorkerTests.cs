@@ -33,6 +33,7 @@ public sealed class ScriptWorkerTests
     /// </summary>
     private static (string Recording, string Model) RecordBox()
     {
+        GlobalCore.UICallback = new WPFUICallbackClass();
         GlobalCore.RepaintAllViewsDisabled = true;
         Global.OpenContextContainer = new PlatformContextContainer("Open Context");
         var context = new PlatformContext("Open Context", Global.OpenContextContainer);
@@ -48,7 +49,7 @@ public sealed class ScriptWorkerTests
             box.PublicExecuteInternal();
         }
         finally { recorder.Stop(); }
-        Assert.Null(recorder.Error);
+        Assert.True(recorder.Error is null, recorder.Error);
         string model = NewPath("model") + ".PwrSrf";
         new DocumentFileService().Save(model, context, new DocumentSaveOptions { ProductName = "Worker test" });
         return (recording, model);
