@@ -29,76 +29,76 @@ public static class DiagnosticGeometryDefinition
     private static readonly Dictionary<string, string[]> Fields =
         new(StringComparer.Ordinal)
         {
-            ["IwCurve"] = ["m_dim"],
+            ["IwCurve"] = ["m_lDim"],
             ["IwSurface"] = [],
-            ["IwAnalyticCurve"] = ["m_position", "m_analInterval"],
-            ["IwLine"] = ["m_linePoint", "m_lineVector", "m_scale"],
-            ["IwEllipse"] = ["m_radiusAtXAxis", "m_radiusAtYAxis"],
+            ["IwAnalyticCurve"] = ["m_vPosition", "m_vAnalInterval"],
+            ["IwLine"] = ["m_vLinePoint", "m_vLineVector", "m_dScale"],
+            ["IwEllipse"] = ["m_dRadiusAtXAxis", "m_dRadiusAtYAxis"],
             ["IwCircle"] = [],
-            ["IwHyperbola"] = ["m_semiAxis", "m_semiImageAxis"],
-            ["IwParabola"] = ["m_focalDist"],
+            ["IwHyperbola"] = ["m_dSemiAxis", "m_dSemiImageAxis"],
+            ["IwParabola"] = ["m_dFocalDist"],
             ["IwBSplineCurve"] =
                 ["m_nurbsCurve", "m_eKnotType", "m_eBSplineCurveForm"],
-            ["IwBSEllipse"] = ["m_position", "m_analDomain",
+            ["IwBSEllipse"] = ["m_vPosition", "m_vAngleInterval",
                 "m_radiusAtXAxis", "m_radiusAtYAxis"],
             ["IwBSCircle"] = [],
-            ["IwBSHyperbola"] = ["m_position", "m_analDomain",
-                "m_semiAxis", "m_semiImageAxis"],
-            ["IwBSParabola"] = ["m_position", "m_analDomain", "m_focalDist"],
+            ["IwBSHyperbola"] = ["m_vPosition", "m_vAnalDomain",
+                "m_dSemiAxis", "m_dSemiImageAxis"],
+            ["IwBSParabola"] = ["m_vPosition", "m_vAnalDomain", "m_dFocalDist"],
             ["IwHermiteCurve"] =
-                ["m_p1", "m_d1", "m_p2", "m_d2", "m_c", "m_d"],
+                ["m_vStartPoint", "m_vStartTangent", "m_vEndPoint", "m_vEndTangent"],
             ["IwCompositeCurve"] =
-                ["m_numSegments", "m_paSegments", "m_closed"],
-            ["IwCompositeCurveSegment"] = ["m_eTransition", "m_sameSense",
-                "m_parentCurve", "m_gapStart", "m_gapEnd"],
+                ["m_lNumSegments", "m_Segments", "m_bClosed"],
+            ["IwCompositeCurveSegment"] = ["m_bSameSense",
+                "m_pParentCurve", "m_dGapStart", "m_dGapEnd"],
             ["IwCrvOnSurf"] =
-                ["m_accuracy", "m_UVCurve", "m_surface", "m_UVDomain"],
+                ["m_pUVCurve", "m_pSurface", "m_sOptUVDomain"],
             ["IwIsoCurve"] =
-                ["m_surface", "m_eSurfParam", "m_isoParameter", "m_fromLeft"],
-            ["IwOffsetCurve"] = ["m_curve", "m_offsetPlaneNorm",
-                "m_offsetDistance", "m_curveInterval"],
-            ["IwOffsetCurveWithGuide"] = ["m_curve", "m_guideCurve",
-                "m_offsetDistance", "m_curveInterval"],
-            ["IwProjectedCurve"] = ["m_cpCurve", "m_viewPlanePoint",
-                "m_viewPlaneNormalOrEye", "m_eProjType"],
+                ["m_pSurface", "m_eParamType", "m_dConstantValue", "m_bAtMinimum"],
+            ["IwOffsetCurve"] = ["m_pBaseCurve", "m_vPlaneNormal",
+                "m_dOffsetDistance", "m_vInterval"],
+            ["IwOffsetCurveWithGuide"] = ["m_pBaseCurve", "m_pGuideCurve",
+                "m_dOffsetDistance", "m_vInterval"],
+            ["IwProjectedCurve"] = ["m_pCurve", "m_vOrigin",
+                "m_vDirection", "m_eProjectionType"],
             ["IwAnalyticSurface"] =
-                ["m_position", "m_analUVDomain", "m_swapUV"],
-            ["IwCone"] = ["m_botRadius", "m_semiAngle", "m_insideOut"],
+                ["m_vPosition", "m_vAnalUVDomain", "m_bSwapUV"],
+            ["IwCone"] = ["m_dBotRadius", "m_dSemiAngle", "m_insideOut"],
             ["IwCylinder"] = [],
-            ["IwSphere"] = ["m_radius", "m_insideOut"],
-            ["IwTorus"] = ["m_majorRadius", "m_minorRadius"],
-            ["IwSurfOfRevolution"] = ["m_genCurve", "m_makeNurbGenCurve",
-                "m_planarGenerator"],
-            ["IwBSplineSurface"] = ["m_nurb",
+            ["IwSphere"] = ["m_dRadius", "m_bInsideOut"],
+            ["IwTorus"] = ["m_dMajorRadius", "m_dMinorRadius"],
+            ["IwSurfOfRevolution"] = ["_generatingCurve", "_bMakeNurbsGeneratingCurves",
+                "_bGeneratorIsPlanar"],
+            ["IwBSplineSurface"] = ["m_pNurb",
                 "m_eUKnotType", "m_eVKnotType", "m_eBSplineSurfaceForm"],
-            ["IwBSPlane"] = ["m_position", "m_analUVDomain", "m_UVScale"],
-            ["IwBSSurfOfRevolution"] = ["m_genCurve", "m_makeNurbGenCurve",
-                "m_planarGenerator", "m_position",
-                "m_analUVDomain", "m_swapUV"],
-            ["IwBSCone"] = ["m_botRadius", "m_semiAngle", "m_insideOut"],
+            ["IwBSPlane"] = ["m_vPosition", "m_vAnalUVDomain", "m_vUVScale"],
+            ["IwBSSurfOfRevolution"] = ["m_pGenCurve", "m_bMakeNurbGenCurve",
+                "m_bPlanarGenerator", "m_vPosition",
+                "m_vAnalUVDomain", "m_bSwapUV"],
+            ["IwBSCone"] = ["m_dBotRadius", "m_dSemiAngle", "m_bInsideOut"],
             ["IwBSCylinder"] = [],
-            ["IwBSSphere"] = ["m_radius", "m_insideOut"],
-            ["IwBSTorus"] = ["m_majorRadius", "m_minorRadius"],
-            ["IwBSSurfOfExtrusion"] = ["m_genCurve", "m_planarGenerator",
-                "m_origin", "m_extrusionVec", "m_analUVDomain",
-                "m_swapUV", "m_perpendicular"],
-            ["IwOffsetSurface"] = ["m_offsetDistance",
-                "m_allowExtension", "m_surface", "m_analUVDomain"],
+            ["IwBSSphere"] = ["m_dRadius", "m_bInsideOut"],
+            ["IwBSTorus"] = ["m_dMajorRadius", "m_dMinorRadius"],
+            ["IwBSSurfOfExtrusion"] = ["m_pGenCurve", "m_bIsPlanar",
+                "m_sOrigin", "m_sExtrusionVec", "m_sAnalUVDomain",
+                "m_bSwapUVs", "m_bIsPerpendicular"],
+            ["IwOffsetSurface"] = ["m_dOffsetDistance",
+                "m_bAllowExtension", "m_pBaseSurface"],
             ["IwStepSurface"] = ["m_surface"],
-            ["IwUVTransformSurface"] = ["m_surface", "m_mUVTransform",
-                "m_inputUV", "m_swappedUV", "m_invertedU",
-                "m_invertedV", "m_isIdentity"],
+            ["IwUVTransformSurface"] = ["m_sSurface", "m_mUVTransform",
+                "m_sInputUV", "m_bSwappedUV", "m_bInvertedU",
+                "m_bInvertedV", "m_bIsIdentity"],
             ["IwHermiteSurface"] = ["m_point", "m_u", "m_v",
                 "m_cU0", "m_dU0", "m_cU1", "m_dU1"],
             ["IwNurbsCurve"] = ["m_basis", "m_controlPoints", "m_weights"],
-            ["IwNurbsSurface"] = ["m_uBasis", "m_basis",
+            ["IwNurbsSurface"] = ["m_uBasis", "m_vBasis",
                 "m_controlPoints", "m_weights"],
             ["IwNurbsBasis"] =
                 ["m_degree", "m_knots", "m_isPeriodic"],
-            ["IwPeriodicExtent1d"] = ["m_min", "m_max",
-                "m_period", "m_fullPeriod", "m_notPeriodic"],
+            ["IwPeriodicExtent1d"] = ["m_dMin", "m_dMax",
+                "m_dPeriod", "m_bIsFullPeriod", "m_bIsPeriodic"],
             ["IwPeriodicUVDomain"] =
-                ["m_UInterval", "m_VInterval"],
+                ["m_vUInterval", "m_vVInterval"],
         };
 
     /// <summary>
@@ -290,11 +290,11 @@ public static class DiagnosticGeometryDefinition
                     }
                     foreach (var name in names)
                     {
-                        // m_position is not read for IwLine, whose own fields carry its
+                        // m_vPosition is not read for IwLine, whose own fields carry its
                         // definition.
                         if (t == typeof(C.IwLine) &&
                             owner == typeof(C.IwAnalyticCurve) &&
-                            name == "m_position")
+                            name == "m_vPosition")
                         {
                             continue;
                         }

@@ -69,12 +69,11 @@ public sealed class ScriptWorkerTests
         return (process.ExitCode, output.Result + error);
     }
 
-    private static VPGABrepObject SingleBox(string model)
+    private static void HasTheBox(string model)
     {
         PlatformContext context = new DocumentFileService().Load(model, null).Context;
-        VPGABrepObject box = Assert.Single(context.GetChildrenRecursive<VPGABrepObject>());
+        VPGARealBrepObject box = Assert.Single(context.GetChildrenRecursive<VPGARealBrepObject>());
         Assert.Equal(6, box.Brep.GetFaces().Size);
-        return box;
     }
 
     [Fact]
@@ -88,7 +87,7 @@ public sealed class ScriptWorkerTests
         string result = File.ReadAllText(Path.Combine(output, "result.json"));
         Assert.True(exitCode == 0, log + result);
         Assert.Contains("\"CoveredStateVerified\"", result);
-        SingleBox(Path.Combine(output, "replay", "replayed.PwrSrf"));
+        HasTheBox(Path.Combine(output, "replay", "replayed.PwrSrf"));
     }
 
     /// <summary>
@@ -135,6 +134,6 @@ public sealed class ScriptWorkerTests
         }
 
         Assert.Contains("\"ReplayCompleted\"", File.ReadAllText(outcome));
-        SingleBox(Path.Combine(directory, "Created.PwrSrf"));
+        HasTheBox(Path.Combine(directory, "Created.PwrSrf"));
     }
 }
