@@ -33,7 +33,7 @@ public sealed class ScriptWorkerTests
     /// </summary>
     private static (string Recording, string Model) RecordBox()
     {
-        GlobalCore.UICallback = new WPFUICallbackClass();
+        GlobalCore.UICallback = new DiagnosticReplayCallbacks();
         GlobalCore.RepaintAllViewsDisabled = true;
         Global.OpenContextContainer = new PlatformContextContainer("Open Context");
         var context = new PlatformContext("Open Context", Global.OpenContextContainer);
