@@ -131,6 +131,11 @@ public sealed class ScriptWorkerTests
         {
             typeof(CreateFromScriptJob).GetProperty(nameof(CreateFromScriptJob.StartupDirectory),
                 BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, null);
+            // The window's session has ended: the program's handles on its windows go with it, so
+            // later tests' documents do not reach into them.
+            foreach (PropertyInfo window in typeof(GlobalUI).GetProperties(BindingFlags.Static | BindingFlags.Public))
+                if (typeof(Avalonia.AvaloniaObject).IsAssignableFrom(window.PropertyType) && window.CanWrite)
+                    window.SetValue(null, null);
         }
 
         Assert.Contains("\"ReplayCompleted\"", File.ReadAllText(outcome));
