@@ -69,6 +69,17 @@ public sealed class ScriptWorkerTests
         return (process.ExitCode, output.Result + error);
     }
 
+    /// <summary>
+    /// A window session ends with its test: the program's handles on the windows of an earlier one
+    /// (GlobalUI's) are let go, as they are when that process ends.
+    /// </summary>
+    private static void ForgetWindows()
+    {
+        foreach (PropertyInfo window in typeof(GlobalUI).GetProperties(BindingFlags.Static | BindingFlags.Public))
+            if (typeof(Avalonia.AvaloniaObject).IsAssignableFrom(window.PropertyType) && window.CanWrite)
+                window.SetValue(null, null);
+    }
+
     private static void HasTheBox(string model)
     {
         PlatformContext context = new DocumentFileService().Load(model, null).Context;
@@ -113,6 +124,7 @@ public sealed class ScriptWorkerTests
         CreateFromScriptJob.Prepare(recording, compare: false, directory);
         CreateFromScriptJob.ConfigureStartup([CreateFromScriptJob.Argument, directory]);
         string outcome = Path.Combine(directory, $"outcome-{Environment.ProcessId}.json");
+        ForgetWindows();
         try
         {
             HeadlessApp.KeepingUserFiles(() =>
@@ -131,11 +143,7 @@ public sealed class ScriptWorkerTests
         {
             typeof(CreateFromScriptJob).GetProperty(nameof(CreateFromScriptJob.StartupDirectory),
                 BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, null);
-            // The window's session has ended: the program's handles on its windows go with it, so
-            // later tests' documents do not reach into them.
-            foreach (PropertyInfo window in typeof(GlobalUI).GetProperties(BindingFlags.Static | BindingFlags.Public))
-                if (typeof(Avalonia.AvaloniaObject).IsAssignableFrom(window.PropertyType) && window.CanWrite)
-                    window.SetValue(null, null);
+            ForgetWindows();
         }
 
         Assert.Contains("\"ReplayCompleted\"", File.ReadAllText(outcome));
