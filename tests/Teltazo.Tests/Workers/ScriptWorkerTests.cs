@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -82,7 +81,7 @@ public sealed class ScriptWorkerTests
 
     private static void HasTheBox(string model)
     {
-        PlatformContext context = new DocumentFileService().Load(model, null).Context;
+        using PlatformContext context = new DocumentFileService().Load(model, null).Context;
         VPGARealBrepObject box = Assert.Single(context.GetChildrenRecursive<VPGARealBrepObject>());
         Assert.Equal(6, box.Brep.GetFaces().Size);
     }
