@@ -427,10 +427,10 @@ public class UIComponentSubD : AbstractUIComponent
         // Map commands to UI
         WpfGroup editCircleConstraintGroup = new WpfEditCircleConstraintGroup();
         WpfGroup editConeConstraintGroup = new WpfEditConeConstraintGroup();
-        // The map is keyed by command type; a second main window in the process sets the same
-        // groups again.
-        CommandTypeToWpfGroupMap[typeof(EditCircleConstraintCommand)] = editCircleConstraintGroup;
-        CommandTypeToWpfGroupMap[typeof(EditConeConstraintCmd)] = editConeConstraintGroup;
+        // The map is keyed by command type, so a second call for the same type would make Add
+        // throw if the map is a dictionary; this method is meant to run once.
+        CommandTypeToWpfGroupMap.Add(typeof(EditCircleConstraintCommand), editCircleConstraintGroup);
+        CommandTypeToWpfGroupMap.Add(typeof(EditConeConstraintCmd), editConeConstraintGroup);
     }
 
     #endregion
