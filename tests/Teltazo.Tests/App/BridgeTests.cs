@@ -1,74 +1,52 @@
 using System.Linq;
-using System.Reflection;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Avalonia.Headless;
-using Avalonia.Threading;
 using ModelContextProtocol.Protocol;
 using PowerSurfacing.Automation;
 using PowerSurfacing.Mcp;
-using Teltazo.AvaloniaUI;
-using Teltazo.Cyborg3D;
 using Teltazo.VPGATopLevelObjects;
 using Xunit;
 
 namespace Teltazo.Tests.App;
 
 /// <summary>
-/// The bridge the app starts for the MCP helper (016): the main window made as App makes it once the
-/// licence check has passed, ApplicationLifecycle.Initialize on it, and 016's own tools sending
-/// through 010's client to this process.
+/// The bridge the app starts for the MCP helper (016): ApplicationLifecycle.Initialize on the main
+/// window (MainWindowSession), and 016's own tools sending through 010's client to this process.
 /// </summary>
-public sealed class BridgeTests
+[Collection("Main window")]
+public sealed class BridgeTests(MainWindowSession app)
 {
     [Fact]
     public void HelperReadsTheOpenDocumentAndAddsABoxOnceAiConnectionIsOn()
     {
-        // The program makes one main window per process (its components register their command
-        // bindings once, process-wide); a second one in this test process fails in its constructor.
-        Assert.True(GlobalUI.RibbonWindowArtToPart == null, "A main window was already built in this test process.");
-        var boxes = new System.Collections.Generic.List<string>();
-        var (document, open, refused, created, breps) = HeadlessApp.KeepingUserFiles(() =>
+        var (document, open, refused, created, breps) = app.Run(async () =>
         {
-            using var session = HeadlessUnitTestSession.StartNew(typeof(HeadlessApp));
-            return session.Dispatch(async () =>
+            var tools = new ModelTools(new BridgeClient(System.Environment.ProcessId));
+            int before = Global.OpenContext.GraphicObjContainer.GetChildrenRecursive<VPGABrepObject>().Count();
+            bool saved = Global.PlatformSettings.McpEnabled;
+            try
             {
-                using var answering = HeadlessApp.AnswerMessageBoxes(boxes);
-                var window = new WpfUIRibbonWindowArtToPart();
-                ApplicationLifecycle.Initialize(window);
-                window.Show();
-                Dispatcher.UIThread.RunJobs();
-                var tools = new ModelTools(new BridgeClient(System.Environment.ProcessId));
-                int before = Global.OpenContext.GraphicObjContainer.GetChildrenRecursive<VPGABrepObject>().Count();
-                bool saved = Global.PlatformSettings.McpEnabled;
-                try
-                {
-                    Global.PlatformSettings.McpEnabled = false;
-                    BridgeResponse read = Response(await tools.GetDocument(CancellationToken.None));
-                    Assert.True(read.Success, read.Message);
-                    JsonElement context = read.Data;
-                    Task<CallToolResult> Box() => tools.CreatePrimitive("brep.create_box",
-                        JsonSerializer.SerializeToElement(new { XLength = 10, YWidth = 20, ZHeight = 30 }),
-                        context.GetProperty("sessionId").GetString(), context.GetProperty("documentId").GetString(),
-                        context.GetProperty("partId").GetString(), context.GetProperty("stateToken").GetString(),
-                        System.Guid.NewGuid().ToString("D"), CancellationToken.None);
-                    BridgeResponse off = Response(await Box());
-                    // The AI Connection checkbox sets the setting through its binding.
-                    Global.PlatformSettings.McpEnabled = true;
-                    BridgeResponse made = Response(await Box());
-                    int after = Global.OpenContext.GraphicObjContainer.GetChildrenRecursive<VPGABrepObject>().Count();
-                    return (read, Global.OpenContext.UniqueGUID, off, made, after - before);
-                }
-                finally
-                {
-                    Global.PlatformSettings.McpEnabled = saved;
-                    // The app stops its bridge only as the process ends (closing the main window
-                    // exits it), so the test calls that stop itself: other tests serve this
-                    // process id's pipe too. The window is left to the session, as in MainWindowTests.
-                    typeof(ApplicationLifecycle).GetMethod("ShutDown", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-                }
-            }, CancellationToken.None).GetAwaiter().GetResult();
+                Global.PlatformSettings.McpEnabled = false;
+                BridgeResponse read = Response(await tools.GetDocument(CancellationToken.None));
+                Assert.True(read.Success, read.Message);
+                JsonElement context = read.Data;
+                Task<CallToolResult> Box() => tools.CreatePrimitive("brep.create_box",
+                    JsonSerializer.SerializeToElement(new { XLength = 10, YWidth = 20, ZHeight = 30 }),
+                    context.GetProperty("sessionId").GetString(), context.GetProperty("documentId").GetString(),
+                    context.GetProperty("partId").GetString(), context.GetProperty("stateToken").GetString(),
+                    System.Guid.NewGuid().ToString("D"), CancellationToken.None);
+                BridgeResponse off = Response(await Box());
+                // The AI Connection checkbox sets the setting through its binding.
+                Global.PlatformSettings.McpEnabled = true;
+                BridgeResponse made = Response(await Box());
+                int after = Global.OpenContext.GraphicObjContainer.GetChildrenRecursive<VPGABrepObject>().Count();
+                return (read, Global.OpenContext.UniqueGUID, off, made, after - before);
+            }
+            finally
+            {
+                Global.PlatformSettings.McpEnabled = saved;
+            }
         });
 
         // get_document describes the window's open document: read-only while AI Connection is off.

@@ -1,11 +1,16 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using ActiproSoftware.UI.Avalonia.Controls.Bars;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Teltazo.AvaloniaUI;
 using Teltazo.Cyborg3D;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
@@ -14,50 +19,94 @@ using Xunit;
 namespace Teltazo.Tests.App;
 
 /// <summary>
-/// The application's own App (its styles and resources) under Avalonia.Headless, with the main
-/// window made as App makes it once the licence check has passed. The check itself is not passed
-/// here: the window is built directly.
+/// The application's own App (its styles and resources) under Avalonia.Headless.
 /// </summary>
 public static class HeadlessApp
 {
     public static AppBuilder BuildAvaloniaApp()
         => AppBuilder.Configure<Teltazo.Cyborg3D.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });
+}
 
-    /// <summary>
-    /// The main window writes its settings, window position and docking layout into the user's
-    /// application-data folder, the only place the program keeps them; what was there is put back.
-    /// Its automatic script recording writes under the user's documents folder, which is a new one.
-    /// </summary>
-    public static T KeepingUserFiles<T>(System.Func<T> run)
+/// <summary>
+/// The test process's one main window (the program makes one per process), made as App makes it
+/// once the licence check has passed: the window, ApplicationLifecycle.Initialize on it (the bridge
+/// starts) and ViewportDiagnostics. The check itself is not passed here: the window is built
+/// directly. It writes its settings, window position and docking layout into the user's
+/// application-data folder, which is put back afterwards; its automatic script recording writes
+/// under a new documents folder.
+/// </summary>
+public sealed class MainWindowSession : System.IDisposable
+{
+    readonly HeadlessUnitTestSession session = HeadlessUnitTestSession.StartNew(typeof(HeadlessApp));
+    readonly string userFolder = GlobalCore.GetLocalUserAppDataPath();
+    readonly string savedUserFiles = Path.Combine(Path.GetTempPath(), "teltazo-appdata-" + System.Guid.NewGuid().ToString("N"));
+    readonly string documents = Path.Combine(Path.GetTempPath(), "teltazo-documents-" + System.Guid.NewGuid().ToString("N"));
+    System.IDisposable answering;
+
+    public WpfUIRibbonWindowArtToPart Window { get; private set; }
+
+    /// <summary>The message boxes the program opened while its window was built and shown.</summary>
+    public List<string> BoxesWhileStarting { get; private set; }
+
+    /// <summary>The object types of the open document's scene once the window was shown.</summary>
+    public string[] SceneAtStart { get; private set; }
+
+    public MainWindowSession()
     {
-        string folder = GlobalCore.GetLocalUserAppDataPath();
-        string saved = Path.Combine(Path.GetTempPath(), "teltazo-appdata-" + System.Guid.NewGuid().ToString("N"));
-        string documents = Path.Combine(Path.GetTempPath(), "teltazo-documents-" + System.Guid.NewGuid().ToString("N"));
-        Copy(folder, saved);
+        Copy(userFolder, savedUserFiles);
         Directory.CreateDirectory(documents);
         System.Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", documents);
-        try
+        Run(() =>
         {
-            return run();
-        }
-        finally
+            var boxes = new List<string>();
+            answering = AnswerMessageBoxes(boxes);
+            Window = new WpfUIRibbonWindowArtToPart();
+            ApplicationLifecycle.Initialize(Window);
+            ViewportDiagnostics.Start(Window);
+            Window.Show();
+            Dispatcher.UIThread.RunJobs();
+            BoxesWhileStarting = boxes.ToList();
+            SceneAtStart = Global.OpenContext.GraphicObjContainer.GetChildrenRecursive<AbsGeometricObject>().Select(item => item.GetType().Name).ToArray();
+            return 0;
+        });
+    }
+
+    public T Run<T>(System.Func<T> action) => session.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
+
+    public T Run<T>(System.Func<Task<T>> action) => session.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
+
+    /// <summary>
+    /// Closing the main window ends the process (the program exits from its Closing handler), so
+    /// the window stays; the bridge the app stops as it exits is stopped, and the program's handles
+    /// on this session's windows (GlobalUI's) are let go, as they are when the process ends.
+    /// </summary>
+    public void Dispose()
+    {
+        Run(() =>
         {
-            System.Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", null);
-            Directory.Delete(folder, true);
-            Copy(saved, folder);
-            Directory.Delete(saved, true);
-            Directory.Delete(documents, true);
-        }
+            answering.Dispose();
+            typeof(ApplicationLifecycle).GetMethod("ShutDown", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            return 0;
+        });
+        session.Dispose();
+        foreach (PropertyInfo window in typeof(GlobalUI).GetProperties(BindingFlags.Static | BindingFlags.Public))
+            if (typeof(AvaloniaObject).IsAssignableFrom(window.PropertyType) && window.CanWrite)
+                window.SetValue(null, null);
+        System.Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", null);
+        Directory.Delete(userFolder, true);
+        Copy(savedUserFiles, userFolder);
+        Directory.Delete(savedUserFiles, true);
+        Directory.Delete(documents, true);
     }
 
     /// <summary>
     /// Plays the user at the message boxes the program opens while it runs (the main window's own
     /// licence look-up refuses and says so): each is read and closed with its default button.
     /// </summary>
-    public static System.IDisposable AnswerMessageBoxes(System.Collections.Generic.List<string> seen)
+    static System.IDisposable AnswerMessageBoxes(List<string> seen)
     {
-        var open = new System.Collections.Generic.List<Window>();
-        var opened = Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) => open.Add((Window)s));
+        var open = new List<Window>();
+        var opened = Avalonia.Controls.Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) => open.Add((Window)s));
         var timer = new DispatcherTimer { Interval = System.TimeSpan.FromMilliseconds(20) };
         timer.Tick += (_, _) =>
         {
@@ -89,39 +138,33 @@ public static class HeadlessApp
     }
 }
 
-public sealed class MainWindowTests
+[CollectionDefinition("Main window")]
+public sealed class MainWindowCollection : ICollectionFixture<MainWindowSession>
+{
+}
+
+[Collection("Main window")]
+public sealed class MainWindowTests(MainWindowSession app)
 {
     [Fact]
     public void MainWindowShowsItsRibbonTabsOverAnEmptyDocument()
     {
-        var boxes = new System.Collections.Generic.List<string>();
-        var (title, tabs, selected, document, objects) = HeadlessApp.KeepingUserFiles(() =>
+        var (title, tabs, selected, document) = app.Run(() =>
         {
-            using var session = HeadlessUnitTestSession.StartNew(typeof(HeadlessApp));
-            return session.Dispatch(() =>
-            {
-                using var answering = HeadlessApp.AnswerMessageBoxes(boxes);
-                var window = new WpfUIRibbonWindowArtToPart();
-                window.Show();
-                Dispatcher.UIThread.RunJobs();
-                Ribbon ribbon = window.FindControl<Ribbon>("ribbon");
-                string[] labels = ribbon.Items.OfType<RibbonTabItem>().Where(tab => tab.IsVisible).Select(tab => tab.Label).ToArray();
-                var graphics = GlobalCore.UICallback.GetGraphicsWindow() as GraphicsDockingWindow;
-                string[] scene = Global.OpenContext.GraphicObjContainer.GetChildrenRecursive<AbsGeometricObject>().Select(item => item.GetType().Name).ToArray();
-                // Closing the main window ends the process (the program exits from its Closing
-                // handler), so the window is left to the session.
-                return (window.Title, labels, (ribbon.SelectedItem as RibbonTabItem)?.Label, graphics?.IsOpen, scene);
-            }, System.Threading.CancellationToken.None).GetAwaiter().GetResult();
+            Ribbon ribbon = app.Window.FindControl<Ribbon>("ribbon");
+            string[] labels = ribbon.Items.OfType<RibbonTabItem>().Where(tab => tab.IsVisible).Select(tab => tab.Label).ToArray();
+            var graphics = GlobalCore.UICallback.GetGraphicsWindow() as GraphicsDockingWindow;
+            return (app.Window.Title, labels, (ribbon.SelectedItem as RibbonTabItem)?.Label, graphics?.IsOpen);
         });
 
         // The window's own licence look-up refuses too: it says so and goes on in demo mode.
-        Assert.StartsWith("No valid Power Surfacing license.", Assert.Single(boxes));
+        Assert.StartsWith("No valid Power Surfacing license.", Assert.Single(app.BoxesWhileStarting));
         Assert.StartsWith("Power Surfacing Studio (Demo)", title);
         Assert.Subset(tabs.ToHashSet(), new[] { "Viewing", "Creation", "Object", "Animate" }.ToHashSet());
         Assert.Equal("Creation", selected);
         // The document: its graphics window is open in the dock site and its scene holds only the
         // three construction planes a new document starts with.
         Assert.True(document);
-        Assert.Equal(new[] { "VPGAConstructionPlane", "VPGAConstructionPlane", "VPGAConstructionPlane" }, objects);
+        Assert.Equal(new[] { "VPGAConstructionPlane", "VPGAConstructionPlane", "VPGAConstructionPlane" }, app.SceneAtStart);
     }
 }

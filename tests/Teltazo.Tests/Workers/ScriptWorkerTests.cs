@@ -4,7 +4,6 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
-using Avalonia.Headless;
 using Teltazo.CommandModes;
 using Teltazo.Cyborg3D;
 using Teltazo.PelsaVia;
@@ -23,15 +22,16 @@ namespace Teltazo.Tests.Workers;
 /// </summary>
 public sealed class ScriptWorkerTests
 {
-    private static string NewPath(string name) =>
+    internal static string NewPath(string name) =>
         Path.Combine(Path.GetTempPath(), "w27-" + name + "-" + Guid.NewGuid().ToString("N"));
 
     /// <summary>
     /// Records a 2 x 3 x 4 box command in a new open document, to disk and into the document; the
     /// recording stops and the document is saved. Returns the recording folder and the model.
     /// </summary>
-    private static (string Recording, string Model) RecordBox()
+    internal static (string Recording, string Model) RecordBox()
     {
+        var (callback, repaints, container, open) = (GlobalCore.UICallback, GlobalCore.RepaintAllViewsDisabled, Global.OpenContextContainer, Global.OpenContext);
         GlobalCore.UICallback = new DiagnosticReplayCallbacks();
         GlobalCore.RepaintAllViewsDisabled = true;
         Global.OpenContextContainer = new PlatformContextContainer("Open Context");
@@ -51,6 +51,9 @@ public sealed class ScriptWorkerTests
         Assert.True(recorder.Error is null, recorder.Error);
         string model = NewPath("model") + ".PwrSrf";
         new DocumentFileService().Save(model, context, new DocumentSaveOptions { ProductName = "Worker test" });
+        // The program's own document and callbacks, where a window has them, come back.
+        (GlobalCore.UICallback, GlobalCore.RepaintAllViewsDisabled, Global.OpenContextContainer, Global.OpenContext) =
+            (callback ?? GlobalCore.UICallback, repaints, container, open ?? context);
         return (recording, model);
     }
 
@@ -68,18 +71,7 @@ public sealed class ScriptWorkerTests
         return (process.ExitCode, output.Result + error);
     }
 
-    /// <summary>
-    /// A window session ends with its test: the program's handles on the windows of an earlier one
-    /// (GlobalUI's) are let go, as they are when that process ends.
-    /// </summary>
-    private static void ForgetWindows()
-    {
-        foreach (PropertyInfo window in typeof(GlobalUI).GetProperties(BindingFlags.Static | BindingFlags.Public))
-            if (typeof(Avalonia.AvaloniaObject).IsAssignableFrom(window.PropertyType) && window.CanWrite)
-                window.SetValue(null, null);
-    }
-
-    private static void HasTheBox(string model)
+    internal static void HasTheBox(string model)
     {
         using PlatformContext context = new DocumentFileService().Load(model, null).Context;
         VPGARealBrepObject box = Assert.Single(context.GetChildrenRecursive<VPGARealBrepObject>());
@@ -109,43 +101,44 @@ public sealed class ScriptWorkerTests
         Assert.Equal(2, RunProgram("--regress-script-model", NewPath("model")).ExitCode);
         Assert.Equal(2, RunProgram("--compare-script-models", NewPath("a"), NewPath("b")).ExitCode);
     }
+}
 
-    /// <summary>
-    /// The job folder prepared from the recording is what the job's command line accepts; the app
-    /// it starts goes through the licence check first, so here the main window is built as App
-    /// builds it once the check has passed, and that window runs the job when it is loaded.
-    /// </summary>
+/// <summary>
+/// The Create From Script job: the folder prepared from the recording is what the job's command
+/// line accepts. The app it starts goes through the licence check first; here the job runs in the
+/// main window made as App makes it once the check has passed, the way that window runs it once
+/// loaded.
+/// </summary>
+[Collection("Main window")]
+public sealed class CreateFromScriptTests(MainWindowSession app)
+{
     [Fact]
     public void CreateFromScript_BuildsTheScriptsModelInTheAppItStarts()
     {
-        string recording = RecordBox().Recording;
-        string directory = NewPath("create-from-script");
-        CreateFromScriptJob.Prepare(recording, compare: false, directory);
-        CreateFromScriptJob.ConfigureStartup([CreateFromScriptJob.Argument, directory]);
+        string directory = ScriptWorkerTests.NewPath("create-from-script");
         string outcome = Path.Combine(directory, $"outcome-{Environment.ProcessId}.json");
-        ForgetWindows();
-        try
+        app.Run(async () =>
         {
-            HeadlessApp.KeepingUserFiles(() =>
+            // The window's own automatic recording stops, as it does for a recording started by hand.
+            DiagnosticSessionRecorder.Current?.Stop();
+            CreateFromScriptJob.Prepare(ScriptWorkerTests.RecordBox().Recording, compare: false, directory);
+            CreateFromScriptJob.ConfigureStartup([CreateFromScriptJob.Argument, directory]);
+            var job = new CreateFromScriptExecutionWindow(CreateFromScriptJob.Read(CreateFromScriptJob.StartupDirectory));
+            try
             {
-                using var session = HeadlessUnitTestSession.StartNew(typeof(HeadlessApp));
-                return session.Dispatch(async () =>
-                {
-                    using var answering = HeadlessApp.AnswerMessageBoxes(new());
-                    new WpfUIRibbonWindowArtToPart().Show();
-                    for (int i = 0; i < 600 && !File.Exists(outcome); i++) await Task.Delay(100);
-                    return 0;
-                }, CancellationToken.None).GetAwaiter().GetResult();
-            });
-        }
-        finally
-        {
-            typeof(CreateFromScriptJob).GetProperty(nameof(CreateFromScriptJob.StartupDirectory),
-                BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, null);
-            ForgetWindows();
-        }
+                _ = job.ShowDialog(app.Window);
+                for (int i = 0; i < 600 && !File.Exists(outcome); i++) await Task.Delay(100);
+            }
+            finally
+            {
+                job.Close();
+                typeof(CreateFromScriptJob).GetProperty(nameof(CreateFromScriptJob.StartupDirectory),
+                    BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, null);
+            }
+            return 0;
+        });
 
         Assert.Contains("\"ReplayCompleted\"", File.ReadAllText(outcome));
-        HasTheBox(Path.Combine(directory, "Created.PwrSrf"));
+        ScriptWorkerTests.HasTheBox(Path.Combine(directory, "Created.PwrSrf"));
     }
 }
