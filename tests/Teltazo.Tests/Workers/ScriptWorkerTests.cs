@@ -52,8 +52,9 @@ public sealed class ScriptWorkerTests
         string model = NewPath("model") + ".PwrSrf";
         new DocumentFileService().Save(model, context, new DocumentSaveOptions { ProductName = "Worker test" });
         // The program's own document and callbacks, where a window has them, come back.
-        (GlobalCore.UICallback, GlobalCore.RepaintAllViewsDisabled, Global.OpenContextContainer, Global.OpenContext) =
-            (callback ?? GlobalCore.UICallback, repaints, container, open ?? context);
+        (GlobalCore.UICallback, GlobalCore.RepaintAllViewsDisabled) = (callback ?? GlobalCore.UICallback, repaints);
+        if (open != null)
+            (Global.OpenContextContainer, Global.OpenContext) = (container, open);
         return (recording, model);
     }
 
