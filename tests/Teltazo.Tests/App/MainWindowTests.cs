@@ -25,6 +25,19 @@ public static class HeadlessApp
 {
     public static AppBuilder BuildAvaloniaApp()
         => AppBuilder.Configure<Teltazo.Cyborg3D.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });
+
+    /// <summary>
+    /// A window session ends with its test: the program's handles on the windows of an earlier one
+    /// (GlobalUI's, made on first use by its UI callback) and the requery listeners of its controls
+    /// are let go, as they are when that process ends.
+    /// </summary>
+    public static void ForgetWindows()
+    {
+        foreach (PropertyInfo window in typeof(GlobalUI).GetProperties(BindingFlags.Static | BindingFlags.Public))
+            if (typeof(AvaloniaObject).IsAssignableFrom(window.PropertyType) && window.CanWrite)
+                window.SetValue(null, null);
+        typeof(CommandManager).GetField(nameof(CommandManager.RequerySuggested), BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+    }
 }
 
 /// <summary>
@@ -56,6 +69,7 @@ public sealed class MainWindowSession : System.IDisposable
         Copy(userFolder, savedUserFiles);
         Directory.CreateDirectory(documents);
         System.Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", documents);
+        HeadlessApp.ForgetWindows();
         Run(() =>
         {
             var boxes = new List<string>();
@@ -78,7 +92,7 @@ public sealed class MainWindowSession : System.IDisposable
     /// <summary>
     /// Closing the main window ends the process (the program exits from its Closing handler), so
     /// the window stays; the bridge the app stops as it exits is stopped, and the program's handles
-    /// on this session's windows (GlobalUI's) are let go, as they are when the process ends.
+    /// on this session's windows are let go, as they are when the process ends.
     /// </summary>
     public void Dispose()
     {
@@ -89,9 +103,7 @@ public sealed class MainWindowSession : System.IDisposable
             return 0;
         });
         session.Dispose();
-        foreach (PropertyInfo window in typeof(GlobalUI).GetProperties(BindingFlags.Static | BindingFlags.Public))
-            if (typeof(AvaloniaObject).IsAssignableFrom(window.PropertyType) && window.CanWrite)
-                window.SetValue(null, null);
+        HeadlessApp.ForgetWindows();
         System.Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", null);
         Directory.Delete(userFolder, true);
         Copy(savedUserFiles, userFolder);

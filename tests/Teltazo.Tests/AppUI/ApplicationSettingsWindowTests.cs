@@ -42,6 +42,7 @@ public sealed class ApplicationSettingsWindowTests
         PlatformSettings previousSettings = Global.PlatformSettings;
         try
         {
+            Teltazo.Tests.App.HeadlessApp.ForgetWindows();
             using var session = HeadlessUnitTestSession.StartNew(typeof(TestApp));
             var (before, readBack) = session.Dispatch(() =>
             {

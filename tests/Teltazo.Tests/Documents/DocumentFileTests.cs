@@ -28,6 +28,7 @@ namespace Teltazo.Tests.Documents
 		/// </summary>
 		private static PlatformContext OpenDocument()
 		{
+			Teltazo.Tests.App.HeadlessApp.ForgetWindows();
 			GlobalCore.UICallback = new WPFUICallbackClass();
 			GlobalCore.RepaintAllViewsDisabled = true;
 			Global.OpenContextContainer = new PlatformContextContainer("Open Context");

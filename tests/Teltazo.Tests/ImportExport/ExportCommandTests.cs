@@ -42,6 +42,7 @@ public sealed class ExportCommandTests
     /// </summary>
     private static VPGABrepObject BoxInNewDocument()
     {
+        Teltazo.Tests.App.HeadlessApp.ForgetWindows();
         GlobalCore.UICallback = new WPFUICallbackClass();
         Global.OpenContextContainer = new PlatformContextContainer("Open Context");
         Global.OpenContext = new PlatformContext("Open Context", Global.OpenContextContainer);
