@@ -2474,7 +2474,7 @@ public class IwShellingExec : IwAObject
 
                                         var auxDataUv = edge.AuxillaryEdgeData as IwPolyVertAuxData;
 
-                                        var buv = new IwVector2d(auxDataUv.m_UVA.x, auxDataUv.m_UVA.y);
+                                        var buv = auxDataUv.m_vUV;
                                         offsetSurface.EvaluatePoint(buv, out var pPoint);
                                         avePointTri += pPoint;
                                         count++;
