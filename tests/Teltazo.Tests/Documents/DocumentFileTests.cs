@@ -7,6 +7,7 @@ using Teltazo.Cyborg3D;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Curve;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Diagnostics;
@@ -99,6 +100,43 @@ namespace Teltazo.Tests.Documents
 
 				VPGASubDObject opened = Assert.Single(loaded.GetChildrenRecursive<VPGASubDObject>());
 				Assert.Equal(6, Assert.IsType<SubDExecutive>(opened.AbsExecutive).ControlMesh.GetPolyFaces().Size);
+			}
+			finally { File.Delete(obj); File.Delete(path); }
+		}
+
+		/// <summary>
+		/// A cube brought in by the program's import of an OBJ file as a reference mesh is saved
+		/// with its mesh and a stroke on it, and opens with its corners, triangles and stroke.
+		/// </summary>
+		[Fact]
+		public void MeshDocumentSavedAndOpenedAgainHoldsItsMesh()
+		{
+			PlatformContext context = OpenDocument();
+			string obj = TempPath(".obj"), path = Path.ChangeExtension(obj, ".PwrSrf");
+			File.WriteAllText(obj, string.Join("\n", "o cube",
+				"v 0 0 0", "v 1 0 0", "v 1 1 0", "v 0 1 0", "v 0 0 1", "v 1 0 1", "v 1 1 1", "v 0 1 1",
+				"f 1 4 3 2", "f 5 6 7 8", "f 1 2 6 5", "f 2 3 7 6", "f 3 4 8 7", "f 4 1 5 8", ""));
+			try
+			{
+				var command = new ImportObjectsCmd(null, obj, true, false, false, false, false);
+				using (var worker = new BackgroundWorker { WorkerReportsProgress = true })
+					UISubdApplicationCommands.ReadImportForAutomation(new FileTransInfo(command.FileNames, false) { m_importCmd = command }, worker);
+				// A stroke painted across the top, a B-spline as the paint mode adds them.
+				var points = new IwTArray<IwVector3d>();
+				points.Add(new IwVector3d(0, 0.5, 1)); points.Add(new IwVector3d(0.5, 0.6, 1)); points.Add(new IwVector3d(1, 0.5, 1));
+				IwBSplineCurve.CreateControlPointCurve(3, 2, points, null, false, out IwBSplineCurve stroke);
+				Assert.IsType<VPGAMeshObject>(Assert.Single(command.GetOutputs())).Strokes = new IwTArray<IwCurve> { stroke };
+				var service = new DocumentFileService();
+				service.Save(path, context, new DocumentSaveOptions { ProductName = "Tests" });
+
+				using PlatformContext loaded = service.Load(path).Context;
+
+				VPGAMeshObject opened = Assert.Single(loaded.GetChildrenRecursive<VPGAMeshObject>());
+				Assert.Equal(8, opened.Mesh.VertexPoints.Size);
+				Assert.Equal(12, opened.Mesh.FaceVertexCounts.Size);
+				IwCurve openedStroke = Assert.Single(opened.Strokes);
+				openedStroke.EvaluatePoint(openedStroke.NaturalInterval.Max, out IwVector3d end);
+				Assert.True(end.DistanceBetween(new IwVector3d(1, 0.5, 1)) < 1e-9);
 			}
 			finally { File.Delete(obj); File.Delete(path); }
 		}

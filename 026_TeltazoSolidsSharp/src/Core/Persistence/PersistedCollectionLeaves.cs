@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Surface;
 
@@ -49,6 +50,9 @@ internal static class PersistedCollectionLeaves
         Add<IwExtent2d>((d, v) => d.ABWriteExtent2d(v), d => { d.ABReadExtent2d(out IwExtent2d v); return v; });
         Add<IwExtent3d>((d, v) => d.ABWriteExtent3d(v), d => { d.ABReadExtent3d(out IwExtent3d v); return v; });
         Add<MemoryStream>(WriteStream, ReadStream);
+        // Curves are the kernel's own curve records (IwBrepData), preceded by whether there is one.
+        Add<IwCurve>((d, v) => { d.WriteBoolean(v != null); if (v != null) IwBrepData.WriteCurveToDB(v, IwBrepData.CurrentVersion, d); },
+            d => { d.ReadBoolean(out bool present); IwCurve? v = null; if (present) IwBrepData.ReadCurveFromDB(3, IwBrepData.CurrentVersion, new IwTArray<IwAttribute>(), out v, d); return v; });
     }
     private static void Add<T>(Action<IwDatabaseIO, T> write, Func<IwDatabaseIO, T> read) =>
         Codecs.Add(typeof(T), new(
@@ -61,7 +65,7 @@ internal static class PersistedCollectionLeaves
 
     /// <summary>
     /// Model objects qualify only when marked with PersistedContractAttribute directly on the type
-    /// and not being curves, surfaces, topology or list owners.
+    /// and not being curves (which have their own codec above), surfaces, topology or list owners.
     /// </summary>
     public static bool Supports(Type type) => Codecs.ContainsKey(type) || type.IsEnum ||
         typeof(IwAObject).IsAssignableFrom(type) && !typeof(IwCurve).IsAssignableFrom(type) &&
