@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using Teltazo.SolidsSharp.Core.Persistence;
 
 namespace Teltazo.SolidsSharp.Core
 {
@@ -9,6 +10,7 @@ namespace Teltazo.SolidsSharp.Core
     /// so it may not live within more than one list at a time.
     /// </summary>
     [Serializable]
+    [PersistedContract("psiw.solidsharp.core.iwlistnode", 1)]
     public class IwListNode : IwAObject
     {
         #region Properties and Methods
@@ -482,10 +484,17 @@ namespace Teltazo.SolidsSharp.Core
         #endregion
         #endregion
 
+        // The list links are rebuilt by the owner's reader, marks are per pass, and the flags
+        // are written by the subclasses' own writers (IwDataBaseObject.WriteToDB).
+        [PersistedIgnore]
         private IwListOwner m_pListOwner;
+        [PersistedIgnore]
         private IwListNode m_pNext;
+        [PersistedIgnore]
         private IwListNode m_pLast;
+        [PersistedIgnore]
         protected int m_lMark;
+        [PersistedIgnore]
         private ListNodeBitFlags m_lFlags;
     }
     /// <summary>
@@ -494,6 +503,7 @@ namespace Teltazo.SolidsSharp.Core
     /// clear it out if required.
     /// </summary>
     [Serializable]
+    [PersistedContract("psiw.solidsharp.core.iwlistowner", 1)]
     public class IwListOwner : IwListNode
     {
         #region Properties and Methods
@@ -910,7 +920,10 @@ namespace Teltazo.SolidsSharp.Core
         }
         #endregion
 
+        // The list is rebuilt by the owner's reader as its nodes are read.
+        [PersistedIgnore]
         private IwListNode m_pListHead;
+        [PersistedIgnore]
         private int m_lListCount;
     }
 }

@@ -85,11 +85,13 @@ namespace Teltazo.SolidsSharp.Core
                 if (disposing)
                 {
                    
-                    //first inform the other half's node that it is being removed
+                    // The half leaves its node before the node is told, so what the node does
+                    // on the notice (a command drops its inputs and outputs) no longer meets this
+                    // half, whose mate may already be gone.
                     if (!this.GraphNode.IsDisposed)
                     {
-                        this.GraphNode.Notify(IwNotifyOperation.DestructionNotification, null, null);
                         this.GraphNode.RemoveRelationshipHalf(this);
+                        this.GraphNode.Notify(IwNotifyOperation.DestructionNotification, null, null);
                     }
                     this.Container.RemoveRelationshipHalf(this);
                     if (Mate != null)

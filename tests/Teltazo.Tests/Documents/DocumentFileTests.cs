@@ -8,6 +8,7 @@ using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
+using Teltazo.SolidsSharp.Sketch;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Diagnostics;
@@ -139,6 +140,59 @@ namespace Teltazo.Tests.Documents
 				Assert.True(end.DistanceBetween(new IwVector3d(1, 0.5, 1)) < 1e-9);
 			}
 			finally { File.Delete(obj); File.Delete(path); }
+		}
+
+		/// <summary>
+		/// A sketch made as the sketch command makes one (its frozen origin on a construction plane
+		/// of the document, under a sketch container in the part), with two lines held horizontal,
+		/// perpendicular and 10 long, opens with its vertices, edges, constraints and solved shape.
+		/// </summary>
+		[Fact]
+		public void SketchDocumentSavedAndOpenedAgainHoldsItsSolvedSketch()
+		{
+			PlatformContext context = OpenDocument();
+			GlobalLibrary.GlobalCallback = new GlobalCallbackClassImplementation();
+			VPGAConstructionPlane plane = context.GetChildrenRecursive<VPGAConstructionPlane>().First();
+			var sketch = new IwSketch { SketchPlane = plane.NodePlacement };
+			IwSketchVertex origin = sketch.AddOrSnapPoint(new IwVector3d(0, 0, 0));
+			origin.IsFrozen = true;
+			origin.VertexType = IwSketchVertexType.ConstructionPoint;
+			new IwSketchConstraint(sketch, origin, origin.Point);
+			var corner = new IwSketchVertex(sketch, new IwVector3d(9, 1.2, 0));
+			var a = new IwSketchLineEdge(sketch, origin, corner);
+			var b = new IwSketchLineEdge(sketch, corner, new IwSketchVertex(sketch, new IwVector3d(11, 6, 0)));
+			new IwSketchConstraint(IwConstraintType.HorizontalConstraint, sketch, a);
+			new IwSketchConstraint(IwConstraintType.Perpendicular, sketch, a, b);
+			new IwSketchDimension(IwConstraintType.EdgeLengthDimension, sketch, a, 10.0, new IwVector3d(5, -2, 0));
+			Assert.Equal(SolverResultFlag.Ok, GlobalLibrary.GlobalCallback.SketchLoadConstraintsAndSolve(sketch));
+			IwVector3d[] solved = sketch.GetVertices().Select(v => v.Point).ToArray();
+			var container = new SketchContainerCmd(null);
+			new VPGASketchObject(container, sketch, plane);
+			context.GetPartForGeometryCreation().AddChild(container);
+			string path = TempPath(".PwrSrf");
+			try
+			{
+				var service = new DocumentFileService();
+				service.Save(path, context, new DocumentSaveOptions { ProductName = "Tests" });
+
+				using PlatformContext loaded = service.Load(path).Context;
+
+				IwSketch opened = Assert.Single(loaded.GetChildrenRecursive<VPGASketchObject>()).Sketch;
+				Assert.Equal(3, opened.GetVertices().Size);
+				Assert.Equal(2, opened.GetEdges().Size);
+				Assert.Equal(3, opened.GetConstraints().Size);
+				Assert.Single(opened.GetDimensions());
+				Assert.Equal(solved, opened.GetVertices().Select(v => v.Point).ToArray());
+				// The opened constraints still bind the lines: a length of 12 keeps a horizontal
+				// from the origin and b at right angles to it.
+				IwSketchEdge openedA = opened.GetEdges().First(e => e.StartVertex.IsFrozen);
+				IwSketchEdge openedB = opened.GetEdges().First(e => e != openedA);
+				opened.GetDimensions()[0].Value = 12.0;
+				Assert.Equal(SolverResultFlag.Ok, GlobalLibrary.GlobalCallback.SketchLoadConstraintsAndSolve(opened));
+				Assert.True(openedA.EndPoint.DistanceBetween(new IwVector3d(12, 0, 0)) < 1e-9);
+				Assert.Equal(0.0, openedA.EndPoint.x - openedB.EndPoint.x, 9);
+			}
+			finally { File.Delete(path); }
 		}
 
 		[Fact]
