@@ -122,11 +122,16 @@ namespace Teltazo.Tests.Documents
 				var command = new ImportObjectsCmd(null, obj, true, false, false, false, false);
 				using (var worker = new BackgroundWorker { WorkerReportsProgress = true })
 					UISubdApplicationCommands.ReadImportForAutomation(new FileTransInfo(command.FileNames, false) { m_importCmd = command }, worker);
-				// A stroke painted across the top, a B-spline as the paint mode adds them.
+				// A stroke painted across the top, a B-spline as the paint mode adds it: on the
+				// object's strokes and in its paint command on the mesh's history.
 				var points = new IwTArray<IwVector3d>();
 				points.Add(new IwVector3d(0, 0.5, 1)); points.Add(new IwVector3d(0.5, 0.6, 1)); points.Add(new IwVector3d(1, 0.5, 1));
 				IwBSplineCurve.CreateControlPointCurve(3, 2, points, null, false, out IwBSplineCurve stroke);
-				Assert.IsType<VPGAMeshObject>(Assert.Single(command.GetOutputs())).Strokes = new IwTArray<IwCurve> { stroke };
+				var meshObject = Assert.IsType<VPGAMeshObject>(Assert.Single(command.GetOutputs()));
+				meshObject.Strokes = new IwTArray<IwCurve> { stroke };
+				var paint = new PaintOnMeshCmd(meshObject.MeshExec);
+				paint.NewCurves.Add(stroke);
+				meshObject.MeshExec.CommandStack.Commands.AddLast(paint);
 				var service = new DocumentFileService();
 				service.Save(path, context, new DocumentSaveOptions { ProductName = "Tests" });
 
@@ -135,6 +140,7 @@ namespace Teltazo.Tests.Documents
 				VPGAMeshObject opened = Assert.Single(loaded.GetChildrenRecursive<VPGAMeshObject>());
 				Assert.Equal(8, opened.Mesh.VertexPoints.Size);
 				Assert.Equal(12, opened.Mesh.FaceVertexCounts.Size);
+				Assert.Single(Assert.IsType<PaintOnMeshCmd>(opened.MeshExec.CommandStack.Commands.Last()).NewCurves);
 				IwCurve openedStroke = Assert.Single(opened.Strokes);
 				openedStroke.EvaluatePoint(openedStroke.NaturalInterval.Max, out IwVector3d end);
 				Assert.True(end.DistanceBetween(new IwVector3d(1, 0.5, 1)) < 1e-9);

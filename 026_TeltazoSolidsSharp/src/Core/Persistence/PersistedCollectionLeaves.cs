@@ -50,7 +50,8 @@ internal static class PersistedCollectionLeaves
         Add<IwExtent2d>((d, v) => d.ABWriteExtent2d(v), d => { d.ABReadExtent2d(out IwExtent2d v); return v; });
         Add<IwExtent3d>((d, v) => d.ABWriteExtent3d(v), d => { d.ABReadExtent3d(out IwExtent3d v); return v; });
         Add<MemoryStream>(WriteStream, ReadStream);
-        // Curves are the kernel's own curve records (IwBrepData), preceded by whether there is one.
+        // Curves of every kind are the kernel's own curve records (IwBrepData), preceded by whether
+        // there is one.
         Add<IwCurve>((d, v) => { d.WriteBoolean(v != null); if (v != null) IwBrepData.WriteCurveToDB(v, IwBrepData.CurrentVersion, d); },
             d => { d.ReadBoolean(out bool present); IwCurve? v = null; if (present) IwBrepData.ReadCurveFromDB(3, IwBrepData.CurrentVersion, new IwTArray<IwAttribute>(), out v, d); return v; });
     }
@@ -67,13 +68,17 @@ internal static class PersistedCollectionLeaves
     /// Model objects qualify only when marked with PersistedContractAttribute directly on the type
     /// and not being curves (which have their own codec above), surfaces, topology or list owners.
     /// </summary>
-    public static bool Supports(Type type) => Codecs.ContainsKey(type) || type.IsEnum ||
+    public static bool Supports(Type type) => Codecs.ContainsKey(CodecType(type)) || type.IsEnum ||
         typeof(IwAObject).IsAssignableFrom(type) && !typeof(IwCurve).IsAssignableFrom(type) &&
         !typeof(IwSurface).IsAssignableFrom(type) && !typeof(IwTopology).IsAssignableFrom(type) &&
         !typeof(IwListOwner).IsAssignableFrom(type) && type.IsDefined(typeof(PersistedContractAttribute), false);
+    /// <summary>
+    /// Every kind of curve (IwBSplineCurve, IwLine...) is one kernel curve record.
+    /// </summary>
+    private static Type CodecType(Type type) => typeof(IwCurve).IsAssignableFrom(type) ? typeof(IwCurve) : type;
     public static object? ReadWrite(Type type, object? value, IwDatabaseIO db, bool writing)
     {
-        if (Codecs.TryGetValue(type, out var codec))
+        if (Codecs.TryGetValue(CodecType(type), out var codec))
         {
             if (writing) { codec.Write(db, value); return value; }
             return codec.Read(db);
