@@ -50,10 +50,12 @@ internal static class PersistedCollectionLeaves
         Add<IwExtent2d>((d, v) => d.ABWriteExtent2d(v), d => { d.ABReadExtent2d(out IwExtent2d v); return v; });
         Add<IwExtent3d>((d, v) => d.ABWriteExtent3d(v), d => { d.ABReadExtent3d(out IwExtent3d v); return v; });
         Add<MemoryStream>(WriteStream, ReadStream);
-        // Curves of every kind are the kernel's own curve records (IwBrepData), preceded by whether
-        // there is one.
+        // Curves and surfaces of every kind are the kernel's own curve and surface records
+        // (IwBrepData), preceded by whether there is one.
         Add<IwCurve>((d, v) => { d.WriteBoolean(v != null); if (v != null) IwBrepData.WriteCurveToDB(v, IwBrepData.CurrentVersion, d); },
             d => { d.ReadBoolean(out bool present); IwCurve? v = null; if (present) IwBrepData.ReadCurveFromDB(3, IwBrepData.CurrentVersion, new IwTArray<IwAttribute>(), out v, d); return v; });
+        Add<IwSurface>((d, v) => { d.WriteBoolean(v != null); if (v != null) IwBrepData.WriteSurfaceToDB(v, IwBrepData.CurrentVersion, d); },
+            d => { d.ReadBoolean(out bool present); IwSurface? v = null; if (present) IwBrepData.ReadSurfaceFromDB(IwBrepData.CurrentVersion, new IwTArray<IwAttribute>(), out v, d); return v; });
     }
     private static void Add<T>(Action<IwDatabaseIO, T> write, Func<IwDatabaseIO, T> read) =>
         Codecs.Add(typeof(T), new(
@@ -66,16 +68,18 @@ internal static class PersistedCollectionLeaves
 
     /// <summary>
     /// Model objects qualify only when marked with PersistedContractAttribute directly on the type
-    /// and not being curves (which have their own codec above), surfaces, topology or list owners.
+    /// and not being curves or surfaces (which have their own codecs above), topology or list owners.
     /// </summary>
     public static bool Supports(Type type) => Codecs.ContainsKey(CodecType(type)) || type.IsEnum ||
         typeof(IwAObject).IsAssignableFrom(type) && !typeof(IwCurve).IsAssignableFrom(type) &&
         !typeof(IwSurface).IsAssignableFrom(type) && !typeof(IwTopology).IsAssignableFrom(type) &&
         !typeof(IwListOwner).IsAssignableFrom(type) && type.IsDefined(typeof(PersistedContractAttribute), false);
     /// <summary>
-    /// Every kind of curve (IwBSplineCurve, IwLine...) is one kernel curve record.
+    /// Every kind of curve (IwBSplineCurve, IwLine...) is one kernel curve record, every kind of
+    /// surface one surface record.
     /// </summary>
-    private static Type CodecType(Type type) => typeof(IwCurve).IsAssignableFrom(type) ? typeof(IwCurve) : type;
+    private static Type CodecType(Type type) => typeof(IwCurve).IsAssignableFrom(type) ? typeof(IwCurve) :
+        typeof(IwSurface).IsAssignableFrom(type) ? typeof(IwSurface) : type;
     public static object? ReadWrite(Type type, object? value, IwDatabaseIO db, bool writing)
     {
         if (Codecs.TryGetValue(CodecType(type), out var codec))
