@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -8,6 +9,7 @@ using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
+using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Sketch;
 using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;
@@ -101,6 +103,41 @@ namespace Teltazo.Tests.Documents
 
 				VPGASubDObject opened = Assert.Single(loaded.GetChildrenRecursive<VPGASubDObject>());
 				Assert.Equal(6, Assert.IsType<SubDExecutive>(opened.AbsExecutive).ControlMesh.GetPolyFaces().Size);
+			}
+			finally { File.Delete(obj); File.Delete(path); }
+		}
+
+		/// <summary>
+		/// The imported SubD cube with one corner moved by the vertex move command, sent as the
+		/// vertex editor sends it, opens with the command on its history and the corner moved.
+		/// </summary>
+		[Fact]
+		public void SubDDocumentWithAVertexMoveOpensWithTheMoveInItsHistory()
+		{
+			PlatformContext context = OpenDocument();
+			string obj = TempPath(".obj"), path = Path.ChangeExtension(obj, ".PwrSrf");
+			File.WriteAllText(obj, string.Join("\n", "o cube",
+				"v 0 0 0", "v 1 0 0", "v 1 1 0", "v 0 1 0", "v 0 0 1", "v 1 0 1", "v 1 1 1", "v 0 1 1",
+				"f 1 4 3 2", "f 5 6 7 8", "f 1 2 6 5", "f 2 3 7 6", "f 3 4 8 7", "f 4 1 5 8", ""));
+			try
+			{
+				var command = new ImportObjectsCmd(null, obj, false, false, false, false, false);
+				using (var worker = new BackgroundWorker { WorkerReportsProgress = true })
+					UISubdApplicationCommands.ReadImportForAutomation(new FileTransInfo(command.FileNames, false) { m_importCmd = command }, worker);
+				GlobalLibrary.GlobalCallback = new GlobalCallbackClassImplementation();
+				SubDExecutive exec = Assert.Single(context.GetChildrenRecursive<VPGASubDObject>()).SubDExec;
+				IwPolyVertex corner = exec.ControlMesh.GetPolyVertices().First(v => v.Point.DistanceBetween(new IwVector3d(1, 1, 1)) < 1e-9);
+				new TopoMoveVerticesCmd(exec, new Dictionary<int, IwVector3d> { [corner.UniqueId] = new IwVector3d(0, 0, 0.5) }).Send();
+				var service = new DocumentFileService();
+				service.Save(path, context, new DocumentSaveOptions { ProductName = "Tests" });
+
+				using PlatformContext loaded = service.Load(path).Context;
+
+				SubDExecutive opened = Assert.Single(loaded.GetChildrenRecursive<VPGASubDObject>()).SubDExec;
+				Assert.IsType<TopoMoveVerticesCmd>(opened.CommandStack.Commands.Last());
+				Assert.Contains(opened.ControlMesh.GetPolyVertices(), v => v.Point.DistanceBetween(new IwVector3d(1, 1, 1.5)) < 1e-9);
+				opened.Undo();
+				Assert.Contains(opened.ControlMesh.GetPolyVertices(), v => v.Point.DistanceBetween(new IwVector3d(1, 1, 1)) < 1e-9);
 			}
 			finally { File.Delete(obj); File.Delete(path); }
 		}

@@ -5,6 +5,7 @@ using System.IO;
 using System.Text;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Curve;
+using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Surface;
 
 namespace Teltazo.SolidsSharp.Core.Persistence;
@@ -56,6 +57,13 @@ internal static class PersistedCollectionLeaves
             d => { d.ReadBoolean(out bool present); IwCurve? v = null; if (present) IwBrepData.ReadCurveFromDB(3, IwBrepData.CurrentVersion, new IwTArray<IwAttribute>(), out v, d); return v; });
         Add<IwSurface>((d, v) => { d.WriteBoolean(v != null); if (v != null) IwBrepData.WriteSurfaceToDB(v, IwBrepData.CurrentVersion, d); },
             d => { d.ReadBoolean(out bool present); IwSurface? v = null; if (present) IwBrepData.ReadSurfaceFromDB(IwBrepData.CurrentVersion, new IwTArray<IwAttribute>(), out v, d); return v; });
+        // A vertex, edge or face of a poly brep is kept as its UniqueId (0 for none), as the
+        // modeling operations, selections and TopoMoveVerticesCmd's moves keep topology. A
+        // command's history is read before the mesh it points into, so the reference opens
+        // empty; the command finds its topology by id again when it runs.
+        Add<IwPolyVertex>((d, v) => d.WriteInt(v?.UniqueId ?? 0), d => { d.ReadInt(out int _); return null; });
+        Add<IwPolyEdge>((d, v) => d.WriteInt(v?.UniqueId ?? 0), d => { d.ReadInt(out int _); return null; });
+        Add<IwPolyFace>((d, v) => d.WriteInt(v?.UniqueId ?? 0), d => { d.ReadInt(out int _); return null; });
     }
     private static void Add<T>(Action<IwDatabaseIO, T> write, Func<IwDatabaseIO, T> read) =>
         Codecs.Add(typeof(T), new(
