@@ -2,6 +2,7 @@ namespace Teltazo.SolidsSharp.Construction
 {
     using System;
     using Teltazo.SolidsSharp.Core;
+    using Teltazo.SolidsSharp.Brep;
     using Teltazo.SolidsSharp.Curve;
 
     /// <summary>
@@ -196,6 +197,49 @@ namespace Teltazo.SolidsSharp.Construction
         {
             get;
             set;
+        }
+
+        /// <summary>
+        /// Writes the bend (its points, vectors, lengths, angles and arc, the arc as the kernel's
+        /// curve record after whether there is one) for a command that holds it;
+        /// <see cref="ReadFromDB"/> reads it back in the same order.
+        /// </summary>
+        public void WriteToDB(IwDatabaseIO db)
+        {
+            db.WriteIwVector3d(m_basePoint);
+            db.WriteIwVector3d(m_tangentPoint);
+            db.WriteIwVector3d(m_arcPoint);
+            db.WriteIwVector3d(m_refLineVector);
+            db.WriteDouble(m_arcLength);
+            db.WriteIwVector3d(m_extendedLinePt);
+            db.WriteIwVector3d(m_extendedLineVector);
+            db.WriteDouble(m_radius);
+            db.ABWriteAxis2PlacementFull(m_circlePlace);
+            db.WriteDouble(m_angleDeg);
+            db.WriteDouble(m_angleDiff);
+            db.WriteBoolean(m_arc != null);
+            if (m_arc != null)
+                IwBrepData.WriteCurveToDB(m_arc, IwBrepData.CurrentVersion, db);
+        }
+
+        public void ReadFromDB(IwDatabaseIO db)
+        {
+            db.ReadIwVector3d(out IwVector3d basePoint); m_basePoint = basePoint;
+            db.ReadIwVector3d(out IwVector3d tangentPoint); m_tangentPoint = tangentPoint;
+            db.ReadIwVector3d(out IwVector3d arcPoint); m_arcPoint = arcPoint;
+            db.ReadIwVector3d(out IwVector3d refLineVector); m_refLineVector = refLineVector;
+            db.ReadDouble(out double arcLength); m_arcLength = arcLength;
+            db.ReadIwVector3d(out IwVector3d extendedLinePt); m_extendedLinePt = extendedLinePt;
+            db.ReadIwVector3d(out IwVector3d extendedLineVector); m_extendedLineVector = extendedLineVector;
+            db.ReadDouble(out double radius); m_radius = radius;
+            db.ABReadAxis2PlacementFull(out IwAxis2Placement circlePlace); m_circlePlace = circlePlace;
+            db.ReadDouble(out double angleDeg); m_angleDeg = angleDeg;
+            db.ReadDouble(out double angleDiff); m_angleDiff = angleDiff;
+            db.ReadBoolean(out bool hasArc);
+            IwCurve arc = null;
+            if (hasArc)
+                IwBrepData.ReadCurveFromDB(3, IwBrepData.CurrentVersion, new IwTArray<IwAttribute>(), out arc, db);
+            m_arc = (IwCircle)arc;
         }
 
         /// <summary>

@@ -395,6 +395,7 @@ namespace Teltazo.SolidsSharp.Construction
     /// <summary>
     /// Indicates a const tapTo axis objects to be used to specify the taper axis direction of the property to be tracked.
     /// </summary>
+    [Core.Persistence.PersistedEnum("psiw.solidsharp.construction.iwtaperaxistoggle")]
     public enum IwTaperAxisToggle
     {
         /// <summary>
@@ -415,6 +416,7 @@ namespace Teltazo.SolidsSharp.Construction
     /// <summary>
     /// Determines which type of taper curve to use to manipulate the var_array.
     /// </summary>
+    [Core.Persistence.PersistedEnum("psiw.solidsharp.construction.iwtapercurvetype")]
     public enum IwTaperCurveType
     {
         /// <summary>

@@ -68,6 +68,36 @@ namespace Teltazo.SolidsSharp.Construction
             this.m_midPoint = midPoint;
         }
 
+        /// <summary>
+        /// Writes what the taper is made from (the arguments of its constructor, which builds the
+        /// law curves from the amounts) for a command that holds it; <see cref="ReadFromDB"/>
+        /// makes it again from them.
+        /// </summary>
+        public void WriteToDB(IwDatabaseIO db)
+        {
+            db.ABWriteAxis2PlacementFull(m_objectOrigin);
+            db.WriteIwVector3d(m_centerAxis);
+            db.ABWriteAxis2PlacementFull(m_gizmoPlacement);
+            db.WriteIwVector3d(m_midPoint);
+            db.WriteDouble(m_amount);
+            db.WriteDouble(m_curveAmount);
+            db.WriteInt((int)m_axisToggle);
+            db.WriteInt((int)m_curveType);
+        }
+
+        public static IwTaperDeformer ReadFromDB(IwDatabaseIO db)
+        {
+            db.ABReadAxis2PlacementFull(out IwAxis2Placement origin);
+            db.ReadIwVector3d(out IwVector3d axis);
+            db.ABReadAxis2PlacementFull(out IwAxis2Placement placement);
+            db.ReadIwVector3d(out IwVector3d midPoint);
+            db.ReadDouble(out double amount);
+            db.ReadDouble(out double curveAmount);
+            db.ReadInt(out int axisToggle);
+            db.ReadInt(out int curveType);
+            return new IwTaperDeformer(origin, axis, placement, midPoint, amount, curveAmount, (IwTaperAxisToggle)axisToggle, (IwTaperCurveType)curveType);
+        }
+
         public override IwVector3d DeformPoint(IwVector3d originalPoint)
         {
             // Only element 0, the value, is read from each result array.

@@ -27,6 +27,28 @@ namespace Teltazo.SolidsSharp.Construction
             m_vTwistBoundary = twistBoundary;
         }
 
+        /// <summary>
+        /// Writes the twist (origin, axis, axis limits, angle, boundary) for a command that holds
+        /// it; <see cref="ReadFromDB"/> reads it back in the same order.
+        /// </summary>
+        public void WriteToDB(IwDatabaseIO db)
+        {
+            db.WriteIwVector3d(m_vOrigin);
+            db.WriteIwVector3d(m_vTwistZAxis);
+            db.ABWriteExtent1d(m_vTwistZLimits);
+            db.WriteDouble(m_dTwistAngleDeg);
+            db.ABWriteExtent1d(m_vTwistBoundary);
+        }
+
+        public void ReadFromDB(IwDatabaseIO db)
+        {
+            db.ReadIwVector3d(out m_vOrigin);
+            db.ReadIwVector3d(out m_vTwistZAxis);
+            db.ABReadExtent1d(out m_vTwistZLimits);
+            db.ReadDouble(out m_dTwistAngleDeg);
+            db.ABReadExtent1d(out m_vTwistBoundary);
+        }
+
         public double GetAngle()
         {
             return m_dTwistAngleDeg;

@@ -266,6 +266,7 @@ namespace Teltazo.SolidsSharp.Core
 	/// Identifies a coordinate axis.
 	/// </summary>
 	[Serializable]
+	[PersistedEnum("psiw.solidsharp.core.iwaxistype")]
 	public enum IwAxisType
 	{
 		/// <summary>

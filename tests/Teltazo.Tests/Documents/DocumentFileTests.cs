@@ -7,6 +7,7 @@ using Teltazo.CommandModes;
 using Teltazo.Cyborg3D;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.BrepOperations;
+using Teltazo.SolidsSharp.Construction;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Polygon;
@@ -109,10 +110,12 @@ namespace Teltazo.Tests.Documents
 
 		/// <summary>
 		/// The imported SubD cube with one corner moved by the vertex move command, sent as the
-		/// vertex editor sends it, opens with the command on its history and the corner moved.
+		/// vertex editor sends it, and then twisted about the cube's axis by the twist command, its
+		/// deformer set as the twist mode sets it, opens with both on its history: the twist with
+		/// its deformer, the corner where the two put it, and the move still undoable.
 		/// </summary>
 		[Fact]
-		public void SubDDocumentWithAVertexMoveOpensWithTheMoveInItsHistory()
+		public void SubDDocumentWithVertexEditsOpensWithThemInItsHistory()
 		{
 			PlatformContext context = OpenDocument();
 			string obj = TempPath(".obj"), path = Path.ChangeExtension(obj, ".PwrSrf");
@@ -128,13 +131,31 @@ namespace Teltazo.Tests.Documents
 				SubDExecutive exec = Assert.Single(context.GetChildrenRecursive<VPGASubDObject>()).SubDExec;
 				IwPolyVertex corner = exec.ControlMesh.GetPolyVertices().First(v => v.Point.DistanceBetween(new IwVector3d(1, 1, 1)) < 1e-9);
 				new TopoMoveVerticesCmd(exec, new Dictionary<int, IwVector3d> { [corner.UniqueId] = new IwVector3d(0, 0, 0.5) }).Send();
+				// The corner is selected as a vertex, with the selection's UI updates off as the
+				// program turns them off when no window is there to take them.
+				context.ObjectExec.SelectCallbackAddObjectUIUPdateDisabled = true;
+				var selection = new PolyVertexSelection(exec);
+				selection.Add(corner.UniqueId);
+				exec.CurrentSelection = selection;
+				var twist = new TwistSelectedCmd(exec) { TwistAngle = new Angle(AngleUnits.Degrees, 90) };
+				twist.m_twistDeform.m_vOrigin = new IwVector3d(0.5, 0.5, 0);
+				twist.m_twistDeform.m_vTwistZAxis = new IwVector3d(0, 0, 1);
+				twist.m_twistDeform.m_vTwistZLimits = new IwExtent1d(0, 1.5);
+				twist.m_twistDeform.m_vTwistBoundary = new IwExtent1d(0, 1);
+				twist.Send();
 				var service = new DocumentFileService();
 				service.Save(path, context, new DocumentSaveOptions { ProductName = "Tests" });
 
 				using PlatformContext loaded = service.Load(path).Context;
 
 				SubDExecutive opened = Assert.Single(loaded.GetChildrenRecursive<VPGASubDObject>()).SubDExec;
-				Assert.IsType<TopoMoveVerticesCmd>(opened.CommandStack.Commands.Last());
+				IwTwistDeformer twisted = Assert.IsType<TwistSelectedCmd>(opened.CommandStack.Commands.Last()).m_twistDeform;
+				Assert.Equal(90.0, twisted.m_dTwistAngleDeg);
+				IwVector3d twistedCorner = twisted.DeformPoint(new IwVector3d(1, 1, 1.5));
+				Assert.True(twistedCorner.DistanceBetween(new IwVector3d(1, 1, 1.5)) > 0.5);
+				Assert.Contains(opened.ControlMesh.GetPolyVertices(), v => v.Point.DistanceBetween(twistedCorner) < 1e-9);
+				opened.Undo();
+				Assert.IsType<TopoMoveVerticesCmd>(opened.CommandStack.CurrentCommand);
 				Assert.Contains(opened.ControlMesh.GetPolyVertices(), v => v.Point.DistanceBetween(new IwVector3d(1, 1, 1.5)) < 1e-9);
 				opened.Undo();
 				Assert.Contains(opened.ControlMesh.GetPolyVertices(), v => v.Point.DistanceBetween(new IwVector3d(1, 1, 1)) < 1e-9);
