@@ -267,7 +267,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 IwSew.SewIntoSolid(pResult, parallelOptions, out bool _, out int _, out double _, out double _);
             else
                 IwSew.SewIntoShell(pResult, parallelOptions, false, 1.0 / 200.0, out int _, out double _, out double _);
-            pResult.OrientTrimmedSurfaces(true, out bool _, !bMakeSolid, null);
+            pResult.OrientTrimmedSurfaces(true, out bool _, !bMakeSolid, new IwTimerCallback());
         }
 
         /// <summary>
