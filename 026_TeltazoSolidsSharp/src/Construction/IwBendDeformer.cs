@@ -2,7 +2,7 @@ namespace Teltazo.SolidsSharp.Construction
 {
     using System;
     using Teltazo.SolidsSharp.Core;
-    using Teltazo.SolidsSharp.Brep;
+    using Teltazo.SolidsSharp.Core.Persistence;
     using Teltazo.SolidsSharp.Curve;
 
     /// <summary>
@@ -200,8 +200,8 @@ namespace Teltazo.SolidsSharp.Construction
         }
 
         /// <summary>
-        /// Writes the bend (its points, vectors, lengths, angles and arc, the arc as the kernel's
-        /// curve record after whether there is one) for a command that holds it;
+        /// Writes the bend (its points, vectors, lengths, angles and arc, the arc as a persisted curve
+        /// field is) for a command that holds it;
         /// <see cref="ReadFromDB"/> reads it back in the same order.
         /// </summary>
         public void WriteToDB(IwDatabaseIO db)
@@ -217,9 +217,7 @@ namespace Teltazo.SolidsSharp.Construction
             db.ABWriteAxis2PlacementFull(m_circlePlace);
             db.WriteDouble(m_angleDeg);
             db.WriteDouble(m_angleDiff);
-            db.WriteBoolean(m_arc != null);
-            if (m_arc != null)
-                IwBrepData.WriteCurveToDB(m_arc, IwBrepData.CurrentVersion, db);
+            PersistedCollectionLeaves.ReadWrite(typeof(IwCircle), m_arc, db, true);
         }
 
         public void ReadFromDB(IwDatabaseIO db)
@@ -235,11 +233,7 @@ namespace Teltazo.SolidsSharp.Construction
             db.ABReadAxis2PlacementFull(out IwAxis2Placement circlePlace); m_circlePlace = circlePlace;
             db.ReadDouble(out double angleDeg); m_angleDeg = angleDeg;
             db.ReadDouble(out double angleDiff); m_angleDiff = angleDiff;
-            db.ReadBoolean(out bool hasArc);
-            IwCurve arc = null;
-            if (hasArc)
-                IwBrepData.ReadCurveFromDB(3, IwBrepData.CurrentVersion, new IwTArray<IwAttribute>(), out arc, db);
-            m_arc = (IwCircle)arc;
+            m_arc = (IwCircle)PersistedCollectionLeaves.ReadWrite(typeof(IwCircle), null, db, false);
         }
 
         /// <summary>
