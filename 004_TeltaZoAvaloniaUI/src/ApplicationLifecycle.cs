@@ -4,6 +4,7 @@ using Avalonia.Threading;
 using PowerSurfacing.Automation;
 using Teltazo.AIBridge;
 using Teltazo.VPGATopLevelObjects;
+using Teltazo.VPGATopLevelObjects.Diagnostics;
 
 namespace Teltazo.AvaloniaUI;
 
@@ -49,7 +50,7 @@ public static class ApplicationLifecycle
         var sketch = new McpSketchService();
         model = new McpModelService(
             canEdit: () => Global.PlatformSettings.McpEnabled,
-            isIdle: IsModelEditIdle,
+            isIdle: () => Global.OpenContext is { } context && DiagnosticCurrentModelScript.IsIdle(context),
             presentation: presentation.Execute,
             presentationBusy: () => presentation.IsBusy,
             documentBusy: () => presentation.IsDocumentBusy,
@@ -61,17 +62,6 @@ public static class ApplicationLifecycle
             status => Global.PlatformSettings.McpStatus = status);
         McpTunnelController.Current = new McpTunnelController(AppContext.BaseDirectory, Environment.ProcessId);
         _ = McpTunnelController.Current.SetBridgeEnabledAsync(Global.PlatformSettings.McpEnabled);
-    }
-
-    /// <summary>
-    /// The open model takes an edit only from the plain selection mode, with nothing under edit
-    /// and no drag in progress (the rule a script run checks too).
-    /// </summary>
-    private static bool IsModelEditIdle()
-    {
-        PlatformContext context = Global.OpenContext;
-        return context != null && context.GraphicObjContainer.EditObject == null && !Global.DynamicModeActive &&
-            context.ExistingCommandModeController?.CurrentCommandMode is null or VPGATopLevelSelectionCmdMode;
     }
 
     private static void ShutDown()

@@ -26,6 +26,14 @@ public static class DiagnosticCurrentModelScript
     };
 
     /// <summary>
+    /// The model is in the plain selection mode with nothing under edit and no drag in progress:
+    /// the only state a script run, or an edit from outside, may start from.
+    /// </summary>
+    public static bool IsIdle(PlatformContext context) =>
+        context.GraphicObjContainer.EditObject == null && !Global.DynamicModeActive &&
+        context.ExistingCommandModeController?.CurrentCommandMode is null or VPGATopLevelSelectionCmdMode;
+
+    /// <summary>
     /// Replays the script onto the open model. It saves a recovery copy to a new directory first
     /// and always writes result.json there, even when a command fails. Status stays
     /// "CurrentModelFailed" unless the loop finishes or stops at stopBeforeSequence.
@@ -50,9 +58,7 @@ public static class DiagnosticCurrentModelScript
             throw new InvalidOperationException("Stop animation preview before running a script in this model.");
         // Replay may only start from the plain selection mode with nothing under edit. An active
         // command or edit session would interleave with the replayed commands.
-        if (context.GraphicObjContainer.EditObject != null || Global.DynamicModeActive ||
-            context.ExistingCommandModeController?.CurrentCommandMode
-            is not (null or VPGATopLevelSelectionCmdMode))
+        if (!IsIdle(context))
             throw new InvalidOperationException(
                 "Finish the current command and End Editing before running a script in this model.");
         // Sequences are compared with >=, so zero or a negative value would stop before every
