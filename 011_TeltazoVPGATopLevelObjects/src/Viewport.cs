@@ -1949,10 +1949,10 @@ namespace Teltazo.VPGATopLevelObjects
       }
       public virtual void Render(bool bSaveBackBufferToFile, string fileName = null)
       {
-         // Rendering is skipped entirely when the Vulkan device is lost or missing.
+         // Rendering is skipped entirely when the Vulkan device is lost. Without a backend (no
+         // viewport surface) the frame still runs: commands evaluate and display caches are built,
+         // and the draw calls do nothing.
          if (Graphics.Vulkan?.IsDeviceLost == true)
-            return;
-         if (Graphics.Vulkan == null)
             return;
 
          try

@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Platform;
+using Avalonia.Rendering;
 using Avalonia.Threading;
 using Teltazo.OpenGL;
 using Teltazo.VPGATopLevelObjects;
@@ -13,11 +14,13 @@ namespace Teltazo.Cyborg3D
     /// <summary>
     /// Embeds the native window the Vulkan viewport presents to (an HWND on Windows, an NSView on
     /// macOS) and hands its surface to Graphics. Other platforms have no viewport surface: the host
-    /// keeps the plain child window Avalonia makes, never becomes ready, and the viewport stays empty.
-    /// That branch (Linux) is the renderer's stand-in: the Vulkan renderer and its compiled shaders
-    /// are not in this source, and commands, panels and files work without a picture.
+    /// keeps the plain child window Avalonia makes, is ready once the first layout is done, and the
+    /// viewport stays empty while its frames still run (commands evaluate, display caches are built)
+    /// and its pointer input reaches the commands. That branch (Linux) is the renderer's stand-in:
+    /// the Vulkan renderer and its compiled shaders are not in this source, and commands, panels
+    /// and files work without a picture.
     /// </summary>
-    public class NativeGraphicsHost : NativeControlHost, IDisposable
+    public class NativeGraphicsHost : NativeControlHost, IDisposable, ICustomHitTest
     {
         private INativeViewport? viewport;
         private bool layoutDone;
@@ -27,8 +30,12 @@ namespace Teltazo.Cyborg3D
         /// <summary>The pointer of the last viewport pointer event, used for capture.</summary>
         public IPointer? ActivePointer { get; set; }
 
-        /// <summary>True once a native surface exists, the backend is up and the first layout is done.</summary>
-        public bool IsReady => !disposed && viewport != null && layoutDone && Graphics.Vulkan != null;
+        /// <summary>
+        /// True once the first layout is done and, where the platform has a viewport surface, once
+        /// the native surface exists and the backend is up.
+        /// </summary>
+        public bool IsReady => !disposed && layoutDone &&
+            (viewport != null ? Graphics.Vulkan != null : !OperatingSystem.IsWindows() && !OperatingSystem.IsMacOS());
 
         public int PixelWidth => Math.Max(1, (int)Math.Round(Bounds.Width * Scaling));
         public int PixelHeight => Math.Max(1, (int)Math.Round(Bounds.Height * Scaling));
@@ -103,6 +110,9 @@ namespace Teltazo.Cyborg3D
         {
             repaintQueued = false;
         }
+
+        /// <summary>The host draws nothing itself, so it is hit wherever it lies.</summary>
+        public bool HitTest(Point point) => new Rect(Bounds.Size).Contains(point);
 
         public void CapturePointer() => ActivePointer?.Capture(this);
 
