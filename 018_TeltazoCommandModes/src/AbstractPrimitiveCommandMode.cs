@@ -364,6 +364,18 @@ public class AbstractPrimitiveCommandMode : AbsInteractiveBrepCmdModes
 
  
  /// <summary>
+ /// Makes the move handle: SnapGizmoPlacements puts it on the command's origin and axes, and
+ /// dragging it calls UpdateTransformGizmo.
+ /// </summary>
+ public override void CreateGizmos()
+ {
+   XFormGizmo = new TransformGizmo("PrimitiveMoveGizmo", Global.OpenContext.GizmoObjContainer,
+     CurrentCommand, this, UpdateTransformGizmo);
+   XFormGizmo.GizmoOnBeginEvent += BeginTransformEvent;
+   XFormGizmo.GizmoOnEndEvent += EndTransformEvent;
+ }
+
+ /// <summary>
  /// Gizmos are shown only once placement by the mouse has ended.
  /// </summary>
  public override void ShowGizmos()
