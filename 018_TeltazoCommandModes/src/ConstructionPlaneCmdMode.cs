@@ -326,6 +326,18 @@ namespace Teltazo.CommandModes
         Viewport.DrawCmdValueAndKeyboard(command, KeyboardInput, LastMouseMove);
     }
 
+    /// <summary>
+    /// Makes the plane's gizmo (offsets and turn) and its two corner gizmos, which
+    /// SnapGizmoPlacements places; dragging any of them calls UpdateConstructionPlaneGizmo.
+    /// </summary>
+    public override void CreateGizmos()
+    {
+      ConstructionPlaneGizmo = new TransformGizmo("ConstructionPlane", Global.OpenContext.GizmoObjContainer, CPlaneCommand, this, UpdateConstructionPlaneGizmo);
+      ConstructionPlaneGizmo.GizmoOnBeginEvent += BeginTransformEvent;
+      ConstructionPlaneMaxGizmo = new TransformGizmo("ConstructionMaxPlane", Global.OpenContext.GizmoObjContainer, CPlaneCommand, this, UpdateConstructionPlaneGizmo);
+      ConstructionPlaneMinGizmo = new TransformGizmo("ConstructionMinPlane", Global.OpenContext.GizmoObjContainer, CPlaneCommand, this, UpdateConstructionPlaneGizmo);
+    }
+
     public override void SetSelectedGizmoValue(double value)
     {
     }
