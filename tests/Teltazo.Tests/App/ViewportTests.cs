@@ -1,0 +1,102 @@
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using ActiproSoftware.UI.Avalonia.Controls.Bars;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Teltazo.AvaloniaUI;
+using Teltazo.CommandModes;
+using Teltazo.Cyborg3D;
+using Teltazo.SolidsSharp.Core;
+using Teltazo.Tests.Rendering;
+using Teltazo.VPGATopLevelObjects;
+using Xunit;
+
+namespace Teltazo.Tests.App;
+
+/// <summary>
+/// The viewport behind the renderer's stand-in (NativeGraphicsHost's Linux branch), in the main
+/// window: pointer input on it reaches the active command, and its frames build the display caches
+/// that exports and renders read.
+/// </summary>
+[Collection("Main window")]
+public sealed class ViewportTests(MainWindowSession app)
+{
+    [Fact]
+    public void BoxPlacedByPressDragAndReleaseInTheViewportExportsAndRenders()
+    {
+        RenderHostFixture.PointAtStandIns();
+        string stl = Path.Combine(Path.GetTempPath(), "viewport-box-" + Path.GetRandomFileName() + ".stl");
+        string glb = Path.ChangeExtension(stl, ".glb");
+        try
+        {
+            var (before, placed, facets, corners, rendered) = app.Run(async () =>
+            {
+                Point At(Control control, double x, double y) => control.TranslatePoint(new Point(x, y), app.Window).Value;
+                void Click(Point at, MouseButton button)
+                {
+                    app.Window.MouseDown(at, button);
+                    app.Window.MouseUp(at, button);
+                }
+                BarButton boxButton = UIComponentCreation.CreationTab.FindControl<BarButton>("BrepBoxButton");
+                Click(At(boxButton, boxButton.Bounds.Width / 2, boxButton.Bounds.Height / 2), MouseButton.Left);
+                var mode = Assert.IsType<VPGABoxCmdMode>(Global.CommandModeController.CurrentCommandMode);
+                var box = (CreateBrepBoxCmd)mode.CurrentCommand;
+                IwVector3d start = box.GetOrigin();
+
+                // The box follows the pointer onto the view plane; the press fixes it there, and
+                // the drag and release that follow end the placement.
+                NativeGraphicsHost viewport = ((GraphicsDockingWindow)GlobalCore.UICallback.GetGraphicsWindow()).ViewportHost;
+                app.Window.MouseMove(At(viewport, 400, 300));
+                app.Window.MouseDown(At(viewport, 400, 300), MouseButton.Left);
+                app.Window.MouseMove(At(viewport, 450, 340), RawInputModifiers.LeftMouseButton);
+                app.Window.MouseUp(At(viewport, 450, 340), MouseButton.Left);
+                IwVector3d origin = box.GetOrigin();
+                // The sizes as the Box panel's fields write them (through the command's parameters),
+                // then a right click accepts the box.
+                box.XLength = new Distance(2.0);
+                box.YWidth = new Distance(3.0);
+                box.ZHeight = new Distance(4.0);
+                Click(At(viewport, 450, 340), MouseButton.Right);
+
+                UISubdApplicationCommands.ExportToFile(stl, false);
+                UISubdApplicationCommands.ExportToFile(glb, false);
+                double[][] vertices = File.ReadLines(stl).Select(line => line.Trim()).Where(line => line.StartsWith("vertex "))
+                    .Select(line => line.Split(' ', System.StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(double.Parse).ToArray()).ToArray();
+                // The box's extent along each axis, as its corners lie.
+                double[] sides = Enumerable.Range(0, 3).Select(axis => vertices.Max(v => v[axis]) - vertices.Min(v => v[axis])).ToArray();
+                // The scene's environment, as the render tests give it (the stand-in does not light with it).
+                string environment = Path.Combine(Path.GetTempPath(), "VpgaRenderTests_environment.hdr");
+                File.WriteAllText(environment, "#?RADIANCE\n");
+                Global.OpenContext.m_HDRIImage ??= new Teltazo.Imaging.IwHDRIImage(environment);
+                var settings = new BlenderRenderSettings
+                {
+                    RenderEngineId = "CYCLES_DIRECT", CapturePreset = RenderCapturePreset.Basic, Quality = BlenderRenderQuality.Draft,
+                    ResolutionMode = BlenderResolutionMode.Custom, Width = 64, Height = 48,
+                    BackgroundMode = BlenderBackgroundMode.SolidColor, GroundPlaneEnabled = false
+                };
+                var render = await CyclesHeadlessRenderer.RenderAsync(settings, (_, _) => { }, (_, _) => { }, CancellationToken.None);
+                return (start, origin, vertices.Length / 3, sides, File.Exists(render.ImageFilePath));
+            });
+
+            Assert.NotEqual(before.x, placed.x);
+            Assert.Equal(12, facets);
+            Assert.Equal(new[] { 2.0, 3.0, 4.0 }, corners.Select(side => System.Math.Round(side, 4)));
+            byte[] file = File.ReadAllBytes(glb);
+            using JsonDocument json = JsonDocument.Parse(file.AsMemory(20, System.BitConverter.ToInt32(file, 12)));
+            JsonElement primitive = json.RootElement.GetProperty("meshes")[0].GetProperty("primitives")[0];
+            Assert.Equal(36, json.RootElement.GetProperty("accessors")[primitive.GetProperty("indices").GetInt32()].GetProperty("count").GetInt32());
+            // The Cycles host's stand-in is handed the box: with no mesh the scene export refuses.
+            Assert.True(rendered);
+        }
+        finally
+        {
+            File.Delete(stl);
+            File.Delete(glb);
+        }
+    }
+}
