@@ -112,6 +112,25 @@ namespace Teltazo.SolidsSharp.Brep
         #endregion
 
         /// <summary>
+        /// The face caches are read while the back pointer names this container, so each is made
+        /// by its constructor that takes its owning container, as the serialization constructor
+        /// above makes them.
+        /// </summary>
+        public override void ReadFromDB(IwDatabaseIO db, object topObj, object relationIndicesDictionary, IwTArray<IwAttribute> attributeIndexArray)
+        {
+            object backPointer = db.BackPointer;
+            try
+            {
+                db.BackPointer = this;
+                base.ReadFromDB(db, topObj, relationIndicesDictionary, attributeIndexArray);
+            }
+            finally
+            {
+                db.BackPointer = backPointer;
+            }
+        }
+
+        /// <summary>
         /// Get face cache
         /// </summary>
         /// <param name="faceId"></param>
