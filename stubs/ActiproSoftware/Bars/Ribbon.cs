@@ -211,12 +211,18 @@ namespace ActiproSoftware.UI.Avalonia.Controls.Bars
 		protected override Type StyleKeyOverride => typeof(ItemsControl);
 	}
 
-	/// <summary>The button at the start of the tab strip that opens the application menu (its Flyout).</summary>
+	/// <summary>
+	/// The button at the start of the tab strip that opens the application menu (its Flyout). The
+	/// ribbon draws it itself: a plain filled button labelled "File" unless it is given content.
+	/// </summary>
 	public class RibbonApplicationButton : Button
 	{
 		public RibbonApplicationButton()
 		{
 			Padding = new Thickness(12, 4);
+			Content = "File";
+			Background = Brushes.SteelBlue;
+			Foreground = Brushes.White;
 			Template = new FuncControlTemplate<RibbonApplicationButton>((button, scope) => new Border
 			{
 				[!Border.BackgroundProperty] = button[!BackgroundProperty],
