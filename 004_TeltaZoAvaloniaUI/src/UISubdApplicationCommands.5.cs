@@ -165,13 +165,13 @@ namespace Teltazo.AvaloniaUI
 					IwTArray<IwVector3d> scales = new IwTArray<IwVector3d>();
 
 					// Only the first visible SubD, found directly or through a reference, is
-					// written, and the method then returns. If there is none, nothing is written
-					// and the file name is still returned.
+					// written, and the method then returns. If there is none, nothing is written,
+					// the user is told so and the file name is still returned.
 					foreach (AbsGeometricObject obj in visableGeom)
 					{
 						if (obj != null && obj.IsNodeVisible)
 						{
-							IwTArray<IwMaterialInstance> children = obj.MaterialInstances.GetChildren<IwMaterialInstance>();
+							IwTArray<IwMaterialInstance> children = obj.MaterialInstances?.GetChildren<IwMaterialInstance>();
 							VPGAReferenceObject refObj = obj as VPGAReferenceObject;
 							VPGASubDObject subd = obj as VPGASubDObject;
 							if (refObj != null)
@@ -184,6 +184,7 @@ namespace Teltazo.AvaloniaUI
 							}
 						}
 					}
+					GlobalCore.UICallback.DisplayError("No SubD/Polygonal Objects Found");
 				}
 				else if (file_name.Contains(".IwMesh"))
 				{
@@ -195,13 +196,13 @@ namespace Teltazo.AvaloniaUI
 					IwTArray<IwVector3d> scales = new IwTArray<IwVector3d>();
 
 					// Only the first visible mesh, found directly or through a reference, is
-					// written. If there is none, the file name is still returned with no file
-					// written.
+					// written. If there is none, the user is told so and the file name is still
+					// returned with no file written.
 					foreach (AbsGeometricObject obj in visableGeom)
 					{
 						if (obj != null && obj.IsNodeVisible)
 						{
-							IwTArray<IwMaterialInstance> children = obj.MaterialInstances.GetChildren<IwMaterialInstance>();
+							IwTArray<IwMaterialInstance> children = obj.MaterialInstances?.GetChildren<IwMaterialInstance>();
 							VPGAReferenceObject refObj = obj as VPGAReferenceObject;
 							VPGAMeshObject mesh = obj as VPGAMeshObject;
 							if (refObj != null)
@@ -214,6 +215,7 @@ namespace Teltazo.AvaloniaUI
 							}
 						}
 					}
+					GlobalCore.UICallback.DisplayError("No SubD/Polygonal Objects Found");
 				}
 				else if (file_name.Contains(".obj") || file_name.Contains(".stl"))
 				{

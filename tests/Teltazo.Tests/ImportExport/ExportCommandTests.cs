@@ -11,6 +11,7 @@ using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Construction;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Mesh;
 using Teltazo.VPGATopLevelObjects;
 using Xunit;
 using Path = System.IO.Path;
@@ -124,6 +125,38 @@ public sealed class ExportCommandTests
             Assert.Equal(new[] { 2.0, 3.0, 4.0 }, sides.Select(side => Math.Round(side, 4)));
         }
         finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void MeshBesideASubDExportedToIwMeshIsReadBackByTheKernel()
+    {
+        using var session = HeadlessUnitTestSession.StartNew(typeof(TestApp));
+        string obj = TempFile(".obj"), path = Path.ChangeExtension(obj, ".IwMesh");
+        File.WriteAllText(obj, string.Join("\n", "o cube",
+            "v 0 0 0", "v 1 0 0", "v 1 1 0", "v 0 1 0", "v 0 0 1", "v 1 0 1", "v 1 1 1", "v 0 1 1",
+            "f 1 4 3 2", "f 5 6 7 8", "f 1 2 6 5", "f 2 3 7 6", "f 3 4 8 7", "f 4 1 5 8", ""));
+        try
+        {
+            string written = session.Dispatch(() =>
+            {
+                // The OBJ imported as a SubD (which brings a brep object with no materials) and
+                // then as a reference mesh.
+                BoxInNewDocument();
+                foreach (bool asMesh in new[] { false, true })
+                {
+                    var command = new ImportObjectsCmd(null, obj, asMesh, false, false, false, false);
+                    using var worker = new BackgroundWorker { WorkerReportsProgress = true };
+                    UISubdApplicationCommands.ReadImportForAutomation(new FileTransInfo(command.FileNames, false) { m_importCmd = command }, worker);
+                }
+                return UISubdApplicationCommands.ExportToFile(path, false);
+            }, CancellationToken.None).GetAwaiter().GetResult();
+
+            Assert.Equal(path, written);
+            IwMesh mesh = IwMesh.ReadFromFile(path, IwFileType.BinaryFileType);
+            Assert.Equal(8, mesh.VertexPoints.Size);
+            Assert.Equal(12, mesh.FaceVertexCounts.Size);
+        }
+        finally { File.Delete(obj); File.Delete(path); }
     }
 
     [Fact]
