@@ -145,8 +145,10 @@ namespace Teltazo.SolidsSharp.StepFileReader
             }
             else if (regions.Size == 1)
             {
-                brep.InfiniteRegion.PostInsert(innerShell);
-                voidRegion!.PostInsert(outerShell);
+                // A region's shell holds the faceuses that face into it: the outer shell's face
+                // the infinite region outside the solid.
+                brep.InfiniteRegion.PostInsert(outerShell);
+                voidRegion!.PostInsert(innerShell);
 
                 brep.InfiniteRegion.IsVoidRegion = true;
                 voidRegion.IsVoidRegion = false;
