@@ -144,6 +144,24 @@ namespace Teltazo.AvaloniaUI
         }
         private static string ExportFileName { get; set; }
         /// <summary>
+        /// Writes the translator's task (Translation.xml in the user's application data: the job's
+        /// options, the IwProd file to read and the file to write) and runs the translator on it in
+        /// the tracker's worker.
+        /// </summary>
+        private void StartTranslation(FileTransInfo info)
+        {
+            ExportFileName = info.LongName;
+            File.WriteAllText(GlobalCore.GetLocalUserAppDataPath() + "Translation.xml", XmlHelper.GenerateTaskXML(info)
+                + " <file nameIn=\"" + System.Security.SecurityElement.Escape(info.outputFile) + "\" nameOut=\""
+                + System.Security.SecurityElement.Escape(info.LongName) + "\" />" + Environment.NewLine + "</task>" + Environment.NewLine);
+            BackgroundWorker worker = Workers[0];
+            worker.WorkerReportsProgress = true;
+            worker.DoWork += bw_DoExportWork;
+            worker.ProgressChanged += bw_ProgressChanged;
+            worker.RunWorkerCompleted += bw_RunWorkerCompleted;
+            worker.RunWorkerAsync(info);
+        }
+        /// <summary>
         /// This runs on the UI thread through BackgroundWorker's progress marshalling. It updates
         /// whichever tracker window is registered globally, not necessarily the sender's.
         /// </summary>
@@ -168,7 +186,7 @@ namespace Teltazo.AvaloniaUI
             string configFileName = locDir + @"Translation.xml";
             try
             {   // run all processes until done
-                string tpFixAMFile = GlobalCore.UICallback.GetApplicationDirectory() + "\\quadaTroTranslator.exe";
+                string tpFixAMFile = Path.Combine(GlobalCore.UICallback.GetApplicationDirectory(), "quadaTroTranslator.exe");
                 System.Diagnostics.ProcessStartInfo pi = null;
                 // Without the translator the job reports 100 with a failure tag and returns early.
                 // The finally block still deletes the intermediate file and the config.
@@ -199,6 +217,7 @@ namespace Teltazo.AvaloniaUI
                 while ((str = s.ReadLine()) != null)
                 {
                     ExtractPercent(ref str, out total);
+                    parms.TransLog.Add(str);
                     if (worker != null)
                     {
                         worker.ReportProgress(total, str);
@@ -246,6 +265,8 @@ namespace Teltazo.AvaloniaUI
             (Teltazo.SolidsSharp.Core.GlobalCore.UICallback.ExportTrackerWindow as ExportTracker).Close();
             var mainWin = GlobalCore.UICallback.GetMainWindow();
             var fileName = Path.GetFileName(ExportFileName);
+            // What the translator answered is shown once it has ended.
+            GlobalCore.UICallback.DisplayMessage("Export " + fileName, string.Join(Environment.NewLine, Jobs[0].TransLog));
             GlobalCore.UICallback.SetDefaultCursor();
             Global.CommandModeController.UIActionsTurnedOff = false;
         }
@@ -440,6 +461,15 @@ namespace Teltazo.AvaloniaUI
                     (GlobalCore.UICallback.ExportTrackerWindow as ExportTracker).myProgressBar.Refresh();
                     (GlobalCore.UICallback.ExportTrackerWindow as ExportTracker).Refresh();
                     Thread.Sleep(10);
+                    if (parms.OutputType != ExportType.STEP)
+                    {
+                        // The other formats are the translator's: it reads the breps from the
+                        // IwProd file AddJob named and writes the chosen file.
+                        IwBrepData.WritePartToFile(parms.outputFile, curves, surfaces, refCount, asyInstList, shells,
+                            expUnits, IwFileType.BinaryFileType, 0, IwBrepData.CurrentVersion);
+                        StartTranslation(parms);
+                        return;
+                    }
                     var stpp = new StepFileParser();
                     string filename = tempOutputFile;
                     var sfData = new StepFileData();

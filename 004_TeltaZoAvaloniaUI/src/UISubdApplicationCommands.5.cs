@@ -483,7 +483,7 @@ namespace Teltazo.AvaloniaUI
 				{
 					// CAD translation needs the translator executable in the application
 					// directory. Without it the export stops before any job is queued.
-					if (!File.Exists(GlobalCore.UICallback.GetApplicationDirectory() + "\\" + "quadaTroTranslator.exe"))
+					if (!File.Exists(Path.Combine(GlobalCore.UICallback.GetApplicationDirectory(), "quadaTroTranslator.exe")))
 					{
 						MessageBox.Show(mainWindow, "Please move the necessary files from the CADTranslator directory into your working executable directory.", "Error: Translator Not Found", MessageBoxButton.OK);
 						return null;
@@ -518,7 +518,7 @@ namespace Teltazo.AvaloniaUI
 						foreach (AbsGeometricObject obj in visableGeom)
 						{
 							if (obj != null && obj.IsNodeVisible)
-								Global.OpenContext.ObjectExec.Select(obj, SelectAction.ClearSelectionListFirst);
+								Global.OpenContext.ObjectExec.Select(obj, SelectAction.AddToSelectionList);
 						}
 					}
 					// The tracker window is reused while it is loaded. If it was never created or

@@ -3,7 +3,10 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Avalonia.Themes.Fluent;
 using Teltazo.AvaloniaUI;
 using Teltazo.Cyborg3D;
@@ -127,6 +130,54 @@ public sealed class ExportCommandTests
         finally { File.Delete(path); }
     }
 
+    /// <summary>The STEP file read back by the CAD import tracker's automated import: the breps it added.</summary>
+    private static async Task<((bool Succeeded, bool Canceled, string Error, string[] Warnings), VPGABrepObject[])> ImportStepAsync(string path)
+    {
+        PlatformContext context = Global.OpenContext;
+        var before = context.GraphicObjContainer.GetVisibleGeomObjectsInTree(false).ToHashSet();
+        var command = new ImportObjectsCmd(null, path, false, false, false, false, false);
+        var info = new FileTransInfo(command.FileNames, false) { m_importCmd = command, units = (int)context.ModelUnits };
+        var translated = await new ImportCadTracker().TranslateForAutomationAsync(info,
+            new StepImportOptions(context.ModelUnits, true, false), (_, _) => { }, CancellationToken.None);
+        var added = context.GraphicObjContainer.GetVisibleGeomObjectsInTree(false)
+            .Where(geometry => !before.Contains(geometry)).OfType<VPGABrepObject>().ToArray();
+        return (translated, added);
+    }
+
+    [Fact]
+    public void BoxExportedToStepFromTheExportTrackerIsReadBackAsOneSolidOfItsVolume()
+    {
+        using var session = HeadlessUnitTestSession.StartNew(typeof(TestApp));
+        string path = TempFile(".step");
+        try
+        {
+            var (result, imported) = session.Dispatch(async () =>
+            {
+                BoxInNewDocument();
+                // A message box the export opens (such as the translator not found) is closed.
+                using var answering = Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (window, _) =>
+                {
+                    if (window.GetType() == typeof(Window))
+                        Dispatcher.UIThread.Post(((Window)window).Close);
+                });
+                // The Export command once its file is chosen opens the export tracker with the
+                // box ticked; its Export button writes the file.
+                Assert.Equal(path, UISubdApplicationCommands.ExportToFile(path, false));
+                var tracker = Assert.IsType<ExportTracker>(GlobalCore.UICallback.ExportTrackerWindow);
+                Dispatcher.UIThread.RunJobs();
+                tracker.FindControl<Button>("exportButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                return await ImportStepAsync(path);
+            }, CancellationToken.None).GetAwaiter().GetResult();
+
+            Assert.True(result.Succeeded, result.Error);
+            IwBrep brep = Assert.Single(imported).Brep;
+            Assert.True(brep.IsManifoldSolid());
+            brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25, out double _, out double volume, out IwVector3d _, new IwTArray<IwVector3d>());
+            Assert.Equal(24.0, volume, 6);
+        }
+        finally { File.Delete(path); }
+    }
+
     [Fact]
     public void MeshBesideASubDExportedToIwMeshIsReadBackByTheKernel()
     {
@@ -180,14 +231,7 @@ public sealed class ExportCommandTests
                 exporter.StartExport(context.ModelUnits, false, false, new IwTArray<IwBrep> { box.Brep },
                     new IwTArray<string> { "Box" }, new IwTArray<IwAxis2Placement> { placement });
 
-                var before = context.GraphicObjContainer.GetVisibleGeomObjectsInTree(false).ToHashSet();
-                var command = new ImportObjectsCmd(null, path, false, false, false, false, false);
-                var info = new FileTransInfo(command.FileNames, false) { m_importCmd = command, units = (int)context.ModelUnits };
-                var translated = await new ImportCadTracker().TranslateForAutomationAsync(info,
-                    new StepImportOptions(context.ModelUnits, true, false), (_, _) => { }, CancellationToken.None);
-                var added = context.GraphicObjContainer.GetVisibleGeomObjectsInTree(false)
-                    .Where(geometry => !before.Contains(geometry)).OfType<VPGABrepObject>().ToArray();
-                return (translated, added);
+                return await ImportStepAsync(path);
             }, CancellationToken.None).GetAwaiter().GetResult();
 
             Assert.True(result.Succeeded, result.Error);
