@@ -788,9 +788,9 @@ namespace Teltazo.SolidsSharp.Polygon
             {
 
                 var normal0 = face.GetNormal(false);
-                var normal1 = face.GetNormal();
-                // If the default normal is degenerate, the value from GetNormal(false) is used.
-                // Only when both are degenerate is the failure reported.
+                var normal1 = face.GetNormal(true);
+                // Taken afresh from the smoothed points; if degenerate, the unsmoothed face's stored
+                // normal (GetNormal(false)) is used. Only when both are degenerate is it reported.
                 if (normal1.LengthSquared() < 1E-24)
                 {
                     normal1 = normal0;
