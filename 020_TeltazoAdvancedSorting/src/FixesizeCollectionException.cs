@@ -1,7 +1,7 @@
 using System;
 
 
-namespace Teltazo.AdvancedSorting {
+namespace Teltazo.SolidsSharp.Sorting {
 	/// <summary>
 	/// This exception is used to provide exception feedback to a <see cref="FixesizeCollection{T}"/>.
 	/// </summary>

@@ -1,11 +1,10 @@
-using Teltazo.Interfaces.SolidsApp;
-using Teltazo.SolidsSharp.Api;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using System;
 using System.Collections.Generic;
+using Teltazo.SolidsSharp.Sketch;
 
-namespace Teltazo.VPGASubObjectCommands
+namespace Teltazo.SubCommands
 {
 	/// <summary>
 	/// Maintains surface sketching state and exposes properties for modifying

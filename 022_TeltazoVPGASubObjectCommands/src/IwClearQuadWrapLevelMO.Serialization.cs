@@ -1,8 +1,6 @@
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Loaders;
-using VPGACommon;
 
-namespace Teltazo.VPGASubObjectCommands
+namespace Teltazo.SubCommands
 {
     public partial class IwClearQuadWrapLevelMO
     {

@@ -1,13 +1,9 @@
 using System;
-using Teltazo.SolidsSharp.Errors;
 using Teltazo.SolidsSharp.Mesh;
-using VPGACallbacks;
-using VPGACommon;
-using Teltazo.SolidsSharp.VpgaObjects;
 using System.Linq;
 using Teltazo.SolidsSharp.Core;
 
-namespace Teltazo.VPGASubObjectCommands
+namespace Teltazo.SubCommands
 {
     [Serializable]
     public partial class IwClearQuadWrapLevelMO : IwMeshOperation

@@ -1,8 +1,9 @@
 using System;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
+using Teltazo.SolidsSharp.Sketch;
 
-namespace Teltazo.VPGASubObjectCommands
+namespace Teltazo.SubCommands
 {
     /// <summary>
     /// Undoable command holding two constraint ids and a value.

@@ -1,9 +1,9 @@
-using Teltazo.SolidsSharp.Api;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using System;
+using Teltazo.SolidsSharp.Sketch;
 
-namespace Teltazo.VPGASubObjectCommands
+namespace Teltazo.SubCommands
 {
 	/// <summary>
 	/// Sketch operation for editing constraints in a sketch.

@@ -1,9 +1,7 @@
 using System;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Loaders;
-using VPGACommon;
 
-namespace Teltazo.VPGASubObjectCommands
+namespace Teltazo.SubCommands
 {
     public partial class IwIncreaseQuadWrapLevelMO
     {

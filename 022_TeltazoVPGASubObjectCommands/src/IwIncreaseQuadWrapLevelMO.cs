@@ -1,14 +1,10 @@
 using System;
-using Teltazo.SolidsSharp.Errors;
 using Teltazo.SolidsSharp.Mesh;
-using VPGACallbacks;
-using VPGACommon;
-using Teltazo.SolidsSharp.VpgaObjects;
 using System.Linq;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Performance;
 
-namespace Teltazo.VPGASubObjectCommands
+namespace Teltazo.SubCommands
 {
     [Serializable]
     public partial class IwIncreaseQuadWrapLevelMO : IwMeshOperation

@@ -1,9 +1,9 @@
-using Teltazo.SolidsSharp.Api;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using System;
+using Teltazo.SolidsSharp.Sketch;
 
-namespace Teltazo.VPGASubObjectCommands
+namespace Teltazo.SubCommands
 {
 	/// <summary>
 	/// Defines a command that sets the corner radius for a vertex.

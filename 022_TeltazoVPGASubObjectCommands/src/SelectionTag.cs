@@ -4,7 +4,7 @@ using Wpf = System.Windows;
 
 using Teltazo.SolidsSharp.Core;
 
-namespace Teltazo.VPGASubObjectCommands
+namespace Teltazo.SubCommands
 {
     /// <summary>
     /// Empty marker type; it has no members to keep.

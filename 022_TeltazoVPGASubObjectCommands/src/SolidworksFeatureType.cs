@@ -1,6 +1,6 @@
 using System;
 
-namespace Teltazo.VPGASubObjectCommands {
+namespace Teltazo.SubCommands {
     /// <summary>
     /// Enum used to indicate the type of phyysique SolidWorks feature being added
     /// </summary>

@@ -1,17 +1,12 @@
-namespace Teltazo.CoreBrep
+namespace Teltazo.CommandModes
 {
-    using Teltazo.VPGAGraphics;
-    using Teltazo.VPGARenderGraphics;
-    using Teltazo.VPGAGraphManager;
+    using Teltazo.SolidsSharp.Core;
 
     using Teltazo.SolidsSharp;
-    using Teltazo.SolidsSharp.Core;
     using VPGASSBrep = Teltazo.SolidsSharp.Brep;
 
     using Teltazo.VPGATopLevelObjects;
-    using Teltazo.VPGATopLevelObjects.ABrepObjects;
-    using Teltazo.VPGASubObjectCommands;
-    using Teltazo.SolidsSharp.Core.Surface;
+    using Teltazo.SubCommands;
 
     /// <summary>
     /// Base mode for commands driven by a sketch. It draws nothing and does no setup of its own.
@@ -36,7 +31,7 @@ namespace Teltazo.CoreBrep
             //
             // Notify the commands to update
             //
-            this.CurrentCommand.NotifyForward(Notification.Execute);
+            this.CurrentCommand.NotifyForward(Notification.UpdateData);
         }
 
         public override void Render(Viewport viewport)
@@ -47,7 +42,7 @@ namespace Teltazo.CoreBrep
         /// Accepting pops this mode through the cancel path. The EndMode above still notifies
         /// dependants to execute.
         /// </summary>
-        public override void Accept()
+        public override void AcceptAndPopCommandMode()
         {
             this.CancelAndPopCommandMode();
 

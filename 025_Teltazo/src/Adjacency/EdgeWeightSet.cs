@@ -1,6 +1,6 @@
 namespace Adjacency
 {
-    using Teltazo.AdvancedSorting;
+    using Teltazo.SolidsSharp.Sorting;
     using Teltazo.SolidsSharp.Core;
     using Teltazo.SolidsSharp.Polygon;
     using System.Collections.Generic;

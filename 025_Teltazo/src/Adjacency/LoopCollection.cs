@@ -1,6 +1,6 @@
 namespace Adjacency {
     using Teltazo.SolidsSharp.Core;
-    using Teltazo.AdvancedSorting;
+    using Teltazo.SolidsSharp.Sorting;
     
     internal sealed class LoopCollection : IwAObject {
         /// <summary>

@@ -1,9 +1,8 @@
 using System;
 using System.Xml.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
-using System.Drawing.Imaging;
 
-namespace Teltazo.UITopLevel
+namespace Teltazo.AvaloniaUI
 {
     [System.Serializable]
     public class CyborgVersionSaveWrapper
