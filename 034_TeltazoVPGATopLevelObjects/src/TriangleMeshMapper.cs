@@ -1,12 +1,7 @@
 using Teltazo.SolidsSharp;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Curves;
 using Teltazo.SolidsSharp.Mesh;
-using Teltazo.SolidsSharp.NURBSLocals;
-using Teltazo.SolidsSharp.NURBS;
 using Teltazo.SolidsSharp.Polygon;
-using Teltazo.SolidsSharp.Surfaces;
-using Teltazo.SolidsSharp.MultiBreps;
 
 namespace Teltazo.VPGATopLevelObjects
 {

@@ -1,4 +1,4 @@
-namespace Teltazo.SolidsApplications
+namespace Teltazo.SolidsSharp.Applications
 {
     public struct BoxAddress
     {

@@ -1,6 +1,6 @@
 using System;
 
-namespace Teltazo.SolidsApplications
+namespace Teltazo.SolidsSharp.Applications
 {
     /// <summary>
     /// This data structure holds general information about a polygon.
