@@ -3,7 +3,7 @@ using System;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
 
-using Teltazo.AdvancedSorting;
+using Teltazo.SolidsSharp.Sorting;
 
 namespace Adjacency
 {
@@ -23,7 +23,7 @@ namespace Adjacency
     /// </summary>
     sealed class QuadricEdgeAttr : IwAttribute, System.IComparable
     {
-        internal QuadricEdgeAttr(int ID, IwPolyEdge pOwningIwPolyEdge, IwAttributeBehaviorType IwAttributeBehaviorType = IwAttributeBehaviorType.Copied)
+        internal QuadricEdgeAttr(int ID, IwPolyEdge pOwningIwPolyEdge, IwAttributeBehaviorType IwAttributeBehaviorType = IwAttributeBehaviorType.Copy)
             : base(ID, IwAttributeBehaviorType)
         {
             OwningEdge = pOwningIwPolyEdge;
