@@ -590,7 +590,7 @@ namespace Teltazo.VPGATopLevelObjects
             // outermost mode.
             while (Global.CommandModeController.CommandStackCount > 1)
             {
-                Global.CommandModeController.PopCommandMode();
+                Global.CommandModeController.PopCommandMode(true, true);
             }
 
             GlobalCore.UICallback.RefreshObjectViewer();
