@@ -55,6 +55,9 @@ namespace Teltazo.AvaloniaUI
 
 			using	(IwBSPlane plane=new(SectionPlanePlacement.Origin, SectionPlanePlacement.XAxis,	SectionPlanePlacement.YAxis, new IwVector2d(1.0, 1.0), SectionPlaneDomain))
 			{
+				// The plane's constructor leaves its spline twin to the caller, as the kernel's own
+				// callers do; the box is read from it.
+				plane.MakeNurb();
 				IwExtent3d	bounds	=plane.CalculateBoundingBox();
 				// The plane's box is grown by one percent so that triangles lying on the domain
 				// border are still tested.
