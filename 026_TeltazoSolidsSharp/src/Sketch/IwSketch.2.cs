@@ -71,7 +71,7 @@ public partial class IwSketch : IwTopology
                 if (interiorPoints.Size > 2)
                 {
                     isCirclePossible = 
-                        IwGeometryUtilities.BestFitCircle(interiorPoints, null, IwVector3d.Zero,
+                        !IwGeometryUtilities.BestFitCircle(interiorPoints, null, IwVector3d.Zero,
                             IwVector3d.UnitZ, out circleCenter, out circRadius);
                 }
 
@@ -194,7 +194,7 @@ public partial class IwSketch : IwTopology
             int shrinkLimit = resultCurve.Size / 3;
             {
                 //update the center as we no have 10 points.
-                if ((interiorPoints.Size > 10) && IwGeometryUtilities.BestFitCircle(interiorPoints, null,
+                if ((interiorPoints.Size > 10) && !IwGeometryUtilities.BestFitCircle(interiorPoints, null,
                         IwVector3d.Zero,
                         IwVector3d.UnitZ, out IwVector3d tmpCenter, out double tmpRadius))
                 {
@@ -621,7 +621,7 @@ public partial class IwSketch : IwTopology
             tempOut.Add(edg.EndPoint);
         }
 
-        if (!IwGeometryUtilities.BestFitLine(tempOut, out lineVector, out linePoint))
+        if (IwGeometryUtilities.BestFitLine(tempOut, out lineVector, out linePoint))
         {
             return IwStatus.Error;
         }

@@ -686,7 +686,7 @@ namespace Teltazo.SolidsSharp.Sketch
 					}
 				}
 
-				if (!IwGeometryUtilities.BestFitLine(bestFitPts, out direction, out normal))
+				if (IwGeometryUtilities.BestFitLine(bestFitPts, out direction, out normal))
 				{
 					// A failed fit stops growth only once the point set is large. With small sets
 					// the loop keeps going and uses the direction and normal from the previous
@@ -752,7 +752,7 @@ namespace Teltazo.SolidsSharp.Sketch
 			if (bestFitPts.Size > 10)
 			{
 				IwVector3d fitDir, fitNorm;
-				if (IwGeometryUtilities.BestFitLine(bestFitPts, out fitDir, out fitNorm))
+				if (!IwGeometryUtilities.BestFitLine(bestFitPts, out fitDir, out fitNorm))
 				{
 					bestFitDir = fitDir;
 					bestFitNorm = fitNorm;

@@ -1,10 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
 using Teltazo.AvaloniaUI;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Polygon;
+using Teltazo.SolidsSharp.Sketch;
+using Teltazo.SubCommands;
 using Teltazo.VPGATopLevelObjects;
 using Xunit;
 
@@ -13,7 +19,8 @@ namespace Teltazo.Tests.App;
 /// <summary>
 /// A mesh in the main window's document (MainWindowSession), brought in by the program's import of
 /// a Wavefront OBJ file as a reference mesh (the reader McpImportService's batch import runs), and
-/// worked on with the ribbon's commands.
+/// worked on with the ribbon's commands: edited, and sectioned into a sketch whose section edges
+/// the sketch's fitting commands turn into curves.
 /// </summary>
 [Collection("Main window")]
 public sealed class MeshEditingTests(MainWindowSession app)
@@ -56,5 +63,133 @@ public sealed class MeshEditingTests(MainWindowSession app)
         Assert.Equal(2, stackWhileEditing);
         Assert.Null(editingAfter);
         Assert.Equal(1, stackAfter);
+    }
+
+    /// <summary>The side walls of a prism of height 40 over the closed outline, as an OBJ file's text.</summary>
+    static string Walls((double X, double Y)[] outline)
+    {
+        var obj = new StringBuilder();
+        int n = outline.Length;
+        foreach (double z in new[] { 0.0, 40.0 })
+            foreach (var (x, y) in outline)
+                obj.AppendLine(FormattableString.Invariant($"v {x} {y} {z}"));
+        for (int i = 0; i < n; i++)
+            obj.AppendLine($"f {i + 1} {(i + 1) % n + 1} {n + (i + 1) % n + 1} {n + i + 1}");
+        return obj.ToString();
+    }
+
+    /// <summary>
+    /// A new document holding the walls, locked for reverse engineering (Lock and Rev Eng while the
+    /// mesh is edited), and a sketch on the top plane holding the Section of the walls at z = 15: the
+    /// Section button, its cutting plane dragged up to z = 15, then accepted. The section edges are
+    /// left selected, as the Section leaves them.
+    /// </summary>
+    static VPGASketchObject SectionAtZ15((double X, double Y)[] outline)
+    {
+        UISubdApplicationCommands.CloseCurrentDocument();
+        VPGAMeshObject mesh = ImportObj(Walls(outline));
+        Global.OpenContext.ObjectExec.Select(mesh, SelectAction.ClearSelectionListFirst);
+        UIObjectLevelCommands.EditSelectedObjectRibbonCmd.Execute(null);
+        UIMeshCommands.ReverseEngineerMeshRibbonCmd.Execute(null);
+        GlobalCore.UICallback.EndEditing(false);
+        Global.OpenContext.ObjectExec.Select(Global.OpenContext.ActiveConstructionPlane, SelectAction.ClearSelectionListFirst);
+        UISketchingCommands.NewSketchCommand.Execute(null);
+        UISketchingCommands.ImportSectionGeometryCommand.Execute(null);
+        var section = (ImportSectionGeometryToSketchCmdMode)Global.CommandModeController.CurrentCommandMode;
+        VPGAConstructionPlane cut = ((ImportSectionGeometryToSketchCmd)section.CurrentCommand).GetSingleChild<VPGAConstructionPlane>();
+        IwAxis2Placement placement = cut.NodePlacement;
+        placement.Origin = new IwVector3d(0, 0, 15);
+        cut.NodePlacement = placement;
+        section.EndTransformEvent(null);
+        section.AcceptAndPopCommandMode();
+        return (VPGASketchObject)Global.CurrentEditingObject;
+    }
+
+    /// <summary>Selects the section edges in their order, as picking them does.</summary>
+    static void Select(VPGASketchObject sketch, IEnumerable<IwPolyEdge> picked)
+    {
+        IwPolyEdge[] edges = picked.ToArray();
+        AbstractSketchSelection selection = AbstractSketchSelection.CreateSelection(sketch.SketchExec, edges[0]);
+        foreach (IwPolyEdge edge in edges.Skip(1))
+            selection.Add(edge.UniqueId, null);
+        sketch.SketchExec.CurrentSelection = selection;
+    }
+
+    /// <summary>A cylinder wall of radius 10 in 48 sides around the z axis.</summary>
+    static (double, double)[] Circle()
+        => Enumerable.Range(0, 48).Select(i => (10 * Math.Cos(i * Math.PI / 24), 10 * Math.Sin(i * Math.PI / 24))).ToArray();
+
+    [Fact]
+    public void SectionOfACylinderTakenInCreationModeIsACircleOfItsRadius()
+    {
+        IwSketchEdge[] edges = app.Run(() =>
+        {
+            VPGASketchObject sketch = SectionAtZ15(Circle());
+            // Creation Mode, and a pick that releases on the ring: the edges connected to the one
+            // picked, in their order round it.
+            UISketchingCommands.InteractiveCreateFromSectionCommand.Execute(null);
+            IwTArray<IwPolyEdge> ring = sketch.Sketch.FindSectionConnectedEdges(sketch.Sketch.SectionPoly.GetPolyEdges()[0]);
+            Select(sketch, ring);
+            ((CreateGeometryFromSectionCmdMode)sketch.CommandModeManager.CurrentCommandMode).MouseUp(null, new IwMouseData(0, 0));
+            return sketch.Sketch.GetEdges().ToArray();
+        });
+
+        IwSketchEdge circle = Assert.Single(edges);
+        Assert.True(circle.IsCircle);
+        Assert.Equal(10, circle.RadiusOfCirOrArc, 1);
+        Assert.Equal(0, circle.CenterVertexOfCircleOrArc.Point.Length(), 3);
+    }
+
+    [Fact]
+    public void FitArcOnHalfTheRingIsAHalfCircle()
+    {
+        IwSketchEdge[] edges = app.Run(() =>
+        {
+            VPGASketchObject sketch = SectionAtZ15(Circle());
+            Select(sketch, sketch.Sketch.SectionPoly.GetPolyEdges().Where(e => e.StartPoint.y > -1e-9 && e.EndPoint.y > -1e-9));
+            UISketchingCommands.SketchFitArcCommand.Execute(null);
+            ((AbstractSubObjectCommandMode)sketch.CommandModeManager.CurrentCommandMode).Accept();
+            return sketch.Sketch.GetEdges().ToArray();
+        });
+
+        IwSketchEdge arc = Assert.Single(edges);
+        Assert.Equal(10, arc.RadiusOfCirOrArc, 1);
+        Assert.Equal(0, arc.CenterVertexOfCircleOrArc.Point.Length(), 2);
+        Assert.Equal(20, arc.StartVertex.Point.DistanceBetween(arc.EndVertex.Point), 1);
+    }
+
+    [Fact]
+    public void AutoFitOnAScannedRectangleFitsItsFourSides()
+    {
+        // A 20 x 40 rectangle in ten pieces a side, its points off the sides by up to 0.01 as a
+        // scan's are.
+        var random = new Random(3);
+        (double, double)[] corners = { (0, 0), (20, 0), (20, 40), (0, 40) };
+        (double, double)[] outline = Enumerable.Range(0, 40).Select(i =>
+        {
+            var ((x0, y0), (x1, y1), k) = (corners[i / 10], corners[(i / 10 + 1) % 4], i % 10 / 10.0);
+            double off = k == 0 ? 0 : (random.NextDouble() - 0.5) * 0.02;
+            return (x0 + (x1 - x0) * k + off, y0 + (y1 - y0) * k - off);
+        }).ToArray();
+
+        var (lines, sides) = app.Run(() =>
+        {
+            VPGASketchObject sketch = SectionAtZ15(outline);
+            IwExtent3d box = sketch.Sketch.SectionPoly.CalculateBoundingBox();
+            // Auto Fit with nothing selected works on every section loop.
+            sketch.SketchExec.ClearSelection();
+            UISketchingCommands.SketchAutoFitCurvesCommand.Execute(null);
+            ((AbstractSubObjectCommandMode)sketch.CommandModeManager.CurrentCommandMode).Accept();
+            return (sketch.Sketch.GetEdges().ToArray(), box);
+        });
+
+        // The sketch's plane has its own axes: the section's box is the rectangle's there, and
+        // each line runs along one of its sides, end to end.
+        Assert.Equal(4, lines.Length);
+        Assert.Equal(new[] { 20.0, 20.0, 40.0, 40.0 }, lines.Select(l => Math.Round(l.StartVertex.Point.DistanceBetween(l.EndVertex.Point), 1)).Order());
+        foreach (IwSketchEdge line in lines)
+            foreach (IwVector3d end in new[] { line.StartVertex.Point, line.EndVertex.Point })
+                Assert.True(Math.Min(Math.Abs(end.x - sides.Min.x), Math.Abs(end.x - sides.Max.x)) < 0.02
+                    && Math.Min(Math.Abs(end.y - sides.Min.y), Math.Abs(end.y - sides.Max.y)) < 0.02);
     }
 }

@@ -88,7 +88,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 
                 // The circle is fitted in the XY plane with normal UnitZ, which is why only the z
                 // of the cross product is checked below.
-                if (IwGeometryUtilities.BestFitCircle(pointData, null, IwVector3d.Zero, IwVector3d.UnitZ, out centerPoint, out radius))  
+                if (!IwGeometryUtilities.BestFitCircle(pointData, null, IwVector3d.Zero, IwVector3d.UnitZ, out centerPoint, out radius))  
                 {
                     IwSketchEdge edge = new IwSketchArcEdge(sketch, IwSketchEdgeClassification.StandardCurve);
            
