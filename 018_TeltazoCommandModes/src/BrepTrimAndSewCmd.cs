@@ -50,11 +50,13 @@ namespace Teltazo.CommandModes
         }
 
         /// <summary>
-        /// Each object is listed by id and consumed, as objects picked later in the mode are.
+        /// Each object is listed by id and consumed, as objects picked later in the mode are. The
+        /// command's result object, which its execution fills, is made here.
         /// </summary>
         public BrepTrimAndSewCmd(PartHistoryContainer parent, IEnumerable<AbsGeometricObject> objects)
             : this(parent)
         {
+            new VPGARealBrepObject(this);
             foreach (AbsGeometricObject obj in objects)
             {
                 TrimmedObjectsIds.Add(obj.UniqueGUID);

@@ -206,6 +206,8 @@ namespace Teltazo.SolidsSharp.Brep
 
                         pOurLU.m_eChildType = pLU.m_eChildType;
                         pOurLULT.m_eChildType = pLULT.m_eChildType;
+                        pOurLU.m_eOrientation = pLU.m_eOrientation;
+                        pOurLULT.m_eOrientation = pLULT.m_eOrientation;
                     } // per loop
                 } // per face
 
