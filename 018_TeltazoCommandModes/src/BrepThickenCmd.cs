@@ -179,7 +179,7 @@ namespace Teltazo.CommandModes
 		/// </summary>
 		public override void OnPropertyChange(object sender, PropertyChangedEventArgs e)
 		{
-			Invalidate(SolidsSharp.Core.ValidationTypes.None);
+			Invalidate(SolidsSharp.Core.ValidationTypes.Geometry);
 			if (PreviewCommand)
 			{
 				PublicExecuteInternal();
@@ -230,7 +230,7 @@ namespace Teltazo.CommandModes
 		#region ExecuteInternal Method
 		protected override GeomCommandExecutionResult ExecuteInternal()
 		{
-			if (IsValid(SolidsSharp.Core.ValidationTypes.None))
+			if (IsValid(SolidsSharp.Core.ValidationTypes.Geometry))
 			{
 				return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.ForceFullUpdate);
 			}

@@ -72,5 +72,34 @@ namespace Teltazo.Tests.Commands
 			Assert.True(closed);
 			Assert.Equal(1500.0, volume, 6);
 		}
+
+		[Fact]
+		public void ThickenOfASheet_KeepsTheSheetAndItsOffsetByTheDistance()
+		{
+			var (kept, heights) = app.Run(() =>
+			{
+				UISubdApplicationCommands.CloseCurrentDocument();
+				// A 10 x 10 sheet at z = 0: the bottom face of a flat box.
+				VPGARealBrepObject sheet = OpenBox(0, 1, (low, high) => high > 0.5);
+				Global.OpenContext.ObjectExec.Select(sheet, SelectAction.ClearSelectionListFirst);
+				UIBrepModelingCommands.BrepThickenCommand.Execute(null);
+				var mode = (BrepThickenCmdMode)Global.CommandModeController.CurrentCommandMode;
+				BrepThickenCmd command = mode.BrepCommand;
+				// Thicken Distance 1 by default.
+				mode.AcceptAndPopCommandMode();
+				// The height of each face's surface at the middle of its domain.
+				double[] middles = command.IsDisposed ? new double[0] : command.ResultingPartBrep.Brep.GetFaces().Select(face =>
+				{
+					face.Surface.EvaluatePoint(face.Surface.NaturalUVDomain.Evaluate(0.5, 0.5), out IwVector3d middle);
+					return System.Math.Round(middle.z, 6);
+				}).ToArray();
+				return (!command.IsDisposed, middles);
+			});
+
+			// Accepted with a result: the sheet, and the sheet offset by 1 to its other side.
+			Assert.True(kept);
+			Assert.Contains(0.0, heights);
+			Assert.Contains(1.0, heights);
+		}
 	}
 }
