@@ -90,6 +90,26 @@ public sealed class MainWindowSession : System.IDisposable
     public T Run<T>(System.Func<Task<T>> action) => session.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
 
     /// <summary>
+    /// Runs the work in a new document (as File ▸ Close leaves one) and leaves the window as the
+    /// work found it: editing ended, a new document again and the ribbon on the tab it showed.
+    /// </summary>
+    public T RunInNewDocument<T>(System.Func<T> work) => Run(() =>
+    {
+        Ribbon ribbon = Window.FindControl<Ribbon>("ribbon");
+        object tab = ribbon.SelectedItem;
+        UISubdApplicationCommands.CloseCurrentDocument();
+        try
+        {
+            return work();
+        }
+        finally
+        {
+            UISubdApplicationCommands.CloseCurrentDocument();
+            ribbon.SelectedItem = tab;
+        }
+    });
+
+    /// <summary>
     /// Closing the main window ends the process (the program exits from its Closing handler), so
     /// the window stays; the bridge the app stops as it exits is stopped, and the program's handles
     /// on this session's windows are let go, as they are when the process ends.

@@ -44,7 +44,7 @@ public sealed class MeshEditingTests(MainWindowSession app)
     public void EndEditingAMeshReturnsToTheBaseMode()
     {
         // The program's UI thread is the test's: a hang in End Editing shows as the wait running out.
-        var run = Task.Run(() => app.Run(() =>
+        var run = Task.Run(() => app.RunInNewDocument(() =>
         {
             VPGAMeshObject mesh = ImportObj(string.Join("\n",
                 "v 0 0 0", "v 1 0 0", "v 1 1 0", "v 0 1 0", "v 0 0 1", "v 1 0 1", "v 1 1 1", "v 0 1 1",
@@ -79,14 +79,13 @@ public sealed class MeshEditingTests(MainWindowSession app)
     }
 
     /// <summary>
-    /// A new document holding the walls, locked for reverse engineering (Lock and Rev Eng while the
+    /// The document holding the walls, locked for reverse engineering (Lock and Rev Eng while the
     /// mesh is edited), and a sketch on the top plane holding the Section of the walls at z = 15: the
     /// Section button, its cutting plane dragged up to z = 15, then accepted. The section edges are
     /// left selected, as the Section leaves them.
     /// </summary>
     static VPGASketchObject SectionAtZ15((double X, double Y)[] outline)
     {
-        UISubdApplicationCommands.CloseCurrentDocument();
         VPGAMeshObject mesh = ImportObj(Walls(outline));
         Global.OpenContext.ObjectExec.Select(mesh, SelectAction.ClearSelectionListFirst);
         UIObjectLevelCommands.EditSelectedObjectRibbonCmd.Execute(null);
@@ -122,7 +121,7 @@ public sealed class MeshEditingTests(MainWindowSession app)
     [Fact]
     public void SectionOfACylinderTakenInCreationModeIsACircleOfItsRadius()
     {
-        IwSketchEdge[] edges = app.Run(() =>
+        var (count, isCircle, radius, centre) = app.RunInNewDocument(() =>
         {
             VPGASketchObject sketch = SectionAtZ15(Circle());
             // Creation Mode, and a pick that releases on the ring: the edges connected to the one
@@ -131,31 +130,34 @@ public sealed class MeshEditingTests(MainWindowSession app)
             IwTArray<IwPolyEdge> ring = sketch.Sketch.FindSectionConnectedEdges(sketch.Sketch.SectionPoly.GetPolyEdges()[0]);
             Select(sketch, ring);
             ((CreateGeometryFromSectionCmdMode)sketch.CommandModeManager.CurrentCommandMode).MouseUp(null, new IwMouseData(0, 0));
-            return sketch.Sketch.GetEdges().ToArray();
+            IwSketchEdge circle = sketch.Sketch.GetEdges().FirstElement;
+            return (sketch.Sketch.GetEdges().Size, circle.IsCircle, circle.RadiusOfCirOrArc, circle.CenterVertexOfCircleOrArc.Point.Length());
         });
 
-        IwSketchEdge circle = Assert.Single(edges);
-        Assert.True(circle.IsCircle);
-        Assert.Equal(10, circle.RadiusOfCirOrArc, 1);
-        Assert.Equal(0, circle.CenterVertexOfCircleOrArc.Point.Length(), 3);
+        Assert.Equal(1, count);
+        Assert.True(isCircle);
+        Assert.Equal(10, radius, 1);
+        Assert.Equal(0, centre, 3);
     }
 
     [Fact]
     public void FitArcOnHalfTheRingIsAHalfCircle()
     {
-        IwSketchEdge[] edges = app.Run(() =>
+        var (count, radius, centre, chord) = app.RunInNewDocument(() =>
         {
             VPGASketchObject sketch = SectionAtZ15(Circle());
             Select(sketch, sketch.Sketch.SectionPoly.GetPolyEdges().Where(e => e.StartPoint.y > -1e-9 && e.EndPoint.y > -1e-9));
             UISketchingCommands.SketchFitArcCommand.Execute(null);
             ((AbstractSubObjectCommandMode)sketch.CommandModeManager.CurrentCommandMode).Accept();
-            return sketch.Sketch.GetEdges().ToArray();
+            IwSketchEdge arc = sketch.Sketch.GetEdges().FirstElement;
+            return (sketch.Sketch.GetEdges().Size, arc.RadiusOfCirOrArc, arc.CenterVertexOfCircleOrArc.Point.Length(),
+                arc.StartVertex.Point.DistanceBetween(arc.EndVertex.Point));
         });
 
-        IwSketchEdge arc = Assert.Single(edges);
-        Assert.Equal(10, arc.RadiusOfCirOrArc, 1);
-        Assert.Equal(0, arc.CenterVertexOfCircleOrArc.Point.Length(), 2);
-        Assert.Equal(20, arc.StartVertex.Point.DistanceBetween(arc.EndVertex.Point), 1);
+        Assert.Equal(1, count);
+        Assert.Equal(10, radius, 1);
+        Assert.Equal(0, centre, 2);
+        Assert.Equal(20, chord, 1);
     }
 
     [Fact]
@@ -172,7 +174,7 @@ public sealed class MeshEditingTests(MainWindowSession app)
             return (x0 + (x1 - x0) * k + off, y0 + (y1 - y0) * k - off);
         }).ToArray();
 
-        var (lines, sides) = app.Run(() =>
+        var (lengths, offSides) = app.RunInNewDocument(() =>
         {
             VPGASketchObject sketch = SectionAtZ15(outline);
             IwExtent3d box = sketch.Sketch.SectionPoly.CalculateBoundingBox();
@@ -180,16 +182,17 @@ public sealed class MeshEditingTests(MainWindowSession app)
             sketch.SketchExec.ClearSelection();
             UISketchingCommands.SketchAutoFitCurvesCommand.Execute(null);
             ((AbstractSubObjectCommandMode)sketch.CommandModeManager.CurrentCommandMode).Accept();
-            return (sketch.Sketch.GetEdges().ToArray(), box);
+            IwSketchEdge[] lines = sketch.Sketch.GetEdges().ToArray();
+            // How far each line's ends lie from the corners of the section's box: the sketch's
+            // plane has its own axes, and the box is the rectangle's there.
+            double off = lines.SelectMany(l => new[] { l.StartVertex.Point, l.EndVertex.Point }).Max(end =>
+                Math.Max(Math.Min(Math.Abs(end.x - box.Min.x), Math.Abs(end.x - box.Max.x)),
+                    Math.Min(Math.Abs(end.y - box.Min.y), Math.Abs(end.y - box.Max.y))));
+            return (lines.Select(l => Math.Round(l.StartVertex.Point.DistanceBetween(l.EndVertex.Point), 1)).Order().ToArray(), off);
         });
 
-        // The sketch's plane has its own axes: the section's box is the rectangle's there, and
-        // each line runs along one of its sides, end to end.
-        Assert.Equal(4, lines.Length);
-        Assert.Equal(new[] { 20.0, 20.0, 40.0, 40.0 }, lines.Select(l => Math.Round(l.StartVertex.Point.DistanceBetween(l.EndVertex.Point), 1)).Order());
-        foreach (IwSketchEdge line in lines)
-            foreach (IwVector3d end in new[] { line.StartVertex.Point, line.EndVertex.Point })
-                Assert.True(Math.Min(Math.Abs(end.x - sides.Min.x), Math.Abs(end.x - sides.Max.x)) < 0.02
-                    && Math.Min(Math.Abs(end.y - sides.Min.y), Math.Abs(end.y - sides.Max.y)) < 0.02);
+        // Each line runs along one side, end to end.
+        Assert.Equal(new[] { 20.0, 20.0, 40.0, 40.0 }, lengths);
+        Assert.True(offSides < 0.02);
     }
 }

@@ -14,13 +14,13 @@ namespace Teltazo.Tests.Commands
 	/// The brep operations of the ribbon in the main window (MainWindowSession): each is started by
 	/// its button on the selected bodies and accepted, as End Editing accepts a top-level mode. The
 	/// bodies are made in the kernel and added to a new document as the program's import adds a
-	/// brep it has read (PlatformContext.AddBrep).
+	/// brep it has read (PlatformContext.AddBrep), in a new document.
 	/// </summary>
 	[Collection("Main window")]
 	public class BrepOperationCommandTests(MainWindowSession app)
 	{
 		// A 10 x 10 x h box standing at height z, less the faces the test picks (by their corners'
-		// heights), in a new document's scene.
+		// heights), in the document's scene.
 		private static VPGARealBrepObject OpenBox(double z, double h, System.Func<double, double, bool> removed)
 		{
 			IwBrep box = new IwBrep();
@@ -50,9 +50,8 @@ namespace Teltazo.Tests.Commands
 		[Fact]
 		public void TrimAndSewOfTwoOverlappingOpenBoxes_IsOneClosedSolid()
 		{
-			var (faces, closed, volume) = app.Run(() =>
+			var (faces, closed, volume) = app.RunInNewDocument(() =>
 			{
-				UISubdApplicationCommands.CloseCurrentDocument();
 				// A box open at its top (z 0..10) and one open at its bottom (z 5..15): their walls
 				// lie on each other from 5 to 10, the overlap the trim takes away.
 				VPGARealBrepObject lower = OpenBox(0, 10, (low, high) => low > 9.99);
@@ -76,9 +75,8 @@ namespace Teltazo.Tests.Commands
 		[Fact]
 		public void ThickenOfASheet_KeepsTheSheetAndItsOffsetByTheDistance()
 		{
-			var (kept, heights) = app.Run(() =>
+			var (kept, heights) = app.RunInNewDocument(() =>
 			{
-				UISubdApplicationCommands.CloseCurrentDocument();
 				// A 10 x 10 sheet at z = 0: the bottom face of a flat box.
 				VPGARealBrepObject sheet = OpenBox(0, 1, (low, high) => high > 0.5);
 				Global.OpenContext.ObjectExec.Select(sheet, SelectAction.ClearSelectionListFirst);
