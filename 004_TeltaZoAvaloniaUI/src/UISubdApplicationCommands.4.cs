@@ -106,8 +106,14 @@ namespace Teltazo.AvaloniaUI
                 bool detailedUpdateQueued = false;
                 bool progressFinished = false;
 
+                // The renderer reports from its worker threads too; the window is updated on its own.
                 void ReportProgress(int progress, string message)
                 {
+                    if (!progressWindow.Dispatcher.CheckAccess())
+                    {
+                        progressWindow.Dispatcher.Post(() => ReportProgress(progress, message));
+                        return;
+                    }
                     if (progress <= lastProgress)
                         return;
 

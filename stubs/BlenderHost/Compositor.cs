@@ -1,8 +1,9 @@
 // Part of the render host stand-ins (stubs/BlenderHost, linked into the LuxCore controller stand-in): the
 // post-process step of a cached render. It reads the manifest's layers and the request's settings and
-// writes the display image, its statistics (".json": 256-bin luminance histogram and clipping
-// percentages), the clipping view and the optional scene-linear export, as the host's own compositor
-// does. Only the settings listed at the top of Program.cs are applied; the others pass through.
+// writes the display image, its statistics (".json": 256-bin luminance histogram, clipping
+// percentages and the log-average luminance), the clipping view and the optional scene-linear
+// export, as the host's own compositor does. Only the settings listed at the top of Program.cs
+// are applied; the others pass through.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -126,7 +127,8 @@ internal static class Compositor
 
         // Statistics over the display-encoded colour.
         int[] histogram = new int[256];
-        int black = 0, white = 0, count = width * height;
+        int black = 0, white = 0, count = width * height, covered = 0;
+        double logSum = 0;
         bool[] blackPixels = new bool[count], whitePixels = new bool[count];
         for (int pixel = 0; pixel < count; pixel++)
         {
@@ -135,6 +137,13 @@ internal static class Compositor
             double[] encoded = new double[3];
             for (int channel = 0; channel < 3; channel++)
                 encoded[channel] = Layer.LinearToSrgb(Math.Clamp(alpha > 0 ? display.Pixels[index + channel] / alpha : 0, 0, 1));
+            // The log-average is taken over the scene-linear luminance of the covered pixels.
+            if (alpha > 0)
+            {
+                double linear = (0.2126 * display.Pixels[index] + 0.7152 * display.Pixels[index + 1] + 0.0722 * display.Pixels[index + 2]) / alpha;
+                logSum += Math.Log2(1e-4 + Math.Max(0, linear));
+                covered++;
+            }
             double luminance = Math.Clamp(0.2126 * encoded[0] + 0.7152 * encoded[1] + 0.0722 * encoded[2], 0, 1);
             histogram[Math.Min(255, (int)(luminance * 256))]++;
             if (encoded.Min() <= 0.001) { black++; blackPixels[pixel] = true; }
@@ -144,7 +153,9 @@ internal static class Compositor
         {
             ["Histogram"] = new JsonArray(histogram.Select(value => (JsonNode)value).ToArray()),
             ["BlackClippingPercent"] = 100.0 * black / count,
-            ["WhiteClippingPercent"] = 100.0 * white / count
+            ["WhiteClippingPercent"] = 100.0 * white / count,
+            // In stops: one stop more exposure adds 1.
+            ["AverageLogIntensity"] = covered > 0 ? logSum / covered : 0
         };
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(imagePath))!);
         File.WriteAllText(imagePath + ".json", statistics.ToJsonString());

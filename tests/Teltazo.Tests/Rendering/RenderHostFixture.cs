@@ -16,6 +16,17 @@ public sealed class RenderHostFixture : IDisposable
 
     public RenderHostFixture()
     {
+        PointAtStandIns();
+        Global.PlatformSettings ??= new PlatformSettings();
+        documents = new PlatformContextContainer("Rendering tests");
+        document = new PlatformContext("Render test", documents);
+        MakeCurrent();
+        AddBox(document);
+    }
+
+    /// <summary>Points the render code at the built render host stand-ins.</summary>
+    public static void PointAtStandIns()
+    {
         string root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "Teltazo.slnx")))
             root = Path.GetDirectoryName(root) ?? throw new DirectoryNotFoundException("The repository root was not found.");
@@ -30,15 +41,17 @@ public sealed class RenderHostFixture : IDisposable
             Path.Combine(root, "stubs", "LuxCoreController", "bin", configuration, "runtime", "LuxCoreController"));
         Environment.SetEnvironmentVariable("VPGA_RENDER_RUNTIME",
             Path.Combine(root, "stubs", "LuxCoreController", "bin", configuration, "runtime", "LuxCoreController"));
+    }
 
-        Global.PlatformSettings ??= new PlatformSettings();
-        documents = new PlatformContextContainer("Rendering tests");
-        document = new PlatformContext("Render test", documents);
-        MakeCurrent();
+    /// <summary>Adds a 2 x 3 x 4 box mesh to the document, with the display cache a render reads.</summary>
+    public static VPGAMeshObject AddBox(PlatformContext document)
+    {
         var box = new IwPolyBrep(0.001);
         new IwPolyModelerPrimitives(box).CreateBox(2, 3, 4, 1, 1, 1, new IwAxis2Placement(false));
         // The viewport builds display caches as it draws; without one, they are built here.
-        new VPGAMeshObject(document.GraphicObjContainer, box.CreateMeshStructureFromPolyBrep(false, false)).UpdateGraphicCache();
+        var mesh = new VPGAMeshObject(document.GraphicObjContainer, box.CreateMeshStructureFromPolyBrep(false, false));
+        mesh.UpdateGraphicCache();
+        return mesh;
     }
 
     /// <summary>
