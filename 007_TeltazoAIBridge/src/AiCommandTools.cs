@@ -144,7 +144,8 @@ namespace Teltazo.AIBridge
                 Recognized     = true,
                 Interpretation = interpretation,
                 Execution      = exec,
-                Message        = exec.Success ? ("✓ " + exec.Summary) : ("✗ " + exec.Message)
+                Message        = (exec.Success ? ("✓ " + exec.Summary) : ("✗ " + exec.Message))
+                                 + (exec.Warnings is { Count: > 0 } warnings ? " — " + string.Join(" ", warnings) : string.Empty)
             };
         }
 

@@ -163,7 +163,7 @@ public sealed class CommandExecutor : ICommandRunner {
                     stagedNormalized[kvp.Key] = kvp.Value;
                 }
 
-                ApplyParameters(paramTarget, registration.Descriptor, stagedNormalized, warnings);
+                ApplyParameters(paramTarget, registration.Descriptor, ResolveParameterKeys(paramTarget, registration.Descriptor, stagedNormalized, warnings), warnings);
                 registration.SubDAdapter.Send(paramTarget);
 
                 if (postOpValue is not null) {
@@ -173,6 +173,8 @@ public sealed class CommandExecutor : ICommandRunner {
                 }
             }
             else {
+                // Friendly names ("length", "radius") map onto the command's properties, as on edit.
+                normalized = ResolveParameterKeys(command, registration.Descriptor, normalized, warnings);
                 ApplyParameters(command, registration.Descriptor, normalized, warnings);
             }
 
@@ -559,6 +561,18 @@ public sealed class CommandExecutor : ICommandRunner {
             .ToList();
         if (boolTops.Count == 1) {
             propertyName = boolTops[0];
+            note = $"Resolved '{token}' → {propertyName}";
+            return true;
+        }
+
+        // A property the command declares itself wins a tie with inherited ones: "radius" on a
+        // sphere is its SphereRadius, not the FilletRadius every primitive has.
+        var ownTops = top
+            .Where(n => propertyMap.FirstOrDefault(p =>
+                string.Equals(p.Name, n, StringComparison.OrdinalIgnoreCase))?.DeclaringType == command.GetType())
+            .ToList();
+        if (ownTops.Count == 1) {
+            propertyName = ownTops[0];
             note = $"Resolved '{token}' → {propertyName}";
             return true;
         }
