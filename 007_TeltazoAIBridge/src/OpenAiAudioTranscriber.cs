@@ -14,7 +14,7 @@ namespace Teltazo.AIBridge
     /// </summary>
     public sealed class OpenAiAudioTranscriber : IAudioTranscriber
     {
-        private static readonly Uri TranscriptionsUri = new("https://api.openai.com/v1/audio/transcriptions");
+        private Uri TranscriptionsUri => new(_settings.BaseAddress.TrimEnd('/') + "/audio/transcriptions");
 
         private readonly OpenAiSettings _settings;
         private readonly HttpClient _httpClient;

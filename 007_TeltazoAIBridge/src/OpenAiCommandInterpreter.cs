@@ -13,7 +13,7 @@ namespace Teltazo.AIBridge
     /// <summary>Maps one validated utterance to AIBridge's fixed structured-intent schema.</summary>
     public sealed class OpenAiCommandInterpreter : ICommandInterpreter
     {
-        private static readonly Uri ResponsesUri = new("https://api.openai.com/v1/responses");
+        private Uri ResponsesUri => new(_settings.BaseAddress.TrimEnd('/') + "/responses");
         /// <summary>
         /// Camel case matches the request and schema property names. WhenWritingNull leaves null
         /// fields out of the serialized request body.

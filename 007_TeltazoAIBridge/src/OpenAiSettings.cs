@@ -19,10 +19,19 @@ namespace Teltazo.AIBridge
         public string ApiKey = "YOUR_OPENAI_API_KEY";
         public string CommandModel = "gpt-5.4";
         public string TranscriptionModel = "gpt-4o-mini-transcribe";
+        public string BaseAddress = "https://api.openai.com/v1/";
 
+        /// <summary>
+        /// Reads the key and the service's base address from the environment (OPENAI_API_KEY,
+        /// OPENAI_BASE_URL) or else from openai.env; a key found in neither is left blank, so
+        /// EnsureConfigured says where to set it.
+        /// </summary>
         public static OpenAiSettings Load()
         {
-            return new OpenAiSettings();
+            var settings = new OpenAiSettings();
+            settings.ApiKey = FirstNonEmpty(Environment.GetEnvironmentVariable("OPENAI_API_KEY"), ReadSettingFileValue("OPENAI_API_KEY"));
+            settings.BaseAddress = FirstNonEmpty(Environment.GetEnvironmentVariable("OPENAI_BASE_URL"), ReadSettingFileValue("OPENAI_BASE_URL"), settings.BaseAddress);
+            return settings;
         }
 
         /// <summary>
