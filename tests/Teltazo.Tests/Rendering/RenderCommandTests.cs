@@ -4,6 +4,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using SkiaSharp;
 using Teltazo.AvaloniaUI;
+using Teltazo.SolidsSharp.Core;
 using Teltazo.Tests.App;
 using Teltazo.VPGATopLevelObjects;
 using Xunit;
@@ -25,7 +26,12 @@ public sealed class RenderCommandTests(MainWindowSession app)
         var (errors, image, size, status, neutral, brighter) = app.Run(async () =>
         {
             RenderHostFixture.PointAtStandIns();
+            // A result window closed before is put back where it was, checked against the screens,
+            // which headless windows don't have: the window opens at its default place (the session
+            // puts the user's folder back afterwards).
+            File.Delete(Path.Combine(GlobalCore.GetLocalUserAppDataPath(), "RenderResultWindowLocation.txt"));
             PlatformContext document = Global.OpenContext;
+            bool modified = document.IsContextModified;
             VPGAMeshObject box = RenderHostFixture.AddBox(document);
             BlenderRenderSettingsStore.Save(new BlenderRenderSettings
             {
@@ -81,7 +87,9 @@ public sealed class RenderCommandTests(MainWindowSession app)
             {
                 foreach (Window window in opened.Where(window => window.IsVisible))
                     window.Close();
+                // The document is left as it was for the window's other tests.
                 document.GraphicObjContainer.RemoveChild(box);
+                document.IsContextModified = modified;
             }
         });
         Assert.Empty(errors);
