@@ -21,10 +21,7 @@ public sealed class RenderHostFixture : IDisposable
         documents = new PlatformContextContainer("Rendering tests");
         document = new PlatformContext("Render test", documents);
         MakeCurrent();
-        var box = new IwPolyBrep(0.001);
-        new IwPolyModelerPrimitives(box).CreateBox(2, 3, 4, 1, 1, 1, new IwAxis2Placement(false));
-        // The viewport builds display caches as it draws; without one, they are built here.
-        new VPGAMeshObject(document.GraphicObjContainer, box.CreateMeshStructureFromPolyBrep(false, false)).UpdateGraphicCache();
+        AddBox(document);
     }
 
     /// <summary>Points the render code at the built render host stand-ins.</summary>
@@ -44,6 +41,17 @@ public sealed class RenderHostFixture : IDisposable
             Path.Combine(root, "stubs", "LuxCoreController", "bin", configuration, "runtime", "LuxCoreController"));
         Environment.SetEnvironmentVariable("VPGA_RENDER_RUNTIME",
             Path.Combine(root, "stubs", "LuxCoreController", "bin", configuration, "runtime", "LuxCoreController"));
+    }
+
+    /// <summary>Adds a 2 x 3 x 4 box mesh to the document, with the display cache a render reads.</summary>
+    public static VPGAMeshObject AddBox(PlatformContext document)
+    {
+        var box = new IwPolyBrep(0.001);
+        new IwPolyModelerPrimitives(box).CreateBox(2, 3, 4, 1, 1, 1, new IwAxis2Placement(false));
+        // The viewport builds display caches as it draws; without one, they are built here.
+        var mesh = new VPGAMeshObject(document.GraphicObjContainer, box.CreateMeshStructureFromPolyBrep(false, false));
+        mesh.UpdateGraphicCache();
+        return mesh;
     }
 
     /// <summary>
