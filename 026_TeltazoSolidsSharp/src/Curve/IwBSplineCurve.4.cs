@@ -659,6 +659,37 @@ namespace Teltazo.SolidsSharp.Curve
 		}
 
 		/// <summary>
+		/// The boxes hold the control points of the curve's piece over the interval (convex hull
+		/// property): those of a copy of its NURBS with the interval's ends raised to full
+		/// multiplicity. A periodic curve over less than its whole interval takes the sampled box.
+		/// </summary>
+		public override void CalculateBoundingBox(IwExtent1d crInterval, ref IwExtent3d pNormalBox, ref IwPseudoBox pPseudoBox)
+		{
+			bool bWhole = NaturalInterval.IsContainedBy(crInterval);
+			if (!bWhole && NurbsCurve.IsPeriodic)
+			{
+				base.CalculateBoundingBox(crInterval, ref pNormalBox, ref pPseudoBox);
+				return;
+			}
+			IwNurbsCurve pNurbs = new IwNurbsCurve(NurbsCurve);
+			int lDegree = pNurbs.Degree, lFirst = 0, lLast = pNurbs.NumberControlPoints - 1;
+			if (!bWhole)
+			{
+				pNurbs.InsertKnot(crInterval.Min, lDegree - pNurbs.FindKnotMultiplicity(crInterval.Min));
+				pNurbs.InsertKnot(crInterval.Max, lDegree - pNurbs.FindKnotMultiplicity(crInterval.Max));
+				lFirst = Math.Max(pNurbs.FindSpan(crInterval.Min) - lDegree, 0);
+				lLast = Math.Min(pNurbs.FindSpan(crInterval.Max, false), pNurbs.NumberControlPoints - 1);
+			}
+			pNormalBox.Init();
+			pPseudoBox.Init();
+			for (int i = lFirst; i <= lLast; i++)
+			{
+				pNormalBox.AddPoint3d(pNurbs.GetEuclideanPoint(i));
+				pPseudoBox.AddPoint3d(pNurbs.GetEuclideanPoint(i));
+			}
+		}
+
+		/// <summary>
 		/// Returns the number of knots this B-spline curve has when duplicate knots are removed.
 		/// </summary>
 		/// <returns>The number of unique knots.</returns>

@@ -36,6 +36,27 @@ namespace Teltazo.Tests.Commands
 			return dVolume;
 		}
 
+		/// <summary>
+		/// The bounds the MCP helper reads of a box object (get_object_bounds: AssemblyTransforms'
+		/// authored local bounds, the brep's box of its vertices, edges and faces) are its sides.
+		/// </summary>
+		[Fact]
+		public void Box_BoundsAreItsSides()
+		{
+			var box = new CreateBrepBoxCmd(OpenPart())
+			{
+				XLength = new Distance(10), YWidth = new Distance(20), ZHeight = new Distance(30)
+			};
+			var boxObject = new VPGARealBrepObject(box);
+			boxObject.SetBrepPreservingMaterials(box.GetPrimitiveBrep());
+
+			IwVector3d size = AssemblyTransforms.AuthoredLocalBounds(boxObject).DiagonalVector;
+
+			Assert.Equal(10, size.x, 9);
+			Assert.Equal(20, size.y, 9);
+			Assert.Equal(30, size.z, 9);
+		}
+
 		[Fact]
 		public void Cone_IsAClosedSolidWithTheFrustumVolume()
 		{
