@@ -807,7 +807,7 @@ namespace Teltazo.VPGATopLevelObjects
         public RibbonLayoutDefinition RibbonLayout { get; set; }
             = new RibbonLayoutDefinition();
 
-        public List<string> QuickAccessCommands { get; set; } = new List<string>();
+        public List<string> QuickAccessCommands { get; set; }
 
         public List<CustomToolBarDefinition> PersistentToolBars { get; set; }
             = new List<CustomToolBarDefinition>();
@@ -816,12 +816,13 @@ namespace Teltazo.VPGATopLevelObjects
 
         /// <summary>
         /// Factory defaults. IsCustomizationEnabled starts true, and RestoreFactoryDefaults sets it
-        /// to false itself.
+        /// to false itself. The quick access list stays unset until EnsureProfileIsValid gives it
+        /// the defaults: XmlSerializer builds a read profile through this constructor and adds
+        /// the saved commands to any list it already holds.
         /// </summary>
         public CustomizeUI()
         {
             this.Customization = CreateDefaultUI();
-            this.QuickAccessCommands = CreateDefaultQuickAccessCommands();
             this.RibbonLayout = CreateDefaultRibbonLayout();
         }
 
