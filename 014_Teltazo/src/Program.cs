@@ -24,7 +24,15 @@ internal static class Program
 				case ViewportPreviewWorker.Argument:
 					return args.Length == 2 ? ViewportPreviewWorker.Run(args[1]) : 2;
 				case CreateFromScriptJob.Argument:
-					CreateFromScriptJob.ConfigureStartup(args);
+					try
+					{
+						CreateFromScriptJob.ConfigureStartup(args);
+					}
+					catch (Exception exception)
+					{
+						Console.Error.WriteLine(exception.Message);
+						return 2;
+					}
 					break;
 			}
 		}
