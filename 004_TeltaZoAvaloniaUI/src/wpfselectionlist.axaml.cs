@@ -124,9 +124,10 @@ namespace Teltazo.AvaloniaUI
         public void SetCommand(AbstractTopLevelCommand command)
         {
             this.myCommand = command;
-            // This rebuilds the markup on every call, so call it once per instance. Pair it with
-            // the parameterless constructor, which never initializes the component.
-            InitializeComponent();
+            // The markup is built on the first call only: the parameterless constructor never
+            // initializes the component, and a reused panel hands its list each new command.
+            if (commandSelectionListBox == null)
+                InitializeComponent();
             AttachAvaloniaEvents();
             this.commandSelectionListBox.DataContext = command;
             command.AttachedUIComponent = AbstractUIComponent.GetUIGroup(this.myCommand);
