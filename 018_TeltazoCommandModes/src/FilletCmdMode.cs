@@ -1747,15 +1747,16 @@ namespace Teltazo.CommandModes
                         if (toUpdate)
                         {
                             int saveActiveSet = BrepFilletCommand.ActiveFilletGroup;
-                            // The external selection is made active before it is read back. The
-                            // saved group index is restored afterwards, because later steps depend
-                            // on ActiveFilletGroup.
+                            // The picked edges are read before the external selection is made
+                            // active, which selects the list's earlier edges on the solid in their
+                            // place. The saved group index is restored afterwards, because later
+                            // steps depend on ActiveFilletGroup.
+                            IwSelectionGroup selGroup = BrepOperandTools.CreateSelectionGroup(BrepFilletCommand.OriginalBrepOperand, false);
                             BrepFilletCommand.SetActiveExternalSelection(0, false);
                             ExternalSelectionsList selectionList = CurrentCommand.GetActiveExternalSelection();
 
                             if (selectionList != null)
                             {
-                                IwSelectionGroup selGroup = BrepOperandTools.CreateSelectionGroup(BrepFilletCommand.OriginalBrepOperand, false);
                                 // The picked tags go into the selection group at the active
                                 // group's index. A new group is appended if none exists yet;
                                 // otherwise the tags are merged and the temporary group is

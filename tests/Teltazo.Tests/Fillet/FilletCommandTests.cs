@@ -1,0 +1,68 @@
+using System.Linq;
+using Avalonia.Threading;
+using Teltazo.AvaloniaUI;
+using Teltazo.CommandModes;
+using Teltazo.Cyborg3D;
+using Teltazo.SolidsSharp.Brep;
+using Teltazo.SolidsSharp.Core;
+using Teltazo.SubCommands;
+using Teltazo.Tests.App;
+using Teltazo.VPGATopLevelObjects;
+using Xunit;
+
+namespace Teltazo.Tests.Fillet;
+
+/// <summary>
+/// The Fillet command in the main window (MainWindowSession): its ribbon command on the selected
+/// solid opens the fillet mode and its panel, the panel's radius box and Active check box fill
+/// the group, a click on an edge picks it and the panel's Accept rounds it.
+/// </summary>
+[Collection("Main window")]
+public sealed class FilletCommandTests(MainWindowSession app)
+{
+    // The vertical edge of the box at its corner with the least (sign -1) or most (sign 1) x + y.
+    static IwEdge VerticalEdge(IwBrep brep, int sign) => brep.GetEdges()
+        .Where(edge => edge.Vertex.Point.z != edge.GetOtherVertex(edge.Vertex).Point.z)
+        .OrderBy(edge => sign * (edge.Vertex.Point.x + edge.Vertex.Point.y)).First();
+
+    [Fact]
+    public void TwoFilletsInOneSession_EachOpensItsPanelAndRoundsItsEdge()
+    {
+        var rounds = app.Run(() =>
+        {
+            var box = new CreateBrepBoxCmd(Global.OpenContext.ActivePart)
+            {
+                XLength = new Distance(10), YWidth = new Distance(20), ZHeight = new Distance(30),
+                DynamicPlacementMode = false, PostCreationOperation = IwPostCreationOperation.NoOperations
+            };
+            box.PublicExecuteInternal();
+            AbsGeometricObject target = box.GeometryObject;
+            var results = new System.Collections.Generic.List<(string panel, bool bound, int faces, bool solid)>();
+            foreach (int sign in new[] { -1, 1 })
+            {
+                Global.OpenContext.ObjectExec.Select(target, SelectAction.ClearSelectionListFirst);
+                UIBrepModelingCommands.BrepFilletCommand.Execute(null);
+                Dispatcher.UIThread.RunJobs();
+                var mode = (FilletCmdMode)Global.CommandModeController.CurrentCommandMode;
+                var panel = GlobalUI.EditPanel.CommandParamExpander.Content as WpfFilletGroup;
+                mode.Radius = new Distance(DistanceUnits.Inches, 1);
+                mode.ActiveFillet = true;
+                Global.HitUnderMouse = new SelectionHit
+                {
+                    hitNode = mode.BrepFilletCommand.OriginalBrepOperand,
+                    hitSubObject = VerticalEdge(mode.BrepFilletCommand.OriginalBrepGeometry, sign)
+                };
+                mode.MouseUp(null, new IwMouseData(0, 0) { LeftButton = true });
+                Global.HitUnderMouse = null;
+                mode.AcceptCmd.Execute(null);
+                target = mode.BrepFilletCommand.ResultingPartBrep;
+                IwBrep brep = ((VPGABrepObject)target).Brep;
+                results.Add((panel?.GetType().Name, ReferenceEquals(panel?.DataContext, mode), brep.GetFaces().Size, brep.IsManifoldSolid()));
+            }
+            Global.OpenContext.ObjectExec.ClearSelection();
+            return results;
+        });
+
+        Assert.Equal(new[] { ("WpfFilletGroup", true, 7, true), ("WpfFilletGroup", true, 8, true) }, rounds);
+    }
+}
