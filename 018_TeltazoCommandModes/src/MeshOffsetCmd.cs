@@ -284,7 +284,7 @@ namespace Teltazo.CommandModes
             double clearence = boundingBoxSize * args.ClearencePercentage / 140.0;
 
             //Write out the input File
-            args.m_origMesh.WriteToFile(origMeshFileName, IwFileType.ASCIIFileType, true, IwMesh.CurrentVersion);
+            args.m_origMesh.WriteToFile(origMeshFileName, IwFileType.BinaryFileType, true, IwMesh.CurrentVersion);
 
 
             // Progress steps follow the task ranges set on the progress printer: 2–10 for writing,
@@ -311,7 +311,7 @@ namespace Teltazo.CommandModes
             progressPrinter.SetCurrentTask("Reading Result Mesh File", 90, 100);
 
             //Read in the MeshResult File;
-            IwMesh result = IwMesh.ReadFromFile(resultMeshFileName, IwFileType.ASCIIFileType);
+            IwMesh result = IwMesh.ReadFromFile(resultMeshFileName, IwFileType.BinaryFileType);
             
             args.m_resultMesh = result;
 
@@ -372,7 +372,7 @@ namespace Teltazo.CommandModes
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
             //Since this command was previewed don't execute again.
-            if (!IsValid(ValidationTypes.None))
+            if (!IsValid(ValidationTypes.Geometry))
             {
                 // The finally block returns the cursor to default even if the offset throws.
                 try
@@ -398,7 +398,7 @@ namespace Teltazo.CommandModes
                     GlobalCore.UICallback.SetDefaultCursor();
                 }
                 //Validate to Execute
-                Validate(ValidationTypes.None);
+                Validate(ValidationTypes.Geometry);
                 // Marking the command valid stops a later execute from offsetting again; the
                 // graphics are then invalidated so the new mesh is drawn.
                 MeshObject.Invalidate(ValidationTypes.AllGraphics);
