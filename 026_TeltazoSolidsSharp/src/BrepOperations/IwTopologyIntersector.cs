@@ -159,9 +159,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
         }
 
         /// <summary>
-        /// Deletes the faces from their breps and forgets their relations. bSkipShellNesting is
-        /// passed on to IwBrep.DeleteFaceAdvanced: when set, the regions and shells around the
-        /// removed faces are not repaired.
+        /// Deletes the faces from their brep, with the edges and vertices they leave connected to
+        /// nothing, and forgets their relations. bSkipShellNesting is passed on to
+        /// IwBrep.DeleteFacesAndSurroundingWireEdgesVertices: when set, the regions and shells
+        /// around the removed faces are not repaired.
         /// </summary>
         public void DeleteFaces(IwTArray<IwFace> faces, bool bSkipShellNesting)
         {
@@ -174,9 +175,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 IwAObject pInBrep = GetBrep(pFace);
                 if (pInBrep != null)
                     RemoveRelationship(pInBrep, pFace);
-                pFace.Brep.DeleteFaceAdvanced(pFace, bSkipShellNesting);
                 m_bTopologyDeleted = true;
             }
+            if (faces.Size > 0)
+                faces[0].Brep.DeleteFacesAndSurroundingWireEdgesVertices(faces, bSkipShellNesting, false);
         }
 
         /// <summary>Surface/surface intersection results registered for a surface pair.</summary>

@@ -43,5 +43,33 @@ namespace Teltazo.Tests.Kernel
 				new IwTArray<IwVector3d>());
 			Assert.Equal(1000.0 - 3 * 3 * 10, dVolume, 6);
 		}
+
+		/// <summary>
+		/// Two 10 x 10 x 10 boxes, the second moved by (5, 5, 5), combined as the boolean command
+		/// (018 BrepBooleanCmd) combines its bodies: one closed solid with the faces, edges and
+		/// vertices of the union, difference or intersection, and nothing left of the removed faces.
+		/// </summary>
+		[Theory]
+		[InlineData(IwBooleanOperationType.Union, 12, 30, 20, 1875.0)]
+		[InlineData(IwBooleanOperationType.Difference, 9, 21, 14, 875.0)]
+		[InlineData(IwBooleanOperationType.Intersection, 6, 12, 8, 125.0)]
+		public void TwoOverlappingBoxes_GiveOneClosedSolid(IwBooleanOperationType operation, int faces, int edges, int vertices, double volume)
+		{
+			IwBrep Box(double corner)
+			{
+				IwBrep brep = new IwBrep();
+				new IwPrimitiveCreation(brep.InfiniteRegion).CreateBox(10.0, 10.0, 10.0, new IwAxis2Placement(new IwVector3d(corner, corner, corner)));
+				return brep;
+			}
+			IwBrep box = Box(0.0);
+
+			new IwMerge(box, Box(5.0), box.Tolerance, IwMath.DegreesToRadians(10)).ManifoldBoolean(operation, out IwBrep result);
+
+			Assert.True(result.IsManifoldSolid());
+			Assert.Equal((faces, edges, vertices), (result.GetFaces().Size, result.GetEdges().Size, result.GetVertices().Size));
+			result.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 1.0, out double _, out double dVolume, out IwVector3d _,
+				new IwTArray<IwVector3d>());
+			Assert.Equal(volume, dVolume, 6);
+		}
 	}
 }
