@@ -141,7 +141,7 @@ namespace Teltazo.CommandModes
         {
             // Invalidating first keeps the validity check in ExecuteInternal from skipping the
             // recompute after a parameter change.
-            Invalidate(ValidationTypes.None);
+            Invalidate(ValidationTypes.Geometry);
             if (PreviewCommand == true)
             {
                 PublicExecuteInternal();
@@ -196,7 +196,7 @@ namespace Teltazo.CommandModes
 		#endregion BackgroundThreadCode
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
-            if (IsValid(ValidationTypes.None) == true)
+            if (IsValid(ValidationTypes.Geometry) == true)
                 return new GeomCommandExecutionResult(GeomOperationTypes.ForceFullUpdate | GeomOperationTypes.None | GeomOperationTypes.Error);
             VPGARealBrepObject pRealBrepObject = GetSingleInputObjectOfType<VPGARealBrepObject>();
             // This works on a copy, so sewing and normal unification never alter the input object.
