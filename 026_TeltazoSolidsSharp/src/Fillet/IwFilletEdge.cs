@@ -296,14 +296,15 @@ namespace Teltazo.SolidsSharp.Fillet
             else if (GetOtherVertex(StartVertex) == pConvexVertex)
                 vEndTan = vEndTan * dScaleFactor;
 
+            // The cubic Bezier over [0, 1] with these end points and end derivatives
+            // (InterpolatePoints makes no curve through two points).
             IwTArray<IwVector3d> vPoints = new IwTArray<IwVector3d>();
             vPoints.Add(vStart[0]);
+            vPoints.Add(vStart[0] + vStartTan / 3.0);
+            vPoints.Add(vEnd[0] - vEndTan / 3.0);
             vPoints.Add(vEnd[0]);
-            IwTArray<double> vParams = new IwTArray<double>();
-            vParams.Add(0.0);
-            vParams.Add(1.0);
             IwBSplineCurve pNewCurve;
-            IwBSplineCurve.InterpolatePoints(vPoints, vParams, 3, vStartTan, vEndTan, false, IwCurveParameterizationType.Uniform, out pNewCurve);
+            IwBSplineCurve.CreateControlPointCurve(3, 3, vPoints, null, false, out pNewCurve);
             IwAssert.NotNull(pNewCurve);
             pNewCurve.EditParameterization(interval);
             Curve = pNewCurve;
