@@ -2185,6 +2185,9 @@ public static partial class VulkanPipelineMaster
             }
         }
 
+        // Without a Vulkan backend there are no pipelines to queue on (the Linux viewport's stand-in).
+        if (Graphics.Vulkan == null)
+            return;
         // Disposed meshes are dropped quietly. A null mesh, VB mesh or subset list is asserted as
         // a caller error.
         if (drawable?.IsDisposed == true || drawable?.VBMesh?.IsDisposed == true)
