@@ -176,7 +176,7 @@ namespace Teltazo.AvaloniaUI
 				// the second pass, each parameter is shown exactly once, with the command's own
 				// parameters above the inherited ones. ObjectForTopInTreeParameters entries are
 				// skipped in both passes.
-				if (template.ControlTypes.HasFlag(ParameterControlTypes.None) || template.OwnerType != objWithParam.GetType())
+				if (template.ControlTypes.HasFlag(ParameterControlTypes.ObjectForTopInTreeParameters) || template.OwnerType != objWithParam.GetType())
 				{
 					continue;
 				}
@@ -193,7 +193,7 @@ namespace Teltazo.AvaloniaUI
 				ParameterTemplate template = ParameterTemplate.FindParameterTemplate(objWithParam.GetType(), param.Key);
 				// Second pass: only parameters whose template owner is a base type. It keeps the
 				// Values enumeration order within that group.
-				if (template.ControlTypes.HasFlag(ParameterControlTypes.None) || template.OwnerType == objWithParam.GetType())
+				if (template.ControlTypes.HasFlag(ParameterControlTypes.ObjectForTopInTreeParameters) || template.OwnerType == objWithParam.GetType())
 				{
 					continue;
 				}
@@ -339,7 +339,7 @@ namespace Teltazo.AvaloniaUI
 			}
 
 			// Special selection list for the targets of boolean operations.
-			if (template.ControlTypes.HasFlag(ParameterControlTypes.None))
+			if (template.ControlTypes.HasFlag(ParameterControlTypes.SpecialSelectionListBoolean))
 			{
 				// If the command is not an AbstractTopLevelBrepCommand, execution falls through to
 				// the generic handling below.

@@ -18,7 +18,7 @@ public class ExtrudeCutCmd : SketchBasedCommands
 {
   public override string BooleanResultOperationName => "Extrude Cut";
 
-  [Param(Title = "Boolean targets", Default = false, ControlFlags = ParameterControlTypes.None)]
+  [Param(Title = "Boolean targets", Default = false, ControlFlags = ParameterControlTypes.SpecialSelectionListBoolean)]
   public bool BooleanTargetsSelectionList { get => false; set { } }
 
   public override IwPostCreationOperation PostCreationOperation { get => IwPostCreationOperation.Cutting; set { } }

@@ -27,7 +27,7 @@ namespace Teltazo.CommandModes
 			}
 		}
 
-		[Param(Title = "Boolean targets", Default = false, ControlFlags = ParameterControlTypes.None )]
+		[Param(Title = "Boolean targets", Default = false, ControlFlags = ParameterControlTypes.SpecialSelectionListBoolean )]
 		public bool BooleanTargetsSelectionList { get { return false; } set { } }
 
 		[Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.SelectionList0),

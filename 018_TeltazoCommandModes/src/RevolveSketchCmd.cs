@@ -37,7 +37,7 @@ namespace Teltazo.CommandModes
         /// </summary>
         [Param(Title = "Boolean targets",
             Default = false,
-            ControlFlags = ParameterControlTypes.None)]
+            ControlFlags = ParameterControlTypes.SpecialSelectionListBoolean)]
         public bool BooleanTargetsSelectionList
         {
             get { return false; }

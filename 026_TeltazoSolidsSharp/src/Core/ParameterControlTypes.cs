@@ -27,5 +27,7 @@ public enum ParameterControlTypes
     /// <summary>
     /// ReadOnly is bit 8, value 256.
     /// </summary>
-    ReadOnly = 1 << 8
+    ReadOnly = 1 << 8,
+    ObjectForTopInTreeParameters = 1 << 9,
+    SpecialSelectionListBoolean = 1 << 10
 }
