@@ -616,7 +616,7 @@ namespace Teltazo.CommandModes
 			// When the tag cache is valid, a copy of the stored part brep is returned. This skips
 			// a rebuild and keeps the cached brep unchanged. If no part exists yet, the code falls
 			// through and rebuilds.
-			if( IsValid(ValidationTypes.None) )
+			if( IsValid(ValidationTypes.CommandTagCache) )
 			{
 				prevBrepObj = null;
 

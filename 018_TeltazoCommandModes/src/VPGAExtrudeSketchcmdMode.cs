@@ -349,6 +349,19 @@ public partial class VPGAExtrudeSketchCmdMode : BrepSketchBasedCmdModes
         Global.RepaintAllViews();
     }
 
+    public override void CreateGizmos()
+    {
+        ExtrudeTopGizmo = new ExtrudeGizmo("ExtrudeTop", Global.OpenContext.GizmoObjContainer, SketchObj, this, UpdateExtrudeGizmo);
+        ExtrudeOffsetGizmo = new ExtrudeGizmo("ExtrudeOffset", Global.OpenContext.GizmoObjContainer, SketchObj, this, UpdateExtrudeOffsetGizmo);
+        ExtrudeBottomGizmo = new ExtrudeGizmo("ExtrudeBottom", Global.OpenContext.GizmoObjContainer, SketchObj, this, UpdateExtrudeBottomGizmo);
+        foreach (ExtrudeGizmo gizmo in new[] { ExtrudeTopGizmo, ExtrudeOffsetGizmo, ExtrudeBottomGizmo })
+        {
+            gizmo.GizmoOnBeginEvent += BeginTransformEvent;
+            gizmo.GizmoOnEndEvent += EndTransformEvent;
+        }
+        SnapGizmoPlacements();
+    }
+
     public override void BeginTransformEvent(Gizmo gizmo, int x, int y)
     {
         if (gizmo == ExtrudeTopGizmo)

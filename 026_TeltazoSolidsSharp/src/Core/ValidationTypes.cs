@@ -27,7 +27,7 @@ namespace Teltazo.SolidsSharp.Core;
 public enum ValidationTypes : long
 {
     /// <summary>
-    /// Stored as a long; bits 0 to 20 are defined.
+    /// Stored as a long; bits 0 to 21 are defined.
     /// </summary>
     None = 0,
     WireGraphics = 1L << 0,
@@ -60,6 +60,7 @@ public enum ValidationTypes : long
     /// </summary>
     SketchConstraints = 1L << 19,
     SilhouetteCurvesGraphics = 1L << 20,
+    CommandTagCache = 1L << 21,
     /// <summary>
     /// AllGraphics holds the graphics bits only; it has no Geometry, Shader, join, selection or
     /// full-update bits. A new graphics bit must be added here too.

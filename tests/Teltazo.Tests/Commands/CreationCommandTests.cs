@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -7,6 +8,8 @@ using Teltazo.AvaloniaUI;
 using Teltazo.CommandModes;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Sketch;
+using Teltazo.SubCommands;
 using Teltazo.Tests.App;
 using Teltazo.VPGATopLevelObjects;
 using Xunit;
@@ -26,6 +29,64 @@ namespace Teltazo.Tests.Commands
 			brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25, out double _, out double dVolume, out IwVector3d _,
 				new IwTArray<IwVector3d>());
 			return dVolume;
+		}
+
+		// A 10 x 20 rectangle drawn by the sketch's Corner Rectangle tool (its command, from two
+		// corners, then the sketch's solve) on the document's first construction plane, selected.
+		private static VPGASketchObject SelectedRectangleSketch()
+		{
+			var plane = Global.OpenContext.GraphicObjContainer.GetChildrenRecursive<VPGAConstructionPlane>().First();
+			var sketch = new IwSketch();
+			var corners = new IwTArray<IwSketchVertexCreationInfo>();
+			corners.Add(new IwSketchVertexCreationInfo(new IwVector3d(0, 0, 0), Guid.Empty));
+			corners.Add(new IwSketchVertexCreationInfo(new IwVector3d(10, 20, 0), Guid.Empty));
+			new CreateSketchCornerRectangleCmd(new SketchExecutive { Sketch = sketch }, corners).PublicExecuteInternal();
+			Assert.Equal(SolverResultFlag.Ok, GlobalLibrary.GlobalCallback.SketchLoadConstraintsAndSolve(sketch));
+			sketch.UpdateCurves();
+			var container = new SketchContainerCmd(null);
+			var sketchObject = new VPGASketchObject(container, sketch, plane);
+			Global.OpenContext.ActivePart.AddCommandBeforeRollback(container);
+			Global.OpenContext.ObjectExec.Select(sketchObject, SelectAction.ClearSelectionListFirst);
+			return sketchObject;
+		}
+
+		[Fact]
+		public void ExtrudeOfAClosedRectangle_IsOneClosedSolid()
+		{
+			IwBrep brep = app.Run(() =>
+			{
+				SelectedRectangleSketch();
+				UIBrepModelingCommands.ExtrudeSketchCommand.Execute(null);
+				Dispatcher.UIThread.RunJobs();
+				var extrude = (ExtrudeSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
+				// Extruded by itself (N), not combined with what the document already holds.
+				extrude.PostCreationOperation = IwPostCreationOperation.NoOperations;
+				extrude.DistanceUp = new Distance(5);
+				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+				return extrude.GetSingleChild<VPGABrepObject>()?.Brep;
+			});
+
+			Assert.True(brep.IsManifoldSolid());
+			Assert.Equal(10 * 20 * 5, Volume(brep), 6);
+		}
+
+		[Fact]
+		public void RevolveOfAClosedRectangleAFullTurnAboutItsSide_IsOneClosedCylinder()
+		{
+			IwBrep brep = app.Run(() =>
+			{
+				SelectedRectangleSketch();
+				UIBrepModelingCommands.RevolveSketchCommand.Execute(null);
+				Dispatcher.UIThread.RunJobs();
+				var revolve = (RevolveSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
+				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+				return revolve.GetSingleChild<VPGABrepObject>()?.Brep;
+			});
+
+			// The command turns the profile about the sketch's Y axis, here the rectangle's side of
+			// length 20: a cylinder of radius 10.
+			Assert.True(brep.IsManifoldSolid());
+			Assert.Equal(Math.PI * 10 * 10 * 20, Volume(brep), 0.002 * Math.PI * 10 * 10 * 20);
 		}
 
 		[Fact]

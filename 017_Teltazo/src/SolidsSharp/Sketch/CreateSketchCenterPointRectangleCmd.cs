@@ -113,10 +113,10 @@ namespace Teltazo.SolidsSharp.Sketch
             // independently.
             if (!RemoveConstraints)
             {
-                IwSketchConstraint dc11 = new IwSketchConstraint(IwConstraintType.VerticalConstraint, cS, l2);
-                IwSketchConstraint d11 = new IwSketchConstraint(IwConstraintType.VerticalConstraint, cS, l1);
-                IwSketchConstraint d12 = new IwSketchConstraint(IwConstraintType.HorizontalConstraint, cS, l3);
-                IwSketchConstraint d13 = new IwSketchConstraint(IwConstraintType.HorizontalConstraint, cS, l4);
+                IwSketchConstraint dc11 = new IwSketchConstraint(IwConstraintType.HorizontalConstraint, cS, l2);
+                IwSketchConstraint d11 = new IwSketchConstraint(IwConstraintType.HorizontalConstraint, cS, l1);
+                IwSketchConstraint d12 = new IwSketchConstraint(IwConstraintType.VerticalConstraint, cS, l3);
+                IwSketchConstraint d13 = new IwSketchConstraint(IwConstraintType.VerticalConstraint, cS, l4);
             }
             Core.IwTArray<IwSketchEdge> rectEdges = new Core.IwTArray<IwSketchEdge>();
             rectEdges.Add(l1);

@@ -111,10 +111,10 @@ namespace Teltazo.SolidsSharp.Sketch
             // persisted value.
             if (!RemoveConstraints)
             {
-                IwSketchConstraint d1 = new IwSketchConstraint(IwConstraintType.VerticalConstraint, cS, l2);
-                IwSketchConstraint d2 = new IwSketchConstraint(IwConstraintType.VerticalConstraint, cS, l1);
-                IwSketchConstraint d3 = new IwSketchConstraint(IwConstraintType.HorizontalConstraint, cS, l3);
-                IwSketchConstraint d4 = new IwSketchConstraint(IwConstraintType.HorizontalConstraint, cS, l4);
+                IwSketchConstraint d1 = new IwSketchConstraint(IwConstraintType.HorizontalConstraint, cS, l2);
+                IwSketchConstraint d2 = new IwSketchConstraint(IwConstraintType.HorizontalConstraint, cS, l1);
+                IwSketchConstraint d3 = new IwSketchConstraint(IwConstraintType.VerticalConstraint, cS, l3);
+                IwSketchConstraint d4 = new IwSketchConstraint(IwConstraintType.VerticalConstraint, cS, l4);
             }
             // This command records no entries in NewEdgeIDs and never calls
             // IDMappersGenerateUniqueIDs, although the center-point version does both.
