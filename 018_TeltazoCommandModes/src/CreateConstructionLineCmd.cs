@@ -252,12 +252,6 @@ public class CreateConstructionLineCmd : AbstractInteractiveBrepCommand
 
 	protected override GeomCommandExecutionResult ExecuteInternal()
 	{
-		// Without a picked origin there is nothing to build, so this returns an invalid,
-		// not-executed result and leaves the stored parameters untouched.
-		if (ExternalSelection.SelectionGroups.Size == 0 || ExternalSelection.SelectionGroups.FirstElement.SelectionTags.Size == 0)
-		{
-			return new GeomCommandExecutionResult(GeomOperationTypes.None | GeomOperationTypes.None | GeomOperationTypes.Error | GeomOperationTypes.None);
-		}
 		// Suppressed while origin and axis are written in several steps, so listeners see only the
 		// final values once it is turned back on.
 		DisablePropertyChangeNotification = true;

@@ -31,22 +31,24 @@ namespace Teltazo.Tests.Commands
 			return dVolume;
 		}
 
-		// A 10 x 20 rectangle drawn by the sketch's Corner Rectangle tool (its command, from two
-		// corners, then the sketch's solve) on the document's first construction plane, selected.
-		private static VPGASketchObject SelectedRectangleSketch()
+		// A width x height rectangle drawn by the sketch's Corner Rectangle tool (its command, from
+		// two corners, then the sketch's solve) in a sketch on the document's first construction
+		// plane, raised by z, and selected.
+		private static VPGASketchObject SelectedRectangleSketch(double width = 10, double height = 20, double z = 0,
+			SelectAction selection = SelectAction.ClearSelectionListFirst)
 		{
 			var plane = Global.OpenContext.GraphicObjContainer.GetChildrenRecursive<VPGAConstructionPlane>().First();
-			var sketch = new IwSketch();
+			var sketch = new IwSketch { SketchPlane = new IwAxis2Placement(new IwVector3d(0, 0, z)) };
 			var corners = new IwTArray<IwSketchVertexCreationInfo>();
 			corners.Add(new IwSketchVertexCreationInfo(new IwVector3d(0, 0, 0), Guid.Empty));
-			corners.Add(new IwSketchVertexCreationInfo(new IwVector3d(10, 20, 0), Guid.Empty));
+			corners.Add(new IwSketchVertexCreationInfo(new IwVector3d(width, height, 0), Guid.Empty));
 			new CreateSketchCornerRectangleCmd(new SketchExecutive { Sketch = sketch }, corners).PublicExecuteInternal();
 			Assert.Equal(SolverResultFlag.Ok, GlobalLibrary.GlobalCallback.SketchLoadConstraintsAndSolve(sketch));
 			sketch.UpdateCurves();
 			var container = new SketchContainerCmd(null);
 			var sketchObject = new VPGASketchObject(container, sketch, plane);
 			Global.OpenContext.ActivePart.AddCommandBeforeRollback(container);
-			Global.OpenContext.ObjectExec.Select(sketchObject, SelectAction.ClearSelectionListFirst);
+			Global.OpenContext.ObjectExec.Select(sketchObject, selection);
 			return sketchObject;
 		}
 
@@ -87,6 +89,28 @@ namespace Teltazo.Tests.Commands
 			// length 20: a cylinder of radius 10.
 			Assert.True(brep.IsManifoldSolid());
 			Assert.Equal(Math.PI * 10 * 10 * 20, Volume(brep), 0.002 * Math.PI * 10 * 10 * 20);
+		}
+
+		[Fact]
+		public void CreateAxis_AClickInTheViewportAddsAnAxis()
+		{
+			int axes = app.Run(() =>
+			{
+				int before = Global.OpenContext.GraphicObjContainer.GetChildrenRecursive<VPGAConstructionLine>().Count();
+				UIBrepModelingCommands.CreateConstructionLineCommand.Execute(null);
+				Dispatcher.UIThread.RunJobs();
+				// The user moves into the viewport's middle, where nothing is to be picked, and
+				// clicks: the axis takes the panel's origin and direction.
+				var mode = (ConstructionLineCmdMode)Global.CommandModeController.CurrentCommandMode;
+				int x = (int)(Global.ActiveViewport.Width / 2), y = (int)(Global.ActiveViewport.Height / 2);
+				mode.MouseMoveXY(x, y, false);
+				mode.MouseDown(null, new IwMouseData(x, y) { LeftButton = true });
+				mode.MouseUp(null, new IwMouseData(x, y) { LeftButton = true });
+				mode.AcceptAndPopCommandMode();
+				return Global.OpenContext.GraphicObjContainer.GetChildrenRecursive<VPGAConstructionLine>().Count() - before;
+			});
+
+			Assert.Equal(1, axes);
 		}
 
 		[Fact]
