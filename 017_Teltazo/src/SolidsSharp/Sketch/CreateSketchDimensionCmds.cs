@@ -123,8 +123,9 @@ namespace Teltazo.SolidsSharp.Sketch
 				{
 					dim.ConstraintClass = IwConstraintClass.ReferenceConstraint;
 				}
-				// The real value is restored whatever the outcome of the solve.
+				// The real value is restored whatever the outcome of the solve, and solved again.
 				dim.Value = value;
+				GlobalLibrary.GlobalCallback.SketchLoadConstraintsAndSolve(SketchExec.Sketch);
 
 				SketchExec.Validate(ValidationTypes.None);
 				if (!SketchExec.IsValid(ValidationTypes.None))
