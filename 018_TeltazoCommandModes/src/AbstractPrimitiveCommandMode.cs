@@ -363,6 +363,14 @@ public class AbstractPrimitiveCommandMode : AbsInteractiveBrepCmdModes
  
 
  
+ public override void CreateGizmos()
+ {
+   XFormGizmo = new TransformGizmo("PrimitiveGizmo", Global.OpenContext.GizmoObjContainer, CurrentTopLevelCommand.GeometryObject, this, UpdateTransformGizmo);
+   XFormGizmo.GizmoOnBeginEvent += BeginTransformEvent;
+   XFormGizmo.GizmoOnEndEvent += EndTransformEvent;
+   SnapGizmoPlacements();
+ }
+
  /// <summary>
  /// Gizmos are shown only once placement by the mouse has ended.
  /// </summary>

@@ -116,7 +116,7 @@ namespace Teltazo.Tests.Commands
 		[Fact]
 		public void BoxPanel_ShowsItsSizeFields_AndTypedSizesMakeThatBox()
 		{
-			double volume = app.Run(() =>
+			var (volume, placing) = app.Run(() =>
 			{
 				UIBrepModelingCommands.CreateBoxCommand.Execute(null);
 				Dispatcher.UIThread.RunJobs();
@@ -131,11 +131,17 @@ namespace Teltazo.Tests.Commands
 					field.MyTextBox.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
 					Dispatcher.UIThread.RunJobs();
 				}
-				Global.CommandModeController.ClearCommandStack();
-				return Volume(box.GetPrimitiveBrep());
+				// Then clicks in the viewport to place it and accepts it with the right button.
+				var mode = (AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode;
+				int x = (int)(Global.ActiveViewport.Width / 2), y = (int)(Global.ActiveViewport.Height / 2);
+				mode.MouseDown(null, new IwMouseData(x, y) { LeftButton = true });
+				mode.MouseUp(null, new IwMouseData(x, y) { LeftButton = true });
+				mode.MouseUp(null, new IwMouseData(x, y) { RightButton = true });
+				return (Volume(box.GetPrimitiveBrep()), Global.DynamicModeActive);
 			});
 
 			Assert.Equal(10 * 20 * 30, volume, 6);
+			Assert.False(placing);
 		}
 	}
 }
