@@ -27,7 +27,7 @@ namespace Teltazo.CommandModes
 			}
 		}
 
-		[Param(Title = "Boolean targets", Default = false, ControlFlags = ParameterControlTypes.None )]
+		[Param(Title = "Boolean targets", Default = false, ControlFlags = ParameterControlTypes.SpecialSelectionListBoolean )]
 		public bool BooleanTargetsSelectionList { get { return false; } set { } }
 
 		[Param(Title = "SelectionList0", Default = false, ControlFlags = ParameterControlTypes.SelectionList0),
@@ -616,7 +616,7 @@ namespace Teltazo.CommandModes
 			// When the tag cache is valid, a copy of the stored part brep is returned. This skips
 			// a rebuild and keeps the cached brep unchanged. If no part exists yet, the code falls
 			// through and rebuilds.
-			if( IsValid(ValidationTypes.None) )
+			if( IsValid(ValidationTypes.CommandTagCache) )
 			{
 				prevBrepObj = null;
 

@@ -1,0 +1,147 @@
+using System;
+using System.Linq;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Teltazo.AvaloniaUI;
+using Teltazo.CommandModes;
+using Teltazo.SolidsSharp.Brep;
+using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Sketch;
+using Teltazo.SubCommands;
+using Teltazo.Tests.App;
+using Teltazo.VPGATopLevelObjects;
+using Xunit;
+
+namespace Teltazo.Tests.Commands
+{
+	/// <summary>
+	/// The Creation tab's commands, started as their ribbon buttons start them (their routed
+	/// commands) in the main window built as App builds it.
+	/// </summary>
+	[Collection("Main window")]
+	public sealed class CreationCommandTests(MainWindowSession app)
+	{
+		// Volume from the tessellation, as the kernel's tests take it.
+		private static double Volume(IwBrep brep)
+		{
+			brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25, out double _, out double dVolume, out IwVector3d _,
+				new IwTArray<IwVector3d>());
+			return dVolume;
+		}
+
+		// A width x height rectangle drawn by the sketch's Corner Rectangle tool (its command, from
+		// two corners, then the sketch's solve) in a sketch on the document's first construction
+		// plane, raised by z, and selected.
+		private static VPGASketchObject SelectedRectangleSketch(double width = 10, double height = 20, double z = 0,
+			SelectAction selection = SelectAction.ClearSelectionListFirst)
+		{
+			var plane = Global.OpenContext.GraphicObjContainer.GetChildrenRecursive<VPGAConstructionPlane>().First();
+			var sketch = new IwSketch { SketchPlane = new IwAxis2Placement(new IwVector3d(0, 0, z)) };
+			var corners = new IwTArray<IwSketchVertexCreationInfo>();
+			corners.Add(new IwSketchVertexCreationInfo(new IwVector3d(0, 0, 0), Guid.Empty));
+			corners.Add(new IwSketchVertexCreationInfo(new IwVector3d(width, height, 0), Guid.Empty));
+			new CreateSketchCornerRectangleCmd(new SketchExecutive { Sketch = sketch }, corners).PublicExecuteInternal();
+			Assert.Equal(SolverResultFlag.Ok, GlobalLibrary.GlobalCallback.SketchLoadConstraintsAndSolve(sketch));
+			sketch.UpdateCurves();
+			var container = new SketchContainerCmd(null);
+			var sketchObject = new VPGASketchObject(container, sketch, plane);
+			Global.OpenContext.ActivePart.AddCommandBeforeRollback(container);
+			Global.OpenContext.ObjectExec.Select(sketchObject, selection);
+			return sketchObject;
+		}
+
+		[Fact]
+		public void ExtrudeOfAClosedRectangle_IsOneClosedSolid()
+		{
+			IwBrep brep = app.Run(() =>
+			{
+				SelectedRectangleSketch();
+				UIBrepModelingCommands.ExtrudeSketchCommand.Execute(null);
+				Dispatcher.UIThread.RunJobs();
+				var extrude = (ExtrudeSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
+				// Extruded by itself (N), not combined with what the document already holds.
+				extrude.PostCreationOperation = IwPostCreationOperation.NoOperations;
+				extrude.DistanceUp = new Distance(5);
+				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+				return extrude.GetSingleChild<VPGABrepObject>()?.Brep;
+			});
+
+			Assert.True(brep.IsManifoldSolid());
+			Assert.Equal(10 * 20 * 5, Volume(brep), 6);
+		}
+
+		[Fact]
+		public void RevolveOfAClosedRectangleAFullTurnAboutItsSide_IsOneClosedCylinder()
+		{
+			IwBrep brep = app.Run(() =>
+			{
+				SelectedRectangleSketch();
+				UIBrepModelingCommands.RevolveSketchCommand.Execute(null);
+				Dispatcher.UIThread.RunJobs();
+				var revolve = (RevolveSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
+				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+				return revolve.GetSingleChild<VPGABrepObject>()?.Brep;
+			});
+
+			// The command turns the profile about the sketch's Y axis, here the rectangle's side of
+			// length 20: a cylinder of radius 10.
+			Assert.True(brep.IsManifoldSolid());
+			Assert.Equal(Math.PI * 10 * 10 * 20, Volume(brep), 0.002 * Math.PI * 10 * 10 * 20);
+		}
+
+		[Fact]
+		public void CreateAxis_AClickInTheViewportAddsAnAxis()
+		{
+			int axes = app.Run(() =>
+			{
+				int before = Global.OpenContext.GraphicObjContainer.GetChildrenRecursive<VPGAConstructionLine>().Count();
+				UIBrepModelingCommands.CreateConstructionLineCommand.Execute(null);
+				Dispatcher.UIThread.RunJobs();
+				// The user moves into the viewport's middle, where nothing is to be picked, and
+				// clicks: the axis takes the panel's origin and direction.
+				var mode = (ConstructionLineCmdMode)Global.CommandModeController.CurrentCommandMode;
+				int x = (int)(Global.ActiveViewport.Width / 2), y = (int)(Global.ActiveViewport.Height / 2);
+				mode.MouseMoveXY(x, y, false);
+				mode.MouseDown(null, new IwMouseData(x, y) { LeftButton = true });
+				mode.MouseUp(null, new IwMouseData(x, y) { LeftButton = true });
+				mode.AcceptAndPopCommandMode();
+				return Global.OpenContext.GraphicObjContainer.GetChildrenRecursive<VPGAConstructionLine>().Count() - before;
+			});
+
+			Assert.Equal(1, axes);
+		}
+
+		[Fact]
+		public void BoxPanel_ShowsItsSizeFields_AndTypedSizesMakeThatBox()
+		{
+			var (volume, placing) = app.Run(() =>
+			{
+				UIBrepModelingCommands.CreateBoxCommand.Execute(null);
+				Dispatcher.UIThread.RunJobs();
+				var box = (CreateBrepBoxCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
+				var panel = (Control)box.AttachedUIComponent;
+				// The user types each size into its field and presses Enter.
+				foreach (var (name, text) in new[] { ("XLength", "10"), ("YWidth", "20"), ("ZHeight", "30") })
+				{
+					var field = panel.GetLogicalDescendants().OfType<WpfParsedUnitNumberBox>().Single(f => f.Name == name);
+					field.MyTextBox.Focus();
+					field.MyTextBox.RaiseEvent(new TextInputEventArgs { RoutedEvent = InputElement.TextInputEvent, Text = text });
+					field.MyTextBox.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+					Dispatcher.UIThread.RunJobs();
+				}
+				// Then clicks in the viewport to place it and accepts it with the right button.
+				var mode = (AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode;
+				int x = (int)(Global.ActiveViewport.Width / 2), y = (int)(Global.ActiveViewport.Height / 2);
+				mode.MouseDown(null, new IwMouseData(x, y) { LeftButton = true });
+				mode.MouseUp(null, new IwMouseData(x, y) { LeftButton = true });
+				mode.MouseUp(null, new IwMouseData(x, y) { RightButton = true });
+				return (Volume(box.GetPrimitiveBrep()), Global.DynamicModeActive);
+			});
+
+			Assert.Equal(10 * 20 * 30, volume, 6);
+			Assert.False(placing);
+		}
+	}
+}
