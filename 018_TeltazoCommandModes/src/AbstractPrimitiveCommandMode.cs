@@ -363,13 +363,6 @@ public class AbstractPrimitiveCommandMode : AbsInteractiveBrepCmdModes
  
 
  
- public override void CreateGizmos()
- {
-   XFormGizmo = new TransformGizmo("PrimitiveGizmo", Global.OpenContext.GizmoObjContainer, CurrentTopLevelCommand.GeometryObject, this, UpdateTransformGizmo);
-   XFormGizmo.GizmoOnBeginEvent += BeginTransformEvent;
-   XFormGizmo.GizmoOnEndEvent += EndTransformEvent;
-   SnapGizmoPlacements();
- }
 
  /// <summary>
  /// Makes the move handle: SnapGizmoPlacements puts it on the command's origin and axes, and
