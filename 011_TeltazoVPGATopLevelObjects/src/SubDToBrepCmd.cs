@@ -226,14 +226,13 @@ namespace Teltazo.VPGATopLevelObjects {
 
 			newBrep = inputObj.CreateBrepFromSubDWithProgress(ConversionType, SubdivisionQuality, SubdivisionLevels, OptimizeForShrinkWrap, out IwSubDToBrepTags subDToBrepTags);
 
-			// Tags are moved before the null check so subDToBrepTags can be disposed on every
-			// path.
-			TagFacesOfBrepUsingSubDTags(newBrep, subDToBrepTags);
-			subDToBrepTags.Dispose();
-
 			if (newBrep == null) {
+				subDToBrepTags?.Dispose();
 				return new GeomCommandExecutionResult(GeomOperationTypes.All);
 			}
+
+			TagFacesOfBrepUsingSubDTags(newBrep, subDToBrepTags);
+			subDToBrepTags.Dispose();
 
 			if (inputObj.SubDExec.UsingSymmetry) {
 				using (IwTArray<IwFace> faces = newBrep.GetFaces()) {
