@@ -175,7 +175,7 @@ namespace Teltazo.SubCommands
                 }
                 else if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
                 {
-                    SubDExec.SymmetryType = IwSymmetryType.ZSymmetry;
+                    SubDExec.SymmetryType = IwSymmetryType.ZXSymmetry;
                     IwAxis2Placement oldPlane = SubDExec.SymmetryPlane;
                     IwVector3d z1 = oldPlane.ZAxis;
                     IwVector3d z2 = m_predefinedSymmetryPlane.ZAxis;
@@ -200,9 +200,9 @@ namespace Teltazo.SubCommands
                     SubDExec.SymmetryPlane = new IwAxis2Placement(intersectionPoint, y, x);
 
                 }
-                else if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
+                else if (SubDExec.SymmetryType == IwSymmetryType.ZXSymmetry)
                 {
-                    SubDExec.SymmetryType = IwSymmetryType.NoSymmetry;
+                    SubDExec.SymmetryType = IwSymmetryType.ZXYSymmetry;
                 }
             }
 
@@ -408,7 +408,7 @@ namespace Teltazo.SubCommands
                 }
                 else if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
                 {
-                    SubDExec.SymmetryType = IwSymmetryType.ZSymmetry;
+                    SubDExec.SymmetryType = IwSymmetryType.ZXSymmetry;
                     IwAxis2Placement oldPlane = SubDExec.SymmetryPlane;
                     IwVector3d z1 = oldPlane.ZAxis;
                     IwVector3d z2 = normalOfVerticesToBeMirrored;
@@ -435,9 +435,9 @@ namespace Teltazo.SubCommands
                     // For the XYPlane stage, 409 reads it back as XAxis.
                     SubDExec.SymmetryPlane = new IwAxis2Placement(intersectionPoint, y, x);
                 }
-                else if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
+                else if (SubDExec.SymmetryType == IwSymmetryType.ZXSymmetry)
                 {
-                    SubDExec.SymmetryType = IwSymmetryType.NoSymmetry;
+                    SubDExec.SymmetryType = IwSymmetryType.ZXYSymmetry;
                     IwAxis2Placement oldPlane = SubDExec.SymmetryPlane;
                     IwVector3d faceCenterPoint;
                     // The new origin is the point shared by the picked plane and the two existing
@@ -460,11 +460,11 @@ namespace Teltazo.SubCommands
             // below.
             IwVector3d normalVectorOfSymmetryPlane = SubDExec.SymmetryPlane.ZAxis;
 
-            if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
+            if (SubDExec.SymmetryType == IwSymmetryType.ZXSymmetry)
             {
                 normalVectorOfSymmetryPlane = SubDExec.SymmetryPlane.XAxis;
             }
-            else if (SubDExec.SymmetryType == IwSymmetryType.NoSymmetry)
+            else if (SubDExec.SymmetryType == IwSymmetryType.ZXYSymmetry)
             {
                 normalVectorOfSymmetryPlane = SubDExec.SymmetryPlane.YAxis;
             }
@@ -479,11 +479,11 @@ namespace Teltazo.SubCommands
                     {
                         vertex.IsOnSymmetryZPlane = true;
                     }
-                    else if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
+                    else if (SubDExec.SymmetryType == IwSymmetryType.ZXSymmetry)
                     {
                         vertex.IsOnSymmetryXPlane = true;
                     }
-                    else if (SubDExec.SymmetryType == IwSymmetryType.NoSymmetry)
+                    else if (SubDExec.SymmetryType == IwSymmetryType.ZXYSymmetry)
                     {
                         vertex.IsOnSymmetryYPlane = true;
                     }
@@ -607,11 +607,11 @@ namespace Teltazo.SubCommands
                                 {
                                     vertex.IsOnSymmetryZPlane = true;
                                 }
-                                if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
+                                if (SubDExec.SymmetryType == IwSymmetryType.ZXSymmetry)
                                 {
                                     vertex.IsOnSymmetryXPlane = true;
                                 }
-                                if (SubDExec.SymmetryType == IwSymmetryType.NoSymmetry)
+                                if (SubDExec.SymmetryType == IwSymmetryType.ZXYSymmetry)
                                 {
                                     vertex.IsOnSymmetryYPlane = true;
                                 }
@@ -625,11 +625,11 @@ namespace Teltazo.SubCommands
                                 {
                                     vertex.IsOnSymmetryZPlane = true;
                                 }
-                                if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
+                                if (SubDExec.SymmetryType == IwSymmetryType.ZXSymmetry)
                                 {
                                     vertex.IsOnSymmetryXPlane = true;
                                 }
-                                if (SubDExec.SymmetryType == IwSymmetryType.NoSymmetry)
+                                if (SubDExec.SymmetryType == IwSymmetryType.ZXYSymmetry)
                                 {
                                     vertex.IsOnSymmetryYPlane = true;
                                 }
@@ -669,11 +669,11 @@ namespace Teltazo.SubCommands
                         {
                             vertex.IsOnSymmetryZPlane = true;
                         }
-                        else if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
+                        else if (SubDExec.SymmetryType == IwSymmetryType.ZXSymmetry)
                         {
                             vertex.IsOnSymmetryXPlane = true;
                         }
-                        else if (SubDExec.SymmetryType == IwSymmetryType.NoSymmetry)
+                        else if (SubDExec.SymmetryType == IwSymmetryType.ZXYSymmetry)
                         {
                             vertex.IsOnSymmetryYPlane = true;
                         }
@@ -684,11 +684,11 @@ namespace Teltazo.SubCommands
                         {
                             vertex.IsOnSymmetryZPlane = false;
                         }
-                        if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
+                        if (SubDExec.SymmetryType == IwSymmetryType.ZXSymmetry)
                         {
                             vertex.IsOnSymmetryXPlane = false;
                         }
-                        if (SubDExec.SymmetryType == IwSymmetryType.NoSymmetry)
+                        if (SubDExec.SymmetryType == IwSymmetryType.ZXYSymmetry)
                         {
                             vertex.IsOnSymmetryYPlane = false;
                         }
@@ -705,11 +705,11 @@ namespace Teltazo.SubCommands
                         {
                             vertex.IsOnSymmetryZPlane = true;
                         }
-                        if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
+                        if (SubDExec.SymmetryType == IwSymmetryType.ZXSymmetry)
                         {
                             vertex.IsOnSymmetryXPlane = true;
                         }
-                        if (SubDExec.SymmetryType == IwSymmetryType.NoSymmetry)
+                        if (SubDExec.SymmetryType == IwSymmetryType.ZXYSymmetry)
                         {
                             vertex.IsOnSymmetryYPlane = true;
                         }
@@ -720,11 +720,11 @@ namespace Teltazo.SubCommands
                         {
                             vertex.IsOnSymmetryZPlane = false;
                         }
-                        if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
+                        if (SubDExec.SymmetryType == IwSymmetryType.ZXSymmetry)
                         {
                             vertex.IsOnSymmetryXPlane = false;
                         }
-                        if (SubDExec.SymmetryType == IwSymmetryType.NoSymmetry)
+                        if (SubDExec.SymmetryType == IwSymmetryType.ZXYSymmetry)
                         {
                             vertex.IsOnSymmetryYPlane = false;
                         }
@@ -834,11 +834,11 @@ namespace Teltazo.SubCommands
             }
             // Steps the symmetry stage back by one, the reverse of the advance made in
             // ExecuteInternal.
-            if (SubDExec.SymmetryType == IwSymmetryType.NoSymmetry)
+            if (SubDExec.SymmetryType == IwSymmetryType.ZXYSymmetry)
             {
-                SubDExec.SymmetryType = IwSymmetryType.ZSymmetry;
+                SubDExec.SymmetryType = IwSymmetryType.ZXSymmetry;
             }
-            else if (SubDExec.SymmetryType == IwSymmetryType.ZSymmetry)
+            else if (SubDExec.SymmetryType == IwSymmetryType.ZXSymmetry)
             {
                 SubDExec.SymmetryType = IwSymmetryType.ZSymmetry;
             }
