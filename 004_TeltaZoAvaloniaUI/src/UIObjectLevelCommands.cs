@@ -1297,7 +1297,7 @@ namespace Teltazo.AvaloniaUI
 
             foreach (AbsGeometricObject geomObject in ch)
             {
-                if (geomObject.GetType() == typeof(VPGABrepObject))
+                if (geomObject is VPGARealBrepObject || geomObject.GetType() == typeof(VPGABrepObject))
                 {
                     VPGABrepObject brepObject = geomObject as VPGABrepObject;
                     double brepTol = 0.010;
