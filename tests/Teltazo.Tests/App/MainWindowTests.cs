@@ -11,6 +11,7 @@ using Avalonia.Headless;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Teltazo.AvaloniaUI;
+using Teltazo.CommandModes;
 using Teltazo.Cyborg3D;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
@@ -114,8 +115,10 @@ public sealed class MainWindowSession : System.IDisposable
     /// <summary>
     /// Plays the user at the message boxes the program opens while it runs (the main window's own
     /// licence look-up refuses and says so): each is read and closed with its default button.
+    /// The one started with the window does not tick in later dispatches, so a test whose job
+    /// opens a box answers it with its own for the length of its dispatch.
     /// </summary>
-    static System.IDisposable AnswerMessageBoxes(List<string> seen)
+    public static System.IDisposable AnswerMessageBoxes(List<string> seen)
     {
         var open = new List<Window>();
         var opened = Avalonia.Controls.Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) => open.Add((Window)s));
@@ -178,5 +181,35 @@ public sealed class MainWindowTests(MainWindowSession app)
         // three construction planes a new document starts with.
         Assert.True(document);
         Assert.Equal(new[] { "VPGAConstructionPlane", "VPGAConstructionPlane", "VPGAConstructionPlane" }, app.SceneAtStart);
+    }
+
+    /// <summary>
+    /// Object ▸ Get Physical Properties of a selected 10 x 20 x 30 B-rep box (the box command's
+    /// result object, as the program makes it) shows the box's area and volume.
+    /// </summary>
+    [Fact]
+    public void PhysicalPropertiesOfABrepBoxShowItsAreaAndVolume()
+    {
+        string shown = app.Run(() =>
+        {
+            Global.OpenContext.CleanupBeforeNewCommand();
+            var box = new CreateBrepBoxCmd(Global.OpenContext.GetPartForGeometryCreation())
+            {
+                XLength = new Distance(10), YWidth = new Distance(20), ZHeight = new Distance(30)
+            };
+            var boxObject = new VPGARealBrepObject(box);
+            boxObject.SetWorldTransformMatrix(AssemblyTransforms.Identity);
+            boxObject.SetBrepPreservingMaterials(box.GetPrimitiveBrep());
+            Global.OpenContext.ObjectExec.Select(boxObject, SelectAction.ClearSelectionListFirst);
+            MassPropertiesTextBox properties = null;
+            using (Window.WindowOpenedEvent.AddClassHandler(typeof(MassPropertiesTextBox), (w, _) => properties = (MassPropertiesTextBox)w))
+                UIObjectLevelCommands.GetVolumeSelectedObjectRibbonCmd.Execute(null, app.Window);
+            string text = properties.FindControl<TextBox>("text").Text;
+            properties.Close();
+            return text;
+        });
+
+        Assert.Contains("Surface Area: 2200.000 square", shown);
+        Assert.Contains("Volume: 6000.000 cubic", shown);
     }
 }

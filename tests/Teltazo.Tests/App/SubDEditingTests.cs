@@ -1,0 +1,189 @@
+using System.Collections.Generic;
+using System.Linq;
+using ActiproSoftware.UI.Avalonia.Controls.Bars;
+using Avalonia.Controls;
+using Teltazo.AvaloniaUI;
+using Teltazo.SolidsSharp.Applications;
+using Teltazo.SolidsSharp.Brep;
+using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Polygon;
+using Teltazo.SubCommands;
+using Teltazo.VPGATopLevelObjects;
+using Xunit;
+
+namespace Teltazo.Tests.App;
+
+/// <summary>
+/// Sub-D editing in the main window: a 10 x 10 x 10 Sub-D box in edit as the ribbon's Sub-D Box
+/// makes it, its sub-objects picked as the selection mode sends them (a selection command), and
+/// the ribbon's handlers run on it.
+/// </summary>
+[Collection("Main window")]
+public sealed class SubDEditingTests(MainWindowSession app)
+{
+    /// <summary>
+    /// The Sub-D Box handler's steps: a new Sub-D under its container in the active part, the
+    /// distributor mode pushed with the Sub-D in edit, and the box command sent (centred on the
+    /// origin).
+    /// </summary>
+    static VPGASubDObject EditBox()
+    {
+        Global.OpenContext.CleanupBeforeNewCommand();
+        var sub = new VPGASubDObject(null, new IwPolyBrep(1e-6), null, true, true) { DisplayMode = SubDDisplayMode.SubDMesh };
+        new SubDContainerCmd(Global.OpenContext.ActivePart, sub);
+        var distributor = new VPGACommandModeDistributor(sub);
+        Global.CommandModeController.ClearCommandStack();
+        Global.CurrentEditingObject = sub;
+        Global.CommandModeController.PushCommandMode(distributor);
+        new CreateBoxCmd(sub.SubDExec)
+        {
+            InteractiveCreation = false, Placement = new IwAxis2Placement(false), RelativeBoxPosition = IwRelativeBoxPosition.CenterOfBox,
+            XLength = new Distance(10), YWidth = new Distance(10), ZHeight = new Distance(10),
+            XPosition = new Distance(0), YPosition = new Distance(0), ZPosition = new Distance(0)
+        }.Send();
+        return sub;
+    }
+
+    /// <summary>The four cage edges along x, picked: an edge loop through them rings the box at x = 0.</summary>
+    static void PickEdgesAlongX(VPGASubDObject sub)
+    {
+        var edges = new PolyEdgeSelection(sub.SubDExec);
+        foreach (IwPolyEdge edge in sub.SubDExec.ControlMesh.GetPolyEdges().Where(e => System.Math.Abs(e.EndPoint.x - e.StartPoint.x) > 1))
+            edges.Add(edge.UniqueId);
+        sub.SendSelection(edges);
+    }
+
+    static int Faces(VPGASubDObject sub) => sub.SubDExec.ControlMesh.GetPolyFaces().Size;
+
+    /// <summary>
+    /// Runs a job on the window with its message boxes answered, and then ends the Sub-D edit (its
+    /// conversion says that the licence look-up refused) and puts the ribbon back on the tab it
+    /// showed, as the window's other tests expect it.
+    /// </summary>
+    T InEdit<T>(List<string> boxes, System.Func<T> job) => app.Run(() =>
+    {
+        using var answering = MainWindowSession.AnswerMessageBoxes(boxes);
+        Ribbon ribbon = app.Window.FindControl<Ribbon>("ribbon");
+        object tab = ribbon.SelectedItem;
+        try
+        {
+            return job();
+        }
+        finally
+        {
+            GlobalCore.UICallback.EndEditing(false);
+            ribbon.SelectedItem = tab;
+        }
+    });
+
+    /// <summary>
+    /// Ending the edit converts the box with the container's NURBS conversion (the conversion's
+    /// own licence look-up refuses and says so, and the conversion goes on): one closed solid of
+    /// six faces inside the cage, its smooth limit surface well under the cage's 1000.
+    /// </summary>
+    [Fact]
+    public void EndingTheEditConvertsTheSubDBoxToAClosedNurbsSolid()
+    {
+        var boxes = new List<string>();
+        var (faces, solid, volume) = InEdit(boxes, () =>
+        {
+            VPGASubDObject sub = EditBox();
+            var container = (SubDContainerCmd)sub.Parent;
+            container.ConversionType = SubDConversionType.StandardNurbs;
+            GlobalCore.UICallback.EndEditing(false);
+            IwBrep brep = container.ResultingPartBrep.Brep;
+            brep.ComputePreciseProperties(0.01, new IwVector3d(0, 0, 0), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
+                out double _, out double dVolume, out double _, out IwVector3d _, new IwTArray<IwVector3d>());
+            return (brep.GetFaces().Size, brep.IsManifoldSolid(), dVolume);
+        });
+
+        Assert.Equal(6, faces);
+        Assert.True(solid);
+        Assert.InRange(volume, 300.0, 1000.0);
+        Assert.Contains(boxes, box => box.StartsWith("No valid Cyborg3D license."));
+    }
+
+    /// <summary>
+    /// Undo and Redo of an extruded face bring the extrusion back, and a segment change of an
+    /// edge loop re-runs it with its own edges: the loop stays the current command and the cage
+    /// gains the second loop's faces.
+    /// </summary>
+    [Fact]
+    public void RedoOfAnExtrudedFaceAndASegmentChangeOfAnEdgeLoopRunAgain()
+    {
+        var (extruded, undone, redone, current, looped, twoSegments, loopCurrent) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            SubDExecutive exec = sub.SubDExec;
+            var top = new PolyFaceSelection(exec);
+            top.Add(exec.ControlMesh.GetPolyFaces().First(face => face.GetPoint().z > 4).UniqueId);
+            sub.SendSelection(top);
+            new FaceExtrudeCmd(exec) { ExtrudeDistance = new Distance(5) }.Send();
+            int extrudedFaces = Faces(sub);
+            UISubDModelingCommands.GeomObjectUndo(null, null);
+            int undoneFaces = Faces(sub);
+            UISubDModelingCommands.GeomObjectRedo(null, null);
+            int redoneFaces = Faces(sub);
+            bool extrudeCurrent = exec.CommandStack.CurrentCommand is FaceExtrudeCmd;
+
+            sub = EditBox();
+            PickEdgesAlongX(sub);
+            var loop = new InsertLoopsCmd(sub.SubDExec);
+            loop.Send();
+            int loopedFaces = Faces(sub);
+            loop.NumberSegments = 2;
+            loop.UpdateCommandIfInvalid();
+            return (extrudedFaces, undoneFaces, redoneFaces, extrudeCurrent, loopedFaces, Faces(sub), sub.SubDExec.CommandStack.CurrentCommand == loop);
+        });
+
+        Assert.Equal((10, 6, 10), (extruded, undone, redone));
+        Assert.True(current);
+        Assert.Equal(10, looped);
+        Assert.True(twoSegments > looped);
+        Assert.True(loopCurrent);
+    }
+
+    /// <summary>
+    /// Mirror across the Front (YZ) construction plane, with nothing picked, of the box ringed at
+    /// x = 0: the plane's normal is x and the cage keeps the half on one side of x = 0; Undo gives
+    /// the whole cage back and Redo mirrors it again; Subdivide All then subdivides the mirrored
+    /// cage.
+    /// </summary>
+    [Fact]
+    public void MirrorAcrossXKeepsHalfTheCageAndRedoesAndSubdivides()
+    {
+        var (normal, mirrored, undone, redone, subdivided) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            SubDExecutive exec = sub.SubDExec;
+            PickEdgesAlongX(sub);
+            new InsertLoopsCmd(exec).Send();
+            Global.OpenContext.ActiveConstructionPlane = Global.OpenContext.GraphicObjContainer.GetChildrenRecursive<VPGAConstructionPlane>()
+                .First(plane => System.Math.Abs(plane.NodePlacement.ZAxis.x) > 0.9);
+            sub.ClearSelection();
+            UISubDModelingCommands.SubDCreateSymmetry(null, null);
+            Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
+            IwVector3d planeNormal = exec.SymmetryPlane.ZAxis;
+            (int, double, double) Cage()
+            {
+                IwExtent3d extent = exec.ControlMesh.CalculateBoundingBox();
+                return (Faces(sub), extent.Min.x, extent.Max.x);
+            }
+            var mirroredCage = Cage();
+            UISubDModelingCommands.GeomObjectUndo(null, null);
+            var undoneCage = Cage();
+            UISubDModelingCommands.GeomObjectRedo(null, null);
+            var redoneCage = Cage();
+            int before = Faces(sub);
+            UISubDModelingCommands.SubDSubdivideAll(null, null);
+            return (planeNormal, mirroredCage, undoneCage, redoneCage, (before, Faces(sub)));
+        });
+
+        Assert.Equal(1.0, System.Math.Abs(normal.x), 9);
+        Assert.Equal(5, mirrored.Item1);
+        Assert.True(mirrored.Item2 > -1e-4 || mirrored.Item3 < 1e-4);
+        Assert.Equal((10, -5.0, 5.0), (undone.Item1, System.Math.Round(undone.Item2, 6), System.Math.Round(undone.Item3, 6)));
+        Assert.Equal(mirrored, redone);
+        Assert.True(subdivided.Item2 > subdivided.Item1, subdivided.ToString());
+    }
+}
