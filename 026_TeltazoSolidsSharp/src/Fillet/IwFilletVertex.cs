@@ -243,6 +243,28 @@ namespace Teltazo.SolidsSharp.Fillet
             m_eStatusOfVertex = IwFilStatus.Processed;
         }
 
+        //!<  The cross section of pVU's fillet in the plane through vPlanePoint normal to its
+        //!   filleted edge at the corner: the seed the solver traces from, set on pVU. Gives the
+        //!   contact point on the rail face of pVU and the edge's direction at the corner.
+        IwVector3d CalcCrossSectionAtCorner(IwFilletVertexuse pVU, IwFilletGeom pFG, IwVector3d vPlanePoint, out IwVector3d vEdgeDir)
+        {
+            IwVertex pCornerVertex = m_pFilletCorner.FilletedVertex;
+            IwFilletSolver pSolver = pFG.FilletSolver;
+            IwEdge pFilletedEdge = pSolver.GetEdgeuse(0).Edge;
+            IwExtent1d sInterval = pFilletedEdge.Interval;
+            IwVector3d[] aDerivs = new IwVector3d[2];
+            pFilletedEdge.Curve.Evaluate(pFilletedEdge.Vertex == pCornerVertex ? sInterval.Min : sInterval.Max, 1, true, aDerivs);
+            vEdgeDir = aDerivs[1];
+            IwTsectPnt pTsect = new IwTsectPnt();
+            IwFilletSolver.my_find_fillet_tsect_pnt(pSolver, pSolver.GetSurface(0).BaseSurface, pSolver.GetSurface(1).BaseSurface,
+                                                    vPlanePoint, vEdgeDir, pTsect);
+            pVU.IntersectionPoint = pTsect;
+            int lRail = pFG.GetRail(0) == pVU.Edgeuse.Edge ? 0 : 1;
+            IwVector3d vPoint;
+            pSolver.GetSurface(lRail).BaseSurface.EvaluatePoint(pTsect.m_vUVCurvePV[lRail, 0], out vPoint);
+            return vPoint;
+        }
+
         //!<  A rail ending on a side edgeuse at a corner: the fillet cross section in the plane
         //!   through the corner vertex normal to the filleted edge gives the uv on both faces (the
         //!   seed the solver traces from), for each fillet whose rail ends here; the vertex is the
@@ -251,28 +273,16 @@ namespace Teltazo.SolidsSharp.Fillet
         {
             IwTArray<IwVertexuse> vUses = new IwTArray<IwVertexuse>();
             GetVertexuses(vUses);
-            IwVertex pCornerVertex = m_pFilletCorner.FilletedVertex;
             for (int i = vUses.Size - 1; i >= 0; i--)
             {
                 IwFilletVertexuse pVU = vUses[i] as IwFilletVertexuse;
                 IwFilletGeom pFG = (pVU?.Edgeuse as IwFilletEdgeuse)?.FilletGeom;
                 if (pFG == null)
                     continue;
-                IwFilletSolver pSolver = pFG.FilletSolver;
-                IwEdge pFilletedEdge = pSolver.GetEdgeuse(0).Edge;
-                IwExtent1d sInterval = pFilletedEdge.Interval;
-                IwVector3d[] aDerivs = new IwVector3d[2];
-                pFilletedEdge.Curve.Evaluate(pFilletedEdge.Vertex == pCornerVertex ? sInterval.Min : sInterval.Max, 1, true, aDerivs);
-                IwTsectPnt pTsect = new IwTsectPnt();
-                IwFilletSolver.my_find_fillet_tsect_pnt(pSolver, pSolver.GetSurface(0).BaseSurface, pSolver.GetSurface(1).BaseSurface,
-                                                        pCornerVertex.Point, aDerivs[1], pTsect);
-                pVU.IntersectionPoint = pTsect;
-                int lRail = pFG.GetRail(0) == pVU.Edgeuse.Edge ? 0 : 1;
-                IwVector3d vPoint;
-                pSolver.GetSurface(lRail).BaseSurface.EvaluatePoint(pTsect.m_vUVCurvePV[lRail, 0], out vPoint);
+                IwVector3d vPoint = CalcCrossSectionAtCorner(pVU, pFG, m_pFilletCorner.FilletedVertex.Point, out _);
                 Point = vPoint;
                 IwEdge pEdge = AnchorEdge();
-                pEdge.Curve.DropPoint(pEdge.Interval, vPoint, null, pSolver.ApproximationTol, null, out bool bFound, out double dParam, out double dDist);
+                pEdge.Curve.DropPoint(pEdge.Interval, vPoint, null, pFG.FilletSolver.ApproximationTol, null, out bool bFound, out double dParam, out double dDist);
                 if (bFound)
                     m_sPointClass.CrvParameter = dParam;
                 m_eStatusOfVertex = IwFilStatus.Processed;
@@ -282,6 +292,47 @@ namespace Teltazo.SolidsSharp.Fillet
                 m_eStatusOfVertex = IwFilStatus.SolverNotConverge;
                 IwAssert.Fails();
             }
+        }
+
+        //!<  Two rails crossing at a convex corner, before they have curves (nothing else seeds
+        //!   the corner ends of its fillets): each fillet's cross section in the plane through the
+        //!   corner vertex gives a point of its rail on this face, the rail running along the
+        //!   filleted edge; the vertex is where these two lines meet, and the cross sections
+        //!   through it are the seeds.
+        void CalcRailXRailAtCorner()
+        {
+            IwTArray<IwVertexuse> vUses = new IwTArray<IwVertexuse>();
+            GetVertexuses(vUses);
+            IwTArray<IwFilletVertexuse> vRailEnds = new IwTArray<IwFilletVertexuse>();
+            IwTArray<IwVector3d> vPoints = new IwTArray<IwVector3d>();
+            IwTArray<IwVector3d> vDirs = new IwTArray<IwVector3d>();
+            for (int i = 0; i < vUses.Size; i++)
+            {
+                IwFilletVertexuse pVU = vUses[i] as IwFilletVertexuse;
+                IwFilletGeom pFG = (pVU?.Edgeuse as IwFilletEdgeuse)?.FilletGeom;
+                if (pFG == null)
+                    continue;
+                vRailEnds.Add(pVU);
+                vPoints.Add(CalcCrossSectionAtCorner(pVU, pFG, m_pFilletCorner.FilletedVertex.Point, out IwVector3d vDir));
+                vDirs.Add(vDir);
+            }
+            if (vRailEnds.Size != 2)
+            {
+                m_eStatusOfVertex = IwFilStatus.SolverNotConverge;
+                IwAssert.Fails();
+            }
+            // The nearest points of the lines p0 + s d0 and p1 + t d1.
+            IwVector3d w = vPoints[0] - vPoints[1];
+            double a = vDirs[0].Dot(vDirs[0]), b = vDirs[0].Dot(vDirs[1]), c = vDirs[1].Dot(vDirs[1]);
+            double d = vDirs[0].Dot(w), e = vDirs[1].Dot(w), dDenom = a * c - b * b;
+            IwVector3d vPoint = (vPoints[0] + vDirs[0] * ((b * e - c * d) / dDenom) + vPoints[1] + vDirs[1] * ((a * e - b * d) / dDenom)) * 0.5;
+            for (int i = 0; i < vRailEnds.Size; i++)
+            {
+                IwFilletGeom pFG = ((IwFilletEdgeuse)vRailEnds[i].Edgeuse).FilletGeom;
+                CalcCrossSectionAtCorner(vRailEnds[i], pFG, vPoint, out _);
+            }
+            Point = vPoint;
+            m_eStatusOfVertex = IwFilStatus.Processed;
         }
 
         //!<  Point of a corner vertex from what it is anchored to.
@@ -311,6 +362,8 @@ namespace Teltazo.SolidsSharp.Fillet
                     if (m_eTypeOfVertex == IwFilletVertexType.IW_FV_RAIL_X_RAIL)
                     {
                         CalcRailIntRail();
+                        if (!IsProcessed() && m_pFilletCorner?.CornerType == IwFilletCornerType.IW_FCR_N_x_N_CONVEX)
+                            CalcRailXRailAtCorner();
                         return;
                     }
                     {
