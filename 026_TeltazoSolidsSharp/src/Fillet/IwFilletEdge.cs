@@ -252,19 +252,34 @@ namespace Teltazo.SolidsSharp.Fillet
             pSurface.DropPoint(pV0.Point, out uv0);
             pSurface.DropPoint(pV1.Point, out uv1);
 
-            IwTArray<IwVector3d> vPoints = new IwTArray<IwVector3d>();
-            const int lNum = 9;
-            for (int i = 0; i < lNum; i++)
+            if (Math.Abs(uv1.x - uv0.x) <= IwMath.ZeroTolerance)
             {
-                double t = (double)i / (lNum - 1);
-                IwVector3d vPnt;
-                pSurface.EvaluatePoint(new IwVector2d(uv0.x + t * (uv1.x - uv0.x), uv0.y + t * (uv1.y - uv0.y)), out vPnt);
-                vPoints.Add(vPnt);
+                // Across the fillet (its sections are the surface's iso-u curves): that iso curve
+                // between the two points, as exact as the surface (a corner sphere is fitted to
+                // these arcs).
+                pSurface.CreateIsoParametricCurve(IwSrfParamType.UDirection, uv0.x, 0.0, out IwCurve pIsoCurve);
+                IwExtent1d sTrim = new IwExtent1d(Math.Min(uv0.y, uv1.y), Math.Max(uv0.y, uv1.y));
+                pIsoCurve.Trim(ref sTrim);
+                if (uv0.y > uv1.y)
+                    pIsoCurve.ReverseParameterization();
+                SetOwnedCurve(pIsoCurve);
             }
-            IwBSplineCurve p3DCurve;
-            IwBSplineCurve.InterpolatePoints(vPoints, null, 3, null, null, false, IwCurveParameterizationType.ChordLength, out p3DCurve);
-            IwAssert.NotNull(p3DCurve);
-            SetOwnedCurve(p3DCurve);
+            else
+            {
+                IwTArray<IwVector3d> vPoints = new IwTArray<IwVector3d>();
+                const int lNum = 9;
+                for (int i = 0; i < lNum; i++)
+                {
+                    double t = (double)i / (lNum - 1);
+                    IwVector3d vPnt;
+                    pSurface.EvaluatePoint(new IwVector2d(uv0.x + t * (uv1.x - uv0.x), uv0.y + t * (uv1.y - uv0.y)), out vPnt);
+                    vPoints.Add(vPnt);
+                }
+                IwBSplineCurve p3DCurve;
+                IwBSplineCurve.InterpolatePoints(vPoints, null, 3, null, null, false, IwCurveParameterizationType.ChordLength, out p3DCurve);
+                IwAssert.NotNull(p3DCurve);
+                SetOwnedCurve(p3DCurve);
+            }
 
             IwBSplineCurve pUVLine;
             IwBSplineCurve.CreateLineSegment(2, new IwVector3d(uv0), new IwVector3d(uv1), out pUVLine);

@@ -144,6 +144,29 @@ namespace Teltazo.Tests.Fillet
 		}
 
 		[Fact]
+		public void ThreeEdgesAtACorner_GiveOneClosedSolid()
+		{
+			IwBrep brep = new IwBrep(Box());
+			IwFilletErrorInfo info = new IwFilletErrorInfo();
+			IwVector3d o = new IwVector3d(0, 0, 0);
+
+			IwStatus status = Round(brep, 0.5, info, EdgeBetween(brep, o, new IwVector3d(2, 0, 0)),
+				EdgeBetween(brep, o, new IwVector3d(0, 3, 0)), EdgeBetween(brep, o, new IwVector3d(0, 0, 4)));
+
+			Assert.Equal(0, info.m_lErrorCode);
+			Assert.Equal(IwStatus.Success, status);
+			// Six trimmed box faces, three fillets and the corner patch between them.
+			Assert.Equal(10, brep.GetFaces().Size);
+			Assert.Equal(21, brep.GetEdges().Size);
+			AssertOneClosedSolid(brep);
+			// Each round takes its cross section along the edge beyond the corner's cube of side r,
+			// and that cube loses what lies outside the ball's eighth; the facets' slivers take
+			// under 0.01 off it.
+			double removed = (1.5 + 2.5 + 3.5) * (1.0 - Math.PI / 4.0) * 0.25 + 0.125 * (1.0 - Math.PI / 6.0);
+			Assert.Equal(24.0 - removed, Volume(brep), 0.01);
+		}
+
+		[Fact]
 		public void RadiusLargerThanTheAdjoiningFaces_ReturnsTheError_AndLeavesTheBox()
 		{
 			IwBrep brep = Box();
