@@ -116,7 +116,9 @@ namespace Teltazo.SolidsSharp.Surface
 		}
 
 		/// <summary>
-		/// The point and the unit normal Su x Sv from the first partials.
+		/// The point and the unit normal Su x Sv from the first partials. At a singular point (a
+		/// pole, a collapsed edge) Su x Sv vanishes; the normal is then taken, as
+		/// Evaluate1stDerivatives takes a zero tangent, at a point moved inward by 1e-8 of each span.
 		/// </summary>
 		public virtual void EvaluateNormal(IwVector2d crUV, bool bUFromLeft, bool bVFromLeft, out IwVector3d rSurfacePoint, out IwVector3d rSurfaceNormal)
 		{
@@ -124,6 +126,15 @@ namespace Teltazo.SolidsSharp.Surface
 			Evaluate(crUV, 1, 1, bUFromLeft, bVFromLeft, false, aDerivatives);
 			rSurfacePoint = aDerivatives[0, 0];
 			rSurfaceNormal = aDerivatives[1, 0] * aDerivatives[0, 1];
+			if (rSurfaceNormal.LengthSquared() <= 1E-24)
+			{
+				IwExtent2d sDomain = NaturalUVDomain;
+				IwVector2d sMoved = crUV;
+				sMoved.x += (Math.Abs(sDomain.Min.x - crUV.x) < 1e-08 ? 1e-08 : -1e-08) * (sDomain.Max.x - sDomain.Min.x);
+				sMoved.y += (Math.Abs(sDomain.Min.y - crUV.y) < 1e-08 ? 1e-08 : -1e-08) * (sDomain.Max.y - sDomain.Min.y);
+				Evaluate(sMoved, 1, 1, bUFromLeft, bVFromLeft, false, aDerivatives);
+				rSurfaceNormal = aDerivatives[1, 0] * aDerivatives[0, 1];
+			}
 			if (rSurfaceNormal.LengthSquared() > 1E-24)
 			{
 				rSurfaceNormal.Unitize();

@@ -3,6 +3,7 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using SkiaSharp;
+using Teltazo.AIBridge;
 using Teltazo.AvaloniaUI;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.Tests.App;
@@ -15,7 +16,7 @@ namespace Teltazo.Tests.Rendering;
 /// A render started as the user starts it, in the main window (MainWindowSession): Viewing ▸
 /// Render with the document's render settings (what Render Settings ▸ Render Now saves and runs),
 /// against the Blender stand-in (stubs/BlenderHost); then the result window's post-processing
-/// through the LuxCore runtime stand-in.
+/// through the LuxCore runtime stand-in. A sphere made by its command goes into the Cycles scene.
 /// </summary>
 [Collection("Main window")]
 public sealed class RenderCommandTests(MainWindowSession app)
@@ -98,6 +99,22 @@ public sealed class RenderCommandTests(MainWindowSession app)
         // The result window reports the post-processor's log-average and shows the brighter image.
         Assert.StartsWith("Average log", status);
         Assert.True(brighter > neutral * 1.25, $"{brighter} <= {neutral} × 1.25");
+    }
+
+    [Fact]
+    public void SphereMadeByItsCommandIsCapturedIntoTheCyclesScene()
+    {
+        // The sphere's poles, where its surface's tangents vanish, get normals too; without them
+        // the scene export refuses the geometry.
+        int meshes = app.RunInNewDocument(() =>
+        {
+            AiCommandTools.Default.RunText("make a sphere of radius 5");
+            string environment = Path.Combine(Path.GetTempPath(), "VpgaRenderTests_environment.hdr");
+            File.WriteAllText(environment, "#?RADIANCE\n");
+            Global.OpenContext.m_HDRIImage ??= new Teltazo.Imaging.IwHDRIImage(environment);
+            return CyclesSceneExporter.Capture(new BlenderRenderSettings { BackgroundMode = BlenderBackgroundMode.SolidColor, GroundPlaneEnabled = false }).MeshCount;
+        });
+        Assert.Equal(1, meshes);
     }
 
     static double Mean(string path)
