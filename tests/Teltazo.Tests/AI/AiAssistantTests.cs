@@ -27,7 +27,7 @@ public sealed class AiAssistantTests(MainWindowSession app)
     [Fact]
     public void TypedBoxAndSphereAreMadeWithTheSizesTyped()
     {
-        var (box, boxSize, sphereSize) = app.Run(() =>
+        var (box, boxSize, sphereSize) = app.RunInNewDocument(() =>
         {
             TextCommandResult made = AiCommandTools.Default.RunText("create a box 10 by 20 by 30");
             IwVector3d boxExtent = Extent(Made(made));
