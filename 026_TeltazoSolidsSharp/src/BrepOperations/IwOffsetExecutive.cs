@@ -11,9 +11,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
     /// <summary>
     /// Runs an offset of a brep whose geometry comes from an IwOffsetGeometryCreation: every face
     /// (except the shell faces, which are left out) is copied on its own into the offset brep and
-    /// given its offset surface, with its edges lifted onto it; every manifold edge between two
-    /// offset faces is then handed to the geometry creation, which mates, trims or extends the two
-    /// offset edges or returns a bridging surface that becomes a face. The result is sewn.
+    /// given its offset surface, with its edges lifted onto it (the straight edges between planes
+    /// first made to meet their neighbours on the planes' intersections); every other manifold
+    /// edge between two offset faces is then handed to the geometry creation, which mates, trims
+    /// or extends the two offset edges or returns a bridging surface that becomes a face. The
+    /// result is sewn.
     /// </summary>
     public class IwOffsetExecutive
     {
@@ -26,6 +28,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
         private bool m_bSkipSelfIntersection;
         // Edgeuse of the input brep -> its copy in the offset brep.
         private Dictionary<IwEdgeuse, IwEdgeuse> m_mOffsetEdgeuses = new Dictionary<IwEdgeuse, IwEdgeuse>();
+        // Face of the input brep -> its copy in the offset brep, given its offset surface.
+        private Dictionary<IwFace, IwFace> m_mOffsetFaces = new Dictionary<IwFace, IwFace>();
+        // Edges of the input whose offset edges TrimPlanarEdges has made meet.
+        private HashSet<IwEdge> m_sPlanarEdges = new HashSet<IwEdge>();
         private Dictionary<IwSurface, (IwSurface, IwExtent2d)> m_mExtendedSurfaces = new Dictionary<IwSurface, (IwSurface, IwExtent2d)>();
 
         public IwOffsetExecutive(IwOffsetOperationType eOperation, IwOffsetGeometryCreation pGeometry, IwBrep pBrep)
@@ -117,6 +123,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
         {
             double dTolerance = m_pBrep.Tolerance;
             m_mOffsetEdgeuses.Clear();
+            m_mOffsetFaces.Clear();
+            m_sPlanarEdges.Clear();
             m_pOffsetBrep = new IwBrep();
             m_pOffsetBrep.SetTolerance(dTolerance);
             m_pOffsetBrep.EditingEnabled = true;
@@ -145,10 +153,16 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 if (newSurfaces.Size > 0)
                 {
                     m_pOffsetBrep.ReplaceSurface(pCopy, newSurfaces[0], false, null, true, false, true);
-                    LiftEdges(pCopy);
+                    m_mOffsetFaces[pFace] = pCopy;
                 }
                 offsetFaces.Add(pCopy);
             }
+            // The straight edges between planes meet their neighbours first: their trim curves
+            // are set to the lines LiftEdges lifts.
+            foreach (KeyValuePair<IwFace, IwFace> offset in m_mOffsetFaces)
+                TrimPlanarEdges(offset.Key, offset.Value);
+            foreach (IwFace pCopy in m_mOffsetFaces.Values)
+                LiftEdges(pCopy);
 
             // Edges between two offset faces: the geometry creation closes the gap between the two
             // offset edges, or returns a bridging surface.
@@ -159,7 +173,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             for (int i = 0; i < edges.Size; i++)
             {
                 IwEdge pEdge = edges[i];
-                if (!pEdge.IsManifold())
+                if (!pEdge.IsManifold() || m_sPlanarEdges.Contains(pEdge))
                     continue;
                 IwEdgeuse pEdgeuse = pEdge.PrimaryEdgeuse;
                 IwEdgeuse pOtherEdgeuse = pEdgeuse.Radial;
@@ -241,8 +255,77 @@ namespace Teltazo.SolidsSharp.BrepOperations
             return sMid;
         }
 
+        // Sets the trim curve of each straight edge of a planar offset face to the line between
+        // its two vertices moved onto the planes around them (OffsetVertexPoint).
+        private void TrimPlanarEdges(IwFace pFace, IwFace pCopy)
+        {
+            double dTolerance = m_pBrep.Tolerance;
+            IwTArray<IwEdgeuse> edgeuses = new IwTArray<IwEdgeuse>();
+            pFace.UpwardFaceuse.GetEdgeuses(edgeuses);
+            for (int i = 0; i < edgeuses.Size; i++)
+            {
+                IwEdge pEdge = edgeuses[i].Edge;
+                IwEdgeuse pOffset = GetOffsetEdgeuse(edgeuses[i]);
+                if (pOffset == null || !pEdge.Curve.IsLine(10, dTolerance, out IwVector3d _, out IwVector3d _))
+                    continue;
+                // The line runs as the copied edge's curve does, from the vertex at its start.
+                IwEdge pOffsetEdge = pOffset.Edge;
+                pOffsetEdge.Curve.EvaluatePoint(pOffsetEdge.Interval.Min, out IwVector3d sStart);
+                IwVertex pStart = pEdge.StartVertex;
+                IwVertex pEnd = pEdge.EndVertex;
+                if (pEnd.Point.DistanceBetween(sStart) < pStart.Point.DistanceBetween(sStart))
+                    (pStart, pEnd) = (pEnd, pStart);
+                if (!OffsetVertexPoint(pStart, out IwVector3d sNewStart) || !OffsetVertexPoint(pEnd, out IwVector3d sNewEnd))
+                    continue;
+                pCopy.Surface.DropPoint(sNewStart, out IwVector2d sStartUV);
+                pCopy.Surface.DropPoint(sNewEnd, out IwVector2d sEndUV);
+                IwBSplineCurve.CreateLineSegment(2, new IwVector3d(sStartUV.x, sStartUV.y, 0.0),
+                    new IwVector3d(sEndUV.x, sEndUV.y, 0.0), out IwBSplineCurve pUVLine);
+                pOffset.SetUVTrimCurve(pUVLine);
+                m_sPlanarEdges.Add(pEdge);
+            }
+        }
+
+        // Where every face around a vertex of the input is planar, the point nearest the vertex
+        // on all their planes (the offset planes, the input planes of faces not offset), found
+        // by projecting onto the planes in turn.
+        private bool OffsetVertexPoint(IwVertex pVertex, out IwVector3d rPoint)
+        {
+            rPoint = pVertex.Point;
+            IwTArray<IwFace> faces = new IwTArray<IwFace>();
+            pVertex.GetFaces(faces);
+            IwVector3d[] points = new IwVector3d[faces.Size];
+            IwVector3d[] normals = new IwVector3d[faces.Size];
+            for (int i = 0; i < faces.Size; i++)
+            {
+                IwSurface pSurface = m_mOffsetFaces.TryGetValue(faces[i], out IwFace pCopy) ? pCopy.Surface : faces[i].Surface;
+                if (!GetPlane(pSurface, m_pBrep.Tolerance, out points[i], out normals[i]))
+                    return false;
+            }
+            for (int k = 0; k < 100; k++)
+                for (int i = 0; i < faces.Size; i++)
+                    rPoint = rPoint - normals[i] * normals[i].Dot(rPoint - points[i]);
+            return true;
+        }
+
+        // A point and the unit normal of a surface that is planar at its domain's corners.
+        private static bool GetPlane(IwSurface pSurface, double dTolerance, out IwVector3d rPoint, out IwVector3d rNormal)
+        {
+            IwExtent2d domain = pSurface.NaturalUVDomain;
+            pSurface.EvaluateNormal(domain.Evaluate(0.5, 0.5), true, true, out rPoint, out rNormal);
+            rNormal.Unitize();
+            for (int i = 0; i < 4; i++)
+            {
+                pSurface.EvaluatePoint(domain.Evaluate(i % 2, i / 2), out IwVector3d sCorner);
+                if (Math.Abs(rNormal.Dot(sCorner - rPoint)) > dTolerance)
+                    return false;
+            }
+            return true;
+        }
+
         // Puts the edges of a face whose surface was replaced onto the new surface: each edge
-        // curve becomes its edgeuse's UV trim curve lifted onto the surface.
+        // curve becomes its edgeuse's UV trim curve (made from the edge where it has none) lifted
+        // onto the surface, as the B-spline that approximates it.
         private void LiftEdges(IwFace pFace)
         {
             IwSurface pSurface = pFace.Surface;
@@ -252,10 +335,12 @@ namespace Teltazo.SolidsSharp.BrepOperations
             {
                 IwCurve pUVCurve = edgeuses[i].UVTrimCurve;
                 if (pUVCurve == null)
+                    edgeuses[i].CreateUVTrimCurve(out double _, out pUVCurve, pSurface);
+                if (pUVCurve == null)
                     continue;
                 pUVCurve.Copy(out IwCurve pUVForLift);
                 pUVCurve.Copy(out IwCurve pUVForEdge);
-                m_pGeometry.ReplaceEdgeCurves(edgeuses[i], new IwCrvOnSurf(pUVForLift, pSurface), pUVForEdge, null);
+                m_pGeometry.ReplaceEdgeCurves(edgeuses[i], new IwBSplineCurve(new IwCrvOnSurf(pUVForLift, pSurface)), pUVForEdge, null);
             }
         }
 

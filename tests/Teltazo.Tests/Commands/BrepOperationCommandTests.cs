@@ -19,13 +19,13 @@ namespace Teltazo.Tests.Commands
 	[Collection("Main window")]
 	public class BrepOperationCommandTests(MainWindowSession app)
 	{
-		// A 10 x 10 x h box standing at height z, less the faces the test picks (by their corners'
-		// heights), in the document's scene.
-		private static VPGARealBrepObject OpenBox(double z, double h, System.Func<double, double, bool> removed)
+		// An x by y (10 x 10 unless given) by h box standing at height z, less the faces the test
+		// picks (by their corners' heights), in the document's scene.
+		private static VPGARealBrepObject OpenBox(double z, double h, System.Func<double, double, bool> removed, double x = 10, double y = 10)
 		{
 			IwBrep box = new IwBrep();
 			box.SetTolerance(1e-4, false);
-			new IwPrimitiveCreation(box.InfiniteRegion).CreateBox(10, 10, h, new IwAxis2Placement(new IwVector3d(0, 0, z)));
+			new IwPrimitiveCreation(box.InfiniteRegion).CreateBox(x, y, h, new IwAxis2Placement(new IwVector3d(0, 0, z)));
 			var faces = new IwTArray<IwFace>();
 			foreach (IwFace face in box.GetFaces())
 			{
@@ -70,6 +70,33 @@ namespace Teltazo.Tests.Commands
 			Assert.Equal(10, faces);
 			Assert.True(closed);
 			Assert.Equal(1500.0, volume, 6);
+		}
+
+		[Fact]
+		public void ShellOfABoxOpenAtItsTop_IsTheBoxLessItsInnerBox()
+		{
+			var (faces, closed, volume) = app.RunInNewDocument(() =>
+			{
+				// A closed 2 x 3 x 4 box whose top face is picked as the face to open.
+				VPGARealBrepObject box = OpenBox(0, 4, (low, high) => false, 2, 3);
+				Global.OpenContext.ObjectExec.Select(box, SelectAction.ClearSelectionListFirst);
+				IwFace top = box.Brep.GetFaces().First(face => face.GetVertices().All(v => v.Point.z > 3.99));
+				var faceSelection = box.AbsExecutive.CreateSelection(TopologyType.Face);
+				faceSelection.Add(top.UniqueId, null);
+				box.AbsExecutive.CurrentSelection = faceSelection;
+				UIBrepModelingCommands.BrepShellCommand.Execute(null);
+				var mode = (BrepShellCmdMode)Global.CommandModeController.CurrentCommandMode;
+				BrepShellCmd command = mode.BrepCommand;
+				command.ShellDistance = new Distance(DistanceUnits.Relative, 0.25);
+				mode.AcceptAndPopCommandMode();
+				IwBrep shell = command.ResultingPartBrep.Brep;
+				return (shell.GetFaces().Size, shell.IsManifoldSolid(), Volume(shell));
+			});
+
+			// The five outer faces, the five inner ones 0.25 inside them and the four rims.
+			Assert.Equal(14, faces);
+			Assert.True(closed);
+			Assert.Equal(2 * 3 * 4 - 1.5 * 2.5 * 3.75, volume, 6);
 		}
 
 		[Fact]
