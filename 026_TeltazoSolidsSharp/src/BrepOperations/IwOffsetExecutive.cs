@@ -358,12 +358,13 @@ namespace Teltazo.SolidsSharp.BrepOperations
         /// <summary>
         /// Offsets pBrep by dOffsetDistance (along the outward side of each face; negative for an
         /// inset) and returns the result in rpResult. The faces in crShellFaces are left out. With
-        /// bCloseShell the offset is joined to a copy of the input by ruled walls along the open
-        /// boundaries, so a sheet is thickened and a solid with openings is shelled; otherwise
-        /// rpResult holds the offset faces only. bExtendSurfaces closes convex edges by extending
-        /// the offset surfaces; bSkipSelfIntersection skips the self-intersection of the offset
-        /// surfaces; bNonManifold runs the non-manifold offset. dTolerance is the approximation
-        /// tolerance of the offset surfaces.
+        /// bCloseShell and shell faces, the offset is joined to a copy of the input's other faces
+        /// by ruled walls along the openings, so the solid is shelled; otherwise (no shell faces,
+        /// as a sheet BrepThickenCmd thickens: its Thicken Into Solid joins the sheet to the
+        /// offset) rpResult holds the offset faces only. bExtendSurfaces closes convex edges by
+        /// extending the offset surfaces; bSkipSelfIntersection skips the self-intersection of the
+        /// offset surfaces; bNonManifold runs the non-manifold offset. dTolerance is the
+        /// approximation tolerance of the offset surfaces.
         /// </summary>
         public static void ShellBrep(IwBrep pBrep, double dOffsetDistance, bool bExtendSurfaces, bool bCloseShell,
             bool bSkipSelfIntersection, bool bNonManifold, IwTArray<IwFace> crShellFaces, double dTolerance, out IwBrep rpResult)
@@ -375,7 +376,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             executive.SetExtendConvexEdges(bExtendSurfaces);
             executive.SetSkipSelfIntersection(bSkipSelfIntersection);
             executive.DoExtendedOffset(out rpResult);
-            if (bCloseShell)
+            if (bCloseShell && executive.m_aShellFaces.Size > 0)
                 executive.CloseShell(rpResult);
         }
 

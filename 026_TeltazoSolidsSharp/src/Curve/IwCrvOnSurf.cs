@@ -29,6 +29,8 @@ namespace Teltazo.SolidsSharp.Curve
 		/// <summary>
 		/// With a UV domain, the surface is evaluated from inside that domain where the UV curve
 		/// runs on its edge. lOptMode is taken for the callers that pass it and changes nothing.
+		/// The NURBS approximation is made at once only for a UV (2D) curve: a caller that holds a
+		/// 3D curve in it (IwFace.EdgeCurveOnClassify) never evaluates it.
 		/// </summary>
 		public IwCrvOnSurf(IwCurve pUVCurve, IwSurface pSurface, IwExtent2d? sOptUVDomain, int? lOptMode)
 			: base()
@@ -36,7 +38,8 @@ namespace Teltazo.SolidsSharp.Curve
 			m_pUVCurve = pUVCurve;
 			m_pSurface = pSurface;
 			m_sOptUVDomain = sOptUVDomain;
-			MakeNurbCurve();
+			if (pUVCurve.Dimension == 2)
+				MakeNurbCurve();
 		}
 
 		public IwCrvOnSurf(IwCrvOnSurf crSource)

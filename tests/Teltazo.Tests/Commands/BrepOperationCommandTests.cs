@@ -100,9 +100,9 @@ namespace Teltazo.Tests.Commands
 		}
 
 		[Fact]
-		public void ThickenOfASheet_KeepsTheSheetAndItsOffsetByTheDistance()
+		public void ThickenOfASheet_IsASolidOfTheSheetTimesTheDistance()
 		{
-			var (kept, heights) = app.RunInNewDocument(() =>
+			var (kept, closed, volume) = app.RunInNewDocument(() =>
 			{
 				// A 10 x 10 sheet at z = 0: the bottom face of a flat box.
 				VPGARealBrepObject sheet = OpenBox(0, 1, (low, high) => high > 0.5);
@@ -110,21 +110,16 @@ namespace Teltazo.Tests.Commands
 				UIBrepModelingCommands.BrepThickenCommand.Execute(null);
 				var mode = (BrepThickenCmdMode)Global.CommandModeController.CurrentCommandMode;
 				BrepThickenCmd command = mode.BrepCommand;
-				// Thicken Distance 1 by default.
+				// Thicken Distance 1 and Thicken Into Solid by default.
 				mode.AcceptAndPopCommandMode();
-				// The height of each face's surface at the middle of its domain.
-				double[] middles = command.IsDisposed ? new double[0] : command.ResultingPartBrep.Brep.GetFaces().Select(face =>
-				{
-					face.Surface.EvaluatePoint(face.Surface.NaturalUVDomain.Evaluate(0.5, 0.5), out IwVector3d middle);
-					return System.Math.Round(middle.z, 6);
-				}).ToArray();
-				return (!command.IsDisposed, middles);
+				IwBrep solid = command.IsDisposed ? null : command.ResultingPartBrep.Brep;
+				return (solid != null, solid?.IsManifoldSolid() == true, solid == null ? 0.0 : Volume(solid));
 			});
 
-			// Accepted with a result: the sheet, and the sheet offset by 1 to its other side.
+			// Accepted with a result: the sheet and its offset by 1 joined by four walls.
 			Assert.True(kept);
-			Assert.Contains(0.0, heights);
-			Assert.Contains(1.0, heights);
+			Assert.True(closed);
+			Assert.Equal(100.0, volume, 6);
 		}
 	}
 }
