@@ -19,13 +19,13 @@ namespace Teltazo.Tests.Commands
 	[Collection("Main window")]
 	public class BrepOperationCommandTests(MainWindowSession app)
 	{
-		// A 10 x 10 x h box standing at height z, less the faces the test picks (by their corners'
-		// heights), in the document's scene.
-		private static VPGARealBrepObject OpenBox(double z, double h, System.Func<double, double, bool> removed)
+		// An x by y (10 x 10 unless given) by h box standing at height z, less the faces the test
+		// picks (by their corners' heights), in the document's scene.
+		private static VPGARealBrepObject OpenBox(double z, double h, System.Func<double, double, bool> removed, double x = 10, double y = 10)
 		{
 			IwBrep box = new IwBrep();
 			box.SetTolerance(1e-4, false);
-			new IwPrimitiveCreation(box.InfiniteRegion).CreateBox(10, 10, h, new IwAxis2Placement(new IwVector3d(0, 0, z)));
+			new IwPrimitiveCreation(box.InfiniteRegion).CreateBox(x, y, h, new IwAxis2Placement(new IwVector3d(0, 0, z)));
 			var faces = new IwTArray<IwFace>();
 			foreach (IwFace face in box.GetFaces())
 			{
@@ -73,9 +73,36 @@ namespace Teltazo.Tests.Commands
 		}
 
 		[Fact]
-		public void ThickenOfASheet_KeepsTheSheetAndItsOffsetByTheDistance()
+		public void ShellOfABoxOpenAtItsTop_IsTheBoxLessItsInnerBox()
 		{
-			var (kept, heights) = app.RunInNewDocument(() =>
+			var (faces, closed, volume) = app.RunInNewDocument(() =>
+			{
+				// A closed 2 x 3 x 4 box whose top face is picked as the face to open.
+				VPGARealBrepObject box = OpenBox(0, 4, (low, high) => false, 2, 3);
+				Global.OpenContext.ObjectExec.Select(box, SelectAction.ClearSelectionListFirst);
+				IwFace top = box.Brep.GetFaces().First(face => face.GetVertices().All(v => v.Point.z > 3.99));
+				var faceSelection = box.AbsExecutive.CreateSelection(TopologyType.Face);
+				faceSelection.Add(top.UniqueId, null);
+				box.AbsExecutive.CurrentSelection = faceSelection;
+				UIBrepModelingCommands.BrepShellCommand.Execute(null);
+				var mode = (BrepShellCmdMode)Global.CommandModeController.CurrentCommandMode;
+				BrepShellCmd command = mode.BrepCommand;
+				command.ShellDistance = new Distance(DistanceUnits.Relative, 0.25);
+				mode.AcceptAndPopCommandMode();
+				IwBrep shell = command.ResultingPartBrep.Brep;
+				return (shell.GetFaces().Size, shell.IsManifoldSolid(), Volume(shell));
+			});
+
+			// The five outer faces, the five inner ones 0.25 inside them and the four rims.
+			Assert.Equal(14, faces);
+			Assert.True(closed);
+			Assert.Equal(2 * 3 * 4 - 1.5 * 2.5 * 3.75, volume, 6);
+		}
+
+		[Fact]
+		public void ThickenOfASheet_IsASolidOfTheSheetTimesTheDistance()
+		{
+			var (kept, closed, volume) = app.RunInNewDocument(() =>
 			{
 				// A 10 x 10 sheet at z = 0: the bottom face of a flat box.
 				VPGARealBrepObject sheet = OpenBox(0, 1, (low, high) => high > 0.5);
@@ -83,21 +110,16 @@ namespace Teltazo.Tests.Commands
 				UIBrepModelingCommands.BrepThickenCommand.Execute(null);
 				var mode = (BrepThickenCmdMode)Global.CommandModeController.CurrentCommandMode;
 				BrepThickenCmd command = mode.BrepCommand;
-				// Thicken Distance 1 by default.
+				// Thicken Distance 1 and Thicken Into Solid by default.
 				mode.AcceptAndPopCommandMode();
-				// The height of each face's surface at the middle of its domain.
-				double[] middles = command.IsDisposed ? new double[0] : command.ResultingPartBrep.Brep.GetFaces().Select(face =>
-				{
-					face.Surface.EvaluatePoint(face.Surface.NaturalUVDomain.Evaluate(0.5, 0.5), out IwVector3d middle);
-					return System.Math.Round(middle.z, 6);
-				}).ToArray();
-				return (!command.IsDisposed, middles);
+				IwBrep solid = command.IsDisposed ? null : command.ResultingPartBrep.Brep;
+				return (solid != null, solid?.IsManifoldSolid() == true, solid == null ? 0.0 : Volume(solid));
 			});
 
-			// Accepted with a result: the sheet, and the sheet offset by 1 to its other side.
+			// Accepted with a result: the sheet and its offset by 1 joined by four walls.
 			Assert.True(kept);
-			Assert.Contains(0.0, heights);
-			Assert.Contains(1.0, heights);
+			Assert.True(closed);
+			Assert.Equal(100.0, volume, 6);
 		}
 	}
 }
