@@ -142,7 +142,7 @@ namespace Teltazo.CommandModes
 			Global.ClearSelectionHits();
 			Global.LastHitUnderMouse = null;
 			UpdateAllCommandSelectionLists();
-			Invalidate(ValidationTypes.None);
+			Invalidate(ValidationTypes.Geometry);
 			UpdateCommandIfInvalid();
 			SetPreview(true);
 			Global.RepaintAllViews();
@@ -227,7 +227,7 @@ namespace Teltazo.CommandModes
 
 		public override void UpdateCommandIfInvalid()
 		{
-			if (IsValid(ValidationTypes.None) == false)
+			if (IsValid(ValidationTypes.Geometry) == false)
 			{
 				if (DisableCommandUpdateMethod)
 					return;
@@ -242,7 +242,7 @@ namespace Teltazo.CommandModes
 					ResultingPartBrep.IsValid(ValidationTypes.MeshGraphics);
 					ResultingPartBrep.UpdateGraphicCache();
 				}
-				Validate(ValidationTypes.None);
+				Validate(ValidationTypes.Geometry);
 			}
 		}
 		#endregion

@@ -73,6 +73,25 @@ namespace Teltazo.Tests.Commands
 		}
 
 		[Fact]
+		public void DeleteFacesOfABox_LeavesItsOtherFiveFaces()
+		{
+			int faces = app.RunInNewDocument(() =>
+			{
+				VPGARealBrepObject box = OpenBox(0, 10, (low, high) => false);
+				Global.OpenContext.ObjectExec.Select(box, SelectAction.ClearSelectionListFirst);
+				UIBrepModelingCommands.BrepDeleteFacesCommand.Execute(null);
+				var mode = (DeleteFacesOfBrepCmdMode)Global.CommandModeController.CurrentCommandMode;
+				DeleteFacesOfBrepCmd command = mode.DeleteCommand;
+				// The face the user clicks on the preview, as the mode hands it on.
+				command.AddFacesToDelete(new[] { command.ResultingPartBrep.Brep.GetFaces()[0] });
+				mode.AcceptAndPopCommandMode();
+				return command.ResultingPartBrep.Brep.GetFaces().Size;
+			});
+
+			Assert.Equal(5, faces);
+		}
+
+		[Fact]
 		public void ThickenOfASheet_KeepsTheSheetAndItsOffsetByTheDistance()
 		{
 			var (kept, heights) = app.RunInNewDocument(() =>
