@@ -125,7 +125,7 @@ namespace Teltazo.CommandModes
 		/// </summary>
 		public override void UpdateCommandIfInvalid()
 		{
-			if (IsValid(ValidationTypes.None) == false)
+			if (IsValid(ValidationTypes.Geometry) == false)
 			{
 				if (DisableCommandUpdateMethod)
 					return;
@@ -140,7 +140,7 @@ namespace Teltazo.CommandModes
 					ResultingPartBrep.IsValid(ValidationTypes.MeshGraphics);
 					ResultingPartBrep.UpdateGraphicCache();
 				}
-				Validate(ValidationTypes.None);
+				Validate(ValidationTypes.Geometry);
 			}
 		}
 		#endregion

@@ -139,7 +139,7 @@ namespace Teltazo.CommandModes
 			ExtractCommand.ExternalSelection.AddOrReplaceGroup(BrepOperandTools.CreateSelectionGroup(brepOp, true));
 			ExtractCommand.UpdateAllCommandSelectionLists();
 
-			ExtractCommand.Invalidate(ValidationTypes.None);
+			ExtractCommand.Invalidate(ValidationTypes.Geometry);
 
 			// We want to repaint at the tool level to refresh the transparency.
 			// The edge highlights would update at the part level automatically, because the data is stored in the graphics part attributes.
