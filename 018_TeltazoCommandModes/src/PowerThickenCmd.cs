@@ -304,7 +304,7 @@ namespace Teltazo.CommandModes
         {
             // When this validity check reports true, the command returns Failure without
             // recomputing anything.
-            if (IsValid(ValidationTypes.None) == true)
+            if (IsValid(ValidationTypes.Geometry) == true)
                 return new GeomCommandExecutionResult(GeomOperationTypes.ForceFullUpdate | GeomOperationTypes.None | GeomOperationTypes.Error);
             VPGARealBrepObject pRealBrepObject = GetSingleInputObjectOfType<VPGARealBrepObject>();
             IwBrep pBrep = pRealBrepObject.Brep;
