@@ -188,7 +188,7 @@ namespace Teltazo.CommandModes {
             // re-run in UpdateCommandIfInvalid.
             DisableCommandUpdateMethod = false;
 
-            Invalidate(ValidationTypes.None);
+            Invalidate(ValidationTypes.Geometry);
 
             Global.RepaintAllViews();
         }
@@ -210,12 +210,12 @@ namespace Teltazo.CommandModes {
         /// invalidation.
         /// </summary>
         public override void UpdateCommandIfInvalid() {
-            if (!IsValid(ValidationTypes.None)) {
+            if (!IsValid(ValidationTypes.Geometry)) {
                 if (DisableCommandUpdateMethod)
                     return;
 
                 PublicExecuteInternal();
-                Validate(ValidationTypes.None);
+                Validate(ValidationTypes.Geometry);
             }
         }
 
@@ -543,10 +543,10 @@ namespace Teltazo.CommandModes {
 
                 // The plane and the command are invalidated, and then everything downstream of
                 // both. Dependents therefore re-evaluate against the new frame.
-                plane.Invalidate(ValidationTypes.None);
-                Invalidate(ValidationTypes.SubObjectSelection | ValidationTypes.None);
-                InvalidateForward(ValidationTypes.None);
-                plane.InvalidateForward(ValidationTypes.None);
+                plane.Invalidate(ValidationTypes.Geometry);
+                Invalidate(ValidationTypes.SubObjectSelection | ValidationTypes.Geometry);
+                InvalidateForward(ValidationTypes.Geometry);
+                plane.InvalidateForward(ValidationTypes.Geometry);
             }
             return new GeomCommandExecutionResult(GeomOperationTypes.None);
         }
