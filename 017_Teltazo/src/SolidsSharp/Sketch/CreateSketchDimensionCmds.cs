@@ -127,8 +127,8 @@ namespace Teltazo.SolidsSharp.Sketch
 				dim.Value = value;
 				GlobalLibrary.GlobalCallback.SketchLoadConstraintsAndSolve(SketchExec.Sketch);
 
-				SketchExec.Validate(ValidationTypes.None);
-				if (!SketchExec.IsValid(ValidationTypes.None))
+				SketchExec.Validate(ValidationTypes.SketchConstraints);
+				if (!SketchExec.IsValid(ValidationTypes.SketchConstraints))
 				{
 					// We verified that SolveAndLoadConstraints() says the sketch is valid.
 					// However, we know that a bug exists causing the solver to return a constraint
