@@ -699,13 +699,19 @@ namespace Teltazo.SolidsSharp.Surface
 
         /// <summary>
         /// Overwrites the closing row of a control net (the row along rowDirection at index) with
-        /// the given row, so that a closed net meets itself exactly.
+        /// the given row, so that a closed net meets itself exactly. A net that does not close
+        /// (its closing row farther than IW_RESABS from the given row) is left as it is.
         /// </summary>
         internal static IwStatus RemoveClosedControlPoints(IwTArray<IwVector3d> row, IwSrfParamType rowDirection, int index, IwVector3d[,] points)
         {
             bool alongV = rowDirection == IwSrfParamType.VDirection;
             if (row.Size != points.GetLength(alongV ? 1 : 0))
                 return IwStatus.Error;
+            for (int k = 0; k < row.Size; k++)
+            {
+                if (row[k].DistanceBetween(alongV ? points[index, k] : points[k, index]) > IwMath.IW_RESABS)
+                    return IwStatus.Error;
+            }
             for (int k = 0; k < row.Size; k++)
             {
                 if (alongV)
