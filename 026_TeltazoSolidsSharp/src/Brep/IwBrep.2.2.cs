@@ -246,10 +246,12 @@ namespace Teltazo.SolidsSharp.Brep
 
             // Make sure that the inside void region makes sense here
             this.GetRegions(arrpRegions);
-            // With a single region it must be the infinite one, so there is no need to fire a ray.
+            // With a single region it must be the infinite one, so there is no need to fire a ray;
+            // it is set again, as the region held before may have been removed above as empty.
             if (arrpRegions.Size == 1)
             {
                 // Just one region...must be the inside void shell
+                m_pInfiniteRegion = arrpRegions[0];
                 return;
             }
             else
