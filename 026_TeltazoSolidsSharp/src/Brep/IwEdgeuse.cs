@@ -262,7 +262,8 @@ namespace Teltazo.SolidsSharp.Brep
 		/// </summary>
 		/// <param name="dNormalizedParameter">The normalized parameter.</param>
 		/// <param name="bParameterSpace">True for the point in the face's UV space: from the trim
-		/// curve, or without one from dropping the 3D point onto the surface.</param>
+		/// curve (the mate's, the other side of the same face, when this edgeuse holds none), or
+		/// without one from dropping the 3D point onto the surface.</param>
 		/// <param name="rPoint">The point.</param>
 		/// <returns>Success, or failure if the edgeuse has no edge curve.</returns>
 		public IwStatus NormalizedEvaluate(double dNormalizedParameter, bool bParameterSpace, out IwVector3d rPoint)
@@ -275,9 +276,10 @@ namespace Teltazo.SolidsSharp.Brep
 				return IwStatus.Error;
 			}
 			double dParameter = EdgeParameter(dNormalizedParameter);
-			if (bParameterSpace && m_pUVTrimCurve != null)
+			IwCurve pUVTrimCurve = m_pUVTrimCurve ?? Mate?.m_pUVTrimCurve;
+			if (bParameterSpace && pUVTrimCurve != null)
 			{
-				m_pUVTrimCurve.EvaluatePoint(dParameter, out rPoint);
+				pUVTrimCurve.EvaluatePoint(dParameter, out rPoint);
 				return IwStatus.Success;
 			}
 			pEdge.Curve.EvaluatePoint(dParameter, out rPoint);
