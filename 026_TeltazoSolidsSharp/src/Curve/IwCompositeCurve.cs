@@ -417,8 +417,8 @@ namespace Teltazo.SolidsSharp.Curve
         }
 
         /// <summary>
-        /// Every parent curve is cast to IwBSplineCurve, so the cast throws if a segment holds
-        /// another curve type.
+        /// Joins the parent curves of the segments; a parent that is not an IwBSplineCurve (an
+        /// analytic line of a sketch) is joined as its non-rational NURBS form.
         /// </summary>
         public void MakeCompositeNurb(out IwBSplineCurve rpCompositeNurb)
         {
@@ -426,7 +426,9 @@ namespace Teltazo.SolidsSharp.Curve
             IwTArray<bool> iwTArray1 = new IwTArray<bool>();
             for (int i = 0; i < this.m_lNumSegments; i++)
             {
-                IwBSplineCurve mPParentCurve = (IwBSplineCurve)this.m_Segments[i].m_pParentCurve;
+                IwBSplineCurve mPParentCurve = this.m_Segments[i].m_pParentCurve as IwBSplineCurve;
+                if (mPParentCurve == null)
+                    this.m_Segments[i].m_pParentCurve.CreateNonRationalNurb(IwMath.IW_RESABS, out mPParentCurve);
                 iwTArray.Add(mPParentCurve);
                 iwTArray1.Add(this.m_Segments[i].m_bSameSense);
             }
