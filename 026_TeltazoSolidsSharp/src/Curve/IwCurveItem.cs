@@ -13,7 +13,11 @@ namespace Teltazo.SolidsSharp.Curve
         public IwVector3d m_End;
         public bool m_bSense = true;
         public bool m_bUsed;
-        public double m_DistToNext;
+        /// <summary>
+        /// The gap to the next curve of the chain. The last curve has none, and this large value
+        /// is what ends its chain in IwCompositeCurve.my_flush_curve.
+        /// </summary>
+        public double m_DistToNext = 1.7976931348623158E+307;
         public IwCurveItem m_pNext;
 
         /// <summary>Links pNew into the chain right after pAfter.</summary>
