@@ -28,7 +28,7 @@ namespace Teltazo.SubCommands
 
         #region Public Methods
 
-        public override TopologyType SelectionType => TopologyType.Unknown;  
+        public override TopologyType SelectionType => TopologyType.Edge;  
 
         public override int GetMaxUniqueId()
         {

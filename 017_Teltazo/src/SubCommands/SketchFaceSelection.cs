@@ -23,7 +23,7 @@ namespace Teltazo.SubCommands
 
         #region Public Methods
 
-        public override TopologyType SelectionType => TopologyType.Unknown;
+        public override TopologyType SelectionType => TopologyType.Face;
 
         /// <summary>
         /// Upper bound for ids handed to GetObjectFromID, taken from the face id mapper so face ids

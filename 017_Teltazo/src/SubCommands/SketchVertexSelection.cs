@@ -26,7 +26,7 @@ namespace Teltazo.SubCommands
 
         #region Public Methods
 
-        public override TopologyType SelectionType => TopologyType.Unknown;
+        public override TopologyType SelectionType => TopologyType.Vertex;
 
         public override int GetMaxUniqueId()
         {
