@@ -145,7 +145,7 @@ namespace Teltazo.CommandModes
         /// </summary>
         public override void UpdateCommandIfInvalid()
         {
-            if (!IsValid(ValidationTypes.None))
+            if (!IsValid(ValidationTypes.Geometry))
             {
                 if (DisableCommandUpdateMethod)
                 {
@@ -153,7 +153,7 @@ namespace Teltazo.CommandModes
                 }
 
                 PublicExecuteInternal();
-                Validate(ValidationTypes.None);
+                Validate(ValidationTypes.Geometry);
             }
         }
 

@@ -78,6 +78,9 @@ namespace Teltazo.CommandModes
         public override void BeginMode()
         {
             base.BeginMode();
+            // The picks go to the command's one selection list, "Lofting Profiles".
+            LoftCommand.ExternalSelection ??= new ExternalSelectionsList();
+            LoftCommand.SetActiveExternalSelection(0);
 
             // The handler is paired with the removal in EndMode. Without that removal, a command
             // that outlives this mode would keep this mode alive and updating.

@@ -55,25 +55,48 @@ namespace Teltazo.SubCommands
                 curveOriginal.Copy(out curveCopy);
                 iwCurves.Add(curveCopy);
             }
-            // Every curve gets degree 1, one entry per curve, so the degree array and curve array
-            // stay the same length.
-            IwTArray<int> iwDegrees = new IwTArray<int>();
-            foreach (IwCurve curve in iwCurves)
+            // The skin takes the curves profile by profile, with the number of curves in each. A
+            // profile is a set of curves joined at their ends, in any order and direction (the
+            // edges of a sketch loop); a single closed or unjoined curve is a profile of its own.
+            bool Touch(IwCurve first, IwCurve second)
             {
-                iwDegrees.Add(1);
+                first.GetEnds(out IwVector3d a0, out IwVector3d a1);
+                second.GetEnds(out IwVector3d b0, out IwVector3d b1);
+                double tol = brep.Tolerance;
+                return a0.DistanceBetween(b0) <= tol || a0.DistanceBetween(b1) <= tol ||
+                    a1.DistanceBetween(b0) <= tol || a1.DistanceBetween(b1) <= tol;
+            }
+            IwTArray<int> iwDegrees = new IwTArray<int>();
+            IwTArray<IwCurve> unplaced = iwCurves;
+            iwCurves = new IwTArray<IwCurve>(unplaced.Size);
+            while (unplaced.Size > 0)
+            {
+                int profileStart = iwCurves.Size;
+                iwCurves.Add(unplaced[0]);
+                unplaced.RemoveAt(0);
+                for (int i = profileStart; i < iwCurves.Size; i++)
+                {
+                    for (int j = unplaced.Size - 1; j >= 0; j--)
+                    {
+                        if (Touch(iwCurves[i], unplaced[j]))
+                        {
+                            iwCurves.Add(unplaced[j]);
+                            unplaced.RemoveAt(j);
+                        }
+                    }
+                }
+                iwDegrees.Add(iwCurves.Size - profileStart);
             }
 
-
-
-            // The loft degree is capped at curve count minus one; with 3 curves and degreeOfLoft 5
-            // the degree is 2.
-            int degree = Math.Min(degreeOfLoft, iwCurves.Size - 1);
+            // The loft degree is capped at profile count minus one; with 3 profiles and
+            // degreeOfLoft 5 the degree is 2.
+            int degree = Math.Min(degreeOfLoft, iwDegrees.Size - 1);
             IwTArray<IwFace> noFace = new IwTArray<IwFace>();
             IwTArray<IwFace> topFace = new IwTArray<IwFace>();
             IwTArray<IwFace> bottomFace = new IwTArray<IwFace>();
-            // Fewer than two curves cannot be lofted; this check also stops a degree of zero or
+            // Fewer than two profiles cannot be lofted; this check also stops a degree of zero or
             // less from reaching the skin call.
-            if (iwCurves.Size < 2)
+            if (iwDegrees.Size < 2)
             {
                 return IwModelerErrorCodes.UnknownError;
             }

@@ -33,9 +33,9 @@ namespace Teltazo.Tests.Commands
 
 		// A width x height rectangle drawn by the sketch's Corner Rectangle tool (its command, from
 		// two corners, then the sketch's solve) in a sketch on the document's first construction
-		// plane, raised by z, and selected.
+		// plane, or on its own plane raised by z, and selected.
 		private static VPGASketchObject SelectedRectangleSketch(double width = 10, double height = 20, double z = 0,
-			SelectAction selection = SelectAction.ClearSelectionListFirst)
+			SelectAction selection = SelectAction.ClearSelectionListFirst, bool onConstructionPlane = true)
 		{
 			var plane = Global.OpenContext.GraphicObjContainer.GetChildrenRecursive<VPGAConstructionPlane>().First();
 			var sketch = new IwSketch { SketchPlane = new IwAxis2Placement(new IwVector3d(0, 0, z)) };
@@ -46,7 +46,7 @@ namespace Teltazo.Tests.Commands
 			Assert.Equal(SolverResultFlag.Ok, GlobalLibrary.GlobalCallback.SketchLoadConstraintsAndSolve(sketch));
 			sketch.UpdateCurves();
 			var container = new SketchContainerCmd(null);
-			var sketchObject = new VPGASketchObject(container, sketch, plane);
+			var sketchObject = new VPGASketchObject(container, sketch, onConstructionPlane ? plane : null);
 			Global.OpenContext.ActivePart.AddCommandBeforeRollback(container);
 			Global.OpenContext.ObjectExec.Select(sketchObject, selection);
 			return sketchObject;
@@ -89,6 +89,41 @@ namespace Teltazo.Tests.Commands
 			// length 20: a cylinder of radius 10.
 			Assert.True(brep.IsManifoldSolid());
 			Assert.Equal(Math.PI * 10 * 10 * 20, Volume(brep), 0.002 * Math.PI * 10 * 10 * 20);
+		}
+
+		[Fact]
+		public void LoftBetweenTwoParallelSquares_IsOneClosedSolid()
+		{
+			var (closed, volume) = app.RunInNewDocument(() =>
+			{
+				VPGASketchObject[] squares =
+				{
+					SelectedRectangleSketch(10, 10, 0, onConstructionPlane: false),
+					SelectedRectangleSketch(10, 10, 10, SelectAction.AddToSelectionList, false),
+				};
+				UIBrepModelingCommands.LoftCurvesCommand.Execute(null);
+				var mode = (VPGALoftCurvesCmdMode)Global.CommandModeController.CurrentCommandMode;
+				// Each square is one profile: three of its edges are selected in its sketch and,
+				// with Ctrl held, its fourth edge is clicked in the viewport.
+				AvaloniaInputState.Update(new KeyEventArgs { Key = Key.LeftCtrl, KeyModifiers = KeyModifiers.Control }, true);
+				foreach (VPGASketchObject square in squares)
+				{
+					IwTArray<IwSketchEdge> edges = square.Sketch.GetEdges();
+					for (int i = 0; i < 3; i++)
+						square.SketchExec.SelectSubObject(edges[i], SelectAction.ToggleSelection);
+					Global.HitUnderMouse = new SelectionHit { hitNode = square, hitSubObject = edges[3] };
+					mode.MouseUp(null, new IwMouseData(0, 0) { LeftButton = true });
+				}
+				Global.HitUnderMouse = null;
+				AvaloniaInputState.Reset();
+				// Accepted with the right button.
+				mode.MouseUp(null, new IwMouseData(0, 0) { RightButton = true });
+				IwBrep brep = mode.LoftCommand.ResultingPartBrep.Brep;
+				return (brep.IsManifoldSolid(), Volume(brep));
+			});
+
+			Assert.True(closed);
+			Assert.Equal(10 * 10 * 10, volume, 6);
 		}
 
 		[Fact]
