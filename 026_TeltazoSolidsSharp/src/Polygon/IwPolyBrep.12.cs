@@ -137,7 +137,7 @@ namespace Teltazo.SolidsSharp.Polygon
             IwPolyFace[] polyFaceArray = iwPolyFaceArray.DataArray;
             for (int j = 0; j < ccNFs; j++)
             {
-                IwPolyFace pNewF = new IwPolyFace(f[j].m_uniqueId, null, null, null);
+                IwPolyFace pNewF = new IwPolyFace(f[j].m_tol, null, null, null);
                 polyFaceArray[j] = pNewF;
                 pNewF.SetAllFlags((ListNodeBitFlags)f[j].m_bitFlags);
 

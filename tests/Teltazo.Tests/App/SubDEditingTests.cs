@@ -105,8 +105,8 @@ public sealed class SubDEditingTests(MainWindowSession app)
 
     /// <summary>
     /// Undo and Redo of an extruded face bring the extrusion back, and a segment change of an
-    /// edge loop re-runs it with its own edges: the loop stays the current command and the cage
-    /// gains the second loop's faces.
+    /// edge loop re-runs it with its own edges on the cage its undo restored: the loop stays the
+    /// current command and the cage has the 14 faces of a fresh two-segment loop.
     /// </summary>
     [Fact]
     public void RedoOfAnExtrudedFaceAndASegmentChangeOfAnEdgeLoopRunAgain()
@@ -139,7 +139,7 @@ public sealed class SubDEditingTests(MainWindowSession app)
         Assert.Equal((10, 6, 10), (extruded, undone, redone));
         Assert.True(current);
         Assert.Equal(10, looped);
-        Assert.True(twoSegments > looped);
+        Assert.Equal(14, twoSegments);
         Assert.True(loopCurrent);
     }
 
