@@ -61,6 +61,7 @@ namespace Teltazo.VPGATopLevelObjects {
 				m_savedResultBrep = null;
 				
 				base.AcceptEditing();
+				AreEditingExistingCommand = false;
 			}
 		}
 		#endregion

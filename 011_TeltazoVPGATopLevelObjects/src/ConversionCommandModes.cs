@@ -65,7 +65,7 @@ public abstract class AbstractConversionCommandMode : AbstractTopLevelCommandMod
         if (!PreviewCommand)
         {
             CurrentTopLevelCommand.Invalidate(
-                ValidationTypes.None | ValidationTypes.AllGraphics | ValidationTypes.SubObjectSelection);
+                ValidationTypes.Geometry | ValidationTypes.AllGraphics | ValidationTypes.SubObjectSelection);
             CurrentTopLevelCommand.Send();
         }
 
@@ -84,7 +84,7 @@ public abstract class AbstractConversionCommandMode : AbstractTopLevelCommandMod
     public override void PreviewCommandOn()
     {
         // Runs the command, then shows results in place of the inputs.
-        CurrentTopLevelCommand.Invalidate(ValidationTypes.None | ValidationTypes.AllGraphics |
+        CurrentTopLevelCommand.Invalidate(ValidationTypes.Geometry | ValidationTypes.AllGraphics |
                                           ValidationTypes.SubObjectSelection);
         CurrentTopLevelCommand.Send();
         foreach (var inTopLevelObj in CurrentTopLevelCommand.GetInputGeometryObjects())

@@ -123,7 +123,7 @@ namespace Teltazo.VPGATopLevelObjects {
 		/// </summary>
 		private void TagFacesOfBrepUsingSubDTags(IwBrep brep, IwSubDToBrepTags subDToBrepTags) {
 			// move the new tags over
-			Guid subDUniqueGUID = GetSingleChild<VPGASubDObject>().Parent.UniqueGUID;
+			Guid subDUniqueGUID = (GetSingleChild<VPGASubDObject>() ?? GetSingleInput<VPGASubDObject>()).Parent.UniqueGUID;
 
 			if (BackFaceTags == null) {
 				// first time through
@@ -221,7 +221,7 @@ namespace Teltazo.VPGATopLevelObjects {
 				return new GeomCommandExecutionResult(GeomOperationTypes.All);
 			}
 
-			VPGASubDObject inputObj = GetSingleChild<VPGASubDObject>();
+			VPGASubDObject inputObj = GetSingleChild<VPGASubDObject>() ?? GetSingleInput<VPGASubDObject>();
 			IwBrep newBrep = null;
 
 			newBrep = inputObj.CreateBrepFromSubDWithProgress(ConversionType, SubdivisionQuality, SubdivisionLevels, OptimizeForShrinkWrap, out IwSubDToBrepTags subDToBrepTags);

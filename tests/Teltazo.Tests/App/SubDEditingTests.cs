@@ -104,6 +104,35 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// The ribbon's SubD To Brep on the Sub-D box picked after its edit, with the NURBS type and
+    /// accepted as End Editing accepts it: its result is one closed solid of six faces inside the
+    /// cage.
+    /// </summary>
+    [Fact]
+    public void SubDToBrepFromTheRibbonConvertsThePickedSubDBoxToAClosedNurbsSolid()
+    {
+        var (faces, solid, volume) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            GlobalCore.UICallback.EndEditing(false);
+            Global.OpenContext.ObjectExec.Select(sub, SelectAction.ClearSelectionListFirst);
+            UIBrepModelingCommands.SubDToBrepCommand.Execute(null);
+            var mode = (SubDToBrepCmdMode)Global.CommandModeController.CurrentCommandMode;
+            SubDToBrepCmd command = mode.SubDToBrep;
+            command.ConversionType = SubDConversionType.StandardNurbs;
+            mode.AcceptAndPopCommandMode();
+            IwBrep brep = command.ResultingPartBrep.Brep;
+            brep.ComputePreciseProperties(0.01, new IwVector3d(0, 0, 0), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
+                out double _, out double dVolume, out double _, out IwVector3d _, new IwTArray<IwVector3d>());
+            return (brep.GetFaces().Size, brep.IsManifoldSolid(), dVolume);
+        });
+
+        Assert.Equal(6, faces);
+        Assert.True(solid);
+        Assert.InRange(volume, 300.0, 1000.0);
+    }
+
+    /// <summary>
     /// Undo and Redo of an extruded face bring the extrusion back, and a segment change of an
     /// edge loop re-runs it with its own edges on the cage its undo restored: the loop stays the
     /// current command and the cage has the 14 faces of a fresh two-segment loop.
