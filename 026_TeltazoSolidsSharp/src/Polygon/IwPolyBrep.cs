@@ -827,10 +827,10 @@ namespace Teltazo.SolidsSharp.Polygon
 					polyEdge = polyEdgesWithDifferentRegions[i];
 					polyEdgeMate = polyEdge.Mate;
 
-					// Only edges that are lamina on both sides are gluing candidates. Edges whose
-					// faces already lie in the same region are skipped, so sectors are never glued
-					// twice.
-					if (polyEdge.IsLamina() && polyEdgeMate.IsLamina())
+					// Only edges that are lamina on both sides are gluing candidates. A lamina edge
+					// reset to itself above has no Mate and nothing to glue to. Edges whose faces
+					// already lie in the same region are skipped, so sectors are never glued twice.
+					if (polyEdge.IsLamina() && polyEdgeMate != null && polyEdgeMate.IsLamina())
 					{
 						//Dont allow glueing of regions that are already glued
 						if (polyEdge.PolyFace.PolyRegion != polyEdge.PolyFace.Mate.PolyRegion)

@@ -14,14 +14,15 @@ namespace Teltazo.Tests.Commands;
 
 /// <summary>
 /// Mesh Editing ▸ Offset in the main window (MainWindowSession): its ribbon command on the selected
-/// mesh opens the offset mode, the panel's values are set and Accept runs the kernel's file-based
-/// offset (FileBasedCommands.OffsetMesh) into the command's mesh.
+/// mesh opens the offset mode, the panel's distance is set and Accept runs the kernel's file-based
+/// offset (FileBasedCommands.OffsetMesh) into the command's mesh with the panel's other defaults
+/// (to the inside, quads of 1 percent).
 /// </summary>
 [Collection("Main window")]
 public sealed class MeshOffsetCommandTests(MainWindowSession app)
 {
     [Fact]
-    public void OffsetOfASphereMeshByTwo_GivesTheMeshTwoOutsideIt()
+    public void OffsetOfASphereMeshByTwo_GivesTheMeshTwoInsideIt()
     {
         string folder = Directory.CreateTempSubdirectory("meshoffsetcmd-").FullName;
         string obj = Path.Combine(folder, "sphere.obj");
@@ -38,17 +39,15 @@ public sealed class MeshOffsetCommandTests(MainWindowSession app)
             Dispatcher.UIThread.RunJobs();
             var mode = (MeshOffsetCmdMode)Global.CommandModeController.CurrentCommandMode;
             mode.MeshCommand.MeshOffsetDistance = new Distance(DistanceUnits.Inches, 2);
-            mode.MeshCommand.OffsetToInside = false;
-            mode.MeshCommand.QuadSizePercentage = new Percent(8);
             mode.AcceptCmd.Execute(null);
             Global.OpenContext.ObjectExec.ClearSelection();
             return mode.MeshCommand.MeshObject.Mesh.VertexPoints.Select(point => point.Length()).ToArray();
         });
 
-        // The points lie 2 off the faceted sphere of radius 10 (its face planes 9.49 from the
+        // The points lie 2 inside the faceted sphere of radius 10 (its face planes 9.49 from the
         // centre), within the offset's tolerance.
         Assert.NotEmpty(radii);
-        Assert.InRange(radii.Min(), 9.4 + 2.0 - 0.2, 12.2);
-        Assert.InRange(radii.Max(), 9.4 + 2.0, 10.0 + 2.0 + 0.2);
+        Assert.InRange(radii.Min(), 9.4 - 2.0 - 0.2, 8.0);
+        Assert.InRange(radii.Max(), 9.4 - 2.0, 10.0 - 2.0 + 0.2);
     }
 }
