@@ -595,7 +595,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     if (materialIDs != null && i < materialIDs.Size)
                     {
                         int num5 = materialIDs[i];
-                        if (objOut != null && objOut.m_pMaterials != null)
+                        if (objOut != null && objOut.m_pMaterials.Size > 0)
                         {
                             // The material ID wraps around objOut's material count. For example,
                             // ID 7 with 3 materials becomes 1.

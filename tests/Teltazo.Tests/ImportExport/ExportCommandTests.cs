@@ -211,6 +211,35 @@ public sealed class ExportCommandTests
     }
 
     [Fact]
+    public void SubDAloneExportedToObjWritesItsCageWithoutMaterials()
+    {
+        using var session = HeadlessUnitTestSession.StartNew(typeof(TestApp));
+        string obj = TempFile(".obj"), path = TempFile(".obj");
+        File.WriteAllText(obj, string.Join("\n", "o cube",
+            "v 0 0 0", "v 1 0 0", "v 1 1 0", "v 0 1 0", "v 0 0 1", "v 1 0 1", "v 1 1 1", "v 0 1 1",
+            "f 1 4 3 2", "f 5 6 7 8", "f 1 2 6 5", "f 2 3 7 6", "f 3 4 8 7", "f 4 1 5 8", ""));
+        try
+        {
+            string written = session.Dispatch(() =>
+            {
+                // The OBJ imported as a SubD (no materials), selected alone and exported to OBJ
+                // with its crease information, as Export Selected does.
+                BoxInNewDocument();
+                var command = new ImportObjectsCmd(null, obj, false, false, false, false, false);
+                using var worker = new BackgroundWorker { WorkerReportsProgress = true };
+                UISubdApplicationCommands.ReadImportForAutomation(new FileTransInfo(command.FileNames, false) { m_importCmd = command }, worker);
+                var subd = Assert.Single(Global.OpenContext.GraphicObjContainer.GetVisibleGeomObjectsInTree(false).OfType<VPGASubDObject>());
+                Global.OpenContext.ObjectExec.Select(subd, SelectAction.ClearSelectionListFirst);
+                return UISubdApplicationCommands.ExportToFile(path, true);
+            }, CancellationToken.None).GetAwaiter().GetResult();
+
+            Assert.Equal(path, written);
+            Assert.True(new FileInfo(path).Length > 0);
+        }
+        finally { File.Delete(obj); File.Delete(path); }
+    }
+
+    [Fact]
     public void BoxExportedToStepAndImportedAgainKeepsItsSixFaces()
     {
         using var session = HeadlessUnitTestSession.StartNew(typeof(TestApp));
