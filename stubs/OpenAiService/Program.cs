@@ -141,10 +141,8 @@ internal static class Program
 
     private static int IndexOf(byte[] data, byte[] pattern, int from)
     {
-        for (int index = from; index <= data.Length - pattern.Length; index++)
-            if (data.AsSpan(index, pattern.Length).SequenceEqual(pattern))
-                return index;
-        return -1;
+        int index = data.AsSpan(from).IndexOf(pattern);
+        return index < 0 ? -1 : from + index;
     }
 
     private static JsonObject Error(string message) =>

@@ -321,11 +321,9 @@ namespace Teltazo.SolidsSharp.Fillet
                 m_eStatusOfVertex = IwFilStatus.SolverNotConverge;
                 IwAssert.Fails();
             }
-            // The nearest points of the lines p0 + s d0 and p1 + t d1.
-            IwVector3d w = vPoints[0] - vPoints[1];
-            double a = vDirs[0].Dot(vDirs[0]), b = vDirs[0].Dot(vDirs[1]), c = vDirs[1].Dot(vDirs[1]);
-            double d = vDirs[0].Dot(w), e = vDirs[1].Dot(w), dDenom = a * c - b * b;
-            IwVector3d vPoint = (vPoints[0] + vDirs[0] * ((b * e - c * d) / dDenom) + vPoints[1] + vDirs[1] * ((a * e - b * d) / dDenom)) * 0.5;
+            // Midway between the nearest points of the lines p0 + s d0 and p1 + t d1.
+            IwGeometryUtilities.LineLineClosestPoint(vPoints[0], vDirs[0], vPoints[1], vDirs[1], out double s, out double t);
+            IwVector3d vPoint = (vPoints[0] + vDirs[0] * s + vPoints[1] + vDirs[1] * t) * 0.5;
             for (int i = 0; i < vRailEnds.Size; i++)
             {
                 IwFilletGeom pFG = ((IwFilletEdgeuse)vRailEnds[i].Edgeuse).FilletGeom;
