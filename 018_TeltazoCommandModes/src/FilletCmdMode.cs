@@ -1749,8 +1749,9 @@ namespace Teltazo.CommandModes
                             int saveActiveSet = BrepFilletCommand.ActiveFilletGroup;
                             // The picked edges are read before the external selection is made
                             // active, which selects the list's earlier edges on the solid in their
-                            // place. The saved group index is restored afterwards, because later
-                            // steps depend on ActiveFilletGroup.
+                            // place; it is made active again once they are in the list, so the
+                            // solid shows them for the next pick. The saved group index is restored
+                            // afterwards, because later steps depend on ActiveFilletGroup.
                             IwSelectionGroup selGroup = BrepOperandTools.CreateSelectionGroup(BrepFilletCommand.OriginalBrepOperand, false);
                             BrepFilletCommand.SetActiveExternalSelection(0, false);
                             ExternalSelectionsList selectionList = CurrentCommand.GetActiveExternalSelection();
@@ -1771,6 +1772,7 @@ namespace Teltazo.CommandModes
                                     selectionList.SelectionGroups[selectedSetIndex].AppendTags(selGroup);
                                     selGroup.Dispose();
                                 }
+                                BrepFilletCommand.SetActiveExternalSelection(0, false);
                                 CurrentCommand.UpdateAllCommandSelectionLists();
                                 CurrentCommand.Invalidate(ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry | ValidationTypes.GraphicAttributes);
                                 BrepFilletCommand.ActiveFilletGroup = saveActiveSet;

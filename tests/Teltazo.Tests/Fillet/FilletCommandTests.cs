@@ -1,4 +1,5 @@
 using System.Linq;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Teltazo.AvaloniaUI;
 using Teltazo.CommandModes;
@@ -64,5 +65,46 @@ public sealed class FilletCommandTests(MainWindowSession app)
         });
 
         Assert.Equal(new[] { ("WpfFilletGroup", true, 7, true), ("WpfFilletGroup", true, 8, true) }, rounds);
+    }
+
+    [Fact]
+    public void ThreeCornerEdgesPickedInTurn_RoundToOneClosedSolidOfTenFaces()
+    {
+        var (faces, closed) = app.RunInNewDocument(() =>
+        {
+            var box = new CreateBrepBoxCmd(Global.OpenContext.ActivePart)
+            {
+                XLength = new Distance(10), YWidth = new Distance(10), ZHeight = new Distance(10),
+                DynamicPlacementMode = false, PostCreationOperation = IwPostCreationOperation.NoOperations
+            };
+            box.PublicExecuteInternal();
+            Global.OpenContext.ObjectExec.Select(box.GeometryObject, SelectAction.ClearSelectionListFirst);
+            UIBrepModelingCommands.BrepFilletCommand.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+            var mode = (FilletCmdMode)Global.CommandModeController.CurrentCommandMode;
+            mode.Radius = new Distance(DistanceUnits.Inches, 1);
+            mode.ActiveFillet = true;
+            // The three edges at the corner with the least x + y + z, clicked in turn, with Ctrl
+            // held from the second on.
+            IwBrep original = mode.BrepFilletCommand.OriginalBrepGeometry;
+            IwVertex corner = original.GetVertices().OrderBy(v => v.Point.x + v.Point.y + v.Point.z).First();
+            var picks = original.GetEdges().Where(edge => edge.StartVertex == corner || edge.EndVertex == corner).ToList();
+            for (int i = 0; i < picks.Count; i++)
+            {
+                if (i == 1)
+                    AvaloniaInputState.Update(new KeyEventArgs { Key = Key.LeftCtrl, KeyModifiers = KeyModifiers.Control }, true);
+                Global.HitUnderMouse = new SelectionHit { hitNode = mode.BrepFilletCommand.OriginalBrepOperand, hitSubObject = picks[i] };
+                mode.MouseUp(null, new IwMouseData(0, 0) { LeftButton = true });
+            }
+            Global.HitUnderMouse = null;
+            AvaloniaInputState.Reset();
+            mode.AcceptCmd.Execute(null);
+            IwBrep brep = mode.BrepFilletCommand.ResultingPartBrep.Brep;
+            return (brep.GetFaces().Size, brep.IsManifoldSolid());
+        });
+
+        // The six faces, the three rounds and the corner's blend.
+        Assert.Equal(10, faces);
+        Assert.True(closed);
     }
 }
