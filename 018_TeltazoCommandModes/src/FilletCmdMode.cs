@@ -1628,12 +1628,12 @@ namespace Teltazo.CommandModes
             else
             {
                 //--We need to update the command      
-                BrepFilletCommand.PublicExecuteInternal();
+                GeomCommandExecutionResult result = BrepFilletCommand.PublicExecuteInternal();
                 bool triangleMeshValid = BrepFilletCommand.AreEditingExistingCommand;
                 var AbsGeometricObject = BrepFilletCommand.ResultingPartBrep;
-                // If the fillet produced no solid, the command is discarded on accept, exactly as
-                // for a cancelled new command.
-                if(AbsGeometricObject.Brep == null)
+                // If the fillet produced no solid or failed, the command is discarded on accept,
+                // exactly as for a cancelled new command.
+                if(AbsGeometricObject.Brep == null || result.OperationTypes == GeomOperationTypes.Error)
                 {
                     BrepFilletCommand.SetPreview(false);
                     BrepFilletCommand.TurnOnBelowMeInCommandStack();

@@ -107,4 +107,38 @@ public sealed class FilletCommandTests(MainWindowSession app)
         Assert.Equal(10, faces);
         Assert.True(closed);
     }
+
+    [Fact]
+    public void RadiusTooLarge_LeavesTheBoxAsItWas()
+    {
+        var state = app.RunInNewDocument(() =>
+        {
+            var box = new CreateBrepBoxCmd(Global.OpenContext.ActivePart)
+            {
+                XLength = new Distance(10), YWidth = new Distance(10), ZHeight = new Distance(10),
+                DynamicPlacementMode = false, PostCreationOperation = IwPostCreationOperation.NoOperations
+            };
+            box.PublicExecuteInternal();
+            var target = (VPGABrepObject)box.GeometryObject;
+            Global.OpenContext.ObjectExec.Select(target, SelectAction.ClearSelectionListFirst);
+            UIBrepModelingCommands.BrepFilletCommand.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+            var mode = (FilletCmdMode)Global.CommandModeController.CurrentCommandMode;
+            mode.Radius = new Distance(DistanceUnits.Inches, 20);
+            mode.ActiveFillet = true;
+            Global.HitUnderMouse = new SelectionHit
+            {
+                hitNode = mode.BrepFilletCommand.OriginalBrepOperand,
+                hitSubObject = VerticalEdge(mode.BrepFilletCommand.OriginalBrepGeometry, -1)
+            };
+            mode.MouseUp(null, new IwMouseData(0, 0) { LeftButton = true });
+            Global.HitUnderMouse = null;
+            mode.AcceptCmd.Execute(null);
+            var visible = Global.OpenContext.ActivePart.GetChildren().OfType<AbstractTopLevelCommand>()
+                .SelectMany(command => command.GetChildren().OfType<VPGABrepObject>()).Where(o => o.IsNodeVisible).ToList();
+            return (target.IsNodeVisible, target.Brep.GetFaces().Size, visible.Count, mode.BrepFilletCommand.IsDisposed);
+        });
+
+        Assert.Equal((true, 6, 1, true), state);
+    }
 }
