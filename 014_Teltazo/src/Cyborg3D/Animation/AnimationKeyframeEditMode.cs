@@ -348,6 +348,30 @@ internal sealed class AnimationKeyframeEditMode : AbstractTopLevelInteractiveCom
         if (EditingProperties) ShowPropertyPanel();
     }
 
+    // The gizmo moves the selected key; the mode has no command of its own to begin or end.
+    public override void BeginMode()
+    {
+        gizmo = new TransformGizmo("AnimationKeyframeMove", context.GizmoObjContainer, this, this, TransformPoint)
+        { IsNodeVisible = false };
+        gizmo.GizmoOnBeginEvent += GizmoDragStarted;
+        gizmo.GizmoOnEndEvent += GizmoDragEnded;
+        SnapGizmoPlacements();
+    }
+
+    public override void EndMode(bool cancelCommand = false)
+    {
+        // Close and popping the mode can both reach here.
+        if (ended) return;
+        EndDrag(cancelCommand);
+        EndPropertyPanel(cancelCommand);
+        ended = true;
+        if (gizmo is not null && ReferenceEquals(context.GizmoObjContainer?.ActiveGizmo, gizmo)) context.GizmoObjContainer.OnEnd();
+        gizmo?.Dispose();
+        gizmo = null;
+        Ended?.Invoke();
+        Global.RepaintAllViews();
+    }
+
     // Allow the invoking toggle to leave this mode without treating the close as cancellation.
     internal void Close()
     {
