@@ -1018,9 +1018,9 @@ public class ObjectExecutive : AbstractExecutive
         foreach (AbsGeometricObject geomObj in graphNode)
         {
             brepObject = geomObj as VPGABrepObject;
-            // Only exact brep objects are accepted, or references whose target is a brep; brep
-            // subclasses are excluded.
-            if (brepObject != null && brepObject.GetType() == typeof(VPGABrepObject))
+            // Only exact brep objects and the bodies the commands make are accepted, or
+            // references whose target is a brep; other brep subclasses are excluded.
+            if (brepObject != null && (brepObject.GetType() == typeof(VPGABrepObject) || brepObject is VPGARealBrepObject))
             {
                 brepGeometricObjects.Add(brepObject);
             }

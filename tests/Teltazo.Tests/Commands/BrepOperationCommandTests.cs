@@ -40,6 +40,19 @@ namespace Teltazo.Tests.Commands
 			return Global.OpenContext.AddBrep(box, new DisplayParameters { m_angleTolDeg = 25, m_chordHeightPercent = 0.005 }, null);
 		}
 
+		// A 10 x 10 x 10 box made by its command in the document's part, selected.
+		private static VPGABrepObject SelectedCommandBox()
+		{
+			var box = new CreateBrepBoxCmd(Global.OpenContext.ActivePart)
+			{
+				XLength = new Distance(10), YWidth = new Distance(10), ZHeight = new Distance(10),
+				DynamicPlacementMode = false, PostCreationOperation = IwPostCreationOperation.NoOperations
+			};
+			box.PublicExecuteInternal();
+			Global.OpenContext.ObjectExec.Select(box.GeometryObject, SelectAction.ClearSelectionListFirst);
+			return (VPGABrepObject)box.GeometryObject;
+		}
+
 		private static double Volume(IwBrep brep)
 		{
 			brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25, out double _, out double dVolume, out IwVector3d _,
@@ -116,6 +129,25 @@ namespace Teltazo.Tests.Commands
 			Assert.Equal(14, faces);
 			Assert.True(closed);
 			Assert.Equal(2 * 3 * 4 - 1.5 * 2.5 * 3.75, volume, 6);
+		}
+
+		[Fact]
+		public void BrepToMeshAndToSubDOfACommandBox_EachTakeTheBox()
+		{
+			bool[] taken = app.RunInNewDocument(() => new[] { UIBrepModelingCommands.BrepToMeshCommand, UIBrepModelingCommands.BrepToSubDCommand }
+				.Select(button =>
+				{
+					VPGABrepObject box = SelectedCommandBox();
+					button.Execute(null);
+					var mode = (AbstractConversionCommandMode)Global.CommandModeController.CurrentCommandMode;
+					bool boxIsInput = mode.CurrentTopLevelCommand.GetInputGeometryObjects().Contains(box);
+					// Accept makes no object here: the OBJ round trip's line formats are hidden
+					// strings, so the mesh read back is empty.
+					mode.CancelAndPopCommandMode();
+					return boxIsInput;
+				}).ToArray());
+
+			Assert.Equal(new[] { true, true }, taken);
 		}
 
 		[Fact]
