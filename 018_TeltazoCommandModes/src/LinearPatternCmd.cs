@@ -19,6 +19,8 @@ public class LinearPatternCmd : PatternCmd
 
    public LinearPatternCmd(PartHistoryContainer parent, AbsGeometricObject brepObj) : base(parent, brepObj)
    {
+      // The second axis is picked into its own list.
+      ExternalSelection2 = new ExternalSelectionsList();
    }
 
    #region Public Members

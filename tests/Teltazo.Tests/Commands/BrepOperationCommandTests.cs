@@ -151,6 +151,37 @@ namespace Teltazo.Tests.Commands
 		}
 
 		[Fact]
+		public void LinearPatternOfABox_ThreeCopiesAlongAnEdgeAreThreeBoxes()
+		{
+			var (boxes, faces, volume) = app.RunInNewDocument(() =>
+			{
+				SelectedCommandBox();
+				UIBrepModelingCommands.LinearPatternCommand.Execute(null);
+				var mode = (LinearPatternCmdMode)Global.CommandModeController.CurrentCommandMode;
+				LinearPatternCmd command = mode.LinearPattern;
+				command.CountDirection1 = 3;
+				command.DistanceAxis1 = new Distance(15);
+				// The axis: an edge along x of the preview, pressed on and released.
+				VPGABrepObject preview = command.ResultingPartBrep;
+				Global.HitUnderMouse = new SelectionHit
+				{
+					hitNode = preview,
+					hitSubObject = preview.Brep.GetEdges().First(edge => System.Math.Abs(edge.StartVertex.Point.x - edge.EndVertex.Point.x) > 9)
+				};
+				mode.MouseDown(null, new IwMouseData(0, 0) { LeftButton = true });
+				mode.MouseUp(null, new IwMouseData(0, 0) { LeftButton = true });
+				Global.HitUnderMouse = null;
+				mode.AcceptAndPopCommandMode();
+				IwBrep brep = command.ResultingPartBrep.Brep;
+				// The regions other than the infinite one.
+				return (brep.GetRegions().Size - 1, brep.GetFaces().Size, Volume(brep));
+			});
+
+			Assert.Equal((3, 18), (boxes, faces));
+			Assert.Equal(3000.0, volume, 6);
+		}
+
+		[Fact]
 		public void ThickenOfASheet_IsASolidOfTheSheetTimesTheDistance()
 		{
 			var (kept, closed, volume) = app.RunInNewDocument(() =>
