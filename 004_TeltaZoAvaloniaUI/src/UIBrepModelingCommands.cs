@@ -1339,7 +1339,7 @@ namespace Teltazo.AvaloniaUI
             if (activePart == null)
                 return;
 
-            PowerShellCmdMode mode = new PowerShellCmdMode(activePart, cmd);
+            PowerShellCmdMode mode = new PowerShellCmdMode(activePart, cmd, isNewCommand: true);
             Global.CommandModeController.PushCommandMode(mode);
             Global.RepaintAllViews();
         }

@@ -452,8 +452,8 @@ namespace Teltazo.CommandModes {
 
     public class PowerShellCmdMode : AbstractBrepOperationCmdMode<PowerShellCmd> {
 
-        public PowerShellCmdMode(PartHistoryContainer geomObj, PowerShellCmd optExistingShellCommand)
-                            : base(optExistingShellCommand) {
+        public PowerShellCmdMode(PartHistoryContainer geomObj, PowerShellCmd optExistingShellCommand, bool isNewCommand = false)
+                            : base(optExistingShellCommand, isNewCommand) {
 
             this.BrepCommand = optExistingShellCommand;
 

@@ -410,6 +410,11 @@ namespace Teltazo.CommandModes
             // compress true causes overwrite of Brep -- do not use - unless needed
             brep.CopyFaces(facesToShell, facesInBrep, null);
          }
+         else
+         {
+            // No face picked: nothing is shelled.
+            return null;
+         }
 
          // The distance is used in display units and the sign gives direction: inward shelling,
          // the default, negates it. For example, 2.0 with ShellOutward false becomes -2.0.
@@ -449,8 +454,6 @@ namespace Teltazo.CommandModes
          }
 
          brep.WriteToFile(brepFilePath, IwFileType.BinaryFileType, true);
-         // facesInBrep is only created when at least one face is selected, so with an empty
-         // selection this call has no Brep to write to.
          facesInBrep.WriteToFile(facesFilePath, IwFileType.BinaryFileType, true);
 
          // Break out for background processing

@@ -182,6 +182,22 @@ namespace Teltazo.Tests.Commands
 		}
 
 		[Fact]
+		public void PowerShellWithNoFacePicked_LeavesTheBox()
+		{
+			var (visible, faces, disposed) = app.RunInNewDocument(() =>
+			{
+				VPGABrepObject box = SelectedCommandBox();
+				UIBrepModelingCommands.PowerShellCommand.Execute(null);
+				var mode = (PowerShellCmdMode)Global.CommandModeController.CurrentCommandMode;
+				PowerShellCmd command = mode.BrepCommand;
+				mode.AcceptAndPopCommandMode();
+				return (box.IsNodeVisible, box.Brep.GetFaces().Size, command.IsDisposed);
+			});
+
+			Assert.Equal((true, 6, true), (visible, faces, disposed));
+		}
+
+		[Fact]
 		public void ThickenOfASheet_IsASolidOfTheSheetTimesTheDistance()
 		{
 			var (kept, closed, volume) = app.RunInNewDocument(() =>
