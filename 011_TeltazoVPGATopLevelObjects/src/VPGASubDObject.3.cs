@@ -32,12 +32,12 @@ public partial class VPGASubDObject :
         backwardTags = null;
         IwBrep brep = null;
         // FlattenedMesh builds a planar brep from a copy of the cage. IDs are mapped from the
-        // existing unique IDs, and no backward tags are produced.
+        // existing unique IDs, and each planar face gets its backward tag.
         if (conversionType == SubDConversionType.OneToOnePlanar)
         {
             var q = new IwPolyBrep(SubDExec.ControlMesh);
             q.IDMappersGenerateUsingExistingUniqueIDs();
-            IwSubDConversionInterface.PlanarConversion(q, tracker, out brep);
+            IwSubDConversionInterface.PlanarConversion(q, tracker, out brep, out backwardTags);
         }
         else
         {

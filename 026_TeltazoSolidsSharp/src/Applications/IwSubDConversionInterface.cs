@@ -322,7 +322,12 @@ namespace Teltazo.SolidsSharp.Applications
             IwSSExec.ApplyCurvatureBlendsToSubD(ssbrep, preciseConversion);
             polyBrepResultingSubd = IwSSBrep.CreatePolyBrepFrom(ssbrep, IwSubdivisionSurfaceType.PixarCatmulClark, polyBrepOrig.Tolerance, true, true, vertexOldToSSMap, edgeOldToSSMap, faceOldToSSMap);
 
-            // transfer attributes
+            // transfer attributes: each subdivided element carries the id of its cage parent of
+            // its own kind (elements new inside a face or an edge carry none), which is what
+            // CopyAttributesUsingIDs and the conversion look up in polyBrepOrig.
+            foreach (var pair in faceOldToSSMap) pair.Value.UniqueId = (pair.Key.ControlMeshParent as IwPolyFace)?.UniqueId ?? 0;
+            foreach (var pair in edgeOldToSSMap) pair.Value.UniqueId = (pair.Key.ControlMeshParent as IwPolyEdge)?.UniqueId ?? 0;
+            foreach (var pair in vertexOldToSSMap) pair.Value.UniqueId = (pair.Key.ControlMeshParent as IwPolyVertex)?.UniqueId ?? 0;
             ExtensionMethodsForSubDModeling.CopyAttributesUsingIDs(polyBrepOrig, polyBrepResultingSubd, subdivisionLevel);
 
             // Symmetry is expanded into a full model only when both sides are to be visible.

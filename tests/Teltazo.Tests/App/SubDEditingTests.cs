@@ -104,32 +104,52 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
-    /// The ribbon's SubD To Brep on the Sub-D box picked after its edit, with the NURBS type and
-    /// accepted as End Editing accepts it: its result is one closed solid of six faces inside the
-    /// cage.
+    /// The ribbon's SubD To Brep on the Sub-D picked after its edit, with the given type and
+    /// accepted as End Editing accepts it: its result's faces, whether it is closed, and its volume.
+    /// </summary>
+    static (int, bool, double) ConvertFromRibbon(VPGASubDObject sub, SubDConversionType type)
+    {
+        GlobalCore.UICallback.EndEditing(false);
+        Global.OpenContext.ObjectExec.Select(sub, SelectAction.ClearSelectionListFirst);
+        UIBrepModelingCommands.SubDToBrepCommand.Execute(null);
+        var mode = (SubDToBrepCmdMode)Global.CommandModeController.CurrentCommandMode;
+        SubDToBrepCmd command = mode.SubDToBrep;
+        command.ConversionType = type;
+        mode.AcceptAndPopCommandMode();
+        IwBrep brep = command.ResultingPartBrep.Brep;
+        brep.ComputePreciseProperties(0.01, new IwVector3d(0, 0, 0), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
+            out double _, out double dVolume, out double _, out IwVector3d _, new IwTArray<IwVector3d>());
+        return (brep.GetFaces().Size, brep.IsManifoldSolid(), dVolume);
+    }
+
+    /// <summary>
+    /// The ribbon's SubD To Brep on the Sub-D box picked after its edit, with the NURBS type: its
+    /// result is one closed solid of six faces inside the cage.
     /// </summary>
     [Fact]
     public void SubDToBrepFromTheRibbonConvertsThePickedSubDBoxToAClosedNurbsSolid()
     {
-        var (faces, solid, volume) = InEdit(new List<string>(), () =>
-        {
-            VPGASubDObject sub = EditBox();
-            GlobalCore.UICallback.EndEditing(false);
-            Global.OpenContext.ObjectExec.Select(sub, SelectAction.ClearSelectionListFirst);
-            UIBrepModelingCommands.SubDToBrepCommand.Execute(null);
-            var mode = (SubDToBrepCmdMode)Global.CommandModeController.CurrentCommandMode;
-            SubDToBrepCmd command = mode.SubDToBrep;
-            command.ConversionType = SubDConversionType.StandardNurbs;
-            mode.AcceptAndPopCommandMode();
-            IwBrep brep = command.ResultingPartBrep.Brep;
-            brep.ComputePreciseProperties(0.01, new IwVector3d(0, 0, 0), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
-                out double _, out double dVolume, out double _, out IwVector3d _, new IwTArray<IwVector3d>());
-            return (brep.GetFaces().Size, brep.IsManifoldSolid(), dVolume);
-        });
+        var (faces, solid, volume) = InEdit(new List<string>(), () => ConvertFromRibbon(EditBox(), SubDConversionType.StandardNurbs));
 
         Assert.Equal(6, faces);
         Assert.True(solid);
         Assert.InRange(volume, 300.0, 1000.0);
+    }
+
+    /// <summary>
+    /// The panel's other types on the box: one planar face for each Sub-D face gives the cage
+    /// itself (volume 1000); one-to-one NURBS and proxy each give a closed solid of six faces.
+    /// </summary>
+    [Fact]
+    public void SubDToBrepOfEachOtherTypeConvertsTheSubDBox()
+    {
+        var results = InEdit(new List<string>(), () =>
+            new[] { SubDConversionType.OneToOnePlanar, SubDConversionType.OneToOneNurbs, SubDConversionType.Proxy }
+                .Select(type => ConvertFromRibbon(EditBox(), type)).ToArray());
+
+        Assert.Equal((6, true, 1000.0), (results[0].Item1, results[0].Item2, System.Math.Round(results[0].Item3, 3)));
+        Assert.All(results.Skip(1), result => Assert.Equal((6, true), (result.Item1, result.Item2)));
+        Assert.All(results.Skip(1), result => Assert.InRange(result.Item3, 300.0, 1000.0));
     }
 
     /// <summary>
