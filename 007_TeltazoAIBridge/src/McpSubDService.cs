@@ -144,6 +144,9 @@ public sealed class McpSubDService
             if (Primitives.TryGetValue(shape, out string? primitive))
             {
                 AbstractSubObjectCommand command = DiagnosticPolygonCommands.CreateSubDCommand(primitive, sub.SubDExec);
+                // Set up as SubDPrimitiveCommands sets up its builders: not interactive (an
+                // interactive one builds only a preview) and placed at the origin.
+                command.GetType().GetField("InteractiveCreation")!.SetValue(command, false); command.GetType().GetProperty("Placement")!.SetValue(command, new IwAxis2Placement(false));
                 try
                 {
                     DiagnosticPolygonCommands.SetSubDInputs(command, Optional(args, "parameters"), Optional(args, "fields"));

@@ -2,6 +2,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Avalonia.Threading;
 using ModelContextProtocol.Protocol;
 using PowerSurfacing.Automation;
 using PowerSurfacing.Mcp;
@@ -61,6 +62,67 @@ public sealed class BridgeTests(MainWindowSession app)
         Assert.Equal("brep.create_box", created.Data.GetProperty("commandId").GetString());
         Assert.Equal(20, created.Data.GetProperty("parameters").GetProperty("YWidth").GetDouble());
         Assert.Equal(1, breps);
+    }
+
+    /// <summary>
+    /// create_subd with the box, plane and cylinder primitives makes each a Sub-D with its control
+    /// cage (an interactive primitive command builds only its preview and no faces).
+    /// </summary>
+    [Fact]
+    public void CreateSubDMakesBoxPlaneAndCylinderCages()
+    {
+        int[] faces = Editing(() => new[] { "box", "plane", "cylinder" }
+            .Select(shape => Change((session, document, part, state, id) => new SubDTools(Client).Create(shape, session, document, part, state, id)).GetProperty("faceCount").GetInt32()).ToArray());
+
+        Assert.Equal(new[] { 6, 1, 384 }, faces);
+    }
+
+    JsonElement context;
+
+    static BridgeClient Client => new(System.Environment.ProcessId);
+
+    /// <summary>
+    /// A change sent through a tool with the context of the last answer (get_document's at first)
+    /// and a new request id; its result, and its context kept for the next change.
+    /// </summary>
+    JsonElement Change(System.Func<string, string, string, string, string, Task<CallToolResult>> call)
+    {
+        if (context.ValueKind == JsonValueKind.Undefined) context = Answer(new ModelTools(Client).GetDocument(CancellationToken.None)).Data;
+        BridgeResponse done = Answer(call(context.GetProperty("sessionId").GetString(), context.GetProperty("documentId").GetString(),
+            context.GetProperty("partId").GetString(), context.GetProperty("stateToken").GetString(), System.Guid.NewGuid().ToString("D")));
+        Assert.True(done.Success, done.Message);
+        context = done.Data.TryGetProperty("contextAfter", out JsonElement after) ? after : done.Data.GetProperty("context");
+        return done.Data.TryGetProperty("result", out JsonElement result) ? result : done.Data;
+    }
+
+    /// <summary>
+    /// Runs the work in a new document, settled as the window's queued work leaves it, with AI
+    /// Connection on, as its checkbox sets it.
+    /// </summary>
+    T Editing<T>(System.Func<T> work) => app.RunInNewDocument(() =>
+    {
+        Dispatcher.UIThread.RunJobs();
+        bool saved = Global.PlatformSettings.McpEnabled;
+        Global.PlatformSettings.McpEnabled = true;
+        try
+        {
+            return work();
+        }
+        finally
+        {
+            Global.PlatformSettings.McpEnabled = saved;
+        }
+    });
+
+    /// <summary>A tool's answer, waited for while the window's dispatcher serves the bridge.</summary>
+    static BridgeResponse Answer(Task<CallToolResult> call)
+    {
+        while (!call.IsCompleted)
+        {
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(5);
+        }
+        return Response(call.Result);
     }
 
     static BridgeResponse Response(CallToolResult result)
