@@ -38,6 +38,10 @@ public static class McpSketchCatalog
         public MemberInfo Member(string name) => members.TryGetValue(name, out var m) ? m : throw new ArgumentException($"Unknown input {name} for {Id}");
     }
 
+    // Declared before Commands, whose members are read against it as it is built.
+    private static readonly Type[] Decodable = { typeof(bool), typeof(string), typeof(Guid), typeof(int), typeof(double), typeof(Distance), typeof(Angle),
+        typeof(Percent), typeof(IwVector3d), typeof(IwAxis2Placement), typeof(IwSketchVertexCreationInfo), typeof(IwTArray<IwSketchVertexCreationInfo>), typeof(IwTArray<Guid>) };
+
     public static readonly Command[] Commands = new (string, Type)[]
     {
         ("point", typeof(CreateSketchPointCmd)), ("line", typeof(CreateSketchLineCmd)), ("construction_line", typeof(CreateSketchConstructionLineCmd)),
@@ -96,9 +100,6 @@ public static class McpSketchCatalog
                 title = param?.Title, toolTip = param?.ToolTip, min = param?.Min, max = param?.Max, defaultValue = param?.Default };
         }).ToArray()
     };
-
-    private static readonly Type[] Decodable = { typeof(bool), typeof(string), typeof(Guid), typeof(int), typeof(double), typeof(Distance), typeof(Angle),
-        typeof(Percent), typeof(IwVector3d), typeof(IwAxis2Placement), typeof(IwSketchVertexCreationInfo), typeof(IwTArray<IwSketchVertexCreationInfo>), typeof(IwTArray<Guid>) };
 
     // Get-only IwTArray members are filled in place by McpSketchInputs.Assign.
     private static bool Settable(MemberInfo m)

@@ -77,6 +77,32 @@ public sealed class BridgeTests(MainWindowSession app)
         Assert.Equal(new[] { 6, 1, 384 }, faces);
     }
 
+    /// <summary>
+    /// execute_sketch_command takes the points of a line and of a corner rectangle (describe lists
+    /// them as inputs) and draws both between those points in a new sketch.
+    /// </summary>
+    [Fact]
+    public void SketchCommandsDrawALineAndACornerRectangleBetweenTheGivenPoints()
+    {
+        var (inputs, points) = Editing(() =>
+        {
+            var tools = new SketchTools(Client);
+            JsonElement Execute(string command, object parameters) => Change((session, document, part, state, id)
+                => tools.ExecuteCommand(command, JsonSerializer.SerializeToElement(parameters), session, document, part, state, id, CancellationToken.None));
+            string plane = Read(tools.ListSketches(CancellationToken.None)).GetProperty("planes")[0].GetProperty("id").GetString();
+            string sketch = Execute("create", new { planeId = plane }).GetProperty("uniqueGUID").GetString();
+            Execute("line", new { sketchId = sketch, StartInfo = new[] { 0, 0, 0 }, EndInfo = new[] { 10, 0, 0 } });
+            Execute("corner_rectangle", new { sketchId = sketch, StartPoint = new[] { 0, 20, 0 }, EndPoint = new[] { 30, 40, 0 } });
+            return (Read(tools.DescribeCommand("corner_rectangle", CancellationToken.None)).GetProperty("parameters").EnumerateArray().Select(p => p.GetProperty("name").GetString()).ToArray(),
+                Read(tools.GetSketch(sketch)).GetProperty("entities").EnumerateArray().Where(e => e.GetProperty("type").GetString() == "Vertex")
+                    .Select(e => string.Join(",", e.GetProperty("value").GetProperty("point").EnumerateArray().Select(v => System.Math.Round(v.GetDouble(), 6) + 0.0))).ToArray());
+        });
+
+        Assert.Contains("StartPoint", inputs);
+        Assert.Contains("EndPoint", inputs);
+        Assert.Equal(new[] { "0,0,0", "0,20,0", "0,40,0", "10,0,0", "30,20,0", "30,40,0" }, points.Distinct().Order().ToArray());
+    }
+
     JsonElement context;
 
     static BridgeClient Client => new(System.Environment.ProcessId);
@@ -94,6 +120,8 @@ public sealed class BridgeTests(MainWindowSession app)
         context = done.Data.TryGetProperty("contextAfter", out JsonElement after) ? after : done.Data.GetProperty("context");
         return done.Data.TryGetProperty("result", out JsonElement result) ? result : done.Data;
     }
+
+    static JsonElement Read(Task<CallToolResult> call) => Answer(call).Data.GetProperty("result");
 
     /// <summary>
     /// Runs the work in a new document, settled as the window's queued work leaves it, with AI
