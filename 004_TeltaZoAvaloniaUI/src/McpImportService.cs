@@ -54,7 +54,7 @@ internal static class McpImportService
             // nodes this job created, including partial output after a failure or cancellation.
             var before = context.GetChildrenRecursive<GraphNode>().Select(n => n.UniqueGUID).ToHashSet();
             var reports = new List<string>();
-            var skipped = new List<string>();
+            var completedFiles = new List<string>();
             var main = GlobalCore.UICallback.GetMainWindow() as Avalonia.Controls.Window;
             var command = Global.CommandModeController;
             // A missing main window counts as enabled, so the finally block never disables a
@@ -151,7 +151,7 @@ internal static class McpImportService
                         if (!Geometry(context).Any(n => !oldObjects.Contains(n.UniqueGUID))) throw new InvalidDataException("The file produced no usable geometry: " + input.Item1);
                         context.ActivePart.MoveRollbackToEnd();
                         journal?.Complete();
-                        skipped.Add(input.Item1);
+                        completedFiles.Add(input.Item1);
                         GlobalCore.UICallback.AddRecentImportedDocument(input.Item1);
                     }
                     finally { importCmd.RemoveAllOutputs(); }
@@ -172,12 +172,12 @@ internal static class McpImportService
             var created = context.GetChildrenRecursive<GraphNode>().Where(n => !before.Contains(n.UniqueGUID)).ToArray();
             var geometry = Geometry(context).Where(n => !before.Contains(n.UniqueGUID)).ToArray();
             // The view is fitted only after a fully successful batch.
-            if (failure is null && Flag("fitView", true)) { Global.ActiveViewport?.SetPredefinedView(PredefinedViews.Right); Global.ActiveViewport?.Zoom(false, false); }
+            if (failure is null && Flag("fitView", true)) { Global.ActiveViewport?.SetPredefinedView(PredefinedViews.Iso); Global.ActiveViewport?.Zoom(false, false); }
             job.Finish(cancelled ? "cancelled" : failure is null ? "completed" : "failed", failure ?? "Import complete",
                 new
                 {
                     files = paths.Select(f => f.Item1).ToArray(),
-                    skipped,
+                    completedFiles,
                     options,
                     documentGuid = context.UniqueGUID,
                     units = context.ModelUnits.ToString(),

@@ -244,12 +244,12 @@ internal static class McpViewService
         // override the captured placement.
         if (resetGround && !blender.ViewportHdriGround.ResetToScene())
             throw new InvalidOperationException("No visible geometry is available to anchor the HDRI floor.");
-        McpParameter.Apply(blender.ViewportHdriGround, ground);
-        // Enabling the ground with no anchor captures one from the scene; unlike the explicit
-        // reset, a failure here is ignored.
+        // Enabling the ground with no anchor captures one from the scene, before the given values
+        // are applied over it; unlike the explicit reset, a failure here is ignored.
         if (ground.TryGetValue("Enabled", out var enabled) && (bool)enabled &&
             blender.ViewportHdriGround.Anchor == null)
             blender.ViewportHdriGround.ResetToScene();
+        McpParameter.Apply(blender.ViewportHdriGround, ground);
         if (hdri != null) {
             // Values are snapshotted so a failed apply or texture rebuild can restore them;
             // notifications stay off meanwhile and are restored in all cases.

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Threading;
@@ -103,6 +104,38 @@ public sealed class BridgeTests(MainWindowSession app)
         Assert.Equal(new[] { "0,0,0", "0,20,0", "0,40,0", "10,0,0", "30,20,0", "30,40,0" }, points.Distinct().Order().ToArray());
     }
 
+    /// <summary>
+    /// import_model of an OBJ file answers its file as completed and leaves the isometric view;
+    /// the HDRI ground then keeps the floor offset it is given as it is enabled.
+    /// </summary>
+    [Fact]
+    public void ImportModelReportsItsFileAsCompleted()
+    {
+        string file = Path.Combine(Path.GetTempPath(), "teltazo-import-" + System.Guid.NewGuid().ToString("N") + ".obj");
+        File.WriteAllText(file, "v 0 0 0\nv 10 0 0\nv 0 10 0\nv 0 0 10\nf 1 3 2\nf 1 2 4\nf 1 4 3\nf 2 3 4\n");
+        try
+        {
+            var (job, view, ground) = Editing(() =>
+            {
+                var tools = new PresentationTools(Client);
+                JsonElement status = Finished(Change((session, document, part, state, id) => new ModelTools(Client).ImportModel(new[] { file },
+                    JsonSerializer.SerializeToElement(new { importAs = "Mesh", upAxis = "Z" }), session, document, part, state, id, CancellationToken.None)));
+                context = Answer(new ModelTools(Client).GetDocument(CancellationToken.None)).Data;
+                return (status, Read(tools.GetViewport(CancellationToken.None)), Change((session, document, part, state, id) => tools.SetHdriSettings(JsonSerializer.SerializeToElement(new { }),
+                    JsonSerializer.SerializeToElement(new { Enabled = true, FloorOffsetPercent = 5 }), false, session, document, part, state, id, CancellationToken.None)));
+            });
+
+            Assert.Equal("completed", job.GetProperty("state").GetString());
+            Assert.Equal(new[] { file }, job.GetProperty("result").GetProperty("completedFiles").EnumerateArray().Select(f => f.GetString()).ToArray());
+            Assert.All(Enumerable.Range(0, 3), i => Assert.NotEqual(view.GetProperty("eye")[i].GetDouble(), view.GetProperty("target")[i].GetDouble(), 6));
+            Assert.Equal(5, ground.GetProperty("ground").GetProperty("FloorOffsetPercent").GetDouble());
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+
     JsonElement context;
 
     static BridgeClient Client => new(System.Environment.ProcessId);
@@ -122,6 +155,15 @@ public sealed class BridgeTests(MainWindowSession app)
     }
 
     static JsonElement Read(Task<CallToolResult> call) => Answer(call).Data.GetProperty("result");
+
+    /// <summary>A bridge job's status once it has ended.</summary>
+    static JsonElement Finished(JsonElement job)
+    {
+        JsonElement status;
+        do status = Read(new PresentationTools(Client).GetJobStatus(job.GetProperty("id").GetString(), CancellationToken.None));
+        while (status.GetProperty("state").GetString() is "queued" or "running");
+        return status;
+    }
 
     /// <summary>
     /// Runs the work in a new document, settled as the window's queued work leaves it, with AI
