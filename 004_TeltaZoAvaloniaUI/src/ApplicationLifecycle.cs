@@ -21,6 +21,12 @@ public static class ApplicationLifecycle
 
     public static bool IsShuttingDown { get; private set; }
 
+    /// <summary>
+    /// The animation tools' host, which the animation editor's assembly installs as it loads; the
+    /// bridge serves the animation tools through it.
+    /// </summary>
+    public static IMcpAnimationHost AnimationHost { get; set; }
+
     public static void Initialize(Window mainWindow)
     {
         // Only the first window passed in is hooked; later calls are ignored.
@@ -48,12 +54,17 @@ public static class ApplicationLifecycle
         McpModelService model = null;
         presentation = new McpPresentationService(() => model?.UserInteracted());
         var sketch = new McpSketchService();
+        IMcpAnimationHost animation = AnimationHost;
+        if (animation != null)
+            presentation.AnimationRendering = (operation, args, stillCurrent) => animation.Render(presentation, operation, args, stillCurrent);
         model = new McpModelService(
             canEdit: () => Global.PlatformSettings.McpEnabled,
             isIdle: () => Global.OpenContext is { } context && DiagnosticCurrentModelScript.IsIdle(context),
             presentation: presentation.Execute,
             presentationBusy: () => presentation.IsBusy,
             documentBusy: () => presentation.IsDocumentBusy,
+            animation: animation == null ? null : animation.Execute,
+            animationState: animation == null ? null : animation.State,
             sketch: sketch.Execute,
             sketchState: sketch.State);
         bridge = new BridgeServer(
@@ -73,4 +84,15 @@ public static class ApplicationLifecycle
         presentation = null;
         McpTunnelController.Current?.Dispose();
     }
+}
+
+/// <summary>
+/// What the bridge calls on the animation tools' host: McpModelService's animation operations and
+/// state, and McpPresentationService's animation presentation operations.
+/// </summary>
+public interface IMcpAnimationHost
+{
+    object Execute(string operation, System.Text.Json.JsonElement args);
+    object State();
+    object Render(McpPresentationService presentation, string operation, System.Text.Json.JsonElement args, Func<bool> stillCurrent);
 }

@@ -105,6 +105,53 @@ public sealed class BridgeTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// The animation tools answer from the document: a new animation, a key moving a box 10
+    /// along X at 2 s, the animation listed and read back with its track, and three frames of it
+    /// rendered through the Blender stand-in with the render settings set for it.
+    /// </summary>
+    [Fact]
+    public void AnimationToolsKeyABoxInANewAnimationAndRenderItsFrames()
+    {
+        string output = Path.Combine(Path.GetTempPath(), "teltazo-animation-" + System.Guid.NewGuid().ToString("N"));
+        Teltazo.Tests.Rendering.RenderHostFixture.PointAtStandIns();
+        try
+        {
+            var (box, listed, read, job) = Editing(() =>
+            {
+                var tools = new AnimationTools(Client);
+                JsonElement Execute(string command, object parameters) => Change((session, document, part, state, id)
+                    => tools.ExecuteCommand(command, JsonSerializer.SerializeToElement(parameters), session, document, part, state, id, CancellationToken.None));
+                Change((session, document, part, state, id) => new ModelTools(Client).CreatePrimitive("brep.create_box",
+                    JsonSerializer.SerializeToElement(new { XLength = 10, YWidth = 20, ZHeight = 30 }), session, document, part, state, id, CancellationToken.None));
+                string boxId = Global.OpenContext.GraphicObjContainer.GetChildrenRecursive<VPGABrepObject>().Single(o => o is not VPGAConstructionPlane).UniqueGUID.ToString();
+                string animation = Execute("new_animation", new { name = "Slide" }).GetProperty("animationId").GetString();
+                Execute("set_object_key", new { animationId = animation, objectIds = new[] { boxId }, time = 2, translation = new[] { 10, 0, 0 } });
+                Change((session, document, part, state, id) => tools.SetAnimationRenderSettings(animation, JsonSerializer.SerializeToElement(new
+                {
+                    RenderEngineId = "CYCLES", Width = 64, Height = 64, BackgroundMode = "SolidColor", CreateMp4 = false, CameraSource = "Viewport",
+                    RangeMode = "Frames", FirstFrame = 1, LastFrame = 3, OutputParentDirectory = output
+                }), session, document, part, state, id, CancellationToken.None));
+                JsonElement rendered = Finished(Change((session, document, part, state, id)
+                    => tools.StartAnimationRender(animation, JsonSerializer.SerializeToElement(new { }), session, document, part, state, id, CancellationToken.None)));
+                return (boxId, Read(tools.ListAnimations(CancellationToken.None)), Read(tools.GetAnimation(animation)), rendered);
+            });
+
+            JsonElement slide = listed.GetProperty("animations").EnumerateArray().Single(a => a.GetProperty("name").GetString() == "Slide");
+            Assert.Equal(slide.GetProperty("animationId").GetString(), listed.GetProperty("activeAnimationId").GetString());
+            JsonElement track = read.GetProperty("tracks")[0];
+            Assert.Equal(box, track.GetProperty("objectIds")[0].GetString());
+            JsonElement key = track.GetProperty("channels")[0].GetProperty("keys").EnumerateArray().Single(k => k.GetProperty("time").GetDouble() == 2);
+            Assert.Equal(10, key.GetProperty("pose").GetProperty("translation").GetProperty("x").GetDouble());
+            Assert.True(job.GetProperty("state").GetString() == "completed", job.GetProperty("message").GetString());
+            Assert.Equal(3, Directory.GetFiles(job.GetProperty("result").GetProperty("outputDirectory").GetString(), "*.png").Length);
+        }
+        finally
+        {
+            if (Directory.Exists(output)) Directory.Delete(output, true);
+        }
+    }
+
+    /// <summary>
     /// import_model of an OBJ file answers its file as completed and leaves the isometric view;
     /// the HDRI ground then keeps the floor offset it is given as it is enabled.
     /// </summary>
