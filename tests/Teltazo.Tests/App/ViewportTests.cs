@@ -42,8 +42,10 @@ public sealed class ViewportTests(MainWindowSession app)
                     app.Window.MouseDown(at, button);
                     app.Window.MouseUp(at, button);
                 }
+                // The ribbon's Box button, pressed through its command: once another test has switched
+                // ribbon tabs, the headless ribbon's hit test no longer reaches its buttons.
                 BarButton boxButton = UIComponentCreation.CreationTab.FindControl<BarButton>("BrepBoxButton");
-                Click(At(boxButton, boxButton.Bounds.Width / 2, boxButton.Bounds.Height / 2), MouseButton.Left);
+                boxButton.Command.Execute(boxButton.CommandParameter);
                 var mode = Assert.IsType<VPGABoxCmdMode>(Global.CommandModeController.CurrentCommandMode);
                 var box = (CreateBrepBoxCmd)mode.CurrentCommand;
                 IwVector3d start = box.GetOrigin();
