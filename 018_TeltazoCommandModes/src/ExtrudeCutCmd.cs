@@ -111,9 +111,9 @@ public class ExtrudeCutCmd : SketchBasedCommands
     // toggling FlipSide twice restores the original side.
     if (FlipSide)
       extrudeDirection = -ExtrudeDirection;
-    if (CuttingOption == IwExtrudeCutOption.CutThroughAll)
+    if (CuttingOption == IwExtrudeCutOption.BlindCut)
     {
-      // Through-all extrudes the profile by the cut depth and then strips edges and vertices;
+      // A blind cut extrudes the profile by the cut depth and then strips edges and vertices;
       // editing must be enabled before that removal.
       using (var extrudeSketchNmo = new IwExtrudeSketchNMO(profileWithOffsetInset, extrudeDirection, num, 0.0, true))
         extrudeSketchNmo.ExecuteCommand(iwBrep);

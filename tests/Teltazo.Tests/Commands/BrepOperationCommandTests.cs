@@ -198,6 +198,28 @@ namespace Teltazo.Tests.Commands
 		}
 
 		[Fact]
+		public void CutThroughAllOfARectangleOnABoxsBottomFace_CutsThroughTheBox()
+		{
+			var (closed, volume) = app.RunInNewDocument(() =>
+			{
+				// The box stands on the construction plane, centred on its origin; the 3 x 3
+				// rectangle lies on the box's bottom face, and both are selected.
+				SelectedCommandBox();
+				CreationCommandTests.SelectedRectangleSketch(3, 3, selection: SelectAction.AddToSelectionList);
+				UIBrepModelingCommands.ExtrudeCutCommand.Execute(null);
+				var mode = (VPGAExtrudeCutCmdMode)Global.CommandModeController.CurrentCommandMode;
+				ExtrudeCutCmd command = mode.ExtrudeCutCommand;
+				// Cut Through All is the panel's default.
+				mode.AcceptAndPopCommandMode();
+				IwBrep brep = command.GetSingleChild<VPGABrepObject>().Brep;
+				return (brep.IsManifoldSolid(), Volume(brep));
+			});
+
+			Assert.True(closed);
+			Assert.Equal(1000.0 - 3 * 3 * 10, volume, 6);
+		}
+
+		[Fact]
 		public void ThickenOfASheet_IsASolidOfTheSheetTimesTheDistance()
 		{
 			var (kept, closed, volume) = app.RunInNewDocument(() =>

@@ -34,7 +34,7 @@ namespace Teltazo.Tests.Commands
 		// A width x height rectangle drawn by the sketch's Corner Rectangle tool (its command, from
 		// two corners, then the sketch's solve) in a sketch on the document's first construction
 		// plane, or on its own plane raised by z, and selected.
-		private static VPGASketchObject SelectedRectangleSketch(double width = 10, double height = 20, double z = 0,
+		internal static VPGASketchObject SelectedRectangleSketch(double width = 10, double height = 20, double z = 0,
 			SelectAction selection = SelectAction.ClearSelectionListFirst, bool onConstructionPlane = true)
 		{
 			var plane = Global.OpenContext.GraphicObjContainer.GetChildrenRecursive<VPGAConstructionPlane>().First();

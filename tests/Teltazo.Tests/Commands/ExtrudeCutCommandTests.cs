@@ -13,7 +13,7 @@ namespace Teltazo.Tests.Commands
 
 	/// <summary>
 	/// Extrude cut in an open document: a rectangle sketched on a box's face is swept through the
-	/// box (the blind cut's sweep through the target's box, IwFeatureExecutive) and cut from it by
+	/// box (the through-all cut's sweep through the target's box, IwFeatureExecutive) and cut from it by
 	/// the command's post-creation boolean (IwMerge), leaving the box with a through hole.
 	/// </summary>
 	[Collection(nameof(ExtrudeCutCommandTests))]
@@ -60,7 +60,7 @@ namespace Teltazo.Tests.Commands
 			// sketch, the selection list is empty and the whole sketch is the profile.
 			var cut = new ExtrudeCutCmd(part, sketchObject)
 			{
-				ExtrudeDirection = new IwVector3d(0, 0, 1), CuttingOption = IwExtrudeCutOption.BlindCut,
+				ExtrudeDirection = new IwVector3d(0, 0, 1), CuttingOption = IwExtrudeCutOption.CutThroughAll,
 				ExternalSelection = new ExternalSelectionsList()
 			};
 
