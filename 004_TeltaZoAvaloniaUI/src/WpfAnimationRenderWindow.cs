@@ -486,10 +486,6 @@ internal sealed class WpfAnimationRenderWindow : ApplicationWindow
 
     private async System.Threading.Tasks.Task DiscoverEnginesAsync()
     {
-        // The current selection is kept across discovery, so a user choice made while discovery
-        // runs is not overwritten by the saved id.
-        string wanted = (engine.SelectedItem as BlenderRenderEngineInfo)?.Id ??
-            renderSettings.RenderEngineId;
         try
         {
             var result = await BlenderHeadlessRenderer.DiscoverRenderEnginesAsync(
@@ -497,6 +493,10 @@ internal sealed class WpfAnimationRenderWindow : ApplicationWindow
             // The window may have closed while awaiting. OnClosed sets this flag before
             // cancelling, so no control is touched after close.
             if (closed) return;
+            // The current selection is kept across discovery, so a user choice made while discovery
+            // runs is not overwritten by the saved id.
+            string wanted = (engine.SelectedItem as BlenderRenderEngineInfo)?.Id ??
+                renderSettings.RenderEngineId;
             var engines = RenderEngineChoices.Combine(result.Engines, true);
             ApplyEngineChoices(engines, wanted);
         }
