@@ -914,8 +914,9 @@ namespace Teltazo.SolidsSharp.Core {
                 return true;
             }
 
-            // -- If there's a degeneracy count of 2, the system is invalid
-            if (mnRootCount == 2) {
+            // -- If there's a degeneracy count of 2 in the largest eigenvalue, the system is invalid
+            // (collinear points have theirs in the two smallest, and their line is the largest)
+            if (mnRootCount == 2 && eigenValues[0] - eigenValues[1] < eigenValues[1] - eigenValues[2]) {
                 return true;
             }
 

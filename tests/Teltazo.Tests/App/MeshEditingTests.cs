@@ -160,39 +160,55 @@ public sealed class MeshEditingTests(MainWindowSession app)
         Assert.Equal(20, chord, 1);
     }
 
+    /// <summary>
+    /// A 20 x 40 rectangle in ten pieces a side, its points off the sides by up to noise as a
+    /// scan's are.
+    /// </summary>
+    static (double, double)[] Rectangle(double noise, int seed)
+    {
+        var random = new Random(seed);
+        (double, double)[] corners = { (0, 0), (20, 0), (20, 40), (0, 40) };
+        return Enumerable.Range(0, 40).Select(i =>
+        {
+            var ((x0, y0), (x1, y1), k) = (corners[i / 10], corners[(i / 10 + 1) % 4], i % 10 / 10.0);
+            double off = k == 0 ? 0 : (random.NextDouble() - 0.5) * 2 * noise;
+            return (x0 + (x1 - x0) * k + off, y0 + (y1 - y0) * k - off);
+        }).ToArray();
+    }
+
+    /// <summary>
+    /// Auto Fit with nothing selected (it works on every section loop) on the section of the
+    /// outline's walls, accepted: the fitted lines' lengths, and how far their ends lie from the
+    /// corners of the section's box (the sketch's plane has its own axes, and the box is the
+    /// rectangle's there).
+    /// </summary>
+    (double[], double) AutoFit((double, double)[] outline) => app.RunInNewDocument(() =>
+    {
+        VPGASketchObject sketch = SectionAtZ15(outline);
+        IwExtent3d box = sketch.Sketch.SectionPoly.CalculateBoundingBox();
+        sketch.SketchExec.ClearSelection();
+        UISketchingCommands.SketchAutoFitCurvesCommand.Execute(null);
+        ((AbstractSubObjectCommandMode)sketch.CommandModeManager.CurrentCommandMode).Accept();
+        IwSketchEdge[] lines = sketch.Sketch.GetEdges().ToArray();
+        double off = lines.SelectMany(l => new[] { l.StartVertex.Point, l.EndVertex.Point }).Max(end =>
+            Math.Max(Math.Min(Math.Abs(end.x - box.Min.x), Math.Abs(end.x - box.Max.x)),
+                Math.Min(Math.Abs(end.y - box.Min.y), Math.Abs(end.y - box.Max.y))));
+        return (lines.Select(l => Math.Round(l.StartVertex.Point.DistanceBetween(l.EndVertex.Point), 1)).Order().ToArray(), off);
+    });
+
     [Fact]
     public void AutoFitOnAScannedRectangleFitsItsFourSides()
     {
-        // A 20 x 40 rectangle in ten pieces a side, its points off the sides by up to 0.01 as a
-        // scan's are.
-        var random = new Random(3);
-        (double, double)[] corners = { (0, 0), (20, 0), (20, 40), (0, 40) };
-        (double, double)[] outline = Enumerable.Range(0, 40).Select(i =>
-        {
-            var ((x0, y0), (x1, y1), k) = (corners[i / 10], corners[(i / 10 + 1) % 4], i % 10 / 10.0);
-            double off = k == 0 ? 0 : (random.NextDouble() - 0.5) * 0.02;
-            return (x0 + (x1 - x0) * k + off, y0 + (y1 - y0) * k - off);
-        }).ToArray();
-
-        var (lengths, offSides) = app.RunInNewDocument(() =>
-        {
-            VPGASketchObject sketch = SectionAtZ15(outline);
-            IwExtent3d box = sketch.Sketch.SectionPoly.CalculateBoundingBox();
-            // Auto Fit with nothing selected works on every section loop.
-            sketch.SketchExec.ClearSelection();
-            UISketchingCommands.SketchAutoFitCurvesCommand.Execute(null);
-            ((AbstractSubObjectCommandMode)sketch.CommandModeManager.CurrentCommandMode).Accept();
-            IwSketchEdge[] lines = sketch.Sketch.GetEdges().ToArray();
-            // How far each line's ends lie from the corners of the section's box: the sketch's
-            // plane has its own axes, and the box is the rectangle's there.
-            double off = lines.SelectMany(l => new[] { l.StartVertex.Point, l.EndVertex.Point }).Max(end =>
-                Math.Max(Math.Min(Math.Abs(end.x - box.Min.x), Math.Abs(end.x - box.Max.x)),
-                    Math.Min(Math.Abs(end.y - box.Min.y), Math.Abs(end.y - box.Max.y))));
-            return (lines.Select(l => Math.Round(l.StartVertex.Point.DistanceBetween(l.EndVertex.Point), 1)).Order().ToArray(), off);
-        });
+        var (exact, exactOff) = AutoFit(Rectangle(0, 0));
+        var (scanned, scannedOff) = AutoFit(Rectangle(0.01, 3));
+        // A noise seed whose fit ended the program: lines along its whole outline.
+        var (split, _) = AutoFit(Rectangle(0.01, 0));
 
         // Each line runs along one side, end to end.
-        Assert.Equal(new[] { 20.0, 20.0, 40.0, 40.0 }, lengths);
-        Assert.True(offSides < 0.02);
+        Assert.Equal(new[] { 20.0, 20.0, 40.0, 40.0 }, exact);
+        Assert.True(exactOff < 1e-3);
+        Assert.Equal(new[] { 20.0, 20.0, 40.0, 40.0 }, scanned);
+        Assert.True(scannedOff < 0.02);
+        Assert.Equal(120, split.Sum(), 1);
     }
 }

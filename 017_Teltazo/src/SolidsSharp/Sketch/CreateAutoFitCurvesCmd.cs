@@ -313,7 +313,7 @@ namespace Teltazo.SolidsSharp.Sketch
             HashSet<IwPolyEdge> intersection = new HashSet<IwPolyEdge>(linehash.Intersect(archash));
             // Every line edge is also in the arc run and the arc run is longer, so the line lies
             // wholly inside the arc. The arc alone is kept when it sweeps less than the line's
-            // angle or has more than twice as many edges; otherwise both are kept.
+            // angle or has more than twice as many edges; otherwise the line alone is kept.
             if( intersection.Count == linehash.Count && intersection.Count < archash.Count)
             {
                 if (sweepangle < angle || archash.Count > 2*linehash.Count)
@@ -322,7 +322,7 @@ namespace Teltazo.SolidsSharp.Sketch
                     keepLine = false;
                     return;
                 }
-                keepArc = true;
+                keepArc = false;
                 keepLine = true;
                 return;
             }
@@ -339,6 +339,13 @@ namespace Teltazo.SolidsSharp.Sketch
                 }
                 keepArc = true;
                 keepLine = false;
+                return;
+            }
+            // Both searches took the same whole run: its line is kept.
+            if (intersection.Count == linehash.Count && intersection.Count == archash.Count)
+            {
+                keepArc = false;
+                keepLine = true;
                 return;
             }
             // The runs overlap at the head of the line. The first intersection.Count line edges
