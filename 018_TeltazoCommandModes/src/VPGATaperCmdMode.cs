@@ -402,7 +402,6 @@ namespace Teltazo.CommandModes
             IwAxisType taperAxis = VPGATwistTranformCmdMode.FindLargestDirection(m_savedSelectionBox); 
             IwVector3d taper = new IwVector3d(0, 0, 1);
             double length = 1;
-            CreateGizmos();
             if (taperAxis == IwAxisType.ZAxis)
             {
                 TaperCmd.TaperDirection = IwTaperAxisToggle.ZAxisXTaper;
@@ -438,6 +437,7 @@ namespace Teltazo.CommandModes
             taper *= length;
             startPoint = placement;
             endPoint = startPoint + taper;
+            CreateGizmos();
             longLine.Clear();
             longLine.Add(startPoint);
             longLine.Add(endPoint);

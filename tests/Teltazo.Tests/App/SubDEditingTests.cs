@@ -3,6 +3,7 @@ using System.Linq;
 using ActiproSoftware.UI.Avalonia.Controls.Bars;
 using Avalonia.Controls;
 using Teltazo.AvaloniaUI;
+using Teltazo.CommandModes;
 using Teltazo.SolidsSharp.Applications;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
@@ -190,6 +191,37 @@ public sealed class SubDEditingTests(MainWindowSession app)
         Assert.Equal(10, looped);
         Assert.Equal(14, twoSegments);
         Assert.True(loopCurrent);
+    }
+
+    /// <summary>
+    /// Taper of the box's top face from its button, its panel's Taper Amount set to 0.5, and
+    /// Accept: the axis runs along the box's x side, so the top face's far edge is widened in y
+    /// by half (10 to 15) against its near edge, and the bottom face stays.
+    /// </summary>
+    [Fact]
+    public void TaperOfTheTopFaceByItsPanelTapersIt()
+    {
+        var (top, bottom) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            SubDExecutive exec = sub.SubDExec;
+            var top = new PolyFaceSelection(exec);
+            top.Add(exec.ControlMesh.GetPolyFaces().First(face => face.GetPoint().z > 4).UniqueId);
+            sub.SendSelection(top);
+            UISubDModelingCommands.GeomTaper(null, null);
+            var mode = (VPGATaperCmdMode)sub.CommandModeManager.CurrentCommandMode;
+            mode.TaperCmd.TaperAmount = 0.5;
+            mode.Accept();
+            double Width(System.Func<IwVector3d, bool> which)
+            {
+                IwVector3d[] points = exec.ControlMesh.GetPolyVertices().Select(v => v.Point).Where(which).ToArray();
+                return System.Math.Round(points.Max(p => p.y) - points.Min(p => p.y), 6);
+            }
+            return ((Width(p => p.z > 4 && p.x < 0), Width(p => p.z > 4 && p.x > 0)), (Width(p => p.z < -4 && p.x < 0), Width(p => p.z < -4 && p.x > 0)));
+        });
+
+        Assert.Equal((10.0, 15.0), top);
+        Assert.Equal((10.0, 10.0), bottom);
     }
 
     /// <summary>
