@@ -1962,7 +1962,7 @@ namespace Teltazo.VPGATopLevelObjects
                 IwMaterialInstance m = MaterialInstances.Children[i] as IwMaterialInstance;
                 // The material name is matched case-insensitively. A name that is not found gets a
                 // new instance appended, and its index is Size - 1.
-                if(m.BaseMaterial.Name != null && (m.BaseMaterial.Name.ToLower() == colorName.ToLower()))
+                if(m.BaseMaterial?.Name != null && (m.BaseMaterial.Name.ToLower() == colorName.ToLower()))
                 { 
                     return i;
                 }

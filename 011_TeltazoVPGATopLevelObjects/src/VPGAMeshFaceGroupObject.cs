@@ -416,7 +416,7 @@ namespace Teltazo.VPGATopLevelObjects
 				// keeps its previous value.
 				if (materialInstances.Size > matIndex)
                 {
-                    var color = materialInstances[matIndex].BaseMaterial.MaterialDef.DiffuseColor;
+                    var color = materialInstances[matIndex].BaseMaterial?.MaterialDef?.DiffuseColor;
 
                     if (color.HasValue)
                     {

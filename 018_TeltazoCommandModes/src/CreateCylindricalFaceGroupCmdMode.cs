@@ -286,8 +286,8 @@ namespace Teltazo.CommandModes
         }
 
         /// <summary>
-        /// Same flow as creating a new group: make the command if missing, send it, and on a no-op
-        /// result report a warning so BeginMode cancels the mode.
+        /// Same flow as creating a new group: make the command if missing, send it, and on a failed
+        /// fit (Error) report a warning so BeginMode cancels the mode.
         /// </summary>
         public override IwStatus SendMeshCommand()
         {
@@ -303,7 +303,7 @@ namespace Teltazo.CommandModes
                 GeomOperationTypes res;
                 CreateCylindricalFaceGroupCmd cmd = CurrentCommand as CreateCylindricalFaceGroupCmd;
                 res = cmd.Send();
-                if (res == GeomOperationTypes.None)  //DOES NOT CHANGE GEOMETRY (DELETES GROUP)
+                if (res == GeomOperationTypes.Error)  //DOES NOT CHANGE GEOMETRY (DELETES GROUP)
                     return IwStatus.PartialSuccess;
                 MeshFaceGroup newMeshGroup = cmd.GetMeshFaceGroup();
                 UpdateVPGAMeshFaceGroup(MeshObject, newMeshGroup, CurrentCommand);

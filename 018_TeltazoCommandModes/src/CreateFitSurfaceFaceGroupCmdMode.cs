@@ -130,9 +130,9 @@ namespace Teltazo.CommandModes
                 CreateFitSurfaceFaceGroupCmd cmd = CurrentCommand as CreateFitSurfaceFaceGroupCmd;
                 res = cmd.Send();
                 cmd.Validate(ValidationTypes.Geometry);
-                // A no-op result means the group was deleted, not changed, so the caller gets a
-                // warning and nothing below runs.
-                if (res == GeomOperationTypes.None)  //DOES NOT CHANGE GEOMETRY (DELETES GROUP)
+                // A failed fit (Error) leaves no group to show, so the caller gets a warning and
+                // nothing below runs.
+                if (res == GeomOperationTypes.Error)  //DOES NOT CHANGE GEOMETRY (DELETES GROUP)
                     return IwStatus.PartialSuccess;
                 MeshFaceGroup newMeshGroup = cmd.GetMeshFaceGroup();
                 newMeshGroup.Name = "Fit";

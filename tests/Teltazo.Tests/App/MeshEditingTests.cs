@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Teltazo.AvaloniaUI;
+using Teltazo.CommandModes;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Polygon;
@@ -210,5 +211,50 @@ public sealed class MeshEditingTests(MainWindowSession app)
         Assert.Equal(new[] { 20.0, 20.0, 40.0, 40.0 }, scanned);
         Assert.True(scannedOff < 0.02);
         Assert.Equal(120, split.Sum(), 1);
+    }
+
+    /// <summary>
+    /// The mesh imported, locked for reverse engineering (Edit, Lock and Rev Eng), all its faces
+    /// selected (Select All), and the face-group button pressed and its mode accepted: the fitted
+    /// surface of the one group it makes, and how many face-group objects show it.
+    /// </summary>
+    static (T Surface, int Shown) FitAllFaces<T>(string obj, System.Windows.Input.ICommand button)
+    {
+        // A failed fit says so in a message box, which is answered.
+        using var boxes = MainWindowSession.AnswerMessageBoxes(new List<string>());
+        VPGAMeshObject mesh = ImportObj(obj);
+        Global.OpenContext.ObjectExec.Select(mesh, SelectAction.ClearSelectionListFirst);
+        UIObjectLevelCommands.EditSelectedObjectRibbonCmd.Execute(null);
+        UIMeshCommands.ReverseEngineerMeshRibbonCmd.Execute(null);
+        UISubDModelingCommands.GeomObjSelectAllCommand.Execute(null);
+        button.Execute(null);
+        (Global.CurrentEditingObject.CommandModeManager.CurrentCommandMode as AbstractSubObjectCommandMode)?.Accept();
+        var fit = (Assert.IsType<T>(Assert.Single(mesh.Mesh.FaceGroupContainer.GetFaceGroups()).ImplicitSurface),
+            ((MeshContainerCmd)mesh.ContainerCmd).GetAllMeshFaceGroupObjects().Size);
+        GlobalCore.UICallback.EndEditing(false);
+        return fit;
+    }
+
+    [Fact]
+    public void PlanarFitOfATiltedPlaneMeshHasItsNormal()
+    {
+        // A 20 x 20 grid of 5 x 5 quads on the plane z = x / 2.
+        string plane = string.Concat(Enumerable.Range(0, 36).Select(i => FormattableString.Invariant($"v {i % 6 * 4} {i / 6 * 4} {i % 6 * 2}\n")))
+            + string.Concat(Enumerable.Range(0, 25).Select(i => i / 5 * 6 + i % 5 + 1).Select(v => $"f {v} {v + 1} {v + 7} {v + 6}\n"));
+
+        var (fit, shown) = app.RunInNewDocument(() => FitAllFaces<ImplicitPlane>(plane, UIMeshCommands.CreatePlanarFaceGroupRibbonCmd));
+
+        Assert.Equal(1, shown);
+        Assert.Equal(1, Math.Abs(fit.Axis.Dot(new IwVector3d(-1, 0, 2) / Math.Sqrt(5))), 6);
+    }
+
+    [Fact]
+    public void CylindricalFitOfACylinderMeshHasItsRadius()
+    {
+        var (fit, shown) = app.RunInNewDocument(() => FitAllFaces<ImplicitCylinder>(Walls(Circle()), UIMeshCommands.CreateCylindricalFaceGroupRibbonCmd));
+
+        Assert.Equal(1, shown);
+        Assert.Equal(10, fit.Radius, 1);
+        Assert.Equal(1, Math.Abs(fit.Axis.z), 6);
     }
 }
