@@ -147,6 +147,9 @@ namespace Teltazo.AvaloniaUI
             RETab.ConstrainToEdgeButton.Command = UISubDModelingCommands.ConstrainToEdgeCommand;
             RETab.ConstrainToVertexButton.Command = UISubDModelingCommands.ConstrainToVertexCommand;
             RETab.UnConstrainButton.Command = UISubDModelingCommands.RemoveBrepConstraintsFromSelectedCommand;
+            RETab.DefineFaceGroupButton.Command = UISubDModelingCommands.FaceGroupCommand;
+            RETab.ClearFaceGroupsButton.Command = UISubDModelingCommands.ClearFaceGroupsCommand;
+            RETab.ClearAllFaceGroupsButton.Command = UISubDModelingCommands.ClearAllFaceGroupsCommand;
 
             return RETab;
         }

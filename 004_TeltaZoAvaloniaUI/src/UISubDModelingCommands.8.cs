@@ -248,7 +248,7 @@ namespace Teltazo.AvaloniaUI
                 IwTGroups<IwPolyEdge> edgegroups = new IwTGroups<IwPolyEdge>();
                 // The selected edges are split into groups of adjacent boundary edges, and this
                 // replaces the empty collection created above.
-                edgegroups = IwPolyModelerFunctions.GetAdjacentEdgeGroups(selEdges.GetSelectedEdges(false), IwPolyEdgeGroupingType.NoGrouping);
+                edgegroups = IwPolyModelerFunctions.GetAdjacentEdgeGroups(selEdges.GetSelectedEdges(false), IwPolyEdgeGroupingType.VertexAdjacencyByTypeGrouping);
                 if (edgegroups.Size == 2)
                 {
                     IwTArray<IwPolyEdge> firstGroup = new IwTArray<IwPolyEdge>();
@@ -285,7 +285,7 @@ namespace Teltazo.AvaloniaUI
             // face path never enables the command.
             if (selFace != null && selFace.GetSelectionCount() < 1000)
             {
-                IwPolyModelerFunctions.GetAdjacentFaceGroups(selFace.GetSelectedFaces(), IwPolyFaceGroupingType.NoGrouping, finalfacegroups);
+                IwPolyModelerFunctions.GetAdjacentFaceGroups(selFace.GetSelectedFaces(), IwPolyFaceGroupingType.EdgeGrouping, finalfacegroups);
                 if (finalfacegroups.Size == 2)
                 {
                     e.Handled = true;
@@ -298,7 +298,7 @@ namespace Teltazo.AvaloniaUI
             if (selEdges != null)
             {
                 IwTGroups<IwPolyEdge> edgegroups = new IwTGroups<IwPolyEdge>();
-                edgegroups = IwPolyModelerFunctions.GetAdjacentEdgeGroups(selEdges.GetSelectedEdges(false), IwPolyEdgeGroupingType.NoGrouping);
+                edgegroups = IwPolyModelerFunctions.GetAdjacentEdgeGroups(selEdges.GetSelectedEdges(false), IwPolyEdgeGroupingType.VertexAdjacencyByTypeGrouping);
                 if (edgegroups.Size == 2)
                 {
                     e.Handled = true;
@@ -326,7 +326,7 @@ namespace Teltazo.AvaloniaUI
             PolyFaceSelection selFace = SubdExecutive.CurrentSelection as PolyFaceSelection;
             if (selFace != null && selFace.GetSelectionCount() < 1000)
             {
-                IwPolyModelerFunctions.GetAdjacentFaceGroups(selFace.GetSelectedFaces(), IwPolyFaceGroupingType.NoGrouping, finalfacegroups);
+                IwPolyModelerFunctions.GetAdjacentFaceGroups(selFace.GetSelectedFaces(), IwPolyFaceGroupingType.EdgeGrouping, finalfacegroups);
 
                 // make sure selected faces are 1 edge deep from the boundary
                 // we'll call these faces outerRings
@@ -358,7 +358,7 @@ namespace Teltazo.AvaloniaUI
             if (selEdges != null)
             {
                 IwTGroups<IwPolyEdge> edgegroups = new IwTGroups<IwPolyEdge>();
-                edgegroups = IwPolyModelerFunctions.GetAdjacentEdgeGroups(selEdges.GetSelectedEdges(false), IwPolyEdgeGroupingType.NoGrouping);
+                edgegroups = IwPolyModelerFunctions.GetAdjacentEdgeGroups(selEdges.GetSelectedEdges(false), IwPolyEdgeGroupingType.VertexAdjacencyByTypeGrouping);
                 if (edgegroups.Size == 2)
                 {
                     e.Handled = true;

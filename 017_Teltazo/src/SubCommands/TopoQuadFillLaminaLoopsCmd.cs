@@ -213,6 +213,10 @@ namespace Teltazo.SubCommands
                     m_fillLaminaLoopsCMD.Undo(SubDExec.ControlMesh);
                     return new GeomCommandExecutionResult(GeomOperationTypes.None);
                 }
+                // No filled face has more than four edges: the paving hands back nothing and the
+                // fill's faces stay as they are.
+                if (pb == null)
+                    return results;
                 // Remove the topology of to-be-fused surface.
                 m_deleteTopoCMD = new IwDeleteTopologyPMO(usedFaceSet);
                 // The delete runs through a command object so the removal is recorded for

@@ -56,6 +56,50 @@ public sealed class SubDEditingTests(MainWindowSession app)
 
     static int Faces(VPGASubDObject sub) => sub.SubDExec.ControlMesh.GetPolyFaces().Size;
 
+    /// <summary>Picks the cage's faces that pass the test, as clicks on them send them.</summary>
+    static void PickFaces(VPGASubDObject sub, System.Func<IwPolyFace, bool> which)
+    {
+        var faces = new PolyFaceSelection(sub.SubDExec);
+        foreach (IwPolyFace face in sub.SubDExec.ControlMesh.GetPolyFaces().Where(which))
+            faces.Add(face.UniqueId);
+        sub.SendSelection(faces);
+    }
+
+    /// <summary>Picks the cage's edges that pass the test (one side of each), as clicks on them send them.</summary>
+    static void PickEdges(VPGASubDObject sub, System.Func<IwPolyEdge, bool> which)
+    {
+        var edges = new PolyEdgeSelection(sub.SubDExec);
+        foreach (IwPolyEdge edge in sub.SubDExec.ControlMesh.GetPolyEdges().Where(e => !e.IsWire() && which(e)))
+            edges.Add(edge.UniqueId);
+        sub.SendSelection(edges);
+    }
+
+    static int OpenEdges(VPGASubDObject sub)
+    {
+        var open = new IwTArray<IwPolyEdge>();
+        sub.SubDExec.ControlMesh.GetLaminaEdges(open);
+        return open.Size;
+    }
+
+    /// <summary>
+    /// A capped cylinder mesh (r 10, h 30, 24 sides) imported from OBJ, Creation's New Sub-D Using
+    /// Reference on it and the Rev Eng tab's Bounding Box: a 20 x 20 x 30 cage of six faces in edit.
+    /// </summary>
+    static VPGASubDObject RevEngBox()
+    {
+        var obj = new System.Text.StringBuilder();
+        foreach (double z in new[] { 0.0, 30.0 })
+            for (int i = 0; i < 24; i++)
+                obj.AppendLine(System.FormattableString.Invariant($"v {10 * System.Math.Cos(i * System.Math.PI / 12)} {10 * System.Math.Sin(i * System.Math.PI / 12)} {z}"));
+        obj.AppendLine("v 0 0 0").AppendLine("v 0 0 30");
+        for (int i = 1; i <= 24; i++)
+            obj.AppendLine($"f {i} {i % 24 + 1} {i % 24 + 25} {i + 24}").AppendLine($"f {i % 24 + 1} {i} 49").AppendLine($"f {i + 24} {i % 24 + 25} 50");
+        Global.OpenContext.ObjectExec.Select(MeshEditingTests.ImportObj(obj.ToString()), SelectAction.ClearSelectionListFirst);
+        UIREPrimitiveCommands.NewSubDUsingReferenceCommand.Execute(null);
+        UIRevEngCommands.CreateBoundingBoxCommand.Execute(null);
+        return (VPGASubDObject)Global.CurrentEditingObject;
+    }
+
     /// <summary>
     /// Runs a job on the window with its message boxes answered, and then ends the Sub-D edit (its
     /// conversion says that the licence look-up refused) and puts the ribbon back on the tab it
@@ -266,5 +310,87 @@ public sealed class SubDEditingTests(MainWindowSession app)
         Assert.Equal((10, -5.0, 5.0), (undone.Item1, System.Math.Round(undone.Item2, 6), System.Math.Round(undone.Item3, 6)));
         Assert.Equal(mirrored, redone);
         Assert.True(subdivided.Item2 > subdivided.Item1, subdivided.ToString());
+    }
+
+    /// <summary>
+    /// The Rev Eng tab's face-group buttons on the cage: Define gives the picked top face a group
+    /// of its own, Clear takes it off again, and Clear All clears the two groups defined after it.
+    /// </summary>
+    [Fact]
+    public void RevEngTabFaceGroupButtonsDefineAndClearFaceGroups()
+    {
+        var (defined, cleared, two, none) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = RevEngBox();
+            WPFTabReverseEngineering tab = UIComponentRevEng.RETab;
+            int Groups() => sub.SubDExec.ControlMesh.GetPolyFaces().Where(face => face.MaterialID != 0).Select(face => face.MaterialID).Distinct().Count();
+            PickFaces(sub, face => face.GetPoint().z > 29);
+            tab.DefineFaceGroupButton.Command.Execute(null);
+            int definedGroups = Groups();
+            tab.ClearFaceGroupsButton.Command.Execute(null);
+            int clearedGroups = Groups();
+            PickFaces(sub, face => face.GetPoint().z < 1);
+            tab.DefineFaceGroupButton.Command.Execute(null);
+            PickFaces(sub, face => face.GetPoint().x > 9);
+            tab.DefineFaceGroupButton.Command.Execute(null);
+            int twoGroups = Groups();
+            tab.ClearAllFaceGroupsButton.Command.Execute(null);
+            return (definedGroups, clearedGroups, twoGroups, Groups());
+        });
+
+        Assert.Equal((1, 0, 2, 0), (defined, cleared, two, none));
+    }
+
+    /// <summary>
+    /// On the box ringed at z = 0 with its top and bottom deleted, the eight open edges (two open
+    /// loops) enable Bridge; with its two front faces deleted too, Glue joins the two runs of open
+    /// edges facing each other across the gap: their six vertices become three and only the top
+    /// and bottom rims stay open.
+    /// </summary>
+    [Fact]
+    public void BridgeEnablesForTwoOpenLoopsAndGlueJoinsTwoRunsOfOpenEdges()
+    {
+        var (bridge, open, glue, glued) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            PickEdges(sub, edge => System.Math.Abs(edge.EndPoint.z - edge.StartPoint.z) > 1);
+            new InsertLoopsCmd(sub.SubDExec).Send();
+            PickFaces(sub, face => System.Math.Abs(face.GetPoint().z) > 4);
+            UISubDModelingCommands.GeomDeleteCommand.Execute(null);
+            PickEdges(sub, edge => edge.IsLamina());
+            bool bridgeEnabled = UISubDModelingCommands.SubDBridgeCommand.CanExecute(null);
+            PickFaces(sub, face => face.GetPoint().y < -4);
+            UISubDModelingCommands.GeomDeleteCommand.Execute(null);
+            var before = (OpenEdges(sub), sub.SubDExec.ControlMesh.GetPolyVertices().Size);
+            PickEdges(sub, edge => edge.IsLamina() && System.Math.Abs(edge.EndPoint.z - edge.StartPoint.z) > 1);
+            bool glueEnabled = UISubDModelingCommands.SubdGlueEdgeGroupsCommand.CanExecute(null);
+            UISubDModelingCommands.SubdGlueEdgeGroupsCommand.Execute(null);
+            return (bridgeEnabled, before, glueEnabled, (OpenEdges(sub), sub.SubDExec.ControlMesh.GetPolyVertices().Size));
+        });
+
+        Assert.True(bridge);
+        Assert.Equal((10, 12), open);
+        Assert.True(glue);
+        Assert.Equal((6, 9), glued);
+    }
+
+    /// <summary>
+    /// Smart Fill of the 4-edge hole left by the cage's deleted top face, its four open edges
+    /// picked: the hole is closed with a quad and the cage is whole again.
+    /// </summary>
+    [Fact]
+    public void SmartFillClosesAFourEdgeHoleWithAQuad()
+    {
+        var (faces, open, sides) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = RevEngBox();
+            PickFaces(sub, face => face.GetPoint().z > 29);
+            UISubDModelingCommands.GeomDeleteCommand.Execute(null);
+            PickEdges(sub, edge => edge.IsLamina());
+            UIComponentRevEng.RETab.SmartFillButton.Command.Execute(null);
+            return (Faces(sub), OpenEdges(sub), sub.SubDExec.ControlMesh.GetPolyFaces().Select(face => face.GetNumberOfPolyEdges()).Distinct().Single());
+        });
+
+        Assert.Equal((6, 0, 4), (faces, open, sides));
     }
 }
