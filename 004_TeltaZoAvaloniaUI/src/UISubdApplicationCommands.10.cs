@@ -417,6 +417,11 @@ namespace Teltazo.AvaloniaUI
             GlobalCore.UICallback.RepaintMainWindow();
         }
 
+        private static void clearHistoryRibbonCmd_Execute(object sender, ExecutedRoutedEventArgs e)
+        {
+            new WpfClearHistoryWindow { Owner = GlobalCore.UICallback.GetMainWindow() as Avalonia.Controls.Window }.Show();
+        }
+
         private static void customizeUserInterfaceRibbonCmd_Execute(object sender, ExecutedRoutedEventArgs e)
         {
             new CustomizeUIWindow { Owner = GlobalCore.UICallback.GetMainWindow() as Avalonia.Controls.Window }.Show();

@@ -233,6 +233,7 @@ namespace Teltazo.AvaloniaUI
             commandBindings.Add(new CommandBinding(ToggleViewModeRibbonCmd, toggleViewModeRibbonCmd_Execute));
             commandBindings.Add(new CommandBinding(PlatformSettingsRibbonCmd, platformSettingsRibbonCmd_Execute));
             commandBindings.Add(new CommandBinding(DocumentSettingsRibbonCmd, documentSettingsRibbonCmd_Execute));
+            commandBindings.Add(new CommandBinding(ClearHistoryRibbonCmd, clearHistoryRibbonCmd_Execute));
             commandBindings.Add(new CommandBinding(CustomizeUserInterfaceRibbonCmd, customizeUserInterfaceRibbonCmd_Execute));
             commandBindings.Add(new CommandBinding(AiCommandRibbonCmd, aiCommandRibbonCmd_Execute));
 

@@ -232,4 +232,60 @@ public sealed class MainWindowTests(MainWindowSession app)
         Assert.Contains("Surface Area: 2200.000 square", shown);
         Assert.Contains("Volume: 6000.000 cubic", shown);
     }
+
+    /// <summary>
+    /// A Sub-D box made in its edit (its box command on the Sub-D's undo stack; ending the edit
+    /// converts it) and two B-rep boxes made as their command makes them: three commands in the part
+    /// after the new document's three construction planes. The Object tab's Clear History opens its
+    /// window; OK with its boxes ticked leaves the part no command, the Sub-D, its solid and the two
+    /// boxes stay in the part, and the Sub-D's undo stack is empty.
+    /// </summary>
+    [Fact]
+    public void ClearHistoryFromItsButtonEmptiesTheTopLevelAndSubObjectHistories()
+    {
+        var (before, after, objects, undo) = app.RunInNewDocument(() =>
+        {
+            using var answering = MainWindowSession.AnswerMessageBoxes(new List<string>());
+            VPGASubDObject sub = SubDEditingTests.EditBox();
+            GlobalCore.UICallback.EndEditing(false);
+            for (int i = 0; i < 2; i++)
+            {
+                var box = new CreateBrepBoxCmd(Global.OpenContext.GetPartForGeometryCreation()) { XLength = new Distance(10), YWidth = new Distance(20), ZHeight = new Distance(30) };
+                new VPGARealBrepObject(box).SetBrepPreservingMaterials(box.GetPrimitiveBrep());
+            }
+            PartHistoryContainer part = Global.OpenContext.ActivePart;
+            int Commands() => part.GetOrderedCommands().Count(command => command is not RollbackCommand);
+            int commandsBefore = Commands();
+            WpfClearHistoryWindow window = null;
+            using (Window.WindowOpenedEvent.AddClassHandler(typeof(WpfClearHistoryWindow), (w, _) => window = (WpfClearHistoryWindow)w))
+                UIComponentTopLevel.OLATPTab.ClearHistoryButton.Command.Execute(null);
+            window.FindControl<Button>("OkButton").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            int left = part.GetChildren().Count(item => item is VPGASubDObject || item is VPGARealBrepObject);
+            return (commandsBefore, Commands(), left, sub.SubDExec.CommandStack.CurrentCommand);
+        });
+
+        Assert.Equal((6, 0, 4), (before, after, objects));
+        Assert.Null(undo);
+    }
+
+    /// <summary>
+    /// Object ▸ SubD To Mesh on the picked Sub-D box, accepted: a mesh of the box's faces, each
+    /// quad split in two triangles.
+    /// </summary>
+    [Fact]
+    public void SubDToMeshOfASubDBoxMakesAMeshOfItsFaces()
+    {
+        int triangles = app.RunInNewDocument(() =>
+        {
+            using var answering = MainWindowSession.AnswerMessageBoxes(new List<string>());
+            VPGASubDObject sub = SubDEditingTests.EditBox();
+            GlobalCore.UICallback.EndEditing(false);
+            Global.OpenContext.ObjectExec.Select(sub, SelectAction.ClearSelectionListFirst);
+            UIComponentTopLevel.OLATPTab.SubDToMeshButton.Command.Execute(null);
+            Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
+            return Global.OpenContext.GraphicObjContainer.GetChildrenRecursive<VPGAMeshObject>().Single().Mesh.NumberOfFaces;
+        });
+
+        Assert.Equal(12, triangles);
+    }
 }

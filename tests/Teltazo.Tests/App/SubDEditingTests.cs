@@ -27,7 +27,7 @@ public sealed class SubDEditingTests(MainWindowSession app)
     /// distributor mode pushed with the Sub-D in edit, and the box command sent (centred on the
     /// origin).
     /// </summary>
-    static VPGASubDObject EditBox()
+    internal static VPGASubDObject EditBox()
     {
         Global.OpenContext.CleanupBeforeNewCommand();
         var sub = new VPGASubDObject(null, new IwPolyBrep(1e-6), null, true, true) { DisplayMode = SubDDisplayMode.SubDMesh };
