@@ -82,6 +82,14 @@ namespace Teltazo.SubCommands
         var newPolyBrep = IwSSBrep.CreatePolyBrepFrom(newSSBrep, m_subdivisionSurfaceType, polyBrep.Tolerance,
           true, false, vertexMap, edgeMap, faceMap);
 
+        // Each vertex carried over from a control vertex takes that vertex's id, so the loop
+        // below can pin the patch's boundary vertices to the unchanged faces around it.
+        foreach (var pair in vertexMap)
+        {
+          if (pair.Key.ControlMeshParent is IwPolyVertex controlVertex)
+            pair.Value.UniqueId = controlVertex.UniqueId;
+        }
+
         // Don't need the local instance created by subdivision any more
         newSSBrep.Dispose();
 

@@ -393,4 +393,22 @@ public sealed class SubDEditingTests(MainWindowSession app)
 
         Assert.Equal((6, 0, 4), (faces, open, sides));
     }
+
+    /// <summary>
+    /// Subdivide Selected on the box's picked top face: the face becomes four quads and its four
+    /// neighbours take the new edge points, and the cage stays closed.
+    /// </summary>
+    [Fact]
+    public void SubdivideSelectedKeepsAClosedCageClosed()
+    {
+        var (faces, vertices, open) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            PickFaces(sub, face => face.GetPoint().z > 4);
+            UISubDModelingCommands.SubDSubdivideSelectedCommand.Execute(null);
+            return (Faces(sub), sub.SubDExec.ControlMesh.GetPolyVertices().Size, OpenEdges(sub));
+        });
+
+        Assert.Equal((9, 13, 0), (faces, vertices, open));
+    }
 }
