@@ -3,13 +3,16 @@ using System.Linq;
 using System.Reflection;
 using ActiproSoftware.UI.Avalonia.Controls.Bars;
 using Avalonia.Controls;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Teltazo.CommandModes;
 using Teltazo.Cyborg3D;
 using Teltazo.Cyborg3D.Animation;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.Tests.App;
 using Teltazo.VPGATopLevelObjects;
+using Teltazo.VPGATopLevelObjects.Animation;
 using Xunit;
 
 namespace Teltazo.Tests.Animation;
@@ -89,5 +92,73 @@ public sealed class AnimateTabTests(MainWindowSession app)
         Assert.Equal("AddToTrackCommandMode", rotateMode);
         Assert.Equal("AnimationEditingCommandMode", after);
         Assert.Equal(6, keys[0]);
+    }
+
+    /// <summary>The object track's name, objects, and its keys' times and poses.</summary>
+    static (string, System.Guid[], (double, IwObjectTransformPose)[]) Contents(IwAnimationTrack track)
+        => (track.Name, track.ObjectIds.ToArray(), track.Keyframes.Select(k => (k.Time, ((IwObjectTransformKeyframe)k).Pose)).ToArray());
+
+    /// <summary>
+    /// The box's Rotate Object track (3 keys), its middle key picked on the timeline and deleted
+    /// (Delete, answered Yes), then Undo and Redo from the tab.
+    /// </summary>
+    [Fact]
+    public void UndoOfADeletedKeyRestoresItsTrackAndRedoDeletesItAgain()
+    {
+        var (before, deleted, undone, redone) = app.RunInNewDocument(() =>
+        {
+            VPGARealBrepObject box = StartAnimationOnABox();
+            Global.OpenContext.ObjectExec.Select(box, SelectAction.ClearSelectionListFirst);
+            Press("AnimationRotateObject");
+            ((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+            var before = Contents(Editor.Sequence.ObjectTracks.Single());
+            Editor.SelectAnimationNode(Editor.Sequence.ObjectTracks.Single().Keyframes[1]);
+            Dispatcher.UIThread.RunJobs();
+            // The confirmation box is answered Yes.
+            using (Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (box, _) => Dispatcher.UIThread.Post(() =>
+                ((Window)box).GetVisualDescendants().OfType<Button>().First(b => "Yes".Equals(b.Content)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent)))))
+                Press("DeleteAnimationButton");
+            int deleted = Editor.Sequence.ObjectTracks.Single().Keyframes.Count;
+            Press("UndoAnimationButton");
+            var undone = Contents(Editor.Sequence.ObjectTracks.Single());
+            Press("RedoAnimationButton");
+            return (before, deleted, undone, Editor.Sequence.ObjectTracks.Select(t => t.Keyframes.Count).ToArray());
+        });
+
+        Assert.Equal(3, before.Item3.Length);
+        Assert.Single(before.Item2);
+        Assert.Equal(2, deleted);
+        Assert.Equal(before.Item1, undone.Item1);
+        Assert.Equal(before.Item2, undone.Item2);
+        Assert.Equal(before.Item3, undone.Item3);
+        Assert.Equal(new[] { 2 }, redone);
+    }
+
+    /// <summary>
+    /// Walk Around from the tab with its defaults, accepted, adds its camera keys; a second Walk
+    /// Around cancelled leaves that camera track as it was, and the timeline plays on after it.
+    /// </summary>
+    [Fact]
+    public void WalkAroundAcceptAddsCameraKeysAndCancelKeepsTheCameraTrack()
+    {
+        var (initial, accepted, cancelled, kind) = app.RunInNewDocument(() =>
+        {
+            StartAnimationOnABox();
+            (double, IwCameraPose)[] Keys() => Editor.Sequence.CameraKeys.Select(k => (k.Time, k.View)).ToArray();
+            var initial = Keys();
+            Press("AnimationWalkAround");
+            ((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+            var accepted = Keys();
+            Press("AnimationWalkAround");
+            ((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).CancelAndPopCommandMode();
+            Editor.Seek(1, true);
+            Dispatcher.UIThread.RunJobs();
+            return (initial, accepted, Keys(), Editor.Sequence.CameraTrack.Kind);
+        });
+
+        Assert.Single(initial);
+        Assert.Equal(6, accepted.Length);
+        Assert.Equal(accepted, cancelled);
+        Assert.Equal(IwAnimationTrackKind.Camera, kind);
     }
 }

@@ -1,4 +1,5 @@
 using Teltazo.SolidsSharp.Core;
+using Teltazo.VPGATopLevelObjects;
 using Teltazo.VPGATopLevelObjects.Animation;
 using System.IO;
 using System.Linq;
@@ -18,7 +19,9 @@ internal sealed record AnimationTrackArchive(Guid Id, int Index, byte[] Data)
         using MemoryStream stream = new();
         using IwDatabaseIO io = new(IwIOType.WriteToDatabase, stream)
         {
-            AttributeIndexDictionary = new()
+            AttributeIndexDictionary = new(),
+            // The document's save sets the same registry; without it no persisted field is written.
+            SchemaRegistry = DocumentSchema.CreateRegistry()
         };
         IwTArray<GraphNode> nodes = [];
         track.TraverseGraphCollectNodes(new IwHashArray<GraphNode>(nodes));
@@ -52,7 +55,7 @@ internal sealed record AnimationTrackArchive(Guid Id, int Index, byte[] Data)
     private GraphNode? ReadNode()
     {
         using MemoryStream stream = new(Data, false);
-        using IwDatabaseIO io = new(IwIOType.ReadFromDatabase, stream);
+        using IwDatabaseIO io = new(IwIOType.ReadFromDatabase, stream) { SchemaRegistry = DocumentSchema.CreateRegistry() };
         bool previousDbOperation = GlobalCore.InsideDBOperation;
         try
         {
