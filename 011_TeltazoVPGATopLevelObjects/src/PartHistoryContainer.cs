@@ -72,8 +72,11 @@ namespace Teltazo.VPGATopLevelObjects
       {
          get
          {
-            if( m_tempRollbackNode == null )
+            // A cached marker that was disposed (TurnOnBelowMeInCommandStack disposes it) is
+            // dropped and looked up again by name.
+            if( m_tempRollbackNode == null || m_tempRollbackNode.IsDisposed )
             {
+               m_tempRollbackNode = null;
                foreach( AbstractTopLevelCommand command in GetOrderedCommands() )
                {
                   if( command.Name == TempRollbackNodeName )

@@ -172,9 +172,8 @@ namespace Teltazo.SolidsSharp.Construction
                     aWireShells.Add(pWireShell);
                 pBrep.DeleteWireEdgeSimple(aWireEdgesSwept[i]);
             }
-            // A wire shell left with no wire edges is emptied, so that no shell keeps a deleted
-            // edgeuse as its head (a copy of the brep would map that head to another item). The
-            // shell itself stays in its region.
+            // A wire shell left with no wire edges is taken out of its region and disposed, so that
+            // no empty shell stays in the brep (the document file and STEP read one as a solid).
             IwTArray<IwEdge> aRemainingWires = new IwTArray<IwEdge>();
             for (int i = 0; i < aWireShells.Size; i++)
             {
@@ -184,7 +183,7 @@ namespace Teltazo.SolidsSharp.Construction
                     continue;
                 pWireShell.GetWireEdges(aRemainingWires);
                 if (aRemainingWires.Size == 0)
-                    pWireShell.ListHead = null;
+                    pWireShell.Dispose();
             }
 
             if (rpOptNewFaces != null)

@@ -41,7 +41,7 @@ namespace Teltazo.Tests.Documents
 			return Global.OpenContext;
 		}
 
-		private static double Volume(IwBrep brep)
+		internal static double Volume(IwBrep brep)
 		{
 			brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25, out double _, out double dVolume, out IwVector3d _,
 				new IwTArray<IwVector3d>());
@@ -280,6 +280,74 @@ namespace Teltazo.Tests.Documents
 			{
 				var error = Assert.Throws<InvalidDataException>(() => new DocumentFileService().Load(path));
 				Assert.StartsWith("Unsupported Power Surfacing document format.", error.Message);
+			}
+			finally { File.Delete(path); }
+		}
+	}
+}
+
+namespace Teltazo.Tests.Documents
+{
+	using Avalonia;
+	using Avalonia.Headless;
+	using Avalonia.Input;
+
+	/// <summary>
+	/// The document file from the main window built as App builds it: objects made by the Creation
+	/// tab's commands, File ▸ Save As once its file is chosen, Close, and Open of that file.
+	/// </summary>
+	[Collection("Main window")]
+	public sealed class DocumentFileWindowTests(Teltazo.Tests.App.MainWindowSession app)
+	{
+		/// <summary>
+		/// The command of a Creation tab button, its object placed by a press, drag and release on
+		/// the viewport, its sizes as its panel writes them, and accepted with a right click.
+		/// </summary>
+		internal static void Place<T>(System.Windows.Input.ICommand command, System.Action<T> sizes) where T : class
+		{
+			Avalonia.Controls.Window window = (Avalonia.Controls.Window)GlobalCore.UICallback.GetMainWindow();
+			NativeGraphicsHost viewport = ((GraphicsDockingWindow)GlobalCore.UICallback.GetGraphicsWindow()).ViewportHost;
+			Point At(double x, double y) => viewport.TranslatePoint(new Point(x, y), window).Value;
+			command.Execute(null);
+			T created = Global.CommandModeController.CurrentCommandMode.CurrentCommand as T;
+			window.MouseMove(At(400, 300));
+			window.MouseDown(At(400, 300), MouseButton.Left);
+			window.MouseMove(At(450, 340), RawInputModifiers.LeftMouseButton);
+			window.MouseUp(At(450, 340), MouseButton.Left);
+			sizes(created);
+			window.MouseDown(At(450, 340), MouseButton.Right);
+			window.MouseUp(At(450, 340), MouseButton.Right);
+		}
+
+		[Fact]
+		public void BoxSphereAndCylinderSavedAndOpenedAgainKeepTheirVolumes()
+		{
+			string path = Path.Combine(Path.GetTempPath(), "p27-" + Path.GetRandomFileName() + ".PwrSrf");
+			try
+			{
+				var boxes = new List<string>();
+				double[] volumes = app.RunInNewDocument(() =>
+				{
+					using var answering = Teltazo.Tests.App.MainWindowSession.AnswerMessageBoxes(boxes);
+					Place<CreateBrepBoxCmd>(UIBrepModelingCommands.CreateBoxCommand, box =>
+					{
+						box.XLength = new Distance(10); box.YWidth = new Distance(20); box.ZHeight = new Distance(30);
+					});
+					Place<CreateBrepSphereCmd>(UIBrepModelingCommands.CreateSphereCommand, sphere => sphere.SphereRadius = new Distance(5));
+					Place<CreateBrepCylinderCmd>(UIBrepModelingCommands.CreateCylinderCommand, cylinder =>
+					{
+						cylinder.Radius = new Distance(5); cylinder.Height = new Distance(10);
+					});
+					UISubdApplicationCommands.SaveCyborgPart(path);
+					UISubdApplicationCommands.CloseCurrentDocument();
+					// Opened as a recent document's entry opens it.
+					UISubdApplicationCommands.OpenFileRibbonCmd.Execute(path);
+					return Global.OpenContext.GetChildrenRecursive<VPGARealBrepObject>().Select(o => System.Math.Round(DocumentFileTests.Volume(o.Brep))).Order().ToArray();
+				});
+
+				Assert.Empty(boxes);
+				// The sphere's and the cylinder's volumes from their tessellation (523.6 and 785.4 exactly).
+				Assert.Equal(new[] { 523.0, 785.0, 6000.0 }, volumes);
 			}
 			finally { File.Delete(path); }
 		}
