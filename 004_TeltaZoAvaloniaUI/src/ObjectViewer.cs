@@ -112,14 +112,21 @@ namespace Teltazo.AvaloniaUI
             list.Items.Clear();
             GraphicObjContainer? container = Context?.GraphicObjContainer;
             if (container?.Children == null) return;
-            foreach (GraphNode child in container.Children)
-            {
-                // Top-level commands get no row.
-                if (child == null || child.IsDisposed || child is AbstractTopLevelCommand) continue;
-                if (!ShowGeomObjects && child is AbsGeometricObject) continue;
-                list.Items.Add(CreateRow(child));
-            }
+            AddRows(container);
             SelectionChangeHandler();
+        }
+
+        private void AddRows(GraphNode parent)
+        {
+            foreach (GraphNode child in parent.Children)
+            {
+                if (child == null || child.IsDisposed) continue;
+                // Top-level commands get no row; the objects under a node that shows its children
+                // (the part history, each command's results) get theirs.
+                if (child is not AbstractTopLevelCommand && (ShowGeomObjects || child is not AbsGeometricObject))
+                    list.Items.Add(CreateRow(child));
+                if (child.ShouldShowChildrenInViewer() && child.Children != null) AddRows(child);
+            }
         }
 
         private Control CreateRow(GraphNode node)

@@ -640,6 +640,8 @@ namespace Teltazo.VPGATopLevelObjects
 
       public void SetPredefinedView(PredefinedViews view)
       {
+         // Recorded before the change, so the undo entry holds the view it leaves.
+         ChangedCamera();
          Camera.CameraPlacement = StandardViewOrientation.Create(
             view,
             Camera.CameraPlacement.Origin,
@@ -649,7 +651,6 @@ namespace Teltazo.VPGATopLevelObjects
          Zoom(false, false);
 
          Render();
-         ChangedCamera();
 
          Global.RepaintAllViews();
       }

@@ -62,6 +62,16 @@ namespace Teltazo.SolidsSharp.Core
 		public IwTextureMap IridescenceThicknessTexture;
 		[PersistedField(94)]
 		public IwTextureMap AnisotropyTexture;
+		// The car paint flake maps. Not stored in the document: a field added to it needs a default
+		// for the documents saved before, and a texture map has none.
+		[PersistedIgnore]
+		public IwTextureMap FlakeVisibilityTexture;
+		[PersistedIgnore]
+		public IwTextureMap FlakeFacingTexture;
+		[PersistedIgnore]
+		public IwTextureMap FlakeSizeTexture;
+		[PersistedIgnore]
+		public IwTextureMap FlakeColorTexture;
 
 		/// <summary>
 		/// The opacity map is the MTL "map_d" (dissolve) texture.
@@ -143,6 +153,10 @@ namespace Teltazo.SolidsSharp.Core
 				case IwMaterialTextureSlot.Iridescence: return ref IridescenceTexture;
 				case IwMaterialTextureSlot.IridescenceThickness: return ref IridescenceThicknessTexture;
 				case IwMaterialTextureSlot.Anisotropy: return ref AnisotropyTexture;
+				case IwMaterialTextureSlot.FlakeVisibility: return ref FlakeVisibilityTexture;
+				case IwMaterialTextureSlot.FlakeFacing: return ref FlakeFacingTexture;
+				case IwMaterialTextureSlot.FlakeSize: return ref FlakeSizeTexture;
+				case IwMaterialTextureSlot.FlakeColor: return ref FlakeColorTexture;
 				default: throw new ArgumentOutOfRangeException(nameof(eSlot));
 				}
 			}

@@ -8,6 +8,8 @@ using ActiproSoftware.UI.Avalonia.Controls.Bars;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Teltazo.AvaloniaUI;
@@ -287,5 +289,81 @@ public sealed class MainWindowTests(MainWindowSession app)
         });
 
         Assert.Equal(12, triangles);
+    }
+
+    /// <summary>
+    /// The Scene panel with a box, a sphere and a cylinder made by their commands: each object has
+    /// its row, a click on the row selects the object and the row's box hides and shows it.
+    /// </summary>
+    [Fact]
+    public void SceneTreeHasARowForEachObjectThatSelectsAndHidesIt()
+    {
+        var (rows, selected, hidden, shown) = app.RunInNewDocument(() =>
+        {
+            Teltazo.Tests.Documents.DocumentFileWindowTests.Place<CreateBrepBoxCmd>(UIBrepModelingCommands.CreateBoxCommand, _ => { });
+            Teltazo.Tests.Documents.DocumentFileWindowTests.Place<CreateBrepSphereCmd>(UIBrepModelingCommands.CreateSphereCommand, _ => { });
+            Teltazo.Tests.Documents.DocumentFileWindowTests.Place<CreateBrepCylinderCmd>(UIBrepModelingCommands.CreateCylinderCommand, _ => { });
+            var viewer = (ObjectViewer)GlobalCore.UICallback.ObjectViewerWindow;
+            Control[] objectRows = ((ListBox)viewer.Content).Items.OfType<Control>().Where(row => row.Tag is VPGARealBrepObject).ToArray();
+            Control sphereRow = objectRows.Single(row => ((VPGARealBrepObject)row.Tag).Parent is CreateBrepSphereCmd);
+            var sphere = (VPGARealBrepObject)sphereRow.Tag;
+            // A left click on the row, as its pointer-released handler receives it.
+            var pointer = new Avalonia.Input.Pointer(Avalonia.Input.Pointer.GetNextFreeId(), PointerType.Mouse, true);
+            sphereRow.RaiseEvent(new PointerReleasedEventArgs(sphereRow, pointer, app.Window, new Point(5, 5), 0,
+                new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.LeftButtonReleased), KeyModifiers.None, MouseButton.Left));
+            IwTArray<AbsGeometricObject> selection = Global.OpenContext.ObjectExec.GetSelectedGeometryObjects();
+            CheckBox visible = ((Panel)sphereRow).Children.OfType<CheckBox>().Single();
+            visible.IsChecked = false;
+            bool hiddenNow = !sphere.IsNodeVisible;
+            visible.IsChecked = true;
+            return (objectRows.Length, selection.Size == 1 && selection[0] == sphere, hiddenNow, sphere.IsNodeVisible);
+        });
+
+        Assert.Equal(3, rows);
+        Assert.True(selected);
+        Assert.True(hidden);
+        Assert.True(shown);
+    }
+
+    /// <summary>Materials ▸ New Material makes a material and opens Quick Settings for it.</summary>
+    [Fact]
+    public void NewMaterialOpensQuickSettings()
+    {
+        string[] opened = app.RunInNewDocument(() =>
+        {
+            var quickSettings = new List<string>();
+            using var closing = Window.WindowOpenedEvent.AddClassHandler(typeof(MaterialQuickSettingsWindow), (window, _) =>
+            {
+                quickSettings.Add(((Window)window).Title);
+                Dispatcher.UIThread.Post(((Window)window).Close);
+            });
+            var materials = (MaterialViewer)GlobalCore.UICallback.MaterialViewerWindow;
+            Button newMaterial = materials.GetLogicalDescendants().OfType<Button>().Single(button => button.Content as string == "New Material");
+            newMaterial.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            return quickSettings.ToArray();
+        });
+
+        Assert.Single(opened);
+    }
+
+    /// <summary>
+    /// The Viewing tab's Top, then Right a moment later, then one Undo View: the view is Top's again.
+    /// </summary>
+    [Fact]
+    public void UndoViewAfterTopThenRightReturnsToTop()
+    {
+        var (top, undone) = app.RunInNewDocument(() =>
+        {
+            UISubDModelingCommands.TopViewRibbonCmd.Execute(null);
+            IwVector3d topDirection = Global.ActiveViewport.CameraPlacement.ZAxis;
+            // Camera changes less than 2 s apart count as one, as in a drag; a user's next click
+            // comes later.
+            Thread.Sleep(2100);
+            UISubDModelingCommands.RightViewRibbonCmd.Execute(null);
+            UISubdApplicationCommands.ViewportUndoCommand.Execute(null);
+            return (topDirection, Global.ActiveViewport.CameraPlacement.ZAxis);
+        });
+
+        Assert.True(top.DistanceBetween(undone) < 1e-9, $"{top} != {undone}");
     }
 }
