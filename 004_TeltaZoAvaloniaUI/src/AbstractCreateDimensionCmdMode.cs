@@ -231,7 +231,7 @@ namespace Teltazo.AvaloniaUI
                 }
 
                 GlobalCore.UICallback.RefreshObjectViewer();
-                GeomObject.Invalidate(ValidationTypes.SketchConstraints);
+                GeomObject.Invalidate(ValidationTypes.SketchConstraints | ValidationTypes.Geometry);
                 Global.RepaintAllViews();
             }
             else

@@ -92,6 +92,51 @@ namespace Teltazo.Tests.Commands
 		}
 
 		[Fact]
+		public void ARectangleDrawnByPointerAndDimensionedTo10By20_ExtrudesBy5To1000()
+		{
+			var (closed, volume) = app.RunInNewDocument(() =>
+			{
+				Global.OpenContext.ObjectExec.Select(Global.OpenContext.ActiveConstructionPlane, SelectAction.ClearSelectionListFirst);
+				UISketchingCommands.NewSketchCommand.Execute(null);
+				var sketch = (VPGASketchObject)Global.CurrentEditingObject;
+				// Corner Rectangle: a click at two points of the viewport (30.9 x 25.7).
+				UISketchingCommands.SketchCornerRectangleCommand.Execute(null);
+				var corners = sketch.CommandModeManager.CurrentCommandMode;
+				int x = (int)(Global.ActiveViewport.Width / 2), y = (int)(Global.ActiveViewport.Height / 2);
+				foreach (var (px, py) in new[] { (x, y), (x + 60, y - 50) })
+				{
+					corners.MouseMove(null, new IwMouseData(px, py));
+					corners.MouseDown(null, new IwMouseData(px, py) { LeftButton = true });
+					corners.MouseUp(null, new IwMouseData(px, py) { LeftButton = true });
+				}
+				// Line Length on two sides that meet: a click on the line, its value typed (Enter), a click to place it.
+				IwTArray<IwSketchEdge> edges = sketch.Sketch.GetEdges();
+				foreach (var (edge, value) in new[] { (edges[0], "10"), (edges[2], "20") })
+				{
+					UISketchingCommands.SketchLengthConstraintCommand.Execute(null);
+					var length = (AbstractSubObjectPointCollectionCmdMode)sketch.CommandModeManager.CurrentCommandMode;
+					length.SelectedPoints.Add(new IwSelectedPoint(x, y, default, default, edge.StartPoint, default) { ObjectHit = sketch, SubObjectHit = edge });
+					length.MouseUp(null, new IwMouseData(x, y) { LeftButton = true });
+					length.SendKeyboardString(value);
+					length.MouseUp(null, new IwMouseData(x, y) { LeftButton = true });
+					sketch.CommandModeManager.PopCommandMode(false);
+				}
+				// End Sketch, then Extrude of the sketch selected.
+				GlobalCore.UICallback.EndEditing(false);
+				Global.OpenContext.ObjectExec.Select(sketch, SelectAction.ClearSelectionListFirst);
+				UIBrepModelingCommands.ExtrudeSketchCommand.Execute(null);
+				var extrude = (ExtrudeSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
+				extrude.DistanceUp = new Distance(5);
+				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+				IwBrep brep = extrude.GetSingleChild<VPGABrepObject>().Brep;
+				return (brep.IsManifoldSolid(), Volume(brep));
+			});
+
+			Assert.True(closed);
+			Assert.Equal(10 * 20 * 5, volume, 6);
+		}
+
+		[Fact]
 		public void LoftBetweenTwoParallelSquares_IsOneClosedSolid()
 		{
 			var (closed, volume) = app.RunInNewDocument(() =>
