@@ -72,10 +72,9 @@ namespace Teltazo.SolidsSharp.Brep
                 // The leaving edgeuse is walked along itself, the arriving one backwards from its end.
                 double dOutPar = pOut.Orientation == IwOrientationType.OppositeOrientation ? sOutInt.Max : sOutInt.Min;
                 double dInPar = pIn.Orientation == IwOrientationType.OppositeOrientation ? sInInt.Min : sInInt.Max;
-                IwOrientationType eInOrientation = pIn.Orientation == IwOrientationType.OppositeOrientation
-                    ? IwOrientationType.SameOrientation : IwOrientationType.OppositeOrientation;
-                SectorClassifyCurveOn(pOut, dOutPar, pOut.Edge.Tolerance, pOut.Orientation,
-                    pIn, dInPar, pIn.Edge.Tolerance, eInOrientation, pTestCurve, sCurveInterval, eOrientation,
+                // The two directions are given relative to the loop, as SectorClassifyCurveOn takes them.
+                SectorClassifyCurveOn(pOut, dOutPar, pOut.Edge.Tolerance, IwOrientationType.SameOrientation,
+                    pIn, dInPar, pIn.Edge.Tolerance, IwOrientationType.OppositeOrientation, pTestCurve, sCurveInterval, eOrientation,
                     dTolerance, false, new IwVector2d(0.0, 0.0), out bool bInside, out bool bProblem);
                 if (bProblem)
                     rbPossibleProblem = true;

@@ -137,6 +137,24 @@ namespace Teltazo.Tests.Commands
 		}
 
 		[Fact]
+		public void RevolveOfA10By20RectangleHalfATurnAboutItsSide_IsOneClosedHalfCylinder()
+		{
+			var (closed, volume) = app.RunInNewDocument(() =>
+			{
+				SelectedRectangleSketch();
+				UIBrepModelingCommands.RevolveSketchCommand.Execute(null);
+				var revolve = (RevolveSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
+				revolve.EndAngleDegrees = new Angle(AngleUnits.Degrees, 180);
+				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+				IwBrep brep = revolve.GetSingleChild<VPGABrepObject>().Brep;
+				return (brep.IsManifoldSolid(), Volume(brep));
+			});
+
+			Assert.True(closed);
+			Assert.Equal(Math.PI * 10 * 10 * 20 / 2, volume, 0.002 * Math.PI * 10 * 10 * 20 / 2);
+		}
+
+		[Fact]
 		public void LoftBetweenTwoParallelSquares_IsOneClosedSolid()
 		{
 			var (closed, volume) = app.RunInNewDocument(() =>
