@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.VPGATopLevelObjects;
 using Teltazo.SubCommands;
@@ -32,6 +33,24 @@ namespace Teltazo.CommandModes
       {
         this.CPlaneCommand = optExistingCPlaneCommand;
       }
+    }
+
+    public override void BeginMode()
+    {
+      base.BeginMode();
+      // A value typed into the panel moves the placed plane at once.
+      CPlaneCommand.PropertyChanged += OnCommandPropChange;
+    }
+
+    public override void EndMode(bool cancelCommand)
+    {
+      CPlaneCommand.PropertyChanged -= OnCommandPropChange;
+      base.EndMode(cancelCommand);
+    }
+
+    private void OnCommandPropChange(object sender, PropertyChangedEventArgs propChangeArg)
+    {
+      SnapGizmoPlacements();
     }
 
     /// <summary>
