@@ -343,7 +343,7 @@ namespace Teltazo.SubCommands
                                     }
 
                                     var brepfaces = tookbrep.GetPolyFaces();
-                                    SubDExec.ControlMesh.CopyFacesFrom(tookbrep, brepfaces, false, true, objectMapper1, objectMapper3);
+                                    SubDExec.ControlMesh.CopyFacesFrom(tookbrep, brepfaces, false, true, objectMapper1, objectMapper3, true);
 
                                     SubDExec.ControlMesh.Sew(SubDExec.ControlMesh.Tolerance, true, false, false, out int _, out int _);
                                     SubDExec.ControlMesh.IDMappersAssignIDsToNewTopology();

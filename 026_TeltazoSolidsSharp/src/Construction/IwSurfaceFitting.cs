@@ -815,7 +815,7 @@ namespace Teltazo.SolidsSharp.Construction
                     // A very large placeholder domain is used so that every point projects inside
                     // it before the plane is trimmed.
                     IwExtent2d uvDomain = new IwExtent2d(new IwVector2d(-1234567.0, -1234567.0), new IwVector2d(1234567.0, 1234567.0));
-                    IwBSPlane iwBSPlane = new IwBSPlane(iwVector3d, vector3d, right, new IwVector2d(1.0, 1.0), uvDomain);
+                    IwBSPlane iwBSPlane = new IwBSPlane(iwVector3d, vector3d2, right, new IwVector2d(1.0, 1.0), uvDomain);
                     iwBSPlane.ProjectPointToUVDomain(iwVector3d, out IwVector2d puv);
                     IwExtent2d iwExtent2d = new IwExtent2d(puv);
                     using (IEnumerator<IwVector3d> enumerator = points.GetEnumerator())

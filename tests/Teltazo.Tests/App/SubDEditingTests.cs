@@ -269,6 +269,43 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// The box's top face deleted (Delete with it picked), one edge of the hole picked and Quad
+    /// Fill: the hole is closed with quads and no message; Undo gives back the open box, its bottom
+    /// face in place.
+    /// </summary>
+    [Fact]
+    public void QuadFillClosesTheHoleOfADeletedFaceAndUndoRestoresTheBox()
+    {
+        var boxes = new List<string>();
+        var (filled, undone) = InEdit(boxes, () =>
+        {
+            VPGASubDObject sub = EditBox();
+            SubDExecutive exec = sub.SubDExec;
+            var top = new PolyFaceSelection(exec);
+            top.Add(exec.ControlMesh.GetPolyFaces().First(face => face.GetPoint().z > 4).UniqueId);
+            sub.SendSelection(top);
+            UISubDModelingCommands.GeomDelete(null, null);
+            var hole = new PolyEdgeSelection(exec);
+            hole.Add(exec.ControlMesh.GetPolyEdges().First(edge => edge.IsLamina()).UniqueId);
+            sub.SendSelection(hole);
+            UISubDModelingCommands.SubDQuadFillLaminaLoops(null, null);
+            (int, bool, int, bool) Cage()
+            {
+                IwTArray<IwPolyFace> faces = exec.ControlMesh.GetPolyFaces();
+                return (faces.Size, faces.All(face => face.GetNumberOfPolyEdges() == 4),
+                    exec.ControlMesh.GetPolyEdges().Count(edge => edge.IsLamina()), faces.Any(face => face.GetPoint().z < -4));
+            }
+            var filledCage = Cage();
+            UISubDModelingCommands.GeomObjectUndo(null, null);
+            return (filledCage, Cage());
+        });
+
+        Assert.True(filled.Item1 > 5 && filled.Item2 && filled.Item3 == 0, filled.ToString());
+        Assert.DoesNotContain(boxes, box => box.StartsWith("Invalid UniqueID"));
+        Assert.Equal((5, true, 4, true), undone);
+    }
+
+    /// <summary>
     /// Mirror across the Front (YZ) construction plane, with nothing picked, of the box ringed at
     /// x = 0: the plane's normal is x and the cage keeps the half on one side of x = 0; Undo gives
     /// the whole cage back and Redo mirrors it again; Subdivide All then subdivides the mirrored
