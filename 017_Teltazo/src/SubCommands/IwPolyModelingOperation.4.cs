@@ -121,8 +121,8 @@ namespace Teltazo.SubCommands
 			}
 
 			return BridgeSynchronizedEdges(
-				polyBrep, edgeList1, edgeList1IsClosed, edgeList2, edgeList2IsClosed,
-				(!edgeList1IsRadial && !edgeList2IsRadial), ref numSegments, weight1,
+				polyBrep, edgeList1, edgeList1IsRadial, edgeList2, edgeList2IsRadial,
+				(!edgeList1IsClosed && !edgeList2IsClosed), ref numSegments, weight1,
 				weight2, normal1, normal2, newFaces
 			);
 		}

@@ -306,6 +306,35 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// A second box sent into the box's cage 20 along x, the two facing faces picked, the Bridge
+    /// button and Accept: one closed cage of 12 - 2 + 4 faces with no open edge.
+    /// </summary>
+    [Fact]
+    public void BridgeOfTwoFacingFacesOfTwoBoxesJoinsThemIntoOneClosedCage()
+    {
+        var (faces, open) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            SubDExecutive exec = sub.SubDExec;
+            new CreateBoxCmd(exec)
+            {
+                InteractiveCreation = false, Placement = new IwAxis2Placement(false), RelativeBoxPosition = IwRelativeBoxPosition.CenterOfBox,
+                XLength = new Distance(10), YWidth = new Distance(10), ZHeight = new Distance(10),
+                XPosition = new Distance(20), YPosition = new Distance(0), ZPosition = new Distance(0)
+            }.Send();
+            var facing = new PolyFaceSelection(exec);
+            foreach (IwPolyFace face in exec.ControlMesh.GetPolyFaces().Where(face => System.Math.Abs(face.GetPoint().x - 10) < 5.5 && System.Math.Abs(face.GetPoint().x - 10) > 4.5))
+                facing.Add(face.UniqueId);
+            sub.SendSelection(facing);
+            UISubDModelingCommands.SubDBridge(null, null);
+            ((AbstractSubObjectCommandMode)sub.CommandModeManager.CurrentCommandMode).Accept();
+            return (Faces(sub), exec.ControlMesh.GetPolyEdges().Count(edge => edge.IsLamina()));
+        });
+
+        Assert.Equal((14, 0), (faces, open));
+    }
+
+    /// <summary>
     /// Mirror across the Front (YZ) construction plane, with nothing picked, of the box ringed at
     /// x = 0: the plane's normal is x and the cage keeps the half on one side of x = 0; Undo gives
     /// the whole cage back and Redo mirrors it again; Subdivide All then subdivides the mirrored
