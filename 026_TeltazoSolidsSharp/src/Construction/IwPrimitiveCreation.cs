@@ -129,7 +129,7 @@ namespace Teltazo.SolidsSharp.Construction
             pRadialSweep3.SetDoSewing(true);
             pRadialSweep3.DoSweep(brep, m_pRegion, faces, null, null, null, null, null);
 
-            TagFacesWithGUID();
+            TagFacesWithGUID(brep);
         }
 
         /// <summary>
@@ -259,7 +259,7 @@ namespace Teltazo.SolidsSharp.Construction
             // its ends are to stay open.
             CreateRotationalSweep(pInSweepCurves, cvCenter, cvZAxis, dRotationAngle, 1, !bFullTurn && bCapEnds);
 
-            FinishRevolvedPrimitive(bReverseOrientation);
+            FinishRevolvedPrimitive(pInBrep, bReverseOrientation);
 
             pInBrep.EditingEnabled = false;
         }
@@ -369,7 +369,7 @@ namespace Teltazo.SolidsSharp.Construction
 
             CreateRotationalSweep(pCurves, cvCenter, pInZAxis, dRotationAngle, 1, !bFullTurn && bCapEnds);
 
-            FinishRevolvedPrimitive(bReverseOrientation);
+            FinishRevolvedPrimitive(pInBrep, bReverseOrientation);
 
             pInBrep.EditingEnabled = false;
         }
@@ -479,7 +479,7 @@ namespace Teltazo.SolidsSharp.Construction
             // as a tube without end faces.
             CreateRotationalSweep(pCurves, cvCenter, cvZAxis, dRotationAngle, 1, !bFullTurn && !bOpenEnds);
 
-            FinishRevolvedPrimitive(bReverseOrientation);
+            FinishRevolvedPrimitive(pInBrep, bReverseOrientation);
 
             pInBrep.EditingEnabled = false;
         }
@@ -573,30 +573,30 @@ namespace Teltazo.SolidsSharp.Construction
         /// <summary>
         /// The steps after a cone, sphere or torus is swept: with bReverseOrientation the faces
         /// are turned to point into the solid, and the faces are tagged with the creating
-        /// command's GUID.
+        /// command's GUID. They work on the brep the primitive was made in: the sweep may have
+        /// taken the region of an open primitive out of it.
         /// </summary>
-        private void FinishRevolvedPrimitive(bool bReverseOrientation)
+        private void FinishRevolvedPrimitive(IwBrep pBrep, bool bReverseOrientation)
         {
-            IwBrep pBrep = m_pRegion.Brep;
             if (bReverseOrientation)
             {
                 IwTArray<IwFace> aFaces = new IwTArray<IwFace>();
                 pBrep.GetFaces(aFaces);
                 pBrep.FlipFacesOrientation(aFaces);
             }
-            TagFacesWithGUID();
+            TagFacesWithGUID(pBrep);
         }
 
         // Tags each face with the GUID of the command that creates the primitive (the tag's
         // ordinal is the face's 1-based index); the app finds a face's command by this tag.
-        private void TagFacesWithGUID()
+        private void TagFacesWithGUID(IwBrep brep)
         {
             if (m_gTagGUID == Guid.Empty)
             {
                 return;
             }
             IwTArray<IwFace> aFaces = new IwTArray<IwFace>();
-            m_pRegion.Brep.GetFaces(aFaces);
+            brep.GetFaces(aFaces);
             for (int i = 0; i < aFaces.Size; i++)
             {
                 if (aFaces[i].FindAttribute(IwTagAttribute.TagEdgeIdentifier) == null)
