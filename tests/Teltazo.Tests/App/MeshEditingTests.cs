@@ -27,16 +27,22 @@ namespace Teltazo.Tests.App;
 public sealed class MeshEditingTests(MainWindowSession app)
 {
     /// <summary>Imports the OBJ text into the open document and returns the mesh object it made.</summary>
-    internal static VPGAMeshObject ImportObj(string text)
+    internal static VPGAMeshObject ImportObj(string text) => Assert.IsType<VPGAMeshObject>(ImportObj(text, true));
+
+    /// <summary>
+    /// Imports the OBJ text into the open document, as a reference mesh or as a Sub-D, and returns
+    /// the object it made.
+    /// </summary>
+    internal static object ImportObj(string text, bool asReferenceMesh)
     {
         string path = Path.Combine(Path.GetTempPath(), "mesh-" + Path.GetRandomFileName() + ".obj");
         File.WriteAllText(path, text);
         try
         {
-            var command = new ImportObjectsCmd(null, path, true, false, false, false, false);
+            var command = new ImportObjectsCmd(null, path, asReferenceMesh, false, false, false, false);
             using var worker = new BackgroundWorker { WorkerReportsProgress = true };
             UISubdApplicationCommands.ReadImportForAutomation(new FileTransInfo(command.FileNames, false) { m_importCmd = command }, worker);
-            return Assert.IsType<VPGAMeshObject>(Assert.Single(command.GetOutputs()));
+            return Assert.Single(command.GetOutputs());
         }
         finally { File.Delete(path); }
     }

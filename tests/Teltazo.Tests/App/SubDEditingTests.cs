@@ -198,6 +198,26 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// A 20-unit cube read from an OBJ file as a quad Sub-D, converted by the ribbon's SubD To
+    /// Brep with the NURBS type: a closed solid of six faces inside the cube.
+    /// </summary>
+    [Fact]
+    public void SubDToBrepConvertsACubeCageReadFromObj()
+    {
+        var (faces, solid, volume) = app.RunInNewDocument(() =>
+        {
+            using var answering = MainWindowSession.AnswerMessageBoxes(new List<string>());
+            var sub = Assert.IsType<VPGASubDObject>(MeshEditingTests.ImportObj(string.Join("\n",
+                "v 0 0 0", "v 20 0 0", "v 20 20 0", "v 0 20 0", "v 0 0 20", "v 20 0 20", "v 20 20 20", "v 0 20 20",
+                "f 1 4 3 2", "f 5 6 7 8", "f 1 2 6 5", "f 2 3 7 6", "f 3 4 8 7", "f 4 1 5 8", ""), false));
+            return ConvertFromRibbon(sub, SubDConversionType.StandardNurbs);
+        });
+
+        Assert.Equal((6, true), (faces, solid));
+        Assert.InRange(volume, 2400.0, 8000.0);
+    }
+
+    /// <summary>
     /// Undo and Redo of an extruded face bring the extrusion back, and a segment change of an
     /// edge loop re-runs it with its own edges on the cage its undo restored: the loop stays the
     /// current command and the cage has the 14 faces of a fresh two-segment loop.
