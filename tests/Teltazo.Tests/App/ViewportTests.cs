@@ -74,6 +74,7 @@ public sealed class ViewportTests(MainWindowSession app)
                 // The scene's environment, as the render tests give it (the stand-in does not light with it).
                 string environment = Path.Combine(Path.GetTempPath(), "VpgaRenderTests_environment.hdr");
                 File.WriteAllText(environment, "#?RADIANCE\n");
+                Teltazo.Imaging.IwHDRIImage environmentBefore = Global.OpenContext.m_HDRIImage;
                 Global.OpenContext.m_HDRIImage ??= new Teltazo.Imaging.IwHDRIImage(environment);
                 var settings = new BlenderRenderSettings
                 {
@@ -82,6 +83,10 @@ public sealed class ViewportTests(MainWindowSession app)
                     BackgroundMode = BlenderBackgroundMode.SolidColor, GroundPlaneEnabled = false
                 };
                 var render = await CyclesHeadlessRenderer.RenderAsync(settings, (_, _) => { }, (_, _) => { }, CancellationToken.None);
+                // The document is left as it was for the window's other tests: the stand-in never
+                // reached the HDRI pipeline (the program hands each environment it loads to it), so
+                // every later frame would throw in StartRender and evaluate nothing.
+                Global.OpenContext.m_HDRIImage = environmentBefore;
                 return (start, origin, vertices.Length / 3, sides, File.Exists(render.ImageFilePath));
             });
 
