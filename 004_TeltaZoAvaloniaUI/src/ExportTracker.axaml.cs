@@ -287,9 +287,8 @@ namespace Teltazo.AvaloniaUI
             IwTArray<IwBrep> exportBreps = new IwTArray<IwBrep>();
             try
             {
-                // Every brep is scaled from model units to the chosen export units at this point,
-                // which is why CreateEntities is later passed IW_DU_MODEL. Converting again there
-                // would apply the scale twice.
+                // Every brep is scaled from model units to the chosen export units at this point;
+                // CreateEntities converts nothing and names those units in the file.
                 var scale = IwMath.ConversionScale(modUnits, expUnits);
                 // Identity unless Y-up is ticked. Then it becomes a -90 degree turn about +X,
                 // which carries the model's +Z onto +Y. Every placement is composed with it before
@@ -486,7 +485,7 @@ namespace Teltazo.AvaloniaUI
                     header.SchemaIdentifiers.Add(@"AP203_CONFIGURATION_CONTROLLED_3D_DESIGN_OF_MECHANICAL_PARTS_AND_ASSEMBLIES_MIM_LF { 1 0 10303 403 2 1 2}");
                     sfData.Header = header;
                     sfData.CreateEntities(curves, surfaces, asyInstList, shells,
-                        IwUnits.NoUnitsSpecified); // all unit conversion is done above
+                        expUnits); // all unit conversion is done above
                     stpp.WriteStepFile(sfData, filename);
                     myProgressBar.Value = 100;
                     (GlobalCore.UICallback.ExportTrackerWindow as ExportTracker).myProgressBar.Refresh();

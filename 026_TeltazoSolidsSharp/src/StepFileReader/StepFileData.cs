@@ -802,14 +802,9 @@ namespace Teltazo.SolidsSharp.StepFileReader {
                             edgeLoopStep = new(TotalEntities);
                             AddEntity(edgeLoopStep, loopuse.Loop);
                             faceBound.Bound = edgeLoopStep;
+                            // The faceuse's loop already runs round the face as the face is
+                            // written (SameSense included), so its edges go in as they are.
                             loopuse.GetEdgeuses(edgeuses);
-                            // When the face is reversed, both the order of the edges and each
-                            // edge's orientation are flipped. Together these keep the loop
-                            // consistent with SameSense = false.
-                            if (!faceStep.SameSense) {
-                                // reverse the list!!!
-                                edgeuses.ReverseArray();
-                            }
                             foreach (IwEdgeuse edgeuse in edgeuses) {
                                 IwEdge edge = edgeuse.Edge;
                                 EdgeCurve edgeStep =
@@ -824,9 +819,6 @@ namespace Teltazo.SolidsSharp.StepFileReader {
                                 }
                                 else {
                                     orientedEdge.Orientation = false;
-                                }
-                                if (!faceStep.SameSense) {
-                                    orientedEdge.Orientation = !orientedEdge.Orientation;
                                 }
                                 orientedEdge.EdgeElement = edgeStep;
                             }

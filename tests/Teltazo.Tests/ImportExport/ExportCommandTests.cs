@@ -9,6 +9,7 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.Themes.Fluent;
 using Teltazo.AvaloniaUI;
+using Teltazo.CommandModes;
 using Teltazo.Cyborg3D;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.BrepOperations;
@@ -46,10 +47,7 @@ public sealed class ExportCommandTests
     /// </summary>
     private static VPGABrepObject BoxInNewDocument()
     {
-        Teltazo.Tests.App.HeadlessApp.ForgetWindows();
-        GlobalCore.UICallback = new WPFUICallbackClass();
-        Global.OpenContextContainer = new PlatformContextContainer("Open Context");
-        Global.OpenContext = new PlatformContext("Open Context", Global.OpenContextContainer);
+        NewDocument();
         string path = TempFile(".IwBrep");
         IwBrep box = new IwBrep();
         new IwPrimitiveCreation(box.InfiniteRegion).CreateBox(2.0, 3.0, 4.0, new IwAxis2Placement(new IwVector3d(0, 0, 0)));
@@ -62,6 +60,14 @@ public sealed class ExportCommandTests
         }
         finally { File.Delete(path); }
         return Assert.Single(Global.OpenContext.GraphicObjContainer.GetVisibleGeomObjectsInTree(false).OfType<VPGABrepObject>());
+    }
+
+    private static void NewDocument()
+    {
+        Teltazo.Tests.App.HeadlessApp.ForgetWindows();
+        GlobalCore.UICallback = new WPFUICallbackClass();
+        Global.OpenContextContainer = new PlatformContextContainer("Open Context");
+        Global.OpenContext = new PlatformContext("Open Context", Global.OpenContextContainer);
     }
 
     private static bool IsBoxCorner(double x, double y, double z)
@@ -174,6 +180,45 @@ public sealed class ExportCommandTests
             Assert.True(brep.IsManifoldSolid());
             brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25, out double _, out double volume, out IwVector3d _, new IwTArray<IwVector3d>());
             Assert.Equal(24.0, volume, 6);
+        }
+        finally { File.Delete(path); }
+    }
+
+    /// <summary>
+    /// A cylinder of radius 5 and height 10 made by its command (the command's result object, as
+    /// the program makes it) and exported to STEP by the export tracker's Export button is read
+    /// back as one solid of its volume.
+    /// </summary>
+    [Fact]
+    public void CylinderExportedToStepFromTheExportTrackerIsReadBackAsOneSolidOfItsVolume()
+    {
+        using var session = HeadlessUnitTestSession.StartNew(typeof(TestApp));
+        string path = TempFile(".step");
+        try
+        {
+            var (result, solids, volume) = session.Dispatch(async () =>
+            {
+                NewDocument();
+                var cylinder = new CreateBrepCylinderCmd(Global.OpenContext.GetPartForGeometryCreation())
+                {
+                    Radius = new Distance(5), Height = new Distance(10)
+                };
+                var cylinderObject = new VPGARealBrepObject(cylinder);
+                cylinderObject.SetWorldTransformMatrix(AssemblyTransforms.Identity);
+                cylinderObject.SetBrepPreservingMaterials(cylinder.GetPrimitiveBrep());
+                Assert.Equal(path, UISubdApplicationCommands.ExportToFile(path, false));
+                var tracker = Assert.IsType<ExportTracker>(GlobalCore.UICallback.ExportTrackerWindow);
+                Dispatcher.UIThread.RunJobs();
+                tracker.FindControl<Button>("exportButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                var (translated, imported) = await ImportStepAsync(path);
+                return (translated, imported.Length, imported.Select(o => o.Brep).Where(b => b.IsManifoldSolid())
+                    .Sum(b => Teltazo.Tests.Documents.DocumentFileTests.Volume(b)));
+            }, CancellationToken.None).GetAwaiter().GetResult();
+
+            Assert.True(result.Succeeded, result.Error);
+            Assert.Equal(1, solids);
+            // The volume from the tessellation (785.4 exactly).
+            Assert.Equal(785.0, Math.Round(volume));
         }
         finally { File.Delete(path); }
     }
