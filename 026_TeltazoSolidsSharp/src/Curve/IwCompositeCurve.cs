@@ -1222,10 +1222,9 @@ namespace Teltazo.SolidsSharp.Curve
                 IwBSplineCurve iwBSplineCurve2 = null;
                 for (int index2 = 0; index2 < iwCompositeCurve.m_lNumSegments; ++index2)
                 {
-                    IwAssert.IsTrue(iwCompositeCurve.m_Segments[index2].m_pParentCurve is IwBSplineCurve);
                     // Segments are copied and reversed where needed, so every copy runs in the
                     // composite's direction and the parent curves stay untouched.
-                    IwBSplineCurve crCurve = new IwBSplineCurve((IwBSplineCurve) iwCompositeCurve.m_Segments[index2].m_pParentCurve);
+                    IwBSplineCurve crCurve = new IwBSplineCurve(iwCompositeCurve.m_Segments[index2].m_pParentCurve.GetNURBS(true));
                     IwExtent1d naturalInterval = crCurve.NaturalInterval;
                     if (!iwCompositeCurve.m_Segments[index2].m_bSameSense)
                     {

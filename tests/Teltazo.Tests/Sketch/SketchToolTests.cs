@@ -1,0 +1,82 @@
+using System;
+using System.Linq;
+using Teltazo.AvaloniaUI;
+using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Sketch;
+using Teltazo.SubCommands;
+using Teltazo.Tests.App;
+using Teltazo.VPGATopLevelObjects;
+using Xunit;
+
+namespace Teltazo.Tests.Sketch
+{
+	/// <summary>
+	/// The sketch tools of a New Sketch on the XY plane, each started from its button in the main
+	/// window built as App builds it.
+	/// </summary>
+	[Collection("Main window")]
+	public sealed class SketchToolTests(MainWindowSession app)
+	{
+		// A New Sketch on the document's construction plane, being edited.
+		private static VPGASketchObject NewSketch()
+		{
+			Global.OpenContext.ObjectExec.Select(Global.OpenContext.ActiveConstructionPlane, SelectAction.ClearSelectionListFirst);
+			UISketchingCommands.NewSketchCommand.Execute(null);
+			return (VPGASketchObject)Global.CurrentEditingObject;
+		}
+
+		// Lines between points of the sketch's plane (its own coordinates).
+		private static IwSketchLineEdge Line(VPGASketchObject sketch, (double X, double Y) a, (double X, double Y) b)
+			=> new IwSketchLineEdge(sketch.Sketch, new IwSketchVertex(sketch.Sketch, new IwVector3d(a.X, a.Y, 0)),
+				new IwSketchVertex(sketch.Sketch, new IwVector3d(b.X, b.Y, 0)));
+
+		// The distance of a point from a line's segment.
+		private static double Distance(IwVector3d point, IwSketchEdge line)
+		{
+			IwVector3d along = line.EndPoint - line.StartPoint;
+			double t = Math.Clamp((point - line.StartPoint).Dot(along) / along.Dot(along), 0, 1);
+			return point.DistanceBetween(line.StartPoint + along * t);
+		}
+
+		[Fact]
+		public void OffsetOfARectanglesLinesBy2_MakesCurves2AwayFromThem()
+		{
+			double[] distances = app.RunInNewDocument(() =>
+			{
+				VPGASketchObject sketch = NewSketch();
+				// Corner Rectangle: a click at two points of the viewport (30.9 x 25.7).
+				UISketchingCommands.SketchCornerRectangleCommand.Execute(null);
+				var corners = sketch.CommandModeManager.CurrentCommandMode;
+				int x = (int)(Global.ActiveViewport.Width / 2), y = (int)(Global.ActiveViewport.Height / 2);
+				foreach (var (px, py) in new[] { (x, y), (x + 60, y - 50) })
+				{
+					corners.MouseMove(null, new IwMouseData(px, py));
+					corners.MouseDown(null, new IwMouseData(px, py) { LeftButton = true });
+					corners.MouseUp(null, new IwMouseData(px, py) { LeftButton = true });
+				}
+				sketch.CommandModeManager.PopCommandMode(false);
+				// Its four lines selected, Offset, 2 in the panel's distance, and done.
+				IwSketchEdge[] lines = sketch.Sketch.GetEdges().ToArray();
+				foreach (IwSketchEdge line in lines)
+					sketch.SketchExec.SelectSubObject(line, SelectAction.AddToSelectionList);
+				UISketchingCommands.SketchOffsetCurveCommand.Execute(null);
+				((VPGACreateOffsetCurveCmdMode)sketch.CommandModeManager.CurrentCommandMode).CurrentCommand.OffsetDistance = new Distance(2);
+				sketch.CommandModeManager.PopCommandMode(false);
+				// How far each offset curve's ends and middle lie from the rectangle's outline.
+				return sketch.Sketch.GetPrimitives().OfType<IwOffsetCurvePrimitive>().Single().GraphicCurves.SelectMany(curve =>
+				{
+					IwExtent1d interval = curve.NaturalInterval;
+					return new[] { 0.0, 0.5, 1.0 }.Select(t =>
+					{
+						curve.EvaluatePoint(interval.Evaluate(t), out IwVector3d point);
+						return lines.Min(line => Distance(point, line));
+					});
+				}).ToArray();
+			});
+
+			Assert.Equal(12 * 3, distances.Length);
+			Assert.All(distances, d => Assert.Equal(2.0, d, 6));
+		}
+	
+	}
+}
