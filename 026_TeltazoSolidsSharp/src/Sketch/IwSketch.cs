@@ -516,6 +516,7 @@ namespace Teltazo.SolidsSharp.Sketch
 			vert1.Point = newLocation;
 			ReplaceSketchVertex(vert1, vert2);
 			extendedVertex = vert1;
+			success = true;
 
 			if (sectionEdgesInGap != null)
 			{

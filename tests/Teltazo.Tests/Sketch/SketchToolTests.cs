@@ -78,5 +78,25 @@ namespace Teltazo.Tests.Sketch
 			Assert.All(distances, d => Assert.Equal(2.0, d, 6));
 		}
 	
+		[Fact]
+		public void ExtendOfAShortLineToALineFartherAwayThanItsLength_JoinsThem()
+		{
+			var (start, end, onOther) = app.RunInNewDocument(() =>
+			{
+				VPGASketchObject sketch = NewSketch();
+				// A line 36.6 long whose end lies 44.1 from the other line (48.4 from that line's ends).
+				IwSketchLineEdge shortLine = Line(sketch, (0, 0), (36.6, 0));
+				IwSketchLineEdge other = Line(sketch, (80.7, -20), (80.7, 20));
+				sketch.SketchExec.SelectSubObject(shortLine, SelectAction.ClearSelectionListFirst);
+				sketch.SketchExec.SelectSubObject(other, SelectAction.AddToSelectionList);
+				UISketchingCommands.SketchExtendEdgesCommand.Execute(null);
+				IwSketchEdge extended = sketch.Sketch.GetEdges().Single(edge => edge.StartPoint.DistanceBetween(new IwVector3d(0, 0, 0)) < 1e-9);
+				return (extended.StartPoint, extended.EndPoint, extended.EndVertex.Edges.Size);
+			});
+
+			Assert.Equal(0.0, start.DistanceBetween(new IwVector3d(0, 0, 0)), 9);
+			Assert.Equal(0.0, end.DistanceBetween(new IwVector3d(80.7, 0, 0)), 6);
+			Assert.True(onOther > 1);
+		}
 	}
 }

@@ -209,7 +209,8 @@ namespace Teltazo.SolidsSharp.Sketch
                   if (v1.Edges.Size == 1)
                   {
                     var v2 = v_Degree1[j];
-                    if (v2.Edges.Size == 1)
+                    // The two ends of one edge are no pair to join.
+                    if (v2.Edges.Size == 1 && v2.Edges[0] != v1.Edges[0])
                     {
                       var d = v1.Point.DistanceBetween(v2.Point);
                       if (d < minDist)
