@@ -65,9 +65,8 @@ namespace Teltazo.AvaloniaUI
             if (m_selectedPoints.Size > 0)
             {
                 SendPermanentCommand(closingCurve);
-                // Keeps at most the first picked point after sending, because only element 0 is
-                // read for the next trim.
-                m_selectedPoints.SetSize(1);
+                // The sent pick is dropped, so ending the mode does not trim at it again.
+                m_selectedPoints.ReSet();
                 Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
                 MouseIsDown = false;
             }

@@ -98,5 +98,34 @@ namespace Teltazo.Tests.Sketch
 			Assert.Equal(0.0, end.DistanceBetween(new IwVector3d(80.7, 0, 0)), 6);
 			Assert.True(onOther > 1);
 		}
+
+		[Fact]
+		public void TrimByAClickOnOnePartOfACrossedLine_TrimsThatPartOnly()
+		{
+			IwVector3d[][] lines = app.RunInNewDocument(() =>
+			{
+				VPGASketchObject sketch = NewSketch();
+				IwSketchLineEdge crossed = Line(sketch, (0, 0), (20, 0));
+				Line(sketch, (10, -10), (10, 10));
+				// Trim, and a click on the crossed line at (15, 0) of the sketch's plane, as the pick gives
+				// it (in the world), then the mode ended.
+				UISketchingCommands.SketchTrimEdgesCommand.Execute(null);
+				var trim = (VPGATrimEdgesCmdMode)sketch.CommandModeManager.CurrentCommandMode;
+				IwVector3d click = sketch.Sketch.SketchPlane.EvaluatePoint2d(new IwVector2d(15, 0));
+				trim.SelectedPoints.Add(new IwSelectedPoint(0, 0, default, default, click, default) { ObjectHit = sketch, SubObjectHit = crossed });
+				trim.MouseUp(null, new IwMouseData(0, 0) { LeftButton = true });
+				sketch.CommandModeManager.PopCommandMode(false);
+				sketch.Sketch.UpdateCurves();
+				return sketch.Sketch.GetVisibleCurves().Select(curve =>
+				{
+					curve.GetEnds(out IwVector3d start, out IwVector3d end);
+					return new[] { start, end };
+				}).ToArray();
+			});
+
+			// The vertical line and what is left of the crossed one, from (0, 0) to the crossing.
+			Assert.Equal(2, lines.Length);
+			Assert.Contains(lines, ends => ends.Sum(end => end.y) == 0 && ends.Min(end => end.x) < 1e-9 && Math.Abs(ends.Max(end => end.x) - 10) < 1e-9);
+		}
 	}
 }
