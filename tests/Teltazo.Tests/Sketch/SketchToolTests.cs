@@ -25,6 +25,24 @@ namespace Teltazo.Tests.Sketch
 			return (VPGASketchObject)Global.CurrentEditingObject;
 		}
 
+		// A New Sketch holding a rectangle from (0, 0) to (30.9, 25.7), drawn by the Corner Rectangle
+		// tool with a click at two points of the viewport.
+		private static VPGASketchObject RectangleSketch()
+		{
+			VPGASketchObject sketch = NewSketch();
+			UISketchingCommands.SketchCornerRectangleCommand.Execute(null);
+			var corners = sketch.CommandModeManager.CurrentCommandMode;
+			int x = (int)(Global.ActiveViewport.Width / 2), y = (int)(Global.ActiveViewport.Height / 2);
+			foreach (var (px, py) in new[] { (x, y), (x + 60, y - 50) })
+			{
+				corners.MouseMove(null, new IwMouseData(px, py));
+				corners.MouseDown(null, new IwMouseData(px, py) { LeftButton = true });
+				corners.MouseUp(null, new IwMouseData(px, py) { LeftButton = true });
+			}
+			sketch.CommandModeManager.PopCommandMode(false);
+			return sketch;
+		}
+
 		// Lines between points of the sketch's plane (its own coordinates).
 		private static IwSketchLineEdge Line(VPGASketchObject sketch, (double X, double Y) a, (double X, double Y) b)
 			=> new IwSketchLineEdge(sketch.Sketch, new IwSketchVertex(sketch.Sketch, new IwVector3d(a.X, a.Y, 0)),
@@ -43,18 +61,7 @@ namespace Teltazo.Tests.Sketch
 		{
 			double[] distances = app.RunInNewDocument(() =>
 			{
-				VPGASketchObject sketch = NewSketch();
-				// Corner Rectangle: a click at two points of the viewport (30.9 x 25.7).
-				UISketchingCommands.SketchCornerRectangleCommand.Execute(null);
-				var corners = sketch.CommandModeManager.CurrentCommandMode;
-				int x = (int)(Global.ActiveViewport.Width / 2), y = (int)(Global.ActiveViewport.Height / 2);
-				foreach (var (px, py) in new[] { (x, y), (x + 60, y - 50) })
-				{
-					corners.MouseMove(null, new IwMouseData(px, py));
-					corners.MouseDown(null, new IwMouseData(px, py) { LeftButton = true });
-					corners.MouseUp(null, new IwMouseData(px, py) { LeftButton = true });
-				}
-				sketch.CommandModeManager.PopCommandMode(false);
+				VPGASketchObject sketch = RectangleSketch();
 				// Its four lines selected, Offset, 2 in the panel's distance, and done.
 				IwSketchEdge[] lines = sketch.Sketch.GetEdges().ToArray();
 				foreach (IwSketchEdge line in lines)
@@ -126,6 +133,34 @@ namespace Teltazo.Tests.Sketch
 			// The vertical line and what is left of the crossed one, from (0, 0) to the crossing.
 			Assert.Equal(2, lines.Length);
 			Assert.Contains(lines, ends => ends.Sum(end => end.y) == 0 && ends.Min(end => end.x) < 1e-9 && Math.Abs(ends.Max(end => end.x) - 10) < 1e-9);
+		}
+
+		[Fact]
+		public void SketchFilletOfARectanglesCornerWithRadius3_LeavesAnArcOfRadius3TangentToBothLines()
+		{
+			IwVector3d[][] curves = app.RunInNewDocument(() =>
+			{
+				VPGASketchObject sketch = RectangleSketch();
+				// The corner at (0, 0) selected, Fillet, 3 in the panel's radius, and done.
+				sketch.SketchExec.SelectSubObject(sketch.Sketch.GetVertices().Single(v => v.Point.Length() < 1e-9), SelectAction.ClearSelectionListFirst);
+				UISketchingCommands.SketchFilletCommand.Execute(null);
+				((VPGASketchFilletCmdMode)sketch.CommandModeManager.CurrentCommandMode).CurrentFilletCommand.FilletRadius = new Distance(3);
+				sketch.CommandModeManager.PopCommandMode(false);
+				sketch.Sketch.UpdateCurves();
+				// Each visible curve's points at its start, quarters and end.
+				return sketch.Sketch.GetVisibleCurves().Select(curve => new[] { 0.0, 0.25, 0.5, 0.75, 1.0 }.Select(t =>
+				{
+					curve.EvaluatePoint(curve.NaturalInterval.Evaluate(t), out IwVector3d point);
+					return point;
+				}).ToArray()).ToArray();
+			});
+
+			// An arc from (3, 0) on the one line to (0, 3) on the other, all of it 3 from (3, 3): tangent to
+			// both, whose ends now start at the arc.
+			IwVector3d centre = new IwVector3d(3, 3, 0);
+			IwVector3d[] arc = Assert.Single(curves, points => points.All(p => Math.Abs(p.DistanceBetween(centre) - 3) < 1e-6));
+			foreach (IwVector3d end in new[] { new IwVector3d(3, 0, 0), new IwVector3d(0, 3, 0) })
+				Assert.Equal(2, curves.Count(points => points[0].DistanceBetween(end) < 1e-6 || points[4].DistanceBetween(end) < 1e-6));
 		}
 	}
 }

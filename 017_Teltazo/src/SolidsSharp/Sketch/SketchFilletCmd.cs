@@ -49,7 +49,7 @@ namespace Teltazo.SolidsSharp.Sketch
         }
 
         [DialogDefaultable]
-        [Param(Title = "Fillet Type:", Default = IwVertexFilletType.None)]
+        [Param(Title = "Fillet Type:", Default = IwVertexFilletType.CircularArc)]
         public IwVertexFilletType FilletType
         {
             get { return GetValue<IwVertexFilletType>("FilletType"); }
