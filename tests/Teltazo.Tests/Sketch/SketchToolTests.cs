@@ -141,10 +141,13 @@ namespace Teltazo.Tests.Sketch
 			IwVector3d[][] curves = app.RunInNewDocument(() =>
 			{
 				VPGASketchObject sketch = RectangleSketch();
-				// The corner at (0, 0) selected, Fillet, 3 in the panel's radius, and done.
+				// The corner at (0, 0) selected, Fillet, a circular arc picked in the panel's Fillet Type (its
+				// default is a sharp corner), 3 in its radius, and done.
 				sketch.SketchExec.SelectSubObject(sketch.Sketch.GetVertices().Single(v => v.Point.Length() < 1e-9), SelectAction.ClearSelectionListFirst);
 				UISketchingCommands.SketchFilletCommand.Execute(null);
-				((VPGASketchFilletCmdMode)sketch.CommandModeManager.CurrentCommandMode).CurrentFilletCommand.FilletRadius = new Distance(3);
+				SketchFilletCmd fillet = ((VPGASketchFilletCmdMode)sketch.CommandModeManager.CurrentCommandMode).CurrentFilletCommand;
+				fillet.FilletType = IwVertexFilletType.CircularArc;
+				fillet.FilletRadius = new Distance(3);
 				sketch.CommandModeManager.PopCommandMode(false);
 				sketch.Sketch.UpdateCurves();
 				// Each visible curve's points at its start, quarters and end.

@@ -49,7 +49,7 @@ namespace Teltazo.SolidsSharp.Sketch
         }
 
         [DialogDefaultable]
-        [Param(Title = "Fillet Type:", Default = IwVertexFilletType.CircularArc)]
+        [Param(Title = "Fillet Type:", Default = IwVertexFilletType.None)]
         public IwVertexFilletType FilletType
         {
             get { return GetValue<IwVertexFilletType>("FilletType"); }
