@@ -387,7 +387,7 @@ namespace Teltazo.SolidsSharp.Applications
                                 faceSets[i] = temp2;
                             }
                         }
-                        continueOnOuter = true;
+                        continueOnOuter = faceSets.Size > 1;
                         for (int i = 1; i < faceSets.Size; ++i)
                         {
                             Poly.DeleteNonManifoldPolyFaces(faceSets[i]);

@@ -108,15 +108,15 @@ namespace Teltazo.SolidsSharp.Brep
                         shellData.m_shell2 = null;
                         if (shellData.m_shellType == 0)
                         {
-                            shell.m_tListType = IwTopologyType.IwFaceuse;
+                            shell.m_tShellType = IwTopologyType.IwFaceuse;
                         }
                         else if (shellData.m_shellType == 1)
                         {
-                            shell.m_tListType = IwTopologyType.IwEdgeuse;
+                            shell.m_tShellType = IwTopologyType.IwEdgeuse;
                         }
                         else if (shellData.m_shellType == 2)
                         {
-                            shell.m_tListType = IwTopologyType.IwVertexuse;
+                            shell.m_tShellType = IwTopologyType.IwVertexuse;
                         }
                         else
                         {
@@ -161,8 +161,8 @@ namespace Teltazo.SolidsSharp.Brep
                     }
                     shellData.m_shell1 = shell;
                     shellData.m_shell2 = pairedShell;
-                    shell.m_tListType = IwTopologyType.IwFaceuse;
-                    pairedShell.m_tListType = IwTopologyType.IwFaceuse;
+                    shell.m_tShellType = IwTopologyType.IwFaceuse;
+                    pairedShell.m_tShellType = IwTopologyType.IwFaceuse;
                     if (shellIndex == 0)
                     {
                         m_pInfiniteRegion.PostInsert(shell);
