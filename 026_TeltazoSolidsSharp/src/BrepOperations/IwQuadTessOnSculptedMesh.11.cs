@@ -580,13 +580,12 @@ namespace Teltazo.SolidsSharp.BrepOperations
         }
 
         /// <summary>
-        /// Joins the centre vertex (alone in the face of the edge) to both ends of the edge,
-        /// making a triangle on it; swingingEdge is the new edge from the edge start to the centre.
+        /// Joins the centre vertex (alone in the face of the edge) to the start of the edge;
+        /// swingingEdge is that new edge, left swinging in the face for the quad split that follows.
         /// </summary>
         private void AddTriangleOnEdge(IwPolyVertex centreVertex, IwPolyEdge edge, out IwPolyEdge swingingEdge)
         {
             this.ConnectVertexToEdgeStart(centreVertex, edge, out swingingEdge);
-            this.SplitFaceBetweenVertices(edge.PolyFace, centreVertex, edge.EndVertex, out IwPolyEdge _, out IwPolyFace _, false);
         }
 
         /// <summary>

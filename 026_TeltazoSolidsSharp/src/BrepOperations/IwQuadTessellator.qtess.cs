@@ -774,7 +774,6 @@ namespace Teltazo.SolidsSharp.BrepOperations
             IwTArray<IwPolyFace> single = new IwTArray<IwPolyFace>();
             single.Add(face);
             IwPavingBoundary boundary = BuildPaveBoundary(single, 99999999);
-            boundary.BuildRows(single);
             foreach (IwPavingShape shape in boundary.shapes)
                 RetrieveNextShapeToPave(shape, out int _);
         }
@@ -813,7 +812,6 @@ namespace Teltazo.SolidsSharp.BrepOperations
             if (live.Size == 0)
                 return;
             IwPavingBoundary boundary = BuildPaveBoundary(live, CurrentPaveLevel);
-            boundary.BuildRows(live);
             IwTArray<IwPolyFace> rebuild = new IwTArray<IwPolyFace>();
             foreach (IwPavingShape shape in boundary.shapes)
             {

@@ -246,10 +246,12 @@ namespace Teltazo.SolidsSharp.BrepOperations
             vertexSizes[vertex] = size;
         }
 
-        /// <summary>The paving boundary of the faces, built for the given pave level.</summary>
+        /// <summary>The paving boundary of the faces, built for the given pave level, with its rows.</summary>
         protected IwPavingBoundary BuildPaveBoundary(IwTArray<IwPolyFace> faces, int paveLevel)
         {
-            return new IwPavingBoundary(this, PolyBrep, faces, paveLevel);
+            IwPavingBoundary boundary = new IwPavingBoundary(this, PolyBrep, faces, paveLevel);
+            boundary.BuildRows(faces);
+            return boundary;
         }
 
         /// <summary>

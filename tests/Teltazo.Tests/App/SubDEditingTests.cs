@@ -481,6 +481,32 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// Smart Fill of the 8-edge hole left by the four top faces of the cage ringed by two loops
+    /// (through the edges along x, then along y), its eight open edges picked: the hole is closed
+    /// with quads and the cage is whole again.
+    /// </summary>
+    [Fact]
+    public void SmartFillClosesAnEightEdgeHoleWithQuads()
+    {
+        var (hole, open, sides) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = RevEngBox();
+            PickEdgesAlongX(sub);
+            new InsertLoopsCmd(sub.SubDExec).Send();
+            PickEdges(sub, edge => System.Math.Abs(edge.EndPoint.y - edge.StartPoint.y) > 1);
+            new InsertLoopsCmd(sub.SubDExec).Send();
+            PickFaces(sub, face => face.GetPoint().z > 29);
+            UISubDModelingCommands.GeomDeleteCommand.Execute(null);
+            int holeEdges = OpenEdges(sub);
+            PickEdges(sub, edge => edge.IsLamina());
+            UIComponentRevEng.RETab.SmartFillButton.Command.Execute(null);
+            return (holeEdges, OpenEdges(sub), sub.SubDExec.ControlMesh.GetPolyFaces().Select(face => face.GetNumberOfPolyEdges()).Distinct().Single());
+        });
+
+        Assert.Equal((8, 0, 4), (hole, open, sides));
+    }
+
+    /// <summary>
     /// Subdivide Selected on the box's picked top face: the face becomes four quads and its four
     /// neighbours take the new edge points, and the cage stays closed.
     /// </summary>
