@@ -98,6 +98,13 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			// on [0.3, 0.8] gives 0.55, which is then given to the edgeuse's own normalized
 			// evaluation.
 			double parameter = interval.Evaluate(dNormParameter);
+			// A UV point comes from the trim curve, which is built on demand (as the face's loops
+			// are read): a point dropped alone onto a closed surface may take either side of its seam.
+			if (bParameterSpace && edgeuse.UVTrimCurve == null)
+			{
+				edgeuse.CreateUVTrimCurve(out double dTrimTolerance, out IwCurve pCrv);
+				edgeuse.SetUVTrimCurve(pCrv, dTrimTolerance);
+			}
 			IwStatus status = edgeuse.NormalizedEvaluate(parameter,
 												bParameterSpace, out point);
 		}

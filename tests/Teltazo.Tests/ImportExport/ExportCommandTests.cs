@@ -186,8 +186,8 @@ public sealed class ExportCommandTests
 
     /// <summary>
     /// A cylinder of radius 5 and height 10 made by its command (the command's result object, as
-    /// the program makes it) and exported to STEP by the export tracker's Export button is read
-    /// back as one solid of its volume.
+    /// the program makes it) at an origin a pick in the viewport gives, and exported to STEP by
+    /// the export tracker's Export button, is read back as one solid of its volume.
     /// </summary>
     [Fact]
     public void CylinderExportedToStepFromTheExportTrackerIsReadBackAsOneSolidOfItsVolume()
@@ -203,6 +203,7 @@ public sealed class ExportCommandTests
                 {
                     Radius = new Distance(5), Height = new Distance(10)
                 };
+                cylinder.SetOrigin(new IwVector3d(100.70, 6.04, 21.86));
                 var cylinderObject = new VPGARealBrepObject(cylinder);
                 cylinderObject.SetWorldTransformMatrix(AssemblyTransforms.Identity);
                 cylinderObject.SetBrepPreservingMaterials(cylinder.GetPrimitiveBrep());
