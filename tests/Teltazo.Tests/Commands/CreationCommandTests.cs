@@ -96,19 +96,9 @@ namespace Teltazo.Tests.Commands
 		{
 			var (closed, volume) = app.RunInNewDocument(() =>
 			{
-				Global.OpenContext.ObjectExec.Select(Global.OpenContext.ActiveConstructionPlane, SelectAction.ClearSelectionListFirst);
-				UISketchingCommands.NewSketchCommand.Execute(null);
-				var sketch = (VPGASketchObject)Global.CurrentEditingObject;
 				// Corner Rectangle: a click at two points of the viewport (30.9 x 25.7).
-				UISketchingCommands.SketchCornerRectangleCommand.Execute(null);
-				var corners = sketch.CommandModeManager.CurrentCommandMode;
+				VPGASketchObject sketch = Teltazo.Tests.Sketch.SketchToolTests.RectangleSketch();
 				int x = (int)(Global.ActiveViewport.Width / 2), y = (int)(Global.ActiveViewport.Height / 2);
-				foreach (var (px, py) in new[] { (x, y), (x + 60, y - 50) })
-				{
-					corners.MouseMove(null, new IwMouseData(px, py));
-					corners.MouseDown(null, new IwMouseData(px, py) { LeftButton = true });
-					corners.MouseUp(null, new IwMouseData(px, py) { LeftButton = true });
-				}
 				// Line Length on two sides that meet: a click on the line, its value typed (Enter), a click to place it.
 				IwTArray<IwSketchEdge> edges = sketch.Sketch.GetEdges();
 				foreach (var (edge, value) in new[] { (edges[0], "10"), (edges[2], "20") })

@@ -27,7 +27,7 @@ namespace Teltazo.Tests.Sketch
 
 		// A New Sketch holding a rectangle from (0, 0) to (30.9, 25.7), drawn by the Corner Rectangle
 		// tool with a click at two points of the viewport.
-		private static VPGASketchObject RectangleSketch()
+		internal static VPGASketchObject RectangleSketch()
 		{
 			VPGASketchObject sketch = NewSketch();
 			UISketchingCommands.SketchCornerRectangleCommand.Execute(null);
