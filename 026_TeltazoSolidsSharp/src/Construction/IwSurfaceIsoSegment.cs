@@ -643,10 +643,10 @@ namespace Teltazo.SolidsSharp.Construction
             double knot = (this.StartParameter + this.EndParameter) / 2.0;
             int outIndex;
             this.NurbSurface.FindSpan(this.IsoCurveDirection, knot, isLeft, out outIndex);
-            // Same block arithmetic as the knot-based lookup, but the span is found at the segment
-            // midpoint, so only the span holding the middle of the segment is ever addressed.
-            int leftIndex = 3 * ((outIndex / 3) - 1);
-            int rightIndex = 3 * (outIndex / 3);
+            // The span is found at the segment midpoint, so only the span holding the middle of the
+            // segment is addressed: its four control points run from outIndex - 3 to outIndex.
+            int leftIndex = outIndex - 3;
+            int rightIndex = outIndex;
             int indexAlong = 0;
             if (this.StartParameter < this.EndParameter)
             {

@@ -240,6 +240,21 @@ namespace Teltazo.SolidsSharp.Core
 			}
 		}
 		/// <summary>
+		/// A disposed attribute is taken off the objects still using it.
+		/// </summary>
+		protected override void Dispose(bool disposing)
+		{
+			if (!IsDisposed && disposing && m_pUsers != null)
+			{
+				for (int i = 0; i < m_pUsers.Size; i++)
+				{
+					m_pUsers[i].DetachAttribute(this);
+				}
+				m_pUsers = null;
+			}
+			base.Dispose(disposing);
+		}
+		/// <summary>
 		/// Copies the users of this attribute into rUsers (which is reset first).
 		/// </summary>
 		/// <param name="rUsers">Receives the users.</param>

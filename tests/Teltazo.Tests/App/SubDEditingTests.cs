@@ -218,6 +218,31 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// A 20-unit cube mesh of 12 triangles imported from OBJ, the ribbon's Mesh To SubD on it
+    /// and SubD To Brep of its Sub-D with the NURBS type: a closed solid inside the cube.
+    /// </summary>
+    [Fact]
+    public void SubDToBrepConvertsTheMeshToSubDCube()
+    {
+        var (faces, solid, volume) = app.RunInNewDocument(() =>
+        {
+            using var answering = MainWindowSession.AnswerMessageBoxes(new List<string>());
+            Global.OpenContext.ObjectExec.Select(MeshEditingTests.ImportObj(string.Join("\n",
+                "v 0 0 0", "v 20 0 0", "v 20 20 0", "v 0 20 0", "v 0 0 20", "v 20 0 20", "v 20 20 20", "v 0 20 20",
+                "f 1 4 3", "f 1 3 2", "f 5 6 7", "f 5 7 8", "f 1 2 6", "f 1 6 5", "f 2 3 7", "f 2 7 6",
+                "f 3 4 8", "f 3 8 7", "f 4 1 5", "f 4 5 8", "")), SelectAction.ClearSelectionListFirst);
+            UIObjectLevelCommands.MeshToSubDCommand.Execute(null);
+            var mode = (MeshToSubDCmdMode)Global.CommandModeController.CurrentCommandMode;
+            MeshToSubDCmd command = mode.MeshToSubD;
+            mode.AcceptAndPopCommandMode();
+            return ConvertFromRibbon(Assert.IsType<VPGASubDObject>(Assert.Single(command.GetOutputs())), SubDConversionType.StandardNurbs);
+        });
+
+        Assert.Equal((24, true), (faces, solid));
+        Assert.InRange(volume, 2400.0, 8000.0);
+    }
+
+    /// <summary>
     /// Undo and Redo of an extruded face bring the extrusion back, and a segment change of an
     /// edge loop re-runs it with its own edges on the cage its undo restored: the loop stays the
     /// current command and the cage has the 14 faces of a fresh two-segment loop.
