@@ -201,7 +201,9 @@ public class IwSketchConicEdge : IwSketchEdge
             {
                 Scale = scale
             };
+            // InvertPoint3d leaves the scale out, so it is divided out here.
             IwVector3d xyPoint = axis2Placement1.InvertPoint3d(vector3d);
+            xyPoint = new IwVector3d(xyPoint.x / scale.x, xyPoint.y / scale.y, 0.0);
             // This solves for the ellipse, symmetric about the line y = x, that passes through
             // (1,0), (0,1) and the projected pick. Division by zero occurs when the pick lies on
             // either axis.
@@ -219,13 +221,16 @@ public class IwSketchConicEdge : IwSketchEdge
             pntDir21.Unitize();
             IwVector3d iwVector3d3 = IwVector3d.UnitY - center;
             IwVector3d pnt2d = IwVector3d.UnitX - center;
-            // The trim angles are measured from the (1,-1) major axis to the unit points, so the
-            // arc spans only between the two chord ends.
+            iwVector3d3 += pntDir21 * (iwVector3d3.Dot(pntDir21) * (num13 / num14 - 1.0));
+            pnt2d += pntDir21 * (pnt2d.Dot(pntDir21) * (num13 / num14 - 1.0));
+            // The trim angles are measured from the (1,-1) major axis to the unit points, each
+            // stretched along (1,1) by the radii's ratio to give the ellipse's own (eccentric)
+            // angle, so the arc spans only between the two chord ends.
             double num15 = normal.CCWAngleBetweenInDegrees(iwVector3d2, iwVector3d3);
             double num16 = normal.CCWAngleBetweenInDegrees(iwVector3d2, pnt2d);
             IwExtent1d iwExtent1d3 = new IwExtent1d(num15, num16);
             IwBSEllipse iwBSEllipse = new IwBSEllipse(center, iwVector3d2, pntDir21, iwExtent1d3, num13, num14, 3, (IwNurbsCurve?)null);
-            iwBSEllipse.Transform(axis2Placement1);
+            iwBSEllipse.Transform(axis2Placement1, scale);
             Curve = iwBSEllipse;
             TrimInterval = iwBSEllipse.NaturalInterval;
         }

@@ -136,6 +136,31 @@ namespace Teltazo.Tests.Sketch
 		}
 
 		[Fact]
+		public void ConicFromItsFourClicks_PassesThroughItsStartAndEndClicks()
+		{
+			var (clicks, ends) = app.RunInNewDocument(() =>
+			{
+				VPGASketchObject sketch = NewSketch();
+				// Conic, and a click at its start, end, top and shoulder (a third of the way to the top).
+				UISketchingCommands.SketchConicCommand.Execute(null);
+				var conic = sketch.CommandModeManager.CurrentCommandMode;
+				int x = (int)(Global.ActiveViewport.Width / 2), y = (int)(Global.ActiveViewport.Height / 2);
+				foreach (var (px, py) in new[] { (x - 60, y), (x + 60, y), (x, y - 60), (x, y - 20) })
+				{
+					conic.MouseMove(null, new IwMouseData(px, py));
+					conic.MouseDown(null, new IwMouseData(px, py) { LeftButton = true });
+					conic.MouseUp(null, new IwMouseData(px, py) { LeftButton = true });
+				}
+				sketch.CommandModeManager.PopCommandMode(false);
+				IwSketchEdge edge = sketch.Sketch.GetEdges().Single();
+				edge.Curve.GetEnds(out IwVector3d start, out IwVector3d end);
+				return (new[] { edge.Vertices[0].Point, edge.Vertices[1].Point }, new[] { start, end });
+			});
+
+			Assert.All(clicks, click => Assert.Equal(0.0, ends.Min(end => end.DistanceBetween(click)), 6));
+		}
+
+		[Fact]
 		public void SketchFilletOfARectanglesCornerWithRadius3_LeavesAnArcOfRadius3TangentToBothLines()
 		{
 			IwVector3d[][] curves = app.RunInNewDocument(() =>

@@ -78,9 +78,9 @@ namespace Teltazo.SolidsSharp.Sketch
     {
       //1: get a handle on the sketch
       var sketch = SketchExec.Sketch;
-      // The four picked points go onto an IwSketchParabolaEdge in the order start, end, top
-      // vertex, shoulder.
-      var parabola = new IwSketchParabolaEdge(sketch, IwSketchEdgeClassification.StandardCurve);
+      // The four picked points go onto an IwSketchConicEdge in the order start, end, top
+      // vertex, shoulder, the order it reads them in.
+      var parabola = new IwSketchConicEdge(sketch, IwSketchEdgeClassification.StandardCurve);
       parabola.AddSketchVertex(GetOrCreateSketchVertex(sketch, StartPoint));
       parabola.AddSketchVertex(GetOrCreateSketchVertex(sketch, EndPoint));
       parabola.AddSketchVertex(GetOrCreateSketchVertex(sketch, TopVertPoint));
