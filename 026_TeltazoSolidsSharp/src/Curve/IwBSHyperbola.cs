@@ -62,7 +62,8 @@ namespace Teltazo.SolidsSharp.Curve
 		/// <summary>
 		/// One rational quadratic Bezier over the analytic domain [t0,t1]: the ends on the hyperbola,
 		/// the middle point where their tangents meet, (a*cosh(m), b*sinh(m))/cosh(h) with m the
-		/// middle and h the half length of the domain, weighted cosh(h). Knots are the domain ends.
+		/// middle and h the half length of the domain, weighted cosh(h) (given in weighted form, as this
+		/// IwNurbsCurve constructor takes its points). Knots are the domain ends.
 		/// </summary>
 		public override void MakeNurbCurve()
 		{
@@ -77,7 +78,7 @@ namespace Teltazo.SolidsSharp.Curve
 			IwVector3d[] aPoints = new IwVector3d[]
 			{
 				PointAt(a, 1.0),
-				PointAt(m, 1.0 / Math.Cosh(h)),
+				PointAt(m, 1.0 / Math.Cosh(h)) * Math.Cosh(h),
 				PointAt(b, 1.0)
 			};
 			SetNurbCurvePointer(new IwNurbsCurve(2, new double[] { a, a, a, b, b, b }, aPoints, new double[] { 1.0, Math.Cosh(h), 1.0 }), false);

@@ -104,7 +104,9 @@ public class IwSketchConicEdge : IwSketchEdge
             double num5 = point3d.DistanceBetween(point3d1) / 2.0;
             double[] numArray = new double[2];
             IwGeometryUtilities.LineSegmentIntersect(vector3d, point3d5, point3d2, point3d, 1E-12, out int num6, numArray);
-            IwAxis2Placement axis2Placement = new IwAxis2Placement(point3d2, point3d4, point3d5);
+            // The frame sits at the hyperbola's centre, on the axis beyond the top by v * v / (H - 2v),
+            // v the shoulder's distance from the top and H the top's from the chord.
+            IwAxis2Placement axis2Placement = new IwAxis2Placement(point3d2 + point3d4 * (num4 / (num2 - 2.0 * num4)), point3d4, point3d5);
             // A degenerate axis would make the placement meaningless, so the old curve is restored
             // and no new one is built.
             if (point3d4.Length() < 1E-12)
@@ -123,8 +125,9 @@ public class IwSketchConicEdge : IwSketchEdge
             IwVector3d pnt3d = axis2Placement.InvertPoint3d(point3d);
             IwVector3d vector3d1 = axis2Placement.InvertPoint3d(point3d1);
             IwVector3d pnt3d1 = axis2Placement.InvertPoint3d(point3d2);
-            // With the chord end and shoulder expressed in the local frame, these lines solve for
-            // the two hyperbola radii; a negative value under Math.Sqrt yields NaN.
+            // With the chord end and the top (where the end's tangent passes) expressed in the
+            // centre's frame, these lines solve for the two hyperbola radii; a negative value under
+            // Math.Sqrt yields NaN. The curve runs from the one chord end to the other.
             double num7 = (pnt3d.y - pnt3d1.y) / (pnt3d.x - pnt3d1.x);
             num2 = pnt3d.x * pnt3d.x - pnt3d.y * pnt3d.x / num7;
             num5 = num2 * pnt3d.y * num7 / pnt3d.x;
@@ -132,8 +135,8 @@ public class IwSketchConicEdge : IwSketchEdge
             num5 = Math.Sqrt(num5);
             IwVector3d point3d6 = point3d2 - vector3d;
             point3d6.Unitize();
-            IwExtent1d iwExtent1d = new IwExtent1d(-2.0, 2.0);
-            IwBSHyperbola iwBSHyperbola = new IwBSHyperbola(point3d2, point3d4, point3d5, iwExtent1d, num2, num5, 3);
+            IwExtent1d iwExtent1d = new IwExtent1d(-Math.Asinh(pnt3d.y / num5), Math.Asinh(pnt3d.y / num5));
+            IwBSHyperbola iwBSHyperbola = new IwBSHyperbola(IwVector3d.Zero, -IwVector3d.UnitX, IwVector3d.UnitY, iwExtent1d, num2, num5, 3);
             iwBSHyperbola.Transform(axis2Placement);
             Curve = iwBSHyperbola;
             TrimInterval = iwBSHyperbola.NaturalInterval;

@@ -135,17 +135,19 @@ namespace Teltazo.Tests.Sketch
 			Assert.Contains(lines, ends => ends.Sum(end => end.y) == 0 && ends.Min(end => end.x) < 1e-9 && Math.Abs(ends.Max(end => end.x) - 10) < 1e-9);
 		}
 
-		[Fact]
-		public void ConicFromItsFourClicks_PassesThroughItsStartAndEndClicks()
+		[Theory]
+		[InlineData(20)] // an ellipse
+		[InlineData(40)] // a hyperbola
+		public void ConicFromItsFourClicks_PassesThroughItsStartAndEndClicks(int shoulder)
 		{
-			var (clicks, ends) = app.RunInNewDocument(() =>
+			var (clicks, curve) = app.RunInNewDocument(() =>
 			{
 				VPGASketchObject sketch = NewSketch();
-				// Conic, and a click at its start, end, top and shoulder (a third of the way to the top).
+				// Conic, and a click at its start, end, top and shoulder (that far up of the top's 60).
 				UISketchingCommands.SketchConicCommand.Execute(null);
 				var conic = sketch.CommandModeManager.CurrentCommandMode;
 				int x = (int)(Global.ActiveViewport.Width / 2), y = (int)(Global.ActiveViewport.Height / 2);
-				foreach (var (px, py) in new[] { (x - 60, y), (x + 60, y), (x, y - 60), (x, y - 20) })
+				foreach (var (px, py) in new[] { (x - 60, y), (x + 60, y), (x, y - 60), (x, y - shoulder) })
 				{
 					conic.MouseMove(null, new IwMouseData(px, py));
 					conic.MouseDown(null, new IwMouseData(px, py) { LeftButton = true });
@@ -153,11 +155,16 @@ namespace Teltazo.Tests.Sketch
 				}
 				sketch.CommandModeManager.PopCommandMode(false);
 				IwSketchEdge edge = sketch.Sketch.GetEdges().Single();
-				edge.Curve.GetEnds(out IwVector3d start, out IwVector3d end);
-				return (new[] { edge.Vertices[0].Point, edge.Vertices[1].Point }, new[] { start, end });
+				// Its clicks as the edge's vertices hold them, and the curve's start, middle and end.
+				return (new[] { edge.Vertices[0].Point, edge.Vertices[3].Point, edge.Vertices[1].Point }, new[] { 0.0, 0.5, 1.0 }.Select(t =>
+				{
+					edge.Curve.EvaluatePoint(edge.Curve.NaturalInterval.Evaluate(t), out IwVector3d point);
+					return point;
+				}).ToArray());
 			});
 
-			Assert.All(clicks, click => Assert.Equal(0.0, ends.Min(end => end.DistanceBetween(click)), 6));
+			// Through the end and the start clicks, and through the shoulder on its way.
+			Assert.All(clicks, click => Assert.Equal(0.0, curve.Min(point => point.DistanceBetween(click)), 6));
 		}
 
 		[Fact]
