@@ -154,7 +154,9 @@ public class IwSketchConicEdge : IwSketchEdge
             IwAxis2Placement canonical = new IwAxis2Placement();
             canonical.SetCanonical(point3d, point3d7, point3d9);
             IwExtent1d iwExtent1d1 = new IwExtent1d(-100.0, 100.0);
-            IwBSParabola iwBSParabola = new IwBSParabola(vector3d, point3d8, point3d7, iwExtent1d1, num5, 3);
+            // The focal distance that takes the parabola from its vertex, num5 above the chord, through
+            // the chord ends: a quarter of the half chord squared over num5.
+            IwBSParabola iwBSParabola = new IwBSParabola(vector3d, point3d8, point3d7, iwExtent1d1, point3d.DistanceBetweenSquared(point3d1) / (16.0 * num5), 3);
             double num8 = iwBSParabola.ClosestPoint(point3d);
             double num9 = iwBSParabola.ClosestPoint(point3d1);
             IwExtent1d iwExtent1d2 = new IwExtent1d(num8);
@@ -165,7 +167,6 @@ public class IwSketchConicEdge : IwSketchEdge
             {
                 iwBSParabola.Trim(ref iwExtent1d2);
             }
-            iwBSParabola.Transform(canonical);
             Curve = iwBSParabola;
             TrimInterval = iwBSParabola.NaturalInterval;
         }

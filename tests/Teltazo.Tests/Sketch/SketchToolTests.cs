@@ -137,6 +137,7 @@ namespace Teltazo.Tests.Sketch
 
 		[Theory]
 		[InlineData(20)] // an ellipse
+		[InlineData(30)] // a parabola
 		[InlineData(40)] // a hyperbola
 		public void ConicFromItsFourClicks_PassesThroughItsStartAndEndClicks(int shoulder)
 		{
