@@ -303,7 +303,7 @@ namespace Teltazo.CommandModes
                 GeomOperationTypes res;
                 CreateCylindricalFaceGroupCmd cmd = CurrentCommand as CreateCylindricalFaceGroupCmd;
                 res = cmd.Send();
-                if (res == GeomOperationTypes.Error)  //DOES NOT CHANGE GEOMETRY (DELETES GROUP)
+                if (res == GeomOperationTypes.Error)
                     return IwStatus.PartialSuccess;
                 MeshFaceGroup newMeshGroup = cmd.GetMeshFaceGroup();
                 UpdateVPGAMeshFaceGroup(MeshObject, newMeshGroup, CurrentCommand);

@@ -132,7 +132,7 @@ namespace Teltazo.CommandModes
                 cmd.Validate(ValidationTypes.Geometry);
                 // A failed fit (Error) leaves no group to show, so the caller gets a warning and
                 // nothing below runs.
-                if (res == GeomOperationTypes.Error)  //DOES NOT CHANGE GEOMETRY (DELETES GROUP)
+                if (res == GeomOperationTypes.Error)
                     return IwStatus.PartialSuccess;
                 MeshFaceGroup newMeshGroup = cmd.GetMeshFaceGroup();
                 newMeshGroup.Name = "Fit";

@@ -149,10 +149,6 @@ public class IwSketchConicEdge : IwSketchEdge
             IwVector3d point3d8 = point3d7 * normal;
             point3d8.Unitize();
             IwGeometryUtilities.LinePointDistance(point3d, point3d7, vector3d, out double num5);
-            IwVector3d point3d9 = vector3d - midpoint;
-            point3d9.Unitize();
-            IwAxis2Placement canonical = new IwAxis2Placement();
-            canonical.SetCanonical(point3d, point3d7, point3d9);
             IwExtent1d iwExtent1d1 = new IwExtent1d(-100.0, 100.0);
             // The focal distance that takes the parabola from its vertex, num5 above the chord, through
             // the chord ends: a quarter of the half chord squared over num5.
