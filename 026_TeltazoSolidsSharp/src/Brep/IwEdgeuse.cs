@@ -391,15 +391,11 @@ namespace Teltazo.SolidsSharp.Brep
 		/// <param name="rTangent">The unit tangent along the edgeuse.</param>
 		/// <param name="rNormal">The unit normal of the faceuse.</param>
 		/// <param name="vClassifyPoint">The point being classified against the sector (not needed for the frame).</param>
-		/// <param name="vSeed">A reference direction; when not zero, the tangent is turned to agree with it.</param>
+		/// <param name="vSeed">A reference direction; the tangent is not turned to it but stays along the edgeuse, since the radial sector's coincidence test reads which faceuse matches from the tangent.</param>
 		public int EvaluateBinormalStepOff(double dParameter, double dStepOff, out IwVector3d rPoint, out IwVector3d rBinormal,
 			out IwVector3d rTangent, out IwVector3d rNormal, IwVector3d vClassifyPoint, IwVector3d vSeed)
 		{
 			EvaluateBinormal(dParameter, true, out IwVector3d sEdgePoint, out rBinormal, out rTangent, out rNormal, out IwVector2d _);
-			if (vSeed.LengthSquared() > 1.0e-24 && rTangent.Dot(vSeed) < 0.0)
-			{
-				rTangent = -rTangent;
-			}
 			Face.Surface.DropPoint(sEdgePoint + rBinormal * dStepOff, out IwVector2d sStepUV);
 			Face.Surface.EvaluatePoint(sStepUV, out rPoint);
 			return rPoint.DistanceBetween(sEdgePoint) < dStepOff * 0.01 ? 1 : 0;

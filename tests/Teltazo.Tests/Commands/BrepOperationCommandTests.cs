@@ -220,6 +220,30 @@ namespace Teltazo.Tests.Commands
 		}
 
 		[Fact]
+		public void BlindCutOfTheBoxsDepthFromItsBottomFace_CutsThroughTheBox()
+		{
+			var (closed, volume) = app.RunInNewDocument(() =>
+			{
+				// As above, but a blind cut 10 deep, flipped into the box: the cut's end faces lie
+				// on the box's bottom and top faces.
+				SelectedCommandBox();
+				CreationCommandTests.SelectedRectangleSketch(3, 3, selection: SelectAction.AddToSelectionList);
+				UIBrepModelingCommands.ExtrudeCutCommand.Execute(null);
+				var mode = (VPGAExtrudeCutCmdMode)Global.CommandModeController.CurrentCommandMode;
+				ExtrudeCutCmd command = mode.ExtrudeCutCommand;
+				command.CuttingOption = IwExtrudeCutOption.BlindCut;
+				command.CutDepth = new Distance(10);
+				command.FlipSide = true;
+				mode.AcceptAndPopCommandMode();
+				IwBrep brep = command.GetSingleChild<VPGABrepObject>().Brep;
+				return (brep.IsManifoldSolid(), Volume(brep));
+			});
+
+			Assert.True(closed);
+			Assert.Equal(1000.0 - 3 * 3 * 10, volume, 6);
+		}
+
+		[Fact]
 		public void ThickenOfASheet_IsASolidOfTheSheetTimesTheDistance()
 		{
 			var (kept, closed, volume) = app.RunInNewDocument(() =>
