@@ -249,8 +249,8 @@ namespace Teltazo.SolidsSharp.Applications
       m_optimizeOrientations = false;
     }
     /// <summary>
-    /// Recomputes each interior sample from its neighbours, in place on m_O. Boundary
-    /// vertices keep their current sample.
+    /// Works out, for each interior vertex, the lattice indices its links join. The solved
+    /// samples in m_O are left as they are.
     /// </summary>
     public void freeze_ivars_positions_impl(int level)
     {
@@ -333,12 +333,6 @@ namespace Teltazo.SolidsSharp.Applications
             weight += position_k_area;
             average += q0 * position_k_area + puv + quv;
           }
-
-          // A vertex with no usable neighbour falls back to its own position.
-          if (weight > 0.0)
-            Os[ai] = (average / weight) * 0.25;
-          else
-            Os[ai] = p0;
         }
       });
 
@@ -985,11 +979,6 @@ namespace Teltazo.SolidsSharp.Applications
       {
         for (int ai = range.Item1; ai < range.Item2; ai++)
         {
-          if (adj.IsBoundaryIndex(ai))
-          {
-            continue;
-          }
-
           double area = areas[ai];
 
           IwVector3d normal = normalVecs[ai];
@@ -997,54 +986,38 @@ namespace Teltazo.SolidsSharp.Applications
           IwVector3d p = vertexPoints[ai];
 
           double weight = 0.0;
-          IwVector3d average = new IwVector3d(0, 0, 0);
+          IwVector3d average = Os[ai];
 
-          IwIntVector2d neighborIndices = adj.GetNeighborsOfIndex(ai);
-          for (int k = 0; k < 2; k++)
+          // Every linked neighbour is folded into a running weighted mean of compatible lattice
+          // points (areas holds each vertex's quad size), kept on the tangent plane through p.
+          int valency = adj.GetValencyForIndex(ai);
+          for (int k = 0; k < valency; k++)
           {
-            int neighborIndex = neighborIndices[k];
-
-            if (neighborIndex == -2147483648)
+            LinkVV link = adj.AdjVertLinks[adj.StartAdjVerts[ai] + k];
+            int neighborIndex = link.vertId;
+            if (neighborIndex == ai || link.weight == 0)
               continue;
 
-            double A1 = areas[neighborIndex];
-
-            IwVector3d O1 = Os[neighborIndex];
-            IwVector3d p1 = vertexPoints[neighborIndex];
-            IwVector3d n1 = normalVecs[neighborIndex];
-            IwVector3d q1 = Qs[neighborIndex].Unitized();
-
-            double k_area = (area + A1) * inv_scale * inv_scale * 0.5;
-            IwVector3d cross = normal * q;
-            double error0 = 0.0, error1 = 0.0;
-            IwIntVector2d shift0, shift1;
-            compat_position_extrinsic_index_4(p, normal, q, p - cross * (s * 0.5), s, p1, n1, q1, q1 * (n1 * -(s * 0.5)) + p1, s,
-                                     out error0, out shift0, out shift1);
-
-            IwIntVector2d ref_shift0 = shift0;
-            IwTArray<IwVector3d> ref_shift0_f = new IwTArray<IwVector3d>(2);
-            ref_shift0_f[0] = normal * (q * ref_shift0.x);
-            ref_shift0_f[1] = normal * (cross * ref_shift0.y);
-
-            // A neighbour counts only when its closest squared corner distance is below 1000.
-            if (error0 < 1e3)
-            {
-              weight += k_area;
-              IwVector3d quv = p1 - (n1 * (q1 * -s )) + ref_shift0_f[0] * s + ref_shift0_f[1] * s;
-              average += q * k_area + quv;
-            }
+            IwVector3d puv, quv;
+            compat_position_extrinsic_4(p, normal, q, average, area, vertexPoints[neighborIndex], normalVecs[neighborIndex],
+              Qs[neighborIndex].Unitized(), Os[neighborIndex], areas[neighborIndex], out puv, out quv);
+            average = puv * weight + quv * link.weight;
+            weight += link.weight;
+            average /= weight;
+            average -= normal * normal.Dot(average - p);
           }
 
-          // The sum is divided by the total weight and then scaled by 0.25. With no counted
-          // neighbour, the vertex position itself is used.
-          if (weight > 0.0)
+          // A constrained position pulls the mean toward it, across its constrained direction.
+          if (hasCrossFields && projAmount[ai] != 0)
           {
-            new_O[ai] = average * (1.0 / weight) * 0.25;
+            IwVector3d d = constrainedPoints[ai] - average;
+            d -= scale[ai] * scale[ai].Dot(d);
+            average += d * projAmount[ai];
+            average -= normal * normal.Dot(average - p);
           }
-          else
-          {
-            new_O[ai] = p;
-          }
+
+          // The mean is rounded to the lattice point nearest p.
+          new_O[ai] = weight > 0.0 ? position_round_4(average, q, normal, p, area, 1.0 / area) : Os[ai];
         }
       });
     }
