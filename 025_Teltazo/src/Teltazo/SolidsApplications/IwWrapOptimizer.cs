@@ -805,64 +805,40 @@ namespace Teltazo.SolidsSharp.Applications
         // so the position in the list and the vertex index are the same.
         for (int ai = range.Item1; ai < range.Item2; ai++)
         {
-          if (adj.IsBoundaryIndex(ai))
-          {
-            continue;
-          }
-
           IwVector3d n = normalVecs[ai];
-          IwVector3d nj = normalVecs[ai];
-          IwVector3d q = vertexPoints[ai];
-
-          IwIntVector2d neighborIndices = adj.GetNeighborsOfIndex(ai);
           IwVector3d qi = vertexPoints[ai].Unitized();
-          if (hasCrossFields && projAmount[ai] > 0.01)
+          double weightSum = 0.0;
+
+          // Every linked neighbour is folded into a running weighted mean: its compatible
+          // representative is taken against the mean so far, then the mean is put back into the
+          // tangent plane and unitized.
+          int valency = adj.GetValencyForIndex(ai);
+          for (int k = 0; k < valency; k++)
           {
-            // The blend factor falls as the constraint flag grows. A flag of 1 gives a ≈ 0.37, and
-            // values at or below 0.01 skip the blend entirely.
-            var a = Math.Exp(-projAmount[ai] * projAmount[ai]);
-
-            qi = Utilities.slerp(qi, vertexPoints[ai].Unitized(), a);
-
-            n = Utilities.slerp(n, normalVecs[ai].Unitized(), a);
-
-            q = Utilities.slerp(q, vertexPoints[ai].Unitized(), a);
-
-          }
-
-          for (int k = 0; k < 2; k++)
-          {
-            int neighborIndex = neighborIndices[k];
-
-            // int.MinValue marks a missing neighbour.
-            if (neighborIndex == -2147483648)
+            LinkVV link = adj.AdjVertLinks[adj.StartAdjVerts[ai] + k];
+            int neighborIndex = link.vertId;
+            if (neighborIndex == ai || link.weight == 0)
               continue;
 
-            IwVector3d n1 = normalVecs[neighborIndex].Unitized();
-            IwVector3d o1 = vertexPoints[neighborIndex];
-
-            IwVector3d qj = vertexPoints[neighborIndex].Unitized();
-            if (hasCrossFields && projAmount[neighborIndex] > 0.01)
-            {
-              var a = Math.Exp(-projAmount[neighborIndex] * projAmount[neighborIndex]);
-              qj = Utilities.slerp(qj, vertexPoints[neighborIndex].Unitized(), a);
-              n1 = Utilities.slerp(qj, normalVecs[neighborIndex].Unitized(), a);
-            }
-            // Neighbour k is turned by k quarter turns before it is compared.
-            IwVector3d q1 = rotate90_by(qj, n1, k);
-            IwVector3d o = q;
-
             IwVector3d outa, outb;
-
-            compat_orientation_extrinsic_4(qi, n, q1, n1, out outa, out outb);
-            // qi carries over to the next k, so the second neighbour is aligned against the result
-            // of the first.
-            qi = outa;
-            q1 = outb;
+            compat_orientation_extrinsic_4(qi, n, vertexPoints[neighborIndex].Unitized(), normalVecs[neighborIndex], out outa, out outb);
+            qi = outa * weightSum + outb * link.weight;
+            qi -= n * n.Dot(qi);
+            weightSum += link.weight;
+            qi.UnitizeIfNonZero();
           }
 
-          // Amount 4 gives -qi (see rotate90_by).
-          new_Q[ai] = rotate90_by(qi, n, 4);
+          // A constrained direction pulls the mean toward it by its weight.
+          if (hasCrossFields && projAmount[ai] != 0)
+          {
+            IwVector3d outa, outb;
+            compat_orientation_extrinsic_4(qi, n, scale[ai], n, out outa, out outb);
+            qi = outa * (1 - projAmount[ai]) + outb * projAmount[ai];
+            qi -= n * n.Dot(qi);
+            qi.UnitizeIfNonZero();
+          }
+
+          new_Q[ai] = weightSum > 0 ? qi : vertexPoints[ai];
         }
       });
     }
