@@ -704,17 +704,14 @@ namespace Teltazo.SolidsSharp.Applications
     }
 
     /// <summary>
-    /// Counts, at level 0, the face edges where the directions at the two ends disagree. Each count
-    /// goes to the edge's first vertex. A vertex shared by several faces collects counts from each
-    /// of them.
+    /// Collects, at level 0, the singular faces of the direction field: each singular face with
+    /// its index (1 or 3 quarter turns).
     /// </summary>
     public void ComputeOrientationSingularities(Dictionary<int, int> sing)
     {
       sing.Clear();
       int numBranches = 4;
       IwMesh mesh = m_res.m_meshes[0];
-
-      const bool multires = false;
 
       IwVector3d[] normalVecs = mesh.NormalVectors.DataArray;
       IwVector3d[] Q = m_res.m_Q[0].DataArray;
@@ -730,42 +727,25 @@ namespace Teltazo.SolidsSharp.Applications
         {
           mesh.GetVertexIndicesOfFaceIndex(f, faceIndices);
           IwIntVector3d faceVertices = new IwIntVector3d(faceIndices[0], faceIndices[1], faceIndices[2]);
+          // The quarter turns that match each edge's directions add up around the face; a sum of
+          // 1 or 3 modulo 4 marks the face singular.
+          int index = 0;
           for (int i = 0; i < 3; ++i)
           {
             int fi = faceVertices[i];
             // Index 2 wraps to 0, so all three edges of the triangle are visited.
             int fj = faceVertices[(i == 2) ? 0 : i + 1];
-            IwVector3d qi = Q[fi];
-            IwVector3d qj = Q[fj];
-            if (multires)
+            compat_orientation_extrinsic_index_4(Q[fi], normalVecs[fi], Q[fj], normalVecs[fj], out short best_a, out short best_b);
+            index += best_b - best_a;
+          }
+          index = ((index % numBranches) + numBranches) % numBranches;
+          if (index == 1 || index == numBranches - 1)
+          {
+            // Dictionary is not thread-safe, and faces are processed in parallel, so every
+            // update is made under the lock.
+            lock (sing)
             {
-              qi = qi.Unitized();
-              qj = qj.Unitized();
-            }
-            IwVector3d ni = normalVecs[fi];
-            IwVector3d nj = normalVecs[fj];
-            IwVector3d rot90j = nj * qj;
-            IwVector3d side_v0, side_v1;
-            side_v0 = rotate90_by(qi, ni, numBranches);
-            side_v1 = Utilities.Rotate(
-              rotate90_by(qj, nj, numBranches), rot90j,
-              ni, nj);
-            double dot = side_v0.Dot(side_v1);
-            if (dot < 0)
-            {
-              // Dictionary is not thread-safe, and faces are processed in parallel, so every
-              // update is made under the lock.
-              lock (sing)
-              {
-                if (sing.ContainsKey(fi))
-                {
-                  sing[fi]++;
-                }
-                else
-                {
-                  sing.Add(fi, 1);
-                }
-              }
+              sing[f] = index;
             }
           }
         }
