@@ -1,7 +1,10 @@
 using System;
+using System.Text;
+using Teltazo.SolidsSharp.Applications;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Construction;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SolidsSharp.Polygon;
 using Xunit;
 
@@ -75,6 +78,50 @@ namespace Teltazo.Tests.Kernel
 			var faces = new IwTArray<IwSSFace>();
 			exec.GetSSBrep().GetSSFaces(faces);
 			Assert.Equal(24, faces.Size);
+		}
+
+		/// <summary>
+		/// The quad wrap's fields (QuadWrapMesh's steps up to OptimizePositions) on a flat 40 x 40
+		/// grid with quad size 4: a direction field with no singular face, and one lattice on which
+		/// the two ends of every edge agree, about one lattice point per quad (11 x 11).
+		/// </summary>
+		[Fact]
+		public void QuadWrapFields_OnAFlatGrid_FormOneLatticeOfTheQuadSize()
+		{
+			var obj = new StringBuilder();
+			int n = 80;
+			for (int j = 0; j <= n; j++) for (int i = 0; i <= n; i++) obj.AppendLine(FormattableString.Invariant($"v {i * 0.5} {j * 0.5} 0"));
+			for (int j = 0; j < n; j++) for (int i = 0; i < n; i++) { int a = j * (n + 1) + i + 1; obj.AppendLine($"f {a} {a + 1} {a + n + 2}"); obj.AppendLine($"f {a} {a + n + 2} {a + n + 1}"); }
+			IwMesh.ReadFromWavefrontObjFile(null, 1e-6, true, out IwMesh mesh, new IwTArray<IwMaterialDefinition>(), new System.IO.MemoryStream(Encoding.ASCII.GetBytes(obj.ToString())));
+			new IwQuadWrapWithCurvature(mesh, 4, true, false, 0).CreateOneToOneNormalPointMapping(mesh);
+			IwTArray<double> areas = IwMeshStats.ComputeDualVertexAreas(mesh);
+			var res = new IwMultiResolutionHierarchy(mesh, IwMeshAdjacencyMatrix.CreateAdjacencyMatrixUniform(mesh), areas, 4);
+			res.Build(true);
+			res.ResetSolution();
+			res.ClearConstraints();
+			var optimizer = new IwWrapOptimizer(res, false) { OrientationSymmetry = 4, PositionSymmetry = 4 };
+			optimizer.OptimizeOrientations(-1);
+			var singular = new System.Collections.Generic.Dictionary<int, int>();
+			optimizer.ComputeOrientationSingularities(singular);
+			optimizer.OptimizePositions(-1);
+
+			var lattice = new System.Collections.Generic.HashSet<(long, long)>();
+			IwTArray<IwVector3d> V = mesh.VertexPoints, N = mesh.NormalVectors, Q = res.m_Q[0], O = res.m_O[0];
+			int apart = 0;
+			for (int i = 0; i < V.Size; i++)
+			{
+				lattice.Add(((long)Math.Round(O[i].x), (long)Math.Round(O[i].y)));
+				for (int k = 0; k < res.m_adjs[0].GetValencyForIndex(i); k++)
+				{
+					int j = res.m_adjs[0].GetIndexForNeighbor(i, k);
+					IwWrapOptimizer.compat_position_extrinsic_4(V[i], N[i], Q[i].Unitized(), O[i], 4, V[j], N[j], Q[j].Unitized(), O[j], 4, out IwVector3d a, out IwVector3d b);
+					if ((a - b).Length() > 1e-6)
+						apart++;
+				}
+			}
+			Assert.Empty(singular);
+			Assert.Equal(0, apart);
+			Assert.InRange(lattice.Count, 100, 144);
 		}
 	}
 }
