@@ -392,6 +392,7 @@ namespace Teltazo.SolidsSharp.Brep
 
             edge_edge_blend.m_lBlendType = 1;
             edge_edge_blend.m_dStrengthEdge1 = 0.0;
+            edge_edge_blend.m_dApproximationTol = Tolerance;
 
             BlendClosestEdges(lamina_list, edge_edge_blend);
 
