@@ -1378,7 +1378,7 @@ namespace Teltazo.AvaloniaUI
             if (activePart == null)
                 return;
 
-            PowerThickenCmdMode mode = new PowerThickenCmdMode(activePart, cmd);
+            PowerThickenCmdMode mode = new PowerThickenCmdMode(activePart, cmd, isNewCommand: true);
             Global.CommandModeController.PushCommandMode(mode);
             Global.RepaintAllViews();
         }

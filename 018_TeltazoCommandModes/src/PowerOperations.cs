@@ -427,8 +427,8 @@ namespace Teltazo.CommandModes {
         /// A null command starts a new one; an existing command is put into editing before
         /// validation.
         /// </summary>
-        public PowerThickenCmdMode(PartHistoryContainer geomObj, PowerThickenCmd optExistingShellCommand)
-                                : base(optExistingShellCommand) {
+        public PowerThickenCmdMode(PartHistoryContainer geomObj, PowerThickenCmd optExistingShellCommand, bool isNewCommand = false)
+                                : base(optExistingShellCommand, isNewCommand) {
             this.BrepCommand = optExistingShellCommand;
 
             if (this.BrepCommand == null)

@@ -486,9 +486,13 @@ namespace Teltazo.CommandModes
          // Turn Off Hourglass
          Global.CommandModeController.UIActionsTurnedOff = false;
 
+         // The shell comes back only through the result file written by the background job; a
+         // job that failed wrote none, and nothing is shelled.
+         if (!File.Exists(resultFilePath))
+         {
+            return null;
+         }
          IwBrep shellBrep = new();
-         // The shell comes back only through the result file written by the background job; if
-         // that job did not write it, this Brep is read from a missing file.
          shellBrep.ReadFromFile(resultFilePath, IwFileType.BinaryFileType, false);
          return shellBrep;
       }

@@ -235,8 +235,8 @@ namespace Teltazo.CommandModes
         }
         /// <summary>
         /// Returns the Brep read back from the result file, or null when there is no single Brep
-        /// input. The selected faces are copied into their own Brep, using the input tolerance, so
-        /// the job receives them as a separate file.
+        /// input or the job wrote no result file. The selected faces are copied into their own
+        /// Brep, using the input tolerance, so the job receives them as a separate file.
         /// </summary>
         public IwBrep DoThicken(IwTArray<IwFace> facesToShell)
         {
@@ -276,7 +276,8 @@ namespace Teltazo.CommandModes
             if (System.IO.File.Exists(otherBrepFile)) System.IO.File.Delete(otherBrepFile);
             if (System.IO.File.Exists(resultBrepFile)) System.IO.File.Delete(resultBrepFile);
             pInputBrep.WriteToFile(originalBrepFile, IwFileType.BinaryFileType, true);
-            pFacesBrep.WriteToFile(otherBrepFile, IwFileType.BinaryFileType, true);
+            // Thickening reads no faces file; with no face picked none is written.
+            pFacesBrep?.WriteToFile(otherBrepFile, IwFileType.BinaryFileType, true);
             PowerShellArguments args = new PowerShellArguments();
             args.originalBrep = originalBrepFile;
             args.shellFaces = otherBrepFile;
@@ -294,7 +295,9 @@ namespace Teltazo.CommandModes
             GlobalCore.UICallback.RunJobWithProgress(bw, args, "Power Thicken Brep Operation", false);
             Global.CommandModeController.UIActionsTurnedOff = false;
             // The result file is read right after RunJobWithProgress returns, so this step depends
-            // on that call waiting for the job to finish.
+            // on that call waiting for the job to finish. A job that failed wrote no file.
+            if (!System.IO.File.Exists(resultBrepFile))
+                return null;
             IwBrep pResultBrep = new IwBrep();
             pResultBrep.ReadFromFile(resultBrepFile, IwFileType.BinaryFileType, false);
             return pResultBrep;

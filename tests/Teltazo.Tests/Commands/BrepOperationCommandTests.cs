@@ -265,5 +265,24 @@ namespace Teltazo.Tests.Commands
 			Assert.True(closed);
 			Assert.Equal(100.0, volume, 6);
 		}
+
+		[Fact]
+		public void PowerThickenWhoseJobFails_LeavesTheSheet()
+		{
+			var (visible, faces, disposed) = app.RunInNewDocument(() =>
+			{
+				VPGARealBrepObject sheet = OpenBox(0, 1, (low, high) => high > 0.5);
+				Global.OpenContext.ObjectExec.Select(sheet, SelectAction.ClearSelectionListFirst);
+				UIBrepModelingCommands.PowerThickenCommand.Execute(null);
+				var mode = (PowerThickenCmdMode)Global.CommandModeController.CurrentCommandMode;
+				PowerThickenCmd command = mode.BrepCommand;
+				// A distance of 0 leaves the job no offset faces: it throws and writes no result.
+				command.ShellDistance = new Distance(DistanceUnits.Relative, 0);
+				mode.AcceptAndPopCommandMode();
+				return (sheet.IsNodeVisible, sheet.Brep.GetFaces().Size, command.IsDisposed);
+			});
+
+			Assert.Equal((true, 1, true), (visible, faces, disposed));
+		}
 	}
 }
