@@ -552,8 +552,9 @@ namespace Teltazo.CommandModes
             results.IDMappersGenerateUniqueIDs();
             // Make obsolete feature and geom operation invisible
             OriginalBrepObject.IsNodeVisible = false;
-            // Without Thicken, the shell is unioned onto a copy of the original. With Thicken, the
-            // offset result replaces the body outright.
+            // Without Thicken, the job's result (the inside, offset by the shell distance) is cut
+            // from a copy of the original. With Thicken, the offset result replaces the body
+            // outright.
             if (Thicken == false)
             {
                // Join Shell to reduced original Brep
@@ -563,10 +564,10 @@ namespace Teltazo.CommandModes
 
                IwMerge boolenForShell = new(brepForCut, results, brepForCut.Tolerance, radians);
 
-               // Add/Combine the shell Brep to the non-shelled Brep
+               // Cut the shell Brep from the non-shelled Brep
 
                boolenForShell.ManifoldBoolean(
-                  IwBooleanOperationType.Union, out IwBrep resultBrep);
+                  IwBooleanOperationType.Difference, out IwBrep resultBrep);
 
                // Make visible resulting Brep
                resultingObject.BrepExec.Brep = resultBrep;
