@@ -497,9 +497,10 @@ public class FileBasedCommands
                 IwTArray<IwVector3d> allTargetRelatedPoints = new IwTArray<IwVector3d>();
                 IwTArray<double> distance = new IwTArray<double>();
 
-                // Editing on the original model is turned off before the parallel distance queries
-                // read from it.
+                // Editing on the original model is turned off, and one query builds its face caches,
+                // before the parallel distance queries read from it.
                 exec.OriginalBrep.EditingEnabled = false;
+                IwSSExec.CanGetDistanceToOriginalBrep(exec.OriginalBrep, IwVector3d.Zero, out _, out _, out _);
 
                 tracker.SetCurrentTask("Measuring Results " + convertedBrepFaces.Size.ToString(), 90, 98);
                 tracker.UpdateCurrentTaskPercentage(0.01);
