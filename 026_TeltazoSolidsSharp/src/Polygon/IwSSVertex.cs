@@ -403,7 +403,7 @@ namespace Teltazo.SolidsSharp.Polygon {
 
 			foreach (IwSSEdge edge in edges)
 			{
-				if (edge.m_mateEdge == edge)
+				if (edge.m_mateEdge == null)
 					return true;
 			}
 
