@@ -207,7 +207,8 @@ namespace Teltazo.SolidsSharp.Polygon
 		private sealed partial class SmoothingContext
 		{
 			/// <summary>
-			/// Adds each vertex's tweak from the executive's tweak table to its point.
+			/// Adds each vertex's tweak from the executive's tweak table to its point, as stored: the
+			/// tweak tables the SS passes build (AddSSVertexTweaks) hold global vectors.
 			/// </summary>
 			public void ApplyTweaks(Tuple<int, int> range)
 			{
@@ -215,7 +216,7 @@ namespace Teltazo.SolidsSharp.Polygon
 				for (int i = range.Item1; i < range.Item2; i++)
 				{
 					IwSSVertex vertex = SSVertices[i];
-					if (tweaker.HasTweakInLocalCoordinates(vertex.ControlMeshParent, vertex.m_history, out IwVector3d tweak))
+					if (vertex.ControlMeshParent != null && tweaker.HasTweak(vertex.ControlMeshParent.UniqueId, vertex.m_history, out IwVector3d tweak))
 					{
 						vertex.m_point = vertex.m_point + tweak;
 					}
