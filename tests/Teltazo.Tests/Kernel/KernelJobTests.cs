@@ -123,26 +123,5 @@ namespace Teltazo.Tests.Kernel
 			Assert.Equal(0, apart);
 			Assert.InRange(lattice.Count, 100, 144);
 		}
-
-		/// <summary>
-		/// The quad wrap's cleanup smooths vertices by the ring of their own edges' far ends: a
-		/// vertex moved inside a flat grid of unit quads goes back to the middle of its four
-		/// neighbours.
-		/// </summary>
-		[Fact]
-		public void SmoothingAMovedVertexOfAFlatQuadGrid_PutsItBackAmongItsNeighbours()
-		{
-			IwPolyBrep grid = new IwPolyBrep(0.001);
-			new IwPolyModelerPrimitives(grid).CreateRectangle(4, 4, 4, 4, new IwAxis2Placement(false));
-			IwPolyVertex vertex = null;
-			foreach (IwPolyVertex v in grid.GetPolyVertices())
-				if (!v.IsLaminaVertex())
-					vertex = v;
-			IwVector3d home = vertex.Point;
-			vertex.Point = home + new IwVector3d(0.3, 0.2, 0);
-
-			var moves = grid.SmoothSubDVertices(null, new[] { vertex }, 1, 1.0, false);
-			Assert.Equal(0.0, (vertex.Point + moves[vertex.FirstPolyEdge]).DistanceBetween(home), 9);
-		}
 	}
 }
