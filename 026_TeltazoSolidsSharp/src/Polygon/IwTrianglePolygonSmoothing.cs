@@ -201,10 +201,11 @@ namespace Teltazo.SolidsSharp.Polygon
                         {
                             continue;
                         }
-                        // Positive when the vertex sits farther from the original than the shell
-                        // distance and negative when closer. Vertices without a slider keep the
-                        // default zero and are skipped below.
-                        distances[k] = distanceSliders[v].DistanceToOriginal - shellDistance;
+                        // The step along the sliding vector that brings the vertex to the shell
+                        // distance: the vector points toward the original for an inward shell and
+                        // away from it for an outward one, as FindOptimalSliderDistance slides.
+                        // Vertices without a slider keep the default zero and are skipped below.
+                        distances[k] = shellDistance - distanceSliders[v].DistanceToOriginal;
                     }
                 });
 
@@ -222,10 +223,11 @@ namespace Teltazo.SolidsSharp.Polygon
                     // when the gaps were filled, so this lookup finds an entry.
                     var aDistanceSlider = distanceSliders[currentVertix];
                     // Moves by the full remaining gap along the sliding vector. For example,
-                    // DistanceToOriginal 1.3 with shellDistance 1.0 gives d = 0.3 and a step of
-                    // 0.3 times SlidingVector. The slider's distance is not re-measured here, so
-                    // each of the five passes applies the same d again.
+                    // DistanceToOriginal 1.3 with shellDistance 1.0 gives d = -0.3, a step of 0.3
+                    // back toward the original. The slider then holds the distance moved to, so
+                    // the later passes do not apply the same d again.
                     currentVertix.Point = currentVertix.Point + (d) * aDistanceSlider.SlidingVector;
+                    aDistanceSlider.DistanceToOriginal = shellDistance;
                 }
             }
         }
