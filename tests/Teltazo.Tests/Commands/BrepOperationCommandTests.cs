@@ -267,6 +267,29 @@ namespace Teltazo.Tests.Commands
 		}
 
 		[Fact]
+		public void PowerThickenOfASheet_IsASolidAboutOneThick()
+		{
+			var (kept, closed, volume) = app.RunInNewDocument(() =>
+			{
+				// The kernel's 10 x 10 rectangle sheet at z = 0, facing up.
+				IwBrep rectangle = IwPrimitiveCreation.CreateRectangle(1e-4, 10, 10, new IwAxis2Placement(new IwVector3d(0, 0, 0)));
+				VPGARealBrepObject sheet = Global.OpenContext.AddBrep(rectangle, new DisplayParameters { m_angleTolDeg = 25, m_chordHeightPercent = 0.005 }, null);
+				Global.OpenContext.ObjectExec.Select(sheet, SelectAction.ClearSelectionListFirst);
+				UIBrepModelingCommands.PowerThickenCommand.Execute(null);
+				var mode = (PowerThickenCmdMode)Global.CommandModeController.CurrentCommandMode;
+				PowerThickenCmd command = mode.BrepCommand;
+				// Distance 1, inward, by default.
+				mode.AcceptAndPopCommandMode();
+				IwBrep solid = command.IsDisposed ? null : command.ResultingPartBrep.Brep;
+				return (solid != null, solid?.IsManifoldSolid() == true, solid == null ? 0.0 : Volume(solid));
+			});
+
+			Assert.True(kept);
+			Assert.True(closed);
+			Assert.InRange(volume, 97.0, 103.0);
+		}
+
+		[Fact]
 		public void PowerThickenWhoseJobFails_LeavesTheSheet()
 		{
 			var (visible, faces, disposed) = app.RunInNewDocument(() =>
