@@ -214,8 +214,7 @@ namespace Teltazo.SolidsSharp.Applications
 
         if (m_levelIterations >= max_iters)
         {
-          // Orientations are frozen before positions. freeze_ivars_positions_impl reads m_Q,
-          // so it then sees the frozen directions.
+          // Orientations are frozen before positions.
           if ((--m_level) < 0)
           {
             // Both freeze methods set m_frozenQ afterwards, so the orientation freeze runs only
@@ -249,93 +248,11 @@ namespace Teltazo.SolidsSharp.Applications
       m_optimizeOrientations = false;
     }
     /// <summary>
-    /// Works out, for each interior vertex, the lattice indices its links join. The solved
-    /// samples in m_O are left as they are.
+    /// Marks the solve as frozen once the last level is done. The solved samples in m_O are
+    /// left as they are.
     /// </summary>
     public void freeze_ivars_positions_impl(int level)
     {
-      IwVector3d[] Qs = (m_res.m_Q[level]).DataArray;
-      IwVector3d[] normalVecs = m_res.m_meshes[level].NormalVectors.DataArray;
-      IwVector3d[] vertexPoints = m_res.m_meshes[level].VertexPoints.DataArray;
-      IwVector3d[] Os = (m_res.m_O[level]).DataArray;
-      double[] areas = (m_res.m_quadSizes[level]).DataArray;
-      IwMeshAdjacencyMatrix adjacencyMatrix = (m_res.m_adjs[level]);
-
-      double s = m_res.m_quadSize;
-      double inv_scale = 1.0 / s;
-
-      int verticesSize = m_res.m_meshes[level].VertexPoints.Size;
-      int processorCount = System.Environment.ProcessorCount;
-
-      // Both bounds are clamped to at least 1 because Partitioner.Create rejects an empty range
-      // and a chunk size below 1. For example, 10 vertices on 4 cores gives chunks of 2.
-      var partitioner = Partitioner.Create(0, Math.Max(1, verticesSize), Math.Max(1, verticesSize / processorCount));
-
-      var range0 = Parallel.ForEach(partitioner, (range) =>
-      {
-        for (int ai = range.Item1; ai < range.Item2; ++ai)
-        {
-          if (adjacencyMatrix.IsBoundaryIndex(ai))
-          {
-            continue;
-          }
-
-          double area = areas[ai];
-          IwVector3d normal = normalVecs[ai];
-          // Unitized returns a unit-length copy, so the stored field is not changed here.
-          IwVector3d q0 = Qs[ai].Unitized();
-          IwVector3d p0 = vertexPoints[ai];
-
-          double weight = 0.0;
-          IwVector3d average = new IwVector3d(0, 0, 0);
-
-          int axesSize = adjacencyMatrix.GetValencyForIndex(ai);
-          for (int i = 0; i < axesSize; i++)
-          {
-
-            var adjIndex = (int)adjacencyMatrix.GetIndexForNeighbor(ai, i);
-
-            if (adjIndex < 0)
-              continue;
-
-
-            var adj_area = areas[adjIndex];
-            var adj_o = Os[adjIndex];
-            var adj_p = vertexPoints[adjIndex];
-            var adj_n = normalVecs[adjIndex];
-            var adj_q = Qs[adjIndex].Unitized();
-
-            // Each neighbour weight is the mean of the two areas divided by s². Areas 1 and 3 with
-            // s = 2 give (1 + 3) * 0.25 * 0.25 * 0.5 = 0.125.
-            var position_k_area = (area + adj_area) * inv_scale * inv_scale * 0.5;
-            var cross = normal * q0;
-            double error0 = 0.0;
-            IwIntVector2d shift0, shift1;
-            double error1 = 0.0;
-
-            compat_position_extrinsic_index_4(p0, normal, q0, (p0 - cross * (s * 0.5)), s, adj_p, adj_n, adj_q, (adj_p - (adj_n * adj_q) * (s * 0.5)),
-              s, out error0, out shift0, out shift1);
-
-            var ref_shift0 = shift0;
-
-            IwVector3d ref_shift0_f = (normal * (q0 * ref_shift0.x)) + (normal * (cross * ref_shift0.y));
-            IwVector3d puv = p0 + ref_shift0_f * s;
-
-            // The sides are swapped here, so shift1 receives the neighbour's lattice index and
-            // shift0 receives this vertex's.
-            compat_position_extrinsic_index_4(adj_p, adj_n, adj_q, (adj_p - (adj_n * adj_q) * (s * 0.5)), s, p0, normal, q0, p0 - cross * (s * 0.5), s,
-                                              out error1, out shift1, out shift0);
-
-            var ref_shift1 = shift1;
-            IwVector3d ref_shift1_f = adj_n * (adj_q * ref_shift1.x) + (adj_n * (q0 * ref_shift1.y));
-            IwVector3d quv = adj_p + ref_shift1_f * s;
-
-            weight += position_k_area;
-            average += q0 * position_k_area + puv + quv;
-          }
-        }
-      });
-
       m_res.m_frozenQ = true;
 
       return;
