@@ -24,9 +24,56 @@ namespace Teltazo.SolidsSharp.Applications
 
 			IwTArray<IwPolyEdge> boundaryEdges = result.GetLaminaEdges();
 
-            // The collection was taken before any change, so later passes must skip edges that
-            // earlier removals disposed of.
-            foreach(IwPolyEdge boundaryEdge in boundaryEdges)
+            // Now the triangles adjacent to boundaries
+            foreach (IwPolyEdge boundaryEdge in boundaryEdges)
+            {
+                // Earlier merges in this pass may have disposed of edges held in this collection.
+                if (boundaryEdge.IsDisposed)
+                {
+                    continue;
+                }
+
+                // A triangle with a side on the boundary is merged with the quad beside it.
+                if (boundaryEdge.PolyFace.GetNumberOfPolyEdges() == 3)
+                {
+					// remove edge to the next quad
+					IwPolyVertex quadVertex = boundaryEdge.CCWPolyEdge.EndVertex;
+					// A triangle whose next side is open too (two sides on the boundary) merges
+					// with nothing here; it is merged through its other boundary side instead.
+					if (!result.RemoveEdgeBetweenCoplanarFaces(boundaryEdge.CCWPolyEdge, true, null))
+						continue;
+
+                    IwPolyEdge boundaryToFix = boundaryEdge;
+
+                    // If the merge left no valence-2 vertex there is nothing to straighten, so the
+                    // loop moves on.
+                    if (boundaryToFix.EndVertex.ComputeValence() != 2)
+                    {
+                        continue;
+                    }
+
+					// Extend the edge to the next quad
+					//
+					IwVector3d endPnt = IwGeometryUtilities.LineClosestPoint(boundaryToFix.StartPoint, boundaryToFix.CCWVector, quadVertex.Point);
+                    // The extended point is snapped to the scan mesh only when a point lies within
+                    // the tolerance; otherwise the line point is kept.
+                    mesh.ClosestPoint(endPnt, result.Tolerance, out bool found, out IwVector3d closestPnt);
+                    if (found)
+                    {
+                        endPnt = closestPnt;
+                    }
+					boundaryToFix.StartVertex.Point = endPnt;
+
+					
+                    // Removing the now-collinear vertex leaves a single boundary edge.
+                    result.RemoveVertexUnSplitPolyEdge(boundaryToFix.CCWPolyEdge, out _);
+                }
+            }
+            
+
+            // This pass comes after the triangle merges, which can leave such a kink in a
+            // five-sided face; it reads the boundary edges the merges left.
+            foreach(IwPolyEdge boundaryEdge in result.GetLaminaEdges())
             {
                 // A boundary vertex with only two edges is a kink in a single face rather than a
                 // real corner of the mesh.
@@ -60,50 +107,6 @@ namespace Teltazo.SolidsSharp.Applications
             }
 
             
-            // Now the triangles adjacent to boundaries
-            foreach (IwPolyEdge boundaryEdge in boundaryEdges)
-            {
-                // The first pass may have disposed of edges held in this collection.
-                if (boundaryEdge.IsDisposed)
-                {
-                    continue;
-                }
-
-                // A triangle with a side on the boundary is merged with the quad beside it.
-                if (boundaryEdge.PolyFace.GetNumberOfPolyEdges() == 3)
-                {
-					// remove edge to the next quad
-					IwPolyVertex quadVertex = boundaryEdge.CCWPolyEdge.EndVertex;
-					result.RemoveEdgeBetweenCoplanarFaces(boundaryEdge.CCWPolyEdge, true, null);
-
-                    IwPolyEdge boundaryToFix = boundaryEdge;
-
-                    // If the merge left no valence-2 vertex there is nothing to straighten, so the
-                    // loop moves on.
-                    if (boundaryToFix.EndVertex.ComputeValence() != 2)
-                    {
-                        continue;
-                    }
-
-					// Extend the edge to the next quad
-					//
-					IwVector3d endPnt = IwGeometryUtilities.LineClosestPoint(boundaryToFix.StartPoint, boundaryToFix.CCWVector, quadVertex.Point);
-                    // The extended point is snapped to the scan mesh only when a point lies within
-                    // the tolerance; otherwise the line point is kept.
-                    mesh.ClosestPoint(endPnt, result.Tolerance, out bool found, out IwVector3d closestPnt);
-                    if (found)
-                    {
-                        endPnt = closestPnt;
-                    }
-					boundaryToFix.StartVertex.Point = endPnt;
-
-					
-                    // Removing the now-collinear vertex leaves a single boundary edge.
-                    result.RemoveVertexUnSplitPolyEdge(boundaryToFix.CCWPolyEdge, out _);
-                }
-            }
-            
-
             // check that there are no 2 valence vertices remaining
             boundaryEdges = result.GetLaminaEdges();
             foreach (IwPolyEdge boundaryEdge in boundaryEdges)

@@ -271,9 +271,8 @@ namespace Teltazo.Tests.Commands
 		{
 			var (kept, closed, volume) = app.RunInNewDocument(() =>
 			{
-				// The kernel's 10 x 10 rectangle sheet at z = 0, facing up.
-				IwBrep rectangle = IwPrimitiveCreation.CreateRectangle(1e-4, 10, 10, new IwAxis2Placement(new IwVector3d(0, 0, 0)));
-				VPGARealBrepObject sheet = Global.OpenContext.AddBrep(rectangle, new DisplayParameters { m_angleTolDeg = 25, m_chordHeightPercent = 0.005 }, null);
+				// A 10 x 10 sheet: the bottom face of a 10 x 10 x 1 box, its other faces deleted.
+				VPGARealBrepObject sheet = OpenBox(0, 1, (low, high) => high > 0.5);
 				Global.OpenContext.ObjectExec.Select(sheet, SelectAction.ClearSelectionListFirst);
 				UIBrepModelingCommands.PowerThickenCommand.Execute(null);
 				var mode = (PowerThickenCmdMode)Global.CommandModeController.CurrentCommandMode;
