@@ -12,8 +12,7 @@ namespace Teltazo.SolidsSharp.Surface
          */
         internal void EvaluatePoint(IwVector2d uv, out IwVector3d point)
         {
-            // The scratch buffers are cached on the instance and reused on every call, so
-            // concurrent evaluations on one surface overwrite each other's basis values. A length
+            // The scratch buffers are made once per thread and reused on every call. A length
             // of 32 allows at most degree 31, because a span has degree + 1 nonzero basis
             // functions.
             if (m_uBasisBuffer == null)

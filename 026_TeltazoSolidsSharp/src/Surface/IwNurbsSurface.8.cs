@@ -8,22 +8,22 @@ namespace Teltazo.SolidsSharp.Surface
 {
     public partial class IwNurbsSurface
     {
-        // Evaluation buffers kept on the instance and reused across calls (IwNurbsSurface.2.cs).
-        private double[] m_uBasisBuffer;
-        private double[] m_vBasisBuffer;
-        private IwVector4d[] m_pointRowBuffer;
-        private double[] m_isoBasisBuffer;
-        private double[][] m_uBasisDerivatives;
-        private double[][] m_vBasisDerivatives;
-        private IwVector3d[] m_rowDerivatives;
-        private double[] m_rowWeightDerivatives;
-        private IwVector3d[][] m_uDerivativeMatrix;
-        private IwVector3d[][] m_vDerivativeMatrix;
-        private IwVector3d[][] m_tangentMatrix;
-        private IwVector3d[][] m_homogeneousDerivativeMatrix;
-        private double[][] m_weightDerivativeMatrix;
-        private double[] m_isoCurveBasisBuffer;
-        private IwTArray<double> m_snapKnotBuffer;
+        // Evaluation buffers of IwNurbsSurface.2.cs, one set per thread, reused across calls.
+        [ThreadStatic] private static double[] m_uBasisBuffer;
+        [ThreadStatic] private static double[] m_vBasisBuffer;
+        [ThreadStatic] private static IwVector4d[] m_pointRowBuffer;
+        [ThreadStatic] private static double[] m_isoBasisBuffer;
+        [ThreadStatic] private static double[][] m_uBasisDerivatives;
+        [ThreadStatic] private static double[][] m_vBasisDerivatives;
+        [ThreadStatic] private static IwVector3d[] m_rowDerivatives;
+        [ThreadStatic] private static double[] m_rowWeightDerivatives;
+        [ThreadStatic] private static IwVector3d[][] m_uDerivativeMatrix;
+        [ThreadStatic] private static IwVector3d[][] m_vDerivativeMatrix;
+        [ThreadStatic] private static IwVector3d[][] m_tangentMatrix;
+        [ThreadStatic] private static IwVector3d[][] m_homogeneousDerivativeMatrix;
+        [ThreadStatic] private static double[][] m_weightDerivativeMatrix;
+        [ThreadStatic] private static double[] m_isoCurveBasisBuffer;
+        [ThreadStatic] private static IwTArray<double> m_snapKnotBuffer;
 
         /// <summary>
         /// Reads a surface written by BinaryWrite: degrees, control point counts and a rational

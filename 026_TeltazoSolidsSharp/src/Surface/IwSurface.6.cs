@@ -11,10 +11,10 @@ namespace Teltazo.SolidsSharp.Surface
     /// </summary>
     public abstract partial class IwSurface : IwAObject
     {
-        // Per-instance evaluation buffers of the methods below, made on first use.
-        [NonSerialized] private IwVector3d[] alf;
-        [NonSerialized] private IwVector2d[] alg;
-        [NonSerialized] private IwVector3d[,] alh, ali, alj;
+        // Thread-static evaluation buffers of the methods below, made on first use.
+        [ThreadStatic] private static IwVector3d[] alf;
+        [ThreadStatic] private static IwVector2d[] alg;
+        [ThreadStatic] private static IwVector3d[,] alh, ali, alj;
 
         ///***************************************Methods*****************************************///
 
@@ -445,8 +445,7 @@ namespace Teltazo.SolidsSharp.Surface
             out IwVector2d aResultingUVPoint)
         {
 
-            // These buffers are kept on the instance and reused on every call, so calls on the
-            // same surface share them.
+            // These buffers are made once per thread and reused on every call.
             if (alf == null)
             {
                 alf = new IwVector3d[1];

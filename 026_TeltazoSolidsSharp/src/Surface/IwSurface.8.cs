@@ -16,8 +16,8 @@ namespace Teltazo.SolidsSharp.Surface
 	/// </summary>
 	public abstract partial class IwSurface : IwAObject
 	{
-		// Per-instance point solver of the method below, made on first use.
-		[NonSerialized] private IwSPGlobalSolverRef aln;
+		// Thread-static point solver of the method below, made on first use.
+		[ThreadStatic] private static IwSPGlobalSolverRef aln;
 		/// <summary>
 		/// Abstract method GlobalPointSolve solves how close a point is to a surface. 
 		/// Searches for a solution (closest point on the surface, surface intersection points) to the point(s) 
@@ -76,8 +76,8 @@ namespace Teltazo.SolidsSharp.Surface
 			// only this call's results.
 			rSolutions.ReSet();
 
-			// The point solver is created once and kept in aln, then re-initialised on each call
-			// with Init, so calls on one surface share it.
+			// The point solver is created once per thread and kept in aln, then re-initialised on
+			// each call with Init.
 			if (aln == null)
 			{
                 aln = new IwSPGlobalSolverRef(new IwVector3d(0.0,0.0,0.0), null, new IwExtent2d());

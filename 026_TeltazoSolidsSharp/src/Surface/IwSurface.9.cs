@@ -12,12 +12,12 @@ namespace Teltazo.SolidsSharp.Surface
     /// </summary>
     public abstract partial class IwSurface : IwAObject
     {
-        // Per-instance solver objects of the method below, made on first use.
-        [NonSerialized] private IwExtentNd alo;
-        [NonSerialized] private IwTArray<bool> alp;
-        [NonSerialized] private IwTArray<double> alq, alr;
-        [NonSerialized] private IwFindPSNormalENFO als;
-        [NonSerialized] private IwLocalSolveNd alt;
+        // Thread-static solver objects of the method below, made on first use.
+        [ThreadStatic] private static IwExtentNd alo;
+        [ThreadStatic] private static IwTArray<bool> alp;
+        [ThreadStatic] private static IwTArray<double> alq, alr;
+        [ThreadStatic] private static IwFindPSNormalENFO als;
+        [ThreadStatic] private static IwLocalSolveNd alt;
         /// <summary>
         /// Given the guess parameters (u,v,t), find an intersection with the input curve. If an intersection does 
         /// not exist within the provided domain and tolerance an iteration error will occur.
@@ -474,8 +474,8 @@ namespace Teltazo.SolidsSharp.Surface
                 eSolverOperation == IwSolverOperationType.Normalize ||
                 eSolverOperation == IwSolverOperationType.NormalizeWithoutDerivatives ||
                 eSolverOperation == IwSolverOperationType.DirectedAtGivenDistance);
-            // The solver objects are created once and cached in fields, then reused on every call.
-            // That sharing means calls on the same surface instance must not overlap.
+            // The solver objects are created once per thread and cached in fields, then reused on
+            // every call.
             if (alo == null)
             {
                 alo = new IwExtentNd(2);
