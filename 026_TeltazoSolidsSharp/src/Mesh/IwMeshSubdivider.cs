@@ -551,7 +551,7 @@ namespace Teltazo.SolidsSharp.Mesh
                 var norm23 = (p2.Normal + p3.Normal)/2.0;
                 var pair12 = new IwPointIndexPair(mid12, -1, norm12, -1);
                 var pair23 = new IwPointIndexPair(mid23, -1, norm23, -1);
-                var s1 = AddTriangle(ref p2, ref pair12, ref pair23);
+                var s1 = AddTriangle(ref pair12, ref p2, ref pair23);
                 var s2 = AddTriangle(ref pair23, ref p3, ref p4);
                 var s3 = AddTriangle(ref pair12, ref pair23, ref p4);
                 var s4 = AddTriangle(ref pair12, ref p4, ref p1);

@@ -81,6 +81,27 @@ namespace Teltazo.Tests.Kernel
 		}
 
 		/// <summary>
+		/// The subdivision the shell offset runs on its meshes (edges to at most 0.5), on a quad
+		/// whose two edges at one corner are the only long ones: every piece faces the quad's way.
+		/// </summary>
+		[Fact]
+		public void SubdividingAQuadWithTwoLongEdgesAtACorner_KeepsEveryPieceFacingItsWay()
+		{
+			string obj = "v 0 0 0\nv 0.6 0 0\nv 0.6 0.6 0\nv 0.2 0.4 0\nf 1 2 3 4\n";
+			IwMesh.ReadFromWavefrontObjFile(null, 1e-6, false, out IwMesh mesh, new IwTArray<IwMaterialDefinition>(), new System.IO.MemoryStream(Encoding.ASCII.GetBytes(obj)));
+			IwMesh pieces = mesh.SubdivideTriangleMesh(0.5);
+
+			var points = new IwTArray<IwVector3d>();
+			var indices = new IwTArray<int>();
+			Assert.Equal(4, pieces.NumberOfFaces);
+			for (int f = 0; f < pieces.NumberOfFaces; f++)
+			{
+				pieces.GetFacePointsAndIndices(f, points, indices);
+				Assert.True(IwVector3d.Cross(points[1] - points[0], points[2] - points[0]).z > 0);
+			}
+		}
+
+		/// <summary>
 		/// The quad wrap's fields (QuadWrapMesh's steps up to OptimizePositions) on a flat 40 x 40
 		/// grid with quad size 4: a direction field with no singular face, and one lattice on which
 		/// the two ends of every edge agree, about one lattice point per quad (11 x 11).
