@@ -497,10 +497,13 @@ public class FileBasedCommands
                 IwTArray<IwVector3d> allTargetRelatedPoints = new IwTArray<IwVector3d>();
                 IwTArray<double> distance = new IwTArray<double>();
 
-                // Editing on the original model is turned off, and one query builds its face caches,
-                // before the parallel distance queries read from it.
+                // Editing on the original model is turned off, one query drops the face caches built
+                // while it was edited, and every face's trimmed cache is built before the parallel
+                // distance queries read from them.
                 exec.OriginalBrep.EditingEnabled = false;
                 IwSSExec.CanGetDistanceToOriginalBrep(exec.OriginalBrep, IwVector3d.Zero, out _, out _, out _);
+                foreach (IwFace originalFace in exec.OriginalBrep.GetFaces())
+                    _ = IwSurface.GetSurfaceCacheRef(originalFace.Surface).Tree;
 
                 tracker.SetCurrentTask("Measuring Results " + convertedBrepFaces.Size.ToString(), 90, 98);
                 tracker.UpdateCurrentTaskPercentage(0.01);
