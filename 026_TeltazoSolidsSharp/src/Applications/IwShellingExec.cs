@@ -2088,7 +2088,7 @@ public class IwShellingExec : IwAObject
 
         bool originalMinimumWasPositive = usePositiveDistanceBehavior;
         bool hasTriedOppositeDir = false;
-        var foundGoodSlider = true;
+        var foundGoodSlider = false;
         var bestTri = IwVector3d.Zero;
         double currWeightedSum = 0.00;
         while (currWeightedSum < 20.00)
@@ -2171,8 +2171,7 @@ public class IwShellingExec : IwAObject
             }
         }
 
-        // foundGoodSlider is never cleared, so after 20 steps the last tried distance is still
-        // recorded.
+        // Only a slide that brought the vertex to the shell distance is recorded.
         if (foundGoodSlider)
         {
             distanceToMove.Add(vertex, acceptableDistance);

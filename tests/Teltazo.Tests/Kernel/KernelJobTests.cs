@@ -102,6 +102,37 @@ namespace Teltazo.Tests.Kernel
 		}
 
 		/// <summary>
+		/// The shell offset's slide of a vertex to the shell distance (-10), 5 under a plane: along
+		/// the plane's normal it moves 5; along the plane it never gets farther, so it is not moved.
+		/// </summary>
+		[Fact]
+		public void SlidingAnOffsetVertex_MovesItOnlyWhereItReachesTheShellDistance()
+		{
+			IwMesh plane = ObjMesh("v -1000 -1000 0\nv 1000 -1000 0\nv 1000 1000 0\nv -1000 1000 0\nf 1 2 3\nf 1 3 4\n");
+			IwPolyBrep poly = ObjMesh("v 50 50 -5\nv 51 50 -5\nv 50 51 -5\nf 1 2 3\n").CreatePolyBrepFromMesh(true);
+			var exec = new IwShellingExec(1.0) { ShellDistance = -10 };
+			var smoother = new IwTrianglePolygonSmoothing(poly);
+			IwPolyVertex vertex = poly.GetPolyVertices()[0];
+
+			var moves = new System.Collections.Generic.List<int>();
+			foreach (var slide in new[] { new IwVector3d(0, 0, 1), new IwVector3d(1, 0, 0) })
+			{
+				var slider = new IwOffsetDistanceSlider(slide);
+				smoother.MeasurePointForSlider(vertex.Point, plane, exec.ShellDistance, false, slider);
+				var move = new System.Collections.Generic.Dictionary<IwPolyVertex, double>();
+				exec.FindOptimalSliderDistance(smoother, vertex, slider, plane, move);
+				moves.Add(move.Count == 0 ? 0 : (int)Math.Round(move[vertex]));
+			}
+			Assert.Equal(new[] { 5, 0 }, moves);
+		}
+
+		private static IwMesh ObjMesh(string obj)
+		{
+			IwMesh.ReadFromWavefrontObjFile(null, 1e-6, true, out IwMesh mesh, new IwTArray<IwMaterialDefinition>(), new System.IO.MemoryStream(Encoding.ASCII.GetBytes(obj)));
+			return mesh;
+		}
+
+		/// <summary>
 		/// The quad wrap's fields (QuadWrapMesh's steps up to OptimizePositions) on a flat 40 x 40
 		/// grid with quad size 4: a direction field with no singular face, and one lattice on which
 		/// the two ends of every edge agree, about one lattice point per quad (11 x 11).
