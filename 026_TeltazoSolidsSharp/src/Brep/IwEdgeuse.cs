@@ -199,8 +199,10 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 		}
 		/// <summary>
-		/// True if this edgeuse and a neighbour in its loopuse ring use the same edge (the loop
-		/// runs along the edge and straight back).
+		/// True if this edgeuse's CW neighbour in its loopuse ring uses the same edge (the loop
+		/// runs along the edge and straight back, and this use leaves the dangling end), as
+		/// IwPolyEdge.IsStrut has it: of a strut's two uses only this one answers true, which
+		/// IwBrep.DeleteEdge and IwFace's loop orientation rely on.
 		/// </summary>
 		public bool IsStrut()
 		{
@@ -209,8 +211,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				return false;
 			}
-			return (m_pCCW != null && m_pCCW != this && m_pCCW.Edge == pEdge) ||
-				(m_pCW != null && m_pCW != this && m_pCW.Edge == pEdge);
+			return m_pCW != null && m_pCW != this && m_pCW.Edge == pEdge;
 		}
 		#endregion Topology links
 

@@ -250,9 +250,8 @@ namespace Teltazo.SolidsSharp.Polygon
                                 //If there's not a t-vertex, next edge endpoint is control cage endpoint.
                                 else
                                 {
-                                    // Without a T-vertex, the endpoint is the far end of the edge,
-                                    // read through its radial.
-                                    endOfEdge = current.Radial.EndVertex.Point;
+                                    // Without a T-vertex, the endpoint is the far end of the edge.
+                                    endOfEdge = current.EndVertex.Point;
 
                                 }
 
@@ -299,7 +298,7 @@ namespace Teltazo.SolidsSharp.Polygon
                                 }
 
                                 //Step to next edge.
-                                current = current.CCWPolyEdge.Radial.CCWPolyEdge;
+                                current = current.CWPolyEdge.Radial;
                                 polyEdgeCount++;
 
                                 // The loop already stops at edgeCount, so this break never changes
@@ -316,8 +315,8 @@ namespace Teltazo.SolidsSharp.Polygon
                             {
                                 // Without a mesh, only edge endpoints are gathered, and face
                                 // centers are not needed.
-                                arrayOfPointsJustTheEdges[polyEdgeCount] = current.Radial.EndVertex.Point;
-                                current = current.CCWPolyEdge.Radial.CCWPolyEdge;
+                                arrayOfPointsJustTheEdges[polyEdgeCount] = current.EndVertex.Point;
+                                current = current.CWPolyEdge.Radial;
                                 polyEdgeCount++;
                                 if (j >= edgeCount - 1)
                                 {
