@@ -532,6 +532,29 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// Relax Selected from its button on the box's picked corner (5, 5, 5), with its panel's
+    /// defaults, and Accept: the corner moves to the centroid of its own ring, the three cage
+    /// vertices one edge off, (5/3, 5/3, 5/3).
+    /// </summary>
+    [Fact]
+    public void RelaxSelectedMovesAPickedCornerToTheCentroidOfItsOwnRing()
+    {
+        IwVector3d corner = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            var vertices = new PolyVertexSelection(sub.SubDExec);
+            IwPolyVertex vertex = sub.SubDExec.ControlMesh.GetPolyVertices().First(v => v.Point.x > 4 && v.Point.y > 4 && v.Point.z > 4);
+            vertices.Add(vertex.UniqueId);
+            sub.SendSelection(vertices);
+            UISubDModelingCommands.RelaxSelectedCommand.Execute(null);
+            ((AbstractSubObjectCommandMode)sub.CommandModeManager.CurrentCommandMode).Accept();
+            return vertex.Point;
+        });
+
+        Assert.True(corner.DistanceBetween(new IwVector3d(5.0 / 3, 5.0 / 3, 5.0 / 3)) < 1e-6, $"{corner.x}, {corner.y}, {corner.z}");
+    }
+
+    /// <summary>
     /// Subdivide Selected on the box's picked top face: the face becomes four quads and its four
     /// neighbours take the new edge points, and the cage stays closed.
     /// </summary>
