@@ -1,9 +1,11 @@
 using System;
+using System.Linq;
 using System.Text;
 using Teltazo.SolidsSharp.Applications;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Construction;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SolidsSharp.Polygon;
 using Xunit;
@@ -124,6 +126,32 @@ namespace Teltazo.Tests.Kernel
 				moves.Add(move.Count == 0 ? 0 : (int)Math.Round(move[vertex]));
 			}
 			Assert.Equal(new[] { 5, 0 }, moves);
+		}
+
+		/// <summary>
+		/// A strut edge from a corner of the kernel's 10 x 10 rectangle sheet to a vertex inside it
+		/// (both uses in the face's one loop), removed as the quad conversion removes its topological
+		/// edges: the face keeps its 4 edges and its 10 x 10 extent.
+		/// </summary>
+		[Fact]
+		public void RemovingAStrutEdgeInsideAFace_KeepsTheFaceOuterLoop()
+		{
+			IwBrep brep = IwPrimitiveCreation.CreateRectangle(1e-6, 10, 10, new IwAxis2Placement(new IwVector3d(0, 0, 0)));
+			brep.EditingEnabled = true;
+			IwFace face = brep.GetFaces()[0];
+			IwVertex corner = brep.GetVertices().First(v => v.Point.Length() < 1e-9);
+			brep.MakeVertexLoop(face, new IwVector3d(5, 5, 0), out IwLoop _, out IwVertex inside);
+			var line = new IwLine(3, corner.Point, inside.Point);
+			brep.MakeEdgeInFace(face, corner, inside, line, null, line.NaturalInterval,
+				IwOrientationType.SameOrientation, 1e-6, out IwEdge _, out IwLoop _, out IwFace _);
+			int strutEdges = face.GetEdges().Size;
+
+			brep.RemoveTopologicalEdgesAndVertices(false);
+
+			var extent = new IwExtent3d();
+			face.CalculateBoundingBox(ref extent);
+			Assert.Equal((5, 1, 4), (strutEdges, brep.GetFaces().Size, face.GetEdges().Size));
+			Assert.Equal((10.0, 10.0), (Math.Round(extent.Max.x - extent.Min.x, 6), Math.Round(extent.Max.y - extent.Min.y, 6)));
 		}
 
 		private static IwMesh ObjMesh(string obj)
