@@ -88,9 +88,7 @@ namespace Teltazo.SolidsSharp.Surface
 
         public override void EvaluatePoint(IwVector2d crUV, out IwVector3d rPoint)
         {
-            // The NURBS evaluator reuses scratch buffers of its own, so callers on several
-            // threads (the shelling's parallel offset) take turns on it.
-            lock (m_pNurb) m_pNurb.EvaluatePoint(crUV, out rPoint);
+            m_pNurb.EvaluatePoint(crUV, out rPoint);
         }
 
         public override void Evaluate(IwVector2d crUV, int lHighestUDeriv, int lHighestVDeriv, bool bUFromLeft, bool bVFromLeft, bool bOnlyUpperHalf, IwVector3d[,] aDerivatives)
@@ -99,7 +97,7 @@ namespace Teltazo.SolidsSharp.Surface
             // lHighestVDeriv is asked for, so the total order is limited.
             int order = Math.Max(lHighestUDeriv, lHighestVDeriv);
             IwVector3d[][] derivatives = IwNurbsSurface.CreateVectorMatrix();
-            lock (m_pNurb) m_pNurb.EvaluateDerivatives(crUV, order, bOnlyUpperHalf, bUFromLeft, bVFromLeft, derivatives);
+            m_pNurb.EvaluateDerivatives(crUV, order, bOnlyUpperHalf, bUFromLeft, bVFromLeft, derivatives);
             for (int i = 0; i <= lHighestUDeriv; i++)
                 for (int j = 0; j <= lHighestVDeriv; j++)
                     if (!bOnlyUpperHalf || i + j <= order)
