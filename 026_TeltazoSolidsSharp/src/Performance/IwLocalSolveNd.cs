@@ -22,7 +22,7 @@ namespace Teltazo.SolidsSharp.Performance
 		private int m_lBoundaryHitLimit = 3;
 
 		/// <summary>
-		/// The square of |F| (or of a Newton step) below which the iteration has converged.
+		/// |F|, or the square of a Newton step, below which the iteration has converged.
 		/// </summary>
 		private double m_dDesiredAccuracy = 1.0e-24;
 
@@ -111,7 +111,7 @@ namespace Teltazo.SolidsSharp.Performance
 					break;
 				}
 				dFSq = NormSq(vF, n);
-				if (bFound || dFSq <= m_dDesiredAccuracy)
+				if (bFound || Math.Sqrt(dFSq) <= m_dDesiredAccuracy)
 				{
 					rbFoundAnswer = true;
 					m_eTerminationReason = IwTerminationReasonType.FoundAnswerConverged;

@@ -71,5 +71,42 @@ namespace Teltazo.Tests.Kernel
 				new IwTArray<IwVector3d>());
 			Assert.Equal(volume, dVolume, 6);
 		}
-	}
+
+		/// <summary>
+		/// The boolean finds where a face's boundary crosses the other body's face by intersecting
+		/// that boundary with the surface (IwSurfaceIntersector.intersect2SurfaceUVBoundaryCurves).
+		/// A boundary of the Power Shell cavity rising through a box's top face near its vertex at
+		/// z = 9.994 (issue 50) was missed: the Newton solve stopped with the two points 1e-10 to
+		/// 2e-9 apart, and the crossing was dropped as not on the surface.
+		/// </summary>
+		[Fact]
+		public void CubicRisingThroughTheTopFaceOfABox_CrossesIt()
+		{
+			IwBrep box = new IwBrep();
+			box.SetTolerance(1e-6, false);
+			new IwPrimitiveCreation(box.InfiniteRegion).CreateBox(10.0, 10.0, 10.0, new IwAxis2Placement(new IwVector3d(0, 0, 0)));
+			IwFace top = null;
+			foreach (IwFace face in box.GetFaces())
+			{
+				var faceBox = new IwExtent3d();
+				face.CalculateBoundingBox(ref faceBox);
+				if (faceBox.Min.z > 9.99)
+					top = face;
+			}
+			var points = new IwTArray<IwVector3d>();
+			points.Add(new IwVector3d(2.525347300229628, 1.01770276512468, 9.993849545099582));
+			points.Add(new IwVector3d(2.5479875159052887, 1.0198821583146964, 10.003523273128515));
+			points.Add(new IwVector3d(2.5914973022074035, 1.0295251131630163, 10.025749802801247));
+			points.Add(new IwVector3d(2.640123212664902, 1.061306860946086, 10.063406045962335));
+			points.Add(new IwVector3d(2.675164295988684, 1.0948114484419822, 10.096405646967701));
+			IwBSplineCurve.CreateControlPointCurve(3, 3, points, null, false, out IwBSplineCurve curve);
+
+			var crossings = new IwSolutionArray();
+			top.Surface.GlobalCurveIntersect(top.Surface.NaturalUVDomain, curve, curve.NaturalInterval, 1e-6, crossings);
+
+			Assert.Single(crossings);
+			curve.EvaluatePoint(crossings[0].m_vStart[0], out IwVector3d crossing);
+			Assert.Equal(10.0, crossing.z, 9);
+		}
+}
 }
