@@ -855,8 +855,6 @@ namespace Teltazo.SolidsSharp.Polygon
 				return;
 			//Compute new positions
 			IwTArray<IwVector3d> newpos = new IwTArray<IwVector3d>();
-			// Entries for vertices that miss the mesh keep the default value set here, and that
-			// value is then written back.
 			newpos.SetSize(vertices.Size);
 			int eleCount = vertices.Size;
 			
@@ -892,10 +890,8 @@ namespace Teltazo.SolidsSharp.Polygon
 								0.01, //Extend projection vector - helps avoid missing vertex on the way in
 								1, //Any direction
 								out hitf, out intersect, out currentVertexLength);
-							if (currentVertexLength != -1)
-							{
-								newpos[i] = intersect;
-							}
+							// A vertex the projection misses (no normal, or no hit) keeps its point.
+							newpos[i] = currentVertexLength != -1 ? intersect : vertices[i].Point;
 						}
 						catch (ObjectDisposedException)
 						{

@@ -129,6 +129,21 @@ namespace Teltazo.Tests.Kernel
 		}
 
 		/// <summary>
+		/// The quad wrap's last step, projecting its vertices onto the offset mesh along their
+		/// normals, on a triangle beside the mesh that no ray hits: its vertices stay where they are.
+		/// </summary>
+		[Fact]
+		public void ProjectingAWrapOntoAMesh_LeavesVerticesItMissesWhereTheyAre()
+		{
+			IwMesh plane = ObjMesh("v -10 -10 0\nv 10 -10 0\nv 10 10 0\nv -10 10 0\nf 1 2 3\nf 1 3 4\n");
+			IwPolyBrep poly = ObjMesh("v 50 50 5\nv 51 50 5\nv 50 51 5\nf 1 2 3\n").CreatePolyBrepFromMesh(true);
+
+			poly.ProjectConstrainedVerticesToMesh(plane);
+
+			Assert.Equal(new[] { 151.0, 15.0 }, new[] { poly.GetPolyVertices().Sum(v => v.Point.x), poly.GetPolyVertices().Sum(v => v.Point.z) });
+		}
+
+		/// <summary>
 		/// A strut edge from a corner of the kernel's 10 x 10 rectangle sheet to a vertex inside it
 		/// (both uses in the face's one loop), removed as the quad conversion removes its topological
 		/// edges: the face keeps its 4 edges and its 10 x 10 extent.
