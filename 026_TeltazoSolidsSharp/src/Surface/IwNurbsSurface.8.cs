@@ -8,23 +8,6 @@ namespace Teltazo.SolidsSharp.Surface
 {
     public partial class IwNurbsSurface
     {
-        // Evaluation buffers of IwNurbsSurface.2.cs, one set per thread, reused across calls.
-        [ThreadStatic] private static double[] m_uBasisBuffer;
-        [ThreadStatic] private static double[] m_vBasisBuffer;
-        [ThreadStatic] private static IwVector4d[] m_pointRowBuffer;
-        [ThreadStatic] private static double[] m_isoBasisBuffer;
-        [ThreadStatic] private static double[][] m_uBasisDerivatives;
-        [ThreadStatic] private static double[][] m_vBasisDerivatives;
-        [ThreadStatic] private static IwVector3d[] m_rowDerivatives;
-        [ThreadStatic] private static double[] m_rowWeightDerivatives;
-        [ThreadStatic] private static IwVector3d[][] m_uDerivativeMatrix;
-        [ThreadStatic] private static IwVector3d[][] m_vDerivativeMatrix;
-        [ThreadStatic] private static IwVector3d[][] m_tangentMatrix;
-        [ThreadStatic] private static IwVector3d[][] m_homogeneousDerivativeMatrix;
-        [ThreadStatic] private static double[][] m_weightDerivativeMatrix;
-        [ThreadStatic] private static double[] m_isoCurveBasisBuffer;
-        [ThreadStatic] private static IwTArray<double> m_snapKnotBuffer;
-
         /// <summary>
         /// Reads a surface written by BinaryWrite: degrees, control point counts and a rational
         /// flag, then the control net row by row (x y z, plus w when rational), then the U and V

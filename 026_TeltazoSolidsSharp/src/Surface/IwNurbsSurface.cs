@@ -41,35 +41,35 @@ namespace Teltazo.SolidsSharp.Surface
         /// and must be allocated before use.
         /// </summary>
         [ThreadStatic]
-        private static double[] s_uBasisCache;
+        private static double[] m_uBasisBuffer;
         [ThreadStatic]
-        private static double[] s_vBasisCache;
+        private static double[] m_vBasisBuffer;
         [ThreadStatic]
-        private static IwVector4d[] s_pointCache;
+        private static IwVector4d[] m_pointRowBuffer;
         [ThreadStatic]
-        private static double[] s_weightCache;
+        private static double[] m_isoBasisBuffer;
         [ThreadStatic]
-        private static double[][] s_uDerivativeCache;
+        private static double[][] m_uBasisDerivatives;
         [ThreadStatic]
-        private static double[][] s_vDerivativeCache;
+        private static double[][] m_vBasisDerivatives;
         [ThreadStatic]
-        private static IwVector3d[] s_vectorCache;
+        private static IwVector3d[] m_rowDerivatives;
         [ThreadStatic]
-        private static double[] s_valueCache;
+        private static double[] m_rowWeightDerivatives;
         [ThreadStatic]
-        private static IwVector3d[][] s_pointGridA;
+        private static IwVector3d[][] m_uDerivativeMatrix;
         [ThreadStatic]
-        private static IwVector3d[][] s_pointGridB;
+        private static IwVector3d[][] m_vDerivativeMatrix;
         [ThreadStatic]
-        private static IwVector3d[][] s_pointGridC;
+        private static IwVector3d[][] m_tangentMatrix;
         [ThreadStatic]
-        private static IwVector3d[][] s_pointGridD;
+        private static IwVector3d[][] m_homogeneousDerivativeMatrix;
         [ThreadStatic]
-        private static double[][] s_weightGrid;
+        private static double[][] m_weightDerivativeMatrix;
         [ThreadStatic]
-        private static double[] s_knotCache;
+        private static double[] m_isoCurveBasisBuffer;
         [ThreadStatic]
-        private static IwTArray<double> s_parameterCache;
+        private static IwTArray<double> m_snapKnotBuffer;
 
         /// <summary>
         /// Constructs a B-Spline surface of degrees uDegree & vDegree from a control net of non-homogenous control points.
