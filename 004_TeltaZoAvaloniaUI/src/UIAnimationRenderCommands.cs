@@ -59,6 +59,7 @@ public static class UIAnimationRenderCommands {
 				o.SetAnimationPreviewDelta(deltas.TryGetValue(o.UniqueGUID, out var delta) ? delta : null);
 				o.SetAnimationPreviewOpacity(opacities.TryGetValue(o.UniqueGUID, out var opacity) ? opacity : null);
 			}
+			Global.RepaintAllViews();
 		}, () => {
 			foreach (var item in previous) {
 				if (item.o.IsDisposed) continue;

@@ -152,6 +152,55 @@ public sealed class BridgeTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// start_animation_render hands the renderer each frame's scene with the keyed motion: a
+    /// 10 x 20 x 30 box keyed 25 along X at 2 s and 50 at 4 s, rendered a frame a second from 0 to
+    /// 4 s, stands at 0, 25 and 50 in the scene files (Scene.glb beside each Job.json, told apart
+    /// by their 67 x 65 size) of the frames at 0, 2 and 4 s.
+    /// </summary>
+    [Fact]
+    public void AnimationRenderHandsTheRendererEachFramesKeyedMotion()
+    {
+        string output = Path.Combine(Path.GetTempPath(), "teltazo-animation-" + System.Guid.NewGuid().ToString("N"));
+        Teltazo.Tests.Rendering.RenderHostFixture.PointAtStandIns();
+        System.DateTime started = System.DateTime.UtcNow;
+        try
+        {
+            JsonElement job = Editing(() =>
+            {
+                var tools = new AnimationTools(Client);
+                JsonElement Execute(string command, object parameters) => Change((session, document, part, state, id)
+                    => tools.ExecuteCommand(command, JsonSerializer.SerializeToElement(parameters), session, document, part, state, id, CancellationToken.None));
+                Change((session, document, part, state, id) => new ModelTools(Client).CreatePrimitive("brep.create_box",
+                    JsonSerializer.SerializeToElement(new { XLength = 10, YWidth = 20, ZHeight = 30 }), session, document, part, state, id, CancellationToken.None));
+                string boxId = Global.OpenContext.GraphicObjContainer.GetChildrenRecursive<VPGABrepObject>().Single(o => o is not VPGAConstructionPlane).UniqueGUID.ToString();
+                string animation = Execute("new_animation", new { name = "Slide" }).GetProperty("animationId").GetString();
+                Execute("set_object_key", new { animationId = animation, objectIds = new[] { boxId }, time = 2, translation = new[] { 25, 0, 0 } });
+                string track = Read(tools.GetAnimation(animation)).GetProperty("tracks")[0].GetProperty("trackId").GetString();
+                Execute("set_object_key", new { animationId = animation, trackId = track, time = 4, translation = new[] { 50, 0, 0 } });
+                Change((session, document, part, state, id) => tools.SetAnimationRenderSettings(animation, JsonSerializer.SerializeToElement(new
+                {
+                    RenderEngineId = "CYCLES", Width = 67, Height = 65, BackgroundMode = "SolidColor", CreateMp4 = false, CameraSource = "Viewport",
+                    FramesPerSecond = 1, RangeMode = "Time", StartTime = 0, EndTime = 4, OutputParentDirectory = output
+                }), session, document, part, state, id, CancellationToken.None));
+                return Finished(Change((session, document, part, state, id)
+                    => tools.StartAnimationRender(animation, JsonSerializer.SerializeToElement(new { }), session, document, part, state, id, CancellationToken.None)));
+            });
+
+            Assert.True(job.GetProperty("state").GetString() == "completed", job.GetProperty("message").GetString());
+            double[] centres = Directory.GetDirectories(Path.Combine(Path.GetTempPath(), "PowerSurfacingRender"), "Blender_*")
+                .Select(folder => Path.Combine(folder, "Job.json"))
+                .Where(file => File.Exists(file) && File.GetLastWriteTimeUtc(file) >= started && File.ReadAllText(file).Contains("\"Width\": 67"))
+                .OrderBy(File.GetLastWriteTimeUtc).Select(file => CentreAlongX(Path.Combine(Path.GetDirectoryName(file), "Scene.glb"))).ToArray();
+            Assert.Equal(5, centres.Length);
+            Assert.Equal(new[] { 0.0, 25, 50 }, new[] { centres[0], centres[2], centres[4] }.Select(x => System.Math.Round(x, 3) + 0.0));
+        }
+        finally
+        {
+            if (Directory.Exists(output)) Directory.Delete(output, true);
+        }
+    }
+
+    /// <summary>
     /// import_model of an OBJ file answers its file as completed and leaves the isometric view;
     /// the HDRI ground then keeps the floor offset it is given as it is enabled.
     /// </summary>
@@ -181,6 +230,17 @@ public sealed class BridgeTests(MainWindowSession app)
         {
             File.Delete(file);
         }
+    }
+
+    /// <summary>The middle of a glTF scene's positions along X, in the 10 wide box's widths of 10.</summary>
+    static double CentreAlongX(string scene)
+    {
+        byte[] bytes = File.ReadAllBytes(scene);
+        JsonElement gltf = JsonDocument.Parse(bytes.AsMemory(20, System.BitConverter.ToInt32(bytes, 12))).RootElement;
+        JsonElement[] positions = gltf.GetProperty("meshes").EnumerateArray().SelectMany(m => m.GetProperty("primitives").EnumerateArray())
+            .Select(p => gltf.GetProperty("accessors")[p.GetProperty("attributes").GetProperty("POSITION").GetInt32()]).ToArray();
+        double min = positions.Min(a => a.GetProperty("min")[0].GetDouble()), max = positions.Max(a => a.GetProperty("max")[0].GetDouble());
+        return (min + max) / 2 / (max - min) * 10;
     }
 
     JsonElement context;
