@@ -82,7 +82,7 @@ public sealed class PresentationTools
     public Task<CallToolResult> CancelJob(string jobId, string sessionId, string requestId, CancellationToken cancellationToken)
         => Call("cancel_job", new { jobId, sessionId }, requestId, cancellationToken);
     /// <summary>
-    /// The image is nested under result.png, unlike capture_viewport, which reads png at the top
+    /// The image is nested under result.data, unlike capture_viewport, which reads png at the top
     /// level of Data.
     /// </summary>
     [McpServerTool(Name = "get_render_image", ReadOnly = true), Description("Return the PNG for a completed render job in this bridge session, up to 10 MiB. Larger renders remain available at the path returned by get_job_status.")]
@@ -95,12 +95,12 @@ public sealed class PresentationTools
             // Read-only, so no requestId is sent and repeating the call is harmless.
             BridgeResponse response = await _bridge.CallAsync("get_render_image", new { jobId }, null, cancellationToken);
             if (!response.Success) return Result(response);
-            // Throws if result.png is missing or is not valid base64. An oversized render arrives
+            // Throws if result.data is missing or is not valid base64. An oversized render arrives
             // as a bridge error instead, and that is returned by the check above.
             return new CallToolResult
             {
                 Content = [ImageContentBlock.FromBytes(
-                    Convert.FromBase64String(response.Data.GetProperty("result").GetProperty("png").GetString()!),
+                    Convert.FromBase64String(response.Data.GetProperty("result").GetProperty("data").GetString()!),
                     "image/png")]
             };
         }

@@ -201,6 +201,37 @@ public sealed class BridgeTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// get_render_image of a finished start_render returns the PNG the render wrote.
+    /// </summary>
+    [Fact]
+    public void RenderImageOfAFinishedRenderIsItsPng()
+    {
+        Teltazo.Tests.Rendering.RenderHostFixture.PointAtStandIns();
+        var (job, image) = Editing(() =>
+        {
+            var tools = new PresentationTools(Client);
+            Change((session, document, part, state, id) => new ModelTools(Client).CreatePrimitive("brep.create_box",
+                JsonSerializer.SerializeToElement(new { XLength = 10, YWidth = 20, ZHeight = 30 }), session, document, part, state, id, CancellationToken.None));
+            JsonElement rendered = Finished(Change((session, document, part, state, id) => tools.StartRender(JsonSerializer.SerializeToElement(new
+            {
+                RenderEngineId = "CYCLES", Width = 64, Height = 64, BackgroundMode = "SolidColor"
+            }), session, document, part, state, id, CancellationToken.None)));
+            Task<CallToolResult> call = tools.GetRenderImage(rendered.GetProperty("id").GetString(), CancellationToken.None);
+            while (!call.IsCompleted)
+            {
+                Dispatcher.UIThread.RunJobs();
+                Thread.Sleep(5);
+            }
+            return (rendered, call.Result);
+        });
+
+        Assert.True(job.GetProperty("state").GetString() == "completed", job.GetProperty("message").GetString());
+        var png = Assert.IsType<ImageContentBlock>(Assert.Single(image.Content));
+        Assert.Equal("image/png", png.MimeType);
+        Assert.Equal(File.ReadAllBytes(job.GetProperty("result").GetProperty("imageFilePath").GetString()), png.DecodedData.ToArray());
+    }
+
+    /// <summary>
     /// import_model of an OBJ file answers its file as completed and leaves the isometric view;
     /// the HDRI ground then keeps the floor offset it is given as it is enabled.
     /// </summary>
