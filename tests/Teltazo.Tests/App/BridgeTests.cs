@@ -152,6 +152,30 @@ public sealed class BridgeTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// set_object_key at -1 s for a box is refused and leaves the animation without a track.
+    /// </summary>
+    [Fact]
+    public void RefusedObjectKeyLeavesTheAnimationsTracksAsTheyWere()
+    {
+        var (refused, tracks) = Editing(() =>
+        {
+            var tools = new AnimationTools(Client);
+            Change((session, document, part, state, id) => new ModelTools(Client).CreatePrimitive("brep.create_box",
+                JsonSerializer.SerializeToElement(new { XLength = 10, YWidth = 20, ZHeight = 30 }), session, document, part, state, id, CancellationToken.None));
+            string boxId = Global.OpenContext.GraphicObjContainer.GetChildrenRecursive<VPGABrepObject>().Single(o => o is not VPGAConstructionPlane).UniqueGUID.ToString();
+            string animation = Change((session, document, part, state, id) => tools.ExecuteCommand("new_animation", JsonSerializer.SerializeToElement(new { name = "Slide" }),
+                session, document, part, state, id, CancellationToken.None)).GetProperty("animationId").GetString();
+            BridgeResponse key = Answer(tools.ExecuteCommand("set_object_key", JsonSerializer.SerializeToElement(new { animationId = animation, objectIds = new[] { boxId }, time = -1, translation = new[] { 10, 0, 0 } }),
+                context.GetProperty("sessionId").GetString(), context.GetProperty("documentId").GetString(), context.GetProperty("partId").GetString(),
+                context.GetProperty("stateToken").GetString(), System.Guid.NewGuid().ToString("D"), CancellationToken.None));
+            return (key, Read(tools.GetAnimation(animation)).GetProperty("tracks").GetArrayLength());
+        });
+
+        Assert.False(refused.Success);
+        Assert.Equal(0, tracks);
+    }
+
+    /// <summary>
     /// start_animation_render hands the renderer each frame's scene with the keyed motion: a
     /// 10 x 20 x 30 box keyed 25 along X at 2 s and 50 at 4 s, rendered a frame a second from 0 to
     /// 4 s, stands at 0, 25 and 50 in the scene files (Scene.glb beside each Job.json, told apart

@@ -102,8 +102,9 @@ public sealed class McpAnimationService : IMcpAnimationHost
         if (commandId != "set_object_key") throw new ArgumentException("Unknown animation command. Call list_animation_commands for available ids.");
         McpSketchInputs.Fields(parameters, "animationId", "trackId", "objectIds", "time", "translation", "rotation");
         IwAnimationSequence sequence = Find(parameters);
-        // The pose is read and checked before a track is made for it.
+        // The time and pose are read and checked before a track is made for them.
         double time = McpSketchInputs.Number(parameters.GetProperty("time"));
+        if (time < 0 || time > 86_400) throw new ArgumentException("time must be 0 to 86400 seconds.");
         IwVector3d move = parameters.TryGetProperty("translation", out JsonElement t) ? McpSketchInputs.Vector(t) : IwVector3d.Zero;
         double[] turn = !parameters.TryGetProperty("rotation", out JsonElement r) ? new double[] { 0, 0, 0, 1 }
             : r.ValueKind == JsonValueKind.Array && r.GetArrayLength() == 4 ? r.EnumerateArray().Select(McpSketchInputs.Number).ToArray() : throw new ArgumentException("rotation must be [x,y,z,w].");
