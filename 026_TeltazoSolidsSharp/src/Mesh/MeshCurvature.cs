@@ -506,7 +506,7 @@ public class MeshCurvature
             // b'.
             double tmp = SphericalParameter * 0.5 * (b * nabla - delta * a) / (b * b);
             IwVector3d tmp2 = (sn - (sp * fr.uQuad + temp1 * tmp) * 2.0 - fr.uLinear * sw) * factor;
-            double tmp3 = -factor * (tmp2.Dot(temp1) + tmp * temp4 + fr.uLinear.Dot(sp) + fr.uQuad * delta + sw * fr.uConstant);
+            double tmp3 = -factor * (tmp2.Dot(temp1) + tmp * temp4 + fr.uLinear.Dot(sp) + fr.uQuad * sdotpp + sw * fr.uConstant);
 
             result[i] = tmp3 + tmp2.Dot(x) + tmp * x.LengthSquared() + fr.uLinear[i] + 2.0 * x[i] * fr.uQuad;
             fr.mCachedGradDeno[i] = delta;
