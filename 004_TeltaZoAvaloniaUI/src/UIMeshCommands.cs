@@ -993,6 +993,9 @@ namespace Teltazo.AvaloniaUI
 			IwTArray<IwVector3d> minKdirs;
 			IwTArray<IwVector3d> maxKdirs;
 
+			// MeshCurvature reads one normal per vertex, as the curvature display and the STL import
+			// give it.
+			vpgaMesh.Mesh.CreateOneToOneNormalPointMapping();
 			var meshCurv = new MeshCurvature(vpgaMesh.Mesh);
 
 			// Curvature is estimated using a filter radius scale of 4.0 and 20 surrounding

@@ -263,4 +263,60 @@ public sealed class MeshEditingTests(MainWindowSession app)
         Assert.Equal(10, fit.Radius, 1);
         Assert.Equal(1, Math.Abs(fit.Axis.z), 6);
     }
+
+    /// <summary>A sphere of radius 10 in 48 sides and 24 bands, its poles single vertices, as an OBJ file's text.</summary>
+    static string Sphere()
+    {
+        var obj = new StringBuilder("v 0 0 -10\nv 0 0 10\n");
+        for (int j = 1; j < 24; j++)
+            for (int i = 0; i < 48; i++)
+            {
+                (double z, double r) = (-10 * Math.Cos(j * Math.PI / 24), 10 * Math.Sin(j * Math.PI / 24));
+                obj.AppendLine(FormattableString.Invariant($"v {r * Math.Cos(i * Math.PI / 24)} {r * Math.Sin(i * Math.PI / 24)} {z}"));
+            }
+        int V(int j, int i) => 3 + (j - 1) * 48 + i % 48;
+        for (int i = 0; i < 48; i++)
+            obj.AppendLine($"f 1 {V(1, i + 1)} {V(1, i)}\nf {V(23, i)} {V(23, i + 1)} 2");
+        for (int j = 1; j < 23; j++)
+            for (int i = 0; i < 48; i++)
+                obj.AppendLine($"f {V(j, i)} {V(j, i + 1)} {V(j + 1, i + 1)} {V(j + 1, i)}");
+        return obj.ToString();
+    }
+
+    /// <summary>A tube of radius 10 about the z axis in 24 sides, 8 rings of 2.5 high, as an OBJ file's text.</summary>
+    static string Tube()
+    {
+        var obj = new StringBuilder();
+        for (int k = 0; k <= 8; k++)
+            for (int i = 0; i < 24; i++)
+                obj.AppendLine(FormattableString.Invariant($"v {10 * Math.Cos(i * Math.PI / 12)} {10 * Math.Sin(i * Math.PI / 12)} {2.5 * k}"));
+        for (int v = 0; v < 8 * 24; v++)
+            obj.AppendLine($"f {v + 1} {v - v % 24 + (v + 1) % 24 + 1} {v - v % 24 + (v + 1) % 24 + 25} {v + 25}");
+        return obj.ToString();
+    }
+
+    /// <summary>
+    /// The mesh imported, edited and locked for reverse engineering (Lock and Rev Eng): the minimum
+    /// and maximum curvatures it leaves on the mesh's vertices.
+    /// </summary>
+    static (double[] Min, double[] Max) Curvatures(string obj)
+    {
+        VPGAMeshObject mesh = ImportObj(obj);
+        Global.OpenContext.ObjectExec.Select(mesh, SelectAction.ClearSelectionListFirst);
+        UIObjectLevelCommands.EditSelectedObjectRibbonCmd.Execute(null);
+        UIMeshCommands.ReverseEngineerMeshRibbonCmd.Execute(null);
+        GlobalCore.UICallback.EndEditing(false);
+        return (mesh.Mesh.VertexCurvaturesMinK.ToArray(), mesh.Mesh.VertexCurvaturesMaxK.ToArray());
+    }
+
+    [Fact]
+    public void LockAndRevEngGivesTheCurvaturesOfASphereAndATube()
+    {
+        var (sphere, tube) = app.RunInNewDocument(() => (Curvatures(Sphere()), Curvatures(Tube())));
+
+        Assert.All(sphere.Min.Concat(sphere.Max), k => Assert.InRange(k, 0.08, 0.12));
+        // Half way up the tube: round it, and along it.
+        Assert.All(tube.Min.Skip(4 * 24).Take(24), k => Assert.InRange(k, 0.09, 0.11));
+        Assert.All(tube.Max.Skip(4 * 24).Take(24), k => Assert.InRange(k, -0.02, 0.02));
+    }
 }
