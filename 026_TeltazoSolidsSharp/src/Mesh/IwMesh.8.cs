@@ -640,9 +640,17 @@ namespace Teltazo.SolidsSharp.Mesh
             IwTArray<IwVector3d> normals = new IwTArray<IwVector3d>();
             foreach (int face in faces)
                 normals.Add(ComputeFaceNormal(face));
-            if (points.Size < 4 || normals.Size < 2 || IwGeometryUtilities.BestFitPlane(normals, null, out IwVector3d axis, out _))
+            if (points.Size < 4 || normals.Size < 2)
                 return null;
-            axis = axis.SnapToOrthogonalPlanes(snapAngle);
+            // The smallest eigenvector of the normals' covariance (BestFitPlane takes the double
+            // eigenvalue of a full ring's normals as degenerate and answers their polygon's normal).
+            IwVector3d[] covariance = new IwVector3d[3];
+            IwGeometryUtilities.CovarianceMatrix3x3(normals, null, covariance);
+            IwVector3d[] directions = new IwVector3d[3];
+            new IwMatrix(covariance[0], covariance[1], covariance[2]).Compute3x3EigenVectors(out int roots, new double[3], directions);
+            if (roots < 2)
+                return null;
+            IwVector3d axis = directions[2].SnapToOrthogonalPlanes(snapAngle);
             if (axis.Length() < 1e-12)
                 return null;
             axis.Unitize();

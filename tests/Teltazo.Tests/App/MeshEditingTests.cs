@@ -254,14 +254,34 @@ public sealed class MeshEditingTests(MainWindowSession app)
         Assert.Equal(1, Math.Abs(fit.Axis.Dot(new IwVector3d(-1, 0, 2) / Math.Sqrt(5))), 6);
     }
 
+    /// <summary>The OBJ text with each vertex moved by the map.</summary>
+    static string Moved(string obj, Func<double, double, double, (double, double, double)> map)
+        => string.Concat(obj.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line =>
+        {
+            if (!line.StartsWith("v "))
+                return line + "\n";
+            double[] c = line[2..].Split(' ').Select(t => double.Parse(t, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            var (x, y, z) = map(c[0], c[1], c[2]);
+            return FormattableString.Invariant($"v {x} {y} {z}\n");
+        }));
+
     [Fact]
     public void CylindricalFitOfACylinderMeshHasItsRadius()
     {
         var (fit, shown) = app.RunInNewDocument(() => FitAllFaces<ImplicitCylinder>(Walls(Circle()), UIMeshCommands.CreateCylindricalFaceGroupRibbonCmd));
+        // Radius 7 along x, and radius 10 turned 30 degrees from z toward x.
+        var (alongX, _) = app.RunInNewDocument(() => FitAllFaces<ImplicitCylinder>(Moved(Walls(Circle()), (x, y, z) => (z, 0.7 * x, 0.7 * y)),
+            UIMeshCommands.CreateCylindricalFaceGroupRibbonCmd));
+        var (tilted, _) = app.RunInNewDocument(() => FitAllFaces<ImplicitCylinder>(Moved(Walls(Circle()), (x, y, z) => (x * Math.Sqrt(0.75) + z / 2, y, z * Math.Sqrt(0.75) - x / 2)),
+            UIMeshCommands.CreateCylindricalFaceGroupRibbonCmd));
 
         Assert.Equal(1, shown);
         Assert.Equal(10, fit.Radius, 1);
         Assert.Equal(1, Math.Abs(fit.Axis.z), 6);
+        Assert.Equal(7, alongX.Radius, 1);
+        Assert.Equal(1, Math.Abs(alongX.Axis.x), 6);
+        Assert.Equal(10, tilted.Radius, 1);
+        Assert.Equal(1, Math.Abs(tilted.Axis.Dot(new IwVector3d(0.5, 0, Math.Sqrt(0.75)))), 6);
     }
 
     /// <summary>A sphere of radius 10 in 48 sides and 24 bands, its poles single vertices, as an OBJ file's text.</summary>
