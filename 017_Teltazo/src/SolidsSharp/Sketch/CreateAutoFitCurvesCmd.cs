@@ -703,7 +703,7 @@ namespace Teltazo.SolidsSharp.Sketch
             {
                 GetOrderedPointsAndHideEdges(arc, pts);
                 if( sketch.CreateArcFromSectionEdges(arc, IwVector3d.Zero, IwVector3d.UnitZ,
-                    out cen, out rad, out axis, out sa, out sweep) == IwStatus.Success)
+                    out cen, out rad, out axis, out sweep, out sa) == IwStatus.Success)
                 {
                     // A sweep of a full turn or more becomes a circle. Its centre is fixed and it
                     // has no end vertices, so the sewing used for lines and arcs does not apply to
