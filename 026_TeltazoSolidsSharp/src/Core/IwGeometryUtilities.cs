@@ -732,6 +732,8 @@ namespace Teltazo.SolidsSharp.Core {
                 }
                 previous = current;
             }
+            // A closed run's steps sum to whole turns only up to rounding (359.9999999999993).
+            angleSpanned = Math.Round(angleSpanned, 9);
             return true;
         }
 

@@ -219,6 +219,23 @@ public sealed class MeshEditingTests(MainWindowSession app)
         Assert.Equal(120, split.Sum(), 1);
     }
 
+    [Fact]
+    public void AutoFitOnTheSectionOfACylinderFitsItsCircle()
+    {
+        var edges = app.RunInNewDocument(() =>
+        {
+            VPGASketchObject sketch = SectionAtZ15(Circle());
+            sketch.SketchExec.ClearSelection();
+            UISketchingCommands.SketchAutoFitCurvesCommand.Execute(null);
+            ((AbstractSubObjectCommandMode)sketch.CommandModeManager.CurrentCommandMode).Accept();
+            return sketch.Sketch.GetEdges().Select(edge => (edge.IsCircle, edge.RadiusOfCirOrArc)).ToArray();
+        });
+
+        var (isCircle, radius) = Assert.Single(edges);
+        Assert.True(isCircle);
+        Assert.Equal(10, radius, 1);
+    }
+
     /// <summary>
     /// The mesh imported, locked for reverse engineering (Edit, Lock and Rev Eng), all its faces
     /// selected (Select All), and the face-group button pressed and its mode accepted: the fitted
