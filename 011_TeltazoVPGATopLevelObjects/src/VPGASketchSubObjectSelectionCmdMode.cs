@@ -120,7 +120,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
 
     public void RefreshAfterCommand()
     {
-        GeomObject.Invalidate(ValidationTypes.None);
+        GeomObject.Invalidate(ValidationTypes.All);
 
         Global.RepaintAllViews();
         SnapGizmoPlacementToSelection();

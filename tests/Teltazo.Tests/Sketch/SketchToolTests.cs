@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Teltazo.AvaloniaUI;
+using Teltazo.CommandModes;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Sketch;
 using Teltazo.SubCommands;
@@ -85,6 +86,43 @@ namespace Teltazo.Tests.Sketch
 			Assert.All(distances, d => Assert.Equal(2.0, d, 6));
 		}
 	
+		[Fact]
+		public void ADimensionRetypedInTheSelectionModeFrom20To15_ExtrudesBy5To750()
+		{
+			double volume = app.RunInNewDocument(() =>
+			{
+				VPGASketchObject sketch = RectangleSketch();
+				int x = (int)(Global.ActiveViewport.Width / 2), y = (int)(Global.ActiveViewport.Height / 2);
+				// Line Length 10 and 20 on two sides that meet (a click on the line, its value typed, a click to place it).
+				IwTArray<IwSketchEdge> edges = sketch.Sketch.GetEdges();
+				foreach (var (edge, value) in new[] { (edges[0], "10"), (edges[2], "20") })
+				{
+					UISketchingCommands.SketchLengthConstraintCommand.Execute(null);
+					var length = (AbstractSubObjectPointCollectionCmdMode)sketch.CommandModeManager.CurrentCommandMode;
+					length.SelectedPoints.Add(new IwSelectedPoint(x, y, default, default, edge.StartPoint, default) { ObjectHit = sketch, SubObjectHit = edge });
+					length.MouseUp(null, new IwMouseData(x, y) { LeftButton = true });
+					length.SendKeyboardString(value);
+					length.MouseUp(null, new IwMouseData(x, y) { LeftButton = true });
+					sketch.CommandModeManager.PopCommandMode(false);
+				}
+				// The 20 dimension selected in the sketch's selection mode and 15 typed.
+				sketch.SketchExec.SelectSubObject(sketch.Sketch.GetDimensions().ToArray().Single(d => Math.Abs(d.Value - 20) < 1e-9), SelectAction.ClearSelectionListFirst);
+				sketch.CommandModeManager.CurrentCommandMode.SendKeyboardString("15");
+				// End Sketch, then Extrude of the sketch selected, by 5.
+				GlobalCore.UICallback.EndEditing(false);
+				Global.OpenContext.ObjectExec.Select(sketch, SelectAction.ClearSelectionListFirst);
+				UIBrepModelingCommands.ExtrudeSketchCommand.Execute(null);
+				var extrude = (ExtrudeSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
+				extrude.DistanceUp = new Distance(5);
+				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+				extrude.GetSingleChild<VPGABrepObject>().Brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25, out double _, out double dVolume,
+					out IwVector3d _, new IwTArray<IwVector3d>());
+				return dVolume;
+			});
+
+			Assert.Equal(10 * 15 * 5, volume, 6);
+		}
+
 		[Fact]
 		public void ExtendOfAShortLineToALineFartherAwayThanItsLength_JoinsThem()
 		{
