@@ -968,14 +968,14 @@ namespace Teltazo.SolidsSharp.Sketch
 						double tol = (1.0e-6) * (1.0 + crnrRadius);
 						//find crve1 parameter from p1.
 						pCurve.Curve.LocalPointSolve(pCurve.Curve.NaturalInterval, IwSolverOperationType.AtGivenDistance,
-							pMidPoint, tol, crnrRadius, null, uIntv.Evaluate(dNormalizedParameters), 
+							pMidPoint, tol, crnrRadius * crnrRadius, null, uIntv.Evaluate(dNormalizedParameters), 
 							out foundSol, ref sol);
 						if (foundSol)
 						{
 							double pCurve1Param = sol.StartValues[0];
 							//use curve 1 parameter as seed to find second point
 							pCurve2.Curve.LocalPointSolve(pCurve2.Curve.NaturalInterval, IwSolverOperationType.AtGivenDistance,
-								pMidPoint, tol, crnrRadius, null, uIntv2.Evaluate(dNormalizedParameters2),
+								pMidPoint, tol, crnrRadius * crnrRadius, null, uIntv2.Evaluate(dNormalizedParameters2),
 								out foundSol, ref sol);
 							if (foundSol)
 							{

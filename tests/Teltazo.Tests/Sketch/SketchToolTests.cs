@@ -236,5 +236,31 @@ namespace Teltazo.Tests.Sketch
 			foreach (IwVector3d end in new[] { new IwVector3d(3, 0, 0), new IwVector3d(0, 3, 0) })
 				Assert.Equal(2, curves.Count(points => points[0].DistanceBetween(end) < 1e-6 || points[4].DistanceBetween(end) < 1e-6));
 		}
+	
+		[Fact]
+		public void SketchFilletOfARectanglesCornerWithARadiusLongerThanItsSides_LeavesTheOutlineClosed()
+		{
+			IwVector3d[] ends = app.RunInNewDocument(() =>
+			{
+				VPGASketchObject sketch = RectangleSketch();
+				// The corner at (0, 0) selected, Fillet, a circular arc picked in the panel's Fillet Type and
+				// 100 in its radius (the sides are 30.9 and 25.7), and done.
+				sketch.SketchExec.SelectSubObject(sketch.Sketch.GetVertices().Single(v => v.Point.Length() < 1e-9), SelectAction.ClearSelectionListFirst);
+				UISketchingCommands.SketchFilletCommand.Execute(null);
+				SketchFilletCmd fillet = ((VPGASketchFilletCmdMode)sketch.CommandModeManager.CurrentCommandMode).CurrentFilletCommand;
+				fillet.FilletType = IwVertexFilletType.CircularArc;
+				fillet.FilletRadius = new Distance(100);
+				sketch.CommandModeManager.PopCommandMode(false);
+				sketch.Sketch.UpdateCurves();
+				return sketch.Sketch.GetVisibleCurves().SelectMany(curve =>
+				{
+					curve.GetEnds(out IwVector3d start, out IwVector3d end);
+					return new[] { start, end };
+				}).ToArray();
+			});
+
+			// Each curve's end meets another curve's end.
+			Assert.All(ends, end => Assert.Equal(2, ends.Count(other => other.DistanceBetween(end) < 1e-6)));
+		}
 	}
 }
