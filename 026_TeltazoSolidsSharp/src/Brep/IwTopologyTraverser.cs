@@ -32,8 +32,9 @@ namespace Teltazo.SolidsSharp.Brep
         }
 
         /// <summary>
-        /// Walks the edges connected to the start vertex, marking each vertex reached, and gathers
-        /// the wire edgeuses and the faceuses of pShell met on the way.
+        /// Walks the edges connected to the start vertex, and through the faces of pShell met on the
+        /// way to all their loops, marking each vertex reached, and gathers the wire edgeuses and
+        /// the faceuses of pShell met on the way.
         /// </summary>
         public void ShellTraversal(IwVertex pStartVertex, IwShell pShell,
             IwTArray<IwEdgeuse> pOptWireEdgeuses = null, IwTArray<IwFaceuse> pOptFaceuses = null)
@@ -63,8 +64,13 @@ namespace Teltazo.SolidsSharp.Brep
                         else
                         {
                             IwFaceuse pFaceuse = pEdgeuse.Faceuse;
-                            if (pFaceuse != null && (pShell == null || pFaceuse.Shell == pShell) && faceuses.Add(pFaceuse) && pOptFaceuses != null)
-                                pOptFaceuses.Add(pFaceuse);
+                            if (pFaceuse != null && (pShell == null || pFaceuse.Shell == pShell) && faceuses.Add(pFaceuse))
+                            {
+                                pOptFaceuses?.Add(pFaceuse);
+                                // A face joins its loops: the vertices of its other loops are reached through it.
+                                foreach (IwVertex pFaceVertex in pFaceuse.Face.GetVertices())
+                                    if (m_visitedVertices.Add(pFaceVertex)) stack.Push(pFaceVertex);
+                            }
                         }
                     }
                     IwVertex pOther = pEdge.GetOtherVertex(pVertex);

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Teltazo.AvaloniaUI;
 using Teltazo.CommandModes;
+using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Sketch;
 using Teltazo.SubCommands;
@@ -86,6 +87,39 @@ namespace Teltazo.Tests.Sketch
 			Assert.All(distances, d => Assert.Equal(2.0, d, 6));
 		}
 	
+		[Fact]
+		public void ARectangleOffsetBy2_ExtrudesBetweenItsOffsetLoops_AndTheNextNewSketchOpens()
+		{
+			var (perimeter, closed, volume, next) = app.RunInNewDocument(() =>
+			{
+				VPGASketchObject sketch = RectangleSketch();
+				// Its four lines selected, Offset, 2 in the panel's distance, and done.
+				IwSketchEdge[] lines = sketch.Sketch.GetEdges().ToArray();
+				foreach (IwSketchEdge line in lines)
+					sketch.SketchExec.SelectSubObject(line, SelectAction.AddToSelectionList);
+				UISketchingCommands.SketchOffsetCurveCommand.Execute(null);
+				((VPGACreateOffsetCurveCmdMode)sketch.CommandModeManager.CurrentCommandMode).CurrentCommand.OffsetDistance = new Distance(2);
+				sketch.CommandModeManager.PopCommandMode(false);
+				// End Sketch, Extrude of the sketch selected by 5, then New Sketch.
+				GlobalCore.UICallback.EndEditing(false);
+				Global.OpenContext.ObjectExec.Select(sketch, SelectAction.ClearSelectionListFirst);
+				UIBrepModelingCommands.ExtrudeSketchCommand.Execute(null);
+				var extrude = (ExtrudeSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
+				extrude.DistanceUp = new Distance(5);
+				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+				IwBrep brep = extrude.GetSingleChild<VPGABrepObject>().Brep;
+				brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25, out double _, out double dVolume, out IwVector3d _,
+					new IwTArray<IwVector3d>());
+				return (lines.Sum(line => line.StartPoint.DistanceBetween(line.EndPoint)), brep.IsManifoldSolid(), dVolume, NewSketch());
+			});
+
+			// The face between the offset loops: the outline 2 outside (rounded at the corners) less the
+			// one 2 inside, 4 x perimeter + 4 pi - 16, extruded by 5.
+			Assert.True(closed);
+			Assert.Equal(5 * (4 * perimeter + 4 * Math.PI - 16), volume, 1.0);
+			Assert.NotNull(next);
+		}
+
 		[Fact]
 		public void ADimensionRetypedInTheSelectionModeFrom20To15_ExtrudesBy5To750()
 		{
