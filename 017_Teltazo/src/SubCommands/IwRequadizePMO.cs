@@ -132,7 +132,7 @@ namespace Teltazo.SubCommands
             polyBrep.DeletePolyFaces(oldFaces, false);
             // The same maps are reused, so reversePointers now also maps each paved face to its
             // copy in polyBrep.
-            polyBrep.CopyFacesFrom(selectedBrep, newreversedFaces, false, true, forwardPointers, reversePointers);
+            polyBrep.CopyFacesFrom(selectedBrep, newreversedFaces, false, true, forwardPointers, reversePointers, true);
             if (m_resultingFaces == null)
                 m_resultingFaces = new IwTArray<IwPolyFace>();
             m_resultingFaces.ReSet();

@@ -532,6 +532,29 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// Topo Cleanup from its button on the four top faces of the box's 24-face cage (Subdivide
+    /// All): the faces are re-covered with quads and no message says that ids were broken.
+    /// </summary>
+    [Fact]
+    public void TopoCleanupOfTheTopFacesOfASubdividedBoxKeepsTheIdsValid()
+    {
+        var boxes = new List<string>();
+        int faces = InEdit(boxes, () =>
+        {
+            VPGASubDObject sub = EditBox();
+            UISubDModelingCommands.SubDSubdivideAll(null, null);
+            double top = sub.SubDExec.ControlMesh.GetPolyFaces().Max(face => face.GetPoint().z);
+            PickFaces(sub, face => face.GetPoint().z > top - 1e-6);
+            int picked = ((PolyFaceSelection)sub.SubDExec.CurrentSelection).GetSelectedFaces().Size;
+            UISubDModelingCommands.SubDTopoCleanupCommand.Execute(null);
+            return picked;
+        });
+
+        Assert.Equal(4, faces);
+        Assert.DoesNotContain(boxes, box => box != null && box.StartsWith("Invalid UniqueID"));
+    }
+
+    /// <summary>
     /// Relax Selected from its button on the box's picked corner (5, 5, 5), with its panel's
     /// defaults, and Accept: the corner moves to the centroid of its own ring, the three cage
     /// vertices one edge off, (5/3, 5/3, 5/3).
