@@ -31,8 +31,9 @@ namespace Teltazo.AvaloniaUI
                 {
                     foreach (AbstractTopLevelCommand cmd in part.GetOrderedCommands())
                     {
-                        // Parts and their rollback markers frame the history; they are no steps of it.
-                        if (cmd.IsDisposed || cmd is PartHistoryContainer || cmd is RollbackCommand)
+                        // Parts and their rollback markers frame the history, and a Sub-D lives in
+                        // its container (its edit starts there); they are no steps of it.
+                        if (cmd.IsDisposed || cmd is PartHistoryContainer || cmd is RollbackCommand || cmd is SubDContainerCmd)
                             continue;
 
                         // The command's results move up into its part, which draws them, so the

@@ -239,8 +239,8 @@ public sealed class MainWindowTests(MainWindowSession app)
     /// A Sub-D box made in its edit (its box command on the Sub-D's undo stack; ending the edit
     /// converts it) and two B-rep boxes made as their command makes them: three commands in the part
     /// after the new document's three construction planes. The Object tab's Clear History opens its
-    /// window; OK with its boxes ticked leaves the part no command, the Sub-D, its solid and the two
-    /// boxes stay in the part, and the Sub-D's undo stack is empty.
+    /// window; OK with its boxes ticked leaves the part no command but the Sub-D's container, the
+    /// Sub-D, its solid and the two boxes stay in the part, and the Sub-D's undo stack is empty.
     /// </summary>
     [Fact]
     public void ClearHistoryFromItsButtonEmptiesTheTopLevelAndSubObjectHistories()
@@ -262,12 +262,39 @@ public sealed class MainWindowTests(MainWindowSession app)
             using (Window.WindowOpenedEvent.AddClassHandler(typeof(WpfClearHistoryWindow), (w, _) => window = (WpfClearHistoryWindow)w))
                 UIComponentTopLevel.OLATPTab.ClearHistoryButton.Command.Execute(null);
             window.FindControl<Button>("OkButton").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
-            int left = part.GetChildren().Count(item => item is VPGASubDObject || item is VPGARealBrepObject);
+            int left = part.GetChildrenRecursive<AbsGeometricObject>().Count(item => item is VPGASubDObject || item is VPGARealBrepObject);
             return (commandsBefore, Commands(), left, sub.SubDExec.CommandStack.CurrentCommand);
         });
 
-        Assert.Equal((6, 0, 4), (before, after, objects));
+        Assert.Equal((6, 1, 4), (before, after, objects));
         Assert.Null(undo);
+    }
+
+    /// <summary>
+    /// A Sub-D box made and its edit ended, then Clear History with its boxes ticked and OK: Object
+    /// ▸ Edit on the picked Sub-D opens it for editing again, and Sub-D Box is enabled in the edit.
+    /// </summary>
+    [Fact]
+    public void ASubDOpensForEditingAfterClearHistory()
+    {
+        var (editing, box) = app.RunInNewDocument(() =>
+        {
+            using var answering = MainWindowSession.AnswerMessageBoxes(new List<string>());
+            VPGASubDObject sub = SubDEditingTests.EditBox();
+            GlobalCore.UICallback.EndEditing(false);
+            WpfClearHistoryWindow window = null;
+            using (Window.WindowOpenedEvent.AddClassHandler(typeof(WpfClearHistoryWindow), (w, _) => window = (WpfClearHistoryWindow)w))
+                UIComponentTopLevel.OLATPTab.ClearHistoryButton.Command.Execute(null);
+            window.FindControl<Button>("OkButton").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            Global.OpenContext.ObjectExec.Select(sub, SelectAction.ClearSelectionListFirst);
+            UIObjectLevelCommands.EditSelectedObjectRibbonCmd.Execute(null);
+            var result = (Global.CurrentEditingObject == sub, UISubDPrimitiveCommands.SubDBoxCommand.CanExecute(null));
+            GlobalCore.UICallback.EndEditing(false);
+            return result;
+        });
+
+        Assert.True(editing);
+        Assert.True(box);
     }
 
     /// <summary>
