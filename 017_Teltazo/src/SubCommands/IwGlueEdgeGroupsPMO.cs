@@ -133,6 +133,9 @@ namespace Teltazo.SubCommands
 
             for (int i = 0; i < m_EdgeList2.Size; i++)
             {
+                // An edge of a face that the gluing squeezed away (two of its sides glued) is gone.
+                if (m_EdgeList2[i].IsDisposed)
+                    continue;
                 IwTArray<IwPolyEdge> m_edgelist = new IwTArray<IwPolyEdge>();
                 IwPolyVertex TempVert1 = m_EdgeList2[i].StartVertex;
                 IwPolyVertex TempVert2 = m_EdgeList2[i].EndVertex;

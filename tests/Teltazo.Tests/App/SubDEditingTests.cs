@@ -555,6 +555,29 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// On the Bounding Box cage with its top, +x and -x faces deleted, Glue of the -y face's two
+    /// open sides (two open edges that share no vertex): the sides are glued at their midline,
+    /// which squeezes that face away, leaving the bottom and +y faces with 5 open edges.
+    /// </summary>
+    [Fact]
+    public void GlueOfTwoSeparateOpenEdgesJoinsThem()
+    {
+        var (enabled, faces, open) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = RevEngBox();
+            PickFaces(sub, face => face.GetPoint().z > 29 || System.Math.Abs(face.GetPoint().x) > 9);
+            UISubDModelingCommands.GeomDeleteCommand.Execute(null);
+            PickEdges(sub, edge => edge.IsLamina() && edge.StartPoint.y < -9 && System.Math.Abs(edge.EndPoint.z - edge.StartPoint.z) > 1);
+            bool glueEnabled = UISubDModelingCommands.SubdGlueEdgeGroupsCommand.CanExecute(null);
+            UISubDModelingCommands.SubdGlueEdgeGroupsCommand.Execute(null);
+            return (glueEnabled, Faces(sub), OpenEdges(sub));
+        });
+
+        Assert.True(enabled);
+        Assert.Equal((2, 5), (faces, open));
+    }
+
+    /// <summary>
     /// Relax Selected from its button on the box's picked corner (5, 5, 5), with its panel's
     /// defaults, and Accept: the corner moves to the centroid of its own ring, the three cage
     /// vertices one edge off, (5/3, 5/3, 5/3).
