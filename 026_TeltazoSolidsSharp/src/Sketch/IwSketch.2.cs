@@ -290,7 +290,7 @@ public partial class IwSketch : IwTopology
                                 // the last one, and the test uses the end point instead of the
                                 // start point.
                                 int lastInd = resultCurve.Size - i - 1;
-                                minEdge = lastInd;
+                                minEdge = lastInd + 1;
                                 IwPolyEdge candidateEdge = resultCurve[lastInd];
                                 IwVector3d cp1 = candidateEdge.StartPoint;
                                 IwVector3d cp2 = candidateEdge.EndPoint;
@@ -328,9 +328,9 @@ public partial class IwSketch : IwTopology
                                 }
                             }
 
-                            // SetSize keeps the edges before minEdge, which drops the edge where
-                            // the scan stopped and everything after it. If minEdge is 0, nothing
-                            // is removed.
+                            // SetSize keeps the edges up to the one where the scan stopped and
+                            // drops those after it, as the start-side trim keeps the edge where
+                            // its scan stopped.
                             if (minEdge > 0)
                             {
                                 resultCurve.SetSize(minEdge);

@@ -237,6 +237,39 @@ public sealed class MeshEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// A 20 x 10 slot: two sides of 10 in ten pieces each, joined by half circles of radius 5 in 24
+    /// pieces each.
+    /// </summary>
+    static (double, double)[] Slot() => new[] { 1, -1 }.SelectMany(side =>
+        Enumerable.Range(0, 10).Select(i => (side * (i - 5.0), -side * 5.0)).Concat(Enumerable.Range(0, 24).Select(i =>
+            (side * (5 + 5 * Math.Sin(i * Math.PI / 24)), -side * 5 * Math.Cos(i * Math.PI / 24))))).ToArray();
+
+    [Fact]
+    public void AutoFitOnASlotFitsItsTwoArcsAndTwoLinesEndToEnd()
+    {
+        var edges = app.RunInNewDocument(() =>
+        {
+            VPGASketchObject sketch = SectionAtZ15(Slot());
+            sketch.SketchExec.ClearSelection();
+            UISketchingCommands.SketchAutoFitCurvesCommand.Execute(null);
+            var mode = (CreateAutoFitCurvesCmdMode)sketch.CommandModeManager.CurrentCommandMode;
+            // Skip Arcs unticked in the panel.
+            ((CreateAutoFitCurvesCmd)mode.CurrentCommand).SkipArcs = false;
+            mode.Accept();
+            return sketch.Sketch.GetEdges().Select(edge => (IsArc: edge is IwSketchArcEdge,
+                Radius: edge is IwSketchArcEdge ? edge.RadiusOfCirOrArc : 0, Ends: new[] { edge.StartVertex.Point, edge.EndVertex.Point })).ToArray();
+        });
+
+        Assert.Equal(2, edges.Count(edge => !edge.IsArc));
+        Assert.All(edges.Where(edge => edge.IsArc), arc => Assert.Equal(5, arc.Radius, 0.05));
+        Assert.Equal(2, edges.Count(edge => edge.IsArc));
+        // Each curve's ends meet the next curve's: the arcs run from side to side.
+        double gap = edges.SelectMany((edge, i) => edge.Ends.Select(end =>
+            edges.Where((_, j) => j != i).SelectMany(other => other.Ends).Min(other => other.DistanceBetween(end)))).Max();
+        Assert.True(gap < 0.1, $"gap {gap}");
+    }
+
+    /// <summary>
     /// The mesh imported, locked for reverse engineering (Edit, Lock and Rev Eng), all its faces
     /// selected (Select All), and the face-group button pressed and its mode accepted: the fitted
     /// surface of the one group it makes, and how many face-group objects show it.
