@@ -13,8 +13,6 @@ namespace Teltazo.SolidsSharp.Surface
 		/// </summary>
 	    public abstract partial class IwSurface : IwAObject
         {
-		// Thread-static knot buffer of the method below, made on first use.
-		[ThreadStatic] private static IwTArray<double> alu;
 	        /// <summary>
             /// Get the point-based curve of intersection between two surfaces. 
             /// This method may potentially be used for any surface-surface intersection, but is easiest 

@@ -10,10 +10,6 @@ namespace Teltazo.SolidsSharp.Surface
   /// (UV surfaces). </summary>
   public abstract partial class IwSurface : IwAObject
   {
-    // Thread-static buffers of the guess search below, made on first use.
-    [ThreadStatic] private static int[,] alv, alw;
-    [ThreadStatic] private static double[] alx, aly;
-    [ThreadStatic] private static IwVector2d[] alz;
     /// <summary>
     /// A node is reported as outside only when the cache is a surface cache with point testing on,
     /// the face unmodified and a trimmed-surface cache present; every other case keeps the node so

@@ -11,10 +11,6 @@ namespace Teltazo.SolidsSharp.Surface
     /// </summary>
     public abstract partial class IwSurface : IwAObject
     {
-        // Thread-static evaluation buffers of the methods below, made on first use.
-        [ThreadStatic] private static IwVector3d[] alf;
-        [ThreadStatic] private static IwVector2d[] alg;
-        [ThreadStatic] private static IwVector3d[,] alh, ali, alj;
 
         ///***************************************Methods*****************************************///
 

@@ -16,8 +16,6 @@ namespace Teltazo.SolidsSharp.Surface
 	/// </summary>
 	public abstract partial class IwSurface : IwAObject
 	{
-		// Thread-static point solver of the method below, made on first use.
-		[ThreadStatic] private static IwSPGlobalSolverRef aln;
 		/// <summary>
 		/// Abstract method GlobalPointSolve solves how close a point is to a surface. 
 		/// Searches for a solution (closest point on the surface, surface intersection points) to the point(s) 

@@ -12,12 +12,6 @@ namespace Teltazo.SolidsSharp.Surface
     /// </summary>
     public abstract partial class IwSurface : IwAObject
     {
-        // Thread-static solver objects of the method below, made on first use.
-        [ThreadStatic] private static IwExtentNd alo;
-        [ThreadStatic] private static IwTArray<bool> alp;
-        [ThreadStatic] private static IwTArray<double> alq, alr;
-        [ThreadStatic] private static IwFindPSNormalENFO als;
-        [ThreadStatic] private static IwLocalSolveNd alt;
         /// <summary>
         /// Given the guess parameters (u,v,t), find an intersection with the input curve. If an intersection does 
         /// not exist within the provided domain and tolerance an iteration error will occur.

@@ -19,15 +19,15 @@ namespace Teltazo.SolidsSharp.Surface
 		[PersistedIgnore]
 		private object m_pOwner;
 
-		[ThreadStatic] private static IwVector3d[] s_aScratchPoints3d;
+		[ThreadStatic] private static IwVector3d[] alf;
 
-		[ThreadStatic] private static IwVector2d[] s_aScratchPoints2d;
+		[ThreadStatic] private static IwVector2d[] alg;
 
-		[ThreadStatic] private static IwVector3d[,] s_aScratchDerivatives1;
+		[ThreadStatic] private static IwVector3d[,] alh;
 
-		[ThreadStatic] private static IwVector3d[,] s_aScratchDerivatives2;
+		[ThreadStatic] private static IwVector3d[,] ali;
 
-		[ThreadStatic] private static IwVector3d[,] s_aScratchDerivatives3;
+		[ThreadStatic] private static IwVector3d[,] alj;
 
 		[ThreadStatic] private static IwVector3d[,] s_aScratchDerivatives4;
 
@@ -35,31 +35,31 @@ namespace Teltazo.SolidsSharp.Surface
 
 		[ThreadStatic] private static IwTArray<double> s_aScratchValues2;
 
-		[ThreadStatic] private static IwSPGlobalSolverRef s_pGlobalSolver;
+		[ThreadStatic] private static IwSPGlobalSolverRef aln;
 
-		[ThreadStatic] private static IwExtentNd s_sSolverDomain;
+		[ThreadStatic] private static IwExtentNd alo;
 
-		[ThreadStatic] private static IwTArray<bool> s_aScratchFlags;
+		[ThreadStatic] private static IwTArray<bool> alp;
 
-		[ThreadStatic] private static IwTArray<double> s_aScratchValues3;
+		[ThreadStatic] private static IwTArray<double> alq;
 
-		[ThreadStatic] private static IwTArray<double> s_aScratchValues4;
+		[ThreadStatic] private static IwTArray<double> alr;
 
-		[ThreadStatic] private static IwFindPSNormalENFO s_pFindNormalFunction;
+		[ThreadStatic] private static IwFindPSNormalENFO als;
 
-		[ThreadStatic] private static IwLocalSolveNd s_pLocalSolver;
+		[ThreadStatic] private static IwLocalSolveNd alt;
 
-		[ThreadStatic] private static IwTArray<double> s_aScratchValues5;
+		[ThreadStatic] private static IwTArray<double> alu;
 
-		[ThreadStatic] private static int[,] s_aScratchIndices1;
+		[ThreadStatic] private static int[,] alv;
 
-		[ThreadStatic] private static int[,] s_aScratchIndices2;
+		[ThreadStatic] private static int[,] alw;
 
-		[ThreadStatic] private static double[] s_aScratchDoubles1;
+		[ThreadStatic] private static double[] alx;
 
-		[ThreadStatic] private static double[] s_aScratchDoubles2;
+		[ThreadStatic] private static double[] aly;
 
-		[ThreadStatic] private static IwVector2d[] s_aScratchPoints2dB;
+		[ThreadStatic] private static IwVector2d[] alz;
 
 		/// <summary>
 		/// Runs at most once, because IsDisposed is checked first and set last. Observers get the
