@@ -169,7 +169,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
             IwVertex pVertex1 = PointClassVertex(crInBrep);
             IwVertex pVertex2 = PointClassVertex(crInOther);
             if (pVertex1 != null && pVertex2 != null)
+            {
                 Relate(pVertex1, pVertex2);
+                if (pVertex2.Tolerance > pVertex1.Tolerance)
+                    pVertex1.Tolerance = pVertex2.Tolerance;
+            }
         }
 
         private static IwVertex PointClassVertex(IwPointClass crPointClass)
