@@ -104,7 +104,7 @@ public sealed class McpAnimationService : IMcpAnimationHost
         IwAnimationSequence sequence = Find(parameters);
         // The time and pose are read and checked before a track is made for them.
         double time = McpSketchInputs.Number(parameters.GetProperty("time"));
-        if (time < 0 || time > 86_400) throw new ArgumentException("time must be 0 to 86400 seconds.");
+        if (time < 0 || time > AnimationEditor.MaximumTime) throw new ArgumentException("time must be 0 to 86400 seconds.");
         IwVector3d move = parameters.TryGetProperty("translation", out JsonElement t) ? McpSketchInputs.Vector(t) : IwVector3d.Zero;
         double[] turn = !parameters.TryGetProperty("rotation", out JsonElement r) ? new double[] { 0, 0, 0, 1 }
             : r.ValueKind == JsonValueKind.Array && r.GetArrayLength() == 4 ? r.EnumerateArray().Select(McpSketchInputs.Number).ToArray() : throw new ArgumentException("rotation must be [x,y,z,w].");
