@@ -697,7 +697,8 @@ namespace Teltazo.SolidsSharp.Polygon
                 /// <summary>
                 /// This face is triangulated inside a fresh IwPolyBrep, and each triangle is then
                 /// measured against crOriginOfComputation. When the face is not a triangle it is
-                /// moved out of its current brep and stays in pNewBrep after the call.
+                /// moved out of its current brep: MoveFaces rebuilds it in pNewBrep, where it stays
+                /// after the call, and leaves this face empty.
                 /// </summary>
                 public void ComputeProperties(IwVector3d crOriginOfComputation, double dFaceThickness, out double rdArea, out double rdVolume, out IwVector3d rBarycenter, IwTArray<IwVector3d> rMoments)
                 {
@@ -725,12 +726,16 @@ namespace Teltazo.SolidsSharp.Polygon
                                 {
                                         IwStatus status = cThisFace.TriangulateSimple(aPolyFaces);
                                 }
-                        }
 
-                        // The triangulation output holds the extra pieces, and this face stays one
-                        // of the triangles, so it is added to be counted as well. For a face that
-                        // is already a triangle it is the only entry.
-                        aPolyFaces.Add(this);
+                                // The triangulation output holds the extra pieces, and the moved face
+                                // stays one of the triangles, so it is added to be counted as well.
+                                aPolyFaces.Add(cThisFace);
+                        }
+                        else
+                        {
+                                // A face that is already a triangle is the only entry.
+                                aPolyFaces.Add(this);
+                        }
 
                         // initialize the out parameters (some would be best to make a parameter and others return)
                         rdArea = 0;
