@@ -256,7 +256,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
         /// <summary>
         /// Splits the face with a new edge from startVertex to endVertex. Returns false when the
-        /// edge cannot be made; newFace is the face split off by the new edge.
+        /// edge cannot be made (checked as in a flat face when is2DPlanar, else as in a non-planar
+        /// one); newFace is the face split off by the new edge.
         /// </summary>
         protected bool SplitFaceBetweenVertices(IwPolyFace face, IwPolyVertex startVertex, IwPolyVertex endVertex,
             out IwPolyEdge newEdge, out IwPolyFace newFace, bool is2DPlanar)
@@ -265,7 +266,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
             newFace = null;
             IwPolyEdge startEdge;
             IwPolyEdge endEdge;
-            if (!face.CanMakeManifoldEdge(startVertex, endVertex, out startEdge, out endEdge))
+            if (is2DPlanar ? !face.CanMakeManifoldEdge(startVertex, endVertex, out startEdge, out endEdge)
+                : !face.CanMakeManifoldEdgeNonPlanar(startVertex, endVertex, out startEdge, out endEdge))
                 return false;
             IwPolyLoop newLoop;
             face.MakeManifoldEdgeAdvanced(face.PolyBrep, startEdge, endEdge, is2DPlanar, true, true, out newEdge, out newLoop, out newFace, false);
