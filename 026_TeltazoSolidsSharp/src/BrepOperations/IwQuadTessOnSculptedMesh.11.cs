@@ -619,6 +619,21 @@ namespace Teltazo.SolidsSharp.BrepOperations
             return true;
         }
 
+        /// <summary>
+        /// Makes a quad of the face around the edge as MakeQuadFromFaceAndEdge does, unless the
+        /// closing edge would be longer than 1.3 times the longest of the three edges (the limit
+        /// InsertStartingQuadHere sets on closing a quad over three edges).
+        /// </summary>
+        private bool FixNonQuadFaceAtEdge(IwPolyEdge edge)
+        {
+            if (edge.PolyFace == null || edge.CCWPolyEdge.EndPoint.DistanceBetween(edge.CWPolyEdge.StartPoint)
+                > 1.3 * Math.Max(edge.Length(), Math.Max(edge.CWPolyEdge.Length(), edge.CCWPolyEdge.Length())))
+            {
+                return false;
+            }
+            return this.MakeQuadFromFaceAndEdge(edge);
+        }
+
         /// <summary>Merges the start vertices of the two edges at the position Compare2 chooses.</summary>
         private void CombineVerticesSimply(IwPolyEdge edge1, IwPolyEdge edge2, IwTArray<IwPolyFace> facesRemaining)
         {

@@ -396,7 +396,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     if (this.IsQuadFace(radialEdge.PolyFace) == false)
                     {
                         Polygon.IwPolyEdge cwRadialEdge = radialEdge.CWPolyEdge;
-                        bool uselessVar = MakeQuadFromFaceAndEdge(cwRadialEdge);
+                        bool uselessVar = FixNonQuadFaceAtEdge(cwRadialEdge);
                     }
                 }
             }
@@ -408,7 +408,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 {
                     if (this.IsFaceProcessedQuad(radialEdge.PolyFace) == false)
                     {
-                        bool uselessVar = MakeQuadFromFaceAndEdge(radialEdge);
+                        bool uselessVar = FixNonQuadFaceAtEdge(radialEdge);
                     }
                 }
             }
@@ -426,7 +426,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             if (ccwr_endEdge.IsManifold() == true)
                             {
                                 bool uselessVar = 
-                                    MakeQuadFromFaceAndEdge(ccwr_endEdge);
+                                    FixNonQuadFaceAtEdge(ccwr_endEdge);
                             }
                         }
                     }
