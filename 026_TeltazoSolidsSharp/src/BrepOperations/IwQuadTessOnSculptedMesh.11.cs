@@ -78,11 +78,12 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
         /// <summary>
         /// Inserts a quad standing on the edge that ends the row: startScale of the node angle at
-        /// its start and endScale of the angle at its end set the two offsets.
+        /// its start and endScale of the angle at its end set the two offsets. An edge of a quad
+        /// already paved has no room for one.
         /// </summary>
         private IwStatus InsertQuadFromEnd(IwPolyEdge edge, double startScale, double endScale)
         {
-            if (edge == null || edge.IsDisposed || edge.PolyFace == null)
+            if (edge == null || edge.IsDisposed || edge.PolyFace == null || this.IsFaceProcessedQuad(edge.PolyFace))
             {
                 return IwStatus.Error;
             }

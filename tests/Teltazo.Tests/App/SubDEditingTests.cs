@@ -82,18 +82,24 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
-    /// A capped cylinder mesh (r 10, h 30, 24 sides) imported from OBJ, Creation's New Sub-D Using
-    /// Reference on it and the Rev Eng tab's Bounding Box: a 20 x 20 x 30 cage of six faces in edit.
+    /// A capped cylinder mesh (r 10, h 30, n sides, its side split into rows of quads) imported
+    /// from OBJ, Creation's New Sub-D Using Reference on it and the Rev Eng tab's Bounding
+    /// Box: a 20 x 20 x 30 cage of six faces in edit.
     /// </summary>
-    static VPGASubDObject RevEngBox()
+    static VPGASubDObject RevEngBox(int n = 24, int rows = 1)
     {
         var obj = new System.Text.StringBuilder();
-        foreach (double z in new[] { 0.0, 30.0 })
-            for (int i = 0; i < 24; i++)
-                obj.AppendLine(System.FormattableString.Invariant($"v {10 * System.Math.Cos(i * System.Math.PI / 12)} {10 * System.Math.Sin(i * System.Math.PI / 12)} {z}"));
+        for (int k = 0; k <= rows; k++)
+            for (int i = 0; i < n; i++)
+                obj.AppendLine(System.FormattableString.Invariant($"v {10 * System.Math.Cos(i * 2 * System.Math.PI / n)} {10 * System.Math.Sin(i * 2 * System.Math.PI / n)} {30.0 * k / rows}"));
         obj.AppendLine("v 0 0 0").AppendLine("v 0 0 30");
-        for (int i = 1; i <= 24; i++)
-            obj.AppendLine($"f {i} {i % 24 + 1} {i % 24 + 25} {i + 24}").AppendLine($"f {i % 24 + 1} {i} 49").AppendLine($"f {i + 24} {i % 24 + 25} 50");
+        int c = n * (rows + 1);
+        for (int i = 1; i <= n; i++)
+        {
+            for (int k = 0; k < rows; k++)
+                obj.AppendLine($"f {k * n + i} {k * n + i % n + 1} {(k + 1) * n + i % n + 1} {(k + 1) * n + i}");
+            obj.AppendLine($"f {i % n + 1} {i} {c + 1}").AppendLine($"f {rows * n + i} {rows * n + i % n + 1} {c + 2}");
+        }
         Global.OpenContext.ObjectExec.Select(MeshEditingTests.ImportObj(obj.ToString()), SelectAction.ClearSelectionListFirst);
         UIREPrimitiveCommands.NewSubDUsingReferenceCommand.Execute(null);
         UIRevEngCommands.CreateBoundingBoxCommand.Execute(null);
@@ -529,6 +535,27 @@ public sealed class SubDEditingTests(MainWindowSession app)
         });
 
         Assert.Equal((8, 0, 4), (hole, open, sides));
+    }
+
+    /// <summary>
+    /// Smart Fill of the curved 8-edge hole left by the top, +x and -x faces of the Bounding Box
+    /// cage over a 448-triangle cylinder (32 sides in 6 rows), its eight open edges picked: the
+    /// hole is closed with three quads and the cage keeps its eight vertices.
+    /// </summary>
+    [Fact]
+    public void SmartFillClosesACurvedEightEdgeHoleWithQuads()
+    {
+        var (faces, vertices, open, sides) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = RevEngBox(32, 6);
+            PickFaces(sub, face => face.GetPoint().z > 29 || System.Math.Abs(face.GetPoint().x) > 9);
+            UISubDModelingCommands.GeomDeleteCommand.Execute(null);
+            PickEdges(sub, edge => edge.IsLamina());
+            UIComponentRevEng.RETab.SmartFillButton.Command.Execute(null);
+            return (Faces(sub), sub.SubDExec.ControlMesh.GetPolyVertices().Size, OpenEdges(sub), sub.SubDExec.ControlMesh.GetPolyFaces().Select(face => face.GetNumberOfPolyEdges()).Distinct().Single());
+        });
+
+        Assert.Equal((6, 8, 0, 4), (faces, vertices, open, sides));
     }
 
     /// <summary>
