@@ -236,6 +236,31 @@ public sealed class MeshEditingTests(MainWindowSession app)
         Assert.Equal(10, radius, 1);
     }
 
+    [Fact]
+    public void AutoFitOnAClockwiseSectionOfACylinderFitsItsCircle()
+    {
+        // Walls of 27 sides, r 12.5: their section at z = 15 runs clockwise about the sketch's normal.
+        const int n = 27;
+        var edges = app.RunInNewDocument(() =>
+        {
+            VPGASketchObject sketch = SectionAtZ15(Enumerable.Range(0, n).Select(i => (12.5 * Math.Cos(2 * i * Math.PI / n), 12.5 * Math.Sin(2 * i * Math.PI / n))).ToArray());
+            sketch.SketchExec.ClearSelection();
+            UISketchingCommands.SketchAutoFitCurvesCommand.Execute(null);
+            ((AbstractSubObjectCommandMode)sketch.CommandModeManager.CurrentCommandMode).Accept();
+            return sketch.Sketch.GetEdges().Select(edge => (edge.IsCircle, edge.RadiusOfCirOrArc)).ToArray();
+        });
+
+        // Each side, a quad split into two triangles, is cut at its corners (r 12.5) and where the
+        // split crosses z = 15, 15/40 of the way along it: r^2 = 12.5^2 (cos^2(pi/n) + sin^2(pi/n) (2 * 15/40 - 1)^2).
+        // The least-squares circle has the points' mean r^2: r 12.4605. The ring's first point,
+        // counted twice as its last, moves that by under 0.002; the sides' midpoints lie at 12.416.
+        double a = Math.PI / n;
+        double fit = 12.5 * Math.Sqrt((1 + Math.Cos(a) * Math.Cos(a) + Math.Sin(a) * Math.Sin(a) * 0.0625) / 2);
+        var (isCircle, radius) = Assert.Single(edges);
+        Assert.True(isCircle);
+        Assert.Equal(fit, radius, 0.005);
+    }
+
     /// <summary>
     /// A 20 x 10 slot: two sides of 10 in ten pieces each, joined by half circles of radius 5 in 24
     /// pieces each.

@@ -705,10 +705,10 @@ namespace Teltazo.SolidsSharp.Sketch
                 if( sketch.CreateArcFromSectionEdges(arc, IwVector3d.Zero, IwVector3d.UnitZ,
                     out cen, out rad, out axis, out sweep, out sa) == IwStatus.Success)
                 {
-                    // A sweep of a full turn or more becomes a circle. Its centre is fixed and it
-                    // has no end vertices, so the sewing used for lines and arcs does not apply to
-                    // it.
-                    if( sweep >= 360)
+                    // A sweep of a full turn or more, either way round, becomes a circle. Its centre
+                    // is fixed and it has no end vertices, so the sewing used for lines and arcs
+                    // does not apply to it.
+                    if( Math.Abs(sweep) >= 360)
                     {
                         IwSketchCircleEdge c = new IwSketchCircleEdge(sketch, IwSketchEdgeClassification.StandardCurve);
                         IwSketchVertexCreationInfo cenInfo = new IwSketchVertexCreationInfo(Guid.Empty, cen, 0);
