@@ -147,8 +147,8 @@ namespace Teltazo.SolidsSharp.Polygon
 		/// Moves a face of the other brep into the first: the face is rebuilt there with its loops
 		/// and attributes and deleted from the other brep (vertices left without edges stay there).
 		/// Faces moved through the same merge share the vertices they shared before, so their
-		/// common edges are glued again. With glueing, the new edges are also sewn to coincident
-		/// edges of the first brep.
+		/// common edges are glued again and they end in one shell. With glueing, the new edges are
+		/// also sewn to coincident edges of the first brep.
 		/// </summary>
 		public void MoveFace(IwPolyFace pFace, bool b_glueEdges, IwTArray<IwPolyEdge> pOptNewEdges)
 		{
@@ -188,6 +188,14 @@ namespace Teltazo.SolidsSharp.Polygon
 			if (newFace == null)
 			{
 				return;
+			}
+			// A face glued to one moved before joins its shell, as GlueEdges and Sew merge them.
+			foreach (IwPolyEdge edge in newFace.GetPolyEdges())
+			{
+				if (edge.IsManifold() && edge.Radial.PolyFace.PolyShell != newFace.PolyShell)
+				{
+					m_pBrep.MergeShells(edge.Radial.PolyFace.PolyShell, newFace.PolyShell);
+				}
 			}
 			IwTArray<IwPolyLoop> newLoops = newFace.GetPolyLoops();
 			for (int l = 0; l < newLoops.Size && l < sourceVertices.Count; l++)

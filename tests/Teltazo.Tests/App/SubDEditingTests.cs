@@ -605,6 +605,28 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// Erase from the Rev Eng tab's button on the Bounding Box cage's top and +x faces, picked in
+    /// that order: the edge between them is dissolved, its two corners with it, and the 20 x 20 x 30
+    /// box becomes a closed five-sided prism (two triangles, three quads) on its other six corners.
+    /// </summary>
+    [Fact]
+    public void EraseOfTheTopAndThePlusXFacesOfTheBoundingBoxCageLeavesAClosedPrism()
+    {
+        var (faces, vertices, open) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = RevEngBox();
+            var picks = new PolyFaceSelection(sub.SubDExec);
+            picks.Add(sub.SubDExec.ControlMesh.GetPolyFaces().Single(face => face.GetPoint().z > 29).UniqueId);
+            picks.Add(sub.SubDExec.ControlMesh.GetPolyFaces().Single(face => face.GetPoint().x > 9).UniqueId);
+            sub.SendSelection(picks);
+            UIComponentRevEng.RETab.RemoveButton.Command.Execute(null);
+            return (Faces(sub), sub.SubDExec.ControlMesh.GetPolyVertices().Size, OpenEdges(sub));
+        });
+
+        Assert.Equal((5, 6, 0), (faces, vertices, open));
+    }
+
+    /// <summary>
     /// Relax Selected from its button on the box's picked corner (5, 5, 5), with its panel's
     /// defaults, and Accept: the corner moves to the centroid of its own ring, the three cage
     /// vertices one edge off, (5/3, 5/3, 5/3).
