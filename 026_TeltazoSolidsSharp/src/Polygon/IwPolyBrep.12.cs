@@ -190,7 +190,7 @@ namespace Teltazo.SolidsSharp.Polygon
                         int mat = pCurrEData.m_lRadialFwd;
                         int rad = pCurrEData.m_lRadialRev;
                         int mr2 = Math.Max(mat, rad);
-                        edgeMax = Math.Max(ccCurrEIndex, mr2);
+                        edgeMax = Math.Max(edgeMax, ccCurrEIndex);
 
                         IwPolyEdge pCurrE = eColl[ccCurrEIndex];
                         pNewL.PostInsert(pCurrE);

@@ -627,6 +627,39 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// On the box with its top and front (-y) faces deleted (6 open edges, 8 vertices), Glue of the
+    /// -x face's open top edge and the bottom face's open front edge: each end is paired with the
+    /// nearest end of the other edge, so the -x face's open front side, between two paired ends,
+    /// closes up and that face is left a triangle: 4 faces, 8 - 2 = 6 vertices, 6 - 2 - 1 = 3 open
+    /// edges. Undo gives the open box back, and the same Glue again gives the same cage.
+    /// </summary>
+    [Fact]
+    public void GlueUndoneAndRunAgainJoinsTheEdgesAgain()
+    {
+        var (glued, undone, again) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            PickFaces(sub, face => face.GetPoint().z > 4 || face.GetPoint().y < -4);
+            UISubDModelingCommands.GeomDeleteCommand.Execute(null);
+            (int, int, int) Glue()
+            {
+                PickEdges(sub, edge => edge.IsLamina() && (edge.StartPoint.z + edge.EndPoint.z > 9 && edge.StartPoint.x + edge.EndPoint.x < -9
+                    || edge.StartPoint.z + edge.EndPoint.z < -9 && edge.StartPoint.y + edge.EndPoint.y < -9));
+                UISubDModelingCommands.SubdGlueEdgeGroupsCommand.Execute(null);
+                return (Faces(sub), sub.SubDExec.ControlMesh.GetPolyVertices().Size, OpenEdges(sub));
+            }
+            var first = Glue();
+            UISubDModelingCommands.GeomObjectUndo(null, null);
+            var open = (Faces(sub), sub.SubDExec.ControlMesh.GetPolyVertices().Size, OpenEdges(sub));
+            return (first, open, Glue());
+        });
+
+        Assert.Equal((4, 6, 3), glued);
+        Assert.Equal((4, 8, 6), undone);
+        Assert.Equal((4, 6, 3), again);
+    }
+
+    /// <summary>
     /// Relax Selected from its button on the box's picked corner (5, 5, 5), with its panel's
     /// defaults, and Accept: the corner moves to the centroid of its own ring, the three cage
     /// vertices one edge off, (5/3, 5/3, 5/3).
