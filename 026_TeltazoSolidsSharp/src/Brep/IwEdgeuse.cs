@@ -517,7 +517,8 @@ namespace Teltazo.SolidsSharp.Brep
 		/// <summary>
 		/// Makes a trim curve by dropping points of the edge curve onto the surface and
 		/// interpolating their surface parameters (as x, y) at the edge parameters they came
-		/// from, so the trim curve shares the edge's parameters.
+		/// from, so the trim curve shares the edge's parameters. On a surface with no seam the
+		/// surface's DropCurve drops the whole edge instead, when it gives one curve.
 		/// </summary>
 		/// <param name="rdMaxDistanceToSurface">The largest distance of a sample from the surface.</param>
 		/// <param name="rpUVCurve">The trim curve, or null on failure.</param>
@@ -544,6 +545,15 @@ namespace Teltazo.SolidsSharp.Brep
 				vPeriods.SetPeriodicU(true, vDomain.DiagonalVector.x);
 			if (!vPeriods.IsPeriodicV && pSurface.IsClosed(vDomain, IwSrfParamType.VDirection, pEdge.Tolerance))
 				vPeriods.SetPeriodicV(true, vDomain.DiagonalVector.y);
+			// Samples at even steps miss the short pieces of a long edge (the rounded corners of an
+			// offset outline), so a surface with no seam takes the edge dropped whole.
+			IwTArray<IwCurve> aDropped = new IwTArray<IwCurve>();
+			if (!vPeriods.IsPeriodicU && !vPeriods.IsPeriodicV && pSurface.DropCurve(vDomain, pEdge.Curve, vInterval, pEdge.Tolerance,
+				out rdMaxDistanceToSurface, out _, aDropped) == 0 && aDropped.Size == 1)
+			{
+				rpUVCurve = aDropped[0];
+				return;
+			}
 			IwVector2d[] aUV = new IwVector2d[lNumSamples];
 			for (int i = 0; i < lNumSamples; i++)
 			{

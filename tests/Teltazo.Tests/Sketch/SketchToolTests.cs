@@ -121,6 +121,48 @@ namespace Teltazo.Tests.Sketch
 		}
 
 		[Fact]
+		public void ALargerCenterRectangleOffsetBy2_KeepsItsTwoFaces_AndTheNextNewSketchOpens()
+		{
+			var (width, height, areas, next) = app.RunInNewDocument(() =>
+			{
+				// A Center Rectangle by a click at its centre and one at a corner: (19.565, -21.625) to
+				// (163.73, -116.362).
+				VPGASketchObject sketch = NewSketch();
+				UISketchingCommands.SketchCenterRectangleCommand.Execute(null);
+				var corners = sketch.CommandModeManager.CurrentCommandMode;
+				int x = (int)(Global.ActiveViewport.Width / 2), y = (int)(Global.ActiveViewport.Height / 2);
+				foreach (var (px, py) in new[] { (x + 178, y + 134), (x + 318, y + 226) })
+				{
+					corners.MouseMove(null, new IwMouseData(px, py));
+					corners.MouseDown(null, new IwMouseData(px, py) { LeftButton = true });
+					corners.MouseUp(null, new IwMouseData(px, py) { LeftButton = true });
+				}
+				sketch.CommandModeManager.PopCommandMode(false);
+				// Its four lines selected, Offset, 2 in the panel's distance, and done; End Sketch, New Sketch.
+				IwSketchEdge[] lines = sketch.Sketch.GetEdges().ToArray();
+				foreach (IwSketchEdge line in lines)
+					sketch.SketchExec.SelectSubObject(line, SelectAction.AddToSelectionList);
+				UISketchingCommands.SketchOffsetCurveCommand.Execute(null);
+				((VPGACreateOffsetCurveCmdMode)sketch.CommandModeManager.CurrentCommandMode).CurrentCommand.OffsetDistance = new Distance(2);
+				sketch.CommandModeManager.PopCommandMode(false);
+				GlobalCore.UICallback.EndEditing(false);
+				VPGASketchObject nextSketch = NewSketch();
+				IwVector3d[] ends = lines.SelectMany(line => new[] { line.StartPoint, line.EndPoint }).ToArray();
+				return (ends.Max(p => p.x) - ends.Min(p => p.x), ends.Max(p => p.y) - ends.Min(p => p.y),
+					sketch.Sketch.GetFaces().Select(face => face.FaceArea).OrderBy(area => area).ToArray(), nextSketch);
+			});
+
+			// The ring between the outer offset (rounded at the corners, radius 2) and the rectangle:
+			// 2 x perimeter + 4 pi; the island inside the inner offset (mitred): 4 less each way.
+			Assert.Equal(144.165, width, 3);
+			Assert.Equal(94.737, height, 3);
+			Assert.Equal(2, areas.Length);
+			Assert.Equal(4 * (width + height) + 4 * Math.PI, areas[0], 0.5);
+			Assert.Equal((width - 4) * (height - 4), areas[1], 1.0);
+			Assert.NotNull(next);
+		}
+
+		[Fact]
 		public void ADimensionRetypedInTheSelectionModeFrom20To15_ExtrudesBy5To750()
 		{
 			double volume = app.RunInNewDocument(() =>
