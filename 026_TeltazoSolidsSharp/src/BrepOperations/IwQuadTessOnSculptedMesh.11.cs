@@ -243,7 +243,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
         /// <summary>
         /// The ztormal at the start vertex of the edge: the mesh normal at the closest mesh point,
-        /// else the face normal. flipFacing is set when the face faces against the mesh.
+        /// else the face normal. flipFacing is set when the face faces against the mesh. On a mesh
+        /// vertex or edge shared by faces that normal is the first face met, so, as the vertex
+        /// normals of ComputeAxialVertexSphereNormal do, it gives way to the normal sampled away from
+        /// the node (a quarter into its corner) when the two differ by 30 degrees or more.
         /// </summary>
         private IwVector3d ComputeNodeNormal(IwPolyEdge edge, out bool flipFacing)
         {
@@ -253,6 +256,12 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 || meshNormal.IsZeroVector())
             {
                 return faceNormal;
+            }
+            IwVector3d inside = edge.StartPoint + 0.25 * (edge.CCWVector + edge.CWPolyEdge.CWVector);
+            if (this.CanDropPointOnMeshUsingClosestPoint(inside, out IwVector3d _, out IwVector3d insideNormal)
+                && insideNormal.AngleBetweenInDegrees(meshNormal) >= 30.0)
+            {
+                meshNormal = insideNormal;
             }
             flipFacing = !faceNormal.IsZeroVector() && faceNormal.AngleBetweenInDegrees(meshNormal) > 150.0;
             return meshNormal;

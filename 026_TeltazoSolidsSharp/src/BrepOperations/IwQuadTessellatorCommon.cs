@@ -257,7 +257,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
         /// <summary>
         /// Splits the face with a new edge from startVertex to endVertex. Returns false when the
         /// edge cannot be made (checked as in a flat face when is2DPlanar, else as in a non-planar
-        /// one); newFace is the face split off by the new edge.
+        /// one) or when an edge already joins the two vertices (the split would leave a two-sided
+        /// face); newFace is the face split off by the new edge.
         /// </summary>
         protected bool SplitFaceBetweenVertices(IwPolyFace face, IwPolyVertex startVertex, IwPolyVertex endVertex,
             out IwPolyEdge newEdge, out IwPolyFace newFace, bool is2DPlanar)
@@ -266,6 +267,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
             newFace = null;
             IwPolyEdge startEdge;
             IwPolyEdge endEdge;
+            startVertex.FindPolyEdgeBetween(endVertex, out IwPolyEdge edgeBetween);
+            if (edgeBetween != null)
+                return false;
             if (is2DPlanar ? !face.CanMakeManifoldEdge(startVertex, endVertex, out startEdge, out endEdge)
                 : !face.CanMakeManifoldEdgeNonPlanar(startVertex, endVertex, out startEdge, out endEdge))
                 return false;

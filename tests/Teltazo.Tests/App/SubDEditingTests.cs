@@ -559,6 +559,27 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// The same hole over the coarse 96-triangle cylinder (24 sides in one row): the mesh point
+    /// nearest each corner of the cage is a rim vertex that the cap and the side share, yet the
+    /// hole is closed with three quads and the cage keeps its eight vertices.
+    /// </summary>
+    [Fact]
+    public void SmartFillClosesACurvedEightEdgeHoleOverACoarseMeshWithQuads()
+    {
+        var (faces, vertices, open, sides) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = RevEngBox();
+            PickFaces(sub, face => face.GetPoint().z > 29 || System.Math.Abs(face.GetPoint().x) > 9);
+            UISubDModelingCommands.GeomDeleteCommand.Execute(null);
+            PickEdges(sub, edge => edge.IsLamina());
+            UIComponentRevEng.RETab.SmartFillButton.Command.Execute(null);
+            return (Faces(sub), sub.SubDExec.ControlMesh.GetPolyVertices().Size, OpenEdges(sub), sub.SubDExec.ControlMesh.GetPolyFaces().Select(face => face.GetNumberOfPolyEdges()).Distinct().Single());
+        });
+
+        Assert.Equal((6, 8, 0, 4), (faces, vertices, open, sides));
+    }
+
+    /// <summary>
     /// Topo Cleanup from its button on the four top faces of the box's 24-face cage (Subdivide
     /// All): the faces are re-covered with quads and no message says that ids were broken.
     /// </summary>
