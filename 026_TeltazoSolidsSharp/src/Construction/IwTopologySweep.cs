@@ -297,6 +297,7 @@ namespace Teltazo.SolidsSharp.Construction
                     sEdgeTan = -1.0 * sEdgeTan;
                 if (sEdgeTan.Dot(sSideTan) > 0.0)
                     pBrep.FlipFacesOrientation(new IwTArray<IwFace> { pFace });
+                LeadWithUpwardFaceuse(pFace);
             }
             return pFace;
         }
@@ -392,6 +393,7 @@ namespace Teltazo.SolidsSharp.Construction
             IwExtent2d sCapDomain = pFace.UVDomain;
             if (bFlipProfile)
                 pBrep.FlipFacesOrientation(new IwTArray<IwFace> { pFace });
+            LeadWithUpwardFaceuse(pFace);
             if (pCapSurface == null || aLoops.Size == 0)
                 return null;
             IwRegion pNewRegion;
@@ -404,11 +406,24 @@ namespace Teltazo.SolidsSharp.Construction
             // The cap is the profile moved, so it faces the profile's original way: along the sweep.
             if (bFlipProfile == false)
                 pBrep.FlipFacesOrientation(new IwTArray<IwFace> { pCap });
+            LeadWithUpwardFaceuse(pCap);
             SetSame(pFace, pCap);
             m_mToHigher[pFace] = pCap;
             Tag(pCap, IwTagAttribute.IW_TI_END_OF_SWEEP, lRep);
             rNewFaces.Add(pCap);
             return pCap;
+        }
+
+        // The sew's region nesting (IwBrep.DoShellAndRegionFixup) leaves the side of a closed shell's
+        // first faceuse in the shell's region and moves the other side to a new region, so each face
+        // of a swept solid leads its shell with its upward faceuse, the one facing out of the solid
+        // (FlipFacesOrientation turns the face, not the order of its faceuses).
+        private static void LeadWithUpwardFaceuse(IwFace pFace)
+        {
+            IwFaceuse pInward = pFace.UpwardFaceuse.OtherFaceuse;
+            IwShell pShell = pInward.Shell;
+            pShell.Remove(pInward);
+            pShell.PostInsert(pInward);
         }
 
         // The edge of pFace that carries pCurve (the face takes the curves it was made from).

@@ -90,16 +90,18 @@ namespace Teltazo.Tests.Sketch
 		[Fact]
 		public void ARectangleOffsetBy2_ExtrudesBetweenItsOffsetLoops_AndTheNextNewSketchOpens()
 		{
-			var (perimeter, closed, volume, next) = app.RunInNewDocument(() =>
+			var (sides, closed, solids, volume, lumps, next) = app.RunInNewDocument(() =>
 			{
 				VPGASketchObject sketch = RectangleSketch();
-				// Its four lines selected, Offset, 2 in the panel's distance, and done.
+				// Its four lines selected, Offset, 2 in the panel's distance, and done; then nothing
+				// selected (the tool leaves its offset curves selected), so Extrude takes every curve.
 				IwSketchEdge[] lines = sketch.Sketch.GetEdges().ToArray();
 				foreach (IwSketchEdge line in lines)
 					sketch.SketchExec.SelectSubObject(line, SelectAction.AddToSelectionList);
 				UISketchingCommands.SketchOffsetCurveCommand.Execute(null);
 				((VPGACreateOffsetCurveCmdMode)sketch.CommandModeManager.CurrentCommandMode).CurrentCommand.OffsetDistance = new Distance(2);
 				sketch.CommandModeManager.PopCommandMode(false);
+				sketch.SketchExec.ClearSelection();
 				// End Sketch, Extrude of the sketch selected by 5, then New Sketch.
 				GlobalCore.UICallback.EndEditing(false);
 				Global.OpenContext.ObjectExec.Select(sketch, SelectAction.ClearSelectionListFirst);
@@ -108,15 +110,32 @@ namespace Teltazo.Tests.Sketch
 				extrude.DistanceUp = new Distance(5);
 				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
 				IwBrep brep = extrude.GetSingleChild<VPGABrepObject>().Brep;
-				brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25, out double _, out double dVolume, out IwVector3d _,
-					new IwTArray<IwVector3d>());
-				return (lines.Sum(line => line.StartPoint.DistanceBetween(line.EndPoint)), brep.IsManifoldSolid(), dVolume, NewSketch());
+				static double Volume(IwBrep body)
+				{
+					body.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25, out double _, out double dVolume, out IwVector3d _,
+						new IwTArray<IwVector3d>());
+					return dVolume;
+				}
+				// Each solid's volume, from a copy of the faces round its region.
+				double[] lumps = brep.GetRegions().Where(region => region != brep.InfiniteRegion).Select(region =>
+				{
+					var lump = new IwBrep();
+					lump.SetTolerance(brep.Tolerance, false);
+					brep.CopyFaces(region.GetFaces(), lump);
+					return Volume(lump);
+				}).OrderBy(v => v).ToArray();
+				return (lines.Select(line => line.StartPoint.DistanceBetween(line.EndPoint)).ToArray(), brep.IsManifoldSolid(),
+					brep.InfiniteRegion.GetShells().Size, Volume(brep), lumps, NewSketch());
 			});
 
-			// The face between the offset loops: the outline 2 outside (rounded at the corners) less the
-			// one 2 inside, 4 x perimeter + 4 pi - 16, extruded by 5.
+			// The sketch's faces: the ring between the outer offset (rounded at the corners) and the
+			// rectangle, 2 x perimeter + 4 pi, and the island inside the inner offset, (w - 4)(h - 4),
+			// each extruded by 5 into a solid of its own beside the other.
+			double ring = 2 * sides.Sum() + 4 * Math.PI, island = (sides.Max() - 4) * (sides.Min() - 4);
 			Assert.True(closed);
-			Assert.Equal(5 * (4 * perimeter + 4 * Math.PI - 16), volume, 1.0);
+			Assert.Equal(2, solids);
+			Assert.Equal(new[] { 5 * ring, 5 * island }, lumps, (a, b) => Math.Abs(a - b) < 1.0);
+			Assert.Equal(5 * (ring + island), volume, 1.0);
 			Assert.NotNull(next);
 		}
 
