@@ -185,11 +185,6 @@ namespace Teltazo.SolidsSharp.Polygon
                         // This index is also the slot in eColl, which is why edge records and edge
                         // objects must stay one-to-one.
                         int ccCurrEIndex = ccBE + m;
-                        IwPolyEdgeData pCurrEData = e[ccCurrEIndex];
-
-                        int mat = pCurrEData.m_lRadialFwd;
-                        int rad = pCurrEData.m_lRadialRev;
-                        int mr2 = Math.Max(mat, rad);
                         edgeMax = Math.Max(edgeMax, ccCurrEIndex);
 
                         IwPolyEdge pCurrE = eColl[ccCurrEIndex];
