@@ -549,8 +549,9 @@ namespace Teltazo.SolidsSharp.Brep
 			// offset outline), so a surface with no seam takes the edge dropped whole.
 			IwTArray<IwCurve> aDropped = new IwTArray<IwCurve>();
 			if (!vPeriods.IsPeriodicU && !vPeriods.IsPeriodicV && pSurface.DropCurve(vDomain, pEdge.Curve, vInterval, pEdge.Tolerance,
-				out rdMaxDistanceToSurface, out _, aDropped) == 0 && aDropped.Size == 1)
+				out double dDroppedDistance, out _, aDropped) == 0 && aDropped.Size == 1)
 			{
+				rdMaxDistanceToSurface = dDroppedDistance;
 				rpUVCurve = aDropped[0];
 				return;
 			}
