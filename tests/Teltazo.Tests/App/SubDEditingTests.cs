@@ -538,6 +538,21 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// The Bounding Box cage's top, +x and -x faces deleted, its eight open edges picked and the
+    /// Rev Eng tab's Smart Fill pressed: the cage's faces, vertices, open edges and the one side
+    /// count of all its faces.
+    /// </summary>
+    (int, int, int, int) SmartFillOfTheCurvedEightEdgeHole(System.Func<VPGASubDObject> cage) => InEdit(new List<string>(), () =>
+    {
+        VPGASubDObject sub = cage();
+        PickFaces(sub, face => face.GetPoint().z > 29 || System.Math.Abs(face.GetPoint().x) > 9);
+        UISubDModelingCommands.GeomDeleteCommand.Execute(null);
+        PickEdges(sub, edge => edge.IsLamina());
+        UIComponentRevEng.RETab.SmartFillButton.Command.Execute(null);
+        return (Faces(sub), sub.SubDExec.ControlMesh.GetPolyVertices().Size, OpenEdges(sub), sub.SubDExec.ControlMesh.GetPolyFaces().Select(face => face.GetNumberOfPolyEdges()).Distinct().Single());
+    });
+
+    /// <summary>
     /// Smart Fill of the curved 8-edge hole left by the top, +x and -x faces of the Bounding Box
     /// cage over a 448-triangle cylinder (32 sides in 6 rows), its eight open edges picked: the
     /// hole is closed with three quads and the cage keeps its eight vertices.
@@ -545,17 +560,7 @@ public sealed class SubDEditingTests(MainWindowSession app)
     [Fact]
     public void SmartFillClosesACurvedEightEdgeHoleWithQuads()
     {
-        var (faces, vertices, open, sides) = InEdit(new List<string>(), () =>
-        {
-            VPGASubDObject sub = RevEngBox(32, 6);
-            PickFaces(sub, face => face.GetPoint().z > 29 || System.Math.Abs(face.GetPoint().x) > 9);
-            UISubDModelingCommands.GeomDeleteCommand.Execute(null);
-            PickEdges(sub, edge => edge.IsLamina());
-            UIComponentRevEng.RETab.SmartFillButton.Command.Execute(null);
-            return (Faces(sub), sub.SubDExec.ControlMesh.GetPolyVertices().Size, OpenEdges(sub), sub.SubDExec.ControlMesh.GetPolyFaces().Select(face => face.GetNumberOfPolyEdges()).Distinct().Single());
-        });
-
-        Assert.Equal((6, 8, 0, 4), (faces, vertices, open, sides));
+        Assert.Equal((6, 8, 0, 4), SmartFillOfTheCurvedEightEdgeHole(() => RevEngBox(32, 6)));
     }
 
     /// <summary>
@@ -566,17 +571,7 @@ public sealed class SubDEditingTests(MainWindowSession app)
     [Fact]
     public void SmartFillClosesACurvedEightEdgeHoleOverACoarseMeshWithQuads()
     {
-        var (faces, vertices, open, sides) = InEdit(new List<string>(), () =>
-        {
-            VPGASubDObject sub = RevEngBox();
-            PickFaces(sub, face => face.GetPoint().z > 29 || System.Math.Abs(face.GetPoint().x) > 9);
-            UISubDModelingCommands.GeomDeleteCommand.Execute(null);
-            PickEdges(sub, edge => edge.IsLamina());
-            UIComponentRevEng.RETab.SmartFillButton.Command.Execute(null);
-            return (Faces(sub), sub.SubDExec.ControlMesh.GetPolyVertices().Size, OpenEdges(sub), sub.SubDExec.ControlMesh.GetPolyFaces().Select(face => face.GetNumberOfPolyEdges()).Distinct().Single());
-        });
-
-        Assert.Equal((6, 8, 0, 4), (faces, vertices, open, sides));
+        Assert.Equal((6, 8, 0, 4), SmartFillOfTheCurvedEightEdgeHole(() => RevEngBox()));
     }
 
     /// <summary>
