@@ -153,11 +153,9 @@ namespace Teltazo.SolidsSharp.Core
 			{
 				// Values with their own WriteToDB(db) and ReadFromDB(db), the reader either filling
 				// a new value or (as IwBrep's) a static one returning it; a class value is preceded
-				// by whether it is there.
+				// by whether it is there, so one of a class without them can be saved only when empty.
 				MethodInfo write = type.GetMethod("WriteToDB", BindingFlags.Instance | BindingFlags.Public, null, new[] { typeof(IwDatabaseIO) }, null);
 				MethodInfo read = type.GetMethod("ReadFromDB", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public, null, new[] { typeof(IwDatabaseIO) }, null);
-				if (write == null || read == null)
-					throw new NotSupportedException($"No database codec for {field.DeclaringType}.{field.Name}: {type}.");
 				bool present = type.IsValueType || value != null;
 				if (!type.IsValueType)
 				{
@@ -166,6 +164,8 @@ namespace Teltazo.SolidsSharp.Core
 					else
 						db.ReadBoolean(out present);
 				}
+				if (present && (write == null || read == null))
+					throw new NotSupportedException($"No database codec for {field.DeclaringType}.{field.Name}: {type}.");
 				if (writing)
 				{
 					if (present)

@@ -57,7 +57,7 @@ public sealed class SubDEditingTests(MainWindowSession app)
     static int Faces(VPGASubDObject sub) => sub.SubDExec.ControlMesh.GetPolyFaces().Size;
 
     /// <summary>Picks the cage's faces that pass the test, as clicks on them send them.</summary>
-    static void PickFaces(VPGASubDObject sub, System.Func<IwPolyFace, bool> which)
+    internal static void PickFaces(VPGASubDObject sub, System.Func<IwPolyFace, bool> which)
     {
         var faces = new PolyFaceSelection(sub.SubDExec);
         foreach (IwPolyFace face in sub.SubDExec.ControlMesh.GetPolyFaces().Where(which))
@@ -66,7 +66,7 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>Picks the cage's edges that pass the test (one side of each), as clicks on them send them.</summary>
-    static void PickEdges(VPGASubDObject sub, System.Func<IwPolyEdge, bool> which)
+    internal static void PickEdges(VPGASubDObject sub, System.Func<IwPolyEdge, bool> which)
     {
         var edges = new PolyEdgeSelection(sub.SubDExec);
         foreach (IwPolyEdge edge in sub.SubDExec.ControlMesh.GetPolyEdges().Where(e => !e.IsWire() && which(e)))

@@ -351,5 +351,55 @@ namespace Teltazo.Tests.Documents
 			}
 			finally { File.Delete(path); }
 		}
+
+		/// <summary>
+		/// The Sub-D box in edit with its top face deleted, its top back edge removed, or its top
+		/// face hidden and then all shown again (the picks sent as clicks send them, then the
+		/// ribbon's Delete, Remove, Hide and Un-hide), End Editing, Save As, Close and Open: each
+		/// saves and opens with the cage it was saved with. On a Sub-D these commands leave their
+		/// NURB operations (which have no database codec) empty beside their poly operations.
+		/// </summary>
+		[Fact]
+		public void SubDBoxesWithADeleteARemoveOrAHideInTheirHistorySaveAndOpenAgain()
+		{
+			var edits = new (string, System.Action<VPGASubDObject>)[]
+			{
+				("Delete", sub => { Teltazo.Tests.App.SubDEditingTests.PickFaces(sub, face => face.GetPoint().z > 4); UISubDModelingCommands.GeomDeleteCommand.Execute(null); }),
+				("Remove", sub => { Teltazo.Tests.App.SubDEditingTests.PickEdges(sub, edge => edge.StartPoint.z > 4 && edge.EndPoint.z > 4 && edge.StartPoint.y > 4 && edge.EndPoint.y > 4); UISubDModelingCommands.GeomRemoveCommand.Execute(null); }),
+				("Hide", sub => { Teltazo.Tests.App.SubDEditingTests.PickFaces(sub, face => face.GetPoint().z > 4); UISubDModelingCommands.GeomObjHideFacesCommand.Execute(null); }),
+				("Un-hide", sub => { Teltazo.Tests.App.SubDEditingTests.PickFaces(sub, face => face.GetPoint().z > 4); UISubDModelingCommands.GeomObjHideFacesCommand.Execute(null); UISubDModelingCommands.GeomObjUnHideAllFacesCommand.Execute(null); }),
+			};
+			var results = edits.Select(step =>
+			{
+				string path = Path.Combine(Path.GetTempPath(), "p27-" + Path.GetRandomFileName() + ".PwrSrf");
+				try
+				{
+					return app.RunInNewDocument(() =>
+					{
+						using var answering = Teltazo.Tests.App.MainWindowSession.AnswerMessageBoxes(new List<string>());
+						VPGASubDObject sub = Teltazo.Tests.App.SubDEditingTests.EditBox();
+						(int, int, int, int) Cage(IwPolyBrep mesh) => (mesh.GetPolyFaces().Size, mesh.GetPolyEdges().Size, mesh.GetPolyVertices().Size, mesh.GetPolyFaces().Count(face => !face.IsVisible));
+						step.Item2(sub);
+						GlobalCore.UICallback.EndEditing(false);
+						var saved = Cage(sub.SubDExec.ControlMesh);
+						bool done = UISubdApplicationCommands.SaveCyborgPart(path);
+						UISubdApplicationCommands.CloseCurrentDocument();
+						UISubdApplicationCommands.OpenFileRibbonCmd.Execute(path);
+						return (step.Item1, done, saved, Global.OpenContext.GetChildrenRecursive<VPGASubDObject>().Select(o => Cage(o.SubDExec.ControlMesh)).SingleOrDefault());
+					});
+				}
+				finally { File.Delete(path); }
+			}).ToArray();
+
+			// Faces, edges (the kernel's poly edges: each side of an edge, an open edge's outer side
+			// a wire), vertices and hidden faces. The box less its top: 5 quads, 20 + 4 sides, 8 corners. Less
+			// its top back edge: the top and back faces one quad, the two corners on that edge
+			// gone and the side faces triangles, 4 + 4 + 4 + 3 + 3 sides.
+			Assert.Equal(new[]
+			{
+				("Delete", true, (5, 24, 8, 0), (5, 24, 8, 0)), ("Remove", true, (5, 18, 6, 0), (5, 18, 6, 0)),
+				("Hide", true, (6, 24, 8, 1), (6, 24, 8, 1)), ("Un-hide", true, (6, 24, 8, 0), (6, 24, 8, 0))
+			}, results);
+		}
 	}
 }
