@@ -631,13 +631,13 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
         /// <summary>
         /// Makes a quad of the face around the edge as MakeQuadFromFaceAndEdge does, unless the
-        /// closing edge would be longer than 1.3 times the longest of the three edges (the limit
-        /// InsertStartingQuadHere sets on closing a quad over three edges).
+        /// node angle at either end of the edge is 180 or more (InsertStartingQuadHere likewise
+        /// closes a quad over three edges only where both inner corners are under 180): the
+        /// closing edge would then run outside the face, the quad folded round that corner.
         /// </summary>
         private bool FixNonQuadFaceAtEdge(IwPolyEdge edge)
         {
-            if (edge.PolyFace == null || edge.CCWPolyEdge.EndPoint.DistanceBetween(edge.CWPolyEdge.StartPoint)
-                > 1.3 * Math.Max(edge.Length(), Math.Max(edge.CWPolyEdge.Length(), edge.CCWPolyEdge.Length())))
+            if (edge.PolyFace == null || this.ComputeNodeAngle(edge) >= 180.0 || this.ComputeNodeAngle(edge.CCWPolyEdge) >= 180.0)
             {
                 return false;
             }

@@ -575,6 +575,29 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// The Bounding Box cage over the 448-triangle cylinder subdivided by the Rev Eng tab's
+    /// Subdivide All (24 faces, 26 vertices), its four top faces deleted (20 faces, 25 vertices,
+    /// one loop of 8 open edges round the top) and those edges picked, Smart Fill: the hole is
+    /// closed with four quads round a new vertex, as before the top faces were deleted.
+    /// </summary>
+    [Fact]
+    public void SmartFillClosesTheTopHoleOfASubdividedBoundingBoxCageWithQuads()
+    {
+        var filled = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = RevEngBox(32, 6);
+            UIComponentRevEng.RETab.SubdivideAllButton.Command.Execute(null);
+            PickFaces(sub, face => face.GetPoint().z > 25);
+            UISubDModelingCommands.GeomDeleteCommand.Execute(null);
+            PickEdges(sub, edge => edge.IsLamina());
+            UIComponentRevEng.RETab.SmartFillButton.Command.Execute(null);
+            return (Faces(sub), sub.SubDExec.ControlMesh.GetPolyVertices().Size, OpenEdges(sub), sub.SubDExec.ControlMesh.GetPolyFaces().Select(face => face.GetNumberOfPolyEdges()).Distinct().Single());
+        });
+
+        Assert.Equal((24, 26, 0, 4), filled);
+    }
+
+    /// <summary>
     /// Topo Cleanup from its button on the four top faces of the box's 24-face cage (Subdivide
     /// All): the faces are re-covered with quads and no message says that ids were broken.
     /// </summary>
