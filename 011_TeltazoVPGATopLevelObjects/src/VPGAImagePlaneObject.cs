@@ -27,6 +27,7 @@ namespace Teltazo.VPGATopLevelObjects;
         // kept here.
         new ImagePlaneExecutive(this, new IwBrep(source.BrepExec!.Brep!));
     }
+    public VPGAImagePlaneObject(GraphNode owner) : this(owner, new IwBrep()) { }
     public VPGAImagePlaneObject(GraphNode owner, IwBrep brep)
         : base(owner, brep)
     {

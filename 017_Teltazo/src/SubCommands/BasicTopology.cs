@@ -583,6 +583,7 @@ namespace Teltazo.SubCommands
             if (this.Name == null)
                 this.Name = GlobalCore.UICallback.GetUniqueName("Image Plane Exec");
         }
+        public ImagePlaneExecutive(GraphNode owner) : base(owner) { }
         public ImagePlaneExecutive(GraphNode owner, ImagePlaneExecutive source) : base(owner, source)
         {
             if (this.Name == null)

@@ -401,5 +401,47 @@ namespace Teltazo.Tests.Documents
 				("Hide", true, (6, 24, 8, 1), (6, 24, 8, 1)), ("Un-hide", true, (6, 24, 8, 0), (6, 24, 8, 0))
 			}, results);
 		}
+
+		/// <summary>
+		/// A front image plane made as the Creation tab's Image Planes dialog makes it once its
+		/// image is chosen, at the dialog's sizes (100 each), opens again with its corners and its
+		/// image: a 4 x 2 image fits it 100 wide and 50 high, centred on the origin in y = 0, and
+		/// the texture holds the image file's bytes.
+		/// </summary>
+		[Fact]
+		public void AFrontImagePlaneSavedAndOpenedAgainKeepsItsCornersAndImage()
+		{
+			string png = Path.Combine(Path.GetTempPath(), "p27-" + Path.GetRandomFileName() + ".png"), path = Path.ChangeExtension(png, ".PwrSrf");
+			using (var bitmap = new SkiaSharp.SKBitmap(4, 2))
+			using (FileStream file = File.Create(png))
+			{
+				bitmap.Erase(SkiaSharp.SKColors.Red);
+				bitmap.Encode(file, SkiaSharp.SKEncodedImageFormat.Png, 100);
+			}
+			try
+			{
+				var boxes = new List<string>();
+				var planes = app.RunInNewDocument(() =>
+				{
+					using var answering = Teltazo.Tests.App.MainWindowSession.AnswerMessageBoxes(boxes);
+					UIPrimitiveCommands.MakeSingleImagePlane(png, IwVector3d.Zero, new IwVector3d(100, 100, 100), ImagePlaneType.FrontPlane);
+					UISubdApplicationCommands.SaveCyborgPart(path);
+					UISubdApplicationCommands.CloseCurrentDocument();
+					UISubdApplicationCommands.OpenFileRibbonCmd.Execute(path);
+					return Global.OpenContext.GetChildrenRecursive<VPGAImagePlaneObject>().Select(opened =>
+					{
+						IwTextureMap texture = opened.MaterialInstances.GetChildren<IwMaterialInstance>()[0].BaseMaterial.MaterialDef.DiffuseTexture;
+						return (opened.Brep.GetVertices().Select(v => v.Point).Select(p => (p.x, p.y, p.z)).Order().ToArray(),
+							(texture.width, texture.height, texture.MemStreamOfFile.ToArray().SequenceEqual(File.ReadAllBytes(png))));
+					}).ToArray();
+				});
+
+				Assert.Empty(boxes);
+				var (corners, image) = Assert.Single(planes);
+				Assert.Equal(new[] { (-50.0, 0.0, -25.0), (-50.0, 0.0, 25.0), (50.0, 0.0, -25.0), (50.0, 0.0, 25.0) }, corners);
+				Assert.Equal((4, 2, true), image);
+			}
+			finally { File.Delete(png); File.Delete(path); }
+		}
 	}
 }
