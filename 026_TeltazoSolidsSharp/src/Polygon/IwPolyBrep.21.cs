@@ -795,9 +795,10 @@ namespace Teltazo.SolidsSharp.Polygon
                     }
                 }
 
-                // Otherwise both edges become lamina and the face is dropped.
-                pE1.MakeLamina();
-                pE2.MakeLamina();
+                // Otherwise both edges become lamina and the face is dropped. An edge already open
+                // keeps its wire partner, which DeletePolyFace removes with it.
+                if (!bLamina1) pE1.MakeLamina();
+                if (!bLamina2) pE2.MakeLamina();
                 // call DeletePolyFace() AFTER making laminae;  this avoids multiple
                 // notifications...now when this is called, this should not produce any
                 // other notifications.

@@ -623,12 +623,17 @@ public sealed class SubDEditingTests(MainWindowSession app)
     /// <summary>
     /// On the Bounding Box cage with its top, +x and -x faces deleted, Glue of the -y face's two
     /// open sides (two open edges that share no vertex): the sides are glued at their midline,
-    /// which squeezes that face away, leaving the bottom and +y faces with 5 open edges.
+    /// which squeezes that face away, leaving the bottom and +y faces with 5 open edges on
+    /// 8 - 2 - 1 = 5 vertices (the glued top corner goes with the face) and one wire partner for
+    /// each open edge, none left without its radial. Smart Fill of the 5 open edges then says that
+    /// it failed and keeps the two faces: the fill's pentagon closes over the +y face's three open
+    /// sides, and the paver's cleanup collapses that closed body to nothing.
     /// </summary>
     [Fact]
     public void GlueOfTwoSeparateOpenEdgesJoinsThem()
     {
-        var (enabled, faces, open) = InEdit(new List<string>(), () =>
+        var boxes = new List<string>();
+        var (enabled, glued, filled) = InEdit(boxes, () =>
         {
             VPGASubDObject sub = RevEngBox();
             PickFaces(sub, face => face.GetPoint().z > 29 || System.Math.Abs(face.GetPoint().x) > 9);
@@ -636,11 +641,18 @@ public sealed class SubDEditingTests(MainWindowSession app)
             PickEdges(sub, edge => edge.IsLamina() && edge.StartPoint.y < -9 && System.Math.Abs(edge.EndPoint.z - edge.StartPoint.z) > 1);
             bool glueEnabled = UISubDModelingCommands.SubdGlueEdgeGroupsCommand.CanExecute(null);
             UISubDModelingCommands.SubdGlueEdgeGroupsCommand.Execute(null);
-            return (glueEnabled, Faces(sub), OpenEdges(sub));
+            var wires = new IwTArray<IwPolyEdge>();
+            sub.SubDExec.ControlMesh.GetWirePolyEdges(wires);
+            var afterGlue = (Faces(sub), sub.SubDExec.ControlMesh.GetPolyVertices().Size, OpenEdges(sub), wires.Size, wires.Count(wire => wire.Radial == null));
+            PickEdges(sub, edge => edge.IsLamina());
+            UIComponentRevEng.RETab.SmartFillButton.Command.Execute(null);
+            return (glueEnabled, afterGlue, (Faces(sub), sub.SubDExec.ControlMesh.GetPolyVertices().Size, OpenEdges(sub)));
         });
 
         Assert.True(enabled);
-        Assert.Equal((2, 5), (faces, open));
+        Assert.Equal((2, 5, 5, 5, 0), glued);
+        Assert.Equal((2, 5, 5), filled);
+        Assert.Contains(boxes, box => box != null && box.StartsWith("Unknown failure in Smart Fill"));
     }
 
     /// <summary>
