@@ -822,6 +822,7 @@ namespace Teltazo.SolidsSharp.Core
 	/// <summary>
 	/// Defines how to handle a corner in an offset operation.
 	/// </summary>
+	[PersistedEnum("psiw.solidsharp.core.iwoffsetcornertype")]
 	public enum IwOffsetCornerType
 	{
 		/// <summary>
@@ -837,6 +838,7 @@ namespace Teltazo.SolidsSharp.Core
 	/// <summary>
 	/// Method of offsetting a curve.
 	/// </summary>
+	[PersistedEnum("psiw.solidsharp.core.iwoffsetdirectiontype")]
 	public enum IwOffsetDirectionType
 	{
 		/// <summary>

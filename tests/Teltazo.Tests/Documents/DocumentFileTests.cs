@@ -443,5 +443,82 @@ namespace Teltazo.Tests.Documents
 			}
 			finally { File.Delete(png); File.Delete(path); }
 		}
+
+		/// <summary>
+		/// Save As, Close and Open of the open document from the window, its message boxes
+		/// answered: what the job reads before and after, and the boxes shown.
+		/// </summary>
+		private (T Before, T After, List<string> Boxes) SavedAndOpenedAgain<T>(System.Func<T> make, System.Func<T> read)
+		{
+			string path = Path.Combine(Path.GetTempPath(), "p27-" + Path.GetRandomFileName() + ".PwrSrf");
+			try
+			{
+				var boxes = new List<string>();
+				var (before, after) = app.RunInNewDocument(() =>
+				{
+					using var answering = Teltazo.Tests.App.MainWindowSession.AnswerMessageBoxes(boxes);
+					T made = make();
+					UISubdApplicationCommands.SaveCyborgPart(path);
+					UISubdApplicationCommands.CloseCurrentDocument();
+					UISubdApplicationCommands.OpenFileRibbonCmd.Execute(path);
+					return (made, read());
+				});
+				return (before, after, boxes);
+			}
+			finally { File.Delete(path); }
+		}
+
+		/// <summary>
+		/// A PolyLine triangle drawn by four clicks (the last on the first) and a rectangle whose
+		/// four lines were offset by 2, each in a sketch of its own: the commands in their
+		/// histories keep the points they were drawn from (IwSketchVertexCreationInfo lists), which
+		/// are written with the element's own WriteToDB.
+		/// </summary>
+		[Fact]
+		public void PolyLineTriangleAndRectangleOffsetBy2SavedAndOpenedAgainKeepTheirFaces()
+		{
+			static double[][] Areas() => Global.OpenContext.GetChildrenRecursive<VPGASketchObject>()
+				.Select(sketch => sketch.Sketch.GetFaces().Select(face => face.FaceArea).Order().ToArray()).OrderBy(areas => areas.Length).ToArray();
+			double[] sides = null;
+			IwVector3d[] corners = null;
+			var (before, after, boxes) = SavedAndOpenedAgain(() =>
+			{
+				VPGASketchObject triangle = Teltazo.Tests.Sketch.SketchToolTests.NewSketch();
+				UISketchingCommands.SketchPolyLineCommand.Execute(null);
+				var polyLine = triangle.CommandModeManager.CurrentCommandMode;
+				int x = (int)(Global.ActiveViewport.Width / 2), y = (int)(Global.ActiveViewport.Height / 2);
+				foreach (var (px, py) in new[] { (x, y), (x + 60, y), (x + 30, y - 50), (x, y) })
+				{
+					polyLine.MouseMove(null, new IwMouseData(px, py));
+					polyLine.MouseDown(null, new IwMouseData(px, py) { LeftButton = true });
+					polyLine.MouseUp(null, new IwMouseData(px, py) { LeftButton = true });
+				}
+				triangle.CommandModeManager.PopCommandMode(false);
+				corners = triangle.Sketch.GetEdges().Select(edge => edge.StartPoint).ToArray();
+				GlobalCore.UICallback.EndEditing(false);
+				VPGASketchObject rectangle = Teltazo.Tests.Sketch.SketchToolTests.RectangleSketch();
+				IwSketchEdge[] lines = rectangle.Sketch.GetEdges().ToArray();
+				sides = lines.Select(line => line.StartPoint.DistanceBetween(line.EndPoint)).ToArray();
+				foreach (IwSketchEdge line in lines)
+					rectangle.SketchExec.SelectSubObject(line, SelectAction.AddToSelectionList);
+				UISketchingCommands.SketchOffsetCurveCommand.Execute(null);
+				((VPGACreateOffsetCurveCmdMode)rectangle.CommandModeManager.CurrentCommandMode).CurrentCommand.OffsetDistance = new Distance(2);
+				rectangle.CommandModeManager.PopCommandMode(false);
+				GlobalCore.UICallback.EndEditing(false);
+				return Areas();
+			}, Areas);
+
+			Assert.Empty(boxes);
+			// The triangle's face, half the cross product of two of its sides; the ring between
+			// the rectangle and its outer offset (rounded corners), 2 x perimeter + 4 pi, and the
+			// island inside its inner offset, (w - 4)(h - 4).
+			Assert.Equal(3, corners.Length);
+			double triangle = ((corners[1] - corners[0]) * (corners[2] - corners[0])).Length() / 2;
+			double ring = 2 * sides.Sum() + 4 * System.Math.PI, island = (sides.Max() - 4) * (sides.Min() - 4);
+			Assert.Equal(2, after.Length);
+			Assert.Equal(triangle, Assert.Single(after[0]), 3);
+			Assert.Equal(new[] { island, ring }.Order(), after[1], (a, b) => System.Math.Abs(a - b) < 1.0);
+			Assert.Equal(before, after);
+		}
 	}
 }

@@ -20,7 +20,7 @@ namespace Teltazo.Tests.Sketch
 	public sealed class SketchToolTests(MainWindowSession app)
 	{
 		// A New Sketch on the document's construction plane, being edited.
-		private static VPGASketchObject NewSketch()
+		internal static VPGASketchObject NewSketch()
 		{
 			Global.OpenContext.ObjectExec.Select(Global.OpenContext.ActiveConstructionPlane, SelectAction.ClearSelectionListFirst);
 			UISketchingCommands.NewSketchCommand.Execute(null);
