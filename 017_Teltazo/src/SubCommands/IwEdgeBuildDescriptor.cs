@@ -186,6 +186,30 @@ public struct IwEdgeBuildDescriptor
         return vec;
     }
 
+    public void WriteToDB(IwDatabaseIO db)
+    {
+        Start.WriteToDB(db);
+        End.WriteToDB(db);
+        db.WriteIwVector3d(SpinePoint);
+        db.WriteDouble(LengthBelow);
+        db.WriteDouble(LengthAbove);
+        db.WriteInt(ExistingEdge);
+    }
+
+    public void ReadFromDB(IwDatabaseIO db)
+    {
+        Start.ReadFromDB(db);
+        End.ReadFromDB(db);
+        db.ReadIwVector3d(out IwVector3d spinePoint);
+        db.ReadDouble(out double lengthBelow);
+        db.ReadDouble(out double lengthAbove);
+        db.ReadInt(out int existingEdge);
+        SpinePoint = spinePoint;
+        LengthBelow = lengthBelow;
+        LengthAbove = lengthAbove;
+        ExistingEdge = existingEdge;
+    }
+
     public IwVector3d Vector
     {
         get { return End.Point - Start.Point; }

@@ -18,7 +18,7 @@ namespace Teltazo.SubCommands;
 
 [PersistedValueContract("psiw.subcommands.iwfacebuilddescriptor", 1)]
 
-public class IwFaceBuildDescriptor
+public class IwFaceBuildDescriptor : IPersistedDatabaseValue
 
 {
 
@@ -368,6 +368,27 @@ public class IwFaceBuildDescriptor
             return;
 
         ValidFace = true;
+    }
+
+    /// <summary>
+    /// Writes the two sides, the reference normal and ValidFace; the built face is not stored.
+    /// </summary>
+    void IPersistedDatabaseValue.WriteSchemaValue(IwDatabaseIO db)
+    {
+        left.WriteToDB(db);
+        right.WriteToDB(db);
+        db.WriteIwVector3d(ReferenceSurfaceNormal);
+        db.WriteBoolean(ValidFace);
+    }
+
+    void IPersistedDatabaseValue.ReadSchemaValue(IwDatabaseIO db)
+    {
+        left.ReadFromDB(db);
+        right.ReadFromDB(db);
+        db.ReadIwVector3d(out IwVector3d normal);
+        db.ReadBoolean(out bool validFace);
+        ReferenceSurfaceNormal = normal;
+        ValidFace = validFace;
     }
 
     /// <summary>

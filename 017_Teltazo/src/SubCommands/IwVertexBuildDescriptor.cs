@@ -94,4 +94,21 @@ public struct IwVertexBuildDescriptor
 
     }
 
+    public void WriteToDB(IwDatabaseIO db)
+    {
+        db.WriteIwVector3d(Point);
+        db.WriteInt(EdgeID);
+        db.WriteInt(VertexID);
+    }
+
+    public void ReadFromDB(IwDatabaseIO db)
+    {
+        db.ReadIwVector3d(out IwVector3d point);
+        db.ReadInt(out int edgeId);
+        db.ReadInt(out int vertexId);
+        Point = point;
+        EdgeID = edgeId;
+        VertexID = vertexId;
+    }
+
 }

@@ -520,5 +520,50 @@ namespace Teltazo.Tests.Documents
 			Assert.Equal(new[] { island, ring }.Order(), after[1], (a, b) => System.Math.Abs(a - b) < 1.0);
 			Assert.Equal(before, after);
 		}
+
+		/// <summary>
+		/// The Rev Eng tab's Paint Faces on the Sub-D that New Sub-D Using Reference makes over a
+		/// flat disc mesh, two strokes across it: the painting commands keep their face build
+		/// descriptors, which are written as schema values.
+		/// </summary>
+		[Fact]
+		public void SubDPaintedWithTwoStrokesSavedAndOpenedAgainKeepsItsFaces()
+		{
+			static (int, int, int) Counts() => Global.OpenContext.GetChildrenRecursive<VPGASubDObject>().Select(sub =>
+				(sub.SubDExec.ControlMesh.GetPolyFaces().Size, sub.SubDExec.ControlMesh.GetPolyEdges().Size, sub.SubDExec.ControlMesh.GetPolyVertices().Size)).SingleOrDefault();
+			var (before, after, boxes) = SavedAndOpenedAgain(() =>
+			{
+				// A disc of radius 20 on the XY plane, 24 triangles round its centre.
+				var obj = new System.Text.StringBuilder();
+				for (int i = 0; i < 24; i++)
+					obj.AppendLine(System.FormattableString.Invariant($"v {20 * System.Math.Cos(i * System.Math.PI / 12)} {20 * System.Math.Sin(i * System.Math.PI / 12)} 0"));
+				obj.AppendLine("v 0 0 0");
+				for (int i = 1; i <= 24; i++)
+					obj.AppendLine($"f {i} {i % 24 + 1} 25");
+				Global.OpenContext.ObjectExec.Select(Teltazo.Tests.App.MeshEditingTests.ImportObj(obj.ToString()), SelectAction.ClearSelectionListFirst);
+				UIREPrimitiveCommands.NewSubDUsingReferenceCommand.Execute(null);
+				var sub = (VPGASubDObject)Global.CurrentEditingObject;
+				UIRevEngCommands.PaintFacesCommand.Execute(null);
+				var paint = sub.CommandModeManager.CurrentCommandMode;
+				// Two strokes, each a press, a drag of 300 pixels and a release.
+				int x = (int)(Global.ActiveViewport.Width / 2), y = (int)(Global.ActiveViewport.Height / 2);
+				foreach (int row in new[] { y, y + 80 })
+				{
+					paint.MouseMove(null, new IwMouseData(x - 150, row));
+					paint.MouseDown(null, new IwMouseData(x - 150, row) { LeftButton = true });
+					for (int step = 1; step <= 6; step++)
+						paint.MouseMove(null, new IwMouseData(x - 150 + 50 * step, row) { LeftButton = true });
+					paint.MouseUp(null, new IwMouseData(x + 150, row) { LeftButton = true });
+				}
+				(int, int, int) painted = Counts();
+				GlobalCore.UICallback.EndEditing(false);
+				return painted;
+			}, Counts);
+
+			// Ending the edit converts the Sub-D, whose licence look-up refuses and says so.
+			Assert.All(boxes, box => Assert.StartsWith("No valid Cyborg3D license.", box));
+			Assert.Equal(2, before.Item1);
+			Assert.Equal(before, after);
+		}
 	}
 }

@@ -78,8 +78,9 @@ internal static class PersistedCollectionLeaves
     /// <summary>
     /// Model objects qualify only when marked with PersistedContractAttribute directly on the type
     /// and not being curves or surfaces (which have their own codecs above), topology or list owners.
+    /// Marked values (IPersistedDatabaseValue) go through PersistedDatabaseValueCodec.
     /// </summary>
-    public static bool Supports(Type type) => Codecs.ContainsKey(CodecType(type)) || type.IsEnum ||
+    public static bool Supports(Type type) => Codecs.ContainsKey(CodecType(type)) || type.IsEnum || PersistedDatabaseValueCodec.Supports(type) ||
         typeof(IwAObject).IsAssignableFrom(type) && !typeof(IwCurve).IsAssignableFrom(type) &&
         !typeof(IwSurface).IsAssignableFrom(type) && !typeof(IwTopology).IsAssignableFrom(type) &&
         !typeof(IwListOwner).IsAssignableFrom(type) && type.IsDefined(typeof(PersistedContractAttribute), false);
@@ -106,6 +107,7 @@ internal static class PersistedCollectionLeaves
             PersistedValueCodec.ValidateEnum(type, parsed);
             return parsed;
         }
+        if (PersistedDatabaseValueCodec.Supports(type)) return PersistedDatabaseValueCodec.ReadWrite(type, value, db, writing);
         if (!Supports(type)) throw new NotSupportedException($"No collection element codec for {type}.");
         if (writing) { IwAObject.WriteObjectToDB((IwAObject?)value, db); return value; }
         IwAObject? nested = IwAObject.ReadObjectFromDB(db);
