@@ -369,26 +369,17 @@ namespace Teltazo.Tests.Documents
 				("Hide", sub => { Teltazo.Tests.App.SubDEditingTests.PickFaces(sub, face => face.GetPoint().z > 4); UISubDModelingCommands.GeomObjHideFacesCommand.Execute(null); }),
 				("Un-hide", sub => { Teltazo.Tests.App.SubDEditingTests.PickFaces(sub, face => face.GetPoint().z > 4); UISubDModelingCommands.GeomObjHideFacesCommand.Execute(null); UISubDModelingCommands.GeomObjUnHideAllFacesCommand.Execute(null); }),
 			};
+			static (int, int, int, int) Cage(IwPolyBrep mesh) => (mesh.GetPolyFaces().Size, mesh.GetPolyEdges().Size, mesh.GetPolyVertices().Size, mesh.GetPolyFaces().Count(face => !face.IsVisible));
 			var results = edits.Select(step =>
 			{
-				string path = Path.Combine(Path.GetTempPath(), "p27-" + Path.GetRandomFileName() + ".PwrSrf");
-				try
+				var (saved, opened, _) = SavedAndOpenedAgain(() =>
 				{
-					return app.RunInNewDocument(() =>
-					{
-						using var answering = Teltazo.Tests.App.MainWindowSession.AnswerMessageBoxes(new List<string>());
-						VPGASubDObject sub = Teltazo.Tests.App.SubDEditingTests.EditBox();
-						(int, int, int, int) Cage(IwPolyBrep mesh) => (mesh.GetPolyFaces().Size, mesh.GetPolyEdges().Size, mesh.GetPolyVertices().Size, mesh.GetPolyFaces().Count(face => !face.IsVisible));
-						step.Item2(sub);
-						GlobalCore.UICallback.EndEditing(false);
-						var saved = Cage(sub.SubDExec.ControlMesh);
-						bool done = UISubdApplicationCommands.SaveCyborgPart(path);
-						UISubdApplicationCommands.CloseCurrentDocument();
-						UISubdApplicationCommands.OpenFileRibbonCmd.Execute(path);
-						return (step.Item1, done, saved, Global.OpenContext.GetChildrenRecursive<VPGASubDObject>().Select(o => Cage(o.SubDExec.ControlMesh)).SingleOrDefault());
-					});
-				}
-				finally { File.Delete(path); }
+					VPGASubDObject sub = Teltazo.Tests.App.SubDEditingTests.EditBox();
+					step.Item2(sub);
+					GlobalCore.UICallback.EndEditing(false);
+					return Cage(sub.SubDExec.ControlMesh);
+				}, () => Global.OpenContext.GetChildrenRecursive<VPGASubDObject>().Select(o => Cage(o.SubDExec.ControlMesh)).SingleOrDefault());
+				return (step.Item1, saved, opened);
 			}).ToArray();
 
 			// Faces, edges (the kernel's poly edges: each side of an edge, an open edge's outer side
@@ -397,8 +388,8 @@ namespace Teltazo.Tests.Documents
 			// gone and the side faces triangles, 4 + 4 + 4 + 3 + 3 sides.
 			Assert.Equal(new[]
 			{
-				("Delete", true, (5, 24, 8, 0), (5, 24, 8, 0)), ("Remove", true, (5, 18, 6, 0), (5, 18, 6, 0)),
-				("Hide", true, (6, 24, 8, 1), (6, 24, 8, 1)), ("Un-hide", true, (6, 24, 8, 0), (6, 24, 8, 0))
+				("Delete", (5, 24, 8, 0), (5, 24, 8, 0)), ("Remove", (5, 18, 6, 0), (5, 18, 6, 0)),
+				("Hide", (6, 24, 8, 1), (6, 24, 8, 1)), ("Un-hide", (6, 24, 8, 0), (6, 24, 8, 0))
 			}, results);
 		}
 
@@ -411,7 +402,7 @@ namespace Teltazo.Tests.Documents
 		[Fact]
 		public void AFrontImagePlaneSavedAndOpenedAgainKeepsItsCornersAndImage()
 		{
-			string png = Path.Combine(Path.GetTempPath(), "p27-" + Path.GetRandomFileName() + ".png"), path = Path.ChangeExtension(png, ".PwrSrf");
+			string png = Path.Combine(Path.GetTempPath(), "p27-" + Path.GetRandomFileName() + ".png");
 			using (var bitmap = new SkiaSharp.SKBitmap(4, 2))
 			using (FileStream file = File.Create(png))
 			{
@@ -420,28 +411,24 @@ namespace Teltazo.Tests.Documents
 			}
 			try
 			{
-				var boxes = new List<string>();
-				var planes = app.RunInNewDocument(() =>
+				static ((double, double, double)[], (int, int, bool))[] Planes(string png) => Global.OpenContext.GetChildrenRecursive<VPGAImagePlaneObject>().Select(opened =>
 				{
-					using var answering = Teltazo.Tests.App.MainWindowSession.AnswerMessageBoxes(boxes);
+					IwTextureMap texture = opened.MaterialInstances.GetChildren<IwMaterialInstance>()[0].BaseMaterial.MaterialDef.DiffuseTexture;
+					return (opened.Brep.GetVertices().Select(v => v.Point).Select(p => (p.x, p.y, p.z)).Order().ToArray(),
+						(texture.width, texture.height, texture.MemStreamOfFile.ToArray().SequenceEqual(File.ReadAllBytes(png))));
+				}).ToArray();
+				var (_, planes, boxes) = SavedAndOpenedAgain(() =>
+				{
 					UIPrimitiveCommands.MakeSingleImagePlane(png, IwVector3d.Zero, new IwVector3d(100, 100, 100), ImagePlaneType.FrontPlane);
-					UISubdApplicationCommands.SaveCyborgPart(path);
-					UISubdApplicationCommands.CloseCurrentDocument();
-					UISubdApplicationCommands.OpenFileRibbonCmd.Execute(path);
-					return Global.OpenContext.GetChildrenRecursive<VPGAImagePlaneObject>().Select(opened =>
-					{
-						IwTextureMap texture = opened.MaterialInstances.GetChildren<IwMaterialInstance>()[0].BaseMaterial.MaterialDef.DiffuseTexture;
-						return (opened.Brep.GetVertices().Select(v => v.Point).Select(p => (p.x, p.y, p.z)).Order().ToArray(),
-							(texture.width, texture.height, texture.MemStreamOfFile.ToArray().SequenceEqual(File.ReadAllBytes(png))));
-					}).ToArray();
-				});
+					return Planes(png);
+				}, () => Planes(png));
 
 				Assert.Empty(boxes);
 				var (corners, image) = Assert.Single(planes);
 				Assert.Equal(new[] { (-50.0, 0.0, -25.0), (-50.0, 0.0, 25.0), (50.0, 0.0, -25.0), (50.0, 0.0, 25.0) }, corners);
 				Assert.Equal((4, 2, true), image);
 			}
-			finally { File.Delete(png); File.Delete(path); }
+			finally { File.Delete(png); }
 		}
 
 		/// <summary>
