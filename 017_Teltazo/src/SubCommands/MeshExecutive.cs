@@ -111,8 +111,8 @@ namespace Teltazo.SubCommands
         }
 
         /// <summary>
-        /// Layout is base data, a marker, a presence flag, the mesh if present, then a second
-        /// marker. ReadFromDB must read in exactly this order.
+        /// Layout is base data, a marker, a presence flag, the mesh and its face group container if
+        /// present, then a second marker. ReadFromDB must read in exactly this order.
         /// </summary>
         public override void WriteToDB(IwDatabaseIO db)
         {
@@ -123,6 +123,7 @@ namespace Teltazo.SubCommands
             {
                 db.WriteBoolean(true);
                 m_mesh.WriteToDB(IwMesh.CurrentVersion,db);
+                IwAObject.WriteObjectToDB(m_mesh.FaceGroupContainer, db);
             }
             else
             {
@@ -142,10 +143,13 @@ namespace Teltazo.SubCommands
                 db.ReadBoolean(out doesValueExist);
                 if (doesValueExist==true)
                 {
-                    // The field is set directly, bypassing the setter, so no face group container
-                    // or bounding box is set up and no earlier mesh is disposed here.
+                    // The field is set directly, bypassing the setter, so no bounding box is set
+                    // up and no earlier mesh is disposed here. The face group container is read
+                    // with its groups and given its mesh, which is runtime-only.
                     m_mesh = new IwMesh();
                     m_mesh.ReadFromDB(IwMesh.CurrentVersion, db);
+                    m_mesh.FaceGroupContainer = (MeshFaceGroupContainer)IwAObject.ReadObjectFromDB(db);
+                    m_mesh.FaceGroupContainer.OwningMesh = m_mesh;
                 }
                 else
                 {

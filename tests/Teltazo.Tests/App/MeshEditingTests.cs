@@ -299,7 +299,7 @@ public sealed class MeshEditingTests(MainWindowSession app)
     /// selected (Select All), and the face-group button pressed and its mode accepted: the fitted
     /// surface of the one group it makes, and how many face-group objects show it.
     /// </summary>
-    static (T Surface, int Shown) FitAllFaces<T>(string obj, System.Windows.Input.ICommand button)
+    internal static (T Surface, int Shown) FitAllFaces<T>(string obj, System.Windows.Input.ICommand button)
     {
         // A failed fit says so in a message box, which is answered.
         using var boxes = MainWindowSession.AnswerMessageBoxes(new List<string>());

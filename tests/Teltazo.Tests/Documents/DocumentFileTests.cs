@@ -552,5 +552,78 @@ namespace Teltazo.Tests.Documents
 			Assert.Equal(2, before.Item1);
 			Assert.Equal(before, after);
 		}
+
+		/// <summary>
+		/// A capped cylinder mesh (r 12, h 25, 20 sides: 80 triangles) grouped by the Rev Eng tab's
+		/// Automatic Grouping, and a flat grid of 5 x 5 quads given one group by the Planar button: the
+		/// groups are held by the mesh's face group container, which is written with the mesh.
+		/// After Open they are on the same faces, the viewport draws, a group's object can be
+		/// selected, and Automatic Grouping run again replaces the cylinder's groups.
+		/// </summary>
+		[Fact]
+		public void MeshFaceGroupsSavedAndOpenedAgainKeepTheirFaces()
+		{
+			static VPGAMeshObject[] Meshes() => Global.OpenContext.GetChildrenRecursive<VPGAMeshObject>().OrderBy(mesh => mesh.Mesh.NumberOfFaces).ToArray();
+			static int[][] Groups() => Meshes().Select(mesh => mesh.Mesh.FaceGroupContainer.GetFaceGroups().Select(group => group.FacesInGroup.Count).Order().ToArray()).ToArray();
+			static void AutomaticGrouping(VPGAMeshObject mesh)
+			{
+				Global.OpenContext.ObjectExec.Select(mesh, SelectAction.ClearSelectionListFirst);
+				UIObjectLevelCommands.EditSelectedObjectRibbonCmd.Execute(null);
+				UIMeshCommands.AutoFaceGroupingRibbonCmd.Execute(null);
+				var mode = (AutoFaceGroupingCmdMode)mesh.CommandModeManager.CurrentCommandMode;
+				mode.CurrentCommand.PreviewCommand = true;
+				mode.Accept();
+				GlobalCore.UICallback.EndEditing(false);
+			}
+			var obj = new System.Text.StringBuilder();
+			for (int k = 0; k <= 1; k++)
+				for (int i = 0; i < 20; i++)
+					obj.AppendLine(System.FormattableString.Invariant($"v {12 * System.Math.Cos(i * System.Math.PI / 10)} {12 * System.Math.Sin(i * System.Math.PI / 10)} {25 * k}"));
+			obj.AppendLine("v 0 0 0").AppendLine("v 0 0 25");
+			for (int i = 1; i <= 20; i++)
+				obj.AppendLine($"f {i} {i % 20 + 1} {i % 20 + 21}").AppendLine($"f {i} {i % 20 + 21} {i + 20}").AppendLine($"f {i % 20 + 1} {i} 41").AppendLine($"f {i + 20} {i % 20 + 21} 42");
+			string grid = string.Concat(Enumerable.Range(0, 36).Select(i => $"v {i % 6 * 4} {i / 6 * 4} 0\n"))
+				+ string.Concat(Enumerable.Range(0, 25).Select(i => i / 5 * 6 + i % 5 + 1).Select(v => $"f {v} {v + 1} {v + 7} {v + 6}\n"));
+			System.Guid[] old = null;
+			int[] again = null;
+			bool selected = false;
+			var (before, after, _) = SavedAndOpenedAgain(() =>
+			{
+				VPGAMeshObject cylinder = Teltazo.Tests.App.MeshEditingTests.ImportObj(obj.ToString());
+				Global.OpenContext.ObjectExec.Select(cylinder, SelectAction.ClearSelectionListFirst);
+				UIObjectLevelCommands.EditSelectedObjectRibbonCmd.Execute(null);
+				UIMeshCommands.ReverseEngineerMeshRibbonCmd.Execute(null);
+				GlobalCore.UICallback.EndEditing(false);
+				AutomaticGrouping(cylinder);
+				Teltazo.Tests.App.MeshEditingTests.FitAllFaces<ImplicitPlane>(grid, UIMeshCommands.CreatePlanarFaceGroupRibbonCmd);
+				return Groups();
+			}, () =>
+			{
+				int[][] opened = Groups();
+				ImplicitPlane plane = Assert.IsType<ImplicitPlane>(Meshes()[0].Mesh.FaceGroupContainer.GetFaceGroups()[0].ImplicitSurface);
+				Assert.Equal(1, System.Math.Abs(plane.Axis.z), 6);
+				Global.ActiveViewport.Render();
+				VPGAMeshObject cylinder = Meshes()[1];
+				var groupObjects = ((MeshContainerCmd)cylinder.ContainerCmd).GetAllMeshFaceGroupObjects();
+				Global.OpenContext.ObjectExec.Select(groupObjects[0], SelectAction.ClearSelectionListFirst);
+				selected = Global.OpenContext.ObjectExec.GetSelectedGeometryObjects().ToArray().SequenceEqual(new AbsGeometricObject[] { groupObjects[0] });
+				old = groupObjects.ToArray().Select(group => group.GuidOfFaceGroup).ToArray();
+				AutomaticGrouping(cylinder);
+				var regrouped = ((MeshContainerCmd)cylinder.ContainerCmd).GetAllMeshFaceGroupObjects().ToArray();
+				Assert.Empty(regrouped.Select(group => group.GuidOfFaceGroup).Intersect(old));
+				again = regrouped.Select(group => group.GetMeshFaceGroup().FacesInGroup.Count).Order().ToArray();
+				return opened;
+			});
+
+			// The grid's 25 quads (two triangles each as imported) in its one planar group; the
+			// cylinder's groups, each cap's 20 triangles among them, as before the save and again
+			// after grouping anew.
+			Assert.Equal(new[] { 2 * 25 }, before[0]);
+			Assert.Equal(3, before[1].Length);
+			Assert.Equal(2, before[1].Count(count => count == 20));
+			Assert.Equal(before, after);
+			Assert.True(selected);
+			Assert.Equal(before[1], again);
+		}
 	}
 }
