@@ -110,6 +110,11 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 if (disposing)
                 {
+                    // Nested face group commands go first, while this one is still under its
+                    // mesh, so each finds the mesh and disposes its own group.
+                    foreach (var child in GetChildren<MeshFaceGroupContainerCmd>())
+                        child.Dispose();
+
                     // The mesh may already be gone, so every link is null-checked and a disposed
                     // mesh object counts as absent.
                     VPGAMeshObject meshObject = FindMeshContainerParentTree(this)?.MeshObject;

@@ -414,4 +414,34 @@ public sealed class MeshEditingTests(MainWindowSession app)
         Assert.All(tube.Min.Skip(4 * 24).Take(24), k => Assert.InRange(k, 0.09, 0.11));
         Assert.All(tube.Max.Skip(4 * 24).Take(24), k => Assert.InRange(k, -0.02, 0.02));
     }
+    /// <summary>
+    /// Automatic Grouping (Rev Eng tab, Preview, Accept) run twice on the tube, which is locked for
+    /// reverse engineering: the second run's groups replace the first's on the mesh.
+    /// </summary>
+    [Fact]
+    public void AutomaticGroupingRunAgainReplacesTheGroups()
+    {
+        var (first, second, shown) = app.RunInNewDocument(() =>
+        {
+            VPGAMeshObject mesh = ImportObj(Tube());
+            int Grouped()
+            {
+                Global.OpenContext.ObjectExec.Select(mesh, SelectAction.ClearSelectionListFirst);
+                UIObjectLevelCommands.EditSelectedObjectRibbonCmd.Execute(null);
+                if (!mesh.LockedDownForReverseEngineering)
+                    UIMeshCommands.ReverseEngineerMeshRibbonCmd.Execute(null);
+                UIMeshCommands.AutoFaceGroupingRibbonCmd.Execute(null);
+                var mode = (AutoFaceGroupingCmdMode)mesh.CommandModeManager.CurrentCommandMode;
+                mode.CurrentCommand.PreviewCommand = true;
+                mode.Accept();
+                GlobalCore.UICallback.EndEditing(false);
+                return mesh.Mesh.FaceGroupContainer.GetFaceGroups().Size;
+            }
+            return (Grouped(), Grouped(), ((MeshContainerCmd)mesh.ContainerCmd).GetAllMeshFaceGroupObjects().Size);
+        });
+
+        Assert.True(first > 0);
+        Assert.Equal(first, second);
+        Assert.Equal(second, shown);
+    }
 }
