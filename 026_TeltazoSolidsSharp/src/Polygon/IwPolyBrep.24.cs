@@ -206,6 +206,11 @@ namespace Teltazo.SolidsSharp.Polygon
                                 polyVertData.SetLongValue(meshStructure.NormalVectors.Size);
                                 meshStructure.NormalVectors.Add(polyVertData.m_vNormal);
                             }
+                            else
+                            {
+                                // Normals follow the vertices; the index names the texture coordinate.
+                                polyVertData.SetLongValue(meshStructure.TextureCoordinates.Size);
+                            }
                             meshStructure.TextureCoordinates.Add(polyVertData.m_vUV);
                         }
                     }

@@ -444,4 +444,28 @@ public sealed class MeshEditingTests(MainWindowSession app)
         Assert.Equal(first, second);
         Assert.Equal(second, shown);
     }
+
+    /// <summary>
+    /// Object ▸ SubD To Mesh on the picked Sub-D box, accepted: each corner of the mesh's faces
+    /// names one of its texture coordinates, and its graphics are built.
+    /// </summary>
+    [Fact]
+    public void SubDToMeshOfASubDBoxGivesAMeshWhoseGraphicsBuild()
+    {
+        var (graphics, textureIndices, textures) = app.RunInNewDocument(() =>
+        {
+            using var answering = MainWindowSession.AnswerMessageBoxes(new List<string>());
+            VPGASubDObject sub = SubDEditingTests.EditBox();
+            GlobalCore.UICallback.EndEditing(false);
+            Global.OpenContext.ObjectExec.Select(sub, SelectAction.ClearSelectionListFirst);
+            UIComponentTopLevel.OLATPTab.SubDToMeshButton.Command.Execute(null);
+            Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
+            VPGAMeshObject mesh = Global.OpenContext.GraphicObjContainer.GetChildrenRecursive<VPGAMeshObject>().Single();
+            return (mesh.IsValid(ValidationTypes.WireGraphics), mesh.Mesh.FaceTextureIndicies.ToArray(), mesh.Mesh.TextureCoordinates.Size);
+        });
+
+        Assert.NotEmpty(textureIndices);
+        Assert.All(textureIndices, index => Assert.InRange(index, 0, textures - 1));
+        Assert.True(graphics);
+    }
 }
