@@ -61,12 +61,11 @@ public abstract class AbstractConversionCommandMode : AbstractTopLevelCommandMod
             return;
         }
 
-        // Without a preview, the command has not run yet, so it is sent before it is accepted.
+        // Without a preview, the command has not run yet, so it is run and its results shown in
+        // place of the inputs, as the preview does, before it is accepted.
         if (!PreviewCommand)
         {
-            CurrentTopLevelCommand.Invalidate(
-                ValidationTypes.Geometry | ValidationTypes.AllGraphics | ValidationTypes.SubObjectSelection);
-            CurrentTopLevelCommand.Send();
+            PreviewCommandOn();
         }
 
         CurrentTopLevelCommand.NotifyForward(Notification.InvalidateAll);
@@ -74,7 +73,7 @@ public abstract class AbstractConversionCommandMode : AbstractTopLevelCommandMod
         // The property grid is cleared before result graphics are built and the results are
         // selected.
         GlobalCore.UICallback.SetPropertyGridObject(null!);
-        var resultObjs = CurrentTopLevelCommand.GetResultingGeometryObjects();
+        var resultObjs = GetResultObjects();
         AbsGeometricObject.UpdateGraphicCachesWithProgress(resultObjs, "Conversion Graphics Creation");
         Global.OpenContext.ObjectExec.Select(resultObjs, SelectAction.AddToSelectionList);
         base.EndMode();
@@ -92,7 +91,7 @@ public abstract class AbstractConversionCommandMode : AbstractTopLevelCommandMod
             inTopLevelObj.IsNodeVisible = false;
         }
 
-        var resultObjs = CurrentTopLevelCommand.GetResultingGeometryObjects();
+        var resultObjs = GetResultObjects();
         foreach (var resultObj in resultObjs)
         {
             resultObj.IsNodeVisible = true;
@@ -113,7 +112,7 @@ public abstract class AbstractConversionCommandMode : AbstractTopLevelCommandMod
             inTopLevelObj.IsNodeVisible = true;
         }
 
-        var resultObjs = CurrentTopLevelCommand.GetResultingGeometryObjects();
+        var resultObjs = GetResultObjects();
         foreach (var resultObj in resultObjs)
         {
             resultObj.IsNodeVisible = false;
@@ -121,6 +120,22 @@ public abstract class AbstractConversionCommandMode : AbstractTopLevelCommandMod
 
         Global.OpenContext.ObjectExec.Select(inTopLevelObjs, SelectAction.AddToSelectionList);
         Global.RepaintAllViews();
+    }
+
+    /// <summary>
+    /// The command's results: its geometric children, and the objects it made under containers of
+    /// their own and holds as outputs (Mesh To SubD, SubD To Mesh, Brep To Mesh, Brep To SubD, the
+    /// quad wraps).
+    /// </summary>
+    private IwTArray<AbsGeometricObject> GetResultObjects()
+    {
+        var resultObjs = CurrentTopLevelCommand.GetResultingGeometryObjects();
+        foreach (var output in CurrentTopLevelCommand.GetOutputs())
+        {
+            if (output is AbsGeometricObject resultObj)
+                resultObjs.AddUnique(resultObj);
+        }
+        return resultObjs;
     }
 
     protected AbstractConversionCommandMode() : base(null)

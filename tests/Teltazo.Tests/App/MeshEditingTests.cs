@@ -468,4 +468,37 @@ public sealed class MeshEditingTests(MainWindowSession app)
         Assert.All(textureIndices, index => Assert.InRange(index, 0, textures - 1));
         Assert.True(graphics);
     }
+
+    /// <summary>
+    /// Mesh To SubD on the picked cube mesh, accepted with the panel as it opens (Preview off),
+    /// then SubD To Mesh on the Sub-D it made: each result is shown in place of its input (a Sub-D
+    /// out of edit shows as its container's B-rep).
+    /// </summary>
+    [Fact]
+    public void MeshToSubDAndSubDToMeshShowTheirResultsInPlaceOfTheirInputs()
+    {
+        var shown = app.RunInNewDocument(() =>
+        {
+            using var answering = MainWindowSession.AnswerMessageBoxes(new List<string>());
+            VPGAMeshObject cube = ImportObj(string.Join("\n",
+                "v 0 0 0", "v 20 0 0", "v 20 20 0", "v 0 20 0", "v 0 0 20", "v 20 0 20", "v 20 20 20", "v 0 20 20",
+                "f 1 4 3 2", "f 5 6 7 8", "f 1 2 6 5", "f 2 3 7 6", "f 3 4 8 7", "f 4 1 5 8", ""));
+            Global.OpenContext.ObjectExec.Select(cube, SelectAction.ClearSelectionListFirst);
+            UIObjectLevelCommands.MeshToSubDCommand.Execute(null);
+            var toSubD = (MeshToSubDCmdMode)Global.CommandModeController.CurrentCommandMode;
+            MeshToSubDCmd meshToSubD = toSubD.MeshToSubD;
+            toSubD.AcceptAndPopCommandMode();
+            VPGASubDObject sub = Assert.IsType<VPGASubDObject>(Assert.Single(meshToSubD.GetOutputs()));
+            var afterMeshToSubD = (cube.IsNodeVisible, ((AbstractTopLevelCommand)sub.Parent).ResultingGraphicObject.IsNodeVisible);
+            Global.OpenContext.ObjectExec.Select(sub, SelectAction.ClearSelectionListFirst);
+            UIComponentTopLevel.OLATPTab.SubDToMeshButton.Command.Execute(null);
+            var toMesh = (SubDToMeshCmdMode)Global.CommandModeController.CurrentCommandMode;
+            SubDToMeshCmd subDToMesh = toMesh.SubDToMesh;
+            toMesh.AcceptAndPopCommandMode();
+            return (afterMeshToSubD, Assert.IsType<VPGAMeshObject>(Assert.Single(subDToMesh.GetOutputs())).IsNodeVisible);
+        });
+
+        // The cube hidden and the Sub-D shown; then the mesh shown.
+        Assert.Equal(((false, true), true), shown);
+    }
 }
