@@ -477,8 +477,8 @@ namespace Teltazo.SubCommands
         }
 
         /// <summary>
-        /// Undo checks the executives in a fixed order: SubD, then brep, then sketch. It undoes
-        /// only the first one that has a recorded command. A mesh delete has no undo branch here.
+        /// Undo checks the executives in a fixed order: SubD, then brep, then mesh, then sketch. It
+        /// undoes only the first one that has a recorded command.
         /// </summary>
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
         {
@@ -516,6 +516,12 @@ namespace Teltazo.SubCommands
                 IwBrep undonebrep;
                 m_deleteNurbsCmd.Undo(out undonebrep);
                 BrepExec.Brep = undonebrep;
+                return (GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry);
+            }
+            else if (MeshExec != null && m_deleteMeshCmd != null)
+            {
+                // The mesh operation gives the mesh back from the snapshot it took before the delete.
+                m_deleteMeshCmd.Undo(MeshExec.Mesh);
                 return (GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry);
             }
             else

@@ -9,6 +9,7 @@ using Teltazo.AvaloniaUI;
 using Teltazo.CommandModes;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SolidsSharp.Polygon;
 using Teltazo.SolidsSharp.Sketch;
 using Teltazo.SubCommands;
@@ -500,5 +501,69 @@ public sealed class MeshEditingTests(MainWindowSession app)
 
         // The cube hidden and the Sub-D shown; then the mesh shown.
         Assert.Equal(((false, true), true), shown);
+    }
+
+    /// <summary>A 4 x 4 x 4 box in 4 x 4 unit quads a side, each split in two triangles, as an OBJ file's text.</summary>
+    static string GridBox()
+    {
+        var (points, faces, index) = (new StringBuilder(), new StringBuilder(), new Dictionary<(int, int, int), int>());
+        int V(int[] p)
+        {
+            if (!index.TryGetValue((p[0], p[1], p[2]), out int i))
+            {
+                index[(p[0], p[1], p[2])] = i = index.Count + 1;
+                points.AppendLine($"v {p[0]} {p[1]} {p[2]}");
+            }
+            return i;
+        }
+        for (int a = 0; a < 3; a++)
+            foreach (int side in new[] { 0, 4 })
+                for (int u = 0; u < 4; u++)
+                    for (int w = 0; w < 4; w++)
+                    {
+                        // The corners round the quad, counterclockwise seen from outside.
+                        int[] q = new[] { (u, w), (u + 1, w), (u + 1, w + 1), (u, w + 1) }.Select(c =>
+                        {
+                            int[] p = new int[3];
+                            (p[a], p[(a + 1) % 3], p[(a + 2) % 3]) = (side, c.Item1, c.Item2);
+                            return V(p);
+                        }).ToArray();
+                        if (side == 0)
+                            Array.Reverse(q);
+                        faces.AppendLine($"f {q[0]} {q[1]} {q[2]}\nf {q[0]} {q[2]} {q[3]}");
+                    }
+        return points.ToString() + faces;
+    }
+
+    /// <summary>
+    /// The box mesh in edit (the Mesh tab's Edit), the 8 triangles of a row of quads on its top
+    /// picked, the tab's Delete, then its Undo: the face counts after each.
+    /// </summary>
+    [Fact]
+    public void UndoOfAMeshDeleteGivesTheDeletedFacesBack()
+    {
+        var counts = app.RunInNewDocument(() =>
+        {
+            VPGAMeshObject mesh = ImportObj(GridBox());
+            Global.OpenContext.ObjectExec.Select(mesh, SelectAction.ClearSelectionListFirst);
+            UIObjectLevelCommands.EditSelectedObjectRibbonCmd.Execute(null);
+            int before = mesh.Mesh.NumberOfFaces;
+            // The top's row of quads along x = 0..1, picked as clicks on them send them.
+            IwMeshFace[] row = Enumerable.Range(0, before).Where(f =>
+            {
+                var points = new IwTArray<IwVector3d>();
+                mesh.Mesh.GetFacePoints(f, points);
+                return points.All(p => p.z > 3.999 && p.x < 1.001);
+            }).Select(f => new IwMeshFace(mesh.Mesh, f)).ToArray();
+            mesh.AddToSelection(row);
+            UISubDModelingCommands.GeomDeleteCommand.Execute(null);
+            int deleted = mesh.Mesh.NumberOfFaces;
+            UISubDModelingCommands.GeomUndoCommand.Execute(null);
+            int undone = mesh.Mesh.NumberOfFaces;
+            GlobalCore.UICallback.EndEditing(false);
+            return (before, row.Length, deleted, undone);
+        });
+
+        Assert.Equal((6 * 16 * 2, 8, 192 - 8, 192), counts);
     }
 }
