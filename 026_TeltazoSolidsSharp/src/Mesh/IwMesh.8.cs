@@ -736,9 +736,17 @@ namespace Teltazo.SolidsSharp.Mesh
                     c += fp;
                 centers.Add(facePoints.Size > 0 ? c / (double)facePoints.Size : c);
             }
-            if (points.Size < 4 || normals.Size < 3 || IwGeometryUtilities.BestFitPlane(normals, null, out IwVector3d axis, out _))
+            if (points.Size < 4 || normals.Size < 3)
                 return null;
-            axis = axis.SnapToOrthogonalPlanes(snapAngle);
+            // The normal of the plane through the normals' tips: the smallest eigenvector of their
+            // covariance, as for the cylinder (BestFitPlane answers a full ring's polygon normal).
+            IwVector3d[] covariance = new IwVector3d[3];
+            IwGeometryUtilities.CovarianceMatrix3x3(normals, null, covariance);
+            IwVector3d[] directions = new IwVector3d[3];
+            new IwMatrix(covariance[0], covariance[1], covariance[2]).Compute3x3EigenVectors(out int roots, new double[3], directions);
+            if (roots < 2)
+                return null;
+            IwVector3d axis = directions[2].SnapToOrthogonalPlanes(snapAngle);
             if (axis.Length() < 1e-12)
                 return null;
             axis.Unitize();
@@ -810,6 +818,11 @@ namespace Teltazo.SolidsSharp.Mesh
             if (Math.Abs(slope) < 1e-6)
                 return null;
             double startRadius = r0 + slope * tMin, endRadius = r0 + slope * tMax;
+            // A radius within rounding of 0 is the apex's, among the vertices.
+            if (startRadius < 0 && startRadius > -1e-9 * (tMax - tMin))
+                startRadius = 0;
+            if (endRadius < 0 && endRadius > -1e-9 * (tMax - tMin))
+                endRadius = 0;
             if (double.IsNaN(slope) || startRadius < 0 || endRadius < 0 || Math.Max(startRadius, endRadius) > maxRadius)
                 return null;
 

@@ -566,4 +566,58 @@ public sealed class MeshEditingTests(MainWindowSession app)
 
         Assert.Equal((6 * 16 * 2, 8, 192 - 8, 192), counts);
     }
+
+    /// <summary>
+    /// A cone of radius 10 and height 20 on the z axis in 32 sides and 4 bands, closed at its apex
+    /// and open at its base; or, as a frustum, its lower two bands alone (radius 10 to 5 over 10);
+    /// as an OBJ file's text. Either has the half-angle atan(10 / 20).
+    /// </summary>
+    static string Cone(bool frustum)
+    {
+        var obj = new StringBuilder();
+        int rings = frustum ? 3 : 4;
+        for (int k = 0; k < rings; k++)
+            for (int i = 0; i < 32; i++)
+                obj.AppendLine(FormattableString.Invariant($"v {(10 - 2.5 * k) * Math.Cos(i * Math.PI / 16)} {(10 - 2.5 * k) * Math.Sin(i * Math.PI / 16)} {5 * k}"));
+        int V(int k, int i) => k * 32 + i % 32 + 1;
+        for (int k = 0; k + 1 < rings; k++)
+            for (int i = 0; i < 32; i++)
+                obj.AppendLine($"f {V(k, i)} {V(k, i + 1)} {V(k + 1, i + 1)}\nf {V(k, i)} {V(k + 1, i + 1)} {V(k + 1, i)}");
+        if (!frustum)
+        {
+            // The apex, vertex 129.
+            obj.AppendLine("v 0 0 20");
+            for (int i = 0; i < 32; i++)
+                obj.AppendLine($"f {V(3, i)} {V(3, i + 1)} 129");
+        }
+        return obj.ToString();
+    }
+
+    /// <summary>
+    /// The conical face group of all the faces (as FitAllFaces gives it) of the cone along z, of the
+    /// cone turned apex down onto the axis (1, 2, 2) / 3, and of the frustum turned onto x: each has
+    /// the half-angle atan(1 / 2) and its axis.
+    /// </summary>
+    [Fact]
+    public void ConicalFitOfConesOnAndOffTheAxesHasTheirHalfAngleAndAxis()
+    {
+        // The frame turning z onto -(1, 2, 2) / 3.
+        IwVector3d u = new IwVector3d(2, -2, 1) / 3, v = new IwVector3d(2, 1, -2) / 3, a = new IwVector3d(1, 2, 2) / 3;
+        var (alongZ, _) = app.RunInNewDocument(() => FitAllFaces<ImplicitCone>(Cone(false), UIMeshCommands.CreateConicalFaceGroupRibbonCmd));
+        var (tilted, _) = app.RunInNewDocument(() => FitAllFaces<ImplicitCone>(Moved(Cone(false), (x, y, z) =>
+        {
+            IwVector3d p = u * x - v * y - a * z;
+            return (p.x, p.y, p.z);
+        }), UIMeshCommands.CreateConicalFaceGroupRibbonCmd));
+        var (alongX, _) = app.RunInNewDocument(() => FitAllFaces<ImplicitCone>(Moved(Cone(true), (x, y, z) => (z, x, y)),
+            UIMeshCommands.CreateConicalFaceGroupRibbonCmd));
+
+        double halfAngle = Math.Atan(0.5) * 180 / Math.PI;
+        Assert.Equal(halfAngle, alongZ.ConicAngle, 5);
+        Assert.Equal(1, Math.Abs(alongZ.Axis.z), 6);
+        Assert.Equal(halfAngle, tilted.ConicAngle, 0.1);
+        Assert.Equal(1, Math.Abs(tilted.Axis.Dot(a)), 4);
+        Assert.Equal(halfAngle, alongX.ConicAngle, 0.1);
+        Assert.Equal(1, Math.Abs(alongX.Axis.x), 4);
+    }
 }
