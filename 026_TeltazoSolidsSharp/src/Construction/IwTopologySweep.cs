@@ -286,7 +286,7 @@ namespace Teltazo.SolidsSharp.Construction
                 if (!bSideSame)
                     sSideTan = -1.0 * sSideTan;
 
-                IwEdgeuse pEU = pEdge.GetEdgeuseOfFace(pProfileFace);
+                IwEdgeuse pEU = pEdge.GetEdgeuseOfFaceuse(pProfileFace.UpwardFaceuse);
                 bool bProfileSame = (pEU == null || pEU.Orientation == IwOrientationType.SameOrientation) != bProfileFlipped;
                 IwExtent1d sEdgeIv = pEdge.Interval;
                 IwVector3d sP0, sP1, sT0, sT1;

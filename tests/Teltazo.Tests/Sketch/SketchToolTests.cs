@@ -357,5 +357,64 @@ namespace Teltazo.Tests.Sketch
 			// Each curve's end meets another curve's end.
 			Assert.All(ends, end => Assert.Equal(2, ends.Count(other => other.DistanceBetween(end) < 1e-6)));
 		}
+
+		// A click of the current sketch mode at each point of the viewport (pixels from its middle).
+		private static void Clicks(VPGASketchObject sketch, params (int X, int Y)[] points)
+		{
+			var mode = sketch.CommandModeManager.CurrentCommandMode;
+			int x = (int)(Global.ActiveViewport.Width / 2), y = (int)(Global.ActiveViewport.Height / 2);
+			foreach (var (px, py) in points)
+			{
+				mode.MouseMove(null, new IwMouseData(x + px, y + py));
+				mode.MouseDown(null, new IwMouseData(x + px, y + py) { LeftButton = true });
+				mode.MouseUp(null, new IwMouseData(x + px, y + py) { LeftButton = true });
+			}
+		}
+
+		// Nothing selected (a tool leaves what it made selected), so Extrude takes every curve; End
+		// Sketch, then Extrude of the sketch selected, by 5; the body made.
+		private static IwBrep EndAndExtrudeBy5(VPGASketchObject sketch)
+		{
+			sketch.SketchExec.ClearSelection();
+			GlobalCore.UICallback.EndEditing(false);
+			Global.OpenContext.ObjectExec.Select(sketch, SelectAction.ClearSelectionListFirst);
+			UIBrepModelingCommands.ExtrudeSketchCommand.Execute(null);
+			var extrude = (ExtrudeSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
+			extrude.DistanceUp = new Distance(5);
+			((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+			return extrude.GetSingleChild<VPGABrepObject>().Brep;
+		}
+
+		[Fact]
+		public void ThreeSeparateCirclesExtrudedBy5_MakeThreeClosedSolidsOfTheirWholeVolume()
+		{
+			var (radii, closed, solids, volume) = app.RunInNewDocument(() =>
+			{
+				// Three circles apart by Center Circle, each a click at its centre and one 10 pixels right of it.
+				VPGASketchObject sketch = NewSketch();
+				UISketchingCommands.SketchCenterPointCircleCommand.Execute(null);
+				Clicks(sketch, (-60, 40), (-50, 40), (30, 40), (40, 40), (90, 40), (100, 40));
+				sketch.CommandModeManager.PopCommandMode(false);
+				// Each circle's radius: half the distance between its points half a turn apart.
+				sketch.Sketch.UpdateCurves();
+				double[] radii = sketch.Sketch.GetVisibleCurves().Select(circle =>
+				{
+					IwExtent1d interval = circle.NaturalInterval;
+					circle.EvaluatePoint(interval.Evaluate(0.1), out IwVector3d a);
+					circle.EvaluatePoint(interval.Evaluate(0.6), out IwVector3d b);
+					return a.DistanceBetween(b) / 2;
+				}).ToArray();
+				IwBrep brep = EndAndExtrudeBy5(sketch);
+				brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25, out double _, out double dVolume, out IwVector3d _,
+					new IwTArray<IwVector3d>());
+				return (radii, brep.IsManifoldSolid(), brep.InfiniteRegion.GetShells().Size, dVolume);
+			});
+
+			// Three cylinders, pi r^2 x 5 each.
+			Assert.Equal(3, radii.Length);
+			Assert.True(closed);
+			Assert.Equal(3, solids);
+			Assert.Equal(radii.Sum(r => Math.PI * r * r * 5), volume, 0.5);
+		}
 	}
 }
