@@ -500,6 +500,14 @@ namespace Teltazo.SolidsSharp.Curve
             return curve;
         }
 
+        /// <summary>
+        /// The mirror copy of the line is that of its NURBS form, over the same parameters.
+        /// </summary>
+        public override void CreateMirrorCurve(IwAxis2Placement crMirrorPlane, out IwCurve rpMirrorCurve)
+        {
+            GetNURBS(false).CreateMirrorCurve(crMirrorPlane, out rpMirrorCurve);
+        }
+
         public override void GlobalPointSolveSTEP(
             IwExtent1d crInterval,
             IwSolverOperationType eSolverOperation,

@@ -416,5 +416,54 @@ namespace Teltazo.Tests.Sketch
 			Assert.Equal(3, solids);
 			Assert.Equal(radii.Sum(r => Math.PI * r * r * 5), volume, 0.5);
 		}
+
+		[Fact]
+		public void APolyLineTriangleMirroredAboutALine_HasItsMirroredLines_AndExtrudesBy5ToBothTriangles()
+		{
+			var (corners, xa, mirrored, volume) = app.RunInNewDocument(() =>
+			{
+				// A PolyLine triangle by four clicks (the last on the first), and a Line by two clicks beside it.
+				VPGASketchObject sketch = NewSketch();
+				UISketchingCommands.SketchPolyLineCommand.Execute(null);
+				Clicks(sketch, (20, 20), (80, 20), (50, -30), (20, 20));
+				sketch.CommandModeManager.PopCommandMode(false);
+				IwSketchEdge[] triangle = sketch.Sketch.GetEdges().ToArray();
+				UISketchingCommands.SketchLineCommand.Execute(null);
+				Clicks(sketch, (-30, 60), (-30, -60));
+				sketch.CommandModeManager.PopCommandMode(false);
+				IwSketchEdge axis = sketch.Sketch.GetEdges().ToArray().Except(triangle).Single();
+				// The triangle's lines selected, Mirror, and a click on the line.
+				sketch.SketchExec.ClearSelection();
+				foreach (IwSketchEdge line in triangle)
+					sketch.SketchExec.SelectSubObject(line, SelectAction.AddToSelectionList);
+				UISketchingCommands.SketchMirrorEdgesCommand.Execute(null);
+				var mirror = (AbstractSubObjectPointCollectionCmdMode)sketch.CommandModeManager.CurrentCommandMode;
+				mirror.SelectedPoints.Add(new IwSelectedPoint(0, 0, default, default, axis.StartPoint, default) { ObjectHit = sketch, SubObjectHit = axis });
+				mirror.MouseUp(null, new IwMouseData(0, 0) { LeftButton = true });
+				sketch.Sketch.UpdateCurves();
+				// The ends of the curves made by the mirror, then the whole extruded by 5.
+				IwVector3d[] mirrored = sketch.Sketch.GetEdges().OfType<IwSketchMirrorEdge>().SelectMany(edge =>
+				{
+					if (edge.Curve == null)
+						return Array.Empty<IwVector3d>();
+					edge.Curve.GetEnds(out IwVector3d start, out IwVector3d end);
+					return new[] { start, end };
+				}).ToArray();
+				IwBrep brep = EndAndExtrudeBy5(sketch);
+				brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25, out double _, out double dVolume, out IwVector3d _,
+					new IwTArray<IwVector3d>());
+				return (triangle.Select(line => line.StartPoint).ToArray(), axis.StartPoint.x, mirrored, dVolume);
+			});
+
+			// Each corner reflected across the vertical line x = xa (its x to 2 xa - x) is an end of
+			// two mirrored lines; the triangle and its mirror image, half the cross product of two
+			// sides each, by 5.
+			Assert.Equal(3, corners.Length);
+			Assert.Equal(6, mirrored.Length);
+			foreach (IwVector3d corner in corners)
+				Assert.Equal(2, mirrored.Count(p => p.DistanceBetween(new IwVector3d(2 * xa - corner.x, corner.y, corner.z)) < 1e-6));
+			IwVector3d ab = corners[1] - corners[0], ac = corners[2] - corners[0];
+			Assert.Equal(2 * 5 * Math.Abs(ab.x * ac.y - ab.y * ac.x) / 2, volume, 0.5);
+		}
 	}
 }
