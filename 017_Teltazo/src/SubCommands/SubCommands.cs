@@ -530,6 +530,9 @@ namespace Teltazo.SubCommands
                 if (sexec != null && m_deleteSketchCmd != null)
                 {
                     m_deleteSketchCmd.Undo(sexec.Sketch);
+                    // The deleted items are selected again, as for a SubD, so a redo deletes them again.
+                    this.selectedIds.SetDataSize(this.selectedIds.Size);
+                    AbsExec.CurrentSelection.AddIDArray(this.selectedIds.DataArray);
                     return (GeomOperationTypes.Topology | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.Geometry);
                 }
             }

@@ -465,5 +465,29 @@ namespace Teltazo.Tests.Sketch
 			IwVector3d ab = corners[1] - corners[0], ac = corners[2] - corners[0];
 			Assert.Equal(2 * 5 * Math.Abs(ab.x * ac.y - ab.y * ac.x) / 2, volume, 0.5);
 		}
+
+		[Fact]
+		public void DeleteOfARectanglesSideUndoneAndRedone_DeletesThatSideAgain()
+		{
+			var (deleted, afterUndo, afterRedo) = app.RunInNewDocument(() =>
+			{
+				// One side selected, Delete, then the sketch tab's Undo and Redo.
+				VPGASketchObject sketch = RectangleSketch();
+				IwVector3d[][] Ends() => sketch.Sketch.GetEdges().Select(edge => new[] { edge.StartPoint, edge.EndPoint }).ToArray();
+				sketch.SketchExec.SelectSubObject(sketch.Sketch.GetEdges()[0], SelectAction.ClearSelectionListFirst);
+				UISubDModelingCommands.GeomDeleteCommand.Execute(null);
+				IwVector3d[][] deleted = Ends();
+				UISubDModelingCommands.GeomObjectUndo(null, null);
+				IwVector3d[][] afterUndo = Ends();
+				UISubDModelingCommands.GeomObjectRedo(null, null);
+				return (deleted, afterUndo, Ends());
+			});
+
+			// Four sides after Undo; after Redo the same three sides as after the Delete.
+			Assert.Equal(3, deleted.Length);
+			Assert.Equal(4, afterUndo.Length);
+			Assert.Equal(3, afterRedo.Length);
+			Assert.All(afterRedo, ends => Assert.Contains(deleted, other => other[0].DistanceBetween(ends[0]) < 1e-9 && other[1].DistanceBetween(ends[1]) < 1e-9));
+		}
 	}
 }
