@@ -4212,10 +4212,10 @@ namespace Teltazo.VPGATopLevelObjects
         mybrep.SetTolerance(tolerance, false);
         IwTArray<IwFace> faces = new IwTArray<IwFace>();
         var faceStatus = mybrep.CreatePlanarFacesWith3DCurves(mybrep.InfiniteRegion, sketchCurves, tolerance, faces, false, false, sketchObject.MultiFaceMode);
+        // Curves that bound no region leave the brep without faces, and the sketch then has none.
+        sketch.UpdateFaces(mybrep);
         if ((faceStatus == IwStatus.IW_SUCCESS) && (faces.Size > 0))
           {
-          sketch.UpdateFaces(mybrep);
-
           IwTArray<int> outConIndex = new IwTArray<int>();
           IwTArray<int> outEdgeIndex = new IwTArray<int>();
           IwTArray<int> outPointIndex = new IwTArray<int>();

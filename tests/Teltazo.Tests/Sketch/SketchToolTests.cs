@@ -489,5 +489,23 @@ namespace Teltazo.Tests.Sketch
 			Assert.Equal(3, afterRedo.Length);
 			Assert.All(afterRedo, ends => Assert.Contains(deleted, other => other[0].DistanceBetween(ends[0]) < 1e-9 && other[1].DistanceBetween(ends[1]) < 1e-9));
 		}
+
+		[Fact]
+		public void DeleteOfOneSideOfARectangle_LeavesTheOpenOutlineWithNoFace()
+		{
+			var (before, after) = app.RunInNewDocument(() =>
+			{
+				// One side selected and the sketch tab's Delete.
+				VPGASketchObject sketch = RectangleSketch();
+				int faces = sketch.Sketch.GetFaces().Size;
+				sketch.SketchExec.SelectSubObject(sketch.Sketch.GetEdges()[0], SelectAction.ClearSelectionListFirst);
+				UISubDModelingCommands.GeomDeleteCommand.Execute(null);
+				return (faces, sketch.Sketch.GetFaces().Size);
+			});
+
+			// The closed outline bounds one face; the three sides left bound none.
+			Assert.Equal(1, before);
+			Assert.Equal(0, after);
+		}
 	}
 }
