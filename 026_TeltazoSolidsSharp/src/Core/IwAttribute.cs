@@ -240,11 +240,14 @@ namespace Teltazo.SolidsSharp.Core
 			}
 		}
 		/// <summary>
-		/// A disposed attribute is taken off the objects still using it.
+		/// A disposed attribute of a reference behaviour, the one object its users share, is taken
+		/// off the objects still using it. A copy attribute stays with its users: it is their own
+		/// value, as a command that set it and is disposed with the history leaves it.
 		/// </summary>
 		protected override void Dispose(bool disposing)
 		{
-			if (!IsDisposed && disposing && m_pUsers != null)
+			if (!IsDisposed && disposing && m_pUsers != null &&
+				m_eBehavior != IwAttributeBehaviorType.Copy && m_eBehavior != IwAttributeBehaviorType.StandaloneCopy)
 			{
 				for (int i = 0; i < m_pUsers.Size; i++)
 				{

@@ -27,7 +27,7 @@ public sealed class SubDEditingTests(MainWindowSession app)
     /// distributor mode pushed with the Sub-D in edit, and the box command sent (centred on the
     /// origin).
     /// </summary>
-    internal static VPGASubDObject EditBox()
+    internal static VPGASubDObject EditBox(int segments = 1)
     {
         Global.OpenContext.CleanupBeforeNewCommand();
         var sub = new VPGASubDObject(null, new IwPolyBrep(1e-6), null, true, true) { DisplayMode = SubDDisplayMode.SubDMesh };
@@ -40,7 +40,8 @@ public sealed class SubDEditingTests(MainWindowSession app)
         {
             InteractiveCreation = false, Placement = new IwAxis2Placement(false), RelativeBoxPosition = IwRelativeBoxPosition.CenterOfBox,
             XLength = new Distance(10), YWidth = new Distance(10), ZHeight = new Distance(10),
-            XPosition = new Distance(0), YPosition = new Distance(0), ZPosition = new Distance(0)
+            XPosition = new Distance(0), YPosition = new Distance(0), ZPosition = new Distance(0),
+            XSegments = segments, YSegments = segments, ZSegments = segments
         }.Send();
         return sub;
     }
@@ -749,5 +750,49 @@ public sealed class SubDEditingTests(MainWindowSession app)
         });
 
         Assert.Equal((9, 13, 0), (faces, vertices, open));
+    }
+
+    /// <summary>
+    /// The Sub-D Modeling tab's Make Edge Corner on one middle vertical edge of a 3 x 3 x 3
+    /// segment box, End Editing, then the Object tab's Clear History with its boxes ticked: both
+    /// sides of the edge keep their Crease of strength 100, and the edit opened and ended again
+    /// converts it to the creased body End Editing gave before the history went.
+    /// </summary>
+    [Fact]
+    public void ClearHistoryKeepsTheCreaseOfMakeEdgeCorner()
+    {
+        var (before, creases, after) = app.RunInNewDocument(() =>
+        {
+            using var answering = MainWindowSession.AnswerMessageBoxes(new List<string>());
+            VPGASubDObject sub = EditBox(3);
+            var container = (SubDContainerCmd)sub.Parent;
+            (int, bool, double) Converted()
+            {
+                GlobalCore.UICallback.EndEditing(false);
+                IwBrep brep = container.ResultingPartBrep.Brep;
+                brep.ComputePreciseProperties(0.01, new IwVector3d(0, 0, 0), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
+                    out double _, out double dVolume, out double _, out IwVector3d _, new IwTArray<IwVector3d>());
+                return (brep.GetFaces().Size, brep.IsManifoldSolid(), dVolume);
+            }
+            PickEdges(sub, e => e.StartPoint.x > 4 && e.EndPoint.x > 4 && e.StartPoint.y > 4 && e.EndPoint.y > 4
+                && System.Math.Abs(e.StartPoint.z + e.EndPoint.z) < 1e-6);
+            UISubDModelingCommands.SubDMakeEdgeCornerCommand.Execute(null);
+            var made = Converted();
+            WpfClearHistoryWindow window = null;
+            using (Window.WindowOpenedEvent.AddClassHandler(typeof(WpfClearHistoryWindow), (w, _) => window = (WpfClearHistoryWindow)w))
+                UIComponentTopLevel.OLATPTab.ClearHistoryButton.Command.Execute(null);
+            window.FindControl<Button>("OkButton").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            int creased = sub.SubDExec.ControlMesh.GetPolyEdges().Count(e => e.FindAttribute((int)IwPolyAttributeIDs.EdgeSubD) is EdgeSubDAttr a
+                && a.Style == EdgeSubDStyle.Crease && a.CreaseStrength == 100);
+            Global.OpenContext.ObjectExec.Select(sub, SelectAction.ClearSelectionListFirst);
+            UIObjectLevelCommands.EditSelectedObjectRibbonCmd.Execute(null);
+            return (made, creased, Converted());
+        });
+
+        // The creased edge splits the smooth box's faces beside it: 12 faces in place of 6.
+        Assert.Equal((12, true), (before.Item1, before.Item2));
+        Assert.Equal(2, creases);
+        Assert.Equal((before.Item1, before.Item2), (after.Item1, after.Item2));
+        Assert.Equal(before.Item3, after.Item3, 6);
     }
 }
