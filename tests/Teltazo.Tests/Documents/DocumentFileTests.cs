@@ -625,5 +625,61 @@ namespace Teltazo.Tests.Documents
 			Assert.True(selected);
 			Assert.Equal(before[1], again);
 		}
+
+		/// <summary>
+		/// Two Sub-D boxes with their four top edges picked, one given the Sub-D Modeling tab's
+		/// Crease and one its Make Edge Corner, a box after Fit Objects To and one in Move/Scale/Rotate
+		/// with X 20 typed, its panel still open: the commands' Distance fields (the edge
+		/// attributes' fillet offsets, the moves) are written with Distance's own DirectWrite. All
+		/// open again with each top edge creased on both its sides, the corners and boxes where
+		/// they were saved.
+		/// </summary>
+		[Fact]
+		public void SubDsWithCreaseOrMakeEdgeCornerAndBoxesFittedOrBeingMovedSavedAndOpenedAgain()
+		{
+			static ((int, (double, double, double)[])[], (double, double, double, double, double, double)[]) Read() => (
+				Global.OpenContext.GetChildrenRecursive<VPGASubDObject>().Select(sub =>
+					(sub.SubDExec.ControlMesh.GetPolyEdges().Count(edge => edge.IsSubDCrease(out double strength) && strength == 100),
+					sub.SubDExec.ControlMesh.GetPolyVertices().Select(v => (v.Point.x, v.Point.y, v.Point.z)).Order().ToArray())).ToArray(),
+				Global.OpenContext.GetChildrenRecursive<VPGARealBrepObject>().Where(o => o.Parent is not SubDContainerCmd).Select(o =>
+				{
+					IwVector3d[] p = o.Brep.GetVertices().Select(v => o.NodePlacement.TransformPoint(v.Point)).ToArray();
+					return (p.Min(q => q.x), p.Min(q => q.y), p.Min(q => q.z), p.Max(q => q.x), p.Max(q => q.y), p.Max(q => q.z));
+				}).Order().ToArray());
+			var (before, after, boxes) = SavedAndOpenedAgain(() =>
+			{
+				foreach (System.Windows.Input.ICommand command in new[] { UISubDModelingCommands.SubDMakeCreaseEdgeCommand, UISubDModelingCommands.SubDMakeEdgeCornerCommand })
+				{
+					VPGASubDObject sub = Teltazo.Tests.App.SubDEditingTests.EditBox();
+					Teltazo.Tests.App.SubDEditingTests.PickEdges(sub, edge => edge.StartPoint.z > 4 && edge.EndPoint.z > 4);
+					command.Execute(null);
+					GlobalCore.UICallback.EndEditing(false);
+				}
+				foreach (System.Windows.Input.ICommand command in new[] { UIObjectLevelCommands.FitObjectsToRibbonCmd, UIObjectLevelCommands.TransformObjectsRibbonCmd })
+				{
+					Place<CreateBrepBoxCmd>(UIBrepModelingCommands.CreateBoxCommand, box =>
+					{
+						box.XLength = new Distance(10); box.YWidth = new Distance(20); box.ZHeight = new Distance(30);
+					});
+					Global.OpenContext.ObjectExec.Select(Global.OpenContext.GetChildrenRecursive<VPGARealBrepObject>().Last(o => o.Parent is not SubDContainerCmd), SelectAction.ClearSelectionListFirst);
+					command.Execute(null);
+					if (Global.CommandModeController.CurrentCommandMode is FitObjectsCmdMode fit)
+						fit.AcceptAndPopCommandMode();
+				}
+				((TransformObjectsCmdMode)Global.CommandModeController.CurrentCommandMode).XMove = new Distance(20);
+				return Read();
+			}, Read);
+
+			Assert.All(boxes, box => Assert.StartsWith("No valid Cyborg3D license.", box));
+			// The four top edges, each creased on both its sides.
+			Assert.Equal(new[] { 8, 8 }, before.Item1.Select(cage => cage.Item1));
+			Assert.Equal(before.Item1.Select(cage => cage.Item1), after.Item1.Select(cage => cage.Item1));
+			Assert.Equal(before.Item1.Select(cage => cage.Item2), after.Item1.Select(cage => cage.Item2));
+			// Both boxes placed by the same drag, 10 x 20 x 30, the one being moved 20 further in x.
+			var (fitted, moved) = (before.Item2[0], before.Item2[1]);
+			Assert.Equal((10.0, 20.0, 30.0), (System.Math.Round(fitted.Item4 - fitted.Item1, 6), System.Math.Round(fitted.Item5 - fitted.Item2, 6), System.Math.Round(fitted.Item6 - fitted.Item3, 6)));
+			Assert.Equal(fitted.Item1 + 20, moved.Item1, 6);
+			Assert.Equal(before.Item2, after.Item2);
+		}
 	}
 }

@@ -51,6 +51,7 @@ internal static class PersistedCollectionLeaves
         Add<IwExtent2d>((d, v) => d.ABWriteExtent2d(v), d => { d.ABReadExtent2d(out IwExtent2d v); return v; });
         Add<IwExtent3d>((d, v) => d.ABWriteExtent3d(v), d => { d.ABReadExtent3d(out IwExtent3d v); return v; });
         Add<IwSketchVertexCreationInfo>((d, v) => v.WriteToDB(d), d => { IwSketchVertexCreationInfo v = default; v.ReadFromDB(d); return v; });
+        Add<Distance>((d, v) => v.DirectWrite(d), Distance.DirectRead);
         Add<MemoryStream>(WriteStream, ReadStream);
         // Curves and surfaces of every kind are the kernel's own curve and surface records
         // (IwBrepData), preceded by whether there is one.
