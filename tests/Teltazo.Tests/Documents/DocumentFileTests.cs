@@ -681,5 +681,49 @@ namespace Teltazo.Tests.Documents
 			Assert.Equal(fitted.Item1 + 20, moved.Item1, 6);
 			Assert.Equal(before.Item2, after.Item2);
 		}
+
+		/// <summary>
+		/// File ▸ Save of a box's document while KeyShot runs beside the program (the stand-in,
+		/// waiting for a job), then Save And Increment: each writes the document and has KeyShot
+		/// write its scene as a .bip beside it, and the document opens again with the box and the
+		/// path of the last scene. The KeyShot process lives only through the two saves.
+		/// </summary>
+		[Fact]
+		public void SavedWhileKeyShotRunsTheDocumentAndItsSceneAreWrittenAndOpenAgain()
+		{
+			string folder = Path.Combine(Path.GetTempPath(), "p27-" + Path.GetRandomFileName());
+			static (double, string) Read() => (Global.OpenContext.GetChildrenRecursive<VPGARealBrepObject>().Select(o => System.Math.Round(DocumentFileTests.Volume(o.Brep))).SingleOrDefault(),
+				DocumentKeyShotSceneStore.GetSceneFilePath(Global.OpenContext));
+			try
+			{
+				var (before, after, boxes) = SavedAndOpenedAgain(() =>
+				{
+					Place<CreateBrepBoxCmd>(UIBrepModelingCommands.CreateBoxCommand, box =>
+					{
+						box.XLength = new Distance(10); box.YWidth = new Distance(20); box.ZHeight = new Distance(30);
+					});
+					Teltazo.Tests.Rendering.RenderHostFixture.PointAtStandIns();
+					Directory.CreateDirectory(folder);
+					Global.SaveFileName = Path.Combine(folder, "Part.PwrSrf");
+					var beside = new System.Diagnostics.ProcessStartInfo(System.Environment.GetEnvironmentVariable("KEYSHOT_EXECUTABLE"), new[] { "-script", "none", "/dev/stdin" })
+					{ RedirectStandardInput = true, UseShellExecute = false };
+					using System.Diagnostics.Process keyShot = System.Diagnostics.Process.Start(beside);
+					using var watchdog = new System.Threading.Timer(_ => keyShot.Kill(), null, 30000, System.Threading.Timeout.Infinite);
+					try
+					{
+						UISubdApplicationCommands.SaveFileRibbonCmd.Execute(null);
+						UISubdApplicationCommands.SaveAndIncrementFileRibbonCmd.Execute(null);
+					}
+					finally { keyShot.Kill(); keyShot.WaitForExit(); }
+					return Read();
+				}, Read);
+
+				Assert.Empty(boxes);
+				Assert.Equal(new[] { "Part.PwrSrf", "Part.bip", "Part__1.PwrSrf", "Part__1.bip" }, Directory.GetFiles(folder).Select(Path.GetFileName).Order(System.StringComparer.Ordinal));
+				Assert.Equal((6000.0, Path.Combine(folder, "Part__1.bip")), before);
+				Assert.Equal(before, after);
+			}
+			finally { Directory.Delete(folder, true); }
+		}
 	}
 }

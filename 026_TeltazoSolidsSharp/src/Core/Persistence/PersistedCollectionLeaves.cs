@@ -37,6 +37,7 @@ internal static class PersistedCollectionLeaves
         AddBinary<uint>((w, v) => w.Write(v), r => r.ReadUInt32());
         AddBinary<ulong>((w, v) => w.Write(v), r => r.ReadUInt64());
         AddBinary<decimal>((w, v) => w.Write(v), r => r.ReadDecimal());
+        AddBinary<DateTime>((w, v) => w.Write(v.ToBinary()), r => DateTime.FromBinary(r.ReadInt64()));
         Add<Guid>((d, v) => d.WriteGuid(v), d => { d.ReadGuid(out Guid v); return v; });
         // Strings are capped at 16,777,216, matching the collection element limit.
         Add<string>((d, v) => { using var w = new BinaryWriter(d.BinaryStream, Encoding.UTF8, leaveOpen: true); PersistedValueCodec.WriteString(w, v, 16_777_216); },
