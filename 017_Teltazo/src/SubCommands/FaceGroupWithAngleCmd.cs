@@ -24,7 +24,7 @@ namespace Teltazo.SubCommands
         /// </summary>
         [Serializable]
         [PersistedValueContract(id: "psiw.subcommands.facegroupwithanglecmd.selectiongroup", version: 1)]
-        public class SelectionGroup
+        public class SelectionGroup : IPersistedDatabaseValue
         {
             public bool subtract = false;
             public IwVector3d normal = new IwVector3d(0, 0, 0);
@@ -34,6 +34,14 @@ namespace Teltazo.SubCommands
 
             [NonSerialized]
             public IwTArray<IwPolyFace> selectedFaces;
+
+            /// <summary>
+            /// A group read from a document: subtract and normal follow, the face arrays stay
+            /// empty or null.
+            /// </summary>
+            public SelectionGroup()
+            {
+            }
 
             /// <summary>
             /// The start-face array is kept by reference, not copied, so Clean disposes the
@@ -59,6 +67,18 @@ namespace Teltazo.SubCommands
                 selectedFaces = new IwTArray<IwPolyFace>();
                 selectedFaces.Add(startingFace);
                 subtract = isSubtract;
+            }
+
+            void IPersistedDatabaseValue.WriteSchemaValue(IwDatabaseIO db)
+            {
+                db.WriteBoolean(subtract);
+                db.WriteIwVector3d(normal);
+            }
+
+            void IPersistedDatabaseValue.ReadSchemaValue(IwDatabaseIO db)
+            {
+                db.ReadBoolean(out subtract);
+                db.ReadIwVector3d(out normal);
             }
 
             /// <summary>

@@ -12,7 +12,7 @@ namespace Teltazo.SubCommands
         #region Instance variables
         [NonSerialized]
         private PolyFaceSelection m_faceSel;
-        [PersistedField(1)]
+        [NonSerialized]
         private SubDExecutive m_subd;
         [PersistedField(2)]
         private SelectionCmd sel;

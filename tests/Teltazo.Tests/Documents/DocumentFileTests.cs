@@ -725,5 +725,36 @@ namespace Teltazo.Tests.Documents
 			}
 			finally { Directory.Delete(folder, true); }
 		}
+
+		/// <summary>
+		/// Face Group With Angle (the quick access toolbar's button for it) on a Sub-D box of 3
+		/// segments each way with its top faces picked, accepted: its selection groups (a
+		/// [PersistedValueContract] value) are written by their own fields, subtract and normal.
+		/// The Sub-D opens with its cage and the command's group as saved.
+		/// </summary>
+		[Fact]
+		public void SubDWithFaceGroupWithAngleInItsHistorySavedAndOpenedAgain()
+		{
+			static ((int, int, int), (bool, double, double, double)[]) Read() => Global.OpenContext.GetChildrenRecursive<VPGASubDObject>().Select(sub =>
+				((sub.SubDExec.ControlMesh.GetPolyFaces().Size, sub.SubDExec.ControlMesh.GetPolyEdges().Size, sub.SubDExec.ControlMesh.GetPolyVertices().Size),
+				sub.SubDExec.CommandStack.Commands.OfType<FaceGroupWithAngleCmd>().SelectMany(command => command.selGroups)
+					.Select(group => (group.subtract, group.normal.x, group.normal.y, group.normal.z)).ToArray())).SingleOrDefault();
+			var (before, after, boxes) = SavedAndOpenedAgain(() =>
+			{
+				VPGASubDObject sub = Teltazo.Tests.App.SubDEditingTests.EditBox(3);
+				Teltazo.Tests.App.SubDEditingTests.PickFaces(sub, face => face.GetPoint().z > 4);
+				UISubDModelingCommands.FaceGroupWithAngleCommand.Execute(null);
+				((AbstractSubObjectCommandMode)sub.CommandModeManager.CurrentCommandMode).Accept();
+				GlobalCore.UICallback.EndEditing(false);
+				return Read();
+			}, Read);
+
+			Assert.All(boxes, box => Assert.StartsWith("No valid Cyborg3D license.", box));
+			// 54 quads, each side of their 108 edges, 56 corners; one group of the top's normal.
+			Assert.Equal((54, 216, 56), before.Item1);
+			Assert.Equal(new[] { (false, 0.0, 0.0, 1.0) }, before.Item2);
+			Assert.Equal(before.Item1, after.Item1);
+			Assert.Equal(before.Item2, after.Item2);
+		}
 	}
 }
