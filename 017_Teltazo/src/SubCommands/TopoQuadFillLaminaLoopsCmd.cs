@@ -205,9 +205,9 @@ namespace Teltazo.SubCommands
                 // and is copied into the control mesh below.
                 IwQuadPaving.QuadFillFacesWithPaving(SubDExec.ControlMesh, referenceMesh, NumberRings, 2.0, newFaces, false, true, out fail, out success, out pb, out new_faces, false, false);
 
-                // A paving that comes back empty (its cleanup collapsed every face) fails too:
-                // copying it in would leave none of the faces it replaces.
-                if (fail || success || (pb != null && pb.GetNumberPolyFaces() == 0))
+                // A paving that comes back empty (its cleanup collapsed every face, or left faces
+                // with no edges) fails too: copying it in would leave none of the faces it replaces.
+                if (fail || success || (pb != null && (pb.GetNumberPolyFaces() == 0 || pb.GetPolyEdges().Size == 0)))
                 {
                     GlobalCore.UICallback.DisplayMessage("Smart Fill Failed", "Unknown failure in Smart Fill.  Try cleaning up boundary by removing some faces and try again.");
                     // The fill is rolled back so the mesh is back to its state before the command

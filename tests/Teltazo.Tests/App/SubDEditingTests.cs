@@ -657,6 +657,32 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// The same Glue on the cage mirrored: bottom, +y and -y faces deleted, the +x face's two
+    /// open sides glued (2 faces, 8 - 2 - 1 = 5 vertices, 5 open edges), and Smart Fill of the 5
+    /// open edges: the paving comes back as one face with no edges, so the fill says that it
+    /// failed and rolls back to the two faces.
+    /// </summary>
+    [Fact]
+    public void SmartFillOfTheHoleLeftByGlueOnTheMirroredCageSaysItFailedAndKeepsTheFaces()
+    {
+        var boxes = new List<string>();
+        var filled = InEdit(boxes, () =>
+        {
+            VPGASubDObject sub = RevEngBox();
+            PickFaces(sub, face => face.GetPoint().z < 1 || System.Math.Abs(face.GetPoint().y) > 9);
+            UISubDModelingCommands.GeomDeleteCommand.Execute(null);
+            PickEdges(sub, edge => edge.IsLamina() && edge.StartPoint.x > 9 && System.Math.Abs(edge.EndPoint.z - edge.StartPoint.z) > 1);
+            UISubDModelingCommands.SubdGlueEdgeGroupsCommand.Execute(null);
+            PickEdges(sub, edge => edge.IsLamina());
+            UIComponentRevEng.RETab.SmartFillButton.Command.Execute(null);
+            return (Faces(sub), sub.SubDExec.ControlMesh.GetPolyVertices().Size, OpenEdges(sub));
+        });
+
+        Assert.Equal((2, 5, 5), filled);
+        Assert.Contains(boxes, box => box != null && box.StartsWith("Unknown failure in Smart Fill"));
+    }
+
+    /// <summary>
     /// Erase from the Rev Eng tab's button on the Bounding Box cage's top and +x faces, picked in
     /// that order: the edge between them is dissolved, its two corners with it, and the 20 x 20 x 30
     /// box becomes a closed five-sided prism (two triangles, three quads) on its other six corners.
