@@ -501,9 +501,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
         /// <summary>
         /// Reverses the faces that face away from the plane normal (every face when force is
-        /// set); the cached lengths of their edges are dropped. With reverseQuads unset, faces
-        /// already recorded as quads are left. With alsoRadialFaces set, the faces across the
-        /// edges are checked too. True when any face was reversed.
+        /// set) and share no edge with another face; the cached lengths of their edges are
+        /// dropped. With reverseQuads unset, faces already recorded as quads are left. With
+        /// alsoRadialFaces set, the faces across the edges are checked too. True when any face
+        /// was reversed.
         /// </summary>
         private bool ReverseBoundaryTopology(IwTArray<IwPolyFace> faces, bool force, bool reverseQuads, bool alsoRadialFaces)
         {
@@ -527,6 +528,13 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 if (face.IsDisposed || (!reverseQuads && IsFaceProcessedQuad(face)))
                     continue;
                 if (!force && face.ComputeFaceNormal(false, false).Dot(normal) >= 0.0)
+                    continue;
+                // ReverseOrientation turns the face's own edges only: a face that shares an edge
+                // would then run along it the same way as its partner, so it is left as it is.
+                bool shared = false;
+                foreach (IwPolyEdge edge in face.GetPolyEdges())
+                    shared |= !edge.IsLamina();
+                if (shared)
                     continue;
                 foreach (IwPolyEdge edge in face.GetPolyEdges())
                     ClearBoundaryEdgeLength(edge);
@@ -599,18 +607,33 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
         /// <summary>
         /// Mends faces that pass twice along the same neighbour (consecutive edges shared with one
-        /// adjacent face). True when a face was changed, which changes its neighbours too.
+        /// adjacent face) by deleting the vertices inside the run, as
+        /// FixConsecutiveEdgesSharedBySameAdjacentPolygon does, except along a quad this paving
+        /// recorded: the run is that quad's own sides and its corners stay. True when a face was
+        /// changed, which changes its neighbours too.
         /// </summary>
         private bool AdjustForBadEdges(IwTArray<IwPolyFace> faces)
         {
             bool changed = false;
+            IwTArray<IwPolyEdge> run = new IwTArray<IwPolyEdge>();
+            IwTArray<IwPolyEdge> removed = new IwTArray<IwPolyEdge>();
             foreach (IwPolyFace face in faces)
             {
                 if (face.IsDisposed)
                     continue;
-                bool fixedFace;
-                FixConsecutiveEdgesSharedBySameAdjacentPolygon(face, out fixedFace);
-                changed |= fixedFace;
+                HashSet<IwPolyEdge> done = new HashSet<IwPolyEdge>();
+                foreach (IwPolyEdge edge in face.GetPolyEdges())
+                {
+                    if (!done.Add(edge))
+                        continue;
+                    FindConsecutiveEdgesSharedBySameAdjacentPolygon(edge, run);
+                    done.UnionWith(run);
+                    if (run.Size == 0 || IsFaceProcessedQuad(edge.Radial.PolyFace))
+                        continue;
+                    for (int i = 0; i < run.Size - 1; i++)
+                        PolyBrep.DeleteTopologicalVertex(run[i].EndVertex, removed);
+                    changed = true;
+                }
             }
             return changed;
         }
