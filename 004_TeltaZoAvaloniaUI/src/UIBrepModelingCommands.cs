@@ -1459,7 +1459,7 @@ namespace Teltazo.AvaloniaUI
             if (activePart == null)
                 return;
 
-            BrepShellCmdMode mode = new BrepShellCmdMode(activePart, cmd);
+            BrepShellCmdMode mode = new BrepShellCmdMode(activePart, cmd, isNewCommand: true);
             Global.CommandModeController.PushCommandMode(mode);
             Global.RepaintAllViews();
         }

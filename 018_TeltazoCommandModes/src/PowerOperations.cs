@@ -507,8 +507,8 @@ namespace Teltazo.CommandModes {
 
     public class BrepShellCmdMode : AbstractBrepOperationCmdMode<BrepShellCmd> {
 
-        public BrepShellCmdMode(PartHistoryContainer geomObj, BrepShellCmd optExistingShellCommand)
-                            : base(optExistingShellCommand) {
+        public BrepShellCmdMode(PartHistoryContainer geomObj, BrepShellCmd optExistingShellCommand, bool isNewCommand = false)
+                            : base(optExistingShellCommand, isNewCommand) {
 
             this.BrepCommand = optExistingShellCommand;
 

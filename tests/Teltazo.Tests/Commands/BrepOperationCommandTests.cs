@@ -132,6 +132,30 @@ namespace Teltazo.Tests.Commands
 		}
 
 		[Fact]
+		public void ShellThatFails_LeavesTheBox()
+		{
+			var (visible, faces, disposed) = app.RunInNewDocument(() =>
+			{
+				// The 10 x 10 x 10 box, its top face picked, shelled 5 thick: the inner box has no
+				// width left, the shell fails and leaves no result.
+				VPGABrepObject box = SelectedCommandBox();
+				IwFace top = box.Brep.GetFaces().OrderBy(face => -face.GetVertices().Min(v => v.Point.z)).First();
+				var faceSelection = box.AbsExecutive.CreateSelection(TopologyType.Face);
+				faceSelection.Add(top.UniqueId, null);
+				box.AbsExecutive.CurrentSelection = faceSelection;
+				UIBrepModelingCommands.BrepShellCommand.Execute(null);
+				var mode = (BrepShellCmdMode)Global.CommandModeController.CurrentCommandMode;
+				BrepShellCmd command = mode.BrepCommand;
+				command.ShellDistance = new Distance(DistanceUnits.Relative, 5);
+				mode.AcceptAndPopCommandMode();
+				return (box.IsNodeVisible, box.Brep.GetFaces().Size, command.IsDisposed);
+			});
+
+			// Accept discards the new command: the box is shown again with its six faces.
+			Assert.Equal((true, 6, true), (visible, faces, disposed));
+		}
+
+		[Fact]
 		public void BrepToMeshAndToSubDOfACommandBox_EachTakeTheBox()
 		{
 			bool[] taken = app.RunInNewDocument(() => new[] { UIBrepModelingCommands.BrepToMeshCommand, UIBrepModelingCommands.BrepToSubDCommand }
