@@ -507,5 +507,27 @@ namespace Teltazo.Tests.Sketch
 			Assert.Equal(1, before);
 			Assert.Equal(0, after);
 		}
+
+		[Fact]
+		public void ACornerRectangleUndoneAndRedone_LeavesNoSideAfterUndo_AndItsFourSidesAfterRedo()
+		{
+			var (drawn, afterUndo, afterRedo) = app.RunInNewDocument(() =>
+			{
+				// A Corner Rectangle by two clicks, then the sketch tab's Undo and Redo.
+				VPGASketchObject sketch = RectangleSketch();
+				IwVector3d[][] Ends() => sketch.Sketch.GetEdges().Select(edge => new[] { edge.StartPoint, edge.EndPoint }).ToArray();
+				IwVector3d[][] drawn = Ends();
+				UISubDModelingCommands.GeomUndoCommand.Execute(null);
+				IwVector3d[][] afterUndo = Ends();
+				UISubDModelingCommands.GeomRedoCommand.Execute(null);
+				return (drawn, afterUndo, Ends());
+			});
+
+			// No side after Undo; after Redo the same four sides as drawn.
+			Assert.Equal(4, drawn.Length);
+			Assert.Empty(afterUndo);
+			Assert.Equal(4, afterRedo.Length);
+			Assert.All(afterRedo, ends => Assert.Contains(drawn, other => other[0].DistanceBetween(ends[0]) < 1e-9 && other[1].DistanceBetween(ends[1]) < 1e-9));
+		}
 	}
 }

@@ -116,13 +116,15 @@ namespace Teltazo.SolidsSharp.Sketch
                 IwSketchConstraint d3 = new IwSketchConstraint(IwConstraintType.VerticalConstraint, cS, l3);
                 IwSketchConstraint d4 = new IwSketchConstraint(IwConstraintType.VerticalConstraint, cS, l4);
             }
-            // This command records no entries in NewEdgeIDs and never calls
-            // IDMappersGenerateUniqueIDs, although the center-point version does both.
+            // The four lines are recorded as new edges, as the center-point version records them,
+            // so that Undo disposes them. IDMappersGenerateUniqueIDs is not called here.
             Core.IwTArray<IwSketchEdge> edgesToSelect = new Core.IwTArray<IwSketchEdge>();
             edgesToSelect.Add(l1);
             edgesToSelect.Add(l3);
             edgesToSelect.Add(l2);
             edgesToSelect.Add(l4);
+            foreach (IwSketchEdge li in edgesToSelect)
+                NewEdgeIDs.Add(li.UniqueGUID);
 
             Core.GeomCommandExecutionResult result = new Core.GeomCommandExecutionResult(Core.GeomOperationTypes.Topology);
             Teltazo.SubCommands.AbstractSketchSelection selection = Teltazo.SubCommands.AbstractSketchSelection.CreateSelection(SketchExec, edgesToSelect[0]);
