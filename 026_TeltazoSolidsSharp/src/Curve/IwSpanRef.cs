@@ -49,7 +49,7 @@ namespace Teltazo.SolidsSharp.Curve
             bbl = IwContinuityType.MathContinuityInfinity;
         }
 
-        public IwCurve Curve
+        public virtual IwCurve Curve
         {
             get { return m_pCurve; }
         }
@@ -80,9 +80,35 @@ namespace Teltazo.SolidsSharp.Curve
     /// </summary>
     public class IwBezierSpanRef : IwSpanRef
     {
+        private IwCurve m_pPiece;
+
         public IwBezierSpanRef(IwCurve pCurve, IwExtent1d crInterval, int lIndex, IwPseudoBox crPseudoBox)
             : base(pCurve, crInterval, lIndex, crPseudoBox)
         {
+        }
+
+        /// <summary>
+        /// At a knot where the curve keeps its direction but changes its speed (G1, as where a
+        /// sketch's line meets its fillet arc), the span's own piece of the curve, with the
+        /// curve's parameters (made when first asked for), so that its ends give the span's own
+        /// derivatives, not those of the span beside it. Other spans keep the whole curve.
+        /// </summary>
+        public override IwCurve Curve
+        {
+            get
+            {
+                if (bbk != IwContinuityType.GeometricContinuity1 && bbl != IwContinuityType.GeometricContinuity1)
+                {
+                    return base.Curve;
+                }
+                if (m_pPiece == null)
+                {
+                    base.Curve.Copy(out m_pPiece);
+                    IwExtent1d sInterval = Interval;
+                    m_pPiece.Trim(ref sInterval);
+                }
+                return m_pPiece;
+            }
         }
     }
 }

@@ -529,5 +529,39 @@ namespace Teltazo.Tests.Sketch
 			Assert.Equal(4, afterRedo.Length);
 			Assert.All(afterRedo, ends => Assert.Contains(drawn, other => other[0].DistanceBetween(ends[0]) < 1e-9 && other[1].DistanceBetween(ends[1]) < 1e-9));
 		}
+
+		[Fact]
+		public void ARectangleWithACornerFilletedWithRadius4_ExtrudesBy5ToAClosedSolidOfItsVolume()
+		{
+			var (sides, closed, volume) = app.RunInNewDocument(() =>
+			{
+				VPGASketchObject sketch = RectangleSketch();
+				double[] lengths = sketch.Sketch.GetEdges().Select(line => line.StartPoint.DistanceBetween(line.EndPoint)).ToArray();
+				// The corner at (0, 0) selected, Fillet, a circular arc picked in the panel's Fillet Type, 4 in
+				// its radius, and done; End Sketch, then Extrude of the sketch selected, by 5.
+				sketch.SketchExec.SelectSubObject(sketch.Sketch.GetVertices().Single(v => v.Point.Length() < 1e-9), SelectAction.ClearSelectionListFirst);
+				UISketchingCommands.SketchFilletCommand.Execute(null);
+				SketchFilletCmd fillet = ((VPGASketchFilletCmdMode)sketch.CommandModeManager.CurrentCommandMode).CurrentFilletCommand;
+				fillet.FilletType = IwVertexFilletType.CircularArc;
+				fillet.FilletRadius = new Distance(4);
+				sketch.CommandModeManager.PopCommandMode(false);
+				// The sketch's curves brought up to date, as the viewport's redraw does.
+				sketch.Sketch.UpdateCurves();
+				GlobalCore.UICallback.EndEditing(false);
+				Global.OpenContext.ObjectExec.Select(sketch, SelectAction.ClearSelectionListFirst);
+				UIBrepModelingCommands.ExtrudeSketchCommand.Execute(null);
+				var extrude = (ExtrudeSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
+				extrude.DistanceUp = new Distance(5);
+				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+				IwBrep brep = extrude.GetSingleChild<VPGABrepObject>().Brep;
+				brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25, out double _, out double dVolume, out IwVector3d _,
+					new IwTArray<IwVector3d>());
+				return (lengths, brep.IsManifoldSolid(), dVolume);
+			});
+
+			// The rectangle less the corner the quarter circle cuts off, (1 - pi / 4) r^2, by 5.
+			Assert.True(closed);
+			Assert.Equal(5 * (sides.Max() * sides.Min() - (1 - Math.PI / 4) * 16), volume, 0.5);
+		}
 	}
 }
