@@ -760,6 +760,12 @@ namespace Teltazo.SolidsSharp.StepFileReader {
                     if (faceuse.Orientation == IwOrientationType.OppositeOrientation) {
                         faceStep.SameSense = false;
                     }
+                    // A surface of revolution is written in its canonical form (CreateStepSurface:
+                    // angle first, then the curve); one whose U and V are swapped has its normal
+                    // the other way round there, so the face's sense turns with it.
+                    if (face.Surface?.GetType() == typeof(IwBSSurfOfRevolution) && ((IwBSSurfOfRevolution)face.Surface).SwapUVFlag) {
+                        faceStep.SameSense = !faceStep.SameSense;
+                    }
 
                     // The loop-use and edge-use arrays are reused across iterations. This relies
                     // on GetLoopuses and GetEdgeuses replacing their contents.

@@ -15,6 +15,7 @@ using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Construction;
 using Teltazo.SolidsSharp.Core;
+using Teltazo.SolidsSharp.Fillet;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.VPGATopLevelObjects;
 using Xunit;
@@ -180,6 +181,54 @@ public sealed class ExportCommandTests
             Assert.True(brep.IsManifoldSolid());
             brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25, out double _, out double volume, out IwVector3d _, new IwTArray<IwVector3d>());
             Assert.Equal(24.0, volume, 6);
+        }
+        finally { File.Delete(path); }
+    }
+
+    /// <summary>
+    /// The box with its vertical edge at (2,3) rounded to radius 1 (by the kernel call the Fillet
+    /// command makes, BrepFilletTests; the round a surface of revolution in the STEP file), exported
+    /// from the export tracker and read back, keeps its rounded corner: the box less
+    /// (1 - pi / 4) r^2 along the edge's length 4.
+    /// </summary>
+    [Fact]
+    public void BoxWithARoundedEdgeExportedToStepIsReadBackAsOneSolidOfItsVolume()
+    {
+        using var session = HeadlessUnitTestSession.StartNew(typeof(TestApp));
+        string path = TempFile(".step");
+        try
+        {
+            var (result, imported) = session.Dispatch(async () =>
+            {
+                IwBrep box = BoxInNewDocument().Brep;
+                box.IDMappersGenerateUniqueIDs();
+                IwEdge edge = box.GetEdges().Single(e => e.Vertex.Point.x + e.Vertex.Point.y + e.GetOtherVertex(e.Vertex).Point.x + e.GetOtherVertex(e.Vertex).Point.y > 10 - 1e-9);
+                edge.EvaluatePoint(0.5, out IwVector3d mid);
+                var group = new CFilletGroup { Active = true, CrossSectionType = FilletCrossSectionType.CircularArc, SolverType = FilletShapeType.ConstantRadius };
+                group.Radii.Add(1.0);
+                group.Parameters.Add(0.0);
+                group.Radii.Add(1.0);
+                group.Parameters.Add(100);
+                group.Targets.Add(new CFilletTarget
+                {
+                    m_objectType = FilletObjectType.Edge, m_edgeOrFaceID = edge.UniqueId, m_selectionPoint = mid,
+                    m_eEdgeOrientationInString = IwOrientationType.SameOrientation, m_startLaw = 0, m_endLaw = 1,
+                });
+                box.EditingEnabled = true;
+                box.IDMappersGenerateUsingExistingUniqueIDs();
+                Assert.Equal(IwStatus.Success, IwFilletInterface.RoundBrepEdges(box, false, false, new IwTArray<CFilletGroup> { group }, 0, 1, 1, false, false, new IwFilletErrorInfo()));
+                Assert.Equal(path, UISubdApplicationCommands.ExportToFile(path, false));
+                var tracker = Assert.IsType<ExportTracker>(GlobalCore.UICallback.ExportTrackerWindow);
+                Dispatcher.UIThread.RunJobs();
+                tracker.FindControl<Button>("exportButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                return await ImportStepAsync(path);
+            }, CancellationToken.None).GetAwaiter().GetResult();
+
+            Assert.True(result.Succeeded, result.Error);
+            IwBrep brep = Assert.Single(imported).Brep;
+            Assert.Equal(7, brep.GetFaces().Size);
+            Assert.True(brep.IsManifoldSolid());
+            Assert.Equal(24.0 - (1 - Math.PI / 4) * 4.0, Teltazo.Tests.Documents.DocumentFileTests.Volume(brep), 0.1);
         }
         finally { File.Delete(path); }
     }
