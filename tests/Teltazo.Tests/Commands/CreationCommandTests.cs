@@ -179,6 +179,49 @@ namespace Teltazo.Tests.Commands
 			Assert.Equal(10 * 10 * 10, volume, 6);
 		}
 
+		[Theory]
+		[InlineData(5, 3)]
+		[InlineData(3, 5)]
+		public void LoftBetweenTwoCirclesTenApart_IsTheClosedFrustum(double lower, double upper)
+		{
+			var (closed, volume) = app.RunInNewDocument(() =>
+			{
+				// A circle about the origin (its command, from its centre and a point on it) in a
+				// sketch on the XY plane and one in a sketch raised by 10, both selected.
+				VPGASketchObject[] circles = new[] { (lower, 0.0), (upper, 10.0) }.Select(circle =>
+				{
+					var sketch = new IwSketch { SketchPlane = new IwAxis2Placement(new IwVector3d(0, 0, circle.Item2)) };
+					var points = new IwTArray<IwSketchVertexCreationInfo>();
+					points.Add(new IwSketchVertexCreationInfo(new IwVector3d(0, 0, 0), Guid.Empty));
+					points.Add(new IwSketchVertexCreationInfo(new IwVector3d(circle.Item1, 0, 0), Guid.Empty));
+					new CreateSketchCircleCmd(new SketchExecutive { Sketch = sketch }, points).PublicExecuteInternal();
+					sketch.UpdateCurves();
+					var container = new SketchContainerCmd(null);
+					var sketchObject = new VPGASketchObject(container, sketch, null);
+					Global.OpenContext.ActivePart.AddCommandBeforeRollback(container);
+					Global.OpenContext.ObjectExec.Select(sketchObject, circle.Item2 == 0 ? SelectAction.ClearSelectionListFirst : SelectAction.AddToSelectionList);
+					return sketchObject;
+				}).ToArray();
+				UIBrepModelingCommands.LoftCurvesCommand.Execute(null);
+				var mode = (VPGALoftCurvesCmdMode)Global.CommandModeController.CurrentCommandMode;
+				// Each circle is one profile, its edge clicked in the viewport.
+				foreach (VPGASketchObject circle in circles)
+				{
+					Global.HitUnderMouse = new SelectionHit { hitNode = circle, hitSubObject = circle.Sketch.GetEdges()[0] };
+					mode.MouseUp(null, new IwMouseData(0, 0) { LeftButton = true });
+				}
+				Global.HitUnderMouse = null;
+				// Accepted with the right button.
+				mode.MouseUp(null, new IwMouseData(0, 0) { RightButton = true });
+				IwBrep brep = mode.LoftCommand.ResultingPartBrep.Brep;
+				return (brep.IsManifoldSolid(), Volume(brep));
+			});
+
+			// The frustum: pi h (R^2 + R r + r^2) / 3.
+			Assert.True(closed);
+			Assert.Equal(Math.PI * 10 * (lower * lower + lower * upper + upper * upper) / 3, volume, 0.5);
+		}
+
 		[Fact]
 		public void CreateAxis_AClickInTheViewportAddsAnAxis()
 		{
