@@ -263,8 +263,9 @@ namespace Teltazo.SolidsSharp.Brep
 		/// </summary>
 		/// <param name="dNormalizedParameter">The normalized parameter.</param>
 		/// <param name="bParameterSpace">True for the point in the face's UV space: from the trim
-		/// curve (the mate's, the other side of the same face, when this edgeuse holds none), or
-		/// without one from dropping the 3D point onto the surface.</param>
+		/// curve (the mate's, the other side of the same face, when this edgeuse holds none; on a
+		/// closed surface one made for it when neither holds one), or without one from dropping
+		/// the 3D point onto the surface.</param>
 		/// <param name="rPoint">The point.</param>
 		/// <returns>Success, or failure if the edgeuse has no edge curve.</returns>
 		public IwStatus NormalizedEvaluate(double dNormalizedParameter, bool bParameterSpace, out IwVector3d rPoint)
@@ -278,6 +279,13 @@ namespace Teltazo.SolidsSharp.Brep
 			}
 			double dParameter = EdgeParameter(dNormalizedParameter);
 			IwCurve pUVTrimCurve = m_pUVTrimCurve ?? Mate?.m_pUVTrimCurve;
+			// On a closed surface a dropped point of a seam lands on one side only, so IsSeam could
+			// not tell the sides apart: without a trim curve one is made (not kept), on this
+			// edgeuse's side, as IsSeam makes it for a periodic surface.
+			IwSurface pSurface = Face.Surface;
+			if (bParameterSpace && pUVTrimCurve == null && (pSurface.IsClosed(pSurface.NaturalUVDomain, IwSrfParamType.UDirection, pEdge.Tolerance)
+				|| pSurface.IsClosed(pSurface.NaturalUVDomain, IwSrfParamType.VDirection, pEdge.Tolerance)))
+				CreateUVTrimCurve(out _, out pUVTrimCurve);
 			if (bParameterSpace && pUVTrimCurve != null)
 			{
 				pUVTrimCurve.EvaluatePoint(dParameter, out rPoint);

@@ -1,8 +1,11 @@
+using System;
+using Teltazo.AvaloniaUI;
 using Teltazo.CommandModes;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Sketch;
 using Teltazo.SubCommands;
+using Teltazo.Tests.App;
 using Teltazo.VPGATopLevelObjects;
 using Xunit;
 
@@ -77,6 +80,56 @@ namespace Teltazo.Tests.Commands
 			brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25, out double _, out double dVolume, out IwVector3d _,
 				new IwTArray<IwVector3d>());
 			Assert.Equal(1000.0 - 3 * 3 * 10, dVolume, 6);
+		}
+	}
+
+	/// <summary>
+	/// Extrude Cut started by its button in the main window built as App builds it.
+	/// </summary>
+	[Collection("Main window")]
+	public class ExtrudeCutWindowTests(MainWindowSession app)
+	{
+		[Fact]
+		public void BlindCutOf8OfACircleOnABoxsTop_LeavesAPocketThatTessellates()
+		{
+			var (area, volume) = app.RunInNewDocument(() =>
+			{
+				// A 40 x 30 x 20 box made by its command, standing on the construction plane.
+				var box = new CreateBrepBoxCmd(Global.OpenContext.ActivePart)
+				{
+					XLength = new Distance(40), YWidth = new Distance(30), ZHeight = new Distance(20),
+					DynamicPlacementMode = false, PostCreationOperation = IwPostCreationOperation.NoOperations
+				};
+				box.PublicExecuteInternal();
+				// A circle of radius 5 by its command (centre, a point on it) in a sketch on the box's top.
+				var sketch = new IwSketch { SketchPlane = new IwAxis2Placement(new IwVector3d(0, 0, 20)) };
+				var points = new IwTArray<IwSketchVertexCreationInfo>();
+				points.Add(new IwSketchVertexCreationInfo(new IwVector3d(0, 0, 0), Guid.Empty));
+				points.Add(new IwSketchVertexCreationInfo(new IwVector3d(5, 0, 0), Guid.Empty));
+				new CreateSketchCircleCmd(new SketchExecutive { Sketch = sketch }, points).PublicExecuteInternal();
+				sketch.UpdateCurves();
+				var container = new SketchContainerCmd(null);
+				var sketchObject = new VPGASketchObject(container, sketch, null);
+				Global.OpenContext.ActivePart.AddCommandBeforeRollback(container);
+				// The sketch and the box selected, Extrude Cut, Blind with depth 8 in the panel, accepted.
+				Global.OpenContext.ObjectExec.Select(sketchObject, SelectAction.ClearSelectionListFirst);
+				Global.OpenContext.ObjectExec.Select(box.GeometryObject, SelectAction.AddToSelectionList);
+				UIBrepModelingCommands.ExtrudeCutCommand.Execute(null);
+				var mode = (VPGAExtrudeCutCmdMode)Global.CommandModeController.CurrentCommandMode;
+				ExtrudeCutCmd command = mode.ExtrudeCutCommand;
+				command.CuttingOption = IwExtrudeCutOption.BlindCut;
+				command.CutDepth = new Distance(8);
+				mode.AcceptAndPopCommandMode();
+				IwBrep brep = command.GetSingleChild<VPGABrepObject>().Brep;
+				// Area and volume of its tessellation.
+				brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25, out double dArea, out double dVolume, out IwVector3d _,
+					new IwTArray<IwVector3d>());
+				return (dArea, dVolume);
+			});
+
+			// The box's faces with the pocket's wall (2 pi r 8) added; the box less the pocket (pi r^2 8).
+			Assert.Equal(2 * (40 * 30 + 40 * 20 + 30 * 20) + 2 * Math.PI * 5 * 8, area, 0.5);
+			Assert.Equal(40 * 30 * 20 - Math.PI * 5 * 5 * 8, volume, 0.5);
 		}
 	}
 }
