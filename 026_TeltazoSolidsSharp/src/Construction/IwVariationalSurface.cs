@@ -511,7 +511,22 @@ namespace Teltazo.SolidsSharp.Construction
             var ad = new double[n];
             var inverseDiagonal = new double[n];
             double bNorm = 0.0, rz = 0.0;
-            Multiply(rows, x, ad);
+            // the rows as flat arrays, entries in the same order: the product runs once a step
+            var rowStart = new int[n + 1];
+            for (var i = 0; i < n; i++)
+                rowStart[i + 1] = rowStart[i] + rows[i].Count;
+            var columns = new int[rowStart[n]];
+            var values = new double[rowStart[n]];
+            for (var i = 0; i < n; i++)
+            {
+                var k = rowStart[i];
+                foreach (var entry in rows[i])
+                {
+                    columns[k] = entry.Key;
+                    values[k++] = entry.Value;
+                }
+            }
+            Multiply(rowStart, columns, values, x, ad);
             for (var i = 0; i < n; i++)
             {
                 rows[i].TryGetValue(i, out double d);
@@ -530,7 +545,7 @@ namespace Teltazo.SolidsSharp.Construction
                     rNorm += r[i] * r[i];
                 if (Math.Sqrt(rNorm) <= tolerance)
                     break;
-                Multiply(rows, dir, ad);
+                Multiply(rowStart, columns, values, dir, ad);
                 var dAd = 0.0;
                 for (var i = 0; i < n; i++)
                     dAd += dir[i] * ad[i];
@@ -553,13 +568,13 @@ namespace Teltazo.SolidsSharp.Construction
             return x;
         }
 
-        private static void Multiply(Dictionary<int, double>[] rows, double[] v, double[] result)
+        private static void Multiply(int[] rowStart, int[] columns, double[] values, double[] v, double[] result)
         {
-            for (var i = 0; i < rows.Length; i++)
+            for (var i = 0; i + 1 < rowStart.Length; i++)
             {
                 var sum = 0.0;
-                foreach (var entry in rows[i])
-                    sum += entry.Value * v[entry.Key];
+                for (var k = rowStart[i]; k < rowStart[i + 1]; k++)
+                    sum += values[k] * v[columns[k]];
                 result[i] = sum;
             }
         }

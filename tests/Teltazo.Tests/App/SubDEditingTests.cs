@@ -830,8 +830,8 @@ public sealed class SubDEditingTests(MainWindowSession app)
 
     /// <summary>
     /// The Bounding Box cage over a box mesh 24 x 16 x 12 (see BoxMeshObj), its top, +x and -x
-    /// faces deleted and the 8 open edges picked, Smart Fill: it returns and the hole is closed,
-    /// the cage one closed surface with no holes (V - E + F = 2).
+    /// faces deleted and the 8 open edges picked, Smart Fill: it returns within a minute and the
+    /// hole is closed, the cage one closed surface with no holes (V - E + F = 2).
     /// </summary>
     [Fact]
     public void SmartFillOverABoxMeshReturnsAndClosesTheHole()
@@ -849,7 +849,7 @@ public sealed class SubDEditingTests(MainWindowSession app)
             return (OpenEdges(sub), cage.GetPolyVertices().Size - edges + cage.GetPolyFaces().Size);
         }));
 
-        Assert.True(run.Wait(System.TimeSpan.FromMinutes(4)), "Smart Fill did not return.");
+        Assert.True(run.Wait(System.TimeSpan.FromMinutes(1)), "Smart Fill did not return within a minute.");
         Assert.Equal((0, 2), run.Result);
     }
 
