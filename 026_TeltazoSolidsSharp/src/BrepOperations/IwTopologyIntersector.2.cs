@@ -329,7 +329,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             {
                 IwEdge pEdge = fromEdges[i];
                 IwEdgeuse pEdgeuse = pEdge.PrimaryEdgeuse;
-                if (pEdgeuse == null || pEdgeuse.Face == null)
+                if (pEdgeuse == null || pEdgeuse.Face == null || !EdgeLiesOnSurface(pEdge, pToSurface))
                     continue;
                 // The faces of pToSurface change as edges are inserted, so they are fetched anew.
                 IwBrep.GetFacesOfSurface(pToSurface, toFaces);
@@ -346,6 +346,24 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         MergeAndRelate(pOnFace, pOnEdge);
                 }
             }
+        }
+
+        // Whether pEdge lies on pSurface: its ends and three inner points are within the tolerance
+        // of the surface along its normal (a point beyond the surface's domain drops to its
+        // boundary, off along the surface). Faces that are only tangent along a common edge reach
+        // MergeCoincidentSurfaces too, and their other edges must not be imprinted.
+        private bool EdgeLiesOnSurface(IwEdge pEdge, IwSurface pSurface)
+        {
+            double dTol = Math.Max(m_d3DApproximationTolerance, pEdge.Tolerance) * 10.0;
+            for (int k = 0; k <= 4; k++)
+            {
+                pEdge.Curve.EvaluatePoint(pEdge.Interval.Evaluate(k / 4.0), out IwVector3d sPoint);
+                pSurface.DropPoint(sPoint, out IwVector2d sUV);
+                pSurface.EvaluateNormal(sUV, false, false, out IwVector3d sOnSurface, out IwVector3d sNormal);
+                if (Math.Abs((sPoint - sOnSurface).Dot(sNormal)) > dTol)
+                    return false;
+            }
+            return true;
         }
 
         /// <summary>

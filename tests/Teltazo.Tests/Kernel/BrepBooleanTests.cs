@@ -73,6 +73,30 @@ namespace Teltazo.Tests.Kernel
 		}
 
 		/// <summary>
+		/// A sphere r 5 and a cylinder r 5 h 10 standing on its centre are tangent along the equator
+		/// (issue 85): the merge takes the upper half-sphere and the cylinder's side for coincident
+		/// faces, and only the edges lying on both may be imprinted. The union is the lower
+		/// half-sphere under the cylinder.
+		/// </summary>
+		[Fact]
+		public void SphereUnionCylinderStandingOnItsCentre_IsTheHalfSphereUnderTheCylinder()
+		{
+			IwBrep sphere = new IwBrep();
+			new IwPrimitiveCreation(sphere.InfiniteRegion).CreateSphere(5.0, 0.0, 360.0, 0.0, 0.0, false, 0.0,
+				new IwAxis2Placement(new IwVector3d(0, 0, 0)), true);
+			IwBrep cylinder = new IwBrep();
+			new IwPrimitiveCreation(cylinder.InfiniteRegion).CreateCone(10.0, 5.0, 5.0, 0.0, 360.0, false, 0.0,
+				new IwAxis2Placement(new IwVector3d(0, 0, 0)), true);
+
+			new IwMerge(sphere, cylinder, sphere.Tolerance, IwMath.DegreesToRadians(10)).ManifoldBoolean(IwBooleanOperationType.Union, out IwBrep result);
+
+			Assert.True(result.IsManifoldSolid());
+			result.ComputePreciseProperties(0.01, new IwVector3d(7, -5, 3), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
+				out double _, out double dVolume, out double _, out IwVector3d _, new IwTArray<IwVector3d>());
+			Assert.Equal(2.0 / 3.0 * Math.PI * 125.0 + Math.PI * 25.0 * 10.0, dVolume, 0.05);
+		}
+
+		/// <summary>
 		/// The boolean finds where a face's boundary crosses the other body's face by intersecting
 		/// that boundary with the surface (IwSurfaceIntersector.intersect2SurfaceUVBoundaryCurves).
 		/// A boundary of the Power Shell cavity rising through a box's top face near its vertex at
