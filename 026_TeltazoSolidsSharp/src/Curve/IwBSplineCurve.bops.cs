@@ -72,7 +72,8 @@ namespace Teltazo.SolidsSharp.Curve {
                     aPoints.Add(sPoint);
                     aParamArray.Add(t);
                 }
-                InterpolatePoints(aPoints, aParamArray, 3, sStartTangent, sEndTangent, false, IwCurveParameterizationType.ChordLength, out rpNewCurve);
+                InterpolatePoints(aPoints, aParamArray, 3, sStartTangent * sInterval.Length, sEndTangent * sInterval.Length, false, IwCurveParameterizationType.ChordLength, out rpNewCurve);
+                rpNewCurve.EditParameterization(sInterval);
                 bool bRefined = false;
                 for (int i = aParams.Count - 1; i > 0; i--) {
                     double dMid = 0.5 * (aParams[i - 1] + aParams[i]);

@@ -504,12 +504,9 @@ namespace Teltazo.SolidsSharp.Curve
             System.Array.Copy(points, controlPoints, points.Length);
 
             A.bv.bbb(upper, lower, pivots, degree - 1, degree - 1, ref controlPoints);
-            // The solve gives homogeneous points; the constructor takes x, y, z unweighted and
-            // multiplies them by w itself.
-            for (int index = 0; index < controlPoints.Length; index++)
-                controlPoints[index] = new IwVector4d(controlPoints[index].x / controlPoints[index].w,
-                    controlPoints[index].y / controlPoints[index].w, controlPoints[index].z / controlPoints[index].w, controlPoints[index].w);
             curve = new IwNurbsCurve(degree, knots, true, controlPoints);
+            // The solved points are homogeneous already; the constructor takes Euclidean ones.
+            curve.SetFromHomogeneous(controlPoints);
         }
 
         /// <summary>

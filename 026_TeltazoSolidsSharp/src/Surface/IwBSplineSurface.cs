@@ -799,20 +799,17 @@ namespace Teltazo.SolidsSharp.Surface
 
         /// <summary>
         /// Extend this surface so that its domain contains crUV, with the given continuity at the
-        /// joins (IwNurbsSurface.extendToParameters). A periodic direction is not extended: the
-        /// parameter is clamped into the domain. crDomainDiagonal is not used.
+        /// joins (IwNurbsSurface.extendToParameter, U then V). A periodic direction is not
+        /// extended (its closed rows give no extension). crDomainDiagonal is not used.
         /// </summary>
         private void CreateUVExtendedSurface(IwVector2d crUV, IwContinuityType eExtensionContinuity, bool bUDirPeriodic, bool bVDirPeriodic, IwVector2d crDomainDiagonal, out IwBSplineSurface rpResult)
         {
             rpResult = null;
-            IwExtent2d domain = NaturalUVDomain;
-            IwVector2d uv = crUV;
-            if (bUDirPeriodic)
-                uv.x = Math.Min(Math.Max(uv.x, domain.Min.x), domain.Max.x);
-            if (bVDirPeriodic)
-                uv.y = Math.Min(Math.Max(uv.y, domain.Min.y), domain.Max.y);
-            IwNurbsSurface pExtended;
-            m_pNurb.extendToParameters(uv, eExtensionContinuity, true, false, out pExtended);
+            IwNurbsSurface pExtended = new IwNurbsSurface(m_pNurb);
+            if (!bUDirPeriodic)
+                pExtended.extendToParameter(IwSrfParamType.UDirection, crUV.x, eExtensionContinuity, true, out pExtended);
+            if (pExtended != null && !bVDirPeriodic)
+                pExtended.extendToParameter(IwSrfParamType.VDirection, crUV.y, eExtensionContinuity, true, out pExtended);
             if (pExtended != null)
                 rpResult = new IwBSplineSurface(pExtended);
         }

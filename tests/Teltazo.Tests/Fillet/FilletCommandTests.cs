@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Avalonia.Input;
 using Avalonia.Threading;
@@ -140,5 +141,50 @@ public sealed class FilletCommandTests(MainWindowSession app)
         });
 
         Assert.Equal((true, 6, 1, true), state);
+    }
+
+    // A cylinder r 5 h 10 placed from the Creation tab's cylinder button, its bottom (top false)
+    // or top circular edge picked in the Fillet and rounded by the radius: the result's volume
+    // (ComputePreciseProperties at 0.001) and whether it is closed.
+    static (double volume, bool closed) FilletCylinderEdge(bool top, double radius)
+    {
+        Teltazo.Tests.Documents.DocumentFileWindowTests.Place<CreateBrepCylinderCmd>(UIBrepModelingCommands.CreateCylinderCommand, cylinder =>
+        {
+            cylinder.Radius = new Distance(5); cylinder.Height = new Distance(10);
+        });
+        Global.OpenContext.ObjectExec.Select(Global.OpenContext.GetChildrenRecursive<VPGARealBrepObject>().Last(), SelectAction.ClearSelectionListFirst);
+        UIBrepModelingCommands.BrepFilletCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        var mode = (FilletCmdMode)Global.CommandModeController.CurrentCommandMode;
+        mode.Radius = new Distance(DistanceUnits.Inches, radius);
+        mode.ActiveFillet = true;
+        var circles = mode.BrepFilletCommand.OriginalBrepGeometry.GetEdges()
+            .Where(edge => edge.Vertex == edge.GetOtherVertex(edge.Vertex)).OrderBy(edge => edge.Vertex.Point.z);
+        Global.HitUnderMouse = new SelectionHit
+        {
+            hitNode = mode.BrepFilletCommand.OriginalBrepOperand,
+            hitSubObject = top ? circles.Last() : circles.First()
+        };
+        mode.MouseUp(null, new IwMouseData(0, 0) { LeftButton = true });
+        Global.HitUnderMouse = null;
+        mode.AcceptCmd.Execute(null);
+        IwBrep brep = mode.BrepFilletCommand.ResultingPartBrep.Brep;
+        brep.ComputePreciseProperties(0.001, new IwVector3d(0, 0, 0), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
+            out double _, out double volume, out double _, out IwVector3d _, new IwTArray<IwVector3d>());
+        return (volume, brep.IsManifoldSolid());
+    }
+
+    // The cylinder's volume less the ring the round takes off its edge (Pappus: the section
+    // r^2 (1 - pi/4) about the axis at 5 - r + r / (6 (1 - pi/4))).
+    static double RoundedCylinderVolume(double r) =>
+        Math.PI * 25 * 10 - 2 * Math.PI * ((5 - r) * r * r * (1 - Math.PI / 4) + r * r * r / 6);
+
+    [Fact]
+    public void BottomEdgeOfACylinderRoundedByTwo_IsClosedAndHasTheRoundedVolume()
+    {
+        var (volume, closed) = app.RunInNewDocument(() => FilletCylinderEdge(false, 2));
+
+        Assert.True(closed);
+        Assert.Equal(RoundedCylinderVolume(2), volume, 0.05);
     }
 }
