@@ -58,6 +58,49 @@ namespace Teltazo.Tests.Sketch
 			return point.DistanceBetween(line.StartPoint + along * t);
 		}
 
+		[Theory]
+		[InlineData(50, 0, 14)]
+		[InlineData(-30, 40, 9)]
+		public void StraightSlotByThreeClicks_ExtrudesBy5ToItsLinesAndOutwardEndArcs(int dx, int dy, int height)
+		{
+			var (centres, radius, closed, volume) = app.RunInNewDocument(() =>
+			{
+				// Straight Slot: a click at each end centre, then one that far off the axis.
+				VPGASketchObject sketch = NewSketch();
+				UISketchingCommands.SketchStraightSlotCommand.Execute(null);
+				var slot = sketch.CommandModeManager.CurrentCommandMode;
+				int x = (int)(Global.ActiveViewport.Width / 2), y = (int)(Global.ActiveViewport.Height / 2);
+				double length = Math.Sqrt(dx * dx + dy * dy);
+				foreach (var (px, py) in new[] { (x, y), (x + dx, y + dy), (x + dx - (int)Math.Round(dy * height / length), y + dy + (int)Math.Round(dx * height / length)) })
+				{
+					slot.MouseMove(null, new IwMouseData(px, py));
+					slot.MouseDown(null, new IwMouseData(px, py) { LeftButton = true });
+					slot.MouseUp(null, new IwMouseData(px, py) { LeftButton = true });
+				}
+				sketch.CommandModeManager.PopCommandMode(false);
+				IwSketchArcEdge[] arcs = sketch.Sketch.GetEdges().OfType<IwSketchArcEdge>().ToArray();
+				// End Sketch, Extrude of the sketch selected by 5.
+				GlobalCore.UICallback.EndEditing(false);
+				Global.OpenContext.ObjectExec.Select(sketch, SelectAction.ClearSelectionListFirst);
+				UIBrepModelingCommands.ExtrudeSketchCommand.Execute(null);
+				var extrude = (ExtrudeSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
+				extrude.DistanceUp = new Distance(5);
+				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+				IwBrep brep = extrude.GetSingleChild<VPGABrepObject>().Brep;
+				brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25, out double _, out double dVolume, out IwVector3d _,
+					new IwTArray<IwVector3d>());
+				return (arcs.Select(arc => arc.Vertices[1].Point).ToArray(), arcs[0].Radius, brep.IsManifoldSolid(), dVolume);
+			});
+
+			// The rectangle between the end centres, 2r by their distance L, and a half disc at each end (the
+			// arcs bulging inward leave 2rL - pi r^2). The mesh of the one side face round the joined outline
+			// comes 0.13 % short along the arcs, so to 0.2 %.
+			double l = centres[0].DistanceBetween(centres[1]);
+			double exact = (2 * radius * l + Math.PI * radius * radius) * 5;
+			Assert.True(closed);
+			Assert.Equal(exact, volume, 0.002 * exact);
+		}
+
 		[Fact]
 		public void OffsetOfARectanglesLinesBy2_MakesCurves2AwayFromThem()
 		{

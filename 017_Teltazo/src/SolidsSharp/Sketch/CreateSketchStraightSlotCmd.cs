@@ -146,13 +146,13 @@ namespace Teltazo.SolidsSharp.Sketch
             arcToLineA.AddSketchVertex(startSketchPoint);
             arcToLineA.AddSketchVertex(sketchPoint2a);
             arcToLineA.Radius = m_height;
-            arcToLineA.Orientation = IwOrientationType.OppositeOrientation;
+            arcToLineA.Orientation = IwOrientationType.SameOrientation;
 
             arcToLineB.AddSketchVertex(sketchPoint2b);
             arcToLineB.AddSketchVertex(endSketchPoint);
             arcToLineB.AddSketchVertex(sketchPoint1b);
             arcToLineB.Radius = m_height;
-            arcToLineB.Orientation = IwOrientationType.OppositeOrientation;
+            arcToLineB.Orientation = IwOrientationType.SameOrientation;
 
             // With RemoveConstraints set, no parallel or tangent constraints and no construction
             // centre line are created.

@@ -146,7 +146,7 @@ namespace Teltazo.SolidsSharp.Sketch
             arc.Radius = newRadius;
             ArcRadius = new Distance(newRadius);
 
-            arc.Orientation = IwOrientationType.OppositeOrientation;
+            arc.Orientation = IwOrientationType.SameOrientation;
             arc.UpdateCurve();
             var curve = arc.Curve;
 
@@ -168,7 +168,7 @@ namespace Teltazo.SolidsSharp.Sketch
             var testErr = MiddlePoint.Point.DistanceBetween(testclospt);
             if (!testhit)
             {
-                arc.Orientation = IwOrientationType.SameOrientation;
+                arc.Orientation = IwOrientationType.OppositeOrientation;
                 // The old curve is disposed and cleared so that UpdateCurve rebuilds it with the
                 // new orientation.
                 arc.Curve?.Dispose();
@@ -190,9 +190,9 @@ namespace Teltazo.SolidsSharp.Sketch
             // A left-oriented arc is changed to right orientation with the endpoint order
             // reversed. This gives the same geometry while keeping every created arc
             // right-oriented.
-            if (arc.Orientation == IwOrientationType.SameOrientation)
+            if (arc.Orientation == IwOrientationType.OppositeOrientation)
             {
-                arc.Orientation = IwOrientationType.OppositeOrientation;
+                arc.Orientation = IwOrientationType.SameOrientation;
                 var arcVertices = ((IwSketchSubObject)arc).Vertices;
                 for (var idx = 0; idx < arcVertices.Size; ++idx)
                     arc.UnlinkObjects(arcVertices[idx], IwObjectRelationType.Child);
