@@ -266,9 +266,9 @@ namespace Teltazo.SolidsSharp.Fillet
         }
 
         //!<  A rail ending on a side edgeuse at a corner: the fillet cross section in the plane
-        //!   through the corner vertex normal to the filleted edge gives the uv on both faces (the
-        //!   seed the solver traces from), for each fillet whose rail ends here; the vertex is the
-        //!   contact point on the first one's rail face.
+        //!   normal to the filleted edge through the point where the rail meets the side edge gives
+        //!   the uv on both faces (the seed the solver traces from), for each fillet whose rail ends
+        //!   here; the vertex is the contact point on the first one's rail face.
         void CalcRailEndAtCorner()
         {
             IwTArray<IwVertexuse> vUses = new IwTArray<IwVertexuse>();
@@ -279,9 +279,23 @@ namespace Teltazo.SolidsSharp.Fillet
                 IwFilletGeom pFG = (pVU?.Edgeuse as IwFilletEdgeuse)?.FilletGeom;
                 if (pFG == null)
                     continue;
-                IwVector3d vPoint = CalcCrossSectionAtCorner(pVU, pFG, m_pFilletCorner.FilletedVertex.Point, out _);
-                Point = vPoint;
+                IwVector3d vPoint = CalcCrossSectionAtCorner(pVU, pFG, m_pFilletCorner.FilletedVertex.Point, out IwVector3d vDir);
                 IwEdge pEdge = AnchorEdge();
+                // The rail runs from that point along the filleted edge and ends where it meets the
+                // side edge (which need not lie in that plane, e.g. an earlier fillet's edge): the
+                // cross section through that point is the seed.
+                vDir.Unitize();
+                double dLen = pEdge.Vertex.Point.DistanceBetween(vPoint) + pEdge.GetOtherVertex(pEdge.Vertex).Point.DistanceBetween(vPoint);
+                IwBSplineCurve.CreateLineSegment(1, vPoint - vDir * dLen, vPoint + vDir * dLen, out IwBSplineCurve pRailLine);
+                IwSolutionArray vSolutions = new IwSolutionArray(4);
+                pEdge.Curve.GlobalCurveSolve(pEdge.Interval, pRailLine, pRailLine.NaturalInterval, IwSolverOperationType.Minimize,
+                                             IwMath.ZeroTolerance, null, null, IwSolutionRequestedType.Single, vSolutions);
+                if (vSolutions.Size > 0)
+                {
+                    pEdge.Curve.EvaluatePoint(vSolutions[0].m_vStart[0], out IwVector3d vOnEdge);
+                    vPoint = CalcCrossSectionAtCorner(pVU, pFG, vOnEdge, out _);
+                }
+                Point = vPoint;
                 pEdge.Curve.DropPoint(pEdge.Interval, vPoint, null, pFG.FilletSolver.ApproximationTol, null, out bool bFound, out double dParam, out double dDist);
                 if (bFound)
                     m_sPointClass.CrvParameter = dParam;

@@ -187,4 +187,48 @@ public sealed class FilletCommandTests(MainWindowSession app)
         Assert.True(closed);
         Assert.Equal(RoundedCylinderVolume(2), volume, 0.05);
     }
+
+    // Box 10 from the Creation tab's box button; its vertical edge at the least x + y rounded by
+    // 2, then in a second Fillet the bottom edge running from that corner along y. The two
+    // rounds meet along a quarter ellipse: the box less the two quarter-round prisms
+    // (r^2 (1 - pi/4) by 10 each), their overlap at the corner (16 - 8/3 - 4 pi) counted once.
+    [Fact]
+    public void BottomEdgeRoundedAfterTheVerticalEdgeItRunsInto_IsClosedAndHasTheMitredVolume()
+    {
+        var (volume, closed) = app.RunInNewDocument(() =>
+        {
+            Teltazo.Tests.Documents.DocumentFileWindowTests.Place<CreateBrepBoxCmd>(UIBrepModelingCommands.CreateBoxCommand, box =>
+            {
+                box.XLength = new Distance(10); box.YWidth = new Distance(10); box.ZHeight = new Distance(10);
+            });
+            IwBrep brep = null;
+            for (int i = 0; i < 2; i++)
+            {
+                Global.OpenContext.ObjectExec.Select(Global.OpenContext.GetChildrenRecursive<VPGARealBrepObject>().Last(), SelectAction.ClearSelectionListFirst);
+                UIBrepModelingCommands.BrepFilletCommand.Execute(null);
+                Dispatcher.UIThread.RunJobs();
+                var mode = (FilletCmdMode)Global.CommandModeController.CurrentCommandMode;
+                mode.Radius = new Distance(DistanceUnits.Inches, 2);
+                mode.ActiveFillet = true;
+                IwBrep original = mode.BrepFilletCommand.OriginalBrepGeometry;
+                double xMin = original.GetVertices().Min(v => v.Point.x), zMin = original.GetVertices().Min(v => v.Point.z);
+                Global.HitUnderMouse = new SelectionHit
+                {
+                    hitNode = mode.BrepFilletCommand.OriginalBrepOperand,
+                    hitSubObject = i == 0 ? VerticalEdge(original, 1) : original.GetEdges().First(edge =>
+                        new[] { edge.Vertex, edge.GetOtherVertex(edge.Vertex) }.All(v => Math.Abs(v.Point.x - xMin) < 1e-6 && Math.Abs(v.Point.z - zMin) < 1e-6))
+                };
+                mode.MouseUp(null, new IwMouseData(0, 0) { LeftButton = true });
+                Global.HitUnderMouse = null;
+                mode.AcceptCmd.Execute(null);
+                brep = mode.BrepFilletCommand.ResultingPartBrep.Brep;
+            }
+            brep.ComputePreciseProperties(0.001, new IwVector3d(0, 0, 0), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
+                out double _, out double volume, out double _, out IwVector3d _, new IwTArray<IwVector3d>());
+            return (volume, brep.IsManifoldSolid());
+        });
+
+        Assert.True(closed);
+        Assert.Equal(1000 - 2 * 10 * 4 * (1 - Math.PI / 4) + (16 - 8.0 / 3 - 4 * Math.PI), volume, 0.05);
+    }
 }
