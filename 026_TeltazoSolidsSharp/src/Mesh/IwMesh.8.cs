@@ -642,18 +642,8 @@ namespace Teltazo.SolidsSharp.Mesh
                 normals.Add(ComputeFaceNormal(face));
             if (points.Size < 4 || normals.Size < 2)
                 return null;
-            // The smallest eigenvector of the normals' covariance (BestFitPlane takes the double
-            // eigenvalue of a full ring's normals as degenerate and answers their polygon's normal).
-            IwVector3d[] covariance = new IwVector3d[3];
-            IwGeometryUtilities.CovarianceMatrix3x3(normals, null, covariance);
-            IwVector3d[] directions = new IwVector3d[3];
-            new IwMatrix(covariance[0], covariance[1], covariance[2]).Compute3x3EigenVectors(out int roots, new double[3], directions);
-            if (roots < 2)
+            if (!AxisSquareToNormals(normals, snapAngle, out IwVector3d axis))
                 return null;
-            IwVector3d axis = directions[2].SnapToOrthogonalPlanes(snapAngle);
-            if (axis.Length() < 1e-12)
-                return null;
-            axis.Unitize();
             IwVector3d centroid = IwVector3d.Zero;
             foreach (IwVector3d point in points)
                 centroid += point;
@@ -679,6 +669,25 @@ namespace Teltazo.SolidsSharp.Mesh
             cylinder.XAxis = ComputeCoveredArc(points, center, xAxis, cylinder.YAxis, out double span);
             cylinder.AngleSpan = span;
             return cylinder;
+        }
+
+        /// <summary>
+        /// The unit direction the normals are most nearly square to, snapped onto a coordinate axis
+        /// within snapAngle degrees: the smallest eigenvector of their covariance (BestFitPlane
+        /// takes the double eigenvalue of a full ring's normals as degenerate and answers their
+        /// polygon's normal). False when there is none.
+        /// </summary>
+        private static bool AxisSquareToNormals(IwTArray<IwVector3d> normals, double snapAngle, out IwVector3d axis)
+        {
+            IwVector3d[] covariance = new IwVector3d[3];
+            IwGeometryUtilities.CovarianceMatrix3x3(normals, null, covariance);
+            IwVector3d[] directions = new IwVector3d[3];
+            new IwMatrix(covariance[0], covariance[1], covariance[2]).Compute3x3EigenVectors(out int roots, new double[3], directions);
+            axis = directions[2].SnapToOrthogonalPlanes(snapAngle);
+            if (roots < 2 || axis.Length() < 1e-12)
+                return false;
+            axis.Unitize();
+            return true;
         }
 
         /// <summary>
@@ -738,18 +747,8 @@ namespace Teltazo.SolidsSharp.Mesh
             }
             if (points.Size < 4 || normals.Size < 3)
                 return null;
-            // The normal of the plane through the normals' tips: the smallest eigenvector of their
-            // covariance, as for the cylinder (BestFitPlane answers a full ring's polygon normal).
-            IwVector3d[] covariance = new IwVector3d[3];
-            IwGeometryUtilities.CovarianceMatrix3x3(normals, null, covariance);
-            IwVector3d[] directions = new IwVector3d[3];
-            new IwMatrix(covariance[0], covariance[1], covariance[2]).Compute3x3EigenVectors(out int roots, new double[3], directions);
-            if (roots < 2)
+            if (!AxisSquareToNormals(normals, snapAngle, out IwVector3d axis))
                 return null;
-            IwVector3d axis = directions[2].SnapToOrthogonalPlanes(snapAngle);
-            if (axis.Length() < 1e-12)
-                return null;
-            axis.Unitize();
 
             // Point c nearest (in the plane across the axis) to every line through a face centre
             // along its radial normal: sum (I - m m^T) c = sum (I - m m^T) p, with a a^T added to
