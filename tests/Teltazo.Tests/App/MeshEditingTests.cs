@@ -503,16 +503,20 @@ public sealed class MeshEditingTests(MainWindowSession app)
         Assert.Equal(((false, true), true), shown);
     }
 
-    /// <summary>A 4 x 4 x 4 box in 4 x 4 unit quads a side, each split in two triangles, as an OBJ file's text.</summary>
-    static string GridBox()
+    /// <summary>
+    /// A box from min with the given sizes (4 x 4 x 4 from the origin when not given) in 4 x 4 quads
+    /// a side, each split in two triangles, as an OBJ file's text.
+    /// </summary>
+    internal static string GridBox(double[] min = null, double[] size = null)
     {
+        (min, size) = (min ?? new double[3], size ?? new double[] { 4, 4, 4 });
         var (points, faces, index) = (new StringBuilder(), new StringBuilder(), new Dictionary<(int, int, int), int>());
         int V(int[] p)
         {
             if (!index.TryGetValue((p[0], p[1], p[2]), out int i))
             {
                 index[(p[0], p[1], p[2])] = i = index.Count + 1;
-                points.AppendLine($"v {p[0]} {p[1]} {p[2]}");
+                points.AppendLine(FormattableString.Invariant($"v {min[0] + size[0] * p[0] / 4} {min[1] + size[1] * p[1] / 4} {min[2] + size[2] * p[2] / 4}"));
             }
             return i;
         }

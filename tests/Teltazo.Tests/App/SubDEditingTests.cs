@@ -829,9 +829,10 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
-    /// The Bounding Box cage over a box mesh 24 x 16 x 12 (see BoxMeshObj), its top, +x and -x
-    /// faces deleted and the 8 open edges picked, Smart Fill: it returns within a minute and the
-    /// hole is closed, the cage one closed surface with no holes (V - E + F = 2).
+    /// The Bounding Box cage over a box mesh 24 x 16 x 12 (x -12..12, y -8..8, z 0..12, each side
+    /// 4 x 4 quads cut into triangles: MeshEditingTests.GridBox), its top, +x and -x faces deleted
+    /// and the 8 open edges picked, Smart Fill: it returns within a minute and the hole is closed,
+    /// the cage one closed surface with no holes (V - E + F = 2).
     /// </summary>
     [Fact]
     public void SmartFillOverABoxMeshReturnsAndClosesTheHole()
@@ -839,7 +840,7 @@ public sealed class SubDEditingTests(MainWindowSession app)
         // The program's UI thread is the test's: a fill that never returns shows as the wait running out.
         var run = System.Threading.Tasks.Task.Run(() => InEdit(new List<string>(), () =>
         {
-            VPGASubDObject sub = RevEngBox(BoxMeshObj());
+            VPGASubDObject sub = RevEngBox(MeshEditingTests.GridBox(new double[] { -12, -8, 0 }, new double[] { 24, 16, 12 }));
             PickFaces(sub, face => face.GetPoint().z > 11 || System.Math.Abs(face.GetPoint().x) > 11);
             UISubDModelingCommands.GeomDeleteCommand.Execute(null);
             PickEdges(sub, edge => edge.IsLamina());
@@ -851,43 +852,5 @@ public sealed class SubDEditingTests(MainWindowSession app)
 
         Assert.True(run.Wait(System.TimeSpan.FromMinutes(1)), "Smart Fill did not return within a minute.");
         Assert.Equal((0, 2), run.Result);
-    }
-
-    /// <summary>
-    /// A box mesh 24 x 16 x 12 (x -12..12, y -8..8, z 0..12), each side 4 x 4 quads cut into
-    /// triangles, as OBJ text.
-    /// </summary>
-    static string BoxMeshObj()
-    {
-        var obj = new System.Text.StringBuilder();
-        var index = new Dictionary<(double, double, double), int>();
-        int Vertex(double x, double y, double z)
-        {
-            if (!index.TryGetValue((x, y, z), out int i))
-            {
-                index[(x, y, z)] = i = index.Count + 1;
-                obj.AppendLine(System.FormattableString.Invariant($"v {x} {y} {z}"));
-            }
-            return i;
-        }
-        // Each side by its corner and two sides whose cross product points out of the box.
-        var sides = new (double[] o, double[] u, double[] v)[]
-        {
-            (new double[] { -12, -8, 0 }, new double[] { 0, 16, 0 }, new double[] { 24, 0, 0 }),
-            (new double[] { -12, -8, 12 }, new double[] { 24, 0, 0 }, new double[] { 0, 16, 0 }),
-            (new double[] { -12, -8, 0 }, new double[] { 24, 0, 0 }, new double[] { 0, 0, 12 }),
-            (new double[] { -12, 8, 0 }, new double[] { 0, 0, 12 }, new double[] { 24, 0, 0 }),
-            (new double[] { -12, -8, 0 }, new double[] { 0, 0, 12 }, new double[] { 0, 16, 0 }),
-            (new double[] { 12, -8, 0 }, new double[] { 0, 16, 0 }, new double[] { 0, 0, 12 }),
-        };
-        var faces = new System.Text.StringBuilder();
-        foreach (var (o, u, v) in sides)
-        {
-            int At(int i, int j) => Vertex(o[0] + (u[0] * i + v[0] * j) / 4, o[1] + (u[1] * i + v[1] * j) / 4, o[2] + (u[2] * i + v[2] * j) / 4);
-            for (int i = 0; i < 4; i++)
-                for (int j = 0; j < 4; j++)
-                    faces.AppendLine($"f {At(i, j)} {At(i + 1, j)} {At(i + 1, j + 1)}").AppendLine($"f {At(i, j)} {At(i + 1, j + 1)} {At(i, j + 1)}");
-        }
-        return obj.Append(faces).ToString();
     }
 }
