@@ -52,6 +52,23 @@ namespace Teltazo.Tests.Commands
 			return sketchObject;
 		}
 
+		// A circle of the given radius about (x, y) (its command, from its centre and a point on it)
+		// in a sketch on the XY plane raised by z, and selected.
+		private static VPGASketchObject SelectedCircleSketch(double radius, double x, double y, double z, SelectAction selection)
+		{
+			var sketch = new IwSketch { SketchPlane = new IwAxis2Placement(new IwVector3d(0, 0, z)) };
+			var points = new IwTArray<IwSketchVertexCreationInfo>();
+			points.Add(new IwSketchVertexCreationInfo(new IwVector3d(x, y, 0), Guid.Empty));
+			points.Add(new IwSketchVertexCreationInfo(new IwVector3d(x + radius, y, 0), Guid.Empty));
+			new CreateSketchCircleCmd(new SketchExecutive { Sketch = sketch }, points).PublicExecuteInternal();
+			sketch.UpdateCurves();
+			var container = new SketchContainerCmd(null);
+			var sketchObject = new VPGASketchObject(container, sketch, null);
+			Global.OpenContext.ActivePart.AddCommandBeforeRollback(container);
+			Global.OpenContext.ObjectExec.Select(sketchObject, selection);
+			return sketchObject;
+		}
+
 		[Fact]
 		public void ExtrudeOfAClosedRectangle_IsOneClosedSolid()
 		{
@@ -186,22 +203,13 @@ namespace Teltazo.Tests.Commands
 		{
 			var (closed, volume) = app.RunInNewDocument(() =>
 			{
-				// A circle about the origin (its command, from its centre and a point on it) in a
-				// sketch on the XY plane and one in a sketch raised by 10, both selected.
-				VPGASketchObject[] circles = new[] { (lower, 0.0), (upper, 10.0) }.Select(circle =>
+				// A circle about the origin in a sketch on the XY plane and one in a sketch raised
+				// by 10, both selected.
+				VPGASketchObject[] circles =
 				{
-					var sketch = new IwSketch { SketchPlane = new IwAxis2Placement(new IwVector3d(0, 0, circle.Item2)) };
-					var points = new IwTArray<IwSketchVertexCreationInfo>();
-					points.Add(new IwSketchVertexCreationInfo(new IwVector3d(0, 0, 0), Guid.Empty));
-					points.Add(new IwSketchVertexCreationInfo(new IwVector3d(circle.Item1, 0, 0), Guid.Empty));
-					new CreateSketchCircleCmd(new SketchExecutive { Sketch = sketch }, points).PublicExecuteInternal();
-					sketch.UpdateCurves();
-					var container = new SketchContainerCmd(null);
-					var sketchObject = new VPGASketchObject(container, sketch, null);
-					Global.OpenContext.ActivePart.AddCommandBeforeRollback(container);
-					Global.OpenContext.ObjectExec.Select(sketchObject, circle.Item2 == 0 ? SelectAction.ClearSelectionListFirst : SelectAction.AddToSelectionList);
-					return sketchObject;
-				}).ToArray();
+					SelectedCircleSketch(lower, 0, 0, 0, SelectAction.ClearSelectionListFirst),
+					SelectedCircleSketch(upper, 0, 0, 10, SelectAction.AddToSelectionList),
+				};
 				UIBrepModelingCommands.LoftCurvesCommand.Execute(null);
 				var mode = (VPGALoftCurvesCmdMode)Global.CommandModeController.CurrentCommandMode;
 				// Each circle is one profile, its edge clicked in the viewport.
@@ -220,6 +228,44 @@ namespace Teltazo.Tests.Commands
 			// The frustum: pi h (R^2 + R r + r^2) / 3.
 			Assert.True(closed);
 			Assert.Equal(Math.PI * 10 * (lower * lower + lower * upper + upper * upper) / 3, volume, 0.5);
+		}
+
+		[Fact]
+		public void LoftFromASquareUpToACircleOverIt_IsOneClosedSolid()
+		{
+			var (closed, volume) = app.RunInNewDocument(() =>
+			{
+				VPGASketchObject square = SelectedRectangleSketch(10, 10, 0, onConstructionPlane: false);
+				VPGASketchObject circle = SelectedCircleSketch(5, 5, 5, 10, SelectAction.AddToSelectionList);
+				UIBrepModelingCommands.LoftCurvesCommand.Execute(null);
+				var mode = (VPGALoftCurvesCmdMode)Global.CommandModeController.CurrentCommandMode;
+				// The square's edges picked as in the loft of two squares, then the circle's edge.
+				AvaloniaInputState.Update(new KeyEventArgs { Key = Key.LeftCtrl, KeyModifiers = KeyModifiers.Control }, true);
+				IwTArray<IwSketchEdge> edges = square.Sketch.GetEdges();
+				for (int i = 0; i < 3; i++)
+					square.SketchExec.SelectSubObject(edges[i], SelectAction.ToggleSelection);
+				Global.HitUnderMouse = new SelectionHit { hitNode = square, hitSubObject = edges[3] };
+				mode.MouseUp(null, new IwMouseData(0, 0) { LeftButton = true });
+				Global.HitUnderMouse = new SelectionHit { hitNode = circle, hitSubObject = circle.Sketch.GetEdges()[0] };
+				mode.MouseUp(null, new IwMouseData(0, 0) { LeftButton = true });
+				Global.HitUnderMouse = null;
+				AvaloniaInputState.Reset();
+				mode.MouseUp(null, new IwMouseData(0, 0) { RightButton = true });
+				IwBrep brep = mode.LoftCommand.ResultingPartBrep.Brep;
+				return (brep.IsManifoldSolid(), Volume(brep));
+			});
+
+			// The side is ruled, from each point of the square to the circle's point at the same
+			// parameter: each side of the square to a quarter of the circle (a rational quadratic,
+			// middle weight w = 1/sqrt 2) that starts 45 degrees on from the side's first corner.
+			// Its volume is h (A + a + B / 2) / 3, A and a the square's and the circle's areas and
+			// B the integral of x0 dy1 - y0 dx1 round them, 20 r (1 + 2 w J) with J the integral
+			// over 0..1 of s (1 - s) / (1 - (2 - 2 w) s (1 - s)): 806.35, between the issue's
+			// bounds, the circle's cylinder 785.4 and the square's box 1000.
+			double w = Math.Sqrt(0.5);
+			double j = Enumerable.Range(0, 1000).Select(k => (k + 0.5) / 1000).Sum(s => s * (1 - s) / (1 - (2 - 2 * w) * s * (1 - s))) / 1000;
+			Assert.True(closed);
+			Assert.Equal(10 * (10 * 10 + Math.PI * 5 * 5 + 20 * 5 * (1 + 2 * w * j) / 2) / 3, volume, 0.5);
 		}
 
 		[Fact]
