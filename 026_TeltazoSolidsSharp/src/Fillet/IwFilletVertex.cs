@@ -295,6 +295,25 @@ namespace Teltazo.SolidsSharp.Fillet
                     pEdge.Curve.EvaluatePoint(vSolutions[0].m_vStart[0], out IwVector3d vOnEdge);
                     vPoint = CalcCrossSectionAtCorner(pVU, pFG, vOnEdge, out _);
                 }
+                // Round a closed filleted edge the rail starts and ends here and is traced from its
+                // start to its end through this one cross section: the end's seed (the vertexuse of
+                // the rail's reversed edgeuse) goes across the seam of a surface closed here, where
+                // the trace arrives, and not back at the start's uv.
+                IwEdge pFilletedEdge = pFG.FilletSolver.GetEdgeuse(0).Edge;
+                if (pVU.Edgeuse.Orientation == IwOrientationType.OppositeOrientation && pFilletedEdge.GetOtherVertex(pFilletedEdge.Vertex) == pFilletedEdge.Vertex)
+                {
+                    for (int lSurf = 0; lSurf < 2; lSurf++)
+                    {
+                        IwSurface pSurface = pFG.FilletSolver.GetSurface(lSurf).BaseSurface;
+                        IwExtent2d sDomain = pSurface.NaturalUVDomain;
+                        IwVector2d vUV = pVU.IntersectionPoint.m_vUVCurvePV[lSurf, 0];
+                        if (pSurface.IsClosed(sDomain, IwSrfParamType.UDirection) && sDomain.GetXInterval().IsValueOnBoundary(vUV.x, pFG.FilletSolver.ApproximationTol))
+                            vUV.x = sDomain.Min.x + sDomain.Max.x - vUV.x;
+                        if (pSurface.IsClosed(sDomain, IwSrfParamType.VDirection) && sDomain.GetYInterval().IsValueOnBoundary(vUV.y, pFG.FilletSolver.ApproximationTol))
+                            vUV.y = sDomain.Min.y + sDomain.Max.y - vUV.y;
+                        pVU.IntersectionPoint.m_vUVCurvePV[lSurf, 0] = vUV;
+                    }
+                }
                 Point = vPoint;
                 pEdge.Curve.DropPoint(pEdge.Interval, vPoint, null, pFG.FilletSolver.ApproximationTol, null, out bool bFound, out double dParam, out double dDist);
                 if (bFound)

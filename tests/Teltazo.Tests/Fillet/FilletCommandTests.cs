@@ -145,7 +145,8 @@ public sealed class FilletCommandTests(MainWindowSession app)
 
     // A cylinder r 5 h 10 placed from the Creation tab's cylinder button, its bottom (top false)
     // or top circular edge picked in the Fillet and rounded by the radius: the result's volume
-    // (ComputePreciseProperties at 0.001) and whether it is closed.
+    // (ComputePreciseProperties at 0.0002; at 0.001 its figure strays by up to 0.05 with the
+    // knots of the round) and whether it is closed.
     static (double volume, bool closed) FilletCylinderEdge(bool top, double radius)
     {
         Teltazo.Tests.Documents.DocumentFileWindowTests.Place<CreateBrepCylinderCmd>(UIBrepModelingCommands.CreateCylinderCommand, cylinder =>
@@ -169,7 +170,7 @@ public sealed class FilletCommandTests(MainWindowSession app)
         Global.HitUnderMouse = null;
         mode.AcceptCmd.Execute(null);
         IwBrep brep = mode.BrepFilletCommand.ResultingPartBrep.Brep;
-        brep.ComputePreciseProperties(0.001, new IwVector3d(0, 0, 0), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
+        brep.ComputePreciseProperties(0.0002, new IwVector3d(0, 0, 0), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
             out double _, out double volume, out double _, out IwVector3d _, new IwTArray<IwVector3d>());
         return (volume, brep.IsManifoldSolid());
     }
@@ -179,13 +180,15 @@ public sealed class FilletCommandTests(MainWindowSession app)
     static double RoundedCylinderVolume(double r) =>
         Math.PI * 25 * 10 - 2 * Math.PI * ((5 - r) * r * r * (1 - Math.PI / 4) + r * r * r / 6);
 
-    [Fact]
-    public void BottomEdgeOfACylinderRoundedByTwo_IsClosedAndHasTheRoundedVolume()
+    [Theory]
+    [InlineData(false, 2)]
+    [InlineData(true, 1)]
+    public void CircularEdgeOfACylinderRounded_IsClosedAndHasTheRoundedVolume(bool top, double radius)
     {
-        var (volume, closed) = app.RunInNewDocument(() => FilletCylinderEdge(false, 2));
+        var (volume, closed) = app.RunInNewDocument(() => FilletCylinderEdge(top, radius));
 
         Assert.True(closed);
-        Assert.Equal(RoundedCylinderVolume(2), volume, 0.05);
+        Assert.Equal(RoundedCylinderVolume(radius), volume, 0.05);
     }
 
     // Box 10 from the Creation tab's box button; its vertical edge at the least x + y rounded by
