@@ -574,6 +574,17 @@ namespace Teltazo.SolidsSharp.Brep
 				aUV[i] = i == 0 ? vUV : vPeriods.FindClosest(aUV[i - 1], vUV);
 				aParameters.Add(dParameter);
 			}
+			// At a pole (a singular point, where the surface runs to a point along one parameter)
+			// that parameter of a dropped sample means nothing: it takes its neighbour's, so the
+			// trim runs straight into the pole instead of along it.
+			for (int i = 0; i < lNumSamples; i++)
+			{
+				if (pSurface.IsSingularity(aUV[i], out IwSrfParamType eSingular))
+				{
+					int d = eSingular == IwSrfParamType.UDirection ? 0 : 1;
+					aUV[i][d] = aUV[i == 0 ? 1 : i - 1][d];
+				}
+			}
 			// Whole periods move the trim into the domain. A trim along a seam goes to the side this
 			// edgeuse bounds: the face lies on the left of the edgeuses of a same-oriented faceuse.
 			double dSense = (Orientation == IwOrientationType.OppositeOrientation ? -1.0 : 1.0) *

@@ -97,6 +97,33 @@ namespace Teltazo.Tests.Kernel
 		}
 
 		/// <summary>
+		/// A sphere r 5 minus a box 10 whose corner is at its centre (issue 85) is 7/8 of the
+		/// sphere. The cut runs along a meridian into the pole, and the trim curve of that edge on
+		/// the sphere is made by dropping points onto it: the point at the pole must not go to u 0,
+		/// or the trim runs along the pole and the face neither tessellates nor bounds its area.
+		/// </summary>
+		[Fact]
+		public void SphereMinusBoxCornerAtItsCentre_IsSevenEighthsOfTheSphere()
+		{
+			IwBrep sphere = new IwBrep();
+			new IwPrimitiveCreation(sphere.InfiniteRegion).CreateSphere(5.0, 0.0, 360.0, 0.0, 0.0, false, 0.0,
+				new IwAxis2Placement(new IwVector3d(0, 0, 0)), true);
+			IwBrep box = new IwBrep();
+			new IwPrimitiveCreation(box.InfiniteRegion).CreateBox(10.0, 10.0, 10.0, new IwAxis2Placement(new IwVector3d(0, 0, 0)));
+
+			new IwMerge(sphere, box, sphere.Tolerance, IwMath.DegreesToRadians(10)).ManifoldBoolean(IwBooleanOperationType.Difference, out IwBrep result);
+
+			Assert.True(result.IsManifoldSolid());
+			double dExpected = 7.0 / 8.0 * 4.0 / 3.0 * Math.PI * 125.0;
+			result.ComputePreciseProperties(0.001, new IwVector3d(7, -5, 3), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
+				out double _, out double dPreciseVolume, out double _, out IwVector3d _, new IwTArray<IwVector3d>());
+			Assert.Equal(dExpected, dPreciseVolume, 0.1);
+			result.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.1, out double _, out double dVolume, out IwVector3d _,
+				new IwTArray<IwVector3d>());
+			Assert.Equal(dExpected, dVolume, 0.1);
+		}
+
+		/// <summary>
 		/// The boolean finds where a face's boundary crosses the other body's face by intersecting
 		/// that boundary with the surface (IwSurfaceIntersector.intersect2SurfaceUVBoundaryCurves).
 		/// A boundary of the Power Shell cavity rising through a box's top face near its vertex at
