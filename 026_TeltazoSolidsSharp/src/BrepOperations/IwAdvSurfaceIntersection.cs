@@ -529,28 +529,28 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             }
                         }
                     }
+                    for (int negIndex0 = 0; negIndex0 < negativeConics0.Size; negIndex0++)
+                    {
+                        for (int negIndex1 = 0; negIndex1 < negativeConics1.Size; negIndex1++)
+                        {
+                            negativeConics0[negIndex0].IntersectConic(negativeConics0[negIndex0].NaturalInterval, negativeConics1[negIndex1], negativeConics1[negIndex1].NaturalInterval, 9.999999999999999E-05, conicSolutions);
+                            for (int negSolutionIndex = 0; negSolutionIndex < conicSolutions.Size; negSolutionIndex++)
+                            {
+                                IwSolution negSolution = conicSolutions[negSolutionIndex];
+                                double negParam = negSolution.m_vStart[0];
+                                IwVector3d negPoint = new IwVector3d();
+                                negativeConics0[negIndex0].EvaluatePoint(negParam, out negPoint);
+                                negPoint.Unitize();
+                                IwVector3d negDirection = negPoint.x * directionA0 + negPoint.y * directionB0;
+                                negDirection.Unitize();
+                                IwAdvSurfaceIntersection.AddDistinctDirection(negDirection, ref directionCount, directions);
+                            }
+                        }
+                    }
                 }
                 finally
                 {
                     IwSolutionArray.RecycleSolution(conicSolutions);
-                }
-                for (int negIndex0 = 0; negIndex0 < negativeConics0.Size; negIndex0++)
-                {
-                    for (int negIndex1 = 0; negIndex1 < negativeConics1.Size; negIndex1++)
-                    {
-                        negativeConics0[negIndex0].IntersectConic(negativeConics0[negIndex0].NaturalInterval, negativeConics1[negIndex1], negativeConics1[negIndex1].NaturalInterval, 9.999999999999999E-05, conicSolutions);
-                        for (int negSolutionIndex = 0; negSolutionIndex < conicSolutions.Size; negSolutionIndex++)
-                        {
-                            IwSolution negSolution = conicSolutions[negSolutionIndex];
-                            double negParam = negSolution.m_vStart[0];
-                            IwVector3d negPoint = new IwVector3d();
-                            negativeConics0[negIndex0].EvaluatePoint(negParam, out negPoint);
-                            negPoint.Unitize();
-                            IwVector3d negDirection = negPoint.x * directionA0 + negPoint.y * directionB0;
-                            negDirection.Unitize();
-                            IwAdvSurfaceIntersection.AddDistinctDirection(negDirection, ref directionCount, directions);
-                        }
-                    }
                 }
             }
             // Two distinct directions form one smooth curve through the point. The tangent nearer

@@ -124,6 +124,39 @@ namespace Teltazo.Tests.Kernel
 		}
 
 		/// <summary>
+		/// Two cylinders r 5 h 30 crossing at right angles through one centre (issue 85), made as
+		/// the cylinder command makes them (CreateBrepCylinderCmd: the cone in the identity frame,
+		/// then moved by the centre of its middle), the second turned a quarter about y. Their
+		/// sides meet in two ellipses crossing where the sides touch; the intersection is the
+		/// Steinmetz solid 16/3 r^3 and the union the two cylinders less it.
+		/// </summary>
+		[Theory]
+		[InlineData(IwBooleanOperationType.Intersection, 16.0 / 3.0 * 125.0)]
+		[InlineData(IwBooleanOperationType.Union, 2 * Math.PI * 25.0 * 30.0 - 16.0 / 3.0 * 125.0)]
+		public void TwoEqualCylindersCrossingAtRightAngles_GiveTheSteinmetzSolid(IwBooleanOperationType operation, double volume)
+		{
+			IwBrep Cylinder(bool turned)
+			{
+				IwBrep brep = new IwBrep();
+				new IwPrimitiveCreation(brep.InfiniteRegion).CreateCone(30.0, 5.0, 5.0, 0.0, 360.0, false, 0.0, new IwAxis2Placement(false), true);
+				brep.Transform(new IwAxis2Placement(new IwVector3d(0, 0, -15)));
+				IwAxis2Placement turn = new IwAxis2Placement(false);
+				if (turned)
+					turn.RotateAboutAxisDegrees(90, IwVector3d.UnitY);
+				brep.Transform(turn);
+				return brep;
+			}
+			IwBrep upright = Cylinder(false);
+
+			new IwMerge(upright, Cylinder(true), upright.Tolerance, IwMath.DegreesToRadians(10)).ManifoldBoolean(operation, out IwBrep result);
+
+			Assert.True(result.IsManifoldSolid());
+			result.ComputePreciseProperties(0.001, new IwVector3d(0, 0, 0), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
+				out double _, out double dVolume, out double _, out IwVector3d _, new IwTArray<IwVector3d>());
+			Assert.Equal(volume, dVolume, 0.5);
+		}
+
+		/// <summary>
 		/// The boolean finds where a face's boundary crosses the other body's face by intersecting
 		/// that boundary with the surface (IwSurfaceIntersector.intersect2SurfaceUVBoundaryCurves).
 		/// A boundary of the Power Shell cavity rising through a box's top face near its vertex at
