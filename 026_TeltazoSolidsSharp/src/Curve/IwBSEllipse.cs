@@ -139,7 +139,8 @@ namespace Teltazo.SolidsSharp.Curve
 		/// <summary>
 		/// Builds the exact arc: one rational quadratic piece per at most 90 degrees, the middle
 		/// control point of each on the tangents at its ends with weight cos(half the piece
-		/// angle), double interior knots, parameter 0 to 1.
+		/// angle), double interior knots; the parameter is the angle in degrees at the ends and
+		/// joins of the pieces (the analytic interval, as IwEllipse.GetNURBS and the IGES reader take it).
 		/// </summary>
 		public override void MakeNurbCurve()
 		{
@@ -163,13 +164,13 @@ namespace Teltazo.SolidsSharp.Curve
 			}
 			for (int i = 0; i < 3; i++)
 			{
-				adKnots[i] = 0.0;
-				adKnots[adKnots.Length - 1 - i] = 1.0;
+				adKnots[i] = m_vAngleInterval.Min;
+				adKnots[adKnots.Length - 1 - i] = m_vAngleInterval.Max;
 			}
 			for (int i = 1; i < lNumArcs; i++)
 			{
-				adKnots[2 * i + 1] = (double)i / lNumArcs;
-				adKnots[2 * i + 2] = (double)i / lNumArcs;
+				adKnots[2 * i + 1] = m_vAngleInterval.Evaluate((double)i / lNumArcs);
+				adKnots[2 * i + 2] = m_vAngleInterval.Evaluate((double)i / lNumArcs);
 			}
 			SetNurbCurvePointer(new IwNurbsCurve(2, adKnots, aPoints), false);
 		}

@@ -87,18 +87,17 @@ namespace Teltazo.Tests.Sketch
 				extrude.DistanceUp = new Distance(5);
 				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
 				IwBrep brep = extrude.GetSingleChild<VPGABrepObject>().Brep;
-				brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25, out double _, out double dVolume, out IwVector3d _,
-					new IwTArray<IwVector3d>());
+				brep.ComputePreciseProperties(0.001, new IwVector3d(0, 0, 0), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
+					out double _, out double dVolume, out double _, out IwVector3d _, new IwTArray<IwVector3d>());
 				return (arcs.Select(arc => arc.Vertices[1].Point).ToArray(), arcs[0].Radius, brep.IsManifoldSolid(), dVolume);
 			});
 
 			// The rectangle between the end centres, 2r by their distance L, and a half disc at each end (the
-			// arcs bulging inward leave 2rL - pi r^2). The mesh of the one side face round the joined outline
-			// comes 0.13 % short along the arcs, so to 0.2 %.
+			// arcs bulging inward leave 2rL - pi r^2).
 			double l = centres[0].DistanceBetween(centres[1]);
 			double exact = (2 * radius * l + Math.PI * radius * radius) * 5;
 			Assert.True(closed);
-			Assert.Equal(exact, volume, 0.002 * exact);
+			Assert.Equal(exact, volume, 0.1);
 		}
 
 		[Fact]
@@ -573,16 +572,20 @@ namespace Teltazo.Tests.Sketch
 			Assert.All(afterRedo, ends => Assert.Contains(drawn, other => other[0].DistanceBetween(ends[0]) < 1e-9 && other[1].DistanceBetween(ends[1]) < 1e-9));
 		}
 
-		[Fact]
-		public void ARectangleWithACornerFilletedWithRadius4_ExtrudesBy5ToAClosedSolidOfItsVolume()
+		[Theory]
+		[InlineData(1)]
+		[InlineData(4)]
+		public void ARectangleWithCornersFilletedWithRadius4_ExtrudesBy5ToAClosedSolidOfItsVolume(int corners)
 		{
 			var (sides, closed, volume) = app.RunInNewDocument(() =>
 			{
 				VPGASketchObject sketch = RectangleSketch();
 				double[] lengths = sketch.Sketch.GetEdges().Select(line => line.StartPoint.DistanceBetween(line.EndPoint)).ToArray();
-				// The corner at (0, 0) selected, Fillet, a circular arc picked in the panel's Fillet Type, 4 in
-				// its radius, and done; End Sketch, then Extrude of the sketch selected, by 5.
+				// The corner at (0, 0) (or all four corners) selected, Fillet, a circular arc picked in the
+				// panel's Fillet Type, 4 in its radius, and done; End Sketch, then Extrude of the sketch selected, by 5.
 				sketch.SketchExec.SelectSubObject(sketch.Sketch.GetVertices().Single(v => v.Point.Length() < 1e-9), SelectAction.ClearSelectionListFirst);
+				foreach (IwSketchVertex corner in sketch.Sketch.GetVertices().Where(v => v.Point.Length() >= 1e-9).Take(corners - 1))
+					sketch.SketchExec.SelectSubObject(corner, SelectAction.AddToSelectionList);
 				UISketchingCommands.SketchFilletCommand.Execute(null);
 				SketchFilletCmd fillet = ((VPGASketchFilletCmdMode)sketch.CommandModeManager.CurrentCommandMode).CurrentFilletCommand;
 				fillet.FilletType = IwVertexFilletType.CircularArc;
@@ -602,9 +605,9 @@ namespace Teltazo.Tests.Sketch
 				return (lengths, brep.IsManifoldSolid(), dVolume);
 			});
 
-			// The rectangle less the corner the quarter circle cuts off, (1 - pi / 4) r^2, by 5.
+			// The rectangle less the corners the quarter circles cut off, (1 - pi / 4) r^2 each, by 5.
 			Assert.True(closed);
-			Assert.Equal(5 * (sides.Max() * sides.Min() - (1 - Math.PI / 4) * 16), volume, 0.5);
+			Assert.Equal(5 * (sides.Max() * sides.Min() - corners * (1 - Math.PI / 4) * 16), volume, 0.5);
 		}
 	}
 }
