@@ -282,19 +282,24 @@ namespace Teltazo.SolidsSharp.Fillet
                 IwVector3d vPoint = CalcCrossSectionAtCorner(pVU, pFG, m_pFilletCorner.FilletedVertex.Point, out IwVector3d vDir);
                 IwEdge pEdge = AnchorEdge();
                 // The rail runs from that point along the filleted edge and ends where it meets the
-                // side edge (which need not lie in that plane, e.g. an earlier fillet's edge): the
-                // cross section through that point is the seed.
+                // side edge (which need not lie in that plane, e.g. an earlier fillet's edge), at the
+                // meeting nearest that point (a curved side edge, such as the circle bounding a cut
+                // cylinder's top, meets the rail at both ends of the fillet): the cross section
+                // through that point is the seed.
                 vDir.Unitize();
                 double dLen = pEdge.Vertex.Point.DistanceBetween(vPoint) + pEdge.GetOtherVertex(pEdge.Vertex).Point.DistanceBetween(vPoint);
                 IwBSplineCurve.CreateLineSegment(1, vPoint - vDir * dLen, vPoint + vDir * dLen, out IwBSplineCurve pRailLine);
                 IwSolutionArray vSolutions = new IwSolutionArray(4);
-                pEdge.Curve.GlobalCurveSolve(pEdge.Interval, pRailLine, pRailLine.NaturalInterval, IwSolverOperationType.Minimize,
-                                             IwMath.ZeroTolerance, null, null, IwSolutionRequestedType.Single, vSolutions);
-                if (vSolutions.Size > 0)
+                pEdge.Curve.GlobalCurveIntersect(pEdge.Interval, pRailLine, pRailLine.NaturalInterval, pFG.FilletSolver.ApproximationTol, vSolutions);
+                IwVector3d? vNearest = null;
+                for (int j = 0; j < vSolutions.Size; j++)
                 {
-                    pEdge.Curve.EvaluatePoint(vSolutions[0].m_vStart[0], out IwVector3d vOnEdge);
-                    vPoint = CalcCrossSectionAtCorner(pVU, pFG, vOnEdge, out _);
+                    pEdge.Curve.EvaluatePoint(vSolutions[j].m_vStart[0], out IwVector3d vOnEdge);
+                    if (vNearest == null || vOnEdge.DistanceBetween(vPoint) < vNearest.Value.DistanceBetween(vPoint))
+                        vNearest = vOnEdge;
                 }
+                if (vNearest != null)
+                    vPoint = CalcCrossSectionAtCorner(pVU, pFG, vNearest.Value, out _);
                 // Round a closed filleted edge the rail starts and ends here and is traced from its
                 // start to its end through this one cross section: the end's seed (the vertexuse of
                 // the rail's reversed edgeuse) goes across the seam of a surface closed here, where
