@@ -114,10 +114,21 @@ namespace Teltazo.SolidsSharp.Brep
                 if (pShell.GetFirstFaceuse() == null)
                     continue;
 
-                // Check the faceuse shell is really in correct shell
+                // Check the faceuse shell is really in correct shell: the traversal starts from
+                // each faceuse of the shell, as a shell left in pieces (the pieces of a body cut
+                // in two) reaches from its first faceuse only the piece of that faceuse.
+                IwTArray<IwFaceuse> arrpShellFaceuses = new IwTArray<IwFaceuse>();
+                pShell.GetFaceuses(arrpShellFaceuses);
                 arrpFaceuses.ReSet();
                 bool status;
-                pTopologyTrav.FaceuseTraversal(pShell.GetFirstFaceuse(), out status, arrpFaceuses);
+                foreach (IwFaceuse pStartFaceuse in arrpShellFaceuses)
+                {
+                    if (arrpFaceuses.Contains(pStartFaceuse))
+                        continue;
+                    IwTArray<IwFaceuse> arrpReached = new IwTArray<IwFaceuse>();
+                    pTopologyTrav.FaceuseTraversal(pStartFaceuse, out status, arrpReached);
+                    arrpFaceuses.Append(arrpReached);
+                }
 
                 foreach (IwFaceuse pFaceuse in arrpFaceuses)
                 {

@@ -128,11 +128,13 @@ namespace Teltazo.Tests.Kernel
 		/// the cylinder command makes them (CreateBrepCylinderCmd: the cone in the identity frame,
 		/// then moved by the centre of its middle), the second turned a quarter about y. Their
 		/// sides meet in two ellipses crossing where the sides touch; the intersection is the
-		/// Steinmetz solid 16/3 r^3 and the union the two cylinders less it.
+		/// Steinmetz solid 16/3 r^3, the union the two cylinders less it and the difference the
+		/// first less it, in two pieces touching at (0, +-5, 0).
 		/// </summary>
 		[Theory]
 		[InlineData(IwBooleanOperationType.Intersection, 16.0 / 3.0 * 125.0)]
 		[InlineData(IwBooleanOperationType.Union, 2 * Math.PI * 25.0 * 30.0 - 16.0 / 3.0 * 125.0)]
+		[InlineData(IwBooleanOperationType.Difference, Math.PI * 25.0 * 30.0 - 16.0 / 3.0 * 125.0)]
 		public void TwoEqualCylindersCrossingAtRightAngles_GiveTheSteinmetzSolid(IwBooleanOperationType operation, double volume)
 		{
 			IwBrep Cylinder(bool turned)
