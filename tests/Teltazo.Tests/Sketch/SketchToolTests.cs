@@ -427,6 +427,30 @@ namespace Teltazo.Tests.Sketch
 			return extrude.GetSingleChild<VPGABrepObject>().Brep;
 		}
 
+		[Theory]
+		[InlineData(15)]
+		[InlineData(-15)]
+		public void ThreePointArcByThreeClicks_RunsThroughItsMiddleClickOnEitherSideOfTheChord(int side)
+		{
+			var (radius, chord, sagitta) = app.RunInNewDocument(() =>
+			{
+				// 3 Point Arc: a click at each end, then one 15 pixels off the chord's middle.
+				VPGASketchObject sketch = NewSketch();
+				UISketchingCommands.SketchThreePointArcCommand.Execute(null);
+				Clicks(sketch, (-30, 0), (30, 0), (0, side));
+				sketch.CommandModeManager.PopCommandMode(false);
+				sketch.Sketch.UpdateCurves();
+				IwSketchArcEdge arc = sketch.Sketch.GetEdges().OfType<IwSketchArcEdge>().Single();
+				arc.Curve.GetEnds(out IwVector3d start, out IwVector3d end);
+				arc.Curve.EvaluatePoint(arc.Curve.NaturalInterval.Evaluate(0.5), out IwVector3d middle);
+				return (arc.Radius, start.DistanceBetween(end), middle.DistanceBetween((start + end) * 0.5));
+			});
+
+			// The middle click is nearer the chord than half its length, so the arc through it is the
+			// minor one: its middle lies r - sqrt(r^2 - (c / 2)^2) off the chord (the other arc's r + ...).
+			Assert.Equal(radius - Math.Sqrt(radius * radius - chord * chord / 4), sagitta, 1e-6 * radius);
+		}
+
 		[Fact]
 		public void ThreeSeparateCirclesExtrudedBy5_MakeThreeClosedSolidsOfTheirWholeVolume()
 		{

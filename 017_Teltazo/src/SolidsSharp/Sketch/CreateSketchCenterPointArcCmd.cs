@@ -139,9 +139,9 @@ namespace Teltazo.SolidsSharp.Sketch
                     ReverseOrientation = !ReverseOrientation;
                     // All three links are removed before re-adding, so the arc never holds
                     // duplicate vertex references.
-                    a1.UnlinkObjects(svStart, Core.IwObjectRelationType.Child);
-                    a1.UnlinkObjects(svCenter, Core.IwObjectRelationType.Child);
-                    a1.UnlinkObjects(svEnd, Core.IwObjectRelationType.Child);
+                    a1.UnlinkObjects(svStart, Core.IwObjectRelationType.Equal);
+                    a1.UnlinkObjects(svCenter, Core.IwObjectRelationType.Equal);
+                    a1.UnlinkObjects(svEnd, Core.IwObjectRelationType.Equal);
                     a1.AddSketchVertex(svEnd);
                     a1.AddSketchVertex(svCenter);
                     a1.AddSketchVertex(svStart);

@@ -195,7 +195,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 arc.Orientation = IwOrientationType.SameOrientation;
                 var arcVertices = ((IwSketchSubObject)arc).Vertices;
                 for (var idx = 0; idx < arcVertices.Size; ++idx)
-                    arc.UnlinkObjects(arcVertices[idx], IwObjectRelationType.Child);
+                    arc.UnlinkObjects(arcVertices[idx], IwObjectRelationType.Equal);
                 arc.AddSketchVertex(end);
                 arc.AddSketchVertex(arcCenter);
                 arc.AddSketchVertex(start);
