@@ -940,10 +940,13 @@ namespace Teltazo.SolidsSharp.Mesh
                                                     bool projected;
                                                     this.PerpendicularProjectVertex(vertices[i], maxProjectionDistanceRelativeToEdgeLength, 1, out projected, out projectedVertex, out projectedShiftPar);
                                                     preAllocated_resultingPoints[i] = projectedVertex;
+                                                    if (projected)
+                                                        preAllocated_matchedpoints[i] = vertices[i];
                                                 }
                                             }
                                     );
-            // Only slots holding a vertex receive the projected point.
+            // Only slots holding a vertex, those whose projection hit the mesh, receive the
+            // projected point.
             for (int i = 0; i < preAllocated_matchedpoints.Size; ++i)
             {
                 if (preAllocated_matchedpoints[i] != null)

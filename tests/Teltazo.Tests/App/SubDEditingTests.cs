@@ -832,10 +832,11 @@ public sealed class SubDEditingTests(MainWindowSession app)
     /// The Bounding Box cage over a box mesh 24 x 16 x 12 (x -12..12, y -8..8, z 0..12, each side
     /// 4 x 4 quads cut into triangles: MeshEditingTests.GridBox), its top, +x and -x faces deleted
     /// and the 8 open edges picked, Smart Fill: it returns within a minute and the hole is closed,
-    /// the cage one closed surface with no holes (V - E + F = 2).
+    /// the cage one closed surface with no holes (V - E + F = 2), and the fill's smoothing puts the
+    /// cage's vertices back on the mesh: each on the box's surface.
     /// </summary>
     [Fact]
-    public void SmartFillOverABoxMeshReturnsAndClosesTheHole()
+    public void SmartFillOverABoxMeshReturnsClosesTheHoleAndKeepsTheCageOnTheBox()
     {
         // The program's UI thread is the test's: a fill that never returns shows as the wait running out.
         var run = System.Threading.Tasks.Task.Run(() => InEdit(new List<string>(), () =>
@@ -847,10 +848,19 @@ public sealed class SubDEditingTests(MainWindowSession app)
             UIComponentRevEng.RETab.SmartFillButton.Command.Execute(null);
             IwPolyBrep cage = sub.SubDExec.ControlMesh;
             int edges = cage.GetPolyFaces().Sum(face => face.GetNumberOfPolyEdges()) / 2;
-            return (OpenEdges(sub), cage.GetPolyVertices().Size - edges + cage.GetPolyFaces().Size);
+            // A point's distance from the box's surface: from its nearest side when inside, from the box when outside.
+            double offBox = cage.GetPolyVertices().Max(v =>
+            {
+                IwVector3d p = v.Point;
+                double dx = System.Math.Abs(p.x) - 12, dy = System.Math.Abs(p.y) - 8, dz = System.Math.Abs(p.z - 6) - 6;
+                return System.Math.Max(dx, System.Math.Max(dy, dz)) <= 0 ? -System.Math.Max(dx, System.Math.Max(dy, dz))
+                    : System.Math.Sqrt(System.Math.Pow(System.Math.Max(dx, 0), 2) + System.Math.Pow(System.Math.Max(dy, 0), 2) + System.Math.Pow(System.Math.Max(dz, 0), 2));
+            });
+            return (OpenEdges(sub), cage.GetPolyVertices().Size - edges + cage.GetPolyFaces().Size, offBox);
         }));
 
         Assert.True(run.Wait(System.TimeSpan.FromMinutes(1)), "Smart Fill did not return within a minute.");
-        Assert.Equal((0, 2), run.Result);
+        Assert.Equal((0, 2), (run.Result.Item1, run.Result.Item2));
+        Assert.True(run.Result.Item3 < 1e-6, $"A cage vertex is {run.Result.Item3} off the box.");
     }
 }
