@@ -85,7 +85,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
         /// <summary>
         /// An extended version of pSurface and its UV domain, made once per surface: a B-spline
         /// surface (or the base of an offset surface) grown by its own domain size on every side
-        /// with C2 continuity; any other surface is returned as it is.
+        /// with G2 continuity (the extension takes G1, G2 or infinite continuity); any other
+        /// surface is returned as it is.
         /// </summary>
         public void GetCreateExtendedSurface(IwSurface pSurface, ref IwExtent2d rDomain, out IwSurface rpExtended)
         {
@@ -101,7 +102,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     IwExtent2d domain = pBSpline.NaturalUVDomain;
                     IwVector2d diagonal = domain.DiagonalVector;
                     domain.ExpandAbsolute(diagonal.x, diagonal.y);
-                    pBSpline.CreateExtendedTrimmedSurface(domain, IwContinuityType.MathContinuity2, out IwSurface pExtended);
+                    pBSpline.CreateExtendedTrimmedSurface(domain, IwContinuityType.GeometricContinuity1And2, out IwSurface pExtended);
                     if (pExtended != null)
                     {
                         if (pOffset != null && pSurface != pBSpline)
@@ -183,6 +184,13 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     continue;
                 try
                 {
+                    // In an inset the offset faces of a convex edge overlap: their edges are
+                    // mated on the faces' intersection.
+                    if (GetInset() && pOffsetEdgeuse != null && pOtherOffsetEdgeuse != null && pEdgeuse.IsConvexRadialSector(10, false))
+                    {
+                        m_pGeometry.MateEdges(this, pEdgeuse, pOtherEdgeuse, pOffsetEdgeuse, pOtherOffsetEdgeuse);
+                        continue;
+                    }
                     m_pGeometry.EdgeuseOffset(this, pEdgeuse, pOtherEdgeuse, pOffsetEdgeuse, pOtherOffsetEdgeuse,
                         out IwSurface pBridge, trimCurves, trimOrients, selfIntersections);
                     if (pBridge != null && trimCurves.Size > 0)
@@ -340,7 +348,14 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     continue;
                 pUVCurve.Copy(out IwCurve pUVForLift);
                 pUVCurve.Copy(out IwCurve pUVForEdge);
-                m_pGeometry.ReplaceEdgeCurves(edgeuses[i], new IwBSplineCurve(new IwCrvOnSurf(pUVForLift, pSurface)), pUVForEdge, null);
+                // A trim made by point dropping is held as a 3D curve, for which the curve on
+                // the surface makes no approximation of its own. An edge the inset shrank to a
+                // point (its trim a point curve) is not lifted: the offset has collapsed there
+                // and the shell fails, where sewing its zero-width faces never ended.
+                IwCrvOnSurf pLifted = new IwCrvOnSurf(pUVForLift, pSurface);
+                if (!pUVForLift.IsDegenerate())
+                    pLifted.MakeNurbCurve();
+                m_pGeometry.ReplaceEdgeCurves(edgeuses[i], new IwBSplineCurve(pLifted), pUVForEdge, null);
             }
         }
 
@@ -403,7 +418,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     for (int k = 0; k < edgeFaces.Size; k++)
                         if (kept.DoesContainElement(edgeFaces[k])) lKeptFaces++;
                     IwEdgeuse pOffset = GetOffsetEdgeuse(edgeuses[j]);
-                    if (lKeptFaces == 1 && pOffset != null)
+                    // A seam has the one kept face on both sides.
+                    if (lKeptFaces == 1 && edgeFaces.Size == 2 && pOffset != null)
                         MakeWall(pResult, pEdge, pOffset.Edge);
                 }
             }

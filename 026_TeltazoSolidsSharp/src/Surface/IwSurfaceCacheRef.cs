@@ -2047,7 +2047,10 @@ namespace Teltazo.SolidsSharp.Surface
 
 			IwNurbsSurface bezierSurface;
 			IwNurbsSurface.CreateBezierSurface(4, 4, controlPoints, out bezierSurface);
-			bezierSurface.Reparameterize(crUVDomain);
+			// The patch's 0..1 is mapped onto the domain (Reparameterize would cut it to that range).
+			IwVector2d domainMin = crUVDomain.Min, domainMax = crUVDomain.Max;
+			bezierSurface.KnotVectorU = new double[] { domainMin.x, domainMin.x, domainMin.x, domainMin.x, domainMax.x, domainMax.x, domainMax.x, domainMax.x };
+			bezierSurface.KnotVectorV = new double[] { domainMin.y, domainMin.y, domainMin.y, domainMin.y, domainMax.y, domainMax.y, domainMax.y, domainMax.y };
 			bezierNurb = bezierSurface;
 		}
 

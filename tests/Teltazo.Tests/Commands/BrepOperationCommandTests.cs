@@ -132,6 +132,39 @@ namespace Teltazo.Tests.Commands
 		}
 
 		[Fact]
+		public void ShellOfACylinderOpenAtItsTop_IsTheCylinderLessItsInnerCylinder()
+		{
+			var (closed, volume) = app.RunInNewDocument(() =>
+			{
+				// A cylinder r 5 h 10 placed by the Creation tab's button, its top face picked,
+				// shelled 1 thick.
+				Teltazo.Tests.Documents.DocumentFileWindowTests.Place<CreateBrepCylinderCmd>(UIBrepModelingCommands.CreateCylinderCommand, cylinder =>
+				{
+					cylinder.Radius = new Distance(5); cylinder.Height = new Distance(10);
+				});
+				VPGARealBrepObject body = Global.OpenContext.GetChildrenRecursive<VPGARealBrepObject>().Last();
+				Global.OpenContext.ObjectExec.Select(body, SelectAction.ClearSelectionListFirst);
+				IwFace top = body.Brep.GetFaces().OrderBy(face => -face.GetVertices().Min(v => v.Point.z)).First();
+				var faceSelection = body.AbsExecutive.CreateSelection(TopologyType.Face);
+				faceSelection.Add(top.UniqueId, null);
+				body.AbsExecutive.CurrentSelection = faceSelection;
+				UIBrepModelingCommands.BrepShellCommand.Execute(null);
+				var mode = (BrepShellCmdMode)Global.CommandModeController.CurrentCommandMode;
+				BrepShellCmd command = mode.BrepCommand;
+				command.ShellDistance = new Distance(DistanceUnits.Relative, 1);
+				mode.AcceptAndPopCommandMode();
+				IwBrep shell = command.ResultingPartBrep.Brep;
+				shell.ComputePreciseProperties(0.001, new IwVector3d(0, 0, 0), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
+					out double _, out double dVolume, out double _, out IwVector3d _, new IwTArray<IwVector3d>());
+				return (shell.IsManifoldSolid(), dVolume);
+			});
+
+			// The cylinder less the inner cylinder r 4 h 9 open at its top.
+			Assert.True(closed);
+			Assert.Equal(System.Math.PI * (25 * 10 - 16 * 9), volume, 0.1);
+		}
+
+		[Fact]
 		public void ShellThatFails_LeavesTheBox()
 		{
 			var (visible, faces, disposed) = app.RunInNewDocument(() =>
