@@ -132,8 +132,8 @@ namespace Teltazo.SolidsSharp.Brep
 
                 foreach (IwFaceuse pFaceuse in arrpFaceuses)
                 {
-                    // A faceuse reached from this shell's first faceuse but held by another shell
-                    // is moved here, so the shell takes in everything joined to it.
+                    // A faceuse reached from this shell's faceuses but held by another shell is
+                    // moved here, so the shell takes in everything joined to it.
                     if (pFaceuse.Shell != pShell)
                     {
                         pFaceuse.Shell.Remove(pFaceuse);
