@@ -359,7 +359,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
             }
         }
 
-        // Sews the faces of pResult (first closing a shell), then points the normals outwards.
+        // Sews the faces of pResult (first closing a shell), then unifies the normals, as the
+        // first commit's callers do after sewing. The faces are not turned outwards: a face keeps
+        // its outward side in the faceuse the sewing puts in the infinite region (as the boolean
+        // leaves the faces of a subtracted body), where turning it swaps its surface's UV, which
+        // an inset face's offset surface does not do.
         private static void SewResult(IwBrep pResult, bool bMakeSolid)
         {
             ParallelOptions parallelOptions = new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount };
@@ -367,7 +371,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 IwSew.SewIntoSolid(pResult, parallelOptions, out bool _, out int _, out double _, out double _);
             else
                 IwSew.SewIntoShell(pResult, parallelOptions, false, 1.0 / 200.0, out int _, out double _, out double _);
-            pResult.OrientTrimmedSurfaces(true, out bool _, !bMakeSolid, new IwTimerCallback());
+            pResult.OrientTrimmedSurfaces(true, out bool _, true, new IwTimerCallback());
         }
 
         /// <summary>

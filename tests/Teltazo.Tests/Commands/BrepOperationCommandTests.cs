@@ -134,7 +134,7 @@ namespace Teltazo.Tests.Commands
 		[Fact]
 		public void ShellOfACylinderOpenAtItsTop_IsTheCylinderLessItsInnerCylinder()
 		{
-			var (closed, volume) = app.RunInNewDocument(() =>
+			var (closed, volume, meshVolume) = app.RunInNewDocument(() =>
 			{
 				// A cylinder r 5 h 10 placed by the Creation tab's button, its top face picked,
 				// shelled 1 thick.
@@ -156,12 +156,13 @@ namespace Teltazo.Tests.Commands
 				IwBrep shell = command.ResultingPartBrep.Brep;
 				shell.ComputePreciseProperties(0.001, new IwVector3d(0, 0, 0), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
 					out double _, out double dVolume, out double _, out IwVector3d _, new IwTArray<IwVector3d>());
-				return (shell.IsManifoldSolid(), dVolume);
+				return (shell.IsManifoldSolid(), dVolume, Volume(shell));
 			});
 
-			// The cylinder less the inner cylinder r 4 h 9 open at its top.
+			// The cylinder less the inner cylinder r 4 h 9 open at its top, precise and tessellated.
 			Assert.True(closed);
 			Assert.Equal(System.Math.PI * (25 * 10 - 16 * 9), volume, 0.1);
+			Assert.Equal(System.Math.PI * (25 * 10 - 16 * 9), meshVolume, 0.1);
 		}
 
 		[Fact]
