@@ -660,14 +660,17 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
         /// <summary>
         /// Splits the long edge and its neighbour (when given) with the double edge subdivision,
-        /// turning the quads around them into a D-star of smaller quads.
+        /// turning the quads around them into a D-star of smaller quads. The subdivision cuts only
+        /// the face of each edge given and puts the new vertices into the face across it, so an edge
+        /// across from a quad this paving has recorded stays whole: that quad would get more sides
+        /// and still count as paved, and nothing would pave it again.
         /// </summary>
         private void DoDstar(IwPolyEdge edge, IwPolyEdge otherEdge)
         {
             HashSet<IwPolyEdge> edges = new HashSet<IwPolyEdge>();
             foreach (IwPolyEdge e in new[] { edge, otherEdge })
             {
-                if (e != null && !e.IsDisposed && e.IsManifold())
+                if (e != null && !e.IsDisposed && e.IsManifold() && !this.IsQuadEdge(e))
                 {
                     edges.Add(e);
                 }

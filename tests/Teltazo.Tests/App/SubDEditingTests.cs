@@ -831,9 +831,9 @@ public sealed class SubDEditingTests(MainWindowSession app)
     /// <summary>
     /// The Bounding Box cage over a box mesh 24 x 16 x 12 (x -12..12, y -8..8, z 0..12, each side
     /// 4 x 4 quads cut into triangles: MeshEditingTests.GridBox), its top, +x and -x faces deleted
-    /// and the 8 open edges picked, Smart Fill: it returns within a minute and the hole is closed,
-    /// the cage one closed surface with no holes (V - E + F = 2), and the fill's smoothing puts the
-    /// cage's vertices back on the mesh: each on the box's surface.
+    /// and the 8 open edges picked, Smart Fill: it returns within a minute and the hole is closed
+    /// with quads, the cage one closed surface with no holes (V - E + F = 2) of four-sided faces,
+    /// and the fill's smoothing puts the cage's vertices back on the mesh: each on the box's surface.
     /// </summary>
     [Fact]
     public void SmartFillOverABoxMeshReturnsClosesTheHoleAndKeepsTheCageOnTheBox()
@@ -856,11 +856,13 @@ public sealed class SubDEditingTests(MainWindowSession app)
                 return System.Math.Max(dx, System.Math.Max(dy, dz)) <= 0 ? -System.Math.Max(dx, System.Math.Max(dy, dz))
                     : System.Math.Sqrt(System.Math.Pow(System.Math.Max(dx, 0), 2) + System.Math.Pow(System.Math.Max(dy, 0), 2) + System.Math.Pow(System.Math.Max(dz, 0), 2));
             });
-            return (OpenEdges(sub), cage.GetPolyVertices().Size - edges + cage.GetPolyFaces().Size, offBox);
+            return (OpenEdges(sub), cage.GetPolyVertices().Size - edges + cage.GetPolyFaces().Size, offBox,
+                string.Join(",", cage.GetPolyFaces().Select(face => face.GetNumberOfPolyEdges())));
         }));
 
         Assert.True(run.Wait(System.TimeSpan.FromMinutes(1)), "Smart Fill did not return within a minute.");
         Assert.Equal((0, 2), (run.Result.Item1, run.Result.Item2));
         Assert.True(run.Result.Item3 < 1e-6, $"A cage vertex is {run.Result.Item3} off the box.");
+        Assert.All(run.Result.Item4.Split(','), sides => Assert.Equal("4", sides));
     }
 }
