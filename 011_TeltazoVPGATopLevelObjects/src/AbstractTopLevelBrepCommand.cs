@@ -405,21 +405,24 @@ namespace Teltazo.VPGATopLevelObjects
 
 		/// <summary>
 		/// Walks earlier commands nearest first. It skips commands whose objects are already inputs
-		/// here, and commands booleaned above those inputs. Construction planes, temporary breps
-		/// and graphical breps are skipped too.
+		/// here, in turn those whose objects are inputs of their commands (a Boolean's operand and
+		/// tools), and commands booleaned above them. Construction planes, temporary breps and
+		/// graphical breps are skipped too.
 		/// </summary>
 		AbstractTopLevelCommand? FindPreviousBrepOperandInPart(PartHistoryContainer part, bool visibleOnly)
 		{
 			var inputObjs = GetInputBrepObjects();
 			var booleanedCommands = new HashSet<AbstractTopLevelCommand>();
-			foreach (var inputObj in inputObjs)
+			for (int ii = 0; ii < inputObjs.Size; ii++)
 			{
+				var inputObj = inputObjs[ii];
 				if (inputObj.Parent is not AbstractTopLevelCommand inputCmd)
 				{
 					IwAssert.Fails();
 					continue;
 				}
-				booleanedCommands.Add(inputCmd);
+				if (booleanedCommands.Add(inputCmd))
+					inputObjs.Append(inputCmd.GetInputBrepObjects());
 				var owningPart = inputCmd.OwningPart;
 				if (owningPart is not null)
 				{

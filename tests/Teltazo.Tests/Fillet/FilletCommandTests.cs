@@ -238,46 +238,52 @@ public sealed class FilletCommandTests(MainWindowSession app)
     }
 
     // A circle r 5 about the origin (its command) extruded by 10, less a box 10 from x = 2 (the
-    // Boolean command, Subtract, the box added as a click on it adds it); the cut's top straight
-    // edge rounded by 1. The round runs into the cylinder at both ends: the cut cylinder less the
-    // section (1 - sqrt(1 - (x - 1)^2)) for x in 1..2 taken along the chord 2 sqrt(25 - x^2).
+    // Boolean command, Subtract, the box added as a click on it adds it).
+    static void CylinderCutByABox()
+    {
+        var sketch = new IwSketch { SketchPlane = new IwAxis2Placement(new IwVector3d(0, 0, 0)) };
+        var points = new IwTArray<IwSketchVertexCreationInfo>();
+        points.Add(new IwSketchVertexCreationInfo(new IwVector3d(0, 0, 0), Guid.Empty));
+        points.Add(new IwSketchVertexCreationInfo(new IwVector3d(5, 0, 0), Guid.Empty));
+        new CreateSketchCircleCmd(new SketchExecutive { Sketch = sketch }, points).PublicExecuteInternal();
+        sketch.UpdateCurves();
+        var container = new SketchContainerCmd(null);
+        var sketchObject = new VPGASketchObject(container, sketch, null);
+        Global.OpenContext.ActivePart.AddCommandBeforeRollback(container);
+        Global.OpenContext.ObjectExec.Select(sketchObject, SelectAction.ClearSelectionListFirst);
+        UIBrepModelingCommands.ExtrudeSketchCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        var extrude = (ExtrudeSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
+        extrude.PostCreationOperation = IwPostCreationOperation.NoOperations;
+        extrude.DistanceUp = new Distance(10);
+        ((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+        var box = new CreateBrepBoxCmd(Global.OpenContext.ActivePart)
+        {
+            XLength = new Distance(10), YWidth = new Distance(10), ZHeight = new Distance(10), OriginX = new Distance(7),
+            DynamicPlacementMode = false, PostCreationOperation = IwPostCreationOperation.NoOperations
+        };
+        box.PublicExecuteInternal();
+        Global.OpenContext.ObjectExec.Select(extrude.GetSingleChild<VPGABrepObject>(), SelectAction.ClearSelectionListFirst);
+        UIBrepModelingCommands.BrepBooleanCommand.Execute(null);
+        var boolean = (BooleanCmdMode)Global.CommandModeController.CurrentCommandMode;
+        boolean.BooleanOperation = IwBooleanOperationType.Difference;
+        box.GeometryObject.IsNodeVisible = false;
+        boolean.GetCurrentBooleanGroup().m_operatorsUniqueIDs.Add(box.GeometryObject.UniqueGUID);
+        boolean.BrepBoolean.AddInput(box.GeometryObject);
+        boolean.PreviewCommandOff();
+        boolean.PreviewCommandOn();
+        boolean.AcceptAndPopCommandMode();
+    }
+
+    // The cylinder cut by the box (CylinderCutByABox); the cut's top straight edge rounded by 1.
+    // The round runs into the cylinder at both ends: the cut cylinder less the section
+    // (1 - sqrt(1 - (x - 1)^2)) for x in 1..2 taken along the chord 2 sqrt(25 - x^2).
     [Fact]
     public void TopStraightEdgeOfACylinderCutByABoxRoundedByOne_IsClosedAndHasTheRoundedVolume()
     {
         var (volume, closed) = app.RunInNewDocument(() =>
         {
-            var sketch = new IwSketch { SketchPlane = new IwAxis2Placement(new IwVector3d(0, 0, 0)) };
-            var points = new IwTArray<IwSketchVertexCreationInfo>();
-            points.Add(new IwSketchVertexCreationInfo(new IwVector3d(0, 0, 0), Guid.Empty));
-            points.Add(new IwSketchVertexCreationInfo(new IwVector3d(5, 0, 0), Guid.Empty));
-            new CreateSketchCircleCmd(new SketchExecutive { Sketch = sketch }, points).PublicExecuteInternal();
-            sketch.UpdateCurves();
-            var container = new SketchContainerCmd(null);
-            var sketchObject = new VPGASketchObject(container, sketch, null);
-            Global.OpenContext.ActivePart.AddCommandBeforeRollback(container);
-            Global.OpenContext.ObjectExec.Select(sketchObject, SelectAction.ClearSelectionListFirst);
-            UIBrepModelingCommands.ExtrudeSketchCommand.Execute(null);
-            Dispatcher.UIThread.RunJobs();
-            var extrude = (ExtrudeSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
-            extrude.PostCreationOperation = IwPostCreationOperation.NoOperations;
-            extrude.DistanceUp = new Distance(10);
-            ((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
-            var box = new CreateBrepBoxCmd(Global.OpenContext.ActivePart)
-            {
-                XLength = new Distance(10), YWidth = new Distance(10), ZHeight = new Distance(10), OriginX = new Distance(7),
-                DynamicPlacementMode = false, PostCreationOperation = IwPostCreationOperation.NoOperations
-            };
-            box.PublicExecuteInternal();
-            Global.OpenContext.ObjectExec.Select(extrude.GetSingleChild<VPGABrepObject>(), SelectAction.ClearSelectionListFirst);
-            UIBrepModelingCommands.BrepBooleanCommand.Execute(null);
-            var boolean = (BooleanCmdMode)Global.CommandModeController.CurrentCommandMode;
-            boolean.BooleanOperation = IwBooleanOperationType.Difference;
-            box.GeometryObject.IsNodeVisible = false;
-            boolean.GetCurrentBooleanGroup().m_operatorsUniqueIDs.Add(box.GeometryObject.UniqueGUID);
-            boolean.BrepBoolean.AddInput(box.GeometryObject);
-            boolean.PreviewCommandOff();
-            boolean.PreviewCommandOn();
-            boolean.AcceptAndPopCommandMode();
+            CylinderCutByABox();
 
             Global.OpenContext.ObjectExec.Select(Global.OpenContext.GetChildrenRecursive<VPGARealBrepObject>().Last(), SelectAction.ClearSelectionListFirst);
             UIBrepModelingCommands.BrepFilletCommand.Execute(null);
@@ -307,5 +313,30 @@ public sealed class FilletCommandTests(MainWindowSession app)
             .Sum(x => (1 - Math.Sqrt(1 - (x - 1) * (x - 1))) * 2 * Math.Sqrt(25 - x * x) / 10000);
         Assert.True(closed);
         Assert.Equal(10 * (25 * Math.PI - 25 * Math.Acos(0.4) + 2 * Math.Sqrt(21)) - round, volume, 0.05);
+    }
+
+    // The cylinder cut by the box (CylinderCutByABox), the Fillet command on the cut and its
+    // panel's Cancel: only the cut is left shown, the cylinder and the box it was made of hidden
+    // (the cylinder less the segment beyond x = 2, 10 (25 pi - 25 acos 0.4 + 2 sqrt 21)).
+    [Fact]
+    public void FilletCancelledOnACylinderCutByABox_LeavesOnlyTheCutShown()
+    {
+        double[] shown = app.RunInNewDocument(() =>
+        {
+            CylinderCutByABox();
+            Global.OpenContext.ObjectExec.Select(Global.OpenContext.GetChildrenRecursive<VPGARealBrepObject>().Last(), SelectAction.ClearSelectionListFirst);
+            UIBrepModelingCommands.BrepFilletCommand.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+            ((FilletCmdMode)Global.CommandModeController.CurrentCommandMode).CancelCmd.Execute(null);
+            return Global.OpenContext.GraphicObjContainer.GetVisibleGeomObjectsInTree(false)
+                .Select(item => AssemblyTransforms.BrepDefinition(item)?.Brep).Where(brep => brep != null).Select(brep =>
+                {
+                    brep.ComputePreciseProperties(0.001, new IwVector3d(0, 0, 0), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
+                        out double _, out double volume, out double _, out IwVector3d _, new IwTArray<IwVector3d>());
+                    return volume;
+                }).ToArray();
+        });
+
+        Assert.Equal(10 * (25 * Math.PI - 25 * Math.Acos(0.4) + 2 * Math.Sqrt(21)), Assert.Single(shown), 0.05);
     }
 }
