@@ -54,7 +54,7 @@ namespace Teltazo.Tests.Commands
 
 		// A circle of the given radius about (x, y) (its command, from its centre and a point on it)
 		// in a sketch on the XY plane raised by z, and selected.
-		private static VPGASketchObject SelectedCircleSketch(double radius, double x, double y, double z, SelectAction selection)
+		internal static VPGASketchObject SelectedCircleSketch(double radius, double x, double y, double z, SelectAction selection)
 		{
 			var sketch = new IwSketch { SketchPlane = new IwAxis2Placement(new IwVector3d(0, 0, z)) };
 			var points = new IwTArray<IwSketchVertexCreationInfo>();

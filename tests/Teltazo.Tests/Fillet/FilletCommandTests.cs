@@ -8,7 +8,6 @@ using Teltazo.Cyborg3D;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Core;
-using Teltazo.SolidsSharp.Sketch;
 using Teltazo.SubCommands;
 using Teltazo.Tests.App;
 using Teltazo.VPGATopLevelObjects;
@@ -241,16 +240,7 @@ public sealed class FilletCommandTests(MainWindowSession app)
     // Boolean command, Subtract, the box added as a click on it adds it).
     static void CylinderCutByABox()
     {
-        var sketch = new IwSketch { SketchPlane = new IwAxis2Placement(new IwVector3d(0, 0, 0)) };
-        var points = new IwTArray<IwSketchVertexCreationInfo>();
-        points.Add(new IwSketchVertexCreationInfo(new IwVector3d(0, 0, 0), Guid.Empty));
-        points.Add(new IwSketchVertexCreationInfo(new IwVector3d(5, 0, 0), Guid.Empty));
-        new CreateSketchCircleCmd(new SketchExecutive { Sketch = sketch }, points).PublicExecuteInternal();
-        sketch.UpdateCurves();
-        var container = new SketchContainerCmd(null);
-        var sketchObject = new VPGASketchObject(container, sketch, null);
-        Global.OpenContext.ActivePart.AddCommandBeforeRollback(container);
-        Global.OpenContext.ObjectExec.Select(sketchObject, SelectAction.ClearSelectionListFirst);
+        Teltazo.Tests.Commands.CreationCommandTests.SelectedCircleSketch(5, 0, 0, 0, SelectAction.ClearSelectionListFirst);
         UIBrepModelingCommands.ExtrudeSketchCommand.Execute(null);
         Dispatcher.UIThread.RunJobs();
         var extrude = (ExtrudeSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
