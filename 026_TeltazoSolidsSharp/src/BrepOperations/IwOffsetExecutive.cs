@@ -231,7 +231,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
             return pFaceuse;
         }
 
-        // Pairs the edgeuses of pFace with those of its copy by the midpoints of their edges.
+        // Pairs the edgeuses of pFace with those of its copy by the midpoints of their edges; the
+        // edgeuse on the face's other side (its mate) gets the same copy, as the radial of a
+        // neighbour's edgeuse lies there where the upward faceuse is inside (the cylinder's top).
         private void MapEdgeuses(IwFace pFace, IwFace pCopy)
         {
             IwTArray<IwEdgeuse> originals = new IwTArray<IwEdgeuse>();
@@ -253,7 +255,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     }
                 }
                 if (pBest != null)
+                {
                     m_mOffsetEdgeuses[originals[i]] = pBest;
+                    m_mOffsetEdgeuses[originals[i].Mate] = pBest;
+                }
             }
         }
 

@@ -165,6 +165,45 @@ namespace Teltazo.Tests.Commands
 			Assert.Equal(System.Math.PI * (25 * 10 - 16 * 9), meshVolume, 0.1);
 		}
 
+		// A cylinder r 5 h 10 placed by the Creation tab's button and selected, the face that comes
+		// first by order (of its vertices' heights) picked, shelled by Brep Editing's Shell of the
+		// given thickness and accepted.
+		private static (VPGARealBrepObject, BrepShellCmd) ShelledCylinder(System.Func<IwFace, double> order, double thickness)
+		{
+			Teltazo.Tests.Documents.DocumentFileWindowTests.Place<CreateBrepCylinderCmd>(UIBrepModelingCommands.CreateCylinderCommand, cylinder =>
+			{
+				cylinder.Radius = new Distance(5); cylinder.Height = new Distance(10);
+			});
+			VPGARealBrepObject body = Global.OpenContext.GetChildrenRecursive<VPGARealBrepObject>().Last();
+			Global.OpenContext.ObjectExec.Select(body, SelectAction.ClearSelectionListFirst);
+			var faceSelection = body.AbsExecutive.CreateSelection(TopologyType.Face);
+			faceSelection.Add(body.Brep.GetFaces().OrderBy(order).First().UniqueId, null);
+			body.AbsExecutive.CurrentSelection = faceSelection;
+			UIBrepModelingCommands.BrepShellCommand.Execute(null);
+			var mode = (BrepShellCmdMode)Global.CommandModeController.CurrentCommandMode;
+			BrepShellCmd command = mode.BrepCommand;
+			command.ShellDistance = new Distance(DistanceUnits.Relative, thickness);
+			mode.AcceptAndPopCommandMode();
+			return (body, command);
+		}
+
+		[Fact]
+		public void ShellOfACylinderOpenAtItsBottom_IsTheCylinderLessItsInnerCylinder()
+		{
+			var (closed, volume) = app.RunInNewDocument(() =>
+			{
+				// The bottom face picked, 1 thick.
+				IwBrep shell = ShelledCylinder(face => face.GetVertices().Max(v => v.Point.z), 1).Item2.ResultingPartBrep.Brep;
+				shell.ComputePreciseProperties(0.001, new IwVector3d(0, 0, 0), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
+					out double _, out double dVolume, out double _, out IwVector3d _, new IwTArray<IwVector3d>());
+				return (shell.IsManifoldSolid(), dVolume);
+			});
+
+			// The cylinder less the inner cylinder r 4 h 9 open at its bottom.
+			Assert.True(closed);
+			Assert.Equal(System.Math.PI * (25 * 10 - 16 * 9), volume, 0.1);
+		}
+
 		[Fact]
 		public void ShellThatFails_LeavesTheBox()
 		{
