@@ -368,15 +368,17 @@ namespace Teltazo.SolidsSharp.BrepOperations
         // first commit's callers do after sewing. The faces are not turned outwards: a face keeps
         // its outward side in the faceuse the sewing puts in the infinite region (as the boolean
         // leaves the faces of a subtracted body), where turning it swaps its surface's UV, which
-        // an inset face's offset surface does not do.
-        private static void SewResult(IwBrep pResult, bool bMakeSolid)
+        // an inset face's offset surface does not do. True if the sewing made a solid.
+        private static bool SewResult(IwBrep pResult, bool bMakeSolid)
         {
             ParallelOptions parallelOptions = new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount };
+            bool bSolid = false;
             if (bMakeSolid)
-                IwSew.SewIntoSolid(pResult, parallelOptions, out bool _, out int _, out double _, out double _);
+                IwSew.SewIntoSolid(pResult, parallelOptions, out bSolid, out int _, out double _, out double _);
             else
                 IwSew.SewIntoShell(pResult, parallelOptions, false, 1.0 / 200.0, out int _, out double _, out double _);
             pResult.OrientTrimmedSurfaces(true, out bool _, true, new IwTimerCallback());
+            return bSolid;
         }
 
         /// <summary>
@@ -388,7 +390,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
         /// offset) rpResult holds the offset faces only. bExtendSurfaces closes convex edges by
         /// extending the offset surfaces; bSkipSelfIntersection skips the self-intersection of the
         /// offset surfaces; bNonManifold runs the non-manifold offset. dTolerance is the
-        /// approximation tolerance of the offset surfaces.
+        /// approximation tolerance of the offset surfaces. A shell that does not sew into a solid
+        /// (one thicker than the body allows) leaves rpResult null.
         /// </summary>
         public static void ShellBrep(IwBrep pBrep, double dOffsetDistance, bool bExtendSurfaces, bool bCloseShell,
             bool bSkipSelfIntersection, bool bNonManifold, IwTArray<IwFace> crShellFaces, double dTolerance, out IwBrep rpResult)
@@ -400,13 +403,14 @@ namespace Teltazo.SolidsSharp.BrepOperations
             executive.SetExtendConvexEdges(bExtendSurfaces);
             executive.SetSkipSelfIntersection(bSkipSelfIntersection);
             executive.DoExtendedOffset(out rpResult);
-            if (bCloseShell && executive.m_aShellFaces.Size > 0)
-                executive.CloseShell(rpResult);
+            if (bCloseShell && executive.m_aShellFaces.Size > 0 && !executive.CloseShell(rpResult))
+                rpResult = null;
         }
 
         // Adds to pResult a copy of the input faces and a ruled wall along each open boundary edge
-        // between the input edge and its offset, then sews everything into a solid.
-        private void CloseShell(IwBrep pResult)
+        // between the input edge and its offset, then sews everything into a solid; true if it is
+        // one.
+        private bool CloseShell(IwBrep pResult)
         {
             IwTArray<IwFace> faces = new IwTArray<IwFace>();
             m_pBrep.GetFaces(faces);
@@ -433,7 +437,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 }
             }
             m_pBrep.CopyFaces(kept, pResult, null);
-            SewResult(pResult, true);
+            return SewResult(pResult, true);
         }
 
         // A ruled face between an input edge and its offset edge.

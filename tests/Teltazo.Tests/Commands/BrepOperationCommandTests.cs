@@ -229,6 +229,20 @@ namespace Teltazo.Tests.Commands
 		}
 
 		[Fact]
+		public void ShellThickerThanTheCylindersRadius_LeavesTheCylinder()
+		{
+			var (visible, faces, disposed) = app.RunInNewDocument(() =>
+			{
+				// The top face picked, 6 thick: the inner wall would have a radius of 5 - 6 < 0.
+				var (body, command) = ShelledCylinder(face => -face.GetVertices().Min(v => v.Point.z), 6);
+				return (body.IsNodeVisible, body.Brep.GetFaces().Size, command.IsDisposed);
+			});
+
+			// Accept discards the new command: the cylinder is shown again with its three faces.
+			Assert.Equal((true, 3, true), (visible, faces, disposed));
+		}
+
+		[Fact]
 		public void BrepToMeshAndToSubDOfACommandBox_EachTakeTheBox()
 		{
 			bool[] taken = app.RunInNewDocument(() => new[] { UIBrepModelingCommands.BrepToMeshCommand, UIBrepModelingCommands.BrepToSubDCommand }
