@@ -1103,8 +1103,10 @@ namespace Teltazo.SolidsSharp.Mesh
         }
 
         /// <summary>
-        /// Target for point: weight of the way from point to the average of neighbors (point itself
-        /// when there are none).
+        /// Target for point: its Taubin shift over the average of neighbors (point itself when there
+        /// are none). Over one fixed average a shrink step lambda and an inflate step mu keep
+        /// (1 - lambda)(1 - mu) of the point's offset from the average; weight is that share, so
+        /// 0.95 moves the point a twentieth of the way in, not 0.95 of it.
         /// </summary>
         static IwVector3d SmoothOuterCorner(double weight, IwVector3d[] neighbors, IwVector3d point)
         {
@@ -1114,7 +1116,7 @@ namespace Teltazo.SolidsSharp.Mesh
             foreach (IwVector3d neighbor in neighbors)
                 average += neighbor;
             average = average / (double)neighbors.Length;
-            return point + weight * (average - point);
+            return average + weight * (point - average);
         }
 
         /// <summary>

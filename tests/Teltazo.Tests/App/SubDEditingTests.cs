@@ -833,7 +833,8 @@ public sealed class SubDEditingTests(MainWindowSession app)
     /// 4 x 4 quads cut into triangles: MeshEditingTests.GridBox), its top, +x and -x faces deleted
     /// and the 8 open edges picked, Smart Fill: it returns within a minute and the hole is closed
     /// with quads, the cage one closed surface with no holes (V - E + F = 2) of four-sided faces,
-    /// and the fill's smoothing puts the cage's vertices back on the mesh: each on the box's surface.
+    /// and the fill's smoothing puts the cage's vertices back on the mesh: each on the box's surface,
+    /// the cage spanning the box (its kept corners not drawn in).
     /// </summary>
     [Fact]
     public void SmartFillOverABoxMeshReturnsClosesTheHoleAndKeepsTheCageOnTheBox()
@@ -856,13 +857,17 @@ public sealed class SubDEditingTests(MainWindowSession app)
                 return System.Math.Max(dx, System.Math.Max(dy, dz)) <= 0 ? -System.Math.Max(dx, System.Math.Max(dy, dz))
                     : System.Math.Sqrt(System.Math.Pow(System.Math.Max(dx, 0), 2) + System.Math.Pow(System.Math.Max(dy, 0), 2) + System.Math.Pow(System.Math.Max(dz, 0), 2));
             });
+            var points = cage.GetPolyVertices().Select(v => v.Point).ToList();
+            double[] spans = { points.Max(p => p.x) - points.Min(p => p.x), points.Max(p => p.y) - points.Min(p => p.y), points.Max(p => p.z) - points.Min(p => p.z) };
             return (OpenEdges(sub), cage.GetPolyVertices().Size - edges + cage.GetPolyFaces().Size, offBox,
-                string.Join(",", cage.GetPolyFaces().Select(face => face.GetNumberOfPolyEdges())));
+                string.Join(",", cage.GetPolyFaces().Select(face => face.GetNumberOfPolyEdges())), spans);
         }));
 
         Assert.True(run.Wait(System.TimeSpan.FromMinutes(1)), "Smart Fill did not return within a minute.");
         Assert.Equal((0, 2), (run.Result.Item1, run.Result.Item2));
         Assert.True(run.Result.Item3 < 1e-6, $"A cage vertex is {run.Result.Item3} off the box.");
         Assert.All(run.Result.Item4.Split(','), sides => Assert.Equal("4", sides));
+        // The cage keeps the box's corners: it spans the box's 24 x 16 x 12 within 10 %.
+        Assert.All(run.Result.Item5.Zip(new double[] { 24, 16, 12 }), span => Assert.InRange(span.First, 0.9 * span.Second, span.Second + 1e-6));
     }
 }
