@@ -281,8 +281,9 @@ namespace Teltazo.SolidsSharp.Brep
 			IwCurve pUVTrimCurve = m_pUVTrimCurve ?? Mate?.m_pUVTrimCurve;
 			// On a closed surface a dropped point of a seam lands on one side only, so IsSeam could
 			// not tell the sides apart: without a trim curve one is made (not kept), on this
-			// edgeuse's side, as IsSeam makes it for a periodic surface.
-			IwSurface pSurface = Face.Surface;
+			// edgeuse's side, as IsSeam makes it for a periodic surface. A wire edgeuse has no face:
+			// its surface is read only for a point in parameter space.
+			IwSurface pSurface = bParameterSpace ? Face.Surface : null;
 			if (bParameterSpace && pUVTrimCurve == null && (pSurface.IsClosed(pSurface.NaturalUVDomain, IwSrfParamType.UDirection, pEdge.Tolerance)
 				|| pSurface.IsClosed(pSurface.NaturalUVDomain, IwSrfParamType.VDirection, pEdge.Tolerance)))
 				CreateUVTrimCurve(out _, out pUVTrimCurve);

@@ -100,6 +100,41 @@ namespace Teltazo.Tests.Sketch
 			Assert.Equal(exact, volume, 0.1);
 		}
 
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void AStraightSlotOrACircleBesideTheAxisRevolvedAFullTurn_IsAClosedSolidOfItsAreaTimesItsCentroidsPath(bool slot)
+		{
+			var (centres, radius, closed, volume) = app.RunInNewDocument(() =>
+			{
+				// Straight Slot: a click at each end centre, then one 14 pixels off the axis; or
+				// Center Circle: a click at its centre and one 14 pixels right of it.
+				VPGASketchObject sketch = NewSketch();
+				(slot ? UISketchingCommands.SketchStraightSlotCommand : UISketchingCommands.SketchCenterPointCircleCommand).Execute(null);
+				Clicks(sketch, slot ? new[] { (40, 0), (100, 0), (100, 14) } : new[] { (40, 0), (54, 0) });
+				sketch.CommandModeManager.PopCommandMode(false);
+				IwSketchEdge[] round = sketch.Sketch.GetEdges().Where(edge => edge is IwSketchArcEdge or IwSketchCircleEdge).ToArray();
+				// End Sketch, then the Revolve button (a full turn about the sketch's Y axis), Accept.
+				sketch.SketchExec.ClearSelection();
+				GlobalCore.UICallback.EndEditing(false);
+				Global.OpenContext.ObjectExec.Select(sketch, SelectAction.ClearSelectionListFirst);
+				UIBrepModelingCommands.RevolveSketchCommand.Execute(null);
+				var revolve = (RevolveSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
+				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+				IwBrep brep = revolve.GetSingleChild<VPGABrepObject>().Brep;
+				brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25, out double _, out double dVolume, out IwVector3d _,
+					new IwTArray<IwVector3d>());
+				return (round.Select(edge => edge.CenterOfCircleOrArc).ToArray(), round[0].Radius, brep.IsManifoldSolid(), dVolume);
+			});
+
+			// Pappus: the profile's area, 2 r L + pi r^2 (L between the slot's end centres, 0 for the
+			// circle), times the path of its centroid, midway between the centres, about the Y axis.
+			double l = centres[0].DistanceBetween(centres[^1]);
+			double exact = (2 * radius * l + Math.PI * radius * radius) * 2 * Math.PI * (centres[0].x + centres[^1].x) / 2;
+			Assert.True(closed);
+			Assert.Equal(exact, volume, 0.002 * exact);
+		}
+
 		[Fact]
 		public void OffsetOfARectanglesLinesBy2_MakesCurves2AwayFromThem()
 		{
