@@ -82,8 +82,10 @@ namespace Teltazo.SolidsSharp.Brep
       g[start + 11] = (p.x * p.x + p.y * p.y) * w;
     }
 
-    // Adaptive Simpson over [a, b], refined until the area value is within the relative
-    // accuracy (at most 20 halvings deep).
+    // Adaptive Simpson over [a, b], refined until the values of all slots together are within
+    // the relative accuracy (at most 20 halvings deep). The area alone does not do: round a
+    // circle of equal arcs the first samples all fall on knots, where its density is the same
+    // and the two levels agree; the moments there differ.
     private double[] IntegrateAlongV(double u, double a, double b)
     {
       double[] fa = Integrand(u, a);
@@ -101,10 +103,14 @@ namespace Teltazo.SolidsSharp.Brep
       double[] left = Simpson(a, m, fa, flm, fm);
       double[] right = Simpson(m, b, fm, frm, fb);
       double[] sum = new double[28];
+      double error = 0.0, size = 0.0;
       for (int i = 0; i < 28; i++)
+      {
         sum[i] = left[i] + right[i];
-      double error = Math.Abs(sum[2] - whole[2]);
-      if (depth <= 0 || error <= 15.0 * _dAccuracy * Math.Max(Math.Abs(sum[2]), 1e-300))
+        error += Math.Abs(sum[i] - whole[i]);
+        size += Math.Abs(sum[i]);
+      }
+      if (depth <= 0 || error <= 15.0 * _dAccuracy * Math.Max(size, 1e-300))
       {
         for (int i = 0; i < 28; i++)
           sum[i] += (sum[i] - whole[i]) / 15.0;

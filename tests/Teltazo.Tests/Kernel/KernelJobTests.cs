@@ -63,6 +63,32 @@ namespace Teltazo.Tests.Kernel
 			Assert.Equal(36.0 * Math.PI, dVolume, 0.001 * 36.0 * Math.PI);
 		}
 
+		/// <summary>
+		/// A plate 30 x 20 x 5 with a hole r 4 through it, swept from the rectangle's sides and the
+		/// circle (four quarter arcs) as the sketch's Extrude sweeps them: the hole's wall runs round
+		/// the circle in v. Its precise volume is the plate less the hole about any point.
+		/// </summary>
+		[Fact]
+		public void PlateWithAHole_HasItsPreciseVolumeAboutAnyPoint()
+		{
+			var curves = new IwTArray<IwCurve>();
+			IwVector3d[] corners = { new IwVector3d(0, 0, 0), new IwVector3d(30, 0, 0), new IwVector3d(30, 20, 0), new IwVector3d(0, 20, 0) };
+			for (int i = 0; i < 4; i++)
+				curves.Add(new IwLine(3, corners[i], corners[(i + 1) % 4]));
+			IwBSplineCurve.CreateCircleSegment(3, new IwAxis2Placement(new IwVector3d(15, 10, 0)), 4, 0, 360, IwNurbCircleParam.Quadric, out IwBSplineCurve circle);
+			curves.Add(circle);
+			IwBrep brep = new IwBrep();
+			new IwPrimitiveCreation(brep.InfiniteRegion).CreateLinearSweep(curves, new IwVector3d(0, 0, 1), 5, 1, true);
+
+			PreciseProperties(brep, out double _, out double dVolume);
+			brep.ComputePreciseProperties(0.01, new IwVector3d(0, 0, 0), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
+				out double _, out double dVolumeAboutCorner, out double _, out IwVector3d _, new IwTArray<IwVector3d>());
+
+			double dExpected = 30 * 20 * 5 - Math.PI * 4 * 4 * 5;
+			Assert.Equal(dExpected, dVolume, 0.001 * dExpected);
+			Assert.Equal(dExpected, dVolumeAboutCorner, 0.001 * dExpected);
+		}
+
 		private static void PreciseProperties(IwBrep brep, out double rdArea, out double rdVolume)
 		{
 			brep.ComputePreciseProperties(0.01, new IwVector3d(7, -5, 3), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
