@@ -78,7 +78,9 @@ namespace Teltazo.SolidsSharp.Brep
                     if (!bCoincident)
                         return;
 
-                    if (!deleteSeamEdges && pEdge.IsSeam(pTEFaceOther))
+                    // The two faces lie on coincident surfaces, so both edgeuses are taken as on
+                    // the other one: an edge along the closed surface's seam is kept.
+                    if (!deleteSeamEdges && pEdge.IsSeam(pTEFaceOther, true))
                     {
                         return;
                     }

@@ -237,8 +237,9 @@ public sealed class FilletCommandTests(MainWindowSession app)
     }
 
     // A circle r 5 about the origin (its command) extruded by 10, less a box 10 from x = 2 (the
-    // Boolean command, Subtract, the box added as a click on it adds it).
-    static void CylinderCutByABox()
+    // Boolean command, Subtract, the box added as a click on it adds it), or with side -1 from
+    // x = -2 to -12, which leaves the circle's seam (5, 0, z) on the cut's wall.
+    static void CylinderCutByABox(int side = 1)
     {
         Teltazo.Tests.Commands.CreationCommandTests.SelectedCircleSketch(5, 0, 0, 0, SelectAction.ClearSelectionListFirst);
         UIBrepModelingCommands.ExtrudeSketchCommand.Execute(null);
@@ -249,7 +250,7 @@ public sealed class FilletCommandTests(MainWindowSession app)
         ((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
         var box = new CreateBrepBoxCmd(Global.OpenContext.ActivePart)
         {
-            XLength = new Distance(10), YWidth = new Distance(10), ZHeight = new Distance(10), OriginX = new Distance(7),
+            XLength = new Distance(10), YWidth = new Distance(10), ZHeight = new Distance(10), OriginX = new Distance(7 * side),
             DynamicPlacementMode = false, PostCreationOperation = IwPostCreationOperation.NoOperations
         };
         box.PublicExecuteInternal();
@@ -265,15 +266,18 @@ public sealed class FilletCommandTests(MainWindowSession app)
         boolean.AcceptAndPopCommandMode();
     }
 
-    // The cylinder cut by the box (CylinderCutByABox); the cut's top straight edge rounded by 1.
-    // The round runs into the cylinder at both ends: the cut cylinder less the section
-    // (1 - sqrt(1 - (x - 1)^2)) for x in 1..2 taken along the chord 2 sqrt(25 - x^2).
-    [Fact]
-    public void TopStraightEdgeOfACylinderCutByABoxRoundedByOne_IsClosedAndHasTheRoundedVolume()
+    // The cylinder cut by the box (CylinderCutByABox) on either side; the cut's top straight edge
+    // rounded by 1. With the seam on the wall (side -1) the wall is two faces on one surface,
+    // parted by the seam edge. The round runs into the cylinder at both ends: the cut cylinder
+    // less the section (1 - sqrt(1 - (x - 1)^2)) for x in 1..2 taken along the chord 2 sqrt(25 - x^2).
+    [Theory]
+    [InlineData(1)]
+    [InlineData(-1)]
+    public void TopStraightEdgeOfACylinderCutByABoxRoundedByOne_IsClosedAndHasTheRoundedVolume(int side)
     {
         var (volume, closed) = app.RunInNewDocument(() =>
         {
-            CylinderCutByABox();
+            CylinderCutByABox(side);
 
             Global.OpenContext.ObjectExec.Select(Global.OpenContext.GetChildrenRecursive<VPGARealBrepObject>().Last(), SelectAction.ClearSelectionListFirst);
             UIBrepModelingCommands.BrepFilletCommand.Execute(null);
@@ -287,7 +291,7 @@ public sealed class FilletCommandTests(MainWindowSession app)
                 hitSubObject = mode.BrepFilletCommand.OriginalBrepGeometry.GetEdges().First(edge =>
                 {
                     edge.Curve.EvaluatePoint(edge.Interval.Evaluate(0.5), out IwVector3d middle);
-                    return Math.Abs(middle.x - 2) < 1e-6 && Math.Abs(middle.z - 10) < 1e-6;
+                    return Math.Abs(middle.x - 2 * side) < 1e-6 && Math.Abs(middle.z - 10) < 1e-6;
                 })
             };
             mode.MouseUp(null, new IwMouseData(0, 0) { LeftButton = true });
