@@ -609,14 +609,17 @@ namespace Teltazo.SolidsSharp.BrepOperations
         /// Mends faces that pass twice along the same neighbour (consecutive edges shared with one
         /// adjacent face) by deleting the vertices inside the run, as
         /// FixConsecutiveEdgesSharedBySameAdjacentPolygon does, except along a quad this paving
-        /// recorded: the run is that quad's own sides and its corners stay. True when a face was
-        /// changed, which changes its neighbours too.
+        /// recorded: the run is that quad's own sides and its corners stay. A vertex at an edge
+        /// of no length (within ten times the tolerance) is no corner and goes there too. True
+        /// when a face was changed, which changes its neighbours too.
         /// </summary>
         private bool AdjustForBadEdges(IwTArray<IwPolyFace> faces)
         {
             bool changed = false;
             IwTArray<IwPolyEdge> run = new IwTArray<IwPolyEdge>();
             IwTArray<IwPolyEdge> removed = new IwTArray<IwPolyEdge>();
+            IwTArray<IwPolyVertex> inner = new IwTArray<IwPolyVertex>();
+            double noLength = 10.0 * PolyBrep.Tolerance;
             foreach (IwPolyFace face in faces)
             {
                 if (face.IsDisposed)
@@ -628,11 +631,18 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         continue;
                     FindConsecutiveEdgesSharedBySameAdjacentPolygon(edge, run);
                     done.UnionWith(run);
-                    if (run.Size == 0 || IsFaceProcessedQuad(edge.Radial.PolyFace))
+                    if (run.Size == 0)
                         continue;
+                    bool quad = IsFaceProcessedQuad(edge.Radial.PolyFace);
+                    inner.ReSet();
                     for (int i = 0; i < run.Size - 1; i++)
-                        PolyBrep.DeleteTopologicalVertex(run[i].EndVertex, removed);
-                    changed = true;
+                    {
+                        if (!quad || run[i].Length() <= noLength || run[i + 1].Length() <= noLength)
+                            inner.Add(run[i].EndVertex);
+                    }
+                    foreach (IwPolyVertex vertex in inner)
+                        PolyBrep.DeleteTopologicalVertex(vertex, removed);
+                    changed |= inner.Size > 0;
                 }
             }
             return changed;

@@ -628,6 +628,33 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// Topo Cleanup from its button on six faces of the box's 24-face cage (Subdivide All) at
+    /// once, the four top faces and the two upper faces of +x: it returns within seconds and the
+    /// cage stays one closed surface (no open edges, V - E + F = 2), F25 V25 E96 (face sides
+    /// counted) as before the paving's clean-up came in (issue 91).
+    /// </summary>
+    [Fact]
+    public void TopoCleanupOfSixFacesOfASubdividedBoxReturnsAClosedCage()
+    {
+        // The program's UI thread is the test's: a clean-up that never returns shows as the wait running out.
+        var run = System.Threading.Tasks.Task.Run(() => InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            UISubDModelingCommands.SubDSubdivideAll(null, null);
+            double top = sub.SubDExec.ControlMesh.GetPolyFaces().Max(face => face.GetPoint().z);
+            double right = sub.SubDExec.ControlMesh.GetPolyFaces().Max(face => face.GetPoint().x);
+            PickFaces(sub, face => face.GetPoint().z > top - 1e-6 || (face.GetPoint().x > right - 1e-6 && face.GetPoint().z > 0));
+            UISubDModelingCommands.SubDTopoCleanupCommand.Execute(null);
+            IwPolyBrep cage = sub.SubDExec.ControlMesh;
+            int sides = cage.GetPolyFaces().Sum(face => face.GetNumberOfPolyEdges());
+            return (Faces(sub), cage.GetPolyVertices().Size, sides, OpenEdges(sub), cage.GetPolyVertices().Size - sides / 2 + Faces(sub));
+        }));
+
+        Assert.True(run.Wait(System.TimeSpan.FromSeconds(30)), "Topo Cleanup did not return within 30 s.");
+        Assert.Equal((25, 25, 96, 0, 2), run.Result);
+    }
+
+    /// <summary>
     /// On the Bounding Box cage with its top, +x and -x faces deleted, Glue of the -y face's two
     /// open sides (two open edges that share no vertex): the sides are glued at their midline,
     /// which squeezes that face away, leaving the bottom and +y faces with 5 open edges on
