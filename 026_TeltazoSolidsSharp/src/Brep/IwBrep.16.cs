@@ -108,15 +108,15 @@ namespace Teltazo.SolidsSharp.Brep
                         shellData.m_shell2 = null;
                         if (shellData.m_shellType == 0)
                         {
-                            shell.m_tShellType = IwTopologyType.IwFaceuse;
+                            shell.m_tShellType = shell.m_tListType = IwTopologyType.IwFaceuse;
                         }
                         else if (shellData.m_shellType == 1)
                         {
-                            shell.m_tShellType = IwTopologyType.IwEdgeuse;
+                            shell.m_tShellType = shell.m_tListType = IwTopologyType.IwEdgeuse;
                         }
                         else if (shellData.m_shellType == 2)
                         {
-                            shell.m_tShellType = IwTopologyType.IwVertexuse;
+                            shell.m_tShellType = shell.m_tListType = IwTopologyType.IwVertexuse;
                         }
                         else
                         {

@@ -361,7 +361,7 @@ public sealed class MeshEditingTests(MainWindowSession app)
     }
 
     /// <summary>A sphere of radius 10 in 48 sides and 24 bands, its poles single vertices, as an OBJ file's text.</summary>
-    static string Sphere()
+    internal static string Sphere()
     {
         var obj = new StringBuilder("v 0 0 -10\nv 0 0 10\n");
         for (int j = 1; j < 24; j++)
@@ -380,7 +380,7 @@ public sealed class MeshEditingTests(MainWindowSession app)
     }
 
     /// <summary>A tube of radius 10 about the z axis in 24 sides, 8 rings of 2.5 high, as an OBJ file's text.</summary>
-    static string Tube()
+    internal static string Tube()
     {
         var obj = new StringBuilder();
         for (int k = 0; k <= 8; k++)

@@ -627,6 +627,54 @@ namespace Teltazo.Tests.Documents
 		}
 
 		/// <summary>
+		/// A grid's Planar group, a tube's Cylindrical group and a sphere's Spherical group (the Mesh
+		/// Rev Eng tab's buttons on the meshes locked for reverse engineering, accepted), then Save As,
+		/// Close and Open three times: each group's B-rep opens every time with its marker, a wire
+		/// edge along the plane's normal and the tube's axis, and a lone shell vertex at the sphere's
+		/// centre, each read shell holding its list as the written one did.
+		/// </summary>
+		[Fact]
+		public void FittedFaceGroupsSavedAndOpenedThreeTimesKeepTheirBreps()
+		{
+			static (double, double, double)[][] Markers() => Global.OpenContext.GetChildrenRecursive<VPGAMeshFaceGroupObject>()
+				.OrderBy(group => group.GetMeshFaceGroup().FacesInGroup.Count).Select(group => group.Brep.GetShells().ToArray()
+					.SelectMany(shell => shell.GetWireEdge() is IwEdge edge ? new[] { edge.StartVertex.Point, edge.EndVertex.Point }
+						: shell.GetVertex() is IwVertex vertex ? new[] { vertex.Point } : new IwVector3d[0])
+					.Select(p => (System.Math.Round(p.x, 3), System.Math.Round(p.y, 3), System.Math.Round(p.z, 3))).ToArray()).ToArray();
+			string path = Path.Combine(Path.GetTempPath(), "p27-" + Path.GetRandomFileName() + ".PwrSrf");
+			try
+			{
+				var boxes = new List<string>();
+				var markers = app.RunInNewDocument(() =>
+				{
+					using var answering = Teltazo.Tests.App.MainWindowSession.AnswerMessageBoxes(boxes);
+					string grid = string.Concat(Enumerable.Range(0, 36).Select(i => $"v {i % 6 * 4} {i / 6 * 4} 0\n"))
+						+ string.Concat(Enumerable.Range(0, 25).Select(i => i / 5 * 6 + i % 5 + 1).Select(v => $"f {v} {v + 1} {v + 7} {v + 6}\n"));
+					Teltazo.Tests.App.MeshEditingTests.FitAllFaces<ImplicitPlane>(grid, UIMeshCommands.CreatePlanarFaceGroupRibbonCmd);
+					Teltazo.Tests.App.MeshEditingTests.FitAllFaces<ImplicitCylinder>(Teltazo.Tests.App.MeshEditingTests.Tube(), UIMeshCommands.CreateCylindricalFaceGroupRibbonCmd);
+					Teltazo.Tests.App.MeshEditingTests.FitAllFaces<ImplicitSphere>(Teltazo.Tests.App.MeshEditingTests.Sphere(), UIMeshCommands.CreateSphericalFaceGroupRibbonCmd);
+					var rounds = new List<(double, double, double)[][]> { Markers() };
+					for (int round = 0; round < 3; round++)
+					{
+						UISubdApplicationCommands.SaveCyborgPart(path);
+						UISubdApplicationCommands.CloseCurrentDocument();
+						UISubdApplicationCommands.OpenFileRibbonCmd.Execute(path);
+						rounds.Add(Markers());
+					}
+					return rounds;
+				});
+
+				Assert.All(boxes, box => Assert.StartsWith("No valid Cyborg3D license.", box));
+				// As fitted and after each Open: the normal of the 20 x 20 grid from its centre, a tenth
+				// of the way to its corner (10 √2 / 10) long; the tube's axis, 8 rings of 2.5 high; the
+				// sphere's centre.
+				var fitted = new[] { new[] { (10.0, 10.0, System.Math.Round(System.Math.Sqrt(2), 3)), (10.0, 10.0, 0.0) }, new[] { (0.0, 0.0, 20.0), (0.0, 0.0, 0.0) }, new[] { (0.0, 0.0, 0.0) } };
+				Assert.Equal(new[] { fitted, fitted, fitted, fitted }, markers);
+			}
+			finally { File.Delete(path); }
+		}
+
+		/// <summary>
 		/// Two Sub-D boxes with their four top edges picked, one given the Sub-D Modeling tab's
 		/// Crease and one its Make Edge Corner, a box after Fit Objects To and one in Move/Scale/Rotate
 		/// with X 20 typed, its panel still open: the commands' Distance fields (the edge
