@@ -237,6 +237,10 @@ namespace Teltazo.SolidsSharp.Polygon
                     if (useOneToOneNormals)
                     {
                         IwPolyEdge polyEdge = polyVertex.FirstPolyEdge;
+                        // Edges that FixTriangulation adds carry no aux data and head their vertices'
+                        // lists; the normal is taken from the first starting edge that carries one.
+                        while (polyEdge != null && !(polyEdge.AuxillaryEdgeData is IwPolyVertAuxData) && polyEdge.m_pNextEdgeAtV != polyVertex.FirstPolyEdge)
+                            polyEdge = polyEdge.m_pNextEdgeAtV;
                         if (null != polyEdge)
                         {
                             IwPolyVertAuxData polyVertData = polyEdge.AuxillaryEdgeData as IwPolyVertAuxData;

@@ -143,6 +143,7 @@ namespace Teltazo.SolidsSharp.Polygon
 				{
 					edgeMap[edges[i]] = polyEdges[i];
 					vertexMap[edges[i].m_vertex] = polyEdges[i].StartVertex;
+					polyEdges[i].SetNormal(edges[i].m_vertex.GetNormal());
 				}
 			}
 			if (bGenerateUniqueIds)

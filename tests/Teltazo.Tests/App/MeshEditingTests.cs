@@ -471,6 +471,69 @@ public sealed class MeshEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// Object ▸ SubD To Mesh with the panel's Use Subdivision ticked, accepted, on the Sub-D that Mesh
+    /// To SubD made of a torus mesh (R 8, r 2.5, 20 x 10 quads split in two: 400 triangles) and on a
+    /// Sub-D box: each mesh has one normal per vertex, pointing out of the torus's tube (from the
+    /// nearest point of its centre circle) and out of the box (from its centre), every index names
+    /// one of its vertices, normals and texture coordinates, and its graphics are built.
+    /// </summary>
+    [Fact]
+    public void SubDToMeshWithUseSubdivisionGivesANormalPerVertexAndItsGraphics()
+    {
+        var meshes = app.RunInNewDocument(() =>
+        {
+            using var answering = MainWindowSession.AnswerMessageBoxes(new List<string>());
+            var obj = new StringBuilder();
+            for (int i = 0; i < 20; i++)
+                for (int j = 0; j < 10; j++)
+                {
+                    (double a, double b) = (i * Math.PI / 10, j * Math.PI / 5);
+                    obj.AppendLine(FormattableString.Invariant($"v {(8 + 2.5 * Math.Cos(b)) * Math.Cos(a)} {(8 + 2.5 * Math.Cos(b)) * Math.Sin(a)} {2.5 * Math.Sin(b)}"));
+                }
+            int V(int i, int j) => i % 20 * 10 + j % 10 + 1;
+            for (int i = 0; i < 20; i++)
+                for (int j = 0; j < 10; j++)
+                    obj.AppendLine($"f {V(i, j)} {V(i + 1, j)} {V(i + 1, j + 1)}\nf {V(i, j)} {V(i + 1, j + 1)} {V(i, j + 1)}");
+            Global.OpenContext.ObjectExec.Select(ImportObj(obj.ToString()), SelectAction.ClearSelectionListFirst);
+            UIObjectLevelCommands.MeshToSubDCommand.Execute(null);
+            var toSubD = (MeshToSubDCmdMode)Global.CommandModeController.CurrentCommandMode;
+            MeshToSubDCmd meshToSubD = toSubD.MeshToSubD;
+            toSubD.AcceptAndPopCommandMode();
+            VPGASubDObject box = SubDEditingTests.EditBox();
+            GlobalCore.UICallback.EndEditing(false);
+            return new[] { meshToSubD.GetOutputs()[0], box }.Select(sub =>
+            {
+                Global.OpenContext.ObjectExec.Select(sub, SelectAction.ClearSelectionListFirst);
+                UIComponentTopLevel.OLATPTab.SubDToMeshButton.Command.Execute(null);
+                var toMesh = (SubDToMeshCmdMode)Global.CommandModeController.CurrentCommandMode;
+                toMesh.UseSubdivision = true;
+                SubDToMeshCmd subDToMesh = toMesh.SubDToMesh;
+                toMesh.AcceptAndPopCommandMode();
+                VPGAMeshObject mesh = Assert.IsType<VPGAMeshObject>(Assert.Single(subDToMesh.GetOutputs()));
+                return (mesh.Mesh, mesh.IsValid(ValidationTypes.WireGraphics));
+            }).ToArray();
+        });
+
+        // The outward normal of the torus at p, from the nearest point of its centre circle (R 8),
+        // and of the box from its centre.
+        Func<IwVector3d, IwVector3d>[] outward = { p => p - new IwVector3d(p.x, p.y, 0) * (8 / Math.Sqrt(p.x * p.x + p.y * p.y)), p => p };
+        for (int m = 0; m < 2; m++)
+        {
+            var (mesh, graphics) = meshes[m];
+            Assert.Equal(mesh.VertexPoints.Size, mesh.NormalVectors.Size);
+            Assert.All(Enumerable.Range(0, mesh.VertexPoints.Size), i =>
+            {
+                IwVector3d direction = outward[m](mesh.VertexPoints[i]);
+                Assert.True(mesh.NormalVectors[i].Dot(direction) > 0.99 * direction.Length());
+            });
+            Assert.All(mesh.FaceVertexIndicies.ToArray(), index => Assert.InRange(index, 0, mesh.VertexPoints.Size - 1));
+            Assert.All(mesh.FaceNormalIndicies.ToArray(), index => Assert.InRange(index, 0, mesh.NormalVectors.Size - 1));
+            Assert.All(mesh.FaceTextureIndicies.ToArray(), index => Assert.InRange(index, 0, mesh.TextureCoordinates.Size - 1));
+            Assert.True(graphics);
+        }
+    }
+
+    /// <summary>
     /// Mesh To SubD on the picked cube mesh, accepted with the panel as it opens (Preview off),
     /// then SubD To Mesh on the Sub-D it made: each result is shown in place of its input (a Sub-D
     /// out of edit shows as its container's B-rep).
