@@ -72,8 +72,9 @@ namespace Teltazo.SolidsSharp.Curve {
                     aPoints.Add(sPoint);
                     aParamArray.Add(t);
                 }
-                InterpolatePoints(aPoints, aParamArray, 3, sStartTangent * sInterval.Length, sEndTangent * sInterval.Length, false, IwCurveParameterizationType.ChordLength, out rpNewCurve);
-                rpNewCurve.EditParameterization(sInterval);
+                // InterpolatePoints drops the parameters and puts the cubic on chord lengths, which
+                // stray from crCurve's own and keep the midpoints apart however fine the spans.
+                CreateInterpolatingCurve(IwCurveParameterizationType.ChordLength, 3, 3, aPoints, aParamArray, new IwTArray<IwVector3d> { sStartTangent, sEndTangent }, null, false, out rpNewCurve);
                 bool bRefined = false;
                 for (int i = aParams.Count - 1; i > 0; i--) {
                     double dMid = 0.5 * (aParams[i - 1] + aParams[i]);

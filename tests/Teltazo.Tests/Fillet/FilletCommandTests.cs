@@ -309,6 +309,49 @@ public sealed class FilletCommandTests(MainWindowSession app)
         Assert.Equal(10 * (25 * Math.PI - 25 * Math.Acos(0.4) + 2 * Math.Sqrt(21)) - round, volume, 0.05);
     }
 
+    // The cylinder cut by the box (CylinderCutByABox), its top arc (top face and wall, from
+    // (2, -sqrt 21, 10) round by -x to (2, sqrt 21, 10)) rounded by 1 in the Fillet, Accept, off the
+    // test's thread: it returns within a minute. The kernel cannot make the round's face (error
+    // 104), so the command ends and only the cut is left shown, with its volume.
+    [Fact]
+    public void TopArcOfACylinderCutByABoxRoundedByOne_ReturnsAndLeavesTheCutShown()
+    {
+        var run = System.Threading.Tasks.Task.Run(() => app.RunInNewDocument(() =>
+        {
+            CylinderCutByABox();
+            Global.OpenContext.ObjectExec.Select(Global.OpenContext.GetChildrenRecursive<VPGARealBrepObject>().Last(), SelectAction.ClearSelectionListFirst);
+            UIBrepModelingCommands.BrepFilletCommand.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+            var mode = (FilletCmdMode)Global.CommandModeController.CurrentCommandMode;
+            mode.Radius = new Distance(DistanceUnits.Inches, 1);
+            mode.ActiveFillet = true;
+            Global.HitUnderMouse = new SelectionHit
+            {
+                hitNode = mode.BrepFilletCommand.OriginalBrepOperand,
+                hitSubObject = mode.BrepFilletCommand.OriginalBrepGeometry.GetEdges().First(edge =>
+                {
+                    edge.Curve.EvaluatePoint(edge.Interval.Evaluate(0.5), out IwVector3d middle);
+                    return middle.x < 0 && Math.Abs(middle.z - 10) < 1e-6;
+                })
+            };
+            mode.MouseUp(null, new IwMouseData(0, 0) { LeftButton = true });
+            Global.HitUnderMouse = null;
+            mode.AcceptCmd.Execute(null);
+            double[] shown = Global.OpenContext.GraphicObjContainer.GetVisibleGeomObjectsInTree(false)
+                .Select(item => AssemblyTransforms.BrepDefinition(item)?.Brep).Where(brep => brep != null).Select(brep =>
+                {
+                    brep.ComputePreciseProperties(0.001, new IwVector3d(0, 0, 0), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
+                        out double _, out double volume, out double _, out IwVector3d _, new IwTArray<IwVector3d>());
+                    return volume;
+                }).ToArray();
+            return (shown, mode.BrepFilletCommand.IsDisposed);
+        }));
+
+        Assert.True(run.Wait(TimeSpan.FromMinutes(1)), "The arc's fillet did not return within a minute.");
+        Assert.True(run.Result.Item2);
+        Assert.Equal(10 * (25 * Math.PI - 25 * Math.Acos(0.4) + 2 * Math.Sqrt(21)), Assert.Single(run.Result.Item1), 0.05);
+    }
+
     // The cylinder cut by the box (CylinderCutByABox), the Fillet command on the cut and its
     // panel's Cancel: only the cut is left shown, the cylinder and the box it was made of hidden
     // (the cylinder less the segment beyond x = 2, 10 (25 pi - 25 acos 0.4 + 2 sqrt 21)).
