@@ -253,7 +253,7 @@ namespace Teltazo.SolidsSharp.Fillet
             IwEdge pFilletedEdge = pSolver.GetEdgeuse(0).Edge;
             IwExtent1d sInterval = pFilletedEdge.Interval;
             IwVector3d[] aDerivs = new IwVector3d[2];
-            pFilletedEdge.Curve.Evaluate(pFilletedEdge.Vertex == pCornerVertex ? sInterval.Min : sInterval.Max, 1, true, aDerivs);
+            pFilletedEdge.Curve.Evaluate(pFilletedEdge.StartVertex == pCornerVertex ? sInterval.Min : sInterval.Max, 1, true, aDerivs);
             vEdgeDir = aDerivs[1];
             IwTsectPnt pTsect = new IwTsectPnt();
             IwFilletSolver.my_find_fillet_tsect_pnt(pSolver, pSolver.GetSurface(0).BaseSurface, pSolver.GetSurface(1).BaseSurface,
@@ -285,21 +285,27 @@ namespace Teltazo.SolidsSharp.Fillet
                 // side edge (which need not lie in that plane, e.g. an earlier fillet's edge), at the
                 // meeting nearest that point (a curved side edge, such as the circle bounding a cut
                 // cylinder's top, meets the rail at both ends of the fillet): the cross section
-                // through that point is the seed.
+                // through that point is the seed. A curved rail leaves the line, so that section's
+                // contact point starts the line again until it is on the side edge.
                 vDir.Unitize();
                 double dLen = pEdge.Vertex.Point.DistanceBetween(vPoint) + pEdge.GetOtherVertex(pEdge.Vertex).Point.DistanceBetween(vPoint);
-                IwBSplineCurve.CreateLineSegment(1, vPoint - vDir * dLen, vPoint + vDir * dLen, out IwBSplineCurve pRailLine);
-                IwSolutionArray vSolutions = new IwSolutionArray(4);
-                pEdge.Curve.GlobalCurveIntersect(pEdge.Interval, pRailLine, pRailLine.NaturalInterval, pFG.FilletSolver.ApproximationTol, vSolutions);
-                IwVector3d? vNearest = null;
-                for (int j = 0; j < vSolutions.Size; j++)
+                IwVector3d? vNearest;
+                int lPass = 0;
+                do
                 {
-                    pEdge.Curve.EvaluatePoint(vSolutions[j].m_vStart[0], out IwVector3d vOnEdge);
-                    if (vNearest == null || vOnEdge.DistanceBetween(vPoint) < vNearest.Value.DistanceBetween(vPoint))
-                        vNearest = vOnEdge;
-                }
-                if (vNearest != null)
-                    vPoint = CalcCrossSectionAtCorner(pVU, pFG, vNearest.Value, out _);
+                    IwBSplineCurve.CreateLineSegment(1, vPoint - vDir * dLen, vPoint + vDir * dLen, out IwBSplineCurve pRailLine);
+                    IwSolutionArray vSolutions = new IwSolutionArray(4);
+                    pEdge.Curve.GlobalCurveIntersect(pEdge.Interval, pRailLine, pRailLine.NaturalInterval, pFG.FilletSolver.ApproximationTol, vSolutions);
+                    vNearest = null;
+                    for (int j = 0; j < vSolutions.Size; j++)
+                    {
+                        pEdge.Curve.EvaluatePoint(vSolutions[j].m_vStart[0], out IwVector3d vOnEdge);
+                        if (vNearest == null || vOnEdge.DistanceBetween(vPoint) < vNearest.Value.DistanceBetween(vPoint))
+                            vNearest = vOnEdge;
+                    }
+                    if (vNearest != null)
+                        vPoint = CalcCrossSectionAtCorner(pVU, pFG, vNearest.Value, out _);
+                } while (vNearest != null && vNearest.Value.DistanceBetween(vPoint) > pFG.FilletSolver.ApproximationTol && ++lPass < 8);
                 // Round a closed filleted edge the rail starts and ends here and is traced from its
                 // start to its end through this one cross section: the end's seed (the vertexuse of
                 // the rail's reversed edgeuse) goes across the seam of a surface closed here, where

@@ -311,10 +311,10 @@ public sealed class FilletCommandTests(MainWindowSession app)
 
     // The cylinder cut by the box (CylinderCutByABox), its top arc (top face and wall, from
     // (2, -sqrt 21, 10) round by -x to (2, sqrt 21, 10)) rounded by 1 in the Fillet, Accept, off the
-    // test's thread: it returns within a minute. The kernel cannot make the round's face (error
-    // 104), so the command ends and only the cut is left shown, with its volume.
+    // test's thread: it returns within a minute with a closed solid, the cut less the ring section
+    // (rho 4..5, z 9..10 outside the circle r 1 about (4, 9)) over the arc's angle 2 pi - 2 acos(2 / rho).
     [Fact]
-    public void TopArcOfACylinderCutByABoxRoundedByOne_ReturnsAndLeavesTheCutShown()
+    public void TopArcOfACylinderCutByABoxRoundedByOne_IsClosedAndHasTheRoundedVolume()
     {
         var run = System.Threading.Tasks.Task.Run(() => app.RunInNewDocument(() =>
         {
@@ -337,19 +337,17 @@ public sealed class FilletCommandTests(MainWindowSession app)
             mode.MouseUp(null, new IwMouseData(0, 0) { LeftButton = true });
             Global.HitUnderMouse = null;
             mode.AcceptCmd.Execute(null);
-            double[] shown = Global.OpenContext.GraphicObjContainer.GetVisibleGeomObjectsInTree(false)
-                .Select(item => AssemblyTransforms.BrepDefinition(item)?.Brep).Where(brep => brep != null).Select(brep =>
-                {
-                    brep.ComputePreciseProperties(0.001, new IwVector3d(0, 0, 0), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
-                        out double _, out double volume, out double _, out IwVector3d _, new IwTArray<IwVector3d>());
-                    return volume;
-                }).ToArray();
-            return (shown, mode.BrepFilletCommand.IsDisposed);
+            IwBrep brep = mode.BrepFilletCommand.ResultingPartBrep.Brep;
+            brep.ComputePreciseProperties(0.001, new IwVector3d(0, 0, 0), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
+                out double _, out double volume, out double _, out IwVector3d _, new IwTArray<IwVector3d>());
+            return (volume, brep.IsManifoldSolid());
         }));
 
         Assert.True(run.Wait(TimeSpan.FromMinutes(1)), "The arc's fillet did not return within a minute.");
+        double round = Enumerable.Range(0, 10000).Select(i => 4 + (i + 0.5) / 10000)
+            .Sum(rho => (1 - Math.Sqrt(1 - (rho - 4) * (rho - 4))) * rho * (2 * Math.PI - 2 * Math.Acos(2 / rho)) / 10000);
         Assert.True(run.Result.Item2);
-        Assert.Equal(10 * (25 * Math.PI - 25 * Math.Acos(0.4) + 2 * Math.Sqrt(21)), Assert.Single(run.Result.Item1), 0.05);
+        Assert.Equal(10 * (25 * Math.PI - 25 * Math.Acos(0.4) + 2 * Math.Sqrt(21)) - round, run.Result.Item1, 0.5);
     }
 
     // The cylinder cut by the box (CylinderCutByABox), the Fillet command on the cut and its
