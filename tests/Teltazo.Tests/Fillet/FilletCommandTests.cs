@@ -266,6 +266,36 @@ public sealed class FilletCommandTests(MainWindowSession app)
         boolean.AcceptAndPopCommandMode();
     }
 
+    // The cylinder cut by the box (CylinderCutByABox(side)), the Fillet on it with radius 1, the
+    // edge whose middle passes the test picked as the mode's MouseUp takes a hit, Accept: the
+    // result's precise volume and whether it is closed.
+    static (double, bool) CylinderCutByABoxRoundedByOne(int side, Func<IwVector3d, bool> isPickedEdgesMiddle)
+    {
+        CylinderCutByABox(side);
+        Global.OpenContext.ObjectExec.Select(Global.OpenContext.GetChildrenRecursive<VPGARealBrepObject>().Last(), SelectAction.ClearSelectionListFirst);
+        UIBrepModelingCommands.BrepFilletCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        var mode = (FilletCmdMode)Global.CommandModeController.CurrentCommandMode;
+        mode.Radius = new Distance(DistanceUnits.Inches, 1);
+        mode.ActiveFillet = true;
+        Global.HitUnderMouse = new SelectionHit
+        {
+            hitNode = mode.BrepFilletCommand.OriginalBrepOperand,
+            hitSubObject = mode.BrepFilletCommand.OriginalBrepGeometry.GetEdges().First(edge =>
+            {
+                edge.Curve.EvaluatePoint(edge.Interval.Evaluate(0.5), out IwVector3d middle);
+                return isPickedEdgesMiddle(middle);
+            })
+        };
+        mode.MouseUp(null, new IwMouseData(0, 0) { LeftButton = true });
+        Global.HitUnderMouse = null;
+        mode.AcceptCmd.Execute(null);
+        IwBrep brep = mode.BrepFilletCommand.ResultingPartBrep.Brep;
+        brep.ComputePreciseProperties(0.001, new IwVector3d(0, 0, 0), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
+            out double _, out double volume, out double _, out IwVector3d _, new IwTArray<IwVector3d>());
+        return (volume, brep.IsManifoldSolid());
+    }
+
     // The cylinder cut by the box (CylinderCutByABox) on either side; the cut's top straight edge
     // rounded by 1. With the seam on the wall (side -1) the wall is two faces on one surface,
     // parted by the seam edge. The round runs into the cylinder at both ends: the cut cylinder
@@ -275,33 +305,8 @@ public sealed class FilletCommandTests(MainWindowSession app)
     [InlineData(-1)]
     public void TopStraightEdgeOfACylinderCutByABoxRoundedByOne_IsClosedAndHasTheRoundedVolume(int side)
     {
-        var (volume, closed) = app.RunInNewDocument(() =>
-        {
-            CylinderCutByABox(side);
-
-            Global.OpenContext.ObjectExec.Select(Global.OpenContext.GetChildrenRecursive<VPGARealBrepObject>().Last(), SelectAction.ClearSelectionListFirst);
-            UIBrepModelingCommands.BrepFilletCommand.Execute(null);
-            Dispatcher.UIThread.RunJobs();
-            var mode = (FilletCmdMode)Global.CommandModeController.CurrentCommandMode;
-            mode.Radius = new Distance(DistanceUnits.Inches, 1);
-            mode.ActiveFillet = true;
-            Global.HitUnderMouse = new SelectionHit
-            {
-                hitNode = mode.BrepFilletCommand.OriginalBrepOperand,
-                hitSubObject = mode.BrepFilletCommand.OriginalBrepGeometry.GetEdges().First(edge =>
-                {
-                    edge.Curve.EvaluatePoint(edge.Interval.Evaluate(0.5), out IwVector3d middle);
-                    return Math.Abs(middle.x - 2 * side) < 1e-6 && Math.Abs(middle.z - 10) < 1e-6;
-                })
-            };
-            mode.MouseUp(null, new IwMouseData(0, 0) { LeftButton = true });
-            Global.HitUnderMouse = null;
-            mode.AcceptCmd.Execute(null);
-            IwBrep brep = mode.BrepFilletCommand.ResultingPartBrep.Brep;
-            brep.ComputePreciseProperties(0.001, new IwVector3d(0, 0, 0), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
-                out double _, out double volume, out double _, out IwVector3d _, new IwTArray<IwVector3d>());
-            return (volume, brep.IsManifoldSolid());
-        });
+        var (volume, closed) = app.RunInNewDocument(() => CylinderCutByABoxRoundedByOne(side,
+            middle => Math.Abs(middle.x - 2 * side) < 1e-6 && Math.Abs(middle.z - 10) < 1e-6));
 
         double round = Enumerable.Range(0, 10000).Select(i => 1 + (i + 0.5) / 10000)
             .Sum(x => (1 - Math.Sqrt(1 - (x - 1) * (x - 1))) * 2 * Math.Sqrt(25 - x * x) / 10000);
@@ -316,32 +321,8 @@ public sealed class FilletCommandTests(MainWindowSession app)
     [Fact]
     public void TopArcOfACylinderCutByABoxRoundedByOne_IsClosedAndHasTheRoundedVolume()
     {
-        var run = System.Threading.Tasks.Task.Run(() => app.RunInNewDocument(() =>
-        {
-            CylinderCutByABox();
-            Global.OpenContext.ObjectExec.Select(Global.OpenContext.GetChildrenRecursive<VPGARealBrepObject>().Last(), SelectAction.ClearSelectionListFirst);
-            UIBrepModelingCommands.BrepFilletCommand.Execute(null);
-            Dispatcher.UIThread.RunJobs();
-            var mode = (FilletCmdMode)Global.CommandModeController.CurrentCommandMode;
-            mode.Radius = new Distance(DistanceUnits.Inches, 1);
-            mode.ActiveFillet = true;
-            Global.HitUnderMouse = new SelectionHit
-            {
-                hitNode = mode.BrepFilletCommand.OriginalBrepOperand,
-                hitSubObject = mode.BrepFilletCommand.OriginalBrepGeometry.GetEdges().First(edge =>
-                {
-                    edge.Curve.EvaluatePoint(edge.Interval.Evaluate(0.5), out IwVector3d middle);
-                    return middle.x < 0 && Math.Abs(middle.z - 10) < 1e-6;
-                })
-            };
-            mode.MouseUp(null, new IwMouseData(0, 0) { LeftButton = true });
-            Global.HitUnderMouse = null;
-            mode.AcceptCmd.Execute(null);
-            IwBrep brep = mode.BrepFilletCommand.ResultingPartBrep.Brep;
-            brep.ComputePreciseProperties(0.001, new IwVector3d(0, 0, 0), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
-                out double _, out double volume, out double _, out IwVector3d _, new IwTArray<IwVector3d>());
-            return (volume, brep.IsManifoldSolid());
-        }));
+        var run = System.Threading.Tasks.Task.Run(() => app.RunInNewDocument(() => CylinderCutByABoxRoundedByOne(1,
+            middle => middle.x < 0 && Math.Abs(middle.z - 10) < 1e-6)));
 
         Assert.True(run.Wait(TimeSpan.FromMinutes(1)), "The arc's fillet did not return within a minute.");
         double round = Enumerable.Range(0, 10000).Select(i => 4 + (i + 0.5) / 10000)
