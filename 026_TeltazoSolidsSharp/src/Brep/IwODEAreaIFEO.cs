@@ -26,6 +26,9 @@ namespace Teltazo.SolidsSharp.Brep
       _dAccuracy = dAccuracy;
       _vOrigin = crOriginOfComputation;
       _dThickness = dFaceThickness;
+      IwTArray<double> vKnots = new IwTArray<double>();
+      pSurface.GetKnots(IwSrfParamType.VDirection, vKnots);
+      _dVSpan = (vKnots[vKnots.Size - 1] - vKnots[0]) / (vKnots.Size - 1);
     }
 
     public override void Evaluate(double dT, IwTArray<double> rYValues, IwTArray<double> rDyDxValues)
@@ -82,10 +85,12 @@ namespace Teltazo.SolidsSharp.Brep
       g[start + 11] = (p.x * p.x + p.y * p.y) * w;
     }
 
-    // Adaptive Simpson over [a, b], refined until the values of all slots together are within
-    // the relative accuracy (at most 20 halvings deep). The area alone does not do: round a
-    // circle of equal arcs the first samples all fall on knots, where its density is the same
-    // and the two levels agree; the moments there differ.
+    // Adaptive Simpson over [a, b], refined until the area alone and the values of all slots
+    // together are within the relative accuracy and the piece is no longer than the surface's
+    // mean v knot span (at most 20 halvings deep). Round a circle of equal arcs the samples of a
+    // longer piece may all fall on knots, where the area density is the same and the two levels
+    // agree; the moments there differ, but about a far point by terms that the second moments
+    // swamp in the sum, which alone would hold the area only to their accuracy.
     private double[] IntegrateAlongV(double u, double a, double b)
     {
       double[] fa = Integrand(u, a);
@@ -110,7 +115,8 @@ namespace Teltazo.SolidsSharp.Brep
         error += Math.Abs(sum[i] - whole[i]);
         size += Math.Abs(sum[i]);
       }
-      if (depth <= 0 || error <= 15.0 * _dAccuracy * Math.Max(size, 1e-300))
+      if (depth <= 0 || (b - a <= _dVSpan && error <= 15.0 * _dAccuracy * Math.Max(size, 1e-300)
+        && Math.Abs(sum[2] - whole[2]) <= 15.0 * _dAccuracy * Math.Max(Math.Abs(sum[2]), 1e-300)))
       {
         for (int i = 0; i < 28; i++)
           sum[i] += (sum[i] - whole[i]) / 15.0;
@@ -138,5 +144,6 @@ namespace Teltazo.SolidsSharp.Brep
     private double _dAccuracy;
     private IwVector3d _vOrigin;
     private double _dThickness;
+    private double _dVSpan;
   }
 }

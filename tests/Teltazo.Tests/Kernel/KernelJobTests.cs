@@ -8,6 +8,7 @@ using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SolidsSharp.Polygon;
+using Teltazo.SubCommands;
 using Xunit;
 
 namespace Teltazo.Tests.Kernel
@@ -87,6 +88,32 @@ namespace Teltazo.Tests.Kernel
 			double dExpected = 30 * 20 * 5 - Math.PI * 4 * 4 * 5;
 			Assert.Equal(dExpected, dVolume, 0.001 * dExpected);
 			Assert.Equal(dExpected, dVolumeAboutCorner, 0.001 * dExpected);
+		}
+
+		/// <summary>
+		/// The loft of a circle r 5 on XY up to a circle r 3 at z 10, as the Loft command lofts the
+		/// sketches' circles: its side runs round the circles (four equal arcs) in v. About a point
+		/// far along its axis its precise area and volume are the frustum's.
+		/// </summary>
+		[Fact]
+		public void LoftOfTwoCircles_HasItsPreciseAreaAndVolumeAboutAFarPoint()
+		{
+			var circles = new IwTArray<IwCurve>();
+			foreach (var (dRadius, dZ) in new[] { (5.0, 0.0), (3.0, 10.0) })
+			{
+				IwBSCircle.CreateCanonical(new IwAxis2Placement(new IwVector3d(0, 0, dZ)), dRadius, out IwBSCircle circle);
+				circles.Add(circle);
+			}
+			IwBrep brep = new IwBrep();
+			using (IwLoftCurvesNMO loft = new IwLoftCurvesNMO(circles, 3, true))
+				loft.ExecuteCommand(brep);
+
+			brep.ComputePreciseProperties(0.01, new IwVector3d(0, 0, 200), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
+				out double dArea, out double dVolume, out double _, out IwVector3d _, new IwTArray<IwVector3d>());
+
+			double dExpectedArea = Math.PI * (8 * Math.Sqrt(104) + 25 + 9), dExpectedVolume = Math.PI * 10 * (25 + 15 + 9) / 3;
+			Assert.Equal(dExpectedArea, dArea, 0.001 * dExpectedArea);
+			Assert.Equal(dExpectedVolume, dVolume, 0.001 * dExpectedVolume);
 		}
 
 		private static void PreciseProperties(IwBrep brep, out double rdArea, out double rdVolume)
