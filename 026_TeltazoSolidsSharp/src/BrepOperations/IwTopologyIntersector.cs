@@ -166,9 +166,15 @@ namespace Teltazo.SolidsSharp.BrepOperations
         /// </summary>
         public void DeleteFaces(IwTArray<IwFace> faces, bool bSkipShellNesting)
         {
+            // A face deleted already has no brep left and is passed over (the revolve's axis check
+            // deletes its profile face for each piece of the axis inside it).
+            IwTArray<IwFace> aFaces = new IwTArray<IwFace>();
             for (int i = 0; i < faces.Size; i++)
             {
                 IwFace pFace = faces[i];
+                if (pFace.IsDisposed)
+                    continue;
+                aFaces.Add(pFace);
                 IwAObject pOther = GetOther(pFace);
                 if (pOther != null)
                     RemoveRelationship(pFace, pOther);
@@ -177,8 +183,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     RemoveRelationship(pInBrep, pFace);
                 m_bTopologyDeleted = true;
             }
-            if (faces.Size > 0)
-                faces[0].Brep.DeleteFacesAndSurroundingWireEdgesVertices(faces, bSkipShellNesting, false);
+            if (aFaces.Size > 0)
+                aFaces[0].Brep.DeleteFacesAndSurroundingWireEdgesVertices(aFaces, bSkipShellNesting, false);
         }
 
         /// <summary>Surface/surface intersection results registered for a surface pair.</summary>

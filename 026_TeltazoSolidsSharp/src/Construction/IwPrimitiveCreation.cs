@@ -877,8 +877,10 @@ namespace Teltazo.SolidsSharp.Construction
             // If the curves do not bound a planar region, the profile falls back to wire edges
             // with no face. pFaces is emptied so the later checks treat the input as an open
             // profile. An uncapped sweep sweeps the curves themselves as wire edges (the planar
-            // face would join smoothly meeting curves into one edge).
-            if (!bCapEnds || brep.CreatePlanarFacesWith3DCurves(this.m_pRegion, r3DCurves, dTolerance, pFaces) != IwStatus.IW_SUCCESS)
+            // face would join smoothly meeting curves into one edge); its face is still made, for
+            // the axis check below, and deleted after the sweep.
+            bool bPlanarFaces = brep.CreatePlanarFacesWith3DCurves(this.m_pRegion, r3DCurves, dTolerance, pFaces) == IwStatus.IW_SUCCESS;
+            if (!bCapEnds || !bPlanarFaces)
             {
                 // Store edges.
                 for (int iIndex = 0; iIndex < r3DCurves.Size; ++iIndex)
@@ -891,7 +893,8 @@ namespace Teltazo.SolidsSharp.Construction
                     pEdges.Add(pEdge);
                 }
 
-                pFaces.SetSize(0);
+                if (!bPlanarFaces)
+                    pFaces.SetSize(0);
             }
 
             IwFace pStartFace = null;
@@ -918,7 +921,9 @@ namespace Teltazo.SolidsSharp.Construction
                     // could have been different than `pCurves->n_elements()'.
                     pFace.GetEdges(pTempEdges);
 
-                    int unused = pEdges.Append(pTempEdges);
+                    // An uncapped sweep sweeps the wire edges stored above instead.
+                    if (bCapEnds)
+                        pEdges.Append(pTempEdges);
                 }
             }
 
@@ -1034,7 +1039,7 @@ namespace Teltazo.SolidsSharp.Construction
 
                 // Take off face used for the sweep since it's useless as a sheet body.
                 IwTopologyIntersector pDeleteFaces = new IwTopologyIntersector();
-                // The planar profile face served only to order the edges. In an open sweep it
+                // The planar profile face served only for the axis check. In an open sweep it
                 // would remain as a loose face, so it is removed.
                 pDeleteFaces.DeleteFaces(pFaces, false);
 

@@ -135,6 +135,70 @@ namespace Teltazo.Tests.Sketch
 			Assert.Equal(exact, volume, 0.002 * exact);
 		}
 
+		// The kernel's checks as the kernel reports them (IwAssert on the debug output), each kept
+		// with the method that made it.
+		private sealed class KernelCheckListener : System.Diagnostics.TraceListener
+		{
+			public readonly System.Collections.Generic.List<string> FailedIn = new();
+			public override void Write(string message) { }
+			public override void WriteLine(string message)
+			{
+				var frames = new System.Diagnostics.StackTrace().GetFrames();
+				int check = Array.FindIndex(frames, frame => frame.GetMethod()?.DeclaringType == typeof(IwAssert) && frame.GetMethod().Name == nameof(IwAssert.Fails));
+				if (check >= 0 && check + 1 < frames.Length)
+					FailedIn.Add(frames[check + 1].GetMethod().DeclaringType.Name + "." + frames[check + 1].GetMethod().Name);
+			}
+		}
+
+		[Theory]
+		[InlineData(0, 0, 14, 360)]
+		[InlineData(0, 0, 14, 180)]
+		[InlineData(-58, -23, 9, 360)]
+		[InlineData(-58, -23, 9, 180)]
+		public void ACircleAcrossOrTouchingTheAxisRevolved_IsReportedByTheAxisCheckAndMakesNoSolid(int x, int y, int radius, int angle)
+		{
+			var (centre, drawn, failedIn, faces, closed) = app.RunInNewDocument(() =>
+			{
+				// Center Circle: a click at its centre (on the sketch's Y axis, or off it to -x, where
+				// the default axis through the curves' lower corner, the circle's seam, touches it) and
+				// one that far right of it.
+				VPGASketchObject sketch = NewSketch();
+				UISketchingCommands.SketchCenterPointCircleCommand.Execute(null);
+				Clicks(sketch, (x, y), (x + radius, y));
+				sketch.CommandModeManager.PopCommandMode(false);
+				IwSketchEdge circle = sketch.Sketch.GetEdges().OfType<IwSketchCircleEdge>().Single();
+				// End Sketch, the Revolve button (about the sketch's Y direction), End Angle, Accept.
+				sketch.SketchExec.ClearSelection();
+				GlobalCore.UICallback.EndEditing(false);
+				Global.OpenContext.ObjectExec.Select(sketch, SelectAction.ClearSelectionListFirst);
+				UIBrepModelingCommands.RevolveSketchCommand.Execute(null);
+				var revolve = (RevolveSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
+				revolve.EndAngleDegrees = new Angle(AngleUnits.Degrees, angle);
+				var checks = new KernelCheckListener();
+				System.Diagnostics.Trace.Listeners.Add(checks);
+				try
+				{
+					((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+				}
+				finally
+				{
+					System.Diagnostics.Trace.Listeners.Remove(checks);
+				}
+				IwBrep brep = revolve.GetSingleChild<VPGABrepObject>().Brep;
+				return (circle.CenterOfCircleOrArc, circle.Radius, checks.FailedIn.ToArray(), brep.GetFaces().Size, brep.IsManifoldSolid());
+			});
+
+			// The circle is centred on the Y axis, or lies wholly on its -x side.
+			Assert.True(Math.Abs(centre.x) < 1e-9 || centre.x + drawn < 0);
+			// The kernel's check of the axis against the profile's planar face reported the
+			// failure (after deleting the face), and no solid came of it; a half turn, which
+			// sweeps that face, sweeps nothing.
+			Assert.Contains("IwPrimitiveCreation.CreateRotationalSweep", failedIn);
+			Assert.False(closed);
+			if (angle < 360)
+				Assert.Equal(0, faces);
+		}
+
 		[Fact]
 		public void OffsetOfARectanglesLinesBy2_MakesCurves2AwayFromThem()
 		{
