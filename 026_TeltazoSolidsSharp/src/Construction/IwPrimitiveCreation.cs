@@ -994,6 +994,10 @@ namespace Teltazo.SolidsSharp.Construction
                         pStartFaceArray.Add(pStartFace);
 
                         pHelper1.DeleteFaces(pStartFaceArray, false);
+                        // The face's edges went with it; an uncapped sweep's wire edges go too.
+                        for (int j = 0; j < pEdges.Size && !bCapEnds; ++j)
+                            brep.DeleteWireEdgeSimple(pEdges[j]);
+                        pEdges.SetSize(0);
                         IwAssert.Fails();
                     }
                 }

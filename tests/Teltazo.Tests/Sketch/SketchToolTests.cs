@@ -191,12 +191,10 @@ namespace Teltazo.Tests.Sketch
 			// The circle is centred on the Y axis, or lies wholly on its -x side.
 			Assert.True(Math.Abs(centre.x) < 1e-9 || centre.x + drawn < 0);
 			// The kernel's check of the axis against the profile's planar face reported the
-			// failure (after deleting the face), and no solid came of it; a half turn, which
-			// sweeps that face, sweeps nothing.
+			// failure (after deleting the face and the profile's edges), and nothing was swept.
 			Assert.Contains("IwPrimitiveCreation.CreateRotationalSweep", failedIn);
 			Assert.False(closed);
-			if (angle < 360)
-				Assert.Equal(0, faces);
+			Assert.Equal(0, faces);
 		}
 
 		[Fact]
