@@ -250,9 +250,10 @@ namespace Teltazo.SolidsSharp
                 if (Surface != null)
                 {
                     IwVector2d start = new IwVector2d(node.PolyEdge.StartPoint);
-                    // rotated, scaled by tolerance, is passed as a UV direction. LimitAdvance
-                    // shortens it so it stops short of any boundary edge.
-                    IwVector2d end = start + LimitAdvance(start, new IwVector2d(rotated * tolerance), null);
+                    // rotated is a 3D tangent direction: it is stepped along the surface by
+                    // tolerance to a UV point, and LimitAdvance shortens that UV step so it stops
+                    // short of any boundary edge.
+                    IwVector2d end = start + LimitAdvance(start, StepAlongSurface(start, rotated, tolerance) - start, null);
                     result = (IwVector3d)(end - start);
                     if (result.LengthSquared() < 1e-24)
                     {

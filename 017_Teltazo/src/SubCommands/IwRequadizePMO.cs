@@ -104,7 +104,9 @@ namespace Teltazo.SubCommands
             // gives 2.6. If there are no faces, num is zero and the length is not finite.
             double edgeLength = 1.3 * avgEdgeLen / num;
             IwQuadTessellator quadTess = new IwQuadTessellator(edgeLength, 180);
-            quadTess.Pave3DFacesWithQuads(newFaces, QuadSizes.Constant, m_surface);
+            // Sized from the region's boundary edges, as IwPolyBrep.RequadizeFaces paves; no
+            // QuadSize is set here for a constant size.
+            quadTess.Pave3DFacesWithQuads(newFaces, QuadSizes.BoundaryBased, m_surface);
 
             if ( !SkipMoveVerticesBack )
             {

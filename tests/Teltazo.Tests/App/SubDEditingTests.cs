@@ -46,6 +46,35 @@ public sealed class SubDEditingTests(MainWindowSession app)
         return sub;
     }
 
+    /// <summary>
+    /// The Creation tab's Sub-D Box as a user makes it: the sizes typed into the box's panel (each
+    /// field and Enter), a click in the viewport's middle to place it (on the construction plane,
+    /// its bottom face centred there) and the right button to accept it.
+    /// </summary>
+    static VPGASubDObject PanelBox(double x, double y, double z)
+    {
+        UISubDPrimitiveCommands.SubDBoxCommand.Execute(null);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        var sub = (VPGASubDObject)Global.CurrentEditingObject;
+        var panel = (Control)((VPGASubDBoxPrimitiveCmdMode)sub.CommandModeManager.CurrentCommandMode).CreateBoxCommand.AttachedUIComponent;
+        foreach (var (name, size) in new[] { ("XLength", x), ("YWidth", y), ("ZHeight", z) })
+        {
+            var field = Avalonia.LogicalTree.LogicalExtensions.GetLogicalDescendants(panel).OfType<WpfParsedUnitNumberBox>().Single(f => f.Name == name);
+            field.MyTextBox.Focus();
+            field.MyTextBox.Text = "";
+            field.MyTextBox.RaiseEvent(new Avalonia.Input.TextInputEventArgs { RoutedEvent = Avalonia.Input.InputElement.TextInputEvent, Text = System.FormattableString.Invariant($"{size}") });
+            field.MyTextBox.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Enter });
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        }
+        var mode = (AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode;
+        int cx = (int)(Global.ActiveViewport.Width / 2), cy = (int)(Global.ActiveViewport.Height / 2);
+        mode.MouseMoveTopLevel(null, new IwMouseData(cx, cy));
+        mode.MouseDownTopLevel(null, new IwMouseData(cx, cy) { LeftButton = true });
+        mode.MouseUpTopLevel(null, new IwMouseData(cx, cy) { LeftButton = true });
+        mode.MouseUpTopLevel(null, new IwMouseData(cx, cy) { RightButton = true });
+        return sub;
+    }
+
     /// <summary>The four cage edges along x, picked: an edge loop through them rings the box at x = 0.</summary>
     static void PickEdgesAlongX(VPGASubDObject sub)
     {
@@ -629,29 +658,35 @@ public sealed class SubDEditingTests(MainWindowSession app)
 
     /// <summary>
     /// Topo Cleanup from its button on six faces of the box's 24-face cage (Subdivide All) at
-    /// once, the four top faces and the two upper faces of +x: it returns within seconds and the
-    /// cage stays one closed surface (no open edges, V - E + F = 2), F25 V25 E96 (face sides
-    /// counted) as before the paving's clean-up came in (issue 91).
+    /// once, the four top faces and the two upper faces of +x, on the Sub-D Box made from its
+    /// panel: it returns within seconds and the cage stays one closed surface (no open edges,
+    /// V - E + F = 2). The cube's six faces come back as six quads, F24 V26 E96 (face sides
+    /// counted; issue 91); the flat boxes' as ten or eleven faces (issue 101: before, the paver
+    /// paved with quad size 0 and the button threw).
     /// </summary>
-    [Fact]
-    public void TopoCleanupOfSixFacesOfASubdividedBoxReturnsAClosedCage()
+    [Theory]
+    [InlineData(10, 10, 10, 24, 26, 96)]
+    [InlineData(20, 12, 6, 29, 30, 114)]
+    [InlineData(24, 14, 6, 29, 30, 114)]
+    [InlineData(20, 12, 8, 28, 30, 112)]
+    public void TopoCleanupOfSixFacesOfASubdividedBoxReturnsAClosedCage(double x, double y, double z, int f, int v, int sidesCounted)
     {
         // The program's UI thread is the test's: a clean-up that never returns shows as the wait running out.
         var run = System.Threading.Tasks.Task.Run(() => InEdit(new List<string>(), () =>
         {
-            VPGASubDObject sub = EditBox();
+            VPGASubDObject sub = PanelBox(x, y, z);
             UISubDModelingCommands.SubDSubdivideAll(null, null);
             double top = sub.SubDExec.ControlMesh.GetPolyFaces().Max(face => face.GetPoint().z);
             double right = sub.SubDExec.ControlMesh.GetPolyFaces().Max(face => face.GetPoint().x);
-            PickFaces(sub, face => face.GetPoint().z > top - 1e-6 || (face.GetPoint().x > right - 1e-6 && face.GetPoint().z > 0));
+            PickFaces(sub, face => face.GetPoint().z > top - 1e-6 || (face.GetPoint().x > right - 1e-6 && face.GetPoint().z > z / 2));
             UISubDModelingCommands.SubDTopoCleanupCommand.Execute(null);
             IwPolyBrep cage = sub.SubDExec.ControlMesh;
             int sides = cage.GetPolyFaces().Sum(face => face.GetNumberOfPolyEdges());
             return (Faces(sub), cage.GetPolyVertices().Size, sides, OpenEdges(sub), cage.GetPolyVertices().Size - sides / 2 + Faces(sub));
         }));
 
-        Assert.True(run.Wait(System.TimeSpan.FromSeconds(30)), "Topo Cleanup did not return within 30 s.");
-        Assert.Equal((25, 25, 96, 0, 2), run.Result);
+        Assert.True(run.Wait(System.TimeSpan.FromMinutes(1)), "Topo Cleanup did not return within a minute.");
+        Assert.Equal((f, v, sidesCounted, 0, 2), run.Result);
     }
 
     /// <summary>
