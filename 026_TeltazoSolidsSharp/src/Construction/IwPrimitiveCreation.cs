@@ -994,10 +994,18 @@ namespace Teltazo.SolidsSharp.Construction
                         pStartFaceArray.Add(pStartFace);
 
                         pHelper1.DeleteFaces(pStartFaceArray, false);
-                        // The face's edges went with it; an uncapped sweep's wire edges go too.
-                        for (int j = 0; j < pEdges.Size && !bCapEnds; ++j)
-                            brep.DeleteWireEdgeSimple(pEdges[j]);
+                        // The face's edges and vertices went with it; an uncapped sweep's wire
+                        // edges and their vertices go too, and nothing is left to sweep.
+                        if (!bCapEnds)
+                        {
+                            IwTArray<IwVertex> pWireVertices = brep.GetVerticesOfEdges(pEdges);
+                            foreach (IwEdge pEdge in pEdges)
+                                brep.DeleteEdge(pEdge);
+                            foreach (IwVertex pVertex in pWireVertices)
+                                brep.DeleteVertex(pVertex);
+                        }
                         pEdges.SetSize(0);
+                        pFaces.SetSize(0);
                         IwAssert.Fails();
                     }
                 }

@@ -154,10 +154,6 @@ namespace Teltazo.SolidsSharp.Construction
 
                 for (int i = 0; i < aFaces.Size; i++)
                 {
-                    // A face deleted before the sweep (a profile its rotation axis runs through)
-                    // is not swept.
-                    if (aFaces[i].IsDisposed)
-                        continue;
                     IwFace pCap = SweepFace(pBrep, pRegion, aFaces, aFaces[i], lRep, bLast && bClosed, aNewFaces);
                     if (pCap != null)
                         aNextFaces.Add(pCap);
