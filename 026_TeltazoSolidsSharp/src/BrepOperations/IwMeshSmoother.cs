@@ -12,10 +12,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
     {
         /// <summary>
         /// Smooths the non-lamina vertices in at most maxIterations passes. With optSurface the
-        /// vertex points are UV points of that surface: the neighbours are averaged in 3D and the
-        /// average is dropped back to UV. With optReferenceGeometry each new 3D point is moved to
-        /// the closest point of the reference geometry (kept when none is found within
-        /// convergeDistance times 1e6).
+        /// vertex points are UV points of that surface: the neighbours are averaged in UV, as the
+        /// paver's own SmoothSingleVertex averages them, and moves are measured on the surface.
+        /// With optReferenceGeometry each new 3D point is moved to the closest point of the
+        /// reference geometry (kept when none is found within convergeDistance times 1e6).
         /// </summary>
         public static void SmoothVertices(IwTArray<IwPolyVertex> vertices, double convergeDistance, int maxIterations,
             IwSurface optSurface, IwReferenceGeometryContainer optReferenceGeometry)
@@ -54,9 +54,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     continue;
                 IwVector3d sum = IwVector3d.Zero;
                 foreach (IwPolyEdge edge in edges)
-                    sum += ToModel(edge.EndPoint, optSurface);
+                    sum += edge.EndPoint;
                 IwVector3d current = ToModel(vertex.Point, optSurface);
-                IwVector3d target = sum / edges.Size;
+                IwVector3d target = ToModel(sum / edges.Size, optSurface);
                 double step = current.DistanceBetween(target);
                 if (step > maxStep)
                     target = current + (target - current) * (maxStep / step);

@@ -675,9 +675,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
         }
 
         /// <summary>
-        /// Straightens too sharp or too flat corners of the faces next to the paved faces (the
-        /// paved faces themselves, which the row was paved into, stay). True when a vertex was
-        /// moved.
+        /// Runs the corner pass over each face next to the paved faces, as PaveSingleRow runs it
+        /// over the row's new quads: a too sharp or too flat corner of that face's other
+        /// neighbours (the paved faces, which the row was paved into, stay) is straightened by a
+        /// tenth of that face's box. True when a vertex was moved.
         /// </summary>
         private bool AdjustForBadVertices(IwPavingRow row, IwTArray<IwPolyFace> faces)
         {
@@ -689,9 +690,15 @@ namespace Teltazo.SolidsSharp.BrepOperations
             {
                 if (face.IsDisposed)
                     continue;
-                bool adjusted;
-                AdjustAllVerticesToNotBeSoAcuteOrObtuse(face, paved, out adjusted);
-                moved |= adjusted;
+                IwTArray<IwPolyEdge> edges = new IwTArray<IwPolyEdge>();
+                face.GetPolyEdges(edges);
+                foreach (IwPolyEdge edge in edges)
+                {
+                    if (edge.IsLamina() || paved.Contains(edge.Radial.PolyFace))
+                        continue;
+                    AdjustAllVerticesToNotBeSoAcuteOrObtuse(edge.Radial.PolyFace, paved, out bool adjusted);
+                    moved |= adjusted;
+                }
             }
             return moved;
         }

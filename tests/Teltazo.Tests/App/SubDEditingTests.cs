@@ -635,13 +635,15 @@ public sealed class SubDEditingTests(MainWindowSession app)
 
     /// <summary>
     /// Topo Cleanup from its button on the four top faces of the box's 24-face cage (Subdivide
-    /// All): the faces are re-covered with quads and no message says that ids were broken.
+    /// All): the faces are re-covered with quads and no message says that ids were broken. The
+    /// new centre vertex lies on the box's axis, the region being symmetric about it (issue 105:
+    /// the smoothing dropped it 0.058 off).
     /// </summary>
     [Fact]
     public void TopoCleanupOfTheTopFacesOfASubdividedBoxKeepsTheIdsValid()
     {
         var boxes = new List<string>();
-        int faces = InEdit(boxes, () =>
+        var (faces, offAxis) = InEdit(boxes, () =>
         {
             VPGASubDObject sub = EditBox();
             UISubDModelingCommands.SubDSubdivideAll(null, null);
@@ -649,10 +651,11 @@ public sealed class SubDEditingTests(MainWindowSession app)
             PickFaces(sub, face => face.GetPoint().z > top - 1e-6);
             int picked = ((PolyFaceSelection)sub.SubDExec.CurrentSelection).GetSelectedFaces().Size;
             UISubDModelingCommands.SubDTopoCleanupCommand.Execute(null);
-            return picked;
+            return (picked, sub.SubDExec.ControlMesh.GetPolyVertices().Where(vertex => vertex.Point.z > 0).Min(vertex => System.Math.Sqrt(vertex.Point.x * vertex.Point.x + vertex.Point.y * vertex.Point.y)));
         });
 
         Assert.Equal(4, faces);
+        Assert.True(offAxis < 0.01, $"The centre vertex is {offAxis} off the axis.");
         Assert.DoesNotContain(boxes, box => box != null && box.StartsWith("Invalid UniqueID"));
     }
 
@@ -660,16 +663,22 @@ public sealed class SubDEditingTests(MainWindowSession app)
     /// Topo Cleanup from its button on six faces of the box's 24-face cage (Subdivide All) at
     /// once, the four top faces and the two upper faces of +x, on the Sub-D Box made from its
     /// panel: it returns within seconds and the cage stays one closed surface (no open edges,
-    /// V - E + F = 2). The cube's six faces come back as six quads, F24 V26 E96 (face sides
-    /// counted; issue 91); the flat boxes' as ten or eleven faces (issue 101: before, the paver
-    /// paved with quad size 0 and the button threw).
+    /// V - E + F = 2, no face of more than 6 sides). The cube's six faces come back as six quads,
+    /// F24 V26 E96 (face sides counted; issue 91); the flat boxes' as ten or eleven faces
+    /// (issue 101: before, the paver paved with quad size 0 and the button threw). With
+    /// allOfPlusX the four top faces and all four faces of +x. Issue 105: before, the paving
+    /// crossed itself from its second level, and 8 x 30 x 6 never returned, 40 x 20 x 4 threw
+    /// KeyNotFoundException and 50 x 12 x 6 left a 21-sided face.
     /// </summary>
     [Theory]
     [InlineData(10, 10, 10, 24, 26, 96)]
     [InlineData(20, 12, 6, 29, 30, 114)]
     [InlineData(24, 14, 6, 29, 30, 114)]
     [InlineData(20, 12, 8, 28, 30, 112)]
-    public void TopoCleanupOfSixFacesOfASubdividedBoxReturnsAClosedCage(double x, double y, double z, int f, int v, int sidesCounted)
+    [InlineData(8, 30, 6, 26, 27, 102)]
+    [InlineData(40, 20, 4, 29, 29, 112, true)]
+    [InlineData(50, 12, 6, 29, 30, 114, true)]
+    public void TopoCleanupOfSixFacesOfASubdividedBoxReturnsAClosedCage(double x, double y, double z, int f, int v, int sidesCounted, bool allOfPlusX = false)
     {
         // The program's UI thread is the test's: a clean-up that never returns shows as the wait running out.
         var run = System.Threading.Tasks.Task.Run(() => InEdit(new List<string>(), () =>
@@ -678,15 +687,15 @@ public sealed class SubDEditingTests(MainWindowSession app)
             UISubDModelingCommands.SubDSubdivideAll(null, null);
             double top = sub.SubDExec.ControlMesh.GetPolyFaces().Max(face => face.GetPoint().z);
             double right = sub.SubDExec.ControlMesh.GetPolyFaces().Max(face => face.GetPoint().x);
-            PickFaces(sub, face => face.GetPoint().z > top - 1e-6 || (face.GetPoint().x > right - 1e-6 && face.GetPoint().z > z / 2));
+            PickFaces(sub, face => face.GetPoint().z > top - 1e-6 || (face.GetPoint().x > right - 1e-6 && (allOfPlusX || face.GetPoint().z > z / 2)));
             UISubDModelingCommands.SubDTopoCleanupCommand.Execute(null);
             IwPolyBrep cage = sub.SubDExec.ControlMesh;
             int sides = cage.GetPolyFaces().Sum(face => face.GetNumberOfPolyEdges());
-            return (Faces(sub), cage.GetPolyVertices().Size, sides, OpenEdges(sub), cage.GetPolyVertices().Size - sides / 2 + Faces(sub));
+            return (Faces(sub), cage.GetPolyVertices().Size, sides, OpenEdges(sub), cage.GetPolyVertices().Size - sides / 2 + Faces(sub), cage.GetPolyFaces().Max(face => face.GetNumberOfPolyEdges()) <= 6);
         }));
 
         Assert.True(run.Wait(System.TimeSpan.FromMinutes(1)), "Topo Cleanup did not return within a minute.");
-        Assert.Equal((f, v, sidesCounted, 0, 2), run.Result);
+        Assert.Equal((f, v, sidesCounted, 0, 2, true), run.Result);
     }
 
     /// <summary>
