@@ -685,6 +685,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
             HashSet<IwPolyFace> paved = new HashSet<IwPolyFace>();
             foreach (IwPolyFace face in faces)
                 paved.Add(face);
+            // Each neighbour once, though it may share more than one edge with the paved faces.
+            HashSet<IwPolyFace> visited = new HashSet<IwPolyFace>(paved);
             bool moved = false;
             foreach (IwPolyFace face in faces)
             {
@@ -694,7 +696,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 face.GetPolyEdges(edges);
                 foreach (IwPolyEdge edge in edges)
                 {
-                    if (edge.IsLamina() || paved.Contains(edge.Radial.PolyFace))
+                    if (edge.IsLamina() || !visited.Add(edge.Radial.PolyFace))
                         continue;
                     AdjustAllVerticesToNotBeSoAcuteOrObtuse(edge.Radial.PolyFace, paved, out bool adjusted);
                     moved |= adjusted;
