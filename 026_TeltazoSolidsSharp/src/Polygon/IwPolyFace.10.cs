@@ -49,18 +49,20 @@ namespace Teltazo.SolidsSharp.Polygon
         }
 
         /// <summary>
-        /// Fills rVertices with the start vertex of each edge of the face, loop by loop.
+        /// Fills rVertices with the face's distinct vertices, loop by loop: a vertex that the face
+        /// passes twice is listed once, so fewer vertices than edges tell of such a face.
         /// </summary>
         public void GetPolyVertices(IwTArray<IwPolyVertex> rVertices)
         {
             rVertices.ReSet();
             foreach (IwPolyEdge pEdge in GetPolyEdges())
-                rVertices.Add(pEdge.StartVertex);
+                if (!rVertices.Contains(pEdge.StartVertex))
+                    rVertices.Add(pEdge.StartVertex);
         }
 
         /// <summary>
-        /// Same result as GetPolyVertices, but walks the loops' circular edge lists directly
-        /// instead of gathering the edges into a temporary array first.
+        /// The start vertex of each edge, as GetPolyVertices gives them for a face that passes no
+        /// vertex twice, walking the loops' circular edge lists directly with no repeat test.
         /// </summary>
         public void GetPolyVerticesFaster(IwTArray<IwPolyVertex> rVertices)
         {
