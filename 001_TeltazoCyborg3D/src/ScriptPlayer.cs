@@ -397,7 +397,7 @@ namespace Teltazo.Cyborg3D
                         AbstractGeomObject geomObj = Global.CurrentEditingObject;
                         AbstractSubObjectCommand cmd = geomObj.AbsExecutive.CommandStack.CurrentCommand;
                         VPGASubDObject subD = geomObj as VPGASubDObject;
-                        if (subD != null)
+                        if (subD != null && cmd != null)
                         {
                             IwPolyBrep oldMesh = subD.SubDExec.ControlMesh.CopyWithStream();
                             // Only the first snapshot per command is kept. Undoing the same
@@ -615,6 +615,8 @@ namespace Teltazo.Cyborg3D
 
                 GlobalFramework.UICallback.SetEditingObject(subD, false);
             }
+
+            if (SubD == null) return;
 
             PopulateCommandStackDisplay();
             SubD.Invalidate(SubDInvalidationFlags);
