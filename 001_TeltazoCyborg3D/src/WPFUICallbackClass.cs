@@ -828,11 +828,10 @@ namespace Teltazo.Cyborg3D
             backgroundWorker.WorkerSupportsCancellation = true;
             backgroundWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(bw_RunJobCompleted);
             backgroundWorker.ProgressChanged += new ProgressChangedEventHandler(bw_ProgressChanged);
-            backgroundWorker.RunWorkerAsync(userData);
-            // The flag is cleared after RunWorkerAsync. When this runs on the UI thread that is
-            // still safe, because the completion event is queued to this same thread and cannot
-            // run until the loop below pumps it.
+            // The flag is cleared before RunWorkerAsync, so a completion that arrives before the
+            // loop below starts is not overwritten.
             RunJobCompleted = false;
+            backgroundWorker.RunWorkerAsync(userData);
             System.Windows.Controls.Button temp = new System.Windows.Controls.Button();
             // The caller is blocked here until bw_RunJobCompleted sets RunJobCompleted. Each empty
             // Invoke at Background priority lets the dispatcher first run all pending work of
@@ -1228,7 +1227,7 @@ namespace Teltazo.Cyborg3D
 
         public override Stream GetResourceStream(string resourcePath)
         {
-            return this.GetType().Assembly.GetManifestResourceStream($@"pack://application:,,,/Cyborg3D;component/Resources/bevel_16.png");
+            return this.GetType().Assembly.GetManifestResourceStream(resourcePath);
         }
 
         public override void ClearKey()

@@ -1709,7 +1709,7 @@ namespace Teltazo.Cyborg3D
 
         public override Stream GetResourceStream(string resourcePath)
         {
-            return GetType().Assembly.GetManifestResourceStream("avares://PowerSurfacingStudio/Resources/bevel_16.png");
+            return GetType().Assembly.GetManifestResourceStream(resourcePath);
         }
 
         public override void ClearKey()
