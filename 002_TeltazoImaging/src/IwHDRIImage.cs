@@ -608,9 +608,9 @@ namespace Teltazo.Imaging
                 newHei = numScanlines / 2;
                 ds = new IwVector4f[newWid * newHei];
                 int num_cores = Environment.ProcessorCount;
-                // Chunks cover source columns, so two chunks can write the same target pixel when
-                // a boundary splits a column pair.
-                var rangePartitioner = System.Collections.Concurrent.Partitioner.Create(0, newWid * 2, Math.Max(1, newWid * 2 / num_cores));
+                // Chunks cover source columns; the chunk size is even, so no boundary splits a
+                // column pair and each target pixel is written by one chunk only.
+                var rangePartitioner = System.Collections.Concurrent.Partitioner.Create(0, newWid * 2, Math.Max(1, newWid / num_cores) * 2);
                 System.Threading.Tasks.Parallel.ForEach(
                     rangePartitioner,
                     (range) =>
@@ -864,9 +864,9 @@ namespace Teltazo.Imaging
                 polarAngle = 360 + polarAngle;
             }
             double bb = polarAngle / 360.0;
-            // A vector along -Z or at exactly 360 degrees gives index equal to the height or
-            // width, past the last row or column.
-            var scanline = (int)(aa * NumberOfScanlines);
+            // A vector along -Z is held on the last row; one at exactly 360 degrees gives index
+            // equal to the width, past the last column.
+            var scanline = Math.Min((int)(aa * NumberOfScanlines), NumberOfScanlines - 1);
             var pixel = (int)(bb * WidthOfScanLine);
             var pix = GetFullColorPixel(pixel, scanline);
 
