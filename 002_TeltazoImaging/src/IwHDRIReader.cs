@@ -62,15 +62,15 @@ namespace Teltazo.Imaging
                 }
             } while (index != dataLength);
 
-            // The buffer is treated as planar: all first bytes, then all second bytes, and so on.
-            // For 3 pixels, pixel 1 takes bytes 1, 4, 7 and 10.
+            // The buffer is interleaved: four consecutive bytes per pixel.
+            // For 3 pixels, pixel 1 takes bytes 4, 5, 6 and 7.
             int pixelIndex = 0;
             for (int i = 0; i < numberOfPixels; i++)
             {
-                rgbe[pixelIndex + startIndex].x = Convert.ToInt32(data[i]);
-                rgbe[pixelIndex + startIndex].y = Convert.ToInt32(data[i + numberOfPixels]);
-                rgbe[pixelIndex + startIndex].z = Convert.ToInt32(data[i + 2 * numberOfPixels]);
-                rgbe[pixelIndex + startIndex].w = Convert.ToInt32(data[i + 3 * numberOfPixels]);
+                rgbe[pixelIndex + startIndex].x = Convert.ToInt32(data[4 * i]);
+                rgbe[pixelIndex + startIndex].y = Convert.ToInt32(data[4 * i + 1]);
+                rgbe[pixelIndex + startIndex].z = Convert.ToInt32(data[4 * i + 2]);
+                rgbe[pixelIndex + startIndex].w = Convert.ToInt32(data[4 * i + 3]);
                 ++pixelIndex;
             }
             return true;
@@ -310,23 +310,25 @@ namespace Teltazo.Imaging
                 for (scanLineIndex = 0; scanLineIndex < numScanlines; scanLineIndex++)
                 {
                     // A scanline not starting with 2,2 and a blue byte below 128 is old-style
-                    // data; the four bytes already read become pixel 0 and the rest is read flat.
+                    // data; the four bytes already read become the scanline's first pixel and the
+                    // rest is read flat.
                     if (!ReadRGBE(binaryStream, rgbeVector) ||
                         rgbeVector[cRedChannel] != cRLEMarker ||
                         rgbeVector[cGreenChannel] != cRLEMarker ||
                         (rgbeVector[cBlueChannel] & cScanlineMask) != 0)
                     {
-                        data[0].x = rgbeVector[cRedChannel];
-                        data[0].y = rgbeVector[cGreenChannel];
-                        data[0].z = rgbeVector[cBlueChannel];
-                        data[0].w = rgbeVector[cExponent];
+                        int start = scanLineIndex * widthOfScanline;
+                        data[start].x = rgbeVector[cRedChannel];
+                        data[start].y = rgbeVector[cGreenChannel];
+                        data[start].z = rgbeVector[cBlueChannel];
+                        data[start].w = rgbeVector[cExponent];
 
-                        if (!ReadPixels(binaryStream, numScanlinesBytes - 1, data, 1))
+                        if (!ReadPixels(binaryStream, numScanlinesBytes - start - 1, data, start + 1))
                         {
                             return ReturnStatus.Failure;
                         }
 
-                        return ReturnStatus.Success;
+                        break;
                     }
 
                     // The encoded width is blue*256 + exponent. For width 1024 the bytes are 4 and
