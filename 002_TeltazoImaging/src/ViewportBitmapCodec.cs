@@ -87,22 +87,22 @@ public static class ViewportBitmapCodec
                 settings.Format = MagickFormat.Tga;
             using var image = new MagickImage(stream, settings);
             using var pixels = image.GetPixels();
-            // Exported BGRA bytes are copied as-is into a bitmap marked premultiplied.
+            // Exported BGRA bytes are straight alpha, so they are copied into an unpremultiplied
+            // bitmap and then converted to premultiplied.
             byte[] data = pixels.ToByteArray(PixelMapping.BGRA);
             var decoded = new SKBitmap(checked(new SKImageInfo(
                 (int)image.Width,
                 (int)image.Height,
                 SKColorType.Bgra8888,
-                SKAlphaType.Premul)));
+                SKAlphaType.Unpremul)));
             try
             {
                 data.AsSpan().CopyTo(decoded.GetPixelSpan());
-                return decoded;
+                return CopyBgra(decoded);
             }
-            catch
+            finally
             {
                 decoded.Dispose();
-                throw;
             }
         }
         catch (MagickException exception)
