@@ -105,10 +105,10 @@ namespace Teltazo.AvaloniaUI
                     {
                         // An edge hit snaps to the nearest point on its curve, found by closest
                         // parameter then evaluation at that parameter.
-                        var par = edgeHit.Curve.ClosestPoint(selPnt.ClosestPointOnObject);
+                        var par = edgeHit.Curve.ClosestPoint(this.SketchObject.NodePlacement.Invert().TransformPoint(selPnt.ClosestPointOnObject));
                         IwVector3d ptClosest = new IwVector3d(); ;
                         edgeHit.Curve.EvaluatePoint(par, out ptClosest);
-                        selPnt.ClosestPointOnObject = ptClosest;
+                        selPnt.ClosestPointOnObject = this.SketchObject.NodePlacement.TransformPoint(ptClosest);
                     }
                 }
             }
