@@ -1392,9 +1392,9 @@ namespace Teltazo.AvaloniaUI
             {
                 if (disposing)
                 {
-                    // Only the hovered brep is disposed here; everything else is handled by the
-                    // base class.
-                    HoveredBrepObject?.Dispose();
+                    // The hovered brep belongs to the model, so only the reference to it is
+                    // dropped here; everything else is handled by the base class.
+                    HoveredBrepObject = null;
                 }
 
                 base.Dispose(disposing);
