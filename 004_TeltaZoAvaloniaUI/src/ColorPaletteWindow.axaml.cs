@@ -318,7 +318,8 @@ namespace Teltazo.AvaloniaUI
                 // it as a program.
                 Process.Start(new ProcessStartInfo(UserColorsDirectoryPath) { UseShellExecute = true });
             }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is InvalidOperationException)
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is InvalidOperationException
+                || ex is System.ComponentModel.Win32Exception)
             {
                 ShowPaletteFileError("open", ex.Message);
             }
