@@ -526,7 +526,8 @@ namespace Teltazo.AvaloniaUI {
             if (itemId is null ||
                 targetItem?.Tag is not RibbonEditorNode target ||
                 !TryFindRibbonItem(itemId, out RibbonControlRowDefinition sourceRow, out RibbonItemDefinition item) ||
-                !TryGetRibbonDropDestination(target, targetItem, e.GetPosition(targetItem), true, out RibbonControlRowDefinition destinationRow, out int destinationIndex)) {
+                !TryGetRibbonDropDestination(target, targetItem, e.GetPosition(targetItem), true, out RibbonControlRowDefinition destinationRow, out int destinationIndex) ||
+                IsRibbonRowInsideItem(item, destinationRow)) {
                 e.DragEffects = Avalonia.Input.DragDropEffects.None;
                 e.Handled = true;
                 return;
@@ -551,6 +552,25 @@ namespace Teltazo.AvaloniaUI {
             RefreshRibbonLayout(item.Id);
             e.DragEffects = Avalonia.Input.DragDropEffects.Move;
             e.Handled = true;
+        }
+
+        private static bool IsRibbonRowInsideItem(RibbonItemDefinition item, RibbonControlRowDefinition row) {
+            if (item?.Kind != RibbonItemKind.Popup) {
+                return false;
+            }
+
+            foreach (RibbonControlRowDefinition popupRow in item.PopupRows ?? new List<RibbonControlRowDefinition>()) {
+                if (ReferenceEquals(popupRow, row)) {
+                    return true;
+                }
+
+                foreach (RibbonItemDefinition child in popupRow?.Items ?? new List<RibbonItemDefinition>()) {
+                    if (IsRibbonRowInsideItem(child, row)) {
+                        return true;
+                    }
+                }
+            }
+            return false;
         }
 
         /// <summary>
@@ -627,6 +647,9 @@ namespace Teltazo.AvaloniaUI {
 
             if (target.Kind == RibbonEditorNodeKind.Row) {
                 destinationRow = target.Row;
+                if (destinationRow is not null) {
+                    destinationRow.Items ??= new List<RibbonItemDefinition>();
+                }
                 destinationIndex = destinationRow?.Items?.Count ?? 0;
                 return destinationRow is not null;
             }
@@ -651,7 +674,7 @@ namespace Teltazo.AvaloniaUI {
             }
 
             if (rows.Count == 0) {
-                return false;
+                return !createRow;
             }
 
             destinationRow = rows[^1];
