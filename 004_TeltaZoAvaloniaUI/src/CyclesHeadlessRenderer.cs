@@ -55,6 +55,7 @@ internal static class CyclesHeadlessRenderer
         // files; the finally block deletes it.
         var assetDirectory = Path.Combine(Path.GetTempPath(), "PowerSurfacingRender", Path.GetRandomFileName());
         Directory.CreateDirectory(assetDirectory);
+        Process? process = null;
         try
         {
             await Task.Run(() => snapshot.Write(assetDirectory, token), token);
@@ -71,7 +72,7 @@ internal static class CyclesHeadlessRenderer
             startInfo.Environment[Teltazo.Rendering.CyclesEventServer.PipeNameEnvironmentVariable] = pipeName;
             startInfo.Environment[Teltazo.Rendering.CyclesEventServer.SceneDirectoryEnvironmentVariable] = assetDirectory;
             startInfo.Environment[Teltazo.Rendering.CyclesEventServer.PipeTransportEnvironmentVariable] = "1";
-            var process = new Process { StartInfo = startInfo };
+            process = new Process { StartInfo = startInfo };
             process.Start();
             var connectTask = server.WaitForClientAsync(30000, token);
             var exitTask = process.WaitForExitAsync(token);
@@ -204,7 +205,15 @@ internal static class CyclesHeadlessRenderer
                 return File.Exists(path) ? path : null;
             }
         }
-        finally { try { Directory.Delete(assetDirectory, true); } catch { } }
+        finally
+        {
+            if (process != null)
+            {
+                try { if (!process.HasExited) process.Kill(true); } catch { }
+                process.Dispose();
+            }
+            try { Directory.Delete(assetDirectory, true); } catch { }
+        }
     }
 
     private static async Task<JsonDocument> ReadMessage(Stream pipe, CancellationToken token)
