@@ -634,7 +634,7 @@ namespace Teltazo.AvaloniaUI
 										// For example, 40 objects on 8 cores gives chunks of 5.
 										// Math.Max keeps the chunk size at least 1 when there are
 										// fewer objects than cores.
-										Parallel.ForEach(Partitioner.Create(0, ebosSize, Math.Max(1, ebosSize / coreCount)), (range, loopState) =>
+										if (ebosSize > 0) Parallel.ForEach(Partitioner.Create(0, ebosSize, Math.Max(1, ebosSize / coreCount)), (range, loopState) =>
 										{
 											for (int i = range.Item1, iEnd = range.Item2; i < iEnd; i++)
 											{
