@@ -689,12 +689,16 @@ public partial class MaterialColorReflectivityEditor : UserControl
     private void PushPropertyEdit(string label, IReadOnlyList<MaterialEditorValues.Snapshot> before, IReadOnlyList<MaterialEditorValues.Snapshot> after)
     {
         // Undo and redo restore the snapshots in their captured order and refresh whatever
-        // selection is current, so the panel matches the restored values.
+        // selection is current, so the panel matches the restored values. The materials edited
+        // at push time are the ones journaled and notified.
+        var targets = _definitions.ToArray();
         void Restore(IReadOnlyList<MaterialEditorValues.Snapshot> snapshots)
         {
-            using var edit = DiagnosticMaterialJournal.Begin(_definitions, label);
+            using var edit = DiagnosticMaterialJournal.Begin(targets, label);
             for (int i = 0; i < snapshots.Count; i++) snapshots[i].Restore();
-            RefreshEditedMaterials();
+            SetMaterials(_definitions);
+            foreach (var target in targets) target.NotifyChanged();
+            Global.RepaintAllViews();
             edit?.Complete();
         }
         PushAction?.Invoke(new MaterialEditAction(label, () => Restore(before), () => Restore(after)));
