@@ -42,6 +42,8 @@ public partial class MaterialQuickSettingsWindow : ApplicationWindow
     private bool initializingOptionSelections;
     private bool updatingIor;
     private bool applyIor;
+    private object? initialRoughnessSelection;
+    private bool applyRoughness;
 
     public MaterialQuickSettingsWindow(IEnumerable<IwMaterial> materials)
     {
@@ -145,6 +147,7 @@ public partial class MaterialQuickSettingsWindow : ApplicationWindow
         // With selectDefaults false, lists are enabled or disabled for the common type, but the
         // selections just made are kept.
         UpdateMaterialTypeDependentSelections(selectDefaults: false);
+        initialRoughnessSelection = roughnessListBox.SelectedItem;
 
         if (materialDefinitions.Count > 1)
             Title = $"Quick Material Settings ({materialDefinitions.Count} Materials)";
@@ -809,6 +812,7 @@ public partial class MaterialQuickSettingsWindow : ApplicationWindow
         if (!floorReflectivenessLocked)
             SelectOption(reflectivenessListBox, IwMaterialPresets.GetClosestReflectiveness(reflectiveness));
         SelectOption(roughnessListBox, IwMaterialPresets.GetClosestRoughness(roughness));
+        applyRoughness = true;
     }
 
     private static void SelectOption<T>(ListBox listBox, T value)
@@ -877,8 +881,10 @@ public partial class MaterialQuickSettingsWindow : ApplicationWindow
             // A disabled box (Hair, OrenNayar, or no materials) never writes the IOR.
             if (applyIor && iorNumberBox.IsEnabled && iorNumberBox.Value.HasValue)
                 definition.IndexOfRefraction = iorNumberBox.Value.Value;
-            // No selection means mixed or not chosen, and roughness stays as it is.
-            if (selectedRoughness is not null)
+            // No selection means mixed or not chosen, and roughness stays as it is. The preset
+            // shown at startup is written only after a type pick or a different choice.
+            if (selectedRoughness is not null
+                && (applyRoughness || !ReferenceEquals(selectedRoughness, initialRoughnessSelection)))
                 definition.RoughnessFactor = IwMaterialPresets.GetValue(selectedRoughness.Value);
             definition.NotifyChanged();
         }

@@ -374,6 +374,35 @@ public sealed class MainWindowTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// Materials ▸ New Material (its Quick Settings closed), the new material made a plastic of
+    /// roughness 0.3, between the Smooth and Medium presets, and Quick Settings applied with
+    /// nothing chosen: the roughness stays 0.3.
+    /// </summary>
+    [Fact]
+    public void QuickSettingsAppliedWithNoChoiceKeepsTheRoughness()
+    {
+        double roughness = app.RunInNewDocument(() =>
+        {
+            var materials = (MaterialViewer)GlobalCore.UICallback.MaterialViewerWindow;
+            void Click(string content) => materials.GetLogicalDescendants().OfType<Button>().Single(button => button.Content as string == content)
+                .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            var before = Global.OpenContext.MaterialContainer.GetAllMaterials().ToList();
+            using (Window.WindowOpenedEvent.AddClassHandler(typeof(MaterialQuickSettingsWindow), (window, _) => Dispatcher.UIThread.Post(((Window)window).Close)))
+                Click("New Material");
+            IwMaterialDefinition definition = Global.OpenContext.MaterialContainer.GetAllMaterials().Except(before).Single().MaterialDef;
+            definition.MaterialType = IwMaterialType.Plastic;
+            definition.RoughnessFactor = 0.3;
+            using (Window.WindowOpenedEvent.AddClassHandler(typeof(MaterialQuickSettingsWindow), (window, _) => Dispatcher.UIThread.Post(() =>
+                ((Window)window).GetLogicalDescendants().OfType<Button>().Single(button => button.Content as string == "Apply")
+                    .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent)))))
+                Click("Quick Settings...");
+            return definition.RoughnessFactor ?? double.NaN;
+        });
+
+        Assert.Equal(0.3, roughness);
+    }
+
+    /// <summary>
     /// The Viewing tab's Top, then Right a moment later, then one Undo View: the view is Top's again.
     /// </summary>
     [Fact]
