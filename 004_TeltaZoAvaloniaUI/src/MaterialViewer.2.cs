@@ -50,7 +50,7 @@ public partial class MaterialViewer : ToolWindow
         border.PointerEntered += MaterialThumbnail_MouseEnter;
         border.PointerExited += MaterialThumbnail_MouseLeave;
         // Two separate handlers route right presses to selection and left presses to drag
-        // tracking. Both are bubble handlers that skip handled events.
+        // tracking. Both are bubble handlers; the left one also sees presses the button handled.
         button.AddHandler(InputElement.PointerPressedEvent, (s, e) =>
         {
             if (e.GetCurrentPoint(null).Properties.IsRightButtonPressed) MaterialThumbnail_PreviewMouseRightButtonDown(s, e);
@@ -58,7 +58,7 @@ public partial class MaterialViewer : ToolWindow
         button.AddHandler(InputElement.PointerPressedEvent, (s, e) =>
         {
             if (e.GetCurrentPoint(null).Properties.IsLeftButtonPressed) MaterialThumbnail_PreviewMouseLeftButtonDown(s, e);
-        }, RoutingStrategies.Bubble, false);
+        }, RoutingStrategies.Bubble, true);
         button.AddHandler(InputElement.PointerReleasedEvent, MaterialThumbnail_PreviewMouseLeftButtonUp, RoutingStrategies.Bubble, false);
         button.AddHandler(InputElement.PointerMovedEvent, MaterialThumbnail_PreviewMouseMove, RoutingStrategies.Bubble, false);
         button.ContextMenu = CreateMaterialContextMenu(material);
