@@ -45,12 +45,12 @@ namespace Teltazo.AvaloniaUI
             if (!browser.ShowDialog().GetValueOrDefault())
                 return;
 
-            // Preview thumbnails are keyed by module path and display name, ignoring case, and the
+            // Preview thumbnails are keyed by module path and material name, ignoring case, and the
             // first entry wins when keys repeat. Entries without a thumbnail are dropped, so a
             // material with no preview simply finds no key later.
             var selectedMaterials = browser.SelectedMaterials
                 .Where(entry => !string.IsNullOrWhiteSpace(entry.ThumbnailPath))
-                .GroupBy(entry => GetMdlMaterialKey(entry.ModulePath, entry.DisplayName), StringComparer.OrdinalIgnoreCase)
+                .GroupBy(entry => GetMdlMaterialKey(entry.ModulePath, entry.MaterialName), StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(group => group.Key, group => group.First().ThumbnailPath, StringComparer.OrdinalIgnoreCase);
             // When individual materials were picked, one request is made per module, carrying the
             // distinct material names. Otherwise each selected file becomes a request with a null
