@@ -104,6 +104,10 @@ namespace Teltazo.AvaloniaUI
                     }
                     return retVal;
                 }
+                if (targetType == typeof(double) || targetType == typeof(double?))
+                {
+                    return distance;
+                }
             }
             catch
             {
@@ -111,7 +115,7 @@ namespace Teltazo.AvaloniaUI
                 // a binding error.
                 return null;
             }
-            // Any target type other than int? gives null even when parsing succeeds.
+            // Any target type other than int?, double or double? gives null even when parsing succeeds.
             return null;
         }
 
