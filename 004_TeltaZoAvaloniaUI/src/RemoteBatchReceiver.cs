@@ -169,7 +169,10 @@ internal sealed class RemoteBatchReceiver : IAsyncDisposable
                     {
                         try
                         {
+                            var previous = statuses[index].State;
                             statuses[index] = await queue.CheckRemoteJobAsync(jobs[index], cancel);
+                            if (previous != RenderJobState.Done && statuses[index].State == RenderJobState.Done)
+                                ready.Writer.TryWrite(index);
                         }
                         catch (InvalidOperationException failure)
                         {
@@ -246,7 +249,7 @@ internal sealed class RemoteBatchReceiver : IAsyncDisposable
                 {
                     path = await queue.DownloadResultAsync(jobs[item], statuses[item], stop.Token);
                 }
-                catch (FileNotFoundException)
+                catch (FileNotFoundException missing)
                 {
                     // A missing remote image turns the job into Failed. Because the item is no
                     // longer Done, it is skipped when read again.
@@ -254,7 +257,8 @@ internal sealed class RemoteBatchReceiver : IAsyncDisposable
                     {
                         State = RenderJobState.Failed, Message = "Rendered image is missing on remote machine."
                     };
-                    ready.Writer.TryWrite(item);
+                    if (!ready.Writer.TryWrite(item))
+                        Fail(missing);
                     Report();
                     continue;
                 }

@@ -80,4 +80,36 @@ public sealed class OtherRendererTests
         Assert.True(File.Exists(result.MultilayerExrPath));
         Assert.True(File.Exists(result.ManifestPath));
     }
+
+    /// <summary>
+    /// A frame job queued in a remote render queue, a worker's part played here (the job's image
+    /// written and its status set Done): the batch receiver the remote animation and turntable
+    /// renderers wait on hands back the downloaded image.
+    /// </summary>
+    [Fact]
+    public async Task RemoteBatchReceiverHandsBackTheImageOfAFinishedJob()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "VpgaRemoteQueue_" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var queue = new RenderQueue(root);
+            queue.Initialize();
+            var job = new CyclesJob { Name = "Frame 1", Engine = "CYCLES_DIRECT", Width = 144, Height = 80, Samples = 1 };
+            await queue.SubmitAsync(job, null);
+            string directory = queue.JobDirectory(job.Id);
+            Directory.CreateDirectory(Path.Combine(directory, "output"));
+            File.WriteAllBytes(Path.Combine(directory, "output", "Frame.png"), [1, 2, 3]);
+            RenderQueue.WriteJson(Path.Combine(directory, "status.json"),
+                new RenderStatus { State = RenderJobState.Done, Percent = 100, Result = "output/Frame.png" });
+
+            await using var receiver = new RemoteBatchReceiver(queue, [job], Path.Combine(root, "results"), _ => { }, CancellationToken.None);
+            string image = await receiver.ReceiveAsync(0, CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(30));
+
+            Assert.Equal([1, 2, 3], File.ReadAllBytes(image));
+        }
+        finally
+        {
+            Directory.Delete(root, true);
+        }
+    }
 }
