@@ -100,8 +100,9 @@ internal sealed class RenderPostProcessorSession : IDisposable
     }
     catch (OperationCanceledException)
     {
-      // After a cancel the worker stays alive, but its late reply can still be waiting on stdout
-      // for the next request to read.
+      // After a cancel the worker is dropped, since its late reply could otherwise be waiting on
+      // stdout for the next request to read.
+      StopWorker();
       throw;
     }
     catch
