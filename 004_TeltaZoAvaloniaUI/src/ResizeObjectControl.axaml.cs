@@ -195,9 +195,9 @@ namespace Teltazo.AvaloniaUI
 
 			// Each ratio scales an axis by new size over current size, about the origin, with axes
 			// aligned to X and Y.
-			double xratio = m_newXLength.DistanceInUnits / m_CurrentX;
-			double yratio = m_newYLength.DistanceInUnits / m_CurrentY;
-			double zratio = m_newZLength.DistanceInUnits / m_CurrentZ;
+			double xratio = m_CurrentX != 0.0 ? m_newXLength.DistanceInUnits / m_CurrentX : 1.0;
+			double yratio = m_CurrentY != 0.0 ? m_newYLength.DistanceInUnits / m_CurrentY : 1.0;
+			double zratio = m_CurrentZ != 0.0 ? m_newZLength.DistanceInUnits / m_CurrentZ : 1.0;
 			scaleVec = new IwVector3d(xratio, yratio, zratio);
 			scaleXform.Scale = scaleVec;
 			cmd.Transform = scaleXform;
