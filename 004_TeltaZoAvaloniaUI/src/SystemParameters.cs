@@ -17,8 +17,8 @@ public static class SystemParameters
     /// Converts pixels to device-independent units, e.g. 2560 px at scale 2.0 gives 1280; with no
     /// primary screen, 1280.
     /// </summary>
-    public static double PrimaryScreenWidth => Primary?.Bounds.Width / Primary.Scaling ?? 1280;
-    public static double PrimaryScreenHeight => Primary?.Bounds.Height / Primary.Scaling ?? 800;
+    public static double PrimaryScreenWidth => Primary?.Bounds.Width / Primary?.Scaling ?? 1280;
+    public static double PrimaryScreenHeight => Primary?.Bounds.Height / Primary?.Scaling ?? 800;
     public static Rect WorkArea
     {
         get
