@@ -163,9 +163,8 @@ namespace Teltazo.VPGATopLevelObjects.ObjectLevel
                                                 else
                                                     Add3DTrimCurves(iwFace, swSurface);
                                                 // On failure the body is released and rebuilt with
-                                                // 3D trim loops instead of UV loops. The continue
-                                                // means that sheets from the retried body are never
-                                                // collected and never counted.
+                                                // 3D trim loops instead of UV loops. Sheets from the
+                                                // retried body are then collected and counted below.
                                                 if (!convertedBody.CreateTrimmedSurface())
                                                 {
                                                     IwAssert.Fails("Failed to create trimmed surface");
@@ -177,9 +176,7 @@ namespace Teltazo.VPGATopLevelObjects.ObjectLevel
 
                                                     Add3DTrimCurves(iwFace, swSurface);
                                                     convertedBody.CreateTrimmedSurface();
-                                                    continue;
                                                 }
-                                                else
                                                 {
                                                     // Collects every sheet body of the trimmed result.
                                                     // The loop stops at the first null index, and the
@@ -655,8 +652,8 @@ namespace Teltazo.VPGATopLevelObjects.ObjectLevel
                 }
             }
 
-            // These buffers are sized from the original curve. A line reports its own knot count
-            // and 2 points, which can be fewer than its degree-3 rebuild produces.
+            // These buffers are first sized from the original curve, and are sized again below
+            // from the B-spline that is actually written.
             double[] curveInt = new double[numKnots];
             double[] curveReal = new double[numCPs * 3];
 
@@ -677,6 +674,9 @@ namespace Teltazo.VPGATopLevelObjects.ObjectLevel
                 double[] knots = new double[numOfKnots];
                 nurbs.GetKnotsExpert(0, numOfKnots - 1, knots);
                 int numOfCPs = nurbs.NumberControlPoints;
+                numCPs = numOfCPs;
+                curveInt = new double[numOfKnots];
+                curveReal = new double[numCPs * 3];
                 periodic = (nurbs.IsPeriodic()) ? 1 : 0;
 
                 // Knot count minus control-point count gives the order. For example, 8 knots and 4
@@ -718,7 +718,7 @@ namespace Teltazo.VPGATopLevelObjects.ObjectLevel
             }
             int sizeInt = 4;
             // The buffer holds 4 header values, then the knots, then the points as xyz triples. It
-            // is sized from the pre-conversion counts.
+            // is sized from the converted counts.
             double[] curveData = new double[4 + curveInt.Length + (numCPs * 3)];
             double periodicAsDouble = 0;
             // The periodic flag is taken from the original curve, not from the converted B-spline.
@@ -797,6 +797,8 @@ namespace Teltazo.VPGATopLevelObjects.ObjectLevel
                     double[] knots = new double[numOfKnots];
                     nurbs.GetKnotsExpert(0, numOfKnots - 1, knots);
                     int numOfCPs = nurbs.NumberControlPoints;
+                    curveInt = new double[numOfKnots];
+                    curveReal = new double[numOfCPs * 2];
                     periodic = (nurbs.IsPeriodic()) ? 1 : 0;
 
                     numOfKnots = numOfKnots - numOfCPs + periodic;
