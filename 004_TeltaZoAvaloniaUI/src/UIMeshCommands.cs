@@ -1168,7 +1168,7 @@ namespace Teltazo.AvaloniaUI
 		/// <summary>
 		/// Two independent routes enable the command. One is a non-empty selection on an unlocked
 		/// edited mesh. The other is a single selected face group whose implicit surface is a plane
-		/// or cylinder. The second route can enable the command even when no mesh is being edited.
+		/// or cylinder. The second route also needs a mesh to be edited.
 		/// </summary>
 		private static void CanExecuteSelectedMeshFacesOrFaceGroupCmd(Object sender, CanExecuteRoutedEventArgs e)
 		{
@@ -1197,7 +1197,7 @@ namespace Teltazo.AvaloniaUI
 				{
 					var vpgaMeshRegion = selObjs.FirstElement as VPGAMeshFaceGroupObject;
 
-					if (null != vpgaMeshRegion)
+					if ((null != vpgaMeshRegion) && (null != MeshObject))
 					{
 						ImplicitSurfaceDefinition surfaceDef = vpgaMeshRegion.GetMeshFaceGroup().ImplicitSurface;
 

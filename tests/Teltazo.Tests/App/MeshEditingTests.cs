@@ -330,6 +330,30 @@ public sealed class MeshEditingTests(MainWindowSession app)
         Assert.Equal(1, Math.Abs(fit.Axis.Dot(new IwVector3d(-1, 0, 2) / Math.Sqrt(5))), 6);
     }
 
+    /// <summary>
+    /// A flat grid's Planar group fitted (its mesh's edit then ended), and its face-group object
+    /// alone selected, as picking it in the Scene tree does: with no mesh in edit, Align To X is
+    /// off and pressing it does nothing.
+    /// </summary>
+    [Fact]
+    public void AlignToXIsOffForAFaceGroupSelectedWithNoMeshInEdit()
+    {
+        string grid = string.Concat(Enumerable.Range(0, 36).Select(i => $"v {i % 6 * 4} {i / 6 * 4} 0\n"))
+            + string.Concat(Enumerable.Range(0, 25).Select(i => i / 5 * 6 + i % 5 + 1).Select(v => $"f {v} {v + 1} {v + 7} {v + 6}\n"));
+
+        bool enabled = app.RunInNewDocument(() =>
+        {
+            FitAllFaces<ImplicitPlane>(grid, UIMeshCommands.CreatePlanarFaceGroupRibbonCmd);
+            Global.OpenContext.ObjectExec.Select(Global.OpenContext.GetChildrenRecursive<VPGAMeshFaceGroupObject>().Single(),
+                SelectAction.ClearSelectionListFirst);
+            bool canExecute = UIMeshCommands.AlignToXAxisRibbonCmd.CanExecute(null);
+            UIMeshCommands.AlignToXAxisRibbonCmd.Execute(null);
+            return canExecute;
+        });
+
+        Assert.False(enabled);
+    }
+
     /// <summary>The OBJ text with each vertex moved by the map.</summary>
     static string Moved(string obj, Func<double, double, double, (double, double, double)> map)
         => string.Concat(obj.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line =>
