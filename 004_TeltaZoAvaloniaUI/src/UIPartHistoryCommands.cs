@@ -141,11 +141,11 @@ namespace Teltazo.AvaloniaUI
                     }
                 }
 
-            var sb = "C:/Temp/DatabaseWrite";
+            var sb = Path.Combine (Path.GetTempPath (), "DatabaseWrite");
             string filename = sb + DateTime.Now.Second + ".txt";
             PlatformContext.DebugStreamWrite = new StreamWriter (filename, true);
 
-            var sb1 = "C:/Temp/DatabaseRead";
+            var sb1 = Path.Combine (Path.GetTempPath (), "DatabaseRead");
             string filename1 = sb1 + DateTime.Now.Second + ".txt";
             PlatformContext.DebugStreamRead = new StreamWriter (filename1, true);
 
@@ -441,6 +441,8 @@ namespace Teltazo.AvaloniaUI
             {
             var partToCopyFrom = Global.OpenContext.ObjectExec.GetSelectedNodes().FirstElement as
                                  PartHistoryContainer;
+            if (partToCopyFrom == null)
+                return;
             var memoryStream = new ChunkedMemoryStream ();
 
             // The using block disposes the writer before the stream is rewound and read.

@@ -293,6 +293,20 @@ namespace Teltazo.Tests.Commands
 		}
 
 		[Fact]
+		public void CopyPartWithABoxSelected_LeavesThePartsOneBox()
+		{
+			int boxes = app.RunInNewDocument(() =>
+			{
+				// The box selected, not a part, then Copy Part.
+				SelectedCommandBox();
+				UIPartHistoryCommands.CopyPartCommand.Execute(null);
+				return Global.OpenContext.ActivePart.GetChildren().OfType<CreateBrepBoxCmd>().Count();
+			});
+
+			Assert.Equal(1, boxes);
+		}
+
+		[Fact]
 		public void PowerShellWithNoFacePicked_LeavesTheBox()
 		{
 			var (visible, faces, disposed) = app.RunInNewDocument(() =>
