@@ -694,9 +694,12 @@ namespace Teltazo.AvaloniaUI {
 
         public static void CreateBoundingBox(object sender, ExecutedRoutedEventArgs e) {
             VPGASubDObject subDObj = Global.CurrentEditingObject as VPGASubDObject;
-            // The cast assumes the reference geometry is a mesh; a brep reference set by the brep
-            // constraint command would make this throw.
-            IwExtent3d extent = ((VPGAMeshObject)subDObj.ReferenceGeometry).LocalBoundingBox;
+            // Only a mesh reference gives the box extent; a brep reference set by the brep
+            // constraint command leaves the command without effect.
+            VPGAMeshObject refMesh = subDObj.ReferenceGeometry as VPGAMeshObject;
+            if (refMesh == null)
+                return;
+            IwExtent3d extent = refMesh.LocalBoundingBox;
             IwVector3d pmax = extent.Max;
             IwVector3d pmin = extent.Min;
             subDObj.DisplayMode = SubDDisplayMode.SubDMesh;
