@@ -73,10 +73,10 @@ namespace Teltazo.AvaloniaUI
 
         public static void SubDUnSewSelected(object sender, ExecutedRoutedEventArgs e)
         {
-            // Proceeds when either a subdivision object or a mesh object is current; after the
+            // Proceeds only when a subdivision executive exists to run the command; after the
             // command, only the current geometric object is invalidated, and only when it is
             // non-null.
-            if (SubdObject == null && MeshObject == null) return;
+            if (SubdExecutive == null) return;
 
             var cmd = new TopoUnSewSelectedCmd(SubdExecutive);
 
