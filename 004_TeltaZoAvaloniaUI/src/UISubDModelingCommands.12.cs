@@ -269,7 +269,7 @@ namespace Teltazo.AvaloniaUI
                 }
                 //remove constraint Brep from UI
                 var brep1 = SubdObject.GetSingleChild<VPGABrepObject>();
-                (brep1 as IwAObject).Dispose();
+                (brep1 as IwAObject)?.Dispose();
                 ((CommandWithParameters)SubdObject.Parent).ExternalSelection.Clear();
                 // The tweaker is reset and compute is invalidated before the removal command, so
                 // the remove-all command works on a subD no longer tied to the old reference.
