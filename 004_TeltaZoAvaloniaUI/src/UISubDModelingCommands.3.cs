@@ -263,6 +263,8 @@ namespace Teltazo.AvaloniaUI
             // A direct cast is used, so the current editing object must be a VPGASubDObject. Any
             // other type throws InvalidCastException here.
             VPGASubDObject subD = (VPGASubDObject)VPGATopLevelObjects.Global.CurrentEditingObject;
+            if (subD == null)
+                return;
 
             // Turn off SubD Mesh Display.
             subD.DisplayMode = SubDDisplayMode.ControlMesh;
