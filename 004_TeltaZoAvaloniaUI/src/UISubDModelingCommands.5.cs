@@ -514,10 +514,10 @@ namespace Teltazo.AvaloniaUI
 
             // The set comes from the object executive's SubD selection; the object being edited is
             // then added, so a command still acts on it when nothing is selected. If it is also
-            // selected it can appear twice, and the loop then runs on it twice.
+            // selected it is not added again, so the loop runs on it once.
             var results = Global.OpenContext.ObjectExec.GetSingleTypeSelection<VPGASubDObject>(true);
             var subD = Global.OpenContext.GraphicObjContainer.EditObject as VPGASubDObject;
-            if (subD != null) { results.Add(subD); }
+            if (subD != null && !results.Contains(subD)) { results.Add(subD); }
 
             foreach (var obj in results)
             {
