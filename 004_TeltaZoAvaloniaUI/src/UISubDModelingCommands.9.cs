@@ -476,7 +476,11 @@ namespace Teltazo.AvaloniaUI
             if (SubdObject == null)
                 return;
 
-            BrepConstraintAttribute attribute = SubdObject.SubDExec.GetBrepConstraintsOfSelection()[0];
+            IwTArray<BrepConstraintAttribute> constraints = SubdObject.SubDExec.GetBrepConstraintsOfSelection();
+            if (constraints.Size == 0)
+                return;
+
+            BrepConstraintAttribute attribute = constraints[0];
 
             if (attribute.CurveConstraint != null)
             {
@@ -536,7 +540,7 @@ namespace Teltazo.AvaloniaUI
 
         public static void SubDBridge(object sender, ExecutedRoutedEventArgs e)
         {
-            VPGASubDObject editSubdObject = (VPGASubDObject)Global.CurrentEditingObject;
+            VPGASubDObject editSubdObject = Global.CurrentEditingObject as VPGASubDObject;
 
             if (editSubdObject != null)
             {
@@ -792,7 +796,7 @@ namespace Teltazo.AvaloniaUI
 
         public static void GeomFaceGroupWithAngle(object sender, ExecutedRoutedEventArgs e)
         {
-            if (AbsExecutive != null)
+            if (AbsExecutive != null && SubdObject != null)
             {
                 SubdObject.CommandModeManager.PushCommandMode<VPGAFaceGroupWithAngleCmdMode>();
             }
