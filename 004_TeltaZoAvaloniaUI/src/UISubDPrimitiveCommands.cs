@@ -463,9 +463,9 @@ namespace Teltazo.AvaloniaUI
             IwTArray<AbsGeometricObject> arrayOfSelectedObjects = new IwTArray<AbsGeometricObject>();
 
 
-            // When only a SubD is selected, newSubDObj stays null because it is created only for a
-            // mesh, so the next line would throw.
-            if (refMesh == null && sourceSubD == null)
+            // The new SubD is created only for a mesh, so a selection that is not a mesh does
+            // nothing.
+            if (refMesh == null)
                 return;
 
             VPGASubDObject newSubDObj = null;
