@@ -495,7 +495,9 @@ namespace Teltazo.AvaloniaUI
             combinedBrepBox.Init();
             combinedBrep.CalculateBoundingBox(ref combinedBrepBox);
             double stepsize = combinedBrepBox.DiagonalVector.Length() / 100;
-            IwEdge edge1 = combinedBrep.GetEdges()[11];
+            IwEdge edge1 = combinedBrep.GetEdges().ElementAtOrDefault(11);
+            if (edge1 == null)
+                return newBrep;
             IwCurve edgeCurve = edge1.Curve;
             IwVertex vertex = edge1.EndVertex;
             IwTArray<IwEdge> edges = new IwTArray<IwEdge>();
