@@ -424,7 +424,7 @@ namespace Teltazo.AvaloniaUI
         private static void interiorEdgesRibbonCmd_Execute(object sender, ExecutedRoutedEventArgs e)
         {
             object source = e.Source;
-            if (e.Command == InteriorEdgesRibbonCmd)
+            if (e.Command == InteriorEdgesRibbonCmd && Global.ActiveViewport != null)
             {
                 // This toggles a setting of the active viewport only, not of the object, so other
                 // viewports keep their own setting.
