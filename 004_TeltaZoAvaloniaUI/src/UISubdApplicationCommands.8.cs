@@ -40,7 +40,7 @@ namespace Teltazo.AvaloniaUI
             testProgress.SetCurrentTask("Reading File", 2.0, 85.0);
 
             // Report progress to observer. (observer is the background worker..null for ImportTest path)
-            worker.ReportProgress(2, "Reading File");
+            worker?.ReportProgress(2, "Reading File");
             // The short sleep gives the UI thread time to handle the progress report.
             System.Threading.Thread.Sleep(10);
 
@@ -456,9 +456,7 @@ namespace Teltazo.AvaloniaUI
                     cxt.lNumB = ebos.Size;
                     cxt.numProcessed = 0;
 
-                    // Here worker is dereferenced without a null check, unlike the check before
-                    // the "[Validating Geometry]" report.
-                    worker.ReportProgress(85, "Creating Graphics");
+                    worker?.ReportProgress(85, "Creating Graphics");
                     System.Threading.Thread.Sleep(10);
                     if (cxt.lNumB > 0)
                     {
