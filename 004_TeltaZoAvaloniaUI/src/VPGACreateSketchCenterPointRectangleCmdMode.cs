@@ -18,6 +18,9 @@ namespace Teltazo.AvaloniaUI
         /// </summary>
         public CreateSketchCenterPointRectangleCmd createSketchRectangleCommand => CurrentCommand; 
 
+        // True once a rectangle has been committed from the current centre.
+        bool m_rectangleCommitted;
+
         /// <summary>
         /// OnCommandPropChange is called when a property of the current command has changed
         /// </summary>
@@ -68,9 +71,11 @@ namespace Teltazo.AvaloniaUI
             {
                 cmd.CornerPoint.Point = newCorner;
                 cmd.UpdateCommandIfInvalid();
-                // The sketch step is undone before the rectangle is recommitted with the edited
-                // corner.
-                SketchExec.Undo();
+                // The rectangle already committed from this centre, if any, is undone before the
+                // rectangle is recommitted with the edited corner.
+                if (m_rectangleCommitted)
+                    SketchExec.Undo();
+                UpdateSelectedPointFromInfoPoint(1, cmd.CornerPoint);
                 SendPermanentCommandIfNecessary();
             }
         }
@@ -88,7 +93,9 @@ namespace Teltazo.AvaloniaUI
             {
                 cmd.CornerPoint.Point = newCorner;
                 cmd.UpdateCommandIfInvalid();
-                SketchExec.Undo();
+                if (m_rectangleCommitted)
+                    SketchExec.Undo();
+                UpdateSelectedPointFromInfoPoint(1, cmd.CornerPoint);
                 SendPermanentCommandIfNecessary();
             }
         }
@@ -223,6 +230,7 @@ namespace Teltazo.AvaloniaUI
                 if (NativeMethods.IsKeyDown(WindowsKey.ShiftKey))
                     cmd.RemoveConstraints = true;
                 cmd.Send();
+                m_rectangleCommitted = true;
                 ((GraphNode)SketchExec).Invalidate(ValidationTypes.All);
                 ((GraphNode)SketchObject).Invalidate(ValidationTypes.All);
                 // The preview is undone after the commit, and the centre is kept as the start of
@@ -237,6 +245,7 @@ namespace Teltazo.AvaloniaUI
             {
                 if (m_selectedPoints.Size == 1)
                 {
+                    m_rectangleCommitted = false;
                     m_selectedPoints.Add(new IwSelectedPoint(m_selectedPoints[0]));
                 }
 

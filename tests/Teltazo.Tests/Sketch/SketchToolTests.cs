@@ -730,5 +730,28 @@ namespace Teltazo.Tests.Sketch
 			Assert.True(closed);
 			Assert.Equal(5 * (sides.Max() * sides.Min() - corners * (1 - Math.PI / 4) * 16), volume, 0.5);
 		}
+
+		[Fact]
+		public void ACenterRectangleWhoseWidthIsTyped_HasThatWidthAndItsDrawnHeight()
+		{
+			var (sides, width, height, drawnHeight) = app.RunInNewDocument(() =>
+			{
+				// A Center Rectangle by a click at its centre and one at a corner, then 40 typed in the
+				// panel's width.
+				VPGASketchObject sketch = NewSketch();
+				UISketchingCommands.SketchCenterRectangleCommand.Execute(null);
+				Clicks(sketch, (0, 0), (60, -50));
+				var rectangle = (VPGACreateSketchCenterPointRectangleCmdMode)sketch.CommandModeManager.CurrentCommandMode;
+				double drawnHeight = rectangle.BoxHeight.DistanceInUnits;
+				rectangle.BoxWidth = new Distance(40);
+				sketch.CommandModeManager.PopCommandMode(false);
+				IwVector3d[] ends = sketch.Sketch.GetEdges().SelectMany(line => new[] { line.StartPoint, line.EndPoint }).ToArray();
+				return (sketch.Sketch.GetEdges().Size, ends.Max(p => p.x) - ends.Min(p => p.x), ends.Max(p => p.y) - ends.Min(p => p.y), drawnHeight);
+			});
+
+			Assert.Equal(4, sides);
+			Assert.Equal(40, width, 6);
+			Assert.Equal(drawnHeight, height, 6);
+		}
 	}
 }
