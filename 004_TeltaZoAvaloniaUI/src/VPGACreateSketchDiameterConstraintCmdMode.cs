@@ -63,8 +63,8 @@ namespace Teltazo.AvaloniaUI
         #region AbstractCreateDimensionCmdMode Members
         public override IwStatus SendPointCollectionCommand()
         {
-            // The command is created with twice the radius, but this recalculation sets the value
-            // to the radius itself.
+            // The command is created with twice the radius, and this recalculation sets the value
+            // to the diameter as well.
             CalculateValue();
 
             // A zero or negative value shows an error, yet the invalidation and repaint below
@@ -128,7 +128,7 @@ namespace Teltazo.AvaloniaUI
                 IwSketchEdge edg = SketchExec.Sketch.GetEdgeFromGuid(this.EdgeIDs[0]);
                 if (edg.IsCircle || edg.IsArc)
 
-                    Distance = new Distance(edg.Radius);
+                    Distance = new Distance(edg.Radius * 2);
             }
         }
 
