@@ -200,7 +200,7 @@ public class VPGACreateSketchDimensionConstraintCmdMode : AbstractCreateDimensio
             if (useEdge.IsArc)
             {
                 _ = useEdge.Vertices[0].Point;
-                double radius = useEdge.Doubles[0];
+                double radius = useEdge.Radius;
 
                 // A point at the arc's start point is measured as a radius dimension, so
                 // CalculateRadius is switched on.
@@ -211,8 +211,8 @@ public class VPGACreateSketchDimensionConstraintCmdMode : AbstractCreateDimensio
                     return;
                 }
 
-                double distanceToPoint = useEdge.StartPoint.DistanceBetween(firstPoint);
-                // Point outside the curve: distance 8 from the start point with radius 5 gives 3;
+                double distanceToPoint = useEdge.Vertices[1].Point.DistanceBetween(firstPoint);
+                // Point outside the curve: distance 8 from the center with radius 5 gives 3;
                 // inside, distance 2 gives 5 - 2 = 3.
                 if (distanceToPoint > radius)
                 {
