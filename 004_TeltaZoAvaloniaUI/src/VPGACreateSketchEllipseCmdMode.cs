@@ -13,6 +13,9 @@ namespace Teltazo.AvaloniaUI
     {
         CreateSketchEllipseCmd createSketchEllipseCommand { get { return CurrentCommand; } }
 
+        // True while the last ellipse committed in this mode is still the latest sketch operation.
+        private bool m_ellipseSent;
+
         public VPGACreateSketchEllipseCmdMode()
         {
             zeroSelectedPointsPrompt = "Create Ellipse:\nClick Center Point of Ellipse";
@@ -72,7 +75,11 @@ namespace Teltazo.AvaloniaUI
 
             // Removes the ellipse already sent, so SendPermanentCommandIfNecessary below sends one
             // again with the new radius.
-            SketchExec.Undo();
+            if (m_ellipseSent)
+            {
+                SketchExec.Undo();
+                m_ellipseSent = false;
+            }
 
             SendPermanentCommandIfNecessary();
         }
@@ -101,7 +108,11 @@ namespace Teltazo.AvaloniaUI
             CurrentCommand.UpdateCommandIfInvalid();
 
             // As with the primary radius, the previous ellipse is undone before a new one is sent.
-            SketchExec.Undo();
+            if (m_ellipseSent)
+            {
+                SketchExec.Undo();
+                m_ellipseSent = false;
+            }
 
             SendPermanentCommandIfNecessary();
         }
@@ -190,6 +201,7 @@ namespace Teltazo.AvaloniaUI
                 UpdateThirdInfoPoint(infos);
                 CreateSketchEllipseCmd command = new CreateSketchEllipseCmd(SketchExec, infos);
                 command.Send();
+                m_ellipseSent = true;
                 base.SketchExec.Invalidate(ValidationTypes.Geometry | ValidationTypes.AllGraphics);
                 base.SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.AllGraphics);
                 // After committing, one point is kept to follow the mouse as the next centre.
@@ -217,6 +229,7 @@ namespace Teltazo.AvaloniaUI
         public override void BeginMode(CommandWithParameters workingCommand)
         {
             base.BeginMode(null);
+            m_ellipseSent = false;
             if (CurrentCommand == null)
                 CurrentCommand = new CreateSketchEllipseCmd(TempSketchExec, null);
         }

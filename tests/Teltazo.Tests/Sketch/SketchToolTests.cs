@@ -753,5 +753,21 @@ namespace Teltazo.Tests.Sketch
 			Assert.Equal(40, width, 6);
 			Assert.Equal(drawnHeight, height, 6);
 		}
+
+		[Fact]
+		public void AnEllipseRadiusTypedBeforeAnyClick_LeavesTheRectangleDrawnBefore()
+		{
+			int sides = app.RunInNewDocument(() =>
+			{
+				// A Corner Rectangle, then Ellipse and 10 typed in the panel's primary radius.
+				VPGASketchObject sketch = RectangleSketch();
+				UISketchingCommands.SketchEllipseCommand.Execute(null);
+				((VPGACreateSketchEllipseCmdMode)sketch.CommandModeManager.CurrentCommandMode).PrimaryRadius = new Distance(10);
+				sketch.CommandModeManager.PopCommandMode(false);
+				return sketch.Sketch.GetEdges().OfType<IwSketchLineEdge>().Count();
+			});
+
+			Assert.Equal(4, sides);
+		}
 	}
 }
