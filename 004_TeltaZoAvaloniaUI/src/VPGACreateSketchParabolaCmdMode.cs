@@ -85,8 +85,8 @@ namespace Teltazo.AvaloniaUI
             createSketchParabolaCommand.VertexPoint.Point = newVert;
 
             CurrentCommand.UpdateCommandIfInvalid();
-            // The sketch step is undone before the parabola is resent with the new vertex.
-            SketchExec.Undo();
+            // The temporary preview step is undone before the parabola is resent with the new vertex.
+            TempSketchExec.Undo();
             SendPermanentCommandIfNecessary();
         }
 
