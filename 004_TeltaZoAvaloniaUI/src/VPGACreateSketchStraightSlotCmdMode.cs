@@ -105,6 +105,8 @@ namespace Teltazo.AvaloniaUI
 
             // Move end point to the desired width along the slot direction
             slotCmdToAdjust.EndPoint.Point = slotCmdToAdjust.StartPoint.Point + desiredWidthInUnits * dirVec;
+            // The end point to commit follows the moved one.
+            UpdateSelectedPointFromInfoPoint(1, slotCmdToAdjust.EndPoint);
             // The preview is rebuilt, undone, then committed as a permanent command, so an edited
             // value lands on the command stack instead of staying a temporary change.
             slotCmdToAdjust.UpdateCommandIfInvalid();

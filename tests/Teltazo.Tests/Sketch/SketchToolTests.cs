@@ -755,6 +755,25 @@ namespace Teltazo.Tests.Sketch
 		}
 
 		[Fact]
+		public void AStraightSlotWhoseWidthIsTyped_HasItsEndCentresThatFarApart()
+		{
+			var (slots, apart) = app.RunInNewDocument(() =>
+			{
+				// Straight Slot by three clicks, then 80 typed in the panel's width.
+				VPGASketchObject sketch = NewSketch();
+				UISketchingCommands.SketchStraightSlotCommand.Execute(null);
+				Clicks(sketch, (0, 0), (50, 0), (50, 14));
+				((VPGACreateSketchStraightSlotCmdMode)sketch.CommandModeManager.CurrentCommandMode).SlotWidth = new Distance(80);
+				sketch.CommandModeManager.PopCommandMode(false);
+				IwSketchArcEdge[] arcs = sketch.Sketch.GetEdges().OfType<IwSketchArcEdge>().ToArray();
+				return (arcs.Length / 2, arcs[0].CenterOfCircleOrArc.DistanceBetween(arcs[^1].CenterOfCircleOrArc));
+			});
+
+			Assert.Equal(1, slots);
+			Assert.Equal(80, apart, 6);
+		}
+
+		[Fact]
 		public void AnEllipseRadiusTypedBeforeAnyClick_LeavesTheRectangleDrawnBefore()
 		{
 			int sides = app.RunInNewDocument(() =>
