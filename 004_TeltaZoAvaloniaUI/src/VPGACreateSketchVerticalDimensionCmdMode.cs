@@ -68,7 +68,7 @@ namespace Teltazo.AvaloniaUI
 
             // Offers to rescale the sketch when the typed value is at least twice or at most half
             // the drawn size, e.g. 20 against 8 gives 2.5.
-            if ((scaleFactor >= 2) || (scaleFactor <= 0.5))
+            if (propChangeArg.PropertyName == "Distance" && ((scaleFactor >= 2) || (scaleFactor <= 0.5)))
                 PromptScaleSketch(scaleFactor);
 
             if (propChangeArg.PropertyName == "Distance")
