@@ -170,6 +170,7 @@ namespace Teltazo.AvaloniaUI
             CreateSketchTextCommand.TextHeight = TextHeight;
             CreateSketchTextCommand.ScaleFactor = ScaleFactor;
             CreateSketchTextCommand.CreateDependentCurves = CreateDependentCurves;
+            CreateSketchTextCommand.ExplodeToCurves = ExplodeToCurves;
 
             // Style flag packs style into the low two bits and the feature on top: bold 1, italic
             // 2, bold italic 3, underline adds 4, strike-out adds 8. Bold italic with underline
@@ -310,9 +311,12 @@ namespace Teltazo.AvaloniaUI
                 create.CreateDependentCurves = CreateDependentCurves;
                 
                 CurrentCommand = create;
+                int fallbackTextFont = SelectedTextFont;
                 // Loads the saved dialog defaults after the command exists, so the property change
                 // handler has a command to update.
                 GlobalCore.LoadAllParametersFromDefaultTable(this);
+                if (SelectedTextFont < 0 || SelectedTextFont >= TextFontList.Count)
+                    SelectedTextFont = fallbackTextFont;
             }
             GlobalCore.UICallback.SetPropertyGridObject(this);
         }

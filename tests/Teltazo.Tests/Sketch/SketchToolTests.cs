@@ -630,6 +630,27 @@ namespace Teltazo.Tests.Sketch
 		}
 
 		[Fact]
+		public void TextWithExplodeToCurves_LeavesCurvesAndNoTextPrimitive()
+		{
+			var (texts, edges) = app.RunInNewDocument(() =>
+			{
+				// The Text tool with its Explode To Curves ticked and the text "T", as its panel sets
+				// them, two clicks and done.
+				VPGASketchObject sketch = NewSketch();
+				UISketchingCommands.SketchTextCommand.Execute(null);
+				var text = (VPGACreateTextCmdMode)sketch.CommandModeManager.CurrentCommandMode;
+				text.TextString = "T";
+				text.ExplodeToCurves = true;
+				Clicks(sketch, (0, 0), (80, 0));
+				sketch.CommandModeManager.PopCommandMode(false);
+				return (sketch.Sketch.GetPrimitives().OfType<IwTextStringPrimitive>().Count(), sketch.Sketch.GetEdges().Size);
+			});
+
+			Assert.Equal(0, texts);
+			Assert.True(edges > 0);
+		}
+
+		[Fact]
 		public void DeleteOfARectanglesSideUndoneAndRedone_DeletesThatSideAgain()
 		{
 			var (deleted, afterUndo, afterRedo) = app.RunInNewDocument(() =>
