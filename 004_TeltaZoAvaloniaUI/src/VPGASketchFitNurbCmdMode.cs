@@ -68,9 +68,10 @@ namespace Teltazo.AvaloniaUI
                 // sketch returns to its earlier state.
                 FitNurbCommand.PublicUndoInternal(Teltazo.SubCommands.CommandStack.StackChangeType.Update);
                 FitNurbCommand.Dispose();
+                FitNurbCommand = null;
             }
-            // FitNurbCommand itself is not cleared, so the next BeginMode without a working
-            // command reuses it.
+            // Unless cancelled, FitNurbCommand itself is not cleared, so the next BeginMode
+            // without a working command reuses it.
             CurrentCommand = null;
             base.EndMode(cancelCommand);
         }

@@ -169,6 +169,31 @@ public sealed class MeshEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// Fit Nurb on half the ring, cancelled; the same half selected again, Fit Nurb again and
+    /// accepted: the second fit makes its curve.
+    /// </summary>
+    [Fact]
+    public void FitNurbCancelledAndRunAgainOnHalfTheRingIsOneCurve()
+    {
+        var (cancelled, fitted) = app.RunInNewDocument(() =>
+        {
+            VPGASketchObject sketch = SectionAtZ15(Circle());
+            IwPolyEdge[] half = sketch.Sketch.SectionPoly.GetPolyEdges().Where(e => e.StartPoint.y > -1e-9 && e.EndPoint.y > -1e-9).ToArray();
+            Select(sketch, half);
+            UISketchingCommands.SketchFitNurbCommand.Execute(null);
+            sketch.CommandModeManager.PopCommandMode(true);
+            int afterCancel = sketch.Sketch.GetEdges().Size;
+            Select(sketch, half);
+            UISketchingCommands.SketchFitNurbCommand.Execute(null);
+            ((AbstractSubObjectCommandMode)sketch.CommandModeManager.CurrentCommandMode).Accept();
+            return (afterCancel, sketch.Sketch.GetEdges().OfType<IwSketchControlNurbsEdge>().Count());
+        });
+
+        Assert.Equal(0, cancelled);
+        Assert.Equal(1, fitted);
+    }
+
+    /// <summary>
     /// A 20 x 40 rectangle in ten pieces a side, its points off the sides by up to noise as a
     /// scan's are.
     /// </summary>
