@@ -90,8 +90,9 @@ public partial class WpfSketchControlGroup : WpfGroup
             IwAssert.Fails();
         }
 
-        // Runs even when opening the file failed and DBIO is still null.
-        sketchAdapter.Sketch.WriteSketchToDB(DBIO);
+        // Writes only when the file was opened.
+        if (DBIO != null)
+            sketchAdapter.Sketch.WriteSketchToDB(DBIO);
 
         DBIO?.Dispose();
     }
