@@ -39,6 +39,7 @@ namespace Teltazo.AvaloniaUI
                 return;
             // Only the "Static - Change Position" radio, matched by its x:Name, shows the origin;
             // renaming it in the XAML silently turns this off.
+            if (SelectionMode == null) return;
             SelectionMode.SetOriginVisibility(((RadioButton)sender).Name == "tempRadio" ? true : false);
             SelectionMode.SnapGizmoPlacementToSelection(false, false);
             Global.RepaintAllViews();
@@ -51,6 +52,7 @@ namespace Teltazo.AvaloniaUI
         /// </summary>
         private void OnUpdateButtonClick(object sender, RoutedEventArgs e)
         {
+            if (SelectionMode == null) return;
             SelectionMode.SetOriginVisibility(false);
             SelectionMode.ButtonFlag = true;
             SelectionMode.SnapStaticGizmoToSelection();

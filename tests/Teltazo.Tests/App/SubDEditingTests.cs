@@ -856,6 +856,36 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// The Sub-D tab's Advanced Triad window opened during an edit and left open when the edit
+    /// ends: its Move Static Triad to Selection, with no selection mode left, does nothing.
+    /// </summary>
+    [Fact]
+    public void MoveStaticTriadToSelectionAfterTheEditEndedDoesNothing()
+    {
+        var error = app.RunInNewDocument(() =>
+        {
+            using var answering = MainWindowSession.AnswerMessageBoxes(new List<string>());
+            EditBox();
+            WpfAdvancedTriadWindow window = null;
+            using (Window.WindowOpenedEvent.AddClassHandler(typeof(WpfAdvancedTriadWindow), (w, _) => window = (WpfAdvancedTriadWindow)w))
+                UIComponentSubD.SDMTab.AdvancedTriadButton.Command.Execute(null);
+            GlobalCore.UICallback.EndEditing(false);
+            try
+            {
+                return Record.Exception(() => Avalonia.LogicalTree.LogicalExtensions.GetLogicalDescendants(window).OfType<Button>()
+                    .Single(button => (string)button.Content == "Move Static Triad to Selection")
+                    .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent)));
+            }
+            finally
+            {
+                UIComponentSubD.SDMTab.AdvancedTriadButton.Command.Execute(null);
+            }
+        });
+
+        Assert.Null(error);
+    }
+
+    /// <summary>
     /// The Sub-D Modeling tab's Make Edge Corner on one middle vertical edge of a 3 x 3 x 3
     /// segment box, End Editing, then the Object tab's Clear History with its boxes ticked: both
     /// sides of the edge keep their Crease of strength 100, and the edit opened and ended again
