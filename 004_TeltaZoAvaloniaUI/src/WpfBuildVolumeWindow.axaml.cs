@@ -217,8 +217,8 @@ namespace Teltazo.AvaloniaUI
             m_xLength = Global.OpenContext.ConvertToModelUnits(x, IwUnits.Millimeters);
             m_yWidth = Global.OpenContext.ConvertToModelUnits(y, IwUnits.Millimeters);
             m_zHeight = Global.OpenContext.ConvertToModelUnits(z, IwUnits.Millimeters);
-            m_originX = Global.OpenContext.ConvertToModelUnits(-m_xLength.DistanceInUnits / 2.0, IwUnits.Millimeters);
-            m_originY = Global.OpenContext.ConvertToModelUnits(-m_yWidth.DistanceInUnits / 2.0, IwUnits.Millimeters);
+            m_originX = new Distance(-m_xLength.DistanceInUnits / 2.0);
+            m_originY = new Distance(-m_yWidth.DistanceInUnits / 2.0);
             m_originZ = Global.OpenContext.ConvertToModelUnits(0.0, IwUnits.Millimeters);
 
             // The fields were set directly, bypassing the property setters, so the bound boxes
@@ -246,8 +246,8 @@ namespace Teltazo.AvaloniaUI
             m_xLength = Global.OpenContext.ConvertToModelUnits(x * scale, IwUnits.Millimeters);
             m_yWidth = Global.OpenContext.ConvertToModelUnits(y * scale, IwUnits.Millimeters);
             m_zHeight = Global.OpenContext.ConvertToModelUnits(z * scale, IwUnits.Millimeters);
-            m_originX = Global.OpenContext.ConvertToModelUnits(-m_xLength.DistanceInUnits / 2.0, IwUnits.Millimeters);
-            m_originY = Global.OpenContext.ConvertToModelUnits(-m_yWidth.DistanceInUnits / 2.0, IwUnits.Millimeters);
+            m_originX = new Distance(-m_xLength.DistanceInUnits / 2.0);
+            m_originY = new Distance(-m_yWidth.DistanceInUnits / 2.0);
             m_originZ = Global.OpenContext.ConvertToModelUnits(0.0, IwUnits.Millimeters);
 
             OnPropertyChanged("XLength");
