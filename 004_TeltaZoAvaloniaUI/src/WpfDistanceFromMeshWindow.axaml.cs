@@ -137,6 +137,9 @@ namespace Teltazo.AvaloniaUI
                 m_maxDist = new Distance(HSLColor.globalDistanceMax);
             }
 
+            OnPropertyChanged("MinDist");
+            OnPropertyChanged("MaxDist");
+
             currentOpenWindow = this;
         }
 
