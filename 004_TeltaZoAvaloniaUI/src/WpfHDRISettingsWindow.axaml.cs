@@ -355,7 +355,7 @@ namespace Teltazo.AvaloniaUI
                     {
                         Teltazo.VPGATopLevelObjects.Global.OpenContext.HDRIImage.SpecularGamma = 3.0;
                     }
-                    if (value > 1.0)
+                    else if (value > 1.0)
                     {
                         Teltazo.VPGATopLevelObjects.Global.OpenContext.HDRIImage.SpecularGamma= value;
                     }
