@@ -16,7 +16,7 @@ public partial class WpfImportFBXWindow : ApplicationWindow
       this.Left      = GlobalCore.UICallback.NewWindowLeft();
       this.Top       = GlobalCore.UICallback.NewWindowTop();
       ImportAsMesh = false;
-      Cancel         = false;
+      Cancel         = true;
 
       // The ComboBox items carry WorldUpAxis values in Tag, so the current up direction preselects
       // the matching item; a value with no matching item leaves nothing selected and UpDirection
@@ -46,8 +46,8 @@ public partial class WpfImportFBXWindow : ApplicationWindow
 
    public void OK_Click(object sender, RoutedEventArgs e)
       {
-      // Cancel stays true only when the user presses Cancel; closing the window by its title bar
-      // leaves it false.
+      // Cancel stays true unless the user presses OK; closing the window by its title bar
+      // leaves it true.
       Cancel = false;
       Close();
       }

@@ -31,7 +31,7 @@ namespace Teltazo.AvaloniaUI
             Top = GlobalCore.UICallback.NewWindowTop();;
 
             ImportAsMesh = true;
-            Cancel = false;
+            Cancel = true;
             YAxisUP = false;
             MoveToFloor = false;
             IgnoreTextures = false;

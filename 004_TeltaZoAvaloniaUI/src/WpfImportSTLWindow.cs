@@ -14,8 +14,8 @@ namespace Teltazo.AvaloniaUI
     {
         public bool ImportAsMesh;
         /// <summary>
-        /// Only Accept clears this and only Cancel sets it; closing from the title bar leaves the
-        /// last value, false from the constructor.
+        /// Only Accept clears this; closing from the title bar leaves it true, as the constructor
+        /// sets it.
         /// </summary>
         public bool Cancel;
         public bool YAxisUP;
@@ -35,7 +35,7 @@ namespace Teltazo.AvaloniaUI
             this.Top = GlobalCore.UICallback.NewWindowTop();
             this.Owner = GlobalCore.UICallback.GetMainWindow() as Window;
             this.ImportAsMesh = true;
-            this.Cancel = false;
+            this.Cancel = true;
             ImportAsSubDCB.IsChecked = false;
             ImportAsMeshCB.IsChecked = true;
             UpDirectionCombo.SelectedValue = Global.EffectiveUpDirection;
