@@ -121,6 +121,11 @@ namespace Teltazo.AvaloniaUI
                 this.ConicalSelectionButton.IsChecked = false;
             }
 
+            if (clickedButton != this.SphericalSelectionButton)
+            {
+                this.SphericalSelectionButton.IsChecked = false;
+            }
+
             if (clickedButton != this.MeshElementSelectionButton)
             {
                 this.MeshElementSelectionButton.IsChecked = false;
