@@ -252,8 +252,9 @@ namespace Teltazo.AvaloniaUI
             m_mouseXDown = e.GetPosition(this).X;
             m_mouseYDown = e.GetPosition(this).Y;
             m_mouseDownOnSpinner = true;
-            // This value is the base for the drag arithmetic. It is read as non-null here.
-            m_prevValue = Value.Value;
+            // This value is the base for the drag arithmetic. An empty value starts the drag from
+            // Minimum, or from 0 when there is no Minimum.
+            m_prevValue = Value ?? Minimum ?? 0.0;
         }
 
         //
