@@ -346,7 +346,7 @@ public partial class WpfQuadizeWithCurvature : ApplicationWindow
 
                 Process myProcess = new Process();
                 startInfo.UseShellExecute = false;
-                startInfo.RedirectStandardOutput = true;
+                startInfo.RedirectStandardOutput = false;
                 startInfo.CreateNoWindow = true;
                 startInfo.ErrorDialog = true;
                 myProcess.StartInfo = startInfo;
@@ -499,9 +499,12 @@ public partial class WpfQuadizeWithCurvature : ApplicationWindow
                         if (m_canceledTranslation)
                         {
                             IwAssert.WriteDebugString("Canceled Translation");
+                            myProcess.Kill();
+                            myProcess.WaitForExit();
                             myProcess.Close();
                             myProcess.Dispose();
                             e.Cancel = true;
+                            return;
                         }
                         Thread.Sleep(100);
                     }
