@@ -91,7 +91,7 @@ public partial class WpfRenderResultWindow : ApplicationWindow
                     {
                         KeyValuePair<string, string[]> first = turntableAdjustmentFrameCache.First();
                         turntableAdjustmentFrameCache.Remove(first.Key);
-                        DeleteGeneratedAdjustment(first.Value.FirstOrDefault(), first.Value.FirstOrDefault());
+                        TryDeleteDirectory(Path.GetDirectoryName(first.Value.FirstOrDefault()));
                     }
 
                     turntableAdjustmentFrameCache[key] = directory;
