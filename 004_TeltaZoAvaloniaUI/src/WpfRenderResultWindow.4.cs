@@ -25,7 +25,7 @@ namespace Teltazo.AvaloniaUI{
             Expander section = new(){
                 Header = "Cryptomatte",
                 Margin = new Thickness(0, 0, 0, 8),
-                IsExpanded = true
+                IsExpanded = false
             };
             WrapPanel buttons = new(){
                 Margin = new Thickness(12, 8, 12, 4)
@@ -69,8 +69,8 @@ namespace Teltazo.AvaloniaUI{
             Button view = Button("View mask", "ViewCryptomatteMaskButton");
             Button clear = Button("Clear", "ClearCryptomatteNamesButton");
             Button save = Button("Save mask", "SaveCryptomatteMaskButton");
-            // Names are loaded lazily on the first expand; later expands reuse them until Refresh
-            // is pressed.
+            // The section starts collapsed, so names are loaded lazily on the first expand; later
+            // expands reuse them until Refresh is pressed.
             section.Expanded += async (_, _) =>
             {
                 if (sources == null)
