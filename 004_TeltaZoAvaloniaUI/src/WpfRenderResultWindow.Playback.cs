@@ -233,6 +233,11 @@ public partial class WpfRenderResultWindow
 				StatusTextBlock.Text = "Export cancelled until the current frame finishes compositing.";
 				return;
 			}
+			catch (Exception ex)
+			{
+				StatusTextBlock.Text = "MP4 export failed: " + ex.Message;
+				return;
+			}
 		}
 		var itemCount = turntableDisplayFrames.Length;
 		// Commits rate text typed in the box but not yet confirmed by losing focus.
