@@ -94,10 +94,13 @@ namespace Teltazo.AvaloniaUI
             if (subD == null)
                 return;
 
-            // The cast assumes the current selection is a face selection; any other selection type
-            // makes it null and this line throws. An empty selection leaves the set empty, so
+            // The cast expects the current selection to be a face selection; any other selection type
+            // makes it null and the click does nothing. An empty selection leaves the set empty, so
             // every face ends up deselected.
-            var faces = (subD.SubDExec.CurrentSelection as PolyFaceSelection).GetSelectedFaces();
+            var faceSelection = subD.SubDExec.CurrentSelection as PolyFaceSelection;
+            if (faceSelection == null)
+                return;
+            var faces = faceSelection.GetSelectedFaces();
 
             HashSet<int> materialIds = new HashSet<int>();
 

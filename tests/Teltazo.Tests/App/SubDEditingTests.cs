@@ -971,4 +971,37 @@ public sealed class SubDEditingTests(MainWindowSession app)
         // The cage keeps the box's corners: it spans the box's 24 x 16 x 12 within 10 %.
         Assert.All(run.Result.Item5.Zip(new double[] { 24, 16, 12 }), span => Assert.InRange(span.First, 0.9 * span.Second, span.Second + 1e-6));
     }
+
+    /// <summary>
+    /// The top edges of the box picked, then the Sub-D tab's Selection Filters window and its
+    /// Select Within Group, which gathers the material groups of picked faces: with edges picked
+    /// it leaves the selection as it was.
+    /// </summary>
+    [Fact]
+    public void SelectWithinGroupOfTheSelectionFiltersWithEdgesPickedLeavesThem()
+    {
+        var (before, after) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            PickEdges(sub, e => e.StartPoint.z > 4 && e.EndPoint.z > 4);
+            int picked = ((PolyEdgeSelection)sub.SubDExec.CurrentSelection).GetSelectedEdges().Size;
+            WpfSelectionFiltersWindow window = null;
+            using (Window.WindowOpenedEvent.AddClassHandler(typeof(WpfSelectionFiltersWindow), (w, _) => window = (WpfSelectionFiltersWindow)w))
+                UIComponentSubD.SDMTab.SelectionFiltersButton.Command.Execute(null);
+            try
+            {
+                Avalonia.LogicalTree.LogicalExtensions.GetLogicalDescendants(window).OfType<Button>()
+                    .Single(button => (string)button.Content == "Select Within Group")
+                    .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            }
+            finally
+            {
+                UIComponentSubD.SDMTab.SelectionFiltersButton.Command.Execute(null);
+            }
+            return (picked, ((PolyEdgeSelection)sub.SubDExec.CurrentSelection).GetSelectedEdges().Size);
+        });
+
+        Assert.True(before > 0);
+        Assert.Equal(before, after);
+    }
 }
