@@ -32,9 +32,6 @@ public partial class WpfStringTextBox : TextBox
 
     public WpfStringTextBox()
         {
-        // Raising PropertyChanged calls this handler, which raises PropertyChanged again with the
-        // same name, so raising it once would recurse.
-        this.PropertyChanged += OnPropertyChanged;
         InitializeComponent();
         }
 
