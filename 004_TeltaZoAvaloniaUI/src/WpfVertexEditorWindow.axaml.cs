@@ -18,6 +18,7 @@ namespace Teltazo.AvaloniaUI
         {
             InitializeComponent();
 
+            m_subscribedSubD = SubD;
             SubD.SubDExec.SelectionChanged += UpdateSelection;
             UpdateSelection();
 
@@ -28,6 +29,8 @@ namespace Teltazo.AvaloniaUI
         }
 
         VPGASubDObject SubD => Global.CurrentEditingObject as VPGASubDObject;
+
+        private readonly VPGASubDObject m_subscribedSubD;
 
         public void UpdateGeometry(GeomOperationTypes opType)
         {
@@ -44,8 +47,8 @@ namespace Teltazo.AvaloniaUI
         {
             // These must remove the same handlers added in the constructor, or the closed window
             // keeps receiving events.
-            SubD.SubDExec.SelectionChanged -= UpdateSelection;
-            SubD.SubDExec.MeshModified -= UpdateGeometry;
+            m_subscribedSubD.SubDExec.SelectionChanged -= UpdateSelection;
+            m_subscribedSubD.SubDExec.MeshModified -= UpdateGeometry;
         }
 
         private IwTArray<IwPolyVertex> m_selection
