@@ -75,9 +75,9 @@ namespace Teltazo.OpenGL
             stringBuilder.Append("  vec3 l = normalize(vertLightDir);    \n");
             stringBuilder.Append("  vec3 v = normalize(EyePos - vertWorldPos);    \n");
             stringBuilder.Append("  vec3 h = normalize(l + v);      \n");
-            stringBuilder.Append("  vec3 epsilon = vec3(1.0f, 0.0f, 0.0f );  \n");
-            // The fixed x axis builds the tangent frame, so a normal parallel to x gives a zero
-            // cross product, and normalizing that zero vector is undefined.
+            stringBuilder.Append("  vec3 epsilon = abs(n.x) > 0.9f ? vec3(0.0f, 1.0f, 0.0f) : vec3(1.0f, 0.0f, 0.0f );  \n");
+            // The x axis builds the tangent frame, except for a normal close to x, where the y axis
+            // is used so the cross product does not vanish.
             stringBuilder.Append("  vec3 tangent = normalize(cross(n, epsilon));\n");
             stringBuilder.Append("  vec3 bitangent = normalize(cross(n, tangent));       \n");
             stringBuilder.Append("  float VdotN = dot(v, n); \n");
