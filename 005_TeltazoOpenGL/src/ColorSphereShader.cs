@@ -30,7 +30,7 @@ namespace Teltazo.OpenGL
             vertexShader.Append("void main(void)\n");
             vertexShader.Append("{\n");
             vertexShader.Append("  gl_PointSize = Radius;\n");
-            vertexShader.Append("  gl_Position = modelViewMatrix * projectionMatrix * vec4(inPosition, 1.0);\n");
+            vertexShader.Append("  gl_Position = projectionMatrix * modelViewMatrix * vec4(inPosition, 1.0);\n");
             vertexShader.Append("  vertColor = inColor;\n");
             vertexShader.Append("}\n");
 
