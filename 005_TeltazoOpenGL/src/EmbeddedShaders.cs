@@ -329,13 +329,13 @@ public class HemisphereShader : EmbeddedShader
 		
 	   vert.Clear();
       vert.Append("#version 330 core \n");
-      vert.Append("uniform vec3 inColor; \n");
+      vert.Append("uniform vec4 inColor; \n");
       vert.Append("in vec3 vertColor; \n");
       vert.Append("out vec4 fragColor; \n");
 	   vert.Append("void main(void) \n");
       vert.Append("{ \n");
       // The result is 70% hemisphere light and 30% of the uniform color.
-      vert.Append("  fragColor = vec4(0.7 * vertColor + 0.3 * inColor, 1.0f); \n");
+      vert.Append("  fragColor = vec4(0.7 * vertColor + 0.3 * inColor.rgb, 1.0f); \n");
       vert.Append("}");
 
 	   FragmentShader = vert.ToString();
