@@ -271,7 +271,7 @@ namespace Teltazo.OpenGL
 				var rtSize = GetRenderFramebufferSize();
 				int rtWidth = rtSize.Width;
 				int rtHeight = rtSize.Height;
-				if (rtWidth == 800 || rtHeight == 800)
+				if (rtWidth <= 0 || rtHeight <= 0)
 					return;
 				Vulkan.RenderRayTracedScene(GLSLShader.ViewMatrixFloat, GLSLShader.ProjectionMatrixFloat, rtWidth, rtHeight);
 				return;
