@@ -89,7 +89,8 @@ namespace Teltazo.OpenGL
             builder.Append("  float upDotNorm = clamp(dot(upVec,n), 0, 1); \n");
             builder.Append("  float acos = acos(upDotNorm); \n");
             builder.Append("  float colorWeight = (M_PI - acos) / M_PI; \n");
-            // Alpha is written only when FullDiffuse exceeds 0.99; the default 0 skips this
+            builder.Append("  fragColor = inColor; \n");
+            // Alpha is replaced only when FullDiffuse exceeds 0.99; the default 0 skips this
             // branch. With weight 1 and z of 0.25, alpha comes out at 0.25.
             builder.Append("  if (FullDiffuse > 0.99f) {   \n");
             builder.Append("\t  fragColor.a = 1.0 - colorWeight*(1.0-vertTextCoord.z); \n");
