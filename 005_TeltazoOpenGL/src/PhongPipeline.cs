@@ -12,7 +12,7 @@ namespace Teltazo.OpenGL
         private static PhongPipeline? _instance;
         public static PhongPipeline Instance => _instance!;
         /// <summary>
-        /// Second pipeline used for layer 1, with blending on and depth testing off.
+        /// Second pipeline used for layer 1, with blending on and depth writes off.
         /// </summary>
         private Pipeline? _transparentPipeline;
 
@@ -99,7 +99,7 @@ namespace Teltazo.OpenGL
             var rs = CreateStandardRasterizer(cullMode: CullModeFlags.None, polygonMode: PolygonMode.Fill, true);
             var ms = CreateStandardMultiSampling();
             var opaqueDepthStencil = CreateSolidSectionDepthStencil(depthTestEnable: true);
-            var transparentDepthStencil = CreateSolidSectionDepthStencil(depthTestEnable: false);
+            var transparentDepthStencil = CreateSolidSectionDepthStencil(depthWriteEnable: false);
 
             // Opaque and blended color attachments
             var opaqueCba = VulkanPipeline.CreateMaterialColorBlendAttachment(false);
