@@ -202,6 +202,9 @@ namespace Teltazo.OpenGL
 		public void Draw()
 		{
 			PointsStatic.Draw(null);
+			Points.OnRender(null);
+			LinesStatic.OnRender(null);
+			Lines.OnRender(null);
 			Reset(MeshPrimitiveType.MeshAll);
 		}
 	}
