@@ -349,9 +349,12 @@ public partial class ShaderIBMesh : IDisposable
     /// </summary>
     public ShaderIBMesh(object owner, ShaderIBMesh original)
     {
-        // This path adds to ActiveMeshes without taking the lock that the other constructor and
+        // This path adds to ActiveMeshes under the same lock that the other constructor and
         // Dispose take.
-        VulkanPipelineMaster.ActiveMeshes.Add(this);
+        lock (VulkanPipelineMaster.ActiveMeshes)
+        {
+            VulkanPipelineMaster.ActiveMeshes.Add(this);
+        }
         Owner = owner;
 
         ObjectToWorldTransform = new float[16];
@@ -1005,9 +1008,9 @@ public partial class ShaderIBMesh : IDisposable
 
     public void MakeFaceIndices()
     {
-        // Sets one index per three vertices and then one flag per three of those indices. Example:
-        // 9 vertices give 3 indices and 1 flag slot.
-        Indices.SetSize(VBMesh?.GetVertexCount() / 3 ?? 0);
+        // Sets one index per vertex and then one flag per three of those indices. Example:
+        // 9 vertices give 9 indices and 3 flag slots.
+        Indices.SetSize(VBMesh?.GetVertexCount() ?? 0);
         for (int i = 0; i < Indices.Size; i++)
             Indices[i] = i;
 
