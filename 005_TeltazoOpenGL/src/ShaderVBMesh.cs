@@ -330,7 +330,11 @@ namespace Teltazo.OpenGL{
                 Vertices[baseIndex + 2]
             };
 
-            combined.Append(Normals);
+            if (baseIndex + 2 < Normals.Size){
+                combined.Add(Normals[baseIndex + 0]);
+                combined.Add(Normals[baseIndex + 1]);
+                combined.Add(Normals[baseIndex + 2]);
+            }
             return combined;
         }
 
@@ -468,12 +472,12 @@ namespace Teltazo.OpenGL{
                     effect == BuiltInVulkanEffects.PickingCylindricalLine){
                     int vertf0xoffsetcount = numOfVert*3;
                     int auxlength = AuxData1f.Size;
-                    float[] points = new float[vertf0xoffsetcount + auxlength];
+                    float[] points = new float[vertf0xoffsetcount + numOfVert];
                     for (var i = 0; i < numOfVert; i++){
                         points[i*4 + 0] = Vertices[i].x;
                         points[i*4 + 1] = Vertices[i].y;
                         points[i*4 + 2] = Vertices[i].z;
-                        points[i*4 + 3] = AuxData1f[i];
+                        points[i*4 + 3] = i < auxlength ? AuxData1f[i] : 0;
                     }
 
                     unsafe{
@@ -487,6 +491,10 @@ namespace Teltazo.OpenGL{
                             uploadSucceeded = true;
                         }
                     }
+
+                    VerticesHaveChanged = false;
+                    RtVertexUploadRevision++;
+                    return;
                 }
             }
 
