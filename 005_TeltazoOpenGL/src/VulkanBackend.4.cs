@@ -713,11 +713,13 @@ namespace Teltazo.OpenGL
                 {
                     Buffer = _rtVertexBuffer,
                     Offset = 0,
+                    Range = Vk.WholeSize,
                 };
                 var indexBufferInfo = new DescriptorBufferInfo
                 {
                     Buffer = _rtIndexBuffer,
                     Offset = 0,
+                    Range = Vk.WholeSize,
                 };
                 var vertexBufferWrite = new WriteDescriptorSet
                 {
@@ -741,6 +743,7 @@ namespace Teltazo.OpenGL
                 {
                     Buffer = _rtNormalBuffer,
                     Offset = 0,
+                    Range = Vk.WholeSize,
                 };
                 var normalBufferWrite = new WriteDescriptorSet
                 {
