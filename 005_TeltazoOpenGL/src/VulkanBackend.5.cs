@@ -235,7 +235,7 @@ namespace Teltazo.OpenGL
 
                 _vk.CmdPipelineBarrier(
                     cmd,
-                    PipelineStageFlags.TopOfPipeBit,
+                    PipelineStageFlags.TransferBit,
                     PipelineStageFlags.TransferBit,
                     0,
                     0,
@@ -704,8 +704,9 @@ namespace Teltazo.OpenGL
 
                 // Both streams are read to the end before waiting. Otherwise a full redirected
                 // pipe could block the compiler and WaitForExit would never return.
+                var stderrTask = process.StandardError.ReadToEndAsync();
                 string stdout = process.StandardOutput.ReadToEnd();
-                string stderr = process.StandardError.ReadToEnd();
+                string stderr = stderrTask.Result;
                 process.WaitForExit();
 
                 if (process.ExitCode != 0)

@@ -1285,8 +1285,9 @@ public class VulkanPipeline : IDisposable
 
             // Both streams are read to the end before waiting, so a full output pipe cannot block
             // the compiler.
+            var errorTask = proc.StandardError.ReadToEndAsync();
             var output = proc.StandardOutput.ReadToEnd();
-            var error = proc.StandardError.ReadToEnd();
+            var error = errorTask.Result;
             proc.WaitForExit();
 
             if (proc.ExitCode != 0)
