@@ -696,6 +696,10 @@ namespace Teltazo.OpenGL
             // alignment is a power of two. Example: with a 32-byte handle and 64-byte alignment,
             // the stride is (32 + 63) & ~63 = 64.
             var groupStride = (handleSizeAligned + handleAlignment - 1) & ~(handleAlignment - 1);
+            // Each region starts at a multiple of the stride, so the stride is also rounded up to
+            // the shader group base alignment.
+            var baseAlignment = Math.Max(handleAlignment, _rtPipelineProps.ShaderGroupBaseAlignment);
+            groupStride = (groupStride + baseAlignment - 1) & ~(baseAlignment - 1);
 
             // The driver writes the handles tightly packed, each one handle size long, so this
             // staging array uses the raw handle size and not the aligned stride.
