@@ -690,10 +690,10 @@ namespace Teltazo.OpenGL
             if (!stagingAllocation.IsMapped)
                 throw new InvalidOperationException("Host-visible staging allocation must be mapped.");
 
-            // Copies exactly size bytes from the array; size must not exceed the array's byte
-            // length. The offset argument is not applied.
+            // Copies exactly size bytes from the array starting at element offset; size must not
+            // exceed the byte length that remains after the offset.
             fixed (T* pData = data)
-                System.Buffer.MemoryCopy(pData, (void*)stagingAllocation.MappedPointer, (long)size, (long)size);
+                System.Buffer.MemoryCopy(pData + offset, (void*)stagingAllocation.MappedPointer, (long)size, (long)size);
 
             // The copy blocks until the GPU finishes, so the staging buffer can be destroyed and
             // its allocation freed right after.
