@@ -39,6 +39,7 @@ public sealed class VulkanMemoryAllocator : IDisposable
     private ulong _releasedBytes;
     private readonly ulong _deviceLocalBlockSize;
     private readonly ulong _hostVisibleBlockSize;
+    private readonly ulong _nonCoherentAtomSize;
     private bool _disposed;
 
     public VulkanMemoryAllocator(
@@ -59,6 +60,12 @@ public sealed class VulkanMemoryAllocator : IDisposable
             out PhysicalDeviceMemoryProperties properties);
 
         _memoryProperties = properties;
+
+        _vk.GetPhysicalDeviceProperties(
+            _physicalDevice,
+            out PhysicalDeviceProperties deviceProperties);
+
+        _nonCoherentAtomSize = deviceProperties.Limits.NonCoherentAtomSize;
     }
 
     /// <summary>
@@ -319,14 +326,16 @@ public sealed class VulkanMemoryAllocator : IDisposable
         // DeviceMemory. The default size of ulong.MaxValue is passed through unchanged and equals
         // VK_WHOLE_SIZE, which reaches to the end of the whole memory object, not just this
         // allocation.
-        ulong flushOffset = allocation.Offset + offset;
+        ulong flushStart = allocation.Offset + offset;
+        ulong flushOffset = flushStart - flushStart % _nonCoherentAtomSize;
+        ulong flushSize = AlignRangeSize(allocation, flushStart, flushOffset, size);
 
         MappedMemoryRange range = new()
         {
             SType = StructureType.MappedMemoryRange,
             Memory = allocation.Memory,
             Offset = flushOffset,
-            Size = size
+            Size = flushSize
         };
 
         Result result = _vk.FlushMappedMemoryRanges(_device, 1, &range);
@@ -345,14 +354,16 @@ public sealed class VulkanMemoryAllocator : IDisposable
         if (!allocation.IsValid)
             throw new ArgumentException("Invalid allocation.", nameof(allocation));
 
-        ulong invalidateOffset = allocation.Offset + offset;
+        ulong invalidateStart = allocation.Offset + offset;
+        ulong invalidateOffset = invalidateStart - invalidateStart % _nonCoherentAtomSize;
+        ulong invalidateSize = AlignRangeSize(allocation, invalidateStart, invalidateOffset, size);
 
         MappedMemoryRange range = new()
         {
             SType = StructureType.MappedMemoryRange,
             Memory = allocation.Memory,
             Offset = invalidateOffset,
-            Size = size
+            Size = invalidateSize
         };
 
         Result result = _vk.InvalidateMappedMemoryRanges(_device, 1, &range);
@@ -449,6 +460,22 @@ public sealed class VulkanMemoryAllocator : IDisposable
     {
         if (_disposed)
             throw new ObjectDisposedException(nameof(VulkanMemoryAllocator));
+    }
+
+    private ulong AlignRangeSize(
+        VulkanMemoryAllocation allocation,
+        ulong start,
+        ulong alignedStart,
+        ulong size)
+    {
+        if (size == ulong.MaxValue)
+            return size;
+
+        ulong end = AlignUp(start + size, _nonCoherentAtomSize);
+
+        return end >= allocation.Block.Size
+            ? allocation.Block.Size - alignedStart
+            : end - alignedStart;
     }
 
     private static ulong AlignUp(ulong value, ulong alignment)
