@@ -280,8 +280,8 @@ public class VulkanPipeline : IDisposable
                 if (DrawsSubsetOnLayer(subset, layer))
                 {
                     // A subset with a negative start, an end before its start, or a start past the
-                    // uploaded index count is skipped, so it can never read outside the index
-                    // buffer.
+                    // uploaded index count is skipped, and an end past that count is clamped below,
+                    // so it can never read outside the index buffer.
                     if (subset.StartIndex < 0 || subset.EndIndex < subset.StartIndex || subset.StartIndex >= indexCount)
                         continue;
 
@@ -452,7 +452,7 @@ public class VulkanPipeline : IDisposable
                                 pColors);
                         }
 
-                        int subsetIndexCount = subset.EndIndex - subset.StartIndex;
+                        int subsetIndexCount = Math.Min(subset.EndIndex, indexCount) - subset.StartIndex;
                         // Draws the index range StartIndex to EndIndex. Vertex offset 0 means the
                         // indices address the vertex buffer directly.
                         _vk.CmdDrawIndexed(commandBuffer, (uint)subsetIndexCount, 1, (uint)subset.StartIndex, 0, 0);
