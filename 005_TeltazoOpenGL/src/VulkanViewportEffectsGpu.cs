@@ -246,7 +246,6 @@ internal sealed partial class VulkanViewportEffectsGpu : IDisposable {
         foreach(ViewportEffectsTileSegment segment in batch.Segments)
         {
             _backend.RtPipelineExtension.CmdTraceRays(_command,in r,in _miss,in _hit,in _raygen[1],segment.Width,segment.Height,1);
-            r.DeviceAddress+=r.Size;
         }
         // The counters and _samples are updated only after SubmitCommand succeeds. A failed
         // submission leaves the statistics unchanged.
