@@ -293,6 +293,10 @@ namespace Teltazo.CommandModes
 
                     foreach (GraphNode node in AlignObjects.Inputs)
                     {
+                        if (node is AbsGeometricObject inputGeom)
+                        {
+                            inputGeom.IsNodeSelectable = true;
+                        }
                         Global.OpenContext.ObjectExec.Select(node as AbsGeometricObject, SelectAction.set);
                     }
 

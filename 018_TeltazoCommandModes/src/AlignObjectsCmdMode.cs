@@ -345,6 +345,13 @@ public class AlignObjectsCmdMode : ObjectSelectionCommandMode
                 {
                     Global.OpenContext.ObjectExec.Select(obj as AbsGeometricObject, SelectAction.ClearSelectionListFirst);
                 }
+                // The picked align objects are not inputs, so RollBack leaves them unselectable.
+                foreach (Guid id in AlignObjects.AlignObjectIds)
+                {
+                    AbsGeometricObject picked = Global.OpenContext.GraphicObjContainer.GetNodeFromId(id);
+                    if (picked != null)
+                        picked.IsNodeSelectable = true;
+                }
                 this.AlignObjects.Dispose();
             }
         }
