@@ -215,7 +215,7 @@ namespace Teltazo.CommandModes {
 
 			// Removes selection groups from the end until the count equals the number of fillet
 			// groups, e.g. 5 selections and 3 groups drops the last 2.
-			for (int i = FilletGroups.Size; i < extSelections.SelectionGroups.Size; i++){
+			while (extSelections.SelectionGroups.Size > FilletGroups.Size){
 				extSelections.SelectionGroups.LastElement.Dispose();
 				extSelections.SelectionGroups.RemoveLast();
 			}
@@ -251,6 +251,7 @@ namespace Teltazo.CommandModes {
 				// The saved copies are no longer needed once the edit is kept, so they are
 				// disposed here.
 				m_savedFilletSets!.DisposeContents();
+				m_savedFilletSets.ReSet();
 				base.AcceptEditing();
 			}
 		}

@@ -336,7 +336,7 @@ namespace Teltazo.CommandModes
             }
 
             // Remove surplus selection groups not represented by fillet groups
-            for (var i = FilletGroups.Size; i < selectionGroups.SelectionGroups.Size; i++)
+            while (selectionGroups.SelectionGroups.Size > FilletGroups.Size)
             {
                 selectionGroups.SelectionGroups.LastElement.Dispose();
                 selectionGroups.SelectionGroups.RemoveLast();
