@@ -99,6 +99,7 @@ public class CurvePatternCmd : PatternCmd
         if (end.DistanceBetween(cp) < dist)
         {
             curve.ReverseParameterization();
+            curve.GetEnds(out start, out end);
         }
 
         // Percentages are mapped onto the curve's parameter range. Example: range 0..10, start
