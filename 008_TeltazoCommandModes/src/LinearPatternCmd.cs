@@ -313,10 +313,9 @@ public class LinearPatternCmd : PatternCmd
 
           if (ObjectsMayIntersect)
           {
-            // Copies in the first row are merged without a boolean. Only copies with i > 0 are
-            // unioned into the accumulated result, and each union replaces resultBrep with the
-            // boolean output.
-            if (i == 0)
+            // The (0,0) copy is merged without a boolean. Every other copy is unioned into the
+            // accumulated result, and each union replaces resultBrep with the boolean output.
+            if (i == 0 && j == 0)
             {
               resultBrep.MergeBrep(instanceBrep);
               instanceBrep.Dispose();
@@ -356,7 +355,7 @@ public class LinearPatternCmd : PatternCmd
 
           if (ObjectsMayIntersect)
           {
-            if (i == 0)
+            if (i == 0 && j == 0)
             {
               resultBrep.MergeBrep(instanceBrep);
               instanceBrep.Dispose();

@@ -336,10 +336,10 @@ public class LinearPatternCmd : PatternCmd
                newBrep.Transform(newPlacement);
                if (ObjectsMayIntersect)
                {
-                  // Copies in the first column are appended without a boolean. Copies in later
-                  // columns are unioned into the running result, which ManifoldBoolean replaces
-                  // through its out parameter.
-                  if (ii == 0)
+                  // The (0, 0) copy is appended without a boolean. Every other copy is unioned
+                  // into the running result, which ManifoldBoolean replaces through its out
+                  // parameter.
+                  if (ii == 0 && jj == 0)
                   {
                      result.MergeBrep(newBrep, IwMergeOperationType.CombineOnly, 0, false);
                      newBrep.Dispose();
@@ -379,7 +379,7 @@ public class LinearPatternCmd : PatternCmd
                newBrep2.Transform(newPlacement2);
                if (ObjectsMayIntersect)
                {
-                  if (ii == 0)
+                  if (ii == 0 && jj == 0)
                   {
                      result.MergeBrep(newBrep2, IwMergeOperationType.CombineOnly, 0, false);
                      newBrep2.Dispose();

@@ -293,6 +293,37 @@ namespace Teltazo.Tests.Commands
 		}
 
 		[Fact]
+		public void LinearPatternOfOverlappingCopiesInOneRow_IsUnitedIntoOneBody()
+		{
+			double volume = app.RunInNewDocument(() =>
+			{
+				SelectedCommandBox();
+				UIBrepModelingCommands.LinearPatternCommand.Execute(null);
+				var mode = (LinearPatternCmdMode)Global.CommandModeController.CurrentCommandMode;
+				LinearPatternCmd command = mode.LinearPattern;
+				command.ObjectsMayIntersect = true;
+				command.CountDirection1 = 1;
+				command.CountDirection2 = 3;
+				command.DistanceAxis2 = new Distance(5);
+				VPGABrepObject preview = command.ResultingPartBrep;
+				Global.HitUnderMouse = new SelectionHit
+				{
+					hitNode = preview,
+					hitSubObject = preview.Brep.GetEdges().First(edge => System.Math.Abs(edge.StartVertex.Point.x - edge.EndVertex.Point.x) > 9)
+				};
+				mode.MouseDown(null, new IwMouseData(0, 0) { LeftButton = true });
+				mode.MouseUp(null, new IwMouseData(0, 0) { LeftButton = true });
+				Global.HitUnderMouse = null;
+				mode.AcceptAndPopCommandMode();
+				return Volume(command.ResultingPartBrep.Brep);
+			});
+
+			// Three 10-wide boxes 5 apart overlap; their union is 20 long, not the 3000 of three
+			// boxes counted apart.
+			Assert.Equal(2000.0, volume, 6);
+		}
+
+		[Fact]
 		public void CopyPartWithABoxSelected_LeavesThePartsOneBox()
 		{
 			int boxes = app.RunInNewDocument(() =>
