@@ -1220,7 +1220,8 @@ namespace Teltazo.VPGATopLevelObjects
                     {
                         RemoveInput(child);
                     }
-                    (this as VPGASubDObject).SubDExec.IsConstrainedToReferenceGeometry = false;
+                    if (this is VPGASubDObject subDObject)
+                        subDObject.SubDExec.IsConstrainedToReferenceGeometry = false;
                 }
             }
         }
@@ -3221,8 +3222,8 @@ namespace Teltazo.VPGATopLevelObjects
                 }
 
                 // Priority is face first, when faces are requested, then vertex, edge and
-                // cross-hatch. A face hit outside a face filter returns the child result.
-                if (faceHit)
+                // cross-hatch. A face hit outside a face filter is ignored.
+                if (faceHit && subObjFilter.HasFlag(IwSubObjectFilterType.Face))
                 {
                     SelectionHit closestFaceHit = Global.GetClosestSelectionHit();
                     closestFaceHit.rayStart = rayStart;
