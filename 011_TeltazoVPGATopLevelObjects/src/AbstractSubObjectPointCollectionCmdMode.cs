@@ -267,15 +267,13 @@ namespace Teltazo.VPGATopLevelObjects
 					meshUpdateOptions.UpdateSubdivisionMeshes = false;
 					SubDObject.SubDModelViewManager.UpdateMeshes(SubDObject, meshUpdateOptions);
 					Global.RepaintAllViews();
+					return true;
 				}
-				// Whenever SubDObject is set this returns true here, so the Control delete branch
-				// below is reached only when SubDObject is null.
-				return true;
 			}
 			// delete hit points
 			if ((NativeMethods.IsKeyDown(WindowsKey.ControlKey)) && (SelectedPoints.Size > 0))
 			{
-				if ((SelectedPoints.LastElement.ObjectHit == SubDObject) && (SelectedPoints.LastElement.SubObjectHit != null))
+				if ((SubDObject != null) && (SelectedPoints.LastElement.ObjectHit == SubDObject) && (SelectedPoints.LastElement.SubObjectHit != null))
 				{
 					SubDExecutive executive = SubDObject.SubDExec;
 					AbstractPolySelection selection = AbstractPolySelection.CreateSelection(executive, SelectedPoints.LastElement.SubObjectHit as IIdentifiable);
