@@ -311,9 +311,9 @@ public abstract class AbstractTopAndBottomLevelCommandMode : AbsGeometricObject
                 gotPartTable = Global.OpenContext.PartParameterTable;
             }
 
-            // equationTable stays null unless a sketch is being edited, so this call needs a
-            // sketch in edit.
-            IwParameterStatus paramStatus = equationTable.SetupReferenceConstraints();
+            // equationTable stays null unless a sketch is being edited, so this call runs only
+            // with a sketch in edit.
+            IwParameterStatus paramStatus = equationTable?.SetupReferenceConstraints() ?? IwParameterStatus.Success;
             if( paramStatus != IwParameterStatus.Success )
             {
                 return paramStatus;
