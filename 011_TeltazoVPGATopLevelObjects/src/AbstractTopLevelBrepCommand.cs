@@ -251,7 +251,8 @@ namespace Teltazo.VPGATopLevelObjects
 					if (brep2.GetFaces().Size > 0)
 						brepsToBoolean2.Add(brep2);
 				}
-				returnBrep = brepsToBoolean2.FirstElement;
+				if (brepsToBoolean2.Size > 0)
+					returnBrep = brepsToBoolean2.FirstElement;
 				for (ii = 1; ii < brepsToBoolean2.Size; ii++)
 				{
 					IwPrimitiveCreation.Boolean2D(returnBrep, brepsToBoolean2[ii], Iw2DBooleanOperationType.Union2D, out retBrep2);
