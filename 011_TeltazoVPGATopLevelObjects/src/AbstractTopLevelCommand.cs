@@ -204,8 +204,8 @@ namespace Teltazo.VPGATopLevelObjects
 				previousCommand.RemoveCommandFromStack(out int indexOfPreviousCommand);
 
 				//insert both back
-				previousCommand.InsertToCommandStack(indexToInsert);
 				InsertToCommandStack(indexOfPreviousCommand);
+				previousCommand.InsertToCommandStack(indexToInsert);
 			}
 		}
 
@@ -309,8 +309,8 @@ namespace Teltazo.VPGATopLevelObjects
 					foreach (var child in thePart.Children)
 					{
 						// Only commands earlier in the history than this one are scanned; the walk
-						// stops when it reaches this command.
-						if (child == this)
+						// stops when it reaches this command, or the command that holds it.
+						if (child == rootComd)
 						{
 							break;
 						}

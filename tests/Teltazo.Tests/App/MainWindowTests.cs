@@ -352,6 +352,28 @@ public sealed class MainWindowTests(MainWindowSession app)
         Assert.True(shown);
     }
 
+    /// <summary>
+    /// A box and then a sphere placed by their Creation tab buttons; Move Back One with the sphere
+    /// picked puts its command before the box's, and both stay ahead of the part's rollback marker.
+    /// </summary>
+    [Fact]
+    public void MoveBackOneSwapsTheLastCommandWithTheOneBeforeIt()
+    {
+        string[] order = app.RunInNewDocument(() =>
+        {
+            Teltazo.Tests.Documents.DocumentFileWindowTests.Place<CreateBrepBoxCmd>(UIBrepModelingCommands.CreateBoxCommand, _ => { });
+            Teltazo.Tests.Documents.DocumentFileWindowTests.Place<CreateBrepSphereCmd>(UIBrepModelingCommands.CreateSphereCommand, _ => { });
+            PartHistoryContainer part = Global.OpenContext.ActivePart;
+            var sphere = part.GetChildrenRecursive<VPGARealBrepObject>().Single(item => item.Parent is CreateBrepSphereCmd);
+            Global.OpenContext.ObjectExec.Select(sphere, SelectAction.ClearSelectionListFirst);
+            UIPartHistoryCommands.MoveBackOneCommand.Execute(null);
+            return part.Children.Where(child => child is CreateBrepBoxCmd or CreateBrepSphereCmd or RollbackCommand)
+                .Select(child => child.GetType().Name).ToArray();
+        });
+
+        Assert.Equal(new[] { "CreateBrepSphereCmd", "CreateBrepBoxCmd", "RollbackCommand" }, order);
+    }
+
     /// <summary>Materials ▸ New Material makes a material and opens Quick Settings for it.</summary>
     [Fact]
     public void NewMaterialOpensQuickSettings()
