@@ -99,7 +99,7 @@ public static class AssemblyEditing {
         // Grouping, moving or copying into a node inside the selection would put a branch below
         // itself.
         if(operation is (AssemblyEditOperation.Reparent or AssemblyEditOperation.Create or AssemblyEditOperation.CopyInstance)&&branches.Any(n=>ReferenceEquals(n,destination)||Ancestors(destination).Contains(n))) throw new InvalidOperationException("The destination is inside the selection.");
-        if(operation is (AssemblyEditOperation.Dissolve or AssemblyEditOperation.Delete or AssemblyEditOperation.HierarchicalTransforms or AssemblyEditOperation.FlattenTransforms)&&branches.Any(n=>n is not VPGAAssemblyObject)) throw new InvalidOperationException("Select assembly rows for this operation.");
+        if(operation is (AssemblyEditOperation.Dissolve or AssemblyEditOperation.Delete or AssemblyEditOperation.HierarchicalTransforms or AssemblyEditOperation.FlattenTransforms or AssemblyEditOperation.CopyInstance)&&branches.Any(n=>n is not VPGAAssemblyObject)) throw new InvalidOperationException("Select assembly rows for this operation.");
         // Dissolving removes the assembly node, so an animation track that still lists its id
         // would point at nothing.
         if(operation==AssemblyEditOperation.Dissolve&&context.AnimationContainer.Animations.SelectMany(a=>a.ObjectTracks).Any(t=>branches.Any(b=>t.ObjectIds.Contains(b.UniqueGUID)))) throw new InvalidOperationException("Remove the assembly's animation track membership before dissolving it.");
