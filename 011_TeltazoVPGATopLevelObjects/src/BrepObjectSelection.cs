@@ -96,16 +96,16 @@ namespace Teltazo.VPGATopLevelObjects {
             DisableUpdateAndRepaint = true;
             try
             {
-                // A stored null cannot be unboxed to double and throws. The empty catch then skips
-                // this setting and every one after it.
-                AngleToleranceDeg = (double)GlobalCore.GetCommandDialogDefaultValue("VPGABrepObject.AngleToleranceDeg");
-                ChordHeightPercent = (double)GlobalCore.GetCommandDialogDefaultValue("VPGABrepObject.ChordHeightPercent");
-                MaxEdgeLengthAbsolute = (double)GlobalCore.GetCommandDialogDefaultValue("VPGABrepObject.MaxEdgeLengthAbsolute");
-                TessellationPerformance = (IwTessPerformanceType)GlobalCore.GetCommandDialogDefaultValue("VPGABrepObject.TessellationPerformance");
-                PolygonCreationType = (IwPolygonCreationType)GlobalCore.GetCommandDialogDefaultValue("VPGABrepObject.PolygonCreationType");
-                BrepDisplayType = (SurfaceDisplayType)GlobalCore.GetCommandDialogDefaultValue("VPGABrepObject.BrepDisplayType");
-                ViewBasedTessellationChordHeightToleranceScale = (double)GlobalCore.GetCommandDialogDefaultValue("VPGABrepObject.ViewBasedTessellationChordHeightToleranceScale");
-                MicroFilletSize = (double)GlobalCore.GetCommandDialogDefaultValue("VPGABrepObject.MicroFilletSize");
+                // A stored null unboxes to a null value and is passed on to the setter, so the
+                // settings after it are still reset.
+                AngleToleranceDeg = (double?)GlobalCore.GetCommandDialogDefaultValue("VPGABrepObject.AngleToleranceDeg");
+                ChordHeightPercent = (double?)GlobalCore.GetCommandDialogDefaultValue("VPGABrepObject.ChordHeightPercent");
+                MaxEdgeLengthAbsolute = (double?)GlobalCore.GetCommandDialogDefaultValue("VPGABrepObject.MaxEdgeLengthAbsolute");
+                TessellationPerformance = (IwTessPerformanceType?)GlobalCore.GetCommandDialogDefaultValue("VPGABrepObject.TessellationPerformance");
+                PolygonCreationType = (IwPolygonCreationType?)GlobalCore.GetCommandDialogDefaultValue("VPGABrepObject.PolygonCreationType");
+                BrepDisplayType = (SurfaceDisplayType?)GlobalCore.GetCommandDialogDefaultValue("VPGABrepObject.BrepDisplayType");
+                ViewBasedTessellationChordHeightToleranceScale = (double?)GlobalCore.GetCommandDialogDefaultValue("VPGABrepObject.ViewBasedTessellationChordHeightToleranceScale");
+                MicroFilletSize = (double?)GlobalCore.GetCommandDialogDefaultValue("VPGABrepObject.MicroFilletSize");
             }
             catch { }   // probably nothing selected
             finally
