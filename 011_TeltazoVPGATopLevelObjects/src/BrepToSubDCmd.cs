@@ -253,6 +253,8 @@ namespace Teltazo.VPGATopLevelObjects
                     // positive length, so keep the sign when changing this call.
                     double minFaceEdgeLength = -QuadTessellationPercentage.PercentValue;
                     resultBrep = CreateQuadMeshingFromBrep(inputBrep, faces, minFaceEdgeLength);
+                    if (resultBrep == null)
+                        continue;
 
                     // Placement and node scale are applied to the mesh itself here, because this
                     // path does not go through the writer that takes them.
