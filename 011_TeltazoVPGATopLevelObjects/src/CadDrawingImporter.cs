@@ -1269,9 +1269,9 @@ public static class CadDrawingImporter
             AddLine(layer, transform, rightStart, rightEnd);
             AddCubic(layer, transform, rightEnd, new SvgPoint(rightEnd.X, rightEnd.Y + arcConstant * radiusY), new SvgPoint(bottomStart.X + arcConstant * radiusX, bottomStart.Y), bottomStart);
             AddLine(layer, transform, bottomStart, bottomEnd);
-            AddCubic(layer, transform, bottomEnd, new SvgPoint(bottomEnd.X - arcConstant * radiusX, bottomEnd.Y), new SvgPoint(leftEnd.X, leftEnd.Y + arcConstant * radiusY), leftEnd);
-            AddLine(layer, transform, leftEnd, leftStart);
-            AddCubic(layer, transform, leftStart, new SvgPoint(leftStart.X, leftStart.Y - arcConstant * radiusY), new SvgPoint(topStart.X - arcConstant * radiusX, topStart.Y), topStart);
+            AddCubic(layer, transform, bottomEnd, new SvgPoint(bottomEnd.X - arcConstant * radiusX, bottomEnd.Y), new SvgPoint(leftStart.X, leftStart.Y + arcConstant * radiusY), leftStart);
+            AddLine(layer, transform, leftStart, leftEnd);
+            AddCubic(layer, transform, leftEnd, new SvgPoint(leftEnd.X, leftEnd.Y - arcConstant * radiusY), new SvgPoint(topStart.X - arcConstant * radiusX, topStart.Y), topStart);
             return true;
         }
 

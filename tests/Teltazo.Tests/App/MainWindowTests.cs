@@ -374,6 +374,47 @@ public sealed class MainWindowTests(MainWindowSession app)
         Assert.Equal(new[] { "CreateBrepSphereCmd", "CreateBrepBoxCmd", "RollbackCommand" }, order);
     }
 
+    /// <summary>
+    /// An SVG drawing of a 40 x 20 rectangle with corners of radius 5, read as the import command's
+    /// batch reader reads it: its sketch runs along the outline (two sides of 30, two of 10 and four
+    /// quarter circles, about 111.4 around), whatever scale the drawing units are converted by.
+    /// </summary>
+    [Fact]
+    public void SvgRoundedRectangleIsImportedAlongItsOutline()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "rounded-" + Path.GetRandomFileName() + ".svg");
+        File.WriteAllText(path, "<svg xmlns=\"http://www.w3.org/2000/svg\"><rect x=\"0\" y=\"0\" width=\"40\" height=\"20\" rx=\"5\"/></svg>");
+        try
+        {
+            var (length, width) = app.RunInNewDocument(() =>
+            {
+                using var answering = MainWindowSession.AnswerMessageBoxes(new List<string>());
+                var command = new ImportObjectsCmd(null, path, true, false, false, false, false);
+                var info = new Teltazo.SolidsSharp.BrepOperations.FileTransInfo(command.FileNames, false) { m_importCmd = command };
+                using var worker = new System.ComponentModel.BackgroundWorker { WorkerReportsProgress = true };
+                UISubdApplicationCommands.ReadImportForAutomation(info, worker);
+                double total = 0;
+                var ends = new List<IwVector3d>();
+                foreach (var curve in Assert.IsType<VPGASketchObject>(Assert.Single(command.GetOutputs())).Sketch.GetVisibleCurves())
+                {
+                    curve.Length(curve.NaturalInterval, 1e-6, out double piece);
+                    total += piece;
+                    curve.GetEnds(out IwVector3d start, out IwVector3d end);
+                    ends.Add(start);
+                    ends.Add(end);
+                }
+                // The longest side of the box round the curves' ends is the rectangle's width.
+                double width = new[] { ends.Max(p => p.x) - ends.Min(p => p.x), ends.Max(p => p.y) - ends.Min(p => p.y),
+                    ends.Max(p => p.z) - ends.Min(p => p.z) }.Max();
+                return (total, width);
+            });
+
+            // The outline's length in the rectangle's widths: (80 + 10 pi) / 40.
+            Assert.Equal((80 + 10 * System.Math.PI) / 40, length / width, 0.01);
+        }
+        finally { File.Delete(path); }
+    }
+
     /// <summary>Materials ▸ New Material makes a material and opens Quick Settings for it.</summary>
     [Fact]
     public void NewMaterialOpensQuickSettings()
