@@ -368,6 +368,7 @@ namespace Teltazo.VPGATopLevelObjects
                 IwVector3d dragStart, dragVector;
                 Global.ActiveViewport.CreateWorldSpaceRay(x, y, out dragStart, out dragVector);
                 newOrigin = IwGeometryUtilities.LineClosestPoint(dragStart, dragVector, bgeoCenter);
+                CameraDefinition.Origin = newOrigin;
                 return;
             }
             CameraDefinition.Origin = newOrigin;
