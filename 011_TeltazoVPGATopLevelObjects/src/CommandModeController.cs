@@ -581,12 +581,15 @@ public sealed class CommandModeController
 
 	/// <summary>
 	/// Rebuilds the list from public methods marked with the attribute, reading only the first
-	/// attribute on each. Because the list is reset on every call, SetupCommands leaves only the
-	/// last auxiliary mode's commands.
+	/// attribute on each. The list is reset only when clearOldMenus is true, so SetupCommands keeps
+	/// the top mode's commands alongside every auxiliary mode's commands.
 	/// </summary>
 	public void SetupMenus(AbstractTopLevelCommandMode commandMode, bool clearOldMenus)
 	{
-		menuSubCommands.ReSet();
+		if(clearOldMenus)
+		{
+			menuSubCommands.ReSet();
+		}
 
 		foreach(MethodInfo method in commandMode.GetType().GetMethods())
 		{
