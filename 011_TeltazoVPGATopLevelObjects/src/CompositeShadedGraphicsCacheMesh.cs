@@ -39,8 +39,7 @@ namespace Teltazo.VPGATopLevelObjects
         }
 
         /// <summary>
-        /// Reports a hit if any child hits. pickedDistance holds the value from the last child
-        /// tested, not the nearest hit.
+        /// Reports a hit if any child hits. pickedDistance holds the distance of the nearest hit.
         /// </summary>
         public override bool Pick(int screenX, int screenY, int meshIndex, AbsGeometricObject hitObject, out double pickedDistance)
         {
@@ -48,8 +47,12 @@ namespace Teltazo.VPGATopLevelObjects
             pickedDistance = 0.0;
             foreach (ShadedGraphicsCacheMesh mesh in ShadedCaches)
             {
-                if (mesh.Pick(screenX, screenY, meshIndex, hitObject, out pickedDistance))
+                if (mesh.Pick(screenX, screenY, meshIndex, hitObject, out double childDistance))
+                {
+                    if (!toReturn || childDistance < pickedDistance)
+                        pickedDistance = childDistance;
                     toReturn = true;
+                }
             }
 
             return toReturn;
