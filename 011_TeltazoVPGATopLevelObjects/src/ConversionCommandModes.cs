@@ -368,15 +368,15 @@ public class QuadWrapHardSurfaceCmdMode : AbstractConversionCommandMode
     public override void BeginMode()
     {
         // Saved defaults are loaded again here and override the values set in the constructor,
-        // even when an existing command is being edited.
+        // unless an existing command is being edited.
         var quadSize = GlobalCore.GetCommandDialogDefaultValue("QuadWrapHardSurfaceCmd.QuadSizePercentage");
-        if (quadSize != null)
+        if (quadSize != null && !CurrentTopLevelCommand!.AreEditingExistingCommand)
         {
             QuadWrapSizePercentage = (double)quadSize;
         }
 
         var createRevSubD = GlobalCore.GetCommandDialogDefaultValue("QuadWrapHardSurfaceCmd.CreateRevEndSubD");
-        if (createRevSubD != null)
+        if (createRevSubD != null && !CurrentTopLevelCommand!.AreEditingExistingCommand)
         {
             CreateRevEngSubD = (bool)createRevSubD;
         }
@@ -495,9 +495,9 @@ public class QuadWrapFixupCmdMode : AbstractConversionCommandMode
 
     public override void BeginMode()
     {
-        // This reload from defaults also replaces the percentage taken from an existing command.
+        // This reload from defaults is skipped when an existing command is being edited.
         var quadSize = GlobalCore.GetCommandDialogDefaultValue("QuadWrapHardSurfaceCmd.QuadSizePercentage");
-        if (quadSize != null)
+        if (quadSize != null && !CurrentTopLevelCommand!.AreEditingExistingCommand)
         {
             QuadWrapSizePercentage = (double)quadSize;
         }
