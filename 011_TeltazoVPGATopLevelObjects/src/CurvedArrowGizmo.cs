@@ -295,7 +295,7 @@ namespace Teltazo.VPGATopLevelObjects
 
                 // A ray parallel to the plane has no hit, so the move is ignored and the last
                 // mouse position is kept.
-                if (newIntersection == false) return;
+                if (newIntersection == false) { circle.Dispose(); return; }
                 IwVector3d newIntersectionPoint = newFirstPoint + newRayVector * newt;
 
 
@@ -324,7 +324,10 @@ namespace Teltazo.VPGATopLevelObjects
                 // No snap step was crossed, so nothing rotates and snappedRotationAngle does not
                 // change.
                 if (newrotationAngle == 0)
+                {
+                    circle.Dispose();
                     return;
+                }
 
                 RotateAboutAxis(newrotationAngle, RotationOrigin, LocalPlacement.YAxis);
 
