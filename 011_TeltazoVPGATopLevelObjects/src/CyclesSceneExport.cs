@@ -315,9 +315,9 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 token.ThrowIfCancellationRequested();
                 // Keys are source paths and values are names relative to the export folder.
-                // File.Copy without overwrite fails if an asset already exists, so writing again
-                // into the same folder throws here.
-                File.Copy(item.Key, Path.Combine(directory, item.Value));
+                // File.Copy overwrites an asset that already exists, so writing again into the
+                // same folder replaces it.
+                File.Copy(item.Key, Path.Combine(directory, item.Value), overwrite: true);
             }
             string scene = Path.Combine(directory, "scene.xml");
             using (XmlWriter writer = XmlWriter.Create(scene, new XmlWriterSettings
