@@ -74,8 +74,12 @@ namespace Teltazo.VPGATopLevelObjects.Diagnostics {
             // already passed; the starting model is not required for listing.
             ReadPreview(requireStartingModel: false);
             var summary = new DiagnosticScriptSummary(int.MaxValue);
-            foreach (var line in File.ReadLines(ScriptPath))
-                summary.Add(JsonSerializer.Deserialize<DiagnosticSessionEvent>(line)!);
+            foreach (var line in File.ReadLines(ScriptPath)) {
+                DiagnosticSessionEvent? entry;
+                try { entry = JsonSerializer.Deserialize<DiagnosticSessionEvent>(line); }
+                catch (JsonException) { break; }
+                summary.Add(entry!);
+            }
             return summary.Commands;
         }
         public void ValidateCompleted() {

@@ -94,6 +94,21 @@ public sealed class ScriptWorkerTests
     }
 
     /// <summary>
+    /// A recording cut off while its last line was being written, which its preview accepts as
+    /// incomplete, still lists the command recorded before the cut.
+    /// </summary>
+    [Fact]
+    public void ReadCommands_OfACutOffRecordingListsTheCommandBeforeTheCut()
+    {
+        string recording = RecordBox().Recording;
+        string script = DiagnosticSessionInput.Resolve(recording).ScriptPath;
+        string last = File.ReadLines(script).Last();
+        File.AppendAllText(script, (File.ReadAllText(script).EndsWith('\n') ? "" : "\n") + last[..(last.Length / 2)]);
+
+        Assert.Single(DiagnosticSessionInput.Resolve(recording).ReadCommands());
+    }
+
+    /// <summary>
     /// A regression worker started with a missing or extra argument runs nothing and says 2.
     /// </summary>
     [Fact]
