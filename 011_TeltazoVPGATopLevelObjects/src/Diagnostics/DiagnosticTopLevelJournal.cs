@@ -208,7 +208,8 @@ public static class DiagnosticTopLevelJournal
     public static DiagnosticSessionRecorder.Mutation BeginEndEditing(AbstractTopLevelCommand command, bool cancel)
     {
         DiagnosticSessionRecorder recorder = DiagnosticSessionRecorder.Current;
-        if (recorder?.InCommand != false || command is null || !Supports(command.GetType())) return null;
+        if (recorder?.InCommand != false || command is null || !Supports(command.GetType())
+            || !recorder.Owns(command)) return null;
         try
         {
             DiagnosticPrimitiveData initial = Edits.GetOrCreateValue(command).Initial;
