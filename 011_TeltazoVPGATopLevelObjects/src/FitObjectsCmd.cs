@@ -30,7 +30,7 @@ namespace Teltazo.VPGATopLevelObjects
 		public double Scale { get; set; }
 
 		/// <summary>
-		/// Only the parent-and-objects constructor sets Scale, and nothing here sets ExtraScale. If
+		/// Only the parent-and-objects constructor sets Scale and ExtraScale. If
 		/// ExtraScale stays at its default of 0, the fit scale is 0.
 		/// </summary>
 		[field: PersistedField(4)]
@@ -103,6 +103,7 @@ namespace Teltazo.VPGATopLevelObjects
 		public FitObjectsCmd(GraphNode parent, IwTArray<AbsGeometricObject> originalObjects) : base(parent, originalObjects)
 		{
 			Scale = 1.0;
+			ExtraScale = 1.0;
 			XMove = new Distance(0.0);
 			YMove = new Distance(0.0);
 			ZMove = new Distance(0.0);
