@@ -722,7 +722,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 return;
             }
-            Render(viewport);
+            base.Render(viewport);
         }
         public override bool Pick(int screenX, int screenY, AbsGeometricObject objectToHilight = null)
         {
