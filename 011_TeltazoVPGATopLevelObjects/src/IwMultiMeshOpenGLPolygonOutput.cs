@@ -80,10 +80,11 @@ namespace Teltazo.VPGATopLevelObjects
 
                 IwFace obFace = brep.GetFaceFromID(face.m_faceId);
 
-                if (sortedFaces[obFace.MaterialID] == null)
-                    sortedFaces[obFace.MaterialID] = new IwTArray<IwFaceGraphicsCacheAttribute>();
+                int matId = Math.Max(0, obFace.MaterialID);
+                if (sortedFaces[matId] == null)
+                    sortedFaces[matId] = new IwTArray<IwFaceGraphicsCacheAttribute>();
 
-                sortedFaces[obFace.MaterialID].Add(face);
+                sortedFaces[matId].Add(face);
             }
 
             // Holds the starting index of each material group, plus a final total, so group m
@@ -205,7 +206,7 @@ namespace Teltazo.VPGATopLevelObjects
                                     for (int k = 0; k < curVertCount; k++)
                                     {
                                         int trulyAbsoluteIndex = k + vertIndexTotal;
-                                        if (GenerateWireMesh && vis[trulyAbsoluteIndex] && edges[i] != 0)
+                                        if (GenerateWireMesh && vis[trulyAbsoluteIndex] && edges[trulyAbsoluteIndex] != 0)
                                         {
                                             int vert1 = verts[trulyAbsoluteIndex];
                                             // The last vertex of a polygon wraps back to its first
@@ -248,9 +249,9 @@ namespace Teltazo.VPGATopLevelObjects
                                         meshData.AddIndex(cache.m_vertexIndices[vertIndexTotal]);
                                         meshData.AddIndex(cache.m_vertexIndices[vertIndexTotal + 2]);
                                         meshData.AddIndex(cache.m_vertexIndices[vertIndexTotal + 3]);
-                                        // Together with the increment below, this moves past all 4
+                                        // This moves past all 4
                                         // quad indices.
-                                        vertIndexTotal += 3;
+                                        vertIndexTotal += 4;
                                     }
                                     else
                                     {
@@ -284,9 +285,12 @@ namespace Teltazo.VPGATopLevelObjects
                                                                             GraphicsCacheObjType.Faces, true);
 
             // One entry per merged triangle.
-            mapper.MeshIdToUniqueId.SetSize(meshData.indexBuffer.Size/3);
+            if (mapper != null)
+            {
+                mapper.MeshIdToUniqueId.SetSize(meshData.indexBuffer.Size/3);
 
-            cacheMesh.Mapper = mapper;
+                cacheMesh.Mapper = mapper;
+            }
 
 
             shadedMesh = cacheMesh;
