@@ -134,7 +134,7 @@ namespace Teltazo.VPGATopLevelObjects
                 // flag stays on.
                 foreach( VPGAMeshFaceGroupObject fgObj in this.GetAllMeshFaceGroupObjects() )
                 {
-                    if( fgObj.GetMeshFaceGroup().ImplicitSurface is ImplicitPlane )
+                    if( fgObj.GetMeshFaceGroup()?.ImplicitSurface is ImplicitPlane )
                     {
                         fgObj.IsNodeVisible = value;
                     }
@@ -158,7 +158,7 @@ namespace Teltazo.VPGATopLevelObjects
                 // their current visibility.
                 foreach( VPGAMeshFaceGroupObject fgObj in this.GetAllMeshFaceGroupObjects() )
                 {
-                    if( fgObj.GetMeshFaceGroup().ImplicitSurface is ImplicitCylinder )
+                    if( fgObj.GetMeshFaceGroup()?.ImplicitSurface is ImplicitCylinder )
                     {
                         fgObj.IsNodeVisible = value;
                     }
