@@ -91,7 +91,7 @@ public class MeshMapper : IDisposable
 		}
 
 		IwTArray<int> result = [];
-		for(int ii = 0; ii < UniqueIdToMeshIdRangeIndex.Size; ii++)
+		for(int ii = 1; ii < UniqueIdToMeshIdRangeIndex.Size; ii++)
 		{
 			// A non-zero range index marks a unique id that has at least one mesh id.
 			if (UniqueIdToMeshIdRangeIndex[ii] != 0)
@@ -168,6 +168,9 @@ public class MeshMapper : IDisposable
 	/// </summary>
 	public void CompleteMapping()
 	{
+		UniqueIdToMeshIdRangeIndex.ReSet();
+		RangeTable.ReSet();
+		RangeTable.Add(new MapRange(-1, -1, -1));
 		int size = MeshIdToUniqueId.Size;
 		for(int ii = 0; ii < size; ii++)
 		{
@@ -190,8 +193,8 @@ public class MeshMapper : IDisposable
 	}
 
 	/// <summary>
-	/// Appends a range to the end of uniqueId's chain. The range table is never reset here, so
-	/// calling it twice for the same mapping duplicates ranges.
+	/// Appends a range to the end of uniqueId's chain. CompleteMapping resets the range table
+	/// before it adds the ranges again.
 	/// </summary>
 	public void AddRange(int uniqueId, int startIndex, int numDuplicates)
 	{
