@@ -325,6 +325,7 @@ public class PolyMeshCheckCommandMode : AbstractSubObjectCommandMode
 		PolyFaceSelection currentSelectionFace = new(SubDExec);
 		badFaces.ReSet();
 		badEdges.ReSet();
+		line.Clear();
 		currentSelectionFace.Clear();
 		currentSelectionEdge.Clear();
 
@@ -372,8 +373,8 @@ public class PolyMeshCheckCommandMode : AbstractSubObjectCommandMode
 						IwVector3d p1 = start + (vec * min);
 						IwVector3d p2 = start + (vec * max);
 
-						// line is never reset here, so repeated checks append duplicate segments
-						// until EndMode clears it.
+						// line is cleared at the start of each check, so only the current
+						// segments are drawn.
 						line.Add(p1);
 						line.Add(p2);
 
