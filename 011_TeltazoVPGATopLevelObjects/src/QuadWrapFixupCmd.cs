@@ -192,7 +192,7 @@ namespace Teltazo.VPGATopLevelObjects
                             quadSubD.ReferenceGeometry = refMesh;
                             quadSubD.HideReferenceGeometry = false;
                         
-                        obj.IsNodeVisible = true;
+                        quadSubD.IsNodeVisible = true;
                     }
                 }
 
