@@ -174,6 +174,7 @@ public class RadiusGizmo : Gizmo
     float fPixelCircleSize = (float)(Global.PlatformSettings.GizmoSize * OnePixelSize);
     // circle1 is built but never returned; only circle2 is drawn.
     IwBSCircle.CreateCanonical(new IwAxis2Placement(new IwVector3d(0.0, 0.0, 0.0), new IwVector3d(1, 0, 0), new IwVector3d(0, 1, 0)), fPixelCircleSize / 1.3, out IwBSCircle circle1);
+    circle1.Dispose();
 
     //Circle had to be made around its radius to make the geometry work
     IwBSCircle circle2 = new(new IwVector3d(0, 0, 0), IwVector3d.UnitX, IwVector3d.UnitY, new IwExtent1d(StartAngleDeg, EndAngleDeg), Radius + fPixelCircleSize / 1000, 3);
@@ -307,6 +308,7 @@ public class RadiusGizmo : Gizmo
     IwBSCircle circle = CreateRotationCircleA();
     IwTArray<IwVector3d> pts = new(64);
     circle.Tessellate(circle.NaturalInterval, 0.0, 8, 1, null, pts);
+    circle.Dispose();
     float thick = Global.PlatformSettings.GizmoThickness;
     // Each pair of neighbouring tessellation points becomes one separate line segment, and every
     // vertex carries the same thickness value.
