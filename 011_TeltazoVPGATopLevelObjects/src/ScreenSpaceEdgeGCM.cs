@@ -406,6 +406,7 @@ namespace Teltazo.VPGATopLevelObjects
                     Mesh.ShaderFlags[i] = 0;
                 }
             }
+            Mesh.ShaderFlagsModified = true;
         }
 
         /// <summary>
@@ -464,20 +465,14 @@ namespace Teltazo.VPGATopLevelObjects
         #region Hiding
 
         /// <summary>
-        /// All listed edges get one shared flag value built with only the control bit set. Ids
-        /// index the flags directly, so they must be below the flag count.
+        /// All listed edges get the hidden sentinel flag. Ids index the flags directly, so they
+        /// must be below the flag count.
         /// </summary>
         public override void HideEntities(IwTArray<int> entitiesToHide)
         {
-            bool isControl, isHighlighted, isSelectable, isOnMirrorAcrossXAxis, isOnMirrorAcrossYAxis, isOnMirrorAcrossZAxis;
-            isControl = true;
-            isHighlighted = isSelectable = isOnMirrorAcrossXAxis = isOnMirrorAcrossYAxis = isOnMirrorAcrossZAxis = false;
-            byte faceOrientationIsInward = 0, colorIndex = 0;
-            uint hideAttribute = PrimitiveFlags.MakeFlags(isSelectable, isOnMirrorAcrossXAxis, colorIndex, isControl, isOnMirrorAcrossYAxis
-                                          , isOnMirrorAcrossZAxis, isHighlighted, faceOrientationIsInward);
             foreach (int edgeId in entitiesToHide)
             {
-                Mesh.ShaderFlags[edgeId] = hideAttribute;
+                Mesh.ShaderFlags[edgeId] = HiddenEdgeFlag;
             }
             Mesh.ShaderFlagsModified = true;
         }
@@ -610,7 +605,7 @@ namespace Teltazo.VPGATopLevelObjects
             int cacheIndex = 0;
             if (otherGCM.FirstMirrorId < 99999999) //sketch
             {
-                int thisQuadFaceCount = Mesh.Indices.Size / 2;
+                int thisQuadFaceCount = Mesh.VBMesh.Vertices.Size / 4;
                 for (int i = 0; i < thisQuadFaceCount; ++i)
                 {
                     if (oldAttrs[i] != HiddenEdgeFlag)
@@ -630,7 +625,7 @@ namespace Teltazo.VPGATopLevelObjects
                     }
                 }
 
-                int otherQuadFaceCount = other.Mesh.Indices.Size / 2;
+                int otherQuadFaceCount = other.Mesh.VBMesh.Vertices.Size / 4;
                 for (int i = 0; i < otherQuadFaceCount; ++i)
                 {
                     int controlID = other.GetEdgeIDofMeshFace(i);
@@ -693,11 +688,10 @@ namespace Teltazo.VPGATopLevelObjects
                 resultGCM.GenerateMesh();
             }
 
-            // The merged flag list is written into this cache's mesh. The result cache keeps the
-            // flags its own construction and GenerateMesh gave it.
-            Mesh.ShaderFlags.Clear();
-            Mesh.ShaderFlags.Append(newAttrs);
-            Mesh.ShaderFlags.SetSizeExact(Mesh.ShaderFlags.Size);
+            // The merged flag list is written into the result cache's mesh.
+            resultGCM.Mesh.ShaderFlags.Clear();
+            resultGCM.Mesh.ShaderFlags.Append(newAttrs);
+            resultGCM.Mesh.ShaderFlags.SetSizeExact(resultGCM.Mesh.ShaderFlags.Size);
             return resultGCM;
 
         }

@@ -410,10 +410,10 @@ namespace Teltazo.VPGATopLevelObjects
                 combined.GenerateMesh(BuiltInVulkanEffects.FlatPoint);
             }
 
-            // The collected flags are appended to this mesh's own ShaderFlags, not to the combined
-            // mesh, so this mesh's flag array grows by the number of points that were merged.
-            Mesh.ShaderFlags.Append(newAttribVector);
-            Mesh.ShaderFlags.SetSizeExact(Mesh.ShaderFlags.Size);
+            // The collected flags are written into the combined mesh.
+            combined.Mesh.ShaderFlags.Clear();
+            combined.Mesh.ShaderFlags.Append(newAttribVector);
+            combined.Mesh.ShaderFlags.SetSizeExact(combined.Mesh.ShaderFlags.Size);
             return combined;
         }
 
@@ -988,15 +988,8 @@ namespace Teltazo.VPGATopLevelObjects
 
         public override void HideEntities(IwTArray<int> entitiesToHide)
         {
-            bool isHidden = true;
-            bool isGizmo = false;
-            bool isRefGeometryOrGizmo = false;
-            bool isMirrorPoint = false;
-            byte materialType = 0;
-            byte gBufferFlag = 0;
-            bool isHovered = false;
-            bool isSelected = false;
-            uint flags = PrimitiveFlags.MakeFlags(isHovered, isSelected, materialType, isHidden, isRefGeometryOrGizmo, isMirrorPoint, isGizmo, gBufferFlag);
+            // The hidden sentinel, which JoinWith and RemoveHighlights test for.
+            uint flags = (uint)int.MaxValue;
 
             if (Mesh.ShaderFlags.Size > 0)
             {
@@ -1022,6 +1015,7 @@ namespace Teltazo.VPGATopLevelObjects
                     Mesh.ShaderFlags[i] = 0;
                 }
             }
+            Mesh.ShaderFlagsModified = true;
         }
     }
 }
