@@ -512,7 +512,7 @@ namespace Teltazo.VPGATopLevelObjects
 						IwVector3d inve = sketchP.InvertPoint3d(res1);
 
 						IwAxis2Placement p = new IwAxis2Placement(inve);
-						sketchP.TransformAxis2Placement(p);
+						pickedPoint.Placement = sketchP.TransformAxis2Placement(p);
 
 						newSelHit.placement = pickedPoint.Placement;
 						Global.ClearSelectionHits();
