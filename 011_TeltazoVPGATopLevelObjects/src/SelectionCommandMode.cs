@@ -523,7 +523,16 @@ namespace Teltazo.VPGATopLevelObjects
 
         protected void SelectInvert()
         {
-            AbstractTopologySelection sel = AbstractTopologySelection.CreateSelection(Executive, CurrentSelectionType);
+            AbstractTopologySelection sel;
+            if (Executive.CurrentSelection == null ||
+                    Executive.CurrentSelection.SelectionType != CurrentSelectionType)
+            {
+                sel = AbstractTopologySelection.CreateSelection(Executive, CurrentSelectionType);
+            }
+            else
+            {
+                sel = Executive.CurrentSelection.Copy();
+            }
             sel.Invert();
             SendSelection(sel);
         }
