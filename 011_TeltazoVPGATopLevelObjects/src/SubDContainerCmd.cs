@@ -171,18 +171,18 @@ namespace Teltazo.VPGATopLevelObjects
             // Use that same percent in calculating an absolute tolerance.  For brep
             // boolean operations to work, the brep needs knowledge of the tolerance.
             double resabs = SubDObject.LocalBoundingBox.DiagonalVector.Length() * 0.000001;
-            brep.SetTolerance();
+            brep.SetTolerance(resabs, false);
 
             ExternalSelectionsList points = GetExternalSelection(0);
             if (points != null)
             {
                 // Get all the points attached to this command and largely considered to be 
                 // the points sensitive to the shape of our result.
-                IwTArray<Tuple<IwCurve, IwSelectionAuxData, Guid>> extractedCurves = new IwTArray<Tuple<IwCurve, IwSelectionAuxData, Guid>>();
-                IwTArray<Tuple<IwVector3d, IwSelectionAuxData, Guid>> extractedPoints = new IwTArray<Tuple<IwVector3d, IwSelectionAuxData, Guid>>();
-                IwTArray<Tuple<IwFace, IwSelectionAuxData, Guid>> extractedFaces = new IwTArray<Tuple<IwFace, IwSelectionAuxData, Guid>>();
                 foreach (IwSelectionGroup group in points.SelectionGroups)
                 {
+                    IwTArray<Tuple<IwCurve, IwSelectionAuxData, Guid>> extractedCurves = new IwTArray<Tuple<IwCurve, IwSelectionAuxData, Guid>>();
+                    IwTArray<Tuple<IwVector3d, IwSelectionAuxData, Guid>> extractedPoints = new IwTArray<Tuple<IwVector3d, IwSelectionAuxData, Guid>>();
+                    IwTArray<Tuple<IwFace, IwSelectionAuxData, Guid>> extractedFaces = new IwTArray<Tuple<IwFace, IwSelectionAuxData, Guid>>();
                     GraphNode groupOwner = Global.OpenContext.GetChildByGuid(group.TopLevelObjectUniqueGUID);
                     VPGASketchObject sketch = groupOwner as VPGASketchObject;
                     VPGABrepObject solid = groupOwner as VPGABrepObject;
@@ -387,8 +387,8 @@ namespace Teltazo.VPGATopLevelObjects
                         // Now we need to create brep shell vertices that are coincident in space.
                         IwShell shell;
                         IwVertex vertex;
-                        // The vertices and curves gathered so far are added to the brep again for
-                        // each solid group, on top of what earlier groups already added.
+                        // Only this group's vertices and curves are added; earlier groups added
+                        // their own.
                         foreach (Tuple<IwVector3d, IwSelectionAuxData, Guid> tuple in extractedPoints)
                         {
                             brep.MakeShellVertex(brep.InfiniteRegion, tuple.Item1, out shell, out vertex);
