@@ -111,7 +111,7 @@ namespace Teltazo.VPGATopLevelObjects {
 				
 			}
 
-			base.EndMode();
+			base.EndMode(cancelCommand);
 			Global.RepaintAllViews();
 		}
 
