@@ -51,7 +51,11 @@ public sealed class SubDEditingTests(MainWindowSession app)
     /// field and Enter), a click in the viewport's middle to place it (on the construction plane,
     /// its bottom face centred there) and the right button to accept it.
     /// </summary>
-    static VPGASubDObject PanelBox(double x, double y, double z)
+    static VPGASubDObject PanelBox(double x, double y, double z) =>
+        PanelBox(System.FormattableString.Invariant($"{x}"), System.FormattableString.Invariant($"{y}"), System.FormattableString.Invariant($"{z}"));
+
+    /// <summary>The same with each size typed as the given text.</summary>
+    static VPGASubDObject PanelBox(string x, string y, string z)
     {
         UISubDPrimitiveCommands.SubDBoxCommand.Execute(null);
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
@@ -62,7 +66,7 @@ public sealed class SubDEditingTests(MainWindowSession app)
             var field = Avalonia.LogicalTree.LogicalExtensions.GetLogicalDescendants(panel).OfType<WpfParsedUnitNumberBox>().Single(f => f.Name == name);
             field.MyTextBox.Focus();
             field.MyTextBox.Text = "";
-            field.MyTextBox.RaiseEvent(new Avalonia.Input.TextInputEventArgs { RoutedEvent = Avalonia.Input.InputElement.TextInputEvent, Text = System.FormattableString.Invariant($"{size}") });
+            field.MyTextBox.RaiseEvent(new Avalonia.Input.TextInputEventArgs { RoutedEvent = Avalonia.Input.InputElement.TextInputEvent, Text = size });
             field.MyTextBox.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Enter });
             Avalonia.Threading.Dispatcher.UIThread.RunJobs();
         }
@@ -657,6 +661,23 @@ public sealed class SubDEditingTests(MainWindowSession app)
         Assert.Equal(4, faces);
         Assert.True(offAxis < 0.01, $"The centre vertex is {offAxis} off the axis.");
         Assert.DoesNotContain(boxes, box => box != null && box.StartsWith("Invalid UniqueID"));
+    }
+
+    /// <summary>
+    /// The Sub-D Box panel's sizes typed as an expression: the fields work it out as arithmetic
+    /// does, and the box is a cube of side 12.
+    /// </summary>
+    [Theory]
+    [InlineData("48/2/2")]
+    public void BoxSizeTypedAsAnExpressionIsWorkedOutAsArithmetic(string typed)
+    {
+        double length = InEdit(new List<string>(), () =>
+        {
+            IwExtent3d extent = PanelBox(typed, typed, typed).SubDExec.ControlMesh.CalculateBoundingBox();
+            return extent.Max.x - extent.Min.x;
+        });
+
+        Assert.Equal(12.0, length, 6);
     }
 
     /// <summary>

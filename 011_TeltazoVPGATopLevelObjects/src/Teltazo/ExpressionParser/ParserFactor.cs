@@ -3,8 +3,8 @@ using Teltazo.SolidsSharp.Core;
 namespace Teltazo.ExpressionParser
 {
     /// <summary>
-    /// Grammar rule: factor = operand [(*|/) factor]; the right side recurses, so 8/4/2 evaluates
-    /// as 8/(4/2) = 4.
+    /// Grammar rule: factor = operand [(*|/) factor]; the right side recurses, but the chain is
+    /// evaluated left to right, so 8/4/2 evaluates as (8/4)/2 = 1.
     /// </summary>
     internal class ParserFactor : ParserNode
     {
@@ -33,17 +33,23 @@ namespace Teltazo.ExpressionParser
         {
             double val = m_op.Evaluate(tokenizer);
 
-            if (m_lookAheadOp == Token.Divide)
+            ParserFactor node = this;
+            while (node.m_factor != null)
             {
-                double next = m_factor.Evaluate(tokenizer);
-                // Near-zero divisors are flagged, but the division still happens.
-                if (IwMath.IsZero(next))
-                    tokenizer.FlagExecutionError();
+                double next = node.m_factor.m_op.Evaluate(tokenizer);
+                if (node.m_lookAheadOp == Token.Divide)
+                {
+                    // Near-zero divisors are flagged, but the division still happens.
+                    if (IwMath.IsZero(next))
+                        tokenizer.FlagExecutionError();
 
-                val /= next;
+                    val /= next;
+                }
+                else if (node.m_lookAheadOp == Token.Multiply)
+                    val *= next;
+
+                node = node.m_factor;
             }
-            else if (m_lookAheadOp == Token.Multiply)
-                val *= m_factor.Evaluate(tokenizer);
 
             return val;
         }
