@@ -669,6 +669,8 @@ public sealed class SubDEditingTests(MainWindowSession app)
     /// </summary>
     [Theory]
     [InlineData("48/2/2")]
+    [InlineData("4*-2+20")]
+    [InlineData("20-cos(60)*16")]
     public void BoxSizeTypedAsAnExpressionIsWorkedOutAsArithmetic(string typed)
     {
         double length = InEdit(new List<string>(), () =>

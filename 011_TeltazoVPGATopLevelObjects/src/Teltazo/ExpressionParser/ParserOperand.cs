@@ -22,6 +22,13 @@ namespace Teltazo.ExpressionParser
             if (tokenizer.CurrentToken == Token.Minus)
                 m_negate = true;
 
+            if (lookAhead == Token.Minus)
+            {
+                tokenizer.MoveToNextToken();
+                m_negate = !m_negate;
+                lookAhead = tokenizer.LookAhead();
+            }
+
             if (lookAhead == Token.Number)
             {
                 tokenizer.MoveToNextToken();
@@ -70,15 +77,15 @@ namespace Teltazo.ExpressionParser
                 val = m_expression.Evaluate(tokenizer);
             else val = m_number;
 
-            if (m_negate)
-                val = -val;
-
-            // The order is negate, then unit conversion, then function, so "sin(30)mm" converts
+            // The order is unit conversion, then function, then negate, so "sin(30)mm" converts
             // the argument before taking the sine.
             if (m_lookAheadUnit != Token.Unknown)
                 val = tokenizer.ConvertToDocumentUnits(val, m_lookAheadUnit);
             if (m_function != Token.Unknown)
                 val = tokenizer.ExecuteFunction(val, m_function);
+
+            if (m_negate)
+                val = -val;
 
             return val;
         }
