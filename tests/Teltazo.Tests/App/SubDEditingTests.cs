@@ -665,12 +665,13 @@ public sealed class SubDEditingTests(MainWindowSession app)
 
     /// <summary>
     /// The Sub-D Box panel's sizes typed as an expression: the fields work it out as arithmetic
-    /// does, and the box is a cube of side 12.
+    /// does (angles in degrees), and the box is a cube of side 12.
     /// </summary>
     [Theory]
     [InlineData("48/2/2")]
     [InlineData("4*-2+20")]
     [InlineData("20-cos(60)*16")]
+    [InlineData("arcsin(0.5)*0.4")]
     public void BoxSizeTypedAsAnExpressionIsWorkedOutAsArithmetic(string typed)
     {
         double length = InEdit(new List<string>(), () =>

@@ -512,8 +512,8 @@ namespace Teltazo.ExpressionParser
             {
                 case Token.Sin:
                 {
-                    // Every trigonometric function treats its argument as degrees, including the
-                    // inverse functions, whose argument is converted to radians first.
+                    // Every trigonometric function treats its argument as degrees; the inverse
+                    // functions take a plain ratio and return their angle in degrees.
                     double rad = IwMath.DegreesToRadians(val);
                     return Math.Sin(rad);
                 }
@@ -553,30 +553,30 @@ namespace Teltazo.ExpressionParser
                 }
                 case Token.ArcSin:
                 {
-                    double rad = IwMath.DegreesToRadians(val);
-                    return IwMath.ArcSine(rad);
+                    double rad = IwMath.ArcSine(val);
+                    return rad * 180.0 / Math.PI;
                 }
                 case Token.ArcCos:
                 {
-                    double rad = IwMath.DegreesToRadians(val);
-                    return IwMath.ArcCosine(rad);
+                    double rad = IwMath.ArcCosine(val);
+                    return rad * 180.0 / Math.PI;
                 }
                 case Token.Atn:
                 {
-                    double rad = IwMath.DegreesToRadians(val);
-                    return Math.Atan(rad);
+                    double rad = Math.Atan(val);
+                    return rad * 180.0 / Math.PI;
                 }
                 case Token.ArcSec:
                 {
-                    double rad = IwMath.DegreesToRadians(val);
-                    if (IwMath.IsZero(rad))
+                    if (IwMath.IsZero(val))
                         FlagExecutionError();
-                    return IwMath.ArcCosine(1 / rad);
+                    double rad = IwMath.ArcCosine(1 / val);
+                    return rad * 180.0 / Math.PI;
                 }
                 case Token.ArcCoTan:
                 {
-                    double rad = IwMath.DegreesToRadians(val);
-                    return 2 * Math.Atan(1) - Math.Atan(rad);
+                    double rad = 2 * Math.Atan(1) - Math.Atan(val);
+                    return rad * 180.0 / Math.PI;
                 }
                 case Token.Abs: return Math.Abs(val);
                 case Token.Exp: return Math.Exp(val);
