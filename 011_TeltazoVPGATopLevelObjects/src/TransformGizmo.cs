@@ -498,7 +498,6 @@ public class TransformGizmo : Gizmo
                     new IwAxis2Placement(false);
             IwVector3d newScale = new IwVector3d(1.0, 1.0, 1.0) * val;
             IwVector3d moveVec = newScale;
-            newLocal.Scale = newScale;
 
             // axisIndex names the axis held at 1: YZ gives 0, ZX gives 1, XY gives 2.
             if (dualAxisScaleIndex == 0)
@@ -513,9 +512,10 @@ public class TransformGizmo : Gizmo
             {
                 moveVec.z = 1.0;
             }
+            newLocal.Scale = moveVec;
             m_deltaLocalPlacement = newLocal;
 
-            lastScale = newScale;
+            lastScale = moveVec;
 
             if (UpdateGizmoScaleEvent != null)
                 UpdateGizmoScaleEvent(BaseEditingNode, moveVec);
@@ -634,6 +634,18 @@ public class TransformGizmo : Gizmo
 
             case (int)SubGizmoIndex.ZRot:
                 SelectionFlags[(int)SubGizmoIndex.ZRot] = true;
+                break;
+
+            case (int)SubGizmoIndex.XRotIso:
+                SelectionFlags[(int)SubGizmoIndex.XRotIso] = true;
+                break;
+
+            case (int)SubGizmoIndex.YRotIso:
+                SelectionFlags[(int)SubGizmoIndex.YRotIso] = true;
+                break;
+
+            case (int)SubGizmoIndex.ZRotIso:
+                SelectionFlags[(int)SubGizmoIndex.ZRotIso] = true;
                 break;
 
             case (int)SubGizmoIndex.XScale:
