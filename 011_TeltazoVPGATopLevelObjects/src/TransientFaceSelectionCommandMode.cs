@@ -259,8 +259,8 @@ namespace Teltazo.VPGATopLevelObjects
 
             Global.ClearSelectionHits();
             IwTArray<AbsGeometricObject> Roots = Global.OpenContext.GraphicObjContainer.GetVisibleGeomObjectsInTree(false);
-            // Collected but never read in this method; Add throws if two roots share a reference
-            // geometry.
+            // Collected but never read in this method; a later root sharing a reference geometry
+            // replaces the earlier entry.
             Dictionary<AbsGeometricObject, AbsGeometricObject> LookupFromReferenceGeom = new Dictionary<AbsGeometricObject, AbsGeometricObject>();
             foreach (var root in Roots)
             {
@@ -274,7 +274,7 @@ namespace Teltazo.VPGATopLevelObjects
                 if(root.Pick(e.X, e.Y, root) )
                 {
                     if(root.ReferenceGeometry!=null)
-                    LookupFromReferenceGeom.Add(root.ReferenceGeometry, root );
+                    LookupFromReferenceGeom[root.ReferenceGeometry] = root;
                 }
             }
             SelectionHit closest = Global.GetClosestSelectionHit();
