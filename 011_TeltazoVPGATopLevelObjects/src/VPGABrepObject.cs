@@ -2547,9 +2547,8 @@ namespace Teltazo.VPGATopLevelObjects
             }
             else
             {
-                // This branch tests for FaceSelection again after the first check failed, so as
-                // written it never matches.
-                var selEdge = BrepExec.CurrentSelection as FaceSelection;
+                // Otherwise an edge selection maps its edges, or their faces, to commands.
+                var selEdge = BrepExec.CurrentSelection as EdgeSelection;
                 if(selEdge != null)
                 {
                     var edges = selEdge.GetEdgesOfSelection();
@@ -3355,6 +3354,9 @@ namespace Teltazo.VPGATopLevelObjects
 
             ScreenSpaceEdgeGCM edgeGCM = null;
             MeshMapper mapper = new MeshMapper();
+            // The segment index runs across all faces, so mapping indices are global to the
+            // shared mapper.
+            int segmentIndex = 0;
             for (int faceIndex = 0; faceIndex < faceCount; ++faceIndex)
             {
                 if (edgeGCM == null)
@@ -3368,9 +3370,6 @@ namespace Teltazo.VPGATopLevelObjects
                 if (cache == null)
                     continue;
 
-                // The segment index restarts for each hatch polyline, so mapping indices are per
-                // polyline and not global.
-                int segmentIndex = 0;
                 int offset = 0;
                 foreach (int count in cache.m_hatchCurvePointCounts)
                 {
