@@ -130,8 +130,8 @@ public sealed class VPGACameraObject : VPGAGraphicalBrepObject
         for (int i = 0; i < 4; i++) { double x = i is 0 or 3 ? -1 : 1, y = i < 2 ? -1 : 1;
             // The near frame sits one size unit ahead of the eye with half-extents 0.65 by 0.45,
             // which gives a landscape aspect.
-            face[i] = apex + camera.ZAxis*size + camera.XAxis*(x*size*.65) + camera.YAxis*(y*size*.45);
-            far[i] = face[i] + camera.ZAxis*size; }
+            face[i] = apex - camera.ZAxis*size + camera.XAxis*(x*size*.65) + camera.YAxis*(y*size*.45);
+            far[i] = face[i] - camera.ZAxis*size; }
         var edges = new System.Collections.Generic.List<(IwVector3d, IwVector3d)>();
         // Each of the four corners adds four edges (apex ray, near side, far side, near-to-far),
         // giving 16 edges whose order Render relies on.
