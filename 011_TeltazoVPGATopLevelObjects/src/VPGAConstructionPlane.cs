@@ -239,9 +239,8 @@ public class VPGAConstructionPlane : VPGAGraphicalBrepObject
     public void Evaluate(IwVector2d planeUVPoint, out IwVector3d euclidianPoint)
     {
         IwAxis2Placement placement = NodePlacement;
-        // Both axis terms are multiplied by the whole UV vector cast to 3D, so the u and v parts
-        // are not separated per axis here.
-        euclidianPoint = placement.Origin + (IwVector3d)planeUVPoint * placement.XAxis + (IwVector3d)planeUVPoint * placement.YAxis;
+        // The x axis is scaled by u and the y axis by v.
+        euclidianPoint = placement.Origin + placement.XAxis * planeUVPoint.x + placement.YAxis * planeUVPoint.y;
     }
 
     public override void PrintWindowStatus()
@@ -300,9 +299,9 @@ public class VPGAConstructionPlane : VPGAGraphicalBrepObject
     public IwVector2d Snap(IwVector2d planeUVPoint)
     {
         _ = Parent;
-        _ = (int)Math.Round(planeUVPoint.x / m_snapSize) * m_snapSize;
-        _ = (int)Math.Round(planeUVPoint.y / m_snapSize) * m_snapSize;
-        return planeUVPoint;
+        double snappedX = (int)Math.Round(planeUVPoint.x / m_snapSize) * m_snapSize;
+        double snappedY = (int)Math.Round(planeUVPoint.y / m_snapSize) * m_snapSize;
+        return new IwVector2d(snappedX, snappedY);
     }
 
     public override void Render(Viewport viewport)
