@@ -146,6 +146,7 @@ namespace Teltazo.VPGATopLevelObjects
             if (SendTransformImagePlaneCommand != null)
             {
                 GeomObject.EndDynamicMode();
+                SendTransformImagePlaneCommand = null;
             }
         }
 
