@@ -115,8 +115,8 @@ namespace Teltazo.VPGATopLevelObjects
 
             var subobjs = GetSubObjectsUnderCursor<IwAObject>();
 
-            // Only the first hit is type-checked, yet every hit is then cast to
-            // VPGAMeshFaceGroupObject. Ctrl toggles each group, Shift adds to the selection, and
+            // Only the first hit is type-checked; later hits that are not a
+            // VPGAMeshFaceGroupObject are skipped. Ctrl toggles each group, Shift adds to the selection, and
             // neither key starts a fresh selection.
             if (subobjs != null && subobjs.First() is VPGAMeshFaceGroupObject)
             {
@@ -126,6 +126,10 @@ namespace Teltazo.VPGATopLevelObjects
                     foreach (var subobj in subobjs)
                     {
 					   var facegrpObj = (subobj as VPGAMeshFaceGroupObject);
+                        if (facegrpObj == null)
+                        {
+                            continue;
+                        }
                         var meshFaceGrp = facegrpObj.GetMeshFaceGroup();
 
                         if (ctrlKeyDown)
@@ -167,6 +171,10 @@ namespace Teltazo.VPGATopLevelObjects
                     foreach (var subobj in subobjs)
                     {
                         var facegrpObj = (subobj as VPGAMeshFaceGroupObject);
+                        if (facegrpObj == null)
+                        {
+                            continue;
+                        }
 					    var meshFaceGrp = facegrpObj.GetMeshFaceGroup();
 
                         meshFaceGroupSelection.Add(meshFaceGrp.UniqueId);
