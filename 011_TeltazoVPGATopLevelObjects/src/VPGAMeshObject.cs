@@ -1839,7 +1839,7 @@ namespace Teltazo.VPGATopLevelObjects
                 double width = profilePoint.y;
 
                 IwVector3d side = default;
-                var tangent = pnts[i + 1] - pnts[i];
+                var tangent = i + 1 < pnts.Size ? pnts[i + 1] - pnts[i] : pnts[i] - pnts[Math.Max(i - 1, 0)];
                 // The side direction is perpendicular to both the surface normal and the stroke
                 // tangent, so the ribbon lies flat on the surface.
                 norms[i].CrossProduct(tangent, out side);
