@@ -123,6 +123,7 @@ namespace Teltazo.VPGATopLevelObjects
                 var currentSelection = AbsExecutive.CurrentSelection as MeshFaceGroupSelection;
                 if (currentSelection != null)
                 {
+                    bool createdNewSelection = false;
                     foreach (var subobj in subobjs)
                     {
 					   var facegrpObj = (subobj as VPGAMeshFaceGroupObject);
@@ -140,11 +141,14 @@ namespace Teltazo.VPGATopLevelObjects
                         {
                             if (!shiftKeyDown)
                             {
-                                // When neither key is held, a new selection replaces the current
-                                // one on every iteration, so with several hits only the last group
-                                // stays selected.
-                                currentSelection = AbstractTopologySelection.CreateSelection(AbsExecutive,
-                                    TopologyType.MeshFaceGroup) as MeshFaceGroupSelection;
+                                // When neither key is held, one new selection replaces the
+                                // current one, and every group hit is added to it.
+                                if (!createdNewSelection)
+                                {
+                                    currentSelection = AbstractTopologySelection.CreateSelection(AbsExecutive,
+                                        TopologyType.MeshFaceGroup) as MeshFaceGroupSelection;
+                                    createdNewSelection = true;
+                                }
                                 currentSelection.Add(meshFaceGrp.UniqueId);
 
                                 AbsExecutive.CurrentSelection = currentSelection;

@@ -525,25 +525,31 @@ public class VPGAMeshSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
         {
             // The kind of the first object under the cursor decides which branch handles the whole
             // set. The set has no defined order, so a mixed set goes through the face-group path
-            // or the face path as a whole.
+            // (which skips the objects that are not face groups) or the face path as a whole.
             IwAObject objUnderCursor = objsUnderCursor.First();
             if (objUnderCursor is VPGAMeshFaceGroupObject)
             {
                 MeshFaceGroupSelection? meshFaceGroupSelection = MeshExec!.CurrentSelection as AbstractMeshSelection as MeshFaceGroupSelection;
                 if (meshFaceGroupSelection is not null)
                 {
+                    bool createdNewSelection = false;
                     foreach (IwAObject iwAObject in objsUnderCursor)
                     {
-                        VPGAMeshFaceGroupObject meshFaceGroupObject = (iwAObject as VPGAMeshFaceGroupObject)!;
+                        VPGAMeshFaceGroupObject? meshFaceGroupObject = iwAObject as VPGAMeshFaceGroupObject;
+                        if (meshFaceGroupObject is null)
+                            continue;
                         MeshFaceGroup meshFaceGroup = meshFaceGroupObject.GetMeshFaceGroup();
                         if (ToggleSelectionOption)
                             meshFaceGroupSelection.ToggleIndex(meshFaceGroup.UniqueId);
                         else if (!AddToSelectionOption)
                         {
-                            // In replace mode a new selection is created for every group under the
-                            // cursor. When several groups are under the cursor, only the last one
-                            // stays selected.
-                            meshFaceGroupSelection = AbstractTopologySelection.CreateSelection(Executive, TopologyType.MeshFaceGroup) as MeshFaceGroupSelection;
+                            // In replace mode one new selection is created for the first group
+                            // under the cursor, and every group under the cursor is added to it.
+                            if (!createdNewSelection)
+                            {
+                                meshFaceGroupSelection = AbstractTopologySelection.CreateSelection(Executive, TopologyType.MeshFaceGroup) as MeshFaceGroupSelection;
+                                createdNewSelection = true;
+                            }
                             meshFaceGroupSelection!.Add(meshFaceGroup.UniqueId);
                             MeshExec!.CurrentSelection = meshFaceGroupSelection;
                         }
@@ -569,7 +575,9 @@ public class VPGAMeshSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
                     meshFaceGroupSelection = AbstractTopologySelection.CreateSelection(Executive, TopologyType.MeshFaceGroup) as MeshFaceGroupSelection;
                     foreach (IwAObject iwAObject in objsUnderCursor)
                     {
-                        VPGAMeshFaceGroupObject meshFaceGroupObject = (iwAObject as VPGAMeshFaceGroupObject)!;
+                        VPGAMeshFaceGroupObject? meshFaceGroupObject = iwAObject as VPGAMeshFaceGroupObject;
+                        if (meshFaceGroupObject is null)
+                            continue;
                         MeshFaceGroup meshFaceGroup = meshFaceGroupObject.GetMeshFaceGroup();
                         meshFaceGroupSelection!.Add(meshFaceGroup.UniqueId);
                         meshFaceGroupObject.Invalidate(ValidationTypes.None);
