@@ -248,7 +248,7 @@ namespace Teltazo.VPGATopLevelObjects
                 ScreenSpaceEdgeGCM newAuxEdges = null;
                 if (auxEdges != null)
                 {
-                    newAuxEdges = new ScreenSpaceEdgeGCM(auxEdges, edges.BaseColor, edges.CacheType, IsNodeVisible);
+                    newAuxEdges = new ScreenSpaceEdgeGCM(auxEdges, auxEdges.BaseColor, auxEdges.CacheType, IsNodeVisible);
                 }
 
                 AssignMeshCollection(MeshTypes.StaticSubDMesh, newStaticMesh, newEdges, newPoints, newAuxEdges, newAuxShadedMesh);
@@ -344,10 +344,9 @@ namespace Teltazo.VPGATopLevelObjects
             else
                 edgeGCM.BaseColor = ConvertColors.IwColorFromWMColor(Avalonia.Media.Colors.Black);
 
-            // Assumes the referenced object is a VPGABrepObject; the cast result is dereferenced
-            // without a check.
+            // When the referenced object is not a VPGABrepObject, no brep is passed.
             var brepObject = ObjectBeingReferenced as VPGABrepObject;
-            edgeGCM.SetAttributes(brepObject.Brep, edgeIdsNodeSelection, edgesUnderCursor, selected, objectUnderCursor, brepInEditMode, !HideSpecialColors);
+            edgeGCM.SetAttributes(brepObject?.Brep, edgeIdsNodeSelection, edgesUnderCursor, selected, objectUnderCursor, brepInEditMode, !HideSpecialColors);
         }
 
         public override void SetScreenSpaceVertexMeshAttributes(MeshTypes meshType)
@@ -371,7 +370,7 @@ namespace Teltazo.VPGATopLevelObjects
                 selected = true;
 
             var brepObject = ObjectBeingReferenced as VPGABrepObject;
-            pointGCM.SetAttributes(brepObject.Brep, vertexIdsNodeSelection, vertexUnderCursor, false, false, selected, !HideSpecialColors);
+            pointGCM.SetAttributes(brepObject?.Brep, vertexIdsNodeSelection, vertexUnderCursor, false, false, selected, !HideSpecialColors);
         }
 
         public virtual void SetShadedMeshAttributes(MeshTypes meshType)
