@@ -1941,10 +1941,11 @@ namespace Teltazo.VPGATopLevelObjects
         // Need to solve the sketch table first so that we get the values for x, y, z to reference from the part later.
         // I am not sure you can have X, Y , Z references in anything other than sketches.
         VPGASketchObject sketchObj = GlobalCore.UICallback.GetEditingObject() as VPGASketchObject;
-        if (sketchObj != null)
+        if (sketchObj == null)
           {
-          sketchTable = sketchObj.Sketch.EquationTable;
+          return IwParameterStatus.Success;
           }
+        sketchTable = sketchObj.Sketch.EquationTable;
 
         IwEquationTable partTable = null;
         if (Global.OpenContext != null)
@@ -3749,8 +3750,8 @@ namespace Teltazo.VPGATopLevelObjects
         bool pickFace;
         bool pickDimension;
         bool pickConstraint;
-        // With all filters, every mesh is tested. The shading wireframe's results overwrite the
-        // point mesh's, and any hit returns true.
+        // With all filters, every mesh is tested. The shading wireframe's results are combined with
+        // the point mesh's, and any hit returns true.
         if (pickingFilter == IwSubObjectFilterType.AllSubObjectTypes)
           {
           pickVertex = false;
@@ -3791,15 +3792,15 @@ namespace Teltazo.VPGATopLevelObjects
             {
             if (meshCollection3.ScreenMeshPointGCM != null)
               {
-              pickVertex = meshCollection3.ScreenMeshPointGCM.Pick(screenX, screenY, 0, this, out dist);
+              pickVertex |= meshCollection3.ScreenMeshPointGCM.Pick(screenX, screenY, 0, this, out dist);
               }
             if (meshCollection3.ScreenMeshEdgeGCM != null)
               {
-              pickEdge = meshCollection3.ScreenMeshEdgeGCM.Pick(screenX, screenY, 0, this, out dist);
+              pickEdge |= meshCollection3.ScreenMeshEdgeGCM.Pick(screenX, screenY, 0, this, out dist);
               }
             if (meshCollection3.ShadedMeshGCM != null)
               {
-              pickFace = meshCollection3.ShadedMeshGCM.Pick(screenX, screenY, 0, this, out dist);
+              pickFace |= meshCollection3.ShadedMeshGCM.Pick(screenX, screenY, 0, this, out dist);
               }
             }
 
