@@ -36,6 +36,8 @@ namespace Teltazo.VPGATopLevelObjects
             firstObjectTransform = new IwAxis2Placement(false);
 
             VPGASubDObject currentEditingSubD = Global.CurrentEditingObject as VPGASubDObject;
+            if (currentEditingSubD == null)
+                return new IwTArray<int>();
             SubDExecutive subDExec = currentEditingSubD.SubDExec;
 
             if (currentEditingSubD != null)
@@ -186,6 +188,7 @@ namespace Teltazo.VPGATopLevelObjects
                                     if (polyFace != null)
                                     {
                                         IwVector3d normal = polyFace.GetNormal();
+                                        normal = symTrans.MirrorVector(normal);
                                         if (normal.Dot(viewVector) < 0)
                                             isFrontFacing = false;
                                     }
