@@ -291,6 +291,7 @@ namespace Teltazo.VPGATopLevelObjects
                         Global.AddSelectionHit(closestFaceHit);
                         return true;
                     }
+                    Global.ClearSelectionHits();
                 }
                 else
                 {
@@ -604,8 +605,8 @@ namespace Teltazo.VPGATopLevelObjects
             using (IwTArray<IwPolyEdge> P_SE = new IwTArray<IwPolyEdge>())
             {
                 // The hash array is built on edgeVertexFaceArray, so AddUnique appends to the
-                // returned array without duplicates. The vertex and face branches append with
-                // plain Add and skip this check.
+                // returned array without duplicates. The face branch appends with
+                // plain Add and skips this check.
                 using (IwHashArray<IIdentifiable> foundFaceEdgeVertex = new IwHashArray<IIdentifiable>(edgeVertexFaceArray, 20))
                 {
                     using (IwTArray<IwPolyFace> faceList = new IwTArray<IwPolyFace>())
@@ -629,7 +630,7 @@ namespace Teltazo.VPGATopLevelObjects
                             {
                                 for (int cnt = 0, end = vertices.Size; cnt < end; cnt++)
                                 {
-                                    edgeVertexFaceArray.Add(vertices[cnt]);
+                                    foundFaceEdgeVertex.AddUnique(vertices[cnt]);
                                 }
                             }
                             else
