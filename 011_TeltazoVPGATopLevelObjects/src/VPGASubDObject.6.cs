@@ -51,6 +51,10 @@ namespace Teltazo.VPGATopLevelObjects
                 {
                     IwAssert.Fails();
                 }
+                if (polyFace == null || !faceSet.Contains(polyFace))
+                {
+                    continue;
+                }
 
                 if (facesByMaterial[polyFace.MaterialID] == null)
                 {
