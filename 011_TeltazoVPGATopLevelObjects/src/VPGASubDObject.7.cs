@@ -390,10 +390,10 @@ namespace Teltazo.VPGATopLevelObjects
                     SetScreenSpaceVertexMeshAttributes(hBaseMesh);
                 }
             }
-            // This line dereferences the base edge cache without a null check. A collection that
-            // has points but no edge cache throws here.
-            int meshid = baseScreenMeshEdgeGCM.Mapper.MeshIdToUniqueId.Size;
-            int numCylinders = baseScreenMeshEdgeGCM.NumCylinders;
+            // These lines read the base edge cache only when it is present. A collection that
+            // has points but no edge cache yields zero here.
+            int meshid = baseScreenMeshEdgeGCM?.Mapper.MeshIdToUniqueId.Size ?? 0;
+            int numCylinders = baseScreenMeshEdgeGCM?.NumCylinders ?? 0;
         }
 
         public ShadedGraphicsCacheMesh JoinShadedMeshes(MeshTypes hBaseMesh,
