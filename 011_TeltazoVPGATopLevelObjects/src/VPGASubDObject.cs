@@ -970,10 +970,9 @@ namespace Teltazo.VPGATopLevelObjects
                             }
                         }
                     }
-                    // The triangle cache is disposed after the first symmetry copy, but the same
-                    // instance goes on being used for every copy after it.
-                    polyFaceTriangleCache.Dispose();
                 }
+                // The triangle cache is disposed once every symmetry copy has been checked.
+                polyFaceTriangleCache.Dispose();
             }
             return vertIndexArray;
         }
