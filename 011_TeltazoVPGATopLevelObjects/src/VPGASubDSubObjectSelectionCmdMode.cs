@@ -1621,7 +1621,7 @@ namespace Teltazo.VPGATopLevelObjects
                 }
             }
         
-        if (CreaseStrengthGizmo != null)
+        if (CreaseStrengthGizmo != null && Executive != null && Executive.GetSelectionCount() > 0)
             {
                 // set the attributes on our crease gizmo------------------------------
                 IwAxis2Placement localPtr = selXform.TransformAxis2Placement(XFormGizmo.NodePlacement);
