@@ -2734,9 +2734,11 @@ namespace Teltazo.VPGATopLevelObjects
                 foreach (int index in indicesInScreenSpace)
                 {
                     // Indices from FenceSelection are offset by 1 before they are used as
-                    // selection ids. Removal always adds the offset, while adding only offsets for
-                    // meshes.
-                    usedSelection!.Remove(index + 1);
+                    // selection ids. Removal and adding both offset only for meshes.
+                    if (mesh != null)
+                        usedSelection!.Remove(index + 1);
+                    else
+                        usedSelection!.Remove(index);
                 }
             }
             else
