@@ -31,7 +31,7 @@ namespace Teltazo.VPGATopLevelObjects
 		public override void Render(Viewport viewport)
 		{
 			if (viewport == Global.ActiveViewport)
-				Render(viewport);
+				base.Render(viewport);
 
 			if (viewport == Global.ActiveViewport && Global.PlatformSettings.DisplayCommandModeName)
 				Viewport.DrawStringOnScreen(ToString(), 5, 5, Global.PlatformSettings.TextColor, 16, ViewportFontStyle.Regular);
