@@ -260,11 +260,11 @@ namespace Teltazo.VPGATopLevelObjects
         }
 
         /// <summary>
-        /// Inverts a newly created selection, not the current one.
+        /// Inverts a copy of the current selection, or a newly created one when the types differ.
         /// </summary>
         public virtual void SelectInvert()
         {
-            AbstractTopologySelection workingSelection = AbstractTopologySelection.CreateSelection(ObjExecutive, this.CurrentSelectionType);
+            AbstractTopologySelection workingSelection = GetWorkingSelection();
             workingSelection.Invert();
             this.SendSelection(workingSelection);
         }
@@ -474,7 +474,7 @@ namespace Teltazo.VPGATopLevelObjects
                     {
                         if (e.Key == Key.Enter)
                         {
-                            double typedNumber = Convert.ToDouble(this.kbdInput);
+                            double typedNumber = Convert.ToDouble(this.kbdInput, System.Globalization.CultureInfo.InvariantCulture);
                             SetSelectedGizmoValue(typedNumber);
                             this.kbdInput = "";
                         }
