@@ -1380,6 +1380,16 @@ namespace Teltazo.VPGATopLevelObjects
       //This function does not close the poly line, to close it set last point == to the first point in the array.
       public void AddPolyLineToPrimitiveList(IwTArray<IwVector3d> polyLine, double lineWidth, Color color, bool bTemporary)
       {
+         if (polyLine.Size == 0)
+         {
+            return;
+         }
+         if (polyLine.Size == 1)
+         {
+            AddPointToPrimitiveList(polyLine[0], lineWidth, color, bTemporary);
+            return;
+         }
+
          if (CenteringActive)
          {
             for (int i = 0; i < polyLine.Size; i++)
@@ -1387,16 +1397,6 @@ namespace Teltazo.VPGATopLevelObjects
                IwVector3d tempPoint = polyLine[i] + CenteringTransform;
                polyLine[i] = tempPoint * CenteringScale;
             }
-         }
-
-         if (polyLine.Size == 0)
-         {
-            return;
-         }
-         if (polyLine.Size == 1)
-         {
-            AddPointToPrimitiveList(polyLine[0], lineWidth, color, false);
-            return;
          }
 
          if (bTemporary || DrawTemporaryOverride)
