@@ -678,12 +678,13 @@ public partial class MaterialColorReflectivityEditor : UserControl
     }
 
     private List<MaterialEditorValues.Snapshot> CaptureProperty(string? propertyKey) => _definitions.Select(definition => MaterialEditorValues.Capture(definition, propertyKey)).ToList();
-    private void RefreshEditedMaterials()
+    private void RefreshEditedMaterials(IEnumerable<IwMaterialDefinition> notified = null)
     {
         // Refreshing before notifying means the controls show the new values before listeners
-        // react and before the views repaint.
+        // react and before the views repaint. The edited materials are notified unless others
+        // are named.
         SetMaterials(_definitions);
-        foreach (var definition in _definitions) definition.NotifyChanged();
+        foreach (var definition in notified ?? _definitions) definition.NotifyChanged();
         Global.RepaintAllViews();
     }
     private void PushPropertyEdit(string label, IReadOnlyList<MaterialEditorValues.Snapshot> before, IReadOnlyList<MaterialEditorValues.Snapshot> after)
@@ -696,9 +697,7 @@ public partial class MaterialColorReflectivityEditor : UserControl
         {
             using var edit = DiagnosticMaterialJournal.Begin(targets, label);
             for (int i = 0; i < snapshots.Count; i++) snapshots[i].Restore();
-            SetMaterials(_definitions);
-            foreach (var target in targets) target.NotifyChanged();
-            Global.RepaintAllViews();
+            RefreshEditedMaterials(targets);
             edit?.Complete();
         }
         PushAction?.Invoke(new MaterialEditAction(label, () => Restore(before), () => Restore(after)));
