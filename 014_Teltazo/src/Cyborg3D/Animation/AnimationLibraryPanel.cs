@@ -16,7 +16,7 @@ internal sealed class AnimationLibraryPanel:UserControl
  /// These are snapshots from the last Refresh. A combo box index maps into listed, and the two
  /// arrays are compared to skip rebuilding the list.
  /// </summary>
- IwAnimationSequence[] listed=[];string[] listedNames=[];
+ IwAnimationSequence[] listed=[];string[] listedNames=[];IwAnimationSequence shown;
  internal AnimationLibraryPanel(AnimationContainer container,Func<IwAnimationSequence> current,Action<IwAnimationSequence> select,Action create,Action<string> status,bool compact=false)
  {
   this.container=container;this.current=current;
@@ -49,10 +49,10 @@ internal sealed class AnimationLibraryPanel:UserControl
   var active=current();int index=Array.IndexOf(sequences,active);
   // Nothing is rebuilt when the sequences, names and selection are all unchanged, so typing in the
   // name box is not overwritten.
-  if(listed.SequenceEqual(sequences)&&listedNames.SequenceEqual(labels)&&choices.SelectedIndex==index)return;
+  if(listed.SequenceEqual(sequences)&&listedNames.SequenceEqual(labels)&&choices.SelectedIndex==index&&Equals(shown,active))return;
   // If the current animation is not in the container, the index is -1 and the combo box shows no
   // selection.
-  updating=true;try{listed=sequences;listedNames=labels;choices.ItemsSource=labels;choices.SelectedIndex=index;name.Text=active?.Name??"";}
+  updating=true;try{listed=sequences;listedNames=labels;choices.ItemsSource=labels;choices.SelectedIndex=index;name.Text=active?.Name??"";shown=active;}
   finally{updating=false;}
  }
 }
