@@ -721,6 +721,11 @@ internal sealed class AnimationWorkspace : IDisposable
             // pop. A second command is not stacked on top of it.
             if (CommandActive) return;
         }
+        if (OtherCommandActive)
+        {
+            editor.SetStatus("Accept or cancel the current command first.");
+            return;
+        }
         if (Global.ActiveViewport?.Camera == null)
         {
             editor.SetStatus("Activate a model viewport before defining a camera.");
