@@ -96,7 +96,7 @@ internal sealed class SpatialMirrorCommandMode : AbstractTopLevelInteractiveComm
   /// keep the mode open so the user can correct them; other exceptions propagate.
   /// </summary>
   private bool Commit()
-  { if (committed) return true; if (!base.CanExecuteCommand()) return false; try { Parameters!.CreateCopies(); committed = true; return true; } catch (Exception e) when (e is InvalidDataException or ArgumentException or InvalidOperationException) { Parameters!.Message = e.Message; editor.SetStatus(e.Message); return false; } }
+  { if (committed) return true; if (!CanExecuteCommand()) return false; try { Parameters!.CreateCopies(); committed = true; return true; } catch (Exception e) when (e is InvalidDataException or ArgumentException or InvalidOperationException) { Parameters!.Message = e.Message; editor.SetStatus(e.Message); return false; } }
   public override void AcceptAndPopCommandMode() { if (Commit()) base.AcceptAndPopCommandMode(); }
   /// <summary>
   /// A non-cancel end that fails to commit returns early and leaves the mode running. The ended
@@ -115,5 +115,5 @@ internal sealed class SpatialMirrorCommandMode : AbstractTopLevelInteractiveComm
   /// Only the current mode is popped through the controller; otherwise it is ended as cancelled
   /// directly.
   /// </summary>
-  internal void Close() { if (Global.CommandModeController.CurrentCommandMode == this) CancelAndPopCommandMode(); else base.EndMode(true); }
+  internal void Close() { if (Global.CommandModeController.CurrentCommandMode == this) CancelAndPopCommandMode(); else EndMode(true); }
 }
