@@ -357,7 +357,7 @@ namespace Teltazo.Cyborg3D
             }
             Console.WriteLine("Done Building Imtermediate Offset Poly - #Faces= {0}", shelling.OffsetPoly.GetNumberPolyFaces());
             shelling.PointCloudOffsetCreation(true, false, true, offsetInfo.m_subdivisionsAndSmoothingLevels, pointSpacing);
-            Console.WriteLine("Done Point Cloud Offset to create Offset Poly - #Faces = {0}", shelling.OffsetPoly.GetNumberPolyFaces());
+            Console.WriteLine("Done Point Cloud Offset to create Offset Poly - #Faces = {0}", shelling.OffsetPoly?.GetNumberPolyFaces());
             IwPolyBrep offsetPoly = shelling.OffsetPoly;
             if (offsetPoly == null)
             {
@@ -716,6 +716,7 @@ namespace Teltazo.Cyborg3D
                 startInfo.ErrorDialog = true;
                 process.StartInfo = startInfo;
                 process.Start();
+                process.BeginOutputReadLine();
                 // A process that has already exited immediately after Start is treated as a failed
                 // launch.
                 if (process.HasExited)

@@ -100,7 +100,7 @@ namespace MeshProcessing
             // false for the grid and 0 subdivision levels.
             shellExec.PointCloudOffsetCreation(true, bUsePacking, bUsePackingGrid,subd_levels,  absTol);
 
-            Console.WriteLine("Shell Exec: numFacesOffset,  {0} ", shellExec.OffsetPoly.GetNumberPolyFaces());
+            Console.WriteLine("Shell Exec: numFacesOffset,  {0} ", shellExec.OffsetPoly?.GetNumberPolyFaces());
 
             IwPolyBrep outPolyBrep = shellExec.OffsetPoly;
 
@@ -776,7 +776,7 @@ namespace MeshProcessing
 
                         context.Shelling.PointCloudOffsetCreation(thicken, bUsePacking, false,0, absTol);
 
-                        Console.WriteLine("Shell Exec: numFacesOffset,  {0} ", context.Shelling.OffsetPoly.GetNumberPolyFaces());
+                        Console.WriteLine("Shell Exec: numFacesOffset,  {0} ", context.Shelling.OffsetPoly?.GetNumberPolyFaces());
 
                         IwPolyBrep outPolyBrep = context.Shelling.OffsetPoly;
 

@@ -445,13 +445,11 @@ namespace MeshToNurbsAPI
                         exec.PointCloudOffsetCreation(followBoundaryFlag, offsetOnlyFlag, false, 0, liftOffDistance);
 
 
-                        Console.WriteLine("Done Point Cloud Offset to create Offset Poly - #Faces = {0}", exec.OffsetPoly.GetNumberPolyFaces());
+                        Console.WriteLine("Done Point Cloud Offset to create Offset Poly - #Faces = {0}", exec.OffsetPoly?.GetNumberPolyFaces());
 
                         IwPolyBrep offsetPoly = exec.OffsetPoly;
 
-                        // PointCloudOffsetCreation could leave OffsetPoly null. The log line just
-                        // above already reads OffsetPoly, so a null there throws before this check
-                        // is reached.
+                        // PointCloudOffsetCreation could leave OffsetPoly null.
                         if (offsetPoly == null)
                         {
                             Console.WriteLine("Unable to create offset poly");
@@ -1102,7 +1100,7 @@ namespace MeshToNurbsAPI
 
             exec.PointCloudOffsetCreation(true, offsetOnlyFlag, offsetVertexOnFlag, extraSubdivideAndSmoothLevels, maxEdge);
 
-            Console.WriteLine("Done Point Cloud Offset to create Offset Poly - #Faces = {0}", exec.OffsetPoly.GetNumberPolyFaces());
+            Console.WriteLine("Done Point Cloud Offset to create Offset Poly - #Faces = {0}", exec.OffsetPoly?.GetNumberPolyFaces());
 
             IwPolyBrep offsetPoly = exec.OffsetPoly;
 
