@@ -654,6 +654,16 @@ namespace Teltazo.Cyborg3D
 
 		private void ExitApplication_Button_Click(object sender, RoutedEventArgs e)
 		{
+			if (UISubdApplicationCommands.ShouldSaveBeforeExit()) {
+				bool cancelled;
+				UISubdApplicationCommands.SaveAsCurrentContext(out cancelled);
+				if (cancelled) return;
+			}
+			SaveRecentDocuments();
+			SaveUILayout();
+			customizationUIRuntime?.Dispose();
+			Global.CommandModeController.ClearCommandStack();
+			Global.CommandModeController.ClearAuxillaryCommandModes();
 			if (Global.OpenContext != null)
 				Global.OpenContext.Dispose();
 			Dispose();
