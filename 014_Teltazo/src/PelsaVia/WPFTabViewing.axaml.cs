@@ -275,19 +275,20 @@ namespace Teltazo.PelsaVia
         {
             // Save and load share one fixed file, so there is a single saved camera slot per user.
             string fileName = Path.Combine(GlobalCore.GetLocalUserAppDataPath(), "SaveCamera.xml");
-            Global.ActiveViewport.SaveCamera(fileName);
+            Global.ActiveViewport?.SaveCamera(fileName);
         }
 
         private void LoadCamera_Click(object sender, RoutedEventArgs e)
         {
             string fileName = Path.Combine(GlobalCore.GetLocalUserAppDataPath(), "SaveCamera.xml");
-            Global.ActiveViewport.LoadCamera(fileName);
-            Global.ActiveViewport.Render();
+            Global.ActiveViewport?.LoadCamera(fileName);
+            Global.ActiveViewport?.Render();
         }
 
 
         private void ToggleWireframe_Button_Click(object sender, RoutedEventArgs e)
         {
+            if (Global.ActiveViewport == null) return;
             Global.ActiveViewport.DisplayWireframe = !Global.ActiveViewport.DisplayWireframe;
             Global.ActiveViewport.Render();
         }
