@@ -651,6 +651,31 @@ namespace Teltazo.Tests.Sketch
 		}
 
 		[Fact]
+		public void TextEditedWithExplodeToCurves_LeavesCurvesSelectedAndNoTextPrimitive()
+		{
+			var (texts, edges, selected) = app.RunInNewDocument(() =>
+			{
+				// The Text tool with the text "T" (Explode To Curves not ticked), two clicks and done;
+				// then its edit command with Explode To Curves ticked, sent.
+				VPGASketchObject sketch = NewSketch();
+				UISketchingCommands.SketchTextCommand.Execute(null);
+				var text = (VPGACreateTextCmdMode)sketch.CommandModeManager.CurrentCommandMode;
+				text.TextString = "T";
+				text.ExplodeToCurves = false;
+				Clicks(sketch, (0, 0), (80, 0));
+				sketch.CommandModeManager.PopCommandMode(false);
+				IwTextStringPrimitive prim = sketch.Sketch.GetPrimitives().OfType<IwTextStringPrimitive>().Single();
+				new EditSketchTextCmd(sketch.SketchExec, prim) { ExplodeToCurves = true }.Send();
+				return (sketch.Sketch.GetPrimitives().OfType<IwTextStringPrimitive>().Count(), sketch.Sketch.GetEdges().Size,
+					(sketch.SketchExec.CurrentSelection as SketchEdgeSelection)?.GetSelectedObjects().Size ?? 0);
+			});
+
+			Assert.Equal(0, texts);
+			Assert.True(edges > 0);
+			Assert.True(selected > 0);
+		}
+
+		[Fact]
 		public void DeleteOfARectanglesSideUndoneAndRedone_DeletesThatSideAgain()
 		{
 			var (deleted, afterUndo, afterRedo) = app.RunInNewDocument(() =>

@@ -463,7 +463,12 @@ namespace Teltazo.SolidsSharp.Sketch
 
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
-            return base.ExecuteInternal();
+            var result = base.ExecuteInternal();
+
+            if (ExplodeToCurves && SketchExec.Sketch.GetPrimitiveFromID(PrimitiveID) is IwTextStringPrimitive textPrim)
+                return ExplodeAndCreateResult(textPrim);
+
+            return result;
         }
     }
     [Serializable]
@@ -552,6 +557,8 @@ namespace Teltazo.SolidsSharp.Sketch
                 // dimension matches the parameter.
                 if (dimensions.Size > 0)  //must always have one dimension - this is just a safety catch
                     dimensions[0].Value = prim.TextHeight;
+
+                prim.UpdateCurves();
 
                 if (this.ExplodeToCurves)
                 {
