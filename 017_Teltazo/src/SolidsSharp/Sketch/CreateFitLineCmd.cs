@@ -190,7 +190,7 @@ namespace Teltazo.SolidsSharp.Sketch
                     if (startVertWithinRadius != null)
                     {
                         startVertInfo.SubObjectGuid = startVertWithinRadius.UniqueGUID;
-                        startVertInfo.SubObjectType = TopologyType.Edge;
+                        startVertInfo.SubObjectType = TopologyType.Vertex;
                         // When joining, the existing vertex's position replaces the projected
                         // point, so the final line may lean slightly away from the fit.
                         startVertInfo.Point = startVertWithinRadius.Point;
@@ -201,7 +201,7 @@ namespace Teltazo.SolidsSharp.Sketch
                     if (endVertWithinRadius != null)
                     {
                         endVertInfo.SubObjectGuid = endVertWithinRadius.UniqueGUID;
-                        endVertInfo.SubObjectType = TopologyType.Edge;
+                        endVertInfo.SubObjectType = TopologyType.Vertex;
                         endVertInfo.Point = endVertWithinRadius.Point;
                     }
                     var endVert = GetOrCreateSketchVertex(sketch, endVertInfo);
