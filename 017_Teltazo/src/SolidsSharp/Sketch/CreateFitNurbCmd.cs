@@ -119,6 +119,11 @@ namespace Teltazo.SolidsSharp.Sketch
                                                       (IwTArray<IwVector3d>)null, (IwTArray<IwVector3d>)null,
                                                       out nurbSpline, false);
         }
+        if (nurbSpline == null)
+        {
+          newEdge.Dispose();
+          return new GeomCommandExecutionResult(GeomOperationTypes.Error);
+        }
         var newControlPoints = new IwTArray<IwVector3d>();
         // The end control points of the fit are used only to search for nearby vertices. New
         // vertices are still placed at the polyline's first and last points.
