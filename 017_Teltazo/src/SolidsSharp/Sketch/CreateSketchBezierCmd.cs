@@ -213,9 +213,9 @@ namespace Teltazo.SolidsSharp.Sketch
                 tangents.Add( 0 );
             }
             IwBSplineCurve spline;
-            // The false flag is passed unchanged whatever the Periodic setting, so the helper
-            // spline is built the same way for periodic and open Beziers.
-            IwBSplineCurve.CreateCardinalSpline( points, tangents, false, out spline );
+            // The Periodic setting is passed on, so the helper spline is closed for periodic
+            // Beziers and open otherwise.
+            IwBSplineCurve.CreateCardinalSpline( points, tangents, Periodic, out spline );
             bool dropped;
             double dropParam, angle;
             IwVector3d ptOnCurve, normalOnCurve, vDrop;
