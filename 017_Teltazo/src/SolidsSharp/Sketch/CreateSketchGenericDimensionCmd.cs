@@ -511,6 +511,10 @@ namespace Teltazo.SolidsSharp.Sketch
         else if (EdgeIDs.Size > 0)
         {
           IwSketchEdge otherEdge = sketch.GetEdgeFromGuid(EdgeIDs[0]);
+          if (otherEdge == null)
+          {
+            return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.ForceFullUpdate);
+          }
 
           // A vertex lying on the picked edge has zero distance to it, so the execute fails.
           foreach (IwSketchVertex vert in otherEdge.Vertices)
