@@ -35,9 +35,9 @@ namespace Teltazo.SolidsSharp.Sketch
         [PersistedField(3)] public bool RemoveConstraints;
 
         /// <summary>
-        /// A value of 1 gives a single vertex joined to itself by the closing edge.
+        /// The minimum of 3 gives a triangle, the smallest closed polygon.
         /// </summary>
-        [Param(Title = "Sides", Min = 1, Default = 1, Inc = 1)]
+        [Param(Title = "Sides", Min = 3, Default = 3, Inc = 1)]
         [DialogDefaultable]
         public int NumberOfSides
         {
