@@ -164,9 +164,13 @@ namespace Teltazo.SolidsSharp.Sketch
                 var stayHardIndex = 0;
                 // Arcs and new endpoint lists are paired with vertices by position. This assumes
                 // each fillet vertex matched the three-edge case above; otherwise the lists are
-                // shorter and indexing fails.
+                // shorter and only the collected entries are processed.
                 foreach (var v in vertices)//A fillet has two vertices.
                 {
+                    if (stayHardIndex >= stayHardLineEdges.Size || stayHardIndex >= TVertices.Size)
+                    {
+                        break;
+                    }
                     var hardEdge = stayHardLineEdges[stayHardIndex];
                     var TPoints = TVertices[stayHardIndex++];
                     if (hardEdge != null && TPoints.Size == 2)
