@@ -264,9 +264,8 @@ namespace Teltazo.SolidsSharp.Sketch
 			// The offset is built from whatever is selected when the command executes.
 			var curves = SketchExec.GetSelectedSubObjects();
 
-			// Takes the distance in the Distance's own units, while the edit path converts to
-			// universal units.
-			var offsetID = new IwOffsetCurvePrimitive( sketch, curves, OffsetDistance.DistanceInUnits, OffsetDirection, OffsetCorner );
+			// Converts the distance to universal units, as the edit path does.
+			var offsetID = new IwOffsetCurvePrimitive( sketch, curves, OffsetDistance.InUniversal(), OffsetDirection, OffsetCorner );
 			// The ID is stored so a later execute takes the edit branch instead of creating a
 			// duplicate offset.
 			PrimitiveID = offsetID.UniqueId;
