@@ -476,13 +476,13 @@ namespace Teltazo.SubCommands
         }
 
         /// <summary>
-        /// This shares its storage with SymmetryForAllBodies, so setting either property changes
-        /// both.
+        /// This is stored in the visibility flag of the symmetry description, separate from
+        /// SymmetryForAllBodies.
         /// </summary>
         public bool BothSidesOfSymmetryAreVisible
         {
-            get { return m_symmetryDescription.SymmetryForAllBodies; }
-            set { m_symmetryDescription.SymmetryForAllBodies = value; }
+            get { return m_symmetryDescription.AllPartsOfSymmetryAreVisible; }
+            set { m_symmetryDescription.AllPartsOfSymmetryAreVisible = value; }
         }
 
         public double SymmetryRotationalAngle
