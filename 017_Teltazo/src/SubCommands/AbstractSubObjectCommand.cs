@@ -383,9 +383,9 @@ namespace Teltazo.SubCommands {
 
         else if (param.Value is double)
         {
-          // A double is formatted with the current culture, so a decimal comma could end up in the
-          // script.
-          sb.AppendFormat("newCommand.{0} = {1};", paramName, ((double)param.Value));
+          // A double is formatted with the invariant culture, so the script always uses a decimal
+          // point.
+          sb.AppendFormat("newCommand.{0} = {1};", paramName, ((double)param.Value).ToString("R", System.Globalization.CultureInfo.InvariantCulture));
           continue;
         }
 
