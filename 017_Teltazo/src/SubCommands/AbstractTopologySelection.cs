@@ -915,7 +915,7 @@ namespace Teltazo.SubCommands
                 faceNormal.Unitize(); // because we have three (or more) vertices we can fit a plane...
 
                 // Only treat the selection as planar if every point lies within tolerance of the plane.
-                IwVector3d firstVector = vertexArray[selectedVertexIds[0]];
+                IwVector3d firstVector = faceArray[0];
                 // The tolerance scales with the size of the first point's coordinates, so large
                 // models get a proportionally looser test; at 1000 it is about 0.001.
                 double residueTolerance = 1E-06 * (1 + firstVector.MaxDimension);
