@@ -608,7 +608,7 @@ namespace Teltazo.SubCommands
         public ConstructionPlaneExecutive(GraphNode owner) : base(owner)
         {
             if (this.Name == null)
-                this.Name = GlobalCore.UICallback.GetUniqueName("Construction Plane Exec");
+                this.Name = GlobalCore.UICallback?.GetUniqueName("Construction Plane Exec") ?? "Construction Plane Exec";
         }
 
         /// <summary>
@@ -617,7 +617,7 @@ namespace Teltazo.SubCommands
         public ConstructionPlaneExecutive() : base(null)
         {
             if (this.Name == null)
-                this.Name = GlobalCore.UICallback.GetUniqueName("Construction Plane Exec");
+                this.Name = GlobalCore.UICallback?.GetUniqueName("Construction Plane Exec") ?? "Construction Plane Exec";
         }
 
         /// <summary>

@@ -549,7 +549,7 @@ namespace Teltazo.SubCommands
       : base(owner)
     {
       if (this.Name == null)
-        this.Name = GlobalCore.UICallback.GetUniqueName("Sub-D Exec");
+        this.Name = GlobalCore.UICallback?.GetUniqueName("Sub-D Exec") ?? "Sub-D Exec";
 
       this.CommandStack = new CommandStack(this);
 
