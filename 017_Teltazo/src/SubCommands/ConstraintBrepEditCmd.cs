@@ -712,8 +712,8 @@ namespace Teltazo.SubCommands
 			}
 			finally
 			{
-				// The new Brep is single-use. Once it is cleared, a redo depends on the persisted
-				// state rather than on this reference.
+				// The new Brep is single-use. Once it is cleared, a redo depends on undo setting
+				// it again from the current constraint Brep.
 				m_newConstraintBrep = null;
 			}
 		}
@@ -721,6 +721,7 @@ namespace Teltazo.SubCommands
 		protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
 		{
 			// Every read of SavedConstraintBrep deserialises a fresh Brep from the stream.
+			m_newConstraintBrep = base.SubDExec.ConstraintBrep == null ? null : new IwBrep(base.SubDExec.ConstraintBrep);
 			if (SavedConstraintBrep == null)
 			{
 				GlobalCore.UICallback.SetConstraintBrepCB(null);
