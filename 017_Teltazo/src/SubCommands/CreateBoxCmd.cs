@@ -285,6 +285,7 @@ namespace Teltazo.SubCommands
             IwAxis2Placement newPlacement = tempPlacement.TransformAxis2Placement(Placement);
             // The operation is replaced before the zero-size check. Even an empty box leaves a new
             // operation, and UndoInternal will later apply Undo from it.
+            m_createBoxOperation?.Dispose();
             m_createBoxOperation = new IwCreateBoxPMO(XLength.InUniversal(), YWidth.InUniversal(), ZHeight.InUniversal(), 
                 XSegments, YSegments, ZSegments, newPlacement);
 

@@ -282,6 +282,7 @@ namespace Teltazo.SubCommands
 
             // Built before the parameter check, so an invalid input still replaces the operation
             // that Undo would use.
+            m_createConeOperation?.Dispose();
             m_createConeOperation = new IwCreateConePMO(
                 TopRadius.InUniversal(),
                 BottomRadius.InUniversal(),

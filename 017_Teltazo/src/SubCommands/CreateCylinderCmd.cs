@@ -221,6 +221,7 @@ public class CreateCylinderCmd : InteractiveSubDCommand
         // The local position is combined with the persisted Placement, so the same settings land
         // differently under a different Placement.
         var transform = xform.TransformAxis2Placement(Placement);
+        m_createCylinderOperation?.Dispose();
         m_createCylinderOperation = new IwCreateCylinderPMO(
                                         NumSides, Radius.InUniversal(), InnerRadius.InUniversal(),
                                         ZHeight.InUniversal(), ConcentricSegments, ZSegments,

@@ -215,6 +215,7 @@ namespace Teltazo.SubCommands
             IwAxis2Placement newPlacement = tempPlacement.TransformAxis2Placement(Placement);
             // The operation is created before the zero-size check, so a rejected rectangle still
             // replaces the one that undo will act on.
+            m_createRectangleOperation?.Dispose();
             m_createRectangleOperation = new IwCreateRectanglePMO(XLength.InUniversal(), YWidth.InUniversal(), XSegments,
                 YSegments, newPlacement);
 
