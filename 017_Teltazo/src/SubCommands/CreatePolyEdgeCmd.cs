@@ -105,6 +105,7 @@ namespace Teltazo.SubCommands
             newCmd.StartFace = StartFace;
             newCmd.EndFace = EndFace;
             newCmd.ReferenceSurfaceNormal = this.ReferenceSurfaceNormal;
+            newCmd.MeshDrawing = MeshDrawing;
             CopyTo(newCmd);
             return newCmd;
         }
