@@ -232,8 +232,8 @@ public class CreateSubDTorusCmd : InteractiveSubDCommand
         {
             // For CenterOfBottom the origin is raised by the minor radius along Y, so the tube
             // rests on the given point. Example: Y = 0 and minor radius = 25 put the centre at Y =
-            // 25. The raise uses the universal-unit radius, while the position uses display units.
-            var pos = new IwVector3d(XPosition.DistanceInUnits, YPosition.DistanceInUnits+smallRadius, ZPosition.DistanceInUnits);
+            // 25. The raise and the position both use display units.
+            var pos = new IwVector3d(XPosition.DistanceInUnits, YPosition.DistanceInUnits+MinorRadius.DistanceInUnits, ZPosition.DistanceInUnits);
             xform = new IwAxis2Placement(pos);
         }
 
@@ -242,6 +242,7 @@ public class CreateSubDTorusCmd : InteractiveSubDCommand
 
         // The minor segment count is passed before the major one, in the reverse of the order in
         // which the properties are declared.
+        m_createTorusOperation?.Dispose();
         m_createTorusOperation = new IwCreateTorusPMO(largeRadius, smallRadius,
         SmallRadiusSegments, LargeRadiusSegments, ConcentricSegments,
         MajorStartAngle.InDegrees(), MajorEndAngle.InDegrees(), MinorStartAngle.InDegrees(),
