@@ -271,7 +271,7 @@ namespace Teltazo.SubCommands
                                             createdSurface.EvaluatePoint(uv, out IwVector3d surfacePoint);
 
                                             var newDir = surfacePoint - vertex.Point;
-                                            directionPointMap.Add(vertex.FirstPolyEdge, newDir);
+                                            directionPointMap.TryAdd(vertex.FirstPolyEdge, newDir);
                                         }
 
                                     }
