@@ -124,7 +124,7 @@ public class EdgeExtrudeOrChamfer : InteractiveSubDCommand
 
             foreach (var edge in edgeList)
             {
-                if (!edges.DoesContainElement(edge))
+                if (!cwEdges.DoesContainElement(edge))
                 {
                     // Only unselected edges bound the width, so the side cut never passes the
                     // nearest neighbouring vertex.
@@ -387,7 +387,7 @@ public class EdgeExtrudeOrChamfer : InteractiveSubDCommand
                     var pmo = new IwSplitMoveBridgePMO(adjGroups, vertexMovements, false);
                     pmo.ExecuteCommand(polyModel);
                     m_smbOperations.Add(pmo);
-                    int pos1 = facesToSplit2.Size - 1;
+                    int pos1 = offset21.Size - pos;
                     facesToSplit2.RemoveLast();
                     // Removes the pos entries this face just added, which start at index pos1.
                     offset21.RemoveAt(pos1, pos);
