@@ -85,8 +85,8 @@ namespace Teltazo.SubCommands
 					IwAxis2Placement translateP1 = new IwAxis2Placement(inverseOrthogonalScaleTransform.Origin,
 						Transform.XAxis, Transform.YAxis);
 					IwVertexMovementDescription movementDescription = new IwVertexMovementDescription(IwMovementType.Transformation);
-                    // Only the initial execute sets SymmetryCrossing and the uniform Scale;
-                    // UpdateInPlace builds its description without them.
+                    // The initial execute sets SymmetryCrossing and the uniform Scale;
+                    // UpdateInPlace builds its description the same way.
                     movementDescription.SymmetryCrossing = true;
 					translateP1.Scale = inverseOrthogonalScaleTransform.Scale;
 					movementDescription.Transformation = translateP1;
@@ -228,8 +228,10 @@ namespace Teltazo.SubCommands
 
 				IwAxis2Placement translateP1 = new IwAxis2Placement(inverseOrthogonalScaleTransform.Origin,
 					Transform.XAxis, Transform.YAxis);
+				movementDescription.SymmetryCrossing = true;
 				translateP1.Scale = inverseOrthogonalScaleTransform.Scale;
 				movementDescription.Transformation = translateP1;
+				movementDescription.Scale = inverseOrthogonalScaleTransform.Scale.x;
 				movementDescription.MirrorTransformation = InstanceOrMirrorTransform;
 
 				Dictionary<IwPolyEdge, IwVector3d> moveDictionary = new Dictionary<IwPolyEdge, IwVector3d>();
