@@ -178,7 +178,7 @@ namespace Teltazo.SubCommands
             // When both distances are effectively zero, fall back to 1/200 of the mesh
             // bounding-box diagonal so the new faces are not degenerate; a diagonal of 400 gives
             // 2.
-            if (extrudeDistance < 1e-24 && offsetDistance < 1e-24)
+            if (Math.Abs(extrudeDistance) < 1e-24 && Math.Abs(offsetDistance) < 1e-24)
             {
                 extrudeDistance = controlMesh.CalculateBoundingBox().DiagonalVector.Length() / 200;
             }

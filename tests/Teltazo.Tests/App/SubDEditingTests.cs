@@ -329,6 +329,28 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// Extrude of the box's top face by -4 (inward, no offset) moves the new top face down from
+    /// 5 to 1, inside the box, and leaves the box's top rim at 5.
+    /// </summary>
+    [Fact]
+    public void ExtrudeOfTheTopFaceByMinus4MovesItInwardTo1()
+    {
+        double[] heights = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            SubDExecutive exec = sub.SubDExec;
+            var top = new PolyFaceSelection(exec);
+            top.Add(exec.ControlMesh.GetPolyFaces().First(face => face.GetPoint().z > 4).UniqueId);
+            sub.SendSelection(top);
+            new FaceExtrudeCmd(exec) { ExtrudeDistance = new Distance(-4), OffsetDistance = new Distance(0) }.Send();
+            return exec.ControlMesh.GetPolyVertices().Select(v => System.Math.Round(v.Point.z, 6)).Distinct().OrderBy(z => z).ToArray();
+        });
+
+        // The bottom, the new top face's ring and the box's top rim.
+        Assert.Equal(new[] { -5.0, 1.0, 5.0 }, heights);
+    }
+
+    /// <summary>
     /// Taper of the box's top face from its button, its panel's Taper Amount set to 0.5, and
     /// Accept: the axis runs along the box's x side, so the top face's far edge is widened in y
     /// by half (10 to 15) against its near edge, and the bottom face stays.
