@@ -30,6 +30,12 @@ public class FaceGridCmd : InteractiveSubDCommand
     private IwVector3d m_rayVector;
 
     /// <summary>
+    /// The refined curve this command added to newCurves, so a later execution reuses it.
+    /// </summary>
+    [NonSerialized]
+    private IwBSplineCurve? m_refinedCurve = null;
+
+    /// <summary>
     /// Vector direction to use for subtraction part of Face Grid.
     /// </summary>
     public IwVector3d rayVector { get { return m_rayVector; } set { m_rayVector = value; } }
@@ -128,8 +134,11 @@ public class FaceGridCmd : InteractiveSubDCommand
         // Don't use the full average distance between points, it can leave some intersections unfound if you do.
         avgDist /= 20.0;
         // New edition. Create a new BSplineCurve on the surface: only one per original curve.
-        if (!m_onDelete)
+        if (!m_onDelete && (m_refinedCurve == null || !newCurves.DoesContainElement(m_refinedCurve)))
+        {
             CreateNewBSplineCurveOnSurface(avgDist, newCurves);
+            m_refinedCurve = newCurves.LastElement;
+        }
 
         int newSize = newCurves.Size;
         
