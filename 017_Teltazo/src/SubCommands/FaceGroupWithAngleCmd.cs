@@ -20,7 +20,7 @@ namespace Teltazo.SubCommands
     {
         /// <summary>
         /// One add or subtract group. Only subtract and normal are persisted; the face arrays are
-        /// NonSerialized and are empty or null after load.
+        /// NonSerialized and are empty after load.
         /// </summary>
         [Serializable]
         [PersistedValueContract(id: "psiw.subcommands.facegroupwithanglecmd.selectiongroup", version: 1)]
@@ -33,11 +33,11 @@ namespace Teltazo.SubCommands
             public IwTArray<IwPolyFace> startFace = new IwTArray<IwPolyFace>();
 
             [NonSerialized]
-            public IwTArray<IwPolyFace> selectedFaces;
+            public IwTArray<IwPolyFace> selectedFaces = new IwTArray<IwPolyFace>();
 
             /// <summary>
             /// A group read from a document: subtract and normal follow, the face arrays stay
-            /// empty or null.
+            /// empty.
             /// </summary>
             public SelectionGroup()
             {
