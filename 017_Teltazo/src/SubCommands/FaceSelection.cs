@@ -165,7 +165,7 @@ namespace Teltazo.SubCommands
         /// <summary>
         /// After collecting unique edges, this orders them so each edge's end vertex is the next
         /// edge's start vertex, by swapping the first matching later edge into position i + 1.
-        /// Every edge of every selected face is kept, interior ones included. When no follower is
+        /// Only edges used once by the selected faces are kept; shared interior ones are dropped. When no follower is
         /// found the assertion fires and the slot is left as is.
         /// </summary>
         public override IwTArray<IwEdge> GetEdgesSurroundingSelection()
@@ -174,12 +174,26 @@ namespace Teltazo.SubCommands
             var hashArray = new IwHashArray<IwEdge>(iwTArray, 20);
             var selectedFaces = GetSelectedFaces();
             var toUse = new IwTArray<IwEdge>();
+            var edgeCounts = new Dictionary<IwEdge, int>();
             foreach (var item in selectedFaces)
             {
                 item.GetEdges(toUse);
                 foreach (var item2 in toUse)
                 {
-                    hashArray.AddUnique(item2);
+                    edgeCounts.TryGetValue(item2, out var count);
+                    edgeCounts[item2] = count + 1;
+                }
+            }
+
+            foreach (var item in selectedFaces)
+            {
+                item.GetEdges(toUse);
+                foreach (var item2 in toUse)
+                {
+                    if (edgeCounts[item2] == 1)
+                    {
+                        hashArray.AddUnique(item2);
+                    }
                 }
             }
 
