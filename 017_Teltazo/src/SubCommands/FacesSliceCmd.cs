@@ -111,6 +111,12 @@ namespace Teltazo.SubCommands
             return "Slice";
         }
 
+        private static bool IsSegmentEnd(IwVector3d pnt, IwVector3d start, IwVector3d end, double tolerance)
+        {
+            double tolSquared = tolerance * tolerance;
+            return pnt.DistanceBetweenSquared(start) <= tolSquared || pnt.DistanceBetweenSquared(end) <= tolSquared;
+        }
+
         protected override GeomCommandExecutionResult ExecuteInternal()
         {
 
@@ -169,11 +175,11 @@ namespace Teltazo.SubCommands
                     int redoCount = 0;
                     // Where two cuts on one face cross, each is split at the crossing point so the
                     // slicer receives segments that only touch at their ends.
-                    for (int j = startEdits; j < startEdits + numNewCuts - 1; j++)
+                    for (int j = startEdits; j < startEdits + numNewCuts + redoCount - 1; j++)
                     {
                         IwVector3d segmentAstart = newStartPnts[j];
                         IwVector3d segmentAEnd = newEndPnts[j];
-                        for (int k = j + 1; k < startEdits + numNewCuts; k++)
+                        for (int k = j + 1; k < startEdits + numNewCuts + redoCount; k++)
                         {
                             IwVector3d segmentBstart = newStartPnts[k];
                             IwVector3d segmentBEnd = newEndPnts[k];
@@ -185,7 +191,10 @@ namespace Teltazo.SubCommands
                             // joined, not crossing, so no point is inserted for them.
                             double distanceSquared2DSegments = segmentAEnd.DistanceBetweenSquared(segmentBstart);
 
-                            if (intersectionPoints.Size == 1 && distanceSquared2DSegments > 1e-24)
+                            // Pieces that only meet at a shared end point are not split again.
+                            if (intersectionPoints.Size == 1 && distanceSquared2DSegments > 1e-24 &&
+                                !(IsSegmentEnd(intersectionPoints[0], segmentAstart, segmentAEnd, tolerance) &&
+                                  IsSegmentEnd(intersectionPoints[0], segmentBstart, segmentBEnd, tolerance)))
                             {
                                 IwVector3d intersection = intersectionPoints[0];
                                 // The k inserts come before the j inserts; since k is greater than
@@ -197,6 +206,8 @@ namespace Teltazo.SubCommands
                                 // Every crossing adds one segment to each of the two cuts, so the
                                 // face's cut count grows by two.
                                 redoCount += 2;
+                                segmentAEnd = intersection;
+                                k += 2;
                             }
                         }
                     }
