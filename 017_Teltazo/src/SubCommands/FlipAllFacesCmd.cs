@@ -67,6 +67,8 @@ namespace Teltazo.SubCommands
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
         {
             m_flipAllFacesCmd.Undo(SubDExec.ControlMesh);
+            if (SubDExec.IsolatedControlMesh != null)
+                SubDExec.IsolatedControlMeshNeedsFlipAllFaces = !SubDExec.IsolatedControlMeshNeedsFlipAllFaces;
             return GeomOperationTypes.None | GeomOperationTypes.Geometry | GeomOperationTypes.Topology | GeomOperationTypes.Geometry;
         }
 
