@@ -25,6 +25,9 @@ namespace Teltazo.SubCommands
         public IwTArray<IwPolyFace> m_newFaces = new IwTArray<IwPolyFace>();
         [NonSerialized]
         public Dictionary<object, object> m_forwardPointers = new Dictionary<object, object>();
+        // The caller's moves, keyed by the original edges; each group and each run re-keys them.
+        [NonSerialized]
+        protected Dictionary<IwPolyEdge, IwVector3d> m_sourceVertexMovements;
 
         public IwCloneFacesPMO()
         {
@@ -48,6 +51,7 @@ namespace Teltazo.SubCommands
         {
             m_facesToClone = new IwTGroups<IwPolyFace> ( faceGroups );
             m_makeBridge = makeBridge;
+            m_sourceVertexMovements = m_vertexMovements;
         }
 
 
@@ -60,6 +64,7 @@ namespace Teltazo.SubCommands
                 IwTArray<IwPolyFace> cloneFaces = new IwTArray<IwPolyFace>();
                 IwTArray<IwPolyEdge> nonUpdatedEdges = new IwTArray<IwPolyEdge>();
                 IwPolyEdge dummy = null;
+                Dictionary<IwPolyEdge, IwVector3d> clonedMovements = new Dictionary<IwPolyEdge, IwVector3d>();
                 for ( int groupNum = 0; groupNum < m_facesToClone.Size; ++groupNum )
                 {              
                     m_facesToClone.GetObjectsInGroup( groupNum, faces );
@@ -104,9 +109,9 @@ namespace Teltazo.SubCommands
 
                     Dictionary<IwPolyEdge, IwVector3d> updatedMovement = new Dictionary<IwPolyEdge, IwVector3d>();
                     IwPolyEdge newEdge;
-                    if ( m_vertexMovements != null )
+                    if ( m_sourceVertexMovements != null )
                     {
-                        foreach ( KeyValuePair< IwPolyEdge, IwVector3d > pair in m_vertexMovements ) 
+                        foreach ( KeyValuePair< IwPolyEdge, IwVector3d > pair in m_sourceVertexMovements ) 
                         {
                             // Each move is keyed by an edge's start vertex. Moves for vertices
                             // outside this group are dropped.
@@ -119,15 +124,12 @@ namespace Teltazo.SubCommands
                                 newEdge = newVert.FirstPolyEdge;
 
                                 updatedMovement.Add( newEdge, pair.Value );
+                                clonedMovements.Add( newEdge, pair.Value );
                             }
                         }
                     }
-                    // The movement map is replaced, so each later group only sees moves re-keyed
-                    // from this group's map, not the caller's original map.
-                    m_vertexMovements = updatedMovement;
-
                     //So now we can do the "moving" part of this, then create the bridge.
-                    MoveVertices(m_vertexMovements);
+                    MoveVertices(updatedMovement);
 
                     //If we're going to create a bridge, then the laminas we care about were the boundary edges
                     //of the faces, which are all laminas.
@@ -176,6 +178,8 @@ namespace Teltazo.SubCommands
                         }
                     }
                 }
+                // The clones' moves of all groups replace the map, for the caller's snap and for Update.
+                m_vertexMovements = clonedMovements;
             }
             return IwModelerErrorCodes.Success;
         }

@@ -382,6 +382,26 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// Copy of the box's top and bottom faces (two separate patches) moved 20 along x, as the
+    /// selection mode sends it: both copies, four corners each, land at x 15 to 25 and the box's
+    /// eight corners stay at x -5 and 5.
+    /// </summary>
+    [Fact]
+    public void CopyOfTwoSeparateFacesMovesBothCopies()
+    {
+        var (faces, moved, staying) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            PickFaces(sub, face => System.Math.Abs(face.GetPoint().z) > 4);
+            new CloneSelectedCmd(sub.SubDExec) { Transform = new IwAxis2Placement(new IwVector3d(20, 0, 0)) }.Send();
+            IwPolyVertex[] vertices = sub.SubDExec.ControlMesh.GetPolyVertices().ToArray();
+            return (Faces(sub), vertices.Count(v => v.Point.x > 14), vertices.Count(v => v.Point.x < 6));
+        });
+
+        Assert.Equal((8, 8, 8), (faces, moved, staying));
+    }
+
+    /// <summary>
     /// The box's top face deleted (Delete with it picked), one edge of the hole picked and Quad
     /// Fill: the hole is closed with quads and no message; Undo gives back the open box, its bottom
     /// face in place.
