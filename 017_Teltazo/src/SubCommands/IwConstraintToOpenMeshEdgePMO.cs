@@ -51,8 +51,12 @@ public class IwConstraintToOpenMeshEdgePMO : IwPolyModelingOperation
 
     public override IwModelerErrorCodes Undo(IwPolyBrep polyBrep)
     {
-        // No null check here, unlike the reference-mesh variant; a command restored from
-        // persistence has no vertex list.
+        // A command restored from persistence has no vertex list, so the recorded ids
+        // are used through the id mapper instead.
+        if (m_verticesToRemove == null)
+        {
+            return Update(polyBrep);
+        }
         foreach (IwPolyVertex vertex in m_verticesToRemove)
         {
             vertex.IsConstraintToOpenMeshEdge = false;
