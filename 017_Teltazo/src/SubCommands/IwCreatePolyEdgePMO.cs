@@ -246,10 +246,9 @@ public class IwCreatePolyEdgePMO : IwPolyModelingOperation
                 // Attributes move from the split face onto the new edge.
                 MoveFaceAttributesToEdge(poly, createdEdge);
             }
-            if (UndoDisabled == false)
+            if (UndoDisabled == false && m_newEdge is not null)
             {
-                // The new edge id goes first in the undo list. If MakeManifoldEdge made no edge,
-                // m_newEdge is null here.
+                // The new edge id goes first in the undo list; with no edge made there is none.
                 var list = this.MakeEdgeSplitFaceUndoGet();
                 list.InsertAt(0, m_newEdge.UniqueId);
             }
@@ -330,7 +329,7 @@ public class IwCreatePolyEdgePMO : IwPolyModelingOperation
                             // Faces with more than four edges are dropped. The first face is kept
                             // even if it is one of them, and createdFaces is reduced to that
                             // single face.
-                            if (theFace.GetNumberOfPolyEdges() > 4)
+                            if (theFace != theFaceToKeep && theFace.GetNumberOfPolyEdges() > 4)
                             {
                                 mustBeRemoved.Add(theFace);
                             }
