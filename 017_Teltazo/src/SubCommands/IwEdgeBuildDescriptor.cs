@@ -93,7 +93,7 @@ public struct IwEdgeBuildDescriptor
             //Instead we must change which edge we use
             IwPolyEdge currEdge = controlPoly.IDMappersGetPolyEdge(ExistingEdge);
 
-            if (currEdge.Radial is null || !currEdge.Radial.IsWire())
+            if (currEdge is null || currEdge.Radial is null || !currEdge.Radial.IsWire())
             {
                 return IwModelerErrorCodes.UnknownError;
             }
