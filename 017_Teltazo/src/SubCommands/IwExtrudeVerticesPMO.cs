@@ -65,12 +65,13 @@ namespace Teltazo.SubCommands
         m_newVertices.ReSet();
         Dictionary<IwPolyVertex, IwVector3d> newVertexMoveEdges = new Dictionary<IwPolyVertex, IwVector3d>();
 
-        // Re-keys the edge movements by start vertex; two edges sharing a start vertex make Add
-        // throw.
+        // Re-keys the edge movements by start vertex; for edges sharing a start vertex the first
+        // entry is kept.
         foreach (var i in m_vertexMovements)
         {
           IwPolyVertex v = i.Key.StartVertex;
-          newVertexMoveEdges.Add(v, i.Value);
+          if (!newVertexMoveEdges.ContainsKey(v))
+            newVertexMoveEdges.Add(v, i.Value);
         }
 
         // so we need to create colinear wire edges on all the selected vertices.
