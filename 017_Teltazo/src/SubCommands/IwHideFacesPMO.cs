@@ -132,9 +132,8 @@ public class IwHideFacesPMO : IwPolyModelingOperation
     {
         for (int i=0; i<m_visibilityUndo.Size; ++i)
         {
-            // Every recorded face is made visible, whatever its saved state; the saved visibility
-            // flags only fix the loop count.
-            polyBrep.IDMappersGetPolyFace(m_undoFaces[i]).IsVisible = true;
+            // Every recorded face is restored to its saved visibility.
+            polyBrep.IDMappersGetPolyFace(m_undoFaces[i]).IsVisible = m_visibilityUndo[i];
         }
 
         foreach (int vertex in m_undoVertices)
