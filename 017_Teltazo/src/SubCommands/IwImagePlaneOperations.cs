@@ -240,6 +240,7 @@ public class IwMoveFaceIPO : IwImagePlaneOperation {
   }
 
   public override IwModelerErrorCodes Update(IwBrep brep) {
+    this.Undo(brep);
     this.ExecuteCommandInternal(brep);
     return IwModelerErrorCodes.Success;
   }
