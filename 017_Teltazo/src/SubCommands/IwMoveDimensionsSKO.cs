@@ -75,6 +75,8 @@ public class IwMoveDimensionsSKO : IwSketchingOperation
         {
             Guid id = pair.Key;
             var dimension = sketch.GetDimensionFromGuid(id);
+            if (dimension == null)
+                continue;
 
             // The old offset is read before the add below; swapping these two lines would save the
             // moved value and undo would restore nothing.
