@@ -52,11 +52,11 @@ namespace Teltazo.SubCommands
                         break;
                     }
                 }
-                // If a vertex has only wire edges, conversion stops there and the vertices after
-                // it are dropped, while earlier entries are kept.
+                // If a vertex has only wire edges, it is skipped and conversion goes on
+                // with the remaining vertices.
                 if(edge == null)
                 {
-                    return;
+                    continue;
                 }
                 m_vertexMovements.Add(edge, kvp.Value);
             }
