@@ -65,10 +65,7 @@ public class IwMoveVerticesSKO : IwSketchingOperation
         {
             MemStream.Position = 0; // This is a IwMemoryStream
             IwSketch.ReadIntoSketchFromMemoryStream(sketch, MemStream);
-            // The stream is dropped after the restore; a later Update with no new snapshot moves
-            // the points from where they are now.
-            MemStream.Dispose();
-            MemStream = null;
+            // The stream is kept, so a later Update also starts from the pre-move points.
         }
 
         MoveVertices(sketch, m_vertexMovements);
