@@ -2142,8 +2142,8 @@ public class IwPolyModelerFunctions
 
                 currentVertex.GetPolyEdges(scratchEdgeCollection);
 
-                // The forward walk applies the corner stop without checking stopAtLaminaCorner.
-                if (scratchEdgeCollection.Size <= 4)
+                // The forward walk applies the same corner stop when stopAtLaminaCorner is set.
+                if (stopAtLaminaCorner && scratchEdgeCollection.Size <= 4)
                 {
                     int manifoldCount = 0;
                     int laminaCount = 0;
