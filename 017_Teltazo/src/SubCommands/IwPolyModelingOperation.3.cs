@@ -783,6 +783,7 @@ public abstract partial class IwPolyModelingOperation : IwUndoableOperation
                 {
                     // failure
                     IwAssert.Fails();
+                    break;
                 }
             }
         }
