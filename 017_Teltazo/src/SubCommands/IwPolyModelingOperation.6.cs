@@ -234,7 +234,7 @@ namespace Teltazo.SubCommands
                     {
                         continue;
                     }
-                    if (!item.IsWire())
+                    if (item.IsWire())
                     {
                         iwTArray.Add(item);
                     }
@@ -311,7 +311,7 @@ namespace Teltazo.SubCommands
                 if (optVertexMovements != null && optVertexMovements.ContainsKey(iwPolyEdge))
                 {
                     iwVector3d = optVertexMovements[iwPolyEdge];
-                    if (optVertexMovements.ContainsKey(iwPolyEdge.Radial))
+                    if (optVertexMovements.ContainsKey(iwPolyEdge.CCWPolyEdge))
                     {
                         vec = optVertexMovements[iwPolyEdge.CCWPolyEdge];
                         // When both movements are below tolerance, the edge is left joined and
