@@ -407,9 +407,11 @@ public abstract partial class IwPolyModelingOperation : IwUndoableOperation
             foreach (var id in MakeEdgeSplitFaceUndo)
             {
                 var polyEdge = polyBrep.IDMappersGetPolyEdge(id);
-                // This assumes every id in MakeEdgeSplitFaceUndo still maps to an edge that has a
-                // radial. Unlike GetNewEdgesCreatedByOperation, a missing edge is not skipped
+                // This assumes every edge still found for an id in MakeEdgeSplitFaceUndo has a
+                // radial. As in GetNewEdgesCreatedByOperation, a missing edge is skipped
                 // here.
+                if (polyEdge == null)
+                    continue;
                 var polyFace = polyEdge.Radial.PolyFace;
                 newFaces.Add(polyFace);
             }
