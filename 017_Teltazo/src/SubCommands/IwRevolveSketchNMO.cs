@@ -37,7 +37,7 @@ namespace Teltazo.SubCommands
 
             if (endRevolveAngle < startRevolveAngle)
             {
-                axis = -axis; //flip the axis
+                revolveAxis = -revolveAxis; //flip the axis
                 totalRevolveAngle = Math.Abs(startRevolveAngle - endRevolveAngle);
             }
 
@@ -89,7 +89,7 @@ namespace Teltazo.SubCommands
             // to the start angle, so with start 30 and end 90 a 60-degree sweep is turned by 30.
             primCreation.CreateRotationalSweep(curves, revolvePoint, revolveAxis, totalRevolveAngle, 1, capEnds);
             IwAxis2Placement transformation = new IwAxis2Placement(false);
-            transformation.RotateAboutAxisAtPointDegrees(startRevolveAngle, revolvePoint, revolveAxis);
+            transformation.RotateAboutAxisAtPointDegrees(endRevolveAngle < startRevolveAngle ? -startRevolveAngle : startRevolveAngle, revolvePoint, revolveAxis);
             brep.Transform(transformation, null);
             
             return IwModelerErrorCodes.Success;

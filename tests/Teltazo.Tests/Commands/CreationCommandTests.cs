@@ -162,6 +162,31 @@ namespace Teltazo.Tests.Commands
 		}
 
 		[Fact]
+		public void RevolveOfA10By20RectangleFrom90BackTo0_IsTheQuarterFrom0To90()
+		{
+			var (volume, box) = app.RunInNewDocument(() =>
+			{
+				SelectedRectangleSketch();
+				UIBrepModelingCommands.RevolveSketchCommand.Execute(null);
+				var revolve = (RevolveSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
+				revolve.StartAngleDegrees = new Angle(AngleUnits.Degrees, 90);
+				revolve.EndAngleDegrees = new Angle(AngleUnits.Degrees, 0);
+				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+				IwBrep brep = revolve.GetSingleChild<VPGABrepObject>().Brep;
+				var extent = new IwExtent3d();
+				brep.CalculateBoundingBox(ref extent);
+				return (Volume(brep), extent);
+			});
+
+			// A quarter cylinder of radius 10 about the rectangle's side of 20 (x -20 to 0 on the
+			// document's first construction plane), between the rectangle itself (y 0 to 10) and a
+			// quarter turn from it (z -10 to 0), as a turn from 0 to 90 gives.
+			Assert.Equal(Math.PI * 10 * 10 * 20 / 4, volume, 0.002 * Math.PI * 10 * 10 * 20 / 4);
+			Assert.Equal((-20.0, 0.0, -10.0), (Math.Round(box.Min.x, 6), Math.Round(box.Min.y, 6) + 0.0, Math.Round(box.Min.z, 6)));
+			Assert.Equal((0.0, 10.0, 0.0), (Math.Round(box.Max.x, 6) + 0.0, Math.Round(box.Max.y, 6), Math.Round(box.Max.z, 6) + 0.0));
+		}
+
+		[Fact]
 		public void LoftBetweenTwoParallelSquares_IsOneClosedSolid()
 		{
 			var (closed, volume) = app.RunInNewDocument(() =>
