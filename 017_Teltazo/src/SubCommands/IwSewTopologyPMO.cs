@@ -41,10 +41,10 @@ namespace Teltazo.SubCommands
          double affectDistance = minEdgeSize / 20.0;
 
          // Logic to skip getting weird results on thin but large objects.
-         if (avgEdgeSize > affectDistance / 5.0)
+         if (minEdgeSize > avgEdgeSize / 5.0)
          {
-            // Average edge of 3.0 gives 1.0. Since the test compares against a fifth of the
-            // smaller distance, nearly any mesh with positive edges takes this branch.
+            // Average edge of 3.0 gives 1.0. Taken only when the shortest edge exceeds a fifth
+            // of the average, so thin objects keep the smaller distance.
             affectDistance = avgEdgeSize / 3.0;
          }
 
