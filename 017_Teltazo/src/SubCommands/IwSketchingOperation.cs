@@ -380,8 +380,8 @@ namespace Teltazo.SubCommands
         {
             if (this.MemStream != null)
             {
-                // The stream is not rewound afterwards, so reading it a second time starts from
-                // where the first read ended.
+                // The stream is rewound before each read, so the same snapshot can be read again.
+                this.MemStream.Position = 0;
                 Teltazo.SolidsSharp.Sketch.IwSketch.ReadIntoSketchFromMemoryStream(sketch, this.MemStream);
             }
 
