@@ -144,8 +144,8 @@ namespace Teltazo.SubCommands
                lineEnds.Add(m_lineEndPoints[index++]);
             }
 
-            // createdEdges is not cleared between faces, so each append also re-adds earlier
-            // faces' edges.
+            // MergeLineSegmentsIntoFace clears createdEdges first, so each append adds only this
+            // face's edges.
             MergeLineSegmentsIntoFace(faceToCut, lineStarts, lineEnds, createdEdges, true, CosmeticEdge, cosmeticVertexMovements);
             NewEdges.Append(createdEdges);
          }
