@@ -59,7 +59,7 @@ namespace Teltazo.SubCommands
                         //It has no edges.  Make sure to delete it.
                         mesh.DeleteStandalonePolyVertex(vertex);
                     }
-                    else
+                    else if (vertex.EdgeList != null)
                     {
                         // Add throws if two vertices share the same EdgeList key.
                         moveVertices.Add(vertex.EdgeList, new IwVector3d(0, 0, 0));
