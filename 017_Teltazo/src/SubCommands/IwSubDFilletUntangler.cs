@@ -352,7 +352,7 @@ public class IwSubDFilletUntangler
                 m_sideEdgesTree.UpdateObject(edgeA, tmp);
 
                 floatingEdge.CalculateBoundingBox(ref tmp);
-                m_fixedEdgesTree.UpdateObject(floatingEdge, tmp);
+                m_floatingEdgesTree.UpdateObject(floatingEdge, tmp);
                 hasIntersected = true;
             }
         }
@@ -458,6 +458,8 @@ public class IwSubDFilletUntangler
                 // This overwrites the shared point array.
                 IwGeometryUtilities.SegmentSegmentIntersect(floatingEdge.StartPoint, floatingEdge.EndPoint,
                     sideEdge.StartPoint, sideEdge.EndPoint, toleranceSide, intersectionPoints);
+                if (intersectionPoints.Size == 0)
+                    return;
                 sideEdge.DropPoint(intersectionPoints[0], out var t1, out _);
                 var sideDelta = sideEdge.CCWVector * (t1 + TargetGapSize / sideEdge.Length());
                 // Pushes the side edge's start vertex past the new crossing plus the target gap,
