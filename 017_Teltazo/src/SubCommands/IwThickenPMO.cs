@@ -70,10 +70,9 @@ namespace Teltazo.SubCommands
                 attr.CreaseStrength = 100;
                 attr.Style = EdgeSubDStyle.Crease;
 
-                IwTArray<IwPolyEdge> filletableEdges = new IwTArray<IwPolyEdge>();
-
                 for (int curFaceMeshIdx = 0; curFaceMeshIdx < m_facesToThicken.Size; ++curFaceMeshIdx)
                 {
+                    IwTArray<IwPolyEdge> filletableEdges = new IwTArray<IwPolyEdge>();
                     // Each group is split, copied, bridged and sewn in full before the next group
                     // starts.
                     m_facesToThicken.GetObjectsInGroup(curFaceMeshIdx, facesInThisMesh);
