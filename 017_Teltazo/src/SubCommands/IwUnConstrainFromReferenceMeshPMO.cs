@@ -85,15 +85,15 @@ namespace Teltazo.SubCommands
 
         public override IwModelerErrorCodes Update(IwPolyBrep polyBrep)
         {
-            // Unlike Undo, there is no null check, so this requires a prior execution. It sets the
-            // constraints again, which is the same effect as Undo.
+            // Unlike Undo, there is no null check, so this requires a prior execution. It clears the
+            // recorded constraints again, reapplying the effect of the command.
             foreach (int vUniqueId in m_undoRemoveReferenceVertices)
             {
-                polyBrep.IDMappersGetPolyVertex(vUniqueId).IsConstrainedToReference = true;
+                polyBrep.IDMappersGetPolyVertex(vUniqueId).IsConstrainedToReference = false;
             }
             foreach (int vUniqueId in m_undoRemoveMeshOpenEdgeVertices)
             {
-                polyBrep.IDMappersGetPolyVertex(vUniqueId).IsConstraintToOpenMeshEdge = true;
+                polyBrep.IDMappersGetPolyVertex(vUniqueId).IsConstraintToOpenMeshEdge = false;
             }
             return IwModelerErrorCodes.Success;
         }
