@@ -127,9 +127,8 @@ public class IwUnHideFacesPMO : IwPolyModelingOperation
     {
         for (int i = 0; i < m_visibilityUndo.Size; ++i)
         {
-            // Every recorded face is hidden again, even one that was already visible before
-            // execute.
-            polyBrep.IDMappersGetPolyFace(m_undoFaces[i]).IsVisible = false;
+            // Every recorded face gets back the visibility it had before execute.
+            polyBrep.IDMappersGetPolyFace(m_undoFaces[i]).IsVisible = m_visibilityUndo[i];
         }
 
         foreach (int vertex in m_undoVertices)
