@@ -53,12 +53,12 @@ public struct IwVertexBuildDescriptor
     public IwPolyVertex GetOrBuildVertex(IwPolyBrep polyBrep, IwPolyModelingOperation operation)
 
     {
-        if (VertexID != 0)
+        if (VertexID > 0)
         {
             return polyBrep.IDMappersGetPolyVertex(VertexID);
         }
 
-        if (EdgeID != 0)
+        if (EdgeID > 0)
         {
             IwPolyEdge edge = polyBrep.IDMappersGetPolyEdge(EdgeID);
             // Projects the point onto the edge, and the split happens at the resulting parameter.
@@ -78,13 +78,13 @@ public struct IwVertexBuildDescriptor
     }
 
     /// <summary>
-    /// Any nonzero vertex or edge id counts as attached to the existing model.
+    /// Any positive vertex or edge id counts as attached to the existing model.
     /// </summary>
     public bool IsSnapped()
 
     {
 
-        if (EdgeID != 0 || VertexID != 0)
+        if (EdgeID > 0 || VertexID > 0)
 
             return true;
 
