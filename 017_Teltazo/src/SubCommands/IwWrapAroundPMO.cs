@@ -195,7 +195,7 @@ namespace Teltazo.SubCommands
       IwPolyBrep subdMesh = subd.ControlMesh;
       polyBrep.MoveFaces(faceArray, subdMesh);
      // Wire edges are made on open lamina boundaries left after moving the faces.
-     polyBrep.CreateWireEdgesOnLaminas();
+     subdMesh.CreateWireEdgesOnLaminas();
     }
 
 
