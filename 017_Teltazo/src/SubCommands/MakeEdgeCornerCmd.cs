@@ -155,7 +155,7 @@ namespace Teltazo.SubCommands
         /// <summary><see cref="SubDCommand.UndoInternal(CommandStack.StackChangeType)"/>.</summary>
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
         {
-            // Undo reverses the attribute and the move but not the constraint removal. The move is
+            // Undo reverses the attribute, the move and the constraint removal. The move is
             // undone after the attribute, not in reverse order of execution.
             if (m_setEdgeAttributePMO != null)
                 m_setEdgeAttributePMO.Undo(SubDExec.ControlMesh);
@@ -163,6 +163,9 @@ namespace Teltazo.SubCommands
 
             if (m_moveVerticesPMO != null)
                 m_moveVerticesPMO.Undo(SubDExec.ControlMesh);
+
+            if (m_removeReferenceConstraintCMD != null)
+                m_removeReferenceConstraintCMD.Undo(SubDExec.ControlMesh);
             // Undo reports PointConnectivity, although execution reported Whole.
             return GeomOperationTypes.Topology;
         }
