@@ -47,11 +47,11 @@ namespace Teltazo.SubCommands
             {
                 return m_mesh;
             }
-            // Assigning a mesh takes ownership: the previous mesh is disposed even when the same
+            // Assigning a mesh takes ownership: the previous mesh is disposed unless the same
             // instance is assigned again, so callers must not keep using a replaced mesh.
             set
             {
-                if (m_mesh != null)
+                if (m_mesh != null && !ReferenceEquals(m_mesh, value))
                     m_mesh.Dispose();
                 m_mesh = value;
                 if (m_mesh != null)

@@ -587,15 +587,16 @@ public IwTArray<IwTArray<IwPolyEdge>>? GetOrderedSectionEdges()
 
     /// <summary>
     /// Assigning a new sketch disposes the old one, so a caller must not keep using the previous
-    /// sketch after replacing it. Assigning the same instance again would dispose it before storing
-    /// it. A non-null sketch also resets LocalBoundingBox.
+    /// sketch after replacing it. Assigning the same instance again keeps it. A non-null sketch
+    /// also resets LocalBoundingBox.
     /// </summary>
     public IwSketch? Sketch
     {
         get => m_sketch;
         set
         {
-            m_sketch?.Dispose();
+            if (!ReferenceEquals(m_sketch, value))
+                m_sketch?.Dispose();
             
             m_sketch = value;
             if (m_sketch != null)
