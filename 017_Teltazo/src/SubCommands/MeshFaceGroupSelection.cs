@@ -54,14 +54,20 @@ namespace Teltazo.SubCommands
         }
 
         /// <summary>
-        /// Ids here are treated as 1-based face numbers, so one is subtracted before the visibility
-        /// check.
+        /// Ids here are face group UniqueIds; the group counts as hidden when none of its faces is
+        /// visible.
         /// </summary>
         public override bool IsSubObjectHidden(int id)
         {
-            if (Mesh.IsFaceVisible(id - 1))
+            if (GetObjectFromID(id) is MeshFaceGroup aFaceGroup)
             {
-                return false;
+                foreach (int nFace in aFaceGroup.FacesInGroup)
+                {
+                    if (Mesh.IsFaceVisible(nFace))
+                    {
+                        return false;
+                    }
+                }
             }
 
             return true;
@@ -86,8 +92,8 @@ namespace Teltazo.SubCommands
         }
 
         /// <summary>
-        /// Face numbers come from FacesInGroup unchanged and are later treated as 1-based; a face
-        /// in two selected groups appears twice.
+        /// Face numbers come from FacesInGroup unchanged, as 0-based face indices; a face in two
+        /// selected groups appears twice.
         /// </summary>
         public IwTArray<int> GetSelectedFaceIndices()
         {
@@ -146,8 +152,8 @@ namespace Teltazo.SubCommands
             IwTArray<int> aFaceVertexIndices = new IwTArray<int>();
             for (int index = 0; index < nSize; index++)
             {
-                // Group face numbers are 1-based; the mesh lookup wants a 0-based index.
-                int nFaceIndex = pFaceIndicies[index] - 1;
+                // Group face numbers are already the 0-based index the mesh lookup wants.
+                int nFaceIndex = pFaceIndicies[index];
                 Mesh.GetVertexIndicesOfFaceIndex(nFaceIndex, aFaceVertexIndices);
                 int nVertexSize = aFaceVertexIndices.Size;
                 for (int vertexIndex = 0; vertexIndex < nVertexSize; vertexIndex++)
@@ -184,8 +190,8 @@ namespace Teltazo.SubCommands
             // no lock; the sum is done serially after.
             System.Threading.Tasks.Parallel.For(0, nSize, i =>
             {
-                // Indices here are passed as they come from GetSelectedFaceIndices, without the
-                // minus one used in GetVertexIDs.
+                // Indices here are passed as they come from GetSelectedFaceIndices, as in
+                // GetVertexIDs.
                 IwVector3d n = Mesh.ComputeFaceNormal(aFaceIndices[i]);
                 n = nodeTransform.TransformVector(n);
                 aNormals[i] = n;

@@ -379,6 +379,39 @@ public sealed class MeshEditingTests(MainWindowSession app)
         Assert.False(enabled);
     }
 
+    /// <summary>
+    /// The tilted grid's faces made one Planar group (Select All, the face-group button and Accept)
+    /// and the group picked in the mesh's edit, as a click on it picks it: the selection's centre,
+    /// where the move handle goes, is the middle of the grid's vertices.
+    /// </summary>
+    [Fact]
+    public void AFaceGroupPickedInTheEditIsCentredOnItsFaces()
+    {
+        // A 20 x 20 grid of 5 x 5 quads on the plane z = x / 2.
+        string plane = string.Concat(Enumerable.Range(0, 36).Select(i => FormattableString.Invariant($"v {i % 6 * 4} {i / 6 * 4} {i % 6 * 2}\n")))
+            + string.Concat(Enumerable.Range(0, 25).Select(i => i / 5 * 6 + i % 5 + 1).Select(v => $"f {v} {v + 1} {v + 7} {v + 6}\n"));
+
+        IwVector3d centre = app.RunInNewDocument(() =>
+        {
+            using var boxes = MainWindowSession.AnswerMessageBoxes(new List<string>());
+            VPGAMeshObject mesh = ImportObj(plane);
+            Global.OpenContext.ObjectExec.Select(mesh, SelectAction.ClearSelectionListFirst);
+            UIObjectLevelCommands.EditSelectedObjectRibbonCmd.Execute(null);
+            UIMeshCommands.ReverseEngineerMeshRibbonCmd.Execute(null);
+            UISubDModelingCommands.GeomObjSelectAllCommand.Execute(null);
+            UIMeshCommands.CreatePlanarFaceGroupRibbonCmd.Execute(null);
+            (Global.CurrentEditingObject.CommandModeManager.CurrentCommandMode as AbstractSubObjectCommandMode)?.Accept();
+            var group = (MeshFaceGroupSelection)AbstractTopologySelection.CreateSelection(mesh.MeshExec, TopologyType.MeshFaceGroup);
+            group.Add(Assert.Single(mesh.Mesh.FaceGroupContainer.GetFaceGroups()).UniqueId);
+            mesh.MeshExec.CurrentSelection = group;
+            IwVector3d middle = group.GetSelectionCenter(new IwAxis2Placement(false), out _, out _);
+            GlobalCore.UICallback.EndEditing(false);
+            return middle;
+        });
+
+        Assert.True(centre.DistanceBetween(new IwVector3d(10, 10, 5)) < 1e-9, FormattableString.Invariant($"{centre.x}, {centre.y}, {centre.z}"));
+    }
+
     /// <summary>The OBJ text with each vertex moved by the map.</summary>
     static string Moved(string obj, Func<double, double, double, (double, double, double)> map)
         => string.Concat(obj.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line =>
