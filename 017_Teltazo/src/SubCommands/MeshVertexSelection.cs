@@ -94,7 +94,7 @@ namespace Teltazo.SubCommands
             }
 
             // With two vertices the frame is lined up with the segment between them.
-            if (vertices.Size == 2)
+            if (vertices.Size == 2 && vertices[0] != null && vertices[1] != null)
             {
                 IwVector3d v = nodeTransform.TransformPoint(vertices[1].Point) - nodeTransform.TransformPoint(vertices[0].Point);
                 if (v.LengthSquared() > 1e-24)
