@@ -157,8 +157,7 @@ namespace Teltazo.SubCommands
                             // different among chain, break out of loop
                             TangencyType = OneOffConstraintType.TypeUnconstrained;
                             // The face loop stops at the first mismatch so TypeUnconstrained
-                            // stays; the edge loop below continues, so a later edge can overwrite
-                            // it with its own type.
+                            // stays; the edge loop below does the same.
                             break;
                         }
                     }
@@ -189,9 +188,9 @@ namespace Teltazo.SubCommands
                             }
                             else if (sharedType != TangencyType)
                             {
-                                // No break here, so TangencyType ends as the last edge's type
-                                // unless that edge also mismatches.
+                                // Stop at the first mismatch so TypeUnconstrained stays.
                                 TangencyType = OneOffConstraintType.TypeUnconstrained;
+                                break;
                             }
 
                         }
