@@ -232,9 +232,9 @@ namespace Teltazo.SubCommands
                 IwVector3d axis = nodeTransform.TransformVector(polyEdges[0].CCWVector);
                 if (polyEdges.Size == 1 && polyEdges[0].PolyFace != null)
                 {
-                    // This normal is not passed through nodeTransform, unlike the normals used
+                    // This normal is passed through nodeTransform, like the normals used
                     // elsewhere in this method.
-                    zAcum = polyEdges[0].PolyFace.GetNormal();
+                    zAcum = nodeTransform.TransformVector(polyEdges[0].PolyFace.GetNormal());
                 }
                 if (polyEdges.Size == 2)
                 {
@@ -243,11 +243,11 @@ namespace Teltazo.SubCommands
                     IwPolyFace poly1 = polyEdges[1].PolyFace;
                     if (poly0 != null)
                     {
-                        zAcum = poly0.GetNormal();
+                        zAcum = nodeTransform.TransformVector(poly0.GetNormal());
                     }
                     if (poly1 != null)
                     {
-                        zAcum += poly1.GetNormal();
+                        zAcum += nodeTransform.TransformVector(poly1.GetNormal());
                     }
                 }
 
