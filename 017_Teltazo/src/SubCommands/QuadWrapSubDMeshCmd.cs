@@ -199,9 +199,8 @@ namespace Teltazo.SubCommands
                     //lets do the quadize but with GPU panels
                     var refGeom = SubDExec.ReferenceGeometry as IwMeshClassReferenceGeometryContainer;
                     // The reference geometry is cast with "as"; if it is not a mesh container
-                    // refGeom is null and this dereference throws before the later null check is
-                    // reached.
-                    IwMesh refMesh = refGeom.Mesh;
+                    // refGeom is null and no quadize is run.
+                    IwMesh refMesh = refGeom != null ? refGeom.Mesh : null;
 
                     var quadDescriptor = new UICallbackClass.QuadizeWithCurvatureInfo();
                     quadDescriptor.m_meshToQuadize = refMesh;
@@ -215,7 +214,8 @@ namespace Teltazo.SubCommands
                     quadDescriptor.m_notASolid = NotASolid;
                     quadDescriptor.m_convertToFiveSided = true;
                     quadDescriptor.m_creaseAngle = CreaseAngle.InDegrees();
-                    GlobalCore.UICallback.QuadizeWithCurvature(quadDescriptor);
+                    if (refGeom != null)
+                        GlobalCore.UICallback.QuadizeWithCurvature(quadDescriptor);
 
                     // If quadizing produced nothing, the existing control mesh stays in place and
                     // is still constrained below.
