@@ -49,8 +49,7 @@ namespace Teltazo.SubCommands
                 SubDExec.ClearSoftSelection();
 
                 IwTArray<IwPolyVertex> selectedVertices = new IwTArray<IwPolyVertex>();
-                // Execute acts on every vertex of the mesh, while update-in-place uses the current
-                // selection.
+                // Execute acts on every vertex of the mesh, and so does update-in-place.
                 SubDExec.ControlMesh.GetPolyVertices(selectedVertices);
                 Dictionary<IwPolyEdge, IwVector3d> vertMovements = null;
                 // The transform is turned into per-vertex offsets keyed by polygon edge.
@@ -79,7 +78,8 @@ namespace Teltazo.SubCommands
                 // The previous offsets are reverted first so the new transform starts from the
                 // original positions rather than adding to them.
                 MoveOperation.UndoVertexMovement(SubDExec.ControlMesh);
-                IwTArray<IwPolyVertex> selectedVertices = SubDExec.CurrentSelection.GetPolyVertices();
+                IwTArray<IwPolyVertex> selectedVertices = new IwTArray<IwPolyVertex>();
+                SubDExec.ControlMesh.GetPolyVertices(selectedVertices);
                 Dictionary<IwPolyEdge, IwVector3d> vertMovements = null;
                 vertMovements = IwPolyModelerFunctions.ComputeVertexMovementsFromTransform(selectedVertices, Transform, null);
 
