@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Core.Persistence;
 using Teltazo.SolidsSharp.Polygon;
@@ -93,12 +94,14 @@ public class SelectionCmd : AbstractSubObjectCommand
             {
                 var ids = edgeSel.GetSelectedIds();
                 IwSolutionArray solutions = new IwSolutionArray(4);
+                var pointById = new Dictionary<int, IwVector3d>();
 
                 // An id is kept when its edge still exists and its midpoint lies within tolerance
                 // of the stored point; otherwise the stored point is solved against the mesh.
                 for (int n = 0; n < ids.Size; n++)
                 {
                     int oldId = ids[n];
+                    pointById[oldId] = PointOnSelection[n];
                     var edge = edgeSel.PolyBrep.IDMappersGetPolyEdge(oldId);
                     //only solve if the stored edge id has changed
                     if (edge != null && edge.Evaluate(0.5).DistanceBetween(PointOnSelection[n]) <= edgeSel.PolyBrep.Tolerance)
@@ -130,6 +133,7 @@ public class SelectionCmd : AbstractSubObjectCommand
 
                             Selection.Selection.Remove(oldId);
                             Selection.Selection.Add(poly.UniqueId);
+                            pointById[poly.UniqueId] = PointOnSelection[n];
                         }
                         else if (edge != null)
                             IwAssert.Fails();
@@ -138,6 +142,8 @@ public class SelectionCmd : AbstractSubObjectCommand
                     else
                         IwAssert.Fails();
                 }
+
+                MatchPointsToSelectionOrder(pointById);
             }
         }
 
@@ -159,10 +165,12 @@ public class SelectionCmd : AbstractSubObjectCommand
             {
                 var ids = vSel.GetSelectedIds();
                 IwSolutionArray solutions = new IwSolutionArray(4);
+                var pointById = new Dictionary<int, IwVector3d>();
 
                 for (int n = 0; n < ids.Size; n++)
                 {
                     int oldId = ids[n];
+                    pointById[oldId] = PointOnSelection[n];
                     //only solve if the stored vertex id has changed
                     var vert = vSel.PolyBrep.IDMappersGetPolyVertex(oldId);
                     // The match is kept when the vertex is within mesh tolerance of its recorded
@@ -193,6 +201,7 @@ public class SelectionCmd : AbstractSubObjectCommand
 
                             Selection.Selection.Remove(oldId);
                             Selection.Selection.Add(poly.UniqueId);
+                            pointById[poly.UniqueId] = PointOnSelection[n];
                         }
                         else if (vert != null)
                             IwAssert.Fails();
@@ -200,6 +209,8 @@ public class SelectionCmd : AbstractSubObjectCommand
                     else
                         IwAssert.Fails();
                 }
+
+                MatchPointsToSelectionOrder(pointById);
             }
         }
 
@@ -222,10 +233,12 @@ public class SelectionCmd : AbstractSubObjectCommand
             {
                 var ids = faceSel.GetSelectedIds();
                 IwSolutionArray solutions = new IwSolutionArray(4);
+                var pointById = new Dictionary<int, IwVector3d>();
 
                 for (int n = 0; n < ids.Size; n++)
                 {
                     int oldId = ids[n];
+                    pointById[oldId] = PointOnSelection[n];
                     var face = faceSel.PolyBrep.IDMappersGetPolyFace(oldId);
                     //only solve if the stored face id has changed
                     if (face != null && face.GetPoint().DistanceBetween(PointOnSelection[n]) <= faceSel.PolyBrep.Tolerance)
@@ -251,12 +264,15 @@ public class SelectionCmd : AbstractSubObjectCommand
                             AbsExec.CurrentSelection.Selection.Add(poly.UniqueId);
                             Selection.Selection.Remove(oldId);
                             Selection.Selection.Add(poly.UniqueId);
+                            pointById[poly.UniqueId] = PointOnSelection[n];
                         }
 
                     }
                     else
                         IwAssert.Fails();
                 }
+
+                MatchPointsToSelectionOrder(pointById);
             }
         }
         
@@ -282,6 +298,18 @@ public class SelectionCmd : AbstractSubObjectCommand
         var result = new GeomCommandExecutionResult(GeomOperationTypes.SelectionChange);
         GlobalCore.UICallback.UpdateSubObjectSelectionWindowStatus();
         return result;
+    }
+
+    /// <summary>
+    /// Puts the recorded points in the order of the selection's ids, so the next redo pairs them by
+    /// index again after ids were replaced.
+    /// </summary>
+    private void MatchPointsToSelectionOrder(Dictionary<int, IwVector3d> pointById)
+    {
+        var newPoints = new IwTArray<IwVector3d>();
+        foreach (int id in Selection.GetSelectedIds())
+            newPoints.Add(pointById[id]);
+        PointOnSelection = newPoints;
     }
 
     protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
