@@ -122,10 +122,13 @@ public class SetAttributesAutoCmd: SubDCommand
                 }
                 
                 creaseEdgesSet.Add(polyEdge);
-                creaseEdgesSet.Add(polyEdge.Radial);
-
                 creasePolyEdges.Add(polyEdge);
-                creasePolyEdges.Add(polyEdge.Radial);
+
+                if (polyEdge.Radial != null)
+                {
+                    creaseEdgesSet.Add(polyEdge.Radial);
+                    creasePolyEdges.Add(polyEdge.Radial);
+                }
             }
         }
     }
