@@ -93,6 +93,7 @@ namespace Teltazo.SubCommands
                             break;
                         }
                     }
+                    targetModel.IDMappersGenerateUniqueIDs();
                 }
             }
             targetModel.IDMappersGenerateUniqueIDs();
