@@ -259,7 +259,7 @@ namespace Teltazo.SubCommands
           vertexPositions.Add(vertex, (projectedPoint - vertex.Point));
         }
 
-        // The vertex move is executed here but is not replayed by UndoInternal.
+        // The vertex move is executed here and is undone first by UndoInternal.
         m_moveVertices = new IwMoveVerticesPMO(vertexPositions, false);
         m_moveVertices.ExecuteCommand(SubDExec.ControlMesh);
 
@@ -314,10 +314,10 @@ namespace Teltazo.SubCommands
           // covers the edge ends.
           IwBSplineSurface.CreateConePatch(placement, topCornerRadius * 1.2, bottomCornerRadius * 1.2, 90, 270, height2, 0, 0, out coneSurface);
 
+          surfaces = new IwTArray<IwSurface>();
           surfaces.Add(coneSurface);
           IwTArray<IwFace> facesFromSurfaces = new IwTArray<IwFace>();
-          // surfaces accumulates across faces, so each call merges every cone created so far, not
-          // just this face's.
+          // surfaces is renewed for each face, so each call merges only this face's cone.
           SetEdgesStyleAbstract.MergeReferenceSurfaces(SubDExec, surfaces, facesFromSurfaces);
 
           BrepConstraintAttribute brepAttribute = new BrepConstraintAttribute(ConstraintType.CFSystem, OneOffConstraintType.None);
@@ -358,10 +358,14 @@ namespace Teltazo.SubCommands
     }
 
     /// <summary>
-    /// Undoes faces, then edges, then vertices, each kind in creation order.
+    /// Undoes the vertex move, then faces, then edges, then vertices; edges and vertices in reverse
+    /// creation order.
     /// </summary>
     protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
     {
+      if (m_moveVertices != null)
+        m_moveVertices.Undo(SubDExec.ControlMesh);
+
       if (m_setFaceShapeAttributes != null)
       {
         foreach (IwUndoableOperation pmo in m_setFaceShapeAttributes)
@@ -373,17 +377,17 @@ namespace Teltazo.SubCommands
 
       if (m_setEdgeShapeAttributes != null)
       {
-        foreach (IwUndoableOperation pmo in m_setEdgeShapeAttributes)
+        for (int i = m_setEdgeShapeAttributes.Size - 1; i >= 0; i--)
         {
-          ((IwSetEdgesAttributePMO)pmo).Undo(SubDExec.ControlMesh);
+          ((IwSetEdgesAttributePMO)m_setEdgeShapeAttributes[i]).Undo(SubDExec.ControlMesh);
         }
       }
 
       if (m_setVertexShapeAttributes != null)
       {
-        foreach (IwUndoableOperation pmo in m_setVertexShapeAttributes)
+        for (int i = m_setVertexShapeAttributes.Size - 1; i >= 0; i--)
         {
-          ((IwSetVerticesAttributePMO)pmo).Undo(SubDExec.ControlMesh);
+          ((IwSetVerticesAttributePMO)m_setVertexShapeAttributes[i]).Undo(SubDExec.ControlMesh);
         }
       }
 

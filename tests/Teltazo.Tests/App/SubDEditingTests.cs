@@ -904,6 +904,28 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// The box's four side faces picked, Make Conical, then Undo: the cage's corners, which the cone
+    /// pulled in, are back at (+-5, +-5, +-5).
+    /// </summary>
+    [Fact]
+    public void UndoOfMakeConicalOnTheSideFacesPutsTheCornersBack()
+    {
+        var (moved, corners) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            PickFaces(sub, face => System.Math.Abs(face.GetPoint().z) < 1);
+            bool OnTheBox(IwVector3d p) => new[] { p.x, p.y, p.z }.All(c => System.Math.Abs(System.Math.Abs(c) - 5) < 1e-6);
+            UISubDModelingCommands.SubDMakeConical(null, null);
+            bool pulled = !sub.SubDExec.ControlMesh.GetPolyVertices().All(v => OnTheBox(v.Point));
+            UISubDModelingCommands.GeomObjectUndo(null, null);
+            return (pulled, sub.SubDExec.ControlMesh.GetPolyVertices().Where(v => !OnTheBox(v.Point)).Select(v => v.Point).ToArray());
+        });
+
+        Assert.True(moved);
+        Assert.Empty(corners);
+    }
+
+    /// <summary>
     /// Subdivide Selected on the box's picked top face: the face becomes four quads and its four
     /// neighbours take the new edge points, and the cage stays closed.
     /// </summary>
