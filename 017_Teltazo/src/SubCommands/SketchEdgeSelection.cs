@@ -99,11 +99,11 @@ namespace Teltazo.SubCommands
                     dimension = 1;
                     IwVector3d v0 = vertices[0].Point;
                     IwVector3d v1 = vertices[1].Point;
-                    // Midpoint is taken in sketch space and then transformed, whereas
-                    // dimensionVector stays untransformed.
+                    // Midpoint is taken in sketch space and then transformed, and
+                    // dimensionVector is taken between the transformed points.
                     selectionCenter = (v0 + v1) / 2.0;
                     selectionCenter = nodeTransform.TransformPoint(selectionCenter);
-                    dimensionVector = v1 - v0;
+                    dimensionVector = nodeTransform.TransformPoint(v1) - nodeTransform.TransformPoint(v0);
                     dimensionVector.UnitizeIfNonZero();
                 }
                 else
