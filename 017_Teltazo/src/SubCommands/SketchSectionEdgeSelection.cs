@@ -107,7 +107,7 @@ namespace Teltazo.SubCommands
                     IwVector3d v1 = vertices[1].Point;
                     selectionCenter = (v0 + v1) / 2.0;
                     selectionCenter = nodeTransform.TransformPoint(selectionCenter);
-                    dimensionVector = v1 - v0;
+                    dimensionVector = nodeTransform.TransformPoint(v1) - nodeTransform.TransformPoint(v0);
                     dimensionVector.UnitizeIfNonZero();
                 }
                 else
@@ -133,8 +133,8 @@ namespace Teltazo.SubCommands
         }
 
         /// <summary>
-        /// The box midpoint is treated as sketch-plane parameters and mapped through SketchPlane to
-        /// a 3D point before the node transform.
+        /// The box midpoint is already a local 3D point and is passed straight to the node
+        /// transform.
         /// </summary>
         public override IwVector3d GetSelectionCenter(IwAxis2Placement nodeTransform, out int dimension, out IwVector3d dimensionVector)
         {
@@ -142,12 +142,12 @@ namespace Teltazo.SubCommands
             dimensionVector = new IwVector3d(1.0, 1.0, 1.0);
             IwExtent3d bbox      = GetSelectionLocalBoundingBox();
             IwVector3d param  = bbox.Evaluate(0.5, 0.5, 0.5);
-            IwVector3d local3d   = Sketch.SketchPlane.EvaluatePoint3d(param);
+            IwVector3d local3d   = param;
             return nodeTransform.TransformPoint(local3d);
         }
 
         /// <summary>
-        /// Built only from edge end points, which are sketch-plane coordinates as
+        /// Built only from edge end points, which are local 3D points as
         /// GetSelectionCenter reads them. Cached until BoundingBoxIsComputed is cleared.
         /// </summary>
         public override IwExtent3d GetSelectionLocalBoundingBox()
