@@ -189,9 +189,9 @@ namespace Teltazo.SubCommands
                         }
                     }
 
-                    // Adds vertices of every selected face, not just this group's, so each group's
-                    // surface is also fitted to other groups' vertices.
-                    foreach (var face in selectedFaces)
+                    // Adds vertices of this group's selected faces, so each group's surface is
+                    // fitted only to its own vertices.
+                    foreach (var face in currentFaces)
                     {
                         face.GetPolyVertices(vertices);
                         foreach (var vert in vertices)
@@ -251,7 +251,10 @@ namespace Teltazo.SubCommands
                                             // Stored as an offset from the current point, not an
                                             // absolute position, as the move record expects.
                                             var newDir = surfacePoint - vertex.Point;
-                                            directionPointMap.Add(vertex.FirstPolyEdge, newDir);
+                                            if (!directionPointMap.ContainsKey(vertex.FirstPolyEdge))
+                                            {
+                                                directionPointMap.Add(vertex.FirstPolyEdge, newDir);
+                                            }
                                         }
 
                                     }
