@@ -103,7 +103,7 @@ public class SnapEdgesCmd : SubDCommand
 
     protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
     {
-        MoveOperation.Undo(SubDExec.ControlMesh);
+        MoveOperation?.Undo(SubDExec.ControlMesh);
         return GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.Topology;
     }
 
