@@ -701,12 +701,16 @@ namespace Teltazo.SubCommands
         }
 
         /// <summary>
-        /// Only the insert is undone here.
+        /// The delete is undone first, then the insert.
         /// </summary>
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
         {
             if (SubDExec != null)
             {
+                if (m_deleteModCmd != null)
+                {
+                    m_deleteModCmd.Undo(SubDExec.ControlMesh);
+                }
                 if (m_insertModCmd != null)
                 {
                     m_insertModCmd.Undo(SubDExec.ControlMesh);
