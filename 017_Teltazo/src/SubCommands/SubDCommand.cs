@@ -91,7 +91,9 @@ namespace Teltazo.SubCommands {
 
       catch (IwException exc)
       {
-        // When execution throws, the loggers created above are left on the mesh.
+        // When execution throws, the loggers created above are removed.
+        if (polyBrep != null && (object)this.SubDExec.ControlMesh == (object)polyBrep)
+          polyBrep.DeleteLoggers();
         return 0;
       }
 
