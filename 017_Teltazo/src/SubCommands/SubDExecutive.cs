@@ -1760,6 +1760,7 @@ namespace Teltazo.SubCommands
       m_initialControlPolygonSaved.Flush();
       // The stream is left at position 0 so it can be read back directly.
       m_initialControlPolygonSaved.Position = 0;//in case this is used multiple times.
+      successful = true;
     }
 
 
