@@ -114,9 +114,9 @@ namespace Teltazo.SubCommands
 
 		protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveBack)
 		{
-			// Reverts the stored operation on the current control mesh, so m_subdivideFacesCmd
-			// must have been created by ExecuteInternal.
-			m_subdivideFacesCmd.Undo(SubDExec.ControlMesh);
+			// Reverts the stored operation on the current control mesh, if ExecuteInternal
+			// created one.
+			m_subdivideFacesCmd?.Undo(SubDExec.ControlMesh);
 
 			return GeomOperationTypes.Geometry | GeomOperationTypes.ControlAndSubD |
 			       GeomOperationTypes.Geometry;

@@ -944,6 +944,27 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// Subdivide Selected with only a vertex picked subdivides nothing, and its Undo gives back
+    /// the box as it was: six faces.
+    /// </summary>
+    [Fact]
+    public void SubdivideSelectedOnAPickedVertexIsUndoneWithoutChange()
+    {
+        int faces = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            var vertices = new PolyVertexSelection(sub.SubDExec);
+            vertices.Add(sub.SubDExec.ControlMesh.GetPolyVertices().First().UniqueId);
+            sub.SendSelection(vertices);
+            UISubDModelingCommands.SubDSubdivideSelectedCommand.Execute(null);
+            UISubDModelingCommands.GeomObjectUndo(null, null);
+            return Faces(sub);
+        });
+
+        Assert.Equal(6, faces);
+    }
+
+    /// <summary>
     /// The Sub-D tab's Advanced Triad window opened during an edit and left open when the edit
     /// ends: its Move Static Triad to Selection, with no selection mode left, does nothing.
     /// </summary>
