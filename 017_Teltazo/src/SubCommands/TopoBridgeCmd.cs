@@ -337,6 +337,7 @@ namespace Teltazo.SubCommands
                     IwTArray<IwPolyEdge> extendedGroup1 = extendCmd1.newEdgeSelection;
 
                     IwTArray<IwPolyEdge> selectedG2 = new IwTArray<IwPolyEdge>();
+                    if (tweakGroups.Size >= 2)
                     {
                         extendCmd2 = new TopoExtendCmd(SubDExec);
                         extendCmd2.ExtensionDistance = new Distance(1);
