@@ -378,9 +378,10 @@ namespace Teltazo.SubCommands
 			BrepConstraintAttribute constraint_attrib = null;
 			if (hadGeometrySelected == true)
 			{
-				// Every selection binds to the same face id 1, so a single constraint attribute is
-				// created and all elements group under it.
+				// Each selected element binds to the reference face closest to it, and elements
+				// sharing a face group under one constraint attribute.
 				int surface_face_id = 1;
+				IwTArray<BrepConstraintAttribute> createdConstraints = new();
 				if (fgrps.Size > 0)
 				{
 					var groupedfaces = new Dictionary<BrepConstraintAttribute, IwTArray<IwPolyFace>>();
@@ -388,13 +389,15 @@ namespace Teltazo.SubCommands
 					for (int i = 0; i < storedFs; ++i)
 					{
 						IwPolyFace f = fgrps[i];
-						// The returned point is discarded.
-						f.GetPoint(true);
-						if (constraint_attrib == null)
+						// The point picks the closest reference face for this element.
+						IwVector3d pnt = f.GetPoint(true);
+						constraint_attrib = GetClosestSurfaceBrepConstraint(pnt, SubDExec.ConstraintBrep, createdConstraints, out surface_face_id);
+						if (constraint_attrib == null && surface_face_id != 0)
 						{
 							constraint_attrib = new BrepConstraintAttribute(ConstraintType.ReferenceConstraintTo, OneOffConstraintType.None);
 							constraint_attrib.SurfaceFaceID = surface_face_id;
 							SubDExec.AddConstraint(constraint_attrib);
+							createdConstraints.Add(constraint_attrib);
 						}
 						if (constraint_attrib == null) { IwAssert.Fails(); }
 						if (constraint_attrib != null)
@@ -406,8 +409,9 @@ namespace Teltazo.SubCommands
 							groupedfaces[constraint_attrib].Add(f);
 						}
 					}
-					if (constraint_attrib != null)
+					foreach (BrepConstraintAttribute groupAttrib in groupedfaces.Keys)
 					{
+						constraint_attrib = groupAttrib;
 						IwTArray<IwPolyEdge> uniqueEs = new();
 						IwTArray<IwPolyVertex> uniqueVerts = new();
 
@@ -445,14 +449,16 @@ namespace Teltazo.SubCommands
 					for (int i = 0; i < storedEs; ++i)
 					{
 						IwPolyEdge e = egrps[i];
-						// The evaluated point is discarded.
-						e.Evaluate(0.5);
-						if (constraint_attrib == null)
+						// The point picks the closest reference face for this element.
+						IwVector3d pnt = e.Evaluate(0.5);
+						constraint_attrib = GetClosestSurfaceBrepConstraint(pnt, SubDExec.ConstraintBrep, createdConstraints, out surface_face_id);
+						if (constraint_attrib == null && surface_face_id != 0)
 						{
 
 							constraint_attrib = new BrepConstraintAttribute(ConstraintType.ReferenceConstraintTo, OneOffConstraintType.None);
 							constraint_attrib.SurfaceFaceID = surface_face_id;
 							SubDExec.AddConstraint(constraint_attrib);
+							createdConstraints.Add(constraint_attrib);
 						}
 						if (constraint_attrib != null)
 						{
@@ -463,8 +469,9 @@ namespace Teltazo.SubCommands
 							groupededges[constraint_attrib].Add(e);
 						}
 					}
-					if (constraint_attrib != null)
+					foreach (BrepConstraintAttribute groupAttrib in groupededges.Keys)
 					{
+						constraint_attrib = groupAttrib;
 						IwTArray<IwPolyVertex> uniqueVerts = new();
 
 						IwTArray<IwPolyEdge> edges = groupededges[constraint_attrib];
@@ -490,11 +497,13 @@ namespace Teltazo.SubCommands
 					// reverses them individually.
 					for (int i = 0; i < vgrps2.Size; i++)
 					{
-						if (constraint_attrib == null)
+						constraint_attrib = GetClosestSurfaceBrepConstraint(vgrps2[i].Point, SubDExec.ConstraintBrep, createdConstraints, out surface_face_id);
+						if (constraint_attrib == null && surface_face_id != 0)
 						{
 							constraint_attrib = new BrepConstraintAttribute(ConstraintType.ReferenceConstraintTo, OneOffConstraintType.None);
 							constraint_attrib.SurfaceFaceID = surface_face_id;
 							SubDExec.AddConstraint(constraint_attrib);
+							createdConstraints.Add(constraint_attrib);
 						}
 
 						IwTArray<IwPolyVertex> vertex = new IwTArray<IwPolyVertex>();
