@@ -59,8 +59,7 @@ namespace Teltazo.SubCommands
                 {
                     IwVertex closestVert = null;
                     // Starts just under double.MaxValue so any real distance is smaller; if the
-                    // brep has no vertices closestVert stays null and the dereference below
-                    // throws.
+                    // brep has no vertices closestVert stays null and the vertex is skipped.
                     double closestDist = 1.7976931348623158E+307;
                     foreach (IwVertex brepVert in brepVerts)
                     {
@@ -70,6 +69,11 @@ namespace Teltazo.SubCommands
                             closestDist = distance;
                             closestVert = brepVert;
                         }
+                    }
+
+                    if (closestVert == null)
+                    {
+                        continue;
                     }
 
                     // The attribute is registered with the executive before its IDs are filled in,
