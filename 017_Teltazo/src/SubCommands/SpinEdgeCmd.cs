@@ -104,8 +104,8 @@ public class SpinEdgeCmd : InteractiveSubDCommand
     {
         // Undone in reverse order of execution: the created edge first, then the removed edges
         // restored.
-        m_createEdgePMO!.Undo(SubDExec.ControlMesh);
-        m_removeEdgesPMO!.Undo(SubDExec.ControlMesh);
+        m_createEdgePMO?.Undo(SubDExec.ControlMesh);
+        m_removeEdgesPMO?.Undo(SubDExec.ControlMesh);
         UndoTweakTableEdits();
         return GeomOperationTypes.Topology | GeomOperationTypes.Topology | GeomOperationTypes.Geometry |
                GeomOperationTypes.None;

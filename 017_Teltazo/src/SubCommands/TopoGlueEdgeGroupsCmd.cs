@@ -77,11 +77,11 @@ namespace Teltazo.SubCommands
         }
 
         /// <summary>
-        /// Undo assumes the glue ran. After a non-edge selection m_edgeGroupPMO is null here.
+        /// Undo reverts the glue when it ran. After a non-edge selection m_edgeGroupPMO is null and nothing is undone.
         /// </summary>
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
         {
-            m_edgeGroupPMO.Undo(SubDExec.ControlMesh);
+            m_edgeGroupPMO?.Undo(SubDExec.ControlMesh);
             return (GeomOperationTypes)15;
         }
 
