@@ -40,6 +40,7 @@ public class TopoHideFacesCmd : SubDCommand
 
     protected override GeomCommandExecutionResult ExecuteInternal()
     {
+        GeomCommandExecutionResult result = new(GeomOperationTypes.None);
         if (SubDExec != null)
         {
             // The faces hidden are those next to the selection, not only the selected elements.
@@ -48,7 +49,7 @@ public class TopoHideFacesCmd : SubDCommand
             m_hideFacesCMD = new(hidable);
             m_hideFacesCMD.ExecuteCommand(SubDExec.ControlMesh);
 
-            GeomCommandExecutionResult result = new(GeomOperationTypes.None);
+            result = new(GeomOperationTypes.None);
             PolyFaceSelection pfs = new(SubDExec);
 
             result.NewSelection = pfs; // To fix indexed state exceptions
@@ -66,14 +67,14 @@ public class TopoHideFacesCmd : SubDCommand
                 m_hideNurbFacesCMD = new(faces);
                 m_hideNurbFacesCMD.ExecuteCommand(BrepExec.Brep);
 
-                GeomCommandExecutionResult result = new(GeomOperationTypes.None);
+                result = new(GeomOperationTypes.None);
                 FaceSelection fs = new(BrepExec);
 
                 result.NewSelection = fs; // To fix indexed state exceptions
             }
         }
 
-        return new(GeomOperationTypes.None);
+        return result;
     }
 
     protected override GeomOperationTypes UndoInternal(
