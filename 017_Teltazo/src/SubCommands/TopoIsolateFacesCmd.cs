@@ -100,7 +100,7 @@ public class TopoIsolateFacesCmd : SubDCommand
         var result = new GeomCommandExecutionResult(GeomOperationTypes.None);
         var polyFaceSelection = new PolyFaceSelection(SubDExec);
         result.NewSelection = polyFaceSelection; // To fix indexed state exceptions
-        return new(GeomOperationTypes.None);
+        return result;
     }
 
     protected override GeomOperationTypes UndoInternal(
