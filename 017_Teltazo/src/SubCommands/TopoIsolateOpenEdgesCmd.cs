@@ -98,7 +98,7 @@ public class TopoIsolateOpenEdgesCmd : SubDCommand
         var result = new GeomCommandExecutionResult(GeomOperationTypes.None);
         var polyFaceSelection = new PolyFaceSelection(SubDExec);
         result.NewSelection = polyFaceSelection; // To fix indexed state exceptions
-        return new(GeomOperationTypes.None);
+        return result;
     }
 
     protected override GeomOperationTypes UndoInternal(
