@@ -284,12 +284,12 @@ namespace Teltazo.SubCommands
                             if (!solvedVertices.Contains(edge.StartVertex) || !solvedVertices.Contains(edge.EndVertex))
                             {
                                 // Unsolved, try to propagate a solution either directly or equidistantly
-                                if (solvedVertices.Contains(edge.StartVertex) && vertexMovements.ContainsKey(edge.StartVertex))
+                                if (solvedVertices.Contains(edge.StartVertex))
                                 {
                                     // Solved start plus the original direction to the end, scaled
                                     // to the fixed length; with length 2 and a unit x direction,
                                     // an end is placed 2 along x from the solved start.
-                                    IwVector3d solvedStartPoint = vertexMovements[edge.StartVertex] + edge.StartPoint;
+                                    IwVector3d solvedStartPoint = (vertexMovements.ContainsKey(edge.StartVertex) ? vertexMovements[edge.StartVertex] : new IwVector3d(0.0, 0.0, 0.0)) + edge.StartPoint;
                                     IwVector3d solvedMainTipDirection = edge.EndPoint - solvedStartPoint;
                                     solvedMainTipDirection.Unitize();
 
@@ -300,9 +300,9 @@ namespace Teltazo.SubCommands
                                     vertexMovements.Add(edge.EndVertex, intermediatePoint - edge.EndVertex.Point);
                                     solvedVertices.Add(edge.EndVertex);
                                 }
-                                else if (solvedVertices.Contains(edge.EndVertex) && vertexMovements.ContainsKey(edge.EndVertex))
+                                else if (solvedVertices.Contains(edge.EndVertex))
                                 {
-                                    IwVector3d solvedEndPoint = vertexMovements[edge.EndVertex] + edge.EndPoint;
+                                    IwVector3d solvedEndPoint = (vertexMovements.ContainsKey(edge.EndVertex) ? vertexMovements[edge.EndVertex] : new IwVector3d(0.0, 0.0, 0.0)) + edge.EndPoint;
                                     IwVector3d solvedMainTipDirection = edge.StartPoint - solvedEndPoint;
 
                                     solvedMainTipDirection.Unitize();

@@ -965,6 +965,37 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// Align Equal Length on a 10 x 10 x 20 box's top x edge picked first and the 20-long z edge
+    /// from its corner: the z edge is cut to 10 from the corner, and the corner and the top edge
+    /// it shares stay where they are.
+    /// </summary>
+    [Fact]
+    public void AlignEqualLengthKeepsTheFirstPickedEdgeAndItsCorner()
+    {
+        var (moved, reference, aligned) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = PanelBox(10, 10, 20);
+            var mesh = sub.SubDExec.ControlMesh;
+            var points = mesh.GetPolyVertices().Select(v => v.Point).ToList();
+            double maxX = points.Max(p => p.x), maxY = points.Max(p => p.y), maxZ = points.Max(p => p.z);
+            IwPolyVertex corner = mesh.GetPolyVertices().First(v => v.Point.DistanceBetween(new IwVector3d(maxX, maxY, maxZ)) < 1e-6);
+            IwVector3d start = corner.Point;
+            IwPolyEdge top = mesh.GetPolyEdges().First(e => e.StartVertex == corner && System.Math.Abs(e.EndPoint.x - maxX) > 1);
+            IwPolyEdge side = mesh.GetPolyEdges().First(e => e.StartVertex == corner && System.Math.Abs(e.EndPoint.z - maxZ) > 1);
+            var edges = new PolyEdgeSelection(sub.SubDExec);
+            edges.Add(top.UniqueId);
+            edges.Add(side.UniqueId);
+            sub.SendSelection(edges);
+            UISubDModelingCommands.SubDMakeEqualLengthAlign(null, null);
+            return (corner.Point.DistanceBetween(start), top.Length(), side.Length());
+        });
+
+        Assert.True(moved < 1e-6, $"{moved}");
+        Assert.Equal(10, reference, 6);
+        Assert.Equal(10, aligned, 6);
+    }
+
+    /// <summary>
     /// The Sub-D tab's Advanced Triad window opened during an edit and left open when the edit
     /// ends: its Move Static Triad to Selection, with no selection mode left, does nothing.
     /// </summary>
