@@ -108,6 +108,7 @@ namespace Teltazo.SubCommands
                 }
                 //Compile list of close pairs
                 IwTArray<IwPolyVertex> vertexPairs = new IwTArray<IwPolyVertex>();
+                HashSet<IwPolyVertex> pairedPartners = new HashSet<IwPolyVertex>();
                 // Marking a partner as -1 stops the same pair from being added again when the loop
                 // reaches the partner's index.
                 for (int i = 0; i < selectedVertices.Size - 1; ++i)
@@ -134,7 +135,7 @@ namespace Teltazo.SubCommands
                         // If any third vertex lies closer to the partner than the pair's own
                         // distance, the whole weld is dropped and the code falls back to
                         // averaging. With A–B = 1 and C–B = 0.5, for example, A and B cannot weld.
-                        if (tempDist < threshold)
+                        if (tempDist < threshold || !pairedPartners.Add(closeVertex))
                         {
                             //If a third vertex is closer, the verticies cannot be welded
                             weldPossibleFlag = false;
@@ -172,7 +173,7 @@ namespace Teltazo.SubCommands
                         }
                         IwVector3d resultA = halfwayPoint - vertexA.Point;
                         // Dictionary.Add throws on a duplicate key. Pairs are unique here because
-                        // each partner's closestVertex entry is cleared once it is paired.
+                        // a partner that is already paired drops the weld.
                         moveVertices.Add(vertexA, resultA);
 
                         IwVector3d resultB = halfwayPoint - vertexB.Point;
