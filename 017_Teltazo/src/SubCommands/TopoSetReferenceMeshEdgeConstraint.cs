@@ -47,6 +47,7 @@ namespace Teltazo.SubCommands
 			for (int i = 0; i < vertices.Size; ++i)
 			{
 				IwPolyVertex v = vertices[i];
+				if (v.EdgeList == null) { continue; }
 				vSelect.Add(v.EdgeList, new IwVector3d(0, 0, 0));
 			}
 			newMoveVertPMO = new IwMoveVerticesPMO(vSelect, false);
