@@ -190,11 +190,10 @@ public class TransformSelectedCmd : InteractiveSubDCommand
 				    IwTArray<WeightedPolyVertex> weightedVertices = this.SubDExec.CurrentSelection.GetWeightedPolyVertices();
 				    IwAxis2Placement transformAtCenter = new IwAxis2Placement(false);
 				    transformAtCenter.SetCanonical(selCenter, this.Transform.XAxis, this.Transform.YAxis);
-				    // Faces pass a default placement where edges pass InstanceOrMirrorTransform,
-				    // so the two selection kinds do not scale with the same mirror handling.
-				    IwAxis2Placement atOrigin = new IwAxis2Placement(false);
+				    // Faces pass InstanceOrMirrorTransform just as edges do,
+				    // so the two selection kinds scale with the same mirror handling.
 				    Dictionary<IwPolyEdge, IwVector3d> scaledVertexMoveDict = IwPolyModelerFunctions.ComputeWeightedVertexMovementsFromScale(weightedVertices, this.Scale,
-					    transformAtCenter, atOrigin, this.NodeTransformWithScale);
+					    transformAtCenter, this.InstanceOrMirrorTransform, this.NodeTransformWithScale);
 				    vertexMoveDicts.Add(scaledVertexMoveDict);
 			    }
 			    pfs.Clear();
