@@ -158,10 +158,17 @@ public class TwistSelectedCmd : InteractiveSubDCommand
             ////recompute the soft selection here immediatly
             SubDExec.CurrentSelection.GetWeightedPolyVertices();
 
-            // The stored movements are cleared before Update is called on the mesh.
-            Dictionary<IwPolyEdge, IwVector3d> empty = null;
-            m_twistOperation.m_vertexMovements = empty;
+            // The stored movements are recomputed with the current angle before Update is called on the mesh.
+            m_twistDeform.m_dTwistAngleDeg = TwistAngle.AngleInUnits;
+            Dictionary<IwPolyEdge, IwVector3d> movements = new Dictionary<IwPolyEdge, IwVector3d>();
+            foreach (var v in SubDExec.CurrentSelection.GetPolyVertices())
+            {
+                IwVector3d movement = m_twistDeform.DeformPoint(v.Point) - v.Point;
+                movements.Add(v.FirstPolyEdge, movement);
+            }
+            m_twistOperation.m_vertexMovements = movements;
             m_twistOperation.Update(SubDExec.ControlMesh);
+            SubDExec.SnapVerticesToReferenceOrSymmetryPlane(movements);
         }
 
         return GeomOperationTypes.Geometry | GeomOperationTypes.Geometry | GeomOperationTypes.Topology;
