@@ -825,8 +825,13 @@ namespace Teltazo.SubCommands
                 sweeper1.CreateRailSweep(ref surf, makecrossprofiles);
             }
 
-            // Needs a surface; a failed sweep leaving surf null would throw here. Values are
-            // appended, so a repeated run adds more entries.
+            // A failed sweep leaving surf null returns null. Values from any earlier run are
+            // cleared first.
+            if (surf == null)
+            {
+                return null;
+            }
+            uvParamsOfRails.ReSet();
             foreach (var sweeptofit in openCurves)
             {
                 IwVector3d pt = new IwVector3d();
