@@ -233,6 +233,8 @@ public class AbstractPrimitiveCommandMode : AbsInteractiveBrepCmdModes
      {
        SelectedPoints.ReSet();
        IwAssert.Fails(); 
+       DisableCommandUpdateMethod = false;
+       GlobalCore.RepaintAllViewsDisabled = false;
        return; 
      }
 
