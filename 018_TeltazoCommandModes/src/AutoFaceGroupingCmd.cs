@@ -239,7 +239,7 @@ public partial class AutoFaceGroupingCmd : AbstractCreateAnalyticFaceGroupCmd
         {
             MeshCurvature mc = new(im)
             {
-                FilterRadiusScale = 4.0,
+                FilterRadiusScale = SmoothingStrength,
                 NumSurroundingVertices = 20,
             };
             if (im.VertexCurvaturesMinK is null)
