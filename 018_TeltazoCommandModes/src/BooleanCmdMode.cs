@@ -330,6 +330,11 @@ public partial class BooleanCmdMode : ObjectSelectionCommandMode
             if (m_booleanMode != value)
             {
                 m_booleanMode = value;
+                CBooleanGroup? group = GetCurrentBooleanGroup();
+                if (group != null)
+                    group.m_booleanMode = value;
+                BrepBoolean.Send();
+                Global.RepaintAllViews();
                 NotifyPropertyChanged("BooleanMode");
             }
         }
@@ -698,7 +703,7 @@ public partial class BooleanCmdMode : ObjectSelectionCommandMode
             }
         }
         
-        if (found)
+        if (found && GetCurrentBooleanGroup() != null)
         {
             // Several nodes may report hits, so only the one closest to the viewer is added.
             var result = Global.GetClosestSelectionHit();
@@ -709,8 +714,7 @@ public partial class BooleanCmdMode : ObjectSelectionCommandMode
             // that is, the result of the boolean is not retrievable via the UI, only used downstream for the next boolean
             // until no more booleans requested.  Then the last boolean is the final result.
             result.hitNode.IsNodeVisible = false;
-            // This assumes an operation group exists; with only the base group the current group
-            // is null and this line throws.
+            // An operation group is known to exist here, checked before the node is hidden.
             GetCurrentBooleanGroup()!.m_operatorsUniqueIDs.Add(result.hitNode.UniqueGUID);
             BrepBoolean!.AddInput(result.hitNode);
             UpdateBooleanDialogListBoxes();
@@ -778,6 +782,12 @@ public partial class BooleanCmdMode : ObjectSelectionCommandMode
 
             // first group
             m_cmdMode.SelectedBooleanGroup = 1;
+
+            if (m_cmdMode.PreviewCommand)
+            {
+                m_cmdMode.PreviewCommandOff();
+                m_cmdMode.PreviewCommandOn();
+            }
 
             Global.RepaintAllViews();
         }
