@@ -563,6 +563,11 @@ public class BrepSketchBasedCmdModes : AbsInteractiveBrepCmdModes
         if (somethingHit)
         {
             Global.HitUnderMouse = Global.GetClosestSelectionHit();
+            picked = true;
+        }
+        else
+        {
+            Global.HitUnderMouse = null;
         }
 
         if (picked)
