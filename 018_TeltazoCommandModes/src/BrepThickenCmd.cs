@@ -287,7 +287,9 @@ namespace Teltazo.CommandModes
 				pResultingPartBrep.Invalidate(ValidationTypes.MeshGraphics);
 			}
 			catch
-			{ }
+			{
+				return new GeomCommandExecutionResult(GeomOperationTypes.Error | GeomOperationTypes.ForceFullUpdate);
+			}
 			return new GeomCommandExecutionResult(GeomOperationTypes.None |
 				GeomOperationTypes.None |
 				GeomOperationTypes.None |
