@@ -109,8 +109,8 @@ public class CopyObjectCmd : AbstractTopLevelCommand
                 VPGABrepObject originalBrepObject = original.BrepDefinition();
                 if (originalBrepObject?.Brep != null)
                 {
-                    // Result objects are taken in order through a separate index so that non-brep
-                    // originals do not shift which output each brep copy lands in.
+                    // Result objects are taken in order through an index that also advances past
+                    // non-brep originals, so each brep copy lands in its own output slot.
                     VPGARealBrepObject copyObject = nextResultIndex < outputs.Size
                         ? outputs[nextResultIndex] as VPGARealBrepObject
                         : new VPGARealBrepObject(this);
@@ -138,6 +138,7 @@ public class CopyObjectCmd : AbstractTopLevelCommand
 
                 // A non-brep original whose slot already holds an output was copied on an earlier
                 // run, so it is not copied again.
+                nextResultIndex++;
                 if (i < outputs.Size)
                 {
                     continue;
