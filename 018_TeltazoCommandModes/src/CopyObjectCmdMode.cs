@@ -116,6 +116,7 @@ public class CopyObjectCmdMode : AbstractTopLevelCommandMode
     public void PreviewBrepBooleanOn()
     {
         this.CopyObject.Send();
+        this.PreviewCommand = true;
         Global.RepaintAllViews();
     }
 
