@@ -270,9 +270,8 @@ namespace Teltazo.CommandModes
                 case IwRelativeTorusPosition.CenterOfBottom:
                     return IwVector3d.Zero;
                 case IwRelativeTorusPosition.CenterOfStartFace:
-                    // XYZ moves along Z by the major radius here, while the placement above moves
-                    // along X by the same amount.
-                    return MajorRadius.DistanceInUnits * IwVector3d.UnitZ;
+                    // XYZ moves along X by the major radius here, matching the placement above.
+                    return MajorRadius.DistanceInUnits * IwVector3d.UnitX;
                 default:
                     return IwVector3d.Zero;
             }

@@ -104,6 +104,41 @@ namespace Teltazo.Tests.Commands
 		}
 
 		/// <summary>
+		/// Placed by its start face (XYZ), the torus moves back along X by its major radius, so the
+		/// start of its ring lies on the placement's point: the solid's centre is where the placed
+		/// frame's origin is, at (-10, 0, 0) for major radius 10, and at the height it has unmoved.
+		/// </summary>
+		[Fact]
+		public void TorusPlacedByItsStartFace_IsMovedBackAlongXByItsMajorRadius()
+		{
+			var part = OpenPart();
+			var unmoved = new CreateBrepTorusCmd(part)
+			{
+				MajorRadius = new Distance(10), MinorRadius = new Distance(2),
+				RelativePosition = IwRelativeTorusPosition.CenterOfBottom
+			};
+			var torus = new CreateBrepTorusCmd(part)
+			{
+				MajorRadius = new Distance(10), MinorRadius = new Distance(2),
+				RelativePosition = IwRelativeTorusPosition.CenterOfStartFace
+			};
+
+			IwVector3d centre = Centre(torus.GetPrimitiveBrep());
+
+			Assert.Equal(-10, centre.x, 6);
+			Assert.Equal(0, centre.y, 6);
+			Assert.Equal(Centre(unmoved.GetPrimitiveBrep()).z, centre.z, 6);
+			Assert.Equal(torus.GetPrimitivePlacementAfterPositioning().Origin.x, centre.x, 6);
+		}
+
+		private static IwVector3d Centre(IwBrep brep)
+		{
+			var extent = new IwExtent3d();
+			brep.CalculateBoundingBox(ref extent);
+			return (extent.Min + extent.Max) * 0.5;
+		}
+
+		/// <summary>
 		/// A quarter turn of the torus, capped: the side face runs once round its periodic minor
 		/// circle, so the two uses of its seam edge need trims a period apart.
 		/// </summary>
