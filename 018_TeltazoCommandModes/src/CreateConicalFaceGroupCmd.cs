@@ -189,6 +189,7 @@ namespace Teltazo.CommandModes
                 double delta_end_start = (cone.EndRadius - cone.StartRadius) / currHeight;
                 double newEnd = cone.StartRadius + newHeight * delta_end_start;
                 cone.EndRadius = newEnd;
+                this.EndRadius = new Distance(newEnd);
 
                 base.MeshObject.Mesh.ComputeImplicitSurfaceDeviations(cone, mfg.FacesInGroup);
                 this.AverageDeviation = new Distance(cone.AverageDistanceToSurface);
@@ -306,13 +307,10 @@ namespace Teltazo.CommandModes
                 return new GeomCommandExecutionResult(GeomOperationTypes.Error);
             }
             
-            // Notifications are suppressed only on the first run, while the many parameters below
+            // Notifications are suppressed on every run, while the many parameters below
             // are filled from the fit, so their modified handlers do not fire against a
             // half-initialised cone.
-            if (this.CreateConicalRegionCMD == null)
-            {
-                this.DisablePropertyChangeNotification = true;
-            }
+            this.DisablePropertyChangeNotification = true;
             try
             {
                 if (this.CreateConicalRegionCMD == null)
