@@ -299,6 +299,7 @@ public class CreateConstructionLineCmd : AbstractInteractiveBrepCommand
 		if (!DisableCommandUpdateMethod)
 		{
 			var constructionLine = GetSingleChild<VPGAConstructionLine>();
+			var isNewLine = constructionLine == null;
 			// The extent is set only when the line is first created; later runs move the existing
 			// line through NodePlacement but keep its original length.
 			if (constructionLine == null)
@@ -311,9 +312,12 @@ public class CreateConstructionLineCmd : AbstractInteractiveBrepCommand
 			// Placement is reassigned on every run so that changed picks move an existing line
 			// too.
 			constructionLine.NodePlacement = constructionPlane;
-			// The command and its line share one name, refreshed on each execution.
-			Name = Global.OpenContext.GetUniqueName("Axis");
-			constructionLine.Name = Name;
+			// The command and its line share one name, assigned when the line is first created.
+			if (isNewLine)
+			{
+				Name = Global.OpenContext.GetUniqueName("Axis");
+				constructionLine.Name = Name;
+			}
 			constructionLine.IsMoveable = false;
 			IsNodeVisible = true;
 			IsNodeNameEditable = true;
