@@ -289,7 +289,9 @@ namespace Teltazo.CommandModes
             if (this.CreateConicalRegionCMD != null)
             {
                 Guid prevGUID = this.CreateConicalRegionCMD.ResultingFaceGroupGuid;
-                faceIndexes = new IwTArray<int>(base.MeshObject.Mesh.FaceGroupContainer.FindFaceGroup(prevGUID).FacesInGroup);
+                MeshFaceGroup prevGroup = base.MeshObject.Mesh.FaceGroupContainer.FindFaceGroup(prevGUID);
+                if (prevGroup != null)
+                    faceIndexes = new IwTArray<int>(prevGroup.FacesInGroup);
             }
 
             if(faceIndexes == null)

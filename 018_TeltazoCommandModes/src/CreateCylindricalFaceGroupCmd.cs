@@ -387,12 +387,13 @@ namespace Teltazo.CommandModes
         {
             IwTArray<int> tToProcess = null;
             // On re-execution the faces come from the face group this command already produced,
-            // not from the live selection. The group is expected to be found by its GUID.
+            // not from the live selection. If the group is not found by its GUID, the current selection is used.
             if (CreateCylindricalRegionCMD != null)
             {
                 Guid fgGuid = CreateCylindricalRegionCMD.ResultingFaceGroupGuid;
                 MeshFaceGroup mfg = MeshObject.Mesh.FaceGroupContainer.FindFaceGroup(fgGuid);
-                tToProcess = new IwTArray<int>(mfg.FacesInGroup);
+                if (mfg != null)
+                    tToProcess = new IwTArray<int>(mfg.FacesInGroup);
             }
 
             if (tToProcess == null)

@@ -141,9 +141,11 @@ namespace Teltazo.CommandModes
             if (CreateFitSurfaceFaceGroupCMD != null)
             {
                 Guid fGuid = CreateFitSurfaceFaceGroupCMD.ResultingFaceGroupGuid;
-                // FindFaceGroup is dereferenced directly, so the group made by the first run must
-                // still be in the mesh when the command runs again.
-                fids = new IwTArray<int>(MeshObject.Mesh.FaceGroupContainer.FindFaceGroup(fGuid).FacesInGroup);
+                // If the group made by the first run is no longer in the mesh, the current
+                // selection is used.
+                MeshFaceGroup mfg = MeshObject.Mesh.FaceGroupContainer.FindFaceGroup(fGuid);
+                if (mfg != null)
+                    fids = new IwTArray<int>(mfg.FacesInGroup);
             }
             if (fids == null)
             {

@@ -189,7 +189,9 @@ namespace Teltazo.CommandModes
             if (CreateCylindricalRegionCMD != null)
             {
                 Guid fGuid = CreateCylindricalRegionCMD.ResultingFaceGroupGuid;
-                fids = new IwTArray<int>(MeshObject.Mesh.FaceGroupContainer.FindFaceGroup(fGuid).FacesInGroup);
+                MeshFaceGroup mfg = MeshObject.Mesh.FaceGroupContainer.FindFaceGroup(fGuid);
+                if (mfg != null)
+                    fids = new IwTArray<int>(mfg.FacesInGroup);
             }
             if (fids == null)
             {

@@ -224,7 +224,9 @@ public class CreateOffsetPlanarFaceGroupCmd : AbstractDeviationFaceGroupCmd
         if (CreateOffsetPlanarRegionCMD is not null)
         {
             var faceGroupGuid = CreateOffsetPlanarRegionCMD.ResultingFaceGroupGuid;
-            faceGroupFaceIds = new IwTArray<int>(MeshObject.Mesh.FaceGroupContainer.FindFaceGroup(faceGroupGuid).FacesInGroup);
+            var faceGroup = MeshObject.Mesh.FaceGroupContainer.FindFaceGroup(faceGroupGuid);
+            if (faceGroup is not null)
+                faceGroupFaceIds = new IwTArray<int>(faceGroup.FacesInGroup);
         }
 
         if (faceGroupFaceIds is null)

@@ -251,7 +251,9 @@ public class CreatePlanarFaceGroupCmd : AbstractCreateAnalyticFaceGroupCmd
             // For re-creating a face group, we know the face membership from the 
             // face group that we are replacing.
             var faceGroupGuid = CreatePlanarRegionCMD.ResultingFaceGroupGuid;
-            faceGroupFaceIds = new IwTArray<int>(MeshObject.Mesh.FaceGroupContainer.FindFaceGroup(faceGroupGuid).FacesInGroup);
+            var faceGroup = MeshObject.Mesh.FaceGroupContainer.FindFaceGroup(faceGroupGuid);
+            if (faceGroup is not null)
+                faceGroupFaceIds = new IwTArray<int>(faceGroup.FacesInGroup);
         }
 
         if (faceGroupFaceIds is null)

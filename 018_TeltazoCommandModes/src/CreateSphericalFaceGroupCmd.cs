@@ -199,7 +199,9 @@ namespace Teltazo.CommandModes
 			if (CreateSphericalRegionCMD != null)
 			{
 				var resDescr = CreateSphericalRegionCMD.ResultingFaceGroupGuid;
-				sels = new IwTArray<int>(MeshObject.Mesh.FaceGroupContainer.FindFaceGroup(resDescr).FacesInGroup);
+				var fg = MeshObject.Mesh.FaceGroupContainer.FindFaceGroup(resDescr);
+				if (fg != null)
+					sels = new IwTArray<int>(fg.FacesInGroup);
 			}
 
 			if (sels == null)
