@@ -105,7 +105,7 @@ namespace Teltazo.CommandModes
 
 		public override GeomOperationTypes UndoInternal(StackChangeType change = default)
 		{
-			CreateUnknownRegionCMD.Undo(MeshObject.MeshExec.Mesh);
+			CreateUnknownRegionCMD?.Undo(MeshObject.MeshExec.Mesh);
 			return GeomOperationTypes.None;
 		}
 	}
