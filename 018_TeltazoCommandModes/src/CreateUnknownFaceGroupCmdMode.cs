@@ -201,7 +201,7 @@ namespace Teltazo.CommandModes
             {
 
                 //Get The Command
-                CreateSphericalFaceGroupCmd cmd = CurrentCommand as CreateSphericalFaceGroupCmd;
+                CreateUnknownFaceGroupCmd cmd = CurrentCommand as CreateUnknownFaceGroupCmd;
 
                 //Test for null command
                 if (cmd == null)
@@ -209,7 +209,7 @@ namespace Teltazo.CommandModes
                     // This line throws when no mesh object is being edited.
                     VPGAMeshObject mo = Global.CurrentEditingObject as VPGAMeshObject;
 
-                    cmd = new CreateSphericalFaceGroupCmd(mo.Parent);
+                    cmd = new CreateUnknownFaceGroupCmd(mo.Parent);
                     CurrentCommand = cmd;
 
 
