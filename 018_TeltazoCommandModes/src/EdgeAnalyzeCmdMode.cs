@@ -145,9 +145,12 @@ namespace Teltazo.CommandModes
 
 				// Marks the sample with the largest angle, found during the last rebuild of the
 				// point lists.
-				Global.ActiveViewport.DrawScreenSpacePoint(maxEnd1, Global.PlatformSettings.VertexSizePixels, System.Drawing.Color.Red.ToIwColor(), false);
-				Global.ActiveViewport.DrawScreenSpacePoint(maxEnd2, Global.PlatformSettings.VertexSizePixels, System.Drawing.Color.Red.ToIwColor(), false);
-				Global.ActiveViewport.DrawScreenSpaceLine(maxEnd1, maxEnd2, Global.PlatformSettings.EdgeThicknessPixels, System.Drawing.Color.Red.ToIwColor(), false);
+				if (MaximumAngle > 0)
+				{
+					Global.ActiveViewport.DrawScreenSpacePoint(maxEnd1, Global.PlatformSettings.VertexSizePixels, System.Drawing.Color.Red.ToIwColor(), false);
+					Global.ActiveViewport.DrawScreenSpacePoint(maxEnd2, Global.PlatformSettings.VertexSizePixels, System.Drawing.Color.Red.ToIwColor(), false);
+					Global.ActiveViewport.DrawScreenSpaceLine(maxEnd1, maxEnd2, Global.PlatformSettings.EdgeThicknessPixels, System.Drawing.Color.Red.ToIwColor(), false);
+				}
 
 				// angleStr is non-null only while the mouse is over a sample, and pickMin/pickMax
 				// then hold that sample's first normal line.
@@ -238,6 +241,8 @@ namespace Teltazo.CommandModes
 			}
 
 			MaximumAngle = 0;
+			maxEnd1 = default;
+			maxEnd2 = default;
 			double total = 0;
 			foreach (IwEdge edge in edgesOfSelection)
 			{
