@@ -361,10 +361,11 @@ namespace Teltazo.CommandModes
                                     {
                                         brepObject.ClearSelection();
                                     }
+                                    IwStatus partStatus = AddToPartSelection();
                                     IwSelectionGroup pSelectionGroup = brepObject.CreateSelectionGroupFromSubObjectSelection();
 
 //Add them to the collection
-                                    if (AddToPartSelection() != IwStatus.IW_SUCCESS)
+                                    if (partStatus != IwStatus.IW_SUCCESS)
                                     {
                                         brepObject.BrepExec.ClearSelection();
                                         activeSelection.AddOrReplaceGroup(pSelectionGroup);
