@@ -352,7 +352,7 @@ namespace Teltazo.CommandModes
 			{
 				extrudeDirection = -ExtrudeDirection;
 			}
-			double extrudeDistance = distanceFromSketchPlaneToTop - distanceFromSketchPlaneToBottom;
+			double extrudeDistance = mirrorAppliedInExtrude ? distance : distanceFromSketchPlaneToTop - distanceFromSketchPlaneToBottom;
 			// The extrusion is built from z = 0 along the (possibly flipped) direction. The
 			// translation below is what places its base at the bottom height.
 			using (IwExtrudeSketchNMO command = new IwExtrudeSketchNMO(curvesForExtrudeOp, extrudeDirection, extrudeDistance, DraftingAngle.InDegrees(), CapEnds))
@@ -630,13 +630,13 @@ namespace Teltazo.CommandModes
 			
 			prevBrepObj = null;
 			
-			IwBrep dynamicBrepInLocalExtrude = GetBrepAfterMirrorAndFIlletInLocalSpace();
-
 			VPGASketchObject sketchObj = base.GetSingleInputObjectOfType(typeof(VPGASketchObject)) as VPGASketchObject;
 			if(sketchObj == null)
 			{
 				return null;
 			}
+
+			IwBrep dynamicBrepInLocalExtrude = GetBrepAfterMirrorAndFIlletInLocalSpace();
 
 			// The sketch object supplies the frame for the boolean with the existing part. Without
 			// a sketch, nothing is built and null is returned.

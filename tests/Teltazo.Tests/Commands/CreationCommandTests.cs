@@ -89,6 +89,35 @@ namespace Teltazo.Tests.Commands
 			Assert.Equal(10 * 20 * 5, Volume(brep), 6);
 		}
 
+		/// <summary>
+		/// Mirrored (O), a rectangle extruded 5 up runs 5 to each side of its sketch plane: one
+		/// closed block 10 deep, whose middle is the rectangle's own on the plane.
+		/// </summary>
+		[Fact]
+		public void MirroredExtrudeOfAClosedRectangle_StraddlesItsSketchPlane()
+		{
+			var (closed, volume, offCentre) = app.RunInNewDocument(() =>
+			{
+				VPGASketchObject sketch = SelectedRectangleSketch();
+				UIBrepModelingCommands.ExtrudeSketchCommand.Execute(null);
+				var extrude = (ExtrudeSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
+				extrude.PostCreationOperation = IwPostCreationOperation.NoOperations;
+				extrude.DistanceUp = new Distance(5);
+				extrude.Mirror = true;
+				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+				IwBrep brep = extrude.GetSingleChild<VPGABrepObject>().Brep;
+				var extent = new IwExtent3d();
+				brep.CalculateBoundingBox(ref extent);
+				IwAxis2Placement plane = AssemblyTransforms.EditingPlacement(((AbsGeometricObject)sketch).AuthoredGeometryTransformMatrix);
+				IwVector3d middle = (extent.Min + extent.Max) * 0.5;
+				return (brep.IsManifoldSolid(), Volume(brep), (middle - plane.TransformPoint(new IwVector3d(5, 10, 0))).Length());
+			});
+
+			Assert.True(closed);
+			Assert.Equal(10 * 20 * 10, volume, 6);
+			Assert.Equal(0, offCentre, 6);
+		}
+
 		[Fact]
 		public void RevolveOfAClosedRectangleAFullTurnAboutItsSide_IsOneClosedCylinder()
 		{
