@@ -111,6 +111,10 @@ namespace Teltazo.CommandModes
                         if (target.HasGizmo[r])
                         {
                             m_selectedVariableRadius = target.VariableRadiusIndex[r];
+                            if (ActiveFilletGroup != j)
+                            {
+                                ActiveFilletGroup = j;
+                            }
                             // For variable-radius groups the dragged value replaces just the
                             // radius at that circle's index. Other shape types take it through the
                             // Radius setter, which rebuilds both end radii.
@@ -1923,10 +1927,9 @@ namespace Teltazo.CommandModes
 
             // Snaps the current radius to the nearest multiple of RadiusIncrement before stepping
             // one increment up or down. Example: radius 0.237 with increment 0.01 gives (int)(23.7
-            // + 0.005) = 23, so 0.23, then one wheel notch up gives 0.24. The half-increment is
-            // added to the count rather than as half a step, so the snap rounds down in most
-            // cases.
-            double radiusCount = ((int)((Radius.InUniversal() / RadiusIncrement) + (RadiusIncrement / 2.0))) * RadiusIncrement;
+            // + 0.5) = 24, so 0.24, then one wheel notch up gives 0.25. Half a step is added to
+            // the count, so the snap rounds to the nearest multiple.
+            double radiusCount = ((int)((Radius.InUniversal() / RadiusIncrement) + 0.5)) * RadiusIncrement;
             double newCount = (radiusCount) + (dir * RadiusIncrement);
             Distance dis = new Distance(newCount);
 

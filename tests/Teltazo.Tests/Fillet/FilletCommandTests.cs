@@ -69,6 +69,35 @@ public sealed class FilletCommandTests(MainWindowSession app)
         Assert.Equal(new[] { ("WpfFilletGroup", true, 7, true), ("WpfFilletGroup", true, 8, true) }, rounds);
     }
 
+    /// <summary>
+    /// One notch of the mouse wheel up steps the fillet radius by one increment: from 150, where
+    /// the increment is 10, to 160.
+    /// </summary>
+    [Fact]
+    public void MouseWheelNotchUpFromRadius150_StepsOneIncrementTo160()
+    {
+        double radius = app.RunInNewDocument(() =>
+        {
+            var box = new CreateBrepBoxCmd(Global.OpenContext.ActivePart)
+            {
+                XLength = new Distance(10), YWidth = new Distance(20), ZHeight = new Distance(30),
+                DynamicPlacementMode = false, PostCreationOperation = IwPostCreationOperation.NoOperations
+            };
+            box.PublicExecuteInternal();
+            Global.OpenContext.ObjectExec.Select(box.GeometryObject, SelectAction.ClearSelectionListFirst);
+            UIBrepModelingCommands.BrepFilletCommand.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+            var mode = (FilletCmdMode)Global.CommandModeController.CurrentCommandMode;
+            mode.Radius = new Distance(150);
+            mode.MouseWheel(null, new IwMouseData(0, 0) { Delta = 120 });
+            double stepped = mode.Radius.InUniversal();
+            mode.CancelCmd.Execute(null);
+            return stepped;
+        });
+
+        Assert.Equal(160, radius, 9);
+    }
+
     [Fact]
     public void ThreeCornerEdgesPickedInTurn_RoundToOneClosedSolidOfTenFaces()
     {
