@@ -72,9 +72,10 @@ namespace Teltazo.CommandModes {
                 mfg.UniqueGUID = ResultingFaceGroupGuid;
             }
             else {
-                // For an existing group, the old surface is disposed and replaced by the new fit
-                // before the geometry is refreshed from the mesh faces.
-                mfg.ImplicitSurface.Dispose();
+                // For an existing group, an old surface other than the new fit is disposed and replaced
+                // by the new fit before the geometry is refreshed from the mesh faces.
+                if(!ReferenceEquals(mfg.ImplicitSurface, ifs))
+                    mfg.ImplicitSurface.Dispose();
                 mfg.ImplicitSurface = ifs;
                 
                 mfg.UpdateGeometryFromMeshFaces(mesh, SnapAngle);  // get rid of any holes that may be there
