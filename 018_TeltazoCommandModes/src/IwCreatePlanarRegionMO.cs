@@ -71,7 +71,7 @@ namespace Teltazo.CommandModes {
             if(mfg != null) {
                 
                 foreach(int f in mfg.FacesInGroup) {
-                    mesh.FaceMaterialIDs[f + 1] = 0;
+                    mesh.FaceMaterialIDs[f] = 0;
                 }
                 mfg.Dispose();
             }
