@@ -408,11 +408,15 @@ namespace Teltazo.CommandModes {
                 }
             }
 
-            // HitUnderMouse is updated only on a qualifying pick, so a move over empty space
-            // leaves the last hit in place.
+            // HitUnderMouse holds the hit only on a qualifying pick; a move over empty space
+            // clears it.
             if (axisPickHappened)
             {
                 Global.HitUnderMouse = Global.GetClosestSelectionHit();
+            }
+            else
+            {
+                Global.HitUnderMouse = null;
             }
 
             GlobalCore.RepaintAllViewsDisabled = false;

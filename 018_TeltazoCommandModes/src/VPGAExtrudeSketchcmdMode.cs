@@ -341,9 +341,12 @@ public partial class VPGAExtrudeSketchCmdMode : BrepSketchBasedCmdModes
 
         if (somethingHit)
         {
-            // The closest hit is chosen only when something was hit, so the previous HitUnderMouse
-            // is left unchanged after a miss.
+            // The closest hit is chosen only when something was hit; a miss clears HitUnderMouse.
             Global.HitUnderMouse = Global.GetClosestSelectionHit();
+        }
+        else
+        {
+            Global.HitUnderMouse = null;
         }
 
         Global.RepaintAllViews();

@@ -123,6 +123,10 @@ namespace Teltazo.CommandModes
                 // mouse.
                 Global.HitUnderMouse = Global.GetClosestSelectionHit();
             }
+            else
+            {
+                Global.HitUnderMouse = null;
+            }
         
             if(repaint)
             {
