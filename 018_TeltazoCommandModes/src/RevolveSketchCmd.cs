@@ -300,8 +300,10 @@ namespace Teltazo.CommandModes
                 }
 
                 IwSelectionGroup axisSelectGroup = this.ExternalSelection2.SelectionGroups[0];
-                // This runs only when the construction line or the sketch is missing. If the
-                // sketch is missing, sketchObj is null here.
+                // This runs only when the construction line or the sketch is missing. Without the
+                // sketch the stored axis stays as it is.
+                if (sketchObj == null)
+                    return;
                 if (axisSelectGroup.TopLevelObjectUniqueGUID != sketchObj.UniqueGUID) // selection not on current sketch, bad data
                 {
                     IwAssert.Fails();
