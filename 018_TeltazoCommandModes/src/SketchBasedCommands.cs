@@ -384,9 +384,9 @@ namespace Teltazo.CommandModes
                     var sketchContainer = sketchObj.Parent as SketchContainerCmd;
                     var partContainer = partBrepObj.Parent;
                     // The sketch container is moved under the part brep's parent unless it already
-                    // sits under a sketch-based command. This assumes the sketch's parent is a
-                    // SketchContainerCmd; any other parent makes the cast null.
-                    if (!(sketchContainer.Parent is SketchBasedCommands))
+                    // sits under a sketch-based command. If the sketch's parent is not a
+                    // SketchContainerCmd, nothing is moved.
+                    if (sketchContainer != null && !(sketchContainer.Parent is SketchBasedCommands))
                     {
                         sketchContainer.Parent.RemoveChild(sketchContainer);
                         partContainer.AddChild(sketchContainer);
