@@ -36,7 +36,7 @@ namespace Teltazo.CommandModes
             /// <summary>
             /// Picks the border edge nearest the screen centre to carry the gizmo. An edge
             /// selection replaces edges taken from a face selection. Only lamina edges are kept. If
-            /// none qualify, m_gizmoEdge may stay null, and CreateGizmos dereferences it.
+            /// none qualify, m_gizmoEdge may stay null, and no gizmo is created.
             /// </summary>
             public override void BeginMode(CommandWithParameters workingCommand)
             {
@@ -95,7 +95,7 @@ namespace Teltazo.CommandModes
 
             public override void CreateGizmos()
             {
-                if (SubDExec.CurrentSelection == null)
+                if (SubDExec.CurrentSelection == null || m_gizmoEdge == null)
                 {
                     return;
                 }
@@ -121,7 +121,7 @@ namespace Teltazo.CommandModes
             /// </summary>
             public void SnapExtrudeGizmoToSelection()
             {
-                if (SubDExec.CurrentSelection != null)
+                if (SubDExec.CurrentSelection != null && m_gizmoEdge != null)
                 {
                     if (m_gizmoEdge.Radial != null)
                     {
