@@ -358,7 +358,7 @@ namespace Teltazo.CommandModes
                                                                         | ValidationTypes.MeshGraphics);
                 GeomObject.Invalidate(ValidationTypes.All);
 
-                base.EndMode();
+                base.EndMode(cancelCommand);
                 Global.RepaintAllViews();
             }
         }
