@@ -279,9 +279,9 @@ namespace Teltazo.CommandModes
 
                     VPGABrepObject resultObj = BrepTrimAndSew.ResultingGraphicObject as VPGABrepObject;
 
-                    // Send gave a result object with no brep, so nothing is accepted. An edited
-                    // command is rolled back to its earlier state, and a new one is disposed.
-                    if (resultObj is not null && resultObj.Brep is null)
+                    // Send gave no result object, or one with no brep, so nothing is accepted. An
+                    // edited command is rolled back to its earlier state, and a new one is disposed.
+                    if (resultObj is null || resultObj.Brep is null)
                     {
                         if (BrepTrimAndSew.AreEditingExistingCommand)
                         {
