@@ -89,9 +89,8 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 			cmd.ReferenceSurfaceNormal = -this.SubDObject.VectorInNodeSpace(this.SelectedPoints[1].RayVector);
 			cmd.StartPoint = this.SubDObject.PointInNodeSpace(this.SelectedPoints[0].ClosestPointOnObject);
 			cmd.EndPoint = this.SubDObject.PointInNodeSpace(this.SelectedPoints[1].ClosestPointOnObject);
-			// The vertex test has no ControlMesh check, unlike the edge and face tests, so a
-			// vertex hit on any mesh is accepted.
-			if (this.SelectedPoints[0].SubObjectHit is IwPolyVertex startV){
+			// Like the edge and face tests, the vertex test accepts only hits on the ControlMesh.
+			if (this.SelectedPoints[0].SubObjectHit is IwPolyVertex startV && this.SubDExec.ControlMesh.IDMappersGetPolyVertex(startV.UniqueId) == startV){
 				cmd.StartVertex = startV.UniqueId;
 			}
 			if (this.SelectedPoints[0].SubObjectHit is IwPolyEdge startE && startE.PolyBrep == this.SubDExec.ControlMesh){
@@ -100,7 +99,7 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 			if (this.SelectedPoints[0].SubObjectHit is IwPolyFace startFace && startFace.PolyBrep == this.SubDExec.ControlMesh){
 				cmd.StartFace = startFace.UniqueId;
 			}
-			if (this.SelectedPoints[1].SubObjectHit is IwPolyVertex endV){
+			if (this.SelectedPoints[1].SubObjectHit is IwPolyVertex endV && this.SubDExec.ControlMesh.IDMappersGetPolyVertex(endV.UniqueId) == endV){
 				cmd.EndVertex = endV.UniqueId;
 			}
 			if (this.SelectedPoints[1].SubObjectHit is IwPolyEdge endE && endE.PolyBrep == this.SubDExec.ControlMesh){
@@ -1088,8 +1087,8 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 		CreatePolyEdgeCmd loadCommand = workingCommand as CreatePolyEdgeCmd;
 		if (loadCommand != null){
 			if (SelectedPoints.Size > 0){
-				SelectedPoints[0].ClosestPointOnObject = loadCommand.EndPoint;
-				SelectedPoints[0].SubObjectHit = loadCommand.EndVertex;
+				SelectedPoints[0].ClosestPointOnObject = this.SubDObject.PointInWorldSpace(loadCommand.EndPoint);
+				SelectedPoints[0].SubObjectHit = loadCommand.m_newEndVertex;
 			}
 		} else {
 			SelectedPoints.ReSet();
