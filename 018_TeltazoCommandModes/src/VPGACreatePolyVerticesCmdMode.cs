@@ -82,11 +82,11 @@ namespace Teltazo.CommandModes
                 CreatePolyVertexCmd createPolyVertex = createPolyVertexCommand.Copy() as CreatePolyVertexCmd;
                 createPolyVertex.Point = SelectedPoints[0].ClosestPointOnObject;
                 IwPolyVertex vHit = SelectedPoints[0].SubObjectHit as IwPolyVertex;
-                if (vHit != null)
+                if (vHit != null && SubDExec.ControlMesh.IDMappersGetPolyVertex(vHit.UniqueId) == vHit)
                     createPolyVertex.Vertex = vHit.UniqueId;
                 IwPolyEdge edgeHit = SelectedPoints[0].SubObjectHit as IwPolyEdge;
-                // Edge and face hits are recorded only when they belong to the active control
-                // mesh; a vertex hit is recorded whatever mesh it belongs to.
+                // Vertex, edge and face hits are recorded only when they belong to the active control
+                // mesh.
                 if (edgeHit != null && edgeHit.PolyBrep == SubDExec.ControlMesh)
                     createPolyVertex.Edge = edgeHit.UniqueId;
                 IwPolyFace faceHit = SelectedPoints[0].SubObjectHit as IwPolyFace;
