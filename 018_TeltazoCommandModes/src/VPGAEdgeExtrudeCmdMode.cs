@@ -138,7 +138,7 @@ namespace Teltazo.CommandModes
 						// Takes only the first edge leaving each end vertex, one vector per end.
 						if (thisEdge.StartVertex == tV)
 						{
-							edgeVertexVecs.Add(thisEdge, vecs1[edge]);
+							edgeVertexVecs.Add(thisEdge, vecs1[thisEdge]);
 							avgAvgNorm += edgeVertexVecs[thisEdge];
 							break;
 						}
