@@ -1125,6 +1125,8 @@ namespace Teltazo.CommandModes
             // A copy is stored because currentCurve is disposed and replaced on the next drag.
             IwBSplineCurve addedCurve = new IwBSplineCurve(currentCurve);
             bSplineCurves.Add(addedCurve);
+            currentCurve.Dispose();
+            currentCurve = null;
 
             SelectedPoints.ReSet();
 
