@@ -292,6 +292,8 @@ public class VPGAMeshSectionCmdMode : AbstractSubObjectCommandMode
 
       int startPoint = edgeIndices[0];
       int endPoint = edgeIndices[1];
+      adjacencies[startPoint].Add(endPoint);
+      adjacencies[endPoint].Add(startPoint);
     }
 
     return points;
