@@ -436,7 +436,7 @@ namespace Teltazo.CommandModes {
 						if(SelectedPoints[lastValidPointIndex].IsOnThisMesh(SubDObject.SubDExec.ControlMesh) == false) { break; }
 						if(SelectedPoints[lastValidPointIndex].SubObjectHit is IwPolyFace newFace) {
 							if(currentFace != null && newFace != currentFace) {
-								if(FindSegmentCrossingPointOnFace(currentFace, SelectedPoints[lastValidPointIndex].ClosestPointOnObject, SelectedPoints[lastValidPointIndex-1].ClosestPointOnObject, out crossingEdge, out edgeParameterOfCross) == true) {
+								if(FindSegmentCrossingPointOnFace(currentFace, SelectedPoints[lastValidPointIndex + 1].ClosestPointOnObject, SelectedPoints[lastValidPointIndex].ClosestPointOnObject, out crossingEdge, out edgeParameterOfCross) == true) {
 									if(crossingEdge.IsLamina() == true) {
 										break;
 									}
