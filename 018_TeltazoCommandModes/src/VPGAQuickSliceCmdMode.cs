@@ -203,10 +203,10 @@ public class VPGAQuickSliceCmdMode : VPGASubDPointCollectionCmdMode
         }
  
 
-        // Both points are converted to node space so they share a frame with the control mesh
-        // faces being cut.
-        IwVector3d p1 = this.SubDObject.PointInNodeSpace(SelectedPoints[0].RayStart);
-        IwVector3d p2 = this.SubDObject.PointInNodeSpace(SelectedPoints[1].RayStart);
+        // Both points are already in node space, built from node space rays while the mouse
+        // moved, so they share a frame with the control mesh faces being cut.
+        IwVector3d p1 = SelectedPoints[0].ClosestPointOnObject;
+        IwVector3d p2 = SelectedPoints[1].ClosestPointOnObject;
 
         for (int ctr = 0; ctr < m_selectedFaces.Size; ctr++)
         {
