@@ -616,8 +616,7 @@ namespace Teltazo.CommandModes
                 sameDirection = false;
             }
 
-            new SnapEdgesCmd(SubDObject.SubDExec, edgeToModify, snapEdge, sameDirection);
-            s_TransformCommand.Send();
+            new SnapEdgesCmd(SubDObject.SubDExec, edgeToModify, snapEdge, sameDirection).Send();
             SubDObject.Invalidate(ValidationTypes.Geometry);
 
             MeshUpdateOptions updateOptions = new MeshUpdateOptions();

@@ -55,7 +55,7 @@ namespace Teltazo.CommandModes {
             SnapEdgesCmd moveEdges = new SnapEdgesCmd(SubDObject.SubDExec, edgeToModify, snapEdge, makeEndMatchStart);
             // The mesh update below skips the subdivision meshes and only forces a full update of
             // the rest.
-            s_TransformCommand.Send();
+            moveEdges.Send();
             SubDObject.Invalidate(ValidationTypes.Geometry);
             SubDModelViewManager.MeshUpdateOptions options = new SubDModelViewManager.MeshUpdateOptions();
             options.ForceFullUpdate = true;
