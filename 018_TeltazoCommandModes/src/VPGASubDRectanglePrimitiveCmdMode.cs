@@ -135,6 +135,8 @@ public class VPGASubDRectanglePrimitiveCmdMode :
         // signed size.
         double xLength = Math.Abs(CreateRectangleCommand.XLength.InUniversal());
         double yWidth = Math.Abs(CreateRectangleCommand.YWidth.InUniversal());
+        CreateRectangleCommand.XLength = new Distance(DistanceUnits.Universal, xLength);
+        CreateRectangleCommand.YWidth = new Distance(DistanceUnits.Universal, yWidth);
         CreateRectangleCommand.Send();
 
         return IwStatus.IW_SUCCESS;
