@@ -33,7 +33,6 @@ namespace Teltazo.CommandModes
         bool firstDeform = true;
         public override IwStatus SendPointCollectionCommand()
         {
-            CreateTaperDeformerAttributes();            
             // The deformer is rebuilt from scratch on every change: its axis runs from startPoint
             // to endPoint and its centre is the midpoint. For a box spanning z 0 to 10 on the Z
             // axis, the axis is (0,0,10) and the centre sits at z = 5.
@@ -253,7 +252,7 @@ namespace Teltazo.CommandModes
                 taperDirection = gizmo.LocalPlacement.YAxis;
             }
             // The axis now starts at the dragged pivot and follows its rotated axis. Its length
-            // stays at height, which is only set in CreateTaperDeformerAttributes.
+            // stays at height, which is set in BeginMode and CreateTaperDeformerAttributes.
             startPoint = gizmo.LocalPlacement.Origin;
             // The direction is unitized so the axis length equals height exactly, whatever the
             // gizmo frame's scale.
@@ -271,9 +270,9 @@ namespace Teltazo.CommandModes
         public void OnCommandPropChange(Object sender, PropertyChangedEventArgs propChangeArg)
         {
             
-            // The axis is rebuilt from the saved box only when the switch flag actually changes.
-            // Any other property change keeps the axis the user dragged.
-            if (TaperCmd.SwitchTaperDirection != m_switchTaperDirection)
+            // The axis is rebuilt from the saved box only when the switch flag or the taper
+            // direction changes. Any other property change keeps the axis the user dragged.
+            if (TaperCmd.SwitchTaperDirection != m_switchTaperDirection || propChangeArg.PropertyName == nameof(TaperSelectedCmd.TaperDirection))
             {
                 m_switchTaperDirection = TaperCmd.SwitchTaperDirection;
                 CreateTaperDeformerAttributes();
@@ -435,6 +434,7 @@ namespace Teltazo.CommandModes
             // length is the full side of the box, so endPoint lands on the opposite face. For a
             // box with z from 0 to 4, endPoint.z = 4.
             taper *= length;
+            height = length;
             startPoint = placement;
             endPoint = startPoint + taper;
             CreateGizmos();

@@ -382,6 +382,40 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// The same taper with its pivot first dragged to the box's far end (x = 5) and turned to point
+    /// back along -x, as a drag of the pivot handle sends it: the taper now widens the top face's
+    /// near edge by half (10 to 15) and leaves its far edge as it was.
+    /// </summary>
+    [Fact]
+    public void TaperWithItsPivotDraggedToTheFarEndTapersTowardTheNearEnd()
+    {
+        var top = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            SubDExecutive exec = sub.SubDExec;
+            var top = new PolyFaceSelection(exec);
+            top.Add(exec.ControlMesh.GetPolyFaces().First(face => face.GetPoint().z > 4).UniqueId);
+            sub.SendSelection(top);
+            UISubDModelingCommands.GeomTaper(null, null);
+            var mode = (VPGATaperCmdMode)sub.CommandModeManager.CurrentCommandMode;
+            // The mode's pivot handle (the latest it made), as the gizmo container holds it.
+            TransformGizmo pivot = Global.OpenContext.GizmoObjContainer.GetChildrenRecursive<TransformGizmo>().Last(g => g.GizmoName == "PivotPointGizmo" && g.OwningCommandMode == mode);
+            pivot.LocalPlacement = new IwAxis2Placement(new IwVector3d(5, 0, 0), -IwVector3d.UnitX, IwVector3d.UnitY);
+            mode.UpdateAxisGizmo(null, pivot, true);
+            mode.TaperCmd.TaperAmount = 0.5;
+            mode.Accept();
+            double Width(System.Func<IwVector3d, bool> which)
+            {
+                IwVector3d[] points = exec.ControlMesh.GetPolyVertices().Select(v => v.Point).Where(which).ToArray();
+                return System.Math.Round(points.Max(p => p.y) - points.Min(p => p.y), 6);
+            }
+            return (Width(p => p.z > 4 && p.x < 0), Width(p => p.z > 4 && p.x > 0));
+        });
+
+        Assert.Equal((15.0, 10.0), top);
+    }
+
+    /// <summary>
     /// Copy of the box's top and bottom faces (two separate patches) moved 20 along x, as the
     /// selection mode sends it: both copies, four corners each, land at x 15 to 25 and the box's
     /// eight corners stay at x -5 and 5.
