@@ -273,12 +273,11 @@ namespace SolidWorksImporter
             {
                 if (m_saveSelected)
                 {
-                    // This assumes the current selection is a PolyFaceSelection; any other kind
-                    // gives null and GetSelectedFaces throws. An empty selection falls back to the
-                    // whole cage.
+                    // Only a PolyFaceSelection supplies faces; any other kind of selection, or an
+                    // empty one, falls back to the whole cage.
                     PolyFaceSelection fSelection = subD.SubDExec.CurrentSelection as PolyFaceSelection;
-                    IwTArray<Teltazo.SolidsSharp.Polygon.IwPolyFace> selectedFaces = fSelection.GetSelectedFaces();
-                    if (selectedFaces.Size > 0)
+                    IwTArray<Teltazo.SolidsSharp.Polygon.IwPolyFace> selectedFaces = (fSelection != null) ? fSelection.GetSelectedFaces() : null;
+                    if ((selectedFaces != null) && (selectedFaces.Size > 0))
                         polyBrep = new Teltazo.SolidsSharp.Polygon.IwPolyBrep(subD.SubDExec.ControlMesh, selectedFaces, true);
                     else
                         polyBrep = new Teltazo.SolidsSharp.Polygon.IwPolyBrep(subD.SubDExec.ControlMesh, true);
