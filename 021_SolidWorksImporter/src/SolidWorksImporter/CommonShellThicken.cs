@@ -263,6 +263,7 @@ namespace SolidWorksImporter
             }
             else if (subDObjectPreview != null && featureName == "PreviewSubD")
             {
+                subDObject = subDObjectPreview;
                 subDObject.SubDExec.ControlMesh = poly;
                 subDObject.ConvertedBrep = brepObject.Brep;
                 subDObject.WasEdited = false;
@@ -306,7 +307,7 @@ namespace SolidWorksImporter
             }
             // The result brep object comes from ShellMode's construction. When it is absent, the
             // brep is kept only on the subD.
-            if (brepObject != null)
+            if (brepObject != null && featureName != "PreviewSubD")
             {
                 brepObject.Brep = (brep);
             }
