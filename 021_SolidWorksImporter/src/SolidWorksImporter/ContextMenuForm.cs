@@ -129,7 +129,7 @@ namespace SolidWorksImporter
                 if (m_parent.InvokeRequired)
                 {
                     CloseMenu closeMenu = new CloseMenu(m_parent.Close);
-                    Invoke(closeMenu);
+                    m_parent.Invoke(closeMenu);
                 }
                 else
                     m_parent.Close();
@@ -140,7 +140,7 @@ namespace SolidWorksImporter
                 if (m_child.InvokeRequired)
                 {
                     CloseMenu closeMenu = new CloseMenu(m_child.Close);
-                    Invoke(closeMenu);
+                    m_child.Invoke(closeMenu);
                 }
                 else
                     m_child.Close();
