@@ -654,20 +654,8 @@ namespace Teltazo.Cyborg3D
 
 		private void ExitApplication_Button_Click(object sender, RoutedEventArgs e)
 		{
-			if (UISubdApplicationCommands.ShouldSaveBeforeExit()) {
-				bool cancelled;
-				UISubdApplicationCommands.SaveAsCurrentContext(out cancelled);
-				if (cancelled) return;
-			}
-			SaveRecentDocuments();
-			SaveUILayout();
-			customizationUIRuntime?.Dispose();
-			Global.CommandModeController.ClearCommandStack();
-			Global.CommandModeController.ClearAuxillaryCommandModes();
-			if (Global.OpenContext != null)
-				Global.OpenContext.Dispose();
-			Dispose();
-			Environment.Exit(0);
+			// Closing runs myRibbonWindow_Closing: the save prompt, the saves and the exit.
+			Close();
 		}
 
 		public bool WinXP
