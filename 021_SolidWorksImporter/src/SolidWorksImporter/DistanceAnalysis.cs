@@ -123,6 +123,9 @@ namespace SolidWorksImporter
         /// </summary>
         private void recalculateButton_Click(object sender, EventArgs e)
         {
+            if (subd == null)
+                return;
+
             // The range is reset to the extreme sentinels so that Invalidate can widen it to the
             // model's real distances; this only happens with the manual flag off.
             HSLColor.useManualUserDistanceMinMax = false;
@@ -142,6 +145,8 @@ namespace SolidWorksImporter
             {
                 HSLColor.globalDistanceMin = 0;
             }
+
+            SetMinMaxDistanceTextBox();
 
 
             GlobalFramework.UICallback.SetBusyCursor();
@@ -190,7 +195,8 @@ namespace SolidWorksImporter
             {
                 HSLColor.globalDistanceMax = GetLength(maxDistanceTextBox);
                 HSLColor.useManualUserDistanceMinMax = true;
-                subd.Invalidate(ValidationTypes.ColorData);
+                if (subd != null)
+                    subd.Invalidate(ValidationTypes.ColorData);
 
                 if (HSLColor.globalDistanceMax < 0)
                 {
@@ -209,7 +215,8 @@ namespace SolidWorksImporter
             {
                 HSLColor.globalDistanceMin = GetLength(minDistanceTextBox);
                 HSLColor.useManualUserDistanceMinMax = true;
-                subd.Invalidate(ValidationTypes.ColorData);
+                if (subd != null)
+                    subd.Invalidate(ValidationTypes.ColorData);
 
                 // A positive minimum is forced back to 0, so the lower end of the distance scale
                 // stays at 0.
