@@ -1088,7 +1088,8 @@ namespace SolidWorksImporter
                                 Global.CommandModeController.CurrentCommandMode.KeyDownTopLevel(wk, false);
                             }
                         }
-                        m_lastKey = wk;
+                        if (wk != WindowsKey.A)
+                            m_lastKey = wk;
                     }
 
                     if (wk == WindowsKey.Z || wk == WindowsKey.Y || wk == WindowsKey.A)
@@ -1096,7 +1097,11 @@ namespace SolidWorksImporter
                         if (!PreventUndoRedoKeys)
                         {
                             if (bm == 1)
+                            {
                                 freezeBackKey = false;
+                                if (Global.CommandModeController != null)
+                                    Global.CommandModeController.CurrentCommandMode.KeyUpTopLevel(wk);
+                            }
                             else if (!freezeBackKey)
                             {
                                 freezeBackKey = true;
@@ -1152,8 +1157,8 @@ namespace SolidWorksImporter
                             {
                                 // This path is reached for a Z, Y or A event that is neither a
                                 // release nor a fresh press, that is, a repeat while frozen. It
-                                // clears the last key, and the key-up is forwarded only on
-                                // release.
+                                // clears the last key. The key-up is forwarded in the release
+                                // branch above.
                                 m_lastKey = 0;
                                 if (Global.CommandModeController != null)
                                 {
