@@ -194,7 +194,7 @@ namespace SolidWorksImporter
             if (setLocationDefault)
             {
                 // Only windows already in the map are reset, so hiding never adds a new entry.
-                if(SubdivisionEditor.Addin.SubDEditor.FloatingWindowToLocationMap.ContainsKey(this))
+                if(SubdivisionEditor.Addin.SubDEditor != null && SubdivisionEditor.Addin.SubDEditor.FloatingWindowToLocationMap.ContainsKey(this))
                     SubdivisionEditor.Addin.SubDEditor.FloatingWindowToLocationMap[this] = new System.Drawing.Point(-1, -1);
             }
 
