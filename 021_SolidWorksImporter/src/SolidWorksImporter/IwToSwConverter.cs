@@ -23,6 +23,7 @@ namespace SolidWorksImporter
         bool m_createBrepDirectly = false;
         bool m_createShellFeature = false;
         bool m_createThickenFeature = false;
+        private static readonly object s_brepEditLock = new object();
 
         public IwToSwConverter(bool createShellFeature = false, bool createThickenFeature = false)
         {
@@ -672,7 +673,10 @@ namespace SolidWorksImporter
                     IwBSplineSurface newBSplineSurface = new IwBSplineSurface(ourBSplinePlane);
                     // This replaces the face's surface inside the brep as a side effect. The trim
                     // curves later read from this face refer to the new plane surface.
-                    faceToReplace.Brep.ReplaceSurface(faceToReplace, newBSplineSurface, false);
+                    lock(s_brepEditLock)
+                    {
+                        faceToReplace.Brep.ReplaceSurface(faceToReplace, newBSplineSurface, false);
+                    }
                     return ourPlaneSurface;
                 }
             }
