@@ -135,6 +135,7 @@ namespace SolidWorksImporter
 
             this.surfPerPolyButton.Checked = true;
             this.surfPerPolyButton.Checked = false;
+            SwAddin.SubDToSW.ImportType = SubDObjectToSW.ImportOBJType.ScannedMesh;
             break;
 
           case SubDObjectToSW.ImportOBJType.SubD:
