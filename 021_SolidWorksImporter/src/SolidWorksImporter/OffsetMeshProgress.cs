@@ -216,6 +216,7 @@ namespace SolidWorksImporter
 
 
           p.Start();
+          p.BeginErrorReadLine();
 
           p.PriorityClass = ProcessPriorityClass.High;
           // The check runs right after start, so it only catches a tool that quits at once.
