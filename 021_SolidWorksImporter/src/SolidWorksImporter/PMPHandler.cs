@@ -48,7 +48,7 @@ namespace SolidWorksImporter
                 }
 
                 // A confirmed close converts the model unless constraint picking is still active.
-                // SkipUpdateRefOnThisSubD is set only for the convert and DisableEditing steps and
+                // SkipUpdateRefOnThisSubD is set only for the DisableEditing step, after the convert, and
                 // is always cleared afterwards, even if they throw.
                 if (m_greenCheck == true && DocumentEventHandler.SelectionFilter != CmdSelectionFilter.SurfaceOrPlaneOrSketchForConstraint)
                 {
@@ -163,7 +163,7 @@ namespace SolidWorksImporter
                     blockClose = true;
                 }
 
-                // In constraint picking, reason 1 counts as not OK and anything else as OK. Cancel
+                // In constraint picking, only the OK close reason counts as OK. Cancel
                 // sets AllowPageClose, so the check further down returns without throwing and the
                 // page closes. OK leaves the page open. In both cases BruteForceUI rebuilds the
                 // page in AfterClose.
@@ -172,8 +172,8 @@ namespace SolidWorksImporter
                     DocumentEventHandler.SelectionFilter = CmdSelectionFilter.None;
                     DocViewHandler.BlockCommandUpdates = false;
                     SubdivisionEditor.Addin.SubDEditor.BlockRightClick = false;
-                    bool isOkPressed = reason == 1 ? false : true;
-                    (Global.OpenContext.UserPage as EditSubdPMPage).TurnOffSurfaceOrPlaneOrSketchContraintPicking(isOkPressed);
+                    bool isOkPressed = reason == (int)swPropertyManagerPageCloseReasons_e.swPropertyManagerPageClose_Okay;
+                    (Global.OpenContext.UserPage as EditSubdPMPage).TurnOffSurfaceOrPlaneOrSketchContraintPicking(!isOkPressed);
                     SwUtilities.ClearSelection();
                     AbstractExecutive.IconsNeedUpdate = true;
                     blockClose = true;
@@ -629,6 +629,7 @@ namespace SolidWorksImporter
                 if (index >= 0)
                 {
                     probArr.RemoveAt(index);
+                    probFaceArr.RemoveAt(index);
                     hasInterRef = false;
                 }
             }
