@@ -468,9 +468,11 @@ namespace SolidWorksImporter
                     if ((dataRetieveLen - pos) < curLen)
                         curLen = (int)(dataRetieveLen - pos);
                     byte[] buffer = new byte[curLen];
-                    pipeServer.Read(buffer2, (int)pos, curLen);
+                    int bytesRead = pipeServer.Read(buffer2, (int)pos, curLen);
+                    if (bytesRead == 0)
+                        throw new EndOfStreamException();
                     y++;
-                    pos += curLen;
+                    pos += bytesRead;
                     }
 
                 BinaryFormatter bf2 = new BinaryFormatter();
@@ -550,9 +552,11 @@ namespace SolidWorksImporter
                 if ((dataRetieveLen - pos) < curLen)
                     curLen = (int)(dataRetieveLen - pos);
                 byte[] buffer = new byte[curLen];
-                pipeServer.Read(buffer2, (int)pos, curLen);
+                int bytesRead = pipeServer.Read(buffer2, (int)pos, curLen);
+                if (bytesRead == 0)
+                    throw new EndOfStreamException();
                 y++;
-                pos += curLen;
+                pos += bytesRead;
                 }
 
 
@@ -576,7 +580,7 @@ namespace SolidWorksImporter
                 IwTArray<IwMaterialDefinition> materialArray = null;
 
 
-                VPGASubDObject subdObject = new VPGASubDObject(Global.OpenContext.GraphicObjContainer,
+                VPGASubDObject subdObject = new VPGASubDObject(context.GraphicObjContainer,
                     curdata.m_controlMesh,
                     materialArray,
                     true,
@@ -640,7 +644,10 @@ namespace SolidWorksImporter
         public override void ClearAllContextsInDocument()
             {
             FeatureContext = null;
+            IwTArray<FeatureContextGroup> groupsToClear = new IwTArray<FeatureContextGroup>();
             foreach (FeatureContextGroup contextGroup in m_contextsInThisDoc)
+                groupsToClear.Add(contextGroup);
+            foreach (FeatureContextGroup contextGroup in groupsToClear)
                 {
                 if (contextGroup.ContextOfBody == Global.OpenContext)
                     {
