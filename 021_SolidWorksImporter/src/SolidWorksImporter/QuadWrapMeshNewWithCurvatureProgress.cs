@@ -193,13 +193,14 @@ namespace SolidWorksImporter
                     m_quadizer = new Process();
                     psi.UseShellExecute = false;
                     psi.RedirectStandardOutput = true;
-                    // Standard error is redirected but never read. Standard output is read to the
-                    // end first, and only after that would standard error matter.
+                    // Standard error is redirected and drained asynchronously so that it cannot
+                    // fill up while standard output is read to the end.
                     psi.RedirectStandardError = true;
                     psi.CreateNoWindow = true;
                     psi.ErrorDialog = true;
                     m_quadizer.StartInfo = psi;
                     m_quadizer.Start();
+                    m_quadizer.BeginErrorReadLine();
                     // Setting the priority after Start can throw if the process has already
                     // exited. The catch below would then report it as an unknown failure.
                     m_quadizer.PriorityClass = ProcessPriorityClass.High;
