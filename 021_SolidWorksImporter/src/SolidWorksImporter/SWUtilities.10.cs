@@ -133,10 +133,11 @@ namespace SolidWorksImporter
 					facesToAdjust.Add(iface);
 				}
 			}
+			HashSet<IwVertex> visited = new HashSet<IwVertex>();
+			HashSet<IwEdge> visitedEdges = new HashSet<IwEdge>();
 			foreach (IwFace facef in facesToAdjust)
 			{
 				IwTArray<IwVertex> iFaceVertVerts = new IwTArray<IwVertex>();
-				HashSet<IwVertex> visited = new HashSet<IwVertex>();
 				facef.GetVertices(iFaceVertVerts);
 				for (int v = 0; v < iFaceVertVerts.Size; v++)
 				{
@@ -156,7 +157,7 @@ namespace SolidWorksImporter
 				for (int e = 0; e < edges.Size; e++)
 				{
 					IwEdge edge = edges[e];
-					if (edge != null)
+					if (edge != null && visitedEdges.Add(edge))
 					{
 						IwCurve curve = edge.Curve;
 						if (curve != null)
@@ -228,8 +229,8 @@ namespace SolidWorksImporter
 
 			ModelDoc2 compModelDoc = comp.GetModelDoc2() as ModelDoc2;
 			Component2 editComp = assem.GetEditTargetComponent() as Component2;
-			// editComp is dereferenced here before its null check further down.
-			ModelDoc2 editCompModelDoc = editComp.GetModelDoc2() as ModelDoc2;
+			// editComp may be null here; editCompModelDoc is then null as well.
+			ModelDoc2 editCompModelDoc = editComp?.GetModelDoc2() as ModelDoc2;
 			// The selected part is the one being edited, no need to transform.
 			if (editCompModelDoc != null && compModelDoc != null && compModelDoc.GetType() == (int)swDocumentTypes_e.swDocPART && editCompModelDoc.Equals(compModelDoc))
 			{
@@ -285,6 +286,11 @@ namespace SolidWorksImporter
 			}
 			// this component can be the assem component or a sibling subassembly component
 			Component2 comp2 = GetComponentFromPartDoc(part, assem);
+			if (comp2 == null)
+			{
+				isSuccess = false;
+				return IwAxis2Placement.Identity;
+			}
 
 			Component2 tempcomp = comp2;
 
@@ -311,17 +317,17 @@ namespace SolidWorksImporter
 				{
 					break;
 				}
+				tempcomp = parentComp;
 			}
 
 			// Collect the component placements up to the active assembly
 			Stack<IwAxis2Placement> placements = new Stack<IwAxis2Placement>();
 			while (true)
 			{
-				// Each pass pushes the placement of comp, the method argument, while the parent
-				// test reads tempcomp; the loop ends only when tempcomp's parent is null or is the
-				// active assembly.
+				// Each pass pushes the placement of comp and then moves comp up to its parent; the
+				// loop ends when comp's parent is null or is the active assembly.
 				placements.Push(GetPlacementFromTransform(comp.Transform2));
-				Component2 parentComp = tempcomp.GetParent();
+				Component2 parentComp = comp.GetParent();
 				if (parentComp == null)
 				{
 					break;
@@ -332,6 +338,7 @@ namespace SolidWorksImporter
 				{
 					break;
 				}
+				comp = parentComp;
 			}
 			// Stack order applies the placements from the active assembly downward, the reverse of
 			// the order they were collected in.
@@ -440,6 +447,10 @@ namespace SolidWorksImporter
 						{
 							swDoc = GetPartModDoc();
 							pInActiveDoc = true;
+						}
+						else
+						{
+							swDoc = SubdivisionEditor.Addin.ActiveModDoc;
 						}
 						object obj = GetObjectFromString(stringid);
 						if (obj != null)
