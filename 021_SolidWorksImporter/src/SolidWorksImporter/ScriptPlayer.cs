@@ -112,7 +112,10 @@ namespace SolidWorksImporter
 
 				PopulateCommandStackDisplay();
 				if (createStream)
+				{
 					SubdivisionEditor.Addin.ContextDocMgr.ActivePartContext.SaveEditObjectState();
+					m_meshState = SubdivisionEditor.Addin.ContextDocMgr.ActivePartContext.MakeStreamFromEditObjectState();
+				}
 
 				CommandStack.ListChanged -= CommandStack_ListChanged;
 				CommandStack.ListChanged += CommandStack_ListChanged;
@@ -196,11 +199,13 @@ namespace SolidWorksImporter
 					try
 					{
 						m_undoRedoOnListChange = false;
+						m_fastStepCount = 1;
 						stepBackBtn_Click(null, null);
 					}
 					finally
 					{
 						m_undoRedoOnListChange = true;
+						m_fastStepCount = stepSpeed.Value;
 					}
 				}
 				else if (changeType == CommandStack.StackChangeType.Redo)
@@ -208,11 +213,13 @@ namespace SolidWorksImporter
 					try
 					{
 						m_undoRedoOnListChange = false;
+						m_fastStepCount = 1;
 						stepForwardBtn_Click(null, null);
 					}
 					finally
 					{
 						m_undoRedoOnListChange = true;
+						m_fastStepCount = stepSpeed.Value;
 					}
 				}
 			}
@@ -238,7 +245,7 @@ namespace SolidWorksImporter
 
 		private void LaunchWorker()
 		{
-			if (m_isPlaying)
+			if (m_isPlaying && (m_worker == null || !m_worker.IsBusy))
 			{
 				m_worker = new BackgroundWorker();
 				m_worker.DoWork += PlayCommands;
@@ -268,6 +275,7 @@ namespace SolidWorksImporter
 				GizmoCommandMode.DisplayTransformGizmos = false;
 				while (m_isPlaying)
 				{
+					playForward = m_playingForward;
 					if (cmdList.InvokeRequired)
 						cmdList.Invoke(new Action(() => InternalPlay(playForward))); // Synchronous call.
 					else
