@@ -198,6 +198,7 @@ namespace SolidWorksImporter
                     start.ErrorDialog = true;
                     p.StartInfo = start;
                     p.Start();
+                    p.BeginErrorReadLine();
                     // Setting the priority can throw if the process has already exited. That lands
                     // in the catch below, which shows a generic error.
                     p.PriorityClass = ProcessPriorityClass.High;
@@ -212,8 +213,8 @@ namespace SolidWorksImporter
                     progressDisplay.UpdateProgressText("Mesh Smooth - Starting");
                     String currentLine = "";
                     int total = 0;
-                    // Only standard output is read. Standard error is redirected but never
-                    // drained.
+                    // Only standard output is parsed. Standard error is read asynchronously and
+                    // discarded.
                     while ((currentLine = reader.ReadLine()) != null)
                     {
                         statusMessage.AppendLine(currentLine);
