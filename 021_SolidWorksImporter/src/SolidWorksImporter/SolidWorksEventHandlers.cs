@@ -191,7 +191,8 @@ namespace SolidWorksImporter
                 ModelDocExtension modDocExt = SubdivisionEditor.Addin.ActiveModDoc.Extension;
 
                 VPGASubDObject subDObj = Global.CurrentEditingObject as VPGASubDObject;
-                subDObj.EditingFeature = featureToEdit as Feature;
+                if (subDObj != null)
+                  subDObj.EditingFeature = featureToEdit as Feature;
 
                 // The command tab is switched only for a standalone part. Inside an assembly the
                 // tab is left as the host set it.
