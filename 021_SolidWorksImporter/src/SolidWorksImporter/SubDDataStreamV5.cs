@@ -352,18 +352,25 @@ namespace SolidWorksImporter
                 return null;
             }
 
-            IwTArray<SubDDataStreamV5> subdStreams = new IwTArray<SubDDataStreamV5>();
-
-            int numSubds;
-            streamIO.ReadInt(out numSubds);
-
-            for (int i = 0; i < numSubds; i++)
+            try
             {
-                SubDDataStreamV5 tempSubDStream = ReadFromDB(streamIO);
-                subdStreams.Add(tempSubDStream);
-            }
+                IwTArray<SubDDataStreamV5> subdStreams = new IwTArray<SubDDataStreamV5>();
 
-            return subdStreams;
+                int numSubds;
+                streamIO.ReadInt(out numSubds);
+
+                for (int i = 0; i < numSubds; i++)
+                {
+                    SubDDataStreamV5 tempSubDStream = ReadFromDB(streamIO);
+                    subdStreams.Add(tempSubDStream);
+                }
+
+                return subdStreams;
+            }
+            finally
+            {
+                (streamIO as System.IDisposable)?.Dispose();
+            }
         }
     }
 }

@@ -335,6 +335,8 @@ class SubDDataStream
             IwAssert.Fails();
             return null;
         }
+        // The file is closed when this method returns or throws.
+        using IwDatabaseIO openFile = sDB;
 
         IwTArray<SubDDataStream> subDStreams = new IwTArray<SubDDataStream>();
 
