@@ -781,7 +781,7 @@ namespace SolidWorksImporter
                         for (int i = 0; i < subDs.Count; i++)
                         {
                             subd = subDs[i] as VPGASubDObject;
-                            if (subd != GetTopLevelSubD())
+                            if (subd != null && subd != GetTopLevelSubD())
                             {
                                 subd.SetTransparency(.4);
                                 if (updateViewBounds = RenderSubD(subd) || updateViewBounds)
@@ -1647,10 +1647,10 @@ namespace SolidWorksImporter
 
             Addin.SubDEditor.Redraw();
 
-            if (!Global.OpenContext.IsEditingMode)
+            if (Global.OpenContext == null || !Global.OpenContext.IsEditingMode)
                 SwAddin.EditingPart = null;
 
-            return Global.OpenContext.IsEditingMode ? EnableEditingResult.Success : EnableEditingResult.Failed;
+            return (Global.OpenContext != null && Global.OpenContext.IsEditingMode) ? EnableEditingResult.Success : EnableEditingResult.Failed;
 
         }
 
@@ -2878,6 +2878,7 @@ namespace SolidWorksImporter
             }
             catch (Exception e)
             {
+                successValue = false;
                 Addin.iSwApp.SendMsgToUser2("Failed to convert \"Scene Subd\" \n" + e.Message, (int)swMessageBoxIcon_e.swMbWarning, (int)swMessageBoxBtn_e.swMbOk);
             }
 
