@@ -172,7 +172,7 @@ namespace SolidWorksImporter
                     IwBSplineSurface.CreateCanonical(m_UOrder,
                                  m_VOrder,
                                  m_ptGrid,
-                                 IwBSplineSurfaceForm.Nonrational,
+                                 (m_weightGrid != null && m_weightGrid.Cast<double>().Any(w => w != 1.0)) ? IwBSplineSurfaceForm.RationalNonUniform : IwBSplineSurfaceForm.Nonrational,
                                  m_UMults,
                                  m_VMults,
                                  m_UKnots,
