@@ -491,14 +491,16 @@ namespace SolidWorksImporter
             {
                 string st = angleNames[(int)SelectionMode.XFormGizmo.AngleLockType];
                 rotationSnapCombo.SelectedItem = st;
-                // tempRadio shows UnlockGizmo, not LockToggle, so it can be checked alongside
-                // dynamicRadio or staticRadio.
-                tempRadio.Checked = SelectionMode.UnlockGizmo;
+                // tempRadio shows the temporary LockToggle, alongside dynamicRadio and staticRadio.
+                GizmoLockToggle lockToggle = SelectionMode.LockToggle;
+                tempRadio.CheckedChanged -= tempRadio_CheckedChanged;
+                tempRadio.Checked = lockToggle == GizmoLockToggle.Temporary;
+                tempRadio.CheckedChanged += tempRadio_CheckedChanged;
                 geomRadio.Checked = SelectionMode.Orientation == GizmoOrientation.Geometry;
                 screenRadio.Checked = SelectionMode.Orientation == GizmoOrientation.Screen;
                 worldRadio.Checked = SelectionMode.Orientation == GizmoOrientation.World;
-                dynamicRadio.Checked = SelectionMode.LockToggle == GizmoLockToggle.Dynamic;
-                staticRadio.Checked = SelectionMode.LockToggle == GizmoLockToggle.Static;
+                dynamicRadio.Checked = lockToggle == GizmoLockToggle.Dynamic;
+                staticRadio.Checked = lockToggle == GizmoLockToggle.Static;
             }
         }
 
@@ -528,13 +530,13 @@ namespace SolidWorksImporter
         }
 
         /// <summary>
-        /// The orientation radios do not check Checked, so the handler of the radio being unchecked
-        /// also fires. The final orientation depends on WinForms raising the newly checked radio's
-        /// event last.
+        /// The geometry radio acts only when becoming checked; the screen and world radios do not
+        /// check Checked, so their handlers also fire when unchecked. The final orientation depends
+        /// on WinForms raising the newly checked radio's event last.
         /// </summary>
         private void geomRadio_CheckedChanged(object sender, EventArgs e)
         {
-            if (sender is RadioButton)
+            if (sender is RadioButton && ((RadioButton)sender).Checked)
             {
                 SelectionMode.Orientation = GizmoOrientation.Geometry;
                 SubObjectCommands.GlobalFramework.UICallback.RepaintMainWindow();
