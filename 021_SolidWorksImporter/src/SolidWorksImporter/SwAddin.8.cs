@@ -80,7 +80,6 @@ namespace SolidWorksImporter
                     IwTArray<string> chunkNames = new IwTArray<string>();
                     object stream = modDoc.IGet3rdPartyStorage(streamName, false);
 
-                    modDoc.IRelease3rdPartyStorage(streamName);
                     chunkNames.Add(streamName);
 
 
@@ -119,11 +118,10 @@ namespace SolidWorksImporter
 
                                 object subsequentStreams = modDoc.IGet3rdPartyStorage(newName, false);
 
-                                // Each storage is released straight after it is fetched, and the
-                                // returned object is still read afterwards. The probe name is
+                                // Each storage is released in the finally block once the data has
+                                // been read. The probe name is
                                 // added to chunkNames even when no storage exists, so the list
                                 // always ends with one name that has no data.
-                                modDoc.IRelease3rdPartyStorage(newName);
                                 chunkNames.Add(newName);
                                 if (subsequentStreams == null)
                                     break;
@@ -161,6 +159,9 @@ namespace SolidWorksImporter
                     }
                     finally
                     {
+                        for (int i = 0; i < chunkNames.Size; i++)
+                            modDoc.IRelease3rdPartyStorage(chunkNames[i]);
+
                         // force release unmanaged memory
                         GCSettings.LargeObjectHeapCompactionMode = GCLargeObjectHeapCompactionMode.CompactOnce;
                         GC.Collect();
