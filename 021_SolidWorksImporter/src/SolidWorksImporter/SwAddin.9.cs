@@ -452,9 +452,10 @@ namespace SolidWorksImporter
         public bool CreateByDrawingOnPlane()
         {
             VPGASubDObject subd = null;
-            // UI is not suppressed here; the subd is used without a null check, so a failed
-            // initialisation will throw below.
+            // UI is not suppressed here; a failed initialisation returns false.
             InitializePrimitive(out subd, DisplayMode.Surface, false);
+            if (subd == null)
+                return false;
 
             SketchPage.UpdateUI(false, true, false);
             SketchPage.SetDrawEdgesOnPlane(subd);
