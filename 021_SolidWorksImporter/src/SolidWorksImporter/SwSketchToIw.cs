@@ -343,19 +343,20 @@ namespace SolidWorksImporter
 								// added twice, and the first sample closes the ring, so the output
 								// is pairs as OrderPoints expects. For example, 3 samples a,b,c
 								// give a,b,b,c,c,a.
+								int ringStart = topLevelPoints.Size;
 								for (int i = 0; i < quadSizeScale; ++i)
 								{
 									double location = ((double)i / quadSizeScale) * t;
 									double[] mathPt1 = (double[])c.Evaluate2(location, 0);
 									IwVector3d newPt = new IwVector3d(mathPt1[0], mathPt1[1], mathPt1[2]);
-									if (topLevelPoints.Size > 0)
+									if (topLevelPoints.Size > ringStart)
 									{
 										topLevelPoints.Add(newPt);
 									}
 									topLevelPoints.Add(newPt);
 									if (i == (quadSizeScale - 1))
 									{
-										topLevelPoints.Add(topLevelPoints[0]);
+										topLevelPoints.Add(topLevelPoints[ringStart]);
 									}
 								}
 							}
@@ -374,7 +375,7 @@ namespace SolidWorksImporter
 								topLevelPoints.Add(start);
 								for (int i = 1; i < quadSizeScale; ++i)
 								{
-									double location = ((double)i / quadSizeScale) * t;
+									double location = min + ((double)i / quadSizeScale) * t;
 									double[] mathPt1 = (double[])c.Evaluate2(location, 0);
 									IwVector3d newPt = new IwVector3d(mathPt1[0], mathPt1[1], mathPt1[2]);
 									topLevelPoints.Add(newPt);
@@ -386,19 +387,20 @@ namespace SolidWorksImporter
 						case swCurveTypes_e.ELLIPSE_TYPE:
 							if (rawStart == null)
 							{           // No start/stop vertices, we are closed
+								int ringStart = topLevelPoints.Size;
 								for (int i = 0; i < quadSizeScale; ++i)
 								{
 									double location = ((double)i / quadSizeScale) * t;
 									double[] mathPt1 = (double[])c.Evaluate2(location, 0);
 									IwVector3d newPt = new IwVector3d(mathPt1[0], mathPt1[1], mathPt1[2]);
-									if (topLevelPoints.Size > 0)
+									if (topLevelPoints.Size > ringStart)
 									{
 										topLevelPoints.Add(newPt);
 									}
 									topLevelPoints.Add(newPt);
 									if (i == (quadSizeScale - 1))
 									{
-										topLevelPoints.Add(topLevelPoints[0]);
+										topLevelPoints.Add(topLevelPoints[ringStart]);
 									}
 								}
 							}
@@ -412,7 +414,7 @@ namespace SolidWorksImporter
 								topLevelPoints.Add(start);
 								for (int i = 1; i < quadSizeScale; ++i)
 								{
-									double location = ((double)i / quadSizeScale) * t;
+									double location = min + ((double)i / quadSizeScale) * t;
 									double[] mathPt1 = (double[])c.Evaluate2(location, 0);
 									IwVector3d newPt = new IwVector3d(mathPt1[0], mathPt1[1], mathPt1[2]);
 									topLevelPoints.Add(newPt);
