@@ -154,7 +154,7 @@ namespace SolidWorksImporter
                     // If modifying in-place, this whole portion is skipped
                     modDoc.Extension.SelectByID2("Front Plane", "PLANE", 0.0, 0.0, 0.0, false, 0, null, (int)swSelectOption_e.swSelectOptionDefault);
                     Feature feat = (Feature)swSelMgr.GetSelectedObject6(1, -1);
-                    RefPlane baseFeat = (RefPlane)feat.GetSpecificFeature2();
+                    RefPlane baseFeat = feat != null ? (RefPlane)feat.GetSpecificFeature2() : null;
                     Component2 component;
                     assemDoc.InsertNewVirtualPart(baseFeat, out component);
 
@@ -349,7 +349,7 @@ namespace SolidWorksImporter
                 
                 // Faces are compared by reference, so an equal but separate face object does not
                 // match.
-                if (otherFace != null && (object)otherFace == (object)face)
+                if (otherFace != null && (object)otherFace == (object)face && i < subD.NewTagMap.BackFaceTags.Size)
                 {
                     BackwardsFaceTagging ft = subD.NewTagMap.BackFaceTags[i];
                     if (ft != null)
