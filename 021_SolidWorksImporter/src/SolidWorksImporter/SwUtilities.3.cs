@@ -105,6 +105,7 @@ namespace SolidWorksImporter
 
             IwTArray<string> constraintPersistAry = new IwTArray<string>();
 
+            if (subObject != null)
             foreach (Teltazo.SolidsSharp.Polygon.BrepConstraintAttribute iter in subObject.SubDExec.GetAllBrepConstraints())
             {
                 // Constraints with no tag have nothing to resolve and are left out; AddUnique
