@@ -71,6 +71,8 @@ namespace SolidWorksImporter
             ModelDoc2 edittedDoc = GetAssemModDoc();
             if (edittedDoc != null)
                 modDoc = edittedDoc;
+            if (modDoc == null)
+                return surfaces;
 
             SelectionMgr selMgr = modDoc.SelectionManager;
 
@@ -447,8 +449,9 @@ namespace SolidWorksImporter
                     string compName = comp.Name2;
 
                     ModelDoc2 compDoc = comp.GetModelDoc2();
-                    // Every top-level component is assumed to have a loaded model document; a
-                    // suppressed or lightweight one would give null here.
+                    // A suppressed or lightweight component gives null here and is skipped.
+                    if (compDoc == null)
+                        continue;
                     swDocumentTypes_e type = (swDocumentTypes_e)((IModelDoc2)compDoc).GetType();
                     if (type == swDocumentTypes_e.swDocPART)
                     {
@@ -567,9 +570,9 @@ namespace SolidWorksImporter
 
                     IwVector3d origin, xDir, yDir;
                     GetComponentNodePlacement(comp, out origin, out xDir, out yDir);
-                    // The arguments are passed in the order y, origin, x, which differs from the
-                    // origin, x, y order used in GetPartTransformFromAssembly.
-                    return new IwAxis2Placement(yDir, origin, xDir);
+                    // The arguments are passed in the order origin, x, y, the same order used in
+                    // GetPartTransformFromAssembly.
+                    return new IwAxis2Placement(origin, xDir, yDir);
                 }
             }
             // Without a part or an active assembly the identity frame at the origin is returned.
