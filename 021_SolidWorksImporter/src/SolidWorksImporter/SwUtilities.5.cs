@@ -108,14 +108,14 @@ namespace SolidWorksImporter
                 object aY = (object)null;
                 object scale = (object)null;
                 double aScale = 0.0;
-                // GetData2 fills the origin, X axis, Y axis and a fourth vector. That fourth
-                // vector is used below as the plane normal.
+                // GetData2 fills the X axis, Y axis, Z axis and the translation. The Z axis is
+                // used below as the plane normal and the translation as the origin.
                 transform.GetData2(ref vector, ref aX, ref aY, ref scale, ref aScale);
 
-                MathVector origin = vector as MathVector;
-                MathVector xVect = aX as MathVector;
-                MathVector yVect = aY as MathVector;
-                MathVector zVect = scale as MathVector;
+                MathVector origin = scale as MathVector;
+                MathVector xVect = vector as MathVector;
+                MathVector yVect = aX as MathVector;
+                MathVector zVect = aY as MathVector;
 
                 double[] v = origin.ArrayData;
                 Teltazo.SolidsSharp.Core.IwVector3d pt = new Teltazo.SolidsSharp.Core.IwVector3d(v[0], v[1], v[2]);
@@ -202,7 +202,7 @@ namespace SolidWorksImporter
             for(int i = 0;i <NumFacets;i++)
             {
                 Face2 myCheckFace = (Face2)tess.IGetFacetFace2(i);
-                for (int j = 0; j < NumFacets; j++)
+                for (int j = i; j < i + 1; j++)
                 {
                     Teltazo.SolidsSharp.Core.IwTArray<IwPolyVertex> pVertices = new IwTArray<IwPolyVertex>();
 
