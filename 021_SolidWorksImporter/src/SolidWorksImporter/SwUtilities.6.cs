@@ -24,20 +24,23 @@ namespace SolidWorksImporter
 			}
 
 
-			// Both casts try Feature, so a Sketch passed in, as GetSWSketchData does for sketch
-			// selections, comes back null and the method returns null.
+			// A Feature or a Sketch may be passed in, as GetSWSketchData does for sketch
+			// selections; anything else returns null.
+			SolidWorks.Interop.sldworks.Sketch sketch = null;
 			SolidWorks.Interop.sldworks.Feature swSketch = sketchObj as SolidWorks.Interop.sldworks.Feature;
 			if (swSketch == null)
 			{
-				swSketch = sketchObj as SolidWorks.Interop.sldworks.Feature;
-				if (swSketch == null)
+				sketch = sketchObj as SolidWorks.Interop.sldworks.Sketch;
+				if (sketch == null)
 				{
 					return null;
 				}
 			}
-
-			// get the sketch, because it has feature data associated with it
-			SolidWorks.Interop.sldworks.Sketch sketch = swSketch.GetSpecificFeature2();
+			else
+			{
+				// get the sketch, because it has feature data associated with it
+				sketch = swSketch.GetSpecificFeature2();
+			}
 
 
 			SolidWorks.Interop.sldworks.MathTransform mathTransform = sketch.ModelToSketchTransform;
