@@ -148,11 +148,11 @@ namespace SolidWorksImporter
         			IwCurve upCurve2 = pair.Value;
         			int vertKeyToSearch = pair.Key;
         			IwEdge lastEdge = subd.SubDExec.ConstraintBrep.GetEdgeFromID(vertKeyToSearch);
-        			// The entry is added before the null check on lastEdge.
+        			// The entry is added only when lastEdge exists.
         			IwEdge upEdge = upCurve2.Owner as IwEdge;
         
         			// add the ids as we find them so we are aggregating all the ids from all the constraints at once.
-        			if(!edgeIDToID.ContainsKey(lastEdge.UniqueId))
+        			if(lastEdge != null && !edgeIDToID.ContainsKey(lastEdge.UniqueId))
         				edgeIDToID.Add(lastEdge.UniqueId, upEdge.UniqueId);
         
         			if(lastEdge != null)
@@ -418,8 +418,9 @@ namespace SolidWorksImporter
                                     var innerDoc = component2.GetModelDoc2() as ModelDoc2;
                                     // need to check both here since when using external references,
                                     // the GetModelDoc2 for innerDoc will return null.
-                                    if(innerDoc.GetPathName() == begPartModelDoc.GetPathName() ||
-                                        innerDoc == begPartModelDoc)
+                                    if(innerDoc != null && begPartModelDoc != null &&
+                                        (innerDoc.GetPathName() == begPartModelDoc.GetPathName() ||
+                                        innerDoc == begPartModelDoc))
                                     {
                                         curModDoc = innerDoc;
                                     }
@@ -454,6 +455,8 @@ namespace SolidWorksImporter
                                         var keyString = GetIDStringForFace(curModDoc, swFace, "Surface;");
 
                                         mySwSurfaceData = GetSurfaceDataFromFace(curModDoc, swFace, id, keyString, updateSurface, out bool alreadyProcessed);
+                                        if(mySwSurfaceData == null)
+                                            continue;
                                         if(!mySwSurfaceData.m_bAlreadyProcessed)
                                         {
                                             mySwSurfaceData.CreateSurfaceFromData(false);
