@@ -532,10 +532,12 @@ namespace SolidWorksImporter
 
                         curveOrientations.RotateArray(curveOrientations.Size - curveLoopCounts[0]);
 
-                        //needs to be first
-                        loopIscyclic.RotateArray(nonInnerIndex );
+                        basePoints.RotateArray(basePoints.Size - curveLoopCounts[0]);
 
-                        cond = !loopIscyclic[nonInnerIndex];
+                        //needs to be first
+                        loopIscyclic.RotateArray(loopIscyclic.Size - 1);
+
+                        cond = !loopIscyclic[0];
 
                     }
                 }
