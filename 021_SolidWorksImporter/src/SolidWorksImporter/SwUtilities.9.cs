@@ -141,13 +141,13 @@ namespace SolidWorksImporter
 
         // When nothing is gathered, the user is prompted and the filter is set so that the next
         // pick is routed back for constraint curves.
-        if (!success)
+        if (curves.Size == 0)
         {                        
         SubdivisionEditor.Addin.SketchPage.SubdCreationPropertyPage.SetMessage3("Please Pick a Curve/Sketch in the Feature Tree or in the Viewport.", 4,1, "Action Required");
         DocumentEventHandler.SelectionFilter = CmdSelectionFilter.CurvesForConstraint;
     }
        
-        success = true;
+        success = curves.Size > 0;
         }
 
     
@@ -156,7 +156,7 @@ namespace SolidWorksImporter
     {
         // The sketch's X and Y axes and its origin define the placement. Z and the scale factor
         // are read but not passed on.
-        MathTransform sketchTransform = sketch.ModelToSketchTransform;
+        MathTransform sketchTransform = sketch.ModelToSketchTransform.Inverse() as MathTransform;
 
         object SketchX = null;
         object SketchY = null;
@@ -587,6 +587,7 @@ namespace SolidWorksImporter
 
                         if (asmModDoc != null)
                         {
+                            assemCompId = "Assembly;";
                             Component2 comp = objComp as Component2;
                             if (comp != null)
                             {
