@@ -86,9 +86,9 @@ namespace SolidWorksImporter
 				case SWC.swLengthUnit_e.swMIL:
 					result = System.Math.Round(value * 39370.07874015748, sigFigs);
 					break;
-				// Micro-inches return the metre value unchanged, with no scaling.
+				// Micro-inches are scaled by the number of micro-inches per metre.
 				case SWC.swLengthUnit_e.swUIN:
-					result = System.Math.Round(value, sigFigs);
+					result = System.Math.Round(value * 39370078.74015748, sigFigs);
 					break;
 				default:
 					result = 0.0;
@@ -142,7 +142,7 @@ namespace SolidWorksImporter
 					result = System.Math.Round(value / 39370.07874015748, sigFigs);
 					break;
 				case SWC.swLengthUnit_e.swUIN:
-					result = System.Math.Round(value, sigFigs);
+					result = System.Math.Round(value / 39370078.74015748, sigFigs);
 					break;
 				default:
 					result = 0.0;
