@@ -227,6 +227,10 @@ namespace SolidWorksImporter
                 if (kvp.Value.Tag != null)
                 {
                     kvp.Value.Tag.swID = kvp.Key.swID;
+                    if (!matchingCenters.ContainsKey(kvp.Value.Tag.Center))
+                    {
+                        matchingCenters.Add(kvp.Value.Tag.Center, kvp.Key.swID);
+                    }
                 }
                 if (!matchingCenters.ContainsKey(kvp.Key.Center))
                 {
@@ -316,6 +320,7 @@ namespace SolidWorksImporter
 
                     brepTags.Edges.Add(ie);
                     brepTags.BackEdgeTags.Add(bet);
+                    edgeIndex = brepTags.BackEdgeTags.Size - 1;
                 }
                 brepTags.BackEdgeTags[edgeIndex].ControlIDs.UnionWith(tag.ControlIDs);
             }
