@@ -435,7 +435,10 @@ namespace SolidWorksImporter
         {
             // Removing an equal delegate built from the same target and method detaches the
             // handler that InitControls added.
-            TransGizmo.UpdateTransformGizmoEvent -= new TransformGizmo.UpdateTransformGizmoCallback(UpdateCallback);
+            TransformGizmo trnGiz = TransGizmo;
+            if (trnGiz != null)
+                trnGiz.UpdateTransformGizmoEvent -= new TransformGizmo.UpdateTransformGizmoCallback(UpdateCallback);
+            base.OnFormClosing(e);
         }
 
         #region ValueChanged
