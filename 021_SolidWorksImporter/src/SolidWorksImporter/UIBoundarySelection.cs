@@ -137,6 +137,8 @@ namespace SolidWorksImporter
             EnableBoundaryCommands();
 
             BoundaryListView.Items.Clear();
+            if (BoundaryToIdMap == null)
+                return;
 
             // The list is rebuilt from the map in its enumeration order. Each item's Tag holds the
             // group ID, which the check, select and rename handlers read back with a cast to int.
@@ -278,9 +280,10 @@ namespace SolidWorksImporter
         {
             var subd = Subd;
 
-            // When the current selection is not a face selection, both face-group commands are
-            // disabled and moved behind their tooltip overlays.
-            if (!(subd.SubDExec.CurrentSelection is PolyFaceSelection))
+            // When there is no subdivision object or the current selection is not a face
+            // selection, both face-group commands are disabled and moved behind their tooltip
+            // overlays.
+            if (subd == null || !(subd.SubDExec.CurrentSelection is PolyFaceSelection))
             {
                 DefineBoundaryRButton.Enabled = false;
                 ClearSelectedBoundaryButton.Enabled = false;
