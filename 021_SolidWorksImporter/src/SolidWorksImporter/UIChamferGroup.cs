@@ -29,7 +29,8 @@ namespace SolidWorksImporter
 
 			// Subscribed after InitControls, so the initial fill of the box raises no callback
 			// here.
-			ChamferMode.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(this.ChamferMode_PropertyChanged);
+			if (ChamferMode != null)
+				ChamferMode.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(this.ChamferMode_PropertyChanged);
 		}
 
 		private System.ComponentModel.IContainer components;
