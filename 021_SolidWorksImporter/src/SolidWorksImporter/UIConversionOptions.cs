@@ -259,23 +259,25 @@ namespace SolidWorksImporter
             }
             else
             {
+                VPGASubDObject subD = Global.CurrentEditingObject as VPGASubDObject;
+                var savedLevels = subD != null ? subD.SubDExec.SavedManualSubdivisionLevels : 0;
+                var savedFinerLevels = subD != null ? subD.SubDExec.SavedManualFinerSubdivisionLevels : 0;
+
                 subdivisionLevelsBox.Value = 2;
                 finerSubdivisionLevelsBox.Value = 2;
-
-                VPGASubDObject subD = Global.CurrentEditingObject as VPGASubDObject;
 
                 if(subD != null)
                 {
                     // A saved value of 0 counts as "never set", so the box keeps the default of 2.
                     // A user who saved 0 on purpose gets 2 back.
-                    if(subD.SubDExec.SavedManualSubdivisionLevels > 0)
+                    if(savedLevels > 0)
                     {
-                        subdivisionLevelsBox.Value = subD.SubDExec.SavedManualSubdivisionLevels;
+                        subdivisionLevelsBox.Value = savedLevels;
                     }
 
-                    if(subD.SubDExec.SavedManualFinerSubdivisionLevels > 0)
+                    if(savedFinerLevels > 0)
                     {
-                        finerSubdivisionLevelsBox.Value = subD.SubDExec.SavedManualFinerSubdivisionLevels;
+                        finerSubdivisionLevelsBox.Value = savedFinerLevels;
                     }
                 }
             }
