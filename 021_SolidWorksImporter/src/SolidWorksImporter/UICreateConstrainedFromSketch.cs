@@ -275,8 +275,9 @@ namespace SolidWorksImporter
                 int iEnd = iStart + stepIndex - 1;
 
                 IwEdge edge = edges[index];
-                IwVertex start = edge.StartVertex;
-                IwVertex end = edge.EndVertex;
+                bool isReversed = edgeUses[index].Orientation == IwOrientationType.Reversed;
+                IwVertex start = isReversed ? edge.EndVertex : edge.StartVertex;
+                IwVertex end = isReversed ? edge.StartVertex : edge.EndVertex;
 
                 BrepConstraintAttribute Econstraint = cachedAttr[edge];
                 BrepConstraintAttribute stVertconstraint = cachedAttr[start];
