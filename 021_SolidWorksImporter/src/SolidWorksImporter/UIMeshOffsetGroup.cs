@@ -36,7 +36,8 @@ namespace SolidWorksImporter
 
 			InitControls();
 
-			((BaseObject)MeshOffsetMode).PropertyChanged += MeshOffsetMode_PropertyChanged;
+			if (MeshOffsetMode != null)
+				((BaseObject)MeshOffsetMode).PropertyChanged += MeshOffsetMode_PropertyChanged;
 		}
 
 		private void MeshOffsetMode_PropertyChanged(object sender, PropertyChangedEventArgs e)
