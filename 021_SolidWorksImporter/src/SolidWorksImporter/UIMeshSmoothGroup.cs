@@ -24,7 +24,10 @@ namespace SolidWorksImporter
             // the command.
             InitControls();
 
-            MeshSmoothMode.PropertyChanged += MeshSmoothMode_PropertyChanged;
+            if (MeshSmoothMode != null)
+            {
+                MeshSmoothMode.PropertyChanged += MeshSmoothMode_PropertyChanged;
+            }
         }
 
         #endregion
