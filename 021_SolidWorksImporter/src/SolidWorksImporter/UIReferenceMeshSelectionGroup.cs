@@ -42,6 +42,7 @@ namespace SolidWorksImporter
 
         protected override void OnHandleCreated(EventArgs e)
         {
+            base.OnHandleCreated(e);
             VPGASubObjectSelectionCmdMode mode = Teltazo.VPGATopLevelObjects.Global.GetSelectionCmdMode();
             if (mode != null)
             {
@@ -54,7 +55,8 @@ namespace SolidWorksImporter
 
         protected override void OnVisibleChanged(EventArgs e)
         {
-            if (!this.Visible)
+            base.OnVisibleChanged(e);
+            if (this.Visible)
             {
                 VPGASubObjectSelectionCmdMode mode = Teltazo.VPGATopLevelObjects.Global.GetSelectionCmdMode();
                 if (mode != null)
@@ -167,11 +169,11 @@ namespace SolidWorksImporter
                 // The old mesh is disposed before its replacement is assigned, so nothing should
                 // use the previous mesh instance after this point.
                 MeshObj.meshExecutive.Mesh = mesh;
-                // Only the first SubD object with non-null reference geometry gets the restored
-                // mesh, because of the break below. Other objects keep whatever mesh they held.
+                // Only the SubD object whose reference geometry is this mesh object gets the
+                // restored mesh. Other objects keep whatever mesh they held.
                 foreach (VPGASubDObject subdObj in Teltazo.VPGATopLevelObjects.Global.OpenContext.GraphicObjContainer.Children)
                 {
-                    if (subdObj.ReferenceGeometry != null)
+                    if ((object)subdObj.ReferenceGeometry == (object)MeshObj)
                     {
                         (subdObj.SubDExec.ReferenceGeometry as IwMeshClassReferenceGeometryContainer).SetMesh(mesh);
                         break;
@@ -557,7 +559,7 @@ namespace SolidWorksImporter
                 }
             }
 
-            iSelCount = MeshObj.AbsExecutive.CurrentSelection.GetSelectedIds().Size;
+            iSelCount = MeshObj.AbsExecutive.CurrentSelection == null ? 0 : MeshObj.AbsExecutive.CurrentSelection.GetSelectedIds().Size;
 
             if (selMode == SubObjectType.eEdge)
             {
