@@ -108,7 +108,7 @@ namespace SolidWorksImporter
             if (m_InInit)
                 return;
             var radio = sender as RadioButton;
-            if (radio == normalSnapRadio)
+            if (radio == normalSnapRadio && radio.Checked)
             {
                 Subd.SubDExec.ReferenceGeometrySnapType = SnappingTypes.Normal;
                 SubdivisionEditor.Addin.ExecuteCommand(CommandLabels.NormalSnap);
@@ -121,7 +121,7 @@ namespace SolidWorksImporter
             if (m_InInit)
                 return;
             var radio = sender as RadioButton;
-            if (radio == closestSnapRadio)
+            if (radio == closestSnapRadio && radio.Checked)
             {
                 Subd.SubDExec.ReferenceGeometrySnapType = SnappingTypes.Closest;
                 SubdivisionEditor.Addin.ExecuteCommand(CommandLabels.ClosestSnap);
@@ -145,8 +145,10 @@ namespace SolidWorksImporter
             var checkBox = sender as CheckBox;
             if (checkBox == constrainToMeshCheckBox)
             {
-                // Unlike the other handlers, this one has no null check on the current object.
+                // Nothing is set when the current object is not a SubD.
                 VPGASubDObject subd = Global.CurrentEditingObject as VPGASubDObject;
+                if (subd == null)
+                    return;
                 if (checkBox.Checked)
                 {
                     subd.SubDExec.IsConstrainedToReferenceGeometry = true;
@@ -168,6 +170,8 @@ namespace SolidWorksImporter
             if (m_InInit)
                 return;
             var checkBox = sender as CheckBox;
+            if (Subd == null)
+                return;
             foreach (AbsGraphicsCacheMesh mesh in Subd.GraphicCache.MeshCaches)
             {
                 mesh.DrawOverReferenceGeom = !checkBox.Checked;
