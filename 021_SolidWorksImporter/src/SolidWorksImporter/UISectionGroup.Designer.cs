@@ -66,8 +66,11 @@ namespace SolidWorksImporter
 
         protected override void OnFormClosing(System.Windows.Forms.FormClosingEventArgs e)
         {
-            SelectionMode.ShowSections = false;
-            SelectionMode.ShowSectionCutaway = false;
+            if (SelectionMode != null)
+            {
+                SelectionMode.ShowSections = false;
+                SelectionMode.ShowSectionCutaway = false;
+            }
 
             base.OnFormClosing(e);
         }
@@ -121,7 +124,10 @@ namespace SolidWorksImporter
 
             if ((xCheck.Checked == yCheck.Checked) != zCheck.Checked)
                 if (SelectionMode != null)
+                {
                     zCheck.Checked = true;
+                    SelectionMode.SectionZAxis = true;
+                }
 
             this.m_inEnable = false;
         }
