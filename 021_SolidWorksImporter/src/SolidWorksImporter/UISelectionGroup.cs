@@ -615,6 +615,11 @@ namespace SolidWorksImporter
     			s_lastNumSelected = selectionCount;
     			s_lastType = Subd.SubDExec.CurrentSelection.SelectionType;
             }
+            else
+            {
+                s_lastNumSelected = -1;
+                s_lastType = TopologyType.NONE;
+            }
 
             StringBuilder message = new StringBuilder();
             message.Append(selectionCount);
