@@ -135,6 +135,10 @@ namespace SolidWorksImporter
         private void addSelectionSetButton_Click(object sender, EventArgs e)
         {
             var geom = Global.CurrentEditingObject;
+            if (geom == null)
+            {
+                return;
+            }
             var curSel = geom.AbsExecutive.CurrentSelection;
 
             if (curSel != null && curSel.GetSelectedObjects().Size > 0)
@@ -317,12 +321,14 @@ namespace SolidWorksImporter
                     var selSet = obj.AbsExecutive.SelectionSets[i];
                     if (selSet.NodeNumber == selSetId)
                     {
-                        ApplyLOD(selSet);
                         // Visibility follows the item's check box before the selection command is
                         // sent.
                         selSet.IsVisible = item.Checked;
+                        var lodSel = selSet.Copy();
+                        lodSel.IsVisible = item.Checked;
+                        ApplyLOD(lodSel);
 
-                        SelectionCmd newCmd = new SelectionCmd(obj.AbsExecutive, selSet);
+                        SelectionCmd newCmd = new SelectionCmd(obj.AbsExecutive, lodSel);
                         newCmd.Send();
 
                         if (selSet.GetSelectionCount() > 0)
@@ -345,13 +351,13 @@ namespace SolidWorksImporter
         }
 
         /// <summary>
-        /// In level-of-detail mode, swaps each base face id in a poly selection for the ids of its
+        /// In level-of-detail mode, swaps each base face id in a poly face selection for the ids of its
         /// level-of-detail faces. The selection is left unchanged when the mapping yields no ids,
         /// so a set never ends up emptied by this step.
         /// </summary>
         private void ApplyLOD(AbstractTopologySelection sel)
         {
-            if (sel is AbstractPolySelection)
+            if (sel is PolyFaceSelection)
             {
                 var mode = SelectionMode as VPGALevelOfDetailCmdMode;
                 if (mode != null)
@@ -687,11 +693,11 @@ namespace SolidWorksImporter
             {
                 meshObj = obj as VPGAMeshObject;
 
-                // The foreach casts each child to VPGASubDObject, so a child of another type
-                // throws an InvalidCastException here.
-                foreach (VPGASubDObject child in Global.OpenContext.GraphicObjContainer.Children)
+                // Children that are not VPGASubDObject are skipped.
+                foreach (object childObj in Global.OpenContext.GraphicObjContainer.Children)
                 {
-                    if (child.ReferenceGeometry == meshObj)
+                    VPGASubDObject child = childObj as VPGASubDObject;
+                    if (child != null && child.ReferenceGeometry == meshObj)
                     {
                         subDObj = child;
                         break;
