@@ -33,7 +33,10 @@ namespace SolidWorksImporter
             InitControls();
             this.BackColor = SubdivisionEditor.Addin.backColor;
             // Keeps the box in step when DesiredAngle is changed on the command from elsewhere.
-            SetAngleMode.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(SetAngleMode_PropertyChanged);
+            if (SetAngleMode != null)
+            {
+                SetAngleMode.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(SetAngleMode_PropertyChanged);
+            }
         }
 
         void SetAngleMode_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
