@@ -60,8 +60,7 @@ namespace SolidWorksImporter
             this.InitializeComponent();
             this.InitControls();
             this.BackColor = SubdivisionEditor.Addin.backColor;
-            // The handler is attached to a static event and is not detached in Dispose, so the
-            // mode keeps this control reachable after it is closed.
+            // The handler is attached to a static event and is detached again in Dispose.
             SetLengthMode.PropertyChanged += this.SetLengthMode_PropertyChanged;
         }
 
@@ -165,6 +164,10 @@ namespace SolidWorksImporter
         /// <param name="disposing">true if managed resources should be disposed; otherwise, false.</param>
         protected override void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                SetLengthMode.PropertyChanged -= this.SetLengthMode_PropertyChanged;
+            }
             if (disposing && (components != null))
             {
                 components.Dispose();
