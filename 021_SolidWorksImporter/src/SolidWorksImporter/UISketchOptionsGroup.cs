@@ -202,9 +202,9 @@ namespace SolidWorksImporter
         //----------------------------------------------------------------------
         private void segmentDensity_ValueChanged(object sender, EventArgs e)
         {
-            // Density is read as an integer, even though the box allows steps of 0.25 and a
+            // Density is read as a fractional value, matching the box's steps of 0.25 and its
             // minimum of 0.5.
-            m_quadSizeScale = GetIntegerFromNumberBox(this.segmentDensity);
+            m_quadSizeScale = (double)this.segmentDensity.Value;
             UpdatePrimitive(true);
         }
         //----------------------------------------------------------------------
@@ -532,13 +532,14 @@ namespace SolidWorksImporter
                     // When the offset vector is mainly along Z it is negated before the normal
                     // test. The new face is then flipped whenever its normal points along the
                     // offset.
+                    IwVector3d offsetCheck = m_SketchData.m_OffsetVector;
                     if (Math.Abs(m_SketchData.m_OffsetVector.z) > Math.Abs(m_SketchData.m_OffsetVector.x) &&
                         Math.Abs(m_SketchData.m_OffsetVector.z) > Math.Abs(m_SketchData.m_OffsetVector.y))
                     {
-                        m_SketchData.m_OffsetVector = -m_SketchData.m_OffsetVector;
+                        offsetCheck = -offsetCheck;
                     }
 
-                    if (normCheck.Dot(m_SketchData.m_OffsetVector) > 0)
+                    if (normCheck.Dot(offsetCheck) > 0)
                     {
                         newFace.ReverseOrientation();
                     }
