@@ -117,7 +117,7 @@ namespace SolidWorksImporter
               {
                 IwEdge wire = subd.SubDExec.ConstraintBrep.GetEdgeFromID(id);
                 // Only wire edges are deleted. Other edges with a listed ID are left in place.
-                if (wire.IsWire())
+                if (wire != null && wire.IsWire())
                 {
                   subd.SubDExec.ConstraintBrep.DeleteWireEdgeSimple(wire);
                   changed = true;
