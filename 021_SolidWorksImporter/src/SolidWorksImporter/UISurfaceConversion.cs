@@ -162,6 +162,8 @@ namespace SolidWorksImporter
             m_subD.SubDExec.ControlMesh = control;
          }
 
+         CreateIwSurfacesFromSwSurfaceData();
+
          if (m_surfData != null)
          {
             // Faces are copied into the installed mesh, so filling it after installing it still
@@ -692,8 +694,8 @@ namespace SolidWorksImporter
                   curVKnots[arraycount] *= VScale;
                }
 
-               // Grid size is the expanded knot count less order + 1. For example, nine expanded
-               // knots at order 4 give 4 columns.
+               // GetCanonical gives the degree, so grid size is the expanded knot count less
+               // degree + 1. For example, nine expanded knots at degree 3 give 5 columns.
                sCount -= trueUOrder + 1;
                tCount -= trueVOrder + 1;
 
