@@ -59,8 +59,10 @@ namespace SolidWorksImporter
             LoadComboBoxes();
             InitControls();
 
-            (TaperMode as BaseObject).PropertyChanged +=
-                new System.ComponentModel.PropertyChangedEventHandler(TaperMode_PropertyChanged);
+            BaseObject taperObject = TaperMode as BaseObject;
+            if (taperObject != null)
+                taperObject.PropertyChanged +=
+                    new System.ComponentModel.PropertyChangedEventHandler(TaperMode_PropertyChanged);
         }
 
         /// <summary>
@@ -119,12 +121,14 @@ namespace SolidWorksImporter
         /// </summary>
         private void LoadComboBoxes()
         {
+            m_init = true;
+
             // Curve type
             curveTypeCombo.Items.Clear();
             string[] curveTypeNames = Enum.GetNames(typeof(IwTaperCurveType));
             curveTypeCombo.Items.AddRange(curveTypeNames);
-            // Picking the first item fires SelectedIndexChanged; m_init is still false here, so
-            // the handler reads TaperMode and writes the first enum value to it.
+            // Picking the first item fires SelectedIndexChanged; m_init is set here, so the
+            // handler leaves the command untouched.
             curveTypeCombo.SelectedItem = curveTypeNames[0];
 
             // Taper axis
@@ -132,10 +136,13 @@ namespace SolidWorksImporter
             string[] axisNames = Enum.GetNames(typeof(IwTaperAxisToggle));
             directionCombo.Items.AddRange(axisNames);
             directionCombo.SelectedItem = axisNames[0];
+
+            m_init = false;
         }
 
         /// <summary>
-        /// Copies the command's current values into the number boxes and sets their limits. Nothing
+        /// Copies the command's current values into the number boxes and combo boxes and sets the
+        /// number box limits. Nothing
         /// is set up and no tool tips are attached when no taper command is active.
         /// </summary>
         private void InitControls()
@@ -158,6 +165,9 @@ namespace SolidWorksImporter
                 curveStrengthNumberBox.Minimum = -360;
                 curveStrengthNumberBox.Maximum = 360;
                 curveStrengthNumberBox.Value = (decimal)taperMode.TaperCurveStrength;
+
+                curveTypeCombo.SelectedIndex = (int)taperMode.TaperCurveType;
+                directionCombo.SelectedIndex = (int)taperMode.TaperDirection;
 
                 m_init = false;
 
