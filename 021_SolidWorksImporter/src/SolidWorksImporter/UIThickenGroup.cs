@@ -28,9 +28,9 @@ namespace SolidWorksImporter
         }
 
         /// <summary>
-        /// The distance is shown as DistanceInUnits with no unit conversion and no guard flag, so
-        /// setting the box calls thickenNumberBox_ValueChanged, which converts it and writes it
-        /// back to the command.
+        /// The distance is converted from universal units to dialog units before it is shown, with no
+        /// guard flag, so setting the box calls thickenNumberBox_ValueChanged, which converts it and
+        /// writes it back to the command.
         /// </summary>
         void ThickenMode_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
@@ -39,7 +39,7 @@ namespace SolidWorksImporter
             {
                 if (e.PropertyName == "ThickenDistance")
                 {
-                    thickenNumberBox.Value = (decimal)thc.ThickenDistance.DistanceInUnits;
+                    thickenNumberBox.Value = (decimal)SwUtilities.IwToSwUnitValConvert(thc.ThickenDistance.InUniversal());
                 }
             }
         }
