@@ -243,7 +243,7 @@ namespace SolidWorksImporter
             bool sameAxis = true;
             try
             {
-                if (TransGizmo != null)
+                if (!m_insideValChanged && TransGizmo != null)
                 {
                     m_insideValChanged = true;
 
@@ -326,8 +326,8 @@ namespace SolidWorksImporter
             // Allowing translation at the same time as rotation.
             m_transAxis = -1;
             // Reset the rotation.
-            rotation.Value = 0;
             m_origRot = 0.0;
+            rotation.Value = 0;
             if (TransGizmo != null)
                 TransGizmo.lockedTotalAngle = 0.0;
 
@@ -531,6 +531,7 @@ namespace SolidWorksImporter
                     yRot.Checked = yRotateChanged;
                     zRot.Checked = zRotateChanged;
 
+                    m_origRot = gizmo.lockedTotalAngle;
                     rotation.Value = (decimal)(gizmo.lockedTotalAngle);
                 }
             }
@@ -565,9 +566,9 @@ namespace SolidWorksImporter
             m_scaleAxis = -1;
 
             // Resetting scale and rotation, when we use the translation.
+            m_origRot = 0;
             scale.Value = 1;
             rotation.Value = 0;
-            m_origRot = 0;
             if (TransGizmo != null)
             {
                 TransGizmo.ResetLastScale();
@@ -775,11 +776,11 @@ namespace SolidWorksImporter
                 zTrans.Value = 0;
             }
 
+            m_origRot = 0.0;
             scale.Value = 1;
             rotation.Value = 0;
 
             m_lastScale = new IwVector3d(1.0, 1.0, 1.0);
-            m_origRot = 0.0;
 
             if (TransGizmo != null)
             {
