@@ -31,6 +31,11 @@ namespace SolidWorksImporter
         bool m_selectZ = false;
 
         /// <summary>
+        /// Set while the boxes are filled from the selection, so those value changes are not applied.
+        /// </summary>
+        bool m_updating = false;
+
+        /// <summary>
         /// m_sigFigs is the precision used for display and is refreshed from the document.
         /// m_editFigs is the precision used while a box has focus and for converting typed values
         /// back.
@@ -243,6 +248,7 @@ namespace SolidWorksImporter
                     lblZ.Text = zR;
 
                     //Show the shared coordinate if the selected extent range is empty
+                    m_updating = true;
                     if (Math.Abs(xRng.Max - xRng.Min) <= 1e-12)
                         nbXVal.Value = (decimal)xMax;
                     else
@@ -257,6 +263,7 @@ namespace SolidWorksImporter
                         nbZVal.Value = (decimal)zMax;
                     else
                         nbZVal.Text = "";
+                    m_updating = false;
 
                 }
             }
@@ -287,9 +294,11 @@ namespace SolidWorksImporter
                     lblY.Text = "[ " + yR + " ]";
                     lblZ.Text = "[ " + zR + " ]";
 
+                    m_updating = true;
                     nbXVal.Value = Convert.ToDecimal(x);
                     nbYVal.Value = Convert.ToDecimal(y);
                     nbZVal.Value = Convert.ToDecimal(z);
+                    m_updating = false;
 
                     if (updateIncrement)
                     {
@@ -602,18 +611,24 @@ namespace SolidWorksImporter
         /// </summary>
         private void nbXVal_ValueChanged(object sender, EventArgs e)
         {
+            if (m_updating)
+                return;
             applyX_Click(null, null);
             UpdateSelection(m_selection);
         }
 
         private void nbYVal_ValueChanged(object sender, EventArgs e)
         {
+            if (m_updating)
+                return;
             applyY_Click(null, null);
             UpdateSelection(m_selection);
         }
 
         private void nbZVal_ValueChanged(object sender, EventArgs e)
         {
+            if (m_updating)
+                return;
             applyZ_Click(null, null);
             UpdateSelection(m_selection);
         }
