@@ -313,7 +313,7 @@ namespace SolidWorksImporter
                     if (Single.TryParse(this.transVal.Value.ToString(), out trans))
                     {
                         Subd.UseTransparency = true;
-                        Subd.Transparency = trans;
+                        Subd.Transparency = 100 - trans;
                     }
                     else
                     {
