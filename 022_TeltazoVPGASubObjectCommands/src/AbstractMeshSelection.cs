@@ -181,7 +181,7 @@ namespace Teltazo.VPGASubObjectCommands
                 {
                     fitNormal.Unitize();
 
-                    var testPoint = points[vertexIDs[0]];
+                    var testPoint = pntsPtr[0];
                     //use medium tol for tight fit
                     var fitTol = 1.0e-06 * (1.0 + testPoint.MaxDimension);
                     double distanceFromPlane = 0.0;
