@@ -163,8 +163,7 @@ namespace Teltazo.SubCommands
 		/// <param name="destination">Copied to this command.</param>
 		public void CopyTo(AbstractSketchingCmd destination)
 		{
-			// CopyTo does not copy the viewport snapping flags, so a copy keeps its own values for
-			// those.
+			// CopyTo copies the viewport snapping flags and tolerances along with the other settings.
 			destination.MakeFaces = MakeFaces;
 			destination.ImplicitQuadCreation = ImplicitQuadCreation;
 			destination.PropigateImplicitQuadCreation = PropigateImplicitQuadCreation;
@@ -174,6 +173,12 @@ namespace Teltazo.SubCommands
 			destination.AngleSnapping = AngleSnapping;
 			destination.AngleSnappingIncrementDeg = AngleSnappingIncrementDeg;
 			destination.ParallelSnapping = ParallelSnapping;
+			destination.ViewportAngleSnapping = ViewportAngleSnapping;
+			destination.ViewportPurpendicularSnapping = ViewportPurpendicularSnapping;
+			destination.ViewportParallelSnapping = ViewportParallelSnapping;
+			destination.ViewportVertexAlignmentSnapping = ViewportVertexAlignmentSnapping;
+			destination.InferenceTolerance = InferenceTolerance;
+			destination.SnappingTolerance = SnappingTolerance;
 			// This repeats the placement copy that base.CopyTo also makes, and the result is the
 			// same.
 			destination.Placement = Placement;

@@ -90,8 +90,8 @@ namespace Teltazo.SubCommands
 			: base(executive)
 		{
 
-			// These are the default values. CopyTo carries the settings across, but not the
-			// tolerances or the viewport snapping flags.
+			// These are the default values. CopyTo carries the settings across, the tolerances and
+			// the viewport snapping flags included.
 			MakeFaces = true;
 			this.ImplicitQuadCreation = true;
 			PropigateImplicitQuadCreation = true;
@@ -116,6 +116,12 @@ namespace Teltazo.SubCommands
 			destination.AngleSnapping = AngleSnapping;
 			destination.AngleSnappingIncrementDeg = AngleSnappingIncrementDeg;
 			destination.ParallelSnapping = ParallelSnapping;
+			destination.ViewportAngleSnapping = ViewportAngleSnapping;
+			destination.ViewportPurpendicularSnapping = ViewportPurpendicularSnapping;
+			destination.ViewportParallelSnapping = ViewportParallelSnapping;
+			destination.ViewportVertexAlignmentSnapping = ViewportVertexAlignmentSnapping;
+			destination.InferenceTolerance = InferenceTolerance;
+			destination.SnappingTolerance = SnappingTolerance;
 			// The settings are copied before the base class copies its own state.
 			destination.Placement = Placement;
 			base.CopyTo(destination);
