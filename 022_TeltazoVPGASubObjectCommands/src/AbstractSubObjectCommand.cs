@@ -363,9 +363,8 @@ namespace Teltazo.VPGASubObjectCommands
                 Parameter parm = parameters[i];
                 string name = paramNames[i];
 
-                // Numbers are formatted with the current culture; for example a double written on
-                // a comma-decimal system becomes 1,5, which would not read back as the same C#
-                // literal.
+                // Ints are formatted with the current culture; doubles are written with the
+                // invariant culture so the script reads back as the same C# literal.
                 if( parm.Value is int)
                     {
                     sb.AppendFormat("newCommand.{0} = {1};", name, (int)parm.Value);
@@ -373,7 +372,7 @@ namespace Teltazo.VPGASubObjectCommands
                     }
                 if( parm.Value is double)
                     {
-                    sb.AppendFormat("newCommand.{0} = {1};", name, (double)parm.Value);
+                    sb.AppendFormat("newCommand.{0} = {1};", name, ((double)parm.Value).ToString("R", System.Globalization.CultureInfo.InvariantCulture));
                     continue;
                     }
                 if(parm.Value is bool )
@@ -393,10 +392,8 @@ namespace Teltazo.VPGASubObjectCommands
                     sb.AppendFormat("newCommand.{0} = {1};", name, a.WriteScriptString());
                     continue;
                     }
-                // This matches only when BaseType's string is exactly "Enum"; a fully qualified
-                // name such as "System.Enum" would not match and would reach the NOT_IMPLEMENTED
-                // throw.
-                if( parm.Value.GetType().BaseType.ToString() == "Enum")
+                // This matches any enum-typed parameter value.
+                if( parm.Value is Enum)
                     {
                     string enumName = parm.Value.GetType().ToString();
                     sb.AppendFormat("newCommand.{0} = {1}.{2};", name, enumName, parm.Value);
