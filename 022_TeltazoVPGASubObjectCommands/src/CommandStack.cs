@@ -82,8 +82,12 @@ public class CommandStack : VPGAGraphManager.Node
         {
             m_currentCommandSaved = m_currentCommandNode.Value;
         }
-        // The flag is set here as well, so the first read after saving repeats the lookup.
-        m_justDeserialized = true;
+        else
+        {
+            m_currentCommandSaved = null;
+        }
+        // The flag is cleared here, so reads after saving keep the live current node.
+        m_justDeserialized = false;
 
         // clean the command stack
         LinkedList<AbstractSubObjectCommand> newCommands = new LinkedList<AbstractSubObjectCommand>();
@@ -111,6 +115,7 @@ public class CommandStack : VPGAGraphManager.Node
         {
             Commands = null;
             Commands = newCommands;
+            m_currentCommandNode = m_currentCommandNode != null ? Commands.Find(m_currentCommandNode.Value) : null;
         }
 
     }
