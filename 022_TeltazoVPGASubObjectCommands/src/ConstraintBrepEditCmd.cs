@@ -321,6 +321,7 @@ namespace Teltazo.VPGASubObjectCommands
             Dictionary<IwPolyVertex, int> vertToSrfMap = new Dictionary<IwPolyVertex, int>();
             Dictionary<IwPolyVertex, double> vertToParMap = new Dictionary<IwPolyVertex, double>();
             Dictionary<IwPolyVertex, IwVector3d> firstVectorMap = new Dictionary<IwPolyVertex, IwVector3d>();
+            bool executeSucceeded = false;
 
             try
             {
@@ -702,14 +703,16 @@ namespace Teltazo.VPGASubObjectCommands
                 SubDExec.BrepConstraintTweakerReset();
                 SubDExec.Invalidate(ValidationTypes.eDisplayData);
                 SubDExec.Invalidate(ValidationTypes.eUserData);
+                executeSucceeded = true;
 
             }
 
             finally
                 {
-                // The new body is always cleared, even if execution throws. A later execute
-                // without a newly set body therefore passes null to the callback.
-                m_newConstraintBrep = null;
+                // The new body is cleared only if execution throws. A successful execute keeps it,
+                // so a redo after undo applies the same body again.
+                if (!executeSucceeded)
+                    m_newConstraintBrep = null;
             }
 
             return new GeomCommandExecutionResult(GeomOperationTypes.ForceFullUpdate);
