@@ -120,7 +120,7 @@ namespace Teltazo.VPGASubObjectCommands
         public IwRelativePrimitivePosition RelativePosition
         {
             get { return (IwRelativePrimitivePosition)GetValue(RelativeRectanglePositionTemplate); }
-            set { SetValue(RelativeRectanglePositionTemplate, value); }
+            set { SetValue(RelativeRectanglePositionTemplate, (IwRelativeBoxPosition)value); }
         }
 
         [DialogDefaultable]
