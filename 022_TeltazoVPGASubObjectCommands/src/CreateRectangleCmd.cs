@@ -72,7 +72,7 @@ namespace Teltazo.VPGASubObjectCommands
     public IwRelativeRectanglePosition RelativeRectanglePosition
       {
       get { return (IwRelativeRectanglePosition)GetValue(RelativeRectanglePositionTemplate); }
-      set { SetValue(RelativeRectanglePositionTemplate, value); }
+      set { SetValue(RelativeRectanglePositionTemplate, (IwRelativeBoxPosition)value); }
       }
 
     [DialogDefaultable]
