@@ -63,7 +63,7 @@ namespace Teltazo.VPGASubObjectCommands
                 // UpdateInPlace applies it without re-creating the constraint.
                 if (m_createSketchLengtConstraintSKO != null)
                 {
-                    m_createSketchLengtConstraintSKO.Value = value.DistanceInUnits;
+                    m_createSketchLengtConstraintSKO.Value = GetValue(LengthTemplate).DistanceInUnits;
                 }
             }
         }
