@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Runtime.Serialization;
 
 using Teltazo.VPGAGraphManager;
 
@@ -32,6 +33,14 @@ namespace Teltazo.VPGASubObjectCommands
 		/// execute and after each undo.
 		/// </summary>
 		IwCreateSketchPolyLineSKO m_createSketchPolyLineSKO;
+
+		/// <summary>
+		/// Edge class type set by the caller, applied to each new operation on execute.
+		/// </summary>
+		[OptionalField]
+		IwSKCClassType m_edgeClassType;
+		[OptionalField]
+		bool m_edgeClassTypeSet;
 		
 		#endregion
 
@@ -60,18 +69,23 @@ namespace Teltazo.VPGASubObjectCommands
 			}
 		}
 		/// <summary>
-		/// Reads and writes straight through to the sketch operation, so it throws until the
-		/// command has executed and again after an undo.
+		/// Kept on the command and applied to the sketch operation on each execute, so it may be
+		/// set before execute and survives undo and redo.
 		/// </summary>
 		public IwSKCClassType EdgeClassType
 		{
 			get
 			{
-				return m_createSketchPolyLineSKO.edgeClassType;
+				if (m_createSketchPolyLineSKO != null)
+					return m_createSketchPolyLineSKO.edgeClassType;
+				return m_edgeClassType;
 			}
 			set
 			{
-				m_createSketchPolyLineSKO.edgeClassType = value;
+				m_edgeClassType = value;
+				m_edgeClassTypeSet = true;
+				if (m_createSketchPolyLineSKO != null)
+					m_createSketchPolyLineSKO.edgeClassType = value;
 			}
 		}
 	
@@ -169,6 +183,8 @@ namespace Teltazo.VPGASubObjectCommands
 			// A fresh operation is built on each execute so that redo after an undo has an object
 			// to work on.
 			m_createSketchPolyLineSKO = new IwCreateSketchPolyLineSKO(VertexIDs, VertexPoints, IntData, DoubleData);
+			if (m_edgeClassTypeSet)
+				m_createSketchPolyLineSKO.edgeClassType = m_edgeClassType;
 			
 			
 			m_createSketchPolyLineSKO.ExecuteCommand(sketch);
