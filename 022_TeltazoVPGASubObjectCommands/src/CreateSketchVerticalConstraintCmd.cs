@@ -89,9 +89,9 @@ namespace Teltazo.VPGASubObjectCommands
         /// </summary>
         public override AbstractSubObjectCommand Copy()
         {
-            // Only EdgeID goes through the constructor, so the copy starts with an empty vertex
-            // list.
+            // Only EdgeID goes through the constructor, so the vertex list is carried over after it.
             CreateSketchVerticalConstraintCmd command = new CreateSketchVerticalConstraintCmd(SketchExec, EdgeID);
+            command.VertIDs = VertIDs;
             CopyTo(command);
             return command;
         }
