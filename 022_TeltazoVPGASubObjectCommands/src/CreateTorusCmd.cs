@@ -317,8 +317,7 @@ namespace Teltazo.VPGASubObjectCommands
                 SubDExec.ControlMesh = mesh;
             }
 
-            // The radii are read once in universal units. The same values go to the CenterOfBottom
-            // offset and to the operation.
+            // The radii are read once in universal units. The same values go to the operation.
             majorRad = MajorRadius.InUniversal();
             minorRad = MinorRadius.InUniversal();
 
@@ -338,7 +337,7 @@ namespace Teltazo.VPGASubObjectCommands
             if (RelativePosition == IwRelativePrimitivePosition.CenterOfBottom)
             {
                 // create a new placement that is defined in absolute coordinates
-                var position = new IwVector3d(XPosition.DistanceInUnits, YPosition.DistanceInUnits + minorRad, ZPosition.DistanceInUnits);
+                var position = new IwVector3d(XPosition.DistanceInUnits, YPosition.DistanceInUnits + MinorRadius.DistanceInUnits, ZPosition.DistanceInUnits);
                 // Only the origin changes. XAxis and YAxis carry over from the placement that was
                 // set before execution.
                 Placement = new IwAxis2Placement(position, Placement.XAxis, Placement.YAxis);
