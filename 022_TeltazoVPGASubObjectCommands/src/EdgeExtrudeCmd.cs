@@ -206,7 +206,7 @@ namespace Teltazo.VPGASubObjectCommands
 				vertex.GetStartingPolyEdges(edges);
 				foreach (IwPolyEdge edge in edges)
 				{
-					if (!selEdges.DoesContainElement(edge))
+					if (!allPEList.DoesContainElement(edge))
 					{
 						if (edge.Length() < minimimLength)
 						{
@@ -552,7 +552,7 @@ namespace Teltazo.VPGASubObjectCommands
                         // The face was appended last, and its countCachedPoly points start at the
                         // same index in both point lists. The face and its points are removed
                         // together so the three lists stay aligned for the slice operation.
-                        int coutnt = newPolys.Size-1;
+                        int coutnt = newPoints.Size - countCachedPoly;
                         newPolys.RemoveLast();
                         newPoints.RemoveAt(coutnt, countCachedPoly);
                         newPoints2.RemoveAt(coutnt, countCachedPoly);
