@@ -220,6 +220,8 @@ namespace Teltazo.VPGASubObjectCommands
             if (m_snapVertsToReference != null)
             {
                 m_snapVertsToReference.Undo(SubDExec.ControlMesh);
+                m_snapVertsToReference.Dispose();
+                m_snapVertsToReference = null;
             }
             for (int i = m_smbOperations.Size - 1; i >= 0; i--)
                 m_smbOperations[i].Undo(SubDExec.ControlMesh);

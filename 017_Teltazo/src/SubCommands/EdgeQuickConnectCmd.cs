@@ -236,7 +236,11 @@ namespace Teltazo.SubCommands
             // The snap is undone first because it was applied last, then the contained operations
             // are undone in reverse order.
             if (m_snapVertsToReference != null)
+            {
                 m_snapVertsToReference.Undo(SubDExec.ControlMesh);
+                m_snapVertsToReference.Dispose();
+                m_snapVertsToReference = null;
+            }
 
             for (int i = m_smbOperations.Size - 1; i >= 0; i--)
                 m_smbOperations[i].Undo(SubDExec.ControlMesh);
