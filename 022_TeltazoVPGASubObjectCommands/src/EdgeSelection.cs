@@ -167,8 +167,7 @@ namespace Teltazo.VPGASubObjectCommands
 
 
         /// <summary>
-        /// This builds the same list of unselected neighbouring edges that the grow method builds
-        /// for one ring.
+        /// Returns the selected edges that touch an unselected edge at either end vertex.
         /// </summary>
         public override IwTArray<IIdentifiable> GetTopologyForSelectionShrink()
         {
@@ -187,6 +186,8 @@ namespace Teltazo.VPGASubObjectCommands
 
                 foreach (IwEdge edge in currentArray)
                 {
+                    startAdjacentEdges.ReSet();
+                    endAdjacentEdges.ReSet();
                     edge.StartVertex.GetEdges(startAdjacentEdges);
                     edge.EndVertex.GetEdges(endAdjacentEdges);
 
@@ -195,12 +196,13 @@ namespace Teltazo.VPGASubObjectCommands
                     {
                         if (adjacentEdge != null && !currentArray.DoesContainElement(adjacentEdge, currentArrayFaceMap))
                         {
-                            hashedArray.AddUnique(adjacentEdge);
+                            hashedArray.AddUnique(edge);
+                            break;
                         }
                     }
                 }
 
-                // If the neighbour count equals the selection size, the result is emptied and
+                // If every selected edge is a boundary edge, the result is emptied and
                 // nothing is dropped.
                 if (retArray.Size == currentArray.Size)
                     retArray.ReSet();

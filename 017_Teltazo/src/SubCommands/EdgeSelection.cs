@@ -181,8 +181,8 @@ namespace Teltazo.SubCommands
         }
 
         /// <summary>
-        /// Collects edges touching the selection's vertices but outside it. When their count equals
-        /// the selection size the result is emptied.
+        /// Collects the selected edges that touch an unselected edge at either vertex. When their
+        /// count equals the selection size the result is emptied.
         /// </summary>
         public override IwTArray<IIdentifiable> GetTopologyForSelectionShrink()
         {
@@ -201,7 +201,8 @@ namespace Teltazo.SubCommands
                 {
                     if (item2 != null && !selectedEdges.DoesContainElement(item2, dictionary))
                     {
-                        hashForTArrayHavingUniqueMembers.AddUnique(item2);
+                        hashForTArrayHavingUniqueMembers.AddUnique(item);
+                        break;
                     }
                 }
             }

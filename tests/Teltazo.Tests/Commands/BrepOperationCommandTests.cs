@@ -462,5 +462,29 @@ namespace Teltazo.Tests.Commands
 
 			Assert.Equal((true, 1, true), (visible, faces, disposed));
 		}
+
+		[Fact]
+		public void ShrinkSelectionOfAnEdgeAndTheEdgesAtItsEnds_KeepsThatEdge()
+		{
+			var (before, after) = app.RunInNewDocument(() =>
+			{
+				// A top edge of a 10 x 10 x 10 box and the two other edges at each of its ends
+				// picked: only that edge has all its neighbours picked.
+				VPGARealBrepObject box = OpenBox(0, 10, (low, high) => false);
+				Global.OpenContext.ObjectExec.Select(box, SelectAction.ClearSelectionListFirst);
+				IwEdge top = box.Brep.GetEdges().First(edge => edge.StartVertex.Point.z > 9.99 && edge.EndVertex.Point.z > 9.99);
+				var ends = new[] { top.StartVertex, top.EndVertex };
+				var edgeSelection = box.AbsExecutive.CreateSelection(TopologyType.Edge);
+				foreach (IwEdge edge in box.Brep.GetEdges().Where(edge => ends.Contains(edge.StartVertex) || ends.Contains(edge.EndVertex)))
+					edgeSelection.Add(edge.UniqueId, null);
+				box.AbsExecutive.CurrentSelection = edgeSelection;
+				int picked = edgeSelection.GetSelectionCount();
+				UIObjectLevelCommands.ShrinkSelectionCommand.Execute(null);
+				return (picked, ((Teltazo.SubCommands.EdgeSelection)box.AbsExecutive.CurrentSelection).GetSelectedEdges().Select(edge => edge == top).ToArray());
+			});
+
+			Assert.Equal(5, before);
+			Assert.Equal(new[] { true }, after);
+		}
 	}
 }
