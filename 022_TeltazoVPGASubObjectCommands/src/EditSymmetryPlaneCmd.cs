@@ -138,6 +138,13 @@ namespace Teltazo.VPGASubObjectCommands
 		public override AbstractSubObjectCommand Copy()
 		{
 			var newCmd = new EditSymmetryPlaneCmd(SubDExec);
+			newCmd.XOrigin = XOrigin;
+			newCmd.YOrigin = YOrigin;
+			newCmd.ZOrigin = ZOrigin;
+			newCmd.XRotate = XRotate;
+			newCmd.YRotate = YRotate;
+			newCmd.ZRotate = ZRotate;
+			newCmd.PickType = PickType;
 			return newCmd;
 		}
 
