@@ -99,8 +99,8 @@ public class ExtrudeSelectedCmd : TransformSelectedCmd
             m_faceGroupsNonSer);
 
             IwVertexMovementDescription vmd = new IwVertexMovementDescription(IwMovementType.Transformation);
-            // Lets the computed moves cross the symmetry plane. UpdateInPlace builds its
-            // description without this flag, so the moves it recomputes may differ.
+            // Lets the computed moves cross the symmetry plane. UpdateInPlace sets the same
+            // flag, so the moves it recomputes match.
             vmd.SymmetryCrossing = true;
             vmd.Transformation = Transform;
 
@@ -227,6 +227,7 @@ public class ExtrudeSelectedCmd : TransformSelectedCmd
         
             //Re-Execute the operation with the updated transform
             IwVertexMovementDescription vmd = new IwVertexMovementDescription(IwMovementType.Transformation);
+            vmd.SymmetryCrossing = true;
             vmd.Transformation = Transform;
             
             Dictionary<IwPolyEdge, IwVector3d> vertexMovements = 
