@@ -119,6 +119,7 @@ namespace Teltazo.VPGASubObjectCommands
                 ScaleFactor = ScaleFactor,
                 GroupingType = GroupingType,
                 NormalComputationType = NormalComputationType,
+                MagnitudeType = MagnitudeType,
                 ExtrudeDistance = ExtrudeDistance,
                 BevelDistance = BevelDistance,
                 NumberSections = NumberSections
