@@ -196,7 +196,7 @@ namespace Teltazo.VPGASubObjectCommands {
 			var beveldistanceInNativeUnits = BevelDistance.InUniversal() / NumberSections;
 			// When both extrude and bevel are effectively zero, the extrude falls back to the
 			// bounding box diagonal divided by 200, e.g. a 400 mm diagonal gives 2 mm.
-			if (extrudeDistanceInNativeUnits < 1.0e-24 && beveldistanceInNativeUnits < 1.0e-24) {
+			if (Math.Abs(extrudeDistanceInNativeUnits) < 1.0e-24 && beveldistanceInNativeUnits < 1.0e-24) {
 				//initial extrude value - default to 0.5% of the bounding box
 				extrudeDistanceInNativeUnits = bsurface.CalculateBoundingBox().DiagonalVector.Length()/200.0;
 			}
