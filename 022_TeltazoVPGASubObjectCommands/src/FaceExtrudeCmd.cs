@@ -134,14 +134,15 @@ namespace Teltazo.VPGASubObjectCommands
         }
 
         /// <summary>
-        /// Copies scale, grouping, normal computation, rotation and distance; MagnitudeType and
-        /// NumberSections are not set here, so the copy gets whatever the constructor or parameter
-        /// defaults give.
+        /// Copies scale, grouping, normal computation, rotation, distance, magnitude type and
+        /// number of sections.
         /// </summary>
         public override AbstractSubObjectCommand Copy()
         {
             return new FaceExtrudeCmd(SubDExec)
             {
+                MagnitudeType = MagnitudeType,
+                NumberSections = NumberSections,
                 ScaleFactor = ScaleFactor,
                 GroupingType = GroupingType,
                 NormalComputationType = NormalComputationType,
