@@ -173,12 +173,25 @@ namespace Teltazo.VPGASubObjectCommands
             IwTArray<IwFace> polyFaces = GetPolyFaces();
             // add all of the found edges
             IwTArray<IwEdge> individualized_edges_of_a_face = new IwTArray<IwEdge>();
+            Dictionary<IwEdge, int> edgeUseCounts = new Dictionary<IwEdge, int>();
             foreach (var polyFaceElement in polyFaces)
             {
                 polyFaceElement.GetEdges(individualized_edges_of_a_face);
                 foreach (IwEdge edge in individualized_edges_of_a_face)
                 {
-                    hashedEdgesArray.AddUnique(edge);
+                    int useCount;
+                    edgeUseCounts.TryGetValue(edge, out useCount);
+                    edgeUseCounts[edge] = useCount + 1;
+                }
+            }
+            foreach (var polyFaceElement in polyFaces)
+            {
+                polyFaceElement.GetEdges(individualized_edges_of_a_face);
+                foreach (IwEdge edge in individualized_edges_of_a_face)
+                {
+                    // an edge shared by two selected faces lies inside the selection
+                    if (edgeUseCounts[edge] == 1)
+                        hashedEdgesArray.AddUnique(edge);
                 }
             }
 
