@@ -147,9 +147,9 @@ namespace Teltazo.VPGASubObjectCommands
 
                 // Add start and end points for the third polyline
                 e1.EvaluatePoint(0.8, ref pt);
-                // Parameter 0.0 places the end of the third line at e2's start vertex, so that cut
-                // finishes on a corner.
-                e2.EvaluatePoint(0.0, ref pt2);
+                // Parameter 0.2 on e2 faces 0.8 on e1, so the third line runs parallel to the middle
+                // one.
+                e2.EvaluatePoint(0.2, ref pt2);
                 vectorStartPoints.Add(pt);
                 vectorEndPoints.Add(pt2);
 
@@ -184,9 +184,9 @@ namespace Teltazo.VPGASubObjectCommands
 
         protected override bool CanUpdateInPlace()
         {
-            // Returning true sends parameter changes to UpdateInPlace rather than to a full undo
-            // and re-run.
-            return true;
+            // Returning false sends parameter changes to a full undo and re-run rather than to
+            // UpdateInPlace.
+            return false;
         }
     }
 }
