@@ -70,6 +70,10 @@ namespace Teltazo.VPGASubObjectCommands
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
         {
             m_flipAllFacesCmd.Undo(SubDExec.ControlMesh);
+            if (null != this.SubDExec.IsolatedControlMesh)
+            {
+                this.SubDExec.IsolatedControlMeshNeedsFlipAllFaces = !this.SubDExec.IsolatedControlMeshNeedsFlipAllFaces;
+            }
             return GeomOperationTypes.All;
         }
 
