@@ -73,7 +73,7 @@ namespace Teltazo.VPGASubObjectCommands
             m_increaseQuadWrapOnFacesCMD.ExecuteCommand(MeshExec.Mesh);
 
 
-            var result = new GeomCommandExecutionResult(GeomOperationTypes.None);
+            var result = new GeomCommandExecutionResult(GeomOperationTypes.GraphicalChangeOnly);
             // An empty new selection replaces the old one, whose faces may no longer match the
             // mesh.
             MeshFaceSelection newSelection = new MeshFaceSelection(MeshExec);
