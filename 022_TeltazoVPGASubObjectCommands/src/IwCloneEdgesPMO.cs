@@ -92,7 +92,7 @@ namespace Teltazo.VPGASubObjectCommands
 						IwVector3d newvertexmove = vertexMoves[newvertexneighbor];
 						if (!cloneedgeMovements.ContainsKey(newvertex.FirstPolyEdge))
 						{
-							cloneedgeMovements.Add(newvertex.FirstPolyEdge, vertexmove);
+							cloneedgeMovements.Add(newvertex.FirstPolyEdge, newvertexmove);
 						}
 					}
 				}
@@ -177,7 +177,7 @@ namespace Teltazo.VPGASubObjectCommands
 						IwVector3d newvertexmove = vertexMoves[newvertexneighbor];
 						if (!cloneedgeMovements.ContainsKey(newvertex.FirstPolyEdge))
 						{
-							cloneedgeMovements.Add(newvertex.FirstPolyEdge, vertexmove);
+							cloneedgeMovements.Add(newvertex.FirstPolyEdge, newvertexmove);
 						}
 					}
 				}
