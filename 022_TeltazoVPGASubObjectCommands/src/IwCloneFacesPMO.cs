@@ -40,6 +40,7 @@ namespace Teltazo.VPGASubObjectCommands
                 IwTArray<IwPolyFace> faceList = new IwTArray<IwPolyFace>();
                 IwTArray<IwPolyFace> newFaces = new IwTArray<IwPolyFace>();
                 IwTArray<IwPolyEdge> edgeList = new IwTArray<IwPolyEdge>();
+                Dictionary<IwPolyEdge, IwVector3d> clonedMovements = new Dictionary<IwPolyEdge, IwVector3d>();
                 for (int i = 0; i < m_facesToClone.Size; ++i)
                 {
                     m_facesToClone.GetObjectsInGroup(i, faceList);
@@ -102,14 +103,14 @@ namespace Teltazo.VPGASubObjectCommands
                             // the start vertex of the key edge matters here.
                             IwPolyEdge newPolyEdge = realStartVertex.FirstPolyEdge;
                             vertexMovements.Add(newPolyEdge, kvp.Value);
+                            clonedMovements.Add(newPolyEdge, kvp.Value);
                         }
                     }
-                    // The offsets are replaced by ones keyed on edges of the clone, so only cloned
-                    // vertices move and originals stay put. Each pass through the loop overwrites
-                    // this field, so a later group reads the clone edges of the group before it,
-                    // and an edge whose start vertex is not in this group's copy is dropped.
-                    m_vertexMovements = vertexMovements;
-                    MoveVertices(m_vertexMovements, null, false);
+                    // The offsets are applied through ones keyed on edges of the clone, so only cloned
+                    // vertices move and originals stay put. The stored offsets are kept for the
+                    // next group, and an edge whose start vertex is not in this group's copy is
+                    // skipped.
+                    MoveVertices(vertexMovements, null, false);
 
                     if (m_makeBridge)
                     {
@@ -166,6 +167,8 @@ namespace Teltazo.VPGASubObjectCommands
                         }
                     }
                 }
+                // The clones' offsets of all groups replace the stored ones, for the caller's snap.
+                m_vertexMovements = clonedMovements;
             }
             return IwModelerErrorCodes.Success;
         }
