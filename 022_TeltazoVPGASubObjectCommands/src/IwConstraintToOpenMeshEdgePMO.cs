@@ -35,11 +35,14 @@ namespace Teltazo.VPGASubObjectCommands
 
         public override IwModelerErrorCodes Undo(IwPolyBrep polyBrep)
         {
-            // Undo goes through the stored objects with no null check, so the array passed in must
-            // not be null.
-            foreach (IwPolyVertex vertex in m_verticesToRemove)
+            // Undo goes through the stored objects and skips them when the array is null, as after
+            // deserialization.
+            if (m_verticesToRemove != null)
             {
-                vertex.IsConstraintToOpenMeshEdge = false;
+                foreach (IwPolyVertex vertex in m_verticesToRemove)
+                {
+                    vertex.IsConstraintToOpenMeshEdge = false;
+                }
             }
 
 
