@@ -200,10 +200,9 @@ namespace Teltazo.VPGASubObjectCommands
                     this.m_newEdge = sourceEdge;
                     this.MoveFaceAttributesToEdge(sourceFace, sourceEdge);
                 }
-                // The new edge id goes to the front of the undo list. With undo enabled this
-                // assumes MakeManifoldEdge returned an edge, since m_newEdge is dereferenced
-                // unconditionally.
-                if (!this.UndoDisabled)
+                // The new edge id goes to the front of the undo list when undo is enabled and
+                // MakeManifoldEdge returned an edge.
+                if (!this.UndoDisabled && this.m_newEdge != null)
                 {
                     this.MakeEdgeSplitFaceUndoGet.InsertAt(0, this.m_newEdge.UniqueId);
                 }
@@ -217,7 +216,7 @@ namespace Teltazo.VPGASubObjectCommands
             startVertex.FindPolyEdgeOrFaceBetween(endVertex, ref connectingEdge, ref connectingFace, true);
             
             //Make wire edge
-            if (connectingEdge == null)
+            if (connectingEdge == null && connectingFace == null)
             {
                 // CURVED DRAWING MODE
                 if (this.meshDrawingMode)
@@ -270,9 +269,8 @@ namespace Teltazo.VPGASubObjectCommands
                         // NOW LOOK FURTHER THROUGH.  Make extra faces in other connecting border shared loops.
                         MakeAutoFillFaces(polyBrep, this.referenceNormal, false, this.m_newEdge, faces);
 
-                        // Of several auto-filled faces, only those with more than four edges are
-                        // deleted, and only the first is kept as the result. faces[0] is kept in
-                        // the list even if it was among the deleted.
+                        // Of several auto-filled faces, only those after the first with more than
+                        // four edges are deleted, and only the first is kept as the result.
                         if (faces.Size > 1)
                         {
                             IwTArray<IwPolyFace> deleteFaces = new IwTArray<IwPolyFace>();
@@ -281,7 +279,7 @@ namespace Teltazo.VPGASubObjectCommands
                             for (int iFace = 0; iFace < faces.Size; iFace++)
                             {
                                 IwPolyFace checkFace = faces[iFace];
-                                if (checkFace.GetNumberOfPolyEdges() > 4)
+                                if (checkFace != leftMostFace && checkFace.GetNumberOfPolyEdges() > 4)
                                 {
                                     deleteFaces.Add(checkFace);
                                     continue;
@@ -337,7 +335,7 @@ namespace Teltazo.VPGASubObjectCommands
                 }
             }
             // Split Edge With Line
-            else if (connectingFace != null)
+            else if (connectingEdge == null && connectingFace != null)
             {
                 // Both vertices share a face without an edge between them, so that face is split
                 // along the new edge. When connectingEdge already exists, nothing is added.
