@@ -109,10 +109,10 @@ namespace Teltazo.VPGASubObjectCommands
                 edge4.AddSketchPoint(sketchTopRight);
                 edge4.AddSketchPoint(sketchBottomRight);
 
-                // Both perpendicular constraints go through edge2 and one parallel pair fixes the
-                // other sides; the edge ends are shared vertices, so the loop stays closed.
+                // edge2 is perpendicular to edge3 and parallel to edge1, and edge3 is parallel to
+                // edge4; the edge ends are shared vertices, so the loop stays closed.
                 IwSketchConstraint con1 = new IwSketchConstraint(IwConstraintType.PERPENDICULAR, sketch, edge2, edge3);
-                IwSketchConstraint con2 = new IwSketchConstraint(IwConstraintType.PERPENDICULAR_TO, sketch, edge2, edge1);
+                IwSketchConstraint con2 = new IwSketchConstraint(IwConstraintType.PARALLEL_TO, sketch, edge2, edge1);
                 IwSketchConstraint con3 = new IwSketchConstraint(IwConstraintType.PARALLEL_TO, sketch, edge3, edge4);
             }
 

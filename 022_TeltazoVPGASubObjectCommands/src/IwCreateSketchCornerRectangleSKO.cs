@@ -51,10 +51,10 @@ namespace Teltazo.VPGASubObjectCommands
 
             if ((object)sketch.GetConstructionCurve() is null)
             {
-                IwSketchEdge edge1 = new IwSketchEdge(IwSketchEdgeType.ARC2D, edgeClassType, sketch);
-                IwSketchEdge edge2 = new IwSketchEdge(IwSketchEdgeType.ARC2D, edgeClassType, sketch);
-                IwSketchEdge edge3 = new IwSketchEdge(IwSketchEdgeType.ARC2D, edgeClassType, sketch);
-                IwSketchEdge edge4 = new IwSketchEdge(IwSketchEdgeType.ARC2D, edgeClassType, sketch);
+                IwSketchEdge edge1 = new IwSketchEdge(IwSketchEdgeType.LINE, edgeClassType, sketch);
+                IwSketchEdge edge2 = new IwSketchEdge(IwSketchEdgeType.LINE, edgeClassType, sketch);
+                IwSketchEdge edge3 = new IwSketchEdge(IwSketchEdgeType.LINE, edgeClassType, sketch);
+                IwSketchEdge edge4 = new IwSketchEdge(IwSketchEdgeType.LINE, edgeClassType, sketch);
 
                 IwSketchVertex start = null;
                 IwSketchVertex end = null;
@@ -110,7 +110,7 @@ namespace Teltazo.VPGASubObjectCommands
                 // These three constraints keep the sides square and paired; edge1 and edge4 have
                 // no direct parallel constraint here.
                 IwSketchConstraint con1 = new IwSketchConstraint(IwConstraintType.PERPENDICULAR, sketch, edge2, edge3);
-                IwSketchConstraint con2 = new IwSketchConstraint(IwConstraintType.PERPENDICULAR_TO, sketch, edge2, edge1);
+                IwSketchConstraint con2 = new IwSketchConstraint(IwConstraintType.PARALLEL_TO, sketch, edge2, edge1);
                 IwSketchConstraint con3 = new IwSketchConstraint(IwConstraintType.PARALLEL_TO, sketch, edge3, edge4);
 
             }
