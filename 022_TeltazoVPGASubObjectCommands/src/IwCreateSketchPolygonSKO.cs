@@ -111,12 +111,12 @@ namespace Teltazo.VPGASubObjectCommands
                 // added separately below.
                 for (int i = 1; i < m_numberOfSides; i++)
                 {
-                    IwSketchEdge side = new IwSketchEdge(IwSketchEdgeType.ARC2D, edgeClassType, sketch);
+                    IwSketchEdge side = new IwSketchEdge(IwSketchEdgeType.LINE, edgeClassType, sketch);
                     side.AddSketchPoint(pointArray[i - 1]);
                     side.AddSketchPoint(pointArray[i]);
                 }
 
-                IwSketchEdge lastSide = new IwSketchEdge(IwSketchEdgeType.ARC2D, edgeClassType, sketch);
+                IwSketchEdge lastSide = new IwSketchEdge(IwSketchEdgeType.LINE, edgeClassType, sketch);
                 lastSide.AddSketchPoint(pointArray.LastElement);
                 lastSide.AddSketchPoint(pointArray.FirstElement);
                 
