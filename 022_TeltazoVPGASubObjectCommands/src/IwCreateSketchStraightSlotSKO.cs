@@ -55,8 +55,8 @@ namespace Teltazo.VPGASubObjectCommands
 
             if ((object)sketch.GetConstructionCurve() is null)
             {
-                IwSketchEdge edge1 = new IwSketchEdge(IwSketchEdgeType.ARC2D, edgeClassType, sketch);
-                IwSketchEdge edge2 = new IwSketchEdge(IwSketchEdgeType.ARC2D, edgeClassType, sketch);
+                IwSketchEdge edge1 = new IwSketchEdge(IwSketchEdgeType.LINE, edgeClassType, sketch);
+                IwSketchEdge edge2 = new IwSketchEdge(IwSketchEdgeType.LINE, edgeClassType, sketch);
                 IwSketchEdge edge3 = new IwSketchEdge(IwSketchEdgeType.CIRCULAR_ARC2D, edgeClassType, sketch);
                 IwSketchEdge edge4 = new IwSketchEdge(IwSketchEdgeType.CIRCULAR_ARC2D, edgeClassType, sketch);
 
