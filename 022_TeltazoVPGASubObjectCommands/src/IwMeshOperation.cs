@@ -214,7 +214,8 @@ namespace Teltazo.VPGASubObjectCommands
         {
             int m_processors = Environment.ProcessorCount;
             // Splits the movement list into roughly one contiguous range per processor; the chunk
-            // size is at least 1 so an empty or tiny list still partitions.
+            // size is at least 1 so a tiny list still partitions, and an empty list is skipped.
+            if (vertexMovements.Size > 0)
             Parallel.ForEach(Partitioner.Create(0, vertexMovements.Size, Math.Max(1, vertexMovements.Size / m_processors)),
                 (range1) =>
                 {
@@ -351,9 +352,7 @@ namespace Teltazo.VPGASubObjectCommands
                 }
             }
 
-            // Output size is forced to the vertex count, padding or truncating the normal list
-            // regardless of how many normals were found.
-            translations.SetSize(vertices.Size);
+            // Output holds one entry per affected normal, however many normals were found.
 
             return translations;
         }
