@@ -103,8 +103,9 @@ namespace Teltazo.VPGASubObjectCommands
 
         public override IwModelerErrorCodes Update(IwBrep brep)
         {
-            // Re-runs the full operation on the current plane, so repeated Update calls compound
-            // the movement and scale.
+            // Restores the saved plane and re-runs the full operation, so repeated Update calls
+            // apply the current movement and scale once.
+            Undo(brep);
             ExecuteCommandInternal(brep);
             return IwModelerErrorCodes.Success;
         }
