@@ -377,10 +377,10 @@ namespace Teltazo.VPGASubObjectCommands
 				{
 					// Mirrors the start case. The end collapses onto the moved end point and the
 					// last two spans become zero.
-					fourPoints[2] = fourPoints[1];
-					// fourPoints[2] was just set to fourPoints[1], so both of the last two slots
-					// end up holding the edge's moved start point.
+					// fourPoints[3] takes the moved end point before fourPoints[2] takes the
+					// moved start point.
 					fourPoints[3] = fourPoints[2];
+					fourPoints[2] = fourPoints[1];
 					fiveknotSpans[3] = fiveknotSpans[4] = 0.0;
 					if (edgesBeforeStartEdge.Size >= 3)
 					{
@@ -1202,9 +1202,12 @@ namespace Teltazo.VPGASubObjectCommands
 							{
 								if (!vertexMovements.ContainsKey(edge))
 								{
-									// The projection result is not checked, and s is used straight
-									// after.
-									brepAttr.CanProjectPointToGetUV(edge.StartPoint, null, ref p, ref s, ref ptrUV);
+									// Edges whose start point cannot be projected are left for the
+									// area-weighted push below.
+									if (!brepAttr.CanProjectPointToGetUV(edge.StartPoint, null, ref p, ref s, ref ptrUV))
+									{
+										continue;
+									}
 									s.EvaluateNormal(ptrUV, true, true, ref normal);
 									IwVector3d newPoint = edge.StartPoint + actualFirstMovementDistance * normal;
                                     newPoint = UpdateEdgeStartPointForSymmetry(edge, newPoint, executive, movementDescription.SymmetryCrossing);

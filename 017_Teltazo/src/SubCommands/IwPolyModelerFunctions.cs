@@ -1120,12 +1120,15 @@ public class IwPolyModelerFunctions
                                 IwVector2d uvSrf;
                                 IwVector3d iwVector3D;
 
-                                brepConstraint.CanProjectPointToGetUV(edge.StartPoint, null, out iwVector3D, out iwSurface, out uvSrf);
+                                // Edges whose start point cannot be projected are left for the
+                                // area-weighted pass below.
+                                if (!brepConstraint.CanProjectPointToGetUV(edge.StartPoint, null, out iwVector3D, out iwSurface, out uvSrf))
+                                {
+                                    continue;
+                                }
 
                                 IwVector3d origVertex = edge.StartPoint;
                                 IwVector3d normalSurface;
-                                // The surface out-value is assumed set whenever the attribute is
-                                // present. The projection result is not checked.
                                 iwSurface!.EvaluateNormal(uvSrf, true, true, out normalSurface);
                                 IwVector3d moveStartVertex = origVertex + movementDistance * normalSurface;
 
@@ -1518,7 +1521,10 @@ public class IwPolyModelerFunctions
                                 IwVector2d uvSrf;
                                 IwVector3d iwVector3D;
 
-                                brepConstraint.CanProjectPointToGetUV(edge.StartPoint, null, out iwVector3D, out iwSurface, out uvSrf);
+                                if (!brepConstraint.CanProjectPointToGetUV(edge.StartPoint, null, out iwVector3D, out iwSurface, out uvSrf))
+                                {
+                                    continue;
+                                }
 
                                 IwVector3d origVertex = edge.StartPoint;
                                 IwVector3d normalSurface;

@@ -167,10 +167,10 @@ namespace Teltazo.SolidsSharp.Polygon
                 {
                     // Mirrors the start case. The end collapses onto the moved end point and the
                     // last two spans become zero.
-                    fourPoints[2] = fourPoints[1];
-                    // fourPoints[2] was just set to fourPoints[1], so both of the last two slots
-                    // end up holding the edge's moved start point.
+                    // fourPoints[3] takes the moved end point before fourPoints[2] takes the
+                    // moved start point.
                     fourPoints[3] = fourPoints[2];
+                    fourPoints[2] = fourPoints[1];
                     fiveknotSpans[3] = fiveknotSpans[4] = 0.0;
                     if (edgesBeforeStartEdge.Size >= 3)
                     {
