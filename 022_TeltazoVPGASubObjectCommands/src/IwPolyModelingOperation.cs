@@ -609,7 +609,10 @@ namespace Teltazo.VPGASubObjectCommands
 					IwPolyEdge edge = polyBrep.IDMappersGetPolyEdge(id);
 					// A face made by an edge split is reached through the radial of the recorded
 					// edge.
-					newFaces.Add(edge.Radial.PolyFace);
+					if (edge != null)
+					{
+						newFaces.Add(edge.Radial.PolyFace);
+					}
 				}
 			}
 			return IwModelerErrorCodes.Success;
@@ -1998,8 +2001,8 @@ namespace Teltazo.VPGASubObjectCommands
 			IwTArray<IwPolyEdge> copyList = new IwTArray<IwPolyEdge>(edgeList);
 			edgeList.ReSet();
 			// The chain is built from the first edge, adding at the tail when an edge starts where
-			// the chain ends and at the head when an edge ends where it starts. An edge that fits
-			// neither end only asserts and is not removed.
+			// the chain ends and at the head when an edge ends where it starts. When no edge fits
+			// either end, the sort asserts and stops.
 			edgeList.Add(copyList[0]);
 			copyList[0] = null;
 			copyList.RemoveFirst();
@@ -2039,6 +2042,7 @@ namespace Teltazo.VPGASubObjectCommands
 					else
 					{
 						IwAssert.Fails();
+						break;
 					}
 				}
 			}
@@ -2284,13 +2288,13 @@ namespace Teltazo.VPGASubObjectCommands
 						var oldConstraintAttrib
 							= oldAttrib as BrepConstraintAttribute;
 						// An edge constraint to a curve is not replaced by a surface constraint.
-						// Reaching this returns at once, so the remaining edges are not handled.
+						// Only this edge is skipped.
 						if (newConstraintAttrib != null && forceOverride == false &&
 							oldConstraintAttrib.CurveEdgeID != 0 &&
 							newConstraintAttrib.CurveEdgeID == 0 &&
 							newConstraintAttrib.SurfaceFaceID != 0)
 						{
-							return IwModelerErrorCodes.Success;
+							continue;
 						}
 					}
 					edge.RemoveAttribute(oldAttrib);
@@ -3575,7 +3579,7 @@ namespace Teltazo.VPGASubObjectCommands
 						IwPolyEdge radial = edge.Radial;
 						if (radial == null || wireEdgesToRemove.DoesContainElement(radial) == false)
 						{
-							if (edge.IsWire() == false)
+							if (edge.IsWire())
 							{
 								wireEdgesToRemove.Add(edge);
 							}
