@@ -26,7 +26,7 @@ namespace Teltazo.VPGASubObjectCommands
 		/// <summary>
 		/// Reference geometry is not created from an existing object nor does it have a constraint on it
 		/// </summary>
-		ReferenceGeometry = 3,
+		ReferenceGeometry = 8,
 
 		/// <summary>
 		/// This flag indicates that the user has selected a constraint geometry in the viewer
