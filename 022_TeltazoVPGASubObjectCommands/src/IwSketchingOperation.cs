@@ -207,9 +207,11 @@ namespace Teltazo.VPGASubObjectCommands
                 for (int i = MoveVerticesUndo.Size - 1; i >= 0; i--)
                 {
                     KeyValuePair<int, IwVector3d> pair = MoveVerticesUndo[i];
-                    // Unlike UndoVertexMovement, there is no null check; a missing vertex ID
-                    // throws here.
-                    sketch.GetVertexFromID(pair.Key).SetPoint(pair.Value, 0);
+                    // As in UndoVertexMovement, vertices that no longer exist in the sketch are
+                    // skipped.
+                    IwSketchVertex vertex = sketch.GetVertexFromID(pair.Key);
+                    if (vertex != null)
+                        vertex.SetPoint(pair.Value, 0);
                 }
                 MoveVerticesUndo.ReSet();
             }
