@@ -173,7 +173,28 @@ namespace Teltazo.VPGASubObjectCommands
 
 		public override IwModelerErrorCodes Undo(IwPolyBrep polyBrep)
 		{
-			// Throws when no smoothing pass has yet created m_moveVertices.
+			// Without m_moveVertices the stored old positions are restored instead.
+			if (m_moveVertices == null)
+			{
+				Dictionary<int, IwVector3d> oldPoints = new Dictionary<int, IwVector3d>();
+				foreach (KeyValuePair<int, IwVector3d> entry in MoveVerticesUndoGet)
+				{
+					if (!oldPoints.ContainsKey(entry.Key))
+						oldPoints.Add(entry.Key, entry.Value);
+				}
+				Dictionary<IwPolyVertex, IwVector3d> movements = new Dictionary<IwPolyVertex, IwVector3d>();
+				foreach (IwPolyVertex vertex in polyBrep.GetPolyVertices())
+				{
+					IwVector3d oldPoint;
+					if (oldPoints.TryGetValue(vertex.UniqueId, out oldPoint))
+					{
+						IwVector3d currentPoint = vertex.Point;
+						movements.Add(vertex, oldPoint - currentPoint);
+					}
+				}
+				new IwMoveVerticesPMO(movements, false).ExecuteCommand(polyBrep);
+				return IwModelerErrorCodes.Success;
+			}
 			m_moveVertices.Undo(polyBrep);
 			return IwModelerErrorCodes.Success;
 		}

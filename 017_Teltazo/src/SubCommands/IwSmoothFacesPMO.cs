@@ -278,7 +278,9 @@ namespace Teltazo.SubCommands
     /// <param name="polyBrep">The poly brep.</param>
     public override IwModelerErrorCodes Undo(IwPolyBrep polyBrep)
     {
-      // Throws if no move command was ever created, as in the path that records vertices directly.
+      // The path that records vertices directly has no move command; its moves are undone by the base.
+      if (m_moveVertices == null)
+        return base.Undo(polyBrep);
       m_moveVertices.Undo(polyBrep);
 
       return IwModelerErrorCodes.Success;
