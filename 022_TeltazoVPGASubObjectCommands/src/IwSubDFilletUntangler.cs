@@ -300,7 +300,7 @@ namespace Teltazo.VPGASubObjectCommands
                 ccwSide2.CalculateBoundingBox(ref tbbox);
                 m_sideEdgesTree.UpdateObject(ccwSide2, tbbox);
                 edge.CalculateBoundingBox(ref tbbox);
-                m_fixedEdgesTree.UpdateObject(edge, tbbox);
+                m_floatingEdgesTree.UpdateObject(edge, tbbox);
 
                 intersected = true;
             }
@@ -395,8 +395,9 @@ namespace Teltazo.VPGASubObjectCommands
                     (sideEdge.Tolerance + floatingEdge.Tolerance) * Math.Max(sideEdge.StartPoint.MaxDimension, floatingEdge.StartPoint.MaxDimension);
 
                 IwGeometryUtilities.SegmentSegmentIntersect(floatingEdge.StartPoint, floatingEdge.EndPoint, sideEdge.StartPoint, sideEdge.EndPoint, distanceTolerance, intersectionPoints);
-                // Reads intersectionPoints[0] straight after the recompute, so this relies on the
-                // moved edges still crossing.
+                // When the moved edges no longer cross, the side edge stays where it is.
+                if (intersectionPoints.Size == 0)
+                    return;
                 sideEdge.DropPoint(intersectionPoints[0], out double distancePointToIntersection, out distance);
                 //for now we move the start point of the edge 
                 var startVec = sideEdge.CCWVector * (distancePointToIntersection + TargetGapSize / sideEdge.Length());
