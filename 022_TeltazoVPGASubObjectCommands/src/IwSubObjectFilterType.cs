@@ -15,10 +15,10 @@ namespace Teltazo.VPGASubObjectCommands {
         Face = 0x4,
         Constraint = 0x8,
         /// <summary>
-        /// 0xF is Vertex, Edge, Face and Constraint together; AllForced has the same value, so it
-        /// cannot be told apart from All.
+        /// 0xF is Vertex, Edge, Face and Constraint together; AllForced adds its own bit to All, so it
+        /// can be told apart from All.
         /// </summary>
         All = 0xF, // All standard filter
-        AllForced = 0xF
+        AllForced = 0x1F
     }
 }
