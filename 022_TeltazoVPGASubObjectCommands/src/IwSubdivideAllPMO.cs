@@ -84,6 +84,7 @@ namespace Teltazo.VPGASubObjectCommands
             Dictionary<IwSSFace, IwPolyFace> newPolyfaceToSubdPatchFace = new Dictionary<IwSSFace, IwPolyFace>();
             IwPolyBrep newPolyBrep = IwSSBrep.CreatePolyBrepFrom(patch, m_subdivisionSurfaceType,
                 polyBrep.Tolerance, true, false, subDVertToPolyVertMapper, edgeMapper, newPolyfaceToSubdPatchFace);
+            patch.Dispose();
             if (symReCut != null)
             {
                 // Only the subdivided patch is used here; the symmetry re-cut is disposed.

@@ -81,6 +81,7 @@ namespace Teltazo.SubCommands
       var newPolyBrep = IwSSBrep.CreatePolyBrepFrom(newSSBrep, m_subdivisionSurfaceType, polyBrep.Tolerance, 
         true, false,
         vertexMap, edgeMap, faceMap);
+      newSSBrep.Dispose();
 
       if (dummyMirror != null)
         dummyMirror.Dispose();
