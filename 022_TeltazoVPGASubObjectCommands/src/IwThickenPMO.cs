@@ -295,6 +295,7 @@ namespace Teltazo.VPGASubObjectCommands
 
                     // Specify Creases of Created Edge,
                     IwTArray<IwPolyEdge> newFaceEdgeList = new IwTArray<IwPolyEdge>();
+                    newLaminaEdges = new IwTArray<IwPolyEdge>();
                     foreach (var newFace in newFaces)
                     {
                         // newFace here is an element of the temporary brep. The lookup gives its
