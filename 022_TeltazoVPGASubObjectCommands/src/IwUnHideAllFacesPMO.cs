@@ -27,16 +27,14 @@ namespace Teltazo.VPGASubObjectCommands
 
             m_undoFaces = new IwTArray<int>();
             m_undoVertices = new IwTArray<int>();
-            // The array is sized to all faces, but only hidden faces get an id; the other slots
-            // stay at the array's default value.
-            m_undoFaces.SetSize(allFaces.Size);
+            // Only the ids of faces that were hidden are recorded.
 
             for (int i = 0; i < allFaces.Size; i++)
             {
                 if (!allFaces[i].IsVisible)
                 {
                     allFaces[i].IsVisible = true;
-                    m_undoFaces[i] = allFaces[i].UniqueId;
+                    m_undoFaces.Add(allFaces[i].UniqueId);
                 }
 
 
