@@ -102,11 +102,10 @@ namespace Teltazo.VPGASubObjectCommands
 
         public override IwModelerErrorCodes Undo(IwPolyBrep polyBrep)
         {
-            // Undo hides every listed face, including faces that were already visible before this
-            // step.
+            // Undo restores each listed face to the visibility it had before this step.
             for (int i = 0; i < m_visibilityUndo.Size; i++)
             {
-                polyBrep.IDMappersGetPolyFace(m_undoFaces[i]).IsVisible = false;
+                polyBrep.IDMappersGetPolyFace(m_undoFaces[i]).IsVisible = m_visibilityUndo[i];
             }
 
             foreach (int id in m_undoVertices)
