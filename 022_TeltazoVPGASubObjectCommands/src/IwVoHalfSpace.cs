@@ -41,7 +41,7 @@ namespace Teltazo.VPGASubObjectCommands
                 // Setting each slot to null stops an element from being disposed twice through
                 // this array.
                 for (int i = 0; i < m_vEdges.Size; i++)
-                    if (m_vEdges[i] != null) { m_vEdges[i].Dispose(); m_vEdges[i] = null; }
+                    if (m_vEdges[i] != null) { IwVoEdge pEdge = m_vEdges[i]; m_vEdges[i] = null; pEdge.Dispose(); }
             }
 
             base.Dispose(disposing);

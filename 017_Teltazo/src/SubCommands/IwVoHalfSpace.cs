@@ -33,8 +33,9 @@ namespace Teltazo.SubCommands
         {
           if (m_edges[i] != null)
           {
-            m_edges[i].Dispose();
+            IwVoEdge edge = m_edges[i];
             m_edges[i] = null;
+            edge.Dispose();
           }
         }
       }
