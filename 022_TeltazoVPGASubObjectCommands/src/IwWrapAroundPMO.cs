@@ -86,7 +86,7 @@ namespace Teltazo.VPGASubObjectCommands
                 }
             }
             IwVector3d normalSurf = chFace.GetNormal();
-            IwVector3d normalPlane = viewVector - viewPoint;
+            IwVector3d normalPlane = viewVector;
             normalPlane.Unitize();
             // A zero dot product, meaning the face is edge-on to the view, also reverses the brep.
             if (normalSurf.Dot(normalPlane) >= 0)
@@ -245,9 +245,12 @@ namespace Teltazo.VPGASubObjectCommands
         /// </summary>
         public override IwModelerErrorCodes Undo(IwPolyBrep polyBrep)
 		{
-            foreach (IwPolyFace polyFace in createdFaces)
+            if (createdFaces != null)
             {
-                polyBrep.DeletePolyFace(polyFace, false, true, true);
+                foreach (IwPolyFace polyFace in createdFaces)
+                {
+                    polyBrep.DeletePolyFace(polyFace, false, true, true);
+                }
             }
 		    return IwModelerErrorCodes.Success;
 		}

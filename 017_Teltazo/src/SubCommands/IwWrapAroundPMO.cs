@@ -79,9 +79,8 @@ namespace Teltazo.SubCommands
         }
       }
       IwVector3d normal = foundFace.GetNormal();
-      // The view direction is the vector from viewPoint to viewVector, so viewVector is used as a
-      // point here.
-      IwVector3d viewNormal = viewVector - viewPoint;
+      // viewVector is the view ray's direction.
+      IwVector3d viewNormal = viewVector;
       viewNormal.Unitize();
       // A zero dot product also triggers the flip.
       if (normal.Dot(viewNormal) >= 0)
