@@ -161,6 +161,7 @@ namespace Teltazo.VPGASubObjectCommands
             if (m_setEdgeAttributePMO != null)
                 m_setEdgeAttributePMO.Undo(SubDExec.ControlMesh);
             if (m_moveVerticesPMO != null) m_moveVerticesPMO.Undo(SubDExec.ControlMesh);
+            if (m_removeReferenceConstraintCMD != null) m_removeReferenceConstraintCMD.Undo(SubDExec.ControlMesh);
             // This reports a geometry change to both the control mesh and the subdivision surface.
             return GeomOperationTypes.Geometry | GeomOperationTypes.ControlAndSubD;
         }
