@@ -107,9 +107,9 @@ namespace Teltazo.VPGASubObjectCommands
         [OnSerializing]
         private void OnSerializingInit(StreamingContext sc)
         {
-            // The live undo stack is swapped for an empty one so that it is not written out.
-            // KeepCommandStack is not read here.
-            if (this.CommandStack != null)
+            // Unless KeepCommandStack is set, the live undo stack is swapped for an empty one so
+            // that it is not written out.
+            if (!this.KeepCommandStack && this.CommandStack != null)
             {
                 this.m_temporaryComandStack = this.CommandStack;
                 this.CommandStack = new CommandStack(this);
