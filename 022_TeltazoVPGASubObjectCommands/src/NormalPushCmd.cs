@@ -117,10 +117,10 @@ namespace Teltazo.VPGASubObjectCommands
          // after the near-zero fallback, rather than an average of edge move lengths.
          var tmp = PushDistance.InUniversal();
 
-         moveDescription.FirstMovementDistance = this.PushDistance.DistanceInUnits;
+         moveDescription.FirstMovementDistance = tmp;
          if (this.MagnitudeType == IwMagnitudeType.AlongVertexNormal)
          {
-            moveDescription.FirstMovementDistance = this.PushDistance.DistanceInUnits;
+            moveDescription.FirstMovementDistance = tmp;
          }
          moveDescription.OptionalSecondMovementDistance = moveDescription.FirstMovementDistance;
          moveDescription.EdgeLengthProportionalInsetAngle = false;
