@@ -110,7 +110,7 @@ namespace Teltazo.VPGASubObjectCommands
 			}
 
 			// Created even when nothing was moved; Undo relies on it being non-null.
-			m_moveVerticesPMO = new IwMoveVerticesPMO( newPointLocations, allowZMovement: false );
+			m_moveVerticesPMO = new IwMoveVerticesPMO( newPointLocations );
 			m_moveVerticesPMO.ExecuteCommand( SubDExec.ControlMesh );
 
 			return new GeomCommandExecutionResult(GeomOperationTypes.All);
