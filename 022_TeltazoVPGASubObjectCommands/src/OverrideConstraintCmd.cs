@@ -246,9 +246,11 @@ namespace Teltazo.VPGASubObjectCommands {
 			if (edgeSel != null) {
 				var edges = edgeSel.GetSelectedEdges(false);
 				foreach (IwPolyEdge edge in edges) {
-					// This assumes ExecuteInternal already attached the attribute; an element
-					// without it makes the cast yield null and the assignment throw.
+					// An element without the attribute (none is attached for Curvature) is skipped.
 					var edgeAttribute = edge.FindAttribute(329) as BrepTangencyOverrideAttribute;
+					if (edgeAttribute == null) {
+						continue;
+					}
 					edgeAttribute.TangencyStrength = this.TangencyStrength;
 					edgeAttribute.TypeOfOneOffConstraint = this.TangencyType;
 					edgeAttribute.RotationAngle = this.RotationAngle.AngleInUnits;
@@ -258,6 +260,9 @@ namespace Teltazo.VPGASubObjectCommands {
 				var vertices = edgeSel.GetPolyVertices();
 				foreach (IwPolyVertex vertex in vertices) {
 					var vertexAttribute = vertex.FindAttribute(329) as BrepTangencyOverrideAttribute;
+					if (vertexAttribute == null) {
+						continue;
+					}
 					vertexAttribute.TangencyStrength = this.TangencyStrength;
 					vertexAttribute.TypeOfOneOffConstraint = this.TangencyType;
 					vertexAttribute.RotationAngle = this.RotationAngle.AngleInUnits;
@@ -270,6 +275,9 @@ namespace Teltazo.VPGASubObjectCommands {
 				var faces = faceSel.GetSelectedFaces();
 				foreach (IwPolyFace face in faces) {
 					var faceAttribute = face.FindAttribute(329) as BrepTangencyOverrideAttribute;
+					if (faceAttribute == null) {
+						continue;
+					}
 					faceAttribute.TangencyStrength = this.TangencyStrength;
 					faceAttribute.TypeOfOneOffConstraint = this.TangencyType;
 					faceAttribute.RotationAngle = this.RotationAngle.AngleInUnits;
@@ -278,8 +286,10 @@ namespace Teltazo.VPGASubObjectCommands {
 
 				// The previous snap is reverted before snapping again so moves do not accumulate
 				// on top of each other across updates.
-				m_moveVertsPMO.Undo(this.SubDExec.ControlMesh);
-				m_moveVertsPMO.Dispose();
+				if (m_moveVertsPMO != null) {
+					m_moveVertsPMO.Undo(this.SubDExec.ControlMesh);
+					m_moveVertsPMO.Dispose();
+				}
 
 				IwMoveVerticesPMO temporaryMoveOperation;
 				TopoConstrainToFace.SnapVerticesToReference(SubDExec.CurrentSelection.GetPolyVertices(), SubDExec, out temporaryMoveOperation);
