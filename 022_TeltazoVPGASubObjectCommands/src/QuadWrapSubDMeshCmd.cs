@@ -180,9 +180,9 @@ namespace Teltazo.VPGASubObjectCommands
                     SubDExec.BrepConstraintTweakerReset();
 
                     // The cast yields null when the reference geometry is not a mesh container,
-                    // and refGeomContainer.Mesh is read before the null check further down.
+                    // and then refMesh is null too.
                     IwMeshClassReferenceGeometryContainer refGeomContainer = SubDExec.ReferenceGeometry as IwMeshClassReferenceGeometryContainer;
-                    IwMesh refMesh = refGeomContainer.Mesh;
+                    IwMesh refMesh = refGeomContainer != null ? refGeomContainer.Mesh : null;
 
                     if (FollowCurvature)
                     {
