@@ -44,6 +44,7 @@ namespace Teltazo.VPGASubObjectCommands
 		#region privateData
 
 		private IwAxis2Placement m_undoSymmetryPlane;
+		private IwSymmetryType m_undoSymmetryType;
 		private IwRemoveSymmetryPMO m_removeSymmetry;
 
 		#endregion
@@ -58,6 +59,7 @@ namespace Teltazo.VPGASubObjectCommands
 			IwPolyBrep controlMesh = SubDExec.ControlMesh;
 			// Save the previous symmetry plane
 			m_undoSymmetryPlane = SubDExec.SymmetryPlane;
+			m_undoSymmetryType = SubDExec.SymmetryType;
 			m_removeSymmetry = new IwRemoveSymmetryPMO( m_undoSymmetryPlane);
 
 			m_removeSymmetry.ExecuteCommand( controlMesh );
@@ -76,8 +78,8 @@ namespace Teltazo.VPGASubObjectCommands
 			m_removeSymmetry.Undo( SubDExec.ControlMesh );
 			// restore the symmetry plane
 			SubDExec.SymmetryPlane = m_undoSymmetryPlane;
-			// Undo leaves the symmetry type at No rather than the value before Execute.
-			SubDExec.SymmetryType = IwSymmetryType.No;
+			// Undo restores the symmetry type to the value before Execute.
+			SubDExec.SymmetryType = m_undoSymmetryType;
 			UndoTweakTableEdits();
 
 			return GeomOperationTypes.All;

@@ -47,6 +47,7 @@ namespace Teltazo.SubCommands
 			// The plane is stored before removal so that undo can put it back and so it goes to
 			// the undo stream.
 			m_undoSymmetryPlane = SubDExec.SymmetryPlane;
+			m_undoSymmetryType = SubDExec.SymmetryType;
 
 			//Second, perform the command
 			m_removeSymmetry = new IwRemoveSymmetryPMO(m_undoSymmetryPlane);
@@ -68,10 +69,9 @@ namespace Teltazo.SubCommands
 		protected override GeomOperationTypes UndoInternal(StackChangeType change = StackChangeType.MoveBack)
 		{
 			m_removeSymmetry.Undo(SubDExec.ControlMesh);
-			// The plane is put back, but the symmetry type stays NONE, so undo does not turn
-			// mirroring back on.
+			// The plane and the symmetry type are put back, so undo turns mirroring back on.
 			SubDExec.SymmetryPlane = m_undoSymmetryPlane; 
-			SubDExec.SymmetryType = IwSymmetryType.NoSymmetry;
+			SubDExec.SymmetryType = m_undoSymmetryType;
 
 			// This must run after the mesh is undone, because execution reset the tweak table.
 			UndoTweakTableEdits();
@@ -115,5 +115,6 @@ namespace Teltazo.SubCommands
 
 		[PersistedField(1)] private IwAxis2Placement m_undoSymmetryPlane;
 		[PersistedField(2)] private IwRemoveSymmetryPMO m_removeSymmetry;
+		[NonSerialized] private IwSymmetryType m_undoSymmetryType;
 	}
 }

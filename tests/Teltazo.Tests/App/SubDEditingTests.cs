@@ -546,6 +546,36 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// Remove Mirror on the box mirrored across the Front (YZ) construction plane, then Undo: the
+    /// mirror it removed is on again.
+    /// </summary>
+    [Fact]
+    public void UndoOfRemoveMirrorTurnsTheMirrorBackOn()
+    {
+        var (mirrored, removed, undone) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            SubDExecutive exec = sub.SubDExec;
+            PickEdgesAlongX(sub);
+            new InsertLoopsCmd(exec).Send();
+            Global.OpenContext.ActiveConstructionPlane = Global.OpenContext.GraphicObjContainer.GetChildrenRecursive<VPGAConstructionPlane>()
+                .First(plane => System.Math.Abs(plane.NodePlacement.ZAxis.x) > 0.9);
+            sub.ClearSelection();
+            UISubDModelingCommands.SubDCreateSymmetry(null, null);
+            Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
+            IwSymmetryType before = exec.SymmetryType;
+            UISubDModelingCommands.RemoveSymmetry(null, null);
+            IwSymmetryType after = exec.SymmetryType;
+            UISubDModelingCommands.GeomObjectUndo(null, null);
+            return (before, after, exec.SymmetryType);
+        });
+
+        Assert.NotEqual(IwSymmetryType.NoSymmetry, mirrored);
+        Assert.Equal(IwSymmetryType.NoSymmetry, removed);
+        Assert.Equal(mirrored, undone);
+    }
+
+    /// <summary>
     /// The Rev Eng tab's face-group buttons on the cage: Define gives the picked top face a group
     /// of its own, Clear takes it off again, and Clear All clears the two groups defined after it.
     /// </summary>
