@@ -102,9 +102,9 @@ namespace Teltazo.VPGASubObjectCommands
 				// undo the previous movement
 				MoveOperation.UndoVertexMovement(SubDExec.ControlMesh);
 
-				// This path uses the current selection, while ExecuteInternal uses every control
-				// mesh vertex.
-				var verts = SubDExec.CurrentSelection.GetPolyVertices();
+				// Like ExecuteInternal, this path uses every control mesh vertex.
+				var verts = new IwTArray<IwPolyVertex>();
+				SubDExec.ControlMesh.GetPolyVertices(verts);
 
 				Dictionary<IwPolyEdge, IwVector3d> moves = null;
 
