@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Text;
 using Teltazo.SolidsSharp.Core;
@@ -195,12 +196,12 @@ namespace Teltazo.VPGASubObjectCommands
                 {
                     if (i + j == dblArray.Size - 1)
                     {
-                        sb.AppendFormat("{0}", dblArray[i + j]);
+                        sb.AppendFormat(CultureInfo.InvariantCulture, "{0}", dblArray[i + j]);
                         break;
                     }
                     else
                     {
-                        sb.AppendFormat("{0}, ", dblArray[i + j]);
+                        sb.AppendFormat(CultureInfo.InvariantCulture, "{0}, ", dblArray[i + j]);
                     }
                 }
                 this.AppendLine(sb.ToString());

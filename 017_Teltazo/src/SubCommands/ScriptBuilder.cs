@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using Teltazo.SolidsSharp.Core;
 using System.Text;
@@ -158,12 +159,12 @@ namespace Teltazo.SubCommands
         {
           if ((i + j) == dblArray.Size - 1)
           {
-            sb.AppendFormat("{0}", dblArray[i + j]);
+            sb.AppendFormat(CultureInfo.InvariantCulture, "{0}", dblArray[i + j]);
             break;
           }
           else
           {
-            sb.AppendFormat("{0}, ", dblArray[i + j]);
+            sb.AppendFormat(CultureInfo.InvariantCulture, "{0}, ", dblArray[i + j]);
           }
         }
 
