@@ -176,9 +176,8 @@ namespace Teltazo.VPGASubObjectCommands
                     double tol = fi.Tolerance * 100;
                     if (allFaceEdges.All(e => {
                         IwVector3d edgeStartPt = e.StartPoint;
-                        // The signed distance is compared without Abs, so an edge point far below
-                        // the plane still passes.
-                        return (faceNormal.Dot(edgeStartPt - facePt) < tol);
+                        // The distance is compared on either side of the plane.
+                        return (Math.Abs(faceNormal.Dot(edgeStartPt - facePt)) < tol);
                     }))
                     {
                         planarFaces.Add(fi);

@@ -183,9 +183,8 @@ public class SetAttributesAutoCmd: SubDCommand
                 {
                     var p = e.StartPoint;
                     var test = faceNormal.Dot(p - facePt);
-                    // The signed distance is compared, not its absolute value, so vertices on the
-                    // side opposite the normal always pass.
-                    return test < tol;
+                    // The distance is compared on either side of the plane.
+                    return Math.Abs(test) < tol;
                 }))
             {
                 planarFaces.Add(polyFace);
