@@ -76,11 +76,12 @@ namespace Teltazo.VPGASubObjectCommands
 
         public override AbstractSubObjectCommand Copy()
         {
-            // Unlike the other commands, this copy takes a copy of SetEdgeAttributePMO and not
-            // EdgeAttribute, so the copy keeps its own fresh default attribute.
+            // The copy takes the values of EdgeAttribute into its own attribute and, when one
+            // exists, a copy of SetEdgeAttributePMO.
             return new SetEdgeAttributeCmd(this.SubDExec)
             {
-                SetEdgeAttributePMO = new IwSetEdgesAttributePMO(SetEdgeAttributePMO),
+                EdgeAttribute = { CutOutLevel = this.EdgeAttribute.CutOutLevel, Style = this.EdgeAttribute.Style, CreaseStrength = this.EdgeAttribute.CreaseStrength },
+                SetEdgeAttributePMO = this.SetEdgeAttributePMO != null ? new IwSetEdgesAttributePMO(this.SetEdgeAttributePMO) : null,
             };
         }
 
