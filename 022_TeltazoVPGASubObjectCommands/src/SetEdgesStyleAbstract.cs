@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
@@ -73,7 +74,7 @@ namespace Teltazo.VPGASubObjectCommands {
                mergedResult.GetFaces(facesArray);
 
                foreach (var f in facesArray) {
-                  // Ids are only assigned at the end by IDMappersGenerateUniqueIDs, so a zero id
+                  // Ids are assigned by IDMappersGenerateUniqueIDs after each merge, so a zero id
                   // marks a face from this merge. Only the first such face is taken for each
                   // surface.
                   if (f.UniqueId == 0) {
@@ -81,6 +82,7 @@ namespace Teltazo.VPGASubObjectCommands {
                      break;
                   }
                }
+               mergedResult.IDMappersGenerateUniqueIDs();
             }
          }
          mergedResult.IDMappersGenerateUniqueIDs();
@@ -146,16 +148,22 @@ namespace Teltazo.VPGASubObjectCommands {
       }
 
       /// <summary>
-      /// Undo runs edges before vertices, matching the order they were applied, and always reports
+      /// Undo runs edges before vertices, each from the last operation back to the first, and always reports
       /// every operation type as changed.
       /// </summary>
       protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack) {
          if (m_setEdgeShapeAttributes != null) {
+            var edgeUndoOrder = new Stack<IwSetEdgesAttributePMO>();
             foreach (var edgeShapePMO in m_setEdgeShapeAttributes)
+               edgeUndoOrder.Push(edgeShapePMO);
+            foreach (var edgeShapePMO in edgeUndoOrder)
                edgeShapePMO.Undo(SubDExec.ControlMesh);
          }
          if (m_setVertexShapeAttributes != null) {
+            var vertexUndoOrder = new Stack<IwSetVerticesAttributePMO>();
             foreach (var vertexShapePMO in m_setVertexShapeAttributes)
+               vertexUndoOrder.Push(vertexShapePMO);
+            foreach (var vertexShapePMO in vertexUndoOrder)
                vertexShapePMO.Undo(SubDExec.ControlMesh);
          }
          return GeomOperationTypes.All;

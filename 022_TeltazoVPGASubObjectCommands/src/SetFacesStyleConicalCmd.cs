@@ -283,12 +283,12 @@ namespace Teltazo.VPGASubObjectCommands {
                setFaceShapeAttribute.Undo(SubDExec.ControlMesh);
          }
          if (m_setEdgeShapeAttributes != null) {
-            foreach (var setEdgeShapeAttribute in m_setEdgeShapeAttributes)
-               setEdgeShapeAttribute.Undo(SubDExec.ControlMesh);
+            for (int i = m_setEdgeShapeAttributes.Size - 1; i >= 0; i--)
+               m_setEdgeShapeAttributes[i].Undo(SubDExec.ControlMesh);
          }
          if (m_setVertexShapeAttributes != null) {
-            foreach (var setVertexShapeAttribute in m_setVertexShapeAttributes)
-               setVertexShapeAttribute.Undo(SubDExec.ControlMesh);
+            for (int i = m_setVertexShapeAttributes.Size - 1; i >= 0; i--)
+               m_setVertexShapeAttributes[i].Undo(SubDExec.ControlMesh);
          }
          return GeomOperationTypes.All;
       }

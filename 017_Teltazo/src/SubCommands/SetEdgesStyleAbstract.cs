@@ -169,24 +169,24 @@ namespace Teltazo.SubCommands
         }
 
         /// <summary>
-        /// Edge operations are undone first and vertex operations second, in the order each was
-        /// recorded.
+        /// Edge operations are undone first and vertex operations second, each from the last
+        /// recorded back to the first.
         /// </summary>
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
         {
             if (m_setEdgeShapeAttributes != null)
             {
-                foreach (var s in m_setEdgeShapeAttributes)
+                for (int i = m_setEdgeShapeAttributes.Size - 1; i >= 0; i--)
                 {
-                    ((IwSetEdgesAttributePMO)s).Undo(SubDExec.ControlMesh);
+                    ((IwSetEdgesAttributePMO)m_setEdgeShapeAttributes[i]).Undo(SubDExec.ControlMesh);
                 }
             }
 
             if (m_setVertexShapeAttributes != null)
             {
-                foreach (var s in m_setVertexShapeAttributes)
+                for (int i = m_setVertexShapeAttributes.Size - 1; i >= 0; i--)
                 {
-                    ((IwSetVerticesAttributePMO)s).Undo(SubDExec.ControlMesh);
+                    ((IwSetVerticesAttributePMO)m_setVertexShapeAttributes[i]).Undo(SubDExec.ControlMesh);
                 }
             }
 
