@@ -73,6 +73,7 @@ namespace Teltazo.VPGASubObjectCommands {
 
             // The circle spans a full 0 to 360 and starts along the projected tangent.
             var circle = new IwCircle(point, tangent, biNormal, new IwPeriodicExtent1d(0, 360), radius, 3);
+            curves = new IwTArray<IwCurve>();
             curves.Add(circle);
 
             var constraintEdges = new IwTArray<IwEdge>();
