@@ -39,7 +39,8 @@ namespace Teltazo.VPGASubObjectCommands {
             // The line extends a third of the chord past each end. For a chord of 3 the interval
             // is -1 to 4.
             var line = new IwLine(curvePointStart, curveDirection, new IwExtent1d(-curveLength / 3.0, 4 * curveLength / 3.0), 1.0, 3); //ESP-22704: hardcoding the parameterization to 1 for now because not selecting one of the 3 v's depending on topology
-            // curves is never cleared, so each group appends another line to it.
+            // curves is started afresh for each group, so it holds only this group's line.
+            curves = new IwTArray<IwCurve>();
             curves.Add(line);
 
             var constraintEdges = new IwTArray<IwEdge>();
