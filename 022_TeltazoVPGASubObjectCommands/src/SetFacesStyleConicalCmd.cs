@@ -190,7 +190,7 @@ namespace Teltazo.VPGASubObjectCommands {
                dict.Add(vertex, pointOnProjectedSurface - vertex.Point);
             }
 
-            // The single vertex move is never undone by UndoInternal.
+            // The single vertex move is undone by UndoInternal.
             m_moveVertices = new IwMoveVerticesPMO(dict, false);
             m_moveVertices.ExecuteCommand(SubDExec.ControlMesh);
 
@@ -236,10 +236,11 @@ namespace Teltazo.VPGASubObjectCommands {
                   // Radii are enlarged by 1.2 and only the 90 to 270 degree half is built, so the
                   // patch covers the face with some margin.
                   IwBSplineSurface.CreateConePatch(move, radius * 1.2, radius2 * 1.2, 90, 270, height, IwNurbCircleParam.ByNumSpans, IwSrfParamType.Chordal, ref surface);
+                  surfaces = new IwTArray<IwSurface>();
                   surfaces.Add(surface);
 
                   var constraintSurface = new IwTArray<IwFace>();
-                  // surfaces keeps every earlier patch, so each face merges them all again. Index
+                  // surfaces holds only this face's patch, so each face merges just its own. Index
                   // 0 is the first new face from the merge.
                   SetEdgesStyleAbstract.MergeReferenceSurfaces(SubDExec, surfaces, constraintSurface);
 
@@ -278,6 +279,8 @@ namespace Teltazo.VPGASubObjectCommands {
       }
 
       protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack) {
+         if (m_moveVertices != null)
+            m_moveVertices.Undo(SubDExec.ControlMesh);
          if (m_setFaceShapeAttributes != null) {
             foreach (var setFaceShapeAttribute in m_setFaceShapeAttributes)
                setFaceShapeAttribute.Undo(SubDExec.ControlMesh);
