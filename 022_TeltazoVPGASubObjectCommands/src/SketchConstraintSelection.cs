@@ -132,8 +132,8 @@ namespace Teltazo.VPGASubObjectCommands
             foreach (IwSketchEdge sketchEdge in sketchEdges)
             {
                 // Each edge's box covers the curve's full natural interval.
-                sketchEdge.Curve.CalculateBoundingBox(sketchEdge.Curve.NaturalInterval, out sketchEdgeExtents);
-                sketchEdgeExtents.Union(retExtents, out retExtents);
+                sketchEdge.Curve.CalculateBoundingBox(sketchEdge.Curve.NaturalInterval, ref sketchEdgeExtents);
+                sketchEdgeExtents.Union(retExtents, ref retExtents);
             }
            
             return retExtents;
