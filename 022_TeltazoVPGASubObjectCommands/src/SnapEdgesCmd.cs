@@ -73,7 +73,9 @@ namespace Teltazo.VPGASubObjectCommands {
 			return new GeomCommandExecutionResult(GeomOperationTypes.ControlAndSubD | GeomOperationTypes.Geometry);
 		}
 		protected override GeomOperationTypes UndoInternal(Teltazo.SolidsApplications.CommandStack.StackChangeType change = Teltazo.SolidsApplications.CommandStack.StackChangeType.MoveBack) {
-			MoveOperation.Undo(SubDExec.ControlMesh);
+			if (MoveOperation != null) {
+				MoveOperation.Undo(SubDExec.ControlMesh);
+			}
 			return Teltazo.SolidsApplications.CommandStack.GeomOperationTypes.ControlAndSubD | Teltazo.SolidsApplications.CommandStack.GeomOperationTypes.Geometry;
 		}
 
