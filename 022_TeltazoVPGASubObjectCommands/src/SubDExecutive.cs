@@ -735,6 +735,10 @@ namespace Teltazo.VPGASubObjectCommands
                 var tweaker = IwSSExec.UpdateTweakTableFromStartLevel(tolerance, 0, numToCatmull, numToCatmull, false,
                     15, controlMesh, subDType, null, null, tweakTable, convergePts, convergeEdgeSet,
                     ReferenceGeometry, isolatedEdgeSet);
+                if (tweakTable != null && !ReferenceEquals(tweakTable, tweaker))
+                {
+                    tweakTable.Dispose();
+                }
                 BrepConstraintTweaker = tweaker;
             }
 
@@ -831,6 +835,10 @@ namespace Teltazo.VPGASubObjectCommands
                 var tweaker = IwSSExec.UpdateTweakTableFromStartLevel(tolerance,0,numToCatmull, numToCatmull, false,
                     15, controlMesh, subDType, null, null, tweakTable, convergePts, convergeEdgeSet,
                     ReferenceGeometry,isolatedEdgeSet);
+                if (tweakTable != null && !ReferenceEquals(tweakTable, tweaker))
+                {
+                    tweakTable.Dispose();
+                }
                 BrepConstraintTweaker = tweaker;
             }
 
@@ -1632,6 +1640,7 @@ namespace Teltazo.VPGASubObjectCommands
             // Rewound after writing so that the first LoadInitialStartingPolyBrep reads from the
             // start of the snapshot.
             m_initialControlPolygonSaved.Position = 0;
+            successful = true;
 
         }
         #endregion

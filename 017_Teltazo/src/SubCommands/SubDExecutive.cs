@@ -995,6 +995,7 @@ namespace Teltazo.SubCommands
               pushRange, 0, brepWorkLevel, brepWorkLevel, false, 15,
               subdIwPolyBrep, type, null, null,
               constraints, preciseConvergedPts, parents, this.ReferenceGeometry, meshOpenEdges) as IwSubdivisionTweaker;
+          constraints?.Dispose();
           this.BrepConstraintTweaker = tweakTable;
         }
       }
