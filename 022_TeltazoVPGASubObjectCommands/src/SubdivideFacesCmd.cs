@@ -118,8 +118,11 @@ namespace Teltazo.VPGASubObjectCommands
     protected override GeomOperationTypes UndoInternal(
       CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
     {
-      // Throws if Execute never created the subdivision, as with a non-face, non-edge selection.
-      m_subdivideFacesCmd.Undo(SubDExec.ControlMesh);
+      // Nothing to undo if Execute never created the subdivision, as with a non-face, non-edge selection.
+      if (m_subdivideFacesCmd != null)
+      {
+        m_subdivideFacesCmd.Undo(SubDExec.ControlMesh);
+      }
       return GeomOperationTypes.All;
     }
 
