@@ -48,7 +48,10 @@ namespace Teltazo.BrepModeler
                     unsweepCurves.Add(copiedCurve);
                 }
 
-                primCreation.CreateLinearSweep(unsweepCurves, extrudeDirection, extrudeDistance, 1, capEnds);
+                if (draftingAngle == 0.0)
+                    primCreation.CreateLinearSweep(unsweepCurves, extrudeDirection, extrudeDistance, 1, capEnds);
+                else
+                    primCreation.CreateDraftSweep(unsweepCurves, extrudeDirection, extrudeDistance, draftingAngle, capEnds);
             }
 
             return IwModelerErrorCodes.Success;
