@@ -56,6 +56,7 @@ namespace Teltazo.VPGASubObjectCommands
             closestPoint = refVert;
           }
 
+          if (closestPoint == null) continue;
           var constraint =
             new BrepConstraintAttribute(ConstraintType.ZeroOrderOnly, OneOffConstraintType.Point);
           SubDExec.AddConstraint(constraint);
