@@ -436,6 +436,10 @@ namespace Teltazo.VPGASubObjectCommands
                 m_deleteNurbsCmd.Undo(out brep);
                 BrepExec.Brep = brep;
             }
+            if (SketchExec != null && m_deleteSketchCmd != null)
+            {
+                m_deleteSketchCmd.Undo(SketchExec.Sketch);
+            }
             if (MeshExec != null && m_deleteMeshCmd != null)
             {
                 m_deleteMeshCmd.Undo(MeshExec.Mesh);
