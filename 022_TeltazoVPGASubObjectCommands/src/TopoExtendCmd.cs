@@ -145,6 +145,10 @@ namespace Teltazo.VPGASubObjectCommands
 
             double totalExtendDistance = 0.0;
 
+            m_ExtendEdgesCmds.DisposeContents<IwExtendLaminaEdgesPMO>();
+            m_ExtendEdgesCmds.Dispose();
+            m_ExtendEdgesCmds = new IwTArray<IwExtendLaminaEdgesPMO>();
+
             for (int groupIndex = 0; groupIndex < laminaEdgeGroups.Size; groupIndex++)
             {
                 // Moves are computed fresh for each group, so the map must be emptied first.
