@@ -56,12 +56,12 @@ namespace Teltazo.VPGASubObjectCommands
         }
 
 		/// <summary>
-		/// The copy starts with DeleteFaces false and no recorded sub-commands, so it does not
-		/// carry over this command's settings.
+		/// The copy carries over DeleteFaces and starts with no recorded sub-commands.
 		/// </summary>
 		public override AbstractSubObjectCommand Copy()
 		{
 			TopoExtractCmd newCmd = new TopoExtractCmd(AbsExec);
+			newCmd.DeleteFaces = DeleteFaces;
 			return newCmd;
 		}
 

@@ -764,8 +764,8 @@ namespace Teltazo.SubCommands
     public class TopoExtractCmd : AbstractSubObjectCommand
     {
         /// <summary>
-        /// Persisted under number 4, after the three command fields. This property is not read
-        /// anywhere in this class.
+        /// Persisted under number 4, after the three command fields. When set, execute deletes the
+        /// copied faces from the control mesh.
         /// </summary>
         [field: PersistedField(4)]
         public bool DeleteFaces { get; set; }
@@ -854,6 +854,12 @@ namespace Teltazo.SubCommands
                 // only from then on.
                 executionResult.NewObjectsCreated.Add(m_extractModCmd.NewCopyBrep);
 
+                if (DeleteFaces)
+                {
+                    m_deleteModCmd = new IwDeleteTopologyPMO(selectedFaces);
+                    m_deleteModCmd.ExecuteCommand(SubDExec.ControlMesh);
+                }
+
                 polyFaceSelection.Clear();
 
                 return (executionResult);
@@ -867,8 +873,8 @@ namespace Teltazo.SubCommands
         }
 
         /// <summary>
-        /// Undo acts only on the delete commands. Execute sets only the extract command, so after a
-        /// plain detach this undo leaves the mesh as it is.
+        /// Undo acts only on the delete commands, so it gives back the faces deleted with
+        /// DeleteFaces; the extracted copy is not removed here.
         /// </summary>
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
         {

@@ -1208,4 +1208,22 @@ public sealed class SubDEditingTests(MainWindowSession app)
         Assert.True(before > 0);
         Assert.Equal(before, after);
     }
+
+    /// <summary>
+    /// The box's top face picked and Detach from its button: the face is copied into a new Sub-D
+    /// and taken out of the box, whose cage keeps its other 5 faces.
+    /// </summary>
+    [Fact]
+    public void DetachOfTheTopFaceTakesItOutOfTheBox()
+    {
+        int faces = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            PickFaces(sub, face => face.GetPoint().z > 4);
+            UISubDModelingCommands.GeomDetachCommand.Execute(null);
+            return Faces(sub);
+        });
+
+        Assert.Equal(5, faces);
+    }
 }
