@@ -79,9 +79,12 @@ namespace Teltazo.VPGASubObjectCommands
 
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
         {
-            // Assumes an edge selection existed on execute; without one no glue command was
-            // created.
-            m_edgeGroupPMO.Undo(SubDExec.ControlMesh);
+            // Without an edge selection on execute no glue command was created, so there is
+            // nothing to undo.
+            if (m_edgeGroupPMO != null)
+            {
+                m_edgeGroupPMO.Undo(SubDExec.ControlMesh);
+            }
             return GeomOperationTypes.All;
         }
 
