@@ -46,9 +46,8 @@ namespace Teltazo.VPGASubObjectCommands
             var newResult = new GeomCommandExecutionResult(GeomOperationTypes.None);
             PolyFaceSelection result = new PolyFaceSelection(SubDExec, 0); //Need to clear current selection
             newResult.NewSelection = result;
-            // The cleared selection in newResult is discarded, because a fresh result is returned
-            // instead.
-            return new GeomCommandExecutionResult(GeomOperationTypes.None);
+            // The cleared selection in newResult is returned so hidden faces are no longer selected.
+            return newResult;
         }
 
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
