@@ -140,8 +140,12 @@ namespace Teltazo.VPGASubObjectCommands
         protected override GeomOperationTypes UndoInternal(
             CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
         {
-            // Undo reverses only the insert operation; the delete operation created in execute is
-            // not undone.
+            // Undo reverses the delete operation and then the insert operation, in reverse order
+            // of execute.
+            if (SubDExec != null && m_deleteModCmd != null)
+            {
+                m_deleteModCmd.Undo(SubDExec.ControlMesh);
+            }
             if (SubDExec != null && m_insertModCmd != null)
             {
                 m_insertModCmd.Undo(SubDExec.ControlMesh);
