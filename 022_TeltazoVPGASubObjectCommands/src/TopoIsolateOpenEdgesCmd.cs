@@ -98,11 +98,10 @@ namespace Teltazo.VPGASubObjectCommands
             this.m_hideFacesCMD = new IwHideFacesPMO(hidefaces);
             this.m_hideFacesCMD.ExecuteCommand(this.SubDExec.ControlMesh);
             var newResult = new GeomCommandExecutionResult(GeomOperationTypes.None);
-            // The cleared selection is built but not returned, so the selection passed back is
-            // unchanged.
+            // The cleared selection is built and returned, so the current selection is cleared.
             PolyFaceSelection result = new PolyFaceSelection(SubDExec, 0); //Need to clear current selection
             newResult.NewSelection = result;
-            return new GeomCommandExecutionResult(GeomOperationTypes.None);
+            return newResult;
         }
 
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = CommandStack.StackChangeType.MoveBack)
