@@ -245,13 +245,13 @@ namespace Teltazo.VPGASubObjectCommands
                                 // their current length.
                                 if ( !fixedVertices.Contains( edge.StartVertex ) || !fixedVertices.Contains( edge.EndVertex ) )
                                 {
-                                    // The start vertex already has a target, so the end vertex is
-                                    // placed at the reference length from it along the current
-                                    // edge direction. The reference edge's own vertices have no
-                                    // offset, so they never pass this test.
-                                    if ( fixedVertices.Contains( edge.StartVertex ) && vertex_movements.ContainsKey( edge.StartVertex ) )
+                                    // The start vertex is fixed, so the end vertex is placed at the
+                                    // reference length from it along the current edge direction.
+                                    // The reference edge's own vertices have no offset, so they
+                                    // stay where they are.
+                                    if ( fixedVertices.Contains( edge.StartVertex ) )
                                     {
-                                        IwVector3d knownCenter = vertex_movements[edge.StartVertex] + edge.StartPoint;
+                                        IwVector3d knownCenter = vertex_movements.ContainsKey( edge.StartVertex ) ? vertex_movements[edge.StartVertex] + edge.StartPoint : edge.StartPoint;
                                         IwVector3d moveVec = edge.EndPoint - knownCenter;
                                         moveVec.Unitize();
 
@@ -260,9 +260,9 @@ namespace Teltazo.VPGASubObjectCommands
                                         vertex_movements.Add( edge.EndVertex, endPoint - edge.EndVertex.Point );
                                         fixedVertices.Add( edge.EndVertex );
                                     }
-                                    else if ( fixedVertices.Contains( edge.EndVertex ) && vertex_movements.ContainsKey( edge.EndVertex ) )
+                                    else if ( fixedVertices.Contains( edge.EndVertex ) )
                                     {
-                                        IwVector3d knownCenter = vertex_movements[edge.EndVertex] + edge.EndPoint;
+                                        IwVector3d knownCenter = vertex_movements.ContainsKey( edge.EndVertex ) ? vertex_movements[edge.EndVertex] + edge.EndPoint : edge.EndPoint;
 
                                         IwVector3d moveVec = edge.StartPoint - knownCenter;
                                         moveVec.Unitize();
