@@ -70,10 +70,10 @@ namespace Teltazo.VPGASubObjectCommands
                 foreach ( IwPolyEdge edge in edges )
                 {
                     IwVector3d vecLine = edge.CCWVector;
-                    // Comparing with 1.0 rather than 0 means an edge is subtracted unless the
-                    // running sum already points with it by more than a unit. For example, with a
-                    // zero sum the first edge is always subtracted.
-                    if ( vecLine.Dot( refNormal ) < 1.0 )
+                    // Comparing with 0 means an edge is subtracted only when it points against
+                    // the running sum. For example, with a zero sum the first edge is always
+                    // added.
+                    if ( vecLine.Dot( refNormal ) < 0.0 )
                     {
                         refNormal -= vecLine;
                     }

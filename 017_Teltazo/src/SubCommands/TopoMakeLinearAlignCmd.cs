@@ -60,8 +60,8 @@ namespace Teltazo.SubCommands
 
                     // Edges running against the running sum are subtracted, so opposite-facing
                     // edges add up instead of cancelling. On the first edge the sum is zero, the
-                    // dot is 0, and it is subtracted.
-                    if (edgeVector.Dot(meanCCWVector) < 1.0)
+                    // dot is 0, and it is added.
+                    if (edgeVector.Dot(meanCCWVector) < 0.0)
                     {
                         meanCCWVector -= edgeVector;
                     }

@@ -1226,4 +1226,29 @@ public sealed class SubDEditingTests(MainWindowSession app)
 
         Assert.Equal(5, faces);
     }
+
+    /// <summary>
+    /// A 0.5 box's top face's two x edges picked (its -y edge first) and Align Linear: the +y
+    /// edge's two ends move onto the line of the -y edge, so all four ends are at its y.
+    /// </summary>
+    [Fact]
+    public void AlignLinearOfTwoOppositeShortEdgesPutsThemOnTheFirstEdgesLine()
+    {
+        double[] ys = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = PanelBox(0.5, 0.5, 0.5);
+            var mesh = sub.SubDExec.ControlMesh;
+            double top = mesh.GetPolyVertices().Max(v => v.Point.z), minY = mesh.GetPolyVertices().Min(v => v.Point.y);
+            IwPolyFace face = mesh.GetPolyFaces().First(f => f.GetPoint().z > top - 1e-6);
+            IwPolyEdge[] xEdges = face.GetPolyEdges().Where(e => System.Math.Abs(e.EndPoint.x - e.StartPoint.x) > 0.1).OrderBy(e => e.StartPoint.y).ToArray();
+            var edges = new PolyEdgeSelection(sub.SubDExec);
+            foreach (IwPolyEdge edge in xEdges)
+                edges.Add(edge.UniqueId);
+            sub.SendSelection(edges);
+            UISubDModelingCommands.SubDMakeLinearAlign(null, null);
+            return xEdges.SelectMany(e => new[] { e.StartPoint.y - minY, e.EndPoint.y - minY }).ToArray();
+        });
+
+        Assert.All(ys, y => Assert.True(System.Math.Abs(y) < 1e-9, string.Join(", ", ys)));
+    }
 }
