@@ -66,7 +66,7 @@ namespace Teltazo.VPGASubObjectCommands
                 foreach (IwPolyEdge pe in selectedEdges)
                 {
                     IwVector3d xvec = pe.CCWVector;
-                    if (xvec.Dot(avgVec) < 1)
+                    if (xvec.Dot(avgVec) < 0)
                     {
                         avgVec -= xvec;
                     }

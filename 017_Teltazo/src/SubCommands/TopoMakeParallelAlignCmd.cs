@@ -65,7 +65,7 @@ namespace Teltazo.SubCommands
           var testVector = curEdge.CCWVector;
           // Edges pointing against the running sum are subtracted, so opposite edges add to the
           // direction instead of cancelling it.
-          if (testVector.Dot(desiredVector) < 1)
+          if (testVector.Dot(desiredVector) < 0)
             desiredVector -= testVector;
           else
             desiredVector += testVector;
