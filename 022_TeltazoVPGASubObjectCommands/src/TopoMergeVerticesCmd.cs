@@ -133,10 +133,18 @@ namespace Teltazo.VPGASubObjectCommands
 							}
 							
 						}
+						bool partnerAlreadyPaired = false;
+						for (int k = 0; k < vertPairs.Size; k++)
+						{
+							if (vertPairs[k] == v2)
+							{
+								partnerAlreadyPaired = true;
+							}
+						}
 						// If any other vertex is nearer to the partner than the pair is to each
-						// other, the pairing is unclear and everything is merged into one point
-						// instead.
-						if(closestToOtherDist < closeDist)
+						// other, or the partner is already paired, the pairing is unclear and
+						// everything is merged into one point instead.
+						if(closestToOtherDist < closeDist || partnerAlreadyPaired)
 						{
 							wantSoft = false;
 							break;
