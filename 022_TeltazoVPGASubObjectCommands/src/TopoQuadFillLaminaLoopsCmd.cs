@@ -382,8 +382,8 @@ namespace Teltazo.VPGASubObjectCommands
         }
 
         /// <summary>
-        /// Once the fill command exists its faces are returned, so the m_deleteTopoCMD branch is
-        /// only reached when the fill command is missing.
+        /// After a smart fill the paved patch faces are returned; otherwise the fill command's
+        /// faces are returned.
         /// </summary>
         public IwTArray<IwPolyFace> GetNewFaces()
         {
@@ -392,7 +392,7 @@ namespace Teltazo.VPGASubObjectCommands
                 return new IwTArray<IwPolyFace>();
             }
 
-            if (m_fillLaminaLoopsCMD != null)
+            if (m_fillLaminaLoopsCMD != null && (m_deleteTopoCMD == null || m_newFaces == null))
             {
                 return new IwTArray<IwPolyFace>(m_fillLaminaLoopsCMD.newFaces);
             }

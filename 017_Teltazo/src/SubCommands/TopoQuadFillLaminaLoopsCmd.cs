@@ -389,13 +389,13 @@ namespace Teltazo.SubCommands
 
         public IwTArray<IwPolyFace> GetNewFaces()
         {
-            // Whenever the fill command exists, its faces are returned as a copy, including on the
-            // paving path.
+            // The fill command's faces are returned as a copy, except on the paving path, where the
+            // paved patch faces are returned.
             if (m_fillLaminaLoopsCMD == null && m_deleteTopoCMD == null)
             {
                 return new IwTArray<IwPolyFace>();
             }
-            else if (m_fillLaminaLoopsCMD != null)
+            else if (m_fillLaminaLoopsCMD != null && (m_deleteTopoCMD == null || m_newFaces == null))
             {
                 return new IwTArray<IwPolyFace>(m_fillLaminaLoopsCMD.newFaces);
             }
