@@ -51,9 +51,8 @@ namespace Teltazo.VPGASubObjectCommands
         public override AbstractSubObjectCommand Copy()
         {
             var result = new TopoRelaxCmd(this.SubDExec);
-            // A copy always uses a move increment of 0.1, not the field's default of 0.02. Only
-            // SmoothingPasses is carried over from this command.
-            result.MoveIncrement = 0.1;
+            // A copy carries over MoveIncrement and SmoothingPasses from this command.
+            result.MoveIncrement = MoveIncrement;
             result.SmoothingPasses = SmoothingPasses;
             return result;
         }
