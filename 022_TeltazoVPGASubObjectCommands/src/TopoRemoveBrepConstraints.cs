@@ -71,7 +71,7 @@ namespace Teltazo.VPGASubObjectCommands
         //----------------------------------------------------------------------------------------
         public override AbstractSubObjectCommand Copy()
         {
-            return new TopoRemoveBrepConstraints(SubDExec);
+            return new TopoRemoveBrepConstraints(SubDExec) { RemoveAllConstriants = RemoveAllConstriants };
         }
 
         //----------------------------------------------------------------------------------------
