@@ -35,7 +35,10 @@ namespace Teltazo.VPGASubObjectCommands
                 IwPolyEdge firstPolyEdgeSelected = SubDExec.ControlMesh.IDMappersGetPolyEdge(pes.FirstObjectSelected);
                 // The starting length comes from the first selected edge, or else from the first
                 // two selected vertices, and fills the dialog default.
-                m_currentLength = firstPolyEdgeSelected.Length();
+                if (firstPolyEdgeSelected != null)
+                {
+                    m_currentLength = firstPolyEdgeSelected.Length();
+                }
             }
             PolyVertexSelection pvs = SubDExec.CurrentSelection as PolyVertexSelection;
             if (pvs != null)

@@ -45,10 +45,12 @@ namespace Teltazo.SubCommands
 
       if (currentEdgeSelection != null)
       {
-        // Assumes a valid first selected edge; a missing edge would make firstEdge null here.
+        // Without a valid first selected edge (e.g. after Select All) firstEdge is null and the
+        // length stays 0.
         IwPolyEdge firstEdge = SubDExec.ControlMesh.IDMappersGetPolyEdge(currentEdgeSelection.FirstObjectSelected);
 
-        m_currentLength = firstEdge.Length();
+        if (firstEdge != null)
+          m_currentLength = firstEdge.Length();
       }
 
       PolyVertexSelection currentVertexSelection = SubDExec.CurrentSelection as PolyVertexSelection;

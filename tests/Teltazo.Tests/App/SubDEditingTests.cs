@@ -1251,4 +1251,28 @@ public sealed class SubDEditingTests(MainWindowSession app)
 
         Assert.All(ys, y => Assert.True(System.Math.Abs(y) < 1e-9, string.Join(", ", ys)));
     }
+
+    /// <summary>
+    /// The box's edges all selected (Select All, which leaves no first pick) and Set Length from
+    /// its button: its panel opens on the cage, and Accept leaves the box's eight corners as they
+    /// were.
+    /// </summary>
+    [Fact]
+    public void SetLengthWithAllEdgesSelectedOpensAndLeavesTheBox()
+    {
+        var (mode, corners) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            var edges = new PolyEdgeSelection(sub.SubDExec);
+            edges.SelectAll();
+            sub.SendSelection(edges);
+            UISubDModelingCommands.SubDSetLengthDist(null, null);
+            object current = sub.CommandModeManager.CurrentCommandMode;
+            (current as AbstractSubObjectCommandMode)?.Accept();
+            return (current, sub.SubDExec.ControlMesh.GetPolyVertices().Count(v => System.Math.Abs(System.Math.Abs(v.Point.x) - 5) < 1e-9 && System.Math.Abs(System.Math.Abs(v.Point.y) - 5) < 1e-9 && System.Math.Abs(System.Math.Abs(v.Point.z) - 5) < 1e-9));
+        });
+
+        Assert.IsType<SubDCommandModes.VPGASetLengthDistCmdMode>(mode);
+        Assert.Equal(8, corners);
+    }
 }
