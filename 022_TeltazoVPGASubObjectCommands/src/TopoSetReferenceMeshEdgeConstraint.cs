@@ -62,6 +62,10 @@ namespace Teltazo.VPGASubObjectCommands
             for (int i = 0; i < vertices.Size; i++)
             {
                 var vertex = vertices[i];
+                if (vertex.EdgeList == null)
+                {
+                    continue;
+                }
                 edgeListDispDict.Add(vertex.EdgeList, new IwVector3d(0, 0, 0));
             }
 
