@@ -136,7 +136,11 @@ namespace Teltazo.VPGASubObjectCommands {
             if (m_twistOperation != null) {
                 m_twistOperation.UndoVertexMovement(SubDExec.ControlMesh);
                 SubDExec.CurrentSelection.GetWeightedPolyVertices();
-                Dictionary<IwPolyEdge, IwVector3d> deltas = null;
+                m_twistDeform.m_dTwistAngleDeg = this.TwistAngle.AngleInUnits;
+                Dictionary<IwPolyEdge, IwVector3d> deltas = new Dictionary<IwPolyEdge, IwVector3d>();
+                foreach (IwPolyVertex vertex in SubDExec.CurrentSelection.GetPolyVertices()) {
+                    deltas.Add(vertex.FirstPolyEdge, m_twistDeform.DeformPoint(vertex.Point) - vertex.Point);
+                }
                 m_twistOperation.m_vertexMovements = deltas;
                 m_twistOperation.Update(SubDExec.ControlMesh);
             }
