@@ -853,9 +853,9 @@ namespace Teltazo.VPGASubObjectCommands
             IwVector3d pt = new IwVector3d();
             foreach (var openCurve in openCurves)
             {
-                // Evaluates at half the interval's length, not at Min plus half the length. This
-                // hits the midpoint only when Min is 0.
-                openCurve.EvaluatePoint((openCurve.NaturalInterval.Max - openCurve.NaturalInterval.Min) / 2, ref pt);
+                // Evaluates at Min plus half the interval's length, which is the rail's
+                // parametric midpoint.
+                openCurve.EvaluatePoint(openCurve.NaturalInterval.Min + (openCurve.NaturalInterval.Max - openCurve.NaturalInterval.Min) / 2, ref pt);
                 // uvPars is the same object each time through the loop, so every entry added may
                 // refer to it.
                 brepWall.DropPoint(pt, ref uvPars);
