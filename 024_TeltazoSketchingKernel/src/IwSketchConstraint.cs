@@ -78,8 +78,8 @@ namespace Teltazo.SketchingKernel
     }
 
     /// <summary>
-    /// Copy constructor. Only edges are copied, not vertices. The copied edges do not get this
-    /// constraint added to their SketchConstraints, so the back-links are one-sided.
+    /// Copy constructor. Edges and vertices are copied. Within the same sketch the copied entities
+    /// get this constraint added to their SketchConstraints; across sketches they do not.
     /// </summary>
     public IwSketchConstraint(IwSketch pExec, IwSketchConstraint crSource)
     {
@@ -93,12 +93,18 @@ namespace Teltazo.SketchingKernel
       m_type = crSource.ConstraintType;
 
       Edges.Append(crSource.Edges);
+      Vertices.Append(crSource.Vertices);
 
       // When copying within the same sketch, a fresh ID is taken so two constraints do not share
-      // one. This path does not null-check ConstraintIdMapper, unlike the other constructors.
+      // one, when the sketch has a mapper.
       if (crSource.SketchExecutive == SketchExecutive)
       {
-        SketchExecutive.ConstraintIdMapper.AssignID(this);
+        foreach (IwSketchEdge edge in Edges)
+          edge.SketchConstraints.Add(this);
+        foreach (IwSketchVertex vert in Vertices)
+          vert.SketchConstraints.Add(this);
+        if (SketchExecutive.ConstraintIdMapper != null)
+          SketchExecutive.ConstraintIdMapper.AssignID(this);
         return;
       }
 
