@@ -241,7 +241,10 @@ namespace Teltazo.SketchingKernel
 
 
             if (crSource.SketchExecutive == this.SketchExecutive)
-                SketchExecutive.VertexIdMapper.AssignID(this);
+            {
+                if (SketchExecutive.VertexIdMapper != null)
+                    SketchExecutive.VertexIdMapper.AssignID(this);
+            }
             else
                 m_identifier=crSource.m_identifier;
 
@@ -531,13 +534,17 @@ namespace Teltazo.SketchingKernel
 
             if (PointType == IwSketchVertexType.AccelDerivIn)
             {
-                // For the incoming side, derivPoint and accelPointIn are not null-checked, unlike
-                // the outgoing branch.
+                // For the incoming side, a missing derivPoint or accelPointIn ends the method
+                // early.
                 IwSketchVertex derivPoint = GetAssocBezierPoint(IwSketchVertexType.FirstDerivIn, pOnThisCurve);
+                if (derivPoint == null)
+                    return;
                 IwVector3d vec = derivPoint.Point - smoothPoint.Point;
                 rLineVec = vec / 2.0;
                 rLinePoint = (derivPoint.Point + smoothPoint.Point) / 2.0;
                 IwSketchVertex accelPointIn = GetAssocBezierPoint(IwSketchVertexType.SecondDerivIn, pOnThisCurve);
+                if (accelPointIn == null)
+                    return;
 
                 IwVector3d accelVec = smoothPoint.Point - accelPointIn.Point;
                 // This squared threshold is 1e-24, so only a zero-length vector is skipped before

@@ -570,10 +570,14 @@ namespace Teltazo.SolidsSharp.Sketch
 			if(VertexType == IwSketchVertexType.AccelDerivIn)
             {
 				var firstDerv = GetAssocBezierPoint(IwSketchVertexType.FirstDerivIn, pOnThisCurve);
+				if (firstDerv == null)
+					return;
 				IwVector3d vec = firstDerv.Point - bezPt.Point;
 				rLineVec = vec / 2.0;
 				rLinePoint = (firstDerv.Point + bezPt.Point) / 2.0;
 				var secondDerv = GetAssocBezierPoint(IwSketchVertexType.SecondDerivIn, pOnThisCurve);
+				if (secondDerv == null)
+					return;
 				IwVector3d vec2 = bezPt.Point - secondDerv.Point;
 				if(vec2.LengthSquared() > IwRestrictions.SquareResolution)
                 {
