@@ -307,7 +307,7 @@ namespace Teltazo.BrepOperations
             LaminaLoopBuilder regManager = new LaminaLoopBuilder(Container1.GetBrep(), m_dTolerance * 0.25);
             regManager.RegularizeFaces();
             IwTArray<IwPolyFace> faceTestArray = new IwTArray<IwPolyFace>();
-            Container2.GetBrep().GetPolyFaces(faceTestArray);
+            Container1.GetBrep().GetPolyFaces(faceTestArray);
             //Checks if some faces need to be triangulated, and triangulates the non triangular ones
             foreach (IwPolyFace Face in faceTestArray)
             {
@@ -458,8 +458,9 @@ namespace Teltazo.BrepOperations
                 HashSet<IwPolyFace> set1 = new HashSet<IwPolyFace>();
                 IwTArray<IwPolyFace> adjFaceArray = new IwTArray<IwPolyFace>();
                 IwPolyFace desiredFace = new IwPolyFace();
-                // testingSub is not cleared between pairs, so faces of earlier first vertices stay
-                // in the lookup set.
+                noFace = false;
+                // GetPolyFaces resets testingSub, so only faces of the current first vertex are in
+                // the lookup set.
                 pointArrayToConnect[i].GetPolyFaces(testingSub);
                 foreach (IwPolyFace Face in testingSub)
                 {
@@ -468,8 +469,7 @@ namespace Teltazo.BrepOperations
                 pointArrayToConnect[i + 1].GetPolyFaces(adjFaceArray);
             int j = 0;
                 // Takes the first face of the second vertex that is also a face of the first
-                // vertex. If none exists, noFace is set. It is never reset, so no later pair in
-                // this call gets an edge.
+                // vertex. If none exists, noFace is set and this pair gets no edge.
                 while (!bisect)
                 {
                     if (j >= adjFaceArray.Size)

@@ -192,7 +192,7 @@ namespace Teltazo.BrepOperations
             IwPolyLaminaLoopConnector loopConnector = new IwPolyLaminaLoopConnector(m_Container2.GetBrep(), m_tolerance*0.25);
             loopConnector.ConnectLaminaLoops();
             IwTArray<IwPolyFace> allFaces = new IwTArray<IwPolyFace>();
-            m_Container1.GetBrep().GetPolyFaces(allFaces);
+            m_Container2.GetBrep().GetPolyFaces(allFaces);
             foreach (IwPolyFace checkFace in allFaces)
             {
                 if (!checkFace.IsTriangle())
@@ -316,6 +316,7 @@ namespace Teltazo.BrepOperations
                 HashSet<IwPolyFace> commonFaceSet = new HashSet<IwPolyFace>();
                 IwTArray<IwPolyFace> FirstVertexConnectedFaces = new IwTArray<IwPolyFace>();
                 IwPolyFace commonFace = new IwPolyFace();
+                exitLoop = false;
                 pointsToConnect[i].GetPolyFaces(TArrayCommon);
                 foreach (IwPolyFace face in TArrayCommon)
                 {
