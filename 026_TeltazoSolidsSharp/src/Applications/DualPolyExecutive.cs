@@ -234,6 +234,7 @@ namespace Teltazo.SolidsSharp.Applications
 				}
 			}
 
+			polyFaces = dualPoly.GetPolyFaces();
 			foreach (IwPolyFace polyFace in polyFaces)
 			{
 				polyFace.GetPolyEdges(edgeList);
@@ -255,7 +256,8 @@ namespace Teltazo.SolidsSharp.Applications
 							// so EdgeSplit copies the right mark to the new vertex it creates.
 							edge.EndVertex.UserIndex1 = 1;
 							MoveUpAwayFromTVertex(dualPoly, mesh, edge2, out newFiveThreeEdge);
-							CollapseFace(dualPoly, mesh, newFiveThreeEdge!.Radial, out afterEdge);
+							if (newFiveThreeEdge != null)
+								CollapseFace(dualPoly, mesh, newFiveThreeEdge.Radial, out afterEdge);
 							break;
 						}
 
@@ -269,7 +271,7 @@ namespace Teltazo.SolidsSharp.Applications
 
 							// A valence-6 vertex left by the move is split with SplitValence6
 							// using the edge three radial steps clockwise around it.
-							if (newFiveThreeEdge!.StartVertex.ComputeValence() == 6)
+							if (newFiveThreeEdge != null && newFiveThreeEdge.StartVertex.ComputeValence() == 6)
 							{
 								IwPolyEdge edge3 = newFiveThreeEdge.CWPolyEdge.Radial.CWPolyEdge.Radial.CWPolyEdge.Radial;
 
@@ -374,7 +376,12 @@ namespace Teltazo.SolidsSharp.Applications
 		{
 			IwPolyEdge? afterEdge;
 			EdgeSplit(dualPoly, mesh, fiveThreeEdge.Radial.CCWPolyEdge, out afterEdge);
-			CollapseFace(dualPoly, mesh, afterEdge!.Radial, out newFiveThreeResult);
+			if (afterEdge == null)
+			{
+				newFiveThreeResult = null;
+				return;
+			}
+			CollapseFace(dualPoly, mesh, afterEdge.Radial, out newFiveThreeResult);
 			if (newFiveThreeResult != null)
 			{
 				newFiveThreeResult.StartVertex.UserIndex1 = -1;

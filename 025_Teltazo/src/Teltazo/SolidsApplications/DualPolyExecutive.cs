@@ -182,7 +182,7 @@ namespace Teltazo.SolidsApplications
         }
 
         /// <summary>
-        /// Two passes over the face list taken at the start. The first collapses quads whose
+        /// Two passes, each over the face list as it stands when that pass begins. The first collapses quads whose
         /// opposite corners both have valence 3 and are neither lamina nor frozen. The second
         /// handles 5-4-5-4 quads next to valence-3 vertices.
         /// </summary>
@@ -208,6 +208,7 @@ namespace Teltazo.SolidsApplications
                     }
                 }
             }
+            polyFaces = dualPoly.GetPolyFaces();
             foreach (IwPolyFace face in polyFaces)
             {
                 face.GetPolyEdges(polyEdges);
@@ -226,7 +227,10 @@ namespace Teltazo.SolidsApplications
                             // from a vertex marked as original.
                             edge.EndVertex.UserIndex1 = 1;
                             MoveUpAwayFromTVertex(dualPoly, mesh, edgeToCollapse, out IwPolyEdge skip);
-                            CollapseFace(dualPoly, mesh, skip.Radial, out IwPolyEdge _);
+                            if (skip != null)
+                            {
+                                CollapseFace(dualPoly, mesh, skip.Radial, out IwPolyEdge _);
+                            }
                             break;
                         }
                         else
@@ -309,6 +313,11 @@ namespace Teltazo.SolidsApplications
         public static void MoveTVertexRight(IwPolyBrep dualPoly, IwMesh mesh, IwPolyEdge fiveThreeEdge, out IwPolyEdge newFiveThreeResult)
         {
             EdgeSplit(dualPoly, mesh, fiveThreeEdge.Radial.CCWPolyEdge, out IwPolyEdge splitResult);
+            if (splitResult == null)
+            {
+                newFiveThreeResult = null;
+                return;
+            }
             CollapseFace(dualPoly, mesh, splitResult.Radial, out newFiveThreeResult);
             // The collapse finds no 5-3 edge in some cases, so the tags are set only when one is
             // found.
