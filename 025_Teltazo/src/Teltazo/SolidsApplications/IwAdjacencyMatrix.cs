@@ -32,6 +32,9 @@ namespace Teltazo.SolidsApplications
 
         // m_creaseVertices: if input, contains an array of indics into m_points of all the indices of the crease vertices points, otherwise it is null
         IwTArray<int> m_creaseVertices;
+
+        // m_vertexNormalMap: normals keyed by the polyvertices made in BuildWirePolyBrepFromAdjacencyMatrix
+        Dictionary<IwPolyVertex, IwVector3d> m_vertexNormalMap;
         #endregion
 
         #region Member Properties
@@ -90,6 +93,8 @@ namespace Teltazo.SolidsApplications
             {
                 IwVector3d pt = m_points[i];
                 IwTArray<int> arrayOfAdjacentPointIndices = m_adjacencyArray[i];
+                if (arrayOfAdjacentPointIndices == null)
+                    continue;
                 for (int j = 0; j < arrayOfAdjacentPointIndices.Size; j++)
                 {
                     int adjPtIndex = arrayOfAdjacentPointIndices[j];
@@ -270,7 +275,8 @@ namespace Teltazo.SolidsApplications
             int numAdj = 0;
             foreach (IwTArray<int> i in m_adjacencyArray)
             {
-                numAdj += i.Size;
+                if (i != null)
+                    numAdj += i.Size;
             }
             sb.AppendFormat("Adj Matrix - #Points: {0}, #Adj: {1}, #Total Adj: {2}", Points.Size, AdjacencyGraph.Size, numAdj);
             return sb.ToString();
@@ -281,6 +287,7 @@ namespace Teltazo.SolidsApplications
             out HashSet<IwPolyVertex> creaseVertHash, out HashSet<IwPolyVertex> laminaVertexHash)
         {
             vertexNormals = new Dictionary<IwPolyVertex, IwVector3d>();
+            m_vertexNormalMap = vertexNormals;
             creaseVertHash = new HashSet<IwPolyVertex>();
             laminaVertexHash = new HashSet<IwPolyVertex>();
             // The tolerance scales with the model size: one ten-millionth of the bounding-box
@@ -402,10 +409,12 @@ namespace Teltazo.SolidsApplications
                 IwPolyVertex vertex = polyVertices[i];
                 if (vertex == null)
                     continue;
-                // This indexing assumes GetPolyVertices returns vertices in the same order as
-                // m_points. BuildWirePolyBrepFromAdjacencyMatrix inserts them in that order, but
-                // vertices without edges are deleted there, which can shift later indices.
-                IwVector3d normal = m_normalVectors[i];
+                // The normal is looked up by vertex in the map filled by
+                // BuildWirePolyBrepFromAdjacencyMatrix, since vertices without edges are deleted
+                // there, which can shift later indices. The index is used only for unmapped vertices.
+                IwVector3d normal;
+                if (m_vertexNormalMap == null || !m_vertexNormalMap.TryGetValue(vertex, out normal))
+                    normal = m_normalVectors[i];
                 vertex.GetStartingPolyEdges(polyEdgesAtStart);
                 for (int j = 0; j < polyEdgesAtStart.Size;j++)
                 {
@@ -1519,6 +1528,7 @@ namespace Teltazo.SolidsApplications
                 // flips stop helping.
                 if (repeatCount > 5)
                     break;
+                repeatCount++;
                 good = true;
                 IwTArray<IwPolyVertex> verts = poly.GetPolyVertices();
                 int nThreads = Environment.ProcessorCount;
