@@ -44,10 +44,13 @@ namespace Teltazo.SolidsApplications
             IwAxis2Placement placement = new IwAxis2Placement(lowerLeft);
             polyPrims.CreateRectangle(diag.x, diag.y, numXDiv, numYDiv, placement);
 
-            // The ground plane is merged into a copy of the model, so rays from the model can hit
-            // the ground and rays from the ground can hit the model.
+            // When requested, the ground plane is merged into a copy of the model, so rays from the
+            // model can hit the ground and rays from the ground can hit the model.
             IwPolyBrep unionGroundPlane = new IwPolyBrep(singlePoly, false, false);
-            unionGroundPlane.CopyFacesFrom(m_groundPlane, null, false, false, null, null, false, false);
+            if (makeGroundPlane)
+                unionGroundPlane.CopyFacesFrom(m_groundPlane, null, false, false, null, null, false, false);
+            else
+                m_groundPlane = null;
             int trianglesRemovedByFixup;
             unionGroundPlane.FixTriangulation(out trianglesRemovedByFixup);
 
@@ -92,7 +95,10 @@ namespace Teltazo.SolidsApplications
             // The converted brep is fixed before the ground faces are copied in, and the union is
             // fixed again after the copy.
             unionGroundPlane.FixTriangulation(out trianglesRemovedByFixup);
-            unionGroundPlane.CopyFacesFrom(m_groundPlane, null, false, false, null, null, false, false);
+            if (makeGroundPlane)
+                unionGroundPlane.CopyFacesFrom(m_groundPlane, null, false, false, null, null, false, false);
+            else
+                m_groundPlane = null;
             unionGroundPlane.FixTriangulation(out trianglesRemovedByFixup);
 
             m_mesh = unionGroundPlane.CreateMeshStructureFromPolyBrep(true, false);
