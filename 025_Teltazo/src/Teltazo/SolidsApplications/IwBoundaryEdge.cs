@@ -208,7 +208,8 @@ namespace Teltazo.SolidsApplications
           {
           // Take the edge out of the sorter before it goes away so the sorter holds no disposed
           // entries.
-          if (this.OwningFTA.Optimizer.SortedBoundaryEdges.Contains(this))
+          if (this.OwningFTA.Optimizer.SortedBoundaryEdges.Contains(this) &&
+              this.OwningFTA.Optimizer.SortedBoundaryEdges.m_treeSort.Any(e => ReferenceEquals(e, this)))
             this.OwningFTA.Optimizer.SortedBoundaryEdges.Remove(this);
           EdgesOfBoundary.Dispose();
           }
