@@ -19,11 +19,12 @@ namespace Teltazo.SolidsSharp.ApplicationsNew
         internal void Add( IwBoundaryEdge de )
         {
             // Equal MergeCost compares as a duplicate in the tree, so the cost is nudged up by a
-            // relative 1e-12 until it is unique. The key must not change while the item is in the
-            // tree, or Remove will not find it.
+            // relative 1e-12 (the smallest double when that is zero) until it is unique. The key
+            // must not change while the item is in the tree, or Remove will not find it.
             while (m_treeSort.Contains( de ))
             {
-                de.MergeCost = de.MergeCost + de.MergeCost * 1e-12;
+                double bump = de.MergeCost * 1e-12;
+                de.MergeCost = de.MergeCost + (bump != 0.0 ? bump : double.Epsilon);
             }
             m_treeSort.Add( de );
         }

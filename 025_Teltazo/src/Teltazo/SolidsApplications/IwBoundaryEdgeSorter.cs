@@ -30,9 +30,10 @@ namespace Teltazo.SolidsApplications
       // the cost keeps every cost in the bag distinct.
       while (m_treeSort.Contains(de))
         {
-        // Relative bump of one part in 1e12, so it scales with the cost; a cost of zero never
-        // changes and the loop would not end.
-        de.MergeCost = de.MergeCost + de.MergeCost * 1.0e-12;
+        // Relative bump of one part in 1e12, so it scales with the cost; a cost whose relative
+        // bump is zero moves up by the smallest positive double instead.
+        double bump = de.MergeCost * 1.0e-12;
+        de.MergeCost = de.MergeCost + (bump != 0.0 ? bump : double.Epsilon);
         }
       bool ok = m_treeSort.Add(de);
       }
