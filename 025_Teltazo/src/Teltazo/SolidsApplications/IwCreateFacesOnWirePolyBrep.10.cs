@@ -315,6 +315,11 @@ namespace Teltazo.SolidsApplications
                             }
                         }
 
+                        if (Mesh == null)
+                        {
+                            continue;
+                        }
+
                         IwTArray<double> avgDistances = new IwTArray<double>();
                         foreach (IwTArray<IwPolyFace> patch in patches)
                         {
@@ -634,6 +639,7 @@ namespace Teltazo.SolidsApplications
                             facesTouched.Add(face2);
                             testGroups.AddObjectToCurrentGroup(face2);
                         }
+                        break;
                     }
                 }
 
