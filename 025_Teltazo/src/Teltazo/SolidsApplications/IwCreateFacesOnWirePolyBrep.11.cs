@@ -273,7 +273,7 @@ namespace Teltazo.SolidsApplications
                         if (tempAngle < minCornerAngle && tempAngle < bestAngleSoFar)
                         {
                             bestAngleSoFar = tempAngle;
-                            bestEdgeSoFar = testEdge.Mate;
+                            bestEdgeSoFar = testEdge;
                         }
                     }
                 }
@@ -635,7 +635,7 @@ namespace Teltazo.SolidsApplications
                 {
                     loop.Add(testEdge);
                 }
-                if (testEdge.EndVertex == startVertex)
+                if (adding && testEdge.EndVertex == startVertex)
                 {
                     return loop;
                 }
@@ -707,7 +707,8 @@ namespace Teltazo.SolidsApplications
                         avgEdgeLength += edge.Length();
                     }
                     avgEdgeLength = avgEdgeLength / edges.Size;
-                    var box = new IwExtent3d(vertex.Point);
+                    IwExtent3d box;
+                    lock (mergePair) { box = new IwExtent3d(vertex.Point); }
                     box.ExpandAbsolute(avgEdgeLength*distanceRatio);
                     vertexTree.GetObjectsInBox(box, work);
                     foreach (IwAObject obj in work)
@@ -716,6 +717,7 @@ namespace Teltazo.SolidsApplications
                         if (vert != vertex)
                         {
                             if (Mesh != null)
+                            lock (mergePair)
                             {
                                 bool foundV0 = false;
                                 double parametricDistV0 = 0.0;
