@@ -226,10 +226,10 @@ namespace Teltazo.SolidsApplications
                             {
                                 lock (mergePair)
                                 {
-                                    // Both the edge and its candidate must be unpaired, but only
-                                    // keys are checked, so an edge already used as a value can
-                                    // still be chosen again.
-                                    if (!mergePair.ContainsKey(pairEdge) && !mergePair.ContainsKey(edge))
+                                    // Both the edge and its candidate must be unpaired, either as
+                                    // a key or as a value.
+                                    if (!mergePair.ContainsKey(pairEdge) && !mergePair.ContainsKey(edge)
+                                        && !mergePair.ContainsValue(pairEdge) && !mergePair.ContainsValue(edge))
                                     {
                                         mergePair.Add(edge, pairEdge);
                                         edgePairFound = true;
