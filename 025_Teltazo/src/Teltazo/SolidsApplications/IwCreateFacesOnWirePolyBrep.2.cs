@@ -86,7 +86,7 @@ namespace Teltazo.SolidsApplications
                 return 1.7976931348623158e+307;
             }
             allVertexNormalsGood = true;
-            double normalCheckValue = Math.Cos(angleTestDegForGoodNormals);
+            double normalCheckValue = Math.Cos(angleTestDegForGoodNormals * Math.PI / 180.0);
             double totalDot = 0.0;
             for (int i = 0; i < loopPath.Size; i++) {
                 // Vertices without a stored normal add nothing to the sum, but they still count in
