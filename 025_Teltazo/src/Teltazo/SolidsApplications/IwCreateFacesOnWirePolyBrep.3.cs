@@ -206,6 +206,7 @@ namespace Teltazo.SolidsApplications
 											facesOfShell3.Append(facesOfShell);
 											facesOfShell3.RemoveElement(face2);
 											Poly.DeleteNonManifoldPolyFaces(facesOfShell3);
+											return;
 										}
 									}
 								}
@@ -571,7 +572,7 @@ namespace Teltazo.SolidsApplications
 				FixFaceOverlap(face, faceOverlap);
 			}
 
-			if (newPolyFace != null)
+			if (newPolyFace != null && !newPolyFace.IsDisposed)
 			{
 				IwPolyFace faceOverlap2;
 				if (DoesFaceOverlap(newPolyFace, out faceOverlap2))
@@ -592,7 +593,7 @@ namespace Teltazo.SolidsApplications
 			}
 
 			// Recursion stops once each side has five or fewer edges.
-			if (newPolyFace.GetNumberOfPolyEdges() > 5)
+			if (newPolyFace != null && !newPolyFace.IsDisposed && newPolyFace.GetNumberOfPolyEdges() > 5)
 			{
 				SplitLargerFacesOptimally(newPolyFace);
 			}
