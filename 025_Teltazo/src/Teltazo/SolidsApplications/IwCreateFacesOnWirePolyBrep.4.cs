@@ -143,6 +143,10 @@ namespace Teltazo.SolidsApplications
                     foreach (var loopForFace in loops)
                     {
                         BuildNonManifoldFacesForLoop(loopForFace, shell, modelFaces);
+                        if (modelFaces.Size > 0)
+                        {
+                            createdFaces.Append(modelFaces);
+                        }
                     }
                 }
             }
