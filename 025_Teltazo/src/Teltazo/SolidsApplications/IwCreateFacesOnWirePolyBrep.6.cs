@@ -120,7 +120,7 @@ namespace Teltazo.SolidsApplications
                 if (edgesChain.Size == 0)
                 {
                     IwPolyEdge wireEdge1, wireEdge2;
-                    Poly.CreateWireEdge(bestEdgesIn.StartPoint, bestEdgesOut.EndPoint, bestEdgesIn.EndVertex, bestEdgesOut.StartVertex, out wireEdge1, out wireEdge2);
+                    Poly.CreateWireEdge(bestEdgesIn.EndPoint, bestEdgesOut.StartPoint, bestEdgesIn.EndVertex, bestEdgesOut.StartVertex, out wireEdge1, out wireEdge2);
                     chainEdges.Add(wireEdge1);
                 }
                 else if (edgesChain.Size == 1)
