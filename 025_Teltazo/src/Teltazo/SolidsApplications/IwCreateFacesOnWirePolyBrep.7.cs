@@ -805,7 +805,11 @@ namespace Teltazo.SolidsApplications
                     }
                     averageEdgeLength = averageEdgeLength / edges.Size;
 
-                    IwExtent3d extentV = new IwExtent3d(v.Point);
+                    IwExtent3d extentV;
+                    lock (mergePair)
+                    {
+                        extentV = new IwExtent3d(v.Point);
+                    }
                     // The search box half-width is the vertex's average edge length times
                     // distanceRatio. For example, an average of 2.0 with a ratio of 0.25 searches
                     // 0.5 in every direction.
@@ -818,6 +822,7 @@ namespace Teltazo.SolidsApplications
                         if (possible == v)
                             continue;
 
+                        lock (mergePair)
                         if (Mesh != null)
                         {
                             double dist1 = 0;
