@@ -366,7 +366,7 @@ namespace Teltazo.SolidsApplications
             }
 
             // previousCount begins high so the growth test cannot stop the first pass. After that
-            // it is set to 0, so any later pass with merges stops the loop.
+            // it holds the previous pass's count, so a pass with more merges stops the loop.
             int previousCount = 99999999;
             int iteration = 0;
             Dictionary<IwPolyVertex, IwPolyVertex> vertVertMergePairs;
@@ -451,7 +451,7 @@ namespace Teltazo.SolidsApplications
                 // when the count goes above previousCount.
                 if ((mergeCnt == 0) || (iteration > 10) || (mergeCnt > previousCount))
                     break;
-                previousCount = 0;
+                previousCount = mergeCnt;
             }
 
             mergeTimer.ShowAndReStart("Merge Vertices");
@@ -545,7 +545,7 @@ namespace Teltazo.SolidsApplications
 
                 if ((mergeCnt == 0) || (iteration > 10) || (mergeCnt > previousCount))
                     break;
-                previousCount = 0;
+                previousCount = mergeCnt;
             }
 
             mergeTimer.ShowAndReStart("Merge Vertices");
