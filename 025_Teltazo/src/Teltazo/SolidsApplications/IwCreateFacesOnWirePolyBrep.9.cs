@@ -176,6 +176,7 @@ namespace Teltazo.SolidsApplications
             int sizeTest = testFace.GetNumberOfPolyEdges();
             // The pair is swapped so that newFace is always the one with fewer edges, which the
             // size tests below depend on.
+            bool swapped = size > sizeTest;
             if (size > sizeTest)
             {
                 IwPolyFace tform = newFace;
@@ -195,13 +196,14 @@ namespace Teltazo.SolidsApplications
                 return;
             }
             // This branch reaches the larger face only when size is 4, since size 3 with sizeTest
-            // above 4 has already been caught; faceDeleted reports only what happens to the
-            // smaller face.
+            // above 4 has already been caught; faceDeleted is also set when the larger face was
+            // the one passed in.
             if (sizeTest > 4 && size <= 4)
             {
                 Console.WriteLine("DeletePolyFace - 2");
                 poly.DeletePolyFace(testFace, true, true, true);
                 DeleteFaceIfSmallBinormalAngles(newFace, out faceDeleted);
+                faceDeleted = faceDeleted || swapped;
                 return;
             }
             Console.WriteLine("DeletePolyFace - 3");
@@ -223,6 +225,7 @@ namespace Teltazo.SolidsApplications
                 return;
             int size = newFace.GetNumberOfPolyEdges();
             int sizeTest = testFace.GetNumberOfPolyEdges();
+            bool swapped = size > sizeTest;
             if (size > sizeTest)
             {
                 IwPolyFace tform = newFace;
@@ -244,6 +247,7 @@ namespace Teltazo.SolidsApplications
             {
                 poly.DeletePolyFace(testFace, true, true, true);
                 DeleteFaceIfSmallBinormalAngles(newFace, out faceDeleted);
+                faceDeleted = faceDeleted || swapped;
                 return;
             }
             poly.DeletePolyFace(newFace, true, true, true);
@@ -359,7 +363,7 @@ namespace Teltazo.SolidsApplications
                         edge.EndVertex.FindOrientedPolyEdgesBetween(originalEdge.EndVertex, orientedEdges);
                         if (orientedEdges.Size > 0)
                             continue;
-                        if (DoesAnyFaceIntersectSegment(originalEdge.StartVertex, edge.EndVertex))
+                        if (DoesAnyFaceIntersectSegment(originalEdge.EndVertex, edge.EndVertex))
                             continue;
                         IwPolyEdge newEdge, newEdgeReversed;
                         Poly.CreateWireEdge(originalEdge.EndPoint, edge.EndPoint, originalEdge.EndVertex, edge.EndVertex, out newEdge, out newEdgeReversed);
