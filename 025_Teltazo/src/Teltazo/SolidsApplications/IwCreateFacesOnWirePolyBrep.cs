@@ -331,7 +331,7 @@ namespace Teltazo.SolidsApplications
                             if (!EdgeClassification.ContainsKey(start) ||
                                 EdgeClassification[start] != IwWireEdgeClassification.InteriorEdge)
                             {
-                                added.Add(start.Radial);
+                                added.Add(start);
                             }
                         }
                         else
