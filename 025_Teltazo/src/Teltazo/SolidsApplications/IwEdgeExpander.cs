@@ -47,6 +47,7 @@ namespace Teltazo.SolidsApplications
 				edgeExpand.EdgeWeight += System.Math.Max(1, edgeExpand.EdgeWeight) * 1e-12;
 			}
 			m_treeSort.Add(edgeExpand);
+			edgeToRemoveMap[edge] = edgeExpand;
 		}
 
 		internal void RemoveEdge(IwPolyEdge edge)
