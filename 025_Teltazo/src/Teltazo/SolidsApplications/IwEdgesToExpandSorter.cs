@@ -39,9 +39,10 @@ namespace Teltazo.SolidsApplications
             // 30.00000000003.
             while(m_treeSort.Contains(diff))
                 diff.EdgeWeight += Math.Max(1, diff.EdgeWeight) * 0.000000000001;
-            // The new entry is not stored in edgeToExpandMap, so RemoveEdge and the check above
-            // cannot find it through the map.
+            // The new entry is stored in edgeToExpandMap, so RemoveEdge and the check above
+            // can find it through the map.
             m_treeSort.Add(diff);
+            edgeToExpandMap[edge] = diff;
         }
         internal void RemoveEdge(IwPolyEdge edge)
         {
