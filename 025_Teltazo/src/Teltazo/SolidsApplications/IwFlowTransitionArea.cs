@@ -1343,13 +1343,13 @@ namespace Teltazo.SolidsApplications
                 {
                     IwPolyVertex v = vertices[i];
                     IwVector3d normal = normals[i];
+                    // pts[i] starts at the current point, so skipped vertices keep their position
+                    // in the assignment phase.
+                    pts[i] = v.Point;
                     if (v.IsLaminaVertex())
                     {
                         continue;
                     }//if
-                    // pts[i] starts at the current point, so skipped vertices keep their position
-                    // in the assignment phase.
-                    pts[i] = v.Point;
                     if (spotsTaken.Contains(v))
                     {
                         continue;
