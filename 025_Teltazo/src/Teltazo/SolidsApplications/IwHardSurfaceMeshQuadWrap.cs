@@ -509,8 +509,8 @@ namespace Teltazo.SolidsApplications
                         }
                         IwCurve curve = ce.Curve;
                         // The number of segments is the curve length divided by QuadSize,
-                        // truncated. A curve shorter than QuadSize gives 0 segments, which asks
-                        // for a single equally spaced point.
+                        // truncated. A curve shorter than QuadSize gives 0 segments, so only its
+                        // two end points are used.
                         int maxNumPoint = (int)(curve.ApproximateLength(100) / QuadSize);
                         IwExtent1d extent1D = curve.NaturalInterval;
                         curve.EquallySpacedPoints(extent1D.Min, extent1D.Max, maxNumPoint + 1, BrepGeometryTolerance * 10, null, curveParams);
@@ -868,7 +868,7 @@ namespace Teltazo.SolidsApplications
             {
                 IwVector3d axis = V[i];
                 axis.Unitize();
-                // This returns false as soon as BestFitCircle reports true.
+                // BestFitCircle returns true when the fit fails; then no cylinder is found.
                 if (IwGeometryUtilities.BestFitCircle(vertices, null, centerOfBox, axis, ref centerPoint, ref radius))
                 {
                     return false;
@@ -1303,8 +1303,8 @@ namespace Teltazo.SolidsApplications
                     double maxError;
                     curve0.ApproximateNURBSCurveG2(BrepGeometryTolerance, 3, IwCurveParameterizationType.Unset, 0, 500, out approximatedCurve, out maxError);
                 }
-                // This tests curve0 but assigns approximatedCurve, which can leave ce.Curve null.
-                if (curve0 != null)
+                // The curve is assigned only when an approximation was produced.
+                if (approximatedCurve != null)
                 {
                     ce.Curve = approximatedCurve;
                 }
