@@ -56,9 +56,12 @@ namespace Teltazo.SolidsApplications
         public void GetCCWOrderedEdges(IwTArray<IwPolyEdge> orderedEdges)
         {
             orderedEdges.ReSet();
-            // Order is clockwise edges, then the start edge, then counterclockwise edges; both
+            // Order is clockwise edges in reverse, then the start edge, then counterclockwise edges; both
             // traversal methods rely on this.
-            int result1 = orderedEdges.Append(this.CwEdges);
+            for (int i = this.CwEdges.Size - 1; i >= 0; i--)
+            {
+                orderedEdges.Add(this.CwEdges[i]);
+            }
             orderedEdges.Add(this.StartEdge);
             int result2 = orderedEdges.Append(this.CcwEdges);
         }
