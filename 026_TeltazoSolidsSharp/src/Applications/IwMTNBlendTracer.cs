@@ -61,6 +61,8 @@ namespace Teltazo.SolidsSharp.Applications
         void my_find_blends_around_corner (int maxSteps, IwTArray<IwPolyEdge>[] edgesInDir, bool[] shoulstepOffInDir, IwTArray<IwMTNBlendSection> blends, int[] stepOffDist, out bool error)
         {
             error = false;
+            if (blends.Size == 3)
+                return;
             // j starts at 1 because distance 1 was tested by the caller on the starting rows.
             for (int j = 1; j < maxSteps; j++)
             {
@@ -320,7 +322,8 @@ namespace Teltazo.SolidsSharp.Applications
         /// Grows a group of triangle faces from the face of startEdge across smooth, manifold,
         /// non-lamina edges. The first pass only accepts faces whose min and max radii of curvature
         /// lie within the given ratios of the start face's radii. The second pass drops that test.
-        /// A pass that gathers fewer than 10 faces leaves the group empty and returns at once.
+        /// A first pass that gathers 10 or more faces is kept; otherwise the second pass runs, and
+        /// fewer than 10 faces there leave the group empty.
         /// </summary>
         internal static void CollectTriangleFilletFaces (IwPolyEdge startEdge, IwMeshToNurbs meshToNurbs, double minCurvatureRatio, double maxCurvatureRatio, IwTArray<IwPolyFace> filletFaceGroup)
         {
@@ -386,9 +389,9 @@ namespace Teltazo.SolidsSharp.Applications
                 if (filletFaceGroup.Size < 10)
                 {
                     filletFaceGroup.ReSet();
-                    return;
+                    continue;
                 }
-
+                return;
             }
         }
 

@@ -469,6 +469,10 @@ namespace Teltazo.SolidsApplications
             bool[] inProcess, IwTArray<IwMTNBlendSection> blendSections, int[] traversalCounts, out bool error)
         {
             error = false;
+            if (blendSections.Size == 3)
+            {
+                return;
+            }
             for(int sectionCount = 1; sectionCount < maxSectionCount; sectionCount++)
             {
                 IwTArray<IwPolyEdge> newTraversal;
@@ -639,8 +643,9 @@ namespace Teltazo.SolidsApplications
                 if (filletFaceGroup.Size < 10)
                 {
                     filletFaceGroup.ReSet();
-                    return;
+                    continue;
                 }
+                return;
             }
         }
 
