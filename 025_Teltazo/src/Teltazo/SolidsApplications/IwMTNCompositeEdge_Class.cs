@@ -890,6 +890,7 @@ namespace Teltazo.SolidsApplications
                 this.Curve.Dispose();
             if (this.OffsetCurve != null)
                 this.OffsetCurve.Dispose();
+            this.OffsetCurve = null;
 
             IwTArray<IwVector3d> pointList = new IwTArray<IwVector3d>();
             IwTArray<IwVector3d> normalList = new IwTArray<IwVector3d>();
@@ -1105,6 +1106,8 @@ namespace Teltazo.SolidsApplications
                                                                                       IwCurveParameterizationType.ChordLength,
                                                                                       bCubic,
                                                                                       out offsetCurve);
+            if (newCurve == null)
+                return;
             IwExtent1d interval = newCurve.NaturalInterval;
 
             Boolean bOnEdge = false;
