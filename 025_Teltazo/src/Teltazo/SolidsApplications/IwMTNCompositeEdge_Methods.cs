@@ -1413,7 +1413,7 @@ namespace Teltazo.SolidsApplications
             {
                 vertexList.Add(edgeList[i].StartVertex);
             }
-            vertexList.Add(edgeList[edgeList.Size - 1].EndVertex);
+            vertexList.Add(edgeList[iEndIndex].EndVertex);
             if (vertexList.FirstElement == vertexList.LastElement)
                 return;
 
