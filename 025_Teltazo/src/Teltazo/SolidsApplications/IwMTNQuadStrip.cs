@@ -63,7 +63,7 @@ namespace Teltazo.SolidsApplications
             }
 
             // find all quads above the startingEdge
-            edge = startingEdge;
+            edge = closedStrip ? null : startingEdge;
             while (edge != null)
             {
                 var face = edge.PolyFace;
