@@ -282,9 +282,14 @@ namespace Teltazo.SolidsApplications
 							// A new mark plus a reset and refill removes duplicate faces from the
 							// candidate list before the composite is built.
 							OrigMesh.NewMark();
+							IwTArray<IwPolyFace> groupFaces = new IwTArray<IwPolyFace>();
+							foreach( IwPolyFace gFace in candidateFaces )
+							{
+								groupFaces.Add(gFace);
+							}
 							candidateFaces.ReSet();
 							
-							foreach( IwPolyFace candFace in candidateFaces )
+							foreach( IwPolyFace candFace in groupFaces )
 							{
 								if( !candFace.IsMarked() )
 								{
@@ -328,7 +333,12 @@ namespace Teltazo.SolidsApplications
 						
 						if( pVertices.Size == 0 )
 						{
-							while( candidateFaces.Size > 0 )
+							IwTArray<IwPolyFace> remainingFaces = new IwTArray<IwPolyFace>();
+							foreach( IwPolyFace rFace in candidateFaces )
+							{
+								remainingFaces.Add(rFace);
+							}
+							while( remainingFaces.Size > 0 )
 							{
 								// Each outer pass clears the marks and rebuilds the strip by
 								// popping faces from the end of the list; only unmarked faces are
@@ -339,10 +349,10 @@ namespace Teltazo.SolidsApplications
 								double bendAngle = 0.0;
 								IwVector3d prevNorm = new IwVector3d(0.0, 0.0, 0.0);
 								
-								while( candidateFaces.Size > 0 )
+								while( remainingFaces.Size > 0 )
 								{
-									IwPolyFace polyFace = candidateFaces.LastElement;
-									candidateFaces.RemoveLast();
+									IwPolyFace polyFace = remainingFaces.LastElement;
+									remainingFaces.RemoveLast();
 									
 									IwPolyFace candFace = polyFace;
 									
@@ -373,7 +383,7 @@ namespace Teltazo.SolidsApplications
 										// strip on the next outer pass.
 										if( bendAngle > 90.0 )
 										{
-											candidateFaces.Add(polyFace);
+											remainingFaces.Add(polyFace);
 											candidateFaces.RemoveLast();
 											break;
 										}
