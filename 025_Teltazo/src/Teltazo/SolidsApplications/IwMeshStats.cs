@@ -38,10 +38,8 @@ namespace Teltazo.SolidsApplications {
             IwTArray<IwVector3d> vertexPoints = mesh.VertexPoints;
             IwExtent3d outBox = new IwExtent3d();
             outBox.Init();
-            foreach (IwVector3d pt in vertexPoints)
-                outBox.AddPoint3d(pt);
-            // The box starts from the raw vertex points, and the face loop then adds every
-            // transformed face vertex to the same box.
+            // The box starts empty, and the face loop then adds every
+            // transformed face vertex to it.
             outStats.MeshBox = outBox;
             outStats.MaximumEdgeLength = 0.0;
             outStats.AverageEdgeLength = 0.0;
@@ -54,6 +52,7 @@ namespace Teltazo.SolidsApplications {
             // Math.Max keeps the chunk size at least 1 when there are fewer faces than cores,
             // since Partitioner.Create rejects a range size of zero. For example, 10 faces on 16
             // cores gives 10/16 = 0, so each chunk holds 1 face.
+            if (size > 0)
             Parallel.ForEach(Partitioner.Create(0, size, Math.Max(1, size / numcores)), range => {
             
             // These buffers are allocated per range so no two threads overwrite the same arrays.
@@ -155,6 +154,8 @@ namespace Teltazo.SolidsApplications {
                         double area = 0.5 * IwVector3d.CrossProduct(p1, p2).Length;
                         dualArea += area;
                         area = 0.5 * IwVector3d.CrossProduct(p1, p3).Length;
+                        dualArea += area;
+                        area = 0.5 * IwVector3d.CrossProduct(p2, p3).Length;
                         dualArea += area;
                     }
                     // Each incident face's contribution is split evenly among the face's three
