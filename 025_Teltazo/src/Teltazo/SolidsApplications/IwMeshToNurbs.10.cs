@@ -193,6 +193,7 @@ namespace Teltazo.SolidsApplications
                         else
                         {
                             interiorPoints.Add(polyEdge.StartPoint);
+                            interiorNormals.Add(polyEdge.Attr().startVertexNormal);
                         }
                         
                         bool bAdded = hashVertsDetectedInterior.Add(polyEdge.StartVertex);
@@ -207,6 +208,7 @@ namespace Teltazo.SolidsApplications
                         else
                         {
                             interiorPoints.Add(polyEdge.EndPoint);
+                            interiorNormals.Add(polyEdge.EndVertex.ComputeAverageNormal(true));
                         }
 
                         bool bAdded = hashVertsDetectedInterior.Add(polyEdge.EndVertex);
