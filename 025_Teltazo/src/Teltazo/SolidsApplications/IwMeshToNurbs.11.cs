@@ -118,7 +118,7 @@ namespace Teltazo.SolidsApplications
                                     workingVectors.Add(points[1]);
                                     workingVectors.Add(points[2]);
 
-                                    IwCurve newCurve = CreateVBCurve(null, workingVectors, tangents, secondDerivs, useablePoints2, geometryTolerance);
+                                    IwCurve newCurve = CreateVBCurve(null, workingVectors, new IwTArray<IwVector3d>(), secondDerivs, useablePoints2, geometryTolerance);
                                     IwVector3d discardPoint = new IwVector3d();
                                     // The derivative at the seam parameter becomes the one tangent
                                     // used at both ends of the closed curve.
@@ -138,7 +138,7 @@ namespace Teltazo.SolidsApplications
             // try to reduce it is our solve fails.
             IwVariationalCurve transitionCurveComputer = null;
             // A K matrix that is too large can make construction throw, so the size is halved
-            // until it succeeds. If it keeps throwing, kMatrixSize reaches 0 and this never ends.
+            // until it succeeds. If it keeps throwing until kMatrixSize reaches 0, the error is rethrown.
             while (!success) 
             {
                 try
@@ -151,6 +151,10 @@ namespace Teltazo.SolidsApplications
                 {
                     success = false;
                     kMatrixSize /= 2;
+                    if (kMatrixSize == 0)
+                    {
+                        throw;
+                    }
                 }
             }
 
