@@ -473,8 +473,8 @@ namespace Teltazo.SolidsApplications
         /// <summary>
         /// Follows a strip of quads by stepping to the opposite edge, two edges counter-clockwise,
         /// and crossing to its radial. The strip ends at a non-manifold edge or at a face outside
-        /// the composite. A closed ring would loop forever, because faces are not checked for
-        /// repeats.
+        /// the composite. A closed ring ends when the walk returns to a face already in the
+        /// strip.
         /// </summary>
         public IwTArray<IwPolyFace> FindStripOnCompositeFace(IwMTNCompositeFace cf, IwPolyEdge edgeForStrip)
         {
@@ -485,7 +485,7 @@ namespace Teltazo.SolidsApplications
             while (true)
             {
                 IwPolyFace curFace = curEdge.PolyFace;
-                if (!faceHash.Contains(curFace))
+                if (!faceHash.Remove(curFace))
                 {
                     break;
                 }
