@@ -215,8 +215,11 @@ public partial class IwMeshToNurbs
 
             ProcessingTriangles = true;
             // The first new blend section supplies the edge's replacement curve, before the
-            // sections are handed to the fitter.
-            SelectCurveFromNewBlendSection(curEdge, leftoverBlendSections[0]);
+            // sections are handed to the fitter. An edge with only a position curve has none.
+            if (leftoverBlendSections.Size > 0)
+            {
+                SelectCurveFromNewBlendSection(curEdge, leftoverBlendSections[0]);
+            }
             PutNewBlendConstraintIntoSurfaceFitting(
                 fitter,
                 leftoverBlendSections,
@@ -332,13 +335,16 @@ public partial class IwMeshToNurbs
                     containedHighValence
                 );
 
-                // This result is used without a null check, unlike the first attempt.
-                bbSurf = fittedSurf.CalculateBoundingBox();
-                diag_bbSurf = bbSurf.DiagonalVector.Length();
-                // The same five-times diagonal rule applies to the retry.
-                if (diag_bbSurf >= diag_bbConstr * 5.0)
+                // A null retry goes straight to the last attempt.
+                if (fittedSurf != null)
                 {
-                    fittedSurf.Dispose();
+                    bbSurf = fittedSurf.CalculateBoundingBox();
+                    diag_bbSurf = bbSurf.DiagonalVector.Length();
+                }
+                // The same five-times diagonal rule applies to the retry.
+                if (fittedSurf == null || diag_bbSurf >= diag_bbConstr * 5.0)
+                {
+                    fittedSurf?.Dispose();
                     fittedSurf = null;
                     // Before the last attempt the corner, edge, interior and exterior points and
                     // normals are gathered again from the face group. Then both trailing flags are

@@ -113,7 +113,9 @@ namespace Teltazo.SolidsApplications
                             shrunkVertices.Add(vEnd);
                 }
                 ProcessingTriangles = true;
-                ReplaceEdgeCurve(currEdge, blendSections[0]);
+                // An edge with only a position curve has no section to replace its curve.
+                if (blendSections.Size > 0)
+                    ReplaceEdgeCurve(currEdge, blendSections[0]);
                 AppendBlendSurfaceData(sampleData, blendSections, edgeTypes, edgeCurves);
                 removeEdgesUsed.Add(currEdge);
             }
@@ -186,12 +188,15 @@ namespace Teltazo.SolidsApplications
                     fittedSurface = sampleData.CreateFittedSurfaceFromConstraints(BrepGeometryTolerance, PointApproximationTolerance, TangentSurfaceAngleToleranceDeg, initialSurface,
                                                             selfIntSurf, false, false, ref selfIntersectingSurface, MaxKnotSubdivisionLevel, PointPenaltyScale,
                                                             CurvePenaltyScale, SpecialPenaltyScale, CheckPointAccuracyWhenCreateSurface, tmpMaX, ignoreHighVertices: true, forceNoConstraints: false, containedHighValence);
-                    // The refit result is used without a null check, unlike the first fit.
-                    srrExtent = fittedSurface.CalculateBoundingBox();
-                    surfLen = srrExtent.DiagonalVector.Length();
-                    if (surfLen >= (groupLen * 5))
+                    // A null refit result goes straight to the unconstrained refit.
+                    if (fittedSurface != null)
                     {
-                        fittedSurface.Dispose();
+                        srrExtent = fittedSurface.CalculateBoundingBox();
+                        surfLen = srrExtent.DiagonalVector.Length();
+                    }
+                    if ((fittedSurface == null) || (surfLen >= (groupLen * 5)))
+                    {
+                        fittedSurface?.Dispose();
                         fittedSurface = null;
                         // Recollecting the curves and points refills the sample arrays before the
                         // last refit, which drops all constraints.
