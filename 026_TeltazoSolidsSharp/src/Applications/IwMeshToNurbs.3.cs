@@ -239,13 +239,15 @@ public partial class IwMeshToNurbs : IwAObject {
 		if (crv == null) {
 			//Lamina Edge. Just make it a line.
 			if (ce.GetFirstPolyEdge() == ce.GetLastPolyEdge()) {
-				// For the line, the UV curve stored for the radial side is found by dropping the
-				// line onto this side's surface.
+				// For the line, each side's UV curve is found by dropping the line onto that side's
+				// surface.
 				IwBSplineCurve.CreateLineSegment(3, ce.GetStartPoint(), ce.GetEndPoint(), out IwBSplineCurve seg);
 				crv = seg;
 				//intersect to find the proper parametrization on the adjacent object
 				surf.DropCurve(crv, BrepGeometryTolerance, out IwCurve tmp);
-				uvRad = tmp as IwBSplineCurve;
+				uvTan = tmp as IwBSplineCurve;
+				surfRadial.DropCurve(crv, BrepGeometryTolerance, out IwCurve tmpRad);
+				uvRad = tmpRad as IwBSplineCurve;
 			} else {
 				IwAssert.Fails();
 				return;

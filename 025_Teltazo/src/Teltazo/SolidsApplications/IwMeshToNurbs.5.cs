@@ -512,7 +512,7 @@ namespace Teltazo.SolidsApplications
             if (curve == null)
             {
                 // An edge made of a single poly edge falls back to a degree-3 straight segment
-                // between its ends, dropped onto the left surface to get a UV curve.
+                // between its ends, dropped onto each surface to get its UV curve.
                 if (ce.GetFirstEdge() == ce.GetLastEdge())
                 {
 
@@ -521,7 +521,9 @@ namespace Teltazo.SolidsApplications
 
                     curve = line;
                     surfaceLeft.DropCurve(curve, BrepGeometryTolerance, out var resultLeftCurve);
-                    rightUVCurve = resultLeftCurve as IwBSplineCurve;
+                    leftUVCurve = resultLeftCurve as IwBSplineCurve;
+                    surfaceRight.DropCurve(curve, BrepGeometryTolerance, out var resultRightCurve);
+                    rightUVCurve = resultRightCurve as IwBSplineCurve;
 
                 }
                 else
