@@ -519,7 +519,8 @@ public partial class IwMeshToNurbs : IwAObject {
 
 		IwPolyVertex v0 = myPolyEdges.FirstElement.StartVertex;
 		IwPolyVertex v1 = myPolyEdges.LastElement.EndVertex;
-		IwMinimalPathOnMesh.FindMinimalPathBetweenVertices(v0, v1, path);
+		if (!IwMinimalPathOnMesh.FindMinimalPathBetweenVertices(v0, v1, path) || path.Size == 0)
+			return;
 
 		// -----------------------------------------------------------
 		double shortDist = BrepGeometryTolerance;

@@ -84,6 +84,10 @@ namespace Teltazo.SolidsApplications
 			// The path runs from the first adjacent face edge's start vertex to the last one's end
 			// vertex, so the collected path must not be empty.
 			bool pathFound = IwMinimalPathOnMesh.FindMinimalPathBetweenVertices(beginVertex, endVertex, minPath, null, 1.7976931348623158e+307);
+			if (!pathFound || minPath.Size == 0)
+			{
+				return;
+			}
 			
 			tolerance = BrepGeometryTolerance;
 
@@ -631,7 +635,7 @@ namespace Teltazo.SolidsApplications
 					}
 				}
 			}
-			if (cleanupFaces.Size == 0)
+			if (SpikySurfaces.Size == 0)
 			{
 				return IwStatus.IW_SLVS_OK;
 			}
