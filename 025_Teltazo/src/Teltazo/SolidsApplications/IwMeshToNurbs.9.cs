@@ -204,6 +204,7 @@ namespace Teltazo.SolidsApplications
             {
                 edgeList.ReSet();
                 foundFaces.Clear();
+                foundFaces.Add(startFace, startFace);
                 GetConnectedCylindricalFacesFromEdge(edges.GetElementAt(1), usedFaces, foundFaces, edgeList);
                 if (edgeList.Size > 5)
                 {
