@@ -615,6 +615,7 @@ namespace Teltazo.SolidsSharp.Applications
                         IwVector3d v0 = IwVector3d.Zero;
                         foreach (int v in findSet)
                         {
+                            invScale = 1 / QS[v];
                             IwVector3d qp = O[v] - V[v];
                             double exp = Math.Exp(-qp.Dot(qp) * invScale * invScale * 9);
                             if (exp < 1e-6)

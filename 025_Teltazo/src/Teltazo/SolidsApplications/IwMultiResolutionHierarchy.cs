@@ -546,6 +546,8 @@ namespace Teltazo.SolidsApplications
                 IwVector3d vector_sum = IwVector3d.Zero;
                 foreach (int cur_orphan in temp_hold)
                 {
+                    context.Scale = context.Radii[cur_orphan];
+                    context.InverseScale = 1.0 / context.Scale;
                     IwVector3d v = context.SamplePoints[cur_orphan] - context.Points[cur_orphan];
                     double scale = Math.Exp(-v.Dot(v) * context.InverseScale * context.InverseScale * 9.0);
                     if (scale < 1e-6)
