@@ -475,6 +475,8 @@ namespace Teltazo.SolidsApplications
 				// A shell that forms a single piece is left untouched.
 				if (splitArraysJT.Size < 2)
 				{
+					splitArraysJT.DisposeContents();
+					splitArraysJT.ReSet();
 					continue;
 				}
 				int countNMEdges = 0;
@@ -634,6 +636,7 @@ namespace Teltazo.SolidsApplications
 			IwTArray<IwPolyEdge> edgeSearch = IwPolyEdge.CreateArray();
             for (int i = 0; i < 10; i++)
             {
+              delFaces.Clear();
               ExteriorInteriorFaceProcessing();
               // The mesh and BVH are rebuilt on each pass because the previous pass deleted faces.
               var extFacesArray = new IwTArray<IwPolyFace>(ExteriorFaces);
@@ -669,7 +672,7 @@ namespace Teltazo.SolidsApplications
                             {
                                 delFaces.Add(todoE.PolyFace);
                             }
-                            edge.PolyFace.GetPolyEdges(edgeSearch);
+                            todoE.PolyFace.GetPolyEdges(edgeSearch);
                             foreach (var e2 in edgeSearch)
                             {
                                 if (!addedEdges.Contains(e2))
