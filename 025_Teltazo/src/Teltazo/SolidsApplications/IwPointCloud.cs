@@ -171,6 +171,11 @@ namespace Teltazo.SolidsApplications
                         if (querryFullNeighboors.Size < numberOfAdjacencies)
                         {
                             if (fuzzyCloclestPoints.Size > 0) break;
+                            if (querryFullNeighboors.Size >= NumberOfVertices)
+                            {
+                                fuzzyCloclestPoints.Append(querryFullNeighboors);
+                                break;
+                            }
                             searchRadius *= 2;
                         }
                         else if (querryFullNeighboors.Size > numberOfAdjacencies && querryFullNeighboors.Size < (numberOfAdjacencies * 2))
@@ -670,7 +675,7 @@ namespace Teltazo.SolidsApplications
             // strength is not drawn.
             for (int i=0; i< VertexPoints.Size; i++)
             {
-                double strength = VertexStrength[i];
+                double strength = VertexStrength != null ? VertexStrength[i] : 1.0;
                 if (strength == 1.0)
                 {
                     pntsSpec.Add(VertexPoints[i]);
