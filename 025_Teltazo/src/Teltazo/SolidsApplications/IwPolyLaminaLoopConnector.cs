@@ -172,16 +172,27 @@ namespace Teltazo.SolidsSharp.Applications
                 }
                 // The fill face's boundary runs through the vertices of both loops.
                 newlyCreatedFace = FillLaminaLoopHole(cLoop);
+                if (newlyCreatedFace == null)
+                    continue;
                 IwPolyEdge newEdge = newlyCreatedFace.GetFirstPolyEdge();
+                IwPolyEdge firstEdge = newEdge;
+                bool bFound = true;
                 // Walks the fill face to the edge that enters the first loop from outside it and
                 // whose next edge stays on the first loop; this fixes where both vertex runs
-                // begin. The loop never ends if no such edge exists.
+                // begin. The pair is skipped if no such edge exists.
                 while (!(verticesOfcFirstLoop.DoesContainElement(newEdge.EndVertex)
                                 && !verticesOfcFirstLoop.DoesContainElement(newEdge.StartVertex) &&
                                 verticesOfcFirstLoop.DoesContainElement(newEdge.CCWPolyEdge.EndVertex)))
                 {
                     newEdge = newEdge.CCWPolyEdge;
+                    if (newEdge == firstEdge)
+                    {
+                        bFound = false;
+                        break;
+                    }
                 }
+                if (!bFound)
+                    continue;
                 var tmpedge = newEdge;
                 outsideVerts.Clear();
                 insideVerts.Clear();
@@ -359,7 +370,8 @@ namespace Teltazo.SolidsSharp.Applications
                     }
                 }
             }
-            newFaceArray.Add(newFace); // Add the last newly created face.
+            if (newFace != null)
+                newFaceArray.Add(newFace); // Add the last newly created face.
             
             AddNewEdgesToArrayToCrateMiddleEdgesOn(newFaceArray);
             return newFace;
