@@ -410,8 +410,12 @@ namespace Teltazo.SolidsApplications
 			int count = laminaVertices.Size;
 			int numThreads = System.Environment.ProcessorCount;
 
-			// Range sizes are count / ProcessorCount, at least 1, and the upper bound is at least
-			// 1, so an empty vertex list still gives a valid partition.
+			// Range sizes are count / ProcessorCount, at least 1. An empty vertex list returns
+			// before partitioning.
+			if (count == 0)
+			{
+				return;
+			}
 			OrderablePartitioner<Tuple<int, int>> rangePartitioner = Partitioner.Create(0, Math.Max(1, count), Math.Max(1, count / numThreads));
 			IwTArray<LTClassification> classifications = new IwTArray<LTClassification>();
 			classifications.SetSize(count);
@@ -478,6 +482,10 @@ namespace Teltazo.SolidsApplications
 
 			int count = classifyVertices.Size;
 			int numThreads = System.Environment.ProcessorCount;
+			if (count == 0)
+			{
+				return;
+			}
 
 			OrderablePartitioner<Tuple<int, int>> rangePartitioner = Partitioner.Create(0, Math.Max(1, count), Math.Max(1, count / numThreads));
 			IwTArray<LTClassification> classifications = new IwTArray<LTClassification>();
@@ -894,18 +902,18 @@ namespace Teltazo.SolidsApplications
 					}
 					// The longer of the two edges is kept. The shorter one is collapsed by gluing
 					// both edges' vertex pairs, which pulls the spike in.
-					if (next.Length() > edge.Length())
+					if (next.Length() > edge0.Length())
 					{
 						preve = nexte; //this edge gets eaten.
 						nexte = preve.NextLaminaEdge();
 						poly.GlueVertices(next.StartVertex, next.EndVertex);
-						poly.GlueVertices(edge.StartVertex, edge.EndVertex);
+						poly.GlueVertices(edge0.StartVertex, edge0.EndVertex);
 					}
 					else
 					{
 						nexte = preve; //this edge gets eaten.
 						preve = nexte.PreviousLaminaEdge();
-						poly.GlueVertices(edge.EndVertex, edge.StartVertex);
+						poly.GlueVertices(edge0.EndVertex, edge0.StartVertex);
 						poly.GlueVertices(next.EndVertex, next.StartVertex);
 					}
 					if (nexte.IsDisposed || preve.IsDisposed)
@@ -2088,7 +2096,7 @@ namespace Teltazo.SolidsApplications
 						continue;
 					}
 					bool result0 = false, result1;
-					firstCurve.IsOnBrepEdge(out IwEdge res0);
+					result0 = firstCurve.IsOnBrepEdge(out IwEdge res0);
 					result1 = secondCurve.IsOnBrepEdge(out IwEdge res1);
 					if (result0 || result1)
 					{
