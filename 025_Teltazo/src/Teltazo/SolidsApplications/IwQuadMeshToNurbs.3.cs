@@ -154,12 +154,18 @@ namespace Teltazo.SolidsApplications
                     }
                     else
                     {
-                        // When several vertices tie, none is picked here, so finerVertex stays
-                        // null and the assertion below fires.
+                        // When several vertices tie, the one whose closest starting edge gives the
+                        // smallest distance is picked.
+                        double bestDistance = double.MaxValue;
                         foreach (IwPolyVertex vertex in nearestVertices)
                         {
                             double vertexDistance;
                             FindClosestStartingPolyEdge(vertex, edge.CCWVector, out vertexDistance);
+                            if (vertexDistance < bestDistance)
+                            {
+                                bestDistance = vertexDistance;
+                                finerVertex = vertex;
+                            }
                         }
                     }
                 }
@@ -564,14 +570,15 @@ namespace Teltazo.SolidsApplications
                 brep1.DeleteFacesAndSurroundingWireEdgesVertices(oldFaces, false, true);
             }
 
-            // The second loop repeats the filters of the first but leaves out the null-surface
-            // check.
+            // The second loop repeats the filters of the first.
             ParallelLoopResult result = Parallel.For(0, faceCount, ParallelOptions, (index) =>
             {
                 IwMTNCompositeFace face = mtnCompositeFaces[index];
                 if (face.ShapeType != IwMTNFaceShapeType.Quadpatch &&
                     face.ShapeType != IwMTNFaceShapeType.Ruled &&
                     face.ShapeType != IwMTNFaceShapeType.Blendcorner)
+                    return;
+                if (face.Surface == null)
                     return;
                 IwTArray<IwPolyFace> polyFaces = new IwTArray<IwPolyFace>();
                 face.GetOriginalFaces(polyFaces);
@@ -617,8 +624,7 @@ namespace Teltazo.SolidsApplications
 
             if (paramType == IwSrfParamType.U)
             {
-                // In U the isolines are at uv and uv±0.5. In V only the isoline at uv is set, so
-                // v3 to v6 stay at the domain corners.
+                // In both directions the isolines are at uv and uv±0.5.
                 v1.x = v2.x = uv;
                 v3.x = v4.x = uv + 0.5;
                 v5.x = v6.x = uv - 0.5;
@@ -626,6 +632,8 @@ namespace Teltazo.SolidsApplications
             else
             {
                 v1.y = v2.y = uv;
+                v3.y = v4.y = uv + 0.5;
+                v5.y = v6.y = uv - 0.5;
             }
 
             if (SurfacesMatchAtParams(temp,surface,v1,v2,tol))
