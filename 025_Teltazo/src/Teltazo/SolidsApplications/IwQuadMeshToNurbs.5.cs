@@ -445,8 +445,10 @@ namespace Teltazo.SolidsApplications
 			int start;
 			int end;
 			// Knots were synced in both directions first, so the index range worked out on the
-			// original also addresses the edited surface. The status values are not checked.
+			// original also addresses the edited surface. The knot sync status values are not checked.
 			IwStatus status = Calculate2ArrayOuterKnot(duplicateoriginal, dir, parameterside, 1.0f, out start, out end);
+			if (status != IwStatus.IW_SS_SUCCESS)
+				return status;
 
 			if (dir == IwSrfParamType.IW_SPTYPE_U)
 			{
