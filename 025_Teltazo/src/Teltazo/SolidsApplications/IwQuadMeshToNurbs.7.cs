@@ -651,9 +651,8 @@ namespace Teltazo.SolidsApplications
                     {
                     done = false;
                     UnsmoothEdgeGroups(last_check_edges, prevFailedAdjEdges, adjDxnVertices);
-                    // After the first group of edges is made non-smooth, the method ends, and the
-                    // remaining passes do not run.
-                    return;
+                    // After each group of edges is made non-smooth, the check runs again.
+                    continue;
                     }
                 }
             }
