@@ -151,6 +151,7 @@ namespace Teltazo.SolidsApplications
                                 {
                                     IwMTNCompositeFace quadFace = new IwMTNCompositeFace(this);
 
+                                    quadFace.AddFacesToComposite(faces);
 
                                     // The body edges gathered during growth are discarded and
                                     // rebuilt from the faces, so only edges shared between
@@ -265,9 +266,8 @@ namespace Teltazo.SolidsApplications
                                                     }
                                                 }
 
-                                                // Only the face on this side is marked; the radial
-                                                // face is added without a mark, so it can be added
-                                                // again through another of its edges.
+                                                // Each face is marked when added, so a face reached
+                                                // through several of its edges is added only once.
                                                 if (!face.IsMarked())
                                                 {
                                                     face.Mark();
@@ -280,6 +280,7 @@ namespace Teltazo.SolidsApplications
 
                                                     if (!face2.IsMarked())
                                                     {
+                                                        face2.Mark();
                                                         faces.Add(face2);
                                                     }
                                                 }
@@ -541,6 +542,11 @@ namespace Teltazo.SolidsApplications
                                                                 else
                                                                 {
                                                                     quadIwFaceStart.ShapeType = IwMTNFaceShapeType.Quadpatch;
+                                                                }
+
+                                                                if (output)
+                                                                {
+                                                                    break;
                                                                 }
                                                             }
                                                         }
