@@ -130,9 +130,8 @@ namespace Teltazo.SolidsApplications
                     IwPolyVertex[] polyVertices = face.GetPolyVertices();
                     Int32 faceValence = face.GetPolyVertexCount();
 
-                    // The test is more than four sides, so pentagons are reported under the
-                    // more-than-five-sided problem.
-                    if (faceValence > 4)
+                    // The test is more than five sides, so pentagons are accepted.
+                    if (faceValence > 5)
                     {
                         moreThanFiveSided.Add(face);
                     }
@@ -671,10 +670,6 @@ namespace Teltazo.SolidsApplications
                 radial.Attr().startParameter = splitEdge.Attr().endParameter;
                 radial.Attr().endParameter = splitEdge.Attr().startParameter;
             }
-
-            IwPolyEdge secondSplitEdge;
-            IwPolyVertex secondSplitVertex;
-            currentEdge.PolyFace!.MakeVertexSplitPolyEdge(currentEdge, insertPoint, out secondSplitEdge, out secondSplitVertex);
 
             return splitEdge;
         }
