@@ -85,9 +85,9 @@ namespace Teltazo.SolidsApplications
             }
             if (startPoint)
             {
-                // If the start vertex is already corner 3, the projection is skipped and the
-                // corner itself is returned.
-                if ((edge.StartVertex as object) == (corners[3] as object)) { return corners[3].Point; }
+                // If the start vertex is already corner 3, the projection is skipped and corner 2,
+                // the point directly across from it, is returned.
+                if ((edge.StartVertex as object) == (corners[3] as object)) { return corners[2].Point; }
 
                 IwVector3d P0 = corners[3].Point;
                 IwVector3d V0 = corners[0].Point - P0;
@@ -246,9 +246,9 @@ namespace Teltazo.SolidsApplications
                             cPoints[numRows - 1, 1] = outsidePoint;
                         }
 
-                        // This call passes edgeToOutSide, whereas the matching step for the first
-                        // polyline passes edgeToOutSideAlt.
-                        IwVector3d outsidePointAlt = ComputeEdgeOutsidePoint(edgeToOutSide, true);
+                        // This call passes edgeToOutSideAlt, as does the matching step for the first
+                        // polyline.
+                        IwVector3d outsidePointAlt = ComputeEdgeOutsidePoint(edgeToOutSideAlt, true);
                         cPoints[numRows - 1, (j / 2) + 2] = outsidePointAlt;
 
                     }
