@@ -282,6 +282,8 @@ namespace Teltazo.SolidsApplications
         }
       }
 
+      var restoredShells = new HashSet<IwPolyShell>();
+
       // Failed regions are undone: the fill faces are deleted and the shell's original faces are
       // copied back from removeBrep.
       for (int i = 0; i < FailedLoopFaces.Size; i++)
@@ -291,6 +293,9 @@ namespace Teltazo.SolidsApplications
         PolyBrep.DeletePolyFaces(problemFaces, false, true, true);
 
         IwTArray<IwPolyFace> problemShellFaces = new IwTArray<IwPolyFace>();
+
+        if (!restoredShells.Add(FailedLoopShells[i]))
+          continue;
 
         FailedLoopShells[i].GetPolyFaces(problemShellFaces);
 
@@ -310,6 +315,9 @@ namespace Teltazo.SolidsApplications
 
           IwTArray<IwPolyFace> problemShellFaces = new IwTArray<IwPolyFace>();
 
+          if (!restoredShells.Add(SplitShells[i]))
+            continue;
+
           SplitShells[i].GetPolyFaces(problemShellFaces);
 
           PolyBrep.CopyFacesFrom(removeBrep, problemShellFaces, false, false, null, null, false, false);
@@ -321,6 +329,8 @@ namespace Teltazo.SolidsApplications
       for (int i = 0; i < PavedBreps.Size; i++)
       {
         var pavedBrep = PavedBreps[i];
+        if (pavedBrep == null)
+          continue;
 
         PolyBrep.DeletePolyFaces(PavedBrepFaces[i], false, true, true);
 
