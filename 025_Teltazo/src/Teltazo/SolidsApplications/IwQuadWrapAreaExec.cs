@@ -1969,7 +1969,7 @@ namespace Teltazo.SolidsApplications
         /// <summary>
         /// Builds a temporary area around each interior non-regular vertex, not on a T junction,
         /// from its faces plus numberRings rings. It fills its concave corners and boundaries, then
-        /// disposes it. The outer for(;;) has no break.
+        /// disposes it. The outer for(;;) runs a single pass.
         /// </summary>
         public void ConsolidateNonValenceWithinRings(int numberRings)
         {
@@ -1989,6 +1989,7 @@ namespace Teltazo.SolidsApplications
                         area.Dispose();
                     }
                 }
+                break;
             }
         }
 
