@@ -314,7 +314,7 @@ namespace Teltazo.SolidsApplications
 					}
 				}
 
-				edge = startingEdges[0];
+				edge = edge == startingEdges[0] ? null : startingEdges[0];
 				while (edge != null)
 				{
 					if (edge.Radial == null)
@@ -441,7 +441,7 @@ namespace Teltazo.SolidsApplications
 					IwTArray<IwPolyVertex> verticesToSmooth = new IwTArray<IwPolyVertex>(nearbyVertices);
 					brep.SmoothVertices(verticesToSmooth, null, 3, .5);
 
-					SmoothTVerticesInPlace(brep, mesh, verticesToSmooth);
+					SmoothTVerticesInPlace(brep, mesh);
 				}
 				else if (foldedFaces.Size > 0)
 				{
