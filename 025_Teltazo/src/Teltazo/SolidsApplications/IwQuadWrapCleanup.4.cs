@@ -520,7 +520,7 @@ namespace Teltazo.SolidsApplications
 			}
 			// If the opposite corners are already joined, adding the new diagonal would make a
 			// duplicate edge.
-			if (AreVerticesConnected(targetEdge.CCWPolyEdge, targetEdge.CCWPolyEdge.CCWPolyEdge.CCWPolyEdge))
+			if (AreVerticesConnected(targetEdge.CCWPolyEdge, polyEdge.Radial.CWPolyEdge))
 				return;
 			var success = result.RemoveEdgeBetweenCoplanarFaces(polyEdge, true, null);
 			if (!success)
