@@ -19,7 +19,7 @@ namespace Teltazo.SolidsApplications
                 return false;
 
             // SubD creased edges are respected as hard features
-            if (edge.CCWPolyEdge.IsSubDCrease(out double _))
+            if (edge.IsSubDCrease(out double _))
                 return false;
 
             // get valences
