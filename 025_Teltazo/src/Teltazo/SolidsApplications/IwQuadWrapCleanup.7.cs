@@ -313,7 +313,7 @@ namespace Teltazo.SolidsApplications
                                             break;
 
                                         }
-                                        else if ((edgeb == null) && ((maxAngle1a + maxAngle1b > maxAngle2a + maxAngle2b) || (edgea == null)))
+                                        else if ((edgeb == null) && ((maxAngle2a + maxAngle2b > maxAngle1a + maxAngle1b) || (edgea == null)))
                                         {
                                             {
 
