@@ -161,12 +161,24 @@ namespace Teltazo.SolidsApplications
                 IwPolyEdge e10 = splitEdge.Radial.CCWPolyEdge.CCWPolyEdge;
                 IwVector3d vectorInIwPolyEdge2Midpoint = splitEdge.Evaluate(0.5);
                 polyBrep.MakeVertexSplitPolyEdge(splitEdge.Radial, vectorInIwPolyEdge2Midpoint, out IwPolyEdge splitSplitEdge, out IwPolyVertex splitVertex);
+                if (splitVertex is null)
+                {
+                    continue;
+                }
 
                 vectorInIwPolyEdge2Midpoint = e10.Evaluate(0.5);
                 polyBrep.MakeVertexSplitPolyEdge(e10, vectorInIwPolyEdge2Midpoint, out IwPolyEdge mveSplitEdge, out IwPolyVertex mveSplitVertex);
+                if (mveSplitVertex is null)
+                {
+                    continue;
+                }
 
                 // Joins the two new midpoints, which cuts the radial quad into two quads.
                 splitSplitEdge.PolyFace.MakeManifoldEdge(splitSplitEdge, mveSplitEdge, false, out splitSplitEdge, out IwPolyLoop joinLoop, out IwPolyFace joinFace);
+                if (splitSplitEdge is null)
+                {
+                    continue;
+                }
 
                 MoveVertexToEdgeAverage(splitSplitEdge.StartVertex);
             }
