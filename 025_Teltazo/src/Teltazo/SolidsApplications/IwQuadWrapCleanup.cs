@@ -26,6 +26,10 @@ namespace Teltazo.SolidsApplications
             var edges = result.GetLaminaEdges();
             foreach (var edge in edges)
             {
+                if (edge.IsDisposed)
+                {
+                    continue;
+                }
                 // A valence 2 start vertex on the border is a corner that is only bent, not
                 // shared, so it is a candidate for removal.
                 if (edge.StartVertex.ComputeValence() == 2)
