@@ -2365,7 +2365,7 @@ namespace Teltazo.SolidsApplications
         beAfter = fta.CCWBoundaryEdges.GetWithWrapAround(boundaryEdgeToPave + 2);
         if (beAfter.EdgesOfBoundary.Size > 0)
         {
-          beAfter.EdgesOfBoundary.RemoveLast();
+          beAfter.EdgesOfBoundary.RemoveFirst();
         }
       }
 
@@ -3149,7 +3149,7 @@ namespace Teltazo.SolidsApplications
         if (TVertexEdges.Contains(lastEdge.CCWPolyEdge))
         {
 
-          toInsert = lastEdge.CWPolyEdge;
+          toInsert = lastEdge.CCWPolyEdge;
         }
         else
         {
