@@ -471,7 +471,7 @@ namespace Teltazo.SolidsApplications
 
                                 IwVector3d faceNormal = starting.PolyFace.GetNormal(true);
                                 normal += faceNormal;
-                                vertexNormals.Add(normal);
+                                vertexNormals.Add(faceNormal);
                             }
 
                             // A near-zero summed normal means the faces cancel out, for example a
@@ -1307,7 +1307,7 @@ namespace Teltazo.SolidsApplications
                     else if (lengthToFrom > lengthTo * 1.1)
                     {
                         double ratio = lengthTo / lengthToFrom;
-                        weird.CWPolyEdge.StartVertex.Point = weird.CCWPolyEdge.Evaluate(ratio);
+                        weird.CCWPolyEdge.EndVertex.Point = weird.CCWPolyEdge.Evaluate(ratio);
                     }
 
                     // Both ends of the two neighbours are then pulled inward, to 20% along the CW
