@@ -230,9 +230,10 @@ namespace Teltazo.SolidsSharp.Applications
             IwSSExec.SetupMaterialIDAndRemoveTweaks(WrappedPoly, RefMeshTweaker, IwSubdivisionSurfaceType.DyadicTMesh, 0, true, false);
             // Brep tweaks and reference-mesh tweaks are combined only when the analytics path
             // produced a brep tweak table.
+            IwSubdivisionTweaker finalTweaker = RefMeshTweaker;
             if (tweakTable != null)
             {
-                IwSubdivisionTweaker.CombineTweakTables(new IwTArray<IwSubdivisionTweaker>() { tweakTable, RefMeshTweaker });
+                finalTweaker = IwSubdivisionTweaker.CombineTweakTables(new IwTArray<IwSubdivisionTweaker>() { tweakTable, RefMeshTweaker });
             }
 
             IwTArray<IwPolyEdge> laminaEdges = new IwTArray<IwPolyEdge>();
@@ -258,7 +259,7 @@ namespace Teltazo.SolidsSharp.Applications
             // Convert the wrapped mesh result back to Brep
             IwSubDConversionInterface.ConvertSubDMeshToBrep(
                 WrappedPoly,
-                BrepTweaker,
+                finalTweaker,
                 true,
                 copyOfWireAdded,
                 shrinkWrapBrep,

@@ -410,7 +410,7 @@ namespace Teltazo.SolidsApplications
 
             IwProgressPrinter iwProPrinter = new IwProgressPrinter();
             Console.WriteLine("Creating final results...");
-            IwSubDConversionInterface.ConvertSubDMeshToBrep(WrappedPoly, BrepTweaker, true, wireBrep, trimAndSewBrep,
+            IwSubDConversionInterface.ConvertSubDMeshToBrep(WrappedPoly, finalTweaker, true, wireBrep, trimAndSewBrep,
                 refMeshClass, brepTweakTableLevels, 0, IwSubdivisionSurfaceType.EBicubicRefinedMesh,
                 new SymmetryDescription(), false, false, true, 0.0, true, true, true,
                 meldEdgesWithRefGeom, iwProPrinter, out trimAndSewBrep, out IwBrepTags iwBrepTags);
