@@ -392,7 +392,7 @@ namespace Teltazo.SolidsApplications
           IwVector3d normalSum = new IwVector3d();
           for (int i = 0; i < vertexAssociatedFaces.Size; i++)
           {
-            int faceIndex = vertexAssociatedFaces[i];
+            int faceIndex = mesh.MeshEdges[vertexAssociatedFaces[i]].faceIndex;
             normalSum += faceNormals[faceIndex];
           }
           normalSum.UnitizeIfNonZero();
