@@ -91,7 +91,10 @@ namespace Teltazo.SolidsApplications
 						else
 							centralPoint += avj.Point;
 					}
-					centralPoint /= (double)cntNbh;
+					if (cntNbh > 0)
+						centralPoint /= (double)cntNbh;
+					else
+						centralPoint = pv.Point;
 
 					okVertices.Add(pv);
 					okPoints.Add(centralPoint);
