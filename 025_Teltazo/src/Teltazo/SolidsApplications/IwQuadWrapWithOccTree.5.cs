@@ -262,7 +262,11 @@ namespace Teltazo.SolidsApplications
               IwVector3d averageNormal = v.ComputeAverageNormal(false);
               bool hasProjection = false;
               IwVector3d intersection = default(IwVector3d);
-              Mesh.RayFireUpDownOnMesh(v.Point, averageNormal, PolyBrep.Tolerance, 30.0 * m_tolerance, ref hasProjection, ref intersection);
+              if (!Mesh.RayFireUpDownOnMesh(v.Point, averageNormal, PolyBrep.Tolerance, 30.0 * m_tolerance, ref hasProjection, ref intersection))
+              {
+                projectedPoints[i] = v.Point;
+                continue;
+              }
               // A hit within tolerance is used as it is; otherwise the vertex moves only one
               // tolerance toward the hit, so one pass cannot pull it far.
               if (intersection.DistanceBetween(v.Point) < m_tolerance)
