@@ -118,6 +118,8 @@ namespace Teltazo.SolidsApplications
                         if (count > 1)
                         {
                             IwStatus stat = pavingBrep.RequadizeFaces(entireList, 1);
+                            bDone = false;
+                            break;
                         }
                     }
                 }
@@ -336,8 +338,8 @@ namespace Teltazo.SolidsApplications
             OrderablePartitioner<Tuple<int, int>> pPartitionerVerts = Partitioner.Create(0, iSize2, Math.Max(1, iSize2 / iProc));
             IwSolutionArray solutionArray = new IwSolutionArray(4);
             // Closest-point results from the whole mesh, solved once before the parallel loop. A
-            // vertex falls back to the entry at its own index when the grid lookup gives no
-            // triangles or no hit.
+            // vertex falls back to its own closest-point solve on the whole mesh when the grid
+            // lookup gives no triangles or no hit.
             IwMeshSolverBVH.MeshPointSolve(this.Mesh, new IwVector3d(0, 0, 0), IwSolverOperationType.IW_CPOS_AndUVNormal, IwSolutionRequestedType.IW_SRT_ClosestPoint, dTol, double.MaxValue / 10, null, solutionArray);
            
             Parallel.ForEach(pPartitionerVerts, (pair) =>
@@ -361,7 +363,9 @@ namespace Teltazo.SolidsApplications
                     }
                     if (!gotPoint)
                     {
-                        solverSol = solutionArray.GetAt(i2) as CIwSolverSolution;
+                        IwSolutionArray vertexSolutions = new IwSolutionArray(4);
+                        IwMeshSolverBVH.MeshPointSolve(this.Mesh, (IwVector3d)iVRep.Point, IwSolverOperationType.IW_CPOS_AndUVNormal, IwSolutionRequestedType.IW_SRT_ClosestPoint, dTol, double.MaxValue / 10, null, vertexSolutions);
+                        solverSol = vertexSolutions.Size > 0 ? vertexSolutions.GetAt(0) as CIwSolverSolution : null;
                     }
                     // Dictionary is not thread-safe, so the partitions must take the lock before
                     // adding. Each vertex sits in exactly one range, so Add never sees a duplicate
@@ -370,7 +374,10 @@ namespace Teltazo.SolidsApplications
                     {
                         // The surface normal may point either way, so it is only compared by sign
                         // against face normals later.
-                        pDictionary.Add(iVRep, solverSol.GetNormal());  //can be opposite orientation
+                        if (solverSol != null)
+                        {
+                            pDictionary.Add(iVRep, solverSol.GetNormal());  //can be opposite orientation
+                        }
                     }
                 }
             });
@@ -384,7 +391,10 @@ namespace Teltazo.SolidsApplications
                 IwVector3d normal = item.GetNormal(true);
                 foreach (IwPolyVertex vert in pPolyVerts)
                 {
-                    IwVector3d OccN = pDictionary[vert];
+                    if (!pDictionary.TryGetValue(vert, out IwVector3d OccN))
+                    {
+                        continue;
+                    }
                     // A positive dot product means the face and the surface agree at this vertex.
                     // A face counts as wrong-side when at most one of its vertices agrees; for a
                     // quad, that means three or four disagree.
@@ -451,6 +461,22 @@ namespace Teltazo.SolidsApplications
             dUniformVals[0] = .25;
             dUniformVals[1] = .5;
             dUniformVals[2] = .75;
+            HashSet<IwPolyVertex> claimedVertices = new HashSet<IwPolyVertex>();
+            bool[] ownsVertices = new bool[iSize2];
+            for (int i = 0; i < iSize2; ++i)
+            {
+                IwPolyEdge claimEdge = edges.GetAt(i);
+                if (!claimedVertices.Contains(claimEdge.StartVertex) && !claimedVertices.Contains(claimEdge.EndVertex))
+                {
+                    claimedVertices.Add(claimEdge.StartVertex);
+                    claimedVertices.Add(claimEdge.EndVertex);
+                    ownsVertices[i] = true;
+                }
+                else
+                {
+                    edgesToCheck.Add(claimEdge);
+                }
+            }
             Parallel.ForEach(pPartitionerVerts, (pair) =>
             {
                 int iLower2 = pair.Item1;
@@ -458,6 +484,10 @@ namespace Teltazo.SolidsApplications
                 for (int i2 = iLower2; i2 < iUpper2; ++i2)
                 {
                     IwPolyEdge pEdge = edges.GetAt(i2);
+                    if (!ownsVertices[i2])
+                    {
+                        continue;
+                    }
                     IwVector3d fixedPoint = OccVertexIWPointDictionary[pEdge.StartVertex];
                     IwVector3d fixedPoint1 = OccVertexIWPointDictionary[pEdge.EndVertex];
 
@@ -533,7 +563,7 @@ namespace Teltazo.SolidsApplications
                     }
                 }
             });
-            HashSet<IwPolyVertex> moves = new HashSet<IwPolyVertex>();
+            HashSet<IwPolyVertex> moves = new HashSet<IwPolyVertex>(claimedVertices);
             foreach (IwPolyEdge pEdge in edgesToCheck)
             {
                 IwVector3d fixedPoint = OccVertexIWPointDictionary[pEdge.StartVertex];
