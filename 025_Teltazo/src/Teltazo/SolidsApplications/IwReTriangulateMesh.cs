@@ -287,6 +287,9 @@ namespace Teltazo.SolidsApplications
                     vertex.Point = offsetPolyVertexPoint;
                 }
                 //Smooth End
+
+                // Vertices moved, so face normals are refreshed before the next pass.
+                poly.UpdateNormalInformation(null);
             }
         }
 
