@@ -1391,7 +1391,10 @@ namespace Teltazo.SolidsApplications
                 filterContext.KeepFlags = new IwTArray<bool>();
                 filterContext.KeepFlags.SetSize(numSeeds);
                 int numThreads = System.Environment.ProcessorCount;
-                Parallel.ForEach(Partitioner.Create(0, numSeeds, Math.Max(1, numSeeds / numThreads)), filterContext.ProcessRange);
+                if (numSeeds > 0)
+                {
+                    Parallel.ForEach(Partitioner.Create(0, numSeeds, Math.Max(1, numSeeds / numThreads)), filterContext.ProcessRange);
+                }
 
                 int removedCount = 0;
                 // The arrays are copied before ReSet clears them in place. All three are rebuilt
@@ -1812,11 +1815,11 @@ namespace Teltazo.SolidsApplications
 
                 bool isFlipping = false;
 
-                if (shellDistance < 0 && distance > 0)
+                if (shellDistance < 0 && ndist > 0)
                 {
                     isFlipping = true;
                 }
-                else if (shellDistance > 0 && distance < 0)
+                else if (shellDistance > 0 && ndist < 0)
                 {
                     isFlipping = true;
                 }
@@ -1880,7 +1883,7 @@ namespace Teltazo.SolidsApplications
                 {
                     // Overshoot is undone by 90% of the excess. Example: a measured 2.5 with a
                     // shell of 2 pulls back by 0.45.
-                    double moveAmount = Math.Abs(ndist - absShellDistance);
+                    double moveAmount = Math.Abs(Math.Abs(ndist) - absShellDistance);
                     double newMove = 0.90 * moveAmount;
                     toMove -= newMove;
 
