@@ -21,8 +21,7 @@ namespace Teltazo.SolidsApplications
 
             // Drops the corner edges shared with the neighbouring sides, which the new paving row
             // now covers. If a neighbour has no edges left, the one two steps away is trimmed
-            // instead. On the trailing side of that skip, RemoveLast is used rather than
-            // RemoveFirst.
+            // instead. On each side, the edge nearest the paved side is the one removed.
             if (otherBedge.Edges.Size > 0)
             {
                 otherBedge.Edges.RemoveLast();
@@ -44,7 +43,7 @@ namespace Teltazo.SolidsApplications
                 nextBedge = BoundaryEdges.GetWithWrapAround(boundaryEdgeToPave + 2);
                 if (nextBedge.Edges.Size > 0)
                 {
-                    nextBedge.Edges.RemoveLast();
+                    nextBedge.Edges.RemoveFirst();
                 }
             }
 
