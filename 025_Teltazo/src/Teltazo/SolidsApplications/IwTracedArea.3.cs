@@ -440,13 +440,13 @@ namespace Teltazo.SolidsApplications
                 {
                     if (solution.Objects[0] == soln.Objects[0])
                     {
-                        break;
+                        return;
                     }
                     else
                     {
                         // in same t, but wrong edge or vert
                         IwAssert.Fails();
-                        break;
+                        return;
                     }
                 }
                 // The first entry with a larger parameter is the insert position; if there is none
