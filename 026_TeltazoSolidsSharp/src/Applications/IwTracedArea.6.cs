@@ -117,6 +117,11 @@ internal partial class IwTracedArea : IwAObject
                 }
             }
 
+            if (biggestFace == null)
+            {
+                return;
+            }
+
             RemoveFace(biggestFace);
             Gfx.Erase();
 

@@ -408,6 +408,10 @@ namespace Teltazo.SolidsApplications {
                     }
                 }
 
+                if (aboveSizeFourFace == null) {
+                    return;
+                }
+
                 // Only the first face with more than four sides is removed. Its boundary is then
                 // unsewn and refilled from the start row's new edge count.
                 RemoveFace(aboveSizeFourFace);
