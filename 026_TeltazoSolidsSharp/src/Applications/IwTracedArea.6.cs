@@ -727,6 +727,11 @@ internal partial class IwTracedArea : IwAObject
             }
         }
 
+        if (biggestFace == null)
+        {
+            return;
+        }
+
         // The leftover face with more than four edges becomes a new area and is repaved
         // recursively, while this area keeps the quads.
         RemoveFace(biggestFace);

@@ -687,6 +687,11 @@ namespace Teltazo.SolidsApplications{
             }
 
 
+            if (f==null)
+            {
+                return;
+            }
+
             RemoveFace(f);
             var ar=new IwTArray<IwPolyFace>();
             ar.Add(f);
