@@ -123,6 +123,7 @@ namespace Teltazo.SolidsApplications
                     IwVector3d normal = vertexNormals[i];
                     if (vertex.IsLaminaVertex())
                     {
+                        nextPoints[i] = vertex.Point;
                         continue;
                     }
                     
