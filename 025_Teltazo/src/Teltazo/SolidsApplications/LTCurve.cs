@@ -191,12 +191,11 @@ namespace Teltazo.SolidsApplications
 				LTCurve newCurve = new LTCurve(this.Loop);
 				this.Loop.Curves.FindElement(this, out Int32 thisCurveIndex);
 				// if not adding to end, add after current curve.
-				if (thisCurveIndex < this.Loop.Curves.Size - 1)
+				if (thisCurveIndex + iBucket < this.Loop.Curves.Size)
 				{
-					// Each new curve is inserted right after this one, so later buckets push
-					// earlier ones further back. The resulting order of the new curves is reversed
-					// relative to the buckets.
-					this.Loop.Curves.InsertAt(thisCurveIndex + 1, newCurve);
+					// Each new curve is inserted after the ones already created from earlier
+					// buckets, so the new curves keep the order of the buckets.
+					this.Loop.Curves.InsertAt(thisCurveIndex + iBucket, newCurve);
 				}
 				else
 				{
