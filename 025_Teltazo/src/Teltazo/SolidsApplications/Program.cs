@@ -698,9 +698,9 @@ namespace Teltazo.SolidsApplications
             this.FillIn5SidedAroundVertex(bLastEdge.EndVertex, bLastEdge);
             bLastEdge = branch.Edges.LastElement;
 
+            if (bLastEdge.EndVertex.ComputeValence() != 4) return false;
             var ccwConnector = IwQuadWrapTracerExec.GetCCWConnector(bLastEdge);
 
-            if (bLastEdge.EndVertex.ComputeValence() != 4) return false;
             if (ccwConnector == null || ccwConnector.PolyFace == null) return false;
             if (bLastEdge == null || bLastEdge.PolyFace == null) return false;
             if (ccwConnector.PolyFace.MaterialID != bLastEdge.PolyFace.MaterialID) return false;
@@ -1211,7 +1211,11 @@ namespace Teltazo.SolidsApplications
                     // Dropping the last edge keeps the far corner out of the equalizing and the
                     // rung pairing.
                     longerSide.RemoveAt(longerSide.Size - 1);
-                    this.SyncronizeByDistance(longerSide, shorterSide);
+                    if (this.SyncronizeByDistance(longerSide, shorterSide) != IwStatus.OK)
+                    {
+                        IwAssert.Message("Failed To Fix 6 or more sided");
+                        return;
+                    }
                 }
                 var facesCreated = new IwTArray<IwPolyFace>();
                 facesCreated.Add(face);
@@ -1280,7 +1284,7 @@ namespace Teltazo.SolidsApplications
                                     {
                                         face.MakeManifoldEdge(side1[1], side2[3], false, out var newEdge, out var newLoop, out var newFace);
                                         side1[2].PolyFace.MakeManifoldEdge(side1[2], side2[2], false, out newEdge, out newLoop, out newFace);
-                                        side1[3].PolyFace.MakeManifoldEdge(side1[2], side2[1], false, out newEdge, out newLoop, out newFace);
+                                        side1[3].PolyFace.MakeManifoldEdge(side1[3], side2[1], false, out newEdge, out newLoop, out newFace);
                                         successOfFill = true;
                                         return;
                                     }
