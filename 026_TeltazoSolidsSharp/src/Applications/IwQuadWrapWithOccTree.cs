@@ -250,8 +250,7 @@ public partial class IwQuadWrapWithOccTree
                 }
                 else if (m_containObjectType == IwQuadWrapContainObjectType.IW_SW_MESH)
                 {
-                    int currentMeshFaceIndex = (int)gridElementObject;
-                    if (currentMeshFaceIndex >= 0 && currentMeshFaceIndex < m_mesh.NumberOfFaces)
+                    if (gridElementObject is int currentMeshFaceIndex && currentMeshFaceIndex >= 0 && currentMeshFaceIndex < m_mesh.NumberOfFaces)
                     {
                         if (TriangleFaceBoxIntersect(currentMeshFaceIndex, ref box))
                         {

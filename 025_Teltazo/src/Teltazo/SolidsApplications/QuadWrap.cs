@@ -285,8 +285,7 @@ namespace Teltazo.SolidsApplications
                 {
                     // In mesh mode the grid element is an unboxed face index. Indexes outside [0,
                     // NumberOfFaces) never reach the face test.
-                    int faceId = (int)objectPointer;
-                    if (faceId >= 0 && faceId < Mesh.NumberOfFaces)
+                    if (objectPointer is int faceId && faceId >= 0 && faceId < Mesh.NumberOfFaces)
                     {
                         if (MeshFaceIntersectsExtent(faceId, ref boundingBox) == true)
                             bIntersects = true;
