@@ -1164,7 +1164,10 @@ namespace Teltazo.SolidsSharp.Polygon
                 IwQuadricEdgeAttr pAttr = mySorter.First();
 
                 if (pAttr.IsDisposed)
+                {
+                    mySorter.Remove(pAttr);
                     continue;
+                }
 
                 double dError = pAttr.Error;
 

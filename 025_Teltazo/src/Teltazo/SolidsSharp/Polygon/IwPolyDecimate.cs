@@ -1265,8 +1265,10 @@ namespace Teltazo.SolidsSharp.Polygon
                     break;
 
                 var collapseAttribute = collapseQueue.fo();
-                if (collapseAttribute.IsDisposed)
+                if (collapseAttribute.IsDisposed) {
+                    collapseQueue.fo(collapseAttribute);
                     continue;
+                }
 
                 var dCost = collapseAttribute.Cost;
                 // The queue hands out the cheapest edge first, so once one cost exceeds the
@@ -1369,8 +1371,7 @@ namespace Teltazo.SolidsSharp.Polygon
             var pQuadricVertexAttribute =
                 (IwQuadricVertexAttr)pVertex.FindAttribute(303);
 
-            // Accumulators are cleared only for a newly created attribute, so an existing quadric
-            // keeps its sums and gets the current planes added on top.
+            // Accumulators are always cleared, so the quadric holds only the current planes.
             if (pQuadricVertexAttribute == null) {
                 if (pQuadricVertexAttribute == null) {
                     pQuadricVertexAttribute =
@@ -1379,8 +1380,8 @@ namespace Teltazo.SolidsSharp.Polygon
                             IwAttribute.OWNER_OBJECT);
                     pVertex.AddAttribute(pQuadricVertexAttribute);
                 }
-                pQuadricVertexAttribute.ClearAccumulators();
             }
+            pQuadricVertexAttribute.ClearAccumulators();
 
             var polyEdges = new IwTArray<IwPolyEdge>();
             pVertex.GetStartingPolyEdges(polyEdges);
