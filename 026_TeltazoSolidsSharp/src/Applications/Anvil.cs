@@ -70,6 +70,7 @@ internal class IwEdgesToExpandSorter : IwAObject
         while (m_treeSort.Contains(edgeExpand))
             edgeExpand.EdgeWeight += Math.Max(1.0, edgeExpand.EdgeWeight) * 1.0e-12;
         m_treeSort.Add(edgeExpand);
+        edgeToExpandMap[edge] = edgeExpand;
     }
 
     internal void RemoveEdge(IwPolyEdge edge)
