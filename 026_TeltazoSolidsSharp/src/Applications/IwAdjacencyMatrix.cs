@@ -23,6 +23,7 @@ namespace Teltazo.SolidsSharp.Applications
         internal IwTArray<IwTArray<IwVector3d>> NormalVectorsAtPoints { get; set; } = null;
         internal IwTArray<IwVector3d> AverageNormalVectorAtPoints { get; set; } = null;
         internal IwTArray<int> CreaseVertices { get; set; } = null;
+        private Dictionary<IwPolyVertex, IwVector3d> wireVertexNormals = null;
 
         internal IwAdjacencyMatrix(IwTArray<IwVector3d> points,
                                    IwTArray<IwTArray<int>> adjacencyGraph,
@@ -85,6 +86,10 @@ namespace Teltazo.SolidsSharp.Applications
             {
                 IwVector3d point = Points[i];
                 var adjacentPoints = AdjacencyGraph[i];
+                if (adjacentPoints == null)
+                {
+                    continue;
+                }
                 for (int j = 0; j < adjacentPoints.Size; j++)
                 {
                     var otherPointIndex = adjacentPoints[j];
@@ -291,7 +296,7 @@ namespace Teltazo.SolidsSharp.Applications
             int totalAdjacentPoints = 0;
             foreach (var adjacentPoints in AdjacencyGraph)
             {
-                totalAdjacentPoints += adjacentPoints.Size;
+                totalAdjacentPoints += adjacentPoints?.Size ?? 0;
             }
             sb.AppendFormat("Adj Matrix - #Points: {0}, #Adj: {1}, #Total Adj: {2}", Points.Size, AdjacencyGraph.Size, totalAdjacentPoints);
             return sb.ToString();
@@ -309,6 +314,7 @@ namespace Teltazo.SolidsSharp.Applications
             vertexNormals = new Dictionary<IwPolyVertex, IwVector3d>();
             creaseVertHash = new HashSet<IwPolyVertex>();
             laminaVertexHash = new HashSet<IwPolyVertex>();
+            wireVertexNormals = vertexNormals;
 
             // The tolerance scales with model size: 1e-7 of the bounding-box diagonal. A diagonal
             // of 100 gives 1e-5.
@@ -447,7 +453,7 @@ namespace Teltazo.SolidsSharp.Applications
         /// For each vertex and each free outgoing wire, finds the free incoming wire at the
         /// smallest CCW angle around the vertex normal. A triangle is made only if that angle lies
         /// strictly in (minAngleAllowed, maxAngleAllowed) and a free wire closes the third side.
-        /// Normals is indexed by vertex position, so vertex order must match point order.
+        /// The vertex normal comes from the map kept by BuildWirePolyBrepFromAdjacencyMatrix.
         /// </summary>
         internal void MakeTriangles(IwPolyBrep poly, IwPolyShell shell, double minAngleAllowed, double maxAngleAllowed)
         {
@@ -460,9 +466,9 @@ namespace Teltazo.SolidsSharp.Applications
                 var vert1 = polyVertices[vi];
                 if (vert1 != null)
                 {
-                    // Relies on GetPolyVertices returning vertices in point order. A point removed
-                    // as a standalone vertex would shift this index.
-                    var normalVect = Normals[vi];
+                    // Uses the normal stored for the vertex by the wire build. Without that entry
+                    // it relies on GetPolyVertices returning vertices in point order.
+                    var normalVect = (wireVertexNormals != null && wireVertexNormals.TryGetValue(vert1, out var vertNormal)) ? vertNormal : Normals[vi];
                     vert1.GetStartingPolyEdges(polyEdges1);
                     for (int j = 0; j < polyEdges1.Size; j++)
                     {
@@ -535,7 +541,7 @@ namespace Teltazo.SolidsSharp.Applications
                 {
                     if (pvert1.IsLaminaVertex())
                     {
-                        var normalVect = Normals[vi1];
+                        var normalVect = vertexNormals[pvert1];
                         pvert1.GetStartingPolyEdges(polyEdges1);
                         for (int j = 0; j < polyEdges1.Size; j++)
                         {
@@ -1007,7 +1013,12 @@ namespace Teltazo.SolidsSharp.Applications
                             badLoop = true;
                             break;
                         }
-                        var pface1 = pe1.PolyFace;
+                        var pface1 = pe1.IsDisposed ? null : pe1.PolyFace;
+                        if (pface1 == null)
+                        {
+                            badLoop = true;
+                            break;
+                        }
                         pe1 = pe1Temp;
                         var pface2 = pe1Temp.PolyFace;
                         var normal1 = pface1.GetNormal(true);
