@@ -18,8 +18,8 @@ namespace Teltazo.SolidsSharp.Applications
         /// <summary>
         /// The floor is a rectangle 15 percent larger than the model's footprint, placed at z = 0,
         /// and its divisions scale with the longer side. For example, a 10 by 5 footprint with 20
-        /// divisions gives 20 by 10 cells. It is merged into an owned copy of the model used for
-        /// ray tests.
+        /// divisions gives 20 by 10 cells. When makeGroundPlane is set, it is merged into an owned
+        /// copy of the model used for ray tests.
         /// </summary>
         public IwAmbientOcclusion(IwPolyBrep singlePoly, bool makeGroundPlane, int numDivisions)
         {
@@ -41,7 +41,10 @@ namespace Teltazo.SolidsSharp.Applications
             primitives.CreateRectangle(diag.x, diag.y, numXDivisions, numYDivisions, axis);
 
             IwPolyBrep meshPoly = new IwPolyBrep(singlePoly, false, false);
-            meshPoly.CopyFacesFrom(m_groundPlane, null, false, false, null, null, false, false);
+            if (makeGroundPlane)
+                meshPoly.CopyFacesFrom(m_groundPlane, null, false, false, null, null, false, false);
+            else
+                m_groundPlane = null;
             meshPoly.FixTriangulation(out int _);
 
             m_mesh             = meshPoly.CreateMeshStructureFromPolyBrep(true, false);
@@ -87,7 +90,10 @@ namespace Teltazo.SolidsSharp.Applications
             // Triangulation is repaired both before and after the floor faces are merged, so the
             // mesh built from it has only valid faces.
             meshPoly.FixTriangulation(out int _);
-            meshPoly.CopyFacesFrom(m_groundPlane, null, false, false, null, null, false, false);
+            if (makeGroundPlane)
+                meshPoly.CopyFacesFrom(m_groundPlane, null, false, false, null, null, false, false);
+            else
+                m_groundPlane = null;
 
             meshPoly.FixTriangulation(out int _);
             m_mesh           = meshPoly.CreateMeshStructureFromPolyBrep(true, false);
