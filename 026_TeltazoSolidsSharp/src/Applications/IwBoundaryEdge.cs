@@ -617,6 +617,7 @@ internal class IwBoundaryEdge : IwAObject
             {
                 IwPolyEdge nextRadialccwEdge = currentPolyeEdge.Radial.CCWPolyEdge;
                 currentBoundaryEdge = Area.Exec.GetBoundaryEdge(nextRadialccwEdge);
+                currentPolyeEdge = nextRadialccwEdge;
             }
 
             ++count;
@@ -630,7 +631,7 @@ internal class IwBoundaryEdge : IwAObject
 
 
     /// <summary>
-    /// Mirror of CCWBoundaryEdge but with a limit of 100. Radial is used here without a null check.
+    /// Mirror of CCWBoundaryEdge but with a limit of 100. A missing radial returns null.
     /// </summary>
     internal IwBoundaryEdge CWBoundaryEdge()
     {
@@ -646,8 +647,11 @@ internal class IwBoundaryEdge : IwAObject
         while (currentBoundaryEdge == null)
         {
             // go up the cw adjacent edge dancing around manifolds until there are not one
+            if (currentPolyeEdge.Radial == null)
+                return null;
             IwPolyEdge nextRadialccwEdge = currentPolyeEdge.Radial.CWPolyEdge;
             currentBoundaryEdge = Area.Exec.GetBoundaryEdge(nextRadialccwEdge);
+            currentPolyeEdge = nextRadialccwEdge;
 
 
             ++count;

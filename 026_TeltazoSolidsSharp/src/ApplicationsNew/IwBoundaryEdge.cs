@@ -594,6 +594,7 @@ namespace Teltazo.SolidsSharp.ApplicationsNew
 
                     IwPolyEdge matededge = ccwedge.Radial.CCWPolyEdge;
                     ccwBoundaryEdge = this.OwningFTA.Optimizer.GetBoundaryEdge( matededge );
+                    ccwedge = matededge;
 
                 }
                 count++;
@@ -621,9 +622,14 @@ namespace Teltazo.SolidsSharp.ApplicationsNew
             while (cwBoundaryEdge == null)
             {
 
-                // Assumes the edge has a radial; a boundary poly edge here would dereference null.
+                // A boundary poly edge has no radial, so no neighbour is found.
+                if (cw.Radial == null)
+                {
+                    return null;
+                }
                 var matedcw = cw.Radial.CWPolyEdge;
                 cwBoundaryEdge = this.OwningFTA.Optimizer.GetBoundaryEdge( matedcw );
+                cw = matedcw;
                 count++;
                 if (count >= 100)
                 {
