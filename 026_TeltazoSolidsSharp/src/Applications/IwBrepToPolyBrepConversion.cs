@@ -239,14 +239,14 @@ namespace Teltazo.SolidsSharp.Applications
             IwTArray<IwPolyFace> existingPolyFaces = new IwTArray<IwPolyFace>();
             finalPolyBrep.GetPolyFaces(existingPolyFaces);
 
-            // UserIndex1 is used here to look up a face in the array filled by brep.GetFaces,
-            // which follows the brep's own face order and not the sorted facesToConvert order.
+            // UserIndex1 holds the face's position in the sorted facesToConvert order, so it is
+            // used here to look up the face in facesToConvert.
             // Poly faces whose original face is not an IwFace would throw here.
             for (int i = 0; i < existingPolyFaces.Size; i++)
             {
                 IwPolyFace existingPolyFace = existingPolyFaces[i];
                 IwFace origFace = existingPolyFace.GetOriginalFace() as IwFace;
-                IwFace newFace = faces[origFace.UserIndex1];
+                IwFace newFace = facesToConvert[origFace.UserIndex1];
                 existingPolyFace.SetOriginalFace(newFace);
             }
 
