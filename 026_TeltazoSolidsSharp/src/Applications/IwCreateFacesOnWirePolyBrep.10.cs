@@ -350,6 +350,8 @@ namespace Teltazo.SolidsSharp.Applications
                                 break;
                             }
                         }
+                        if (Mesh == null)
+                            continue;
                         IwTArray<double> diffToShell = new IwTArray<double>();
                         foreach (var faceSet in faceSets)
                         {
@@ -607,7 +609,7 @@ namespace Teltazo.SolidsSharp.Applications
                     face.GetPolyEdges(edges);
                     foreach (var edge in edges)
                     {
-                        // Each non-manifold edge starts a new group from the side of its own face.
+                        // The first non-manifold edge starts a new group from the side of its own face.
                         // Faces put into a group are marked, so later faces of the same side are
                         // skipped.
                         if (edge.IsNonManifold())
@@ -620,6 +622,7 @@ namespace Teltazo.SolidsSharp.Applications
                                 touchedFaces.Add(item1);
                                 groups.AddObjectToCurrentGroup(item1);
                             }
+                            break;
                         }
                     }
                 }
