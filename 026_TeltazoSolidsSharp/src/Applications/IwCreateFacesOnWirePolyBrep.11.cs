@@ -172,7 +172,7 @@ internal partial class IwCreateFacesOnWirePolyBrep
                   if (includedAngle < minAngle)
                   {
                      minAngle    = includedAngle;
-                     returnEdge  = candidate.Mate;       // Return the mate so that we are appending the end of the edge.
+                     returnEdge  = candidate;            // The candidate starts at the loop's end vertex, so appending it keeps the chain connected.
                   }
                }
             }
@@ -507,7 +507,7 @@ internal partial class IwCreateFacesOnWirePolyBrep
          if (started)
             newLoop.Add(edge);
 
-         if (edge.EndVertex == startVertex)
+         if (started && edge.EndVertex == startVertex)
          {
             return newLoop;
          }
