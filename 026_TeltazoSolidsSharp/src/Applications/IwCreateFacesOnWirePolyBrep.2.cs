@@ -237,6 +237,7 @@ namespace Teltazo.SolidsSharp.Applications
         }
         promotedFaceToCoverLaminaHole = false; // postpone finishing so we can do over list of edges again
         Poly.DeleteNonManifoldPolyFaces(facesToRemove);
+        edges = Poly.GetPolyEdges();
       }
     }
 
