@@ -80,6 +80,7 @@ namespace Teltazo.SolidsSharp.Applications
                       faces.Append(facesOfShell);
                       faces.RemoveElement(otherFace);
                       Poly.DeleteNonManifoldPolyFaces(faces);
+                      return;
                     }
                   }
                 }
@@ -422,7 +423,7 @@ namespace Teltazo.SolidsSharp.Applications
       }
 
       // Because it might have been alreday split, need to check the size again before proceeding
-      if (newFace.GetNumberOfPolyEdges() > 5)
+      if (newFace != null && newFace.GetNumberOfPolyEdges() > 5)
       {
         SplitLargerFacesOptimally(newFace);
       }
@@ -825,6 +826,7 @@ namespace Teltazo.SolidsSharp.Applications
               foreach (IwLoopForFace loop in loops)
               {
                 BuildNonManifoldFacesForLoop(loop, polyShell, tempNewFaces);
+                createdFaces.Append(tempNewFaces);
               }
             }
           }
