@@ -797,7 +797,7 @@ namespace Teltazo.SolidsSharp.Applications
                     IwTArray<IwTArray<IwPolyEdge>> restSplitLoops = SplitLoopIntoTrianglesAndBulidWires(restLoop);
                     if (restSplitLoops == null)
                     {
-                        return resultLoops;
+                        return null;
                     }
                     foreach (IwTArray<IwPolyEdge> newLoop in restSplitLoops)
                     {
