@@ -79,7 +79,7 @@ internal partial class IwCreateFacesOnWirePolyBrep
             {
                 IwPolyEdge pos;
                 IwPolyEdge neg;
-                Poly.CreateWireEdge(closestWire.StartPoint, closestLaminaEdge.EndPoint, closestWire.EndVertex,
+                Poly.CreateWireEdge(closestWire.EndPoint, closestLaminaEdge.StartPoint, closestWire.EndVertex,
                     closestLaminaEdge.StartVertex, out pos, out neg);
                 directionWiresAtV1.Add(pos);
             }
