@@ -471,7 +471,7 @@ namespace Teltazo.SolidsSharp.Applications
                 for (int i = 0; i < branchResults.Size; i++)
                 {
                     IwTArray<IwPolyEdge> result = branchResults[i]; // a loop path
-                    if (result.Size >= maxEdges)
+                    if (result.Size <= maxEdges)
                     {
                         double quality = ComputeEdgeLoopQuality(
                             result,
@@ -489,7 +489,7 @@ namespace Teltazo.SolidsSharp.Applications
             }
             else if (branchResults.Size == 1)
             {
-                if (branchResults[0].Size < maxEdges)
+                if (branchResults[0].Size > maxEdges)
                 {
                     bestIndex = -1;
                 }
