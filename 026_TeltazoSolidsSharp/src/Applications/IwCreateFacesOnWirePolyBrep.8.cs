@@ -37,6 +37,10 @@ namespace Teltazo.SolidsSharp.Applications
             // Each slot is written only by the one range that owns index i, so the parallel loop
             // needs no lock here.
             List<IwPolyEdge>[] removalCandidates = new List<IwPolyEdge>[totalCount];
+            if (totalCount == 0)
+            {
+                return removalHash;
+            }
 
             Parallel.ForEach(
                 Partitioner.Create(0, totalCount, Math.Max(1, totalCount / numThreads)),
@@ -157,6 +161,10 @@ namespace Teltazo.SolidsSharp.Applications
 
             int numThreads = Environment.ProcessorCount;
             int totalCount = uniqueEdges.Size;
+            if (totalCount == 0)
+            {
+                return;
+            }
 
             Parallel.ForEach(
                 Partitioner.Create(0, totalCount, Math.Max(1, totalCount / numThreads)),
@@ -317,6 +325,10 @@ namespace Teltazo.SolidsSharp.Applications
 
             // Use a concurrent collection or array for thread-safe writes
             bool[] shouldRemove = new bool[totalCount];
+            if (totalCount == 0)
+            {
+                return removalList;
+            }
 
             Parallel.ForEach(
                 Partitioner.Create(0, totalCount, Math.Max(1, totalCount / numThreads)),
@@ -483,14 +495,13 @@ namespace Teltazo.SolidsSharp.Applications
                     Poly.DeleteWireEdge(edge);
                 }
 
-                // On the first pass quitMergeCount cannot be exceeded. After it is set to 0, any
-                // further merges also end the loop, so the loop stops at the end of the second
-                // pass at the latest.
+                // On the first pass quitMergeCount cannot be exceeded. After that it holds the
+                // previous pass's count, so a pass with more merges ends the loop.
                 if (totalMergeCount == 0 || loopCounter > 10 || totalMergeCount > quitMergeCount)
                 {
                     break;
                 }
-                quitMergeCount = 0;
+                quitMergeCount = totalMergeCount;
             }
             timer.ShowAndReStart("Merge Vertices");
         }
@@ -589,7 +600,7 @@ namespace Teltazo.SolidsSharp.Applications
                 {
                     break;
                 }
-                quitMergeCount = 0;
+                quitMergeCount = totalMergeCount;
             }
             timer.ShowAndReStart("Merge Vertices");
         }
