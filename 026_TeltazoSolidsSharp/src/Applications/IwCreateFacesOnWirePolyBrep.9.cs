@@ -163,6 +163,7 @@ internal partial class IwCreateFacesOnWirePolyBrep
         }
         var newFaceNEdges = newFace.GetNumberOfPolyEdges();
         var existingFaceNEdges = existingFace.GetNumberOfPolyEdges();
+        bool swapped = newFaceNEdges > existingFaceNEdges;
         if (newFaceNEdges > existingFaceNEdges)
         {
             var tempFace = newFace;
@@ -186,6 +187,7 @@ internal partial class IwCreateFacesOnWirePolyBrep
             Console.WriteLine("DeletePolyFace - 2");
             poly.DeletePolyFace(existingFace, true, true, true);
             DeleteFaceIfSmallBinormalAngles(newFace, out faceDeleted);  // Recursive!
+            faceDeleted = faceDeleted || swapped;
         }
         else
         {
@@ -209,6 +211,7 @@ internal partial class IwCreateFacesOnWirePolyBrep
         }
         var newFaceNEdges = newFace.GetNumberOfPolyEdges();
         var existingFaceNEdges = existingFace.GetNumberOfPolyEdges();
+        bool swapped = newFaceNEdges > existingFaceNEdges;
         if (newFaceNEdges > existingFaceNEdges)
         {
             var tempFace = newFace;
@@ -228,6 +231,7 @@ internal partial class IwCreateFacesOnWirePolyBrep
         {
             poly.DeletePolyFace(existingFace, true, true, true);
             DeleteFaceIfSmallBinormalAngles(newFace, out faceDeleted);  // Recursive!
+            faceDeleted = faceDeleted || swapped;
         }
         else
         {
@@ -321,7 +325,7 @@ internal partial class IwCreateFacesOnWirePolyBrep
                             // A wire is added only if no edge already joins the far ends and no
                             // face blocks the straight segment between them.
                             if ((edgesBetween.Size <= 0) &&
-                                (!DoesAnyFaceIntersectSegment(edge.StartVertex, otherEdge.EndVertex)))
+                                (!DoesAnyFaceIntersectSegment(edge.EndVertex, otherEdge.EndVertex)))
                             {
                                 Poly.CreateWireEdge(edge.EndPoint, otherEdge.EndPoint, edge.EndVertex, otherEdge.EndVertex,
                                     out var makeWireEdge, out var _);
