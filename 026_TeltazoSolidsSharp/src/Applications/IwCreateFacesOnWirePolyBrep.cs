@@ -340,9 +340,9 @@ namespace Teltazo.SolidsSharp.Applications
                                     continue;
                                 }
                             }
-                            // With skipInteriorWires set, the radial of a kept wire is added
-                            // rather than the edge itself, unlike the branch below.
-                            leavingEdges.Add(leaving.Radial);
+                            // With skipInteriorWires set, a kept wire is added as the edge itself,
+                            // like the branch below.
+                            leavingEdges.Add(leaving);
                         }
                         else
                         {
@@ -809,9 +809,9 @@ namespace Teltazo.SolidsSharp.Applications
             }
 
             allVertexNormalsGood = true;
-            // Math.Cos takes radians, so angleTestDegForGoodNormals is passed through unconverted;
-            // a value of 30 gives cos(30 rad) ≈ 0.154, not cos(30°) ≈ 0.866.
-            double cosAngleTestDegForGoodNormals = Math.Cos(angleTestDegForGoodNormals);
+            // Math.Cos takes radians, so angleTestDegForGoodNormals is converted from degrees first;
+            // a value of 30 gives cos(30°) ≈ 0.866.
+            double cosAngleTestDegForGoodNormals = Math.Cos(angleTestDegForGoodNormals * Math.PI / 180d);
             double loopScore = 0;
             for (int i = 0; i < loopPath.Size; i++)
             {
