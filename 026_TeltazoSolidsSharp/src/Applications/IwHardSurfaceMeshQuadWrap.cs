@@ -1047,6 +1047,8 @@ internal class IwHardSurfaceMeshQuadWrap : IwMeshToNurbs
 		}
 		int cores = Environment.ProcessorCount;
 		int ceCount = allCompositeEdges.Size;
+		if (ceCount == 0)
+			return;
 		// Each core gets one contiguous block; Math.Max keeps the chunk at least 1 when there are
 		// fewer edges than cores, such as 3 edges on 8 cores.
 		var partitioner = Partitioner.Create(0, ceCount, Math.Max(1, ceCount / cores));
@@ -1114,8 +1116,8 @@ internal class IwHardSurfaceMeshQuadWrap : IwMeshToNurbs
 			curveLinearC0G1.ApproximateNURBSCurveG2(BrepGeometryTolerance * 10, 3,
 				IwCurveParameterizationType.Uniform, out var curveG2);
 
-			// curveG2 is used here before the null check below.
-			if (curveG2.IsClosed() && !curveG2.IsPeriodic())
+			// curveG2 is checked for null here as well as below.
+			if (curveG2 != null && curveG2.IsClosed() && !curveG2.IsPeriodic())
 				IwAssert.Message("Problem Here");
 			if (curveG2 == null)
 			{
@@ -1123,7 +1125,7 @@ internal class IwHardSurfaceMeshQuadWrap : IwMeshToNurbs
 					IwCurveParameterizationType.Uniform, 0, 500, out IwBSplineCurve curveMaxDevSmall, out _);
 				curveG2 = curveMaxDevSmall;
 			}
-			if (curveLinearC0G1 != null)
+			if (curveG2 != null)
 			{
 				ce.Curve = curveG2;
 			}
@@ -1621,8 +1623,11 @@ internal class IwHardSurfaceMeshQuadWrap : IwMeshToNurbs
 			if (avgNormal.LengthSquared() > 1E-24)
 			{
 				avgNormal.Unitize();
-				// xAxis is fixed to X, which is not made perpendicular to the normal.
-				xAxis = new IwVector3d(1, 0, 0);
+				// xAxis starts from X or Y, whichever is less aligned with the normal, and is made
+				// perpendicular to the normal.
+				xAxis = Math.Abs(avgNormal.x) <= Math.Abs(avgNormal.y) ? new IwVector3d(1, 0, 0) : new IwVector3d(0, 1, 0);
+				xAxis = xAxis - avgNormal * avgNormal.Dot(xAxis);
+				xAxis.Unitize();
 				origin = avgPoint;
 			}
 			else if (pointsInPlane.Size > 10)

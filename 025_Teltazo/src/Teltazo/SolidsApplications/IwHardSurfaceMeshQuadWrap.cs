@@ -1192,6 +1192,10 @@ namespace Teltazo.SolidsApplications
             // of 12.
             int _mxThreads = Environment.ProcessorCount;
             int count = allEdges.Size;
+            if (count == 0)
+            {
+                return;
+            }
             var rangePartitioner = Partitioner.Create(0, count, Math.Max(1, count / _mxThreads));
             // Each composite edge gets its own curve and the edge list is only read here, so the
             // loop bodies do not share state through this array.
