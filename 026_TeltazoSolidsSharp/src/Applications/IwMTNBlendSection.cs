@@ -49,10 +49,13 @@ namespace Teltazo.SolidsSharp.Applications
 
 		internal void GetCCWOrderedEdges(IwTArray<IwPolyEdge> orderedEdges)
 		{
-			// Order is CW edges, then the start edge, then CCW edges, so CwEdges must already run
-			// from the far CW end toward the start edge.
+			// Order is CW edges, then the start edge, then CCW edges; CwEdges is walked from the
+			// far CW end toward the start edge.
 			orderedEdges.ReSet (  );
-			orderedEdges.Append ( CwEdges );
+			for(int i = CwEdges.Size - 1; i >= 0; --i)
+			{
+				orderedEdges.Add ( CwEdges[i] );
+			}
 			orderedEdges.Add ( StartEdge );
 			orderedEdges.Append ( CcwEdges );
 		}
