@@ -965,8 +965,8 @@ internal class IwMTNCompositeEdge : IwAttribute
             }
         }
 
-        // The old curves are disposed but the properties still refer to them until they are
-        // reassigned below. The path at 869 assigns only Curve.
+        // The old curves are disposed. OffsetCurve is cleared here, while Curve still refers to
+        // its old curve until it is reassigned below.
         if (Curve != null)
         {
             Curve.Dispose();
@@ -975,6 +975,7 @@ internal class IwMTNCompositeEdge : IwAttribute
         if (OffsetCurve != null)
         {
             OffsetCurve.Dispose();
+            OffsetCurve = null;
         }
 
         IwTArray<IwVector3d> points = new IwTArray<IwVector3d>();
@@ -1183,8 +1184,11 @@ internal class IwMTNCompositeEdge : IwAttribute
         tangents.Add(n5);
         IwBSplineCurve offsetCurve;
         IwBSplineCurve bspline1 = MeshToNurbs.MakeCurveFromPolyEdgesPointsNormals(origEdges, points, tangents, IwCurveParameterizationType.ChordLength, createOffsetsAlso, out offsetCurve);
-        // bspline1 must not be null here. The null case from MakeCurveFromPolyEdgesPointsNormals
-        // is not handled on this path.
+        if (bspline1 == null)
+        {
+            return;
+        }
+
         IwExtent1d baseDomain = bspline1.NaturalInterval;
         foreach (IwMTNCompositeEdge compEdge in offSetEdgesOnCurve)
         {
@@ -2768,9 +2772,7 @@ internal class IwMTNCompositeEdge : IwAttribute
             pVertices.Add(edges[i].StartVertex);
         }
 
-        // The final vertex is always the end of the last edge, whatever endIdx is, so the path
-        // always reaches the composite edge's end.
-        pVertices.Add(edges[edges.Size - 1].EndVertex);
+        pVertices.Add(edges[endIdx].EndVertex);
         // A closed loop has the same first and last vertex. A shortest path between them would be
         // empty, so minimalPathEdges is left as it was.
         if (pVertices.FirstElement == pVertices.LastElement)
