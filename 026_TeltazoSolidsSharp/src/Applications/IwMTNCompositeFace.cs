@@ -1373,8 +1373,9 @@ namespace Teltazo.SolidsSharp.Applications {
 
 			if (compositeEdgeArray.Size == 0) {
 				RebuildCompositeEdgesAndCurves(true);
-				// This re-check reads the local array, which the rebuild does not fill, so an
-				// empty first query always returns null.
+				GetOrderdCompositeEdges(compositeEdgeArray, true);
+				// The rebuilt edges are read back into the local array; if there are still none,
+				// null is returned.
 				if (compositeEdgeArray == null || compositeEdgeArray.Size == 0) {
 					return null;
 				}
@@ -2505,7 +2506,7 @@ namespace Teltazo.SolidsSharp.Applications {
 
 			Squareness = 1.0 - iae / 90.0;
 
-			var p1Length = lengthOne + lengthTwo + lengthThree + lengthFour;
+			var p1Length = (lengthOne + lengthTwo + lengthThree + lengthFour) / 2.0;
 
 			var tseta01 = (IwMath.DegreesToRadians(angleOne) + IwMath.DegreesToRadians(angleThree)) / 2.0;
 			var swt = Math.Cos(tseta01);
