@@ -69,7 +69,7 @@ internal class IwMTNQuadStrip
         }
 
         //check above the start edge
-        IwPolyEdge? above = startingEdge;  //accept the start edge, we've already checked it.
+        IwPolyEdge? above = closedStrip ? null : startingEdge;  //accept the start edge, we've already checked it.
         while (above != null)
         {
             IwPolyFace polyFace = above.PolyFace;
