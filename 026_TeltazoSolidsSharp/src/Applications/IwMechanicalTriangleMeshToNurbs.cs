@@ -109,9 +109,15 @@ namespace Teltazo.SolidsSharp.Applications
                                 // taken.
                                 OrigMesh.NewMark();
 
+                                IwTArray<IwPolyFace> groupFaces = new IwTArray<IwPolyFace>();
+                                foreach (var groupFace in faceGroup)
+                                {
+                                    groupFaces.Add(groupFace);
+                                }
+
                                 faceGroup.ReSet();
 
-                                foreach (var it2 in faceGroup)
+                                foreach (var it2 in groupFaces)
                                 {
                                     if (!it2.IsMarked())
                                     {
@@ -160,7 +166,13 @@ namespace Teltazo.SolidsSharp.Applications
                         {
                             // Cuts the group into runs whose summed normal turn stays within 90
                             // degrees, one composite face per run.
-                            while (faceGroup.Size > 0)
+                            IwTArray<IwPolyFace> remainingFaces = new IwTArray<IwPolyFace>();
+                            foreach (var groupFace in faceGroup)
+                            {
+                                remainingFaces.Add(groupFace);
+                            }
+
+                            while (remainingFaces.Size > 0)
                             {
                                 OrigMesh.NewMark();
 
@@ -170,10 +182,10 @@ namespace Teltazo.SolidsSharp.Applications
 
                                 var normal = new IwVector3d(0.0, 0.0, 0.0);
 
-                                while (faceGroup.Size > 0)
+                                while (remainingFaces.Size > 0)
                                 {
-                                    var face = faceGroup.LastElement;
-                                    faceGroup.RemoveLast();
+                                    var face = remainingFaces.LastElement;
+                                    remainingFaces.RemoveLast();
 
                                     IwPolyFace face2 = face;
                                     if (!face2.IsMarked())
@@ -199,7 +211,7 @@ namespace Teltazo.SolidsSharp.Applications
                                         // stops here.
                                         if (angle > 90)
                                         {
-                                            faceGroup.Add(face);
+                                            remainingFaces.Add(face);
                                             faceGroup.RemoveLast();
                                             break;
                                         }
