@@ -45,6 +45,7 @@ namespace Teltazo.SolidsSharp.Applications
             MaxDeviationPercent = maxDeviationPercent;
             MinFaceGroupSize = minClusterSize;
             MaxAngleDeg = maxAngle;
+            MinCylinderAngle = minCylinderAngle;
             Mesh = mesh;
             FillHoleSize = fillHoleSize;
         }
@@ -152,10 +153,10 @@ namespace Teltazo.SolidsSharp.Applications
             processorCount = Environment.ProcessorCount;
             // Each index i is written only by the range that owns it, so the clusterScores array
             // needs no lock.
-            partitioner = Partitioner.Create(0, clusterCount, Math.Max(1, clusterCount / processorCount));
+            partitioner = Partitioner.Create(0, Math.Max(1, clusterCount), Math.Max(1, clusterCount / processorCount));
             Parallel.ForEach(partitioner, range =>
             {
-                for (int i = range.Item1; i < range.Item2; ++i)
+                for (int i = range.Item1; i < range.Item2 && i < clusterCount; ++i)
                 {
                     clusterScores[i] = ComputeClusterSurfaceScore(Mesh, faceClusters[i], size, maxDistanceToSurface);
                 }
@@ -312,14 +313,14 @@ namespace Teltazo.SolidsSharp.Applications
                                 }
 
                                 // Once any face is already taken, the ring never becomes a new
-                                // group. It can only replace adjacent cylinders that are not
-                                // larger, and if none qualify it is dropped.
+                                // group. It can only replace a single adjacent cylinder that is not
+                                // larger, and otherwise it is dropped.
                                 bool separateGroup = true;
                                 // some faces already taken
                                 if (remainingRing.Size < ring.Size)
                                 {
                                     separateGroup = false;
-                                    if (remainingRing.Size > MinFaceGroupSize)
+                                    if (remainingRing.Size > MinFaceGroupSize && adjClusters.Size == 1)
                                     {
                                         // replace the adjacent cylinders that are smaller than this one
                                         foreach (int adj in adjClusters)
@@ -327,9 +328,13 @@ namespace Teltazo.SolidsSharp.Applications
                                             if (cylinderFacesFinal[adj].Size > ring.Size)
                                                 continue; // the adjacent cluster is better than this one
 
-                                            // The same ring and cylinder can be written to several
-                                            // adjacent indices. Each of its faces is marked with
-                                            // the last index written.
+                                            // The faces of the replaced group are released before
+                                            // the ring faces are marked with this index.
+                                            foreach (int fIdx in cylinderFacesFinal[adj])
+                                            {
+                                                processedFaces2[fIdx] = false;
+                                                cylClusterIndex[fIdx] = -1;
+                                            }
                                             cylinderFacesFinal[adj] = ring;
                                             cyl.CreateExplicitSurface();
                                             cylinderSurfaces[adj] = cyl;
