@@ -553,7 +553,7 @@ SortCompositeFacesByNumberOfPolygon(
     }
 
     //Build a brep of the constraint geometry
-    if (origFaceArray.Size == 0)
+    if (cfArray.Size == 0)
       return IwStatus.Success;
     IwBrep tempBrep = new IwBrep(constraintBrep);
     // Editing is switched on before DeleteFace and CopyFaces, and switched off again at the end.
@@ -851,6 +851,9 @@ SortCompositeFacesByNumberOfPolygon(
                     // the same time.
                     lock ( this )
                     {
+                      if ( cf.BuildingSurfaceLock || cf.BuildingSurfaceCompleted )
+                        return;
+
                       var adjCFs = new IwTArray<IwMTNCompositeFace>();
 
                       cf.GetAdjacentCompositeFacesWithCorners(adjCFs);
@@ -884,8 +887,8 @@ SortCompositeFacesByNumberOfPolygon(
                   }
                   finally
                   {
-                    cf.BuildingSurfaceLock = false;
                     cf.BuildingSurfaceCompleted = true;
+                    cf.BuildingSurfaceLock = false;
 
                     // lCreateSurfCount is incremented from several threads without
                     // synchronization.
