@@ -689,6 +689,7 @@ namespace Teltazo.SolidsSharp.Applications
             // Faces found in the failed first direction are cleared so they do not block the
             // second scan.
             foundFaces.Clear();
+            foundFaces.Add(startFace, startFace);
             GetConnectedCylindricalFacesFromEdge(edgesOfFace[1], usedFaces, foundFaces, collectedEdges);
             if (collectedEdges.Size > 5)
             {
