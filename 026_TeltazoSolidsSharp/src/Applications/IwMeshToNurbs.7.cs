@@ -459,11 +459,13 @@ namespace Teltazo.SolidsSharp.Applications
                 {
                     if (!addedVertices.Contains(meshEdge.StartVertex))
                     {
-                        interiorPoints.Add(meshEdge.StartPoint);
                         if (optExteriorPoints != null)
                             optExteriorPoints.Add(meshEdge.StartPoint);
                         else
+                        {
                             interiorPoints.Add(meshEdge.StartPoint);
+                            interiorNormals.Add(ExtensionMethodsMeshToNurbs.Attr(meshEdge).startVertexNormal);
+                        }
                         addedVertices.Add(meshEdge.StartVertex);
                     }
                     if (!addedVertices.Contains(meshEdge.EndVertex))
@@ -471,7 +473,10 @@ namespace Teltazo.SolidsSharp.Applications
                         if (optExteriorPoints != null)
                             optExteriorPoints.Add(meshEdge.EndPoint);
                         else
+                        {
                             interiorPoints.Add(meshEdge.EndPoint);
+                            interiorNormals.Add(meshEdge.EndVertex.ComputeAverageNormal(true));
+                        }
                         addedVertices.Add(meshEdge.EndVertex);
                     }
                 }
