@@ -36,7 +36,7 @@ public partial class IwMeshToNurbs : IwAObject
         domain = new IwExtent1d(knots.FirstElement, knots.LastElement);
 
         // Construction is retried with half as many poles each time it throws. If it keeps
-        // throwing down to zero poles, this loop does not end.
+        // throwing down to zero poles, the last exception is rethrown.
         bool done = false;
         IwVariationalCurve varInterpCurve = null;
         while (!done)
@@ -50,6 +50,8 @@ public partial class IwMeshToNurbs : IwAObject
             {
                 done = false;
                 numPoles /= 2;
+                if (numPoles == 0)
+                    throw;
             }
         }
         varInterpCurve.CalculateKMatrix();
@@ -212,7 +214,7 @@ public partial class IwMeshToNurbs : IwAObject
                         // This recursive call passes null polyedges, so it takes the unconstrained
                         // path. Its derivative at the seam parameter becomes the shared start and
                         // end tangent.
-                        IwCurve varInterpCurveClosed = CreateVBCurve(null, pointConstraints, tangents, secondDerivs, paramConstraints, geometryTolerance);
+                        IwCurve varInterpCurveClosed = CreateVBCurve(null, pointConstraints, new IwTArray<IwVector3d>(), secondDerivs, paramConstraints, geometryTolerance);
                         varInterpCurveClosed.Evaluate1st(paramConstraints[2], true, out IwVector3d _, out closedTangent);
                     }
                 }
@@ -236,6 +238,8 @@ public partial class IwMeshToNurbs : IwAObject
             {
                 done = false;
                 numPoles /= 2;
+                if (numPoles == 0)
+                    throw;
             }
         }
         varInterpCurve.CalculateKMatrix();

@@ -655,7 +655,7 @@ namespace Teltazo.SolidsApplications
             iscreated = false;
 
             // When the curve cannot be built with this many control points, the count is halved
-            // and the build is tried again.
+            // and the build is tried again. If it reaches zero, the error is rethrown.
             while (!iscreated)
             {
                 try
@@ -667,6 +667,10 @@ namespace Teltazo.SolidsApplications
                 {
                     iscreated = false;
                     Nctrlps /= 2;
+                    if (Nctrlps == 0)
+                    {
+                        throw;
+                    }
                 }
             }
 
