@@ -195,6 +195,11 @@ namespace Teltazo.SolidsSharp.Applications
                         }
                     }
 
+                    if (fittedCurve != null)
+                    {
+                        fittedCurve.EditParameterization(tmpBSplineCurve.NaturalInterval);
+                    }
+
                     tmpBSplineCurve.Dispose();
                     tmpBSplineCurve = fittedCurve as IwBSplineCurve;
                 }
