@@ -375,6 +375,12 @@ public partial class IwMeshToNurbs : Teltazo.SolidsSharp.Core.IwAObject
                 break;
             }
             Teltazo.SolidsSharp.Polygon.IwPolyEdge radialEdge = secondNextEdge.Radial;
+            // A radial edge whose face is outside the face set counts as missing, which ends the
+            // band.
+            if (radialEdge != null && (radialEdge.PolyFace == null || !faceHash.Contains(radialEdge.PolyFace)))
+            {
+                radialEdge = null;
+            }
             if (radialEdge != null && (object)radialEdge != edgeToStart && markedObjects.Contains(radialEdge))
             {
                 current = radialEdge;
@@ -611,8 +617,8 @@ public partial class IwMeshToNurbs : Teltazo.SolidsSharp.Core.IwAObject
     /// <summary>
     /// Collects the faces in a row across the composite, starting at the given edge's face and
     /// stepping to the opposite edge (two steps counterclockwise) and over its radial. It stops at
-    /// a face outside the composite or at a non-manifold edge, so on a closed loop it ends when it
-    /// re-enters a face outside the composite.
+    /// a face outside the composite or at a non-manifold edge; on a closed loop it ends when it
+    /// returns to the start edge.
     /// </summary>
     internal Teltazo.SolidsSharp.Core.IwTArray<Teltazo.SolidsSharp.Polygon.IwPolyFace> FindStripOnCompositeFace(IwMTNCompositeFace cf, IwPolyEdge edgeForStrip)
     {
@@ -633,6 +639,10 @@ public partial class IwMeshToNurbs : Teltazo.SolidsSharp.Core.IwAObject
                 break;
             }
             currEdge = nextEdge.Radial;
+            if (currEdge == edgeForStrip)
+            {
+                break;
+            }
         }
         return edgeStrip;
     }

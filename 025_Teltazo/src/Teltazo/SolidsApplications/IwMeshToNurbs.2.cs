@@ -198,8 +198,12 @@ namespace Teltazo.SolidsApplications
                 }
 
                 IwPolyEdge radial = curCScWEdge.Radial;
-                // Unlike ExtractDirectionalPolyEdges, there is no faceHash check here, so faceHash
-                // does not limit this walk.
+                // As in ExtractDirectionalPolyEdges, a radial edge whose face is not in faceHash
+                // is treated as a boundary.
+                if (radial != null && (radial.PolyFace == null || !faceHash.Contains(radial.PolyFace)))
+                {
+                    radial = null;
+                }
                 if (radial == null || radial == edgeToStart || !markedObjects.Contains(radial))
                 {
                     //-- we have traversed to our edgeToStart, or
@@ -473,8 +477,7 @@ namespace Teltazo.SolidsApplications
         /// <summary>
         /// Follows a strip of quads by stepping to the opposite edge, two edges counter-clockwise,
         /// and crossing to its radial. The strip ends at a non-manifold edge or at a face outside
-        /// the composite. A closed ring ends when the walk returns to a face already in the
-        /// strip.
+        /// the composite. A closed ring ends when the walk returns to its start edge.
         /// </summary>
         public IwTArray<IwPolyFace> FindStripOnCompositeFace(IwMTNCompositeFace cf, IwPolyEdge edgeForStrip)
         {
@@ -485,7 +488,7 @@ namespace Teltazo.SolidsApplications
             while (true)
             {
                 IwPolyFace curFace = curEdge.PolyFace;
-                if (!faceHash.Remove(curFace))
+                if (!faceHash.Contains(curFace))
                 {
                     break;
                 }
@@ -500,6 +503,10 @@ namespace Teltazo.SolidsApplications
                 }
 
                 curEdge = ccwccwEdge.Radial;
+                if (curEdge == edgeForStrip)
+                {
+                    break;
+                }
             }
 
             return facesInStrip;
