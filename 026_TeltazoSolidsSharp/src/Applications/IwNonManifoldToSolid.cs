@@ -467,12 +467,12 @@ internal class IwNonManifoldToSolid
                     }
                     Poly.DeletePolyFaces(facesToDelete, false, true, true);
                 }
-                // The per-shell patch lists are cleared only inside this branch, so a shell with a
-                // single patch carries that patch over into the next shell's list.
-                allFacesArray.DisposeContents();
-                allFacesArray.ReSet();
-                allFacesArrayLaminaCount.ReSet();
             }
+            // The per-shell patch lists are cleared after every shell, so no patch carries over
+            // into the next shell's list.
+            allFacesArray.DisposeContents();
+            allFacesArray.ReSet();
+            allFacesArrayLaminaCount.ReSet();
         }
     }
 
@@ -574,6 +574,7 @@ internal class IwNonManifoldToSolid
         // faces changes which laminas exist and what the rays can hit.
         for (int k = 0; k < 10; k++)
         {
+            badFaces.Clear();
             ExteriorInteriorFaceProcessing();
             IwTArray<IwPolyFace> meshFaces = new IwTArray<IwPolyFace>(ExteriorFaces);
             IwMesh mesh = Poly.CreateMeshStructureFromPolyBrep(meshFaces, false);
@@ -597,7 +598,7 @@ internal class IwNonManifoldToSolid
                         {
                             badFaces.Add(edge3.PolyFace);
                         }
-                        edge2.PolyFace.GetPolyEdges(dynStackArray);
+                        edge3.PolyFace.GetPolyEdges(dynStackArray);
                         foreach (IwPolyEdge faceEdge in dynStackArray)
                         {
                             if (edgesUsed2.Contains(faceEdge) == false && faceEdge.IsLamina() == false)
