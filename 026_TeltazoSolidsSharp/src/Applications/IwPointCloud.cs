@@ -184,16 +184,23 @@ namespace Teltazo.SolidsSharp.Applications
                     // one at or above twice the target scales it by 0.9. Once a too-large result
                     // has been kept, the next too-small result stops the loop and the last kept
                     // list stands. A hit count exactly equal to numberOfAdjacencies takes the
-                    // shrink path.
+                    // shrink path, except that a box holding only the vertex itself counts as too
+                    // small. A box that already holds every vertex is taken as it is.
                     while (true)
                     {
                         veBox.SetMinMax(vertex, vertex);
                         veBox.ExpandAbsolute(TwoEdgeTolerance);
                         this.m_boundingVolumeHierarchyTree.GetObjectListInBox(veBox, boxes);
-                        if (boxes.Size < numberOfAdjacencies)
+                        if (boxes.Size < numberOfAdjacencies || boxes.Size <= 1)
                         {
                             if (allBoxes.Size > 0)
                             {
+                                break;
+                            }
+
+                            if (boxes.Size >= this.NumberOfVertices)
+                            {
+                                allBoxes.Append(boxes);
                                 break;
                             }
 
@@ -213,22 +220,23 @@ namespace Teltazo.SolidsSharp.Applications
                         allBoxes.Append(boxes);
                     }
 
-                    // Every vertex pair is seen from both ends, so only the pair with otherIndex
-                    // above i is recorded; that one pass then adds the edge to both lists. Each
-                    // list is locked because another partition may append to it at the same time.
+                    // Boxes differ per vertex, so a pair may be seen from only one end; each hit
+                    // adds the edge to both lists, and AddUnique drops the repeat when both ends
+                    // see it. Each list is locked because another partition may append to it at
+                    // the same time.
                     for (int a = 0; a < allBoxes.Size; a++)
                     {
                         int otherIndex = allBoxes[a].m_meshFace;
-                        if (otherIndex > i)
+                        if (otherIndex != i)
                         {
                             lock (adj[otherIndex])
                             {
-                                adj[otherIndex].Add(i);
+                                adj[otherIndex].AddUnique(i);
                             }
 
                             lock (adj[i])
                             {
-                                adj[i].Add(otherIndex);
+                                adj[i].AddUnique(otherIndex);
                             }
                         }
                     }
@@ -724,8 +732,8 @@ new IwDoubleBucketSort<WeightedEdge>(new IwExtent1d(0, radiusToCollapse), 1000);
             for (int i = 0; i < this.VertexPoints.Size; i++)
             {
                 // Only strengths of exactly 1, 1000 and 100000 are drawn; points with any other
-                // strength are left out. VertexStrength must be set, or this indexing fails.
-                var s = this.VertexStrength[i];
+                // strength are left out. Without VertexStrength every point counts as strength 1.
+                var s = this.VertexStrength != null ? this.VertexStrength[i] : 1;
                 if (s == 1)
                 {
                     small.Add(this.VertexPoints[i]);
