@@ -375,6 +375,8 @@ namespace Teltazo.SolidsSharp.Applications
       var numProcessorsToUse = System.Environment.ProcessorCount;
       // Create an OrderablePartitioner to handle the range partitioning.
 
+      if (size == 0)
+        return;
       var rangePartitioner = Partitioner.Create(0, Math.Max(1, size), Math.Max(1, size / numProcessorsToUse));
       IwTArray<LTClassification> classifications = new IwTArray<LTClassification>();
       // Each parallel worker writes only its own index range of this preallocated array. The
@@ -445,6 +447,8 @@ namespace Teltazo.SolidsSharp.Applications
       var size = classifyVertices.Size;
       var numProcessorsToUse = System.Environment.ProcessorCount;
       // Create an OrderablePartitioner to handle the range partitioning.
+      if (size == 0)
+        return;
       var rangePartitioner = Partitioner.Create(0, Math.Max(1, size), Math.Max(1, size / numProcessorsToUse));
       IwTArray<LTClassification> classifications = new IwTArray<LTClassification>();
       classifications.SetSize(size);
@@ -860,21 +864,21 @@ namespace Teltazo.SolidsSharp.Applications
 
           do
           {
-            if (prev.IsDisposed || lamina.IsDisposed)
+            if (prev.IsDisposed || edge.IsDisposed)
               break;
-            if (prev.Length() > lamina.Length())
+            if (prev.Length() > edge.Length())
             {
 
               pLam = nLam;
               nLam = pLam.NextLaminaEdge();
               poly.GlueVertices(prev.StartVertex, prev.EndVertex, null, null);
-              poly.GlueVertices(lamina.StartVertex, lamina.EndVertex, null, null);
+              poly.GlueVertices(edge.StartVertex, edge.EndVertex, null, null);
             }
             else
             {
               nLam = pLam;
               pLam = nLam.PreviousLaminaEdge();
-              poly.GlueVertices(lamina.EndVertex, lamina.StartVertex, null, null);
+              poly.GlueVertices(edge.EndVertex, edge.StartVertex, null, null);
               poly.GlueVertices(prev.EndVertex, prev.StartVertex, null, null);
             }
             if (nLam.IsDisposed || pLam.IsDisposed)
@@ -1999,9 +2003,7 @@ namespace Teltazo.SolidsSharp.Applications
 
           IwEdge endEdge, nextEdge;
           bool endIsOnEdge = false;
-          // The return value is discarded and endIsOnEdge stays false, so only the next curve's
-          // state is tested.
-          endCrv.IsOnBrepEdge(out endEdge);
+          endIsOnEdge = endCrv.IsOnBrepEdge(out endEdge);
           bool nextIsOnEdge = current.IsOnBrepEdge(out nextEdge);
 
           if (endIsOnEdge || nextIsOnEdge)
