@@ -134,10 +134,18 @@ public partial class IwQuadMeshToNurbs : IwMeshToNurbs
                     fVert = fStartPointVertices[0];
                 else
                     {
+                    // On a tie, the vertex with an outgoing edge closest in direction to the edge
+                    // is picked.
+                    double bestAngle = double.MaxValue;
                     foreach (IwPolyVertex fsv in fStartPointVertices)
                         {
                         var fCCWVector = meshEdge.CCWVector;
                         var fe = FindEdgeInDirection(fsv, fCCWVector, out var fAngle);
+                        if (fAngle < bestAngle)
+                            {
+                            bestAngle = fAngle;
+                            fVert = fsv;
+                            }
                         }
                     }
                 }
@@ -504,8 +512,8 @@ public partial class IwQuadMeshToNurbs : IwMeshToNurbs
         IwVector2d uv5 = domain.Min, uv6 = domain.Max;
         IwBSplineSurface untrimmedSurface = new(surf);
         untrimmedSurface.RemoveOneKnot(knot, mult, direction, -1, out int _);
-        // In U, the checks use the knot and knot ± 0.5 along the min-v and max-v sides. In V, only
-        // the first pair moves to the knot, and the other pairs stay at the domain corners.
+        // In U, the checks use the knot and knot ± 0.5 along the min-v and max-v sides. In V, the
+        // checks use the knot and knot ± 0.5 along the min-u and max-u sides.
         if (direction == IwSrfParamType.UDirection)
             {
             uv1.x = uv2.x = knot;
@@ -513,7 +521,11 @@ public partial class IwQuadMeshToNurbs : IwMeshToNurbs
             uv5.x = uv6.x = knot - 0.5;
             }
         else
+            {
             uv1.y = uv2.y = knot;
+            uv3.y = uv4.y = knot + 0.5;
+            uv5.y = uv6.y = knot - 0.5;
+            }
 
         if (DoPointsSatisfyRemovalTolerance(untrimmedSurface, surf, uv1, uv2, tolerance))
             {

@@ -155,7 +155,7 @@ namespace Teltazo.SolidsApplications
                     else
                     {
                         // When several vertices tie, the one whose closest starting edge gives the
-                        // smallest distance is picked.
+                        // smallest angle is picked.
                         double bestDistance = double.MaxValue;
                         foreach (IwPolyVertex vertex in nearestVertices)
                         {
