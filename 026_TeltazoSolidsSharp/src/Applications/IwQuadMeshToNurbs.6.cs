@@ -97,6 +97,7 @@ namespace Teltazo.SolidsSharp.Applications
                                                         IwPolyFace radialFace = inEdge.Radial.PolyFace;
                                                         if (radialFace.IsMarked() == false)
                                                         {
+                                                            radialFace.Mark();
                                                             polyFacesToFreeze.Add(radialFace);
                                                         }
                                                     }
