@@ -625,11 +625,11 @@ namespace Teltazo.SolidsSharp.Applications
         IwSurface cornerSurface = CreateVertexCornerPatch(edge, useCornerVertex);
         if (cornerSurface != null)
         {
+          if (!useCornerVertex && ExtensionMethodsMeshToNurbs.Attr(edge.StartVertex).cornerSurface != null)
+            ExtensionMethodsMeshToNurbs.Attr(edge.StartVertex).cornerSurface.Dispose();
           ExtensionMethodsMeshToNurbs.Attr(edge.StartVertex).cornerSurface = cornerSurface;
           if (!useCornerVertex)
           {
-            if (ExtensionMethodsMeshToNurbs.Attr(edge.StartVertex).cornerSurface != null)
-              ExtensionMethodsMeshToNurbs.Attr(edge.StartVertex).cornerSurface.Dispose();
             IwVector3d vertexPoint = edge.StartPoint;
             cornerSurface.DropPoint(vertexPoint, out IwVector2d dropParameter);
             cornerSurface.EvaluatePoint(dropParameter, out IwVector3d newVertex);
@@ -703,12 +703,6 @@ namespace Teltazo.SolidsSharp.Applications
         ExtensionMethodsMeshToNurbs.Attr(ccwEdge).startParameter = ExtensionMethodsMeshToNurbs.Attr(newEdge).endParameter;
         ExtensionMethodsMeshToNurbs.Attr(ccwEdge).endParameter = ExtensionMethodsMeshToNurbs.Attr(newEdge).startParameter;
       }
-      IwPolyEdge radialEdge = edgeToSplit;
-      if (radialEdge != null)
-      {
-        radialEdge.PolyFace.MakeVertexSplitPolyEdge(radialEdge, point, out IwPolyEdge newRadialEdge2, out IwPolyVertex newVertex2);
-      }
-
       return newEdge;
     }
 
