@@ -574,8 +574,7 @@ namespace Teltazo.SolidsSharp.Applications
 
             found = false;
             int counter = 0;
-            // At most 5 rounds. The method returns right after the first round that adds edges, so
-            // at most one extension is ever applied.
+            // At most 5 rounds. After a round that adds edges, the check runs again.
             while (!found)
             {
                 counter++;
@@ -627,7 +626,6 @@ namespace Teltazo.SolidsSharp.Applications
                 {
                     found = false;
                     EdgeDetectionByTracingEdges(newTouchedLevel1Edges, touchedEdges, touchedVertices);
-                    return;
                 }
 
             }
@@ -738,6 +736,7 @@ namespace Teltazo.SolidsSharp.Applications
                         if (polyFaces.Size > 1)
                         {
                             IwMTNCompositeFace newCompFace = new IwMTNCompositeFace(this);
+                            newCompFace.AddFacesToComposite(polyFaces);
                             // newPolyEdges is cleared and refilled with the interior edges between
                             // the grouped faces.
                             newPolyEdges.ReSet();

@@ -287,6 +287,9 @@ namespace Teltazo.SolidsSharp.Applications
                     }
                     else
                         mergedCompositeFace.ShapeType = IwMTNFaceShapeType.Quadpatch;
+                    // The merge changed the composite edges, so the pass restarts with fresh ones.
+                    if (twoCompositeFacesMerged)
+                        break;
                 }
             }
         }

@@ -115,11 +115,11 @@ namespace Teltazo.SolidsSharp.Applications
             }
             if (startPoint)
             {
-                // When the start vertex is itself corners[3], that corner's point is returned
-                // directly and no projection is done.
+                // When the start vertex is itself corners[3], the point across the quad,
+                // corners[2], is returned directly and no projection is done.
                 if (edge.StartVertex == corners[3])
                 {
-                    return corners[3].Point;
+                    return corners[2].Point;
                 }
                 // Projects the edge point onto the line from corners[3] to corners[0] and applies
                 // the same parameter along corners[2] to corners[1]. For example, a parameter of
@@ -255,7 +255,7 @@ namespace Teltazo.SolidsSharp.Applications
                             IwVector3d startOutsidePoint = this.ComputeEdgeOutsidePoint(lineEdge, false);
                             controlPoints[rowCount - 1, 1] = startOutsidePoint;
                         }
-                        IwVector3d outsidePoint = this.ComputeEdgeOutsidePoint(lineEdge, true);
+                        IwVector3d outsidePoint = this.ComputeEdgeOutsidePoint(lastLine[m + 1], true);
                         controlPoints[rowCount - 1, m / 2 + 2] = outsidePoint;
                     }
                 }
@@ -1714,8 +1714,8 @@ namespace Teltazo.SolidsSharp.Applications
             done = false;
             int iterationCount = 0;
             // Extends traces past valence-4 vertices where two traced edges meet at more than
-            // MaxQuadExtensionAngleDeg. The method returns after the first round that finds any
-            // extension, so at most one such tracing call runs.
+            // MaxQuadExtensionAngleDeg. After a round that finds any extension, the check runs
+            // again.
             while (!done)
             {
                 iterationCount++;
@@ -1755,7 +1755,6 @@ namespace Teltazo.SolidsSharp.Applications
                 {
                     done = false;
                     this.EdgeDetectionByTracingEdges(extensionEdges, traceEdges, traceVertices);
-                    return;
                 }
             }
         }

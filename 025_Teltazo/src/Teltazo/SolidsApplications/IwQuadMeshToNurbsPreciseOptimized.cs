@@ -1774,8 +1774,8 @@ namespace Teltazo.SolidsApplications
                 while (reTrace == false)
                 {
                     slugCounter++;
-                    // At most five rounds are attempted, although the return below ends the method
-                    // after the first round that finds edges.
+                    // At most five rounds are attempted; a round that finds edges is followed by
+                    // another.
                     if (slugCounter > 5) { break; }
                     reTrace = true;
                     OrigMesh.GetPolyEdges(polyEdges);
@@ -1812,7 +1812,6 @@ namespace Teltazo.SolidsApplications
                     {
                         reTrace = false;
                         EdgeDetectionByTracingEdges(boundaryEdges, polyEdgeHash, minimalPointSet);
-                        return;
                     }
 
                 }
