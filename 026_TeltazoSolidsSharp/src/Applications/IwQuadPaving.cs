@@ -286,11 +286,14 @@ namespace Teltazo.SolidsSharp.Applications
 
 
             // Failed areas: the filled faces are deleted and the shell's original faces are copied
-            // back from removeBrep.
+            // back from removeBrep, once per shell.
+            HashSet<IwPolyShell> restoredShells=new HashSet<IwPolyShell>();
             for (int jj=0; jj < failedLoopsFaces.Size; jj++)
             {
                 IwTArray<IwPolyFace> faceToDelete=failedLoopsFaces[jj];
                 m_quadWrapBrep.DeletePolyFaces(faceToDelete,false,true,true);
+                if(!restoredShells.Add(failedLoopsShells[jj]))
+                    continue;
                 IwTArray<IwPolyFace> facesOriginFaces=new IwTArray<IwPolyFace>();
                 failedLoopsShells[jj].GetPolyFaces(facesOriginFaces);
                 m_quadWrapBrep.CopyFacesFrom(removeBrep, facesOriginFaces,false,false);
@@ -306,6 +309,8 @@ namespace Teltazo.SolidsSharp.Applications
                 brep.Dispose();
                 IwTArray<IwPolyFace> faceToDelete=growingProblemFaces[jj];
                 m_quadWrapBrep.DeletePolyFaces(faceToDelete,false,true,true);
+                if(!restoredShells.Add(growingProblemShells[jj]))
+                    continue;
                 IwTArray<IwPolyFace> faces=new IwTArray<IwPolyFace>();
                 growingProblemShells[jj].GetPolyFaces(faces);
                 m_quadWrapBrep.CopyFacesFrom(removeBrep, faces,false,false);
@@ -696,6 +701,10 @@ namespace Teltazo.SolidsSharp.Applications
             QuadFillFacesWithPaving( m_quadWrapBrep, m_mesh,  0, m_maxProjectionScale,
                 paveFaces, true, false ,out problemFound, out growingBoundaryProblem,
                 out resultPavingBrep, out origFaces);
+            if(resultPavingBrep==null)
+            {
+                return;  // No face has more than four edges, so nothing needs paving.
+            }
 
             if(problemFound==false && growingBoundaryProblem==false)  // Everything good.
             {
@@ -722,6 +731,10 @@ namespace Teltazo.SolidsSharp.Applications
                     QuadFillFacesWithPaving( m_quadWrapBrep, m_mesh,  0, m_maxProjectionScale,
                                     singleFaceArray, true, false ,out problemFound, out growingBoundaryProblem,
                                     out resultPavingBrep, out origFaces);
+                    if(resultPavingBrep==null)
+                    {
+                        continue;  // The face has at most four edges, so nothing needs paving.
+                    }
                     lock(this)
                     {
                         if(problemFound==false && growingBoundaryProblem==false)
