@@ -1325,8 +1325,11 @@ namespace Teltazo.SolidsSharp.Applications
                     }
                     foreach(IwSubBoundaryEdge subEdge in bEdge.SubEdges)
                     {
-                        // Assumes every sub edge of an unbalanced side with a good ratio has a
-                        // mate. A null mate throws.
+                        // Sub edges of an unbalanced side that have no mate are skipped.
+                        if(subEdge.MateSubEdge == null)
+                        {
+                            continue;
+                        }
                         IwBoundaryEdge mateBoundaryEdge = subEdge.MateSubEdge.BoundaryEdge;
                         if(mateBoundaryEdge.NewEdgeCount != mateBoundaryEdge.OppositeBoundaryEdge.NewEdgeCount)
                         {
@@ -2142,7 +2145,7 @@ namespace Teltazo.SolidsSharp.Applications
         /// <summary>
         /// Builds a trial area around each vertex of valence above 4 that is neither a lamina
         /// vertex nor a T vertex, growing outward by numberRings rings, and then disposes it.
-        /// Nothing exits the outer loop.
+        /// The outer loop makes a single pass.
         /// </summary>
         internal void ConsolidateNonValenceWithinRings(int numberRings)
         {
@@ -2162,6 +2165,7 @@ namespace Teltazo.SolidsSharp.Applications
                     area.CreateBoundaryEdges(10000);
                     area.Dispose();
                 }
+                break;
             }
         }
         /// <summary>

@@ -1205,8 +1205,9 @@ namespace Teltazo.SolidsApplications
                         {
                             foreach (IwSubBoundaryEdge subBoundary in boundary.SubEdges)
                             {
-                                // Every sub-edge here is assumed to have a mate. A border sub-edge
-                                // with no mate would have a null MateSubEdge.
+                                // A border sub-edge with no mate is skipped.
+                                if (subBoundary.MateSubEdge == null)
+                                    continue;
                                 var adj = subBoundary.MateSubEdge.BoundaryEdge;
                                 if (adj.NewEdgeCount != adj.OppositeBoundaryEdge.NewEdgeCount)
                                 {
