@@ -75,6 +75,10 @@ namespace Teltazo.SolidsSharp.Applications
             // five-sided face; it reads the boundary edges the merges left.
             foreach(IwPolyEdge boundaryEdge in result.GetLaminaEdges())
             {
+                if (boundaryEdge.IsDisposed)
+                {
+                    continue;
+                }
                 // A boundary vertex with only two edges is a kink in a single face rather than a
                 // real corner of the mesh.
                 if (boundaryEdge.StartVertex.ComputeValence() == 2)
@@ -1099,9 +1103,9 @@ namespace Teltazo.SolidsSharp.Applications
                             }
                         }
 
-                        // Walks the other way from the same edge; the two counts together cover
-                        // one connected fan.
-                        firstPoly = polyEdges[0];
+                        // Walks the other way from the same edge unless the first walk closed
+                        // the fan; the two counts together cover one connected fan.
+                        firstPoly = firstPoly == polyEdges[0] ? null : polyEdges[0];
                         while (firstPoly != null)
                         {
                             if (firstPoly.Radial == null)
@@ -2165,7 +2169,7 @@ namespace Teltazo.SolidsSharp.Applications
 
                         if (done)
                         {
-                            break;
+                            continue;
                         }
 
                         if (extendedT.Size > 0)
@@ -2526,7 +2530,7 @@ namespace Teltazo.SolidsSharp.Applications
                 IwAssert.Message("Problem Here in SpinEdge");
                 return;
             }
-            if (HasEdgeBetweenStartVertices(poly.CCWPolyEdge, poly.CCWPolyEdge.CCWPolyEdge.CCWPolyEdge))
+            if (HasEdgeBetweenStartVertices(poly.CCWPolyEdge, spinEdge.Radial.CWPolyEdge))
             {
                 return;
             }
@@ -3972,7 +3976,7 @@ namespace Teltazo.SolidsSharp.Applications
 
                                 if (endEdge == null)
                                 {
-                                    if (startAngle1 + startAngle2 > endAngle1 + endAngle2 || startEdge == null)
+                                    if (endAngle1 + endAngle2 > startAngle1 + startAngle2 || startEdge == null)
                                     {
                                         face.MakeManifoldEdge(firstPoly.CWPolyEdge, oppPoly.CWPolyEdge, false, out _, out _, out _);
                                         break;
@@ -4483,12 +4487,13 @@ namespace Teltazo.SolidsSharp.Applications
                 }
 
                 IwTArray<IwPolyEdge> tEdgesToExtend = new IwTArray<IwPolyEdge>();
+                var diagonalsToMake = new List<Tuple<IwPolyEdge, IwPolyEdge>>();
 
                 int processorCount = System.Environment.ProcessorCount;
                 var numberTVertexEdges = tVertexEdges.Size;
 
-                // Checks run in parallel. A direct diagonal edit is locked on the brep; extensions
-                // are only collected here and applied serially afterward.
+                // Checks run in parallel. Direct diagonals and extensions are only collected here
+                // and applied serially afterward.
                 Parallel.ForEach(Partitioner.Create(0, numberTVertexEdges, Math.Max(1, numberTVertexEdges / processorCount)), (range, loopState) =>
                 {
                     int start = range.Item1;
@@ -4594,11 +4599,10 @@ namespace Teltazo.SolidsSharp.Applications
 
                                 if (edgeToFix != null)
                                 {
-                                    lock (brep) // Lock the brep for synchronization
+                                    lock (diagonalsToMake)
                                     {
-                                        oppEdge.PolyFace.MakeManifoldEdge(tVertexEdge, edgeToFix, false, out _, out _, out _);
+                                        diagonalsToMake.Add(Tuple.Create(tVertexEdge, edgeToFix));
                                         mustExtend = false;
-                                        done = false;
                                     }
                                     continue;
                                 }
@@ -4641,6 +4645,17 @@ namespace Teltazo.SolidsSharp.Applications
                         }
                     }
                 });
+
+                foreach (var diagonal in diagonalsToMake)
+                {
+                    IwPolyEdge fromEdge = diagonal.Item1;
+                    IwPolyEdge toEdge = diagonal.Item2;
+                    if (!fromEdge.IsDisposed && !toEdge.IsDisposed && fromEdge.PolyFace == toEdge.PolyFace)
+                    {
+                        fromEdge.PolyFace.MakeManifoldEdge(fromEdge, toEdge, false, out _, out _, out _);
+                        done = false;
+                    }
+                }
 
                 IwTArray<IwPolyEdge> plateEdgesOfTVertex = IwPolyEdge.CreateArray();
                 foreach (IwPolyEdge eig in tEdgesToExtend)

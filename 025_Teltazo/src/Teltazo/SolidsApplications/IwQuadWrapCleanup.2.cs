@@ -441,7 +441,7 @@ namespace Teltazo.SolidsApplications
 					IwTArray<IwPolyVertex> verticesToSmooth = new IwTArray<IwPolyVertex>(nearbyVertices);
 					brep.SmoothVertices(verticesToSmooth, null, 3, .5);
 
-					SmoothTVerticesInPlace(brep, mesh);
+					SmoothTVerticesInPlace(brep, mesh, verticesToSmooth);
 				}
 				else if (foldedFaces.Size > 0)
 				{
