@@ -701,10 +701,11 @@ internal class IwQuadWrapTracerExec : IwAObject
 
         // Re-read edge after modifications
         edge = branch.Edges.LastElement;
-        var seg = GetCCWConnector(edge);
 
         if (edge.EndVertex.ComputeValence() != 4)
             return false;
+
+        var seg = GetCCWConnector(edge);
         if (seg == null || seg.PolyFace == null)
             return false;
         if (edge.PolyFace == null)
@@ -1305,7 +1306,8 @@ internal class IwQuadWrapTracerExec : IwAObject
             // The last edge of the longer side is dropped before matching, so after syncing the
             // two sides differ by one edge.
             larger.RemoveAt(larger.Size - 1);
-            SyncronizeByDistance(larger, smaller);
+            if (SyncronizeByDistance(larger, smaller) != IwStatus.Success)
+                return;
         }
 
         var faces = new IwTArray<IwPolyFace>();
@@ -1768,7 +1770,7 @@ internal class IwQuadWrapTracerExec : IwAObject
                 }
 
                 // A sharp corner under 45 degrees, together with wide neighbouring corners that
-                // add up to more than 200 degrees, means a sliver. The shorter of its two edges is
+                // add up to more than 200 degrees, means a sliver. The longer of its two edges is
                 // removed instead of subdividing.
                 if (min < 45.0 && smallestEdge!.StartVertex.ComputeValence() == 4)
                 {
@@ -1957,7 +1959,8 @@ internal class IwQuadWrapTracerExec : IwAObject
                     testEdge.Radial.PolyFace.GetNumberOfPolyEdges() > 4 &&
                     testEdge.Radial.PolyFace.FindTVertexEdgeOfFace() == null)
                 {
-                    OrigPoly.RemoveEdgeBetweenCoplanarFaces(testEdge.CWPolyEdge, true, null);
+                    OrigPoly.RemoveEdgeBetweenCoplanarFaces(testEdge, true, null);
+                    break;
                 }
             }
         }
