@@ -417,7 +417,7 @@ namespace Teltazo.SolidsSharp.Applications
                             }
                             var faceNormal = edge1.PolyFace.GetNormal(true);
                             faceNormalAggregate += faceNormal;
-                            faceNormals.Add(faceNormalAggregate);
+                            faceNormals.Add(faceNormal);
                         }
                         // Normals that cancel out give no usable average direction, so the vertex
                         // is skipped rather than unitizing a zero vector.
@@ -500,8 +500,8 @@ namespace Teltazo.SolidsSharp.Applications
                 if (usedPolyEdges.Size == 1 && edgeCrossing.Size == 1)
                 {
                     var stratTween = usedPolyEdges[0];
-                    var intr = stratTween.Evaluate(1.0);
-                    // The end point is searched for model edges within twice the edge length, wide
+                    var intr = stratTween.Evaluate(0.5);
+                    // The midpoint is searched for model edges within twice the edge length, wide
                     // enough to reach an edge lying anywhere along the crossing edge.
                     LTClassification snapInfo = MeshPrep.ClosestPointWithShapeEdges(intr, stratTween.Length() * 2.0);
                     if (snapInfo != null)
@@ -510,7 +510,7 @@ namespace Teltazo.SolidsSharp.Applications
                         double distToStart = pointCrossingEdge.DistanceBetween(stratTween.StartPoint);
                         double distToEnd = pointCrossingEdge.DistanceBetween(stratTween.EndPoint);
                         double distToLamina = pointCrossingEdge.DistanceBetween(intr);
-                        // If the snap point is nearer the edge end than either vertex, the edge is
+                        // If the snap point is nearer the edge midpoint than either vertex, the edge is
                         // split there. Otherwise the closer vertex is moved onto the model edge
                         // and reclassified.
                         if (distToLamina < distToStart && distToLamina < distToEnd)
@@ -1105,7 +1105,7 @@ namespace Teltazo.SolidsSharp.Applications
                         else if (t > s * 1.1)
                         {
                             double subt = s / t;
-                            lameEdge.CWPolyEdge.StartVertex.Point = lameEdge.CCWPolyEdge.Evaluate(subt);
+                            lameEdge.CCWPolyEdge.EndVertex.Point = lameEdge.CCWPolyEdge.Evaluate(subt);
                         }
                         lameEdge.CWPolyEdge.StartVertex.Point = lameEdge.CWPolyEdge.Evaluate(0.2);
                         lameEdge.CCWPolyEdge.EndVertex.Point = lameEdge.CCWPolyEdge.Evaluate(0.8);
