@@ -99,7 +99,11 @@ public partial class IwQuadWrapWithOccTree
 				}
 
 				// Every neighbour of an unprojected vertex may itself be unprojected; the count
-				// then reaches zero and this divides by zero.
+				// then reaches zero and the vertex keeps its old point.
+				if (proj_vert_1_ring_num == 0)
+				{
+					continue;
+				}
 				proj_vert_1_ring_ave_point /= proj_vert_1_ring_num;
 				smooth_ignore_proj_verts.Add(ignore_proj_vert);
 				ignore_proj_vert_smooth_pts.Add(proj_vert_1_ring_ave_point);
@@ -200,9 +204,8 @@ public partial class IwQuadWrapWithOccTree
 
 		foreach (var pf in shrink_pBrep.GetPolyEdges())
 		{
-			// ignoreVerts is used here without a null check, although the filter below allows
-			// null. A null set therefore fails at this point.
-			if (ignoreVerts.Contains(pf.StartVertex))
+			// ignoreVerts may be null here, as the filter below also allows.
+			if (ignoreVerts != null && ignoreVerts.Contains(pf.StartVertex))
 			{
 				continue;
 			}
