@@ -506,8 +506,12 @@ namespace Teltazo.SolidsSharp.Applications
 					IwVector3d avgNormal = vert.ComputeAverageNormal(false);
 
 					// The ray reaches up to 30 times the recorded edge length along the average
-					// normal. The result of valid is not checked here.
+					// normal. A vertex whose ray misses stays put.
 					m_mesh.RayFireUpDownOnMesh(vert.Point, avgNormal, m_quadWrapBrep.Tolerance, length * 30.0, out bool valid, out IwVector3d newPoint);
+					if (!valid)
+					{
+						continue;
+					}
 
 					// The move along the ray is capped at one average edge length. Farther hits
 					// only move the vertex that far in the same direction.
@@ -536,7 +540,7 @@ namespace Teltazo.SolidsSharp.Applications
 
 				// Each pass averages a floating vertex with its floating neighbours at a weight of
 				// 0.5. Vertices with fewer than two floating neighbours are skipped. The collected
-				// points are not applied within these passes.
+				// points are applied at the end of each pass.
 				for (int smoothIter = 0; smoothIter < 5; smoothIter++)
 				{
 					newPointVerts.ReSet();
@@ -569,6 +573,11 @@ namespace Teltazo.SolidsSharp.Applications
 
 						newPointVerts.Add(vert);
 						newPoints.Add(0.5 * vert.Point + 0.5 * summedPoint);
+					}
+
+					for (int i = 0; i < newPointVerts.Size; i++)
+					{
+						newPointVerts[i].Point = newPoints[i];
 					}
 				}
 
