@@ -115,6 +115,8 @@ namespace Teltazo.SolidsSharp.Applications
                         if (count > 1)
                         {
                             pavingBrep.RequadizeFaces(faces, 0);
+                            keepGoing = false;
+                            break;
                         }
                     }
                 }
@@ -280,6 +282,8 @@ namespace Teltazo.SolidsSharp.Applications
                 {
                     gotItRight = false;
                     polyBrep.DeletePolyFaces(facesToRemove, false, true, true);
+                    laminaEdges = new IwTArray<IwPolyEdge>();
+                    polyBrep.GetLaminaEdges(laminaEdges);
                 }
             }
 

@@ -292,6 +292,8 @@ namespace Teltazo.SolidsApplications
                     // Deleting faces changes the border, so faces are gathered again from the
                     // lamina start vertices until none are non-quad.
                     polyBrep.DeletePolyFaces(fixFaces, false, true, true);
+                    laminaEdges = new IwTArray<IwPolyEdge>();
+                    polyBrep.GetLaminaEdges(laminaEdges);
                 }
             }
 
