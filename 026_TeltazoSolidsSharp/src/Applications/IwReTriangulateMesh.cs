@@ -236,6 +236,9 @@ public class IwReTriangulateMesh : IwAObject
                     vertex.Point = (avg + vertex.Point) / 2.0;
                 }
             }
+
+            // Vertices moved, so face normals are recomputed for the next pass.
+            poly.UpdateNormalInformation(null);
         }
     }
 
