@@ -1659,13 +1659,16 @@ public class IwShellingExec : IwAObject
             isInsideMesh.SetSize(vertCount);
             int processorCount = Environment.ProcessorCount;
 
-            Parallel.ForEach(Partitioner.Create(0, vertCount, Math.Max(1, vertCount / processorCount)), range =>
+            if (vertCount > 0)
             {
-                for (int i = range.Item1; i < range.Item2; i++)
+                Parallel.ForEach(Partitioner.Create(0, vertCount, Math.Max(1, vertCount / processorCount)), range =>
                 {
-                    isInsideMesh[i] = IsInsideMesh(goodVerts[i], TessellatedMesh, Thicken);
-                }
-            });
+                    for (int i = range.Item1; i < range.Item2; i++)
+                    {
+                        isInsideMesh[i] = IsInsideMesh(goodVerts[i], TessellatedMesh, Thicken);
+                    }
+                });
+            }
 
             var missCount = 0;
             var oldGoodVerts = new IwTArray<IwVector3d>(goodVerts);
@@ -2101,11 +2104,11 @@ public class IwShellingExec : IwAObject
             var newPnt = newSlider.PointOnOriginal + (newSlider.DistanceToOriginal * slider.SlidingVector);
             var newDist = newSlider.DistanceToOriginal;
             var isPos = false;
-            if (ShellDistance < 0 && originalSigned > 0)
+            if (ShellDistance < 0 && newDist > 0)
             {
                 isPos = true;
             }
-            else if (ShellDistance > 0 && originalSigned < 0)
+            else if (ShellDistance > 0 && newDist < 0)
             {
                 isPos = true;
             }
@@ -2155,7 +2158,7 @@ public class IwShellingExec : IwAObject
                 }
                 else if (Math.Abs(newDist) > targetDistance * 1.1)
                 {
-                    var dif = Math.Abs(newDist - targetDistance);
+                    var dif = Math.Abs(Math.Abs(newDist) - targetDistance);
                     acceptableDistance = acceptableDistance - .9 * dif;
                 }
                 else if (Math.Abs(newDist) < targetDistance * .999)
