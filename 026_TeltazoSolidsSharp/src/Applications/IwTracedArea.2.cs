@@ -31,7 +31,7 @@ internal partial class IwTracedArea : IwAObject
     {
       rightEdge = BoundaryEdges.GetWithWrapAround(boundaryEdgeToPave + 2);
       if (rightEdge.Edges.Size > 0)
-        rightEdge.Edges.RemoveLast();
+        rightEdge.Edges.RemoveFirst();
     }
 
     var newQuadEdges = new IwTArray<IwPolyEdge>();
