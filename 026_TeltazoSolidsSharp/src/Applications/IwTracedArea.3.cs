@@ -364,7 +364,7 @@ namespace Teltazo.SolidsSharp.Applications
         {
           if (solution.Objects[0] != thisSol.Objects[0])
             IwAssert.Fails();
-          break;
+          return;
         }
         if (thisSol.StartValues[0] > solution.StartValues[0])
         {
