@@ -377,8 +377,11 @@ internal partial class IwTracedArea : IwAObject
 
         IwPolyEdge startingEdge = startPolyEdges.FirstElement;
 
-        IwTArray<IwPolyEdge> topRow = TraverseToNextCorner(startingEdge, false);
-        IwTArray<IwPolyEdge> leftCol = TraverseToNextCorner(startingEdge.CWPolyEdge, true);
+        IwTArray<IwPolyEdge>? topRow = TraverseToNextCorner(startingEdge, false);
+        IwTArray<IwPolyEdge>? leftCol = TraverseToNextCorner(startingEdge.CWPolyEdge, true);
+
+        if (topRow == null || leftCol == null)
+        { return null; }
 
         // The grid has one more point than there are edges in each direction, e.g. 3 by 4 edges
         // gives a 4 by 5 grid.
@@ -498,7 +501,11 @@ internal partial class IwTracedArea : IwAObject
 
             foreach (IwPolyEdge startEdge in cornersStartPolyEdges)
             {
-                IwTArray<IwPolyEdge> polyEdgeLoop = TraverseToNextCorner(startEdge, false);
+                IwTArray<IwPolyEdge>? polyEdgeLoop = TraverseToNextCorner(startEdge, false);
+
+                if (polyEdgeLoop == null)
+                { continue; }
+
                 IwPolyEdge otherSide = polyEdgeLoop.FirstElement.CWPolyEdge;
 
                 subset.MakeVertexSplitPolyEdge(otherSide, otherSide.Evaluate(0.5),
@@ -651,7 +658,11 @@ internal partial class IwTracedArea : IwAObject
 
             SubsetBrep.SmoothVertices(vertices1, null, 4, 0.5, Exec.Mesh);
 
-            IwVector3d[,]? ctrlPoints = ExtractControlPointsFromQuadMesh(startingCorner!);
+            IwVector3d[,]? ctrlPoints = startingCorner != null ? ExtractControlPointsFromQuadMesh(startingCorner) : null;
+
+            if (ctrlPoints == null)
+            { return; }
+
             int rows = ctrlPoints.GetLength(0);
             int columns = ctrlPoints.GetLength(1);
 
