@@ -990,7 +990,7 @@ internal partial class IwTracedArea : IwAObject
         if (edge.Radial != null)
         {
             // At an interior valence 3 vertex, the bisector is blended half and half with the CW
-            // vector of the next edge across the radial. When verticalAngle is below 135 degrees,
+            // vector of the next edge across the radial. When verticalAngle is above 135 degrees,
             // that vector is used alone.
             if (edge.StartVertex.ComputeValence() == 3)
             {
@@ -1004,7 +1004,7 @@ internal partial class IwTracedArea : IwAObject
                     double verticalAngle = edge.CCWVector.AngleBetweenInDegrees(edge.CWPolyEdge.CWVector);
 
                     bool verticalTooWide = false;
-                    if (verticalAngle < 135.0)
+                    if (verticalAngle > 135.0)
                     {
                         verticalTooWide = true;
                     }
