@@ -141,14 +141,14 @@ namespace Teltazo.SolidsSharp.Applications
                     IwPolyVertex v = interiorVertices[i];
                     IwVector3d normal = interiorVertexNormals[i];
 
+                    // Seeding with the current point lets vertices that are held fixed below be
+                    // written back unchanged.
+                    newVertexPoints[i] = v.Point;
+
                     if (v.IsLaminaVertex() == true)
                     {
                         continue;
                     }
-
-                    // Seeding with the current point lets vertices that are held fixed below be
-                    // written back unchanged.
-                    newVertexPoints[i] = v.Point;
 
                     // Vertices already placed on the boundary or held at five-sided faces are
                     // excluded, so this pass never moves them.
@@ -563,6 +563,14 @@ namespace Teltazo.SolidsSharp.Applications
         {
             // Check if a face already exists in another traced area
             // Punt operation if so
+            foreach(IwPolyFace face in faces)
+            {
+                if (Exec.FaceToAreaMap.ContainsKey(face) == true)
+                {
+                    return false;
+                }
+            }
+
             foreach(IwPolyFace face in faces)
             {
                 if (Exec.FaceToAreaMap.ContainsKey(face) == true)
