@@ -566,7 +566,9 @@ namespace Teltazo.SolidsSharp.Applications
                         // duplicates.
                         foreach (var nodup in commonAdj.FindDuplicates()) { commonAdj.RemoveElement(nodup); }
 
-                        foreach (var shared in commonAdj)
+                        IwTArray<IwPolyVertex> commonAdjCopy = new IwTArray<IwPolyVertex>();
+                        commonAdjCopy.Append(commonAdj);
+                        foreach (var shared in commonAdjCopy)
                         {
                             IwTArray<IwPolyEdge> v1ToCommonV = new IwTArray<IwPolyEdge>();
                             v.FindPolyEdgesBetween(shared, v1ToCommonV);
@@ -625,8 +627,8 @@ namespace Teltazo.SolidsSharp.Applications
                                 IwTArray<IwPolyEdge> holdCommonEdges = new IwTArray<IwPolyEdge>();
                                 v.FindPolyEdgesBetween(commonAdj[0], holdCommonEdges);
                                 v1ToCommonEdges.Append(holdCommonEdges);
-                                // holdCommonEdges is not cleared between the two lookups, so the
-                                // second Append also carries the edges from v.
+                                // FindPolyEdgesBetween resets holdCommonEdges, so the second
+                                // Append carries only the edges from v2.
                                 v2.FindPolyEdgesBetween(commonAdj[0], holdCommonEdges);
                                 v2ToCommonEdges.Append(holdCommonEdges);
                                 var len1 = v1ToCommonEdges[0].Length();
@@ -695,7 +697,7 @@ namespace Teltazo.SolidsSharp.Applications
             {
                 foreach (var v2 in verts)
                 {
-                    if (v != v2)
+                    if (v != v2 && !holdEdge.Contains(v) && !holdEdge.Contains(v2))
                     {
                         var distanceBetween = v.Point - v2.Point;
                         var length = distanceBetween.Length();
@@ -713,6 +715,7 @@ namespace Teltazo.SolidsSharp.Applications
                             IwTArray<IwPolyEdge> edgeHolder = new IwTArray<IwPolyEdge>();
                             IwTArray<IwPolyFace> faceHolder = new IwTArray<IwPolyFace>();
                             m_brep.GlueVertices(v, v2, edgeHolder, faceHolder);
+                            holdEdge.Add(v2);
                         }
                     }
                 }
