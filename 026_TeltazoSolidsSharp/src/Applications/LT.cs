@@ -106,9 +106,8 @@ internal class LTClassification
         {
             if (tempEdgeuse.Faceuse.Shell.Region.IsVoidRegion)
             {
-                // The trim curve is evaluated at this classification's own parameter, not at the
-                // argument passed in.
-                tempEdgeuse.UVTrimCurve.EvaluatePoint2d(Parameters.x, out var tempUV);
+                // The trim curve is evaluated at the parameter passed in.
+                tempEdgeuse.UVTrimCurve.EvaluatePoint2d(parameter, out var tempUV);
                 tempEdgeuse.Faceuse.Face.Surface.EvaluateNormal(tempUV, true, true, out _, out var tempNormal);
                 normals.Add(tempNormal);
             }
@@ -355,10 +354,10 @@ internal class LTCurve : IwAObject
         {
             var newCurve = new LTCurve(Loop);
 
-            // New curves are inserted straight after this one, so they appear in loop order; each
-            // later iteration finds this curve again and inserts before the previous new one,
-            // which leaves them reversed unless the index search is repeated in the same place.
+            // New curves are inserted after this one and after the new curves already added, so
+            // they appear in loop order.
             Loop.Curves.FindElement(this, out int index);
+            index += ii - 1;
             if (index < Loop.Curves.Size - 1)
                 Loop.Curves.InsertAt(index + 1, newCurve);
             else
