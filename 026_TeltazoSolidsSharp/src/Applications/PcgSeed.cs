@@ -18,10 +18,9 @@ internal static class PcgSeed
         // The GUID hash is mixed into the tick count so that seeds taken in the same tick still
         // differ.
         long left = (long)(Environment.TickCount ^ Guid.NewGuid().GetHashCode()) << 32;
-        ulong right = (ulong)(Environment.TickCount ^ Guid.NewGuid().GetHashCode());
+        ulong right = (uint)(Environment.TickCount ^ Guid.NewGuid().GetHashCode());
         // The high half comes from a signed shift; since its low 32 bits are zero, OR-ing it with
-        // a value under 2^32 keeps the halves apart, but right can be far larger when the XOR is
-        // negative.
+        // a value under 2^32 keeps the halves apart.
         return (ulong)left | right;
     }
 }
