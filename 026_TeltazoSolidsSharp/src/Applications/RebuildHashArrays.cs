@@ -538,7 +538,7 @@ namespace Teltazo.SolidsSharp.Applications
                 if (lockedPolyVertices == null)
                     lockedPolyVertices = new HashSet<IwPolyVertex>(); 
 
-                m_mesh.PlanarDepthVertexSmoothing(m_quadWrapBrep, m_maxProjectionScale, m_maxProjectionScale, surroundedLockVertices, 0.5);
+                m_mesh.PlanarDepthVertexSmoothing(m_quadWrapBrep, m_maxProjectionScale, m_maxProjectionScale, lockedPolyVertices, 0.5);
 
                 currentSubdivisionLevel++;
             }
