@@ -75,7 +75,7 @@ namespace Teltazo.SolidsSharp.ApplicationsNew
                 
 
             Dictionary<IwPolyEdge, IwVector3d> edgeMovs=SmoothOptimizedSubDVertices(OrigPoly, Mesh,
-            newVertices, 10, 0.5, 
+            newVertices_, passes, movement, 
             false);
 
             foreach (var pair in edgeMovs)
@@ -812,17 +812,15 @@ namespace Teltazo.SolidsSharp.ApplicationsNew
 
                             if (radialCWEdge.IsManifold())
                             {
-                                // Here, leaving the mapped faces at the end side returns at once,
-                                // even if the other end is still growing.
+                                // Here, leaving the mapped faces at the end side stops only this
+                                // end, while the other end may keep growing.
                                 if (!FaceToAreaMap.ContainsKey(radialCWEdge.PolyFace))
                                 {
                                     stop2=true;
-                                    return;
                                 }
                                 else if (!FaceToAreaMap.ContainsKey(radialCWEdge.Radial.PolyFace))
                                 {
                                     stop2=true;
-                                    return;
                                 }
                                 else
                                 {
