@@ -61,8 +61,8 @@ namespace Teltazo.SolidsSharp.ApplicationsNew
         }
         /// <summary>
         /// Walks clockwise from startEdge and returns the edge just after the second corner met. If
-        /// the start edge is itself a corner it counts as the first. The loop never stops on a loop
-        /// that has fewer than two corners.
+        /// the start edge is itself a corner it counts as the first. Returns null on a loop that has
+        /// fewer than two corners.
         /// </summary>
         internal IwPolyEdge MoveCWTwoCorners( IwPolyEdge startEdge )
         {
@@ -77,6 +77,10 @@ namespace Teltazo.SolidsSharp.ApplicationsNew
                     numberofCorners++;
                 }
                 cwEdge = cwEdge.CWPolyEdge;
+                if (cwEdge == startEdge && numberofCorners < 2)
+                {
+                    return null;
+                }
             }
 
             return cwEdge;
@@ -263,6 +267,11 @@ namespace Teltazo.SolidsSharp.ApplicationsNew
                         // The split runs to a point two corners clockwise from the entry edge, so
                         // each resulting face keeps a quad-like corner layout.
                         IwPolyEdge cwEdge = this.MoveCWTwoCorners( edgeAhead );
+                        if (cwEdge == null)
+                        {
+                            PathTerminated = true;
+                            return;
+                        }
                         // If that edge is a corner, it is split at its midpoint first, and the
                         // split is made to the new vertex so no existing corner is used up.
                         if (this.IsCorner( cwEdge ))
