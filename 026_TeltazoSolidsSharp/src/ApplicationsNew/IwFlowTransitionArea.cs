@@ -1133,12 +1133,11 @@ internal class IwFlowTransitionArea : IwAObject, IComparable
             for (var j = 0; j < interior.Size; j++)
             {
                 var ip = interior[j];
+                // Any vertex that is not moved keeps its own point when the staged values are
+                // written back.
+                oldNormals[j] = ip.Point;
                 if (!ip.IsLaminaVertex())
                 {
-                    // Any vertex that is not moved keeps its own point when the staged values are
-                    // written back.
-                    oldNormals[j] = ip.Point;
-
                     if (!boundaryCornerNotPlacedChecked.Contains(ip))//haven't seen this panel or vertex yet...
                     {
                         if (!valence3Vertices.Contains(ip))//don't smooth vertices connected to other valence 3 vertices...
