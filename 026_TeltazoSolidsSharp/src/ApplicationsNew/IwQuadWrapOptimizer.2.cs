@@ -595,9 +595,10 @@ namespace Teltazo.SolidsSharp.ApplicationsNew
                 // Non-valence 4.
                 //--------------
                 IwPolyEdge End_CW = edge.CCWPolyEdge;
-                // edge.CCWPolyEdge.Radial is used without a null check, so an open boundary at a
-                // non-valence-4 end vertex is not handled on this path.
+                // At an open boundary there is no radial, so no connector is returned.
                 IwPolyEdge End_CCW = edge.CCWPolyEdge.Radial;
+                if (End_CCW == null)
+                    return null;
 
                 IwVector3d baseVector = edge.CCWVector;
                 IwVector3d CW_VecForCompare = End_CW.CCWVector;
