@@ -523,9 +523,9 @@ partial class IwQuadWrapOptimizer: IwAObject
                 break;
             }
             
-            // The applying pass starts its minimum at 0, so the weight it returns is meaningless;
-            // only the saved counts matter.
-            double currentMergeWeightBest = 0;
+            // The applying pass starts its minimum near the maximum double, as the weighing pass
+            // does; only the saved counts matter.
+            double currentMergeWeightBest = 1.7976931348623158e+307;
             {
                 IwSubBoundaryEdge anotherBestSubBoundaryEdge = bestSubBoundaryEdge.FindMateSubEdge();
                 touchedSubEdges.Clear();                
@@ -955,6 +955,8 @@ partial class IwQuadWrapOptimizer: IwAObject
                                     // from the area above.
                                     OrigPoly.RemoveEdgeBetweenCoplanarFacesAndDeletePolyEdgesFace(poly2FromLastEdge, true, null);
                                     OrigPoly.RemoveEdgeBetweenCoplanarFacesAndDeletePolyEdgesFace(poly2FromLastOppEdge, true, null);                                            
+                                    consolidatedVEdgeStrings.Add(vEdgeString);
+                                    consolidatedVEdgeStrings.Add(vEdgeString2);
                                 }
                             }
                         }
