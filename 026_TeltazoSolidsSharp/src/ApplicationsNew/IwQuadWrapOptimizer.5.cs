@@ -612,7 +612,10 @@ internal partial class IwQuadWrapOptimizer : IwAObject
         {
           FillInFiveSidedOrMoreSquareFaceSkipBoundary(face, out bool localSplitMade);
           if (localSplitMade == true)
+          {
             success = true;
+            splitMade = true;
+          }
         }
       }
 
