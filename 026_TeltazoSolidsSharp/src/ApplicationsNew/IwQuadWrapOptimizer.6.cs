@@ -774,7 +774,7 @@ internal partial class IwQuadWrapOptimizer : IwAObject
             BumpTwoBe = fta.BoundaryEdges.GetWithWrapAround(boundaryEdgeToPave + 2);
             if (BumpTwoBe.EdgesOfBoundary.Size > 0)
             {
-                BumpTwoBe.EdgesOfBoundary.RemoveLast();
+                BumpTwoBe.EdgesOfBoundary.RemoveFirst();
             }
         }
 
