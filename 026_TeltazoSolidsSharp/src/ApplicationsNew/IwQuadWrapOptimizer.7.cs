@@ -414,7 +414,7 @@ namespace Teltazo.SolidsSharp.ApplicationsNew
 
                 if (TVertexEdges.Contains(lastEdge.CCWPolyEdge))
                 {
-                    forwardEdge = lastEdge.CWPolyEdge;
+                    forwardEdge = lastEdge.CCWPolyEdge;
                 }
                 else
                 {
