@@ -66,7 +66,7 @@ namespace Teltazo.SolidsSharp.Brep
           assembly?.RemoveInstance(this);
 
           var parentAssembly = GetParentAssembly();
-          parentAssembly?.RemoveInstance(this);
+          parentAssembly?.Remove(this);
         }
       }
 
