@@ -542,6 +542,8 @@ namespace Teltazo.SolidsSharp.Brep
 			rCFaces.ReSet();
 
 			IwHashArray<IwCFace> pCFaceHash = new IwHashArray<IwCFace>(rCFaces, 20);
+			if (m_allSurfaces == null)
+				return;
 
 			foreach (IwSurface pSurface in m_allSurfaces)
 			{
@@ -727,6 +729,8 @@ namespace Teltazo.SolidsSharp.Brep
 			IwTArray<IwVertexuse> pVertexUses = new IwTArray<IwVertexuse>();
 
 			IwHashArray<IwVertex> pVertexHash = new IwHashArray<IwVertex>(rVertices, 20);
+			if (m_allSurfaces == null)
+				return;
 
 			foreach (IwSurface srf in m_allSurfaces)
 			{
