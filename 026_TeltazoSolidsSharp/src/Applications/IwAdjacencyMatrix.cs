@@ -23,7 +23,6 @@ namespace Teltazo.SolidsSharp.Applications
         internal IwTArray<IwTArray<IwVector3d>> NormalVectorsAtPoints { get; set; } = null;
         internal IwTArray<IwVector3d> AverageNormalVectorAtPoints { get; set; } = null;
         internal IwTArray<int> CreaseVertices { get; set; } = null;
-        private Dictionary<IwPolyVertex, IwVector3d> wireVertexNormals = null;
 
         internal IwAdjacencyMatrix(IwTArray<IwVector3d> points,
                                    IwTArray<IwTArray<int>> adjacencyGraph,
@@ -314,7 +313,6 @@ namespace Teltazo.SolidsSharp.Applications
             vertexNormals = new Dictionary<IwPolyVertex, IwVector3d>();
             creaseVertHash = new HashSet<IwPolyVertex>();
             laminaVertexHash = new HashSet<IwPolyVertex>();
-            wireVertexNormals = vertexNormals;
 
             // The tolerance scales with model size: 1e-7 of the bounding-box diagonal. A diagonal
             // of 100 gives 1e-5.
@@ -453,9 +451,9 @@ namespace Teltazo.SolidsSharp.Applications
         /// For each vertex and each free outgoing wire, finds the free incoming wire at the
         /// smallest CCW angle around the vertex normal. A triangle is made only if that angle lies
         /// strictly in (minAngleAllowed, maxAngleAllowed) and a free wire closes the third side.
-        /// The vertex normal comes from the map kept by BuildWirePolyBrepFromAdjacencyMatrix.
+        /// The vertex normal comes from the map filled by BuildWirePolyBrepFromAdjacencyMatrix.
         /// </summary>
-        internal void MakeTriangles(IwPolyBrep poly, IwPolyShell shell, double minAngleAllowed, double maxAngleAllowed)
+        internal void MakeTriangles(IwPolyBrep poly, IwPolyShell shell, double minAngleAllowed, double maxAngleAllowed, Dictionary<IwPolyVertex, IwVector3d> vertexNormals)
         {
             IwTArray<IwPolyEdge> polyEdges1 = new IwTArray<IwPolyEdge>();
             IwTArray<IwPolyEdge> polyEdges2 = new IwTArray<IwPolyEdge>();
@@ -466,9 +464,8 @@ namespace Teltazo.SolidsSharp.Applications
                 var vert1 = polyVertices[vi];
                 if (vert1 != null)
                 {
-                    // Uses the normal stored for the vertex by the wire build. Without that entry
-                    // it relies on GetPolyVertices returning vertices in point order.
-                    var normalVect = (wireVertexNormals != null && wireVertexNormals.TryGetValue(vert1, out var vertNormal)) ? vertNormal : Normals[vi];
+                    // Uses the normal stored for the vertex by the wire build.
+                    var normalVect = vertexNormals[vert1];
                     vert1.GetStartingPolyEdges(polyEdges1);
                     for (int j = 0; j < polyEdges1.Size; j++)
                     {
@@ -673,14 +670,14 @@ namespace Teltazo.SolidsSharp.Applications
 
             IwPolyShell polyShell = new IwPolyShell(polyRegion);
             // Strict angle window of 20 to 135 degrees for the first, cleanest triangle pass.
-            this.MakeTriangles(polyBrep, polyShell, 20, 135);
+            this.MakeTriangles(polyBrep, polyShell, 20, 135, vertNormals);
             timer.ShowAndReStart("BuildTrianglePolyBrepFromGraph - Create Triangles");
 
             // Quads run after the strict triangles. They take only wires still left free at lamina
             // vertices.
             this.MakeQuads(polyBrep, polyShell, 30, 125, vertNormals);
             // Fill in 4 sided spaces with triangles even if not so flat since they will be checked later.
-            this.MakeTriangles(polyBrep, polyShell, 2, 176);
+            this.MakeTriangles(polyBrep, polyShell, 2, 176, vertNormals);
             timer.ShowAndReStart("BuildTrianglePolyBrepFromGraph - Fill 4 Sided");
             // Any wire not used by a face is dropped before the manifold repair, which only looks
             // at face fans.

@@ -32,9 +32,6 @@ namespace Teltazo.SolidsApplications
 
         // m_creaseVertices: if input, contains an array of indics into m_points of all the indices of the crease vertices points, otherwise it is null
         IwTArray<int> m_creaseVertices;
-
-        // m_vertexNormalMap: normals keyed by the polyvertices made in BuildWirePolyBrepFromAdjacencyMatrix
-        Dictionary<IwPolyVertex, IwVector3d> m_vertexNormalMap;
         #endregion
 
         #region Member Properties
@@ -287,7 +284,6 @@ namespace Teltazo.SolidsApplications
             out HashSet<IwPolyVertex> creaseVertHash, out HashSet<IwPolyVertex> laminaVertexHash)
         {
             vertexNormals = new Dictionary<IwPolyVertex, IwVector3d>();
-            m_vertexNormalMap = vertexNormals;
             creaseVertHash = new HashSet<IwPolyVertex>();
             laminaVertexHash = new HashSet<IwPolyVertex>();
             // The tolerance scales with the model size: one ten-millionth of the bounding-box
@@ -398,7 +394,7 @@ namespace Teltazo.SolidsApplications
 
         }
 
-        internal void MakeTriangles(IwPolyBrep poly, IwPolyShell shell, double minAngleAllowed, double maxAngleAllowed)
+        internal void MakeTriangles(IwPolyBrep poly, IwPolyShell shell, double minAngleAllowed, double maxAngleAllowed, Dictionary<IwPolyVertex, IwVector3d> vertexNormals)
         {
             IwTArray<IwPolyEdge> polyEdgesAtStart = new IwTArray<IwPolyEdge>();
             IwTArray<IwPolyEdge> polyEdgesAtEnd = new IwTArray<IwPolyEdge>();
@@ -411,10 +407,8 @@ namespace Teltazo.SolidsApplications
                     continue;
                 // The normal is looked up by vertex in the map filled by
                 // BuildWirePolyBrepFromAdjacencyMatrix, since vertices without edges are deleted
-                // there, which can shift later indices. The index is used only for unmapped vertices.
-                IwVector3d normal;
-                if (m_vertexNormalMap == null || !m_vertexNormalMap.TryGetValue(vertex, out normal))
-                    normal = m_normalVectors[i];
+                // there, which can shift later indices.
+                IwVector3d normal = vertexNormals[vertex];
                 vertex.GetStartingPolyEdges(polyEdgesAtStart);
                 for (int j = 0; j < polyEdgesAtStart.Size;j++)
                 {
@@ -593,12 +587,12 @@ namespace Teltazo.SolidsApplications
             RemoveInsideCrossingWires(poly, vertexNormals);
             hiPerfTimer.ShowAndReStart("BuildTrianglePolyBrepFromGraph - RemoveInsideCrossingWires");
             IwPolyShell shell = new IwPolyShell(new IwPolyRegion(poly));
-            MakeTriangles(poly, shell, 20.0, 135.0);
+            MakeTriangles(poly, shell, 20.0, 135.0, vertexNormals);
             hiPerfTimer.ShowAndReStart("BuildTrianglePolyBrepFromGraph - Create Triangles");
             // Quads are tried between two triangle passes. The strict pass leaves open regions for
             // quads, and the loose pass then fills what quads could not.
             MakeQuads(poly, shell, 30.0, 125.0, vertexNormals);
-            MakeTriangles(poly, shell, 2.0, 176.0);
+            MakeTriangles(poly, shell, 2.0, 176.0, vertexNormals);
             hiPerfTimer.ShowAndReStart("BuildTrianglePolyBrepFromGraph - Fill 4 Sided");
             poly.DeleteStandaloneWireEdges();
             hiPerfTimer.ShowAndReStart("BuildTrianglePolyBrepFromGraph - DeleteStandaloneWireEdges");
