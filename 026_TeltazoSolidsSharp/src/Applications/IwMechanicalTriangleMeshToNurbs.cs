@@ -109,11 +109,7 @@ namespace Teltazo.SolidsSharp.Applications
                                 // taken.
                                 OrigMesh.NewMark();
 
-                                IwTArray<IwPolyFace> groupFaces = new IwTArray<IwPolyFace>();
-                                foreach (var groupFace in faceGroup)
-                                {
-                                    groupFaces.Add(groupFace);
-                                }
+                                IwTArray<IwPolyFace> groupFaces = new IwTArray<IwPolyFace>(faceGroup);
 
                                 faceGroup.ReSet();
 
@@ -166,11 +162,7 @@ namespace Teltazo.SolidsSharp.Applications
                         {
                             // Cuts the group into runs whose summed normal turn stays within 90
                             // degrees, one composite face per run.
-                            IwTArray<IwPolyFace> remainingFaces = new IwTArray<IwPolyFace>();
-                            foreach (var groupFace in faceGroup)
-                            {
-                                remainingFaces.Add(groupFace);
-                            }
+                            IwTArray<IwPolyFace> remainingFaces = new IwTArray<IwPolyFace>(faceGroup);
 
                             while (remainingFaces.Size > 0)
                             {

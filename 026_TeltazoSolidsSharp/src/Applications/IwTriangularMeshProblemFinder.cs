@@ -566,9 +566,7 @@ namespace Teltazo.SolidsSharp.Applications
                         // duplicates.
                         foreach (var nodup in commonAdj.FindDuplicates()) { commonAdj.RemoveElement(nodup); }
 
-                        IwTArray<IwPolyVertex> commonAdjCopy = new IwTArray<IwPolyVertex>();
-                        commonAdjCopy.Append(commonAdj);
-                        foreach (var shared in commonAdjCopy)
+                        foreach (var shared in new IwTArray<IwPolyVertex>(commonAdj))
                         {
                             IwTArray<IwPolyEdge> v1ToCommonV = new IwTArray<IwPolyEdge>();
                             v.FindPolyEdgesBetween(shared, v1ToCommonV);

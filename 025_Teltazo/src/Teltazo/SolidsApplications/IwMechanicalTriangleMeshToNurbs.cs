@@ -282,11 +282,7 @@ namespace Teltazo.SolidsApplications
 							// A new mark plus a reset and refill removes duplicate faces from the
 							// candidate list before the composite is built.
 							OrigMesh.NewMark();
-							IwTArray<IwPolyFace> groupFaces = new IwTArray<IwPolyFace>();
-							foreach( IwPolyFace gFace in candidateFaces )
-							{
-								groupFaces.Add(gFace);
-							}
+							IwTArray<IwPolyFace> groupFaces = new IwTArray<IwPolyFace>(candidateFaces);
 							candidateFaces.ReSet();
 							
 							foreach( IwPolyFace candFace in groupFaces )
@@ -333,11 +329,7 @@ namespace Teltazo.SolidsApplications
 						
 						if( pVertices.Size == 0 )
 						{
-							IwTArray<IwPolyFace> remainingFaces = new IwTArray<IwPolyFace>();
-							foreach( IwPolyFace rFace in candidateFaces )
-							{
-								remainingFaces.Add(rFace);
-							}
+							IwTArray<IwPolyFace> remainingFaces = new IwTArray<IwPolyFace>(candidateFaces);
 							while( remainingFaces.Size > 0 )
 							{
 								// Each outer pass clears the marks and rebuilds the strip by
