@@ -362,6 +362,7 @@ namespace Teltazo.SolidsSharp.Brep
                             edgeuse.Dispose();
 
                         }
+                        surviving_edge_is_wire = false;
                     }
                     double edgeTol = pEdgeToDeleteArg.Tolerance;
                     // The new tolerance is the requested gap plus the larger of the two edge
