@@ -437,7 +437,7 @@ namespace Teltazo.SolidsSharp.Brep
                     if (rFaces.FindElement(all_faces[face_index], out int index))
                     {
                         IwSurface pNewSurface = rNewSurfaces[index];
-                        if (pNewSurface.GetType() != typeof(IwBSplineSurface))
+                        if (pNewSurface.GetType() == typeof(IwBSplineSurface))
                         {
                             var typed_surface = (IwBSplineSurface)pNewSurface;
                             IwAssert.NotNull(typed_surface);
