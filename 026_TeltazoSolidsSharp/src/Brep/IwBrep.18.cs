@@ -101,10 +101,11 @@ namespace Teltazo.SolidsSharp.Brep
             }
             finally
             {
-                // The solution array is recycled here but reused by the curve intersections
-                // further down.
+                // The solution array is recycled here; the curve intersections further down
+                // take a fresh one.
                 IwSolutionArray.RecycleSolution(aTemp);
             }
+            aTemp = IwSolutionArray.RecycleSolution();
 
             IwSurface pExtendedSurface = null;
             IwBSplineSurface pOldBSplineSurface = pFaceSurface as IwBSplineSurface;
@@ -240,6 +241,7 @@ namespace Teltazo.SolidsSharp.Brep
 
                 break;
             }
+            IwSolutionArray.RecycleSolution(aTemp);
 
             // If no intersection curve meets both neighbours, the operation asserts.
             if (offsetIntersectionCurve == null)
@@ -258,7 +260,7 @@ namespace Teltazo.SolidsSharp.Brep
             else
                 pExtCCpTrimInt.SetMinMax(pExtCCpTrimInt.Min, t2);
 
-            // A failed trim returns before the face's surface or any edge has been replaced. Only
+            // A failed trim propagates before the face's surface or any edge has been replaced. Only
             // the pre-edit notice has gone out.
             try
             {
@@ -266,7 +268,7 @@ namespace Teltazo.SolidsSharp.Brep
             }
             catch (Exception)
             {
-                return;
+                throw;
             }
 
             t2 = newCWpOffsetCurveStart.m_vStart[0];
@@ -282,7 +284,7 @@ namespace Teltazo.SolidsSharp.Brep
             }
             catch(Exception)
             {
-                return;
+                throw;
             }
 
             // Index 1 of each solution is the parameter on the intersection curve. The new edge
