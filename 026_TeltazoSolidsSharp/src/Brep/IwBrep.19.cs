@@ -537,7 +537,7 @@ namespace Teltazo.SolidsSharp.Brep
                     }
 
                     // Add back in the edgeuses in the same pair ordering but reverse the element ordering
-                    for (int j = 0; j < pEdgeuses.Size; j++)
+                    for (int j = 0; j + 1 < pEdgeuses.Size; )
                     {
                         IwEdgeuse pPredecessor = pEdgeuses[j];
                         j++;
