@@ -106,8 +106,8 @@ namespace Teltazo.SolidsSharp.Brep
             //
             this.InfiniteRegion.GetShells(arrpShells);
             IwTArray<IwFaceuse> arrpFaceuses = new IwTArray<IwFaceuse>();
-            // arrpShellsAfter is never filled, so the region-matching pass further down runs over
-            // no shells.
+            // arrpShellsAfter is filled once empty shells and regions are removed, and the
+            // region-matching pass further down runs over it.
             IwTArray<IwShell> arrpShellsAfter = new IwTArray<IwShell>();
             foreach (IwShell pShell in arrpShells)
             {
@@ -228,6 +228,7 @@ namespace Teltazo.SolidsSharp.Brep
             // Make sure the region of a shell matches that of its opposeds
             //
             Dictionary<IwShell, IwTArray<IwShell>> shellConnections = new Dictionary<IwShell, IwTArray<IwShell>>();
+            arrpShellsAfter = this.GetShells();
             foreach (IwShell pShell in arrpShellsAfter)
             {
                 pShell.GetFaceuses(arrpFaceuses);
@@ -246,6 +247,7 @@ namespace Teltazo.SolidsSharp.Brep
                         if (pShell.Region == pOtherShell.Region)
                         {
                             IwRegion pNewRegion = new IwRegion();
+                            pOtherShell.Region.Remove(pOtherShell);
                             pNewRegion.PostInsert(pOtherShell);
                             this.PostInsert(pNewRegion);
                         }
