@@ -491,6 +491,8 @@ namespace Teltazo.SolidsSharp.Brep
                 }
                 else
                 {
+                    IwSew pSew = new IwSew(new IwSewCallBack(), Tolerance, false, false);
+                    pSew.FindAdjFacesOfSameOrient(this, pFace, 10, tv_phCheckedFacesClear, ref pFaceTree, aClearFaces, aReverseFaces);
                     nGoodOut = 10;
                     nGoodIn = 0;
                 }
