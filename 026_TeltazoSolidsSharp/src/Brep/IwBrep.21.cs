@@ -181,7 +181,7 @@ namespace Teltazo.SolidsSharp.Brep
 
       try
       {
-        IwPrimitiveCreation.OffsetProfile(sShapeCurves, dTolerance, fOffsetDist, lTypeRadio, extend_curves, bHollowResult, out pProfile, crPlaneVec);
+        IwPrimitiveCreation.OffsetProfile(sShapeCurves, dTolerance, fOffsetDist, lTypeRadio, extend_curves, bHollowResult, out pProfile, norm);
 
         // On success the output is replaced by the offset profile's curves, copied so they survive
         // the disposal of pProfile below.
@@ -686,6 +686,8 @@ namespace Teltazo.SolidsSharp.Brep
 
                 single_pface.ReSet();
                 single_pface.Add(face_array2[i]);
+                edges_array.ReSet();
+                face_array2[i].GetEdges(edges_array);
                 IwShape pShape = new IwShape(pBreps, single_pface, edges_array, vertex_array);
 
                 IwSolutionArray psolutions;       // psolutions
@@ -831,7 +833,7 @@ namespace Teltazo.SolidsSharp.Brep
           // count as the same distance.
           double dTol = 9.999999999999999e-05 * (1.0 + radius);
 
-          if ((ptest.m_vStart.m_dSolutionValue - psolution.m_vStart.m_dSolutionValue) <
+          if (Math.Abs(ptest.m_vStart.m_dSolutionValue - psolution.m_vStart.m_dSolutionValue) <
               dTol)
           {
             // Among hits at the same distance, the one with fewer solver variables wins, so a
@@ -853,12 +855,12 @@ namespace Teltazo.SolidsSharp.Brep
           }
         }
 
-        // A hit behind the start point marks the point as outside, but the code still goes on to
-        // the checks below.
+        // A hit behind the start point marks the point as outside and ends the search.
         if (psolution.m_vStart.m_dSolutionValue < -0.00000000001)
         {
           rpRegionOfPoint = InfiniteRegion;
           rRayIntersection.PointClass = IwPointClassType.Unknown;
+          return;
         }
 
         double dTolerance = 0.000000000001 * (1.0 + crRayStartPoint.MaxDimension);
