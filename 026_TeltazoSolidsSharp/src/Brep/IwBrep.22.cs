@@ -198,7 +198,10 @@ namespace Teltazo.SolidsSharp.Brep {
                             }
                             // Clamps into the face domain so the normal is never evaluated outside
                             // the valid uv range. If no edgeuse or vertexuse yielded a face, pFace
-                            // is still null here.
+                            // is still null here and the hit is skipped.
+                            if (pFace == null) {
+                                continue;
+                            }
                             uvPt = pFace.UVDomain.ClampPoint2d(uvPt);
                             IwSurface surface = pFace.Surface;
                             IwVector3d normal1 = new IwVector3d();
