@@ -47,15 +47,15 @@ namespace Teltazo.SolidsSharp.Brep
 				array[num++] = IwSrfParamType.VDirection;
 				flag2 = true;
 			}
-			// num2 counts a singular corner at the domain minimum or maximum; the else-if means it
-			// never exceeds 1 here.
+			// num2 counts singular corners at the domain minimum and maximum, so it is at most 2
+			// here.
 			int num2 = 0;
 			IwSrfParamType uordinal;
 			if (pSurface.IsSingularity(pSurface.NaturalUVDomain.Min, out uordinal))
 			{
 				num2++;
 			}
-			else if (pSurface.IsSingularity(pSurface.NaturalUVDomain.Max, out uordinal))
+			if (pSurface.IsSingularity(pSurface.NaturalUVDomain.Max, out uordinal))
 			{
 				num2++;
 			}
@@ -410,8 +410,9 @@ namespace Teltazo.SolidsSharp.Brep
 				{
 					IwSurface iwSurface = iwTArray[i];
 					object surfaceOwner = iwSurface.SurfaceOwner;
-					// iwTArray2 is not cleared between surfaces, so faces gathered for earlier
-					// surfaces are appended again.
+					// iwTArray2 is cleared for each surface, so only that surface's new faces are
+					// appended.
+					iwTArray2.ReSet();
 					if (this.SplitSurfaceAtSeam(iwSurface, bAlsoSplitAtMiddleOfClosedSurfaces, iwTArray2, bFixClosedSurfaceGeometry, bFixFaceOrientation) == IwStatus.Success)
 					{
                         int num;
