@@ -661,10 +661,13 @@ namespace Teltazo.SolidsSharp.Brep
                                         IwRegion pRIRegion = null;
                                         op.PointClass = IwPointClassType.Unknown;
                                         // A test point outside the box cannot lie inside the
-                                        // shell, so the faceuse is left unresolved and the loop
-                                        // stops.
+                                        // shell, so the faceuse is placed on TestShell without
+                                        // firing a ray.
                                         if (!bbox.ContainsPoint3d(tvRtTest, Tolerance))
+                                        {
+                                            found_inside_region = true;
                                             break;
+                                        }
                                         try
                                         {
                                             NoRayShell.RayFire(tvRtTest, tvDir, out pRIRegion, ref op);
@@ -735,16 +738,19 @@ namespace Teltazo.SolidsSharp.Brep
                         {
                             EditingEnabled = old_ready;
                         }
+                        IwShell PlaceShellWire = TestShell;
+                        if (op.PointClass == IwPointClassType.Region && op.ObjectUsed == NoRayShell.Region)
+                            PlaceShellWire = NoRayShell;
                         for (int i = 0; i < wire_ltPassBackWires.Size; i++)
                         {
                             IwEdgeuse pEU = wire_ltPassBackWires[i].PrimaryEdgeuse;
                             IwEdgeuse mEU = pEU.Mate;
                             // Both edgeuses of every wire in the group are reassigned to
-                            // NoRayShell directly.
+                            // the shell chosen by the ray test directly.
                             pEU.m_tEdgeuseType = IwTopologyType.IwShell;
-                            pEU.m_pSorLU = NoRayShell;
+                            pEU.m_pSorLU = PlaceShellWire;
                             mEU.m_tEdgeuseType = IwTopologyType.IwShell;
-                            mEU.m_pSorLU = NoRayShell;
+                            mEU.m_pSorLU = PlaceShellWire;
                         }
                         pWire = null;
                         for (int i = 0; i < wireEdges.Size; i++)
