@@ -556,6 +556,7 @@ namespace Teltazo.SolidsSharp.Brep
 
                         IwAssert.NotNull(pBsSurface);
                         pOffsetSurface.SetBaseSurface(copy);
+                        continue;
                     }
                     else
                     {
@@ -762,8 +763,9 @@ namespace Teltazo.SolidsSharp.Brep
                         {
                             // UV trim curves are rebuilt after an interval change. Their fit error
                             // also feeds dCurrentMax.
-                            pEdgeuse.CreateUVTrimCurve(out dCurrentMax, out pTrimCurve);
-                            pEdgeuse.SetUVTrimCurve(pTrimCurve, dCurrentMax);
+                            pEdgeuse.CreateUVTrimCurve(out double dTrimError, out pTrimCurve);
+                            pEdgeuse.SetUVTrimCurve(pTrimCurve, dTrimError);
+                            dCurrentMax = Math.Max(dCurrentMax, dTrimError);
                         }
                     }
                 }
