@@ -325,11 +325,10 @@ namespace Teltazo.SolidsSharp.Brep
 
                                             double ftemp = samePVec2.DistanceBetween(samePVec1);
 
-                                            // The first test already catches every distance below
-                                            // ten tolerances, so the later branches only ever
-                                            // separate distances at or above that; Crimson then
-                                            // overrides the colour for lamina edges.
-                                            if (ftemp < Tolerance * 10) Gfx.Green();
+                                            // Distances are classed against a tenth of, one and
+                                            // ten tolerances; Crimson then overrides the colour
+                                            // for lamina edges.
+                                            if (ftemp < Tolerance / 10) Gfx.Green();
                                             else if (ftemp < Tolerance) Gfx.Cyan();
                                             else if (ftemp < 10 * Tolerance) Gfx.Orange();
                                             else Gfx.Red();
