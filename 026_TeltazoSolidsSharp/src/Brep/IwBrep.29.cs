@@ -193,8 +193,16 @@ namespace Teltazo.SolidsSharp.Brep
 
                 toDo.Add(edge.Interval);
 
+                int whileCount = 0;
+
                 while (toDo.Size > 0)
                 {
+                    whileCount++;
+                    if (whileCount > 100)
+                    {
+                        toDo.ReSet();
+                        break;
+                    }
                     IwExtent1d def = toDo.LastElement;
                     toDo.RemoveLast();
 
