@@ -369,7 +369,16 @@ namespace Teltazo.SolidsSharp.Brep
             ConvertToPolyBrep(
                 relative_chord_error_ratio, relative_normal_tol, dTessMaxEdgeLength, relative_chord_tol,
                 is_quad_output_prefered, false, out statusPolyBrep, out pPolyBrep, out pTess, out m_EulerCharBrep);
-            // statusPolyBrep is not checked before pPolyBrep is used.
+            // statusPolyBrep is true when some face failed to tessellate; the partial pPolyBrep is
+            // then not used.
+            if (statusPolyBrep)
+            {
+                rdArea = 0.0;
+                rdVolume = 0.0;
+                barycenter = new IwVector3d();
+                IwAssert.Fails();
+                return;
+            }
             pPolyBrep.ComputeProperties(crOriginOfComputation, out rdArea, out rdVolume, out barycenter, inertia, dThickness);
         }
         #endregion
