@@ -191,9 +191,9 @@ namespace Teltazo.SolidsSharp.Brep
                         drapeTangents.Add(drapeTan);
 
                         // A hit at index 0 does not set this flag; the start is extended only if
-                        // some point after the first was draped, so a lone first point cannot
-                        // trigger an extension.
-                        if (i > 0)
+                        // the first draped point comes after index 0, that is when the curve
+                        // starts outside the brep.
+                        if (i > 0 && drapePoints.Size == 1)
                         {
                             addedSomething = true;
                         }
