@@ -351,7 +351,14 @@ namespace Teltazo.SolidsSharp.Brep
 					pTriBrep.SetTolerance(crPolyBrep.Tolerance);
 					pTriBrep.EditingEnabled = true;
 					IwFace pTriFace;
-					pTriBrep.MakeFaceFromPolyFace(trifaces[j], out pTriFace);
+					try
+					{
+						pTriBrep.MakeFaceFromPolyFace(trifaces[j], out pTriFace);
+					}
+					catch
+					{
+						continue;
+					}
 					if (pTriFace != null)
 						pNewBrep.MergeBrep(pTriBrep, IwMergeOperationType.CombineOnly, 0, false);
 				}
