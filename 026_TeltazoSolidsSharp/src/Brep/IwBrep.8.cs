@@ -629,7 +629,7 @@ namespace Teltazo.SolidsSharp.Brep
                                             {
                                                 IwAssert.Fails();
                                             }
-                                            pLocalShell.ListHead = pEdgeuseArray[0];
+                                            pLocalShell.ListHead = seamEdgeuseArray[0];
                                             pLocalShell.m_tShellType = IwTopologyType.IwEdgeuse;
                                         }
                                         else if (pEdgeuseArray.Size == 0)
