@@ -850,14 +850,14 @@ public partial class IwBrepCache : IwCacheObj
     /// </summary>
     public void GetBBox(out IwExtent3d crBBox)
     {
-        IwExtent3d totalBBox = new IwExtent3d();
+        IwExtent3d totalBBox = new IwExtent3d(); totalBBox.Init();
 
         //  assumes a tree exists      
         ArrayList   rNList = m_rVertexTree.GetObjectList();
 
-        //  If for some reason the vertex tree is empty (as can happen for box faces for instance)
+        //  If for some reason all the trees are empty
         //  to by pass the issue we assume a 0 -1 bbox to to let the process proceed.
-        if  (rNList.Count == 0)
+        if  (rNList.Count == 0 && m_rCurveTree.GetObjectList().Count == 0 && m_rSurfaceTree.GetObjectList().Count == 0)
         {
             totalBBox.AddPoint3d(new IwVector3d(0.0, 0.0, 0.0));
             totalBBox.AddPoint3d(new IwVector3d(1.0, 1.0, 1.0));

@@ -768,17 +768,18 @@ public class IwBrepCache : IwCacheObj
     }
 
     /// <summary>
-    /// This returns the union of every element box in all three trees. If the vertex tree is empty
-    /// it returns the unit cube from the origin to (1,1,1), so callers always get a box with
+    /// This returns the union of every element box in all three trees. If all three trees are
+    /// empty it returns the unit cube from the origin to (1,1,1), so callers always get a box with
     /// non-zero size.
     /// </summary>
     public void GetBBox(out IwExtent3d bBox)
     {
         var bb = new IwExtent3d();
+        bb.Init();
         // The trees must already be built; this method reads all three without checking them for
         // null.
         ArrayList objList = this.m_vertexTree.GetObjectList();
-        if (objList.Count == 0)
+        if (objList.Count == 0 && this.m_curveTree.GetObjectList().Count == 0 && this.m_surfaceTree.GetObjectList().Count == 0)
         {
             bb.AddPoint3d(new IwVector3d(0.0, 0.0, 0.0));
             bb.AddPoint3d(new IwVector3d(1.0, 1.0, 1.0));
