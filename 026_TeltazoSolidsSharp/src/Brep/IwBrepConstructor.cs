@@ -35,7 +35,7 @@ namespace Teltazo.SolidsSharp.Brep
     /// </summary>
     public IwBrep StartBrep( double dTolerance )
     {
-        IwAssert.NotNull(m_pBrep);
+        IwAssert.IsTrue(m_pBrep == null);
         IwAssert.IsTrue(dTolerance > 1e-12);
 
         m_pBrep= new IwBrep();
@@ -646,7 +646,7 @@ namespace Teltazo.SolidsSharp.Brep
         else
         {
             IwCFace pCFace = null;
-            pCFace = (IwCFace)pSurfaceOwner;
+            pCFace = pSurfaceOwner as IwCFace;
 
             if (pCFace != null)
             {
