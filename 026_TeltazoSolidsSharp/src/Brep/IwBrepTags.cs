@@ -199,11 +199,10 @@ namespace Teltazo.SolidsSharp.Brep
                     IwPolyFace pf = null;
                     if (idMaps.ContainsKey(id))
                         pf = idMaps[id];
-                    // Unlike the loop for face2 below, this loop stops at the first ID that is not
-                    // mapped instead of trying the next one. So material1 depends on the hash
-                    // set's enumeration order.
+                    // Like the loop for face2 below, this loop skips an ID that is not mapped
+                    // and tries the next one.
                     if (pf == null)
-                        break;
+                        continue;
 
                     material1 = pf.MaterialID;
                     break;
