@@ -199,6 +199,11 @@ internal class IwEUData : IwTopologyData
 
         // call base class version
         base.ReadFromDB(lDBVersionNumber, dataBase);
+        if (lDBVersionNumber == 40)
+        {
+            // version 40 holds the superclass data twice
+            base.ReadFromDB(lDBVersionNumber, dataBase);
+        }
 
         IwFileType DBFormat = dataBase.FileType;
 
