@@ -289,6 +289,7 @@ namespace Teltazo.SolidsSharp.Brep
 			// in the new circle's parameters. The old curve is not disposed here.
 			Interval = new IwExtent1d(startParam, endParam);
 			this.Curve = pNewCurve;
+			pNewCurve.SetOwner(this);
 		}
 	}
 

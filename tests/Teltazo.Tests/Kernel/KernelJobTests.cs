@@ -116,6 +116,30 @@ namespace Teltazo.Tests.Kernel
 			Assert.Equal(dExpectedVolume, dVolume, 0.001 * dExpectedVolume);
 		}
 
+		/// <summary>
+		/// An extruded circle r 5 converted to analytics (as an assembly transform converts a body):
+		/// its circle edge gets an analytic circle, whose curve can then be replaced (as filleting
+		/// replaces an edge's curve), leaving the edge a whole circle of length 10 pi.
+		/// </summary>
+		[Fact]
+		public void ExtrudedCircle_ConvertedToAnalytics_LetsItsCircleEdgeTakeANewCurve()
+		{
+			IwBSCircle.CreateCanonical(new IwAxis2Placement(new IwVector3d(0, 0, 0)), 5.0, out IwBSCircle circle);
+			var curves = new IwTArray<IwCurve>();
+			curves.Add(circle);
+			IwBrep brep = new IwBrep();
+			new IwPrimitiveCreation(brep.InfiniteRegion).CreateLinearSweep(curves, new IwVector3d(0, 0, 1), 10, 1, true);
+
+			brep.ConvertSurfacesToAnalytics();
+			IwEdge edge = brep.GetEdges().Single(e => e.Curve is IwCircle);
+			edge.Curve.Copy(out IwCurve copy);
+			edge.Replace3DCurve(copy);
+
+			Assert.Same(copy, edge.Curve);
+			edge.ComputePreciseProperties(1e-6, new IwVector3d(0, 0, 0), 0.0, out double dLength, out double _, out double _, new IwTArray<IwVector3d>());
+			Assert.Equal(10 * Math.PI, dLength, 1e-4);
+		}
+
 		private static void PreciseProperties(IwBrep brep, out double rdArea, out double rdVolume)
 		{
 			brep.ComputePreciseProperties(0.01, new IwVector3d(7, -5, 3), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
