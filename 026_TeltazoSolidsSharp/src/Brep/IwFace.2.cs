@@ -121,10 +121,10 @@ namespace Teltazo.SolidsSharp.Brep {
               dVals, cRange.Min, cRange.Max, dDesiredAccuracy/10.0,
               (cRange.Max - cRange.Min)/2.0, 0.0, out iNumGoodSteps, out iNumBadSteps, dParams);
           } catch {
-            // A curve whose integration throws adds nothing, so the totals can fall short without
-            // any error being reported. An empty boundary gives zero area, zero volume and eight
+            // A curve whose integration throws makes the whole computation fail, so no partial
+            // totals are returned. An empty boundary gives zero area, zero volume and eight
             // zero vectors.
-            continue;
+            throw;
           }
 
           dArea        += (double)dVals[1]*1.0;
