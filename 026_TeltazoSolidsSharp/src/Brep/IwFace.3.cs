@@ -539,7 +539,7 @@ namespace Teltazo.SolidsSharp.Brep
                   // Scale the delta to the curve we attach to with the length of that tangent.
 
                   var pTangent = pTransTo - pEnd; // delta
-                  var edge1 = (pTangent.x < pTangent.y) ? IwSrfParamType.UDirection : IwSrfParamType.VDirection;
+                  var edge1 = (Math.Abs(pTangent.x) < Math.Abs(pTangent.y)) ? IwSrfParamType.UDirection : IwSrfParamType.VDirection;
 
 
                   // Example: a tangent length of 2 and a gap of 0.5 give dRec = 4, a direction of
