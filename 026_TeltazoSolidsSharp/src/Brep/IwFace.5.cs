@@ -644,7 +644,7 @@ namespace Teltazo.SolidsSharp.Brep
 				// in pairs (i, i+1) starting at 1, pairing the end of one interval with the start
 				// of the next, so each pair spans one boundary crossing between consecutive
 				// intervals.
-				for (int i = 1; i < loops.Size; i+=2)
+				for (int i = 1; i + 1 < loops.Size; i+=2)
 				{
 					IwLoop test1 = loops[i];
 					IwLoop test2 = loops[i+1];
