@@ -420,7 +420,7 @@ namespace Teltazo.SolidsSharp.Brep
                     CalculateBoundingBox(ref bb);
                     IwVector3d v = bb.DiagonalVector;
                     double v_scale = v.Length() / 100.0;
-                    IwCurve loPlanarCurve = IwPlanarIsoCurve.bbi(loSurface, IwSrfParamType.VDirection, loPoint2d.y, v_scale, loRayCurve);
+                    IwCurve loPlanarCurve = IwPlanarIsoCurve.bbi(loSurface, IwSrfParamType.VDirection, loPoint2d.y, v_scale, v_curve);
                     isBrepCache = true;
                     if (loPlanarCurve != null)
                     {
@@ -663,21 +663,26 @@ namespace Teltazo.SolidsSharp.Brep
                         return;
                     }
 
-                    ((IwTrimSrfCacheRef)IwCacheMgr.GetObjectCache(IwObjectCacheType.TrimmedSurface, surface)).PointTestEnabled = pointTestEnabled;
+                    if (reference != null)
+                    {
+                        reference.PointTestEnabled = pointTestEnabled;
+                    }
                     // In 3D mode, the edge tolerance and model-space rays are used.
                     PointClassify(loUVPoint, bIntersectWFaceBoundary, bUseUVClassification: false, ref rPointClassification);
                 }
                 catch
                 {
-                    // On failure, the saved point test flag is put back and the cache checked in
-                    // before the method returns quietly.
+                    return;
+                }
+                finally
+                {
+                    // On every path, the saved point test flag is put back and the cache checked in
+                    // before the method returns.
                     if (reference != null)
                     {
                         reference.PointTestEnabled = pointTestEnabled;
                         IwCacheMgr.CheckInCache(reference);
                     }
-
-                    return;
                 }
             }
             finally
