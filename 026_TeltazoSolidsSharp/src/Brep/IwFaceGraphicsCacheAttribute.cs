@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Teltazo.SolidsSharp.Core;
 
 namespace Teltazo.SolidsSharp.Brep
@@ -317,6 +318,21 @@ namespace Teltazo.SolidsSharp.Brep
           if (owningArray1.FindElement(this, out iarrayIndex))
           {
             owningArray1.RemoveAt(iarrayIndex);
+
+            // Keep the face map in step with the shifted list indices
+            var faceMap = owner.m_mapFaceToCache;
+            foreach (var faceKey in new List<int>(faceMap.Keys))
+            {
+              var mappedIndex = faceMap[faceKey];
+              if (mappedIndex == iarrayIndex)
+              {
+                faceMap.Remove(faceKey);
+              }
+              else if (mappedIndex > iarrayIndex)
+              {
+                faceMap[faceKey] = mappedIndex - 1;
+              }
+            }
           }
 
           if (m_vMaps != null)
