@@ -483,7 +483,7 @@ namespace Teltazo.SolidsSharp.Brep
                     // Hits within 1e-6 of the best distance are tied, and the one with fewer
                     // variables wins. An edge or vertex hit beats a face hit at the same spot.
                     // Untied hits keep the smallest start value.
-                    if ((pLocal.m_vStart.m_dSolutionValue - pSol.m_vStart.m_dSolutionValue) < 1.0e-06)
+                    if (Math.Abs(pLocal.m_vStart.m_dSolutionValue - pSol.m_vStart.m_dSolutionValue) < 1.0e-06)
                     {
                         if (pLocal.m_lNumVariables < pSol.m_lNumVariables)
                         {
