@@ -106,11 +106,11 @@ namespace Teltazo.SolidsSharp.Brep
                             surfRef.ProcessBoundaryCurvesFlag = procBound;
                         }
 
-                        // With no global solution, the assert fires and solution is then read from
-                        // an empty array.
+                        // With no global solution, the assert fires and the local solution is kept.
                         if (solutions.Size < 1)
                             IwAssert.Fails();
-                        solution = solutions[0];
+                        else
+                            solution = solutions[0];
                     }
                     finally
                     {
