@@ -441,9 +441,14 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                     MergeVertices(vb1, vb2);
                                 }
                             }
+                            else if (ReferenceEquals(va1, vb2) && !ReferenceEquals(va1, va2))
+                            {
+                                order = false;
+                            }
 
-                            // If both end vertices are already shared, neither branch above runs,
-                            // and the edgeuses are still moved with order left true.
+                            // If both end vertices are already shared, no merge runs above, and
+                            // order is false only when they are shared crosswise (not for a closed
+                            // edge, whose ends are one vertex).
                             e2.Remove(eu21);
                             e2.Remove(eu22);
 
