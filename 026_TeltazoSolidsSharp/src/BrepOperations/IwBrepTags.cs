@@ -185,14 +185,13 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 //Get Material for the first face!!
                 int material1 = 0;
 
-                // Only the first control ID is tried; if it has no poly face, the loop breaks and
-                // material1 stays 0.
+                // IDs without a poly face are skipped until one maps, with 0 kept when none does.
                 foreach (int id in tag.ControlIDs)
                 {
                     IwPolyFace polyFace = null;
                     if (idMaps.ContainsKey(id))
                         polyFace = idMaps[id];
-                    if (polyFace == null) break;
+                    if (polyFace == null) continue;
 
                     material1 = polyFace.MaterialID;
                     break;
@@ -211,7 +210,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
                     int material2 = 0;
 
-                    // Unlike face 1, IDs without a poly face are skipped until one maps, with 0
+                    // As for face 1, IDs without a poly face are skipped until one maps, with 0
                     // kept when none does.
                     foreach (int id in tag2.ControlIDs)
                     {
