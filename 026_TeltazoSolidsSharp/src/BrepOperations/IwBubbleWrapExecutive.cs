@@ -89,6 +89,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
             IwVector2d uvVec)
         {
             var curve = CreateCurveBetweenTwoUVPoints(Surface, node.UVPoint, node.UVPoint + uvVec, out var interval);
+            if (curve == null)
+            {
+                return;
+            }
             // Trimming from the start node's parameter means the distance search only runs forward
             // from the node.
             var trimInterval = curve.NaturalInterval;
@@ -121,11 +125,12 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
             curve.EvaluatePoint(param, out IwVector3d pnt);
             Surface.DropPoint(pnt, out var projectedUV);
-            // When an offset surface exists, the same step is measured along it, and the
-            // projection that lands farther from the start node in UV wins.
-            if (OffsetSurface != null)
+            // When an offset surface exists and a curve can be cut on it, the same step is measured
+            // along it, and the projection that lands farther from the start node in UV wins.
+            var intervalOffset = default(IwExtent1d);
+            var curveOffset = OffsetSurface != null ? CreateCurveBetweenTwoUVPoints(OffsetSurface, node.UVPoint, node.UVPoint + uvVec, out intervalOffset) : null;
+            if (curveOffset != null)
             {
-                var curveOffset = CreateCurveBetweenTwoUVPoints(OffsetSurface, node.UVPoint, node.UVPoint + uvVec, out var intervalOffset);
                 var trimIntervalOffset = curveOffset.NaturalInterval;
                 trimIntervalOffset.Min = intervalOffset.Min;
                 curveOffset.Trim(ref trimIntervalOffset);
