@@ -1158,7 +1158,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         // means under 5.
                         if (((intervalLength < (edgeLength / 10)) || (m_bIgnoreTangency && (intervalLength < (curveLength / 2)))))
                         {
-                            if ((((otherMid.PointClass == otherStart.PointClass) && (((otherStart.PointClass == IwPointClassType.Edge) || ((otherStart.PointClass == IwPointClassType.Face) || (otherStart.PointClass == IwPointClassType.Region))))) || (((otherStart.PointClass == IwPointClassType.Face) && (otherStart.PointClass == IwPointClassType.Unknown)))))
+                            if ((((otherMid.PointClass == otherStart.PointClass) && (((otherStart.PointClass == IwPointClassType.Edge) || ((otherStart.PointClass == IwPointClassType.Face) || (otherStart.PointClass == IwPointClassType.Region))))) || (((otherMid.PointClass == IwPointClassType.Face) && (otherStart.PointClass == IwPointClassType.Unknown)))))
                             {
                                 // The start end is reported for squeezing.
                                 rePositionOfCoincidentMaybe = IwIntervalPosition.Start;
@@ -3280,7 +3280,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                 IwAssert.Warning(A.ac.ij(50243));
                             }
 
-                            SetPointClassMate(lIntervalIndex, curveInterval.EndPointClass);
+                            SetPointClass(lIntervalIndex + 1, curveInterval.EndPointClass);
                         }
                         else
                         {
@@ -3380,6 +3380,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     {
                         pOptNewEdges.Add(wireEdge);
                     }
+                }
+
+                if ((wireEdge == null))
+                {
+                    return;
                 }
 
                 double edgeTolerance;
@@ -3626,6 +3631,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     {
                         pOptNewEdges.Add(newEdge);
                     }
+                }
+
+                if ((newEdge == null))
+                {
+                    return;
                 }
 
                 newEdge.Tolerance = edgeTolerance;
@@ -4426,6 +4436,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 }
 
                 fails = true;
+
+                if ((lPointClassIndex == 0))
+                {
+                    return default;
+                }
             }
 
             return this[lPointClassIndex - 1].EndPointClass;
