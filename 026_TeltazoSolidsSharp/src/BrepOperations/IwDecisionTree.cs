@@ -140,8 +140,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
 				}
 
 				// On the terminal pass subNodes still holds the previous expansion, so those nodes
-				// are inserted a second time.
-				MaxToMinSort(subNodes, maxHeight, numNodesToCheck);
+				// are not inserted again.
+				if (!terminalNodeReached)
+					MaxToMinSort(subNodes, maxHeight, numNodesToCheck);
 			}
 
 			IwTArray<IwDecisionNode> solution = new IwTArray<IwDecisionNode>();
