@@ -396,8 +396,8 @@ public class IwFaceGraphicsCacheAttribute : IwAObject
     }
 
     /// <summary>
-    /// Removes this attribute from the owner's list but not from m_mapFaceToCache. The indices
-    /// stored in that map for later entries shift down by one.
+    /// Removes this attribute from the owner's list and its entry from m_mapFaceToCache. The indices
+    /// stored in that map for later entries are shifted down by one.
     /// </summary>
     protected override void Dispose(bool disposing)
     {
@@ -405,9 +405,22 @@ public class IwFaceGraphicsCacheAttribute : IwAObject
             return;
         if (disposing)
         {
-            var faceCaches = this.owner.m_faceCaches;
-            if (faceCaches.FindElement(this, out var index))
-                faceCaches.RemoveAt(index);
+            lock (this.owner)
+            {
+                var faceCaches = this.owner.m_faceCaches;
+                if (faceCaches.FindElement(this, out var index))
+                {
+                    faceCaches.RemoveAt(index);
+                    var map = this.owner.m_mapFaceToCache;
+                    foreach (var faceId in new List<int>(map.Keys))
+                    {
+                        if (map[faceId] == index)
+                            map.Remove(faceId);
+                        else if (map[faceId] > index)
+                            map[faceId] = map[faceId] - 1;
+                    }
+                }
+            }
 
             if (this.m_vertexCurvatures != null)
                 this.m_vertexCurvatures.Dispose();
