@@ -1512,7 +1512,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     }
                     double epsilon;
 
-                    epsilon = ((1E-12 * Math.Abs(curveInterval.Interval.Min)) + Math.Abs(curveInterval.Interval.Max));
+                    epsilon = (1E-12 * (Math.Abs(curveInterval.Interval.Min) + Math.Abs(curveInterval.Interval.Max)));
 
                     if (curveInterval.StartPointClass.PointClass == IwPointClassType.Unknown)
                     {
@@ -1616,7 +1616,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
                     if (curveInterval.EndPointClass.PointClass == IwPointClassType.Unknown)
                     {
-                        if ((dCurveParameter < (curveInterval.Interval.Min - epsilon)))
+                        if ((dCurveParameter < (curveInterval.Interval.Max - epsilon)))
                         {
                             bSplit = true;
                         }

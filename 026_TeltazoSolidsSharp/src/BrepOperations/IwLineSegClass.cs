@@ -937,7 +937,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         bForceInsertion = true;
                     }
                 }
-                double num3 = 1E-12 * Math.Abs(lineSegInterval.m_vInterval.Min) + Math.Abs(lineSegInterval.m_vInterval.Max);
+                double num3 = 1E-12 * (Math.Abs(lineSegInterval.m_vInterval.Min) + Math.Abs(lineSegInterval.m_vInterval.Max));
                 if (lineSegInterval.m_vStart.PointClass == IwPolyPointClassType.Unknown && dParameter > lineSegInterval.m_vInterval.Min + num3)
                 {
                     bForceInsertion = true;
@@ -987,7 +987,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     }
                 }
                 double num4 = 1E-12 * Math.Abs(dParameter);
-                if (lineSegInterval.m_vEnd.PointClass == IwPolyPointClassType.Unknown && dParameter < lineSegInterval.m_vInterval.Min - num4)
+                if (lineSegInterval.m_vEnd.PointClass == IwPolyPointClassType.Unknown && dParameter < lineSegInterval.m_vInterval.Max - num4)
                 {
                     bForceInsertion = true;
                 }
@@ -1158,7 +1158,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             {
                 lineSegInterval.m_vEnd.PointClass = IwPolyPointClassType.OnFace;
                 lineSegInterval.m_vEnd.ObjectUsed = lineSegInterval.m_vMid.ObjectUsed;
-                SetPointClassMate(lIntervalIndex + 1, lineSegInterval.m_vEnd);
+                SetPointClass(lIntervalIndex + 1, lineSegInterval.m_vEnd);
             }
             // After merging, both ends are read as vertices, so the casts below depend on
             // MergePointClass leaving vertices there. Ends merged into the same vertex leave
