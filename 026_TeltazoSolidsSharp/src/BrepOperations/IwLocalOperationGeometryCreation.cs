@@ -211,11 +211,15 @@ namespace Teltazo.SolidsSharp.BrepOperations
        }
 
        /// <summary>
-       /// The argument is not used; the stored vector is returned as is, which is an eye point
-       /// rather than a direction when m_bPerspective is true.
+       /// When m_bPerspective is true, the direction from the stored eye point to the argument is
+       /// returned; otherwise the stored direction is returned as is.
        /// </summary>
        public IwVector3d GetViewDirection(IwVector3d crPointToLookAt)
        {
+          if(m_bPerspective)
+          {
+             return crPointToLookAt - m_vViewDirectionOrEye;
+          }
           return m_vViewDirectionOrEye;
        }
 
