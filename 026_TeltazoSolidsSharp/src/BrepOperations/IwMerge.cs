@@ -573,7 +573,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                 BreakVolumes(pFix, rResultsStockInside);
                             }
                             else
-                                break;
+                                continue;
                         }
                     }
                 }
@@ -3041,6 +3041,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
             // The first volume seeds the set of disjoint shreds. Each further volume is split
             // against every current shred into shred-minus-volume and shred-and-volume, and is cut
             // down by each overlapping shred.
+            if (rOrigVolumes.Size == 0)
+                return;
             ppDecompShreds.Add(rOrigVolumes[0]);
             rOrigVolumes[0] = null;
             double breakAngleTol = IwMath.DegreesToRadians(20);
@@ -3118,6 +3120,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
                             if (vFaceOut.Size == 0)
                             {
+                                for (int kdx = jdx + 1; kdx < ppDecompShreds.Size; kdx++)
+                                {
+                                    rShreads.Add(ppDecompShreds[kdx]);
+                                    ppDecompShreds[kdx] = null;
+                                }
                                 pBrep = null;
                                 break;
                             }

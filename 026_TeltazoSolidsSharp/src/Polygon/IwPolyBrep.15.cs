@@ -254,10 +254,10 @@ namespace Teltazo.SolidsSharp.Polygon
               }
               else
               {
-                // An empty intersection ends the stock loop for this cutter piece, so the
-                // remaining stocks are not tried with it.
+                // An empty intersection gives nothing for this stock; the remaining stocks are
+                // still tried with the cutter piece.
                 pPolyBrepResult.Dispose();
-                break;
+                continue;
               }
             }
           } // bases

@@ -194,5 +194,39 @@ namespace Teltazo.Tests.Kernel
 			curve.EvaluatePoint(crossings[0].m_vStart[0], out IwVector3d crossing);
 			Assert.Equal(10.0, crossing.z, 9);
 		}
+
+		/// <summary>
+		/// The brep cutter (018 BrepCutterCmd, IwMerge.BrepCutter) keeping the stock inside the
+		/// cutter. Stocks a sphere r 5 at the origin and a 10-box at (10, 10, 10); the cutter a
+		/// 10-box at (4, 4, 4), whose box overlaps the sphere's but whose nearest corner is 4 * 3^0.5
+		/// from its centre, so it misses the sphere and meets the 10-box in the 4-box at (10, 10, 10).
+		/// </summary>
+		[Fact]
+		public void CutterMissingTheFirstStock_KeepsItsPartInsideTheSecondStock()
+		{
+			IwBrep sphere = new IwBrep();
+			new IwPrimitiveCreation(sphere.InfiniteRegion).CreateSphere(5.0, 0.0, 360.0, 0.0, 0.0, false, 0.0,
+				new IwAxis2Placement(new IwVector3d(0, 0, 0)), true);
+			IwBrep Box(double corner)
+			{
+				IwBrep brep = new IwBrep();
+				new IwPrimitiveCreation(brep.InfiniteRegion).CreateBox(10.0, 10.0, 10.0, new IwAxis2Placement(new IwVector3d(corner, corner, corner)));
+				return brep;
+			}
+			var stocks = new IwTArray<IwBrep>();
+			stocks.Add(sphere);
+			stocks.Add(Box(10.0));
+			var cutters = new IwTArray<IwBrep>();
+			cutters.Add(Box(4.0));
+			var stockInside = new IwTArray<IwBrep>();
+
+			IwMerge.BrepCutter(false, true, false, stocks, cutters, new IwTArray<IwBrep>(), stockInside, new IwTArray<IwBrep>());
+
+			Assert.Equal(1, stockInside.Size);
+			var extent = new IwExtent3d();
+			stockInside[0].CalculateBoundingBox(ref extent);
+			Assert.Equal((10.0, 10.0, 10.0), (Math.Round(extent.Min.x, 6), Math.Round(extent.Min.y, 6), Math.Round(extent.Min.z, 6)));
+			Assert.Equal((14.0, 14.0, 14.0), (Math.Round(extent.Max.x, 6), Math.Round(extent.Max.y, 6), Math.Round(extent.Max.z, 6)));
+		}
 }
 }
