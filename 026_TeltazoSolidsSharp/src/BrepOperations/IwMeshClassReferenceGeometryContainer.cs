@@ -96,8 +96,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
         /// <summary>
         /// The searchRadius argument is not used here, because the solver runs with an unbounded
-        /// radius. The distance output also stays at its huge initial value even when a point is
-        /// found.
+        /// radius. When a point is found, the distance output is the distance from initialPoint to
+        /// that point.
         /// </summary>
         public override bool ClosestPoint(
           IwVector3d initialPoint,
@@ -129,6 +129,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             iwVector3d2.y = closestPoint.StartValues[1];
             iwVector3d2.z = closestPoint.StartValues[2];
             pointOnReferenceGeometry = iwVector3d2;
+            distance = iwVector3d2.DistanceBetween(initialPoint);
             // The face index is set only when the solver object is a BVH object; otherwise it
             // stays -1 even though the call returns true.
             if (closestPoint.Objects[0] is IwBVHObject objects)
