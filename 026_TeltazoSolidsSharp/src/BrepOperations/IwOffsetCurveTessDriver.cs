@@ -113,6 +113,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 				// Only reached when there is no NURBS form or no max 3D distance is set.
 				int lSuccess = crCurve.TessellateByBisection(crInterval, null, IwSrfParamType.UDirection,
 				0.0, m_dChordHeight, m_dAngleToleranceDegrees, m_dMaximum3DDistanceBetweenPoints, false, pParameters, pPoints);
+				return;
 			}
 			catch { return; }
 
