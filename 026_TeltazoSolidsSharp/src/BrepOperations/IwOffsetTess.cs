@@ -92,13 +92,17 @@ public static void ConvertToPolyBrepUsingOffset(IwBrep brep, Dictionary<IwSurfac
 
     int iPhaseCounter = 0;
     int pFaceSize = pFaces.Size;
+    bool bAnyFaceFailed = false;
 
     ParallelLoopResult result = Parallel.For(0, pFaceSize, pOpt, i =>
     {
         // Tessellate the individual face
         bool bRetVal;
         imTesser.TessellateOneFace(pFaces[i], out bRetVal);
+        if (!bRetVal)
+            bAnyFaceFailed = true;
     });
+    rbFailedFaces = rbFailedFaces || bAnyFaceFailed;
 
     // Clean up the callback
     pPolyBrepCB.CompletedPolygonOutput();
