@@ -54,7 +54,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
       
       // Every DXF value is written as two lines: a group code line first, then its value line.
       // Keeping each code immediately before its value is what keeps the pair structure readable.
-      cPCxData.Append( "10" );
+      cPCxData.Append( "  0" );
       m_dataBase.ABWriteStringNatural( cPCxData.ToString() );
       cPCxData.Clear();
 
@@ -119,7 +119,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
       m_dataBase.ABWriteStringNatural( cPCxData.ToString() );
       cPCxData.Clear();
 
-      cPCxData.AppendFormat( "%d", iFirstValue );
+      cPCxData.AppendFormat( "{0}", iFirstValue );
       m_dataBase.ABWriteStringNatural( cPCxData.ToString() );
       cPCxData.Clear();
 
@@ -127,7 +127,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
       m_dataBase.ABWriteStringNatural( cPCxData.ToString() );
       cPCxData.Clear();
 
-      cPCxData.AppendFormat( "%d", iSecondValue );
+      cPCxData.AppendFormat( "{0}", iSecondValue );
       m_dataBase.ABWriteStringNatural( cPCxData.ToString() );
       cPCxData.Clear();
     }
@@ -158,7 +158,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
       m_dataBase.ABWriteStringNatural( cPCxData.ToString() );
       cPCxData.Clear();
 
-      cPCxData.AppendFormat( "%.8lf", dXCoord );
+      cPCxData.AppendFormat( "{0:F8}", dXCoord );
       m_dataBase.ABWriteStringNatural( cPCxData.ToString() );
       cPCxData.Clear();
 
@@ -166,7 +166,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
       m_dataBase.ABWriteStringNatural( cPCxData.ToString() );
       cPCxData.Clear();
 
-      cPCxData.AppendFormat( "%.8lf", dYCoord );
+      cPCxData.AppendFormat( "{0:F8}", dYCoord );
       m_dataBase.ABWriteStringNatural( cPCxData.ToString() );
       cPCxData.Clear();
 
@@ -174,7 +174,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
       m_dataBase.ABWriteStringNatural( cPCxData.ToString() );
       cPCxData.Clear();
 
-      cPCxData.AppendFormat( "%.8lf", dZCoord );
+      cPCxData.AppendFormat( "{0:F8}", dZCoord );
       m_dataBase.ABWriteStringNatural( cPCxData.ToString() );
       cPCxData.Clear();
 
@@ -244,7 +244,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
       m_dataBase.ABWriteStringNatural( cPCxData.ToString() );
       cPCxData.Clear();
 
-      cPCxData.AppendFormat( "%d", iFirstIndex );
+      cPCxData.AppendFormat( "{0}", iFirstIndex );
       m_dataBase.ABWriteStringNatural( cPCxData.ToString() );
       cPCxData.Clear();
 
@@ -252,7 +252,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
       m_dataBase.ABWriteStringNatural( cPCxData.ToString() );
       cPCxData.Clear();
 
-      cPCxData.AppendFormat( "%d", iSecondIndex );
+      cPCxData.AppendFormat( "{0}", iSecondIndex );
       m_dataBase.ABWriteStringNatural( cPCxData.ToString() );
       cPCxData.Clear();
 
@@ -260,7 +260,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
       m_dataBase.ABWriteStringNatural( cPCxData.ToString() );
       cPCxData.Clear();
 
-      cPCxData.AppendFormat( "%d", iThirdIndex );
+      cPCxData.AppendFormat( "{0}", iThirdIndex );
       m_dataBase.ABWriteStringNatural( cPCxData.ToString() );
       cPCxData.Clear();
     }
@@ -282,7 +282,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
       m_dataBase.ABWriteStringNatural( cPCxData.ToString() );
       cPCxData.Clear();
 
-      cPCxData.AppendFormat( "%d", iFourthIndex );
+      cPCxData.AppendFormat( "{0}", iFourthIndex );
       m_dataBase.ABWriteStringNatural( cPCxData.ToString() );
       cPCxData.Clear();
     }
