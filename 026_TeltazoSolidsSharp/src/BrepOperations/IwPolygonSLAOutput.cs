@@ -45,6 +45,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
       // Null means no surface has been output yet, so the first polygon never closes a solid.
       m_pLastSurf = null;
       m_lMode = lMode;
+      m_sVertices = new IwTArray<IwVector3d>();
     }
 
     /// <summary>
