@@ -245,7 +245,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
               polyFace.PolyBrep.RemoveEdgeBetweenCoplanarFaces(splitEdge, true, polyFace.GetNormal(), (IwTArray<IwPolyEdge>) null, out mergedFace, false);
               polyFace = mergedFace;
               this.ConnectVertices(polyFace, targetVertex, nodeEdge.StartVertex, out splitEdge, out splitFace);
-              if (polyFace.GetNumberOfPolyEdges() >= 10 && splitFace.GetNumberOfPolyEdges() >= 10 && (polyFace.GetNumberOfLoops() > 1 || splitFace.GetNumberOfLoops() > 1))
+              if (splitFace != null && polyFace.GetNumberOfPolyEdges() >= 10 && splitFace.GetNumberOfPolyEdges() >= 10 && (polyFace.GetNumberOfLoops() > 1 || splitFace.GetNumberOfLoops() > 1))
               {
                 polyFace.PolyBrep.RemoveEdgeBetweenCoplanarFaces(splitEdge, true, polyFace.GetNormal(), (IwTArray<IwPolyEdge>) null, out IwPolyFace _, false);
                 splitFace = null;
