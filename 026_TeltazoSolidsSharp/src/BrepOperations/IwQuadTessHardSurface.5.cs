@@ -232,6 +232,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 				for (int att = 0; att < 3; att++)
 				{
 					int tryLevels = 0;
+					changedTopology = false;
 
 					if (polyVertex1.GetAge() < polyVertex2.GetAge())
 					{
