@@ -249,7 +249,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 // An inner loop is bridged only when this test on its extent and the exterior
                 // extent passes. The exterior loop must come first, which is why the array was
                 // rotated above.
-                if (tempext.IsContainedBy(loop_extent))
+                if (loop_extent.IsContainedBy(tempext))
                 {
 
                     double minEdgeDist = 1.7976931348623158e+307;
@@ -301,6 +301,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 
                     getClosestEdgeSides(edgeExterior, edgeInterior, out startEdge, out endEdge, out minimumEndPointDistance);
+
+                    if (startEdge == null || endEdge == null)
+                    {
+                        continue;
+                    }
 
 
                     this.combine_Edges_and_faces_twoTree(startEdge, endEdge, newJunctionFaces);
