@@ -263,7 +263,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     IwPolyEdge altEdge = edge2.CCWPolyEdge.Radial;
                     // Matching ages at both vertices mark the alternate edge as belonging to the
                     // same generation, so it is not used.
-                    if (altEdge.CWPolyEdge.StartVertex.GetAge() == edge1.StartVertex.GetAge())
+                    if (altEdge != null && altEdge.CWPolyEdge.StartVertex.GetAge() == edge1.StartVertex.GetAge())
                     {
                         altEdge = null;
                     }
