@@ -468,7 +468,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         bool frontError = false;
                         if (currentShape.innerRows.Size == 0 && currentShape.outerRows.Size == 0)
                         {
-                            break;
+                            continue;
                         }
                         PaveRows(currentShape, out error1, out frontError);
                         if (frontError)
@@ -517,6 +517,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
         {
             var level = CurrentPaveLevel;
             var face1 = BuildSinglePaveFaceFromLargeLoops(level);
+            if (face1 == null)
+            {
+                return;
+            }
             var polyEdges = face1.GetPolyEdges();
             foreach (var polyEdge in polyEdges)
             {
