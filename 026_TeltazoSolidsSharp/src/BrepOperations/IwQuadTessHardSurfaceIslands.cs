@@ -445,7 +445,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
             }
             // Between 30 and 60 degrees the forward edge must not turn back more than 135 degrees
             // from the neighbouring face's edge.
-            if (angle > minAngle) {
+            if (angle > minAngle && edgeForward.CWPolyEdge.Radial != null) {
                 IwVector3d v1 = edgeForward.CWPolyEdge.Radial.CWPolyEdge.CWVector;
                 if (forwardVector.AngleBetweenInDegrees(v1) > 135.0) return false;
             }
