@@ -116,6 +116,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             foreach (IwPolyFace trisToPlayFace in trisToPlay)
             {
                 IwTArray<IwPolyEdge> edges = trisToPlayFace.GetPolyEdges();
+                faceEdgeSet.Clear();
                 int outCount = edges.Size;
                 // A face with no edges is queued for deletion and gets no subdivision.
                 if (outCount == 0)
@@ -158,7 +159,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 ParallelLoopResult result = Parallel.ForEach(Partitioner.Create(0, outCount, Math.Max(1, outCount / coreCount)), start);
 
                 int count = polyFacesToFinish.Size;
-                if (count > 0) PolyBrep.DeletePolyFaces(polyFacesToFinish, false, true, true);
+                if (count > 0)
+                {
+                    PolyBrep.DeletePolyFaces(polyFacesToFinish, false, true, true);
+                    polyFacesToFinish = new IwTArray<IwPolyFace>();
+                }
 
                 // The loop stops at the first face that gives no splittable edges, and any faces
                 // after it are left untouched.
@@ -422,7 +427,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
                     // Set the smallest and largest boundary edge lengths
                     if (len > MaxBoundaryEdgeLength) MaxBoundaryEdgeLength = len;
-                    if (len < MinBoundaryEdgeLength) MinBoundaryEdgeLength = len;
+                    if (len >= 1e-12 && len < MinBoundaryEdgeLength) MinBoundaryEdgeLength = len;
                 }
 
                 if (deleteFace) face.GetPolyEdges(edges);
