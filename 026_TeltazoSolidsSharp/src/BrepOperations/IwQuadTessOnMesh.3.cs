@@ -503,6 +503,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         if (ExtendFreeEdgeToIntersection(plusnode, 0.5, 2.0 / 3.0, freeEdgeTest, out efpIsBad) ==
                             IwStatus.Error)
                         {
+                            plusnode.PolyEdge = swap;
+                            plusnode.AngleAtStartDeg = tswp;
                             return IwStatus.Error;
                         }
                         plusnode.PolyEdge = swap;
