@@ -220,10 +220,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 // A lamina vertex is never the one that moves. This overrides the age order on
                 // every try.
                 if (pv.IsLaminaVertex())
-                    which = 1; // this vertex will stay in pl;ace
+                    which = 0; // this vertex will stay in pl;ace
 
                 if (other.IsLaminaVertex())
-                    which = 0;   // this vertex will stay in pl;ace
+                    which = 1;   // this vertex will stay in pl;ace
 
                 if (which == 0)
                     SetPointWithNoStretchCheck(other, pv.Point);
@@ -296,10 +296,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 closest = 2;
 
             if (pv.IsLaminaVertex())
-                closest = 1; // this vertex will stay in pl;ace
+                closest = 0; // this vertex will stay in pl;ace
 
             if (other.IsLaminaVertex())
-                closest = 0;   // this vertex will stay in pl;ace
+                closest = 1;   // this vertex will stay in pl;ace
 
             return false;
         }
