@@ -81,9 +81,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
             if (danglingAngle > danglingAngleThresh)
                 return false;
             // Between 45 and 60 degrees the neighbouring face across the clockwise edge is
-            // checked; a direction turn beyond 135 degrees there rejects the stitch. This assumes
-            // the clockwise edge has a radial face.
-            if (danglingAngle > dropAgeDanglingAngle)  // check vec to right of this
+            // checked; a direction turn beyond 135 degrees there rejects the stitch. The check is
+            // skipped when the clockwise edge has no radial face.
+            if (danglingAngle > dropAgeDanglingAngle && thisEdge.CWPolyEdge.Radial != null)  // check vec to right of this
             {
                 var thisRadialCWVec = thisEdge.CWPolyEdge.Radial.CWPolyEdge.CWVector;
                 if(thisDir.AngleBetweenInDegrees(thisRadialCWVec)>135.0)
@@ -407,7 +407,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 else 
                 {
                     // Loops whose box is not within the outer box are left alone.
-                    if(!outerBox.IsContainedBy(kat))
+                    if(!kat.IsContainedBy(outerBox))
                         continue;
                     var dist = double.MaxValue / 10.0;
                     IwPolyEdge lowEdge = null, walEdge = null;
@@ -429,6 +429,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     double cosine;
                     IwPolyEdge wanEdge, lisEdge;
                     PickLenggestTwinPolyEdges(lowEdge, walEdge, out wanEdge, out lisEdge, out cosine);
+                    if (wanEdge == null || lisEdge == null)
+                        continue;
                     DoubleSqueezeFacing(wanEdge, lisEdge, mit);
                     var bop = CoerceTerminalEdgesToParallelIfDangling(mit, true, true, true);
                 }
