@@ -440,7 +440,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
                     // The angle to the face normal is measured on the ray or its reverse, so a ray
                     // pointing along or against the normal both count as close to it.
-                    if (tryVector.Dot(faceEdgenormal) < 1.0)
+                    if (tryVector.Dot(faceEdgenormal) < 0.0)
                     {
                         IwVector3d rayVectorTwo = -tryVector;
                         missedCrasher = faceEdgenormal.AngleBetweenInDegrees(rayVectorTwo);
