@@ -321,7 +321,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             //
             // Check if we will make an edge shorter than Minimum3DEdgeLength
             //
-            if (itter == 7)
+            if (itter > 5)
             {
                 // This start value is close to double.MaxValue, so the first measured spacing
                 // always replaces it.
