@@ -336,7 +336,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         edges0.Add(pe.CCWPolyEdge);
                         edges1.Add(pe.CCWPolyEdge.CCWPolyEdge.CCWPolyEdge.CCWPolyEdge);
                         edges0.Add(pe.CCWPolyEdge.CCWPolyEdge);
-                        edges1.Add(pe.CCWPolyEdge.CCWPolyEdge.CCWPolyEdge.CCWPolyEdge);
+                        edges1.Add(pe.CCWPolyEdge.CCWPolyEdge.CCWPolyEdge.CCWPolyEdge.CCWPolyEdge);
                         var success = QuadTessellatePentagon(edges0, edges1);
                         if (!success)
                         {
