@@ -312,6 +312,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 				if (deleteablePolyFaces.Size > 0)
 				{
 					this.PolyBrep.DeletePolyFaces(deleteablePolyFaces, false, true, true);
+					deleteablePolyFaces = new IwTArray<IwPolyFace>();
 				}
 				// On failure, the failed faces are deleted and the method returns at once,
 				// skipping cleanup, smoothing and merging.
