@@ -216,9 +216,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
             }
 
             // Only reached for turns between 30 and 60 degrees at a vertex with five or more
-            // starting edges. This follows the radial of the previous edge, so it expects that
-            // edge to have a radial neighbour.
-            if (turnAngle > turnAngleThreshHarder)
+            // starting edges. This follows the radial of the previous edge, so it is skipped when
+            // that edge has no radial neighbour.
+            if (turnAngle > turnAngleThreshHarder && edgeNext.CWPolyEdge.Radial != null)
             {
                 // check for hazards to the quadding, that is things that would stop us from quadding.
                 IwVector3d bm = edgeNext.CWPolyEdge.Radial.CWPolyEdge.CWVector;
@@ -758,7 +758,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     // Only inner loops whose box lies in the containment relation with the outer
                     // box are cut. The closest pair is found by squared distance, which gives the
                     // same ordering as true distance while avoiding the square roots.
-                    if (outerBox.IsContainedBy(box))
+                    if (box.IsContainedBy(outerBox))
                     {
                         double distance = 1.7976931348623158e+307;
                         IwPolyEdge from = null;
@@ -783,9 +783,13 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         IwTArray<IwPolyEdge> tempEdges = new IwTArray<IwPolyEdge>();
 
                         double dist2;
-                        // These outputs stay null when no mergeable pair is found, and they are
-                        // passed on without a check.
+                        // These outputs stay null when no mergeable pair is found, and the loop is
+                        // then skipped.
                         this.LocateClosestCompatibleEdges(from, to, out IwPolyEdge closestFrom, out IwPolyEdge closestTo, out dist2);
+                        if (closestFrom == null || closestTo == null)
+                        {
+                            continue;
+                        }
 
                         // a cut close to the loop
                         this.SawTheseCutsAndWhack(closestFrom, closestTo, cutFaces);
