@@ -195,7 +195,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
           {
             IwVector3d thirdVector = IwVector3d.Zero;
             IwPolyEdge otherNextEdge = nextEdge.CCWPolyEdge.Radial;
-            if (otherNextEdge.CWPolyEdge.StartVertex.GetAge() == edge.StartVertex.GetAge())
+            if (otherNextEdge != null
+              && otherNextEdge.CWPolyEdge.StartVertex.GetAge() == edge.StartVertex.GetAge())
             {
               otherNextEdge = null;
             }
