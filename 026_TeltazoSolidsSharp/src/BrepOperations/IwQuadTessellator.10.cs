@@ -329,10 +329,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         ss.Add(liveEdge.CCWPolyEdge);
                         es.Add(liveEdge.CCWPolyEdge.CCWPolyEdge.CCWPolyEdge.CCWPolyEdge);
                         ss.Add(liveEdge.CCWPolyEdge.CCWPolyEdge);
-                        // The third end edge is four CCW steps ahead, which is the same edge as
-                        // the second end edge, not five steps as in the one-row case. For example,
-                        // starting from e0, the pairs are e0-e3, e1-e4 and e2-e4.
-                        es.Add(liveEdge.CCWPolyEdge.CCWPolyEdge.CCWPolyEdge.CCWPolyEdge);
+                        // The third end edge is five CCW steps ahead, as in the one-row case.
+                        // For example, starting from e0, the pairs are e0-e3, e1-e4 and e2-e5.
+                        es.Add(liveEdge.CCWPolyEdge.CCWPolyEdge.CCWPolyEdge.CCWPolyEdge.CCWPolyEdge);
                         if (!AddThreeQuadFaces(ss, es))
                         {
                             IwAssert.Message("Did not add three quad faces in function AddThreeQuadFaces");
@@ -494,7 +493,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             // only meaningful when that search succeeded.
                             if (quadFace == nSidedFace)
                             {
-                                quadFaces[foundIndex] = n1SidedReturnFace;
+                                if (foundNonQuad)
+                                {
+                                    quadFaces[foundIndex] = n1SidedReturnFace;
+                                }
                             }
                             else
                             {
