@@ -108,12 +108,13 @@ namespace Teltazo.SolidsSharp.BrepOperations
             // diagonally across from this vertex; the vertex is moved onto that point before the
             // two sides are collapsed together.
             var polyEdge2 = polyEdge1.CCWPolyEdge.CCWPolyEdge;
-            polyVertex.Point = polyEdge2.StartPoint;
             var polyVertex2 = polyEdge2.StartVertex;
             if (ReferenceEquals(polyEdge2.StartVertex, polyEdge1.StartVertex))
             {
                 return false;
             }
+
+            polyVertex.Point = polyEdge2.StartPoint;
 
             // Collapsing merges the two sides that meet at this vertex, so the diagonal vertex's
             // edge count changes and its age is refreshed from its new number of starting edges.
@@ -852,6 +853,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
             // The faces must be in UV space while paving and be moved back to 3D afterwards; the
             // dictionary joins the two steps.
             Turn3DFacesIntoUVFaces(facesToPave, surface, originalVertexPoints);
+            foreach (var iwPolyVertex in PolyBrep.GetPolyVertices())
+            {
+                if (!originalVertexPoints.ContainsKey(iwPolyVertex))
+                    originalVertexPoints.Add(iwPolyVertex, iwPolyVertex.Point);
+            }
 
             PaveUVFacesWithQuads(facesToPave, sizeComputation, surface);
 
