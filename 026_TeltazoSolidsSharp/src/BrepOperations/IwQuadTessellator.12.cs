@@ -296,8 +296,9 @@ namespace Teltazo.SolidsSharp.BrepOperations {
             }
             var negativeAreaFaces = FindFaceWithNegativeArea();
             DeleteManifoldEdgesOfFaces(negativeAreaFaces);
-            // allPolyFaces was taken before the merges, so it may still list faces that were
-            // removed by DeleteManifoldEdgesOfFaces.
+            // allPolyFaces is taken again after the merges, so it only lists faces that still
+            // exist after DeleteManifoldEdgesOfFaces.
+            allPolyFaces = PolyBrep.GetPolyFaces();
             foreach (IwPolyFace face in allPolyFaces) {
                 //last resort. If any edge has an angle above 180 degrees, treat this polyface as concave!
                 face.GetPolyEdges(outsidePolyEdges);
