@@ -144,7 +144,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 						MaxBoundaryEdgeLength = lengthIn3D;
 					}
 
-					if (lengthIn3D < MinBoundaryEdgeLength)
+					if (lengthIn3D >= 1e-12 && lengthIn3D < MinBoundaryEdgeLength)
 					{
 						MinBoundaryEdgeLength = lengthIn3D;
 					}
@@ -272,8 +272,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 					var center = (startEdge.StartVertex.Point + endEdge.StartVertex.Point) / 2.0;
 
-					IwVector3d center3D;
-					Surface.EvaluatePoint(new IwVector2d(center), out center3D);
+					IwVector3d center3D = center;
+					if (Surface != null)
+					{
+						Surface.EvaluatePoint(new IwVector2d(center), out center3D);
+					}
 
 					var length = start.DistanceBetween(center3D) +
 						end.DistanceBetween(center3D);
@@ -575,7 +578,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 			var faces = new IwTArray<IwPolyFace>();
 			var tryAgain = false;
 
-			if (TessellationMesh)
+			if (TessellationMesh && tessellator != null)
 			{
 				polyBrep.GetPolyFaces(faces);
 
@@ -584,7 +587,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 				{
 					foreach (var polyFace in faces)
 					{
-						if ((polyFace.OuterLoop.FirstPolyEdge.AuxillaryEdgeData as TessAux).edgeuse.Face.IsNaturallyTrimmed())
+						if ((polyFace.OuterLoop.FirstPolyEdge.AuxillaryEdgeData as TessAux)?.edgeuse.Face.IsNaturallyTrimmed() == true)
 						{
 							tryAgain = TessellateFace(polyFace, maxEdgeLength, tessellator);
 						}
@@ -592,7 +595,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 				} while (tryAgain);
 			}
 
-			if (TessellationMesh)
+			if (TessellationMesh && tessellator != null)
 			{
 				foreach (var polyFace in faces)
 				{
