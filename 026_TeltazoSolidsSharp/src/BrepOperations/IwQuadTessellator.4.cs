@@ -629,8 +629,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             break;
 
                         pCurrentEdgeUse = pNextEdgeUse.Radial;
-                        if (edgeuse.Face.UpwardFaceuse != edgeuse.Faceuse)
-                            pCurrentEdgeUse = edgeuse.Mate;
+                        if (pCurrentEdgeUse.Face.UpwardFaceuse != pCurrentEdgeUse.Faceuse)
+                            pCurrentEdgeUse = pCurrentEdgeUse.Mate;
                     }
 
                     // The strip is walked a second time, starting from the radial face of the
@@ -658,8 +658,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                 break;
 
                             pCurrentEdgeUse = pNextEdgeUse.Radial;
-                            if (edgeuse.Face.UpwardFaceuse != edgeuse.Faceuse)
-                                pCurrentEdgeUse = edgeuse.Mate;
+                            if (pCurrentEdgeUse.Face.UpwardFaceuse != pCurrentEdgeUse.Faceuse)
+                                pCurrentEdgeUse = pCurrentEdgeUse.Mate;
                         }
                     }
 
