@@ -597,7 +597,7 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
         int otherEdgeCount;
         // If both halves are still large (ten or more edges) and one has inner loops, the split is
         // undone by merging and redone in the reverse vertex order. A second bad result merges
-        // again and leaves otherFace null.
+        // again and returns Error with the merged face as the remaining face.
         if (face.GetNumberOfPolyEdges() >= 10 && otherFace.GetNumberOfPolyEdges() >= 10 && (face.GetNumberOfLoops() > 1 || otherFace.GetNumberOfLoops() > 1))
         {
             Teltazo.SolidsSharp.Polygon.IwPolyFace mergedFace;
@@ -608,8 +608,10 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
             {
                 Teltazo.SolidsSharp.Polygon.IwPolyFace remergedFace;
                 bool removedAgain = face.PolyBrep.RemoveEdgeBetweenCoplanarFaces(splitEdge, true, face.GetNormal(), null, out remergedFace, false);
-                face = mergedFace;
+                face = remergedFace;
                 otherFace = null;
+                remainingFace = face;
+                return IwStatus.Error;
             }
         }
         int faceEdgeCount = face.GetNumberOfPolyEdges();
