@@ -161,7 +161,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             {
                 // Nearly straight new corners are accepted at once. Their score is the absolute
                 // turn, so a turn of -5 ranks the same as +5.
-                if (faceAngle < 10.0)
+                if (Math.Abs(faceAngle) < 10.0)
                 {
                     out_angleChange = Math.Abs(faceAngle);
                     return true;
@@ -173,10 +173,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     if (MyExtensionsQuadTess.GetAge(lesser.EndVertex) == 0) // created by collapse from a neighbor
                     {
                         // This steps across the opposite radial and two edges further CCW to reach
-                        // the far side of the neighbouring face. It requires oppEdge.Radial to be
-                        // non-null.
-                        IwPolyEdge edgeFarFace = oppEdge.Radial.CCWPolyEdge.CCWPolyEdge;
-                        if (OppFace(edgeFarFace))
+                        // the far side of the neighbouring face. It is skipped when oppEdge.Radial
+                        // is null.
+                        IwPolyEdge edgeFarFace = oppEdge.Radial?.CCWPolyEdge.CCWPolyEdge;
+                        if (edgeFarFace != null && OppFace(edgeFarFace))
                         {
                             IwVector3d outwardDir = (GetPoint(lesser.EndVertex) - GetPoint(edgeFarFace.StartVertex));
                             IwVector2d v1 = new IwVector2d(lesser.EndPoint);
@@ -224,8 +224,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     }
                     else
                     {
-                        IwPolyEdge edgeFarFace = lesser.Radial.CCWPolyEdge.CCWPolyEdge;
-                        if (OppFace(edgeFarFace))
+                        IwPolyEdge edgeFarFace = lesser.Radial?.CCWPolyEdge.CCWPolyEdge;
+                        if (edgeFarFace != null && OppFace(edgeFarFace))
                         {
                             // When the far edge already ends at the opposite vertex, no direction
                             // exists between them, so the check is skipped.
