@@ -66,7 +66,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     continue;
                 }
 
-                if (outterBox.IsContainedBy(plBox))
+                if (plBox.IsContainedBy(outterBox))
                 {
                     // find closest vertex on outter to inner
                     double distance = 1.7976931348623158e+307;
@@ -151,7 +151,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     mycTreePolyEdges.Dispose();
                 mycTreePolyEdges = new IwTree<IwPolyEdge>(rangeFace);
                 mycTreePolyEdges.MaxElementsPerNode = 10;
-                for (int i = 0; i < ples.Size - 1 && firstIteration == false; i++)
+                for (int i = 0; i < ples.Size && firstIteration == false; i++)
                 {
                     IwPolyEdge child = ples[i];
                     IwExtent3d sameFaceTreeBox = new IwExtent3d(child.StartPoint);
