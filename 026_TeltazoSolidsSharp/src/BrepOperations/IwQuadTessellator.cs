@@ -143,7 +143,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                 {
                                     n++;
                                 }
-                                else if (nCrossings == 2)
+                                else if (nCrossings >= 2)
                                 {
                                     n--;
                                 }
@@ -448,8 +448,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         p.Array2.InsertAt(i2, newparam);
                     }
 
-                    lastparam = p.Array2[i2];
-                    i2++;
+                    if (i2 < p.Array2.Size)
+                    {
+                        lastparam = p.Array2[i2];
+                        i2++;
+                    }
                 }
                 else if (!s2Empty)
                 {
@@ -511,8 +514,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         p.Array1.InsertAt(i1, newparam);
                     }
 
-                    lastparam = p.Array1[i1];
-                    i1++;
+                    if (i1 < p.Array1.Size)
+                    {
+                        lastparam = p.Array1[i1];
+                        i1++;
+                    }
                 }
                 // A side counts as consumed once its index reaches the current size, and
                 // insertions above have already added to that size.
