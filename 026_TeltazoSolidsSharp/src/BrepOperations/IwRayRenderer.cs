@@ -93,7 +93,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             double maxLength = Math.Max(dim.x, Math.Max(dim.y, dim.z));
             dim.x = dim.y = dim.z = maxLength;
 
-            m_sViewVolume.SetMinMax(mid - dim, mid + dim);
+            m_sViewVolume.SetMinMax(mid - dim / 2.0, mid + dim / 2.0);
 
         }
 
@@ -203,7 +203,13 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 IwLightSource pLightSource = m_pLightSources[i];
 
                 // Calculate the illum angle between the light and the surface.
-                double illumAngle = pLightSource.m_vLightDirectionOrOrigin.Dot(normVector);
+                IwVector3d lightVector = pLightSource.m_vLightDirectionOrOrigin;
+                if (pLightSource.m_bIsPointLightSource)
+                {
+                    lightVector = pLightSource.m_vLightDirectionOrOrigin - intersectPoint;
+                    lightVector = lightVector / Math.Sqrt(lightVector.Dot(lightVector));
+                }
+                double illumAngle = lightVector.Dot(normVector);
 
                 // Now, do a shadow ray...
 
@@ -211,7 +217,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 {
 
                     // Create a vector from this point to the light source
-                    IwVector3d pToLight = pLightSource.m_vLightDirectionOrOrigin;
+                    IwVector3d pToLight = lightVector;
 
                     // NOTICE: THERE IS AN IMPLIED BARRIER HERE.  Certain surfaces MUCH be self-consistent,
                     // which means that IF the ray casting hits a surface, the surface MUST be lit.
