@@ -182,7 +182,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
          {
             cEdgeClusterSew.m_bDoRegionNesting = true;
 
-            cEdgeClusterSew.EdgeLengthSewing(pBrep, parallelOptions, 20, out lNumSlew, out lForLaminaEdges);
+            cEdgeClusterSew.DoSewing(pBrep, parallelOptions, null, null, out lSewnEdges, out lForLaminaEdges, out double dNestMaxVertexGap, out double dNestMaxEdgeGap);
          }
 
          // second pass with gradually looser tolerances
@@ -243,6 +243,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
          IwTArray<double> cLaminaEdgeToLengthArray = new IwTArray<double>();
          IwTArray<int> cSortedIndexes = new IwTArray<int>();
+
+         pBrepToSew.GetLaminaEdges(pLaminaEdges);
 
          int lInitialEdgeCount = pLaminaEdges.Size;
 
@@ -1483,8 +1485,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
                      continue;
 
 
-                  // The neighbour is flipped only when the current face's own faceuse is opposite.
-                  if(pPrimaryFaceUse.Orientation == IwOrientationType.OppositeOrientation)
+                  // The neighbour is flipped only when its own faceuse is opposite.
+                  if(pRadialEU.Faceuse.Orientation == IwOrientationType.OppositeOrientation)
                   {
                      rFlippedFaces.Add(pNeighborFace);
                      pNeighborFace.SwapUV();
@@ -1877,8 +1879,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
                ref pEdgeTree
             );
 
-            // The outer loop continues while either ring call returns more than one face.
-            if(pRingFaces.Size > 1)
+            // The outer loop continues while either ring call returns at least one face.
+            if(pRingFaces.Size > 0)
                bFinished = false;
 
             for(int i = 0; i < pRingFaces.Size; i++)
@@ -1915,7 +1917,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                ref pEdgeTree
             );
 
-            if(pRingFaces.Size > 1)
+            if(pRingFaces.Size > 0)
                bFinished = false;
 
 

@@ -3,11 +3,13 @@ using System.Linq;
 using System.Text;
 using Teltazo.SolidsSharp.Applications;
 using Teltazo.SolidsSharp.Brep;
+using Teltazo.SolidsSharp.BrepOperations;
 using Teltazo.SolidsSharp.Construction;
 using Teltazo.SolidsSharp.Core;
 using Teltazo.SolidsSharp.Curve;
 using Teltazo.SolidsSharp.Mesh;
 using Teltazo.SolidsSharp.Polygon;
+using Teltazo.SolidsSharp.Surface;
 using Teltazo.SubCommands;
 using Xunit;
 
@@ -138,6 +140,38 @@ namespace Teltazo.Tests.Kernel
 			Assert.Same(copy, edge.Curve);
 			edge.ComputePreciseProperties(1e-6, new IwVector3d(0, 0, 0), 0.0, out double dLength, out double _, out double _, new IwTArray<IwVector3d>());
 			Assert.Equal(10 * Math.PI, dLength, 1e-4);
+		}
+
+		/// <summary>
+		/// The six faces of a cube of side 10, each made from its own surface and sewn as the IGES
+		/// reader sews them (IwSew.TrimmedSurfaceSewing at a millionth of the diagonal): once every
+		/// edge is closed the shells and regions are sorted out, so the result is one closed solid
+		/// of the cube's area and volume.
+		/// </summary>
+		[Fact]
+		public void SixFacesOfACubeSewnAsTrimmedSurfaces_AreOneClosedSolidOfItsAreaAndVolume()
+		{
+			IwVector3d P(double x, double y, double z) => new IwVector3d(10 * x, 10 * y, 10 * z);
+			IwVector3d[][] squares =
+			{
+				new[] { P(0, 0, 0), P(0, 1, 0), P(1, 0, 0), P(1, 1, 0) }, new[] { P(0, 0, 1), P(1, 0, 1), P(0, 1, 1), P(1, 1, 1) },
+				new[] { P(0, 0, 0), P(1, 0, 0), P(0, 0, 1), P(1, 0, 1) }, new[] { P(0, 1, 0), P(0, 1, 1), P(1, 1, 0), P(1, 1, 1) },
+				new[] { P(0, 0, 0), P(0, 0, 1), P(0, 1, 0), P(0, 1, 1) }, new[] { P(1, 0, 0), P(1, 1, 0), P(1, 0, 1), P(1, 1, 1) },
+			};
+			IwBrep brep = new IwBrep();
+			brep.SetTolerance(10 * Math.Sqrt(3) * 1e-6);
+			foreach (IwVector3d[] q in squares)
+			{
+				IwBSplineSurface.CreateBilinearSurface(q[0], q[1], q[2], q[3], out IwBSplineSurface surface);
+				brep.CreateFaceFromSurface(surface, surface.NaturalUVDomain, out _);
+			}
+
+			IwSew.TrimmedSurfaceSewing(brep, brep.Tolerance, out int _);
+
+			Assert.True(brep.IsManifoldSolid());
+			PreciseProperties(brep, out double dArea, out double dVolume);
+			Assert.Equal(600.0, dArea, 6);
+			Assert.Equal(1000.0, dVolume, 6);
 		}
 
 		private static void PreciseProperties(IwBrep brep, out double rdArea, out double rdVolume)
