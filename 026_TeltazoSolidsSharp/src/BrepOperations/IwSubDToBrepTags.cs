@@ -110,17 +110,18 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     return false;
                 }
                 int materialId = 0;
-                // For face1 only the first control ID is tried, because of the unconditional
-                // break. For face2 the loop runs until it finds one that is mapped, and HashSet
-                // order is not defined.
+                // For each face the loop runs until it finds a control ID that is mapped, and
+                // HashSet order is not defined.
                 foreach (int controlId in backFaceTag1.ControlIDs)
                 {
                     IwPolyFace iwPolyFace = (IwPolyFace)null;
                     if (idMaps.ContainsKey(controlId))
                         iwPolyFace = idMaps[controlId];
                     if (iwPolyFace != null)
+                    {
                         materialId = iwPolyFace.MaterialID;
-                    break;
+                        break;
+                    }
                 }
                 int lCount1;
                 if (this.Faces.FindElement(face2, out lCount1))
