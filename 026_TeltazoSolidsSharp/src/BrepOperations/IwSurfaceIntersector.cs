@@ -207,7 +207,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             return result;
                         }
                         double dScaleB = 1.0 + Math.Abs(dCurvature1B);
-                        if (Math.Abs(dCurvature1B - dSign * dCurvature1B) > 1E-06 * dScaleB)
+                        if (Math.Abs(dCurvature1B - dSign * dCurvature2A) > 1E-06 * dScaleB)
                         {
                             return result;
                         }
