@@ -241,6 +241,14 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     {
                         IwTArray<IwPolyFace> newFaces = new IwTArray<IwPolyFace>(32);
                         IwStatus stat = face.TriangulatePlanar(newFaces);
+                        for (int i = 0; i < newFaces.Size; i++)
+                        {
+                            rNewFaces.Add(newFaces[i]);
+                        }
+                        if (stat != IwStatus.Success)
+                        {
+                            return stat;
+                        }
                     }
                     else
                     {
@@ -407,6 +415,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                         // queued, and the current face's inner loop is restarted
                                         // through continue.
                                         pendingfaces.Add(lOffsetFaceCorrect);
+                                        rNewFaces.Add(lOffsetFaceCorrect);
 
                                         pendingfaces.Add(face);
 
@@ -434,6 +443,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                     if (lOffsetFaceCorrect != null)
                                     {
                                         pendingfaces.Add(lOffsetFaceCorrect);
+                                        rNewFaces.Add(lOffsetFaceCorrect);
 
                                     }
                                     lOffset1.Radial.UserIndex1 = includedEdge.Size;
