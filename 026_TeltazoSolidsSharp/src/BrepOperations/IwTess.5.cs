@@ -107,16 +107,16 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             // Start a new loop in the 2D PolyBrep
                             pPolyFace.StartEdgeLoop(out IwPolyLoop pNewPolyLoop);
 
-                            // The orientation is recorded on the 3D loop, not on the new 2D loop.
+                            // The orientation is recorded on the new 2D loop.
                             if (loop > 0)
                             {
                                 // Setting this to opposite for the time being.
-                                pPolyLoop.m_eOrientation = IwOrientationType.OppositeOrientation;
+                                pNewPolyLoop.m_eOrientation = IwOrientationType.OppositeOrientation;
                             }
                             else
                             {
                                 // Setting this to same for the time being.
-                                pPolyLoop.m_eOrientation = IwOrientationType.SameOrientation;
+                                pNewPolyLoop.m_eOrientation = IwOrientationType.SameOrientation;
                             }
 
                             // The last edge's end point becomes the running "previous point" for
