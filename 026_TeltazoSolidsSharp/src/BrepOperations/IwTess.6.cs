@@ -919,7 +919,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                     continue;
                                 }
                                 IwPolyEdge pLongestEdge = IwTess.s_papPolyEdges[iLongestEdge];
-                                if(!pLongestEdge.IsManifold())
+                                if(!pLongestEdge.IsManifold() || sDoneFaces.Contains(pLongestEdge.Radial.PolyFace))
                                 {
                                     continue;
                                 }
