@@ -20,6 +20,7 @@ public partial class IwTess : IwAObject
         rMinVerts.ReSet();
         rMaxVerts.ReSet();
         IwTArray<IwPolyEdge> edges = new(0x40);
+        HashSet<IwPolyFace> visitedFaces = new();
         IwPolyEdge edge = null;
         IwPolyEdge edge2 = null;
         IwPolyFace stitchFace = pStartFace;
@@ -68,7 +69,7 @@ public partial class IwTess : IwAObject
                 stitchFace.GetPolyEdges(edges);
                 // Checked after GetPolyEdges, so edges is refreshed even when the trace stops
                 // here.
-                if (markedFaces.Contains(stitchFace))
+                if (markedFaces.Contains(stitchFace) || visitedFaces.Contains(stitchFace))
                 {
                     break;
                 }
@@ -110,10 +111,12 @@ public partial class IwTess : IwAObject
                     // IsQuadSplittingEdge returning true is taken to mean longestEdge has a radial
                     // partner. The face across it is the other half of the quad.
                     IwPolyFace item = longestEdge.Radial.PolyFace;
-                    if (markedFaces.Contains(item))
+                    if (markedFaces.Contains(item) || visitedFaces.Contains(item))
                     {
                         break;
                     }
+                    _ = visitedFaces.Add(stitchFace);
+                    _ = visitedFaces.Add(item);
                     rTracedFaces.Add(stitchFace);
                     rTracedFaces.Add(item);
                     if (eDirection == IwSrfParamType.UDir)
