@@ -422,6 +422,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
 				{
 					iwTArray.Add(pE);
 					pE = pE.CCWPolyEdge;
+					if ((object)pE == (object)iwTArray[0])
+					{
+						break;
+					}
 				}
 			}
 
