@@ -122,8 +122,12 @@ namespace Teltazo.SolidsSharp.BrepOperations
           }
         }
       }
-      // The point type is set last; it takes no part in the array copies above.
+      // The point type and the scalar fields are set last; they take no part in the array copies
+      // above.
       m_ePointType = source.m_ePointType;
+      m_dCurveParameter = source.m_dCurveParameter;
+      m_dTangentPlaneAngleRad = source.m_dTangentPlaneAngleRad;
+      m_dDeviation = source.m_dDeviation;
     }
   }
 }
