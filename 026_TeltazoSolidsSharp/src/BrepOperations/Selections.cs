@@ -100,9 +100,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
         public override int GetHashCode()
         {
-            // The hash uses the set reference and swID, not the set's contents, while Equals
-            // compares contents; equal tags can hash differently, so hashed lookups may miss them.
-            return this.ControlIDs.GetHashCode() + this.swID.GetHashCode();
+            // Equals holds for any tags sharing one control ID and is not transitive, so only a
+            // constant hash stays consistent with it.
+            return 0;
         }
 
         public override string ToString()
