@@ -355,10 +355,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
 							{
 								// The split also creates a vertex on the radial partner. If the
 								// new edge's radial neighbour is still the old one, the other half
-								// is reached through the original edge.
+								// is reached through the edge that was split.
 								IwPolyEdge pMatching = pCreatedPE1.m_pNextRadialE;
 								if ( pMatching == pNextRadialE )	
-									pMatching = pEdgeToSplit.m_pNextRadialE;
+									pMatching = pPE.m_pNextRadialE;
 
 								if ( pVertexGrid != null ) 
 									AddEdgeStartVertexToVertexTree(pMatching, pVertexGrid);
