@@ -186,10 +186,10 @@ namespace Teltazo.SolidsSharp.Construction
 
             pSurfaceToFix.GetCanonical(out lUOrderTf, out lVOrderTf, a3dControlPointsTf, out eSrfFormTf, alUMultsTf, alVMultsTf, adUKnotsTf, adVKnotsTf, out eTypeTf, adWeightsTf);
 
-            // Weights are passed only when the source is rational; null weight arrays make the
-            // helpers treat every weight as 1.0.
+            // Source weights are passed only when the source is rational, fix weights also when
+            // the fix surface is rational; null weight arrays make the helpers treat every weight as 1.0.
             IwTArray<double> adWeightsSource = null;
-            IwTArray<double> adWeightsToFix = null;
+            IwTArray<double> adWeightsToFix = pSurfaceToFix.IsRational() ? adWeightsTf : null;
             if (cpSurface.IsRational())
             {
                 adWeightsSource = adWeights;
@@ -811,9 +811,10 @@ namespace Teltazo.SolidsSharp.Construction
             a3dTargetPrevRow.SetDataSize(lNumberCpsPerProfile);
 
             int iIterFlag = 0;
-            // At most seven passes, each moving one row further inward; with rows of length N this
-            // needs more than 7 rows when the planes are parallel.
-            while (iIterFlag < 7)
+            int lFixRowCount = eFixRowType == IwSrfParamType.UDirection ? lVNumFix : lUNumFix;
+            // At most seven passes, each moving one row further inward; later passes stop before
+            // reaching the opposite edge row.
+            while (iIterFlag < 7 && (iIterFlag == 0 || (lPrevPrev > 0 && lPrevPrev < lFixRowCount - 1)))
             {
                 a3dTargetPrevRow.ReSet();
                 GetRow(a3dCpsFix, lUNumFix, lVNumFix, eFixRowType, lPrevPrev, a3dTargetPrevRow, null, null);
