@@ -247,6 +247,12 @@ namespace Teltazo.SolidsSharp.Construction
             t3d = new IwVector3d();
             bool isLine = false;
 
+            // Without a fitted arc there is no bend, so the point is left as is.
+            if (m_arc == null)
+            {
+                return originalPoint;
+            }
+
             IwGeometryUtilities.LineClosestPoint(m_basePoint, m_refLineVector, originalPoint, out origU);
             IwVector3d refPoint = m_basePoint + origU * m_refLineVector;
             IwVector3d vec;
