@@ -68,9 +68,10 @@ namespace Teltazo.SolidsSharp.Construction
                 return true;
             }
 
-            // Tests rF[3] from the caller's previous evaluation, not a new value, before stopping
+            // Evaluates the fourth residual at this point and tests its magnitude before stopping
             // with foundAnswer set.
-            if (position_diff.LengthSquared() < 1e-24 && rF[3] < 1e-12)
+            double residual3 = t * t * n_tongue.Dot(n_tongue) - s * s;
+            if (position_diff.LengthSquared() < 1e-24 && System.Math.Abs(residual3) < 1e-12)
             {
                 foundAnswer = true;
                 return false;
