@@ -416,13 +416,13 @@ namespace Teltazo.SolidsSharp.Construction
 			if (isLine)
 			{
 				isRuled = true;
-				rRail1Curve.IsLine(11, lineTol, out origin, out IwVector3d rVec2);
+				isRuled = rRail1Curve.IsLine(11, lineTol, out origin, out IwVector3d rVec2);
 				rVec2.AngleBetweenInRadians(rVec, out double dAngleInRad);
 				if (dAngleInRad > 1E-06)
 				{
 					isRuled = false;
 				}
-				rRail2Curve.IsLine(11, lineTol, out origin, out rVec2);
+				isRuled &= rRail2Curve.IsLine(11, lineTol, out origin, out rVec2);
 				rVec2.AngleBetweenInRadians(rVec, out dAngleInRad);
 				if (dAngleInRad > 1E-06)
 				{
@@ -591,9 +591,10 @@ namespace Teltazo.SolidsSharp.Construction
 			{
 				return true;
 			}
-			// rF[3] still holds the residual from the previous evaluation, so the answer is
-			// accepted only when that residual and the current positional gap are both near zero.
-			if (difference.LengthSquared() < 1E-24 && rF[3] < 1E-12)
+			// The offset-length residual is evaluated at this point, so the answer is accepted
+			// only when it and the current positional gap are both near zero.
+			double offsetResidual = offset * offset * offsetDir.Dot(offsetDir) - lineParam * lineParam;
+			if (difference.LengthSquared() < 1E-24 && Math.Abs(offsetResidual) < 1E-12)
 			{
 				rbFoundAnswer = true;
 				return false;
