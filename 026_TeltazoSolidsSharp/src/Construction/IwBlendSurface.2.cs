@@ -374,7 +374,7 @@ namespace Teltazo.SolidsSharp.Construction
                 double dStartFraction = dCurveOneFractions[i];
                 IwVector3d vKnotPoint = new IwVector3d();
                 rpSec1Curve.EvaluatePoint(dStartFraction, out vKnotPoint);
-                double dFirstPlane = (-(vKnotPoint.Dot(crSectionPlane)));
+                double dFirstPlane = (-(vKnotPoint.Dot(vFirstPlane)));
                 // The last knot keeps its own parameter as the sample position on curve two, so
                 // the end point is taken directly instead of being intersected.
                 if ((i < (dCurveOneFractions.Size - 1)))
@@ -395,7 +395,7 @@ namespace Teltazo.SolidsSharp.Construction
                 pCurveTwo.Evaluate(dStartFraction, 1, true, vCurveTwoDir);
                 if (bAdjustPlane)
                 {
-                    rpSec1Curve.Evaluate(dStartFraction, 1, true, vCurveOneDir);
+                    rpSec1Curve.Evaluate(dCurveOneFractions[i], 1, true, vCurveOneDir);
 
                     //If the plane is not adjusted, you can see distortion on the patch
                     //Adjust the plane to point towards the mean of the tangents, intersect the plane with the line connecting
