@@ -160,10 +160,10 @@ namespace Teltazo.SolidsSharp.Construction
                         if (currentFlips > 2)
                             section.FlipSurfaceTangentDirectionFlag = true;
                     }
-                    // The previous section only advances when tangents are also oriented; without
-                    // that, every section is compared against the first one.
-                    crPreviousSection = section;
                 }
+                // The previous section advances after every comparison, so each section is
+                // compared against the one before it.
+                crPreviousSection = section;
             }
         }
 
@@ -540,10 +540,10 @@ namespace Teltazo.SolidsSharp.Construction
                     rowPoints = new IwTArray<IwVector3d>(32);
                     int pointIndex;
                     pointIndex = 0;
-                    for (int l = 0; l <= rowCount; l++)
+                    for (int l = 0; l < railParams.Size; l++)
                     {
                         rowPoints.ReSet();
-                        for (int m = 0; m <= columnCount; m++)
+                        for (int m = 0; m < profileParams.Size; m++)
                         {
                             rowPoints.Add(gridPoints[pointIndex++]);
                         }
