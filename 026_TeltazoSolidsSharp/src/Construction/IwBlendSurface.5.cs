@@ -116,6 +116,9 @@ namespace Teltazo.SolidsSharp.Construction
 
             IwBSplineCurve pInterp = null;
 
+            int nDegree = 0;
+            int nSpans = 0;
+
             // Each pass inserts the pending knots, rebuilds one profile per knot, reinterpolates
             // the spine, and then decides which spans to split next. The loop ends when a pass
             // adds no knot.
@@ -132,9 +135,6 @@ namespace Teltazo.SolidsSharp.Construction
                 // This caps refinement at m_lNumberRailSteps passes, so a spine that never settles
                 // throws instead of looping forever.
                 if (passes > m_lNumberRailSteps) IwAssert.Throw(IwThrowExceptions.ComputationError);
-
-                int nDegree = 0;
-                int nSpans = 0;
 
                 //  Create profile curves sequentially
                 for (int i = 0; i < prev_knots; i++)
@@ -188,7 +188,7 @@ namespace Teltazo.SolidsSharp.Construction
 
                     // If any profile's degree or knot count differs from the first profile's, all
                     // profiles are made compatible after the loop.
-                    if (i == 0)
+                    if (passes == 1 && i == 0)
                     {
                         nDegree = new_bsc.Degree;
                         nSpans = new_bsc.NumberNaturalKnots;
