@@ -395,11 +395,11 @@ namespace Teltazo.SolidsSharp.Construction
                 IwVector3d thirdDeriv2 = new IwVector3d();
                 otherSurface.ComputeHigherOrderDerivs(uv1, uvDeriv1, out secondDeriv1, out thirdDeriv1);
                 railSurface.ComputeHigherOrderDerivs(uv2, uvDeriv2, out secondDeriv2, out thirdDeriv2);
-                // The order of entries is second and third derivative at point1, then second and
-                // third at point2. The interpolation expects this layout.
+                // The order of entries is the second derivatives at point1 and point2, then the
+                // third derivatives at point1 and point2. The interpolation expects this layout.
                 higherOrderDerivs.Add(secondDeriv1);
-                higherOrderDerivs.Add(thirdDeriv1);
                 higherOrderDerivs.Add(secondDeriv2);
+                higherOrderDerivs.Add(thirdDeriv1);
                 higherOrderDerivs.Add(thirdDeriv2);
                 IwBSplineCurve.FairBlendCurveDerivatives(vertices, derivs, higherOrderDerivs, false);
                 derivs[0] = derivs[0] * dBlendScale;
@@ -526,16 +526,16 @@ namespace Teltazo.SolidsSharp.Construction
                             IwVector3d pEvalPoint = new IwVector3d();
                             pSurface.EvaluatePoint(evalUV, out pEvalPoint);
                             IwSolutionArray knotSols = new IwSolutionArray(0x10);
-                            pOtherSurf.GlobalPointSolve(otherDomain, IwSolverOperationType.Minimize, pEvalPoint, dTolerance, null, IwSolutionRequestedType.Single, outSols);
+                            pOtherSurf.GlobalPointSolve(otherDomain, IwSolverOperationType.Minimize, pEvalPoint, dTolerance, null, IwSolutionRequestedType.Single, knotSols);
                             if (knotSols.Size == 0)
                             {
                                 break;
                             }
-                            if (solution.m_vStart.m_dSolutionValue > dTolerance)
+                            if (knotSols[0].m_vStart.m_dSolutionValue > dTolerance)
                             {
                                 break;
                             }
-                            IwVector2d pUV = new IwVector2d(solution.m_vStart[0], solution.m_vStart[1]);
+                            IwVector2d pUV = new IwVector2d(knotSols[0].m_vStart[0], knotSols[0].m_vStart[1]);
                             IwVector3d pNormal = new IwVector3d();
                             pSurface.EvaluateNormal(evalUV, true, true, out pNormal);
                             IwVector3d pOtherNormal = new IwVector3d();
