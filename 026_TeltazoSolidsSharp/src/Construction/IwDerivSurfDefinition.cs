@@ -473,7 +473,7 @@ public class IwDerivSurfDefinition : IDisposable
 
                         // Keeps one component so the direction runs along a single iso line. It is
                         // computed once at the first sample and reused for all.
-                        if (vUVTanIso.x < vUVTanIso.y)
+                        if (Math.Abs(vUVTanIso.x) < Math.Abs(vUVTanIso.y))
                             vUVTanIso.x = 0.0;
                         else
                             vUVTanIso.y = 0.0;
@@ -493,7 +493,7 @@ public class IwDerivSurfDefinition : IDisposable
                     cpOptBaseSurface.EvaluateNormal(vUV12, true, true, out vNormal);
 
                     // Create tangent vector.
-                    vTanVector = vNormal * vTanVector;
+                    vTanVector = vNormal * vDerivArray[1];
 
                     // The sign is chosen once against m_vVector and reused, so the direction does
                     // not flip between samples.
@@ -1127,11 +1127,11 @@ public class IwDerivSurfDefinition : IDisposable
 
             double dStep = ((double)1.0 / m_lNumSamples);
 
-            for (int jj = 0; jj < m_lNumSamples; jj++)
+            for (int jj = 0; jj <= m_lNumSamples; jj++)
             {
                 double dSample = jj * dStep;
 
-                if (ii == m_lNumSamples)
+                if (jj == m_lNumSamples)
                     dSample = (double)1.0;
 
                 IwVector2d vUVPoint1y, vNormalDir12;
@@ -1463,7 +1463,7 @@ public class IwDerivSurfDefinition : IDisposable
 
             // Only the tangent and rotation data are tested. The acceleration curve follows the
             // same flag.
-            if (dLengthDiff > dCloseTanLenTolerance || dRotAroundDiff > dCloseRotTolerance)
+            if (Math.Abs(dLengthDiff) > dCloseTanLenTolerance || Math.Abs(dRotAroundDiff) > dCloseRotTolerance)
                 bClosedCurve = false;
         }
 
@@ -2157,7 +2157,7 @@ public class IwDerivSurfDefinition : IDisposable
 
             // Scales the tangent to the morph length. Length 3 with a morph of 1.5 gives factor
             // 0.5.
-            double dCorrectorZero = dTanScaleFactor / vBaseTanVector.Length();
+            double dCorrectorZero = vBaseTanVector.LengthSquared() > 1.0E-24 ? dTanScaleFactor / vBaseTanVector.Length() : 0.0;
 
             vBaseTanVector *= dCorrectorZero;
 
@@ -2401,6 +2401,8 @@ public class IwDerivSurfDefinition : IDisposable
                 if ((bUseStartingTangent == false) && (iii == 0))
                     continue;
 
+                bool bFirstSet = iii == 0 || (bUseStartingTangent == false && iii == 1);
+
                 double dUnrounded = vFirstParameterArray[iii];
 
                 IwVector3d vUnroundedBasePointForInitField = new(dUnrounded, 0.0, 0.0);
@@ -2500,7 +2502,7 @@ public class IwDerivSurfDefinition : IDisposable
                 }
 
                 // Orient along the start tangent on the first pass.
-                if (iii == 0)
+                if (bFirstSet)
                 {
                     if (rTanStart.Dot(vNormalTimesCurveTan) < 0.0)
                         bFlipNormal = true;
@@ -2583,7 +2585,7 @@ public class IwDerivSurfDefinition : IDisposable
                 }
                 else if (!bUseBinormal && m_eSurfaceTangencyType != IwSurfaceTangencyType.AlongSurfaceIso)
                 {
-                    if (iii == 0)
+                    if (bFirstSet)
                     {
                         vSurfaceTan = rTanStart;
 
