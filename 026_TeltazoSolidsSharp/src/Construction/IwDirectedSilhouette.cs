@@ -225,6 +225,14 @@ namespace Teltazo.SolidsSharp.Construction
                 double num4 = 1.7976931348623158E+307;
                 this.GetNextStartSpans(iwTArray2, num3);
                 this.GetNextEndSpans(iwTArray3, num4);
+                if (iwTArray2.Size != 0)
+                {
+                    num3 = iwTArray2[0].GetLRParameter(false);
+                }
+                if (iwTArray3.Size != 0)
+                {
+                    num4 = iwTArray3[0].GetLRParameter(true);
+                }
                 if (Math.Abs(num3 - num4) < this.m_d3DTolerance || num3 < num4)
                 {
                     num2 = num3;
