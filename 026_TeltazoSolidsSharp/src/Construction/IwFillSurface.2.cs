@@ -144,14 +144,17 @@ internal class IwFillSurface : IwAdvancedSurfacing, IDisposable
                                     IwAssert.Fails();
                                  }
                               uvCurve = uvCurves[0];
-                              constructionCurves.RemoveAt(0);
+                              uvCurves.RemoveAt(0);
                            }
                      }
 
-                  // Each boundary must end up with a B-spline UV curve, so a boundary without one
-                  // stops at this check.
+                  // Each boundary that uses its tangent field must end up with a B-spline UV
+                  // curve, so such a boundary without one stops at this check.
                   IwBSplineCurve? uvBSpline = uvCurve as IwBSplineCurve;
-                  IwAssert.NotNull(uvBSpline);
+                  if (m_useTangentFields[ia])
+                     {
+                        IwAssert.NotNull(uvBSpline);
+                     }
                   IwBlendSection pBS = new IwBlendSection(
                       uvBSpline, tangentField, curve3D,
                       IwSrfParamType.UDirection,
@@ -361,7 +364,7 @@ internal class IwFillSurface : IwAdvancedSurfacing, IDisposable
                         tangentField = pBS.m_pSurface;
                      }
                   rCurve3Ds.Add(curve3D.GetNURBS(true));
-                  uvCurves.Add(uvCurve.GetNURBS(true));
+                  uvCurves.Add(uvCurve?.GetNURBS(true));
                   tangentFields.Add(tangentField);
                }
 
