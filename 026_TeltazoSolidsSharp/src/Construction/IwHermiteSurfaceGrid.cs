@@ -337,14 +337,14 @@ namespace Teltazo.SolidsSharp.Construction
                         IwVector3d k1 = i_kw[i, j - 1];
                         IwVector3d k2 = i_kw[i - 1, j];
                         IwVector3d k3 = i_kw[i, j];
-                        double dln = i_bp[i, j - 1];
-                        double bpl = i_bp[i, j - 1] + i_bp[i, j];
+                        double dln = i_bp[i - 1, j - 1];
+                        double bpl = i_bp[i - 1, j - 1] + i_bp[i, j - 1];
                         // Blend weights come from neighbouring spans. For example, spans of 1 and
                         // 3 give bp = 1/(1+3) = 0.25, so the nearer cell gets 0.75.
                         double bp = dln / bpl;
                         double bp_1 = 1 - bp;
-                        double dlq = i_bq[i - 1, j];
-                        double bql = i_bq[i - 1, j] + i_bq[i, j];
+                        double dlq = i_bq[i - 1, j - 1];
+                        double bql = i_bq[i - 1, j - 1] + i_bq[i - 1, j];
                         double bq = dlq / bql;
                         IwVector3d i_kw_i_j = (1 - bq) * (bp_1 * k0 + bp * k1) + bq * (bp_1 * k2 + bp * k3);
                         // Negation undoes the reversed sign of the per-cell difference.
