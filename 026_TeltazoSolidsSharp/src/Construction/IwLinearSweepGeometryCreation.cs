@@ -98,10 +98,10 @@ namespace Teltazo.SolidsSharp.Construction {
             IwExtent2d naturalUVDomain = surface.NaturalUVDomain;
             IwVector3d rPoint = new IwVector3d();
             IwVector3d point2 = new IwVector3d();
-            // Evaluates the two corners on the u-min side to find out which one the start vertex
-            // sits on.
+            // Evaluates the two corners on the v-min side, the ends of the original edge, to find
+            // out which one the start vertex sits on.
             surface.EvaluatePoint( naturalUVDomain.Min, out rPoint );
-            surface.EvaluatePoint( naturalUVDomain.Evaluate( 0.0, 1.0 ), out point2 );
+            surface.EvaluatePoint( naturalUVDomain.Evaluate( 1.0, 0.0 ), out point2 );
             IwVector3d startPoint = startVertex.Point;
             double dDistStart = (rPoint - startPoint).Length();
             double dDistEnd = (point2 - startPoint).Length();
@@ -112,7 +112,7 @@ namespace Teltazo.SolidsSharp.Construction {
             if ( dDistEnd < dMinDist ) {
                 if ( !pOriginalEdge.IsClosed() ) {
                     bFlipped = true;
-                    rUVPoint = naturalUVDomain.Evaluate( 0.0, 1.0 );
+                    rUVPoint = naturalUVDomain.Evaluate( 1.0, 0.0 );
                     dMinDist = dDistEnd;
                 }
             }
