@@ -124,6 +124,12 @@ namespace Teltazo.SolidsSharp.Construction
                     rJoinedCurves.Add(null);
                     continue;
                 }
+                // A single strip has nothing to join, so it is passed straight through.
+                if (vStrips.Size == 1)
+                {
+                    rJoinedCurves.Add(vStrips[0]);
+                    continue;
+                }
                 // Now actually join the strips that apply to this profile.
                 for (i = 1; i < vStrips.Size; i++)
                 {
@@ -280,7 +286,7 @@ namespace Teltazo.SolidsSharp.Construction
                                 IwVector3d vTangent = (vFirstStripEnd[lDerivNo + 1] + vSecondStripStart[lDerivNo + 1]) / 2.0;
 
                                 vDuMorph.Add(vTangent * dSecondStrip_CurrKnotVal);
-                                if (i == 0)
+                                if (lDerivNo == 0)
                                 {
                                     // Use reverse tangent on 0 derivative
                                     vDs.Add(-vTangent * dFirstStrip_CurrKnotVal);
