@@ -833,9 +833,14 @@ namespace Teltazo.SolidsSharp.Construction
             {
                 IwTArray<IwEdge> erEdges = new IwTArray<IwEdge>();
 
-                // The open sweep takes every edge in the brep, not just the edges of aFaces. Any
-                // other geometry in the brep is swept as well.
-                pInBrep.GetEdges(erEdges);
+                // The open sweep takes only the edges of aFaces. Other geometry in the brep is
+                // left alone.
+                IwTArray<IwEdge> pTempEdges = new IwTArray<IwEdge>();
+                for (int iIndex = 0; iIndex < aFaces.Size; ++iIndex)
+                {
+                    aFaces[iIndex].GetEdges(pTempEdges);
+                    int unused = erEdges.Append(pTempEdges);
+                }
 
                 pLinearSweep.SetRepetitions(nRepetitions);
 
@@ -1999,7 +2004,7 @@ namespace Teltazo.SolidsSharp.Construction
 
                                 try
                                 {
-                                    pXYCurve.GlobalPropertyAnalysis(pXZCurve.NaturalInterval,
+                                    pXYCurve.GlobalPropertyAnalysis(pXYCurve.NaturalInterval,
                                         IwCurvePropertyType.PlaneIntersection,
                                         d, cDivide, dApproximationTolerance, pSolutionArray);
 
