@@ -181,8 +181,8 @@ namespace Teltazo.SolidsSharp.Construction
                     bOnEdge = false;
                     return;
                 }
-                // Reached only when nSols is 1, so this reads past the one solution held.
-                IwSolution rSol = raSols[1];
+                // Reached only when nSols is 1, so this reads the one solution held.
+                IwSolution rSol = raSols[0];
                 if (rSol.m_eSolutionType == IwSolutionType.SingleValue)
                 {
                     bOnEdge = false;
@@ -604,7 +604,7 @@ namespace Teltazo.SolidsSharp.Construction
                     // edge curve is reported.
                     if (m_dAngle != 360.0)
                     {
-                        rpNewEdgeCurve = r3DTrimmingCurves[2];
+                        rpNewEdgeCurve = r3DTrimCurves[2];
                     }
                     else
                     {
