@@ -529,9 +529,21 @@ namespace Teltazo.SolidsSharp.Construction
             if (!skipSelfIntersection && iwSurface != null)
             {
                 IwTArray<IwCurve> iwTArray2 = new IwTArray<IwCurve>();
-                // The intersection curves are collected but not inspected, and
-                // selfIntersectionSurface stays false.
+                // Any intersection curve found sets selfIntersectionSurface, and the curves
+                // are then disposed.
                 iwSurface.GlobalSurfaceSelfIntersect(iwSurface.NaturalUVDomain, new double?(this.CurveTolerance / 100.0), null, iwTArray2, null, null, null, null);
+                if (iwTArray2.Size > 0)
+                {
+                    selfIntersectionSurface = true;
+                }
+                using (IEnumerator<IwCurve> enumerator4 = iwTArray2.GetEnumerator())
+                {
+                    while (enumerator4.MoveNext())
+                    {
+                        enumerator4.Current.Dispose();
+                    }
+                }
+                iwTArray2.Dispose();
             }
             if (iwSurface != null && this.ExtendFittedSurfaceRatio != 0.0)
             {
