@@ -74,7 +74,8 @@ namespace Teltazo.SolidsSharp.Construction
             bool bCreateRectangularFillet = false;
             
             // Each pass builds a skinned surface from the current section curves and queues
-            // midpoint knots where it fails. The loop ends only when a pass queues no knots.
+            // midpoint knots where it fails. The loop ends when a pass queues no knots or the
+            // subdivision level is reached.
             while (true)
             {
                 
@@ -348,9 +349,10 @@ namespace Teltazo.SolidsSharp.Construction
                     }
                     ii++;
                 }
-                // With nothing queued the current surface is the result and becomes the caller's.
-                // Otherwise the surface is disposed and rebuilt from the enlarged knot set.
-                if ((arrKnots.Size == 0))
+                // With nothing queued, or at the subdivision level, the current surface is the
+                // result and becomes the caller's. Otherwise the surface is disposed and rebuilt
+                // from the enlarged knot set.
+                if ((arrKnots.Size == 0 || lCount >= lSubdivisionLevel))
                 {
                     rOffsetSurfaces.Add(outputSurface);
                     return;
