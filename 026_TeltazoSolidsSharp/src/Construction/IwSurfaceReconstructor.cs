@@ -252,7 +252,7 @@ namespace Teltazo.SolidsSharp.Construction
       bool bSuccess;
       IwIndexDir eSegmentToTest = new IwIndexDir(0, 0, IwSrfParamType.UDirection);
 
-      // Entries pushed before an insertion may carry indices that later shift; the loop only ends
+      // Queued entries are shifted whenever an insertion moves their indices; the loop only ends
       // once every queued segment passes.
       while(aSegmentsToTest.Size>0)
       {
@@ -274,6 +274,14 @@ namespace Teltazo.SolidsSharp.Construction
         // UIndex+1, so the old UIndex+1 row is now at UIndex+2.
         if((!bSuccess) && (eSegmentToTest.ParamType==IwSrfParamType.UDirection))
         {
+          for(int k=0; k<aSegmentsToTest.Size; k++)
+          {
+            IwIndexDir q = aSegmentsToTest[k];
+            if(q.UIndex>eSegmentToTest.UIndex)
+            {
+              aSegmentsToTest[k] = new IwIndexDir(q.UIndex+1, q.VIndex, q.ParamType);
+            }
+          }
           IwTArray<IwSurfacePointData> rArray = new IwTArray<IwSurfacePointData>();
           rPointData.InsertAt(eSegmentToTest.UIndex+1, rArray);
 
@@ -290,6 +298,11 @@ namespace Teltazo.SolidsSharp.Construction
             // it, since refinement keeps the grid rectangular.
             indexDir = new IwIndexDir(eSegmentToTest.UIndex+1, i, IwSrfParamType.UDirection);
             aSegmentsToTest.Push(indexDir);
+            if(i!=eSegmentToTest.VIndex)
+            {
+              indexDir = new IwIndexDir(eSegmentToTest.UIndex, i, IwSrfParamType.UDirection);
+              aSegmentsToTest.Push(indexDir);
+            }
             if(i>0)
             {
               indexDir = new IwIndexDir(eSegmentToTest.UIndex+1, i-1, IwSrfParamType.VDirection);
@@ -306,6 +319,14 @@ namespace Teltazo.SolidsSharp.Construction
         // Same split in V, inserting a new point into every row at VIndex+1.
         if((!bSuccess) && (eSegmentToTest.ParamType==IwSrfParamType.VDirection))
         {
+          for(int k=0; k<aSegmentsToTest.Size; k++)
+          {
+            IwIndexDir q = aSegmentsToTest[k];
+            if(q.VIndex>eSegmentToTest.VIndex)
+            {
+              aSegmentsToTest[k] = new IwIndexDir(q.UIndex, q.VIndex+1, q.ParamType);
+            }
+          }
           for(int i=0; i<rPointData.Size; i++)
           {
             IwSurfacePointData sP1 = rPointData[i].GetAt(eSegmentToTest.VIndex);
@@ -317,6 +338,11 @@ namespace Teltazo.SolidsSharp.Construction
 
             indexDir = new IwIndexDir(i, eSegmentToTest.VIndex+1, IwSrfParamType.VDirection);
             aSegmentsToTest.Push(indexDir);
+            if(i!=eSegmentToTest.UIndex)
+            {
+              indexDir = new IwIndexDir(i, eSegmentToTest.VIndex, IwSrfParamType.VDirection);
+              aSegmentsToTest.Push(indexDir);
+            }
             if(i>0)
             {
               indexDir = new IwIndexDir(i-1, eSegmentToTest.VIndex+1, IwSrfParamType.UDirection);
