@@ -546,7 +546,7 @@ namespace Teltazo.SolidsSharp.Construction
             // check the dependence on the eye vector on n
             // we can verify that we have a local u/v region and we are facing the normal
             // then we just march on in n up to the boundary
-            if (Math.Abs(vDU.Dot(m_vEye)) < 1e-10)
+            if (Math.Abs(vDU.Dot(vSilVec)) < 1e-10)
             {
                 if (vDeltaUVDir.LengthSquared() > 1e-20)
                 {
@@ -650,12 +650,12 @@ namespace Teltazo.SolidsSharp.Construction
             // keep its direction; for a u range of 2 the u step is at most 0.02.
             if (Math.Abs(vDiffUV.x) > vDomainRange.x / 100)
             {
-                vDiffUV = vDiffUV * (vDomainRange.x / 100) / vDiffUV.x;
+                vDiffUV = vDiffUV * (vDomainRange.x / 100) / Math.Abs(vDiffUV.x);
             }
 
             if (Math.Abs(vDiffUV.y) > vDomainRange.y / 100)
             {
-                vDiffUV = vDiffUV * (vDomainRange.y / 100) / vDiffUV.y;
+                vDiffUV = vDiffUV * (vDomainRange.y / 100) / Math.Abs(vDiffUV.y);
             }
             // Did not find an answer.
             // Conduct a 'piecewise' secant solve in t along the line = vGuessUV + td * vDiffUV.
