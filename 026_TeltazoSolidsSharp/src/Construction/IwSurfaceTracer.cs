@@ -504,6 +504,8 @@ namespace Teltazo.SolidsSharp.Construction
                         {
                             dOldStepSize *= 2d;
                             pGoodPV = rNextPnt;
+                            rNextPnt = new IwTracePnt();
+                            rNextPnt.m_ePointType = IwTracePointType.IW_TP_NORMAL;
                             ComputeStepSize(rTracePnt, dOldStepSize, out dOldStepSize);
                             if (ComputeNextPoint(rTracePnt, dOldStepSize, rNextPnt, out rbFoundGoodPoint, out dLastDeviation, out rdAngleFoundRad, out rbClipped, out rbBoundaryHit) != 0)
                                 rbFoundGoodPoint = false;
