@@ -169,9 +169,9 @@ namespace Teltazo.SolidsSharp.Construction
             // Evaluate the swept surface at the min and max corners on
             // one UV edge.
             planarNewSpl.EvaluatePoint(swedParOutDom.Min, out pt1);
-            // Evaluate(0,1) is the corner at Umin, Vmax. The start vertex is matched to whichever
-            // of the two Umin corners lies closer.
-            planarNewSpl.EvaluatePoint(swedParOutDom.Evaluate(0.0, 1.0), out pt2);
+            // Evaluate(1,0) is the corner at Umax, Vmin. The start vertex is matched to whichever
+            // of the two Vmin corners lies closer.
+            planarNewSpl.EvaluatePoint(swedParOutDom.Evaluate(1.0, 0.0), out pt2);
 
             // Get the 3D point where the new surface was created from.
             IwVector3d crvSt = stvtx.Point;
@@ -191,7 +191,7 @@ namespace Teltazo.SolidsSharp.Construction
             if (pt2Diff < dDist && !pOriginalEdge.IsClosed())
             {
                 suWasSwapped = true;
-                prm = swedParOutDom.Evaluate(0.0, 1.0);
+                prm = swedParOutDom.Evaluate(1.0, 0.0);
                 dDist = pt2Diff;
             }
 
