@@ -455,6 +455,8 @@ namespace Teltazo.SolidsSharp.Construction
                                         crUVDomain,
                                         eSurfaceOrientation,
                                         out pNewRegion, out pOuterShell, out IwFace pFace);
+                if (pFace == null)
+                    return;
                 rpNewFaces.Add(pFace);
             }
             else
@@ -1498,10 +1500,10 @@ namespace Teltazo.SolidsSharp.Construction
                 int iPrevEdgeusePos = ii == 0 ? pOuterEdgeuses.Size - 1 : ii - 1;
                 IwVector2d eEndPoint1 = new IwVector2d();
                 IwVector2d eEndPoint2 = new IwVector2d();
-                GetEdgeUVExtremes(pOuterEdgeuses[iPrevEdgeusePos], eEndPoint1, eEndPoint2);
+                GetEdgeUVExtremes(pOuterEdgeuses[iPrevEdgeusePos], ref eEndPoint1, ref eEndPoint2);
                 IwVector2d eStartPoint1 = new IwVector2d();
                 IwVector2d eStartPoint2 = new IwVector2d();
-                GetEdgeUVExtremes(pOuterEdgeuses[ii], eStartPoint1, eStartPoint2);
+                GetEdgeUVExtremes(pOuterEdgeuses[ii], ref eStartPoint1, ref eStartPoint2);
                 if (eEndPoint2.DistanceBetween(eStartPoint1) > surfMaxCoord)
                 {
                     for (int jj = 0; jj < 2; jj++)
@@ -1616,7 +1618,7 @@ namespace Teltazo.SolidsSharp.Construction
             for (int ii = 1; ii < pLoops.Size; ii++)
             {
                 pFace.ComputeLoopOrientation(pLoops[ii], out orient, null, true, out degenerate);
-                if (orient != IwOrientationType.UnknownOrientation)
+                if (orient == IwOrientationType.UnknownOrientation)
                 {
                     pFace.ComputeLoopOrientation(pLoops[ii], out orient, null, false, out degenerate);
                 }
@@ -1841,10 +1843,10 @@ namespace Teltazo.SolidsSharp.Construction
                 int iPrevEdgeusePos = ii == 0 ? pEdgeuses.Size - 1 : ii - 1;
                 IwVector2d eEndPoint1 = new IwVector2d();
                 IwVector2d eEndPoint2 = new IwVector2d();
-                GetEdgeUVExtremes(pEdgeuses[iPrevEdgeusePos], eEndPoint1, eEndPoint2);
+                GetEdgeUVExtremes(pEdgeuses[iPrevEdgeusePos], ref eEndPoint1, ref eEndPoint2);
                 IwVector2d eStartPoint1 = new IwVector2d();
                 IwVector2d eStartPoint2 = new IwVector2d();
-                GetEdgeUVExtremes(pEdgeuses[ii], eStartPoint1, eStartPoint2);
+                GetEdgeUVExtremes(pEdgeuses[ii], ref eStartPoint1, ref eStartPoint2);
                 // Only uv gaps above 1e-10 are checked in 3D. Such a gap is allowed only while its
                 // 3D image stays within d3DTolerance.
                 if (eEndPoint2.DistanceBetween(eStartPoint1) > 0.0000000001)
@@ -1884,8 +1886,8 @@ namespace Teltazo.SolidsSharp.Construction
             }
         }
 
-        public static void GetEdgeUVExtremes(IwEdgeuse pEdgeuse, IwVector2d rStart,
-                                             IwVector2d rEnd)
+        public static void GetEdgeUVExtremes(IwEdgeuse pEdgeuse, ref IwVector2d rStart,
+                                             ref IwVector2d rEnd)
         {
             GetEdgeUVExtremes(pEdgeuse, ref rStart, out double ignored1, ref rEnd, out double ignored2);
         }
