@@ -111,6 +111,8 @@ namespace Teltazo.SolidsSharp.Construction
       this.vectorFieldWeight = vectorFieldWeightArg;
       this.vectorFieldIsNormalSection = vectorFieldIsNormalSectionArg;
       this.vectorFieldUVCurve = vectorFieldUVCurveArg;
+      this.vectorFieldIsoParameter = vectorFieldIsoParam;
+      this.vectorFieldContinuity = vectorFieldContinuityType;
       // positionCurve must be non-null here, since its natural interval is read even when no
       // vector field is given.
       VectorFieldInterval = positionCurve.NaturalInterval;
