@@ -1,5 +1,6 @@
 namespace Teltazo.SolidsSharp.Core;
 
+using System.Globalization;
 using System.Text;
 using Teltazo.SolidsSharp.Brep;
 using Teltazo.SolidsSharp.Core.Persistence;
@@ -343,13 +344,14 @@ public class CFilletGroup : IwAObject
             int lSolverType = (int)_theSet.SolverType;
             int lLawBlendingType = (int)_theSet.LawBlendingType;
 
-            sw.WriteLine(
+            sw.WriteLine(string.Format(
+                CultureInfo.InvariantCulture,
                 "        CrossSectionType={0}, BlendScale={1}, SolverType={2}, LawBlendingType={3}",
                 lCrossSectionType,
                 _theSet.BlendScale,
                 lSolverType,
                 lLawBlendingType
-                );
+                ));
 
             sw.WriteLine(
                 "        Num Radii={0}  Num Parameters={1}",
@@ -359,12 +361,12 @@ public class CFilletGroup : IwAObject
 
             for (int j = 0; j < _theSet.Radii.Size; j++)
             {
-                sw.WriteLine("        R={0}", _theSet.Radii[j]);
+                sw.WriteLine(string.Format(CultureInfo.InvariantCulture, "        R={0}", _theSet.Radii[j]));
             }
 
             for (int j = 0; j < _theSet.Parameters.Size; j++)
             {
-                sw.WriteLine("        P={0}", _theSet.Parameters[j]);
+                sw.WriteLine(string.Format(CultureInfo.InvariantCulture, "        P={0}", _theSet.Parameters[j]));
             }
 
             for (int j = 0; j < _theSet.Targets.Size; j++)
@@ -404,14 +406,15 @@ public class CFilletGroup : IwAObject
 
                 // y and z follow a comma with no '=' before them, which is why ReadFromFile reads
                 // them with readImmediate set.
-                sw.WriteLine(
+                sw.WriteLine(string.Format(
+                    CultureInfo.InvariantCulture,
                     "            SelectionPoint={0},{1},{2}, StartLaw={3}, EndLaw={4}",
                     curTarg.m_selectionPoint.x,
                     curTarg.m_selectionPoint.y,
                     curTarg.m_selectionPoint.z,
                     curTarg.m_startLaw,
                     curTarg.m_endLaw
-                    );
+                    ));
             }
         }
         sw.Close();
@@ -511,7 +514,7 @@ public class CFilletGroup : IwAObject
             lInt = Convert.ToInt32(ReadNextValue(textIn, false));
             curSet.EvaluateFilletsNow = lInt is 1;
             curSet.CrossSectionType = (FilletCrossSectionType)Convert.ToInt32(ReadNextValue(textIn, false));
-            curSet.BlendScale = Convert.ToDouble(ReadNextValue(textIn, false));
+            curSet.BlendScale = Convert.ToDouble(ReadNextValue(textIn, false), CultureInfo.InvariantCulture);
             curSet.SolverType = (FilletShapeType)Convert.ToInt32(ReadNextValue(textIn, false));
             curSet.LawBlendingType = (FilletLawBlending)Convert.ToInt32(ReadNextValue(textIn, false));
 
@@ -521,13 +524,13 @@ public class CFilletGroup : IwAObject
             // Read in Radii and Parameters;
             for (int radNum = 0; radNum < lNumRadii; radNum++)
             {
-                double val = Convert.ToDouble(ReadNextValue(textIn, false));
+                double val = Convert.ToDouble(ReadNextValue(textIn, false), CultureInfo.InvariantCulture);
                 curSet.Radii.Add(val);
             }
 
             for (int paramNum = 0; paramNum < lNumParams; paramNum++)
             {
-                double val = Convert.ToDouble(ReadNextValue(textIn, false));
+                double val = Convert.ToDouble(ReadNextValue(textIn, false), CultureInfo.InvariantCulture);
                 curSet.Parameters.Add(val);
             }
 
@@ -540,11 +543,11 @@ public class CFilletGroup : IwAObject
                 curTarg.m_vertexID = Convert.ToInt32(ReadNextValue(textIn, false));
                 // x follows '=', so it is read normally. y and z are read immediately because only
                 // a comma precedes them.
-                curTarg.m_selectionPoint.x = Convert.ToDouble(ReadNextValue(textIn, false));
-                curTarg.m_selectionPoint.y = Convert.ToDouble(ReadNextValue(textIn, true));
-                curTarg.m_selectionPoint.z = Convert.ToDouble(ReadNextValue(textIn, true));
-                curTarg.m_startLaw = Convert.ToDouble(ReadNextValue(textIn, false));
-                curTarg.m_endLaw = Convert.ToDouble(ReadNextValue(textIn, false));
+                curTarg.m_selectionPoint.x = Convert.ToDouble(ReadNextValue(textIn, false), CultureInfo.InvariantCulture);
+                curTarg.m_selectionPoint.y = Convert.ToDouble(ReadNextValue(textIn, true), CultureInfo.InvariantCulture);
+                curTarg.m_selectionPoint.z = Convert.ToDouble(ReadNextValue(textIn, true), CultureInfo.InvariantCulture);
+                curTarg.m_startLaw = Convert.ToDouble(ReadNextValue(textIn, false), CultureInfo.InvariantCulture);
+                curTarg.m_endLaw = Convert.ToDouble(ReadNextValue(textIn, false), CultureInfo.InvariantCulture);
 
                 curSet.Targets.Add(curTarg);
             }
