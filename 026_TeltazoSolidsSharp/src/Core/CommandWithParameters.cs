@@ -504,7 +504,7 @@ namespace Teltazo.SolidsSharp.Core
                             if (guidsToRemove.DoesContainElement(s.SelectionTagGuid))
                             { 
                                 tagsToRemove.Add(s);
-                                if (sg.SelectionTags.Size == 0)
+                                if (sg.SelectionTags.Size == tagsToRemove.Size)
                                 {
                                     // the last one was removed -- remove the sel group after this loop
                                     selGroupsToRemove.Add(sg);
@@ -1308,32 +1308,31 @@ namespace Teltazo.SolidsSharp.Core
             if (this.ExternalSelection != null)
             {
                 var selListCopy = new ExternalSelectionsList(this.ExternalSelection);
-                // Dictionary.Add throws if the key already exists. A dictionary that already holds
-                // these three keys cannot be saved into again, although the parameter entries
-                // above replace old values.
-                parameterDictionary.Add("ExternalSelection", selListCopy);                
+                // The indexer replaces any value already stored under these three keys, as the
+                // parameter entries above replace old values.
+                parameterDictionary["ExternalSelection"] = selListCopy;                
             }
             else
             {
-                parameterDictionary.Add("ExternalSelection", null);
+                parameterDictionary["ExternalSelection"] = null;
             }
             if (this.ExternalSelection2 != null)
             {
                 var selListCopy = new ExternalSelectionsList(this.ExternalSelection2);
-                parameterDictionary.Add("ExternalSelection2", selListCopy);
+                parameterDictionary["ExternalSelection2"] = selListCopy;
             }
             else
             {
-                parameterDictionary.Add("ExternalSelection2", null);
+                parameterDictionary["ExternalSelection2"] = null;
             }
             if (this.ExternalSelection3 != null)
             {
                 var selListCopy = new ExternalSelectionsList(this.ExternalSelection3);
-                parameterDictionary.Add("ExternalSelection3", selListCopy);
+                parameterDictionary["ExternalSelection3"] = selListCopy;
             }
             else
             {
-                parameterDictionary.Add("ExternalSelection3", null);
+                parameterDictionary["ExternalSelection3"] = null;
             }
          }
 
