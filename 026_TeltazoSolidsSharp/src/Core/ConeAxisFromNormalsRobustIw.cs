@@ -206,6 +206,9 @@ public static class ConeAxisFromNormalsRobustIw
             irlsIters: geometricIrlsIters,
             inlierSigmaMult: inlierSigmaMult);
 
+        if (refineGeometricDirection)
+            geoFit = RefineDirectionWithGeometricCost(samples, geoFit, geometricIrlsIters, inlierSigmaMult);
+
         // Cx is negated here while Cy is not. ComputeAxisPoint receives these signed coordinates.
         var axisPoint = ConeFitPartialIw.ComputeAxisPoint(
             geoFit.Origin,
