@@ -126,6 +126,7 @@ public static class ConeAxisPick
         {
             u = -u;
             K = -K;
+            for (int i = 0; i < N; i++) t[i] = -t[i];
         }
 
         // final cost + inlier frac (Huber cost)
