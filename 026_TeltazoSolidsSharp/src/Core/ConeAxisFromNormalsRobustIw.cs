@@ -209,11 +209,12 @@ public static class ConeAxisFromNormalsRobustIw
         if (refineGeometricDirection)
             geoFit = RefineDirectionWithGeometricCost(samples, geoFit, geometricIrlsIters, inlierSigmaMult);
 
-        // Cx is negated here while Cy is not. ComputeAxisPoint receives these signed coordinates.
+        // Cx and Cy are in the basis of the returned axis, so ComputeAxisPoint receives them as
+        // they are.
         var axisPoint = ConeFitPartialIw.ComputeAxisPoint(
             geoFit.Origin,
             geoFit.Axis,
-            -geoFit.Cx,
+            geoFit.Cx,
             geoFit.Cy);
 
         return new ConePartialFitterIw.FitResult

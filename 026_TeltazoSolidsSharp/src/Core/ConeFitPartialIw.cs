@@ -206,8 +206,18 @@ public static class ConeFitPartialIw
             // with it, so pred = k*h + b is unchanged.
             k = -k;
             axisUnit = -axisUnit;
+            // Re-express the plane coordinates in the basis of the flipped axis.
+            FitterCommon.BuildOrthonormalBasis(axisUnit, out var u2, out var v2);
             for (int i = 0; i < m; i++)
+            {
                 h[i] = -h[i];
+                var q = u * px[i] + v * py[i];
+                px[i] = FitterCommon.Dot(u2, q);
+                py[i] = FitterCommon.Dot(v2, q);
+            }
+            var cq = u * cx + v * cy;
+            cx = FitterCommon.Dot(u2, cq);
+            cy = FitterCommon.Dot(v2, cq);
         }
 
         // Final robust cost and inlier stats
