@@ -292,6 +292,18 @@ namespace Teltazo.SolidsSharp.Core
             {
                 K = -K;
                 axisUnit = -axisUnit;
+                // Re-express the plane coordinates in the basis of the flipped axis.
+                FitterCommon.BuildOrthonormalBasis(axisUnit, out IwVector3d f1, out IwVector3d f2);
+                for (int i = 0; i < n; i++)
+                {
+                    t[i] = -t[i];
+                    IwVector3d q = e1 * x[i] + e2 * y[i];
+                    x[i] = FitterCommon.Dot(f1, q);
+                    y[i] = FitterCommon.Dot(f2, q);
+                }
+                IwVector3d cq = e1 * cx + e2 * cy;
+                cx = FitterCommon.Dot(f1, cq);
+                cy = FitterCommon.Dot(f2, cq);
             }
 
             // Final robust cost + inliers using final scale/thresh from last iteration
@@ -349,8 +361,8 @@ namespace Teltazo.SolidsSharp.Core
 
         private static FitResult ToFitResult(FitResult fit)
         {
-            // The negated offsets are passed so the point is origin - e1*cx - e2*cy.
-            IwVector3d axisPoint = ComputeAxisPoint(fit.Origin, fit.Axis, -fit.Cx, -fit.Cy);
+            // The offsets are passed as solved so the point is origin + e1*cx + e2*cy.
+            IwVector3d axisPoint = ComputeAxisPoint(fit.Origin, fit.Axis, fit.Cx, fit.Cy);
 
             return new FitResult
             {
