@@ -131,7 +131,7 @@ namespace Teltazo.SolidsSharp.Core
             if (m_ePolarBoxState == IwPolarBoxState.Unbounded)
                 return false;                                                       // A polar box with unbounded state is never disjoint.
 
-            IV ConeAxisPerpendicularToBasis0 = crConeVec * m_aBasis0 * crConeVec;   // Remove all components on Basis0, so the entire span to cover is perpendicular to Basis0.
+            IV ConeAxisPerpendicularToBasis0 = m_aBasis0 * crConeVec * m_aBasis0;   // Remove all components on Basis0, so the entire span to cover is perpendicular to Basis0.
             if (ConeAxisPerpendicularToBasis0.LengthSquared() < 1e-24)              // If the cone axis and the Basis0 are parallel, then they intersect somewhere over the entire query cone.
                 return false;
 
@@ -653,6 +653,10 @@ namespace Teltazo.SolidsSharp.Core
             if (m_ePolarBoxState == IwPolarBoxState.Unbounded)
             {
                 return true;
+            }
+            if (crOther.m_ePolarBoxState == IwPolarBoxState.Unbounded)
+            {
+                return false;
             }
             if (m_ePolarBoxState == IwPolarBoxState.SinglePoint && crOther.m_ePolarBoxState == IwPolarBoxState.SinglePoint)
             {
