@@ -69,9 +69,9 @@ public class ImplicitFitSurface : ImplicitSurfaceDefinition
         avgNormal.Unitize();
         IwVector3d start = IwVector3d.Zero;
         IwVector3d other = IwVector3d.Zero;
-        // The axis used for the cross product depends on the largest normal component; ties fall
+        // The axis used for the cross product depends on the smallest normal component; ties fall
         // through to a diagonal vector.
-        if (Math.Abs(avgNormal.z) < Math.Abs(avgNormal.x) && Math.Abs(avgNormal.y) < Math.Abs(avgNormal.x))
+        if (Math.Abs(avgNormal.z) > Math.Abs(avgNormal.x) && Math.Abs(avgNormal.y) > Math.Abs(avgNormal.x))
         {
             other = new IwVector3d(1.0, 0.0, 0.0);
         }

@@ -355,6 +355,21 @@ public sealed class MeshEditingTests(MainWindowSession app)
         Assert.Equal(1, Math.Abs(fit.Axis.Dot(new IwVector3d(-1, 0, 2) / Math.Sqrt(5))), 6);
     }
 
+    [Fact]
+    public void FitSurfaceOfAPlaneMeshFacingXLiesOnThePlane()
+    {
+        // A 20 x 20 grid of 5 x 5 quads on the plane x = 3, so its mean normal is along x.
+        string plane = string.Concat(Enumerable.Range(0, 36).Select(i => FormattableString.Invariant($"v 3 {i % 6 * 4} {i / 6 * 4}\n")))
+            + string.Concat(Enumerable.Range(0, 25).Select(i => i / 5 * 6 + i % 5 + 1).Select(v => $"f {v} {v + 1} {v + 7} {v + 6}\n"));
+
+        var (fit, shown) = app.RunInNewDocument(() => FitAllFaces<ImplicitFitSurface>(plane, UIMeshCommands.CreateFitSurfaceFaceGroupRibbonCmd));
+
+        Assert.Equal(1, shown);
+        Assert.NotNull(fit.ExplicitSurface);
+        Assert.Equal(0, fit.MaximumDistanceToSurface, 6);
+        Assert.Equal(1, Math.Abs(fit.UnboundedNormalAt(new IwVector3d(3, 10, 10)).x), 6);
+    }
+
     /// <summary>
     /// A flat grid's Planar group fitted (its mesh's edit then ended), and its face-group object
     /// alone selected, as picking it in the Scene tree does: with no mesh in edit, Align To X is
