@@ -79,11 +79,20 @@ namespace Teltazo.SolidsSharp.Core
         /// <summary>
         /// Depth-first search for startVariable among the names reachable from variableName. A name
         /// that is missing from the table throws on lookup. A cycle that does not pass through
-        /// startVariable recurses without end, but the outer loop starts a search from each name so
+        /// startVariable is followed only once, and the outer loop starts a search from each name so
         /// the cycle is still reported.
         /// </summary>
         public IwParameterStatus TestVariableForCircular(string variableName, string startVariable)
         {
+            return TestVariableForCircular(variableName, startVariable, new HashSet<string>());
+        }
+
+        private IwParameterStatus TestVariableForCircular(string variableName, string startVariable, HashSet<string> visited)
+        {
+            if (visited.Add(variableName) == false)
+            {
+                return IwParameterStatus.Success;
+            }
             EquationParameter parameter = Equations[variableName];
             if (parameter.ReferencedConstraints != null)
             {
@@ -93,7 +102,7 @@ namespace Teltazo.SolidsSharp.Core
                     {
                         return IwParameterStatus.CircularDependency;
                     }
-                    IwParameterStatus status = TestVariableForCircular(constraintName, startVariable);
+                    IwParameterStatus status = TestVariableForCircular(constraintName, startVariable, visited);
                     if (status != IwParameterStatus.Success)
                     {
                         return status;
@@ -128,7 +137,7 @@ namespace Teltazo.SolidsSharp.Core
             }
         }
         /// <summary>
-        /// Entries read here go straight into the cache and are not added as IwEquation children.
+        /// Entries read here are added as IwEquation children and the cache is cleared.
         /// </summary>
         public override void ReadFromDB(IwDatabaseIO db, Object topObj, Object relationIndicesDictionary, IwTArray<IwAttribute> attributeIndexArray)
         {
@@ -138,7 +147,8 @@ namespace Teltazo.SolidsSharp.Core
             {
                 db.ABReadString(out int strlen, out string key);
                 EquationParameter tempParameter = EquationParameter.ReadFromDB(db);
-                Equations.Add(key, tempParameter);
+                AddChild(new IwEquation(key, tempParameter));
+                m_equations = null;
 
             }
         }
@@ -242,7 +252,7 @@ namespace Teltazo.SolidsSharp.Core
                     IwTArray<string> referenceConstraints = new IwTArray<string>();
                     foreach (var token in tokenizedString)
                     {
-                        if (Equations.ContainsKey(token.TokenString) == true)
+                        if (token.TokenString != null && Equations.ContainsKey(token.TokenString) == true)
                         {
                             referenceConstraints.Add(token.TokenString);
                         }
