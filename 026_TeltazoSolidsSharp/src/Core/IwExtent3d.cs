@@ -836,6 +836,7 @@ namespace Teltazo.SolidsSharp.Core
             // the includeAngle derived here is the included half angle.
             rdConeAngleInRadians = IwMath.ArcSine(sphereRadius / length);
             rConeVector = vdiff;
+            rConeVector.Unitize();
 
         }
 
