@@ -41,7 +41,7 @@ namespace Teltazo.SolidsSharp.Core
 			{
 				double value = crVectorToClamp[i];
 				IwExtent1d iwExtent1d;
-				// Dimensions from 10 on reuse the extent ten places earlier.
+				// Dimensions from 10 on also use their own extent.
 				if (i < 10)
 				{
 					iwExtent1d = this.m_pExtents[i];
@@ -52,7 +52,7 @@ namespace Teltazo.SolidsSharp.Core
 					{
 						IwAssert.Message(Decryptor.Decrypt("\u202c⁪⁫⁪⁭‬⁬⁲‬‬⁭⁩ऺ", 2093, 1608000998));
 					}
-					iwExtent1d = this.m_pExtents[i - 10];
+					iwExtent1d = this.m_pExtents[i];
 				}
 				// Periodic dimensions are skipped, so their output entries are left as the caller
 				// provided them.
