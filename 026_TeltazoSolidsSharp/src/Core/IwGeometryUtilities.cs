@@ -327,8 +327,8 @@ namespace Teltazo.SolidsSharp.Core {
                     bool bInsert = false;
                     double dKnotInterval = rKnotVector[i + 1] - rKnotVector[i];
                     // Zero-length intervals (repeated knots) are left alone and are never compared
-                    // as the current interval. As a neighbour they give an infinite ratio, which
-                    // forces a split.
+                    // as the current interval. As a neighbour they are skipped as well, so they
+                    // never force a split.
                     if (dKnotInterval < 1.0e-12) {
                         continue;
                     }
@@ -338,14 +338,14 @@ namespace Teltazo.SolidsSharp.Core {
                         // An interval more than dMaximumDeltaFactor times a neighbour is halved.
                         // Equal neighbours have ratio 1, so the loop only settles when the factor
                         // exceeds 1.
-                        if (dKnotInterval / dForeInterval > dMaximumDeltaFactor) {
+                        if (dForeInterval >= 1.0e-12 && dKnotInterval / dForeInterval > dMaximumDeltaFactor) {
                             bInsert = true;
                         }
                     }
 
                     if (i < rKnotVector.Size - 2) {
                         double dAftInterval = rKnotVector[i + 2] - rKnotVector[i + 1];
-                        if (dKnotInterval / dAftInterval > dMaximumDeltaFactor) {
+                        if (dAftInterval >= 1.0e-12 && dKnotInterval / dAftInterval > dMaximumDeltaFactor) {
                             bInsert = true;
                         }
                     }
@@ -2062,14 +2062,14 @@ namespace Teltazo.SolidsSharp.Core {
 
                 placement.SetCanonical(crCircleCenter, new IwVector3d(1.0, 0.0, 0.0), new IwVector3d(0.0, 1.0, 0.0));
                 placement.RotateAboutAxisDegrees(IwMath.RadiansToDegrees(angle), crCircleNormal);
-                IwVector3d firstPoint = placement.TransformPoint(eyeDirection);
+                IwVector3d firstPoint = placement.TransformVector(eyeDirection);
 
                 placement.SetCanonical(crCircleCenter, new IwVector3d(1.0, 0.0, 0.0), new IwVector3d(0.0, 1.0, 0.0));
                 placement.RotateAboutAxisDegrees(IwMath.RadiansToDegrees(-angle), crCircleNormal);
-                IwVector3d secondPoint = placement.TransformPoint(eyeDirection);
+                IwVector3d secondPoint = placement.TransformVector(eyeDirection);
                 rbFoundPoints = true;
-                rSilPoint1 =  firstPoint * dCircleRadius;
-                rSilPoint2 = secondPoint * dCircleRadius;
+                rSilPoint1 = crCircleCenter + firstPoint * dCircleRadius;
+                rSilPoint2 = crCircleCenter + secondPoint * dCircleRadius;
                 return;
             }
 
@@ -2221,6 +2221,11 @@ namespace Teltazo.SolidsSharp.Core {
             }
 
             if (distance > dCircle1Radius + dCircle2Radius + d2dTolerance) {
+                rlNumIntersections = 0;
+                return;
+            }
+
+            if (Math.Abs(dCircle1Radius - dCircle2Radius) > distance + d2dTolerance) {
                 rlNumIntersections = 0;
                 return;
             }
@@ -2683,11 +2688,11 @@ namespace Teltazo.SolidsSharp.Core {
                 if (IsPointOnEllipse(crPointAtParam, rOrigin, dTolerance, dRadiusX, dRadiusY)) {
                     rlNumIntersections = 1;
                     adLineIntersectParams[0] = planeParam;
+                    return;
                 }
             }
 
-            // Near-circular ellipses go to the circle routine, which overwrites any plane-crossing
-            // hit found above.
+            // Near-circular ellipses go to the circle routine.
             if (Math.Abs(dRadiusX - dRadiusY) / dRadiusX < 1e-5) {
                 IwVector3d circleCenter = rOrigin.Origin;
                 IwVector3d circleNormal = rOrigin.ZAxis;
@@ -2814,6 +2819,7 @@ namespace Teltazo.SolidsSharp.Core {
                 if (IsPointOnEllipse(crLinePt + crLineVec * dlinePlaneParam, rOrigin, d2dTolerance, dCircleRadius, dCircleRadius)) {
                     rlNumIntersections = 1;
                     adLineIntersectParams[0] = dlinePlaneParam;
+                    return IwStatus.Success;
                 }
             }
 
@@ -2964,8 +2970,8 @@ namespace Teltazo.SolidsSharp.Core {
                 yFactor = -1;
             }
 
-            // xFactor × widthInX is always |widthInX|, so the far corner lies along +X and +Y.
-            IwVector3d farthestPoint = placement.Origin + xFactor * widthInX * placement.XAxis + yFactor * heightInY * placement.YAxis;
+            // The far corner lies widthInX along X and heightInY along Y, on the side the signs pick.
+            IwVector3d farthestPoint = placement.Origin + widthInX * placement.XAxis + heightInY * placement.YAxis;
 
             IwVector3d[] planePoints = new IwVector3d[] { placement.Origin, placement.Origin, farthestPoint, farthestPoint };
             // Inward normals of the four side planes.
@@ -2976,8 +2982,8 @@ namespace Teltazo.SolidsSharp.Core {
 
             /// Ok.  No intersection with the halfspace.  
             /// The lighline will go along one of the 4 sides of the box.
-            IwVector3d[] firstPoints = new IwVector3d[] { placement.Origin, placement.Origin + xFactor * widthInX * placement.XAxis, 
-                                                          placement.Origin + yFactor * heightInY * placement.YAxis, farthestPoint };
+            IwVector3d[] firstPoints = new IwVector3d[] { placement.Origin, placement.Origin + widthInX * placement.XAxis, 
+                                                          placement.Origin + heightInY * placement.YAxis, farthestPoint };
             // With no hit, the nearest of the four vertical edge lines along Z gives the
             // parameter.
             IwVector3d[] lineVectors = new IwVector3d[] { placement.ZAxis, placement.ZAxis, placement.ZAxis, placement.ZAxis };
