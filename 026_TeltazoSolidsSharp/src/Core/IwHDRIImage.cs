@@ -600,6 +600,7 @@ namespace Teltazo.SolidsSharp.Core
             else
             {
                 downSampledImage = new IwHDRIImage(this);
+                downSampledImage.Initialize();
             }
             // The blur radius is fixed at 5 pixels of the downsampled image, so a larger
             // DiffuseSpread widens the blur relative to the source.
@@ -707,7 +708,7 @@ namespace Teltazo.SolidsSharp.Core
             if (angle < 0)
                 angle = 360 + angle;
             pixel = angle / 360.0;
-            int scalineNum = (int)((scanline) * NumberOfScanlines);
+            int scalineNum = Math.Min((int)((scanline) * NumberOfScanlines), NumberOfScanlines - 1);
             int pixelNum = (int)((pixel) * WidthOfScanLine);
 
             var temp = GetFullColorPixel(pixelNum, scalineNum);
