@@ -33,14 +33,14 @@ namespace Teltazo.SolidsSharp.Core
                 if (count > numberOfBytes)
                     return false;
                 } while (count != numberOfBytes);
-            // The bytes are taken as planar, not interleaved: all R bytes come first, then all G,
-            // then B, then E. With 3 pixels, pixel 1 takes bytes 1, 4, 7 and 10.
+            // The bytes are taken as interleaved: each pixel's R, G, B and E bytes lie together.
+            // Pixel 1 takes bytes 4, 5, 6 and 7.
             for (int i = 0; i < numberOfPixels; i++)
                 {
-                rgbe[i + startIndex].x = Convert.ToInt32(array[i]);
-                rgbe[i + startIndex].y = Convert.ToInt32(array[i + numberOfPixels]);
-                rgbe[i + startIndex].z = Convert.ToInt32(array[i + (2 * numberOfPixels)]);
-                rgbe[i + startIndex].w = Convert.ToInt32(array[i + (3 * numberOfPixels)]);
+                rgbe[i + startIndex].x = Convert.ToInt32(array[4 * i]);
+                rgbe[i + startIndex].y = Convert.ToInt32(array[4 * i + 1]);
+                rgbe[i + startIndex].z = Convert.ToInt32(array[4 * i + 2]);
+                rgbe[i + startIndex].w = Convert.ToInt32(array[4 * i + 3]);
                 }
             return true;
             }
