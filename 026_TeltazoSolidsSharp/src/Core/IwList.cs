@@ -866,9 +866,9 @@ namespace Teltazo.SolidsSharp.Core
                     IwListNode pCurrent = m_pListHead;
                     do
                     {
-                        // Only ListOwner and the count are updated here; previous links are left
-                        // as they are.
+                        // ListOwner, the next node's previous link and the count are updated here.
                         pCurrent.ListOwner = this;
+                        pCurrent.NextListNode.PreviousListNode = pCurrent;
                         pCurrent = pCurrent.NextListNode;
                         m_lListCount++;
 
