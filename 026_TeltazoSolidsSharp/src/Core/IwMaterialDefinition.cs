@@ -379,9 +379,9 @@ namespace Teltazo.SolidsSharp.Core
 				tempString.AppendFormat("d {0} \r\n", TransparencyFactor.Value);
 			if (SpecularExponent.HasValue)
 				tempString.AppendFormat("Ns {0} \r\n", SpecularExponent.Value);
-			// Sharpness is written under the "Kd" key, the same key as the diffuse colour.
+			// Sharpness is written under its own "sharpness" key.
 			if (Sharpness.HasValue)
-				tempString.AppendFormat("Kd {0} \r\n", Sharpness.Value);
+				tempString.AppendFormat("sharpness {0} \r\n", Sharpness.Value);
 			if (IndexOfRefraction.HasValue)
 				tempString.AppendFormat("Ni {0} \r\n", IndexOfRefraction.Value);
 			if (AmbientTexture != null)
@@ -398,10 +398,9 @@ namespace Teltazo.SolidsSharp.Core
 				tempString.AppendFormat("decal {0} \r\n", StencilDecalTexture);
 			if (DisplacementTexture != null)
 				tempString.AppendFormat("disp {0} \r\n", DisplacementTexture);
-			// The bump texture is written under the "d" key, the same key as the transparency
-			// factor.
+			// The bump texture is written under the "bump" key.
 			if (BumpTexture != null)
-				tempString.AppendFormat("d {0} \r\n", BumpTexture);
+				tempString.AppendFormat("bump {0} \r\n", BumpTexture);
 			return tempString.ToString();
 			}
 		}
