@@ -77,9 +77,9 @@ namespace Teltazo.SolidsSharp.Core
             // match wins.
             foreach(GraphNode colorContainerChild in existingMaterials.Children)
             {
-                if (colorContainerChild.Name != null && colorContainerChild.Name.ToLower() == colorName.ToLower())
+                if (colorContainerChild.Name != null && colorContainerChild.Name.ToLower() == colorName.ToLower() && colorContainerChild is IwMaterial)
                 {
-                    // A matching node that is not an IwMaterial becomes a null input.
+                    // A matching node that is not an IwMaterial is not linked; its children are searched instead.
                     this.BaseMaterial = colorContainerChild as IwMaterial;
                     break;
                 }
@@ -87,7 +87,7 @@ namespace Teltazo.SolidsSharp.Core
                 {
                     foreach (GraphNode materialChild in colorContainerChild.Children)
                     {
-                        if (materialChild.Name != null && materialChild.Name.ToLower() == colorName.ToLower())
+                        if (materialChild.Name != null && materialChild.Name.ToLower() == colorName.ToLower() && materialChild is IwMaterial)
                         {
                             this.BaseMaterial = materialChild as IwMaterial;
                             // This break leaves only the inner loop, so the outer search goes on
@@ -130,8 +130,8 @@ namespace Teltazo.SolidsSharp.Core
 
         public override string ToString()
         {
-            // Throws when there is no base material.
-            if(this.BaseMaterial.MaterialDef.DiffuseColor != null)
+            // Only the name is shown when there is no base material.
+            if(this.BaseMaterial != null && this.BaseMaterial.MaterialDef.DiffuseColor != null)
                 return "MaterialInstance " + Name + this.BaseMaterial.MaterialDef.DiffuseColor.Value.ToString();
             else
                 return "MaterialInstance " + Name;
