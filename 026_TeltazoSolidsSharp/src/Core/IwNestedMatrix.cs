@@ -229,13 +229,17 @@ namespace Teltazo.SolidsSharp.Core
                 for (Int32 col = 0; col < cols; col++)
                 {
                   Int32 col1 = col/a.m_lNestColumns;
-                  // Only positions where both a and b have allocated blocks are written; elsewhere
-                  // result keeps its previous values.
-                  if ((a.m_ppdM[row1,col1] != null) && (b.m_ppdM[row1,col1] != null))
+                  // Positions where a or b has an allocated block get the difference; elsewhere
+                  // zero is written, which never allocates a block in result.
+                  if ((a.m_ppdM[row1,col1] != null) || (b.m_ppdM[row1,col1] != null))
                   {
                     double temp1 = a[row,col];
                     double temp2 = b[row,col];
                     result[row,col] = temp1 - temp2;
+                  }
+                  else
+                  {
+                    result[row,col] = 0.0;
                   }
                 }            
             }
@@ -263,13 +267,16 @@ namespace Teltazo.SolidsSharp.Core
               for (int col = 0; col < cols; col++)
               {
                 Int32 col1 = col/a.m_lNestColumns;
-                // A position is summed when either operand has a block there. A zero sum is not
-                // stored, so a nonzero value already in result at that position stays.
+                // A position is summed when either operand has a block there, and zero is written
+                // elsewhere. A zero is also stored, which never allocates a missing block in result.
                 if ((a.m_ppdM[row1,col1] != null) || (b.m_ppdM[row1,col1] != null))
                 {
                   double temp = (a[row,col] + b[row,col]);
-                  if (temp != 0)
-                    result[row,col] = temp;
+                  result[row,col] = temp;
+                }
+                else
+                {
+                  result[row,col] = 0.0;
                 }
 
               }      
@@ -293,11 +300,15 @@ namespace Teltazo.SolidsSharp.Core
                 for (Int32 col = 0; col < cols; col++)
                 {
                   Int32 col1 = col/input.m_lNestColumns;
-                  // Positions in missing input blocks are skipped, so result keeps its previous
-                  // values there instead of becoming zero.
+                  // Positions in missing input blocks are written as zero, which never allocates
+                  // a block in result.
                   if (input.m_ppdM[row1,col1] != null)
                   {
                     result[row, col] = dScale * input[row, col];
+                  }
+                  else
+                  {
+                    result[row, col] = 0.0;
                   }
                 }
             }
