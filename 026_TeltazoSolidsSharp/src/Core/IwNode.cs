@@ -959,14 +959,16 @@ namespace Teltazo.SolidsSharp.Core
             if (child == null) return;
             if (Children != null)
             {
-                // If the child is missing, index is still passed to RemoveAt after the assert.
+                // If the child is missing, the assert fires and nothing is removed.
                 if (!Children.FindElement(child, out int index))
                 {
                     IwAssert.Fails(); // Child not in list?
                 }
-
-                m_children.RemoveAt(index);
-                child.Parent = null;
+                else
+                {
+                    m_children.RemoveAt(index);
+                    child.Parent = null;
+                }
             }
 
             //Even if we do not find it we may need to notify the container
