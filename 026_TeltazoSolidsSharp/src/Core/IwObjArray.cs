@@ -160,8 +160,8 @@ namespace Teltazo.SolidsSharp.Core
         }
         /// <summary>
         /// The dictionary is rebuilt only when its Count differs from Size. One with the same count
-        /// but other contents is used as is. Rebuilding throws if the array holds a duplicate or
-        /// null entry.
+        /// but other contents is used as is. Rebuilding skips null entries and keeps the first
+        /// index of a duplicate entry.
         /// </summary>
         public bool DoesContainElement(IwAObject testElement, Dictionary<IwAObject, int> usedElements)
         {
@@ -171,7 +171,7 @@ namespace Teltazo.SolidsSharp.Core
                 usedElements.Clear();
                 for (int i = 0; i < Size; ++i)
                 {
-                    usedElements.Add(this[i], i);
+                    if (this[i] != null && !usedElements.ContainsKey(this[i])) usedElements.Add(this[i], i);
                 }
             }
 

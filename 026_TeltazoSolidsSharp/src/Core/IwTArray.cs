@@ -463,7 +463,8 @@ namespace Teltazo.SolidsSharp.Core
 
         /// <summary>
         /// Looks the element up in usedElements (element to index), which is rebuilt from the
-        /// array only when its Count differs from Size; rebuilding throws on a repeated element.
+        /// array only when its Count differs from Size; rebuilding skips null elements and keeps the
+        /// first index of a repeated element.
         /// </summary>
         public bool DoesContainElement(T testElement, Dictionary<T, int> usedElements)
         {
@@ -472,7 +473,7 @@ namespace Teltazo.SolidsSharp.Core
                 usedElements.Clear();
                 for (int i = 0; i < m_lSize; i++)
                 {
-                    usedElements.Add(m_pData[i], i);
+                    if (m_pData[i] != null && !usedElements.ContainsKey(m_pData[i])) usedElements.Add(m_pData[i], i);
                 }
             }
             return usedElements.ContainsKey(testElement);
