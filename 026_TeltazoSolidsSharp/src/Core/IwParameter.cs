@@ -132,7 +132,7 @@ namespace Teltazo.SolidsSharp.Core
                 db.ABWriteStringNatural(UnderlyingType.AssemblyQualifiedName);
                 db.WriteInt((int)base.Value);
             }
-            else if (db.SchemaRegistry != null)
+            else
             {
                 throw new NotSupportedException($"No schema parameter codec for {UnderlyingType}.");
             }
