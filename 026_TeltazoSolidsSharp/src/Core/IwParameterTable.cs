@@ -60,23 +60,30 @@ namespace Teltazo.SolidsSharp.Core
         /// <returns> @link IwParameterStatus </returns>
         public IwParameterStatus TestVariableForCircular(string variableName, string startVariable)
         {
+            return TestVariableForCircular(variableName, startVariable, new HashSet<string>());
+        }
+
+        private IwParameterStatus TestVariableForCircular(string variableName, string startVariable, HashSet<string> path)
+        {
             // Throws KeyNotFoundException if the name is missing; only names present in the table
             // are kept in ReferencedConstraints.
             EquationParameter param = Parameters[variableName];
 
             if (param.ReferencedConstraints != null)
             {
-                // Only the start name is looked for, so a cycle that does not include
-                // startVariable recurses without end.
+                // Names on the current chain are tracked, so a cycle that does not include
+                // startVariable is also reported.
+                path.Add(variableName);
                 foreach (string curParamName in param.ReferencedConstraints)
                 {
-                    if (curParamName == startVariable)
+                    if (curParamName == startVariable || path.Contains(curParamName))
                         return IwParameterStatus.CircularDependency; // Found circular reference.
 
-                    IwParameterStatus status = TestVariableForCircular(curParamName, startVariable);
+                    IwParameterStatus status = TestVariableForCircular(curParamName, startVariable, path);
                     if (status != IwParameterStatus.Success)
                         return status;
                 }
+                path.Remove(variableName);
             }
 
             return IwParameterStatus.Success;
