@@ -44,7 +44,7 @@ namespace Teltazo.SolidsSharp.Core
 
 
         /// <summary>
-        /// Computes pre * P * post for each coordinate separately: pre is 1 x n, the grid is m x n,
+        /// Computes pre * P * post for each coordinate separately: pre is 1 x m, the grid is m x n,
         /// post is n x 1, giving one point.
         /// </summary>
         public IwVector3d PrePostMultiply(IwMatrix crPre, IwMatrix crPost)
@@ -52,19 +52,19 @@ namespace Teltazo.SolidsSharp.Core
 
           // IwMatrices row and col
 
-          IwAssert.IsTrue(crPre.NumberRows == 1 && crPre.NumberColumns == m_pMatrixX.NumberColumns);
+          IwAssert.IsTrue(crPre.NumberRows == 1 && crPre.NumberColumns == m_pMatrixX.NumberRows);
 
-          // Asserting that pre has as many columns as the grid matches its row count only for a
-          // square grid, since pre times a grid with m rows needs m columns.
+          // Pre must have as many columns as the grid has rows, since pre times a grid with m
+          // rows needs m columns.
           IwAssert.IsTrue(crPost.NumberRows == m_pMatrixX.NumberColumns && crPost.NumberColumns == 1);
 
           // Multiply it out, component wise
 
 
-          IwMatrix MatrixTempX = new IwMatrix(1, crPre.NumberColumns);
+          IwMatrix MatrixTempX = new IwMatrix(1, m_pMatrixX.NumberColumns);
           // Temporaries are 1 x n because pre (1 x m) times grid (m x n) has n columns.
-          IwMatrix MatrixTempY = new IwMatrix(1, crPre.NumberColumns);
-          IwMatrix MatrixTempZ = new IwMatrix(1, crPre.NumberColumns);
+          IwMatrix MatrixTempY = new IwMatrix(1, m_pMatrixX.NumberColumns);
+          IwMatrix MatrixTempZ = new IwMatrix(1, m_pMatrixX.NumberColumns);
 
 
           crPre.Multiply(m_pMatrixX, MatrixTempX);
