@@ -111,12 +111,12 @@ namespace Teltazo.SolidsSharp.Core
             this.m_aBasis0 = rBasis1;
             this.m_aBasis1 = rBasis2;
             this.m_aBasis2 = rBasis3;
-            // The basis counts as orthogonal only when 0·1 and 1·2 are near zero; 0·2 is not
-            // checked. That flag selects the fast corner path in CalcCorners.
+            // The basis counts as orthogonal only when 0·1, 1·2 and 0·2 are all near zero.
+            // That flag selects the fast corner path in CalcCorners.
             this.m_bOrthogonalBasis = false;
             if (Math.Abs(this.m_aBasis0.Dot(this.m_aBasis1)) < 1E-12)
             {
-                if (Math.Abs(this.m_aBasis1.Dot(this.m_aBasis2)) < 1E-12)
+                if (Math.Abs(this.m_aBasis1.Dot(this.m_aBasis2)) < 1E-12 && Math.Abs(this.m_aBasis0.Dot(this.m_aBasis2)) < 1E-12)
                     this.m_bOrthogonalBasis = true;
             }
         }
