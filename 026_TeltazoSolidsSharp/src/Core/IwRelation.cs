@@ -136,7 +136,7 @@ namespace Teltazo.SolidsSharp.Core
 							set.Add(pSecond);
 						}
 					}
-					else
+					else if (!Object.Equals(o, pSecond))
 					{
 						// A single stored value is promoted to a HashSet when a second partner
 						// arrives. The key is removed first because Dictionary.Add throws on an
@@ -168,7 +168,7 @@ namespace Teltazo.SolidsSharp.Core
 							set.Add (pFirst);
 						}
 					}
-					else
+					else if (!Object.Equals(o, pFirst))
 					{
 						bool bResult = m_vSecondToFirst.Remove(pSecond);
 						HashSet<TYPE1> set = new HashSet<TYPE1>();
