@@ -38,7 +38,7 @@ namespace Teltazo.SolidsSharp.Core
         public IwTree(IwVector3d crPoint, double dPointSize, TYPE pObj)
         {
             IwTreeNode<TYPE> pNewNode = new IwTreeNode<TYPE>();
-            pNewNode.m_eAuxDataType = IwAuxDataType.None;
+            pNewNode.m_eAuxDataType = IwAuxDataType.ObjectList;
             pNewNode.m_pTree = this;
             pNewNode.m_pChild1 = pNewNode.m_pChild2 = null;
             pNewNode.m_pParent = null;
