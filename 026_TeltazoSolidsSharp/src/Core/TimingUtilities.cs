@@ -338,9 +338,6 @@ namespace Teltazo.SolidsSharp.Core
         {
             get
             {
-                // The scale is computed before any rescaling of W below, so for W > 1 it is NaN.
-                // The comparison with Epsilon is then false and the axis comes out as NaN.
-                double scale = Math.Sqrt(1 - W * W);
                 IwVector3d axis = IwVector3d.Zero;
                 if (W > 1.0)
                 {
@@ -349,6 +346,8 @@ namespace Teltazo.SolidsSharp.Core
                     Z /= W;
                     W = 1;
                 }
+                // The scale is computed after W is rescaled, so it stays within the domain of Sqrt.
+                double scale = Math.Sqrt(1 - W * W);
                 double tmpAng = Math.Acos(W);
                 const double Epsilon = 0.00001;
                 // Near a zero rotation sin(a/2) tends to zero, so the raw X, Y and Z are returned
@@ -683,11 +682,10 @@ namespace Teltazo.SolidsSharp.Core
         public static Matrix PerspectiveFovRH(double fov, double aspect, double znear, double zfar)
         {
             Matrix output = Matrix.Identity;
-            // This uses the arctangent of half the field of view, not its cotangent. M11 scales it
-            // by aspect rather than dividing by it.
-            double cot = Math.Atan(fov / 2.0);
+            // This uses the cotangent of half the field of view. M11 divides it by aspect.
+            double cot = 1.0 / Math.Tan(fov / 2.0);
 
-            double sx = aspect * cot;
+            double sx = cot / aspect;
 
             output.M11 = sx;
             output.M22 = cot;
@@ -696,6 +694,7 @@ namespace Teltazo.SolidsSharp.Core
             output.M33 = zfar / (znear - zfar);
             output.M43 = (znear * zfar) / (znear - zfar);
             output.M34 = -1.0;
+            output.M44 = 0.0;
 
             return output;
         }

@@ -26,6 +26,33 @@ namespace Teltazo.Tests.App;
 [Collection("Main window")]
 public sealed class ViewportTests(MainWindowSession app)
 {
+    /// <summary>
+    /// The perspective the viewport hands the renderer (Viewport.SetupMatrices): a point seen at
+    /// half the view angle above the view axis lies on the top edge of the frame, and one at the
+    /// same depth, aspect ratio times as far to the side, on its right edge.
+    /// </summary>
+    [Fact]
+    public void PerspectiveProjectionPutsThePointsAtHalfTheViewAngleOnTheFramesEdges()
+    {
+        var (x, y) = app.Run(() =>
+        {
+            Camera camera = Global.ActiveViewport.Camera;
+            bool wasPerspective = camera.IsPerspectiveProjection;
+            camera.IsPerspectiveProjection = true;
+            Teltazo.SolidsSharp.Core.Matrix projection = camera.GetProjectionTransform();
+            camera.IsPerspectiveProjection = wasPerspective;
+            double depth = 0.5 * (camera.CameraDefinition.ClipPlanes.Min + camera.CameraDefinition.ClipPlanes.Max);
+            double up = depth * System.Math.Tan(IwMath.DegreesToRadians(camera.ViewAngle) / 2.0);
+            IwVector4d top = projection.TransformCoordinateHomogeneous(new IwVector3d(0.0, up, -depth));
+            IwVector4d right = projection.TransformCoordinateHomogeneous(new IwVector3d(up * camera.CameraDefinition.AspectRatio, 0.0, -depth));
+            // TransformCoordinateHomogeneous gives the reciprocal of w.
+            return (right.x * right.w, top.y * top.w);
+        });
+
+        Assert.Equal(1.0, x, 6);
+        Assert.Equal(1.0, y, 6);
+    }
+
     [Fact]
     public void BoxPlacedByPressDragAndReleaseInTheViewportExportsAndRenders()
     {
