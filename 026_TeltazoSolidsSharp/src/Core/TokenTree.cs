@@ -15,9 +15,9 @@ namespace Teltazo.SolidsSharp.Core
         public IwEquationTable LowerParameterTable { get; set; }
         public TokenTree(IwEquationTable upperTable, IwEquationTable lowerTable, string expression)
         {
-            // A leading minus becomes "0-...", so "-5" evaluates as 0 - 5. A unary minus anywhere
-            // else is rejected later as operand misplacement. An empty expression throws here on
-            // the index.
+            // A leading minus becomes "0-...", so "-5" evaluates as 0 - 5; so does a minus right
+            // after the "=" of an assignment. A unary minus anywhere else is rejected later as
+            // operand misplacement. An empty expression throws here on the index.
             if (expression[0] == '-')
             {
                 expression = "0" + expression;
@@ -36,6 +36,10 @@ namespace Teltazo.SolidsSharp.Core
                     IsEqualOperator = true;
                     tokens.RemoveFirst();   //  Remove the left operand.
                     tokens.RemoveFirst();   //  Remove the equals operator.
+                    if (tokens.Size > 0 && tokens.FirstElement.ThisTokenType == TokenType.Operator && tokens.FirstElement.TokenString == "-")
+                    {
+                        tokens.InsertAt(0, IwEquationEvaluator.TokenizeString("0").FirstElement);
+                    }
                 }
             }
             // This throws when the string held only "name =" because no tokens remain.
@@ -308,16 +312,26 @@ namespace Teltazo.SolidsSharp.Core
                     {
                         return TokenStringStatus.MismatchedParenthesis;
                     }
-                    // The new subnode is never restructured by this call. Its own parenthesised
-                    // tokens and operators stay flat unless it was built with exactly three
-                    // children.
+                    // The new subnode is restructured here, so its own parenthesised tokens and
+                    // operators are grouped before this node is combined.
                     TokenNode tokenNode = new TokenNode(this, subList);
+                    TokenStringStatus subStatus = tokenNode.TurnIntoTree();
+                    if (subStatus != TokenStringStatus.ValidTokenString)
+                    {
+                        return subStatus;
+                    }
                     Children.Add(tokenNode);
                 }
                 else
                 {
                     Children.Add(child);
                 }
+            }
+            if (Children.Size == 1 && Children.FirstElement.LeafToken == null)
+            {
+                IwTArray<TokenNode> groupChildren = Children.FirstElement.Children;
+                Children.ReSet();
+                Children.Append(groupChildren);
             }
             bool combineTestFinished = false;
             // Combination stops once three nodes remain, so a lone "a*b" or "a+b" is never wrapped
@@ -428,9 +442,9 @@ namespace Teltazo.SolidsSharp.Core
                         }
                         else if (testNode.LeafToken.ThisTokenType == TokenType.Number)
                         {
-                            // double.Parse uses the current culture, so the meaning of "." can
-                            // depend on locale.
-                            testNode.NodeValue = double.Parse(testNode.LeafToken.TokenString);
+                            // double.Parse uses the invariant culture, so "." is always the
+                            // decimal separator.
+                            testNode.NodeValue = double.Parse(testNode.LeafToken.TokenString, System.Globalization.CultureInfo.InvariantCulture);
                         }
                     }
                 }
