@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Teltazo.SolidsSharp.BrepOperations;
 
 namespace Teltazo.SolidsSharp.Core
@@ -19,8 +20,8 @@ namespace Teltazo.SolidsSharp.Core
 			Console.WriteLine("GenerateTaskXML 2");
             optionsXML += GenerateAttribute("SewTrimSurface", fti.sewTrimSurface);
             optionsXML += GenerateAttribute("SingleBrep", fti.singleBrep);
-            // double.ToString uses the current culture, so a comma decimal separator can appear in
-            // the XML.
+            // double.ToString uses the invariant culture, so the decimal separator in the XML is
+            // always a period.
             optionsXML += GenerateAttribute("ToleranceScale", fti.toleranceScale);
             optionsXML += GenerateAttribute("Units", fti.units);
             optionsXML += GenerateAttribute("OrientSurfaces", fti.orientSurfaces);
@@ -61,11 +62,11 @@ namespace Teltazo.SolidsSharp.Core
 
 		public static string GenerateAttribute(string k, double d)
 		{
-			return k + "=\"" + d.ToString() + "\" ";
+			return k + "=\"" + d.ToString(CultureInfo.InvariantCulture) + "\" ";
 		}
 		public static string GenerateAttribute(string k, float f)
 		{
-			return k + "=\"" + f.ToString() + "\" ";
+			return k + "=\"" + f.ToString(CultureInfo.InvariantCulture) + "\" ";
 		}
 	}
 }
