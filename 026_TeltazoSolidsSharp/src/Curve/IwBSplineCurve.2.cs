@@ -135,8 +135,8 @@ namespace Teltazo.SolidsSharp.Curve
                 {
                     // With A zero the roles of x and y swap: the vertex is at y = -E/(2C) and the
                     // parabola opens along x, so only a half turn is needed when nf is negative.
-                    dKox = -E / C / 2.0; // x coordinate for parabola vertex
-                    dKoy = E * E / C / D / 4.0 - F / D; // y coordinate for parabola vertex
+                    dKox = E * E / C / D / 4.0 - F / D; // x coordinate for parabola vertex
+                    dKoy = -E / C / 2.0; // y coordinate for parabola vertex
                     nf = -D / C / 4.0; // 4*p for parabola
 
                     if (nf < 0)
