@@ -1004,7 +1004,7 @@ namespace Teltazo.SolidsSharp.Curve
 			{
 				lDegree = 2;
 			}
-			CreateInterpolatingCurve(eParametrization, 3, lDegree, crPoints, null, iwTArray, null, false, out rpNewCurve);
+			CreateInterpolatingCurve(eParametrization, 3, lDegree, crPoints, cpOptParams, iwTArray, null, false, out rpNewCurve);
 			// For a closed curve without given tangents, the second and second-to-last control
 			// points are projected onto a shared line through the averaged end point along the
 			// averaged end tangent. This makes the end tangents collinear, giving tangent
