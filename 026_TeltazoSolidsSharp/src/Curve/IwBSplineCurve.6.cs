@@ -132,11 +132,12 @@ namespace Teltazo.SolidsSharp.Curve
 
                 // Rotate the endpoint so Second is vertical
                 IwVector3d lAxis = lVector * lNormTangent;
-                // A leg that is already parallel to the tangent needs no rotation. In that case
-                // the type-3 length adjustment is skipped as well, because of this early return.
+                // A leg parallel or antiparallel to the tangent gives a near-zero axis. In that
+                // case any unit vector orthogonal to the tangent is used as the axis.
                 if (lAxis.LengthSquared() < 0.000000000000000000000001)
                 {
-                    return;
+                    IwVector3d ignoredV1, ignoredV2;
+                    lNormTangent.MakeUnitOrthoVectors(null, out lAxis, out ignoredV1, out ignoredV2);
                 }
 
                 lAxis.Unitize();
@@ -920,7 +921,7 @@ namespace Teltazo.SolidsSharp.Curve
             }
             if (eEndKnotForm == IwEndKnotFormType.UnClamppedKnots)
             {
-                pKnots[lNumKnots - 1] = cadKnots[lNumKnots - 1];
+                pKnots[lNumKnots + 1] = cadKnots[lNumKnots - 1];
             }
 
             // Get control vertices
