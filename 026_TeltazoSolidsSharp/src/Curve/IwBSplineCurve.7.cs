@@ -865,9 +865,12 @@ namespace Teltazo.SolidsSharp.Curve {
                                 IwAssert.Fails();
                             }
                         }
-                        // The parameters are sorted before the reversal check below, so that check
-                        // can only fire on values that compare as decreasing.
-                        IwGeometryUtilities.BubbleSortDoubleArray(raParameters);
+                        // The parameters are sorted only on the second pass, so the reversal check
+                        // below sees them in cross-curve order on the first pass.
+                        if (j > 0)
+                        {
+                            IwGeometryUtilities.BubbleSortDoubleArray(raParameters);
+                        }
 
                         IwBSplineCurve rSyncCurve = new IwBSplineCurve(rProfile);
                         IwExtent1d rSyncCurveInterval = rSyncCurve.NaturalInterval;
