@@ -547,8 +547,9 @@ namespace Teltazo.SolidsSharp.Curve
 					else
 					{
 						IwVector3d averageTangent = (startTangent + endTangent) / 2.0;
-						// Tangents gain two entries every time this branch runs, so later fits see
-						// more tangent constraints.
+						// Tangents are reset to just the two averaged entries each time this branch
+						// runs.
+						tangents.ReSet();
 						tangents.Add(averageTangent);
 						tangents.Add(averageTangent);
 						IwBSplineCurve closedResult = null;
