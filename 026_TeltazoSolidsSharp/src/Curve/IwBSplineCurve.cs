@@ -492,9 +492,18 @@ namespace Teltazo.SolidsSharp.Curve
                                1.0e-10,
                                0.0);
 
-            // The control point form is chosen from the first curve alone.
-            if (globalResult1.IsRational)
+            // The control point form is rational when either curve is; a first curve without
+            // weights then gets unit weights so the blended weights can be stored.
+            if (globalResult1.IsRational || globalResult2.IsRational)
+            {
                 eCPType = IwControlPointFormType.EuclidianRational;
+                if (globalResult1.NurbsCurve.Weights == null)
+                {
+                    double[] unitWeights = new double[globalResult1.NumberControlPoints];
+                    Array.Fill(unitWeights, 1.0);
+                    globalResult1.NurbsCurve.Weights = unitWeights;
+                }
+            }
 
 
             for (int lC = 0; lC < globalResult1.NumberControlPoints; lC++)
@@ -648,10 +657,10 @@ namespace Teltazo.SolidsSharp.Curve
 
 
             IwVector3d uRotationAxis = crRotAxis;
-            if (uRotationAxis.LengthSquared() > (1.0e-12 * 1.0e-12))
             {
                 // UNIT AXES
-                uRotationAxis.Unitize();
+                if (uRotationAxis.LengthSquared() > (1.0e-12 * 1.0e-12))
+                    uRotationAxis.Unitize();
 
                 IwAxis2Placement apxRot = new IwAxis2Placement(false);
                 {
@@ -1128,7 +1137,7 @@ namespace Teltazo.SolidsSharp.Curve
             int degree = 2;
             IwBSplineCurve circleCurve;
 
-            IwVector3d equatorVector = (new IwVector3d(1.0, 1.0, 0.0) - origin);
+            IwVector3d equatorVector = (referenceXPoint - origin);
             IwVector3d majorEquatorVector = (IwVector3d.UnitZ * equatorVector);
 
 
@@ -1138,7 +1147,7 @@ namespace Teltazo.SolidsSharp.Curve
             equatorVector.MakeUnitOrthoVectors(majorEquatorVector, out xVec, out yVec, out zVec);
 
             IwAxis2Placement centerAxis = new IwAxis2Placement(origin, xVec, yVec);
-            CreateCircleSegment(degree, centerAxis, radius, 0.0, 270.0, IwNurbCircleParam.Quadric, out circleCurve);
+            CreateCircleSegment(degree, centerAxis, radius, 0.0, angleToSpan, parameterization, out circleCurve);
 
             result = circleCurve;
         }

@@ -49,5 +49,26 @@ namespace Teltazo.Tests.Kernel
 			circle.Evaluate(closest[0].m_vStart[0], 0, false, top);
 			Assert.True(top[0].DistanceBetween(new IwVector3d(1, 4, 0)) < 1e-6);
 		}
+
+		[Fact]
+		public void WeightedAverage_OfAPlainCurveWithAllOfACircle_IsThatCircle()
+		{
+			// A quarter circle of radius 1 and a non-rational curve on its knots and control points;
+			// a weight of 0 takes everything from the circle, weights included.
+			var frame = new IwAxis2Placement(new IwVector3d(0, 0, 0), new IwVector3d(1, 0, 0), new IwVector3d(0, 1, 0));
+			IwBSplineCurve.CreateCircleSegment(3, frame, 1.0, 0.0, 90.0, IwNurbCircleParam.Quadric, out IwBSplineCurve circle);
+			var points = new IwTArray<IwVector3d>();
+			var mults = new IwTArray<int>();
+			var knots = new IwTArray<double>();
+			circle.GetCanonical(out int dim, out int degree, points, out IwBSplineCurveForm form, mults, knots, out IwKnotType knotType, new IwTArray<double>());
+			IwBSplineCurve.CreateCanonical(dim, degree, points, form, mults, knots, knotType, null, null, out IwBSplineCurve plain);
+
+			plain.CreateByWeightedAverage(circle, 0.0, out IwBSplineCurve average);
+			for (int k = 0; k <= 8; k++)
+			{
+				average.EvaluatePoint(average.NaturalInterval.Evaluate(k / 8.0), out IwVector3d p);
+				Assert.Equal(1.0, p.Length(), 9);
+			}
+		}
 	}
 }
