@@ -140,6 +140,14 @@ namespace Teltazo.SolidsSharp.Curve
                     {
                         pGaps.Add(iwCurveItem1.m_DistToNext);
                     }
+                    else
+                    {
+                        pGaps.Add(iwCurveItem1.m_DistToNext);
+                    }
+                }
+                else
+                {
+                    pGaps.Add(iwCurveItem1.m_DistToNext);
                 }
                 if (flag1)
                 {
@@ -1286,7 +1294,7 @@ namespace Teltazo.SolidsSharp.Curve
                     // An open composite offset on both sides gets straight caps across each end.
                     // Each cap spans from −d to +d perpendicular to the end tangent within the
                     // plane, so it is 2d long.
-                    if (!iwCompositeCurve.m_bClosed && iwOffsetDirectionType == IwOffsetDirectionType.BothSides && index2 == iwCompositeCurve.m_lNumSegments - 1 && !iwCompositeCurve.m_bClosed)
+                    if (!iwTArray3[index1] && iwOffsetDirectionType == IwOffsetDirectionType.BothSides && index2 == iwCompositeCurve.m_lNumSegments - 1 && !iwCompositeCurve.m_bClosed)
                     {
                         iwBSplineCurve1.Evaluate(iwBSplineCurve1.NaturalInterval.Min, 1, true, evalPoints1);
                         IwVector3d iwVector3d1 = evalPoints1[1] * crOffsetPlaneNormal;
@@ -1402,6 +1410,10 @@ namespace Teltazo.SolidsSharp.Curve
             if (!bTrimResults)
             {
                 int num1 = rTrimmedOffsets.Append(arrClosedClones);
+                if (placedRadiusOffsets.Size > 0)
+                {
+                    rTrimmedOffsets.Append(placedRadiusOffsets);
+                }
             }
             else
             {
