@@ -189,7 +189,7 @@ namespace Teltazo.SolidsSharp.Curve
                   // The new parameter is the average of the old parameter at this index and the
                   // solved one, which damps the change between passes. For example, an old value
                   // of 0.25 and a solved value of 0.31 give 0.28.
-                  double   dLastParam = dPointParams[dNewParams.Size];
+                  double   dLastParam = dNewParams.Size < dPointParams.Size ? dPointParams[dNewParams.Size] : dSolverParam;
 
                   // safety check
                   if (dPointParams.Size > 4)
