@@ -128,10 +128,10 @@ namespace Teltazo.SolidsSharp.Curve
                         {
                             IwSolution rNormaSol = rSolutions[0];
 
-                            // A single point is trusted only when its distance is above a
-                            // thousandth of the tolerance; a closer hit may be touching or
-                            // overlapping and falls through to the coincidence check.
-                            if (rNormaSol.m_eSolutionType == IwSolutionType.SingleValue && rNormaSol.m_vStart.m_dSolutionValue > dDistanceTolerance / 1000)
+                            // A single point has its tangents checked whatever its distance; a
+                            // touching, grazing or overlapping hit falls through to the
+                            // coincidence check.
+                            if (rNormaSol.m_eSolutionType == IwSolutionType.SingleValue)
                             {
                                 Evaluate(rNormaSol.m_vStart[0], 1, true, aXYZ);
                                 crOtherCurve.Evaluate(rNormaSol.m_vStart[1], 1, true, aOtherXYZ);
@@ -156,7 +156,7 @@ namespace Teltazo.SolidsSharp.Curve
                                 bIsKosher = false;
                         }
                         else
-                            if (rSolutions.Size > 1) bIsKosher = false;
+                            if (rSolutions.Size != 1) bIsKosher = false;
 
                         // Exactly one transversal point, not a range, is returned as the final
                         // answer; every other outcome resets and continues.
