@@ -139,6 +139,7 @@ namespace Teltazo.SolidsSharp.Curve
                 EvaluatePoint(crInterval.Min, out IwVector3d evalMin);
                 EvaluatePoint(crInterval.Max, out IwVector3d evalMax);
                 rdLength = evalMin.DistanceBetween(evalMax);
+                return;
             }
             double dLength = 0;
 
@@ -240,7 +241,7 @@ namespace Teltazo.SolidsSharp.Curve
                             cpOptVectors[1].CCWAngleBetweenInRadians(cpOptVectors[2], ptProjToPlane, out dAngle);
                             // The directed angle is folded into [0, π]. For example, 270° becomes
                             // 90°.
-                            if (dAngle > Math.PI)
+                            if (eCurveProperty == IwCurvePropertyType.MinimizeDirectedAngle && dAngle > Math.PI)
                                 dAngle = 2.0 * Math.PI - dAngle;
                             // Counter-clockwise results must be non-negative, so negative angles
                             // are moved up by 2π.
