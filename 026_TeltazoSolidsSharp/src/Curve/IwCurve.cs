@@ -565,9 +565,9 @@ namespace Teltazo.SolidsSharp.Curve
                 // if re-solving, use very tight tolerance
                 double resolveTol = 1e-12 * (1 + testPt.MaxDimension);
 
-                // rdMaxDistanceFound is still 0 at this point, since it is only set when the
-                // method returns, so this block runs only when that holds.
-                if (estimatedSamples && rdMaxDistanceFound > resolveTol)
+                // The refinement runs only when the samples were estimated and the distance
+                // found so far exceeds the re-solve tolerance.
+                if (estimatedSamples && currDist > resolveTol)
                 {
                     // re-solve closest point with coincidence
                     LocalCurveSolve(crInterval, crOtherCurve, maxDistance, IwSolverOperationType.Normalize, 1e-6, null, null, maxT, maxTOther, out var  found, ref solut);
