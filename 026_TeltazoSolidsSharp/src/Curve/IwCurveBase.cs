@@ -657,13 +657,15 @@ namespace Teltazo.SolidsSharp.Curve
 
                     // Every original sample is kept, and a midpoint is inserted only where that
                     // span fails. Refinement concentrates where the error is large.
-                    testPoints.Add(meshPoints[i]);
-                    testParams.Add(knotParams[i]);
-                    testTangents.Add(tangents[i]);
+                    if (i < knotParams.Size - 1)
+                    {
+                        testPoints.Add(meshPoints[i]);
+                        testParams.Add(knotParams[i]);
+                        testTangents.Add(tangents[i]);
+                    }
                 }
-                // The loop above has already copied the last sample, so the final point is
-                // appended a second time. The next interpolation therefore sees a repeated point
-                // and parameter at the end.
+                // The loop above copies only the interior samples, so the final point is
+                // appended here once.
                 testPoints.Add(meshPoints.LastElement);
                 testParams.Add(knotParams.LastElement);
                 testTangents.Add(tangents.LastElement);
