@@ -168,6 +168,7 @@ namespace Teltazo.SolidsSharp.Curve
 		{
 			m_vPosition.SetCanonical(m_vPosition.Origin, m_vPosition.XAxis, -m_vPosition.YAxis);
 			m_vAnalInterval.SetMinMax(360.0 - m_vAnalInterval.Max, 360.0 - m_vAnalInterval.Min);
+			rNewInterval = new IwExtent1d(360.0 - crOldInterval.Max, 360.0 - crOldInterval.Min);
 		}
 
 		public override void EditParameterization(IwExtent1d crNewParameterization)
