@@ -736,7 +736,7 @@ namespace Teltazo.SolidsSharp.Curve
                 dTolerance = 1e-12;
             }
             // Check arc-length * scale.
-            if (m_vAnalInterval.GetLength() < 1e-12)
+            if (m_vAnalInterval.GetLength() * m_dScale < dTolerance)
             {
                 return true;
             }
