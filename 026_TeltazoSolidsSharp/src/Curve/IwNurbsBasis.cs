@@ -284,7 +284,7 @@ namespace Teltazo.SolidsSharp.Curve
                     Core.IwAssert.Message(Core.IwAssert.Message(23658));
 
                 }
-                error = knotVector[knotVector.Length - iQuiLoop - 1] - knotVector[knotVector.Length - 1];
+                error = knotVector[knotVector.Length - 1] - knotVector[knotVector.Length - iQuiLoop - 1];
 
                 if (error > 0.0)
                 {
@@ -512,7 +512,7 @@ namespace Teltazo.SolidsSharp.Curve
                 {
                     while ((param <= m_knots[mid1]) || (param > m_knots[mid1 + 1]))
                     {
-                        if (param < m_knots[mid1])
+                        if (param <= m_knots[mid1])
                         {
                             high1 = mid1;
                         }
@@ -757,8 +757,8 @@ namespace Teltazo.SolidsSharp.Curve
 
                     if ((spanOut + j) >= m_knots.Length)
                     {
-                        // A right index past the end wraps to the start, offset by the knot count.
-                        right[j] = (m_knots[spanOut + j - m_knots.Length]) + m_knots.Length - (param);
+                        // A right index past the end wraps to the start, offset by the last knot value.
+                        right[j] = (m_knots[spanOut + j - m_knots.Length]) + dFirstKnot - (param);
                     }
                     else
                     {
@@ -1119,7 +1119,7 @@ namespace Teltazo.SolidsSharp.Curve
             // last function is 1 at the last knot. The half-open test below would otherwise give 0
             // at the final knot.
             if ((index == 0) && (param == KnotVector[0])
-                || (index == KnotVector.GetLength(0) - m_degree - 1)
+                || (index == KnotVector.GetLength(0) - m_degree - 2)
                     && (param == KnotVector[KnotVector.GetLength(0) - 1]))
             {
                 return 1.0;
