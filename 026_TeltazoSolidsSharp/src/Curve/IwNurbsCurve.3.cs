@@ -571,7 +571,7 @@ namespace Teltazo.SolidsSharp.Curve
 			}
 			// The loop only checks each span against the one after it, so the last span is checked
 			// here against the one before it. This uses the knot list from the final pass.
-			Int32 g = (Int32)System.Math.Floor((trueKnots[trueKnots.Size - 1] - trueKnots[trueKnots.Size - 2])/(trueKnots[trueKnots.Size - 2]-trueKnots[trueKnots.Size - 3])/ ratio);
+			Int32 g = trueKnots.Size < 3 ? 0 : (Int32)System.Math.Floor((trueKnots[trueKnots.Size - 1] - trueKnots[trueKnots.Size - 2])/(trueKnots[trueKnots.Size - 2]-trueKnots[trueKnots.Size - 3])/ ratio);
 			if (g > 0)
 			{
 				Double f = (trueKnots[trueKnots.Size- 1]- trueKnots[trueKnots.Size - 2]) / (g+ 1);
@@ -637,7 +637,7 @@ namespace Teltazo.SolidsSharp.Curve
 						// value toward the left neighbour. It is then averaged with the old value
 						// to damp the change.
 						Double ratio = d1 / (d1 + d2) - 0.5;
-						Double v = (v2 - v1) + ratio * (v2 - v1);
+						Double v = v3 - ratio * (v2 - v1);
 						Double vn =(v3+ v) / 2;
 						newvals.Add(vn);
 					}
@@ -700,7 +700,7 @@ namespace Teltazo.SolidsSharp.Curve
 			arrayParams.Add(valueFirst);
 
 			//evaluate the curve at the last knot.
-			Double NURBSEND =this.KnotVector[this.KnotVector.Length- this.Degree];
+			Double NURBSEND =this.KnotVector[this.KnotVector.Length- this.Degree - 1];
 			IwVector3d pointEnd;
 			pointEnd = new IwVector3d();
 			this.EvaluatePoint(NURBSEND, out pointEnd);
@@ -777,7 +777,7 @@ namespace Teltazo.SolidsSharp.Curve
 			if (this.IsDegenerate(1e-12) == true)
 				return;
 
-			Double valueEnd = this.KnotVector[this.KnotVector.Length- this.Degree];
+			Double valueEnd = this.KnotVector[this.KnotVector.Length- this.Degree - 1];
 			IwVector3d pointEnd = new IwVector3d();
 			this.EvaluatePoint(valueEnd, out pointEnd);
 
@@ -1220,13 +1220,13 @@ namespace Teltazo.SolidsSharp.Curve
 				}
 				for (Int32 kk = 0; kk < headKnots; kk++)
 				{
-					// Head knots are moved by knotEnd so parameters keep increasing across the
-					// seam. This assumes the period starts at zero.
-					knots[g + tailKnots + kk] = this.KnotVector[1 + g + kk] + knotEnd;
+					// Head knots are moved by one period so parameters keep increasing across the
+					// seam.
+					knots[g + tailKnots + kk] = this.KnotVector[1 + g + kk] + knotLength;
 				}
 				for (Int32 kk = 0; kk < g; kk++)
 				{
-					knots[knotCount - 1 - kk] = t2 + knotEnd;
+					knots[knotCount - 1 - kk] = t2 + knotLength;
 				}
 			}
 			if(points==null || knots==null)
