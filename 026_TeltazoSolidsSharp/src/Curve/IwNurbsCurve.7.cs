@@ -675,7 +675,7 @@ namespace Teltazo.SolidsSharp.Curve
 			Boolean bPresenceofpWeights = false;
 			if(pWeights != null && pWeights.Size > 0)
 			{
-					bPresenceofpWeights = false;
+					bPresenceofpWeights = true;
 			}
 			
 			Int32 nControlDegree = aControlPoly.Size - 1;
