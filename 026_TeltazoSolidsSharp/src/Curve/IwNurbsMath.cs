@@ -236,10 +236,10 @@ namespace Teltazo.SolidsSharp.Curve
                 for (count = 0; count < MAX_ITERATIONS; count++)
                 {
                     // Bisect when the Newton step would land outside [xl,xh] or would not halve
-                    // the step from two iterations back. The second factor uses x1 where the usual
-                    // test uses xl, so the bracket test depends on the orientation chosen above.
+                    // the step from two iterations back. Both factors use the current bracket
+                    // ends xh and xl.
                     if (((rts - xh) * df - f) *
-                      ((rts - x1) * df - f) > 0.0 ||
+                      ((rts - xl) * df - f) > 0.0 ||
                       Math.Abs(2.0 * f) > Math.Abs(dxold * df))
                     {
                         dxold = dx;
@@ -680,6 +680,11 @@ namespace Teltazo.SolidsSharp.Curve
 
             int[][] binomialCoeffs = new int[nthDeriv + 1][];
             binomialCoeffs = IwNurbsMath.BinomialCoeffs(nthDeriv);
+            double[] weights = new double[nthDeriv + 1];
+            for (int k = 0; k <= nthDeriv; k++)
+            {
+                weights[k] = point[k].w;
+            }
             // Derivatives of order degree or higher are zero for this polynomial, so they are left
             // as the zero vectors they start as.
             for (int j = 1; j <= Math.Min(nthDeriv, degree - 1); j++)
@@ -689,12 +694,12 @@ namespace Teltazo.SolidsSharp.Curve
                 {
                     // A zero weight skips the term, which avoids division by zero but leaves that
                     // derivative uncorrected.
-                    if (point[j - i].w != 0)
+                    if (weights[0] != 0)
                     {
                         // The w-division assumes point[0].w is the weight. The lower-order terms
                         // use point[j-i], which the earlier passes of this loop have already
                         // corrected.
-                        v -= binomialCoeffs[j][i] * point[i].w * new IwVector3d(point[j - i].x, point[j - i].y, point[j - i].z) / point[j - i].w;
+                        v -= binomialCoeffs[j][i] * weights[i] * new IwVector3d(point[j - i].x, point[j - i].y, point[j - i].z) / weights[0];
                     }
                 }
                 point[j] = v.CreateVector4d();
@@ -1303,18 +1308,17 @@ namespace Teltazo.SolidsSharp.Curve
             }
         }
         /// <summary>
-        /// The new matrix is created with the argument order (NumberRows, NumberColumns) and
-        /// indexed up to NumberRows by NumberColumns, so only square matrices transpose without
-        /// going out of range.
+        /// The new matrix has the row and column counts of A swapped, and entry (i,j) of A
+        /// becomes entry (j,i).
         /// </summary>
         internal static IwMatrix Transpose(IwMatrix A)
         {
-            IwMatrix atrans = new IwMatrix(A.NumberRows, A.NumberColumns);
+            IwMatrix atrans = new IwMatrix(A.NumberColumns, A.NumberRows);
             for (int i = 0; i < A.NumberRows; i++)
             {
                 for (int j = 0; j < A.NumberColumns; j++)
                 {
-                    atrans.SetAt(i, j, A.GetAt(j, i));
+                    atrans.SetAt(j, i, A.GetAt(i, j));
                 }
             }
             return atrans;
@@ -1477,8 +1481,7 @@ namespace Teltazo.SolidsSharp.Curve
             return com;
         }
         /// <summary>
-        /// B is bm x bn and A is am x an, but the check compares an with bm while the sum runs k up
-        /// to bn over A[k]. It is consistent only when all the sizes agree.
+        /// B is bm x bn and A is am x an; bn must equal am, and the result is bm x an.
         /// </summary>
         internal static IwVector4d[][] Mult(IwVector4d[][] B, double[][] A)
         {
@@ -1486,7 +1489,7 @@ namespace Teltazo.SolidsSharp.Curve
             int an = A[0].Length;
             int bm = B.GetLength(0);
             int bn = B[0].Length;
-            if (an != bm)
+            if (bn != am)
             {
                 throw new Exception("matrices must have compatible dimensions to multiply");
             }
@@ -1646,7 +1649,7 @@ namespace Teltazo.SolidsSharp.Curve
             }
             else
             {
-                if (fl < 0.0)
+                if (fl < fh)
                 {
                     xl = x1;
                     xh = x2;
@@ -1664,7 +1667,7 @@ namespace Teltazo.SolidsSharp.Curve
                 for (count = 0; count < MAX_ITERATIONS; count++)
                 {
                     if (((rts - xh) * df - f) *
-                      ((rts - x1) * df - f) > 0.0 ||
+                      ((rts - xl) * df - f) > 0.0 ||
                       Math.Abs(2.0 * f) > Math.Abs(dxold * df))
                     {
                         dxold = dx;
