@@ -328,15 +328,15 @@ public class IwBlendCurveCrossSectionFSG :IwFilletSurfaceGenerator
                rRail1Curve.EvaluatePoint(param, out pRail1Pt);
                rRail2Curve.EvaluatePoint(param, out pRail2Pt);
 
-               IwVector2d v1 = new IwVector2d();
-               IwVector2d p2 = new IwVector2d();
+               IwVector2d? v1 = null;
+               IwVector2d? p2 = null;
 
                // crossSectionUVParms1 and crossSectionUVParms2 are the parameters of pSurf1 and pSurf2 that correspond to the
                // fillet point.
                IwVector2d crossSectionUVParms1 = new IwVector2d();
                IwVector2d crossSectionUVParms2 = new IwVector2d();
 
-               // Without UV curves, zero vectors are passed as the face parameters.
+               // Without UV curves, no face parameters are passed.
                if (pUV1 != null && pUV2 != null)
                {
                   IwVector3d uv1;
@@ -393,13 +393,13 @@ public class IwBlendCurveCrossSectionFSG :IwFilletSurfaceGenerator
          // radians.
          endvec.AngleBetweenInRadians(lep, out relang);
 
-         if (relang > 1e-6) { isLinear = false; }
+         if (!rrlresult || relang > 1e-6) { isLinear = false; }
          bool rr1result = rRail2Curve.IsLine(11, angleTol, out startpt, out endvec);
 
 
          endvec.AngleBetweenInRadians(lep, out relang);
 
-         if (relang > 1e-6) { isLinear = false; }
+         if (!rr1result || relang > 1e-6) { isLinear = false; }
       }
 
       IwBSplineSurface pResultSurface = null;
