@@ -276,9 +276,8 @@ namespace Teltazo.SolidsSharp.Fillet
                 // Take the derivative to get the jacobian.
                 // Notice the convention of flipping the sign on the second object.
                 int lIndex = rlNumEquations;
-                // The travel-distance column sits just after the larger of the two UV pairs,
-                // matching where its parameter was read.
-                int lMax = System.Math.Max(lSurf2UIndex, lSurf1UIndex) + 2;
+                // The travel-distance column is the index its parameter was read from.
+                int lMax = rlNumParameters - 1;
                 pOptJacobian[lIndex, (int)lSurf1UIndex] = aPnt0TauU.x + dTravelDistance * avNormal0.x;
                 pOptJacobian[lIndex, (int)lSurf1UIndex + 1] = aPnt0TauV.x + dTravelDistance * avNormal1.x;
                 pOptJacobian[lIndex, (int)lSurf2UIndex] = -bPnt0TauU.x - dTravelDistance * bvNormal0.x;
@@ -512,7 +511,7 @@ namespace Teltazo.SolidsSharp.Fillet
             }
 
             // Add the travel distance.
-            rIntervals[rlSurface2Index + 2] = new IwExtent1d(0.0, ky * 10.0);
+            rIntervals[rGuessT.Size] = new IwExtent1d(0.0, ky * 10.0);
             rPeriodicities.Add(false);
 
             // We choose the travel distance to be equal in both directions.
