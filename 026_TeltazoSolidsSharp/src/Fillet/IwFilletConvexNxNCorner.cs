@@ -282,7 +282,7 @@ namespace Teltazo.SolidsSharp.Fillet
             pFV3.PostInsert(pVU4);
             
             // Insert the new vertex into the fillet vertex array.
-            m_vVertices.InsertAt(iTriangle, pFV3);
+            m_vVertices.InsertAt(iTriangle + 1, pFV3);
 
             // Complete the job by connecting pFV1 and pFV3 with a rail/rail interpolation curve.
             IwFilletEdge pFEa = null;
