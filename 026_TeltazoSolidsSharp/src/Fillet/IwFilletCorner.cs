@@ -3158,7 +3158,7 @@ namespace Teltazo.SolidsSharp.Fillet
 
             if (dAngle > Math.PI)
             {
-                dAngle = Math.PI - dAngle;
+                dAngle = 2.0 * Math.PI - dAngle;
             }
 
             var dFilletDist = sSurfPnt.DistanceBetween(sSurfPnt2);
