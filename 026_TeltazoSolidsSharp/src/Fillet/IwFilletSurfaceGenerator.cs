@@ -342,7 +342,7 @@ namespace Teltazo.SolidsSharp.Fillet
       {
             IwStatus sts;
 
-            // The status of the blend call is dropped, so this method always returns Success.
+            // The status of the blend call is returned to the caller.
             sts = IwBlendSurface.CreateCircularFilletFromCurves(
                 rCenterLine,
                 rRail1Curve,
@@ -357,7 +357,7 @@ namespace Teltazo.SolidsSharp.Fillet
                 out rpFilletSurface,
                 optNewRailCrvs);
 
-            return IwStatus.Success;
+            return sts;
         }
 
         public override IwFilletSurfaceGeneratorType FilletSurfaceGeneratorType
