@@ -68,6 +68,7 @@ namespace Teltazo.SolidsSharp.Fillet
                 vNormal2.Unitize();
                 // Keep the side of the previous plane so the plane does not flip between evaluations.
                 IwVector3d vPlaneNormal = vNormal * vNormal2;
+                vPlaneNormal.Unitize();
                 if (vPlaneNormal.Dot(m_vPlaneABC) < 0.0)
                     vPlaneNormal = -vPlaneNormal;
                 m_vPlaneABC = vPlaneNormal;

@@ -86,6 +86,7 @@ namespace Teltazo.SolidsSharp.Fillet
                 // the two points. Its sign is kept consistent with the previous plane so it does
                 // not flip from one iteration to the next.
                 IwVector3d vNewPlaneNormal = vCombo * vOtherCombo;
+                vNewPlaneNormal.Unitize();
                 if (vNewPlaneNormal.Dot(m_vPlaneABC) < 0.0) { vNewPlaneNormal = -vNewPlaneNormal; }
 
                 m_vPlaneABC = vNewPlaneNormal;
