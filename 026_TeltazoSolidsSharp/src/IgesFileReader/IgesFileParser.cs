@@ -93,7 +93,7 @@ namespace Teltazo.SolidsSharp.IgesFileReader
 
             // Directory is fixed-width two-line records: each TWO lines => ONE DE.
             // Line1: type (1-8), ptr (9-16), struct (17-24), linefont(25-32), level(33-40), ... etc.
-            // Form number is read from Line2 cols 25-32.
+            // Form number is read from Line2 cols 33-40.
             for (int i = 0; i + 1 < directoryLines.Count; i += 2)
             {
                 string l1 = directoryLines[i];
@@ -105,8 +105,8 @@ namespace Teltazo.SolidsSharp.IgesFileReader
 
                 int type = SafeParseInt(l1.Substring(0, 8));
                 int ptr = SafeParseInt(l1.Substring(8, 8));
-                // The form number comes from the second line of the pair, columns 25-32.
-                int form = SafeParseInt(l2.Substring(24, 8));
+                // The form number comes from the second line of the pair, columns 33-40.
+                int form = SafeParseInt(l2.Substring(32, 8));
 
                 var de = new DirectoryEntry
                 {
@@ -225,8 +225,8 @@ namespace Teltazo.SolidsSharp.IgesFileReader
                     rawParams = rawParams.Substring(0, lastIdx);
             }
 
-            // Empty tokens are dropped during splitting, so an empty field between two delimiters
-            // shifts every later index down by one.
+            // Empty tokens are kept during splitting, so an empty field between two delimiters
+            // keeps its index and reads as a default value.
             var tokens = SplitParameters(rawParams, fileData.ParameterDelimiter).ToList();
             switch (de.TypeNumber)
             {
@@ -427,12 +427,12 @@ namespace Teltazo.SolidsSharp.IgesFileReader
         private IEnumerable<string> SplitParameters(string raw, char delimiter)
         {
             if (string.IsNullOrWhiteSpace(raw)) yield break;
-            // Split on delimiter, trim each token and skip empty ones.
+            // Split on delimiter, trim each token and keep empty ones as default fields.
             var parts = raw.Split(delimiter);
             foreach (var p in parts)
             {
                 var token = p.Trim();
-                if (token.Length == 0) continue;
+                if (token.Length == 0) { yield return string.Empty; continue; }
                 yield return token;
             }
         }

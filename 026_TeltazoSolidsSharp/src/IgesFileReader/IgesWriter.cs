@@ -420,7 +420,7 @@ namespace Teltazo.SolidsSharp.IgesFileReader
                 writer.WriteLine(FormatRecord(line1Content, 'D', dirSequence++));
 
                 // Line 2
-                string line2Content = new string(' ', 24);
+                string line2Content = new string(' ', 32);
                 line2Content += form.ToString(CultureInfo.InvariantCulture).PadLeft(8);         // Form Number
                 line2Content = line2Content.PadRight(72);
                 writer.WriteLine(FormatRecord(line2Content, 'D', dirSequence++));
