@@ -227,7 +227,7 @@ namespace Fillet
         /// </summary>
         public void EdgeLoopFilleting(IwTArray<IwEdge> rFilletedEdges, double dFilletRadiusOrDist, int lSolverType, IwBoundaryTrimmingType eTrimType, int lCrossSectionType, double dTolerance, double dBlendScale)
         {
-            if (TopologyIntersector.m_bIgnoreTangency)
+            if (!TopologyIntersector.m_bIgnoreTangency)
             {
                 IwAssert.Fails();
             }
