@@ -423,6 +423,7 @@ namespace Teltazo.SolidsSharp.Mesh
                 foreach (int faceIndex in associatedVertexIndicies)
                 {
                     allAssociatedFaces.Add(faceIndex);
+                    vertexFaceGroup = vertexClassifications[vertexCounter];
                     // For each face... figure out which faces are A) Verts are in vertexGroup B) verts are all the same classification
                     // assign each face group that classification
                     Mesh.GetVertexIndicesOfFaceIndex(faceIndex, associatedFaceIndicies);
@@ -644,7 +645,7 @@ namespace Teltazo.SolidsSharp.Mesh
                         {
                             ImplicitSurfaceDefinition bestFitSurface;
                             IwTArray<int> newVertexGroup =
-                                Mesh.GetSurroundingAnalyticFaceRingsInSubset(allVertexIncludedFaces,
+                                Mesh.GetSurroundingAnalyticFaceRingsInSubset(faceIndicesTry,
                                 allAssociatedFaces,
                                 10000, maxDeviation, maxAngle * 2, maxCylRadiusPercentTolerance, maxCylRadius * 3,
                                 AxisSnappingAngle,
