@@ -227,8 +227,8 @@ namespace Teltazo.SolidsSharp.Mesh
             {
                 // If either side lacks texture data, all of it is dropped, including this mesh's
                 // own.
-                m_textureCoordinates.ReSet();
-                m_faceTextureIndices.ReSet();
+                m_textureCoordinates?.ReSet();
+                m_faceTextureIndices?.ReSet();
             }
 
             //
@@ -891,7 +891,8 @@ namespace Teltazo.SolidsSharp.Mesh
                 for (int i = nFaceStarts; i < nFinalFaceCnt - 1; i++)
                 {
                     int nFaceVertCnt = m_faceVertexCounts[i];
-                    m_faceVertexStarts.Add(nFaceVertCnt);
+                    nFaceIndStarts += nFaceVertCnt;
+                    m_faceVertexStarts.Add(nFaceIndStarts);
                 }
             }
 
