@@ -149,8 +149,8 @@ namespace Teltazo.SolidsSharp.Mesh
 						if (m_faceBitFlags.Size > i)
 						{
 							// Bit flags go straight into the new mesh as faces are visited, while
-							// materials and smoothing groups go into local lists that are never
-							// stored on the new mesh.
+							// materials and smoothing groups go into local lists that are
+							// stored on the new mesh after the loop.
 							newMesh.m_faceBitFlags.Add(m_faceBitFlags[i]);
 						}
 					}
@@ -159,7 +159,7 @@ namespace Teltazo.SolidsSharp.Mesh
 					{
 						int vertNum = m_faceVertexIndicies[beginloc + j];
 						newMesh.m_faceVertexIndicies.Add(vertSwapArray[vertNum]);
-						if (normalSwapArray != null)
+						if (normalSwapArray != null && m_faceNormalIndicies.Size > 0)
 						{
 							int normalNum = m_faceNormalIndicies[beginloc + j];
 							newMesh.m_faceNormalIndicies.Add(normalSwapArray[normalNum]);
@@ -174,13 +174,15 @@ namespace Teltazo.SolidsSharp.Mesh
 				beginloc += vertCount;
 			}
 			newMesh.m_faceVertexCounts.Append(newFaceVertexCounts);
+			newMesh.m_faceMaterialIDs.Append(newFaceMaterials);
+			newMesh.m_faceSmoothingGroups.Append(newSmoothingGroups);
 
 
 			// These calls pass the new mesh's own current size, so they trim spare capacity, not
 			// grow to the source's sizes.
-			newMesh.m_vertexPoints.SetSizeExact(m_vertexPoints.Size);
-			newMesh.m_textureCoordinates.SetSizeExact(m_textureCoordinates.Size);
-			newMesh.m_normalVectors.SetSizeExact(m_normalVectors.Size);
+			newMesh.m_vertexPoints.SetSizeExact(newMesh.m_vertexPoints.Size);
+			newMesh.m_textureCoordinates.SetSizeExact(newMesh.m_textureCoordinates.Size);
+			newMesh.m_normalVectors.SetSizeExact(newMesh.m_normalVectors.Size);
 
 			// The new mesh's bounding box and edge topology are reset so they are rebuilt from the
 			// copied data.
@@ -334,7 +336,7 @@ namespace Teltazo.SolidsSharp.Mesh
 						{
 							m_faceVertexIndicies[beginloc + j] = vertSwapArray[vertNum];
 						}
-						if (normalSwapArray != null)
+						if (normalSwapArray != null && m_faceNormalIndicies.Size > 0)
 						{
 							int normalNum = m_faceNormalIndicies[beginloc + j];
 							if (dup_normals[normalNum] || marked_normals[normalNum])
