@@ -419,7 +419,7 @@ namespace Teltazo.SolidsSharp.Mesh
             mesh.m_normalVectors = normalVectors;
 
             // faces
-            int nFaces = faceMaterialIDs.Size;
+            int nFaces = faceVertexCounts.Size;
             for (int i = 0; i < nFaces; i++)
                 mesh.m_faceBitFlags.Add(ListNodeBitFlags.NoBits);
 
@@ -892,14 +892,16 @@ namespace Teltazo.SolidsSharp.Mesh
                 IwVector3d scaleVector = transform.Origin;
                 foreach (IwMeshFaceCluster cluster in this.FaceClusters)
                 {
-                    cluster.Surface.Transform(transform, scale);
+                    if (cluster.Surface != null)
+                        cluster.Surface.Transform(transform, scale);
                 }
             }
             else
             {
                 foreach (IwMeshFaceCluster cluster in this.FaceClusters)
                 {
-                    cluster.Surface.Transform(transform, scale);
+                    if (cluster.Surface != null)
+                        cluster.Surface.Transform(transform, scale);
                 }
             }
         }
@@ -1043,6 +1045,8 @@ namespace Teltazo.SolidsSharp.Mesh
                     this.m_faceVertexIndicies.ReverseArray(start, end+1);
                     start = end+1;
                 }
+                else
+                    start += numVerts;
             }
 
             this.ComputeNormals(20d);
@@ -1072,6 +1076,8 @@ namespace Teltazo.SolidsSharp.Mesh
                         this.m_faceVertexIndicies.ReverseArray(start, end+1);
                     start = end + 1;
                 }
+                else
+                    start += numVerts;
             }
 
             this.ComputeNormals(20d);
