@@ -273,7 +273,7 @@ namespace Teltazo.SolidsSharp.Mesh
 				//Copy over material IDs
 				if (m_faceMaterialIDs != null)
 				{
-					if (m_faceMaterialIDs.Size > lastFaceCount)	
+					if (m_faceMaterialIDs.Size > lastFaceCount && (currFaceCount == 3 || currFaceCount == 4))	
 					{
 						faceMaterialIDs.Add(m_faceMaterialIDs[lastFaceCount]);	
 					}
@@ -717,7 +717,7 @@ namespace Teltazo.SolidsSharp.Mesh
 			{
 				faceIndex = -1;
 				edgeIdx = -1;
-				GetFaceIndicesOfVertexIndex(vertIdx, ringEdges);
+				GetEdgeIndicesOfVertexIndex(vertIdx, ringEdges);
 
 				int beforeCount = 0, afterCount = 0;
 				for (int i = 0; i < ringEdges.Size; i++)
