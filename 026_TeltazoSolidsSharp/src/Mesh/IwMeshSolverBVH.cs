@@ -526,9 +526,9 @@ public partial class IwMeshSolverBVH
                                     int vertnum = vertstart[num2o];
                                     for( int n = 2; n < comp; ++n)
                                     {
-                                        // The fan here uses consecutive triples (n-2, n-1, n),
-                                        // which differs from the v0 fan in ClosestPoint.
-                                        IwVector3d v1 = vertices[vertindices[vertnum+n - 2]];
+                                        // The fan here uses triangles (v0, v(n-1), v(n)), like
+                                        // the v0 fan in ClosestPoint.
+                                        IwVector3d v1 = vertices[vertindices[vertnum]];
                                         IwVector3d v2 = vertices[vertindices[vertnum+n - 1]];
                                         IwVector3d v3 = vertices[vertindices[vertnum+n]];
 

@@ -39,4 +39,28 @@ public sealed class MeshOffsetKernelTests
             Directory.Delete(folder, true);
         }
     }
+
+    [Fact]
+    public void ClosestPointAtDistanceOnAQuadFindsThePointStraightBelow()
+    {
+        string folder = Directory.CreateTempSubdirectory("meshquad-").FullName;
+        try
+        {
+            // One unit square in z = 0, kept as a quad. The point (0.1, 0.5, 1) lies over its
+            // upper-left half, so its closest point is (0.1, 0.5, 0), at distance 1.
+            string obj = Path.Combine(folder, "quad.obj");
+            File.WriteAllText(obj, "v 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nf 1 2 3 4\n");
+            IwMesh.ReadFromWavefrontObjFile(obj, 1e-06, false, out IwMesh quad, new IwTArray<IwMaterialDefinition>(), null);
+            Assert.Equal(4, quad.FaceVertexCounts[0]);
+
+            quad.ClosestPointAtDistance(new IwVector3d(0.1, 0.5, 1.0), quad.Tolerance, 0.0, 10.0, out bool found, out IwVector3d closest, out _);
+
+            Assert.True(found);
+            Assert.Equal(0.0, closest.DistanceBetween(new IwVector3d(0.1, 0.5, 0.0)), 9);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
 }
