@@ -163,9 +163,15 @@ public sealed class TextureNamingConvention
         {
             // Stripping stops at the first unrecognized token, so in "Brick_Normal_v2_4k" "4k" is
             // consumed but "v2" blocks the alias unless it is registered with WithIgnoredToken.
-            while (end > 0 && TryConsumeModifier(tokens[end - 1].Text, modifiers, ref convention, ref udim))
+            while (end > 0)
             {
-                end--;
+                int consumed = TryConsumeTrailingModifier(tokens, end, modifiers, ref convention, ref udim);
+                if (consumed == 0)
+                {
+                    break;
+                }
+
+                end -= consumed;
             }
 
             // The retry runs even when no modifier was stripped; it then repeats the first lookup
@@ -422,6 +428,32 @@ public sealed class TextureNamingConvention
 
         modifiers.Add(token);
         return true;
+    }
+
+
+    /// <summary>
+    ///     Consumes a modifier ending at <paramref name="end"/>, joining tokens that camel-case splitting separated
+    ///     without a separator, such as "sRGB" or "16Bit". Returns the number of tokens consumed, or zero.
+    /// </summary>
+    private int TryConsumeTrailingModifier(List<Token> tokens, int end, List<string> modifiers, ref NormalMapConvention convention, ref int? udim)
+    {
+        for (int start = Math.Max(0, end - MaxTokensPerAlias); start < end; start++)
+        {
+            StringBuilder raw = new(tokens[start].Text);
+            bool adjacent = true;
+            for (int index = start + 1; index < end && adjacent; index++)
+            {
+                adjacent = tokens[index - 1].Start + tokens[index - 1].Text.Length == tokens[index].Start;
+                raw.Append(tokens[index].Text);
+            }
+
+            if (adjacent && TryConsumeModifier(raw.ToString(), modifiers, ref convention, ref udim))
+            {
+                return end - start;
+            }
+        }
+
+        return 0;
     }
 
 
