@@ -577,11 +577,11 @@ namespace Teltazo.SolidsSharp.Performance
 					int count = 0;
 					double[] parameters = new double[3];
 					IwGeometryUtilities.LineIntersectSphere(point, tangent, center, radius, sphereTolerance, out count, parameters);
-					// Unlike AtGivenDistance, a miss here returns Success with F = F' = 0 rather
-					// than Error.
+					// As with AtGivenDistance, a miss or a graze gives no usable step and is
+					// reported as an error.
 					if (count != 2)
 					{
-						return IwStatus.Success;
+						return IwStatus.Error;
 					}
 					IwVector3d first = point + parameters[0] * tangent;
 					IwVector3d second = point + parameters[1] * tangent;
