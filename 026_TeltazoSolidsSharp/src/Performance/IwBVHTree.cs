@@ -92,6 +92,7 @@ namespace Teltazo.SolidsSharp.Performance
                 else
                 {
                     // skip BVH for polys other than tris and quads for now
+                    vertexIndex += nFaceVertexCount;
                 }
             }
 
@@ -172,6 +173,7 @@ namespace Teltazo.SolidsSharp.Performance
                 if (disposing)
                 {
                     //Free other state (managed objects).
+                    if (m_topNode != null)
                     foreach (IwBVHTreeNode node in GetAllTreeNodes())
                     {
                         node.Dispose();

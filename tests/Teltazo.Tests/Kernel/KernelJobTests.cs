@@ -215,6 +215,24 @@ namespace Teltazo.Tests.Kernel
 		}
 
 		/// <summary>
+		/// The closest point on a mesh whose first face is a pentagon (left out of the face tree)
+		/// and whose second is a unit triangle at the origin: 0.5 above the triangle lies within a
+		/// search radius of 1, and the closest point is straight below it on face 1.
+		/// </summary>
+		[Fact]
+		public void ClosestPoint_OnATriangleAfterAPentagon_IsFoundWithinTheRadius()
+		{
+			string obj = "v 100 0 0\nv 101 0 0\nv 101.5 1 0\nv 100.5 2 0\nv 99.5 1 0\nv 0 0 0\nv 1 0 0\nv 0 1 0\nf 1 2 3 4 5\nf 6 7 8\n";
+			IwMesh.ReadFromWavefrontObjFile(null, 1e-6, false, out IwMesh mesh, new IwTArray<IwMaterialDefinition>(), new System.IO.MemoryStream(Encoding.ASCII.GetBytes(obj)));
+
+			bool found = mesh.CanGetClosestPointAndFaceOnMesh(new IwVector3d(0.2, 0.2, 0.5), 1.0, 1e-6, out IwVector3d closest, out int face);
+
+			Assert.True(found);
+			Assert.Equal(1, face);
+			Assert.True(closest.DistanceBetween(new IwVector3d(0.2, 0.2, 0)) < 1e-9, closest.ToString());
+		}
+
+		/// <summary>
 		/// The shell offset's slide of a vertex to the shell distance (-10), 5 under a plane: along
 		/// the plane's normal it moves 5; along the plane it never gets farther, so it is not moved.
 		/// </summary>
