@@ -31,7 +31,7 @@ namespace Teltazo.SolidsSharp.Performance
             if(m_eSolverOperation == IwSolverOperationType.Normalize)
             {
                 IwTreeNodeRef<int> pCurveNode = m_apTrees[0].GetTreeNode(tree0Node);
-                if(IwSurface.my_cs_are_perpen_disjoint_ref(m_apTrees[1].GetTreeNode(tree1Node), tree0Node, pCurveNode))
+                if(IwSurface.my_cs_are_perpen_disjoint_ref(pCurveNode, tree1Node, m_apTrees[1].GetTreeNode(tree1Node)))
                     return false;
             }
             return base.BranchMayContainAnswers(tree0Node, tree1Node, tree2Node);
