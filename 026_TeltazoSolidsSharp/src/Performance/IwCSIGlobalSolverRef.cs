@@ -576,6 +576,8 @@ namespace Teltazo.SolidsSharp.Performance
                                     uIsoSolution.m_vStart[1] = isoU;
                                     uIsoSolution.m_vStart[2] = uIsoParam;
                                     uIsoSolution.m_eSolutionType = IwSolutionType.SingleValue;
+                                    uIsoSolution.m_apNodes[0] = tree0Node;
+                                    uIsoSolution.m_apNodes[1] = tree1Node;
                                     bool keepUIso;
                                     IwSurface.my_filter_solution(surface, uvDomain, curve, interval, uConts, vConts, curveConts, uIsoSolution, out keepUIso);
                                     if (keepUIso)
