@@ -321,7 +321,7 @@ namespace Teltazo.SolidsSharp.Performance
                     if (bDoJacobian)
                     {
                         pOptJacobian[0, 0] = wd_Q.Dot(wd) + dWu.Dot(m_wc[1]) + dSign*dTv.Dot(m_wc[1]);
-                        pOptJacobian[0, 1] = -(dWu.Dot(m_td[1]) + dSign*wd_Q.Dot(dTW) + dSign*dTv.Dot(m_td[1]));
+                        pOptJacobian[0, 1] = -(dWu.Dot(m_td[1]) + dSign*td_Q.Dot(dTW) + dSign*dTv.Dot(m_td[1]));
                         pOptJacobian[1, 0] = 2.0 * (m_wc[1].Dot(wd));
                         pOptJacobian[1, 1] = -2.0 * (m_td[1].Dot(wd));
                     }
