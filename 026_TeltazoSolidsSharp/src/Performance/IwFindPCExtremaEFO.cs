@@ -142,7 +142,7 @@ namespace Teltazo.SolidsSharp.Performance
             double dTestDotPoint = vTestDotPoint.x*vTestDotPoint.x + vTestDotPoint.y*vTestDotPoint.y + vTestDotPoint.z*vTestDotPoint.z;
             // The test point lies on the curve. That is a valid minimum but not a maximum, so the
             // maximize mode reports failure.
-            if (dTestDotPoint < this.m_dSquaredTol)
+            if (dTestDotPoint * System.Math.Pow(100.0, m_iScaledTimes) < this.m_dSquaredTol)
             {
                 if (m_eSolverOperation == IwSolverOperationType.Maximize)
                 {
