@@ -756,7 +756,7 @@ namespace Teltazo.SolidsSharp.Performance
                         double maxDistSquared = apBranch[0].m_sBBox.MaximumDistanceSquared(apBranch[1].m_sBBox);
                         if (maxDistSquared < m_dAtDistanceSq)
                         {
-                            if (Core.IwMath.Sqrt(maxDistSquared) - m_d3dTolerance < Core.IwMath.Sqrt(m_dAtDistanceSq))
+                            if (Core.IwMath.Sqrt(maxDistSquared) + m_d3dTolerance < Core.IwMath.Sqrt(m_dAtDistanceSq))
                             {
                                 return false;
                             }
@@ -765,7 +765,7 @@ namespace Teltazo.SolidsSharp.Performance
                         double minDistSquared = apBranch[0].m_sBBox.MinimumDistanceSquared(apBranch[1].m_sBBox);
                         if (minDistSquared > m_dAtDistanceSq)
                         {
-                            if (Core.IwMath.Sqrt(minDistSquared) + m_d3dTolerance > Core.IwMath.Sqrt(m_dAtDistanceSq))
+                            if (Core.IwMath.Sqrt(minDistSquared) - m_d3dTolerance > Core.IwMath.Sqrt(m_dAtDistanceSq))
                             {
                                 return false;
                             }
