@@ -186,19 +186,19 @@ namespace Teltazo.SolidsSharp.Performance
 		// 
 		public void AddGridElement(IwGridMultiLevelElement pGE)
 		{
-			// The shared per-thread scratch array is reused across calls and is reset before each
-			// search.
+			// A local array is used for the search, since a voxel split re-enters this method
+			// through its sub-grid.
 			if (m_subGridVoxelsToFind == null)
 			{
 				m_subGridVoxelsToFind = new IwTArray<IwVoxelMultiLevel /* */>(256);
 			}
-			m_subGridVoxelsToFind.ReSet();
-			FindAndCreateVoxelsInBox(pGE.m_sBBox, m_subGridVoxelsToFind);
+			var voxelsToFind = new IwTArray<IwVoxelMultiLevel /* */>(256);
+			FindAndCreateVoxelsInBox(pGE.m_sBBox, voxelsToFind);
 
 			// None in entity may be null
-			for (int i = 0; i < m_subGridVoxelsToFind.Size; ++i)
+			for (int i = 0; i < voxelsToFind.Size; ++i)
 			{
-				IwVoxelMultiLevel pVoxel = m_subGridVoxelsToFind[i];
+				IwVoxelMultiLevel pVoxel = voxelsToFind[i];
 				pVoxel.AddGridElement(pGE);
 			}
 		}
@@ -320,11 +320,14 @@ namespace Teltazo.SolidsSharp.Performance
 					for (int z = min_addr_z; z <= max_addr_z; ++z)
 					{
 						// Create voxel if not there yet
-						if (m_pVoxels[x, y, z] == null)
+						lock (m_pVoxels)
 						{
-							// Voxels are created only when an element first touches them. A null
-							// entry means an empty voxel, and every reader must check for it.
-							m_pVoxels[x, y, z] = new IwVoxelMultiLevel(this, x, y, z);
+							if (m_pVoxels[x, y, z] == null)
+							{
+								// Voxels are created only when an element first touches them. A null
+								// entry means an empty voxel, and every reader must check for it.
+								m_pVoxels[x, y, z] = new IwVoxelMultiLevel(this, x, y, z);
+							}
 						}
 						rVoxels.Add(m_pVoxels[x, y, z]);
 					}
@@ -599,6 +602,11 @@ namespace Teltazo.SolidsSharp.Performance
 			// list mid-split.
 			lock (this)
 			{
+				if (m_subGrid != null)
+				{
+					m_subGrid.AddGridElement(gridElem);
+					return;
+				}
 				// The list is created on first add, so a null list means nothing was stored
 				// directly here.
 				if (m_pElements == null)

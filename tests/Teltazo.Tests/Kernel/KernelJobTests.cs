@@ -233,6 +233,24 @@ namespace Teltazo.Tests.Kernel
 		}
 
 		/// <summary>
+		/// The spatial grid the mesh jobs keep their points in (two voxels, a voxel split past one
+		/// element): a second element spanning both voxels splits the first, and is still found in
+		/// the second voxel.
+		/// </summary>
+		[Fact]
+		public void GridElement_SpanningTwoVoxels_IsFoundInBothAfterTheFirstSplits()
+		{
+			var grid = new Teltazo.SolidsSharp.Performance.IwGridMultiLevel(new IwExtent3d(new IwVector3d(0, 0, 0), new IwVector3d(2, 1, 1)), 2, 1, 1, 1, 2);
+			grid.AddElement(0, new IwExtent3d(new IwVector3d(0.1, 0.1, 0.1), new IwVector3d(0.2, 0.2, 0.2)));
+			grid.AddElement(1, new IwExtent3d(new IwVector3d(0.5, 0.4, 0.4), new IwVector3d(1.5, 0.6, 0.6)));
+
+			var found = new IwTArray<int>();
+			grid.GetElementIndicesInBox(new IwExtent3d(new IwVector3d(1.3, 0.45, 0.45), new IwVector3d(1.4, 0.55, 0.55)), found);
+
+			Assert.Contains(1, found);
+		}
+
+		/// <summary>
 		/// The shell offset's slide of a vertex to the shell distance (-10), 5 under a plane: along
 		/// the plane's normal it moves 5; along the plane it never gets farther, so it is not moved.
 		/// </summary>
