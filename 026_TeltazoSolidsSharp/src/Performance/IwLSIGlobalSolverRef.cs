@@ -311,7 +311,7 @@ namespace Teltazo.SolidsSharp.Performance
             // use line paramterization but work with parametric space
             IwExtent1d lcLineDomain = lpLine.NaturalInterval;
             if (m_bRayFire)
-                lcLineDomain.SetMinMax(lcLineDomain.Min, lcLineDomain.Max);
+                lcLineDomain.SetMinMax(0.0, lcLineDomain.Max);
             if (m_bHasLineInterval)
                 lcLineDomain.SetMinMax(m_crLineInterval.Min, m_crLineInterval.Max);
 
@@ -551,6 +551,7 @@ namespace Teltazo.SolidsSharp.Performance
                                     lcSolution.m_vStart[1] = ldUParam;
                                     lcSolution.m_vStart[2] = ldSfPrm;
                                     lcSolution.m_eSolutionType = IwSolutionType.SingleValue;
+                                    lcSolution.m_apNodes[0] = apBranch;
                                     IwSurface.my_filter_solution(lpTrimSurface, lcUVDomain,
                                      lpLine, lcLineDomain,
                                      lpUCont, lpVCont, lpTempCont,
