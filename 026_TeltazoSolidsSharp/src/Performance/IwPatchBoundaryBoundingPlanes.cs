@@ -88,12 +88,20 @@ public class IwPatchBoundaryBoundingPlanes : IwAObject
 			IwVector3d sPlaneBasePoint = new IwVector3d();
 			IwVector3d sPlaneNormal = new IwVector3d();
 
-			// A true return means a coincident or near-collinear point triple and ends the whole
-			// computation, leaving m_planesComputed false so a later call tries again.
-			if (my_compute_plane_from_3points(sPntStart, sPntMid, sPntEnd, sPlaneBasePoint, sPlaneNormal, dTolArg, out bool bPlaneExists, out bool b3PointsCollinear))
+			// A true return without the collinear flag means a coincident or near-collinear point
+			// triple and ends the whole computation, leaving m_planesComputed false so a later call
+			// tries again.
+			if (my_compute_plane_from_3points(sPntStart, sPntMid, sPntEnd, sPlaneBasePoint, sPlaneNormal, dTolArg, out bool bPlaneExists, out bool b3PointsCollinear) && !b3PointsCollinear)
 			{
 				// Abnormal situation.
 				return true;
+			}
+
+			if (bPlaneExists)
+			{
+				sPlaneBasePoint = (sPntStart + sPntMid + sPntEnd) / 3.0;
+				sPlaneNormal = (sPntStart - sPntMid) * (sPntMid - sPntEnd);
+				sPlaneNormal.Unitize();
 			}
 
 			double dTolOut;
