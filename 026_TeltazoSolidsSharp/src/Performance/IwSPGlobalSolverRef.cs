@@ -53,7 +53,7 @@ namespace Teltazo.SolidsSharp.Performance
             // Init resets the tree and variable counts to fixed values in place of the ones set up
             // by the base constructor.
             m_lNumTrees = 1;
-            m_lNumVariables = 1;
+            m_lNumVariables = 2;
             m_cUVDomain = crUVDomain;
         }
 
