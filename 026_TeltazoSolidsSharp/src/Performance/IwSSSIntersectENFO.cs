@@ -86,34 +86,34 @@ namespace Teltazo.SolidsSharp.Performance
             IwVector3d difference12 = point1 - point2;
             IwVector3d difference13 = point1 - point3;
             // Only nonzero entries are written. Columns 4-5 of rows 0-2 and columns 2-3 of rows
-            // 3-5 are left as given, so the caller must pass a zeroed matrix. The sign for P2 and
-            // P3 is also not negated here.
+            // 3-5 are left as given, so the caller must pass a zeroed matrix. The entries for P2
+            // and P3 are negated, since they enter F with a minus sign.
             if (pOptJacobian != null)
             {
                 pOptJacobian[0, 0] = du1.x;
                 pOptJacobian[0, 1] = dv1.x;
-                pOptJacobian[0, 2] = du2.x;
-                pOptJacobian[0, 3] = dv2.x;
+                pOptJacobian[0, 2] = -du2.x;
+                pOptJacobian[0, 3] = -dv2.x;
                 pOptJacobian[1, 0] = du1.y;
                 pOptJacobian[1, 1] = dv1.y;
-                pOptJacobian[1, 2] = du2.y;
-                pOptJacobian[1, 3] = dv2.y;
+                pOptJacobian[1, 2] = -du2.y;
+                pOptJacobian[1, 3] = -dv2.y;
                 pOptJacobian[2, 0] = du1.z;
                 pOptJacobian[2, 1] = dv1.z;
-                pOptJacobian[2, 2] = du2.z;
-                pOptJacobian[2, 3] = dv2.z;
+                pOptJacobian[2, 2] = -du2.z;
+                pOptJacobian[2, 3] = -dv2.z;
                 pOptJacobian[3, 0] = du1.x;
                 pOptJacobian[3, 1] = dv1.x;
-                pOptJacobian[3, 4] = du3.x;
-                pOptJacobian[3, 5] = dv3.x;
+                pOptJacobian[3, 4] = -du3.x;
+                pOptJacobian[3, 5] = -dv3.x;
                 pOptJacobian[4, 0] = du1.y;
                 pOptJacobian[4, 1] = dv1.y;
-                pOptJacobian[4, 4] = du3.y;
-                pOptJacobian[4, 5] = dv3.y;
+                pOptJacobian[4, 4] = -du3.y;
+                pOptJacobian[4, 5] = -dv3.y;
                 pOptJacobian[5, 0] = du1.z;
                 pOptJacobian[5, 1] = dv1.z;
-                pOptJacobian[5, 4] = du3.z;
-                pOptJacobian[5, 5] = dv3.z;
+                pOptJacobian[5, 4] = -du3.z;
+                pOptJacobian[5, 5] = -dv3.z;
             }
             rF[0] = difference12.x;
             rF[1] = difference12.y;
