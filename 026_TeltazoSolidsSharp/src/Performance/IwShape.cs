@@ -333,8 +333,8 @@ namespace Teltazo.SolidsSharp.Performance
             curveTree.Dispose();
             vertexTree.Dispose();
             curveTree = new IwTree<IwAObject>(totalBox);
-            // The rebuilt vertex tree holds only vertices reachable from edges. Vertices added
-            // alone through AddVertex or passed without an edge are dropped from it.
+            // The rebuilt vertex tree holds vertices reachable from edges, then every other vertex
+            // in the vertices list, including those added alone or passed without an edge.
             vertexTree = new IwTree<IwAObject>(totalBox);
             int edgeIndex = 0;
             while (edgeIndex < edges.Size)
@@ -360,6 +360,18 @@ namespace Teltazo.SolidsSharp.Performance
                     ++vertexIndex;
                 }
                 ++edgeIndex;
+            }
+            int listIndex = 0;
+            while (listIndex < vertices.Size)
+            {
+                IwVertex vertex = vertices[listIndex];
+                if (!visited.Contains(vertex))
+                {
+                    visited.Add(vertex);
+                    IwExtent3d vertexBox = new IwExtent3d(vertex.Point);
+                    vertexTree.AddToSpatialTree(vertexBox, vertex);
+                }
+                ++listIndex;
             }
         }
 
