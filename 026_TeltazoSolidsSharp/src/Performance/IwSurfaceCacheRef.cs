@@ -763,8 +763,8 @@ namespace Teltazo.SolidsSharp.Performance
         }
 
         /// <summary>
-        /// Builds the tree on first access. Any exception during the build makes this return null,
-        /// and the build is tried again on the next access.
+        /// Builds the tree on first access. Any exception during the build drops the partial tree
+        /// and is passed on, and the build is tried again on the next access.
         /// </summary>
         public IwTreeRef<int> Tree
         {
@@ -778,7 +778,8 @@ namespace Teltazo.SolidsSharp.Performance
                     }
                     catch
                     {
-                        return null;
+                        m_tree = null;
+                        throw;
                     }
                 }
                 return m_tree;
@@ -982,9 +983,6 @@ namespace Teltazo.SolidsSharp.Performance
                 return;
             }
 
-            // This records the tolerance even when the curves are not cached below.
-            m_isoCurveTolerance = tolerance3D;
-
             m_surface.CreateIsoParametricCurve(IwSrfParamType.UDirection, uvDomain.Min.x, tolerance3D, out IwCurve pIsoCurve);
             if (pIsoCurve != null)
                 rIsoCurves.Add(pIsoCurve);
@@ -1003,6 +1001,7 @@ namespace Teltazo.SolidsSharp.Performance
             if (useCache)
             {
                 rbCurvesAreCached = true;
+                m_isoCurveTolerance = tolerance3D;
                 m_apIsoBoundaryCurves[0] = null;
                 m_apIsoBoundaryCurves[1] = null;
                 m_apIsoBoundaryCurves[2] = null;

@@ -680,7 +680,8 @@ namespace Teltazo.SolidsSharp.Surface
 					}
 					catch
 					{
-						return null;
+						m_pTree = null;
+						throw;
 					}
 				}
 				return m_pTree;
@@ -878,7 +879,6 @@ namespace Teltazo.SolidsSharp.Surface
                 }
                 return;
             }
-			m_dIsoCurveTolerance = d3DTolerance;
 			IwSurface crSurface = m_crSurface;
 			IwSrfParamType iwSrfParamType = IwSrfParamType.UDirection;
 			IwVector2d min = crUVDomain.Min;
@@ -916,6 +916,7 @@ namespace Teltazo.SolidsSharp.Surface
 			if (flag)
 			{
 				rbCurvesAreCached = true;
+				m_dIsoCurveTolerance = d3DTolerance;
 				m_pIsoBoundaryCurves[0] = null;
 				m_pIsoBoundaryCurves[1] = null;
 				m_pIsoBoundaryCurves[2] = null;
