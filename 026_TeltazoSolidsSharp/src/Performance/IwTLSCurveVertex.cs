@@ -85,16 +85,15 @@ namespace Teltazo.SolidsSharp.Performance
                 IwAssert.IsTrue(pObj2 is IwCurve);
                 vertex = (IwVertex)pObj1;
             }
-            // This reads the slot the asserts above give to the vertex, not the curve slot. It is
-            // kept exactly as the code has it.
+            // This reads the slot the asserts above give to the curve.
             IwCurve curve;
             if (!m_swapOrder)
             {
-                curve = (IwCurve)pObj2;
+                curve = (IwCurve)pObj1;
             }
             else
             {
-                curve = (IwCurve)pObj1;
+                curve = (IwCurve)pObj2;
             }
             IwTArray<IwEdge> edges = new IwTArray<IwEdge>(16);
             IwBrep.GetEdgesOfCurve(curve, edges);
@@ -693,9 +692,9 @@ namespace Teltazo.SolidsSharp.Performance
                                         {
                                             IwSolution solution4 =
                                             solutions[0];
-                                            solution2.StartValues[1] =
+                                            solution2.EndValues[1] =
                                             solution4.StartValues[0];
-                                            solution2.StartValues[2] =
+                                            solution2.EndValues[2] =
                                             solution4.StartValues[1];
                                             solution2.Objects[0] =
                                             solution.Objects[0];
