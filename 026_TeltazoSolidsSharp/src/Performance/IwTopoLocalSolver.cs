@@ -245,12 +245,12 @@ internal class IwTLSPointVertex : IwTLSPoint
                     // Keeps only vertices whose distance lies within the tolerance of the
                     // requested distance.
                     if (dFunctionArgSq < m_topologySolver.m_dAtDistanceSq &&
-                        IwMath.Sqrt(dFunctionArgSq) - m_topologySolver.m_d3dTolerance < IwMath.Sqrt(m_topologySolver.m_dAtDistanceSq))
+                        IwMath.Sqrt(dFunctionArgSq) + m_topologySolver.m_d3dTolerance < IwMath.Sqrt(m_topologySolver.m_dAtDistanceSq))
                     {
                         return;
                     }
                     else if (dFunctionArgSq > m_topologySolver.m_dAtDistanceSq &&
-                        IwMath.Sqrt(dFunctionArgSq) + m_topologySolver.m_d3dTolerance > IwMath.Sqrt(m_topologySolver.m_dAtDistanceSq))
+                        IwMath.Sqrt(dFunctionArgSq) - m_topologySolver.m_d3dTolerance > IwMath.Sqrt(m_topologySolver.m_dAtDistanceSq))
                     {
                         return;
                     }

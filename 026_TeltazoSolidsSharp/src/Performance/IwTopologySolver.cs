@@ -297,7 +297,7 @@ namespace Teltazo.SolidsSharp.Performance
                     double dd3 = crBox1.MaximumDistanceSquared(crBox2);
                     if (dd3 < m_dAtDistanceSq)
                     {
-                        if (IwMath.Sqrt(dd3) - m_d3dTolerance
+                        if (IwMath.Sqrt(dd3) + m_d3dTolerance
                                 < IwMath.Sqrt(m_dAtDistanceSq))
                         {
                             return false;
@@ -307,7 +307,7 @@ namespace Teltazo.SolidsSharp.Performance
                     double dd4 = crBox1.MinimumDistanceSquared(crBox2);
                     if (dd4 > m_dAtDistanceSq)
                     {
-                        if (IwMath.Sqrt(dd4) + m_d3dTolerance
+                        if (IwMath.Sqrt(dd4) - m_d3dTolerance
                                 > IwMath.Sqrt(m_dAtDistanceSq))
                         {
                             return false;
