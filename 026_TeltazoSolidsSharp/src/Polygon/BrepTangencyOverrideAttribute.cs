@@ -137,7 +137,7 @@ namespace Teltazo.SolidsSharp.Polygon
             int eBehavior = (int)this.Behavior;
             int typeOfOneOffConstraint = (int)this.TypeOfOneOffConstraint;
 
-            string asReadWriteFormat = "   %d%d%d%d%lf%lf%lf";
+            string asReadWriteFormat = "   {0} {1} {2} {3} {4} {5} {6}";
             if (database.FileType == IwFileType.ASCIIFileType)
             {
                 database.OutStreamPtr.WriteLine(asReadWriteFormat,
