@@ -356,11 +356,10 @@ namespace Teltazo.SolidsSharp.Polygon
 
             // Throws KeyNotFoundException if the map has no surface for this face ID.
             var updatedSurf = IDToUpdateSurfMap[SurfaceFaceID1];
-            // The status is not checked, so a failed projection returns the default point together
-            // with Success.
+            // A failed projection returns the default point together with the Error status.
             var succ = IwPlacementUpdater.GetRelativeDistancePointFromNewSurface(constraintPnt,
                 surf, updatedSurf, false, out rUpdatePnt);
-            return IwStatus.Success;
+            return succ;
         }
 
         private static IwStatus OSGetUpdatedPoint_Parallel(IwVector3d newPos, IwVector3d oldPointA, IwVector3d oldPointB,
@@ -597,25 +596,26 @@ namespace Teltazo.SolidsSharp.Polygon
             IwVector3d constraintPnt,
             out IwVector3d rUpdatePnt)
         {
-            // Every branch's status is dropped and Success is always returned. Callers cannot tell
-            // when a point could not be updated.
+            // The status of the branch that runs is returned, so callers can tell when a point
+            // could not be updated.
+            IwStatus success;
             if(MultiSrfConstraintType == MultiSurfacesConstraintType.OneSurfaceConstraint)
             {
-                var success = OSGetUpdatedPointRelativeDistance(IDToUpdateSurfMap, constraintPnt, 
+                success = OSGetUpdatedPointRelativeDistance(IDToUpdateSurfMap, constraintPnt, 
                     out rUpdatePnt);
             }
             else if (MultiSrfConstraintType == MultiSurfacesConstraintType.TwoSurfacesConstraint)
             {
-                var success = OSGetUpdatedPointTwoSrfConstrain(IDToUpdateSurfMap, constraintPnt, 
+                success = OSGetUpdatedPointTwoSrfConstrain(IDToUpdateSurfMap, constraintPnt, 
                     out rUpdatePnt);
             }
             else
             {
-                var success = this.OSGetUpdatedPoint_PerpendicularPlanesConstrain(IDToUpdateSurfMap, constraintPnt,
+                success = this.OSGetUpdatedPoint_PerpendicularPlanesConstrain(IDToUpdateSurfMap, constraintPnt,
                     out rUpdatePnt);
             }
 
-            return IwStatus.Success;
+            return success;
         }
         #endregion Get updaters
 
