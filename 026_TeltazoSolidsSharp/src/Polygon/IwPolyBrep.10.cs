@@ -891,6 +891,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 // The end of each segment becomes the start of the next. Only the very first start
                 // is checked against the vertices.
                 startOnVertex = endOnVertex;
+                endOnVertex = false;
                 var segmentStart = points[sortedIndices[segmentIndex - 1]];
                 var segmentEnd = points[sortedIndices[segmentIndex]];
                 for (var edgeIndex = 0; edgeIndex < edgeCount; edgeIndex++)
