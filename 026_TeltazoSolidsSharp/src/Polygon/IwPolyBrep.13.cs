@@ -234,8 +234,10 @@ namespace Teltazo.SolidsSharp.Polygon
             origVolume = (totalExt.Max.x - totalExt.Min.x) * (totalExt.Max.y - totalExt.Min.y) * (totalExt.Max.z - totalExt.Min.z);
             var facesToProcess = new IwTArray<IwPolyFace>();
             GetPolyFaces(facesToProcess);
-            foreach (var cur in facesToProcess)
+            while (facesToProcess.Size > 0)
             {
+                var cur = facesToProcess[0];
+                facesToProcess.RemoveElement(cur);
                 var connectedFaces = new IwTArray<IwPolyFace>();
                 // Faces already claimed by an earlier piece are taken out of facesToProcess, so
                 // each face ends up in only one piece.
@@ -252,12 +254,15 @@ namespace Teltazo.SolidsSharp.Polygon
                 double newVolume = 0.0;
                 var brepExt = default(IwExtent3d);
                 newBrep.CalculateBoundingBox(ref brepExt);
-                // A flat or degenerate piece has zero extent on some axis, which makes newVolume 0
-                // and the tolerance divide by zero.
+                // A flat or degenerate piece has zero extent on some axis, which makes newVolume 0;
+                // its tolerance is then left unscaled.
                 newVolume = (brepExt.Max.x - brepExt.Min.x) * (brepExt.Max.y - brepExt.Min.y) * (brepExt.Max.z - brepExt.Min.z);
                 // The tolerance is scaled by the volume ratio; with tolerance 0.001, origVolume 24
                 // and newVolume 6 it becomes 0.004.
-                newBrep.SetTolerance((origBrep.Tolerance * origVolume) / newVolume, false);
+                if (newVolume > 0.0)
+                {
+                    newBrep.SetTolerance((origBrep.Tolerance * origVolume) / newVolume, false);
+                }
                 outputBrepArray.Add(newBrep);
             }
             return outputBrepArray;
