@@ -176,9 +176,8 @@ namespace Teltazo.SolidsSharp.Polygon
 
             while (true)
             {
-                // Records the sewn count before this pass. If a whole pass over a shell sews
-                // nothing, the loop ends below, so an unsewable remainder cannot restart it
-                // forever.
+                // Records the sewn count before this pass. Each pass marks at least its seed
+                // face, so the loop ends once every face has been marked.
                 int rlNumberLaminaFound = rlNumberEdgesSewn;
 
                 if (seedface == null)
@@ -305,16 +304,16 @@ namespace Teltazo.SolidsSharp.Polygon
 
                         rlNumberEdgesSewn++;
                         var unique = facesNeedingSew.AddUnique(closePolyF);
-                        // Dictionary.Add throws on a duplicate key, so a face reached again
-                        // through a second edge after it was marked would throw here.
-                        markedFaces.Add(closePolyF, closePolyF);
+                        // The indexer tolerates a face reached again through a second edge
+                        // after it was marked.
+                        markedFaces[closePolyF] = closePolyF;
                     }
 
                 } // while seedPoly has value
 
-                // Nothing was sewn from this seed, so no more faces are visited. Faces not yet
-                // marked keep whatever orientation they had.
-                if (rlNumberLaminaFound == rlNumberEdgesSewn)
+                // Nothing was sewn from this seed and every face is marked, so no more faces
+                // are visited.
+                if (rlNumberLaminaFound == rlNumberEdgesSewn && markedFaces.Count >= polyFaces.Size)
                 {
                     break;
                 }
