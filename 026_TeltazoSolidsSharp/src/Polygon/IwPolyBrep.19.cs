@@ -451,9 +451,10 @@ namespace Teltazo.SolidsSharp.Polygon
             SewWithTopologyOnly(edgesToSew, Tolerance, bManifoldSewing: true, bOptCheckFaceDegeneracy: false, dSkipAngleDeg, out bool allLaminaSewn, out int rlNumberEdgesSewn);
 
             // If the topological pass closed every lamina edge, there is nothing left to sew
-            // geometrically. That return skips the post-edit notification.
+            // geometrically. The post-edit notification is still sent before returning.
             if (allLaminaSewn)
             {
+                Notify(IwNotifyOperation.PostEditNotification, null, null);
                 return;
             }
 
