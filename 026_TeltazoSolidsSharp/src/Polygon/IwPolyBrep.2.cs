@@ -258,8 +258,10 @@ namespace Teltazo.SolidsSharp.Polygon {
 
             // In this walk every edge is expected to have a radial; one without (for example a
             // lamina edge) trips the assert. The debug variant skips lamina edges instead.
-            if (rad == null)
+            if (rad == null) {
               IwAssert.Fails();
+              continue;
+            }
 
             var radf = rad.PolyFace;
             if (radf == null)
