@@ -101,6 +101,7 @@ namespace Teltazo.SolidsSharp.Polygon {
 
             if (bNoFurtherSteps) {
                 rlNumberLaminaRemaining = 0;
+                Notify(IwNotifyOperation.PostEditNotification, null, null);
                 return;
             }
 
