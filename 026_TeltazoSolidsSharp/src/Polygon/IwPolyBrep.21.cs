@@ -1048,9 +1048,9 @@ namespace Teltazo.SolidsSharp.Polygon
 
 
                                      // The next face is prepared before this one is processed.
-                                     // Across a block boundary this can touch a face that another
-                                     // thread is also working on.
-                                     if ((nextFace + 1) < faceCount)
+                                     // Only faces inside this block are prepared, so no face is
+                                     // touched by two threads.
+                                     if ((nextFace + 1) < finish)
                                      {
                                          fFaces[nextFace + 1].PrepareForEvaluation(IwPolyFace.EvaluationOperationType.DropPoint);
                                      }
