@@ -367,11 +367,13 @@ namespace Teltazo.SolidsSharp.Polygon
             {
                 IwPolyFace polyFace = allFaces[polyFaceIndex];
                 // A face is invalid when its deviation exceeds half the brep tolerance.
-                // bOptFixInvalidFaces is not read here, and pOptInvalidFaces must be non-null when
-                // any face is invalid.
+                // bOptFixInvalidFaces is not read here, and pOptInvalidFaces may be null.
                 if (polyFace.m_dMaxDeviation > (0.5 * this.m_dTolerance))
                 {
-                    pOptInvalidFaces.Add(polyFace);
+                    if (pOptInvalidFaces != null)
+                    {
+                        pOptInvalidFaces.Add(polyFace);
+                    }
                     hasInvalidFaces = true;
                 }
             }
