@@ -58,6 +58,7 @@ namespace Teltazo.SolidsSharp.Polygon
                     // Later edges reuse the stored value.
                     if (-1 == polyVertData.GetLongValue())
                     {
+                        polyVertData.SetLongValue(meshStructure.TextureCoordinates.Size);
                         if(polyVertData.m_vNormal.Length() < 1e-12)
                         {
                             //Normal length seems to be ZERO, so do not use
@@ -71,7 +72,7 @@ namespace Teltazo.SolidsSharp.Polygon
                             // NormalVectors and TextureCoordinates grow together here, so the
                             // stored index fits both lists. For example, three entries with valid
                             // normals get indices 0, 1 and 2, and both lists end with three items.
-                            polyVertData.SetLongValue(meshStructure.NormalVectors.Size);
+                            polyVertData.SetLongValue(meshStructure.TextureCoordinates.Size);
                             meshStructure.NormalVectors.Add(polyVertData.m_vNormal);
                         }
                         meshStructure.TextureCoordinates.Add(polyVertData.m_vUV);
@@ -475,17 +476,16 @@ namespace Teltazo.SolidsSharp.Polygon
                         pDiffuseVector = attr.GetValue();
                 }
                 IwMaterialDefinition materialDef = new IwMaterialDefinition("PolyBrep", pDiffuseVector);
-                // Mesh data is emitted only on the file path. On the stream path only what the
-                // output object wrote on construction reaches memStream.
-                if (null!=cOutputFileName)
+                // Mesh data is emitted on both the file path and the stream path.
+                if (null!=cOutputFileName || null!=memStream)
                     objOutput.OutputMeshUsingMesh(meshStructure, null, faceEdgeFlags, null/*texCoordsPerFace*/, brepFaces, null);
                 IwTArray<IwTArray<IwMaterialDefinition>> materialDefArray = new IwTArray<IwTArray<IwMaterialDefinition>>();
                 materialDefArray.Add(objOutput.m_pMaterials);
                 if(null!=cOutputFileName)
                 {
-                    // The library name is derived from the output name by replacing ".obj". A name
-                    // without that text is used unchanged.
-                    string mltFileName = cOutputFileName.Replace(".obj", ".mlt");
+                    // The library name is derived from the output name by changing its extension
+                    // to ".mlt".
+                    string mltFileName = Path.ChangeExtension(cOutputFileName, ".mlt");
                     objOutput.AddMltLib(mltFileName);
                     objOutput.WriteMaterialLib(mltFileName, materialDefArray, out failure);
                     objOutput.Dispose();
