@@ -183,7 +183,7 @@ namespace Teltazo.SolidsSharp.Polygon
                             int y = 0;
                             while (y < loopsInPolyFace.Size)
                             {
-                                loopsInPolyFace.Dispose();
+                                loopsInPolyFace[y].Dispose();
                                 y++;
                             }
 
