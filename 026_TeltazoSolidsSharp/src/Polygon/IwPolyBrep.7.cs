@@ -549,7 +549,6 @@ namespace Teltazo.SolidsSharp.Polygon
 
         public void RemoveWireEdgeFromLamina(IwPolyEdge laminaEdge)
         {
-            this.Notify(IwNotifyOperation.PreEditNotification);
             {
                 // Only a lamina whose single mate is a wire edge is affected; a lamina with no
                 // mate, or with a mate in a face loop, is left alone.
@@ -568,6 +567,8 @@ namespace Teltazo.SolidsSharp.Polygon
                 {
                     return; // don't remove the mate to a polygon edge, only wire edges
                 }
+
+                this.Notify(IwNotifyOperation.PreEditNotification);
 
                 // pull it out of the radial mate
                 laminaEdge.m_pNextRadialE = laminaEdge;
@@ -720,7 +721,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 var previousPointOnTopVec = IwVector3d.Zero;
                 if (hasVectors)
                 {
-                    previousPointOnTopVec = optNormalsOnTop.LastElement;
+                    previousPointOnTopVec = optNormalsOnTop[verticesOnTop.Size - 1];
                 }
 
                 IwPolyVertex secondToLastPoint = null;
@@ -730,7 +731,7 @@ namespace Teltazo.SolidsSharp.Polygon
                     secondToLastPoint = verticesOnTop.NextToLastElement;
                     if (hasVectors)
                     {
-                        secondToLastPointVec = optNormalsOnTop.NextToLastElement;
+                        secondToLastPointVec = optNormalsOnTop[verticesOnTop.Size - 2];
                     }
                 }
 
@@ -738,7 +739,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 var previousPointOnBottomVec = IwVector3d.Zero;
                 if (hasVectors)
                 {
-                    previousPointOnBottomVec = optNormalsOnBot.LastElement;
+                    previousPointOnBottomVec = optNormalsOnBot[verticesOnBottom.Size - 1];
                 }
 
                 IwPolyVertex secondToLastPointOnBottom = null;
@@ -748,7 +749,7 @@ namespace Teltazo.SolidsSharp.Polygon
                     secondToLastPointOnBottom = verticesOnBottom.NextToLastElement;
                     if (hasVectors)
                     {
-                        secondToLastPointOnBottomVec = optNormalsOnBot.NextToLastElement;
+                        secondToLastPointOnBottomVec = optNormalsOnBot[verticesOnBottom.Size - 2];
                     }
                 }
 
