@@ -202,7 +202,7 @@ namespace Teltazo.SolidsSharp.Polygon
 						}
 						//the edges needed to make a clean loop for the remainder of the verts created for the parent.
 						edgesCreatedAcrossLoop.Add(topEdgeCreated);
-						edgesCreatedAcrossLoop.Add(prevEdgeCreated);
+						edgesCreatedAcrossLoop.Add(currEdgeCreated);
 						//all each edge created has two verts we can just clear out one cause we are done with it.
 						verticesOnBottom.RemoveLast();
 						//the edge created above uses two verts so we just empty out one of them.
