@@ -585,8 +585,8 @@ namespace Teltazo.SolidsSharp.Polygon
                         IwPolyVertex newStartPV = null;
 
                         // faceIdx must count every face read so far from the flat arrays; it is
-                        // advanced further down by the number of faces that survive deletion, so
-                        // deleted faces shift the index used here for later objects.
+                        // advanced further down by the number of faces read for each object,
+                        // including faces that are later deleted.
                         var vertCount = faceVertexCounts[faceCnt + faceIdx];
                         for (var j = 0; j < vertCount; j++)
                         {
@@ -765,8 +765,8 @@ namespace Teltazo.SolidsSharp.Polygon
                     faceAreaResults.Dispose();
 
                     var localPolyFaces = newPolyBrep.GetPolyFaces();
-                    // faceIdx advances by the faces that remain after the filter.
-                    faceIdx += localPolyFaces.Size;
+                    // faceIdx advances by every face read for this object, deleted or not.
+                    faceIdx += faceCount;
                     localPolyFaces.Dispose();
 
                     // I hate using multiple variable names for one object type, but we don't want to suggest

@@ -31,4 +31,32 @@ public sealed class MeshFileReaderTests
             Directory.Delete(folder, true);
         }
     }
+
+    /// <summary>
+    /// Two objects read into two solids, the first holding a face on three points of one line that
+    /// the reader drops: the second object's face is still the quad the file gives it.
+    /// </summary>
+    [Fact]
+    public void ObjObjectAfterADroppedFaceKeepsItsOwnFace()
+    {
+        string folder = Directory.CreateTempSubdirectory("meshreaders-").FullName;
+        try
+        {
+            string obj = Path.Combine(folder, "two.obj");
+            File.WriteAllText(obj, string.Join("\n",
+                "o A", "v 0 0 0", "v 1 0 0", "v 2 0 0", "v 0 1 0", "f 1 2 3", "f 1 2 4",
+                "o B", "v 0 0 1", "v 1 0 1", "v 1 1 1", "v 0 1 1", "f 5 6 7 8", ""));
+
+            var polyBreps = new IwTArray<IwPolyBrep>();
+            IwPolyBrep.ReadManyFromWavefrontObjFile(obj, 1e-08, polyBreps, new IwTArray<string>(), new IwTArray<IwMaterialDefinition>());
+
+            Assert.Equal(2, polyBreps.Size);
+            IwPolyFace quad = Assert.Single(polyBreps[1].GetPolyFaces());
+            Assert.Equal(4, quad.GetNumberOfPolyEdges());
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
 }
