@@ -102,7 +102,7 @@ namespace Teltazo.SolidsSharp.Polygon {
             bool boRollbackChordTol = true;
             if (boCompletelyClosed && psi >= 3) {
                 {
-                    double dHalfChordHeightTol = dChordHeightTol;
+                    double dHalfChordHeightTol = dChordHeightTol * 0.5;
                     double dMaxChordHeight = 0.0;
                     // The sentinel stays only if every loop edge has length zero, and the index
                     // into rLoopEdges would then be out of range.
