@@ -809,9 +809,9 @@ namespace Teltazo.SolidsSharp.Polygon
 			// Edges are split into contiguous index ranges, one range per task, with each range
 			// holding about edges/cores items and at least 1. For example, 1000 edges on 8 cores
 			// give ranges of 125, and 5 edges on 8 cores give ranges of 1 because integer division
-			// yields 0. The ranges run in parallel and relink Radial pointers on shared edges with
-			// no locking.
-			Parallel.ForEach(Partitioner.Create(0, blockCount, System.Math.Max(1, blockCount / processorCount)), range =>
+			// yields 0. The ranges run one at a time, because they relink Radial pointers on
+			// shared edges.
+			Parallel.ForEach(Partitioner.Create(0, blockCount, System.Math.Max(1, blockCount / processorCount)), new ParallelOptions { MaxDegreeOfParallelism = 1 }, range =>
 			{
 				IwPolyEdge polyEdge;
 				IwPolyEdge polyEdgeMate;
@@ -833,7 +833,7 @@ namespace Teltazo.SolidsSharp.Polygon
 					if (polyEdge.IsLamina() && polyEdgeMate != null && polyEdgeMate.IsLamina())
 					{
 						//Dont allow glueing of regions that are already glued
-						if (polyEdge.PolyFace.PolyRegion != polyEdge.PolyFace.Mate.PolyRegion)
+						if (polyEdge.PolyFace.PolyRegion != polyEdgeMate.PolyFace.PolyRegion)
 						{
 							polyEdge.StartVertex.GetStartingPolyEdges(freeEdges);
 
