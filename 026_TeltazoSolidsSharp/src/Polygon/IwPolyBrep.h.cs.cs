@@ -269,8 +269,8 @@ public void FillPlanarHole(
              if (nextEdge==null) nextEdge= pRadEdge;
              else { nextEdge=null; break;} // More than 2, we are done. 
          }
-         // This test and the steps below run inside the foreach for each vertex edge. The first
-         // radial that is not lamina while nothing is chosen stops the scan.
+       }
+         // Once every vertex edge has been scanned, no lamina radial or more than one stops the walk.
          if (nextEdge==null) break;
 
          // Do NOT re-select edge we started with.
@@ -279,7 +279,6 @@ public void FillPlanarHole(
          // Continue searching.
          pCurEdge=nextEdge; 
          found=true;
-       }
      if  (! found)   break;
      // Meeting an edge a second time means the backward walk is going round in a cycle. The
      // backward part is dropped and the walk stops.
@@ -437,8 +436,9 @@ public void FillPlanarHole(
    }
 
   // If the forward walk did not close, a backward walk follows to complete the loop as in
-  // TraceLaminaLoop. Unlike that method, it has no cycle check.
+  // TraceLaminaLoop, with the same cycle check.
   IwPolyVertex endLamVertex=rLaminaLoopEdges.LastElement.EndVertex;
+  HashSet<IwPolyEdge> loopHash=new HashSet<IwPolyEdge>();
   IwTArray<IwPolyEdge> oppLamEdges=new IwTArray<IwPolyEdge> (); 
 
   pCurEdge=pStartLaminaEdge;
@@ -482,6 +482,7 @@ public void FillPlanarHole(
              if (nextEdge==null) nextEdge= pRadEdge;
              else { nextEdge=null; break;} // More than 2, we are done. 
          }
+       }
          if (nextEdge==null) break;
 
          // Do NOT re-select edge we started with.
@@ -490,12 +491,13 @@ public void FillPlanarHole(
          // Continue searching.
          pCurEdge=nextEdge; 
          found=true;
-       }
      }
-     // In the scan branch the edge was already added at 432, so adding it again here records it
-     // twice.
+     // In the scan branch the edge was already added above, so it is added here only when tracing.
      if (!found) break;
-     oppLamEdges.Add(pCurEdge);
+     if  (loopHash.Contains(pCurEdge))
+      { oppLamEdges.ReSet();	break;  }
+     loopHash.Add(pCurEdge);
+     if (traceLoopWhereNeeded==true) oppLamEdges.Add(pCurEdge);
   }
    bool status=false;
    if (oppLamEdges.Size>0)
