@@ -1228,9 +1228,9 @@ namespace Teltazo.SolidsSharp.Polygon
                     if (p != null)
                     {
                         int lFormat = 1;
-                        // From version 46 on, text aux rows hold the format, normal, UV and color.
+                        // From version 45 on, text aux rows hold the format, normal, UV and color.
                         // Older text rows hold normal, UV and the long value.
-                        if (lDBVersionNumber >= 46)
+                        if (lDBVersionNumber >= 45)
                             pOutfile.Write("{0,8}     {1}       {2:E14}      {3:E14}      {4:E14}      {5:E14}      {6:E14}     {7:E14}     {8:E15}     {9:E16}",
                                 i, lFormat, p.m_vNormal.x, p.m_vNormal.y, p.m_vNormal.z, p.m_vUV.x, p.m_vUV.y, p.m_vColor.x, p.m_vColor.y, p.m_vColor.z);
                         else
@@ -1252,9 +1252,9 @@ namespace Teltazo.SolidsSharp.Polygon
                     if (p != null)
                     {
                         int lFormat = 1;
-                        // The binary format value and color are written only from version 46 on.
+                        // The binary format value and color are written only from version 45 on.
                         // Earlier versions write the long value after the UV.
-                        if (lDBVersionNumber >= 46)
+                        if (lDBVersionNumber >= 45)
                             rDB.WriteInt(lFormat);
 
                         rDB.WriteDouble(p.m_vNormal.x);
@@ -1263,7 +1263,7 @@ namespace Teltazo.SolidsSharp.Polygon
                         rDB.WriteDouble(p.m_vUV.x);
                         rDB.WriteDouble(p.m_vUV.y);
 
-                        if (lDBVersionNumber >= 46)
+                        if (lDBVersionNumber >= 45)
                         {
                             rDB.WriteDouble(p.m_vColor.x);
                             rDB.WriteDouble(p.m_vColor.y);
@@ -1295,8 +1295,7 @@ namespace Teltazo.SolidsSharp.Polygon
         /// <param name="versionNumber">file version number</param>
         public void WriteToFile(string sOutputFileName, IwFileType eType, bool createNewFile, int versionNumber)
         {
-            // A failure to open is reported through IwAssert. Execution then continues with db
-            // still null.
+            // A failure to open is reported through IwAssert, and nothing is written.
             IwDatabaseIO db = null;
             try
             {
@@ -1306,6 +1305,7 @@ namespace Teltazo.SolidsSharp.Polygon
             {
                 IwAssert.Message("Error opening file for input.");
                 IwAssert.Fails();
+                return;
             }
             // An empty attribute list is passed, so no attribute objects are resolved while
             // writing.
