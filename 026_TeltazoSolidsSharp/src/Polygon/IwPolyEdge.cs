@@ -1192,7 +1192,7 @@ namespace Teltazo.SolidsSharp.Polygon
             do
             {
                 rEdges.Add(polyEdge);
-                polyEdge = polyEdge.Radial.Mate;
+                polyEdge = polyEdge.Radial != null ? polyEdge.Radial.Mate : null;
 
                 // Reaching null or this edge is the normal exit.
                 if (polyEdge == null || polyEdge == this)
@@ -1222,7 +1222,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 if (polyEdge.Mate != null)
                     rEdges.Add(polyEdge.Mate);
 
-                polyEdge = polyEdge.Radial.Mate;
+                polyEdge = polyEdge.Radial != null ? polyEdge.Radial.Mate : null;
 
                 if (polyEdge == null || polyEdge == this)
                     return;
@@ -1278,7 +1278,7 @@ namespace Teltazo.SolidsSharp.Polygon
                     if (polyEdge.Mate.PolyFace != null)
                         radialFaces.AddUnique(polyEdge.Mate.PolyFace);
                 }
-                polyEdge = polyEdge.Mate.Radial;
+                polyEdge = polyEdge.Mate != null ? polyEdge.Mate.Radial : null;
 
             } while (polyEdge != null && polyEdge != this);
         }
@@ -1473,15 +1473,15 @@ namespace Teltazo.SolidsSharp.Polygon
             // gives 1.001e-9.
             double epsilon = 1.0e-12 * (1.0 + StartPoint.MaxDimension);
 
-            // True when the neighbouring vertices lie on opposite sides of this vertex along some
+            // True when the neighbouring vertices lie on the same side of this vertex along some
             // axis.
-            if (edgeVector1.x * edgeVector0.x < -epsilon)
+            if (edgeVector1.x * edgeVector0.x > epsilon)
                 return true;
 
-            if (edgeVector1.y * edgeVector0.y < -epsilon)
+            if (edgeVector1.y * edgeVector0.y > epsilon)
                 return true;
 
-            if (edgeVector1.z * edgeVector0.z < -epsilon)
+            if (edgeVector1.z * edgeVector0.z > epsilon)
                 return true;
 
             return false;
