@@ -585,7 +585,7 @@ namespace Teltazo.SolidsSharp.Polygon
                             {
                                 // Allow one sided walks across the split line to be used for re-entrant trimming.
                                 // Reverse flow case.
-                                IwGeometryUtilities.LineClosestPoint(p1, vEdge, points[i + 1], out double m);
+                                IwGeometryUtilities.LineClosestPoint(p1, vEdge, points[k], out double m);
 
                                 // In loose mode a crossing fails only if the closest-point
                                 // parameter on the split is strictly between 0 and 1, that is,
