@@ -234,7 +234,7 @@ namespace Teltazo.SolidsSharp.Polygon
 						pClass.ObjectUsed = pPolyEdge;
 						pClass.TParam = p0s[0];
 						pClass.Deviation = btols[0];
-						rClass.InsertPointClass(pClass, p1s[0], false, out _);
+						rClass.InsertPointClass(pClass, p1s[mid], false, out _);
 					}
 					else if(btols[1] < (tol)/10000)
 					{
@@ -243,7 +243,7 @@ namespace Teltazo.SolidsSharp.Polygon
 						pClass.ObjectUsed = pPolyEdge;
 						pClass.TParam = p0s[1];
 						pClass.Deviation = btols[1];
-						rClass.InsertPointClass(pClass, p1s[1], false, out _);
+						rClass.InsertPointClass(pClass, p1s[1 - mid], false, out _);
 					}
 					
 				}
@@ -346,7 +346,8 @@ namespace Teltazo.SolidsSharp.Polygon
 			//Now we have the new edge that has been created. Notify the Edge About it.
 			rNewEdge.Notify(IwNotifyOperation.ConstructionNotification, null, null);
 
-            // Return the new edge.
+            // Return the edge that leaves the isolated vertex (the reused return leg); callers
+            // rely on it starting at pSingleVertexL.
             rpNewEdge = pSingleVertexEdge;
         }
 		/// <summary>
@@ -608,8 +609,8 @@ namespace Teltazo.SolidsSharp.Polygon
 				rEndVertex.RemovePolyEdge(pEndVertexEdge);                          // Remove it from vertex
                 rpEndEdgeLoop.Remove(pEndVertexEdge);                               // Also remove it from the loop
                 IwPolyEdge.Recycle(pEndVertexEdge);                                 // Recycle the Old Vertex Edge.
-                pNewEdge1.NextListNode = pNewEdge0;
-				pNewEdge0.PreviousListNode = pNewEdge1;
+                pNewEdge0.NextListNode = pNewEdge1;
+				pNewEdge1.PreviousListNode = pNewEdge0;
 			}
 			else
 			{
@@ -651,7 +652,7 @@ namespace Teltazo.SolidsSharp.Polygon
 					}
 					else
 					{
-						m_lPersistentID = pPolyBrep.GetNextPersistentID();
+						rpNewFace.m_lPersistentID = pPolyBrep.GetNextPersistentID();
 					}
 				}
 			}
