@@ -98,7 +98,7 @@ namespace Teltazo.SolidsSharp.Polygon
 				}
 			}
 
-			Dictionary<IwPolyVertex, IwVector3d> dictionary = new Dictionary<IwPolyVertex, IwVector3d>();
+			Dictionary<IwPolyVertex, IwVector3d> dictionary = flag ? new Dictionary<IwPolyVertex, IwVector3d>( optVertexNormals ) : new Dictionary<IwPolyVertex, IwVector3d>();
 			if ( !flag )
 			{
 				foreach ( IwPolyEdge polyEdge in GetPolyEdges() )
@@ -173,6 +173,11 @@ namespace Teltazo.SolidsSharp.Polygon
 								flag2 = false;
 								dConvexAngleDeg = dConvexAngleDeg2;
 							}
+						}
+
+						if ( flag2 )
+						{
+							dConvexAngleDeg = 1.7976931348623158E+307;
 						}
 
 						IwVector3d startPoint = item3.CWPolyEdge.StartPoint;
@@ -652,6 +657,10 @@ namespace Teltazo.SolidsSharp.Polygon
 						}
 
 						IwPolyEdge iwPolyEdge6 = iwTArray3[num7];
+						if ( iwPolyEdge3 == null && iwTArray5[iwPolyEdge6.UserIndex1] > 99999 )
+						{
+							lastElement.FindInsideVertices( iwPolyEdge6, iwPolyEdge6.CCWPolyEdge, iwPolyEdge6.CWPolyEdge, iwTree, iwTArray4, out iwPolyEdge3 );
+						}
 						// Scores of 100000 or more had the inside-vertex penalty added; the modulo
 						// strips it, so 100135 becomes 135.
 						int num10 = iwTArray5[iwPolyEdge6.UserIndex1];
