@@ -615,7 +615,7 @@ namespace Teltazo.SolidsSharp.Polygon {
                 if (IwGeometryUtilities.LineLineClosestPoint(off0, aVec2, ptOn1, bVec, 
                     out s0, out s1) && s1 < len1 && s0 > 0.01)
                 {
-                  off1 = ptOn1 + bVec * t0;
+                  off1 = ptOn1 + bVec * s1;
                   merge1 = null;
                 }
                 }
@@ -640,7 +640,7 @@ namespace Teltazo.SolidsSharp.Polygon {
                 if (IwGeometryUtilities.LineLineClosestPoint(off1, aVec2, ptOn0, aVec, 
                     out s0, out s1) && s1 < l0a && s0 > 0.01)
                 {
-                  off0 = ptOn0 + aVec * t0;
+                  off0 = ptOn0 + aVec * s1;
                   merge0 = null;
                 }
               }
@@ -963,7 +963,7 @@ namespace Teltazo.SolidsSharp.Polygon {
           int index = holes[iE].UserIndex1;
           // Index 0 belongs to a border edge, and so does any edge of generation 0. A face with
           // one of them touches the original boundary and is not counted as interior.
-          if (index > 0)
+          if (index >= 0)
           {
             if (index < aGenerations.Size)
             {
