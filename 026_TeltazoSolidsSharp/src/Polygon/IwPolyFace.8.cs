@@ -1096,8 +1096,7 @@ namespace Teltazo.SolidsSharp.Polygon
             // faces bounded only by generated edges are interior faces
             var bx = new IwTArray<IwPolyEdge>(16);
             // A face counts as interior when none of its indexed edges is a border edge (cost
-            // zero). Index 0 and out-of-range indices are skipped, so the first border edge never
-            // marks a face as non-interior.
+            // zero). Negative and out-of-range indices are skipped.
             for (int iFaces = 0; iFaces < rNewFaces.Size; iFaces++)
             {
                 var br = rNewFaces[iFaces];
@@ -1108,7 +1107,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 {
                     var aFastEdge = bx[iEdges].UserIndex1;
                     
-                    if (aFastEdge <= 0)
+                    if (aFastEdge < 0)
                         continue;
                     if (aFastEdge >= g_unfinished_edge_costs.Size)
                         continue;
