@@ -140,7 +140,7 @@ namespace Teltazo.SolidsSharp.Polygon
                     IwVector3d vOptVector3DSMD = m_rPolySolver.m_cpOptVectors[0];
                     // The line parameter along the optimisation vector is the signed distance. It
                     // stands in for the Euclidean distance in this case.
-                    IwGeometryUtilities.LineClosestPoint(vPoint, vOptVector3DSMD, pVertex.Point, out double dLineParValue);
+                    IwGeometryUtilities.LineClosestPoint(m_vPoint, vOptVector3DSMD, pVertex.Point, out double dLineParValue);
                     double d3DSMDTol = m_rPolySolver.m_d3dTolerance + pVertex.Tolerance;
                     IwVector3d vProjPoint = m_vPoint + dLineParValue * vOptVector3DSMD;
                     // The vertex must lie within the solver tolerance plus its own tolerance of
@@ -204,10 +204,10 @@ namespace Teltazo.SolidsSharp.Polygon
                     // minus the tolerance. With a target of 5 and a tolerance of 0.01, 4.995
                     // passes and 4.98 does not.
                     if (dSolnValueSq < m_rPolySolver.m_dAtDistanceSq)
-                        if (IwMath.Sqrt(dSolnValueSq) - m_rPolySolver.m_d3dTolerance < IwMath.Sqrt(m_rPolySolver.m_dAtDistanceSq))
+                        if (IwMath.Sqrt(dSolnValueSq) + m_rPolySolver.m_d3dTolerance < IwMath.Sqrt(m_rPolySolver.m_dAtDistanceSq))
                             return;
                     if (dSolnValueSq > m_rPolySolver.m_dAtDistanceSq)
-                        if (IwMath.Sqrt(dSolnValueSq) + m_rPolySolver.m_d3dTolerance > IwMath.Sqrt(m_rPolySolver.m_dAtDistanceSq))
+                        if (IwMath.Sqrt(dSolnValueSq) - m_rPolySolver.m_d3dTolerance > IwMath.Sqrt(m_rPolySolver.m_dAtDistanceSq))
                             return;
                     break;
 
@@ -456,10 +456,10 @@ namespace Teltazo.SolidsSharp.Polygon
                         return;
                     dSolnValueSq = dADistance * dADistance;
                     if (dSolnValueSq < m_rPolySolver.m_dAtDistanceSq)
-                        if (dADistance - m_rPolySolver.m_d3dTolerance < IwMath.Sqrt(m_rPolySolver.m_dAtDistanceSq))
+                        if (dADistance + m_rPolySolver.m_d3dTolerance < IwMath.Sqrt(m_rPolySolver.m_dAtDistanceSq))
                             return;
                     if (dSolnValueSq > m_rPolySolver.m_dAtDistanceSq)
-                        if (dADistance + m_rPolySolver.m_d3dTolerance > IwMath.Sqrt(m_rPolySolver.m_dAtDistanceSq))
+                        if (dADistance - m_rPolySolver.m_d3dTolerance > IwMath.Sqrt(m_rPolySolver.m_dAtDistanceSq))
                             return;
                     break;
 
@@ -749,10 +749,10 @@ namespace Teltazo.SolidsSharp.Polygon
                         vADiff = -vADiff;
                     dSolnValueSq = vADiff.LengthSquared();
                     if (dSolnValueSq < m_rPolySolver.m_dAtDistanceSq)
-                        if (IwMath.Sqrt(dSolnValueSq) - m_rPolySolver.m_d3dTolerance < IwMath.Sqrt(m_rPolySolver.m_dAtDistanceSq))
+                        if (IwMath.Sqrt(dSolnValueSq) + m_rPolySolver.m_d3dTolerance < IwMath.Sqrt(m_rPolySolver.m_dAtDistanceSq))
                             return;
                     if (dSolnValueSq > m_rPolySolver.m_dAtDistanceSq)
-                        if (IwMath.Sqrt(dSolnValueSq) + m_rPolySolver.m_d3dTolerance > IwMath.Sqrt(m_rPolySolver.m_dAtDistanceSq))
+                        if (IwMath.Sqrt(dSolnValueSq) - m_rPolySolver.m_d3dTolerance > IwMath.Sqrt(m_rPolySolver.m_dAtDistanceSq))
                             return;
                     break;
 
@@ -764,13 +764,14 @@ namespace Teltazo.SolidsSharp.Polygon
                     break;
             }
 
-            // Slots 0 to 2 always hold the point on pA's edge, regardless of the swap flag.
-            hSoln.m_vStart[0] = vSoln1.x;
-            hSoln.m_vStart[1] = vSoln1.y;
-            hSoln.m_vStart[2] = vSoln1.z;
-            hSoln.m_vStart[3] = vSoln2.x;
-            hSoln.m_vStart[4] = vSoln2.y;
-            hSoln.m_vStart[5] = vSoln2.z;
+            // Slots 0 to 2 hold the point on the first stored edge, so swapping moves pA's point to slots 3 to 5.
+            int i = m_bSwapOrder ? 3 : 0;
+            hSoln.m_vStart[i + 0] = vSoln1.x;
+            hSoln.m_vStart[i + 1] = vSoln1.y;
+            hSoln.m_vStart[i + 2] = vSoln1.z;
+            hSoln.m_vStart[3 - i + 0] = vSoln2.x;
+            hSoln.m_vStart[3 - i + 1] = vSoln2.y;
+            hSoln.m_vStart[3 - i + 2] = vSoln2.z;
 
             hSoln.m_lNumVariables = 2 * 3;
             hSoln.m_lNumObjects = lObjectIndex;
