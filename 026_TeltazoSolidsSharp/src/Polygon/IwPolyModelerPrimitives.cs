@@ -594,10 +594,10 @@ namespace Teltazo.SolidsSharp.Polygon
             }
             for (int i = 0; i < (numSides); i++)
             {
-              // The inner ring uses reversed point indices but forward vertex indices, so the hole
-              // winds opposite to the outer loop.
+              // The inner ring pairs each point with its own vertex and winds opposite to the outer
+              // loop, so it forms the hole.
               pointsInner.Add(myTopPlanarPointGrid.Points[numSides - 1 - i, 0]);
-              pointsBottomInner.Add(myBottomPlanarPointGrid.Points[numSides - 1 - i, 0]);
+              pointsBottomInner.Add(myBottomPlanarPointGrid.Points[i, 0]);
               cylInnerTop.Add(topVertexGrid.Vertices[i, 0]);
               cylInnerBottom.Add(bottomVertexGrid.Vertices[i, 0]);
             }
@@ -1201,11 +1201,11 @@ namespace Teltazo.SolidsSharp.Polygon
         IwTArray<IwPolyFace> faces7 = myDiskVertexGridBottom.CreateFacesFromVertexGrid(newShell);
       }
 
-      // Both radii at or below 1e-12 are replaced by 1e-11 before the end-face code. This changes
-      // which branches the <= 1e-12 tests below take.
+      // Both radii at or below 1e-12, with both cap grids present, are replaced by 1e-11 before the
+      // end-face code. This changes which branches the <= 1e-12 tests below take.
       if (Math.Abs(topRadius) <= 1e-12)
       {
-        if (Math.Abs(bottomRadius) <= 1e-12)
+        if (Math.Abs(bottomRadius) <= 1e-12 && myDiskPointGridTop != null && myDiskPointGridBottom != null)
         {
           topRadius = 1e-11;
           bottomRadius = 1e-11;
