@@ -33,10 +33,10 @@ namespace Teltazo.SolidsSharp.Polygon
 						apBranch[0].m_sBBox.ComputeSphereBound(out vCenter, out d3dRadiusSq);
 						double d3dDist;
 						IwGeometryUtilities.PlanePointDistance(m_vPlanePoint, m_vPlaneNormal, vCenter, out d3dDist);
-						// The squared radius is subtracted from the centre distance; the clamp
-						// keeps only non-positive results.
+						// ComputeSphereBound gives the radius itself (not its square); it is subtracted
+						// from the centre distance, and the clamp keeps only non-negative results.
 						d3dDist -= d3dRadiusSq;
-						if (d3dDist > 0)
+						if (d3dDist < 0)
 						{
 							d3dDist = 0.0;
 						}
@@ -93,7 +93,7 @@ namespace Teltazo.SolidsSharp.Polygon
 						double d3dDist;
 						IwGeometryUtilities.PlanePointDistance(m_vPlanePoint, m_vPlaneNormal, vCenter, out d3dDist);
 						d3dDist -= d3dRadiusSq;
-						if (d3dDist > 0)
+						if (d3dDist < 0)
 						{
 							d3dDist = 0.0;
 						}
