@@ -628,11 +628,10 @@ namespace Teltazo.SolidsSharp.Polygon
 
 		                    if (thisEdge.Radial != null)
 		                    {
-		                        // Unlike the other three branches, the CCW edge is pushed without
-		                        // a null check. A null entry is popped later and skipped by the
-		                        // null test above.
+		                        // The CCW edge is reached through the radial mate. A missing CCW
+		                        // edge is not pushed.
 		                        adjacentEdge = thisEdge.Radial.CCWPolyEdge;
-		                        if (!hash.Contains(adjacentEdge))
+		                        if (adjacentEdge != null && !hash.Contains(adjacentEdge))
 		                        {
 		                            edgesAlreadyVisited.Add(adjacentEdge);
 		                            edgesToTraverse.Add(adjacentEdge);
@@ -977,6 +976,7 @@ namespace Teltazo.SolidsSharp.Polygon
             verticesToSearch.Add(this);
 
             HashSet<IwPolyVertex> hash = new HashSet<IwPolyVertex>();
+            hash.Add(this);
             for (int jj = 0; jj < 1000; jj++)
             {
                 foreach (var thisVertex in verticesToSearch)
@@ -1504,9 +1504,9 @@ namespace Teltazo.SolidsSharp.Polygon
 		/// <summary>
 		/// Decides from the non-wire edges (including the incoming CW edges) whether this vertex is
 		/// a true corner. Zero such edges counts as topological. Two edges that are both lamina, or
-		/// four that are all open or all manifold, are candidates. For a candidate, the vertex
-		/// counts as topological when s1 from SegmentPointDistance on the chord from the previous
-		/// point to the next point is below the vertex tolerance.
+		/// four that are all open or all manifold, are candidates. A candidate counts as
+		/// topological (unless its neighbour points coincide) whether or not it lies on the chord
+		/// between them: erasing faces relies on dropping such corners.
 		/// </summary>
 		public bool IsTopologicalVertex()
 		{
@@ -2262,12 +2262,15 @@ namespace Teltazo.SolidsSharp.Polygon
                 double distance =  opposingVert.Point.DistanceBetween(this.Point);
                 distance /= 2.0;
 
-                radius += (distance / 2.0) / denominator;
+                radius += distance / denominator;
                 
                 
             }
 
-            radius = radius / (double)(numStarts);
+            if (numStarts > 0)
+            {
+                radius = radius / (double)(numStarts);
+            }
 
 
             return radius;
@@ -2501,7 +2504,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 // face are covered.
                 IwPolyEdge pTestEdge = pEdge.CWPolyEdge;
 
-                double deviation_m1 = pEdge.StartVertex.GetFaceDeviation(ngonface);
+                double deviation_m1 = pTestEdge.StartVertex.GetFaceDeviation(ngonface);
                 dTol = 1.3 * Math.Max(deviation_p, deviation_m1);
                 dTol = Math.Max(dTol, tolAtThisEdge);
 
