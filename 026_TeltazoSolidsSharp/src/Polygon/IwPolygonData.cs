@@ -293,7 +293,7 @@ internal class IwPolyFaceData : IwAttributeData
             if (lDBVersionNumber > 45)
             {
                 m_userLong1 = Convert.ToInt32(dataBase.ReadNextTextToken());
-                m_uniqueId = Convert.ToInt32(dataBase.ReadNextTextToken()) + 1;
+                m_uniqueId = Convert.ToInt32(dataBase.ReadNextTextToken());
                 m_smoothGroup = Convert.ToInt32(dataBase.ReadNextTextToken());
                 m_bitFlags = Convert.ToInt64(dataBase.ReadNextTextToken());
                 if (lDBVersionNumber >= 49)
