@@ -15,15 +15,15 @@ internal class IwQuadricEdgeSorter : IwAObject
         while (m_treeSort.Contains(edgeAttr))
         {
             // Raises the error by at most 0.01 percent of itself, so ordering barely changes. A
-            // zero error never moves and loops forever.
+            // zero error is raised to the next representable value by the loop below.
             double error = edgeAttr.Error + edgeAttr.Error * 0.0001 *
                 rand.NextDouble();
-            // For tiny errors the addition may round back to the same value; drawing again avoids
-            // a no-op.
+            // For tiny errors the addition may round back to the same value; drawing again, and at
+            // least the next representable value, avoids a no-op.
             while (error == edgeAttr.Error)
             {
-                error = edgeAttr.Error + edgeAttr.Error * 0.0001 *
-                    rand.NextDouble();
+                error = Math.Max(edgeAttr.Error + edgeAttr.Error * 0.0001 *
+                    rand.NextDouble(), Math.BitIncrement(edgeAttr.Error));
             }
             edgeAttr.Error = error;
         }
