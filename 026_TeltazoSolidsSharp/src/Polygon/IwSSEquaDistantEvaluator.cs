@@ -215,6 +215,8 @@ namespace Teltazo.SolidsSharp.Polygon {
                     switch (vType) {
                         case VertexSharpnessMask.k_Smooth:
                         case VertexSharpnessMask.k_Dart: {
+                            antiPodalPoints.ReSet();
+                            otherAntiPodalPoints.ReSet();
 
                             // The centre term carries weight n(n-2)/n², so for n = 4 the vertex
                             // keeps 8/16 of its own position. The remaining 2n neighbour terms,
@@ -597,7 +599,7 @@ namespace Teltazo.SolidsSharp.Polygon {
                     // Default attribute is applied to all.
                     IwSSEdge thisEdge = pEdges[j];
                     IwPolyEdge polyEdge = thisEdge.ControlMeshParent as IwPolyEdge;
-                    IwPolyEdge ccwpolyEdge = polyEdge.Radial;
+                    IwPolyEdge ccwpolyEdge = polyEdge != null ? polyEdge.Radial : null;
                     thisEdge.Attribute = IwSSEvaluator.InteriorQuadEdgeAttribute;
 
                     bool has_crease = false;
@@ -611,8 +613,10 @@ namespace Teltazo.SolidsSharp.Polygon {
                     }
 
                     if (ccwpolyEdge != null) {
-                        if (ccwpolyEdge.IsSubDCrease(out theta)) {
+                        double radialTheta;
+                        if (ccwpolyEdge.IsSubDCrease(out radialTheta)) {
                             has_crease = true;
+                            theta = radialTheta;
                         }
                     }
 
@@ -794,8 +798,9 @@ namespace Teltazo.SolidsSharp.Polygon {
             IwSSVertexAttr cornerVertexAttribute = IwSSEvaluator.CornerVertexAttribute;
             IwSSVertexAttr dartVertexAttribute = IwSSEvaluator.DartVertexAttribute;
 
-            // If the offset is non-zero or the crease is not full strength.
-            if (lLevelOff != 0 || creaseStrength != 100.0) {
+            // If the offset is non-zero, the crease is not full strength, or the shared
+            // attribute's strength differs from the requested one.
+            if (lLevelOff != 0 || creaseStrength != 100.0 || boundaryEdgeAttribute.CreaseStrength != creaseStrength) {
                 // Defines a new boundary edge attribute with that crease strength
                 // and the vertex attributes associated with it.
                 boundaryEdgeAttribute = new IwSSEdgeAttr(this, IwSSEdgeType.Boundary, IwSSEvaluator.CreaseVertexAttribute, creaseStrength);
