@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using Teltazo.SolidsSharp.Core;
 
 namespace Teltazo.SolidsSharp.Polygon
@@ -18,6 +19,24 @@ namespace Teltazo.SolidsSharp.Polygon
         /// Defaults to false, which selects the Stam algorithm until it is set.
         /// </summary>
         private bool m_usingNurbsEvaluation;
+
+        /// <summary>
+        /// Number of evaluators constructed and not yet disposed; the shared tags are released when it reaches zero.
+        /// </summary>
+        private static int s_liveEvaluatorCount;
+
+        /// <summary>
+        /// Whether this instance has already given up its share of the static tags.
+        /// </summary>
+        private bool m_releasedSharedTags;
+
+        /// <summary>
+        /// Registers this evaluator as a user of the shared static tags.
+        /// </summary>
+        protected IwSSEvaluator()
+        {
+            Interlocked.Increment(ref s_liveEvaluatorCount);
+        }
 
         /// <summary>
         /// Whether or not to use the old-fashioned Nurbs/Beta limit/evaluation algorithm 
@@ -48,7 +67,7 @@ namespace Teltazo.SolidsSharp.Polygon
         /// <summary>
         /// Every vertex, edge and face tag in this class is a static field, so one set is shared by
         /// all evaluators. It is filled only through these setters and released by Dispose of
-        /// whichever instance is disposed first.
+        /// whichever live instance is disposed last.
         /// </summary>
         private static IwSSVertexAttr m_cornerVertexAttr;
 
@@ -1075,10 +1094,15 @@ namespace Teltazo.SolidsSharp.Polygon
 
             // The array is disposed only after all of its entries.
             m_vOtherAttrs.Dispose();
-            // The tags from here on are static, so they are shared by every evaluator. Disposing
-            // any one instance disposes and nulls them for all the others, and a subclass has to
+            // The tags from here on are static, so they are shared by every evaluator. Only the
+            // last live instance to be disposed disposes and nulls them, and a subclass has to
             // assign them again through the setters before another evaluator can use them. The
             // TVertex and TriOptimized tags are not touched here.
+            if (m_releasedSharedTags)
+                return;
+            m_releasedSharedTags = true;
+            if (Interlocked.Decrement(ref s_liveEvaluatorCount) > 0)
+                return;
             if (CornerVertexAttribute != null)
             {
                 CornerVertexAttribute.Dispose();
