@@ -544,9 +544,11 @@ namespace Teltazo.SolidsSharp.Polygon
 		{
 			IwSSExec iwSSExec = new IwSSExec(origSubdivisionMesh, subdivisionType);
 			iwSSExec.Subdivide(level, 1, useLimitPoints);
+			IwSSBrep result = iwSSExec.GetSSBrep();
+			iwSSExec.ClearSSBreps();
 			iwSSExec.m_tweakTableForSubdivision = null;
 			iwSSExec.Dispose();
-			return origSubdivisionMesh;
+			return result;
 		}
 
 		private static IwStatus FindClosestPointOnPolyBrep(double tolerance, IwVector3d point, IwPolyBrep polyBrep, out IwVector3d closestPoint, out double distance)
