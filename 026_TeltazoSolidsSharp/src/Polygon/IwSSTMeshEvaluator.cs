@@ -698,8 +698,12 @@ namespace Teltazo.SolidsSharp.Polygon
                     add_PointOnLimit_newFaceVertex_TgHalfEdge2(pEdge);
                     IwSSEdge pBaseNextEdge = pEdge.m_CCWE.m_CCWE;
                     add_PointOnLimit_newFaceVertex_TgHalfEdge1(pBaseNextEdge);
+                    if (pEdge.m_CCWE.m_mateEdge == null || pEdge.m_CCWE.m_CCWE.m_mateEdge == null)
+                        continue;
                     IwSSEdge pMateBaseEdge = pEdge.m_CCWE.m_mateEdge.m_CWE;
                     IwSSEdge pMateBaseNextEdge = pEdge.m_CCWE.m_CCWE.m_mateEdge.m_CCWE;
+                    if (pMateBaseEdge.m_mateEdge == null)
+                        continue;
                     IwSSEdge pOtherBaseEdge = pMateBaseEdge.m_mateEdge.m_CCWE.m_CCWE;
                     add_PointOnLimit_newFaceVertex_TNURMS(pOtherBaseEdge);
                     add_PointOnLimit_newFaceVertex_extraordinaryFaceVertex_continous(pEdge);
@@ -1033,9 +1037,13 @@ namespace Teltazo.SolidsSharp.Polygon
                         continue;
 
                     IwSSEdge pSixthBaseNextEdge = primaryEdge.m_CCWE.m_CCWE.m_mateEdge.m_CCWE;
+                    if (primaryEdge.m_CCWE.m_mateEdge == null)
+                        continue;
                     IwSSEdge pMateBaseEdge = primaryEdge.m_CCWE.m_mateEdge.m_CWE;
                     IwSSEdge pMateBaseNextEdge = primaryEdge.m_CCWE.m_CCWE;
                     IwSSEdge pOtherBaseEdge = pMateBaseEdge.m_mateEdge;
+                    if (pOtherBaseEdge == null)
+                        continue;
                     IwSSEdge pOtherBaseNextEdge = pOtherBaseEdge.m_CCWE.m_CCWE;
 
                     add_PointOnLimit_newFaceVertex_TgHalfEdge2_continous(primaryEdge);
