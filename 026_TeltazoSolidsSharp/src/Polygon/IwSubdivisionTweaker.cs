@@ -111,6 +111,7 @@ namespace Teltazo.SolidsSharp.Polygon
 
 
          int tot = tweakKeys.Size;
+         if (tot == 0) return;
          int numPartitions = Environment.ProcessorCount;
 
          // The key list is copied first so the parallel loop never enumerates the dictionary.
@@ -419,9 +420,8 @@ namespace Teltazo.SolidsSharp.Polygon
 
 
 
-                              // GetObjectsInBox appends into the shared list and the list is never
-                              // cleared here. Candidates from earlier vertices stay in it and can
-                              // win the nearest-distance test.
+                              // GetObjectsInBox overwrites the list, so only this vertex's own
+                              // candidates are compared.
                               m_vertSpatialTree.GetObjectsInBox(ext2, foundTweakedVertices);
 
                               foreach (IwSSVertex v_val in foundTweakedVertices)
@@ -894,7 +894,7 @@ namespace Teltazo.SolidsSharp.Polygon
          }
 
          // The table is rebuilt from global vectors against the new mesh. A key whose parent is
-         // missing passes null, and GetTweakTableString then dereferences it.
+         // missing is dropped.
          m_tweakTable.Clear();
          foreach (KeyValuePair<string, IwVector3d> kvp in absoluteTweakTable.m_tweakTable)
          {
@@ -919,7 +919,10 @@ namespace Teltazo.SolidsSharp.Polygon
                parent = polyBrep.IDMappersGetPolyFace(uniqueID);
             }
 
-            this.AddTweakInLocalCoordinates(parent, history, kvp.Value);
+            if (parent != null)
+            {
+               this.AddTweakInLocalCoordinates(parent, history, kvp.Value);
+            }
 
          }
       }
@@ -1667,6 +1670,7 @@ namespace Teltazo.SolidsSharp.Polygon
       public void AddSSVertexTweaks(IwTArray<IwSSVertex> vertices, IwTArray<IwVector3d> tweaks)
       {
          int tot = vertices.Size;
+         if (tot == 0) return;
          int numPartitions = Environment.ProcessorCount;
 
          // The chunk size is capped at 1000 and never drops below 1, so a small input still gets
@@ -1832,10 +1836,9 @@ namespace Teltazo.SolidsSharp.Polygon
             {
                additive += aFace.GetNormal(false);
             }
-            // When a vertex has no faces, faces.Size is zero and the division yields a non-finite
-            // vector rather than a zero one. The IsZeroVector fallback on the next line covers
-            // only a true zero sum.
-            additive /= faces.Size;
+            // When a vertex has no faces, the sum stays zero and the IsZeroVector fallback on
+            // the next line applies.
+            if (faces.Size > 0) additive /= faces.Size;
 
             up = additive;
             // A zero normal falls back to +Z so that MakeUnitOrthoVectors always gets a usable
