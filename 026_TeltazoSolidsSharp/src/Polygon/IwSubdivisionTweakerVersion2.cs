@@ -40,7 +40,7 @@ namespace Teltazo.SolidsSharp.Polygon
             IwTArray<string> tweakkeys = new IwTArray<string>();
             using (MemoryStream ms = new MemoryStream(data))
             {
-                using (IwDatabaseIO dbio = new IwDatabaseIO(IwIOType.WriteToDatabase, ms))
+                using (IwDatabaseIO dbio = new IwDatabaseIO(IwIOType.ReadFromDatabase, ms))
                 {
                     int sizeTable;
                     dbio.ReadInt(out sizeTable);
