@@ -1609,10 +1609,9 @@ namespace Teltazo.SolidsSharp.Polygon
 				}
 			if(e7 != null)
 				{
-				e7 = MoveBack(e7);
+				e9 = MoveBack(e7);
 				}
-			// e9 is always null at this point, so it always takes the value of e7 after its second
-			// step back.
+			// With no second step back, e9 falls back to e7, so s32 equals s3 there.
 			if(e9 == null)
 				{
 				e9 = e7;
