@@ -91,10 +91,13 @@ namespace Teltazo.SolidsSharp.Sketch
             IwTArray<IwDataBaseObject> relevantDBObjects = GetAllInputReferenceObjects();
 
             // The first input is taken as the rotation origin. The constructor links the origin
-            // first only when it is given; without it, the first input is a sub-object, the cast
-            // yields null, and that sub-object is dropped from the pattern.
+            // first only when it is given; without it, the first input is a sub-object, which is
+            // kept in the pattern, and no rotated copies are made.
             IwSketchVertex originVertex = relevantDBObjects[0] as IwSketchVertex;
-            relevantDBObjects.RemoveFirst();
+            if (originVertex != null)
+            {
+                relevantDBObjects.RemoveFirst();
+            }
 
             IwTArray<IwCurve> workingCurves = new IwTArray<IwCurve>();
 
@@ -108,7 +111,7 @@ namespace Teltazo.SolidsSharp.Sketch
             // originals are not duplicated. With Angle 360 and Count 4, copies are at 90, 180 and
             // 270 degrees. A Count of 0 divides by zero, but the loop then makes no copies.
             double angleInc = Angle / Count;
-            for (int i = 1; i < Count; i++)
+            for (int i = 1; i < Count && originVertex != null; i++)
             {
 
                 double angle = angleInc * i;
