@@ -101,7 +101,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 case '/':
                     points.ReSet();
                     points.Add(new IwVector3d(0.0, 0.0, 0.0));
-                    points.Add(new IwVector3d(0.4, 0.1, 0.0));
+                    points.Add(new IwVector3d(0.4, 1.0, 0.0));
                     this.DrawPartialCharacter(point, scale, points);
                     break;
                 // The full stop is a dot alone, with no stroke.
