@@ -591,8 +591,8 @@ public partial class IwConstraintOrDimensionAbstract : IwSketchSubObject
     		  lineElement = Edges[1];
     	  }
     	  
-		  // The circle centre is read from StartPoint, as for full circles above.
-		  IwVector3d circleCenter = circleElement.StartPoint;
+		  // The circle centre is read from StartPoint for full circles and from Vertices[1] for arcs, as above.
+		  IwVector3d circleCenter = circleElement.IsArc ? circleElement.Vertices[1].Point : circleElement.StartPoint;
 		  var lineCircleRadius = circleElement.RadiusOfCirOrArc;
 		  
 		  IwVector3d lineDirection = lineElement.EndPoint - lineElement.StartPoint;
@@ -631,7 +631,7 @@ public partial class IwConstraintOrDimensionAbstract : IwSketchSubObject
     	  ClearGraphics();
     	  var pointLocation = Vertices[0].Point;
     	  
-    	  IwVector3d circCenter = Edges[0].StartPoint;
+    	  IwVector3d circCenter = Edges[0].IsArc ? Edges[0].Vertices[1].Point : Edges[0].StartPoint;
     	  var circRadius = Edges[0].RadiusOfCirOrArc;
     	  var circleDirVec = pointLocation - circCenter;
     	  
