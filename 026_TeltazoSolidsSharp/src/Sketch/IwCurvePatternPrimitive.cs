@@ -114,6 +114,10 @@ namespace Teltazo.SolidsSharp.Sketch
 			ClearGraphics();
 			IwTArray<IwDataBaseObject> inputReferences = GetAllInputReferenceObjects();
 			IwSketchEdge baseCurve = inputReferences[0] as IwSketchEdge;
+			if (baseCurve == null)
+			{
+				return;
+			}
 			inputReferences.RemoveFirst();
 			IwCurve curve = baseCurve.Curve;
 			IwTArray<IwCurve> curves = new IwTArray<IwCurve>();
@@ -214,8 +218,8 @@ namespace Teltazo.SolidsSharp.Sketch
 								IwAxis2Placement translate = new IwAxis2Placement(newPointLocation);
 								IwAxis2Placement rotate = new IwAxis2Placement(false);
 								rotate.RotateAboutAxisAtPointDegrees(rotationAngle, centerOfInputBox, IwVector3d.UnitZ);
-								// The copy is moved first and then turned about the box center by
-								// the same angle as the tangent.
+								// The copy is turned about the box center by the same angle as the
+								// tangent and then moved, since the result maps p to translate(rotate(p)).
 								accumlatedPlacement = rotate.TransformAxis2Placement(translate);
 							}
 							break;
