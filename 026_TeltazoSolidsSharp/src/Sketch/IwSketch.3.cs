@@ -154,7 +154,7 @@ namespace Teltazo.SolidsSharp.Sketch
                 {
                     // The loop does not stop at the first hit, so duplicate tags still count as a
                     // single match for this curve.
-                    if (ctag.DoTagsMatch(taga))
+                    if (ctag != null && ctag.DoTagsMatch(taga))
                         foundmatch = true;
                 }
 
