@@ -87,6 +87,12 @@ public partial class IwSketch : IwTopology {
           }
 
           var bSplineCurveTester = curve as IwBSplineCurve;
+          if (bSplineCurveTester == null) {
+            var toRemove = new IwTArray<IwSketchVertex>(sketchEdge.Vertices);
+            sketchEdge.Dispose();
+            foreach (var v in toRemove) if (v.Edges.Size == 0) v.Dispose();
+            continue;
+          }
           // Any curve that is not an IwLine is treated as a B-spline here; the analytic form
           // decides whether the existing edge is updated as a line, a circle or an arc.
           bSplineCurveTester.CreateAnalyticCurve(bSplineCurveTester.NaturalInterval, out var analyticCurve);
