@@ -837,6 +837,8 @@ public partial class IwSketch : IwTopology
                 }
             }
 
+            originalOffsetLength = originalOffsetDirection.Length();
+
             // Unitize only when the offset has length, so a zero direction is never normalized.
             if (originalOffsetLength > 1e-12)
                 originalOffsetDirection.Unitize();
