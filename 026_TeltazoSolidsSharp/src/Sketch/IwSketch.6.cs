@@ -688,10 +688,9 @@ public partial class IwSketch : IwTopology
         for (int i = 0; i < size; i++)
         {
             const double SminEqualTolerance = 1.0E-6;
-            // A value within 1e-6 of an entry does not stop the search. It is skipped, so a
-            // near-duplicate can still be inserted later in the list or appended at the end.
+            // A value within 1e-6 of an entry counts as already present and is not added.
             if (Math.Abs(parameters[i] - param) < SminEqualTolerance)
-                continue;
+                return;
 
             if (param < parameters[i])
             {
