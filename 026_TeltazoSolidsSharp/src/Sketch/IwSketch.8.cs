@@ -510,13 +510,13 @@ namespace Teltazo.SolidsSharp.Sketch
               associatedSketchCurve.Add(null);
               // A referenced invisible edge that depends on this curve overrides the picked
               // point's curve. The last match in the loop wins.
+              if (pSketchPointPicked != null)
+              {
+                associatedSketchCurve[associatedSketchCurve.Size - 1] = pSketchPointPicked.GetBezierPointCurve(edgeWithVertex);
+              }
               for (int j = 0; j < edgesAssociatedToVertex.Size; j++)
               {
                 IwSketchEdge viewingEdge = edgesAssociatedToVertex[j];
-                if (pSketchPointPicked != null)
-                {
-                  associatedSketchCurve[associatedSketchCurve.Size - 1] = pSketchPointPicked.GetBezierPointCurve(edgeWithVertex);
-                }
                 if (!viewingEdge.IsSinglePointEdge && viewingEdge.Classification == IwSketchEdgeClassification.InvisibleReferenced)
                 {
                   if (viewingEdge.OutputDependentEdges.FindElement(edgeWithVertex, out _))
@@ -893,7 +893,7 @@ namespace Teltazo.SolidsSharp.Sketch
               {
                 IwVector3d[] origDerivativesMinus = new IwVector3d[3];
                 // The modify was to the left of the knot point.
-                curve.Evaluate(tangential - 1e-06, 2, true, origDerivativesMinus);
+                curve.Evaluate(tangential + 1e-06, 2, true, origDerivativesMinus);
                 IwVector3d crossed = derivatives[1] * derivatives[2];
                 IwVector3d crossed2 = origDerivativesMinus[1] * origDerivativesMinus[2];
                 // When the two sides bend opposite ways, the incoming normal and its adjustment
