@@ -604,12 +604,14 @@ namespace Teltazo.SolidsSharp.Sketch
 				IwTArray<int> sectionEdgeIds = edge.GetSectionEdgeIds();
 				if (sectionEdgeIds != null)
 				{
+					HashSet<Polygon.IwPolyEdge> mappedForEdge = new HashSet<Polygon.IwPolyEdge>();
 					foreach (int sectionEdgeId in sectionEdgeIds)
 					{
 						Polygon.IwPolyEdge sectionEdge = SectionPoly.IDMappersGetPolyEdge(sectionEdgeId);
-						SectionToSketchEdgeMap.Add(sectionEdge, edge);
+						if (mappedForEdge.Add(sectionEdge))
+							SectionToSketchEdgeMap.Add(sectionEdge, edge);
 						Polygon.IwPolyEdge radial = sectionEdge.Radial;
-						if (radial != null)
+						if ((radial != null) && mappedForEdge.Add(radial))
 							SectionToSketchEdgeMap.Add(radial, edge);
 					}
 				}
@@ -645,6 +647,8 @@ namespace Teltazo.SolidsSharp.Sketch
 				return sectionEdgesInLine;
 			}
 			sectionEdgesInLine.Add(startEdge);
+			HashSet<Polygon.IwPolyEdge> collectedEdges = new HashSet<Polygon.IwPolyEdge>();
+			collectedEdges.Add(startEdge);
 
 			IwTArray<IwVector3d> points = new IwTArray<IwVector3d>();
 			IwTArray<IwVector3d> bestFitPts = new IwTArray<IwVector3d>();
@@ -707,6 +711,8 @@ namespace Teltazo.SolidsSharp.Sketch
 						prevFinished = true;
 					else if ((optUsedEdges != null) && (optUsedEdges.Contains(newEdgeContinued)))
 						prevFinished = true;
+					else if (collectedEdges.Contains(newEdgeContinued))
+						prevFinished = true;
 					else
 					{
 						double dist;
@@ -717,7 +723,10 @@ namespace Teltazo.SolidsSharp.Sketch
 						if (dist > maxDistanceTolerance)
 							prevFinished = true;
 						else
+						{
 							sectionEdgesInLine.InsertAt(0, newEdgeContinued);
+							collectedEdges.Add(newEdgeContinued);
+						}
 					}
 				}
 
@@ -730,6 +739,8 @@ namespace Teltazo.SolidsSharp.Sketch
 						nextFinished = true;
 					else if ((optUsedEdges != null) && (optUsedEdges.Contains(newEdgeContinued)))
 						nextFinished = true;
+					else if (collectedEdges.Contains(newEdgeContinued))
+						nextFinished = true;
 					else
 					{
 						double dist;
@@ -737,7 +748,10 @@ namespace Teltazo.SolidsSharp.Sketch
 						if (dist > maxDistanceTolerance)
 							nextFinished = true;
 						else
+						{
 							sectionEdgesInLine.Add(newEdgeContinued);
+							collectedEdges.Add(newEdgeContinued);
+						}
 					}
 				}
 
