@@ -75,7 +75,10 @@ public class IwSketchBezierEdge : IwSketchEdge
         }
 
         vertex.Point = point;
-        AddSketchVertex(vertex);
+        if (!Vertices.FindElement(vertex, out int _))
+        {
+            InsertSketchVertex(vertex, lIndex);
+        }
 
         // An existing point edge is reused only when it already feeds this edge, so a vertex
         // shared with another curve gets its own handles for this curve.
@@ -183,7 +186,7 @@ public class IwSketchBezierEdge : IwSketchEdge
             curve.DropPoint(naturalInterval, sketchPoint, null, maxDistance, null, out bool foundPoint, out double param, out double _);
             if (foundPoint && closestParam < param)
             {
-                insertIndex = i;
+                insertIndex = i / 2;
                 break;
             }
         }
@@ -360,7 +363,7 @@ public class IwSketchBezierEdge : IwSketchEdge
         // position until RemoveExtraKnots merges knots that are smooth enough.
         iNumPointsOfMult.Add(4);
         knotValue += 1.0;
-        int derivIndex = 1;
+        int derivIndex = rNumDerivs.Size > 0 ? rNumDerivs[0] : 0;
 
         // Each segment runs from the outgoing slot of one vertex to the incoming slot of the next
         // one; three vertices give two segments and knots 0, 1, 2.
