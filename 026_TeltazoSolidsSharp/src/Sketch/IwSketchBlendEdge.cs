@@ -224,9 +224,9 @@ namespace Teltazo.SolidsSharp.Sketch
 			Teltazo.SolidsSharp.Core.IwVector3d ptStart = aVertexPoints[ 0 ];
 			Teltazo.SolidsSharp.Core.IwVector3d ptEnd = aVertexPoints[ 1 ];
 
-			// Whenever the two vertices differ by more than 1e-12 this straight line replaces any
-			// blend built above, so the blend is kept only for coincident vertices.
-			if( ptStart.DistanceBetween( ptEnd ) > 1e-12 )
+			// When no blend was built above and the two vertices differ by more than 1e-12, a
+			// straight line is used instead.
+			if( ( ( pNextNearCurve == null ) || ( pNextNearCurve2 == null ) ) && ptStart.DistanceBetween( ptEnd ) > 1e-12 )
 			{
 				Teltazo.SolidsSharp.Curve.IwLine newLine = new Teltazo.SolidsSharp.Curve.IwLine( 3, ptStart, ptEnd );
 
