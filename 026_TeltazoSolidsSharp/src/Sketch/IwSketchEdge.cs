@@ -740,11 +740,11 @@ public class IwSketchEdge : IwSketchSubObject
             return IwStatus.Success;
         }
 
-        // When the nearest vertex is the last one, the new index is one before it. This is not the
-        // end of the array.
+        // When the nearest vertex is the last one, the new vertex goes just before it. This is not
+        // the end of the array.
         if ( nearestVertexIndex == ( Vertices.Size - 1 ) )
         {
-            insertionIndex = nearestVertexIndex - 1;
+            insertionIndex = nearestVertexIndex;
             return IwStatus.Success;
         }
         IwVector3d p1 = pointArray[nearestVertexIndex - 1].Point;
@@ -895,7 +895,7 @@ public class IwSketchEdge : IwSketchSubObject
                 var dims = Dimensions;
                 foreach ( var securityEntryDb in dims )
                 {
-                    dims.Dispose();
+                    securityEntryDb.Dispose();
                 }
 
                 // remove from sketch
@@ -1387,7 +1387,7 @@ public class IwSketchEdge : IwSketchSubObject
         // Starting from curve, mark it as "visited". Go through all its reference
         // curves, and recursively sweep all references under those curves.
         var arraySketchCurvesToSweep = new IwTArray<IwSketchEdge>( 32 );
-        // This is an iterative depth-first walk. Edges are marked when queued, so every edge
+        // This is an iterative depth-first walk. Edges are marked when popped, so every edge
         // appears once even when the reference graph has shared nodes or cycles.
         arraySketchCurvesToSweep.Append( InputReferenceEdges );
 
@@ -1415,7 +1415,6 @@ public class IwSketchEdge : IwSketchSubObject
                 // not currently visited nor to be swept then add
                 if ( !markAsVisitedData.Contains( pCurveToAdd ) )
                 {
-                    markAsVisitedData.Add( pCurveToAdd );
                     arraySketchCurvesToSweep.Add( pCurveToAdd );
                 }
             }

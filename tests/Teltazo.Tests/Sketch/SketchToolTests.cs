@@ -407,6 +407,24 @@ namespace Teltazo.Tests.Sketch
 			Assert.Contains(lines, ends => ends.Sum(end => end.y) == 0 && ends.Min(end => end.x) < 1e-9 && Math.Abs(ends.Max(end => end.x) - 10) < 1e-9);
 		}
 
+		[Fact]
+		public void InsertOfAVertexNearTheLastVertexOfASpline_PutsItInTheLastSpan()
+		{
+			var sketch = new IwSketch();
+			var spline = new IwSketchControlNurbsEdge(sketch);
+			foreach (double x in new[] { 0.0, 10.0, 20.0 })
+				spline.AddSketchVertex(new IwSketchVertex(sketch, new IwVector3d(x, 0, 0)));
+
+			// A click at (17, 1), nearest the last vertex, belongs to the span from (10, 0) to (20, 0).
+			new InsertSketchVertexIntoEdgeCmd(new SketchExecutive { Sketch = sketch })
+			{
+				EdgeUniqueId = spline.UniqueGUID,
+				VertexInfo = new IwSketchVertexCreationInfo(new IwVector3d(17, 1, 0), Guid.Empty),
+			}.PublicExecuteInternal();
+
+			Assert.Equal(new[] { 0.0, 10.0, 17.0, 20.0 }, spline.Vertices.Select(vertex => vertex.Point.x).ToArray());
+		}
+
 		[Theory]
 		[InlineData(20)] // an ellipse
 		[InlineData(30)] // a parabola
