@@ -326,16 +326,20 @@ namespace Teltazo.SolidsSharp.Sketch
                             workingCurveCopy.Trim(ref interval);
                             referenceCurveInterval.Max = natVolInterval.Max;
                             workingCurve.Trim(ref referenceCurveInterval);
-                            // Both pieces are reversed but added in the same order, so for a
-                            // reversed reference the piece order along the boundary is not
-                            // swapped.
+                            // For a reversed reference both pieces are reversed and added in
+                            // swapped order, so the boundary sequence stays continuous.
                             if (referenceCurveOrientation == false)
                             {
                                 workingCurve.ReverseParameterization();
                                 workingCurveCopy.ReverseParameterization();
+                                outputCurves.Add(workingCurveCopy);
+                                outputCurves.Add(workingCurve);
                             }
-                            outputCurves.Add(workingCurve);
-                            outputCurves.Add(workingCurveCopy);
+                            else
+                            {
+                                outputCurves.Add(workingCurve);
+                                outputCurves.Add(workingCurveCopy);
+                            }
 
                         }
                         else
@@ -363,7 +367,7 @@ namespace Teltazo.SolidsSharp.Sketch
         public void Reset()
         {
             Loops.ReSet();
-            ReferenceCurveIntervals.ReSet();
+            ArrayContainer.DoubleArrays[0]?.ReSet();
             ReferenceCurveOrientations.ReSet();
             ReferenceEdgeIDs.ReSet();
             ReferenceEdgePrimitiveIndex.ReSet();
