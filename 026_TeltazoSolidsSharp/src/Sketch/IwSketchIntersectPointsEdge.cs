@@ -98,12 +98,14 @@ namespace Teltazo.SolidsSharp.Sketch
 				// If are more points than solutions, remove the excess vertexes
 				else if( aSolution.Size < aVertices.Size )
 				{
-					// The bound is re-read each pass, and removal is through RemoveEdge on the
-					// last vertex, so the count shrinks while looping.
-					for( int i = 0; i < aVertices.Size - aSolution.Size; i++ )
+					// The bound is taken once, since the last vertex is dropped from aVertices
+					// (a copy of Vertices) on each pass, so the count shrinks while looping.
+					int vertexesToRemove = aVertices.Size - aSolution.Size;
+					for( int i = 0; i < vertexesToRemove; i++ )
 					{
 						// Remove the vertex from this curve
 						aVertices.LastElement.RemoveEdge( this );
+						aVertices.RemoveLast();
 
 						// Remove the parameters too
 						parameters.RemoveLast();
