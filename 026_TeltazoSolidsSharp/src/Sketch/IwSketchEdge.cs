@@ -793,6 +793,7 @@ public class IwSketchEdge : IwSketchSubObject
 
         var new_vertex = sketch.AddOrSnapPoint( insertPoint );
         InsertSketchVertex( new_vertex, insertionIndex );
+        rbNothingInserted = false;
 
         return IwStatus.Success;
     }

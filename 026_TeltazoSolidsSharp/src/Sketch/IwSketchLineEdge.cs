@@ -177,9 +177,10 @@ namespace Teltazo.SolidsSharp.Sketch
             int n;
             IwStatus status = FindValidInsertionPoint(sketch, insertPoint, out n);
             rbNothingInserted = true;
-            // The out index is not used, and rbNothingInserted stays true even on success.
+            // The out index is not used.
             if (status == IwStatus.Error)   // n gets set inside, so don't use it if the point is bad!
                  return status;            // this point can't be added
+            rbNothingInserted = false;
 
             IwSketchVertex pNewVertex = sketch.AddOrSnapPoint(insertPoint);
             
