@@ -117,7 +117,10 @@ IwSketchEdgeClassification classType = IwSketchEdgeClassification.StandardCurve 
 			// A given start vertex is shared rather than copied, and it stands in for the first
 			// control point.
 			if( optStartVertex != null )
+			{
 				AddSketchVertex( optStartVertex );
+				index = 1;
+			}
 			int totalControlPts = ctrlPnts.Size;
 			// Each supplied end vertex or closed flag drops one trailing control point, so 6
 			// points with an end vertex and closed give 4 new vertices plus the shared end.
@@ -125,8 +128,8 @@ IwSketchEdgeClassification classType = IwSketchEdgeClassification.StandardCurve 
 				totalControlPts--;
 			if( isClosed )
 				totalControlPts--;
-			// index is always 0 here, so a supplied start vertex is added in front of all created
-			// vertices rather than replacing ctrlPnts[0].
+			// index is 1 when a start vertex is supplied, so that vertex replaces ctrlPnts[0]
+			// rather than being added in front of it.
 			for( int i = index; i < totalControlPts; i++ )
 			{
 				IwSketchVertex v = new IwSketchVertex( sketch, ctrlPnts[ i ] );
@@ -268,7 +271,10 @@ IwSketchEdgeClassification classType = IwSketchEdgeClassification.StandardCurve 
 
 			Teltazo.SolidsSharp.Core.IwTArray<double> newWeights = null;
 			if( bRational )
-				newWeights = GetDoubleArray( 1 );
+			{
+				newWeights = new Teltazo.SolidsSharp.Core.IwTArray<double>();
+				newWeights.Append( GetDoubleArray( 1 ) );
+			}
 
 			Teltazo.SolidsSharp.Curve.IwBSplineCurve pBSplineCrv;
 
