@@ -44,7 +44,7 @@ namespace Teltazo.SolidsSharp.Sketch
 				Vectors.SetSize(value.Size+1);
 				for(int i =1; i < value.Size+1; i++)
 					Vectors[i] = value[i-1];
-				Integers[3] = value.Size;
+				Integers[3] = value.Size+1;
             }
         }
 
@@ -356,6 +356,15 @@ namespace Teltazo.SolidsSharp.Sketch
                     }
 				}
 			}
+			else
+			{
+				for (int i = 0; i < Edges.Size; i++)
+				{
+					var pCurve = Edges[i];
+					if (pCurve.Classification != IwSketchEdgeClassification.ConstructionCurve && pCurve.EdgeType != IwSketchEdgeType.Point)
+						rSketchCurves.Add(pCurve);
+				}
+			}
 		}
 
 		/// <summary>
@@ -408,6 +417,7 @@ namespace Teltazo.SolidsSharp.Sketch
 				if (ed.EdgeType == IwSketchEdgeType.IntersectionPoint)
                 {
 					foundIntersectingPoint = true; //need to find real edges
+					tmp.Add(ed);
 					continue;
                 }
 				rSketchCurves.Add(ed);
