@@ -404,7 +404,8 @@ namespace Teltazo.SolidsSharp.StepFileReader
                                                                     sib.Prefix == "DECA" ||
                                                                     sib.Prefix == "GIGA" ||
                                                                     sib.Prefix == "MEGA" ||
-                                                                    sib.Prefix == "MICRO")
+                                                                    sib.Prefix == "KILO" ||
+                                                                    sib.Prefix == "DECI")
                                                             {
                                                                 Units = sib.Prefix;
                                                             }

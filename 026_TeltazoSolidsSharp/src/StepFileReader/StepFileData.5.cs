@@ -45,6 +45,7 @@ public partial class StepFileData
         "MILLI" => IwUnits.Millimeters,
         "MICRO" => IwUnits.Microns,
         "NANO" => IwUnits.Nanometers,
+        "KILO" => IwUnits.Kilometers,
         "MEGA" => IwUnits.Megameters,
         _ => IwUnits.NoUnitsSpecified,
     };

@@ -63,6 +63,22 @@ namespace Teltazo.Tests.Kernel
 		}
 
 		[Fact]
+		public void ParseStepFile_ReadsKiloPrefixedLengthUnit()
+		{
+			string path = TempStepFile(SmallPart.Replace("SI_UNIT(.MILLI.,.METRE.)", "SI_UNIT(.KILO.,.METRE.)"));
+			try
+			{
+				StepFileData data = new StepFileParser().ParseStepFile(path);
+
+				Assert.Equal(new[] { IwUnits.Kilometers }, data.GetLengthUnits());
+			}
+			finally
+			{
+				File.Delete(path);
+			}
+		}
+
+		[Fact]
 		public void CreateEntities_WrittenAndReadBack_KeepsInchUnitAndFreeCurve()
 		{
 			StepFileData written = new StepFileData();
