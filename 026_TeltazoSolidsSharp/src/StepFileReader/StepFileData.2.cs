@@ -252,11 +252,10 @@ namespace Teltazo.SolidsSharp.StepFileReader
 			Func<StepImportPart, IDisposable> beginPart,
 			IReadOnlyDictionary<int, StepImportFaceSelection[]> selectedFaces = null)
 		{
-			// Ordinals are validated against this list; a null selection leaves every part
-			// eligible, while an empty collection builds an empty set that matches no part in the
-			// filter below.
+			// Ordinals are validated against this list; a null or empty selection leaves every part
+			// eligible in the filter below.
 			var allParts = GetImportItems();
-			var selected = selectedPartOrdinals == null
+			var selected = selectedPartOrdinals == null || selectedPartOrdinals.Count == 0
 				? null
 				: new HashSet<int>(selectedPartOrdinals);
 
