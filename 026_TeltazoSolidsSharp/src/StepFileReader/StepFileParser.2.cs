@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace Teltazo.SolidsSharp.StepFileReader
 {
@@ -158,7 +159,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
                                 // A point whose entries all fail is dropped, so later points move
                                 // down one index. For example, ((1.,2.,3.),(x,y,z),(4.,5.,6.))
                                 // keeps two points.
-                                if (double.TryParse(c.Trim(), out double val)) coords.Add(val);
+                                if (double.TryParse(c.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double val)) coords.Add(val);
                             }
                             // Only points with at least one coordinate are added, so Points never
                             // holds an empty list.
@@ -1869,19 +1870,19 @@ namespace Teltazo.SolidsSharp.StepFileReader
                 case "ANNOTATION_OCCURRENCE":
                     var ao = new AnnotationOccurrence(id);
                     if (parameters.Count > 0) ao.Name = ParseString(parameters[0]);
-                    if (parameters.Count >= 2) ao.SetReferences(ParseEntityReferenceList(parameters[0]), ParseEntityReference(parameters[1]));
+                    if (parameters.Count >= 3) ao.SetReferences(ParseEntityReferenceList(parameters[1]), ParseEntityReference(parameters[2]));
                     return ao;
 
                 case "ANNOTATION_CURVE_OCCURRENCE":
                     var aco = new AnnotationCurveOccurrence(id);
                     if (parameters.Count > 0) aco.Name = ParseString(parameters[0]);
-                    if (parameters.Count >= 2) aco.SetReferences(ParseEntityReferenceList(parameters[0]), ParseEntityReference(parameters[1]));
+                    if (parameters.Count >= 3) aco.SetReferences(ParseEntityReferenceList(parameters[1]), ParseEntityReference(parameters[2]));
                     return aco;
 
                 case "ANNOTATION_FILL_AREA_OCCURRENCE":
                     var afao = new AnnotationFillAreaOccurrence(id);
                     if (parameters.Count > 0) afao.Name = ParseString(parameters[0]);
-                    if (parameters.Count >= 3) afao.SetReferences(ParseEntityReferenceList(parameters[0]), ParseEntityReference(parameters[1]), ParseEntityReference(parameters[2]));
+                    if (parameters.Count >= 4) afao.SetReferences(ParseEntityReferenceList(parameters[1]), ParseEntityReference(parameters[2]), ParseEntityReference(parameters[3]));
                     return afao;
 
                 case "DIMENSION_CURVE":
