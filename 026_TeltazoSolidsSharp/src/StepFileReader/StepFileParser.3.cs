@@ -267,7 +267,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
             var result = new List<string>();
 
             // Parse patterns like ('text1', 'text2') or empty ()
-            var match = Regex.Match(value, @"\(([^)]*)\)");
+            var match = Regex.Match(value, @"\(((?:'(?:[^']|'')*'|[^)'])*)\)");
             if (match.Success)
             {
                 string content = match.Groups[1].Value.Trim();
@@ -276,8 +276,8 @@ namespace Teltazo.SolidsSharp.StepFileReader
                     return result; // Empty list
                 }
 
-                // Split by comma and parse each string
-                var strings = content.Split(',');
+                // Split by comma outside quotes and parse each string
+                var strings = Regex.Split(content, @",(?=(?:[^']*'[^']*')*[^']*$)");
                 foreach (var str in strings)
                 {
                     result.Add(ParseString(str.Trim()));
