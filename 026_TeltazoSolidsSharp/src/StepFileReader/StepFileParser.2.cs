@@ -1375,8 +1375,8 @@ namespace Teltazo.SolidsSharp.StepFileReader
                     if (parameters.Count >= 3)
                     {
                         calDate.YearComponent = ParseInt(parameters[0]);
-                        calDate.MonthComponent = ParseInt(parameters[1]);
-                        calDate.DayComponent = ParseInt(parameters[2]);
+                        calDate.DayComponent = ParseInt(parameters[1]);
+                        calDate.MonthComponent = ParseInt(parameters[2]);
                     }
                     return calDate;
 

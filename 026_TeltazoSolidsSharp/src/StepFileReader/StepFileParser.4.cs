@@ -92,6 +92,7 @@ public partial class StepFileParser {
           parameters.Add("'" + uc.Name + "'");
           parameters.Add($"{uc.Degree}");
           parameters.Add("(" + string.Join(", ", uc.ControlPoints.Select(cp => $"#{cp.Id}")) + ")");
+          parameters.Add(".UNSPECIFIED.");
           // Booleans are written as the logical literals .T. and .F.
           parameters.Add(!uc.ClosedCurve ? ".F." : ".T.");
           parameters.Add(!uc.SelfIntersect ? ".F." : ".T.");
@@ -636,11 +637,12 @@ public partial class StepFileParser {
           parameters.Add("LENGTH_MEASURE(" + FormatDouble(umwu.ValueComponent) + ")");
           parameters.Add($"#{umwu.UnitComponent?.Id ?? 0}");
           parameters.Add("'" + umwu.UncertaintyType + "'");
-          // The description is optional and is left out entirely rather than written as "$". The
-          // list then has three entries instead of four, so readers must accept both lengths.
-          if (string.IsNullOrEmpty(umwu.Description))
-            break;
-          parameters.Add("'" + umwu.Description + "'");
+          // The description is optional. When it is absent it is written as the unset marker "$",
+          // so the list always has four entries.
+          if (string.IsNullOrEmpty(umwu.Description) || umwu.Description == "$")
+            parameters.Add("$");
+          else
+            parameters.Add("'" + umwu.Description + "'");
           break;
         case DimensionalExponents dx:
           // All seven exponents are always written, in this fixed order, each through
@@ -730,7 +732,7 @@ public partial class StepFileParser {
           parameters.Add("'" + ps.Name + "'");
           parameters.Add($"#{ps.Marker?.Id ?? 0}");
           // The size is written with G19 so no precision is lost.
-          parameters.Add($"{ps.Size:G19}");
+          parameters.Add(ps.Size.ToString("G19", System.Globalization.CultureInfo.InvariantCulture));
           parameters.Add($"#{ps.Colour?.Id ?? 0}");
           break;
         case PreDefinedPointMarkerSymbol pdpms:
@@ -823,8 +825,8 @@ public partial class StepFileParser {
           break;
         case CalendarDate cd:
           parameters.Add($"{cd.YearComponent}");
-          parameters.Add($"{cd.MonthComponent}");
           parameters.Add($"{cd.DayComponent}");
+          parameters.Add($"{cd.MonthComponent}");
           break;
         case LocalTime lt:
           parameters.Add($"{lt.HourComponent}");
