@@ -420,7 +420,16 @@ namespace Teltazo.SolidsSharp.StepFileReader
             // Use a high ID to avoid collision with regular entities
             // Format: parent_id * 1000 + index
             long virtualId = 100000000000L + (id * 1000) + i + 1;
-            StepEntity? virtualEntity = CreateStepEntity(virtualId, entityType, subEntity.Parameters);
+            StepEntity? virtualEntity;
+            try
+            {
+               virtualEntity = CreateStepEntity(virtualId, entityType, subEntity.Parameters);
+            }
+            catch (Exception exception)
+            {
+               stepData.AddImportIssue($"Unable to parse #{id} {entityType}: {exception.Message}");
+               virtualEntity = null;
+            }
 
             if (virtualEntity != null)
             {
@@ -534,7 +543,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
             bool isRational = entityString.Contains("RATIONAL_B_SPLINE_SURFACE");
 
             // Pattern to find B_SPLINE_SURFACE_WITH_KNOTS within the complex entity
-            string pattern = @"B_SPLINE_SURFACE_WITH_KNOTS\s*\(([^)]+(?:\([^)]*\))*[^)]*)\)";
+            string pattern = @"B_SPLINE_SURFACE_WITH_KNOTS\s*\(";
             Match match = Regex.Match(entityString, pattern);
 
             if (!match.Success)
@@ -543,15 +552,19 @@ namespace Teltazo.SolidsSharp.StepFileReader
             }
 
             // Extract parameters manually using balanced parenthesis counting
-            string content = match.Groups[1].Value;
-
-            // Find "B_SPLINE_SURFACE (" and get its full balanced parameters
-            int bsplineStart = entityString.IndexOf("B_SPLINE_SURFACE (");
-            if (bsplineStart == -1)
+            string? content = ExtractBalancedParentheses(entityString, match.Index + match.Length);
+            if (content == null)
             {
                return null;
             }
-            bsplineStart += "B_SPLINE_SURFACE (".Length;
+
+            // Find "B_SPLINE_SURFACE (" and get its full balanced parameters
+            Match bsplineMatch = Regex.Match(entityString, @"(?<![A-Z_])B_SPLINE_SURFACE\s*\(");
+            if (!bsplineMatch.Success)
+            {
+               return null;
+            }
+            int bsplineStart = bsplineMatch.Index + bsplineMatch.Length;
 
             // Use balanced parenthesis extraction
             string? bsplineParams = ExtractBalancedParentheses(entityString, bsplineStart);
