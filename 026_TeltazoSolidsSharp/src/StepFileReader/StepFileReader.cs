@@ -594,6 +594,12 @@ namespace Teltazo.SolidsSharp.StepFileReader
                             curve.Dispose();
                             curve = splitCurve;
                         }
+                        else
+                        {
+                            interval = new Core.IwExtent1d(edgeStartPar);
+                            interval.AddValue(edgeEndPar + curve.NaturalInterval.Length);
+                            curve.Trim(ref interval);
+                        }
                     }
 
                     // This undoes the reversal made before trimming, so the common reversal below
