@@ -195,6 +195,7 @@ namespace Teltazo.SolidsSharp.Surface
             // The angle is converted through the polar converter. If no matching closed iso is
             // found, the point is inverted along the iso at the linear parameter instead.
             m_vPolarConverter.ConvertToNURBSParameter(crSTEPUV.x, out rNURBSUV.x, out bFound);
+            rNURBSUV.y = dConV;
             if (!bFound)
             {
                 // We did not find a closed iso.  Force a pt inversion along iso.
@@ -1852,10 +1853,17 @@ namespace Teltazo.SolidsSharp.Surface
                 }
             }
 
-            // The origin and x axis are taken from boundary A's placement. When A is a pole, that
-            // placement stays at its default values.
+            // The origin and x axis are taken from boundary A's placement. When A is a pole, the
+            // apex point, boundary B's x axis and B's angle range are used instead.
             IwVector3d dZBasePoint = vIsoPlacementA.Origin;
             IwVector3d dxAxis = vIsoPlacementA.XAxis;
+            if (SBADeg == true)
+            {
+                dZBasePoint = vHiPt;
+                dxAxis = vIsoPlacementB.XAxis;
+                dStartAngleA = dStartAngleB;
+                dEndAngleA = dEndAngleB;
+            }
 
             // The x axes of both boundary placements must line up.
             if (SBADeg == false)
@@ -2209,7 +2217,7 @@ namespace Teltazo.SolidsSharp.Surface
             m_dBotRadius = m_dBotRadius + dTrimOrigDif * Math.Tan(IwMath.DegreesToRadians(m_dSemiAngle));
 
             // Rebase the height range at zero.
-            if (m_vAnalUVDomain.Max.y == 0.0)
+            if (m_vAnalUVDomain.Min.y == 0.0)
             {
                 dMax.y = dMax.y - dMin.y;
                 dMin.y = 0.0;
