@@ -235,9 +235,9 @@ namespace Teltazo.SolidsSharp.Surface
                 var axisPoint = IwGeometryUtilities.LineClosestPoint(Position.Origin, vNorm, crLinePoint);
                 var dDistSq = axisPoint.DistanceBetweenSquared(crLinePoint);
 
-                // Squared distance is compared against squared tolerance, which avoids a square
-                // root.
-                if (IwMath.AreSame(dDistSq, RadiusOfCylinder * RadiusOfCylinder, dDistanceTolerance * dDistanceTolerance))
+                // The distance from the axis is compared against the radius within the distance
+                // tolerance.
+                if (IwMath.AreSame(Math.Sqrt(dDistSq), RadiusOfCylinder, dDistanceTolerance))
                 {
                     double dParam1;
                     IwGeometryUtilities.LineClosestPoint(crLinePoint, crLineVector, Position.Origin + oStepUVDomain.Min.y * Position.ZAxis, out dParam1);

@@ -348,12 +348,12 @@ namespace Teltazo.SolidsSharp.Surface
             // either lies on the surface, giving a range of solutions, or misses it entirely.
             if (Math.Abs(Math.Abs(line_dot_normal) - 1.0) < 1e-12)   // Skew Lines Check 
             {
-                // The squared distance from the line to the axis is compared with R² using a
-                // squared tolerance, which avoids taking square roots.
+                // The distance from the line to the axis is compared with R within the distance
+                // tolerance.
                 if (IwMath.AreSame(
-                 IwGeometryUtilities.LineClosestPoint(Position.Origin, normal, crLinePoint)
-                    .DistanceBetweenSquared(crLinePoint),
-                 Radius * Radius, dDistanceTolerance * dDistanceTolerance))
+                 Math.Sqrt(IwGeometryUtilities.LineClosestPoint(Position.Origin, normal, crLinePoint)
+                    .DistanceBetweenSquared(crLinePoint)),
+                 Radius, dDistanceTolerance))
                 {
                     double u1, u2;
                     var reversed = line_dot_normal<0;
