@@ -119,7 +119,7 @@ namespace Teltazo.SolidsSharp.Surface
 
     /// <summary>
     /// Measures how far each plane's four domain corners lie from the other plane and takes the
-    /// smaller of the two maxima; coincidence holds when that is below the tolerance. Non-planes
+    /// larger of the two maxima; coincidence holds when that is below the tolerance. Non-planes
     /// are never reported coincident.
     /// </summary>
     public override void CoincidenceCheck(IwSurface crSurface, double d3DTolerance, out bool rbAreCoincident, out double rdMaxDistanceBetween, out bool rbOppositeOrientation)
@@ -167,7 +167,7 @@ namespace Teltazo.SolidsSharp.Surface
             num3 = num2;
         }
       }
-      double num4 = System.Math.Min(num1, num3);
+      double num4 = System.Math.Max(num1, num3);
       if (num4 >= d3DTolerance)
         return;
       // A negative normal dot product means the planes coincide but face opposite ways.
@@ -684,7 +684,7 @@ namespace Teltazo.SolidsSharp.Surface
             iwSolution.m_lNumObjects = 1;
             iwSolution.m_apObjects[0] = this;
             iwSolution.m_apNodes[0] = null;
-            iwSolution.m_lNumVariables = 1;
+            iwSolution.m_lNumVariables = 2;
             iwSolution.m_vStart[0] = iwVector2dArray[numArray1[num2]].x;
             iwSolution.m_vStart[1] = iwVector2dArray[numArray1[num2]].y;
             iwSolution.m_vStart.m_dSolutionValue = numArray[numArray1[num2]];
@@ -1286,11 +1286,10 @@ namespace Teltazo.SolidsSharp.Surface
       if (cpOptScale.HasValue)
       {
         crRotateNMove.Scale = cpOptScale.Value;
-        this.m_vUVScale.x = this.m_vUVScale.x * cpOptScale.Value.y;
-        // The scale components are crossed: the u scale takes the y factor and the v scale takes
-        // the x factor, so a non-uniform scale is applied with its axes exchanged relative to u
-        // and v.
-        this.m_vUVScale.y = this.m_vUVScale.y * cpOptScale.Value.x;
+        this.m_vUVScale.x = this.m_vUVScale.x * cpOptScale.Value.x;
+        // The u scale takes the x factor and the v scale takes the y factor, so a non-uniform
+        // scale is applied along the axes that match u and v.
+        this.m_vUVScale.y = this.m_vUVScale.y * cpOptScale.Value.y;
       }
       this.m_vPosition = this.m_vPosition.TransformAxis2PlacementWithScale(crRotateNMove);
       this.MakeNurb();
@@ -1398,6 +1397,7 @@ namespace Teltazo.SolidsSharp.Surface
       IwVector2d iwVector2d1 = new IwVector2d(naturalUvDomain.Min.x * uvScale.x, naturalUvDomain.Min.y * uvScale.y);
       IwVector2d iwVector2d2 = new IwVector2d(naturalUvDomain.Max.x * uvScale.x, naturalUvDomain.Max.y * uvScale.y);
       IwExtent2d rUVBox = new IwExtent2d();
+      rUVBox.Init();
       rUVBox.AddPoint2d(iwVector2d1);
       rUVBox.AddPoint2d(iwVector2d2);
       if (rUVBox.ContainsPoint2d(new IwVector2d(rPoint.x, rPoint.y)))
