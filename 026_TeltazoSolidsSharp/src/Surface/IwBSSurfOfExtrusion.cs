@@ -966,8 +966,11 @@ namespace Teltazo.SolidsSharp.Surface
                         sSolutionNewSpace.m_vStart[0] = sWorldUV.y;
                         sSolutionNewSpace.m_vStart[1] = sWorldUV.x;
                     }
-                    sSolutionNewSpace.m_vStart[0] = sWorldUV.x;
-                    sSolutionNewSpace.m_vStart[1] = sWorldUV.y;
+                    else
+                    {
+                        sSolutionNewSpace.m_vStart[0] = sWorldUV.x;
+                        sSolutionNewSpace.m_vStart[1] = sWorldUV.y;
+                    }
                     rSolutions[i] = sSolutionNewSpace;
                     continue;
                 }
@@ -1836,9 +1839,9 @@ namespace Teltazo.SolidsSharp.Surface
                 }
 
                 IwSolution sSolution = pSolutions[0];
-                // The generator parameter is written into y of the result, and the first solution
+                // The generator parameter is written into x of the result, and the first solution
                 // wins.
-                rdAnalUVParameter.y = sSolution.m_vStart[0];
+                rdAnalUVParameter.x = sSolution.m_vStart[0];
                 if(pSolutions.Size > 1)
                 {
                     // If the generator curve is closed, a solution on its boundary lies on the seam
@@ -1846,7 +1849,7 @@ namespace Teltazo.SolidsSharp.Surface
                     {
                         // A closed generator can return both interval ends for one seam point, so
                         // an end value is reported as VSeam.
-                        if((sStepInterval.IsValueOnBoundary(rdAnalUVParameter.y)) && (reLocation == IwLocationType.Interior))
+                        if((sStepInterval.IsValueOnBoundary(rdAnalUVParameter.x)) && (reLocation == IwLocationType.Interior))
                         {
                             reLocation = IwLocationType.VSeam;
                         }
