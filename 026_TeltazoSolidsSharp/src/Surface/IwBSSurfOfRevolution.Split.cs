@@ -23,7 +23,7 @@ namespace Teltazo.SolidsSharp.Surface
 
             // The default is overwritten when domains intersect; for disjoint domains it stays as
             // this value.
-            reIntersectionTypeArg = IwPeriodicExtentIntersectionType.IntersectionAtTwoPoints;
+            reIntersectionTypeArg = IwPeriodicExtentIntersectionType.AreDisjoint;
 
             IwAxis2Placement sMyAxis = pMyselfArg.Position;
             IwVector3d myXAxis = sMyAxis.XAxis;

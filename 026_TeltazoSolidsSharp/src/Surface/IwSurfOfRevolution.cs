@@ -1359,7 +1359,7 @@ namespace Teltazo.SolidsSharp.Surface
     /// </summary>
     public static void my_angular_domains_intersect(IwSurfOfRevolution pMyselfArg, IwVector3d sOZAxisArg, IwVector3d sOXAxisArg, double dOStartAngleArg, double dOEndAngleArg, out bool bAngularDomainsIntersectArg, out IwPeriodicExtentIntersectionType reIntersectionTypeArg, ref IwPeriodicExtent1d rCommonAngularExtentArg, ref IwPeriodicExtent1d rCommonAngularExtentArg2, double[] dAngleInMyRegionArg, double[] dAngleInORegionArg)
     {
-      reIntersectionTypeArg = IwPeriodicExtentIntersectionType.IntersectionAtTwoPoints;
+      reIntersectionTypeArg = IwPeriodicExtentIntersectionType.AreDisjoint;
       IwAxis2Placement oMyPosition = pMyselfArg.Position;
       IwVector3d vMyXAxis = oMyPosition.XAxis;
       IwVector3d vMyZAxis = oMyPosition.ZAxis;
