@@ -708,9 +708,8 @@ namespace Teltazo.SolidsSharp.Surface
 
             IwCurve tmpCurve = null;
             m_pGenCurve.Copy(out tmpCurve);
-            // A zero (or negative) angle returns the copy unrotated; negative angles are also not
-            // rotated.
-            if (dAngleDegArg > 1e-12) {
+            // A zero angle returns the copy unrotated.
+            if (Math.Abs(dAngleDegArg) > 1e-12) {
                 IwAxis2Placement transf = new IwAxis2Placement(false);
                 // Rotation is about the surface axis through its origin, so a 90 degree angle
                 // gives the generator as it stands a quarter turn around the surface.
@@ -1312,9 +1311,9 @@ namespace Teltazo.SolidsSharp.Surface
                         // method does not handle.
                         if (a_pOut[1].IsPerpendicularTo(vNormal, tol)) {
                             if (a_pOut[2].Length() < 1.0e-6) {
-                                // The early exit discards the circles already found; this
-                                // dereferences pOpt3DCurves without a null check.
-                                pOpt3DCurves.ReSet();
+                                // The early exit discards the circles already found.
+                                if (pOpt3DCurves != null)
+                                    pOpt3DCurves.ReSet();
                                 rbNeedsMoreIntersections = true;
                                 return;
                             }
@@ -1348,7 +1347,7 @@ namespace Teltazo.SolidsSharp.Surface
 
             // The UV curves are not computed; one null and one zero deviation per 3D curve keep
             // the parallel output arrays the same length.
-            for (int ii = 0; ii < pOpt3DCurves.Size; ii++) {
+            for (int ii = 0; pOpt3DCurves != null && ii < pOpt3DCurves.Size; ii++) {
 
                 //
                 // Add in the curves in the UV space
@@ -1929,10 +1928,9 @@ namespace Teltazo.SolidsSharp.Surface
            rotatedAxis.Origin, rotatedAxis.XAxis, rotatedAxis.YAxis,
            m_vAnalUVDomain, SwapUVFlag);
 
-            // This rebuilds this surface's NURBS, not the new one; the returned surface is left
-            // without a NURBS representation.
+            // The returned surface gets a NURBS representation when this surface has one.
             if (NurbPointer != null) {
-                this.MakeNurb();
+                rpNewSurf.MakeNurb();
             }
             return;
         }
