@@ -206,11 +206,12 @@ namespace Teltazo.SolidsSharp.Surface
             try
             {
                 GlobalPointSolve(crAnalDomain, IwSolverOperationType.Intersect, crPointOnSurf, dDistanceTolerance, default(double?), IwSolutionRequestedType.All, aCurvSolutions);
-                // If there are no solutions the assertion fires, and the indexing below then runs
-                // on an empty array.
+                // If there are no solutions the assertion fires and the default outputs are
+                // returned.
                 if (aCurvSolutions.Size == 0)
                 {
                     IwAssert.Fails();
+                    return;
                 }
 
                 var solution = aCurvSolutions[0];
@@ -512,6 +513,7 @@ namespace Teltazo.SolidsSharp.Surface
             // If the trim covers the whole surface, nothing changes.
             if (naturalUVDomain.IsContainedBy(rTrimDomain))
             {
+                Notify(IwNotifyOperation.PostEditNotification, null, null);
                 return;
             }
             // prepare new parametric extent
