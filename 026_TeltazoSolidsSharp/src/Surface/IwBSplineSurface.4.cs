@@ -271,16 +271,17 @@ namespace Teltazo.SolidsSharp.Surface
                 return IwStatus.Error;
             }
 
+            double period = knots[size - 1] - knots[0];
             double[] leading = new double[count];
             for (int i = 0; i < count; i++)
             {
-                leading[i] = knots[size - 2 - i];
+                leading[i] = knots[size - 2 - i] - period;
             }
 
             double[] trailing = new double[count];
             for (int j = 0; j < count; j++)
             {
-                trailing[j] = knots[j + 1];
+                trailing[j] = knots[j + 1] + period;
             }
 
             for (int k = 0; k < count; k++)
@@ -549,7 +550,8 @@ namespace Teltazo.SolidsSharp.Surface
             // The argument order is endTangents, points, so from here on "endTangents" holds the
             // sampled positions and "points" collects tangents; closed is true, so no tangents are
             // added at all.
-            if (SampleCurve(unitCurve, endTangents, points, true, true, inputParams, outputParams) != 0)
+            IwTArray<double> sampledParams = outputParams ?? new IwTArray<double>();
+            if (SampleCurve(unitCurve, endTangents, points, true, true, inputParams, sampledParams) != 0)
             {
                 return IwStatus.Error;
             }
@@ -559,9 +561,9 @@ namespace Teltazo.SolidsSharp.Surface
             {
                 parameters = inputParams;
             }
-            else if (outputParams != null && outputParams.Size > 0)
+            else if (sampledParams.Size > 0)
             {
-                parameters = outputParams;
+                parameters = sampledParams;
             }
 
             // One interior knot per control point beyond two, spread over [0,1] by ScaleKnotVector. With 3
