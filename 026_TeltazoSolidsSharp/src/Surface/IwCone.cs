@@ -743,8 +743,8 @@ namespace Teltazo.SolidsSharp.Surface
         //   Specialization of Teltazo.Core.IwSurface::EvaluateNormal
         public override void EvaluateNormal(IwVector2d crUV, bool bUFromLeft, bool bVFromLeft, out IwVector3d surfacePoint, out IwVector3d rSurfaceNormal)
         {
-            // The flip and clamp here act on a local copy. Evaluate applies its own flip again to
-            // the copy it receives.
+            // The flip and clamp here act on a local copy, which is flipped back before Evaluate
+            // applies its own flip to the copy it receives.
             if (m_insideOut)
             {
                 crUV.x = -crUV.x;
@@ -753,6 +753,11 @@ namespace Teltazo.SolidsSharp.Surface
             if (!m_vAnalUVDomain.ContainsPoint2d(crUV))
             {
                 crUV = m_vAnalUVDomain.ClampPoint2d(crUV);
+            }
+
+            if (m_insideOut)
+            {
+                crUV.x = -crUV.x;
             }
 
             IwVector3d[,] d = new IwVector3d[2, 2];
@@ -785,10 +790,6 @@ namespace Teltazo.SolidsSharp.Surface
             if (rSurfaceNormal.LengthSquared() > 1e-24)
             {
                 rSurfaceNormal.Unitize();
-                if (m_insideOut)
-                {
-                    rSurfaceNormal = -rSurfaceNormal;
-                }
                 return;
             }
 
@@ -843,10 +844,6 @@ namespace Teltazo.SolidsSharp.Surface
                     if (rSurfaceNormal.LengthSquared() > 1e-24)
                     {
                         rSurfaceNormal.Unitize();
-                        if (m_insideOut)
-                        {
-                            rSurfaceNormal = -rSurfaceNormal;
-                        }
                         return;
                     }
                 }
@@ -2462,7 +2459,7 @@ namespace Teltazo.SolidsSharp.Surface
             ConvertUVFromNURBSToSTEP(rTrimDomain.Min, out v_min);
             ConvertUVFromNURBSToSTEP(rTrimDomain.Max, out v_max);
 
-            rTrimDomain = NaturalUVDomain;
+            rTrimDomain = new IwExtent2d(v_min, v_max);
 
             // If the UV conversion changed the bounds, the corner points are inverted again so
             // that the angular parameters fit this surface.
@@ -2508,8 +2505,8 @@ namespace Teltazo.SolidsSharp.Surface
             m_vPosition.SetCanonical(new_bottom_point, m_vPosition.XAxis, m_vPosition.YAxis);
             m_dBotRadius += sheigher * Math.Tan(IwMath.DegreesToRadians(m_dSemiAngle));
 
-            // The v range is shifted back to start at 0 only when the old maximum v was exactly 0.
-            if (m_vAnalUVDomain.Max.y == 0.0)
+            // The v range is shifted back to start at 0 only when the old minimum v was exactly 0.
+            if (m_vAnalUVDomain.Min.y == 0.0)
             {
                 v_max.y -= v_min.y;
                 v_min.y = 0.0;
@@ -2634,9 +2631,9 @@ namespace Teltazo.SolidsSharp.Surface
                     largeArc = BottomRadius * (uStep * degToRad);
                 }
                 // The longest arc lies on the larger circle. The span count is only recomputed
-                // here when that arc is shorter than the maximum side, which widens the step and
-                // so lowers the count.
-                if (largeArc < criteria.MaximumSideLength3D)
+                // here when that arc is longer than the maximum side, which narrows the step and
+                // so raises the count.
+                if (largeArc > criteria.MaximumSideLength3D)
                 {
                     double newStep = uStep * criteria.MaximumSideLength3D / largeArc;
                     numUSpans = (int)Math.Ceiling(uRange / newStep);
@@ -2681,8 +2678,8 @@ namespace Teltazo.SolidsSharp.Surface
             int numU = cache.NumberUSpans;
             int numV = cache.NumberVSpans;
             // The arrays hold two points per u span plus the closing end point (2·numU+1) and one
-            // normal per span boundary (numU+1). They are only filled when m_bOptimize is set, and
-            // otherwise keep their default values.
+            // normal per span boundary (numU+1). The points are only filled when m_bOptimize is
+            // set; otherwise the normals are filled for each node below.
             IwVector3d[] edgePoints = new IwVector3d[numU * 2 + 1];
             IwVector3d[] edgeNormals = new IwVector3d[numU + 1];
 
@@ -2814,6 +2811,11 @@ namespace Teltazo.SolidsSharp.Surface
                         EvaluatePoint(spanDomain.Evaluate(0.5, 1.0), out topMid);
                         EvaluatePoint(spanDomain.Evaluate(1.0, 0.0), out bottomEnd);
                         EvaluatePoint(spanDomain.Evaluate(1.0, 1.0), out topEnd);
+                        if (doPolarBox)
+                        {
+                            EvaluateNormal(spanDomain.Evaluate(0.0, 0.5), false, false, out edgeNormals[iu]);
+                            EvaluateNormal(spanDomain.Evaluate(1.0, 0.5), false, false, out edgeNormals[iu + 1]);
+                        }
                     }
 
                     bottomBulge = bottomMid - (bottomEnd + bottomStart) / 2.0;
@@ -2873,8 +2875,8 @@ namespace Teltazo.SolidsSharp.Surface
                     {
                         IwPolarBox polarBox = new IwPolarBox();
                         // The polar box for a node is made from the normals at the two u
-                        // boundaries of its column. edgeNormals only holds values when m_bOptimize
-                        // was set.
+                        // boundaries of its column. Without m_bOptimize they are evaluated for
+                        // each node.
                         polarBox.AddVector3d(edgeNormals[iu]);
                         polarBox.AddVector3d(edgeNormals[iu + 1]);
                         cache.SetNodePolarBox(nodeIndex, polarBox);
@@ -2901,7 +2903,7 @@ namespace Teltazo.SolidsSharp.Surface
                 if (bDoNormalBox | bDoPseudoBox)
                 {
                     IwVector3d bot_centre = Position.Origin + crUVDomain.Min.y * Position.ZAxis;
-                    double bot_rad = BottomRadius;
+                    double bot_rad = m_dBotRadius + Math.Tan(IwMath.DegreesToRadians(m_dSemiAngle)) * crUVDomain.Min.y;
                     // Each corner is centre ± r·(X ± Y), which lies at a distance of r·√2 from the
                     // centre. The four points together enclose the square of side 2r that contains
                     // the circle of radius r.
@@ -2913,11 +2915,10 @@ namespace Teltazo.SolidsSharp.Surface
                         bot_centre + bot_rad * (Position.XAxis + Position.YAxis)
                     };
 
-                    // The top circle sits at the v span of the domain above the bottom circle, but
-                    // TopRadius takes the height from the surface's own domain and not from
-                    // crUVDomain.
+                    // The top circle sits at the v span of the domain above the bottom circle, and
+                    // its radius is taken at the domain's upper v.
                     IwVector3d top_centre = bot_centre + crUVDomain.DiagonalVector.y * Position.ZAxis;
-                    double top_rad = TopRadius;
+                    double top_rad = m_dBotRadius + Math.Tan(IwMath.DegreesToRadians(m_dSemiAngle)) * crUVDomain.Max.y;
                     IwVector3d[] top_corners = new IwVector3d[]
                     {
                         top_centre + top_rad * -(Position.XAxis + Position.YAxis),
@@ -2962,14 +2963,14 @@ namespace Teltazo.SolidsSharp.Surface
                 {
                     pPolarBox = new IwPolarBox();
                     IwVector3d normal = new IwVector3d();
-                    // Normals are taken only along the bottom row (v = 0) at u fractions 0, 0.3
-                    // and 0.99. The polar box is therefore built from three samples and not from
-                    // the whole sweep.
-                    EvaluateNormal(crUVDomain.Evaluate(0.0, 0.0), false, false, out normal);
+                    // Normals are taken only along the mid-height row (v = 0.5) at u fractions 0,
+                    // 0.3 and 0.99. The polar box is therefore built from three samples and not
+                    // from the whole sweep.
+                    EvaluateNormal(crUVDomain.Evaluate(0.0, 0.5), false, false, out normal);
                     pPolarBox.AddVector3d(normal);
-                    EvaluateNormal(crUVDomain.Evaluate(0.3, 0.0), false, false, out normal);
+                    EvaluateNormal(crUVDomain.Evaluate(0.3, 0.5), false, false, out normal);
                     pPolarBox.AddVector3d(normal);
-                    EvaluateNormal(crUVDomain.Evaluate(0.99, 0.0), false, false, out normal);
+                    EvaluateNormal(crUVDomain.Evaluate(0.99, 0.5), false, false, out normal);
                     pPolarBox.AddVector3d(normal);
                 }
                 return;
