@@ -696,10 +696,10 @@ namespace Teltazo.SolidsSharp.Surface
                 // + cos·Y.
                 aDerivatives[d2, 0] = rad_at_v * (xaxis_ * arGrad[d2 % 4] + yaxis_ * arGrad[(d2 + 3) % 4]);
 
-                if (m_insideOut)
+                if (m_insideOut && d2 % 2 == 1)
                 {
-                    // The chain rule for negated u flips the sign of every u derivative. This
-                    // matches only odd orders.
+                    // The chain rule for negated u flips the sign of the odd-order u
+                    // derivatives only.
                     aDerivatives[d2, 0] = -aDerivatives[d2, 0];
                 }
             }

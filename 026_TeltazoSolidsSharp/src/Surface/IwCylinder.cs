@@ -580,6 +580,8 @@ namespace Teltazo.SolidsSharp.Surface
             var new_origin = ax_origin + lower_cut * vec_normal1;
             var min_angle = Math.Min(StartAngleInDegrees, surface.StartAngleInDegrees);
             var max_angle = Math.Max(EndAngleInDegrees, surface.EndAngleInDegrees);
+            var swap_uv = m_bSwapUV;
+            var inside_out = m_insideOut;
 
             if (vec_origin1.DistanceBetween(vec_origin2) > 1e-06)
             {
@@ -604,8 +606,8 @@ namespace Teltazo.SolidsSharp.Surface
                     max_angle = surface.EndAngleInDegrees;
                     vec_origin1 = vec_origin2;
                     vec_origin_inline1 = vec_origin_inline2;
-                    m_bSwapUV = surface.m_bSwapUV;
-                    m_insideOut = surface.m_insideOut;
+                    swap_uv = surface.m_bSwapUV;
+                    inside_out = surface.m_insideOut;
                 }
             }
             var new_height = upper_cut - lower_cut;// no distance between does not work for parallel lines
@@ -616,8 +618,8 @@ namespace Teltazo.SolidsSharp.Surface
                 min_angle,
                 max_angle,
                 new_height,
-                m_bSwapUV,
-                m_insideOut);
+                swap_uv,
+                inside_out);
 
             var new_cyl2 = new IwCylinder(new_origin,
                 vec_origin1,
@@ -626,8 +628,8 @@ namespace Teltazo.SolidsSharp.Surface
                 min_angle,
                 max_angle,
                 new_height,
-                m_bSwapUV,
-                m_insideOut);
+                swap_uv,
+                inside_out);
 
             rbSuccess = false;
         }
@@ -830,7 +832,7 @@ namespace Teltazo.SolidsSharp.Surface
                 // in degrees.
                 cur_radius = ndegree_per_rad * cur_radius;
                 aDerivatives[i, 0] = cur_radius * (vec_x * values[i % 4] + vec_y * values[(i + 3) % 4]);
-                if (m_insideOut)
+                if (m_insideOut && i % 2 == 1)
                     aDerivatives[i, 0] = -aDerivatives[i, 0];    // flipping u to get correct derivative
             }
         }
@@ -1043,7 +1045,7 @@ namespace Teltazo.SolidsSharp.Surface
                 */
                 IwVector3d p_base = new IwVector3d(), p_mid = new IwVector3d(), p_end = new IwVector3d();
                 IwVector3d p_topbase = new IwVector3d(), p_topend = new IwVector3d();
-                var height = crUVDomain.Max.y * Position.ZAxis;
+                var height = crUVDomain.DiagonalVector.y * Position.ZAxis;
                 // If we need a normal or pbox, we start the module by 
                 // evaluating p0, p1, p3 and p4 (the two endpoints and midpoint along the U axis at v=0)
                 if (bDoNormalBox || bDoPseudoBox)
