@@ -62,10 +62,10 @@ public partial class IwNurbsSurface : IDisposable
 				// one Bezier patch.
 				while (q < n)
 				{
-					p = q;
+					int first = q;
 					foreach (double a in KnotVectorU)
 					{
-						if (a == KnotVectorU[p])
+						if (a == KnotVectorU[first])
 						{
 							q++;
 						}
@@ -73,7 +73,7 @@ public partial class IwNurbsSurface : IDisposable
 					q--;
 					// mult is the run length; e.g. knots 0,0,0,0,1,2,2,2,2 with degree 3 give mult
 					// 1 at value 1, so two insertions are needed there.
-					int mult = (q - p) + 1;
+					int mult = (q - first) + 1;
 
 					// A knot already at full multiplicity needs no insertion; its patch boundary
 					// is already exact.
@@ -182,16 +182,16 @@ public partial class IwNurbsSurface : IDisposable
 			{
 				while (q < n)
 				{
-					p = q;
+					int first = q;
 					foreach (double knot in KnotVectorV)
 					{
-						if (knot == KnotVectorV[p])
+						if (knot == KnotVectorV[first])
 						{
 							q++;
 						}
 					}
 					q--;
-					int mult = (q - p) + 1;
+					int mult = (q - first) + 1;
 
 					if (mult < DegreeV)
 					{
