@@ -36,9 +36,9 @@ namespace Teltazo.SolidsSharp.Surface
             for (int i = 0; i < numU - 1; i++)
             {
                 int span;
-                basis.ComputeBasisFcns(U[1 + (i)], basis_values, out span);
+                basis.ComputeBasisFcns(parU[1 + (i)], basis_values, out span);
                 matU[i] = new double[a_iU_continuity];
-                for (int j = 0; j < a_iU_continuity; j++)
+                for (int j = 0; j <= a_iU_degree; j++)
                 {
                     matU[i][j + (span - a_iU_degree)] = basis_values[j];
                 }
@@ -69,8 +69,8 @@ namespace Teltazo.SolidsSharp.Surface
 
                 for (int i = 1; i <= numU - 1; i++)
                 {
-                    double N1 = basis.ComputeOneBasisFcn(U[i], 0);
-                    double N2 = basis.ComputeOneBasisFcn(U[i], a_iU_continuity);
+                    double N1 = basis.ComputeOneBasisFcn(parU[i], 0);
+                    double N2 = basis.ComputeOneBasisFcn(parU[i], a_iU_continuity);
 
                     // The contribution of the fixed end points is subtracted, leaving the interior
                     // points to the least-squares fit.
@@ -92,7 +92,7 @@ namespace Teltazo.SolidsSharp.Surface
                 IwNurbsMatrix.MatrixLU_solve(ref M, ref piv, ref vS);
                 for (int i = 0; i < a_iU_continuity - 1; i++)
                 {
-                    S[i][j] = vS[i];
+                    S[i + 1][j] = vS[i];
                 }
             }
 
@@ -103,9 +103,9 @@ namespace Teltazo.SolidsSharp.Surface
             for (int i = 0; i < numV - 1; i++)
             {
                 int span;
-                basisV.ComputeBasisFcns(V[1 + (i)], basis_values, out span);
+                basisV.ComputeBasisFcns(parV[1 + (i)], basis_values, out span);
                 matV[i] = new double[a_iV_continuity];
-                for (int j = 0; j < a_iV_continuity; j++)
+                for (int j = 0; j <= a_iV_degree; j++)
                 {
                     matV[i][j + (span - a_iV_degree)] = basis_values[j];
                 }
@@ -119,16 +119,17 @@ namespace Teltazo.SolidsSharp.Surface
             // The second pass fits along V through the rows of S, producing the final control net.
             IwVector3d[,] P = new IwVector3d[(a_iU_continuity + 1), (a_iV_continuity + 1)];
             IwVector3d[] vP = new IwVector3d[(a_iV_continuity)];
+            x = new IwVector3d[numV - 1];
 
             for (int i = 0; i <= a_iU_continuity; i++)
             {
                 P[i, 0] = S[i][0];
                 P[i, a_iV_continuity] = S[i][numV];
-                for (int j = 1; j <= numU - 1; j++)
+                for (int j = 1; j <= numV - 1; j++)
                 {
-                    double N1 = basis.ComputeOneBasisFcn(U[j], 0);
-                    double N2 = basis.ComputeOneBasisFcn(U[j], a_iU_continuity);
-                    x[j - 1] = a_vPoints[i][j] - N1 * a_vPoints[i][0] - N2 * a_vPoints[i][numV];
+                    double N1 = basisV.ComputeOneBasisFcn(parV[j], 0);
+                    double N2 = basisV.ComputeOneBasisFcn(parV[j], a_iV_continuity);
+                    x[j - 1] = S[i][j] - N1 * S[i][0] - N2 * S[i][numV];
                 }
 
                 //!solve for interior points by projecting row data onto basis functions
@@ -137,7 +138,7 @@ namespace Teltazo.SolidsSharp.Surface
                     IwVector3d tmp = new IwVector3d(0.0, 0.0, 0.0);
                     for (int k = 0; k < numV - 1; k++)
                     {
-                        tmp = tmp+ matU[k][j] * x[k];
+                        tmp = tmp+ matV[k][j] * x[k];
                     }
                     vP[j] = tmp;
                 }
@@ -145,7 +146,7 @@ namespace Teltazo.SolidsSharp.Surface
                 IwNurbsMatrix.MatrixLU_solve(ref M, ref piv, ref vP);
                 for (int j = 0; j <a_iV_continuity - 1; j++)
                 {
-                    P[i, j] = vP[j];
+                    P[i, j + 1] = vP[j];
                 }
             }
 
@@ -182,9 +183,9 @@ namespace Teltazo.SolidsSharp.Surface
                     avgdCtrlPtNorm += (a_vCurves[i].GetEuclideanPoint(j).DistanceBetween(a_vCurves[i - 1].GetEuclideanPoint(j))) / totalChord;
                 }
                 // Each step adds the average, over control point columns, of this gap's share of
-                // that column's total chord, scaled by 1/(cols+1). For 3 columns with shares 0.5
-                // each, the step is 0.25 times 1.5, or 0.375.
-                a_vGlobalParameters[i] = a_vGlobalParameters[i - 1] + (1.0 / (cols + 1.0)) * avgdCtrlPtNorm;
+                // that column's total chord, scaled by 1/cols. For 3 columns with shares 0.5
+                // each, the step is 1.5 divided by 3, or 0.5.
+                a_vGlobalParameters[i] = a_vGlobalParameters[i - 1] + (1.0 / cols) * avgdCtrlPtNorm;
             }
         }
 
@@ -310,7 +311,7 @@ namespace Teltazo.SolidsSharp.Surface
 
                 // A V spec curve supplies the last row of control points, so recomputation stops
                 // one row early.
-                ctrlPts[numCtrlPts + numMatchingRows - 1] = new IwVector4d[numCurves];
+                ctrlPts[numCtrlPts - 1] = new IwVector4d[numCurves];
                 for (int i = 0; i < numCurves; i++)
                 {
                     ctrlPts[numCtrlPts - 1][i] = a_vKnotSpe.GetHomogeneousPoint(i);
@@ -327,7 +328,7 @@ namespace Teltazo.SolidsSharp.Surface
                 RecomputeCurvesWithProvidedEnds(a_vLocalIPtCurves, 1, ctrlPts.Length - 1, a_vGlobalParameters, a_iUDeg, KnotVector,
                     a_vToMatchSurfs, matchToStart, matchToEnd, a_iMatchingSrfDir, ref ctrlPts);
 
-                ctrlPts[numCtrlPts + numMatchingRows - 1] = new IwVector4d[numCurves];
+                ctrlPts[numCtrlPts - 1] = new IwVector4d[numCurves];
                 for (int i = 0; i < numCurves; i++)
                 {
                     ctrlPts[numCtrlPts - 1][i] = a_vKnotSpe.GetHomogeneousPoint(i);
@@ -601,7 +602,7 @@ namespace Teltazo.SolidsSharp.Surface
             for (int i = 0; i < a_vCurves.Size; i++)
             {
                 removalErrors[i] = new IwTArray<double>();
-                for (int j = 0; j < a_vCurves[0].KnotVector.Length - 2 * degree; j++)
+                for (int j = 0; j < a_vCurves[0].KnotVector.Length - 2 * degree - 2; j++)
                 {
                     double error;
                     a_vCurves[i].ComputeKnotRemovalDistance(a_vCurves[i].KnotVector[j + degree + 1], out error);
@@ -617,7 +618,7 @@ namespace Teltazo.SolidsSharp.Surface
             {
                 double minError = double.PositiveInfinity;
                 int minIndex = 0;
-                for (int j = 0; j < a_vCurves[0].KnotVector.Length - 2 * degree; j++)
+                for (int j = 0; j < a_vCurves[0].KnotVector.Length - 2 * degree - 2; j++)
                 {
                     double error = 0.0;
                     for (int i = 0; i < a_vCurves.Size; i++)
@@ -661,7 +662,7 @@ namespace Teltazo.SolidsSharp.Surface
                     for (int i = 0; i < a_vCurves.Size; i++)
                     {
                         removalErrors[i].ReSet();
-                        for (int j = 0; j < a_vCurves[0].KnotVector.Length - 2 * degree; j++)
+                        for (int j = 0; j < a_vCurves[0].KnotVector.Length - 2 * degree - 2; j++)
                         {
                             double error;
                             a_vCurves[i].ComputeKnotRemovalDistance(a_vCurves[i].KnotVector[j + degree + 1], out error);
@@ -824,10 +825,10 @@ namespace Teltazo.SolidsSharp.Surface
         {
             if (a_iDirection == IwSrfParamType.UDirection)
             {
-                for (int i = 0; i < NumUCtrlPts; i++)
+                for (int j = 0; j < NumVCtrlPts; j++)
                 {
                     // Closure compares control points for exact equality, with no tolerance.
-                    if (GetControlPoint(i, 0) != GetControlPoint(i, NumVCtrlPts - 1))
+                    if (GetControlPoint(0, j) != GetControlPoint(NumUCtrlPts - 1, j))
                     {
                         return false;
                     }
@@ -835,9 +836,9 @@ namespace Teltazo.SolidsSharp.Surface
             }
             else
             {
-                for (int j = 0; j < NumVCtrlPts; j++)
+                for (int i = 0; i < NumUCtrlPts; i++)
                 {
-                    if (GetControlPoint(0, j) != GetControlPoint(NumUCtrlPts - 1, j))
+                    if (GetControlPoint(i, 0) != GetControlPoint(i, NumVCtrlPts - 1))
                     {
                         return false;
                     }
