@@ -721,7 +721,8 @@ namespace Teltazo.SolidsSharp.Surface
 			// through, but abCenter and abKeepKnots are not used, and centring is always
 			// requested.
 			extendToParameter(IwSrfParamType.UDirection, aUVparam.x, aContinuityType, true, out aResultSrf);
-			aResultSrf.extendToParameter(IwSrfParamType.VDirection, aUVparam.y, aContinuityType, true, out aResultSrf);
+			if (aResultSrf != null)
+				aResultSrf.extendToParameter(IwSrfParamType.VDirection, aUVparam.y, aContinuityType, true, out aResultSrf);
 		}
 
 		//
@@ -1142,6 +1143,8 @@ namespace Teltazo.SolidsSharp.Surface
 				// With both parameters outside, the surface is first extended in U, and then the
 				// isoparm at u is extended in V.
 				this.extendToParameter(IwSrfParamType.UDirection, uvParam.x, IwContinuityType.GeometricContinuity1, true, out newsurf);
+				if (newsurf == null)
+					return;
 
 				IwNurbsCurve aCurNurbsCurve = newsurf.CreateIsoCurve(IwSrfParamType.UDirection, uvParam.x);
 				aCurNurbsCurve.CreateExtendedCurve(uvParam.y, IwContinuityType.GeometricContinuity1, out aCurNurbsCurve, false);
@@ -1286,6 +1289,11 @@ namespace Teltazo.SolidsSharp.Surface
 					curveTemp.InsertKnot(maxConsider, uCnt);
 
 					bCurve = curveTemp;
+				}
+				else
+				{
+					// Other count differences leave the surface untouched.
+					return;
 				}
 			}
 
