@@ -1162,12 +1162,12 @@ namespace Teltazo.SolidsSharp.Surface
                 }
                 interDist[i] = sum;
             }
-            for (int j = 1; j < slicePara.Size - 1; j++)
+            for (int j = 1; j < interm.Length - 1; j++)
             {
                 double hm = 0.0;
                 for (int i = 0; i < poleCount; i++)
                 {
-                    hm += VectorMath.Distance(interm[i][j], interm[i][j - 1]) / interDist[i];
+                    hm += VectorMath.Distance(interm[j][i], interm[j - 1][i]) / interDist[i];
                 }
                 slicePara.Add(1.0 / (poleCount + 1.0) * hm + slicePara[j - 1]);
             }
@@ -1223,11 +1223,12 @@ namespace Teltazo.SolidsSharp.Surface
                 for (int j = 0; j < NumVCtrlPts; j++)
                 {
                     // Both index orders are reversed, pairing the net with the knot vectors from
-                    // MirrorKnots. The mirror acts on the dehomogenized point, and the source
-                    // weight is copied into w afterwards.
+                    // MirrorKnots. The mirror acts on the dehomogenized point, which is then
+                    // multiplied by the source weight, and that weight is stored in w.
                     cpoints[i][j] = matrix.MirrorPoint(GetControlPoint(NumUCtrlPts - 1 - i, NumVCtrlPts - 1 - j)).CreateVector4d();
                     ref IwVector4d mirrored = ref cpoints[i][j];
                     IwVector4d source = GetHomogeneousPoint(NumUCtrlPts - 1 - i, NumVCtrlPts - 1 - j);
+                    mirrored = mirrored * source.w;
                     mirrored.w = source.w;
                 }
             }
