@@ -77,7 +77,9 @@ namespace Teltazo.SolidsSharp.Surface
       m_vAnalUVDomain = crNewSTEPUVDomain;
       IwVector2d vMinPt = m_vAnalUVDomain.Min;
       IwVector2d vMaxPt = m_vAnalUVDomain.Max;
-      IwExtent1d oGeneratorInterval = new IwExtent1d(vMinPt.x, vMaxPt.x);
+      IwExtent1d oGeneratorInterval = new IwExtent1d(vMinPt.y, vMaxPt.y);
+      if (m_bSwapUV)
+        oGeneratorInterval = new IwExtent1d(vMinPt.x, vMaxPt.x);
       _generatingCurve.AdjustSTEPInterval(oGeneratorInterval);
     }
 
@@ -314,15 +316,15 @@ namespace Teltazo.SolidsSharp.Surface
     }
 
     /// <summary>
-    /// Returns a copy of the generator rotated about the axis at the origin. Angles at or below
-    /// 1.0e-12, including negative ones, return an unrotated copy.
+    /// Returns a copy of the generator rotated about the axis at the origin. Angles within
+    /// 1.0e-12 of zero return an unrotated copy.
     /// </summary>
     public override void CreateGeneratorFromAngle(double dAngleDegArg, out IwCurve rpGeneratorCurveArg)
     {
       IwCurve pGeneratorCurve = null;
       _generatingCurve.Copy(out pGeneratorCurve);
 
-      if (dAngleDegArg > 1.0e-12)
+      if (Math.Abs(dAngleDegArg) > 1.0e-12)
       {
         IwAxis2Placement oPlace = new IwAxis2Placement(false);
         oPlace.RotateAboutAxisAtPointDegrees(dAngleDegArg, m_vPosition.Origin, m_vPosition.ZAxis);
@@ -761,7 +763,7 @@ namespace Teltazo.SolidsSharp.Surface
           _generatingCurve.Copy(out IwCurve pCopy0);
           IwAxis2Placement oRotAboutAxis = new IwAxis2Placement(false);
           oRotAboutAxis.Translate(-m_vPosition.Origin);
-          oRotAboutAxis.RotateAboutAxisDegrees((180 * (dAngleToRotate - dStartAngle) / Math.PI), m_vPosition.ZAxis);
+          oRotAboutAxis.RotateAboutAxisDegrees((180 * dAngleToRotate / Math.PI), m_vPosition.ZAxis);
           oRotAboutAxis.Translate(m_vPosition.Origin);
           pCopy0.Transform(oRotAboutAxis);
 
@@ -778,7 +780,7 @@ namespace Teltazo.SolidsSharp.Surface
           _generatingCurve.Copy(out IwCurve pCopy1);
           IwAxis2Placement oRotAboutAxis2 = new IwAxis2Placement(false);
           oRotAboutAxis2.Translate(-m_vPosition.Origin);
-          oRotAboutAxis2.RotateAboutAxisDegrees((180 * (dAngleToRotate - dStartAngle) / Math.PI), m_vPosition.ZAxis);
+          oRotAboutAxis2.RotateAboutAxisDegrees((180 * dAngleToRotate / Math.PI), m_vPosition.ZAxis);
           oRotAboutAxis2.Translate(m_vPosition.Origin);
           pCopy1.Transform(oRotAboutAxis2);
 
@@ -819,7 +821,8 @@ namespace Teltazo.SolidsSharp.Surface
               // second derivative is zero or its length too small
               if (aDeriv[2].Length() < 1.0e-6)
               {
-                pOpt3DCurves.ReSet(); // don't use the curves we found so far.
+                if (pOpt3DCurves != null)
+                  pOpt3DCurves.ReSet(); // don't use the curves we found so far.
                 rbNeedsMoreIntersections = true;
                 return;
               }
@@ -849,7 +852,7 @@ namespace Teltazo.SolidsSharp.Surface
 
       // The output lists are parallel: each 3D curve gets a null UV curve, the Crossing type and
       // deviation 0 at the same index.
-      for (int i = 0; i < pOpt3DCurves.Size; i++)
+      for (int i = 0; pOpt3DCurves != null && i < pOpt3DCurves.Size; i++)
       {
         if (pOptSurface1UVCurves != null)
           pOptSurface1UVCurves.Add(null);
@@ -956,7 +959,7 @@ namespace Teltazo.SolidsSharp.Surface
       // deviation entries.
       my_intersect_generators(this, crSurfOfRevolution, dTol, eIntType, vFirstExt, vSecondExt, aAngses, aOthAngses, pOpt3DCurves, pOptCurveTypes);
 
-      for (int i = 0; i < pOpt3DCurves.Size; i++)
+      for (int i = 0; pOpt3DCurves != null && i < pOpt3DCurves.Size; i++)
       {
         if (pOptSurface1UVCurves != null)
           pOptSurface1UVCurves.Add(null);
@@ -1343,8 +1346,8 @@ namespace Teltazo.SolidsSharp.Surface
         IwAssert.Fails();
       if (oThisUVExtent.IsContainedBy(rTrimDomain))
         return;
-      IwVector2d vMinPt = new IwVector2d();
-      IwVector2d vMaxPt = new IwVector2d();
+      IwVector2d vMinPt = rTrimDomain.Min;
+      IwVector2d vMaxPt = rTrimDomain.Max;
       m_vAnalUVDomain.SetMinMax(vMinPt, vMaxPt);
       IwExtent1d oGeneratorInterval = new IwExtent1d(vMinPt.y, vMaxPt.y);
       if (m_bSwapUV)
