@@ -357,12 +357,12 @@ namespace Teltazo.SolidsSharp.Surface
                         double dCurrentDistance = ((IwVector2d)cpOptPreviousUV).DistanceBetween(vUVGuess);
                         double dBoundaryDistance = ((IwVector2d)cpOptPreviousUV).DistanceBetween(vPassedUVSolution);
 
-                        // The boundary answer replaces the solver's answer unless the solver's
+                        // The boundary answer replaces the solver's answer unless the boundary
                         // point lies more than 100 times farther from the previous UV. For
-                        // example, with a boundary distance of 0.01, a solver result more than 1.0
-                        // away keeps the solver result. With a boundary distance of 0, any solver
+                        // example, with a solver distance of 0.01, a boundary result more than 1.0
+                        // away keeps the solver result. With a solver distance of 0, any boundary
                         // result that differs from the previous UV keeps the solver result.
-                        if (dCurrentDistance > 100.0 * dBoundaryDistance)
+                        if (dBoundaryDistance > 100.0 * dCurrentDistance)
                         {
                             bDoGuess = false;
                         }
