@@ -481,7 +481,7 @@ namespace Teltazo.SolidsSharp.Surface
 					        vStartPoint.y = domain.Max.y;
 				        }
 			        }
-			        else if (IwMath.AreSame(vStartPoint.y, domain.Max.y, edgeCheckCompensationFactorU) && periodicDomain.IsPeriodicV && vStartUVTangent.y > -1e-12)
+			        else if (IwMath.AreSame(vStartPoint.y, domain.Max.y, edgeCheckCompensationFactorU) && periodicDomain.IsPeriodicV && vStartUVTangent.y > 1e-12)
 			        {
                         vStartPoint.y = domain.Min.y;
 			        }
