@@ -607,7 +607,7 @@ namespace Teltazo.SolidsSharp.Surface
 			double dDisc = dMean * dMean - dGauss;
 			// A slightly negative discriminant from rounding at an umbilic point is clamped to
 			// zero, so the square root below never sees a negative argument.
-			if (dDisc < 1E-06)
+			if (dDisc < 0.0)
 			{
 				dDisc = 0.0;
 			}

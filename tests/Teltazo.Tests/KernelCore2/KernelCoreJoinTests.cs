@@ -68,6 +68,16 @@ namespace Teltazo.Tests.KernelCore2
 		}
 
 		[Fact]
+		public void SurfaceEvaluateGeometric_WideCylinder_KeepsTheTwoPrincipalCurvaturesApart()
+		{
+			// A cylinder of radius 1000 bends by 1/1000 around its axis and not at all along it.
+			var cylinder = new IwCylinder(new IwVector3d(0, 0, 0), new IwVector3d(1, 0, 0), new IwVector3d(0, 1, 0), 1000.0, 0.0, 360.0, 10.0, false, false);
+			cylinder.EvaluateGeometric(new IwVector2d(45.0, 5.0), false, false, out _, out _, out double k1, out double k2, out _, out _, out _, out _);
+			Assert.True(Math.Abs(Math.Abs(k1 - k2) - 0.001) < 1e-9, k1 + " " + k2);
+			Assert.True(Math.Min(Math.Abs(k1), Math.Abs(k2)) < 1e-9, k1 + " " + k2);
+		}
+
+		[Fact]
 		public void TopologySolver_BrepPointSolve_FindsTheTopFaceOfABoxBelowThePoint()
 		{
 			IwBrep brep = new IwBrep();
