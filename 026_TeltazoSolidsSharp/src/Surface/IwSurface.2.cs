@@ -88,8 +88,8 @@ namespace Teltazo.SolidsSharp.Surface
             }
 
             // Same shortcut for a tangent with almost no v component. The second derivative here
-            // uses the mixed partial rDerivVu, not a pure u partial, while G3 and G4 use the pure
-            // u partials at [3,0] and [4,0].
+            // uses rDerivVu, which receives the pure u partial (the rDUU output of
+            // Evaluate2ndDerivatives), and G3 and G4 use the pure u partials at [3,0] and [4,0].
             if (Math.Abs(crG1Deriv.y) < 1e-12)
             {
                 double dLength = crG1Deriv.Length();
@@ -159,18 +159,18 @@ namespace Teltazo.SolidsSharp.Surface
                     Evaluate1stDerivatives(oPerturbed2d1, true, true, out oVec, out oVecU2, out oVecV2);
                     IwVector3d oDir3 = oVecU2 * oVector.x + oVecV2 * oVector.y;
 
-                    // oDiff1 is taken as oDir2 - oDir3, the opposite order to oDiff0, so its sign
-                    // convention differs from oDiff0.
-                    IwVector3d oDiff1 = oDir2 - oDir3;
+                    // oDiff1 is taken as oDir3 - oDir2, the same order as oDiff0, so both share
+                    // one sign convention.
+                    IwVector3d oDiff1 = oDir3 - oDir2;
                     IwVector3d oG3Deriv2 = oDiff1 - oDiff0;
 
                     if (bComputeG3)
-                        pOptG3Deriv = oG3Deriv2 / dDelta;
+                        pOptG3Deriv = oG3Deriv2 / (dDelta * dDelta);
 
                     IwVector2d oPerturbed2d2 = oPerturbed2d1 + dDelta * oVector;
                     Evaluate1stDerivatives(oPerturbed2d2, true, true, out oVec, out oVecU2, out oVecV2);
                     IwVector3d oDir4 = oVecU2 * oVector.x + oVecV2 * oVector.y;
-                    IwVector3d oDiff2 = oDir3 - oDir4;
+                    IwVector3d oDiff2 = oDir4 - oDir3;
                     // The fourth-order combination is built from the same samples. Callers that
                     // did not ask for it leave the loop before it is stored.
                     IwVector3d oG4Deriv = oDiff2 - oDiff1 - oG3Deriv2;
@@ -419,9 +419,9 @@ namespace Teltazo.SolidsSharp.Surface
                     {
                         IwVector3d pt = new IwVector3d();
                         EvaluatePoint(new IwVector2d(aRowParams[lRow + 1], dVParam), out pt );
-                        // The distance is measured from pNewPoint, which is the next row's first
-                        // point, to this station's point, not from pt.
-                        aDistances[i] += pNewPoint.DistanceBetween(crPreviousPoint);
+                        // The distance is measured from this station's point on the current row
+                        // to pt, the same station on the next row.
+                        aDistances[i] += pt.DistanceBetween(crPreviousPoint);
                         arrPts[i] = pt;
                     }
                 }
