@@ -38,6 +38,12 @@ namespace Teltazo.SolidsSharp.Surface
 					if (c.IsDegenerate())
 					{
 						IwAssert.Message("Degenerate curve in IwSurface.CreatePlaneWith3DCurves!");
+						IwVector3d q0, q1;
+						c.EvaluatePoint(c.NaturalInterval.Min, out q0);
+						c.EvaluatePoint(c.NaturalInterval.Max, out q1);
+						sPts.Add(q0);
+						sPts.Add(q1);
+						usedIndices.SetAt(i, true);
 						continue;
 					}
 					IwExtent3d b = new IwExtent3d();
