@@ -875,7 +875,7 @@ namespace Teltazo.SolidsSharp.Polygon
           // Displacement texture
           else if (nextLine.StartsWith("disp"))
           {
-            string textureFilename = System.IO.Path.Combine(dirName, RemoveLeadingSpaces(nextLine.Remove(0, 6)));
+            string textureFilename = System.IO.Path.Combine(dirName, RemoveLeadingSpaces(nextLine.Remove(0, "disp".Length + 1)));
             tMatDef.DisplacementTexture = new IwTextureMap(textureFilename);
           }
           // Stencil Decal texture
@@ -912,6 +912,13 @@ namespace Teltazo.SolidsSharp.Polygon
       catch
       {
         inStream.Close();
+      }
+      finally
+      {
+        if (inFile != null)
+        {
+          inStream.Close();
+        }
       }
     }
   }

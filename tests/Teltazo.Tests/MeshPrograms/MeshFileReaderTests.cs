@@ -33,6 +33,31 @@ public sealed class MeshFileReaderTests
     }
 
     /// <summary>
+    /// A material library line naming its displacement texture after a single space: the texture
+    /// file beside the library is the one loaded.
+    /// </summary>
+    [Fact]
+    public void MtlDisplacementTextureAfterOneSpaceIsLoaded()
+    {
+        string folder = Directory.CreateTempSubdirectory("meshreaders-").FullName;
+        try
+        {
+            string mtl = Path.Combine(folder, "stone.mtl");
+            File.WriteAllBytes(Path.Combine(folder, "bumps.png"), new byte[] { 1, 2, 3 });
+            File.WriteAllText(mtl, "newmtl stone\ndisp bumps.png\n");
+
+            var materials = new IwTArray<IwMaterialDefinition>();
+            IwPolyBrep.ReadDataFromWavefrontMTLFile(mtl, new IwTArray<string>(), materials);
+
+            Assert.Equal(3, Assert.Single(materials).DisplacementTexture.MemStreamOfFile.Length);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
+    /// <summary>
     /// Two objects read into two solids, the first holding a face on three points of one line that
     /// the reader drops: the second object's face is still the quad the file gives it.
     /// </summary>
