@@ -1283,8 +1283,8 @@ namespace Teltazo.SolidsSharp.Polygon
                     );
                     vertex.AddAttribute(vertQ);
                 }
-                vertQ.ResetMatrix();
             }
+            vertQ.ResetMatrix();
 
             IwTArray<IwPolyEdge> rEdgeSet = new IwTArray<IwPolyEdge>();
             vertex.GetStartingPolyEdges(rEdgeSet);
