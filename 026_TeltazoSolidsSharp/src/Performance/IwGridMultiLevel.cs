@@ -188,10 +188,6 @@ namespace Teltazo.SolidsSharp.Performance
 		{
 			// A local array is used for the search, since a voxel split re-enters this method
 			// through its sub-grid.
-			if (m_subGridVoxelsToFind == null)
-			{
-				m_subGridVoxelsToFind = new IwTArray<IwVoxelMultiLevel /* */>(256);
-			}
 			var voxelsToFind = new IwTArray<IwVoxelMultiLevel /* */>(256);
 			FindAndCreateVoxelsInBox(pGE.m_sBBox, voxelsToFind);
 
