@@ -500,7 +500,14 @@ namespace Teltazo.SolidsSharp.Surface
           }
         }
 
-        var v1 = rSolutions[jr].m_vStart;
+        if (jr != is1)
+        {
+          var tempsln = rSolutions[jr];
+          rSolutions[jr] = rSolutions[is1];
+          rSolutions[is1] = tempsln;
+        }
+
+        var v1 = rSolutions[is1].m_vStart;
         if (!(v0[0] > v1[0] + 1.0e-6))
         {
           if (v0[0] > v1[0])
