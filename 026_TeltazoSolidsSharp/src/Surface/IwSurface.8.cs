@@ -922,7 +922,7 @@ namespace Teltazo.SolidsSharp.Surface
                 IwAssert.Fails();
 			}
 
-			if( curveStrips.Size == 1)
+			else if( curveStrips.Size == 1)
 				rp3dCurve = curveStrips[0] as IwBSplineCurve;
 			else
 			{
