@@ -117,10 +117,10 @@ namespace Teltazo.SolidsSharp.Surface
 			IwVector2d sMidUV = domain.Evaluate(dHalf, dHalf);
 			IwCurve pIsoCurve;
 			this.CreateIsoParametricCurve(IwSrfParamType.UDirection, sMidUV.x, 0.0, out pIsoCurve);
-			double dLength = pIsoCurve.ApproximateLength(pIsoCurve.NaturalInterval, 8);
+			double dLength = pIsoCurve.ApproximateLength(new IwExtent1d(domain.Min.y, domain.Max.y), 8);
 			rUVSize.y += dLength;
 			this.CreateIsoParametricCurve(IwSrfParamType.VDirection, sMidUV.y, 0.0, out pIsoCurve);
-			dLength = pIsoCurve.ApproximateLength(pIsoCurve.NaturalInterval, 8);
+			dLength = pIsoCurve.ApproximateLength(new IwExtent1d(domain.Min.x, domain.Max.x), 8);
 			rUVSize.x += dLength;
 		}
 
