@@ -123,7 +123,7 @@ namespace Teltazo.SolidsSharp.Construction
 
             rPoint = new IwVector3d();
 
-            m_vBoundary.NormalizedEvaluate(dParameter, rPoint, dummyPointDeriv1, dummyParam);
+            m_vBoundary.NormalizedEvaluate(dParameter, out rPoint, out dummyPointDeriv1, out dummyParam);
         }
 
         /// <summary>Check if this surface comes into contact with another wihout a slope or curvature discontinuity.</summary>
@@ -148,8 +148,8 @@ namespace Teltazo.SolidsSharp.Construction
                 // Samples are spread evenly from 0 to 1 inclusive; for example, 5 points give 0,
                 // 0.25, 0.5, 0.75, 1. A count of 1 divides by zero.
                 double dParameter = (double)i * 1.0 / (double)(lNumTestPoints - 1);
-                m_vBoundary.NormalizedEvaluate(dParameter, vLeft1, vNorm1, vDeriv1);
-                pOther.m_vBoundary.NormalizedEvaluate(dParameter, vLeft2, vNorm2, vDeriv2);
+                m_vBoundary.NormalizedEvaluate(dParameter, out vLeft1, out vNorm1, out vDeriv1);
+                pOther.m_vBoundary.NormalizedEvaluate(dParameter, out vLeft2, out vNorm2, out vDeriv2);
 
                 // verify the directions are opposite within one degree
                 double dAngle;

@@ -493,9 +493,9 @@ namespace Teltazo.SolidsSharp.Surface
 		//----------------------------------------------------------------------
 		public void NormalizedEvaluate(
 			double dNormalizedParameter,
-			IwVector3d rPointOnBoundary,
-            IwVector3d rInteriorBinormalDerivative,
-            IwVector2d rUVPointOnBoundary
+			out IwVector3d rPointOnBoundary,
+            out IwVector3d rInteriorBinormalDerivative,
+            out IwVector2d rUVPointOnBoundary
 		)
 		{
 			double dtemp;
@@ -509,9 +509,6 @@ namespace Teltazo.SolidsSharp.Surface
 				{
 					dtemp = dNormalizedParameter;
 					IwVector2d ecrv = uvDomain.Evaluate(0.0, dtemp);
-					// These parameters are passed by value. Only rUVPointOnBoundary is a class
-					// instance the caller could see, and it is reassigned, not written into, so
-					// none of these results reach the caller through these arguments.
 					m_surface.Evaluate1stDerivatives(ecrv, true, true, out rPointOnBoundary, out rInteriorBinormalDerivative, out alongBoundary);
 
 					rUVPointOnBoundary = ecrv;
@@ -566,7 +563,9 @@ namespace Teltazo.SolidsSharp.Surface
 				IwVector3d pt = new IwVector3d();
                 IwVector3d crNormal = new IwVector3d();
                 IwVector2d ts = new IwVector2d();
-                NormalizedEvaluate(normStep, pt, crNormal, ts);
+                IwVector3d alongBoundary;
+                Evaluate(m_orientation == IwOrientationType.OppositeOrientation ? 1.0 - normStep : normStep,
+                         out pt, out alongBoundary, out crNormal);
 
                 // Points where the inward derivative is almost zero, such as degenerate edge
                 // points, are skipped because they have no usable inward direction.

@@ -78,6 +78,16 @@ namespace Teltazo.Tests.KernelCore2
 		}
 
 		[Fact]
+		public void IsoBoundaryOffset_OnASquare_StepsInsideByTheDistance()
+		{
+			// A 10 by 10 square on u, v in [0, 1]: 2 inside the u = 0 side is u = 0.2.
+			IwBSplineSurface.CreateBilinearSurface(new IwVector3d(0, 0, 0), new IwVector3d(10, 0, 0), new IwVector3d(0, 10, 0), new IwVector3d(10, 10, 0), out IwBSplineSurface surface);
+			var boundary = new IwSurfaceIsoBoundary(surface, 1e-6, 0);
+			boundary.ComputeOffsetIsoParameter(2.0, 5, out double dIsoParameter);
+			Assert.Equal(0.2, dIsoParameter, 6);
+		}
+
+		[Fact]
 		public void TopologySolver_BrepPointSolve_FindsTheTopFaceOfABoxBelowThePoint()
 		{
 			IwBrep brep = new IwBrep();
