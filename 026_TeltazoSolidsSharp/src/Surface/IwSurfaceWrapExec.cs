@@ -384,6 +384,11 @@ namespace Teltazo.SolidsSharp.Surface
         {
             IwExtent1d interval;
            IwBSplineCurve orgCurve = CreateCurveBetweenTwoPoints(FirstPoint, SecondPoint, out interval);
+            if (orgCurve == null)
+            {
+                IwAssert.Fails();
+                return;
+            }
             double fullLength;
             orgCurve.Length(interval, LengthTolerance, out fullLength);
 
@@ -1165,6 +1170,8 @@ namespace Teltazo.SolidsSharp.Surface
             // The top and bottom curves must exist first, because they set DesiredEdgeLength and
             // the parameter of PrimaryCurves[0] that the left and right curves start from.
             CreateTopAndBottomPrimaryCurves(distance * extensionFactor);
+            if (PrimaryCurves[0] == null)
+                return IwStatus.Error;
             CreateLeftAndRightPrimaryCurves();
             Gfx.Erase();
             Draw();
