@@ -466,8 +466,8 @@ namespace Teltazo.SolidsSharp.Surface {
             EvaluatePoint(NaturalUVDomain.Min, out vCorner);
             // The distances across one span of the first row and column estimate the 3D side
             // lengths.
-            EvaluatePoint(new IwVector2d(dUStep, NaturalUVDomain.Min.y), out vUCorner);
-            EvaluatePoint(new IwVector2d(NaturalUVDomain.Min.x, dVStep), out vVCorner);
+            EvaluatePoint(new IwVector2d(NaturalUVDomain.Min.x + dUStep, NaturalUVDomain.Min.y), out vUCorner);
+            EvaluatePoint(new IwVector2d(NaturalUVDomain.Min.x, NaturalUVDomain.Min.y + dVStep), out vVCorner);
             double dUDist = vCorner.DistanceBetween(vUCorner);
             double dMaxSide;
 
@@ -527,11 +527,11 @@ namespace Teltazo.SolidsSharp.Surface {
             bool bDoPolarBox,
             ref IwPolarBox pPolarBox
           ) {
-            // The angles are in degrees, so kPI is half a turn. Both u and v ranges must exceed
+            // The angles are in degrees, so kPI is half a turn. Either the u or the v range must exceed
             // 180 degrees: a 200-degree range passes and 150 does not. The full-torus box is then
             // used.
             const double kPI = 180.0;
-            if ((Math.Abs(kPI * 2.0 - crUVDomain.DiagonalVector.x) < kPI) &&
+            if ((Math.Abs(kPI * 2.0 - crUVDomain.DiagonalVector.x) < kPI) ||
                 (Math.Abs(kPI * 2.0 - crUVDomain.DiagonalVector.y) < kPI)) {
                 IwVector3d vOrigin = Position.Origin;
                 if (bDoPseudoBox || bDoNormalBox) {
@@ -574,6 +574,17 @@ namespace Teltazo.SolidsSharp.Surface {
                             pPseudoBox.AddPoint3d(aBoxPoints[i]);
                         }
                     }
+                }
+                if (bDoPolarBox) {
+                    // A patch wider than half a turn spans a wide spread of normals, so the box
+                    // is given both directions of each axis.
+                    pPolarBox = new IwPolarBox();
+                    pPolarBox.AddVector3d(Position.XAxis);
+                    pPolarBox.AddVector3d(-1.0 * Position.XAxis);
+                    pPolarBox.AddVector3d(Position.YAxis);
+                    pPolarBox.AddVector3d(-1.0 * Position.YAxis);
+                    pPolarBox.AddVector3d(Position.ZAxis);
+                    pPolarBox.AddVector3d(-1.0 * Position.ZAxis);
                 }
                 return;
             }
@@ -787,6 +798,13 @@ namespace Teltazo.SolidsSharp.Surface {
                         // This indexes the corner-normal grid: +1 is the next u corner and
                         // +nUSpans + 1 is the next v row.
                         int nIndex = nV * (nUSpans + 1) + nU;
+                        if (!m_bOptimize) {
+                            IwExtent2d vAuxDomain = pCache.GetAuxUVDomain(vNode.m_pData);
+                            EvaluateNormal(vAuxDomain.Evaluate(0.0, 0.0), false, false, out aNormals[nIndex]);
+                            EvaluateNormal(vAuxDomain.Evaluate(1.0, 0.0), false, false, out aNormals[nIndex + 1]);
+                            EvaluateNormal(vAuxDomain.Evaluate(0.0, 1.0), false, false, out aNormals[nIndex + nUSpans + 1]);
+                            EvaluateNormal(vAuxDomain.Evaluate(1.0, 1.0), false, false, out aNormals[nIndex + nUSpans + 2]);
+                        }
                         vPolarBox.AddVector3d(aNormals[nIndex]);
                         vPolarBox.AddVector3d(aNormals[nIndex + 1]);
                         vPolarBox.AddVector3d(aNormals[nIndex + nUSpans + 1]);
@@ -926,7 +944,7 @@ namespace Teltazo.SolidsSharp.Surface {
         }
 
         /// <summary>
-        /// This splits the circle at the one or two parameters in crParams over 0 to 360. When
+        /// This splits the circle at the one or two parameters in crParams within its own interval. When
         /// crParams spans the full circle or is empty, the circle itself is returned in rPieces
         /// unchanged.
         /// </summary>
@@ -952,18 +970,19 @@ namespace Teltazo.SolidsSharp.Surface {
                 aIntervals.Add(vUpper);
             }
             else if (Math.Abs(crParams.Min) <= IwTolerance.IwDefaultTolerance) {
-                IwExtent1d vUpper = new IwExtent1d(crParams.Max, 360.0);
+                IwExtent1d vUpper = new IwExtent1d(crParams.Max, pCircle.STEPInterval.Max);
                 aIntervals.Add(crParams);
                 aIntervals.Add(vUpper);
             }
             else if (Math.Abs(crParams.Max - 360.0) <= IwTolerance.IwDefaultTolerance) {
-                IwExtent1d vLower = new IwExtent1d(0.0, crParams.Min);
+                IwExtent1d vLower = new IwExtent1d(pCircle.STEPInterval.Min, crParams.Min);
                 aIntervals.Add(vLower);
                 aIntervals.Add(crParams);
             }
             else {
-                IwExtent1d vLower = new IwExtent1d(0.0, crParams.Min);
-                IwExtent1d vUpper = new IwExtent1d(crParams.Max, 360.0);
+                IwExtent1d vSTEPInterval = pCircle.STEPInterval;
+                IwExtent1d vLower = new IwExtent1d(vSTEPInterval.Min, crParams.Min);
+                IwExtent1d vUpper = new IwExtent1d(crParams.Max, vSTEPInterval.Max);
                 aIntervals.Add(vLower);
                 aIntervals.Add(crParams);
                 aIntervals.Add(vUpper);
@@ -1298,7 +1317,7 @@ namespace Teltazo.SolidsSharp.Surface {
             // The two normals are nearly parallel, so the plane is perpendicular to the axis of
             // revolution. The returned angle is in radians, and dAngleTol is compared with it in
             // radians.
-            if (dAngleDeg < dAngleTol) {
+            if (dAngleDeg < dAngleTol || Math.PI - dAngleDeg < dAngleTol) {
                 IwVector3d vOriginPlaneInTorusILCS;
                 vInvPos.TransformPoint(vPlaneOrigin, out vOriginPlaneInTorusILCS);
                 double dZDist = vOriginPlaneInTorusILCS.z;
@@ -1479,14 +1498,14 @@ namespace Teltazo.SolidsSharp.Surface {
                     vTorusZAxis.CCWAngleBetweenInRadians(vXAxis, vOrigToTop, out dTorusCenterRadAngle);
                     dTorusCenterRadAngle = IwMath.RadiansToDegrees(dTorusCenterRadAngle);
                     // The meridian angles are set 180 degrees apart. A negative CCW angle is
-                    // shifted up by 180 to stay in 0 to 360.
+                    // shifted up by 360 to stay in 0 to 360.
                     if (dTorusCenterRadAngle >= 0) {
                         dURadius = dTorusCenterRadAngle;
                         dVRadius = 180 + dTorusCenterRadAngle;
                     }
                     else {
-                        dURadius = 180 + dTorusCenterRadAngle;
-                        dVRadius = 180 + dURadius;
+                        dURadius = 360 + dTorusCenterRadAngle;
+                        dVRadius = 180 + dTorusCenterRadAngle;
                     }
                     bool bUCircle = true;
                     bool bVCircle = true;

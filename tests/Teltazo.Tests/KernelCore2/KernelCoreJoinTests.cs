@@ -78,6 +78,19 @@ namespace Teltazo.Tests.KernelCore2
 		}
 
 		[Fact]
+		public void TorusBoundingBox_OfAFullRingBand_HoldsThePointHalfWayRound()
+		{
+			// u runs the whole ring, v only a quarter of the tube: the box must still hold the ring.
+			var torus = new IwTorus(new IwVector3d(0, 0, 0), new IwVector3d(1, 0, 0), new IwVector3d(0, 1, 0),
+				new IwPeriodicUVDomain(new IwVector2d(0, 0), new IwVector2d(360, 90)), 10.0, 2.0, false);
+			var domain = new IwExtent2d(new IwVector2d(0, 0), new IwVector2d(360, 90));
+			var box = new IwExtent3d();
+			torus.CalculateBoundingBox(domain, ref box);
+			torus.EvaluatePoint(new IwVector2d(90, 45), out IwVector3d point);
+			Assert.True(new IwExtent3d(point).IsContainedBy(box));
+		}
+
+		[Fact]
 		public void IsoBoundaryOffset_OnASquare_StepsInsideByTheDistance()
 		{
 			// A 10 by 10 square on u, v in [0, 1]: 2 inside the u = 0 side is u = 0.2.
