@@ -56,6 +56,10 @@ namespace Teltazo.SolidsSharp.Surface
             // is set.
             m_sSurface = sSurf;
             m_mUVTransform.MakeIdentity();
+            if (m_sSurface != null)
+            {
+                m_sInputUV = m_sSurface.PeriodicUVDomain;
+            }
         }
         #region properties
         public IwSurface Surface
@@ -172,7 +176,7 @@ namespace Teltazo.SolidsSharp.Surface
             // The third homogeneous component is 1 so that column 2 of the matrix acts as a
             // translation.
             aUVarray[2] = 1.0;
-            m_mUVTransform.MultiplyVector(aUVarray, aUV);
+            mInverse.MultiplyVector(aUVarray, aUV);
             sNewMin.x = aUV[0];
             sNewMin.y = aUV[1];
 
@@ -182,7 +186,7 @@ namespace Teltazo.SolidsSharp.Surface
             aUVarray[0] = sTempUVDomain.Max.x;
             aUVarray[1] = sTempUVDomain.Max.y;
             aUVarray[2] = 1.0;
-            m_mUVTransform.MultiplyVector(aUVarray, aUV);
+            mInverse.MultiplyVector(aUVarray, aUV);
             sNewMax.x = aUV[0];
             sNewMax.y = aUV[1];
         }
