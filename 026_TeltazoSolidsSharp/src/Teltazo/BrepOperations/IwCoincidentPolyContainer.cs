@@ -90,6 +90,7 @@ namespace Teltazo.BrepOperations
             newVertexArray.Clear();
             newVertexArray.Clear();
             pointsToConnect.Clear();
+            vertClassificationMap.Clear();
         }
 
     }
