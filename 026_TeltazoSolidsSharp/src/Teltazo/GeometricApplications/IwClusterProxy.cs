@@ -1541,8 +1541,7 @@ namespace Teltazo.GeometricApplications
         /// <summary>
         /// Follows boundary pieces end to start until it returns to BDE. When a vertex repeats, the
         /// pieces after its first visit are dropped as a side loop and never tried again. Returns
-        /// false if no continuation is found; the loop then keeps picking among the same
-        /// candidates.
+        /// false if no continuation is found.
         /// </summary>
         internal bool FindClosedLoopByBDEdge(IwProxyBoundaryEdge BDE, HashSet<IwProxyBoundaryEdge> BDEHash, IwTArray<IwProxyBoundaryEdge> rLoopBDEs)
         {
@@ -1575,6 +1574,9 @@ namespace Teltazo.GeometricApplications
                         rLoopBDEs.RemoveLast();
                         BDEHash.Remove(BDEdge);
                         DeletedBDEsHash.Add(BDEdge);
+                        IwPolyVertex removedV = BDEdge.GetLastBDEdge().EndVertex;
+                        if (removedV != eV)
+                            VertexIndexHash.Remove(removedV);
                     }
                 }
                 else
@@ -1582,6 +1584,7 @@ namespace Teltazo.GeometricApplications
                     VertexIndexHash.Add(eV, index);
                 }
 
+                bool found = false;
                 foreach (IwProxyBoundaryEdge testBDE in proxyBDEdges)
                 {
                     if (testBDE.GetFirstBDEdge().StartVertex == eV)
@@ -1596,9 +1599,14 @@ namespace Teltazo.GeometricApplications
                             BDEHash.Add(testBDE);
                             rLoopBDEs.Add(testBDE);
                             eBDE = testBDE;
+                            found = true;
                             break;
                         }
                     }
+                }
+                if (!found)
+                {
+                    done = true;
                 }
             }
 
