@@ -137,6 +137,7 @@ namespace Teltazo.GeometricApplications
 					low = middle;
 				else
 				{
+					high = middle;
 					break;
 				}
 
