@@ -593,8 +593,8 @@ namespace Teltazo.GeometricApplications
 
                 currentEdge = FindNextBorderEdge(currentEdge);
                 // For a loop without corners, tracing stops on returning to the start edge. A null
-                // next edge is also possible here and is added to the chain on the next pass.
-                if (currentEdge == startEdge)
+                // next edge is also possible here and ends the chain.
+                if (currentEdge == null || currentEdge == startEdge)
                 {
                     break;
                 }
