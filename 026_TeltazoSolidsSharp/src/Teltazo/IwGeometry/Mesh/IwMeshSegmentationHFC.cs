@@ -639,7 +639,7 @@ namespace Teltazo.IwGeometry.Mesh
                 while (descendCluster.Size > 0)
                 {
 					descendCluster.Pop(out FaceCluster curcluster);
-                    if (curcluster.age < clusterCount)
+                    if (curcluster.age < clusterCount && (curcluster.child1 != null || curcluster.child2 != null))
                     {
                         if (curcluster.child1 != null)
                         {
