@@ -66,5 +66,25 @@ namespace Teltazo.Tests.Animation
 			Assert.Equal(5, previewed.LookAt.X, 9);
 			Assert.Equal(0, previewed.LookAt.Y, 9);
 		}
+
+		/// <summary>
+		/// A 2 s track of two objects repeated 21,000 times 2 s apart ends at 84,002 s. String
+		/// movement with a 0.2 s follower delay would make each cycle 2.2 s and the repeated end
+		/// 88,202.2 s, past the 24-hour limit, so it is refused and the track is left as it was.
+		/// </summary>
+		[Fact]
+		public void StringMovementThatWouldRepeatPastTwentyFourHoursIsRefused()
+		{
+			var context = new PlatformContext();
+			var first = new VPGAAssemblyObject(context);
+			var second = new VPGAAssemblyObject(context);
+			var editor = new AnimationEditor(new IwAnimationSequence());
+			IwAnimationTrack track = editor.Add(new[] { first.UniqueGUID, second.UniqueGUID });
+			track.SetRepeat(true, 21_000, 2.0);
+
+			Assert.Throws<System.IO.InvalidDataException>(() => track.ConfigureStringMovement(track.TransformPivot, IwStringSpacingMode.TimeDelay, IwStringFollowMode.KeepOffsets, 0.2, 5.0));
+			Assert.Equal(IwObjectTransformMode.Shared, track.TransformMode);
+			Assert.True(track.PlaybackEnd <= 86_400);
+		}
 	}
 }

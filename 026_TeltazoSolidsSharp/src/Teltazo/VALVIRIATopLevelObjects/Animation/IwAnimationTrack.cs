@@ -110,7 +110,7 @@ namespace Teltazo.VPGATopLevelObjects.Animation
 			double extra = spacing == IwStringSpacingMode.TimeDelay ? delay * Math.Max(0, ObjectIds.Count - 1) : 0;
 			// The limit is checked against the end as it would be after the change, before any
 			// setting is written, so a rejected call leaves the track untouched.
-			if ((MirrorPlayback ? GetPlaybackEnd(Start, End, MirrorOffset) : End) + extra > 86_400) throw new InvalidDataException("The last string follower would finish after the 24-hour animation limit.");
+			if (RepeatedEnd(Start, (MirrorPlayback ? GetPlaybackEnd(Start, End, MirrorOffset) : End) + extra) > 86_400) throw new InvalidDataException("The last string follower would finish after the 24-hour animation limit.");
 			var settings = GetOrCreateObjectTransformSettings();
 			settings.TransformMode = IwObjectTransformMode.StringMovement;
 			// String movement has no driver, so any explode driver is cleared.
