@@ -126,8 +126,8 @@ public class WeingartenMap {
             // Sentinel above any finite curvature, so the first eigenvalue always replaces it.
             double cmin = 1.7976931348623158e+307;
             for (int i=0; i<3; i++) {
-                if (evals[i] < cmin) {
-                    cmin = evals[i];
+                if (Math.Abs(evals[i]) < cmin) {
+                    cmin = Math.Abs(evals[i]);
                     min = i;
                 }
             }
@@ -136,7 +136,7 @@ public class WeingartenMap {
             int second = (min + 1) % 3;
             int third  = (min + 2) % 3;
 
-            if (evals[second] > evals[third]) 
+            if (Math.Abs(evals[second]) < Math.Abs(evals[third])) 
                 IwMath.Swap(ref second, ref third);
 
             m_k1 = evals[second];
