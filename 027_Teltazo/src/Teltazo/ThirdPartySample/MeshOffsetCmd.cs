@@ -24,8 +24,8 @@ namespace Teltazo.ThirdPartySample
         /// </summary>
         public Distance MeshOffsetDistance
         {
-            get { return new Distance(OffsetDistancePercentage * InputMeshSize); }
-            set { OffsetDistancePercentage = value.DistanceInUnits / InputMeshSize; }
+            get { return new Distance(OffsetDistancePercentage * InputMeshSize / 100); }
+            set { OffsetDistancePercentage = value.DistanceInUnits * 100 / InputMeshSize; }
         }
 
         public static readonly ParameterTemplate<double> OffsetDistancePercentageTemplate =
