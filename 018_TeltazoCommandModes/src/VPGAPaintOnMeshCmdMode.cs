@@ -243,10 +243,10 @@ namespace Teltazo.CommandModes
                 makingStraightLines = false;
             }
 
-            // lastMouseData must already be set by MouseMove at this point; it supplies the view
-            // ray used for projection.
-            lastScreenX = lastMouseData.X;
-            lastScreenY = lastMouseData.Y;
+            // lastMouseData, the last move event, supplies the view ray used for projection; when
+            // no move was recorded, the release position does.
+            lastScreenX = (lastMouseData ?? mData).X;
+            lastScreenY = (lastMouseData ?? mData).Y;
             if (currentCurve == null)
             {
                 FirstPoint = true;
@@ -327,7 +327,7 @@ namespace Teltazo.CommandModes
             IwVector3d projectedPoint = new IwVector3d();
             IwVector3d rayOrigin = new IwVector3d();
             IwVector3d rayDirection = new IwVector3d();
-            Global.ActiveViewport.CreateWorldSpaceRay64(lastScreenX, lastScreenY, out rayOrigin, out rayDirection);
+            Global.ActiveViewport.CreateWorldSpaceRay64(mData.X, mData.Y, out rayOrigin, out rayDirection);
             rayDirection.Unitize();
             // A ray direction is stored on every mouse move, so this list grows for as long as the
             // mode runs.

@@ -284,8 +284,8 @@ namespace Teltazo.ThirdPartySample
                 }
                 // lastMouseData is the last move event, so the view ray below is taken from where
                 // the drag ended.
-                lastScreenX = lastMouseData.X;
-                lastScreenY = lastMouseData.Y;
+                lastScreenX = (lastMouseData ?? mData2).X;
+                lastScreenY = (lastMouseData ?? mData2).Y;
 
                 if (currentCurve == null)
                 {
@@ -429,7 +429,7 @@ namespace Teltazo.ThirdPartySample
             IwVector3d projectedPt = new IwVector3d();
             IwVector3d ptRaycast = new IwVector3d();
             IwVector3d rayVec = new IwVector3d();
-            Global.ActiveViewport.CreateWorldSpaceRay64(this.lastScreenX, this.lastScreenY, ref ptRaycast, ref rayVec);
+            Global.ActiveViewport.CreateWorldSpaceRay64(mData2.X, mData2.Y, ref ptRaycast, ref rayVec);
             rayVec.Unitize();
             this.planeNorms.Add(rayVec);
 
@@ -736,7 +736,7 @@ namespace Teltazo.ThirdPartySample
 
             SnapEdgesCmd pc = new SnapEdgesCmd(SubDObject.SubDExec, edgeToModify, snapEdge, forwardSense);
 
-            s_TransformCommand.Send();
+            pc.Send();
 
             SubDObject.Invalidate(ValidationTypes.Topology);
 
