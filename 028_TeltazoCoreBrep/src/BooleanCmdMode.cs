@@ -396,6 +396,14 @@ namespace Teltazo.CoreBrep
                 {
                     m_booleanMode = value;
 
+                    CBooleanGroup modeGroup = this.GetCurrentBooleanGroup();
+                    if (modeGroup != null)
+                    {
+                        modeGroup.m_booleanMode = m_booleanMode;
+                    }
+                    CurrentCommand.Send();
+                    Global.RepaintAllViews();
+
                     NotifyPropertyChanged("BooleanMode");
                 }
             }
@@ -740,7 +748,7 @@ namespace Teltazo.CoreBrep
             }
 
 
-            if (bHit)
+            if (bHit && this.GetCurrentBooleanGroup() != null)
             {
                 GraphicObject closestObj = Global.GetClosestSelectionHit().hitNode;
 
@@ -748,8 +756,8 @@ namespace Teltazo.CoreBrep
                 // cancel restore it.
                 closestObj.IsVisible = false;
 
-                // Assumes a current group exists. With only the base group this throws, so a group
-                // must be created first.
+                // A current group is required. With only the base group the click is ignored, so a
+                // group must be created first.
                 this.GetCurrentBooleanGroup().m_operatorsUniqueIDs.Add(closestObj.UniqueId);
 
                 CurrentCommand.AddInput(closestObj);
