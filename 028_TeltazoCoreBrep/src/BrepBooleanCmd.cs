@@ -473,10 +473,12 @@ namespace Teltazo.CoreBrep
                         else
                         {
                             theBrepCopy = GlobalCallback.GetWorldSpaceGeometryCopyFromUniqueID(group.m_operatorsUniqueIDs[j], IwSSExec.SubDQuality.Low, GeometryOperationBaseType) as IwBrep;
-                            if (null != BrepCache && null != mainIDContainer as IwBrep)
+                            if (null != BrepCache && null != theBrepCopy)
                                 BrepCache.Add(group.m_operatorsUniqueIDs[j], new IwBrep(theBrepCopy));
 
                         }
+                        if (null == theBrepCopy) //we have a invalid geometry type as an operator.
+                            return new GeomCommandExecutionResult(GeomOperationTypes.kCommand_Executed_Invalid);
                         int processorCount = Environment.ProcessorCount;
                         // Angular tolerance is fixed at 20 degrees. The thread and task counts
                         // both use the machine's processor count, for example 8 and 8 on an
@@ -553,6 +555,7 @@ namespace Teltazo.CoreBrep
                             // sewing does not change the mesh beyond closing seams at the result's
                             // own tolerance.
                             resultSubMain.Sew_DisableThreading(resultSubMain.Tolerance, true, true, true, enableAutoFix: false);
+                            theMain = resultSubMain;
                             theMain.IDMappersGenerateUniqueIDs();
                            
                               VPGASubDObject brepOne = Global.OpenContext.GraphicObjContainer.GetNodeFromId(mainGroup.m_operatorsUniqueIDs[0]) as VPGASubDObject;
