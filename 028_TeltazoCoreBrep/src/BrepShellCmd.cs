@@ -388,7 +388,10 @@ namespace Teltazo.CoreBrep
 			}
 
 			if (LastRunResults != null)
+			{
 				LastRunResults.Dispose();
+				LastRunResults = null;
+			}
 			return null;
 		}
 
@@ -472,9 +475,10 @@ namespace Teltazo.CoreBrep
 			}
 			catch
 			{
-				// Exceptions are swallowed here. The method still validates and reports
-				// OPERATION_VALID.
+				// On an exception the working brep is released and the operation is reported
+				// as invalid.
 				resultBlendedBrep.Dispose();
+				return new GeomCommandExecutionResult(GeomOperationTypes.OPERATION_INVALID);
 			}
 
 			Validate(Invalidations.Recompute);
