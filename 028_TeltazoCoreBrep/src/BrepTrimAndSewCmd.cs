@@ -141,9 +141,10 @@ namespace Teltazo.CoreBrep
 				{
 					IwAssert.Fails();
 				}
-				// On an exception the resulting object is left with no brep, yet OPERATION_VALID
-				// is still returned below.
+				// On an exception the resulting object is left with no brep, and the
+				// operation is reported as invalid.
 				resultBrep.BrepExec.Brep = null;
+				return new GeomCommandExecutionResult(GeomOperationTypes.OPERATION_INVALID);
 			}
 
 			return new GeomCommandExecutionResult(GeomOperationTypes.OPERATION_VALID, GeomCommandExecutionResult.NoMessage );
