@@ -147,11 +147,11 @@ namespace Teltazo.CommandModes
         BrepCutter = new BrepCutterCmd(Global.OpenContext.ActivePart, stockObjects);
       else
         BrepCutter.StartEditing();
-      // The flags are set through their properties so the command receives the defaults: keep
-      // stock both inside and outside, drop cutter outside stock.
-      StockOutsideCutter = true;
-      StockInsideCutter = true;
-      CutterOutsideStock = false;
+      // The flags are set through their properties so a new command receives the defaults (keep
+      // stock both inside and outside, drop cutter outside stock) and an edited one keeps its own.
+      StockOutsideCutter = optExistingCutterCommand == null || optExistingCutterCommand.StockOutsideCutter;
+      StockInsideCutter = optExistingCutterCommand == null || optExistingCutterCommand.StockInsideCutter;
+      CutterOutsideStock = optExistingCutterCommand != null && optExistingCutterCommand.CutterOutsideStock;
       SetInputObjectsSelection(false);
       SetOutputObjectsSelection(false);
       UpdateCutterDialogListBoxes();
@@ -170,6 +170,8 @@ namespace Teltazo.CommandModes
       try
       {
 
+        int currentCutter = CurrentCutter;
+        int currentStock = CurrentStock;
         CutterList.Clear();
         StockList.Clear();
         StringBuilder toolTipStr = new StringBuilder();
@@ -181,7 +183,7 @@ namespace Teltazo.CommandModes
           {
             // ind counts positions in CuttersIds, so once an id has been skipped the arrow can
             // land on a different visible row than the index suggests.
-            if (ind == CurrentCutter)
+            if (ind == currentCutter)
             {
               toolTipStr.Clear();
               toolTipStr.Append("->");
@@ -198,7 +200,7 @@ namespace Teltazo.CommandModes
           var stock = Global.OpenContext.GraphicObjContainer.GetNodeFromId(id);
           if (stock != null)
           {
-            if (ind == CurrentStock)
+            if (ind == currentStock)
             {
               toolTipStr.Clear();
               toolTipStr.Append("->");

@@ -146,9 +146,9 @@ namespace Teltazo.CoreBrep
 			}
 			// These setters write through to CurrentCommand, so they must come after the command
 			// has been assigned or created above.
-			this.StockOutsideCutter = true;
-			this.StockInsideCutter = true;
-			this.CutterOutsideStock = false;
+			this.StockOutsideCutter = optExistingCutterCommand == null || optExistingCutterCommand.StockOutsideCutter;
+			this.StockInsideCutter = optExistingCutterCommand == null || optExistingCutterCommand.StockInsideCutter;
+			this.CutterOutsideStock = optExistingCutterCommand != null && optExistingCutterCommand.CutterOutsideStock;
 			SetInputObjectsSelection(false);
 			SetOutputObjectsSelection(false);
 			UpdateCutterDialogListBoxes();
@@ -208,6 +208,8 @@ namespace Teltazo.CoreBrep
 			SelectedStockUpdatingDisabled = true;
 			try
 			{
+				int currentCutter = CurrentCutter;
+				int currentStock = CurrentStock;
 				this.CutterList.Clear();
 				this.StockList.Clear();
 				StringBuilder sbuild = new StringBuilder();
@@ -220,7 +222,7 @@ namespace Teltazo.CoreBrep
 					// CuttersIds positions, while the "->" mark is placed by id index i.
 					if (gNode != null)
 					{
-                        if(i == CurrentCutter)
+                        if(i == currentCutter)
                         {
 							sbuild.Clear();
 							sbuild.Append("->");
@@ -237,7 +239,7 @@ namespace Teltazo.CoreBrep
 					GraphicNode gNode = Global.OpenContext.GraphicObjContainer.GetNodeFromId(nodeId);
 					if (gNode != null)
 					{
-						if (i == CurrentStock)
+						if (i == currentStock)
 						{
 							sbuild.Clear();
 							sbuild.Append("->");

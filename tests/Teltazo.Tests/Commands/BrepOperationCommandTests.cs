@@ -464,6 +464,34 @@ namespace Teltazo.Tests.Commands
 		}
 
 		[Fact]
+		public void EditingACutter_KeepsTheRegionsItKeeps()
+		{
+			var kept = app.RunInNewDocument(() =>
+			{
+				// A box as the stock and one standing half in it as the cutter, added as a click on
+				// it adds it; only the stock outside the cutter is kept.
+				VPGARealBrepObject cutter = OpenBox(5, 10, (low, high) => false);
+				VPGARealBrepObject stock = OpenBox(0, 10, (low, high) => false);
+				Global.OpenContext.ObjectExec.Select(stock, SelectAction.ClearSelectionListFirst);
+				UIBrepModelingCommands.BrepCutterCommand.Execute(null);
+				var mode = (CutterCmdMode)Global.CommandModeController.CurrentCommandMode;
+				BrepCutterCmd command = mode.BrepCutter;
+				command.CuttersIds.Add(cutter.UniqueGUID);
+				command.AddInput(cutter);
+				mode.StockInsideCutter = false;
+				mode.AcceptAndPopCommandMode();
+				// Opened again for editing, as from the history.
+				command.Edit();
+				var edit = (CutterCmdMode)Global.CommandModeController.CurrentCommandMode;
+				var flags = (command.StockOutsideCutter, command.StockInsideCutter, command.CutterOutsideStock);
+				edit.AcceptAndPopCommandMode();
+				return flags;
+			});
+
+			Assert.Equal((true, false, false), kept);
+		}
+
+		[Fact]
 		public void ShrinkSelectionOfAnEdgeAndTheEdgesAtItsEnds_KeepsThatEdge()
 		{
 			var (before, after) = app.RunInNewDocument(() =>
