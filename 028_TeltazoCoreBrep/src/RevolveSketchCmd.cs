@@ -174,9 +174,9 @@ namespace Teltazo.CoreBrep
 			{
 				axisOffsetVec = new IwVector3d(1, 0, 0);
 			}
-			// The offset accumulates into revolvePoint on every run, so repeated runs move the
-			// point further each time.
-			revolvePoint += positive * AxisOffset * axisOffsetVec;
+			// The offset is applied to a copy of revolvePoint, so repeated runs use the same
+			// point.
+			IwVector3d offsetRevolvePoint = revolvePoint + positive * AxisOffset * axisOffsetVec;
 
 			IwTArray<IwCurve> outputCurves = inputSketch.Sketch.GetCopiesOfNonConstructionCurves();
 			IwTArray<IwCurve> constCurves = inputSketch.Sketch.GetCopiesOfConstructionCurves();
@@ -193,12 +193,13 @@ namespace Teltazo.CoreBrep
 				lastConstCurve.Evaluate1st(curveExtent.Min, true, ref point, ref derivative);
 
 				revolvePoint = point;
+				offsetRevolvePoint = point;
 				revolveAxis = derivative;
 			}
 
 			m_revolveSketchOperation = new IwRevolveSketchNMO(outputCurves, 
 				revolveAxis,
-				revolvePoint,
+				offsetRevolvePoint,
 				RevolveAngleDegrees, CapEnds);
 
 			m_revolveSketchOperation.ExecuteCommand(resultingBrep);
