@@ -35,6 +35,7 @@ namespace Teltazo.OpenGL
             {
                 ((IDisposable) m_vertices).Dispose();
             }
+            m_vertices = new IwTArray<VertexP>();
         }
 
 		void DisposeVertices()

@@ -18,10 +18,11 @@ namespace Teltazo.OpenGL
 
         public override void Reset()
         {
-            // Reset clears the vertices and then disposes the array, so it does more than empty
-            // the list.
+            // Reset clears the vertices, disposes the array and starts a new one, so the list can
+            // be refilled.
             m_vertices.Clear();
             ((IDisposable)this.m_vertices).Dispose();
+            this.m_vertices = new IwTArray<VertexP>();
         }
 
         [HandleProcessCorruptedStateExceptions]
