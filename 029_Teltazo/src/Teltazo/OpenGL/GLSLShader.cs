@@ -550,7 +550,6 @@ namespace Teltazo.OpenGL
                 // When a DC is already cached, that cached DC is what is returned.
                 if (m_currentHDC != null)
                 {
-                    Module1.GetDC(hwnd);
                     return m_currentHDC;
                 }
 
