@@ -73,14 +73,15 @@ namespace Teltazo.OpenGL
 		}
 
 		/// <summary>
-		/// Deletes the shared quadric, so the next Enable call creates a new one.
+		/// Deletes the shared quadric unless arrow mode still uses it, so the next Enable call
+		/// creates a new one.
 		/// </summary>
 		public void DisableCylinderDrawing()
 		{
 			m_drawAsCylinders = false;
 			unsafe
 			{
-				if (m_quadric != null)
+				if (m_quadric != null && !m_drawAsArrows)
 				{
 					Module1.gluDeleteQuadric(m_quadric);
 					m_quadric = null;
@@ -323,6 +324,7 @@ namespace Teltazo.OpenGL
 					if (quadric2 != null)
 					{
 						Module1.gluDeleteQuadric(quadric2);
+						m_quadric = null;
 					}
 				}
 			}
