@@ -589,8 +589,6 @@ namespace Teltazo.OpenGL
 				Module1.glMatrixMode(5888);
 				Module1.glMultMatrixf(mV);
 			}
-			m_lines.m_drawAsCylinders = false;
-			m_points.m_drawAsSphere = false;
 			// The vertex array client state stays enabled for every OnRender call below and is
 			// disabled after the last one.
 			Module1.glEnableClientState(32884);
