@@ -80,7 +80,10 @@ namespace Teltazo.OpenGL
         /// </summary>
         private void ReleaseMesh()
         {
-            RemoveMesh(Handle, false);
+            if (MyMesh != null)
+            {
+                RemoveMesh(Handle, false);
+            }
             MyMesh = null;
         }
         #endregion
@@ -610,6 +613,13 @@ namespace Teltazo.OpenGL
                     if (handle < UserMeshes.m_meshes.Size && UserMeshes.m_meshes[handle] != null && UserMeshes.m_meshes[handle] != null)
                     {
                         DrawableInstance tempMesh = UserMeshes.m_meshes[handle];
+                        for (i = UserMeshes.m_allDrawList.Size - 1; i >= 0; i--)
+                        {
+                            if (UserMeshes.m_allDrawList[i] == tempMesh)
+                            {
+                                UserMeshes.m_allDrawList.RemoveAt(i);
+                            }
+                        }
                         if( tempMesh != null )
                         {
                             ((IDisposable)tempMesh).Dispose();
