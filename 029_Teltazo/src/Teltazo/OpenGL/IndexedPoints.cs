@@ -28,9 +28,9 @@ namespace Teltazo.OpenGL
 		{
 			float size = currentSubset.m_size;
             float scale = currentSubset.m_scaleFactor;
-			// Updates only when a size other than -1, or a scale other than 1, differs from the
-			// last one applied.
-			if (((size != -1f) && (size != this.m_lastSize)) || ((scale != 1f) && (scale != this.m_lastScale)))
+			// Updates when a size other than -1 comes with a size or scale that differs from the
+			// last one applied, or when a scale other than 1 differs from the last one applied.
+			if (((size != -1f) && ((size != this.m_lastSize) || (scale != this.m_lastScale))) || ((scale != 1f) && (scale != this.m_lastScale)))
 			{
 				// Point size is the product: size 4 at scale 2 gives 8.
 				Module1.glPointSize(scale * size);
