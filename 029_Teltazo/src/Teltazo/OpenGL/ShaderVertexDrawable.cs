@@ -15,7 +15,6 @@ namespace Teltazo.OpenGL
 		public override void Reset()
 		{
 			m_vertices.Clear();
-			m_vertices?.Dispose();
 		}
 
 		/// <summary>
