@@ -33,6 +33,7 @@ namespace Teltazo.OpenGL
 		{
 			m_vertices.Clear();
 			m_vertices?.Dispose();
+			m_vertices = new IwTArray<VertexPN>();
 		}
 
 		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
