@@ -236,12 +236,11 @@ namespace Teltazo.VPGAGraphManager
                 
             }
 
-            // The parameter name must also name a public property of the runtime type. That
-            // property's attributes supply the limits, and its type drives the conversion of a
-            // clamped value.
+            // A public property of the runtime type with the parameter's name, when there is one,
+            // supplies the limits, and its type drives the conversion of a clamped value.
             var property = this.GetType().GetProperty(parameterName);
-            var propertyType = property.PropertyType;
-            var typeName = propertyType.ToString();
+            var propertyType = property != null ? property.PropertyType : null;
+            var typeName = propertyType != null ? propertyType.ToString() : null;
             double val;
             // The limits are compared against a double parsed from the value's text. When the text
             // does not parse, val is 0, and that 0 is what gets tested against the limits.
@@ -352,7 +351,8 @@ namespace Teltazo.VPGAGraphManager
                 // so SetValue still returns normally.
                 try
                 {
-                    NotifyPropertyChanged(parameterName);                    
+                    if (this.PropertyChanged != null && !this.DisablePropertyChangeNotification)
+                        this.PropertyChanged(this, new IwPropertyChangedEventArgs(parameterName, updateCommand));
                 }
                 catch (Exception)
                 {

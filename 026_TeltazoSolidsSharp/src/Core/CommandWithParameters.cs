@@ -872,12 +872,11 @@ namespace Teltazo.SolidsSharp.Core
             if (!IsInitialized(parameterName))
                 throw new ArgumentException("SetValue: Unrecognized template: " + parameterName);
 
-            // GetProperty returns null when no public property has this name. The next line reads
-            // PropertyType before the null check at 829, so each registered parameter needs a
-            // matching public property.
+            // GetProperty returns null when no public property has this name; the value is then
+            // stored without limits.
             info = GetType().GetProperty(parameterName);
-            type = info.PropertyType;
-            strType = type.ToString();
+            type = info?.PropertyType;
+            strType = type?.ToString();
 
             double valueInDouble = 0;
             // A value that does not parse as a number leaves valueInDouble at 0. The clamp below
@@ -994,7 +993,7 @@ namespace Teltazo.SolidsSharp.Core
             Values[parameterName].Value = value;
 
             // These strings and doubles are computed but not read below.
-            string oldValueString = oldValue.ToString();
+            string oldValueString = oldValue?.ToString();
             string valueString = value.ToString();
             double oldValueDouble = 0;
             double valueDouble = 0;
@@ -1011,7 +1010,8 @@ namespace Teltazo.SolidsSharp.Core
                 // not catch them.
                 try
                 {
-                    NotifyPropertyChanged(parameterName);
+                    if (PropertyChanged != null && DisablePropertyChangeNotification == false)
+                        this.PropertyChanged(this, new IwPropertyChangedEventArgs(parameterName, updateCommand));
                 }
                 catch
                 { 
