@@ -34,7 +34,7 @@ namespace Teltazo.CoreMesh
         public override void BeginMode(AbstractSubObjectCommand workingCommand)
         {
             // This local shadows the NewMeshObject property. In the SolidWorks branch the property
-            // is never assigned, so later code that uses it would see null.
+            // is assigned from this local, so later code that uses it sees the source mesh object.
             VPGAMeshObject NewMeshObject = GetMeshObject();
             
             if (IwgfxInterface.GetUsingSolidworks() == false)
@@ -49,6 +49,7 @@ namespace Teltazo.CoreMesh
             }
             else
             {
+                this.NewMeshObject = NewMeshObject;
                 WorkingCommand = new MeshSmoothCmd(NewMeshObject.meshExecutive);
             }
 

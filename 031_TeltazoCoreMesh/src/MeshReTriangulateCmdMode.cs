@@ -33,8 +33,8 @@ namespace Teltazo.CoreMesh
 
         public override void BeginMode(AbstractSubObjectCommand workingCommand)
         {
-            // This local shadows the NewMeshObject property, which is assigned only in the branch
-            // that is not SolidWorks.
+            // This local shadows the NewMeshObject property. In the SolidWorks branch the property
+            // is assigned from this local, so later code that uses it sees the source mesh object.
             VPGAMeshObject NewMeshObject = GetMeshObject();
 
             if (IwgfxInterface.GetUsingSolidworks() == false)
@@ -49,6 +49,7 @@ namespace Teltazo.CoreMesh
             }
             else
             {
+                this.NewMeshObject = NewMeshObject;
                 WorkingCommand = new MeshReTriangulateCmd(NewMeshObject.meshExecutive);
             }
 
