@@ -342,6 +342,7 @@ namespace Teltazo.CoreMesh
     [Serializable]
     public class MeshReTriangulateCmd : InteractiveCommand
     {
+        private MemoryStream m_originalMeshStream = null;
         #region Offset Parameters
 
         public static readonly ParameterTemplate<double> EdgeLengthPercentageTemplate =
@@ -405,6 +406,8 @@ namespace Teltazo.CoreMesh
                 GlobalFramework.UICallback.SetBusyCursor();
 
                 IwMesh originalMesh = MeshExec.Mesh;
+                m_originalMeshStream = originalMesh.WriteToStream();
+                m_originalMeshStream.Position = 0;
 
                 // Per-point normals are created when the mesh has none, before the mesh is handed
                 // to the re-triangulator.
@@ -425,7 +428,7 @@ namespace Teltazo.CoreMesh
                 timer.ShowAndReStart("After CreateMeshStructureFreomPolyBrep and before Dispose");
 
                 // Both the helper and the original mesh are disposed here, so after a run only
-                // newMesh remains and no copy of the old mesh is kept.
+                // newMesh and the serialized snapshot of the old mesh remain.
                 shell.Dispose();
                 originalMesh.Dispose();
                 timer.ShowAndReStart("After Dispose and before CreateOneToOneNormalsPointMapping");
@@ -446,16 +449,24 @@ namespace Teltazo.CoreMesh
         }
 
         /// <summary>
-        /// No snapshot is kept, so undo only disposes the current mesh and leaves the executive
-        /// with no mesh.
+        /// Undo rebuilds the mesh from the snapshot taken before the last run and installs it in
+        /// place of the current mesh.
         /// </summary>
         protected override GeomOperationTypes UndoInternal(CommandStack.StackChangeType change = 0)
         {
-            if (MeshExec.Mesh != null)
+            if (m_originalMeshStream != null)
             {
-                MeshExec.Mesh.Dispose();
-                MeshExec.Mesh = null;
+                m_originalMeshStream.Position = 0;
+                IwMesh mesh = new IwMesh(m_originalMeshStream);
+                m_originalMeshStream.Dispose();
+                m_originalMeshStream = null;
+                if (MeshExec.Mesh != null)
+                {
+                    MeshExec.Mesh.Dispose();
+                }
+                MeshExec.Mesh = mesh;
             }
+            GlobalFramework.UICallback.UpdateRetopoWindow();
 
             return GeomOperationTypes.FeatureTree | GeomOperationTypes.BoundingBox | GeomOperationTypes.Geometry | GeomOperationTypes.Visualization;
         }
