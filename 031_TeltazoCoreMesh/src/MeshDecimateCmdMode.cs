@@ -36,6 +36,11 @@ namespace Teltazo.CoreMesh
             // This local shadows the NewMeshObject property. In the SolidWorks branch the property
             // is assigned from this local, so later code that uses it sees the source mesh object.
             VPGAMeshObject NewMeshObject = GetMeshObject();
+            if (NewMeshObject == null)
+            {
+                ErrorStartingMode = true;
+                return;
+            }
             
             if (IwgfxInterface.GetUsingSolidworks() == false)
             {
