@@ -182,6 +182,7 @@ namespace Teltazo.AvaloniaUI
         {
             // Checks view settings and makes temporary command active
             base.BeginMode(null);
+            m_rectangleCommitted = false;
 
 
             if (CurrentCommand == null)

@@ -24,6 +24,8 @@ namespace Teltazo.CoreSketch
     public class VPGACreateSketchCenterPointRectangleCmdMode : VPGACreateSketchBaseCmdMode
     {
         public CreateSketchCenterPointRectangleCmd createSketchRectangleCommand;
+        // True once a rectangle has been committed from the current centre.
+        private bool m_rectangleCommitted;
         public override AbstractSketchingCmd CurrentCommand
         {
             get
@@ -92,9 +94,10 @@ namespace Teltazo.CoreSketch
             {
                 command.CornerPoint = newCornerPoint;
                 command.Update();
-                // The temporary preview is undone before the edited rectangle is committed to the
-                // real sketch.
-                SketchExec.Undo(CommandStack.StackChangeType.TEMPORARY);
+                // The rectangle already committed from this centre, if any, is undone on the real
+                // sketch before the edited rectangle is committed in its place.
+                if (m_rectangleCommitted)
+                    SketchExec.Undo(CommandStack.StackChangeType.TEMPORARY);
                 SendPermanentCommandIfNecessary();
             }
         }
@@ -111,7 +114,8 @@ namespace Teltazo.CoreSketch
             {
                 command.CornerPoint = newCornerPoint;
                 command.Update();
-                SketchExec.Undo(CommandStack.StackChangeType.TEMPORARY);
+                if (m_rectangleCommitted)
+                    SketchExec.Undo(CommandStack.StackChangeType.TEMPORARY);
                 SendPermanentCommandIfNecessary();
             }            
         }
@@ -169,6 +173,7 @@ namespace Teltazo.CoreSketch
 
         public override void BeginMode(AbstractSubObjectCommand workingCommand)
         {
+            m_rectangleCommitted = false;
             // if this is a converging workflow
             if (this.SketchExec != null)
             {
@@ -293,6 +298,7 @@ namespace Teltazo.CoreSketch
                 // Commits a new command to the real sketch with the preview's sketch-local points
                 // and any vertex ids that were hit.
                 new CreateSketchCenterPointRectangleCmd(SketchExec, point1Id, point2Id, createSketchRectangleCommand.CenterPoint, createSketchRectangleCommand.CornerPoint).Send();
+                m_rectangleCommitted = true;
 
                 SketchExec.Invalidate((ValidationTypes)524255L);
                 this.SketchObject.Invalidate((ValidationTypes)524255L);
@@ -304,6 +310,7 @@ namespace Teltazo.CoreSketch
             {
                 // With only the centre placed, a copy of it becomes the moving corner that follows
                 // the cursor.
+                m_rectangleCommitted = false;
                 m_selectedPoints.Add(new VPGASubObjectCommands.IwSelectedPoint(m_selectedPoints[0]));
             }
 
