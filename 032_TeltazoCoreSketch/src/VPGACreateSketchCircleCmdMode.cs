@@ -23,6 +23,8 @@ namespace Teltazo.CoreSketch
     {
         #region Construction
         private CreateSketchCircleCmd createSketchCircleCommand;
+        // Centre entry of the circle last committed to the real sketch.
+        private IwSelectedPoint committedCentre;
         public override AbstractSketchingCmd CurrentCommand
         {
             get { return createSketchCircleCommand; }
@@ -112,9 +114,21 @@ namespace Teltazo.CoreSketch
             CreateSketchCircleCmd command = CurrentCommand as CreateSketchCircleCmd;
             command.Update();
 
-            // Undoes the latest command on the real sketch without changing the stack's end,
-            // before the adjusted circle is committed.
-            SketchExec.Undo(IwCommandStack.StackChangeType.kNone);
+            // Undoes the circle last committed from the current centre on the real sketch without
+            // changing the stack's end, before the adjusted circle is committed.
+            IwSelectedPoint centre = m_selectedPoints.Size > 0 ? m_selectedPoints[0] : null;
+            if (centre != null && ReferenceEquals(centre, committedCentre))
+            {
+                SketchExec.Undo(IwCommandStack.StackChangeType.kNone);
+            }
+            else if (centre == null || createSketchCircleCommand.StartPoint.DistanceBetween(
+                SketchExec.Sketch.m_sketchPlane.Invert().TransformPoint(centre.point)) > 1e-12)
+            {
+                // The preview is not built from the current centre, so nothing is committed.
+                if (m_selectedPoints.Size == 2)
+                    m_selectedPoints.SetSize(1);
+                return;
+            }
 
             SendPermanentCommandIfNecessary();
             
@@ -263,6 +277,7 @@ namespace Teltazo.CoreSketch
                 SketchExec.Invalidate(ValidationTypes.kAll);
                 SketchObject.Invalidate(ValidationTypes.kAll);
                 m_selectedPoints.SetSize(1);
+                committedCentre = m_selectedPoints[0];
             }
             else if (m_selectedPoints.Size == 1)
             {
