@@ -14,6 +14,8 @@ namespace Teltazo.AvaloniaUI
     public class VPGACreateSketchConicCmdMode : AbstractSketchGeometryPointCollectionCmdMode<CreateSketchConicCmd>
     {
         private CreateSketchConicCmd createSketchConicCommand => CurrentCommand;
+        // True while the selected points passed the last preview's checks.
+        private bool m_previewValid;
 
         /// <summary>
         /// Constructor
@@ -59,6 +61,7 @@ namespace Teltazo.AvaloniaUI
 
         public override void SendTemporaryCommand()
         {
+            m_previewValid = false;
             if (m_selectedPoints.Size < numPointsNeeded)
                 return;
             if (FirstTwoPointsAreTooClose())
@@ -101,13 +104,14 @@ namespace Teltazo.AvaloniaUI
             createSketchConicCommand.EndPoint = info[1];
             createSketchConicCommand.TopVertPoint = info[2];
             createSketchConicCommand.ShoulderPoint = info[3];
+            m_previewValid = true;
             // This mode places the gizmos instead of calling the base SendTemporaryCommand.
             SnapGizmoPlacements();
         }
 
         public override void SendPermanentCommandIfNecessary()
         {
-            if (m_selectedPoints.Size == 4)
+            if (m_selectedPoints.Size == 4 && m_previewValid)
             {
                 CreateSketchConicCmd cmd = new CreateSketchConicCmd(SketchExec, CreateInfoPointsFromSelectedPoints(false));
                 cmd.Send();
@@ -125,7 +129,9 @@ namespace Teltazo.AvaloniaUI
             else
             {
                 int endIndex = m_selectedPoints.Size;
-                m_selectedPoints.Add(new IwSelectedPoint(m_selectedPoints[endIndex - 1]));
+                // Four points that failed the checks are kept until the last one is moved.
+                if (endIndex < 4)
+                    m_selectedPoints.Add(new IwSelectedPoint(m_selectedPoints[endIndex - 1]));
 
                 Global.RepaintAllViews();
                 MouseIsDown = false;

@@ -23,6 +23,7 @@ namespace Teltazo.CoreSketch
     {
         #region Construction
         private CreateSketchConicCmd createSketchConicCommand;
+        private bool m_previewValid;
         public override AbstractSketchingCmd CurrentCommand
         {
             get { return createSketchConicCommand; }
@@ -102,6 +103,7 @@ namespace Teltazo.CoreSketch
         /// </summary>
         public override void SendTemporaryCommand()
         {
+            m_previewValid = false;
             if (m_selectedPoints.Size < numPointsNeeded)
             {
                 return;
@@ -215,6 +217,7 @@ namespace Teltazo.CoreSketch
             createSketchConicCommand.EndPoint = localend;
             createSketchConicCommand.TopVertPoint = localtopvert;
             createSketchConicCommand.ShoulderPoint = localmidShoulder;
+            m_previewValid = true;
 
 
             // The first preview sends the command; later previews replay the one temporary command
@@ -240,7 +243,7 @@ namespace Teltazo.CoreSketch
         /// </summary>
         public override void SendPermanentCommandIfNecessary()
         {
-            if (m_selectedPoints.Size == 4)
+            if (m_selectedPoints.Size == 4 && m_previewValid)
             {
                 IwSketchVertex firstVertex = m_selectedPoints[0].subObjectHit as IwSketchVertex;
                 IwSketchVertex secondVertex = m_selectedPoints[1].subObjectHit as IwSketchVertex;
@@ -272,8 +275,9 @@ namespace Teltazo.CoreSketch
                 SketchExec.Invalidate(ValidationTypes.kAll);
                 SketchObject.Invalidate(ValidationTypes.kAll);
                 m_selectedPoints.SetSize(1);
+                m_previewValid = false;
             }
-            else
+            else if (m_selectedPoints.Size != 4)
             {
                 int firstPoint = m_selectedPoints.Size;
                 m_selectedPoints.Add(m_selectedPoints[firstPoint - 1]);
