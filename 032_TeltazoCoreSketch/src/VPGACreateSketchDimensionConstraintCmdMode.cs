@@ -117,15 +117,25 @@ namespace Teltazo.CoreSketch
                 }
                 else if (VertexIDs.Size == 1)
                 {
-                    // One vertex: assumes EdgeIDs[0] is a line and measures perpendicular distance
-                    // to its infinite extension, even if the edge is an arc.
+                    // One vertex: for a line, measures perpendicular distance to its infinite
+                    // extension; for an arc or circle, measures the gap to the curve.
                     IwVector3d vertexPoint0 = SketchExec.Sketch.GetVertexFromID(VertexIDs[0]).Point;
                     IwSketchEdge line0 = SketchExec.Sketch.GetEdgeFromID(EdgeIDs[0]);
                     IwVector3d lineOrigin = line0.StartPoint;
                     IwVector3d lineDirection = line0.EndPoint - line0.StartPoint;
 
                     double outDistanceFromPoint;
-                    IwGeometryUtilities.LinePointDistance(lineOrigin, lineDirection, vertexPoint0, out outDistanceFromPoint);
+                    if (line0.CurveType == IwSketchEdgeType.Sketch_Line)
+                    {
+                        IwGeometryUtilities.LinePointDistance(lineOrigin, lineDirection, vertexPoint0, out outDistanceFromPoint);
+                    }
+                    else
+                    {
+                        bool isCircle = line0.CurveType == IwSketchEdgeType.Sketch_Circle;
+                        IwVector3d center = isCircle ? line0.StartPoint : line0.SketchVertices[1].Point;
+                        double radius = center.DistanceBetween(isCircle ? line0.EndPoint : line0.StartPoint);
+                        outDistanceFromPoint = (center == vertexPoint0) ? radius * 2 : center.DistanceBetween(vertexPoint0) - radius;
+                    }
 
                     double scale = Dist.DistanceInUnits / outDistanceFromPoint;
                     if (scale >= 2.0 || scale <= 0.5)
@@ -187,7 +197,7 @@ namespace Teltazo.CoreSketch
                     IwVector3d radialVertex = line0.SketchVertices[1].Point;
 
                     double radius = center.DistanceBetween(radialVertex);
-                    double distance = radialVertex.DistanceBetween(vertexPoint0);
+                    double distance = (line0.CurveType == IwSketchEdgeType.Sketch_Circle ? line0.StartPoint : line0.SketchVertices[1].Point).DistanceBetween(vertexPoint0);
 
                     // Picking a circle's own start vertex or an arc's second vertex dimensions the
                     // diameter instead of a gap, and flags the command to treat the value as a
@@ -205,8 +215,8 @@ namespace Teltazo.CoreSketch
                     else
                     {
                         createSketchDimensionConstraintCmd.CalculateRadius = false;
-                        // Gap from the point to the curve, measured through the radial vertex
-                        // rather than the centre.
+                        // Gap from the point to the curve, measured from the centre minus the
+                        // radius.
                         Dist = new Distance(distance - radius);
                     }
                 }
