@@ -218,6 +218,9 @@ namespace Teltazo.AvaloniaUI
             }
             else if (m_selectedPoints.Size == 1)
             {
+                // A new centre starts a new ellipse, so the one committed before is no longer
+                // replaced by a radius edit.
+                m_ellipseSent = false;
                 m_selectedPoints.Add(new IwSelectedPoint(m_selectedPoints[0]));
             }
             TempSketchExec.Undo();

@@ -17,6 +17,8 @@ namespace Teltazo.CoreSketch
     #region Members
 
     private CreateSketchEllipseCmd createSketchEllipseCommand;
+    // True once an ellipse has been committed from the current center.
+    private bool m_ellipseSent;
 
     /// <summary>
     /// Assigning a command subscribes again, so assigning it twice doubles the change
@@ -123,9 +125,10 @@ namespace Teltazo.CoreSketch
       IwVector3d primRadiusQueryPoint = centerPoint + (PrimaryRadius.DistanceInUnits * primRadiusPoint);
       createSketchEllipseCommand.PrimaryRadiusPoint = primRadiusQueryPoint;
       (CurrentCommand as CreateSketchEllipseCmd).Update();
-      // Removes the preview-driven entry before SendPermanentCommandIfNecessary commits or
-      // advances the picks.
-      SketchExec.Undo(CommandStack.StackChangeType.kMajorChange);
+      // Removes the ellipse already committed from this center, if any, before
+      // SendPermanentCommandIfNecessary commits or advances the picks.
+      if (m_ellipseSent)
+        SketchExec.Undo(CommandStack.StackChangeType.kMajorChange);
       SendPermanentCommandIfNecessary();
     }
 
@@ -162,7 +165,8 @@ namespace Teltazo.CoreSketch
       IwVector3d secRadiusQueryPoint = centerPoint + (SecondaryRadius.DistanceInUnits * newYAxis);
       createSketchEllipseCommand.SecondaryRadiusPoint = secRadiusQueryPoint;
       (CurrentCommand as CreateSketchEllipseCmd).Update();
-      SketchExec.Undo(CommandStack.StackChangeType.kMajorChange);
+      if (m_ellipseSent)
+        SketchExec.Undo(CommandStack.StackChangeType.kMajorChange);
       SendPermanentCommandIfNecessary();
     }
 
@@ -336,6 +340,7 @@ namespace Teltazo.CoreSketch
 
         // place in the command stack, making undoable.
         createSketchEllipseObject.Send();
+        m_ellipseSent = true;
 
         // update the tree 
         SketchExec.Invalidate(ValidationTypes.kAllValidations);
@@ -351,6 +356,7 @@ namespace Teltazo.CoreSketch
       else if (m_selectedPoints.Size == 1)
       {
         // The first click adds a copy of the center that the mouse drags as the primary point.
+        m_ellipseSent = false;
         m_selectedPoints.Add(new IwSelectedPoint(m_selectedPoints[0]));
       }
       Global.RepaintAllViews();
@@ -362,6 +368,7 @@ namespace Teltazo.CoreSketch
     public override void BeginMode(AbstractSubObjectCommand workingCommand)
     {
       // as soon as the sketch mode starts set the default values for the CreateSketchEllipse data.
+      m_ellipseSent = false;
       if (SketchExec != null)
       {
         IwSketch tempSketch = new IwSketch();
