@@ -130,6 +130,10 @@ namespace Teltazo.CoreSketch {
     public override void SendCommand() {
       CalculateValue();
       CurrentCommand.Send();
+      createSketchHorizontalOffsetConstraintCmd.PropertyChanged -=
+        new PropertyChangedEventHandler(OnCommandPropChange);
+      CurrentCommand = new CreateSketchHorizontalOffsetConstraintCmd(
+        SketchExec, -1, -1, default(IwVector3d));
       Vertex_ID0 = -1;
       Vertex_ID1 = -1;      
       SketchExec.Invalidate(ValidationTypes.FullTopology);
