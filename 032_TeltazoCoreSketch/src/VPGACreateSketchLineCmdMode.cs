@@ -17,6 +17,8 @@ namespace Teltazo.CoreSketch
     public class VPGACreateSketchLineCmdMode : VPGACreateSketchBaseCmdMode
     {
         CreateSketchLineCmd createSketchLineCommand;
+        // True once a line has been committed from the current start point.
+        bool m_lineCommitted;
         public override VPGASubObjectCommands.AbstractSketchingCmd CurrentCommand
         {
             get => createSketchLineCommand;
@@ -68,7 +70,7 @@ namespace Teltazo.CoreSketch
 
             // Only this property name reshapes the line, by moving the end point along its current
             // direction.
-            if (propChangeArg.PropertyName == "CircleRadius")
+            if (propChangeArg.PropertyName == nameof(CreateSketchLineCmd.LineLength))
             {
                 AdjustLength();
             }
@@ -93,9 +95,10 @@ namespace Teltazo.CoreSketch
             createSketchLineCommand.EndPoint = newEndPt;
 
             (CurrentCommand as CreateSketchLineCmd).Update();
-            // This undoes one step on the real stack before committing the resized line in its
-            // place.
-            SketchExec.Undo(StackChangeType.RECORD_IN_STACK);
+            // The line already committed from this start point, if any, is undone on the real
+            // stack before the resized line is committed in its place.
+            if (m_lineCommitted)
+                SketchExec.Undo(StackChangeType.RECORD_IN_STACK);
             SendPermanentCommandIfNecessary();
         }
        
@@ -226,6 +229,7 @@ namespace Teltazo.CoreSketch
                 // fresh command on the real SketchExec, built from the same sketch-local points.
                 CreateSketchLineCmd permanentLineCreation = new CreateSketchLineCmd(SketchExec, startVertID, endVertID, createSketchLineCommand.StartPoint, createSketchLineCommand.EndPoint);
                 permanentLineCreation.Send();
+                m_lineCommitted = true;
                 // Everything is invalidated except MESH_OBTAINED, so both the executive and the
                 // sketch object rebuild without discarding the mesh they already have.
                 SketchExec.Invalidate(ValidationTypes.ALL & (~ValidationTypes.MESH_OBTAINED));
@@ -237,6 +241,7 @@ namespace Teltazo.CoreSketch
             {
                 // With only a start point, the point is doubled so the preview has an endpoint to
                 // drag.
+                m_lineCommitted = false;
                 m_selectedPoints.Add(new IwSelectedPoint(m_selectedPoints[0]));
             }
             Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
@@ -262,6 +267,7 @@ namespace Teltazo.CoreSketch
                 // none exists.
                 CurrentCommand = new CreateSketchLineCmd(tempSketchExec, -1, -1, new IwVector3d(), new IwVector3d());
             }
+            m_lineCommitted = false;
             GlobalFramework.UICallback.SetPropertyGridObject(CurrentCommand);
         }
 
@@ -654,8 +660,8 @@ namespace Teltazo.CoreSketch
             {
                 lastIndex = m_selectedPoints.Size;
                 // This duplicates the last point so the next mouse move has a trailing point to
-                // drag; the same object is added, not a copy, so moving one moves the other.
-                m_selectedPoints.Add(m_selectedPoints[lastIndex - 1]);
+                // drag; a copy is added, so moving it leaves the placed point where it is.
+                m_selectedPoints.Add(new IwSelectedPoint(m_selectedPoints[lastIndex - 1]));
                 Teltazo.VPGATopLevelObjects.Global.RepaintAllViews();
                 MouseIsDown = false;
             }
