@@ -121,11 +121,6 @@ namespace Teltazo.CoreSketch
             CreateSketchParabolaCmd command = CurrentCommand as CreateSketchParabolaCmd;
             command.Update();
 
-            // Undoes the latest command on the real sketch without changing the stack's end,
-            // before SendPermanentCommandIfNecessary submits a command built from the adjusted
-            // points.
-            SketchExec.Undo(IwCommandStack.StackChangeType.kNone);
-
             SendPermanentCommandIfNecessary();
             
 
