@@ -166,7 +166,7 @@ namespace Teltazo.CoreSketch
         public override void SendPermanentCommandIfNecessary()
         {
             // With three points the circle is committed as a fresh command on the real sketch
-            // executive, reusing the sketch-local points held by the preview command.
+            // executive, using the selected points converted to sketch-local coordinates.
             if (m_selectedPoints.Size == 3)
             {
                 IwSketchVertex sketchVertex1 = m_selectedPoints[0].subObjectHit as IwSketchVertex;
@@ -184,7 +184,8 @@ namespace Teltazo.CoreSketch
                 if (sketchVertex3 != null)
                     point3Id = sketchVertex3.UniqueId;
 
-                new CreateSketchPerimeterCircleCmd(SketchExec, point1Id, point2Id, point3Id, createSketchPeriCircleCommand.PointOne, createSketchPeriCircleCommand.PointTwo, createSketchPeriCircleCommand.PointThree).Send();
+                IwAxis2Placement invertPlacement = SketchExec.Sketch.m_sketchPlane.Invert();
+                new CreateSketchPerimeterCircleCmd(SketchExec, point1Id, point2Id, point3Id, invertPlacement.TransformPoint(m_selectedPoints[0].point), invertPlacement.TransformPoint(m_selectedPoints[1].point), invertPlacement.TransformPoint(m_selectedPoints[2].point)).Send();
 
                 SketchExec.Invalidate((ValidationTypes)524255L);
                 this.SketchObject.Invalidate((ValidationTypes)524255L);
