@@ -129,7 +129,7 @@ namespace Teltazo.CoreSketch
                     {
                         // A second pick that is not a line is ignored, and the mode keeps waiting
                         // for another click.
-                        if (IwSketchEdgeType.Line == se.CurveType)
+                        if (IwSketchEdgeType.Line == se.CurveType && se.UniqueId != Edge0_ID)
                         {
                             Edge1_ID = se.UniqueId;
                             SendCommand();
