@@ -150,8 +150,8 @@ namespace Teltazo.CoreSketch
 
             Global.ClearSelectionHits();
 
-            // The pick filter follows RequirePickVertices: vertices for the first click, edges
-            // afterwards. The last slot is overwritten on each move.
+            // The pick filter follows RequirePickVertices: vertices for the first click, vertices
+            // or edges afterwards. The last slot is overwritten on each move.
             if (RequirePickVertices)
             {   //search for vertices
                 tmpPoint = Selection.PickPoint(mData.X, mData.Y, IwSubObjectFilterType.Vertex, selType, Global.ActiveViewport);
@@ -162,8 +162,10 @@ namespace Teltazo.CoreSketch
                     SelectedPoints.LastElement = tmpPoint;
             }
             else
-            {   //search for edges
-                tmpPoint = Selection.PickPoint(mData.X, mData.Y, IwSubObjectFilterType.Edge_All, selType, Global.ActiveViewport);
+            {   //search for vertices, then edges
+                tmpPoint = Selection.PickPoint(mData.X, mData.Y, IwSubObjectFilterType.Vertex, selType, Global.ActiveViewport);
+                if (tmpPoint.objectHit == null)
+                    tmpPoint = Selection.PickPoint(mData.X, mData.Y, IwSubObjectFilterType.Edge_All, selType, Global.ActiveViewport);
 
                 if (SelectedPoints.Size == 0)
                     SelectedPoints.Add(tmpPoint);
