@@ -126,7 +126,9 @@ namespace Teltazo.AvaloniaUI
                 // The direction is left un-normalised when both points coincide; the too-close
                 // check above normally prevents that.
                 if (relativeVector.Length() > 1e-12) relativeVector.Unitize();
-                this.PolyAngle = zero.AngleBetweenInDegrees(relativeVector);
+                // Negative when the vertex lies below the centre, so the angle keeps its side.
+                double angle = zero.AngleBetweenInDegrees(relativeVector);
+                this.PolyAngle = relativeVector.y < 0 ? -angle : angle;
             }
             finally
             {

@@ -223,9 +223,12 @@ namespace Teltazo.CoreSketch
                 IwVector3d thirdPointDir = (pt2 - pt1);
                 if (thirdPointDir.Length() > Math.Pow(10, -12))
                     thirdPointDir.Unitize();
-                // The angle comes from AngleBetweenInDegrees against +X, which may not tell
-                // clockwise from counter-clockwise.
-                this.PolyAngle = xAxisDir.AngleBetweenInDegrees(thirdPointDir);
+                // The angle comes from AngleBetweenInDegrees against +X, and is made negative
+                // when the outer point lies below the centre.
+                double polyAngle = xAxisDir.AngleBetweenInDegrees(thirdPointDir);
+                if (new IwVector3d(0, 1, 0).AngleBetweenInDegrees(thirdPointDir) > 90)
+                    polyAngle = -polyAngle;
+                this.PolyAngle = polyAngle;
             }
             finally
             {
