@@ -22,6 +22,9 @@ namespace Teltazo.AvaloniaUI
             }
         }
 
+        // True once a slot has been committed from the current first point.
+        bool m_slotCommitted;
+
         #endregion
         
         //-----------------------------------------------------------------------------
@@ -111,9 +114,10 @@ namespace Teltazo.AvaloniaUI
             // value lands on the command stack instead of staying a temporary change.
             slotCmdToAdjust.UpdateCommandIfInvalid();
 
-            // Need to undo this temporary command,
-            this.SketchExec.Undo();
-            // but we don't want the information lost in the command stack
+            // The slot already committed from this first point, if any, is undone before the
+            // edited one is committed in its place.
+            if (m_slotCommitted)
+                this.SketchExec.Undo();
             this.SendPermanentCommandIfNecessary();
         }
 
@@ -127,7 +131,8 @@ namespace Teltazo.AvaloniaUI
             cmd.Height = desiredHeightInUnits;
             cmd.UpdateCommandIfInvalid();
 
-            this.SketchExec.Undo();
+            if (m_slotCommitted)
+                this.SketchExec.Undo();
             this.SendPermanentCommandIfNecessary();
         }
 
@@ -249,6 +254,7 @@ namespace Teltazo.AvaloniaUI
                 var cmd = new CreateSketchStraightSlotCmd(this.SketchExec, createSketchStraightSlotCmd.Height, CreateInfoPointsFromSelectedPoints(false));
                 if (NativeMethods.IsKeyDown(WindowsKey.ShiftKey)) cmd.RemoveConstraints = true;
                 cmd.Send();
+                m_slotCommitted = true;
                 this.SketchExec.Invalidate(ValidationTypes.BrepCurveGraphics);
                 this.SketchObject.Invalidate(ValidationTypes.BrepCurveGraphics);
                 this.TempSketchExec.Undo();
@@ -269,6 +275,7 @@ namespace Teltazo.AvaloniaUI
                 }
                 else if (m_selectedPoints.Size == 1)
                 {
+                    m_slotCommitted = false;
                     this.m_selectedPoints.Add(new IwSelectedPoint(m_selectedPoints[0]));
                 }
 
@@ -282,6 +289,7 @@ namespace Teltazo.AvaloniaUI
         public override void BeginMode(CommandWithParameters workingCommand)
         {
             base.BeginMode(null);
+            m_slotCommitted = false;
             if (CurrentCommand == null)
             {
                 IwSketchVertexCreationInfo kInfo = new IwSketchVertexCreationInfo(IwVector3d.Zero, Guid.Empty, TopologyType.Unknown);

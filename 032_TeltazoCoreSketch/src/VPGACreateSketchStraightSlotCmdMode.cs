@@ -19,6 +19,7 @@ namespace Teltazo.CoreSketch
     public class VPGACreateSketchStraightSlotCmdMode : VPGACreateSketchBaseCmdMode
     {
         private CreateSketchStraightSlotCmd createSketchStraightSlotCmd;
+        private int permanentSlotStackCount = -1;
 
         public override AbstractSketchingCmd CurrentCommand
         {
@@ -86,9 +87,13 @@ namespace Teltazo.CoreSketch
             cmd.EndPoint = cmd.StartPoint + lengthInUnits * dir;
 
             cmd.Update();
-            // The command is undone with a replace on the real sketch before the edited one is
-            // sent again, so a property edit replaces the slot rather than adding a second one.
-            this.SketchExec.Undo(CommandStack.StackChangeType.CHANGE_STACK_REPLACE);
+            // A slot this mode sent, if still last on the real sketch, is undone with a replace
+            // before the edited one is sent again, so a property edit replaces the slot rather than adding a second one.
+            if (this.permanentSlotStackCount == this.SketchExec.CommandStack.Commands.Count)
+            {
+                this.SketchExec.Undo(CommandStack.StackChangeType.CHANGE_STACK_REPLACE);
+                this.permanentSlotStackCount = -1;
+            }
             this.SendPermanentCommandIfNecessary();
         }
 
@@ -98,9 +103,15 @@ namespace Teltazo.CoreSketch
             CreateSketchStraightSlotCmd cmd = this.CurrentCommand as CreateSketchStraightSlotCmd;
 
             cmd.Height = height;
+            if (this.m_selectedPoints.Size == 3)
+                this.m_selectedPoints[2].subObjectHit = null;
 
             cmd.Update();
-            this.SketchExec.Undo(CommandStack.StackChangeType.CHANGE_STACK_REPLACE);
+            if (this.permanentSlotStackCount == this.SketchExec.CommandStack.Commands.Count)
+            {
+                this.SketchExec.Undo(CommandStack.StackChangeType.CHANGE_STACK_REPLACE);
+                this.permanentSlotStackCount = -1;
+            }
             this.SendPermanentCommandIfNecessary();
         }
 
@@ -277,6 +288,7 @@ namespace Teltazo.CoreSketch
                 new CreateSketchStraightSlotCmd(this.SketchExec,
                     startVertexID, endVertexID, height, createSketchStraightSlotCmd.StartPoint, createSketchStraightSlotCmd.EndPoint)
                     .Send();
+                permanentSlotStackCount = this.SketchExec.CommandStack.Commands.Count;
                 SketchExec.Invalidate(ValidationTypes.STRUCTURE_VALID);
                 SketchObject.Invalidate(ValidationTypes.STRUCTURE_VALID);
                 // Trimming back to one point keeps the last slot's first point and restarts the

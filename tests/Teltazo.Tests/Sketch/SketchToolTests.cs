@@ -852,5 +852,21 @@ namespace Teltazo.Tests.Sketch
 
 			Assert.Equal(4, sides);
 		}
+
+		[Fact]
+		public void AStraightSlotWidthTypedBeforeAnyClick_LeavesTheRectangleDrawnBefore()
+		{
+			int sides = app.RunInNewDocument(() =>
+			{
+				// A Corner Rectangle, then Straight Slot and 80 typed in the panel's width.
+				VPGASketchObject sketch = RectangleSketch();
+				UISketchingCommands.SketchStraightSlotCommand.Execute(null);
+				((VPGACreateSketchStraightSlotCmdMode)sketch.CommandModeManager.CurrentCommandMode).SlotWidth = new Distance(80);
+				sketch.CommandModeManager.PopCommandMode(false);
+				return sketch.Sketch.GetEdges().OfType<IwSketchLineEdge>().Count();
+			});
+
+			Assert.Equal(4, sides);
+		}
 	}
 }
