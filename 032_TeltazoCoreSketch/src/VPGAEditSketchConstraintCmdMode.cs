@@ -1037,9 +1037,10 @@ namespace Teltazo.CoreSketch
                             }
                             else if (iwSCons.ConstraintType == IwConstraintType.Angle)
                             {
-                                // For an angle only the ID is set; Dist keeps whatever value it
-                                // held from an earlier pick or from construction.
+                                // For an angle the ID is set and Dist is loaded with the
+                                // constraint's own current value.
                                 this.Constraint_ID = iwSCons.UniqueId;
+                                this.Dist = new SolidsSharp.Core.Distance(iwSCons.Value);
 
                                 this.SelectedPoints.Add(selectedPointInfo);
                                 this.SendCommand();
