@@ -638,7 +638,7 @@ namespace Teltazo.CoreSketch
 
                 if (pPoint == ppPoint)
                 {
-                    pPoint = vertices[nVertices - 4].Point; 
+                    pPoint = nVertices > 3 ? vertices[nVertices - 4].Point : ppPoint - new IwVector3d(1,0,0);
                 }
 
                 stepVector = ppPoint - pPoint;
