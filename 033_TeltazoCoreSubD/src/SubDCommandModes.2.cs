@@ -461,7 +461,7 @@ namespace Teltazo.CoreSubD
 
             public override bool IsAnyGizmoSelected()
             {
-                if (ExtendDistanceGizmo.zTransformSelected)
+                if (ExtendDistanceGizmo != null && ExtendDistanceGizmo.zTransformSelected)
                     return true;
                 return false;
             }
@@ -507,7 +507,7 @@ namespace Teltazo.CoreSubD
 
             public override void CreateGizmos()
             {
-                if (SubDExec.CurrentSelection == null)
+                if (SubDExec.CurrentSelection == null || m_gizmoEdge == null)
                     return;
 
                 // The gizmo points along the negated binormal of its edge, which is the direction
@@ -528,7 +528,7 @@ namespace Teltazo.CoreSubD
             public void SnapExtrudeGizmoToSelection()
             {
                 if (SubDExec.CurrentSelection != null)
-                    if (m_gizmoEdge.Radial != null)
+                    if (m_gizmoEdge != null && ExtendDistanceGizmo != null && m_gizmoEdge.Radial != null)
                     {
                         // The gizmo sits on the edge two counter-clockwise steps around the radial
                         // face. If that edge is a wire edge, the picked edge is used instead.
