@@ -328,7 +328,10 @@ namespace Teltazo.CoreSubD {
 
 						Angle temp = WorkingCommand.RotationAngle;
 						// Drags accumulate onto the stored angle, while typed values replace it.
-						temp.AngleInUnits = temp.AngleInUnits + rotAmt;
+						double curUnits = temp.AngleInUnits;
+						temp.AngleInUnits = 1.0;
+						double degPerUnit = temp.InDegrees();
+						temp.AngleInUnits = curUnits + rotAmt / degPerUnit;
 						WorkingCommand.RotationAngle = temp;
 
 						// The reference point is advanced every move, so each call adds only the
