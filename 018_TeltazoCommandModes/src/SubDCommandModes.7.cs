@@ -179,12 +179,17 @@ namespace Teltazo.CommandModes
                 }
                 // Only the first constraint of the selection is edited.
                 BrepConstraintAttribute constraint = brepConstraints[0];
-                // If the first constraint is not a circle, m_circleToEdit stays unset, yet it is
-                // used further down in this method.
+                // A first constraint that is not a circle ends the mode at once, as with no
+                // constraint.
                 if (constraint.CurveConstraint is IwCircle)
                 {
                     m_constraintToEdit = constraint;
                     m_circleToEdit = constraint.CurveConstraint as IwCircle;
+                }
+                else
+                {
+                    EndMode(false);
+                    return;
                 }
                 // Notification is held off until all the command fields below are filled in, so
                 // partial state is never sent out.
@@ -454,8 +459,9 @@ namespace Teltazo.CommandModes
                         LastTransform = gizmo.LocalPlacement;
                         // The circle is placed straight from the gizmo's absolute placement. The
                         // delta is needed only to make the provisional vertex movements.
-                        m_circleToEdit.SetPosition(gizmo.LocalPlacement.Origin,
-                            gizmo.LocalPlacement.XAxis, gizmo.LocalPlacement.YAxis);
+                        IwAxis2Placement worldPlacement = gizmo.LocalPlacement.TransformAxis2Placement(GeomObject.NodePlacement);
+                        m_circleToEdit.SetPosition(worldPlacement.Origin,
+                            worldPlacement.XAxis, worldPlacement.YAxis);
                         IwAxis2Placement deltaTransform = gizmo.DeltaLocalPlacement;
                         SnapGizmoPlacementToSelection();
                         Dictionary<IwPolyVertex, IwVector3d> vertexMovementsCopy = new

@@ -150,12 +150,17 @@ namespace Teltazo.CoreSubD
 
                 BrepConstraintAttribute attr = attrArry[0];
 
-                // A first constraint that is not a circle leaves m_circleToEdit null, and later
-                // code uses it without checking.
+                // A first constraint that is not a circle ends the mode at once, as with no
+                // constraints.
                 if (attr.CurveConstraint is IwCircle)
                 {
                     this.m_constraintToEdit = attr;
                     this.m_circleToEdit = attr.CurveConstraint as IwCircle;
+                }
+                else
+                {
+                    EndMode(false);
+                    return;
                 }
 
                 // Notifications stay off for the rest of setup, so writing the command's starting
@@ -420,7 +425,8 @@ namespace Teltazo.CoreSubD
 
                     // The circle takes the gizmo's absolute placement, while the vertex offsets
                     // below use the delta.
-                    m_circleToEdit.SetPosition(gizmo.LocalPlacement.Origin, gizmo.LocalPlacement.XAxis, gizmo.LocalPlacement.YAxis);
+                    IwAxis2Placement worldPlacement = gizmo.LocalPlacement.TransformAxis2Placement(this.GeomObject.NodePlacement);
+                    m_circleToEdit.SetPosition(worldPlacement.Origin, worldPlacement.XAxis, worldPlacement.YAxis);
                     IwAxis2Placement deltaTransform = gizmo.DeltaLocalPlacement;
                     SnapGizmoPlacementToSelection();
 
