@@ -52,6 +52,9 @@ namespace Teltazo.CommandModes
         {
             if (snapDirectionVectors.Size > 0)
                 snapDirectionVectors.Clear();
+            // A snap angle of zero leaves no snap directions.
+            if (snapAngle == 0)
+                return;
             double radians = IwMath.DegreesToRadians(snapAngle / 2.0);
             int directionCount = (int) (180 / this.snapAngle * 2);
             for (int index = 1; index <= directionCount / 2; ++index)

@@ -439,7 +439,10 @@ namespace Teltazo.CoreSubD {
             double angleInRadians = IwMath.DegreesToRadians(this.snapAngle / 2d);
             // Number of snap directions before halving; with the default integer division a 30
             // degree snap gives 180/30*2 = 12, so the loop below runs 6 times. A snap angle of
-            // zero throws here, and an angle that does not divide 180 loses its remainder.
+            // zero leaves no snap directions, and an angle that does not divide 180 loses its remainder.
+            if (this.snapAngle == 0) {
+                return;
+            }
             int moduloCheck = 180 / this.snapAngle * 2;
             for (int i = 1; i <= (moduloCheck / 2); i++) {
                 // Each step adds a mirrored pair about the bend space X axis, so snapping works on
