@@ -168,10 +168,10 @@ public override void MouseMove(object sender, IwMouseData mData)
 		
 public override bool IsAnyGizmoSelected()
 {
-    // Unlike HideGizmos and ShowGizmos, this loop calls into each entry without a null check.
+    // Like HideGizmos and ShowGizmos, this loop skips null entries.
     foreach (Gizmo g in Gizmos)
     {
-        if (g.AnythingSelected())
+        if (g != null && g.AnythingSelected())
             return true;
     }
 
