@@ -45,12 +45,14 @@ namespace Teltazo.CoreSubD
                 CreatePolyVertexCmd runCmd = createPolyVertexCommand.Copy() as CreatePolyVertexCmd;
 
                 runCmd.Point = SelectedPoints[0].point;
-                // A hit vertex is recorded whatever mesh owns it, while edges and faces are
-                // recorded only when they belong to the control mesh.
+                // A hit vertex, edge or face is recorded only when it belongs to the control mesh.
                 IwPolyVertex vert = SelectedPoints[0].subObjectHit as IwPolyVertex;
                 if (vert != null)
                 {
-                    runCmd.Vertex = vert.UniqueId;
+                    if (SubDExec.ControlMesh.IDMappersGetPolyVertex(vert.UniqueId) == vert)
+                    {
+                        runCmd.Vertex = vert.UniqueId;
+                    }
                 }
                 IwPolyEdge edge = SelectedPoints[0].subObjectHit as IwPolyEdge;
                 if (edge != null)
