@@ -262,7 +262,7 @@ namespace Teltazo.CommandModes
                     {
                         disableUpdate = false;
                     }
-                    IwAxis2Placement localPlacement = newPlacement.TransformAxis2PlacementWithScale(transformMatrix);
+                    IwAxis2Placement localPlacement = newPlacement;
                     SubDExec.SymmetryPlane = localPlacement;
                     SnapVertices();
                     SubDObject.Invalidate(ValidationTypes.None);
@@ -293,7 +293,7 @@ namespace Teltazo.CommandModes
                     {
                         disableUpdate = false;
                     }
-                    IwAxis2Placement localPlacement = newPlacement.TransformAxis2PlacementWithScale(transformMatrix);
+                    IwAxis2Placement localPlacement = newPlacement;
                     SubDExec.SymmetryPlane = localPlacement;
                     SnapVertices();
                     SubDObject.Invalidate(ValidationTypes.None);

@@ -314,7 +314,7 @@ namespace Teltazo.CoreSubD
                         disableUpdate = false;
                     }
 
-                    IwAxis2Placement absoluteP = newOriginP.TransformAxis2PlacementWithScale(this.SubDObject.NodePlacement.Invert());
+                    IwAxis2Placement absoluteP = newOriginP;
 
                     SubDExec.SymmetryPlane = absoluteP;
 
@@ -353,7 +353,7 @@ namespace Teltazo.CoreSubD
                         disableUpdate = false;
                     }
 
-                    IwAxis2Placement absoluteP = newOriginP.TransformAxis2PlacementWithScale(this.SubDObject.NodePlacement.Invert());
+                    IwAxis2Placement absoluteP = newOriginP;
 
                     SubDExec.SymmetryPlane = absoluteP;
 
