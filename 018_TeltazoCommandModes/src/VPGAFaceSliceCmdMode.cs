@@ -410,7 +410,7 @@ namespace Teltazo.CommandModes
                     }
 
                     // The ray of the second point gives the view direction for the whole cut.
-                    if (SelectedPoints.Size > 0 && FindPlanarCutAndExtensionsToUpdateSelectionPoints(SelectedPoints[1].RayVector))
+                    if (SelectedPoints.Size > 1 && FindPlanarCutAndExtensionsToUpdateSelectionPoints(SelectedPoints[1].RayVector))
                     {
                         SendPointCollectionCommand();
                     }
@@ -420,6 +420,7 @@ namespace Teltazo.CommandModes
                 // Resetting FirstPoint makes MouseMove treat the next position as the start of a
                 // new path.
                 FirstPoint = true;
+                bFirstFaceClick = false;
                 SubDObject.Invalidate(ValidationTypes.Geometry);
                 Global.RepaintAllViews();
             }
@@ -551,7 +552,7 @@ namespace Teltazo.CommandModes
                             if (SelectedPoints.Size == 2)
                             {                             
                                 IwPolyEdge pEdgeClosest = null;
-                                double minD = 1234567;
+                                double minD = double.MaxValue;
                                 pFace.GetPolyEdges(faceEdges);
                                 for (int i = 0; i < faceEdges.Size; i++)
                                 {

@@ -391,7 +391,7 @@ namespace Teltazo.CoreSubD
                     {
                         this.SelectedPoints.RemoveLast();
                     }
-                    if (this.SelectedPoints.Size > 0)
+                    if (this.SelectedPoints.Size > 1)
                     {
                         // The view direction is taken from the ray of the second point.
                         if (FindPlanarCutAndExtensionsToUpdateSelectionPoints(SelectedPoints[1].rayVector))
@@ -406,6 +406,7 @@ namespace Teltazo.CoreSubD
                 // without popping it.
                 this.SelectedPoints.ReSet();
                 this.FirstPoint = true;
+                bFirstFaceClick = false;
                 // Invalidates everything except edit and geometry state, so only the display
                 // refreshes.
                 base.SubDObject.Invalidate(ValidationTypes.kALL & ~(ValidationTypes.kEdit | ValidationTypes.kGeom));
@@ -530,10 +531,9 @@ namespace Teltazo.CoreSubD
                             if (this.SelectedPoints.Size == 2)
                             {
                                 IwPolyEdge prevEdge = null;
-                                // This is the starting bound for the search. If every squared
-                                // distance is above it, nothing is chosen and startVert stays
-                                // null.
-                                double tempDist = 1.234567E+06;
+                                // This is the starting bound for the search, so any edge of the
+                                // face can be chosen.
+                                double tempDist = double.MaxValue;
                                 PF.GetPolyEdges(faceEdges);
                                 for (int i = 0; i < faceEdges.Size; i++)
                                 {
