@@ -373,7 +373,7 @@ namespace Teltazo.CoreSubD
 			{
 				if (SlideGizmo != null)
 				{
-					if (SubDExec.CurrentSelection != null)
+					if (SubDExec.CurrentSelection != null && Place != null)
 					{
 						// The slide handle sits 0.15 of its radius along Place's Z above the
 						// section gizmo. With radius 10, that is an offset of 1.5.
@@ -389,7 +389,7 @@ namespace Teltazo.CoreSubD
 
 			public void SnapPinchGizmoToSelection()
 			{
-				if (SubDExec.CurrentSelection != null)
+				if (SubDExec.CurrentSelection != null && Place != null)
 				{
 					// This depends on Place, which is set by SnapSectionNumGizmoToSelection.
 					PinchGizmo.LocalPlacement = Place;
