@@ -528,7 +528,7 @@ namespace Teltazo.CoreSubD
                             {
                                 if (face1 != face)
                                 {
-                                    if (FindSegmentCrossingPointOnFace(face, SelectedPoints[index].point, SelectedPoints[index - 1].point, out crossingEdge, out edgeParameterOfCross) && crossingEdge.IsLamina())
+                                    if (FindSegmentCrossingPointOnFace(face, SelectedPoints[index + 1].point, SelectedPoints[index].point, out crossingEdge, out edgeParameterOfCross) && crossingEdge.IsLamina())
                                         break;
                                     face = face1;
                                 }
