@@ -258,8 +258,8 @@ namespace Teltazo.CommandModes
                 {
                     GlobalCore.UICallback.DisplayMessage("No valid selection.  Please select 2 or more Edges, or one or more Faces or one Datum Plane prior to this command.", "Test");
 
-                    // SendSymmetry still runs after EndMode on this path.
                     EndMode(false);
+                    return;
                 }
                 
                 SendSymmetry();

@@ -244,8 +244,9 @@ namespace Teltazo.CoreSubD
 				{
 					GlobalFramework.UICallback.DisplayMessage("No valid selection.  Please select 2 or more Edges, or one or more Faces or one Datum Plane prior to this command.", "Test");
 					EndMode(false);
+					return;
 				}
-				// This runs whether or not a plane was found, including after EndMode.
+				// This runs only when a construction plane was found.
 				SendSymmetry();
 			}
 			Global.RepaintAllViews();
