@@ -353,6 +353,7 @@ namespace Teltazo.CommandModes {
                 // already sent.
                 WorkingCommand.Send();
                 WorkingCommand = new SetAttributesAutoCmd(SubDExec);
+                GlobalCore.UICallback.SetPropertyGridObject(WorkingCommand);
                 SubDObject.Invalidate(ValidationTypes.Geometry);
                 Global.RepaintAllViews();
             }

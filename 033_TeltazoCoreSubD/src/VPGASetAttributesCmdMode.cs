@@ -66,6 +66,7 @@ namespace Teltazo.CoreSubD
 				// A fresh command replaces the sent one, so later edits never change a command
 				// that was already sent.
 				WorkingCommand = new SetAttributesAutoCmd(SubDExec);
+				UICallback.SetPropertyGridObject(WorkingCommand);
 				// Sub-edge display is invalidated so the new attributes are drawn on the next
 				// repaint.
 				SubDObject.Invalidate(ValidationTypes.SubEdgeAll);
