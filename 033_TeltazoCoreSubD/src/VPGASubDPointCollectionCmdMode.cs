@@ -101,9 +101,9 @@ namespace Teltazo.CoreSubD
 			{
 				useParallelSnap = false;
 			}
-			new SnapEdgesCmd(SubDObject.SubDExec, edgeToModify, snapEdge, useParallelSnap);
-			// The created SnapEdgesCmd is not kept here. The send goes through s_TransformCommand.
-			s_TransformCommand.Send();
+			SnapEdgesCmd snapEdgesCmd = new SnapEdgesCmd(SubDObject.SubDExec, edgeToModify, snapEdge, useParallelSnap);
+			// The created SnapEdgesCmd is sent directly.
+			snapEdgesCmd.Send();
 			SubDObject.Invalidate(ValidationTypes.VectorDisplay);
 			SubDModelViewManager.MeshUpdateOptions mOptions = new SubDModelViewManager.MeshUpdateOptions();
 			mOptions.ForceFullUpdate = true;
