@@ -215,8 +215,9 @@ namespace Teltazo.CoreSubD
             // Cleared so that a later entry into this mode starts with a fresh send instead of
             // undoing an unrelated action.
             firstDeformFlag = false;
-            // Sets the angle to zero while the mode is still active, which raises a property
-            // change and resends the command with no twist.
+            // The handler is detached first, so setting the angle to zero does not resend the
+            // command and the applied twist is kept.
+            TwistCommand.PropertyChanged -= OnCommandPropChange;
             ResetValues(); //reset the parameters
             DeleteGizmos(); //remove the gizmos
             base.EndMode(cancelCommand);
