@@ -111,7 +111,10 @@ namespace Teltazo.CommandModes
         {
           this.bSplineCurves.DisposeContents<IwBSplineCurve>();
           this.wrapAroundGeomFlag = true;
+          this.autoFillCmd.PropertyChanged -= new PropertyChangedEventHandler(this.OnCommandPropChange);
           this.autoFillCmd = new Teltazo.SubCommands.WrapAroundCmd(base.SubDExec);
+          GlobalCore.UICallback.SetPropertyGridObject((object)this.autoFillCmd);
+          this.autoFillCmd.PropertyChanged += new PropertyChangedEventHandler(this.OnCommandPropChange);
         }
       }
       base.SubDExec.OnMeshModified(GeomOperationTypes.ControlAndSubD);

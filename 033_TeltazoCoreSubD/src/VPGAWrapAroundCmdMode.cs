@@ -112,7 +112,10 @@ namespace Teltazo.CoreSubD
                 {
                     bSplineCurves.DisposeContents();
                     wrapAroundGeomFlag = true;
+                    autoFillCmd.PropertyChanged -= new PropertyChangedEventHandler(OnCommandPropChange);
                     autoFillCmd = new WrapAroundCmd(SubDExec);
+                    GlobalFramework.UICallback.SetPropertyGridObject(autoFillCmd);
+                    autoFillCmd.PropertyChanged += new PropertyChangedEventHandler(OnCommandPropChange);
                 }
             }
 
