@@ -374,8 +374,7 @@ namespace Teltazo.VPGATopLevelObjects
         /// </summary>
         public static ShadedGraphicsCacheMesh CreateInFactory(IwColor color, GraphicsCacheObjType cacheType, bool visible = true)
         {
-            // The visible argument is ignored here, and the cache is always created visible.
-            var graphicsMesh = new ShadedGraphicsCacheMesh(null, color, cacheType, true);
+            var graphicsMesh = new ShadedGraphicsCacheMesh(null, color, cacheType, visible);
 
             return graphicsMesh;
         }
@@ -385,7 +384,7 @@ namespace Teltazo.VPGATopLevelObjects
         public static ShadedGraphicsCacheMesh CreateInFactory(IwTArray<int> indices, IwTArray<IwVector3f> points, IwTArray<IwVector3f> optNormals, IwTArray<IwVector3f> optUVs,
             IwColor color, GraphicsCacheObjType cacheType, bool visible = true)
         {
-            ShadedGraphicsCacheMesh graphicsMesh = new ShadedGraphicsCacheMesh(null, color, cacheType);
+            ShadedGraphicsCacheMesh graphicsMesh = new ShadedGraphicsCacheMesh(null, color, cacheType, visible);
             graphicsMesh.GenerateMesh(points, optNormals, null, indices);
             // GenerateMesh leaves one subset. Both its sides take the requested colour.
             graphicsMesh.Mesh.Subsets[0].Color = new ColorVector4f(color);

@@ -78,7 +78,7 @@ namespace Teltazo.VPGATopLevelObjects
 
         public static AbsShadedGraphicsCacheMesh CreateInFactory(IwColor color, GraphicsCacheObjType cacheType, bool visible = true)
         {
-            return new OglShadedGraphicsCacheMesh(null, color, cacheType, true);
+            return new OglShadedGraphicsCacheMesh(null, color, cacheType, visible);
         }
 
         /// <summary>
@@ -87,7 +87,7 @@ namespace Teltazo.VPGATopLevelObjects
         /// </summary>
         public static AbsShadedGraphicsCacheMesh CreateInFactory(IwTArray<int> indices, IwTArray<IwVector3f> points, IwTArray<IwVector3f> optNormals, IwTArray<IwVector2f> optUVs, IwColor color, GraphicsCacheObjType cacheType, bool visible = true)
         {
-            OglShadedGraphicsCacheMesh cacheMesh = new OglShadedGraphicsCacheMesh(null, color, cacheType, true);
+            OglShadedGraphicsCacheMesh cacheMesh = new OglShadedGraphicsCacheMesh(null, color, cacheType, visible);
             cacheMesh.GenerateMesh(points, optNormals, optUVs, indices);
 
             return cacheMesh;
