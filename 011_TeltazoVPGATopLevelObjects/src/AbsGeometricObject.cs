@@ -3256,6 +3256,7 @@ namespace Teltazo.VPGATopLevelObjects
                         return true;
                     }
                 }
+                Global.ClearSelectionHits();
                 return childPicked;
             }
             finally

@@ -1269,7 +1269,10 @@ namespace Teltazo.VPGATopLevelObjects
 							return true;
 						}
 						else
+						{
+							Global.ClearSelectionHits();
 							return false;
+						}
 					}
 					if(vertexPick)
 					{
@@ -1282,7 +1285,10 @@ namespace Teltazo.VPGATopLevelObjects
 							// The face is in front of the vertex but faces are filtered out. The
 							// pick fails here rather than falling back to the hidden vertex.
 							if (!facesAllowed)
+							{
+								Global.ClearSelectionHits();
 								return false;
+							}
 
 							Global.ClearSelectionHits();
 							Global.AddSelectionHit(FaceHit);
@@ -1301,7 +1307,10 @@ namespace Teltazo.VPGATopLevelObjects
 						if(rr < re - (2 * r2))
 						{
 							if (!facesAllowed)
+							{
+								Global.ClearSelectionHits();
 								return false;
+							}
 
 							Global.ClearSelectionHits();
 							Global.AddSelectionHit(FaceHit);
