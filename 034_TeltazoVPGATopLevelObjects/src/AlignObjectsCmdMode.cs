@@ -262,6 +262,8 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 int objID = CurrentCommand.AlignObjectIds[i];
                 GraphicNode nod = Global.OpenContext.GraphicObjContainer.GetNodeFromId(objID);
+                if (nod == null)
+                    continue;
                 nod.NodePlacement = CurrentCommand.originalPlacements[i];
                 alignBBox.Union(nod.WorldSpaceBoundingBox, ref alignBBox);
             }
@@ -274,6 +276,8 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 int objID = CurrentCommand.ReferenceObjectIds[i];
                 GraphicNode nod = Global.OpenContext.GraphicObjContainer.GetNodeFromId(objID);
+                if (nod == null)
+                    continue;
                 refBBox.Union(nod.WorldSpaceBoundingBox, ref refBBox);
             }
 
