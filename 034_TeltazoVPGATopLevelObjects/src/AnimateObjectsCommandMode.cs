@@ -130,6 +130,27 @@ namespace Teltazo.VPGATopLevelObjects
 
             GlobalFramework.UICallback.SetPropertyGridObject(AnimationObject);
             ReAttachPathsToGraphicObjects();
+            SetGizmoEventsHooked(true);
+        }
+
+        private void SetGizmoEventsHooked(bool hooked)
+        {
+            if (Global.OpenContext == null || Global.OpenContext.ObjectExec.GizmoCount <= 0)
+                return;
+            TransformGizmo trfmgizmo = Global.OpenContext.ObjectExec.GetGizmo("ObjectGizmo") as TransformGizmo;
+            if (trfmgizmo == null)
+                return;
+            trfmgizmo.UpdateGizmoRotationEvent -= UpdateNodeRotation;
+            trfmgizmo.UpdateGizmoTranslationEvent -= UpdateNodeTranslation;
+            trfmgizmo.GizmoOnEndEvent -= FinishedGizmoMovement;
+            trfmgizmo.GizmoOnBeginEvent -= StartGizmoMovement;
+            if (hooked)
+            {
+                trfmgizmo.UpdateGizmoRotationEvent += UpdateNodeRotation;
+                trfmgizmo.UpdateGizmoTranslationEvent += UpdateNodeTranslation;
+                trfmgizmo.GizmoOnEndEvent += FinishedGizmoMovement;
+                trfmgizmo.GizmoOnBeginEvent += StartGizmoMovement;
+            }
         }
 
         /// <summary>
@@ -152,6 +173,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             }
 
+            SetGizmoEventsHooked(false);
             AnimationObject = null;
 
             if (Global.CommandModeController != null)
@@ -174,8 +196,8 @@ namespace Teltazo.VPGATopLevelObjects
             if (null == Global.OpenContext)
                 return;
 
-            // Only non-left clicks run the pick and selection logic here.
-            if (e.LeftButton)
+            // Only left clicks run the pick and selection logic here.
+            if (!e.LeftButton)
                 return;
 
 
@@ -232,8 +254,12 @@ namespace Teltazo.VPGATopLevelObjects
                     TransformGizmo trfmgizmo = Global.OpenContext.ObjectExec.GetGizmo("ObjectGizmo") as TransformGizmo;
                     if (trfmgizmo != null)
                     {
-                        // Handlers are added on every click that selects something, so a gizmo
-                        // kept between clicks may receive the same handler more than once.
+                        // Handlers are added on every click that selects something; they are
+                        // removed first so a gizmo kept between clicks holds each handler once.
+                        trfmgizmo.UpdateGizmoRotationEvent -= UpdateNodeRotation;
+                        trfmgizmo.UpdateGizmoTranslationEvent -= UpdateNodeTranslation;
+                        trfmgizmo.GizmoOnEndEvent -= FinishedGizmoMovement;
+                        trfmgizmo.GizmoOnBeginEvent -= StartGizmoMovement;
                         trfmgizmo.UpdateGizmoRotationEvent += UpdateNodeRotation;
                         trfmgizmo.UpdateGizmoTranslationEvent += UpdateNodeTranslation;
                         trfmgizmo.GizmoOnEndEvent += FinishedGizmoMovement;
