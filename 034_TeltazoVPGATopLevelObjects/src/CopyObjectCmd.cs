@@ -109,6 +109,8 @@ namespace Teltazo.VPGATopLevelObjects
 			foreach (int id in CopyIds)
 			{
 				GraphicObject obj=(Global.OpenContext.GraphicObjContainer.GetNodeFromId(id) as GraphicObject);
+				if (obj==null)
+					continue;
 				// A copy that comes back null is skipped, so the output can hold fewer objects
 				// than CopyIds.
 				GraphicObject copyObj=(GraphicObject)obj.Copy();				
