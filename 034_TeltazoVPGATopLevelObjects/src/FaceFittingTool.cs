@@ -238,7 +238,10 @@ namespace Teltazo.VPGATopLevelObjects
                 }
 
                 // The intersection to move to
+                didIeScan = false;
                 mesh.RayFireOnMesh(p1, dir, 10*diagonalLength, diagonalLength * 1E-12, ref didIeScan, ref intersection, ref intersectionNormal, ref iFrI);
+                if (!didIeScan)
+                    continue;
                 IwVector3d moveVector = intersection - startPnt;
 
                 var transCmd = new TransformSelectedCmd(subd.AbsExecutive)
@@ -272,7 +275,7 @@ namespace Teltazo.VPGATopLevelObjects
                         // Eye fitting
                         i++;
                         var nextModifiedFbxPoint = CriticalPointsInFbxFile[i];
-                        var nextCorrespondingScanPoint = CriticalPointsInFbxFile[i];// because it was translated  
+                        var nextCorrespondingScanPoint = CriticalPointsOnScanMesh[i];// because it was translated  
                         AlignTwoScanFBXPoints(subd, 2.0, correspondingScanPoint, nextCorrespondingScanPoint, modifiedFbxPoint, nextModifiedFbxPoint);
                     }
                     else if (modifiedFbxPoint.OptionalNameOfVertex =="Left_Lip_Corner")
