@@ -144,7 +144,7 @@ namespace Teltazo.VPGATopLevelObjects
                 checkIsPlanar = false;
             }
 
-            if (!m_selectionIsPlanar && !m_selectionIsQuad && !m_selectionIsTriangle)
+            if (!checkIsPlanar && !checkIsQuad && !checkIsTriangle)
               break;
           }
         }
@@ -157,6 +157,12 @@ namespace Teltazo.VPGATopLevelObjects
           SelectionIsTriangle = true;
         else if (checkIsPlanar)
           SelectionIsPlanar = true;
+        else
+        {
+          SelectionIsTriangle = false;
+          SelectionIsQuad = false;
+          SelectionIsPlanar = false;
+        }
       }
     }
 
