@@ -566,6 +566,8 @@ namespace Teltazo.VPGATopLevelObjects
         //Restore Extra Scale
         m_cmdMode.ExtraScale = tempExtraScale;
 
+        m_cmdMode.CurrentCommand.ScaleCenter = buildBox.Evaluate(0.5, 0.5, 0);
+
         //Update the Command
         m_cmdMode.UpdateCommand();
 
