@@ -99,7 +99,7 @@ namespace Teltazo.VPGATopLevelObjects {
             }
             public GraphicEffectParameter(Effect effect, string variableName) : base(effect, variableName) { }
             public GraphicEffectParameter(GraphicEffectParameter<T> other) : base(other.Effect, other.VariableName) {
-                this.Value = other.Value;
+                base.Value = other.Value;
             }
 
             public override void Load() { 
