@@ -268,8 +268,8 @@ namespace Teltazo.VPGATopLevelObjects
                 return constraintGeometry;
             }
 
-            // Disposes the previous constraint geometry before replacing it. That branch assumes
-            // this is an AbstractGeomObject; any other subclass would throw on the cast result.
+            // Disposes the previous constraint geometry before replacing it. That branch clears
+            // the executive's constraint brep only when this is an AbstractGeomObject.
             // The brep is only pushed again when it differs from the one already set.
             set
             {
@@ -279,7 +279,7 @@ namespace Teltazo.VPGATopLevelObjects
                     constraintGeometry = null;
                     AbstractGeomObject obj = this as AbstractGeomObject;
 
-                    if ( obj.AbsExecutive.ConstraintBrep != null )
+                    if ( obj != null && obj.AbsExecutive.ConstraintBrep != null )
                         obj.SetConstraintBrep( null );
                 }
 
@@ -326,8 +326,8 @@ namespace Teltazo.VPGATopLevelObjects
 
         /// <summary>
         /// Only mesh and sketch objects are accepted as reference geometry. A mesh reference is
-        /// handed to the SubD executive when this is a SubD. Clearing the reference assumes this
-        /// object is a VPGASubDObject.
+        /// handed to the SubD executive when this is a SubD. Clearing the reference releases the
+        /// SubD constraint when this object is a VPGASubDObject.
         /// </summary>
         public GraphicObject ReferenceGeometry
         {
@@ -356,7 +356,7 @@ namespace Teltazo.VPGATopLevelObjects
                             IwAssert.Fails();
                     }
                 }
-                else
+                else if ( this is VPGASubDObject )
                     (this as VPGASubDObject).SubDExec.IsConstrainedToReferenceGeometry = false;
             }
             get
