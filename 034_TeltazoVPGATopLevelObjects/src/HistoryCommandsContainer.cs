@@ -24,7 +24,7 @@ namespace Teltazo.VPGATopLevelObjects
 		private int m_rollbackPosition;
 					/// <summary>
 					/// While an edit is in progress the effective position is the lower edit
-					/// position, so undo/redo checks never see commands that are temporarily rolled
+					/// position, so undo checks never see commands that are temporarily rolled
 					/// back.
 					/// </summary>
 					public int RollbackPosition => Math.Min(this.m_rollbackPosition, this.EditRollbackPosition);
@@ -174,7 +174,7 @@ namespace Teltazo.VPGATopLevelObjects
 		{
 			IwTArray<AbstractTopLevelCommand> itemList = GetAllCommands();
 
-			if (RollbackPosition < itemList.Size)
+			if (m_rollbackPosition < itemList.Size)
 			{
 				return true;
 			}
@@ -188,13 +188,15 @@ namespace Teltazo.VPGATopLevelObjects
 
 			for (int i = 0; i < itemList.Size; i++)
 			{
-				// Only a removed command at or below the position shifts the position, keeping
-				// later redo entries aligned. The edit position shifts with it, which lowers the
-				// 99999999 sentinel as well.
-				if (child == itemList[i] && i <= m_rollbackPosition)
+				// Only a removed command below the position shifts the position, keeping
+				// later redo entries aligned. While editing, the edit position shifts with it.
+				if (child == itemList[i] && i < m_rollbackPosition)
 				{
 					m_rollbackPosition--;
-					this.m_editRollbackPosition--;
+					if (this.m_editRollbackPosition < 99999999)
+					{
+						this.m_editRollbackPosition--;
+					}
 					break;
 				}
 			}
