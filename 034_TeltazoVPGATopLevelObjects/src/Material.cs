@@ -153,9 +153,9 @@ namespace Teltazo.VPGATopLevelObjects
             MemStreamOfFile = new MemoryStream();
             if (other.MemStreamOfFile != null)
             {
-                // CopyTo reads from the source's current position, so only the bytes after that
-                // position are copied.
-                other.MemStreamOfFile.CopyTo(MemStreamOfFile);
+                // WriteTo copies the whole source buffer regardless of its current position.
+                other.MemStreamOfFile.WriteTo(MemStreamOfFile);
+                MemStreamOfFile.Position = 0;
             }
         }
 
