@@ -131,8 +131,12 @@ namespace Teltazo.VPGATopLevelObjects
             // First, search for a material with the given color.
             foreach (var mt in materials)
             {
-                // The cast throws when a child is not a Material, such as a nested NodeContainer.
-                Material material = (Material) mt;
+                // Children that are not a Material, such as a nested NodeContainer, are skipped.
+                Material material = mt as Material;
+                if (material == null)
+                {
+                    continue;
+                }
                 // Materials without a diffuse colour are skipped and can never match.
                 if (material.MaterialInformation.DiffuseColor.HasValue)
                 {
