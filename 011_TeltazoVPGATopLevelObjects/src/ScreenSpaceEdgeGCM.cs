@@ -610,16 +610,13 @@ namespace Teltazo.VPGATopLevelObjects
                 {
                     if (oldAttrs[i] != HiddenEdgeFlag)
                     {
-                        // The flag is kept even when the mapping is then skipped for a duplicate
-                        // control id.
-                        newAttrs.Add(this.Mesh.ShaderFlags[i]);
-
                         int controlID = this.GetEdgeIDofMeshFace(i);
 
                         if (controlCacheIds.Contains(controlID))
                         {
                             continue;
                         }
+                        newAttrs.Add(this.Mesh.ShaderFlags[i]);
                         resultGCM.Mapper.AddMapping(controlID, cacheIndex++);
 
                     }
@@ -637,13 +634,13 @@ namespace Teltazo.VPGATopLevelObjects
                 {
                     if (oldAttrs[i] != HiddenEdgeFlag)
                     {
-                        newAttrs.Add(this.Mesh.ShaderFlags[i]);
                         int controlID = this.GetEdgeIDofMeshFace(i);
 
                         if (controlCacheIds.Contains(controlID))
                         {
                             continue;
                         }
+                        newAttrs.Add(this.Mesh.ShaderFlags[i]);
                         resultGCM.Mapper.AddMapping(controlID, cacheIndex++);
                     }
                 }
@@ -665,14 +662,13 @@ namespace Teltazo.VPGATopLevelObjects
                 {
                     if (oldAttrs[i] != HiddenEdgeFlag)
                     {
-                        newAttrs.Add(this.Mesh.ShaderFlags[i]);
-
                         int controlID = this.GetEdgeIDofMeshFace(i);
 
                         if (controlCacheIds.Contains(controlID))
                         {
                             continue;
                         }
+                        newAttrs.Add(this.Mesh.ShaderFlags[i]);
                         resultGCM.Mapper.AddMapping(controlID, cacheIndex++);
 
                     }

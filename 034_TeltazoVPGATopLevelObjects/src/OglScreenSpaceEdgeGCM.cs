@@ -748,13 +748,12 @@ namespace Teltazo.VPGATopLevelObjects
                     }
                     else
                     {
-                        // The attribute is added even when the edge ID is already in the other
-                        // cache. The attribute list therefore only lines up with the points when
-                        // no duplicates were skipped.
-                        ait.Add( attribs.Attributes[i] );
+                        // The attribute is added only when the edge ID is not already in the other
+                        // cache, so the attribute list lines up with the points.
                         int edgeId = this.GetEdgeIDofMeshFace( i );
                         if ( !seenEdgeIds.Contains( edgeId ) )
                         {
+                            ait.Add( attribs.Attributes[i] );
                             ret.Mapper.AddMapping( edgeId, mappedEdgeId++ ); // If we skipped some from seenEdgeIds, the mesh index will not
                             // be the same as the index we are going to build in OglScreenSpaceEdgeMesh, so this hooks them up appropriately.
                         }
@@ -777,10 +776,10 @@ namespace Teltazo.VPGATopLevelObjects
                     if ( thisAttribs[i] == int.MaxValue )
                         continue;
 
-                    ait.Add( attribs.Attributes[i] );
                     int edgeId = this.GetEdgeIDofMeshFace( i );
                     if ( !seenEdgeIds.Contains( edgeId ) )
                     {
+                        ait.Add( attribs.Attributes[i] );
                         ret.Mapper.AddMapping( edgeId, mappedEdgeId++ );
                     }
                 }
@@ -808,10 +807,10 @@ namespace Teltazo.VPGATopLevelObjects
                 {
                     if ( attribs.Attributes[i] != int.MaxValue )
                     {
-                        ait.Add( attribs.Attributes[i] );
                         int edgeId = this.GetEdgeIDofMeshFace( i );
                         if ( !seenEdgeIds.Contains( edgeId ) )
                         {
+                            ait.Add( attribs.Attributes[i] );
                             ret.Mapper.AddMapping( edgeId, mappedEdgeId++ ); // If we skipped some from seenEdgeIds, the mesh index will not
                             // be the same as the index we are going to build in OglScreenSpaceEdgeMesh, so this hooks them up appropriately.
                         }
@@ -882,9 +881,8 @@ namespace Teltazo.VPGATopLevelObjects
 
             TAttributeManager attribs = Attribs as TAttributeManager;
 
-            // This loop walks Points.Size entries while reading one attribute per entry, so
-            // Attributes must hold at least as many entries as there are points.
-            for ( int i = 0; i < Points.Size; i++ )
+            // This loop walks one entry per cylinder, reading one attribute per pair of points.
+            for ( int i = 0; i < Points.Size / 2; i++ )
             {
                 if ( attribs.Attributes[i] == int.MaxValue ) //Hidden via attribute.
                 {
