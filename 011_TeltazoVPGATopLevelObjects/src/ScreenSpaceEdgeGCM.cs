@@ -630,6 +630,7 @@ namespace Teltazo.VPGATopLevelObjects
                     resultGCM.Mapper.AddMapping(controlID, cacheIndex++);
                     newAttrs.Add(other.Mesh.ShaderFlags[i]);
                 }
+                int firstMirrorSplit = cacheIndex;
                 for (int i = thisQuadFaceCount; i < this.Mesh.Indices.Size / 2; ++i)
                 {
                     if (oldAttrs[i] != HiddenEdgeFlag)
@@ -654,7 +655,7 @@ namespace Teltazo.VPGATopLevelObjects
                 resultGCM.GenerateMesh();
                 // The result's mirror start is set from the mapping count after GenerateMesh,
                 // because GenerateMesh resets it to the sentinel.
-                resultGCM.FirstMirrorId = cacheIndex / 2;
+                resultGCM.FirstMirrorId = firstMirrorSplit;
             }
             else
             {

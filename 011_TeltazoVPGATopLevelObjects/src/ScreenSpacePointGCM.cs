@@ -346,6 +346,7 @@ namespace Teltazo.VPGATopLevelObjects
                     newAttribVector.Add(0);
                 }
 
+                int firstMirrorSplit = k;
                 for (int i = combinedNumPoints; i < Mesh.VBMesh.Vertices.Size; i++)
                 {
                     if (attribs[i] != (uint)int.MaxValue)
@@ -373,11 +374,9 @@ namespace Teltazo.VPGATopLevelObjects
                 combined.Mesh.VBMesh.Vertices.Append(verts);
 
                 combined.GenerateMesh(BuiltInVulkanEffects.FlatPoint);
-                // The combined mirror boundary is half the number of points written. For example,
-                // 6 kept points from this mesh and 4 from the other give k = 10, so FirstMirrorId
-                // = 5; this only lands between the halves when the points kept from each half add
-                // up evenly.
-                combined.FirstMirrorId = k / 2;
+                // The combined mirror boundary is the number of points written from the two first
+                // halves.
+                combined.FirstMirrorId = firstMirrorSplit;
             }
             else
             {

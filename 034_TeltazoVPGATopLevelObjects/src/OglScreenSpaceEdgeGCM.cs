@@ -771,6 +771,7 @@ namespace Teltazo.VPGATopLevelObjects
                     ait.Add( otherAttribs2.Attributes[i] );
                 }
 
+                int firstMirrorSplit = mappedEdgeId;
                 for ( int i = numCylindersOrgHalf; i < NumCylinders; i++ )
                 {
                     if ( thisAttribs[i] == int.MaxValue )
@@ -797,9 +798,8 @@ namespace Teltazo.VPGATopLevelObjects
                 // count. It must run before the attributes are replaced below and before
                 // FirstMirrorId is set, because it writes FirstMirrorId back to the sentinel.
                 ret.GenerateMesh();
-                // mappedEdgeId counts every mapped edge of the joined cache. Half of it marks
-                // where the mirrored half begins. For example, 30 mapped edges give 15.
-                ret.FirstMirrorId = mappedEdgeId / 2;
+                // The mirrored half begins after the mapped edges of the two first halves.
+                ret.FirstMirrorId = firstMirrorSplit;
             }
             else
             {

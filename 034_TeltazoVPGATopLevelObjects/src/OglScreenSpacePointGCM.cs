@@ -415,6 +415,7 @@ namespace Teltazo.VPGATopLevelObjects
                     attributesCat.Add(0);
                 }
 
+                int firstMirrorSplit = index;
                 for (int i = lastMirrorMeshPoint; i < Points.Size; i++)
                 {
                     if (attribs[i] == int.MaxValue)
@@ -436,8 +437,8 @@ namespace Teltazo.VPGATopLevelObjects
                 resGCM.Points = points;
                 resGCM.GenerateMesh();
                 // The mirror split is set after GenerateMesh, because GenerateMesh resets
-                // FirstMirrorId to the sentinel. For example, 6 merged points give a split at 3.
-                resGCM.FirstMirrorId = index / 2;
+                // FirstMirrorId to the sentinel. The split is the number of points kept from the two first halves.
+                resGCM.FirstMirrorId = firstMirrorSplit;
 
             }
             else
