@@ -425,8 +425,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
             if (Mesh != null)
             {
-                // Material 0 is always made visible, whatever the argument is.
-                Mesh.SetMaterialVisibility(0, true);
+                Mesh.SetMaterialVisibility(0, visibility);
             }
             else
             {

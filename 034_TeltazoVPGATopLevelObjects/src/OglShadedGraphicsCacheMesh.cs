@@ -225,7 +225,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
             if (Mesh != null)
             {
-                Mesh.SetMaterialVisibility((int)BuiltInEffects.Object, true);
+                Mesh.SetMaterialVisibility((int)BuiltInEffects.Object, visibility);
             }
             else
             {
@@ -669,7 +669,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             // Clamp very large offsets.
             if (basebackwardOffset >= 200000.0)
-                basebackwardOffset = 200.0;
+                basebackwardOffset = 200000.0;
 
             // Scale.
             if (!Teltazo.OpenGL.IwgfxInterface.GetUsingSolidworks())
