@@ -202,6 +202,8 @@ namespace Teltazo.VPGATopLevelObjects
                 // Created per range because GetStartingPolyEdges refills the array, so worker
                 // ranges must not share one.
                 Y.IwTArray<X.Polygon.IwPolyEdge> edges = new Y.IwTArray<X.Polygon.IwPolyEdge>();
+                bool rangeSuccess = false;
+                Y.IwVector3d rangeClosestPnt = default;
 
 
                 for (i = range.Item1; i < range.Item2; i++)
@@ -211,19 +213,19 @@ namespace Teltazo.VPGATopLevelObjects
                     // keeps its place.
                     newPoints[i] = polyVert.Point;
 
-                    mesh.ClosestPoint(polyVert.Point, tol, ref success, ref closestPnt);
+                    mesh.ClosestPoint(polyVert.Point, tol, ref rangeSuccess, ref rangeClosestPnt);
                     // A vertex counts as lying on the reference only within one millionth of the
                     // brep diagonal; for a diagonal of 100 that tolerance is 0.0001.
-                    if (!success || polyVert.Point.DistanceBetween(closestPnt) > subDSize * .000001)
+                    if (!rangeSuccess || polyVert.Point.DistanceBetween(rangeClosestPnt) > subDSize * .000001)
                     {
                         polyVert.IsConstrainedToReference = false;
                     }
-                        if (success)
+                        if (rangeSuccess)
                         {
                             Y.IwVector3d perPnt = default;
                             double dist = 0;
-                            mesh.PerpendicularProjectVertex(polyVert, subDSize * .000001, 1, ref success, ref perPnt, ref dist);
-                            if (success)
+                            mesh.PerpendicularProjectVertex(polyVert, subDSize * .000001, 1, ref rangeSuccess, ref perPnt, ref dist);
+                            if (rangeSuccess)
                             {
                                 // The perpendicular projection is accepted only when it stays
                                 // within twice the reported distance; otherwise the vertex keeps
@@ -257,7 +259,7 @@ namespace Teltazo.VPGATopLevelObjects
                                 // When perpendicular projection fails but a closest point exists,
                                 // the closest point is used instead and the vertex is marked
                                 // constrained.
-                                newPoints[i] = closestPnt;
+                                newPoints[i] = rangeClosestPnt;
                                 polyVert.IsConstrainedToReference = true;
                             }
                     }
