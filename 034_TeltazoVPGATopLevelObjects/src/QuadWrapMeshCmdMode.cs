@@ -214,6 +214,8 @@ namespace Teltazo.VPGATopLevelObjects
                 m_QuadWrapSizePercentage=optExistingBrepFromSubDCommand.QuadWrapPercentage;
                 m_QuadWrapRefinements=optExistingBrepFromSubDCommand.QuadWrapRefinements;
                 m_notASolid=optExistingBrepFromSubDCommand.NotASolid;
+                m_followCurvature=optExistingBrepFromSubDCommand.FollowCurvature;
+                m_convertTo5Sided=optExistingBrepFromSubDCommand.ConvertTo5Sided;
 				// The command keeps the angle as an Angle, while the mode keeps plain degrees.
 				m_creaseAngle=optExistingBrepFromSubDCommand.CreaseAngle.InDegrees();
 				CurrentCommand.StartEditing();
