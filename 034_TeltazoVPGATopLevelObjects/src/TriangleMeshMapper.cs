@@ -22,7 +22,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             foreach (var id in uniqueIds)
             {
-                meshIds.Add(id - 1);
+                meshIds.Add(id);
             }
 
             return meshIds;
@@ -30,7 +30,7 @@ namespace Teltazo.VPGATopLevelObjects
 
         public override void GetCorrespondingMeshIDs(int uniqueID, IwTArray<int> result)
         {
-            result.Add(uniqueID - 1);
+            result.Add(uniqueID);
         }
     }
 }
