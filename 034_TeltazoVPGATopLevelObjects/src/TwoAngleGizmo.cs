@@ -218,6 +218,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             IwVector3d origin = IwVector3d.Origin, discard = IwVector3d.Origin;
             line.GetEnds(ref origin, ref discard);
+            line.Dispose();
 
             // Direction runs along the arrow, pointing clockwise or counter-clockwise depending on
             // which arrow is selected.
