@@ -437,13 +437,11 @@ namespace Teltazo.VPGATopLevelObjects
 						}
 					}
 				}
-				if (AxisSnapped)
+				if (AxisSnapped && points.Size > 0)
 				{
 					if (SubDObject != null)
 					{
 						var sym = SubDObject.SubDExec.GetSymmetryDescription();
-						// points is empty when drawing was skipped or no pick passed the type
-						// test; FirstElement and LastElement are then used on an empty list.
 						Global.ActiveViewport.DrawSymmetryLine(sym, points.FirstElement,
 							points.LastElement, 1, Color.Red.ToIwColor());
 					}

@@ -653,7 +653,7 @@ namespace Teltazo.VPGATopLevelObjects
                         DrawSymmetryLine( lineEndPoints.FirstElement, lineEndPoints.LastElement, new IwVector3d( 1.0, 0, 0 ) );
                     }
                 }
-                if( AxisSnapped )
+                if( AxisSnapped && lineEndPoints.Size > 0 )
                 {
                     DrawSymmetryLine( lineEndPoints.FirstElement, lineEndPoints.LastElement, new IwVector3d( 0.0, 1.0, 1.0 ) );
                 }
