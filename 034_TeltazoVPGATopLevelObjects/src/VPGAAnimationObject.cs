@@ -156,6 +156,15 @@ namespace Teltazo.VPGATopLevelObjects
             : base((Node)source)
         {
             Name = "Animation_" + NodeNumber.ToString();
+            for (int i = 0; i < source.m_animationPaths.Size; i++)
+                m_animationPaths.Add(source.m_animationPaths[i]);
+            m_currentFrame = source.m_currentFrame;
+            m_AnimationCurvePoints = source.m_AnimationCurvePoints;
+            m_StartFrameOfClip = source.m_StartFrameOfClip;
+            m_NumberClipFrames = source.m_NumberClipFrames;
+            m_StartFrame = source.m_StartFrame;
+            m_EndFrame = source.m_EndFrame;
+            DragAnimateOn = source.DragAnimateOn;
         }
 
         public override string ToString()
