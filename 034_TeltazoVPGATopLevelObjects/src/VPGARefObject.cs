@@ -191,8 +191,8 @@ namespace Teltazo.VPGATopLevelObjects
             }
         }
         /// <summary>
-        /// Edge attributes are set from the referenced Brep, so the referenced object must be a
-        /// VPGABrepObject or obj.Brep throws.
+        /// Edge attributes are set from the referenced Brep, so they are only set when the
+        /// referenced object is a VPGABrepObject.
         /// </summary>
         public override void SetScreenSpaceEdgeMeshAttributes(MeshTypes meshType)
         {
@@ -227,7 +227,8 @@ namespace Teltazo.VPGATopLevelObjects
                 pEdgeRepGCM.BaseColor = (IwColor)System.Windows.Media.Colors.Black;
             }
             VPGABrepObject obj = ObjectBeingReferenced as VPGABrepObject;
-            pEdgeRepGCM.SetAttributes(obj.Brep, subObjectsSelected, subObjectsUnderPoint, isSelected, isUnderMouse, editModeActive);
+            if (obj != null)
+                pEdgeRepGCM.SetAttributes(obj.Brep, subObjectsSelected, subObjectsUnderPoint, isSelected, isUnderMouse, editModeActive);
         }
         /// <summary>
         /// As with edges, vertex attributes need the referenced object to be a VPGABrepObject.
@@ -251,7 +252,8 @@ namespace Teltazo.VPGATopLevelObjects
                 isSelected = true;
 
             VPGABrepObject obj = ObjectBeingReferenced as VPGABrepObject;
-            vertexRepGCM.SetAttributes(obj.Brep, subObjectsSelected, subObjectsUnderCursor, isSelected);
+            if (obj != null)
+                vertexRepGCM.SetAttributes(obj.Brep, subObjectsSelected, subObjectsUnderCursor, isSelected);
         }
         public virtual void SetShadedMeshAttributes(MeshTypes meshType)
         {
