@@ -203,13 +203,12 @@ namespace Teltazo.VPGATopLevelObjects
             bool controlTopLogicallyInvalid = !IsValid(ValidationTypes.ControlCageTopology);
             updateOptions.ForceJoinAndUpdate = !IsValid(ValidationTypes.SubdTopology);
 
-            // HasFlag with a combined mask is true only when every listed operation flag is set,
-            // not just any one of them.
-            if (SubDModelViewManager.MeshModificationTypesSinceLastUpdate.HasFlag(GeomOperationTypes.OpCreateTMesh |
+            // The masked check is true when any one of the listed operation flags is set.
+            if ((SubDModelViewManager.MeshModificationTypesSinceLastUpdate & (GeomOperationTypes.OpCreateTMesh |
                                                                                    GeomOperationTypes.OpCloneTMesh |
                                                                                    GeomOperationTypes.OpCloneCustomTMesh |
                                                                                    GeomOperationTypes.OpCurveToTMesh |
-                                                                                   GeomOperationTypes.OpSplineToTMesh))
+                                                                                   GeomOperationTypes.OpSplineToTMesh)) != 0)
             {
                 updateOptions.ForceFullUpdate = true;
                 updateOptions.UpdateControlMeshes = true;
