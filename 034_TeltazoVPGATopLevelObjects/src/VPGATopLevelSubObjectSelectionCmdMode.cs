@@ -451,12 +451,12 @@ namespace Teltazo.VPGATopLevelObjects
     }
 
     /// <summary>
-    /// Invert runs on a new empty selection, not a copy of the current one.
+    /// Invert runs on a copy of the current selection when its type matches.
     /// </summary>
     public virtual void SelectInvert()
     {
       AbstractTopologySelection ts;
-      ts = AbstractTopologySelection.CreateSelection(Executive, CurrentSubObjectType);
+      ts = GetWorkingSelection();
       ts.Invert();
 
       SendSelection(ts);
@@ -770,9 +770,9 @@ namespace Teltazo.VPGATopLevelObjects
       if (!CtrlHeld)
         CtrlHeld = (e.Key == Key.LeftCtrl || e.Key == Key.RightCtrl);
 
-      if (e.Key == Key.Oem3)
+      if (e.Key == Key.Oem3 && GeomObject is VPGASubDObject)
       {
-        // The cast assumes a SubD object; for any other type it is null and throws on this key.
+        // Only SubD objects toggle their display mode; other types ignore this key.
         if ((GeomObject as VPGASubDObject).DisplayMode == 0)
           (GeomObject as VPGASubDObject).DisplayMode = DisplayMode.SubDMesh;
         else
