@@ -194,7 +194,10 @@ namespace Teltazo.WPFCommon
         private void addSelectionSetButton_Click(object sender, System.EventArgs e)
         {
             AbstractGeomObject obj = Global.CurrentEditingObject;
-            
+            if (obj == null)
+            {
+                return;
+            }
             AbstractTopologySelection selection = obj.AbsExecutive.CurrentSelection;
             if (selection != null)
             {
