@@ -77,7 +77,8 @@ namespace Teltazo.WPFCommon
             GlobalFramework.ResetParameters(command);
             // Invalidation runs after the parameters are reset and before the command updates, so
             // the update works from the reset values.
-            Global.CurrentEditingObject.Invalidate((ValidationTypes)524255);
+            if (Global.CurrentEditingObject != null)
+                Global.CurrentEditingObject.Invalidate((ValidationTypes)524255);
             command.Update();
             Global.RepaintAllViews();
         }
@@ -97,7 +98,8 @@ namespace Teltazo.WPFCommon
             // Runs after this command is reset, and also clears the stored defaults of every
             // command dialog.
             GlobalFramework.UICallback.RemoveAllCommandDialogDefaults();
-            Global.CurrentEditingObject.Invalidate((ValidationTypes)524255);
+            if (Global.CurrentEditingObject != null)
+                Global.CurrentEditingObject.Invalidate((ValidationTypes)524255);
             command.Update();
 
             Global.RepaintAllViews();
