@@ -26,7 +26,7 @@ namespace Teltazo.WPFCommon
         /// </summary>
         public Double? Value
         {
-            // A null Value is allowed, but a spinner press needs a value already set.
+            // A null Value is allowed; a spinner press then starts from 0.
             get { return (Double?)GetValue(ValueProperty); }
             set { SetValue(ValueProperty, value); }
         }
@@ -124,9 +124,9 @@ namespace Teltazo.WPFCommon
             m_mouseYDown = e.GetPosition(this).Y;
             m_mouseDownOnSpinner = true;
 
-            // Throws if Value is null. The snapshot is the base for every drag step until the next
-            // press.
-            m_prevValue = Value.Value;
+            // A null Value counts as 0 here. The snapshot is the base for every drag step until
+            // the next press.
+            m_prevValue = Value.GetValueOrDefault();
         }
         /// <summary>
         /// The mouse up event for the spinner button
@@ -192,16 +192,16 @@ namespace Teltazo.WPFCommon
             // increase or decrease the value
             if (e.Delta > 0)
             {
-                // One step per unit of Delta. A standard wheel notch reports 120, so one notch
-                // calls IncreaseValue 120 times. A Delta of 0 changes nothing.
-                for (int i = 0; i < e.Delta; i++)
+                // One step per wheel notch; a finer partial notch still gives one step.
+                // A Delta of 0 changes nothing.
+                for (int i = 0; i < Math.Max(1, e.Delta / Mouse.MouseWheelDeltaForOneLine); i++)
                 {
                     this.MyTextBox.IncreaseValue();
                 }
             }
             else if (e.Delta < 0)
             {
-                for (int i = 0; i < -e.Delta; i++)
+                for (int i = 0; i < Math.Max(1, -e.Delta / Mouse.MouseWheelDeltaForOneLine); i++)
                 {
                     this.MyTextBox.DecreaseValue();
                 }
