@@ -135,9 +135,9 @@ namespace Teltazo.WPFCommon
             m_mouseYDown = e.GetPosition(this).Y;
             m_mouseDownOnSpinner = true;
 
-            // Throws if Value is null, so a spinner press needs a value already set. The snapshot
+            // A null Value counts as 0 here. The snapshot
             // is the base for every drag step.
-            m_prevValue = Value.Value;
+            m_prevValue = Value.GetValueOrDefault();
         }
         /// <summary>
         /// The mouse up event for the spinner button
