@@ -275,8 +275,9 @@ public partial class WpfPercentTextBox : TextBox
         m_parser.LoadBuffer(Text ?? string.Empty);
         if (m_parser.IsValidExpression())
             {
-            double val = m_parser.EvaluateExpression(out _, true);
-            CommitValue(val);
+            double val = m_parser.EvaluateExpression(out bool error, true);
+            if (!error)
+                CommitValue(val);
             }
         }
     private void CommitValue(double? candidate)

@@ -341,12 +341,13 @@ namespace Teltazo.AvaloniaUI
             if (m_parser.IsValidExpression())
             {
 
-                bool unused;
+                bool error;
 
                 double value =
-                  m_parser.EvaluateExpression(out unused, true);
+                  m_parser.EvaluateExpression(out error, true);
 
-                CommitValue(value);
+                if (!error)
+                    CommitValue(value);
             }
         }
 
