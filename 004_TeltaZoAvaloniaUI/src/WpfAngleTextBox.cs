@@ -442,7 +442,9 @@ public partial class WpfAngleTextBox : TextBox
         if (m_parser.IsValidExpression())
         {
             bool bWasError;
-            Value = m_parser.EvaluateExpression(out bWasError, true);
+            double value = m_parser.EvaluateExpression(out bWasError, true);
+            if (!bWasError)
+                Value = value;
         }
     }
 

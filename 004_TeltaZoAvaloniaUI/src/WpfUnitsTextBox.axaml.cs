@@ -536,9 +536,11 @@ public partial class WpfUnitsTextBox : TextBox
         m_parser.LoadBuffer(Text ?? string.Empty);
         if (m_parser.IsValidExpression())
         {
-            // An invalid expression leaves Value unchanged, and a parse problem is ignored here,
-            // so the box keeps its last good value without any message.
-            Value = m_parser.EvaluateExpression(out bool _, true);
+            // An invalid expression or a parse problem leaves Value unchanged, so the box keeps
+            // its last good value without any message.
+            double value = m_parser.EvaluateExpression(out bool error, true);
+            if (!error)
+                Value = value;
         }
     }
     public void IncreaseValue()

@@ -228,7 +228,10 @@ namespace Teltazo.WPFCommon
             {
                 bool error;
                 double res = m_parser.EvaluateExpression(out error, true);
-                Value = res;
+                if (!error)
+                {
+                    Value = res;
+                }
             }
         }
 
