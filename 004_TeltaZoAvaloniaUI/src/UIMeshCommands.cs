@@ -1329,9 +1329,9 @@ namespace Teltazo.AvaloniaUI
 			if (null == MeshObject)	// nothing to edit
 				return;
 			
-			// This assumes a selection command mode exists. The saved selection mode values are
-			// pushed before the selection is cleared and the mode is ended further down.
-			Global.GetSelectionCmdMode().PushSelectionModeValues();
+			// When a selection command mode exists, its saved selection mode values are pushed
+			// before the selection is cleared and the mode is ended further down.
+			Global.GetSelectionCmdMode()?.PushSelectionModeValues();
 
 			VPGAMeshObject curMeshObj = MeshObject;
 

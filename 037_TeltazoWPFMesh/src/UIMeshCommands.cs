@@ -407,7 +407,9 @@ namespace Teltazo.WPFMesh
 
             // The selection mode values are pushed before the mode is ended further down, so they
             // are stored before that happens.
-            Global.GetSelectionCmdMode().PushSelectionModeValues();
+            var pushCmdMode = Global.GetSelectionCmdMode();
+            if (pushCmdMode != null)
+                pushCmdMode.PushSelectionModeValues();
 
             VPGAMeshObject mesh = MeshObject;
 
