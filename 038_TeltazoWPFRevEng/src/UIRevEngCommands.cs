@@ -716,7 +716,7 @@ namespace Teltazo.WPFRevEng
         {
             ActiproSoftware.Windows.Controls.Ribbon.Input.ICheckableCommandParameter parameter = e.Parameter as ICheckableCommandParameter;
 
-            if (e.Command == UIRevEngCommands.HideOrShowReferenceGeometryCmd)
+            if (e.Command == UIRevEngCommands.EnableZBufferCommand)
             {
                 e.Handled = true;
                 e.CanExecute = true;
@@ -1304,7 +1304,13 @@ namespace Teltazo.WPFRevEng
         public static void CreateBoundingBox(object sender, ExecutedRoutedEventArgs e)
         {
             VPGATopLevelObjects.VPGASubDObject subdObj = VPGATopLevelObjects.Global.CurrentEditingObject as VPGATopLevelObjects.VPGASubDObject;
-            IwExtent3d boundBox = (subdObj.ReferenceGeometry as VPGATopLevelObjects.VPGAMeshObject).LocalBoundingBox;
+            VPGATopLevelObjects.VPGAMeshObject refMesh = subdObj.ReferenceGeometry as VPGATopLevelObjects.VPGAMeshObject;
+            if (refMesh == null)
+            {
+                return;
+            }
+
+            IwExtent3d boundBox = refMesh.LocalBoundingBox;
 
             // The box is built from the reference mesh's local bounding box, not its world extent.
             IwVector3d maxPnt = boundBox.Max;
