@@ -204,6 +204,7 @@ namespace Teltazo.WPFSubD
                 var command = new TopoExtractCmd(AbsExecutive);
                 command.DeleteFaces = true;
                 command.Send();
+                SubdObject.Invalidate(ValidationTypes.ALL);
 
                 // Get the results from the command, assign the new geometric placement and add to the ContextEditor
                 foreach (var obj in command.NewGraphicalObjects)
