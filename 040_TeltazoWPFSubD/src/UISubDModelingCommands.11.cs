@@ -565,7 +565,7 @@ namespace Teltazo.WPFSubD
 			// command.
 			boundaryCmd.MaxReferenceMeshID = maxReferenceMeshID;
             PolyFaceSelection faces = SubdExecutive.CurrentSelection as PolyFaceSelection;
-			IwTArray<int> faceIndices = faces.GetSelectedFaces();
+			IwTArray<int> faceIndices = (null != faces) ? faces.GetSelectedFaces() : null;
 
             // When false, the command defines a group from the selection and does not clear
             // existing boundaries.
