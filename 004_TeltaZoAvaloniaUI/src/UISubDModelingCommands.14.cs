@@ -339,7 +339,7 @@ namespace Teltazo.AvaloniaUI
                     subDMakeLinearCommand = new UiCommand(
                          "SubDMakeLinearCommand",
                          typeof(Ribbon),
-                         "Circle Constraint",  
+                         "Line Constraint",  
                          null,
                          "");
                 }

@@ -440,7 +440,7 @@ namespace Teltazo.WPFSubD
 				if (subDMakeLinearCommand == null)
 				{
 					subDMakeLinearCommand = new RibbonCommand("SubDMakeLinearCommand", typeof(ActiproSoftware.Windows.Controls.Ribbon.Ribbon),
-						CommandLabels.MakeCircular, null, "");
+						"Make Linear", null, "");
 				}
 
 				return subDMakeLinearCommand;
