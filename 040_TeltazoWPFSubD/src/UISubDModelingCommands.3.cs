@@ -95,6 +95,8 @@ namespace Teltazo.WPFSubD
         public static void DrawEdges(object sender, ExecutedRoutedEventArgs e)
         {
             VPGASubDObject subDObject = (VPGASubDObject)Global.CurrentEditingObject;
+            if (subDObject == null)
+                return;
             subDObject.DisplayMode = VPGATopLevelObjects.DisplayMode.Shaded;
             // Keyed by the localized DisplayControlMesh label text, so this call depends on that
             // resource string.
