@@ -197,10 +197,9 @@ namespace Teltazo.WPFSubD
 		/// <param name="e"></param>
 		public static void QuickSlice(Object sender, ExecutedRoutedEventArgs e)
 		{
-			// The direct cast throws InvalidCastException when the editing object is not a
-			// VPGASubDObject. The null check below only covers the case where nothing is being
-			// edited.
-			VPGASubDObject virtualObject = (VPGASubDObject)Global.CurrentEditingObject;
+			// The "as" cast yields null both when nothing is being edited and when the object is
+			// not a SubD object. In either case the command does nothing.
+			VPGASubDObject virtualObject = Global.CurrentEditingObject as VPGASubDObject;
 			if (virtualObject == null)
 			{
 				return;
@@ -224,10 +223,9 @@ namespace Teltazo.WPFSubD
 		/// <param name="e"></param>
 		public static void FaceHinge(Object sender, ExecutedRoutedEventArgs e)
 		{
-			// The direct cast throws InvalidCastException when the editing object is not a
-			// VPGASubDObject. The null check below only covers the case where nothing is being
-			// edited.
-			VPGASubDObject virtualObject = (VPGASubDObject)Global.CurrentEditingObject;
+			// The "as" cast yields null both when nothing is being edited and when the object is
+			// not a SubD object. In either case the command does nothing.
+			VPGASubDObject virtualObject = Global.CurrentEditingObject as VPGASubDObject;
 			if (virtualObject == null)
 			{
 				return;
