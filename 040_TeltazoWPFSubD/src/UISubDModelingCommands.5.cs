@@ -222,6 +222,8 @@ namespace Teltazo.WPFSubD
         public static void InsertEdges(object sender, ExecutedRoutedEventArgs e)
         {
             var subd = (VPGASubDObject) Global.CurrentEditingObject;
+            if (subd == null)
+                return;
             subd.DisplayMode = DisplayMode.CONTROL_MESH;
 
             GlobalFramework.UICallback.ConnectDuplicateUI(CommandLabels.DisplayControlMesh);
