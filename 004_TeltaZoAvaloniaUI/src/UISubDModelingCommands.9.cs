@@ -477,7 +477,7 @@ namespace Teltazo.AvaloniaUI
                 return;
 
             IwTArray<BrepConstraintAttribute> constraints = SubdObject.SubDExec.GetBrepConstraintsOfSelection();
-            if (constraints.Size == 0)
+            if (constraints == null || constraints.Size == 0)
                 return;
 
             BrepConstraintAttribute attribute = constraints[0];

@@ -445,6 +445,8 @@ namespace Teltazo.WPFSubD
             if (SubdObject == null)
                 return;
             var brepConstraints = SubdObject.SubDExec.GetBrepConstraintsOfSelection();
+            if (brepConstraints == null || brepConstraints.Count == 0)
+                return;
             // Only the first constraint attribute of the selection is examined. Any further
             // attributes are ignored.
             var brepConstraintAttribute = brepConstraints[0];

@@ -1228,6 +1228,28 @@ public sealed class SubDEditingTests(MainWindowSession app)
     }
 
     /// <summary>
+    /// The box's top face's four edges given a circle constraint, then its bottom face picked and
+    /// Edit Reference from its command: that face carries no constraint, so no constraint mode
+    /// opens and the selection mode stays.
+    /// </summary>
+    [Fact]
+    public void EditReferenceOnAFaceWithoutAConstraintOpensNoMode()
+    {
+        var (constraints, mode) = InEdit(new List<string>(), () =>
+        {
+            VPGASubDObject sub = EditBox();
+            PickEdges(sub, edge => edge.StartPoint.z > 4 && edge.EndPoint.z > 4);
+            UISubDModelingCommands.SubDMakeCircularCommand.Execute(null);
+            PickFaces(sub, face => face.GetPoint().z < -4);
+            UISubDModelingCommands.SubDEditReferenceCommand.Execute(null);
+            return (sub.SubDExec.GetAllBrepConstraints()?.Size ?? 0, sub.CommandModeManager.CurrentCommandMode);
+        });
+
+        Assert.True(constraints > 0);
+        Assert.IsType<VPGASubDSubObjectSelectionCmdMode>(mode);
+    }
+
+    /// <summary>
     /// A 0.5 box's top face's two x edges picked (its -y edge first) and Align Linear: the +y
     /// edge's two ends move onto the line of the -y edge, so all four ends are at its y.
     /// </summary>
