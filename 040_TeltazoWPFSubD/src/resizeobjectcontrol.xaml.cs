@@ -173,9 +173,9 @@ namespace Teltazo.WPFSubD
             // below.
             IwAxis2Placement transform = new IwAxis2Placement(IwVector3d.Zero, new IwVector3d(1, 0, 0), new IwVector3d(0, 1, 0));
             // Per-axis factor, e.g. a current size of 2.000 and a new length of 3 give 1.5.
-            double x_scale = m_newXLength.DistanceInUnits / CurrentX;
-            double y_scale = m_newYLength.DistanceInUnits / CurrentY;
-            double z_scale = m_newZLength.DistanceInUnits / CurrentZ;
+            double x_scale = CurrentX != 0.0 ? m_newXLength.DistanceInUnits / CurrentX : 1.0;
+            double y_scale = CurrentY != 0.0 ? m_newYLength.DistanceInUnits / CurrentY : 1.0;
+            double z_scale = CurrentZ != 0.0 ? m_newZLength.DistanceInUnits / CurrentZ : 1.0;
             changeVector = new IwVector3d(x_scale, y_scale, z_scale);
             transform.Scale = changeVector;
             resizTreeCmd.Transform = transform;
