@@ -100,6 +100,14 @@ namespace Teltazo.WPFTopLevel
         public ListViewItem CreateFromKeybaoardShortcut(KeyBoardShortcutCommand kbc)
         {
             RibbonCommand command = VPGASubObjectCommands.GlobalFramework.UICallback.GetCommandByName(kbc.CommandName) as RibbonCommand;
+            if (command == null)
+            {
+                ListViewItem missingLi = new ListViewItem();
+                TextBlock missingText = new TextBlock();
+                missingText.Text = kbc.CommandName;
+                missingLi.Content = missingText;
+                return missingLi;
+            }
             ImageSource imageSource = command.ImageSourceSmall;
             Image imageContent = new Image();
 
@@ -250,6 +258,14 @@ namespace Teltazo.WPFTopLevel
                             ListViewItem commandLi = CreateFromCommandWithSlot(command, slot++);
                             toolbarCommands.Items.Add(commandLi);
                         }
+                        else
+                        {
+                            ListViewItem missingLi = new ListViewItem();
+                            TextBlock missingText = new TextBlock();
+                            missingText.Text = @"Slot " + slot++ + @": " + simpleName;
+                            missingLi.Content = missingText;
+                            toolbarCommands.Items.Add(missingLi);
+                        }
                     }
                     row++;
                 }
@@ -283,6 +299,14 @@ namespace Teltazo.WPFTopLevel
                         {
                             ListViewItem commandLi = CreateFromCommandWithSlot(command, slot++);
                             contextMenuCommands.Items.Add(commandLi);
+                        }
+                        else
+                        {
+                            ListViewItem missingLi = new ListViewItem();
+                            TextBlock missingText = new TextBlock();
+                            missingText.Text = @"Slot " + slot++ + @": " + cmName;
+                            missingLi.Content = missingText;
+                            contextMenuCommands.Items.Add(missingLi);
                         }
                     }
                     row++;
@@ -428,7 +452,7 @@ namespace Teltazo.WPFTopLevel
             CustomizationUIContextType contextType = (CustomizationUIContextType)SelectedContextIndex;
             CustomizationOfContext contextCustomization = CustomizeUI.GetSingleton.GetCustomizationForContext(contextType);
 
-            if (toolbarCommands.SelectedIndex < 0)
+            if (contextCustomization == null || toolbarCommands.SelectedIndex < 0)
                 return;
             int insertAtRow = ToolBarRowIndices[toolbarCommands.SelectedIndex];
             int insertAtCol = ToolBarColIndices[toolbarCommands.SelectedIndex];
@@ -452,15 +476,18 @@ namespace Teltazo.WPFTopLevel
             CustomizationUIContextType contextType = (CustomizationUIContextType)SelectedContextIndex;
             CustomizationOfContext contextCustomization = CustomizeUI.GetSingleton.GetCustomizationForContext(contextType);
 
+            if (contextCustomization == null)
+                return;
+
             // The picker is shown modelessly, so its choices are applied here, when it closes.
             foreach ( RibbonCommand cmd in csc.SelectedCommands)
             {
                 string simpleName = cmd.Name;
-                IwTArray<String> barToInsert = contextCustomization.ToolBars.LastElement;
+                IwTArray<String> barToInsert = contextCustomization.ToolBars.Size > 0 ? contextCustomization.ToolBars.LastElement : null;
                 // New commands go to the end of the last row. Once that row holds 8, a new row is
                 // started, so adding ten commands to a row of 7 fills it to 8 and puts the other
                 // nine in rows of 8 and 1.
-                if ( barToInsert.Size >= 8 )    // each row of toolbar can have up to 8 commands
+                if ( barToInsert == null || barToInsert.Size >= 8 )    // each row of toolbar can have up to 8 commands
                 {
                     barToInsert = new IwTArray<string>();
                     contextCustomization.ToolBars.Add(barToInsert);
@@ -471,7 +498,8 @@ namespace Teltazo.WPFTopLevel
             LoadDialogsFromContainer();
 
             // Added commands always land at the end, so the last item is scrolled into view.
-            toolbarCommands.ScrollIntoView(toolbarCommands.Items[toolbarCommands.Items.Count-1]);
+            if (toolbarCommands.Items.Count > 0)
+                toolbarCommands.ScrollIntoView(toolbarCommands.Items[toolbarCommands.Items.Count-1]);
         }
 
         private void AddTB_Click(object sender, RoutedEventArgs e)
@@ -487,7 +515,7 @@ namespace Teltazo.WPFTopLevel
             CustomizationUIContextType contextType = (CustomizationUIContextType)SelectedContextIndex;
             CustomizationOfContext contextCustomization = CustomizeUI.GetSingleton.GetCustomizationForContext(contextType);
  
-            if (toolbarCommands.SelectedIndex < 0)
+            if (contextCustomization == null || toolbarCommands.SelectedIndex < 0)
                 return;
 
             int newSelection = toolbarCommands.SelectedIndex;
@@ -565,7 +593,7 @@ namespace Teltazo.WPFTopLevel
             CustomizationUIContextType contextType = (CustomizationUIContextType)SelectedContextIndex;
             CustomizationOfContext contextCustomization = CustomizeUI.GetSingleton.GetCustomizationForContext(contextType);
 
-            if (toolbarCommands.SelectedIndex < 0)
+            if (contextCustomization == null || toolbarCommands.SelectedIndex < 0)
                 return;
 
             int newSelection = toolbarCommands.SelectedIndex;
@@ -684,7 +712,7 @@ namespace Teltazo.WPFTopLevel
             CustomizationUIContextType contextType = (CustomizationUIContextType)SelectedContextIndex;
             CustomizationOfContext contextCustomization = CustomizeUI.GetSingleton.GetCustomizationForContext(contextType);
 
-            if (contextMenuCommands.SelectedIndex < 0)
+            if (contextCustomization == null || contextMenuCommands.SelectedIndex < 0)
                 return;
             int insertAtRow = ContextMenuRowIndices[contextMenuCommands.SelectedIndex];
             int insertAtCol = ContextMenuColIndices[contextMenuCommands.SelectedIndex];
@@ -707,12 +735,15 @@ namespace Teltazo.WPFTopLevel
             CustomizationUIContextType contextType = (CustomizationUIContextType)SelectedContextIndex;
             CustomizationOfContext contextCustomization = CustomizeUI.GetSingleton.GetCustomizationForContext(contextType);
 
+            if (contextCustomization == null)
+                return;
+
             foreach (RibbonCommand cmd in csc.SelectedCommands)
             {
                 string simpleName = cmd.Name;
-                IwTArray<String> barToInsert = contextCustomization.ContextMenus.LastElement;
+                IwTArray<String> barToInsert = contextCustomization.ContextMenus.Size > 0 ? contextCustomization.ContextMenus.LastElement : null;
                 // Same 8-per-row rule for context-menu rows.
-                if (barToInsert.Size >= 8)    // each row of context menu can have up to 8 commands
+                if (barToInsert == null || barToInsert.Size >= 8)    // each row of context menu can have up to 8 commands
                 {
                     barToInsert = new IwTArray<string>();
                     contextCustomization.ContextMenus.Add(barToInsert);
@@ -738,7 +769,7 @@ namespace Teltazo.WPFTopLevel
             CustomizationUIContextType contextType = (CustomizationUIContextType)SelectedContextIndex;
             CustomizationOfContext contextCustomization = CustomizeUI.GetSingleton.GetCustomizationForContext(contextType);
 
-            if (contextMenuCommands.SelectedIndex < 0)
+            if (contextCustomization == null || contextMenuCommands.SelectedIndex < 0)
                 return;
 
             int newSelection = contextMenuCommands.SelectedIndex;
@@ -802,7 +833,7 @@ namespace Teltazo.WPFTopLevel
             CustomizationUIContextType contextType = (CustomizationUIContextType)SelectedContextIndex;
             CustomizationOfContext contextCustomization = CustomizeUI.GetSingleton.GetCustomizationForContext(contextType);
 
-            if (contextMenuCommands.SelectedIndex < 0)
+            if (contextCustomization == null || contextMenuCommands.SelectedIndex < 0)
                 return;
 
             int newSelection = contextMenuCommands.SelectedIndex;
@@ -886,6 +917,9 @@ namespace Teltazo.WPFTopLevel
             CustomizationUIContextType contextType = (CustomizationUIContextType)SelectedContextIndex;
             CustomizationOfContext contextCustomization = CustomizeUI.GetSingleton.GetCustomizationForContext(contextType);
 
+            if (contextCustomization == null)
+                return;
+
             int atWhichSlot = 0;
             foreach (RibbonCommand cmd in csc.SelectedCommands)
             {
@@ -907,7 +941,8 @@ namespace Teltazo.WPFTopLevel
             contextCustomization.KeyboardShortCutMap = null;
             LoadDialogsFromContainer();
 
-            keyboardCommands.ScrollIntoView(keyboardCommands.Items[keyboardCommands.Items.Count-1]);
+            if (keyboardCommands.Items.Count > 0)
+                keyboardCommands.ScrollIntoView(keyboardCommands.Items[0]);
         }
 
         private void AddKey_Click(object sender, RoutedEventArgs e)
@@ -950,6 +985,7 @@ namespace Teltazo.WPFTopLevel
                 // Only the Ctrl flag and the key are rewritten, on the existing entry.
                 contextCustomization.KeyboardShortCuts[keyboardCommands.SelectedIndex].IsControl = sk.CtrlHeld;
                 contextCustomization.KeyboardShortCuts[keyboardCommands.SelectedIndex].PressedKey = sk.KeyPressed;
+                contextCustomization.KeyboardShortCutMap = null;
                 LoadDialogsFromContainer();
             }
         }
