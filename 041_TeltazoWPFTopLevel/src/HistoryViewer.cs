@@ -111,6 +111,7 @@ namespace Teltazo.WPFTopLevel
             // selection, then rebuilds the list.
             if (Context != null && Context.GraphicObjContainer != null)
             {
+                Context.HistoryContainer.ContainerChanged -= ContainerChanged;
                 Context.HistoryContainer.ContainerChanged += ContainerChanged;
 
                 LoadTreeFromContainer();
@@ -118,10 +119,14 @@ namespace Teltazo.WPFTopLevel
 
             if (Context != null && Context.GraphicObjContainer != null)
             {
+                Context.GraphicObjContainer.ContainerChanged -= ContainerChanged;
                 Context.GraphicObjContainer.ContainerChanged += ContainerChanged;
 
                 if (Context.ObjectExec != null)
+                {
+                    Context.ObjectExec.SelectionChanged -= SelectionChangeHandler;
                     Context.ObjectExec.SelectionChanged += SelectionChangeHandler;
+                }
 
                 LoadTreeFromContainer();
             }
