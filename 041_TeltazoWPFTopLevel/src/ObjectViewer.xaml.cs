@@ -215,14 +215,14 @@ namespace Teltazo.WPFTopLevel
                         continue;
                     }
 
-                    ListViewItem curr = CreateFromNode(child, gog.IsVisible);
+                    ListViewItem curr = CreateFromNode(child, child.IsVisible);
                     // The node is stored on the item so the event handlers can get it back with
                     // GetNodeFromTVItem.
                     curr.Resources.Add(child.GetType(), child);
                     myCmdTree.Items.Add(curr);
                     // Reference geometry gets its own row right after its owner, indented by
                     // isChild. Its icon and text are dimmed when HideReferenceGeometry is set.
-                    if (gog.ReferenceGeometry != null)
+                    if ((gog != null) && gog.ReferenceGeometry != null)
                     {
                         ListViewItem csh = CreateFromNode(gog.ReferenceGeometry, !gog.HideReferenceGeometry, true);
                         csh.Resources.Add(gog.ReferenceGeometry.GetType(), gog.ReferenceGeometry);
@@ -718,7 +718,7 @@ namespace Teltazo.WPFTopLevel
 
             Node curr = GetNodeFromTVItem(itm);
 
-            if (curr != null && curr.GetType() != typeof(GraphicObjContainer))
+            if (curr is GraphicObject && curr.GetType() != typeof(GraphicObjContainer))
             {
                 // Cool, highlight the stuff.
                 Node node = curr as Node;
@@ -747,7 +747,7 @@ namespace Teltazo.WPFTopLevel
 
             Node curr = GetNodeFromTVItem(itm);
 
-            if (curr != null && curr.GetType() != typeof(GraphicObjContainer))
+            if (curr is GraphicObject && curr.GetType() != typeof(GraphicObjContainer))
             {
                 Node node = curr as Node;
                 GraphicObject mObj = (GraphicObject)(node);
