@@ -146,13 +146,13 @@ namespace Teltazo.WPFTopLevel
                         // The preview's centre pixel gives the material's fallback colour. This
                         // only happens when the small preview is fetched fresh; for a cached file,
                         // d stays zero unless a luxCOLOR parameter sets it.
-                        System.Drawing.Color generalColor = smallBitmap.GetPixel(smallBitmap.Width / 2, smallBitmap.Height / 2);
-                        //Set the color of the material button to the mid color to show material
-
-                        IwColor midcolor = new IwColor(generalColor);
-                        d = midcolor.ToVector3d();
                         if (smallBitmap != null)
                         {
+                            System.Drawing.Color generalColor = smallBitmap.GetPixel(smallBitmap.Width / 2, smallBitmap.Height / 2);
+                            //Set the color of the material button to the mid color to show material
+
+                            IwColor midcolor = new IwColor(generalColor);
+                            d = midcolor.ToVector3d();
                             smallBitmap.Save(smallBitmapFileName, ImageFormat.Png);
                         }
                     }
@@ -191,14 +191,16 @@ namespace Teltazo.WPFTopLevel
                 material.XMLDefinition = materials[i];
                 material.XMLMaterialNumber = materialId;
 
-                // These rebuild the same paths as the cache files above. new Bitmap throws if the
-                // file was never written, and it keeps the file open for as long as the Bitmap
-                // lives.
+                // These rebuild the same paths as the cache files above. A file that was never
+                // written leaves the bitmap unset, and new Bitmap keeps the file open for as long
+                // as the Bitmap lives.
                 String smallPath = smallDir + "_" + i + "_" + mattype + "_" + matname + ".png";
-                material.SmallBitmap = new Bitmap(smallPath);
+                if (File.Exists(smallPath))
+                    material.SmallBitmap = new Bitmap(smallPath);
 
                 String bigPath = largeDir + "_" + i + "_" + mattype + "_" + matname + ".png";
-                material.LargeBitmap = new Bitmap(bigPath);
+                if (File.Exists(bigPath))
+                    material.LargeBitmap = new Bitmap(bigPath);
 
                 // The first matching test wins, so the order of these tests decides the category.
                 // Materials that match no test are not added anywhere in the tree.
@@ -496,6 +498,14 @@ namespace Teltazo.WPFTopLevel
                                 // The same name string must be passed to both begin and end for
                                 // the object.
                                 IwgfxInterface.KeyShotBeginObject(graphicObj.ToString() + "_" + graphicObj.UniqueId, col);
+
+                                if (indicesByMaterial != null)
+                                {
+                                    foreach (IwTArray<int> materialIndices in indicesByMaterial)
+                                    {
+                                        indices.Append(materialIndices);
+                                    }
+                                }
 
                                 IwgfxInterface.KeyShotAddTriangles(indices, vertices, vertexNormals);
                                 
