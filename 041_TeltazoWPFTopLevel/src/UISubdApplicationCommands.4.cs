@@ -158,8 +158,8 @@ namespace Teltazo.WPFTopLevel
         /// </summary>
         static public void SaveAsCurrentContext(out bool canceled)
         {
-            // Once the dialog is confirmed, canceled stays false even if preparation returns null
-            // or the save throws.
+            // Once the dialog is confirmed, canceled stays false even if preparation returns null.
+            // It is set back to true if the save throws.
             canceled = true;
             string saveFileName = "";
 
@@ -180,8 +180,9 @@ namespace Teltazo.WPFTopLevel
                 dlg.Filter = "Cyborg3D Portable Document (single file) (*.Cyborg3d) " +
                              "|*.Cyborg3d";
 
-            // Global.SaveFileName is rewritten before the dialog opens, so the change remains even
-            // if the user cancels.
+            // Global.SaveFileName is rewritten before the dialog opens, and restored if the user
+            // cancels.
+            string previousSaveFileName = Global.SaveFileName;
             if (Global.SaveFileName != null && Global.SaveFileName != "")
             {
                 string filePath = Global.SaveFileName;
@@ -198,7 +199,7 @@ namespace Teltazo.WPFTopLevel
                     newDocDir = dir + Path.GetFileNameWithoutExtension(Global.SaveFileName) + ".Cyborg3d_Doc";
                 }
                 else
-                    newDocDir = dir + Path.GetFileName(Global.SaveFileName);
+                    newDocDir = Path.Combine(dir, Path.GetFileName(Global.SaveFileName));
                 Global.SaveFileName = newDocDir;
 
                 if (Directory.Exists(dir))
@@ -208,6 +209,7 @@ namespace Teltazo.WPFTopLevel
             bool? ret = dlg.ShowDialog();
             if (ret != true)
             {
+                Global.SaveFileName = previousSaveFileName;
                 canceled = true;
                 return;
             }
@@ -227,6 +229,7 @@ namespace Teltazo.WPFTopLevel
             catch (Exception ex)
             {
                 Console.WriteLine(ex.ToString());
+                canceled = true;
             }
         }
         /// <summary>
@@ -253,20 +256,26 @@ namespace Teltazo.WPFTopLevel
                 return;
             }
 
+            string previousSaveFileName = Global.SaveFileName;
             string extension = Path.GetExtension(Global.SaveFileName);
             int extensionIdx = Global.SaveFileName.LastIndexOf(extension);
             string fileWithOutExtension = Global.SaveFileName.Remove(extensionIdx);
             int idx = fileWithOutExtension.LastIndexOf("__");
             if (idx > 0)
             {
-                // The text after the last "__" must parse as an Int32, or Convert.ToInt32 throws
-                // here. "Gear__7.Cyborg3d" becomes "Gear__8.Cyborg3d", and a name with no "__"
+                // When the text after the last "__" does not parse as an Int32, "__1" is appended
+                // instead. "Gear__7.Cyborg3d" becomes "Gear__8.Cyborg3d", and a name with no "__"
                 // gets "__1" before the extension.
                 string range = fileWithOutExtension.Substring(idx + 2);
-                fileWithOutExtension = fileWithOutExtension.Remove(idx + 2);
-                int val = Convert.ToInt32(range);
-                ++val;
-                Global.SaveFileName = fileWithOutExtension + val + extension;
+                int val;
+                if (int.TryParse(range, out val))
+                {
+                    fileWithOutExtension = fileWithOutExtension.Remove(idx + 2);
+                    ++val;
+                    Global.SaveFileName = fileWithOutExtension + val + extension;
+                }
+                else
+                    Global.SaveFileName = fileWithOutExtension + "__1" + extension;
             }
             else
                 Global.SaveFileName = fileWithOutExtension + "__1" + extension;
@@ -276,7 +285,10 @@ namespace Teltazo.WPFTopLevel
             if (File.Exists(Global.SaveFileName))
             {
                 if (MessageBox.Show(GlobalFramework.UICallback.GetMainWindow() as Window, "File " + Global.SaveFileName + " Already Exists", "Warning", MessageBoxButton.OKCancel) == System.Windows.MessageBoxResult.Cancel)
+                {
+                    Global.SaveFileName = previousSaveFileName;
                     return;
+                }
             }
 
             // A single-file name needs no folder rewrite. The match is case-sensitive.
@@ -368,6 +380,7 @@ namespace Teltazo.WPFTopLevel
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.ToString());
+                    MessageBox.Show(GlobalFramework.UICallback.GetMainWindow() as Window, "The file " + saveFileName + " could not be saved.", "Error");
                     return;
                 }
                 finally
