@@ -444,7 +444,10 @@ namespace Teltazo.WPFTopLevel
         {
             // The gate stays closed for the whole import and opens only after the completion step.
             Global.CommandModeController.UIActionsTurnedOff = true; // this is a gate check
-            (GlobalFramework.UICallback.ObjectViewerWindow as ObjectViewer).UpdatingDisabled = true;
+            if (GlobalFramework.UICallback.ObjectViewerWindow is ObjectViewer)
+            {
+                (GlobalFramework.UICallback.ObjectViewerWindow as ObjectViewer).UpdatingDisabled = true;
+            }
 
             System.ComponentModel.BackgroundWorker bw = new System.ComponentModel.BackgroundWorker();
             bool useWorkspace = false;
