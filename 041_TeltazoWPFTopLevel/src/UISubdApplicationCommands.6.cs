@@ -509,11 +509,13 @@ namespace Teltazo.WPFTopLevel
                     {
                         for (int q = 0; q < refObjs.Size; q++)
                         {
-                            refObjs[q].Dispose();
+                            if (!IsImportCmdOutput(m_importCmd, refObjs[q]))
+                                refObjs[q].Dispose();
                         }
                         for (int q = 0; q < ebos.Size; q++)
                         {
-                            ebos[q].Dispose();
+                            if (!IsImportCmdOutput(m_importCmd, ebos[q]))
+                                ebos[q].Dispose();
                         }
                         worker.ReportProgress(100, "[Canceled]");
                         Thread.Sleep(100);
@@ -546,6 +548,17 @@ namespace Teltazo.WPFTopLevel
             }
         }
     
+
+        static private bool IsImportCmdOutput(ImportObjectsCmd cmd, GraphicObject obj)
+        {
+            IwTArray<GraphicObject> outputs = cmd.GetOutputGraphicObjects();
+            for (int i = 0; i < outputs.Size; i++)
+            {
+                if (outputs[i] == obj)
+                    return true;
+            }
+            return false;
+        }
 
         /// <summary>
         /// Chooses a reader by file extension, with outputFile taking precedence when set. CAD
