@@ -88,6 +88,8 @@ namespace Teltazo.WPFTopLevel
         private void LoadFromAPIObject(IwDorviRiaAPICall osObj, int lDocuIdx, ObservableCollection<String> WSNames, ObservableCollection<String> EleNames, ObservableCollection<String> workspaceIDs)
         {
             workspaceIDs.Clear();
+            WSNames.Clear();
+            EleNames.Clear();
             String documentIDs = osObj.DocumentIDs[lDocuIdx];
             osObj.GetWorkspacesFromDocumentID(documentIDs, workspaceIDs, WSNames);
             String workspaceID = workspaceIDs[0];
@@ -134,6 +136,7 @@ namespace Teltazo.WPFTopLevel
             if(combo.SelectedIndex < 0)
                 return;
             SelectedWorkspace = combo.SelectedIndex;
+            ElementNames.Clear();
             // Placeholder workspaces have no ID, so the index is checked against WorkspaceIDs
             // before it is used.
             if (SelectedWorkspace != -1 && WorkspaceIDs.Count > 0 && SelectedWorkspace < WorkspaceIDs.Count)
@@ -292,7 +295,8 @@ namespace Teltazo.WPFTopLevel
                 VPGASubObjectCommands.GlobalFramework.UICallback.DisplayError("No Documents Matching Search Filter");
             }
 
-            LoadFromAPIObject(dorviRiaAuth, 0, WorkspaceNames, ElementNames, WorkspaceIDs);
+            if (dorviRiaAuth.DocumentIDs.Size > 0)
+                LoadFromAPIObject(dorviRiaAuth, 0, WorkspaceNames, ElementNames, WorkspaceIDs);
             DocumentNames.Clear();
             for (int l = 0; l < dorviRiaAuth.DocumentNames.Size; l++)
                 DocumentNames.Add(dorviRiaAuth.DocumentNames[l]);
