@@ -34,6 +34,7 @@ namespace Teltazo.WPFTopLevel
             if (Context != null)
             {
                 Context.HistoryContainer.ContainerChanged += new Action<bool>(ContainerChanged);
+                m_subscribedContext = Context;
                 LoadTreeFromContainer();
             }
 
@@ -52,6 +53,8 @@ namespace Teltazo.WPFTopLevel
         {
             get { return Global.OpenContext; }
         }
+
+        private PlatformContext m_subscribedContext;
 
         private DeleteTheCommand m_deleteCommand;
         public DeleteTheCommand DeleteCommand
@@ -85,7 +88,10 @@ namespace Teltazo.WPFTopLevel
         {
             if (Context != null && Context.GraphicObjContainer != null )
             {
+                if (m_subscribedContext != null)
+                    m_subscribedContext.HistoryContainer.ContainerChanged -= new Action<bool>(ContainerChanged);
                 Context.HistoryContainer.ContainerChanged += new Action<bool>(ContainerChanged);
+                m_subscribedContext = Context;
                 LoadTreeFromContainer();
             }
         }
