@@ -133,7 +133,11 @@ namespace Teltazo.WPFTopLevel
             if (subD == null)
                 return;
 
-            SolidsSharp.Core.IwTArray<SolidsSharp.Polygon.IwPolyFace> tempFaces=(subD.SubDExec.CurrentSelection as VPGASubObjectCommands.PolyFaceSelection).GetSelectedFaces();
+            VPGASubObjectCommands.PolyFaceSelection faceSel = subD.SubDExec.CurrentSelection as VPGASubObjectCommands.PolyFaceSelection;
+            if (faceSel == null)
+                return;
+
+            SolidsSharp.Core.IwTArray<SolidsSharp.Polygon.IwPolyFace> tempFaces=faceSel.GetSelectedFaces();
             HashSet<int> hSet=new HashSet<int>() ;
             foreach (SolidsSharp.Polygon.IwPolyFace pf in tempFaces)
             {
