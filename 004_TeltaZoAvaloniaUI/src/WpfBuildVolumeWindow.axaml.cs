@@ -10,6 +10,7 @@ namespace Teltazo.AvaloniaUI
     {
         bool oldShowBuildVolume;
         IwExtent3d oldBuildVolume;
+        PrinterPresetsType oldPrinterPresets;
         PrinterPresetsType m_printerPresets;
         public static WpfBuildVolumeWindow CurrentDialog = null;
         Distance m_originX;
@@ -406,6 +407,7 @@ namespace Teltazo.AvaloniaUI
             // can put both back exactly.
             oldShowBuildVolume = Global.ActiveViewport.ShowBuildVolume;
             oldBuildVolume = Global.OpenContext.BuildVolume;
+            oldPrinterPresets = Global.OpenContext.PrinterPresetsForBuildVolume;
             // The volume is always shown while the dialog is open, whatever the previous setting
             // was.
             Global.ActiveViewport.ShowBuildVolume=true;
@@ -494,6 +496,7 @@ namespace Teltazo.AvaloniaUI
         {
             Global.ActiveViewport.ShowBuildVolume = oldShowBuildVolume;
             Global.OpenContext.BuildVolume = oldBuildVolume;
+            Global.OpenContext.PrinterPresetsForBuildVolume = oldPrinterPresets;
             Global.RepaintAllViews();
             m_cancelled = true;
             Close();

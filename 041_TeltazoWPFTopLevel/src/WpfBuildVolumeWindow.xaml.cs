@@ -23,6 +23,7 @@ namespace Teltazo.WPFTopLevel
         /// </summary>
         bool oldShowBuildVolume;
         IwExtent3d oldBuildVolume;
+        PrinterPresetsType oldPrinterPresets;
         /// <summary>
         /// Set only by Cancel, so OnClosing does not write the dialog's values over the restored
         /// volume.
@@ -228,8 +229,8 @@ namespace Teltazo.WPFTopLevel
             m_xLength = Global.OpenContext.ConvertToModelUnits(x, IwUnits.Millimeters);
             m_yWidth = Global.OpenContext.ConvertToModelUnits(y, IwUnits.Millimeters);
             m_zHeight = Global.OpenContext.ConvertToModelUnits(z, IwUnits.Millimeters);
-            m_originX = Global.OpenContext.ConvertToModelUnits(-m_xLength.DistanceInUnits / 2, IwUnits.Millimeters);
-            m_originY = Global.OpenContext.ConvertToModelUnits(-m_yWidth.DistanceInUnits / 2, IwUnits.Millimeters);
+            m_originX = new Distance(-m_xLength.DistanceInUnits / 2);
+            m_originY = new Distance(-m_yWidth.DistanceInUnits / 2);
             m_originZ = Global.OpenContext.ConvertToModelUnits(0, IwUnits.Millimeters);
             OnPropertyChanged("XLength");
             OnPropertyChanged("YWidth");
@@ -255,8 +256,8 @@ namespace Teltazo.WPFTopLevel
             m_xLength = Global.OpenContext.ConvertToModelUnits(x * conversion, IwUnits.Millimeters);
             m_yWidth = Global.OpenContext.ConvertToModelUnits(y * conversion, IwUnits.Millimeters);
             m_zHeight = Global.OpenContext.ConvertToModelUnits(z * conversion, IwUnits.Millimeters);
-            m_originX = Global.OpenContext.ConvertToModelUnits(-m_xLength.DistanceInUnits / 2, IwUnits.Millimeters);
-            m_originY = Global.OpenContext.ConvertToModelUnits(-m_yWidth.DistanceInUnits / 2, IwUnits.Millimeters);
+            m_originX = new Distance(-m_xLength.DistanceInUnits / 2);
+            m_originY = new Distance(-m_yWidth.DistanceInUnits / 2);
             m_originZ = Global.OpenContext.ConvertToModelUnits(0, IwUnits.Millimeters);
             OnPropertyChanged("XLength");
             OnPropertyChanged("YWidth");
@@ -410,6 +411,7 @@ namespace Teltazo.WPFTopLevel
             // earlier setting.
             oldShowBuildVolume = Global.ActiveViewport.ShowBuildVolume;
             oldBuildVolume = Global.OpenContext.BuildVolume;
+            oldPrinterPresets = Global.OpenContext.PrinterPresetsForBuildVolume;
             Global.ActiveViewport.ShowBuildVolume = true;
             Left = GlobalFramework.UICallback.NewWindowLeft();
             Top = GlobalFramework.UICallback.NewWindowTop();
@@ -504,6 +506,7 @@ namespace Teltazo.WPFTopLevel
         {
             Global.ActiveViewport.ShowBuildVolume = oldShowBuildVolume;
             Global.OpenContext.BuildVolume = oldBuildVolume;
+            Global.OpenContext.PrinterPresetsForBuildVolume = oldPrinterPresets;
             Global.RepaintAllViews();
             // Must be set before Close, since Close runs OnClosing, which would otherwise write
             // the dialog's values over the old volume.
