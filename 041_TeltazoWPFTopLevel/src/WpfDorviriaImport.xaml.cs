@@ -91,6 +91,8 @@ namespace Teltazo.WPFTopLevel
             workspaceIDs.Clear();
             string docid = osObj.DocumentIDs[lDocuIdx];
             osObj.GetWorkspacesFromDocumentID(docid, workspaceIDs, WSNames);
+            if (workspaceIDs.Count == 0)
+                return;
             //just use the first one for now
             string wsid = workspaceIDs[0];
             osObj.GetElementsFromWorkspaceIDWithElementType(wsid, DorviRiaElementType.PartStudio, null, EleNames);
@@ -366,7 +368,8 @@ namespace Teltazo.WPFTopLevel
                 }
                 UICallback.DisplayError("No Documents Matching Search Filter");
             }
-            LoadFromAPIObject(osObj, 0, WorkspaceNames, ElementNames, WorkspaceIDs);
+            if (osObj.DocumentIDs.Size > 0)
+                LoadFromAPIObject(osObj, 0, WorkspaceNames, ElementNames, WorkspaceIDs);
             DocumentNames.Clear();
             for (int i = 0; i < osObj.DocumentNames.Size; i++)
                 DocumentNames.Add(osObj.DocumentNames[i]);
@@ -389,7 +392,18 @@ namespace Teltazo.WPFTopLevel
         {
             // OK leaves SelectedDocument, SelectedWorkspace and SelectedElement as chosen, for the
             // caller to read.
+            okClicked = true;
             this.Close();
+        }
+
+        private bool okClicked = false;
+
+        protected override void OnClosed(EventArgs e)
+        {
+            // Any close other than OK counts as a cancel.
+            if (!okClicked)
+                SelectedDocument = -1;
+            base.OnClosed(e);
         }
 
         private void Cancel_Click(object sender, RoutedEventArgs e)
