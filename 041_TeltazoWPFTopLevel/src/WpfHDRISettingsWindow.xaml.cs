@@ -337,7 +337,7 @@ namespace Teltazo.WPFTopLevel
                         dlg.Filters.Clear();
 
                         dlg.Filters.Add(new CommonFileDialogFilter("HDRI Files (*.hdr, *.HDR)", "*.hdr"));
-                        dlg.ShowDialog();
+                        if (dlg.ShowDialog() != CommonFileDialogResult.Ok) return;
                     }
                     // The second pick replaces the first; the method stops if that file does not
                     // exist.
