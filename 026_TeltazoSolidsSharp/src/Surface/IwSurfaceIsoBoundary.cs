@@ -563,9 +563,7 @@ namespace Teltazo.SolidsSharp.Surface
 				IwVector3d pt = new IwVector3d();
                 IwVector3d crNormal = new IwVector3d();
                 IwVector2d ts = new IwVector2d();
-                IwVector3d alongBoundary;
-                Evaluate(m_orientation == IwOrientationType.OppositeOrientation ? 1.0 - normStep : normStep,
-                         out pt, out alongBoundary, out crNormal);
+                NormalizedEvaluate(normStep, out pt, out crNormal, out ts);
 
                 // Points where the inward derivative is almost zero, such as degenerate edge
                 // points, are skipped because they have no usable inward direction.
