@@ -120,7 +120,7 @@ namespace Teltazo.VPGATopLevelObjects
 		/// sets the "LocalBoundingBox" to an empty box.  OnResetBBoxEvent calls LocalBoundingBox.SetEmptyBox and then does not
 		/// return it to its original value after the box is modified. This results in the sub-d object being drawn at size 1x1x1.
 		/// If  DrawOverReferenceMesh is not of this object's type, then recalculating the bounding box during an edit reuses the
-		/// calculated 1x1x1 box as the true box. Fixes issue 70908.
+		/// calculated 1x1x1 box as the true box.
 		/// </summary>
         [PersistedField(3)]
         protected bool m_drawOverReferenceMesh;

@@ -7,7 +7,7 @@ using Teltazo.AIBridge;
 namespace Teltazo.AIBridge.Recipes
 {
     /// <summary>
-    /// Phase 1 runner: sequential recipe steps (no control flow), bindings
+    /// Runs sequential recipe steps (no control flow), with bindings
     /// <c>input:&lt;name&gt;</c> and <c>ref:&lt;alias&gt;.result|resultObjectId|commandInstanceId</c>.
     /// </summary>
     public sealed class RecipeRunner

@@ -365,7 +365,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
         }
 
         // Sews the faces of pResult (first closing a shell), then unifies the normals, as the
-        // first commit's callers do after sewing. The faces are not turned outwards: a face keeps
+        // other callers do after sewing. The faces are not turned outwards: a face keeps
         // its outward side in the faceuse the sewing puts in the infinite region (as the boolean
         // leaves the faces of a subtracted body), where turning it swaps its surface's UV, which
         // an inset face's offset surface does not do. True if the sewing made a solid.

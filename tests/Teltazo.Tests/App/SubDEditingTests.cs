@@ -746,8 +746,8 @@ public sealed class SubDEditingTests(MainWindowSession app)
     /// <summary>
     /// Topo Cleanup from its button on the four top faces of the box's 24-face cage (Subdivide
     /// All): the faces are re-covered with quads and no message says that ids were broken. The
-    /// new centre vertex lies on the box's axis, the region being symmetric about it (issue 105:
-    /// the smoothing dropped it 0.058 off).
+    /// new centre vertex lies on the box's axis, the region being symmetric about it (the smoothing
+    /// once dropped it 0.058 off).
     /// </summary>
     [Fact]
     public void TopoCleanupOfTheTopFacesOfASubdividedBoxKeepsTheIdsValid()
@@ -794,9 +794,9 @@ public sealed class SubDEditingTests(MainWindowSession app)
     /// once, the four top faces and the two upper faces of +x, on the Sub-D Box made from its
     /// panel: it returns within seconds and the cage stays one closed surface (no open edges,
     /// V - E + F = 2, no face of more than 6 sides). The cube's six faces come back as six quads,
-    /// F24 V26 E96 (face sides counted; issue 91); the flat boxes' as ten or eleven faces
-    /// (issue 101: before, the paver paved with quad size 0 and the button threw). With
-    /// allOfPlusX the four top faces and all four faces of +x. Issue 105: before, the paving
+    /// F24 V26 E96 (face sides counted); the flat boxes' as ten or eleven faces
+    /// (the paver once paved with quad size 0 and the button threw). With
+    /// allOfPlusX the four top faces and all four faces of +x. Before, the paving
     /// crossed itself from its second level, and 8 x 30 x 6 never returned, 40 x 20 x 4 threw
     /// KeyNotFoundException and 50 x 12 x 6 left a 21-sided face.
     /// </summary>

@@ -314,7 +314,7 @@ namespace Teltazo.Tests.Commands
 			// middle weight w = 1/sqrt 2) that starts 45 degrees on from the side's first corner.
 			// Its volume is h (A + a + B / 2) / 3, A and a the square's and the circle's areas and
 			// B the integral of x0 dy1 - y0 dx1 round them, 20 r (1 + 2 w J) with J the integral
-			// over 0..1 of s (1 - s) / (1 - (2 - 2 w) s (1 - s)): 806.35, between the issue's
+			// over 0..1 of s (1 - s) / (1 - (2 - 2 w) s (1 - s)): 806.35, between the
 			// bounds, the circle's cylinder 785.4 and the square's box 1000.
 			double w = Math.Sqrt(0.5);
 			double j = Enumerable.Range(0, 1000).Select(k => (k + 0.5) / 1000).Sum(s => s * (1 - s) / (1 - (2 - 2 * w) * s * (1 - s))) / 1000;

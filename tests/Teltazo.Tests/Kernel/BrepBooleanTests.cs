@@ -73,8 +73,8 @@ namespace Teltazo.Tests.Kernel
 		}
 
 		/// <summary>
-		/// A sphere r 5 and a cylinder r 5 h 10 standing on its centre are tangent along the equator
-		/// (issue 85): the merge takes the upper half-sphere and the cylinder's side for coincident
+		/// A sphere r 5 and a cylinder r 5 h 10 standing on its centre are tangent along the equator:
+		/// the merge takes the upper half-sphere and the cylinder's side for coincident
 		/// faces, and only the edges lying on both may be imprinted. The union is the lower
 		/// half-sphere under the cylinder.
 		/// </summary>
@@ -97,7 +97,7 @@ namespace Teltazo.Tests.Kernel
 		}
 
 		/// <summary>
-		/// A sphere r 5 minus a box 10 whose corner is at its centre (issue 85) is 7/8 of the
+		/// A sphere r 5 minus a box 10 whose corner is at its centre is 7/8 of the
 		/// sphere. The cut runs along a meridian into the pole, and the trim curve of that edge on
 		/// the sphere is made by dropping points onto it: the point at the pole must not go to u 0,
 		/// or the trim runs along the pole and the face neither tessellates nor bounds its area.
@@ -124,7 +124,7 @@ namespace Teltazo.Tests.Kernel
 		}
 
 		/// <summary>
-		/// Two cylinders r 5 h 30 crossing at right angles through one centre (issue 85), made as
+		/// Two cylinders r 5 h 30 crossing at right angles through one centre, made as
 		/// the cylinder command makes them (CreateBrepCylinderCmd: the cone in the identity frame,
 		/// then moved by the centre of its middle), the second turned a quarter about y. Their
 		/// sides meet in two ellipses crossing where the sides touch; the intersection is the
@@ -162,7 +162,7 @@ namespace Teltazo.Tests.Kernel
 		/// The boolean finds where a face's boundary crosses the other body's face by intersecting
 		/// that boundary with the surface (IwSurfaceIntersector.intersect2SurfaceUVBoundaryCurves).
 		/// A boundary of the Power Shell cavity rising through a box's top face near its vertex at
-		/// z = 9.994 (issue 50) was missed: the Newton solve stopped with the two points 1e-10 to
+		/// z = 9.994 was missed: the Newton solve stopped with the two points 1e-10 to
 		/// 2e-9 apart, and the crossing was dropped as not on the surface.
 		/// </summary>
 		[Fact]

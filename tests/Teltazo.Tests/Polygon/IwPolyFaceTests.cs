@@ -6,8 +6,8 @@ namespace Teltazo.Tests.Polygon
 {
 	/// <summary>
 	/// A face's properties as IwPolyBrep.ComputeProperties takes them for a face its planar
-	/// triangulation left whole (a folded rim face of a Power Shell result, issue 64), and a
-	/// face's vertices as the quad paving's clean-up counts them (issue 108).
+	/// triangulation left whole (a folded rim face of a Power Shell result), and a
+	/// face's vertices as the quad paving's clean-up counts them.
 	/// </summary>
 	public class IwPolyFaceTests
 	{
