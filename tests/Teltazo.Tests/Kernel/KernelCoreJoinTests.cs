@@ -6,7 +6,7 @@ using Teltazo.SolidsSharp.Performance;
 using Teltazo.SolidsSharp.Surface;
 using Xunit;
 
-namespace Teltazo.Tests.KernelCore2
+namespace Teltazo.Tests.Kernel
 {
 	/// <summary>
 	/// The integrators, the point/surface foot equations, the PBR material notifications, nested
