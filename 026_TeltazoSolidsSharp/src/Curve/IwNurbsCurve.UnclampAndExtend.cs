@@ -8,7 +8,7 @@ namespace Teltazo.SolidsSharp.Curve
     /// </summary>
     public partial class IwNurbsCurve : IDisposable
     {
-        // Evaluation buffers kept on the instance and reused across calls (IwNurbsCurve.2.cs).
+        // Evaluation buffers kept on the instance and reused across calls (IwNurbsCurve.Evaluation.cs).
         private IwVector3d[] m_spanDerivatives;
         private IwVector3d[] m_pointAndTangent;
         private IwVector3d[] m_weightedDerivatives;
