@@ -625,7 +625,7 @@ public unsafe partial class VulkanBackend
         return result;
     }
 
-    // RunViewportEffectsWorker is in VulkanBackend.9.cs (the tiled refinement worker the current
+    // RunViewportEffectsWorker is in VulkanBackend.ViewportEffectsWorker.cs (the tiled refinement worker the current
     // EffectsRequest and controller fit); the older single-pass copy that stood here called
     // members that no longer exist (EffectsRequest.Compute, EffectsState.Key).
 
