@@ -15,7 +15,7 @@ namespace Teltazo.AvaloniaUI
 {
     public partial class UISubDModelingCommands
     {
-        // The command fields, the object/executive accessors and SubDCreateSymmetryCommand are in UISubDModelingCommands.cs and .8.cs.
+        // The command fields, the object/executive accessors and SubDCreateSymmetryCommand are in UISubDModelingCommands.cs and .ModesAndEdits.cs.
         public static UiCommand SubDCreateSymmetryGroupCommand
         {
             get
