@@ -1,6 +1,0 @@
-namespace Teltazo.AvaloniaUI
-{
-    public partial class UISubdApplicationCommands
-	{
-    }
-}
