@@ -25,7 +25,7 @@ namespace Teltazo.WPFSubD
     /// and the tool-window commands are created lazily. The Execute and CanExecute handlers here
     /// are static and hold no state of their own.
     /// </summary>
-    public class UISubDModelingCommands
+    public partial class UISubDModelingCommands
     {
         private static RibbonCommand selectionFiltersCommand;
         private static RibbonCommand hdriSettingsCommand;
