@@ -376,7 +376,7 @@ namespace Teltazo.CommandModes
                                 var fg = MeshObject.Mesh.FaceGroupContainer.FaceToFaceGroupMap[meshFace.UniqueId];
                                 if (fg != null)
                                 {
-                                    var fgObj = MeshObject.GetFaceGroupObjectOfFaceGroup(fg) as VPGAMeshFaceGroupObject;
+                                    var fgObj = MeshObject.GetFaceGroupObjectOfFaceGroup(fg);
                                     if (fgObj != null)
                                     {
                                         var outBreps = fgObj.Brep.GetFaces();
@@ -497,7 +497,7 @@ namespace Teltazo.CommandModes
                             var fg = MeshObject.Mesh.FaceGroupContainer.FaceToFaceGroupMap[meshFace.UniqueId];
                             if (fg != null)
                             {
-                                var fgObj = MeshObject.GetFaceGroupObjectOfFaceGroup(fg) as VPGAMeshFaceGroupObject;
+                                var fgObj = MeshObject.GetFaceGroupObjectOfFaceGroup(fg);
                                 if (fgObj != null)
                                 {
                                     var outBreps = fgObj.Brep.GetFaces();

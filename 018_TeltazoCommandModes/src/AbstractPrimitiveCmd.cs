@@ -23,7 +23,7 @@ namespace Teltazo.CommandModes
 		{
 			get
 			{
-				return (IwPostCreationOperation)GetValue<IwPostCreationOperation>("PostCreationOperation");
+				return GetValue<IwPostCreationOperation>("PostCreationOperation");
 			}
 			set
 			{
@@ -40,7 +40,7 @@ namespace Teltazo.CommandModes
 		{
 			get
 			{
-				return (bool)GetValue<bool>("CaptureConstraints");
+				return GetValue<bool>("CaptureConstraints");
 			}
 			set
 			{
@@ -84,7 +84,7 @@ namespace Teltazo.CommandModes
 		{
 			get
 			{
-				return (bool)GetValue<bool>("MoreOptions");
+				return GetValue<bool>("MoreOptions");
 			}
 			set
 			{
@@ -101,7 +101,7 @@ namespace Teltazo.CommandModes
 		{
 			get
 			{
-				return (Distance)GetValue<Distance>("OriginX");
+				return GetValue<Distance>("OriginX");
 			}
 			set
 			{
@@ -118,7 +118,7 @@ namespace Teltazo.CommandModes
 		{
 			get
 			{
-				return (Distance)GetValue<Distance>("OriginY");
+				return GetValue<Distance>("OriginY");
 			}
 			set
 			{
@@ -133,7 +133,7 @@ namespace Teltazo.CommandModes
 		{
 			get
 			{
-				return (Distance)GetValue<Distance>("OriginZ");
+				return GetValue<Distance>("OriginZ");
 			}
 			set
 			{
@@ -148,7 +148,7 @@ namespace Teltazo.CommandModes
 		{
 			get
 			{
-				return (IwOriginDefinitionType)GetValue<IwOriginDefinitionType>("OriginDefinition");
+				return GetValue<IwOriginDefinitionType>("OriginDefinition");
 			}
 			set
 			{
@@ -166,7 +166,7 @@ namespace Teltazo.CommandModes
 		{
 			get
 			{
-				return (bool)GetValue<bool>("AxisOptions");
+				return GetValue<bool>("AxisOptions");
 			}
 			set
 			{
@@ -183,7 +183,7 @@ namespace Teltazo.CommandModes
 		{
 			get
 			{
-				return (Distance)GetValue<Distance>("AxisX");
+				return GetValue<Distance>("AxisX");
 			}
 			set
 			{
@@ -198,7 +198,7 @@ namespace Teltazo.CommandModes
 		{
 			get
 			{
-				return (Distance)GetValue<Distance>("AxisY");
+				return GetValue<Distance>("AxisY");
 			}
 			set
 			{
@@ -213,7 +213,7 @@ namespace Teltazo.CommandModes
 		{
 			get
 			{
-				return (Distance)GetValue<Distance>("AxisZ");
+				return GetValue<Distance>("AxisZ");
 			}
 			set
 			{
@@ -228,7 +228,7 @@ namespace Teltazo.CommandModes
 		{
 			get
 			{
-				return (IwAxisDefinitionType)GetValue<IwAxisDefinitionType>("AxisDefinition");
+				return GetValue<IwAxisDefinitionType>("AxisDefinition");
 			}
 			set
 			{
@@ -246,7 +246,7 @@ namespace Teltazo.CommandModes
 		{
 			get
 			{
-				return (bool)GetValue<bool>("StartDirectionOptions");
+				return GetValue<bool>("StartDirectionOptions");
 			}
 			set
 			{
@@ -263,7 +263,7 @@ namespace Teltazo.CommandModes
 		{
 			get
 			{
-				return (Distance)GetValue<Distance>("StartX");
+				return GetValue<Distance>("StartX");
 			}
 			set
 			{
@@ -278,7 +278,7 @@ namespace Teltazo.CommandModes
 		{
 			get
 			{
-				return (Distance)GetValue<Distance>("StartY");
+				return GetValue<Distance>("StartY");
 			}
 			set
 			{
@@ -293,7 +293,7 @@ namespace Teltazo.CommandModes
 		{
 			get
 			{
-				return (Distance)GetValue<Distance>("StartZ");
+				return GetValue<Distance>("StartZ");
 			}
 			set
 			{
@@ -308,7 +308,7 @@ namespace Teltazo.CommandModes
 		{
 			get
 			{
-				return (IwAxisDefinitionType)GetValue<IwAxisDefinitionType>("StartDefinition");
+				return GetValue<IwAxisDefinitionType>("StartDefinition");
 			}
 			set
 			{
@@ -326,7 +326,7 @@ namespace Teltazo.CommandModes
 		{
 			get
 			{
-				return (bool)GetValue<bool>("FilletOptions");
+				return GetValue<bool>("FilletOptions");
 			}
 			set
 			{
@@ -343,7 +343,7 @@ namespace Teltazo.CommandModes
 		{
 			get
 			{
-				return (Distance)GetValue<Distance>("FilletRadius");
+				return GetValue<Distance>("FilletRadius");
 			}
 			set
 			{
@@ -356,7 +356,7 @@ namespace Teltazo.CommandModes
 		[DialogDefaultable]
 		public FilletCrossSectionType FilletProfileType
 		{
-			get { return (FilletCrossSectionType)GetValue<FilletCrossSectionType>("FilletProfileType"); }
+			get { return GetValue<FilletCrossSectionType>("FilletProfileType"); }
 			set { SetValue("FilletProfileType", value); }
 		}
 

@@ -175,7 +175,7 @@ public partial class BooleanCmdMode : ObjectSelectionCommandMode
         // delta placement is applied to the pre-drag scale instead of compounding across mouse
         // moves.
         placement.Scale = SelectedOperand.OldNodeScale;
-        SelectedOperand.NodePlacement = placement.TransformAxis2Placement(((Gizmo)transGizmo).DeltaLocalPlacement);
+        SelectedOperand.NodePlacement = placement.TransformAxis2Placement(transGizmo.DeltaLocalPlacement);
     }
 
     /// <summary>
@@ -193,8 +193,8 @@ public partial class BooleanCmdMode : ObjectSelectionCommandMode
 
         if (transGizmo == null) return;
 
-        ((Gizmo)transGizmo).LocalPlacement = geomObj!.NodePivotPlacement.TransformAxis2Placement(geomObj.NodePlacement);
-        ((AbsGeometricObject)transGizmo).NodePlacement = new IwAxis2Placement(false);
+        transGizmo.LocalPlacement = geomObj!.NodePivotPlacement.TransformAxis2Placement(geomObj.NodePlacement);
+        transGizmo.NodePlacement = new IwAxis2Placement(false);
         transGizmo.Invalidate((ValidationTypes)0x1800DF);
     }
 

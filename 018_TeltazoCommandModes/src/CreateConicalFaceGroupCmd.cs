@@ -153,7 +153,7 @@ namespace Teltazo.CommandModes
                 base.MeshObject.Mesh.ComputeImplicitSurfaceDeviations(cone, mfg.FacesInGroup);
                 this.AverageDeviation = new Distance(cone.AverageDistanceToSurface);
                 this.MaxDeviation = new Distance(cone.MaximumDistanceToSurface);
-                (cone as ImplicitSurfaceDefinition).CreateExplicitSurface();
+                cone.CreateExplicitSurface();
             }
         }
 
@@ -167,7 +167,7 @@ namespace Teltazo.CommandModes
                 base.MeshObject.Mesh.ComputeImplicitSurfaceDeviations(cone, mfg.FacesInGroup);
                 this.AverageDeviation = new Distance(cone.AverageDistanceToSurface);
                 this.MaxDeviation = new Distance(cone.MaximumDistanceToSurface);
-                (cone as ImplicitSurfaceDefinition).CreateExplicitSurface();
+                cone.CreateExplicitSurface();
             }
         }
 
@@ -195,7 +195,7 @@ namespace Teltazo.CommandModes
                 this.AverageDeviation = new Distance(cone.AverageDistanceToSurface);
                 this.MaxDeviation = new Distance(cone.MaximumDistanceToSurface);
 
-                (cone as ImplicitSurfaceDefinition).CreateExplicitSurface();
+                cone.CreateExplicitSurface();
             }
         }
 
@@ -205,7 +205,7 @@ namespace Teltazo.CommandModes
             MeshFaceGroup mfg = this.GetMeshFaceGroup();
             ImplicitCone cone = mfg.ImplicitSurface as ImplicitCone;
 
-            IwVector3d o1 = (cone as ImplicitSurfaceDefinition).Origin;
+            IwVector3d o1 = cone.Origin;
             IwVector3d o2 = new IwVector3d(OriginX.DistanceInUnits, OriginY.DistanceInUnits, OriginZ.DistanceInUnits);
             // Radius slope along the axis measured from end back toward start, used to move the
             // start radius when the origin slides along the axis.
@@ -231,11 +231,11 @@ namespace Teltazo.CommandModes
             // from the cone's.
             cone.StartRadius = deltaEndRadius;
             this.StartRadius = new Distance(deltaEndRadius);
-            (cone as ImplicitSurfaceDefinition).Origin = o2;
+            cone.Origin = o2;
             base.MeshObject.Mesh.ComputeImplicitSurfaceDeviations(cone, mfg.FacesInGroup);
             this.AverageDeviation = new Distance(cone.AverageDistanceToSurface);
             this.MaxDeviation = new Distance(cone.MaximumDistanceToSurface);
-            (cone as ImplicitSurfaceDefinition).CreateExplicitSurface();
+            cone.CreateExplicitSurface();
             DiagnosticTopLevelJournal.CompleteExecution(this);
             __diagnosticOwner?.Complete();
         }
@@ -248,13 +248,13 @@ namespace Teltazo.CommandModes
             ImplicitCone cone = mfg.ImplicitSurface as ImplicitCone;
             // The old origin must be captured before the related face group updates overwrite
             // OriginX/Y/Z, because the axial shift is measured from it.
-            IwVector3d oldOrigin = (cone as ImplicitSurfaceDefinition).Origin;
+            IwVector3d oldOrigin = cone.Origin;
 
             this.UpdateOriginFromRelatedFG();
             this.UpdateAxisFromRelatedFG();
 
             IwVector3d o2 = new IwVector3d(OriginX.DistanceInUnits, OriginY.DistanceInUnits, OriginZ.DistanceInUnits);
-            (cone as ImplicitSurfaceDefinition).Origin = o2;
+            cone.Origin = o2;
 
             double delta = (cone.StartRadius - cone.EndRadius) / cone.Height;
 
@@ -269,11 +269,11 @@ namespace Teltazo.CommandModes
             this.ConeHeight = new Distance(deltaHeight);
             cone.StartRadius = deltaEndRadius;
             this.StartRadius = new Distance(deltaEndRadius);
-            (cone as ImplicitSurfaceDefinition).Origin = o2;
+            cone.Origin = o2;
             base.MeshObject.Mesh.ComputeImplicitSurfaceDeviations(cone, mfg.FacesInGroup);
             this.AverageDeviation = new Distance(cone.AverageDistanceToSurface);
             this.MaxDeviation = new Distance(cone.MaximumDistanceToSurface);
-            (cone as ImplicitSurfaceDefinition).CreateExplicitSurface();
+            cone.CreateExplicitSurface();
             // The base update runs after the cone is final so it works on the recomputed surface.
             base.UpdateFaceGroupGeometry();
             DiagnosticTopLevelJournal.CompleteExecution(this);

@@ -287,7 +287,7 @@ namespace Teltazo.CommandModes
                             // while the origin stays fixed.
                             if (verts != null && verts.Size > 0)
                             {
-                                IwVector3d dSel0 = (verts[0] as IwVertex).Point;
+                                IwVector3d dSel0 = verts[0].Point;
                                 IwVector3d dThisVec = ic.Origin + ic.Axis * ic.Length;
                                 IwVector3d dVec = dSel0 - ic.Origin;
                                 double dLen = dVec.Length();

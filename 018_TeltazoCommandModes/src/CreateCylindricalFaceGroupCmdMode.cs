@@ -307,8 +307,8 @@ namespace Teltazo.CommandModes
                     return IwStatus.PartialSuccess;
                 MeshFaceGroup newMeshGroup = cmd.GetMeshFaceGroup();
                 UpdateVPGAMeshFaceGroup(MeshObject, newMeshGroup, CurrentCommand);
-                MeshObject.Invalidate((ValidationTypes)(ValidationTypes.None
-                    | ValidationTypes.AllGraphics | ValidationTypes.Geometry));
+                MeshObject.Invalidate(ValidationTypes.None
+                    | ValidationTypes.AllGraphics | ValidationTypes.Geometry);
             }
             finally
             {

@@ -143,11 +143,11 @@ namespace Teltazo.CommandModes
                 VPGAMeshFaceGroupObject g = cmd.GetSingleChild<VPGAMeshFaceGroupObject>();
                 g.SurfaceInfoDisplay = SurfaceDisplayType.EdgesOnly;
                 g.GuidOfFaceGroup = cmd.FaceGroupGUID;
-                g.Invalidate((ValidationTypes)(ValidationTypes.None
-                    | ValidationTypes.AllGraphics));
+                g.Invalidate(ValidationTypes.None
+                    | ValidationTypes.AllGraphics);
                 meshObject.Validate(ValidationTypes.Geometry);
-                meshObject.Invalidate((ValidationTypes)(ValidationTypes.None
-                   | ValidationTypes.AllGraphics));
+                meshObject.Invalidate(ValidationTypes.None
+                   | ValidationTypes.AllGraphics);
                 
             }
             finally

@@ -276,7 +276,7 @@ namespace Teltazo.CommandModes
             UpdateVPGAMeshFaceGroup(MeshObject, lFaceGroup, CurrentCommand);
 
             // breaking encapsulation
-            (locCommand.GetSingleChild<VPGAMeshFaceGroupObject>() as VPGAMeshFaceGroupObject).GuidOfFaceGroup = locCommand.FaceGroupGUID;
+            locCommand.GetSingleChild<VPGAMeshFaceGroupObject>().GuidOfFaceGroup = locCommand.FaceGroupGUID;
 
             MeshObject.Invalidate(ValidationTypes.MeshGraphics);
             Global.RepaintAllViews(); // visually updates

@@ -141,7 +141,7 @@ namespace Teltazo.CommandModes
 				// OnPropertyChange.
 				this.CurvePattern.PublicExecuteInternal();
 
-				(this.CurrentCommand as CommandWithParameters).PropertyChanged +=
+                CurrentCommand.PropertyChanged +=
 					new System.ComponentModel.PropertyChangedEventHandler(this.OnPropertyChange);
 			}
 			finally
@@ -154,7 +154,7 @@ namespace Teltazo.CommandModes
 
         public override void EndMode(bool cancelCommand = false)
         {
-            (this.CurrentCommand as CommandWithParameters).PropertyChanged -=
+            CurrentCommand.PropertyChanged -=
                 new PropertyChangedEventHandler(this.OnPropertyChange);
 
             base.EndMode(cancelCommand);

@@ -192,7 +192,7 @@ public static class DiagnosticMeshCommands
     {
         DiagnosticJournal.Register<T>(
             factory,
-            (Action<T, bool>?)null,
+            null,
             CompleteFaceGroup,
             ReplayFaceGroupAction,
             "AbstractDeviationFaceGroupCmd.CreateFaceGroupMO");

@@ -333,7 +333,7 @@ public static class DiagnosticPrimitiveCommands {
     if(brep.GetType().Name!=p.Shape)throw new InvalidDataException("Primitive type mismatch.");
     // Post-creation operations, constraint capture and dynamic placement are switched off, so the
     // rebuild depends only on the recorded parameters.
-    var b=(AbstractPrimitiveCmd)brep;SetParameters(b,p.Parameters,Names(p.Shape));b.PostCreationOperation=IwPostCreationOperation.NoOperations;
+    var b= brep; SetParameters(b,p.Parameters,Names(p.Shape));b.PostCreationOperation=IwPostCreationOperation.NoOperations;
     b.CaptureConstraints=false;b.DynamicPlacementMode=false;
     b.Invalidate(ValidationTypes.Geometry);b.PublicExecuteInternal();
    }else if(entry.Operation is "SubDPrimitive" or "EndEditing"){

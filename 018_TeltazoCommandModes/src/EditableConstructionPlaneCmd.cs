@@ -334,10 +334,10 @@ namespace Teltazo.CommandModes {
                     if (meshObj != null && plane.IsFrozen == false) {
                         success = true;
                         // might be trimmed, can still be on mesh vertex!
-                        if (((AbstractExecutive)meshObj.MeshExec).CurrentSelection == null) {
+                        if (meshObj.MeshExec.CurrentSelection == null) {
                             continue;
                         }
-                        var selected = ((AbstractExecutive)meshObj.MeshExec).CurrentSelection.GetSelectedIds();
+                        var selected = meshObj.MeshExec.CurrentSelection.GetSelectedIds();
 
                         // The selection holds ids, but the mesh lookups below expect indices. The
                         // conversion must run before the vertex and normal queries.

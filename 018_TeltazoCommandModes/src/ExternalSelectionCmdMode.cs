@@ -120,7 +120,7 @@ namespace Teltazo.CommandModes
         /// The node passed in must be a CommandWithParameters or the base cast throws; a null node
         /// is allowed through, but BeginMode then needs CurrentTopLevelCommand to be set.
         /// </summary>
-        public ExternalSelectionCmdMode(SolidsSharp.Core.GraphNode command) : base((CommandWithParameters)command)
+        public ExternalSelectionCmdMode(SolidsSharp.Core.GraphNode command) : base(command)
         {
             if (command != null)
             {

@@ -203,7 +203,7 @@ namespace Teltazo.CommandModes
 		}
 
 		public ExtrudeSketchCmd(GraphNode parent)
-			: base(parent, (VPGASketchObject?)null)
+			: base(parent, null)
 		{
 			CaptureVisiblePostCreationTarget();
 		}
@@ -298,7 +298,7 @@ namespace Teltazo.CommandModes
 				}
 			}
 
-			IwAxis2Placement sketchPlacement = AssemblyTransforms.EditingPlacement(((AbsGeometricObject) sketchObj).AuthoredGeometryTransformMatrix);
+			IwAxis2Placement sketchPlacement = AssemblyTransforms.EditingPlacement(sketchObj.AuthoredGeometryTransformMatrix);
 			IwAxis2Placement inverseSketchPlacement = sketchPlacement.Invert();
 
 			// Heights are measured from the sketch plane along its normal. With offset 2, up 10

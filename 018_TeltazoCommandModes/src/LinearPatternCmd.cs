@@ -299,7 +299,7 @@ public class LinearPatternCmd : PatternCmd
       {
          // The offset of a copy is its index times the spacing along the axis. For example, ii = 3
          // with a spacing of 10 gives 30 units along Axis1. Copy 0 stays at the original position.
-         IwVector3d newVector = (double)ii * DistanceAxis1.DistanceInUnits * Axis1;
+         IwVector3d newVector = ii * DistanceAxis1.DistanceInUnits * Axis1;
          if (ReverseAxis1)
          {
             // Reversing flips the whole offset, so the grid grows the opposite way from the same
@@ -309,7 +309,7 @@ public class LinearPatternCmd : PatternCmd
 
          for (int jj = 0; jj < CountDirection2; jj++)
          {
-            IwVector3d newVector2 = (double)jj * DistanceAxis2.DistanceInUnits * Axis2;
+            IwVector3d newVector2 = jj * DistanceAxis2.DistanceInUnits * Axis2;
 
             if (ReverseAxis2)
             {
@@ -409,7 +409,7 @@ public class LinearPatternCmd : PatternCmd
          // nothing.
          for (int ii = 1; ii < CountDirection1; ii++)
          {
-            IwVector3d newVector = (double)ii * DistanceAxis1.DistanceInUnits * Axis1;
+            IwVector3d newVector = ii * DistanceAxis1.DistanceInUnits * Axis1;
             if (ReverseAxis1)
             {
                newVector = -newVector;
@@ -419,7 +419,7 @@ public class LinearPatternCmd : PatternCmd
 
             for (int jj = 0; jj < CountDirection2; jj++)
             {
-               IwVector3d newVector2 = (double)jj * DistanceAxis2.DistanceInUnits * Axis2;
+               IwVector3d newVector2 = jj * DistanceAxis2.DistanceInUnits * Axis2;
 
                if (ReverseAxis2)
                {

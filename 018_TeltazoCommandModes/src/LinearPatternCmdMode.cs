@@ -178,7 +178,7 @@ namespace Teltazo.CommandModes
 				this.CurrentTopLevelCommand.SetActiveExternalSelection(0, false);
 				this.LinearPattern.PublicExecuteInternal();
 
-				(this.CurrentCommand as CommandWithParameters).PropertyChanged +=
+                CurrentCommand.PropertyChanged +=
 					new System.ComponentModel.PropertyChangedEventHandler(this.OnPropertyChange);
 			}
 			finally
@@ -191,7 +191,7 @@ namespace Teltazo.CommandModes
 
         public override void EndMode(bool cancelCommand = false)
         {
-            (this.CurrentCommand as CommandWithParameters).PropertyChanged -=
+            CurrentCommand.PropertyChanged -=
                 new PropertyChangedEventHandler(this.OnPropertyChange);
 
             base.EndMode(cancelCommand);

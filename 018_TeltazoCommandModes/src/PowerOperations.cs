@@ -52,7 +52,7 @@ namespace Teltazo.CommandModes {
 
             // The visibility snapshot is taken before commands below this one are turned off, so
             // Restore in EndMode can bring them back.
-            laterVisibility = new BrepHistoryVisibility(this.BrepCommand as AbstractTopLevelCommand);
+            laterVisibility = new BrepHistoryVisibility(BrepCommand);
             this.BrepCommand.TurnOffBelowMeInCommandStack(true);
 
             // For PatternCmd editing, explicitly restore history visibility after turning off

@@ -219,7 +219,7 @@ public class RotationalPatternCmd : PatternCmd
                 // The end angle acts as the total sweep divided into Count steps and added to the
                 // start angle. With start 10, end 360 and Count 4, the angles are 10, 100, 190 and
                 // 280.
-                var angle = (StartAngleDegrees.AngleInUnits + i * EndAngleDegrees.AngleInUnits / (double)Count);
+                var angle = (StartAngleDegrees.AngleInUnits + i * EndAngleDegrees.AngleInUnits / Count);
 
                 if (ReverseDirection)
                 {
@@ -281,7 +281,7 @@ public class RotationalPatternCmd : PatternCmd
                 {
                     IwBrep newBrep = new IwBrep(originalBrep);
                     newBrep.NestTagGuids(UniqueGUID, -i);
-                    var angle = (StartAngleDegrees.AngleInUnits + i * EndAngleDegrees.AngleInUnits / (double)Count);
+                    var angle = (StartAngleDegrees.AngleInUnits + i * EndAngleDegrees.AngleInUnits / Count);
 
                     if (ReverseDirection)
                     {

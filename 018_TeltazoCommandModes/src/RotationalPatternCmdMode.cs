@@ -152,7 +152,7 @@ namespace Teltazo.CommandModes
 				this.CurrentTopLevelCommand.SetActiveExternalSelection(0, false);
 				this.RotationalPattern.PublicExecuteInternal();
 
-				(this.CurrentCommand as CommandWithParameters).PropertyChanged +=
+                CurrentCommand.PropertyChanged +=
 					new System.ComponentModel.PropertyChangedEventHandler(this.OnPropertyChange);
 			}
 			finally
@@ -168,7 +168,7 @@ namespace Teltazo.CommandModes
         /// </summary>
         public override void EndMode(bool cancelCommand = false)
         {
-            (this.CurrentCommand as CommandWithParameters).PropertyChanged -=
+            CurrentCommand.PropertyChanged -=
                 new PropertyChangedEventHandler(this.OnPropertyChange);
 
             base.EndMode(cancelCommand);

@@ -84,9 +84,9 @@ namespace Teltazo.CommandModes
                 // non-manifold) so markers stand out over ordinary edges and the two kinds stay
                 // distinguishable.
                 Global.ActiveViewport.DrawScreenSpaceLines(starts1, ends1, (double)Global.PlatformSettings.EdgeThicknessPixels + 2.0, System.Drawing.Color.Blue.ToIwColor(), true);
-                Global.ActiveViewport.DrawScreenSpacePoints(starts1, ((double)Global.PlatformSettings.VertexSize +2.0), System.Drawing.Color.Red.ToIwColor(), true);
+                Global.ActiveViewport.DrawScreenSpacePoints(starts1, (Global.PlatformSettings.VertexSize + 2.0), System.Drawing.Color.Red.ToIwColor(), true);
                 Global.ActiveViewport.DrawScreenSpaceLines(starts2, ends2, (double)Global.PlatformSettings.EdgeThicknessPixels + 4.0, System.Drawing.Color.Green.ToIwColor(), true);
-                Global.ActiveViewport.DrawScreenSpacePoints(starts2, ((double)Global.PlatformSettings.VertexSize + 4.0), System.Drawing.Color.Yellow.ToIwColor(), true);
+                Global.ActiveViewport.DrawScreenSpacePoints(starts2, (Global.PlatformSettings.VertexSize + 4.0), System.Drawing.Color.Yellow.ToIwColor(), true);
             }
         }
 

@@ -162,7 +162,7 @@ namespace Teltazo.CommandModes
                     // input so later edges bind to the selected command state rather than a
                     // random part-level topology. Keep its result before downstream
                     // consumers and keep any old command input before this command.
-                    if (ResultingPartBrep != null && (ResultingPartBrep as VPGABrepObject).Brep != null)
+                    if (ResultingPartBrep != null && ResultingPartBrep.Brep != null)
                     {
                         AbstractTopLevelCommand previousCommand1 = FindPreviousBrepOperandInPart(OwningPart);
                         if (previousCommand1 != null && Parent == history)
@@ -289,7 +289,7 @@ namespace Teltazo.CommandModes
                 // Sub-commands are inserted starting at this command's own stack index. They keep
                 // their child order, so the first lands at coveringIdx and the rest follow it. If
                 // this command is not in the stack, they stay where they are.
-                int coveringIdx = PartHistoryContainer.GetCommandIndexInStack((AbstractTopLevelCommand)this);
+                int coveringIdx = PartHistoryContainer.GetCommandIndexInStack(this);
                 if (coveringIdx >= 0)
                 {
                     for (int i = 0; i < subCommands.Size; i++)

@@ -84,7 +84,7 @@ namespace Teltazo.CommandModes
                 {
                     // The result holds triangles of the temporary poly brep, not control-mesh
                     // faces.
-                    result.Add((IIdentifiable)face);
+                    result.Add(face);
                 }
             }
             return result;
@@ -179,7 +179,7 @@ namespace Teltazo.CommandModes
                                         // folded back.
                                         if (ssEdge.CCWVector.AngleBetweenInDegrees(oppositeEdge.CCWVector) < 90.0)
                                         {
-                                            result.Add((IIdentifiable)parentFace);
+                                            result.Add(parentFace);
                                         }
                                     }
                                 }
@@ -205,7 +205,7 @@ namespace Teltazo.CommandModes
                                     parentVertex.GetPolyFaces(vertexFaces);
                                     foreach (IwPolyFace face in vertexFaces)
                                     {
-                                        result.Add((IIdentifiable)face);
+                                        result.Add(face);
                                     }
                                 }
                             }

@@ -93,7 +93,7 @@ namespace Teltazo.CommandModes
 
         public TrimAndSewCmdMode(IEnumerable<AbsGeometricObject> stockObjects, 
             BrepTrimAndSewCmd optExistingCutterCommand)
-            : base(false, (ObjectSelectionCommandMode.EditGraphicObject)null)
+            : base(false, null)
         {
             // -1 means no row is selected. RemoveCommand only runs for an index inside ObjectList.
             m_selectedObject = -1;

@@ -56,10 +56,10 @@ namespace Teltazo.CommandModes
             if (snapAngle == 0)
                 return;
             double radians = IwMath.DegreesToRadians(snapAngle / 2.0);
-            int directionCount = (int) (180 / this.snapAngle * 2);
+            int directionCount = 180 / this.snapAngle * 2;
             for (int index = 1; index <= directionCount / 2; ++index)
             {
-                this.snapDirectionVectors.Add(new IwVector3d(Math.Cos((double) index * radians), Math.Sin((double) index * radians), 0.0));
+                this.snapDirectionVectors.Add(new IwVector3d(Math.Cos(index * radians), Math.Sin(index * radians), 0.0));
                 this.snapDirectionVectors.Add(new IwVector3d(Math.Cos(-(double) index * radians), Math.Sin(-(double) index * radians), 0.0));
             }
         }
@@ -207,7 +207,7 @@ namespace Teltazo.CommandModes
                     viewport.DrawDottedLine(this.SelectedPoints[0].ClosestPointOnObject, this.SelectedPoints[2].ClosestPointOnObject, lineSpacingPixels, somethingWorldSpace, thicknessPixels, ConvertColors.IwColorFromWMColor(Colors.Red));
                 }
                 if (this.numPointsPicked == 2)
-                    Viewport.DrawStringOnScreen("Angle: " + (object) this.bendSelectedCmd.BendAngle, (int) this.LastMouseMove.x + 15, (int) this.LastMouseMove.y + 15, Global.PlatformSettings.TextColor, 16);
+                    Viewport.DrawStringOnScreen("Angle: " + bendSelectedCmd.BendAngle, (int) this.LastMouseMove.x + 15, (int) this.LastMouseMove.y + 15, Global.PlatformSettings.TextColor, 16);
                 if (this.numPointsPicked == 3)
                     viewport.DrawScreenSpacePolyline(directionPnts, 1.5, ConvertColors.IwColorFromWMColor(Colors.Red), true);
                 // The arc and the extended line are drawn only when the arc point differs from the
@@ -324,7 +324,7 @@ namespace Teltazo.CommandModes
                 // LastMouseMove is left unchanged.
                 if (numPointsPicked == 3 && (HitGizmoOnMove(mData.X, mData.Y)))
                     return;
-                this.LastMouseMove = new IwVector2d((double) mData.X, (double) mData.Y);
+                this.LastMouseMove = new IwVector2d(mData.X, mData.Y);
             }
             finally
             {
@@ -478,7 +478,7 @@ namespace Teltazo.CommandModes
             }
             else
             {
-                basePointGizmo = new TransformGizmo("BasePointGizmo", (GraphNode)Global.OpenContext.GizmoObjContainer, (object)this.SubDObject, (object)this, new TransformGizmo.UpdateTransformGizmoCallback(this.UpdateBasePointGizmo), (TransformGizmo.UpdateGizmoRotationCallback)null);
+                basePointGizmo = new TransformGizmo("BasePointGizmo", Global.OpenContext.GizmoObjContainer, SubDObject, this, new TransformGizmo.UpdateTransformGizmoCallback(this.UpdateBasePointGizmo), null);
                 // Both handles are limited to free movement; plane moves, rotation and scaling are
                 // suppressed.
                 basePointGizmo.ComponentSuppressionFlags = TransformGizmo.SuppressSubGizmoFlags.SuppressDualYZ | TransformGizmo.SuppressSubGizmoFlags.SuppressDualZX | TransformGizmo.SuppressSubGizmoFlags.SuppressDualXY | TransformGizmo.SuppressSubGizmoFlags.SuppressRotation | TransformGizmo.SuppressSubGizmoFlags.SuppressScaleX | TransformGizmo.SuppressSubGizmoFlags.SuppressScaleY | TransformGizmo.SuppressSubGizmoFlags.SuppressScaleZ | TransformGizmo.SuppressSubGizmoFlags.SuppressScaleXYZ;
@@ -486,7 +486,7 @@ namespace Teltazo.CommandModes
                 
                 IwAxis2Placement gizmoOrientation = new IwAxis2Placement(this.SelectedPoints[2].ClosestPointOnObject, this.bendSpace.XAxis, this.bendSpace.YAxis);
                 
-                arcPointGizmo = new TransformGizmo("ArcPointGizmo", (GraphNode) Global.OpenContext.GizmoObjContainer, (object) this.SubDObject, (object) this, new TransformGizmo.UpdateTransformGizmoCallback(this.UpdateArcPointGizmo), (TransformGizmo.UpdateGizmoRotationCallback) null);
+                arcPointGizmo = new TransformGizmo("ArcPointGizmo", Global.OpenContext.GizmoObjContainer, SubDObject, this, new TransformGizmo.UpdateTransformGizmoCallback(this.UpdateArcPointGizmo), null);
                 arcPointGizmo.ComponentSuppressionFlags = TransformGizmo.SuppressSubGizmoFlags.SuppressDualYZ | TransformGizmo.SuppressSubGizmoFlags.SuppressDualZX | TransformGizmo.SuppressSubGizmoFlags.SuppressDualXY | TransformGizmo.SuppressSubGizmoFlags.SuppressRotation | TransformGizmo.SuppressSubGizmoFlags.SuppressScaleX | TransformGizmo.SuppressSubGizmoFlags.SuppressScaleY | TransformGizmo.SuppressSubGizmoFlags.SuppressScaleZ | TransformGizmo.SuppressSubGizmoFlags.SuppressScaleXYZ;
                 arcPointGizmo.LocalPlacement = gizmoOrientation;
             }

@@ -1098,7 +1098,7 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 		// Re-sends the current selection type as an empty selection, so existing selections are
 		// cleared before drawing.
 		if (this.SubDExec.CurrentSelection != null){
-			AbstractTopologySelection selection = AbstractTopologySelection.CreateSelection(this.SubDExec,((AbstractTopologySelection)this.SubDExec.CurrentSelection).SelectionType);
+			AbstractTopologySelection selection = AbstractTopologySelection.CreateSelection(this.SubDExec, SubDExec.CurrentSelection.SelectionType);
 			new SelectionCmd(this.SubDExec,selection).Send();
 		}
 		Global.RepaintAllViews();
@@ -1111,7 +1111,7 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 		while(polyEdgeCommands.Size > 1){
 			this.SubDObject.SubDExec.Undo(CommandStack.StackChangeType.MoveBack);
 			polyEdgeCommands.RemoveLast();
-			((AbstractExecutive)this.SubDObject.SubDExec).CommandStack.RemoveAllRedoCommands();
+            SubDObject.SubDExec.CommandStack.RemoveAllRedoCommands();
 		}
 	}
 	/// <summary>
@@ -1130,9 +1130,9 @@ public class VPGACreatePolyEdgesCmdMode : VPGASubDPointCollectionCmdMode{
 		if (this.SubDObject.SubDExec.ControlMesh.HaveWireEdges()){
 			GlobalCore.UICallback.DisplayError("Orphaned Edges Detected.  We will undo your edge creations until they are gone.");
 			while(this.SubDObject.SubDExec.ControlMesh.HaveWireEdges() && polyEdgeCommands.Size > 0){
-				((AbsGeometricObject)this.SubDObject).Undo();
+                SubDObject.Undo();
 				polyEdgeCommands.RemoveLast();
-				((AbstractExecutive)this.SubDObject.SubDExec).CommandStack.RemoveAllRedoCommands();
+                SubDObject.SubDExec.CommandStack.RemoveAllRedoCommands();
 			}
 		}
 		polyEdgeCommands.ReSet();

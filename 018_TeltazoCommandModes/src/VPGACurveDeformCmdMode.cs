@@ -663,7 +663,7 @@ namespace Teltazo.CommandModes
 
           vertexGCMmesh.BaseColor = System.Drawing.Color.Red.ToIwColor();
 
-          vertexGCMmesh.Mesh.Subsets[0].Color = new ColorVector4f((float)System.Drawing.Color.Red.R / 255.0f, (float)System.Drawing.Color.Red.G / 255.0f, (float)System.Drawing.Color.Red.B / 255.0f, (float)System.Drawing.Color.Red.A / 255.0f);
+          vertexGCMmesh.Mesh.Subsets[0].Color = new ColorVector4f(System.Drawing.Color.Red.R / 255.0f, System.Drawing.Color.Red.G / 255.0f, System.Drawing.Color.Red.B / 255.0f, System.Drawing.Color.Red.A / 255.0f);
           vertexGCMmesh.Mesh.Subsets[0].ScreenSizeInPixels = screenSizeInPixels;
           vertexGCMmesh.DisableZBuffer = false;
           vertexGCMmesh.Mesh.NoZBuffer = true;

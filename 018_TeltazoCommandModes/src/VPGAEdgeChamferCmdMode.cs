@@ -44,7 +44,7 @@ namespace Teltazo.CommandModes
 
 				if (!TurnOffGizmoSnapInPropChange)
 				{
-					(this as AbstractTopAndBottomLevelCommandMode).SnapGizmoPlacements();
+					this.SnapGizmoPlacements();
 				}
 			}
 
@@ -52,7 +52,7 @@ namespace Teltazo.CommandModes
 			{
 				if (Global.PlatformSettings.CommandGizmoEnabled)
 				{
-					(this as AbstractTopAndBottomLevelCommandMode).SnapGizmoPlacements();
+					this.SnapGizmoPlacements();
 				}
 
 				// Ends the gizmo interaction before the drag flag clears, so the next handler call
@@ -113,7 +113,7 @@ namespace Teltazo.CommandModes
 
 				GeomObject.Invalidate(ValidationTypes.All);
 				UpdateCommandIfInvalid();
-				(this as AbstractTopAndBottomLevelCommandMode).SnapGizmoPlacements();
+				this.SnapGizmoPlacements();
 			}
 
 			public override void CreateGizmos()
@@ -131,12 +131,12 @@ namespace Teltazo.CommandModes
 				   Global.OpenContext.GizmoObjContainer, GeomObject, this, UpdateExtrudeWidthGizmo);
 				ExtrudeWidthGizmo.CircleRadius = newRadius;
 
-				(this as AbstractTopAndBottomLevelCommandMode).SnapGizmoPlacements();
+				this.SnapGizmoPlacements();
 			}
 
 			public double RecomputeGizmoRadius()
 			{
-				IwExtent3d bbox = (SubDExec.CurrentSelection as AbstractTopologySelection).GetSelectionLocalBoundingBox();
+				IwExtent3d bbox = SubDExec.CurrentSelection.GetSelectionLocalBoundingBox();
 				double pixelSize = Global.ActiveViewport.GetOnePixelSizeInWorldSpace(bbox.Evaluate(0.5, 0.5, 0.5));
 				double newRadius = 2.0 * Global.PlatformSettings.GizmoSize * pixelSize;
 				return newRadius;

@@ -209,7 +209,7 @@ namespace Teltazo.CommandModes
 
         public override void MouseDown(object sender, IwMouseData mData)
         {
-            IwMouseData eventArgs = (IwMouseData)mData;
+            IwMouseData eventArgs = mData;
             MouseIsDown = true;
             if (eventArgs.LeftButton)
             {
@@ -313,7 +313,7 @@ namespace Teltazo.CommandModes
 
         public override void MouseMove(object sender, IwMouseData mData)
         {
-            IwMouseData eventArgs = (IwMouseData)mData;
+            IwMouseData eventArgs = mData;
 
             if (gizmosInit)
             {

@@ -101,7 +101,7 @@ namespace Teltazo.CommandModes
                     }
                     if (SectionNumberGizmo.wheelSelected)
                     {
-                        GlobalCore.UICallback.ShowInInfoDisplayNearCursor((double)WorkingCommand.NumberSections,
+                        GlobalCore.UICallback.ShowInInfoDisplayNearCursor(WorkingCommand.NumberSections,
                             UICallbackClass.UnitType.Length);
                     }
 

@@ -47,7 +47,7 @@ namespace Teltazo.CommandModes
                     WorkingCommand.NumberSections = Math.Max(1,(int)val);
                     // Pushes the clamped count back to the wheel so the handle shows the value the
                     // command actually holds.
-                    SectionNumberGizmo.SetValue((double)WorkingCommand.NumberSections);
+                    SectionNumberGizmo.SetValue(WorkingCommand.NumberSections);
                 }
 
                 // We want to recompute the results by setting the GeometricObject to be validated.
@@ -107,7 +107,7 @@ namespace Teltazo.CommandModes
                 base.OnCommandPropChange(sender, propChangeArg);
                 // Keeps the wheel's value in step with NumberSections however the property was
                 // changed.
-                SectionNumberGizmo.EditValue = (double)WorkingCommand.NumberSections;
+                SectionNumberGizmo.EditValue = WorkingCommand.NumberSections;
                 // Handle update methods set this flag while they write to the command, so the
                 // handle being dragged is not moved under the pointer mid-drag.
                 if (!TurnOffGizmoSnapInPropChange)

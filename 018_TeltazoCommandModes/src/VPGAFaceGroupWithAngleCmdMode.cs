@@ -156,7 +156,7 @@ namespace Teltazo.CommandModes {
 
             // A copy is changed and sent through a SelectionCmd so the live selection is not
             // edited directly.
-            AbstractTopologySelection selection = SubDObject.SubDExec.CurrentSelection.Copy() as AbstractTopologySelection;
+            AbstractTopologySelection selection = SubDObject.SubDExec.CurrentSelection.Copy();
             selection.Add(selectionId);
             SendSelection(selection);
         }

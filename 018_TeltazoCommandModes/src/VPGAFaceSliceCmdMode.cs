@@ -460,8 +460,8 @@ namespace Teltazo.CommandModes
             }
 
             IwSelectionType type = IwSelectionType.ExistingObjects;
-            IwSelectedPoint selected_point = Selection.PickPoint(mData.X, mData.Y, (IwSubObjectFilterType)
-                (
+            IwSelectedPoint selected_point = Selection.PickPoint(mData.X, mData.Y,
+
                     IwSubObjectFilterType.MeshRegionFaces |
                     IwSubObjectFilterType.Face |
                     IwSubObjectFilterType.Edge |
@@ -471,7 +471,7 @@ namespace Teltazo.CommandModes
                     IwSubObjectFilterType.Edge |
                     IwSubObjectFilterType.MeshRegionGeometry |
                     IwSubObjectFilterType.Edge |
-                    IwSubObjectFilterType.Face),
+                    IwSubObjectFilterType.Face,
                 type, Global.ActiveViewport);
 
             // With one point only the hover sample exists; a click on the object fixes it as the
@@ -515,7 +515,7 @@ namespace Teltazo.CommandModes
 
             // Snapping takes the current points into account, so the preview can lock to geometry
             // relative to the path.
-            selected_point = new Selection(mData.X, mData.Y, plane, type, Global.ActiveViewport).PickAndSnap((SubDObject as AbsGeometricObject).SnappingParameters, SelectedPoints);
+            selected_point = new Selection(mData.X, mData.Y, plane, type, Global.ActiveViewport).PickAndSnap(SubDObject.SnappingParameters, SelectedPoints);
             // The first sample only seeds the list; later samples overwrite it.
             if (SelectedPoints.Size == 0)
             {

@@ -310,9 +310,9 @@ namespace Teltazo.CommandModes {
                 // stale line parameter.
                 lastLineParam = 0.0;
                 LastTransform = default;
-                ((Gizmo)NumSegmentsGizmo).LocalPlacement = default;
-                ((Gizmo)SlideGizmo).LocalPlacement = default;
-                ((Gizmo)PinchGizmo).LocalPlacement = default;
+                NumSegmentsGizmo.LocalPlacement = default;
+                SlideGizmo.LocalPlacement = default;
+                PinchGizmo.LocalPlacement = default;
                 // Clearing the error flag lets a later BeginMode check the selection again.
                 ErrorStartingMode = false;
                 gizmosInit = false;

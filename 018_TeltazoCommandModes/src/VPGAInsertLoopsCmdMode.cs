@@ -84,7 +84,7 @@ namespace Teltazo.CommandModes
 				// The slide handle is sized for the active view before placement, so snapping uses
 				// the right scale.
 				SlideGizmo.ValidateScreenSize(Global.ActiveViewport);
-				(this as AbstractTopAndBottomLevelCommandMode).SnapGizmoPlacements();
+				this.SnapGizmoPlacements();
 				// Set last, once all three handles exist.
 				gizmosInit = true;
 			}
@@ -113,14 +113,14 @@ namespace Teltazo.CommandModes
 
 				GeomObject.Invalidate(ValidationTypes.All);
 				UpdateCommandIfInvalid();
-				(this as AbstractTopAndBottomLevelCommandMode).SnapGizmoPlacements();
+				this.SnapGizmoPlacements();
 			}
 
 			public override void MouseUp(object sender, IwMouseData mData)
 			{
 				if (Global.PlatformSettings.CommandGizmoEnabled)
 				{
-					(this as AbstractTopAndBottomLevelCommandMode).SnapGizmoPlacements();
+					this.SnapGizmoPlacements();
 				}
 
 				Global.OpenContext.GizmoObjContainer.OnEnd();

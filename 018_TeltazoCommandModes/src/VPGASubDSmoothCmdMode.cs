@@ -37,7 +37,7 @@ namespace Teltazo.CommandModes
 
 		public double OnePixelSize()
 		{
-			IwExtent3d ext = ((AbstractExecutive)SubDExec).LocalBoundingBox;
+			IwExtent3d ext = SubDExec.LocalBoundingBox;
 			// The box is evaluated at its middle (0.5, 0.5, 0.5), and that point gives the depth
 			// at which pixel size is measured.
 			IwVector3d diag = ext.Evaluate(0.5, 0.5, 0.5);
@@ -370,7 +370,7 @@ namespace Teltazo.CommandModes
 			brush.IsVisible = true;
 			brush.needsUpdate = true;
 			GlobalCore.UICallback.SetPropertyGridObject(m_SmoothCmd);//props to edit in properties window
-            ((AbstractExecutive)SubDExec).OnMeshModified(GeomOperationTypes.All
+            SubDExec.OnMeshModified(GeomOperationTypes.All
             | GeomOperationTypes.Topology
 			| GeomOperationTypes.Geometry
 			| GeomOperationTypes.GraphicalChangeOnly);

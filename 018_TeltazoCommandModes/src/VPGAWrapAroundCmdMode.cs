@@ -74,7 +74,7 @@ namespace Teltazo.CommandModes
       this.bSplineCurves.ReSet();
       base.SelectedPoints.ReSet();
       this.autoFillCmd = new Teltazo.SubCommands.WrapAroundCmd(base.SubDExec);
-      GlobalCore.UICallback.SetPropertyGridObject((object)this.autoFillCmd);
+      GlobalCore.UICallback.SetPropertyGridObject(autoFillCmd);
       if (this.brepToCreate == null)
       {
         // The brep is created once and reused across BeginMode calls.
@@ -113,7 +113,7 @@ namespace Teltazo.CommandModes
           this.wrapAroundGeomFlag = true;
           this.autoFillCmd.PropertyChanged -= new PropertyChangedEventHandler(this.OnCommandPropChange);
           this.autoFillCmd = new Teltazo.SubCommands.WrapAroundCmd(base.SubDExec);
-          GlobalCore.UICallback.SetPropertyGridObject((object)this.autoFillCmd);
+          GlobalCore.UICallback.SetPropertyGridObject(autoFillCmd);
           this.autoFillCmd.PropertyChanged += new PropertyChangedEventHandler(this.OnCommandPropChange);
         }
       }
@@ -131,14 +131,14 @@ namespace Teltazo.CommandModes
     {
       // EndMode moves every face in brepToCreate into the editing object's control mesh.
       base.EndMode(cancelCommand);
-      this.currentCurve = (IwBSplineCurve)null;
+      this.currentCurve = null;
       this.alreadyClicked = false;
       this.oldFaces.ReSet();
       VPGASubDObject currentEditingObject = (VPGASubDObject)Global.CurrentEditingObject;
       IwTArray<IwPolyFace> targetArray = new IwTArray<IwPolyFace>();
       this.brepToCreate.GetPolyFaces(targetArray);
       this.brepToCreate.MoveFaces(targetArray, currentEditingObject.SubDExec.ControlMesh);
-      GlobalCore.UICallback.SetPropertyGridObject((object)this.SubDObject);
+      GlobalCore.UICallback.SetPropertyGridObject(SubDObject);
       Global.RepaintAllViews();
     }
 
@@ -255,7 +255,7 @@ namespace Teltazo.CommandModes
             // from the full curve list instead of stacking results.
             this.autoFillCmd.PublicUndoInternal(CommandStack.StackChangeType.MoveBack);
             this.SendPointCollectionCommand();
-            this.currentCurve = (IwBSplineCurve)null;
+            this.currentCurve = null;
             Global.RepaintAllViews();
           }
           else
@@ -314,12 +314,12 @@ namespace Teltazo.CommandModes
                   if (this.currentCurve != null)
                   {
                     this.currentCurve.Dispose();
-                    this.currentCurve = (IwBSplineCurve)null;
+                    this.currentCurve = null;
                   }
                   IwBSplineCurve targetCurve;
                   // The approximation uses 4 + n/3 control points at degree 3. For example, 12
                   // points give 8 control points.
-                  IwBSplineCurve.CreateApproximatingCurve(4 + parameters2.Size / 3, default(IwCurveParameterizationType), 3, 3, parameters2, (IwTArray<double>)null, (IwTArray<IwVector3d>)null, (IwTArray<IwVector3d>)null, out targetCurve, false);
+                  IwBSplineCurve.CreateApproximatingCurve(4 + parameters2.Size / 3, default(IwCurveParameterizationType), 3, 3, parameters2, null, null, null, out targetCurve, false);
                   this.currentCurve = targetCurve;
                   this.bSplineCurves.Add(targetCurve);
                 }
@@ -331,7 +331,7 @@ namespace Teltazo.CommandModes
           }
           this.autoFillCmd.PublicUndoInternal(CommandStack.StackChangeType.MoveBack);
           this.SendPointCollectionCommand();
-          this.currentCurve = (IwBSplineCurve)null;
+          this.currentCurve = null;
           Global.RepaintAllViews();
         }
       }
@@ -342,8 +342,8 @@ namespace Teltazo.CommandModes
       if (this.surfaceCreated)
         return;
       IwMouseData iwMouseData = mData;
-      this.ParallelSnapEdge = (IwPolyEdge)null;
-      this.AngleSnapEdge = (IwPolyEdge)null;
+      this.ParallelSnapEdge = null;
+      this.AngleSnapEdge = null;
       this.ParallelAndPerpendicular = false;
       this.AxisSnapped = false;
       IwProjectionPlaneType projectionPlane = IwProjectionPlaneType.ViewportPlane;
@@ -374,7 +374,7 @@ namespace Teltazo.CommandModes
         this.CreateFacesButton = !this.CreateFacesButton;
       else if (Teltazo.VPGATopLevelObjects.NativeMethods.IsKeyDown(WindowsKey.Back))
       {
-        this.currentCurve = (IwBSplineCurve)null;
+        this.currentCurve = null;
         if (this.bSplineCurves.Size > 0)
         {
           // Backspace resends after removing the last curve, and surfaceCreated then follows the
@@ -413,7 +413,7 @@ namespace Teltazo.CommandModes
         IwSelectedPoint pickedPoint = new Selection(iwMouseData.X, iwMouseData.Y, projectionPlaneType, selectionType, Global.ActiveViewport).PickAndSnap(this.SubDObject.SnappingParameters, this.SelectedPoints);
         if (pickedPoint.ObjectHit == null && !this.wrapAroundGeomFlag)
         {
-          this.ClearAlternateSelections((object)this.SubDObject);
+          this.ClearAlternateSelections(SubDObject);
         }
         else
         {
@@ -468,7 +468,7 @@ namespace Teltazo.CommandModes
             if (this.currentCurve != null)
             {
               this.currentCurve.Dispose();
-              this.currentCurve = (IwBSplineCurve)null;
+              this.currentCurve = null;
             }
             if (parameters1.Size >= 2)
             {
@@ -477,13 +477,13 @@ namespace Teltazo.CommandModes
               if (parameters1.Size > 6)
               {
                 IwBSplineCurve targetCurve;
-                IwBSplineCurve.CreateApproximatingCurve(4 + parameters1.Size / 3, default(IwCurveParameterizationType), 3, 3, parameters1, (IwTArray<double>)null, (IwTArray<IwVector3d>)null, (IwTArray<IwVector3d>)null, out targetCurve, false);
+                IwBSplineCurve.CreateApproximatingCurve(4 + parameters1.Size / 3, default(IwCurveParameterizationType), 3, 3, parameters1, null, null, null, out targetCurve, false);
                 this.currentCurve = targetCurve;
               }
               else if (parameters1.Size > 2)
               {
                 IwBSplineCurve targetCurve;
-                IwBSplineCurve.CreateInterpolatingCurve(default(IwCurveParameterizationType), 3, 3, parameters1, (IwTArray<IwVector3d>)null, (IwTArray<IwVector3d>)null, true, out targetCurve);
+                IwBSplineCurve.CreateInterpolatingCurve(default(IwCurveParameterizationType), 3, 3, parameters1, null, null, true, out targetCurve);
                 this.currentCurve = targetCurve;
               }
               else
@@ -495,7 +495,7 @@ namespace Teltazo.CommandModes
             }
           }
           this.lastMouseData = iwMouseData;
-          this.ClearAlternateSelections((object)this.SubDObject);
+          this.ClearAlternateSelections(SubDObject);
           Global.RepaintAllViews();
         }
       }

@@ -54,7 +54,7 @@ namespace Teltazo.CommandModes
 						MouseWheelGizmo.GizmoType.kNumberOfSegments, UpdateWheelGizmo, false);
 
 				// Give the gizmos those initial values
-				(this as AbstractTopAndBottomLevelCommandMode).SnapGizmoPlacements();
+				this.SnapGizmoPlacements();
 				// Render reads NumSegmentsGizmo only after this is set.
 				gizmosInit = true;
 			}
@@ -70,14 +70,14 @@ namespace Teltazo.CommandModes
 
 				GeomObject.Invalidate(ValidationTypes.All);
 				UpdateCommandIfInvalid();
-				(this as AbstractTopAndBottomLevelCommandMode).SnapGizmoPlacements();
+				this.SnapGizmoPlacements();
 			}
 
 			public override void MouseUp(object sender, IwMouseData mData)
 			{
 				if (Global.PlatformSettings.CommandGizmoEnabled)
 				{
-					(this as AbstractTopAndBottomLevelCommandMode).SnapGizmoPlacements();
+					this.SnapGizmoPlacements();
 				}
 
 				Global.OpenContext.GizmoObjContainer.OnEnd();
@@ -180,7 +180,7 @@ namespace Teltazo.CommandModes
 				{
 					gizmo.EditValue = 1;
 				}
-				int val = (int)Math.Max(1, (int)gizmo.EditValue);
+				int val = Math.Max(1, (int)gizmo.EditValue);
 
 				WorkingCommand.NumberOfRings = val;
 				GeomObject.Invalidate(ValidationTypes.All);
