@@ -665,7 +665,7 @@ namespace Teltazo.Imaging
                             }
                         }
                     }
-                    newColor /= (float)count;
+                    newColor /= count;
                     SetPixelWithData(newColor, i, j, WidthOfScanLine, newData);
                 }
             }
