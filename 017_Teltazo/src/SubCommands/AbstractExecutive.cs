@@ -550,7 +550,7 @@ namespace Teltazo.SubCommands
                     return m_referenceGeometry;
 
                 //  look for a mesh executive under the parent's reference geometry input
-                IwTArray<GraphNode> refGeom = ((GraphNode)this.Parent).GetNamedInputs("ReferenceGeometry");
+                IwTArray<GraphNode> refGeom = Parent.GetNamedInputs("ReferenceGeometry");
                 if (refGeom.Size == 0)
                     return null;
                 if (refGeom.Size == 1)
@@ -592,7 +592,7 @@ namespace Teltazo.SubCommands
         {
             get
             {
-                IwTArray<GraphNode> children = ((GraphNode)this.Parent).GetChildren();
+                IwTArray<GraphNode> children = Parent.GetChildren();
                 GraphNode refGeom = null;
                 foreach (GraphNode c in children)
                 {
@@ -624,7 +624,7 @@ namespace Teltazo.SubCommands
 
         public GraphNode GetConstraintBrepObject()
         {
-            IwTArray<GraphNode> children = ((GraphNode)this.Parent).GetChildren();
+            IwTArray<GraphNode> children = Parent.GetChildren();
             GraphNode refGeom = null;
             foreach (GraphNode c in children)
             {

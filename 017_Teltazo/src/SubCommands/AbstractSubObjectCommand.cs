@@ -51,7 +51,7 @@ namespace Teltazo.SubCommands {
     /// Constructor.
     /// </summary>
     /// <param name="executive"></param>
-    public AbstractSubObjectCommand(AbstractExecutive executive) : base((core.GraphNode)null,(core.CopyConstructorFlags)0)
+    public AbstractSubObjectCommand(AbstractExecutive executive) : base(null, 0)
     {
       this.m_absExec = executive;
     }
@@ -64,7 +64,7 @@ namespace Teltazo.SubCommands {
     {
       get
       {
-        if (this.m_absExec != (AbstractExecutive)null)
+        if (this.m_absExec != null)
           return this.m_absExec;
         return core.GlobalCore.UICallback.GetEditingObjectExecutive() as AbstractExecutive;
       }
@@ -117,7 +117,7 @@ namespace Teltazo.SubCommands {
     public virtual AbstractSubObjectCommand Copy()
     {
       core.IwAssert.Fails();
-      return (AbstractSubObjectCommand)null;
+      return null;
     }
 
     /// <summary>
@@ -142,7 +142,7 @@ namespace Teltazo.SubCommands {
       // The cast gives null if the stored object is not a sub-object command, and then ReadFromDB
       // throws a NullReferenceException.
       AbstractSubObjectCommand result = core.IwAObject.CreateFromDB(db) as AbstractSubObjectCommand;
-      result.ReadFromDB(db, (object) exec, relationIndicesDictionary, attributeIndexArray);
+      result.ReadFromDB(db, exec, relationIndicesDictionary, attributeIndexArray);
 
       return result;
     }
@@ -169,7 +169,7 @@ namespace Teltazo.SubCommands {
           this.EmbeddedSelectionCommand?.Dispose();
           this.NewGraphicalObjects?.Dispose();
           this.NewObjects?.Dispose();
-          this.CameraDuringCommandExecution = (Teltazo.SolidsSharp.Brep.IwCamera) null;
+          this.CameraDuringCommandExecution = null;
         }
         base.Dispose(disposing);
       }
@@ -182,8 +182,8 @@ namespace Teltazo.SubCommands {
     {
       // With no executive there is nothing to send to, so this returns no operation types and does
       // nothing.
-      if (this.AbsExec == (AbstractExecutive)null)
-        return (core.GeomOperationTypes)0;
+      if (this.AbsExec == null)
+        return 0;
       // Diagnostics are recorded only for SubD and mesh executives.
       bool flag = this.AbsExec is SubDExecutive || this.AbsExec is MeshExecutive;
       SketchCommandDiagnostics.IOperation op = flag ? SketchCommandDiagnostics.Begin(this, "Send", CommandStack.StackChangeType.Update) : null;

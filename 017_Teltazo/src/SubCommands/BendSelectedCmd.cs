@@ -239,7 +239,7 @@ namespace Teltazo.SubCommands
                 foreach (IwPolyVertex v in selectedVertices)
                 {
                     faces.Clear();
-                    IwVector3d delta = ((IwSpaceDeformer)BendDeform).DeformPoint(v.Point) - v.Point;
+                    IwVector3d delta = BendDeform.DeformPoint(v.Point) - v.Point;
                     // Moves are keyed by each vertex's first edge, so a vertex without edges
                     // cannot be moved here.
                     vertMovements.Add(v.FirstPolyEdge, delta);

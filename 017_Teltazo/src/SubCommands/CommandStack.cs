@@ -160,12 +160,12 @@ public class CommandStack : GraphNode {
     }
   }
 
-  public CommandStack(AbstractExecutive executive) : base((GraphNode)null) {
+  public CommandStack(AbstractExecutive executive) : base(null) {
     Executive = executive;
     Commands = new LinkedList<AbstractSubObjectCommand>();
   }
 
-  public CommandStack(AbstractExecutive executive, LinkedList<AbstractSubObjectCommand> commands) : base((GraphNode)null) {
+  public CommandStack(AbstractExecutive executive, LinkedList<AbstractSubObjectCommand> commands) : base(null) {
     Executive = executive;
     Commands = commands;
   }

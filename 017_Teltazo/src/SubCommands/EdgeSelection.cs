@@ -71,7 +71,7 @@ namespace Teltazo.SubCommands
         /// </summary>
         public void Add(IwEdge polyEdgeToAdd)
         {
-            base.Add((IIdentifiable) polyEdgeToAdd);
+            base.Add(polyEdgeToAdd);
         }
 
         /// <summary>

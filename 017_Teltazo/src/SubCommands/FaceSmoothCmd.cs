@@ -144,7 +144,7 @@ namespace Teltazo.SubCommands
                 }
                 else
                 {
-                    m_smooth = new IwSmoothFacesPMO((IwReferenceGeometryContainer)null);
+                    m_smooth = new IwSmoothFacesPMO(null);
                 }
             }
             m_smooth.facesToSmooth = facesToSmooth;

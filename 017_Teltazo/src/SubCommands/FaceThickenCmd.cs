@@ -204,7 +204,7 @@ namespace Teltazo.SubCommands
                 {
                     rMin += kvp.Value.Length();
                 }
-                rMin /= (double)movesByEdge.Count;
+                rMin /= movesByEdge.Count;
                 InitialThickenDistance = rMin;
             }
             else

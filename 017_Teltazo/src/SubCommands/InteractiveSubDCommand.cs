@@ -67,7 +67,7 @@ namespace Teltazo.SubCommands
       // prevent infinite recursion
       if ( this.DisableCommandUpdateMethod == false )
       {
-        if (this.SubDExec != (SubDExecutive)null)
+        if (this.SubDExec != null)
         {
           // A change logger is ensured before updating so the changes from the update are
           // recorded.
@@ -80,16 +80,16 @@ namespace Teltazo.SubCommands
         if (this.CanUpdateInPlace() == true)
         {
           GeomOperationTypes types = this.UpdateInPlace();
-          if (this.SubDExec != (SubDExecutive)null)
+          if (this.SubDExec != null)
             this.SubDExec.OnMeshModified(types);
-          else if (this.BrepExec != (BrepExecutive)null)
+          else if (this.BrepExec != null)
             this.BrepExec.OnMeshModified(GeomOperationTypes.Topology |GeomOperationTypes.ControlAndSubD | GeomOperationTypes.SelectionChange |GeomOperationTypes.ControlAndSubD);
-          else if (this.MeshExec != (MeshExecutive)null)
+          else if (this.MeshExec != null)
             this.MeshExec.OnMeshModified(GeomOperationTypes.Topology |GeomOperationTypes.ControlAndSubD | GeomOperationTypes.SelectionChange |GeomOperationTypes.ControlAndSubD);
         }
         else
         {
-          if (this.SubDExec != (SubDExecutive)null)
+          if (this.SubDExec != null)
           {
             // SubD replays use Update so that the stack position is left unchanged; other
             // executives step back and then forward.
@@ -98,14 +98,14 @@ namespace Teltazo.SubCommands
 
             this.SubDExec.OnMeshModified(GeomOperationTypes.All);
           }
-          else if (this.MeshExec != (MeshExecutive)null)
+          else if (this.MeshExec != null)
           {
             this.MeshExec.Undo(CommandStack.StackChangeType.MoveBack);
             this.MeshExec.Redo(CommandStack.StackChangeType.MoveForward);
 
             this.MeshExec.OnMeshModified(GeomOperationTypes.Topology| GeomOperationTypes.ControlAndSubD | GeomOperationTypes.SelectionChange |GeomOperationTypes.ControlAndSubD);
           }
-          else if (this.AbsExec != (AbstractExecutive)null)
+          else if (this.AbsExec != null)
           {
             this.AbsExec.Undo(CommandStack.StackChangeType.MoveBack);
             this.AbsExec.Redo(CommandStack.StackChangeType.MoveForward);

@@ -429,7 +429,7 @@ public abstract partial class IwPolyModelingOperation : IwUndoableOperation
         destination.GetPolyVertices(polyVertexArray);
         foreach (var poly in polyVertexArray)
             if (cornerIds.Contains(poly.UniqueId))
-                ((IwListNode)poly).IsSubDCorner = true;
+                poly.IsSubDCorner = true;
     }
 
     public virtual IwModelerErrorCodes UndoVertexMovement(IwPolyBrep polyBrep)

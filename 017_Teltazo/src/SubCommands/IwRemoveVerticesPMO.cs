@@ -84,7 +84,7 @@ namespace Teltazo.SubCommands
                {
                   // A single manifold edge from this vertex is removed as an edge between coplanar
                   // faces; a lamina edge here is left as is.
-                  polyBrep.RemoveEdgeBetweenCoplanarFaces(edge, true, (IwTArray<IwPolyEdge>)null);
+                  polyBrep.RemoveEdgeBetweenCoplanarFaces(edge, true, null);
                }
             }
             else if (startingEdges.Size == 0)

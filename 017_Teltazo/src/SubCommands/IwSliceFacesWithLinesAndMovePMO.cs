@@ -124,7 +124,7 @@ namespace Teltazo.SubCommands
 
          // Make sure edges get cleared out otherwise a memory leak will happen.
          if (NewEdges != null)
-            ((IwAObject)NewEdges).Dispose();
+                NewEdges.Dispose();
          NewEdges = new IwTArray<IwPolyEdge>();
 
          // Keep track of all the vertices that are created when slicing. When this operation finishes

@@ -43,7 +43,7 @@ namespace Teltazo.SubCommands
         {
             // An id that resolves to nothing counts as not hidden, so stale ids are never reported
             // as hidden.
-            Polygon.IwPolyVertex polyVertex = PolyBrep.IDMappersGetPolyVertex(id) as Polygon.IwPolyVertex;
+            Polygon.IwPolyVertex polyVertex = PolyBrep.IDMappersGetPolyVertex(id);
 
             if (polyVertex == null || polyVertex.IsVisible)
             {

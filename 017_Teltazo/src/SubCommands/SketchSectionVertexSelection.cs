@@ -59,7 +59,7 @@ namespace Teltazo.SubCommands
             IwTArray<IIdentifiable> objarray = new IwTArray<IIdentifiable>();
             foreach (int id in Selection)
             {
-                IIdentifiable tempobj = Sketch.SectionPoly.IDMappersGetPolyVertex(id) as IIdentifiable;
+                IIdentifiable tempobj = Sketch.SectionPoly.IDMappersGetPolyVertex(id);
                 if (tempobj != null)
                 {
                     objarray.Add(tempobj);
@@ -78,7 +78,7 @@ namespace Teltazo.SubCommands
 
         protected override IIdentifiable GetObjectFromID(int id)
         {
-            return Sketch.SectionPoly.IDMappersGetPolyVertex(id) as IIdentifiable;
+            return Sketch.SectionPoly.IDMappersGetPolyVertex(id);
         }
 
         public IwTArray<IwPolyVertex> GetSelectedVertices()

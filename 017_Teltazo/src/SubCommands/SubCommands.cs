@@ -1008,7 +1008,7 @@ namespace Teltazo.SubCommands
             }
             else
             {
-                m_smoothCMD = new IwSmoothFacesPMO(faceGroups, (IwReferenceGeometryContainer)null);
+                m_smoothCMD = new IwSmoothFacesPMO(faceGroups, null);
             }
 
             m_smoothCMD.ExecuteCommand(this.SubDExec.ControlMesh);

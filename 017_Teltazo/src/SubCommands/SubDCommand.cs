@@ -41,7 +41,7 @@ namespace Teltazo.SubCommands {
       // Loggers are created on the control mesh before execution and deleted after it only if the
       // same mesh object is still in place.
       IwPolyBrep polyBrep = null;
-      if (this.SubDExec != (SubDExecutive)null)
+      if (this.SubDExec != null)
       {
         polyBrep = this.SubDExec.ControlMesh;
 
@@ -92,13 +92,13 @@ namespace Teltazo.SubCommands {
       catch (IwException exc)
       {
         // When execution throws, the loggers created above are removed.
-        if (polyBrep != null && (object)this.SubDExec.ControlMesh == (object)polyBrep)
+        if (polyBrep != null && SubDExec.ControlMesh == polyBrep)
           polyBrep.DeleteLoggers();
         return 0;
       }
 
       //Store selection as command with handle on this command
-      if (this.AbsExec.IsTemporarySketch == false && this.SubDExec != (SubDExecutive)null && selectedObjects != null && selectedObjects.Size>0)
+      if (this.AbsExec.IsTemporarySketch == false && this.SubDExec != null && selectedObjects != null && selectedObjects.Size>0)
       {
         // The selection is rebuilt from the IDs taken straight after execution, and the transform
         // is copied from the result; this relies on NewSelection being non-null whenever IDs were
@@ -112,7 +112,7 @@ namespace Teltazo.SubCommands {
 
       retValue = result.OperationTypes;
 
-      if (this.SubDExec != (SubDExecutive)null && this.SubDExec.ControlMesh != null)
+      if (this.SubDExec != null && this.SubDExec.ControlMesh != null)
       {
         // If unique IDs are broken they are regenerated, and the result widens to All plus
         // NewSelection so that every view refreshes.
@@ -129,7 +129,7 @@ namespace Teltazo.SubCommands {
         {
           // If the command swapped in a different control mesh, the old mesh keeps its loggers and
           // the new one is left alone.
-          if ((object)this.SubDExec.ControlMesh != (object)polyBrep)
+          if (SubDExec.ControlMesh != polyBrep)
             return retValue;
           polyBrep.DeleteLoggers();
         }

@@ -994,7 +994,7 @@ namespace Teltazo.SubCommands
             IwSSExec.UpdateTweakTableFromStartLevel(
               pushRange, 0, brepWorkLevel, brepWorkLevel, false, 15,
               subdIwPolyBrep, type, null, null,
-              constraints, preciseConvergedPts, parents, this.ReferenceGeometry, meshOpenEdges) as IwSubdivisionTweaker;
+              constraints, preciseConvergedPts, parents, this.ReferenceGeometry, meshOpenEdges);
           constraints?.Dispose();
           this.BrepConstraintTweaker = tweakTable;
         }
@@ -1147,7 +1147,7 @@ namespace Teltazo.SubCommands
         }
         // The vertex moves halfway between its current point and the average of its neighbouring
         // edge ends. For example, a vertex at (0,0,0) whose ends average (2,0,0) moves to (1,0,0).
-        IwVector3d averagedPoint = centerOfEdgeEnds / (double)edgesArround.Size;
+        IwVector3d averagedPoint = centerOfEdgeEnds / edgesArround.Size;
         IwVector3d averageWithExistingLocation = (vertFound.Point + averagedPoint) / 2.0;
         uglyVertMapToFix.Add(vertFound, averageWithExistingLocation);
       }
@@ -1348,7 +1348,7 @@ namespace Teltazo.SubCommands
       // Chunk size is the move count divided by the processor count, with a floor of 1. For
       // example, 10 moves on 4 processors gives chunks of 2 (five ranges), and 3 moves on 8
       // processors gives chunks of 1 rather than 0.
-      var partitioner = Partitioner.Create(0, ringNum, (int)(Math.Max(1, ringNum / processorCount)));
+      var partitioner = Partitioner.Create(0, ringNum, Math.Max(1, ringNum / processorCount));
 
       // Snapped positions are collected here and applied only after the parallel loop. That way
       // every worker projects from the unmoved cage and never sees a neighbour's half-applied

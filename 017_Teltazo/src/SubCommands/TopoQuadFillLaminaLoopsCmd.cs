@@ -45,7 +45,7 @@ namespace Teltazo.SubCommands
         [DialogDefaultable]
         public int NumberRings
         {
-            get { return ((int)GetValue<int>("NumberRings")); }
+            get { return GetValue<int>("NumberRings"); }
             set { SetValue("NumberRings", value, true); }
         }
 

@@ -65,7 +65,7 @@ namespace Teltazo.SubCommands
 
 			SymmetryDescription sd = SubDExec.GetSymmetryDescription();
 
-			IwSubdivisionTweaker.ExplodeSymmetry(poly, sd, (HashSet<int>)null, SubDExec.LevelOfDetailTweaker);
+			IwSubdivisionTweaker.ExplodeSymmetry(poly, sd, null, SubDExec.LevelOfDetailTweaker);
 			// The explode creates new topology, and those new elements need IDs before any later
 			// command can map to them.
 			poly.IDMappersAssignIDsToNewTopology();

@@ -251,7 +251,7 @@ namespace Teltazo.SubCommands
         {
             IwBSplineCurve newCurve = new IwBSplineCurve();
             int divisions = 100;
-            double delta = 1.0 / (double)divisions;
+            double delta = 1.0 / divisions;
             double position = 0.0;
             IwTArray<IwVector3d> points = new IwTArray<IwVector3d>();
 

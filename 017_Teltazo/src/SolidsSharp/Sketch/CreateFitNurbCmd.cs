@@ -115,8 +115,8 @@ namespace Teltazo.SolidsSharp.Sketch
         else
         {
           IwBSplineCurve.CreateApproximatingCurve(NumberVertices, IwCurveParameterizationType.ChordLength, 3,
-                                                      DegreeOfCurve, tempPoints, (IwTArray<double>)null,
-                                                      (IwTArray<IwVector3d>)null, (IwTArray<IwVector3d>)null,
+                                                      DegreeOfCurve, tempPoints, null,
+                                                      null, null,
                                                       out nurbSpline, false);
         }
         if (nurbSpline == null)

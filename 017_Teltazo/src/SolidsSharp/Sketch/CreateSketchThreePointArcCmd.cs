@@ -193,7 +193,7 @@ namespace Teltazo.SolidsSharp.Sketch
             if (arc.Orientation == IwOrientationType.OppositeOrientation)
             {
                 arc.Orientation = IwOrientationType.SameOrientation;
-                var arcVertices = ((IwSketchSubObject)arc).Vertices;
+                var arcVertices = arc.Vertices;
                 for (var idx = 0; idx < arcVertices.Size; ++idx)
                     arc.UnlinkObjects(arcVertices[idx], IwObjectRelationType.Equal);
                 arc.AddSketchVertex(end);

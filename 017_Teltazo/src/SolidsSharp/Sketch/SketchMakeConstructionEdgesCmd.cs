@@ -105,7 +105,7 @@ namespace Teltazo.SolidsSharp.Sketch
          }
 
          // A null ID list is passed, so no ID-based selection is created.
-         return FinishExecuteInternal((IwTArray<int>)null, TopologyType.Edge);
+         return FinishExecuteInternal(null, TopologyType.Edge);
       }
    }
 }

@@ -108,7 +108,7 @@ namespace Teltazo.SolidsSharp.Sketch
          }
 
          // A null ID list is passed, so no new selection is built from IDs.
-         return FinishExecuteInternal((IwTArray<int>)null, TopologyType.Edge);
+         return FinishExecuteInternal(null, TopologyType.Edge);
       }
    }
 }
