@@ -97,8 +97,8 @@ namespace Teltazo.OpenGL
             {
                 X = 0.0f,
                 Y = 0.0f,
-                Width = (float)Graphics.Vulkan._swapchainExtent.Width,
-                Height = (float)Graphics.Vulkan._swapchainExtent.Height,
+                Width = Graphics.Vulkan._swapchainExtent.Width,
+                Height = Graphics.Vulkan._swapchainExtent.Height,
                 MinDepth = 0.0f,
                 MaxDepth = 1.0f
             };

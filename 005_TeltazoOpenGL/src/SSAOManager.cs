@@ -625,7 +625,7 @@ namespace Teltazo.OpenGL
             bool needsUnmap = false;
             try
             {
-                if (allocation.IsMapped) mapped = (void*)allocation.MappedPointer;
+                if (allocation.IsMapped) mapped = allocation.MappedPointer;
                 else
                 {
                     var result = _vk!.MapMemory(_device, allocation.Memory, allocation.Offset, _diagnosticReadbackSize, 0, &mapped);
@@ -1002,7 +1002,7 @@ namespace Teltazo.OpenGL
                 // One buffer per stage, each width * height * bytes-per-pixel. For example, 1920 *
                 // 1080 * 2 = 4,147,200 bytes. The checked multiply throws on overflow and lands in
                 // the catch below.
-                _diagnosticReadbackSize = checked((ulong)_extent.Width * (ulong)_extent.Height * _ssaoBytesPerPixel);
+                _diagnosticReadbackSize = checked(_extent.Width * (ulong)_extent.Height * _ssaoBytesPerPixel);
                 Graphics.Vulkan.CreateBuffer(_diagnosticReadbackSize, BufferUsageFlags.TransferDstBit,
                     MemoryPropertyFlags.HostVisibleBit | MemoryPropertyFlags.HostCoherentBit,
                     out _diagnosticRawReadbackBuffer, out _diagnosticRawReadbackAllocation);
@@ -1112,7 +1112,7 @@ namespace Teltazo.OpenGL
             // Persistently mapped allocations are written in place; otherwise the memory is mapped
             // only for the copy.
             if (stagingAllocation.IsMapped)
-                destPtr = (void*)stagingAllocation.MappedPointer;
+                destPtr = stagingAllocation.MappedPointer;
             else
                 _vk!.MapMemory(_device, stagingAllocation.Memory, stagingAllocation.Offset, bufferSize, 0, &destPtr);
 
@@ -1382,7 +1382,7 @@ namespace Teltazo.OpenGL
             // Map uniform buffer
             void* mappedMemory;
             if (Resources.SSAOKernelAllocation.IsMapped)
-                mappedMemory = (void*)Resources.SSAOKernelAllocation.MappedPointer;
+                mappedMemory = Resources.SSAOKernelAllocation.MappedPointer;
             else
                 _vk.MapMemory(_device, Resources.SSAOKernelAllocation.Memory, Resources.SSAOKernelAllocation.Offset, ulong.MaxValue, 0, &mappedMemory);
 
@@ -1801,7 +1801,7 @@ namespace Teltazo.OpenGL
                                        ColorComponentFlags.BBit | ColorComponentFlags.ABit,
                                        out _applyPipeline, out _applyPipelineLayout, true,
                                        BlendFactor.Zero, BlendFactor.SrcColor, BlendOp.Add,
-                                       BlendFactor.Zero, BlendFactor.One, BlendOp.Add, pushConstantSize: (uint)sizeof(float),
+                                       BlendFactor.Zero, BlendFactor.One, BlendOp.Add, pushConstantSize: sizeof(float),
                                        pushConstantStages: ShaderStageFlags.FragmentBit);
             }
             finally

@@ -287,7 +287,7 @@ public partial class ShaderIBMesh : IDisposable
                   (IndicesModified ? 1UL : 0UL) +
                   (VBMesh is null
                       ? 0UL
-                      : ((ulong)VBMesh.RtVertexUploadRevision +
+                      : (VBMesh.RtVertexUploadRevision +
                          (VBMesh.VerticesHaveChanged ? 1UL : 0UL)) * 65537UL));
     /// <summary>
     /// -1 means nothing has been uploaded, so any index count, including 0, counts as a change.
@@ -571,12 +571,12 @@ public partial class ShaderIBMesh : IDisposable
                 ? descriptor?.IsBindlessValid ?? false
                 : descriptor?.IsValid ?? false;
 
-            uint textureMask = descriptorValid ? (uint)descriptor!.AvailableTextureMask : 0u;
+            uint textureMask = descriptorValid ? descriptor!.AvailableTextureMask : 0u;
             uint[]? bindlessIndices = bindless && descriptorValid ? descriptor!.BindlessTextureIndices : null;
-            ulong bindingIdentity = bindless && descriptorValid ? (ulong)descriptor!.BindlessBindingIdentity : 0UL;
+            ulong bindingIdentity = bindless && descriptorValid ? descriptor!.BindlessBindingIdentity : 0UL;
 
             subset.MaterialBufferReference = usesMaterialBuffer
-                ? (uint)VulkanMaterialsBuffer.GetOrCreateMaterialReference(definition, textureMask, bindlessIndices, bindingIdentity)
+                ? VulkanMaterialsBuffer.GetOrCreateMaterialReference(definition, textureMask, bindlessIndices, bindingIdentity)
                 : 0u;
         }
     }

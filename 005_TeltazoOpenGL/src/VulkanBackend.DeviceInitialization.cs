@@ -630,7 +630,7 @@ namespace Teltazo.OpenGL
                 deviceVulkan12Features.DescriptorBindingUpdateUnusedWhilePending &&
                 deviceVulkan12Features.DescriptorBindingPartiallyBound &&
                 maximumMaterialTextures > 1;
-            _maxBindlessMaterialTextures = (uint)(_bindlessMaterialTexturesSupported ? maximumMaterialTextures : 1);
+            _maxBindlessMaterialTextures = _bindlessMaterialTexturesSupported ? maximumMaterialTextures : 1;
 
             // The features enabled here mirror what was found supported, so the enabled set never
             // goes beyond the device.

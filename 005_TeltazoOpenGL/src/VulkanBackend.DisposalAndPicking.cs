@@ -74,7 +74,7 @@ namespace Teltazo.OpenGL
                 // memory mapped here is unmapped again; the coherent flag means no explicit flush
                 // is needed.
                 if (stagingAllocation.IsMapped)
-                    mapped = (void*)stagingAllocation.MappedPointer;
+                    mapped = stagingAllocation.MappedPointer;
                 else
                     _vk.MapMemory(_device, stagingAllocation.Memory, stagingAllocation.Offset, imageSize, MemoryMapFlags.None, &mapped);
 

@@ -746,7 +746,7 @@ namespace Teltazo.OpenGL
                 // and shadow bindings, and kept for reuse.
                 CreateHostVisibleBuffer(16, BufferUsageFlags.StorageBufferBit, out Buffer buffer, out VulkanMemoryAllocation allocation);
                 _neutralViewportAo = new BufferInfo { Buffer = buffer, Allocation = allocation };
-                new Span<byte>((void*)allocation.MappedPointer, 16).Clear();
+                new Span<byte>(allocation.MappedPointer, 16).Clear();
             }
             return new(_neutralViewportAo, 16);
         }
@@ -777,7 +777,7 @@ namespace Teltazo.OpenGL
                 // The shadow control block is 32 bytes: two Vector4 values, zeroed on creation.
                 CreateHostVisibleBuffer(32, BufferUsageFlags.UniformBufferBit, out Buffer buffer, out VulkanMemoryAllocation allocation);
                 _viewportShadowControls = new BufferInfo { Buffer = buffer, Allocation = allocation };
-                new Span<byte>((void*)allocation.MappedPointer, 32).Clear();
+                new Span<byte>(allocation.MappedPointer, 32).Clear();
             }
             return _viewportShadowControls;
         }

@@ -118,7 +118,7 @@ namespace Teltazo.OpenGL
             // Persistently mapped allocations are read in place. Memory is mapped here only when
             // it is not already mapped, and only that memory is unmapped afterwards.
             if (faceIdStagingAlloc.IsMapped)
-                faceIdPtr = (void*)faceIdStagingAlloc.MappedPointer;
+                faceIdPtr = faceIdStagingAlloc.MappedPointer;
             else
             {
                 ThrowOnError(_vk.MapMemory(_device, faceIdStagingAlloc.Memory, faceIdStagingAlloc.Offset, byteCount, 0, &faceIdPtr));
@@ -126,7 +126,7 @@ namespace Teltazo.OpenGL
             }
 
             if (oidStagingAlloc.IsMapped)
-                oidPtr = (void*)oidStagingAlloc.MappedPointer;
+                oidPtr = oidStagingAlloc.MappedPointer;
             else
             {
                 ThrowOnError(_vk.MapMemory(_device, oidStagingAlloc.Memory, oidStagingAlloc.Offset, byteCount, 0, &oidPtr));
@@ -269,7 +269,7 @@ namespace Teltazo.OpenGL
             bool unmapFaceId = false, unmapOid = false;
 
             if (faceIdStagingAlloc.IsMapped)
-                faceIdPtr = (void*)faceIdStagingAlloc.MappedPointer;
+                faceIdPtr = faceIdStagingAlloc.MappedPointer;
             else
             {
                 ThrowOnError(_vk.MapMemory(_device, faceIdStagingAlloc.Memory, faceIdStagingAlloc.Offset, byteCount, 0, &faceIdPtr));
@@ -277,7 +277,7 @@ namespace Teltazo.OpenGL
             }
 
             if (oidStagingAlloc.IsMapped)
-                oidPtr = (void*)oidStagingAlloc.MappedPointer;
+                oidPtr = oidStagingAlloc.MappedPointer;
             else
             {
                 ThrowOnError(_vk.MapMemory(_device, oidStagingAlloc.Memory, oidStagingAlloc.Offset, byteCount, 0, &oidPtr));
@@ -497,7 +497,7 @@ namespace Teltazo.OpenGL
 
                 // For a persistently mapped allocation this pointer is used directly. Otherwise it
                 // is overwritten by MapMemory.
-                void* mapped = (void*)stagingAllocation.MappedPointer;
+                void* mapped = stagingAllocation.MappedPointer;
                 bool mappedHere = !stagingAllocation.IsMapped;
                 if (mappedHere)
                 {
@@ -570,7 +570,7 @@ namespace Teltazo.OpenGL
             if (required != 0 && storage == null) throw new ArgumentNullException(nameof(storage));
 
             // The index is a long, so pixel*4+channel cannot overflow int on large images.
-            for (long pixel = 0; pixel < (long)data.Length; pixel++)
+            for (long pixel = 0; pixel < data.Length; pixel++)
             {
                 var value = data[pixel];
                 for (long channel = 0; channel < 4; channel++)

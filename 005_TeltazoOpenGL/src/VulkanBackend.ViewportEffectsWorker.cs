@@ -387,7 +387,7 @@ public partial class VulkanBackend
 		}
 		finally
 		{
-			((IDisposable)cache).Dispose();
+            cache.Dispose();
 		}
 	}
 

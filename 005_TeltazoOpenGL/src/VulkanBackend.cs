@@ -616,7 +616,7 @@ namespace Teltazo.OpenGL
                 {
                     System.Buffer.MemoryCopy(
                         source,
-                        (void*)allocation.MappedPointer,
+                        allocation.MappedPointer,
                         byteCount,
                         byteCount);
                 }
@@ -693,7 +693,7 @@ namespace Teltazo.OpenGL
             // Copies exactly size bytes from the array starting at element offset; size must not
             // exceed the byte length that remains after the offset.
             fixed (T* pData = data)
-                System.Buffer.MemoryCopy(pData + offset, (void*)stagingAllocation.MappedPointer, (long)size, (long)size);
+                System.Buffer.MemoryCopy(pData + offset, stagingAllocation.MappedPointer, (long)size, (long)size);
 
             // The copy blocks until the GPU finishes, so the staging buffer can be destroyed and
             // its allocation freed right after.

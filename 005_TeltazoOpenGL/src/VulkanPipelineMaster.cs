@@ -420,7 +420,7 @@ public static partial class VulkanPipelineMaster
         // Slot 28 is also written by SetPushDiffuseTextureEnabled, SetPushPbrMaterialFlags and
         // SetPushMaterialReference, so whichever setter runs last wins. The value is stored as a
         // float, which stays exact only up to 2^24.
-        _pushModelColorsID[28] = (float)uniqueID;
+        _pushModelColorsID[28] = uniqueID;
         _hasPushConstants = true;
     }
 
@@ -428,7 +428,7 @@ public static partial class VulkanPipelineMaster
     {
         // Slot 18 is also the radius/width slot from SetPushPixelSize, so the later of the two
         // calls decides its value.
-        _pushModelColorsID[18] = (float)objectID;
+        _pushModelColorsID[18] = objectID;
         _hasPushConstants = true;
     }
 

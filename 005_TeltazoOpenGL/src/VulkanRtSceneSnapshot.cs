@@ -85,7 +85,7 @@ internal sealed class VulkanRtSceneSnapshot
                 bool bindless = textures?.IsBindlessValid == true;
                 material = VulkanMaterialsBuffer.CreateRecord(
                     fallbackDefinition,
-                    availableTextureMask: (uint)(bindless ? textures!.AvailableTextureMask : 0),
+                    availableTextureMask: bindless ? textures!.AvailableTextureMask : 0,
                     textureIndices: bindless
                         ? textures!.BindlessTextureIndices
                         : null);
@@ -443,7 +443,7 @@ internal sealed class VulkanRtSceneSnapshot
 
             // CPU geometry membership and Vulkan revisions.
             AddSource(ref hash, ref secondary, unchecked((uint)RuntimeHelpers.GetHashCode(mesh)));
-            AddSource(ref hash, ref secondary, (ulong)(mesh.VulkanVBO?.Buffer.Handle ?? 0));
+            AddSource(ref hash, ref secondary, mesh.VulkanVBO?.Buffer.Handle ?? 0);
             AddSource(ref hash, ref secondary, mesh.RtVertexUploadRevision);
             AddSource(ref hash, ref secondary, unchecked((uint)mesh.Vertices.Size));
             AddSource(ref hash, ref secondary, unchecked((uint)(mesh.Normals?.Size ?? 0)));
@@ -459,7 +459,7 @@ internal sealed class VulkanRtSceneSnapshot
             }
 
             // Index geometry and triangle material-flag revisions.
-            AddSource(ref hash, ref secondary, (ulong)(drawable.VulkanIBO?.Buffer.Handle ?? 0));
+            AddSource(ref hash, ref secondary, drawable.VulkanIBO?.Buffer.Handle ?? 0);
             AddSource(ref hash, ref secondary, drawable.RtIndexUploadRevision);
             AddSource(ref hash, ref secondary, unchecked((uint)drawable.UploadedIndexCount));
             AddSource(ref hash, ref secondary, unchecked((uint)drawable.Indices.Size));
@@ -678,9 +678,9 @@ internal sealed class VulkanRtSceneSnapshot
             bool textureDescriptorValid = textures?.IsBindlessValid == true;
             material = VulkanMaterialsBuffer.CreateRecord(
                     materialDefinition,
-                    availableTextureMask: (uint)(textureDescriptorValid
+                    availableTextureMask: textureDescriptorValid
                         ? textures!.AvailableTextureMask
-                        : 0),
+                        : 0,
                     textureIndices: textureDescriptorValid
                         ? textures!.BindlessTextureIndices
                         : null);

@@ -177,7 +177,7 @@ internal sealed partial class VulkanViewportEffectsGpu : IDisposable {
             // a triangle hit group with closest-hit 4 and any-hit 5. Group 5 has only any-hit 6.
             // The SBT and the hit region of two records rely on this order.
             for(uint i=0;i<6;i++)groups[i]=new(){SType=StructureType.RayTracingShaderGroupCreateInfoKhr,Type=i<4?RayTracingShaderGroupTypeKHR.GeneralKhr:RayTracingShaderGroupTypeKHR.TrianglesHitGroupKhr,
-                GeneralShader=i<4?(uint)i:uint.MaxValue,ClosestHitShader=i==4?4u:uint.MaxValue,AnyHitShader=i==4?5u:i==5?6u:uint.MaxValue,IntersectionShader=uint.MaxValue};
+                GeneralShader=i<4? i : uint.MaxValue,ClosestHitShader=i==4?4u:uint.MaxValue,AnyHitShader=i==4?5u:i==5?6u:uint.MaxValue,IntersectionShader=uint.MaxValue};
             PushConstantRange range=new(){StageFlags=RayStages,Size=16}; fixed(DescriptorSetLayout* layouts=_layouts)
             { PipelineLayoutCreateInfo info=new(){SType=StructureType.PipelineLayoutCreateInfo,SetLayoutCount=3,PSetLayouts=layouts,PushConstantRangeCount=1,PPushConstantRanges=&range}; _backend.CheckDeviceResult(_backend._vk.CreatePipelineLayout(_backend._device,info,null,out _pipelineLayout),"create viewport RT pipeline layout"); }
             var pipeline=new RayTracingPipelineCreateInfoKHR{SType=StructureType.RayTracingPipelineCreateInfoKhr,StageCount=(uint)modules.Length,PStages=stageInfos,GroupCount=6,PGroups=groups,MaxPipelineRayRecursionDepth=1,Layout=_pipelineLayout};

@@ -160,7 +160,7 @@ namespace Teltazo.OpenGL
                             // SetPush calls, so they must run before this point.
                             _vk.CmdPushConstants(commandBuffer, VulkanPipelineMaster.RequireSharedPipelineLayout(), ShaderStageFlags.VertexBit | ShaderStageFlags.FragmentBit, 0, 128, pushData);
                         }
-                        int indexCount = (int)endIndex - mesh_subset.StartIndex;
+                        int indexCount = endIndex - mesh_subset.StartIndex;
                         _vk.CmdDrawIndexed(commandBuffer, (uint)indexCount, 1, (uint)mesh_subset.StartIndex, 0, 0);
                         VulkanOverlayDiagnostics.Issued(Name, layer, false, drawable, mesh_subset, (uint)indexCount, 1, (uint)mesh_subset.StartIndex, 0, boundPipeline.Handle);
                     }
