@@ -385,7 +385,7 @@ public sealed class McpModelService
 
     private static void EnsureLast(AbstractPrimitiveCmd command)
     {
-        var last = ((AbstractTopLevelCommand)command).OwningPart!.Children!.OfType<AbstractTopLevelCommand>()
+        var last = command.OwningPart!.Children!.OfType<AbstractTopLevelCommand>()
             .Where(c => c is not RollbackCommand).ToArray().LastOrDefault();
         // Only the last non-rollback top-level command may change, and only when it has no
         // post-creation operation, so no later feature depends on the geometry being altered.

@@ -335,7 +335,7 @@ namespace Teltazo.AIBridge
                 if (key.Length == 0)
                     continue;
                 var val = m.Groups["val"].Value;
-                parameters[key] = char.IsDigit(val[val.Length - 1]) ? ParseNumber(val) : (object)val;
+                parameters[key] = char.IsDigit(val[val.Length - 1]) ? ParseNumber(val) : val;
             }
 
             foreach (Match m in WordValueRegex.Matches(text))
