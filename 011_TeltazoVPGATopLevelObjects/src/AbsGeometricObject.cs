@@ -1021,7 +1021,7 @@ namespace Teltazo.VPGATopLevelObjects
                 // Each definition is wrapped in a new material instantiated from the built-in
                 // template. The material is registered in the context container and then
                 // referenced by a new instance on this object.
-                IwMaterial mat = Global.OpenContext.MaterialTemlateContainer[BuiltinMaterialType.ViewDependent].Instantiate() as IwMaterial;
+                IwMaterial mat = Global.OpenContext.MaterialTemlateContainer[BuiltinMaterialType.ViewDependent].Instantiate();
                 mat.MaterialDef = glMat;
                 Global.OpenContext.MaterialContainer.AddChild(mat);
                 MaterialInstances.AddChild(new IwMaterialInstance(MaterialInstances, mat));
@@ -3061,7 +3061,7 @@ namespace Teltazo.VPGATopLevelObjects
                 bool childPicked = false;
                 foreach (var child in GetChildren())
                 {
-                    if (child is AbsGeometricObject && (child as AbsGeometricObject).Pick(screenX, screenY, (AbsGeometricObject)null))
+                    if (child is AbsGeometricObject && (child as AbsGeometricObject).Pick(screenX, screenY, null))
                     {
                         childPicked = true;
                     }

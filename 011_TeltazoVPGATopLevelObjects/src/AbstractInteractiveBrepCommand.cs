@@ -79,7 +79,7 @@ namespace Teltazo.VPGATopLevelObjects
 										{
 												// The rollback command is removed before being
 												// reinserted, so the part only ever holds it once.
-												var tmpRollbackCommand = (RollbackCommand) OwningPart.EnsureRollbackForEditing();
+												var tmpRollbackCommand = OwningPart.EnsureRollbackForEditing();
 												OwningPart.RemoveChild(tmpRollbackCommand);
 												OwningPart.InsertChildAfter(tmpRollbackCommand, this);
 
@@ -92,7 +92,7 @@ namespace Teltazo.VPGATopLevelObjects
 										Global.DynamicModeActive = true;
 										if (OwningPart != null)
 										{
-												var tmpRollbackCommand = (RollbackCommand)OwningPart.EnsureRollbackForEditing();
+												var tmpRollbackCommand = OwningPart.EnsureRollbackForEditing();
 												OwningPart.RemoveChild(tmpRollbackCommand);
 												OwningPart.InsertChildBefore(tmpRollbackCommand, this);
 

@@ -227,7 +227,7 @@ namespace Teltazo.VPGATopLevelObjects
 				visCurves.ReSet();
 				foreach (Tuple<IwSketchPrimitive, IwSelectionTag> item in curveCopies2)
 				{
-					var newCopies = ((IwSketchSubObject)item.Item1).GetCopiesOfCurves();
+					var newCopies = item.Item1.GetCopiesOfCurves();
 					if (newCopies is not null)
 						visCurves.Append(newCopies);
 				}
@@ -243,7 +243,7 @@ namespace Teltazo.VPGATopLevelObjects
 				// and the rest are united one by one in 2D.
 				foreach (var (item, _) in faceCopies2)
 				{
-					var curves2 = ((IwSketchSubObject)item).GetCopiesOfCurves();
+					var curves2 = item.GetCopiesOfCurves();
 					var brep2 = new IwBrep();
 					brep2.SetTolerance(tolerance, false);
 					var faces = new IwTArray<IwFace>();
@@ -535,7 +535,7 @@ namespace Teltazo.VPGATopLevelObjects
             VPGABrepObject? fallback)
         {
             var occurrence = FindPreviousBrepOperandInPart(OwningPart)?.GeometryObject
-                ?? (AbsGeometricObject?)fallback;
+                ?? fallback;
 
             CopyBrepOperandAttributesTo(occurrence, destination);
         }
@@ -569,7 +569,7 @@ namespace Teltazo.VPGATopLevelObjects
             if (target is not null)
             {
                 var preservedApperance = FindPreviousBrepOperandInPart(OwningPart)?.GeometryObject
-                    ?? (AbsGeometricObject)target;
+                    ?? target;
 
                 destination.CopyBooleanAppearanceFrom(preservedApperance);
                 destination.SetBrepPreservingMaterials(brep);

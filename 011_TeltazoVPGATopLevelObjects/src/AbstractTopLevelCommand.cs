@@ -1278,11 +1278,11 @@ namespace Teltazo.VPGATopLevelObjects
 			// The working lists are disposed and replaced by the copies taken in StartEditing; a
 			// list that was null before editing becomes null again.
 			if (ExternalSelection != null)
-				((IwAObject)this.ExternalSelection).Dispose();
+                ExternalSelection.Dispose();
 			if (ExternalSelection2 != null)
-				((IwAObject)this.ExternalSelection2).Dispose();
+                ExternalSelection2.Dispose();
 			if (ExternalSelection3 != null)
-				((IwAObject)this.ExternalSelection3).Dispose();
+                ExternalSelection3.Dispose();
 
 			ExternalSelection = ExternalSelectionSaved;
 			ExternalSelection2 = ExternalSelection2Saved;

@@ -94,9 +94,9 @@ public abstract class AbstractTopLevelCommandMode : AbstractTopAndBottomLevelCom
             // Parameters are snapshotted only when editing an existing command; EndMode uses this
             // snapshot to undo a cancel, and a null snapshot means dispose on cancel.
             if (CurrentCommand != null &&
-                ((CommandWithParameters)CurrentCommand).AreEditingExistingCommand) {
+                CurrentCommand.AreEditingExistingCommand) {
                 m_preEditParameterValues = new System.Collections.Generic.Dictionary<string, object>();
-                ((CommandWithParameters)CurrentCommand).SaveAllParametersToDictionary(m_preEditParameterValues);
+                CurrentCommand.SaveAllParametersToDictionary(m_preEditParameterValues);
             }
 
             GlobalCore.UICallback.RefreshObjectViewer();
@@ -117,7 +117,7 @@ public abstract class AbstractTopLevelCommandMode : AbstractTopAndBottomLevelCom
             InTransformEvent = false;
 
             CurrentCommand.Invalidate(ValidationTypes.Geometry);
-            ((CommandWithParameters)CurrentCommand).UpdateCommandIfInvalid();
+            CurrentCommand.UpdateCommandIfInvalid();
         }
     }
 
@@ -180,9 +180,9 @@ public abstract class AbstractTopLevelCommandMode : AbstractTopAndBottomLevelCom
                 // Notifications are off while loading so each restored parameter does not trigger
                 // its own update; they are switched back on afterwards.
                 if (m_preEditParameterValues != null) {
-                    ((CommandWithParameters)CurrentCommand).DisablePropertyChangeNotification = true;
-                    ((CommandWithParameters)CurrentCommand).LoadAllParametersFromDictionary(m_preEditParameterValues);
-                    ((CommandWithParameters)CurrentCommand).DisablePropertyChangeNotification = false;
+                    CurrentCommand.DisablePropertyChangeNotification = true;
+                    CurrentCommand.LoadAllParametersFromDictionary(m_preEditParameterValues);
+                    CurrentCommand.DisablePropertyChangeNotification = false;
                     // Only commands that ask for it are re-executed with the restored values;
                     // outputs are invalidated first so the execute actually recomputes.
                     if (CurrentTopLevelCommand.ReexecuteAfterCancel) {
@@ -247,7 +247,7 @@ public abstract class AbstractTopLevelCommandMode : AbstractTopAndBottomLevelCom
     public virtual void UpdateMyCommandByForce()
     {
         CurrentCommand.Invalidate(ValidationTypes.Geometry);
-        ((CommandWithParameters)CurrentCommand).UpdateCommandIfInvalid();
+        CurrentCommand.UpdateCommandIfInvalid();
         CurrentCommand.NotifyForward(global::Teltazo.SolidsSharp.Core.Notification.InvalidateAll);
         Global.RepaintAllViews();
     }

@@ -58,7 +58,7 @@ public abstract class AbstractTopLevelPointCollectionCmdMode : AbstractTopLevelC
         this.CurrentCommand = command;
         if( this.CurrentCommand != null )
         {
-            ( (CommandWithParameters)this.CurrentCommand ).AreEditingExistingCommand = false;
+            CurrentCommand.AreEditingExistingCommand = false;
         }
 
         this.FirstPoint = true;

@@ -369,8 +369,8 @@ namespace Teltazo.VPGATopLevelObjects
 
                 // Present 2D pointer locations as IwVector3d (z = 0) so a single
                 // subtraction path can be used.
-                IwVector2d last = new IwVector2d((double)m_lastMousePosition.X, (double)m_lastMousePosition.Y);
-                IwVector3d delta = (IwVector3d)new IwVector2d((double)x, (double)y) - (IwVector3d)last;
+                IwVector2d last = new IwVector2d(m_lastMousePosition.X, m_lastMousePosition.Y);
+                IwVector3d delta = (IwVector3d)new IwVector2d(x, y) - (IwVector3d)last;
                 // Uses the short side, so for an 800x600 viewport a 60-pixel move is 0.1 of the
                 // span, giving -36 degrees.
                 double minDimension = Math.Min(Global.ActiveViewport.Height, Global.ActiveViewport.Width);

@@ -261,7 +261,7 @@ public static class AssemblyTransforms
         }
         catch
         {
-            ((IwAObject)copy).Dispose();
+            copy.Dispose();
             throw;
         }
     }

@@ -546,7 +546,7 @@ namespace Teltazo.VPGATopLevelObjects
                 // changes the distance by 0.1%. Example: 10 px up gives n = 10, and the distance
                 // is multiplied by 1.01.
                 int n = j - y + i - x;
-                double num = 0.001 * (double)n;
+                double num = 0.001 * n;
 
                 CameraDefinition.TargetDistance = CameraDefinition.TargetDistance + (num * CameraDefinition.TargetDistance);
                 // The distance is clamped to a tiny positive value, so the eye never reaches or
@@ -980,7 +980,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             // The aspect ratio is width divided by height. The arcball is given the view-plane
             // radius so that pixel drags map to world lengths.
-            CameraDefinition.AspectRatio = (float)width / (float)height;
+            CameraDefinition.AspectRatio = width / (float)height;
             Arcball.SetWindow(width, height, (float)ViewPlaneRadius);
         }
 

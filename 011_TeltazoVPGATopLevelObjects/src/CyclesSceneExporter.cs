@@ -153,7 +153,7 @@ public static class CyclesSceneExporter
                         // otherwise they are null.
                         CyclesMeshSnapshot s = new()
                         {
-                            TopologyLayer = ReferenceEquals(cache, lineMesh) ? (uint)1 : ReferenceEquals(cache, vertexMesh) ? (uint)2 : 0, SourceObjectId = o.UniqueGUID,
+                            TopologyLayer = ReferenceEquals(cache, lineMesh) ? 1 : ReferenceEquals(cache, vertexMesh) ? (uint)2 : 0, SourceObjectId = o.UniqueGUID,
                             Positions = new float[nv * 3], Normals = es.Normals.Size == nv ? new float[nv * 3] : null, Uvs = es.TextureUVs.Size == nv ? new float[nv * 2] : null,
                             Indices = es.Indices.DataArray.Take(es.Indices.Size).ToArray(), ObjectName = objectNames[o], WorldObjectTransform = m.Select(v => (double)v).ToArray(), PlacementSnapshot = AssemblyTransformSnapshot.Capture(o), CaptureAnimationPreviewOpacity = o.AnimationPreviewOpacity, ObjectOpacity = o.UseTransparency ? Math.Clamp(1 - o.Transparency / 100.0, 0, 1) : 1
                         };
@@ -180,7 +180,7 @@ public static class CyclesSceneExporter
                         // When the subset has no material, TextureID picks one of the object's
                         // materials. The double modulo keeps negative IDs in range; for example,
                         // -1 with 3 materials selects index 2.
-                        IwMaterialInstance? mi = es.Subset.MaterialInstance; if (mi is null && o.MaterialInstances is not null) { IwTArray<IwMaterialInstance> mats = ((GraphNode)o.MaterialInstances).GetChildren<IwMaterialInstance>(); if (mats is not null && mats.Size > 0) mi = mats[((es.Subset.TextureID % mats.Size) + mats.Size) % mats.Size]; }
+                        IwMaterialInstance? mi = es.Subset.MaterialInstance; if (mi is null && o.MaterialInstances is not null) { IwTArray<IwMaterialInstance> mats = o.MaterialInstances.GetChildren<IwMaterialInstance>(); if (mats is not null && mats.Size > 0) mi = mats[((es.Subset.TextureID % mats.Size) + mats.Size) % mats.Size]; }
                         ColorVector4f color = es.Subset.Color;
                         s.MaterialName = mi?.BaseMaterial?.Name ?? "Material " + meshes.Count;
                         string name = "m" + meshes.Count;

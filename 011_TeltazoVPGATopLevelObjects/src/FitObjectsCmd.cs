@@ -145,7 +145,7 @@ namespace Teltazo.VPGATopLevelObjects
 				Guid objectId = objectIds[objectIndex];
 				IwAxis2Placement originalPlacement = originalPlacements[objectIndex];
 
-				AbsGeometricObject localGeomObject = Global.OpenContext.GraphicObjContainer.GetNodeFromId(objectId) as AbsGeometricObject;
+				AbsGeometricObject localGeomObject = Global.OpenContext.GraphicObjContainer.GetNodeFromId(objectId);
 
 				if (localGeomObject != null)
 				{
@@ -200,7 +200,7 @@ namespace Teltazo.VPGATopLevelObjects
 				Guid objectId = objectIds[objectIndex];
 				IwAxis2Placement originalPlacement = originalPlacements[objectIndex];
 
-				AbsGeometricObject localGeomObject = Global.OpenContext.GraphicObjContainer.GetNodeFromId(objectId) as AbsGeometricObject;
+				AbsGeometricObject localGeomObject = Global.OpenContext.GraphicObjContainer.GetNodeFromId(objectId);
 
 				if (localGeomObject != null)
 				{

@@ -362,7 +362,7 @@ namespace Teltazo.VPGATopLevelObjects
 
             // The press position is stored as both original and current, so a move-based delta
             // starts at zero.
-            ActiveChild = (GraphNode)gizmo;
+            ActiveChild = gizmo;
             ActiveGizmo.OriginalX = x;
             ActiveGizmo.OriginalY = y;
             ActiveGizmo.CurrentX = x;

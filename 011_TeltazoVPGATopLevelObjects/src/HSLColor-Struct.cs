@@ -191,9 +191,9 @@ namespace Teltazo.VPGATopLevelObjects
             double g = 0;
             double b = 0;
             // Zero luminosity is black whatever hue and saturation hold.
-            if (hslColor.luminosity != (double)0)
+            if (hslColor.luminosity != 0)
             {
-                if (hslColor.saturation == (double)0)
+                if (hslColor.saturation == 0)
                 {
                     r = (g = (b = hslColor.luminosity));
                 }

@@ -347,7 +347,7 @@ namespace Teltazo.VPGATopLevelObjects
             }
             dir.Unitize();
             // lSampleNumber must be positive, or the step becomes infinite or negative.
-            double step = segLength / (double)lSampleNumber;
+            double step = segLength / lSampleNumber;
             // Integer division rounds the midpoint pixel toward zero, which is finer than any
             // picking tolerance.
             int midScreenX = (selectStartPt.ScreenX + selectEndPt.ScreenX) / 2;

@@ -39,7 +39,7 @@ namespace Teltazo.VPGATopLevelObjects
             IwBrep brep = brepObj.Brep;
             IwTArray<IwMaterialInstance> materialInstances = null;
             if (brepObj.MaterialInstances != null)
-                materialInstances = ((GraphNode)brepObj.MaterialInstances).GetChildren<IwMaterialInstance>();
+                materialInstances = brepObj.MaterialInstances.GetChildren<IwMaterialInstance>();
 
             shadedMesh = null;
             edgeMesh = null;

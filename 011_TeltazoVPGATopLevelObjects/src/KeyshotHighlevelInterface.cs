@@ -3372,7 +3372,7 @@ namespace Teltazo.VPGATopLevelObjects
             // it starts with the usual defaults before being renamed.
             IwMaterial material = Global.OpenContext!.MaterialTemlateContainer
                                            [BuiltinMaterialType.HighlightedTextured]?.Instantiate() ??
-                                  new IwMaterial(keyShotMaterialName, (GraphNode?)null);
+                                  new IwMaterial(keyShotMaterialName, null);
             material.Name = keyShotMaterialName;
             if (material.MaterialDef is null)
             {

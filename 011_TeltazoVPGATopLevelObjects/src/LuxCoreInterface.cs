@@ -313,7 +313,7 @@ namespace Teltazo.VPGATopLevelObjects
                 }
                 else
                 {
-                    transformedNormals[i] = (IwVector3f)RenderCoordinateSystem.ToZUp(new IwVector3f(0, 0, 1));
+                    transformedNormals[i] = RenderCoordinateSystem.ToZUp(new IwVector3f(0, 0, 1));
                 }
             }
 

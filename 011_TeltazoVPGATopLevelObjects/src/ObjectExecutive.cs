@@ -1218,7 +1218,7 @@ public class ObjectExecutive : AbstractExecutive
         // gizmo has that name or the dictionary is null.
         if (gizmo == executive.m_gizmos["ObjectGizmo"])
         {
-            TransformGizmo transGizmo = gizmo as TransformGizmo;
+            TransformGizmo transGizmo = gizmo;
             if (transGizmo != null)
             {
                 foreach (AbsGeometricObject geomObject in executive.GetSelectedTransformObjects())
@@ -1241,7 +1241,7 @@ public class ObjectExecutive : AbstractExecutive
     {
         if (gizmo == Global.OpenContext.ObjectExec.m_gizmos["ObjectGizmo"])
         {
-            TransformGizmo transGizmo = gizmo as TransformGizmo;
+            TransformGizmo transGizmo = gizmo;
             if (transGizmo != null)
             {
                 // The gizmo sits at the node's pivot expressed in world placement, and its own

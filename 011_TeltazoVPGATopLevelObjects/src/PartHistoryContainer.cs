@@ -1156,7 +1156,7 @@ namespace Teltazo.VPGATopLevelObjects
                // Every collected node is cast directly to CommandWithParameters, so a node of any
                // other type makes this cast throw; the GUID mapping must be complete before this
                // loop runs so that cross-part selections can be remapped.
-               CommandWithParameters cmdGroup = (CommandWithParameters)node;
+               CommandWithParameters cmdGroup = node;
                cmdGroup.UpdateExternalSelectionTopLevelGuids( guidMapping );
             }
 

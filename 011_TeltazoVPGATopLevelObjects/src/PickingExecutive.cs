@@ -34,9 +34,9 @@ public class PickingExecutive
                 // Only gizmo meshes owned by the requested gizmo count; the closest picked pixel
                 // among all their subsets decides which mesh is returned.
                 if (mesh.CacheType == GraphicsCacheObjType.Gizmo &&
-                    mesh.Owner == (object)gizmoToTest)
+                    mesh.Owner == gizmoToTest)
                 {
-                    IwTArray<PickingPixelData> pixels = mapEntry.Value as IwTArray<PickingPixelData>;
+                    IwTArray<PickingPixelData> pixels = mapEntry.Value;
                     foreach (var test in pixels)
                     {
                         double currDistance = PickedPoint.DistanceBetween(new IwIntVector2d(test.X, test.Y));
@@ -70,7 +70,7 @@ public class PickingExecutive
             {
                 if (currMesh == mesh)
                 {
-                    IwTArray<PickingPixelData> pixels = mapEntry.Value as IwTArray<PickingPixelData>;
+                    IwTArray<PickingPixelData> pixels = mapEntry.Value;
                     foreach (var test in pixels)
                     {
                         int uniqueId = mesh.Mapper.GetCorrespondingUniqueID((int)test.FaceId);
@@ -155,7 +155,7 @@ public class PickingExecutive
         // lifetime never extends beyond one pick.
         foreach (var mapEntry in SubsetPixels)
         {
-            ((IwAObject)mapEntry.Value).Dispose();
+            mapEntry.Value.Dispose();
         }
         SubsetPixels.Clear();
 

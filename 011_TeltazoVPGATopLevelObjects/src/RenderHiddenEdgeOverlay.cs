@@ -83,7 +83,7 @@ public static class RenderHiddenEdgeOverlay
                         // A nonzero topology colour is unpacked from its low three bytes as the
                         // red, green and blue channels, in that order; zero falls back to the line
                         // colour.
-                        IwColor color = topologyColor == 0 ? baseColor : new((byte)255, (byte)(topologyColor & 255), (byte)((topologyColor >> 8) & 255), (byte)((topologyColor >> 16) & 255));
+                        IwColor color = topologyColor == 0 ? baseColor : new(255, (byte)(topologyColor & 255), (byte)((topologyColor >> 8) & 255), (byte)((topologyColor >> 16) & 255));
                         raster.Edge(worldA, worldB, radiusMultiplier * context.EdgeRadius(worldA, settings.LineTubeRadius, hatch), radiusMultiplier * context.EdgeRadius(worldB, settings.LineTubeRadius, hatch),
                         color, item.EffectiveOpacity * options.EdgeOpacity * (hiddenOnly && options.HiddenEdgeMode == RenderHiddenEdgeMode.TransparentOverlay ? options.HiddenEdgeOpacity : 1.0), hiddenOnly);
                     }

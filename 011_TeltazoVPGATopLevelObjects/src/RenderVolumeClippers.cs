@@ -321,17 +321,17 @@ public sealed class RenderVolumeClippers
 
             // Shape 0 is the plane z = 0 in local space, shape 2 a sphere of radius Size.X, shape
             // 1 a box with full extents Size; anything else needs a sampled grid.
-            if ((int)field.Shape == 0)
+            if (field.Shape == 0)
             {
                 distance = p[2];
                 normal = [zero, zero, one];
             }
-            else if ((int)field.Shape == 2)
+            else if (field.Shape == 2)
             {
                 distance = Sub(Length(p), Const(field.Size.X));
                 normal = Normalize(p);
             }
-            else if ((int)field.Shape == 1)
+            else if (field.Shape == 1)
             {
                 int[] d = Enumerable.Range(0, 3).Select(i => Sub(Emit(10, p[i]), Const(field.Size[i] * 0.5f))).ToArray();
                 int[] outside = d.Select(v => Max(v, zero)).ToArray();

@@ -373,7 +373,7 @@ namespace Teltazo.VPGATopLevelObjects
             meshA.Mesh.VBMesh.AuxData1f.Add(thickness);
 
             meshA.Mesh.VBMesh.Vertices.Add(middlePointA + (middlePointA - IwVector3d.Zero) * 0.2);
-            meshA.Mesh.VBMesh.AuxData1f.Add(thickness*(float)2);
+            meshA.Mesh.VBMesh.AuxData1f.Add(thickness* 2);
 
             meshA.Mesh.VBMesh.Vertices.Add(middlePointA + (middlePointA - IwVector3d.Zero) * 0.3);
             meshA.Mesh.VBMesh.AuxData1f.Add(0f); 
@@ -419,7 +419,7 @@ namespace Teltazo.VPGATopLevelObjects
             meshB.Mesh.VBMesh.AuxData1f.Add(thickness);
 
             meshB.Mesh.VBMesh.Vertices.Add(middlePointB + (middlePointB - IwVector3d.Zero) * 0.2);
-            meshB.Mesh.VBMesh.AuxData1f.Add(thickness * (float)2);
+            meshB.Mesh.VBMesh.AuxData1f.Add(thickness * 2);
 
             meshB.Mesh.VBMesh.Vertices.Add(middlePointB + (middlePointB - IwVector3d.Zero) * 0.3);
             meshB.Mesh.VBMesh.AuxData1f.Add(0f);

@@ -741,7 +741,7 @@ namespace Teltazo.VPGATopLevelObjects
                     if (controlID >= 0 && this.CacheType == GraphicsCacheObjType.SketchEdges && sketchSection != null)
                     {
                         objectSelected = false;
-                        highlightColor = (byte)2;//code for coloring sketch edges in sketch section editor
+                        highlightColor = 2;//code for coloring sketch edges in sketch section editor
                         int meshID = GetEdgeIDofMeshFace(i);
                         IwPolyEdge sketchEdge = sketchSection.IDMappersGetPolyEdge(meshID);
                         sketchEdge.StartVertex.GetStartingPolyEdges(ends);
@@ -855,11 +855,11 @@ namespace Teltazo.VPGATopLevelObjects
                         }
                         else if (underconstratined)
                         {
-                            colorValue = (byte)8;
+                            colorValue = 8;
                         }
                         else if (overconstrained)
                         {
-                            colorValue = (byte)28;
+                            colorValue = 28;
                         }
                     }
                     // A flag is rewritten and the modified mark raised only when the value
@@ -1223,11 +1223,11 @@ namespace Teltazo.VPGATopLevelObjects
                                                     if (hasBrepConstraint && polyEdge.FindAttribute(BrepConstraintAttributeClassId) != null)
                                                     {
                                                         BrepConstraintAttribute constraintAttr = polyEdge.FindAttribute(BrepConstraintAttributeClassId) as BrepConstraintAttribute;
-                                                        colorValue = (byte)12;
+                                                        colorValue = 12;
                                                         highlightColor = 7;
                                                         if (constraintAttr.CurveEdgeID > 0)
                                                         {
-                                                            colorValue = (byte)11;
+                                                            colorValue = 11;
                                                             highlightColor = 7;
                                                         }
                                                     }
@@ -1237,11 +1237,11 @@ namespace Teltazo.VPGATopLevelObjects
                                                         // colour, separate from softer creases.
                                                         if (thicknessMultiplier >= 100)
                                                         {
-                                                            colorValue = (byte)9;
+                                                            colorValue = 9;
                                                         }
                                                         else
                                                         {
-                                                            colorValue = (byte)8;
+                                                            colorValue = 8;
                                                         }
                                                     }
                                                     else if (polyEdge.IsLamina())
@@ -1249,19 +1249,19 @@ namespace Teltazo.VPGATopLevelObjects
                                                     {
                                                         if (polyEdge.StartVertex.IsOnSymmetryZPlane && polyEdge.EndVertex.IsOnSymmetryZPlane)
                                                         {
-                                                            colorValue = (byte)10;
+                                                            colorValue = 10;
                                                         }
                                                         else if (polyEdge.StartVertex.IsOnSymmetryXPlane && polyEdge.EndVertex.IsOnSymmetryXPlane)
                                                         {
-                                                            colorValue = (byte)10;
+                                                            colorValue = 10;
                                                         }
                                                         else if (polyEdge.StartVertex.IsOnSymmetryYPlane && polyEdge.EndVertex.IsOnSymmetryYPlane)
                                                         {
-                                                            colorValue = (byte)10;
+                                                            colorValue = 10;
                                                         }
                                                         else
                                                         {
-                                                            colorValue = (byte)7;
+                                                            colorValue = 7;
                                                         }
 
                                                     }

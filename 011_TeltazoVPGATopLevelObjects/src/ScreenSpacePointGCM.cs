@@ -319,7 +319,7 @@ namespace Teltazo.VPGATopLevelObjects
                 {
                     // Points whose flag equals int.MaxValue are dropped from the merge, so no
                     // mapping is added for them and k counts only the points that are kept.
-                    if (attribs[i] != (uint)int.MaxValue)
+                    if (attribs[i] != int.MaxValue)
                     {
                         verts.Add(Mesh.VBMesh.Vertices[i]);
 
@@ -349,7 +349,7 @@ namespace Teltazo.VPGATopLevelObjects
                 int firstMirrorSplit = k;
                 for (int i = combinedNumPoints; i < Mesh.VBMesh.Vertices.Size; i++)
                 {
-                    if (attribs[i] != (uint)int.MaxValue)
+                    if (attribs[i] != int.MaxValue)
                     {
                         verts.Add(Mesh.VBMesh.Vertices[i]);
 
@@ -382,7 +382,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 for (int i = 0; i < Mesh.VBMesh.Vertices.Size; i++)
                 {
-                    if (attribs[i] != (uint)int.MaxValue)
+                    if (attribs[i] != int.MaxValue)
                     {
                         verts.Add(Mesh.VBMesh.Vertices[i]);
 
@@ -988,7 +988,7 @@ namespace Teltazo.VPGATopLevelObjects
         public override void HideEntities(IwTArray<int> entitiesToHide)
         {
             // The hidden sentinel, which JoinWith and RemoveHighlights test for.
-            uint flags = (uint)int.MaxValue;
+            uint flags = int.MaxValue;
 
             if (Mesh.ShaderFlags.Size > 0)
             {
@@ -1009,7 +1009,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 // Because of the OR, hidden flags are cleared only when removeHiddenAlso is true,
                 // and every other flag is always reset to 0.
-                if (Mesh.ShaderFlags[i] != (uint)int.MaxValue || removeHiddenAlso)
+                if (Mesh.ShaderFlags[i] != int.MaxValue || removeHiddenAlso)
                 {
                     Mesh.ShaderFlags[i] = 0;
                 }

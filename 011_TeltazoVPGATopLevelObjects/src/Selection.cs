@@ -169,7 +169,7 @@ namespace Teltazo.VPGATopLevelObjects
 						// The edge's box is grown by a quarter of its approximate length on every
 						// side, so a ray passing near the edge still crosses the box. For example,
 						// an edge about 8 units long grows its box by 2 units each way.
-						box.ExpandAbsolute(len / (double)4);
+						box.ExpandAbsolute(len / 4);
 						int numberOfIntersections;
 						double enter, exit;
 						box.IntersectLine(pickedPoint.RayStart, pickedPoint.RayVector, out numberOfIntersections, out enter, out exit);
@@ -649,7 +649,7 @@ namespace Teltazo.VPGATopLevelObjects
 			IwVector3d worldPoint = new IwVector3d();
 			face.Surface.EvaluatePoint(midUV, out worldPoint);
 			IwPointClass ptClass = new IwPointClass();
-			face.Point3DClassify((IwVector3d)worldPoint, face.Tolerance, true, ref ptClass);
+			face.Point3DClassify(worldPoint, face.Tolerance, true, ref ptClass);
 			if (ptClass.PointClass == IwPointClassType.Region)
 				result.Add(worldPoint);
 			return result;

@@ -43,9 +43,9 @@ namespace Teltazo.VPGATopLevelObjects
         /// </summary>
         private static void AppendGeometryHash(ref ulong hash, IwVector3f value)
         {
-            AppendGeometryHash(ref hash, (ulong)(uint)BitConverter.SingleToInt32Bits(value.x));
-            AppendGeometryHash(ref hash, (ulong)(uint)BitConverter.SingleToInt32Bits(value.y));
-            AppendGeometryHash(ref hash, (ulong)(uint)BitConverter.SingleToInt32Bits(value.z));
+            AppendGeometryHash(ref hash, (uint)BitConverter.SingleToInt32Bits(value.x));
+            AppendGeometryHash(ref hash, (uint)BitConverter.SingleToInt32Bits(value.y));
+            AppendGeometryHash(ref hash, (uint)BitConverter.SingleToInt32Bits(value.z));
         }
 
         /// <summary>
@@ -65,15 +65,15 @@ namespace Teltazo.VPGATopLevelObjects
             AppendGeometryHash(ref hash, 0x494E4449434553UL);
             // The length goes in before the elements, so [1,2] followed by an empty array hashes
             // differently from [1] followed by [2].
-            AppendGeometryHash(ref hash, (ulong)(uint)(indices?.Size ?? 0));
+            AppendGeometryHash(ref hash, (uint)(indices?.Size ?? 0));
             if (indices != null)
             {
                 for (var i = 0; i < indices.Size; i++)
-                    AppendGeometryHash(ref hash, (ulong)(uint)indices[i]);
+                    AppendGeometryHash(ref hash, (uint)indices[i]);
             }
 
             AppendGeometryHash(ref hash, 0x5645525449434553UL);
-            AppendGeometryHash(ref hash, (ulong)(uint)(vertices?.Size ?? 0));
+            AppendGeometryHash(ref hash, (uint)(vertices?.Size ?? 0));
             if (vertices != null)
             {
                 for (var i = 0; i < vertices.Size; i++)
@@ -81,7 +81,7 @@ namespace Teltazo.VPGATopLevelObjects
             }
 
             AppendGeometryHash(ref hash, 0x4E4F524D414C53UL);
-            AppendGeometryHash(ref hash, (ulong)(uint)(normals?.Size ?? 0));
+            AppendGeometryHash(ref hash, (uint)(normals?.Size ?? 0));
             if (normals != null)
             {
                 for (var i = 0; i < normals.Size; i++)
@@ -89,7 +89,7 @@ namespace Teltazo.VPGATopLevelObjects
             }
 
             AppendGeometryHash(ref hash, 0x555653UL);
-            AppendGeometryHash(ref hash, (ulong)(uint)(textureUVs?.Size ?? 0));
+            AppendGeometryHash(ref hash, (uint)(textureUVs?.Size ?? 0));
             if (textureUVs != null)
             {
                 for (var i = 0; i < textureUVs.Size; i++)
@@ -802,7 +802,7 @@ namespace Teltazo.VPGATopLevelObjects
         /// </summary>
         public ShadedGraphicsCacheMesh JoinWith(ShadedGraphicsCacheMesh absOtherMesh)
         {
-            var otherMesh = absOtherMesh as ShadedGraphicsCacheMesh;
+            var otherMesh = absOtherMesh;
             var otherIndices = otherMesh.Mesh.Indices.DataArray;
 
             var indices = Mesh.Indices.DataArray;
@@ -1469,7 +1469,7 @@ namespace Teltazo.VPGATopLevelObjects
 
                                 if (showColors && hasBrepConstraint)
                                 {
-                                    var face = ((VPGASubDObject)go).SubDExec.ControlMesh.IDMappersGetPolyFace((int)copyUniqueId);
+                                    var face = ((VPGASubDObject)go).SubDExec.ControlMesh.IDMappersGetPolyFace(copyUniqueId);
                                     if (face == null)
                                     {
                                         continue;

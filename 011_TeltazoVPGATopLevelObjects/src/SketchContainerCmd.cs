@@ -159,7 +159,7 @@ namespace Teltazo.VPGATopLevelObjects
                 var point = points[i];
                 // Unlike curves, points have no fallback when the selection data is null, so every
                 // point must carry selection data.
-                var importOperation = (IwSketchImportOperation)(point.Item2 as IwSelectionAuxData).UserLong1;
+                var importOperation = (IwSketchImportOperation)point.Item2.UserLong1;
 
                 if (importOperation == IwSketchImportOperation.Projection)
                 {

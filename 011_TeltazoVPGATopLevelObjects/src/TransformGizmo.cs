@@ -2965,7 +2965,7 @@ public class TransformGizmo : Gizmo
             {
                 // Spreads points 1..24 evenly over a quarter turn: i = 1 gives 0°, i = 24 gives
                 // (23 / 23) * 90 = 90°. Point 0 is the corner the fan starts from.
-                double angle = (((double)(i - 1) / ((double)pointNum - 2)) * 90.0);
+                double angle = (((i - 1) / ((double)pointNum - 2)) * 90.0);
                 angle = IwMath.DegreesToRadians(angle);
 
                 float xPointOffsetTemp = (float)(System.Math.Cos(angle));

@@ -169,7 +169,7 @@ public class VPGAAssemblyObject : AbsGeometricObject
 			foreach (GraphNode child in GetChildren().ToArray())
 			{
 				RemoveChild(child);
-				((IwAObject)child).Dispose();
+                child.Dispose();
 			}
 		}
 		base.Dispose(disposing);

@@ -3469,7 +3469,7 @@ namespace Teltazo.VPGATopLevelObjects
                     normalLength += Math.Abs(vKnots[index + 1] - vKnots[index]);
                 // The average knot span is scaled by 10. A zero result would give invisible
                 // normals, so it becomes 1.
-                normalLength /= (double)uCount + (double)vCount;
+                normalLength /= uCount + (double)vCount;
                 normalLength *= 10.0;
                 if (IwMath.IsZero(normalLength))
                     normalLength = 1.0;

@@ -171,7 +171,7 @@ namespace Teltazo.VPGATopLevelObjects
 
                 IwVector3d startPoint1 = edges.FirstElement.StartVertex.Point;
                 IwVector3d endPoint2 = edges.FirstElement.EndVertex.Point;
-                ((IwCurve)baseLine).GetEnds(out startPoint, out endPoint);
+                baseLine.GetEnds(out startPoint, out endPoint);
 
                 // if lines are different create the new one!
                 if ((startPoint.DistanceBetween(startPoint1) > 0.000001) || (endPoint.DistanceBetween(endPoint2) > 0.000001))

@@ -29,7 +29,7 @@ namespace Teltazo.VPGATopLevelObjects
         /// Pending transform for ForceTransformToObject. It is reset to identity after each use, so
         /// a repeated force never applies the same delta twice.
         /// </summary>
-        private IwAxis2Placement transform = (IwAxis2Placement)IwAxis2Placement.Identity;
+        private IwAxis2Placement transform = IwAxis2Placement.Identity;
 
         public VPGAImagePlaneSubObjectSelectionCmdMode()
         {
@@ -216,7 +216,7 @@ namespace Teltazo.VPGATopLevelObjects
             // The same transform is passed as both the delta and the total. The identity reset
             // comes before EndTransform so that no stale delta stays pending.
             UpdateTransform(transform, transform, GeomObject.AbsExecutive.CurrentSelection.FirstObjectTransform);
-            transform = (IwAxis2Placement)IwAxis2Placement.Identity;
+            transform = IwAxis2Placement.Identity;
             EndTransform();
             GeomObject.Invalidate(DefaultUpdateValidationFlags);
         }

@@ -745,7 +745,7 @@ namespace Teltazo.VPGATopLevelObjects
         {
             // Requires the direct parent to be a MeshFaceGroupContainerCmd and the face group to
             // have an explicit surface; otherwise this throws.
-            var containerCmd = ((GraphNode)Parent) as MeshFaceGroupContainerCmd;
+            var containerCmd = Parent as MeshFaceGroupContainerCmd;
             containerCmd.UpdateFaceGroupGeometry();
 
             var surface = GetMeshFaceGroup().ImplicitSurface.ExplicitSurface;

@@ -312,7 +312,7 @@ namespace Teltazo.VPGATopLevelObjects
         #region Constructors (5)
 
         //Default empty construtor
-        public VPGAMeshObject() : this((GraphNode)null)
+        public VPGAMeshObject() : this(null)
         {
             // The parameterless constructor always applies the default colours, even inside a
             // database operation, unlike the other constructors.
@@ -324,7 +324,7 @@ namespace Teltazo.VPGATopLevelObjects
 
         // Construct given a mesh.
         public VPGAMeshObject(IwMesh startMesh, bool generateUniqueIDs = true)
-            : this((GraphNode)null)
+            : this(null)
         {
             // During a database operation the name, colours, executive and materials are not set
             // up here; the constructor leaves that state alone.
@@ -1764,7 +1764,7 @@ namespace Teltazo.VPGATopLevelObjects
             // The solver collects segments into this array. It is detached before returning so
             // that the solver keeps no reference to the result.
             solver.FaceIntersections = new IwTArray<CacheFaceIntersectionSegment>();
-            var originVertex = new CacheVertexPrimitive((SolverCacheBase)null, planeOrigin, 0);
+            var originVertex = new CacheVertexPrimitive(null, planeOrigin, 0);
             var originTree = new IwTree<IwAObject>(planeOrigin, Mesh.Tolerance, originVertex);
             localSolver.SetPoint(planeOrigin);
             solver.SolveTrees(originTree, shadedMesh.CacheTree.tree, localSolver);
@@ -2871,7 +2871,7 @@ namespace Teltazo.VPGATopLevelObjects
             var normalsInGCM = new IwTArray<IwVector3f>();  // Vertex normals
             var indices = new IwTArray<int>();
 
-            ShadedGraphicsCacheMesh shadedCacheMesh = new ShadedGraphicsCacheMesh((ShaderIBMesh)null, this.ObjectColor, GraphicsCacheObjType.ReferenceFaces, true);
+            ShadedGraphicsCacheMesh shadedCacheMesh = new ShadedGraphicsCacheMesh(null, this.ObjectColor, GraphicsCacheObjType.ReferenceFaces, true);
             shadedCacheMesh.Materials = MaterialInstances.GetChildren<IwMaterialInstance>();
 
             IwVector3d[] vertices = mesh.VertexPoints.DataArray;

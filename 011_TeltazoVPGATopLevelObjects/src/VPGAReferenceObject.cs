@@ -210,7 +210,7 @@ namespace Teltazo.VPGATopLevelObjects
                     // Compares by reference: if our shaded cache already wraps the same vertex
                     // buffer mesh, the caches are current and the rebuild, including the
                     // primitive-list copy, is skipped.
-                    var alreadyDisplayingStaticMesh = (object)shadedMeshGCM.Mesh.VBMesh == (object)shadedMesh.Mesh.VBMesh;
+                    var alreadyDisplayingStaticMesh = shadedMeshGCM.Mesh.VBMesh == shadedMesh.Mesh.VBMesh;
                     if (alreadyDisplayingStaticMesh)
                         return;
                 }

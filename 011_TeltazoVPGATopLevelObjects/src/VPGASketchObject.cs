@@ -1708,7 +1708,7 @@ namespace Teltazo.VPGATopLevelObjects
               continue;
               }
             cmd.Invalidate(ValidationTypes.Geometry);
-            ((CommandWithParameters)cmd).UpdateCommandIfInvalid();
+                        cmd.UpdateCommandIfInvalid();
             }
           }
         // Without a construction plane nothing below runs, and Evaluation is left invalid.
@@ -3350,11 +3350,11 @@ namespace Teltazo.VPGATopLevelObjects
           double dist = pnt1.DistanceBetween(pnt2);
           // Worked example: the diagonal pixel step measures 0.0141 and SnapSizePixels is 10. That
           // gives 10 * 0.0141 / 1.414, about 0.1 local units of snap radius.
-          snapSize = (((double)Global.SnapSizePixels) * dist) / 1.414;
+          snapSize = (Global.SnapSizePixels * dist) / 1.414;
           }
         else
           {
-          snapSize = (((double)Global.SnapSizePixels) * m_rayPoint.DistanceBetween(m_rayPoint2)) / 1.414;
+          snapSize = (Global.SnapSizePixels * m_rayPoint.DistanceBetween(m_rayPoint2)) / 1.414;
           }
 
         bool found = false;

@@ -2121,7 +2121,7 @@ public class VPGASketchSubObjectSelectionCmdMode : VPGASubObjectSelectionCmdMode
 
                 foreach (IwSketchConstraint c in getCons)
                 {
-                    if (((IwConstraintOrDimensionAbstract)c).ConstraintType == IwConstraintType.PointOn || ((IwConstraintOrDimensionAbstract)c).ConstraintType == IwConstraintType.PointOn)
+                    if (c.ConstraintType == IwConstraintType.PointOn || c.ConstraintType == IwConstraintType.PointOn)
                     {
                         pointOnFound = true;
                     }

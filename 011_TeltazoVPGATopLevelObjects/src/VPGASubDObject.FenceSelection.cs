@@ -112,7 +112,7 @@ namespace Teltazo.VPGATopLevelObjects
 
                         if (!skip)
                         {
-                            ordinals.Add((int)vert.UniqueId);
+                            ordinals.Add(vert.UniqueId);
                             // The first hit and its transform are reported so the caller knows
                             // which symmetric copy the selection began on.
                             if (!firstObjectSelected)
@@ -214,7 +214,7 @@ namespace Teltazo.VPGATopLevelObjects
                                     firstObjectTransform = symTrans;
                                 }
 
-                                ordinals.Add((int)edge.UniqueId);
+                                ordinals.Add(edge.UniqueId);
                             }
                         }
                     }
@@ -312,7 +312,7 @@ namespace Teltazo.VPGATopLevelObjects
                                     firstObjectTransform = symTrans;
                                 }
 
-                                ordinals.Add((int)face.UniqueId);
+                                ordinals.Add(face.UniqueId);
                             }
                         }
                         else
@@ -339,7 +339,7 @@ namespace Teltazo.VPGATopLevelObjects
                                     return;
 
                                 IwPseudoBoxClassificationFlags overallPBClassification
-                                    = (IwPseudoBoxClassificationFlags)0;
+                                    = 0;
                                 // The ThreadLocal hands each thread one array that is refilled for
                                 // every face it handles, so no array is shared between threads.
                                 IwTArray<IwPolyVertex> faceVerts = vertsThreadLocal.Value;
@@ -378,7 +378,7 @@ namespace Teltazo.VPGATopLevelObjects
                                                 firstObjectTransformLocal = symTrans;
                                             }
                         
-                                            ordinals.Add((int)face.UniqueId);
+                                            ordinals.Add(face.UniqueId);
                                         }
                                     }
                                 }
@@ -447,7 +447,7 @@ namespace Teltazo.VPGATopLevelObjects
                                                 firstObjectTransformLocal = symTrans;
                                             }
                         
-                                            ordinals.Add((int)face.UniqueId);
+                                            ordinals.Add(face.UniqueId);
                                         }
                                     }
                                 }

@@ -249,7 +249,7 @@ namespace Teltazo.VPGATopLevelObjects
                                 // polyVertexToSSVertexMap.
                                 var tempBrep = new IwPolyBrep(1e-12);
 
-                                IwPolyFace myPolyFace = new IwPolyFace(1e-12, tempBrep, (IwPolyRegion)null, (IwPolyShell)null);
+                                IwPolyFace myPolyFace = new IwPolyFace(1e-12, tempBrep, null, null);
                                 // First, we need to construct the triangle faces from the SSVertices.
                                 // Create a map to associate from the natural poly vertices to the SSVertices
                                 Dictionary<IwPolyVertex, IwSSVertex> polyVertexToSSVertexMap = new Dictionary<IwPolyVertex, IwSSVertex>();
@@ -273,11 +273,11 @@ namespace Teltazo.VPGATopLevelObjects
                                     {
                                         // Loop 0 is the outer boundary. Every later loop is added
                                         // to the same face as a hole.
-                                        tempBrep.CreateNonPlanarPoly((IwPolyShell)null, loopPoints, ref myPolyFace);
+                                        tempBrep.CreateNonPlanarPoly(null, loopPoints, ref myPolyFace);
                                     }
                                     else
                                     {
-                                        tempBrep.CreatePolyInnerLoop(loopPoints, (IwTArray<IwPolyVertex>)null, myPolyFace);
+                                        tempBrep.CreatePolyInnerLoop(loopPoints, null, myPolyFace);
                                     }
 
                                     IwTArray<IwPolyLoop> polyLoops = new IwTArray<IwPolyLoop>();
@@ -508,7 +508,7 @@ namespace Teltazo.VPGATopLevelObjects
             var vFaces = visibleFaces.DataArray;
             for (int i = 0; i < nFaces; ++i)
             {
-                IwPolyFace p = (IwPolyFace)vFaces[i];
+                IwPolyFace p = vFaces[i];
                 if (p.IsVisible)
                 {
                     pEdges.ReSet();
@@ -523,7 +523,7 @@ namespace Teltazo.VPGATopLevelObjects
                     {
                         for (int j = 0; j < nMaxEdges; ++j)
                         {
-                            IwPolyEdge pe = (IwPolyEdge)peArray[j];
+                            IwPolyEdge pe = peArray[j];
                             if (pe.IsVisible && !pAccountedForEdges.Contains(pe))
                             {
                                 pAccountedForEdges.Add(pe);

@@ -652,8 +652,8 @@ namespace Teltazo.VPGATopLevelObjects
             }
 
             var aColors = new IwTArray<IwVector3d>();
-            var symDesc = (SubDExec as AbstractExecutive).GetSymmetryDescription();
-            pMeshData.CalculateVertexNormals(true, symDesc, (IwTArray<IwSSFace>)null);
+            var symDesc = SubDExec.GetSymmetryDescription();
+            pMeshData.CalculateVertexNormals(true, symDesc, null);
             IwTArray<IwSSVertex> aVertices = pMeshData.GetSSVertexArray();
             // aPoints is presized to the vertex count so it can be filled by index. The shaded
             // cache expects the same count and order.

@@ -54,7 +54,7 @@ public partial class VPGASubDObject : AbsGeometricObject
         AbstractPolySelection polySelection = SubDExec.CurrentSelection;
         if (polySelection is PolyVertexSelection)
         {
-            softSelectedVertexIds = new HashSet<int>(((AbstractTopologySelection)polySelection).GetSelectedIds());
+            softSelectedVertexIds = new HashSet<int>(polySelection.GetSelectedIds());
         }
         SelectionCommandMode? cmdMode = Global.GetSelectionCmdMode();
         

@@ -354,7 +354,7 @@ namespace Teltazo.VPGATopLevelObjects
                             IwTArray<IIdentifiable> iVertices = new IwTArray<IIdentifiable>();
                             foreach(IwPolyVertex v in vertices)
                             {
-                                iVertices.Add((IIdentifiable)v);
+                                iVertices.Add(v);
                             }
                             GeomObject.SetSubObjectsUnderCursor(iVertices, hit);
 
@@ -526,17 +526,17 @@ namespace Teltazo.VPGATopLevelObjects
                     if (!ToggleSelectionOption || !chooseRing)
                     {
                         if (startFace.IsVisible)
-                            faceHash.AddUnique((IIdentifiable)startFace);
+                            faceHash.AddUnique(startFace);
                     }
                     foreach (IwPolyFace face in ringFaces)
                     {
                         if (face.IsVisible)
-                            faceHash.AddUnique((IIdentifiable)face);
+                            faceHash.AddUnique(face);
                     }
                     foreach (IwPolyFace face in otherRingFaces)
                     {
                         if (face.IsVisible)
-                            faceHash.AddUnique((IIdentifiable)face);
+                            faceHash.AddUnique(face);
                     }
                     GeomObject.SetSubObjectsUnderCursor(faces, hit);
                 }
@@ -553,7 +553,7 @@ namespace Teltazo.VPGATopLevelObjects
                     foreach (IwPolyFace face in connectedFaces)
                     {
                         if (face.IsVisible)
-                            faces.Add((IIdentifiable)face);
+                            faces.Add(face);
                     }
                     GeomObject.SetSubObjectsUnderCursor(faces, hit);
                     return;
@@ -568,7 +568,7 @@ namespace Teltazo.VPGATopLevelObjects
                     foreach (IwPolyFace face in constrainedFaces)
                     {
                         if (face.IsVisible)
-                            faces.Add((IIdentifiable)face);
+                            faces.Add(face);
                     }
                     GeomObject.SetSubObjectsUnderCursor(faces, hit);
                 }
@@ -610,13 +610,13 @@ namespace Teltazo.VPGATopLevelObjects
                     // is not added twice when it is also part of the loop.
                     IwHashArray<IIdentifiable> edgeHash = new IwHashArray<IIdentifiable>(edges, 20);
                     if (!doNotAddSelf)
-                        edgeHash.AddUnique((IIdentifiable)startEdge);
+                        edgeHash.AddUnique(startEdge);
                     foreach (IwPolyEdge edge in loopEdges)
                     {
                         if (!doNotAddSelf || !ReferenceEquals(edge, startEdge))
                         {
                             if (edge.IsVisible)
-                                edgeHash.AddUnique((IIdentifiable)edge);
+                                edgeHash.AddUnique(edge);
                         }
                     }
                     GeomObject.SetSubObjectsUnderCursor(edges, hit);
@@ -681,13 +681,13 @@ namespace Teltazo.VPGATopLevelObjects
                 IwTArray<IIdentifiable> edges = new IwTArray<IIdentifiable>();
                 IwHashArray<IIdentifiable> edgeHash = new IwHashArray<IIdentifiable>(edges, 20);
                 if (!doNotAddSelf)
-                    edgeHash.AddUnique((IIdentifiable)startEdge);
+                    edgeHash.AddUnique(startEdge);
                 foreach (IwPolyEdge edge in loopEdges)
                 {
                     if (!doNotAddSelf || !ReferenceEquals(edge, startEdge))
                     {
                         if (edge.IsVisible)
-                            edgeHash.AddUnique((IIdentifiable)edge);
+                            edgeHash.AddUnique(edge);
                     }
                 }
                 GeomObject.SetSubObjectsUnderCursor(edges, hit);
@@ -703,7 +703,7 @@ namespace Teltazo.VPGATopLevelObjects
                 IwTArray<IIdentifiable> edges = new IwTArray<IIdentifiable>();
                 IwHashArray<IIdentifiable> edgeHash = new IwHashArray<IIdentifiable>(edges, 20);
                 if (!doNotAddSelf)
-                    edgeHash.AddUnique((IIdentifiable)startEdge);
+                    edgeHash.AddUnique(startEdge);
 
                 IwTArray<IwPolyEdge> ringEdges = new IwTArray<IwPolyEdge>();
                 IwTArray<IwPolyEdge> otherRingEdges = new IwTArray<IwPolyEdge>();
@@ -713,19 +713,19 @@ namespace Teltazo.VPGATopLevelObjects
                     // An edge is added only if its radial twin is not already in the set, so each
                     // physical edge between two faces shows up once and not as two half-edges.
                     IwPolyEdge radial = edge.Radial;
-                    if (radial == null || !edgeHash.Contains((IIdentifiable)radial))
+                    if (radial == null || !edgeHash.Contains(radial))
                     {
                         if (edge.IsVisible)
-                            edgeHash.AddUnique((IIdentifiable)edge);
+                            edgeHash.AddUnique(edge);
                     }
                 }
                 foreach (IwPolyEdge edge in otherRingEdges)
                 {
                     IwPolyEdge radial = edge.Radial;
-                    if (radial == null || !edgeHash.Contains((IIdentifiable)radial))
+                    if (radial == null || !edgeHash.Contains(radial))
                     {
                         if (edge.IsVisible)
-                            edgeHash.AddUnique((IIdentifiable)edge);
+                            edgeHash.AddUnique(edge);
                     }
                 }
                 GeomObject.SetSubObjectsUnderCursor(edges, hit);
@@ -1062,7 +1062,7 @@ namespace Teltazo.VPGATopLevelObjects
                     {
                         // This preserves original selection Count
                         if((Executive.CurrentSelection is PolyEdgeSelection) && (selCount % 2 == 0))
-                            selCount = (int)(selCount / 2);
+                            selCount = selCount / 2;
 
                         str.AppendFormat("{0} Edge(s) Selected", selCount);
                         if (selCount == 1)

@@ -1877,7 +1877,7 @@ namespace Teltazo.VPGATopLevelObjects
                                 {
                                     PlaceBrushCircle(graphicsCacheTopology);
 
-                                    IwAxis2Placement nodeplace = (IwAxis2Placement)
+                                    IwAxis2Placement nodeplace =
                                         GeomObject.NodePlacement;
                                     IwVector3d origin3d = nodeplace.InvertPoint3d(BrushCircle.LocalPlacement.Origin);
                                     IIdentifiable iidObj = graphicsCacheTopology.GetHitSubObject();
@@ -1918,7 +1918,7 @@ namespace Teltazo.VPGATopLevelObjects
                                             {
                                                 IwVector3d location = graphicsCacheTopology.rayStart +
                                                                     graphicsCacheTopology.ScreenSpaceDistance * graphicsCacheTopology.rayVector;
-                                                IwAxis2Placement nodeplace = (IwAxis2Placement)
+                                                IwAxis2Placement nodeplace =
                                                             GeomObject.NodePlacement;
                                                 IwVector3d origin3d = nodeplace.InvertPoint3d(location);
                                                 IwVector3d rayStart, rayVector;
@@ -2010,7 +2010,7 @@ namespace Teltazo.VPGATopLevelObjects
                                                                 IwVector3d location = graphicsCacheTopology.rayStart +
                                                                                graphicsCacheTopology.ScreenSpaceDistance *
                                                                                graphicsCacheTopology.rayVector;
-                                                                IwAxis2Placement nodeplace = (IwAxis2Placement)GeomObject.NodePlacement;
+                                                                IwAxis2Placement nodeplace = GeomObject.NodePlacement;
                                                                 IwVector3d origin3d = nodeplace.InvertPoint3d(location);
                                                                 IwVector3d rayStart, rayVector;
                                                                 bool isFacePicking = true;
@@ -2153,7 +2153,7 @@ namespace Teltazo.VPGATopLevelObjects
                     // selXform is shared and only refreshed when updateOnlyOrientation is false. A
                     // call that only updates orientation reuses the last computed transform.
                     selXform = Executive.CurrentSelection.GetSelectionTransform(
-                       ((IwAxis2Placement)GeomObject.NodePlacement), out selectionDimensionality,
+                       GeomObject.NodePlacement, out selectionDimensionality,
                                                                                   out dimensionVector);
                     var zeroxform = Executive.CurrentSelection.FirstObjectTransform;
                 }
@@ -2250,7 +2250,7 @@ namespace Teltazo.VPGATopLevelObjects
                 else if ((Orientation == GizmoOrientation.Screen) ||
                          (forceScreen == true))
                 {
-                    IwAxis2Placement screenPlacement = Global.ActiveViewport.CreateScreenSpacePlacement((int)x, (int)y);
+                    IwAxis2Placement screenPlacement = Global.ActiveViewport.CreateScreenSpacePlacement(x, y);
                     staticGizmoOrigin.SetCanonical(staticGizmoOrigin.Origin,
                                                    screenPlacement.XAxis,
                                                    screenPlacement.YAxis);
@@ -2715,7 +2715,7 @@ namespace Teltazo.VPGATopLevelObjects
                     (Executive, CurrentSelectionType);
             }
             else
-                usedSelection = (AbstractTopologySelection)Executive.CurrentSelection.Copy();
+                usedSelection = Executive.CurrentSelection.Copy();
             if ((ToggleSelectionOption != true) && (AddToSelectionOption != true))
                 if (usedSelection != null)
                     usedSelection.Clear();
@@ -2786,7 +2786,7 @@ namespace Teltazo.VPGATopLevelObjects
             {
                 var dimension = 0;
                 IwVector3d dimensionVector = new IwVector3d();
-                var selectionTransform = (IwAxis2Placement)Executive.CurrentSelection.GetSelectionTransform(
+                var selectionTransform = Executive.CurrentSelection.GetSelectionTransform(
                                                         GeomObject.NodePlacement,
                                                         out dimension,
                                                         out dimensionVector);

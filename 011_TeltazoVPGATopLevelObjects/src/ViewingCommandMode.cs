@@ -312,7 +312,7 @@ namespace Teltazo.VPGATopLevelObjects
                 int steps = 1;
                 for (int k = 1; k <= steps; k++)
                 {
-                    double t = (double)k / (double)steps;
+                    double t = k / (double)steps;
 
                     double blendPower = 2;
                     double timeFactor = 1.0 - IwMath.ComputeBlend(t, (int)blendPower, 1.0, 1.0);

@@ -1918,13 +1918,13 @@ namespace Teltazo.VPGATopLevelObjects
          int count = TempPrimitiveLists.Size;
          for (int i = 0; i < count; i++)
          {
-            TempPrimitiveLists[i].Draw((AbsGeometricObject)null);
+            TempPrimitiveLists[i].Draw(null);
          }
 
          count = PrimitiveLists.Size;
          for (int i = 0; i < count; i++)
          {
-            PrimitiveLists[i].Draw((AbsGeometricObject)null);
+            PrimitiveLists[i].Draw(null);
          }
 
       }

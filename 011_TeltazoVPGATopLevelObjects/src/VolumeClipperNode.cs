@@ -318,7 +318,7 @@ namespace Teltazo.VPGATopLevelObjects
 						// collected, so all meshes share one vertex list.
 						int baseIndex = vertices.Count;
 						foreach (var v in mesh.VBMesh.Vertices)
-							vertices.Add(new((float)v.x, (float)v.y, (float)v.z));
+							vertices.Add(new(v.x, v.y, v.z));
 						foreach (int i in mesh.Indices) indices.Add(checked(baseIndex + i));
 					}
 					// The old grid is dropped before Create runs. If Create throws, gridSources

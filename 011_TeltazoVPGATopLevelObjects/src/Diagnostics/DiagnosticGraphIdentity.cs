@@ -55,7 +55,7 @@ public sealed record DiagnosticGraphIdentity(
     /// Temporary brep objects are left out, so they are never captured or bound.
     /// </summary>
     public static GraphNode[] Nodes(PlatformContext context) =>
-        ((GraphNode)context).GetChildrenRecursive<GraphNode>()
+        context.GetChildrenRecursive<GraphNode>()
             .Where(n => n is not VPGATemporaryBrepObject)
             .ToArray();
 

@@ -309,7 +309,7 @@ public static class DiagnosticMaterialJournal
             ?? throw new InvalidDataException("Missing new material.");
         var folder = AssemblyObjectPath.Parse(entry.ObjectPath).Resolve(
             context
-        ) as GraphNode ?? throw new InvalidDataException("Missing material folder.");
+        ) ?? throw new InvalidDataException("Missing material folder.");
         // The GUID is set from the mapped path so later events that address this material by path
         // resolve to the new object.
         var material = new IwMaterial(value.TemplateName, folder)

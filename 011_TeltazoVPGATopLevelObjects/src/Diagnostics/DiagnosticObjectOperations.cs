@@ -41,7 +41,7 @@ public static class DiagnosticObjectOperations
         Guid? DefinitionId);
 
     private static GraphNode[] Nodes(PlatformContext context) =>
-        ((GraphNode) context.GraphicObjContainer).GetChildrenRecursive<GraphNode>()
+        context.GraphicObjContainer.GetChildrenRecursive<GraphNode>()
         .Concat(context.AssemblyDefinitions.GetChildrenRecursive<GraphNode>())
         .Where(IsAuthoredNode)
         .ToArray();

@@ -328,7 +328,7 @@ namespace Teltazo.VPGATopLevelObjects.Diagnostics {
 				else foreach (var property in value.EnumerateObject()) {
 						if (property.Name is "Id" or "DocumentId" or "ObjectNames" or "Identifiers" or "Name" || property.Name.EndsWith("Id", StringComparison.Ordinal)) continue;
 						JsonElement old;
-						Collect(before.HasValue && before.Value.ValueKind == JsonValueKind.Object && before.Value.TryGetProperty(property.Name, out old) ? old : (JsonElement?)null, property.Value, label + " / " + Human(property.Name), details);
+						Collect(before.HasValue && before.Value.ValueKind == JsonValueKind.Object && before.Value.TryGetProperty(property.Name, out old) ? old : null, property.Value, label + " / " + Human(property.Name), details);
 					}
 			} else if (value.ValueKind == JsonValueKind.Array) {
 				// Labels ending in "Object Ids" report only the count of the array.

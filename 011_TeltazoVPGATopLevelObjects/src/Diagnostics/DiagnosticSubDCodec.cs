@@ -91,7 +91,7 @@ internal static class DiagnosticSubDCodec
             CommandId = id, Command = type!.Name, Action = action, SelectionType = selection is null ? 0 : (int)selection.SelectionType, Selection = selection?.GetSelectedIds().ToArray() ?? []
         };
         using IwTArray<string> parameterNames = [];
-        using var parameters = ((CommandWithParameters)command).GetAllParameters(parameterNames);
+        using var parameters = command.GetAllParameters(parameterNames);
         for (var i = 0; i < parameterNames.Size; i++) payload.Parameters.Add(parameterNames[i], Encode(parameters[i].Value));
         foreach (var field in Fields(type)) payload.Fields.Add(Key(field), Encode(field.GetValue(command)));
         // With no selection, soft selection is recorded as off with 0 rings and the identity
@@ -122,7 +122,7 @@ internal static class DiagnosticSubDCodec
         // The selection is restored before parameters and fields are decoded.
         RestoreSelection(command.AbsExec, data);
         using (IwTArray<string> parameterNames = [])
-        using (var parameters = ((CommandWithParameters)command).GetAllParameters(parameterNames))
+        using (var parameters = command.GetAllParameters(parameterNames))
         {
             // Parameter names must match exactly in both directions; a renamed, added or dropped
             // parameter rejects the whole record.
@@ -156,7 +156,7 @@ internal static class DiagnosticSubDCodec
         if (parameters.ValueKind == JsonValueKind.Object)
         {
             using IwTArray<string> parameterNames = [];
-            using var values = ((CommandWithParameters)command).GetAllParameters(parameterNames);
+            using var values = command.GetAllParameters(parameterNames);
             var index = Enumerable.Range(0, parameterNames.Size).ToDictionary(i => parameterNames[i], System.StringComparer.Ordinal);
             foreach (var item in parameters.EnumerateObject())
             {

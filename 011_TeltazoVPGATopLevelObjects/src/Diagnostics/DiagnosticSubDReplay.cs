@@ -225,7 +225,7 @@ public static class DiagnosticSubDReplay
     /// </summary>
     private static GeomOperationTypes UpdateResult( AbstractSubObjectCommand command )
     {
-        ( (CommandWithParameters)command ).UpdateCommandIfInvalid();
+        command.UpdateCommandIfInvalid();
         return UpdatedOperationTypes;
     }
 }

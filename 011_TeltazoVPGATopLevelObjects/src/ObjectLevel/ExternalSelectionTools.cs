@@ -813,7 +813,7 @@ public class ExternalSelectionTools
   {
     success = false;
     // The cast throws if currentCommand is not a CommandWithParameters.
-    CommandWithParameters command = (CommandWithParameters)currentCommand;
+    CommandWithParameters command = currentCommand;
     try
     {
 
@@ -1089,7 +1089,7 @@ public class ExternalSelectionTools
     }
     if (didSomething)
     {
-      ((CommandWithParameters)currentCommand).UpdateAllCommandSelectionLists();
+            currentCommand.UpdateAllCommandSelectionLists();
     }
   }
 
@@ -1101,7 +1101,7 @@ public class ExternalSelectionTools
   {
     curve = null;
     Guid objGuid = selGrp.TopLevelObjectUniqueGUID;
-    GraphNode tlo = ((CommandWithParameters)node).GetGraphNodeByGuid(objGuid);
+    GraphNode tlo = node.GetGraphNodeByGuid(objGuid);
     if (tlo is VPGARealBrepObject brepObj)
     {
       IwTArray<Tuple<IwEdge, IwSelectionTag>> edges = brepObj.Brep.GetEdgesInSelectionGroup(selGrp);
@@ -1147,7 +1147,7 @@ public class ExternalSelectionTools
     axis = new();
     
     Guid objGuid = selGrp.TopLevelObjectUniqueGUID;
-    GraphNode tlo = ((CommandWithParameters)node).GetGraphNodeByGuid(objGuid);
+    GraphNode tlo = node.GetGraphNodeByGuid(objGuid);
     if (tlo is VPGAConstructionPlane cplane)
     {
       axis = cplane.NodePlacement;
