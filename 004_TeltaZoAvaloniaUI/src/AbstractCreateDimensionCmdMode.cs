@@ -418,7 +418,7 @@ namespace Teltazo.AvaloniaUI
                 CurrentCommand.PublicUndoInternal(CommandStack.StackChangeType.MoveBack);
             }
 
-            ((AbstractTopAndBottomLevelCommandMode)Global.GetSelectionCmdMode()).ExternalAddToSelectionOption = false;
+            Global.GetSelectionCmdMode().ExternalAddToSelectionOption = false;
 
             // cancelCommand may already have been forced to false above, so the base only sees a
             // cancel that still applies after accept.

@@ -250,7 +250,7 @@ namespace Teltazo.AvaloniaUI
 
             if (CurrentCommand == null)
                 return;
-            ((CommandWithParameters)this.CurrentCommand).UpdateCommandIfInvalid();
+            CurrentCommand.UpdateCommandIfInvalid();
             SketchObject.Invalidate(ValidationTypes.Geometry | ValidationTypes.None | ValidationTypes.None);
             Global.RepaintAllViews();
         }
@@ -306,7 +306,7 @@ namespace Teltazo.AvaloniaUI
             // Edges of this sketch object are excluded here and fall through to the GUID form
             // further down, which does not name an owning object.
             if (sketchEdgeSubObjectHit is not null && !sketchEdgeSubObjectHit.IsDisposed &&
-                    (object)selPoint.ObjectHit != SketchObject)
+                    selPoint.ObjectHit != SketchObject)
             {
                 return new IwSketchVertexCreationInfo((selPoint.ObjectHit as VPGASketchObject).UniqueGUID, selPoint.ClosestPointOnObject, sketchEdgeSubObjectHit.UniqueId, TopologyType.Edge);
             }
@@ -548,7 +548,7 @@ namespace Teltazo.AvaloniaUI
                 s_TempMovePoint = null;
                 s_TransformCommand = null;
                 //set current selection of sketch exec without undo/redo:
-                ((SketchExecutive)(((VPGASketchObject)SketchObject).AbsExecutive)).CurrentSelection = null;
+                ((SketchExecutive)(SketchObject.AbsExecutive)).CurrentSelection = null;
                 IwMouseData mouseData = mData;
                 IwProjectionPlaneType selectionProjectionPlaneType = IwProjectionPlaneType.ConstructionPlane;
                 // Pick a vertex to map into the sketch plane

@@ -153,7 +153,7 @@ namespace Teltazo.AvaloniaUI
 			topRow.Margin = new Thickness(0, -5, 0, 5);
 			// GetURI must return non-null. The icon goes through the shared bitmap cache and is
 			// then enlarged to 24 x 24.
-			Image commandIcon = GetOrCreateImageFromURI(((CommandWithParameters)objWithParam).GetURI()!.ToString());
+			Image commandIcon = GetOrCreateImageFromURI(objWithParam.GetURI()!.ToString());
 			commandIcon.Height = 24;
 			commandIcon.Width = 24;
 			commandIcon.Margin = new Thickness(10, 0, 0, 0);

@@ -76,7 +76,7 @@ public partial class ApplicationWindow : Window
     protected override void OnClosing(WindowClosingEventArgs args)
     {
         // Runs the CancelEventArgs hook first so overrides can cancel before the base handling.
-        OnClosing((CancelEventArgs)args);
+        OnClosing(args);
         base.OnClosing(args);
     }
     protected virtual void OnClosing(CancelEventArgs args) { }

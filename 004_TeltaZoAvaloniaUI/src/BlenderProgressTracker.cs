@@ -92,7 +92,7 @@ internal sealed class BlenderProgressTracker
             // With a sample target, accumulated samples are offset plus new ones, capped at the
             // target: offset 100 plus 64 with target 128 shows 128.
             var detail = sampleTarget > 0
-                ? $"{cur} / {tot} new samples • {Math.Min((long)sampleTarget, (long)sampleOffset + cur)} / {sampleTarget} accumulated{eta}"
+                ? $"{cur} / {tot} new samples • {Math.Min(sampleTarget, (long)sampleOffset + cur)} / {sampleTarget} accumulated{eta}"
                 : $"{cur} / {tot} samples{eta}";
             return Update(detail, fraction * 100, start + (end - start) * 0.80 * fraction);
         }

@@ -174,22 +174,22 @@ namespace Teltazo.AvaloniaUI
 				}
 				else if (edge.EdgeType == IwSketchEdgeType.ControlNurbs)
 				{
-					FindCommandMode(typeof(VPGACreateSketchControlNurbsCmdMode)).StartCommandModeWithSubObject(edge as IwListNode);
+					FindCommandMode(typeof(VPGACreateSketchControlNurbsCmdMode)).StartCommandModeWithSubObject(edge);
 				}
 				
 				// These are independent ifs rather than an else-if chain. Each edge type maps to
 				// at most one mode, so at most one of them starts.
 				if (edge.EdgeType == IwSketchEdgeType.Interpolate)
 				{
-					FindCommandMode(typeof(VPGACreateSketchInterpolatingNurbsCmdMode)).StartCommandModeWithSubObject(edge as IwListNode);
+					FindCommandMode(typeof(VPGACreateSketchInterpolatingNurbsCmdMode)).StartCommandModeWithSubObject(edge);
 				}
 				if (edge.EdgeType == IwSketchEdgeType.MeshInterpolate)
 				{
-					FindCommandMode(typeof(VPGACreateMeshInterpolatingNurbsCmdMode)).StartCommandModeWithSubObject(edge as IwListNode);
+					FindCommandMode(typeof(VPGACreateMeshInterpolatingNurbsCmdMode)).StartCommandModeWithSubObject(edge);
 				}
 				if (edge.EdgeType == IwSketchEdgeType.Bezier)
 				{
-					FindCommandMode(typeof(VPGACreateSketchBezierCmdMode)).StartCommandModeWithSubObject(edge as IwListNode);
+					FindCommandMode(typeof(VPGACreateSketchBezierCmdMode)).StartCommandModeWithSubObject(edge);
 				}
 			}
 		}

@@ -434,7 +434,7 @@ namespace Teltazo.AvaloniaUI
                     
                     // The cast to object forces a reference null check, so no overloaded equality
                     // operator on the array type is used.
-                    if ((object)this.sortedFilteredRibbonCommands != null)
+                    if (sortedFilteredRibbonCommands != null)
                     {
                         this.sortedFilteredRibbonCommands.Dispose();
                     }

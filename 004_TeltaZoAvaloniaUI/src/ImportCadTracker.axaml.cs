@@ -317,7 +317,7 @@ namespace Teltazo.AvaloniaUI
 
 		protected virtual void ShowImportFailureReport(string report, double width)
 		{
-			MessageBox.Show((Window?)Owner ?? AvaloniaDialogs.TryOwner, report, "STEP import failures", MessageBoxButton.OK, MessageBoxImage.Error, width: width);
+			MessageBox.Show(Owner ?? AvaloniaDialogs.TryOwner, report, "STEP import failures", MessageBoxButton.OK, MessageBoxImage.Error, width: width);
 		}
 
 		/// <summary>

@@ -446,7 +446,7 @@ namespace Teltazo.AvaloniaUI
 
         private void JobLister_ContextMenuOpening(object? sender, ContextRequestedEventArgs e)
         {
-            var source = ((RoutedEventArgs)e).Source as Control;
+            var source = e.Source as Control;
             // The menu is built only when the click lands on content inside a grid cell bound to a
             // job. Anywhere else, the grid's menu is cleared.
             if (source != null &&
@@ -457,7 +457,7 @@ namespace Teltazo.AvaloniaUI
                 var selCtx = dg.DataContext as FileTransInfo;
                 if (selCtx != null)
                 {
-                    var dataGrid = ((RoutedEventArgs)e).Source as DataGrid;
+                    var dataGrid = e.Source as DataGrid;
                     if (dataGrid != null)
                     {
                         dataGrid.ContextMenu = new ContextMenu();
@@ -503,7 +503,7 @@ namespace Teltazo.AvaloniaUI
             }
             else
             {
-                var dataGrid = ((RoutedEventArgs)e).Source as DataGrid;
+                var dataGrid = e.Source as DataGrid;
                 if (dataGrid != null)
                 {
                     dataGrid.ContextMenu = null;

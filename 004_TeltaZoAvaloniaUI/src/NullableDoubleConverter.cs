@@ -22,7 +22,7 @@ namespace Teltazo.AvaloniaUI
                 int? intVal = (int?)value;
                 if (intVal.HasValue)            
                 {
-                    retVal = (double)intVal.Value;
+                    retVal = intVal.Value;
                 }
 
             }

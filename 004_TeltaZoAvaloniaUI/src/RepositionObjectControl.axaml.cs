@@ -59,7 +59,7 @@ namespace Teltazo.AvaloniaUI
         {
             //each time the selection changes in the model space viewport,
             //just make sure that the control window updates its values to match that instantly
-            (subDObject as AbsGeometricObject).AbsExecutive.SelectionChanged += UpdateCurrentValues;
+            subDObject.AbsExecutive.SelectionChanged += UpdateCurrentValues;
 
             // Targets start at the origin in millimetres, so applying without typing moves the
             // centre to (0,0,0).

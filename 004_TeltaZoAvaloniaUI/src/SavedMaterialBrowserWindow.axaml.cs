@@ -95,7 +95,7 @@ namespace Teltazo.AvaloniaUI
             libraryPathText.Text = libraryRoot;
             // Runs once here so the tile properties and size label match the slider's starting
             // value before any ValueChanged event arrives.
-            UpdateIconPresentation(((RangeBase)iconSizeSlider).Value);
+            UpdateIconPresentation(iconSizeSlider.Value);
             this.Loaded += SavedMaterialBrowserWindow_Loaded;
         }
 
@@ -216,7 +216,7 @@ namespace Teltazo.AvaloniaUI
 
         private void PopulateCategoryTree()
         {
-            ((ItemsControl)categoryTree).Items.Clear();
+            categoryTree.Items.Clear();
 
             CategoryNode root = new() { Name = "All Materials", Path = string.Empty };
             foreach (SavedMaterialCatalogEntry entry in catalog)
@@ -250,7 +250,7 @@ namespace Teltazo.AvaloniaUI
 
             TreeViewItem rootItem = CreateCategoryTreeItem(root);
             rootItem.IsExpanded = true;
-            ((ItemsControl)categoryTree).Items.Add(rootItem);
+            categoryTree.Items.Add(rootItem);
             // Selecting the root resets the category to all materials; ApplyFilter is then called
             // directly so the list fills even if no selection event reaches the handler.
             rootItem.IsSelected = true;
@@ -266,7 +266,7 @@ namespace Teltazo.AvaloniaUI
             };
 
             foreach (CategoryNode child in node.Children.Values)
-                ((ItemsControl)item).Items.Add(CreateCategoryTreeItem(child));
+                item.Items.Add(CreateCategoryTreeItem(child));
 
             return item;
         }
@@ -284,7 +284,7 @@ namespace Teltazo.AvaloniaUI
         {
             // TextChanged can fire before the catalog exists; the box stays disabled until the
             // scan completes.
-            if (((InputElement)searchTextBox).IsEnabled)
+            if (searchTextBox.IsEnabled)
                 ApplyFilter();
         }
 
@@ -341,7 +341,7 @@ namespace Teltazo.AvaloniaUI
             // The result is materialised once, so the list and the count in the status line come
             // from the same snapshot.
             SavedMaterialCatalogEntry[] filtered = visible.ToArray();
-            ((ItemsControl)materialList).ItemsSource = filtered;
+            materialList.ItemsSource = filtered;
             UpdateStatus(filtered.Length);
         }
 
@@ -350,7 +350,7 @@ namespace Teltazo.AvaloniaUI
             loadButton.IsEnabled = materialList.SelectedItems.Count > 0;
             // Items holds the current filtered array, so its count is the number of visible
             // materials.
-            UpdateStatus(((ItemsControl)materialList).Items.Count);
+            UpdateStatus(materialList.Items.Count);
         }
 
         private void MaterialList_MouseDoubleClick(object? sender, TappedEventArgs e)

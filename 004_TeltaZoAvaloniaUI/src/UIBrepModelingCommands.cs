@@ -219,14 +219,14 @@ namespace Teltazo.AvaloniaUI
             // A disposed material instance is treated as no target.
             materialInstance = ObjectViewer.SelectedNode as IwMaterialInstance;
             owningPart = null;
-            if (materialInstance == null || ((IwAObject)materialInstance).IsDisposed)
+            if (materialInstance == null || materialInstance.IsDisposed)
             {
                 return false;
             }
 
             // Walks material instance → container → geometric object → top-level command. Any link
             // of another type yields null, which disables the command.
-            AbstractTopLevelCommand? owningCommand = ((((GraphNode)materialInstance).Parent as IwMaterialInstanceContainer)?.Parent as AbsGeometricObject)?.Parent as AbstractTopLevelCommand;
+            AbstractTopLevelCommand? owningCommand = ((materialInstance.Parent as IwMaterialInstanceContainer)?.Parent as AbsGeometricObject)?.Parent as AbstractTopLevelCommand;
             owningPart = owningCommand?.OwningPart;
             return owningPart != null;
         }
@@ -1586,7 +1586,7 @@ namespace Teltazo.AvaloniaUI
             // neither nothing happens.
             if (Global.CurrentEditingObject is VPGASubDObject obj)
             {
-                VPGASubDObject subDo = obj as VPGASubDObject;
+                VPGASubDObject subDo = obj;
                 GlobalCore.UICallback.EndEditing(false);
 
                 SubDToBrepCmdMode b = new SubDToBrepCmdMode(subDo, null);

@@ -1001,7 +1001,7 @@ namespace Teltazo.AvaloniaUI
             GraphNode selectedNode = Global.GetSingleEditingSelectedOrHoveredObject<GraphNode>();
             if (selectedNode != null)
             {
-                GraphNode selectedObject = selectedNode as GraphNode;
+                GraphNode selectedObject = selectedNode;
                 if (selectedObject != null)
                 {
                     if (selectedObject is VPGABrepObject)
@@ -1018,7 +1018,7 @@ namespace Teltazo.AvaloniaUI
                             GraphNode parent = selectedObject.Parent;
                             if (parent is AbstractTopLevelCommand)
                             {
-                                (parent as GraphNode).Edit();
+                                parent.Edit();
                                 Global.RepaintAllViews();
                                 return;
                             }
@@ -1032,7 +1032,7 @@ namespace Teltazo.AvaloniaUI
                         // edited through that parent.
                         if (parent.GetType() != typeof(MeshContainerCmd))
                         {
-                            (parent as GraphNode).Edit();
+                            parent.Edit();
                         }
                         else
                         {
@@ -1065,7 +1065,7 @@ namespace Teltazo.AvaloniaUI
                         GraphNode parent = selectedObject.Parent;
                         if (parent is EditableConstructionPlaneCmd)
                         {
-                            (parent as GraphNode).Edit();
+                            parent.Edit();
                             Global.RepaintAllViews();
                             return;
                         }
@@ -1077,7 +1077,7 @@ namespace Teltazo.AvaloniaUI
                         MeshFaceGroupContainerCmd parent = selectedObject.Parent as MeshFaceGroupContainerCmd;
                         if (parent != null)
                         {
-                            (parent as GraphNode).Edit();
+                            parent.Edit();
                             Global.RepaintAllViews();
                             return;
                         }
@@ -1097,7 +1097,7 @@ namespace Teltazo.AvaloniaUI
                         {
                             Global.OpenContext.ObjectExec.Select(selectedObject, SelectAction.ToggleSelection);
                         }
-                        (parentNode as GraphNode).Edit();
+                        parentNode.Edit();
                         Global.RepaintAllViews();
                         return;
                     }
@@ -1304,7 +1304,7 @@ namespace Teltazo.AvaloniaUI
                     IwVector3d brepPosition = geomObject.WorldSpaceBoundingBox.Center();
                     // Brep mass is computed with 2 as the first behaviour argument, and SubD mass
                     // with 1, so the two can give different mass results.
-                    IwMassPropertyBehavior brepMassBehavior = new IwMassPropertyBehavior((double)2, 0, 0, 0, MassPropertyBehaviorOptions.None, 0);
+                    IwMassPropertyBehavior brepMassBehavior = new IwMassPropertyBehavior(2, 0, 0, 0, MassPropertyBehaviorOptions.None, 0);
                     brepObject.Brep.ComputePreciseProperties(brepTol, brepPosition, brepMassBehavior, bPreciseComputation, out iArea, out iVolume, out iMass, out result, regpoints);
                     sbMass.AppendFormat("Mass = {0:0.000}\n\n", iMass);
                 }
@@ -1320,7 +1320,7 @@ namespace Teltazo.AvaloniaUI
 
                     double brepTol = 0.010;
                     IwVector3d brepPosition = geomObject.WorldSpaceBoundingBox.Center();
-                    IwMassPropertyBehavior brepMassBehavior = new IwMassPropertyBehavior((double)1, 0, 0, 0, MassPropertyBehaviorOptions.None, 0);
+                    IwMassPropertyBehavior brepMassBehavior = new IwMassPropertyBehavior(1, 0, 0, 0, MassPropertyBehaviorOptions.None, 0);
                     brep.ComputePreciseProperties(brepTol, brepPosition, brepMassBehavior, bPreciseComputation, out iArea, out iVolume, out iSubDMass, out result, regpoints);
 
                     sbMass.AppendFormat("Mass = {0:0.000}\n\n", iSubDMass);

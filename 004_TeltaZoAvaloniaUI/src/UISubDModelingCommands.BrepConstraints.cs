@@ -270,7 +270,7 @@ namespace Teltazo.AvaloniaUI
                 //remove constraint Brep from UI
                 var brep1 = SubdObject.GetSingleChild<VPGABrepObject>();
                 (brep1 as IwAObject)?.Dispose();
-                ((CommandWithParameters)SubdObject.Parent).ExternalSelection.Clear();
+                SubdObject.Parent.ExternalSelection.Clear();
                 // The tweaker is reset and compute is invalidated before the removal command, so
                 // the remove-all command works on a subD no longer tied to the old reference.
                 subD.SubDExec.BrepConstraintTweakerReset();
@@ -291,7 +291,7 @@ namespace Teltazo.AvaloniaUI
                     // just the first.
                     while (constraintBrep != null)
                     {
-                        face.RemoveAttribute(constraintBrep as IwAttribute);
+                        face.RemoveAttribute(constraintBrep);
                         constraintBrep = face.FindAttribute((int)IwAttributeType.BrepConstraint) as BrepConstraintAttribute;
                     }
                 }
@@ -301,7 +301,7 @@ namespace Teltazo.AvaloniaUI
                     var constraintBrep = edge.FindAttribute((int)IwAttributeType.BrepConstraint) as BrepConstraintAttribute;
                     while (constraintBrep != null)
                     {
-                        edge.RemoveAttribute(constraintBrep as IwAttribute);
+                        edge.RemoveAttribute(constraintBrep);
                         constraintBrep = edge.FindAttribute((int)IwAttributeType.BrepConstraint) as BrepConstraintAttribute;
                     }
                 }
@@ -310,7 +310,7 @@ namespace Teltazo.AvaloniaUI
                     var constraintBrep = vertex.FindAttribute((int)IwAttributeType.BrepConstraint) as BrepConstraintAttribute;
                     while (constraintBrep != null)
                     {
-                        vertex.RemoveAttribute(constraintBrep as IwAttribute);
+                        vertex.RemoveAttribute(constraintBrep);
                         constraintBrep = vertex.FindAttribute((int)IwAttributeType.BrepConstraint) as BrepConstraintAttribute;
                     }
                 }
@@ -359,9 +359,9 @@ namespace Teltazo.AvaloniaUI
             {
                 SubdObject.RemoveInput(brep);
             }
-            ((CommandWithParameters)SubdObject.Parent).ExternalSelection.Clear();
-            ((CommandWithParameters)SubdObject.Parent).ExternalSelection2.Clear();
-            ((CommandWithParameters)SubdObject.Parent).ExternalSelection3.Clear();
+            SubdObject.Parent.ExternalSelection.Clear();
+            SubdObject.Parent.ExternalSelection2.Clear();
+            SubdObject.Parent.ExternalSelection3.Clear();
 
             var remBreps = new TopoRemoveBrepConstraints(SubdExecutive);
             remBreps.RemoveAllConstriants = true;
@@ -377,7 +377,7 @@ namespace Teltazo.AvaloniaUI
                 var constraintBrep = face.FindAttribute((int)IwAttributeType.BrepConstraint) as BrepConstraintAttribute;
                 while (constraintBrep != null)
                 {
-                    face.RemoveAttribute(constraintBrep as IwAttribute);
+                    face.RemoveAttribute(constraintBrep);
                     constraintBrep = face.FindAttribute((int)IwAttributeType.BrepConstraint) as BrepConstraintAttribute;
                 }
             }
@@ -387,7 +387,7 @@ namespace Teltazo.AvaloniaUI
                 var constraintBrep = edge.FindAttribute((int)IwAttributeType.BrepConstraint) as BrepConstraintAttribute;
                 while (constraintBrep != null)
                 {
-                    edge.RemoveAttribute(constraintBrep as IwAttribute);
+                    edge.RemoveAttribute(constraintBrep);
                     constraintBrep = edge.FindAttribute((int)IwAttributeType.BrepConstraint) as BrepConstraintAttribute;
                 }
             }
@@ -396,7 +396,7 @@ namespace Teltazo.AvaloniaUI
                 var constraintBrep = vertex.FindAttribute((int)IwAttributeType.BrepConstraint) as BrepConstraintAttribute;
                 while (constraintBrep != null)
                 {
-                    vertex.RemoveAttribute(constraintBrep as IwAttribute);
+                    vertex.RemoveAttribute(constraintBrep);
                     constraintBrep = vertex.FindAttribute((int)IwAttributeType.BrepConstraint) as BrepConstraintAttribute;
                 }
             }
@@ -420,7 +420,7 @@ namespace Teltazo.AvaloniaUI
         {
             // Toggles only when both the subD and its constraint brep exist. Otherwise the command
             // does nothing.
-            AbsGeometricObject go = (AbsGeometricObject)SubdObject;
+            AbsGeometricObject go = SubdObject;
             VPGABrepObject constraintBrep = go?.ConstraintBrepObject;
             if (go != null && constraintBrep != null)
             {

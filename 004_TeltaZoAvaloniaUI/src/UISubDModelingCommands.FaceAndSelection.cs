@@ -26,7 +26,7 @@ public partial class UISubDModelingCommands
                     new UiCommand("FlipAllFacesCommand", typeof(Ribbon), FlipAllFacesCmd.GetCommandName(),
                                   FlipAllFacesCmd.GetURI32Resource().ToString(),
                                   FlipAllFacesCmd.GetURI24Resource().ToString(),
-                                  (object)FlipAllFacesCmd.GetToolTip());
+                                  FlipAllFacesCmd.GetToolTip());
             }
             return flipAllFacesCommand;
         }
@@ -551,7 +551,7 @@ public partial class UISubDModelingCommands
                 geomObjectSelectAllCommand =
                     new UiCommand("GeomObjSelectAllCommand", typeof(Ribbon), TopoSelectAllCmd.GetCommandName(),
                                   TopoSelectAllCmd.GetURI32Resource().ToString(),
-                                  TopoSelectAllCmd.GetURI24Resource().ToString(), (object)TopoSelectAllCmd.GetToolTip());
+                                  TopoSelectAllCmd.GetURI24Resource().ToString(), TopoSelectAllCmd.GetToolTip());
             }
             return geomObjectSelectAllCommand;
         }
@@ -600,7 +600,7 @@ public partial class UISubDModelingCommands
             {
                 geomObjSelectInvertCommand = new UiCommand("GeomObjSelectInvertCommand", typeof(Ribbon), TopoSelectInvertCmd.GetCommandName(),
                                                            TopoSelectInvertCmd.GetURI32Resource().ToString(), TopoSelectInvertCmd.GetURI24Resource().ToString(),
-                                                           (object)TopoSelectInvertCmd.GetToolTip()
+                                                           TopoSelectInvertCmd.GetToolTip()
                                                            );
             }
             return geomObjSelectInvertCommand;
@@ -639,7 +639,7 @@ public partial class UISubDModelingCommands
                 selectCreasesCommand =
                     new UiCommand("SelectCreasesCommand", typeof(Ribbon), SelectCreasesCmd.GetCommandName(),
                                   SelectCreasesCmd.GetURI32Resource().ToString(), SelectCreasesCmd.GetURI24Resource().ToString(),
-                                  (object)SelectCreasesCmd.GetToolTip());
+                                  SelectCreasesCmd.GetToolTip());
             }
             return selectCreasesCommand;
         }

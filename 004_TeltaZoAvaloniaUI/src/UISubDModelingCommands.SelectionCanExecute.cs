@@ -451,7 +451,7 @@ public partial class UISubDModelingCommands
             return;
 
         // The "as" cast yields null for commands of other types, so those never enable this.
-        var lastCmd = GeomObject.AbsExecutive.CommandStack.LastCommand as AbstractSubObjectCommand;
+        var lastCmd = GeomObject.AbsExecutive.CommandStack.LastCommand;
         var currentCmd = GeomObject.AbsExecutive.CommandStack.CurrentCommand;
 
         if (lastCmd == null || lastCmd == currentCmd) 

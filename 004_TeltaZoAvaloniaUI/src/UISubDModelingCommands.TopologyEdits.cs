@@ -221,7 +221,7 @@ namespace Teltazo.AvaloniaUI
                 for (int i = 0; i < ids.Size; i++)
                 {
                     if (ids[i] > maxID)
-                        maxID = (int)ids[i];
+                        maxID = ids[i];
                 }
             }
             // The highest material ID already used on the reference mesh is passed on so that IDs
@@ -325,8 +325,8 @@ namespace Teltazo.AvaloniaUI
             // Hide works on both the subdivision model and the boundary-representation model; each
             // one that exists gets its own hide command and invalidation, and views repaint once
             // at the end either way.
-            var subDexec = SubdObject?.SubDExec as SubDExecutive;
-            var brepExec = BrepObject?.BrepExec as BrepExecutive;
+            var subDexec = SubdObject?.SubDExec;
+            var brepExec = BrepObject?.BrepExec;
             if (subDexec != null)
             {
                 var cmd = new TopoHideFacesCmd(subDexec);

@@ -1019,7 +1019,7 @@ namespace Teltazo.AvaloniaUI
                 // previewWindow is always null at this point in the method, so this branch is
                 // never taken and results go through ShowLuxCoreRenderResult.
                 if (settings.OpenEachRenderInNewWindow && previewWindow != null &&
-                    ((Avalonia.Visual)previewWindow).IsVisible)
+                    previewWindow.IsVisible)
                 {
                     previewWindow.UpdateImage(result.ImageFilePath,
                         RenderEngineChoices.ResultLabel("LUXCORE_HEADLESS"));

@@ -311,7 +311,7 @@ namespace Teltazo.AvaloniaUI
 			try
 			{
 
-				(Global.OpenContext.ObjectExec as AbstractExecutive).ClearSelection();
+				Global.OpenContext.ObjectExec.ClearSelection();
 				// Force update of bounds and cache and display list
 				foreach(GraphNode node in (jobInfo.m_importCmd as ImportObjectsCmd).Outputs)
 				{
@@ -350,7 +350,7 @@ namespace Teltazo.AvaloniaUI
         /// </summary>
         private static void ReadIwProdCompleted(FileTransInfo jobInfo)
         {
-			(Global.OpenContext.ObjectExec as AbstractExecutive).ClearSelection();
+			Global.OpenContext.ObjectExec.ClearSelection();
 			Global.ActiveViewport.Zoom(false, false);
         }
 

@@ -686,7 +686,7 @@ namespace Teltazo.AvaloniaUI
                         }
                         // This phase reports 50..100 percent. For example, with lNumB = 10 and 5
                         // objects processed, 100*5/20 = 25, which is reported as 75.
-                        num = (int)((double)(100 * this.numProcessed) / (double)(2 * lNumB));
+                        num = (int)(100 * this.numProcessed / (double)(2 * lNumB));
                         importState.worker.ReportProgress(50 + num, "[Creating Graphics] - " + pSubd.Name);
                         Thread.Sleep(10);
                     }
@@ -746,7 +746,7 @@ namespace Teltazo.AvaloniaUI
                         }
                         // This phase reports 0..50 percent. For example, with numEbos = 8 and 4
                         // objects processed, 100*4/16 = 25.
-                        num = (int)((double)(100 * this.totalProcessed) / (double)(2 * numEbos));
+                        num = (int)(100 * this.totalProcessed / (double)(2 * numEbos));
                         graphicsState.importState.worker.ReportProgress(num, "[Validating Geometry] - " + pNewEbo.Name);
                         Thread.Sleep(10);
                     }

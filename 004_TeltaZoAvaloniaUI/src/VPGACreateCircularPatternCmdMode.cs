@@ -15,7 +15,7 @@ public class VPGACreateCircularPatternCmdMode : AbstractSketchGeometryPointColle
     {
         protected bool oldHideFaces;
 
-        private CreateSketchCircularPatternCmd CreateCommand { get => (CreateSketchCircularPatternCmd)CurrentCommand; }
+        private CreateSketchCircularPatternCmd CreateCommand { get => CurrentCommand; }
         
         public VPGACreateCircularPatternCmdMode()
         {

@@ -52,7 +52,7 @@ namespace Teltazo.AvaloniaUI
             }
             // After a width or height edit the selection always returns to the centre point alone.
             m_selectedPoints.SetSize(1);
-            ((GraphNode)SketchObject).Invalidate(ValidationTypes.All);
+            SketchObject.Invalidate(ValidationTypes.All);
             Global.RepaintAllViews();
         }
 
@@ -232,8 +232,8 @@ namespace Teltazo.AvaloniaUI
                     cmd.RemoveConstraints = true;
                 cmd.Send();
                 m_rectangleCommitted = true;
-                ((GraphNode)SketchExec).Invalidate(ValidationTypes.All);
-                ((GraphNode)SketchObject).Invalidate(ValidationTypes.All);
+                SketchExec.Invalidate(ValidationTypes.All);
+                SketchObject.Invalidate(ValidationTypes.All);
                 // The preview is undone after the commit, and the centre is kept as the start of
                 // the next rectangle.
                 TempSketchExec.Undo();

@@ -141,7 +141,7 @@ namespace Teltazo.AvaloniaUI
 
 
             CurrentCommand.UpdateCommandIfInvalid();
-            ((GraphNode)SketchObject).Invalidate(ValidationTypes.All);
+            SketchObject.Invalidate(ValidationTypes.All);
             Global.RepaintAllViews();
             // A new circle is committed only when no committed command is active; otherwise the
             // active one is simply updated in place.

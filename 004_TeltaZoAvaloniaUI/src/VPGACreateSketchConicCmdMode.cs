@@ -115,8 +115,8 @@ namespace Teltazo.AvaloniaUI
             {
                 CreateSketchConicCmd cmd = new CreateSketchConicCmd(SketchExec, CreateInfoPointsFromSelectedPoints(false));
                 cmd.Send();
-                ((GraphNode)SketchExec).Invalidate(ValidationTypes.All);
-                ((GraphNode)SketchObject).Invalidate(ValidationTypes.All);
+                SketchExec.Invalidate(ValidationTypes.All);
+                SketchObject.Invalidate(ValidationTypes.All);
                 // Here the selection is cut back before the temporary command is undone, the
                 // reverse of the order used in the parabola mode.
                 m_selectedPoints.SetSize(1);

@@ -116,7 +116,7 @@ namespace Teltazo.AvaloniaUI
 			SavingPreviousKeyboardString = true;
 			CurrentCommand.UpdateCommandIfInvalid();
 
-			SketchObject.Invalidate((ValidationTypes)(ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry));
+			SketchObject.Invalidate(ValidationTypes.AllGraphics | ValidationTypes.Geometry | ValidationTypes.Geometry);
 			Global.RepaintAllViews();
 
 			// update selected point for perm cmd

@@ -152,8 +152,8 @@ namespace Teltazo.AvaloniaUI
             {
                 CreateSketchParabolaCmd cmd = new CreateSketchParabolaCmd(SketchExec, CreateInfoPointsFromSelectedPoints(false));
                 cmd.Send();
-                ((GraphNode)SketchExec).Invalidate(ValidationTypes.All);
-                ((GraphNode)SketchObject).Invalidate(ValidationTypes.All);
+                SketchExec.Invalidate(ValidationTypes.All);
+                SketchObject.Invalidate(ValidationTypes.All);
                 TempSketchExec.Undo();
                 m_selectedPoints.SetSize(1);
                 Global.RepaintAllViews();

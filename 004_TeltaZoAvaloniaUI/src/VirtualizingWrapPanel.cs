@@ -135,7 +135,7 @@ public sealed class VirtualizingWrapPanel : VirtualizingPanel, ILogicalScrollabl
         // Items that are already controls act as their own containers; they are tracked in
         // ownContainers and only hidden, never removed, when they scroll out.
         var needed = generator.NeedsContainer(item, index, out var recycleKey);
-        var container = needed ? (Control)generator.CreateContainer(item, index, recycleKey)! : (Control)item;
+        var container = needed ? generator.CreateContainer(item, index, recycleKey)! : (Control)item;
         if (!needed)
         {
             ownContainers.Add(container);

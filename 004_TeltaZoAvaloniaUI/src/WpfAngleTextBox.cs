@@ -273,7 +273,7 @@ public partial class WpfAngleTextBox : TextBox
             if (Global.CommandModeController != null &&
                 Global.CommandModeController.CurrentCommandMode != null)
             {
-                ((AbstractTopAndBottomLevelCommandMode)Global.CommandModeController.CurrentCommandMode)
+                Global.CommandModeController.CurrentCommandMode
                     .KeyDownTopLevel(sender, e);
             }
 

@@ -37,7 +37,7 @@ public partial class WpfApplicationSettingsWindow : ApplicationWindow
       // kept between openings.
       dlg.CustomColors = new int[256];
       Window window = this;
-      if (dlg.ShowDialog((Window)window) == Teltazo.AvaloniaUI.DialogResult.OK)
+      if (dlg.ShowDialog(window) == Teltazo.AvaloniaUI.DialogResult.OK)
       {
         var iwColor = dlg.Color.ToIwColor();
         Global.PlatformSettings.SubObjHighlightColor = iwColor;
@@ -56,7 +56,7 @@ public partial class WpfApplicationSettingsWindow : ApplicationWindow
       dlg.FullOpen = true;
       dlg.CustomColors = new int[256];
       Window window = this;
-      if (dlg.ShowDialog((Window)window) == Teltazo.AvaloniaUI.DialogResult.OK)
+      if (dlg.ShowDialog(window) == Teltazo.AvaloniaUI.DialogResult.OK)
       {
         var iwColor = dlg.Color.ToIwColor();
         Global.PlatformSettings.ObjectHighlightColor = iwColor;
@@ -74,7 +74,7 @@ public partial class WpfApplicationSettingsWindow : ApplicationWindow
       dlg.FullOpen = true;
       dlg.CustomColors = new int[256];
       Window window = this;
-      if (dlg.ShowDialog((Window)window) == Teltazo.AvaloniaUI.DialogResult.OK)
+      if (dlg.ShowDialog(window) == Teltazo.AvaloniaUI.DialogResult.OK)
       {
         var iwColor = dlg.Color.ToIwColor();
         Global.PlatformSettings.HoverHighlightColor = iwColor;

@@ -24,7 +24,7 @@ namespace Teltazo.AvaloniaUI
 			InitializeComponent();
 			Left = GlobalCore.UICallback.NewWindowLeft();
 			Top = GlobalCore.UICallback.NewWindowTop();
-			originalUnits = ((IwCoreContext)Global.OpenContext).ModelUnits;
+			originalUnits = Global.OpenContext.ModelUnits;
 		}
 
 		private void OnUnits_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -8,7 +8,7 @@ namespace Teltazo.AvaloniaUI;
 
 public partial class WpfParsedAngleNumberBox : UserControl, IWpfParsedNumberBox
 {
-	public static readonly AvaloniaProperty ValueProperty = UiProperty.Register("Value", typeof(double?), typeof(WpfParsedAngleNumberBox), new FrameworkPropertyMetadata((double?)null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnValueChanged, CoerceNumberValue));
+	public static readonly AvaloniaProperty ValueProperty = UiProperty.Register("Value", typeof(double?), typeof(WpfParsedAngleNumberBox), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnValueChanged, CoerceNumberValue));
 
 	public static readonly AvaloniaProperty IncrementProperty = UiProperty.Register("Increment", typeof(double), typeof(WpfParsedAngleNumberBox), new PropertyMetadata(0.0, OnRangeChanged));
 

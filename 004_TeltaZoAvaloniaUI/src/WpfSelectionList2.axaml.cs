@@ -100,9 +100,9 @@ public partial class WpfSelectionList2 : UserControl
     {
         // Walks the group's children and one level of nested StackPanels, because selection lists
         // can sit directly in the group or inside a nested row.
-        int index = ((CommandWithParameters)myCommand).GetActiveExternalSelectionIndex();
+        int index = myCommand.GetActiveExternalSelectionIndex();
 
-        foreach (Control control in ((((CommandWithParameters)myCommand).AttachedUIComponent as WpfGroup)!.Content
+        foreach (Control control in ((myCommand.AttachedUIComponent as WpfGroup)!.Content
                      as StackPanel)!.Children)
         {
             if (control is WpfSelectionList2)

@@ -136,11 +136,11 @@ namespace Teltazo.AvaloniaUI
         /// </summary>
         public void SetColoringAsActiveInActive()
         {
-            int num = ((CommandWithParameters)myCommand).GetActiveExternalSelectionIndex();
+            int num = myCommand.GetActiveExternalSelectionIndex();
             // Assumes the command is a CommandWithParameters whose attached UI component is a
             // WpfGroup with StackPanel content; if not, the cast throws or Children is read
             // through null.
-            Avalonia.Collections.AvaloniaList<Control> avaloniaList = (((WpfGroup)((CommandWithParameters)myCommand).AttachedUIComponent).Content as StackPanel).Children;
+            Avalonia.Collections.AvaloniaList<Control> avaloniaList = (((WpfGroup)myCommand.AttachedUIComponent).Content as StackPanel).Children;
 		    foreach (Control item in avaloniaList)
 		    {
 			    if (item is WpfSelectionList3)

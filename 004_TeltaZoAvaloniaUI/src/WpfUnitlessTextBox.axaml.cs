@@ -178,8 +178,8 @@ namespace Teltazo.AvaloniaUI
           {
             // Forward to current command
             if (Global.CommandModeController != null && Global.CommandModeController.CurrentCommandMode != null)
-              ((AbstractTopAndBottomLevelCommandMode)Global.CommandModeController.CurrentCommandMode)
-                .KeyDownTopLevel(sender, e);
+                    Global.CommandModeController.CurrentCommandMode
+                      .KeyDownTopLevel(sender, e);
 
             // Stop Avalonia bubbling
             e.Handled = true;

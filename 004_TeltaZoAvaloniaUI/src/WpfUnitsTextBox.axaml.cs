@@ -258,7 +258,7 @@ public partial class WpfUnitsTextBox : TextBox
         {
             if (Global.CommandModeController != null && Global.CommandModeController.CurrentCommandMode != null)
             {
-                ((AbstractTopAndBottomLevelCommandMode)Global.CommandModeController.CurrentCommandMode)
+                Global.CommandModeController.CurrentCommandMode
                     .KeyDownTopLevel(sender, e);
             }
             e.Handled = true;

@@ -55,7 +55,7 @@ namespace Teltazo.AvaloniaUI
         {
             get
             {
-                var sel = SubD.SubDExec.CurrentSelection as AbstractPolySelection;
+                var sel = SubD.SubDExec.CurrentSelection;
                 if (sel != null)
                     return sel.GetPolyVertices();
                 else

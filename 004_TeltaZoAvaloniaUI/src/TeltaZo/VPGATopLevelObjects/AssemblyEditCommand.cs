@@ -19,7 +19,7 @@ public sealed class AssemblyEditCommand : AbstractTopLevelCommand
     public AssemblyEditCommand(
         PlatformContext context,
         IEnumerable<GraphNode> selected,
-        AssemblyEditOperation operation) : base((GraphNode)null)
+        AssemblyEditOperation operation) : base(null)
     {
         this.context = context;
         // Snapshot the selection so later changes to the source sequence do not alter what Commit
@@ -68,7 +68,7 @@ public sealed class AssemblyEditCommand : AbstractTopLevelCommand
     public IReadOnlyList<ParameterChoice> Destinations
         => new[] { new ParameterChoice("", "Scene root") }.Concat(
             context.GraphicObjContainer.GetChildrenRecursive<VPGAAssemblyObject>()
-                .Select(a => new ParameterChoice(((AbsGeometricObject)a).OccurrencePath.ToString(), PathName(a))))
+                .Select(a => new ParameterChoice(a.OccurrencePath.ToString(), PathName(a))))
             .ToArray();
 
     private static string PathName(GraphNode node)

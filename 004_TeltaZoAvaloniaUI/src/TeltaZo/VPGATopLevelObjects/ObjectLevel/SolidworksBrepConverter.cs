@@ -353,7 +353,7 @@ namespace Teltazo.VPGATopLevelObjects.ObjectLevel
                         //sewing failed: sew each sheet on its own
                         for (int i = 0; i < surfs.Count; i++)
                         {
-                            Body2 face = surfs[i] as Body2;
+                            Body2 face = surfs[i];
                             List<Body2> listFaces = new List<Body2>();
                             listFaces.Add(face);
                             bodies = (object[])Modeler.CreateBodiesFromSheets2(listFaces.ToArray(), 2, knitGapWidth, ref errorCode);
@@ -383,7 +383,7 @@ namespace Teltazo.VPGATopLevelObjects.ObjectLevel
                     }
                     for (int i = 0; i < convertedBodies.Size; i++)
                     {
-                        ((IBody2)convertedBodies[i]).GetType();
+                        convertedBodies[i].GetType();
                     }
                     break;
                 }
@@ -408,7 +408,7 @@ namespace Teltazo.VPGATopLevelObjects.ObjectLevel
 
             foreach (Body2 pb in convertedBodies)
             {
-                Body2 objectToFeature = pb as Body2;
+                Body2 objectToFeature = pb;
                 // Each sewn body becomes its own feature. Bodies the host rejects give a null
                 // feature and stay unnamed.
                 Feature convertedFeature = (Feature)(ModDoc as PartDoc).CreateFeatureFromBody3(objectToFeature, false, (int)swCreateFeatureBodyOpts_e.swCreateFeatureBodyCheck);

@@ -71,7 +71,7 @@ namespace Teltazo.VPGATopLevelObjects.ObjectLevel
 
             // Since IFace2 derives from IEntity,
             // we can call Select4 on it directly.
-            return ((IEntity)face).Select4(append, null);
+            return face.Select4(append, null);
         }
 
 
@@ -147,7 +147,7 @@ namespace Teltazo.VPGATopLevelObjects.ObjectLevel
 
             // Select4 with a null selection data object applies default selection marks; append
             // false clears the current selection first.
-            return ((IEntity)edge).Select4(append, null);
+            return edge.Select4(append, null);
         }
 
 
