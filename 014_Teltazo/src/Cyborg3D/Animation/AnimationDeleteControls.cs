@@ -68,7 +68,7 @@ internal sealed class DeleteTrackAnimationCmd : AnimationEditCommand
     /// </summary>
     internal static bool CanExecute(AnimationEditor editor, System.Collections.Generic.IEnumerable<IwAnimationTrack> targets) =>
         AnimationEditCommand.CanEdit(editor) && targets != null && targets.Any() &&
-        targets.All(t => t is not null && !((IwAObject)t).IsDisposed && ((GraphNode)t).Parent == editor.Sequence);
+        targets.All(t => t is not null && !t.IsDisposed && t.Parent == editor.Sequence);
 
     internal static bool Execute(AnimationEditor editor, System.Collections.Generic.IEnumerable<IwAnimationTrack> targets)
     {
@@ -76,7 +76,7 @@ internal sealed class DeleteTrackAnimationCmd : AnimationEditCommand
         // target list becomes empty and fails the check below.
         var list = (targets?.Distinct().ToArray() ?? System.Array.Empty<IwAnimationTrack>());
         if (!CanExecute(editor, list)) return false;
-        string subject = list.Length == 1 ? "track \"" + ((GraphNode)list[0]).Name + "\"" : $"{list.Length} selected tracks";
+        string subject = list.Length == 1 ? "track \"" + list[0].Name + "\"" : $"{list.Length} selected tracks";
         if (!editor.ConfirmAnimationDeletion("Delete " + subject + " and all associated keyframes?\n\nScene objects will not be deleted. This can be undone.",
                 list.Length == 1 ? "Delete Track" : "Delete Tracks"))
             return false;
@@ -94,7 +94,7 @@ internal sealed class DeleteTrackAnimationCmd : AnimationEditCommand
     protected override void ExecuteInternal()
     {
         foreach (var archive in tracks)
-            ((IwAObject)Editor.Sequence.Tracks.Single(t => t.Id == archive.Id)).Dispose();
+            Editor.Sequence.Tracks.Single(t => t.Id == archive.Id).Dispose();
         // Surviving tracks that followed a deleted track lose their relative-to link, since the
         // track they referred to no longer exists.
         foreach (var id in relatives.Keys)

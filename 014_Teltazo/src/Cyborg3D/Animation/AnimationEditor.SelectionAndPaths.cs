@@ -24,8 +24,8 @@ public sealed partial class AnimationEditor
 		.SelectMany(node => node is IwAnimationSegment s && IwAnimationPathInterpolation.IsSpatial(s)
 			? new[] { s }
 			: node is IwAnimationTrack t && SelectedPathTracks.Contains(t)
-				? (IReadOnlyList<IwAnimationSegment>)t.PrimaryChannel.Segments
-				: Array.Empty<IwAnimationSegment>())
+				? t.PrimaryChannel.Segments
+                : Array.Empty<IwAnimationSegment>())
 		.Distinct()
 		.ToArray();
 

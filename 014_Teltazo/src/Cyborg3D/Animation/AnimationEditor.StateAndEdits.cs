@@ -74,10 +74,10 @@ public sealed partial class AnimationEditor
         {
             // ToArray snapshots the children before disposing, so the collection is not changed
             // while it is being enumerated.
-            foreach (GraphNode node in ((GraphNode)draft).GetChildren().ToArray())
+            foreach (GraphNode node in draft.GetChildren().ToArray())
                 if (node is not IwAnimationTrack track ||
                     track.Kind != IwAnimationTrackKind.Objects || !importIds.Contains(track.Id))
-                    ((IwAObject)node).Dispose();
+                    node.Dispose();
             var copies = draft.ObjectTracks.ToArray();
             // Parsing keeps the source ids until RemapImportedNodes, so each selected track finds
             // its copy by id.
@@ -122,7 +122,7 @@ public sealed partial class AnimationEditor
                     (k, pose: k.Pose, endpoint: k.IsAutomaticEndpoint)).ToArray();
                 foreach (var key in keys)
                     foreach (var endpoint in key.k.GetChildren().OfType<IwObjectTransformAutomaticEndpoint>().ToArray())
-                        ((IwAObject)endpoint).Dispose();
+                        endpoint.Dispose();
                 foreach (var entry in keys)
                 {
                     entry.k.Pose = MirrorMotionPose(entry.pose);

@@ -54,7 +54,7 @@ internal sealed class AnimationKeyframeController : IDisposable
     {
         // Deletes through the mode only while it is the current command mode; otherwise deletes
         // directly in the editor.
-        if (Mode != null && Global.CommandModeController.CurrentCommandMode == (AbstractTopLevelCommandMode)Mode)
+        if (Mode != null && Global.CommandModeController.CurrentCommandMode == Mode)
             Mode.DeleteObjectsOrSubObjects();
         else
             editor.DeleteSelected();

@@ -45,7 +45,7 @@ internal sealed class AnimationKeyframeEditMode : AbstractTopLevelInteractiveCom
 
     // Wire the selected-key interactor to its owning main-window editor.
     internal AnimationKeyframeEditMode(AnimationEditor editor, PlatformContext context,
-        AnimationPathOverlay overlay) : base((AbstractTopLevelCommand?)null)
+        AnimationPathOverlay overlay) : base(null)
     {
         this.editor = editor;
         this.context = context;
@@ -101,7 +101,7 @@ internal sealed class AnimationKeyframeEditMode : AbstractTopLevelInteractiveCom
         // Setting the original placement to the same value makes the next drag measure from here
         // and not from an earlier placement.
         gizmo.OriginalLocalPlacement = keyPlacement;
-        ((AbsGeometricObject)gizmo).NodePlacement = new(false);
+        gizmo.NodePlacement = new(false);
         Global.RepaintAllViews();
     }
 
@@ -447,7 +447,7 @@ internal sealed class AnimationKeyframeEditMode : AbstractTopLevelInteractiveCom
         GlobalCore.UICallback.SetGraphicsToolbarWindowCommands(true, true);
         (propertyPanel.Parent as Panel)?.Children.Remove(propertyPanel);
         GlobalCore.UICallback.SetPropertyGridObject(this);
-        if (((CommandWithParameters)CurrentCommand).AttachedUIComponent is WpfGroup group &&
+        if (CurrentCommand.AttachedUIComponent is WpfGroup group &&
             group.Content is StackPanel commandPanel)
             commandPanel.Children.Add(propertyPanel);
     }
@@ -549,7 +549,7 @@ internal sealed class AnimationKeyframeEditMode : AbstractTopLevelInteractiveCom
         EndDrag(false);
     }
 
-    private sealed class PropertyParameters(bool segment) : AbstractTopLevelCommand((GraphNode?)null)
+    private sealed class PropertyParameters(bool segment) : AbstractTopLevelCommand(null)
     {
         /// <summary>
         /// The segment flag picks which command name the property panel shows.

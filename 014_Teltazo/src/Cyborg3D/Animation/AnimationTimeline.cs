@@ -246,11 +246,11 @@ public sealed class AnimationTimeline : Control
     {
         // Anything above the ruler line reports part 2 with no track, which callers read as the
         // playhead or ruler zone.
-        if (point.Y < RulerHeight) return ((IwAnimationTrack?)null, 2);
+        if (point.Y < RulerHeight) return (null, 2);
         // The vertical tolerance is 8 px. When lanes overlap, the lane nearest the pointer wins.
         var lanePoints = Editor.Sequence.ObjectTracks.Where(m => AnimationSelection.IsVisible(m) && System.Math.Abs(Y(m) - point.Y) <= 8 && point.X >= X(m.Start) - KeyframeHitRadius && point.X <= X(m.End) + KeyframeHitRadius)
             .OrderBy(m => System.Math.Abs(Y(m) - point.Y)).ToArray();
-        if (lanePoints.Length == 0) return ((IwAnimationTrack?)null, 0);
+        if (lanePoints.Length == 0) return (null, 0);
         var motion = lanePoints[0];
         var startDistance = System.Math.Abs(point.X - X(motion.Start));
         var endDistance = System.Math.Abs(point.X - X(motion.End));

@@ -74,8 +74,8 @@ internal sealed record AnimationTrackArchive(Guid Id, int Index, byte[] Data)
     internal GraphNode? RestoreNode(IwAnimationSequence sequence)
     {
         GraphNode? track = ReadNode();
-        ((GraphNode)sequence).AddChild(track);
-        IwTArray<GraphNode> children = ((GraphNode)sequence).GetChildren();
+        sequence.AddChild(track);
+        IwTArray<GraphNode> children = sequence.GetChildren();
         children.RemoveAt(children.Count - 1);
         children.InsertAt(Math.Clamp(Index, 0, children.Count), track);
         return track;

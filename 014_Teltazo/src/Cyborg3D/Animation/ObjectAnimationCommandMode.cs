@@ -42,7 +42,7 @@ namespace Teltazo.Cyborg3D.Animation
         internal ObjectAnimationCommandMode(AnimationEditor editor, PlatformContext context, Guid trackId,
             Func<IwAnimationTrack, IwVector3d> computePivot,
             Func<IwAnimationTrack, IwObjectTransformPose, double, IwVector3d> computeGizmoPosition,
-            bool editingTrack, bool keepPlayhead = false) : base((AbstractTopLevelCommand?)null)
+            bool editingTrack, bool keepPlayhead = false) : base(null)
         {
             this.editor = editor;
             this.context = context;

@@ -847,7 +847,7 @@ internal sealed class AnimationViewerPanel : UserControl
                 Kind: IwAnimationTrackKind.Objects,
                 IsDisposed: false
             } && ReferenceEquals(
-                ((GraphNode)track).Parent,
+                track.Parent,
                 editor?.Node))
             .DistinctBy(track => track.Id)
             .ToArray();
@@ -1160,7 +1160,7 @@ internal sealed class AnimationViewerPanel : UserControl
                         // to its sequence.
                         IwAnimationSequence ownerSequence = cameraTimeline
                             ? (IwAnimationSequence)entry.Node
-                            : (IwAnimationSequence)((GraphNode)track!).Parent;
+                            : (IwAnimationSequence)track!.Parent;
                         Guid? trackId = track?.Id;
                         // The track is looked up by id again each time a command runs. A menu
                         // opened before a rebuild then acts on the live track, or on nothing if it
@@ -1359,7 +1359,7 @@ internal sealed class AnimationViewerPanel : UserControl
                 EntryKey? contextKey = activatingEntry ??
                                        (editor != null
                                            ? new EntryKey(editor.Node.UniqueGUID, contextKind)
-                                           : (EntryKey?)null);
+                                           : null);
                 if (contextKey is EntryKey activeKey && rows.TryGetValue(activeKey, out TreeViewItem timelineRow))
                 {
                     selectedRows.Add(timelineRow);
@@ -1395,7 +1395,7 @@ internal sealed class AnimationViewerPanel : UserControl
                 bool editableTrack =
                     effectiveTrack == null ||
                     (ReferenceEquals(
-                        ((GraphNode)effectiveTrack).Parent,
+                        effectiveTrack.Parent,
                         editor?.Sequence)
                         ? editor?.IsTrackActive(effectiveTrack) == true
                         : effectiveTrack.Enabled);

@@ -20,8 +20,8 @@ internal sealed class CameraSketchGeometry : IDisposable
     /// The owners have no graph node; they only hold the sketch objects and are disposed with this
     /// geometry.
     /// </summary>
-    private readonly SketchContainerCmd pointsOwner = new((GraphNode)null!);
-    private readonly SketchContainerCmd pathOwner = new((GraphNode)null!);
+    private readonly SketchContainerCmd pointsOwner = new(null!);
+    private readonly SketchContainerCmd pathOwner = new(null!);
     internal CameraSketchGeometry(IEnumerable<(Guid KeyId, IwCameraPose Pose)> views, IEnumerable<IwCameraVector> path)
     {
         var pointSketch = new IwSketch { Is3DSketch = true };

@@ -68,7 +68,7 @@ internal abstract class DurationAnimationCommand : AnimationEditCommand
 			sequence.Tracks.Select(track => track.RepeatPlayback && track.RepeatCount == 0
 				? track.CycleEnd
 				: track.PlaybackEnd).DefaultIfEmpty(0d).Max(),
-			sequence.CameraCompositions.SelectMany(c => c.Keys).Select(k => ((IwAnimationKeyframe)k).Time).DefaultIfEmpty(0d).Max());
+			sequence.CameraCompositions.SelectMany(c => c.Keys).Select(k => k.Time).DefaultIfEmpty(0d).Max());
 		if (!scaleTiming && finiteEnd > seconds + 1E-08)
 		{
 			error = $"Cannot shorten to {AnimationTime.Duration(seconds)}: animation playback extends to {AnimationTime.Duration(finiteEnd)}. " +

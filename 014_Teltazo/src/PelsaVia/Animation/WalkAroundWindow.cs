@@ -113,7 +113,7 @@ internal sealed class WalkAroundWindow : AbstractTopLevelInteractiveCommandMode
 	{
 		(panel.Parent as Panel)?.Children.Remove(panel);
 		GlobalCore.UICallback.SetPropertyGridObject(this);
-		var group = ((CommandWithParameters)CurrentCommand!).AttachedUIComponent as WpfGroup;
+		var group = CurrentCommand!.AttachedUIComponent as WpfGroup;
 		if(group?.Content is StackPanel stack)
 			stack.Children.Add(panel);
 	}
