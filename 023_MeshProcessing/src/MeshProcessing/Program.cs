@@ -598,7 +598,7 @@ namespace MeshProcessing
 
                     // The exec starts without a brep. OriginalBrep is only assigned in the brep
                     // branch, so it stays null in quadwrap and subdtobrep modes.
-                    context.Shelling = new IwShellingExec((IwBrep)null, shellOffsetDistance, targetEdgeLength, subdLevel) { Tracker = new IwProgressPrinter() };
+                    context.Shelling = new IwShellingExec(null, shellOffsetDistance, targetEdgeLength, subdLevel) { Tracker = new IwProgressPrinter() };
 
                     if (thicken)
                     {
@@ -1228,7 +1228,7 @@ namespace MeshProcessing
                                 // <poly>_customsubtweak.tekbin.
                                 quadPoly.WriteToFile(polyOutFile, IwFileType.BinaryFileType, true, 48);
 
-                                ((IwSubdivisionTweaker)customSubdTweak).Scale(scaleFactor.x);
+                                customSubdTweak.Scale(scaleFactor.x);
 
                                 customSubdTweak.WriteToFile(polyOutFile + "_customsubtweak.tekbin", false);
                             }
