@@ -82,7 +82,7 @@ public sealed class AnimateTabTests(MainWindowSession app)
             Global.OpenContext.ObjectExec.Select(box, SelectAction.ClearSelectionListFirst);
             Press("AnimationRotateObject");
             string rotateMode = ModeName;
-            ((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+            Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
             Dispatcher.UIThread.RunJobs();
             return (keyMode, modes, rotateMode, ModeName, Editor.Sequence.ObjectTracks.Single().Keyframes.Select(k => k.Time).ToArray());
         });
@@ -110,7 +110,7 @@ public sealed class AnimateTabTests(MainWindowSession app)
             VPGARealBrepObject box = StartAnimationOnABox();
             Global.OpenContext.ObjectExec.Select(box, SelectAction.ClearSelectionListFirst);
             Press("AnimationRotateObject");
-            ((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+            Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
             var before = Contents(Editor.Sequence.ObjectTracks.Single());
             Editor.SelectAnimationNode(Editor.Sequence.ObjectTracks.Single().Keyframes[1]);
             Dispatcher.UIThread.RunJobs();
@@ -147,10 +147,10 @@ public sealed class AnimateTabTests(MainWindowSession app)
             (double, IwCameraPose)[] Keys() => Editor.Sequence.CameraKeys.Select(k => (k.Time, k.View)).ToArray();
             var initial = Keys();
             Press("AnimationWalkAround");
-            ((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+            Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
             var accepted = Keys();
             Press("AnimationWalkAround");
-            ((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).CancelAndPopCommandMode();
+            Global.CommandModeController.CurrentCommandMode.CancelAndPopCommandMode();
             Editor.Seek(1, true);
             Dispatcher.UIThread.RunJobs();
             return (initial, accepted, Keys(), Editor.Sequence.CameraTrack.Kind);

@@ -156,7 +156,7 @@ public sealed class MeshEditingTests(MainWindowSession app)
             VPGASketchObject sketch = SectionAtZ15(Circle());
             Select(sketch, sketch.Sketch.SectionPoly.GetPolyEdges().Where(e => e.StartPoint.y > -1e-9 && e.EndPoint.y > -1e-9));
             UISketchingCommands.SketchFitArcCommand.Execute(null);
-            ((AbstractSubObjectCommandMode)sketch.CommandModeManager.CurrentCommandMode).Accept();
+            sketch.CommandModeManager.CurrentCommandMode.Accept();
             IwSketchEdge arc = sketch.Sketch.GetEdges().FirstElement;
             return (sketch.Sketch.GetEdges().Size, arc.RadiusOfCirOrArc, arc.CenterVertexOfCircleOrArc.Point.Length(),
                 arc.StartVertex.Point.DistanceBetween(arc.EndVertex.Point));
@@ -185,7 +185,7 @@ public sealed class MeshEditingTests(MainWindowSession app)
             int afterCancel = sketch.Sketch.GetEdges().Size;
             Select(sketch, half);
             UISketchingCommands.SketchFitNurbCommand.Execute(null);
-            ((AbstractSubObjectCommandMode)sketch.CommandModeManager.CurrentCommandMode).Accept();
+            sketch.CommandModeManager.CurrentCommandMode.Accept();
             return (afterCancel, sketch.Sketch.GetEdges().OfType<IwSketchControlNurbsEdge>().Count());
         });
 
@@ -221,7 +221,7 @@ public sealed class MeshEditingTests(MainWindowSession app)
         IwExtent3d box = sketch.Sketch.SectionPoly.CalculateBoundingBox();
         sketch.SketchExec.ClearSelection();
         UISketchingCommands.SketchAutoFitCurvesCommand.Execute(null);
-        ((AbstractSubObjectCommandMode)sketch.CommandModeManager.CurrentCommandMode).Accept();
+        sketch.CommandModeManager.CurrentCommandMode.Accept();
         IwSketchEdge[] lines = sketch.Sketch.GetEdges().ToArray();
         double off = lines.SelectMany(l => new[] { l.StartVertex.Point, l.EndVertex.Point }).Max(end =>
             Math.Max(Math.Min(Math.Abs(end.x - box.Min.x), Math.Abs(end.x - box.Max.x)),
@@ -253,7 +253,7 @@ public sealed class MeshEditingTests(MainWindowSession app)
             VPGASketchObject sketch = SectionAtZ15(Circle());
             sketch.SketchExec.ClearSelection();
             UISketchingCommands.SketchAutoFitCurvesCommand.Execute(null);
-            ((AbstractSubObjectCommandMode)sketch.CommandModeManager.CurrentCommandMode).Accept();
+            sketch.CommandModeManager.CurrentCommandMode.Accept();
             return sketch.Sketch.GetEdges().Select(edge => (edge.IsCircle, edge.RadiusOfCirOrArc)).ToArray();
         });
 
@@ -272,7 +272,7 @@ public sealed class MeshEditingTests(MainWindowSession app)
             VPGASketchObject sketch = SectionAtZ15(Enumerable.Range(0, n).Select(i => (12.5 * Math.Cos(2 * i * Math.PI / n), 12.5 * Math.Sin(2 * i * Math.PI / n))).ToArray());
             sketch.SketchExec.ClearSelection();
             UISketchingCommands.SketchAutoFitCurvesCommand.Execute(null);
-            ((AbstractSubObjectCommandMode)sketch.CommandModeManager.CurrentCommandMode).Accept();
+            sketch.CommandModeManager.CurrentCommandMode.Accept();
             return sketch.Sketch.GetEdges().Select(edge => (edge.IsCircle, edge.RadiusOfCirOrArc)).ToArray();
         });
 
@@ -335,7 +335,7 @@ public sealed class MeshEditingTests(MainWindowSession app)
         UIMeshCommands.ReverseEngineerMeshRibbonCmd.Execute(null);
         UISubDModelingCommands.GeomObjSelectAllCommand.Execute(null);
         button.Execute(null);
-        (Global.CurrentEditingObject.CommandModeManager.CurrentCommandMode as AbstractSubObjectCommandMode)?.Accept();
+        Global.CurrentEditingObject.CommandModeManager.CurrentCommandMode?.Accept();
         var fit = (Assert.IsType<T>(Assert.Single(mesh.Mesh.FaceGroupContainer.GetFaceGroups()).ImplicitSurface),
             ((MeshContainerCmd)mesh.ContainerCmd).GetAllMeshFaceGroupObjects().Size);
         GlobalCore.UICallback.EndEditing(false);
@@ -415,7 +415,7 @@ public sealed class MeshEditingTests(MainWindowSession app)
             UIMeshCommands.ReverseEngineerMeshRibbonCmd.Execute(null);
             UISubDModelingCommands.GeomObjSelectAllCommand.Execute(null);
             UIMeshCommands.CreatePlanarFaceGroupRibbonCmd.Execute(null);
-            (Global.CurrentEditingObject.CommandModeManager.CurrentCommandMode as AbstractSubObjectCommandMode)?.Accept();
+            Global.CurrentEditingObject.CommandModeManager.CurrentCommandMode?.Accept();
             var group = (MeshFaceGroupSelection)AbstractTopologySelection.CreateSelection(mesh.MeshExec, TopologyType.MeshFaceGroup);
             group.Add(Assert.Single(mesh.Mesh.FaceGroupContainer.GetFaceGroups()).UniqueId);
             mesh.MeshExec.CurrentSelection = group;

@@ -81,7 +81,7 @@ namespace Teltazo.Tests.Commands
 				// Extruded by itself (N), not combined with what the document already holds.
 				extrude.PostCreationOperation = IwPostCreationOperation.NoOperations;
 				extrude.DistanceUp = new Distance(5);
-				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+                Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
 				return extrude.GetSingleChild<VPGABrepObject>()?.Brep;
 			});
 
@@ -104,11 +104,11 @@ namespace Teltazo.Tests.Commands
 				extrude.PostCreationOperation = IwPostCreationOperation.NoOperations;
 				extrude.DistanceUp = new Distance(5);
 				extrude.Mirror = true;
-				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+                Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
 				IwBrep brep = extrude.GetSingleChild<VPGABrepObject>().Brep;
 				var extent = new IwExtent3d();
 				brep.CalculateBoundingBox(ref extent);
-				IwAxis2Placement plane = AssemblyTransforms.EditingPlacement(((AbsGeometricObject)sketch).AuthoredGeometryTransformMatrix);
+				IwAxis2Placement plane = AssemblyTransforms.EditingPlacement(sketch.AuthoredGeometryTransformMatrix);
 				IwVector3d middle = (extent.Min + extent.Max) * 0.5;
 				return (brep.IsManifoldSolid(), Volume(brep), (middle - plane.TransformPoint(new IwVector3d(5, 10, 0))).Length());
 			});
@@ -127,7 +127,7 @@ namespace Teltazo.Tests.Commands
 				UIBrepModelingCommands.RevolveSketchCommand.Execute(null);
 				Dispatcher.UIThread.RunJobs();
 				var revolve = (RevolveSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
-				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+                Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
 				return revolve.GetSingleChild<VPGABrepObject>()?.Brep;
 			});
 
@@ -163,7 +163,7 @@ namespace Teltazo.Tests.Commands
 				UIBrepModelingCommands.ExtrudeSketchCommand.Execute(null);
 				var extrude = (ExtrudeSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
 				extrude.DistanceUp = new Distance(5);
-				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+                Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
 				IwBrep brep = extrude.GetSingleChild<VPGABrepObject>().Brep;
 				return (brep.IsManifoldSolid(), Volume(brep));
 			});
@@ -181,7 +181,7 @@ namespace Teltazo.Tests.Commands
 				UIBrepModelingCommands.RevolveSketchCommand.Execute(null);
 				var revolve = (RevolveSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
 				revolve.EndAngleDegrees = new Angle(AngleUnits.Degrees, 180);
-				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+                Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
 				IwBrep brep = revolve.GetSingleChild<VPGABrepObject>().Brep;
 				return (brep.IsManifoldSolid(), Volume(brep));
 			});
@@ -200,7 +200,7 @@ namespace Teltazo.Tests.Commands
 				var revolve = (RevolveSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
 				revolve.StartAngleDegrees = new Angle(AngleUnits.Degrees, 90);
 				revolve.EndAngleDegrees = new Angle(AngleUnits.Degrees, 0);
-				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+                Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
 				IwBrep brep = revolve.GetSingleChild<VPGABrepObject>().Brep;
 				var extent = new IwExtent3d();
 				brep.CalculateBoundingBox(ref extent);
@@ -363,7 +363,7 @@ namespace Teltazo.Tests.Commands
 					Dispatcher.UIThread.RunJobs();
 				}
 				// Then clicks in the viewport to place it and accepts it with the right button.
-				var mode = (AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode;
+				var mode = Global.CommandModeController.CurrentCommandMode;
 				int x = (int)(Global.ActiveViewport.Width / 2), y = (int)(Global.ActiveViewport.Height / 2);
 				mode.MouseDown(null, new IwMouseData(x, y) { LeftButton = true });
 				mode.MouseUp(null, new IwMouseData(x, y) { LeftButton = true });

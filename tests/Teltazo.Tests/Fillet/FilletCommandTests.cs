@@ -276,7 +276,7 @@ public sealed class FilletCommandTests(MainWindowSession app)
         var extrude = (ExtrudeSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
         extrude.PostCreationOperation = IwPostCreationOperation.NoOperations;
         extrude.DistanceUp = new Distance(10);
-        ((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+        Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
         var box = new CreateBrepBoxCmd(Global.OpenContext.ActivePart)
         {
             XLength = new Distance(10), YWidth = new Distance(10), ZHeight = new Distance(10), OriginX = new Distance(7 * side),

@@ -42,7 +42,7 @@ namespace Teltazo.Tests.Kernel
 
 			// The closest point to (1, 7) is the top of the circle, 3 away.
 			var closest = new IwSolutionArray();
-			circle.GlobalPointSolve(domain, IwSolverOperationType.Minimize, new IwVector3d(1, 7, 0), 1e-6, null, (IwVector3d[])null, IwSolutionRequestedType.Single, closest);
+			circle.GlobalPointSolve(domain, IwSolverOperationType.Minimize, new IwVector3d(1, 7, 0), 1e-6, null, null, IwSolutionRequestedType.Single, closest);
 			Assert.Equal(1, closest.Size);
 			Assert.Equal(3.0, closest[0].m_vStart.m_dSolutionValue, 6);
 			var top = new IwVector3d[1];

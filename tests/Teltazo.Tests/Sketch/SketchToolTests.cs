@@ -85,7 +85,7 @@ namespace Teltazo.Tests.Sketch
 				UIBrepModelingCommands.ExtrudeSketchCommand.Execute(null);
 				var extrude = (ExtrudeSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
 				extrude.DistanceUp = new Distance(5);
-				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+                Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
 				IwBrep brep = extrude.GetSingleChild<VPGABrepObject>().Brep;
 				brep.ComputePreciseProperties(0.001, new IwVector3d(0, 0, 0), new IwMassPropertyBehavior(1.0, 0, 0, 0, 0, 0), false,
 					out double _, out double dVolume, out double _, out IwVector3d _, new IwTArray<IwVector3d>());
@@ -120,7 +120,7 @@ namespace Teltazo.Tests.Sketch
 				Global.OpenContext.ObjectExec.Select(sketch, SelectAction.ClearSelectionListFirst);
 				UIBrepModelingCommands.RevolveSketchCommand.Execute(null);
 				var revolve = (RevolveSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
-				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+                Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
 				IwBrep brep = revolve.GetSingleChild<VPGABrepObject>().Brep;
 				brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25, out double _, out double dVolume, out IwVector3d _,
 					new IwTArray<IwVector3d>());
@@ -178,7 +178,7 @@ namespace Teltazo.Tests.Sketch
 				System.Diagnostics.Trace.Listeners.Add(checks);
 				try
 				{
-					((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+                    Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
 				}
 				finally
 				{
@@ -247,7 +247,7 @@ namespace Teltazo.Tests.Sketch
 				UIBrepModelingCommands.ExtrudeSketchCommand.Execute(null);
 				var extrude = (ExtrudeSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
 				extrude.DistanceUp = new Distance(5);
-				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+                Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
 				IwBrep brep = extrude.GetSingleChild<VPGABrepObject>().Brep;
 				static double Volume(IwBrep body)
 				{
@@ -348,7 +348,7 @@ namespace Teltazo.Tests.Sketch
 				UIBrepModelingCommands.ExtrudeSketchCommand.Execute(null);
 				var extrude = (ExtrudeSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
 				extrude.DistanceUp = new Distance(5);
-				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+                Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
 				extrude.GetSingleChild<VPGABrepObject>().Brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25, out double _, out double dVolume,
 					out IwVector3d _, new IwTArray<IwVector3d>());
 				return dVolume;
@@ -538,7 +538,7 @@ namespace Teltazo.Tests.Sketch
 			UIBrepModelingCommands.ExtrudeSketchCommand.Execute(null);
 			var extrude = (ExtrudeSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
 			extrude.DistanceUp = new Distance(5);
-			((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+            Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
 			return extrude.GetSingleChild<VPGABrepObject>().Brep;
 		}
 
@@ -783,7 +783,7 @@ namespace Teltazo.Tests.Sketch
 				UIBrepModelingCommands.ExtrudeSketchCommand.Execute(null);
 				var extrude = (ExtrudeSketchCmd)Global.CommandModeController.CurrentCommandMode.CurrentCommand;
 				extrude.DistanceUp = new Distance(5);
-				((AbstractTopLevelCommandMode)Global.CommandModeController.CurrentCommandMode).AcceptAndPopCommandMode();
+                Global.CommandModeController.CurrentCommandMode.AcceptAndPopCommandMode();
 				IwBrep brep = extrude.GetSingleChild<VPGABrepObject>().Brep;
 				brep.ComputeProperties(new IwVector3d(0, 0, 0), 0.0, 0.25, out double _, out double dVolume, out IwVector3d _,
 					new IwTArray<IwVector3d>());
