@@ -6,10 +6,10 @@ namespace A
 	/// An inner item of a topology solver's tree, with its two sub-items vw and vy (null until
 	/// set).
 	/// </summary>
-	internal class ak : al
+	internal class ak : TopologySolverTreeItem
 	{
-		internal al vw;
-		internal al vy;
+		internal TopologySolverTreeItem vw;
+		internal TopologySolverTreeItem vy;
 
 		internal ak(IwTopologySolver solver, bool flag) : base(solver, flag)
 		{

@@ -6,12 +6,12 @@ namespace A
 	/// An item of a topology solver's tree: the solver it serves and the flag it was built with.
 	/// Base of the leaf and, through ak, of the inner nodes.
 	/// </summary>
-	internal class al
+	internal class TopologySolverTreeItem
 	{
 		protected IwTopologySolver m_pSolver;
 		protected bool m_bFlag;
 
-		internal al(IwTopologySolver solver, bool flag)
+		internal TopologySolverTreeItem(IwTopologySolver solver, bool flag)
 		{
 			m_pSolver = solver;
 			m_bFlag = flag;
