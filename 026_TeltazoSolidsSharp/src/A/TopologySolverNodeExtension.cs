@@ -13,7 +13,7 @@ namespace A
 		}
 
 		/// <summary>
-		/// Passes the solver and flag unchanged to TopologySolverNode, which clears vw and vy.
+		/// Passes the solver and flag unchanged to TopologySolverNode, which clears m_pFirstChild and m_pSecondChild.
 		/// </summary>
 		internal TopologySolverNodeExtension(Teltazo.SolidsSharp.Performance.IwTopologySolver solver, bool flag) : base(solver, flag)
 		{

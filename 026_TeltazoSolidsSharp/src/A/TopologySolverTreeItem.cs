@@ -4,7 +4,7 @@ namespace A
 {
 	/// <summary>
 	/// An item of a topology solver's tree: the solver it serves and the flag it was built with.
-	/// Base of the leaf and, through ak, of the inner nodes.
+	/// Base of the leaf and, through TopologySolverTreeBranch, of the inner nodes.
 	/// </summary>
 	internal class TopologySolverTreeItem
 	{
