@@ -1215,8 +1215,8 @@ namespace Teltazo.SolidsSharp.Curve
         /// <returns>The parameter at the arc length.</returns>
         internal double ParameterAtArcLength(double arcLength, IwTArray<double> spanLengths)
         {
-            A.bt lengthFunction = new A.bt(this, spanLengths);
-            fu function = new fu(lengthFunction.ban);
+            A.NurbsCurveArcLengthFunction lengthFunction = new A.NurbsCurveArcLengthFunction(this, spanLengths);
+            fu function = new fu(lengthFunction.EvaluateArcLengthAndSpeed);
             int span;
             FindArcLengthSpan(arcLength, spanLengths, out span);
             int knotIndex;

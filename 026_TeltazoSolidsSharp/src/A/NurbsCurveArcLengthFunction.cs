@@ -8,7 +8,7 @@ namespace A
     /// speed), for the Newton search that finds the parameter at a given arc length. The span
     /// lengths must come from ComputeSpanArcLengths of the same curve.
     /// </summary>
-    internal sealed class bt
+    internal sealed class NurbsCurveArcLengthFunction
     {
         /// <summary>
         /// The integration order for the partial span, as in FitOverArcLength.
@@ -19,7 +19,7 @@ namespace A
         private IwTArray<double> m_spanLengths;
         private IwVector3d[] m_derivatives = new IwVector3d[2];
 
-        internal bt(IwNurbsCurve curve, IwTArray<double> spanLengths)
+        internal NurbsCurveArcLengthFunction(IwNurbsCurve curve, IwTArray<double> spanLengths)
         {
             m_curve = curve;
             m_spanLengths = spanLengths;
@@ -28,7 +28,7 @@ namespace A
         /// <summary>
         /// The arc length from the start of the curve to u, and the speed |C'(u)|.
         /// </summary>
-        internal void ban(double u, out double arcLength, out double speed)
+        internal void EvaluateArcLengthAndSpeed(double u, out double arcLength, out double speed)
         {
             m_curve.EvaluateArcLength(INTEGRATION_ORDER, u, m_spanLengths, out arcLength);
             m_curve.EvaluateDerivatives(u, 1, true, m_derivatives);
