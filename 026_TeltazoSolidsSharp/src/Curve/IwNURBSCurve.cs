@@ -167,7 +167,7 @@ namespace Teltazo.SolidsSharp.Curve
             }
         }
 
-        internal IwNurbsCurve(A.bu q)
+        internal IwNurbsCurve(A.ScalarBSplineFunction q)
         {
             m_basis = new IwNurbsBasis(q.Basis);
             ControlPoints = new IwVector3d[q.Values.Length];
@@ -1213,9 +1213,9 @@ namespace Teltazo.SolidsSharp.Curve
         /// Builds the scalar weight function of the curve.
         /// </summary>
         /// <returns></returns>
-        private A.bu CreateWeightFunction()
+        private A.ScalarBSplineFunction CreateWeightFunction()
         {
-            return new A.bu(Degree, KnotVector, CopyWeights());
+            return new A.ScalarBSplineFunction(Degree, KnotVector, CopyWeights());
         }
 
         /// <summary>
@@ -1223,7 +1223,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// </summary>
         /// <param name="weightFunction"></param>
         /// <returns></returns>
-        private A.bu CreateWeightDerivativeFunction(A.bu weightFunction)
+        private A.ScalarBSplineFunction CreateWeightDerivativeFunction(A.ScalarBSplineFunction weightFunction)
         {
             double[][] derivativeCoefficients = weightFunction.DerivativeCoefficients(1, 0, ControlPoints.Length - 1);
             double[] coefficients = new double[derivativeCoefficients[1].Length];
@@ -1239,7 +1239,7 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 knots[i - 1] = KnotVector[i];
             }
-            return new A.bu(Degree - 1, knots, coefficients);
+            return new A.ScalarBSplineFunction(Degree - 1, knots, coefficients);
         }
 
         /// <summary>
@@ -1249,7 +1249,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// <param name="weightFunction"></param>
         /// <param name="derivativeFunction"></param>
         /// <param name="values"></param>
-        private void EvaluateWeightFunctions(double s, A.bu weightFunction, A.bu derivativeFunction, out double[] values)
+        private void EvaluateWeightFunctions(double s, A.ScalarBSplineFunction weightFunction, A.ScalarBSplineFunction derivativeFunction, out double[] values)
         {
             // values[0] holds the weight and values[1] holds its first derivative, both at s
             // clamped to the knot range.

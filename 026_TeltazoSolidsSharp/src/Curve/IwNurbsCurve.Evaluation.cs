@@ -559,7 +559,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// <param name="uMod1">The u mod1.</param>
         /// <param name="uMod2">The u mod2.</param>
         /// <param name="deriv">The deriv.</param>
-        internal void EvaluateHomogeneousCombination(double u, IwNurbsCurve crv, A.bu uMod1, A.bu uMod2, out IwVector4d deriv)
+        internal void EvaluateHomogeneousCombination(double u, IwNurbsCurve crv, A.ScalarBSplineFunction uMod1, A.ScalarBSplineFunction uMod2, out IwVector4d deriv)
         {
             if (u > m_basis.m_knots[m_basis.m_knots.Length - 1])
             {

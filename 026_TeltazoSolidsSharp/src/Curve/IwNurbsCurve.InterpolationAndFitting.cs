@@ -540,7 +540,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// Interpolates scalar values over the given parameters with clamped knots. The domain runs
         /// from 0 to the last parameter, so the first parameter is expected to be 0.
         /// </summary>
-        private static A.bu InterpolateScalars(int degree,
+        private static A.ScalarBSplineFunction InterpolateScalars(int degree,
         IwTArray<double> parameters,
         double[] values)
         {
@@ -627,7 +627,7 @@ namespace Teltazo.SolidsSharp.Curve
 
             A.bv.bbb(upper, lower, pivots, degree - 1, degree - 1, ref coefficients);
 
-            return new A.bu(degree, knots, coefficients);
+            return new A.ScalarBSplineFunction(degree, knots, coefficients);
         }
 
         /// <summary>

@@ -1318,7 +1318,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// <param name="tolerance">Tolerance</param>
         /// <param name="maxLevel">Maximum subdivision level</param>
         /// <param name="approximation">The approximation</param>
-        internal static void ApproximateFunction(fv function, int sampleCount, double start, double end, int degree, double tolerance, int maxLevel, out A.bu approximation)
+        internal static void ApproximateFunction(fv function, int sampleCount, double start, double end, int degree, double tolerance, int maxLevel, out A.ScalarBSplineFunction approximation)
         {
             int segmentCount = 0;
             int deepestLevel = 0;
@@ -1362,7 +1362,7 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 values[z] = coefficients[z];
             }
-            approximation = (new A.bu(2, knots, values));
+            approximation = (new A.ScalarBSplineFunction(2, knots, values));
         }
 
         /// <summary>
@@ -1372,7 +1372,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// <param name="sampleCount">Number of sample intervals</param>
         /// <param name="degree">Degree of the fit</param>
         /// <param name="fit">Output return</param>
-        internal void FitOverArcLength(fv function, int sampleCount, int degree, out A.bu fit)
+        internal void FitOverArcLength(fv function, int sampleCount, int degree, out A.ScalarBSplineFunction fit)
         {
             IwTArray<double> values = new IwTArray<double>();
             IwTArray<double> arcLengths = new IwTArray<double>();

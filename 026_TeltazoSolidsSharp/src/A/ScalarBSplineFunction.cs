@@ -7,13 +7,13 @@ namespace A
     /// built by scalar interpolation or by the piecewise approximation of a function; the knot
     /// vector must hold values.Length + degree + 1 knots.
     /// </summary>
-    internal sealed class bu
+    internal sealed class ScalarBSplineFunction
     {
         private IwNurbsBasis m_basis;
         private double[] m_dValues;
         private double[] m_dBasisValues;
 
-        internal bu(int degree, double[] knots, double[] values)
+        internal ScalarBSplineFunction(int degree, double[] knots, double[] values)
         {
             m_basis = new IwNurbsBasis(degree, knots);
             m_dValues = values;
