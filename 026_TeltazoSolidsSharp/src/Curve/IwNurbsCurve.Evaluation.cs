@@ -322,7 +322,7 @@ namespace Teltazo.SolidsSharp.Curve
                 // This fills array with the derivatives of the weighted point A and array2 with
                 // the derivatives of the weight w.
                 EvaluateDerivatives(u, number, fromAbove, array, array2);
-                int[][] array3 = A.bv.bbb(number);
+                int[][] array3 = A.NurbsNumerics.BinomialCoefficients(number);
                 // Quotient-rule recurrence: C(j) = (A(j) - sum over k = 1..j of coeff[j][k] * w(k)
                 // * C(j-k)) / w(0). j must ascend, because each step reads points already computed
                 // for lower orders.
@@ -373,7 +373,7 @@ namespace Teltazo.SolidsSharp.Curve
             // The derivatives are taken from above at a knot. The buffers hold eight entries, so
             // number must not exceed 7.
             EvaluateDerivatives(u, number, true, derivPts, array);
-            int[][] array2 = A.bv.bbb(number);
+            int[][] array2 = A.NurbsNumerics.BinomialCoefficients(number);
             for (int i = 0; i <= number; i++)
             {
                 IwVector3d iwVector3D = derivPts[i];
@@ -676,7 +676,7 @@ namespace Teltazo.SolidsSharp.Curve
             // the last segment at local parameter 1.
             if (u == knotArray[num2])
             {
-                return A.bv.bbb(homogPts[num2 - 1], 1.0);
+                return A.NurbsNumerics.EvaluateBezier(homogPts[num2 - 1], 1.0);
             }
             // Binary search for the segment i with knotArray[i] <= u < knotArray[i+1]. knotArray
             // must be ascending, and u must lie within its range, or the loop does not end.
@@ -695,7 +695,7 @@ namespace Teltazo.SolidsSharp.Curve
             }
             // Local parameter (u - k[i]) / (k[i+1] - k[i]). For example, the segment [2,4] with u
             // = 3 gives 0.5.
-            return A.bv.bbb(homogPts[num3], u / (knotArray[num3 + 1] - knotArray[num3]) - knotArray[num3] / (knotArray[num3 + 1] - knotArray[num3]));
+            return A.NurbsNumerics.EvaluateBezier(homogPts[num3], u / (knotArray[num3 + 1] - knotArray[num3]) - knotArray[num3] / (knotArray[num3 + 1] - knotArray[num3]));
         }
 
         /// <summary>
@@ -720,7 +720,7 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 // At the final knot, the last segment is used. The global u is passed on
                 // unchanged, unlike the local parameter used in EvaluateHomogeneousPoint.
-                return A.bv.bbb(homogPts[num2 - 1], number, u);
+                return A.NurbsNumerics.EvaluateBezierDerivatives(homogPts[num2 - 1], number, u);
             }
             int num3 = (num + num2) / 2;
             while (u < knotArray[num3] || u >= knotArray[num3 + 1])
@@ -735,7 +735,7 @@ namespace Teltazo.SolidsSharp.Curve
                 }
                 num3 = (num + num2) / 2;
             }
-            return A.bv.bbb(homogPts[num3], number, u);
+            return A.NurbsNumerics.EvaluateBezierDerivatives(homogPts[num3], number, u);
         }
 
         /// <summary>

@@ -82,10 +82,10 @@ namespace Teltazo.SolidsSharp.Curve
             double determinant;
             pivots = new int[lastIndex + 1];
             // LU decomposition
-            A.bv.bbb(ref matrix, out pivots, out determinant);
+            A.NurbsNumerics.LUDecompose(ref matrix, out pivots, out determinant);
             // The solve overwrites the points array in place with the control points, so the
             // caller's array is modified.
-            A.bv.bbb(ref matrix, ref pivots, ref points);
+            A.NurbsNumerics.LUBackSubstitute(ref matrix, ref pivots, ref points);
 
             // the first control points repeat at the end
             IwVector3d[] controlPoints;
@@ -220,12 +220,12 @@ namespace Teltazo.SolidsSharp.Curve
             double totalLength = 0.0;
             for (int index = 1; index < points.Length; index++)
             {
-                totalLength += A.bv.bbc(points[index], points[index - 1]);
+                totalLength += A.NurbsNumerics.Distance(points[index], points[index - 1]);
             }
 
             // Adding the closing chord lets the gap from the last point back to the first take its
             // share of [0, 1].
-            totalLength += A.bv.bbc(points[points.Length - 1], points[0]);
+            totalLength += A.NurbsNumerics.Distance(points[points.Length - 1], points[0]);
 
             for (int index = 1; index < points.Length; index++)
             {
@@ -335,7 +335,7 @@ namespace Teltazo.SolidsSharp.Curve
             // This is a band LU solve, so the system must be banded with bandwidth degree - 1.
             // That holds for open interpolation at distinct, increasing parameters. Degree 1 gives
             // zero-width arrays.
-            A.bv.bbb(matrix, degree - 1, degree - 1, out upper, out lower, out pivots);
+            A.NurbsNumerics.BandLUDecompose(matrix, degree - 1, degree - 1, out upper, out lower, out pivots);
 
             IwVector3d[] controlPoints;
             // The points are copied so that the in-place solve does not overwrite the caller's
@@ -346,7 +346,7 @@ namespace Teltazo.SolidsSharp.Curve
                 controlPoints[index] = points[index];
             }
 
-            A.bv.bbb(upper, lower, pivots, degree - 1, degree - 1, ref controlPoints);
+            A.NurbsNumerics.BandLUBackSubstitute(upper, lower, pivots, degree - 1, degree - 1, ref controlPoints);
             curve = new IwNurbsCurve(degree, knots, controlPoints, (double[])null);
         }
 
@@ -420,14 +420,14 @@ namespace Teltazo.SolidsSharp.Curve
 
             int[] pivots;
             pivots = new int[lastIndex + 1];
-            A.bv.bbb(matrix, degree - 1, degree - 1, out upper, out lower, out pivots);
+            A.NurbsNumerics.BandLUDecompose(matrix, degree - 1, degree - 1, out upper, out lower, out pivots);
 
             IwVector3d[] controlPoints;
             controlPoints = new IwVector3d[points.Length];
             // The copy keeps the caller's points unchanged when the solve runs in place.
             System.Array.Copy(points, controlPoints, points.Length);
 
-            A.bv.bbb(upper, lower, pivots, degree - 1, degree - 1, ref controlPoints);
+            A.NurbsNumerics.BandLUBackSubstitute(upper, lower, pivots, degree - 1, degree - 1, ref controlPoints);
             curve = new IwNurbsCurve(degree, knots, controlPoints, (double[])null);
         }
 
@@ -499,11 +499,11 @@ namespace Teltazo.SolidsSharp.Curve
             }
 
             pivots = new int[lastIndex + 1];
-            A.bv.bbb(matrix, degree - 1, degree - 1, out upper, out lower, out pivots);
+            A.NurbsNumerics.BandLUDecompose(matrix, degree - 1, degree - 1, out upper, out lower, out pivots);
             controlPoints = new IwVector4d[points.Length];
             System.Array.Copy(points, controlPoints, points.Length);
 
-            A.bv.bbb(upper, lower, pivots, degree - 1, degree - 1, ref controlPoints);
+            A.NurbsNumerics.BandLUBackSubstitute(upper, lower, pivots, degree - 1, degree - 1, ref controlPoints);
             curve = new IwNurbsCurve(degree, knots, true, controlPoints);
             // The solved points are homogeneous already; the constructor takes Euclidean ones.
             curve.SetFromHomogeneous(controlPoints);
@@ -618,14 +618,14 @@ namespace Teltazo.SolidsSharp.Curve
 
             int[] pivots;
             pivots = new int[lastIndex + 1];
-            A.bv.bbb(matrix, degree - 1, degree - 1, out upper, out lower, out pivots);
+            A.NurbsNumerics.BandLUDecompose(matrix, degree - 1, degree - 1, out upper, out lower, out pivots);
 
             double[] coefficients;
             coefficients = new double[values.Length];
             // Copies the values because the band solve works in place.
             System.Array.Copy(values, coefficients, values.Length);
 
-            A.bv.bbb(upper, lower, pivots, degree - 1, degree - 1, ref coefficients);
+            A.NurbsNumerics.BandLUBackSubstitute(upper, lower, pivots, degree - 1, degree - 1, ref coefficients);
 
             return new A.ScalarBSplineFunction(degree, knots, coefficients);
         }
@@ -656,7 +656,7 @@ namespace Teltazo.SolidsSharp.Curve
             IwTArray<double> parameterArray;
             parameterArray = new IwTArray<double>();
 
-            A.bv.bbb(parameters, out parameterArray);
+            A.NurbsNumerics.CopyToIwTArray(parameters, out parameterArray);
 
             InterpolateWithEndTangents(points,
                 degree,
@@ -840,8 +840,8 @@ namespace Teltazo.SolidsSharp.Curve
             // The pivot array is sized for the largest system; the band solver replaces it through
             // out.
             pivots = new int[lastIndex + 3];
-            A.bv.bbb(matrix, degree - 1, degree - 1, out upper, out lower, out pivots);
-            A.bv.bbb(upper, lower, pivots, degree - 1, degree - 1, ref controlPoints);
+            A.NurbsNumerics.BandLUDecompose(matrix, degree - 1, degree - 1, out upper, out lower, out pivots);
+            A.NurbsNumerics.BandLUBackSubstitute(upper, lower, pivots, degree - 1, degree - 1, ref controlPoints);
             curve = new IwNurbsCurve(degree, knots, controlPoints);
         }
 
@@ -995,8 +995,8 @@ namespace Teltazo.SolidsSharp.Curve
             int[] pivots;
             pivots = new int[2 * lastIndex + 2];
 
-            A.bv.bbb(matrix, degree - 1, degree - 1, out upper, out lower, out pivots);
-            A.bv.bbb(upper, lower, pivots, degree - 1, degree - 1, ref controlPoints);
+            A.NurbsNumerics.BandLUDecompose(matrix, degree - 1, degree - 1, out upper, out lower, out pivots);
+            A.NurbsNumerics.BandLUBackSubstitute(upper, lower, pivots, degree - 1, degree - 1, ref controlPoints);
 
             curve = new IwNurbsCurve(degree, curveKnots, controlPoints, (double[])null);
         }
@@ -1223,13 +1223,13 @@ namespace Teltazo.SolidsSharp.Curve
             IwVector3d[] normalRhs;
             // The normal equations Nᵀ W N x = Nᵀ W p are solved with a band LU of width degree +
             // 1.
-            transposed = A.bv.bbe(weightedRows);
-            normalMatrix = A.bv.bbb(transposed, weightedBasis);
-            normalRhs = A.bv.bbd(transposed, weightedRhs);
+            transposed = A.NurbsNumerics.Transpose(weightedRows);
+            normalMatrix = A.NurbsNumerics.Multiply(transposed, weightedBasis);
+            normalRhs = A.NurbsNumerics.Multiply(transposed, weightedRhs);
 
             double[][] upper, lower;
             int[] pivots;
-            A.bv.bbb(normalMatrix, degree + 1, degree + 1, out upper, out lower, out pivots);
+            A.NurbsNumerics.BandLUDecompose(normalMatrix, degree + 1, degree + 1, out upper, out lower, out pivots);
 
             IwVector3d[] controlPoints;
             controlPoints = new IwVector3d[normalRhs.Length];
@@ -1242,7 +1242,7 @@ namespace Teltazo.SolidsSharp.Curve
             if (lastConstrained < 0)
             {
                 // no constraints
-                A.bv.bbb(upper, lower, pivots, degree + 1, degree + 1, ref controlPoints);
+                A.NurbsNumerics.BandLUBackSubstitute(upper, lower, pivots, degree + 1, degree + 1, ref controlPoints);
                 curve = new IwNurbsCurve(degree, knots, controlPoints, (double[])null);
                 return;
             }
@@ -1250,21 +1250,21 @@ namespace Teltazo.SolidsSharp.Curve
             double[][] inverse;
             double[][] constrainedTransposed;
             IwVector3d[] multipliers;
-            inverse = A.bv.bbf(normalMatrix, degree + 1, degree + 1);
-            constrainedTransposed = A.bv.bbe(constrainedRows);
+            inverse = A.NurbsNumerics.BandInverse(normalMatrix, degree + 1, degree + 1);
+            constrainedTransposed = A.NurbsNumerics.Transpose(constrainedRows);
             // Lagrange multipliers: solve (C N⁻¹ Cᵀ) λ = C N⁻¹ r - d, then x = N⁻¹ (r - Cᵀ λ).
-            multipliers = A.bv.bbb(A.bv.bbd(A.bv.bbb(constrainedRows, inverse), normalRhs), constrainedValues);
-            double[][] multiplierMatrix = A.bv.bbb(A.bv.bbb(constrainedRows, inverse), constrainedTransposed);
+            multipliers = A.NurbsNumerics.Subtract(A.NurbsNumerics.Multiply(A.NurbsNumerics.Multiply(constrainedRows, inverse), normalRhs), constrainedValues);
+            double[][] multiplierMatrix = A.NurbsNumerics.Multiply(A.NurbsNumerics.Multiply(constrainedRows, inverse), constrainedTransposed);
 
             int bandWidth;
             // The multiplier system has lastConstrained + 1 rows, so its bandwidth is capped at
             // the smaller of degree + 1 and that size.
             bandWidth = Math.Min(degree + 1, lastConstrained);
             double[][] multiplierUpper, multiplierLower;
-            A.bv.bbb(multiplierMatrix, bandWidth, bandWidth, out multiplierUpper, out multiplierLower, out pivots);
-            A.bv.bbb(multiplierUpper, multiplierLower, pivots, bandWidth, bandWidth, ref multipliers);
+            A.NurbsNumerics.BandLUDecompose(multiplierMatrix, bandWidth, bandWidth, out multiplierUpper, out multiplierLower, out pivots);
+            A.NurbsNumerics.BandLUBackSubstitute(multiplierUpper, multiplierLower, pivots, bandWidth, bandWidth, ref multipliers);
 
-            controlPoints = A.bv.bbd(inverse, A.bv.bbb(normalRhs, A.bv.bbd(constrainedTransposed, multipliers)));
+            controlPoints = A.NurbsNumerics.Multiply(inverse, A.NurbsNumerics.Subtract(normalRhs, A.NurbsNumerics.Multiply(constrainedTransposed, multipliers)));
             curve = new IwNurbsCurve(degree, knots, controlPoints, (double[])null);
         }
 
@@ -1464,15 +1464,15 @@ namespace Teltazo.SolidsSharp.Curve
                 weightedRhs[row] = rowWeights[row] * weightedValues[row];
             }
 
-            double[][] transposed = A.bv.bbe(weightedRows);
+            double[][] transposed = A.NurbsNumerics.Transpose(weightedRows);
             double[][] normalMatrix;
             IwVector4d[] normalRhs;
-            normalMatrix = A.bv.bbb(transposed, weightedBasis);
-            normalRhs = A.bv.bbc(transposed, weightedRhs);
+            normalMatrix = A.NurbsNumerics.Multiply(transposed, weightedBasis);
+            normalRhs = A.NurbsNumerics.Multiply(transposed, weightedRhs);
 
             double[][] upper, lower;
             int[] pivots;
-            A.bv.bbb(normalMatrix, degree + 1, degree + 1, out upper, out lower, out pivots);
+            A.NurbsNumerics.BandLUDecompose(normalMatrix, degree + 1, degree + 1, out upper, out lower, out pivots);
 
             IwVector4d[] controlPoints;
             controlPoints = new IwVector4d[normalRhs.Length];
@@ -1484,27 +1484,27 @@ namespace Teltazo.SolidsSharp.Curve
             if (lastConstrained < 0)
             {
                 // no constraints
-                A.bv.bbb(upper, lower, pivots, degree + 1, degree + 1, ref controlPoints);
+                A.NurbsNumerics.BandLUBackSubstitute(upper, lower, pivots, degree + 1, degree + 1, ref controlPoints);
                 curve = new IwNurbsCurve(degree, knots, controlPoints);
                 return;
             }
 
             double[][] inverse;
             double[][] constrainedTransposed;
-            inverse = A.bv.bbf(normalMatrix, degree + 1, degree + 1);
-            constrainedTransposed = A.bv.bbe(constrainedRows);
+            inverse = A.NurbsNumerics.BandInverse(normalMatrix, degree + 1, degree + 1);
+            constrainedTransposed = A.NurbsNumerics.Transpose(constrainedRows);
             // The constrained values are replaced by the multiplier right-hand side and then
             // solved in place, so they hold λ after the band solve below.
-            constrainedValues = A.bv.bbb(A.bv.bbc(A.bv.bbb(constrainedRows, inverse), normalRhs), constrainedValues);
-            double[][] multiplierMatrix = A.bv.bbb(A.bv.bbb(constrainedRows, inverse), constrainedTransposed);
+            constrainedValues = A.NurbsNumerics.Subtract(A.NurbsNumerics.Multiply(A.NurbsNumerics.Multiply(constrainedRows, inverse), normalRhs), constrainedValues);
+            double[][] multiplierMatrix = A.NurbsNumerics.Multiply(A.NurbsNumerics.Multiply(constrainedRows, inverse), constrainedTransposed);
 
             int bandWidth;
             bandWidth = Math.Min(degree + 1, lastConstrained);
             double[][] multiplierUpper, multiplierLower;
-            A.bv.bbb(multiplierMatrix, bandWidth, bandWidth, out multiplierUpper, out multiplierLower, out pivots);
-            A.bv.bbb(multiplierUpper, multiplierLower, pivots, bandWidth, bandWidth, ref constrainedValues);
+            A.NurbsNumerics.BandLUDecompose(multiplierMatrix, bandWidth, bandWidth, out multiplierUpper, out multiplierLower, out pivots);
+            A.NurbsNumerics.BandLUBackSubstitute(multiplierUpper, multiplierLower, pivots, bandWidth, bandWidth, ref constrainedValues);
 
-            controlPoints = A.bv.bbc(inverse, A.bv.bbb(normalRhs, A.bv.bbc(constrainedTransposed, constrainedValues)));
+            controlPoints = A.NurbsNumerics.Multiply(inverse, A.NurbsNumerics.Subtract(normalRhs, A.NurbsNumerics.Multiply(constrainedTransposed, constrainedValues)));
             curve = new IwNurbsCurve(degree, knots, controlPoints);
         }
 

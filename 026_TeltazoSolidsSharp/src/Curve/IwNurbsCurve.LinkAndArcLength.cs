@@ -83,7 +83,7 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 // The total feeds the denominator below; coincident points all along make it zero
                 // and give NaN parameters.
-                totalLength += A.bv.bbb(points[index], points[index - 1]);
+                totalLength += A.NurbsNumerics.HomogeneousDistance(points[index], points[index - 1]);
             }
             // Interior parameters only; each one adds the fraction of the total chord taken by its
             // own segment, so points 0, 3, 4 on a line give 0, 0.75, 1.
@@ -179,9 +179,9 @@ namespace Teltazo.SolidsSharp.Curve
             double determinant;
             // LU decomposition in place; the permutation must be kept for the back substitution on
             // the next line.
-            A.bv.bbb(ref matrix, out permutation, out determinant);
+            A.NurbsNumerics.LUDecompose(ref matrix, out permutation, out determinant);
             // Solves in place, so rightHandSide holds the control points afterwards.
-            A.bv.bbb(ref matrix, ref permutation, ref rightHandSide);
+            A.NurbsNumerics.LUBackSubstitute(ref matrix, ref permutation, ref rightHandSide);
             IwVector4d[] controlPoints = new IwVector4d[size];
             for (int index = 0; index < size; index++)
             {
@@ -204,7 +204,7 @@ namespace Teltazo.SolidsSharp.Curve
             double[] values;
             // The tangent branches work on the plain array copy, while the branch with no tangents
             // reads the IwTArray directly.
-            A.bv.bbb(parameters, out values);
+            A.NurbsNumerics.CopyToArray(parameters, out values);
 
             if (hasStartTangent & hasEndTangent)
             {
@@ -876,7 +876,7 @@ namespace Teltazo.SolidsSharp.Curve
             IwNurbsCurve second = new IwNurbsCurve(other);
             // The end of this curve and the start of the other must agree within 1e-10, or an
             // exception is thrown.
-            if (A.bv.bbc(first.GetEndPoint(), second.GetStartPoint()) > 1.0e-10)
+            if (A.NurbsNumerics.Distance(first.GetEndPoint(), second.GetStartPoint()) > 1.0e-10)
             {
                 throw new Exception(A.ac.ij(24313));
             }
@@ -958,7 +958,7 @@ namespace Teltazo.SolidsSharp.Curve
             IwNurbsCurve h = new IwNurbsCurve(second);
             // The tolerance here is 1e-12, tighter than Concatenate's 1e-10; the tolerance
             // argument is not used for it.
-            if (A.bv.bbc(g.GetEndPoint(), h.GetStartPoint()) > 1.0e-12)
+            if (A.NurbsNumerics.Distance(g.GetEndPoint(), h.GetStartPoint()) > 1.0e-12)
             {
                 throw new Exception(A.ac.ij(24313));
             }
@@ -1089,7 +1089,7 @@ namespace Teltazo.SolidsSharp.Curve
                 if (multiplicity <= 1)
                 {
                     double length;
-                    A.bv.bbb(integrand, integrationOrder, KnotVector[knot], KnotVector[knot + 1], out length);
+                    A.NurbsNumerics.GaussLegendreIntegrate(integrand, integrationOrder, KnotVector[knot], KnotVector[knot + 1], out length);
                     spanLengths.Add(length);
                 }
                 else if (multiplicity > 1)
@@ -1103,7 +1103,7 @@ namespace Teltazo.SolidsSharp.Curve
                         return;
                     }
                     double length;
-                    A.bv.bbb(integrand, integrationOrder, KnotVector[knot], KnotVector[knot + 1], out length);
+                    A.NurbsNumerics.GaussLegendreIntegrate(integrand, integrationOrder, KnotVector[knot], KnotVector[knot + 1], out length);
                     spanLengths.Add(length);
                 }
             }
@@ -1159,7 +1159,7 @@ namespace Teltazo.SolidsSharp.Curve
             }
             fv integrand = new fv(EvaluateSpeed);
 
-            A.bv.bbb(integrand, integrationOrder, KnotVector[knotIndex], parameter, out partial);
+            A.NurbsNumerics.GaussLegendreIntegrate(integrand, integrationOrder, KnotVector[knotIndex], parameter, out partial);
             total += partial;
 
             arcLength = total;
@@ -1232,7 +1232,7 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 // Root search inside one knot span, to 1e-6, for the parameter whose arc length
                 // equals the target.
-                parameter = A.bv.bbc(function, KnotVector[knotIndex], KnotVector[knotIndex + 1], 1e-06, arcLength);
+                parameter = A.NurbsNumerics.FindParameterAtValue(function, KnotVector[knotIndex], KnotVector[knotIndex + 1], 1e-06, arcLength);
             }
             return parameter;
         }
@@ -1260,7 +1260,7 @@ namespace Teltazo.SolidsSharp.Curve
             double start, double end, int level, double origin, ref double[][] firstMatrix, ref double[][] conversionMatrix)
         {
             double[] series;
-            A.bv.bbb(function, start, end, sampleCount, out series);
+            A.NurbsNumerics.ChebyshevCoefficients(function, start, end, sampleCount, out series);
             double residual = 0;
             int index;
             // The sum of terms past degree serves as the error of a truncation to degree; below
@@ -1272,8 +1272,8 @@ namespace Teltazo.SolidsSharp.Curve
             if (Math.Abs(residual) < tolerance || level > maxLevel)
             {
                 double[] transformed;
-                A.bv.bbb(series, out transformed);
-                A.bv.bbb(0.0, 1.0, transformed);
+                A.NurbsNumerics.ChebyshevToPower(series, out transformed);
+                A.NurbsNumerics.PowerCoefficientsToInterval(0.0, 1.0, transformed);
 
                 var truncated = new double[degree + 1];
                 int z;
@@ -1283,7 +1283,7 @@ namespace Teltazo.SolidsSharp.Curve
                 }
 
                 double[] bezier;
-                bezier = A.bv.bbe(conversionMatrix, truncated);
+                bezier = A.NurbsNumerics.Multiply(conversionMatrix, truncated);
                 int k;
                 for (k = 1; k <= degree; k++)
                 {
@@ -1325,9 +1325,9 @@ namespace Teltazo.SolidsSharp.Curve
             IwTArray<double> coefficients = new IwTArray<double>();
             IwTArray<int> levels = new IwTArray<int>();
             double[][] firstMatrix;
-            A.bv.bbb(degree, out firstMatrix);
+            A.NurbsNumerics.BezierMatrix(degree, out firstMatrix);
             double[][] conversionMatrix;
-            A.bv.bbb(degree, firstMatrix, out conversionMatrix);
+            A.NurbsNumerics.InvertBezierMatrix(degree, firstMatrix, out conversionMatrix);
             SubdivideToBezier(function, sampleCount, ref segmentCount, tolerance, maxLevel, degree, ref deepestLevel, ref coefficients, ref levels, start, end, 1, start, ref firstMatrix, ref conversionMatrix);
             double knot = 0;
             int lastIndex = segmentCount * degree;

@@ -432,7 +432,7 @@ namespace Teltazo.SolidsSharp.Surface
             IwVector3d[][] homDerivatives = m_homogeneousDerivativeMatrix;
             double[][] weightDerivatives = m_weightDerivativeMatrix;
             EvaluateHomogeneousDerivatives(uv.x, uv.y, order, limitTotalOrder, uSide, vSide, homDerivatives, weightDerivatives);
-            int[][] binomials = A.bv.bbb(order);
+            int[][] binomials = A.NurbsNumerics.BinomialCoefficients(order);
             // The loops run k and l upward, so every derivatives[k-i][l-j] read on the right side
             // has already been converted to Euclidean form. Reordering them would mix homogeneous
             // and Euclidean values.

@@ -70,8 +70,8 @@ namespace Teltazo.SolidsSharp.Surface
                 int[] indx;
                 // Factorises the 2x2 system, then the second call solves it in place, leaving the
                 // uv step in right.
-                A.bv.bbb(ref coefficients, out indx, out det);
-                A.bv.bbb(ref coefficients, ref indx, ref right);
+                A.NurbsNumerics.LUDecompose(ref coefficients, out indx, out det);
+                A.NurbsNumerics.LUBackSubstitute(ref coefficients, ref indx, ref right);
                 /* Update the uv location for the estimate.  If the
                  * param direction is closed then wrap the coordinates.  */
                 IwVector2d oldUvTemp = uvOut;
@@ -682,7 +682,7 @@ namespace Teltazo.SolidsSharp.Surface
                 KnotVectorU = cv.KnotVector;
                 // The gathered arrays are per row, so they are transposed to the surface's [u][v]
                 // layout; the V branch needs no transpose.
-                SetControlPointsFromHomogeneous(A.bv.bbg(pControlPoints), true);
+                SetControlPointsFromHomogeneous(A.NurbsNumerics.Transpose(pControlPoints), true);
                 return 1;
             }
             else
@@ -746,7 +746,7 @@ namespace Teltazo.SolidsSharp.Surface
                 KnotVectorU = iNurbsCurve.KnotVector;
 
                 // Finally update the original bases.
-                SetControlPointsFromHomogeneous(A.bv.bbg(pControlPoints), true);
+                SetControlPointsFromHomogeneous(A.NurbsNumerics.Transpose(pControlPoints), true);
                 return;
             }
 
@@ -1222,7 +1222,7 @@ namespace Teltazo.SolidsSharp.Surface
                         {
                             // When the two solved ends meet, removal is accepted only if the two
                             // independent solutions agree within tolerance.
-                            if (!(A.bv.bbb(temp[row][i - 1], temp[row][j + 1]) > tolerance))
+                            if (!(A.NurbsNumerics.HomogeneousDistance(temp[row][i - 1], temp[row][j + 1]) > tolerance))
                                 continue;
                             removable = false;
                             break;
@@ -1231,7 +1231,7 @@ namespace Teltazo.SolidsSharp.Surface
                         double alpha = alphas[i];
                         // Otherwise the middle original point must be reproducible by blending its
                         // two neighbours with alpha to within tolerance.
-                        if (A.bv.bbb(points[lower][row], alpha * temp[row][i + count + 1] + (1.0 - alpha) * temp[row][i - 1]) > tolerance)
+                        if (A.NurbsNumerics.HomogeneousDistance(points[lower][row], alpha * temp[row][i + count + 1] + (1.0 - alpha) * temp[row][i - 1]) > tolerance)
                         {
                             removable = false;
                             break;

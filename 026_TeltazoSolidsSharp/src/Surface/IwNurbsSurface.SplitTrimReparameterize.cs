@@ -111,8 +111,8 @@ namespace Teltazo.SolidsSharp.Surface
                         // tolerance; otherwise the knot cannot be removed in this row.
                         if (jj - ii < removed)
                         {
-                            // A.bv.bbb is used here as the distance test against tolerance.
-                            if (!(A.bv.bbb(temp[row][ii - 1], temp[row][jj + 1]) > tolerance))
+                            // A.NurbsNumerics.HomogeneousDistance is used here as the distance test against tolerance.
+                            if (!(A.NurbsNumerics.HomogeneousDistance(temp[row][ii - 1], temp[row][jj + 1]) > tolerance))
                             {
                                 continue;
                             }
@@ -123,7 +123,7 @@ namespace Teltazo.SolidsSharp.Surface
 
                         // When they meet at one point, the original point must be rebuilt from its
                         // two neighbours within tolerance.
-                        if (A.bv.bbb(points[row][left], (alphas[ii] * temp[row][ii + removed + 1]) + ((1.0 - alphas[ii]) * temp[row][ii - 1])) > tolerance)
+                        if (A.NurbsNumerics.HomogeneousDistance(points[row][left], (alphas[ii] * temp[row][ii + removed + 1]) + ((1.0 - alphas[ii]) * temp[row][ii - 1])) > tolerance)
                         {
                             removable = false;
                             break;
@@ -514,7 +514,7 @@ namespace Teltazo.SolidsSharp.Surface
                 KnotVectorU = curve.KnotVector;
                 // For U, the per-curve rows are transposed into row-per-U layout before they are
                 // set.
-                SetControlPointsFromHomogeneous(A.bv.bbg(points), true);
+                SetControlPointsFromHomogeneous(A.NurbsNumerics.Transpose(points), true);
                 DegreeU += amount;
                 return;
             }
@@ -560,7 +560,7 @@ namespace Teltazo.SolidsSharp.Surface
                 }
 
                 KnotVectorU = knots;
-                SetControlPointsFromHomogeneous(A.bv.bbg(points), true);
+                SetControlPointsFromHomogeneous(A.NurbsNumerics.Transpose(points), true);
                 DegreeU--;
             }
             else

@@ -7,9 +7,9 @@ namespace A
     /// Dense and band linear algebra, Bezier and Chebyshev helpers behind the NURBS curve and
     /// surface code: LU solves for interpolation systems, the normal equations of least-squares
     /// fits, binomial tables for rational derivatives, Bezier segment evaluation and the
-    /// power/Bezier basis matrices. The routines that take a curve function are in bv.2.cs.
+    /// power/Bezier basis matrices. The routines that take a curve function are in NurbsNumerics.Functions.cs.
     /// </summary>
-    internal static partial class bv
+    internal static partial class NurbsNumerics
     {
         /// <summary>
         /// Stands in for a zero pivot, so a singular matrix still gives finite factors.
@@ -19,7 +19,7 @@ namespace A
         /// <summary>
         /// The 4d distance between two homogeneous points.
         /// </summary>
-        internal static double bbb(IwVector4d a, IwVector4d b)
+        internal static double HomogeneousDistance(IwVector4d a, IwVector4d b)
         {
             return a.DistanceBetween(b);
         }
@@ -27,7 +27,7 @@ namespace A
         /// <summary>
         /// The distance between two points.
         /// </summary>
-        internal static double bbc(IwVector3d a, IwVector3d b)
+        internal static double Distance(IwVector3d a, IwVector3d b)
         {
             return a.DistanceBetween(b);
         }
@@ -35,7 +35,7 @@ namespace A
         /// <summary>
         /// Binomial coefficients: row j holds C(j, k) for k = 0..j, for j = 0..n.
         /// </summary>
-        internal static int[][] bbb(int n)
+        internal static int[][] BinomialCoefficients(int n)
         {
             int[][] binomials = new int[n + 1][];
             for (int j = 0; j <= n; j++)
@@ -53,7 +53,7 @@ namespace A
         /// <summary>
         /// Copies a plain array into a new IwTArray.
         /// </summary>
-        internal static void bbb(double[] values, out IwTArray<double> array)
+        internal static void CopyToIwTArray(double[] values, out IwTArray<double> array)
         {
             array = new IwTArray<double>(values.Length);
             for (int i = 0; i < values.Length; i++)
@@ -65,7 +65,7 @@ namespace A
         /// <summary>
         /// Copies an IwTArray into a new plain array.
         /// </summary>
-        internal static void bbb(IwTArray<double> array, out double[] values)
+        internal static void CopyToArray(IwTArray<double> array, out double[] values)
         {
             values = new double[array.Size];
             for (int i = 0; i < values.Length; i++)
@@ -79,7 +79,7 @@ namespace A
         /// diagonal, not stored) below the diagonal and U on and above it. pivots[k] is the row
         /// swapped with row k at step k; determinant is the determinant of the original matrix.
         /// </summary>
-        internal static void bbb(ref double[][] matrix, out int[] pivots, out double determinant)
+        internal static void LUDecompose(ref double[][] matrix, out int[] pivots, out double determinant)
         {
             int n = matrix.Length;
             pivots = new int[n];
@@ -125,7 +125,7 @@ namespace A
         /// Solves with the factors of the dense LU decomposition above; the right-hand side is
         /// replaced by the solution.
         /// </summary>
-        internal static void bbb(ref double[][] matrix, ref int[] pivots, ref double[] values)
+        internal static void LUBackSubstitute(ref double[][] matrix, ref int[] pivots, ref double[] values)
         {
             int n = matrix.Length;
             // Whole rows, multipliers included, were swapped, so every swap is applied first.
@@ -156,14 +156,14 @@ namespace A
         /// <summary>
         /// The dense LU solve for points, one coordinate at a time.
         /// </summary>
-        internal static void bbb(ref double[][] matrix, ref int[] pivots, ref IwVector3d[] points)
+        internal static void LUBackSubstitute(ref double[][] matrix, ref int[] pivots, ref IwVector3d[] points)
         {
-            double[][] coordinates = bbh(points);
+            double[][] coordinates = SplitCoordinates(points);
             for (int c = 0; c < 3; c++)
             {
-                bbb(ref matrix, ref pivots, ref coordinates[c]);
+                LUBackSubstitute(ref matrix, ref pivots, ref coordinates[c]);
             }
-            bbh(coordinates, points);
+            SetCoordinates(coordinates, points);
         }
 
         /// <summary>
@@ -172,7 +172,7 @@ namespace A
         /// holds U[i][i..i+m1+m2]; lower[k] holds the multipliers of step k; pivots[k] is the row
         /// swapped with row k at step k.
         /// </summary>
-        internal static void bbb(double[][] matrix, int m1, int m2, out double[][] upper, out double[][] lower, out int[] pivots)
+        internal static void BandLUDecompose(double[][] matrix, int m1, int m2, out double[][] upper, out double[][] lower, out int[] pivots)
         {
             int n = matrix.Length;
             int width = m1 + m2 + 1;
@@ -235,7 +235,7 @@ namespace A
         /// Solves with the factors of the band LU decomposition above; the right-hand side is
         /// replaced by the solution.
         /// </summary>
-        internal static void bbb(double[][] upper, double[][] lower, int[] pivots, int m1, int m2, ref double[] values)
+        internal static void BandLUBackSubstitute(double[][] upper, double[][] lower, int[] pivots, int m1, int m2, ref double[] values)
         {
             int n = upper.Length;
             int width = m1 + m2 + 1;
@@ -264,21 +264,21 @@ namespace A
         /// <summary>
         /// The band LU solve for points, one coordinate at a time.
         /// </summary>
-        internal static void bbb(double[][] upper, double[][] lower, int[] pivots, int m1, int m2, ref IwVector3d[] points)
+        internal static void BandLUBackSubstitute(double[][] upper, double[][] lower, int[] pivots, int m1, int m2, ref IwVector3d[] points)
         {
-            double[][] coordinates = bbh(points);
+            double[][] coordinates = SplitCoordinates(points);
             for (int c = 0; c < 3; c++)
             {
-                bbb(upper, lower, pivots, m1, m2, ref coordinates[c]);
+                BandLUBackSubstitute(upper, lower, pivots, m1, m2, ref coordinates[c]);
             }
-            bbh(coordinates, points);
+            SetCoordinates(coordinates, points);
         }
 
         /// <summary>
         /// The band LU solve for homogeneous points; each of the four coordinates is solved as
         /// independent data.
         /// </summary>
-        internal static void bbb(double[][] upper, double[][] lower, int[] pivots, int m1, int m2, ref IwVector4d[] points)
+        internal static void BandLUBackSubstitute(double[][] upper, double[][] lower, int[] pivots, int m1, int m2, ref IwVector4d[] points)
         {
             double[][] coordinates = new double[4][];
             for (int c = 0; c < 4; c++)
@@ -294,7 +294,7 @@ namespace A
             }
             for (int c = 0; c < 4; c++)
             {
-                bbb(upper, lower, pivots, m1, m2, ref coordinates[c]);
+                BandLUBackSubstitute(upper, lower, pivots, m1, m2, ref coordinates[c]);
             }
             for (int i = 0; i < points.Length; i++)
             {
@@ -306,10 +306,10 @@ namespace A
         /// The inverse of a band matrix (m1 diagonals below, m2 above), through its band LU
         /// decomposition; the inverse itself is dense.
         /// </summary>
-        internal static double[][] bbf(double[][] matrix, int m1, int m2)
+        internal static double[][] BandInverse(double[][] matrix, int m1, int m2)
         {
             int n = matrix.Length;
-            bbb(matrix, m1, m2, out double[][] upper, out double[][] lower, out int[] pivots);
+            BandLUDecompose(matrix, m1, m2, out double[][] upper, out double[][] lower, out int[] pivots);
             double[][] inverse = new double[n][];
             for (int i = 0; i < n; i++)
             {
@@ -319,7 +319,7 @@ namespace A
             {
                 double[] column = new double[n];
                 column[j] = 1.0;
-                bbb(upper, lower, pivots, m1, m2, ref column);
+                BandLUBackSubstitute(upper, lower, pivots, m1, m2, ref column);
                 for (int i = 0; i < n; i++)
                 {
                     inverse[i][j] = column[i];
@@ -331,7 +331,7 @@ namespace A
         /// <summary>
         /// The transpose of a rectangular matrix.
         /// </summary>
-        internal static double[][] bbe(double[][] matrix)
+        internal static double[][] Transpose(double[][] matrix)
         {
             int rows = matrix.Length;
             int columns = rows == 0 ? 0 : matrix[0].Length;
@@ -350,7 +350,7 @@ namespace A
         /// <summary>
         /// The matrix product a b.
         /// </summary>
-        internal static double[][] bbb(double[][] a, double[][] b)
+        internal static double[][] Multiply(double[][] a, double[][] b)
         {
             int inner = b.Length;
             int columns = inner == 0 ? 0 : b[0].Length;
@@ -377,7 +377,7 @@ namespace A
         /// <summary>
         /// The product of a matrix and a vector.
         /// </summary>
-        internal static double[] bbe(double[][] matrix, double[] vector)
+        internal static double[] Multiply(double[][] matrix, double[] vector)
         {
             double[] product = new double[matrix.Length];
             for (int i = 0; i < matrix.Length; i++)
@@ -393,7 +393,7 @@ namespace A
         /// <summary>
         /// The product of a matrix and a column of points.
         /// </summary>
-        internal static IwVector3d[] bbd(double[][] matrix, IwVector3d[] points)
+        internal static IwVector3d[] Multiply(double[][] matrix, IwVector3d[] points)
         {
             IwVector3d[] product = new IwVector3d[matrix.Length];
             for (int i = 0; i < matrix.Length; i++)
@@ -411,7 +411,7 @@ namespace A
         /// <summary>
         /// The product of a matrix and a column of homogeneous points.
         /// </summary>
-        internal static IwVector4d[] bbc(double[][] matrix, IwVector4d[] points)
+        internal static IwVector4d[] Multiply(double[][] matrix, IwVector4d[] points)
         {
             IwVector4d[] product = new IwVector4d[matrix.Length];
             for (int i = 0; i < matrix.Length; i++)
@@ -429,7 +429,7 @@ namespace A
         /// <summary>
         /// The difference a - b, entry by entry.
         /// </summary>
-        internal static IwVector3d[] bbb(IwVector3d[] a, IwVector3d[] b)
+        internal static IwVector3d[] Subtract(IwVector3d[] a, IwVector3d[] b)
         {
             IwVector3d[] difference = new IwVector3d[a.Length];
             for (int i = 0; i < a.Length; i++)
@@ -442,7 +442,7 @@ namespace A
         /// <summary>
         /// The difference a - b, entry by entry.
         /// </summary>
-        internal static IwVector4d[] bbb(IwVector4d[] a, IwVector4d[] b)
+        internal static IwVector4d[] Subtract(IwVector4d[] a, IwVector4d[] b)
         {
             IwVector4d[] difference = new IwVector4d[a.Length];
             for (int i = 0; i < a.Length; i++)
@@ -456,7 +456,7 @@ namespace A
         /// Transposes a rectangular net of homogeneous points: entry [j][i] of the result is
         /// entry [i][j] of the input.
         /// </summary>
-        internal static IwVector4d[][] bbg(IwVector4d[][] points)
+        internal static IwVector4d[][] Transpose(IwVector4d[][] points)
         {
             int rows = points.Length;
             int columns = rows == 0 ? 0 : points[0].Length;
@@ -476,7 +476,7 @@ namespace A
         /// Evaluates a Bezier segment, given by its homogeneous control points, at the local
         /// parameter t in [0, 1] (de Casteljau).
         /// </summary>
-        internal static IwVector4d bbb(IwVector4d[] controlPoints, double t)
+        internal static IwVector4d EvaluateBezier(IwVector4d[] controlPoints, double t)
         {
             IwVector4d[] points = (IwVector4d[])controlPoints.Clone();
             for (int level = 1; level < points.Length; level++)
@@ -493,7 +493,7 @@ namespace A
         /// The derivatives of orders 0..number of a Bezier segment, given by its homogeneous
         /// control points, at the local parameter t in [0, 1]. Orders above the degree are zero.
         /// </summary>
-        internal static IwVector4d[] bbb(IwVector4d[] controlPoints, int number, double t)
+        internal static IwVector4d[] EvaluateBezierDerivatives(IwVector4d[] controlPoints, int number, double t)
         {
             int degree = controlPoints.Length - 1;
             IwVector4d[] derivatives = new IwVector4d[number + 1];
@@ -510,7 +510,7 @@ namespace A
                 Array.Copy(differences, segment, segment.Length);
                 // The k-th derivative is p!/(p-k)! times the Bezier curve of the k-th forward
                 // differences.
-                derivatives[k] = factor * bbb(segment, t);
+                derivatives[k] = factor * EvaluateBezier(segment, t);
                 for (int i = 0; i < degree - k; i++)
                 {
                     differences[i] = differences[i + 1] - differences[i];
@@ -525,9 +525,9 @@ namespace A
         /// are matrix[i][j] times control point j, with matrix[i][j] = (-1)^(i-j) C(p, j)
         /// C(p - j, i - j) for j &lt;= i.
         /// </summary>
-        internal static void bbb(int degree, out double[][] matrix)
+        internal static void BezierMatrix(int degree, out double[][] matrix)
         {
-            int[][] binomials = bbb(degree);
+            int[][] binomials = BinomialCoefficients(degree);
             matrix = new double[degree + 1][];
             for (int i = 0; i <= degree; i++)
             {
@@ -544,7 +544,7 @@ namespace A
         /// The inverse of the lower triangular Bezier matrix above: it turns power coefficients
         /// on [0, 1] into Bezier control values.
         /// </summary>
-        internal static void bbb(int degree, double[][] matrix, out double[][] inverse)
+        internal static void InvertBezierMatrix(int degree, double[][] matrix, out double[][] inverse)
         {
             inverse = new double[degree + 1][];
             for (int i = 0; i <= degree; i++)
@@ -570,7 +570,7 @@ namespace A
         /// Turns a Chebyshev series c[0]/2 + sum c[k] T_k(y), y in [-1, 1], into the power
         /// coefficients of the same polynomial in y.
         /// </summary>
-        internal static void bbb(double[] chebyshev, out double[] power)
+        internal static void ChebyshevToPower(double[] chebyshev, out double[] power)
         {
             int n = chebyshev.Length;
             power = new double[n];
@@ -608,7 +608,7 @@ namespace A
         /// Rewrites, in place, power coefficients in y in [-1, 1] as power coefficients in x in
         /// [a, b], where y = (x - (b + a) / 2) / ((b - a) / 2).
         /// </summary>
-        internal static void bbb(double a, double b, double[] coefficients)
+        internal static void PowerCoefficientsToInterval(double a, double b, double[] coefficients)
         {
             int n = coefficients.Length;
             double scale = 2.0 / (b - a);
@@ -629,7 +629,7 @@ namespace A
         /// <summary>
         /// Splits points into their x, y and z coordinate arrays.
         /// </summary>
-        private static double[][] bbh(IwVector3d[] points)
+        private static double[][] SplitCoordinates(IwVector3d[] points)
         {
             double[][] coordinates = new double[3][];
             for (int c = 0; c < 3; c++)
@@ -648,7 +648,7 @@ namespace A
         /// <summary>
         /// Writes coordinate arrays back into points.
         /// </summary>
-        private static void bbh(double[][] coordinates, IwVector3d[] points)
+        private static void SetCoordinates(double[][] coordinates, IwVector3d[] points)
         {
             for (int i = 0; i < points.Length; i++)
             {
