@@ -487,7 +487,7 @@ namespace Teltazo.SolidsSharp.Tessellation
 
         private QuadMeshLoop loop;
 
-        private cu builder = new cu();
+        private QuadMeshLoopResultBuilder builder = new QuadMeshLoopResultBuilder();
 
         public QuadMeshLoopResult(QuadMeshLoop loop)
         {

@@ -4,7 +4,7 @@ namespace Teltazo.SolidsSharp.Tessellation
     /// The builder a QuadMeshLoopResult holds for its result mesh. The loop code in the tree only
     /// creates it; it has no members of its own.
     /// </summary>
-    internal sealed class cu
+    internal sealed class QuadMeshLoopResultBuilder
     {
     }
 }
