@@ -8,7 +8,7 @@ namespace Teltazo.SolidsSharp.StepFileReader;
 /// </summary>
 public partial class StepFileData
 { 
-    private sealed partial class cv
+    private sealed partial class ShapeDefinitionRepresentationMatcher
     {
         public ProductDefinitidorviRia shape;
 
