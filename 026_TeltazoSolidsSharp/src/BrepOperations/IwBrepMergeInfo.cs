@@ -472,16 +472,16 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
         /// <summary>
         /// Classifies faces of OrigBrep against the other operand, using temp edges that lie on
-        /// edges of this brep. The parallel pass (gj.dan) fills dak, dal and dam at matching
-        /// indices. At each index, dam holds the coincident faceuse on the other solid, or
-        /// else dal holds a faceuse that sets the inside or outside side.
+        /// edges of this brep. The parallel pass (OnFaceClassificationState.ClassifyEdgeRange) fills m_faceEdgeuses, m_sectorEdgeuses and m_coincidentFaceuses at matching
+        /// indices. At each index, m_coincidentFaceuses holds the coincident faceuse on the other solid, or
+        /// else m_sectorEdgeuses holds a faceuse that sets the inside or outside side.
         /// </summary>
         internal void ClassifyOnFaces(IwBooleanOperationType type, bool onFaceTypeIsStarter)
         {
-            var state = new gj();
-            state.dai = this;
-            state.dah = TempBrep.GetEdges();
-            int num = state.dah.Size;
+            var state = new OnFaceClassificationState();
+            state.m_mergeInfo = this;
+            state.m_tempEdges = TempBrep.GetEdges();
+            int num = state.m_tempEdges.Size;
             if (num == 0)
             {
                 return;
@@ -490,22 +490,22 @@ namespace Teltazo.SolidsSharp.BrepOperations
             // The chunk size is at least 1, so the partitioner gets a valid range size when there
             // are fewer edges than threads. For example, 10 edges on 4 threads gives chunks of 2.
             var rangePartitioner = Partitioner.Create(0, num, Math.Max(1, num / IwParallelBoolean.NumberOfThreadsToUse));
-            state.dak = new IwTArray<IwEdgeuse>();
-            state.dal = new IwTArray<IwEdgeuse>();
-            state.dam = new IwTArray<IwFaceuse>();
-            state.daj = OrigBrep.GetFaces();
-            // UserIndex1 is set to each face's position in daj. The parallel pass uses this index
+            state.m_faceEdgeuses = new IwTArray<IwEdgeuse>();
+            state.m_sectorEdgeuses = new IwTArray<IwEdgeuse>();
+            state.m_coincidentFaceuses = new IwTArray<IwFaceuse>();
+            state.m_origFaces = OrigBrep.GetFaces();
+            // UserIndex1 is set to each face's position in m_origFaces. The parallel pass uses this index
             // to enter each face once, so this must run before Parallel.ForEach.
-            for (int i = 0; i < state.daj.Size; i++)
+            for (int i = 0; i < state.m_origFaces.Size; i++)
             {
-                state.daj[i].UserIndex1 = i;
+                state.m_origFaces[i].UserIndex1 = i;
             }
 
-            Parallel.ForEach(rangePartitioner, new Action<Tuple<int, int>>(state.dan));
+            Parallel.ForEach(rangePartitioner, new Action<Tuple<int, int>>(state.ClassifyEdgeRange));
             // These are the brep edges under the temp edges. They bound the flood fill in
             // CollectFacesWithHash, so it stops at intersection curves.
             var hashSet = new HashSet<IwTopology>();
-            foreach (var item in state.dah)
+            foreach (var item in state.m_tempEdges)
             {
                 var pointClass = EdgeGetInterval[item].MidPointClass;
                 IwEdge iwEdge = null;
@@ -530,15 +530,15 @@ namespace Teltazo.SolidsSharp.BrepOperations
             }
 
             var tArray3 = new IwTArray<IwFace>();
-            int size = state.dak.Size;
+            int size = state.m_faceEdgeuses.Size;
             for (int k = 0; k < size; k++)
             {
-                if (state.dam[k] != null)
+                if (state.m_coincidentFaceuses[k] != null)
                 {
-                    var faceuse2 = state.dak[k].Faceuse;
+                    var faceuse2 = state.m_faceEdgeuses[k].Faceuse;
                     if (!OnFacesMyFaceToOtherMap.ContainsKey(faceuse2))
                     {
-                        OnFacesMyFaceToOtherMap.Add(faceuse2, state.dam[k]);
+                        OnFacesMyFaceToOtherMap.Add(faceuse2, state.m_coincidentFaceuses[k]);
                         // For coincident faces, whether a face is kept depends on the operation.
                         // It also depends on whether this operand is the starter, and on whether
                         // both faceuses bound void regions or not.
@@ -549,7 +549,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                 {
                                     InsideFaces.Add(faceuse2.Face);
                                 }
-                                else if (faceuse2.Shell.Region.IsVoidRegion != state.dam[k].Shell.Region.IsVoidRegion)
+                                else if (faceuse2.Shell.Region.IsVoidRegion != state.m_coincidentFaceuses[k].Shell.Region.IsVoidRegion)
                                 {
                                     InsideFaces.Add(faceuse2.Face);
                                 }
@@ -560,7 +560,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                 {
                                     OutsideFaces.Add(faceuse2.Face);
                                 }
-                                else if (faceuse2.Shell.Region.IsVoidRegion == state.dam[k].Shell.Region.IsVoidRegion)
+                                else if (faceuse2.Shell.Region.IsVoidRegion == state.m_coincidentFaceuses[k].Shell.Region.IsVoidRegion)
                                 {
                                     InsideFaces.Add(faceuse2.Face);
                                 }
@@ -571,7 +571,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                 {
                                     OutsideFaces.Add(faceuse2.Face);
                                 }
-                                else if (faceuse2.Shell.Region.IsVoidRegion != state.dam[k].Shell.Region.IsVoidRegion)
+                                else if (faceuse2.Shell.Region.IsVoidRegion != state.m_coincidentFaceuses[k].Shell.Region.IsVoidRegion)
                                 {
                                     OutsideFaces.Add(faceuse2.Face);
                                 }
@@ -579,17 +579,17 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                 break;
                         }
                     }
-                    else if (!ReferenceEquals(OnFacesMyFaceToOtherMap[faceuse2], state.dam[k]))
+                    else if (!ReferenceEquals(OnFacesMyFaceToOtherMap[faceuse2], state.m_coincidentFaceuses[k]))
                     {
                         IwAssert.Fails();
                     }
                 }
-                else if (state.dal[k] != null)
+                else if (state.m_sectorEdgeuses[k] != null)
                 {
-                    if (state.dal[k].Faceuse.Shell.Region.IsVoidRegion)
+                    if (state.m_sectorEdgeuses[k].Faceuse.Shell.Region.IsVoidRegion)
                     {
                         tArray3.ReSet();
-                        IwTopologyTraverser.CollectFacesWithHash(state.dak[k].Face, hashSet, tArray3);
+                        IwTopologyTraverser.CollectFacesWithHash(state.m_faceEdgeuses[k].Face, hashSet, tArray3);
                         foreach (var item2 in tArray3)
                         {
                             OutsideFaces.Add(item2);
@@ -598,7 +598,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     else
                     {
                         tArray3.ReSet();
-                        IwTopologyTraverser.CollectFacesWithHash(state.dak[k].Face, hashSet, tArray3);
+                        IwTopologyTraverser.CollectFacesWithHash(state.m_faceEdgeuses[k].Face, hashSet, tArray3);
                         foreach (var item3 in tArray3)
                         {
                             InsideFaces.Add(item3);
@@ -1971,33 +1971,33 @@ namespace Teltazo.SolidsSharp.BrepOperations
             }
         }
 
-        private sealed partial class gj
+        private sealed partial class OnFaceClassificationState
         {
-            public IwTArray<IwEdge> dah;
-            public IwBrepMergeInfo dai;
-            public IwTArray<IwFace> daj;
-            public IwTArray<IwEdgeuse> dak;
-            public IwTArray<IwEdgeuse> dal;
-            public IwTArray<IwFaceuse> dam;
+            public IwTArray<IwEdge> m_tempEdges;
+            public IwBrepMergeInfo m_mergeInfo;
+            public IwTArray<IwFace> m_origFaces;
+            public IwTArray<IwEdgeuse> m_faceEdgeuses;
+            public IwTArray<IwEdgeuse> m_sectorEdgeuses;
+            public IwTArray<IwFaceuse> m_coincidentFaceuses;
             /// <summary>
-            /// Faces already entered, by their UserIndex1 position in daj; made on first use.
+            /// Faces already entered, by their UserIndex1 position in m_origFaces; made on first use.
             /// </summary>
-            private bool[] dao;
+            private bool[] m_faceEntered;
 
             /// <summary>
-            /// The parallel pass of ClassifyOnFaces over the temp edges dah[range]. For each face
+            /// The parallel pass of ClassifyOnFaces over the temp edges m_tempEdges[range]. For each face
             /// of OrigBrep along the brep edge under a temp edge, the other operand's edge under
             /// the mate interval gives the radial sector the face lies in (FindRadialSector, as in
-            /// IwMerge.ManifoldBoolean): the face's edgeuse goes to dak, the other's sector edgeuse
-            /// to dal and, when the faces coincide, the other's faceuse to dam. Each face is
+            /// IwMerge.ManifoldBoolean): the face's edgeuse goes to m_faceEdgeuses, the other's sector edgeuse
+            /// to m_sectorEdgeuses and, when the faces coincide, the other's faceuse to m_coincidentFaceuses. Each face is
             /// entered once; the three arrays are appended together under one lock.
             /// </summary>
-            public void dan(Tuple<int, int> range)
+            public void ClassifyEdgeRange(Tuple<int, int> range)
             {
                 IwTArray<IwEdgeuse> edgeuses = new IwTArray<IwEdgeuse>();
                 for (int i = range.Item1; i < range.Item2; i++)
                 {
-                    IwCurveInterval ci = dai.EdgeGetInterval[dah[i]];
+                    IwCurveInterval ci = m_mergeInfo.EdgeGetInterval[m_tempEdges[i]];
                     IwEdge myEdge = EdgeOfPointClass(ci.MidPointClass);
                     IwEdge otherEdge = ci.MateInterval == null ? null : EdgeOfPointClass(ci.MateInterval.MidPointClass);
                     if (myEdge == null || otherEdge == null)
@@ -2016,10 +2016,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         }
 
                         int faceIndex = eu.Face.UserIndex1;
-                        bool indexed = faceIndex >= 0 && faceIndex < daj.Size && ReferenceEquals(daj[faceIndex], eu.Face);
-                        lock (dak)
+                        bool indexed = faceIndex >= 0 && faceIndex < m_origFaces.Size && ReferenceEquals(m_origFaces[faceIndex], eu.Face);
+                        lock (m_faceEdgeuses)
                         {
-                            if (indexed && dao != null && dao[faceIndex])
+                            if (indexed && m_faceEntered != null && m_faceEntered[faceIndex])
                             {
                                 continue;
                             }
@@ -2032,22 +2032,22 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             continue;
                         }
 
-                        lock (dak)
+                        lock (m_faceEdgeuses)
                         {
                             if (indexed)
                             {
-                                dao ??= new bool[daj.Size];
-                                if (dao[faceIndex])
+                                m_faceEntered ??= new bool[m_origFaces.Size];
+                                if (m_faceEntered[faceIndex])
                                 {
                                     continue;
                                 }
 
-                                dao[faceIndex] = true;
+                                m_faceEntered[faceIndex] = true;
                             }
 
-                            dak.Add(eu);
-                            dal.Add(coincidentFaceuse == null ? sectorEdgeuse : null);
-                            dam.Add(coincidentFaceuse);
+                            m_faceEdgeuses.Add(eu);
+                            m_sectorEdgeuses.Add(coincidentFaceuse == null ? sectorEdgeuse : null);
+                            m_coincidentFaceuses.Add(coincidentFaceuse);
                         }
                     }
                 }
