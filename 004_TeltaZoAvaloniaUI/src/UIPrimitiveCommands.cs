@@ -465,7 +465,7 @@ namespace Teltazo.AvaloniaUI
             theSurface.EvaluateNormal(theSurface.NaturalUVDomain.Evaluate(0.5, 0.5), true, true, out thePoint, out theNormal);
             theBrep.Draw();
             theNormal.Draw(thePoint);
-            g.s();
+            GfxShortcuts.Show();
 
             IwVector3d vSmallest, vIntermediate, vLargest;
             theNormal.MakeUnitOrthoVectors(null, out vSmallest, out vIntermediate, out vLargest);
@@ -496,7 +496,7 @@ namespace Teltazo.AvaloniaUI
                     vNormals[i,j].Draw(vPoints[i,j]);
                 }
 
-            g.s();
+            GfxShortcuts.Show();
         }
         
         private static void TestProjectPolyToBrep()

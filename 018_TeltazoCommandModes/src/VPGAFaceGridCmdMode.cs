@@ -446,9 +446,9 @@ namespace Teltazo.CommandModes
 
                     if (debugMe)
                     {
-                        g.red();
+                        GfxShortcuts.Red();
                         vecEval.Draw();
-                        g.black();
+                        GfxShortcuts.Black();
                         breakPoint.Draw();
                     }
                     // Add in the between points.
@@ -502,14 +502,14 @@ namespace Teltazo.CommandModes
 
             if (debugMe)
             {
-                g.e();
+                GfxShortcuts.Erase();
                 foreach (IwBSplineCurve crv in newBSplineCurves)
                 {
-                    g.red();
+                    GfxShortcuts.Red();
                     crv.Draw();
                 }
                 
-                g.s();
+                GfxShortcuts.Show();
             }
         }
 
@@ -852,9 +852,9 @@ namespace Teltazo.CommandModes
 
             if (debugMe)
             {
-                g.e();
+                GfxShortcuts.Erase();
                 samFace.Draw();
-                g.s();
+                GfxShortcuts.Show();
             }
             return samFace;
         }

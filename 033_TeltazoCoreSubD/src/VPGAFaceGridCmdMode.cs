@@ -411,9 +411,9 @@ namespace Teltazo.CoreSubD
                 ModifiedInsertionSort(closestPoint, midPointParameter, ref pointsToInterpolate, ref parameters);
                 if (debugMe)
                 {
-                    g.red();
+                    GfxShortcuts.Red();
                     evaluatedPoint.Draw();
-                    g.black();
+                    GfxShortcuts.Black();
                     closestPoint.Draw();
                 }
                 // Split current parameter region and continue refinement on both.
@@ -459,13 +459,13 @@ namespace Teltazo.CoreSubD
             }
             if (debugMe)
             {
-                g.e();
+                GfxShortcuts.Erase();
                 foreach (IwBSplineCurve bspline in newBSplineCurves)
                 {
-                    g.red();
+                    GfxShortcuts.Red();
                     bspline.Draw();
                 }
-                g.s();
+                GfxShortcuts.Show();
             }
 
         }
@@ -795,9 +795,9 @@ namespace Teltazo.CoreSubD
             face = brepToCreate.CreateFaceAndGlueEdges(meshCreationPts, meshCreationVerts, out IwTArray<IwPolyEdge> edges);
             if (debugMe)
             {
-                g.e();
+                GfxShortcuts.Erase();
                 face.Draw();
-                g.s();
+                GfxShortcuts.Show();
             }
             return face;
 

@@ -360,7 +360,7 @@ internal class IwNonManifoldToSolid
         {
             face.DrawLoops();
         }
-        g.s();
+        GfxShortcuts.Show();
     }
     internal void ExteriorInteriorFaceProcessing()
     {

@@ -1261,9 +1261,9 @@ namespace Teltazo.SolidsSharp.Applications
                     {
                         // The node is drawn once for every side that touches the outside, so a
                         // corner cell is drawn several times.
-                        g.cyan();
+                        GfxShortcuts.Cyan();
                         Draw();
-                        g.yellow();
+                        GfxShortcuts.Yellow();
                         if (adj.m_adjacentNode != null)
                             adj.m_adjacentNode.Draw();
                     }

@@ -98,61 +98,61 @@ namespace Teltazo.SolidsSharp.Core
         #endregion
     };
 
-    public class g
+    public class GfxShortcuts
     {
-        public static void s()
+        public static void Show()
         {
             Gfx.Show(false);
         }
 
         //erase the draw on the screen/graphics window
-        public static void e()
+        public static void Erase()
         {
             Gfx.Erase();
         }
 
-        public static void d()
+        public static void Draw()
         {
             Gfx.Draw(false);
         }
 
         //set the draw colour
-        public static void red()
+        public static void Red()
         {
             Gfx.Red();
         }
 
-        public static void cyan()
+        public static void Cyan()
         {
             Gfx.Cyan();
         }
 
-        public static void yellow()
+        public static void Yellow()
         {
             Gfx.Yellow();
         }
 
-        public static void black()
+        public static void Black()
         {
             Gfx.Black();
         }
 
-        public static void green()
+        public static void Green()
         {
             Gfx.Green();
         }
 
-        public static void blue()
+        public static void Blue()
         {
             Gfx.Blue();
         }
 
-        public static void purple()
+        public static void Purple()
         {
             Gfx.Purple();
         }
 
-        public static void zoomall()
+        public static void ZoomAll()
         {
             Gfx.ZoomAll();
         }

@@ -2679,21 +2679,21 @@ namespace Teltazo.SolidsSharp.Performance
 
             if (auxData.m_eNodeClass == IwNodeClassType.OnBoundary)
             {
-                g.red();
+                GfxShortcuts.Red();
                 pt.Draw();
-                g.black();
+                GfxShortcuts.Black();
             }
             else if (auxData.m_eNodeClass == IwNodeClassType.Inside)
             {
                 Gfx.Green();
                 pt.Draw();
-                g.black();
+                GfxShortcuts.Black();
             }
             else if (auxData.m_eNodeClass == IwNodeClassType.Outside)
             {
                 Gfx.Cyan();
                 pt.Draw();
-                g.black();
+                GfxShortcuts.Black();
             }
         }
 

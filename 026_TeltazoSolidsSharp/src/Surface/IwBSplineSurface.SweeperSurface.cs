@@ -23,7 +23,7 @@ namespace Teltazo.SolidsSharp.Surface
             if (bBasicDebug)
             {
                 Gfx.Erase();
-                g.black();
+                GfxShortcuts.Black();
                 for (var i = 0; i < crossSections.Size; i++)
                 {
                     crossSections[i].Draw();

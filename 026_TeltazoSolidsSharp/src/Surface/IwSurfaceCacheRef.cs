@@ -2158,23 +2158,23 @@ namespace Teltazo.SolidsSharp.Surface
 			m_crSurface.EvaluatePoint(aux.m_sUVDomain.Evaluate(0.5, 0.5), out centerPoint);
 			if (aux.m_eNodeClass == IwNodeClassType.OnBoundary)
 			{
-				g.red();
+				GfxShortcuts.Red();
 				centerPoint.Draw();
-				g.black();
+				GfxShortcuts.Black();
 				return;
 			}
 			if (aux.m_eNodeClass == IwNodeClassType.Inside)
 			{
 				Gfx.Green();
 				centerPoint.Draw();
-				g.black();
+				GfxShortcuts.Black();
 				return;
 			}
 			if (aux.m_eNodeClass == IwNodeClassType.Outside)
 			{
 				Gfx.Cyan();
 				centerPoint.Draw();
-				g.black();
+				GfxShortcuts.Black();
 			}
 		}
 

@@ -386,7 +386,7 @@ namespace Teltazo.SolidsApplications
 				ExteriorFaces.Contains(face.Mate);
 				face.DrawLoops();
 			}
-			g.s();
+			GfxShortcuts.Show();
 		}
 
 		/// <summary>

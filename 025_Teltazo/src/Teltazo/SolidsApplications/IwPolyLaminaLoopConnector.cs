@@ -156,19 +156,19 @@ namespace Teltazo.SolidsSharp.Applications
                     verticesOfcSecondLoop.Add(edge.StartVertex);
                 if (debugFlag)
                 {
-                    g.e();
+                    GfxShortcuts.Erase();
                     foreach (var vert in verticesOfcFirstLoop)
                     {
-                        g.yellow();
+                        GfxShortcuts.Yellow();
                         vert.Draw();
                     }
                     foreach (var vert in verticesOfcSecondLoop)
                     {
-                        g.cyan();
+                        GfxShortcuts.Cyan();
                         vert.Draw();
                     }
                     brep.Draw();
-                    g.s();
+                    GfxShortcuts.Show();
                 }
                 // The fill face's boundary runs through the vertices of both loops.
                 newlyCreatedFace = FillLaminaLoopHole(cLoop);

@@ -172,10 +172,10 @@ namespace Teltazo.BrepOperations
                 
                 foreach (IwPolyEdge E in newEdgesCreated)
                 {
-                    g.red();
+                    GfxShortcuts.Red();
                     E.Draw();
                 }
-                g.s();
+                GfxShortcuts.Show();
             }
 
 
@@ -284,10 +284,10 @@ namespace Teltazo.BrepOperations
             Container2.GetBrep().ReverseOrientation();
             if(debugFlag)
             {
-                g.e();
+                GfxShortcuts.Erase();
                 Container1.GetBrep().Draw();
                 Container2.GetBrep().Draw();
-                g.s();
+                GfxShortcuts.Show();
             }
             
         }
@@ -446,27 +446,27 @@ namespace Teltazo.BrepOperations
             IwPolyBrep firstBrep = merge.Container1.GetBrep();
             IwPolyBrep secondBrep = merge.Container2.GetBrep();
             
-            g.e();
+            GfxShortcuts.Erase();
             firstBrep.Draw();
-            g.s();
+            GfxShortcuts.Show();
             secondBrep.Draw();
-            g.s();
+            GfxShortcuts.Show();
             foreach (var i in merge.Container2.vertClassificationMap)
             {
                 if (i.Value == Classification.CoincidentInside || i.Value == Classification.CoincidentOutside)
                 {
-                    g.yellow(); i.Key.Draw();
+                    GfxShortcuts.Yellow(); i.Key.Draw();
                 }
                 if (i.Value == Classification.Inside || i.Value == Classification.Outside)
                 {
-                    g.cyan(); i.Key.Draw();
+                    GfxShortcuts.Cyan(); i.Key.Draw();
                 }
                 if (i.Value == Classification.Coincident)
                 {
-                    g.red(); i.Key.Draw();
+                    GfxShortcuts.Red(); i.Key.Draw();
                 }
             }
-            g.s();
+            GfxShortcuts.Show();
             IwTArray<IwPolyEdge> edges = new IwTArray<IwPolyEdge>();      
             secondBrep.GetPolyEdges(edges);
             foreach(var edge in edges)
