@@ -54,11 +54,11 @@ namespace Teltazo.SolidsSharp.Performance
             IwAssert.IsTrue(curveNode.m_eAuxDataType == IwAuxDataType.BezierCurve
                 || curveNode.m_eAuxDataType == IwAuxDataType.AnalyticCurve);
 
-            if(!IwSurface.dge(surfaceNode))
+            if(!IwSurface.IsCurveSurfaceSearchNode(surfaceNode))
                 return;
 
 
-            IwSurface pSurface = IwSurface.ama(surfaceNode);
+            IwSurface pSurface = IwSurface.GetOwningSurface(surfaceNode);
             IwExtent2d pUVDom = pPatch.GetUVDomain(tree1Node, pSurfaceCache);
             IwSurface pXYZSurface = pPatch.GetSurface(pSurfaceCache);
             IwCurve pXYZCurve = pSpan.Curve;
@@ -143,9 +143,9 @@ namespace Teltazo.SolidsSharp.Performance
                             this.m_d3dTolerance, uv, uc,
                             out bIntersect, ref vDummyUV,
                             out dDummyCurveParam, out dDummyDeviation);
-                        // The hit is kept only if its UV point passes the ama check for this
+                        // The hit is kept only if its UV point passes the IsInPatch check for this
                         // surface node.
-                        if(bIntersect && IwSurface.ama(surfaceNode, vDummyUV))
+                        if(bIntersect && IwSurface.IsInPatch(surfaceNode, vDummyUV))
                         {
                             IwSolution sol = new IwSolution();
                             sol.m_lNumVariables = 3;
@@ -243,12 +243,12 @@ namespace Teltazo.SolidsSharp.Performance
             {
                 IwSolution pSolution = pSolutionArray[lLoop];
                 // Node indices and the variable count are filled in here, because the local solver
-                // does not set them. Entries whose UV point fails the ama check are discarded.
+                // does not set them. Entries whose UV point fails the IsInPatch check are discarded.
                 pSolution.m_lNumVariables = 3;
                 pSolution.m_apNodes[0] = tree0Node;
                 pSolution.m_apNodes[1] = tree1Node;
                 var vU = new IwVector2d(pSolution.m_vStart[1], pSolution.m_vStart[2]);
-                if(IwSurface.ama(surfaceNode,  vU))
+                if(IwSurface.IsInPatch(surfaceNode,  vU))
                 {
                     // Optimization results are ordered by value. Intersection-style results are
                     // ordered by curve parameter.

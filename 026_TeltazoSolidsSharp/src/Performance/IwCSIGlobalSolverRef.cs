@@ -89,11 +89,11 @@ namespace Teltazo.SolidsSharp.Performance
             // linear surface nodes. There are much more efficient
             // tests that can be done here.
             //
-            if (!IwSurface.dge(surfaceNode))
+            if (!IwSurface.IsCurveSurfaceSearchNode(surfaceNode))
             {
                 return;
             }
-            IwSurface surface = IwSurface.ama(surfaceNode);
+            IwSurface surface = IwSurface.GetOwningSurface(surfaceNode);
             IwExtent2d uvDomain = patch.GetUVDomain(tree1Node, surfaceCache);
             IwCurve curve = span.Curve;
             IwExtent1d interval = span.Interval;
@@ -381,7 +381,7 @@ namespace Teltazo.SolidsSharp.Performance
                         // control the degenerate solution setup without
                         // vioaling this condition.
                         //
-                        if (IwSurface.ama(surfaceNode, uvSolution))
+                        if (IwSurface.IsInPatch(surfaceNode, uvSolution))
                         {
                             AddSortedSolution(solution, IwSortKeyType.ByAllParameters);
                         }
@@ -466,7 +466,7 @@ namespace Teltazo.SolidsSharp.Performance
                             if (keepEnd)
                             {
                                 IwVector2d endUV = new IwVector2d(endSolution.m_vStart[1], endSolution.m_vStart[2]);
-                                if (IwSurface.ama(surfaceNode, endUV))
+                                if (IwSurface.IsInPatch(surfaceNode, endUV))
                                 {
                                     AddSortedSolution(endSolution, IwSortKeyType.ByAllParameters);
                                 }
@@ -539,7 +539,7 @@ namespace Teltazo.SolidsSharp.Performance
                                         if (keepU)
                                         {
                                             IwVector2d uSolutionUV = new IwVector2d(uSolutions[uIndex].m_vStart[1], uSolutions[uIndex].m_vStart[2]);
-                                            if (IwSurface.ama(surfaceNode, uSolutionUV))
+                                            if (IwSurface.IsInPatch(surfaceNode, uSolutionUV))
                                             {
                                                 AddSortedSolution(uSolutions[uIndex], IwSortKeyType.ByAllParameters);
                                             }
@@ -583,7 +583,7 @@ namespace Teltazo.SolidsSharp.Performance
                                     if (keepUIso)
                                     {
                                         IwVector2d uIsoUV = new IwVector2d(uIsoSolution.m_vStart[1], uIsoSolution.m_vStart[2]);
-                                        if (IwSurface.ama(surfaceNode, uIsoUV))
+                                        if (IwSurface.IsInPatch(surfaceNode, uIsoUV))
                                         {
                                             AddSortedSolution(uIsoSolution, IwSortKeyType.ByAllParameters);
                                         }
@@ -643,7 +643,7 @@ namespace Teltazo.SolidsSharp.Performance
                                         if (keepV)
                                         {
                                             IwVector2d vSolutionUV = new IwVector2d(vSolutions[vIndex].m_vStart[1], vSolutions[vIndex].m_vStart[2]);
-                                            if (IwSurface.ama(surfaceNode, vSolutionUV))
+                                            if (IwSurface.IsInPatch(surfaceNode, vSolutionUV))
                                             {
                                                 AddSortedSolution(vSolutions[vIndex], IwSortKeyType.ByAllParameters);
                                             }
@@ -681,7 +681,7 @@ namespace Teltazo.SolidsSharp.Performance
                                     if (keepVIso)
                                     {
                                         IwVector2d vIsoUV = new IwVector2d(vIsoSolution.m_vStart[1], vIsoSolution.m_vStart[2]);
-                                        if (IwSurface.ama(surfaceNode, vIsoUV))
+                                        if (IwSurface.IsInPatch(surfaceNode, vIsoUV))
                                         {
                                             AddSortedSolution(vIsoSolution, IwSortKeyType.ByAllParameters);
                                         }

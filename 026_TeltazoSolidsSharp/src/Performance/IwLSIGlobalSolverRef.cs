@@ -135,7 +135,7 @@ namespace Teltazo.SolidsSharp.Performance
             IwAssert.IsTrue(lpBranch.m_pData != -1);
             IwSurfaceCacheRef lpTree = (IwSurfaceCacheRef)(lpBranch.m_pTree.OwningTree);
             IwAssert.IsTrue((lpBranch.HasPatchRef()));
-            if (!IwSurface.dge(lpBranch)) return;
+            if (!IwSurface.IsCurveSurfaceSearchNode(lpBranch)) return;
             IwPatchRef lpPatchRef;
             lpPatchRef = lpTree.GetNodePatch(apBranch);
             IwSurface lpResidencySurface;
@@ -365,7 +365,7 @@ namespace Teltazo.SolidsSharp.Performance
                         //  uv we passed in is from integer coordinates, so
                         //  not necessarily the same as 2D solve would retunr, even though same true box
                         //
-                        if (IwSurface.ama(lpBranch, lvUV))
+                        if (IwSurface.IsInPatch(lpBranch, lvUV))
                         {
                             AddSortedSolution(lcSolution, IwSortKeyType.ByAllParameters);
                         }
@@ -457,7 +457,7 @@ namespace Teltazo.SolidsSharp.Performance
                             {
                                 IwVector2d lvUV = new IwVector2d(lcSolution.m_vStart[1],
                                                                  lcSolution.m_vStart[2]);
-                                if (IwSurface.ama(lpBranch, lvUV))
+                                if (IwSurface.IsInPatch(lpBranch, lvUV))
                                 {
                                     AddSortedSolution(lcSolution, IwSortKeyType.ByAllParameters);
                                 }
@@ -521,7 +521,7 @@ namespace Teltazo.SolidsSharp.Performance
                                     {
                                         IwVector2d lvUV = new IwVector2d(lcSolutions[lj].m_vStart[1],
                                                                          lcSolutions[lj].m_vStart[2]);
-                                        if (IwSurface.ama(lpBranch, lvUV))
+                                        if (IwSurface.IsInPatch(lpBranch, lvUV))
                                         {
                                             AddSortedSolution(lcSolutions[lj],
                                                               IwSortKeyType.ByAllParameters);
@@ -560,7 +560,7 @@ namespace Teltazo.SolidsSharp.Performance
                                     {
                                         IwVector2d lvUV = new IwVector2d(lcSolution.m_vStart[1],
                                                                          lcSolution.m_vStart[2]);
-                                        if (IwSurface.ama(lpBranch, lvUV))
+                                        if (IwSurface.IsInPatch(lpBranch, lvUV))
                                         {
                                             AddSortedSolution(lcSolution, IwSortKeyType.ByAllParameters);
                                         }
@@ -613,7 +613,7 @@ namespace Teltazo.SolidsSharp.Performance
                                     {
                                         IwVector2d lvUV = new IwVector2d(lcSolutions[lj].m_vStart[1],
                                                                          lcSolutions[lj].m_vStart[2]);
-                                        if (IwSurface.ama(lpBranch, lvUV))
+                                        if (IwSurface.IsInPatch(lpBranch, lvUV))
                                         {
                                             AddSortedSolution(lcSolutions[lj],
                                                               IwSortKeyType.ByAllParameters);
@@ -651,7 +651,7 @@ namespace Teltazo.SolidsSharp.Performance
                                     {
                                         IwVector2d lvUV = new IwVector2d(lcSolution.m_vStart[1],
                                                                          lcSolution.m_vStart[2]);
-                                        if (IwSurface.ama(lpBranch, lvUV))
+                                        if (IwSurface.IsInPatch(lpBranch, lvUV))
                                         {
                                             AddSortedSolution(lcSolution, IwSortKeyType.ByAllParameters);
                                         }

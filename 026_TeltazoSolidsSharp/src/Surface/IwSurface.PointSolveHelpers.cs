@@ -26,7 +26,7 @@ namespace Teltazo.SolidsSharp.Surface
     }
 
     /// <summary> The node check the curve/surface solvers make before a local solve (IsNodeNotOutside). </summary>
-    internal static bool dge(Performance.IwTreeNodeRef<int> pNode) { return IsNodeNotOutside(pNode); }
+    internal static bool IsCurveSurfaceSearchNode(Performance.IwTreeNodeRef<int> pNode) { return IsNodeNotOutside(pNode); }
 
     /// <summary> The node check the surface/surface solver makes before a local solve (IsNodeNotOutside). </summary>
     internal static bool IsLineOrSurfaceSearch(Performance.IwTreeNodeRef<int> pNode) { return IsNodeNotOutside(pNode); }
@@ -39,7 +39,7 @@ namespace Teltazo.SolidsSharp.Surface
     { return ((IwSurfaceCacheRef)pNode.m_pTree.OwningTree).Surface; }
 
     /// <summary> Same as GetNodeSurface. </summary>
-    internal static IwSurface ama(Performance.IwTreeNodeRef<int> pNode) { return GetNodeSurface(pNode); }
+    internal static IwSurface GetOwningSurface(Performance.IwTreeNodeRef<int> pNode) { return GetNodeSurface(pNode); }
 
     /// <summary>
     /// True when the UV point belongs to the node's own patch: inside its UV domain, where an upper
@@ -56,7 +56,7 @@ namespace Teltazo.SolidsSharp.Surface
     }
 
     /// <summary> Same as IsPatchInterior. </summary>
-    internal static bool ama(Performance.IwTreeNodeRef<int> pNode, IwVector2d crUV) { return IsPatchInterior(pNode, crUV); }
+    internal static bool IsInPatch(Performance.IwTreeNodeRef<int> pNode, IwVector2d crUV) { return IsPatchInterior(pNode, crUV); }
 
     /// <summary> Same as IsPatchInterior. </summary>
     internal static bool IsInUVDomain(Performance.IwTreeNodeRef<int> pNode, IwVector2d crUV) { return IsPatchInterior(pNode, crUV); }
@@ -247,7 +247,7 @@ namespace Teltazo.SolidsSharp.Surface
       // These buffers hold 10 rows, are allocated on first use and are shared by every later call.
       if(alw == null)
       { alv = new int[10, 2]; alw = new int[10, 2]; alx = new double[10]; aly = new double[10]; }
-      IwSurface surface = ama(pSurfaceNode);
+      IwSurface surface = GetOwningSurface(pSurfaceNode);
       IwSurfaceCacheRef cache = pSurfaceNode.m_pTree.OwningTree as IwSurfaceCacheRef;
       IwAssert.NotNull(cache);
       IwSurface bgbNurb = pPatch.GetSurface(cache);
