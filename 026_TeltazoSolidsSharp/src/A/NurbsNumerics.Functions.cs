@@ -13,7 +13,7 @@ namespace A
         /// Integrates the function over [start, end] with the Gauss-Legendre rule of the given
         /// order (exact for polynomials up to degree 2 order - 1).
         /// </summary>
-        internal static void GaussLegendreIntegrate(IwNurbsCurve.fv function, int order, double start, double end, out double integral)
+        internal static void GaussLegendreIntegrate(IwNurbsCurve.ValueFunction function, int order, double start, double end, out double integral)
         {
             double half = 0.5 * (end - start);
             double middle = 0.5 * (end + start);
@@ -63,7 +63,7 @@ namespace A
         /// f ≈ c[0]/2 + sum c[k] T_k(y) with y the parameter mapped onto [-1, 1]; the function is
         /// sampled at the count Chebyshev nodes.
         /// </summary>
-        internal static void ChebyshevCoefficients(IwNurbsCurve.fv function, double start, double end, int count, out double[] coefficients)
+        internal static void ChebyshevCoefficients(IwNurbsCurve.ValueFunction function, double start, double end, int count, out double[] coefficients)
         {
             double half = 0.5 * (end - start);
             double middle = 0.5 * (end + start);
@@ -90,7 +90,7 @@ namespace A
         /// bracket. The function must rise through target on the interval; when it does not
         /// cross it, the nearer end is returned.
         /// </summary>
-        internal static double FindParameterAtValue(IwNurbsCurve.fu function, double start, double end, double tolerance, double target)
+        internal static double FindParameterAtValue(IwNurbsCurve.ValueAndDerivativeFunction function, double start, double end, double tolerance, double target)
         {
             function(start, out double low, out double derivative);
             if (low - target >= 0.0)

@@ -714,9 +714,9 @@ namespace Teltazo.SolidsSharp.Curve
 			return IwStatus.Success;
         }   /* IwStatus NurbsCurveKnotInsertion() */
 
-        internal delegate void fu(Double param, out Double point, out Double ptder);
+        internal delegate void ValueAndDerivativeFunction(Double param, out Double point, out Double ptder);
 
-        internal delegate void fv(Double param, out Double point);
+        internal delegate void ValueFunction(Double param, out Double point);
     }
 
     internal sealed class IwNurbsCurveKnots

@@ -1082,7 +1082,7 @@ namespace Teltazo.SolidsSharp.Curve
             int knot = 0;
             for (int spanEnd = NumberKnots - Degree - 1; knot < spanEnd; knot++)
             {
-                fv integrand = new fv(EvaluateSpeed);
+                ValueFunction integrand = new ValueFunction(EvaluateSpeed);
                 // Spans of repeated knots have zero length and are skipped, so exactly one length
                 // is added for each distinct nonempty span.
                 int multiplicity = FindKnotMultiplicity(KnotVector[knot]);
@@ -1157,7 +1157,7 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 total += lengths[j];
             }
-            fv integrand = new fv(EvaluateSpeed);
+            ValueFunction integrand = new ValueFunction(EvaluateSpeed);
 
             A.NurbsNumerics.GaussLegendreIntegrate(integrand, integrationOrder, KnotVector[knotIndex], parameter, out partial);
             total += partial;
@@ -1216,7 +1216,7 @@ namespace Teltazo.SolidsSharp.Curve
         internal double ParameterAtArcLength(double arcLength, IwTArray<double> spanLengths)
         {
             A.NurbsCurveArcLengthFunction lengthFunction = new A.NurbsCurveArcLengthFunction(this, spanLengths);
-            fu function = new fu(lengthFunction.EvaluateArcLengthAndSpeed);
+            ValueAndDerivativeFunction function = new ValueAndDerivativeFunction(lengthFunction.EvaluateArcLengthAndSpeed);
             int span;
             FindArcLengthSpan(arcLength, spanLengths, out span);
             int knotIndex;
@@ -1256,7 +1256,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// <param name="origin">Start of the whole range</param>
         /// <param name="firstMatrix">First matrix</param>
         /// <param name="conversionMatrix">Conversion matrix</param>
-        private static void SubdivideToBezier(fv function, int sampleCount, ref int segmentCount, double tolerance, int maxLevel, int degree, ref int deepestLevel, ref IwTArray<double> coefficients, ref IwTArray<int> levels,
+        private static void SubdivideToBezier(ValueFunction function, int sampleCount, ref int segmentCount, double tolerance, int maxLevel, int degree, ref int deepestLevel, ref IwTArray<double> coefficients, ref IwTArray<int> levels,
             double start, double end, int level, double origin, ref double[][] firstMatrix, ref double[][] conversionMatrix)
         {
             double[] series;
@@ -1318,7 +1318,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// <param name="tolerance">Tolerance</param>
         /// <param name="maxLevel">Maximum subdivision level</param>
         /// <param name="approximation">The approximation</param>
-        internal static void ApproximateFunction(fv function, int sampleCount, double start, double end, int degree, double tolerance, int maxLevel, out A.ScalarBSplineFunction approximation)
+        internal static void ApproximateFunction(ValueFunction function, int sampleCount, double start, double end, int degree, double tolerance, int maxLevel, out A.ScalarBSplineFunction approximation)
         {
             int segmentCount = 0;
             int deepestLevel = 0;
@@ -1372,7 +1372,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// <param name="sampleCount">Number of sample intervals</param>
         /// <param name="degree">Degree of the fit</param>
         /// <param name="fit">Output return</param>
-        internal void FitOverArcLength(fv function, int sampleCount, int degree, out A.ScalarBSplineFunction fit)
+        internal void FitOverArcLength(ValueFunction function, int sampleCount, int degree, out A.ScalarBSplineFunction fit)
         {
             IwTArray<double> values = new IwTArray<double>();
             IwTArray<double> arcLengths = new IwTArray<double>();

@@ -143,7 +143,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// Plain Newton from the midpoint, with no bisection fallback. Throws as soon as an iterate
         /// leaves [x1,x2], or after 20 iterations. df == 0 gives an infinite or NaN step.
         /// </summary>
-        internal static double NewtonMethodReal(IwNurbsCurve.fu func, double x1, double x2, double xacc, double value)
+        internal static double NewtonMethodReal(IwNurbsCurve.ValueAndDerivativeFunction func, double x1, double x2, double xacc, double value)
         {
             const int MAX_ITERATIONS = 20;
             int count;
@@ -178,7 +178,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// Newton with bisection fallback. Needs f(x1)-value and f(x2)-value of opposite sign.
         /// Throws if the root is not bracketed or after 100 iterations.
         /// </summary>
-        internal static double NewtonMethodRealSafe(IwNurbsCurve.fu func, double x1, double x2, double xacc, double value)
+        internal static double NewtonMethodRealSafe(IwNurbsCurve.ValueAndDerivativeFunction func, double x1, double x2, double xacc, double value)
         {
             const int MAX_ITERATIONS = 100;
             int count;
@@ -332,7 +332,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// <summary>
         /// Simple integration with gaussian quadrature
         /// </summary>
-        internal static void Integrate(IwNurbsCurve.fv func, int N, double x1, double x2, out double ans)
+        internal static void Integrate(IwNurbsCurve.ValueFunction func, int N, double x1, double x2, out double ans)
         {
             double sum = 0.0;
             double[] x = new double[N], w = new double[N];
@@ -349,7 +349,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// Romberg integration: halves the trapezoid step each round and extrapolates the last 5
         /// estimates to step 0. Stops at relative error 1e-9 and throws after 20 rounds.
         /// </summary>
-        internal static void RombIntegrate(IwNurbsCurve.fv func, double x1, double x2, out double ans)
+        internal static void RombIntegrate(IwNurbsCurve.ValueFunction func, double x1, double x2, out double ans)
         {
             const int MAX_STEPS = 20, MAX_DEVEL_TABLE = MAX_STEPS + 1,
                 NUM_DEVEL_APX = 5;
@@ -457,7 +457,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// Round n adds 2^(n-2) midpoints to the (n-1)th estimate held in s. Round 1 evaluates only
         /// the endpoints, so s must come from the previous round on every later call.
         /// </summary>
-        private static void trapzd(IwNurbsCurve.fv func, ref double s, double x1, double x2, int n)
+        private static void trapzd(IwNurbsCurve.ValueFunction func, ref double s, double x1, double x2, int n)
         {
             double x, tnm, sum, del, func1, func2;
             int it, j;
@@ -591,7 +591,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// tables are cached per thread and rebuilt only when K changes. The first coefficient
         /// comes out doubled, which is why ChebToPoly halves it.
         /// </summary>
-        internal static void GetChebyshevCoeffs(IwNurbsCurve.fv func, double a, double b, int K, out double[] coeffs)
+        internal static void GetChebyshevCoeffs(IwNurbsCurve.ValueFunction func, double a, double b, int K, out double[] coeffs)
         {
             double arg2, fac, bmab2, bmab2cos;
             int j, k;
@@ -1627,7 +1627,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// Same safeguarded Newton as NewtonMethodRealSafe, but endpoint values within 1e-12 of
         /// zero count as bracketing instead of being returned directly. The target value is an int.
         /// </summary>
-        internal static double NewtonMethodRealStrict(IwNurbsCurve.fu func, double x1, double x2, double xacc, int value)
+        internal static double NewtonMethodRealStrict(IwNurbsCurve.ValueAndDerivativeFunction func, double x1, double x2, double xacc, int value)
         {
             const int MAX_ITERATIONS = 100;
             int count;
