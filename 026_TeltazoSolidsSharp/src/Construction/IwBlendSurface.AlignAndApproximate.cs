@@ -648,47 +648,47 @@ namespace Teltazo.SolidsSharp.Construction
 
             IwTArray<IwBSplineCurve> calcCurves = new IwTArray<IwBSplineCurve>();
             IwTArray<IwBSplineCurve> pSynchedCurves = new IwTArray<IwBSplineCurve>();
-            calcCurves.Add(xw.m_p3DCurve);
-            calcCurves.Add(xy.m_p3DCurve);
-            calcCurves.Add(xu.m_p3DCurve);
-            calcCurves.Add(xv.m_p3DCurve);
+            calcCurves.Add(m_pRail1.m_p3DCurve);
+            calcCurves.Add(m_pRail2.m_p3DCurve);
+            calcCurves.Add(m_pSection.m_p3DCurve);
+            calcCurves.Add(m_pTopSection.m_p3DCurve);
 
             // The four curves share sample positions, so pSynchedCurves follows the order in which
-            // the curves were added: xw, xy, xu and xv.
+            // the curves were added: m_pRail1, m_pRail2, m_pSection and m_pTopSection.
             IwBSplineCurve.SyncronizeByArcLength(calcCurves, lNumSynchPoints, pSynchedCurves);
 
             //Swap Sync'd versions of the NURBS curves back in places of altered blend sections
-            xw.m_p3DCurve.SwapNurbsCurves(pSynchedCurves[0]);
-            xy.m_p3DCurve.SwapNurbsCurves(pSynchedCurves[1]);
-            xu.m_p3DCurve.SwapNurbsCurves(pSynchedCurves[2]);
-            xv.m_p3DCurve.SwapNurbsCurves(pSynchedCurves[3]);
+            m_pRail1.m_p3DCurve.SwapNurbsCurves(pSynchedCurves[0]);
+            m_pRail2.m_p3DCurve.SwapNurbsCurves(pSynchedCurves[1]);
+            m_pSection.m_p3DCurve.SwapNurbsCurves(pSynchedCurves[2]);
+            m_pTopSection.m_p3DCurve.SwapNurbsCurves(pSynchedCurves[3]);
 
             //Next, drop NURBS curves onto the NURBS surfaces
             double dFoundParam;
             double dDist;
             IwTArray<IwCurve> dropBack = new IwTArray<IwCurve>();
-            IwExtent2d tempUVDomain = xw.m_pSurface.NaturalUVDomain;
+            IwExtent2d tempUVDomain = m_pRail1.m_pSurface.NaturalUVDomain;
             // Each synchronized 3D curve must drop to exactly one UV curve on its surface. The
             // same dropBack array is reused for all four drops, so element 0 is read straight
             // after each one.
-            int lNumFound = xw.m_pSurface.DropCurve(tempUVDomain, xw.m_p3DCurve, xw.m_p3DCurve.NaturalInterval, d3DTolerance, out dDist, out dFoundParam, dropBack);
+            int lNumFound = m_pRail1.m_pSurface.DropCurve(tempUVDomain, m_pRail1.m_p3DCurve, m_pRail1.m_p3DCurve.NaturalInterval, d3DTolerance, out dDist, out dFoundParam, dropBack);
             IwAssert.IsTrue(dropBack.Size == 1);
-            xw.m_pUVCurve = dropBack[0];
+            m_pRail1.m_pUVCurve = dropBack[0];
 
-            tempUVDomain = xy.m_pSurface.NaturalUVDomain;
-            lNumFound = xy.m_pSurface.DropCurve(tempUVDomain, xy.m_p3DCurve, xy.m_p3DCurve.NaturalInterval, d3DTolerance, out dDist, out dFoundParam, dropBack);
+            tempUVDomain = m_pRail2.m_pSurface.NaturalUVDomain;
+            lNumFound = m_pRail2.m_pSurface.DropCurve(tempUVDomain, m_pRail2.m_p3DCurve, m_pRail2.m_p3DCurve.NaturalInterval, d3DTolerance, out dDist, out dFoundParam, dropBack);
             IwAssert.IsTrue(dropBack.Size == 1);
-            xy.m_pUVCurve = dropBack[0];
+            m_pRail2.m_pUVCurve = dropBack[0];
 
-            tempUVDomain = xu.m_pSurface.NaturalUVDomain;
-            lNumFound = xu.m_pSurface.DropCurve(tempUVDomain, xu.m_p3DCurve, xu.m_p3DCurve.NaturalInterval, d3DTolerance, out dDist, out dFoundParam, dropBack);
+            tempUVDomain = m_pSection.m_pSurface.NaturalUVDomain;
+            lNumFound = m_pSection.m_pSurface.DropCurve(tempUVDomain, m_pSection.m_p3DCurve, m_pSection.m_p3DCurve.NaturalInterval, d3DTolerance, out dDist, out dFoundParam, dropBack);
             IwAssert.IsTrue(dropBack.Size == 1);
-            xu.m_pUVCurve = dropBack[0];
+            m_pSection.m_pUVCurve = dropBack[0];
 
-            tempUVDomain = xv.m_pSurface.NaturalUVDomain;
-            lNumFound = xv.m_pSurface.DropCurve(tempUVDomain, xv.m_p3DCurve, xv.m_p3DCurve.NaturalInterval, d3DTolerance, out dDist, out dFoundParam, dropBack);
+            tempUVDomain = m_pTopSection.m_pSurface.NaturalUVDomain;
+            lNumFound = m_pTopSection.m_pSurface.DropCurve(tempUVDomain, m_pTopSection.m_p3DCurve, m_pTopSection.m_p3DCurve.NaturalInterval, d3DTolerance, out dDist, out dFoundParam, dropBack);
             IwAssert.IsTrue(dropBack.Size == 1);
-            xv.m_pUVCurve = dropBack[0];
+            m_pTopSection.m_pUVCurve = dropBack[0];
         }
     }
 }

@@ -54,15 +54,15 @@ namespace Teltazo.SolidsSharp.Construction
             IwTArray<IwCurve> rNewBoundaryCurves = new IwTArray<IwCurve>();
 
             // The splits and re-parameterisations below act on these new curve objects, not on the
-            // curves held by xw and xy.
-            IwBSplineCurve pCurve1 = new IwBSplineCurve(xw.Curve3D);
+            // curves held by m_pRail1 and m_pRail2.
+            IwBSplineCurve pCurve1 = new IwBSplineCurve(m_pRail1.Curve3D);
             rNewBoundaryCurves.Add(pCurve1);
-            IwBSplineCurve pCurve2 = new IwBSplineCurve(xw.CurveUV);
+            IwBSplineCurve pCurve2 = new IwBSplineCurve(m_pRail1.CurveUV);
             rNewBoundaryCurves.Add(pCurve2);
 
-            IwBSplineCurve pCurve3 = new IwBSplineCurve(xy.Curve3D);
+            IwBSplineCurve pCurve3 = new IwBSplineCurve(m_pRail2.Curve3D);
             rNewBoundaryCurves.Add(pCurve3);
-            IwBSplineCurve pCurve4 = new IwBSplineCurve(xy.CurveUV);
+            IwBSplineCurve pCurve4 = new IwBSplineCurve(m_pRail2.CurveUV);
             rNewBoundaryCurves.Add(pCurve4);
 
             // The intervals are taken before any split, so the lengths and the length-based split
@@ -119,7 +119,7 @@ namespace Teltazo.SolidsSharp.Construction
             rNewBoundaryCurves.Add((IwBSplineCurve)pNewCurve1);
 
             IwBlendSection oCrossSection1 = new IwBlendSection(
-                                pNewCurve1, xw.Surface, (IwBSplineCurve)pNewCurve, IwSrfParamType.UDirection,
+                                pNewCurve1, m_pRail1.Surface, (IwBSplineCurve)pNewCurve, IwSrfParamType.UDirection,
                                  IwCrossBoundaryType.GeometricContinuity1, false);
 
             // The constructor is given G1, but the type chosen from lCrossSection replaces it
@@ -153,7 +153,7 @@ namespace Teltazo.SolidsSharp.Construction
             rNewBoundaryCurves.Add((IwBSplineCurve)pNewCurve3);
 
             IwBlendSection oCrossSection3 = new IwBlendSection(
-                                pNewCurve3, xy.Surface, (IwBSplineCurve)pNewCurve2, IwSrfParamType.UDirection,
+                                pNewCurve3, m_pRail2.Surface, (IwBSplineCurve)pNewCurve2, IwSrfParamType.UDirection,
                                  IwCrossBoundaryType.GeometricContinuity1, false);
             // As for the first section, the G1 given to the constructor is replaced by the type
             // chosen from lCrossSection.
@@ -170,7 +170,7 @@ namespace Teltazo.SolidsSharp.Construction
             oBlendSurface.SetSurfaceInterpolation(IwSurfaceInterpolationType.Addaptive);
             oBlendSurface.SetAutoOrientCurves(true);
             oBlendSurface.SetAutoOrientTangents(true);
-            oBlendSurface.yq(false);
+            oBlendSurface.SetScaleToMate(false);
             oBlendSurface.SetSyncronizeDivisions(5);
 
             int iOldContinuity1 = 0;
@@ -221,10 +221,10 @@ namespace Teltazo.SolidsSharp.Construction
 
             // The side sections use pCurve1 to pCurve4 as left by the splits. The pieces returned
             // by the splits built the cross sections that were interpolated above.
-            IwBlendSection oSideSection1 = new IwBlendSection(pCurve2, xw.Surface, pCurve1,
+            IwBlendSection oSideSection1 = new IwBlendSection(pCurve2, m_pRail1.Surface, pCurve1,
                                     IwSrfParamType.UDirection, eCrossBoundary1, false);
 
-            IwBlendSection oSideSection2 = new IwBlendSection(pCurve4, xy.Surface, pCurve3,
+            IwBlendSection oSideSection2 = new IwBlendSection(pCurve4, m_pRail2.Surface, pCurve3,
                                     IwSrfParamType.UDirection, eCrossBoundary2, false);
 
             IwCurve pCurve2Line = pLineSeg.GetNURBS(true);
@@ -232,10 +232,10 @@ namespace Teltazo.SolidsSharp.Construction
             IwBlendSection oTopSection = new IwBlendSection(pCurve2Line, pBlendSurface, pCurve.GetNURBS(true),
                             IwSrfParamType.UDirection, IwCrossBoundaryType.GeometricContinuity1, false);
 
-            // The Coons blend takes four sections: the two sides, xu, and the top section lying on
+            // The Coons blend takes four sections: the two sides, m_pSection, and the top section lying on
             // the new blend surface. The patch therefore meets the blend along its v-minimum edge.
             IwBlendSurface srf = new IwBlendSurface(oSideSection1, oSideSection2,
-                                xu, oTopSection, m_d3DTolerance,
+                                m_pSection, oTopSection, m_d3DTolerance,
                                 m_dG1AngleToleranceDeg);
 
             srf.SetRailUsage(1);
@@ -293,7 +293,7 @@ namespace Teltazo.SolidsSharp.Construction
             double dT1Percentage = 1.0 - dT1;
             double dT2Percentage = 1.0 - dT2;
 
-            IwBSplineCurve pCurve0 = xu.Curve3D;
+            IwBSplineCurve pCurve0 = m_pSection.Curve3D;
 
             int iCrossNumCP = 3;
             double dTested3dTol = 0;
@@ -310,8 +310,8 @@ namespace Teltazo.SolidsSharp.Construction
             if (!bCrossSectionFillet)
             {
                 //test on surface...
-                IwSurface pSurface = xu.Surface;
-                IwSrfParamType eSrfParam = xu.m_eSurfParam;
+                IwSurface pSurface = m_pSection.Surface;
+                IwSrfParamType eSrfParam = m_pSection.m_eSurfParam;
 
                 IwExtent2d oSurfaceDomain = pSurface.NaturalUVDomain;
 
@@ -371,7 +371,7 @@ namespace Teltazo.SolidsSharp.Construction
 
             IwExtent1d oToExtents = new IwExtent1d(0.0, 1.0);
 
-            IwBSplineCurve pCurveA = new IwBSplineCurve(xw.Curve3D);
+            IwBSplineCurve pCurveA = new IwBSplineCurve(m_pRail1.Curve3D);
             rTrimmedCurves.Add(pCurveA);
             IwExtent1d oExtCurv2 = pCurveA.NaturalInterval;
 
@@ -387,7 +387,7 @@ namespace Teltazo.SolidsSharp.Construction
             pCurveA1 = pDummy1 as IwBSplineCurve;
             rTrimmedCurves.Add(pCurveA1);
 
-            IwSurface pSurface1 = xw.Surface;
+            IwSurface pSurface1 = m_pRail1.Surface;
 
             IwAssert.NotNull(pSurface1);
 
@@ -428,13 +428,13 @@ namespace Teltazo.SolidsSharp.Construction
             pNewBSCrossCurveA1.EditParameterization(oToExtents);
 
             IwBlendSection oCrossSection1 = new IwBlendSection(
-                                pNewBSCrossCurveA2, xw.Surface, pCurveA2,
+                                pNewBSCrossCurveA2, m_pRail1.Surface, pCurveA2,
                                 IwSrfParamType.UDirection, IwCrossBoundaryType.GeometricContinuity1, false);
             oCrossSection1.CrossBoundaryType = eCrossBoundary1;
 
             rOrientedSections.Add(oCrossSection1);
 
-            IwBSplineCurve pCurveB = new IwBSplineCurve(xy.Curve3D);
+            IwBSplineCurve pCurveB = new IwBSplineCurve(m_pRail2.Curve3D);
             IwExtent1d oExtCurv3 = pCurveB.NaturalInterval;
 
             dParameter1 = oExtCurv3.Evaluate(dT2);
@@ -447,7 +447,7 @@ namespace Teltazo.SolidsSharp.Construction
             pCurveB2.CreateBySplitCurve(dParameter2, out pDummy1);
             pCurveB1 = pDummy1 as IwBSplineCurve;
 
-            IwSurface pSurface2 = xy.Surface;
+            IwSurface pSurface2 = m_pRail2.Surface;
 
             IwAssert.NotNull(pSurface2);
 
@@ -491,7 +491,7 @@ namespace Teltazo.SolidsSharp.Construction
             pNewBSCrossCurveB1.EditParameterization(oToExtents);
 
             IwBlendSection oCrossSection3 = new IwBlendSection(
-                pNewBSCrossCurveB2, xy.Surface, pCurveB2, IwSrfParamType.UDirection,
+                pNewBSCrossCurveB2, m_pRail2.Surface, pCurveB2, IwSrfParamType.UDirection,
                  IwCrossBoundaryType.GeometricContinuity1, false);
 
             oCrossSection3.CrossBoundaryType = eCrossBoundary1;
@@ -509,7 +509,7 @@ namespace Teltazo.SolidsSharp.Construction
             oBlendSurface.SetAutoOrientCurves(true);
             oBlendSurface.SetAutoOrientTangents(true);
 
-            oBlendSurface.yq(true);
+            oBlendSurface.SetScaleToMate(true);
 
             oBlendSurface.SetBlendType(4);
 
@@ -542,12 +542,12 @@ namespace Teltazo.SolidsSharp.Construction
             rTrimmedCurves.Add(pLine2);
 
             IwBlendSection oCornerSection1 = new IwBlendSection(
-                                pNewBSCrossCurveA, xw.Surface, pCurveA,
+                                pNewBSCrossCurveA, m_pRail1.Surface, pCurveA,
                                 IwSrfParamType.UDirection,
                      IwCrossBoundaryType.GeometricContinuity1, false);
 
             IwBlendSection oCornerSection2 = new IwBlendSection(
-                                pNewBSCrossCurveB, xy.Surface,
+                                pNewBSCrossCurveB, m_pRail2.Surface,
                                 pCurveB,
                                     IwSrfParamType.UDirection,
                          IwCrossBoundaryType.GeometricContinuity1, false);
@@ -558,7 +558,7 @@ namespace Teltazo.SolidsSharp.Construction
                          IwCrossBoundaryType.GeometricContinuity1, false);
 
 
-            IwBlendSurface srf = new IwBlendSurface(oCornerSection1, oCornerSection2, xu, oCornerSection3,
+            IwBlendSurface srf = new IwBlendSurface(oCornerSection1, oCornerSection2, m_pSection, oCornerSection3,
                                 m_d3DTolerance,
                                 m_dG1AngleToleranceDeg);
 
@@ -588,18 +588,18 @@ namespace Teltazo.SolidsSharp.Construction
                 rTrimmedCurves.Add(pLine3);
 
                 IwBlendSection oCornerSection4 = new IwBlendSection(
-                                    pNewBSCrossCurveA1, xw.Surface, pCurveA1,
+                                    pNewBSCrossCurveA1, m_pRail1.Surface, pCurveA1,
                                     IwSrfParamType.UDirection, IwCrossBoundaryType.GeometricContinuity1, false);
 
                 IwBlendSection oCornerSection5 = new IwBlendSection(
-                                    pNewBSCrossCurveB1, xy.Surface, pCurveB1,
+                                    pNewBSCrossCurveB1, m_pRail2.Surface, pCurveB1,
                                     IwSrfParamType.UDirection, IwCrossBoundaryType.GeometricContinuity1, false);
 
                 IwBlendSection oCornerSection6 = new IwBlendSection(
                                     pLine3, pBlendSurface, pCurveBA,
                                     IwSrfParamType.UDirection, IwCrossBoundaryType.GeometricContinuity1, false);
 
-                IwBlendSurface srfc = new IwBlendSurface(oCornerSection4, oCornerSection5, oCornerSection6, xv, m_d3DTolerance, m_dG1AngleToleranceDeg);
+                IwBlendSurface srfc = new IwBlendSurface(oCornerSection4, oCornerSection5, oCornerSection6, m_pTopSection, m_d3DTolerance, m_dG1AngleToleranceDeg);
                 srfc.SetRailUsage(1);
                 srfc.SetNumberRailSteps(12);
                 srfc.SetNumberProfileSteps(3);
@@ -641,25 +641,25 @@ namespace Teltazo.SolidsSharp.Construction
             IwTArray<IwBSplineSurface> rNewSurfaces = new IwTArray<IwBSplineSurface>();
             IwTArray<IwCurve> rNewInterpolatedCrossCurves = new IwTArray<IwCurve>();
 
-            // xv and xu are interpolated first. The first resulting surface is then blended
-            // against xw and xy.
+            // m_pTopSection and m_pSection are interpolated first. The first resulting surface is then blended
+            // against m_pRail1 and m_pRail2.
             IwTArray<IwBlendSection> rCrossSections = new IwTArray<IwBlendSection>();
-            rCrossSections.Add(xv);
-            rCrossSections.Add(xu);
+            rCrossSections.Add(m_pTopSection);
+            rCrossSections.Add(m_pSection);
 
             IwTArray<int> rCrossSectionHasLeftCrossContinuity = new IwTArray<int>();
             rCrossSectionHasLeftCrossContinuity.Add(1);
             rCrossSectionHasLeftCrossContinuity.Add(1);
 
             // The factor passed is 3.0 * (1/3), about 1.0. The continuity flag list must have one
-            // entry per cross section, here two for xv and xu.
+            // entry per cross section, here two for m_pTopSection and m_pSection.
             blendsrf.InterpolateLoops(rCrossSections, rCrossSectionHasLeftCrossContinuity,
                 rNewInterpolatedCrossCurves, 0, 0, bForce2Surface,
                 3.0 * factor, rNewSurfaces);
 
             IwTArray<IwBlendSection> rOrientedSections = new IwTArray<IwBlendSection>();
-            rOrientedSections.Add(xw);
-            rOrientedSections.Add(xy);
+            rOrientedSections.Add(m_pRail1);
+            rOrientedSections.Add(m_pRail2);
 
             IwTArray<IwBSplineSurface> rNewBlendSurfaces = new IwTArray<IwBSplineSurface>();
 

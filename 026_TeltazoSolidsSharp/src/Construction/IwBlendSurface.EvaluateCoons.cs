@@ -18,20 +18,20 @@ namespace Teltazo.SolidsSharp.Construction
             IwVector3d vV0EndPoint;
             IwTArray<IwVector3d> vOutUVDerivatives = new IwTArray<IwVector3d>();
 
-            xu.Evaluate(0.0, 0, out vU0StartPoint, vOutUVDerivatives);
-            xu.Evaluate(1.0, 0, out vU0EndPoint, vOutUVDerivatives);
-            xv.Evaluate(0.0, 0, out vV0StartPoint, vOutUVDerivatives);
-            xv.Evaluate(1.0, 0, out vV0EndPoint, vOutUVDerivatives);
+            m_pSection.Evaluate(0.0, 0, out vU0StartPoint, vOutUVDerivatives);
+            m_pSection.Evaluate(1.0, 0, out vU0EndPoint, vOutUVDerivatives);
+            m_pTopSection.Evaluate(0.0, 0, out vV0StartPoint, vOutUVDerivatives);
+            m_pTopSection.Evaluate(1.0, 0, out vV0EndPoint, vOutUVDerivatives);
 
             IwVector3d vU1StartPoint;
             IwVector3d vU1EndPoint;
             IwVector3d vV1StartPoint;
             IwVector3d vV1EndPoint;
 
-            xw.Evaluate(0.0, 0, out vU1StartPoint, vOutUVDerivatives);
-            xw.Evaluate(1.0, 0, out vU1EndPoint, vOutUVDerivatives);
-            xy.Evaluate(0.0, 0, out vV1StartPoint, vOutUVDerivatives);
-            xy.Evaluate(1.0, 0, out vV1EndPoint, vOutUVDerivatives);
+            m_pRail1.Evaluate(0.0, 0, out vU1StartPoint, vOutUVDerivatives);
+            m_pRail1.Evaluate(1.0, 0, out vU1EndPoint, vOutUVDerivatives);
+            m_pRail2.Evaluate(0.0, 0, out vV1StartPoint, vOutUVDerivatives);
+            m_pRail2.Evaluate(1.0, 0, out vV1EndPoint, vOutUVDerivatives);
 
             var dU0StartToU1StartDist =
                 vU0StartPoint.DistanceBetween(vU1StartPoint);
@@ -68,21 +68,21 @@ namespace Teltazo.SolidsSharp.Construction
                 IwVector3d vDv;
                 IwVector3d vDc;
 
-                xu.ComputeCrossDerivs(dU, out vPnt, out vDu, out vDv, out vDc);
+                m_pSection.ComputeCrossDerivs(dU, out vPnt, out vDu, out vDv, out vDc);
                 vDu.Draw(vPnt);
 
 
                 Gfx.Yellow();
 
-                xy.ComputeCrossDerivs(dU, out vPnt, out vDu, out vDv, out vDc);
+                m_pRail2.ComputeCrossDerivs(dU, out vPnt, out vDu, out vDv, out vDc);
                 vDu.Draw(vPnt);
 
                 Gfx.Green();
-                xv.ComputeCrossDerivs(dU, out vPnt, out vDu, out vDv, out vDc);
+                m_pTopSection.ComputeCrossDerivs(dU, out vPnt, out vDu, out vDv, out vDc);
                 vDu.Draw(vPnt);
                 Gfx.Blue();
 
-                xw.ComputeCrossDerivs(dU, out vPnt, out vDu, out vDv, out vDc);
+                m_pRail1.ComputeCrossDerivs(dU, out vPnt, out vDu, out vDv, out vDc);
                 vDu.Draw(vPnt);
             }
 
@@ -131,10 +131,10 @@ namespace Teltazo.SolidsSharp.Construction
             var xProjSurface =
                 IwVariationalSurface.CreatePlaneProjectionSurface(new IwTArray<IwCurve>
                     {
-                        xu.Curve3D,
-                        xy.Curve3D,
-                        xv.Curve3D,
-                        xw.Curve3D
+                        m_pSection.Curve3D,
+                        m_pRail2.Curve3D,
+                        m_pTopSection.Curve3D,
+                        m_pRail1.Curve3D
                     }, xPoints, xPlaneVecs);
 
 
@@ -162,24 +162,24 @@ namespace Teltazo.SolidsSharp.Construction
             // Each 3D section curve is dropped onto the projection surface to get its
             // parameter-space curve. The constraint for a section needs this curve for its
             // position in the domain.
-            var iRtnCode = xVariationalSurface.ProjectionSurface.DropCurve(xu.Curve3D, d3DTolerance,
+            var iRtnCode = xVariationalSurface.ProjectionSurface.DropCurve(m_pSection.Curve3D, d3DTolerance,
                 out xParamCurveU0);
-            iRtnCode = xVariationalSurface.ProjectionSurface.DropCurve(xy.Curve3D, d3DTolerance,
+            iRtnCode = xVariationalSurface.ProjectionSurface.DropCurve(m_pRail2.Curve3D, d3DTolerance,
                 out xParamCurveU1);
-            iRtnCode = xVariationalSurface.ProjectionSurface.DropCurve(xv.Curve3D, d3DTolerance,
+            iRtnCode = xVariationalSurface.ProjectionSurface.DropCurve(m_pTopSection.Curve3D, d3DTolerance,
                 out xParamCurveV0);
-            iRtnCode = xVariationalSurface.ProjectionSurface.DropCurve(xw.Curve3D, d3DTolerance,
+            iRtnCode = xVariationalSurface.ProjectionSurface.DropCurve(m_pRail1.Curve3D, d3DTolerance,
                 out xParamCurveV1);
             
             // Add blend section constraints, these are the required one's to guide the blend
             // along the 4 boundary curves.
-            xVariationalSurface.AddBlendSectionConstraint(xParamCurveU0, 1.0, xu,
+            xVariationalSurface.AddBlendSectionConstraint(xParamCurveU0, 1.0, m_pSection,
                 IwContinuityType.MathContinuity1And2, 0.01, null);
-            xVariationalSurface.AddBlendSectionConstraint(xParamCurveU1, 1.0, xy,
+            xVariationalSurface.AddBlendSectionConstraint(xParamCurveU1, 1.0, m_pRail2,
                 IwContinuityType.MathContinuity1And2, 0.01, null);
-            xVariationalSurface.AddBlendSectionConstraint(xParamCurveV0, 1.0, xv,
+            xVariationalSurface.AddBlendSectionConstraint(xParamCurveV0, 1.0, m_pTopSection,
                 IwContinuityType.MathContinuity1And2, 0.01, null);
-            xVariationalSurface.AddBlendSectionConstraint(xParamCurveV1, 1.0, xw,
+            xVariationalSurface.AddBlendSectionConstraint(xParamCurveV1, 1.0, m_pRail1,
                 IwContinuityType.MathContinuity1And2, 0.01, null);
                         
             // Create the blend surface.
@@ -214,17 +214,17 @@ namespace Teltazo.SolidsSharp.Construction
 
             // Section corner points at parameters 0 and 1 give the four corners of the bilinear
             // correction term.
-            xu.Evaluate(0.0, 0, out vTempPnt, xTmpOutUVDers);
-            xu.Evaluate(1.0, 0, out vTempDerU, xTmpOutUVDers);
-            xv.Evaluate(0.0, 0, out vTempDerV, xTmpOutUVDers);
-            xv.Evaluate(1.0, 0, out vTempDerX, xTmpOutUVDers);
+            m_pSection.Evaluate(0.0, 0, out vTempPnt, xTmpOutUVDers);
+            m_pSection.Evaluate(1.0, 0, out vTempDerU, xTmpOutUVDers);
+            m_pTopSection.Evaluate(0.0, 0, out vTempDerV, xTmpOutUVDers);
+            m_pTopSection.Evaluate(1.0, 0, out vTempDerX, xTmpOutUVDers);
 
-            // The u parameter runs along xu and xv, and the v parameter runs along xw and xy.
-            xu.Evaluate(crUV.x, 0, out xVertex, xTmpOutUVDers);
-            xv.Evaluate(crUV.x, 0, out yVertex, xTmpOutUVDers);
+            // The u parameter runs along m_pSection and m_pTopSection, and the v parameter runs along m_pRail1 and m_pRail2.
+            m_pSection.Evaluate(crUV.x, 0, out xVertex, xTmpOutUVDers);
+            m_pTopSection.Evaluate(crUV.x, 0, out yVertex, xTmpOutUVDers);
 
-            xw.Evaluate(crUV.y, 0, out vTempDerW, xTmpOutUVDers);
-            xy.Evaluate(crUV.y, 0, out vTempDerY, xTmpOutUVDers);
+            m_pRail1.Evaluate(crUV.y, 0, out vTempDerW, xTmpOutUVDers);
+            m_pRail2.Evaluate(crUV.y, 0, out vTempDerY, xTmpOutUVDers);
 
             var dV = 1 - crUV.x;
             var dV0 = crUV.x;
@@ -232,8 +232,8 @@ namespace Teltazo.SolidsSharp.Construction
             var dU1 = crUV.y;
 
             // Bilinear Coons blend: the two ruled interpolations are added and the bilinear corner
-            // patch is subtracted so each corner is counted once. At (0,0) the sum is xu(0) +
-            // xw(0) - xu(0) = xw(0).
+            // patch is subtracted so each corner is counted once. At (0,0) the sum is m_pSection(0) +
+            // m_pRail1(0) - m_pSection(0) = m_pRail1(0).
             var vPoint = xVertex*dU0 +
                          yVertex*dU1 +
                          (dV*vTempDerW + dV0*vTempDerY) -
@@ -262,21 +262,21 @@ namespace Teltazo.SolidsSharp.Construction
             IwVector3d vV1Der0, vV1DerV, vV1Der1;
             
             // Get the derivatives of the blend curves
-            xu.ComputeCrossDerivs(0.0, out vCrossPnt, out vU0Der0, out vTempDv, out vTempDc);
-            xu.ComputeCrossDerivs(crUV.x, out vCrossPnt, out vU0DerU, out vTempDv, out vTempDc);
-            xu.ComputeCrossDerivs(1.0, out vCrossPnt, out vU0Der1, out vTempDv, out vTempDc);
+            m_pSection.ComputeCrossDerivs(0.0, out vCrossPnt, out vU0Der0, out vTempDv, out vTempDc);
+            m_pSection.ComputeCrossDerivs(crUV.x, out vCrossPnt, out vU0DerU, out vTempDv, out vTempDc);
+            m_pSection.ComputeCrossDerivs(1.0, out vCrossPnt, out vU0Der1, out vTempDv, out vTempDc);
 
-            xv.ComputeCrossDerivs(0.0, out vCrossPnt, out vV0Der0, out vTempDv, out vTempDc);
-            xv.ComputeCrossDerivs(crUV.x, out vCrossPnt, out vV0DerU, out vTempDv, out vTempDc);
-            xv.ComputeCrossDerivs(1.0, out vCrossPnt, out vV0Der1, out vTempDv, out vTempDc);
+            m_pTopSection.ComputeCrossDerivs(0.0, out vCrossPnt, out vV0Der0, out vTempDv, out vTempDc);
+            m_pTopSection.ComputeCrossDerivs(crUV.x, out vCrossPnt, out vV0DerU, out vTempDv, out vTempDc);
+            m_pTopSection.ComputeCrossDerivs(1.0, out vCrossPnt, out vV0Der1, out vTempDv, out vTempDc);
 
-            xw.ComputeCrossDerivs(0.0, out vCrossPnt, out vU1Der0, out vTempDv, out vTempDc);
-            xw.ComputeCrossDerivs(crUV.y, out vCrossPnt, out vU1DerV, out vTempDv, out vTempDc);
-            xw.ComputeCrossDerivs(1.0, out vCrossPnt, out vU1Der1, out vTempDv, out vTempDc);
+            m_pRail1.ComputeCrossDerivs(0.0, out vCrossPnt, out vU1Der0, out vTempDv, out vTempDc);
+            m_pRail1.ComputeCrossDerivs(crUV.y, out vCrossPnt, out vU1DerV, out vTempDv, out vTempDc);
+            m_pRail1.ComputeCrossDerivs(1.0, out vCrossPnt, out vU1Der1, out vTempDv, out vTempDc);
 
-            xy.ComputeCrossDerivs(0.0, out vCrossPnt, out vV1Der0, out vTempDv, out vTempDc);
-            xy.ComputeCrossDerivs(crUV.y, out vCrossPnt, out vV1DerV, out vTempDv, out vTempDc);
-            xy.ComputeCrossDerivs(1.0, out vCrossPnt, out vV1Der1, out vTempDv, out vTempDc);
+            m_pRail2.ComputeCrossDerivs(0.0, out vCrossPnt, out vV1Der0, out vTempDv, out vTempDc);
+            m_pRail2.ComputeCrossDerivs(crUV.y, out vCrossPnt, out vV1DerV, out vTempDv, out vTempDc);
+            m_pRail2.ComputeCrossDerivs(1.0, out vCrossPnt, out vV1Der1, out vTempDv, out vTempDc);
 
             IwVector3d vZero = new IwVector3d(0.0, 0.0, 0.0);
             IwVector3d vNegDerU = new IwVector3d(0.0, 0.0, 0.0);
@@ -438,16 +438,16 @@ namespace Teltazo.SolidsSharp.Construction
 
             var xTmpOutUVDers = new IwTArray<IwVector3d>();
 
-            xu.Evaluate(0.0, 0, out vTempPnt, xTmpOutUVDers);
-            xu.Evaluate(1.0, 0, out vTempDerU, xTmpOutUVDers);
-            xv.Evaluate(0.0, 0, out vTempDerV, xTmpOutUVDers);
-            xv.Evaluate(1.0, 0, out vTempDerX, xTmpOutUVDers);
+            m_pSection.Evaluate(0.0, 0, out vTempPnt, xTmpOutUVDers);
+            m_pSection.Evaluate(1.0, 0, out vTempDerU, xTmpOutUVDers);
+            m_pTopSection.Evaluate(0.0, 0, out vTempDerV, xTmpOutUVDers);
+            m_pTopSection.Evaluate(1.0, 0, out vTempDerX, xTmpOutUVDers);
 
-            xu.Evaluate(crUV.x, 0, out xVertex, xTmpOutUVDers);
-            xv.Evaluate(crUV.x, 0, out yVertex, xTmpOutUVDers);
+            m_pSection.Evaluate(crUV.x, 0, out xVertex, xTmpOutUVDers);
+            m_pTopSection.Evaluate(crUV.x, 0, out yVertex, xTmpOutUVDers);
 
-            xw.Evaluate(crUV.y, 0, out vTempDerW, xTmpOutUVDers);
-            xv.Evaluate(crUV.y, 0, out vTempDerY, xTmpOutUVDers);
+            m_pRail1.Evaluate(crUV.y, 0, out vTempDerW, xTmpOutUVDers);
+            m_pTopSection.Evaluate(crUV.y, 0, out vTempDerY, xTmpOutUVDers);
 
             var dV = 1 - crUV.x;
             var dV0 = crUV.x;
@@ -511,21 +511,21 @@ namespace Teltazo.SolidsSharp.Construction
             IwVector3d vV0Der0B, vV0DerV, vV0Der1B;
 
             // Get the derivatives of the blend curves
-            xu.ComputeCrossDerivs(0.0, out vCrossPnt, out vU0Der0, out vTempDv, out vTempDc);
-            xu.ComputeCrossDerivs(crUV.x, out vCrossPnt, out vU0DerU, out vTempDv, out vTempDc);
-            xu.ComputeCrossDerivs(1.0, out vCrossPnt, out vU0Der1, out vTempDv, out vTempDc);
+            m_pSection.ComputeCrossDerivs(0.0, out vCrossPnt, out vU0Der0, out vTempDv, out vTempDc);
+            m_pSection.ComputeCrossDerivs(crUV.x, out vCrossPnt, out vU0DerU, out vTempDv, out vTempDc);
+            m_pSection.ComputeCrossDerivs(1.0, out vCrossPnt, out vU0Der1, out vTempDv, out vTempDc);
 
-            xv.ComputeCrossDerivs(0.0, out vCrossPnt, out vV0Der0, out vTempDv, out vTempDc);
-            xv.ComputeCrossDerivs(crUV.x, out vCrossPnt, out vV0DerU, out vTempDv, out vTempDc);
-            xv.ComputeCrossDerivs(1.0, out vCrossPnt, out vV0Der1, out vTempDv, out vTempDc);
+            m_pTopSection.ComputeCrossDerivs(0.0, out vCrossPnt, out vV0Der0, out vTempDv, out vTempDc);
+            m_pTopSection.ComputeCrossDerivs(crUV.x, out vCrossPnt, out vV0DerU, out vTempDv, out vTempDc);
+            m_pTopSection.ComputeCrossDerivs(1.0, out vCrossPnt, out vV0Der1, out vTempDv, out vTempDc);
 
-            xw.ComputeCrossDerivs(0.0, out vCrossPnt, out vU1Der0, out vTempDv, out vTempDc);
-            xw.ComputeCrossDerivs(crUV.y, out vCrossPnt, out vU1DerV, out vTempDv, out vTempDc);
-            xw.ComputeCrossDerivs(1.0, out vCrossPnt, out vU1Der1, out vTempDv, out vTempDc);
+            m_pRail1.ComputeCrossDerivs(0.0, out vCrossPnt, out vU1Der0, out vTempDv, out vTempDc);
+            m_pRail1.ComputeCrossDerivs(crUV.y, out vCrossPnt, out vU1DerV, out vTempDv, out vTempDc);
+            m_pRail1.ComputeCrossDerivs(1.0, out vCrossPnt, out vU1Der1, out vTempDv, out vTempDc);
 
-            xv.ComputeCrossDerivs(0.0, out vCrossPnt, out vV0Der0B, out vTempDv, out vTempDc);
-            xv.ComputeCrossDerivs(crUV.y, out vCrossPnt, out vV0DerV, out vTempDv, out vTempDc);
-            xv.ComputeCrossDerivs(1.0, out vCrossPnt, out vV0Der1B, out vTempDv, out vTempDc);
+            m_pTopSection.ComputeCrossDerivs(0.0, out vCrossPnt, out vV0Der0B, out vTempDv, out vTempDc);
+            m_pTopSection.ComputeCrossDerivs(crUV.y, out vCrossPnt, out vV0DerV, out vTempDv, out vTempDc);
+            m_pTopSection.ComputeCrossDerivs(1.0, out vCrossPnt, out vV0Der1B, out vTempDv, out vTempDc);
 
             IwVector3d vZero;
             vZero = new IwVector3d(0.0, 0.0, 0.0);

@@ -18,12 +18,12 @@ namespace Teltazo.SolidsSharp.Construction
         public void FindProfileAtKnot(double dKnot, int lCrossSection, double dBlendScale, IwVector3d rRail1Pnt, IwVector3d rRail1Tangent, out IwCurve pProfile)
         {
             pProfile = null;
-            IwBSplineCurve railCurve = xy.m_p3DCurve;
-            IwBSplineCurve otherRailCurve = xw.m_p3DCurve;
-            IwBSplineCurve railUVCurve = xy.m_pUVCurve as IwBSplineCurve;
-            IwBSplineCurve otherRailUVCurve = xw.m_pUVCurve as IwBSplineCurve;
-            IwSurface railSurface = xy.m_pSurface;
-            IwSurface otherSurface = xw.m_pSurface;
+            IwBSplineCurve railCurve = m_pRail2.m_p3DCurve;
+            IwBSplineCurve otherRailCurve = m_pRail1.m_p3DCurve;
+            IwBSplineCurve railUVCurve = m_pRail2.m_pUVCurve as IwBSplineCurve;
+            IwBSplineCurve otherRailUVCurve = m_pRail1.m_pUVCurve as IwBSplineCurve;
+            IwSurface railSurface = m_pRail2.m_pSurface;
+            IwSurface otherSurface = m_pRail1.m_pSurface;
             IwExtent2d naturalUVDomain = otherSurface.NaturalUVDomain;
             IwExtent1d naturalInterval = railCurve.NaturalInterval;
             IwExtent1d otherInterval = otherRailCurve.NaturalInterval;

@@ -177,7 +177,7 @@ namespace Teltazo.SolidsSharp.Construction
             // The first and last cross curves come from the boundary approximation; the interior
             // ones are interpolated between them, so m_vRailCurves ends up with m_lNumberProfileSteps + 1
             // curves in order.
-            ApproximateBoundaryCurves(xw, xy, m_lNumberRailSteps, out firstCurve, out lastCurve);
+            ApproximateBoundaryCurves(m_pRail1, m_pRail2, m_lNumberRailSteps, out firstCurve, out lastCurve);
             m_vRailCurves.Add(firstCurve);
             for (int i = 1; i < m_lNumberProfileSteps; i++)
             {
@@ -187,8 +187,8 @@ namespace Teltazo.SolidsSharp.Construction
                 points.ReSet();
                 tangents.ReSet();
                 higherDerivatives.ReSet();
-                xu.ComputeCrossConstraints(parameter, ya, points, tangents, higherDerivatives, null, false);
-                xv.ComputeCrossConstraints(parameter, ya, points, tangents, higherDerivatives, null, false);
+                m_pSection.ComputeCrossConstraints(parameter, m_bScaleToMate, points, tangents, higherDerivatives, null, false);
+                m_pTopSection.ComputeCrossConstraints(parameter, m_bScaleToMate, points, tangents, higherDerivatives, null, false);
                 int constraintCount = 3;
                 IwTArray<IwVector3d> extraDerivatives = null;
                 // The number of extra derivatives returned sets the constraint count: none gives
@@ -223,8 +223,8 @@ namespace Teltazo.SolidsSharp.Construction
 
         public void CreateIsoSteppingProfileCurves()
         {
-            IwBSplineCurve firstProfile = xu.m_p3DCurve;
-            IwBSplineCurve secondProfile = xv.m_p3DCurve;
+            IwBSplineCurve firstProfile = m_pSection.m_p3DCurve;
+            IwBSplineCurve secondProfile = m_pTopSection.m_p3DCurve;
             bool isFillet;
             int rlArcType;
             double filletValue1;
@@ -251,7 +251,7 @@ namespace Teltazo.SolidsSharp.Construction
             IwBSplineCurve ipSCP2 = null;
             try
             {
-                ApproximateIsoSteppingBoundaryCurves(xw, xy, 4, ipPC, ipPC2, ipSCP, ipSCP2);
+                ApproximateIsoSteppingBoundaryCurves(m_pRail1, m_pRail2, 4, ipPC, ipPC2, ipSCP, ipSCP2);
                 if (ipPC == null || ipPC2 == null)
                 {
                     IwAssert.Fails();
@@ -310,11 +310,11 @@ namespace Teltazo.SolidsSharp.Construction
                 // The section curves carry surface parameters in their x and y components, which
                 // are read here as a UV pair.
                 firstUv = new IwVector2d(sectionPoint.x, sectionPoint.y);
-                xw.ComputeIsoCrossConstraints(normalizedKnot, rlArcType, firstUv, pntArray, tangents, pntArray2);
+                m_pRail1.ComputeIsoCrossConstraints(normalizedKnot, rlArcType, firstUv, pntArray, tangents, pntArray2);
                 ipSCP2.EvaluatePoint(knot, out sectionPoint);
                 IwVector2d secondUv;
                 secondUv = new IwVector2d(sectionPoint.x, sectionPoint.y);
-                xy.ComputeIsoCrossConstraints(normalizedKnot, rlArcType, secondUv, pntArray, tangents, pntArray2);
+                m_pRail2.ComputeIsoCrossConstraints(normalizedKnot, rlArcType, secondUv, pntArray, tangents, pntArray2);
                 if (rlArcType == 0 || rlArcType == 1)
                 {
                     IwAxis2Placement circlePlacement;
@@ -399,12 +399,12 @@ namespace Teltazo.SolidsSharp.Construction
             rpBlendingSurface.InsertOneKnot(lastKnot, 3, IwSrfParamType.UDirection);
             my_fix_control_points_alignment(rpBlendingSurface, 10.0 * m_d3DTolerance);
             IwBSplineSurface iwBSplineSurface;
-            iwBSplineSurface = xu.m_pSurface as IwBSplineSurface;
+            iwBSplineSurface = m_pSection.m_pSurface as IwBSplineSurface;
             if (iwBSplineSurface != null)
             {
                 MatchContinuityBetweenTwoSurfaces(iwBSplineSurface, rpBlendingSurface, IwCrossBoundaryType.GeometricContinuity1, 1E-11);
             }
-            iwBSplineSurface = (xv.m_pSurface as IwBSplineSurface);
+            iwBSplineSurface = (m_pTopSection.m_pSurface as IwBSplineSurface);
             if (iwBSplineSurface != null)
             {
                 MatchContinuityBetweenTwoSurfaces(iwBSplineSurface, rpBlendingSurface, IwCrossBoundaryType.GeometricContinuity1, 1E-11);
@@ -464,17 +464,17 @@ namespace Teltazo.SolidsSharp.Construction
             double secondProfileLength;
             double firstProfileLength;
             IwExtent1d railInterval;
-            railInterval = xw.m_p3DCurve.NaturalInterval;
-            firstRailLength = xw.m_p3DCurve.ApproximateLength(railInterval, 5);
+            railInterval = m_pRail1.m_p3DCurve.NaturalInterval;
+            firstRailLength = m_pRail1.m_p3DCurve.ApproximateLength(railInterval, 5);
             IwExtent1d secondRailInterval;
-            secondRailInterval = xy.m_p3DCurve.NaturalInterval;
-            secondRailLength = xy.m_p3DCurve.ApproximateLength(secondRailInterval, 5);
+            secondRailInterval = m_pRail2.m_p3DCurve.NaturalInterval;
+            secondRailLength = m_pRail2.m_p3DCurve.ApproximateLength(secondRailInterval, 5);
             IwExtent1d profileInterval;
-            profileInterval = xu.m_p3DCurve.NaturalInterval;
-            firstProfileLength = xu.m_p3DCurve.ApproximateLength(profileInterval, 5);
+            profileInterval = m_pSection.m_p3DCurve.NaturalInterval;
+            firstProfileLength = m_pSection.m_p3DCurve.ApproximateLength(profileInterval, 5);
             IwExtent1d secondProfileInterval;
-            secondProfileInterval = xv.m_p3DCurve.NaturalInterval;
-            secondProfileLength = xv.m_p3DCurve.ApproximateLength(secondProfileInterval, 5);
+            secondProfileInterval = m_pTopSection.m_p3DCurve.NaturalInterval;
+            secondProfileLength = m_pTopSection.m_p3DCurve.ApproximateLength(secondProfileInterval, 5);
             // The chord error is a thousandth of the total boundary length; with a total length of
             // 400 it is 0.4.
             double maxError = (firstRailLength + secondRailLength + secondProfileLength + firstProfileLength) / 1000.0;
@@ -491,10 +491,10 @@ namespace Teltazo.SolidsSharp.Construction
             refinedRailParams = new IwTArray<double>();
             IwTArray<double> refinedProfileParams;
             refinedProfileParams = new IwTArray<double>();
-            xw.m_p3DCurve.Tessellate(railInterval, maxError, maxMiterAngle, 10, railParams, null);
-            xy.m_p3DCurve.Tessellate(secondRailInterval, maxError, maxMiterAngle, 10, secondRailParams, null);
-            xu.m_p3DCurve.Tessellate(profileInterval, maxError, maxMiterAngle, 10, profileParams, null);
-            xv.m_p3DCurve.Tessellate(secondProfileInterval, maxError, maxMiterAngle, 10, secondProfileParams, null);
+            m_pRail1.m_p3DCurve.Tessellate(railInterval, maxError, maxMiterAngle, 10, railParams, null);
+            m_pRail2.m_p3DCurve.Tessellate(secondRailInterval, maxError, maxMiterAngle, 10, secondRailParams, null);
+            m_pSection.m_p3DCurve.Tessellate(profileInterval, maxError, maxMiterAngle, 10, profileParams, null);
+            m_pTopSection.m_p3DCurve.Tessellate(secondProfileInterval, maxError, maxMiterAngle, 10, secondProfileParams, null);
             // The denser tessellation of each opposite boundary pair is used, together with that
             // curve's interval, so both boundaries get enough samples.
             if (secondRailParams.Size > railParams.Size)
@@ -560,15 +560,15 @@ namespace Teltazo.SolidsSharp.Construction
                     // roles as the interpolated surface.
                     rpBlendingSurface.SwapUV();
                 }
-                xw.ForceTangency(rpBlendingSurface, IwSrfParamType.UDirection, bTop: true);
-                xy.ForceTangency(rpBlendingSurface, IwSrfParamType.UDirection, bTop: false);
-                xu.ForceTangency(rpBlendingSurface, IwSrfParamType.VDirection, bTop: true);
-                xv.ForceTangency(rpBlendingSurface, IwSrfParamType.VDirection, bTop: false);
+                m_pRail1.ForceTangency(rpBlendingSurface, IwSrfParamType.UDirection, bTop: true);
+                m_pRail2.ForceTangency(rpBlendingSurface, IwSrfParamType.UDirection, bTop: false);
+                m_pSection.ForceTangency(rpBlendingSurface, IwSrfParamType.VDirection, bTop: true);
+                m_pTopSection.ForceTangency(rpBlendingSurface, IwSrfParamType.VDirection, bTop: false);
                 bool accurate;
                 accurate = true;
                 // Parameters refined here replace the current ones for the next pass; once more
                 // than 300 are needed refinement stops and the current surface is kept.
-                rpBlendingSurface.MeasureBoundaryAccuracy(IwSrfParamType.VDirection, railParams, d3DTolerance, xw.m_p3DCurve, xy.m_p3DCurve, out var baseMeasurementFlipped, refinedRailParams);
+                rpBlendingSurface.MeasureBoundaryAccuracy(IwSrfParamType.VDirection, railParams, d3DTolerance, m_pRail1.m_p3DCurve, m_pRail2.m_p3DCurve, out var baseMeasurementFlipped, refinedRailParams);
                 if (baseMeasurementFlipped)
                 {
                     accurate = false;
@@ -579,7 +579,7 @@ namespace Teltazo.SolidsSharp.Construction
                         break;
                     }
                 }
-                rpBlendingSurface.MeasureBoundaryAccuracy(IwSrfParamType.UDirection, profileParams, d3DTolerance, xu.m_p3DCurve, xv.m_p3DCurve, out baseMeasurementFlipped, refinedProfileParams);
+                rpBlendingSurface.MeasureBoundaryAccuracy(IwSrfParamType.UDirection, profileParams, d3DTolerance, m_pSection.m_p3DCurve, m_pTopSection.m_p3DCurve, out baseMeasurementFlipped, refinedProfileParams);
                 if (baseMeasurementFlipped)
                 {
                     accurate = false;

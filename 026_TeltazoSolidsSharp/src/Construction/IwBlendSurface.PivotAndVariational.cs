@@ -26,8 +26,8 @@ namespace Teltazo.SolidsSharp.Construction
             Core.IwVector3d intersectionPoint;
             Core.IwVector3d uvPoint;
             Core.IwVector3d[] points;
-            p2DCurve1 = this.xw.m_p3DCurve;
-            p2DCurve2 = this.xy.m_p3DCurve;
+            p2DCurve1 = this.m_pRail1.m_p3DCurve;
+            p2DCurve2 = this.m_pRail2.m_p3DCurve;
             // Both cross sections must test as fillet cross sections within ten times the 3D
             // tolerance. pivot1 picks the profile type for every rail step, and pivotPlacement's Z
             // axis gives the plane normal at the start.
@@ -46,10 +46,10 @@ namespace Teltazo.SolidsSharp.Construction
                 Core.IwAssert.Fails();
             }
             iAxis1 = pivotPlacement.ZAxis;
-            p3DCurve = this.xu.m_p3DCurve;
-            pUVCurves = this.xu.m_pUVCurve as Curve.IwBSplineCurve;
-            p3DCurve1 = this.xv.m_p3DCurve;
-            // The xv boundary must collapse to a single point. That point is the shared apex every
+            p3DCurve = this.m_pSection.m_p3DCurve;
+            pUVCurves = this.m_pSection.m_pUVCurve as Curve.IwBSplineCurve;
+            p3DCurve1 = this.m_pTopSection.m_p3DCurve;
+            // The m_pTopSection boundary must collapse to a single point. That point is the shared apex every
             // profile runs to.
             if (!(p3DCurve1.IsDegenerate()))
             {
@@ -58,7 +58,7 @@ namespace Teltazo.SolidsSharp.Construction
             int endDerivOrder = 1;
             switch (pivot1)
             {
-                // Type 2 profiles are straight lines, so a ruled surface from the xu curve to the
+                // Type 2 profiles are straight lines, so a ruled surface from the m_pSection curve to the
                 // apex is exact. The method returns here without filling m_vProfileCurves or m_vRailCurves.
                 case 2:
                     {
@@ -87,7 +87,7 @@ namespace Teltazo.SolidsSharp.Construction
             Core.IwTArray<Core.IwVector3d> pProfilePoints = new Core.IwTArray<Core.IwVector3d>();
             Core.IwTArray<Core.IwVector3d> rDerivsAtMax = new Core.IwTArray<Core.IwVector3d>();
             Core.IwTArray<Core.IwVector3d> rPoints4 = new Core.IwTArray<Core.IwVector3d>();
-            pSurface = this.xu.m_pSurface;
+            pSurface = this.m_pSection.m_pSurface;
             naturalInterval = p3DCurve.NaturalInterval;
             intersectionPoint = new Core.IwVector3d();
             p3DCurve1.EvaluatePoint(p3DCurve1.NaturalInterval.Min, out intersectionPoint);
@@ -300,7 +300,7 @@ namespace Teltazo.SolidsSharp.Construction
             Curve.IwBSplineCurve curve2;
             // The boundary curves become the first and last profiles. Interior profiles are
             // inserted between them in rail order.
-            ApproximateBoundaryCurves(this.xu, this.xv, this.m_lNumberProfileSteps, out curve1, out curve2);
+            ApproximateBoundaryCurves(this.m_pSection, this.m_pTopSection, this.m_lNumberProfileSteps, out curve1, out curve2);
             this.m_vProfileCurves.Add(curve1);
             rPoints = new Core.IwTArray<Core.IwVector3d>();
             rDerivsAt0 = new Core.IwTArray<Core.IwVector3d>();
@@ -313,10 +313,10 @@ namespace Teltazo.SolidsSharp.Construction
                 rPoints.ReSet();
                 rDerivsAt0.ReSet();
                 vector3ds.ReSet();
-                // Each side appends its own point and derivative constraints. xw comes first, and
-                // xy is marked reversed, so the constraints run from xw to xy.
-                this.xw.ComputeCrossConstraints(num, this.ya, rPoints, rDerivsAt0, vector3ds, this.xy, false);
-                this.xy.ComputeCrossConstraints(num, this.ya, rPoints, rDerivsAt0, vector3ds, this.xw, true);
+                // Each side appends its own point and derivative constraints. m_pRail1 comes first, and
+                // m_pRail2 is marked reversed, so the constraints run from m_pRail1 to m_pRail2.
+                this.m_pRail1.ComputeCrossConstraints(num, this.m_bScaleToMate, rPoints, rDerivsAt0, vector3ds, this.m_pRail2, false);
+                this.m_pRail2.ComputeCrossConstraints(num, this.m_bScaleToMate, rPoints, rDerivsAt0, vector3ds, this.m_pRail1, true);
                 // The interpolation condition count grows with the extra derivatives: 3 with none,
                 // 5 with second derivatives, 7 with second and third.
                 int size = 3;
@@ -438,8 +438,8 @@ namespace Teltazo.SolidsSharp.Construction
             iNaturalTrimCurves = new Core.IwTArray<Curve.IwCurve>();
             iWaterTrimCurves = new Core.IwTArray<Curve.IwCurve>();
             orientationTypes = new Core.IwTArray<Core.IwOrientationType>();
-            // The natural boundaries come out as four curves. Indices 1 and 3 become the xu and xv
-            // sections, and indices 0 and 2 become xw and xy.
+            // The natural boundaries come out as four curves. Indices 1 and 3 become the m_pSection and m_pTopSection
+            // sections, and indices 0 and 2 become m_pRail1 and m_pRail2.
             surface.CreateNaturalTrimCurves(referenceRectangle, Surface.IwSrfParamType.UDirection, true, iWaterTrimCurves, iNaturalTrimCurves, orientationTypes);
             Core.IwTArray<Curve.IwBSplineCurve> iRailArray = new Core.IwTArray<Curve.IwBSplineCurve>();
             foreach (Curve.IwCurve curve in iWaterTrimCurves)
@@ -448,10 +448,10 @@ namespace Teltazo.SolidsSharp.Construction
             }
             IwBlendSurface blend = new IwBlendSurface(d3DTolerance)
             {
-                xu = new IwBlendSection(iNaturalTrimCurves[1], surface, iRailArray[1], Surface.IwSrfParamType.VDirection, IwCrossBoundaryType.GeometricContinuity2, false),
-                xv = new IwBlendSection(iNaturalTrimCurves[3], surface, iRailArray[3], Surface.IwSrfParamType.UDirection, IwCrossBoundaryType.GeometricContinuity2, false),
-                xw = new IwBlendSection(iNaturalTrimCurves[0], surface, iRailArray[0], Surface.IwSrfParamType.VDirection, IwCrossBoundaryType.GeometricContinuity2, false),
-                xy = new IwBlendSection(iNaturalTrimCurves[2], surface, iRailArray[2], Surface.IwSrfParamType.UDirection, IwCrossBoundaryType.GeometricContinuity2, false)
+                m_pSection = new IwBlendSection(iNaturalTrimCurves[1], surface, iRailArray[1], Surface.IwSrfParamType.VDirection, IwCrossBoundaryType.GeometricContinuity2, false),
+                m_pTopSection = new IwBlendSection(iNaturalTrimCurves[3], surface, iRailArray[3], Surface.IwSrfParamType.UDirection, IwCrossBoundaryType.GeometricContinuity2, false),
+                m_pRail1 = new IwBlendSection(iNaturalTrimCurves[0], surface, iRailArray[0], Surface.IwSrfParamType.VDirection, IwCrossBoundaryType.GeometricContinuity2, false),
+                m_pRail2 = new IwBlendSection(iNaturalTrimCurves[2], surface, iRailArray[2], Surface.IwSrfParamType.UDirection, IwCrossBoundaryType.GeometricContinuity2, false)
             };
             blend.CreateVariationalBlendIsoBounded(d3DTolerance, out rpBlendingSurface);
             ((IDisposable)(surface)).Dispose();
@@ -467,14 +467,14 @@ namespace Teltazo.SolidsSharp.Construction
             Core.IwTArray<Core.IwVector3d> dervatives = new Core.IwTArray<Core.IwVector3d>();
             // All four sides are forced to G2 so the variational fit keeps curvature continuity
             // with the neighbouring faces.
-            this.xu.m_eCrossBoundaryType = IwCrossBoundaryType.GeometricContinuity2;
-            this.xv.m_eCrossBoundaryType = IwCrossBoundaryType.GeometricContinuity2;
-            this.xw.m_eCrossBoundaryType = IwCrossBoundaryType.GeometricContinuity2;
-            this.xy.m_eCrossBoundaryType = IwCrossBoundaryType.GeometricContinuity2;
-            this.xu.Evaluate(0, 0, out uSectionStart, dervatives);
-            this.xu.Evaluate(1, 0, out uSectionEnd, dervatives);
-            this.xv.Evaluate(0, 0, out vSectionStart, dervatives);
-            this.xv.Evaluate(1, 0, out vSectionEnd, dervatives);
+            this.m_pSection.m_eCrossBoundaryType = IwCrossBoundaryType.GeometricContinuity2;
+            this.m_pTopSection.m_eCrossBoundaryType = IwCrossBoundaryType.GeometricContinuity2;
+            this.m_pRail1.m_eCrossBoundaryType = IwCrossBoundaryType.GeometricContinuity2;
+            this.m_pRail2.m_eCrossBoundaryType = IwCrossBoundaryType.GeometricContinuity2;
+            this.m_pSection.Evaluate(0, 0, out uSectionStart, dervatives);
+            this.m_pSection.Evaluate(1, 0, out uSectionEnd, dervatives);
+            this.m_pTopSection.Evaluate(0, 0, out vSectionStart, dervatives);
+            this.m_pTopSection.Evaluate(1, 0, out vSectionEnd, dervatives);
             // The perimeter of the corner quadrilateral sets a size-relative tolerance. For
             // example, a perimeter of 400 gives 0.004.
             double perimeter = uSectionStart.DistanceBetween(uSectionEnd) + uSectionEnd.DistanceBetween(vSectionEnd) + vSectionEnd.DistanceBetween(vSectionStart) + vSectionStart.DistanceBetween(uSectionStart);
@@ -493,12 +493,12 @@ namespace Teltazo.SolidsSharp.Construction
             Curve.IwBSplineCurve.CreateLineSegment(2, point1, point2, out sectionVRatMax);
             Curve.IwBSplineCurve.CreateLineSegment(2, vertex, point2, out sectionURatMax);
             Curve.IwBSplineCurve.CreateLineSegment(2, point, vertex, out sectionVRat0);
-            // xw and xy are paired as mates, with xy reversed, so the cross constraints along
+            // m_pRail1 and m_pRail2 are paired as mates, with m_pRail2 reversed, so the cross constraints along
             // opposite sides run the same way.
-            this.xw.m_pMateSection = this.xy;
-            this.xw.m_bReverseSectionOrder = false;
-            this.xy.m_pMateSection = this.xw;
-            this.xy.m_bReverseSectionOrder = true;
+            this.m_pRail1.m_pMateSection = this.m_pRail2;
+            this.m_pRail1.m_bReverseSectionOrder = false;
+            this.m_pRail2.m_pMateSection = this.m_pRail1;
+            this.m_pRail2.m_bReverseSectionOrder = true;
             double distRMS;
             double distMax;
             double distStdDev;
@@ -516,10 +516,10 @@ namespace Teltazo.SolidsSharp.Construction
             };
             // Each edge is constrained to its section with first- and second-order continuity at
             // weight 1.
-            variSurface.AddBlendSectionConstraint(sectionURat0, 1, this.xu, Core.IwContinuityType.MathContinuity1And2, 1, null);
-            variSurface.AddBlendSectionConstraint(sectionVRatMax, 1, this.xy, Core.IwContinuityType.MathContinuity1And2, 1, null);
-            variSurface.AddBlendSectionConstraint(sectionURatMax, 1, this.xv, Core.IwContinuityType.MathContinuity1And2, 1, null);
-            variSurface.AddBlendSectionConstraint(sectionVRat0, 1, this.xw, Core.IwContinuityType.MathContinuity1And2, 1, null);
+            variSurface.AddBlendSectionConstraint(sectionURat0, 1, this.m_pSection, Core.IwContinuityType.MathContinuity1And2, 1, null);
+            variSurface.AddBlendSectionConstraint(sectionVRatMax, 1, this.m_pRail2, Core.IwContinuityType.MathContinuity1And2, 1, null);
+            variSurface.AddBlendSectionConstraint(sectionURatMax, 1, this.m_pTopSection, Core.IwContinuityType.MathContinuity1And2, 1, null);
+            variSurface.AddBlendSectionConstraint(sectionVRat0, 1, this.m_pRail1, Core.IwContinuityType.MathContinuity1And2, 1, null);
             Surface.IwBSplineSurface srfReconstructed = variSurface.CreateVariationalSurface(true, out distRMS, out distMax, out distMin, out distStdDev);
             rpBlendingSurface = srfReconstructed;
         }

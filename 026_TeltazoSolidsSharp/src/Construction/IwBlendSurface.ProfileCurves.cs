@@ -22,10 +22,10 @@ namespace Teltazo.SolidsSharp.Construction
         {
             // Only the first boundary curve supplies the profile shape. Its fillet test must
             // report a constant section of type 0 to 2, or the method throws.
-            IwBSplineCurve pSec0 = this.xy.m_p3DCurve;
-            IwBSplineCurve pSec1 = this.xw.m_p3DCurve;
-            IwBSplineCurve pRail0 = this.xu.m_p3DCurve;
-            IwBSplineCurve pRail1 = this.xv.m_p3DCurve;
+            IwBSplineCurve pSec0 = this.m_pRail2.m_p3DCurve;
+            IwBSplineCurve pSec1 = this.m_pRail1.m_p3DCurve;
+            IwBSplineCurve pRail0 = this.m_pSection.m_p3DCurve;
+            IwBSplineCurve pRail1 = this.m_pTopSection.m_p3DCurve;
 
             bool bConst;
             int iType;
@@ -50,9 +50,9 @@ namespace Teltazo.SolidsSharp.Construction
                 IwAssert.Throw(IwThrowExceptions.ComputationError);
             }
 
-            IwSurface pSurf0 = xy.m_pSurface;
+            IwSurface pSurf0 = m_pRail2.m_pSurface;
             IwAssert.NotNull(pSurf0);
-            IwSurface pSurf1 = xw.m_pSurface;
+            IwSurface pSurf1 = m_pRail1.m_pSurface;
             IwAssert.NotNull(pSurf1);
 
             IwExtent2d Ext0 = pSurf0.NaturalUVDomain;
@@ -358,7 +358,7 @@ namespace Teltazo.SolidsSharp.Construction
         /// </param>
         public void CreateOrientedSweepProfileCurves(bool bAdjustNormal)
         {
-            IwBSplineCurve pRail0 = this.xu.m_p3DCurve;
+            IwBSplineCurve pRail0 = this.m_pSection.m_p3DCurve;
 
             bool bConst;
             int iType;
@@ -392,7 +392,7 @@ namespace Teltazo.SolidsSharp.Construction
             // Two spines are approximated from the section curves. The first spine's knots become
             // the profile stations, and the second spine is evaluated at the same parameters.
             ApproximateSectionBoundaryCurves(vDirection, bAdjustNormal,
-                xw, xy, 4, out p3dProfileSpine, out p3dSplitProfileSpine);
+                m_pRail1, m_pRail2, 4, out p3dProfileSpine, out p3dSplitProfileSpine);
 
             m_vRailCurves.Add(p3dProfileSpine);
             m_vRailCurves.Add(p3dSplitProfileSpine);
@@ -461,10 +461,10 @@ namespace Teltazo.SolidsSharp.Construction
                         vDirection.Unitize();
                     }
 
-                    // xw contributes first and xy second. The end constraints are therefore
+                    // m_pRail1 contributes first and m_pRail2 second. The end constraints are therefore
                     // ordered with index 0 at point1 and index 1 at point2.
-                    xw.ComputeSectionCrossConstraints(t, vDirection, pt_list, vec_list, norm_list);
-                    xy.ComputeSectionCrossConstraints(t, vDirection, pt_list, vec_list, norm_list);
+                    m_pRail1.ComputeSectionCrossConstraints(t, vDirection, pt_list, vec_list, norm_list);
+                    m_pRail2.ComputeSectionCrossConstraints(t, vDirection, pt_list, vec_list, norm_list);
 
                     IwBSplineCurve new_crv = null;
 

@@ -7,11 +7,11 @@ namespace Teltazo.SolidsSharp.Construction
 {
     public partial class IwBlendSurface: IwAdvancedSurfacing, IDisposable
     {
-        // The four boundary sections of a four-sided blend: u runs along xu and xv, v along xw and xy.
-        private IwBlendSection xu;
-        private IwBlendSection xv;
-        private IwBlendSection xw;
-        private IwBlendSection xy;
+        // The four boundary sections of a four-sided blend: u runs along m_pSection and m_pTopSection, v along m_pRail1 and m_pRail2.
+        private IwBlendSection m_pSection;
+        private IwBlendSection m_pTopSection;
+        private IwBlendSection m_pRail1;
+        private IwBlendSection m_pRail2;
         private IwBSplineCurve m_pSpineCurve;
         private bool m_bProportionalBlending;
         private bool m_bUseArcLength;
@@ -27,10 +27,10 @@ namespace Teltazo.SolidsSharp.Construction
         private bool m_bReverseFadeOut;
         private double m_dStartTwoSidedBias;
         private double m_dEndTwoSidedBias;
-        // ya: the rail sections give their cross tangents the length of the chord to the opposite
-        // section (IwBlendSection.ComputeCrossConstraints); set with yq. yb is copied with the
+        // m_bScaleToMate: the rail sections give their cross tangents the length of the chord to the opposite
+        // section (IwBlendSection.ComputeCrossConstraints); set with SetScaleToMate. yb is copied with the
         // settings and read nowhere in the tree.
-        private bool ya;
+        private bool m_bScaleToMate;
         private bool yb;
 
         public IwBlendSurface(double d3DTolerance, double dG1AngleToleranceDeg, double dG2RadialTolerance, double dG3VectorTolerance)
@@ -43,15 +43,15 @@ namespace Teltazo.SolidsSharp.Construction
         {
         }
 
-        /// <summary>A four-sided blend: the two rails (xw, xy), the section (xu) and the top section (xv).</summary>
+        /// <summary>A four-sided blend: the two rails (m_pRail1, m_pRail2), the section (m_pSection) and the top section (m_pTopSection).</summary>
         public IwBlendSurface(IwBlendSection pRail1, IwBlendSection pRail2, IwBlendSection pSection, IwBlendSection pTopSection,
             double d3DTolerance, double dG1AngleToleranceDeg)
             : this(d3DTolerance, dG1AngleToleranceDeg, 0.0, 0.0)
         {
-            xw = pRail1;
-            xy = pRail2;
-            xu = pSection;
-            xv = pTopSection;
+            m_pRail1 = pRail1;
+            m_pRail2 = pRail2;
+            m_pSection = pSection;
+            m_pTopSection = pTopSection;
         }
 
         /// <summary>A copy of the settings and sections of crOther; the curves it built are not copied.</summary>
@@ -70,10 +70,10 @@ namespace Teltazo.SolidsSharp.Construction
             m_lContinuity = crOther.m_lContinuity;
             m_bDivideAtBreaks = crOther.m_bDivideAtBreaks;
             m_dCurveAngleToleranceDeg = crOther.m_dCurveAngleToleranceDeg;
-            xu = crOther.xu;
-            xv = crOther.xv;
-            xw = crOther.xw;
-            xy = crOther.xy;
+            m_pSection = crOther.m_pSection;
+            m_pTopSection = crOther.m_pTopSection;
+            m_pRail1 = crOther.m_pRail1;
+            m_pRail2 = crOther.m_pRail2;
             m_pSpineCurve = crOther.m_pSpineCurve;
             m_bProportionalBlending = crOther.m_bProportionalBlending;
             m_bUseArcLength = crOther.m_bUseArcLength;
@@ -87,7 +87,7 @@ namespace Teltazo.SolidsSharp.Construction
             m_bReverseFadeOut = crOther.m_bReverseFadeOut;
             m_dStartTwoSidedBias = crOther.m_dStartTwoSidedBias;
             m_dEndTwoSidedBias = crOther.m_dEndTwoSidedBias;
-            ya = crOther.ya;
+            m_bScaleToMate = crOther.m_bScaleToMate;
             yb = crOther.yb;
         }
 
@@ -880,7 +880,7 @@ namespace Teltazo.SolidsSharp.Construction
                     subsurface1.m_bAutoOrientCurves = this.m_bAutoOrientCurves;
                     subsurface1.m_bAutoOrientTangents = this.m_bAutoOrientTangents;
                     subsurface1.yb = this.yb;
-                    subsurface1.ya = this.ya;
+                    subsurface1.m_bScaleToMate = this.m_bScaleToMate;
                     subsurface1.m_eSurfaceInterpolation = this.m_eSurfaceInterpolation;
                     subsurface1.m_lBlendDegree = m_lBlendDegree;
                     subsurface1.m_lMaxSubdivisionLevel = m_lMaxSubdivisionLevel;
@@ -1006,9 +1006,9 @@ namespace Teltazo.SolidsSharp.Construction
         /*! \brief Sets whether cross tangents take the length of the chord to the opposite section.
             \param bScaleToMate         Scale the cross tangents to the chord.
         */
-        public void yq(bool bScaleToMate)
+        public void SetScaleToMate(bool bScaleToMate)
         {
-            this.ya = bScaleToMate;
+            this.m_bScaleToMate = bScaleToMate;
         }
     }
 }

@@ -7,9 +7,9 @@ namespace Teltazo.SolidsSharp.Construction
     public partial class IwBlendSurface
     {
         /// <summary>
-        /// Sweeps a cross section along the two rails (xw, xy) between the sections xu and xv:
-        /// the boundary curves of xu and xv are the first and last profiles, and the interior ones
-        /// are found at m_lNumberRailSteps evenly spaced parameters of the rail xy by
+        /// Sweeps a cross section along the two rails (m_pRail1, m_pRail2) between the sections m_pSection and m_pTopSection:
+        /// the boundary curves of m_pSection and m_pTopSection are the first and last profiles, and the interior ones
+        /// are found at m_lNumberRailSteps evenly spaced parameters of the rail m_pRail2 by
         /// FindProfileAtKnot with the spine type as cross-section type and the blend scale. The
         /// profiles are skinned at those rail parameters, guided by the rails when rail usage is
         /// on (CreateSurface). bAccountForUndefinedWhenSmall is not used.
@@ -18,14 +18,14 @@ namespace Teltazo.SolidsSharp.Construction
         {
             m_vProfileCurves.ReSet();
             m_vRailCurves.ReSet();
-            m_vRailCurves.Add(new IwBSplineCurve(xy.Curve3D));
-            m_vRailCurves.Add(new IwBSplineCurve(xw.Curve3D));
+            m_vRailCurves.Add(new IwBSplineCurve(m_pRail2.Curve3D));
+            m_vRailCurves.Add(new IwBSplineCurve(m_pRail1.Curve3D));
 
             IwBSplineCurve pFirstProfile;
             IwBSplineCurve pLastProfile;
-            ApproximateBoundaryCurves(xu, xv, m_lNumberProfileSteps, out pFirstProfile, out pLastProfile);
+            ApproximateBoundaryCurves(m_pSection, m_pTopSection, m_lNumberProfileSteps, out pFirstProfile, out pLastProfile);
 
-            IwExtent1d railInterval = xy.Curve3D.NaturalInterval;
+            IwExtent1d railInterval = m_pRail2.Curve3D.NaturalInterval;
             int lSteps = m_lNumberRailSteps < 1 ? 1 : m_lNumberRailSteps;
             IwTArray<double> profileParameters = new IwTArray<double>();
             m_vProfileCurves.Add(pFirstProfile);
@@ -64,8 +64,8 @@ namespace Teltazo.SolidsSharp.Construction
             int lSides = cr3DCurves.Size;
             if (lSides < 3 || lSides > 4)
                 return;
-            // Sections in the Coons layout: xu = side 0, xy = side 1, then the remaining sides
-            // reversed so that xv runs from xw's end to xy's end and xw from xu's start.
+            // Sections in the Coons layout: m_pSection = side 0, m_pRail2 = side 1, then the remaining sides
+            // reversed so that m_pTopSection runs from m_pRail1's end to m_pRail2's end and m_pRail1 from m_pSection's start.
             IwBlendSection[] aSections = new IwBlendSection[lSides];
             for (int i = 0; i < lSides; i++)
             {
