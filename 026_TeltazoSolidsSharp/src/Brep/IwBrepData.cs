@@ -851,7 +851,7 @@ namespace Teltazo.SolidsSharp.Brep
 			if (lDBVersionNumber > 30)
 			{
 				IwTArray<int> aindices = null;
-				IwAttributeData.bgq(rAllAttributes, out aindices, rDB);
+				IwAttributeData.ReadAttributeIndices(rAllAttributes, out aindices, rDB);
 				if (aindices != null)
 				{
 					for (int j = 0; j < aindices.Size; j++)
@@ -1109,7 +1109,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				IwTArray<int> aIndices = null;
 				IwAttributeData.ComputeAttributeConnectionTable(pCrv, out aIndices, rAllAttributes, rAttrMap);
-				IwAttributeData.bgq(aIndices, rDB);
+				IwAttributeData.WriteAttributeIndices(aIndices, rDB);
 			}
 		}
 		public static void ReadSurfaceFromDB(int lDBVersionNumber, IwTArray<IwAttribute> rAllAttributes, out IwSurface rpNewSurface, IwDatabaseIO rDB)
@@ -1362,7 +1362,7 @@ namespace Teltazo.SolidsSharp.Brep
 			if (lDBVersionNumber > 30)
 			{
 				IwTArray<int> aIndices = null;
-				IwAttributeData.bgq(rAllAttributes, out aIndices, rDB);
+				IwAttributeData.ReadAttributeIndices(rAllAttributes, out aIndices, rDB);
 				if (aIndices != null)
 				{
 					for (int i = 0; i < aIndices.Size; i++)
@@ -1734,7 +1734,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				IwTArray<int> aIndices = null;
 				IwAttributeData.ComputeAttributeConnectionTable(pSrf, out aIndices, rAllAttributes, rAttrMap);
-				IwAttributeData.bgq(aIndices, rDB);
+				IwAttributeData.WriteAttributeIndices(aIndices, rDB);
 			}
 		}
 		public static void ReadFromDB(int lDBVersionNumber, IwTArray<IwAttribute> rAllAttributes, out IwBrepData rpNewBrepData, IwDatabaseIO rDB)
@@ -1747,7 +1747,7 @@ namespace Teltazo.SolidsSharp.Brep
 				rDB.ReadLine();
 				if (lDBVersionNumber > 30)
 				{
-					IwAttributeData.bgq(rAllAttributes, out brepData.attributeIndices, rDB);
+					IwAttributeData.ReadAttributeIndices(rAllAttributes, out brepData.attributeIndices, rDB);
 				}
 				else
 				{
@@ -1783,7 +1783,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				if (lDBVersionNumber > 30)
 				{
-					IwAttributeData.bgq(rAllAttributes, out brepData.attributeIndices, rDB);
+					IwAttributeData.ReadAttributeIndices(rAllAttributes, out brepData.attributeIndices, rDB);
 				}
 				else
 				{
@@ -2102,7 +2102,7 @@ namespace Teltazo.SolidsSharp.Brep
 				streamWriter.WriteLine("\n#### Shell Data #####");
 				if (lDBVersionNumber > 30)
 				{
-					IwAttributeData.bgq(this.attributeIndices, rDB);
+					IwAttributeData.WriteAttributeIndices(this.attributeIndices, rDB);
 				}
 				else
 				{
@@ -2126,7 +2126,7 @@ namespace Teltazo.SolidsSharp.Brep
 			{
 				if (lDBVersionNumber > 30)
 				{
-					IwAttributeData.bgq(this.attributeIndices, rDB);
+					IwAttributeData.WriteAttributeIndices(this.attributeIndices, rDB);
 				}
 				else
 				{

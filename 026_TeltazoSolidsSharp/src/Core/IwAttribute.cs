@@ -442,7 +442,7 @@ namespace Teltazo.SolidsSharp.Core
 		/// <param name="rDB">The database to write to.</param>
 		public static void WriteIndexedAttributesToDB(IwTArray<int> crIndices, IwDatabaseIO rDB)
 		{
-			IwAttributeData.bgq(crIndices, rDB);
+			IwAttributeData.WriteAttributeIndices(crIndices, rDB);
 		}
 		/// <summary>
 		/// Reads an attribute index list written by <see cref="WriteIndexedAttributesToDB"/>;
@@ -453,7 +453,7 @@ namespace Teltazo.SolidsSharp.Core
 		/// <param name="rDB">The database to read from.</param>
 		public static void ReadIndexedAttributesFromDB(IwTArray<IwAttribute> rAllAttributes, out IwTArray<int> raIndices, IwDatabaseIO rDB)
 		{
-			IwAttributeData.bgq(rAllAttributes, out raIndices, rDB);
+			IwAttributeData.ReadAttributeIndices(rAllAttributes, out raIndices, rDB);
 		}
 		/// <summary>
 		/// Writes the attributes collected in the database's AttributeIndexDictionary by the

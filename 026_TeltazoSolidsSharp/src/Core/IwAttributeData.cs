@@ -51,7 +51,7 @@ namespace Teltazo.SolidsSharp.Core
 		/// <summary>
 		/// Writes an attribute index list: its count (0 when null), then each index.
 		/// </summary>
-		internal static void bgq(IwTArray<int> aIndices, IwDatabaseIO rDB)
+		internal static void WriteAttributeIndices(IwTArray<int> aIndices, IwDatabaseIO rDB)
 		{
 			int lCount = aIndices == null ? 0 : aIndices.Size;
 			rDB.WriteInt(lCount);
@@ -62,13 +62,13 @@ namespace Teltazo.SolidsSharp.Core
 		}
 
 		/// <summary>
-		/// Reads an attribute index list written by <see cref="bgq(IwTArray{int}, IwDatabaseIO)"/>;
+		/// Reads an attribute index list written by <see cref="WriteAttributeIndices(IwTArray{int}, IwDatabaseIO)"/>;
 		/// the indices point into rAllAttributes. raIndices is null when the count is 0. The
 		/// attributes themselves are written after the records, so an index past the end of
 		/// rAllAttributes gets placeholders up to it; IwBrepData.ReadAllAttributesFromDB later
 		/// moves their users to the attributes read.
 		/// </summary>
-		internal static void bgq(IwTArray<IwAttribute> rAllAttributes, out IwTArray<int> raIndices, IwDatabaseIO rDB)
+		internal static void ReadAttributeIndices(IwTArray<IwAttribute> rAllAttributes, out IwTArray<int> raIndices, IwDatabaseIO rDB)
 		{
 			raIndices = null;
 			rDB.ReadInt(out int lCount);
