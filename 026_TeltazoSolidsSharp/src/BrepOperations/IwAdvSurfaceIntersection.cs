@@ -1116,7 +1116,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             }
         }
 
-        internal void ob(int tree0Node, int tree1Node, int tree2Node, out int treeToSubdivide, out bool done)
+        internal void FindTreeToSubdivide(int tree0Node, int tree1Node, int tree2Node, out int treeToSubdivide, out bool done)
         {
             done = false;
             treeToSubdivide = IwAdvSurfaceIntersection.SelectTreeToSubdivide(this.m_lNumTrees, tree0Node, tree1Node, this.m_apTrees);
@@ -1131,12 +1131,12 @@ namespace Teltazo.SolidsSharp.BrepOperations
         }
 
         /// <summary>
-        /// The node of the tree chosen by ob is replaced by its first and second child; a
+        /// The node of the tree chosen by FindTreeToSubdivide is replaced by its first and second child; a
         /// missing child is -1.
         /// </summary>
         private void Subdivide(IwInt3d branch, ref IwInt3d child1, ref IwInt3d child2)
         {
-            this.ob(branch[0], branch[1], branch[2], out int tree, out bool done);
+            this.FindTreeToSubdivide(branch[0], branch[1], branch[2], out int tree, out bool done);
             child1 = branch;
             child2 = branch;
             child1[tree] = this.m_apTrees[tree].GetChild1OfNode(branch[tree]);
