@@ -319,7 +319,7 @@ namespace Teltazo.SolidsSharp.Brep
                 // One hundredth of the face's 3D bounding-box diagonal scales the planar iso
                 // curve. For example, a diagonal of 50 gives 0.5.
                 double lrIsoScale = diagonalVector.Length() / 100.0;
-                IwCurve loPlanarCurve = IwPlanarIsoCurve.bbi(loSurface, IwSrfParamType.UDirection, loPoint2d.x, lrIsoScale, loRayCurve);
+                IwCurve loPlanarCurve = IwPlanarIsoCurve.CreateIfPlanar(loSurface, IwSrfParamType.UDirection, loPoint2d.x, lrIsoScale, loRayCurve);
                 if (loPlanarCurve != null)
                 {
                     // A planar iso curve replaces the surface ray, so classification goes through
@@ -420,7 +420,7 @@ namespace Teltazo.SolidsSharp.Brep
                     CalculateBoundingBox(ref bb);
                     IwVector3d v = bb.DiagonalVector;
                     double v_scale = v.Length() / 100.0;
-                    IwCurve loPlanarCurve = IwPlanarIsoCurve.bbi(loSurface, IwSrfParamType.VDirection, loPoint2d.y, v_scale, v_curve);
+                    IwCurve loPlanarCurve = IwPlanarIsoCurve.CreateIfPlanar(loSurface, IwSrfParamType.VDirection, loPoint2d.y, v_scale, v_curve);
                     isBrepCache = true;
                     if (loPlanarCurve != null)
                     {

@@ -43,7 +43,7 @@ namespace Teltazo.SolidsSharp.Curve
 		/// when 17 samples of it lie within dScale of the plane through its start, middle and end; null
 		/// when it is not planar or those three points are collinear (a straight ray needs no plane).
 		/// </summary>
-		public static IwCurve bbi(IwSurface pSurface, IwSrfParamType eParamType, double dConstantValue, double dScale, IwCurve pRayCurve)
+		public static IwCurve CreateIfPlanar(IwSurface pSurface, IwSrfParamType eParamType, double dConstantValue, double dScale, IwCurve pRayCurve)
 		{
 			if (pRayCurve == null)
 				return null;
