@@ -18,34 +18,34 @@ namespace Teltazo.SolidsSharp.Core
 
 		public IwAObject TemporaryObject
 		{
-			get { return bmt; }
-			set { bmt = value; }
+			get { return m_pTemporaryObject; }
+			set { m_pTemporaryObject = value; }
 		}	
 
 		public IwPointClassType PointClass
 		{
-			get { return bmu; }
-			set { bmu = value; }
+			get { return m_ePointClass; }
+			set { m_ePointClass = value; }
 		}
 		public object ObjectUsed
 		{
-			get { return bmv; }
-			set { bmv = value; }
+			get { return m_pObjectUsed; }
+			set { m_pObjectUsed = value; }
 		}
 		public double CrvParameter
 		{
-			get { return bmx; }
-			set { bmx = value; }
+			get { return m_dCrvParameter; }
+			set { m_dCrvParameter = value; }
 		}
 		public IwVector2d SurfUVParameter
 		{
-			get { return bmy; }
-			set { bmy = value; }
+			get { return m_vSurfUVParameter; }
+			set { m_vSurfUVParameter = value; }
 		}
 		public double Deviation
 		{
-			get { return bmw; }
-			set { bmw = value; }
+			get { return m_dDeviation; }
+			set { m_dDeviation = value; }
 		}
 
 		/// <summary>
@@ -56,7 +56,7 @@ namespace Teltazo.SolidsSharp.Core
 		public IwPointClass Combine(IwPointClass crPointClass)
 		{
 			IwPointClass sRetVal;
-			switch (bmu)
+			switch (m_ePointClass)
 			{
 				// Any type without its own case, such as Vertexuse or Curve, raises an assertion
 				// message and returns this classification unchanged.
@@ -70,9 +70,9 @@ namespace Teltazo.SolidsSharp.Core
 					sRetVal = this;
 					// When both points are on different vertices, the one with the smaller
 					// deviation is kept. A tie keeps this one.
-					if (crPointClass.bmu == IwPointClassType.Vertex && crPointClass.bmv != bmv)
+					if (crPointClass.m_ePointClass == IwPointClassType.Vertex && crPointClass.m_pObjectUsed != m_pObjectUsed)
 					{
-						if (crPointClass.bmw < bmw)
+						if (crPointClass.m_dDeviation < m_dDeviation)
 						{
 							sRetVal = crPointClass;
 						}
@@ -83,7 +83,7 @@ namespace Teltazo.SolidsSharp.Core
 					}
 					break;
 				case IwPointClassType.Edge:
-					if (crPointClass.bmu == IwPointClassType.Vertex)
+					if (crPointClass.m_ePointClass == IwPointClassType.Vertex)
 					{
 						sRetVal = crPointClass;
 					}
@@ -93,7 +93,7 @@ namespace Teltazo.SolidsSharp.Core
 					}
 					break;
 				case IwPointClassType.Face:
-					if (crPointClass.bmu == IwPointClassType.Vertex || crPointClass.bmu == IwPointClassType.Edge)
+					if (crPointClass.m_ePointClass == IwPointClassType.Vertex || crPointClass.m_ePointClass == IwPointClassType.Edge)
 					{
 						sRetVal = crPointClass;
 					}
@@ -103,7 +103,7 @@ namespace Teltazo.SolidsSharp.Core
 					}
 					break;
 				case IwPointClassType.Region:
-					if (crPointClass.bmu == IwPointClassType.Vertex || crPointClass.bmu == IwPointClassType.Edge || crPointClass.bmu == IwPointClassType.Face)
+					if (crPointClass.m_ePointClass == IwPointClassType.Vertex || crPointClass.m_ePointClass == IwPointClassType.Edge || crPointClass.m_ePointClass == IwPointClassType.Face)
 					{
 						sRetVal = crPointClass;
 					}
@@ -123,9 +123,9 @@ namespace Teltazo.SolidsSharp.Core
 		public void ComputePointParameters(IwVector3d crPoint)
 		{
 
-			if (bmu == IwPointClassType.Edge)
+			if (m_ePointClass == IwPointClassType.Edge)
 			{
-				IwEdge pEdge = (IwEdge)bmv;
+				IwEdge pEdge = (IwEdge)m_pObjectUsed;
 				IwCurve pCurve = pEdge.Curve;
 
 				Boolean bDropped;
@@ -138,13 +138,13 @@ namespace Teltazo.SolidsSharp.Core
 					IwAssert.Fails();
 				}
 
-				this.bmw = dDeviation;
-				this.bmx = dCurveParam;
+				this.m_dDeviation = dDeviation;
+				this.m_dCrvParameter = dCurveParam;
 			}
 
-			if (bmu == IwPointClassType.Face)
+			if (m_ePointClass == IwPointClassType.Face)
 			{
-				IwFace pFace = (IwFace)bmv;
+				IwFace pFace = (IwFace)m_pObjectUsed;
 				var pSurface = pFace.Surface;
 				// The array is taken from the per-thread pool, and the finally block always
 				// returns it, including when the solve throws.
@@ -164,8 +164,8 @@ namespace Teltazo.SolidsSharp.Core
 					}
 					// Index 0 is read even when the retry did not give exactly one solution, so
 					// this line depends on the assertion above stopping execution.
-					this.bmy = new IwVector2d(pSolutions[0].m_vStart[0], pSolutions[0].m_vStart[1]);
-					this.bmw = pSolutions[0].m_vStart.m_dSolutionValue;
+					this.m_vSurfUVParameter = new IwVector2d(pSolutions[0].m_vStart[0], pSolutions[0].m_vStart[1]);
+					this.m_dDeviation = pSolutions[0].m_vStart.m_dSolutionValue;
 				}
 				finally
 				{
@@ -176,17 +176,17 @@ namespace Teltazo.SolidsSharp.Core
 
 		public double GetTolerance()
 		{
-			if (bmu == IwPointClassType.Vertex)
+			if (m_ePointClass == IwPointClassType.Vertex)
 			{
-				return ((IwVertex)bmv).Tolerance;
+				return ((IwVertex)m_pObjectUsed).Tolerance;
 			}  
-			else if (bmu == IwPointClassType.Edge)
+			else if (m_ePointClass == IwPointClassType.Edge)
 			{
-				return ((IwEdge)bmv).Tolerance;
+				return ((IwEdge)m_pObjectUsed).Tolerance;
 			}  
-			else if (bmu == IwPointClassType.Face)
+			else if (m_ePointClass == IwPointClassType.Face)
 			{
-				return ((IwFace)bmv).Tolerance;
+				return ((IwFace)m_pObjectUsed).Tolerance;
 			}  
 			else
 			{
@@ -296,8 +296,8 @@ namespace Teltazo.SolidsSharp.Core
 				// With no vertex, the failure is asserted.
 				if (sts != IwStatus.Success && (pNewVertex != null))
 				{
-					this.bmu = IwPointClassType.Vertexuse;
-					this.bmv = pNewVertex.PrimaryVertexuse;
+					this.m_ePointClass = IwPointClassType.Vertexuse;
+					this.m_pObjectUsed = pNewVertex.PrimaryVertexuse;
 				} 
 				else if (sts != IwStatus.Success)
 				{
@@ -354,8 +354,8 @@ namespace Teltazo.SolidsSharp.Core
 
 				if (sts != IwStatus.Success && (pNewVertex != null))
 				{
-					this.bmu = IwPointClassType.Vertex;
-					this.bmv = pNewVertex;
+					this.m_ePointClass = IwPointClassType.Vertex;
+					this.m_pObjectUsed = pNewVertex;
 				} else if (sts != IwStatus.Success)
 				{
 					IwAssert.Fails();
@@ -454,12 +454,12 @@ namespace Teltazo.SolidsSharp.Core
 
 		public void SetIsOnClosedSeam(bool bIsOnClosedSeam)
 		{
-			bmz = bIsOnClosedSeam;
+			m_bIsOnClosedSeam = bIsOnClosedSeam;
 		}
 
 		public bool IsOnClosedSeam()
 		{
-			return bmz;
+			return m_bIsOnClosedSeam;
 		}
 
 		public void Dump()
@@ -468,19 +468,19 @@ namespace Teltazo.SolidsSharp.Core
 
 		public void Draw()
 		{
-			switch (bmu) {
+			switch (m_ePointClass) {
 				case IwPointClassType.Curve:
-					IwCurve pCurve = this.bmv as IwCurve;
+					IwCurve pCurve = this.m_pObjectUsed as IwCurve;
 					pCurve.DrawWDeriv(pCurve.NaturalInterval, 0);
-					pCurve.DrawAt(this.bmx, 0);
+					pCurve.DrawAt(this.m_dCrvParameter, 0);
 					break;
 				case IwPointClassType.Vertex:
-					((IwVertex)this.bmv).Draw();
+					((IwVertex)this.m_pObjectUsed).Draw();
 					break;
 				case IwPointClassType.Edge:
-					IwEdge pEdge = (IwEdge)this.bmv;
+					IwEdge pEdge = (IwEdge)this.m_pObjectUsed;
 					pEdge.Draw();
-					pEdge.Curve.DrawAt(this.bmx, 0);
+					pEdge.Curve.DrawAt(this.m_dCrvParameter, 0);
 					break;
 				default:
 					break;
@@ -491,13 +491,13 @@ namespace Teltazo.SolidsSharp.Core
 
 		#region Data
 
-		private IwAObject bmt;
-		private IwPointClassType bmu;
-		private object bmv;
-		private double bmw;
-		private double bmx;
-		private IwVector2d bmy;
-		private bool bmz;
+		private IwAObject m_pTemporaryObject;
+		private IwPointClassType m_ePointClass;
+		private object m_pObjectUsed;
+		private double m_dDeviation;
+		private double m_dCrvParameter;
+		private IwVector2d m_vSurfUVParameter;
+		private bool m_bIsOnClosedSeam;
 		#endregion
   
 	}
