@@ -156,10 +156,10 @@ namespace Teltazo.SolidsSharp.Curve
 
             int lIndex = m_aSpans.Size;
             IwSpanRef pSpan = bBezier ? new IwBezierSpanRef(m_pCurve, crSpan, lIndex, sPseudoBox) : new IwSpanRef(m_pCurve, crSpan, lIndex, sPseudoBox);
-            pSpan.bbq = dAngleDeg != 0.0 ? dAngleDeg : aStart[1].AngleBetweenInDegrees(aEnd[1]);
+            pSpan.m_dTurningAngleDeg = dAngleDeg != 0.0 ? dAngleDeg : aStart[1].AngleBetweenInDegrees(aEnd[1]);
             // The span lies in the triangle of its chord and its end tangents, so the tangent
             // meeting point bounds its distance from the chord.
-            pSpan.bbp = dChordHeightSq;
+            pSpan.m_dChordHeightSq = dChordHeightSq;
             double dT1, dT2;
             if (IwGeometryUtilities.LineLineClosestPoint(aStart[0], aStart[1], aEnd[0], aEnd[1], out dT1, out dT2))
             {
@@ -173,10 +173,10 @@ namespace Teltazo.SolidsSharp.Curve
                     double dDot = sToApex.Dot(sChord);
                     dApexSq -= dDot * dDot / dChordSq;
                 }
-                pSpan.bbp = Math.Max(pSpan.bbp, Math.Max(dApexSq, 0.0));
+                pSpan.m_dChordHeightSq = Math.Max(pSpan.m_dChordHeightSq, Math.Max(dApexSq, 0.0));
             }
-            pSpan.bbk = ContinuityAt(crSpan.Min);
-            pSpan.bbl = ContinuityAt(crSpan.Max);
+            pSpan.m_eStartContinuity = ContinuityAt(crSpan.Min);
+            pSpan.m_eEndContinuity = ContinuityAt(crSpan.Max);
             m_aSpans.Add(pSpan);
             m_aParameters.Add(crSpan.Min);
             m_aPoints.Add(aStart[0]);

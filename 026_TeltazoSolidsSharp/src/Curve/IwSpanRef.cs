@@ -13,27 +13,27 @@ namespace Teltazo.SolidsSharp.Curve
         /// Continuity of the curve at the start of the span (Discontinuous at the ends of the
         /// cached interval, MathContinuityInfinity inside a knot span).
         /// </summary>
-        public IwContinuityType bbk;
+        public IwContinuityType m_eStartContinuity;
 
         /// <summary>
         /// Continuity of the curve at the end of the span.
         /// </summary>
-        public IwContinuityType bbl;
+        public IwContinuityType m_eEndContinuity;
 
         /// <summary>
         /// Index of the span in its cache; neighbouring spans differ by one.
         /// </summary>
-        public int bbm;
+        public int m_lIndex;
 
         /// <summary>
         /// Squared bound of the distance between the span and its chord.
         /// </summary>
-        public double bbp;
+        public double m_dChordHeightSq;
 
         /// <summary>
         /// Angle, in degrees, between the tangents at the two ends of the span.
         /// </summary>
-        public double bbq;
+        public double m_dTurningAngleDeg;
 
         private IwCurve m_pCurve;
         private IwExtent1d m_sInterval;
@@ -44,9 +44,9 @@ namespace Teltazo.SolidsSharp.Curve
             m_pCurve = pCurve;
             m_sInterval = crInterval;
             m_sPseudoBox = crPseudoBox;
-            bbm = lIndex;
-            bbk = IwContinuityType.MathContinuityInfinity;
-            bbl = IwContinuityType.MathContinuityInfinity;
+            m_lIndex = lIndex;
+            m_eStartContinuity = IwContinuityType.MathContinuityInfinity;
+            m_eEndContinuity = IwContinuityType.MathContinuityInfinity;
         }
 
         public virtual IwCurve Curve
@@ -69,7 +69,7 @@ namespace Teltazo.SolidsSharp.Curve
         /// </summary>
         public void GetEnds(IwCurveCacheRef pCache, ref IwVector3d rStart, ref IwVector3d rEnd, ref IwExtent1d rRange)
         {
-            pCache.GetSpanEndPoints(bbm, out rStart, out rEnd);
+            pCache.GetSpanEndPoints(m_lIndex, out rStart, out rEnd);
             rRange = m_sInterval;
         }
     }
@@ -97,7 +97,7 @@ namespace Teltazo.SolidsSharp.Curve
         {
             get
             {
-                if (bbk != IwContinuityType.GeometricContinuity1 && bbl != IwContinuityType.GeometricContinuity1)
+                if (m_eStartContinuity != IwContinuityType.GeometricContinuity1 && m_eEndContinuity != IwContinuityType.GeometricContinuity1)
                 {
                     return base.Curve;
                 }

@@ -299,9 +299,9 @@ namespace GlobalSolvers
             {
                 int index = cache.Tree.GetNodeData(branch);
                 Teltazo.SolidsSharp.Curve.IwBezierSpanRef bsr = cache.GetBezierStruct(index);
-                // The end-chord test runs only when bbq is at most 90.0. Otherwise the branch is
+                // The end-chord test runs only when m_dTurningAngleDeg is at most 90.0. Otherwise the branch is
                 // always kept.
-                if (bsr.bbq <= 90.0)
+                if (bsr.m_dTurningAngleDeg <= 90.0)
                 {
                     Teltazo.SolidsSharp.Core.IwVector3d startEndPt, endEndPt;
                     startEndPt = new Teltazo.SolidsSharp.Core.IwVector3d();
@@ -314,10 +314,10 @@ namespace GlobalSolvers
                         Teltazo.SolidsSharp.Core.IwAssert.IsTrue(this.m_cpOptVectors != null);
                         double rad;
                         testVec.AngleBetweenInRadians(this.m_cpOptVectors[0], out rad);
-                        // The branch is kept only when the range [rad - bbq, rad + bbq] contains
+                        // The branch is kept only when the range [rad - m_dTurningAngleDeg, rad + m_dTurningAngleDeg] contains
                         // HALF_PI.
-                        if (rad + bsr.bbq < Teltazo.SolidsSharp.Core.IwMath.HALF_PI ||
-                            rad - bsr.bbq > Teltazo.SolidsSharp.Core.IwMath.HALF_PI)
+                        if (rad + bsr.m_dTurningAngleDeg < Teltazo.SolidsSharp.Core.IwMath.HALF_PI ||
+                            rad - bsr.m_dTurningAngleDeg > Teltazo.SolidsSharp.Core.IwMath.HALF_PI)
                         {
                             return false;
                         }
@@ -413,8 +413,8 @@ namespace GlobalSolvers
                 }
             }
 
-            start0 = span.bbk;
-            start1 = span.bbl;
+            start0 = span.m_eStartContinuity;
+            start1 = span.m_eEndContinuity;
 
             if (knotExtent.AreDisjoint(this.m_searchInterval))
             {

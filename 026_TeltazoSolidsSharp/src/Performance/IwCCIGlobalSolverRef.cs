@@ -95,10 +95,10 @@ namespace Teltazo.SolidsSharp.Performance
         bUseSpanEnds = true;
         pSpan1.GetEnds(pCache1, ref sStart1, ref sEnd1, ref sRange1);
         pSpan2.GetEnds(pCache2, ref sStart2, ref sEnd2, ref sRange2);
-        // The search distance is the sum of the square roots of each span's bbp plus the 3D
+        // The search distance is the sum of the square roots of each span's m_dChordHeightSq plus the 3D
         // tolerance. It is widened by 1.5 before calling SegmentSegmentClosestPoint, so a chord
         // pair that is a little farther apart than the curve bounds allow is not rejected.
-        double dSearchDist = Math.Sqrt(pSpan1.bbp) + Math.Sqrt(pSpan2.bbp) + m_d3dTolerance;
+        double dSearchDist = Math.Sqrt(pSpan1.m_dChordHeightSq) + Math.Sqrt(pSpan2.m_dChordHeightSq) + m_d3dTolerance;
         Int32 lNumClosest;
         double[] adParams1 = new double[2];
         double[] adParams2 = new double[2];
@@ -118,25 +118,25 @@ namespace Teltazo.SolidsSharp.Performance
       { // if we are doing CCI of a curve with other parts of itself, we need to be extra careful to not return solutions that are just topological
         // When a curve is tested against itself, a span paired with itself meets everywhere, so
         // that pair is never tested.
-        if (pSpan1.bbm == pSpan2.bbm)
+        if (pSpan1.m_lIndex == pSpan2.m_lIndex)
         {
           return;
         }
-        else if (pSpan1.bbm == pSpan2.bbm - 1)
+        else if (pSpan1.m_lIndex == pSpan2.m_lIndex - 1)
         {
           lEndCase = 1;
           // For neighbouring spans, when the continuity at the join is above PositionAndDirection
-          // and the bbq values sum below 360, the two spans can only meet at the join, so there is
+          // and the m_dTurningAngleDeg values sum below 360, the two spans can only meet at the join, so there is
           // nothing to find.
-          if (pSpan1.bbl > IwContinuityType.PositionAndDirection && pSpan1.bbq + pSpan2.bbq < 360.0)
+          if (pSpan1.m_eEndContinuity > IwContinuityType.PositionAndDirection && pSpan1.m_dTurningAngleDeg + pSpan2.m_dTurningAngleDeg < 360.0)
           {
             return; //the ends at this parameter can't touch themselves
           }
         }
-        else if (pSpan1.bbm == pSpan2.bbm + 1)
+        else if (pSpan1.m_lIndex == pSpan2.m_lIndex + 1)
         {
           lEndCase = 2;
-          if (pSpan1.bbk > IwContinuityType.PositionAndDirection && pSpan1.bbq + pSpan2.bbq < 360.0)
+          if (pSpan1.m_eStartContinuity > IwContinuityType.PositionAndDirection && pSpan1.m_dTurningAngleDeg + pSpan2.m_dTurningAngleDeg < 360.0)
           {
             return; //the ends at this parameter can't touch themselves
           }
@@ -214,10 +214,10 @@ namespace Teltazo.SolidsSharp.Performance
       }
       IwContinuityPair sCont1 = new IwContinuityPair();
       IwContinuityPair sCont2 = new IwContinuityPair();
-      sCont1[0] = pSpan1.bbk;
-      sCont1[1] = pSpan1.bbl;
-      sCont2[0] = pSpan2.bbk;
-      sCont2[1] = pSpan2.bbl;
+      sCont1[0] = pSpan1.m_eStartContinuity;
+      sCont1[1] = pSpan1.m_eEndContinuity;
+      sCont2[0] = pSpan2.m_eStartContinuity;
+      sCont2[1] = pSpan2.m_eEndContinuity;
       // An end that reaches or passes the requested interval is marked Discontinuous. It is then
       // treated as a real boundary, and end-point solutions there are not filtered out as a join
       // with the next span.
@@ -332,7 +332,7 @@ namespace Teltazo.SolidsSharp.Performance
       }
 
       bool bDistinctDirections = true;
-      double dConeSum = pSpan1.bbq + pSpan2.bbq;
+      double dConeSum = pSpan1.m_dTurningAngleDeg + pSpan2.m_dTurningAngleDeg;
       // Scaling the angle by 0.99 makes the test looser: with a cone sum of 10 degrees, a chord
       // angle of 10.1 degrees still gives 10.0 <= 10 and counts as near-parallel. Missing a
       // near-parallel pair would skip the coincidence check below.
@@ -345,7 +345,7 @@ namespace Teltazo.SolidsSharp.Performance
       {
         // we are doing CCI on a curve with itself
         // if its closing at the ends, we cant end up at the same location with the same angle
-        if (pSpan1.bbm == pSpan2.bbm - 1 || pSpan1.bbm == pSpan2.bbm + 1)
+        if (pSpan1.m_lIndex == pSpan2.m_lIndex - 1 || pSpan1.m_lIndex == pSpan2.m_lIndex + 1)
         {
           if (bDistinctDirections)
           {

@@ -75,8 +75,8 @@ namespace Teltazo.SolidsSharp.Performance
             IwContinuityPair uContsAlt = new IwContinuityPair();
             IwContinuityPair vContsAlt = new IwContinuityPair();
 
-            conts[0] = pSpan.bbk;
-            conts[1] = pSpan.bbl;
+            conts[0] = pSpan.m_eStartContinuity;
+            conts[1] = pSpan.m_eEndContinuity;
             uContsAlt[0] = pPatch.m_eUCurveConts0;
             uContsAlt[1] = pPatch.m_eUCurveConts1;
             vContsAlt[0] = pPatch.m_eVCurveConts0;
@@ -205,12 +205,12 @@ namespace Teltazo.SolidsSharp.Performance
                     double tolLengthSq = 1e-24;
                     if(pVector.LengthSquared() > tolLengthSq)
                     {
-                        double bbq = pSpan.bbq;
-                        // The span's bbq value is taken as degrees and converted to radians.
+                        double coneAngle = pSpan.m_dTurningAngleDeg;
+                        // The span's m_dTurningAngleDeg value is taken as degrees and converted to radians.
                         // Math.PI / 60 (3 degrees) is then added as a margin before the cone test.
-                        bbq = bbq * Math.PI / 180.0;
-                        bbq += Math.PI / 60.0;
-                        if(polBox.IsPerpendicularDisjointWithCone(pVector, bbq))
+                        coneAngle = coneAngle * Math.PI / 180.0;
+                        coneAngle += Math.PI / 60.0;
+                        if(polBox.IsPerpendicularDisjointWithCone(pVector, coneAngle))
                             return;
                     }
                 }

@@ -140,8 +140,8 @@ namespace Teltazo.SolidsSharp.Performance
             uConts = default(IwContinuityPair);
             IwContinuityPair vConts;
             vConts = default(IwContinuityPair);
-            curveConts[0] = span.bbk;
-            curveConts[1] = span.bbl;
+            curveConts[0] = span.m_eStartContinuity;
+            curveConts[1] = span.m_eEndContinuity;
             uConts[0] = patch.m_eUCurveConts0;
             uConts[1] = patch.m_eUCurveConts1;
             vConts[0] = patch.m_eVCurveConts0;

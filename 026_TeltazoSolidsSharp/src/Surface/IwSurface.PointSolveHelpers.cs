@@ -718,9 +718,9 @@ namespace Teltazo.SolidsSharp.Surface
       // Ends that coincide give no chord direction, so the curve-cone test is skipped.
       if(direction2.LengthSquared() > 1e-12 * 1e-12)
       {
-        // bbq is read in degrees; 3 degrees of padding are added, e.g. 10 degrees becomes 13
+        // m_dTurningAngleDeg is read in degrees; 3 degrees of padding are added, e.g. 10 degrees becomes 13
         // before the test.
-        double angleCurveRad = bezStruct.bbq * Math.PI / 180.0;
+        double angleCurveRad = bezStruct.m_dTurningAngleDeg * Math.PI / 180.0;
         double angleCurveRadPad = angleCurveRad + 3.0 * Math.PI / 180.0;
 
         if(IwGeometryUtilities.ConesAreDisjointPerpen(direction2, angleCurveRadPad, axis, angle))
