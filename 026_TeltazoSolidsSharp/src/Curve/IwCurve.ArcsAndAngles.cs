@@ -9,7 +9,7 @@ namespace Teltazo.SolidsSharp.Curve
     public abstract partial class IwCurve : IwAObject
     {
         // Thread-static multiplicity buffer of the method below, made on first use.
-        [ThreadStatic] private static IwTArray<int> bee;
+        [ThreadStatic] private static IwTArray<int> s_multiplicityBuffer;
         #region IwCurve public member functions
 
         /// <summary>
@@ -159,12 +159,12 @@ namespace Teltazo.SolidsSharp.Curve
                 }
             }
 
-            // bee is a buffer reused between calls. It is reset before each fill, so nothing from
+            // s_multiplicityBuffer is a buffer reused between calls. It is reset before each fill, so nothing from
             // an earlier call is carried over.
-            if ( bee==null ) {
-                bee = new IwTArray<int>(256);
+            if ( s_multiplicityBuffer==null ) {
+                s_multiplicityBuffer = new IwTArray<int>(256);
             }
-            IwTArray<int> mult_arr = bee;
+            IwTArray<int> mult_arr = s_multiplicityBuffer;
             mult_arr.ReSet();
             // End knots get multiplicity 4 and every interior knot gets 3, with one knot per entry
             // of rParams.

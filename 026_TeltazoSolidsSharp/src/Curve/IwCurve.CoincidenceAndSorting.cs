@@ -9,7 +9,7 @@ namespace Teltazo.SolidsSharp.Curve
     {
         // Local solver of the point drop below, made on first use; one per thread, like the
         // extrema function object it evaluates.
-        [ThreadStatic] private static IwLocalSolve1d bdx;
+        [ThreadStatic] private static IwLocalSolve1d s_extremaSolver;
         /// <summary>
         /// Solves for one parameter on this curve near dGuessParameter, inside crInterval, for the
         /// given solver operation. rbFoundAnswer is false on every early return. When it is true,
@@ -119,12 +119,12 @@ namespace Teltazo.SolidsSharp.Curve
                 IwFindPCExtremaEFO.Init(this, crTestPoint, 1E-24, eSolverOperation);
                 // The local solver is created once and reused. Only its interval is reset on each
                 // call.
-                if (bdx == null)
-                    bdx = new IwLocalSolve1d(IwFindPCExtremaEFO.Instance, default(IwExtent1d), false);
-                bdx.SetSolutionInterval(crInterval);
+                if (s_extremaSolver == null)
+                    s_extremaSolver = new IwLocalSolve1d(IwFindPCExtremaEFO.Instance, default(IwExtent1d), false);
+                s_extremaSolver.SetSolutionInterval(crInterval);
                 // A nonzero return from SolveIt means failure. Minimize then retries with a
                 // tolerance scaled to the size of the test point.
-                if (bdx.SolveIt(dGuessParameter, 1E-08, out bConverged, out dParameter) != 0)
+                if (s_extremaSolver.SolveIt(dGuessParameter, 1E-08, out bConverged, out dParameter) != 0)
                 {
                     if (eSolverOperation == IwSolverOperationType.Minimize)
                     {
@@ -137,7 +137,7 @@ namespace Teltazo.SolidsSharp.Curve
                         double dTolerance = dScale * 1E+4;
                         try
                         {
-                            if (bdx.SolveIt(dGuessParameter, dTolerance, out bConverged, out dParameter) != 0)
+                            if (s_extremaSolver.SolveIt(dGuessParameter, dTolerance, out bConverged, out dParameter) != 0)
                             {
                                 rbFoundAnswer = false;
                                 return;
@@ -156,7 +156,7 @@ namespace Teltazo.SolidsSharp.Curve
 
                 // A run that did not converge is still accepted when it stopped by running out of
                 // bounds. Normalize never accepts a run that did not converge.
-                if (!bConverged && (bdx.m_eTerminationReason != IwTerminationReasonType.OutOfBounds ||
+                if (!bConverged && (s_extremaSolver.m_eTerminationReason != IwTerminationReasonType.OutOfBounds ||
                               eSolverOperation == IwSolverOperationType.Normalize))
                     return;
                 rbFoundAnswer = true;

@@ -17,7 +17,7 @@ namespace Teltazo.SolidsSharp.Curve
    {
       // Per-instance scratch buffers of the evaluators below, made on first use.
       [NonSerialized] private IwVector3d[] bdq, bdr, bds, bdt;
-      [NonSerialized] private IwTArray<int> bdu;
+      [NonSerialized] private IwTArray<int> m_aKnotMultiplicities;
 
       #region Methods
 
@@ -880,11 +880,11 @@ namespace Teltazo.SolidsSharp.Curve
       {
          // The multiplicities array is per-instance scratch. Its contents are overwritten on each
          // call.
-         if (null == bdu) {
-            bdu  = new IwTArray<int>();
+         if (null == m_aKnotMultiplicities) {
+            m_aKnotMultiplicities  = new IwTArray<int>();
          }
 
-         IwTArray<int>  aiMult = bdu;
+         IwTArray<int>  aiMult = m_aKnotMultiplicities;
 
          GetKnots(rKnots, aiMult);
       }

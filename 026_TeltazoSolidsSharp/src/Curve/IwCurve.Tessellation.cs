@@ -19,7 +19,7 @@ namespace Teltazo.SolidsSharp.Curve {
 	/// <seealso cref="Teltazo.SolidsSharp.Core.IwAObject"/>
 	abstract public partial class IwCurve : IwAObject {
 		// Per-instance scratch objects of the methods below, made on first use.
-		[NonSerialized] private IwHermiteCurve bdy;
+		[NonSerialized] private IwHermiteCurve m_hermiteChordCurve;
 		[NonSerialized] private IwTArray<double> bdz, bea, beb;
 		[NonSerialized] private IwTArray<IwVector3d> bec, bed;
 		#region Public Methods and Operators
@@ -395,10 +395,10 @@ namespace Teltazo.SolidsSharp.Curve {
 				{
 					//  start and end points are about the same. Do a hermite and get the chord height
 					//
-					if (bdy == null) {
-						bdy = new IwHermiteCurve();
+					if (m_hermiteChordCurve == null) {
+						m_hermiteChordCurve = new IwHermiteCurve();
 					}
-					var hermiteCurve = bdy;
+					var hermiteCurve = m_hermiteChordCurve;
 					hermiteCurve.Init(sCurPVV0, sCurPVV1 * dParamStepSize, sNextPVV0, sNextPVV1 * dParamStepSize, 3);
 					dChordHeightSquared = hermiteCurve.ComputeChordHeightSquared(out _);
 				}
@@ -536,10 +536,10 @@ namespace Teltazo.SolidsSharp.Curve {
 				{
 					//  start and end points are about the same. Do a hermite and get the chord height
 					//
-					if (bdy == null) {
-						bdy = new IwHermiteCurve();
+					if (m_hermiteChordCurve == null) {
+						m_hermiteChordCurve = new IwHermiteCurve();
 					}
-					var hermiteCurve = bdy;
+					var hermiteCurve = m_hermiteChordCurve;
 					hermiteCurve.Init(sCurPVV0, sCurPVV1 * dParamStepSize, sNextPVV0, sNextPVV1 * dParamStepSize, 3);
 					dDist = hermiteCurve.ComputeChordHeightSquared(out _);
 				}
