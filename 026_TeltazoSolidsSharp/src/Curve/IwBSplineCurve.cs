@@ -10,7 +10,7 @@ namespace Teltazo.SolidsSharp.Curve
     public partial class IwBSplineCurve : IwCurve
     {
         // Thread-static scratch arrays of the constructor below, made on first use.
-        [ThreadStatic] private static IwTArray<double> bcn, bco;
+        [ThreadStatic] private static IwTArray<double> s_controlPointsAndKnots, bco;
         /// <summary>
         /// Creates an arc supported by the three points.
         /// </summary>
@@ -784,8 +784,8 @@ namespace Teltazo.SolidsSharp.Curve
         {
 
             // Thread static BSplineCurve creation controlCP_and Knots arrays for performance
-            if (bcn == null)
-                bcn = new IwTArray<double>(256);
+            if (s_controlPointsAndKnots == null)
+                s_controlPointsAndKnots = new IwTArray<double>(256);
 
             if (bco == null)
                 bco = new IwTArray<double>(256);
@@ -810,7 +810,7 @@ namespace Teltazo.SolidsSharp.Curve
                 }
             }
 
-            IwTArray<double> controlCP_and_Knots = bcn;
+            IwTArray<double> controlCP_and_Knots = s_controlPointsAndKnots;
 
             int nknots = crKnots.Size;
             double[] knotv = crKnots.DataArray;
