@@ -442,14 +442,14 @@ namespace Teltazo.SolidsSharp.Surface
         {
 
             // These buffers are made once per thread and reused on every call.
-            if (alf == null)
+            if (s_aDropPoints == null)
             {
-                alf = new IwVector3d[1];
-                alg = new IwVector2d[1];
+                s_aDropPoints = new IwVector3d[1];
+                s_aDroppedUVs = new IwVector2d[1];
             }
-            alf[0] = caPointToDrop;
-            DropPointsToTangentPlane(crUV, bUFromLeft, bVFromLeft, 1, alf, alg);
-            aResultingUVPoint = alg[0];
+            s_aDropPoints[0] = caPointToDrop;
+            DropPointsToTangentPlane(crUV, bUFromLeft, bVFromLeft, 1, s_aDropPoints, s_aDroppedUVs);
+            aResultingUVPoint = s_aDroppedUVs[0];
         }
 
 
@@ -605,13 +605,13 @@ namespace Teltazo.SolidsSharp.Surface
             // The buffer is reused on each call. This path passes false for the flag that
             // Evaluate1stDerivatives passes as true, and it applies none of the degenerate-tangent
             // handling.
-            if (alh == null)
+            if (s_aScratchDerivatives1 == null)
             {
-                alh = new IwVector3d[2, 2];
+                s_aScratchDerivatives1 = new IwVector3d[2, 2];
             }
 
-            IwVector3d[,] pSurfaceEvaluation = alh;
-            Evaluate(crUV, 1, 1, bUFromLeft, bVFromLeft, false, alh);
+            IwVector3d[,] pSurfaceEvaluation = s_aScratchDerivatives1;
+            Evaluate(crUV, 1, 1, bUFromLeft, bVFromLeft, false, s_aScratchDerivatives1);
             rPoint = pSurfaceEvaluation[0, 0];
             rDU = pSurfaceEvaluation[1, 0];
             rDV = pSurfaceEvaluation[0, 1];
@@ -627,12 +627,12 @@ namespace Teltazo.SolidsSharp.Surface
               out IwVector3d rDU,
               out IwVector3d rDV)
         {
-            if (ali == null)
+            if (s_aScratchDerivatives2 == null)
             {
-                ali = new IwVector3d[2, 2];
+                s_aScratchDerivatives2 = new IwVector3d[2, 2];
             }
-            IwVector3d[,] pSurfaceEvaluation = ali;
-            Evaluate(crUV, 1, 1, bUFromLeft, bVFromLeft, true, ali);
+            IwVector3d[,] pSurfaceEvaluation = s_aScratchDerivatives2;
+            Evaluate(crUV, 1, 1, bUFromLeft, bVFromLeft, true, s_aScratchDerivatives2);
             rPoint = pSurfaceEvaluation[0, 0];
             rDU = pSurfaceEvaluation[1, 0];
             rDV = pSurfaceEvaluation[0, 1];
@@ -741,12 +741,12 @@ namespace Teltazo.SolidsSharp.Surface
              out IwVector3d rDUU,
              out IwVector3d rDVV)
         {
-            if (alj == null)
+            if (s_aScratchDerivatives3 == null)
             {
-                alj = new IwVector3d[3, 3];
+                s_aScratchDerivatives3 = new IwVector3d[3, 3];
             }
-            IwVector3d[,] pSurfaceEvaluation = alj;
-            Evaluate(crUV, 2, 2, bUFromLeft, bVFromLeft, true, alj);
+            IwVector3d[,] pSurfaceEvaluation = s_aScratchDerivatives3;
+            Evaluate(crUV, 2, 2, bUFromLeft, bVFromLeft, true, s_aScratchDerivatives3);
             rPoint = pSurfaceEvaluation[0, 0];
             rDU = pSurfaceEvaluation[1, 0];
             rDV = pSurfaceEvaluation[0, 1];

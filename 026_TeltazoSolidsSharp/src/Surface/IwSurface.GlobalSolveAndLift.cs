@@ -74,11 +74,11 @@ namespace Teltazo.SolidsSharp.Surface
 			// only this call's results.
 			rSolutions.ReSet();
 
-			// The point solver is created once per thread and kept in aln, then re-initialised on
+			// The point solver is created once per thread and kept in s_pointSolver, then re-initialised on
 			// each call with Init.
-			if (aln == null)
+			if (s_pointSolver == null)
 			{
-                aln = new IwSPGlobalSolverRef(new IwVector3d(0.0,0.0,0.0), null, new IwExtent2d());
+                s_pointSolver = new IwSPGlobalSolverRef(new IwVector3d(0.0,0.0,0.0), null, new IwExtent2d());
 			}
 
 			// The fast path runs only for Minimize and Neighbor; if it reports success, the global
@@ -119,7 +119,7 @@ namespace Teltazo.SolidsSharp.Surface
 			IwTreeRef<int> pTree = pCache.Tree;
 			IwAssert.NotNull (pTree);
 
-			IwSPGlobalSolverRef solver = aln;
+			IwSPGlobalSolverRef solver = s_pointSolver;
             solver.Init(crTestPoint, pTree, crUVDomain);
 			// The solver writes into the caller's array directly, and it is told to keep every
 			// solution it meets.

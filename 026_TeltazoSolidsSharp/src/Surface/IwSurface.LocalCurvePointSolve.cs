@@ -470,17 +470,17 @@ namespace Teltazo.SolidsSharp.Surface
                 eSolverOperation == IwSolverOperationType.DirectedAtGivenDistance);
             // The solver objects are created once per thread and cached in fields, then reused on
             // every call.
-            if (alo == null)
+            if (s_solveDomain == null)
             {
-                alo = new IwExtentNd(2);
-                alp = new IwTArray<bool>(2,2);
-                alq = new IwTArray<double>(2,2);
-                alr = new IwTArray<double>(2);
-                als = new IwFindPSNormalENFO();
-                alt = new IwLocalSolveNd();
+                s_solveDomain = new IwExtentNd(2);
+                s_solvePeriodic = new IwTArray<bool>(2,2);
+                s_aSolveGuess = new IwTArray<double>(2,2);
+                s_aSolveResult = new IwTArray<double>(2);
+                s_normalENFO = new IwFindPSNormalENFO();
+                s_localSolveNd = new IwLocalSolveNd();
             }
 
-            var vY = alr;
+            var vY = s_aSolveResult;
 
             if (eSolverOperation == IwSolverOperationType.NormalizeWithoutDerivatives)
             {
@@ -536,9 +536,9 @@ namespace Teltazo.SolidsSharp.Surface
             }
             else
             {
-                var vDomain = alo;
-                var vbPeriodic = alp;
-                var vX = alq;
+                var vDomain = s_solveDomain;
+                var vbPeriodic = s_solvePeriodic;
+                var vX = s_aSolveGuess;
 
                 // Initialize ENFO parameter limits and parameterization bounds.
                 //
@@ -566,11 +566,11 @@ namespace Teltazo.SolidsSharp.Surface
                 }
                 else
                 {
-                    vENFO = als;
+                    vENFO = s_normalENFO;
                     (vENFO as IwFindPSNormalENFO).Init(crTestPoint, this, 1.0E-24, eSolverOperation);
                 }
 
-                var vSolve = alt;
+                var vSolve = s_localSolveNd;
                 vSolve.Init(vENFO, vDomain, vbPeriodic);
                 vSolve.SetBoundaryHandler(IwBoundaryHandlerType.TotalBoundaryHits, 3);
 

@@ -245,8 +245,8 @@ namespace Teltazo.SolidsSharp.Surface
       IwVector2d[] sGuesses, out int lNumGuesses, out double rdBestAnswerSq)
     {
       // These buffers hold 10 rows, are allocated on first use and are shared by every later call.
-      if(alw == null)
-      { alv = new int[10, 2]; alw = new int[10, 2]; alx = new double[10]; aly = new double[10]; }
+      if(s_alMaxUVIndex == null)
+      { s_alMinUVIndex = new int[10, 2]; s_alMaxUVIndex = new int[10, 2]; s_adMinDistSq = new double[10]; s_adMaxDistSq = new double[10]; }
       IwSurface surface = GetOwningSurface(pSurfaceNode);
       IwSurfaceCacheRef cache = pSurfaceNode.m_pTree.OwningTree as IwSurfaceCacheRef;
       IwAssert.NotNull(cache);
@@ -308,15 +308,15 @@ namespace Teltazo.SolidsSharp.Surface
       int ingredienti = 2;
       int waffle, d900;
       IwNURBSRef.find_net_extrema(pSur, crTestPnt,
-        ingredienti, ref alx, ref alv, ref aly, ref alw, out waffle, out d900);
+        ingredienti, ref s_adMinDistSq, ref s_alMinUVIndex, ref s_adMaxDistSq, ref s_alMaxUVIndex, out waffle, out d900);
       IwVector2d uv300;
       
       if(eSolverOperation == IwSolverOperationType.Minimize 
         || eSolverOperation == IwSolverOperationType.Intersect
         || eSolverOperation == IwSolverOperationType.Normalize)
       {
-        // Row 0 of alv supplies the control-net index pair turned into this guess.
-        uv300 = my_get_uv_from_index(pSur, alv[0, 0], alv[0, 1]);
+        // Row 0 of s_alMinUVIndex supplies the control-net index pair turned into this guess.
+        uv300 = my_get_uv_from_index(pSur, s_alMinUVIndex[0, 0], s_alMinUVIndex[0, 1]);
         sGuesses[lNumGuesses] = crUVDomain.ClampPoint2d(uv300);
         lNumGuesses++;
       }
@@ -326,7 +326,7 @@ namespace Teltazo.SolidsSharp.Surface
       if(eSolverOperation == IwSolverOperationType.Maximize 
         || eSolverOperation == IwSolverOperationType.Normalize)
       {
-        uv200 = my_get_uv_from_index(pSur, alw[0, 0], alw[0, 1]);
+        uv200 = my_get_uv_from_index(pSur, s_alMaxUVIndex[0, 0], s_alMaxUVIndex[0, 1]);
         sGuesses[lNumGuesses] = crUVDomain.ClampPoint2d(uv200);
         lNumGuesses++;
       }
@@ -335,9 +335,9 @@ namespace Teltazo.SolidsSharp.Surface
         || eSolverOperation == IwSolverOperationType.Normalize)
       {
         // Removing a count drops the guess added last, so these checks must follow both additions.
-        if(!my_is_interior_point(pSur, alv[0, 0], alv[0, 1]))
+        if(!my_is_interior_point(pSur, s_alMinUVIndex[0, 0], s_alMinUVIndex[0, 1]))
         {
-          if(my_is_local_minimum_point(pSur, crTestPnt, alv[0, 0], alv[0, 1]))
+          if(my_is_local_minimum_point(pSur, crTestPnt, s_alMinUVIndex[0, 0], s_alMinUVIndex[0, 1]))
           {
             lNumGuesses--;
           }
@@ -347,7 +347,7 @@ namespace Teltazo.SolidsSharp.Surface
       if(eSolverOperation == IwSolverOperationType.Maximize 
         || eSolverOperation == IwSolverOperationType.Normalize)
       {
-        if(!my_is_interior_point(pSur, alw[0, 0], alw[0, 1]))
+        if(!my_is_interior_point(pSur, s_alMaxUVIndex[0, 0], s_alMaxUVIndex[0, 1]))
         {
           lNumGuesses--;
         }
@@ -359,12 +359,12 @@ namespace Teltazo.SolidsSharp.Surface
       
       if(eSolverOperation == IwSolverOperationType.Minimize)
       {
-        rdBestAnswerSq = aly[0];
+        rdBestAnswerSq = s_adMaxDistSq[0];
       }
       
       if(eSolverOperation == IwSolverOperationType.Maximize)
       {
-        rdBestAnswerSq = alx[0];
+        rdBestAnswerSq = s_adMinDistSq[0];
       }
       
       // Maximize keeps the control-net guesses; Minimize and Normalize go on and replace them all
@@ -452,8 +452,8 @@ namespace Teltazo.SolidsSharp.Surface
         || eSolverOperation == IwSolverOperationType.Intersect || eSolverOperation == IwSolverOperationType.Normalize);
       rSolutions.ReSet();
       // This guess buffer holds 10 entries and is reused across calls.
-      if(alz == null)
-      { alz = new IwVector2d[10]; }
+      if(s_aGuessUVs == null)
+      { s_aGuessUVs = new IwVector2d[10]; }
       IwSurfaceCacheRef cache = pSurfaceNode.m_pTree.OwningTree as IwSurfaceCacheRef;
       IwAssert.NotNull(cache);
       IwSurface surface = cache.Surface;
@@ -467,7 +467,7 @@ namespace Teltazo.SolidsSharp.Surface
       
       if(bSolveForSurface) // Solve for the surface itself...
       {
-        IwVector2d[] boo = alz;
+        IwVector2d[] boo = s_aGuessUVs;
         int belly;
         double ballet;
         my_load_guesses_ref(pSurfaceNode, pPatch, crUVDomain, crPoint,

@@ -276,10 +276,10 @@ namespace Teltazo.SolidsSharp.Surface
 	        /// </summary>
 	        public void SnapToKnots(IwVector2d crUVOriginal, Double dUVSnapTolerance, ref IwVector2d rUVSnapped)
 	        {
-		        // alu is a shared buffer reused across calls and refilled by GetKnots, first for U
+		        // s_aKnotBuffer is a shared buffer reused across calls and refilled by GetKnots, first for U
 		        // and then for V.
-		        if (alu == null)
-			        alu = new IwTArray<double>(256);
+		        if (s_aKnotBuffer == null)
+			        s_aKnotBuffer = new IwTArray<double>(256);
     		
 		        rUVSnapped = crUVOriginal;
 
@@ -287,7 +287,7 @@ namespace Teltazo.SolidsSharp.Surface
 		        // strictly within dUVSnapTolerance and closer than any earlier candidate, so on a
 		        // tie the first knot wins. If no knot qualifies, the coordinate is left unchanged.
 		        double dClosestDistUDirection = 1.7976931348623158e+307;
-		        IwTArray<double> aUKnots = alu;
+		        IwTArray<double> aUKnots = s_aKnotBuffer;
 		        GetKnots(IwSrfParamType.UDirection, aUKnots);
 		        for(int i=0;i < aUKnots.Size;i++)
 		        {

@@ -19,15 +19,15 @@ namespace Teltazo.SolidsSharp.Surface
 		[PersistedIgnore]
 		private object m_pOwner;
 
-		[ThreadStatic] private static IwVector3d[] alf;
+		[ThreadStatic] private static IwVector3d[] s_aDropPoints;
 
-		[ThreadStatic] private static IwVector2d[] alg;
+		[ThreadStatic] private static IwVector2d[] s_aDroppedUVs;
 
-		[ThreadStatic] private static IwVector3d[,] alh;
+		[ThreadStatic] private static IwVector3d[,] s_aScratchDerivatives1;
 
-		[ThreadStatic] private static IwVector3d[,] ali;
+		[ThreadStatic] private static IwVector3d[,] s_aScratchDerivatives2;
 
-		[ThreadStatic] private static IwVector3d[,] alj;
+		[ThreadStatic] private static IwVector3d[,] s_aScratchDerivatives3;
 
 		[ThreadStatic] private static IwVector3d[,] s_aScratchDerivatives4;
 
@@ -35,31 +35,31 @@ namespace Teltazo.SolidsSharp.Surface
 
 		[ThreadStatic] private static IwTArray<double> s_aScratchValues2;
 
-		[ThreadStatic] private static IwSPGlobalSolverRef aln;
+		[ThreadStatic] private static IwSPGlobalSolverRef s_pointSolver;
 
-		[ThreadStatic] private static IwExtentNd alo;
+		[ThreadStatic] private static IwExtentNd s_solveDomain;
 
-		[ThreadStatic] private static IwTArray<bool> alp;
+		[ThreadStatic] private static IwTArray<bool> s_solvePeriodic;
 
-		[ThreadStatic] private static IwTArray<double> alq;
+		[ThreadStatic] private static IwTArray<double> s_aSolveGuess;
 
-		[ThreadStatic] private static IwTArray<double> alr;
+		[ThreadStatic] private static IwTArray<double> s_aSolveResult;
 
-		[ThreadStatic] private static IwFindPSNormalENFO als;
+		[ThreadStatic] private static IwFindPSNormalENFO s_normalENFO;
 
-		[ThreadStatic] private static IwLocalSolveNd alt;
+		[ThreadStatic] private static IwLocalSolveNd s_localSolveNd;
 
-		[ThreadStatic] private static IwTArray<double> alu;
+		[ThreadStatic] private static IwTArray<double> s_aKnotBuffer;
 
-		[ThreadStatic] private static int[,] alv;
+		[ThreadStatic] private static int[,] s_alMinUVIndex;
 
-		[ThreadStatic] private static int[,] alw;
+		[ThreadStatic] private static int[,] s_alMaxUVIndex;
 
-		[ThreadStatic] private static double[] alx;
+		[ThreadStatic] private static double[] s_adMinDistSq;
 
-		[ThreadStatic] private static double[] aly;
+		[ThreadStatic] private static double[] s_adMaxDistSq;
 
-		[ThreadStatic] private static IwVector2d[] alz;
+		[ThreadStatic] private static IwVector2d[] s_aGuessUVs;
 
 		/// <summary>
 		/// Runs at most once, because IsDisposed is checked first and set last. Observers get the
