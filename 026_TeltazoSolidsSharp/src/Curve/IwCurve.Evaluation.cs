@@ -16,7 +16,7 @@ namespace Teltazo.SolidsSharp.Curve
    public abstract partial class IwCurve : IwAObject, ITreeObject, IDisposable
    {
       // Per-instance scratch buffers of the evaluators below, made on first use.
-      [NonSerialized] private IwVector3d[] bdq, bdr, bds, bdt;
+      [NonSerialized] private IwVector3d[] m_aOldDerivatives, m_aNewDerivatives, m_aPointAndTwoDerivatives, m_aPointAndDerivative;
       [NonSerialized] private IwTArray<int> m_aKnotMultiplicities;
 
       #region Methods
@@ -237,13 +237,13 @@ namespace Teltazo.SolidsSharp.Curve
 
          // These scratch buffers are kept on the instance and reused by every call on it, so
          // nested or parallel calls on the same curve write into the same arrays.
-         if (null == bdq) {
-            bdq    = new IwVector3d[4];
-            bdr    = new IwVector3d[4];
+         if (null == m_aOldDerivatives) {
+            m_aOldDerivatives    = new IwVector3d[4];
+            m_aNewDerivatives    = new IwVector3d[4];
          }
 
-         IwVector3d[]   adxOld = bdq;
-         IwVector3d[]   adxNew = bdr;
+         IwVector3d[]   adxOld = m_aOldDerivatives;
+         IwVector3d[]   adxNew = m_aNewDerivatives;
 
          Evaluate(dStartParam, 1, true, adxOld);
 
@@ -344,13 +344,13 @@ namespace Teltazo.SolidsSharp.Curve
       {
          // Both the two- and three-slot scratch arrays are reused per instance, so returned
          // vectors come from shared storage that the next call overwrites.
-         if (null == bds)
-            bds = new IwVector3d[3];
+         if (null == m_aPointAndTwoDerivatives)
+            m_aPointAndTwoDerivatives = new IwVector3d[3];
 
-         Evaluate(dParameter, 2, bFromLeft, bds);
-         point           = bds[0];
-         firstDerivative = bds[1];
-         secondDerivative = bds[2];
+         Evaluate(dParameter, 2, bFromLeft, m_aPointAndTwoDerivatives);
+         point           = m_aPointAndTwoDerivatives[0];
+         firstDerivative = m_aPointAndTwoDerivatives[1];
+         secondDerivative = m_aPointAndTwoDerivatives[2];
       }
       /// <include file="Doc/IwTags.xml"                  path="IwDoc/IwEndgroup[@name='Evaluate2nd']/*" />
 
@@ -363,12 +363,12 @@ namespace Teltazo.SolidsSharp.Curve
          out IwVector3d       firstDerivative
          )
       {
-         if (null == bdt)
-            bdt = new IwVector3d[2];
+         if (null == m_aPointAndDerivative)
+            m_aPointAndDerivative = new IwVector3d[2];
 
-         Evaluate(dParameter, 1, bFromLeft, bdt);
-         point           = bdt[0];
-         firstDerivative = bdt[1];
+         Evaluate(dParameter, 1, bFromLeft, m_aPointAndDerivative);
+         point           = m_aPointAndDerivative[0];
+         firstDerivative = m_aPointAndDerivative[1];
       }
       /// <include file="Doc/IwTags.xml"                  path="IwDoc/IwEndgroup[@name='Evaluate1st']/*" />
 
@@ -381,12 +381,12 @@ namespace Teltazo.SolidsSharp.Curve
          out IwVector3d       firstDerivative
          )
       {
-         if (null == bdt)
-            bdt = new IwVector3d[2];
+         if (null == m_aPointAndDerivative)
+            m_aPointAndDerivative = new IwVector3d[2];
 
-         Evaluate(dParameter, 1, bFromLeft, bdt);
-         point = bdt[0];
-         firstDerivative = bdt[1];
+         Evaluate(dParameter, 1, bFromLeft, m_aPointAndDerivative);
+         point = m_aPointAndDerivative[0];
+         firstDerivative = m_aPointAndDerivative[1];
       }
       /// <include file="Doc/IwTags.xml"                  path="IwDoc/IwEndgroup[@name='Evaluate1stApprox']/*" />
 

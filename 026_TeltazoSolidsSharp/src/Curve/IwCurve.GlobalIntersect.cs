@@ -6,7 +6,7 @@ namespace Teltazo.SolidsSharp.Curve
     public abstract partial class IwCurve
     {
         // Per-instance evaluation buffers of the intersection below, made on first use.
-        [NonSerialized] private IwVector3d[] bdv, bdw;
+        [NonSerialized] private IwVector3d[] m_aXYZ, m_aOtherXYZ;
         /// <summary>
         /// Computes the intersections between this curve and another within a specified coincidence distance <paramref name="dDistanceTolerance"/>.
         ///  The result is stored in the IwSolutionArray <paramref name="rSolutions"/>.
@@ -92,15 +92,15 @@ namespace Teltazo.SolidsSharp.Curve
 
                 // 4. handle the case of touching curves
 
-                if (bdv == null)
+                if (m_aXYZ == null)
                 {
                     // The evaluation buffers are allocated once and reused across calls; Evaluate
                     // with derivative order 1 fills point and first derivative into slots 0 and 1.
-                    bdv = new IwVector3d[4];
-                    bdw = new IwVector3d[4];
+                    m_aXYZ = new IwVector3d[4];
+                    m_aOtherXYZ = new IwVector3d[4];
                 }
 
-                IwVector3d[] aXYZ = bdv; IwVector3d[] aOtherXYZ = bdw;
+                IwVector3d[] aXYZ = m_aXYZ; IwVector3d[] aOtherXYZ = m_aOtherXYZ;
 
                 if (rSolutions.Size > 0)
                 {

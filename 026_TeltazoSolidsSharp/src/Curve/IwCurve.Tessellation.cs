@@ -20,8 +20,8 @@ namespace Teltazo.SolidsSharp.Curve {
 	abstract public partial class IwCurve : IwAObject {
 		// Per-instance scratch objects of the methods below, made on first use.
 		[NonSerialized] private IwHermiteCurve m_hermiteChordCurve;
-		[NonSerialized] private IwTArray<double> bdz, bea, beb;
-		[NonSerialized] private IwTArray<IwVector3d> bec, bed;
+		[NonSerialized] private IwTArray<double> m_aParameterDivisions, m_aKnotsBuffer, m_aParametersBuffer;
+		[NonSerialized] private IwTArray<IwVector3d> m_aPvvsBuffer, m_aNormalsBuffer;
 		#region Public Methods and Operators
 
 		/// <summary>
@@ -671,18 +671,18 @@ namespace Teltazo.SolidsSharp.Curve {
 
 			dChordHeightToleranceSquared = dChordHeightTolerance * dChordHeightTolerance;
 			// These work arrays are kept on the instance and reused between calls.
-			if (bdz == null) {
-				bdz = new IwTArray<double>(64);
-				bea = new IwTArray<double>(64);
-				beb = new IwTArray<double>(16);
-				bec = new IwTArray<IwVector3d>(32);
-				bed = new IwTArray<IwVector3d>(32);
+			if (m_aParameterDivisions == null) {
+				m_aParameterDivisions = new IwTArray<double>(64);
+				m_aKnotsBuffer = new IwTArray<double>(64);
+				m_aParametersBuffer = new IwTArray<double>(16);
+				m_aPvvsBuffer = new IwTArray<IwVector3d>(32);
+				m_aNormalsBuffer = new IwTArray<IwVector3d>(32);
 			}
-			parameterDivisions = bdz;
-			knots = bea;
-			parameters = beb;
-			pvvs = bec;
-			normals = bed;
+			parameterDivisions = m_aParameterDivisions;
+			knots = m_aKnotsBuffer;
+			parameters = m_aParametersBuffer;
+			pvvs = m_aPvvsBuffer;
+			normals = m_aNormalsBuffer;
 
 			GetKnots(knots);
 			
