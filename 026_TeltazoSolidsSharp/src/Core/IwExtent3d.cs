@@ -81,7 +81,7 @@ namespace Teltazo.SolidsSharp.Core
         /// <summary>
         /// The shared empty extent
         /// </summary>
-        private static IwExtent3d bmd = new IwExtent3d(true);
+        private static IwExtent3d s_empty = new IwExtent3d(true);
         
         /// <summary>
         /// Gets the minimum.
@@ -112,7 +112,7 @@ namespace Teltazo.SolidsSharp.Core
                 
                 // The struct is returned by value, so a caller changing the result never alters
                 // the shared instance.
-                return bmd;
+                return s_empty;
             }
 
             
