@@ -17,8 +17,8 @@ namespace Teltazo.SolidsSharp.Core
         /// The texture ID is not serialized, so it comes back as 0 after deserialization.
         /// </summary>
         [System.NonSerialized]
-        private int bmo;
-        public int textureID { get { return bmo; } set { bmo = value; } }
+        private int m_textureID;
+        public int textureID { get { return m_textureID; } set { m_textureID = value; } }
 
         [field: PersistedField(1)]
         public MemoryStream MemStreamOfFile { get; set; }
