@@ -19,12 +19,12 @@ namespace Teltazo.SolidsSharp.Fillet
 		/// Requested distance between the two fillet edges; the solver drives |pA - pB| to this
 		/// value.
 		/// </summary>
-		private double ky;
+		private double m_dDistance;
 
 		public IwConstantDistanceFS(double dApproximationTol, double dAngleTolerance, double dTangencyTolerance, double dDistance, IwEdgeuse pEdgeuse): 
 	     base(dApproximationTol,dAngleTolerance,dTangencyTolerance) 
 	    {
-		    ky = dDistance;
+		    m_dDistance = dDistance;
 
 		    IwAssert.IsTrue(pEdgeuse != null);
     
@@ -95,7 +95,7 @@ namespace Teltazo.SolidsSharp.Fillet
 		    IwSurface pSurface2 = m_pEdgeuses[1].Loopuse.Faceuse.Face.Surface;
 
 		    // We choose the travel distance to be equal in both directions.
-		    double dTravel1 = ky * IwMath.Sqrt(2.0) / 2.0;
+		    double dTravel1 = m_dDistance * IwMath.Sqrt(2.0) / 2.0;
 
 		    m_pSurfaces[0] = new IwOffsetSurface(dTravel1 * m_dOrientations[0], pSurface1, false);
 		    m_pSurfaces[1] = new IwOffsetSurface(dTravel1 * m_dOrientations[1], pSurface2, false);
@@ -111,7 +111,7 @@ namespace Teltazo.SolidsSharp.Fillet
 		public IwConstantDistanceFS(double dApproximationTol, double dAngleTolerance, double dTangencyTolerance, double dDistance, IwSurface crSurface1, IwSurface crSurface2, bool bOrientationSurface1, bool bOrientationSurface2) :
 			base(dApproximationTol, dAngleTolerance, dTangencyTolerance) 
 	    {
-		    ky = dDistance;
+		    m_dDistance = dDistance;
 
 		    m_dOrientations[0] = 1.0;
 		    if (!bOrientationSurface1)
@@ -139,7 +139,7 @@ namespace Teltazo.SolidsSharp.Fillet
         {
             get
             {
-                return ky;
+                return m_dDistance;
             }
         }
 
@@ -317,12 +317,12 @@ namespace Teltazo.SolidsSharp.Fillet
 
             // Fourth equation holds the base points d apart, e.g. d = 2 and points 3 apart gives 9
             // - 4 = 5.
-            dTestX = vDiff.Dot(vDiff) - ky * ky;
+            dTestX = vDiff.Dot(vDiff) - m_dDistance * m_dDistance;
             rF[(int)rlNumEquations++] = dTestX;
 
             // A gap this far from d (root of the residual above 10·d) is abandoned as a failed
             // iteration before the offsets are updated.
-            if (IwMath.Sqrt(System.Math.Abs(dTestX)) > 10.0 * ky)
+            if (IwMath.Sqrt(System.Math.Abs(dTestX)) > 10.0 * m_dDistance)
             {
                 rbFoundAnswer = false;
                 return;
@@ -434,7 +434,7 @@ namespace Teltazo.SolidsSharp.Fillet
 
                         // The local refine is accepted only when it converged and its value is
                         // under 2·d; otherwise the trim-curve UV stands.
-                        if (bFoundPoint && (rNormSoln.m_vStart.m_dSolutionValue < 2.0 * ky))
+                        if (bFoundPoint && (rNormSoln.m_vStart.m_dSolutionValue < 2.0 * m_dDistance))
                         {
                             vTmp.x = rNormSoln.m_vStart[0];
                             vTmp.y = rNormSoln.m_vStart[1];
@@ -511,11 +511,11 @@ namespace Teltazo.SolidsSharp.Fillet
             }
 
             // Add the travel distance.
-            rIntervals[rGuessT.Size] = new IwExtent1d(0.0, ky * 10.0);
+            rIntervals[rGuessT.Size] = new IwExtent1d(0.0, m_dDistance * 10.0);
             rPeriodicities.Add(false);
 
             // We choose the travel distance to be equal in both directions.
-            double dTravelDis = ky * IwMath.Sqrt(2.0) / 2.0;
+            double dTravelDis = m_dDistance * IwMath.Sqrt(2.0) / 2.0;
 
             m_pSurfaces[0].SetOffsetDistance(dTravelDis * m_dOrientations[0]);
             m_pSurfaces[1].SetOffsetDistance(dTravelDis * m_dOrientations[1]);
