@@ -12,11 +12,11 @@ namespace Teltazo.SolidsSharp.Fillet
         /// <summary>
         /// Factor applied to the fillet radius to get the step-back distance along each curve.
         /// </summary>
-        private double ke = 0.0;
+        private double m_dStepBackDistFactor = 0.0;
 
         public IwMakeCurveBlendSIH(double dStepBackDistFactor)
         {
-            this.ke = dStepBackDistFactor;
+            this.m_dStepBackDistFactor = dStepBackDistFactor;
         }
 
         public override void CreateBlends(IwFilletGeom pOrigFilletGeom,
@@ -97,9 +97,9 @@ namespace Teltazo.SolidsSharp.Fillet
                         rails[k].Curve.Evaluate(dPrevU, 1, true, p2Curve);
                         IwFilletSolver.my_compute_fillet_Radius(pSolver, presaOrigIc[0], presaOrigIc[1], dPrevQ, p2Curve, out dRad);
 
-                        // ke scales the fillet radius into the step-back distance; a ke of zero
+                        // m_dStepBackDistFactor scales the fillet radius into the step-back distance; a m_dStepBackDistFactor of zero
                         // trims at the crossing itself.
-                        double dRadInF = ke * dRad; // factor off the radius distance
+                        double dRadInF = m_dStepBackDistFactor * dRad; // factor off the radius distance
 
                         double magRv = p2Curve[1].Length();
                         if (IwMath.IsZero(magRv))
@@ -186,7 +186,7 @@ namespace Teltazo.SolidsSharp.Fillet
                 double dRad;
                 IwFilletSolver.my_compute_fillet_Radius(pSolver, presaOrigIc[0], presaOrigIc[1], dQ, pCurvePoints, out dRad);
 
-                double dRadInF = ke * dRad; // factor off the radius distance
+                double dRadInF = m_dStepBackDistFactor * dRad; // factor off the radius distance
 
                 // Sanity check: the best rail-to-Ic distance must stay within three step-back
                 // distances, else the minimise fallback found no usable near point.
