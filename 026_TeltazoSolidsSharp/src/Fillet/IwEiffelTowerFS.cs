@@ -2,12 +2,12 @@ namespace Teltazo.SolidsSharp.Fillet
 { using Teltazo.SolidsSharp.Core; using Teltazo.SolidsSharp.Surface; using Teltazo.SolidsSharp.Curve; using Teltazo.SolidsSharp.Brep; using Teltazo.SolidsSharp.BrepOperations; using System;
 /// <summary>
 /// Blend between two offset surfaces whose chord meets the first surface's oriented normal at the
-/// tower angle ja, in radians as passed to Math.Cos and Math.Sin.
+/// tower angle m_dTowerAngle, in radians as passed to Math.Cos and Math.Sin.
 /// </summary>
 public class IwEiffelTowerFS : IwConstantRadiusAssistedFS
-{private double ja;
+{private double m_dTowerAngle;
 public IwEiffelTowerFS(double dApproximationTol, double dAngleTolerance, double dTangencyTolerance, double dFilletRadius1, double dFilletRadius2, double dTowerAngle, IwEdgeuse pEdgeuse) : base(dApproximationTol, dAngleTolerance, dTangencyTolerance, dFilletRadius1, dFilletRadius2, pEdgeuse)
-{ja= dTowerAngle;}
+{m_dTowerAngle= dTowerAngle;}
 public override void GetName(string pcMyName){pcMyName = A.ac.ij(2571);}
 public override void LoadJacobian(ref int rlNumEquations, ref int rlNumParameters, int lRailIndex, IwSurface rpSurface1, ref int rlSurf1Offset, IwSurface rpSurface2, ref int rlSurf2Offset, IwTArray<double> crX, IwTArray<double> rF, IwMatrix pOptJacobian, out bool rbFoundAnswer)
 {IwOffsetSurface ika; IwOffsetSurface ikb; IwOffsetSurface ika1; IwOffsetSurface ikb1;
@@ -121,8 +121,8 @@ pOptJacobian[nume,lSurf2Offset1+1] = u.Dot(uvw2_v);}
 int t=rlNumEquations;
 rF[rlNumEquations++] = uvw.Dot(uvw) - rdif * rdif;
 rF[rlNumEquations++] = cosang.Dot(uvw);
-// Zero when the angle between u and the chord equals ja.
-rF[rlNumEquations++] = u.Dot(uvwz) - System.Math.Cos(ja);
+// Zero when the angle between u and the chord equals m_dTowerAngle.
+rF[rlNumEquations++] = u.Dot(uvwz) - System.Math.Cos(m_dTowerAngle);
 // The tolerance scales with model size. For example, MaxDimension 100 gives 101 * ConversionTol.
 double tol = ConversionTol * (1 + P.MaxDimension);
 // A solution is reported only when all three residuals are within tolerance.
@@ -252,14 +252,14 @@ guess1.x = cresults.m_vUVCurvePV[0, 0].x;
 guess1.y = cresults.m_vUVCurvePV[0, 0].y;
 guess2.x = cresults.m_vUVCurvePV[1, 0].x;
 guess2.y = cresults.m_vUVCurvePV[1, 0].y;
-// The guesses are shifted along the normals by the radius difference, split by sin and cos of ja,
+// The guesses are shifted along the normals by the radius difference, split by sin and cos of m_dTowerAngle,
 // to sit near the tower configuration.
-IwVector3d direc = m_dOrientations[1] * fctr * wdiff * System.Math.Sin(ja) * critn;
+IwVector3d direc = m_dOrientations[1] * fctr * wdiff * System.Math.Sin(m_dTowerAngle) * critn;
 IwVector2d wdiff2d;
 IwStatus status1 = rs.DropVector(guess1, true, true,
 direc, out wdiff2d);
 guess1 += wdiff2d;
-direc = -m_dOrientations[0] * wdiff * System.Math.Cos(ja) * s_norm;
+direc = -m_dOrientations[0] * wdiff * System.Math.Cos(m_dTowerAngle) * s_norm;
 IwVector2d fctr2d;
 IwStatus status2 = os.DropVector(guess2, true, true,
 direc, out fctr2d);
@@ -274,12 +274,12 @@ guess1.x = cresults.m_vUVCurvePV[1, 0].x;
 guess1.y = cresults.m_vUVCurvePV[1, 0].y;
 guess2.x = cresults.m_vUVCurvePV[0, 0].x;
 guess2.y = cresults.m_vUVCurvePV[0, 0].y;
-IwVector3d direc = m_dOrientations[1] * fctr * wdiff * System.Math.Sin(ja) * s_norm;
+IwVector3d direc = m_dOrientations[1] * fctr * wdiff * System.Math.Sin(m_dTowerAngle) * s_norm;
 IwVector2d wdiff2d;
 IwStatus status1 = os.DropVector(guess2, true, true,
 direc, out wdiff2d);
 guess2 += wdiff2d;
-direc = -m_dOrientations[0] * wdiff * System.Math.Cos(ja) * critn;
+direc = -m_dOrientations[0] * wdiff * System.Math.Cos(m_dTowerAngle) * critn;
 IwVector2d fctr2d;
 IwStatus status2 = rs.DropVector(guess1, true, true,
 direc, out fctr2d);
