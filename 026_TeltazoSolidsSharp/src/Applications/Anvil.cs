@@ -155,7 +155,7 @@ internal class IwEdgeToExpand : IComparable<IwEdgeToExpand>
         return compareValue;
     }
 
-    internal void d()
+    internal void DrawAndShow()
     {
         Gfx.Cyan();
         Draw();

@@ -705,7 +705,7 @@ internal class IwBoundaryEdge : IwAObject
 
 
 
-    internal void d()
+    internal void DrawAndShow()
     {
         Gfx.Cyan(); 
         this.Draw();

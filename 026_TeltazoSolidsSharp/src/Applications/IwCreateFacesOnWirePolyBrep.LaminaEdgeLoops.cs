@@ -816,7 +816,7 @@ namespace Teltazo.SolidsSharp.Applications
         internal void DrawConnectedFaces(IwPolyFace face, int numRings = 10)
         {
             Erase();
-            face.PolyBrep.d();
+            face.PolyBrep.DrawAndShow();
             IwTArray<IwPolyFace> connectedFaces = face.PolyBrep.TraverseNonManifoldShell(face, numRings);
             Cyan();
             foreach (IwPolyFace connectedFace in connectedFaces)
@@ -824,7 +824,7 @@ namespace Teltazo.SolidsSharp.Applications
                 connectedFace.DrawLoops();
             }
             Red();
-            face.d();
+            face.DrawAndShow();
             Show(false);
         }
 

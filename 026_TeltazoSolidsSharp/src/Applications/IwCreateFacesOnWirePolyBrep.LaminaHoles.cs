@@ -544,9 +544,9 @@ internal partial class IwCreateFacesOnWirePolyBrep
       FixNonManifoldEdgesAdvanced();
    }
 
-   internal void d()
+   internal void DrawAndShow()
    {
-      Poly.d();
+      Poly.DrawAndShow();
    }
 
    internal void DrawNormals()

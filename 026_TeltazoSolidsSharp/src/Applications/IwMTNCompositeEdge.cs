@@ -2581,7 +2581,7 @@ internal class IwMTNCompositeEdge : IwAttribute
         }
     }
 
-    internal void d()
+    internal void DrawAndShow()
     {
         Draw();
         Gfx.Show();

@@ -463,7 +463,7 @@ namespace Teltazo.SolidsSharp.Applications {
 					connectedEdges);
 				// Debug drawing runs on every row.
 				Gfx.Erase();
-				MeshToNurbs.OriginalInputPolyBrep.d();
+				MeshToNurbs.OriginalInputPolyBrep.DrawAndShow();
 
 				Draw(0);
 
@@ -3738,7 +3738,7 @@ namespace Teltazo.SolidsSharp.Applications {
 				Gfx.Show(false);
 			}
 		}
-		internal void d(int mode) {
+		internal void DrawAndShow(int mode) {
 			Draw(mode);
 			Gfx.Show(false);
 		}

@@ -355,7 +355,7 @@ internal class IwNonManifoldToSolid
     internal void DrawExterior()
     {
         Gfx.Erase();
-        Poly.d();
+        Poly.DrawAndShow();
         foreach (IwPolyFace face in ExteriorFaces)
         {
             face.DrawLoops();
@@ -1081,8 +1081,8 @@ internal class IwNonManifoldToSolid
         }
     }
 
-    internal void d()
+    internal void DrawAndShow()
     {
-        Poly.d();
+        Poly.DrawAndShow();
     }
 }

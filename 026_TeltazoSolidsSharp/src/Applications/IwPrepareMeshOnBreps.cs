@@ -990,10 +990,10 @@ namespace Teltazo.SolidsSharp.Applications
 
       return retVal;
     }
-    internal void d()
+    internal void DrawAndShow()
     {
       DrawBreps();
-      this.OrganicMesh.d();
+      this.OrganicMesh.DrawAndShow();
     }
     /// <summary>
     /// Repeatedly deletes faces on lamina edges that lie within 3 * SubDEdgeLength of another part

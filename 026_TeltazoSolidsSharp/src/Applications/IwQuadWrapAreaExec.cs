@@ -2240,7 +2240,7 @@ namespace Teltazo.SolidsSharp.Applications
                 return;
             }
             Gfx.Erase();
-            OrigPoly.d();
+            OrigPoly.DrawAndShow();
             if (mode == 5)
             {
                 foreach (IwTracedArea area in Areas)

@@ -198,13 +198,13 @@ public class IwQuadWrapRemovePoles
         }
     }
 
-    internal void d()
+    internal void DrawAndShow()
     {
         if (m_tVertexEdges.Count > 0)
         {
             foreach (IwPolyEdge edge in m_tVertexEdges)
             {
-                edge.PolyBrep.d();
+                edge.PolyBrep.DrawAndShow();
                 break;
             }
         }

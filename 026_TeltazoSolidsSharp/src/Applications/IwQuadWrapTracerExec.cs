@@ -45,7 +45,7 @@ internal class IwQuadWrapTracerExec : IwAObject
     internal void Draw(int mode = 1)
     {
         Gfx.Erase();
-        OrigPoly.d();
+        OrigPoly.DrawAndShow();
 
         if (mode == 1)
         {

@@ -661,9 +661,9 @@ public class IwQuadWrapWithCurvature : IwAObject
         {
           IwAssert.Fails("Fails Validate Binormals");
           Gfx.Erase();
-          poly.d();
+          poly.DrawAndShow();
           Gfx.Cyan();
-          polyEdge.d();
+          polyEdge.DrawAndShow();
         }
       }
     }

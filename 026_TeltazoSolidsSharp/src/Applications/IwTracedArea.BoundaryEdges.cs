@@ -793,7 +793,7 @@ namespace Teltazo.SolidsSharp.Applications
             }
         }
 
-        internal void d(int typeToDraw = 6)
+        internal void DrawAndShow(int typeToDraw = 6)
         {
             ChangeCurrentColor();
             Draw(typeToDraw);

@@ -125,8 +125,8 @@ internal partial class IwTracedArea : IwAObject
             RemoveFace(biggestFace);
             Gfx.Erase();
 
-            Exec.OrigPoly.d();
-            biggestFace.d();
+            Exec.OrigPoly.DrawAndShow();
+            biggestFace.DrawAndShow();
 
             leftBdryEdge.UnsewAndDisconnect();
             HashSet<IwBoundaryEdge> remove = new();
@@ -310,8 +310,8 @@ internal partial class IwTracedArea : IwAObject
         ApproximatingSurface.EvaluatePoint(uvBplus, out IwVector3d newPointB);
         ApproximatingSurface.EvaluatePoint(uvCPlus, out IwVector3d newPointC);
 
-        newPointB.d();
-        newPointC.d();
+        newPointB.DrawAndShow();
+        newPointC.DrawAndShow();
 
         double tolerance = Exec.OrigPoly.Tolerance;
         bedge.PolyFace.MakeSingleVertexLoop(newPointB, tolerance, out IwPolyVertex newVbs, out IwPolyEdge edge2, out IwPolyLoop loop2);

@@ -154,7 +154,7 @@ class IwTriangleEdgeToRemove : IComparable<IwTriangleEdgeToRemove>
         return comparison;
     }
 
-    internal void d()
+    internal void DrawAndShow()
     {
         Gfx.Cyan();
         Draw();

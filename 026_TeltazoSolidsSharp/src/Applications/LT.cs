@@ -162,7 +162,7 @@ internal class LTLoop
     {
         return Curves[index];
     }
-    internal void d()
+    internal void DrawAndShow()
     {
         Draw();
         Gfx.Show(false);
@@ -504,7 +504,7 @@ internal class LTCurve : IwAObject
         EdgeList.InsertAt(0, edge);
         edge.Curve = this;
     }
-    internal void d()
+    internal void DrawAndShow()
     {
         Gfx.Cyan();
         Draw();

@@ -134,7 +134,7 @@ namespace Teltazo.SolidsSharp.Applications
         /// Debug drawing: the whole branch in blue, then the last edge in crimson and the first in
         /// green so direction is visible; needs at least one edge.
         /// </summary>
-        internal void d()
+        internal void DrawAndShow()
         {
             Gfx.Blue();
             foreach (IwPolyEdge iter in Edges)

@@ -708,7 +708,7 @@ namespace Teltazo.SolidsSharp.ApplicationsNew
             return this.MergeCost.CompareTo( that.MergeCost );
 
         }
-        internal void d()
+        internal void DrawAndShow()
         {
             Gfx.Cyan();
             this.Draw();

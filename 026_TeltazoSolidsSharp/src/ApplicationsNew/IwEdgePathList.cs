@@ -352,7 +352,7 @@ namespace Teltazo.SolidsSharp.ApplicationsNew
         {
             return edgePath.Size.ToString();
         }
-        internal void d()
+        internal void DrawAndShow()
         {
 
             Gfx.Cyan();

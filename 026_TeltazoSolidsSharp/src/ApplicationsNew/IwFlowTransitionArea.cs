@@ -1575,7 +1575,7 @@ internal class IwFlowTransitionArea : IwAObject, IComparable
             }
     }
 
-    internal void d() //used for debugging so I don't have to dig through a spagetti function
+    internal void DrawAndShow() //used for debugging so I don't have to dig through a spagetti function
     {
         Optimizer.OrigPoly.DrawEdges();
         Gfx.Cyan();

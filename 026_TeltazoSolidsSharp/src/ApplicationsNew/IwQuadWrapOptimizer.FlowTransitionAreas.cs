@@ -619,7 +619,7 @@ namespace Teltazo.SolidsSharp.ApplicationsNew
          Gfx.Show();
          foreach (IwEdgePathList path in pathLists)
          {
-            path.d();
+            path.DrawAndShow();
          }
          Gfx.Yellow();
          foreach (IwPolyVertex vertexFound in verticesFound)

@@ -670,7 +670,7 @@ partial class IwQuadWrapOptimizer: IwAObject
         // Clears and redraws the original mesh for display before the sub edges are built.
         Gfx.Erase();
         
-        OrigPoly.d();
+        OrigPoly.DrawAndShow();
         
         // The map has to be current before GetBoundaryEdge and the radial grouping are used.
         RefreshFaceToAreaMap();
@@ -1069,7 +1069,7 @@ partial class IwQuadWrapOptimizer: IwAObject
                 
         // Shows each string in its own colour for inspection before smoothing.
         Gfx.Erase();
-        controlMesh.d();
+        controlMesh.DrawAndShow();
         foreach (KeyValuePair<IwPolyEdge, TVertexEdgeString> kvp in edgeStringsDictionaryFromControlMesh)
         {
             Gfx.ChangeCurrentColor();

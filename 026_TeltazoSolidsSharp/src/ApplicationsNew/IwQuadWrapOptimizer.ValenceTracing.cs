@@ -338,7 +338,7 @@ namespace Teltazo.SolidsSharp.ApplicationsNew
 
                 Gfx.Erase();
 
-                OrigPoly.d();
+                OrigPoly.DrawAndShow();
                 Gfx.Cyan();
                 foreach (IwTArray<IwPolyEdge> edgeEach in TracesStartingWithValence4)
                 {
@@ -372,7 +372,7 @@ namespace Teltazo.SolidsSharp.ApplicationsNew
 
                 Gfx.Erase();
 
-                OrigPoly.d();
+                OrigPoly.DrawAndShow();
                 Gfx.LightGray();
                 foreach (IwTArray<IwPolyEdge> edgeEach in TracesStartingWithValence4)
                 {

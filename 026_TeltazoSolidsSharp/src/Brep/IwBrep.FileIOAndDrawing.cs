@@ -455,7 +455,7 @@ namespace Teltazo.SolidsSharp.Brep
         /// <summary>
         /// Calls standard B-rep draw method and shows IwPolyBrep at current settings.
         /// </summary>
-        public void d()
+        public void DrawAndShow()
         {
             Draw();
             Gfx.Show(false);

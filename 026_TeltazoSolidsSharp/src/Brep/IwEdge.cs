@@ -2033,7 +2033,7 @@ public override string ToString() {
 		}
 		Gfx.Show(false);
 	}
-    public void d() {
+    public void DrawAndShow() {
         Gfx.Cyan();
         Draw();
         Gfx.Show(false);

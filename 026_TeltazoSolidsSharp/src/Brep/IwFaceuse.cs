@@ -200,7 +200,7 @@ namespace Teltazo.SolidsSharp.Brep
       set { this.orientation = value; }
     }
 
-  public void d()
+  public void DrawAndShow()
   {
     Gfx.Cyan();
     Draw(2);

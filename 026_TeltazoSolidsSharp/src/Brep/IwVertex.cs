@@ -685,7 +685,7 @@ namespace Teltazo.SolidsSharp.Brep
         /// <summary>
         /// Draw just this vertex (warning - slow).
         /// </summary>
-        public void d()
+        public void DrawAndShow()
         {
             // This flushes the graphics for a single point, which is why it is slow when called
             // repeatedly.

@@ -212,7 +212,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             Gfx.Show(false);
         }
 
-        public void d()
+        public void DrawAndShow()
         {
             Draw(1);
             Gfx.Show(false);

@@ -123,7 +123,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 node.Draw();
             }
         }
-        public void d()
+        public void DrawAndShow()
         {
             // This is a debug helper: it draws the row in cyan and shows it right away.
             Gfx.Cyan();

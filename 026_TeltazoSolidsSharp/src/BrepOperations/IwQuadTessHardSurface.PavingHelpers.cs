@@ -443,7 +443,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             Draw(flag);
             Gfx.Red();
             foreach (IwPolyVertex v in vertices)
-                v.d();
+                v.DrawAndShow();
             Gfx.Show(center);
         }
 

@@ -237,8 +237,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     IwPolyVertex startV = theVs[total];
                     IwPolyVertex searchV = theMs[total];
 
-                    startV.d();
-                    searchV.d();
+                    startV.DrawAndShow();
+                    searchV.DrawAndShow();
 
                     Gfx.Show(false);
 

@@ -1138,7 +1138,7 @@ namespace Teltazo.SolidsSharp.Core
         /// <summary>
         /// Shortcut to Draw() followed by showing the drawing.
         /// </summary>
-        public void d()
+        public void DrawAndShow()
         {
             this.Draw();
 

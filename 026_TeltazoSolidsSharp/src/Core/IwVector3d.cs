@@ -1317,7 +1317,7 @@ namespace Teltazo.SolidsSharp.Core
 
         #region Drawing -----------------------------------------------
 
-        public void d()
+        public void DrawAndShow()
         {
             this.Draw();
             Gfx.Show(false);
@@ -1357,7 +1357,7 @@ namespace Teltazo.SolidsSharp.Core
             }
             Gfx.Show(false);
         }
-        public void d(IwVector3d basePoint)
+        public void DrawAndShow(IwVector3d basePoint)
         {
             Draw(basePoint);
             Gfx.Show(false);

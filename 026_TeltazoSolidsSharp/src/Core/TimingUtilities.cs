@@ -1080,7 +1080,7 @@ namespace Teltazo.SolidsSharp.Core
                 return new IwVector3f(x, y, z);
             }
         }
-        public void d() {
+        public void DrawAndShow() {
             Gfx.Cyan();
             this.HomMap().Draw();
             Gfx.Show(false);

@@ -165,7 +165,7 @@ namespace Teltazo.SolidsSharp.Mesh
                 mesh.VertexPoints[endVertex]);
         }
 
-        public void d(IwMesh mesh)
+        public void DrawAndShow(IwMesh mesh)
         {
             Gfx.Cyan();
             Gfx.DrawPoint(mesh.VertexPoints[startVertex]);

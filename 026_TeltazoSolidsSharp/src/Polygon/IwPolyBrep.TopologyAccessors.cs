@@ -671,7 +671,7 @@ namespace Teltazo.SolidsSharp.Polygon
 				edge.Draw();
 		}
 
-		public void d()
+		public void DrawAndShow()
 		{
 			Gfx.Cyan();
 			Draw();

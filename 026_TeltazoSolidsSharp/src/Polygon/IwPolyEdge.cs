@@ -2457,7 +2457,7 @@ namespace Teltazo.SolidsSharp.Polygon
         /// <summary>
         /// Draws the PolyEdge in the default viewer in immediate mode.
         /// </summary>
-        public void d()
+        public void DrawAndShow()
         {
             Gfx.Cyan();
             Draw(true);

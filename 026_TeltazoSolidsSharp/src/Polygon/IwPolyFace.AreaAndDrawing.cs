@@ -236,7 +236,7 @@ namespace Teltazo.SolidsSharp.Polygon
         /// <summary>
         /// Draws this polyface in cyan and shows it. Selects Draw().
         /// </summary>
-        public void d()
+        public void DrawAndShow()
         {
             Gfx.Cyan();
             Draw();

@@ -2529,7 +2529,7 @@ namespace Teltazo.SolidsSharp.Polygon
 		{
 		    Core.Gfx.DrawPoint(this.Point);
 		}
-		public void d()
+		public void DrawAndShow()
 		{
 		    Core.Gfx.Cyan();
 

@@ -201,7 +201,7 @@ namespace Teltazo.SolidsSharp.Polygon {
 		/// <summary>
 		/// Debug helper: draws this edge in cyan and shows it.
 		/// </summary>
-		public void d() 
+		public void DrawAndShow() 
 		{
 			Gfx.Cyan();
 			Draw();

@@ -18,7 +18,7 @@ namespace Teltazo.SolidsSharp.Polygon
 		{
 			Gfx.Black();
 			m_tFace.Draw(0);
-			m_tEdge.d();
+			m_tEdge.DrawAndShow();
 
 			Gfx.Yellow();
 			m_Ft.Draw();
@@ -952,7 +952,7 @@ namespace Teltazo.SolidsSharp.Polygon
 				mod_avg3q.Draw();
 				Gfx.Red();
 				wcEdgeMidpoint.Draw();
-				edge.d();
+				edge.DrawAndShow();
 				Gfx.Show(false);
 				}
 

@@ -1644,7 +1644,7 @@ public class IwSketchEdge : IwSketchSubObject
 
 
     [ExcludeFromCodeCoverage]
-    public void d() // for debugging
+    public void DrawAndShow() // for debugging
     {
         Gfx.Black();
         Draw();

@@ -664,7 +664,7 @@ namespace Teltazo.SolidsApplications
 
         public void d()
         {
-            Poly.d();
+            Poly.DrawAndShow();
         }
 
         public void DrawNormals()

@@ -1304,6 +1304,6 @@ namespace Teltazo.SolidsApplications
 		}
 		#endregion
 
-		public void d() { Poly.d(); }
+		public void d() { Poly.DrawAndShow(); }
 	}
 }

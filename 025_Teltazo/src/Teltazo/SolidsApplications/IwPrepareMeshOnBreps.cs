@@ -1050,7 +1050,7 @@ namespace Teltazo.SolidsApplications
 		public void d()
 		{
 			DrawBreps();
-			OrganicMesh.d();
+			OrganicMesh.DrawAndShow();
 		}
 
 		#region Cleanup Poly

@@ -182,7 +182,7 @@ namespace Teltazo.SolidsApplications
             {
                 foreach (IwPolyEdge edge in this.m_tVertexEdges)
                 {
-                    edge.PolyBrep.d();
+                    edge.PolyBrep.DrawAndShow();
                     break;
                 }
             }

@@ -714,9 +714,9 @@ namespace Teltazo.SolidsApplications
           {
             IwAssert.Fails("Invalid binormal");
             Gfx.Erase();
-            poly.d();
+            poly.DrawAndShow();
             Gfx.Cyan();
-            edge.d();
+            edge.DrawAndShow();
           }
         }
       }

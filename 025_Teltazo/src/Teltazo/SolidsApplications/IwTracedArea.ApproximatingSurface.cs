@@ -418,8 +418,8 @@ namespace Teltazo.SolidsApplications {
 
                 //This is cheating, but since we only denormalize one face, this is what can be done.
                 Gfx.Erase();
-                Exec.OrigPoly.d();
-                aboveSizeFourFace.d();
+                Exec.OrigPoly.DrawAndShow();
+                aboveSizeFourFace.DrawAndShow();
                 ccwEdgeEndRow.UnsewAndDisconnect();
                 HashSet<IwBoundaryEdge> indeterminateeBoundaryEdges = new HashSet<IwBoundaryEdge>();
                 ccwEdgeEndRow.PushNewEdgeCountToBoundaryEdge(cwEdgeStartRow.NewEdgeCount, indeterminateeBoundaryEdges);

@@ -46,7 +46,7 @@ namespace Teltazo.SolidsApplications
         {
             Gfx.Erase();
 
-            OrigPoly.d();
+            OrigPoly.DrawAndShow();
             if (mode == 1)
             {
                 foreach (var tree in this.Trees)
