@@ -26,7 +26,7 @@ namespace Teltazo.SolidsSharp.Applications
 		{
 			// UserIndex1 must already hold this vertex's slot in the shared attribute table of the
 			// single IwMeshToNurbs instance.
-			return IwMeshToNurbs.Instance.m_polyVertexAttributes[(int)polyVertex.UserIndex1];
+			return IwMeshToNurbs.Instance.m_polyVertexAttributes[polyVertex.UserIndex1];
 		}
 		internal static double GetOrigEdgeRadiusOfCurvature(this IwPolyEdge origEdge)
 		{
@@ -128,7 +128,7 @@ namespace Teltazo.SolidsSharp.Applications
 		}
 		internal static IwPolyEdgeMTNAttributes Attr(this IwPolyEdge polyEdge)
 		{
-			return IwMeshToNurbs.Instance.m_polyEdgeAttributes[(int)polyEdge.UserIndex1];
+			return IwMeshToNurbs.Instance.m_polyEdgeAttributes[polyEdge.UserIndex1];
 		}
 		internal static void GetMinMaxRadiusOfCurvature(
 			this IwPolyFace shadowPolyFace, out double minRadiusOfCurvature,

@@ -26,7 +26,7 @@ public class FileBasedCommands
         IwAxis2Placement workPlacement = IwAxis2Placement.Identity;
         IwVector3d inverseScaleVector = new IwVector3d(1.0, 1.0, 1.0);
 
-        var exec = new IwShellingExec((IwBrep?)null, shellDistance, quadSizePercent, shrinkWrapLevel);
+        var exec = new IwShellingExec(null, shellDistance, quadSizePercent, shrinkWrapLevel);
 
         exec.Tracker = tracker;
 

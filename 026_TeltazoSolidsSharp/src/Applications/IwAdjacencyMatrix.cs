@@ -1628,7 +1628,7 @@ namespace Teltazo.SolidsSharp.Applications
                         // 0.75 times the fan average.
                         double turn = 0.75;
                         var pos1 = 1.0 - turn;
-                        var pos2 = (avg / (double)faceDisk.Size);
+                        var pos2 = (avg / faceDisk.Size);
                         var newPos = pos1 * vertex.Point + turn * pos2;
                         pos.Add(newPos);
                     }

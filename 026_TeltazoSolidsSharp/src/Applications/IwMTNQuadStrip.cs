@@ -134,8 +134,8 @@ internal class IwMTNQuadStrip
 
         // The neighbour is rejected if either side is under a tenth of this strip's length. For
         // example, with 30 quads above, the neighbour needs at least 3.
-        double adjToMaxRatioAbove = (double)adjStrip.quadsAboveStartEdge.Size / (double)quadsAboveStartEdge.Size;
-        double adjToMaxRatioBelow = (double)adjStrip.quadsBelowStartEdge.Size / (double)quadsBelowStartEdge.Size;
+        double adjToMaxRatioAbove = adjStrip.quadsAboveStartEdge.Size / (double)quadsAboveStartEdge.Size;
+        double adjToMaxRatioBelow = adjStrip.quadsBelowStartEdge.Size / (double)quadsBelowStartEdge.Size;
 
         if (adjToMaxRatioAbove < MIN_STRIP_EXTENSION_RATIO)
             return null;

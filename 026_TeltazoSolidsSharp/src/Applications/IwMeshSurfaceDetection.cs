@@ -494,7 +494,7 @@ namespace Teltazo.SolidsSharp.Applications
             {
                 var faces = cylinderFacesFinal[icyl];
                 var surf = cylinderSurfaces[icyl];
-                var fg = new MeshFaceGroup((GraphNode)null, faces, surf);
+                var fg = new MeshFaceGroup(null, faces, surf);
                 fg.Name += " " + icyl.ToString();
                 newFaceGroups.Add(fg);
             }
@@ -502,7 +502,7 @@ namespace Teltazo.SolidsSharp.Applications
             {
                 var faces = planarFacesFinal[iplane];
                 var surf = planarSurfaces[iplane];
-                var fg = new MeshFaceGroup((GraphNode)null, faces, surf);
+                var fg = new MeshFaceGroup(null, faces, surf);
                 fg.Name += " " + iplane.ToString();
                 newFaceGroups.Add(fg);
             }

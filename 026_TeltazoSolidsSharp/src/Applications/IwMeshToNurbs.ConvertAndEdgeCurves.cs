@@ -561,7 +561,7 @@ public partial class IwMeshToNurbs : IwAObject {
 			// points, i = 0..3 gives floor(4/5)=0, floor(8/5)=1, floor(12/5)=2, floor(16/5)=3, so
 			// each interior sample is the end point of a distinct edge and the last edge's end
 			// (the composite's end vertex) is left to uve.
-			int iPoint = (int)Math.Floor(((double)(i + 1) * path.Size) / ((double)(path.Size + 1)));
+			int iPoint = (int)Math.Floor(((double)(i + 1) * path.Size) / (path.Size + 1));
 			IwPolyEdge pe = path[iPoint];
 			tanSurf.DropPoint(pe.EndPoint, out IwVector2d uvDrop);
 			approxPoints.Add((IwVector3d)uvDrop);

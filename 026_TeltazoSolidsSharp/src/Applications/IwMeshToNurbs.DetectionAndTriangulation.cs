@@ -94,7 +94,7 @@ namespace Teltazo.SolidsSharp.Applications
 				int offset = 0;
 				for (int i = 0; i < numParts; i++)
 				{
-					int numPartEdges = (int)(((double)(i + 1)) * stepSize) - offset;
+					int numPartEdges = (int)((i + 1) * stepSize) - offset;
 					unmarkedEdges.ReSet();
 					for (int j = 0; j < numPartEdges; j++)
 					{
@@ -318,7 +318,7 @@ namespace Teltazo.SolidsSharp.Applications
 			//the vertices aren't too far off to the plane,
 			//etc
 			double planeTol = area * tol;
-			for (int i = 0; i < (int)polyVertices.Size; i++)
+			for (int i = 0; i < polyVertices.Size; i++)
 			{
 				IwPolyVertex v = polyVertices[i];
 				int dummy = 0;

@@ -42,7 +42,7 @@ namespace Teltazo.SolidsSharp.Applications
 							foreach (IwMTNCompositeEdge cedge in cedges)
 							{
 								IwMTNCompositeFace otherFace = cedge.GetCompositeFace();
-								if ((object)otherFace != (object)cface)
+								if (otherFace != cface)
 								{
 									otherFace.GetOriginalFaces(polyFaces2);
 									if (polyFaces2.Size != 0)
@@ -50,7 +50,7 @@ namespace Teltazo.SolidsSharp.Applications
 										BrepConstraintAttribute attribute2 = (object)polyFaces2[0].FindAttribute(325) as BrepConstraintAttribute;
 										// Two faces are merged only when they reference the very
 										// same surface constraint object.
-										if (attribute2 != null && (object)attribute2.SurfaceConstraint == (object)constraintAttribute.SurfaceConstraint)
+										if (attribute2 != null && attribute2.SurfaceConstraint == constraintAttribute.SurfaceConstraint)
 										{
 											DeleteSharedCompositeEdge(cedge, out bool isSuccess, out IwMTNCompositeFace newFace);
 											if (isSuccess == true)
@@ -114,7 +114,7 @@ namespace Teltazo.SolidsSharp.Applications
 					HashSet<IwPolyVertex> cedgeVertices = new HashSet<IwPolyVertex>();
 					foreach (IwMTNCompositeEdge adjCEdge in cFaceCEdges)
 					{
-						if ((object)adjCEdge.GetCompositeFace() == (object)otherCEdge.GetCompositeFace())
+						if (adjCEdge.GetCompositeFace() == otherCEdge.GetCompositeFace())
 						{
 							matches++;
 						}
@@ -491,7 +491,7 @@ namespace Teltazo.SolidsSharp.Applications
 			}
 
 			// Stopping here keeps a chain from closing back onto the vertex where it started.
-			if ((object)maybeCCWTrace.EndVertex == (object)currentEdge.StartVertex)
+			if (maybeCCWTrace.EndVertex == currentEdge.StartVertex)
 			{
 				return false;
 			}
@@ -539,7 +539,7 @@ namespace Teltazo.SolidsSharp.Applications
 				}
 			}
 
-			if ((object)maybeCWTrace.StartVertex == (object)currentEdge.EndVertex)
+			if (maybeCWTrace.StartVertex == currentEdge.EndVertex)
 			{
 				return false;
 			}
@@ -579,7 +579,7 @@ namespace Teltazo.SolidsSharp.Applications
 					{
 						maybeCCWTrace = null;
 					}
-					if (trcgCCWangle > 40 && (object)closeCCTrace == (object)currentEdge.CCWPolyEdge)
+					if (trcgCCWangle > 40 && closeCCTrace == currentEdge.CCWPolyEdge)
 					{
 						maybeCCWTrace = null;
 					}
@@ -625,7 +625,7 @@ namespace Teltazo.SolidsSharp.Applications
 					return false;
 				}
 			}
-			if ((object)maybeCCWTrace.EndVertex == (object)currentEdge.StartVertex)
+			if (maybeCCWTrace.EndVertex == currentEdge.StartVertex)
 			{
 				return false;
 			}
@@ -658,7 +658,7 @@ namespace Teltazo.SolidsSharp.Applications
 					{
 						maybeCWTrace = null;
 					}
-					if (trcgCCWangle > 40 && (object)closeCWTrace == (object)currentEdge.CWPolyEdge)
+					if (trcgCCWangle > 40 && closeCWTrace == currentEdge.CWPolyEdge)
 					{
 						maybeCWTrace = null;
 					}
@@ -704,7 +704,7 @@ namespace Teltazo.SolidsSharp.Applications
 					return false;
 				}
 			}
-			if ((object)maybeCWTrace.StartVertex == (object)currentEdge.EndVertex)
+			if (maybeCWTrace.StartVertex == currentEdge.EndVertex)
 			{
 				return false;
 			}

@@ -47,7 +47,7 @@ public partial class IwMeshToNurbs : Teltazo.SolidsSharp.Core.IwAObject
             {
                 // Base curves are compared by reference: one edge on a different curve object
                 // sends the whole chain to the uniform fit.
-                if ((object)polyEdge.Attr().baseCurve != (object)baseCurve)
+                if (polyEdge.Attr().baseCurve != baseCurve)
                 {
                     baseCurve = null;
                     break;
@@ -260,17 +260,17 @@ public partial class IwMeshToNurbs : Teltazo.SolidsSharp.Core.IwAObject
             Teltazo.SolidsSharp.Core.IwVector3d junk;
             curve.Evaluate1st(parameter, true, out position, out junk);
             positionList.Add(position);
-            newKnots.Add((double)v * 1.0);
-            knotList.Add((double)v * 1.0);
+            newKnots.Add(v * 1.0);
+            knotList.Add(v * 1.0);
             if (v < knots.Size - 1)
             {
                 Teltazo.SolidsSharp.Core.IwExtent1d tempInterval = new Teltazo.SolidsSharp.Core.IwExtent1d(parameter, knots[v + 1]);
                 for (int i = 1; i < 10; i++)
                 {
-                    double tp = tempInterval.Evaluate((double)i / 10.0);
+                    double tp = tempInterval.Evaluate(i / 10.0);
                     curve.EvaluatePoint(tp, out position);
                     positionList.Add(position);
-                    knotList.Add((double)v * 1.0 + (double)i / 10.0);
+                    knotList.Add(v * 1.0 + i / 10.0);
                 }
             }
         }
@@ -312,7 +312,7 @@ public partial class IwMeshToNurbs : Teltazo.SolidsSharp.Core.IwAObject
             {
                 testRadial = null;
             }
-            if (testRadial == null || (object)testRadial == edgeToStart || !markedObjects.Contains(testRadial))
+            if (testRadial == null || testRadial == edgeToStart || !markedObjects.Contains(testRadial))
             {
                 // A radial edge that exists but isn't marked stops the walk without adding the
                 // reverse-traversed row.
@@ -381,7 +381,7 @@ public partial class IwMeshToNurbs : Teltazo.SolidsSharp.Core.IwAObject
             {
                 radialEdge = null;
             }
-            if (radialEdge != null && (object)radialEdge != edgeToStart && markedObjects.Contains(radialEdge))
+            if (radialEdge != null && radialEdge != edgeToStart && markedObjects.Contains(radialEdge))
             {
                 current = radialEdge;
                 continue;
@@ -535,7 +535,7 @@ public partial class IwMeshToNurbs : Teltazo.SolidsSharp.Core.IwAObject
             {
                 avgGaussK += polyvertex.Attr().K().gaussK;
             }
-            avgGaussK /= (double)recycArray.Size;
+            avgGaussK /= recycArray.Size;
             averageKs.Add(avgGaussK);
         }
         // New values are written only after every average is computed, so each average reads

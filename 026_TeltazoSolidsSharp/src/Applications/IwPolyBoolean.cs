@@ -156,7 +156,7 @@ namespace Teltazo.SolidsSharp.Applications
       }
       // With no edges this is 0/0, so avgLen becomes NaN and the later comparison never passes,
       // leaving the map empty.
-      avgLen /= (double)edges.Size;
+      avgLen /= edges.Size;
       distTol *= avgLen;
 
       nearCoincidentFaceMap = new Dictionary<IwPolyFace, IwPolyFace>();

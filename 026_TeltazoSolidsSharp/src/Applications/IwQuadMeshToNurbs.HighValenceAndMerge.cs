@@ -243,10 +243,10 @@ namespace Teltazo.SolidsSharp.Applications
                     // Skip when the two faces also meet across the neighbouring edge on either
                     // side, i.e. they share more than one side.
                     IwMTNCompositeEdge cmpRadialCCW = cmpEdge.GetCCWCompositeEdge().GetRadialCompositeEdge();
-                    if (cmpRadialCCW != null && (object)cmpRadialCCW.GetCompositeFace() == (object)cmpFace2)
+                    if (cmpRadialCCW != null && cmpRadialCCW.GetCompositeFace() == cmpFace2)
                         continue;
                     IwMTNCompositeEdge cmpRadialCW = cmpEdge.GetCWCompositeEdge().GetRadialCompositeEdge();
-                    if (cmpRadialCW != null && (object)cmpRadialCW.GetCompositeFace() == (object)cmpFace2)
+                    if (cmpRadialCW != null && cmpRadialCW.GetCompositeFace() == cmpFace2)
                         continue;
 
                     //Check that no edge of either side breaks a max transition rule

@@ -20,7 +20,7 @@ namespace Teltazo.SolidsSharp.Applications
         /// </summary>
         internal IwPolyEdge GetFirstEdgeOnOtherCCWQuadSide(IwPolyEdge startEdge)
         {
-            while ((object)startEdge.Attr().baseCurve == (object)startEdge.CCWPolyEdge.Attr().baseCurve)
+            while (startEdge.Attr().baseCurve == startEdge.CCWPolyEdge.Attr().baseCurve)
             {
                 startEdge = startEdge.CCWPolyEdge;
             }
@@ -536,11 +536,11 @@ namespace Teltazo.SolidsSharp.Applications
             }
             points.Add(cwEdges.LastElement.EndPoint);
             IwCurve orig = null;
-            if ((object)edge.PolyBrep == (object)FinerPolyBrep)
+            if (edge.PolyBrep == FinerPolyBrep)
                 orig = CreateVBCurveFiner(cwEdges, points, d1s, d2s, edgeLengths, BrepGeometryTolerance);
             else
                 orig = CreateVBCurve(cwEdges, points, d1s, d2s, edgeLengths, BrepGeometryTolerance);
-            double parameter = (double)limit * 1.0;
+            double parameter = limit * 1.0;
             orig.Evaluate1st(parameter, true, out var pnt, out tangent);
             orig.Dispose();
         }

@@ -165,20 +165,20 @@ namespace Teltazo.SolidsSharp.Applications
       uKnotVector.Add((double)0.0);
       for (int i = 0; i < numU - 4; i++)
       {
-        uKnotVector.Add((double)i + 1.0);
+        uKnotVector.Add(i + 1.0);
         uMultiplicity.Add(1);
       }
-      uKnotVector.Add((double)(numU - 4) + 1.0);
+      uKnotVector.Add(numU - 4 + 1.0);
       uMultiplicity.Add(4);
 
       vMultiplicity.Add(4);
       vKnotVector.Add((double)0.0);
       for (int i = 0; i < numV - 4; i++)
       {
-        vKnotVector.Add((double)i + 1.0);
+        vKnotVector.Add(i + 1.0);
         vMultiplicity.Add(1);
       }
-      vKnotVector.Add((double)(numV - 4) + 1.0);
+      vKnotVector.Add(numV - 4 + 1.0);
       vMultiplicity.Add(4);
 
       IwBSplineSurface.CreateCanonical(
@@ -1321,7 +1321,7 @@ namespace Teltazo.SolidsSharp.Applications
     {
       var matches = new IwTArray<double>();
       var centerN = new IwTArray<double>();
-      ((IwCurve)curve).GetKnots(centerN);
+            curve.GetKnots(centerN);
       var subdividedCurve = new IwBSplineCurve(curve);
       foreach (var k in CreateKnotRemovalHiearchy(centerN))
       {
@@ -1523,7 +1523,7 @@ namespace Teltazo.SolidsSharp.Applications
       int numSegments = 1000;
       for (int i = 0; i <= numSegments; i++)//get tons of points
       {
-        var currentAlpha = i * 1.0 / (double)numSegments;
+        var currentAlpha = i * 1.0 / numSegments;
         curve.EvaluatePoint(naturalInterval.Evaluate(currentAlpha), out IwVector3d pt);
         sourcePoints.Add(pt);
         if (arcLengWeight > 0)
@@ -2216,7 +2216,7 @@ namespace Teltazo.SolidsSharp.Applications
               }
               try
               {
-                double aval = (double)(numDone + 1) / (double)fooSize;
+                double aval = (numDone + 1) / (double)fooSize;
                 ProgressTracker.UpdateCurrentTaskPercentageThreaded(aval);
                 IwBSplineSurface newSrf1 = null; // copy
                 IwBSplineSurface newSrf2 = null;// copy

@@ -31,7 +31,7 @@ namespace Teltazo.SolidsSharp.Applications
             newFaces.ReSet();
             rbCreateFaces = false;
 
-            int size = (int)sMarkFaceDirs.Size;
+            int size = sMarkFaceDirs.Size;
             // One marked direction builds four side triangles from the marked face's edges to the
             // centre of the opposite face. Two marked directions that are not opposite build faces
             // toward the midpoint of the edge that the two opposite faces share.

@@ -569,7 +569,7 @@ namespace Teltazo.SolidsSharp.Applications
 							continue;
 						}
 
-						summedPoint = summedPoint / (double)count;
+						summedPoint = summedPoint / count;
 
 						newPointVerts.Add(vert);
 						newPoints.Add(0.5 * vert.Point + 0.5 * summedPoint);

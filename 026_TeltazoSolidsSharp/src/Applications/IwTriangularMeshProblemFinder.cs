@@ -420,7 +420,7 @@ namespace Teltazo.SolidsSharp.Applications
                         }
                         else
                         {
-                            IwVector3d midPoint = (edge.StartPoint + edge.EndPoint) / (double)2;
+                            IwVector3d midPoint = (edge.StartPoint + edge.EndPoint) / 2;
                             Gfx.Cyan();
                             face.Draw();
                             Gfx.Show();
@@ -638,7 +638,7 @@ namespace Teltazo.SolidsSharp.Applications
                                 // are glued at their midpoint.
                                 if (!(v.Point.DistanceBetween(v2.Point) > (condensedNum * 0.1)))
                                 {
-                                    IwVector3d midPoint = (v.Point + v2.Point) / (double)2;
+                                    IwVector3d midPoint = (v.Point + v2.Point) / 2;
                                     Gfx.Cyan();
                                     v.Draw();
                                     v2.Draw();

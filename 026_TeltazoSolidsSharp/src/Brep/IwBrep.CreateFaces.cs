@@ -562,7 +562,7 @@ namespace Teltazo.SolidsSharp.Brep
 								IwLoop pAdjFaceLoop = pGetFaceFromEdgeuse.Loop;
 								// The radial use may lie on the starting face itself, so the other
 								// loop of the primary use is taken instead.
-								if ((object)pAdjFaceLoop.Face == (object)pBoundFace)
+								if (pAdjFaceLoop.Face == pBoundFace)
 								{
 									pAdjFaceLoop = pPrimEdgeuse.Loopuse.Loop;
 								}

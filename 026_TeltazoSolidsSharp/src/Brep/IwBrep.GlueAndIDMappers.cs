@@ -699,15 +699,15 @@ namespace Teltazo.SolidsSharp.Brep
             // element counts as valid.
             if (element is IwPolyVertex)
             {
-                return ((object)element == GetVertexFromID(element.UniqueId));
+                return (element == GetVertexFromID(element.UniqueId));
             }
             if (element is IwPolyEdge)
             {
-                return ((object)element == GetEdgeFromID(element.UniqueId));
+                return (element == GetEdgeFromID(element.UniqueId));
             }
             if (element is IwPolyFace)
             {
-                return ((object)element == GetFaceFromID(element.UniqueId));
+                return (element == GetFaceFromID(element.UniqueId));
             }
             return true;
         }

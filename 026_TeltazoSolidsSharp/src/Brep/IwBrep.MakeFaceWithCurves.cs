@@ -409,7 +409,7 @@ namespace Teltazo.SolidsSharp.Brep
                     for (int i = 0; i < e_list.Size; i++)
                     {
                         IwEdge edge1 = e_list[i];
-                        int ori1 = (int)orientations[i];
+                        int ori1 = orientations[i];
                         edge1.GetEdgeuses(edgeuses);
                         for (int j = 0; j < edgeuses.Size; j++)
                         {

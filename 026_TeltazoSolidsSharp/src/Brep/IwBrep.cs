@@ -275,8 +275,8 @@ namespace Teltazo.SolidsSharp.Brep
 			
 			for (int i = 0; i < thisDPoints.Size; i++) 
 			{
-				IwVector3d thisVertPoint = (IwVector3d)thisDPoints[i];
-				IwVector3d thatVertPoint = (IwVector3d)thatDPoints[i];
+				IwVector3d thisVertPoint = thisDPoints[i];
+				IwVector3d thatVertPoint = thatDPoints[i];
 				// The tolerance scales with the point's size, e.g. a point whose largest
 				// coordinate is 1000 may differ by up to 1e-9. Points are compared in order, so
 				// the same shape with its vertices in another order counts as different.

@@ -1606,7 +1606,7 @@ public void RadialSectorOfCurveClassify(
 		bool is_silhouette = true;
 		// Eleven fixed samples at 0, 0.1, ..., 1; the lNumSamples argument is not read.
 		for (int i=0; i <= 10; i++) {
-			double dEdgeParameter = ((double) i) / 10.0;
+			double dEdgeParameter = i / 10.0;
 			PrimaryEdgeuse.EvaluateBinormal(vParamRange.Evaluate(dEdgeParameter), false, out vVelocity, out vAccel, out vNormal);
 			IwVector3d vTest = vAccel * vNormal;
 			// Samples with a degenerate binormal cross product are skipped; when all are skipped,

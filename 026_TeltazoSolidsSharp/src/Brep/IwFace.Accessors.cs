@@ -570,8 +570,8 @@ namespace Teltazo.SolidsSharp.Brep
 
 				double tolerance = Tolerance;
 
-				IwCurveClass pCrvClass = new IwCurveClass(pPeriodicCurve, pPeriodicCurve.NaturalInterval, (IwCurve)null, tolerance);
-				CurveOnClassify(false, pCrvClass, true, (IwSurface)null);
+				IwCurveClass pCrvClass = new IwCurveClass(pPeriodicCurve, pPeriodicCurve.NaturalInterval, null, tolerance);
+				CurveOnClassify(false, pCrvClass, true, null);
 
 				for (int i = 0; i < pCrvClass.Size; i++)
 				{

@@ -695,7 +695,7 @@ namespace Teltazo.SolidsSharp.Brep
         /// 
         public void RemoveParameterSpaceCurves()
         {
-            ((IwTopology)this).Notify(IwNotifyOperation.PreEditNotification, null, null);
+            this.Notify(IwNotifyOperation.PreEditNotification, null, null);
 
             IwFaceuse lrFaceuse = UpwardFaceuse;
             IwTArray<IwEdgeuse> laEdgeuses = new IwTArray<IwEdgeuse>(256);

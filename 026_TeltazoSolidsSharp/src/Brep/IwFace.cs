@@ -144,7 +144,7 @@ namespace Teltazo.SolidsSharp.Brep
             dNewKnots.ReSet();
             for (int i = 0; i < lNumU; i++)
             {
-                double dValue = vTrimDomain.Min.x + (double)(i + 1) * dStep;
+                double dValue = vTrimDomain.Min.x + (i + 1) * dStep;
 
                 dNewKnots.Add(dValue);
             }
@@ -198,7 +198,7 @@ namespace Teltazo.SolidsSharp.Brep
             dNewKnots.ReSet();
             for (int i = 0; i < lNumV; i++)
             {
-                double dValue = vTrimDomain.Min.y + (double)(i + 1) * dStep;
+                double dValue = vTrimDomain.Min.y + (i + 1) * dStep;
                 dNewKnots.Add(dValue);
             }
 

@@ -67,7 +67,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     }
                     // Only pairs whose surfaces cross at 5° or more are refined and traced here.
                     // Near-tangent pairs are skipped at this stage.
-                    if (!(IwMath.RadiansToDegrees(angle) < ((double)5)))
+                    if (!(IwMath.RadiansToDegrees(angle) < 5))
                     {
                         IwExtent3d overlapBox = this.m_apTrees[0].GetNodeBBox(node0);
                         overlapBox.ExpandAbsolute(this.m_d3DApproximationTol);
@@ -146,7 +146,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                         // point can be more tangent than the patch midpoints were.
                                         // Below it, the tracer would start from an ill-defined
                                         // direction.
-                                        if (!(IwMath.RadiansToDegrees(startAngle) < ((double)2)))
+                                        if (!(IwMath.RadiansToDegrees(startAngle) < 2))
                                         {
                                             if (!this.IsPointOnCurve(startPoint, existingCurves))
                                             {
@@ -169,14 +169,14 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                                     // the same start point. The direction is set back to
                                                     // +1 afterwards because later classification
                                                     // multiplies tangents by it.
-                                                    this.m_dCurveTraceDirection = ((double)1);
+                                                    this.m_dCurveTraceDirection = 1;
                                                     bool tracedForward = this.Line_ptsOnSurfacesTrace(tsectPoint, existingCurves);
                                                     if (!this.m_bCurveIsClosed)
                                                     {
                                                         this.reverseCurvePoints();
                                                         this.m_dCurveTraceDirection = -((double)1);
                                                         bool tracedBackward = this.Line_ptsOnSurfacesTrace(tsectPoint, existingCurves);
-                                                        this.m_dCurveTraceDirection = ((double)1);
+                                                        this.m_dCurveTraceDirection = 1;
                                                         this.reverseCurvePoints();
                                                     }
                                                     this.CleanupUp(existingCurves, resultCurves1, resultCurves2, resultCurveTypes, resultValues);
@@ -223,7 +223,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 if (uvDistance < uvTolerance)
                 {
                     point.m_ePointType = IwIntersectionPointType.IW_IP_SINGULARITY;
-                    point.m_v3DCurvePV[1].Set((double)0, (double)0, (double)0);
+                    point.m_v3DCurvePV[1].Set(0, 0, 0);
                 }
                 return;
             }
@@ -286,16 +286,16 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 // Opposite-sign curvatures give a saddle against a plane. Two crossing branches
                 // result, which makes four outgoing directions. Same-sign or both-zero curvatures
                 // give an isolated tangent point.
-                if (curvature1 * curvature2 < ((double)0))
+                if (curvature1 * curvature2 < 0)
                 {
                     point.m_ePointType = IwIntersectionPointType.IW_IP_SINGULARITY;
                     double scale = 1.0E+004;
                     double squared = (1.0 - (curvature1 * scale) * scale) / curvature2;
                     // The value is clamped at zero so that the square root stays real. With a
                     // negative value, the two branches collapse onto principalDir1.
-                    if (squared < ((double)0))
+                    if (squared < 0)
                     {
-                        squared = ((double)0);
+                        squared = 0;
                     }
                     double root = IwMath.Sqrt(squared);
                     IwVector3d dirA = scale * principalDir1 + root * principalDir2;
@@ -343,7 +343,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 // The umbilic test is relative to the curvature size. For example, with
                 // curvatureA0 = 10, curvatures count as equal when they differ by less than
                 // 1.1e-11.
-                double tolerance = 1.0000000000000001E-012 * ((double)1 + Math.Abs(curvatureA0));
+                double tolerance = 1.0000000000000001E-012 * (1 + Math.Abs(curvatureA0));
                 // At an umbilic point every direction is principal. A match of one curvature with
                 // the other surface then fixes the shared tangent direction. A match of both means
                 // the surfaces coincide to second order.
@@ -370,7 +370,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         }
                     }
                 }
-                tolerance = 1.0000000000000001E-012 * ((double)1 + Math.Abs(curvatureA1));
+                tolerance = 1.0000000000000001E-012 * (1 + Math.Abs(curvatureA1));
                 if (Math.Abs(curvatureA1 - curvatureB1) < tolerance)
                 {
                     if (Math.Abs(curvatureA0 - curvatureA1) < ((double)1) / 1000000)
@@ -495,11 +495,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 point.m_vSurfacePV[0][2, 2].CCWAngleBetweenInRadians(directionA0, directionA1, out rotation);
                 for (int positiveIndex = 0; positiveIndex < positiveConics1.Size; positiveIndex++)
                 {
-                    positiveConics1[positiveIndex].Transform2D(rotation, new IwVector2d((double)0, (double)0));
+                    positiveConics1[positiveIndex].Transform2D(rotation, new IwVector2d(0, 0));
                 }
                 for (int negativeIndex = 0; negativeIndex < negativeConics1.Size; negativeIndex++)
                 {
-                    negativeConics1[negativeIndex].Transform2D(rotation, new IwVector2d((double)0, (double)0));
+                    negativeConics1[negativeIndex].Transform2D(rotation, new IwVector2d(0, 0));
                 }
                 IwSolutionArray conicSolutions = IwSolutionArray.RecycleSolution();
                 try
@@ -864,7 +864,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             IwVector3d vector1 = new IwVector3d();
             IwVector3d vector2 = new IwVector3d();
             IwSurface.iwsurf_EvaluateGeometric(surfacePV, out value1, out value2, out curvature1, out curvature2, out vector1, out vector2, out direction1, out direction2);
-            if (referenceNormal.Dot(surfacePV[2, 2]) < ((double)0))
+            if (referenceNormal.Dot(surfacePV[2, 2]) < 0)
             {
                 curvature1 = -curvature1;
                 curvature2 = -curvature2;
@@ -878,13 +878,13 @@ namespace Teltazo.SolidsSharp.BrepOperations
             }
             // A curvature under a thousandth of the other is set to zero. The indicatrix then
             // becomes a line pair instead of a very long ellipse or hyperbola.
-            if (Math.Abs(curvature1) < Math.Abs(curvature2) / ((double)1000))
+            if (Math.Abs(curvature1) < Math.Abs(curvature2) / 1000)
             {
-                curvature1 = ((double)0);
+                curvature1 = 0;
             }
-            if (Math.Abs(curvature2) < Math.Abs(curvature1) / ((double)1000))
+            if (Math.Abs(curvature2) < Math.Abs(curvature1) / 1000)
             {
-                curvature2 = ((double)0);
+                curvature2 = 0;
             }
             if (Math.Abs(curvature1) < 1.0000000000000001E-012 || Math.Abs(curvature2) < 1.0000000000000001E-012)
             {
@@ -893,18 +893,18 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 if (Math.Abs(curvature) < 1.0000000000000001E-012)
                 {
                     curvature = curvature2;
-                    angle = ((double)0);
+                    angle = 0;
                 }
                 // In the parabolic case, two parallel lines at distance 1/sqrt(|k|) are used,
                 // rotated half a turn apart. They lie at a right angle to the direction with zero
                 // curvature.
-                IwConic line1 = new IwConic(IwConicType.Line, ((double)1) / IwMath.Sqrt(Math.Abs(curvature)), (double)0);
+                IwConic line1 = new IwConic(IwConicType.Line, 1 / IwMath.Sqrt(Math.Abs(curvature)), 0);
                 IwAssert.NotNull(line1);
-                line1.Transform2D(angle, new IwVector2d((double)0, (double)0));
-                IwConic line2 = new IwConic(IwConicType.Line, ((double)1) / IwMath.Sqrt(Math.Abs(curvature)), (double)0);
+                line1.Transform2D(angle, new IwVector2d(0, 0));
+                IwConic line2 = new IwConic(IwConicType.Line, 1 / IwMath.Sqrt(Math.Abs(curvature)), 0);
                 IwAssert.NotNull(line2);
-                line2.Transform2D(3.1415926535897931E+000 + angle, new IwVector2d((double)0, (double)0));
-                if (curvature > ((double)0))
+                line2.Transform2D(3.1415926535897931E+000 + angle, new IwVector2d(0, 0));
+                if (curvature > 0)
                 {
                     positiveConics.Add(line1);
                     positiveConics.Add(line2);
@@ -919,11 +919,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
             // Equal signs give an ellipse. Opposite signs give two conjugate hyperbola pairs, each
             // rotated by 0 and π. The second pair is built on swapped axes and turned a quarter
             // turn.
-            if (curvature1 * curvature2 > ((double)0))
+            if (curvature1 * curvature2 > 0)
             {
-                IwConic ellipse = new IwConic(IwConicType.Ellipse, ((double)1) / IwMath.Sqrt(Math.Abs(curvature1)), ((double)1) / IwMath.Sqrt(Math.Abs(curvature2)));
+                IwConic ellipse = new IwConic(IwConicType.Ellipse, 1 / IwMath.Sqrt(Math.Abs(curvature1)), 1 / IwMath.Sqrt(Math.Abs(curvature2)));
                 IwAssert.NotNull(ellipse);
-                if (curvature1 > ((double)0))
+                if (curvature1 > 0)
                 {
                     positiveConics.Add(ellipse);
                 }
@@ -934,11 +934,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
             }
             else
             {
-                if (curvature1 * curvature2 < ((double)0))
+                if (curvature1 * curvature2 < 0)
                 {
-                    IwConic hyperbola = new IwConic(IwConicType.Hyperbola, ((double)1) / IwMath.Sqrt(Math.Abs(curvature1)), ((double)1) / IwMath.Sqrt(Math.Abs(curvature2)));
+                    IwConic hyperbola = new IwConic(IwConicType.Hyperbola, 1 / IwMath.Sqrt(Math.Abs(curvature1)), 1 / IwMath.Sqrt(Math.Abs(curvature2)));
                     IwAssert.NotNull(hyperbola);
-                    if (curvature1 > ((double)0))
+                    if (curvature1 > 0)
                     {
                         positiveConics.Add(hyperbola);
                     }
@@ -946,10 +946,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     {
                         negativeConics.Add(hyperbola);
                     }
-                    hyperbola = new IwConic(IwConicType.Hyperbola, ((double)1) / IwMath.Sqrt(Math.Abs(curvature1)), ((double)1) / IwMath.Sqrt(Math.Abs(curvature2)));
+                    hyperbola = new IwConic(IwConicType.Hyperbola, 1 / IwMath.Sqrt(Math.Abs(curvature1)), 1 / IwMath.Sqrt(Math.Abs(curvature2)));
                     IwAssert.NotNull(hyperbola);
-                    hyperbola.Transform2D(3.1415926535897931E+000, new IwVector2d((double)0, (double)0));
-                    if (curvature1 > ((double)0))
+                    hyperbola.Transform2D(3.1415926535897931E+000, new IwVector2d(0, 0));
+                    if (curvature1 > 0)
                     {
                         positiveConics.Add(hyperbola);
                     }
@@ -957,10 +957,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     {
                         negativeConics.Add(hyperbola);
                     }
-                    hyperbola = new IwConic(IwConicType.Hyperbola, ((double)1) / IwMath.Sqrt(Math.Abs(curvature2)), ((double)1) / IwMath.Sqrt(Math.Abs(curvature1)));
+                    hyperbola = new IwConic(IwConicType.Hyperbola, 1 / IwMath.Sqrt(Math.Abs(curvature2)), 1 / IwMath.Sqrt(Math.Abs(curvature1)));
                     IwAssert.NotNull(hyperbola);
-                    hyperbola.Transform2D(1.5707963267948966E+000, new IwVector2d((double)0, (double)0));
-                    if (curvature2 > ((double)0))
+                    hyperbola.Transform2D(1.5707963267948966E+000, new IwVector2d(0, 0));
+                    if (curvature2 > 0)
                     {
                         positiveConics.Add(hyperbola);
                     }
@@ -968,10 +968,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     {
                         negativeConics.Add(hyperbola);
                     }
-                    hyperbola = new IwConic(IwConicType.Hyperbola, ((double)1) / IwMath.Sqrt(Math.Abs(curvature2)), ((double)1) / IwMath.Sqrt(Math.Abs(curvature1)));
+                    hyperbola = new IwConic(IwConicType.Hyperbola, 1 / IwMath.Sqrt(Math.Abs(curvature2)), 1 / IwMath.Sqrt(Math.Abs(curvature1)));
                     IwAssert.NotNull(hyperbola);
-                    hyperbola.Transform2D(4.7123889803846897E+000, new IwVector2d((double)0, (double)0));
-                    if (curvature2 > ((double)0))
+                    hyperbola.Transform2D(4.7123889803846897E+000, new IwVector2d(0, 0));
+                    if (curvature2 > 0)
                     {
                         positiveConics.Add(hyperbola);
                     }

@@ -1980,7 +1980,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         }
                         // The face classifies this whole curve class against itself, not only the
                         // solution range.
-                        face.CurveOnClassify(true, this, false, (IwSurface)null);
+                        face.CurveOnClassify(true, this, false, null);
                     }
                 }
             }
@@ -2028,7 +2028,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
                     // Minimises distance from the vertex over the whole range. The solver fills
                     // the same solutions array on every vertex.
-                    m_pCurve.GlobalPointSolve(m_sInterval, IwSolverOperationType.Minimize, vertexPoint, sampleTolerance, new double?(minimum), (IwVector3d[])null, IwSolutionRequestedType.All, solutions);
+                    m_pCurve.GlobalPointSolve(m_sInterval, IwSolverOperationType.Minimize, vertexPoint, sampleTolerance, new double?(minimum), null, IwSolutionRequestedType.All, solutions);
 
                     for (int solutionIndex = 0; (solutionIndex < solutions.Size); solutionIndex++)
                     {

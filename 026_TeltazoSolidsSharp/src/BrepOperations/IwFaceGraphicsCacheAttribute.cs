@@ -118,7 +118,7 @@ public class IwFaceGraphicsCacheAttribute : IwAObject
         for (int index = 0; index < size; ++index)
         {
             IwVector3f iwVector3f = dataArray2[index];
-            dataArray1[index] = new IwVector3d((double)iwVector3f.x, (double)iwVector3f.y, (double)iwVector3f.z);
+            dataArray1[index] = new IwVector3d(iwVector3f.x, iwVector3f.y, iwVector3f.z);
         }
         return vector3dArray;
     }

@@ -164,7 +164,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
                     IwPolyFace pPolyFace;
                     pPolyBrep.CreateRectangle(dTolerance, vStart, vEnd, vBottomLeft, vBottomRight, pPolyEdge_Lower, pPolyEdge_Left, pPolyEdge_Upper, pPolyEdge_Right, zUnitVec,
-                        (IwPolygonGrid2D)null, shell, out pPolyFace);
+                        null, shell, out pPolyFace);
 
                     if (null == shell)
                     {

@@ -1017,7 +1017,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 // The knots of the other offset curve are reused when it exists, so the two curves
                 // come out with matching knot vectors.
                 if (pOtherOffsetCurve != null)
-                    ((IwCurve)pOtherOffsetCurve).GetKnots(arrKnotsPos);
+                    pOtherOffsetCurve.GetKnots(arrKnotsPos);
                 else
                     pUVCurve.GetKnots(arrKnotsPos);
                 double dUVApproxDist;
@@ -1050,7 +1050,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 IwCrvOnSurf pCurveOnSurface = new IwCrvOnSurf(pOtherUVCurve, pFatSurface);
                 IwTArray<double> arrKnotsPos = new IwTArray<double>();
 
-                ((IwCurve)pOffsetCurve).GetKnots(arrKnotsPos);
+                pOffsetCurve.GetKnots(arrKnotsPos);
                 double dUVApproxDist;
                 pCurveOnSurface.ApproximateCurve(IwApproxAlgorithmType.Hermite,
                                     arrKnotsPos,

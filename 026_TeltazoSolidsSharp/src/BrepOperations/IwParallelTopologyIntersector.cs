@@ -1252,13 +1252,13 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
                     IwCurveClass pReplacedClass1
                         = new IwCurveClass(pSeamCurve, pSeamCurve.NaturalInterval,
-                        cBBox, (IwCurve)null, retTolerance);
+                        cBBox, null, retTolerance);
 
                     brepFace.CurveOnClassify(true, pReplacedClass1);
 
                     IwCurveClass pReplacedClass2
                         = new IwCurveClass(pSeamCurve, pSeamCurve.NaturalInterval,
-                        cBBox, (IwCurve)null, retTolerance);
+                        cBBox, null, retTolerance);
 
                     otherFace.CurveOnClassify(true, pReplacedClass2);
 

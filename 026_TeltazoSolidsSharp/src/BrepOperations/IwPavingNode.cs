@@ -109,7 +109,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 // surface.
                 this.PolyEdge.StartPoint.Draw(); // draw a point at the start node
                 StringBuilder builder = new StringBuilder();
-                builder.AppendFormat(Q.j(47015), (Object)NodeClass, (Object)AngleAtStartDeg, (Object)MyExtensionsQuadTess.GetAge(this.PolyEdge.StartVertex));
+                builder.AppendFormat(Q.j(47015), NodeClass, AngleAtStartDeg, PolyEdge.StartVertex.GetAge());
 
                 // The label scales with the edge. For example, an edge of length 30 gives a text
                 // size of 3 and an offset of (1,1,0) from the start point.
@@ -140,7 +140,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     Gfx.DrawLine(startPt, endPt);
 
                     StringBuilder builder = new StringBuilder();
-                    builder.AppendFormat(Q.j(47048), (Object)NodeClass, (Object)AngleAtStartDeg);
+                    builder.AppendFormat(Q.j(47048), NodeClass, AngleAtStartDeg);
                     // Label size and offset follow the same one-tenth and one-third rule as Draw,
                     // but use the 3D chord length.
                     double length = (endPt - startPt).Length() / 10.0;

@@ -30,12 +30,12 @@ namespace Teltazo.SolidsSharp.BrepOperations
             // Block numbers start at 1 and are zero-padded to six digits, so the first header
             // reads "solid data__000001".
             this.m_solidCounter = 1;
-            this.m_lastSurface = (IwSurface)null;
+            this.m_lastSurface = null;
             this.m_eOutputType = eOutputType;
             StringBuilder stringBuilder = new StringBuilder();
             // The first block is opened here with no colour, so every later "endsolid" has a
             // matching header, even when no polygon is ever written.
-            stringBuilder.AppendFormat("solid data__{0:000000}", (object)this.m_solidCounter);
+            stringBuilder.AppendFormat("solid data__{0:000000}", m_solidCounter);
             this.m_dataBase.ABWriteStringNatural(stringBuilder.ToString());
         }
         public override void OutputPolygon(
@@ -48,12 +48,12 @@ namespace Teltazo.SolidsSharp.BrepOperations
         {
             // The surface is compared by reference, not by value. In mode 1 a null surface after
             // the start still counts as "unchanged" because m_lastSurface starts as null.
-            if (this.m_mode == 2 || this.m_mode == 1 && !object.ReferenceEquals((object)surface, (object)this.m_lastSurface))
+            if (this.m_mode == 2 || this.m_mode == 1 && !object.ReferenceEquals(surface, m_lastSurface))
             {
                 StringBuilder stringBuilder1 = new StringBuilder();
                 // The current block must be closed before the counter moves on, so the "solid" and
                 // "endsolid" numbers pair up.
-                stringBuilder1.AppendFormat("endsolid data__{0:000000}", (object)this.m_solidCounter);
+                stringBuilder1.AppendFormat("endsolid data__{0:000000}", m_solidCounter);
                 this.m_dataBase.ABWriteStringNatural(stringBuilder1.ToString());
                 this.m_solidCounter++;
                 ++this.lCount;
@@ -76,7 +76,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     iwVector3d.Set(1.0, 1.0, 0.3);
                 stringBuilder1.Clear();
                 StringBuilder stringBuilder2 = stringBuilder1;
-                stringBuilder2.AppendFormat("solid data__{0:000000}  color {1:F20} {2:F20} {3:F20}", (object)this.m_solidCounter, (object)iwVector3d.x, (object)iwVector3d.y, (object)iwVector3d.z);
+                stringBuilder2.AppendFormat("solid data__{0:000000}  color {1:F20} {2:F20} {3:F20}", m_solidCounter, iwVector3d.x, iwVector3d.y, iwVector3d.z);
                 this.m_dataBase.ABWriteStringNatural(stringBuilder1.ToString());
             }
             // Updated after the block check, so the comparison above always uses the surface of
@@ -109,7 +109,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     for (int lIndex = 0; lIndex < 4; ++lIndex)
                     {
                         stringBuilder.Clear();
-                        stringBuilder.AppendFormat("      normal {0:F20} {1:F20} {2:F20}", (object)aPolygonNormals[lIndex].x, (object)aPolygonNormals[lIndex].y, (object)aPolygonNormals[lIndex].z);
+                        stringBuilder.AppendFormat("      normal {0:F20} {1:F20} {2:F20}", aPolygonNormals[lIndex].x, aPolygonNormals[lIndex].y, aPolygonNormals[lIndex].z);
                         this.m_dataBase.ABWriteStringNatural(stringBuilder.ToString());
                     }
                     stringBuilder.Clear();
@@ -118,7 +118,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     for (int lIndex = 0; lIndex < 4; ++lIndex)
                     {
                         stringBuilder.Clear();
-                        stringBuilder.AppendFormat("      vertex {0:F20} {1:F20} {2:F20}", (object)aPolygonPoints[lIndex].x, (object)aPolygonPoints[lIndex].y, (object)aPolygonPoints[lIndex].z);
+                        stringBuilder.AppendFormat("      vertex {0:F20} {1:F20} {2:F20}", aPolygonPoints[lIndex].x, aPolygonPoints[lIndex].y, aPolygonPoints[lIndex].z);
                         this.m_dataBase.ABWriteStringNatural(stringBuilder.ToString());
                     }
                     stringBuilder.Clear();
@@ -160,7 +160,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
         public override void CompletedPolygonOutput()
         {
             StringBuilder stringBuilder = new StringBuilder();
-            stringBuilder.AppendFormat("endsolid data__{0:000000}", (object)this.m_solidCounter);
+            stringBuilder.AppendFormat("endsolid data__{0:000000}", m_solidCounter);
             this.m_dataBase.ABWriteStringNatural(stringBuilder.ToString());
             base.CompletedPolygonOutput();
         }
@@ -190,25 +190,25 @@ namespace Teltazo.SolidsSharp.BrepOperations
             stringBuilder.AppendFormat("  facet", new object[0]);
             this.m_dataBase.ABWriteStringNatural(stringBuilder.ToString());
             stringBuilder.Clear();
-            stringBuilder.AppendFormat("      normal {0:F20} {1:F20} {2:F20}", (object)n0.x, (object)n0.y, (object)n0.z);
+            stringBuilder.AppendFormat("      normal {0:F20} {1:F20} {2:F20}", n0.x, n0.y, n0.z);
             this.m_dataBase.ABWriteStringNatural(stringBuilder.ToString());
             stringBuilder.Clear();
-            stringBuilder.AppendFormat("      normal {0:F20} {1:F20} {2:F20}", (object)n1.x, (object)n1.y, (object)n1.z);
+            stringBuilder.AppendFormat("      normal {0:F20} {1:F20} {2:F20}", n1.x, n1.y, n1.z);
             this.m_dataBase.ABWriteStringNatural(stringBuilder.ToString());
             stringBuilder.Clear();
-            stringBuilder.AppendFormat("      normal {0:F20} {1:F20} {2:F20}", (object)n2.x, (object)n2.y, (object)n2.z);
+            stringBuilder.AppendFormat("      normal {0:F20} {1:F20} {2:F20}", n2.x, n2.y, n2.z);
             this.m_dataBase.ABWriteStringNatural(stringBuilder.ToString());
             stringBuilder.Clear();
             stringBuilder.AppendFormat("    outerloop", new object[0]);
             this.m_dataBase.ABWriteStringNatural(stringBuilder.ToString());
             stringBuilder.Clear();
-            stringBuilder.AppendFormat("      vertex {0:F20} {1:F20} {2:F20}", (object)p0.x, (object)p0.y, (object)p0.z);
+            stringBuilder.AppendFormat("      vertex {0:F20} {1:F20} {2:F20}", p0.x, p0.y, p0.z);
             this.m_dataBase.ABWriteStringNatural(stringBuilder.ToString());
             stringBuilder.Clear();
-            stringBuilder.AppendFormat("      vertex {0:F20} {1:F20} {2:F20}", (object)p1.x, (object)p1.y, (object)p1.z);
+            stringBuilder.AppendFormat("      vertex {0:F20} {1:F20} {2:F20}", p1.x, p1.y, p1.z);
             this.m_dataBase.ABWriteStringNatural(stringBuilder.ToString());
             stringBuilder.Clear();
-            stringBuilder.AppendFormat("      vertex {0:F20} {1:F20} {2:F20}", (object)p2.x, (object)p2.y, (object)p2.z);
+            stringBuilder.AppendFormat("      vertex {0:F20} {1:F20} {2:F20}", p2.x, p2.y, p2.z);
             this.m_dataBase.ABWriteStringNatural(stringBuilder.ToString());
             stringBuilder.Clear();
             stringBuilder.AppendFormat("    endloop", new object[0]);

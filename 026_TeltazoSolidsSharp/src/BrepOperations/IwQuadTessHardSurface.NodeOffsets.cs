@@ -242,12 +242,12 @@ namespace Teltazo.SolidsSharp.BrepOperations
             if (splitFace != null && polyFace.GetNumberOfPolyEdges() >= 10 && splitFace.GetNumberOfPolyEdges() >= 10 && (polyFace.GetNumberOfLoops() > 1 || splitFace.GetNumberOfLoops() > 1))
             {
               IwPolyFace mergedFace;
-              polyFace.PolyBrep.RemoveEdgeBetweenCoplanarFaces(splitEdge, true, polyFace.GetNormal(), (IwTArray<IwPolyEdge>) null, out mergedFace, false);
+              polyFace.PolyBrep.RemoveEdgeBetweenCoplanarFaces(splitEdge, true, polyFace.GetNormal(), null, out mergedFace, false);
               polyFace = mergedFace;
               this.ConnectVertices(polyFace, targetVertex, nodeEdge.StartVertex, out splitEdge, out splitFace);
               if (splitFace != null && polyFace.GetNumberOfPolyEdges() >= 10 && splitFace.GetNumberOfPolyEdges() >= 10 && (polyFace.GetNumberOfLoops() > 1 || splitFace.GetNumberOfLoops() > 1))
               {
-                polyFace.PolyBrep.RemoveEdgeBetweenCoplanarFaces(splitEdge, true, polyFace.GetNormal(), (IwTArray<IwPolyEdge>) null, out IwPolyFace _, false);
+                polyFace.PolyBrep.RemoveEdgeBetweenCoplanarFaces(splitEdge, true, polyFace.GetNormal(), null, out IwPolyFace _, false);
                 splitFace = null;
               }
             }

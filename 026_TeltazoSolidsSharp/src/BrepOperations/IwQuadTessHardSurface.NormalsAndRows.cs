@@ -78,7 +78,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             // at 10-degree steps, e.g. icnt = 9 gives 90 degrees.
             for (int icnt = 1; icnt < numAngles; icnt++)
             {
-                double angle = 360.0 * icnt / (double)numAngles;
+                double angle = 360.0 * icnt / numAngles;
 
                 IwAxis2Placement rotPlace = new IwAxis2Placement(false);
                 rotPlace.RotateAboutAxisDegrees(angle, a);

@@ -153,7 +153,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
                     IwVector3d startPoint = startingEdge.StartPoint;
                     if (startPoint.DistanceBetween(oppositeEdge.StartPoint) < 0.8 * startingEdgeLength) {
                         if (startingEdge.Radial != null) {
-                            CheckEdgeLengths(faces, startingEdge.Radial, (IwTArray<IwPolyFace>)null, false);
+                            CheckEdgeLengths(faces, startingEdge.Radial, null, false);
                         }
                     }
                 }

@@ -279,7 +279,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         break;
                     }
                 }
-                int iPolyEdges = (int)polyBrep.GetPolyEdges().Size;
+                int iPolyEdges = polyBrep.GetPolyEdges().Size;
                 // This guards against runaway growth. Paving stops once edges exceed 50 times the
                 // starting count, but only after there are more than 40 edges, so tiny meshes are
                 // not cut off early.
@@ -579,7 +579,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 {
                     sum = sum + vert.Point;
                 }
-                sum /= ((double)vertsCounter.Size);
+                sum /= vertsCounter.Size;
                 sum.Draw();
             }
             Gfx.Show(false);

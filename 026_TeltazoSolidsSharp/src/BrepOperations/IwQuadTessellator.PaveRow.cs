@@ -19,7 +19,7 @@ public partial class IwQuadTessellator : Teltazo.SolidsSharp.BrepOperations.IwQu
         Teltazo.SolidsSharp.Core.IwTArray<Teltazo.SolidsSharp.BrepOperations.IwPavingNode> nodes = new Teltazo.SolidsSharp.Core.IwTArray<Teltazo.SolidsSharp.BrepOperations.IwPavingNode>();
         // The row is copied into a local array, so the loop below indexes a fixed snapshot even
         // while the mesh is split under it.
-        int appended = nodes.Append((Teltazo.SolidsSharp.Core.IwTArray<Teltazo.SolidsSharp.BrepOperations.IwPavingNode>)row);
+        int appended = nodes.Append(row);
         Teltazo.SolidsSharp.Polygon.IwPolyFace currentFace = null;
         // A row with zero or one node is left alone; the face is taken from the second node
         // because the first may sit on a face already split off.

@@ -56,12 +56,12 @@ namespace Teltazo.SolidsSharp.BrepOperations
         public virtual void Dispose()
         {
             this.Faces.Clear();
-            this.Faces = (IwTArray<IwFace>)null;
+            this.Faces = null;
             if (this.BackFaceTags == null)
                 return;
             this.BackFaceTags.DisposeContents<FaceToSubDFaceTag>();
             this.BackFaceTags.Clear();
-            this.BackFaceTags = (IwTArray<FaceToSubDFaceTag>)null;
+            this.BackFaceTags = null;
         }
 
         /// <summary>
@@ -114,7 +114,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 // HashSet order is not defined.
                 foreach (int controlId in backFaceTag1.ControlIDs)
                 {
-                    IwPolyFace iwPolyFace = (IwPolyFace)null;
+                    IwPolyFace iwPolyFace = null;
                     if (idMaps.ContainsKey(controlId))
                         iwPolyFace = idMaps[controlId];
                     if (iwPolyFace != null)
@@ -135,7 +135,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     int num = 0;
                     foreach (int controlId in backFaceTag2.ControlIDs)
                     {
-                        IwPolyFace iwPolyFace = (IwPolyFace)null;
+                        IwPolyFace iwPolyFace = null;
                         if (idMaps.ContainsKey(controlId))
                             iwPolyFace = idMaps[controlId];
                         if (iwPolyFace != null)

@@ -93,7 +93,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
 				// Every face after the first is handed the first face's shell, so all polyfaces
 				// end up in one shell.
-				IwPolyFace aPolyFace = new IwPolyFace(dBrepTol, m_pShadowPolyBrep, (IwPolyRegion)null, pPreviousPolyShell_);
+				IwPolyFace aPolyFace = new IwPolyFace(dBrepTol, m_pShadowPolyBrep, null, pPreviousPolyShell_);
 
 				// Cache all the new polyFaces created for each IwFace in the brep.
 				aPolyFaces3d_.Add(aPolyFace);

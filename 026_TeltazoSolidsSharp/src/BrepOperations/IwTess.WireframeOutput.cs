@@ -412,7 +412,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 				for (int j = 0; j < uvPolyFaces.Size; j++)
 				{
 					IwPolyFace uvPolyFace = uvPolyFaces[j];
-					IwPolyFace newPolyFace = new IwPolyFace(pFaceTolerance, this.m_pWorkPolyBrep, (IwPolyRegion)null, (IwPolyShell)null);
+					IwPolyFace newPolyFace = new IwPolyFace(pFaceTolerance, this.m_pWorkPolyBrep, null, null);
 					newPolyFace.m_pFace = pFace;
 					newPolyFace.UserLong1 = pFace.UserIndex1;
 					uvPolyFace.GetPolyLoops(polyLoops);

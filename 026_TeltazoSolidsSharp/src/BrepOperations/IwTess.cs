@@ -418,11 +418,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
 				IwPolyEdge pE = m_shadowEdgeMap[edgeuse];
 				// Walks counter-clockwise from the mapped edge while the shadow edges still belong
 				// to the same edgeuse. An edgeuse that is not in the map gives an empty array.
-				for (TessAux tessAux = GetTessAuxFromShadowPE(pE); tessAux != null && (object)tessAux.edgeuse == (object)edgeuse; tessAux = GetTessAuxFromShadowPE(pE))
+				for (TessAux tessAux = GetTessAuxFromShadowPE(pE); tessAux != null && tessAux.edgeuse == edgeuse; tessAux = GetTessAuxFromShadowPE(pE))
 				{
 					iwTArray.Add(pE);
 					pE = pE.CCWPolyEdge;
-					if ((object)pE == (object)iwTArray[0])
+					if (pE == iwTArray[0])
 					{
 						break;
 					}
@@ -682,7 +682,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 							// orientation about +Z.
 							foreach (IwPolyFace item in iwTArray3)
 							{
-								if ((object)item == (object)polyFace)
+								if (item == polyFace)
 								{
 									flag2 = true;
 									break;

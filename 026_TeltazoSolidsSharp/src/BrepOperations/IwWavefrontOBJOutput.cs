@@ -440,7 +440,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                         IwVector3d value2 = this.m_pMaterials[i2].DiffuseColor.Value;
                                         if (value2.DistanceBetween(value) < 0.0001)
                                         {
-                                            num2 = (long)i2;
+                                            num2 = i2;
                                             break;
                                         }
                                     }
@@ -502,9 +502,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     this.m_dataBase.ABWriteStringNatural(stringBuilder.ToString());
                 }
             }
-            this.m_lPolygonsOutputCount += (long)rPolygonVertexCount.Size;
-            this.m_lTotalNormals += (long)rSurfaceNormals.Size;
-            this.m_lTotalUVs += (long)rTexturePoints.Size;
+            this.m_lPolygonsOutputCount += rPolygonVertexCount.Size;
+            this.m_lTotalNormals += rSurfaceNormals.Size;
+            this.m_lTotalUVs += rTexturePoints.Size;
         }
 
         /// <summary>
@@ -789,11 +789,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
             this.OutputCreaseInformation(edgeWeights, vertexWeights);
             this.m_dataBase.ABWriteStringNatural(A.ac.ij(9044));
             // The counts include polygons that were skipped as degenerate.
-            this.m_lPolygonsOutputCount += (long)rPolygonVertexCount.Size;
-            this.m_lNumVerticesOutput += (long)rPolygon3DPoints.Size;
-            this.m_lTotalVertices += (long)rPolygon3DPoints.Size;
-            this.m_lTotalNormals += (long)rSurfaceNormals.Size;
-            this.m_lTotalUVs += (long)rTexturePoints.Size;
+            this.m_lPolygonsOutputCount += rPolygonVertexCount.Size;
+            this.m_lNumVerticesOutput += rPolygon3DPoints.Size;
+            this.m_lTotalVertices += rPolygon3DPoints.Size;
+            this.m_lTotalNormals += rSurfaceNormals.Size;
+            this.m_lTotalUVs += rTexturePoints.Size;
         }
 
         /// <summary>
@@ -926,7 +926,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                         IwVector3d value2 = this.m_pMaterials[j].DiffuseColor.Value;
                                         if (value2.DistanceBetween(value) < 0.0001)
                                         {
-                                            num2 = (long)j;
+                                            num2 = j;
                                             break;
                                         }
                                     }
@@ -1008,11 +1008,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     this.m_dataBase.ABWriteStringNatural(stringBuilder.ToString());
                 }
             }
-            this.m_lPolygonsOutputCount += (long)rPolygonVertexCount.Size;
-            this.m_lNumVerticesOutput += (long)rPolygon3DPoints.Size;
-            this.m_lTotalVertices += (long)rPolygon3DPoints.Size;
-            this.m_lTotalNormals += (long)rSurfaceNormals.Size;
-            this.m_lTotalUVs += (long)rTexturePoints.Size;
+            this.m_lPolygonsOutputCount += rPolygonVertexCount.Size;
+            this.m_lNumVerticesOutput += rPolygon3DPoints.Size;
+            this.m_lTotalVertices += rPolygon3DPoints.Size;
+            this.m_lTotalNormals += rSurfaceNormals.Size;
+            this.m_lTotalUVs += rTexturePoints.Size;
         }
 
         /// <summary>
@@ -1062,7 +1062,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                         IwVector3d value2 = this.m_pMaterials[j].DiffuseColor.Value;
                                         if (value2.DistanceBetween(value) < 0.0001)
                                         {
-                                            num2 = (long)j;
+                                            num2 = j;
                                             break;
                                         }
                                     }
@@ -1140,10 +1140,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     this.m_dataBase.ABWriteStringNatural(stringBuilder.ToString());
                 }
             }
-            this.m_lPolygonsOutputCount += (long)mesh.FaceVertexCounts.Size;
-            this.m_lNumVerticesOutput += (long)mesh.VertexPoints.Size;
-            this.m_lTotalNormals += (long)mesh.NormalVectors.Size;
-            this.m_lTotalUVs += (long)mesh.TextureCoordinates.Size;
+            this.m_lPolygonsOutputCount += mesh.FaceVertexCounts.Size;
+            this.m_lNumVerticesOutput += mesh.VertexPoints.Size;
+            this.m_lTotalNormals += mesh.NormalVectors.Size;
+            this.m_lTotalUVs += mesh.TextureCoordinates.Size;
         }
 
         /// <summary>
@@ -1200,7 +1200,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                                         IwVector3d value2 = this.m_pMaterials[j].DiffuseColor.Value;
                                         if (value2.DistanceBetween(value) < 0.0001)
                                         {
-                                            num2 = (long)j;
+                                            num2 = j;
                                             break;
                                         }
                                     }
@@ -1295,11 +1295,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     this.m_dataBase.ABWriteStringNatural(stringBuilder.ToString());
                 }
             }
-            this.m_lPolygonsOutputCount += (long)rPolygonVertexCount.Size;
-            this.m_lNumVerticesOutput += (long)rPolygon3DPoints.Size;
-            this.m_lTotalVertices += (long)rPolygon3DPoints.Size;
-            this.m_lTotalNormals += (long)rSurfaceNormals.Size;
-            this.m_lTotalUVs += (long)rTexturePoints.Size;
+            this.m_lPolygonsOutputCount += rPolygonVertexCount.Size;
+            this.m_lNumVerticesOutput += rPolygon3DPoints.Size;
+            this.m_lTotalVertices += rPolygon3DPoints.Size;
+            this.m_lTotalNormals += rSurfaceNormals.Size;
+            this.m_lTotalUVs += rTexturePoints.Size;
         }
 
         /// <summary>

@@ -79,7 +79,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         IndexStruct indLink;
                         indLink = new IndexStruct();
                         indLink.previousLink = previousIndex;
-                        indLink.lNodeIndex = (int)nodeIndex;
+                        indLink.lNodeIndex = nodeIndex;
                         // This must be computed before Add, because Size is the index the new link
                         // will take.
                         m_voxels[nI, nJ] = (-m_longArray.Size - 2);
@@ -100,7 +100,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         // This reads Size before either Add, so it names the slot that indLink1
                         // will occupy.
                         indLink2.previousLink = m_longArray.Size;
-                        indLink2.lNodeIndex = (int)nodeIndex;
+                        indLink2.lNodeIndex = nodeIndex;
 
                         m_longArray.Add(indLink1);
                         // This is computed between the two Adds, so it encodes indLink2's slot.

@@ -90,7 +90,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 					
 							// The divisor counts every contributing edge start, so a shared
 							// neighbour point is counted once per face it appears in.
-							crentroid = ptAverage / (double)iTotal;
+							crentroid = ptAverage / iTotal;
 						}
 						else
 						{

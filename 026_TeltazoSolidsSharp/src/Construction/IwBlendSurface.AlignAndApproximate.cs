@@ -252,7 +252,7 @@ namespace Teltazo.SolidsSharp.Construction
             pKnotPoints.ReSet();
             // lNumberSteps + 1 samples at uniform fractions, for example 0, 0.25, 0.5, 0.75 and 1
             // when it is 4. A value of zero gives a division by zero here.
-            for (int i = 0; (i <= (int)lNumberSteps); i++)
+            for (int i = 0; (i <= lNumberSteps); i++)
             {
                 double dFraction = (i * 1.0) / lNumberSteps;
                 pSec1.Evaluate(dFraction, 0, out dPoint, pInterpolationTangents);
@@ -271,7 +271,7 @@ namespace Teltazo.SolidsSharp.Construction
             double dMaxError = 0;
             // The error is checked at the quarter points inside each step, not at the interpolated
             // samples, where the curve fits exactly.
-            for (int i = 1; (i <= (int)lNumberSteps); i++)
+            for (int i = 1; (i <= lNumberSteps); i++)
             {
                 double dFraction = ((i - 1) * 1.0) / lNumberSteps;
                 double dNextFraction = (i * 1.0) / lNumberSteps;
@@ -513,7 +513,7 @@ namespace Teltazo.SolidsSharp.Construction
             IwTArray<double> dDropParameters = new IwTArray<double>();
             IwSolutionArray vIntersections = new IwSolutionArray(16);
             IwExtent1d vSurfCurveDomain = pSurfCurve.NaturalInterval;
-            for (int i = 0; (i <= (int)lNumberDivisions); i++)
+            for (int i = 0; (i <= lNumberDivisions); i++)
             {
                 double dFraction = (i * 1.0) / lNumberDivisions;
                 // Each plane passes through the point at the same fraction of the UV curve's end

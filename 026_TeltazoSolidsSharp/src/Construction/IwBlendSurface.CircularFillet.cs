@@ -169,7 +169,7 @@ namespace Teltazo.SolidsSharp.Construction
 					// equals the knot index.
 					for (int l = 0; l <= subdivisions + 1; l++)
 					{
-						double param = rail1Knots[k - 1] + (double)l * (rail1Knots[k] - rail1Knots[k - 1]) / (double)(subdivisions + 1);
+						double param = rail1Knots[k - 1] + l * (rail1Knots[k] - rail1Knots[k - 1]) / (subdivisions + 1);
 						if (l == 0)
 						{
 							param = rail1Knots[k - 1];
@@ -216,7 +216,7 @@ namespace Teltazo.SolidsSharp.Construction
 										IwTArray<double> compVec = new IwTArray<double>();
 										for (int m = 0; m < extraKnots; m++)
 										{
-											double t = (double)(m + 1) / (double)(extraKnots + 1);
+											double t = (m + 1) / (double)(extraKnots + 1);
 											compVec.Add(section.NaturalInterval.Evaluate(t));
 										}
 										section.InsertKnots(compVec);
@@ -316,7 +316,7 @@ namespace Teltazo.SolidsSharp.Construction
 														IwTArray<double> compVec2 = new IwTArray<double>();
 														for (int n = 0; n < extraArcKnots; n++)
 														{
-															double t2 = (double)(n + 1) / (double)(extraArcKnots + 1);
+															double t2 = (n + 1) / (double)(extraArcKnots + 1);
 															compVec2.Add(section.NaturalInterval.Evaluate(t2));
 														}
 														section.InsertKnots(compVec2);

@@ -365,7 +365,7 @@ namespace Teltazo.SolidsSharp.Construction
                 derivs[0] = derivs[0] * dBlendScale;
                 derivs[1] = derivs[1] * dBlendScale;
                 IwBSplineCurve crv;
-                IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.Uniform, 3, 3, vertices, derivs, (IwTArray<IwVector3d>)null, false, out crv);
+                IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.Uniform, 3, 3, vertices, derivs, null, false, out crv);
                 pProfile = crv;
                 return;
             }
@@ -456,11 +456,11 @@ namespace Teltazo.SolidsSharp.Construction
                 {
                     // Sides 0 and 1 are the u-min and u-max edges. Sides 2 and 3 are the v edges,
                     // each sampled at its mid-parameter.
-                    evalUV.x = min.x + (((double)i) * diagonalVector.x);
+                    evalUV.x = min.x + (i * diagonalVector.x);
                 }
                 else
                 {
-                    evalUV.y = min.y + (((double)(i - 2)) * diagonalVector.y);
+                    evalUV.y = min.y + ((i - 2) * diagonalVector.y);
                 }
                 eBSurfOtherUOrVSide = IwSideType.Unknown;
                 if (i < 2)

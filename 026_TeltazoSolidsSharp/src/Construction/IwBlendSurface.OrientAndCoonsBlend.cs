@@ -183,7 +183,7 @@ namespace Teltazo.SolidsSharp.Construction
             {
                 // Interior parameters run i/N for i = 1..N-1; with N = 4 they are 0.25, 0.5 and
                 // 0.75, and the ends are supplied by the boundary curves.
-                double parameter = (double)i * 1.0 / (double)m_lNumberProfileSteps;
+                double parameter = i * 1.0 / m_lNumberProfileSteps;
                 points.ReSet();
                 tangents.ReSet();
                 higherDerivatives.ReSet();

@@ -106,7 +106,7 @@ namespace Teltazo.SolidsSharp.Construction
                 }
                 else
                 {
-                    double fraction = (double)i * railStep;
+                    double fraction = i * railStep;
                     // i never equals the step count inside this branch, so fraction stays below 1
                     // here.
                     if (this.m_lNumberRailSteps == i)

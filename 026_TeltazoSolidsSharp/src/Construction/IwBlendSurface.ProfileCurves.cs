@@ -238,7 +238,7 @@ namespace Teltazo.SolidsSharp.Construction
 
                         for (s0 = 1; s0 < nSurfaceKnotInsertions; s0++)
                         {
-                            double param = xKnot.Evaluate((double)(s0) / (double)nSurfaceKnotInsertions);
+                            double param = xKnot.Evaluate(s0 / (double)nSurfaceKnotInsertions);
                             IwVector3d pt = new IwVector3d();
                             pInterp.EvaluatePoint(param, out pt);
 
@@ -497,7 +497,7 @@ namespace Teltazo.SolidsSharp.Construction
                         vec_list[1] = vec_list[1] * dBlendRatio;
 
                         IwBSplineCurve.CreateInterpolatingCurve(IwCurveParameterizationType.Uniform, 3, 3, pt_list,
-                            vec_list, (IwTArray<IwVector3d>)null, false, out new_crv);
+                            vec_list, null, false, out new_crv);
                     }
                     // Types 4 and 5 add second and third derivatives. Each is scaled by the ratio
                     // raised to the derivative's order, the same as when the parameter is rescaled

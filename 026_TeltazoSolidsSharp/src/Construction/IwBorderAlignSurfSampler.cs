@@ -107,15 +107,15 @@ namespace Teltazo.SolidsSharp.Construction
             IwVector3d[] aValues = new IwVector3d[m_aUCurves.Size];
             for (int k = 0; k < aValues.Length; k++)
                 aValues[k] = Point(m_aUCurves[k], u);
-            return Blend(m_aVNodes, aValues, m_pMinUOffset != null ? Point(m_pMinUOffset, u) : (IwVector3d?)null,
-                m_pMaxUOffset != null ? Point(m_pMaxUOffset, u) : (IwVector3d?)null, v);
+            return Blend(m_aVNodes, aValues, m_pMinUOffset != null ? Point(m_pMinUOffset, u) : null,
+                m_pMaxUOffset != null ? Point(m_pMaxUOffset, u) : null, v);
         }
 
         /// <summary>The Gordon surface point at the normalized parameters.</summary>
         public IwVector3d SurfacePoint(double u, double v)
         {
-            IwVector3d? pBefore = m_pMinVOffset != null ? Point(m_pMinVOffset, v) : (IwVector3d?)null;
-            IwVector3d? pAfter = m_pMaxVOffset != null ? Point(m_pMaxVOffset, v) : (IwVector3d?)null;
+            IwVector3d? pBefore = m_pMinVOffset != null ? Point(m_pMinVOffset, v) : null;
+            IwVector3d? pAfter = m_pMaxVOffset != null ? Point(m_pMaxVOffset, v) : null;
             IwVector3d[] aVValues = new IwVector3d[m_aVCurves.Size];
             IwVector3d[] aTensorValues = new IwVector3d[m_aVCurves.Size];
             for (int l = 0; l < aVValues.Length; l++)

@@ -912,7 +912,7 @@ public class IwDerivSurfDefinition : IDisposable
         for (int iii = 0; iii <= nCurveSamples; iii++)
         {
             // Param along iso-parametric curve.
-            double dSample = (double)iii * 1.0 / nCurveSamples;
+            double dSample = iii * 1.0 / nCurveSamples;
 
             double dUnRounded = extUnroundeBase.Evaluate(dSample);
 

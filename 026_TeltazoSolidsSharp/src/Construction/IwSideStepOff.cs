@@ -147,7 +147,7 @@ namespace Teltazo.SolidsSharp.Construction
             {
                 // Samples are spread evenly from 0 to 1 inclusive; for example, 5 points give 0,
                 // 0.25, 0.5, 0.75, 1. A count of 1 divides by zero.
-                double dParameter = (double)i * 1.0 / (double)(lNumTestPoints - 1);
+                double dParameter = i * 1.0 / (lNumTestPoints - 1);
                 m_vBoundary.NormalizedEvaluate(dParameter, out vLeft1, out vNorm1, out vDeriv1);
                 pOther.m_vBoundary.NormalizedEvaluate(dParameter, out vLeft2, out vNorm2, out vDeriv2);
 

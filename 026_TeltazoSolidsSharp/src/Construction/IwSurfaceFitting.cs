@@ -181,7 +181,7 @@ namespace Teltazo.SolidsSharp.Construction
                                     // copies section curves in. A shared curve is skipped here and
                                     // disposed with its blend section below, so it is never
                                     // disposed twice.
-                                    if ((object)sections.Current.Curve3D == (object)curve)
+                                    if (sections.Current.Curve3D == curve)
                                     {
                                         flag = true;
                                         break;
@@ -196,7 +196,7 @@ namespace Teltazo.SolidsSharp.Construction
                     }
                     finally
                     {
-                        ((IDisposable)enumerator).Dispose();
+                        enumerator.Dispose();
                     }
                     // The curves in positionCurves are disposed before the array itself, because
                     // disposing the array alone does not reach the curves.
@@ -212,7 +212,7 @@ namespace Teltazo.SolidsSharp.Construction
                     }
                     finally
                     {
-                        ((IDisposable)enumerator3).Dispose();
+                        enumerator3.Dispose();
                     }
                     this.blendSections.Dispose();
                     // uvBlendCurves holds NURBS copies made by GetNURBS during fitting. This
@@ -228,7 +228,7 @@ namespace Teltazo.SolidsSharp.Construction
                     }
                     finally
                     {
-                        ((IDisposable)enumerator2).Dispose();
+                        enumerator2.Dispose();
                     }
                     this.uvBlendCurves.Dispose();
                     this.blendContinuities.Dispose();
@@ -504,7 +504,7 @@ namespace Teltazo.SolidsSharp.Construction
             }
             finally
             {
-                ((IDisposable)enumerator3).Dispose();
+                enumerator3.Dispose();
             }
             // Removal runs from the highest index down, so the earlier recorded indices still
             // point at the same entries. blendContinuities must stay the same length as
@@ -709,8 +709,8 @@ namespace Teltazo.SolidsSharp.Construction
                     }
                 }
             }
-            averageDistance = num / (double)points.Size;
-            averageAngle = num2 / (double)num3;
+            averageDistance = num / points.Size;
+            averageAngle = num2 / num3;
         }
         /// <summary>
         /// This version of the function creates a surface from points and associated normals of those points.
@@ -822,7 +822,7 @@ namespace Teltazo.SolidsSharp.Construction
                     }
                     // The plane origin is the centroid of the points. An empty points array
                     // divides by zero here and ends up in the catch, which returns null.
-                    iwVector3d /= (double)points.Size;
+                    iwVector3d /= points.Size;
                     v.MakeUnitOrthoVectors(null, out IwVector3d vector3d, out IwVector3d vector3d2, out IwVector3d right);
                     // A very large placeholder domain is used so that every point projects inside
                     // it before the plane is trimmed.
@@ -879,10 +879,10 @@ namespace Teltazo.SolidsSharp.Construction
             // of 0 to 1 the step is 0.1.
             int num = 10;
             IwExtent1d naturalInterval = crv.NaturalInterval;
-            double num2 = (naturalInterval.Max - naturalInterval.Min) / (double)num;
+            double num2 = (naturalInterval.Max - naturalInterval.Min) / num;
             for (int i = 0; i < num + 1; i++)
             {
-                double num3 = naturalInterval.Min + num2 * (double)i;
+                double num3 = naturalInterval.Min + num2 * i;
                 crv.EvaluatePoint(num3, out IwVector3d result);
                 srf.DropPoint(result, out IwVector2d point);
                 srf.EvaluatePoint(point, out IwVector3d result2);

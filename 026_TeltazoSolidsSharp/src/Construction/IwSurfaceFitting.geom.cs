@@ -19,7 +19,7 @@ namespace Teltazo.SolidsSharp.Construction
             IwVector3d vCentroid = new IwVector3d(0.0, 0.0, 0.0);
             foreach (IwVector3d vPoint in points)
                 vCentroid += vPoint;
-            vCentroid /= (double)points.Size;
+            vCentroid /= points.Size;
             IwVector3d vXAxis = crStartDirection;
             vXAxis.Unitize();
             IwVector3d vYAxis = crPlaneNormal * vXAxis;

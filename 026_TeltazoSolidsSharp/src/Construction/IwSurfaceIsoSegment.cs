@@ -55,7 +55,7 @@ namespace Teltazo.SolidsSharp.Construction
             {
                 for (int j = 0; j <= 1; j++)
                 {
-                    cand1UV = uvDomain.Evaluate((double)i, (double)j);
+                    cand1UV = uvDomain.Evaluate(i, j);
                     nurbSurface.EvaluatePoint(cand1UV, out candPt);
                     if (candPt.DistanceBetween(firstPoint) <= tolerance)
                     {

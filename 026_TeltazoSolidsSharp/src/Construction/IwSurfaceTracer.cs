@@ -209,7 +209,7 @@ namespace Teltazo.SolidsSharp.Construction
                 for (int ii = 0; ii <= 1; ++ii)
                 {
                     // 0 gives the domain minimum and 1 the maximum in the held parameter.
-                    double dIntervalFractionAlong = (double)ii;
+                    double dIntervalFractionAlong = ii;
                     for (int jj = 0; jj <= 1; ++jj)
                     {
                         IwSrfParamType eParamType = IwSrfParamType.UDirection;
@@ -335,7 +335,7 @@ namespace Teltazo.SolidsSharp.Construction
             double d3DApproximationTol_Sq = m_d3DApproximationTol * m_d3DApproximationTol;
             for (int ii = 0; ii < nSample; ++ii)
             {
-                double dParam = ((double)(ii + 1)) / ((double)(nSample + 1));
+                double dParam = (ii + 1) / ((double)(nSample + 1));
                 IwVector3d testUVPnt;
                 testUVPnt = new IwVector3d();
                 tanCurve.EvaluatePoint(dParam, out testUVPnt);
@@ -885,7 +885,7 @@ namespace Teltazo.SolidsSharp.Construction
             IwExtent2d paramExtent = new IwExtent2d(newParamMin, newParamMax);
             for (int ii = 0; ii < iCountSubSample; ++ii)
             {
-                double dFraction = ((double)ii) / ((double)(iCountSubSample - 1));
+                double dFraction = ii / ((double)(iCountSubSample - 1));
                 if (dFraction > 1d)
                     dFraction = 1d;
                 IwVector2d testUV = paramExtent.Evaluate(dFraction, dFraction);

@@ -127,12 +127,12 @@ namespace Teltazo.SolidsSharp.Construction
             {
                 IwEdgeuse firstEUse = pOriginalEdge.PrimaryEdgeuse;
 
-                if ((int)pOriginalEdge.PrimaryEdgeuse.Faceuse.Orientation == 0)
+                if (pOriginalEdge.PrimaryEdgeuse.Faceuse.Orientation == 0)
                 {
                     firstEUse = pOriginalEdge.PrimaryEdgeuse.Mate;
                 }
 
-                if ((int)firstEUse.Orientation == 0)
+                if (firstEUse.Orientation == 0)
                 {
                     IwExtent1d cvIntrv = pSplStCur.NaturalInterval;
                     pSplStCur.ReverseParameterization(cvIntrv, ref cvIntrv);
@@ -202,7 +202,7 @@ namespace Teltazo.SolidsSharp.Construction
             planarNewSpl.CreateIsoParametricCurve(IwSrfParamType.UDirection,
                 swedParOutDom.Min.x, rdSwptTol, out IwCurve splCur);
 
-            IwCurve edgeStCurve = splCur as IwCurve;
+            IwCurve edgeStCurve = splCur;
 
             IwLine topLine;
             IwLine.CreateLineSegment(2, new IwVector3d(swedParOutDom.Evaluate(0.0, 0.0)),

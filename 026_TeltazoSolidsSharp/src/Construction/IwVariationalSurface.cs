@@ -757,7 +757,7 @@ namespace Teltazo.SolidsSharp.Construction
             Compress(m_vKnots, vKnots, vMults);
             IwBSplineSurface.CreateCanonical(m_lDegree, m_lDegree, controlPoints, IwBSplineSurfaceForm.Unspecified, uMults, vMults,
                                              uKnots, vKnots, IwKnotType.NurbsKnots, null,
-                                             m_bDoUnClamp ? m_sDomain : (IwExtent2d?)null, out IwBSplineSurface surface);
+                                             m_bDoUnClamp ? m_sDomain : null, out IwBSplineSurface surface);
             return surface;
         }
 

@@ -208,7 +208,7 @@ namespace Teltazo.SolidsSharp.Construction
             this.m_linSysY = new IwTArray<double>(numVars, numVars);
             this.m_linSysZ = new IwTArray<double>(numVars, numVars);
             this.m_Knots = new IwTArray<double>(m_pSolvingCurve.GetNumberOfUniqueKnots());
-            ((IwCurve)m_pSolvingCurve).GetKnots(m_Knots);
+            m_pSolvingCurve.GetKnots(m_Knots);
             m_Degree = m_pSolvingCurve.Degree;
         }
 
@@ -514,7 +514,7 @@ namespace Teltazo.SolidsSharp.Construction
 
             IwNurbsCurve nurbsCurveNew = null;
             if (!isRat)
-                nurbsCurveNew = new IwNurbsCurve(degree, newKnots, newCVs, (double[])null);
+                nurbsCurveNew = new IwNurbsCurve(degree, newKnots, newCVs, null);
             else nurbsCurveNew = new IwNurbsCurve(degree, newKnots, newCVs, newWts);
 
             pNewCurve = new IwBSplineCurve(3, nurbsCurveNew);
@@ -590,11 +590,11 @@ namespace Teltazo.SolidsSharp.Construction
                         IwSparseArray<double> sparseRet0 = m_preComputedDeBoor[span, iter, 0];
                         IwSparseArray<double> sparseRet1 = m_preComputedDeBoor[span, iter, 1];
                         IwSparseArray<double> sparseRet2 = m_preComputedDeBoor[span, iter, 2];
-                        var numAppendedIdx = sparseRet0.Append((IwTArray<double>)sparseRetm10);
+                        var numAppendedIdx = sparseRet0.Append(sparseRetm10);
                         sparseRet0.StartIndex = sparseRetm10.StartIndex + 1;
-                        numAppendedIdx = sparseRet1.Append((IwTArray<double>)sparseRetm11);
+                        numAppendedIdx = sparseRet1.Append(sparseRetm11);
                         sparseRet1.StartIndex = sparseRetm11.StartIndex + 1;
-                        numAppendedIdx = sparseRet2.Append((IwTArray<double>)sparseRetm12);
+                        numAppendedIdx = sparseRet2.Append(sparseRetm12);
                         sparseRet2.StartIndex = sparseRetm12.StartIndex + 1;
                     }
                     else

@@ -7,7 +7,7 @@ namespace Teltazo.SolidsSharp.Core
 	{
 		public static Angle Degrees(this int angle)
 		{
-			return new Angle(AngleUnits.Degrees, (double)angle);
+			return new Angle(AngleUnits.Degrees, angle);
 		}
 		public static Angle Degrees(this double angle)
 		{
@@ -15,7 +15,7 @@ namespace Teltazo.SolidsSharp.Core
 		}
 		public static Angle Radians(this int angle)
 		{
-			return new Angle(AngleUnits.Radians, (double)angle);
+			return new Angle(AngleUnits.Radians, angle);
 		}
 		public static Angle Radians(this double angle)
 		{

@@ -270,7 +270,7 @@ namespace Teltazo.SolidsSharp.Core
                 var context = node as IwCoreContext;
                 if (context != null)
                     return context;
-                node = node.Parent as GraphNode;
+                node = node.Parent;
             }
             // There was no context as an ancestor...unusual!
             IwAssert.Fails();
@@ -442,7 +442,7 @@ namespace Teltazo.SolidsSharp.Core
             // Indices 0 to 2 map to the three selection lists. A null list is skipped.
             for (int esIndex = 0; esIndex < 3; ++esIndex)
             {
-                var updateSelection = GetExternalSelection(esIndex) as ExternalSelectionsList;
+                var updateSelection = GetExternalSelection(esIndex);
                 if (updateSelection != null)
                 {
                     foreach (IwSelectionGroup sg in updateSelection.SelectionGroups)
@@ -488,7 +488,7 @@ namespace Teltazo.SolidsSharp.Core
                 // Groups to remove are gathered per selection list, so this is reset for each of
                 // the three lists.
                 selGroupsToRemove.ReSet();
-                var updateSelection = GetExternalSelection(esIndex) as ExternalSelectionsList;
+                var updateSelection = GetExternalSelection(esIndex);
                 if (updateSelection != null)
                 {
                     foreach (IwSelectionGroup sg in updateSelection.SelectionGroups)
@@ -926,9 +926,9 @@ namespace Teltazo.SolidsSharp.Core
                         TimeParamAttribute temp = customAttrib as TimeParamAttribute;
                         var tempVal = temp.Max;
                         // allow for trying out values greater than the OGL limit but not greater than the overall limit.
-                        max = tempVal is Time ? ((Time)tempVal).Seconds : (double?)null;
+                        max = tempVal is Time ? ((Time)tempVal).Seconds : null;
                         tempVal = temp.Min;
-                        min = tempVal is Time ? ((Time)tempVal).Seconds : (double?)null;
+                        min = tempVal is Time ? ((Time)tempVal).Seconds : null;
                         break; // stop after we find a suitable attribs.
                     }
                     else if (attribType.Name == "AngleParamAttribute")

@@ -276,7 +276,7 @@ namespace Teltazo.SolidsSharp.Core
         {
             // Color.FromArgb throws ArgumentException when any value is outside 0 to 255, so the
             // components must already be on that scale.
-            return Color.FromArgb((int)c.A, (int)c.R, (int)c.G, (int)c.B);
+            return Color.FromArgb(c.A, c.R, c.G, c.B);
         }
         #endregion HelperConversion
         #region EventHandlers

@@ -7,7 +7,7 @@ namespace Teltazo.SolidsSharp.Core
 	{
 		public static Distance Inches(this int dist)
 		{
-			return new Distance(DistanceUnits.Inches, (double)dist);
+			return new Distance(DistanceUnits.Inches, dist);
 		}
 		public static Distance Inches(this double dist)
 		{
@@ -15,7 +15,7 @@ namespace Teltazo.SolidsSharp.Core
 		}
 		public static Distance Feet(this int dist)
 		{
-			return new Distance(DistanceUnits.Feet, (double)dist);
+			return new Distance(DistanceUnits.Feet, dist);
 		}
 		public static Distance Feet(this double dist)
 		{
@@ -23,7 +23,7 @@ namespace Teltazo.SolidsSharp.Core
 		}
 		public static Distance Universal(this int dist)
 		{
-			return new Distance(DistanceUnits.Universal, (double)dist);
+			return new Distance(DistanceUnits.Universal, dist);
 		}
 		public static Distance Universal(this double dist)
 		{
@@ -111,7 +111,7 @@ namespace Teltazo.SolidsSharp.Core
 		}
 		public static explicit operator Distance(int dist)
 		{
-			return new Distance(DistanceUnits.Universal, (double)dist);
+			return new Distance(DistanceUnits.Universal, dist);
 		}
 		public static Distance operator *(double scalar, Distance dist)
 		{

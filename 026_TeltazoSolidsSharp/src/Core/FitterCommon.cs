@@ -328,7 +328,7 @@ namespace Teltazo.SolidsSharp.Core
 
             int M = maxSamples;
             var idx = new int[M];
-            double step = (double)n / (double)M;
+            double step = n / (double)M;
 
             for (int i = 0; i < M; i++)
             {

@@ -385,7 +385,7 @@ namespace Teltazo.SolidsSharp.Core
             {
                 // Example: point (1, 0, 0), scale 2 and (0.4, 0.5, 0) give (1.8, 1, 0) before the
                 // placement is applied.
-                pts[i] = offset + scale * (IwVector3d)pts[i];
+                pts[i] = offset + scale * pts[i];
                 pts[i] = _textPlace.TransformPoint(pts[i]);
             }
             Gfx.DrawPolyLine(pts);

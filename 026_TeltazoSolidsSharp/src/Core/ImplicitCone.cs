@@ -138,6 +138,6 @@ public class ImplicitCone : ImplicitSurfaceDefinition
         }
         // Empty input divides by zero, giving NaN averages.
         averageRadiusDiff = totalDev / points.Size;
-        return deviations / (double)points.Size;
+        return deviations / points.Size;
     }
 }

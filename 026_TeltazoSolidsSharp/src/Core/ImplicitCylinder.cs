@@ -108,7 +108,7 @@ public class ImplicitCylinder : ImplicitSurfaceDefinition
         }
         // Mean signed offset from the surface; it can be applied as a shift to better centre the
         // axis.
-        IwVector3d result = deviations / (double)points.Size;
+        IwVector3d result = deviations / points.Size;
         averageRadiusDiff = totalDev / points.Size;
         return result;
     }

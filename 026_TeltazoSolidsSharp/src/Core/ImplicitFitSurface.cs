@@ -65,7 +65,7 @@ public class ImplicitFitSurface : ImplicitSurfaceDefinition
             avgNormal += normal;
         }
         // Mean normal; an empty normal list divides by zero.
-        avgNormal /= (double)FitNormals.Size;
+        avgNormal /= FitNormals.Size;
         avgNormal.Unitize();
         IwVector3d start = IwVector3d.Zero;
         IwVector3d other = IwVector3d.Zero;

@@ -72,7 +72,7 @@ public class ImplicitPlane : ImplicitSurfaceDefinition
             maxRadiusDiff = Math.Max(maxRadiusDiff, realDev);
             totalDev += realDev;
         }
-        IwVector3d result = deviations / (double)points.Size;
+        IwVector3d result = deviations / points.Size;
         averageRadiusDiff = totalDev / points.Size;
         return result;
     }

@@ -81,7 +81,7 @@ public class ImplicitSphere : ImplicitSurfaceDefinition
             IwVector3d dev = point - surfacePt;
             deviations += dev;
         }
-        IwVector3d result = deviations / (double)points.Size;
+        IwVector3d result = deviations / points.Size;
         // Empty input divides by zero.
         averageRadiusDiff = totalDev / points.Size;
         return result;

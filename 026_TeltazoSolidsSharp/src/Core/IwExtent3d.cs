@@ -237,13 +237,13 @@ namespace Teltazo.SolidsSharp.Core
             int computedCorners = 0;
             for (int i = 0; i < 2; i++)
             {
-                var normalizedX = (double)i * 1.0;
+                var normalizedX = i * 1.0;
                 for (int j = 0; j < 2; j++)
                 {
-                    var normalizedY = (double)j * 1.0;
+                    var normalizedY = j * 1.0;
                     for (int k = 0; k < 2; k++)
                     {
-                        var normalizedZ = (double)k * 1.0;
+                        var normalizedZ = k * 1.0;
                         point = Evaluate(normalizedX, normalizedY, normalizedZ);
                         corners[computedCorners++] = point;
                     }

@@ -833,7 +833,7 @@ namespace Teltazo.SolidsSharp.Core {
                 accumP += pointCloud[i];
             }
 
-            accumP /= (double) numPoints;
+            accumP /= numPoints;
             // planeDistance is the mean of n·p, which equals n·centroid. Projecting the centroid
             // onto the plane through planeOffset therefore returns the centroid itself, up to
             // rounding.
@@ -1266,7 +1266,7 @@ namespace Teltazo.SolidsSharp.Core {
                 if (numAccumulateNormal == 0) {
                     return;
                 }
-                rCenter /= (double) numAccumulateNormal;
+                rCenter /= numAccumulateNormal;
 
                 if (rNormal.LengthSquared() < 1.0e-24) {
                     return;

@@ -52,7 +52,7 @@ namespace Teltazo.SolidsSharp.Core
         /// Copies start with no parent and take a new definition built from the source's
         /// definition; the name and KeyShot fields are carried over.
         /// </summary>
-        public IwMaterial(IwMaterial other) : base((GraphNode)null)
+        public IwMaterial(IwMaterial other) : base(null)
         {
             // Throws if the source has no definition, for example after it has been disposed.
             this.MaterialDef = new IwMaterialDefinition(other.MaterialDef);

@@ -371,8 +371,8 @@ namespace Teltazo.SolidsSharp.Core
                         }
                         // Without flakes and with no earlier value, metal coverage and roughness
                         // stay null.
-                        definition.CarPaintMetalCoverage = carPaintMetalCoverage ?? (authoredCarPaintFlakes ? 0.35 : (double?)null);
-                        definition.CarPaintMetalRoughness = carPaintMetalRoughness ?? (authoredCarPaintFlakes ? 0.1 : (double?)null);
+                        definition.CarPaintMetalCoverage = carPaintMetalCoverage ?? (authoredCarPaintFlakes ? 0.35 : null);
+                        definition.CarPaintMetalRoughness = carPaintMetalRoughness ?? (authoredCarPaintFlakes ? 0.1 : null);
                         // The finish runs last and overrides the roughness for car paints.
                         ApplyPaintFinish(definition, resolvedFinish, true);
                         break;
@@ -498,7 +498,7 @@ namespace Teltazo.SolidsSharp.Core
                 definition.BaseColorFactor = null;
                 definition.RoughnessFactor = roughness[segment] + (roughness[segment + 1] - roughness[segment]) * t;
                 definition.MetallicFactor = metallic[segment] + (metallic[segment + 1] - metallic[segment]) * t;
-                definition.IndexOfRefraction = definition.MetallicFactor >= 1.0 ? (double?)null : 1.5;
+                definition.IndexOfRefraction = definition.MetallicFactor >= 1.0 ? null : 1.5;
                 definition.NotifyChanged();
             }
         }
@@ -529,7 +529,7 @@ namespace Teltazo.SolidsSharp.Core
                 // Plain paint: a Flat finish has no clearcoat, and its clearcoat roughness stays
                 // null.
                 definition.ClearcoatFactor = finish == IwMaterialFinish.Glossy ? 0.35 : finish == IwMaterialFinish.SemiGloss ? 0.15 : 0.0;
-                definition.ClearcoatRoughnessFactor = finish == IwMaterialFinish.Glossy ? 0.08 : finish == IwMaterialFinish.SemiGloss ? 0.24 : (double?)null;
+                definition.ClearcoatRoughnessFactor = finish == IwMaterialFinish.Glossy ? 0.08 : finish == IwMaterialFinish.SemiGloss ? 0.24 : null;
                 definition.RoughnessFactor = finish == IwMaterialFinish.Glossy ? 0.16 : finish == IwMaterialFinish.SemiGloss ? 0.36 : 0.72;
             }
         }

@@ -127,7 +127,7 @@ namespace Teltazo.SolidsSharp.Core
 				}
 				else
 				{
-					Object o = (Object)vFirst2Second_PointerValue;
+					Object o = vFirst2Second_PointerValue;
 					if (o is HashSet<TYPE2>)
 					{
 						HashSet<TYPE2> set = (HashSet<TYPE2>)o;
@@ -158,7 +158,7 @@ namespace Teltazo.SolidsSharp.Core
 				}
 				else
 				{
-					Object o = (Object)vSecond2First_PointerValue;
+					Object o = vSecond2First_PointerValue;
 					if (o is HashSet<TYPE1>)
 					{
 						HashSet<TYPE1> set = (HashSet<TYPE1>)o;

@@ -13,7 +13,7 @@ public sealed class IwUniqueNameManager : GraphNode
 	private Dictionary<string, int> NameUsedCount = new Dictionary<string, int>();
 
 	public IwUniqueNameManager()
-		: this((GraphNode)null)
+		: this(null)
 	{
 	}
 

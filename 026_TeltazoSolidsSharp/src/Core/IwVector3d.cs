@@ -211,7 +211,7 @@ namespace Teltazo.SolidsSharp.Core
         }
         public static implicit operator IwVector3d(IwVector3f floatVec)
         {
-            return new IwVector3d((double)floatVec.x, (double)floatVec.y, (double)floatVec.z);
+            return new IwVector3d(floatVec.x, floatVec.y, floatVec.z);
         }
         /// <summary>
         /// Homogeneous to Cartesian: x, y and z are divided by w. A w equal to double.MinValue

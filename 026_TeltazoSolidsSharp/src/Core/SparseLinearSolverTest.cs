@@ -37,7 +37,7 @@ namespace Teltazo.SolidsSharp.Core
             // The argument is passed straight to BiCGradSolve; its meaning is not shown here.
             Solver.BiCGradSolve(0);
 
-            Console.WriteLine((object)Solver.x);
+            Console.WriteLine(Solver.x);
         }
     }
 }

@@ -167,7 +167,7 @@ public static class TextureProjectionMapper
 		// draws 3 interior lines in each direction at 0.25, 0.5 and 0.75.
 		for (int i = 1; i < subdivisions; i++)
 		{
-			double ratio = (double)i / (double)subdivisions;
+			double ratio = i / (double)subdivisions;
 			AddCurve(mappingToOutput, uCurveColor, curvePoints, curvePointCounts, curveColors, Interpolate(iwVector3d, a, ratio), Interpolate(iwVector3d2, a2, ratio));
 			AddCurve(mappingToOutput, vCurveColor, curvePoints, curvePointCounts, curveColors, Interpolate(iwVector3d, iwVector3d2, ratio), Interpolate(a, a2, ratio));
 		}
@@ -182,7 +182,7 @@ public static class TextureProjectionMapper
 		// Seams sit at u = i/n for i from 0 up to n-1, and u = 1 would repeat the seam at u = 0.
 		for (int i = 0; i < longitudinalCurves; i++)
 		{
-			double u = (double)i / (double)longitudinalCurves;
+			double u = i / (double)longitudinalCurves;
 			IwVector3d iwVector3d = CreateCylinderPoint(radius, 0.0 - halfHeight, u);
 			IwVector3d b = CreateCylinderPoint(radius, halfHeight, u);
 			AddCurve(mappingToOutput, UCurveColor, curvePoints, curvePointCounts, curveColors, iwVector3d, b);
@@ -195,11 +195,11 @@ public static class TextureProjectionMapper
 		// the rings sit at v = 0.25, 0.5 and 0.75.
 		for (int i = 1; i <= gridSubdivisions; i++)
 		{
-			double v = (double)i / (double)((gridSubdivisions + 1) * 1);
+			double v = i / (double)((gridSubdivisions + 1) * 1);
 			IwVector3d[] array = new IwVector3d[radialSegments + 1];
 			for (int j = 0; j <= radialSegments; j++)
 			{
-				double u = (double)j / (double)radialSegments;
+				double u = j / (double)radialSegments;
 				array[j] = CreateSpherePoint(radius, u, v);
 			}
 			AddCurve(mappingToOutput, SphericalColor, curvePoints, curvePointCounts, curveColors, array);
@@ -208,11 +208,11 @@ public static class TextureProjectionMapper
 		// sweeps v from pole to pole as a meridian.
 		for (int k = 0; k < gridSubdivisions; k++)
 		{
-			double v2 = (double)k / (double)gridSubdivisions;
+			double v2 = k / (double)gridSubdivisions;
 			IwVector3d[] array2 = new IwVector3d[radialSegments + 1];
 			for (int l = 0; l <= radialSegments; l++)
 			{
-				double u2 = (double)l / (double)radialSegments;
+				double u2 = l / (double)radialSegments;
 				array2[l] = CreateSpherePoint(radius, v2, u2);
 			}
 			AddCurve(mappingToOutput, SphericalColor, curvePoints, curvePointCounts, curveColors, array2);
@@ -246,7 +246,7 @@ public static class TextureProjectionMapper
 		IwVector3d[] array = new IwVector3d[radialSegments + 1];
 		for (int i = 0; i <= radialSegments; i++)
 		{
-			array[i] = CreateCylinderPoint(radius, y, (double)i / (double)radialSegments);
+			array[i] = CreateCylinderPoint(radius, y, i / (double)radialSegments);
 		}
 		return array;
 	}

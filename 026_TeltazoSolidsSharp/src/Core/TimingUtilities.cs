@@ -75,7 +75,7 @@ namespace Teltazo.SolidsSharp.Core
 			QueryPerformanceCounter(out now);
 			// Returns raw performance-counter ticks since Start, not seconds. Divide by the clock
 			// frequency to get time.
-			return (double)(now - StartTime);
+			return now - StartTime;
 		}
 		/// <summary>
 		/// Returns the duration of the timer (in seconds)
@@ -850,7 +850,7 @@ namespace Teltazo.SolidsSharp.Core
         // Define explicit conversions.
         public static explicit operator IwVector3d(IwVector3f singleVec)
         {
-            return new IwVector3d((double)singleVec.x, (double)singleVec.y, (double)singleVec.z);
+            return new IwVector3d(singleVec.x, singleVec.y, singleVec.z);
         }
         #endregion
 
@@ -858,7 +858,7 @@ namespace Teltazo.SolidsSharp.Core
 
         public IwVector3d GetVector3d()
         {
-            return new IwVector3d((double) x, (double) y, (double) z);
+            return new IwVector3d(x, y, z);
         }
 
         public static IwVector3f operator /(IwVector3f v1, float d)
@@ -959,7 +959,7 @@ namespace Teltazo.SolidsSharp.Core
         #region public methods
 
         public IwVector3d GetVector3d() {
-            return new IwVector3d((double)x, (double)y, (double)z);
+            return new IwVector3d(x, y, z);
         }
 
         public override string ToString() {
@@ -1152,7 +1152,7 @@ namespace Teltazo.SolidsSharp.Core
         }
         // Define explicit conversions.
         public static explicit operator IwVector2d(IwVector2f singleVec) {
-            return new IwVector2d((double)singleVec.x, (double)singleVec.y);
+            return new IwVector2d(singleVec.x, singleVec.y);
         }
 
         public override string ToString() {

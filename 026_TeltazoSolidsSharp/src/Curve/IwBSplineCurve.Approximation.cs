@@ -630,11 +630,11 @@ namespace Teltazo.SolidsSharp.Curve
 			samplePoints.Add(point);
 			sampleParams.Add(interval.Min);
 			sampleTangents.Add(tangent);
-			double step = 1.0 / ((double)minPoints - 1.0);
+			double step = 1.0 / (minPoints - 1.0);
 			int i = 1;
 			while (i < minPoints - 1)
 			{
-				double parameter = (double)i * step;
+				double parameter = i * step;
 				Evaluate1st(interval.Evaluate(parameter), true, out point, out tangent);
 				samplePoints.Add(point);
 				sampleParams.Add(interval.Evaluate(parameter));
@@ -674,7 +674,7 @@ namespace Teltazo.SolidsSharp.Curve
 					break;
 				}
 				newKnots.ReSet();
-				((IwCurve)this).GetKnots(knots);
+                this.GetKnots(knots);
 				int i = 2;
 				while (i < knots.Size)
 				{

@@ -301,7 +301,7 @@ namespace Teltazo.SolidsSharp.Curve
 
                 for (int i = 0; i < lNumberKnots; i++)
                 {
-                    knots.Add((double)i / (double)lNumberKnots);
+                    knots.Add(i / (double)lNumberKnots);
                     multiplicities.Add(1);
                 }
 
@@ -664,7 +664,7 @@ namespace Teltazo.SolidsSharp.Curve
                 pu = new IwTArray<double>();
                 // Uniform spacing divides [0, 1] into equal steps; for example 5 points give 0,
                 // 0.25, 0.5, 0.75, 1.
-                double dInc = 1.0 / (double)(crPointsToInterpolate.Size - 1);
+                double dInc = 1.0 / (crPointsToInterpolate.Size - 1);
                 IwExtent1d aorRange = new IwExtent1d(0.0, 1.0);
                 int i;
                 double dValue;
@@ -674,7 +674,7 @@ namespace Teltazo.SolidsSharp.Curve
                 {
                     for (i = 0; i < crPointsToInterpolate.Size; i++)
                     {
-                        dValue = (double)i * dInc;
+                        dValue = i * dInc;
                         pu.Add(dValue);
                     }
                 }

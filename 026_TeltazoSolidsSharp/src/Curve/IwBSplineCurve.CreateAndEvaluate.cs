@@ -440,7 +440,7 @@ namespace Teltazo.SolidsSharp.Curve
             // without changing the caller's array.
             int oldKnotsAppended = knots.Append(crOldIntervals);
             IwTArray<Double> zipUpKnots = new IwTArray<Double>(32);
-            ((IwCurve)this).GetKnots(zipUpKnots);
+            this.GetKnots(zipUpKnots);
 
             // Snap points.
             for (int parametersLoop = 0; parametersLoop < knots.Size; parametersLoop++)
@@ -545,7 +545,7 @@ namespace Teltazo.SolidsSharp.Curve
             IwOffsetCurveWithGuide giveBirthToACurve = new IwOffsetCurveWithGuide(
                         3, baseCurve, baseCurve.NaturalInterval, offsetGuide, offsetDistance);
             IwTArray<Double> parameters = new IwTArray<Double>();
-            ((IwCurve)baseCurve).GetKnots(parameters);
+            baseCurve.GetKnots(parameters);
             giveBirthToACurve.ApproximateCurve(IwApproxAlgorithmType.Hermite, parameters, distanceTol, out double onBirth, out offset, false);
         }
         
@@ -556,7 +556,7 @@ namespace Teltazo.SolidsSharp.Curve
             IwTArray<Double> newKnots = new IwTArray<Double>();
 
             IwTArray<Double> lKnots = new IwTArray<Double>();
-            ((IwCurve)this).GetKnots(lKnots);
+            this.GetKnots(lKnots);
 
             IwGeometryUtilities.DampenKnots(dMaximumDeltaFactor, lMultiplicityOfNewKnots, lKnots, newKnots);
             if (newKnots.Size > 0)

@@ -135,7 +135,7 @@ namespace Teltazo.SolidsSharp.Curve {
                     controlPoints[n - 1] = endPoint - cpStartEndDerivatives[1] * rhs[size - 1];
                 }
             }
-            rpNewCurve = new IwBSplineCurve(lDimensionOfResult, new IwNurbsCurve(p, knots, controlPoints, (double[])null));
+            rpNewCurve = new IwBSplineCurve(lDimensionOfResult, new IwNurbsCurve(p, knots, controlPoints, null));
         }
 
         /// <summary>
@@ -226,7 +226,7 @@ namespace Teltazo.SolidsSharp.Curve {
             {
                 controlPoints[k] = new IwVector3d(rhs[0][k % n], rhs[1][k % n], rhs[2][k % n]);
             }
-            rpNewCurve = new IwBSplineCurve(lDimensionOfResult, new IwNurbsCurve(p, knots, controlPoints, (double[])null));
+            rpNewCurve = new IwBSplineCurve(lDimensionOfResult, new IwNurbsCurve(p, knots, controlPoints, null));
         }
 
         /// <summary>

@@ -64,7 +64,7 @@ namespace Teltazo.SolidsSharp.Curve {
             rResultingCurves.ReSet();
             IwTArray<double> raKnot = new IwTArray<double>();
             IwTArray<IwContinuityType> raContinuities = new IwTArray<IwContinuityType>();
-            ((IwCurve)this).GetKnots(raKnot);
+            this.GetKnots(raKnot);
             IwContinuityType eContinuityByPolycurve;
             this.CalculateContinuities(out eContinuityByPolycurve, raContinuities);
             // Knots and continuities must correspond one for one, because the loop indexes both
@@ -608,7 +608,7 @@ namespace Teltazo.SolidsSharp.Curve {
                     // of either end, because the seam is already near the rail.
                     double dDelta = rInterval.Length / 20.0;
                     if (!rInterval.IsValueOnBoundary(dVal, dDelta)) {
-                        ((IwCurve)rProfile).GetKnots(raKnot);
+                        rProfile.GetKnots(raKnot);
                         IwCurve rBeta;
                         double dTolerance = 9.999999999999999e-05 * rInterval.Length;
                         // The split parameter snaps to a knot within 1e-4 of the interval length,

@@ -57,10 +57,10 @@ namespace Teltazo.SolidsSharp.Curve
             // The starting guess is uniform in parameter. For t0 = 0, t1 = 1 and numSegments = 4
             // the step is 0.25 and the parameters are 0, 0.25, 0.5, 0.75 and 1, so there is one
             // more parameter than segments.
-            dLength = (t1 - t0) / (double)numSegments;
+            dLength = (t1 - t0) / numSegments;
 
             for (int i = 0; i < numSegments; i++) {
-               double         d = t0 + (double)i * dLength;
+               double         d = t0 + i * dLength;
                dPointParams.Add(d);
             }
 
@@ -121,7 +121,7 @@ namespace Teltazo.SolidsSharp.Curve
 
                // This target is the mean chord. For example, a total of 10 over 5 parameters (4
                // chords) gives 2.5.
-               double dExpectedArcLength = dLenTot / (double)(dPointParams.Size - 1);
+               double dExpectedArcLength = dLenTot / (dPointParams.Size - 1);
                // The local solver is given the square of the mean chord, here 6.25, while the
                // global fallback below is given the mean chord itself. Keep the two in step if
                // either solver's convention changes.

@@ -167,7 +167,7 @@ namespace Teltazo.SolidsSharp.Curve
 
                 // A curve compared with itself is always coincident, so the coincidence check is
                 // skipped for self-intersection.
-                if ((object)this != crOtherCurve)
+                if (this != crOtherCurve)
                 {
                     // When the checker reports no coincidence the method returns with whatever the
                     // checker left in rSolutions.

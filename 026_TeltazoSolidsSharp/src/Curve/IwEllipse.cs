@@ -251,7 +251,7 @@ namespace Teltazo.SolidsSharp.Curve
 				IwTArray<IwVector3d> iwTArray = new IwTArray<IwVector3d>(num + 1);
 				for (int i = 0; i <= num; i++)
 				{
-					EvaluatePoint(NaturalInterval.Evaluate((double)i / (double)num), out IwVector3d rPoint);
+					EvaluatePoint(NaturalInterval.Evaluate(i / (double)num), out IwVector3d rPoint);
 					iwTArray.Add(rPoint);
 				}
 				IwTArray<IwVector3d> iwTArray2 = new IwTArray<IwVector3d>(0);

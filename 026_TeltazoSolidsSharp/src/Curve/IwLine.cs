@@ -834,7 +834,7 @@ namespace Teltazo.SolidsSharp.Curve
             IwLine thisLine = this;
             IwLine otherLine = crOtherCurve;
             // A line tested against itself returns no solutions.
-            if ((object)thisLine == (object)otherLine)
+            if (thisLine == otherLine)
             {
                 rbNeedsMoreIntersections = false;
                 return;
@@ -981,7 +981,7 @@ namespace Teltazo.SolidsSharp.Curve
                 // apply to a line.
                 for (int i = 1; i < lMinimumNumberOfSegments; i++)
                 {
-                    double dParam = crInterval.Evaluate(i * 1.0 / (double)lMinimumNumberOfSegments);
+                    double dParam = crInterval.Evaluate(i * 1.0 / lMinimumNumberOfSegments);
                     pParameters.Add(dParam);
                 }
                 pParameters.Add(crInterval.Max);
@@ -994,7 +994,7 @@ namespace Teltazo.SolidsSharp.Curve
                 pPoints.Add(point);
                 for (int i = 1; i < lMinimumNumberOfSegments; i++)
                 {
-                    double dParam = crInterval.Evaluate(i * 1.0 / (double)lMinimumNumberOfSegments);
+                    double dParam = crInterval.Evaluate(i * 1.0 / lMinimumNumberOfSegments);
                     EvaluatePoint(dParam, out point);
                     pPoints.Add(point);
                 }

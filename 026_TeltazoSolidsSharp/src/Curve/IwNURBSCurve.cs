@@ -756,7 +756,7 @@ namespace Teltazo.SolidsSharp.Curve
                 knots = new IwTArray<double>(knot_count);
                 for (int k = 0; k < knot_count; k++)
                 {
-                    knots.Add((double)k / (double)knot_count);
+                    knots.Add(k / (double)knot_count);
                     mults.Add(1);
                 }
                 pts = new IwTArray<IwVector3d>();

@@ -319,7 +319,7 @@ namespace Teltazo.SolidsSharp.Curve
                         // Binomial expansion of (u*t + v)^j: coefficient C(j,l) * u^l * v^(j-l)
                         // multiplies t^l, turning the power basis in the local parameter back to
                         // the global parameter t.
-                        vector[l][j] = (double)pascalsTrianglePositive[j][l] * Math.Pow(u, (double)l)*Math.Pow(v, (double)( j - l ));
+                        vector[l][j] = pascalsTrianglePositive[j][l] * Math.Pow(u, l) *Math.Pow(v, j - l);
                     }
                 }
 
@@ -729,7 +729,7 @@ namespace Teltazo.SolidsSharp.Curve
             int mid = (Degree - 1) / 2;
             double[] bi = new double[Degree + 1];
             for (int i = 0; i <= Degree; i++)
-                bi[i] = (double)i / (double)Degree;
+                bi[i] = i / (double)Degree;
 
             if (Degree % 2 == 0)
             {

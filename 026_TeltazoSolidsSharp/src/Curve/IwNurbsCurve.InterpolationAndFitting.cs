@@ -105,7 +105,7 @@ namespace Teltazo.SolidsSharp.Curve
                 controlPoints[index] = points[index - lastIndex - 1];
             }
 
-            curve = new IwNurbsCurve(degree, knots, controlPoints, (double[])null);
+            curve = new IwNurbsCurve(degree, knots, controlPoints, null);
         }
 
         /// <summary>
@@ -347,7 +347,7 @@ namespace Teltazo.SolidsSharp.Curve
             }
 
             A.NurbsNumerics.BandLUBackSubstitute(upper, lower, pivots, degree - 1, degree - 1, ref controlPoints);
-            curve = new IwNurbsCurve(degree, knots, controlPoints, (double[])null);
+            curve = new IwNurbsCurve(degree, knots, controlPoints, null);
         }
 
         /// <summary>
@@ -428,7 +428,7 @@ namespace Teltazo.SolidsSharp.Curve
             System.Array.Copy(points, controlPoints, points.Length);
 
             A.NurbsNumerics.BandLUBackSubstitute(upper, lower, pivots, degree - 1, degree - 1, ref controlPoints);
-            curve = new IwNurbsCurve(degree, knots, controlPoints, (double[])null);
+            curve = new IwNurbsCurve(degree, knots, controlPoints, null);
         }
 
         /// <summary>
@@ -998,7 +998,7 @@ namespace Teltazo.SolidsSharp.Curve
             A.NurbsNumerics.BandLUDecompose(matrix, degree - 1, degree - 1, out upper, out lower, out pivots);
             A.NurbsNumerics.BandLUBackSubstitute(upper, lower, pivots, degree - 1, degree - 1, ref controlPoints);
 
-            curve = new IwNurbsCurve(degree, curveKnots, controlPoints, (double[])null);
+            curve = new IwNurbsCurve(degree, curveKnots, controlPoints, null);
         }
 
         /// <summary>
@@ -1243,7 +1243,7 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 // no constraints
                 A.NurbsNumerics.BandLUBackSubstitute(upper, lower, pivots, degree + 1, degree + 1, ref controlPoints);
-                curve = new IwNurbsCurve(degree, knots, controlPoints, (double[])null);
+                curve = new IwNurbsCurve(degree, knots, controlPoints, null);
                 return;
             }
 
@@ -1265,7 +1265,7 @@ namespace Teltazo.SolidsSharp.Curve
             A.NurbsNumerics.BandLUBackSubstitute(multiplierUpper, multiplierLower, pivots, bandWidth, bandWidth, ref multipliers);
 
             controlPoints = A.NurbsNumerics.Multiply(inverse, A.NurbsNumerics.Subtract(normalRhs, A.NurbsNumerics.Multiply(constrainedTransposed, multipliers)));
-            curve = new IwNurbsCurve(degree, knots, controlPoints, (double[])null);
+            curve = new IwNurbsCurve(degree, knots, controlPoints, null);
         }
 
         /// <summary>
@@ -1521,7 +1521,7 @@ namespace Teltazo.SolidsSharp.Curve
         int lastIndex,
         ref double[] knots)
         {
-            double step = (double)(lastIndex + 1) / (double)(controlPointCount - degree + 1);
+            double step = (lastIndex + 1) / (double)(controlPointCount - degree + 1);
 
             for (int span = 1; span < controlPointCount - degree; span++)
             {
@@ -1581,13 +1581,13 @@ namespace Teltazo.SolidsSharp.Curve
             controlPoints[0] = start[0];
             controlPoints[3] = end[0];
             // derivative at the start/end divided by the degree
-            controlPoints[1] = (start[1] / (double)degree) + controlPoints[0];
-            controlPoints[2] = controlPoints[3] - (end[1] / (double)degree);
+            controlPoints[1] = (start[1] / degree) + controlPoints[0];
+            controlPoints[2] = controlPoints[3] - (end[1] / degree);
 
             // Clamped Bézier knots on [0, 1], which the divide-by-degree rule above relies on.
             double[] knots = new double[] { 0.0, 0.0, 0.0, 0.0, 1.0, 1.0, 1.0, 1.0 };
 
-            curve = new IwNurbsCurve(degree, knots, controlPoints, (double[])null);
+            curve = new IwNurbsCurve(degree, knots, controlPoints, null);
         }
     }
 }

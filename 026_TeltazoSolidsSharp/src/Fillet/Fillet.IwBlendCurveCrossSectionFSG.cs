@@ -248,8 +248,8 @@ public class IwBlendCurveCrossSectionFSG :IwFilletSurfaceGenerator
       // is split in half until there are at least three of them.
       IwTArray<double> pKnotArray = new IwTArray<double>();
       IwTArray<double> cKnotArray = new IwTArray<double>();
-      ((IwCurve)rRail1Curve).GetKnots(pKnotArray);
-      ((IwCurve)rRail2Curve).GetKnots(cKnotArray);
+            rRail1Curve.GetKnots(pKnotArray);
+            rRail2Curve.GetKnots(cKnotArray);
 
       // Both rails must have the same knot count, because every knot is inserted into both at the
       // same parameter. From here on, only rail 1's knots are read again.
@@ -270,7 +270,7 @@ public class IwBlendCurveCrossSectionFSG :IwFilletSurfaceGenerator
          rRail2Curve.InsertOneKnot(p1, 1);
          rRail1Curve.InsertOneKnot(p2, 1);
          rRail2Curve.InsertOneKnot(p2, 1);
-         ((IwCurve)rRail1Curve).GetKnots(pKnotArray);
+                rRail1Curve.GetKnots(pKnotArray);
       }
 
       // The longest span is halved until there are at least four knots, that is, three spans.
@@ -292,7 +292,7 @@ public class IwBlendCurveCrossSectionFSG :IwFilletSurfaceGenerator
          double param = (pKnotArray[insLoc] + pKnotArray[insLoc - 1]) / 2.0;
          rRail1Curve.InsertOneKnot(param, 1);
          rRail2Curve.InsertOneKnot(param, 1);
-         ((IwCurve)rRail1Curve).GetKnots(pKnotArray);
+                rRail1Curve.GetKnots(pKnotArray);
       }
       // This is checked over the rail's interval, because sections are taken at rail knot
       // parameters.
@@ -310,7 +310,7 @@ public class IwBlendCurveCrossSectionFSG :IwFilletSurfaceGenerator
          for (int iInteriorCount = 0, iSectionCntr = 0; iSectionCntr <= iInteriorCount + 1; iSectionCntr++)
          {
             // assuming that the initial knot spacing is large enough for this to be ok.
-            double param = pKnotArray[ppCntr - 1] + iSectionCntr * (pKnotArray[ppCntr] - pKnotArray[ppCntr - 1]) / ((double)iInteriorCount + 1.0);
+            double param = pKnotArray[ppCntr - 1] + iSectionCntr * (pKnotArray[ppCntr] - pKnotArray[ppCntr - 1]) / (iInteriorCount + 1.0);
 
             if (iSectionCntr == 0)
                param = pKnotArray[ppCntr - 1];

@@ -206,7 +206,7 @@ namespace Teltazo.SolidsSharp.Fillet
                 rlNumParameters += 2;
 
             IwVector3d aPnt0, aPnt0TauU, aPnt0TauV, aPnt0TauUU, aPnt0TauUV, aPnt0TauVV;
-            IwVector2d vUV1 = new IwVector2d(crX[(int)lSurf1UIndex], crX[(int)lSurf1UIndex + 1]);
+            IwVector2d vUV1 = new IwVector2d(crX[lSurf1UIndex], crX[lSurf1UIndex + 1]);
 			// Zero offset so the derivatives are those of the base surface; the travel distance is
 			// added explicitly through the normal terms.
 			m_pSurfaces[0].SetOffsetDistance(0.0);
@@ -214,14 +214,14 @@ namespace Teltazo.SolidsSharp.Fillet
                 out aPnt0, out aPnt0TauU, out aPnt0TauV, out aPnt0TauUU, out aPnt0TauUV, out aPnt0TauVV);
 
             IwVector3d bPnt0, bPnt0TauU, bPnt0TauV, bPnt0TauUU, bPnt0TauUV, bPnt0TauVV;
-            IwVector2d vUV2 = new IwVector2d(crX[(int)lSurf2UIndex], crX[(int)lSurf2UIndex + 1]);
+            IwVector2d vUV2 = new IwVector2d(crX[lSurf2UIndex], crX[lSurf2UIndex + 1]);
 			m_pSurfaces[1].SetOffsetDistance(0.0);
             m_pSurfaces[1].Evaluate2ndDerivatives(vUV2, true, true,
                 out bPnt0, out bPnt0TauU, out bPnt0TauV, out bPnt0TauUU, out bPnt0TauUV, out bPnt0TauVV);
 
             // The travel distance is the parameter after both UV pairs; e.g. with UVs at 0 and 2
             // it is crX[4].
-            double dTravelDistance = crX[(int)rlNumParameters];
+            double dTravelDistance = crX[rlNumParameters];
             rlNumParameters++;
 
             double dLenSqAu = aPnt0TauU.LengthSquared();
@@ -278,47 +278,47 @@ namespace Teltazo.SolidsSharp.Fillet
                 int lIndex = rlNumEquations;
                 // The travel-distance column is the index its parameter was read from.
                 int lMax = rlNumParameters - 1;
-                pOptJacobian[lIndex, (int)lSurf1UIndex] = aPnt0TauU.x + dTravelDistance * avNormal0.x;
-                pOptJacobian[lIndex, (int)lSurf1UIndex + 1] = aPnt0TauV.x + dTravelDistance * avNormal1.x;
-                pOptJacobian[lIndex, (int)lSurf2UIndex] = -bPnt0TauU.x - dTravelDistance * bvNormal0.x;
-                pOptJacobian[lIndex, (int)lSurf2UIndex + 1] = -bPnt0TauV.x - dTravelDistance * bvNormal1.x;
+                pOptJacobian[lIndex, lSurf1UIndex] = aPnt0TauU.x + dTravelDistance * avNormal0.x;
+                pOptJacobian[lIndex, lSurf1UIndex + 1] = aPnt0TauV.x + dTravelDistance * avNormal1.x;
+                pOptJacobian[lIndex, lSurf2UIndex] = -bPnt0TauU.x - dTravelDistance * bvNormal0.x;
+                pOptJacobian[lIndex, lSurf2UIndex + 1] = -bPnt0TauV.x - dTravelDistance * bvNormal1.x;
                 pOptJacobian[lIndex, lMax] = aTans.x - bTans.x;
 
                 lIndex++;
 
-                pOptJacobian[lIndex, (int)lSurf1UIndex] = aPnt0TauU.y + dTravelDistance * avNormal0.y;
-                pOptJacobian[lIndex, (int)lSurf1UIndex + 1] = aPnt0TauV.y + dTravelDistance * avNormal1.y;
-                pOptJacobian[lIndex, (int)lSurf2UIndex] = -bPnt0TauU.y - dTravelDistance * bvNormal0.y;
-                pOptJacobian[lIndex, (int)lSurf2UIndex + 1] = -bPnt0TauV.y - dTravelDistance * bvNormal1.y;
+                pOptJacobian[lIndex, lSurf1UIndex] = aPnt0TauU.y + dTravelDistance * avNormal0.y;
+                pOptJacobian[lIndex, lSurf1UIndex + 1] = aPnt0TauV.y + dTravelDistance * avNormal1.y;
+                pOptJacobian[lIndex, lSurf2UIndex] = -bPnt0TauU.y - dTravelDistance * bvNormal0.y;
+                pOptJacobian[lIndex, lSurf2UIndex + 1] = -bPnt0TauV.y - dTravelDistance * bvNormal1.y;
                 pOptJacobian[lIndex, lMax] = aTans.y - bTans.y;
 
                 lIndex++;
 
-                pOptJacobian[lIndex, (int)lSurf1UIndex] = aPnt0TauU.z + dTravelDistance * avNormal0.z;
-                pOptJacobian[lIndex, (int)lSurf1UIndex + 1] = aPnt0TauV.z + dTravelDistance * avNormal1.z;
-                pOptJacobian[lIndex, (int)lSurf2UIndex] = -bPnt0TauU.z - dTravelDistance * bvNormal0.z;
-                pOptJacobian[lIndex, (int)lSurf2UIndex + 1] = -bPnt0TauV.z - dTravelDistance * bvNormal1.z;
+                pOptJacobian[lIndex, lSurf1UIndex] = aPnt0TauU.z + dTravelDistance * avNormal0.z;
+                pOptJacobian[lIndex, lSurf1UIndex + 1] = aPnt0TauV.z + dTravelDistance * avNormal1.z;
+                pOptJacobian[lIndex, lSurf2UIndex] = -bPnt0TauU.z - dTravelDistance * bvNormal0.z;
+                pOptJacobian[lIndex, lSurf2UIndex + 1] = -bPnt0TauV.z - dTravelDistance * bvNormal1.z;
                 pOptJacobian[lIndex, lMax] = aTans.z - bTans.z;
 
                 lIndex++;
 
                 // Derivative of |pA - pB|² - d² with respect to each UV; it does not depend on the
                 // travel distance, hence the zero entry.
-                pOptJacobian[lIndex, (int)lSurf1UIndex] = 2.0 * vDiff.Dot(aPnt0TauU);
-                pOptJacobian[lIndex, (int)lSurf1UIndex + 1] = 2.0 * vDiff.Dot(aPnt0TauV);
-                pOptJacobian[lIndex, (int)lSurf2UIndex] = -2.0 * vDiff.Dot(bPnt0TauU);
-                pOptJacobian[lIndex, (int)lSurf2UIndex + 1] = -2.0 * vDiff.Dot(bPnt0TauV);
+                pOptJacobian[lIndex, lSurf1UIndex] = 2.0 * vDiff.Dot(aPnt0TauU);
+                pOptJacobian[lIndex, lSurf1UIndex + 1] = 2.0 * vDiff.Dot(aPnt0TauV);
+                pOptJacobian[lIndex, lSurf2UIndex] = -2.0 * vDiff.Dot(bPnt0TauU);
+                pOptJacobian[lIndex, lSurf2UIndex + 1] = -2.0 * vDiff.Dot(bPnt0TauV);
                 pOptJacobian[lIndex, lMax] = 0.0;
             }
 
-            rF[(int)rlNumEquations++] = vF.x;
-            rF[(int)rlNumEquations++] = vF.y;
-            rF[(int)rlNumEquations++] = vF.z;
+            rF[rlNumEquations++] = vF.x;
+            rF[rlNumEquations++] = vF.y;
+            rF[rlNumEquations++] = vF.z;
 
             // Fourth equation holds the base points d apart, e.g. d = 2 and points 3 apart gives 9
             // - 4 = 5.
             dTestX = vDiff.Dot(vDiff) - m_dDistance * m_dDistance;
-            rF[(int)rlNumEquations++] = dTestX;
+            rF[rlNumEquations++] = dTestX;
 
             // A gap this far from d (root of the residual above 10·d) is abandoned as a failed
             // iteration before the offsets are updated.

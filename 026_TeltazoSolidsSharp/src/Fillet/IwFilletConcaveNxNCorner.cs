@@ -75,8 +75,8 @@ namespace Teltazo.SolidsSharp.Fillet
             {
                 IwAssert.Fails();
             }
-            IwEdgeuse pSharpEdgeuse1 = (IwEdgeuse) vConcaveEdgeuses[0];
-            IwEdgeuse pSharpEdgeuse2 = (IwEdgeuse) vConcaveEdgeuses[1];
+            IwEdgeuse pSharpEdgeuse1 = vConcaveEdgeuses[0];
+            IwEdgeuse pSharpEdgeuse2 = vConcaveEdgeuses[1];
 
             // Create one fillet vertex per edgeuse.
             int iNumSharpEdges = m_pAllEUs.Size;
@@ -89,7 +89,7 @@ namespace Teltazo.SolidsSharp.Fillet
                 m_vVertices.Add(pFV);
             }
 
-            IwEdgeuse pEU1 = (IwEdgeuse) m_pAllEUs.GetAt(iNumSharpEdges-1);
+            IwEdgeuse pEU1 = m_pAllEUs.GetAt(iNumSharpEdges - 1);
             // Get the solver for this edgeuse...
             IwFilletSolver pFS1 = FilletExecutive.GetFilletSolverOfEdgeuse(pEU1);
             IwAssert.NotNull(pFS1);
@@ -99,8 +99,8 @@ namespace Teltazo.SolidsSharp.Fillet
             int k = 0;
             int i = 0;
             while (k < iNumSharpEdges) {
-                IwEdgeuse pEU2 = (IwEdgeuse) m_pAllEUs.GetAt(k);
-                IwFilletVertex pFV2 = (IwFilletVertex) m_vVertices[i];
+                IwEdgeuse pEU2 = m_pAllEUs.GetAt(k);
+                IwFilletVertex pFV2 = m_vVertices[i];
 
                 IwFace pFace = IwFilletCorner.my_get_face_by_two_edgeuses(pEU1, pEU2, null);
                 IwAssert.NotNull(pFace);
@@ -154,7 +154,7 @@ namespace Teltazo.SolidsSharp.Fillet
 
                     // The next vertex in the loop is paired with pFV2 across the second rail; with
                     // the modulo, the last slot wraps to vertex 0.
-                    IwFilletVertex pFVNext = (IwFilletVertex) m_vVertices[(i + 1) % iNumVertices];
+                    IwFilletVertex pFVNext = m_vVertices[(i + 1) % iNumVertices];
                     pFV2.SetMate(0, pFVNext);
                     pFVNext.SetMate(0, pFV2);
 
@@ -228,7 +228,7 @@ namespace Teltazo.SolidsSharp.Fillet
             pSols = new IwSolutionArray(8);
             // A single closest-point solution is requested; any other result count is treated as a
             // failure.
-            pCurve.GlobalPointSolve(rInt, IwSolverOperationType.Minimize, VPntOnConcavePortionOfVertex, m_d3DApproximationTol, null, (IwVector3d[]) null, IwSolutionRequestedType.Single, pSols);
+            pCurve.GlobalPointSolve(rInt, IwSolverOperationType.Minimize, VPntOnConcavePortionOfVertex, m_d3DApproximationTol, null, null, IwSolutionRequestedType.Single, pSols);
             if (pSols.Size != 1)
             {
                 IwAssert.Fails();
@@ -238,7 +238,7 @@ namespace Teltazo.SolidsSharp.Fillet
             IwVector3d[] ptVals;
             IwVector3d vNrm;
 
-            IwSolution pSol = (IwSolution) pSols[0];
+            IwSolution pSol = pSols[0];
             dUParam = pSol.m_vStart[0];
 
             ptVals = new IwVector3d[4];

@@ -354,7 +354,7 @@ namespace Teltazo.SolidsSharp.Fillet
                 // This splits the rail into intervals by which face of the original model each
                 // piece lies on. Pieces whose midpoint is off the rail's own face are handed to
                 // neighbouring faces below.
-                pRailOriginalFace.CurveOnClassify(true, refRCClass, true, (IwSurface) null);
+                pRailOriginalFace.CurveOnClassify(true, refRCClass, true, null);
 
                 // Compress out parts of the rail curve that are on other faces.
                 int nCurveIntervals = refRCClass.Size;
@@ -370,7 +370,7 @@ namespace Teltazo.SolidsSharp.Fillet
                     for (int nCurveInterval = nCurveIntervals; nCurveInterval > 0; nCurveInterval--)
                     {
                         IwCurveInterval pci = refRCClass[nCurveInterval - 1];
-                        if (pci.MidPointClass.ObjectUsed != (object) pRailOriginalFace)
+                        if (pci.MidPointClass.ObjectUsed != pRailOriginalFace)
                         {
                             IwEdge pBody3dEdge = null;
                             if (pci.StartPointClass.PointClass == IwPointClassType.Edge)
@@ -448,7 +448,7 @@ namespace Teltazo.SolidsSharp.Fillet
                     IwCurve pMateFilletTrimCurve = pMate.UVTrimCurvePointer;
 
                     IwCurveInterval curveClassIntervalInStepI = refRCClass[nRailIndex];
-                    if (curveClassIntervalInStepI.MidPointClass.ObjectUsed == (object) pRailOriginalFace)
+                    if (curveClassIntervalInStepI.MidPointClass.ObjectUsed == pRailOriginalFace)
                     {
                         pFilletTrimCurve.Trim(ref curveClassIntervalInStepI.Interval);
                         if (pMateFilletTrimCurve != null)
@@ -479,7 +479,7 @@ namespace Teltazo.SolidsSharp.Fillet
                     IwFace pSecondFace = null;
                     // The crossed edge is assumed to bound two faces. The segment is reassigned to
                     // whichever one is not the rail's current original face.
-                    if ((object) sideEdgeFaces[0] == (object) pRailOriginalFace)
+                    if (sideEdgeFaces[0] == pRailOriginalFace)
                     {
                         pSecondFace = sideEdgeFaces[1];
                     }
@@ -3585,7 +3585,7 @@ namespace Teltazo.SolidsSharp.Fillet
                         // An edge that owns its own curve has no composite owner to search, so it
                         // is skipped. Otherwise any sibling edge of the composite that maps into
                         // the original brep is used.
-                        if (pFETestCurve.Owner == (object) pFilEdgeBodyEdge)
+                        if (pFETestCurve.Owner == pFilEdgeBodyEdge)
                             continue;
 
                         IwCEdge pCEdge = (IwCEdge) pFETestCurve.Owner;

@@ -364,7 +364,7 @@ namespace Teltazo.SolidsSharp.Fillet
 
                         IwSurface pCopy = null;
                         pExtended.CopyAndAddAnalytics(out pCopy);
-                        AddExtendedOriginalSurface(pParallelFace, (IwSurface)pCopy);
+                        AddExtendedOriginalSurface(pParallelFace, pCopy);
                     }
                 }
 

@@ -468,7 +468,7 @@ namespace Teltazo.SolidsSharp.Fillet
                             IwTsectPnt iwTsectPnt4 = new IwTsectPnt();
                             for (int num14 = 0; num14 < 20; num14++)
                             {
-                                double num15 = num12 + num13 * (1.0 + 0.1 * (double)num14);
+                                double num15 = num12 + num13 * (1.0 + 0.1 * num14);
                                 if (!iwExtent1d.ContainsValue(num15))
                                 {
                                     continue;

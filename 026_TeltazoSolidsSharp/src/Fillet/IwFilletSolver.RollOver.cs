@@ -479,13 +479,13 @@ namespace Teltazo.SolidsSharp.Fillet
 					{
 						if ( pRollEdge[0] != null )
 						{
-							my_split_rail( filletGeom, (IwFilletEdge)pFilletRail[0], out pCornerVertices[0], out pNewRail0 );
+							my_split_rail( filletGeom, pFilletRail[0], out pCornerVertices[0], out pNewRail0 );
 							filletGeom.m_vOtherRails1.Add( pNewRail0 );
 						}
 
 						if ( pRollEdge[1] != null )
 						{
-							my_split_rail( filletGeom, (IwFilletEdge)pFilletRail[1], out pCornerVertices[1], out pNewRail1 );
+							my_split_rail( filletGeom, pFilletRail[1], out pCornerVertices[1], out pNewRail1 );
 							filletGeom.m_vOtherRails2.Add( pNewRail1 );
 						}
 					}

@@ -375,7 +375,7 @@ namespace Teltazo.SolidsSharp.Fillet
             {
                 if (!flag)
                 {
-                    start = interval.Evaluate(0.1 * (double)j);
+                    start = interval.Evaluate(0.1 * j);
                 }
                 filletSolver.RailEdgeuseIntersect(lRailIndex, iwEdgeuse, start, out pbFoundGood, crGuessPoin, out pdDistTol);
                 if (flag || pbFoundGood)

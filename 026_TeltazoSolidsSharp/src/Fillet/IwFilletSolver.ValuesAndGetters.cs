@@ -853,7 +853,7 @@ namespace Teltazo.SolidsSharp.Fillet
             double dPlaneConst = -(crPlaneOrig.Dot(crPlaneNormal));
 
             IwFilletSphereSolveENFO pSphereENFO = new IwFilletSphereSolveENFO(crPlaneNormal, dPlaneConst, this);
-            IwLocalSolveNd pSolveObjPV = new IwLocalSolveNd((IwEvalNFunctionsObject)pSphereENFO, oExtents, aPeriods);
+            IwLocalSolveNd pSolveObjPV = new IwLocalSolveNd(pSphereENFO, oExtents, aPeriods);
 
             pSolveObjPV.SetDesiredAccuracy(1e-24);
             pSolveObjPV.SetBoundaryHandler(IwBoundaryHandlerType.TotalBoundaryHits, 8);

@@ -73,7 +73,7 @@ namespace Teltazo.SolidsSharp.Fillet
                 IwFilletEdge pRailEsg = pFilletGeom.GetRail(k);
                 IwCurve pUVRailA = ((IwFilletEdgeuse)pRailEsg.PrimaryEdgeuse.Mate).UVTrimCurve;
 
-                IwSolutionArray aSolutions = new IwSolutionArray((short)16);
+                IwSolutionArray aSolutions = new IwSolutionArray(16);
                 IwExtent1d intervalX = pUVRailA.NaturalInterval;
 
                 // flushout any start point singularities
@@ -157,7 +157,7 @@ namespace Teltazo.SolidsSharp.Fillet
                 for (int k = 0; k < 2; k++)
                 {
                     IwCurve pCurveRail = pFilletGeom.GetRail(k).Curve;
-                    IwSolutionArray aSolutions = new IwSolutionArray((short)10);
+                    IwSolutionArray aSolutions = new IwSolutionArray(10);
                     IwExtent1d copyint = pCurveRail.NaturalInterval;
                     // As above, the search is limited to the second half of the rail to avoid
                     // start point singularities.
@@ -302,7 +302,7 @@ namespace Teltazo.SolidsSharp.Fillet
 
             for (int k = 0; k < 2; k++)
             {
-                IwFilletEdge pRailEsg = (IwFilletEdge)pFilletGeom.GetRail(k);
+                IwFilletEdge pRailEsg = pFilletGeom.GetRail(k);
 
                 IwCurve pRailCurve = ((IwFilletEdgeuse)pRailEsg.PrimaryEdgeuse.Mate).UVTrimCurve;
                 IwAssert.NotNull(pRailCurve);
@@ -364,7 +364,7 @@ namespace Teltazo.SolidsSharp.Fillet
             // we can unpack the other curves
             for (int k = 0; k < 2; k++)
             {
-                IwFilletEdge pRail = (IwFilletEdge)pFilletGeom.GetRail(k);
+                IwFilletEdge pRail = pFilletGeom.GetRail(k);
 
                 // the UV; of the rail
                 IwCurve pRailCurve = ((IwFilletEdgeuse)pRail.PrimaryEdgeuse.Mate).UVTrimCurve;

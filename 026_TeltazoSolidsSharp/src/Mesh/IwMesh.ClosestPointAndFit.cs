@@ -647,7 +647,7 @@ namespace Teltazo.SolidsSharp.Mesh
             IwVector3d centroid = IwVector3d.Zero;
             foreach (IwVector3d point in points)
                 centroid += point;
-            centroid = centroid / (double)points.Size;
+            centroid = centroid / points.Size;
             IwTArray<double> weights = new IwTArray<double>();
             for (int i = 0; i < points.Size; i++)
                 weights.Add(1.0);
@@ -743,7 +743,7 @@ namespace Teltazo.SolidsSharp.Mesh
                 IwVector3d c = IwVector3d.Zero;
                 foreach (IwVector3d fp in facePoints)
                     c += fp;
-                centers.Add(facePoints.Size > 0 ? c / (double)facePoints.Size : c);
+                centers.Add(facePoints.Size > 0 ? c / facePoints.Size : c);
             }
             if (points.Size < 4 || normals.Size < 3)
                 return null;
@@ -756,7 +756,7 @@ namespace Teltazo.SolidsSharp.Mesh
             IwVector3d centroid = IwVector3d.Zero;
             foreach (IwVector3d point in points)
                 centroid += point;
-            centroid = centroid / (double)points.Size;
+            centroid = centroid / points.Size;
             double[,] m = new double[3, 3];
             double[] rhs = new double[3];
             double[] av = { axis.x, axis.y, axis.z };
@@ -952,7 +952,7 @@ namespace Teltazo.SolidsSharp.Mesh
                         centre += point;
                     if (facePoints.Size == 0)
                         continue;
-                    centre = centre / (double)facePoints.Size;
+                    centre = centre / facePoints.Size;
                     double angle = ComputeFaceNormal(face).AngleBetweenInDegrees(fit.UnboundedNormalAt(centre));
                     if (Math.Min(angle, 180.0 - angle) > maxAngle)
                         return;
@@ -1091,7 +1091,7 @@ namespace Teltazo.SolidsSharp.Mesh
                     neighbor += faceVertex.Point;
                 }
                 if (!isFixed && faceVertices.Size > 0)
-                    neighbor = neighbor / (double)faceVertices.Size;
+                    neighbor = neighbor / faceVertices.Size;
                 IwVector3d offset = neighbor - point;
                 offset -= offset.Dot(normal) * normal;
                 double length = offset.Length();
@@ -1115,7 +1115,7 @@ namespace Teltazo.SolidsSharp.Mesh
             IwVector3d average = IwVector3d.Zero;
             foreach (IwVector3d neighbor in neighbors)
                 average += neighbor;
-            average = average / (double)neighbors.Length;
+            average = average / neighbors.Length;
             return average + weight * (point - average);
         }
 

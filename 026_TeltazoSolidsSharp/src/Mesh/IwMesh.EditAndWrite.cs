@@ -769,7 +769,7 @@ namespace Teltazo.SolidsSharp.Mesh
 			IwTArray<int> ownerShip;
 			IwTArray<IwAttribute> attributes = new IwTArray<IwAttribute>();
 			Dictionary<IwAObject, int> myDictionary = new Dictionary<IwAObject, int>();
-			IwAttributeData.ComputeAttributeConnectionTable((IwAObject)this, out ownerShip, attributes, myDictionary);
+			IwAttributeData.ComputeAttributeConnectionTable(this, out ownerShip, attributes, myDictionary);
 
 			IwBrepData.WriteAllAttributesToDB(attributes, rDB);
 

@@ -538,16 +538,16 @@ namespace Teltazo.SolidsSharp.Mesh
 				if (cOutputFileName != null)
 				{
 					output.OutputMesh(m_faceVertexCounts, m_faceMaterialIDs, m_faceVertexIndicies, m_faceNormalIndicies,
-						m_faceTextureIndices, m_vertexPoints, m_normalVectors, p2DCoords, (IwFace)null, isVtxSelected,
-						(IwTArray<IwEdgeuse>)null, (IwTArray<IwFace>)null, (IwWavefrontOBJOutput)null,
-						(Dictionary<IwIntPair, double>)null, (Dictionary<int, double>)null);
+						m_faceTextureIndices, m_vertexPoints, m_normalVectors, p2DCoords, null, isVtxSelected,
+                        null, null, null,
+                        null, null);
 				}
 				else
 				{
 					output.OutputMesh(m_faceVertexCounts, m_faceMaterialIDs, m_faceVertexIndicies, m_faceNormalIndicies,
-						m_faceTextureIndices, m_vertexPoints, m_normalVectors, p2DCoords, (IwFace)null, isVtxSelected,
-						(IwTArray<IwEdgeuse>)null, (IwTArray<IwFace>)null, output,
-						(Dictionary<IwIntPair, double>)null, (Dictionary<int, double>)null);
+						m_faceTextureIndices, m_vertexPoints, m_normalVectors, p2DCoords, null, isVtxSelected,
+                        null, null, output,
+                        null, null);
 				}
 
 				output.DataBase.CloseFile();

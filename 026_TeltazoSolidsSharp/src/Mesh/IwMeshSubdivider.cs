@@ -116,8 +116,8 @@ namespace Teltazo.SolidsSharp.Mesh
             var result = Parallel.ForEach(Partitioner.Create(0, numFaces, Math.Max(1, numFaces/numCreators)),
                                           a =>
                                               {
-                                                  var start = (int) a.Item1;
-                                                  var finish = (int) a.Item2;
+                                                  var start = a.Item1;
+                                                  var finish = a.Item2;
                                                   // The buffers are per range and are reused for every
                                                   // face in it. GetFacePointsAndIndices is relied on
                                                   // to refill them for each face.

@@ -438,7 +438,7 @@ public static class ImageHeaderReader
 
         // A value is inline when it fits the 4-byte field. SHORT with count 2 is 4 bytes, inline;
         // count 3 is 6 bytes and sits at an offset.
-        bool inline = unitSize * (long)count <= 4;
+        bool inline = unitSize * count <= 4;
         long valueOffset;
         if (inline)
         {

@@ -52,7 +52,7 @@ namespace Teltazo.SolidsSharp.Performance
         {
             double tNear = 0;
             double tFar = ray.ClosestHitParameter;
-            int ePosNegX = (int)ray.PosNegX;
+            int ePosNegX = ray.PosNegX;
             IwVector3d MinMax_X0 = bbox.Min;
             IwVector3d MinMax_X1 = bbox.Max;
             IwVector3d RayOrigin = ray.Origin;
@@ -96,7 +96,7 @@ namespace Teltazo.SolidsSharp.Performance
                     return false;
                 }
             }
-            int ePosNegY = (int)ray.PosNegY;
+            int ePosNegY = ray.PosNegY;
             if (ray.Vector.y == 0)
             {
                 if (RayOrigin.y < MinMax_X0.y ||
@@ -132,7 +132,7 @@ namespace Teltazo.SolidsSharp.Performance
                     return false;
                 }
             }
-            int ePosNegZ = (int)ray.PosNegZ;
+            int ePosNegZ = ray.PosNegZ;
             if (ray.Vector.z == 0)
             {
                 if (RayOrigin.z < MinMax_X0.z ||

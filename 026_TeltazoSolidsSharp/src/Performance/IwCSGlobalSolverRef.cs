@@ -83,16 +83,16 @@ namespace Teltazo.SolidsSharp.Performance
             vContsAlt[1] = pPatch.m_eVCurveConts1;
         
 
-            if(((IwVector2d)(m_uvDomain.Min)).x >= ((IwVector2d)(pUVDom.Min)).x)
+            if(m_uvDomain.Min.x >= pUVDom.Min.x)
                 uContsAlt[0] = IwContinuityType.Discontinuous;
 
-            if(((IwVector2d)(m_uvDomain.Max)).x <= ((IwVector2d)(pUVDom.Max)).x)
+            if(m_uvDomain.Max.x <= pUVDom.Max.x)
                 uContsAlt[1] = IwContinuityType.Discontinuous;
 
-            if(((IwVector2d)(m_uvDomain.Min)).y >= ((IwVector2d)(pUVDom.Min)).y)
+            if(m_uvDomain.Min.y >= pUVDom.Min.y)
                 vContsAlt[0] = IwContinuityType.Discontinuous;
 
-            if(((IwVector2d)(m_uvDomain.Max)).y <= ((IwVector2d)(pUVDom.Max)).y)
+            if(m_uvDomain.Max.y <= pUVDom.Max.y)
                 vContsAlt[1] = IwContinuityType.Discontinuous;
 
             if(!pUVDom.IsContainedBy(m_uvDomain))
@@ -100,8 +100,8 @@ namespace Teltazo.SolidsSharp.Performance
                 // The patch domain is clipped to the requested UV domain. A clip that is
                 // degenerate in u or in v leaves no area to search, so the pair is dropped.
                 pUVDom.Intersect(m_uvDomain, ref pUVDom);
-                if(IwMath.AreSame(((IwVector2d)(pUVDom.Max)).x, ((IwVector2d)(pUVDom.Min)).x)
-                    || IwMath.AreSame(((IwVector2d)(pUVDom.Max)).y, ((IwVector2d)(pUVDom.Min)).y))
+                if(IwMath.AreSame(pUVDom.Max.x, pUVDom.Min.x)
+                    || IwMath.AreSame(pUVDom.Max.y, pUVDom.Min.y))
                     return;
             }
 

@@ -362,7 +362,7 @@ namespace Teltazo.SolidsSharp.Performance
 						// are recorded in the above-plane lists first. These lists must be
 						// assigned before solving, since they are not created here.
 						double dClassifyTolerance = 1E-12 * (1.0 + m_vPoint.MaxDimension);
-						if ((int)IwGeometryUtilities.PlaneClassifyPoint(m_vPoint, planeNormal, center, dClassifyTolerance) == 0)
+						if (IwGeometryUtilities.PlaneClassifyPoint(m_vPoint, planeNormal, center, dClassifyTolerance) == 0)
 						{
 							m_apTrees[1].StartTraversalNode = apBranch[1];
 							IwTArray<IwAObject> objectsInBox = new IwTArray<IwAObject>();

@@ -604,7 +604,7 @@ namespace Teltazo.SolidsSharp.Performance
                                 IwCurveClass curveClass =
                                 new IwCurveClass(m_curve,
                                     interval,
-                                    (IwCurve)null,
+                                    null,
                                     m_topologySolver.
                                     m_d3dTolerance);
                                 iwFace.CurveOnClassify(bDoPointClassify:

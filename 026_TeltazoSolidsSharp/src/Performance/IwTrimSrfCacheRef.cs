@@ -853,7 +853,7 @@ namespace Teltazo.SolidsSharp.Performance
                                                 test_point_euv,
                                                 1e-6,
                                                 default(double?),
-                                                (IwVector3d[])null,
+                                                null,
                                                 IwSolutionRequestedType.Single,
                                                 spSolutions);
 

@@ -1419,7 +1419,7 @@ namespace Teltazo.SolidsSharp.Polygon
                     {
                         // Two faces constrained to different surface faces report a crease of
                         // strength 0. The method returns true, but with no strength.
-                        if (((BrepConstraintAttribute)origAttr).SurfaceFaceID != ((BrepConstraintAttribute)mirrorAttr).SurfaceFaceID)
+                        if (origAttr.SurfaceFaceID != mirrorAttr.SurfaceFaceID)
                         {
                             creaseStrength = 0;
                             return true;

@@ -834,7 +834,7 @@ namespace Teltazo.SolidsSharp.Polygon
             }
 
             // A face with no loop edges divides by zero here and gives NaN.
-            pointSum /= (double)pointCount;
+            pointSum /= pointCount;
             averagePoint = pointSum;
         }
 

@@ -40,7 +40,7 @@ namespace Teltazo.SolidsSharp.Polygon
                     // split once more. Example: size 2, length 5 gives (5 + 2 - 2e-12) / 2 = 3.49,
                     // so 3 segments; length 4 gives 2.99, so 2 segments, not 3.
                     int quadSegments = (int)((polyEdgeLength + dMaxQuadSize - maxQuadTol) / dMaxQuadSize);
-                    double invSegs = 1.0 / ((double)quadSegments);
+                    double invSegs = 1.0 / quadSegments;
                     double tPara = invSegs;
                     edgeSplitPoints.ReSet();
                     // quadSegments segments need quadSegments - 1 interior points, at parameters
@@ -122,7 +122,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 {
                     double maxQuadTol = 1E-12 * dMaxQuadSize;
                     int quadSegments = (int)((polyEdgeLength + dMaxQuadSize - maxQuadTol) / dMaxQuadSize);
-                    double invSegs = 1.0 / ((double)quadSegments);
+                    double invSegs = 1.0 / quadSegments;
                     double tPara = invSegs;
                     edgeSplitPoints.ReSet();
                     for (int i = 0; i < quadSegments -1; i++)

@@ -265,7 +265,7 @@ namespace Teltazo.SolidsSharp.Polygon
             try {
                 // Collect lamina edges
                 GetLaminaEdges(pLaminaEdgesAll);
-                var iTotalNumLaminaEdges = (int)pLaminaEdgesAll.Size;
+                var iTotalNumLaminaEdges = pLaminaEdgesAll.Size;
                 var pLaminaEdgesAllArray = pLaminaEdgesAll.DataArray;
                 for (var iEdgeNum = 0; iEdgeNum < iTotalNumLaminaEdges; iEdgeNum++)
                 {
@@ -281,7 +281,7 @@ namespace Teltazo.SolidsSharp.Polygon
                     allLamina.Add(pLaminaEdge);
                 }
 
-                var imaxLaminaEdges = (int)allLamina.Size;
+                var imaxLaminaEdges = allLamina.Size;
                 var pLaminaEdgesArray = allLamina.DataArray;
 
                 HashSet<IwListNode> visitedVertices = new HashSet<IwListNode>();
@@ -340,7 +340,7 @@ namespace Teltazo.SolidsSharp.Polygon
                     polyEdgeExtents2d.ExpandAbsolute(pVertex.Tolerance * 100, pVertex.Tolerance * 100);
 
                     gridMap.GetObjectsInBox(polyEdgeExtents2d, pSim2dListColleciton);
-                    var iNumInBox = (int)pSim2dListColleciton.Size;
+                    var iNumInBox = pSim2dListColleciton.Size;
                     pSim2dListColleciton2 = pSim2dListColleciton.DataArray;
 
 
@@ -423,7 +423,7 @@ namespace Teltazo.SolidsSharp.Polygon
                     polyEdgeExtents2d.ExpandAbsolute(pThisLamina.Tolerance * 100, pThisLamina.Tolerance * 100);
 
                     gridMap.GetObjectsInBox(polyEdgeExtents2d, pSim2dListColleciton);
-                    var iNumInBox = (int)pSim2dListColleciton.Size;
+                    var iNumInBox = pSim2dListColleciton.Size;
                     pSim2dListColleciton2 = pSim2dListColleciton.DataArray;
                     for ( int jj = 0; jj < iNumInBox; ++jj )
                     {
@@ -532,7 +532,7 @@ namespace Teltazo.SolidsSharp.Polygon
 
                 // join edges of the same orientation that have split on them
                 GetPolyEdges(allLamina);
-                var numPolyEdges = (int)allLamina.Size;
+                var numPolyEdges = allLamina.Size;
                 var polyEdges = allLamina.DataArray;
 
                 // Edges shorter than dTolerance are collapsed. Entries set to null in allLamina
@@ -639,7 +639,7 @@ namespace Teltazo.SolidsSharp.Polygon
 
                 // Lamina edges are collected again, since the earlier stages changed them.
                 GetLaminaEdges(allLamina);
-                iTotalNumLaminaEdges = (int)allLamina.Size;
+                iTotalNumLaminaEdges = allLamina.Size;
                 var LaminaEdgeList = allLamina.DataArray;
 
                 for (int iLamina = 0; iLamina < iTotalNumLaminaEdges; ++iLamina)

@@ -209,7 +209,7 @@ namespace Teltazo.SolidsSharp.Polygon
 
                     // Plain average of the neighbouring edge end points; cOffsetVector then
                     // becomes the step from the vertex to that average.
-                    cOffsetVector /= (double)numboundaries;
+                    cOffsetVector /= numboundaries;
                     cOffsetVector -= polyVertex.Point;
 
                     // For example, with a vertex at the origin, a neighbour average at (1,0,0) and
@@ -249,9 +249,9 @@ namespace Teltazo.SolidsSharp.Polygon
                         // Here each pass adds its step divided by the number of passes, so the
                         // total is the average step per pass rather than the summed displacement.
                         if (movements.ContainsKey(polyVertex))
-                            movements[polyVertex] += (dSmoothingStepSize * cOffsetVector) /(double)lSmoothingPasses;
+                            movements[polyVertex] += (dSmoothingStepSize * cOffsetVector) / lSmoothingPasses;
                         else
-                            movements.Add(polyVertex, (dSmoothingStepSize * cOffsetVector) /(double)lSmoothingPasses);
+                            movements.Add(polyVertex, (dSmoothingStepSize * cOffsetVector) / lSmoothingPasses);
                     }
                 }
             }

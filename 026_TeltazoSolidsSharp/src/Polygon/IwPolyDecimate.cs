@@ -108,9 +108,9 @@ namespace Teltazo.SolidsSharp.Polygon
                 IwSolution solution = solutions[0];
 
                 IwVector3d cachePoint = new IwVector3d();
-                cachePoint.x = (double)solution.StartValues[3];
-                cachePoint.y = (double)solution.StartValues[4];
-                cachePoint.z = (double)solution.StartValues[5];
+                cachePoint.x = solution.StartValues[3];
+                cachePoint.y = solution.StartValues[4];
+                cachePoint.z = solution.StartValues[5];
 
                 IwVector3d delta = points[i] - cachePoint;
 
@@ -994,8 +994,8 @@ namespace Teltazo.SolidsSharp.Polygon
                     int index2 = attribute2.m_sortIndex;
 
                     // Get the percentage.
-                    double sumIndex = (double)index1 + (double)index2;
-                    double percent = (double)index1 / sumIndex;
+                    double sumIndex = index1 + (double)index2;
+                    double percent = index1 / sumIndex;
                     IwVector3d movePt = p0 * percent + p1 * (1 - percent);
 
                     // See if we can place this point in an accepable place.  We do this by
@@ -1148,7 +1148,7 @@ namespace Teltazo.SolidsSharp.Polygon
 
             while (mySorter.Count > 0)
             {
-                double dPercentComplete = ((double)(1.0) * (double)(currentDecimatedCount)) / (double)(iTotalHeadVertices);
+                double dPercentComplete = ((double)(1.0) * currentDecimatedCount) / iTotalHeadVertices;
 
 				if (currentDecimatedCount % 1000 == 0)
 					Console.WriteLine("Decimated = {0} - Total = {1}", currentDecimatedCount, iTotalHeadVertices);

@@ -173,7 +173,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 if (disposing)
                 {
                     // A C-face that is this very object is not asked to remove itself.
-                    if (m_pCFace != null && (object)m_pCFace != (object)this)
+                    if (m_pCFace != null && m_pCFace != this)
                     {
                         m_pCFace.RemovePolyFace(this);
                     }
@@ -825,7 +825,7 @@ namespace Teltazo.SolidsSharp.Polygon
                                 if (pVertex.Tolerance > tolerance) { tolerance = pVertex.Tolerance; }
                                 center += pVertex.Point;
                         }
-                        center /= (double)polyEdges.Size;
+                        center /= polyEdges.Size;
 
                         double dSquaredRadius = 0.0;
                         for (int i = 0; i < polyEdges.Size; i++)

@@ -518,8 +518,8 @@ namespace Teltazo.SolidsSharp.Polygon
         {
             rbNeedsMoreSubdivision = false;
 
-            IwTreeNode<IwAObject> lTree0Node = (IwTreeNode<IwAObject>)apBranch[0];
-            IwTreeNode<IwAObject> lTree1Node = (IwTreeNode<IwAObject>)apBranch[1];
+            IwTreeNode<IwAObject> lTree0Node = apBranch[0];
+            IwTreeNode<IwAObject> lTree1Node = apBranch[1];
 
             IwTArray<IwBoxedNode<IwAObject>> lObjectList0 = new IwTArray<IwBoxedNode<IwAObject>>(20);
             IwTArray<IwBoxedNode<IwAObject>> lObjectList1 = new IwTArray<IwBoxedNode<IwAObject>>(20);

@@ -2269,7 +2269,7 @@ namespace Teltazo.SolidsSharp.Polygon
 
             if (numStarts > 0)
             {
-                radius = radius / (double)(numStarts);
+                radius = radius / numStarts;
             }
 
 

@@ -178,7 +178,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 for (int i = 0; i < numComputational; i++)
                 {
                     IwPolyFace polyFace = polyFaceArray[i];
-                    if((object)pOptBrep != (object)polyFace.PolyBrep)
+                    if(pOptBrep != polyFace.PolyBrep)
                     {
                         IwAssert.Fails();
                     }

@@ -381,7 +381,7 @@ namespace Teltazo.SolidsSharp.Polygon
 			// The denominator uses num5, the count of edges actually summed, and num5 always
 			// equals num4. Only vertices with at least one non-wire starting edge can reach this
 			// line without dividing by zero.
-			result /= (double)(num5 * (num5 + 5));
+			result /= num5 * (num5 + 5);
 			return result;
 		}
 
@@ -554,7 +554,7 @@ namespace Teltazo.SolidsSharp.Polygon
 		private static IwStatus FindClosestPointOnPolyBrep(double tolerance, IwVector3d point, IwPolyBrep polyBrep, out IwVector3d closestPoint, out double distance)
 		{
 			IwSolutionArray iwSolutionArray = new IwSolutionArray(1);
-			IwPolySolver.PolyBrepPointSolve(polyBrep, point, IwSolverOperationType.Minimize, IwSolutionRequestedType.Single, tolerance, 1.7976931348623158E+307, (IwVector3d[])null, iwSolutionArray);
+			IwPolySolver.PolyBrepPointSolve(polyBrep, point, IwSolverOperationType.Minimize, IwSolutionRequestedType.Single, tolerance, 1.7976931348623158E+307, null, iwSolutionArray);
 			IwSolution iwSolution = iwSolutionArray[0];
 			closestPoint = new IwVector3d(iwSolution.m_vStart[3], iwSolution.m_vStart[4], iwSolution.m_vStart[5]);
 			distance = iwSolution.m_vStart.m_dSolutionValue;
@@ -2387,7 +2387,7 @@ namespace Teltazo.SolidsSharp.Polygon
 			// With 100 or fewer manifold samples the mean is not used, and the result is 3.
 			if (num > 100)
 			{
-				num3 = num2 / (double)num;
+				num3 = num2 / num;
 				if (num3 > 45.0)
 				{
 					result = 3;
@@ -2470,7 +2470,7 @@ namespace Teltazo.SolidsSharp.Polygon
 					IwVector3d iwVector3d3 = item3.m_point - item4.m_point;
 					iwVector3d2 += iwVector3d3;
 				}
-				state.Offsets.Add(item3, iwVector3d2 / (double)iwTArray5.Size);
+				state.Offsets.Add(item3, iwVector3d2 / iwTArray5.Size);
 			}
 			for (int i = 0; i < size; i++)
 			{

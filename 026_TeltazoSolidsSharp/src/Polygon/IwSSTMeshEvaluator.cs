@@ -1249,7 +1249,7 @@ namespace Teltazo.SolidsSharp.Polygon
                         IwSSEdge pChoosedEdge = null;
                         foreach (IwSSEdge t_pEdge in coincidentEdges)
                         {
-                            var pEdge = t_pEdge as IwSSEdge;
+                            var pEdge = t_pEdge;
                             double angle1 = pEdge.CCWVector.AngleBetweenInDegrees(pEdge.CWE.CCWVector);
 
                             if (pChoosedEdge == null)

@@ -387,7 +387,7 @@ namespace Teltazo.SolidsSharp.Polygon {
 				normal += edge.m_pFace.CalculateNormal();
 			}
 			// If the vertex has no owner edge, edges.Size is 0 and this divides by zero.
-			normal /= (double) edges.Size;
+			normal /= edges.Size;
 
 			// Near-zero normals stay unnormalized so that Unitize never divides by a tiny length.
 			if (normal.LengthSquared() > 1e-24)

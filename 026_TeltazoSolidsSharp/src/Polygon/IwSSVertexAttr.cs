@@ -109,7 +109,7 @@ namespace Teltazo.SolidsSharp.Polygon
             // The vertex is pointed at this attribute so the composite list and each vertex's own
             // attribute agree; a vertex that held another attribute loses that link but stays in
             // the other attribute's list.
-            if ((object)vertexToAddToComposite.m_pAttr != (object)this)
+            if (vertexToAddToComposite.m_pAttr != this)
             {
                 vertexToAddToComposite.m_pAttr = this;
             }

@@ -32,7 +32,7 @@ namespace Teltazo.SolidsSharp.Polygon
             m_tweakTable = new Dictionary<string, IwVector3d>();
             // The version field is read but not used to branch, so the byte layout below is the
             // only one this constructor accepts.
-            int version = (int)info.GetInt32(A.ac.ij(14899));
+            int version = info.GetInt32(A.ac.ij(14899));
             
             // The table travels as one byte blob built by GetObjectData, so the key names used
             // here must match the ones written there.

@@ -84,7 +84,7 @@ namespace Teltazo.SolidsSharp.Polygon
 				{
 				// The map's values are cast without a null check; every value must be an
 				// IwTFaceDataNURSS.
-				var tfacedata = item.Value as IwTFaceDataNURSS;
+				var tfacedata = item.Value;
 				tfacedata.m_tEdge.m_CWE.StartVertex.m_point = tfacedata.m_Ft;
 				}
 			}
@@ -197,7 +197,7 @@ namespace Teltazo.SolidsSharp.Polygon
 		{
 		// The indexer throws KeyNotFoundException if the face has no entry, so the null check only
 		// covers a value of another type.
-		var tData = brep.m_tFaceMap[edge.m_pFace] as IwTFaceDataNURSS;
+		var tData = brep.m_tFaceMap[edge.m_pFace];
 		if(tData == null)
 			{
 			IwAssert.Fails();
@@ -274,7 +274,7 @@ namespace Teltazo.SolidsSharp.Polygon
 			{
 			if(brep.m_tFaceMap.ContainsKey(face))
 				{
-				var dkTData = brep.m_tFaceMap[face] as IwTFaceDataNURSS;
+				var dkTData = brep.m_tFaceMap[face];
 				return new IwVector4d(dkTData.m_Ft);
 				}
 			}
@@ -348,7 +348,7 @@ namespace Teltazo.SolidsSharp.Polygon
 						{
 						if(brep.m_tFaceMap.ContainsKey(edge.m_pFace))
 							{
-							return new IwVector4d((brep.m_tFaceMap[edge.m_pFace] as IwTFaceDataNURSS).m_Ft);
+							return new IwVector4d(brep.m_tFaceMap[edge.m_pFace].m_Ft);
 							}
 						}
 					}
@@ -896,14 +896,14 @@ namespace Teltazo.SolidsSharp.Polygon
 				if(edge.m_pFace.IsTFace())
 					{
 					halfFacePoints = true;
-					tData = brep.m_tFaceMap[edge.m_pFace] as IwTFaceDataNURSS;
+					tData = brep.m_tFaceMap[edge.m_pFace];
 					}
 				else if(edge.m_mateEdge != null)
 					{
 					if(edge.m_mateEdge.m_pFace.IsTFace())
 						{
 						halfFacePoints = true;
-						tData = brep.m_tFaceMap[edge.m_mateEdge.m_pFace] as IwTFaceDataNURSS;
+						tData = brep.m_tFaceMap[edge.m_mateEdge.m_pFace];
 						}
 					}
 				}
@@ -978,7 +978,7 @@ namespace Teltazo.SolidsSharp.Polygon
 				{
 				if(edge.m_pFace.IsTFace())
 					{
-					var afaqa = brep.m_tFaceMap[edge.m_pFace] as IwTFaceDataNURSS;
+					var afaqa = brep.m_tFaceMap[edge.m_pFace];
 					var o_value2 = ComputeModifiedFacePointOfVertexMask(brep, edge,
 						IwOrientationType.UnknownOrientation);
 
@@ -1314,7 +1314,7 @@ namespace Teltazo.SolidsSharp.Polygon
 		IwVector4d bkModEdgePoint;
 		var wcEdgeMidpoint = GetWeightedEdgeMidpoint(edge, false, null);
 
-		var tFaceData = brep.m_tFaceMap[edge.m_pFace] as IwTFaceDataNURSS;
+		var tFaceData = brep.m_tFaceMap[edge.m_pFace];
 		if(tFaceData == null)
 			{
 			IwAssert.Fails();
@@ -1482,7 +1482,7 @@ namespace Teltazo.SolidsSharp.Polygon
 
 		if(brep.m_tFaceMap.ContainsKey(tFace))
 			{
-			return brep.m_tFaceMap[tFace] as IwTFaceDataNURSS;
+			return brep.m_tFaceMap[tFace];
 			}
 
 		return null;
@@ -1588,7 +1588,7 @@ namespace Teltazo.SolidsSharp.Polygon
 		// Complete filling the instance
 		foreach(var item in dtArray)
 			{
-			var tData = item as IwTFaceDataNURSS;
+			var tData = item;
 			var e1 = tData.m_tEdge;
 			var e2 = e1.m_CWE.m_CWE.m_mateEdge;
 			var e5 = e1.m_CCWE.m_mateEdge;

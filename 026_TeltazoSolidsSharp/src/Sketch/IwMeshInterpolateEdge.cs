@@ -93,7 +93,7 @@ public class IwMeshInterpolateEdge : IwSketchEdge
         IwTArray<IwSketchVertex> vertices = Vertices;
         // Closure is detected by object identity of the first and last vertex, and it stops
         // further picks.
-        if (vertices.Size > 1 && (object)vertices[0] == (object)vertices.LastElement)
+        if (vertices.Size > 1 && vertices[0] == vertices.LastElement)
         {
             rbClosedLoop = true;
             return false;

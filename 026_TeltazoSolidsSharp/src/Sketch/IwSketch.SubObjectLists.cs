@@ -294,7 +294,7 @@ public partial class IwSketch : IwTopology
                 {
                     // Colour tags are stripped from the copy, so a colour copied from the source
                     // curve does not carry into the display output.
-                    copy.RemoveAttributes((int)IwAttribute.ColorTag);
+                    copy.RemoveAttributes(IwAttribute.ColorTag);
                     IwTagAttribute edgeIds = 
                         new IwTagAttribute(
                             IwTagAttribute.TagEdgeIdentifier,
@@ -327,8 +327,8 @@ public partial class IwSketch : IwTopology
                 foreach (IwCurve primCurve in primCurves)
                 {
                     primCurve.Copy(out IwCurve copy);
-                    copy.RemoveAttributes((int)IwAttribute.ColorTag);
-                    copy.RemoveAttributes((int)IwAttribute.MaterialTag);
+                    copy.RemoveAttributes(IwAttribute.ColorTag);
+                    copy.RemoveAttributes(IwAttribute.MaterialTag);
                     IwTagAttribute primIds =
                         new IwTagAttribute(
                             IwTagAttribute.TagEdgeIdentifier,

@@ -248,7 +248,7 @@ namespace Teltazo.SolidsSharp.Sketch
                         new IwExtent1d(0.0, cwSum), d, 3);
                     if (pItrBaseCurve != null)
                     {
-                        Curve = (IwCurve)pItrBaseCurve;
+                        Curve = pItrBaseCurve;
                         TrimInterval = pItrBaseCurve.NaturalInterval;
                     }
                     else

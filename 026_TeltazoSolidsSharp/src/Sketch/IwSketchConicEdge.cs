@@ -229,7 +229,7 @@ public class IwSketchConicEdge : IwSketchEdge
             double num15 = normal.CCWAngleBetweenInDegrees(iwVector3d2, iwVector3d3);
             double num16 = normal.CCWAngleBetweenInDegrees(iwVector3d2, pnt2d);
             IwExtent1d iwExtent1d3 = new IwExtent1d(num15, num16);
-            IwBSEllipse iwBSEllipse = new IwBSEllipse(center, iwVector3d2, pntDir21, iwExtent1d3, num13, num14, 3, (IwNurbsCurve?)null);
+            IwBSEllipse iwBSEllipse = new IwBSEllipse(center, iwVector3d2, pntDir21, iwExtent1d3, num13, num14, 3, null);
             iwBSEllipse.Transform(axis2Placement1, scale);
             Curve = iwBSEllipse;
             TrimInterval = iwBSEllipse.NaturalInterval;

@@ -79,7 +79,7 @@ public class IwSketchControlNurbsEdge : IwSketchEdge
         IwTArray<IwSketchVertex> vertices = Vertices;
         // The edge closes when its first and last vertex are the same object. A coincident but
         // distinct vertex does not count.
-        if (vertices.Size > 1 && (object)vertices[0] == (object)vertices.LastElement)
+        if (vertices.Size > 1 && vertices[0] == vertices.LastElement)
         {
             rbClosedLoop = true;
             return false;

@@ -81,7 +81,7 @@ public class IwSketchInterpolateEdge : IwSketchEdge
     {
         rbClosedLoop = false;
         IwTArray<IwSketchVertex> vertices = Vertices;
-        if (vertices.Size > 1 && (object)vertices[0] == (object)vertices.LastElement)
+        if (vertices.Size > 1 && vertices[0] == vertices.LastElement)
         {
             rbClosedLoop = true;
             return false;

@@ -159,7 +159,7 @@ namespace Teltazo.SolidsSharp.StepFileReader
 
         internal override void ResolveReferences(Dictionary<long, StepEntity> entityMap)
         {
-            if (entityMap.TryGetValue((long)_outerId, out var entity) && entity is Shell outerShell)
+            if (entityMap.TryGetValue(_outerId, out var entity) && entity is Shell outerShell)
             {
                 Outer = outerShell;
             }

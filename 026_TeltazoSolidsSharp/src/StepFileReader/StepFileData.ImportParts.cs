@@ -275,7 +275,7 @@ public partial class StepFileData
             if (entry.Value == null || entry.Value.Length == 0)
                 throw new InvalidDataException ($"Object {entry.Key} needs at least one SurfaceID.");
             ImportPart part = parts[entry.Key - 1];
-            HashSet<long> available = GetImportFaces(part.Body).Select (face => (long)face.Id).ToHashSet ();
+            HashSet<long> available = GetImportFaces(part.Body).Select (face => face.Id).ToHashSet ();
             resolved[entry.Key] = entry.Value.Select (surface =>
             {
                 if (surface.SurfaceId < 1)

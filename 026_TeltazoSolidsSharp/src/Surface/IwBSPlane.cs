@@ -98,7 +98,7 @@ namespace Teltazo.SolidsSharp.Surface
     /// </summary>
     public void SetCanonical(IwAxis2Placement position, IwExtent2d uvDomain, IwVector2d uvScale)
     {
-      this.SetFromNurbs((IwNurbsSurface) null);
+      this.SetFromNurbs(null);
       this.m_vAnalUVDomain = uvDomain;
       this.m_vUVScale = uvScale;
       this.m_vPosition = position;
@@ -1282,7 +1282,7 @@ namespace Teltazo.SolidsSharp.Surface
     {
       // The spline copy is dropped before the placement changes and rebuilt by MakeNurb
       // afterwards, so the two stay in sync.
-      this.SetNurbPointer((IwNurbsSurface) null);
+      this.SetNurbPointer(null);
       if (cpOptScale.HasValue)
       {
         crRotateNMove.Scale = cpOptScale.Value;
@@ -1326,8 +1326,8 @@ namespace Teltazo.SolidsSharp.Surface
           IwVector3d rPoint2 = new IwVector3d();
           IwVector2d uvPoint1 = new IwVector2d();
           IwVector2d uvPoint2 = new IwVector2d();
-          double x = (double) index1;
-          double y = (double) index2;
+          double x = index1;
+          double y = index2;
           this.EvaluatePointFast(this.m_vAnalUVDomain.Evaluate(x, y), out rPoint2);
           iwBsPlane.ProjectPointToUVDomain(rPoint2, out uvPoint1);
           iwExtent2d.AddPoint2d(uvPoint1);
@@ -1357,8 +1357,8 @@ namespace Teltazo.SolidsSharp.Surface
         {
           IwVector3d rPoint1 = new IwVector3d();
           IwVector2d uvPoint = new IwVector2d();
-          double x = (double) index1;
-          double y = (double) index2;
+          double x = index1;
+          double y = index2;
           this.EvaluatePointFast(rFaceDomain.Evaluate(x, y), out rPoint1);
           iwBsPlane.ProjectPointToUVDomain(rPoint1, out uvPoint);
           rUVBox2.AddPoint2d(uvPoint);

@@ -140,7 +140,7 @@ namespace Teltazo.SolidsSharp.Surface
         //------------------------------------------------------------------
 
         public IwBSSurfOfRevolution(IwBSSurfOfRevolution crSource)
-            : base((IwBSplineSurface)crSource) {
+            : base(crSource) {
             m_bMakeNurbGenCurve = crSource.m_bMakeNurbGenCurve;
             // Placement and polar converter are assigned, not deep-copied here, so the copy shares
             // whatever the assignment semantics of those types give.
@@ -285,7 +285,7 @@ namespace Teltazo.SolidsSharp.Surface
             // The constructor receives the radial vector as crXAxis and the old cross product as
             // crYAxis, so the constructor's planarity test uses the plane containing the axis and
             // the start point.
-            rpNewSurfOfRevolution = new IwBSSurfOfRevolution((IwCurve)pSweptCurve.GetNURBS(true), rAxisPoint, sZDir, sXDir, sAnalUVDomain, false);
+            rpNewSurfOfRevolution = new IwBSSurfOfRevolution(pSweptCurve.GetNURBS(true), rAxisPoint, sZDir, sXDir, sAnalUVDomain, false);
 
             IwAssert.NotNull(rpNewSurfOfRevolution);
 
@@ -1453,7 +1453,7 @@ namespace Teltazo.SolidsSharp.Surface
 
             // Intersecting a surface with itself gives the whole surface, which is left to the
             // general intersector.
-            if ((object)this == (object)crSurfOfRevolution) {
+            if (this == crSurfOfRevolution) {
                 rbNeedsMoreIntersections = true;
                 return;
             }
@@ -1815,7 +1815,7 @@ namespace Teltazo.SolidsSharp.Surface
                         // Create the surface of revolution. This class restructures the
                         // parameterization to be a canonical surface of revolution with the
                         // generator curve on the U parameter
-                        rpSurfOfRevolution = new IwBSSurfOfRevolution((IwCurve)pCurrentDirectrix.GetNURBS(true), vAxisPoint, vAxisNormal, vGenDirection, sSurfOfRevDomain, bSwapUV);
+                        rpSurfOfRevolution = new IwBSSurfOfRevolution(pCurrentDirectrix.GetNURBS(true), vAxisPoint, vAxisNormal, vGenDirection, sSurfOfRevDomain, bSwapUV);
 
 
                         if (rpSurfOfRevolution != null) {
@@ -1924,7 +1924,7 @@ namespace Teltazo.SolidsSharp.Surface
             m_vPosition.TransformAxis2Placement(transfAngle, ref rotatedAxis);
 
 
-            rpNewSurf = new IwBSSurfOfRevolution((IwCurve)pNewCurve.GetNURBS(true),
+            rpNewSurf = new IwBSSurfOfRevolution(pNewCurve.GetNURBS(true),
            rotatedAxis.Origin, rotatedAxis.XAxis, rotatedAxis.YAxis,
            m_vAnalUVDomain, SwapUVFlag);
 
@@ -2208,7 +2208,7 @@ namespace Teltazo.SolidsSharp.Surface
                 if (!IsNurbSurfaceSurfOfRevolution(this, out pToRevSurf, 10.0))
                     if (!IsNurbSurfaceSurfOfRevolution(this, out pToRevSurf, 100.0))
                         if (!IsNurbSurfaceSurfOfRevolution(this, out pToRevSurf, 1000.0)) {
-                            IwBSplineSurface surfMe = new IwBSplineSurface((IwBSplineSurface)this);
+                            IwBSplineSurface surfMe = new IwBSplineSurface(this);
                             IwExtent3d sBoundingBox = surfMe.CalculateBoundingBox();
 
                             double dTol = sBoundingBox.DiagonalVector.Length();

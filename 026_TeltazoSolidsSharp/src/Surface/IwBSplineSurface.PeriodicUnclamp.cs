@@ -117,7 +117,7 @@ namespace Teltazo.SolidsSharp.Surface
             {
                 // Divides by lNumBetweenU, so zero gives NaN parameters. It draws lNumBetweenU + 1
                 // iso-curves, including both domain ends.
-                double u = uRange.Evaluate((double)i / (double)lNumBetweenU);
+                double u = uRange.Evaluate(i / (double)lNumBetweenU);
                 CreateIsoParametricCurve(IwSrfParamType.UDirection, u, 1E-24, out Teltazo.SolidsSharp.Curve.IwCurve curve);
                 curve.Draw();
                 curve.Dispose();
@@ -127,7 +127,7 @@ namespace Teltazo.SolidsSharp.Surface
             int j = 0;
             while (j <= lNumBetweenV)
             {
-                double v = vRange.Evaluate((double)j / (double)lNumBetweenV);
+                double v = vRange.Evaluate(j / (double)lNumBetweenV);
                 CreateIsoParametricCurve(IwSrfParamType.VDirection, v, 1E-24, out Teltazo.SolidsSharp.Curve.IwCurve curve2);
                 curve2.Draw();
                 curve2.Dispose();
@@ -573,7 +573,7 @@ namespace Teltazo.SolidsSharp.Surface
             double[] interiorKnots = new double[interiorCount];
             for (int i = 0; i < interiorCount; i++)
             {
-                interiorKnots[i] = (double)i * 1.0;
+                interiorKnots[i] = i * 1.0;
             }
 
             Teltazo.SolidsSharp.Curve.IwNurbsCurve.ScaleKnotVector(interiorKnots, interiorCount, new IwExtent1d(0.0, 1.0));
@@ -686,7 +686,7 @@ namespace Teltazo.SolidsSharp.Surface
 
             // Divides by the edge count; one control point gives 0/0 (NaN), and none gives 0
             // divided by -1.
-            double average = totalLength / (double)(numberControlPoints - 1);
+            double average = totalLength / (numberControlPoints - 1);
             averageLength = average;
             return IwStatus.Success;
         }

@@ -345,7 +345,7 @@ public partial class IwBSplineSurface : IwSurface
 
 		// The revolve origin is the mean of the three arc centres, not the first centre. The loop
 		// has already checked that all centres lie within d3DTolerance of each other.
-		vHalfArcOrigin = vMiddle/ (double)lNumArcs;
+		vHalfArcOrigin = vMiddle/ lNumArcs;
 
 		IwAssert.IsTrue( (lMaxArcIdx < 99999999) );
 		IwAssert.IsTrue( (lMinArcIdx < 99999999) );

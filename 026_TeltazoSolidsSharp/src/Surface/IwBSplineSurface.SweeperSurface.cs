@@ -515,7 +515,7 @@ namespace Teltazo.SolidsSharp.Surface
                         if (is_rational_crosssection)
                         {
                             var knots = new IwTArray<double>();
-                            ((IwCurve)approximated_iso_crv_base).GetKnots(knots);
+                            approximated_iso_crv_base.GetKnots(knots);
                             // The middle half of the knots is kept: with 20 knots, indices 5 to 15
                             // bound the interval that every later cross section is trimmed to, so
                             // they all share one parameter range.

@@ -230,7 +230,7 @@ namespace Teltazo.SolidsSharp.Surface
                     vAverage += vRef;
                 }
                 // The centre is the mean of the midpoints pushed inward along the fields.
-                IwVector3d vCenter = vAverage / (double)bTangentFields.Size;
+                IwVector3d vCenter = vAverage / bTangentFields.Size;
                 IwVector3d vNorm = new IwVector3d(0.0, 0.0, 0.0);
                 for (int i = 0; i < b3DLCRefPoints.Size; i++)
                 {
@@ -495,7 +495,7 @@ namespace Teltazo.SolidsSharp.Surface
                 {
                     double radius;
                     IwCurve pTempCurve;
-                    CreateIsoParametricCurve(eCurveOfDirType, ivlRate.Evaluate((double)i), 1.0e-12, out pTempCurve);
+                    CreateIsoParametricCurve(eCurveOfDirType, ivlRate.Evaluate(i), 1.0e-12, out pTempCurve);
                     IwBSplineCurve pIsoParamCurve = pTempCurve.GetNURBS(true);
                     double dAngleAboutAxisMin = 0.0;
                     double dTrimWindowShare = 1.0;

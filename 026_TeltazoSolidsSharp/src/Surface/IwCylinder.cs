@@ -888,7 +888,7 @@ namespace Teltazo.SolidsSharp.Surface
             for (int l = 0; l < num_v; l++)
             {
                 // Move each corners up by the "height" along the Z axis
-                IwVector3d height = v * (double) l;
+                IwVector3d height = v * l;
                 for (int u = 0; u < num_u; u++)
                 {
                     var node_index = u * num_v + l;

@@ -690,7 +690,7 @@ namespace Teltazo.SolidsSharp.Surface
 					for (double sampleValue = 0; sampleValue < 20; sampleValue++)
 					{
 						double aaa, bbb;
-						aaa = sampleValue / (double)20;
+						aaa = sampleValue / 20;
 						bbb = aaa * (profileCurve.KnotVector[profileCurve.NumberKnots - 1] - profileCurve.KnotVector[0]);
 						double eval = bbb + profileCurve.KnotVector[0];
 						IwVector3d isoparmCrvPoint;

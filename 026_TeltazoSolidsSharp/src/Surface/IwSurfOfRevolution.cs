@@ -1111,7 +1111,7 @@ namespace Teltazo.SolidsSharp.Surface
       IwAxis2Placement vFinalPlace = new IwAxis2Placement(false);
       m_vPosition.TransformAxis2Placement(oPlacement, ref vFinalPlace);
 
-      rpNewSurf = new IwSurfOfRevolution((IwCurve)(pRotatedCurve.GetNURBS(true)),
+      rpNewSurf = new IwSurfOfRevolution(pRotatedCurve.GetNURBS(true),
         vFinalPlace.Origin, vFinalPlace.XAxis, vFinalPlace.YAxis, m_vAnalUVDomain, m_bSwapUV);
     }
 

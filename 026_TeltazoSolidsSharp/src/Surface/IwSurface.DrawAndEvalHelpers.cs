@@ -95,8 +95,8 @@ namespace Teltazo.SolidsSharp.Surface
 				{
 					// The samples run over [0,1] inclusive and are then mapped into crUVDomain. A
 					// count of 1 divides zero by zero and yields NaN.
-					double u = (double)ul * 1.0 / (double)(lNumUPoints - 1);
-					double v = (double)vl * 1.0 / (double)(lNumVPoints - 1);
+					double u = ul * 1.0 / (lNumUPoints - 1);
+					double v = vl * 1.0 / (lNumVPoints - 1);
 					IwVector2d sUV = new IwVector2d(u, v);
 					// Mode 4 skips interior samples and draws only those on the domain boundary.
 					if ((lMode == 4) && (ul > 0) && (ul < lNumUPoints - 1) && (vl > 0) && (vl < lNumVPoints - 1)) continue;
@@ -146,18 +146,18 @@ namespace Teltazo.SolidsSharp.Surface
 			IwExtent2d sUVDomain = NaturalUVDomain;
 			IwVector2d sUVDomainMin = sUVDomain.Min;
 			IwVector2d sUVDomainMax = sUVDomain.Max;
-			long	lLengthU = (int)((double)lNumBetweenU * (sUVDomainMax.x - sUVDomainMin.x));
-			long	lLengthV = (int)((double)lNumBetweenV * (sUVDomainMax.y - sUVDomainMin.y));
+			long	lLengthU = (int)(lNumBetweenU * (sUVDomainMax.x - sUVDomainMin.x));
+			long	lLengthV = (int)(lNumBetweenV * (sUVDomainMax.y - sUVDomainMin.y));
 
 			// Put back to original
-			lLengthU = (long)lNumBetweenU;
-			lLengthV = (long)lNumBetweenV;
+			lLengthU = lNumBetweenU;
+			lLengthV = lNumBetweenV;
 
 			double	dIncU;
-			dIncU = (sUVDomainMax.x - sUVDomainMin.x) / (double)lLengthU;
+			dIncU = (sUVDomainMax.x - sUVDomainMin.x) / lLengthU;
 			for (int l2 = 0; l2 <= lLengthU; l2++)
 			{
-				double dNewval = sUVDomainMin.x + dIncU * (double)l2;
+				double dNewval = sUVDomainMin.x + dIncU * l2;
 				// The last line snaps to the domain maximum, so accumulated rounding cannot leave
 				// the edge undrawn.
 				if (l2 == lLengthU)
@@ -171,10 +171,10 @@ namespace Teltazo.SolidsSharp.Surface
 					continue;
 				pCurve.DrawWDeriv(pCurve.NaturalInterval, 0);
 			}
-			dIncU = (sUVDomainMax.y - sUVDomainMin.y) / (double)lLengthV;
+			dIncU = (sUVDomainMax.y - sUVDomainMin.y) / lLengthV;
 			for (int l2 = 0; l2 <= lLengthV; l2++)
 			{
-				double dNewval = sUVDomainMin.y + dIncU * (double)l2;
+				double dNewval = sUVDomainMin.y + dIncU * l2;
 				if (l2 == lLengthV)
 				{
 					dNewval = sUVDomainMax.y;
@@ -460,7 +460,7 @@ namespace Teltazo.SolidsSharp.Surface
 			while (num <= 50)
 			{
 				// There are 51 evenly spaced samples, both ends included.
-				double uValue = uvInt.Evaluate((double)num / 50.0);
+				double uValue = uvInt.Evaluate(num / 50.0);
 				IwVector3d pt;
 				crCurve.EvaluatePoint(uValue, out pt);
 				// The curve's x and y are read as surface u and v, and z is ignored.
@@ -500,7 +500,7 @@ namespace Teltazo.SolidsSharp.Surface
 			{
 				IwVector3d pt;
 				pt = default(IwVector3d);
-				crCurve.EvaluatePoint(uvInt.Evaluate((double)i / 1000.0), out pt);
+				crCurve.EvaluatePoint(uvInt.Evaluate(i / 1000.0), out pt);
 				IwVector2d uv = new IwVector2d(pt.x, pt.y);
 				EvaluatePoint(uv, out pt);
 				pts.Add(pt);

@@ -268,7 +268,7 @@ namespace Teltazo.SolidsSharp.Surface
 				}
 				// nCurvesInLoops counts sample pairs, not curves, so this is the mean of the first
 				// points of all pairs; it is used as the plane centre.
-				vDirTemp /= (double)nCurvesInLoops;
+				vDirTemp /= nCurvesInLoops;
 				// the vDir direction floats to be the average of the normal
 				// directions of the actual planes we are making
 				IwVector3d translationCenter = vDirTemp;

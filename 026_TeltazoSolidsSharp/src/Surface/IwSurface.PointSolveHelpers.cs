@@ -132,8 +132,8 @@ namespace Teltazo.SolidsSharp.Surface
       int lMaxV = pSur.NumVCtrlPts - 1;
       
       // Index to fraction of the domain; e.g. index 2 of 5 control points gives 2 / 4 = 0.5.
-      double dAlphaU = (double)(lUIndex) / (double)(lMaxU);
-      double dAlphaV = (double)(lVIndex) / (double)(lMaxV);
+      double dAlphaU = lUIndex / (double)(lMaxU);
+      double dAlphaV = lVIndex / (double)(lMaxV);
 
       // Boundary indices are pulled to 0.01 or 0.99 so a guess never starts exactly on the domain
       // edge.

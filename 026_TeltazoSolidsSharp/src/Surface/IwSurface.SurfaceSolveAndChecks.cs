@@ -324,7 +324,7 @@ namespace Teltazo.SolidsSharp.Surface
 				// Sample fractions run from 1/7 to 6/7 along the diagonal, and both coordinates
 				// move together. The domain corners (0 and 1) are never sampled, so degenerate
 				// corner points do not decide closure.
-				IwVector2d oUV = new IwVector2d(((double)iIndex + 1.0) / ((double)(2 + np)), ((double)iIndex + 1.0) / ((double)(2 + np)));
+				IwVector2d oUV = new IwVector2d((iIndex + 1.0) / (2 + np), (iIndex + 1.0) / (2 + np));
 				IwVector2d oLowerBound = crUVDomain.Evaluate(oUV.x, oUV.y);
 				IwVector2d oUpperBound = crUVDomain.Evaluate(oUV.x, oUV.y);
 

@@ -435,7 +435,7 @@ namespace Teltazo.SolidsSharp.Surface
 				double dTotal = 0.0;
 				for (int j = 1; j < lNumSamplesBetween; j++)
 				{
-					double dBetween = (double)j * 1.0 / (lNumSamplesBetween - 1.0);
+					double dBetween = j * 1.0 / (lNumSamplesBetween - 1.0);
 					if (eSurfParam == IwSrfParamType.UDirection)
 					{
 						uv.x = crInterval.Evaluate(dBetween);
@@ -527,7 +527,7 @@ namespace Teltazo.SolidsSharp.Surface
 			{
 				for (int j = 0; j <= lVSamples; j++)
 				{
-					IwVector2d uv = naturalUVDomain.Evaluate((double)i * 1.0 / lUSamples, (double)j * 1.0 / lVSamples);
+					IwVector2d uv = naturalUVDomain.Evaluate(i * 1.0 / lUSamples, j * 1.0 / lVSamples);
 					IwVector3d vPoint = default(IwVector3d);
 					IwVector3d vOtherPoint = default(IwVector3d);
 					this.EvaluatePoint(uv, out vPoint);

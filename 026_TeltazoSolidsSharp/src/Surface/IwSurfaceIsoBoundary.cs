@@ -280,7 +280,7 @@ namespace Teltazo.SolidsSharp.Surface
 				Evaluate(0.5, out p1, out v, out n);
 				Evaluate(1.0, out p2, out v, out n);
 
-				IwSurfaceIsoBoundary mergeFirst = new IwSurfaceIsoBoundary((IwSurface)mergeSurface, other.m_tolerance);
+				IwSurfaceIsoBoundary mergeFirst = new IwSurfaceIsoBoundary(mergeSurface, other.m_tolerance);
 				
                 // If the points of this boundary don't lie on a side of the merge surface,
                 // the surfaces cannot be merged.

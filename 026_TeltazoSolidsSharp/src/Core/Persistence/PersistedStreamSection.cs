@@ -148,7 +148,7 @@ public sealed class PersistedStreamSection : IDisposable
             position += read;
             return read;
         }
-        public override void Write(byte[] buffer, int offset, int count) => Write((ReadOnlySpan<byte>)buffer.AsSpan(offset, count));
+        public override void Write(byte[] buffer, int offset, int count) => Write(buffer.AsSpan(offset, count));
         public override void Write(ReadOnlySpan<byte> buffer)
         {
             if (!CanWrite) throw new NotSupportedException();

@@ -305,7 +305,7 @@ namespace Teltazo.IwGeometry.Mesh
 
             IwAssert.Fails();
             // The fitted surface is discarded. The returned group holds only the faces.
-            return new MeshFaceGroup((GraphNode)owner.m_mesh.FaceGroupContainer, faces, null);
+            return new MeshFaceGroup(owner.m_mesh.FaceGroupContainer, faces, null);
         }
 
         internal void Draw()

@@ -225,7 +225,7 @@ namespace Teltazo.VPGATopLevelObjects.Animation
 			if (count is < 0 or > 100_000 || !double.IsFinite(delay) || delay < 0 || delay > 86_400) throw new InvalidDataException("Repeat count must be 0–100000 and the delay must be finite and nonnegative.");
 			// The count is cast to double so that 100,000 cycles cannot overflow integer
 			// arithmetic.
-			double possibleCycles = enabled && count > 0 ? CycleEnd + (double)count * (CycleEnd - Start + delay) : CycleEnd;
+			double possibleCycles = enabled && count > 0 ? CycleEnd + count * (CycleEnd - Start + delay) : CycleEnd;
 			if (enabled && (Duration <= 0 || possibleCycles > 86_400.000000001)) throw new InvalidDataException("Repeated motion must have a positive duration and finish within 24 hours.");
 		}
 		/// <summary>

@@ -62,7 +62,7 @@ public static class IwObjectOpacityAnimation {
             // 1 minus its value.
             double? value = track.Channels.FirstOrDefault(c => c.Kind == IwAnimationChannelKind.Opacity)?.EvaluateScalar(valueTime)
                 ?? (track.Channels.FirstOrDefault(c => c.Kind == IwAnimationChannelKind.Transparency)
-                    ?.EvaluateScalar(valueTime) is double transparency ? (double?)(1 - transparency) : null);
+                    ?.EvaluateScalar(valueTime) is double transparency ? 1 - transparency : null);
             double keyframedTransparency = EvaluateKeyframeTransparency(track, valueTime);
             // Tracks with no opacity source and zero keyframed transparency leave their objects
             // out of the result entirely.
