@@ -47,11 +47,11 @@ namespace Teltazo.SolidsSharp.Curve
             if (m_weights == null && d <= 2)
             {
                 // Maps u into the span's local parameter t in [0,1]. For example, a span [2,4]
-                // with u = 3 gives num = 2, t = 0.5 and 1 - t = 0.5. A zero-length span would
+                // with u = 3 gives spanLength = 2, t = 0.5 and 1 - t = 0.5. A zero-length span would
                 // divide by zero here, so knotInt must be a non-degenerate span.
-                double num = knotInt.m_dMax - knotInt.m_dMin;
-                double num2 = (u - knotInt.m_dMin) / num;
-                double num3 = 1.0 - num2;
+                double spanLength = knotInt.m_dMax - knotInt.m_dMin;
+                double localT = (u - knotInt.m_dMin) / spanLength;
+                double oneMinusT = 1.0 - localT;
                 int degree = m_basis.m_degree;
                 if (degree == 2)
                 {
@@ -60,20 +60,20 @@ namespace Teltazo.SolidsSharp.Curve
                     IwVector3d iwVector3D4 = m_controlPoints[spanEnd];
                     // These are the quadratic Bernstein weights (1-t)^2, 2t(1-t) and t^2. At t =
                     // 0.5 they are 0.25, 0.5 and 0.25, which sum to 1.
-                    double num4 = num3 * num3;
-                    double num5 = num2 * num2;
-                    double num6 = 2.0 * num2 * num3;
+                    double bernstein0 = oneMinusT * oneMinusT;
+                    double bernstein2 = localT * localT;
+                    double bernstein1 = 2.0 * localT * oneMinusT;
                     double weight = 1.0;
                     double weight2 = 1.0;
                     double weight3 = 1.0;
-                    IwVector3d point2 = BlendPoints(num4, num6, num5, iwVector3D2, iwVector3D3, iwVector3D4);
+                    IwVector3d point2 = BlendPoints(bernstein0, bernstein1, bernstein2, iwVector3D2, iwVector3D3, iwVector3D4);
                     if (m_weights != null)
                     {
                         weight = m_weights[spanStart];
                         weight2 = m_weights[spanStart + 1];
                         weight3 = m_weights[spanEnd];
-                        double num7 = BlendScalars(num4, num6, num5, weight, weight2, weight3);
-                        point2 /= num7;
+                        double quadraticWeight = BlendScalars(bernstein0, bernstein1, bernstein2, weight, weight2, weight3);
+                        point2 /= quadraticWeight;
                     }
                     point = point2;
                     if (d != 0)
@@ -83,25 +83,25 @@ namespace Teltazo.SolidsSharp.Curve
                         IwVector3d pointA = 2.0 * (iwVector3D3 - iwVector3D2);
                         IwVector3d pointA2 = 2.0 * (iwVector3D4 - iwVector3D3);
                         double deriv5 = 0.0;
-                        IwVector3d iwVector3D5 = num3 * pointA + num2 * pointA2;
+                        IwVector3d iwVector3D5 = oneMinusT * pointA + localT * pointA2;
                         if (m_weights != null)
                         {
                             double weightDeriv1 = 2.0 * (weight2 - weight);
                             double weightDeriv2 = 2.0 * (weight3 - weight2);
                             deriv5 = weightDeriv2 - weightDeriv1;
-                            double num8 = num3 * weightDeriv1 + num2 * weightDeriv2;
-                            if (Math.Abs(num8) < 1E-12)
+                            double blendedWeightDeriv = oneMinusT * weightDeriv1 + localT * weightDeriv2;
+                            if (Math.Abs(blendedWeightDeriv) < 1E-12)
                             {
                                 iwVector3D5 = new IwVector3d(0.0, 0.0, 0.0);
                             }
                             else
                             {
-                                iwVector3D5 /= num8;
+                                iwVector3D5 /= blendedWeightDeriv;
                             }
                         }
                         // Dividing by the span length converts d/dt into d/du, because dt/du =
-                        // 1/num.
-                        deriv1 = iwVector3D5 / num;
+                        // 1/spanLength.
+                        deriv1 = iwVector3D5 / spanLength;
                         if (d >= 2)
                         {
                             // A quadratic's second derivative in t is constant, so no blending by
@@ -112,8 +112,8 @@ namespace Teltazo.SolidsSharp.Curve
                                 iwVector3D6 /= deriv5;
                             }
                             // The second derivative picks up the chain-rule factor twice, so it is
-                            // divided by num squared.
-                            deriv2 = iwVector3D6 / (num * num);
+                            // divided by spanLength squared.
+                            deriv2 = iwVector3D6 / (spanLength * spanLength);
                         }
                     }
                     return;
@@ -131,28 +131,28 @@ namespace Teltazo.SolidsSharp.Curve
                     IwVector3d point3;
                     // Cubic Bernstein blend: (1-t)^3, 3t(1-t)^2, 3t^2(1-t) and t^3. At t = 0.5 the
                     // weights are 0.125, 0.375, 0.375 and 0.125.
-                    point3.x = num3 * num3 * num3 * iwVector3D7.x + 3.0 * num2 * num3 * num3 * iwVector3D8.x + 3.0 * num2 * num2 * num3 * iwVector3D9.x + num2 * num2 * num2 * iwVector3D10.x;
-                    point3.y = num3 * num3 * num3 * iwVector3D7.y + 3.0 * num2 * num3 * num3 * iwVector3D8.y + 3.0 * num2 * num2 * num3 * iwVector3D9.y + num2 * num2 * num2 * iwVector3D10.y;
-                    point3.z = num3 * num3 * num3 * iwVector3D7.z + 3.0 * num2 * num3 * num3 * iwVector3D8.z + 3.0 * num2 * num2 * num3 * iwVector3D9.z + num2 * num2 * num2 * iwVector3D10.z;
+                    point3.x = oneMinusT * oneMinusT * oneMinusT * iwVector3D7.x + 3.0 * localT * oneMinusT * oneMinusT * iwVector3D8.x + 3.0 * localT * localT * oneMinusT * iwVector3D9.x + localT * localT * localT * iwVector3D10.x;
+                    point3.y = oneMinusT * oneMinusT * oneMinusT * iwVector3D7.y + 3.0 * localT * oneMinusT * oneMinusT * iwVector3D8.y + 3.0 * localT * localT * oneMinusT * iwVector3D9.y + localT * localT * localT * iwVector3D10.y;
+                    point3.z = oneMinusT * oneMinusT * oneMinusT * iwVector3D7.z + 3.0 * localT * oneMinusT * oneMinusT * iwVector3D8.z + 3.0 * localT * localT * oneMinusT * iwVector3D9.z + localT * localT * localT * iwVector3D10.z;
                     if (m_weights != null)
                     {
                         weight4 = m_weights[spanStart];
                         weight5 = m_weights[spanStart + 1];
                         weight6 = m_weights[spanStart + 2];
                         weight7 = m_weights[spanEnd];
-                        double num9 = num3 * num3 * num3 * weight4 + 3.0 * num2 * num3 * num3 * weight5 + 3.0 * num2 * num2 * num3 * weight6 + num2 * num2 * num2 * weight7;
-                        point3.x /= num9;
-                        point3.y /= num9;
-                        point3.z /= num9;
+                        double cubicWeight = oneMinusT * oneMinusT * oneMinusT * weight4 + 3.0 * localT * oneMinusT * oneMinusT * weight5 + 3.0 * localT * localT * oneMinusT * weight6 + localT * localT * localT * weight7;
+                        point3.x /= cubicWeight;
+                        point3.y /= cubicWeight;
+                        point3.z /= cubicWeight;
                     }
                     point = point3;
                     if (d == 0)
                     {
                         return;
                     }
-                    double num10 = num3 * num3;
-                    double num11 = num2 * num2;
-                    double num12 = 2.0 * num2 * num3;
+                    double derivBernstein0 = oneMinusT * oneMinusT;
+                    double derivBernstein2 = localT * localT;
+                    double derivBernstein1 = 2.0 * localT * oneMinusT;
                     IwVector3d iwVector3D11 = default(IwVector3d);
                     // These three vectors are the first-derivative control points 3(P[i+1]-P[i]).
                     // The quadratic blend of them gives d/dt.
@@ -167,24 +167,24 @@ namespace Teltazo.SolidsSharp.Curve
                     iwVector3D13.x = 3.0 * (iwVector3D10.x - iwVector3D9.x);
                     iwVector3D13.y = 3.0 * (iwVector3D10.y - iwVector3D9.y);
                     iwVector3D13.z = 3.0 * (iwVector3D10.z - iwVector3D9.z);
-                    IwVector3d iwVector3D14 = BlendPoints(num10, num12, num11, iwVector3D11, iwVector3D12, iwVector3D13);
-                    double num13 = 1.0;
-                    double num14 = 1.0;
-                    double num15 = 1.0;
+                    IwVector3d iwVector3D14 = BlendPoints(derivBernstein0, derivBernstein1, derivBernstein2, iwVector3D11, iwVector3D12, iwVector3D13);
+                    double derivWeight0 = 1.0;
+                    double derivWeight1 = 1.0;
+                    double derivWeight2 = 1.0;
                     if (m_weights != null)
                     {
-                        num13 = 3.0 * (weight5 - weight4);
-                        num14 = 3.0 * (weight6 - weight5);
-                        num15 = 3.0 * (weight7 - weight6);
-                        double num16 = BlendScalars(num10, num12, num11, num13, num14, num15);
-                        iwVector3D14.x /= num16;
-                        iwVector3D14.y /= num16;
-                        iwVector3D14.z /= num16;
+                        derivWeight0 = 3.0 * (weight5 - weight4);
+                        derivWeight1 = 3.0 * (weight6 - weight5);
+                        derivWeight2 = 3.0 * (weight7 - weight6);
+                        double blendedDerivWeight = BlendScalars(derivBernstein0, derivBernstein1, derivBernstein2, derivWeight0, derivWeight1, derivWeight2);
+                        iwVector3D14.x /= blendedDerivWeight;
+                        iwVector3D14.y /= blendedDerivWeight;
+                        iwVector3D14.z /= blendedDerivWeight;
                     }
                     // Converts the derivative from the local t to u, as in the quadratic branch.
-                    iwVector3D14.x /= num;
-                    iwVector3D14.y /= num;
-                    iwVector3D14.z /= num;
+                    iwVector3D14.x /= spanLength;
+                    iwVector3D14.y /= spanLength;
+                    iwVector3D14.z /= spanLength;
                     deriv1 = iwVector3D14;
                     if (d == 1)
                     {
@@ -200,27 +200,27 @@ namespace Teltazo.SolidsSharp.Curve
                     iwVector3D16.x = 2.0 * (iwVector3D13.x - iwVector3D12.x);
                     iwVector3D16.y = 2.0 * (iwVector3D13.y - iwVector3D12.y);
                     iwVector3D16.z = 2.0 * (iwVector3D13.z - iwVector3D12.z);
-                    double num17 = 1.0;
-                    double num18 = 1.0;
+                    double secondDerivWeight0 = 1.0;
+                    double secondDerivWeight1 = 1.0;
                     IwVector3d iwVector3D17 = default(IwVector3d);
-                    iwVector3D17.x = num3 * iwVector3D15.x + num2 * iwVector3D16.x;
-                    iwVector3D17.y = num3 * iwVector3D15.y + num2 * iwVector3D16.y;
-                    iwVector3D17.z = num3 * iwVector3D15.z + num2 * iwVector3D16.z;
+                    iwVector3D17.x = oneMinusT * iwVector3D15.x + localT * iwVector3D16.x;
+                    iwVector3D17.y = oneMinusT * iwVector3D15.y + localT * iwVector3D16.y;
+                    iwVector3D17.z = oneMinusT * iwVector3D15.z + localT * iwVector3D16.z;
                     if (m_weights != null)
                     {
-                        num17 = 2.0 * (num14 - num13);
-                        num18 = 2.0 * (num15 - num14);
-                        double num19 = num3 * num17 + num2 * num18;
-                        iwVector3D17.x /= num19;
-                        iwVector3D17.y /= num19;
-                        iwVector3D17.z /= num19;
+                        secondDerivWeight0 = 2.0 * (derivWeight1 - derivWeight0);
+                        secondDerivWeight1 = 2.0 * (derivWeight2 - derivWeight1);
+                        double blendedSecondDerivWeight = oneMinusT * secondDerivWeight0 + localT * secondDerivWeight1;
+                        iwVector3D17.x /= blendedSecondDerivWeight;
+                        iwVector3D17.y /= blendedSecondDerivWeight;
+                        iwVector3D17.z /= blendedSecondDerivWeight;
                     }
                     // The second derivative is divided by the squared span length for the chain
                     // rule.
-                    double num20 = num * num;
-                    iwVector3D17.x /= num20;
-                    iwVector3D17.y /= num20;
-                    iwVector3D17.z /= num20;
+                    double spanLengthSquared = spanLength * spanLength;
+                    iwVector3D17.x /= spanLengthSquared;
+                    iwVector3D17.y /= spanLengthSquared;
+                    iwVector3D17.z /= spanLengthSquared;
                     deriv2 = iwVector3D17;
                     return;
                 }
@@ -317,23 +317,23 @@ namespace Teltazo.SolidsSharp.Curve
                 {
                     m_weightDerivatives = new double[8];
                 }
-                IwVector3d[] array = m_weightedDerivatives;
-                double[] array2 = m_weightDerivatives;
-                // This fills array with the derivatives of the weighted point A and array2 with
+                IwVector3d[] weightedPointDerivs = m_weightedDerivatives;
+                double[] weightDerivs = m_weightDerivatives;
+                // This fills weightedPointDerivs with the derivatives of the weighted point A and weightDerivs with
                 // the derivatives of the weight w.
-                EvaluateDerivatives(u, number, fromAbove, array, array2);
-                int[][] array3 = A.NurbsNumerics.BinomialCoefficients(number);
+                EvaluateDerivatives(u, number, fromAbove, weightedPointDerivs, weightDerivs);
+                int[][] binomials = A.NurbsNumerics.BinomialCoefficients(number);
                 // Quotient-rule recurrence: C(j) = (A(j) - sum over k = 1..j of coeff[j][k] * w(k)
                 // * C(j-k)) / w(0). j must ascend, because each step reads points already computed
                 // for lower orders.
                 for (int j = 0; j <= number; j++)
                 {
-                    IwVector3d iwVector3D = array[j];
+                    IwVector3d iwVector3D = weightedPointDerivs[j];
                     for (int k = 1; k <= j; k++)
                     {
-                        iwVector3D -= array3[j][k] * array2[k] * points[j - k];
+                        iwVector3D -= binomials[j][k] * weightDerivs[k] * points[j - k];
                     }
-                    points[j] = iwVector3D / array2[0];
+                    points[j] = iwVector3D / weightDerivs[0];
                 }
             }
         }
@@ -369,39 +369,39 @@ namespace Teltazo.SolidsSharp.Curve
             }
             IwVector3d[] data4Pts = m_rationalDerivatives;
             IwVector3d[] derivPts = m_homogeneousDerivatives;
-            double[] array = m_homogeneousWeights;
+            double[] weightDerivs = m_homogeneousWeights;
             // The derivatives are taken from above at a knot. The buffers hold eight entries, so
             // number must not exceed 7.
-            EvaluateDerivatives(u, number, true, derivPts, array);
-            int[][] array2 = A.NurbsNumerics.BinomialCoefficients(number);
+            EvaluateDerivatives(u, number, true, derivPts, weightDerivs);
+            int[][] binomials = A.NurbsNumerics.BinomialCoefficients(number);
             for (int i = 0; i <= number; i++)
             {
                 IwVector3d iwVector3D = derivPts[i];
                 for (int j = 1; j <= i; j++)
                 {
                     // A zero weight derivative is replaced by 1 before use, and the replacement
-                    // stays in array. The stored weight derivative is therefore changed, not just
+                    // stays in weightDerivs. The stored weight derivative is therefore changed, not just
                     // the divisor.
-                    if (array[j] == 0.0)
+                    if (weightDerivs[j] == 0.0)
                     {
-                        array[j] = 1.0;
+                        weightDerivs[j] = 1.0;
                     }
-                    iwVector3D -= array2[i][j] * array[j] * data4Pts[i - j];
+                    iwVector3D -= binomials[i][j] * weightDerivs[j] * data4Pts[i - j];
                 }
                 // A zero weight is replaced by 1 so the division cannot fail. The result then
                 // equals the weighted value itself.
-                if (array[0] == 0.0)
+                if (weightDerivs[0] == 0.0)
                 {
-                    array[0] = 1.0;
+                    weightDerivs[0] = 1.0;
                 }
-                data4Pts[i] = iwVector3D / array[0];
+                data4Pts[i] = iwVector3D / weightDerivs[0];
             }
             for (int k = 0; k <= number; k++)
             {
-                // Every output carries the weight of the point itself, array[0], as its fourth
+                // Every output carries the weight of the point itself, weightDerivs[0], as its fourth
                 // coordinate. The xyz parts are scaled by that weight to put them in homogeneous
                 // form.
-                points[k] = new IwVector4d(data4Pts[k].x * array[0], data4Pts[k].y * array[0], data4Pts[k].z * array[0], array[0]);
+                points[k] = new IwVector4d(data4Pts[k].x * weightDerivs[0], data4Pts[k].y * weightDerivs[0], data4Pts[k].z * weightDerivs[0], weightDerivs[0]);
             }
         }
 
@@ -414,52 +414,52 @@ namespace Teltazo.SolidsSharp.Curve
         /// <returns>The control points per derivative order.</returns>
         internal IwVector3d[][] DerivativeControlPoints(int number, int first, int last)
         {
-            // num + 1 control points, from first to last, take part. Derivative order k has num -
+            // lastOffset + 1 control points, from first to last, take part. Derivative order k has lastOffset -
             // k + 1 points. Each row is allocated at full control-point length, and the entries
             // past that count stay default.
-            int num = last - first;
-            IwVector3d[][] array = new IwVector3d[number + 1][];
+            int lastOffset = last - first;
+            IwVector3d[][] derivPoints = new IwVector3d[number + 1][];
             for (int i = 0; i <= number; i++)
             {
-                IwVector3d[][] obj = array;
-                int num2 = i;
+                IwVector3d[][] rows = derivPoints;
+                int derivOrder = i;
                 IwVector3d[] controlPoints = ControlPoints;
-                obj[num2] = new IwVector3d[controlPoints.Length];
+                rows[derivOrder] = new IwVector3d[controlPoints.Length];
             }
-            for (int j = 0; j <= num; j++)
+            for (int j = 0; j <= lastOffset; j++)
             {
-                array[0][j] = m_controlPoints[first + j];
+                derivPoints[0][j] = m_controlPoints[first + j];
             }
             for (int k = 1; k <= number; k++)
             {
-                int degree2 = Degree;
+                int degree = Degree;
                 // Derivative control point: Q(k)[l] = (p-k+1) * (Q(k-1)[l+1] - Q(k-1)[l]) /
                 // (u[first+l+p+1] - u[first+l+k]). For a cubic with k = 1 the factor is 3.
-                int num3 = degree2 - k + 1;
-                for (int l = 0; l <= num - k; l++)
+                int derivFactor = degree - k + 1;
+                for (int l = 0; l <= lastOffset - k; l++)
                 {
                     // A zero-length knot difference means a span of full multiplicity. The
                     // derivative point is set to zero there instead of dividing by zero.
                     if (KnotVector[first + l + Degree + 1] - KnotVector[first + l + k] == 0.0)
                     {
-                        array[k][l] = new IwVector3d(0.0, 0.0, 0.0);
+                        derivPoints[k][l] = new IwVector3d(0.0, 0.0, 0.0);
                         continue;
                     }
-                    IwVector3d[] obj2 = array[k];
-                    int num4 = l;
-                    double num5 = num3;
-                    IwVector3d obj3 = array[k - 1][l + 1] - array[k - 1][l];
-                    IwVector3d obj4 = num5 * obj3;
+                    IwVector3d[] derivRow = derivPoints[k];
+                    int column = l;
+                    double scale = derivFactor;
+                    IwVector3d pointDifference = derivPoints[k - 1][l + 1] - derivPoints[k - 1][l];
+                    IwVector3d scaledDifference = scale * pointDifference;
                     double[] knotVector = KnotVector;
-                    int num6 = first + l;
+                    int knotBase = first + l;
                     int degree3 = Degree;
-                    double divider = knotVector[num6 + degree3 + 1];
+                    double divider = knotVector[knotBase + degree3 + 1];
                     double[] knotVector2 = KnotVector;
-                    IwVector3d obj5 = obj4 / (divider - knotVector2[first + l + k]);
-                    obj2[num4] = obj5;
+                    IwVector3d derivPoint = scaledDifference / (divider - knotVector2[first + l + k]);
+                    derivRow[column] = derivPoint;
                 }
             }
-            return array;
+            return derivPoints;
         }
 
         /// <summary>
@@ -478,7 +478,7 @@ namespace Teltazo.SolidsSharp.Curve
                 u = m_basis.m_knots[0];
             }
             // The de Boor scratch holds degree + 1 points.
-            IwVector3d[] array = new IwVector3d[Degree + 1];
+            IwVector3d[] deBoorPoints = new IwVector3d[Degree + 1];
             // A clamped, non-periodic curve passes through its end control points, so the two end
             // parameters are answered directly.
             if (!IsPeriodic)
@@ -494,61 +494,61 @@ namespace Teltazo.SolidsSharp.Curve
                     return ControlPoints[NumberKnots - Degree - 2];
                 }
             }
-            int num = ControlPoints.Length;
+            int distinctPointCount = ControlPoints.Length;
             // For periodic curves the last Degree control points repeat the first ones. Indices
             // are therefore wrapped modulo the count of distinct points.
             if (IsPeriodic)
             {
-                num = ControlPoints.Length - Degree;
+                distinctPointCount = ControlPoints.Length - Degree;
             }
-            int num2 = m_basis.FindSpan(u, true);
+            int span = m_basis.FindSpan(u, true);
             // At a knot of multiplicity s, only Degree - s + 1 control points contribute. The de
             // Boor triangle then shrinks to Degree - s levels.
-            int num3 = m_basis.FindKnotMult(u);
-            int num4 = Degree - num3;
-            for (int i = 0; i <= num4; i++)
+            int knotMult = m_basis.FindKnotMult(u);
+            int levelCount = Degree - knotMult;
+            for (int i = 0; i <= levelCount; i++)
             {
                 // Indices before the start wrap to the end of the periodic point list, and indices
                 // past the end wrap back to the start.
-                if (num2 - Degree + i < 0)
+                if (span - Degree + i < 0)
                 {
-                    array[i] = ControlPoints[num + num2 - Degree + i];
+                    deBoorPoints[i] = ControlPoints[distinctPointCount + span - Degree + i];
                 }
-                else if (num2 - Degree + i >= ControlPoints.Length)
+                else if (span - Degree + i >= ControlPoints.Length)
                 {
-                    array[i] = ControlPoints[num2 - Degree + i - num];
+                    deBoorPoints[i] = ControlPoints[span - Degree + i - distinctPointCount];
                 }
                 else
                 {
-                    array[i] = ControlPoints[num2 - Degree + i];
+                    deBoorPoints[i] = ControlPoints[span - Degree + i];
                 }
             }
-            for (int j = 1; j <= num4; j++)
+            for (int j = 1; j <= levelCount; j++)
             {
-                for (int k = 0; k <= num4 - j; k++)
+                for (int k = 0; k <= levelCount - j; k++)
                 {
-                    double num5;
-                    // For a wrapped index, the knot value is shifted by KnotVector[num - 1] so
+                    double alpha;
+                    // For a wrapped index, the knot value is shifted by KnotVector[distinctPointCount - 1] so
                     // that it lies on the same side of u as the other knots in the ratio.
-                    if (num2 - Degree + j + k < 0 && k + num2 + 1 > 0)
+                    if (span - Degree + j + k < 0 && k + span + 1 > 0)
                     {
-                        num5 = (u + KnotVector[num - 1] - KnotVector[num + num2 - Degree + j + k]) / (KnotVector[k + num2 + 1] + KnotVector[num - 1] - KnotVector[num + num2 - Degree + j + k]);
+                        alpha = (u + KnotVector[distinctPointCount - 1] - KnotVector[distinctPointCount + span - Degree + j + k]) / (KnotVector[k + span + 1] + KnotVector[distinctPointCount - 1] - KnotVector[distinctPointCount + span - Degree + j + k]);
                     }
-                    else if (k + num2 + 1 >= NumberKnots)
+                    else if (k + span + 1 >= NumberKnots)
                     {
-                        num5 = (u - KnotVector[num2 - Degree + j + k]) / (KnotVector[k + num2 + 1 - num] - KnotVector[num2 - Degree + j + k]);
+                        alpha = (u - KnotVector[span - Degree + j + k]) / (KnotVector[k + span + 1 - distinctPointCount] - KnotVector[span - Degree + j + k]);
                     }
                     else
                     {
-                        num5 = (u - KnotVector[num2 - Degree + j + k]) / (KnotVector[k + num2 + 1] - KnotVector[num2 - Degree + j + k]);
+                        alpha = (u - KnotVector[span - Degree + j + k]) / (KnotVector[k + span + 1] - KnotVector[span - Degree + j + k]);
                     }
                     // De Boor step: a linear blend of neighbouring points by the knot ratio.
-                    // Updating array[k] in place works because array[k + 1] is still from the
+                    // Updating deBoorPoints[k] in place works because deBoorPoints[k + 1] is still from the
                     // previous level when it is read.
-                    array[k] = num5 * array[k + 1] + (1.0 - num5) * array[k];
+                    deBoorPoints[k] = alpha * deBoorPoints[k + 1] + (1.0 - alpha) * deBoorPoints[k];
                 }
             }
-            return array[0];
+            return deBoorPoints[0];
         }
 
         /// <summary>
@@ -601,7 +601,7 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 u = m_basis.m_knots[0];
             }
-            IwVector4d[] array = new IwVector4d[Degree + 1];
+            IwVector4d[] deBoorPoints = new IwVector4d[Degree + 1];
             if (!m_basis.IsPeriodic)
             {
                 if (u == KnotVector[0])
@@ -615,50 +615,50 @@ namespace Teltazo.SolidsSharp.Curve
                     return homogPoints[NumberKnots - Degree - 2].HomMap();
                 }
             }
-            int num = ControlPoints.Length;
+            int distinctPointCount = ControlPoints.Length;
             if (m_basis.IsPeriodic)
             {
-                num = ControlPoints.Length - Degree;
+                distinctPointCount = ControlPoints.Length - Degree;
             }
-            int num2 = m_basis.FindSpan(u, true);
-            int num3 = m_basis.FindKnotMult(u);
-            int num4 = Degree - num3;
-            for (int i = 0; i <= num4; i++)
+            int span = m_basis.FindSpan(u, true);
+            int knotMult = m_basis.FindKnotMult(u);
+            int levelCount = Degree - knotMult;
+            for (int i = 0; i <= levelCount; i++)
             {
-                if (num2 - Degree + i < 0)
+                if (span - Degree + i < 0)
                 {
-                    array[i] = homogPoints[num + num2 - Degree + i];
+                    deBoorPoints[i] = homogPoints[distinctPointCount + span - Degree + i];
                 }
-                else if (num2 - Degree + i >= ControlPoints.Length)
+                else if (span - Degree + i >= ControlPoints.Length)
                 {
-                    array[i] = homogPoints[num2 - Degree + i - num];
+                    deBoorPoints[i] = homogPoints[span - Degree + i - distinctPointCount];
                 }
                 else
                 {
-                    array[i] = homogPoints[num2 - Degree + i];
+                    deBoorPoints[i] = homogPoints[span - Degree + i];
                 }
             }
-            for (int j = 1; j <= num4; j++)
+            for (int j = 1; j <= levelCount; j++)
             {
-                for (int k = 0; k <= num4 - j; k++)
+                for (int k = 0; k <= levelCount - j; k++)
                 {
-                    double num5;
-                    if (num2 - Degree + j + k < 0 && k + num2 + 1 > 0)
+                    double alpha;
+                    if (span - Degree + j + k < 0 && k + span + 1 > 0)
                     {
-                        num5 = (u + KnotVector[num - 1] - KnotVector[num + num2 - Degree + j + k]) / (KnotVector[k + num2 + 1] + KnotVector[num - 1] - KnotVector[num + num2 - Degree + j + k]);
+                        alpha = (u + KnotVector[distinctPointCount - 1] - KnotVector[distinctPointCount + span - Degree + j + k]) / (KnotVector[k + span + 1] + KnotVector[distinctPointCount - 1] - KnotVector[distinctPointCount + span - Degree + j + k]);
                     }
-                    else if (k + num2 + 1 >= NumberKnots)
+                    else if (k + span + 1 >= NumberKnots)
                     {
-                        num5 = (u - KnotVector[num2 - Degree + j + k]) / (KnotVector[k + num2 + 1 - num] - KnotVector[num2 - Degree + j + k]);
+                        alpha = (u - KnotVector[span - Degree + j + k]) / (KnotVector[k + span + 1 - distinctPointCount] - KnotVector[span - Degree + j + k]);
                     }
                     else
                     {
-                        num5 = (u - KnotVector[num2 - Degree + j + k]) / (KnotVector[k + num2 + 1] - KnotVector[num2 - Degree + j + k]);
+                        alpha = (u - KnotVector[span - Degree + j + k]) / (KnotVector[k + span + 1] - KnotVector[span - Degree + j + k]);
                     }
-                    array[k] = num5 * array[k + 1] + (1.0 - num5) * array[k];
+                    deBoorPoints[k] = alpha * deBoorPoints[k + 1] + (1.0 - alpha) * deBoorPoints[k];
                 }
             }
-            return array[0].HomMap();
+            return deBoorPoints[0].HomMap();
         }
 
         /// <summary>
@@ -670,32 +670,32 @@ namespace Teltazo.SolidsSharp.Curve
         /// <returns>The evaluated homog points.</returns>
         internal IwVector4d EvaluateHomogeneousPoint(double u, IwVector4d[][] homogPts, IwTArray<double> knotArray)
         {
-            int num = 0;
-            int num2 = knotArray.Size - 1;
+            int lowIndex = 0;
+            int highIndex = knotArray.Size - 1;
             // u equal to the final knot falls outside every half-open interval. It is mapped to
             // the last segment at local parameter 1.
-            if (u == knotArray[num2])
+            if (u == knotArray[highIndex])
             {
-                return A.NurbsNumerics.EvaluateBezier(homogPts[num2 - 1], 1.0);
+                return A.NurbsNumerics.EvaluateBezier(homogPts[highIndex - 1], 1.0);
             }
             // Binary search for the segment i with knotArray[i] <= u < knotArray[i+1]. knotArray
             // must be ascending, and u must lie within its range, or the loop does not end.
-            int num3 = (num + num2) / 2;
-            while (u < knotArray[num3] || u >= knotArray[num3 + 1])
+            int midIndex = (lowIndex + highIndex) / 2;
+            while (u < knotArray[midIndex] || u >= knotArray[midIndex + 1])
             {
-                if (u < knotArray[num3])
+                if (u < knotArray[midIndex])
                 {
-                    num2 = num3;
+                    highIndex = midIndex;
                 }
                 else
                 {
-                    num = num3;
+                    lowIndex = midIndex;
                 }
-                num3 = (num + num2) / 2;
+                midIndex = (lowIndex + highIndex) / 2;
             }
             // Local parameter (u - k[i]) / (k[i+1] - k[i]). For example, the segment [2,4] with u
             // = 3 gives 0.5.
-            return A.NurbsNumerics.EvaluateBezier(homogPts[num3], u / (knotArray[num3 + 1] - knotArray[num3]) - knotArray[num3] / (knotArray[num3 + 1] - knotArray[num3]));
+            return A.NurbsNumerics.EvaluateBezier(homogPts[midIndex], u / (knotArray[midIndex + 1] - knotArray[midIndex]) - knotArray[midIndex] / (knotArray[midIndex + 1] - knotArray[midIndex]));
         }
 
         /// <summary>
@@ -714,28 +714,28 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 u = ParamPeriodicAdjust(u);
             }
-            int num = 0;
-            int num2 = knotArray.Size - 1;
-            if (u == knotArray[num2])
+            int lowIndex = 0;
+            int highIndex = knotArray.Size - 1;
+            if (u == knotArray[highIndex])
             {
                 // At the final knot, the last segment is used. The global u is passed on
                 // unchanged, unlike the local parameter used in EvaluateHomogeneousPoint.
-                return A.NurbsNumerics.EvaluateBezierDerivatives(homogPts[num2 - 1], number, u);
+                return A.NurbsNumerics.EvaluateBezierDerivatives(homogPts[highIndex - 1], number, u);
             }
-            int num3 = (num + num2) / 2;
-            while (u < knotArray[num3] || u >= knotArray[num3 + 1])
+            int midIndex = (lowIndex + highIndex) / 2;
+            while (u < knotArray[midIndex] || u >= knotArray[midIndex + 1])
             {
-                if (u < knotArray[num3])
+                if (u < knotArray[midIndex])
                 {
-                    num2 = num3;
+                    highIndex = midIndex;
                 }
                 else
                 {
-                    num = num3;
+                    lowIndex = midIndex;
                 }
-                num3 = (num + num2) / 2;
+                midIndex = (lowIndex + highIndex) / 2;
             }
-            return A.NurbsNumerics.EvaluateBezierDerivatives(homogPts[num3], number, u);
+            return A.NurbsNumerics.EvaluateBezierDerivatives(homogPts[midIndex], number, u);
         }
 
         /// <summary>
@@ -754,60 +754,60 @@ namespace Teltazo.SolidsSharp.Curve
             }
             // At least four derivatives are evaluated, so the third-derivative index is valid even
             // for degree 1 and 2. Higher degrees get every derivative up to the degree.
-            IwVector3d[] array = new IwVector3d[Math.Max(Degree + 1, 4)];
-            IwVector3d[] array2 = new IwVector3d[Math.Max(Degree + 1, 4)];
+            IwVector3d[] derivsAbove = new IwVector3d[Math.Max(Degree + 1, 4)];
+            IwVector3d[] derivsBelow = new IwVector3d[Math.Max(Degree + 1, 4)];
             // Evaluating from both sides of the knot is what exposes any jump. All comparisons use
             // an absolute tolerance of 1E-12.
-            EvaluateDerivatives(u, Math.Max(Degree, 3), true, array);
-            EvaluateDerivatives(u, Math.Max(Degree, 3), false, array2);
-            if (array[0].DistanceBetween(array2[0]) > 1E-12)
+            EvaluateDerivatives(u, Math.Max(Degree, 3), true, derivsAbove);
+            EvaluateDerivatives(u, Math.Max(Degree, 3), false, derivsBelow);
+            if (derivsAbove[0].DistanceBetween(derivsBelow[0]) > 1E-12)
             {
                 c = IwContinuityType.Discontinuous;
                 return;
             }
-            if (array[1].DistanceBetween(array2[1]) > 1E-12)
+            if (derivsAbove[1].DistanceBetween(derivsBelow[1]) > 1E-12)
             {
-                // Unitize works in place. From here on, array[1] and array2[1] hold directions, so
+                // Unitize works in place. From here on, derivsAbove[1] and derivsBelow[1] hold directions, so
                 // equal directions with different lengths give geometric rather than parametric
                 // continuity. If either vector is zero it is left unscaled.
-                if (!array2[1].IsZeroVector() && !array[1].IsZeroVector())
+                if (!derivsBelow[1].IsZeroVector() && !derivsAbove[1].IsZeroVector())
                 {
-                    array2[1].Unitize();
-                    array[1].Unitize();
+                    derivsBelow[1].Unitize();
+                    derivsAbove[1].Unitize();
                 }
-                if (array2[1].DistanceBetween(array[1]) > 1E-12)
+                if (derivsBelow[1].DistanceBetween(derivsAbove[1]) > 1E-12)
                 {
                     c = IwContinuityType.MathContinuity0;
                     return;
                 }
                 // Only the direction of the second derivative is compared for the G2 test.
-                if (!array2[2].IsZeroVector() && !array[2].IsZeroVector())
+                if (!derivsBelow[2].IsZeroVector() && !derivsAbove[2].IsZeroVector())
                 {
-                    array2[2].Unitize();
-                    array[2].Unitize();
+                    derivsBelow[2].Unitize();
+                    derivsAbove[2].Unitize();
                 }
-                if (array2[2].DistanceBetween(array[2]) > 1E-12)
+                if (derivsBelow[2].DistanceBetween(derivsAbove[2]) > 1E-12)
                 {
                     c = IwContinuityType.GeometricContinuity1;
                     return;
                 }
                 c = IwContinuityType.GeometricContinuity1And2;
             }
-            else if (array[2].DistanceBetween(array2[2]) > 1E-12)
+            else if (derivsAbove[2].DistanceBetween(derivsBelow[2]) > 1E-12)
             {
-                if (!array2[2].IsZeroVector() && !array[2].IsZeroVector())
+                if (!derivsBelow[2].IsZeroVector() && !derivsAbove[2].IsZeroVector())
                 {
-                    array2[2].Unitize();
-                    array[2].Unitize();
+                    derivsBelow[2].Unitize();
+                    derivsAbove[2].Unitize();
                 }
-                if (array2[2].DistanceBetween(array[2]) > 1E-12)
+                if (derivsBelow[2].DistanceBetween(derivsAbove[2]) > 1E-12)
                 {
                     c = IwContinuityType.MathContinuity1;
                     return;
                 }
                 c = IwContinuityType.MathContinuity1AndGeometricContinuity2;
             }
-            else if (array[3].DistanceBetween(array2[3]) > 1E-12)
+            else if (derivsAbove[3].DistanceBetween(derivsBelow[3]) > 1E-12)
             {
                 // Equal first and second derivatives with a jump in the third derivative give C2.
                 c = IwContinuityType.MathContinuity1And2;
@@ -816,9 +816,9 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 // Derivatives above the third are compared only for degrees above 3, since the
                 // array length follows the degree.
-                for (int i = 4; i < array.Length; i++)
+                for (int i = 4; i < derivsAbove.Length; i++)
                 {
-                    if (array[i].DistanceBetween(array2[i]) > 1E-12)
+                    if (derivsAbove[i].DistanceBetween(derivsBelow[i]) > 1E-12)
                     {
                         c = IwContinuityType.MathContinuity1And2;
                         return;
@@ -835,12 +835,12 @@ namespace Teltazo.SolidsSharp.Curve
         /// <param name="curvature">The curvature of the curve at the specified parameter value.</param>
         internal void GetCurvature(double u, out double curvature)
         {
-            IwVector3d[] array = new IwVector3d[3];
+            IwVector3d[] derivs = new IwVector3d[3];
             // The derivatives are taken from above, so at a knot this is the curvature of the
             // following span.
-            EvaluateDerivatives(u, 2, true, array);
-            array[1].CrossProduct(array[2], out var prod);
-            curvature = prod.Length() / Math.Pow(array[1].Length(), 3.0);
+            EvaluateDerivatives(u, 2, true, derivs);
+            derivs[1].CrossProduct(derivs[2], out var prod);
+            curvature = prod.Length() / Math.Pow(derivs[1].Length(), 3.0);
         }
 
         /// <summary>
@@ -931,17 +931,17 @@ namespace Teltazo.SolidsSharp.Curve
             // Index Degree+1 up to NumberKnots-Degree-2 covers the interior knot entries. A
             // repeated knot is checked once per entry, so it adds one item to swaps per
             // repetition.
-            int num = Degree + 1;
-            while (num < NumberKnots - Degree - 1)
+            int knotIndex = Degree + 1;
+            while (knotIndex < NumberKnots - Degree - 1)
             {
-                EvaluateContinuity(KnotVector[num], out c);
+                EvaluateContinuity(KnotVector[knotIndex], out c);
                 swaps.Add(c);
                 // This relies on the enum order: a weaker continuity has a smaller value.
                 if (c < weakestContinuity)
                 {
                     weakestContinuity = c;
                 }
-                num++;
+                knotIndex++;
             }
         }
 
@@ -965,48 +965,48 @@ namespace Teltazo.SolidsSharp.Curve
             // The removal test works in homogeneous space. Control points are solved from both
             // ends of the affected range, and the gap where they meet is measured. A small
             // distance means the knot can be removed with little change.
-            int num = FindSpan(value);
-            int num2 = FindKnotMultiplicity(value);
-            int num3 = Degree + 1;
-            // The affected control points run from num - Degree to num - mult. Their fixed
-            // neighbours num6 and num4 + 1 anchor the two sweeps.
-            int num4 = num - num2;
-            int num5 = num - Degree;
-            int num6 = num5 - 1;
-            IwVector4d[] array = new IwVector4d[num4 + 2 - num6];
-            array[0] = GetHomogeneousPoint(num6);
-            array[num4 + 1 - num6] = GetHomogeneousPoint(num4 + 1);
-            int num7 = num5;
-            int num8 = num4;
-            int num9 = 1;
-            int num10 = num4 - num6;
+            int span = FindSpan(value);
+            int knotMult = FindKnotMultiplicity(value);
+            int order = Degree + 1;
+            // The affected control points run from span - Degree to span - mult. Their fixed
+            // neighbours leftAnchor and lastAffected + 1 anchor the two sweeps.
+            int lastAffected = span - knotMult;
+            int firstAffected = span - Degree;
+            int leftAnchor = firstAffected - 1;
+            IwVector4d[] solvedPoints = new IwVector4d[lastAffected + 2 - leftAnchor];
+            solvedPoints[0] = GetHomogeneousPoint(leftAnchor);
+            solvedPoints[lastAffected + 1 - leftAnchor] = GetHomogeneousPoint(lastAffected + 1);
+            int leftIndex = firstAffected;
+            int rightIndex = lastAffected;
+            int leftSolved = 1;
+            int rightSolved = lastAffected - leftAnchor;
             double h;
             double w;
             // The left sweep inverts the insertion blend using ratio h, and the right sweep uses
             // w. They step toward each other one index at a time until they meet or cross.
-            while (num8 - num7 > 0)
+            while (rightIndex - leftIndex > 0)
             {
-                h = (value - KnotVector[num7]) / (KnotVector[num7 + num3] - KnotVector[num7]);
-                w = (value - KnotVector[num8]) / (KnotVector[num8 + num3] - KnotVector[num8]);
-                array[num9] = (GetHomogeneousPoint(num7) - (1.0 - h) * array[num9 - 1]) / h;
-                array[num10] = (GetHomogeneousPoint(num8) - w * array[num10 + 1]) / (1.0 - w);
-                num7++;
-                num9++;
-                num8--;
-                num10--;
+                h = (value - KnotVector[leftIndex]) / (KnotVector[leftIndex + order] - KnotVector[leftIndex]);
+                w = (value - KnotVector[rightIndex]) / (KnotVector[rightIndex + order] - KnotVector[rightIndex]);
+                solvedPoints[leftSolved] = (GetHomogeneousPoint(leftIndex) - (1.0 - h) * solvedPoints[leftSolved - 1]) / h;
+                solvedPoints[rightSolved] = (GetHomogeneousPoint(rightIndex) - w * solvedPoints[rightSolved + 1]) / (1.0 - w);
+                leftIndex++;
+                leftSolved++;
+                rightIndex--;
+                rightSolved--;
             }
             // When the sweeps cross, the distance is measured between the two adjacent solved
             // points.
-            if (num8 - num7 < 0)
+            if (rightIndex - leftIndex < 0)
             {
-                distance = array[num9 - 1].DistanceBetween(array[num10 + 1]);
+                distance = solvedPoints[leftSolved - 1].DistanceBetween(solvedPoints[rightSolved + 1]);
                 return;
             }
             // When the sweeps meet on one index, that original point is compared with the blend of
             // its two solved neighbours.
-            double w2 = (value - KnotVector[num7]) / (KnotVector[num7 + num3] - KnotVector[num7]);
-            IwVector4d iwVector4D = GetHomogeneousPoint(num7);
-            distance = iwVector4D.DistanceBetween(w2 * array[num9 + 1] + (1.0 - w2) * array[num9 - 1]);
+            double w2 = (value - KnotVector[leftIndex]) / (KnotVector[leftIndex + order] - KnotVector[leftIndex]);
+            IwVector4d iwVector4D = GetHomogeneousPoint(leftIndex);
+            distance = iwVector4D.DistanceBetween(w2 * solvedPoints[leftSolved + 1] + (1.0 - w2) * solvedPoints[leftSolved - 1]);
         }
 
         /// <summary>
@@ -1014,30 +1014,30 @@ namespace Teltazo.SolidsSharp.Curve
         /// </summary>
         internal void InsertKnotsToFullMultiplicity()
         {
-            IwTArray<double> iwTArray = new IwTArray<double>();
-            IwTArray<double> iwTArray2 = new IwTArray<double>();
-            IwTArray<int> iwTArray3 = new IwTArray<int>();
+            IwTArray<double> knotsToInsert = new IwTArray<double>();
+            IwTArray<double> distinctKnots = new IwTArray<double>();
+            IwTArray<int> multiplicities = new IwTArray<int>();
             int degree = m_basis.m_degree;
-            GetKnots(iwTArray2, iwTArray3);
+            GetKnots(distinctKnots, multiplicities);
             // The loop starts at 1, so the first distinct knot is never raised. Knots whose
             // multiplicity already reaches the degree add nothing.
-            for (int i = 1; i < iwTArray2.Size; i++)
+            for (int i = 1; i < distinctKnots.Size; i++)
             {
-                double num2 = iwTArray2[i];
-                int num3 = iwTArray3[i];
+                double knotValue = distinctKnots[i];
+                int knotMult = multiplicities[i];
                 // For example, degree 3 with a knot of multiplicity 1 inserts that knot twice
                 // more.
-                int num4 = degree - num3;
-                if (num4 <= 0)
+                int insertCount = degree - knotMult;
+                if (insertCount <= 0)
                 {
                     continue;
                 }
-                for (int j = 0; j < num4; j++)
+                for (int j = 0; j < insertCount; j++)
                 {
-                    iwTArray.Add(num2);
+                    knotsToInsert.Add(knotValue);
                 }
             }
-            RefineKnotVector(iwTArray);
+            RefineKnotVector(knotsToInsert);
         }
 
         /// <summary>
@@ -1053,80 +1053,80 @@ namespace Teltazo.SolidsSharp.Curve
                 return;
             }
             // Insertion blends homogeneous control points, so rational curves keep their shape.
-            IwVector4d[] array = GetHomogeneousControlPoints();
+            IwVector4d[] homogPoints = GetHomogeneousControlPoints();
             if (IsPeriodic)
             {
                 u = ParamPeriodicAdjust(u);
             }
-            int num = FindKnotMultiplicity(u);
-            int num2 = FindSpan(u);
+            int knotMult = FindKnotMultiplicity(u);
+            int span = FindSpan(u);
             // The curve gains `times` knots and `times` control points. Their sum with the
             // existing multiplicity must stay within the degree for this index layout.
-            int num3 = NumberKnots + times;
-            double[] array2 = new double[num3];
-            IwVector4d[] src = new IwVector4d[num3 - Degree - 1];
-            IwVector4d[] array3 = new IwVector4d[Degree + 1];
+            int newKnotCount = NumberKnots + times;
+            double[] newKnots = new double[newKnotCount];
+            IwVector4d[] src = new IwVector4d[newKnotCount - Degree - 1];
+            IwVector4d[] workPoints = new IwVector4d[Degree + 1];
             int i;
-            for (i = 0; i <= num2; i++)
+            for (i = 0; i <= span; i++)
             {
-                array2[i] = KnotVector[i];
+                newKnots[i] = KnotVector[i];
             }
             for (int j = 1; j <= times; j++)
             {
-                array2[num2 + j] = u;
+                newKnots[span + j] = u;
             }
-            for (int k = num2 + 1; k < NumberKnots; k++)
+            for (int k = span + 1; k < NumberKnots; k++)
             {
-                array2[k + times] = KnotVector[k];
+                newKnots[k + times] = KnotVector[k];
             }
-            // Control points up to num2 - Degree are unaffected and keep their index. Those from
-            // num2 - mult onward shift right by times.
-            for (int l = 0; l <= num2 - Degree; l++)
+            // Control points up to span - Degree are unaffected and keep their index. Those from
+            // span - mult onward shift right by times.
+            for (int l = 0; l <= span - Degree; l++)
             {
-                src[l] = array[l];
+                src[l] = homogPoints[l];
             }
-            for (int m = num2 - num; m < NumberKnots - Degree - 1; m++)
+            for (int m = span - knotMult; m < NumberKnots - Degree - 1; m++)
             {
-                src[m + times] = array[m];
+                src[m + times] = homogPoints[m];
             }
-            for (int n = 0; n <= Degree - num; n++)
+            for (int n = 0; n <= Degree - knotMult; n++)
             {
-                array3[n] = array[num2 - Degree + n];
+                workPoints[n] = homogPoints[span - Degree + n];
             }
-            int num4 = 0;
+            int bandStart = 0;
             // Each round inserts u once more. The points before the affected band take ratio 1,
             // those after it take 0, and those inside take the knot ratio.
-            for (int num5 = 1; num5 <= times; num5++)
+            for (int insertion = 1; insertion <= times; insertion++)
             {
-                num4 = num2 - Degree + num5;
-                double num6 = 0.0;
-                for (int num7 = 0; num7 <= Degree - num5 - num; num7++)
+                bandStart = span - Degree + insertion;
+                double alpha = 0.0;
+                for (int bandIndex = 0; bandIndex <= Degree - insertion - knotMult; bandIndex++)
                 {
-                    if (num4 + num7 <= num2 - Degree + num5 - 1)
+                    if (bandStart + bandIndex <= span - Degree + insertion - 1)
                     {
-                        num6 = 1.0;
+                        alpha = 1.0;
                     }
-                    if (num2 - Degree + num5 <= num4 + num7 && num4 + num7 <= num2 - num)
+                    if (span - Degree + insertion <= bandStart + bandIndex && bandStart + bandIndex <= span - knotMult)
                     {
-                        num6 = (u - KnotVector[num4 + num7]) / (KnotVector[num4 + num7 + Degree - num5 + 1] - KnotVector[num4 + num7]);
+                        alpha = (u - KnotVector[bandStart + bandIndex]) / (KnotVector[bandStart + bandIndex + Degree - insertion + 1] - KnotVector[bandStart + bandIndex]);
                     }
-                    if (num4 + num7 >= num2 - num + 1)
+                    if (bandStart + bandIndex >= span - knotMult + 1)
                     {
-                        num6 = 0.0;
+                        alpha = 0.0;
                     }
-                    array3[num7] = num6 * array3[num7 + 1] + (1.0 - num6) * array3[num7];
+                    workPoints[bandIndex] = alpha * workPoints[bandIndex + 1] + (1.0 - alpha) * workPoints[bandIndex];
                 }
                 // After each round, the first and last new points of the band are final and are
                 // written out.
-                src[num4] = array3[0];
-                src[num2 + times - num5 - num] = array3[Degree - num5 - num];
+                src[bandStart] = workPoints[0];
+                src[span + times - insertion - knotMult] = workPoints[Degree - insertion - knotMult];
             }
             // The remaining middle points come from the last round of blending.
-            for (int num8 = num4 + 1; num8 < num2 - num; num8++)
+            for (int pointIndex = bandStart + 1; pointIndex < span - knotMult; pointIndex++)
             {
-                src[num8] = array3[num8 - num4];
+                src[pointIndex] = workPoints[pointIndex - bandStart];
             }
-            KnotVector = array2;
+            KnotVector = newKnots;
             SetFromHomogeneous(src);
         }
 
@@ -1136,12 +1136,12 @@ namespace Teltazo.SolidsSharp.Curve
         /// <param name="knots">The knots to insert.</param>
         internal void RefineKnotVector(double[] knots)
         {
-            IwTArray<double> iwTArray = new IwTArray<double>();
+            IwTArray<double> knotList = new IwTArray<double>();
             foreach (double knot in knots)
             {
-                iwTArray.Add(knot);
+                knotList.Add(knot);
             }
-            RefineKnotVector(iwTArray);
+            RefineKnotVector(knotList);
         }
 
         /// <summary>
@@ -1152,119 +1152,119 @@ namespace Teltazo.SolidsSharp.Curve
         {
             // Knots are inserted from the last to the first, so knotsArray must be sorted
             // ascending. An empty array leaves the curve unchanged.
-            int num = Enumerable.Count(knotsArray) - 1;
-            if (num < 0)
+            int lastKnotIndex = Enumerable.Count(knotsArray) - 1;
+            if (lastKnotIndex < 0)
             {
                 return;
             }
             int degree = Degree;
             int numberKnots = NumberKnots;
-            int num2 = NumberControlPoints;
+            int controlPointCount = NumberControlPoints;
             double[] dataArray = knotsArray.DataArray;
             IwVector3d[] controlPoints = m_controlPoints;
             double[] weights = m_weights;
             // Every inserted knot adds one control point, and one weight when weights exist.
-            IwVector3d[] array = new IwVector3d[numberKnots - degree + num];
-            double[] array2 = null;
+            IwVector3d[] newPoints = new IwVector3d[numberKnots - degree + lastKnotIndex];
+            double[] newWeights = null;
             if (weights != null)
             {
-                array2 = new double[numberKnots - degree + num];
+                newWeights = new double[numberKnots - degree + lastKnotIndex];
             }
-            double[] array3 = new double[numberKnots + num + 1];
+            double[] newKnots = new double[numberKnots + lastKnotIndex + 1];
             // Only control points between the spans of the first and last new knot change. Those
-            // before and after are copied with an index shift of num + 1.
-            int num3 = FindSpan(dataArray[0]);
-            int num4 = FindSpan(dataArray[num]);
-            int num5 = num4 + 1;
-            for (int i = 0; i <= num3 - degree; i++)
+            // before and after are copied with an index shift of lastKnotIndex + 1.
+            int firstSpan = FindSpan(dataArray[0]);
+            int lastSpan = FindSpan(dataArray[lastKnotIndex]);
+            int afterLastSpan = lastSpan + 1;
+            for (int i = 0; i <= firstSpan - degree; i++)
             {
-                array[i] = controlPoints[i];
-                if (array2 != null)
+                newPoints[i] = controlPoints[i];
+                if (newWeights != null)
                 {
-                    array2[i] = weights[i];
+                    newWeights[i] = weights[i];
                 }
             }
-            for (int j = num5 - 1; j < num2; j++)
+            for (int j = afterLastSpan - 1; j < controlPointCount; j++)
             {
-                array[j + num + 1] = controlPoints[j];
-                if (array2 != null)
+                newPoints[j + lastKnotIndex + 1] = controlPoints[j];
+                if (newWeights != null)
                 {
-                    array2[j + num + 1] = weights[j];
+                    newWeights[j + lastKnotIndex + 1] = weights[j];
                 }
             }
             double[] knots = m_basis.m_knots;
-            for (int k = 0; k <= num3; k++)
+            for (int k = 0; k <= firstSpan; k++)
             {
-                array3[k] = knots[k];
+                newKnots[k] = knots[k];
             }
-            for (int l = num5 + degree; l <= NumberKnots - 1; l++)
+            for (int l = afterLastSpan + degree; l <= NumberKnots - 1; l++)
             {
-                array3[l + num + 1] = knots[l];
+                newKnots[l + lastKnotIndex + 1] = knots[l];
             }
-            int num6 = num5 + degree - 1;
-            int num7 = num5 + degree + num;
-            int num8 = num;
-            while (num8 >= 0)
+            int oldKnotIndex = afterLastSpan + degree - 1;
+            int newKnotIndex = afterLastSpan + degree + lastKnotIndex;
+            int insertIndex = lastKnotIndex;
+            while (insertIndex >= 0)
             {
                 // Old knots above the current new knot move to the end together with their control
                 // points, so that the blending always works on the correct neighbours.
-                while (dataArray[num8] <= knots[num6] && num6 > num3)
+                while (dataArray[insertIndex] <= knots[oldKnotIndex] && oldKnotIndex > firstSpan)
                 {
-                    array[num7 - degree - 1] = controlPoints[num6 - degree - 1];
-                    if (array2 != null)
+                    newPoints[newKnotIndex - degree - 1] = controlPoints[oldKnotIndex - degree - 1];
+                    if (newWeights != null)
                     {
-                        array2[num7 - degree - 1] = weights[num6 - degree - 1];
+                        newWeights[newKnotIndex - degree - 1] = weights[oldKnotIndex - degree - 1];
                     }
-                    array3[num7] = knots[num6];
-                    num7--;
-                    num6--;
+                    newKnots[newKnotIndex] = knots[oldKnotIndex];
+                    newKnotIndex--;
+                    oldKnotIndex--;
                 }
                 // A new point starts as a copy of its right neighbour and is then blended leftward
                 // over the degree.
-                array[num7 - degree - 1] = array[num7 - degree];
-                if (array2 != null)
+                newPoints[newKnotIndex - degree - 1] = newPoints[newKnotIndex - degree];
+                if (newWeights != null)
                 {
-                    array2[num7 - degree - 1] = array2[num7 - degree];
+                    newWeights[newKnotIndex - degree - 1] = newWeights[newKnotIndex - degree];
                 }
                 for (int m = 1; m <= degree; m++)
                 {
-                    int num9 = num7 - degree + m;
-                    double x = array3[num7 + m] - dataArray[num8];
+                    int pointIndex = newKnotIndex - degree + m;
+                    double x = newKnots[newKnotIndex + m] - dataArray[insertIndex];
                     // A zero-length span or a zero ratio would make the blend degenerate, so the
                     // neighbour is copied instead.
-                    if (array3[num7 + m] - knots[num6 - degree + m] == 0.0 || x == 0.0)
+                    if (newKnots[newKnotIndex + m] - knots[oldKnotIndex - degree + m] == 0.0 || x == 0.0)
                     {
-                        array[num9 - 1] = array[num9];
-                        if (array2 != null)
+                        newPoints[pointIndex - 1] = newPoints[pointIndex];
+                        if (newWeights != null)
                         {
-                            array2[num9 - 1] = array2[num9];
+                            newWeights[pointIndex - 1] = newWeights[pointIndex];
                         }
                         continue;
                     }
-                    x /= array3[num7 + m] - knots[num6 - degree + m];
-                    IwVector3d obj = array[num9 - 1];
-                    IwVector3d iwVector3D = array[num9];
-                    double num10 = 1.0 - x;
+                    x /= newKnots[newKnotIndex + m] - knots[oldKnotIndex - degree + m];
+                    IwVector3d leftPoint = newPoints[pointIndex - 1];
+                    IwVector3d rightPoint = newPoints[pointIndex];
+                    double oneMinusX = 1.0 - x;
                     // Points and weights are blended with the same ratio but kept in separate
                     // arrays.
-                    obj.x = x * obj.x + num10 * iwVector3D.x;
-                    obj.y = x * obj.y + num10 * iwVector3D.y;
-                    obj.z = x * obj.z + num10 * iwVector3D.z;
-                    array[num9 - 1] = obj;
-                    if (array2 != null)
+                    leftPoint.x = x * leftPoint.x + oneMinusX * rightPoint.x;
+                    leftPoint.y = x * leftPoint.y + oneMinusX * rightPoint.y;
+                    leftPoint.z = x * leftPoint.z + oneMinusX * rightPoint.z;
+                    newPoints[pointIndex - 1] = leftPoint;
+                    if (newWeights != null)
                     {
-                        array2[num9 - 1] = x * array2[num9 - 1] + num10 * array2[num9];
+                        newWeights[pointIndex - 1] = x * newWeights[pointIndex - 1] + oneMinusX * newWeights[pointIndex];
                     }
                 }
-                array3[num7] = dataArray[num8];
-                num7--;
-                num8--;
+                newKnots[newKnotIndex] = dataArray[insertIndex];
+                newKnotIndex--;
+                insertIndex--;
             }
             // The knots, points and weights are replaced together, so the curve is never left with
             // mismatched arrays.
-            KnotVector = array3;
-            m_controlPoints = array;
-            m_weights = array2;
+            KnotVector = newKnots;
+            m_controlPoints = newPoints;
+            m_weights = newWeights;
         }
     }
 }
