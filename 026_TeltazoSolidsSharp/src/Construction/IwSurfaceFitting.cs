@@ -171,7 +171,7 @@ namespace Teltazo.SolidsSharp.Construction
                             IwCurve curve = enumerator.Current;
                             // This is set when the current position curve is also the 3D curve of
                             // some blend section.
-                            bool flag = false;
+                            bool isSharedCurve = false;
                             using (IEnumerator<IwBlendSection> sections = this.blendSections.GetEnumerator())
                             {
                                 while (sections.MoveNext())
@@ -183,12 +183,12 @@ namespace Teltazo.SolidsSharp.Construction
                                     // disposed twice.
                                     if (sections.Current.Curve3D == curve)
                                     {
-                                        flag = true;
+                                        isSharedCurve = true;
                                         break;
                                     }
                                 }
                             }
-                            if (!flag)
+                            if (!isSharedCurve)
                             {
                                 curve.Dispose();
                             }
@@ -318,16 +318,16 @@ namespace Teltazo.SolidsSharp.Construction
             // 3D curves are compared with the point itself, in model space, so they use a distance
             // three times PointTolerance. With PointTolerance set to 0.01, any point within 0.03
             // of a curve is dropped.
-            double num = PointTolerance * 3.0;
+            double curveTooCloseDist = PointTolerance * 3.0;
             for (int i = 0; i < points.Size; i++)
             {
-                bool flag = true;
+                bool keepPoint = true;
                 // The point is dropped onto the projection surface, and its UV pair is wrapped as
                 // a 3D vector so it can be solved against the 2D blend curves. projSurface must be
                 // set before this runs, and only CreateFittedSurfaceFromConstraints assigns it.
-                this.projSurface.DropPoint(points[i], out IwVector2d iwVector2d);
-                IwVector3d worldPt = new IwVector3d(iwVector2d);
-                IwVector3d vector3d = points[i];
+                this.projSurface.DropPoint(points[i], out IwVector2d uvPoint);
+                IwVector3d worldPt = new IwVector3d(uvPoint);
+                IwVector3d modelPoint = points[i];
                 using (IEnumerator<IwBSplineCurve> enumerator = this.uvBlendCurves.GetEnumerator())
                 {
                     while (enumerator.MoveNext())
@@ -339,14 +339,14 @@ namespace Teltazo.SolidsSharp.Construction
                         // means the point is not near that curve.
                         if (solutions.Size > 0 && solutions[0].m_vStart.m_dSolutionValue < tooCloseDist)
                         {
-                            flag = false;
+                            keepPoint = false;
                             break;
                         }
                     }
                 }
                 // The checks grow in cost: UV blend curves first, then 3D blend curves, then
                 // position curves. A point stops being tested as soon as one check removes it.
-                if (flag)
+                if (keepPoint)
                 {
                     using (IEnumerator<IwBlendSection> enumerator2 = this.blendSections.GetEnumerator())
                     {
@@ -354,32 +354,32 @@ namespace Teltazo.SolidsSharp.Construction
                         {
                             IwBlendSection current2 = enumerator2.Current;
                             // This assumes every blend section has a non-null Curve3D.
-                            current2.Curve3D.GlobalPointSolve(current2.Curve3D.NaturalInterval, IwSolverOperationType.Minimize, vector3d, this.CurveTolerance, new double?(num), approx, IwSolutionRequestedType.Single, solutions);
-                            if (solutions.Size > 0 && solutions[0].m_vStart.m_dSolutionValue < num)
+                            current2.Curve3D.GlobalPointSolve(current2.Curve3D.NaturalInterval, IwSolverOperationType.Minimize, modelPoint, this.CurveTolerance, new double?(curveTooCloseDist), approx, IwSolutionRequestedType.Single, solutions);
+                            if (solutions.Size > 0 && solutions[0].m_vStart.m_dSolutionValue < curveTooCloseDist)
                             {
-                                flag = false;
+                                keepPoint = false;
                                 break;
                             }
                         }
                     }
                 }
-                if (flag)
+                if (keepPoint)
                 {
                     using (IEnumerator<IwCurve> enumerator3 = this.positionCurves.GetEnumerator())
                     {
                         while (enumerator3.MoveNext())
                         {
                             IwCurve current3 = enumerator3.Current;
-                            current3.GlobalPointSolve(current3.NaturalInterval, IwSolverOperationType.Minimize, vector3d, this.CurveTolerance, new double?(num), approx, IwSolutionRequestedType.Single, solutions);
-                            if (solutions.Size > 0 && solutions[0].m_vStart.m_dSolutionValue < num)
+                            current3.GlobalPointSolve(current3.NaturalInterval, IwSolverOperationType.Minimize, modelPoint, this.CurveTolerance, new double?(curveTooCloseDist), approx, IwSolutionRequestedType.Single, solutions);
+                            if (solutions.Size > 0 && solutions[0].m_vStart.m_dSolutionValue < curveTooCloseDist)
                             {
-                                flag = false;
+                                keepPoint = false;
                                 break;
                             }
                         }
                     }
                 }
-                if (flag)
+                if (keepPoint)
                 {
                     newPoints.Add(points[i]);
                     // normals[i] is read by the same index as points[i]. The two arrays must be
@@ -390,9 +390,9 @@ namespace Teltazo.SolidsSharp.Construction
             // The inputs are replaced in place with the kept entries, and points stay paired with
             // their normals. If every point is filtered out, both arrays end up empty.
             normals.ReSet();
-            int num2 = normals.Append(newNormals);
+            int appendedNormalCount = normals.Append(newNormals);
             points.ReSet();
-            int num3 = points.Append(newPoints);
+            int appendedPointCount = points.Append(newPoints);
         }
         /// <summary>
         /// For internal use.
@@ -468,8 +468,8 @@ namespace Teltazo.SolidsSharp.Construction
                 }
                 this.uvBlendCurves.ReSet();
             }
-            IwTArray<int> iwTArray = new IwTArray<int>();
-            int num = 0;
+            IwTArray<int> failedSectionIndices = new IwTArray<int>();
+            int sectionIndex = 0;
             IEnumerator<IwBlendSection> enumerator3 = this.blendSections.GetEnumerator();
             try
             {
@@ -492,14 +492,14 @@ namespace Teltazo.SolidsSharp.Construction
                             // The index of the section that could not be projected is recorded, so
                             // it can be removed after the loop ends. Removing it during
                             // enumeration would break the loop.
-                            iwTArray.Add(num);
+                            failedSectionIndices.Add(sectionIndex);
                         }
                         else
                         {
                             this.uvBlendCurves.Add(iwCurve.GetNURBS(true));
                         }
                     }
-                    num++;
+                    sectionIndex++;
                 }
             }
             finally
@@ -509,10 +509,10 @@ namespace Teltazo.SolidsSharp.Construction
             // Removal runs from the highest index down, so the earlier recorded indices still
             // point at the same entries. blendContinuities must stay the same length as
             // blendSections, or this removal goes wrong.
-            for (int num2 = iwTArray.Size - 1; num2 >= 0; num2--)
+            for (int failedIndex = failedSectionIndices.Size - 1; failedIndex >= 0; failedIndex--)
             {
-                this.blendSections.RemoveAt(iwTArray[num2]);
-                this.blendContinuities.RemoveAt(iwTArray[num2]);
+                this.blendSections.RemoveAt(failedSectionIndices[failedIndex]);
+                this.blendContinuities.RemoveAt(failedSectionIndices[failedIndex]);
             }
             // Filtering only happens when blend sections survived projection. It needs
             // uvBlendCurves to be filled first, which is why it comes after the loop above.
@@ -581,12 +581,12 @@ namespace Teltazo.SolidsSharp.Construction
                     IwVector3d point = enumerator.Current;
                     // ClosestPoint already returns the distance, but the surface point is
                     // evaluated again here so the deviation line can be drawn.
-                    surf.ClosestPoint(point, out bool flag, out double num, out IwVector2d point2);
-                    maxDeviation = Math.Max(maxDeviation, num);
-                    surf.EvaluatePoint(point2, out IwVector3d point3);
+                    surf.ClosestPoint(point, out bool success, out double pointDistance, out IwVector2d uvPoint);
+                    maxDeviation = Math.Max(maxDeviation, pointDistance);
+                    surf.EvaluatePoint(uvPoint, out IwVector3d surfacePoint);
                     Gfx.Red();
-                    Gfx.DrawLine(point, point3);
-                    Gfx.DrawPoint(point3);
+                    Gfx.DrawLine(point, surfacePoint);
+                    Gfx.DrawPoint(surfacePoint);
                 }
             }
         }
@@ -670,47 +670,47 @@ namespace Teltazo.SolidsSharp.Construction
             maxNormalAngle = 0.0;
             averageDistance = 0.0;
             averageAngle = 0.0;
-            double num = 0.0;
-            double num2 = 0.0;
-            int num3 = 0;
-            int num4 = 0;
+            double totalDistance = 0.0;
+            double totalAngle = 0.0;
+            int angleCount = 0;
+            int normalIndex = 0;
             using (IEnumerator<IwVector3d> enumerator = points.GetEnumerator())
             {
                 while (enumerator.MoveNext())
                 {
                     IwVector3d current = enumerator.Current;
                     result.DropPoint(current, out IwVector2d point);
-                    result.EvaluatePoint(point, out IwVector3d result2);
-                    double num5 = result2.DistanceBetween(current);
-                    if (num5 > maxPointDist)
+                    result.EvaluatePoint(point, out IwVector3d surfacePoint);
+                    double pointDistance = surfacePoint.DistanceBetween(current);
+                    if (pointDistance > maxPointDist)
                     {
-                        maxPointDist = num5;
+                        maxPointDist = pointDistance;
                     }
-                    num += num5;
+                    totalDistance += pointDistance;
                     // Normals are taken in order, one per point, for as long as they last. Points
                     // beyond the end of pointNormals are counted in distance only.
-                    if (pointNormals.Size > num4)
+                    if (pointNormals.Size > normalIndex)
                     {
                         result.EvaluateNormal(point, true, true, out IwVector3d v);
-                        IwVector3d v2 = pointNormals[num4++];
+                        IwVector3d inputNormal = pointNormals[normalIndex++];
                         // Zero-length normals are left out of the angle statistics. If none are
-                        // left, num3 is 0 and averageAngle becomes NaN. An empty points array
+                        // left, angleCount is 0 and averageAngle becomes NaN. An empty points array
                         // makes averageDistance NaN.
-                        if (v2.LengthSquared() > 1E-24)
+                        if (inputNormal.LengthSquared() > 1E-24)
                         {
-                            double num6 = v2.AngleBetweenInDegrees(v);
-                            if (num6 > maxNormalAngle)
+                            double normalAngle = inputNormal.AngleBetweenInDegrees(v);
+                            if (normalAngle > maxNormalAngle)
                             {
-                                maxNormalAngle = num6;
+                                maxNormalAngle = normalAngle;
                             }
-                            num2 += num6;
-                            num3++;
+                            totalAngle += normalAngle;
+                            angleCount++;
                         }
                     }
                 }
             }
-            averageDistance = num / points.Size;
-            averageAngle = num2 / num3;
+            averageDistance = totalDistance / points.Size;
+            averageAngle = totalAngle / angleCount;
         }
         /// <summary>
         /// This version of the function creates a surface from points and associated normals of those points.
@@ -755,16 +755,16 @@ namespace Teltazo.SolidsSharp.Construction
         public static double MaxDoubleOfArray(IwTArray<double> doubles)
         {
             // The result starts at 0, so an empty or all-negative array returns 0.
-            double num = 0.0;
+            double maxValue = 0.0;
             using (IEnumerator<double> enumerator = doubles.GetEnumerator())
             {
                 while (enumerator.MoveNext())
                 {
                     double val = enumerator.Current;
-                    num = Math.Max(num, val);
+                    maxValue = Math.Max(maxValue, val);
                 }
             }
-            return num;
+            return maxValue;
         }
         /// <summary>
         /// Convenience method for creating a generic surface that can be used to help define a suface from points and normals.
@@ -779,13 +779,13 @@ namespace Teltazo.SolidsSharp.Construction
             try
             {
                 IwVector3d v = new IwVector3d(0.0, 0.0, 0.0);
-                IwVector3d iwVector3d = new IwVector3d(0.0, 0.0, 0.0);
+                IwVector3d planeOrigin = new IwVector3d(0.0, 0.0, 0.0);
                 using (IEnumerator<IwVector3d> enumerator = normals.GetEnumerator())
                 {
                     while (enumerator.MoveNext())
                     {
-                        IwVector3d v2 = enumerator.Current;
-                        v += v2;
+                        IwVector3d normalToSum = enumerator.Current;
+                        v += normalToSum;
                     }
                 }
                 // A null result is returned when the normals cancel out or are missing, because no
@@ -801,13 +801,13 @@ namespace Teltazo.SolidsSharp.Construction
                     {
                         while (enumerator.MoveNext())
                         {
-                            IwVector3d v3 = enumerator.Current;
+                            IwVector3d normalToBlend = enumerator.Current;
                             // Each normal that points against the running direction pulls it 30%
                             // toward itself. This keeps outliers from flipping the plane.
-                            if (v.Dot(v3) < 0.0)
+                            if (v.Dot(normalToBlend) < 0.0)
                             {
-                                v3.Unitize();
-                                v = 0.7 * v + 0.3 * v3;
+                                normalToBlend.Unitize();
+                                v = 0.7 * v + 0.3 * normalToBlend;
                                 v.Unitize();
                             }
                         }
@@ -816,19 +816,19 @@ namespace Teltazo.SolidsSharp.Construction
                     {
                         while (enumerator.MoveNext())
                         {
-                            IwVector3d v5 = enumerator.Current;
-                            iwVector3d += v5;
+                            IwVector3d pointToSum = enumerator.Current;
+                            planeOrigin += pointToSum;
                         }
                     }
                     // The plane origin is the centroid of the points. An empty points array
                     // divides by zero here and ends up in the catch, which returns null.
-                    iwVector3d /= points.Size;
+                    planeOrigin /= points.Size;
                     v.MakeUnitOrthoVectors(null, out IwVector3d vector3d, out IwVector3d vector3d2, out IwVector3d right);
                     // A very large placeholder domain is used so that every point projects inside
                     // it before the plane is trimmed.
                     IwExtent2d uvDomain = new IwExtent2d(new IwVector2d(-1234567.0, -1234567.0), new IwVector2d(1234567.0, 1234567.0));
-                    IwBSPlane iwBSPlane = new IwBSPlane(iwVector3d, vector3d2, right, new IwVector2d(1.0, 1.0), uvDomain);
-                    iwBSPlane.ProjectPointToUVDomain(iwVector3d, out IwVector2d puv);
+                    IwBSPlane iwBSPlane = new IwBSPlane(planeOrigin, vector3d2, right, new IwVector2d(1.0, 1.0), uvDomain);
+                    iwBSPlane.ProjectPointToUVDomain(planeOrigin, out IwVector2d puv);
                     IwExtent2d iwExtent2d = new IwExtent2d(puv);
                     using (IEnumerator<IwVector3d> enumerator = points.GetEnumerator())
                     {
@@ -839,14 +839,14 @@ namespace Teltazo.SolidsSharp.Construction
                             iwExtent2d.AddPoint2d(puv);
                         }
                     }
-                    IwVector2d vector2d = iwExtent2d.DiagonalVector;
+                    IwVector2d diagonal = iwExtent2d.DiagonalVector;
                     // The UV box of the projected points is grown by half. A 2 by 4 box becomes
                     // about 3 by 6, which leaves room for the fit.
                     iwExtent2d.ExpandRelative(0.5); 
-                    IwVector2d vector2d2 = iwExtent2d.DiagonalVector;
+                    IwVector2d expandedDiagonal = iwExtent2d.DiagonalVector;
                     // When the points are all collinear or all coincident in the plane, the
                     // trimmed plane would be degenerate, so no result is returned.
-                    if (vector2d2.x < 1E-12 || vector2d2.y < 1E-12)
+                    if (expandedDiagonal.x < 1E-12 || expandedDiagonal.y < 1E-12)
                     {
                         iwBSPlane.Dispose();
                         result = null;
@@ -873,38 +873,38 @@ namespace Teltazo.SolidsSharp.Construction
         /// <returns></returns>
         public static double CheckCurveOnSurfAccuracy(IwCurve crv, IwSurface srf, bool drawCrvSurfDiff = false)
         {
-            IwTArray<IwVector3d> iwTArray = new IwTArray<IwVector3d>();
-            IwTArray<IwVector3d> iwTArray2 = new IwTArray<IwVector3d>();
+            IwTArray<IwVector3d> curvePoints = new IwTArray<IwVector3d>();
+            IwTArray<IwVector3d> surfacePoints = new IwTArray<IwVector3d>();
             // The curve is sampled at 11 evenly spaced parameters, ends included. For an interval
             // of 0 to 1 the step is 0.1.
-            int num = 10;
+            int sampleSteps = 10;
             IwExtent1d naturalInterval = crv.NaturalInterval;
-            double num2 = (naturalInterval.Max - naturalInterval.Min) / num;
-            for (int i = 0; i < num + 1; i++)
+            double paramStep = (naturalInterval.Max - naturalInterval.Min) / sampleSteps;
+            for (int i = 0; i < sampleSteps + 1; i++)
             {
-                double num3 = naturalInterval.Min + num2 * i;
-                crv.EvaluatePoint(num3, out IwVector3d result);
+                double sampleParam = naturalInterval.Min + paramStep * i;
+                crv.EvaluatePoint(sampleParam, out IwVector3d result);
                 srf.DropPoint(result, out IwVector2d point);
-                srf.EvaluatePoint(point, out IwVector3d result2);
-                iwTArray.Add(result);
-                iwTArray2.Add(result2);
+                srf.EvaluatePoint(point, out IwVector3d surfacePoint);
+                curvePoints.Add(result);
+                surfacePoints.Add(surfacePoint);
             }
-            double num4 = 0.0;
-            for (int j = 0; j < num + 1; j++)
+            double maxDistance = 0.0;
+            for (int j = 0; j < sampleSteps + 1; j++)
             {
-                IwVector3d lhs = iwTArray[j];
-                double num5 = lhs.DistanceBetween(iwTArray2[j]);
-                if (num5 > num4)
+                IwVector3d lhs = curvePoints[j];
+                double pointDistance = lhs.DistanceBetween(surfacePoints[j]);
+                if (pointDistance > maxDistance)
                 {
-                    num4 = num5;
+                    maxDistance = pointDistance;
                 }
                 if (drawCrvSurfDiff)
                 {
                     Gfx.White();
-                    Gfx.DrawLine(iwTArray[j], iwTArray2[j]);
+                    Gfx.DrawLine(curvePoints[j], surfacePoints[j]);
                 }
             }
-            return num4;
+            return maxDistance;
         }
         /// <summary>
         /// Adds the point, curve and blend section constraints to the morphing object and generates the fitted surface.
