@@ -1227,15 +1227,15 @@ namespace Teltazo.SolidsSharp.Core {
             IwVector3d v1 = points[itest] - points[0];
             IwVector3d v2 = points.LastElement - points[0];
             IwVector3d v3 = v1 * v2;
-            bool flag = false;
+            bool bCircleFound = false;
 
             // Interpolate with a circle through three points.
             if (v3.LengthSquared() > 1.0e-24) {
                 v3.Unitize();
                 rNormal = v3;
                 // The minimum interpolating circle.
-                CircleCenterFrom3Points3D(points[0], points[itest], points.LastElement, out flag, out rCenter);
-                if (flag) {
+                CircleCenterFrom3Points3D(points[0], points[itest], points.LastElement, out bCircleFound, out rCenter);
+                if (bCircleFound) {
                     // From here on, tolerance holds the circle radius, not a distance tolerance.
                     tolerance = rCenter.DistanceBetween(points[0]);
                 }
@@ -1243,7 +1243,7 @@ namespace Teltazo.SolidsSharp.Core {
 
 
             // best fit circle
-            if (!flag) {
+            if (!bCircleFound) {
                 // Fallback: the normal is the sum of unit normals of consecutive triples, and the
                 // centre is the average of the centres of every non-collinear consecutive triple.
                 // The radius is the mean distance to that centre.
@@ -1257,8 +1257,8 @@ namespace Teltazo.SolidsSharp.Core {
                     }
 
                     IwVector3d cent;
-                    CircleCenterFrom3Points3D(points[i - 2], points[i - 1], points[i], out flag, out cent);
-                    if (flag) {
+                    CircleCenterFrom3Points3D(points[i - 2], points[i - 1], points[i], out bCircleFound, out cent);
+                    if (bCircleFound) {
                         numAccumulateNormal++;
                         rCenter += cent;
                     }
@@ -1715,38 +1715,38 @@ namespace Teltazo.SolidsSharp.Core {
                     return;
                 }
 
-                bool flag1 = false;
+                bool bLine1Clamped = false;
                 // Clamping one parameter moves its point, so the other parameter is recomputed
                 // against it and clamped in turn. This gives the closest pair of points on the two
                 // segments.
                 if (paramLine1 < 0) {
-                    flag1 = true;
+                    bLine1Clamped = true;
                     paramLine1 = 0;
                 }
 
                 if (paramLine1 > 1) {
-                    flag1 = true;
+                    bLine1Clamped = true;
                     paramLine1 = 1;
                 }
 
                 IwVector3d pt1 = crLineStart + paramLine1 * vec1;
-                if (flag1) {
+                if (bLine1Clamped) {
                     LineClosestPoint(crOLineStart, vec2, pt1, out paramLine2);
                 }
 
-                bool flag2 = false;
+                bool bLine2Clamped = false;
                 if (paramLine2 < 0) {
-                    flag2 = true;
+                    bLine2Clamped = true;
                     paramLine2 = 0;
                 }
 
                 if (paramLine2 > 1) {
-                    flag2 = true;
+                    bLine2Clamped = true;
                     paramLine2 = 1;
                 }
 
                 IwVector3d pt2 = crOLineStart + paramLine2 * vec2;
-                if (flag2) {
+                if (bLine2Clamped) {
                     LineClosestPoint(crLineStart, vec1, pt2, out paramLine1);
                     if (paramLine1 < 0) {
                         paramLine1 = 0;
@@ -1976,23 +1976,23 @@ namespace Teltazo.SolidsSharp.Core {
                 return true;
             }
           
-            bool flag1 = false;
+            bool bParam1Clamped = false;
             if (param1 < 0) {
                 param1 = 0;
-                flag1 = true;
+                bParam1Clamped = true;
             }
             if (param1 > 1) {
                 param1 = 1;
-                flag1 = true;
+                bParam1Clamped = true;
             }
 
-            bool flag2 = false;
+            bool bParam2Clamped = false;
             if (param2 < 0) {
-                flag2 = true;
+                bParam2Clamped = true;
                 param2 = 0;
             }
             if (param2 > 1) {
-                flag2 = true;
+                bParam2Clamped = true;
                 param2 = 1;
             }
 
@@ -2001,7 +2001,7 @@ namespace Teltazo.SolidsSharp.Core {
 
             // When only one parameter was clamped, the distance from that clamped point to the
             // other whole segment decides.
-            if (flag2 && !flag1) {
+            if (bParam2Clamped && !bParam1Clamped) {
                 double distanceToPoint;
                 double otherLineParameter2;
                 SegmentPointDistance(crLineStart, crLineEnd, p2, out distanceToPoint, out otherLineParameter2);
@@ -2012,7 +2012,7 @@ namespace Teltazo.SolidsSharp.Core {
                 return true;
             }
 
-            if (flag1 && !flag2) {
+            if (bParam1Clamped && !bParam2Clamped) {
                 double distanceToPoint;
                 double otherLineParameter;
                 SegmentPointDistance(crOLineStart, crOLineEnd, p1, out distanceToPoint, out otherLineParameter);
@@ -2298,12 +2298,12 @@ namespace Teltazo.SolidsSharp.Core {
             IwVector3d vec = segEnd - segStart;
 
             double param;
-            bool flag;
-            bool flag2;
+            bool bCoincident;
+            bool bIntersects;
             // The triangle plane is hit by the segment line. A parameter outside [0,1] misses the
             // segment, and a line in the plane is rejected.
-            flag2 = LinePlaneIntersect(segStart, vec, pnt0, norm, out param, out flag);
-            if (flag) {
+            bIntersects = LinePlaneIntersect(segStart, vec, pnt0, norm, out param, out bCoincident);
+            if (bCoincident) {
                 return;
             }
 
@@ -2359,9 +2359,9 @@ namespace Teltazo.SolidsSharp.Core {
             firstPoint = secondPoint = new IwVector3d(0.0, 0.0, 0.0);
             double lineParam;
             IwVector3d vec = p1 - p0;
-            bool flag;
-            if (LinePlaneIntersect(p0, vec, planePoint, planeNormal, out lineParam, out flag)) {
-                if (!flag && lineParam >= 0 && lineParam <= 1.0) {
+            bool bCoincident;
+            if (LinePlaneIntersect(p0, vec, planePoint, planeNormal, out lineParam, out bCoincident)) {
+                if (!bCoincident && lineParam >= 0 && lineParam <= 1.0) {
                     numPoints++;
                     firstPoint = p0 + lineParam * vec;
                 }
@@ -2369,8 +2369,8 @@ namespace Teltazo.SolidsSharp.Core {
 
             IwVector3d v2 = p2 - p1;
             if (v2.LengthSquared() > 1.0e-24) {
-                if (LinePlaneIntersect(p1, v2, planePoint, planeNormal, out lineParam, out flag)) {
-                    if (!flag && lineParam >= 0 && lineParam <= 1.0) {
+                if (LinePlaneIntersect(p1, v2, planePoint, planeNormal, out lineParam, out bCoincident)) {
+                    if (!bCoincident && lineParam >= 0 && lineParam <= 1.0) {
                         numPoints++;
                         if (numPoints == 1) {
                             firstPoint = p1 + lineParam * v2;
@@ -2384,8 +2384,8 @@ namespace Teltazo.SolidsSharp.Core {
 
             IwVector3d v3 = p0 - p2;
             if (v3.LengthSquared() > 1.0e-24) {
-                if (LinePlaneIntersect(p2, v3, planePoint, planeNormal, out lineParam, out flag)) {
-                    if (!flag && lineParam >= 0 && lineParam <= 1.0) {
+                if (LinePlaneIntersect(p2, v3, planePoint, planeNormal, out lineParam, out bCoincident)) {
+                    if (!bCoincident && lineParam >= 0 && lineParam <= 1.0) {
                         numPoints++;
                         if (numPoints == 1) {
                             firstPoint = p2 + lineParam * v3;
@@ -3046,22 +3046,22 @@ namespace Teltazo.SolidsSharp.Core {
 
             /// Find the closest point on line 2 that has equal distance from line 1 as the normal vector on line 1.
             try {
-                bool flag;
+                bool bCoincident;
                 // Line 1 meets the plane containing line 2 and the common normal at its closest
                 // point, and likewise for line 2. Parallel or coincident cases return false.
-                if (!LinePlaneIntersect(crLinePnt1, crLineVec1, crLinePnt2, plane2Normal, out rdLine1Param, out flag)) {
+                if (!LinePlaneIntersect(crLinePnt1, crLineVec1, crLinePnt2, plane2Normal, out rdLine1Param, out bCoincident)) {
                     return false;
                 }
 
-                if (flag) {
+                if (bCoincident) {
                     return false;
                 }
 
-                if (!LinePlaneIntersect(crLinePnt2, crLineVec2, crLinePnt1, plane1Normal, out rdLine2Param, out flag)) {
+                if (!LinePlaneIntersect(crLinePnt2, crLineVec2, crLinePnt1, plane1Normal, out rdLine2Param, out bCoincident)) {
                     return false;
                 }
 
-                if (flag) {
+                if (bCoincident) {
                     return false;
                 }
             }
@@ -3279,9 +3279,9 @@ namespace Teltazo.SolidsSharp.Core {
             }
 
             // Implement the equation according locally source which is analogous to Cramer's rule.
-            IwVector3d num = ((crP1.Dot(crV1) * (crV2 * crV3) + crP2.Dot(crV2) * (crV3 * crV1)) 
+            IwVector3d numerator = ((crP1.Dot(crV1) * (crV2 * crV3) + crP2.Dot(crV2) * (crV3 * crV1)) 
                                + crP3.Dot(crV3) * (crV1 * crV2));
-            rResult = num / determinant;
+            rResult = numerator / determinant;
             return true;
         }
 
