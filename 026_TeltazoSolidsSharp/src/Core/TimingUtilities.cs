@@ -109,24 +109,24 @@ namespace Teltazo.SolidsSharp.Core
             Dictionary<string, int> copyCounters = new Dictionary<string, int>(counters);
             foreach (KeyValuePair<string, int> namedCounter in copyCounters) {
                 int countOfMethodCalls = namedCounter.Value;
-                int index = -1;
+                int insertIndex = -1;
                 // Keeps the lists in descending order of count. A new entry goes before the first
                 // smaller count, so equal counts stay in the order they were met.
                 for (int i = 0; i < methodCounts.Size; i++) {
                     if (countOfMethodCalls > methodCounts[i]) {
-                        index = i;
+                        insertIndex = i;
                         break;
                     }
                 }
                 string methodName = namedCounter.Key;
                 // A count no larger than any already listed goes to the end, and so does every
                 // entry when the list is empty.
-                if (index == -1) {
+                if (insertIndex == -1) {
                     methodNames.Add(methodName);
                     methodCounts.Add(countOfMethodCalls);
                 } else {
-                    methodNames.InsertAt(index, methodName);
-                    methodCounts.InsertAt(index, countOfMethodCalls);
+                    methodNames.InsertAt(insertIndex, methodName);
+                    methodCounts.InsertAt(insertIndex, countOfMethodCalls);
                 }
             }
             for (int i = 0; i < methodNames.Size; i++) {
@@ -267,12 +267,12 @@ namespace Teltazo.SolidsSharp.Core
         {
             // The inverse of a quaternion is its conjugate divided by the squared norm. A zero
             // quaternion divides by zero and gives infinities and NaN, with no exception.
-            double num = (((this.X * this.X) + (this.Y * this.Y)) + (this.Z * this.Z)) + (this.W * this.W);
-            double num2 = 1.0 / num;
-            this.X = -this.X * num2;
-            this.Y = -this.Y * num2;
-            this.Z = -this.Z * num2;
-            this.W *= num2;
+            double normSquared = (((this.X * this.X) + (this.Y * this.Y)) + (this.Z * this.Z)) + (this.W * this.W);
+            double invNormSquared = 1.0 / normSquared;
+            this.X = -this.X * invNormSquared;
+            this.Y = -this.Y * invNormSquared;
+            this.Z = -this.Z * invNormSquared;
+            this.W *= invNormSquared;
         }
 
         /// <summary>
@@ -880,10 +880,10 @@ namespace Teltazo.SolidsSharp.Core
 
         public double DistanceBetween(IwVector3f other)
         {
-            double num = this.x - other.x;
-            double num2 = this.y - other.y;
-            double num3 = this.z - other.z;
-            return (double)IwMath.Sqrt((num * num) + (num2 * num2) + (num3 * num3));
+            double dx = this.x - other.x;
+            double dy = this.y - other.y;
+            double dz = this.z - other.z;
+            return (double)IwMath.Sqrt((dx * dx) + (dy * dy) + (dz * dz));
         }
 
         public static void ConvertArrayFromDouble(IwTArray<IwVector3d> doubleVecs, IwTArray<IwVector3f> floatVecs) {
@@ -1002,18 +1002,18 @@ namespace Teltazo.SolidsSharp.Core
         }
 
         public double DistanceBetween(IwVector4f other) {
-            double num = this.x - other.x;
-            double num2 = this.y - other.y;
-            double num3 = this.z - other.z;
-            double num4 = this.w - other.w;
-            return (double)IwMath.Sqrt((num * num) + (num2 * num2) + (num3 * num3) + (num4 * num4));
+            double dx = this.x - other.x;
+            double dy = this.y - other.y;
+            double dz = this.z - other.z;
+            double dw = this.w - other.w;
+            return (double)IwMath.Sqrt((dx * dx) + (dy * dy) + (dz * dz) + (dw * dw));
         }
         public double DistanceBetweenSquared(IwVector4f other) {
-            double num = this.x - other.x;
-            double num2 = this.y - other.y;
-            double num3 = this.z - other.z;
-            double num4 = this.w - other.w;
-            return (num * num) + (num2 * num2) + (num3 * num3) + (num4 * num4);
+            double dx = this.x - other.x;
+            double dy = this.y - other.y;
+            double dz = this.z - other.z;
+            double dw = this.w - other.w;
+            return (dx * dx) + (dy * dy) + (dz * dz) + (dw * dw);
         }
         #endregion
 
