@@ -215,16 +215,16 @@ namespace Teltazo.SolidsSharp.Performance
             double bestSolution = 1.7976931348623158E+307;
             m_topologySolver.GetBestAnswerSoFar(bestSolution,
                 out bestSolution);
-            double num2 = 1.0;
+            double signFactor = 1.0;
             // For signed operations, swapping the operands reverses the sign of the measured
             // value. The bound is flipped into the solver's convention here, and each result is
             // flipped back below. For example, a stored best of -2.5 is passed as 2.5.
             if (m_swapOrder && m_topologySolver.m_eOperationCategory ==
                 IwOperationCategory.OperationSigned)
             {
-                num2 = -1.0 * num2;
+                signFactor = -1.0 * signFactor;
             }
-            bestSolution *= num2;
+            bestSolution *= signFactor;
             // Pooled array. The finally block returns it even when a solve throws.
             IwSolutionArray solutions = 
                 IwSolutionArray.RecycleSolution();
@@ -313,12 +313,12 @@ namespace Teltazo.SolidsSharp.Performance
                     // Undoes the sign flip applied to bestSolution, so stored values keep the
                     // caller's sign convention.
                     solution2.StartValues.SolutionValue =
-                        num2 * solution2.StartValues.SolutionValue;
+                        signFactor * solution2.StartValues.SolutionValue;
                     // End values exist only for range solutions, so they are flipped only then.
                     if (solution2.SolutionType ==
                         IwSolutionType.RangeOfValues)
                     {
-                        solution2.EndValues.SolutionValue = num2 *
+                        solution2.EndValues.SolutionValue = signFactor *
                             solution2.EndValues.SolutionValue;
                     }
                     // Every result is merged into the shared list ordered by solution value, not
@@ -529,13 +529,13 @@ namespace Teltazo.SolidsSharp.Performance
                     out bestSolution);
                 // Same sign rule as the curve-curve stage: with a swap, signed values and the
                 // bound are negated on the way in and out.
-                double num2 = 1.0;
+                double signFactor = 1.0;
                 if (m_swapOrder && m_topologySolver.m_eOperationCategory ==
                     IwOperationCategory.OperationSigned)
                 {
-                    num2 = -1.0 * num2;
+                    signFactor = -1.0 * signFactor;
                 }
-                bestSolution *= num2;
+                bestSolution *= signFactor;
                 IwSolutionArray solutions = IwSolutionArray.
                     RecycleSolution();
                 IwSolutionArray iwSolutionArray2 =
@@ -566,13 +566,13 @@ namespace Teltazo.SolidsSharp.Performance
                         // With a swap, a directed signed minimum uses the negated first direction,
                         // because the operands are measured the other way round. Only slot 0 is
                         // filled and the rest stay default.
-                        IwVector3d[] array2 = new IwVector3d[4];
+                        IwVector3d[] swappedOptVectors = new IwVector3d[4];
                         if (m_topologySolver.m_eSolverOperation ==
                             IwSolverOperationType.
                             SignedDirectedMinimize3D && m_swapOrder)
                         {
-                            array2[0] = -m_topologySolver.m_cpOptVectors[0];
-                            optVectors = array2;
+                            swappedOptVectors[0] = -m_topologySolver.m_cpOptVectors[0];
+                            optVectors = swappedOptVectors;
                         }
                         iwFace.Surface.GlobalCurveSolve(iwFace.UVDomain, m_curve,
                             m_interval, m_topologySolver.
@@ -722,7 +722,7 @@ namespace Teltazo.SolidsSharp.Performance
                                             // 0.9] becomes [0.1, 0.9, 0.3].
                                             if (m_swapOrder)
                                             {
-                                                double num3 =
+                                                double savedCurveParam =
                                                 solution2.
                                                 StartValues[0];
                                                 solution2.
@@ -735,13 +735,13 @@ namespace Teltazo.SolidsSharp.Performance
                                                 StartValues[2];
                                                 solution2.
                                                 StartValues[2] =
-                                                num3;
+                                                savedCurveParam;
                                                 if (solution2.
                                                     SolutionType ==
                                                     IwSolutionType.
                                                     RangeOfValues)
                                                 {
-                                                    double num4 =
+                                                    double savedEndCurveParam =
                                                         solution2.
                                                         EndValues[
                                                         0];
@@ -757,7 +757,7 @@ namespace Teltazo.SolidsSharp.Performance
                                                         2];
                                                     solution2.
                                                         EndValues[2]
-                                                        = num4;
+                                                        = savedEndCurveParam;
                                                 }
                                             }
                                             m_topologySolver.AddSortedSolution(solution2,
@@ -805,30 +805,30 @@ namespace Teltazo.SolidsSharp.Performance
                         // values only for ranges.
                         if (m_swapOrder)
                         {
-                            double num3 = solution2.StartValues[0];
+                            double savedCurveParam = solution2.StartValues[0];
                             solution2.StartValues[0] = solution2.
                             StartValues[1];
                             solution2.StartValues[1] = solution2.
                             StartValues[2];
-                            solution2.StartValues[2] = num3;
+                            solution2.StartValues[2] = savedCurveParam;
                             if (solution2.SolutionType ==
                                 IwSolutionType.RangeOfValues)
                             {
-                                double num4 = solution2.EndValues[0];
+                                double savedEndCurveParam = solution2.EndValues[0];
                                 solution2.EndValues[0] = solution2.
                                 EndValues[1];
                                 solution2.EndValues[1] = solution2.
                                 EndValues[2];
-                                solution2.EndValues[2] = num4;
+                                solution2.EndValues[2] = savedEndCurveParam;
                             }
                         }
                         solution2.StartValues.SolutionValue =
-                            num2 *
+                            signFactor *
                             solution2.StartValues.SolutionValue;
                         if (solution2.SolutionType ==
                             IwSolutionType.RangeOfValues)
                         {
-                            solution2.EndValues.SolutionValue = num2 *
+                            solution2.EndValues.SolutionValue = signFactor *
                                 solution2.EndValues.SolutionValue;
                         }
                         m_topologySolver.AddSortedSolution(solution2,
