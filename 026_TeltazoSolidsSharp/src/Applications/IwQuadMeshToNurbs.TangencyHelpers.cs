@@ -625,13 +625,13 @@ namespace Teltazo.SolidsSharp.Applications
             IwVector3d vector1_1 = pntOnCurve1 - checkPoint1_1;
             IwVector3d vector1_2 = pntOnCurve1 - pntOnSurface1;
             IwVector3d vector1_3 = checkPoint1_1 - pntOnSurface1;
-            IwVector3d vector3 = pnt0 - pntOnSurface1;
+            IwVector3d surface1ToPnt0 = pnt0 - pntOnSurface1;
 
             double angle1;
             if (vector1_2.LengthSquared() > 1.0e-24 && vector1_3.LengthSquared() > 1.0e-24 &&
-                vector3.CCWAngleBetweenInDegrees(vector1_2, vector1_3, out angle1) == 0)
+                surface1ToPnt0.CCWAngleBetweenInDegrees(vector1_2, vector1_3, out angle1) == 0)
                 {
-                curve1Angle1 = vector3.CCWAngleBetweenInDegrees(vector1_2, vector1_3);
+                curve1Angle1 = surface1ToPnt0.CCWAngleBetweenInDegrees(vector1_2, vector1_3);
             }
 
             IwVector3d checkPoint2 = pntOnSurface2 + normal2;
@@ -642,10 +642,10 @@ namespace Teltazo.SolidsSharp.Applications
             IwVector3d vector2_1 = pntOnCurve2 - checkPoint2_1;
             IwVector3d vector2_2 = pntOnCurve2 - pntOnSurface2;
             IwVector3d vector2_3 = checkPoint2_1 - pntOnSurface2;
-            IwVector3d vector4 = pntOnSurface2 - pnt0;
+            IwVector3d pnt0ToSurface2 = pntOnSurface2 - pnt0;
             double angle2;
             if (vector2_2.LengthSquared() > 1.0e-24 && vector2_3.LengthSquared() > 1.0e-24 &&
-                vector4.CCWAngleBetweenInDegrees(vector2_2, vector2_3, out angle2) == 0)
+                pnt0ToSurface2.CCWAngleBetweenInDegrees(vector2_2, vector2_3, out angle2) == 0)
                 {
                 curve2Angle1 = angle2;
             }
@@ -763,40 +763,40 @@ namespace Teltazo.SolidsSharp.Applications
                 ComputeTotalNormalDistance(isoSegment, bSplineCurve1, bSplineCurve2, knotStepOff, edge.Tolerance, out double curveAngle11, out double curveAngle21);
                 isoSegment.SetCtrlPnt(1, 1, controlPoint);
                 // This is the change in angle per unit of normal movement. For example, if angle1
-                // falls from 2.0 to 1.9999 after the 1e-6 nudge, num1 is 100, and num3 becomes 0.2
+                // falls from 2.0 to 1.9999 after the 1e-6 nudge, angle1Slope is 100, and angle1Step becomes 0.2
                 // * 2.0 / 100 = 0.004.
-                double num1 = (angle1 - curveAngle11) / 1E-06;
-                double num2 = (angle2 - curveAngle21) / 1E-06;
-                double num3 = 0.0;
-                double num4 = 0.0;
+                double angle1Slope = (angle1 - curveAngle11) / 1E-06;
+                double angle2Slope = (angle2 - curveAngle21) / 1E-06;
+                double angle1Step = 0.0;
+                double angle2Step = 0.0;
                 // A near-zero slope would make the step size blow up, so that curve adds no
                 // movement in this pass.
-                if (Abs(num1) > 1.0E-12)
+                if (Abs(angle1Slope) > 1.0E-12)
                 {
-                    num3 = alphaDeg * angle1 / num1;
+                    angle1Step = alphaDeg * angle1 / angle1Slope;
                 }
-                if (Abs(num2) > 1.0E-12)
+                if (Abs(angle2Slope) > 1.0E-12)
                 {
-                    num4 = alphaDeg * angle2 / num2;
+                    angle2Step = alphaDeg * angle2 / angle2Slope;
                 }
-                isoSegment.MoveCtrlPnt(1, 1, onSurfaceNormal * (num3 + num4));
-                double num5 = ComputeTotalNormalDistance(isoSegment, bSplineCurve1, bSplineCurve2, knotStepOff, edge.Tolerance, out double curveAngle12, out double curveAngle22);
+                isoSegment.MoveCtrlPnt(1, 1, onSurfaceNormal * (angle1Step + angle2Step));
+                double tndAfterStep = ComputeTotalNormalDistance(isoSegment, bSplineCurve1, bSplineCurve2, knotStepOff, edge.Tolerance, out double curveAngle12, out double curveAngle22);
                 // If the step made the total angle larger, the code tries, in order: the opposite
                 // direction, the step scaled by zeroAngleDeg, and -0.1 times the step. After each
                 // failed try it restores the saved point. If every try fails, it applies the
                 // original step anyway.
-                if (num5 > tnd1)
+                if (tndAfterStep > tnd1)
                 {
                     isoSegment.SetCtrlPnt(1, 1, controlPoint);
-                    isoSegment.MoveCtrlPnt(1, 1, -onSurfaceNormal * (num3 + num4));
+                    isoSegment.MoveCtrlPnt(1, 1, -onSurfaceNormal * (angle1Step + angle2Step));
                     if (ComputeTotalNormalDistance(isoSegment, bSplineCurve1, bSplineCurve2, knotStepOff, edge.Tolerance, out curveAngle12, out curveAngle22) > tnd1)
                     {
                         isoSegment.SetCtrlPnt(1, 1, controlPoint);
-                        isoSegment.MoveCtrlPnt(1, 1, zeroAngleDeg * onSurfaceNormal * (num3 + num4));
+                        isoSegment.MoveCtrlPnt(1, 1, zeroAngleDeg * onSurfaceNormal * (angle1Step + angle2Step));
                         if (ComputeTotalNormalDistance(isoSegment, bSplineCurve1, bSplineCurve2, knotStepOff, edge.Tolerance, out curveAngle12, out curveAngle22) > tnd1)
                         {
                             isoSegment.SetCtrlPnt(1, 1, controlPoint);
-                            isoSegment.MoveCtrlPnt(1, 1, -0.1 * onSurfaceNormal * (num3 + num4));
+                            isoSegment.MoveCtrlPnt(1, 1, -0.1 * onSurfaceNormal * (angle1Step + angle2Step));
                             if (ComputeTotalNormalDistance(isoSegment, bSplineCurve1, bSplineCurve2, knotStepOff, edge.Tolerance, out curveAngle12, out curveAngle22) > tnd1)
                             {
                                 isoSegment.SetCtrlPnt(1, 1, controlPoint);
@@ -806,12 +806,12 @@ namespace Teltazo.SolidsSharp.Applications
                                 {
                                     break;
                                 }
-                                isoSegment.MoveCtrlPnt(1, 1, onSurfaceNormal * (num3 + num4));
+                                isoSegment.MoveCtrlPnt(1, 1, onSurfaceNormal * (angle1Step + angle2Step));
                             }
                         }
                     }
                 }
-                if (num5 > tnd1 && index > 20)
+                if (tndAfterStep > tnd1 && index > 20)
                 {
                     break;
                 }
