@@ -750,8 +750,8 @@ public partial class IwMeshSolverBVH
                 return;
 
             // The scan stops at the first entry that sorts after the new solution. When no entry
-            // does, flag stays false and the solution is appended at the end.
-            bool flag = false;
+            // does, bInsertBefore stays false and the solution is appended at the end.
+            bool bInsertBefore = false;
             int insertAt = m_pSolutions.Size;
             for (int i = 0; i < m_pSolutions.Size; i++)
             {
@@ -767,7 +767,7 @@ public partial class IwMeshSolverBVH
                             if (s1.m_vStart.m_dSolutionValue > crSolution.m_vStart.m_dSolutionValue)
                             {
                                 insertAt = i;
-                                flag = true;
+                                bInsertBefore = true;
                             }
                             break;
                         }
@@ -776,7 +776,7 @@ public partial class IwMeshSolverBVH
                             if (s1.m_vStart[0] > crSolution.m_vStart[0] && s1.m_vStart[1] > crSolution.m_vStart[1])
                             {
                                 insertAt = i;
-                                flag = true;
+                                bInsertBefore = true;
                             }
                             break;
                         }
@@ -785,7 +785,7 @@ public partial class IwMeshSolverBVH
                             if (s1.m_vStart[0] > crSolution.m_vStart[0])
                             {
                                 insertAt = i;
-                                flag = true;
+                                bInsertBefore = true;
                             }
                             // The tolerance grows with the magnitude of the first parameter, (1 +
                             // value) * 1e-12. A new solution equal to an existing range solution
@@ -795,7 +795,7 @@ public partial class IwMeshSolverBVH
                                 s1.m_eSolutionType == IwSolutionType.RangeOfValues)
                             {
                                 insertAt = i;
-                                flag = true;
+                                bInsertBefore = true;
                             }
                             break;
                         }
@@ -810,7 +810,7 @@ public partial class IwMeshSolverBVH
                             if (s1.m_vStart.m_dSolutionValue > crSolution.m_vStart.m_dSolutionValue)
                             {
                                 insertAt = i;
-                                flag = true;
+                                bInsertBefore = true;
                             }
                             break;
                         }
@@ -830,17 +830,17 @@ public partial class IwMeshSolverBVH
                                     {
                                         lVariableOrderSatisfiedTest = true;
                                         insertAt = i;
-                                        flag = true;
+                                        bInsertBefore = true;
                                     }
                                     else if (s1.m_vStart[k] < crSolution.m_vStart[k])
                                     {
                                         lVariableOrderSatisfiedTest = true;
-                                        flag = false;
+                                        bInsertBefore = false;
                                     }
                                 }
 
-                                double params2 = ((1 + s1.m_vStart[k])*1E-06);
-                                if (System.Math.Abs((s1.m_vStart[k] - crSolution.m_vStart[k])) > (params2))
+                                double dParamTol = ((1 + s1.m_vStart[k])*1E-06);
+                                if (System.Math.Abs((s1.m_vStart[k] - crSolution.m_vStart[k])) > (dParamTol))
                                 {
                                     break;
                                 }
@@ -852,12 +852,12 @@ public partial class IwMeshSolverBVH
                                         if ((s1.m_vStart[k + 1] > crSolution.m_vStart[k + 1]))
                                         {
                                             insertAt = i;
-                                            flag = true;
+                                            bInsertBefore = true;
                                             break;
                                         }
                                         else
                                         {
-                                            flag = false;
+                                            bInsertBefore = false;
                                             break;
                                         }
                                     }
@@ -872,12 +872,12 @@ public partial class IwMeshSolverBVH
                             break;
                         }
                 }
-                if ((flag))
+                if ((bInsertBefore))
                 {
                     break;
                 }
             }
-            if ((flag))
+            if ((bInsertBefore))
             {
                 this.m_pSolutions.InsertAt(insertAt, crSolution, 1);
             }
