@@ -101,24 +101,24 @@ namespace Teltazo.SolidsSharp.Construction
             // and sSplitPnt2 on row 3.
             if (eSurfParam == IwSrfParamType.UDirection)
             {
-                bool flag1 = false;
+                bool bSurf1IsThisU = false;
                 // When an output is this surface, the entries it would copy are already in place
                 // and the copy is skipped. The midpoints are computed per row from entries that
                 // row has not yet overwritten.
                 if (rSurf1 == this)
                 {
-                    flag1 = true;
+                    bSurf1IsThisU = true;
                 }
 
-                bool flag2 = false;
+                bool bSurf2IsThisU = false;
                 if (rSurf2 == this)
                 {
-                    flag2 = true;
+                    bSurf2IsThisU = true;
                 }
 
                 for (int i = 0; i < 4; i++)
                 {
-                    if (!flag1)
+                    if (!bSurf1IsThisU)
                     {
                         rSurf1.m_vP[i, 0] = m_vP[i, 0];
                     }
@@ -126,7 +126,7 @@ namespace Teltazo.SolidsSharp.Construction
                     // parameter midpoint. For example, (0,0,0) and (3,0,0) give (1.5,0,0).
                     rSurf1.m_vP[i, 1] = (m_vP[i, 0] + m_vP[i, 1]) / 2.0;
 
-                    if (!flag2)
+                    if (!bSurf2IsThisU)
                     {
                         rSurf2.m_vP[i, 3] = m_vP[i, 3];
                     }
@@ -162,25 +162,25 @@ namespace Teltazo.SolidsSharp.Construction
             // index, and the split points land on columns 0 and 3.
             if (eSurfParam == IwSrfParamType.VDirection)
             {
-                bool flag3 = false;
+                bool bSurf1IsThisV = false;
                 if (rSurf1 == this)
                 {
-                    flag3 = true;
+                    bSurf1IsThisV = true;
                 }
-                bool flag4 = false;
+                bool bSurf2IsThisV = false;
                 if (rSurf2 == this)
                 {
-                    flag4 = true;
+                    bSurf2IsThisV = true;
                 }
                 for (int j = 0; j < 4; j++)
                 {
-                    if (!flag3)
+                    if (!bSurf1IsThisV)
                     {
                         rSurf1.m_vP[0, j] = m_vP[0, j];
                     }
                     rSurf1.m_vP[1, j] = (m_vP[0, j] + m_vP[1, j]) / 2.0;
 
-                    if (!flag4)
+                    if (!bSurf2IsThisV)
                     {
                         rSurf2.m_vP[3, j] = m_vP[3, j];
                     }
