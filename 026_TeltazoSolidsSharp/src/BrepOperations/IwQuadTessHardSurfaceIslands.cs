@@ -237,21 +237,21 @@ namespace Teltazo.SolidsSharp.BrepOperations {
                             if (!ConvertFacesTopologyRecursively(edgeFor, permitZeroAreaFaces, ccAngle, faces, outArray2, outArray3, outArray4, forceSplit)) {
                                 return true;
                             }
-                            int num1 = 0;
+                            int edgeIndex = 0;
                             // Edges converted by the inner call are removed from this level's list
                             // before the inner results are appended, so none is listed twice.
-                            while (num1 < edges.Size) {
+                            while (edgeIndex < edges.Size) {
                                 foreach (IwPolyEdge convertedEdge in outArray4) {
-                                    if (object.ReferenceEquals(convertedEdge, edges[num1])) {
-                                        edges.RemoveAt(num1--);
+                                    if (object.ReferenceEquals(convertedEdge, edges[edgeIndex])) {
+                                        edges.RemoveAt(edgeIndex--);
                                         break;
                                     }
                                 }
-                                num1++;
+                                edgeIndex++;
                             }
-                            int num2 = convertedEdges.Append(outArray4);
-                            int num3 = vertices.Append(outArray2);
-                            int num4 = edges.Append(outArray3);
+                            int appendedConvertedCount = convertedEdges.Append(outArray4);
+                            int appendedVertexCount = vertices.Append(outArray2);
+                            int appendedEdgeCount = edges.Append(outArray3);
                         }
                         else {
                             double len = edgeFor.Length();
@@ -546,7 +546,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
             IwTArray<IwPolyEdge> startingEdges = new IwTArray<IwPolyEdge>();
             IwTArray<IwPolyFace> outArray4 = new IwTArray<IwPolyFace>();
             IwTArray<IwPolyVertex> outArray5 = new IwTArray<IwPolyVertex>();
-            int num = 0;
+            int roundCount = 0;
             bool convertFaces = true;
             HashSet<IwPolyEdge> failedEdges = new HashSet<IwPolyEdge>();
             while (convertFaces) {
@@ -631,7 +631,7 @@ namespace Teltazo.SolidsSharp.BrepOperations {
                             convertedFaces.Add(face);
                             // Twenty rounds bound the loop when faces keep reshaping without
                             // shrinking to quads.
-                            if (++num > 20) {
+                            if (++roundCount > 20) {
                                 return false;
                             }
                         }
