@@ -866,7 +866,7 @@ public partial class IwNurbsSurface : IDisposable
 		// the average.
 		int n = pts.Length - 1;
 		int m = pts[0].Length - 1;
-		int num = m + 1;
+		int nonDegenerateCount = m + 1;
 
 		uParams = new double[n + 1];
 		uParams[0] = 0.0;
@@ -886,7 +886,7 @@ public partial class IwNurbsSurface : IDisposable
 			}
 			if (total == 0.0)
 			{
-				num--;
+				nonDegenerateCount--;
 			}
 			else
 			{
@@ -899,16 +899,16 @@ public partial class IwNurbsSurface : IDisposable
 			}
 		}
 		// Throws when every column is degenerate, since no chord length can be averaged.
-		if (num == 0)
+		if (nonDegenerateCount == 0)
 		{
 			throw new Exception();
 		}
 		for (int k = 1; k < n; k++)
 		{
-			uParams[k] = uParams[k] / num;
+			uParams[k] = uParams[k] / nonDegenerateCount;
 		}
 
-		num = n + 1;
+		nonDegenerateCount = n + 1;
 		vParams = new double[m + 1];
 		vParams[0] = 0.0;
 		vParams[m] = 1.0;
@@ -927,7 +927,7 @@ public partial class IwNurbsSurface : IDisposable
 			}
 			if (total == 0.0)
 			{
-				num--;
+				nonDegenerateCount--;
 			}
 			else
 			{
@@ -939,13 +939,13 @@ public partial class IwNurbsSurface : IDisposable
 				}
 			}
 		}
-		if (num == 0)
+		if (nonDegenerateCount == 0)
 		{
 			throw new Exception();
 		}
 		for (int l = 1; l < m; l++)
 		{
-			vParams[l] = vParams[l] / num;
+			vParams[l] = vParams[l] / nonDegenerateCount;
 		}
 	}
 
