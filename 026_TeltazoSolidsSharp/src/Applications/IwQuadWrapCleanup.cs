@@ -514,12 +514,12 @@ namespace Teltazo.SolidsSharp.Applications
             // the projection of corner vertices to the mesh can involve large changes
 			// but the normals can be greatly improved
 
-			if (!mesh.CanGetClosestPointAndFaceOnMesh(v.Point, 1.7976931348623158e+307, v.Tolerance, out IwVector3d closestPnt, out int index))
+			if (!mesh.CanGetClosestPointAndFaceOnMesh(v.Point, 1.7976931348623158e+307, v.Tolerance, out IwVector3d closestPnt, out int closestFaceIndex))
             {
                 return;
             }
 
-            IwVector3d faceNormal = mesh.ComputeFaceNormal(index);
+            IwVector3d faceNormal = mesh.ComputeFaceNormal(closestFaceIndex);
 
 			IwTArray<IwPolyEdge> polyEdges = new IwTArray<IwPolyEdge>();
 			v.GetStartingPolyEdges(polyEdges);
@@ -573,7 +573,7 @@ namespace Teltazo.SolidsSharp.Applications
                 norm3.UnitizeIfNonZero();
 				// The mesh is cut by a plane with the averaged normal, giving a path that runs
 				// from this corner's mesh face to the neighbour's.
-				IwMeshPath meshPath = mesh.IntersectFaceToFace(index, meshFaceIndex2, closestPnt, pnt2, norm3, false);
+				IwMeshPath meshPath = mesh.IntersectFaceToFace(closestFaceIndex, meshFaceIndex2, closestPnt, pnt2, norm3, false);
 				if (meshPath == null)
 				{
 					return;
@@ -742,11 +742,11 @@ namespace Teltazo.SolidsSharp.Applications
         /// </summary>
         internal static bool DoesEdgeCrossCrease(IwVector3d startPnt, IwVector3d endPnt, IwMesh mesh, double creaseAngleDeg)
         {
-            mesh.ClosestPointFindFace(startPnt, mesh.Tolerance, null, out _, out _, out _, out int index1);
-            mesh.ClosestPointFindFace(endPnt, mesh.Tolerance, null, out _, out _, out _, out int index2);
+            mesh.ClosestPointFindFace(startPnt, mesh.Tolerance, null, out _, out _, out _, out int startFaceIndex);
+            mesh.ClosestPointFindFace(endPnt, mesh.Tolerance, null, out _, out _, out _, out int endFaceIndex);
 
-            IwVector3d norm1 = mesh.ComputeFaceNormal(index1);
-            IwVector3d norm2 = mesh.ComputeFaceNormal(index2);
+            IwVector3d norm1 = mesh.ComputeFaceNormal(startFaceIndex);
+            IwVector3d norm2 = mesh.ComputeFaceNormal(endFaceIndex);
 
             if (norm1.AngleBetweenInDegrees(norm2) > creaseAngleDeg)
             {
@@ -2712,8 +2712,8 @@ namespace Teltazo.SolidsSharp.Applications
             double tAngle2 = 1.7976931348623158e+307;
             foreach (IwPolyEdge edge in polyEdges)
             {
-                int val = edge.StartVertex.ComputeValence();
-                if (val == 3)
+                int valence = edge.StartVertex.ComputeValence();
+                if (valence == 3)
                 {
                     double angle = edge.CalculatePositiveCCWAngleDeg();
                     double dif = Math.Abs(180.0 - angle);
@@ -2724,7 +2724,7 @@ namespace Teltazo.SolidsSharp.Applications
                     }
                 }
 
-                if (val == 4)
+                if (valence == 4)
                 {
                     numQuadVertices++;
                 }
@@ -2826,13 +2826,13 @@ namespace Teltazo.SolidsSharp.Applications
 
                     foreach (IwPolyEdge edge in faceEdges)
                     {
-                        int val = edge.StartVertex.ComputeValence();
-                        if (val == 3)
+                        int valence = edge.StartVertex.ComputeValence();
+                        if (valence == 3)
                         {
                             tEdge = edge;
                         }
 
-                        if (val == 4)
+                        if (valence == 4)
                         {
                             quadCount++;
                         }
@@ -3943,14 +3943,14 @@ namespace Teltazo.SolidsSharp.Applications
 
                         // Cross products of adjacent sides give corner normals; opposite corners
                         // whose normals differ are a twist.
-                        IwVector3d vector1 = firstPoly.CCWVector * firstPoly.CWPolyEdge.CWVector;
-                        IwVector3d vector2 = oppPoly.CCWVector * oppPoly.CWPolyEdge.CWVector;
+                        IwVector3d firstCornerNormal = firstPoly.CCWVector * firstPoly.CWPolyEdge.CWVector;
+                        IwVector3d oppCornerNormal = oppPoly.CCWVector * oppPoly.CWPolyEdge.CWVector;
 
                         // Check if parallelograms
 
-                        if (vector1.LengthSquared() > IwMath.ONE_EM_24 && vector2.LengthSquared() > IwMath.ONE_EM_24)
+                        if (firstCornerNormal.LengthSquared() > IwMath.ONE_EM_24 && oppCornerNormal.LengthSquared() > IwMath.ONE_EM_24)
                         {
-                            double angle = vector1.AngleBetweenInDegrees(vector2);
+                            double angle = firstCornerNormal.AngleBetweenInDegrees(oppCornerNormal);
 
                             if (angle > minAngle)
                             {
