@@ -439,7 +439,7 @@ namespace Teltazo.SolidsSharp.Polygon
                     }
                     if (current.PolyFace != null)
                     {
-                        bool flag = faces.Add(current.PolyFace);
+                        bool bAdded = faces.Add(current.PolyFace);
                     }
                 }
                 if (faces.Count > 0)
@@ -488,7 +488,7 @@ namespace Teltazo.SolidsSharp.Polygon
                     this.DeleteStandalonePolyVertex(polyVertex);
                 }
             }
-            bool flag = true;
+            bool bClosedManifold = true;
             double tolerance = this.Tolerance;
             this.GetPolyFaces(faces);
             for (int faceIndex = 0; faceIndex < faces.Size; faceIndex++)
@@ -616,24 +616,24 @@ namespace Teltazo.SolidsSharp.Polygon
                                 return 4;
                             }
                             IwVector3d v = firstPolyEdge.ComputeBinormal();
-                            IwVector3d vector = radial.ComputeBinormal();
-                            if ((v.LengthSquared() < 1E-24) || (vector.LengthSquared() < 1E-24))
+                            IwVector3d radialBinormal = radial.ComputeBinormal();
+                            if ((v.LengthSquared() < 1E-24) || (radialBinormal.LengthSquared() < 1E-24))
                             {
                                 return 3;
                             }
-                            double angle = v.AngleBetweenInRadians(vector);
+                            double angle = v.AngleBetweenInRadians(radialBinormal);
                         }
-                        // flag is cleared at the first lamina or non-manifold edge and is not read
+                        // bClosedManifold is cleared at the first lamina or non-manifold edge and is not read
                         // afterwards.
-                        if (flag)
+                        if (bClosedManifold)
                         {
                             if (firstPolyEdge.IsLamina())
                             {
-                                flag = false;
+                                bClosedManifold = false;
                             }
                             if (!firstPolyEdge.IsManifold())
                             {
-                                flag = false;
+                                bClosedManifold = false;
                             }
                         }
                         if (((radial != null) && (radial != firstPolyEdge)) && firstPolyEdge.IsManifold())
