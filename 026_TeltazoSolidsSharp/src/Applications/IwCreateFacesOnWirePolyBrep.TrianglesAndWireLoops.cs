@@ -127,16 +127,16 @@ internal partial class IwCreateFacesOnWirePolyBrep
         foreach (IwPolyVertex iwPolyVertex in polyVertices)
         {
             iwPolyVertex.GetStartingPolyEdges(startingPolyEdges);
-            for (int index1 = 0; index1 < startingPolyEdges.Size - 1; ++index1)
+            for (int firstEdgeIndex = 0; firstEdgeIndex < startingPolyEdges.Size - 1; ++firstEdgeIndex)
             {
-                IwVector3d wireCcwVector1 = GetWireCCWVector(startingPolyEdges[index1]);
-                for (int index2 = index1 + 1; index2 < startingPolyEdges.Size; ++index2)
+                IwVector3d wireCcwVector1 = GetWireCCWVector(startingPolyEdges[firstEdgeIndex]);
+                for (int secondEdgeIndex = firstEdgeIndex + 1; secondEdgeIndex < startingPolyEdges.Size; ++secondEdgeIndex)
                 {
-                    IwVector3d wireCcwVector2 = GetWireCCWVector(startingPolyEdges[index2]);
+                    IwVector3d wireCcwVector2 = GetWireCCWVector(startingPolyEdges[secondEdgeIndex]);
                     if (wireCcwVector1.AngleBetweenInDegrees(wireCcwVector2) < angleThreshold)
                     {
-                        closeEdgePairs.Add(startingPolyEdges[index1]);
-                        closeEdgePairs.Add(startingPolyEdges[index2]);
+                        closeEdgePairs.Add(startingPolyEdges[firstEdgeIndex]);
+                        closeEdgePairs.Add(startingPolyEdges[secondEdgeIndex]);
                     }
                 }
             }
