@@ -62,11 +62,11 @@ namespace Teltazo.SolidsSharp.Core
 					{
 						if (!iwExtent1d.ContainsValue(value))
 						{
-							double num = iwExtent1d.ClampValue(value);
-							rClampedVector[i] = num;
+							double dClamped = iwExtent1d.ClampValue(value);
+							rClampedVector[i] = dClamped;
 							// An out-of-bounds value counts only when clamping moves it by more
 							// than 1E-12.
-							if (Math.Abs(num - value) > 1E-12)
+							if (Math.Abs(dClamped - value) > 1E-12)
 							{
 								pOutOfBoundsCountVector[i]++;
 							}
@@ -78,8 +78,8 @@ namespace Teltazo.SolidsSharp.Core
 					}
 					else
 					{
-						double num2 = iwExtent1d.ClampValue(value);
-						rClampedVector[i] = num2;
+						double dClampedValue = iwExtent1d.ClampValue(value);
+						rClampedVector[i] = dClampedValue;
 					}
 				}
 			}
