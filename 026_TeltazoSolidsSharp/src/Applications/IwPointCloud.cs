@@ -486,14 +486,14 @@ new IwDoubleBucketSort<WeightedEdge>(new IwExtent1d(0, radiusToCollapse), 1000);
                         IwMath.Swap(ref wt.V1, ref wt.V2);
                     }
 
-                    int index1;
-                    int index2;
-                    index1 = mergeDisjointSets.Find(wt.V1);
-                    index2 = mergeDisjointSets.Find(wt.V2);
+                    int v1SetIndex;
+                    int v2SetIndex;
+                    v1SetIndex = mergeDisjointSets.Find(wt.V1);
+                    v2SetIndex = mergeDisjointSets.Find(wt.V2);
                     // Two sets are merged only when their current averaged points are still within
                     // radiusToCollapse. This stops chains of short edges from pulling a long strip
                     // of points into one set.
-                    if (mergeDisjointSets.GetAveragePoint(index1).DistanceBetween(mergeDisjointSets.GetAveragePoint(index2)) > radiusToCollapse)
+                    if (mergeDisjointSets.GetAveragePoint(v1SetIndex).DistanceBetween(mergeDisjointSets.GetAveragePoint(v2SetIndex)) > radiusToCollapse)
                     {
                         continue;
                     }
@@ -674,14 +674,14 @@ new IwDoubleBucketSort<WeightedEdge>(new IwExtent1d(0, radiusToCollapse), 1000);
                 }
 
                 Gfx.Black();
-                IwTArray<int> list = adj[i];
-                if (list != null && list.Size > 0)
+                IwTArray<int> neighbours = adj[i];
+                if (neighbours != null && neighbours.Size > 0)
                 {
                     IwVector3d startPoint = pnts[i];
                     startPoint.Draw();
-                    for (int j = 0; j < list.Size; j++)
+                    for (int j = 0; j < neighbours.Size; j++)
                     {
-                        int a = list[j];
+                        int a = neighbours[j];
                         IwVector3d endPoint = pnts[a];
                         Gfx.DrawLine(startPoint, endPoint);
                     }
@@ -708,14 +708,14 @@ new IwDoubleBucketSort<WeightedEdge>(new IwExtent1d(0, radiusToCollapse), 1000);
                 }
 
                 Gfx.Black();
-                IwTArray<int> list = adj[i];
-                if (list != null && list.Size > 0)
+                IwTArray<int> neighbours = adj[i];
+                if (neighbours != null && neighbours.Size > 0)
                 {
                     IwVector3d startPoint = pnts[i];
                     startPoint.Draw();
-                    for (int j = 0; j < list.Size; j++)
+                    for (int j = 0; j < neighbours.Size; j++)
                     {
-                        int a = list[j];
+                        int a = neighbours[j];
                         IwVector3d endPoint = pnts[a];
                         Gfx.DrawLine(startPoint, endPoint);
                     }
