@@ -1029,9 +1029,9 @@ namespace Teltazo.SolidsSharp.Sketch
 		/// </summary>
 		public IwTArray<IwSketchEdge> GetEdges()
 		{
-			var array = new IwTArray<IwSketchEdge>();
-			GetEdges(array);
-			return array;
+			var edges = new IwTArray<IwSketchEdge>();
+			GetEdges(edges);
+			return edges;
 		}
 
 		/// <summary>
@@ -1039,9 +1039,9 @@ namespace Teltazo.SolidsSharp.Sketch
 		/// </summary>
 		public IwTArray<IwSketchVertex> GetVertices()
 		{
-			var array = new IwTArray<IwSketchVertex>();
-			GetVertices(array);
-			return array;
+			var vertices = new IwTArray<IwSketchVertex>();
+			GetVertices(vertices);
+			return vertices;
 		}
 
 		/// <summary>
