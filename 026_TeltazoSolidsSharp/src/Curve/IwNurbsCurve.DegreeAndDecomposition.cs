@@ -131,9 +131,9 @@ namespace Teltazo.SolidsSharp.Curve
                 // is needed.
                 if (multiplicity < Degree) // If multiplicity is smaller then degree
                 {
-                    double num = KnotVector[rightIndex] - KnotVector[leftIndex];
+                    double alphaNumerator = KnotVector[rightIndex] - KnotVector[leftIndex];
                     for (int j = Degree; j > multiplicity; j--)
-                        alpha[j - multiplicity - 1] = num / (KnotVector[leftIndex + j] - KnotVector[leftIndex]);
+                        alpha[j - multiplicity - 1] = alphaNumerator / (KnotVector[leftIndex + j] - KnotVector[leftIndex]);
 
                     // Update control points
                     int target = Degree - multiplicity;
@@ -215,9 +215,9 @@ namespace Teltazo.SolidsSharp.Curve
                 int multiplicity = rightIndex - i + 1;
                 if (multiplicity < Degree) // If multiplicity is smaller then degree
                 {
-                    double num = KnotVector[rightIndex] - KnotVector[leftIndex];
+                    double alphaNumerator = KnotVector[rightIndex] - KnotVector[leftIndex];
                     for (int j = Degree; j > multiplicity; j--)
-                        alpha[j - multiplicity - 1] = num / (KnotVector[leftIndex + j] - KnotVector[leftIndex]);
+                        alpha[j - multiplicity - 1] = alphaNumerator / (KnotVector[leftIndex + j] - KnotVector[leftIndex]);
 
                     // Update control points
                     int target = Degree - multiplicity;
