@@ -503,9 +503,9 @@ namespace Teltazo.SolidsSharp.Construction
                         {
                             eBSurfOtherUOrVSide = IwSideType.VMaxSide;
                         }
-                        // flag stays true only if every knot sample has normals parallel within 2
+                        // bSmoothJoin stays true only if every knot sample has normals parallel within 2
                         // degrees. That is a smooth join, so no blend is built.
-                        bool flag = true;
+                        bool bSmoothJoin = true;
                         IwSrfParamType type = IwSrfParamType.UDirection;
                         if (i < 2)
                         {
@@ -542,11 +542,11 @@ namespace Teltazo.SolidsSharp.Construction
                             pOtherSurf.EvaluateNormal(pUV, true, true, out pOtherNormal);
                             if (!pNormal.IsParallelTo(pOtherNormal, 2.0))
                             {
-                                flag = false;
+                                bSmoothJoin = false;
                                 break;
                             }
                         }
-                        if (flag)
+                        if (bSmoothJoin)
                         {
                             break;
                         }
@@ -697,13 +697,13 @@ namespace Teltazo.SolidsSharp.Construction
             // 3.
             double lTangentLength = 1.0 + (curveLength / 5.0);
             IwDerivSurfDefinition rpDef = new IwDerivSurfDefinition();
-            IwDerivMorph item = new IwDerivMorph();
-            item.m_dParameter = 0.0;
-            item.m_dTanLength = lTangentLength;
-            item.m_dRotationAroundCurveDeg = 0.0;
-            item.m_dRotationAlongCurveDeg = 0.0;
-            item.m_dRadiusOfCurvature = 0.0;
-            rpDef.m_vMorphs.Add(item);
+            IwDerivMorph pStartMorph = new IwDerivMorph();
+            pStartMorph.m_dParameter = 0.0;
+            pStartMorph.m_dTanLength = lTangentLength;
+            pStartMorph.m_dRotationAroundCurveDeg = 0.0;
+            pStartMorph.m_dRotationAlongCurveDeg = 0.0;
+            pStartMorph.m_dRadiusOfCurvature = 0.0;
+            rpDef.m_vMorphs.Add(pStartMorph);
             rpDef.m_lNumSamples = 100;
             rpDef.m_eCurvatureType = IwCurvatureType.G3FromSurface;
             IwBSplineSurface rpBSurface = null;
