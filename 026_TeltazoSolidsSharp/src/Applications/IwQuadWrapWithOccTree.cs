@@ -144,10 +144,10 @@ public partial class IwQuadWrapWithOccTree
         //
 
         IwTArray<IwMeshVertex> vertexArray = mesh.GetVertices();
-        int num = vertexArray.Size;
+        int vertexCount = vertexArray.Size;
         IwExtent3d boundingBox = new IwExtent3d();
 
-        for (int i = 0; i < num; i++)
+        for (int i = 0; i < vertexCount; i++)
         {
             IwMeshVertex vertex = vertexArray[i];
 
@@ -680,8 +680,8 @@ public partial class IwQuadWrapWithOccTree
         IwTArray<IwPolyVertex> resultArray = new IwTArray<IwPolyVertex>();
         pVertTree.GetObjectsInBox(box, resultArray);
 
-        int num = resultArray.Size;
-        for (int i = 0; i < num; i++)
+        int resultCount = resultArray.Size;
+        for (int i = 0; i < resultCount; i++)
         {
             IwPolyVertex Ptest = resultArray[i];
             IwVector3d Vtest = Ptest.Point;
