@@ -375,17 +375,17 @@ namespace Teltazo.SolidsSharp.Surface
                 rowDir = IwSrfParamType.UDirection;
             }
 
-            int num = a_vCrv.Size;
+            int inputCurveCount = a_vCrv.Size;
 
             IwNurbsCurve interpCrv = new IwNurbsCurve();
             for (int i = a_ctrStart; i < a_count; i++)//each ctrl pt to transition wrt global param
             {
                 io_ctrlPts[i] = new IwVector4d[numCurves];
 
-                IwVector4d[] vCurveCtrlPts = new IwVector4d[num];//to create new curves in the G dir
+                IwVector4d[] vCurveCtrlPts = new IwVector4d[inputCurveCount];//to create new curves in the G dir
 
                 //!make sure we pass euclidean control points
-                for (int j = 0; j < num; j++)//for each input curve
+                for (int j = 0; j < inputCurveCount; j++)//for each input curve
                 {
                     IwVector4d originalPt = a_vCrv[j].GetHomogeneousPoint(i);//our weighted start and end points
                     // The weighted point is passed as it is: InterpolateWithEndTangents divides the
