@@ -37,9 +37,9 @@ public partial class StepFileData
             ShapeRepresentationRelationship answer = e as ShapeRepresentationRelationship;
             if (answer != null)
             {
-                long? num = answer.Rep2?.Id;
-                long num2 = shapeDefRep.UsedRepresentation.Id;
-                return num == num2;
+                long? rep2Id = answer.Rep2?.Id;
+                long usedRepId = shapeDefRep.UsedRepresentation.Id;
+                return rep2Id == usedRepId;
             }
 
             return false;
