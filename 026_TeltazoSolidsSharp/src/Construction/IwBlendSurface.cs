@@ -888,17 +888,17 @@ namespace Teltazo.SolidsSharp.Construction
                     subsurface1.m_lNumberRailSteps = m_lNumberRailSteps;
                     subsurface1.m_lSyncronizeDivisions = m_lSyncronizeDivisions;
                     subsurface1.m_lBlendType = m_lBlendType;
-                    var flag = true;
+                    var bAllDegenerate = true;
                     for ( int r_j = 0; r_j < tempList.Size; ++r_j ) {
                         // Surfaces whose sections have all collapsed within tolerance are not
                         // built, so the result can hold fewer surfaces than the loop size.
                         if (!tempList[r_j].Curve3D.IsDegenerate( this.m_d3DTolerance ))
                         {
-                            flag = false;
+                            bAllDegenerate = false;
                         }
                     }
             
-                    if ( !flag )
+                    if ( !bAllDegenerate )
                     {
                         subsurface1.InterpolateCurves( tempList, lCrossSectionParameterization, lRailUsage, bFairBlend, dGlobalTangentStrength, out var temps1 );
                         rpBlendingSurfaces.Add(temps1);
