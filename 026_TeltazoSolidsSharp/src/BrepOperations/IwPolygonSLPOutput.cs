@@ -176,14 +176,14 @@ namespace Teltazo.SolidsSharp.BrepOperations
             IwVector3d n1,
             IwVector3d n2)
         {
-            IwVector3d iwVector3d1 = p1 - p0;
-            IwVector3d iwVector3d2 = p2 - p0;
-            IwVector3d iwVector3d3 = p2 - p1;
+            IwVector3d edge01 = p1 - p0;
+            IwVector3d edge02 = p2 - p0;
+            IwVector3d edge12 = p2 - p1;
             // The threshold scales with the size of p0's coordinates. Example: if MaxDimension is
             // 999, the threshold is 1e-24 * 1000 / 1000 = 1e-24, so only edges that are almost
             // exactly zero length are dropped.
-            double num1 = 1e-24 * (1.0 + p0.MaxDimension) / 1000.0;
-            if (iwVector3d1.Length() < num1 || iwVector3d2.Length() < num1 || iwVector3d3.Length() < num1)
+            double minEdgeLength = 1e-24 * (1.0 + p0.MaxDimension) / 1000.0;
+            if (edge01.Length() < minEdgeLength || edge02.Length() < minEdgeLength || edge12.Length() < minEdgeLength)
                 return;
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Clear();
