@@ -274,7 +274,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 {   
                     IwPolyEdge iwPolyEdge3 = polyEdgesBetween[k];
                     // Edges that are already radial partners are not glued again.
-                    if (radialEdges.FindElement(iwPolyEdge3, out int num))
+                    if (radialEdges.FindElement(iwPolyEdge3, out int radialIndex))
                         continue;
                     IwPolyFace iwPolyFace1 = iwPolyEdge3.PolyFace;
                     if (iwPolyFace1 != null)
