@@ -278,10 +278,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
                             sum1 += result;
                             sum += result * weights[k];
                         }
-                        double val = sum / sum1;
+                        double targetSideLength = sum / sum1;
 
-                        // The edge length and target side val are both clamped to within a factor
-                        // of 1.5 of the mean boundary edge, and val to within 10 percent of the
+                        // The edge length and targetSideLength are both clamped to within a factor
+                        // of 1.5 of the mean boundary edge, and targetSideLength to within 10 percent of the
                         // edge.
                         if (edgeLength > avgNeighborEdgeLen * 1.5)
                         {
@@ -291,28 +291,28 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         {
                             edgeLength = avgNeighborEdgeLen / 1.5;
                         }
-                        if (val < avgNeighborEdgeLen / 1.5)
+                        if (targetSideLength < avgNeighborEdgeLen / 1.5)
                         {
-                            val = avgNeighborEdgeLen / 1.5;
+                            targetSideLength = avgNeighborEdgeLen / 1.5;
                         }
-                        if (val > avgNeighborEdgeLen * 1.5)
+                        if (targetSideLength > avgNeighborEdgeLen * 1.5)
                         {
-                            val = avgNeighborEdgeLen * 1.5;
+                            targetSideLength = avgNeighborEdgeLen * 1.5;
                         }
-                        // Clamping val to at least edgeLength / 1.1 keeps the square-root argument
-                        // below non-negative only when val >= edgeLength / 2, which this bound
-                        // ensures; for edge 2 and val 1.9 the apex height is sqrt(3.61 - 1) ≈
+                        // Clamping targetSideLength to at least edgeLength / 1.1 keeps the square-root argument
+                        // below non-negative only when targetSideLength >= edgeLength / 2, which this bound
+                        // ensures; for edge 2 and targetSideLength 1.9 the apex height is sqrt(3.61 - 1) ≈
                         // 1.62.
-                        if (val < edgeLength / 1.1)
+                        if (targetSideLength < edgeLength / 1.1)
                         {
-                            val = edgeLength / 1.1;
+                            targetSideLength = edgeLength / 1.1;
                         }
-                        if (val > edgeLength * 1.1)
+                        if (targetSideLength > edgeLength * 1.1)
                         {
-                            val = edgeLength * 1.1;
+                            targetSideLength = edgeLength * 1.1;
                         }
 
-                        double length1 = IwMath.Sqrt(val * val - (edgeLength / 2) * (edgeLength / 2));
+                        double length1 = IwMath.Sqrt(targetSideLength * targetSideLength - (edgeLength / 2) * (edgeLength / 2));
                         interpolatedvertex = binormal + normal_binormal * length1;
 
                         IwPolyVertex foundVertex = null;
