@@ -95,7 +95,7 @@ public sealed class PersistedContractRecord
         var minimum = reader.ReadInt32();
         var count = reader.ReadInt32();
         if (count < 0 || count > MaximumFields) throw new InvalidDataException("Invalid persisted field count.");
-        var list = new List<PersistedFieldRecord>();
+        var fieldRecords = new List<PersistedFieldRecord>();
         for (var i = 0; i < count; i++)
         {
             var id = reader.ReadInt32();
@@ -104,14 +104,14 @@ public sealed class PersistedContractRecord
             // Each payload is capped at a quarter of the record limit and at the bytes left in the
             // body, so a corrupt length cannot force a large allocation.
             var l = reader.ReadInt32(); if (l < 0 || l > PersistedContractRecord.MaximumRecordBytes / 4 || l > stream.Length - stream.Position) throw new InvalidDataException("Invalid persisted field length.");
-            list.Add(new PersistedFieldRecord(id, wire, flags == 1, reader.ReadBytes(l)));
+            fieldRecords.Add(new PersistedFieldRecord(id, wire, flags == 1, reader.ReadBytes(l)));
         }
         // Leftover bytes mean the count or a length disagrees with the body, so the record is
         // rejected.
         if (stream.Position != stream.Length) throw new InvalidDataException("Trailing data in tagged contract.");
         // The constructor re-checks the id, the versions, duplicates and size for data read from
         // disk.
-        return new PersistedContractRecord(contract, version, minimum, list);
+        return new PersistedContractRecord(contract, version, minimum, fieldRecords);
     }
 }
 
