@@ -495,7 +495,7 @@ namespace Teltazo.SolidsSharp.Brep {
                                         // Only create the deleted faces IF there is really a hole
                                         if (pAdjFaces.Size != lOrigNumFaces) {
                                             pLoopsToDelete.Add(pLoop);
-                                            int num = pFacesToDelete.Append(pAdjFaces);
+                                            int appendedFaceCount = pFacesToDelete.Append(pAdjFaces);
                                         }
                                     }
                                 }
