@@ -532,13 +532,13 @@ namespace Teltazo.SolidsSharp.Applications
                             // counts as a crossing.
                             for (int j2 = 1; j2 < arclength.Size; j2++)
                             {
-                                double val = arclength[j2];
-                                if (compareVal < filletBreakRatio * maxLength && val > filletBreakRatio * maxLength)
+                                double currentLength = arclength[j2];
+                                if (compareVal < filletBreakRatio * maxLength && currentLength > filletBreakRatio * maxLength)
                                     posWhereBumpGrows.Add(j2);
 
-                                if (compareVal > filletBreakRatio * maxLength && val < filletBreakRatio * maxLength)
+                                if (compareVal > filletBreakRatio * maxLength && currentLength < filletBreakRatio * maxLength)
                                     posWhereBumpGrows.Add(j2);
-                                compareVal = val;
+                                compareVal = currentLength;
                             }
                             if (posWhereBumpGrows.Size > 0)
                             {
