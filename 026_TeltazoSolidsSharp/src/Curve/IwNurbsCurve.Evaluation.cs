@@ -55,9 +55,9 @@ namespace Teltazo.SolidsSharp.Curve
                 int degree = m_basis.m_degree;
                 if (degree == 2)
                 {
-                    IwVector3d iwVector3D2 = m_controlPoints[spanStart];
-                    IwVector3d iwVector3D3 = m_controlPoints[spanStart + 1];
-                    IwVector3d iwVector3D4 = m_controlPoints[spanEnd];
+                    IwVector3d quadP0 = m_controlPoints[spanStart];
+                    IwVector3d quadP1 = m_controlPoints[spanStart + 1];
+                    IwVector3d quadP2 = m_controlPoints[spanEnd];
                     // These are the quadratic Bernstein weights (1-t)^2, 2t(1-t) and t^2. At t =
                     // 0.5 they are 0.25, 0.5 and 0.25, which sum to 1.
                     double bernstein0 = oneMinusT * oneMinusT;
@@ -66,74 +66,74 @@ namespace Teltazo.SolidsSharp.Curve
                     double weight = 1.0;
                     double weight2 = 1.0;
                     double weight3 = 1.0;
-                    IwVector3d point2 = BlendPoints(bernstein0, bernstein1, bernstein2, iwVector3D2, iwVector3D3, iwVector3D4);
+                    IwVector3d quadPoint = BlendPoints(bernstein0, bernstein1, bernstein2, quadP0, quadP1, quadP2);
                     if (m_weights != null)
                     {
                         weight = m_weights[spanStart];
                         weight2 = m_weights[spanStart + 1];
                         weight3 = m_weights[spanEnd];
                         double quadraticWeight = BlendScalars(bernstein0, bernstein1, bernstein2, weight, weight2, weight3);
-                        point2 /= quadraticWeight;
+                        quadPoint /= quadraticWeight;
                     }
-                    point = point2;
+                    point = quadPoint;
                     if (d != 0)
                     {
                         // These are the control points of the quadratic's hodograph, 2(P1-P0) and
                         // 2(P2-P1). Blending them linearly gives the derivative with respect to t.
-                        IwVector3d pointA = 2.0 * (iwVector3D3 - iwVector3D2);
-                        IwVector3d pointA2 = 2.0 * (iwVector3D4 - iwVector3D3);
-                        double deriv5 = 0.0;
-                        IwVector3d iwVector3D5 = oneMinusT * pointA + localT * pointA2;
+                        IwVector3d pointA = 2.0 * (quadP1 - quadP0);
+                        IwVector3d pointA2 = 2.0 * (quadP2 - quadP1);
+                        double weightSecondDeriv = 0.0;
+                        IwVector3d quadFirstDeriv = oneMinusT * pointA + localT * pointA2;
                         if (m_weights != null)
                         {
                             double weightDeriv1 = 2.0 * (weight2 - weight);
                             double weightDeriv2 = 2.0 * (weight3 - weight2);
-                            deriv5 = weightDeriv2 - weightDeriv1;
+                            weightSecondDeriv = weightDeriv2 - weightDeriv1;
                             double blendedWeightDeriv = oneMinusT * weightDeriv1 + localT * weightDeriv2;
                             if (Math.Abs(blendedWeightDeriv) < 1E-12)
                             {
-                                iwVector3D5 = new IwVector3d(0.0, 0.0, 0.0);
+                                quadFirstDeriv = new IwVector3d(0.0, 0.0, 0.0);
                             }
                             else
                             {
-                                iwVector3D5 /= blendedWeightDeriv;
+                                quadFirstDeriv /= blendedWeightDeriv;
                             }
                         }
                         // Dividing by the span length converts d/dt into d/du, because dt/du =
                         // 1/spanLength.
-                        deriv1 = iwVector3D5 / spanLength;
+                        deriv1 = quadFirstDeriv / spanLength;
                         if (d >= 2)
                         {
                             // A quadratic's second derivative in t is constant, so no blending by
                             // t is needed.
-                            IwVector3d iwVector3D6 = pointA2 - pointA;
+                            IwVector3d quadSecondDeriv = pointA2 - pointA;
                             if (m_weights != null)
                             {
-                                iwVector3D6 /= deriv5;
+                                quadSecondDeriv /= weightSecondDeriv;
                             }
                             // The second derivative picks up the chain-rule factor twice, so it is
                             // divided by spanLength squared.
-                            deriv2 = iwVector3D6 / (spanLength * spanLength);
+                            deriv2 = quadSecondDeriv / (spanLength * spanLength);
                         }
                     }
                     return;
                 }
                 else if (degree == 3)
                 {
-                    IwVector3d iwVector3D7 = m_controlPoints[spanStart];
-                    IwVector3d iwVector3D8 = m_controlPoints[spanStart + 1];
-                    IwVector3d iwVector3D9 = m_controlPoints[spanStart + 2];
-                    IwVector3d iwVector3D10 = m_controlPoints[spanEnd];
+                    IwVector3d cubicP0 = m_controlPoints[spanStart];
+                    IwVector3d cubicP1 = m_controlPoints[spanStart + 1];
+                    IwVector3d cubicP2 = m_controlPoints[spanStart + 2];
+                    IwVector3d cubicP3 = m_controlPoints[spanEnd];
                     double weight4 = 1.0;
                     double weight5 = 1.0;
                     double weight6 = 1.0;
                     double weight7 = 1.0;
-                    IwVector3d point3;
+                    IwVector3d cubicPoint;
                     // Cubic Bernstein blend: (1-t)^3, 3t(1-t)^2, 3t^2(1-t) and t^3. At t = 0.5 the
                     // weights are 0.125, 0.375, 0.375 and 0.125.
-                    point3.x = oneMinusT * oneMinusT * oneMinusT * iwVector3D7.x + 3.0 * localT * oneMinusT * oneMinusT * iwVector3D8.x + 3.0 * localT * localT * oneMinusT * iwVector3D9.x + localT * localT * localT * iwVector3D10.x;
-                    point3.y = oneMinusT * oneMinusT * oneMinusT * iwVector3D7.y + 3.0 * localT * oneMinusT * oneMinusT * iwVector3D8.y + 3.0 * localT * localT * oneMinusT * iwVector3D9.y + localT * localT * localT * iwVector3D10.y;
-                    point3.z = oneMinusT * oneMinusT * oneMinusT * iwVector3D7.z + 3.0 * localT * oneMinusT * oneMinusT * iwVector3D8.z + 3.0 * localT * localT * oneMinusT * iwVector3D9.z + localT * localT * localT * iwVector3D10.z;
+                    cubicPoint.x = oneMinusT * oneMinusT * oneMinusT * cubicP0.x + 3.0 * localT * oneMinusT * oneMinusT * cubicP1.x + 3.0 * localT * localT * oneMinusT * cubicP2.x + localT * localT * localT * cubicP3.x;
+                    cubicPoint.y = oneMinusT * oneMinusT * oneMinusT * cubicP0.y + 3.0 * localT * oneMinusT * oneMinusT * cubicP1.y + 3.0 * localT * localT * oneMinusT * cubicP2.y + localT * localT * localT * cubicP3.y;
+                    cubicPoint.z = oneMinusT * oneMinusT * oneMinusT * cubicP0.z + 3.0 * localT * oneMinusT * oneMinusT * cubicP1.z + 3.0 * localT * localT * oneMinusT * cubicP2.z + localT * localT * localT * cubicP3.z;
                     if (m_weights != null)
                     {
                         weight4 = m_weights[spanStart];
@@ -141,11 +141,11 @@ namespace Teltazo.SolidsSharp.Curve
                         weight6 = m_weights[spanStart + 2];
                         weight7 = m_weights[spanEnd];
                         double cubicWeight = oneMinusT * oneMinusT * oneMinusT * weight4 + 3.0 * localT * oneMinusT * oneMinusT * weight5 + 3.0 * localT * localT * oneMinusT * weight6 + localT * localT * localT * weight7;
-                        point3.x /= cubicWeight;
-                        point3.y /= cubicWeight;
-                        point3.z /= cubicWeight;
+                        cubicPoint.x /= cubicWeight;
+                        cubicPoint.y /= cubicWeight;
+                        cubicPoint.z /= cubicWeight;
                     }
-                    point = point3;
+                    point = cubicPoint;
                     if (d == 0)
                     {
                         return;
@@ -153,21 +153,21 @@ namespace Teltazo.SolidsSharp.Curve
                     double derivBernstein0 = oneMinusT * oneMinusT;
                     double derivBernstein2 = localT * localT;
                     double derivBernstein1 = 2.0 * localT * oneMinusT;
-                    IwVector3d iwVector3D11 = default(IwVector3d);
+                    IwVector3d derivQ0 = default(IwVector3d);
                     // These three vectors are the first-derivative control points 3(P[i+1]-P[i]).
                     // The quadratic blend of them gives d/dt.
-                    iwVector3D11.x = 3.0 * (iwVector3D8.x - iwVector3D7.x);
-                    iwVector3D11.y = 3.0 * (iwVector3D8.y - iwVector3D7.y);
-                    iwVector3D11.z = 3.0 * (iwVector3D8.z - iwVector3D7.z);
-                    IwVector3d iwVector3D12 = default(IwVector3d);
-                    iwVector3D12.x = 3.0 * (iwVector3D9.x - iwVector3D8.x);
-                    iwVector3D12.y = 3.0 * (iwVector3D9.y - iwVector3D8.y);
-                    iwVector3D12.z = 3.0 * (iwVector3D9.z - iwVector3D8.z);
-                    IwVector3d iwVector3D13 = default(IwVector3d);
-                    iwVector3D13.x = 3.0 * (iwVector3D10.x - iwVector3D9.x);
-                    iwVector3D13.y = 3.0 * (iwVector3D10.y - iwVector3D9.y);
-                    iwVector3D13.z = 3.0 * (iwVector3D10.z - iwVector3D9.z);
-                    IwVector3d iwVector3D14 = BlendPoints(derivBernstein0, derivBernstein1, derivBernstein2, iwVector3D11, iwVector3D12, iwVector3D13);
+                    derivQ0.x = 3.0 * (cubicP1.x - cubicP0.x);
+                    derivQ0.y = 3.0 * (cubicP1.y - cubicP0.y);
+                    derivQ0.z = 3.0 * (cubicP1.z - cubicP0.z);
+                    IwVector3d derivQ1 = default(IwVector3d);
+                    derivQ1.x = 3.0 * (cubicP2.x - cubicP1.x);
+                    derivQ1.y = 3.0 * (cubicP2.y - cubicP1.y);
+                    derivQ1.z = 3.0 * (cubicP2.z - cubicP1.z);
+                    IwVector3d derivQ2 = default(IwVector3d);
+                    derivQ2.x = 3.0 * (cubicP3.x - cubicP2.x);
+                    derivQ2.y = 3.0 * (cubicP3.y - cubicP2.y);
+                    derivQ2.z = 3.0 * (cubicP3.z - cubicP2.z);
+                    IwVector3d cubicFirstDeriv = BlendPoints(derivBernstein0, derivBernstein1, derivBernstein2, derivQ0, derivQ1, derivQ2);
                     double derivWeight0 = 1.0;
                     double derivWeight1 = 1.0;
                     double derivWeight2 = 1.0;
@@ -177,51 +177,51 @@ namespace Teltazo.SolidsSharp.Curve
                         derivWeight1 = 3.0 * (weight6 - weight5);
                         derivWeight2 = 3.0 * (weight7 - weight6);
                         double blendedDerivWeight = BlendScalars(derivBernstein0, derivBernstein1, derivBernstein2, derivWeight0, derivWeight1, derivWeight2);
-                        iwVector3D14.x /= blendedDerivWeight;
-                        iwVector3D14.y /= blendedDerivWeight;
-                        iwVector3D14.z /= blendedDerivWeight;
+                        cubicFirstDeriv.x /= blendedDerivWeight;
+                        cubicFirstDeriv.y /= blendedDerivWeight;
+                        cubicFirstDeriv.z /= blendedDerivWeight;
                     }
                     // Converts the derivative from the local t to u, as in the quadratic branch.
-                    iwVector3D14.x /= spanLength;
-                    iwVector3D14.y /= spanLength;
-                    iwVector3D14.z /= spanLength;
-                    deriv1 = iwVector3D14;
+                    cubicFirstDeriv.x /= spanLength;
+                    cubicFirstDeriv.y /= spanLength;
+                    cubicFirstDeriv.z /= spanLength;
+                    deriv1 = cubicFirstDeriv;
                     if (d == 1)
                     {
                         return;
                     }
-                    IwVector3d iwVector3D15 = default(IwVector3d);
+                    IwVector3d secondDerivR0 = default(IwVector3d);
                     // These are the second-derivative control points 2(Q[i+1]-Q[i]), built from
                     // the first-derivative points. The linear blend of them gives d²/dt².
-                    iwVector3D15.x = 2.0 * (iwVector3D12.x - iwVector3D11.x);
-                    iwVector3D15.y = 2.0 * (iwVector3D12.y - iwVector3D11.y);
-                    iwVector3D15.z = 2.0 * (iwVector3D12.z - iwVector3D11.z);
-                    IwVector3d iwVector3D16 = default(IwVector3d);
-                    iwVector3D16.x = 2.0 * (iwVector3D13.x - iwVector3D12.x);
-                    iwVector3D16.y = 2.0 * (iwVector3D13.y - iwVector3D12.y);
-                    iwVector3D16.z = 2.0 * (iwVector3D13.z - iwVector3D12.z);
+                    secondDerivR0.x = 2.0 * (derivQ1.x - derivQ0.x);
+                    secondDerivR0.y = 2.0 * (derivQ1.y - derivQ0.y);
+                    secondDerivR0.z = 2.0 * (derivQ1.z - derivQ0.z);
+                    IwVector3d secondDerivR1 = default(IwVector3d);
+                    secondDerivR1.x = 2.0 * (derivQ2.x - derivQ1.x);
+                    secondDerivR1.y = 2.0 * (derivQ2.y - derivQ1.y);
+                    secondDerivR1.z = 2.0 * (derivQ2.z - derivQ1.z);
                     double secondDerivWeight0 = 1.0;
                     double secondDerivWeight1 = 1.0;
-                    IwVector3d iwVector3D17 = default(IwVector3d);
-                    iwVector3D17.x = oneMinusT * iwVector3D15.x + localT * iwVector3D16.x;
-                    iwVector3D17.y = oneMinusT * iwVector3D15.y + localT * iwVector3D16.y;
-                    iwVector3D17.z = oneMinusT * iwVector3D15.z + localT * iwVector3D16.z;
+                    IwVector3d cubicSecondDeriv = default(IwVector3d);
+                    cubicSecondDeriv.x = oneMinusT * secondDerivR0.x + localT * secondDerivR1.x;
+                    cubicSecondDeriv.y = oneMinusT * secondDerivR0.y + localT * secondDerivR1.y;
+                    cubicSecondDeriv.z = oneMinusT * secondDerivR0.z + localT * secondDerivR1.z;
                     if (m_weights != null)
                     {
                         secondDerivWeight0 = 2.0 * (derivWeight1 - derivWeight0);
                         secondDerivWeight1 = 2.0 * (derivWeight2 - derivWeight1);
                         double blendedSecondDerivWeight = oneMinusT * secondDerivWeight0 + localT * secondDerivWeight1;
-                        iwVector3D17.x /= blendedSecondDerivWeight;
-                        iwVector3D17.y /= blendedSecondDerivWeight;
-                        iwVector3D17.z /= blendedSecondDerivWeight;
+                        cubicSecondDeriv.x /= blendedSecondDerivWeight;
+                        cubicSecondDeriv.y /= blendedSecondDerivWeight;
+                        cubicSecondDeriv.z /= blendedSecondDerivWeight;
                     }
                     // The second derivative is divided by the squared span length for the chain
                     // rule.
                     double spanLengthSquared = spanLength * spanLength;
-                    iwVector3D17.x /= spanLengthSquared;
-                    iwVector3D17.y /= spanLengthSquared;
-                    iwVector3D17.z /= spanLengthSquared;
-                    deriv2 = iwVector3D17;
+                    cubicSecondDeriv.x /= spanLengthSquared;
+                    cubicSecondDeriv.y /= spanLengthSquared;
+                    cubicSecondDeriv.z /= spanLengthSquared;
+                    deriv2 = cubicSecondDeriv;
                     return;
                 }
             }
