@@ -61,102 +61,102 @@ namespace Teltazo.SolidsSharp.Curve
         public static void my_flush_curve(IwCurveItem pListHead, double dTol, bool bMakeCurvesHomogeneous, double dApproximationTolerance, double dSamePointTolerance, double dDistanceToAverage, double dDistanceToExtendTrim, double dDistanceToCreateLine, double dDistanceToCreateBlend, IwTArray<IwCompositeCurve> rComposites)
         {
             IwTArray<IwCurve> rCurves = new IwTArray<IwCurve>();
-            IwTArray<bool> iwTArray = new IwTArray<bool>();
+            IwTArray<bool> rSenses = new IwTArray<bool>();
             IwTArray<double> pGaps = new IwTArray<double>();
-            IwCurveItem iwCurveItem1 = pListHead;
+            IwCurveItem pItem = pListHead;
             double dDist;
-            IwCurveItem iwCurveItem2 = null;
+            IwCurveItem pChainFirst = null;
             // dDist is shared between the single-curve length check and the closing-distance check
             // below.
-            while (iwCurveItem1.m_pNext != null)
+            while (pItem.m_pNext != null)
             {
                 IwCurveItem pStart = null;
-                bool flag1 = false;
-                bool flag2 = false;
-                iwCurveItem1 = iwCurveItem1.m_pNext;
-                rCurves.Add(iwCurveItem1.m_pCurve);
-                iwTArray.Add(iwCurveItem1.m_bSense);
+                bool bChainEnds = false;
+                bool bClosed = false;
+                pItem = pItem.m_pNext;
+                rCurves.Add(pItem.m_pCurve);
+                rSenses.Add(pItem.m_bSense);
                 if (rCurves.Size == 1)
                 {
-                    iwCurveItem2 = iwCurveItem1;
+                    pChainFirst = pItem;
                 }
-                if (iwCurveItem1.m_DistToNext > dTol)
+                if (pItem.m_DistToNext > dTol)
                 {
-                    flag1 = true;
+                    bChainEnds = true;
                     // A chain that is a single curve is dropped when the curve is shorter than
                     // dSamePointTolerance (length estimated with 5 samples), so tiny isolated
                     // pieces produce no composite.
-                    if (iwCurveItem2 == iwCurveItem1)
+                    if (pChainFirst == pItem)
                     {
-                        IwExtent1d naturalInterval = iwCurveItem1.m_pCurve.NaturalInterval;
-                        dDist = iwCurveItem1.m_pCurve.ApproximateLength(naturalInterval, 5);
+                        IwExtent1d naturalInterval = pItem.m_pCurve.NaturalInterval;
+                        dDist = pItem.m_pCurve.ApproximateLength(naturalInterval, 5);
                         if (dDist < dSamePointTolerance)
                         {
                             rCurves.Clear();
-                            iwTArray.Clear();
+                            rSenses.Clear();
                             pGaps.Clear();
                             continue;
                         }
                         // A kept single curve records its own gap once here, before the gap
                         // classification below.
-                        pGaps.Add(iwCurveItem1.m_DistToNext);
+                        pGaps.Add(pItem.m_DistToNext);
                     }
                     // The chain end is compared with the chain's first start. If it is within
                     // dTol, the chain closes and the stored gap is replaced by that closing
                     // distance.
-                    if ((dDist = iwCurveItem1.m_End.DistanceBetween(iwCurveItem2.m_Start)) < dTol)
+                    if ((dDist = pItem.m_End.DistanceBetween(pChainFirst.m_Start)) < dTol)
                     {
-                        iwCurveItem1.m_DistToNext = dDist;
-                        flag2 = true;
-                        pStart = iwCurveItem2;
+                        pItem.m_DistToNext = dDist;
+                        bClosed = true;
+                        pStart = pChainFirst;
                     }
                 }
                 else
                 {
                     // Inside a chain, the gap leads to the next list item, and that item's start
                     // is where any bridging line ends.
-                    pStart = iwCurveItem1.m_pNext;
+                    pStart = pItem.m_pNext;
                 }
                 // Gaps below dSamePointTolerance are treated as touching and recorded as they are.
-                if (iwCurveItem1.m_DistToNext < dSamePointTolerance)
+                if (pItem.m_DistToNext < dSamePointTolerance)
                 {
-                    pGaps.Add(iwCurveItem1.m_DistToNext);
+                    pGaps.Add(pItem.m_DistToNext);
                 }
-                else if (!(iwCurveItem1.m_DistToNext < dDistanceToAverage) && !(iwCurveItem1.m_DistToNext < dDistanceToExtendTrim))
+                else if (!(pItem.m_DistToNext < dDistanceToAverage) && !(pItem.m_DistToNext < dDistanceToExtendTrim))
                 {
                     // Gaps under dDistanceToCreateLine are bridged by a straight line from this
                     // curve's end to the next start. Both new joints get a gap of 0.0, because the
                     // line meets both ends exactly.
-                    if (iwCurveItem1.m_DistToNext < dDistanceToCreateLine)
+                    if (pItem.m_DistToNext < dDistanceToCreateLine)
                     {
                         IwCurve pCurve;
-                        IwCurve.CreateLineSegment(3, true, iwCurveItem1.m_End, pStart.m_Start, out pCurve);
+                        IwCurve.CreateLineSegment(3, true, pItem.m_End, pStart.m_Start, out pCurve);
                         pGaps.Add(0.0);
                         rCurves.Add(pCurve);
-                        iwTArray.Add(true);
+                        rSenses.Add(true);
                         pGaps.Add(0.0);
                     }
-                    else if (!(iwCurveItem1.m_DistToNext < dDistanceToCreateBlend))
+                    else if (!(pItem.m_DistToNext < dDistanceToCreateBlend))
                     {
-                        pGaps.Add(iwCurveItem1.m_DistToNext);
+                        pGaps.Add(pItem.m_DistToNext);
                     }
                     else
                     {
-                        pGaps.Add(iwCurveItem1.m_DistToNext);
+                        pGaps.Add(pItem.m_DistToNext);
                     }
                 }
                 else
                 {
-                    pGaps.Add(iwCurveItem1.m_DistToNext);
+                    pGaps.Add(pItem.m_DistToNext);
                 }
-                if (flag1)
+                if (bChainEnds)
                 {
-                    // flag2 carries the closed state into the composite. The working arrays are
+                    // bClosed carries the closed state into the composite. The working arrays are
                     // reset so the next chain starts empty.
-                    IwCompositeCurve inStruct = new IwCompositeCurve(3, rCurves, flag2, iwTArray, pGaps);
+                    IwCompositeCurve inStruct = new IwCompositeCurve(3, rCurves, bClosed, rSenses, pGaps);
                     rComposites.Add(inStruct);
                     rCurves.ReSet();
-                    iwTArray.ReSet();
+                    rSenses.ReSet();
                     pGaps.ReSet();
                 }
             }
@@ -176,26 +176,26 @@ namespace Teltazo.SolidsSharp.Curve
             // extend-trim, create-line, create-blend. For example, with only dSamePointTolerance =
             // 0.01 and dDistanceToCreateLine = 0.5 positive, curves up to 0.5 apart are joined. If
             // none is positive, the tolerance stays 0.0 and only exactly touching ends can join.
-            double num1 = 0.0;
+            double dJoinTol = 0.0;
             if (dSamePointTolerance > 0.0)
             {
-                num1 = dSamePointTolerance;
+                dJoinTol = dSamePointTolerance;
             }
             if (dDistanceToAverage > 0.0)
             {
-                num1 = dDistanceToAverage;
+                dJoinTol = dDistanceToAverage;
             }
             if (dDistanceToExtendTrim > 0.0)
             {
-                num1 = dDistanceToExtendTrim;
+                dJoinTol = dDistanceToExtendTrim;
             }
             if (dDistanceToCreateLine > 0.0)
             {
-                num1 = dDistanceToCreateLine;
+                dJoinTol = dDistanceToCreateLine;
             }
             if (dDistanceToCreateBlend > 0.0)
             {
-                num1 = dDistanceToCreateBlend;
+                dJoinTol = dDistanceToCreateBlend;
             }
             // rComposites is emptied first, so an empty input returns an empty result rather than
             // leaving older contents in place.
@@ -216,66 +216,66 @@ namespace Teltazo.SolidsSharp.Curve
             IwCurveItem listHead = new IwCurveItem();
             IwCurveItem first = null;
             IwCurveItem last = null;
-            bool flag1 = true;
-            bool flag2 = false;
+            bool bAtHead = true;
+            bool bReverse = false;
             IwCurveItem.AppendSeg(listHead, iwCurveItemArray[0]);
             iwCurveItemArray[0].m_bUsed = true;
             first = last = iwCurveItemArray[0];
-            bool flag3 = false;
-            int num2 = 0;
-            // num2 selects the growing side: 0 extends the tail at last.m_End and 1 extends the
+            bool bDone = false;
+            int lSide = 0;
+            // lSide selects the growing side: 0 extends the tail at last.m_End and 1 extends the
             // head at first.m_Start. The tail is always exhausted before the head is tried.
-            while (!flag3)
+            while (!bDone)
             {
                 // This is the starting best distance. Any real distance is smaller, so the first
                 // unused curve always becomes a candidate before the tolerance test below.
-                double num3 = 1.7976931348623158E+307;
+                double dBestDist = 1.7976931348623158E+307;
                 IwCurveItem iwCurveItem = null;
                 for (int index = 0; index < size; ++index)
                 {
                     IwCurveItem curveItem = iwCurveItemArray[index];
                     if (!curveItem.m_bUsed)
                     {
-                        if (num2 == 0)
+                        if (lSide == 0)
                         {
-                            double num4;
+                            double dDist;
                             // Comparisons are strict, so on equal distances the lower index wins,
                             // and a curve's start is preferred over its end.
-                            if ((num4 = curveItem.m_Start.DistanceBetween(last.m_End)) < num3)
+                            if ((dDist = curveItem.m_Start.DistanceBetween(last.m_End)) < dBestDist)
                             {
-                                flag1 = false;
-                                num3 = num4;
-                                flag2 = false;
+                                bAtHead = false;
+                                dBestDist = dDist;
+                                bReverse = false;
                                 iwCurveItem = curveItem;
                             }
                             // If a curve's end is nearest the tail, the curve must be reversed so
-                            // that its end becomes its new start (flag2).
-                            if ((num4 = curveItem.m_End.DistanceBetween(last.m_End)) < num3)
+                            // that its end becomes its new start (bReverse).
+                            if ((dDist = curveItem.m_End.DistanceBetween(last.m_End)) < dBestDist)
                             {
-                                flag1 = false;
-                                num3 = num4;
-                                flag2 = true;
+                                bAtHead = false;
+                                dBestDist = dDist;
+                                bReverse = true;
                                 iwCurveItem = curveItem;
                             }
                         }
                         else
                         {
-                            double num4;
+                            double dDist;
                             // At the head the roles swap. A curve whose start touches the chain's
                             // start must be reversed, while a curve whose end touches it keeps its
                             // sense.
-                            if ((num4 = curveItem.m_Start.DistanceBetween(first.m_Start)) < num3)
+                            if ((dDist = curveItem.m_Start.DistanceBetween(first.m_Start)) < dBestDist)
                             {
-                                flag1 = true;
-                                num3 = num4;
-                                flag2 = true;
+                                bAtHead = true;
+                                dBestDist = dDist;
+                                bReverse = true;
                                 iwCurveItem = curveItem;
                             }
-                            if ((num4 = curveItem.m_End.DistanceBetween(first.m_Start)) < num3)
+                            if ((dDist = curveItem.m_End.DistanceBetween(first.m_Start)) < dBestDist)
                             {
-                                flag1 = true;
-                                num3 = num4;
-                                flag2 = false;
+                                bAtHead = true;
+                                dBestDist = dDist;
+                                bReverse = false;
                                 iwCurveItem = curveItem;
                             }
                         }
@@ -283,20 +283,20 @@ namespace Teltazo.SolidsSharp.Curve
                 }
                 // The candidate is dropped when even the nearest end is farther than the joining
                 // tolerance.
-                if (num3 > num1)
+                if (dBestDist > dJoinTol)
                 {
                     iwCurveItem = null;
                 }
                 // If the tail cannot grow, the search switches to the head without flushing.
-                if (iwCurveItem == null && num2 == 0)
+                if (iwCurveItem == null && lSide == 0)
                 {
-                    num2 = 1;
+                    lSide = 1;
                 }
-                else if (iwCurveItem == null && num2 == 1)
+                else if (iwCurveItem == null && lSide == 1)
                 {
                     // Neither side can grow, so the chain is emitted. my_flush_curve also detaches
                     // the list from listHead.
-                    my_flush_curve(listHead, num1, bMakeCurvesHomogeneous, dApproximationTolerance, dSamePointTolerance, dDistanceToAverage, dDistanceToExtendTrim, dDistanceToCreateLine, dDistanceToCreateBlend, rComposites);
+                    my_flush_curve(listHead, dJoinTol, bMakeCurvesHomogeneous, dApproximationTolerance, dSamePointTolerance, dDistanceToAverage, dDistanceToExtendTrim, dDistanceToCreateLine, dDistanceToCreateBlend, rComposites);
                     // The next chain is seeded with the lowest-index unused curve. If none is
                     // left, listHead.m_pNext stays null and the outer loop ends.
                     for (int index = 0; index < size; index++)
@@ -310,8 +310,8 @@ namespace Teltazo.SolidsSharp.Curve
                             break;
                         }
                     }
-                    flag3 = listHead.m_pNext == null ? true : false;
-                    num2 = 0;
+                    bDone = listHead.m_pNext == null ? true : false;
+                    lSide = 0;
                 }
                 else
                 {
@@ -321,7 +321,7 @@ namespace Teltazo.SolidsSharp.Curve
                     }
                     // Reversal is recorded by clearing m_bSense and swapping the cached end
                     // points, so later distance checks see the curve in its chain direction.
-                    if (flag2)
+                    if (bReverse)
                     {
                         iwCurveItem.m_bSense = false;
                         IwVector3d start = iwCurveItem.m_Start;
@@ -331,15 +331,15 @@ namespace Teltazo.SolidsSharp.Curve
                     iwCurveItem.m_bUsed = true;
                     // When prepending, the new item's m_DistToNext holds its gap to the old first
                     // item. When appending, the gap is stored on the old last item.
-                    if (flag1)
+                    if (bAtHead)
                     {
-                        iwCurveItem.m_DistToNext = num3;
+                        iwCurveItem.m_DistToNext = dBestDist;
                         IwCurveItem.AppendSeg(listHead, iwCurveItem);
                         first = iwCurveItem;
                     }
                     else
                     {
-                        last.m_DistToNext = num3;
+                        last.m_DistToNext = dBestDist;
                         IwCurveItem.AppendSeg(last, iwCurveItem);
                         last = iwCurveItem;
                     }
@@ -430,17 +430,17 @@ namespace Teltazo.SolidsSharp.Curve
         /// </summary>
         public void MakeCompositeNurb(out IwBSplineCurve rpCompositeNurb)
         {
-            IwTArray<IwBSplineCurve> iwTArray = new IwTArray<IwBSplineCurve>();
-            IwTArray<bool> iwTArray1 = new IwTArray<bool>();
+            IwTArray<IwBSplineCurve> pNurbs = new IwTArray<IwBSplineCurve>();
+            IwTArray<bool> pSenses = new IwTArray<bool>();
             for (int i = 0; i < this.m_lNumSegments; i++)
             {
                 IwBSplineCurve mPParentCurve = this.m_Segments[i].m_pParentCurve as IwBSplineCurve;
                 if (mPParentCurve == null)
                     this.m_Segments[i].m_pParentCurve.CreateNonRationalNurb(IwMath.IW_RESABS, out mPParentCurve);
-                iwTArray.Add(mPParentCurve);
-                iwTArray1.Add(this.m_Segments[i].m_bSameSense);
+                pNurbs.Add(mPParentCurve);
+                pSenses.Add(this.m_Segments[i].m_bSameSense);
             }
-            IwBSplineCurve.CreateByJoining(iwTArray, iwTArray1, out rpCompositeNurb);
+            IwBSplineCurve.CreateByJoining(pNurbs, pSenses, out rpCompositeNurb);
             IwAssert.NotNull(rpCompositeNurb);
         }
 
@@ -457,37 +457,37 @@ namespace Teltazo.SolidsSharp.Curve
             rpCornerCurve2 = null;
             if (eOffsetCorner == IwOffsetCornerType.LinearExtension)
             {
-                double num1;
-                double num2;
-                IwVector3d iwVector3d2;
+                double dParam1;
+                double dParam2;
+                IwVector3d tipPoint2;
                 // pOffsets may be null (single-curve offsets pass null). In that case the
                 // extension step is skipped and straight lines are built.
                 if (pOffsets != null)
                 {
                     IwBSplineCurve rcBSC1 = null;
                     IwBSplineCurve rcBSC2 = null;
-                    int index1 = 0;
-                    int index2 = 0;
+                    int lPrevIndex = 0;
+                    int lNextIndex = 0;
                     IwVector3d[] evalPoints1 = new IwVector3d[2];
                     IwVector3d[] evalPoints2 = new IwVector3d[2];
                     // An offset matches when its end (or start) lies within 1/1000 of its own
                     // approximate length from crP1 (or crP2). If several match, the last one in
                     // the array wins.
-                    for (int index3 = 0; index3 < pOffsets.Size; ++index3)
+                    for (int lOffsetIndex = 0; lOffsetIndex < pOffsets.Size; ++lOffsetIndex)
                     {
-                        IwBSplineCurve pOffset = pOffsets[index3];
+                        IwBSplineCurve pOffset = pOffsets[lOffsetIndex];
                         pOffset.Evaluate(pOffset.NaturalInterval.Max, 1, true, evalPoints1);
                         double length = pOffset.ApproximateLength(pOffset.NaturalInterval, 10) / 1000.0;
                         if (evalPoints1[0].DistanceBetween(crP1) < length)
                         {
                             rcBSC1 = pOffset;
-                            index1 = index3;
+                            lPrevIndex = lOffsetIndex;
                         }
                         pOffset.Evaluate(pOffset.NaturalInterval.Min, 1, true, evalPoints2);
                         if (evalPoints2[0].DistanceBetween(crP2) < length)
                         {
                             rcBSC2 = pOffset;
-                            index2 = index3;
+                            lNextIndex = lOffsetIndex;
                         }
                     }
                     if (rcBSC2 != null && rcBSC1 != null)
@@ -495,8 +495,8 @@ namespace Teltazo.SolidsSharp.Curve
                         IwExtent1d naturalInterval1 = rcBSC2.NaturalInterval;
                         // Each offset is extended past its joining end by ten times its parameter
                         // length, so the two have room to meet beyond the gap.
-                        double num3 = naturalInterval1.Min - 10.0 * naturalInterval1.Length;
-                        rcBSC2.CreateExtendedCurve(num3, IwContinuityType.GeometricContinuity1And2, out IwBSplineCurve rpReExtendedCurve1, false);
+                        double startParam = naturalInterval1.Min - 10.0 * naturalInterval1.Length;
+                        rcBSC2.CreateExtendedCurve(startParam, IwContinuityType.GeometricContinuity1And2, out IwBSplineCurve rpReExtendedCurve1, false);
                         rcBSC2.Notify(IwNotifyOperation.CopyNotification, rpReExtendedCurve1, null);
                         IwExtent1d naturalInterval2 = rcBSC1.NaturalInterval;
                         double endParam = naturalInterval2.Max + 10.0 * naturalInterval2.Length;
@@ -542,49 +542,49 @@ namespace Teltazo.SolidsSharp.Curve
                             // The trimmed curves replace the originals in place, and the originals
                             // are disposed. Callers must not keep references to the old entries of
                             // pOffsets.
-                            pOffsets[index1] = rpReExtendedCurve2;
-                            pOffsets[index2] = rpReExtendedCurve1;
+                            pOffsets[lPrevIndex] = rpReExtendedCurve2;
+                            pOffsets[lNextIndex] = rpReExtendedCurve1;
                             return;
                         }
                     }
                 }
-                num1 = 0.0;
-                num2 = 0.0;
+                dParam1 = 0.0;
+                dParam2 = 0.0;
                 // Tangents shorter than 1e-12 (squared 1e-24) count as missing. With one tangent
                 // missing, only the other line is used, and the missing side's parameter stays 0.
                 if (crV1.LengthSquared() > 1E-24 && crV2.LengthSquared() > 1E-24)
                 {
-                    IwGeometryUtilities.LineLineClosestPoint(crP1, crV1, crP2, crV2, out num1, out num2);
+                    IwGeometryUtilities.LineLineClosestPoint(crP1, crV1, crP2, crV2, out dParam1, out dParam2);
                 }
                 else if (crV1.LengthSquared() > 1E-24)
                 {
-                    IwGeometryUtilities.LineClosestPoint(crP1, crV1, crP2, out num1);
+                    IwGeometryUtilities.LineClosestPoint(crP1, crV1, crP2, out dParam1);
                 }
                 else
                 {
-                    IwGeometryUtilities.LineClosestPoint(crP2, crV2, crP1, out num2);
+                    IwGeometryUtilities.LineClosestPoint(crP2, crV2, crP1, out dParam2);
                 }
 
                 // The two closest points on the tangent lines are the corner tips. For offsets
                 // that truly meet, these coincide.
-                IwVector3d iwVector3d1 = crP1 + num1 * crV1;
-                iwVector3d2 = crP2 + num2 * crV2;
+                IwVector3d tipPoint1 = crP1 + dParam1 * crV1;
+                tipPoint2 = crP2 + dParam2 * crV2;
                 // A zero parameter means the tip is already on the end point, so no line is made
                 // on that side.
-                if (IwMath.IsZero(num1))
+                if (IwMath.IsZero(dParam1))
                 {
                     rpCornerCurve1 = null;
                 }
                 else
                 {
-                    IwCurve.CreateLineSegment(3, true, crP1, iwVector3d1, out rpCornerCurve1);
+                    IwCurve.CreateLineSegment(3, true, crP1, tipPoint1, out rpCornerCurve1);
                 }
-                if (IwMath.IsZero(num2))
+                if (IwMath.IsZero(dParam2))
                 {
                     rpCornerCurve2 = null;
                     return;
                 }
-                IwCurve.CreateLineSegment(3, true, iwVector3d2, crP2, out rpCornerCurve2);
+                IwCurve.CreateLineSegment(3, true, tipPoint2, crP2, out rpCornerCurve2);
                 return;
             }
             if (eOffsetCorner != IwOffsetCornerType.FilletCorner)
@@ -592,30 +592,30 @@ namespace Teltazo.SolidsSharp.Curve
                 IwAssert.Fails();
                 return;
             }
-            IwVector3d iwVector3d3 = crP1 - crVertexPoint;
-            IwVector3d iwVector3d4 = crP2 - crVertexPoint;
+            IwVector3d vRadius1 = crP1 - crVertexPoint;
+            IwVector3d vRadius2 = crP2 - crVertexPoint;
             IwVector3d rV2, rU, rW;
             // The cross product picks the arc plane. When the two radius vectors are nearly
             // parallel (squared length < 1e-12), as at a half-turn end cap, the tangent crV1
             // defines the plane instead.
-            IwVector3d iwVector3d5 = iwVector3d3 * iwVector3d4;
-            if (iwVector3d5.LengthSquared() < 1E-12)
+            IwVector3d vPlaneNormal = vRadius1 * vRadius2;
+            if (vPlaneNormal.LengthSquared() < 1E-12)
             {
-                iwVector3d3.MakeUnitOrthoVectors(crV1, out rV2, out rU, out rW);
+                vRadius1.MakeUnitOrthoVectors(crV1, out rV2, out rU, out rW);
             }
             else
             {
-                iwVector3d3.MakeUnitOrthoVectors(iwVector3d4, out rV2, out rU, out rW);
+                vRadius1.MakeUnitOrthoVectors(vRadius2, out rV2, out rU, out rW);
             }
             double rdAngleInRadians;
-            rW.CCWAngleBetweenInRadians(iwVector3d3, iwVector3d4, out rdAngleInRadians);
+            rW.CCWAngleBetweenInRadians(vRadius1, vRadius2, out rdAngleInRadians);
             // The arc sweeps the absolute angle, from the P1 side around the vertex. Its radius is
             // the distance from P1 to the vertex, and the sweep is passed in degrees: for example,
             // π/2 becomes 90.
             rdAngleInRadians = System.Math.Abs(rdAngleInRadians);
             IwAxis2Placement rcAxis = new IwAxis2Placement(false);
             rcAxis.SetCanonical(crVertexPoint, rV2, rU);
-            IwBSplineCurve.CreateCircleSegment(3, rcAxis, iwVector3d3.Length(), 0.0, rdAngleInRadians * 180.0 / System.Math.PI, IwNurbCircleParam.Quadric, out IwBSplineCurve rpCurve, null);
+            IwBSplineCurve.CreateCircleSegment(3, rcAxis, vRadius1.Length(), 0.0, rdAngleInRadians * 180.0 / System.Math.PI, IwNurbCircleParam.Quadric, out IwBSplineCurve rpCurve, null);
             rpCornerCurve1 = rpCurve;
         }
 
@@ -635,18 +635,18 @@ namespace Teltazo.SolidsSharp.Curve
                 // The slack factor shrinks as the tolerance grows relative to the distance. With
                 // offset 10: tol 0.05 gives factor 3 and threshold 9.85; tol 0.5 gives 1.1 and
                 // 9.45; tol 2 gives 1.02 and 7.96.
-                double num1 = 3.0;
+                double dSlackFactor = 3.0;
                 if (dApproxTol > 0.01 * dOffsetDistance)
                 {
-                    num1 = 1.1;
+                    dSlackFactor = 1.1;
                 }
                 if (dApproxTol > 0.1 * dOffsetDistance)
                 {
-                    num1 = 1.02;
+                    dSlackFactor = 1.02;
                 }
                 // Offset distance plus twice the tolerance is passed to the solver with the point.
                 // This stays just above the distance expected for a correct piece.
-                double num2 = dOffsetDistance + 2.0 * dApproxTol;
+                double dSearchDist = dOffsetDistance + 2.0 * dApproxTol;
                 IwSolutionArray solutionArray = IwSolutionArray.RecycleSolution();
                 try
                 {
@@ -660,12 +660,12 @@ namespace Teltazo.SolidsSharp.Curve
                         IwVector3d rvBSCPoint = new IwVector3d();
                         crBSC.EvaluatePoint(naturalInterval.Evaluate(0.10000), out rvBSCPoint);
                         crStartCurve.GlobalPointSolve(crStartCurve.NaturalInterval, 
-                            IwSolverOperationType.Minimize, rvBSCPoint, dApproxTol * num1, num2, null, 
+                            IwSolverOperationType.Minimize, rvBSCPoint, dApproxTol * dSlackFactor, dSearchDist, null, 
                             IwSolutionRequestedType.Single, solutionArray);
                         if (solutionArray.Size > 0)
                         {
                             IwSolution iwSolution = solutionArray[0];
-                            if (iwSolution.m_vStart.m_dSolutionValue < dOffsetDistance - num1 * dApproxTol)
+                            if (iwSolution.m_vStart.m_dSolutionValue < dOffsetDistance - dSlackFactor * dApproxTol)
                             {
                                 rbKeepCurve = false;
                                 return;
@@ -673,11 +673,11 @@ namespace Teltazo.SolidsSharp.Curve
                         }
                         crBSC.EvaluatePoint(naturalInterval.Evaluate(0.50000), out rvBSCPoint);
                         crStartCurve.GlobalPointSolve(crStartCurve.NaturalInterval, IwSolverOperationType.Minimize, rvBSCPoint, 
-                            dApproxTol * num1, num2, null, IwSolutionRequestedType.Single, solutionArray);
+                            dApproxTol * dSlackFactor, dSearchDist, null, IwSolutionRequestedType.Single, solutionArray);
                         if (solutionArray.Size > 0)
                         {
                             IwSolution iwSolution = solutionArray[0];
-                            if (iwSolution.m_vStart.m_dSolutionValue < dOffsetDistance - num1 * dApproxTol)
+                            if (iwSolution.m_vStart.m_dSolutionValue < dOffsetDistance - dSlackFactor * dApproxTol)
                             {
                                 rbKeepCurve = false;
                                 return;
@@ -685,11 +685,11 @@ namespace Teltazo.SolidsSharp.Curve
                         }
                         crBSC.EvaluatePoint(naturalInterval.Evaluate(0.90000), out rvBSCPoint);
                         crStartCurve.GlobalPointSolve(crStartCurve.NaturalInterval, IwSolverOperationType.Minimize, rvBSCPoint, 
-                            dApproxTol * num1, num2, null, IwSolutionRequestedType.Single, solutionArray);
+                            dApproxTol * dSlackFactor, dSearchDist, null, IwSolutionRequestedType.Single, solutionArray);
                         if (solutionArray.Size > 0)
                         {
                             IwSolution iwSolution = solutionArray[0];
-                            if (iwSolution.m_vStart.m_dSolutionValue < dOffsetDistance - num1 * dApproxTol)
+                            if (iwSolution.m_vStart.m_dSolutionValue < dOffsetDistance - dSlackFactor * dApproxTol)
                             {
                                 rbKeepCurve = false;
                                 return;
@@ -736,19 +736,19 @@ namespace Teltazo.SolidsSharp.Curve
         public static void CreateOffsetsOfCurve(IwBSplineCurve cpCurveToOffset, int lOffsetDirection, double d3DApproximationTol, IwVector3d crOffsetPlaneNormal, bool bTrimResults, double dOffsetDistance, IwTArray<IwCurve> rTrimmedOffsets)
         {
             rTrimmedOffsets.ReSet();
-            IwTArray<IwCurve> iwTArray1 = new IwTArray<IwCurve>();
-            IwOffsetDirectionType iwOffsetDirectionType = IwOffsetDirectionType.BothSides;
+            IwTArray<IwCurve> pOffsetCurves = new IwTArray<IwCurve>();
+            IwOffsetDirectionType eDirection = IwOffsetDirectionType.BothSides;
             if (lOffsetDirection == 1)
             {
-                iwOffsetDirectionType = IwOffsetDirectionType.LeftHandSide;
+                eDirection = IwOffsetDirectionType.LeftHandSide;
             }
             else if (lOffsetDirection == 2)
             {
-                iwOffsetDirectionType = IwOffsetDirectionType.RightHandSide;
+                eDirection = IwOffsetDirectionType.RightHandSide;
             }
             else if (lOffsetDirection == 3)
             {
-                iwOffsetDirectionType = IwOffsetDirectionType.BothSides;
+                eDirection = IwOffsetDirectionType.BothSides;
             }
             else
             {
@@ -761,13 +761,13 @@ namespace Teltazo.SolidsSharp.Curve
             cpCurveToOffset.EvaluatePoint(byNaturalInterval1.Max, out rvPoint2);
             // The closed-curve test is relative: ends closer than 1e-12 × (1 + largest coordinate)
             // count as the same point.
-            double num1 = 1.0 + rvPoint1.MaxDimension;
-            bool flag = false;
-            if (rvPoint1.DistanceBetween(rvPoint2) < 1E-12 * num1)
+            double dScale = 1.0 + rvPoint1.MaxDimension;
+            bool bClosed = false;
+            if (rvPoint1.DistanceBetween(rvPoint2) < 1E-12 * dScale)
             {
-                flag = true;
+                bClosed = true;
             }
-            if (iwOffsetDirectionType == IwOffsetDirectionType.RightHandSide || iwOffsetDirectionType == IwOffsetDirectionType.BothSides)
+            if (eDirection == IwOffsetDirectionType.RightHandSide || eDirection == IwOffsetDirectionType.BothSides)
             {
                 IwCurve rpOffsetCurve;
                 cpCurveToOffset.CreateSimpleOffset(d3DApproximationTol, crOffsetPlaneNormal, dOffsetDistance, out rpOffsetCurve);
@@ -780,10 +780,10 @@ namespace Teltazo.SolidsSharp.Curve
                 }
                 if (rpOffsetCurve != null)
                 {
-                    iwTArray1.Add(rpOffsetCurve);
+                    pOffsetCurves.Add(rpOffsetCurve);
                 }
             }
-            if (iwOffsetDirectionType == IwOffsetDirectionType.LeftHandSide || iwOffsetDirectionType == IwOffsetDirectionType.BothSides)
+            if (eDirection == IwOffsetDirectionType.LeftHandSide || eDirection == IwOffsetDirectionType.BothSides)
             {
                 IwCurve rpOffsetCurve;
                 cpCurveToOffset.CreateSimpleOffset(d3DApproximationTol, crOffsetPlaneNormal, -dOffsetDistance, out rpOffsetCurve);
@@ -794,15 +794,15 @@ namespace Teltazo.SolidsSharp.Curve
                 }
                 if (rpOffsetCurve != null)
                 {
-                    iwTArray1.Add(rpOffsetCurve);
+                    pOffsetCurves.Add(rpOffsetCurve);
                 }
             }
-            int num2 = 0;
+            int lCornerCount = 0;
             IwVector3d[] rPoints1 = new IwVector3d[2];
             IwVector3d[] rPoints2 = new IwVector3d[2];
             // An open curve offset on both sides gets a rounded cap at each end, joining the right
             // offset to the left one around the curve's end point.
-            if (!flag && iwOffsetDirectionType == IwOffsetDirectionType.BothSides)
+            if (!bClosed && eDirection == IwOffsetDirectionType.BothSides)
             {
                 IwOffsetCurve iwOffsetCurve1 = new IwOffsetCurve(3, cpCurveToOffset, byNaturalInterval1, crOffsetPlaneNormal, dOffsetDistance);
                 IwOffsetCurve iwOffsetCurve2 = new IwOffsetCurve(3, cpCurveToOffset, byNaturalInterval1, crOffsetPlaneNormal, -dOffsetDistance);
@@ -819,7 +819,7 @@ namespace Teltazo.SolidsSharp.Curve
                 my_create_corner(null, null, null, rvPoint3, rPoints1[0], rPoints1[1], rPoints2[0], rPoints2[1], IwOffsetCornerType.FilletCorner, out rpCornerCurve1, out rpCornerCurve2);
                 if (rpCornerCurve1 != null)
                 {
-                    iwTArray1.Add(rpCornerCurve1);
+                    pOffsetCurves.Add(rpCornerCurve1);
                 }
                 cpCurveToOffset.EvaluatePoint(byNaturalInterval1.Max, out rvPoint3);
                 iwOffsetCurve1.Evaluate(byNaturalInterval1.Max, 1, true, rPoints1);
@@ -827,14 +827,14 @@ namespace Teltazo.SolidsSharp.Curve
                 my_create_corner(null, null, null, rvPoint3, rPoints1[0], rPoints1[1], rPoints2[0], rPoints2[1], IwOffsetCornerType.FilletCorner, out rpCornerCurve1, out rpCornerCurve2);
                 if (rpCornerCurve1 != null)
                 {
-                    iwTArray1.Add(rpCornerCurve1);
+                    pOffsetCurves.Add(rpCornerCurve1);
                 }
             }
             else
             {
                 cpCurveToOffset.Evaluate(byNaturalInterval1.Min, 1, true, rPoints1);
                 cpCurveToOffset.Evaluate(byNaturalInterval1.Max, 1, true, rPoints2);
-                IwVector3d iwVector3d1 = new IwVector3d(rPoints1[0]);
+                IwVector3d vSeamPoint = new IwVector3d(rPoints1[0]);
                 // For a closed curve or a one-sided offset, a seam corner is added only where the
                 // tangent turns at the joint. A positive angle needs a right-side corner and a
                 // negative one needs a left-side corner. Angles within 1e-6 of zero or of ±π are
@@ -842,7 +842,7 @@ namespace Teltazo.SolidsSharp.Curve
                 crOffsetPlaneNormal.CCWAngleBetweenInRadians(rPoints1[1], rPoints2[1], out double rdAngleInRadians);
                 if (rdAngleInRadians > 1E-06 && rdAngleInRadians < System.Math.PI - 1E-06)
                 {
-                    if (iwOffsetDirectionType == IwOffsetDirectionType.RightHandSide || iwOffsetDirectionType == IwOffsetDirectionType.BothSides)
+                    if (eDirection == IwOffsetDirectionType.RightHandSide || eDirection == IwOffsetDirectionType.BothSides)
                     {
                         IwOffsetCurve iwOffsetCurve1 = new IwOffsetCurve(3, cpCurveToOffset, byNaturalInterval1, crOffsetPlaneNormal, dOffsetDistance);
                         IwOffsetCurve iwOffsetCurve2 = new IwOffsetCurve(3, cpCurveToOffset, byNaturalInterval1, crOffsetPlaneNormal, dOffsetDistance);
@@ -854,21 +854,21 @@ namespace Teltazo.SolidsSharp.Curve
                         {
                             IwCurve rpCornerCurve1;
                             IwCurve rpCornerCurve2;
-                            my_create_corner(null, null, null, iwVector3d1, rPoints1[0], rPoints1[1], rPoints2[0], rPoints2[1], IwOffsetCornerType.FilletCorner, out rpCornerCurve1, out rpCornerCurve2);
+                            my_create_corner(null, null, null, vSeamPoint, rPoints1[0], rPoints1[1], rPoints2[0], rPoints2[1], IwOffsetCornerType.FilletCorner, out rpCornerCurve1, out rpCornerCurve2);
                             if (rpCornerCurve1 != null)
                             {
-                                iwTArray1.Add(rpCornerCurve1);
-                                ++num2;
+                                pOffsetCurves.Add(rpCornerCurve1);
+                                ++lCornerCount;
                             }
                             if (rpCornerCurve2 != null)
                             {
-                                iwTArray1.Add(rpCornerCurve2);
-                                ++num2;
+                                pOffsetCurves.Add(rpCornerCurve2);
+                                ++lCornerCount;
                             }
                         }
                     }
                 }
-                if (rdAngleInRadians < -1E-06 && rdAngleInRadians > -System.Math.PI + 1E-06 && (iwOffsetDirectionType == IwOffsetDirectionType.LeftHandSide || iwOffsetDirectionType == IwOffsetDirectionType.BothSides))
+                if (rdAngleInRadians < -1E-06 && rdAngleInRadians > -System.Math.PI + 1E-06 && (eDirection == IwOffsetDirectionType.LeftHandSide || eDirection == IwOffsetDirectionType.BothSides))
                 {
                     IwOffsetCurve iwOffsetCurve1 = new IwOffsetCurve(3, cpCurveToOffset, byNaturalInterval1, crOffsetPlaneNormal, -dOffsetDistance);
                     IwOffsetCurve iwOffsetCurve2 = new IwOffsetCurve(3, cpCurveToOffset, byNaturalInterval1, crOffsetPlaneNormal, -dOffsetDistance);
@@ -878,16 +878,16 @@ namespace Teltazo.SolidsSharp.Curve
                     {
                         IwCurve rpCornerCurve1;
                         IwCurve rpCornerCurve2;
-                        my_create_corner(null, null, null, iwVector3d1, rPoints1[0], rPoints1[1], rPoints2[0], rPoints2[1], IwOffsetCornerType.FilletCorner, out rpCornerCurve1, out rpCornerCurve2);
+                        my_create_corner(null, null, null, vSeamPoint, rPoints1[0], rPoints1[1], rPoints2[0], rPoints2[1], IwOffsetCornerType.FilletCorner, out rpCornerCurve1, out rpCornerCurve2);
                         if (rpCornerCurve1 != null)
                         {
-                            iwTArray1.Add(rpCornerCurve1);
-                            ++num2;
+                            pOffsetCurves.Add(rpCornerCurve1);
+                            ++lCornerCount;
                         }
                         if (rpCornerCurve2 != null)
                         {
-                            iwTArray1.Add(rpCornerCurve2);
-                            ++num2;
+                            pOffsetCurves.Add(rpCornerCurve2);
+                            ++lCornerCount;
                         }
                     }
                 }
@@ -896,18 +896,18 @@ namespace Teltazo.SolidsSharp.Curve
             // overlapping parts.
             if (!bTrimResults)
             {
-                int num3 = rTrimmedOffsets.Append(iwTArray1);
+                int num3 = rTrimmedOffsets.Append(pOffsetCurves);
             }
             else
             {
-                IwTArray<IwCurve> iwTArray2 = new IwTArray<IwCurve>();
+                IwTArray<IwCurve> pPieces = new IwTArray<IwCurve>();
                 IwTArray<double> pArry = new IwTArray<double>();
                 IwSolutionArray solutionArray = IwSolutionArray.RecycleSolution();
                 try
                 {
-                    for (int index1 = 0; index1 < iwTArray1.Size; index1++)
+                    for (int lCurve = 0; lCurve < pOffsetCurves.Size; lCurve++)
                     {
-                        IwCurve rCurve1 = iwTArray1[index1];
+                        IwCurve rCurve1 = pOffsetCurves[lCurve];
                         IwExtent1d naturalInterval = rCurve1.NaturalInterval;
                         pArry.ReSet();
                         pArry.Add(naturalInterval.Min);
@@ -915,25 +915,25 @@ namespace Teltazo.SolidsSharp.Curve
                         // Each curve is intersected with every curve, itself included.
                         // Self-crossings add both parameters, and overlaps (RangeOfValues) add
                         // both ends.
-                        for (int index2 = 0; index2 < iwTArray1.Size; ++index2)
+                        for (int lOtherCurve = 0; lOtherCurve < pOffsetCurves.Size; ++lOtherCurve)
                         {
-                            IwCurve rCurve2 = iwTArray1[index2];
+                            IwCurve rCurve2 = pOffsetCurves[lOtherCurve];
                             rCurve1.GlobalCurveIntersect(rCurve1.NaturalInterval, rCurve2,
                                 rCurve2.NaturalInterval, d3DApproximationTol / 1000.0, solutionArray);
-                            for (int index3 = 0; index3 < solutionArray.Size; ++index3)
+                            for (int lSolution = 0; lSolution < solutionArray.Size; ++lSolution)
                             {
-                                IwSolution iwSolution = solutionArray[index3];
-                                double num4 = iwSolution.m_vStart[0];
-                                my_insert_sorted_breaks(pArry, num4);
+                                IwSolution iwSolution = solutionArray[lSolution];
+                                double dStart1 = iwSolution.m_vStart[0];
+                                my_insert_sorted_breaks(pArry, dStart1);
                                 if (rCurve2 == rCurve1)
                                 {
-                                    double num5 = iwSolution.m_vStart[1];
-                                    my_insert_sorted_breaks(pArry, num5);
+                                    double dStart2 = iwSolution.m_vStart[1];
+                                    my_insert_sorted_breaks(pArry, dStart2);
                                 }
                                 if (iwSolution.m_eSolutionType == IwSolutionType.RangeOfValues)
                                 {
-                                    double num5 = iwSolution.m_vEnd[0];
-                                    my_insert_sorted_breaks(pArry, num5);
+                                    double dEnd1 = iwSolution.m_vEnd[0];
+                                    my_insert_sorted_breaks(pArry, dEnd1);
                                     if (rCurve2 == rCurve1)
                                     {
                                         double dEnd2 = iwSolution.m_vEnd[1];
@@ -942,13 +942,13 @@ namespace Teltazo.SolidsSharp.Curve
                                 }
                             }
                         }
-                        for (int index2 = 1; index2 < pArry.Size; index2++)
+                        for (int lBreak = 1; lBreak < pArry.Size; lBreak++)
                         {
                             // Spans narrower than 1e-6 in parameter, or shorter than a hundredth
                             // of the tolerance in length, are dropped as slivers.
-                            if (pArry[index2] - pArry[index2 - 1] >= 1E-06)
+                            if (pArry[lBreak] - pArry[lBreak - 1] >= 1E-06)
                             {
-                                IwExtent1d rKnownInterval = new IwExtent1d(pArry[index2 - 1], pArry[index2]);
+                                IwExtent1d rKnownInterval = new IwExtent1d(pArry[lBreak - 1], pArry[lBreak]);
                                 rCurve1.Copy(out IwCurve rpNewCurve);
                                 rpNewCurve.Trim(ref rKnownInterval);
                                 double length = rpNewCurve.ApproximateLength(rKnownInterval, 5);
@@ -957,7 +957,7 @@ namespace Teltazo.SolidsSharp.Curve
                                     rpNewCurve.Dispose();
                                     continue;
                                 }
-                                iwTArray2.Add(rpNewCurve);
+                                pPieces.Add(rpNewCurve);
                             }
                         }
                     }
@@ -966,22 +966,22 @@ namespace Teltazo.SolidsSharp.Curve
                 {
                     IwSolutionArray.RecycleSolution(solutionArray);
                 }
-                IwTArray<IwCurve> iwTArray3 = new IwTArray<IwCurve>();
-                IwTArray<IwBSplineCurve> iwTArray4 = new IwTArray<IwBSplineCurve>();
+                IwTArray<IwCurve> pKeptPieces = new IwTArray<IwCurve>();
+                IwTArray<IwBSplineCurve> pOrigCurves = new IwTArray<IwBSplineCurve>();
                 // Pieces are judged against the original curve only, so those that came too close
                 // to it are discarded.
-                iwTArray4.Add(cpCurveToOffset);
-                for (int index = 0; index < iwTArray2.Size; ++index)
+                pOrigCurves.Add(cpCurveToOffset);
+                for (int index = 0; index < pPieces.Size; ++index)
                 {
-                    IwCurve crBSC = iwTArray2[index];
-                    my_curve_classify(crBSC, dOffsetDistance, d3DApproximationTol, iwTArray4, out bool rbKeepCurve);
+                    IwCurve crBSC = pPieces[index];
+                    my_curve_classify(crBSC, dOffsetDistance, d3DApproximationTol, pOrigCurves, out bool rbKeepCurve);
                     if (rbKeepCurve)
                     {
                         crBSC.Copy(out IwCurve rpCopiedCurve);
-                        iwTArray3.Add(rpCopiedCurve);
+                        pKeptPieces.Add(rpCopiedCurve);
                     }
                 }
-                int num6 = rTrimmedOffsets.Append(iwTArray3);
+                int num6 = rTrimmedOffsets.Append(pKeptPieces);
             }
         }
 
@@ -999,20 +999,20 @@ namespace Teltazo.SolidsSharp.Curve
             {
                 IwAssert.Fails();
             }
-            IwTArray<IwVector3d> iwTArray1 = new IwTArray<IwVector3d>(64);
-            IwTArray<IwCurve> iwTArray2 = new IwTArray<IwCurve>(64);
-            IwTArray<IwVector3d> iwTArray3 = new IwTArray<IwVector3d>(64);
+            IwTArray<IwVector3d> pLoopPoints = new IwTArray<IwVector3d>(64);
+            IwTArray<IwCurve> pPointCurves = new IwTArray<IwCurve>(64);
+            IwTArray<IwVector3d> pCurvePoints = new IwTArray<IwVector3d>(64);
             // The tessellation tolerance is 25, then 2.5, then 0.25 (250 divided by 10 before each
             // pass).
-            for (double num1 = 250.0, num2 = 0.0; num2 < 3.0; num2 += 1.0)
+            for (double dTessTol = 250.0, dPass = 0.0; dPass < 3.0; dPass += 1.0)
             {
-                iwTArray1.ReSet();
-                iwTArray2.ReSet();
-                iwTArray3.ReSet();
-                num1 /= 10.0;
-                for (int index1 = 0; index1 < crCurves.Size; ++index1)
+                pLoopPoints.ReSet();
+                pPointCurves.ReSet();
+                pCurvePoints.ReSet();
+                dTessTol /= 10.0;
+                for (int lCurve = 0; lCurve < crCurves.Size; ++lCurve)
                 {
-                    IwCurve crCurve = crCurves[index1];
+                    IwCurve crCurve = crCurves[lCurve];
                     // Lines contribute only their two end points, because their interior adds
                     // nothing to area or turning.
                     if (crCurve is IwLine)
@@ -1020,16 +1020,16 @@ namespace Teltazo.SolidsSharp.Curve
                         IwVector3d rvPoint;
                         IwExtent1d naturalInterval = crCurve.NaturalInterval;
                         crCurve.EvaluatePoint(naturalInterval.Min, out rvPoint);
-                        iwTArray3.ReSet();
-                        iwTArray3.Add(rvPoint);
+                        pCurvePoints.ReSet();
+                        pCurvePoints.Add(rvPoint);
                         crCurve.EvaluatePoint(naturalInterval.Max, out rvPoint);
-                        iwTArray3.Add(rvPoint);
+                        pCurvePoints.Add(rvPoint);
                     }
                     else
                     {
                         try
                         {
-                            crCurve.Tessellate(crCurve.NaturalInterval, 0.0, num1, 3, null, iwTArray3);
+                            crCurve.Tessellate(crCurve.NaturalInterval, 0.0, dTessTol, 3, null, pCurvePoints);
                         }
                         catch
                         {
@@ -1038,82 +1038,82 @@ namespace Teltazo.SolidsSharp.Curve
                             continue;
                         }
                     }
-                    for (int index2 = 0; index2 < iwTArray3.Size; ++index2)
+                    for (int lPoint = 0; lPoint < pCurvePoints.Size; ++lPoint)
                     {
                         ref IwExtent2d local = ref p2DBounds;
-                        IwVector3d iwVector3d1 = iwTArray3[index2];
+                        IwVector3d iwVector3d1 = pCurvePoints[lPoint];
                         double x = iwVector3d1.x;
-                        IwVector3d iwVector3d2 = iwTArray3[index2];
+                        IwVector3d iwVector3d2 = pCurvePoints[lPoint];
                         double y = iwVector3d2.y;
                         IwVector2d rvPoint = new IwVector2d(x, y);
                         local.AddPoint2d(rvPoint);
                     }
-                    for (int index2 = 0; index2 < iwTArray3.Size; ++index2)
+                    for (int lPoint = 0; lPoint < pCurvePoints.Size; ++lPoint)
                     {
-                        if (crSenses[index1])
+                        if (crSenses[lCurve])
                         {
-                            iwTArray1.Add(iwTArray3[index2]);
+                            pLoopPoints.Add(pCurvePoints[lPoint]);
                         }
                         else
                         {
                             // Reversed curves are walked backwards, so the point list follows the
-                            // loop direction. iwTArray2 records which curve each point came from.
-                            iwTArray1.Add(iwTArray3[iwTArray3.Size - index2 - 1]);
+                            // loop direction. pPointCurves records which curve each point came from.
+                            pLoopPoints.Add(pCurvePoints[pCurvePoints.Size - lPoint - 1]);
                         }
-                        iwTArray2.Add(crCurve);
+                        pPointCurves.Add(crCurve);
                     }
                 }
-                IwAssert.IsTrue(iwTArray1.Size > 3);
-                double num3 = 0.0;
-                double num4 = 0.0;
+                IwAssert.IsTrue(pLoopPoints.Size > 3);
+                double dTurnSum = 0.0;
+                double dArea = 0.0;
                 // The walk starts with the point before the last one as the previous point, so the
                 // turn at the first point is measured as well.
-                IwVector3d rPoint1 = iwTArray1[iwTArray1.Size - 2];
-                IwCurve iwCurve = iwTArray2[iwTArray1.Size - 2];
-                IwVector3d rPoint2 = iwTArray1[0];
-                for (int index2 = 1; index2 < iwTArray1.Size; ++index2)
+                IwVector3d rPoint1 = pLoopPoints[pLoopPoints.Size - 2];
+                IwCurve iwCurve = pPointCurves[pLoopPoints.Size - 2];
+                IwVector3d rPoint2 = pLoopPoints[0];
+                for (int lPoint = 1; lPoint < pLoopPoints.Size; ++lPoint)
                 {
-                    IwVector3d rPoint3 = iwTArray1[index2];
+                    IwVector3d rPoint3 = pLoopPoints[lPoint];
                     
-                    IwVector3d iwVector3d3 = rPoint2 - rPoint1;
-                    IwVector3d iwVector3d4 = rPoint3 - rPoint2;
+                    IwVector3d vPrevStep = rPoint2 - rPoint1;
+                    IwVector3d vNextStep = rPoint3 - rPoint2;
                     // Coincident consecutive points (squared step below 1e-12) are skipped for
                     // both area and turning.
-                    if (!(iwVector3d4.LengthSquared() < 1E-12))
+                    if (!(vNextStep.LengthSquared() < 1E-12))
                     {
                         IwGeometryUtilities.PointProjectToPlane(rPoint2, new IwVector3d(0.0, 0.0, 0.0), crNormal, out IwVector3d rvProjectedPoint1);
                         IwGeometryUtilities.PointProjectToPlane(rPoint3, new IwVector3d(0.0, 0.0, 0.0), crNormal, out IwVector3d rvProjectedPoint2);
-                        rvProjectedPoint1 -= iwTArray1[0];
-                        rvProjectedPoint2 -= iwTArray1[0];
-                        IwVector3d iwVector3d5 = rvProjectedPoint1;
+                        rvProjectedPoint1 -= pLoopPoints[0];
+                        rvProjectedPoint2 -= pLoopPoints[0];
+                        IwVector3d vBaseDir = rvProjectedPoint1;
                         if (rvProjectedPoint1.LengthSquared() > 1E-24)
                         {
-                            iwVector3d5.Unitize();
-                            double num5 = rvProjectedPoint1.Length();
+                            vBaseDir.Unitize();
+                            double dBase = rvProjectedPoint1.Length();
                             // Each fan triangle has base |p1| and height equal to p2's distance
                             // from the line of p1, so its area is base × height / 2: for example,
                             // base 4 and height 3 give 6. The sign comes from the cross product
                             // against crNormal.
-                            double num6 = rvProjectedPoint2.DistanceBetween(rvProjectedPoint2.Dot(iwVector3d5) * iwVector3d5);
-                            double num7 = num5 * num6 / 2.0;
+                            double dHeight = rvProjectedPoint2.DistanceBetween(rvProjectedPoint2.Dot(vBaseDir) * vBaseDir);
+                            double dTriangleArea = dBase * dHeight / 2.0;
                             if ((rvProjectedPoint1 * rvProjectedPoint2).Dot(crNormal) < 0.0)
                             {
-                                num4 -= num7;
+                                dArea -= dTriangleArea;
                             }
                             else
                             {
-                                num4 += num7;
+                                dArea += dTriangleArea;
                             }
                         }
-                        crNormal.CCWAngleBetweenInRadians(iwVector3d3, iwVector3d4, out double rdAngleInRadians);
+                        crNormal.CCWAngleBetweenInRadians(vPrevStep, vNextStep, out double rdAngleInRadians);
                         // Turns sharper than 165° are unreliable at a cusp. The shorter step is
                         // replaced by the direction to the nearest point on the neighbouring curve
                         // before the angle is measured again.
                         if (System.Math.Abs(rdAngleInRadians) > System.Math.PI - IwMath.DegreesToRadians(15.0))
                         {
-                            IwCurve byOtherIWCurve = iwTArray2[index2];
+                            IwCurve byOtherIWCurve = pPointCurves[lPoint];
                             IwVector3d rvPointOfCheck = new IwVector3d(rPoint1);
-                            if (iwVector3d4.LengthSquared() < iwVector3d3.LengthSquared())
+                            if (vNextStep.LengthSquared() < vPrevStep.LengthSquared())
                             {
                                 byOtherIWCurve = iwCurve;
                                 rvPointOfCheck = rPoint3;
@@ -1134,36 +1134,36 @@ namespace Teltazo.SolidsSharp.Curve
                             {
                                 IwSolutionArray.RecycleSolution(solutionArray);
                             }
-                            if (iwVector3d4.LengthSquared() < iwVector3d3.LengthSquared())
+                            if (vNextStep.LengthSquared() < vPrevStep.LengthSquared())
                             {
-                                iwVector3d3 = rPoint2 - rvPointOfCheck;
+                                vPrevStep = rPoint2 - rvPointOfCheck;
                             }
                             else
                             {
-                                iwVector3d4 = rvPointOfCheck - rPoint2;
+                                vNextStep = rvPointOfCheck - rPoint2;
                             }
-                            crNormal.CCWAngleBetweenInRadians(iwVector3d3, iwVector3d4, out rdAngleInRadians);
+                            crNormal.CCWAngleBetweenInRadians(vPrevStep, vNextStep, out rdAngleInRadians);
                         }
-                        num3 += rdAngleInRadians;
+                        dTurnSum += rdAngleInRadians;
                         rPoint1 = rPoint2;
                         rPoint2 = rPoint3;
-                        iwCurve = iwTArray2[index2];
+                        iwCurve = pPointCurves[lPoint];
                     }
                 }
                 // An area above 1e-8 means SameOrientation. The search stops once the turning sum
                 // is at least 0.01. Otherwise the next, finer pass runs.
-                if (num4 > 1E-08)
+                if (dArea > 1E-08)
                 {
                     reLoopOrient = IwOrientationType.SameOrientation;
-                    if (!(num3 < 0.01))
+                    if (!(dTurnSum < 0.01))
                     {
                         break;
                     }
                 }
-                else if (num4 < -1E-08)
+                else if (dArea < -1E-08)
                 {
                     reLoopOrient = IwOrientationType.OppositeOrientation;
-                    if (!(num3 > 0.01))
+                    if (!(dTurnSum > 0.01))
                     {
                         break;
                     }
@@ -1173,7 +1173,7 @@ namespace Teltazo.SolidsSharp.Curve
                     // A near-zero area marks a zero-area loop, and only the sign of the turning
                     // sum decides the orientation. Later passes may still change both.
                     bZeroAreaLoop = true;
-                    if (num3 > 0.0)
+                    if (dTurnSum > 0.0)
                     {
                         reLoopOrient = IwOrientationType.SameOrientation;
                     }
@@ -1194,74 +1194,74 @@ namespace Teltazo.SolidsSharp.Curve
         {
             rTrimmedOffsets.ReSet();
             IwTArray<IwBSplineCurve> placedRadiusOffsets = new IwTArray<IwBSplineCurve>();
-            IwTArray<IwBSplineCurve> iwTArray1 = new IwTArray<IwBSplineCurve>();
-            IwTArray<IwBSplineCurve> iwTArray2 = new IwTArray<IwBSplineCurve>();
-            IwTArray<bool> iwTArray3 = new IwTArray<bool>();
+            IwTArray<IwBSplineCurve> pAllSegments = new IwTArray<IwBSplineCurve>();
+            IwTArray<IwBSplineCurve> pSegments = new IwTArray<IwBSplineCurve>();
+            IwTArray<bool> pClosed = new IwTArray<bool>();
             IwTArray<IwBSplineCurve> arrClosedClones = new IwTArray<IwBSplineCurve>();
             IwVector3d[] evalPoints1 = new IwVector3d[2];
             IwVector3d[] evalPoints2 = new IwVector3d[2];
             IwVector3d[] evalPoints3 = new IwVector3d[2];
-            for (int index1 = 0; index1 < crCurvesToOffset.Size; ++index1)
+            for (int lComposite = 0; lComposite < crCurvesToOffset.Size; ++lComposite)
             {
-                iwTArray2.ReSet();
-                // iwTArray3[index1] marks composite index1 as closed, either by its flag or
+                pSegments.ReSet();
+                // pClosed[lComposite] marks composite lComposite as closed, either by its flag or
                 // because its first start meets its last end.
-                iwTArray3.Add(false);
-                IwCompositeCurve iwCompositeCurve = crCurvesToOffset[index1];
-                IwOffsetDirectionType iwOffsetDirectionType = IwOffsetDirectionType.BothSides;
-                if (crOffsetDirections[index1] == 1)
+                pClosed.Add(false);
+                IwCompositeCurve pComposite = crCurvesToOffset[lComposite];
+                IwOffsetDirectionType eDirection = IwOffsetDirectionType.BothSides;
+                if (crOffsetDirections[lComposite] == 1)
                 {
-                    iwOffsetDirectionType = IwOffsetDirectionType.LeftHandSide;
+                    eDirection = IwOffsetDirectionType.LeftHandSide;
                 }
-                else if (crOffsetDirections[index1] == 2)
+                else if (crOffsetDirections[lComposite] == 2)
                 {
-                    iwOffsetDirectionType = IwOffsetDirectionType.RightHandSide;
+                    eDirection = IwOffsetDirectionType.RightHandSide;
                 }
-                else if (crOffsetDirections[index1] == 3)
+                else if (crOffsetDirections[lComposite] == 3)
                 {
-                    iwOffsetDirectionType = IwOffsetDirectionType.BothSides;
+                    eDirection = IwOffsetDirectionType.BothSides;
                 }
                 else
                 {
                     IwAssert.Fails();
                 }
-                IwBSplineCurve iwBSplineCurve1 = null;
+                IwBSplineCurve pFirstSegment = null;
                 IwVector3d rvPoint1 = new IwVector3d();
-                IwBSplineCurve iwBSplineCurve2 = null;
-                for (int index2 = 0; index2 < iwCompositeCurve.m_lNumSegments; ++index2)
+                IwBSplineCurve pLastSegment = null;
+                for (int lSegment = 0; lSegment < pComposite.m_lNumSegments; ++lSegment)
                 {
                     // Segments are copied and reversed where needed, so every copy runs in the
                     // composite's direction and the parent curves stay untouched.
-                    IwBSplineCurve crCurve = new IwBSplineCurve(iwCompositeCurve.m_Segments[index2].m_pParentCurve.GetNURBS(true));
+                    IwBSplineCurve crCurve = new IwBSplineCurve(pComposite.m_Segments[lSegment].m_pParentCurve.GetNURBS(true));
                     IwExtent1d naturalInterval = crCurve.NaturalInterval;
-                    if (!iwCompositeCurve.m_Segments[index2].m_bSameSense)
+                    if (!pComposite.m_Segments[lSegment].m_bSameSense)
                     {
                         crCurve.ReverseParameterization(naturalInterval, ref naturalInterval);
                     }
-                    iwTArray2.Add(crCurve);
-                    if (index2 == 0)
+                    pSegments.Add(crCurve);
+                    if (lSegment == 0)
                     {
                         crCurve.EvaluatePoint(naturalInterval.Min, out rvPoint1);
-                        iwBSplineCurve1 = crCurve;
+                        pFirstSegment = crCurve;
                     }
-                    if (index2 == iwCompositeCurve.m_lNumSegments - 1)
+                    if (lSegment == pComposite.m_lNumSegments - 1)
                     {
-                        iwBSplineCurve2 = crCurve;
+                        pLastSegment = crCurve;
                         IwVector3d rvPoint2 = new IwVector3d();
                         crCurve.EvaluatePoint(naturalInterval.Max, out rvPoint2);
-                        double num1 = 1.0 + rvPoint1.MaxDimension;
-                        if (rvPoint1.DistanceBetween(rvPoint2) < 1E-12 * num1)
+                        double dScale = 1.0 + rvPoint1.MaxDimension;
+                        if (rvPoint1.DistanceBetween(rvPoint2) < 1E-12 * dScale)
                         {
-                            iwTArray3[index1] = true;
+                            pClosed[lComposite] = true;
                         }
-                        if (iwCompositeCurve.m_bClosed)
+                        if (pComposite.m_bClosed)
                         {
-                            iwTArray3[index1] = true;
+                            pClosed[lComposite] = true;
                         }
                     }
-                    if (iwOffsetDirectionType == IwOffsetDirectionType.RightHandSide || iwOffsetDirectionType == IwOffsetDirectionType.BothSides)
+                    if (eDirection == IwOffsetDirectionType.RightHandSide || eDirection == IwOffsetDirectionType.BothSides)
                     {
-                        iwTArray2.LastElement.CreateSimpleOffset(d3DApproximationTol, crOffsetPlaneNormal, dOffsetDistance, out IwCurve rpOffsetCurve);
+                        pSegments.LastElement.CreateSimpleOffset(d3DApproximationTol, crOffsetPlaneNormal, dOffsetDistance, out IwCurve rpOffsetCurve);
                         if (rpOffsetCurve != null && rpOffsetCurve.IsDegenerate())
                         {
                             rpOffsetCurve.Dispose();
@@ -1272,13 +1272,13 @@ namespace Teltazo.SolidsSharp.Curve
                             arrClosedClones.Add(rpOffsetCurve.GetNURBS(true));
                             // Each offset is tagged with composite and segment indices. The third
                             // argument distinguishes left from right.
-                            IwOffsetMapAttribute iwOffsetMapAttribute = new IwOffsetMapAttribute(102, false, false, index1, index2, 0);
+                            IwOffsetMapAttribute iwOffsetMapAttribute = new IwOffsetMapAttribute(102, false, false, lComposite, lSegment, 0);
                             rpOffsetCurve.AddAttribute(iwOffsetMapAttribute);
                         }
                     }
-                    if (iwOffsetDirectionType == IwOffsetDirectionType.LeftHandSide || iwOffsetDirectionType == IwOffsetDirectionType.BothSides)
+                    if (eDirection == IwOffsetDirectionType.LeftHandSide || eDirection == IwOffsetDirectionType.BothSides)
                     {
-                        iwTArray2.LastElement.CreateSimpleOffset(d3DApproximationTol, crOffsetPlaneNormal, -dOffsetDistance, out IwCurve rpOffsetCurve);
+                        pSegments.LastElement.CreateSimpleOffset(d3DApproximationTol, crOffsetPlaneNormal, -dOffsetDistance, out IwCurve rpOffsetCurve);
                         if (rpOffsetCurve != null && rpOffsetCurve.IsDegenerate())
                         {
                             rpOffsetCurve.Dispose();
@@ -1286,7 +1286,7 @@ namespace Teltazo.SolidsSharp.Curve
                         }
                         if (rpOffsetCurve != null)
                         {
-                            IwOffsetMapAttribute iwOffsetMapAttribute = new IwOffsetMapAttribute(102, false, true, index1, index2, 0);
+                            IwOffsetMapAttribute iwOffsetMapAttribute = new IwOffsetMapAttribute(102, false, true, lComposite, lSegment, 0);
                             rpOffsetCurve.AddAttribute(iwOffsetMapAttribute);
                             arrClosedClones.Add(rpOffsetCurve.GetNURBS(true));
                         }
@@ -1294,59 +1294,59 @@ namespace Teltazo.SolidsSharp.Curve
                     // An open composite offset on both sides gets straight caps across each end.
                     // Each cap spans from −d to +d perpendicular to the end tangent within the
                     // plane, so it is 2d long.
-                    if (!iwTArray3[index1] && iwOffsetDirectionType == IwOffsetDirectionType.BothSides && index2 == iwCompositeCurve.m_lNumSegments - 1 && !iwCompositeCurve.m_bClosed)
+                    if (!pClosed[lComposite] && eDirection == IwOffsetDirectionType.BothSides && lSegment == pComposite.m_lNumSegments - 1 && !pComposite.m_bClosed)
                     {
-                        iwBSplineCurve1.Evaluate(iwBSplineCurve1.NaturalInterval.Min, 1, true, evalPoints1);
-                        IwVector3d iwVector3d1 = evalPoints1[1] * crOffsetPlaneNormal;
-                        iwVector3d1.Unitize();
-                        IwVector3d iwVector3d2 = evalPoints1[0] - dOffsetDistance * iwVector3d1;
-                        IwVector3d iwVector3d3 = evalPoints1[0] + dOffsetDistance * iwVector3d1;
-                        IwCurve.CreateLineSegment(3, true, iwVector3d2, iwVector3d3, out IwCurve rpNewIWCurve1);
+                        pFirstSegment.Evaluate(pFirstSegment.NaturalInterval.Min, 1, true, evalPoints1);
+                        IwVector3d vCapDir1 = evalPoints1[1] * crOffsetPlaneNormal;
+                        vCapDir1.Unitize();
+                        IwVector3d vCapStart1 = evalPoints1[0] - dOffsetDistance * vCapDir1;
+                        IwVector3d vCapEnd1 = evalPoints1[0] + dOffsetDistance * vCapDir1;
+                        IwCurve.CreateLineSegment(3, true, vCapStart1, vCapEnd1, out IwCurve rpNewIWCurve1);
                         placedRadiusOffsets.Add(rpNewIWCurve1.GetNURBS(true));
-                        iwBSplineCurve2.Evaluate(iwBSplineCurve2.NaturalInterval.Max, 1, true, evalPoints1);
-                        IwVector3d iwVector3d4 = evalPoints1[1] * crOffsetPlaneNormal;
-                        iwVector3d4.Unitize();
-                        IwVector3d iwVector3d5 = evalPoints1[0] - dOffsetDistance * iwVector3d4;
-                        IwVector3d iwVector3d6 = evalPoints1[0] + dOffsetDistance * iwVector3d4;
-                        IwCurve.CreateLineSegment(3, true, iwVector3d5, iwVector3d6, out IwCurve rpNewIWCurve2);
+                        pLastSegment.Evaluate(pLastSegment.NaturalInterval.Max, 1, true, evalPoints1);
+                        IwVector3d vCapDir2 = evalPoints1[1] * crOffsetPlaneNormal;
+                        vCapDir2.Unitize();
+                        IwVector3d vCapStart2 = evalPoints1[0] - dOffsetDistance * vCapDir2;
+                        IwVector3d vCapEnd2 = evalPoints1[0] + dOffsetDistance * vCapDir2;
+                        IwCurve.CreateLineSegment(3, true, vCapStart2, vCapEnd2, out IwCurve rpNewIWCurve2);
                         placedRadiusOffsets.Add(rpNewIWCurve2.GetNURBS(true));
                     }
                 }
-                int num2 = 0;
-                for (int index2 = 0; index2 < iwTArray2.Size; ++index2)
+                int lCornerCount = 0;
+                for (int lSegment = 0; lSegment < pSegments.Size; ++lSegment)
                 {
-                    IwBSplineCurve iwBSplineCurve3 = null;
-                    IwBSplineCurve iwBSplineCurve4 = iwTArray2[index2];
-                    int index3 = 0;
+                    IwBSplineCurve pPrevSegment = null;
+                    IwBSplineCurve pSegment = pSegments[lSegment];
+                    int lPrevSegment = 0;
                     // For a closed composite, the first segment also gets a corner with the last,
                     // closing the offset at the seam.
-                    if (index2 == 0)
+                    if (lSegment == 0)
                     {
-                        if (iwTArray3[index1])
+                        if (pClosed[lComposite])
                         {
-                            iwBSplineCurve3 = iwTArray2.LastElement;
-                            index3 = iwTArray2.Size - 1;
+                            pPrevSegment = pSegments.LastElement;
+                            lPrevSegment = pSegments.Size - 1;
                         }
                     }
-                    if (index2 > 0)
+                    if (lSegment > 0)
                     {
-                        iwBSplineCurve3 = iwTArray2[index2 - 1];
-                        index3 = index2 - 1;
+                        pPrevSegment = pSegments[lSegment - 1];
+                        lPrevSegment = lSegment - 1;
                     }
-                    if (iwBSplineCurve3 != null)
+                    if (pPrevSegment != null)
                     {
-                        IwExtent1d naturalInterval1 = iwBSplineCurve3.NaturalInterval;
-                        IwExtent1d naturalInterval2 = iwBSplineCurve4.NaturalInterval;
-                        iwBSplineCurve3.Evaluate(naturalInterval1.Max, 1, true, evalPoints2);
-                        iwBSplineCurve4.Evaluate(naturalInterval2.Min, 1, true, evalPoints3);
-                        IwVector3d iwVector3d1 = new IwVector3d(evalPoints2[0]);
+                        IwExtent1d naturalInterval1 = pPrevSegment.NaturalInterval;
+                        IwExtent1d naturalInterval2 = pSegment.NaturalInterval;
+                        pPrevSegment.Evaluate(naturalInterval1.Max, 1, true, evalPoints2);
+                        pSegment.Evaluate(naturalInterval2.Min, 1, true, evalPoints3);
+                        IwVector3d vCornerPoint = new IwVector3d(evalPoints2[0]);
                         crOffsetPlaneNormal.CCWAngleBetweenInRadians(evalPoints2[1], evalPoints3[1], out double rdAngleInRadians);
                         if (rdAngleInRadians > 1E-06 && rdAngleInRadians < System.Math.PI - 1E-06)
                         {
-                            if (iwOffsetDirectionType == IwOffsetDirectionType.RightHandSide || iwOffsetDirectionType == IwOffsetDirectionType.BothSides)
+                            if (eDirection == IwOffsetDirectionType.RightHandSide || eDirection == IwOffsetDirectionType.BothSides)
                             {
-                                IwOffsetCurve iwOffsetCurve1 = new IwOffsetCurve(3, iwBSplineCurve3, naturalInterval1, crOffsetPlaneNormal, dOffsetDistance);
-                                IwOffsetCurve iwOffsetCurve2 = new IwOffsetCurve(3, iwBSplineCurve4, naturalInterval2, crOffsetPlaneNormal, dOffsetDistance);
+                                IwOffsetCurve iwOffsetCurve1 = new IwOffsetCurve(3, pPrevSegment, naturalInterval1, crOffsetPlaneNormal, dOffsetDistance);
+                                IwOffsetCurve iwOffsetCurve2 = new IwOffsetCurve(3, pSegment, naturalInterval2, crOffsetPlaneNormal, dOffsetDistance);
                                 iwOffsetCurve1.Evaluate(naturalInterval1.Max, 1, true, evalPoints2);
                                 iwOffsetCurve2.Evaluate(naturalInterval2.Min, 1, true, evalPoints3);
                                 if (evalPoints2[0].DistanceBetween(evalPoints3[0]) >= d3DApproximationTol)
@@ -1354,49 +1354,49 @@ namespace Teltazo.SolidsSharp.Curve
                                     // arrClosedClones is passed as the offset list, so an extend
                                     // corner may replace its entries with the extended, trimmed
                                     // curves.
-                                    my_create_corner(iwBSplineCurve3, iwBSplineCurve4, arrClosedClones, iwVector3d1, evalPoints2[0], evalPoints2[1], evalPoints3[0], evalPoints3[1], eOffsetCornerType, out IwCurve rpCornerCurve1, out IwCurve rpCornerCurve2);
+                                    my_create_corner(pPrevSegment, pSegment, arrClosedClones, vCornerPoint, evalPoints2[0], evalPoints2[1], evalPoints3[0], evalPoints3[1], eOffsetCornerType, out IwCurve rpCornerCurve1, out IwCurve rpCornerCurve2);
                                     if (rpCornerCurve1 != null)
                                     {
                                         // Corner tags name the preceding segment then the
                                         // following one for rpCornerCurve1, and the reverse order
                                         // for rpCornerCurve2.
-                                        IwOffsetMapAttribute iwOffsetMapAttribute = new IwOffsetMapAttribute(102, true, false, index1, index3, index2);
+                                        IwOffsetMapAttribute iwOffsetMapAttribute = new IwOffsetMapAttribute(102, true, false, lComposite, lPrevSegment, lSegment);
                                         rpCornerCurve1.AddAttribute(iwOffsetMapAttribute);
                                         arrClosedClones.Add(rpCornerCurve1.GetNURBS(true));
-                                        ++num2;
+                                        ++lCornerCount;
                                     }
                                     if (rpCornerCurve2 != null)
                                     {
-                                        IwOffsetMapAttribute iwOffsetMapAttribute = new IwOffsetMapAttribute(102, true, false, index1, index2, index3);
+                                        IwOffsetMapAttribute iwOffsetMapAttribute = new IwOffsetMapAttribute(102, true, false, lComposite, lSegment, lPrevSegment);
                                         rpCornerCurve2.AddAttribute(iwOffsetMapAttribute);
                                         arrClosedClones.Add(rpCornerCurve2.GetNURBS(true));
-                                        ++num2;
+                                        ++lCornerCount;
                                     }
                                 }
                             }
                         }
-                        if (rdAngleInRadians < -1E-06 && rdAngleInRadians > -System.Math.PI + 1E-06 && (iwOffsetDirectionType == IwOffsetDirectionType.LeftHandSide || iwOffsetDirectionType == IwOffsetDirectionType.BothSides))
+                        if (rdAngleInRadians < -1E-06 && rdAngleInRadians > -System.Math.PI + 1E-06 && (eDirection == IwOffsetDirectionType.LeftHandSide || eDirection == IwOffsetDirectionType.BothSides))
                         {
-                            IwOffsetCurve iwOffsetCurve1 = new IwOffsetCurve(3, iwBSplineCurve3, naturalInterval1, crOffsetPlaneNormal, -dOffsetDistance);
-                            IwOffsetCurve iwOffsetCurve2 = new IwOffsetCurve(3, iwBSplineCurve4, naturalInterval2, crOffsetPlaneNormal, -dOffsetDistance);
+                            IwOffsetCurve iwOffsetCurve1 = new IwOffsetCurve(3, pPrevSegment, naturalInterval1, crOffsetPlaneNormal, -dOffsetDistance);
+                            IwOffsetCurve iwOffsetCurve2 = new IwOffsetCurve(3, pSegment, naturalInterval2, crOffsetPlaneNormal, -dOffsetDistance);
                             iwOffsetCurve1.Evaluate(naturalInterval1.Max, 1, true, evalPoints2);
                             iwOffsetCurve2.Evaluate(naturalInterval2.Min, 1, true, evalPoints3);
                             if (evalPoints2[0].DistanceBetween(evalPoints3[0]) >= d3DApproximationTol)
                             {
-                                my_create_corner(iwBSplineCurve3, iwBSplineCurve4, arrClosedClones, iwVector3d1, evalPoints2[0], evalPoints2[1], evalPoints3[0], evalPoints3[1], eOffsetCornerType, out IwCurve rpCornerCurve1, out IwCurve rpCornerCurve2);
+                                my_create_corner(pPrevSegment, pSegment, arrClosedClones, vCornerPoint, evalPoints2[0], evalPoints2[1], evalPoints3[0], evalPoints3[1], eOffsetCornerType, out IwCurve rpCornerCurve1, out IwCurve rpCornerCurve2);
                                 if (rpCornerCurve1 != null)
                                 {
-                                    IwOffsetMapAttribute iwOffsetMapAttribute = new IwOffsetMapAttribute(102, true, false, index1, index3, index2);
+                                    IwOffsetMapAttribute iwOffsetMapAttribute = new IwOffsetMapAttribute(102, true, false, lComposite, lPrevSegment, lSegment);
                                     rpCornerCurve1.AddAttribute(iwOffsetMapAttribute);
                                     arrClosedClones.Add(rpCornerCurve1.GetNURBS(true));
-                                    ++num2;
+                                    ++lCornerCount;
                                 }
                                 if (rpCornerCurve2 != null)
                                 {
-                                    IwOffsetMapAttribute iwOffsetMapAttribute = new IwOffsetMapAttribute(102, true, false, index1, index2, index3);
+                                    IwOffsetMapAttribute iwOffsetMapAttribute = new IwOffsetMapAttribute(102, true, false, lComposite, lSegment, lPrevSegment);
                                     rpCornerCurve2.AddAttribute(iwOffsetMapAttribute);
                                     arrClosedClones.Add(rpCornerCurve2.GetNURBS(true));
-                                    ++num2;
+                                    ++lCornerCount;
                                 }
                             }
                         }
@@ -1404,8 +1404,8 @@ namespace Teltazo.SolidsSharp.Curve
                 }
                 // The direction-corrected copies of every composite are collected as the reference
                 // curves for classification.
-                int num3 = iwTArray1.Append(iwTArray2);
-                iwTArray2.ReSet();
+                int num3 = pAllSegments.Append(pSegments);
+                pSegments.ReSet();
             }
             if (!bTrimResults)
             {
@@ -1418,7 +1418,7 @@ namespace Teltazo.SolidsSharp.Curve
             else
             {
                 // Caps are appended after trimming, so they are neither cut nor classified.
-                IntersectAndTrimOffsets(arrClosedClones, dOffsetDistance, d3DApproximationTol, iwTArray1, rTrimmedOffsets);
+                IntersectAndTrimOffsets(arrClosedClones, dOffsetDistance, d3DApproximationTol, pAllSegments, rTrimmedOffsets);
                 if (placedRadiusOffsets.Size > 0)
                 {
                     int num1 = rTrimmedOffsets.Append(placedRadiusOffsets);
@@ -1457,50 +1457,50 @@ namespace Teltazo.SolidsSharp.Curve
         /// </summary>
         public static void IntersectAndTrimOffsets(IwTArray<IwBSplineCurve> crOffsets, double dOffsetDistance, double d3DApproximationTol, IwTArray<IwBSplineCurve> crTotalOriginalCurves, IwTArray<IwBSplineCurve> rTrimmedOffsets)
         {
-            IwTArray<IwBSplineCurve> iwTArray1 = new IwTArray<IwBSplineCurve>();
+            IwTArray<IwBSplineCurve> pPieces = new IwTArray<IwBSplineCurve>();
             IwTArray<double> pArry = new IwTArray<double>();
             IwSolutionArray solutionArray = IwSolutionArray.RecycleSolution();
             try
             {
-                for (int index1 = 0; index1 < crOffsets.Size; ++index1)
+                for (int lCurve = 0; lCurve < crOffsets.Size; ++lCurve)
                 {
-                    IwBSplineCurve rCurve1 = crOffsets[index1];
+                    IwBSplineCurve rCurve1 = crOffsets[lCurve];
                     IwExtent1d naturalInterval = rCurve1.NaturalInterval;
                     pArry.ReSet();
                     pArry.Add(naturalInterval.Min);
                     pArry.Add(naturalInterval.Max);
-                    for (int index2 = 0; index2 < crOffsets.Size; ++index2)
+                    for (int lOtherCurve = 0; lOtherCurve < crOffsets.Size; ++lOtherCurve)
                     {
-                        IwBSplineCurve rCurve2 = crOffsets[index2];
+                        IwBSplineCurve rCurve2 = crOffsets[lOtherCurve];
                         rCurve1.GlobalCurveIntersect(rCurve1.NaturalInterval, rCurve2, rCurve2.NaturalInterval,
                             d3DApproximationTol / 1000.0, solutionArray);
-                        for (int index3 = 0; index3 < solutionArray.Size; ++index3)
+                        for (int lSolution = 0; lSolution < solutionArray.Size; ++lSolution)
                         {
-                            IwSolution iwSolution = solutionArray[index3];
-                            double num1 = iwSolution.m_vStart[0];
-                            my_insert_sorted_breaks(pArry, num1);
+                            IwSolution iwSolution = solutionArray[lSolution];
+                            double dStart1 = iwSolution.m_vStart[0];
+                            my_insert_sorted_breaks(pArry, dStart1);
                             if (rCurve2 == rCurve1)
                             {
-                                double num2 = iwSolution.m_vStart[1];
-                                my_insert_sorted_breaks(pArry, num2);
+                                double dStart2 = iwSolution.m_vStart[1];
+                                my_insert_sorted_breaks(pArry, dStart2);
                             }
                             if (iwSolution.m_eSolutionType == IwSolutionType.RangeOfValues)
                             {
-                                double num2 = iwSolution.m_vEnd[0];
-                                my_insert_sorted_breaks(pArry, num2);
+                                double dEnd1 = iwSolution.m_vEnd[0];
+                                my_insert_sorted_breaks(pArry, dEnd1);
                                 if (rCurve2 == rCurve1)
                                 {
-                                    double num3 = iwSolution.m_vEnd[1];
-                                    my_insert_sorted_breaks(pArry, num3);
+                                    double dEnd2 = iwSolution.m_vEnd[1];
+                                    my_insert_sorted_breaks(pArry, dEnd2);
                                 }
                             }
                         }
                     }
-                    for (int index2 = 1; index2 < pArry.Size; index2++)
+                    for (int lBreak = 1; lBreak < pArry.Size; lBreak++)
                     {
-                        if (pArry[index2] - pArry[index2 - 1] >= 1E-06)
+                        if (pArry[lBreak] - pArry[lBreak - 1] >= 1E-06)
                         {
-                            IwExtent1d rKnownInterval = new IwExtent1d(pArry[index2 - 1], pArry[index2]);
+                            IwExtent1d rKnownInterval = new IwExtent1d(pArry[lBreak - 1], pArry[lBreak]);
                             IwBSplineCurve rpNewCurve = new IwBSplineCurve(rCurve1);
                             rpNewCurve.Trim(ref rKnownInterval);
                             if (rpNewCurve.ApproximateLength(rKnownInterval, 5) < d3DApproximationTol / 100.0)
@@ -1508,14 +1508,14 @@ namespace Teltazo.SolidsSharp.Curve
                                 rpNewCurve.Dispose();
                                 continue;
                             }
-                            iwTArray1.Add(rpNewCurve);
+                            pPieces.Add(rpNewCurve);
                         }
                     }
                 }
-                IwTArray<IwBSplineCurve> iwTArray2 = new IwTArray<IwBSplineCurve>();
-                for (int index = 0; index < iwTArray1.Size; ++index)
+                IwTArray<IwBSplineCurve> pKeptPieces = new IwTArray<IwBSplineCurve>();
+                for (int index = 0; index < pPieces.Size; ++index)
                 {
-                    IwBSplineCurve crCurve = iwTArray1[index];
+                    IwBSplineCurve crCurve = pPieces[index];
                     // This length filter is stricter than the sliver filter above: pieces under 2
                     // × tolerance are never classified or returned.
                     if (crCurve.ApproximateLength(crCurve.NaturalInterval, 10) >= d3DApproximationTol * 2.0)
@@ -1524,11 +1524,11 @@ namespace Teltazo.SolidsSharp.Curve
                         if (rbKeepCurve)
                         {
                             IwBSplineCurve iwBSplineCurve = new IwBSplineCurve(crCurve);
-                            iwTArray2.Add(iwBSplineCurve);
+                            pKeptPieces.Add(iwBSplineCurve);
                         }
                     }
                 }
-                int num = rTrimmedOffsets.Append(iwTArray2);
+                int num = rTrimmedOffsets.Append(pKeptPieces);
             }
             finally
             {
