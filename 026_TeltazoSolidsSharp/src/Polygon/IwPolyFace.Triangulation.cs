@@ -16,7 +16,7 @@ namespace Teltazo.SolidsSharp.Polygon
 		/// </summary>
 		public void NestLoopsInOtherFace( IwTArray<IwPolyLoop> pLoops, IwPolyFace pOtherFace, IwTArray<int> rlIndicesOfTransferredLoops )
 		{
-			IwPolyLoop iPolyLoop = pOtherFace.OuterLoop;
+			IwPolyLoop outerLoop = pOtherFace.OuterLoop;
 			if ( rlIndicesOfTransferredLoops != null )
 			{
 				rlIndicesOfTransferredLoops.ReSet();
@@ -24,17 +24,17 @@ namespace Teltazo.SolidsSharp.Polygon
 
 			for ( int l = 0; l < pLoops.Size; l++ )
 			{
-				IwPolyLoop iPolyLoop2 = pLoops[l];
-				if ( iPolyLoop2.Orientation != IwOrientationType.UnknownOrientation )
+				IwPolyLoop candidateLoop = pLoops[l];
+				if ( candidateLoop.Orientation != IwOrientationType.UnknownOrientation )
 				{
-					IwPolyEdge firstPolyEdge = iPolyLoop2.FirstPolyEdge;
+					IwPolyEdge firstPolyEdge = candidateLoop.FirstPolyEdge;
 					if ( firstPolyEdge != null )
 					{
-						pOtherFace.PointInLoopTest( iPolyLoop, firstPolyEdge.StartPoint, out bool bTestResult, true );
+						pOtherFace.PointInLoopTest( outerLoop, firstPolyEdge.StartPoint, out bool bTestResult, true );
 						if ( bTestResult )
 						{
-							Remove( iPolyLoop2 );
-							pOtherFace.PostInsert( iPolyLoop2 );
+							Remove( candidateLoop );
+							pOtherFace.PostInsert( candidateLoop );
 							if ( rlIndicesOfTransferredLoops != null )
 							{
 								rlIndicesOfTransferredLoops.Add( l );
@@ -55,35 +55,35 @@ namespace Teltazo.SolidsSharp.Polygon
 		/// </summary>
 		public IwStatus FillFaceWithCornerCutting( Dictionary<IwPolyVertex, IwVector3d> optVertexNormals, IwTArray<IwPolyFace> rNewTriangleFaces )
 		{
-			IwTArray<IwPolyVertex> iwTArray = GetPolyVertices();
-			bool flag = false;
-			IwVector3d iwVector3d = IwVector3d.Zero;
-			IwTArray<IwVector3d> iwTArray2 = new IwTArray<IwVector3d>();
+			IwTArray<IwPolyVertex> vertices = GetPolyVertices();
+			bool useGivenNormals = false;
+			IwVector3d averageNormal = IwVector3d.Zero;
+			IwTArray<IwVector3d> givenNormals = new IwTArray<IwVector3d>();
 
 			if ( optVertexNormals != null )
 			{
-				foreach ( IwPolyVertex item in iwTArray )
+				foreach ( IwPolyVertex polyVertex in vertices )
 				{
-					if ( optVertexNormals.ContainsKey( item ) )
+					if ( optVertexNormals.ContainsKey( polyVertex ) )
 					{
-						IwVector3d iwVector3d2 = optVertexNormals[item];
-						iwTArray2.Add( iwVector3d2 );
-						iwVector3d += iwVector3d2;
+						IwVector3d givenNormal = optVertexNormals[polyVertex];
+						givenNormals.Add( givenNormal );
+						averageNormal += givenNormal;
 					}
 				}
 
-				iwVector3d.UnitizeIfNonZero();
-				if ( iwVector3d.LengthSquared() > 9.9999999999999999E-25 )
+				averageNormal.UnitizeIfNonZero();
+				if ( averageNormal.LengthSquared() > 9.9999999999999999E-25 )
 				{
-					double val = 0.0;
-					foreach ( IwVector3d item2 in iwTArray2 )
+					double maxAngleDeg = 0.0;
+					foreach ( IwVector3d itemNormal in givenNormals )
 					{
-						if ( !( item2.LengthSquared() < 9.9999999999999999E-25 ) )
+						if ( !( itemNormal.LengthSquared() < 9.9999999999999999E-25 ) )
 						{
-							double num = iwVector3d.AngleBetweenInDegrees( item2 );
-							if ( num > val )
+							double angleDeg = averageNormal.AngleBetweenInDegrees( itemNormal );
+							if ( angleDeg > maxAngleDeg )
 							{
-								val = num;
+								maxAngleDeg = angleDeg;
 							}
 						}
 					}
@@ -91,15 +91,15 @@ namespace Teltazo.SolidsSharp.Polygon
 					// The given normals are used only when every one lies within 30 degrees of
 					// their average. Otherwise per-vertex normals are derived from the binormals
 					// of the neighbouring faces.
-					if ( val < 30.0 )
+					if ( maxAngleDeg < 30.0 )
 					{
-						flag = true;
+						useGivenNormals = true;
 					}
 				}
 			}
 
-			Dictionary<IwPolyVertex, IwVector3d> dictionary = flag ? new Dictionary<IwPolyVertex, IwVector3d>( optVertexNormals ) : new Dictionary<IwPolyVertex, IwVector3d>();
-			if ( !flag )
+			Dictionary<IwPolyVertex, IwVector3d> vertexNormals = useGivenNormals ? new Dictionary<IwPolyVertex, IwVector3d>( optVertexNormals ) : new Dictionary<IwPolyVertex, IwVector3d>();
+			if ( !useGivenNormals )
 			{
 				foreach ( IwPolyEdge polyEdge in GetPolyEdges() )
 				{
@@ -125,16 +125,16 @@ namespace Teltazo.SolidsSharp.Polygon
 					}
 
 					IwVector3d dir = polyEdge.Radial.ComputeBinormal();
-					IwVector3d iwVector3d3 = cWPolyEdge.Radial.ComputeBinormal();
-					IwVector3d iwVector3d4 = dir + iwVector3d3;
-					iwVector3d4.UnitizeIfNonZero();
-					IwVector3d iwVector3d5 = -iwVector3d4;
-					if ( iwVector3d5.LengthSquared() > 9.9999999999999999E-25 )
+					IwVector3d cwBinormal = cWPolyEdge.Radial.ComputeBinormal();
+					IwVector3d binormalSum = dir + cwBinormal;
+					binormalSum.UnitizeIfNonZero();
+					IwVector3d vertexNormal = -binormalSum;
+					if ( vertexNormal.LengthSquared() > 9.9999999999999999E-25 )
 					{
 						// Only the first normal found for a start vertex is kept.
-						if ( !dictionary.ContainsKey( polyEdge.StartVertex ) )
+						if ( !vertexNormals.ContainsKey( polyEdge.StartVertex ) )
 						{
-							dictionary.Add( polyEdge.StartVertex, iwVector3d5 );
+							vertexNormals.Add( polyEdge.StartVertex, vertexNormal );
 						}
 					}
 				}
@@ -142,64 +142,64 @@ namespace Teltazo.SolidsSharp.Polygon
 
 			rNewTriangleFaces.ReSet();
 			double tolerance = Tolerance;
-			IwTArray<IwPolyLoop> iwTArray3 = new IwTArray<IwPolyLoop>();
-			GetPolyLoops( iwTArray3 );
-			if ( iwTArray3.Size > 1 )
+			IwTArray<IwPolyLoop> loops = new IwTArray<IwPolyLoop>();
+			GetPolyLoops( loops );
+			if ( loops.Size > 1 )
 			{
 				return IwStatus.Error;
 			}
 
-			IwTArray<IwPolyEdge> iwTArray4 = new IwTArray<IwPolyEdge>();
-			Dictionary<IwPolyEdge, double> dictionary2 = new Dictionary<IwPolyEdge, double>();
+			IwTArray<IwPolyEdge> polyEdges = new IwTArray<IwPolyEdge>();
+			Dictionary<IwPolyEdge, double> cornerAngles = new Dictionary<IwPolyEdge, double>();
 			while ( GetNumberOfPolyEdges() > 3 )
 			{
-				GetPolyEdges( iwTArray4 );
+				GetPolyEdges( polyEdges );
 				// MaxValue/10 acts as the "not a candidate" mark; the loop stops when every corner
 				// carries it.
-				double num2 = 1.7976931348623158E+307;
-				IwPolyEdge iwPolyEdge = null;
-				foreach ( IwPolyEdge item3 in iwTArray4 )
+				double bestAngle = 1.7976931348623158E+307;
+				IwPolyEdge bestEdge = null;
+				foreach ( IwPolyEdge edge in polyEdges )
 				{
-					if ( !dictionary2.ContainsKey( item3 ) )
+					if ( !cornerAngles.ContainsKey( edge ) )
 					{
-						IwVector3d startingVertexNormal = item3.StartVertex.ComputePartialAverageNormal( true, this );
-						bool flag2 = !item3.IsConvexCorner( startingVertexNormal, out double dConvexAngleDeg, out _ );
+						IwVector3d startingVertexNormal = edge.StartVertex.ComputePartialAverageNormal( true, this );
+						bool isConcave = !edge.IsConvexCorner( startingVertexNormal, out double dConvexAngleDeg, out _ );
 
-						if ( dictionary.ContainsKey( item3.StartVertex ) )
+						if ( vertexNormals.ContainsKey( edge.StartVertex ) )
 						{
-							IwVector3d iwVector3d6 = dictionary[item3.StartVertex];
-							if ( item3.IsConvexCorner( iwVector3d6, out double dConvexAngleDeg2, out _ ) && ( flag2 || dConvexAngleDeg2 < dConvexAngleDeg ) )
+							IwVector3d storedNormal = vertexNormals[edge.StartVertex];
+							if ( edge.IsConvexCorner( storedNormal, out double dConvexAngleDeg2, out _ ) && ( isConcave || dConvexAngleDeg2 < dConvexAngleDeg ) )
 							{
-								flag2 = false;
+								isConcave = false;
 								dConvexAngleDeg = dConvexAngleDeg2;
 							}
 						}
 
-						if ( flag2 )
+						if ( isConcave )
 						{
 							dConvexAngleDeg = 1.7976931348623158E+307;
 						}
 
-						IwVector3d startPoint = item3.CWPolyEdge.StartPoint;
-						IwVector3d startPoint2 = item3.StartPoint;
-						IwVector3d endPoint = item3.EndPoint;
-						IwVector3d iwVector3d7 = endPoint - startPoint2;
-						IwVector3d iwVector3d8 = startPoint - startPoint2;
-						iwVector3d7.UnitizeIfNonZero();
-						iwVector3d8.UnitizeIfNonZero();
-						IwVector3d iwVector3d9 = iwVector3d7 * iwVector3d8;
-						iwVector3d9.UnitizeIfNonZero();
-						if ( iwVector3d9.LengthSquared() > 9.9999999999999999E-25 )
+						IwVector3d startPoint = edge.CWPolyEdge.StartPoint;
+						IwVector3d startPoint2 = edge.StartPoint;
+						IwVector3d endPoint = edge.EndPoint;
+						IwVector3d toNext = endPoint - startPoint2;
+						IwVector3d toPrev = startPoint - startPoint2;
+						toNext.UnitizeIfNonZero();
+						toPrev.UnitizeIfNonZero();
+						IwVector3d triangleNormal = toNext * toPrev;
+						triangleNormal.UnitizeIfNonZero();
+						if ( triangleNormal.LengthSquared() > 9.9999999999999999E-25 )
 						{
 							IwVector3d pointInTriangle = ( startPoint + startPoint2 + endPoint ) / 3.0;
-							foreach ( IwPolyEdge item4 in iwTArray4 )
+							foreach ( IwPolyEdge otherEdge in polyEdges )
 							{
-								if ( item4 == item3 || item4 == item3.CCWPolyEdge || item4 == item3.CWPolyEdge )
+								if ( otherEdge == edge || otherEdge == edge.CCWPolyEdge || otherEdge == edge.CWPolyEdge )
 								{
 									continue;
 								}
 
-								IwGeometryUtilities.PointProjectToPlane( item4.StartPoint, pointInTriangle, iwVector3d9, out IwVector3d vInPlane );
+								IwGeometryUtilities.PointProjectToPlane( otherEdge.StartPoint, pointInTriangle, triangleNormal, out IwVector3d vInPlane );
 								if ( IwGeometryUtilities.IsPointInTriangle( startPoint, startPoint2, endPoint, vInPlane, Tolerance * 1000.0 ) )
 								{
 									// The triangle would enclose another vertex, so this corner is
@@ -208,34 +208,34 @@ namespace Teltazo.SolidsSharp.Polygon
 								}
 							}
 
-							dictionary2.Add( item3, dConvexAngleDeg );
+							cornerAngles.Add( edge, dConvexAngleDeg );
 						}
 						else
 						{
-							dictionary2.Add( item3, 1.7976931348623158E+307 );
+							cornerAngles.Add( edge, 1.7976931348623158E+307 );
 						}
 					}
 
-					double num3 = dictionary2[item3];
-					if ( num3 < num2 && num3 < 1.7976931348623158E+307 )
+					double cornerAngle = cornerAngles[edge];
+					if ( cornerAngle < bestAngle && cornerAngle < 1.7976931348623158E+307 )
 					{
-						num2 = num3;
-						iwPolyEdge = item3;
+						bestAngle = cornerAngle;
+						bestEdge = edge;
 					}
 				}
 
-				if ( iwPolyEdge == null )
+				if ( bestEdge == null )
 				{
 					break;
 				}
 
 				// Cutting a corner changes the edges around it, so their cached angles are dropped
 				// and get recomputed on the next pass.
-				bool flag3 = dictionary2.Remove( iwPolyEdge );
-				flag3 = dictionary2.Remove( iwPolyEdge.CCWPolyEdge );
-				flag3 = dictionary2.Remove( iwPolyEdge.CWPolyEdge );
-				flag3 = dictionary2.Remove( iwPolyEdge.CWPolyEdge.CWPolyEdge );
-				MakeManifoldEdge( iwPolyEdge.CWPolyEdge, iwPolyEdge.CCWPolyEdge, bIs2DPlanar: false, out _, out _, out IwPolyFace pNewPolyFace );
+				bool removed = cornerAngles.Remove( bestEdge );
+				removed = cornerAngles.Remove( bestEdge.CCWPolyEdge );
+				removed = cornerAngles.Remove( bestEdge.CWPolyEdge );
+				removed = cornerAngles.Remove( bestEdge.CWPolyEdge.CWPolyEdge );
+				MakeManifoldEdge( bestEdge.CWPolyEdge, bestEdge.CCWPolyEdge, bIs2DPlanar: false, out _, out _, out IwPolyFace pNewPolyFace );
 				rNewTriangleFaces.Add( pNewPolyFace );
 			}
 
@@ -252,60 +252,60 @@ namespace Teltazo.SolidsSharp.Polygon
 		public IwStatus TriangulateOptimally( IwTArray<IwPolyFace> rNewTriangleFaces )
 		{
 			rNewTriangleFaces.ReSet();
-			IwTArray<IwPolyLoop> iwTArray = new IwTArray<IwPolyLoop>();
-			GetPolyLoops( iwTArray );
-			if ( iwTArray.Size > 1 )
+			IwTArray<IwPolyLoop> loops = new IwTArray<IwPolyLoop>();
+			GetPolyLoops( loops );
+			if ( loops.Size > 1 )
 			{
 				return IwStatus.Error;
 			}
 
-			IwTArray<IwPolyFace> iwTArray2 = new IwTArray<IwPolyFace>();
-			iwTArray2.Add( this );
+			IwTArray<IwPolyFace> faceStack = new IwTArray<IwPolyFace>();
+			faceStack.Add( this );
 			_ = new IwVector3d();
 			IwTArray<IwPolyEdge> iwTArray3 = IwPolyEdge.CreateArray();
-			while ( iwTArray2.Size > 0 )
+			while ( faceStack.Size > 0 )
 			{
-				IwPolyFace lastElement = iwTArray2.LastElement;
-				iwTArray2.RemoveLast();
+				IwPolyFace lastElement = faceStack.LastElement;
+				faceStack.RemoveLast();
 				if ( lastElement.IsTriangle() )
 				{
 					continue;
 				}
 
 				lastElement.GetNormal( true, false, out IwVector3d normal );
-				IwTArray<IwPolyEdge> iwTArray4 = new IwTArray<IwPolyEdge>();
-				lastElement.GetPolyEdges( iwTArray4 );
-				if ( iwTArray4.Size == 3 )
+				IwTArray<IwPolyEdge> faceEdges = new IwTArray<IwPolyEdge>();
+				lastElement.GetPolyEdges( faceEdges );
+				if ( faceEdges.Size == 3 )
 				{
 					continue;
 				}
 
-				IwPolyEdge iwPolyEdge = null;
-				double num = 0.0;
-				foreach ( IwPolyEdge item in iwTArray4 )
+				IwPolyEdge bestEdge = null;
+				double bestAngleSum = 0.0;
+				foreach ( IwPolyEdge polyEdge in faceEdges )
 				{
-					double num2 = item.CalculatePositiveCCWAngleDeg( normal );
-					double num3 = item.CCWPolyEdge.CCWPolyEdge.CalculatePositiveCCWAngleDeg( normal );
-					if ( num2 + num3 > num )
+					double angleHere = polyEdge.CalculatePositiveCCWAngleDeg( normal );
+					double angleTwoOn = polyEdge.CCWPolyEdge.CCWPolyEdge.CalculatePositiveCCWAngleDeg( normal );
+					if ( angleHere + angleTwoOn > bestAngleSum )
 					{
-						num = num2 + num3;
-						iwPolyEdge = item;
+						bestAngleSum = angleHere + angleTwoOn;
+						bestEdge = polyEdge;
 					}
 				}
 
-				if ( iwPolyEdge == null )
+				if ( bestEdge == null )
 				{
 					IwAssert.Fails();
 					return IwStatus.Error;
 				}
 
-				IwPolyEdge cCWPolyEdge = iwPolyEdge.CCWPolyEdge.CCWPolyEdge;
-				lastElement.MakeManifoldEdge( iwPolyEdge, cCWPolyEdge, bIs2DPlanar: false, out var _, out var _, out var pNewPolyFace );
+				IwPolyEdge cCWPolyEdge = bestEdge.CCWPolyEdge.CCWPolyEdge;
+				lastElement.MakeManifoldEdge( bestEdge, cCWPolyEdge, bIs2DPlanar: false, out var _, out var _, out var pNewPolyFace );
 				rNewTriangleFaces.Add( pNewPolyFace );
 				lastElement.GetNormal( true, false, out normal );
 				pNewPolyFace.GetNormal( true, false, out normal );
-				iwTArray2.Add( lastElement );
-				iwTArray2.Add( pNewPolyFace );
+				faceStack.Add( lastElement );
+				faceStack.Add( pNewPolyFace );
 			}
 
 			return IwStatus.Success;
@@ -321,38 +321,38 @@ namespace Teltazo.SolidsSharp.Polygon
 		public IwStatus TriangulateNonPlanar( IwTArray<IwPolyFace> rNewTriangleFaces )
 		{
 			rNewTriangleFaces.ReSet();
-			IwTArray<IwPolyLoop> iwTArray = new IwTArray<IwPolyLoop>();
-			GetPolyLoops( iwTArray );
-			if ( iwTArray.Size > 1 )
+			IwTArray<IwPolyLoop> loops = new IwTArray<IwPolyLoop>();
+			GetPolyLoops( loops );
+			if ( loops.Size > 1 )
 			{
 				return IwStatus.Error;
 			}
 
-			IwTArray<IwPolyFace> iwTArray2 = new IwTArray<IwPolyFace>();
-			iwTArray2.Add( this );
+			IwTArray<IwPolyFace> faceStack = new IwTArray<IwPolyFace>();
+			faceStack.Add( this );
 			_ = new IwVector3d();
-			while ( iwTArray2.Size > 0 )
+			while ( faceStack.Size > 0 )
 			{
-				IwPolyFace lastElement = iwTArray2.LastElement;
-				iwTArray2.RemoveLast();
+				IwPolyFace lastElement = faceStack.LastElement;
+				faceStack.RemoveLast();
 				if ( lastElement.IsTriangle() )
 				{
 					continue;
 				}
 
 				lastElement.GetNormal( true, false, out IwVector3d normal );
-				IwTArray<IwPolyEdge> iwTArray3 = new IwTArray<IwPolyEdge>();
-				lastElement.GetPolyEdges( iwTArray3 );
-				if ( iwTArray3.Size == 3 )
+				IwTArray<IwPolyEdge> faceEdges = new IwTArray<IwPolyEdge>();
+				lastElement.GetPolyEdges( faceEdges );
+				if ( faceEdges.Size == 3 )
 				{
 					continue;
 				}
 
-				FindSplitLine( iwTArray3, normal, 0.0, pbOptUseLooseSideCheck: false, out bool bFound, out int iIndex, out int iSecondIndex );
+				FindSplitLine( faceEdges, normal, 0.0, pbOptUseLooseSideCheck: false, out bool bFound, out int iIndex, out int iSecondIndex );
 				if ( !bFound )
 				{
 					bool bDoSharpestSplit = true;
-					FindSplitLine( iwTArray3, normal, 0.0, bDoSharpestSplit, out bFound, out iIndex, out iSecondIndex );
+					FindSplitLine( faceEdges, normal, 0.0, bDoSharpestSplit, out bFound, out iIndex, out iSecondIndex );
 					if ( !bFound )
 					{
 						IwAssert.Fails();
@@ -360,12 +360,12 @@ namespace Teltazo.SolidsSharp.Polygon
 					}
 				}
 
-				lastElement.MakeManifoldEdge( iwTArray3[iIndex], iwTArray3[iSecondIndex], bIs2DPlanar: false, out var _, out var _, out var pNewPolyFace );
+				lastElement.MakeManifoldEdge( faceEdges[iIndex], faceEdges[iSecondIndex], bIs2DPlanar: false, out var _, out var _, out var pNewPolyFace );
 				rNewTriangleFaces.Add( pNewPolyFace );
 				lastElement.GetNormal( true, false, out normal );
 				pNewPolyFace.GetNormal( true, false, out normal );
-				iwTArray2.Add( lastElement );
-				iwTArray2.Add( pNewPolyFace );
+				faceStack.Add( lastElement );
+				faceStack.Add( pNewPolyFace );
 			}
 
 			return IwStatus.Success;
@@ -388,7 +388,7 @@ namespace Teltazo.SolidsSharp.Polygon
 		public IwStatus TriangulatePlanar( IwTArray<IwPolyFace> rNewTriangleFaces, Dictionary<IwPolyEdge, IwPolyEdge> optUsedEdges = null )
 		{
 			rNewTriangleFaces.ReSet();
-			IwTArray<IwPolyEdge> iwTArray = new IwTArray<IwPolyEdge>( 256 );
+			IwTArray<IwPolyEdge> originalEdges = new IwTArray<IwPolyEdge>( 256 );
 			IwPolyBrep polyBrep = PolyBrep;
 			int size;
 			// Edges shorter than the face tolerance are squeezed one at a time, and the edge list
@@ -396,41 +396,41 @@ namespace Teltazo.SolidsSharp.Polygon
 			// edges is already done.
 			do
 			{
-				GetPolyEdges( iwTArray );
-				size = iwTArray.Size;
+				GetPolyEdges( originalEdges );
+				size = originalEdges.Size;
 				if ( size <= 3 )
 				{
 					return IwStatus.Success;
 				}
 
-				bool flag = false;
+				bool bSqueezedOne = false;
 				for ( int i = 0; i < size; i++ )
 				{
-					IwPolyEdge iwPolyEdge = iwTArray[i];
-					if ( iwPolyEdge.Length() < m_dTolerance )
+					IwPolyEdge polyEdge = originalEdges[i];
+					if ( polyEdge.Length() < m_dTolerance )
 					{
-						polyBrep.SqueezeEdge( iwPolyEdge, iwPolyEdge.StartVertex );
-						flag = true;
+						polyBrep.SqueezeEdge( polyEdge, polyEdge.StartVertex );
+						bSqueezedOne = true;
 						break;
 					}
 				}
 
-				if ( !flag )
+				if ( !bSqueezedOne )
 				{
 					break;
 				}
 			}
 			while ( true );
 
-			IwTArray<IwPolyFace> iwTArray2 = new IwTArray<IwPolyFace>();
-			iwTArray2.Add( this );
-			IwTree<IwPolyEdge> iwTree = null;
+			IwTArray<IwPolyFace> faceStack = new IwTArray<IwPolyFace>();
+			faceStack.Add( this );
+			IwTree<IwPolyEdge> vertexTree = null;
 			IwVector3d vNormal = default;
 			GetNormal( false, false, out vNormal );
-			while ( iwTArray2.Size > 0 )
+			while ( faceStack.Size > 0 )
 			{
-				IwPolyFace lastElement = iwTArray2.LastElement;
-				iwTArray2.RemoveLast();
+				IwPolyFace lastElement = faceStack.LastElement;
+				faceStack.RemoveLast();
 				if ( lastElement.IsTriangle() )
 				{
 					continue;
@@ -443,20 +443,20 @@ namespace Teltazo.SolidsSharp.Polygon
 				// are cut.
 				while ( polyLoops.Size > 1 )
 				{
-					IwPolyLoop iwPolyLoop = null;
-					int num = 99999999;
+					IwPolyLoop smallestLoop = null;
+					int smallestCount = 99999999;
 					IwPolyEdge pFirstPolyEdge;
 					IwPolyEdge pSecondPolyEdge;
 					for ( int j = 1; j < polyLoops.Size; j++ )
 					{
-						if ( polyLoops[j].ListCount < num )
+						if ( polyLoops[j].ListCount < smallestCount )
 						{
-							iwPolyLoop = polyLoops[j];
-							num = iwPolyLoop.ListCount;
+							smallestLoop = polyLoops[j];
+							smallestCount = smallestLoop.ListCount;
 						}
 					}
 
-					lastElement.FindClosestPointToLoop( iwPolyLoop, null, out pFirstPolyEdge, out pSecondPolyEdge );
+					lastElement.FindClosestPointToLoop( smallestLoop, null, out pFirstPolyEdge, out pSecondPolyEdge );
 					if ( pFirstPolyEdge == null || pSecondPolyEdge == null )
 					{
 						break;
@@ -466,9 +466,9 @@ namespace Teltazo.SolidsSharp.Polygon
 					lastElement.GetPolyLoops( polyLoops );
 				}
 
-				IwTArray<IwPolyEdge> iwTArray3 = new IwTArray<IwPolyEdge>( 256 );
-				lastElement.GetPolyEdges( iwTArray3 );
-				if ( iwTArray3.Size >= 3 && iwTArray3.Size != 3 )
+				IwTArray<IwPolyEdge> faceEdges = new IwTArray<IwPolyEdge>( 256 );
+				lastElement.GetPolyEdges( faceEdges );
+				if ( faceEdges.Size >= 3 && faceEdges.Size != 3 )
 				{
 					double dConvexAngleDeg;
 					double val;
@@ -476,26 +476,26 @@ namespace Teltazo.SolidsSharp.Polygon
 					double val2;
 					// A quad with a corner above 135 degrees is split at that corner, or at the
 					// corner opposite it, so the wide angle is divided.
-					if ( iwTArray3.Size == 4 )
+					if ( faceEdges.Size == 4 )
 					{
-						double num2 = iwTArray3[0].CalculatePositiveCCWAngleDeg();
-						dConvexAngleDeg = iwTArray3[1].CalculatePositiveCCWAngleDeg();
-						val = iwTArray3[2].CalculatePositiveCCWAngleDeg();
-						dConvexAngleDeg2 = iwTArray3[3].CalculatePositiveCCWAngleDeg();
-						IwPolyEdge iwPolyEdge2 = null;
-						if ( num2 > 135.0 || val > 135.0 )
+						double cornerAngle0 = faceEdges[0].CalculatePositiveCCWAngleDeg();
+						dConvexAngleDeg = faceEdges[1].CalculatePositiveCCWAngleDeg();
+						val = faceEdges[2].CalculatePositiveCCWAngleDeg();
+						dConvexAngleDeg2 = faceEdges[3].CalculatePositiveCCWAngleDeg();
+						IwPolyEdge wideCornerEdge = null;
+						if ( cornerAngle0 > 135.0 || val > 135.0 )
 						{
-							iwPolyEdge2 = iwTArray3[0];
+							wideCornerEdge = faceEdges[0];
 						}
 
 						if ( dConvexAngleDeg > 135.0 || dConvexAngleDeg2 > 135.0 )
 						{
-							iwPolyEdge2 = iwTArray3[1];
+							wideCornerEdge = faceEdges[1];
 						}
 
-						if ( iwPolyEdge2 != null )
+						if ( wideCornerEdge != null )
 						{
-							lastElement.MakeManifoldEdge( iwPolyEdge2, iwPolyEdge2.CCWPolyEdge.CCWPolyEdge, bIs2DPlanar: false, out _, out _, out IwPolyFace pNewPolyFace );
+							lastElement.MakeManifoldEdge( wideCornerEdge, wideCornerEdge.CCWPolyEdge.CCWPolyEdge, bIs2DPlanar: false, out _, out _, out IwPolyFace pNewPolyFace );
 							if ( pNewPolyFace == null )
 							{
 								continue;
@@ -505,37 +505,37 @@ namespace Teltazo.SolidsSharp.Polygon
 							continue;
 						}
 
-						if ( iwTArray3[0].IsConvexCorner( vNormal, out dConvexAngleDeg2, out dConvexAngleDeg ) && iwTArray3[1].IsConvexCorner( vNormal, out dConvexAngleDeg2, out dConvexAngleDeg ) && iwTArray3[2].IsConvexCorner( vNormal, out dConvexAngleDeg2, out dConvexAngleDeg ) && iwTArray3[3].IsConvexCorner( vNormal, out dConvexAngleDeg2, out dConvexAngleDeg ) )
+						if ( faceEdges[0].IsConvexCorner( vNormal, out dConvexAngleDeg2, out dConvexAngleDeg ) && faceEdges[1].IsConvexCorner( vNormal, out dConvexAngleDeg2, out dConvexAngleDeg ) && faceEdges[2].IsConvexCorner( vNormal, out dConvexAngleDeg2, out dConvexAngleDeg ) && faceEdges[3].IsConvexCorner( vNormal, out dConvexAngleDeg2, out dConvexAngleDeg ) )
 						{
 							IwPolyFace pNewPolyFace2;
-							val = iwTArray3[0].StartPoint.DistanceBetweenSquared( iwTArray3[2].StartPoint );
-							val2 = iwTArray3[1].StartPoint.DistanceBetweenSquared( iwTArray3[3].StartPoint );
+							val = faceEdges[0].StartPoint.DistanceBetweenSquared( faceEdges[2].StartPoint );
+							val2 = faceEdges[1].StartPoint.DistanceBetweenSquared( faceEdges[3].StartPoint );
 							// Diagonals count as equal when their squared lengths differ by less
 							// than 1e-6 relative to the first one. In that case the diagonal
 							// between the pair of opposite edges whose lengths differ more is
 							// used.
 							if ( Math.Abs( val - val2 ) < 0.0000010 * ( 1.0 + val ) )
 							{
-								double num3 = iwTArray3[0].StartPoint.DistanceBetweenSquared( iwTArray3[0].EndPoint );
-								double num4 = iwTArray3[1].StartPoint.DistanceBetweenSquared( iwTArray3[1].EndPoint );
-								double num5 = iwTArray3[2].StartPoint.DistanceBetweenSquared( iwTArray3[2].EndPoint );
-								double num6 = iwTArray3[3].StartPoint.DistanceBetweenSquared( iwTArray3[3].EndPoint );
-								if ( Math.Abs( num3 - num5 ) > Math.Abs( num4 - num6 ) )
+								double edge0LengthSq = faceEdges[0].StartPoint.DistanceBetweenSquared( faceEdges[0].EndPoint );
+								double edge1LengthSq = faceEdges[1].StartPoint.DistanceBetweenSquared( faceEdges[1].EndPoint );
+								double edge2LengthSq = faceEdges[2].StartPoint.DistanceBetweenSquared( faceEdges[2].EndPoint );
+								double edge3LengthSq = faceEdges[3].StartPoint.DistanceBetweenSquared( faceEdges[3].EndPoint );
+								if ( Math.Abs( edge0LengthSq - edge2LengthSq ) > Math.Abs( edge1LengthSq - edge3LengthSq ) )
 								{
-									lastElement.MakeManifoldEdge( iwTArray3[0], iwTArray3[2], bIs2DPlanar: false, out _, out _, out pNewPolyFace2 );
+									lastElement.MakeManifoldEdge( faceEdges[0], faceEdges[2], bIs2DPlanar: false, out _, out _, out pNewPolyFace2 );
 								}
 								else
 								{
-									lastElement.MakeManifoldEdge( iwTArray3[1], iwTArray3[3], bIs2DPlanar: false, out _, out _, out pNewPolyFace2 );
+									lastElement.MakeManifoldEdge( faceEdges[1], faceEdges[3], bIs2DPlanar: false, out _, out _, out pNewPolyFace2 );
 								}
 							}
 							else if ( val < val2 )
 							{
-								lastElement.MakeManifoldEdge( iwTArray3[0], iwTArray3[2], bIs2DPlanar: false, out _, out _, out pNewPolyFace2 );
+								lastElement.MakeManifoldEdge( faceEdges[0], faceEdges[2], bIs2DPlanar: false, out _, out _, out pNewPolyFace2 );
 							}
 							else
 							{
-								lastElement.MakeManifoldEdge( iwTArray3[1], iwTArray3[3], bIs2DPlanar: false, out _, out _, out pNewPolyFace2 );
+								lastElement.MakeManifoldEdge( faceEdges[1], faceEdges[3], bIs2DPlanar: false, out _, out _, out pNewPolyFace2 );
 							}
 
 							if ( pNewPolyFace2 == null )
@@ -548,54 +548,54 @@ namespace Teltazo.SolidsSharp.Polygon
 						}
 					}
 
-					IwTArray<IwPolyEdge> iwTArray4 = new IwTArray<IwPolyEdge>( 256 );
+					IwTArray<IwPolyEdge> insideVertices = new IwTArray<IwPolyEdge>( 256 );
 					bool flag2 = false;
 					IwExtent3d pExtent = default;
 					lastElement.CalculateBoundingBox( ref pExtent );
 					// The vertex tree is built once, from the edges of the face after short edges
 					// are squeezed, and then shared by all split faces.
-					if ( iwTree == null )
+					if ( vertexTree == null )
 					{
-						iwTree = new IwTree<IwPolyEdge>( pExtent );
-						for ( int k = 0; k < iwTArray.Size; k++ )
+						vertexTree = new IwTree<IwPolyEdge>( pExtent );
+						for ( int k = 0; k < originalEdges.Size; k++ )
 						{
-							IwPolyEdge pEdge = iwTArray[k];
+							IwPolyEdge pEdge = originalEdges[k];
 							IwPolyVertex startVertex = pEdge.StartVertex;
 							IwExtent3d ext = new IwExtent3d( startVertex.Point );
 							ext.ExpandAbsolute( startVertex.Tolerance );
-							iwTree.AddToSpatialTree( ext, pEdge );
+							vertexTree.AddToSpatialTree( ext, pEdge );
 						}
 					}
 
-					// These arrays are indexed by each edge's UserIndex1: iwTArray5 holds the
-					// cached integer score, iwTArray6 the sharpness.
-					IwTArray<int> iwTArray5 = new IwTArray<int>( 512 );
-					IwTArray<double> iwTArray6 = new IwTArray<double>( 512 );
-					lastElement.GetPolyEdges( iwTArray3 );
-					for ( int l = 0; l < iwTArray3.Size; l++ )
+					// These arrays are indexed by each edge's UserIndex1: cornerScores holds the
+					// cached integer score, cornerSharpness the sharpness.
+					IwTArray<int> cornerScores = new IwTArray<int>( 512 );
+					IwTArray<double> cornerSharpness = new IwTArray<double>( 512 );
+					lastElement.GetPolyEdges( faceEdges );
+					for ( int l = 0; l < faceEdges.Size; l++ )
 					{
-						iwTArray3[l].UserIndex1 = l;
-						iwTArray5.Add( 0 );
-						iwTArray6.Add( 0.0 );
+						faceEdges[l].UserIndex1 = l;
+						cornerScores.Add( 0 );
+						cornerSharpness.Add( 0.0 );
 					}
 
 					while ( !flag2 )
 					{
-						lastElement.GetPolyEdges( iwTArray3 );
-						if ( iwTArray3.Size == 3 )
+						lastElement.GetPolyEdges( faceEdges );
+						if ( faceEdges.Size == 3 )
 						{
 							break;
 						}
 
-						int num7 = 0;
-						int num8 = s_largeCount;
-						double val3 = 1.7976931348623158E+307;
-						IwPolyEdge iwPolyEdge3 = null;
-						for ( int m = 0; m < iwTArray3.Size; m++ )
+						int bestIndex = 0;
+						int bestScore = s_largeCount;
+						double bestSharpness = 1.7976931348623158E+307;
+						IwPolyEdge partnerEdge = null;
+						for ( int m = 0; m < faceEdges.Size; m++ )
 						{
-							IwPolyEdge iwPolyEdge4 = iwTArray3[m];
-							IwPolyEdge cWPolyEdge = iwPolyEdge4.CWPolyEdge;
-							IwPolyEdge cCWPolyEdge = iwPolyEdge4.CCWPolyEdge;
+							IwPolyEdge cornerEdge = faceEdges[m];
+							IwPolyEdge cWPolyEdge = cornerEdge.CWPolyEdge;
+							IwPolyEdge cCWPolyEdge = cornerEdge.CCWPolyEdge;
 							if ( cWPolyEdge == null || cCWPolyEdge == null )
 							{
 								continue;
@@ -603,83 +603,83 @@ namespace Teltazo.SolidsSharp.Polygon
 
 							IwPolyVertex startVertex2 = cWPolyEdge.StartVertex;
 							IwPolyVertex startVertex3 = cCWPolyEdge.StartVertex;
-							IwPolyEdge iwPolyEdge5 = null;
+							IwPolyEdge insidePartner = null;
 							// A zero entry means the score is not yet cached for this edge; it is
 							// also the reset value after a neighbouring cut.
-							if ( iwTArray5[iwPolyEdge4.UserIndex1] == 0 )
+							if ( cornerScores[cornerEdge.UserIndex1] == 0 )
 							{
-								int num9 = 0;
-								double val4;
+								int cornerScore = 0;
+								double convexAngle;
 								double dOptSharpnessDeg;
-								if ( !iwPolyEdge4.IsConvexCorner( vNormal, out val4, out dOptSharpnessDeg ) )
+								if ( !cornerEdge.IsConvexCorner( vNormal, out convexAngle, out dOptSharpnessDeg ) )
 								{
-									val4 = 0.0;
-									num9 = s_largeCount;
+									convexAngle = 0.0;
+									cornerScore = s_largeCount;
 								}
-								else if ( val4 > 150.0 )
+								else if ( convexAngle > 150.0 )
 								{
 									double dOptSharpnessDeg2;
 									double dOptSharpnessDeg3;
-									if ( !iwPolyEdge4.IsConvexCorner( vNormal, out dOptSharpnessDeg2, out dOptSharpnessDeg3 ) )
+									if ( !cornerEdge.IsConvexCorner( vNormal, out dOptSharpnessDeg2, out dOptSharpnessDeg3 ) )
 									{
-										val4 = 0.0;
-										num9 = s_largeCount;
+										convexAngle = 0.0;
+										cornerScore = s_largeCount;
 									}
 								}
 
-								num9 = ( int )( num9 + val4 );
-								lastElement.FindInsideVertices( iwPolyEdge4, cCWPolyEdge, cWPolyEdge, iwTree, iwTArray4, out iwPolyEdge5 );
-								if ( iwTArray4.Size > 0 )
+								cornerScore = ( int )( cornerScore + convexAngle );
+								lastElement.FindInsideVertices( cornerEdge, cCWPolyEdge, cWPolyEdge, vertexTree, insideVertices, out insidePartner );
+								if ( insideVertices.Size > 0 )
 								{
-									num9 += 100000;
+									cornerScore += 100000;
 								}
 
-								iwTArray5[iwPolyEdge4.UserIndex1] = num9;
-								iwTArray6[iwPolyEdge4.UserIndex1] = dOptSharpnessDeg;
+								cornerScores[cornerEdge.UserIndex1] = cornerScore;
+								cornerSharpness[cornerEdge.UserIndex1] = dOptSharpnessDeg;
 							}
 
 							// Ties on the score go to the corner with the smaller sharpness angle.
-							if ( iwTArray5[iwPolyEdge4.UserIndex1] < num8 || ( iwTArray5[iwPolyEdge4.UserIndex1] == num8 && iwTArray6[iwPolyEdge4.UserIndex1] < val3 ) )
+							if ( cornerScores[cornerEdge.UserIndex1] < bestScore || ( cornerScores[cornerEdge.UserIndex1] == bestScore && cornerSharpness[cornerEdge.UserIndex1] < bestSharpness ) )
 							{
-								num8 = iwTArray5[iwPolyEdge4.UserIndex1];
-								num7 = m;
-								val3 = iwTArray6[iwPolyEdge4.UserIndex1];
-								iwPolyEdge3 = iwPolyEdge5;
+								bestScore = cornerScores[cornerEdge.UserIndex1];
+								bestIndex = m;
+								bestSharpness = cornerSharpness[cornerEdge.UserIndex1];
+								partnerEdge = insidePartner;
 							}
 						}
 
 						// The best score is still s_largeCount only when every corner is reflex or has no
 						// usable score, so no ear can be cut.
-						if ( num8 == s_largeCount )
+						if ( bestScore == s_largeCount )
 						{
 							IwAssert.Warning( "Could not triangulate: Planar face too complex for our algorithms. Refine your geometry to fix this" );
 							return IwStatus.Error;
 						}
 
-						IwPolyEdge iwPolyEdge6 = iwTArray3[num7];
-						if ( iwPolyEdge3 == null && iwTArray5[iwPolyEdge6.UserIndex1] > 99999 )
+						IwPolyEdge bestEdge = faceEdges[bestIndex];
+						if ( partnerEdge == null && cornerScores[bestEdge.UserIndex1] > 99999 )
 						{
-							lastElement.FindInsideVertices( iwPolyEdge6, iwPolyEdge6.CCWPolyEdge, iwPolyEdge6.CWPolyEdge, iwTree, iwTArray4, out iwPolyEdge3 );
+							lastElement.FindInsideVertices( bestEdge, bestEdge.CCWPolyEdge, bestEdge.CWPolyEdge, vertexTree, insideVertices, out partnerEdge );
 						}
 						// Scores of 100000 or more had the inside-vertex penalty added; the modulo
 						// strips it, so 100135 becomes 135.
-						int num10 = iwTArray5[iwPolyEdge6.UserIndex1];
-						if ( num10 > 99999 )
+						int baseScore = cornerScores[bestEdge.UserIndex1];
+						if ( baseScore > 99999 )
 						{
-							num10 %= 100000;
+							baseScore %= 100000;
 						}
 
 						// A null partner means no vertex lies inside the ear, so the corner is cut
 						// off directly by joining its neighbouring edges.
-						if ( iwPolyEdge3 == null )
+						if ( partnerEdge == null )
 						{
-							IwPolyEdge cWPolyEdge2 = iwPolyEdge6.CWPolyEdge;
-							IwPolyEdge cCCWPolyEdge = iwPolyEdge6.CCWPolyEdge;
+							IwPolyEdge cWPolyEdge2 = bestEdge.CWPolyEdge;
+							IwPolyEdge cCCWPolyEdge = bestEdge.CCWPolyEdge;
 							IwPolyVertex startVertex4 = cWPolyEdge2.StartVertex;
 							IwPolyVertex startVertex5 = cCCWPolyEdge.StartVertex;
-							if ( optUsedEdges != null && !optUsedEdges.ContainsKey( iwPolyEdge6 ) )
+							if ( optUsedEdges != null && !optUsedEdges.ContainsKey( bestEdge ) )
 							{
-								optUsedEdges.Add( iwPolyEdge6, iwPolyEdge6 );
+								optUsedEdges.Add( bestEdge, bestEdge );
 							}
 
 							lastElement.MakeManifoldEdge( cWPolyEdge2, cCCWPolyEdge, bIs2DPlanar: false, out var pNewEdge, out var _, out IwPolyFace pNewPolyFace6 );
@@ -690,46 +690,46 @@ namespace Teltazo.SolidsSharp.Polygon
 
 							// The edges around the cut changed, so their cached scores are cleared
 							// and get recomputed on the next pass.
-							iwTArray5[cCCWPolyEdge.UserIndex1] = 0;
-							iwTArray5[cWPolyEdge2.UserIndex1] = 0;
-							iwTArray5[iwPolyEdge6.UserIndex1] = 0;
+							cornerScores[cCCWPolyEdge.UserIndex1] = 0;
+							cornerScores[cWPolyEdge2.UserIndex1] = 0;
+							cornerScores[bestEdge.UserIndex1] = 0;
 							// Each new edge and its radial get fresh slots at the end of the score
 							// arrays. This keeps UserIndex1 a valid index into both arrays.
-							pNewEdge.UserIndex1 = iwTArray5.Size;
-							iwTArray5.Add( 0 );
-							iwTArray6.Add( 0.0 );
-							pNewEdge.Radial.UserIndex1 = iwTArray5.Size;
-							iwTArray5.Add( 0 );
-							iwTArray6.Add( 0.0 );
+							pNewEdge.UserIndex1 = cornerScores.Size;
+							cornerScores.Add( 0 );
+							cornerSharpness.Add( 0.0 );
+							pNewEdge.Radial.UserIndex1 = cornerScores.Size;
+							cornerScores.Add( 0 );
+							cornerSharpness.Add( 0.0 );
 							// New edges go into the vertex tree so that later inside-vertex
 							// searches also see the diagonals just added.
-							my_add_edge_to_vertex_tree( pNewEdge, iwTree );
-							my_add_edge_to_vertex_tree( pNewEdge.Radial, iwTree );
+							my_add_edge_to_vertex_tree( pNewEdge, vertexTree );
+							my_add_edge_to_vertex_tree( pNewEdge.Radial, vertexTree );
 							continue;
 						}
 
 						// A vertex lies inside the ear, so the face is split towards that vertex
 						// instead. Both halves go back on the stack to be triangulated further.
-						lastElement.MakeManifoldEdge( iwPolyEdge6, iwPolyEdge3, bIs2DPlanar: false, out var pNewEdge2, out var _, out var pNewPolyFace7 );
+						lastElement.MakeManifoldEdge( bestEdge, partnerEdge, bIs2DPlanar: false, out var pNewEdge2, out var _, out var pNewPolyFace7 );
 						if ( pNewPolyFace7 != null )
 						{
 							rNewTriangleFaces.Add( pNewPolyFace7 );
 						}
 
-						iwTArray5[iwPolyEdge3.UserIndex1] = 0;
-						iwTArray5[iwPolyEdge6.UserIndex1] = 0;
-						pNewEdge2.UserIndex1 = iwTArray5.Size;
-						iwTArray5.Add( 0 );
-						iwTArray6.Add( 0.0 );
-						pNewEdge2.Radial.UserIndex1 = iwTArray5.Size;
-						iwTArray5.Add( 0 );
-						iwTArray6.Add( 0.0 );
-						my_add_edge_to_vertex_tree( pNewEdge2, iwTree );
-						my_add_edge_to_vertex_tree( pNewEdge2.Radial, iwTree );
+						cornerScores[partnerEdge.UserIndex1] = 0;
+						cornerScores[bestEdge.UserIndex1] = 0;
+						pNewEdge2.UserIndex1 = cornerScores.Size;
+						cornerScores.Add( 0 );
+						cornerSharpness.Add( 0.0 );
+						pNewEdge2.Radial.UserIndex1 = cornerScores.Size;
+						cornerScores.Add( 0 );
+						cornerSharpness.Add( 0.0 );
+						my_add_edge_to_vertex_tree( pNewEdge2, vertexTree );
+						my_add_edge_to_vertex_tree( pNewEdge2.Radial, vertexTree );
 						if ( pNewPolyFace7 != null )
 						{
-							iwTArray2.Add( lastElement );
-							iwTArray2.Add( pNewPolyFace7 );
+							faceStack.Add( lastElement );
+							faceStack.Add( pNewPolyFace7 );
 						}
 					}
 				}
@@ -751,12 +751,12 @@ namespace Teltazo.SolidsSharp.Polygon
 		/// </summary>
 		private static bool my_is_retriangle_quad( IwPolyFace pFace, IwTArray<IwPolyFace> rNewFaces )
 		{
-			IwTArray<IwPolyEdge> iwTArray = new IwTArray<IwPolyEdge>();
-			IwTArray<IwPolyEdge> iwTArray2 = new IwTArray<IwPolyEdge>();
-			IwTArray<IwPolyEdge> iwTArray3 = new IwTArray<IwPolyEdge>();
+			IwTArray<IwPolyEdge> quadEdges = new IwTArray<IwPolyEdge>();
+			IwTArray<IwPolyEdge> vertexEdges = new IwTArray<IwPolyEdge>();
+			IwTArray<IwPolyEdge> otherVertexEdges = new IwTArray<IwPolyEdge>();
 
-			pFace.GetPolyEdges( iwTArray );
-			if ( iwTArray.Size != 4 )
+			pFace.GetPolyEdges( quadEdges );
+			if ( quadEdges.Size != 4 )
 			{
 				return false;
 			}
@@ -764,16 +764,16 @@ namespace Teltazo.SolidsSharp.Polygon
 			double iwToleranceNormalDeviation = 10.0;
 			for ( int i = 0; i < 2; i++ )
 			{
-				IwPolyVertex startVertex = iwTArray[i].StartVertex;
-				IwPolyVertex startVertex2 = iwTArray[i + 2].StartVertex;
-				IwVector3d iwVector3d = startVertex.Point - startVertex2.Point;
-				startVertex.GetStartingPolyEdges( iwTArray2 );
-				startVertex2.GetStartingPolyEdges( iwTArray3 );
-				iwTArray2.Append( iwTArray3 );
-				for ( int j = 0; j < iwTArray2.Size; j++ )
+				IwPolyVertex startVertex = quadEdges[i].StartVertex;
+				IwPolyVertex startVertex2 = quadEdges[i + 2].StartVertex;
+				IwVector3d diagonalDir = startVertex.Point - startVertex2.Point;
+				startVertex.GetStartingPolyEdges( vertexEdges );
+				startVertex2.GetStartingPolyEdges( otherVertexEdges );
+				vertexEdges.Append( otherVertexEdges );
+				for ( int j = 0; j < vertexEdges.Size; j++ )
 				{
-					iwTArray2[j].GetLine( out var ptOnLine, out var delta );
-					if ( !delta.IsParallelTo( iwVector3d, iwToleranceNormalDeviation ) )
+					vertexEdges[j].GetLine( out var ptOnLine, out var delta );
+					if ( !delta.IsParallelTo( diagonalDir, iwToleranceNormalDeviation ) )
 					{
 						continue;
 					}
@@ -781,9 +781,9 @@ namespace Teltazo.SolidsSharp.Polygon
 					IwPolyEdge pFirstPolyEdge = null;
 					IwPolyLoop pNewPolyLoop = null;
 					IwPolyFace pNewPolyFace = null;
-					IwPolyEdge iwPolyEdge = iwTArray[i];
-					IwPolyEdge iwPolyEdge2 = iwTArray[i + 2];
-					pFace.MakeManifoldEdge( iwPolyEdge, iwPolyEdge2, false, out pFirstPolyEdge, out pNewPolyLoop, out pNewPolyFace, false );
+					IwPolyEdge firstCornerEdge = quadEdges[i];
+					IwPolyEdge oppositeCornerEdge = quadEdges[i + 2];
+					pFace.MakeManifoldEdge( firstCornerEdge, oppositeCornerEdge, false, out pFirstPolyEdge, out pNewPolyLoop, out pNewPolyFace, false );
 					IwAssert.NotNull( pNewPolyFace );
 					rNewFaces.Add( pNewPolyFace );
 					return true;
