@@ -225,60 +225,60 @@ namespace Teltazo.SolidsSharp.Polygon
 				return vertex.Point;
 			}
 			IwVector3d result = IwVector3d.Zero;
-			IwTArray<IwPolyEdge> iwTArray = new IwTArray<IwPolyEdge>();
-			vertex.GetPolyEdges(iwTArray);
-			int num = 0;
-			foreach (IwPolyEdge item in iwTArray)
+			IwTArray<IwPolyEdge> vertexEdges = new IwTArray<IwPolyEdge>();
+			vertex.GetPolyEdges(vertexEdges);
+			int sharpCreaseCount = 0;
+			foreach (IwPolyEdge polyEdge in vertexEdges)
 			{
-				if (item.StartVertex == vertex && item.IsSubDCrease(out var sharpness) && sharpness >= 100.0)
+				if (polyEdge.StartVertex == vertex && polyEdge.IsSubDCrease(out var sharpness) && sharpness >= 100.0)
 				{
-					num++;
+					sharpCreaseCount++;
 				}
 			}
 			double cenit = 0.0;
-			if (vertex.IsLaminaVertex() || vertex.IsSubDCrease(out cenit) || num == 2)
+			if (vertex.IsLaminaVertex() || vertex.IsSubDCrease(out cenit) || sharpCreaseCount == 2)
 			{
 				result = 4.0 * vertex.Point;
-				int num2 = 0;
-				int num3 = 0;
-				foreach (IwPolyEdge item2 in iwTArray)
+				int curveNeighbourCount = 0;
+				int sharpLeavingCount = 0;
+				foreach (IwPolyEdge curveEdge in vertexEdges)
 				{
 					cenit = 0.0;
 					// Only sharpness exactly 100 counts here, unlike the >= 100 test above. A
 					// fully sharp crease that ends at this vertex is skipped entirely, so it adds
 					// neither a neighbour nor a count.
-					if (!item2.IsLamina() && item2.IsSubDCrease(out cenit) && cenit == 100.0)
+					if (!curveEdge.IsLamina() && curveEdge.IsSubDCrease(out cenit) && cenit == 100.0)
 					{
-						if (item2.StartVertex != vertex)
+						if (curveEdge.StartVertex != vertex)
 						{
 							continue;
 						}
-						num3++;
+						sharpLeavingCount++;
 					}
-					if (item2.IsLamina() || cenit == 100.0)
+					if (curveEdge.IsLamina() || cenit == 100.0)
 					{
-						num2++;
-						if (item2.StartVertex == vertex)
+						curveNeighbourCount++;
+						if (curveEdge.StartVertex == vertex)
 						{
-							result += item2.EndPoint;
+							result += curveEdge.EndPoint;
 						}
 						else
 						{
-							result += item2.StartPoint;
+							result += curveEdge.StartPoint;
 						}
 					}
 				}
 				// Exactly one fully sharp crease leaving the vertex marks a crease end, and the
 				// vertex stays where it is.
-				if (num3 == 1)
+				if (sharpLeavingCount == 1)
 				{
 					return vertex.Point;
 				}
 				// Two curve neighbours give the crease mask. Three or more make the vertex act as
 				// a corner. Zero or one neighbour falls through to the interior mask below.
-				if (num2 > 1)
+				if (curveNeighbourCount > 1)
 				{
-					if (num2 == 2)
+					if (curveNeighbourCount == 2)
 					{
 						if (vertex.IsOnAnySymmetryPlane)
 						{
@@ -286,33 +286,33 @@ namespace Teltazo.SolidsSharp.Polygon
 							// on each side of the boundary. The off-plane neighbour is mirrored
 							// across the plane to stand in for the missing half, giving (4P +
 							// mirror(N) + N) / 6.
-							if (iwTArray.Size == 2)
+							if (vertexEdges.Size == 2)
 							{
-								IwPolyVertex iwPolyVertex = null;
-								IwPolyVertex iwPolyVertex2 = null;
-								foreach (IwPolyEdge item3 in iwTArray)
+								IwPolyVertex offPlaneNeighbour = null;
+								IwPolyVertex onPlaneNeighbour = null;
+								foreach (IwPolyEdge neighbourEdge in vertexEdges)
 								{
-									IwPolyVertex endVertex = item3.EndVertex;
+									IwPolyVertex endVertex = neighbourEdge.EndVertex;
 									if (endVertex == vertex)
 									{
-										endVertex = item3.StartVertex;
+										endVertex = neighbourEdge.StartVertex;
 									}
 									if (!endVertex.IsOnAnySymmetryPlane)
 									{
-										iwPolyVertex = endVertex;
+										offPlaneNeighbour = endVertex;
 									}
-									else if (iwPolyVertex2 == null)
+									else if (onPlaneNeighbour == null)
 									{
-										iwPolyVertex2 = endVertex;
+										onPlaneNeighbour = endVertex;
 									}
 								}
 								// Both an off-plane and an on-plane neighbour are needed for the
 								// mirrored mask; without them the vertex is kept unchanged.
-								if (iwPolyVertex == null || iwPolyVertex2 == null)
+								if (offPlaneNeighbour == null || onPlaneNeighbour == null)
 								{
 									return vertex.Point;
 								}
-								if (iwPolyVertex2 != null && iwPolyVertex != null)
+								if (onPlaneNeighbour != null && offPlaneNeighbour != null)
 								{
 									if (vertex.IsOnSymmetryZPlane)
 									{
@@ -321,22 +321,22 @@ namespace Teltazo.SolidsSharp.Polygon
 										// MirrorPoint reflects across it. The placement is a copy,
 										// so sym itself keeps its scale.
 										symmetryPlane.Scale = new IwVector3d(1.0, 1.0, -1.0);
-										IwVector3d p = symmetryPlane.MirrorPoint(iwPolyVertex.Point);
-										return (vertex.Point * 4.0 + p + iwPolyVertex.Point) / 6.0;
+										IwVector3d mirroredZ = symmetryPlane.MirrorPoint(offPlaneNeighbour.Point);
+										return (vertex.Point * 4.0 + mirroredZ + offPlaneNeighbour.Point) / 6.0;
 									}
 									if (vertex.IsOnSymmetryXPlane)
 									{
 										IwAxis2Placement symmetryPlane2 = sym.SymmetryPlane;
 										symmetryPlane2.Scale = new IwVector3d(-1.0, 1.0, 1.0);
-										IwVector3d p2 = symmetryPlane2.MirrorPoint(iwPolyVertex.Point);
-										return (vertex.Point * 4.0 + p2 + iwPolyVertex.Point) / 6.0;
+										IwVector3d mirroredX = symmetryPlane2.MirrorPoint(offPlaneNeighbour.Point);
+										return (vertex.Point * 4.0 + mirroredX + offPlaneNeighbour.Point) / 6.0;
 									}
 									if (vertex.IsOnSymmetryYPlane)
 									{
 										IwAxis2Placement symmetryPlane3 = sym.SymmetryPlane;
 										symmetryPlane3.Scale = new IwVector3d(1.0, -1.0, 1.0);
-										IwVector3d p3 = symmetryPlane3.MirrorPoint(iwPolyVertex.Point);
-										return (vertex.Point * 4.0 + p3 + iwPolyVertex.Point) / 6.0;
+										IwVector3d mirroredY = symmetryPlane3.MirrorPoint(offPlaneNeighbour.Point);
+										return (vertex.Point * 4.0 + mirroredY + offPlaneNeighbour.Point) / 6.0;
 									}
 								}
 							}
@@ -347,41 +347,41 @@ namespace Teltazo.SolidsSharp.Polygon
 					return vertex.Point;
 				}
 			}
-			vertex.GetStartingPolyEdges(iwTArray);
-			double num4 = 0.0;
-			foreach (IwPolyEdge item4 in iwTArray)
+			vertex.GetStartingPolyEdges(vertexEdges);
+			double nonWireCount = 0.0;
+			foreach (IwPolyEdge startingEdge in vertexEdges)
 			{
-				if (!item4.IsWire())
+				if (!startingEdge.IsWire())
 				{
-					num4 += 1.0;
+					nonWireCount += 1.0;
 				}
 			}
 			result = IwVector3d.Zero;
-			int num5 = 0;
-			foreach (IwPolyEdge item5 in iwTArray)
+			int summedCount = 0;
+			foreach (IwPolyEdge outEdge in vertexEdges)
 			{
-				if (!item5.IsWire())
+				if (!outEdge.IsWire())
 				{
-					num5++;
-					IwPolyEdge cCWPolyEdge = item5.CCWPolyEdge;
+					summedCount++;
+					IwPolyEdge cCWPolyEdge = outEdge.CCWPolyEdge;
 					IwVector3d endPoint = cCWPolyEdge.EndPoint;
 					// On a five-sided face with a valence-3 vertex next to the far corner, the
 					// diagonal point is taken two CW steps back instead, so the sample stays on
 					// the face's quad-like part.
-					if (item5.PolyFace.GetNumberOfPolyEdges() == 5 && (cCWPolyEdge.StartVertex.ComputeValence() == 3 || cCWPolyEdge.EndVertex.ComputeValence() == 3))
+					if (outEdge.PolyFace.GetNumberOfPolyEdges() == 5 && (cCWPolyEdge.StartVertex.ComputeValence() == 3 || cCWPolyEdge.EndVertex.ComputeValence() == 3))
 					{
-						endPoint = item5.CWPolyEdge.CWPolyEdge.StartPoint;
+						endPoint = outEdge.CWPolyEdge.CWPolyEdge.StartPoint;
 					}
 					// Each of the n non-wire edges adds n*P, so the sum holds n*n*P in total. E is
 					// the edge's far end and F is the far corner of the face, which is reached
 					// through the CCW edge.
-					result += num4 * item5.StartPoint + 4.0 * item5.EndPoint + endPoint;
+					result += nonWireCount * outEdge.StartPoint + 4.0 * outEdge.EndPoint + endPoint;
 				}
 			}
-			// The denominator uses num5, the count of edges actually summed, and num5 always
-			// equals num4. Only vertices with at least one non-wire starting edge can reach this
+			// The denominator uses summedCount, the count of edges actually summed, and summedCount always
+			// equals nonWireCount. Only vertices with at least one non-wire starting edge can reach this
 			// line without dividing by zero.
-			result /= num5 * (num5 + 5);
+			result /= summedCount * (summedCount + 5);
 			return result;
 		}
 
@@ -659,89 +659,89 @@ namespace Teltazo.SolidsSharp.Polygon
 		public static void GetSameAngleVector(IwVector3d pt, IwVector3d axleVec, IwVector3d refVec, out IwVector3d resultVec)
 		{
 			resultVec = default(IwVector3d);
-			IwVector3d iwVector3d = refVec * axleVec;
+			IwVector3d planeNormal = refVec * axleVec;
 			// Near-parallel inputs leave the normal at its raw, near-zero length.
-			if (iwVector3d.Length() > 1E-12)
+			if (planeNormal.Length() > 1E-12)
 			{
-				iwVector3d.Unitize();
+				planeNormal.Unitize();
 			}
-			iwVector3d.MakeUnitOrthoVectors(null, out var uVector, out var vVector, out var nVector);
-			IwAxis2Placement iwAxis2Placement = default(IwAxis2Placement);
-			iwAxis2Placement.SetCanonical(pt, vVector, nVector);
-			IwAxis2Placement iwAxis2Placement2 = iwAxis2Placement.Invert();
-			IwVector3d vector = iwAxis2Placement2.TransformVector(axleVec);
-			IwVector3d vector2 = iwAxis2Placement2.TransformVector(refVec);
-			double angle = vector.AngleBetweenInRadians(vector2);
+			planeNormal.MakeUnitOrthoVectors(null, out var uVector, out var vVector, out var nVector);
+			IwAxis2Placement localFrame = default(IwAxis2Placement);
+			localFrame.SetCanonical(pt, vVector, nVector);
+			IwAxis2Placement toLocal = localFrame.Invert();
+			IwVector3d localAxle = toLocal.TransformVector(axleVec);
+			IwVector3d localRef = toLocal.TransformVector(refVec);
+			double angle = localAxle.AngleBetweenInRadians(localRef);
 			IwVector3d row_vector = new IwVector3d(Math.Cos(angle), -1.0 * Math.Sin(angle), 0.0);
 			IwVector3d row_vector2 = new IwVector3d(Math.Sin(angle), Math.Cos(angle), 0.0);
 			IwVector3d row_vector3 = new IwVector3d(0.0, 0.0, 1.0);
-			IwMatrix iwMatrix = new IwMatrix(row_vector, row_vector2, row_vector3);
-			IwTArray<double> iwTArray = new IwTArray<double>();
-			IwTArray<double> iwTArray2 = new IwTArray<double>();
-			iwTArray.Add(vector.x);
-			iwTArray.Add(vector.y);
-			iwTArray.Add(vector.z);
-			iwMatrix.MultiplyVector(iwTArray, iwTArray2);
-			IwVector3d vec = new IwVector3d(iwTArray2[0], iwTArray2[1], iwTArray2[2]);
-			resultVec = iwAxis2Placement.TransformVector(vec);
+			IwMatrix rotation = new IwMatrix(row_vector, row_vector2, row_vector3);
+			IwTArray<double> axleCoords = new IwTArray<double>();
+			IwTArray<double> rotatedCoords = new IwTArray<double>();
+			axleCoords.Add(localAxle.x);
+			axleCoords.Add(localAxle.y);
+			axleCoords.Add(localAxle.z);
+			rotation.MultiplyVector(axleCoords, rotatedCoords);
+			IwVector3d vec = new IwVector3d(rotatedCoords[0], rotatedCoords[1], rotatedCoords[2]);
+			resultVec = localFrame.TransformVector(vec);
 		}
 
 		/// <summary>
 		/// For each non-corner vertex next to a corner, gives the move onto a line through the
 		/// corner's offset point. The line keeps the same angle to the corner offset that the
 		/// offset has to the neighbouring corner chord. Every looked-up vertex must be a key in
-		/// cornerPoints, or the dictionary lookup throws.
+		/// cornerPoints, or the parentCornerOffsets lookup throws.
 		/// </summary>
 		private static void GetEdgePairForSameAngle(Dictionary<IwSSVertex, IwVector3d> cornerPoints, IwTArray<IwSSVertex> originalVertices, IwTArray<IwSSVertex> startVertices, IwTArray<IwVector3d> vectors)
 		{
 			startVertices.ReSet();
 			vectors.ReSet();
-			Dictionary<IwPolyVertex, IwVector3d> dictionary = new Dictionary<IwPolyVertex, IwVector3d>();
+			Dictionary<IwPolyVertex, IwVector3d> parentCornerOffsets = new Dictionary<IwPolyVertex, IwVector3d>();
 			int size = originalVertices.Size;
 			for (int i = 0; i < size; i++)
 			{
-				IwSSVertex iwSSVertex = originalVertices[i];
-				if (cornerPoints.ContainsKey(iwSSVertex))
+				IwSSVertex cornerSSVertex = originalVertices[i];
+				if (cornerPoints.ContainsKey(cornerSSVertex))
 				{
-					IwPolyVertex key = iwSSVertex.ControlMeshParent as IwPolyVertex;
-					IwVector3d value = cornerPoints[iwSSVertex];
-					dictionary.Add(key, value);
+					IwPolyVertex key = cornerSSVertex.ControlMeshParent as IwPolyVertex;
+					IwVector3d value = cornerPoints[cornerSSVertex];
+					parentCornerOffsets.Add(key, value);
 				}
 			}
-			IwTArray<IwPolyEdge> iwTArray = new IwTArray<IwPolyEdge>();
+			IwTArray<IwPolyEdge> vertexEdges = new IwTArray<IwPolyEdge>();
 			for (int j = 0; j < size; j++)
 			{
-				IwSSVertex iwSSVertex2 = originalVertices[j];
-				if (cornerPoints.ContainsKey(iwSSVertex2))
+				IwSSVertex ssVertex = originalVertices[j];
+				if (cornerPoints.ContainsKey(ssVertex))
 				{
 					continue;
 				}
-				IwPolyVertex iwPolyVertex = iwSSVertex2.ControlMeshParent as IwPolyVertex;
-				IwPolyVertex iwPolyVertex2 = null;
-				iwPolyVertex.GetPolyEdges(iwTArray);
-				int size2 = iwTArray.Size;
-				for (int k = 0; k < size2; k++)
+				IwPolyVertex parentVertex = ssVertex.ControlMeshParent as IwPolyVertex;
+				IwPolyVertex cornerVertex = null;
+				parentVertex.GetPolyEdges(vertexEdges);
+				int edgeCount = vertexEdges.Size;
+				for (int k = 0; k < edgeCount; k++)
 				{
-					IwPolyVertex otherVertex = iwTArray[k].GetOtherVertex(iwPolyVertex);
-					if (dictionary.ContainsKey(otherVertex))
+					IwPolyVertex otherVertex = vertexEdges[k].GetOtherVertex(parentVertex);
+					if (parentCornerOffsets.ContainsKey(otherVertex))
 					{
-						iwPolyVertex2 = otherVertex;
+						cornerVertex = otherVertex;
 						break;
 					}
 				}
-				if (iwPolyVertex2 != null)
+				if (cornerVertex != null)
 				{
-					IwPolyVertex iwPolyVertex3 = GetAnotherAnotherVertex(iwPolyVertex2, iwPolyVertex);
-					IwVector3d iwVector3d = dictionary[iwPolyVertex2];
-					IwVector3d iwVector3d2 = dictionary[iwPolyVertex3];
-					IwVector3d cornerPoint = iwPolyVertex2.Point + iwVector3d;
-					IwVector3d cornerPoint2 = iwPolyVertex3.Point + iwVector3d2;
-					IwVector3d refVec = -1.0 * iwVector3d;
+					IwPolyVertex nextCornerVertex = GetAnotherAnotherVertex(cornerVertex, parentVertex);
+					IwVector3d cornerOffset = parentCornerOffsets[cornerVertex];
+					IwVector3d nextCornerOffset = parentCornerOffsets[nextCornerVertex];
+					IwVector3d cornerPoint = cornerVertex.Point + cornerOffset;
+					IwVector3d nextCornerPoint = nextCornerVertex.Point + nextCornerOffset;
+					IwVector3d refVec = -1.0 * cornerOffset;
 					// A zero offset has no direction, so the inverse surface normal at the corner
 					// stands in. The vertex is skipped when no constraint surface can be found.
 					if (refVec.Length() < 1E-12)
 					{
-						BrepConstraintAttribute brepConstraintAttributeFromIwObject = GetBrepConstraintAttributeFromIwObject(iwPolyVertex2);
+						BrepConstraintAttribute brepConstraintAttributeFromIwObject = GetBrepConstraintAttributeFromIwObject(cornerVertex);
 						if (brepConstraintAttributeFromIwObject == null)
 						{
 							continue;
@@ -749,18 +749,18 @@ namespace Teltazo.SolidsSharp.Polygon
 						IwVector3d cloestPntiOnBrep2;
 						IwSurface geomSurface;
 						IwVector2d cParamUV;
-						if (!brepConstraintAttributeFromIwObject.CanProjectPointToGetUV(iwPolyVertex2.Point, null, out cloestPntiOnBrep2, out geomSurface, out cParamUV) || geomSurface == null)
+						if (!brepConstraintAttributeFromIwObject.CanProjectPointToGetUV(cornerVertex.Point, null, out cloestPntiOnBrep2, out geomSurface, out cParamUV) || geomSurface == null)
 						{
 							continue;
 						}
 						geomSurface.EvaluateNormal(cParamUV, true, true, out var pNormal);
 						refVec = -1.0 * pNormal;
 					}
-					IwVector3d refVec2 = cornerPoint2 - cornerPoint;
+					IwVector3d refVec2 = nextCornerPoint - cornerPoint;
 					GetSameAngleVector(cornerPoint, refVec, refVec2, out var resultVec);
 					// The stored vector runs from the vertex to its closest point on that line.
-					IwVector3d vector3d_ = IwGeometryUtilities.LineClosestPoint(cornerPoint, resultVec, iwPolyVertex.Point) - iwPolyVertex.Point;
-					startVertices.Add(iwSSVertex2);
+					IwVector3d vector3d_ = IwGeometryUtilities.LineClosestPoint(cornerPoint, resultVec, parentVertex.Point) - parentVertex.Point;
+					startVertices.Add(ssVertex);
 					vectors.Add(vector3d_);
 				}
 			}
@@ -769,12 +769,12 @@ namespace Teltazo.SolidsSharp.Polygon
 		public static BrepConstraintAttribute GetBrepConstraintAttributeFromIwObject(IwListNode node)
 		{
 			BrepConstraintAttribute result = null;
-			IwTArray<IwAttribute> iwTArray = new IwTArray<IwAttribute>();
-			node.GetAttributes(iwTArray);
-			int size = iwTArray.Size;
+			IwTArray<IwAttribute> attributes = new IwTArray<IwAttribute>();
+			node.GetAttributes(attributes);
+			int size = attributes.Size;
 			for (int i = 0; i < size; i++)
 			{
-				BrepConstraintAttribute brepConstraintAttribute = iwTArray[i] as BrepConstraintAttribute;
+				BrepConstraintAttribute brepConstraintAttribute = attributes[i] as BrepConstraintAttribute;
 				if (brepConstraintAttribute != null)
 				{
 					result = brepConstraintAttribute;
@@ -793,25 +793,25 @@ namespace Teltazo.SolidsSharp.Polygon
 		{
 			IwPolyVertex result = null;
 			IwVector3d rVector2d = vert0.Point - anotherVertex.Point;
-			IwTArray<IwPolyEdge> iwTArray = new IwTArray<IwPolyEdge>();
-			anotherVertex.GetPolyEdges(iwTArray);
-			int size = iwTArray.Size;
-			double num = 0.0;
+			IwTArray<IwPolyEdge> vertexEdges = new IwTArray<IwPolyEdge>();
+			anotherVertex.GetPolyEdges(vertexEdges);
+			int size = vertexEdges.Size;
+			double maxAngle = 0.0;
 			for (int i = 0; i < size; i++)
 			{
-				IwPolyEdge iwPolyEdge = iwTArray[i];
-				if (!iwPolyEdge.IsLamina())
+				IwPolyEdge polyEdge = vertexEdges[i];
+				if (!polyEdge.IsLamina())
 				{
 					continue;
 				}
-				IwPolyVertex otherVertex = iwPolyEdge.GetOtherVertex(anotherVertex);
+				IwPolyVertex otherVertex = polyEdge.GetOtherVertex(anotherVertex);
 				if (otherVertex != vert0)
 				{
 					IwVector3d rVector2d2 = otherVertex.Point - anotherVertex.Point;
-					double num2 = rVector2d2.AngleBetweenInDegrees(rVector2d);
-					if (num2 > num)
+					double angleDeg = rVector2d2.AngleBetweenInDegrees(rVector2d);
+					if (angleDeg > maxAngle)
 					{
-						num = num2;
+						maxAngle = angleDeg;
 						result = otherVertex;
 					}
 				}
@@ -881,7 +881,7 @@ namespace Teltazo.SolidsSharp.Polygon
 			input.ClearancePush = additionalClearencePush;
 			input.OpenShell = openShell;
 			input.AverageEdgeLength = pControlMesh.GetAverageEdgeLength();
-			IwSubdivisionTweaker iwSubdivisionTweaker = new IwSubdivisionTweakerVersion2();
+			IwSubdivisionTweaker builtTable = new IwSubdivisionTweakerVersion2();
 			input.TessellatedMesh.CreateEdgeTopology();
 			input.OriginalBrep.EditingEnabled = false;
 			CanGetDistanceToOriginalBrep(input.OriginalBrep, IwVector3d.Zero, out var _, out var _, out var _);
@@ -894,12 +894,12 @@ namespace Teltazo.SolidsSharp.Polygon
 				TweakLevelContext levelContext = new TweakLevelContext();
 				levelContext.LevelState = levelState;
 				int ii = 0;
-				IwTArray<IwSubdivisionTweaker> iwTArray = new IwTArray<IwSubdivisionTweaker>();
-				iwTArray.Add(iwSubdivisionTweaker);
+				IwTArray<IwSubdivisionTweaker> tablesToCombine = new IwTArray<IwSubdivisionTweaker>();
+				tablesToCombine.Add(builtTable);
 				levelContext.Level = levelContext.LevelState.Level;
 				// The table is rebuilt every level, so each level's subdivision already includes
 				// the tweaks found at the levels before it.
-				IwSubdivisionTweaker tweakTable = IwSubdivisionTweaker.CombineTweakTables(iwTArray);
+				IwSubdivisionTweaker tweakTable = IwSubdivisionTweaker.CombineTweakTables(tablesToCombine);
 				using (IwSSExec iwSSExec = SubdivideControlMeshReturnExec(levelContext.Level, subdivisionType, pControlMesh, false, null, null, tweakTable))
 				{
 					IwSSBrep sSBrep = iwSSExec.GetSSBrep();
@@ -917,9 +917,9 @@ namespace Teltazo.SolidsSharp.Polygon
 						int size = state.SSVertices.Size;
 						state.RestPoints = new IwTArray<IwVector3d>();
 						state.Tweaks = new IwTArray<IwVector3d>();
-						foreach (IwSSVertex item in state.SSVertices)
+						foreach (IwSSVertex ssVertex in state.SSVertices)
 						{
-							state.RestPoints.Add(item.m_point);
+							state.RestPoints.Add(ssVertex.m_point);
 							state.Tweaks.Add(IwVector3d.Zero);
 						}
 						while (true)
@@ -935,8 +935,8 @@ namespace Teltazo.SolidsSharp.Polygon
 								break;
 							}
 							ii++;
-							int num3 = Environment.ProcessorCount;
-							OrderablePartitioner<Tuple<int, int>> orderablePartitioner = Partitioner.Create(0, size, Math.Max(1, size / num3));
+							int processorCount = Environment.ProcessorCount;
+							OrderablePartitioner<Tuple<int, int>> orderablePartitioner = Partitioner.Create(0, size, Math.Max(1, size / processorCount));
 							// The handler is created once per level and cached on the state, so
 							// every pass reuses the same delegate and the same tweak arrays.
 							Parallel.ForEach(orderablePartitioner, iteration.Parent.Handler ?? (iteration.Parent.Handler = new Action<Tuple<int, int>>(iteration.Parent.ComputeOffsets)));
@@ -949,13 +949,13 @@ namespace Teltazo.SolidsSharp.Polygon
 							{
 								break;
 							}
-							double num20 = iteration.DistanceSum / iteration.Count;
-							Console.WriteLine(MessageCatalog.StringTable.GetString(15467), levelState.Level, ii, iteration.MaxDistance, num20);
+							double averageDistance = iteration.DistanceSum / iteration.Count;
+							Console.WriteLine(MessageCatalog.StringTable.GetString(15467), levelState.Level, ii, iteration.MaxDistance, averageDistance);
 							// At least 4 passes are needed at level 0 and at least 3 at later
 							// levels. After that, stop when the largest distance is within
 							// tolerance or the mean is 50 times smaller than it. With a tolerance
 							// of 0.01, a mean below 0.0002 is enough.
-							if (((levelState.Level == 0 && ii > 3) || (levelState.Level > 0 && ii > 2)) && (iteration.MaxDistance <= dDistTolerance || num20 * 50.0 < dDistTolerance))
+							if (((levelState.Level == 0 && ii > 3) || (levelState.Level > 0 && ii > 2)) && (iteration.MaxDistance <= dDistTolerance || averageDistance * 50.0 < dDistTolerance))
 							{
 								break;
 							}
@@ -967,17 +967,17 @@ namespace Teltazo.SolidsSharp.Polygon
 						{
 							for (int j = 0; j < size; j++)
 							{
-								IwPolyVertex iwPolyVertex = state.SSVertices[j].ControlMeshParent as IwPolyVertex;
-								IwVector3d iwVector3d2 = state.Tweaks[j];
-								if (iwVector3d2.LengthSquared() > 1E-24)
+								IwPolyVertex parentVertex = state.SSVertices[j].ControlMeshParent as IwPolyVertex;
+								IwVector3d vertexTweak = state.Tweaks[j];
+								if (vertexTweak.LengthSquared() > 1E-24)
 								{
-									iwPolyVertex.Point += iwVector3d2;
+									parentVertex.Point += vertexTweak;
 								}
 							}
 						}
 						else
 						{
-							iwSubdivisionTweaker.AddSSVertexTweaks(state.SSVertices, state.Tweaks);
+							builtTable.AddSSVertexTweaks(state.SSVertices, state.Tweaks);
 						}
 					}
 					finally
@@ -989,7 +989,7 @@ namespace Teltazo.SolidsSharp.Polygon
 					}
 				}
 			}
-			return iwSubdivisionTweaker;
+			return builtTable;
 		}
 
 		public static IwSubdivisionTweaker UpdateTweakTableFromStartLevel(double dDistTolerance, int startSubDLevel, int lTweakTableLevels, int lSubDLevel, bool updateOnlyRefMeshConstraintTweaker, int lMaxIterate, IwPolyBrep pControlMesh, IwSubdivisionSurfaceType subdivisionType, IwTArray<IwPolyFace> aOptSplitFaces, IwTArray<IwPolyFace> aOptComputationalFaces, IwSubdivisionTweaker tweakTable, Dictionary<IwPolyVertex, IwVector3d> preciseConvergePoints, HashSet<IIdentifiable> optReferenceConstraintParentHash = null, IwReferenceGeometryContainer optRefGeometryContainer = null, HashSet<IIdentifiable> optMeshOpenEdgeConstraintParentHash = null)
@@ -1015,7 +1015,7 @@ namespace Teltazo.SolidsSharp.Polygon
 			{
 				input.UseReferenceConstraints = false;
 			}
-			IwSubdivisionTweaker iwSubdivisionTweaker = new IwSubdivisionTweakerVersion2();
+			IwSubdivisionTweaker builtTable = new IwSubdivisionTweakerVersion2();
 			input.LevelNamesToCounts = new Dictionary<string, int>();
 			input.TweakNamesToPoints = new Dictionary<string, IwVector3d>();
 			SymmetryDescription sym = new SymmetryDescription(IwSymmetryType.NoSymmetry);
@@ -1026,16 +1026,16 @@ namespace Teltazo.SolidsSharp.Polygon
 			for (levelState.Level = startSubDLevel; levelState.Level <= lTweakTableLevels; levelState.Level++)
 			{
 				int ii = 0;
-				IwTArray<IwSubdivisionTweaker> iwTArray = new IwTArray<IwSubdivisionTweaker>();
+				IwTArray<IwSubdivisionTweaker> tablesToCombine = new IwTArray<IwSubdivisionTweaker>();
 				// An existing table goes first, followed by the table being built, so each level's
 				// subdivision sees both.
 				if (tweakTable != null)
 				{
-					iwTArray.Add(tweakTable);
+					tablesToCombine.Add(tweakTable);
 				}
-				iwTArray.Add(iwSubdivisionTweaker);
+				tablesToCombine.Add(builtTable);
 				int level = levelState.Level;
-				IwSubdivisionTweaker combinedTable = IwSubdivisionTweaker.CombineTweakTables(iwTArray);
+				IwSubdivisionTweaker combinedTable = IwSubdivisionTweaker.CombineTweakTables(tablesToCombine);
 				using (IwSSExec iwSSExec = SubdivideControlMeshReturnExec(level, subdivisionType, pControlMesh, false, aOptSplitFaces, aOptComputationalFaces, combinedTable))
 				{
 					IwSSBrep sSBrep = iwSSExec.GetSSBrep();
@@ -1051,9 +1051,9 @@ namespace Teltazo.SolidsSharp.Polygon
 						int size = state.SSVertices.Size;
 						state.RestPoints = new IwTArray<IwVector3d>();
 						state.Tweaks = new IwTArray<IwVector3d>();
-						foreach (IwSSVertex item in state.SSVertices)
+						foreach (IwSSVertex ssVertex in state.SSVertices)
 						{
-							state.RestPoints.Add(item.m_point);
+							state.RestPoints.Add(ssVertex.m_point);
 							state.Tweaks.Add(IwVector3d.Zero);
 						}
 						while (true)
@@ -1093,11 +1093,11 @@ namespace Teltazo.SolidsSharp.Polygon
 						}
 						// In ref-mesh-only mode, a smoothing pass over this level is written into
 						// the same table after the fitted tweaks.
-						iwSubdivisionTweaker.AddSSVertexTweaks(state.SSVertices, state.Tweaks);
+						builtTable.AddSSVertexTweaks(state.SSVertices, state.Tweaks);
 						if (input.UpdateOnlyRefMesh)
 						{
 							HashSet<IwSSVertex> skipVerts = new HashSet<IwSSVertex>();
-							sSBrep.SmoothSSBrepIntoTweakTable(level, skipVerts, iwSubdivisionTweaker, out bool _);
+							sSBrep.SmoothSSBrepIntoTweakTable(level, skipVerts, builtTable, out bool _);
 						}
 					}
 					finally
@@ -1110,7 +1110,7 @@ namespace Teltazo.SolidsSharp.Polygon
 				}
 			}
 			timer.ShowAndReStart(MessageCatalog.StringTable.GetString(15560));
-			return iwSubdivisionTweaker;
+			return builtTable;
 		}
 
 		public static IwSubdivisionTweaker CreatePreciseBrepConstraintTweakTables(int tweakLevel, int subDLevel, double precision, bool updateOnlyRefMeshConstraintTweaker, IwSubdivisionTweaker existingTweaks, int MaxIterationTimes, IwPolyBrep controlMesh, IwSubdivisionSurfaceType ssType, Dictionary<IwPolyVertex, IwVector3d> preciseConvergePoints, IwTArray<IwPolyFace> optSplitFaces = null, IwTArray<IwPolyFace> optComputationalFaces = null, HashSet<IIdentifiable> optReferenceConstraintParentHash = null, IwReferenceGeometryContainer optRefGeometryContainer = null, HashSet<IIdentifiable> optMeshOpenEdgeConstraintParentHash = null)
@@ -1147,15 +1147,15 @@ namespace Teltazo.SolidsSharp.Polygon
 			}
 			else
 			{
-				foreach (IwPolyVertex vertex2 in polyVertices)
+				foreach (IwPolyVertex pinnedVertex in polyVertices)
 				{
-					if (vertex2.IsConstrainedToReference)
+					if (pinnedVertex.IsConstrainedToReference)
 					{
-						if (result.ContainsKey(vertex2))
+						if (result.ContainsKey(pinnedVertex))
 						{
-							result.Remove(vertex2);
+							result.Remove(pinnedVertex);
 						}
-						result.Add(vertex2, vertex2.Point);
+						result.Add(pinnedVertex, pinnedVertex.Point);
 					}
 				}
 			}
@@ -2105,11 +2105,11 @@ namespace Teltazo.SolidsSharp.Polygon
 				IwTArray<IwSSVertex> sSVertexArray2 = iwSSBrep.GetSSVertexArray();
 				splitState.SSVertices = sSVertexArray2.DataArray;
 				int size2 = sSVertexArray2.Size;
-				int num = 1;
+				int threadCount = 1;
 				// The range size equals the vertex count, so the partitioner yields a single range
 				// and AdjustVertices runs on one thread. That matters because splitState.Edges is
 				// a single shared 64-slot buffer.
-				Parallel.ForEach(Partitioner.Create(0, size2, Math.Max(1, size2 / num)), new Action<Tuple<int, int>>(splitState.AdjustVertices));
+				Parallel.ForEach(Partitioner.Create(0, size2, Math.Max(1, size2 / threadCount)), new Action<Tuple<int, int>>(splitState.AdjustVertices));
 				m_sSSBrep = iwSSBrep;
 			}
 		}
@@ -2216,9 +2216,9 @@ namespace Teltazo.SolidsSharp.Polygon
 			{
 				endTangent = endDeriv1 * endTangent.Length() / endDeriv1.Length();
 			}
-			foreach (IwSSEdge edge2 in edgeChain)
+			foreach (IwSSEdge chainEdge in edgeChain)
 			{
-				chainLength += edge2.StartPoint.DistanceBetween(edge2.EndPoint);
+				chainLength += chainEdge.StartPoint.DistanceBetween(chainEdge.EndPoint);
 			}
 			// Both tangents are scaled so that their mean length equals the chain length. For a
 			// chain of 10 with end tangents of 2 and 3, the factor is 10 / 2.5 = 4, giving 8 and
@@ -2355,18 +2355,18 @@ namespace Teltazo.SolidsSharp.Polygon
 		/// </summary>
 		public static int DetermineSubdivisionLevelByEdgeAngles(IwPolyBrep mesh)
 		{
-			IwTArray<IwPolyEdge> iwTArray = new IwTArray<IwPolyEdge>();
-			mesh.GetPolyEdges(iwTArray);
+			IwTArray<IwPolyEdge> meshEdges = new IwTArray<IwPolyEdge>();
+			mesh.GetPolyEdges(meshEdges);
 			int result = 0;
-			int size = iwTArray.Size;
-			int num = 0;
-			double num2 = 0.0;
+			int size = meshEdges.Size;
+			int sampleCount = 0;
+			double angleSum = 0.0;
 			for (int i = 0; i < size; i++)
 			{
-				if (iwTArray[i].IsManifold())
+				if (meshEdges[i].IsManifold())
 				{
-					num2 += iwTArray[i].CalculateFaceDifferenceRadialAngleInDegrees();
-					num++;
+					angleSum += meshEdges[i].CalculateFaceDifferenceRadialAngleInDegrees();
+					sampleCount++;
 				}
 				// Large meshes are sampled. Above 10 million edges every 1001st edge is read,
 				// above 1 million every 91st, and above 100 thousand every 11th.
@@ -2383,36 +2383,36 @@ namespace Teltazo.SolidsSharp.Polygon
 					i += 10;
 				}
 			}
-			double num3 = 0.0;
+			double meanAngle = 0.0;
 			// With 100 or fewer manifold samples the mean is not used, and the result is 3.
-			if (num > 100)
+			if (sampleCount > 100)
 			{
-				num3 = num2 / num;
-				if (num3 > 45.0)
+				meanAngle = angleSum / sampleCount;
+				if (meanAngle > 45.0)
 				{
 					result = 3;
 				}
-				else if (num3 > 22.5)
+				else if (meanAngle > 22.5)
 				{
 					result = 2;
 				}
-				else if (num3 > 11.25)
+				else if (meanAngle > 11.25)
 				{
 					result = 1;
 				}
-				else if (num3 > 6.0)
+				else if (meanAngle > 6.0)
 				{
 					result = 0;
 				}
-				else if (num3 > 3.0)
+				else if (meanAngle > 3.0)
 				{
 					result = -1;
 				}
-				else if (num3 > 1.5)
+				else if (meanAngle > 1.5)
 				{
 					result = -2;
 				}
-				else if (num3 > 0.75)
+				else if (meanAngle > 0.75)
 				{
 					result = -3;
 				}
@@ -2445,10 +2445,10 @@ namespace Teltazo.SolidsSharp.Polygon
 			{
 				return;
 			}
-			IwTArray<IwVector3d> iwTArray = new IwTArray<IwVector3d>();
-			iwTArray.SetSize(sSVertexArray.Size);
+			IwTArray<IwVector3d> newPoints = new IwTArray<IwVector3d>();
+			newPoints.SetSize(sSVertexArray.Size);
 			state.SSVertices = sSVertexArray.DataArray;
-			state.NewPoints = iwTArray.DataArray;
+			state.NewPoints = newPoints.DataArray;
 			OrderablePartitioner<Tuple<int, int>> rangePartitioner = Partitioner.Create(0, size, Math.Max(1, size / processorCount));
 			// ComputeNewPoints writes into NewPoints and not into m_point, so parallel workers
 			// always read unmodified neighbours. The relation is empty before this pass and is
@@ -2457,32 +2457,32 @@ namespace Teltazo.SolidsSharp.Polygon
 			state.Offsets = new Dictionary<IwSSVertex, IwVector3d>();
 			state.FirstVertices = new IwTArray<IwSSVertex>();
 			state.Relation.GetAllFirsts(state.FirstVertices);
-			IwTArray<IwSSVertex> iwTArray5 = new IwTArray<IwSSVertex>();
+			IwTArray<IwSSVertex> relatedVertices = new IwTArray<IwSSVertex>();
 			// Offsets use positions from before the write-back below. Each offset is the mean of
 			// (first - second) over its related vertices. For a first at (1,0,0) with seconds
 			// (0,0,0) and (2,2,0), the offset is ((1,0,0) + (-1,-2,0)) / 2 = (0,-1,0).
-			foreach (IwSSVertex item3 in state.FirstVertices)
+			foreach (IwSSVertex firstVertex in state.FirstVertices)
 			{
-				state.Relation.GetSeconds(item3, iwTArray5);
-				IwVector3d iwVector3d2 = new IwVector3d(0.0, 0.0, 0.0);
-				foreach (IwSSVertex item4 in iwTArray5)
+				state.Relation.GetSeconds(firstVertex, relatedVertices);
+				IwVector3d offsetSum = new IwVector3d(0.0, 0.0, 0.0);
+				foreach (IwSSVertex secondVertex in relatedVertices)
 				{
-					IwVector3d iwVector3d3 = item3.m_point - item4.m_point;
-					iwVector3d2 += iwVector3d3;
+					IwVector3d difference = firstVertex.m_point - secondVertex.m_point;
+					offsetSum += difference;
 				}
-				state.Offsets.Add(item3, iwVector3d2 / iwTArray5.Size);
+				state.Offsets.Add(firstVertex, offsetSum / relatedVertices.Size);
 			}
 			for (int i = 0; i < size; i++)
 			{
 				state.SSVertices[i].m_point = state.NewPoints[i];
 			}
-			int size2 = state.FirstVertices.Size;
+			int firstCount = state.FirstVertices.Size;
 			// The None evaluator gets no related-vertex smoothing.
-			if (size2 <= 0 || Evaluator is IwSSNoneEvaluator)
+			if (firstCount <= 0 || Evaluator is IwSSNoneEvaluator)
 			{
 				return;
 			}
-			OrderablePartitioner<Tuple<int, int>> rangePartitioner2 = Partitioner.Create(0, size2, Math.Max(1, size2 / processorCount));
+			OrderablePartitioner<Tuple<int, int>> rangePartitioner2 = Partitioner.Create(0, firstCount, Math.Max(1, firstCount / processorCount));
 			Parallel.ForEach(rangePartitioner2, new Action<Tuple<int, int>, ParallelLoopState>(state.SmoothRelatedVertices));
 		}
 
