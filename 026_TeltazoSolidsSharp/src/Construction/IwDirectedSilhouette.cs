@@ -74,18 +74,18 @@ namespace Teltazo.SolidsSharp.Construction
         /// </summary>
         private void InsertSortedValue(IwTArray<double> values, double value)
         {
-            int num = values.Size;
-            int num2 = 0;
-            while (num2 < values.Size)
+            int lInsertIndex = values.Size;
+            int lIndex = 0;
+            while (lIndex < values.Size)
             {
-                if (value < values[num2])
+                if (value < values[lIndex])
                 {
-                    num = num2;
+                    lInsertIndex = lIndex;
                     break;
                 }
-                num2++;
+                lIndex++;
             }
-            values.InsertAt(num, value, 1);
+            values.InsertAt(lInsertIndex, value, 1);
         }
 
         /// <summary>
@@ -95,63 +95,63 @@ namespace Teltazo.SolidsSharp.Construction
         /// </summary>
         public void CreateSpans(IwTArray<IwBSplineCurve> crCurves)
         {
-            int num = crCurves.Size;
+            int lNumCurves = crCurves.Size;
             IwSolutionArray iwSolutionArray = new IwSolutionArray(10);
-            IwBSplineCurve iwBSplineCurve = null;
-            IwBSplineCurve iwBSplineCurve2 = null;
-            IwTArray<double>[] array = new IwTArray<double>[num];
-            for (int i = 0; i < num; i++)
+            IwBSplineCurve pCurve = null;
+            IwBSplineCurve pOtherCurve = null;
+            IwTArray<double>[] pBreakLists = new IwTArray<double>[lNumCurves];
+            for (int i = 0; i < lNumCurves; i++)
             {
-                array[i] = new IwTArray<double>();
+                pBreakLists[i] = new IwTArray<double>();
             }
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < lNumCurves; i++)
             {
-                iwBSplineCurve = crCurves[i];
-                IwExtent1d naturalInterval = iwBSplineCurve.NaturalInterval;
-                this.InsertSortedValue(array[i], naturalInterval.Min);
-                this.InsertSortedValue(array[i], naturalInterval.Max);
-                iwBSplineCurve.GlobalPropertyAnalysis(naturalInterval, IwCurvePropertyType.PerpendicularToVector, 0.0, this.m_vLeftRightVector, this.m_d3DTolerance, iwSolutionArray);
+                pCurve = crCurves[i];
+                IwExtent1d naturalInterval = pCurve.NaturalInterval;
+                this.InsertSortedValue(pBreakLists[i], naturalInterval.Min);
+                this.InsertSortedValue(pBreakLists[i], naturalInterval.Max);
+                pCurve.GlobalPropertyAnalysis(naturalInterval, IwCurvePropertyType.PerpendicularToVector, 0.0, this.m_vLeftRightVector, this.m_d3DTolerance, iwSolutionArray);
                 for (int j = 0; j < iwSolutionArray.Size; j++)
                 {
-                    IwSolution iwSolution = iwSolutionArray[j];
-                    this.InsertSortedValue(array[i], iwSolution.m_vStart[0]);
+                    IwSolution perpSolution = iwSolutionArray[j];
+                    this.InsertSortedValue(pBreakLists[i], perpSolution.m_vStart[0]);
                 }
                 // Each pair is solved once, with k > i. m_vStart[0] is the parameter on curve i
                 // and m_vStart[1] is the parameter on curve k, so both lists receive the crossing.
-                for (int k = i + 1; k < num; k++)
+                for (int k = i + 1; k < lNumCurves; k++)
                 {
-                    iwBSplineCurve2 = crCurves[k];
+                    pOtherCurve = crCurves[k];
                     IwVector3d[] originPoints = new IwVector3d[]
                     {
                         this.m_vPlaneNormal
                     };
-                    iwBSplineCurve.GlobalCurveSolve(naturalInterval, iwBSplineCurve2, iwBSplineCurve2.NaturalInterval, IwSolverOperationType.ProjectedIntersect, 1E-05, null, originPoints, IwSolutionRequestedType.All, iwSolutionArray);
+                    pCurve.GlobalCurveSolve(naturalInterval, pOtherCurve, pOtherCurve.NaturalInterval, IwSolverOperationType.ProjectedIntersect, 1E-05, null, originPoints, IwSolutionRequestedType.All, iwSolutionArray);
                     for (int l = 0; l < iwSolutionArray.Size; l++)
                     {
-                        IwSolution iwSolution2 = iwSolutionArray[l];
-                        this.InsertSortedValue(array[i], iwSolution2.m_vStart[0]);
-                        this.InsertSortedValue(array[k], iwSolution2.m_vStart[1]);
+                        IwSolution crossSolution = iwSolutionArray[l];
+                        this.InsertSortedValue(pBreakLists[i], crossSolution.m_vStart[0]);
+                        this.InsertSortedValue(pBreakLists[k], crossSolution.m_vStart[1]);
                     }
                 }
             }
-            this.m_pStartSpans.SetDataSize(2 * num);
-            this.m_pEndSpans.SetDataSize(2 * num);
-            IwExtent1d iwExtent1d = default(IwExtent1d);
-            for (int m = 0; m < num; m++)
+            this.m_pStartSpans.SetDataSize(2 * lNumCurves);
+            this.m_pEndSpans.SetDataSize(2 * lNumCurves);
+            IwExtent1d sSpanInterval = default(IwExtent1d);
+            for (int m = 0; m < lNumCurves; m++)
             {
-                iwBSplineCurve = crCurves[m];
-                for (int n = 1; n < array[m].Size; n++)
+                pCurve = crCurves[m];
+                for (int n = 1; n < pBreakLists[m].Size; n++)
                 {
-                    iwExtent1d.SetMinMax(array[m].GetAt(n - 1), array[m].GetAt(n));
+                    sSpanInterval.SetMinMax(pBreakLists[m].GetAt(n - 1), pBreakLists[m].GetAt(n));
                     // Intervals shorter than 1e-6 in parameter are skipped. These include repeated
                     // breaks, such as a crossing that falls on a turning point.
-                    if (!(iwExtent1d.Max - iwExtent1d.Min < 1E-06))
+                    if (!(sSpanInterval.Max - sSpanInterval.Min < 1E-06))
                     {
-                        IwDSSpan iwDSSpan = new IwDSSpan();
-                        iwDSSpan.Init(this, iwBSplineCurve, iwExtent1d);
-                        this.InsertSpanIntoList(iwDSSpan, false, this.m_pStartSpans);
-                        this.InsertSpanIntoList(iwDSSpan, true, this.m_pEndSpans);
-                        this.m_pAllSpans.Add(iwDSSpan);
+                        IwDSSpan pSpan = new IwDSSpan();
+                        pSpan.Init(this, pCurve, sSpanInterval);
+                        this.InsertSpanIntoList(pSpan, false, this.m_pStartSpans);
+                        this.InsertSpanIntoList(pSpan, true, this.m_pEndSpans);
+                        this.m_pAllSpans.Add(pSpan);
                     }
                 }
             }
@@ -164,17 +164,17 @@ namespace Teltazo.SolidsSharp.Construction
         public void InsertSpanIntoList(IwDSSpan pSpan, bool bDoingRightEnd, IwTArray<IwDSSpan> rSortedSpans)
         {
             double lRParameter = pSpan.GetLRParameter(bDoingRightEnd);
-            int num = rSortedSpans.Size;
+            int lInsertIndex = rSortedSpans.Size;
             for (int i = 0; i < rSortedSpans.Size; i++)
             {
-                double lRParameter2 = rSortedSpans[i].GetLRParameter(bDoingRightEnd);
-                if (lRParameter < lRParameter2)
+                double dOtherParameter = rSortedSpans[i].GetLRParameter(bDoingRightEnd);
+                if (lRParameter < dOtherParameter)
                 {
-                    num = i;
+                    lInsertIndex = i;
                     break;
                 }
             }
-            rSortedSpans.InsertAt(num, pSpan, 1);
+            rSortedSpans.InsertAt(lInsertIndex, pSpan, 1);
         }
 
         public void FindVisibleSegments(IwTArray<IwBSplineCurve> crCurves, double d3DTolerance)
@@ -189,66 +189,66 @@ namespace Teltazo.SolidsSharp.Construction
         {
             for (int i = 0; i < this.m_pFrontSpans.Size; i++)
             {
-                IwDSSpan iwDSSpan = this.m_pFrontSpans[i];
-                IwAssert.NotNull(iwDSSpan);
-                IwBSplineCurve iwBSplineCurve = new IwBSplineCurve(iwDSSpan.m_pCurve);
-                IwAssert.NotNull(iwBSplineCurve);
+                IwDSSpan pSpan = this.m_pFrontSpans[i];
+                IwAssert.NotNull(pSpan);
+                IwBSplineCurve pSegment = new IwBSplineCurve(pSpan.m_pCurve);
+                IwAssert.NotNull(pSegment);
                 // The cutoff scales with the interval's magnitude. For [100, 101] it is 1e-12 *
                 // 202 = 2.02e-10.
-                double num = 1E-12 * (1.0 + Math.Abs(iwDSSpan.m_sInterval.Min) + Math.Abs(iwDSSpan.m_sInterval.Max));
-                if (!(iwDSSpan.m_sInterval.Length < num))
+                double dMinLength = 1E-12 * (1.0 + Math.Abs(pSpan.m_sInterval.Min) + Math.Abs(pSpan.m_sInterval.Max));
+                if (!(pSpan.m_sInterval.Length < dMinLength))
                 {
-                    iwBSplineCurve.Trim(ref iwDSSpan.m_sInterval);
-                    rVisibleSegments.Add(iwBSplineCurve);
+                    pSegment.Trim(ref pSpan.m_sInterval);
+                    rVisibleSegments.Add(pSegment);
                 }
             }
         }
 
         /// <summary>
-        /// Sweeps left to right over span ends. iwTArray holds the spans that cover the current
-        /// position, iwDSSpan is the current frontmost span and num is where it became frontmost.
+        /// Sweeps left to right over span ends. pActiveSpans holds the spans that cover the current
+        /// position, pFrontSpan is the current frontmost span and dFrontStart is where it became frontmost.
         /// When a start and an end fall within tolerance of each other, the starts are added before
         /// the ends are removed. A span whose two ends coincide is then present when its end is
         /// removed, so the assert does not fire.
         /// </summary>
         public void FindFrontmostSpans()
         {
-            IwTArray<IwDSSpan> iwTArray = new IwTArray<IwDSSpan>();
-            IwDSSpan iwDSSpan = null;
-            double num = -1.7976931348623158E+307;
-            double num2 = -1.7976931348623158E+307;
-            IwTArray<IwDSSpan> iwTArray2 = new IwTArray<IwDSSpan>();
-            IwTArray<IwDSSpan> iwTArray3 = new IwTArray<IwDSSpan>();
+            IwTArray<IwDSSpan> pActiveSpans = new IwTArray<IwDSSpan>();
+            IwDSSpan pFrontSpan = null;
+            double dFrontStart = -1.7976931348623158E+307;
+            double dEvent = -1.7976931348623158E+307;
+            IwTArray<IwDSSpan> pStartingSpans = new IwTArray<IwDSSpan>();
+            IwTArray<IwDSSpan> pEndingSpans = new IwTArray<IwDSSpan>();
             while (this.m_pStartSpans.Size != 0 || this.m_pEndSpans.Size != 0)
             {
-                double num3 = 1.7976931348623158E+307;
-                double num4 = 1.7976931348623158E+307;
-                this.GetNextStartSpans(iwTArray2, num3);
-                this.GetNextEndSpans(iwTArray3, num4);
-                if (iwTArray2.Size != 0)
+                double dNextStart = 1.7976931348623158E+307;
+                double dNextEnd = 1.7976931348623158E+307;
+                this.GetNextStartSpans(pStartingSpans, dNextStart);
+                this.GetNextEndSpans(pEndingSpans, dNextEnd);
+                if (pStartingSpans.Size != 0)
                 {
-                    num3 = iwTArray2[0].GetLRParameter(false);
+                    dNextStart = pStartingSpans[0].GetLRParameter(false);
                 }
-                if (iwTArray3.Size != 0)
+                if (pEndingSpans.Size != 0)
                 {
-                    num4 = iwTArray3[0].GetLRParameter(true);
+                    dNextEnd = pEndingSpans[0].GetLRParameter(true);
                 }
-                if (Math.Abs(num3 - num4) < this.m_d3DTolerance || num3 < num4)
+                if (Math.Abs(dNextStart - dNextEnd) < this.m_d3DTolerance || dNextStart < dNextEnd)
                 {
-                    num2 = num3;
-                    this.m_pStartSpans.RemoveAt(0, iwTArray2.Size);
-                    iwTArray.Append(iwTArray2);
+                    dEvent = dNextStart;
+                    this.m_pStartSpans.RemoveAt(0, pStartingSpans.Size);
+                    pActiveSpans.Append(pStartingSpans);
                 }
-                if (Math.Abs(num3 - num4) < this.m_d3DTolerance || num4 < num3)
+                if (Math.Abs(dNextStart - dNextEnd) < this.m_d3DTolerance || dNextEnd < dNextStart)
                 {
-                    num2 = num4;
-                    this.m_pEndSpans.RemoveAt(0, iwTArray3.Size);
-                    for (int i = 0; i < iwTArray3.Size; i++)
+                    dEvent = dNextEnd;
+                    this.m_pEndSpans.RemoveAt(0, pEndingSpans.Size);
+                    for (int i = 0; i < pEndingSpans.Size; i++)
                     {
                         int elementIndex;
-                        if (iwTArray.FindElement(iwTArray3[i], out elementIndex))
+                        if (pActiveSpans.FindElement(pEndingSpans[i], out elementIndex))
                         {
-                            iwTArray.RemoveAt(elementIndex, 1);
+                            pActiveSpans.RemoveAt(elementIndex, 1);
                         }
                         else
                         {
@@ -256,41 +256,41 @@ namespace Teltazo.SolidsSharp.Construction
                         }
                     }
                 }
-                IwDSSpan iwDSSpan2 = null;
-                double num5 = 1.7976931348623158E+307;
+                IwDSSpan pNewFrontSpan = null;
+                double dMinDepth = 1.7976931348623158E+307;
                 // Spans are sampled just past the event, 10 tolerances to the right, because spans
                 // that meet at a crossing tie exactly at the event. For example, with the event at
                 // 2.0 and tolerance 0.001 the sample is taken at 2.01.
-                double num6 = num2 + this.m_d3DTolerance * 10.0;
-                for (int i = 0; i < iwTArray.Size; i++)
+                double dSample = dEvent + this.m_d3DTolerance * 10.0;
+                for (int i = 0; i < pActiveSpans.Size; i++)
                 {
-                    IwDSSpan iwDSSpan3 = iwTArray[i];
-                    double num7;
-                    iwDSSpan3.LeftRightToCurveParameter(num6, out num7);
-                    IwVector2d iwVector2d = default(IwVector2d);
-                    iwDSSpan3.EvaluateProjection(num7, iwVector2d);
+                    IwDSSpan pSpan = pActiveSpans[i];
+                    double dCurveParam;
+                    pSpan.LeftRightToCurveParameter(dSample, out dCurveParam);
+                    IwVector2d vProjected = default(IwVector2d);
+                    pSpan.EvaluateProjection(dCurveParam, vProjected);
                     // The smallest projected y counts as frontmost. Ties keep the span found
                     // first.
-                    if (iwVector2d.y < num5)
+                    if (vProjected.y < dMinDepth)
                     {
-                        num5 = iwVector2d.y;
-                        iwDSSpan2 = iwDSSpan3;
+                        dMinDepth = vProjected.y;
+                        pNewFrontSpan = pSpan;
                     }
                 }
-                // When the frontmost span changes, the previous one is emitted over [num, num2]
-                // and the new one starts at num2.
-                if (iwDSSpan == null || iwDSSpan2 != iwDSSpan)
+                // When the frontmost span changes, the previous one is emitted over [dFrontStart, dEvent]
+                // and the new one starts at dEvent.
+                if (pFrontSpan == null || pNewFrontSpan != pFrontSpan)
                 {
-                    if (iwDSSpan != null)
+                    if (pFrontSpan != null)
                     {
-                        this.FlushFrontSpan(iwDSSpan, num, num2);
-                        iwDSSpan = iwDSSpan2;
-                        num = num2;
+                        this.FlushFrontSpan(pFrontSpan, dFrontStart, dEvent);
+                        pFrontSpan = pNewFrontSpan;
+                        dFrontStart = dEvent;
                     }
                     else
                     {
-                        iwDSSpan = iwDSSpan2;
-                        num = num2;
+                        pFrontSpan = pNewFrontSpan;
+                        dFrontStart = dEvent;
                     }
                 }
             }
@@ -307,17 +307,17 @@ namespace Teltazo.SolidsSharp.Construction
             {
                 return;
             }
-            IwDSSpan iwDSSpan = this.m_pStartSpans[0];
-            rNextStartSpans.Add(iwDSSpan);
-            rdSpanStartValue = iwDSSpan.GetLRParameter(false);
+            IwDSSpan pFirstSpan = this.m_pStartSpans[0];
+            rNextStartSpans.Add(pFirstSpan);
+            rdSpanStartValue = pFirstSpan.GetLRParameter(false);
             for (int i = 1; i < this.m_pStartSpans.Size; i++)
             {
-                IwDSSpan iwDSSpan2 = this.m_pStartSpans[i];
-                if (Math.Abs(iwDSSpan2.GetLRParameter(false) - rdSpanStartValue) > this.m_d3DTolerance)
+                IwDSSpan pSpan = this.m_pStartSpans[i];
+                if (Math.Abs(pSpan.GetLRParameter(false) - rdSpanStartValue) > this.m_d3DTolerance)
                 {
                     return;
                 }
-                rNextStartSpans.Add(iwDSSpan2);
+                rNextStartSpans.Add(pSpan);
             }
         }
 
@@ -331,17 +331,17 @@ namespace Teltazo.SolidsSharp.Construction
             {
                 return;
             }
-            IwDSSpan iwDSSpan = this.m_pEndSpans[0];
-            rNextEndSpans.Add(iwDSSpan);
-            rdSpanEndValue = iwDSSpan.GetLRParameter(true);
+            IwDSSpan pFirstSpan = this.m_pEndSpans[0];
+            rNextEndSpans.Add(pFirstSpan);
+            rdSpanEndValue = pFirstSpan.GetLRParameter(true);
             for (int i = 1; i < this.m_pEndSpans.Size; i++)
             {
-                IwDSSpan iwDSSpan2 = this.m_pEndSpans[i];
-                if (Math.Abs(iwDSSpan2.GetLRParameter(true) - rdSpanEndValue) > this.m_d3DTolerance)
+                IwDSSpan pSpan = this.m_pEndSpans[i];
+                if (Math.Abs(pSpan.GetLRParameter(true) - rdSpanEndValue) > this.m_d3DTolerance)
                 {
                     return;
                 }
-                rNextEndSpans.Add(iwDSSpan2);
+                rNextEndSpans.Add(pSpan);
             }
         }
 
@@ -351,15 +351,15 @@ namespace Teltazo.SolidsSharp.Construction
         /// </summary>
         public void FlushFrontSpan(IwDSSpan pSpanToFlush, double dStartLRParam, double dEndLRParam)
         {
-            double curveParam;
-            pSpanToFlush.LeftRightToCurveParameter(dStartLRParam, out curveParam);
-            double curveParam2;
-            pSpanToFlush.LeftRightToCurveParameter(dEndLRParam, out curveParam2);
-            IwExtent1d iwExtent1d = new IwExtent1d(curveParam);
-            iwExtent1d.AddValue(curveParam2);
-            IwDSSpan iwDSSpan = new IwDSSpan();
-            iwDSSpan.Init(this, pSpanToFlush.m_pCurve, iwExtent1d);
-            this.m_pFrontSpans.Add(iwDSSpan);
+            double dStartCurveParam;
+            pSpanToFlush.LeftRightToCurveParameter(dStartLRParam, out dStartCurveParam);
+            double dEndCurveParam;
+            pSpanToFlush.LeftRightToCurveParameter(dEndLRParam, out dEndCurveParam);
+            IwExtent1d sInterval = new IwExtent1d(dStartCurveParam);
+            sInterval.AddValue(dEndCurveParam);
+            IwDSSpan pFrontSpan = new IwDSSpan();
+            pFrontSpan.Init(this, pSpanToFlush.m_pCurve, sInterval);
+            this.m_pFrontSpans.Add(pFrontSpan);
         }
     }
 }
