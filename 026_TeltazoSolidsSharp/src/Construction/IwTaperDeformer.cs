@@ -29,15 +29,15 @@ namespace Teltazo.SolidsSharp.Construction
 
             // Quadratic (the hard taper) passes 1 and Bezier (the smooth taper) passes 0, the law's
             // blending type. Any other curve type also leaves 0.
-            int j = 0;
+            int blendType = 0;
             switch (curveType)
             {
                 case IwTaperCurveType.Quadratic:
-                    j = 1;
+                    blendType = 1;
                     break;
 
                 case IwTaperCurveType.Bezier:
-                    j = 0;
+                    blendType = 0;
                     break;
             }
 
@@ -55,7 +55,7 @@ namespace Teltazo.SolidsSharp.Construction
 
             bool bClamped;
             var curveExtent = new IwExtent1d(0.0, 1.0);
-            this.m_lawCurve = new IwBSplineLawCurve(pdKnots, pdCoefs, j, curveExtent, out bClamped);
+            this.m_lawCurve = new IwBSplineLawCurve(pdKnots, pdCoefs, blendType, curveExtent, out bClamped);
 
             // The linear factor runs from 1 to 1 + amount over [0, 1]. Example: an amount of 0.5
             // gives 1.25 at 0.5 and 1.5 at 1.
@@ -101,8 +101,8 @@ namespace Teltazo.SolidsSharp.Construction
         public override IwVector3d DeformPoint(IwVector3d originalPoint)
         {
             // Only element 0, the value, is read from each result array.
-            var array = new double[5];
-            var array2 = new double[5];
+            var lawValues = new double[5];
+            var linearValues = new double[5];
             double dist;
 
             // Find the distance on the gizmo axis from the center to the point
@@ -110,11 +110,11 @@ namespace Teltazo.SolidsSharp.Construction
 
             IwExtent1d curveExtent = new IwExtent1d(0.0, 1.0);
 
-            this.m_lawCurve.Evaluate(dist, curveExtent, false, array);
-            var num = array[0];
+            this.m_lawCurve.Evaluate(dist, curveExtent, false, lawValues);
+            var curveFactor = lawValues[0];
 
-            this.m_linearLawCurve.Evaluate(dist, curveExtent, false, array2);
-            var num2 = array2[0];
+            this.m_linearLawCurve.Evaluate(dist, curveExtent, false, linearValues);
+            var linearFactor = linearValues[0];
 
             // Transform point into the gizmo's coordinate system
             var pointPlacement = new IwVector3d();
@@ -126,84 +126,84 @@ namespace Teltazo.SolidsSharp.Construction
             // cross-section axes are scaled.
             if (this.m_axisToggle == IwTaperAxisToggle.XAxisYZTaper)
             {
-                pointPlacement.y = pointPlacement.y * num;
-                pointPlacement.z = pointPlacement.z * num;
+                pointPlacement.y = pointPlacement.y * curveFactor;
+                pointPlacement.z = pointPlacement.z * curveFactor;
             }
             if (this.m_axisToggle == IwTaperAxisToggle.XAxisYTaper)
             {
-                pointPlacement.y = pointPlacement.y * num;
+                pointPlacement.y = pointPlacement.y * curveFactor;
             }
             if (this.m_axisToggle == IwTaperAxisToggle.XAxisZTaper)
             {
-                pointPlacement.z = pointPlacement.z * num;
+                pointPlacement.z = pointPlacement.z * curveFactor;
             }
             if (this.m_axisToggle == IwTaperAxisToggle.YAxisXZTaper)
             {
-                pointPlacement.x = pointPlacement.x * num;
-                pointPlacement.z = pointPlacement.z * num;
+                pointPlacement.x = pointPlacement.x * curveFactor;
+                pointPlacement.z = pointPlacement.z * curveFactor;
             }
             if (this.m_axisToggle == IwTaperAxisToggle.YAxisXTaper)
             {
-                pointPlacement.x = pointPlacement.x * num;
+                pointPlacement.x = pointPlacement.x * curveFactor;
             }
             if (this.m_axisToggle == IwTaperAxisToggle.YAxisZTaper)
             {
-                pointPlacement.z = pointPlacement.z * num;
+                pointPlacement.z = pointPlacement.z * curveFactor;
             }
             if (this.m_axisToggle == IwTaperAxisToggle.ZAxisXYTaper)
             {
-                pointPlacement.x = pointPlacement.x * num;
-                pointPlacement.y = pointPlacement.y * num;
+                pointPlacement.x = pointPlacement.x * curveFactor;
+                pointPlacement.y = pointPlacement.y * curveFactor;
             }
             if (this.m_axisToggle == IwTaperAxisToggle.ZAxisXTaper)
             {
-                pointPlacement.x = pointPlacement.x * num;
+                pointPlacement.x = pointPlacement.x * curveFactor;
             }
             if (this.m_axisToggle == IwTaperAxisToggle.ZAxisYTaper)
             {
-                pointPlacement.y = pointPlacement.y * num;
+                pointPlacement.y = pointPlacement.y * curveFactor;
             }
 
             // The second pass applies the linear factor on top of the first, so the net scale is
-            // num * num2. Example: 1.4 * 1.25 = 1.75. Both passes must use the same axis mapping.
+            // curveFactor * linearFactor. Example: 1.4 * 1.25 = 1.75. Both passes must use the same axis mapping.
             if (this.m_axisToggle == IwTaperAxisToggle.XAxisYZTaper)
             {
-                pointPlacement.y = pointPlacement.y * num2;
-                pointPlacement.z = pointPlacement.z * num2;
+                pointPlacement.y = pointPlacement.y * linearFactor;
+                pointPlacement.z = pointPlacement.z * linearFactor;
             }
             if (this.m_axisToggle == IwTaperAxisToggle.XAxisYTaper)
             {
-                pointPlacement.y = pointPlacement.y * num2;
+                pointPlacement.y = pointPlacement.y * linearFactor;
             }
             if (this.m_axisToggle == IwTaperAxisToggle.XAxisZTaper)
             {
-                pointPlacement.z = pointPlacement.z * num2;
+                pointPlacement.z = pointPlacement.z * linearFactor;
             }
             if (this.m_axisToggle == IwTaperAxisToggle.YAxisXZTaper)
             {
-                pointPlacement.x = pointPlacement.x * num2;
-                pointPlacement.z = pointPlacement.z * num2;
+                pointPlacement.x = pointPlacement.x * linearFactor;
+                pointPlacement.z = pointPlacement.z * linearFactor;
             }
             if (this.m_axisToggle == IwTaperAxisToggle.YAxisXTaper)
             {
-                pointPlacement.x = pointPlacement.x * num2;
+                pointPlacement.x = pointPlacement.x * linearFactor;
             }
             if (this.m_axisToggle == IwTaperAxisToggle.YAxisZTaper)
             {
-                pointPlacement.z = pointPlacement.z * num2;
+                pointPlacement.z = pointPlacement.z * linearFactor;
             }
             if (this.m_axisToggle == IwTaperAxisToggle.ZAxisXYTaper)
             {
-                pointPlacement.x = pointPlacement.x * num2;
-                pointPlacement.y = pointPlacement.y * num2;
+                pointPlacement.x = pointPlacement.x * linearFactor;
+                pointPlacement.y = pointPlacement.y * linearFactor;
             }
             if (this.m_axisToggle == IwTaperAxisToggle.ZAxisXTaper)
             {
-                pointPlacement.x = pointPlacement.x * num2;
+                pointPlacement.x = pointPlacement.x * linearFactor;
             }
             if (this.m_axisToggle == IwTaperAxisToggle.ZAxisYTaper)
             {
-                pointPlacement.y = pointPlacement.y * num2;
+                pointPlacement.y = pointPlacement.y * linearFactor;
             }
 
             // Transform point back to TWCS
