@@ -295,11 +295,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
             e1.EvaluatePoint(0.0, out IwVector3d s1);
             e1.EvaluatePoint(1.0, out IwVector3d e1Point);
 
-            double val = e1.Interval.Evaluate(0.5);
+            double midParam = e1.Interval.Evaluate(0.5);
 
             foreach (IwEdge e2 in overlaps)
             {
-                if (e2.Interval.ContainsValue(val))
+                if (e2.Interval.ContainsValue(midParam))
                 {
                     e2.EvaluatePoint(0.0, out IwVector3d s2);
                     e2.EvaluatePoint(1.0, out IwVector3d e2Point);
@@ -481,15 +481,15 @@ namespace Teltazo.SolidsSharp.BrepOperations
             var state = new OnFaceClassificationState();
             state.m_mergeInfo = this;
             state.m_tempEdges = TempBrep.GetEdges();
-            int num = state.m_tempEdges.Size;
-            if (num == 0)
+            int tempEdgeCount = state.m_tempEdges.Size;
+            if (tempEdgeCount == 0)
             {
                 return;
             }
 
             // The chunk size is at least 1, so the partitioner gets a valid range size when there
             // are fewer edges than threads. For example, 10 edges on 4 threads gives chunks of 2.
-            var rangePartitioner = Partitioner.Create(0, num, Math.Max(1, num / IwParallelBoolean.NumberOfThreadsToUse));
+            var rangePartitioner = Partitioner.Create(0, tempEdgeCount, Math.Max(1, tempEdgeCount / IwParallelBoolean.NumberOfThreadsToUse));
             state.m_faceEdgeuses = new IwTArray<IwEdgeuse>();
             state.m_sectorEdgeuses = new IwTArray<IwEdgeuse>();
             state.m_coincidentFaceuses = new IwTArray<IwFaceuse>();
@@ -504,24 +504,24 @@ namespace Teltazo.SolidsSharp.BrepOperations
             Parallel.ForEach(rangePartitioner, new Action<Tuple<int, int>>(state.ClassifyEdgeRange));
             // These are the brep edges under the temp edges. They bound the flood fill in
             // CollectFacesWithHash, so it stops at intersection curves.
-            var hashSet = new HashSet<IwTopology>();
-            foreach (var item in state.m_tempEdges)
+            var boundingEdges = new HashSet<IwTopology>();
+            foreach (var tempEdge in state.m_tempEdges)
             {
-                var pointClass = EdgeGetInterval[item].MidPointClass;
-                IwEdge iwEdge = null;
+                var pointClass = EdgeGetInterval[tempEdge].MidPointClass;
+                IwEdge brepEdge = null;
                 switch (pointClass.PointClass)
                 {
                     case IwPointClassType.Edge:
-                        iwEdge = pointClass.ObjectUsed as IwEdge;
+                        brepEdge = pointClass.ObjectUsed as IwEdge;
                         break;
                     case IwPointClassType.Edgeuse:
-                        iwEdge = (pointClass.ObjectUsed as IwEdgeuse).Edge;
+                        brepEdge = (pointClass.ObjectUsed as IwEdgeuse).Edge;
                         break;
                 }
 
-                if (iwEdge != null)
+                if (brepEdge != null)
                 {
-                    hashSet.Add(iwEdge);
+                    boundingEdges.Add(brepEdge);
                 }
                 else
                 {
@@ -589,19 +589,19 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     if (state.m_sectorEdgeuses[k].Faceuse.Shell.Region.IsVoidRegion)
                     {
                         tArray3.ReSet();
-                        IwTopologyTraverser.CollectFacesWithHash(state.m_faceEdgeuses[k].Face, hashSet, tArray3);
-                        foreach (var item2 in tArray3)
+                        IwTopologyTraverser.CollectFacesWithHash(state.m_faceEdgeuses[k].Face, boundingEdges, tArray3);
+                        foreach (var outsideFace in tArray3)
                         {
-                            OutsideFaces.Add(item2);
+                            OutsideFaces.Add(outsideFace);
                         }
                     }
                     else
                     {
                         tArray3.ReSet();
-                        IwTopologyTraverser.CollectFacesWithHash(state.m_faceEdgeuses[k].Face, hashSet, tArray3);
-                        foreach (var item3 in tArray3)
+                        IwTopologyTraverser.CollectFacesWithHash(state.m_faceEdgeuses[k].Face, boundingEdges, tArray3);
+                        foreach (var insideFace in tArray3)
                         {
-                            InsideFaces.Add(item3);
+                            InsideFaces.Add(insideFace);
                         }
                     }
                 }
@@ -624,29 +624,29 @@ namespace Teltazo.SolidsSharp.BrepOperations
             {
                 IwCurve key = unSewnCurve.Key;
                 IwCurve value = unSewnCurve.Value;
-                IwEdge iwEdge = key.Owner as IwEdge;
-                IwEdge iwEdge2 = value.Owner as IwEdge;
-                IwCEdge iwCEdge = iwEdge as IwCEdge;
-                IwCEdge iwCEdge2 = iwEdge2 as IwCEdge;
-                if (iwCEdge == null && iwCEdge2 == null)
+                IwEdge keyEdge = key.Owner as IwEdge;
+                IwEdge valueEdge = value.Owner as IwEdge;
+                IwCEdge keyCEdge = keyEdge as IwCEdge;
+                IwCEdge valueCEdge = valueEdge as IwCEdge;
+                if (keyCEdge == null && valueCEdge == null)
                 {
-                    MergeEdges(iwEdge, iwEdge2);
+                    MergeEdges(keyEdge, valueEdge);
                     continue;
                 }
 
-                if (iwCEdge != null && iwCEdge2 != null)
+                if (keyCEdge != null && valueCEdge != null)
                 {
-                    IwTArray<IwEdge> edgesAll = iwCEdge.m_pEdges;
-                    IwTArray<IwEdge> edgesAll2 = iwCEdge2.m_pEdges;
+                    IwTArray<IwEdge> keySubEdges = keyCEdge.m_pEdges;
+                    IwTArray<IwEdge> valueSubEdges = valueCEdge.m_pEdges;
                     IwTArray<IwEdge> tArray = new IwTArray<IwEdge>();
-                    if (edgesAll.Size == edgesAll2.Size)
+                    if (keySubEdges.Size == valueSubEdges.Size)
                     {
-                        foreach (IwEdge item in edgesAll)
+                        foreach (IwEdge subEdge in keySubEdges)
                         {
-                            IwEdge item2 = FindMatchingEdge(item, edgesAll2);
-                            if (item2 != null)
+                            IwEdge matchingEdge = FindMatchingEdge(subEdge, valueSubEdges);
+                            if (matchingEdge != null)
                             {
-                                tArray.Add(item2);
+                                tArray.Add(matchingEdge);
                                 continue;
                             }
 
@@ -655,13 +655,13 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
                         // All sub-edges must match before any merge happens, so a partial match
                         // leaves both compound edges untouched.
-                        if (edgesAll.Size == tArray.Size)
+                        if (keySubEdges.Size == tArray.Size)
                         {
-                            for (int i = 0; i < edgesAll.Size; i++)
+                            for (int i = 0; i < keySubEdges.Size; i++)
                             {
-                                IwEdge iwEdge3 = edgesAll[i];
-                                IwEdge iwEdge4 = tArray[i];
-                                MergeEdges(iwEdge3, iwEdge4);
+                                IwEdge keptEdge = keySubEdges[i];
+                                IwEdge disposedEdge = tArray[i];
+                                MergeEdges(keptEdge, disposedEdge);
                             }
 
                             continue;
@@ -686,39 +686,39 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 return;
             }
 
-            HashSet<IwEdge> hashSet = new HashSet<IwEdge>();
-            bool flag;
+            HashSet<IwEdge> insertedEdges = new HashSet<IwEdge>();
+            bool insertedAny;
             do
             {
-                flag = false;
+                insertedAny = false;
                 foreach (IwEdge edge in edges)
                 {
-                    if (hashSet.Contains(edge))
+                    if (insertedEdges.Contains(edge))
                     {
                         continue;
                     }
 
-                    IwCurveInterval iwCurveInterval = EdgeGetInterval[edge];
-                    var b = false;
-                    switch (iwCurveInterval.StartPointClass.PointClass)
+                    IwCurveInterval edgeInterval = EdgeGetInterval[edge];
+                    var canInsert = false;
+                    switch (edgeInterval.StartPointClass.PointClass)
                     {
                         case IwPointClassType.Vertexuse:
                         case IwPointClassType.Edgeuse:
-                            b = true;
+                            canInsert = true;
                             break;
                         default:
                         {
-                            switch (iwCurveInterval.EndPointClass.PointClass)
+                            switch (edgeInterval.EndPointClass.PointClass)
                             {
                                 case IwPointClassType.Edgeuse:
                                 case IwPointClassType.Vertexuse:
-                                    b = true;
+                                    canInsert = true;
                                     break;
                                 default:
                                 {
-                                    if (iwCurveInterval.MidPointClass.PointClass == IwPointClassType.Face)
+                                    if (edgeInterval.MidPointClass.PointClass == IwPointClassType.Face)
                                     {
-                                        b = true;
+                                        canInsert = true;
                                     }
 
                                     break;
@@ -729,15 +729,15 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         }
                     }
 
-                    if (b)
+                    if (canInsert)
                     {
-                        flag = true;
-                        hashSet.Add(edge);
+                        insertedAny = true;
+                        insertedEdges.Add(edge);
                         InsertEdge(edge);
                         PropagatePointClasses(edge);
                     }
                 }
-            } while (flag);
+            } while (insertedAny);
         }
 
         /// <summary>
@@ -823,13 +823,13 @@ namespace Teltazo.SolidsSharp.BrepOperations
             {
                 if (edge.Interval.ContainsValue(parameter))
                 {
-                    IwEdgeuse iwEdgeuse2 = edge.GetOrientedEdgeuseOfSurfaceSide(surface, orientation, iwEdgeuse.Orientation);
-                    if (iwEdgeuse2 == null)
+                    IwEdgeuse sideEdgeuse = edge.GetOrientedEdgeuseOfSurfaceSide(surface, orientation, iwEdgeuse.Orientation);
+                    if (sideEdgeuse == null)
                     {
                         IwAssert.Fails();
                     }
 
-                    pc.ObjectUsed = iwEdgeuse2;
+                    pc.ObjectUsed = sideEdgeuse;
                     return;
                 }
             }
@@ -864,26 +864,26 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         return;
                     }
 
-                    double num = 1.7976931348623158e+307;
-                    IwEdge iwEdge2 = null;
-                    foreach (var item in iwCEdge.m_pEdges)
+                    double bestDist = 1.7976931348623158e+307;
+                    IwEdge nearestEdge = null;
+                    foreach (var subEdge in iwCEdge.m_pEdges)
                     {
-                        var item2 = item;
-                        item2.EvaluatePoint(0.5, out var point2);
-                        double num2 = point2.DistanceBetween(point);
-                        if (num2 < num)
+                        var candidate = subEdge;
+                        candidate.EvaluatePoint(0.5, out var subEdgeMidPoint);
+                        double dist = subEdgeMidPoint.DistanceBetween(point);
+                        if (dist < bestDist)
                         {
-                            iwEdge2 = item2;
-                            num = num2;
+                            nearestEdge = candidate;
+                            bestDist = dist;
                         }
                     }
 
-                    if (iwEdge2 == null)
+                    if (nearestEdge == null)
                     {
                         IwAssert.Fails();
                     }
 
-                    ci.MidPointClass.ObjectUsed = iwEdge2;
+                    ci.MidPointClass.ObjectUsed = nearestEdge;
                     ci.MidPointClass.PointClass = IwPointClassType.Edge;
                 }
                 else
@@ -1192,21 +1192,21 @@ namespace Teltazo.SolidsSharp.BrepOperations
             }
 
             useTA.Add(ed);
-            var array = new IwHashArray<IwEdge>(useTA, 20);
-            var tArray = new IwTArray<IwVertexuse>();
-            var tArray2 = new IwTArray<IwVertex>();
+            var visitedEdges = new IwHashArray<IwEdge>(useTA, 20);
+            var vertexuses = new IwTArray<IwVertexuse>();
+            var vertexStack = new IwTArray<IwVertex>();
             var vertex = ed.Vertex;
             var otherVertex = ed.GetOtherVertex(vertex);
-            tArray2.Add(vertex);
-            tArray2.Add(otherVertex);
-            while (tArray2.Size > 0)
+            vertexStack.Add(vertex);
+            vertexStack.Add(otherVertex);
+            while (vertexStack.Size > 0)
             {
-                var vertex2 = tArray2.LastElement;
-                tArray2.RemoveLast();
-                vertex2.GetVertexuses(tArray);
-                foreach (var item in tArray)
+                var currentVertex = vertexStack.LastElement;
+                vertexStack.RemoveLast();
+                currentVertex.GetVertexuses(vertexuses);
+                foreach (var vertexuse in vertexuses)
                 {
-                    var auxEdge = item.Edgeuse.Edge;
+                    var auxEdge = vertexuse.Edgeuse.Edge;
                     if (ReferenceEquals(auxEdge, ed))
                     {
                         continue;
@@ -1217,25 +1217,25 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         continue;
                     }
 
-                    if (array.Contains(auxEdge))
+                    if (visitedEdges.Contains(auxEdge))
                     {
                         continue;
                     }
 
-                    array.AddUnique(auxEdge);
-                    var vertex3 = auxEdge.Vertex;
-                    var otherVertex2 = auxEdge.GetOtherVertex(vertex3);
-                    if (!ReferenceEquals(vertex3, vertex2))
+                    visitedEdges.AddUnique(auxEdge);
+                    var auxStart = auxEdge.Vertex;
+                    var auxEnd = auxEdge.GetOtherVertex(auxStart);
+                    if (!ReferenceEquals(auxStart, currentVertex))
                     {
-                        tArray2.Add(vertex3);
+                        vertexStack.Add(auxStart);
                     }
 
-                    if (ReferenceEquals(otherVertex2, vertex2))
+                    if (ReferenceEquals(auxEnd, currentVertex))
                     {
                         continue;
                     }
 
-                    tArray2.Add(otherVertex2);
+                    vertexStack.Add(auxEnd);
                 }
             }
         }
@@ -1392,10 +1392,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
             if (tempSurfaceIntervals.Count > 0)
             {
                 SurfaceIntervals.SetSizeExact(tempSurfaceIntervals.Count);
-                var num = 0;
+                var nextIndex = 0;
                 foreach (var item in tempSurfaceIntervals)
                 {
-                    SurfaceIntervals[num++] = item.Value;
+                    SurfaceIntervals[nextIndex++] = item.Value;
                 }
 
                 Array.Sort(SurfaceIntervals.DataArray);
@@ -1434,29 +1434,29 @@ namespace Teltazo.SolidsSharp.BrepOperations
 
         internal IwVertex FindNearestVertex(IwTree<IwVertex> vtree, IwVector3d pt)
         {
-            IwExtent3d iwExtent3d = new IwExtent3d(pt);
-            IwTArray<IwVertex> iwTArray = new IwTArray<IwVertex>();
-            vtree.GetObjectsInBox(iwExtent3d, iwTArray);
-            if (iwTArray.Size == 0)
+            IwExtent3d pointBox = new IwExtent3d(pt);
+            IwTArray<IwVertex> nearbyVertices = new IwTArray<IwVertex>();
+            vtree.GetObjectsInBox(pointBox, nearbyVertices);
+            if (nearbyVertices.Size == 0)
             {
                 return null;
             }
 
-            if (iwTArray.Size == 1)
+            if (nearbyVertices.Size == 1)
             {
-                return iwTArray[0];
+                return nearbyVertices[0];
             }
 
             // Among several candidates, the nearest wins. Ties keep the first one found.
-            double num = 1.7976931348623158e+307;
+            double bestDist = 1.7976931348623158e+307;
             IwVertex result = null;
-            foreach (IwVertex item in iwTArray)
+            foreach (IwVertex nearbyVertex in nearbyVertices)
             {
-                double num2 = item.Point.DistanceBetween(pt);
-                if (num2 < num)
+                double dist = nearbyVertex.Point.DistanceBetween(pt);
+                if (dist < bestDist)
                 {
-                    num = num2;
-                    result = item;
+                    bestDist = dist;
+                    result = nearbyVertex;
                 }
             }
 
@@ -1470,52 +1470,52 @@ namespace Teltazo.SolidsSharp.BrepOperations
         /// </summary>
         internal void MakeWireEdgeForInterval(IwTree<IwVertex> vtree, IwCurveClass ccc, int index)
         {
-            IwCurveInterval iwCurveInterval = ccc[index];
-            IwExtent1d interval = iwCurveInterval.Interval;
-            ccc.Curve.EvaluatePoint(interval.Min, out IwVector3d point);
-            ccc.Curve.EvaluatePoint(interval.Max, out IwVector3d point2);
-            IwVertex iwVertex = FindNearestVertex(vtree, point);
-            if (iwVertex == null)
+            IwCurveInterval curveInterval = ccc[index];
+            IwExtent1d interval = curveInterval.Interval;
+            ccc.Curve.EvaluatePoint(interval.Min, out IwVector3d startPoint);
+            ccc.Curve.EvaluatePoint(interval.Max, out IwVector3d endPoint);
+            IwVertex startVertex = FindNearestVertex(vtree, startPoint);
+            if (startVertex == null)
             {
-                TempBrep.MakeShellVertex(TempBrep.InfiniteRegion, point, out var _, out iwVertex);
-                AddVertexToTree(vtree, iwVertex);
+                TempBrep.MakeShellVertex(TempBrep.InfiniteRegion, startPoint, out var _, out startVertex);
+                AddVertexToTree(vtree, startVertex);
             }
 
-            IwVertex iwVertex2 = FindNearestVertex(vtree, point2);
-            if (iwVertex2 == null)
+            IwVertex endVertex = FindNearestVertex(vtree, endPoint);
+            if (endVertex == null)
             {
-                TempBrep.MakeShellVertex(TempBrep.InfiniteRegion, point2, out var _, out iwVertex2);
-                AddVertexToTree(vtree, iwVertex2);
+                TempBrep.MakeShellVertex(TempBrep.InfiniteRegion, endPoint, out var _, out endVertex);
+                AddVertexToTree(vtree, endVertex);
             }
 
             ccc.Curve.Copy(out var curveCopy);
-            IwTArray<IwEdge> iwTArray = new IwTArray<IwEdge>();
-            iwVertex.GetCommonEdges(iwVertex2, iwTArray);
-            foreach (IwEdge item in iwTArray)
+            IwTArray<IwEdge> commonEdges = new IwTArray<IwEdge>();
+            startVertex.GetCommonEdges(endVertex, commonEdges);
+            foreach (IwEdge commonEdge in commonEdges)
             {
-                item.EvaluatePoint(0.5, out var point3);
-                curveCopy.DropPoint(interval, point3, null, item.Tolerance, null, out var _, out var _, out var dOutDist);
-                if (dOutDist < item.Tolerance)
+                commonEdge.EvaluatePoint(0.5, out var edgeMidPoint);
+                curveCopy.DropPoint(interval, edgeMidPoint, null, commonEdge.Tolerance, null, out var _, out var _, out var dOutDist);
+                if (dOutDist < commonEdge.Tolerance)
                 {
                     return;
                 }
             }
 
-            TempBrep.MakeWireEdge(TempBrep.InfiniteRegion, iwVertex, iwVertex2, curveCopy, interval,
+            TempBrep.MakeWireEdge(TempBrep.InfiniteRegion, startVertex, endVertex, curveCopy, interval,
                 IwOrientationType.SameOrientation, out var edge);
-            var startPointClass = iwCurveInterval.StartPointClass;
-            var midPointClass = iwCurveInterval.MidPointClass;
-            var endPointClass = iwCurveInterval.EndPointClass;
+            var startPointClass = curveInterval.StartPointClass;
+            var midPointClass = curveInterval.MidPointClass;
+            var endPointClass = curveInterval.EndPointClass;
             // The point classes are copied out, modified and written back, because they are value
             // types.
-            startPointClass.TemporaryObject = iwVertex;
+            startPointClass.TemporaryObject = startVertex;
             midPointClass.TemporaryObject = edge;
-            endPointClass.TemporaryObject = iwVertex2;
-            iwCurveInterval.StartPointClass = startPointClass;
-            iwCurveInterval.MidPointClass = midPointClass;
-            iwCurveInterval.EndPointClass = endPointClass;
-            EdgeGetInterval.Add(edge, iwCurveInterval);
-            IntervalGetEdge.Add(iwCurveInterval, edge);
+            endPointClass.TemporaryObject = endVertex;
+            curveInterval.StartPointClass = startPointClass;
+            curveInterval.MidPointClass = midPointClass;
+            curveInterval.EndPointClass = endPointClass;
+            EdgeGetInterval.Add(edge, curveInterval);
+            IntervalGetEdge.Add(curveInterval, edge);
         }
 
         internal void UnsewIntersectedFaces()
