@@ -103,11 +103,11 @@ namespace Teltazo.SolidsSharp.Core
 			{
 				return false;
 			}
-			IwVector2d iwVector2d = (IwVector2d)obj;
+			IwVector2d otherVec = (IwVector2d)obj;
 			// Tolerance grows with the other vector's size: for a max component of 1000 it is
 			// about 1E-9, so equality is not symmetric when the two sizes differ.
-			double num = 1E-12 * (1.0 + iwVector2d.MaxDimension);
-			return Math.Abs(this.x - iwVector2d.x) <= num && Math.Abs(this.y - iwVector2d.y) <= num;
+			double tolerance = 1E-12 * (1.0 + otherVec.MaxDimension);
+			return Math.Abs(this.x - otherVec.x) <= tolerance && Math.Abs(this.y - otherVec.y) <= tolerance;
 		}
 		public bool Equals(double x, double y)
 		{
@@ -162,29 +162,29 @@ namespace Teltazo.SolidsSharp.Core
 		/// </summary>
 		public void Unitize()
 		{
-			double num = this.LengthSquared();
-			if (num < 1E-12)
+			double lengthSq = this.LengthSquared();
+			if (lengthSq < 1E-12)
 			{
 				IwAssert.Fails();
 				return;
 			}
-			if (Math.Abs(num - 1.0) < 1E-24)
+			if (Math.Abs(lengthSq - 1.0) < 1E-24)
 			{
 				return;
 			}
-			double num2 = IwMath.Sqrt(num);
-			this.x /= num2;
-			this.y /= num2;
-			num = this.LengthSquared();
+			double vecLength = IwMath.Sqrt(lengthSq);
+			this.x /= vecLength;
+			this.y /= vecLength;
+			lengthSq = this.LengthSquared();
 			// A second pass corrects rounding left by the first division; if the length is still
 			// off by more than 1E-12 it asserts.
-			if (Math.Abs(num - 1.0) > 1E-24)
+			if (Math.Abs(lengthSq - 1.0) > 1E-24)
 			{
-				num2 = Math.Sqrt(num);
-				this.x /= num2;
-				this.y /= num2;
-				num2 = this.Length();
-				if (Math.Abs(num2 - 1.0) > 1E-12)
+				vecLength = Math.Sqrt(lengthSq);
+				this.x /= vecLength;
+				this.y /= vecLength;
+				vecLength = this.Length();
+				if (Math.Abs(vecLength - 1.0) > 1E-12)
 				{
 					IwAssert.Fails();
 					return;
@@ -205,22 +205,22 @@ namespace Teltazo.SolidsSharp.Core
 		}
 		public double AngleBetweenInDegrees(IwVector2d other)
 		{
-			IwVector2d iwVector2d = new IwVector2d(this);
-			IwVector2d iwVector2d2 = new IwVector2d(other);
-			iwVector2d.Unitize();
-			iwVector2d2.Unitize();
-			double num = iwVector2d.Dot(iwVector2d2);
+			IwVector2d unitThis = new IwVector2d(this);
+			IwVector2d unitOther = new IwVector2d(other);
+			unitThis.Unitize();
+			unitOther.Unitize();
+			double cosAngle = unitThis.Dot(unitOther);
 			// Clamping to [-1, 1] keeps rounding from sending the arc cosine outside its domain
 			// for parallel or opposite vectors.
-			if (num > 0.999999999999)
+			if (cosAngle > 0.999999999999)
 			{
-				num = 1.0;
+				cosAngle = 1.0;
 			}
-			if (num < -0.999999999999)
+			if (cosAngle < -0.999999999999)
 			{
-				num = -1.0;
+				cosAngle = -1.0;
 			}
-			return IwMath.RadiansToDegrees(IwMath.ArcCosine(num));
+			return IwMath.RadiansToDegrees(IwMath.ArcCosine(cosAngle));
 		}
 		/// <summary>
 		/// Divides component by component; throws when either component of the divisor is below
@@ -249,9 +249,9 @@ namespace Teltazo.SolidsSharp.Core
 		/// </summary>
 		public void Swap(ref IwVector2d otherVector)
 		{
-			IwVector2d iwVector2d = new IwVector2d(this.x, this.y);
+			IwVector2d thisCopy = new IwVector2d(this.x, this.y);
 			this = otherVector;
-			otherVector = iwVector2d;
+			otherVector = thisCopy;
 		}
 		public void Draw()
 		{
