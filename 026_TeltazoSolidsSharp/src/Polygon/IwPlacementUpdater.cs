@@ -1163,8 +1163,8 @@ namespace Teltazo.SolidsSharp.Polygon
                 // and throws.
                 var face = surfaceTuples[i].Item1.SurfaceOwner as IwFace;
                 rIDs.Add(face.UniqueId);
-                var face2 = surfaceTuples[i].Item2.SurfaceOwner as IwFace;
-                rIDs.Add(face2.UniqueId);
+                var secondFace = surfaceTuples[i].Item2.SurfaceOwner as IwFace;
+                rIDs.Add(secondFace.UniqueId);
             }
         }
 
@@ -1285,10 +1285,10 @@ namespace Teltazo.SolidsSharp.Polygon
             {
                 IwSurface surface = surfaces[index];
                 var outPointNormals = surfaceNormalsMap[surface];
-                var vector3D = outPointNormals[0];
-                var vector3D1 = outPointNormals[1];
-                normalPoints1.Add(vector3D);
-                normalPoints2.Add(vector3D1);
+                var planePoint = outPointNormals[0];
+                var planeNormal = outPointNormals[1];
+                normalPoints1.Add(planePoint);
+                normalPoints2.Add(planeNormal);
             }
 
             for (int index = 0; index < surfaceNumb; ++index)
@@ -1333,24 +1333,24 @@ namespace Teltazo.SolidsSharp.Polygon
             Dictionary<IwSurface, IwTArray<IwVector3d>> surfaceNormalsMap)
         {
             var testPass = false;
-            IwSurface item1 = current.Item1;
-            var vector3D = surfaceNormalsMap[item1][0];
-            var vector3D1 = surfaceNormalsMap[item1][1];
+            IwSurface firstPlane = current.Item1;
+            var firstPlanePoint = surfaceNormalsMap[firstPlane][0];
+            var firstPlaneNormal = surfaceNormalsMap[firstPlane][1];
             IwVector3d outVector;
             IwVector3d outVector2;
 
-            IwGeometryUtilities.PointProjectToPlane(vector, vector3D, vector3D1, out outVector);
-            IwSurface item2 = current.Item2;
-            var vector3D2 = surfaceNormalsMap[item2][0];
-            var vector3D3 = surfaceNormalsMap[item2][1];
+            IwGeometryUtilities.PointProjectToPlane(vector, firstPlanePoint, firstPlaneNormal, out outVector);
+            IwSurface secondPlane = current.Item2;
+            var secondPlanePoint = surfaceNormalsMap[secondPlane][0];
+            var secondPlaneNormal = surfaceNormalsMap[secondPlane][1];
 
-            IwGeometryUtilities.PointProjectToPlane(vector, vector3D2, vector3D3, out outVector2);
-            IwVector3d iwVector3D = outVector - vector;
-            IwVector3d iwVector3D2 = outVector2 - vector;
+            IwGeometryUtilities.PointProjectToPlane(vector, secondPlanePoint, secondPlaneNormal, out outVector2);
+            IwVector3d toFirstPlane = outVector - vector;
+            IwVector3d toSecondPlane = outVector2 - vector;
             // The point counts as between the pair when it lies on either plane, or when its
             // projections to the two planes point in opposite directions.
-            if (iwVector3D.Length() <= 1e-12 || iwVector3D2.Length() <= 1e-12 || 
-                iwVector3D.Dot(iwVector3D2) < 0)
+            if (toFirstPlane.Length() <= 1e-12 || toSecondPlane.Length() <= 1e-12 || 
+                toFirstPlane.Dot(toSecondPlane) < 0)
             {
                 testPass = true;
             }
