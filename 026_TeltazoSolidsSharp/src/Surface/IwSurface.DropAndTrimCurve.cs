@@ -25,7 +25,7 @@ namespace Teltazo.SolidsSharp.Surface
             // deviation.
             double maxgrainsize = 0.0;
 
-            bool    flag1, flag2;
+            bool    bSavedPointTest, bSavedProcessBoundary;
             // The trimmed-surface cache of this surface may be null. Its point test is switched
             // off and boundary-curve processing switched on around each point solve, then restored
             // afterward.
@@ -38,13 +38,13 @@ namespace Teltazo.SolidsSharp.Surface
             aSolutions = IwSolutionArray.RecycleSolution();
             try
             {
-                flag1 = false;
-                flag2 = true;
+                bSavedPointTest = false;
+                bSavedProcessBoundary = true;
                 if (pCache_current != null)
                 {
-                    flag1 = pCache_current.PointTestEnabled;
+                    bSavedPointTest = pCache_current.PointTestEnabled;
                     pCache_current.PointTestEnabled = false;
-                    flag2 = pCache_current.ProcessBoundaryCurvesFlag;
+                    bSavedProcessBoundary = pCache_current.ProcessBoundaryCurvesFlag;
                     pCache_current.ProcessBoundaryCurvesFlag = true;
                 }
 
@@ -63,8 +63,8 @@ namespace Teltazo.SolidsSharp.Surface
                 // replaced cache was never changed by this method.
                 if ((pCache_current != null) && (pCache_current == pCache))
                 {
-                    pCache_current.PointTestEnabled = flag1;
-                    pCache_current.ProcessBoundaryCurvesFlag = flag2;
+                    pCache_current.PointTestEnabled = bSavedPointTest;
+                    pCache_current.ProcessBoundaryCurvesFlag = bSavedProcessBoundary;
                 }
 
                 // Near-duplicate removal: two starts closer than 0.1% of (1 + domain size) in both
@@ -134,9 +134,9 @@ namespace Teltazo.SolidsSharp.Surface
                         pCache_current = (IwSurfaceCacheRef)IwCacheMgr.GetObjectCache(IwObjectCacheType.TrimmedSurface, this);
                         if (null != pCache_current)
                         {
-                            flag1 = pCache_current.PointTestEnabled;
+                            bSavedPointTest = pCache_current.PointTestEnabled;
                             pCache_current.PointTestEnabled = false;
-                            flag2 = pCache_current.ProcessBoundaryCurvesFlag;
+                            bSavedProcessBoundary = pCache_current.ProcessBoundaryCurvesFlag;
                             pCache_current.ProcessBoundaryCurvesFlag = true;
                         }
 
@@ -150,8 +150,8 @@ namespace Teltazo.SolidsSharp.Surface
                         IwSurfaceCacheRef pCache2 = (IwSurfaceCacheRef)IwCacheMgr.GetObjectCache(IwObjectCacheType.TrimmedSurface, this);
                         if ((null != pCache_current) && (pCache_current == pCache2))
                         {
-                            pCache_current.PointTestEnabled = flag1;
-                            pCache_current.ProcessBoundaryCurvesFlag = flag2;
+                            pCache_current.PointTestEnabled = bSavedPointTest;
+                            pCache_current.ProcessBoundaryCurvesFlag = bSavedProcessBoundary;
                         }
 
                         // Clamps each start to the domain edge and cuts the list at the first
@@ -244,9 +244,9 @@ namespace Teltazo.SolidsSharp.Surface
                                     pCache_current = (IwSurfaceCacheRef)IwCacheMgr.GetObjectCache(IwObjectCacheType.TrimmedSurface, this);
                                     if (pCache_current != null)
                                     {
-                                        flag1 = pCache_current.PointTestEnabled;
+                                        bSavedPointTest = pCache_current.PointTestEnabled;
                                         pCache_current.PointTestEnabled = false;
-                                        flag2 = pCache_current.ProcessBoundaryCurvesFlag;
+                                        bSavedProcessBoundary = pCache_current.ProcessBoundaryCurvesFlag;
                                         pCache_current.ProcessBoundaryCurvesFlag = true;
                                     }
 
@@ -256,8 +256,8 @@ namespace Teltazo.SolidsSharp.Surface
 
                                     if ((pCache_current != null) && (pCache_current == pCache2))
                                     {
-                                        pCache_current.PointTestEnabled = flag1;
-                                        pCache_current.ProcessBoundaryCurvesFlag = flag2;
+                                        pCache_current.PointTestEnabled = bSavedPointTest;
+                                        pCache_current.ProcessBoundaryCurvesFlag = bSavedProcessBoundary;
                                     }
 
                                     if (0 < pT1.Size)
