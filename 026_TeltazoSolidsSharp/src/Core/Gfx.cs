@@ -203,51 +203,51 @@ namespace Teltazo.SolidsSharp.Core
 
         public static void SetRainbowColor(double value, IwExtent1d interval)
         {
-            double val = 0.0;
+            double position = 0.0;
             // The value is first clamped into the interval, then mapped to a parameter; if
             // Inversion yields the usual 0..1 fraction, the loop below splits it into four equal
             // bands of width 0.25.
-            interval.Inversion(interval.ClampValue(value), out val);
-            double num = 0.25;
-            int num2 = 0;
-            // The test is strictly greater, so a boundary value stays in the lower band: val =
-            // 0.25 gives band 0 with val 1.0 after the division, not band 1 with val 0.
-            while (val > num)
+            interval.Inversion(interval.ClampValue(value), out position);
+            double bandWidth = 0.25;
+            int bandIndex = 0;
+            // The test is strictly greater, so a boundary value stays in the lower band: position =
+            // 0.25 gives band 0 with position 1.0 after the division, not band 1 with position 0.
+            while (position > bandWidth)
             {
-                val -= num;
-                num2++;
+                position -= bandWidth;
+                bandIndex++;
             }
-            // Rescale the remainder to 0..1 within its band. Example: val = 0.6 leaves 0.1 after
-            // two subtractions, so band 2 and val = 0.4.
-            val /= num;
-            IwVector3d vector = new IwVector3d(0.0, 0.0, 0.0);
+            // Rescale the remainder to 0..1 within its band. Example: position = 0.6 leaves 0.1 after
+            // two subtractions, so band 2 and position = 0.4.
+            position /= bandWidth;
+            IwVector3d rgb = new IwVector3d(0.0, 0.0, 0.0);
             // The four bands sweep blue, cyan, green, yellow and red, moving one channel linearly
-            // per band. Example: band 2 with val 0.4 gives (102, 255, 0).
-            if (num2 == 0)
+            // per band. Example: band 2 with position 0.4 gives (102, 255, 0).
+            if (bandIndex == 0)
             {
-                vector = new IwVector3d(0.0, 0.0, 255.0) + val * new IwVector3d(0.0, 255.0, 0.0);
+                rgb = new IwVector3d(0.0, 0.0, 255.0) + position * new IwVector3d(0.0, 255.0, 0.0);
             }
-            else if (num2 == 1)
+            else if (bandIndex == 1)
             {
-                vector = new IwVector3d(0.0, 255.0, 255.0) - val * new IwVector3d(0.0, 0.0, 255.0);
+                rgb = new IwVector3d(0.0, 255.0, 255.0) - position * new IwVector3d(0.0, 0.0, 255.0);
             }
-            else if (num2 == 2)
+            else if (bandIndex == 2)
             {
-                vector = new IwVector3d(0.0, 255.0, 0.0) + val * new IwVector3d(255.0, 0.0, 0.0);
+                rgb = new IwVector3d(0.0, 255.0, 0.0) + position * new IwVector3d(255.0, 0.0, 0.0);
             }
-            else if (num2 == 3)
+            else if (bandIndex == 3)
             {
-                vector = new IwVector3d(255.0, 255.0, 0.0) - val * new IwVector3d(0.0, 255.0, 0.0);
+                rgb = new IwVector3d(255.0, 255.0, 0.0) - position * new IwVector3d(0.0, 255.0, 0.0);
             }
             else
             {
-                vector = new IwVector3d(255.0, 0.0, 0.0);
+                rgb = new IwVector3d(255.0, 0.0, 0.0);
             }
             // Truncation to int keeps each channel inside 0..255 for band parameters in 0..1,
             // which Color.FromArgb requires; anything outside that range makes FromArgb throw.
-            int red = (int)vector.x;
-            int green = (int)vector.y;
-            int blue = (int)vector.z;
+            int red = (int)rgb.x;
+            int green = (int)rgb.y;
+            int blue = (int)rgb.z;
             Gfx._currentColor = System.Drawing.Color.FromArgb(red, green, blue);
         }
 
