@@ -94,29 +94,29 @@ public class IwSketchControlNurbsEdge : IwSketchEdge
         IwTArray<IwVector3d> points = new IwTArray<IwVector3d>();
         GetVertexPoints(points);
         IwCurve? curve = Curve;
-        bool flag;
+        bool removedOne;
         int degree;
         // Consecutive coincident points (squared distance below 1E-24, i.e. distance below 1E-12)
         // are removed until none remain, since repeated control points would give a degenerate
         // span.
         do
         {
-            flag = false;
-            int num = 1;
-            while (num < points.Size)
+            removedOne = false;
+            int pointIndex = 1;
+            while (pointIndex < points.Size)
             {
-                if (points[num - 1].DistanceBetweenSquared(points[num]) >= 1E-24)
+                if (points[pointIndex - 1].DistanceBetweenSquared(points[pointIndex]) >= 1E-24)
                 {
-                    num++;
+                    pointIndex++;
                 }
                 else
                 {
-                    points.RemoveAt(num);
-                    flag = true;
+                    points.RemoveAt(pointIndex);
+                    removedOne = true;
                     break;
                 }
             }
-        } while (flag);
+        } while (removedOne);
         if (points.Size < 2)
         {
             Curve = curve;
