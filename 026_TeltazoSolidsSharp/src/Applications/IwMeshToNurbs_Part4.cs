@@ -58,12 +58,12 @@ public partial class IwMeshToNurbs : Teltazo.SolidsSharp.Core.IwAObject
         }
         bool addUniformFA = false;
         Teltazo.SolidsSharp.Curve.IwBSplineCurve leftovers;
-        int num = 0;
+        int extraDivisions = 0;
         // With a quad-wrap mesh the Hermite fits are built with 2 instead of 0 as their extra
         // argument; quadWrapLevel itself isn't read here.
         if (UsingQuadWrapMesh)
         {
-            num = 2;
+            extraDivisions = 2;
         }
         if (baseCurve != null)
         {
@@ -77,7 +77,7 @@ public partial class IwMeshToNurbs : Teltazo.SolidsSharp.Core.IwAObject
                 if (overallOrientation == Teltazo.SolidsSharp.Core.IwOrientationType.SameOrientation && polyEdges[0].Attr().startParameter < polyEdges.LastElement.Attr().endParameter)
                 {
                     Teltazo.SolidsSharp.Core.IwExtent1d tempInterval = new Teltazo.SolidsSharp.Core.IwExtent1d(polyEdges[0].Attr().startParameter, polyEdges.LastElement.Attr().endParameter);
-                    Teltazo.SolidsSharp.Curve.IwBSplineCurve newBcurve = baseCurve.CreateHermiteWithUniformKnots(tempInterval, num);
+                    Teltazo.SolidsSharp.Curve.IwBSplineCurve newBcurve = baseCurve.CreateHermiteWithUniformKnots(tempInterval, extraDivisions);
                     Teltazo.SolidsSharp.Core.IwExtent1d newCurveParams = newBcurve.NaturalInterval;
                     // Shifting the interval to start at 0 keeps its length: an interval of (2.5,
                     // 4.0) becomes (0, 1.5).
@@ -93,7 +93,7 @@ public partial class IwMeshToNurbs : Teltazo.SolidsSharp.Core.IwAObject
                     if (overallOrientation == Teltazo.SolidsSharp.Core.IwOrientationType.OppositeOrientation && polyEdges[0].Attr().startParameter > polyEdges.LastElement.Attr().endParameter)
                     {
                         Teltazo.SolidsSharp.Core.IwExtent1d tempInterval = new Teltazo.SolidsSharp.Core.IwExtent1d(polyEdges.LastElement.Attr().endParameter, polyEdges[0].Attr().startParameter);
-                        Teltazo.SolidsSharp.Curve.IwBSplineCurve newBcurve = baseCurve.CreateHermiteWithUniformKnots(tempInterval, num);
+                        Teltazo.SolidsSharp.Curve.IwBSplineCurve newBcurve = baseCurve.CreateHermiteWithUniformKnots(tempInterval, extraDivisions);
                         newBcurve.ReverseParameterization();
                         Teltazo.SolidsSharp.Core.IwExtent1d newCurveParams = newBcurve.NaturalInterval;
                         newCurveParams.SetMinMax(0.0, newCurveParams.Max - newCurveParams.Min);
@@ -158,7 +158,7 @@ public partial class IwMeshToNurbs : Teltazo.SolidsSharp.Core.IwAObject
                             IwMath.Swap(ref goalMinParamWireOnClosedCurve, ref goalMaxParamWireOnClosedCurve);
                         }
                         Teltazo.SolidsSharp.Core.IwExtent1d goalIvl = new Teltazo.SolidsSharp.Core.IwExtent1d(goalMinParamWireOnClosedCurve, goalMaxParamWireOnClosedCurve);
-                        Teltazo.SolidsSharp.Curve.IwBSplineCurve newBcurveSub = closedCurve.CreateHermiteWithUniformKnots(goalIvl, num);
+                        Teltazo.SolidsSharp.Curve.IwBSplineCurve newBcurveSub = closedCurve.CreateHermiteWithUniformKnots(goalIvl, extraDivisions);
                         Teltazo.SolidsSharp.Core.IwExtent1d newCurveParamsSub = newBcurveSub.NaturalInterval;
                         newCurveParamsSub.SetMinMax(0.0, newCurveParamsSub.Max - newCurveParamsSub.Min);
                         newBcurveSub.EditParameterization(newCurveParamsSub);
@@ -172,7 +172,7 @@ public partial class IwMeshToNurbs : Teltazo.SolidsSharp.Core.IwAObject
                     closedCurve.Dispose();
                     // When either end can't be located on the closed curve, the uniform fit
                     // through the poly edges is used instead of the base curve.
-                    return createdSwitchCurve.CreateHermiteWithUniformKnots(createdSwitchCurve.NaturalInterval, num);
+                    return createdSwitchCurve.CreateHermiteWithUniformKnots(createdSwitchCurve.NaturalInterval, extraDivisions);
                 }
                 finally
                 {
@@ -181,7 +181,7 @@ public partial class IwMeshToNurbs : Teltazo.SolidsSharp.Core.IwAObject
             }
             // Non-periodic base curve: fit over the covered range, trim to it, reverse if the
             // chain runs against the curve, then shift to start at 0.
-            Teltazo.SolidsSharp.Curve.IwBSplineCurve bcurveb = baseCurve.CreateHermiteWithUniformKnots(paramRange, num);
+            Teltazo.SolidsSharp.Curve.IwBSplineCurve bcurveb = baseCurve.CreateHermiteWithUniformKnots(paramRange, extraDivisions);
             bcurveb.Trim(ref paramRange);
             if (overallOrientation == Teltazo.SolidsSharp.Core.IwOrientationType.OppositeOrientation)
             {
@@ -195,7 +195,7 @@ public partial class IwMeshToNurbs : Teltazo.SolidsSharp.Core.IwAObject
         Teltazo.SolidsSharp.Curve.IwCurve createdSwitchCurvec = this.MakeUniformCurveFromPolyEdges(polyEdges, false, addUniformFA, out leftovers);
         if (createdSwitchCurvec != null)
         {
-            Teltazo.SolidsSharp.Curve.IwBSplineCurve newBcurvec = createdSwitchCurvec.CreateHermiteWithUniformKnots(createdSwitchCurvec.NaturalInterval, num);
+            Teltazo.SolidsSharp.Curve.IwBSplineCurve newBcurvec = createdSwitchCurvec.CreateHermiteWithUniformKnots(createdSwitchCurvec.NaturalInterval, extraDivisions);
             createdSwitchCurvec.Dispose();
             return newBcurvec;
         }
