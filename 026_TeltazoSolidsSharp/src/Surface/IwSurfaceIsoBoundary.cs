@@ -554,7 +554,7 @@ namespace Teltazo.SolidsSharp.Surface
 		{
 			IwExtent2d fullDomain = m_surface.NaturalUVDomain;
 			double accumulate = 0.0;
-            Int32 num = 0;
+            Int32 usedCount = 0;
 			for (Int32 i = 0; i < lNumSamplePoints; i++) {
 				// Samples lNumSamplePoints points from 0 up to, but not including, 1. The far end
 				// of the edge is never sampled.
@@ -586,11 +586,11 @@ namespace Teltazo.SolidsSharp.Surface
 
 				if (m_eParam == IwSrfParamType.UDirection) {
 					accumulate += solution.m_vStart[0];
-					num++;
+					usedCount++;
 				}
 				else {
 					accumulate += solution.m_vStart[1];
-					num++;
+					usedCount++;
 				}
 			}
 
@@ -598,9 +598,9 @@ namespace Teltazo.SolidsSharp.Surface
 			// as the U and V midpoints.
 			IwVector3d midpoint = (IwVector3d)fullDomain.Evaluate(0.5, 0.5);
 
-			// If every sample was skipped, num is 0 and the result is NaN. Comparisons with NaN
+			// If every sample was skipped, usedCount is 0 and the result is NaN. Comparisons with NaN
 			// are false, so the clamp below does not replace it.
-			double avgVal = accumulate / num;
+			double avgVal = accumulate / usedCount;
 
 			// Make sure that the boundary hasn't over-travelled the mid-point of the surface!
 			if (m_eParam == IwSrfParamType.UDirection) {
