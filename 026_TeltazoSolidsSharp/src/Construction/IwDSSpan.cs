@@ -74,13 +74,13 @@ namespace Teltazo.SolidsSharp.Construction
                         double pdLeftRightParameter;
 
                         IwVector3d pvPoint = new IwVector3d();
-                        double num = 0.0;
-                        double num2 = 0.0;
+                        double dLRAtMin = 0.0;
+                        double dLRAtMax = 0.0;
                         m_pCurve.EvaluatePoint(m_sInterval.Min, out pvPoint);
-                        num = m_pDirectedSilhouette.m_vLeftRightVector.Dot(pvPoint);
+                        dLRAtMin = m_pDirectedSilhouette.m_vLeftRightVector.Dot(pvPoint);
                         m_pCurve.EvaluatePoint(m_sInterval.Max, out pvPoint);
-                        num2 = m_pDirectedSilhouette.m_vLeftRightVector.Dot(pvPoint);
-                        if (System.Math.Abs(num - dLeftRightParameter) < System.Math.Abs(num2 - dLeftRightParameter))
+                        dLRAtMax = m_pDirectedSilhouette.m_vLeftRightVector.Dot(pvPoint);
+                        if (System.Math.Abs(dLRAtMin - dLeftRightParameter) < System.Math.Abs(dLRAtMax - dLeftRightParameter))
                         {
                             pdLeftRightParameter = m_sInterval.Min;
                             rdCurveParameter = pdLeftRightParameter;
