@@ -119,12 +119,12 @@ namespace Teltazo.SolidsSharp.Polygon
                 // The face depends on the solution object, which might be a 
                 // vertex, edge or face.
                 IwPolyFace pPolyFace = null;
-                object obj = solution.Objects[0];
+                object solutionObject = solution.Objects[0];
 
-                pPolyFace = obj as IwPolyFace;
+                pPolyFace = solutionObject as IwPolyFace;
 
-                IwPolyEdge pPolyEdgeFromSol = obj as IwPolyEdge;
-                IwPolyVertex pPolyVertexFromSol = obj as IwPolyVertex;
+                IwPolyEdge pPolyEdgeFromSol = solutionObject as IwPolyEdge;
+                IwPolyVertex pPolyVertexFromSol = solutionObject as IwPolyVertex;
 
                 if (pPolyEdgeFromSol != null)
                 {
@@ -990,12 +990,12 @@ namespace Teltazo.SolidsSharp.Polygon
                         attribute2.m_sortIndex = 1;
                     }
 
-                    int index1 = attribute1.m_sortIndex;
-                    int index2 = attribute2.m_sortIndex;
+                    int sortIndex1 = attribute1.m_sortIndex;
+                    int sortIndex2 = attribute2.m_sortIndex;
 
                     // Get the percentage.
-                    double sumIndex = index1 + (double)index2;
-                    double percent = index1 / sumIndex;
+                    double sumIndex = sortIndex1 + (double)sortIndex2;
+                    double percent = sortIndex1 / sumIndex;
                     IwVector3d movePt = p0 * percent + p1 * (1 - percent);
 
                     // See if we can place this point in an accepable place.  We do this by
