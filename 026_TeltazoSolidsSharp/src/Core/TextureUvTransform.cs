@@ -13,12 +13,12 @@ public static class TextureUvTransform
 	/// </summary>
 	public static IwVector2d Apply(IwVector2d uv, IwVector2d scale, double rotationDegrees, IwVector2d offset, IwVector2d pivot)
 	{
-		IwVector2d iwVector2d = uv - pivot;
-		iwVector2d = new IwVector2d(iwVector2d.x * scale.x, iwVector2d.y * scale.y);
-		double num = rotationDegrees * (Math.PI / 180.0);
-		double num2 = Math.Cos(num);
-		double num3 = Math.Sin(num);
-		return new IwVector2d(num2 * iwVector2d.x - num3 * iwVector2d.y, num3 * iwVector2d.x + num2 * iwVector2d.y) + pivot + offset;
+		IwVector2d scaled = uv - pivot;
+		scaled = new IwVector2d(scaled.x * scale.x, scaled.y * scale.y);
+		double radians = rotationDegrees * (Math.PI / 180.0);
+		double cos = Math.Cos(radians);
+		double sin = Math.Sin(radians);
+		return new IwVector2d(cos * scaled.x - sin * scaled.y, sin * scaled.x + cos * scaled.y) + pivot + offset;
 	}
 
 	public static TextureMappingResult Apply(in TextureMappingResult mapping, IwVector2d scale, double rotationDegrees, IwVector2d offset, IwVector2d pivot)
