@@ -240,7 +240,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
 					IwPolyLoop polyLoop = null;
 					// A sentinel above any expected edge count, so the first untried loop becomes
 					// the candidate.
-					int num = 99999999;
+					int smallestCount = 99999999;
 
 					for (int k = 1; k < closestVertex.Size; k++)
 					{
@@ -249,10 +249,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
 							continue;
 						}
 
-						if (closestVertex[k].ListCount < num)
+						if (closestVertex[k].ListCount < smallestCount)
 						{
 							polyLoop = closestVertex[k];
-							num = polyLoop.ListCount;
+							smallestCount = polyLoop.ListCount;
 						}
 					}
 
