@@ -39,10 +39,10 @@ namespace Teltazo.SolidsSharp.Surface
                     }
                     previous = point;
                 }
-                int num = (int)(dLength / dDistance);
-                for (int j = 0; j < num; j++)
+                int lNumNewKnots = (int)(dLength / dDistance);
+                for (int j = 0; j < lNumNewKnots; j++)
                 {
-                    newKnots.Add(span.Evaluate((j + 1.0) / (num + 1.0)));
+                    newKnots.Add(span.Evaluate((j + 1.0) / (lNumNewKnots + 1.0)));
                 }
             }
             if (newKnots.Size > 0)
