@@ -32,12 +32,12 @@ namespace Teltazo.SolidsSharp.Core
 		}
 		internal int GiveNewId()
 		{
-			bool flag = false;
+			bool exhausted = false;
 			int result = 0;
 			// int.MaxValue is never issued; reaching it throws instead of wrapping around.
 			if (this.NextNewId == 2147483647)
 			{
-				flag = true;
+				exhausted = true;
 			}
 			else
 			{
@@ -45,7 +45,7 @@ namespace Teltazo.SolidsSharp.Core
 				int nextNewId = this.NextNewId;
 				this.NextNewId = nextNewId + 1;
 			}
-			if (flag)
+			if (exhausted)
 			{
 				throw new IwTooManyObjectsException();
 			}
