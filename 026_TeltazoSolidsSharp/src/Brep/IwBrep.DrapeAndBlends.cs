@@ -850,27 +850,27 @@ out IwSurface rpBlendSurface)
         {
             rpBlendSurface = null;
 
-            IwBSplineCurve curve1 = cpEdgeuse1.Edge.CreateNURBSTrimmedCurve();
+            IwBSplineCurve pEdgeCurve = cpEdgeuse1.Edge.CreateNURBSTrimmedCurve();
 
             // Knot dampening only applies to cubic edge curves.
-            if (curve1.Degree == 3)
+            if (pEdgeCurve.Degree == 3)
             {
-                curve1.DampenKnotSpacing(2.0, 3);
+                pEdgeCurve.DampenKnotSpacing(2.0, 3);
             }
 
-            IwBSplineCurve curve2 = new IwBSplineCurve(curve1);
+            IwBSplineCurve pCollapsedCurve = new IwBSplineCurve(pEdgeCurve);
 
             {
-                int lNumControlPoints = curve2.NumberControlPoints;
+                int lNumControlPoints = pCollapsedCurve.NumberControlPoints;
                 for (int j = 0; j < lNumControlPoints; j++)
                 {
                     IwVector3d vPoint = IwVector3d.Zero;
                     double dWeight;
-                    curve2.GetControlPoint(IwControlPointFormType.HomogeneousRational, j, ref vPoint, out dWeight);
+                    pCollapsedCurve.GetControlPoint(IwControlPointFormType.HomogeneousRational, j, ref vPoint, out dWeight);
 
                     // Every control point of the copy is moved to the target point with weight 1,
                     // collapsing it to that point while it keeps the edge curve's knots.
-                    curve2.SetControlPoint(IwControlPointFormType.HomogeneousRational, j, crPoint, 1.0);
+                    pCollapsedCurve.SetControlPoint(IwControlPointFormType.HomogeneousRational, j, crPoint, 1.0);
                 }
             }
 
@@ -879,7 +879,7 @@ out IwSurface rpBlendSurface)
             if (lBlendDegree == 1)
             {
                 IwBSplineSurface newndSurface;
-                IwBSplineSurface.CreateRuledSurface(curve1, curve2, IwSrfParamType.UDirection, out newndSurface);
+                IwBSplineSurface.CreateRuledSurface(pEdgeCurve, pCollapsedCurve, IwSrfParamType.UDirection, out newndSurface);
 
                 rpBlendSurface = newndSurface;
 
