@@ -241,14 +241,14 @@ namespace Teltazo.SolidsSharp.BrepOperations
         /// <returns>A string with the number of intervals, the minimum and maximum of the interval.</returns>
         public override string ToStringDetailed(int mode)
         {
-            string text = String.Format(A.ac.ij(50143), Size, m_sInterval.Min, m_sInterval.Max);
+            string description = String.Format(A.ac.ij(50143), Size, m_sInterval.Min, m_sInterval.Max);
             int index = 0;
             foreach (IwCurveInterval curveInterval in this)
             {
-                text += String.Format(A.ac.ij(50222), index) + curveInterval.ToString() + A.ac.ij(32367);
+                description += String.Format(A.ac.ij(50222), index) + curveInterval.ToString() + A.ac.ij(32367);
                 index++;
             }
-            return text;
+            return description;
         }
 
         /// <summary>
