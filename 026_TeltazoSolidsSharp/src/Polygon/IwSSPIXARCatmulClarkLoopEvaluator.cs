@@ -321,7 +321,7 @@ namespace Teltazo.SolidsSharp.Polygon
             ////////////////////////////////
             int valence = sEdges.Size;
 
-            IwVector3d value2 = IwVector3d.Zero;
+            IwVector3d limitPoint = IwVector3d.Zero;
 
             for (int count = 0; count < n; count++)
             {
@@ -348,14 +348,14 @@ namespace Teltazo.SolidsSharp.Polygon
 
                 // Each pass adds valence*vBar + 4s + faceCenter, which is a weight of n + 4 + 1
                 // per pass.
-                value2 += valence * vBar + 4 * s + faceCenter;
+                limitPoint += valence * vBar + 4 * s + faceCenter;
             }
 
             // Over n passes the weights sum to n(n + 5), which normalizes the result. For valence
             // 4 this is 4 * 9 = 36.
-            value2 /= (valence * (valence + 5.0));
+            limitPoint /= (valence * (valence + 5.0));
 
-            return value2;
+            return limitPoint;
         }
 
         /// <summary>
