@@ -390,9 +390,9 @@ namespace Teltazo.SolidsSharp.Polygon
                     if (vertex.IsLaminaVertex())
                         continue;
 
-                    int val = vertex.ComputeValence();
+                    int vertexValence = vertex.ComputeValence();
 
-                    switch (val)
+                    switch (vertexValence)
                     {
                     case 1:
                         {
