@@ -322,9 +322,9 @@ namespace Teltazo.SolidsSharp.Mesh
             searchExtent.ExpandAbsolute(radiusOfSearch);
             IwTArray<IwBoxedNode<int>> objectList = new IwTArray<IwBoxedNode<int>>();
             vertexTree.GetObjectListInBox(searchExtent, objectList);
-            foreach (var obj in objectList)
+            foreach (var boxedNode in objectList)
             {
-                int idx = obj.m_pObject;
+                int idx = boxedNode.m_pObject;
                 IwVector3d meshPt = m_vertexPoints[idx];
                 if (meshPt.DistanceBetween(pnt) < radiusOfSearch)
                 {
@@ -361,9 +361,9 @@ namespace Teltazo.SolidsSharp.Mesh
                 int idx = (-1);
                 // The first hit wins. When tolerance boxes overlap, which kept point a vertex
                 // joins depends on the tree's order.
-                foreach (var obj in objectList)
+                foreach (var boxedNode in objectList)
                 {
-                    idx = obj.m_pObject;
+                    idx = boxedNode.m_pObject;
                     break;
                 }
 
