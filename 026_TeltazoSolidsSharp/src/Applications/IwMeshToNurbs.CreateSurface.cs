@@ -454,23 +454,23 @@ public partial class IwMeshToNurbs
         // A fresh mark marks the mesh faces for this grouping only. Every face ends up in exactly
         // one group.
         OrigMesh.NewMark();
-        foreach (IwPolyFace face1 in originalFaces)
+        foreach (IwPolyFace seedFace in originalFaces)
         {
-            if (face1.IsMarked())
+            if (seedFace.IsMarked())
             {
                 continue;
             }
 
             facesInGroup.ReSet();
             stackOfFaces.ReSet();
-            stackOfFaces.Add(face1);
-            face1.Mark();
+            stackOfFaces.Add(seedFace);
+            seedFace.Mark();
             while (stackOfFaces.Size > 0)
             {
-                IwPolyFace face2 = stackOfFaces.LastElement;
+                IwPolyFace groupFace = stackOfFaces.LastElement;
                 stackOfFaces.RemoveLast();
-                facesInGroup.Add(face2);
-                face2.GetPolyEdges(adj_edges);
+                facesInGroup.Add(groupFace);
+                groupFace.GetPolyEdges(adj_edges);
                 foreach (IwPolyEdge edge in adj_edges)
                 {
                     // Groups grow only across smooth edges, so sharp edges separate groups.
