@@ -690,7 +690,7 @@ namespace Teltazo.SolidsSharp.Polygon
 		/// For each non-corner vertex next to a corner, gives the move onto a line through the
 		/// corner's offset point. The line keeps the same angle to the corner offset that the
 		/// offset has to the neighbouring corner chord. Every looked-up vertex must be a key in
-		/// cornerPoints, or the parentCornerOffsets lookup throws.
+		/// cornerPoints, or the dictionary lookup throws.
 		/// </summary>
 		private static void GetEdgePairForSameAngle(Dictionary<IwSSVertex, IwVector3d> cornerPoints, IwTArray<IwSSVertex> originalVertices, IwTArray<IwSSVertex> startVertices, IwTArray<IwVector3d> vectors)
 		{
