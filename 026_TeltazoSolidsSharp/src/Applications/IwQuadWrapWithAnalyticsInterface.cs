@@ -326,10 +326,10 @@ namespace Teltazo.SolidsSharp.Applications
                 if (matchingVertexCount > 0)
                 {
                     IwSurface splineSurf = face.Surface;
-                    splineSurf.CreateIsoBoundaries(IwSrfParamType.UDirection, convertedResult1.Tolerance, out var edge1, out var edge3);
+                    splineSurf.CreateIsoBoundaries(IwSrfParamType.UDirection, convertedResult1.Tolerance, out var uMinIsoCurve, out var uMaxIsoCurve);
 
-                    bool uIso1Closed = edge1.IsClosed();
-                    bool uIso2Closed = edge3.IsClosed();
+                    bool uIso1Closed = uMinIsoCurve.IsClosed();
+                    bool uIso2Closed = uMaxIsoCurve.IsClosed();
 
                     // A closed U-direction iso boundary means the seam runs along V, hence merging
                     // in VDirection; the V check below mirrors this.
@@ -342,10 +342,10 @@ namespace Teltazo.SolidsSharp.Applications
 
                     }
 
-                    splineSurf.CreateIsoBoundaries(IwSrfParamType.VDirection, convertedResult1.Tolerance, out var edge2, out var edge4);
+                    splineSurf.CreateIsoBoundaries(IwSrfParamType.VDirection, convertedResult1.Tolerance, out var vMinIsoCurve, out var vMaxIsoCurve);
 
-                    bool vIso1Closed = edge2.IsClosed();
-                    bool vIso2Closed = edge4.IsClosed();
+                    bool vIso1Closed = vMinIsoCurve.IsClosed();
+                    bool vIso2Closed = vMaxIsoCurve.IsClosed();
                     if (vIso1Closed || vIso2Closed)
                     {
                         IwTArray<IwFace> oppositeSurfaces = new IwTArray<IwFace>();
