@@ -896,7 +896,7 @@ namespace Teltazo.SolidsSharp.Curve
             // overlapping parts.
             if (!bTrimResults)
             {
-                int num3 = rTrimmedOffsets.Append(pOffsetCurves);
+                int lFirstOffsetAdded = rTrimmedOffsets.Append(pOffsetCurves);
             }
             else
             {
@@ -981,7 +981,7 @@ namespace Teltazo.SolidsSharp.Curve
                         pKeptPieces.Add(rpCopiedCurve);
                     }
                 }
-                int num6 = rTrimmedOffsets.Append(pKeptPieces);
+                int lFirstPieceAdded = rTrimmedOffsets.Append(pKeptPieces);
             }
         }
 
@@ -1404,12 +1404,12 @@ namespace Teltazo.SolidsSharp.Curve
                 }
                 // The direction-corrected copies of every composite are collected as the reference
                 // curves for classification.
-                int num3 = pAllSegments.Append(pSegments);
+                int lFirstSegmentAdded = pAllSegments.Append(pSegments);
                 pSegments.ReSet();
             }
             if (!bTrimResults)
             {
-                int num1 = rTrimmedOffsets.Append(arrClosedClones);
+                int lFirstOffsetAdded = rTrimmedOffsets.Append(arrClosedClones);
                 if (placedRadiusOffsets.Size > 0)
                 {
                     rTrimmedOffsets.Append(placedRadiusOffsets);
@@ -1421,7 +1421,7 @@ namespace Teltazo.SolidsSharp.Curve
                 IntersectAndTrimOffsets(arrClosedClones, dOffsetDistance, d3DApproximationTol, pAllSegments, rTrimmedOffsets);
                 if (placedRadiusOffsets.Size > 0)
                 {
-                    int num1 = rTrimmedOffsets.Append(placedRadiusOffsets);
+                    int lFirstCapAdded = rTrimmedOffsets.Append(placedRadiusOffsets);
                 }
             }
         }
@@ -1528,7 +1528,7 @@ namespace Teltazo.SolidsSharp.Curve
                         }
                     }
                 }
-                int num = rTrimmedOffsets.Append(pKeptPieces);
+                int lFirstPieceAdded = rTrimmedOffsets.Append(pKeptPieces);
             }
             finally
             {
