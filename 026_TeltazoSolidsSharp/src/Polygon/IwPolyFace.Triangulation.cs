@@ -181,17 +181,17 @@ namespace Teltazo.SolidsSharp.Polygon
 						}
 
 						IwVector3d startPoint = edge.CWPolyEdge.StartPoint;
-						IwVector3d startPoint2 = edge.StartPoint;
+						IwVector3d cornerPoint = edge.StartPoint;
 						IwVector3d endPoint = edge.EndPoint;
-						IwVector3d toNext = endPoint - startPoint2;
-						IwVector3d toPrev = startPoint - startPoint2;
+						IwVector3d toNext = endPoint - cornerPoint;
+						IwVector3d toPrev = startPoint - cornerPoint;
 						toNext.UnitizeIfNonZero();
 						toPrev.UnitizeIfNonZero();
 						IwVector3d triangleNormal = toNext * toPrev;
 						triangleNormal.UnitizeIfNonZero();
 						if ( triangleNormal.LengthSquared() > 9.9999999999999999E-25 )
 						{
-							IwVector3d pointInTriangle = ( startPoint + startPoint2 + endPoint ) / 3.0;
+							IwVector3d pointInTriangle = ( startPoint + cornerPoint + endPoint ) / 3.0;
 							foreach ( IwPolyEdge otherEdge in polyEdges )
 							{
 								if ( otherEdge == edge || otherEdge == edge.CCWPolyEdge || otherEdge == edge.CWPolyEdge )
@@ -200,7 +200,7 @@ namespace Teltazo.SolidsSharp.Polygon
 								}
 
 								IwGeometryUtilities.PointProjectToPlane( otherEdge.StartPoint, pointInTriangle, triangleNormal, out IwVector3d vInPlane );
-								if ( IwGeometryUtilities.IsPointInTriangle( startPoint, startPoint2, endPoint, vInPlane, Tolerance * 1000.0 ) )
+								if ( IwGeometryUtilities.IsPointInTriangle( startPoint, cornerPoint, endPoint, vInPlane, Tolerance * 1000.0 ) )
 								{
 									// The triangle would enclose another vertex, so this corner is
 									// excluded.
