@@ -752,45 +752,45 @@ namespace Teltazo.SolidsSharp.BrepOperations
             IwPointClass endPointClass = ci.EndPointClass;
             IwVertex vertex = edge.Vertex;
             IwVertex otherVertex = edge.GetOtherVertex(vertex);
-            IwSurface iwSurface = GetOriginatingSurface(edge);
-            IwTArray<IwEdgeuse> tArray = new IwTArray<IwEdgeuse>();
-            CollectEdgeusesOnSurface(vertex, iwSurface, tArray);
-            foreach (IwEdgeuse current in tArray)
+            IwSurface originSurface = GetOriginatingSurface(edge);
+            IwTArray<IwEdgeuse> surfaceEdgeuses = new IwTArray<IwEdgeuse>();
+            CollectEdgeusesOnSurface(vertex, originSurface, surfaceEdgeuses);
+            foreach (IwEdgeuse current in surfaceEdgeuses)
             {
                 if (ReferenceEquals(current.Edge, edge))
                 {
                     continue;
                 }
 
-                IwCurveInterval iwCurveInterval = EdgeGetInterval[current.Edge];
+                IwCurveInterval startSideInterval = EdgeGetInterval[current.Edge];
                 if (current.Orientation == IwOrientationType.SameOrientation)
                 {
-                    iwCurveInterval.StartPointClass = startPointClass;
+                    startSideInterval.StartPointClass = startPointClass;
                 }
                 else
                 {
-                    iwCurveInterval.EndPointClass = startPointClass;
+                    startSideInterval.EndPointClass = startPointClass;
                 }
             }
 
             // The same array is reset by CollectEdgeusesOnSurface before it is reused for the
             // other vertex.
-            CollectEdgeusesOnSurface(otherVertex, iwSurface, tArray);
-            foreach (IwEdgeuse current1 in tArray)
+            CollectEdgeusesOnSurface(otherVertex, originSurface, surfaceEdgeuses);
+            foreach (IwEdgeuse endSideEdgeuse in surfaceEdgeuses)
             {
-                if (ReferenceEquals(current1.Edge, edge))
+                if (ReferenceEquals(endSideEdgeuse.Edge, edge))
                 {
                     continue;
                 }
 
-                IwCurveInterval iwCurveInterval1 = EdgeGetInterval[current1.Edge];
-                if (current1.Orientation == IwOrientationType.SameOrientation)
+                IwCurveInterval endSideInterval = EdgeGetInterval[endSideEdgeuse.Edge];
+                if (endSideEdgeuse.Orientation == IwOrientationType.SameOrientation)
                 {
-                    iwCurveInterval1.StartPointClass = endPointClass;
+                    endSideInterval.StartPointClass = endPointClass;
                 }
                 else
                 {
-                    iwCurveInterval1.EndPointClass = endPointClass;
+                    endSideInterval.EndPointClass = endPointClass;
                 }
             }
         }
