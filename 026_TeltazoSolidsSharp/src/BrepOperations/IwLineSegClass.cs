@@ -50,7 +50,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 return new IwLineSegClass(lInitialCount, crLineStart, crLineVec, dTolerance);
             }
             IwLineSegClass usedArray;
-            bool flag = s_recycledLineSegs.Pop(out usedArray);
+            bool bPopped = s_recycledLineSegs.Pop(out usedArray);
             usedArray.m_cLineStart = crLineStart;
             usedArray.m_cLineVec = crLineVec;
             usedArray.m_dTolerance = dTolerance;
@@ -69,8 +69,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
             {
                 s_recycledLineSegs = new IwTArray<IwLineSegClass>();
             }
-            int num = usedArray.Size;
-            for (int i = 0; i < num; i++)
+            int lCount = usedArray.Size;
+            for (int i = 0; i < lCount; i++)
             {
                 usedArray[i] = null;
             }
@@ -126,11 +126,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
             if (vMid.PointClass == IwPolyPointClassType.OnEdge && vStart.PointClass == IwPolyPointClassType.OnEdge)
             {
                 IwPolyEdge polyEdge = (IwPolyEdge)vStart.ObjectUsed;
-                double num = polyEdge.Length();
+                double dEdgeLength = polyEdge.Length();
                 // The length is always taken from this split's interval, even when the edge comes
                 // from rOther.
-                double num2 = (lineSegInterval.m_vInterval.Max - lineSegInterval.m_vInterval.Min) * m_cLineVec.Length();
-                if (num2 < num / 10.0 && num2 < (polyEdge.Tolerance + Tolerance) * 10.0 && (
+                double dIntervalLength = (lineSegInterval.m_vInterval.Max - lineSegInterval.m_vInterval.Min) * m_cLineVec.Length();
+                if (dIntervalLength < dEdgeLength / 10.0 && dIntervalLength < (polyEdge.Tolerance + Tolerance) * 10.0 && (
                         vMid2.PointClass == vStart2.PointClass && (vStart2.PointClass == IwPolyPointClassType.OnEdge || vStart2.PointClass == IwPolyPointClassType.OnFace || vStart2.PointClass == IwPolyPointClassType.InRegion || vStart2.PointClass == IwPolyPointClassType.Unknown) ||
                         vMid2.PointClass == IwPolyPointClassType.OnFace && vStart2.PointClass == IwPolyPointClassType.Unknown)
                     )
@@ -144,9 +144,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
             if (vMid2.PointClass == IwPolyPointClassType.OnEdge && vStart2.PointClass == IwPolyPointClassType.OnEdge)
             {
                 IwPolyEdge polyEdge2 = (IwPolyEdge)vStart2.ObjectUsed;
-                double num3 = polyEdge2.Length();
-                double num4 = (lineSegInterval.m_vInterval.Max - lineSegInterval.m_vInterval.Min) * m_cLineVec.Length();
-                if (num4 < num3 / 10.0 && num4 < (polyEdge2.Tolerance + Tolerance) * 10.0 && (vMid.PointClass == vStart.PointClass && (vStart.PointClass == IwPolyPointClassType.OnEdge || vStart.PointClass == IwPolyPointClassType.OnFace || vStart.PointClass == IwPolyPointClassType.InRegion || vStart.PointClass == IwPolyPointClassType.Unknown) || (vMid.PointClass == IwPolyPointClassType.OnFace && vStart.PointClass == IwPolyPointClassType.Unknown)))
+                double dOtherStartEdgeLength = polyEdge2.Length();
+                double dIntervalLengthAtOtherStart = (lineSegInterval.m_vInterval.Max - lineSegInterval.m_vInterval.Min) * m_cLineVec.Length();
+                if (dIntervalLengthAtOtherStart < dOtherStartEdgeLength / 10.0 && dIntervalLengthAtOtherStart < (polyEdge2.Tolerance + Tolerance) * 10.0 && (vMid.PointClass == vStart.PointClass && (vStart.PointClass == IwPolyPointClassType.OnEdge || vStart.PointClass == IwPolyPointClassType.OnFace || vStart.PointClass == IwPolyPointClassType.InRegion || vStart.PointClass == IwPolyPointClassType.Unknown) || (vMid.PointClass == IwPolyPointClassType.OnFace && vStart.PointClass == IwPolyPointClassType.Unknown)))
                 {
                     rePositionOfCoincidentMaybe = IwPolyIntervalPosition.OnStart;
                     return true;
@@ -155,9 +155,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
             if (vMid.PointClass == IwPolyPointClassType.OnEdge && vEnd.PointClass == IwPolyPointClassType.OnEdge)
             {
                 IwPolyEdge polyEdge3 = (IwPolyEdge)vEnd.ObjectUsed;
-                double num5 = polyEdge3.Length();
-                double num6 = (lineSegInterval.m_vInterval.Max - lineSegInterval.m_vInterval.Min) * m_cLineVec.Length();
-                if (num6 < num5 / 10.0 && num6 < (polyEdge3.Tolerance + Tolerance) * 10.0 && (vMid2.PointClass == vEnd2.PointClass && (vEnd2.PointClass == IwPolyPointClassType.OnEdge || vEnd2.PointClass == IwPolyPointClassType.OnFace || vEnd2.PointClass == IwPolyPointClassType.InRegion || vEnd2.PointClass == IwPolyPointClassType.Unknown) || (vMid2.PointClass == IwPolyPointClassType.OnFace && vEnd2.PointClass == IwPolyPointClassType.Unknown)))
+                double dEndEdgeLength = polyEdge3.Length();
+                double dIntervalLengthAtEnd = (lineSegInterval.m_vInterval.Max - lineSegInterval.m_vInterval.Min) * m_cLineVec.Length();
+                if (dIntervalLengthAtEnd < dEndEdgeLength / 10.0 && dIntervalLengthAtEnd < (polyEdge3.Tolerance + Tolerance) * 10.0 && (vMid2.PointClass == vEnd2.PointClass && (vEnd2.PointClass == IwPolyPointClassType.OnEdge || vEnd2.PointClass == IwPolyPointClassType.OnFace || vEnd2.PointClass == IwPolyPointClassType.InRegion || vEnd2.PointClass == IwPolyPointClassType.Unknown) || (vMid2.PointClass == IwPolyPointClassType.OnFace && vEnd2.PointClass == IwPolyPointClassType.Unknown)))
                 {
                     rePositionOfCoincidentMaybe = IwPolyIntervalPosition.OnEnd;
                     return true;
@@ -166,9 +166,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
             if (vMid2.PointClass == IwPolyPointClassType.OnEdge && vEnd2.PointClass == IwPolyPointClassType.OnEdge)
             {
                 IwPolyEdge polyEdge4 = (IwPolyEdge)vEnd2.ObjectUsed;
-                double num7 = polyEdge4.Length();
-                double num8 = (lineSegInterval.m_vInterval.Max - lineSegInterval.m_vInterval.Min) * m_cLineVec.Length();
-                if (num8 < num7 / 10.0 && num8 < (polyEdge4.Tolerance + Tolerance) * 10.0 && (vMid.PointClass == vEnd.PointClass && (vEnd.PointClass == IwPolyPointClassType.OnEdge || vEnd.PointClass == IwPolyPointClassType.OnFace || vEnd.PointClass == IwPolyPointClassType.InRegion || vEnd.PointClass == IwPolyPointClassType.Unknown) || (vMid.PointClass == IwPolyPointClassType.OnFace && vEnd.PointClass == IwPolyPointClassType.Unknown)))
+                double dOtherEndEdgeLength = polyEdge4.Length();
+                double dIntervalLengthAtOtherEnd = (lineSegInterval.m_vInterval.Max - lineSegInterval.m_vInterval.Min) * m_cLineVec.Length();
+                if (dIntervalLengthAtOtherEnd < dOtherEndEdgeLength / 10.0 && dIntervalLengthAtOtherEnd < (polyEdge4.Tolerance + Tolerance) * 10.0 && (vMid.PointClass == vEnd.PointClass && (vEnd.PointClass == IwPolyPointClassType.OnEdge || vEnd.PointClass == IwPolyPointClassType.OnFace || vEnd.PointClass == IwPolyPointClassType.InRegion || vEnd.PointClass == IwPolyPointClassType.Unknown) || (vMid.PointClass == IwPolyPointClassType.OnFace && vEnd.PointClass == IwPolyPointClassType.Unknown)))
                 {
                     rePositionOfCoincidentMaybe = IwPolyIntervalPosition.OnEnd;
                     return true;
@@ -184,19 +184,19 @@ namespace Teltazo.SolidsSharp.BrepOperations
         /// </summary>
         public void CleanupAndValidate(IwLineSegClass rOther)
         {
-            bool flag = false;
-            while (!flag)
+            bool bClean = false;
+            while (!bClean)
             {
-                flag = true;
-                int num = Size;
-                for (int i = 0; i < num; i++)
+                bClean = true;
+                int lCount = Size;
+                for (int i = 0; i < lCount; i++)
                 {
                     IwPolyIntervalPosition iwPolyIntervalPosition;
                     if (AreCoincidentMaybe(rOther, i, out iwPolyIntervalPosition))
                     {
                         SqueezeInterval(i, iwPolyIntervalPosition, true);
                         rOther.SqueezeInterval(i, iwPolyIntervalPosition, true);
-                        flag = false;
+                        bClean = false;
                         break;
                     }
                 }
@@ -220,70 +220,70 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 return;
             }
             IwPolyFace polyFace = pFaceToClassify;
-            bool flag = false;
-            bool flag2 = false;
-            bool flag3 = false;
-            bool flag4 = false;
+            bool bStartOnBoundary = false;
+            bool bEndOnBoundary = false;
+            bool bStartInFace = false;
+            bool bEndInFace = false;
             IwPolyPointClassType pointClass = lineSegInterval.m_vStart.PointClass;
-            IwPolyVertex obj;
+            IwPolyVertex pVertex;
             if (pointClass != IwPolyPointClassType.OnEdge)
             {
                 if (pointClass == IwPolyPointClassType.OnVertex)
                 {
-                    flag = true;
-                    obj = (IwPolyVertex)lineSegInterval.m_vStart.ObjectUsed;
-                    IwAssert.NotNull(obj);
+                    bStartOnBoundary = true;
+                    pVertex = (IwPolyVertex)lineSegInterval.m_vStart.ObjectUsed;
+                    IwAssert.NotNull(pVertex);
                     IwPolyEdge edge = null;
                     // From a start vertex the sector is found looking toward the far end of the
                     // line (start + vec). From an end vertex it looks back toward the line start.
                     // An edge end likewise uses -m_cLineVec.
-                    IwVector3d crLineDir = m_cLineStart + m_cLineVec - obj.Point;
-                    polyFace.FindVertexSector(obj, crLineDir, true, out edge);
+                    IwVector3d crLineDir = m_cLineStart + m_cLineVec - pVertex.Point;
+                    polyFace.FindVertexSector(pVertex, crLineDir, true, out edge);
                     if (edge != null)
                     {
-                        flag3 = true;
+                        bStartInFace = true;
                     }
                 }
             }
             else
             {
-                flag = true;
+                bStartOnBoundary = true;
                 IwPolyEdge pSector = (IwPolyEdge)lineSegInterval.m_vStart.ObjectUsed;
                 IwAssert.NotNull(pSector);
-                polyFace.EdgeLineSegOnClassify(pSector, m_cLineVec, out flag3);
+                polyFace.EdgeLineSegOnClassify(pSector, m_cLineVec, out bStartInFace);
             }
             pointClass = lineSegInterval.m_vEnd.PointClass;
             if (pointClass != IwPolyPointClassType.OnEdge)
             {
                 if (pointClass == IwPolyPointClassType.OnVertex)
                 {
-                    flag2 = true;
-                    obj = (IwPolyVertex)lineSegInterval.m_vEnd.ObjectUsed;
-                    IwAssert.NotNull(obj);
+                    bEndOnBoundary = true;
+                    pVertex = (IwPolyVertex)lineSegInterval.m_vEnd.ObjectUsed;
+                    IwAssert.NotNull(pVertex);
                     IwPolyEdge edge = null;
-                    IwVector3d crLineDir2 = m_cLineStart - obj.Point;
-                    polyFace.FindVertexSector(obj, crLineDir2, true, out edge);
+                    IwVector3d crLineDir2 = m_cLineStart - pVertex.Point;
+                    polyFace.FindVertexSector(pVertex, crLineDir2, true, out edge);
                     if (edge != null)
                     {
-                        flag4 = true;
+                        bEndInFace = true;
                     }
                 }
             }
             else
             {
-                flag2 = true;
+                bEndOnBoundary = true;
                 IwPolyEdge pSector2 = (IwPolyEdge)lineSegInterval.m_vEnd.ObjectUsed;
                 IwAssert.NotNull(pSector2);
-                polyFace.EdgeLineSegOnClassify(pSector2, -m_cLineVec, out flag4);
+                polyFace.EdgeLineSegOnClassify(pSector2, -m_cLineVec, out bEndInFace);
             }
             // With no edge or vertex ends there is nothing to classify from the boundary, so a
             // point inside the interval is tested for lying in the polygon.
-            if (bDoPointClassify && !flag && !flag2)
+            if (bDoPointClassify && !bStartOnBoundary && !bEndOnBoundary)
             {
                 // 0.4895 samples just before the interval's middle, at parameter min + 0.4895 *
                 // (max - min).
-                double num = lineSegInterval.m_vInterval.Evaluate(0.4895);
-                IwVector3d crPoint = m_cLineStart + num * m_cLineVec;
+                double dSampleParameter = lineSegInterval.m_vInterval.Evaluate(0.4895);
+                IwVector3d crPoint = m_cLineStart + dSampleParameter * m_cLineVec;
                 bool rbPointIsInPolygon;
                 polyFace.PointInPolygon(crPoint, out rbPointIsInPolygon, true);
                 if (rbPointIsInPolygon)
@@ -308,10 +308,10 @@ namespace Teltazo.SolidsSharp.BrepOperations
             {
                 // The two ends disagree about lying inside the face, so a point-in-polygon test
                 // decides.
-                if (flag && flag2 && flag3 != flag4)
+                if (bStartOnBoundary && bEndOnBoundary && bStartInFace != bEndInFace)
                 {
-                    double num2 = lineSegInterval.m_vInterval.Evaluate(0.4895);
-                    IwVector3d crPoint2 = m_cLineStart + num2 * m_cLineVec;
+                    double dTieBreakParameter = lineSegInterval.m_vInterval.Evaluate(0.4895);
+                    IwVector3d crPoint2 = m_cLineStart + dTieBreakParameter * m_cLineVec;
                     bool rbPointIsInPolygon2;
                     polyFace.PointInPolygon(crPoint2, out rbPointIsInPolygon2, true);
                     if (rbPointIsInPolygon2)
@@ -337,7 +337,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         return;
                     }
                 }
-                else if ((flag && flag3) || (flag2 && flag4))
+                else if ((bStartOnBoundary && bStartInFace) || (bEndOnBoundary && bEndInFace))
                 {
                     lineSegInterval.m_vMid.PointClass = IwPolyPointClassType.OnFace;
                     lineSegInterval.m_vMid.ObjectUsed = polyFace;
@@ -360,8 +360,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
         /// </summary>
         public bool ClassificationsIntersect(IwLineSegClass rOther)
         {
-            int num = Size;
-            for (int i = 0; i < num; i++)
+            int lCount = Size;
+            for (int i = 0; i < lCount; i++)
             {
                 IwLineSegInterval lineSegInterval = this[i];
                 IwLineSegInterval lineSegInterval2 = rOther[i];
@@ -397,9 +397,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
             rlIndex = 0;
             rdDistanceFromEnd = 0.0;
             rePosition = IwPolyIntervalPosition.OnEnd;
-            int num = Size;
+            int lCount = Size;
             int i = 0;
-            while (i < num)
+            while (i < lCount)
             {
                 IwLineSegInterval lineSegInterval = this[i];
                 double min = lineSegInterval.m_vInterval.Min;
@@ -419,7 +419,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         return;
                     }
                     rlIndex = i;
-                    bool flag = false;
+                    bool bSnapped = false;
                     // Vertex ends are tested by true 3D distance to the vertex point, using the
                     // vertex tolerance plus the caller's tolerance. They take priority over the
                     // plain parameter-distance test below.
@@ -428,65 +428,65 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         IwPolyVertex pSrfVtx = (IwPolyVertex)lineSegInterval.m_vStart.ObjectUsed;
                         IwAssert.NotNull(pSrfVtx);
                         IwVector3d iwVector3d = m_cLineStart + dParameter * m_cLineVec;
-                        double num2 = pSrfVtx.Tolerance + d3DTolerance;
-                        if (pSrfVtx.Point.DistanceBetween(iwVector3d) < num2)
+                        double dStartVertexTol = pSrfVtx.Tolerance + d3DTolerance;
+                        if (pSrfVtx.Point.DistanceBetween(iwVector3d) < dStartVertexTol)
                         {
                             rdDistanceFromEnd = Math.Abs(dParameter - min) * m_cLineVec.Length();
                             rePosition = IwPolyIntervalPosition.OnStart;
-                            flag = true;
+                            bSnapped = true;
                         }
                     }
-                    if (!flag)
+                    if (!bSnapped)
                     {
                         if (lineSegInterval.m_vEnd.PointClass == IwPolyPointClassType.OnVertex)
                         {
                             IwPolyVertex pSrfVtx2 = (IwPolyVertex)lineSegInterval.m_vEnd.ObjectUsed;
                             IwAssert.NotNull(pSrfVtx2);
                             IwVector3d iwVector3d2 = m_cLineStart + dParameter * m_cLineVec;
-                            double num3 = pSrfVtx2.Tolerance + d3DTolerance;
-                            if (pSrfVtx2.Point.DistanceBetween(iwVector3d2) < num3)
+                            double dEndVertexTol = pSrfVtx2.Tolerance + d3DTolerance;
+                            if (pSrfVtx2.Point.DistanceBetween(iwVector3d2) < dEndVertexTol)
                             {
                                 rdDistanceFromEnd = Math.Abs(dParameter - max) * m_cLineVec.Length();
                                 rePosition = IwPolyIntervalPosition.OnEnd;
-                                flag = true;
+                                bSnapped = true;
                             }
                         }
                     }
-                    if (!flag)
+                    if (!bSnapped)
                     {
-                        double num4 = Math.Abs(dParameter - min) * m_cLineVec.Length();
-                        if (num4 < d3DTolerance + lineSegInterval.m_vStart.GetTolerance())
+                        double dStartDist = Math.Abs(dParameter - min) * m_cLineVec.Length();
+                        if (dStartDist < d3DTolerance + lineSegInterval.m_vStart.GetTolerance())
                         {
-                            rdDistanceFromEnd = num4;
+                            rdDistanceFromEnd = dStartDist;
                             rePosition = IwPolyIntervalPosition.OnStart;
-                            flag = true;
+                            bSnapped = true;
                         }
                     }
-                    if (!flag)
+                    if (!bSnapped)
                     {
-                        double num5 = Math.Abs(dParameter - max) * m_cLineVec.Length();
-                        if (num5 < d3DTolerance + lineSegInterval.m_vEnd.GetTolerance())
+                        double dEndDist = Math.Abs(dParameter - max) * m_cLineVec.Length();
+                        if (dEndDist < d3DTolerance + lineSegInterval.m_vEnd.GetTolerance())
                         {
-                            rdDistanceFromEnd = num5;
+                            rdDistanceFromEnd = dEndDist;
                             rePosition = IwPolyIntervalPosition.OnEnd;
-                            flag = true;
+                            bSnapped = true;
                         }
                     }
                     // When the previous parameter in a walk (dLastParameter) lies closer to this
                     // interval's start than the current one, the start is taken as already used.
                     // The point is then treated as interior so two points are not merged onto one
                     // end. Callers pass a huge value to disable this.
-                    if (flag && rePosition == IwPolyIntervalPosition.OnStart)
+                    if (bSnapped && rePosition == IwPolyIntervalPosition.OnStart)
                     {
-                        double num6 = Math.Abs(dLastParameter - lineSegInterval.m_vInterval.Min);
-                        double num7 = Math.Abs(dParameter - lineSegInterval.m_vInterval.Min);
-                        if (num6 < num7)
+                        double dLastDistFromStart = Math.Abs(dLastParameter - lineSegInterval.m_vInterval.Min);
+                        double dDistFromStart = Math.Abs(dParameter - lineSegInterval.m_vInterval.Min);
+                        if (dLastDistFromStart < dDistFromStart)
                         {
                             rePosition = IwPolyIntervalPosition.InsideInterval;
                         }
                         return;
                     }
-                    if (!flag)
+                    if (!bSnapped)
                     {
                         rePosition = IwPolyIntervalPosition.InsideInterval;
                     }
@@ -538,29 +538,29 @@ namespace Teltazo.SolidsSharp.BrepOperations
         /// </summary>
         private void SqueezeToMatch(IwLineSegClass crFrom, IwLineSegClass rInto)
         {
-            int num = crFrom.Size;
-            for (int i = 0; i < num; i++)
+            int lCount = crFrom.Size;
+            for (int i = 0; i < lCount; i++)
             {
                 IwLineSegInterval lineSegInterval = crFrom[i];
                 if (lineSegInterval != null)
                 {
                     int lIndex;
-                    double num2;
+                    double dStartDist;
                     IwPolyIntervalPosition eStartIn;
                     try
                     {
-                        rInto.FindInterval(lineSegInterval.m_vInterval.Min, 1.7976931348623158E+307, Math.Max(lineSegInterval.m_vStart.GetTolerance(), crFrom.Tolerance), out lIndex, out num2, out eStartIn);
+                        rInto.FindInterval(lineSegInterval.m_vInterval.Min, 1.7976931348623158E+307, Math.Max(lineSegInterval.m_vStart.GetTolerance(), crFrom.Tolerance), out lIndex, out dStartDist, out eStartIn);
                     }
                     catch
                     {
                         continue;
                     }
-                    int num3;
-                    double num4;
+                    int lEndIndex;
+                    double dEndDist;
                     IwPolyIntervalPosition eEndIn;
                     try
                     {
-                        rInto.FindInterval(lineSegInterval.m_vInterval.Max, 1.7976931348623158E+307, Math.Max(lineSegInterval.m_vEnd.GetTolerance(), crFrom.Tolerance), out num3, out num4, out eEndIn);
+                        rInto.FindInterval(lineSegInterval.m_vInterval.Max, 1.7976931348623158E+307, Math.Max(lineSegInterval.m_vEnd.GetTolerance(), crFrom.Tolerance), out lEndIndex, out dEndDist, out eEndIn);
                     }
                     catch
                     {
@@ -569,22 +569,22 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     // An end found at the start of a later interval is the same point as the end
                     // of the one before it. Moving it back keeps a span that touches a boundary
                     // from counting the neighbour. The start is moved forward for the same reason.
-                    if (eEndIn == IwPolyIntervalPosition.OnStart && num3 > lIndex)
+                    if (eEndIn == IwPolyIntervalPosition.OnStart && lEndIndex > lIndex)
                     {
                         eEndIn = IwPolyIntervalPosition.OnEnd;
-                        num3--;
+                        lEndIndex--;
                     }
-                    if (eStartIn == IwPolyIntervalPosition.OnEnd && lIndex < num3)
+                    if (eStartIn == IwPolyIntervalPosition.OnEnd && lIndex < lEndIndex)
                     {
                         eStartIn = IwPolyIntervalPosition.OnStart;
                         lIndex++;
                     }
                     // The span covers two rInto intervals, so the shorter one is squeezed into a
                     // neighbour.
-                    if (lIndex != num3)
+                    if (lIndex != lEndIndex)
                     {
                         IwLineSegInterval lineSegInterval2 = rInto[lIndex];
-                        IwLineSegInterval lineSegInterval3 = rInto[num3];
+                        IwLineSegInterval lineSegInterval3 = rInto[lEndIndex];
                         if (lineSegInterval2.m_vInterval.Length < lineSegInterval3.m_vInterval.Length)
                         {
                             IwPolyIntervalPosition eEnd = rInto.FindBestSqueezeEnd(lIndex);
@@ -592,8 +592,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         }
                         else
                         {
-                            IwPolyIntervalPosition eEnd2 = rInto.FindBestSqueezeEnd(num3);
-                            rInto.SqueezeInterval(num3, eEnd2, false);
+                            IwPolyIntervalPosition eEnd2 = rInto.FindBestSqueezeEnd(lEndIndex);
+                            rInto.SqueezeInterval(lEndIndex, eEnd2, false);
                         }
                     }
                     else if (eStartIn == eEndIn && eStartIn != IwPolyIntervalPosition.InsideInterval)
@@ -613,22 +613,22 @@ namespace Teltazo.SolidsSharp.BrepOperations
         /// </summary>
         public void Homogenize(IwLineSegClass rOther)
         {
-            double num = Tolerance;
-            double num2 = rOther.Tolerance;
-            double num3 = 1.7976931348623158E+307;
+            double dTolerance = Tolerance;
+            double dOtherTolerance = rOther.Tolerance;
+            double dPrevParameter = 1.7976931348623158E+307;
             // The bound is taken before the loop, but the first loop only inserts into rOther, so
             // this split's points are stable here.
             int size = Size;
             for (int i = 0; i <= size; i++)
             {
-                double num4;
-                IwPolyPointClass iwPolyPointClass = PointClassIndex(i, out num4);
-                double num5 = Math.Max(iwPolyPointClass.GetTolerance(), num);
-                bool flag = false;
-                // num3 carries the previous parameter as dLastParameter, so successive points near
+                double dPointParameter;
+                IwPolyPointClass iwPolyPointClass = PointClassIndex(i, out dPointParameter);
+                double dPointTolerance = Math.Max(iwPolyPointClass.GetTolerance(), dTolerance);
+                bool bForceInsertion = false;
+                // dPrevParameter carries the previous parameter as dLastParameter, so successive points near
                 // one boundary are not all snapped onto it.
-                rOther.FindInterval(num4, num3, num5, out int lIndex, out double num6, out IwPolyIntervalPosition eEndIn);
-                num3 = num4;
+                rOther.FindInterval(dPointParameter, dPrevParameter, dPointTolerance, out int lIndex, out double dDistFromEnd, out IwPolyIntervalPosition eEndIn);
+                dPrevParameter = dPointParameter;
                 if (eEndIn == IwPolyIntervalPosition.OnStart || eEndIn == IwPolyIntervalPosition.InsideInterval)
                 {
                     if (i > 0)
@@ -641,30 +641,30 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         if (IwMath.AreSame(vInterval.Min, other.Min))
                         {
                             eEndIn = IwPolyIntervalPosition.InsideInterval;
-                            flag = true;
+                            bForceInsertion = true;
                         }
                     }
                 }
                 // Snapping is undone only when the 3D gap exceeds tolerance / 100000. Example:
                 // with tolerance 0.01 that is 1E-7, so nearly exact hits stay snapped.
-                if (i > 0 && num6 > num5 / 100000.0 && eEndIn == IwPolyIntervalPosition.OnStart)
+                if (i > 0 && dDistFromEnd > dPointTolerance / 100000.0 && eEndIn == IwPolyIntervalPosition.OnStart)
                 {
                     double min = rOther[lIndex].m_vInterval.Min;
                     IwPolyPointClass iwPolyPointClass2 = PointClassIndex(i - 1, out double dParameter);
                     if (IwMath.AreSame(min, dParameter))
                     {
                         eEndIn = IwPolyIntervalPosition.InsideInterval;
-                        flag = true;
+                        bForceInsertion = true;
                     }
                 }
-                if (i < Size - 1 && num6 > num5 / 100000.0 && eEndIn == IwPolyIntervalPosition.OnEnd)
+                if (i < Size - 1 && dDistFromEnd > dPointTolerance / 100000.0 && eEndIn == IwPolyIntervalPosition.OnEnd)
                 {
                     double max = rOther[lIndex].m_vInterval.Max;
                     IwPolyPointClass iwPolyPointClass3 = PointClassIndex(i + 1, out double dParameter2);
                     if (IwMath.AreSame(max, dParameter2))
                     {
                         eEndIn = IwPolyIntervalPosition.InsideInterval;
-                        flag = true;
+                        bForceInsertion = true;
                     }
                 }
                 if (eEndIn == IwPolyIntervalPosition.OutsideInterval)
@@ -676,22 +676,22 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     IwPolyPointClass crPointClass = rOther[lIndex].m_vMid;
                     // The inserted point takes the found interval's mid class, so the new boundary
                     // carries what lies along that part of rOther.
-                    rOther.InsertPointClass(crPointClass, num4, flag, out bool bInserted);
+                    rOther.InsertPointClass(crPointClass, dPointParameter, bForceInsertion, out bool bInserted);
                     if (!bInserted)
                     {
                         IwAssert.Fails();
                     }
                 }
             }
-            double num7 = 1.7976931348623158E+307;
+            double dPrevOtherParameter = 1.7976931348623158E+307;
             int size2 = rOther.Size;
             for (int j = 0; j <= size2; j++)
             {
                 IwPolyPointClass iwPolyPointClass4 = rOther.PointClassIndex(j, out double dParameter3);
-                double num8 = Math.Max(iwPolyPointClass4.GetTolerance(), num2);
-                FindInterval(dParameter3, num7, num8, out int lIndex2, out double num9, out IwPolyIntervalPosition eEndIn2);
-                num7 = dParameter3;
-                bool flag2 = false;
+                double dOtherPointTolerance = Math.Max(iwPolyPointClass4.GetTolerance(), dOtherTolerance);
+                FindInterval(dParameter3, dPrevOtherParameter, dOtherPointTolerance, out int lIndex2, out double dOtherDistFromEnd, out IwPolyIntervalPosition eEndIn2);
+                dPrevOtherParameter = dParameter3;
+                bool bForceOtherInsertion = false;
                 if (eEndIn2 == IwPolyIntervalPosition.OnStart || eEndIn2 == IwPolyIntervalPosition.InsideInterval)
                 {
                     if (j > 0)
@@ -701,28 +701,28 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         if (IwMath.AreSame(vInterval2.Min, vInterval3.Min))
                         {
                             eEndIn2 = IwPolyIntervalPosition.InsideInterval;
-                            flag2 = true;
+                            bForceOtherInsertion = true;
                         }
                     }
                 }
-                if (j > 0 && num9 > num8 / 100000.0 && eEndIn2 == IwPolyIntervalPosition.OnStart)
+                if (j > 0 && dOtherDistFromEnd > dOtherPointTolerance / 100000.0 && eEndIn2 == IwPolyIntervalPosition.OnStart)
                 {
                     double min2 = this[lIndex2].m_vInterval.Min;
                     IwPolyPointClass iwPolyPointClass5 = rOther.PointClassIndex(j - 1, out double dParameter4);
                     if (IwMath.AreSame(min2, dParameter4))
                     {
                         eEndIn2 = IwPolyIntervalPosition.InsideInterval;
-                        flag2 = true;
+                        bForceOtherInsertion = true;
                     }
                 }
-                if (j < rOther.Size && num9 > num8 / 100000.0 && eEndIn2 == IwPolyIntervalPosition.OnEnd)
+                if (j < rOther.Size && dOtherDistFromEnd > dOtherPointTolerance / 100000.0 && eEndIn2 == IwPolyIntervalPosition.OnEnd)
                 {
                     double max2 = this[lIndex2].m_vInterval.Max;
                     IwPolyPointClass iwPolyPointClass6 = rOther.PointClassIndex(j + 1, out double dParameter5);
                     if (IwMath.AreSame(max2, dParameter5))
                     {
                         eEndIn2 = IwPolyIntervalPosition.InsideInterval;
-                        flag2 = true;
+                        bForceOtherInsertion = true;
                     }
                 }
                 if (eEndIn2 == IwPolyIntervalPosition.OutsideInterval)
@@ -732,7 +732,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 if (eEndIn2 == IwPolyIntervalPosition.InsideInterval)
                 {
                     IwPolyPointClass crPointClass2 = this[lIndex2].m_vMid;
-                    InsertPointClass(crPointClass2, dParameter3, flag2, out bool bInserted2);
+                    InsertPointClass(crPointClass2, dParameter3, bForceOtherInsertion, out bool bInserted2);
                     if (!bInserted2)
                     {
                         IwAssert.Fails();
@@ -763,11 +763,11 @@ namespace Teltazo.SolidsSharp.BrepOperations
         /// </summary>
         public void InsertLineSegInterval(IwLineSegInterval crLineSegInterval)
         {
-            double num = Math.Max(crLineSegInterval.m_vStart.GetTolerance(), m_dTolerance);
-            FindInterval(crLineSegInterval.m_vInterval.Min, 1.7976931348623158E+307, num, out int lIndex, out double _, out IwPolyIntervalPosition eEndIn);
+            double dStartTolerance = Math.Max(crLineSegInterval.m_vStart.GetTolerance(), m_dTolerance);
+            FindInterval(crLineSegInterval.m_vInterval.Min, 1.7976931348623158E+307, dStartTolerance, out int lIndex, out double _, out IwPolyIntervalPosition eEndIn);
             IwAssert.IsTrue(eEndIn != IwPolyIntervalPosition.OutsideInterval);
-            double num2 = Math.Max(crLineSegInterval.m_vEnd.GetTolerance(), m_dTolerance);
-            FindInterval(crLineSegInterval.m_vInterval.Max, 1.7976931348623158E+307, num2, out int lIndex2, out double _, out IwPolyIntervalPosition eEndIn2);
+            double dEndTolerance = Math.Max(crLineSegInterval.m_vEnd.GetTolerance(), m_dTolerance);
+            FindInterval(crLineSegInterval.m_vInterval.Max, 1.7976931348623158E+307, dEndTolerance, out int lIndex2, out double _, out IwPolyIntervalPosition eEndIn2);
             IwAssert.IsTrue(eEndIn2 != IwPolyIntervalPosition.OutsideInterval);
             if (eEndIn2 == IwPolyIntervalPosition.OnStart && lIndex2 > lIndex)
             {
@@ -781,17 +781,17 @@ namespace Teltazo.SolidsSharp.BrepOperations
             }
             if (lIndex != lIndex2)
             {
-                int num3 = Math.Min(lIndex, lIndex2);
-                int num4 = Math.Max(lIndex, lIndex2);
+                int lLowIndex = Math.Min(lIndex, lIndex2);
+                int lHighIndex = Math.Max(lIndex, lIndex2);
                 // A span over more than two intervals is not handled here. A warning is raised and
                 // nothing changes.
-                if (num4 - num3 > 1)
+                if (lHighIndex - lLowIndex > 1)
                 {
                     IwAssert.Warning("1 LZ04E50455 IwLineSegClass::InsertLineSegInterval - Not an error, but need to make arrayque");
                     return;
                 }
-                IwLineSegInterval lineSegInterval = this[num3];
-                IwLineSegInterval lineSegInterval2 = this[num4];
+                IwLineSegInterval lineSegInterval = this[lLowIndex];
+                IwLineSegInterval lineSegInterval2 = this[lHighIndex];
                 // At a vertex boundary, the interval whose mid lies on an edge is kept as the
                 // target. Otherwise the lower one is squeezed into the upper so the span fits one
                 // interval.
@@ -799,22 +799,22 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 {
                     if (lineSegInterval.m_vMid.PointClass == IwPolyPointClassType.OnEdge && lineSegInterval2.m_vMid.PointClass != IwPolyPointClassType.OnEdge)
                     {
-                        lIndex2 = (lIndex = num4);
+                        lIndex2 = (lIndex = lHighIndex);
                     }
                     else if (lineSegInterval.m_vMid.PointClass != IwPolyPointClassType.OnEdge && lineSegInterval2.m_vMid.PointClass == IwPolyPointClassType.OnEdge)
                     {
-                        lIndex2 = (lIndex = num3);
+                        lIndex2 = (lIndex = lLowIndex);
                     }
                     else
                     {
-                        SqueezeInterval(num3, IwPolyIntervalPosition.OnEnd, false);
-                        lIndex2 = (lIndex = num3);
+                        SqueezeInterval(lLowIndex, IwPolyIntervalPosition.OnEnd, false);
+                        lIndex2 = (lIndex = lLowIndex);
                     }
                 }
                 else
                 {
-                    SqueezeInterval(num3, IwPolyIntervalPosition.OnEnd, false);
-                    lIndex2 = (lIndex = num3);
+                    SqueezeInterval(lLowIndex, IwPolyIntervalPosition.OnEnd, false);
+                    lIndex2 = (lIndex = lLowIndex);
                 }
             }
             IwLineSegInterval lineSegInterval3 = this[lIndex];
@@ -862,7 +862,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             else if (eEndIn2 == IwPolyIntervalPosition.InsideInterval)
             {
                 // The end is located again because inserting the start changed the intervals.
-                FindInterval(crLineSegInterval.m_vInterval.Max, 1.7976931348623158E+307, num2, out int _, out double _, out IwPolyIntervalPosition eEndIn3);
+                FindInterval(crLineSegInterval.m_vInterval.Max, 1.7976931348623158E+307, dEndTolerance, out int _, out double _, out IwPolyIntervalPosition eEndIn3);
                 if (eEndIn3 != IwPolyIntervalPosition.InsideInterval)
                 {
                     return;
@@ -883,9 +883,9 @@ namespace Teltazo.SolidsSharp.BrepOperations
         public void InsertPointClass(IwPolyPointClass crPointClass, double dParameter, bool bForceInsertion, out bool rbInsertionMade)
         {
             rbInsertionMade = false;
-            double num = Math.Max(crPointClass.GetTolerance(), Tolerance);
-            num = Math.Max(num, crPointClass.Deviation);
-            FindInterval(dParameter, 1.7976931348623158E+307, num, out int lIndex, out double num2, out IwPolyIntervalPosition eEndIn);
+            double dTolerance = Math.Max(crPointClass.GetTolerance(), Tolerance);
+            dTolerance = Math.Max(dTolerance, crPointClass.Deviation);
+            FindInterval(dParameter, 1.7976931348623158E+307, dTolerance, out int lIndex, out double dDistFromEnd, out IwPolyIntervalPosition eEndIn);
             IwAssert.IsTrue(eEndIn != IwPolyIntervalPosition.OutsideInterval);
             IwLineSegInterval lineSegInterval = this[lIndex];
             if (eEndIn == IwPolyIntervalPosition.OnStart)
@@ -907,26 +907,26 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 }
                 // An Unknown start at the very beginning of the line is replaced by a real
                 // boundary when the gap is above tolerance / 100.
-                if (lIndex == 0 && lineSegInterval.m_vStart.PointClass == IwPolyPointClassType.Unknown && num2 > num / 100.0)
+                if (lIndex == 0 && lineSegInterval.m_vStart.PointClass == IwPolyPointClassType.Unknown && dDistFromEnd > dTolerance / 100.0)
                 {
                     bForceInsertion = true;
                 }
-                bool flag = false;
+                bool bStartVertexMeetsEdge = false;
                 IwPolyEdge iwPolyEdge = null;
                 IwPolyVertex pSrfVtx3 = null;
                 if (lineSegInterval.m_vStart.PointClass == IwPolyPointClassType.OnVertex && crPointClass.PointClass == IwPolyPointClassType.OnEdge)
                 {
-                    flag = true;
+                    bStartVertexMeetsEdge = true;
                     pSrfVtx3 = (IwPolyVertex)lineSegInterval.m_vStart.ObjectUsed;
                     iwPolyEdge = (IwPolyEdge)crPointClass.ObjectUsed;
                 }
                 if (lineSegInterval.m_vStart.PointClass == IwPolyPointClassType.OnEdge && crPointClass.PointClass == IwPolyPointClassType.OnVertex)
                 {
-                    flag = true;
+                    bStartVertexMeetsEdge = true;
                     pSrfVtx3 = (IwPolyVertex)crPointClass.ObjectUsed;
                     iwPolyEdge = (IwPolyEdge)lineSegInterval.m_vStart.ObjectUsed;
                 }
-                if (flag)
+                if (bStartVertexMeetsEdge)
                 {
                     // A vertex that is not an endpoint of the edge is not on that edge, so the two
                     // cannot share a boundary.
@@ -937,8 +937,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         bForceInsertion = true;
                     }
                 }
-                double num3 = 1E-12 * (Math.Abs(lineSegInterval.m_vInterval.Min) + Math.Abs(lineSegInterval.m_vInterval.Max));
-                if (lineSegInterval.m_vStart.PointClass == IwPolyPointClassType.Unknown && dParameter > lineSegInterval.m_vInterval.Min + num3)
+                double dStartSlack = 1E-12 * (Math.Abs(lineSegInterval.m_vInterval.Min) + Math.Abs(lineSegInterval.m_vInterval.Max));
+                if (lineSegInterval.m_vStart.PointClass == IwPolyPointClassType.Unknown && dParameter > lineSegInterval.m_vInterval.Min + dStartSlack)
                 {
                     bForceInsertion = true;
                 }
@@ -958,26 +958,26 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         bForceInsertion = true;
                     }
                 }
-                if (lIndex == Size - 1 && lineSegInterval.m_vEnd.PointClass == IwPolyPointClassType.Unknown && num2 > num / 100.0)
+                if (lIndex == Size - 1 && lineSegInterval.m_vEnd.PointClass == IwPolyPointClassType.Unknown && dDistFromEnd > dTolerance / 100.0)
                 {
                     bForceInsertion = true;
                 }
-                bool flag2 = false;
+                bool bEndVertexMeetsEdge = false;
                 IwPolyEdge iwPolyEdge2 = null;
                 IwPolyVertex pSrfVtx6 = null;
                 if (lineSegInterval.m_vEnd.PointClass == IwPolyPointClassType.OnVertex && crPointClass.PointClass == IwPolyPointClassType.OnEdge)
                 {
-                    flag2 = true;
+                    bEndVertexMeetsEdge = true;
                     pSrfVtx6 = (IwPolyVertex)lineSegInterval.m_vEnd.ObjectUsed;
                     iwPolyEdge2 = (IwPolyEdge)crPointClass.ObjectUsed;
                 }
                 if (lineSegInterval.m_vEnd.PointClass == IwPolyPointClassType.OnEdge && crPointClass.PointClass == IwPolyPointClassType.OnVertex)
                 {
-                    flag2 = true;
+                    bEndVertexMeetsEdge = true;
                     pSrfVtx6 = (IwPolyVertex)crPointClass.ObjectUsed;
                     iwPolyEdge2 = (IwPolyEdge)lineSegInterval.m_vEnd.ObjectUsed;
                 }
-                if (flag2)
+                if (bEndVertexMeetsEdge)
                 {
                     IwPolyVertex endVertex3 = iwPolyEdge2.StartVertex;
                     IwPolyVertex endVertex4 = iwPolyEdge2.EndVertex;
@@ -986,8 +986,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         bForceInsertion = true;
                     }
                 }
-                double num4 = 1E-12 * Math.Abs(dParameter);
-                if (lineSegInterval.m_vEnd.PointClass == IwPolyPointClassType.Unknown && dParameter < lineSegInterval.m_vInterval.Max - num4)
+                double dEndSlack = 1E-12 * Math.Abs(dParameter);
+                if (lineSegInterval.m_vEnd.PointClass == IwPolyPointClassType.Unknown && dParameter < lineSegInterval.m_vInterval.Max - dEndSlack)
                 {
                     bForceInsertion = true;
                 }
@@ -1063,58 +1063,58 @@ namespace Teltazo.SolidsSharp.BrepOperations
             {
                 pOptNewEdgesOther.ReSet();
             }
-            IwTArray<IwPolyFace> iwTArray = IwPolyFace.Bin.RecycleArray();
-            IwTArray<IwPolyFace> iwTArray2 = IwPolyFace.Bin.RecycleArray();
-            IwTArray<IwPolyEdge> iwTArray3 = IwPolyEdge.Bin.RecycleArray();
-            IwTArray<IwPolyEdge> iwTArray4 = IwPolyEdge.Bin.RecycleArray();
+            IwTArray<IwPolyFace> newFaces = IwPolyFace.Bin.RecycleArray();
+            IwTArray<IwPolyFace> otherNewFaces = IwPolyFace.Bin.RecycleArray();
+            IwTArray<IwPolyEdge> newEdges = IwPolyEdge.Bin.RecycleArray();
+            IwTArray<IwPolyEdge> otherNewEdges = IwPolyEdge.Bin.RecycleArray();
             try
             {
-                int num = Size;
-                for (int i = 0; i < num; i++)
+                int lCount = Size;
+                for (int i = 0; i < lCount; i++)
                 {
                     IwLineSegInterval lineSegInterval = this[i];
-                    IwLineSegInterval lineSegInterval2 = rOther[i];
-                    if (!lineSegInterval2.m_vInterval.ContainsValue(lineSegInterval.m_vInterval.Evaluate(0.5)))
+                    IwLineSegInterval otherInterval = rOther[i];
+                    if (!otherInterval.m_vInterval.ContainsValue(lineSegInterval.m_vInterval.Evaluate(0.5)))
                     {
                         IwAssert.Message("Bad Param");
                         continue;
                     }
-                    if (!lineSegInterval.m_vInterval.ContainsValue(lineSegInterval2.m_vInterval.Evaluate(0.5)))
+                    if (!lineSegInterval.m_vInterval.ContainsValue(otherInterval.m_vInterval.Evaluate(0.5)))
                     {
                         IwAssert.Message("Bad Param");
                         continue;
                     }
                     IwPolyPointClassType pointClass = lineSegInterval.m_vMid.PointClass;
-                    IwPolyPointClassType pointClass2 = lineSegInterval2.m_vMid.PointClass;
-                    if ((pointClass == IwPolyPointClassType.OnEdge || pointClass == IwPolyPointClassType.OnFace) && (pointClass2 == IwPolyPointClassType.OnEdge || pointClass2 == IwPolyPointClassType.OnFace))
+                    IwPolyPointClassType otherPointClass = otherInterval.m_vMid.PointClass;
+                    if ((pointClass == IwPolyPointClassType.OnEdge || pointClass == IwPolyPointClassType.OnFace) && (otherPointClass == IwPolyPointClassType.OnEdge || otherPointClass == IwPolyPointClassType.OnFace))
                     {
-                        MergeInterval(i, iwTArray, iwTArray3);
+                        MergeInterval(i, newFaces, newEdges);
                         if (pOptNewFaces != null)
                         {
-                            _ = pOptNewFaces.Append(iwTArray);
+                            _ = pOptNewFaces.Append(newFaces);
                         }
                         if (pOptNewEdges != null)
                         {
-                            _ = pOptNewEdges.Append(iwTArray3);
+                            _ = pOptNewEdges.Append(newEdges);
                         }
-                        rOther.MergeInterval(i, iwTArray2, iwTArray4);
+                        rOther.MergeInterval(i, otherNewFaces, otherNewEdges);
                         if (pOptNewFacesOther != null)
                         {
-                            _ = pOptNewFacesOther.Append(iwTArray2);
+                            _ = pOptNewFacesOther.Append(otherNewFaces);
                         }
                         if (pOptNewEdgesOther != null)
                         {
-                            _ = pOptNewEdgesOther.Append(iwTArray4);
+                            _ = pOptNewEdgesOther.Append(otherNewEdges);
                         }
                     }
                 }
             }
             finally
             {
-                IwPolyEdge.Bin.RecycleArray(iwTArray3);
-                IwPolyEdge.Bin.RecycleArray(iwTArray4);
-                IwPolyFace.Bin.RecycleArray(iwTArray2);
-                IwPolyFace.Bin.RecycleArray(iwTArray);
+                IwPolyEdge.Bin.RecycleArray(newEdges);
+                IwPolyEdge.Bin.RecycleArray(otherNewEdges);
+                IwPolyFace.Bin.RecycleArray(otherNewFaces);
+                IwPolyFace.Bin.RecycleArray(newFaces);
             }
         }
 
@@ -1165,30 +1165,30 @@ namespace Teltazo.SolidsSharp.BrepOperations
             // nothing to connect.
             MergePointClass(lIntervalIndex, pOptNewEdges);
             MergePointClass(lIntervalIndex + 1, pOptNewEdges);
-            IwPolyVertex iwPolyVertex = (IwPolyVertex)lineSegInterval.m_vStart.ObjectUsed;
-            IwPolyVertex iwPolyVertex2 = (IwPolyVertex)lineSegInterval.m_vEnd.ObjectUsed;
-            if (ReferenceEquals(iwPolyVertex, iwPolyVertex2))
+            IwPolyVertex pStartVertex = (IwPolyVertex)lineSegInterval.m_vStart.ObjectUsed;
+            IwPolyVertex pEndVertex = (IwPolyVertex)lineSegInterval.m_vEnd.ObjectUsed;
+            if (ReferenceEquals(pStartVertex, pEndVertex))
             {
                 return;
             }
             // An existing edge joining the two vertices is reused instead of building a duplicate.
             if (lineSegInterval.m_vMid.PointClass == IwPolyPointClassType.OnFace)
             {
-                IwTArray<IwPolyEdge> iwTArray = IwPolyEdge.Bin.RecycleArray();
-                iwPolyVertex.GetPolyEdges(iwTArray);
-                int num = iwTArray.Size;
-                for (int i = 0; i < num; i++)
+                IwTArray<IwPolyEdge> vertexEdges = IwPolyEdge.Bin.RecycleArray();
+                pStartVertex.GetPolyEdges(vertexEdges);
+                int lEdgeCount = vertexEdges.Size;
+                for (int i = 0; i < lEdgeCount; i++)
                 {
-                    IwPolyEdge iwPolyEdge = iwTArray[i];
+                    IwPolyEdge iwPolyEdge = vertexEdges[i];
                     IwAssert.NotNull(iwPolyEdge);
-                    if (ReferenceEquals(iwPolyEdge.StartVertex, iwPolyVertex2) || ReferenceEquals(iwPolyEdge.EndVertex, iwPolyVertex2))
+                    if (ReferenceEquals(iwPolyEdge.StartVertex, pEndVertex) || ReferenceEquals(iwPolyEdge.EndVertex, pEndVertex))
                     {
                         lineSegInterval.m_vMid.PointClass = IwPolyPointClassType.OnEdge;
                         lineSegInterval.m_vMid.ObjectUsed = iwPolyEdge;
                         break;
                     }
                 }
-                IwPolyEdge.Bin.RecycleArray(iwTArray);
+                IwPolyEdge.Bin.RecycleArray(vertexEdges);
             }
             if (lineSegInterval.m_vMid.PointClass == IwPolyPointClassType.OnFace)
             {
@@ -1196,21 +1196,21 @@ namespace Teltazo.SolidsSharp.BrepOperations
                 IwPolyBrep polyBrep = iwPolyFace.PolyBrep;
                 IwPolyEdge pNewEdge = null;
                 IwPolyLoop pNewLoop = null;
-                IwPolyFace iwPolyFace2 = null;
+                IwPolyFace pNewFace = null;
                 double tolerance = iwPolyFace.Tolerance;
                 // Building the edge can split the face. The new face then joins the old face's
                 // IwCPolyFace group, and every interval still on the old face is reclassified
                 // against the new one.
-                polyBrep.MakeEdgeInFace(iwPolyFace, iwPolyVertex, iwPolyVertex2, tolerance, out pNewEdge, out pNewLoop, out iwPolyFace2, false, false);
-                if (iwPolyFace2 != null)
+                polyBrep.MakeEdgeInFace(iwPolyFace, pStartVertex, pEndVertex, tolerance, out pNewEdge, out pNewLoop, out pNewFace, false, false);
+                if (pNewFace != null)
                 {
                     IwCPolyFace iwCPolyFace = iwPolyFace.CPolyFace;
                     if (iwCPolyFace == null)
                     {
                         iwCPolyFace = new IwCPolyFace(iwPolyFace);
                     }
-                    iwCPolyFace.AddPolyFace(iwPolyFace2);
-                    pOptNewFaces?.Add(iwPolyFace2);
+                    iwCPolyFace.AddPolyFace(pNewFace);
+                    pOptNewFaces?.Add(pNewFace);
                 }
                 if (pNewEdge != null)
                 {
@@ -1223,12 +1223,12 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     lineSegInterval.m_vMid.ObjectUsed = pNewEdge;
                     lineSegInterval.m_vMid.PointClass = IwPolyPointClassType.OnEdge;
                 }
-                if (iwPolyFace2 != null)
+                if (pNewFace != null)
                 {
-                    int num2 = Size;
-                    for (int j = 0; j < num2; j++)
+                    int lCount = Size;
+                    for (int j = 0; j < lCount; j++)
                     {
-                        ClassifyFaceInterval(j, true, iwPolyFace2, iwPolyFace);
+                        ClassifyFaceInterval(j, true, pNewFace, iwPolyFace);
                     }
                 }
             }
@@ -1240,7 +1240,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
         /// </summary>
         public void MergePointClass(int lPointClassIndex, IwTArray<IwPolyEdge> pOptNewEdges)
         {
-            IwTArray<IwPolyEdge> iwTArray = IwPolyEdge.Bin.RecycleArray();
+            IwTArray<IwPolyEdge> mergedEdges = IwPolyEdge.Bin.RecycleArray();
             try
             {
                 double dParameter;
@@ -1262,19 +1262,19 @@ namespace Teltazo.SolidsSharp.BrepOperations
                     IwGeometryUtilities.PointProjectToPlane(iwVector3d, point, normal, out IwVector3d rMapToHere);
                     iwVector3d = rMapToHere;
                 }
-                iwPolyPointClass.Merge(iwVector3d, m_dTolerance, iwTArray);
+                iwPolyPointClass.Merge(iwVector3d, m_dTolerance, mergedEdges);
                 if (pOptNewEdges != null)
                 {
-                    _ = pOptNewEdges.Append(iwTArray);
+                    _ = pOptNewEdges.Append(mergedEdges);
                 }
                 SetPointClass(lPointClassIndex, iwPolyPointClass);
                 // Two output edges mean the merge split the original edge in two. Interval ends
                 // and mids that pointed at the old edge are moved to whichever half lies within
                 // m_dTolerance plus the edge tolerance.
-                if (iwTArray.Size == 2)
+                if (mergedEdges.Size == 2)
                 {
-                    IwPolyEdge iwPolyEdge2 = iwTArray[0];
-                    IwPolyEdge iwPolyEdge3 = iwTArray[1];
+                    IwPolyEdge pFirstHalfEdge = mergedEdges[0];
+                    IwPolyEdge pSecondHalfEdge = mergedEdges[1];
                     int size = Size;
                     for (int i = 0; i < size; i++)
                     {
@@ -1283,17 +1283,17 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         {
                             double min = lineSegInterval.m_vInterval.Min;
                             IwVector3d startPoint = m_cLineStart + min * m_cLineVec;
-                            iwPolyEdge2.DropPoint(startPoint, out double _, out double rdDist2);
-                            if (rdDist2 < m_dTolerance + iwPolyEdge2.Tolerance)
+                            pFirstHalfEdge.DropPoint(startPoint, out double _, out double dStartDist);
+                            if (dStartDist < m_dTolerance + pFirstHalfEdge.Tolerance)
                             {
-                                lineSegInterval.m_vStart.ObjectUsed = iwPolyEdge2;
+                                lineSegInterval.m_vStart.ObjectUsed = pFirstHalfEdge;
                             }
                             else
                             {
-                                iwPolyEdge3.DropPoint(startPoint, out double _, out rdDist2);
-                                if (rdDist2 < m_dTolerance + iwPolyEdge3.Tolerance)
+                                pSecondHalfEdge.DropPoint(startPoint, out double _, out dStartDist);
+                                if (dStartDist < m_dTolerance + pSecondHalfEdge.Tolerance)
                                 {
-                                    lineSegInterval.m_vStart.ObjectUsed = iwPolyEdge3;
+                                    lineSegInterval.m_vStart.ObjectUsed = pSecondHalfEdge;
                                 }
                                 else
                                 {
@@ -1305,17 +1305,17 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         {
                             double max = lineSegInterval.m_vInterval.Max;
                             IwVector3d endPoint = m_cLineStart + max * m_cLineVec;
-                            iwPolyEdge2.DropPoint(endPoint, out double _, out double rdDist3);
-                            if (rdDist3 < m_dTolerance + iwPolyEdge2.Tolerance)
+                            pFirstHalfEdge.DropPoint(endPoint, out double _, out double dEndDist);
+                            if (dEndDist < m_dTolerance + pFirstHalfEdge.Tolerance)
                             {
-                                lineSegInterval.m_vEnd.ObjectUsed = iwPolyEdge2;
+                                lineSegInterval.m_vEnd.ObjectUsed = pFirstHalfEdge;
                             }
                             else
                             {
-                                iwPolyEdge3.DropPoint(endPoint, out double _, out rdDist3);
-                                if (rdDist3 < m_dTolerance + iwPolyEdge3.Tolerance)
+                                pSecondHalfEdge.DropPoint(endPoint, out double _, out dEndDist);
+                                if (dEndDist < m_dTolerance + pSecondHalfEdge.Tolerance)
                                 {
-                                    lineSegInterval.m_vEnd.ObjectUsed = iwPolyEdge3;
+                                    lineSegInterval.m_vEnd.ObjectUsed = pSecondHalfEdge;
                                 }
                                 else
                                 {
@@ -1325,19 +1325,19 @@ namespace Teltazo.SolidsSharp.BrepOperations
                         }
                         if (ReferenceEquals(lineSegInterval.m_vMid.ObjectUsed, iwPolyEdge))
                         {
-                            double dParameter2 = lineSegInterval.m_vInterval.Evaluate(0.5);
-                            IwVector3d midPoint = m_cLineStart + dParameter2 * m_cLineVec;
-                            iwPolyEdge2.DropPoint(midPoint, out double _, out double rdDist4);
-                            if (rdDist4 < m_dTolerance + iwPolyEdge2.Tolerance)
+                            double dMidParameter = lineSegInterval.m_vInterval.Evaluate(0.5);
+                            IwVector3d midPoint = m_cLineStart + dMidParameter * m_cLineVec;
+                            pFirstHalfEdge.DropPoint(midPoint, out double _, out double dMidDist);
+                            if (dMidDist < m_dTolerance + pFirstHalfEdge.Tolerance)
                             {
-                                lineSegInterval.m_vMid.ObjectUsed = iwPolyEdge2;
+                                lineSegInterval.m_vMid.ObjectUsed = pFirstHalfEdge;
                             }
                             else
                             {
-                                iwPolyEdge3.DropPoint(midPoint, out double _, out rdDist4);
-                                if (rdDist4 < m_dTolerance + iwPolyEdge3.Tolerance)
+                                pSecondHalfEdge.DropPoint(midPoint, out double _, out dMidDist);
+                                if (dMidDist < m_dTolerance + pSecondHalfEdge.Tolerance)
                                 {
-                                    lineSegInterval.m_vMid.ObjectUsed = iwPolyEdge3;
+                                    lineSegInterval.m_vMid.ObjectUsed = pSecondHalfEdge;
                                 }
                             }
                         }
@@ -1346,7 +1346,7 @@ namespace Teltazo.SolidsSharp.BrepOperations
             }
             finally
             {
-                IwPolyEdge.Bin.RecycleArray(iwTArray);
+                IwPolyEdge.Bin.RecycleArray(mergedEdges);
             }
         }
 
@@ -1476,18 +1476,18 @@ namespace Teltazo.SolidsSharp.BrepOperations
             if (eEndToSqueeze == IwPolyIntervalPosition.OnStart)
             {
                 IwLineSegInterval lineSegInterval = this[lIntervalIndex];
-                IwLineSegInterval lineSegInterval2 = this[lIntervalIndex - 1];
-                lineSegInterval2.m_vInterval.AddValue(lineSegInterval.m_vInterval.Max);
-                lineSegInterval2.m_vEnd = lineSegInterval.m_vEnd;
+                IwLineSegInterval previousInterval = this[lIntervalIndex - 1];
+                previousInterval.m_vInterval.AddValue(lineSegInterval.m_vInterval.Max);
+                previousInterval.m_vEnd = lineSegInterval.m_vEnd;
                 RemoveAt(lIntervalIndex, 1);
                 return;
             }
             if (eEndToSqueeze == IwPolyIntervalPosition.OnEnd)
             {
                 IwLineSegInterval lineSegInterval3 = this[lIntervalIndex];
-                IwLineSegInterval lineSegInterval4 = this[lIntervalIndex + 1];
-                lineSegInterval4.m_vInterval.AddValue(lineSegInterval3.m_vInterval.Min);
-                lineSegInterval4.m_vStart = lineSegInterval3.m_vStart;
+                IwLineSegInterval nextInterval = this[lIntervalIndex + 1];
+                nextInterval.m_vInterval.AddValue(lineSegInterval3.m_vInterval.Min);
+                nextInterval.m_vStart = lineSegInterval3.m_vStart;
                 RemoveAt(lIntervalIndex, 1);
             }
         }
