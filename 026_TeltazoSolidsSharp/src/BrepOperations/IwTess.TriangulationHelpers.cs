@@ -21,16 +21,16 @@ public partial class IwTess : IwAObject
         rMaxVerts.ReSet();
         IwTArray<IwPolyEdge> edges = new(0x40);
         HashSet<IwPolyFace> visitedFaces = new();
-        IwPolyEdge edge = null;
-        IwPolyEdge edge2 = null;
+        IwPolyEdge seedLeftEdge = null;
+        IwPolyEdge seedBottomEdge = null;
         IwPolyFace stitchFace = pStartFace;
         // Pass 0 walks forward from pStartFace. Pass 1 walks backward, starting from the face on
         // the far side of the edge recorded at the start face.
-        for (int num = 0; num < 2; num++)
+        for (int passIndex = 0; passIndex < 2; passIndex++)
         {
-            if (num == 1)
+            if (passIndex == 1)
             {
-                // If pass 0 traced nothing, edge and edge2 were never set, so there is no face to
+                // If pass 0 traced nothing, seedLeftEdge and seedBottomEdge were never set, so there is no face to
                 // start pass 1 from.
                 if (rTracedFaces.Size == 0)
                 {
@@ -43,7 +43,7 @@ public partial class IwTess : IwAObject
                 rMaxVerts.ReverseArray(0, rMaxVerts.Size - 0);
                 if (eDirection == IwSrfParamType.UDir)
                 {
-                    IwPolyEdge radial = edge.Radial;
+                    IwPolyEdge radial = seedLeftEdge.Radial;
                     if (radial == null)
                     {
                         break;
@@ -52,20 +52,20 @@ public partial class IwTess : IwAObject
                 }
                 else
                 {
-                    IwPolyEdge edge5 = edge2.Radial;
-                    if (edge5 == null)
+                    IwPolyEdge seedRadial = seedBottomEdge.Radial;
+                    if (seedRadial == null)
                     {
                         break;
                     }
-                    stitchFace = edge5.PolyFace;
+                    stitchFace = seedRadial.PolyFace;
                 }
             }
-            bool flag = false;
+            bool traceDone = false;
             // Each pass of this loop handles one quad made of two faces. The loop only repeats
             // when a split edge was found and the next face exists.
-            while (!flag)
+            while (!traceDone)
             {
-                flag = true;
+                traceDone = true;
                 stitchFace.GetPolyEdges(edges);
                 // Checked after GetPolyEdges, so edges is refreshed even when the trace stops
                 // here.
@@ -75,50 +75,50 @@ public partial class IwTess : IwAObject
                 }
                 // The start value of -1 marks the case where no manifold edge was seen. Any real
                 // squared length is at least 0, so it replaces -1.
-                double num2 = -1.0;
-                int num3 = 0;
+                double longestLengthSq = -1.0;
+                int longestIndex = 0;
                 for (int j = 0; j < edges.Size; j++)
                 {
-                    IwPolyEdge edge6 = edges[j];
-                    if (edge6.IsManifold())
+                    IwPolyEdge candidateEdge = edges[j];
+                    if (candidateEdge.IsManifold())
                     {
-                        IwPolyVertex startVertex = edge6.StartVertex;
-                        IwVector3d vector = edge6.GetOtherVertex(startVertex).Point - startVertex.Point;
-                        double num6 = vector.LengthSquared();
-                        if (num6 > num2)
+                        IwPolyVertex startVertex = candidateEdge.StartVertex;
+                        IwVector3d edgeVector = candidateEdge.GetOtherVertex(startVertex).Point - startVertex.Point;
+                        double lengthSq = edgeVector.LengthSquared();
+                        if (lengthSq > longestLengthSq)
                         {
-                            num2 = num6;
-                            num3 = j;
+                            longestLengthSq = lengthSq;
+                            longestIndex = j;
                         }
                     }
                 }
                 // No manifold edge means the face has no neighbour across any edge, so the strip
                 // cannot continue.
-                if (num2 < 0.0)
+                if (longestLengthSq < 0.0)
                 {
                     break;
                 }
-                IwPolyEdge longestEdge = edges[num3];
-                if (this.IsQuadSplittingEdge(longestEdge, out IwPolyEdge nextEdgeA, out IwPolyEdge edge5, out IwPolyEdge nextEdgeB, out IwPolyEdge edge8))
+                IwPolyEdge longestEdge = edges[longestIndex];
+                if (this.IsQuadSplittingEdge(longestEdge, out IwPolyEdge nextEdgeA, out IwPolyEdge rightEdge, out IwPolyEdge nextEdgeB, out IwPolyEdge leftEdge))
                 {
                     // The edges that seed pass 1 come from the start face only. Later faces in
                     // pass 0 do not overwrite them.
                     if (stitchFace == pStartFace)
                     {
-                        edge = edge8;
-                        edge2 = nextEdgeA;
+                        seedLeftEdge = leftEdge;
+                        seedBottomEdge = nextEdgeA;
                     }
                     // IsQuadSplittingEdge returning true is taken to mean longestEdge has a radial
                     // partner. The face across it is the other half of the quad.
-                    IwPolyFace item = longestEdge.Radial.PolyFace;
-                    if (markedFaces.Contains(item) || visitedFaces.Contains(item))
+                    IwPolyFace otherHalfFace = longestEdge.Radial.PolyFace;
+                    if (markedFaces.Contains(otherHalfFace) || visitedFaces.Contains(otherHalfFace))
                     {
                         break;
                     }
                     _ = visitedFaces.Add(stitchFace);
-                    _ = visitedFaces.Add(item);
+                    _ = visitedFaces.Add(otherHalfFace);
                     rTracedFaces.Add(stitchFace);
-                    rTracedFaces.Add(item);
+                    rTracedFaces.Add(otherHalfFace);
                     if (eDirection == IwSrfParamType.UDir)
                     {
                         // The first quad adds one extra min/max pair for its leading side. After
@@ -126,37 +126,37 @@ public partial class IwTess : IwAObject
                         if (rMinVerts.Size == 0)
                         {
                             rMinVerts.Add(nextEdgeA.StartVertex);
-                            rMaxVerts.Add(edge8.StartVertex);
+                            rMaxVerts.Add(leftEdge.StartVertex);
                         }
                         // Pass 1 walks backward, so it takes the opposite side of the quad from
                         // the one pass 0 takes.
-                        if (num == 1)
+                        if (passIndex == 1)
                         {
                             rMinVerts.Add(nextEdgeA.StartVertex);
-                            rMaxVerts.Add(edge8.StartVertex);
+                            rMaxVerts.Add(leftEdge.StartVertex);
                         }
                         else
                         {
-                            rMinVerts.Add(edge5.StartVertex);
+                            rMinVerts.Add(rightEdge.StartVertex);
                             rMaxVerts.Add(nextEdgeB.StartVertex);
                         }
-                        if (num == 0)
+                        if (passIndex == 0)
                         {
-                            IwPolyEdge edge9 = edge5.Radial;
-                            if (edge9 == null)
+                            IwPolyEdge rightRadial = rightEdge.Radial;
+                            if (rightRadial == null)
                             {
                                 break;
                             }
-                            stitchFace = edge9.PolyFace;
+                            stitchFace = rightRadial.PolyFace;
                         }
                         else
                         {
-                            IwPolyEdge edge10 = edge8.Radial;
-                            if (edge10 == null)
+                            IwPolyEdge leftRadial = leftEdge.Radial;
+                            if (leftRadial == null)
                             {
                                 break;
                             }
-                            stitchFace = edge10.PolyFace;
+                            stitchFace = leftRadial.PolyFace;
                         }
                     }
                     else
@@ -164,42 +164,42 @@ public partial class IwTess : IwAObject
                         if (rMinVerts.Size == 0)
                         {
                             rMinVerts.Add(nextEdgeA.StartVertex);
-                            rMaxVerts.Add(edge5.StartVertex);
+                            rMaxVerts.Add(rightEdge.StartVertex);
                         }
-                        if (num == 1)
+                        if (passIndex == 1)
                         {
                             rMinVerts.Add(nextEdgeA.StartVertex);
-                            rMaxVerts.Add(edge5.StartVertex);
+                            rMaxVerts.Add(rightEdge.StartVertex);
                         }
                         else
                         {
-                            rMinVerts.Add(edge8.StartVertex);
+                            rMinVerts.Add(leftEdge.StartVertex);
                             rMaxVerts.Add(nextEdgeB.StartVertex);
                         }
-                        if (num == 0)
+                        if (passIndex == 0)
                         {
-                            IwPolyEdge edge11 = nextEdgeB.Radial;
-                            if (edge11 == null)
+                            IwPolyEdge topRadial = nextEdgeB.Radial;
+                            if (topRadial == null)
                             {
                                 break;
                             }
-                            stitchFace = edge11.PolyFace;
+                            stitchFace = topRadial.PolyFace;
                         }
                         else
                         {
-                            IwPolyEdge edge12 = nextEdgeA.Radial;
-                            if (edge12 == null)
+                            IwPolyEdge bottomRadial = nextEdgeA.Radial;
+                            if (bottomRadial == null)
                             {
                                 break;
                             }
-                            stitchFace = edge12.PolyFace;
+                            stitchFace = bottomRadial.PolyFace;
                         }
                     }
-                    flag = false;
+                    traceDone = false;
                 }
                 else
                 {
-                    flag = true;
+                    traceDone = true;
                 }
             }
         }
@@ -239,14 +239,14 @@ public partial class IwTess : IwAObject
         IwPolyVertex vertex = pPolyEdge.StartVertex;
         IwPolyVertex vertex2 = polyEdge2.StartVertex;
         _ = pPolyEdge.CWPolyEdge;
-        double num2 = 0.0;
+        double cornerScore = 0.0;
         if (!p.IsConvexCorner(normal, out double degreesValue, out double sinM))
         {
             // A non-convex corner gets the 999999 sentinel. This ranks it behind every real angle
             // score.
-            num2 = 999999.0;
+            cornerScore = 999999.0;
         }
-        if (num2 != 999999.0)
+        if (cornerScore != 999999.0)
         {
             if (p.StartVertex == start)
             {
@@ -254,15 +254,15 @@ public partial class IwTess : IwAObject
                 // convex corners.
                 degreesValue = 360.0 + degreesValue;
             }
-            num2 += degreesValue;
+            cornerScore += degreesValue;
         }
         // Angles within 20 degrees of a right angle snap to exactly 90. For example, 75 or 108
         // both score 90, so near-square corners tie and are then ordered by sinValue.
-        if (Math.Abs((double)(num2 - 90.0)) < 20.0)
+        if (Math.Abs((double)(cornerScore - 90.0)) < 20.0)
         {
-            num2 = 90.0;
+            cornerScore = 90.0;
         }
-        scores[index] = num2;
+        scores[index] = cornerScore;
         sinValue[index] = sinM;
     }
 
@@ -276,9 +276,9 @@ public partial class IwTess : IwAObject
         {
             if (testVal == arr[i])
             {
-                for (int num2 = i; num2 < (Size - 1); num2++)
+                for (int shiftIndex = i; shiftIndex < (Size - 1); shiftIndex++)
                 {
-                    arr[num2] = arr[num2 + 1];
+                    arr[shiftIndex] = arr[shiftIndex + 1];
                 }
                 Size--;
                 return;
@@ -302,12 +302,12 @@ public partial class IwTess : IwAObject
         }
         else
         {
-            double num2 = scores[sortedIndicies[sizeList - 1]];
-            int num3 = p.UserIndex1;
-            double num4 = scores[num3];
-            double num6 = sinValue[num3];
+            double lastScore = scores[sortedIndicies[sizeList - 1]];
+            int newIndex = p.UserIndex1;
+            double newScore = scores[newIndex];
+            double newSinValue = sinValue[newIndex];
             // A score above the current last entry goes at the end, but only if there is room.
-            if (num4 > num2)
+            if (newScore > lastScore)
             {
                 if (sizeList < sizeArrays)
                 {
@@ -316,41 +316,41 @@ public partial class IwTess : IwAObject
             }
             else
             {
-                int num8 = 0;
-                int num9 = 0;
-                while (num9 < sizeList)
+                int insertPos = 0;
+                int pos = 0;
+                while (pos < sizeList)
                 {
-                    int num10 = sortedIndicies[num9];
-                    double num11 = scores[num10];
-                    double num12 = sinValue[num10];
-                    if (num4 > num11)
+                    int entryIndex = sortedIndicies[pos];
+                    double entryScore = scores[entryIndex];
+                    double entrySinValue = sinValue[entryIndex];
+                    if (newScore > entryScore)
                     {
-                        num8++;
+                        insertPos++;
                     }
                     else
                     {
                         // On equal scores, the new entry moves past entries whose sinValue is
                         // smaller.
-                        if ((num4 != num11) || (num6 <= num12))
+                        if ((newScore != entryScore) || (newSinValue <= entrySinValue))
                         {
                             break;
                         }
-                        num8++;
+                        insertPos++;
                     }
-                    num9++;
+                    pos++;
                 }
-                if (num8 < sizeArrays)
+                if (insertPos < sizeArrays)
                 {
-                    // Shifts the tail right by one to open slot num8. Writes at or past sizeArrays
+                    // Shifts the tail right by one to open slot insertPos. Writes at or past sizeArrays
                     // are skipped, which drops the last entry when the list is full.
-                    for (int i = sizeList; i > num8; i--)
+                    for (int i = sizeList; i > insertPos; i--)
                     {
                         if (i < sizeArrays)
                         {
                             sortedIndicies[i] = sortedIndicies[i - 1];
                         }
                     }
-                    sortedIndicies[num8] = index;
+                    sortedIndicies[insertPos] = index;
                     if (sizeList < sizeArrays)
                     {
                         sizeList += 1;
@@ -361,8 +361,8 @@ public partial class IwTess : IwAObject
         // Checks the list is still sorted ascending by score.
         for (int j = 1; j < sizeList; j++)
         {
-            double num14 = scores[sortedIndicies[j - 1]];
-            if (scores[sortedIndicies[j]] < num14)
+            double prevScore = scores[sortedIndicies[j - 1]];
+            if (scores[sortedIndicies[j]] < prevScore)
             {
                 IwAssert.Fails();
             }
@@ -385,7 +385,7 @@ public partial class IwTess : IwAObject
     {
         newScore = lBestScore;
         vertexClosestToCorner = null;
-        double num = lBestScore;
+        double entryScore = lBestScore;
         IwPolyEdge cWPolyEdge = pBestEdge.CWPolyEdge;
         IwPolyEdge cCWPolyEdge = pBestEdge.CCWPolyEdge;
         IwPolyVertex startVertex = cWPolyEdge.StartVertex;
@@ -405,7 +405,7 @@ public partial class IwTess : IwAObject
             {
                 lBestScore += pHitCountOut * 1000;
             }
-            if (lBestScore != num)
+            if (lBestScore != entryScore)
             {
                 newScore = lBestScore;
                 return true;
@@ -433,11 +433,11 @@ public partial class IwTess : IwAObject
         if (pBestEdge.UniqueId == 2)
         {
             pBestEdge.UniqueId = 3;
-            // Num is the score on entry, so earlier penalties in this same call do not count here.
+            // entryScore is the score on entry, so earlier penalties in this same call do not count here.
             // The modulo strips the 1000-per-hit penalties, so only the base angle part must
             // exceed 149. For example, 2155 gives 155 and triggers the 3D convexity check, while
             // the sentinel 999999 is excluded.
-            if (((num % 1000.0) > 149.0) && (num < 999999.0))
+            if (((entryScore % 1000.0) > 149.0) && (entryScore < 999999.0))
             {
                 double num3;
                 if (!this.Is3DConvexCorner(pBestEdge, invScale, out num3))
@@ -455,39 +455,39 @@ public partial class IwTess : IwAObject
         pFace.Draw();
         IwExtent3d box = default(IwExtent3d);
         pFace.CalculateBoundingBox(ref box);
-        double num = box.DiagonalVector.Length();
+        double diagonalLength = box.DiagonalVector.Length();
         foreach (IwPolyEdge pPolyEdge in pFace.GetPolyEdges())
         {
-            double num2 = faceAndEdge[pPolyEdge.UserIndex1];
+            double edgeValue = faceAndEdge[pPolyEdge.UserIndex1];
             StringBuilder builder = new();
-            builder.AppendFormat("{0}", num2);
-            Gfx.DrawString(builder.ToString(), pPolyEdge.StartPoint, (num / 250.0));
+            builder.AppendFormat("{0}", edgeValue);
+            Gfx.DrawString(builder.ToString(), pPolyEdge.StartPoint, (diagonalLength / 250.0));
         }
     }
 
     public int FindIndexGreaterThen(double testValue, IwTArray<IwLinearSortedEdge> sortedEdges)
     {
-        // The search keeps sortedEdges[index] <= testValue+1e-6 < sortedEdges[num2] and returns
-        // num2. It assumes m_sortValue is ascending and the array has at least one entry.
+        // The search keeps sortedEdges[index] <= testValue+1e-6 < sortedEdges[upper] and returns
+        // upper. It assumes m_sortValue is ascending and the array has at least one entry.
         testValue += 1E-06;
         int index = 0;
-        int num2 = sortedEdges.Size - 1;
+        int upper = sortedEdges.Size - 1;
         while (true)
         {
-            if ((num2 - index) < 2)
+            if ((upper - index) < 2)
             {
-                return num2;
+                return upper;
             }
-            int num3 = (index + num2) / 2;
-            IwLinearSortedEdge edge = sortedEdges[num3];
-            double num4 = edge.m_sortValue;
-            if (testValue >= num4)
+            int mid = (index + upper) / 2;
+            IwLinearSortedEdge edge = sortedEdges[mid];
+            double midValue = edge.m_sortValue;
+            if (testValue >= midValue)
             {
-                index = num3;
+                index = mid;
             }
-            if (testValue < num4)
+            if (testValue < midValue)
             {
-                num2 = num3;
+                upper = mid;
             }
         }
     }
@@ -498,23 +498,23 @@ public partial class IwTess : IwAObject
         // testValue-1e-6 if such an entry exists.
         testValue -= 1E-06;
         int index = 0;
-        int num2 = sortedEdges.Size - 1;
+        int upper = sortedEdges.Size - 1;
         while (true)
         {
-            if ((num2 - index) < 2)
+            if ((upper - index) < 2)
             {
                 return index;
             }
-            int num3 = (index + num2) / 2;
-            IwLinearSortedEdge edge = sortedEdges[num3];
-            double num4 = edge.m_sortValue;
-            if (testValue <= num4)
+            int mid = (index + upper) / 2;
+            IwLinearSortedEdge edge = sortedEdges[mid];
+            double midValue = edge.m_sortValue;
+            if (testValue <= midValue)
             {
-                num2 = num3;
+                upper = mid;
             }
-            if (testValue > num4)
+            if (testValue > midValue)
             {
-                index = num3;
+                index = mid;
             }
         }
     }
@@ -523,7 +523,7 @@ public partial class IwTess : IwAObject
     {
         loopEdgesFound.ReSet();
         faceEdgesFound.ReSet();
-        IwTArray<IwPolyEdge> array = new();
+        IwTArray<IwPolyEdge> cornerEdges = new();
         IwTArray<IwPolyEdge> pPolyEdgesOut = new(0x100);
         loop.GetPolyEdges(pPolyEdgesOut);
         if (pPolyEdgesOut.Size == 0)
@@ -534,7 +534,7 @@ public partial class IwTess : IwAObject
         {
             if (pPolyEdgesOut.Size == 1)
             {
-                array.Add(pPolyEdgesOut[0]);
+                cornerEdges.Add(pPolyEdgesOut[0]);
             }
             else
             {
@@ -542,25 +542,25 @@ public partial class IwTess : IwAObject
                 // turning more than 85 degrees from the previous edge count as corners.
                 for (int i = 1; i < pPolyEdgesOut.Size; i++)
                 {
-                    IwPolyEdge item = pPolyEdgesOut[i];
-                    IwPolyEdge cWPolyEdge = item.CWPolyEdge;
-                    IwVector3d cCWVector = item.CCWVector;
+                    IwPolyEdge loopEdge = pPolyEdgesOut[i];
+                    IwPolyEdge cWPolyEdge = loopEdge.CWPolyEdge;
+                    IwVector3d cCWVector = loopEdge.CCWVector;
                     if (cCWVector.AngleBetweenInDegrees(cWPolyEdge.CCWVector) > 85.0)
                     {
-                        array.Add(item);
+                        cornerEdges.Add(loopEdge);
                     }
                 }
             }
             IwTArray<IwPolyEdge> polyEdgesOut = new(0x100);
             loop.PolyFace.GetPolyEdges(polyEdgesOut);
-            IwTArray<double> list3 = new();
-            list3.SetSize(array.Size);
-            for (int j = 0; j < list3.Size; j++)
+            IwTArray<double> bestDistances = new();
+            bestDistances.SetSize(cornerEdges.Size);
+            for (int j = 0; j < bestDistances.Size; j++)
             {
-                list3[j] = 1.7976931348623158E+307;
+                bestDistances[j] = 1.7976931348623158E+307;
             }
-            IwTArray<IwPolyEdge> edges3 = new();
-            edges3.SetSize(array.Size);
+            IwTArray<IwPolyEdge> closestEdges = new();
+            closestEdges.SetSize(cornerEdges.Size);
             foreach (IwPolyEdge edge in polyEdgesOut)
             {
                 IwVector3d point1 = edge.StartPoint;
@@ -568,20 +568,20 @@ public partial class IwTess : IwAObject
                 // of the same face.
                 if (edge.PolyLoop != loop)
                 {
-                    for (int k = 0; k < array.Size; k++)
+                    for (int k = 0; k < cornerEdges.Size; k++)
                     {
-                        IwPolyEdge edge2 = array[k];
+                        IwPolyEdge cornerEdge = cornerEdges[k];
                         // Corners whose vertex is shared with the candidate face edge are not
                         // matched to themselves.
-                        if (edge2.StartVertex != edge.StartVertex)
+                        if (cornerEdge.StartVertex != edge.StartVertex)
                         {
-                            double num9 = list3[k];
-                            IwVector3d startPoint = edge2.StartPoint;
-                            double num10 = startPoint.DistanceBetween(point1);
-                            if (num10 < num9)
+                            double bestDistance = bestDistances[k];
+                            IwVector3d startPoint = cornerEdge.StartPoint;
+                            double distance = startPoint.DistanceBetween(point1);
+                            if (distance < bestDistance)
                             {
-                                list3[k] = num10;
-                                edges3[k] = edge;
+                                bestDistances[k] = distance;
+                                closestEdges[k] = edge;
                             }
                         }
                     }
@@ -589,13 +589,13 @@ public partial class IwTess : IwAObject
             }
             // Corners with no candidate are left out, so the two output lists stay paired index by
             // index.
-            for (int s = 0; s < edges3.Size; s++)
+            for (int s = 0; s < closestEdges.Size; s++)
             {
-                IwPolyEdge edge3 = edges3[s];
-                if (edge3 != null)
+                IwPolyEdge closestEdge = closestEdges[s];
+                if (closestEdge != null)
                 {
-                    faceEdgesFound.Add(edge3);
-                    loopEdgesFound.Add(array[s]);
+                    faceEdgesFound.Add(closestEdge);
+                    loopEdgesFound.Add(cornerEdges[s]);
                 }
             }
         }
@@ -605,10 +605,10 @@ public partial class IwTess : IwAObject
     {
         loopEdgesFound.ReSet();
         faceEdgesFound.ReSet();
-        IwPolyEdge item = null;
-        IwPolyEdge edge3 = null;
-        IwPolyEdge edge4 = null;
-        IwPolyEdge edge5 = null;
+        IwPolyEdge minXEdge = null;
+        IwPolyEdge minYEdge = null;
+        IwPolyEdge maxXEdge = null;
+        IwPolyEdge maxYEdge = null;
         IwTArray<IwPolyEdge> pPolyEdgesOut = new(0x100);
         loop.GetPolyEdges(pPolyEdgesOut);
         if (pPolyEdgesOut.Size == 0)
@@ -617,145 +617,145 @@ public partial class IwTess : IwAObject
         }
         else
         {
-            IwPolyEdge edge7 = pPolyEdgesOut[0];
-            edge5 = edge7;
-            edge3 = edge7;
-            edge4 = edge7;
-            item = edge7;
+            IwPolyEdge firstEdge = pPolyEdgesOut[0];
+            maxYEdge = firstEdge;
+            minYEdge = firstEdge;
+            maxXEdge = firstEdge;
+            minXEdge = firstEdge;
             for (int i = 1; i < pPolyEdgesOut.Size; i++)
             {
                 IwPolyEdge edgeB = pPolyEdgesOut[i];
                 IwVector3d startPoint = edgeB.StartPoint;
-                IwVector3d minXPoint = item.StartPoint;
+                IwVector3d minXPoint = minXEdge.StartPoint;
                 // Uses else-if, so an edge that sets a new minimum is not also tested for the
                 // maximum. The first edge seeds all four extremes.
                 if (startPoint.x < minXPoint.x)
                 {
-                    item = edgeB;
+                    minXEdge = edgeB;
                 }
-                else if (startPoint.x > edge4.StartPoint.x)
+                else if (startPoint.x > maxXEdge.StartPoint.x)
                 {
-                    edge4 = edgeB;
+                    maxXEdge = edgeB;
                 }
-                if (startPoint.y < edge3.StartPoint.y)
+                if (startPoint.y < minYEdge.StartPoint.y)
                 {
-                    edge3 = edgeB;
+                    minYEdge = edgeB;
                 }
-                else if (startPoint.y > edge5.StartPoint.y)
+                else if (startPoint.y > maxYEdge.StartPoint.y)
                 {
-                    edge5 = edgeB;
+                    maxYEdge = edgeB;
                 }
             }
             IwTArray<IwPolyEdge> polyEdgesOut = new(0x100);
             loop.PolyFace.GetPolyEdges(polyEdgesOut);
-            IwPolyEdge edge9 = null;
-            IwPolyEdge edge10 = null;
-            IwPolyEdge edge11 = null;
-            IwPolyEdge edge12 = null;
-            IwVector3d vectorNative = item.StartPoint;
-            IwVector3d point2 = edge3.StartPoint;
-            IwVector3d point3 = edge4.StartPoint;
-            IwVector3d point4 = edge5.StartPoint;
+            IwPolyEdge closestToMinX = null;
+            IwPolyEdge closestToMinY = null;
+            IwPolyEdge closestToMaxX = null;
+            IwPolyEdge closestToMaxY = null;
+            IwVector3d vectorNative = minXEdge.StartPoint;
+            IwVector3d minYPoint = minYEdge.StartPoint;
+            IwVector3d maxXPoint = maxXEdge.StartPoint;
+            IwVector3d maxYPoint = maxYEdge.StartPoint;
             int index = this.FindIndexLessThen(vectorNative.x, sortedInXVerts);
-            double num5 = 1.7976931348623158E+307;
+            double bestDistance = 1.7976931348623158E+307;
             // Scans outward from the sorted position. It stops once the gap along the sort axis
             // alone is larger than the best full distance found so far, since no farther entry can
             // be closer.
             while (index >= 0)
             {
-                IwLinearSortedEdge edge13 = sortedInXVerts[index];
-                IwPolyEdge edge14 = edge13.m_edge;
-                if ((vectorNative.x - edge13.m_sortValue) > num5)
+                IwLinearSortedEdge minXEntry = sortedInXVerts[index];
+                IwPolyEdge edge14 = minXEntry.m_edge;
+                if ((vectorNative.x - minXEntry.m_sortValue) > bestDistance)
                 {
                     break;
                 }
                 index--;
                 IwVector3d startPoint = edge14.StartPoint;
-                double num11 = startPoint.DistanceBetween(vectorNative);
-                if (num11 < num5)
+                double candidateDistance = startPoint.DistanceBetween(vectorNative);
+                if (candidateDistance < bestDistance)
                 {
-                    num5 = num11;
-                    edge9 = edge13.m_edge;
+                    bestDistance = candidateDistance;
+                    closestToMinX = minXEntry.m_edge;
                 }
             }
-            index = this.FindIndexLessThen(point2.y, sortedInYVerts);
-            num5 = 1.7976931348623158E+307;
+            index = this.FindIndexLessThen(minYPoint.y, sortedInYVerts);
+            bestDistance = 1.7976931348623158E+307;
             while (index >= 0)
             {
-                IwLinearSortedEdge edge16 = sortedInYVerts[index];
-                IwPolyEdge edge17 = edge16.m_edge;
-                if ((point2.y - edge16.m_sortValue) > num5)
+                IwLinearSortedEdge minYEntry = sortedInYVerts[index];
+                IwPolyEdge edge17 = minYEntry.m_edge;
+                if ((minYPoint.y - minYEntry.m_sortValue) > bestDistance)
                 {
                     break;
                 }
                 index--;
                 IwVector3d startPoint = edge17.StartPoint;
-                double num11 = startPoint.DistanceBetween(point2);
-                if (num11 < num5)
+                double candidateDistance = startPoint.DistanceBetween(minYPoint);
+                if (candidateDistance < bestDistance)
                 {
-                    num5 = num11;
-                    edge10 = edge16.m_edge;
+                    bestDistance = candidateDistance;
+                    closestToMinY = minYEntry.m_edge;
                 }
             }
-            index = this.FindIndexGreaterThen(point3.x, sortedInXVerts);
-            num5 = 1.7976931348623158E+307;
+            index = this.FindIndexGreaterThen(maxXPoint.x, sortedInXVerts);
+            bestDistance = 1.7976931348623158E+307;
             while (index < sortedInXVerts.Size)
             {
-                IwLinearSortedEdge edge18 = sortedInXVerts[index];
-                IwPolyEdge edge19 = edge18.m_edge;
-                if ((edge18.m_sortValue - point3.x) > num5)
+                IwLinearSortedEdge maxXEntry = sortedInXVerts[index];
+                IwPolyEdge edge19 = maxXEntry.m_edge;
+                if ((maxXEntry.m_sortValue - maxXPoint.x) > bestDistance)
                 {
                     break;
                 }
                 index++;
                 IwVector3d startPoint = edge19.StartPoint;
-                double num11 = startPoint.DistanceBetween(point3);
-                if (num11 < num5)
+                double candidateDistance = startPoint.DistanceBetween(maxXPoint);
+                if (candidateDistance < bestDistance)
                 {
-                    num5 = num11;
-                    edge11 = edge18.m_edge;
+                    bestDistance = candidateDistance;
+                    closestToMaxX = maxXEntry.m_edge;
                 }
             }
-            index = this.FindIndexGreaterThen(point4.y, sortedInYVerts);
-            num5 = 1.7976931348623158E+307;
+            index = this.FindIndexGreaterThen(maxYPoint.y, sortedInYVerts);
+            bestDistance = 1.7976931348623158E+307;
             while (index < sortedInYVerts.Size)
             {
-                IwLinearSortedEdge edge20 = sortedInYVerts[index];
-                IwPolyEdge edge21 = edge20.m_edge;
-                if ((edge20.m_sortValue - point4.y) > num5)
+                IwLinearSortedEdge maxYEntry = sortedInYVerts[index];
+                IwPolyEdge edge21 = maxYEntry.m_edge;
+                if ((maxYEntry.m_sortValue - maxYPoint.y) > bestDistance)
                 {
                     break;
                 }
                 index++;
                 IwVector3d startPoint = edge21.StartPoint;
-                double num11 = startPoint.DistanceBetween(point4);
-                if (num11 < num5)
+                double candidateDistance = startPoint.DistanceBetween(maxYPoint);
+                if (candidateDistance < bestDistance)
                 {
-                    num5 = num11;
-                    edge12 = edge20.m_edge;
+                    bestDistance = candidateDistance;
+                    closestToMaxY = maxYEntry.m_edge;
                 }
             }
             // Output pairs are added in the order minX, maxX, minY, maxY. Extremes with no match
             // are skipped, and lists stay paired.
-            if (edge9 != null)
+            if (closestToMinX != null)
             {
-                loopEdgesFound.Add(item);
-                faceEdgesFound.Add(edge9);
+                loopEdgesFound.Add(minXEdge);
+                faceEdgesFound.Add(closestToMinX);
             }
-            if (edge11 != null)
+            if (closestToMaxX != null)
             {
-                loopEdgesFound.Add(edge4);
-                faceEdgesFound.Add(edge11);
+                loopEdgesFound.Add(maxXEdge);
+                faceEdgesFound.Add(closestToMaxX);
             }
-            if (edge10 != null)
+            if (closestToMinY != null)
             {
-                loopEdgesFound.Add(edge3);
-                faceEdgesFound.Add(edge10);
+                loopEdgesFound.Add(minYEdge);
+                faceEdgesFound.Add(closestToMinY);
             }
-            if (edge12 != null)
+            if (closestToMaxY != null)
             {
-                loopEdgesFound.Add(edge5);
-                faceEdgesFound.Add(edge12);
+                loopEdgesFound.Add(maxYEdge);
+                faceEdgesFound.Add(closestToMaxY);
             }
         }
     }
@@ -777,22 +777,22 @@ public partial class IwTess : IwAObject
         {
             while (enumerator.MoveNext())
             {
-                IwPolyEdge arrayOutside = enumerator.Current;
-                if (!set.Contains(arrayOutside))
+                IwPolyEdge cycleStartEdge = enumerator.Current;
+                if (!set.Contains(cycleStartEdge))
                 {
-                    IwTArray<IwPolyEdge> item = new()
+                    IwTArray<IwPolyEdge> cycleEdgeList = new()
                     {
-                        arrayOutside
+                        cycleStartEdge
                     };
-                    _ = set.Add(arrayOutside);
-                    IwPolyEdge cCWPolyEdge = arrayOutside;
-                    while (cCWPolyEdge.CCWPolyEdge != arrayOutside)
+                    _ = set.Add(cycleStartEdge);
+                    IwPolyEdge cCWPolyEdge = cycleStartEdge;
+                    while (cCWPolyEdge.CCWPolyEdge != cycleStartEdge)
                     {
                         cCWPolyEdge = cCWPolyEdge.CCWPolyEdge;
-                        item.Add(cCWPolyEdge);
+                        cycleEdgeList.Add(cCWPolyEdge);
                         _ = set.Add(cCWPolyEdge);
                     }
-                    newFaceArrayList.Add(item);
+                    newFaceArrayList.Add(cycleEdgeList);
                 }
             }
         }
@@ -824,25 +824,25 @@ public partial class IwTess : IwAObject
                 enumerator.Dispose();
             }
         }
-        foreach (IwTArray<IwPolyEdge> edge2 in newFaceArrayList)
+        foreach (IwTArray<IwPolyEdge> faceCycle in newFaceArrayList)
         {
-            IwPolyFace face2 = new(polyBrep.Tolerance, null, null, polyShell);
-            face2.SetOriginalFace(oldFace.GetOriginalFace());
-            IwPolyLoop loop = new(face2);
-            foreach (IwPolyEdge edge3 in edge2)
+            IwPolyFace newFace = new(polyBrep.Tolerance, null, null, polyShell);
+            newFace.SetOriginalFace(oldFace.GetOriginalFace());
+            IwPolyLoop loop = new(newFace);
+            foreach (IwPolyEdge cycleEdge in faceCycle)
             {
-                loop.PostInsert(edge3);
+                loop.PostInsert(cycleEdge);
             }
-            newFaceList.Add(face2);
+            newFaceList.Add(newFace);
         }
-        foreach (IwPolyLoop loop2 in oldFace.GetPolyLoops())
+        foreach (IwPolyLoop oldLoop in oldFace.GetPolyLoops())
         {
             // The old loops are cleared before disposal so that disposing oldFace leaves the moved
             // edges alone.
-            if (loop2.ListHead != null)
+            if (oldLoop.ListHead != null)
             {
-                loop2.ListHead = null;
-                loop2.ListCount = 0;
+                oldLoop.ListHead = null;
+                oldLoop.ListCount = 0;
             }
         }
         oldFace.Dispose();
