@@ -121,10 +121,10 @@ namespace Teltazo.SolidsSharp.Curve
 				}
 				dParameter = crInterval.ClampValue(dParameter);
 				EvaluatePoint(dParameter, out IwVector3d rPoint);
-				double num = rPoint.DistanceBetween(crTestPoint);
+				double dDistance = rPoint.DistanceBetween(crTestPoint);
 				if (eSolverOperation == IwSolverOperationType.Minimize)
 				{
-					if (cpdOptTargetDistance.HasValue && num > cpdOptTargetDistance.Value + dDistanceTolerance)
+					if (cpdOptTargetDistance.HasValue && dDistance > cpdOptTargetDistance.Value + dDistanceTolerance)
 					{
 						continue;
 					}
@@ -134,11 +134,11 @@ namespace Teltazo.SolidsSharp.Curve
 					rNewSolution.m_apObjects[0] = this;
 					rNewSolution.m_apNodes[0] = null;
 					rNewSolution.m_lNumVariables = 1;
-					rNewSolution.m_vStart.m_dSolutionValue = num;
+					rNewSolution.m_vStart.m_dSolutionValue = dDistance;
 					rNewSolution.m_vStart[0] = dParameter;
 					rSolutions.Add(rNewSolution);
 				}
-				else if (eSolverOperation == IwSolverOperationType.Drop && !(num > dDistanceTolerance))
+				else if (eSolverOperation == IwSolverOperationType.Drop && !(dDistance > dDistanceTolerance))
 				{
 					IwSolution rNewSolution2 = default(IwSolution);
 					rNewSolution2.m_eSolutionType = IwSolutionType.SingleValue;
@@ -146,7 +146,7 @@ namespace Teltazo.SolidsSharp.Curve
 					rNewSolution2.m_apObjects[0] = this;
 					rNewSolution2.m_apNodes[0] = null;
 					rNewSolution2.m_lNumVariables = 1;
-					rNewSolution2.m_vStart.m_dSolutionValue = num;
+					rNewSolution2.m_vStart.m_dSolutionValue = dDistance;
 					rNewSolution2.m_vStart[0] = dParameter;
 					rSolutions.Add(rNewSolution2);
 				}
@@ -192,9 +192,9 @@ namespace Teltazo.SolidsSharp.Curve
 			}
 			IwMath.ComputeCosAndSin(dParameter, out double dCosine, out double dSine);
 			aPointAndDerivatives[0] = m_vPosition.Origin + m_dRadiusAtXAxis * dCosine * m_vPosition.XAxis + m_dRadiusAtYAxis * dSine * m_vPosition.YAxis;
-			double num = 1.0;
-			double num2 = (Math.PI / 180.0);
-			double[] array = new double[4]
+			double dFactor = 1.0;
+			double dDegToRad = (Math.PI / 180.0);
+			double[] adCosSinTable = new double[4]
 			{
 				dCosine,
 				-dSine,
@@ -206,8 +206,8 @@ namespace Teltazo.SolidsSharp.Curve
 			// YRadius*cos(t)*YAxis).
 			for (int i = 1; i <= lNumDerivatives; i++)
 			{
-				num *= num2;
-				aPointAndDerivatives[i] = num * (m_dRadiusAtXAxis * array[i % 4] * m_vPosition.XAxis + m_dRadiusAtYAxis * array[(i + 3) % 4] * m_vPosition.YAxis);
+				dFactor *= dDegToRad;
+				aPointAndDerivatives[i] = dFactor * (m_dRadiusAtXAxis * adCosSinTable[i % 4] * m_vPosition.XAxis + m_dRadiusAtYAxis * adCosSinTable[(i + 3) % 4] * m_vPosition.YAxis);
 			}
 		}
 
@@ -247,15 +247,15 @@ namespace Teltazo.SolidsSharp.Curve
 			}
 			else
 			{
-				int num = 40;
-				IwTArray<IwVector3d> iwTArray = new IwTArray<IwVector3d>(num + 1);
-				for (int i = 0; i <= num; i++)
+				int lNumSegments = 40;
+				IwTArray<IwVector3d> samplePoints = new IwTArray<IwVector3d>(lNumSegments + 1);
+				for (int i = 0; i <= lNumSegments; i++)
 				{
-					EvaluatePoint(NaturalInterval.Evaluate(i / (double)num), out IwVector3d rPoint);
-					iwTArray.Add(rPoint);
+					EvaluatePoint(NaturalInterval.Evaluate(i / (double)lNumSegments), out IwVector3d rPoint);
+					samplePoints.Add(rPoint);
 				}
 				IwTArray<IwVector3d> iwTArray2 = new IwTArray<IwVector3d>(0);
-				IwBSplineCurve.CreateApproximatingCurve(num, IwCurveParameterizationType.Uniform, 3, 3, iwTArray, null, iwTArray2, null, out rpNewCurve, false);
+				IwBSplineCurve.CreateApproximatingCurve(lNumSegments, IwCurveParameterizationType.Uniform, 3, 3, samplePoints, null, iwTArray2, null, out rpNewCurve, false);
 			}
 			// Reparameterized to the analytic angle interval so that parameters on the spline
 			// match angles on this curve.
@@ -313,26 +313,26 @@ namespace Teltazo.SolidsSharp.Curve
 			}
 			IwVector3d zAxis = m_vPosition.ZAxis;
 			IwVector3d origin = m_vPosition.Origin;
-			IwVector3d zAxis2 = crOtherCurve.m_vPosition.ZAxis;
-			IwVector3d origin2 = crOtherCurve.m_vPosition.Origin;
+			IwVector3d otherZAxis = crOtherCurve.m_vPosition.ZAxis;
+			IwVector3d otherOrigin = crOtherCurve.m_vPosition.Origin;
 			int lNumCircleIntersections;
 			IwVector3d[] avCircleIntersectPoints = new IwVector3d[4];
-			bool flag = false;
-			double num = zAxis.Dot(zAxis2);
-			if (num < 0.0)
+			bool bTiltedPlanes = false;
+			double dAbsNormalDot = zAxis.Dot(otherZAxis);
+			if (dAbsNormalDot < 0.0)
 			{
-				num = 0.0 - num;
+				dAbsNormalDot = 0.0 - dAbsNormalDot;
 			}
 			// Planes that are not parallel: the candidates are where the planes' common line meets
 			// this circle. If the planes are only slightly tilted, the method gives up, since that
 			// line is poorly conditioned.
-			if (Math.Abs(num - 1.0) > 1E-12)
+			if (Math.Abs(dAbsNormalDot - 1.0) > 1E-12)
 			{
-				if (Math.Abs(num - 1.0) < 0.17364817766693036)
+				if (Math.Abs(dAbsNormalDot - 1.0) < 0.17364817766693036)
 				{
 					return;
 				}
-				bool flag2 = IwGeometryUtilities.IntersectTwoPlanes(origin, zAxis, origin2, zAxis2, out IwVector3d rPointInPlanes, out IwVector3d rIntersectDirection);
+				bool bPlanesIntersect = IwGeometryUtilities.IntersectTwoPlanes(origin, zAxis, otherOrigin, otherZAxis, out IwVector3d rPointInPlanes, out IwVector3d rIntersectDirection);
 				double[] adIntersectionParameters = new double[4];
 				IwGeometryUtilities.LineCoPlanarCircleIntersect(rPointInPlanes, rIntersectDirection, origin, zAxis, XRadius, dDistanceTolerance * 10.0, out lNumCircleIntersections, adIntersectionParameters);
 				if (lNumCircleIntersections == 0)
@@ -344,18 +344,18 @@ namespace Teltazo.SolidsSharp.Curve
 				{
 					avCircleIntersectPoints[i] = rPointInPlanes + adIntersectionParameters[i] * rIntersectDirection;
 				}
-				flag = true;
+				bTiltedPlanes = true;
 			}
 			else
 			{
 				// Parallel planes must be coplanar within tolerance, otherwise there is no
 				// intersection.
-				IwGeometryUtilities.PointProjectToPlane(origin2, origin, zAxis, out IwVector3d rProjectedPoint);
-				if (rProjectedPoint.DistanceBetween(origin2) > dDistanceTolerance)
+				IwGeometryUtilities.PointProjectToPlane(otherOrigin, origin, zAxis, out IwVector3d rProjectedPoint);
+				if (rProjectedPoint.DistanceBetween(otherOrigin) > dDistanceTolerance)
 				{
 					return;
 				}
-				IwGeometryUtilities.CircleCoPlanarCircleIntersect(zAxis, origin, XRadius, origin2, crOtherCurve.XRadius, dDistanceTolerance, out lNumCircleIntersections, avCircleIntersectPoints);
+				IwGeometryUtilities.CircleCoPlanarCircleIntersect(zAxis, origin, XRadius, otherOrigin, crOtherCurve.XRadius, dDistanceTolerance, out lNumCircleIntersections, avCircleIntersectPoints);
 				if (lNumCircleIntersections == 0)
 				{
 					rbNeedsMoreIntersections = false;
@@ -373,7 +373,7 @@ namespace Teltazo.SolidsSharp.Curve
 			// Scratch arrays are borrowed from a pool and returned in finally, even if a solve
 			// throws.
 			IwSolutionArray solution = IwSolutionArray.RecycleSolution();
-			IwSolutionArray solution2 = IwSolutionArray.RecycleSolution();
+			IwSolutionArray otherSolutions = IwSolutionArray.RecycleSolution();
 			try
 			{
 				for (int j = 0; j < lNumCircleIntersections; j++)
@@ -381,14 +381,14 @@ namespace Teltazo.SolidsSharp.Curve
 					GlobalPointSolve(crInterval, IwSolverOperationType.Intersect, avCircleIntersectPoints[j], dDistanceTolerance * 10.0, null, null, IwSolutionRequestedType.All, solution);
 					if (solution.Size != 0)
 					{
-						crOtherCurve.GlobalPointSolve(crOtherInterval, IwSolverOperationType.Intersect, avCircleIntersectPoints[j], dDistanceTolerance * 10.0, null, null, IwSolutionRequestedType.All, solution2);
-						if (solution2.Size == 0)
+						crOtherCurve.GlobalPointSolve(crOtherInterval, IwSolverOperationType.Intersect, avCircleIntersectPoints[j], dDistanceTolerance * 10.0, null, null, IwSolutionRequestedType.All, otherSolutions);
+						if (otherSolutions.Size == 0)
 						{
 							continue;
 						}
 						for (int k = 0; k < solution.Size; k++)
 						{
-							for (int l = 0; l < solution2.Size; l++)
+							for (int l = 0; l < otherSolutions.Size; l++)
 							{
 								IwSolution rSolution = default(IwSolution);
 								rSolution.m_apObjects[0] = this;
@@ -397,27 +397,27 @@ namespace Teltazo.SolidsSharp.Curve
 								rSolution.m_lNumVariables = 2;
 								rSolution.m_eSolutionType = IwSolutionType.SingleValue;
 								rSolution.m_vStart[0] = solution[k].m_vStart[0];
-								rSolution.m_vStart[1] = solution2[l].m_vStart[0];
+								rSolution.m_vStart[1] = otherSolutions[l].m_vStart[0];
 								EvaluatePoint(rSolution.m_vStart[0], out IwVector3d rPoint);
-								crOtherCurve.EvaluatePoint(rSolution.m_vStart[1], out IwVector3d rPoint2);
-								double num2 = rPoint.DistanceBetween(rPoint2);
+								crOtherCurve.EvaluatePoint(rSolution.m_vStart[1], out IwVector3d rOtherPoint);
+								double dDistance = rPoint.DistanceBetween(rOtherPoint);
 								// Only the tilted-plane case is refined. Pairs that are already
 								// within tolerance/100 are kept as they are, and pairs beyond 10x
 								// the tolerance are dropped.
-								if (num2 < dDistanceTolerance * 10.0 && num2 > dDistanceTolerance / 100.0 && flag)
+								if (dDistance < dDistanceTolerance * 10.0 && dDistance > dDistanceTolerance / 100.0 && bTiltedPlanes)
 								{
 									IwSolution rGuess = default(IwSolution);
-									LocalCurveSolve(crInterval, crOtherCurve, crOtherInterval, IwSolverOperationType.Minimize, dDistanceTolerance, num2, null, rSolution.m_vStart[0], rSolution.m_vStart[1], out bool rbCalcStatus, ref rGuess);
+									LocalCurveSolve(crInterval, crOtherCurve, crOtherInterval, IwSolverOperationType.Minimize, dDistanceTolerance, dDistance, null, rSolution.m_vStart[0], rSolution.m_vStart[1], out bool rbCalcStatus, ref rGuess);
 									if (rbCalcStatus && rGuess.m_vStart.m_dSolutionValue < dDistanceTolerance)
 									{
-										num2 = rGuess.m_vStart.m_dSolutionValue;
+										dDistance = rGuess.m_vStart.m_dSolutionValue;
 										rSolution.m_vStart[0] = rGuess.m_vStart[0];
 										rSolution.m_vStart[1] = rGuess.m_vStart[1];
 									}
 								}
-								if (num2 < dDistanceTolerance)
+								if (dDistance < dDistanceTolerance)
 								{
-									rSolution.m_vStart.m_dSolutionValue = num2;
+									rSolution.m_vStart.m_dSolutionValue = dDistance;
 									rSolutions.Add(rSolution);
 								}
 							}
@@ -428,7 +428,7 @@ namespace Teltazo.SolidsSharp.Curve
 			finally
 			{
 				IwSolutionArray.RecycleSolution(solution);
-				IwSolutionArray.RecycleSolution(solution2);
+				IwSolutionArray.RecycleSolution(otherSolutions);
 			}
 			rbNeedsMoreIntersections = false;
 		}
@@ -447,31 +447,31 @@ namespace Teltazo.SolidsSharp.Curve
 			}
 			IwVector3d zAxis = m_vPosition.ZAxis;
 			IwVector3d origin = m_vPosition.Origin;
-			crOtherCurve.EvaluatePoint(crOtherInterval.Min, out IwVector3d rPoint);
-			crOtherCurve.EvaluatePoint(crOtherInterval.Max, out IwVector3d rPoint2);
-			IwVector3d vrA = rPoint2 - rPoint;
+			crOtherCurve.EvaluatePoint(crOtherInterval.Min, out IwVector3d rLineStart);
+			crOtherCurve.EvaluatePoint(crOtherInterval.Max, out IwVector3d rLineEnd);
+			IwVector3d vrA = rLineEnd - rLineStart;
 			int lNumCircleIntersections;
 			IwVector3d[] avCircleIntersectPoints = new IwVector3d[4];
-			bool flag = false;
-			double num = 1E-12 * (1.0 + rPoint.MaxDimension);
-			double num2;
+			bool bRefine = false;
+			double dLengthTol = 1E-12 * (1.0 + rLineStart.MaxDimension);
+			double dCosToNormal;
 			// A degenerate line direction gets a huge cosine so that it goes to the plane-piercing
 			// branch.
-			if (vrA.LengthSquared() < num * num)
+			if (vrA.LengthSquared() < dLengthTol * dLengthTol)
 			{
-				num2 = 1.7976931348623158E+307;
+				dCosToNormal = 1.7976931348623158E+307;
 			}
 			else
 			{
 				IwVector3d x = vrA;
 				x.Unitize();
-				num2 = zAxis.Dot(x);
+				dCosToNormal = zAxis.Dot(x);
 			}
 			// A line steep to the plane is intersected with the plane, giving one candidate. A
 			// shallower line is projected into the plane and intersected as a coplanar line.
-			if (Math.Abs(num2) > 0.17364817766693036)
+			if (Math.Abs(dCosToNormal) > 0.17364817766693036)
 			{
-				if (!IwGeometryUtilities.LinePlaneIntersect(rPoint, vrA, origin, zAxis, out double rdAParameter, out bool rbIsParallel))
+				if (!IwGeometryUtilities.LinePlaneIntersect(rLineStart, vrA, origin, zAxis, out double rdAParameter, out bool rbIsParallel))
 				{
 					IwAssert.Fails();
 				}
@@ -480,18 +480,18 @@ namespace Teltazo.SolidsSharp.Curve
 					IwAssert.Fails();
 				}
 				lNumCircleIntersections = 1;
-				avCircleIntersectPoints[0] = rPoint + rdAParameter * vrA;
-				flag = true;
+				avCircleIntersectPoints[0] = rLineStart + rdAParameter * vrA;
+				bRefine = true;
 			}
 			else
 			{
 				// Refinement is enabled unless the line is within 1E-06 of lying parallel to the
 				// plane.
-				if (Math.Abs(num2) > 1E-06)
+				if (Math.Abs(dCosToNormal) > 1E-06)
 				{
-					flag = true;
+					bRefine = true;
 				}
-				IwGeometryUtilities.PointProjectToPlane(rPoint, origin, zAxis, out IwVector3d rProjectedPointInPlane);
+				IwGeometryUtilities.PointProjectToPlane(rLineStart, origin, zAxis, out IwVector3d rProjectedPointInPlane);
 				IwGeometryUtilities.VectorProjectToPlane(vrA, zAxis, out IwVector3d vrVectorInPlane);
 				// A projected direction of near zero length leaves the case to the general
 				// intersector.
@@ -512,23 +512,23 @@ namespace Teltazo.SolidsSharp.Curve
 					avCircleIntersectPoints[i] = rProjectedPointInPlane + adIntersectionParameters[i] * vrVectorInPlane;
 				}
 			}
-			IwSolutionArray solution = IwSolutionArray.RecycleSolution();
-			IwSolutionArray solution2 = IwSolutionArray.RecycleSolution();
+			IwSolutionArray circleSolutions = IwSolutionArray.RecycleSolution();
+			IwSolutionArray lineSolutions = IwSolutionArray.RecycleSolution();
 			try
 			{
 				for (int j = 0; j < lNumCircleIntersections; j++)
 				{
-					crOtherCurve.GlobalPointSolve(crOtherInterval, IwSolverOperationType.Intersect, avCircleIntersectPoints[j], dDistanceTolerance * 10.0, null, null, IwSolutionRequestedType.All, solution2);
-					if (solution2.Size != 0)
+					crOtherCurve.GlobalPointSolve(crOtherInterval, IwSolverOperationType.Intersect, avCircleIntersectPoints[j], dDistanceTolerance * 10.0, null, null, IwSolutionRequestedType.All, lineSolutions);
+					if (lineSolutions.Size != 0)
 					{
-						GlobalPointSolve(crInterval, IwSolverOperationType.Intersect, avCircleIntersectPoints[j], dDistanceTolerance * 10.0, null, null, IwSolutionRequestedType.All, solution);
-						if (solution.Size == 0)
+						GlobalPointSolve(crInterval, IwSolverOperationType.Intersect, avCircleIntersectPoints[j], dDistanceTolerance * 10.0, null, null, IwSolutionRequestedType.All, circleSolutions);
+						if (circleSolutions.Size == 0)
 						{
 							continue;
 						}
-						for (int k = 0; k < solution.Size; k++)
+						for (int k = 0; k < circleSolutions.Size; k++)
 						{
-							for (int l = 0; l < solution2.Size; l++)
+							for (int l = 0; l < lineSolutions.Size; l++)
 							{
 								IwSolution rSolution = default(IwSolution);
 								rSolution.m_apObjects[0] = this;
@@ -536,25 +536,25 @@ namespace Teltazo.SolidsSharp.Curve
 								rSolution.m_lNumObjects = 2;
 								rSolution.m_lNumVariables = 2;
 								rSolution.m_eSolutionType = IwSolutionType.SingleValue;
-								rSolution.m_vStart[0] = solution[k].m_vStart[0];
-								rSolution.m_vStart[1] = solution2[l].m_vStart[0];
-								EvaluatePoint(rSolution.m_vStart[0], out IwVector3d rPoint3);
-								crOtherCurve.EvaluatePoint(rSolution.m_vStart[1], out IwVector3d rPoint4);
-								double num3 = rPoint3.DistanceBetween(rPoint4);
-								if (num3 < dDistanceTolerance * 10.0 && num3 > dDistanceTolerance / 100.0 && flag)
+								rSolution.m_vStart[0] = circleSolutions[k].m_vStart[0];
+								rSolution.m_vStart[1] = lineSolutions[l].m_vStart[0];
+								EvaluatePoint(rSolution.m_vStart[0], out IwVector3d rCirclePoint);
+								crOtherCurve.EvaluatePoint(rSolution.m_vStart[1], out IwVector3d rLinePoint);
+								double dDistance = rCirclePoint.DistanceBetween(rLinePoint);
+								if (dDistance < dDistanceTolerance * 10.0 && dDistance > dDistanceTolerance / 100.0 && bRefine)
 								{
 									IwSolution rGuess = default(IwSolution);
-									LocalCurveSolve(crInterval, crOtherCurve, crOtherInterval, IwSolverOperationType.Minimize, dDistanceTolerance, num3, null, rSolution.m_vStart[0], rSolution.m_vStart[1], out bool rbCalcStatus, ref rGuess);
+									LocalCurveSolve(crInterval, crOtherCurve, crOtherInterval, IwSolverOperationType.Minimize, dDistanceTolerance, dDistance, null, rSolution.m_vStart[0], rSolution.m_vStart[1], out bool rbCalcStatus, ref rGuess);
 									if (rbCalcStatus && rGuess.m_vStart.m_dSolutionValue < dDistanceTolerance)
 									{
-										num3 = rGuess.m_vStart.m_dSolutionValue;
+										dDistance = rGuess.m_vStart.m_dSolutionValue;
 										rSolution.m_vStart[0] = rGuess.m_vStart[0];
 										rSolution.m_vStart[1] = rGuess.m_vStart[1];
 									}
 								}
-								if (num3 < dDistanceTolerance)
+								if (dDistance < dDistanceTolerance)
 								{
-									rSolution.m_vStart.m_dSolutionValue = num3;
+									rSolution.m_vStart.m_dSolutionValue = dDistance;
 									rSolutions.Add(rSolution);
 								}
 							}
@@ -564,8 +564,8 @@ namespace Teltazo.SolidsSharp.Curve
 			}
 			finally
 			{
-				IwSolutionArray.RecycleSolution(solution);
-				IwSolutionArray.RecycleSolution(solution2);
+				IwSolutionArray.RecycleSolution(circleSolutions);
+				IwSolutionArray.RecycleSolution(lineSolutions);
 			}
 			rbNeedsMoreIntersections = false;
 		}
@@ -583,8 +583,8 @@ namespace Teltazo.SolidsSharp.Curve
 		/// </summary>
 		public bool IsCircle()
 		{
-			double num = 1E-12 * (1.0 + Math.Max(XRadius, YRadius));
-			if (Math.Abs(XRadius - YRadius) < num)
+			double dTolerance = 1E-12 * (1.0 + Math.Max(XRadius, YRadius));
+			if (Math.Abs(XRadius - YRadius) < dTolerance)
 			{
 				return true;
 			}
@@ -601,31 +601,31 @@ namespace Teltazo.SolidsSharp.Curve
 			IwVector3d xAxis = m_vPosition.XAxis;
 			IwVector3d yAxis = m_vPosition.YAxis;
 			IwVector3d rVector = crPointOnCurve - origin;
-			double num = rVector.Dot(xAxis);
-			double num2 = rVector.Dot(yAxis);
-			if (Math.Abs(num * num / m_dRadiusAtXAxis / m_dRadiusAtXAxis + num2 * num2 / m_dRadiusAtYAxis / m_dRadiusAtYAxis - 1.0) > 1E-05)
+			double dX = rVector.Dot(xAxis);
+			double dY = rVector.Dot(yAxis);
+			if (Math.Abs(dX * dX / m_dRadiusAtXAxis / m_dRadiusAtXAxis + dY * dY / m_dRadiusAtYAxis / m_dRadiusAtYAxis - 1.0) > 1E-05)
 			{
 				IwAssert.Fails();
 			}
 			// Clamped to [-1, 1] so that rounding cannot push the arccosine argument out of its
 			// domain.
-			double num4 = num / m_dRadiusAtXAxis;
-			if (num4 > 1.0)
+			double dCos = dX / m_dRadiusAtXAxis;
+			if (dCos > 1.0)
 			{
-				num4 = 1.0;
+				dCos = 1.0;
 			}
-			if (num4 < -1.0)
+			if (dCos < -1.0)
 			{
-				num4 = -1.0;
+				dCos = -1.0;
 			}
-			double num5 = IwMath.ArcCosine(num4);
+			double dAngle = IwMath.ArcCosine(dCos);
 			// The arccosine only covers 0..pi, so points below the X axis are mirrored. For
 			// example, the point (0, -b) gives 90 degrees, which becomes 270.
-			if (num2 < -1E-12)
+			if (dY < -1E-12)
 			{
-				num5 = (Math.PI * 2.0) - num5;
+				dAngle = (Math.PI * 2.0) - dAngle;
 			}
-			rdAnalyticParameter = IwMath.RadiansToDegrees(num5);
+			rdAnalyticParameter = IwMath.RadiansToDegrees(dAngle);
 		}
 
 		/// <summary>
@@ -640,18 +640,18 @@ namespace Teltazo.SolidsSharp.Curve
 				IwAssert.Fails();
 			}
 			Notify(IwNotifyOperation.PreEditNotification, null, null);
-			double num = 1.0;
+			double dScale = 1.0;
 			if (cpOptScale.HasValue)
 			{
-				num = cpOptScale.Value.x;
+				dScale = cpOptScale.Value.x;
 			}
-			IwAxis2Placement iwAxis2Placement = new IwAxis2Placement(bIninitializeCanonical: false);
-			IwAxis2Placement iwAxis2Placement2 = new IwAxis2Placement(bIninitializeCanonical: false);
-			iwAxis2Placement2.SetCanonical(m_vPosition.Origin * num, m_vPosition.XAxis, m_vPosition.YAxis);
-			iwAxis2Placement2.TransformAxis2Placement(crRotateNMove, ref iwAxis2Placement);
-			m_vPosition = iwAxis2Placement;
-			m_dRadiusAtXAxis *= num;
-			m_dRadiusAtYAxis *= num;
+			IwAxis2Placement newPosition = new IwAxis2Placement(bIninitializeCanonical: false);
+			IwAxis2Placement scaledPosition = new IwAxis2Placement(bIninitializeCanonical: false);
+			scaledPosition.SetCanonical(m_vPosition.Origin * dScale, m_vPosition.XAxis, m_vPosition.YAxis);
+			scaledPosition.TransformAxis2Placement(crRotateNMove, ref newPosition);
+			m_vPosition = newPosition;
+			m_dRadiusAtXAxis *= dScale;
+			m_dRadiusAtYAxis *= dScale;
 		}
 
 		/// <summary>
@@ -664,54 +664,54 @@ namespace Teltazo.SolidsSharp.Curve
 			IwVector3d origin = m_vPosition.Origin;
 			IwVector3d zAxis = m_vPosition.ZAxis;
 			IwGeometryUtilities.LinePointDistance(m_vPosition.Origin, zAxis, crPointToTransform, out double pdDistance);
-			double num = 1E-12 * (1.0 + crPointToTransform.MaxDimension);
-			if (pdDistance < num)
+			double dAxisTolerance = 1E-12 * (1.0 + crPointToTransform.MaxDimension);
+			if (pdDistance < dAxisTolerance)
 			{
 				rlNumAngles = 0;
 				return;
 			}
 			IwVector3d rVector = crPointToTransform - origin;
 			IwVector3d xAxis = m_vPosition.XAxis;
-			double num2 = 10.0;
+			double dSeamWindowDeg = 10.0;
 			zAxis.CCWAngleBetweenInRadians(xAxis, rVector, out double pdAngle);
 			if (pdAngle < 0.0)
 			{
 				pdAngle += Math.PI * 2.0;
 			}
-			double num3 = pdAngle * 180.0 / Math.PI;
+			double dAngleDeg = pdAngle * 180.0 / Math.PI;
 			rlNumAngles = 1;
-			adAnglesDeg[0] = num3;
+			adAnglesDeg[0] = dAngleDeg;
 			// Within 10 degrees of the seam, a full-period curve gets the matching angle at the
 			// other end as a second candidate. A partial arc that starts near 0 snaps to its
 			// nearby endpoint instead.
-			if (num3 > 360.0 - num2)
+			if (dAngleDeg > 360.0 - dSeamWindowDeg)
 			{
-				if (Math.Abs(EndAngleInDegrees - StartAngleInDegrees - 360.0) < num2)
+				if (Math.Abs(EndAngleInDegrees - StartAngleInDegrees - 360.0) < dSeamWindowDeg)
 				{
 					rlNumAngles = 2;
 					adAnglesDeg[1] = 0.0;
 				}
-				else if (StartAngleInDegrees < num2 && EndAngleInDegrees < 360.0 - num2)
+				else if (StartAngleInDegrees < dSeamWindowDeg && EndAngleInDegrees < 360.0 - dSeamWindowDeg)
 				{
 					adAnglesDeg[0] = StartAngleInDegrees;
 				}
 			}
-			else if (num3 < num2)
+			else if (dAngleDeg < dSeamWindowDeg)
 			{
-				if (Math.Abs(EndAngleInDegrees - StartAngleInDegrees - 360.0) < num2)
+				if (Math.Abs(EndAngleInDegrees - StartAngleInDegrees - 360.0) < dSeamWindowDeg)
 				{
 					rlNumAngles = 2;
 					adAnglesDeg[1] = 360.0;
 				}
-				else if (StartAngleInDegrees > num2 && EndAngleInDegrees > 360.0 - num2)
+				else if (StartAngleInDegrees > dSeamWindowDeg && EndAngleInDegrees > 360.0 - dSeamWindowDeg)
 				{
 					adAnglesDeg[0] = EndAngleInDegrees;
 				}
 			}
-			double num4 = zAxis.Dot(rVector);
+			double dHeight = zAxis.Dot(rVector);
 			IwGeometryUtilities.VectorProjectToPlane(rVector, zAxis, out IwVector3d rProjectedVector);
-			double num5 = rProjectedVector.Length();
-			rTransformedPoint = origin + zAxis * num4 + xAxis * num5;
+			double dRadialDistance = rProjectedVector.Length();
+			rTransformedPoint = origin + zAxis * dHeight + xAxis * dRadialDistance;
 		}
 	}
 }
