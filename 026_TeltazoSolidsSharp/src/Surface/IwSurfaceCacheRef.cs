@@ -245,8 +245,8 @@ namespace Teltazo.SolidsSharp.Surface
 			}
 			for (int i = 0; i < m_lSrfCacheIndex; i++)
 			{
-				int num = m_lSrfCacheIndex - i - 1;
-				m_apRecentSurfaceCacheObjs[num + 1] = m_apRecentSurfaceCacheObjs[num];
+				int sourceSlot = m_lSrfCacheIndex - i - 1;
+				m_apRecentSurfaceCacheObjs[sourceSlot + 1] = m_apRecentSurfaceCacheObjs[sourceSlot];
 			}
 			IwAltSrfCache iwAltSrfCache = new IwAltSrfCache(cp3DCurvesToCache, cpUVCurvesToCache, eSrfCacheType, dApproxTol, dAngleTol, cpUserVec, cpUserBool, cpUserLong, cpUserDouble, cpUserPointer);
 			m_apRecentSurfaceCacheObjs[0] = iwAltSrfCache;
@@ -341,12 +341,12 @@ namespace Teltazo.SolidsSharp.Surface
 		{
 			IwTreeNodeRef<int> iwTreeNodeRef = m_pTree.m_pNodes[nodeIndex];
 			int auxDataIndex = iwTreeNodeRef.m_pData;
-			int num = m_sAuxMgr.DataArray[auxDataIndex].m_lCurveList;
+			int curveListIndex = m_sAuxMgr.DataArray[auxDataIndex].m_lCurveList;
 			sCurveListIndices.ReSet();
-			while (num != -1)
+			while (curveListIndex != -1)
 			{
-				sCurveListIndices.Add(num);
-				num = m_sCurveLists.DataArray[num].m_lNext;
+				sCurveListIndices.Add(curveListIndex);
+				curveListIndex = m_sCurveLists.DataArray[curveListIndex].m_lNext;
 			}
 		}
 
@@ -354,12 +354,12 @@ namespace Teltazo.SolidsSharp.Surface
 		{
 			IwTreeNodeRef<int> iwTreeNodeRef = m_pTree.m_pNodes[nodeIndex];
 			int auxDataIndex = iwTreeNodeRef.m_pData;
-			int num = m_sAuxMgr.DataArray[auxDataIndex].m_lVertexList;
+			int vertexListIndex = m_sAuxMgr.DataArray[auxDataIndex].m_lVertexList;
 			sVertexListIndices.ReSet();
-			while (num != -1)
+			while (vertexListIndex != -1)
 			{
-				sVertexListIndices.Add(num);
-				num = m_sVertexLists.DataArray[num].m_lNext;
+				sVertexListIndices.Add(vertexListIndex);
+				vertexListIndex = m_sVertexLists.DataArray[vertexListIndex].m_lNext;
 			}
 		}
 
@@ -512,18 +512,18 @@ namespace Teltazo.SolidsSharp.Surface
 			pStack.Add(topNode);
 			while (pStack.Size > 0)
 			{
-				int num = pStack.LastElement;
+				int nodeIndex = pStack.LastElement;
 				pStack.RemoveLast();
-				IwAuxDataType nodeAuxDataType = tree.GetNodeAuxDataType(num);
+				IwAuxDataType nodeAuxDataType = tree.GetNodeAuxDataType(nodeIndex);
 				IwAssert.IsTrue(nodeAuxDataType == IwAuxDataType.AuxData || nodeAuxDataType == IwAuxDataType.BezierSurface || nodeAuxDataType == IwAuxDataType.BezierSurfaceHead || nodeAuxDataType == IwAuxDataType.AnalyticSurface);
-				int nodeData = tree.GetNodeData(num);
+				int nodeData = tree.GetNodeData(nodeIndex);
 				IwExtent2d auxUVDomain = GetAuxUVDomain(nodeData);
 				if (!auxUVDomain.AreDisjoint(crUVDomain))
 				{
-					int child1OfNode = tree.GetChild1OfNode(num);
+					int child1OfNode = tree.GetChild1OfNode(nodeIndex);
 					if (child1OfNode != -1)
 					{
-						int child2OfNode = tree.GetChild2OfNode(num);
+						int child2OfNode = tree.GetChild2OfNode(nodeIndex);
 						pStack.Add(child1OfNode);
 						IwAssert.IsTrue(child2OfNode != -1);
 						pStack.Add(child2OfNode);
@@ -562,18 +562,18 @@ namespace Teltazo.SolidsSharp.Surface
 			pStack.Add(topNode);
 			while (pStack.Size > 0)
 			{
-				int num = pStack.LastElement;
+				int nodeIndex = pStack.LastElement;
 				pStack.RemoveLast();
-				IwAuxDataType nodeAuxDataType = tree.GetNodeAuxDataType(num);
+				IwAuxDataType nodeAuxDataType = tree.GetNodeAuxDataType(nodeIndex);
 				IwAssert.IsTrue(nodeAuxDataType == IwAuxDataType.AuxData || nodeAuxDataType == IwAuxDataType.BezierSurface || nodeAuxDataType == IwAuxDataType.BezierSurfaceHead || nodeAuxDataType == IwAuxDataType.AnalyticSurface);
-				int nodeData = tree.GetNodeData(num);
+				int nodeData = tree.GetNodeData(nodeIndex);
 				if (!GetAuxUVDomain(nodeData).AreDisjoint(crUVDomain))
 				{
-					rNodes.Add(num);
-					int child1OfNode = tree.GetChild1OfNode(num);
+					rNodes.Add(nodeIndex);
+					int child1OfNode = tree.GetChild1OfNode(nodeIndex);
 					if (child1OfNode != -1)
 					{
-						int child2OfNode = tree.GetChild2OfNode(num);
+						int child2OfNode = tree.GetChild2OfNode(nodeIndex);
 						pStack.Add(child1OfNode);
 						IwAssert.IsTrue(child2OfNode != -1);
 						pStack.Add(child2OfNode);
@@ -592,24 +592,24 @@ namespace Teltazo.SolidsSharp.Surface
 			IwTreeRef<int> tree = Tree;
 			while (rStack.Size > 0)
 			{
-				int num = rStack.LastElement;
+				int nodeIndex = rStack.LastElement;
 				rStack.RemoveLast();
-				IwAuxDataType nodeAuxDataType = tree.GetNodeAuxDataType(num);
+				IwAuxDataType nodeAuxDataType = tree.GetNodeAuxDataType(nodeIndex);
 				IwAssert.IsTrue(nodeAuxDataType == IwAuxDataType.AuxData || nodeAuxDataType == IwAuxDataType.BezierSurface || nodeAuxDataType == IwAuxDataType.BezierSurfaceHead || nodeAuxDataType == IwAuxDataType.AnalyticSurface);
-				int nodeData = tree.GetNodeData(num);
+				int nodeData = tree.GetNodeData(nodeIndex);
 				if (!GetAuxIsMarked(nodeData))
 				{
-					int child1OfNode = tree.GetChild1OfNode(num);
+					int child1OfNode = tree.GetChild1OfNode(nodeIndex);
 					if (child1OfNode != -1)
 					{
-						int child2OfNode = tree.GetChild2OfNode(num);
+						int child2OfNode = tree.GetChild2OfNode(nodeIndex);
 						rStack.Add(child1OfNode);
 						IwAssert.IsTrue(child2OfNode != -1);
 						rStack.Add(child2OfNode);
 					}
 					else if (GetAuxNodeClass(nodeData) == eNodeClassToFind)
 					{
-						return num;
+						return nodeIndex;
 					}
 				}
 			}
@@ -722,8 +722,8 @@ namespace Teltazo.SolidsSharp.Surface
 				{
 					return;
 				}
-				double num = crTestPoint.DistanceBetween(iwVector3d);
-				if (num < dDistanceTolerance)
+				double distance = crTestPoint.DistanceBetween(iwVector3d);
+				if (distance < dDistanceTolerance)
 				{
 					IwSolution sSolution = default(IwSolution);
 					sSolution.m_apObjects[0] = iwBSplineSurface;
@@ -732,11 +732,11 @@ namespace Teltazo.SolidsSharp.Surface
 					sSolution.m_eSolutionType = IwSolutionType.SingleValue;
 					sSolution.m_vStart[0] = iwExtent2d.Min.x;
 					sSolution.m_vStart[1] = iwExtent2d.Min.y;
-					sSolution.m_vStart.m_dSolutionValue = num;
+					sSolution.m_vStart.m_dSolutionValue = distance;
 					globalSolver.AddSortedSolution(sSolution, IwSortKeyType.BySolutionValue);
 				}
-				num = crTestPoint.DistanceBetween(iwVector3d2);
-				if (num < dDistanceTolerance)
+				distance = crTestPoint.DistanceBetween(iwVector3d2);
+				if (distance < dDistanceTolerance)
 				{
 					IwSolution sSolution2 = default(IwSolution);
 					sSolution2.m_apObjects[0] = iwBSplineSurface;
@@ -745,11 +745,11 @@ namespace Teltazo.SolidsSharp.Surface
 					sSolution2.m_eSolutionType = IwSolutionType.SingleValue;
 					sSolution2.m_vStart[0] = iwExtent2d.Max.x;
 					sSolution2.m_vStart[1] = iwExtent2d.Min.y;
-					sSolution2.m_vStart.m_dSolutionValue = num;
+					sSolution2.m_vStart.m_dSolutionValue = distance;
 					globalSolver.AddSortedSolution(sSolution2, IwSortKeyType.BySolutionValue);
 				}
-				num = crTestPoint.DistanceBetween(iwVector3d3);
-				if (num < dDistanceTolerance)
+				distance = crTestPoint.DistanceBetween(iwVector3d3);
+				if (distance < dDistanceTolerance)
 				{
 					IwSolution sSolution3 = default(IwSolution);
 					sSolution3.m_apObjects[0] = iwBSplineSurface;
@@ -758,11 +758,11 @@ namespace Teltazo.SolidsSharp.Surface
 					sSolution3.m_eSolutionType = IwSolutionType.SingleValue;
 					sSolution3.m_vStart[0] = iwExtent2d.Max.x;
 					sSolution3.m_vStart[1] = iwExtent2d.Max.y;
-					sSolution3.m_vStart.m_dSolutionValue = num;
+					sSolution3.m_vStart.m_dSolutionValue = distance;
 					globalSolver.AddSortedSolution(sSolution3, IwSortKeyType.BySolutionValue);
 				}
-				num = crTestPoint.DistanceBetween(iwVector3d4);
-				if (num < dDistanceTolerance)
+				distance = crTestPoint.DistanceBetween(iwVector3d4);
+				if (distance < dDistanceTolerance)
 				{
 					IwSolution sSolution4 = default(IwSolution);
 					sSolution4.m_apObjects[0] = iwBSplineSurface;
@@ -771,7 +771,7 @@ namespace Teltazo.SolidsSharp.Surface
 					sSolution4.m_eSolutionType = IwSolutionType.SingleValue;
 					sSolution4.m_vStart[0] = iwExtent2d.Min.x;
 					sSolution4.m_vStart[1] = iwExtent2d.Max.y;
-					sSolution4.m_vStart.m_dSolutionValue = num;
+					sSolution4.m_vStart.m_dSolutionValue = distance;
 					globalSolver.AddSortedSolution(sSolution4, IwSortKeyType.BySolutionValue);
 				}
 			}
@@ -843,22 +843,22 @@ namespace Teltazo.SolidsSharp.Surface
 			rIsoCurves.ReSet();
 			IwVector2d iwVector2d = crUVDomain.Min - m_sUVDomain.Min;
 			IwVector2d iwVector2d2 = crUVDomain.Max - m_sUVDomain.Max;
-			bool flag = true;
+			bool cacheUsable = true;
 			if (iwVector2d.LengthSquared() > 1E-24)
 			{
-				flag = false;
+				cacheUsable = false;
 			}
 			if (iwVector2d2.LengthSquared() > 1E-24)
 			{
-				flag = false;
+				cacheUsable = false;
 			}
 			// A smaller tolerance than the cached one needs new curves. A larger one can reuse the
 			// existing, finer ones.
 			if (d3DTolerance < m_dIsoCurveTolerance)
 			{
-				flag = false;
+				cacheUsable = false;
 			}
-            if (flag && m_pIsoBoundaryCurves[0] != null)
+            if (cacheUsable && m_pIsoBoundaryCurves[0] != null)
             {
                 rbCurvesAreCached = true;
                 if (m_pIsoBoundaryCurves[0] != null)
@@ -913,7 +913,7 @@ namespace Teltazo.SolidsSharp.Surface
 				rIsoCurves.Add(pCurve);
 			}
 			// Curves that come back null are skipped, so slots near the end may stay empty.
-			if (flag)
+			if (cacheUsable)
 			{
 				rbCurvesAreCached = true;
 				m_dIsoCurveTolerance = d3DTolerance;
