@@ -90,33 +90,33 @@ namespace Teltazo.SolidsSharp.Polygon
                         m_Shell[i].m_attributes.Dispose();
                 }
                 int count = m_Face.Size;
-                var array = m_Face.DataArray;
+                var faceRows = m_Face.DataArray;
                 for (i = 0; i < count; i++)
                 {
-                    if (array[i].m_attributes != null)
-                        array[i].m_attributes.Dispose();
+                    if (faceRows[i].m_attributes != null)
+                        faceRows[i].m_attributes.Dispose();
                 }
                 count = m_Loop.Size;
-                var array2 = m_Loop.DataArray;
+                var loopRows = m_Loop.DataArray;
                 for (i = 0; i < count; i++)
                 {
-                    if (array2[i].m_attributes != null)
-                        array2[i].m_attributes.Dispose();
+                    if (loopRows[i].m_attributes != null)
+                        loopRows[i].m_attributes.Dispose();
                 }
                 count = m_Edge.Size;
-                var array3 = m_Edge.DataArray;
+                var edgeRows = m_Edge.DataArray;
                 for (i = 0; i < count; i++)
                 {
-                    if (array3[i].m_attributes != null)
-                        array3[i].m_attributes.Dispose();
+                    if (edgeRows[i].m_attributes != null)
+                        edgeRows[i].m_attributes.Dispose();
                 }
 
                 count = m_Vertex.Size;
-                var array4 = m_Vertex.DataArray;
+                var vertexRows = m_Vertex.DataArray;
                 for (i = 0; i < count; i++)
                 {
-                    if (array4[i].m_attributes != null)
-                        array4[i].m_attributes.Dispose();
+                    if (vertexRows[i].m_attributes != null)
+                        vertexRows[i].m_attributes.Dispose();
                 }
                 if (m_Attribute != null)
                     m_Attribute.Dispose();
@@ -824,7 +824,7 @@ namespace Teltazo.SolidsSharp.Polygon
                 if (eType == IwFileType.ASCIIFileType)
                 {
                     // In text files the row number comes first and is skipped.
-                    var flag = Convert.ToInt32(rDB.ReadNextTextToken());
+                    var rowNumber = Convert.ToInt32(rDB.ReadNextTextToken());
 
                     // From version 45 on, a format value selects the entry type: 0 is a plain
                     // normal, anything else is normal, UV and color. Older files always hold the
@@ -967,7 +967,7 @@ namespace Teltazo.SolidsSharp.Polygon
             IwFileType eType = rDB.FileType;
             StreamWriter pOutfile = null;
 
-            int i, num;
+            int i, rowCount;
             if (eType == IwFileType.ASCIIFileType)
             {
                 pOutfile = rDB.OutStreamPtr;
@@ -1074,20 +1074,20 @@ namespace Teltazo.SolidsSharp.Polygon
             //-----------------------------------------
             // Write poly shell table.
             //-----------------------------------------
-            num = this.m_Shell.Size;
+            rowCount = this.m_Shell.Size;
             if (eType == IwFileType.ASCIIFileType)
             {
                 pOutfile.WriteLine();
                 pOutfile.WriteLine("# Shell Table");
-                pOutfile.WriteLine("      {0}                   #  Nr of shells follows", num);
+                pOutfile.WriteLine("      {0}                   #  Nr of shells follows", rowCount);
                 pOutfile.WriteLine(" # Start_Face_Index    Nr_Faces   Shell Flags    Attribute_Index");
             }
             else
             {
-                rDB.WriteInt(num);
+                rDB.WriteInt(rowCount);
             }
 
-            for (i = 0; i < num; i++)
+            for (i = 0; i < rowCount; i++)
             {
                 if (eType == IwFileType.ASCIIFileType)
                     pOutfile.Write("{0,8}\t# Line_Element\n", i);
@@ -1097,21 +1097,21 @@ namespace Teltazo.SolidsSharp.Polygon
             //-----------------------------------------
             // Write face table.
             //-----------------------------------------
-            num = this.m_Face.Size;
+            rowCount = this.m_Face.Size;
             if (eType == IwFileType.ASCIIFileType)
             {
                 pOutfile.WriteLine();
                 pOutfile.WriteLine("# Face Table");
-                pOutfile.WriteLine("      {0}                  #  Nr of faces follows", num);
+                pOutfile.WriteLine("      {0}                  #  Nr of faces follows", rowCount);
                 pOutfile.WriteLine(" # Start_Loop_Index      Nr_Loops     Plane_Normal      Face_Flags     Attribute_Index");
                 pOutfile.WriteLine(" # Tolerance    Max_Error    Sphere_Center    Persistent_Id    Unique_Id    Smooth_Group    Mate_Index");
             }
             else
             {
-                rDB.WriteInt(num);
+                rDB.WriteInt(rowCount);
             }
 
-            for (i = 0; i < num; i++)
+            for (i = 0; i < rowCount; i++)
             {
                 if (eType == IwFileType.ASCIIFileType)
                     pOutfile.Write("{0,8}\t# Line_Element\n", i);
@@ -1121,20 +1121,20 @@ namespace Teltazo.SolidsSharp.Polygon
             //-----------------------------------------
             // Write loop table.
             //-----------------------------------------
-            num = this.m_Loop.Size;
+            rowCount = this.m_Loop.Size;
             if (eType == IwFileType.ASCIIFileType)
             {
                 pOutfile.WriteLine();
                 pOutfile.WriteLine("# Loop Table");
-                pOutfile.WriteLine("      {0}                  #  Nr of loops follows", num);
+                pOutfile.WriteLine("      {0}                  #  Nr of loops follows", rowCount);
                 pOutfile.WriteLine(" # Start_Edge_Index      Nr_Edges  Dir   Report     Loop_Flags    Attribute_Index");
             }
             else
             {
-                rDB.WriteInt(num);
+                rDB.WriteInt(rowCount);
             }
 
-            for (i = 0; i < num; i++)
+            for (i = 0; i < rowCount; i++)
             {
                 if (eType == IwFileType.ASCIIFileType)
                     pOutfile.Write("{0,8}\t# Line_Element\n", i);
@@ -1144,21 +1144,21 @@ namespace Teltazo.SolidsSharp.Polygon
             //-----------------------------------------
             // Write edge table.
             //-----------------------------------------
-            num = this.m_Edge.Size;
+            rowCount = this.m_Edge.Size;
             if (eType == IwFileType.ASCIIFileType)
             {
                 pOutfile.WriteLine();
                 pOutfile.WriteLine("# Edge Table");
-                pOutfile.WriteLine("      {0}                  #  Nr of edge follows", num);
+                pOutfile.WriteLine("      {0}                  #  Nr of edge follows", rowCount);
                 pOutfile.WriteLine(
               " # Tolerance    Start_Vertex    Radial Fwd    Radial Rev     NextEdgeAtV     Unique     Flags      PersistentId	Attribute_Index	");
             }
             else
             {
-                rDB.WriteInt(num);
+                rDB.WriteInt(rowCount);
             }
 
-            for (i = 0; i < num; i++)
+            for (i = 0; i < rowCount; i++)
             {
                 if (eType == IwFileType.ASCIIFileType)
                     pOutfile.Write("{0,8}\t# Line_Element\n", i);
@@ -1168,21 +1168,21 @@ namespace Teltazo.SolidsSharp.Polygon
             //-----------------------------------------
             // Write mesh vertex table.
             //-----------------------------------------
-            num = this.m_Vertex.Size;
+            rowCount = this.m_Vertex.Size;
             if (eType == IwFileType.ASCIIFileType)
             {
                 pOutfile.WriteLine();
                 pOutfile.WriteLine("# Vertex Table");
-                pOutfile.WriteLine("      {0}                  #  Nr of vertex follows", num);
+                pOutfile.WriteLine("      {0}                  #  Nr of vertex follows", rowCount);
                 pOutfile.WriteLine(" # Tolerance    Vertex_Point         First_Element   Attribute_Index");
                 pOutfile.WriteLine(" # Unique_Id    Flags    Persistent_Id");
             }
             else
             {
-                rDB.WriteInt(num);
+                rDB.WriteInt(rowCount);
             }
 
-            for (i = 0; i < num; i++)
+            for (i = 0; i < rowCount; i++)
             {
                 if (eType == IwFileType.ASCIIFileType)
                     pOutfile.Write("{0,8}\t# Line_Element\n", i);
@@ -1192,17 +1192,17 @@ namespace Teltazo.SolidsSharp.Polygon
             //-----------------------------------------
             // Write mesh vertex normal table.
             //-----------------------------------------
-            num = this.m_VertNormal.Size;
+            rowCount = this.m_VertNormal.Size;
             // From version 43 on, the stored count leaves out the null slot 0. Older files include
             // it, and the reader subtracts one for them.
             if (lDBVersionNumber > 42)
-                num = num - 1;
+                rowCount = rowCount - 1;
 
             if (eType == IwFileType.ASCIIFileType)
             {
                 pOutfile.WriteLine();
                 pOutfile.WriteLine("# Normal Table");
-                pOutfile.WriteLine("      {0}                  #  Nr of normals follows", num);
+                pOutfile.WriteLine("      {0}                  #  Nr of normals follows", rowCount);
 
                 if (lDBVersionNumber > 42)
                     pOutfile.WriteLine(" #  Normal_Format Normal_Vector            UV_Param (if normal format = 1)");
@@ -1211,7 +1211,7 @@ namespace Teltazo.SolidsSharp.Polygon
             }
             else
             {
-                rDB.WriteInt(num);
+                rDB.WriteInt(rowCount);
             }
 
             // Starts at 1, which skips the null slot. A null entry at a later index writes
