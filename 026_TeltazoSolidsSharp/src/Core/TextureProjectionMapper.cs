@@ -98,41 +98,41 @@ public static class TextureProjectionMapper
 		curvePointCounts.ReSet();
 		curveColors.ReSet();
 		IwVector3d size = options.Size;
-		double num = size.x * 0.5;
-		double num2 = size.y * 0.5;
-		double num3 = size.z * 0.5;
+		double halfX = size.x * 0.5;
+		double halfY = size.y * 0.5;
+		double halfZ = size.z * 0.5;
 		// The cylinder's axis is Y, so its radius is limited by the smaller of the X and Z half
 		// sizes; for a size of 4,2,6 the radius is 2.
-		double num4 = Math.Min(num, num3);
+		double cylinderRadius = Math.Min(halfX, halfZ);
 		// The sphere must fit in every axis; for a size of 4,2,6 the radius is 1.
-		double num5 = Math.Min(num, Math.Min(num2, num3));
+		double sphereRadius = Math.Min(halfX, Math.Min(halfY, halfZ));
 		IwAxis2Placement mappingToOutputTransform = options.MappingToOutputTransform;
 		switch (projection)
 		{
 		case TextureProjection.UV:
 		case TextureProjection.Planar:
-			AddGridPlane(IwVector3d.Zero, new IwVector3d(num, 0.0, 0.0), new IwVector3d(0.0, num2, 0.0), options.GridSubdivisions, OutlineColor, UCurveColor, VCurveColor, mappingToOutputTransform, curvePoints, curvePointCounts, curveColors);
+			AddGridPlane(IwVector3d.Zero, new IwVector3d(halfX, 0.0, 0.0), new IwVector3d(0.0, halfY, 0.0), options.GridSubdivisions, OutlineColor, UCurveColor, VCurveColor, mappingToOutputTransform, curvePoints, curvePointCounts, curveColors);
 			break;
 		case TextureProjection.Cylindrical:
-			AddCylinder(num4, num2, options.RadialSegments, options.GridSubdivisions, mappingToOutputTransform, curvePoints, curvePointCounts, curveColors);
+			AddCylinder(cylinderRadius, halfY, options.RadialSegments, options.GridSubdivisions, mappingToOutputTransform, curvePoints, curvePointCounts, curveColors);
 			break;
 		case TextureProjection.Spherical:
 		case TextureProjection.EnvironmentLatLong:
-			AddSphere(num5, options.RadialSegments, options.GridSubdivisions, mappingToOutputTransform, curvePoints, curvePointCounts, curveColors);
+			AddSphere(sphereRadius, options.RadialSegments, options.GridSubdivisions, mappingToOutputTransform, curvePoints, curvePointCounts, curveColors);
 			break;
 		case TextureProjection.Box:
 		case TextureProjection.EnvironmentCube:
-			AddBox(num, num2, num3, OutlineColor, mappingToOutputTransform, curvePoints, curvePointCounts, curveColors);
+			AddBox(halfX, halfY, halfZ, OutlineColor, mappingToOutputTransform, curvePoints, curvePointCounts, curveColors);
 			break;
 		case TextureProjection.Triplanar:
 			// Three axis planes through the origin, each tinted with the colour of the axis it
 			// projects along: the YZ plane for X, XZ for Y and XY for Z.
-			AddGridPlane(IwVector3d.Zero, new IwVector3d(0.0, num2, 0.0), new IwVector3d(0.0, 0.0, num3), options.GridSubdivisions, XProjectionColor, XProjectionColor, XProjectionColor, mappingToOutputTransform, curvePoints, curvePointCounts, curveColors);
-			AddGridPlane(IwVector3d.Zero, new IwVector3d(num, 0.0, 0.0), new IwVector3d(0.0, 0.0, num3), options.GridSubdivisions, YProjectionColor, YProjectionColor, YProjectionColor, mappingToOutputTransform, curvePoints, curvePointCounts, curveColors);
-			AddGridPlane(IwVector3d.Zero, new IwVector3d(num, 0.0, 0.0), new IwVector3d(0.0, num2, 0.0), options.GridSubdivisions, ZProjectionColor, ZProjectionColor, ZProjectionColor, mappingToOutputTransform, curvePoints, curvePointCounts, curveColors);
+			AddGridPlane(IwVector3d.Zero, new IwVector3d(0.0, halfY, 0.0), new IwVector3d(0.0, 0.0, halfZ), options.GridSubdivisions, XProjectionColor, XProjectionColor, XProjectionColor, mappingToOutputTransform, curvePoints, curvePointCounts, curveColors);
+			AddGridPlane(IwVector3d.Zero, new IwVector3d(halfX, 0.0, 0.0), new IwVector3d(0.0, 0.0, halfZ), options.GridSubdivisions, YProjectionColor, YProjectionColor, YProjectionColor, mappingToOutputTransform, curvePoints, curvePointCounts, curveColors);
+			AddGridPlane(IwVector3d.Zero, new IwVector3d(halfX, 0.0, 0.0), new IwVector3d(0.0, halfY, 0.0), options.GridSubdivisions, ZProjectionColor, ZProjectionColor, ZProjectionColor, mappingToOutputTransform, curvePoints, curvePointCounts, curveColors);
 			break;
 		case TextureProjection.Perspective:
-			AddBox(num, num2, num3, PerspectiveColor, mappingToOutputTransform, curvePoints, curvePointCounts, curveColors);
+			AddBox(halfX, halfY, halfZ, PerspectiveColor, mappingToOutputTransform, curvePoints, curvePointCounts, curveColors);
 			break;
 		default:
 			throw new ArgumentOutOfRangeException("projection", projection, "Unknown texture projection.");
@@ -158,34 +158,34 @@ public static class TextureProjectionMapper
 
 	private static void AddGridPlane(IwVector3d center, IwVector3d halfUDirection, IwVector3d halfVDirection, int subdivisions, IwColor outlineColor, IwColor uCurveColor, IwColor vCurveColor, IwAxis2Placement mappingToOutput, IwTArray<IwVector3d> curvePoints, IwTArray<int> curvePointCounts, IwTArray<IwColor> curveColors)
 	{
-		IwVector3d iwVector3d = center - halfUDirection - halfVDirection;
-		IwVector3d a = center + halfUDirection - halfVDirection;
-		IwVector3d a2 = center + halfUDirection + halfVDirection;
-		IwVector3d iwVector3d2 = center - halfUDirection + halfVDirection;
-		AddCurve(mappingToOutput, outlineColor, curvePoints, curvePointCounts, curveColors, iwVector3d, a, a2, iwVector3d2, iwVector3d);
+		IwVector3d lowerLeft = center - halfUDirection - halfVDirection;
+		IwVector3d lowerRight = center + halfUDirection - halfVDirection;
+		IwVector3d upperRight = center + halfUDirection + halfVDirection;
+		IwVector3d upperLeft = center - halfUDirection + halfVDirection;
+		AddCurve(mappingToOutput, outlineColor, curvePoints, curvePointCounts, curveColors, lowerLeft, lowerRight, upperRight, upperLeft, lowerLeft);
 		// Starting at 1 skips the lines that would lie on the outline; with 4 subdivisions this
 		// draws 3 interior lines in each direction at 0.25, 0.5 and 0.75.
 		for (int i = 1; i < subdivisions; i++)
 		{
 			double ratio = i / (double)subdivisions;
-			AddCurve(mappingToOutput, uCurveColor, curvePoints, curvePointCounts, curveColors, Interpolate(iwVector3d, a, ratio), Interpolate(iwVector3d2, a2, ratio));
-			AddCurve(mappingToOutput, vCurveColor, curvePoints, curvePointCounts, curveColors, Interpolate(iwVector3d, iwVector3d2, ratio), Interpolate(a, a2, ratio));
+			AddCurve(mappingToOutput, uCurveColor, curvePoints, curvePointCounts, curveColors, Interpolate(lowerLeft, lowerRight, ratio), Interpolate(upperLeft, upperRight, ratio));
+			AddCurve(mappingToOutput, vCurveColor, curvePoints, curvePointCounts, curveColors, Interpolate(lowerLeft, upperLeft, ratio), Interpolate(lowerRight, upperRight, ratio));
 		}
 	}
 
 	private static void AddCylinder(double radius, double halfHeight, int radialSegments, int longitudinalCurves, IwAxis2Placement mappingToOutput, IwTArray<IwVector3d> curvePoints, IwTArray<int> curvePointCounts, IwTArray<IwColor> curveColors)
 	{
-		IwVector3d[] canonicalPoints = CreateCircle(radius, 0.0 - halfHeight, radialSegments);
-		AddCurve(mappingToOutput, CylindricalColor, curvePoints, curvePointCounts, curveColors, canonicalPoints);
-		IwVector3d[] canonicalPoints2 = CreateCircle(radius, halfHeight, radialSegments);
-		AddCurve(mappingToOutput, CylindricalColor, curvePoints, curvePointCounts, curveColors, canonicalPoints2);
+		IwVector3d[] bottomCircle = CreateCircle(radius, 0.0 - halfHeight, radialSegments);
+		AddCurve(mappingToOutput, CylindricalColor, curvePoints, curvePointCounts, curveColors, bottomCircle);
+		IwVector3d[] topCircle = CreateCircle(radius, halfHeight, radialSegments);
+		AddCurve(mappingToOutput, CylindricalColor, curvePoints, curvePointCounts, curveColors, topCircle);
 		// Seams sit at u = i/n for i from 0 up to n-1, and u = 1 would repeat the seam at u = 0.
 		for (int i = 0; i < longitudinalCurves; i++)
 		{
 			double u = i / (double)longitudinalCurves;
-			IwVector3d iwVector3d = CreateCylinderPoint(radius, 0.0 - halfHeight, u);
-			IwVector3d b = CreateCylinderPoint(radius, halfHeight, u);
-			AddCurve(mappingToOutput, UCurveColor, curvePoints, curvePointCounts, curveColors, iwVector3d, b);
+			IwVector3d bottomPoint = CreateCylinderPoint(radius, 0.0 - halfHeight, u);
+			IwVector3d topPoint = CreateCylinderPoint(radius, halfHeight, u);
+			AddCurve(mappingToOutput, UCurveColor, curvePoints, curvePointCounts, curveColors, bottomPoint, topPoint);
 		}
 	}
 
@@ -196,26 +196,26 @@ public static class TextureProjectionMapper
 		for (int i = 1; i <= gridSubdivisions; i++)
 		{
 			double v = i / (double)((gridSubdivisions + 1) * 1);
-			IwVector3d[] array = new IwVector3d[radialSegments + 1];
+			IwVector3d[] ringPoints = new IwVector3d[radialSegments + 1];
 			for (int j = 0; j <= radialSegments; j++)
 			{
 				double u = j / (double)radialSegments;
-				array[j] = CreateSpherePoint(radius, u, v);
+				ringPoints[j] = CreateSpherePoint(radius, u, v);
 			}
-			AddCurve(mappingToOutput, SphericalColor, curvePoints, curvePointCounts, curveColors, array);
+			AddCurve(mappingToOutput, SphericalColor, curvePoints, curvePointCounts, curveColors, ringPoints);
 		}
 		// The arguments to CreateSpherePoint are swapped here, so each curve holds u fixed and
 		// sweeps v from pole to pole as a meridian.
 		for (int k = 0; k < gridSubdivisions; k++)
 		{
 			double v2 = k / (double)gridSubdivisions;
-			IwVector3d[] array2 = new IwVector3d[radialSegments + 1];
+			IwVector3d[] meridianPoints = new IwVector3d[radialSegments + 1];
 			for (int l = 0; l <= radialSegments; l++)
 			{
 				double u2 = l / (double)radialSegments;
-				array2[l] = CreateSpherePoint(radius, v2, u2);
+				meridianPoints[l] = CreateSpherePoint(radius, v2, u2);
 			}
-			AddCurve(mappingToOutput, SphericalColor, curvePoints, curvePointCounts, curveColors, array2);
+			AddCurve(mappingToOutput, SphericalColor, curvePoints, curvePointCounts, curveColors, meridianPoints);
 		}
 	}
 
@@ -243,28 +243,28 @@ public static class TextureProjectionMapper
 	{
 		// Holds radialSegments + 1 points so the last point repeats the first and the circle
 		// closes.
-		IwVector3d[] array = new IwVector3d[radialSegments + 1];
+		IwVector3d[] circlePoints = new IwVector3d[radialSegments + 1];
 		for (int i = 0; i <= radialSegments; i++)
 		{
-			array[i] = CreateCylinderPoint(radius, y, i / (double)radialSegments);
+			circlePoints[i] = CreateCylinderPoint(radius, y, i / (double)radialSegments);
 		}
-		return array;
+		return circlePoints;
 	}
 
 	private static IwVector3d CreateCylinderPoint(double radius, double y, double u)
 	{
 		// Subtracting 0.5 puts u = 0.5 at angle zero on +Z, which matches the u that
 		// MapCylindrical gives for a point there.
-		double num = Math.PI * 2.0 * (u - 0.5);
-		return new IwVector3d(radius * Math.Sin(num), y, radius * Math.Cos(num));
+		double angleRadians = Math.PI * 2.0 * (u - 0.5);
+		return new IwVector3d(radius * Math.Sin(angleRadians), y, radius * Math.Cos(angleRadians));
 	}
 
 	private static IwVector3d CreateSpherePoint(double radius, double u, double v)
 	{
-		double num = Math.PI * 2.0 * (u - 0.5);
-		double d = Math.PI * (v - 0.5);
-		double num2 = Math.Cos(d);
-		return new IwVector3d(radius * num2 * Math.Sin(num), radius * Math.Sin(d), radius * num2 * Math.Cos(num));
+		double longitude = Math.PI * 2.0 * (u - 0.5);
+		double latitude = Math.PI * (v - 0.5);
+		double cosLatitude = Math.Cos(latitude);
+		return new IwVector3d(radius * cosLatitude * Math.Sin(longitude), radius * Math.Sin(latitude), radius * cosLatitude * Math.Cos(longitude));
 	}
 
 	private static IwVector3d Interpolate(IwVector3d start, IwVector3d end, double ratio)
@@ -303,26 +303,26 @@ public static class TextureProjectionMapper
 
 	private static IwVector2d MapSpherical(IwVector3d p)
 	{
-		double num = p.LengthSquared();
+		double lengthSquared = p.LengthSquared();
 		// Near the origin there is no defined direction, so the image centre is returned instead
 		// of dividing by a length close to zero.
-		if (num < 1E-08)
+		if (lengthSquared < 1E-08)
 		{
 			return new IwVector2d(0.5, 0.5);
 		}
-		IwVector3d iwVector3d = p / Math.Sqrt(num);
-		double x = Math.Atan2(iwVector3d.x, iwVector3d.z) / (Math.PI * 2.0) + 0.5;
+		IwVector3d unitDirection = p / Math.Sqrt(lengthSquared);
+		double x = Math.Atan2(unitDirection.x, unitDirection.z) / (Math.PI * 2.0) + 0.5;
 		// The clamp guards Asin against rounding that pushes the unit vector's y a little past ±1;
 		// v runs from 0 at the south pole to 1 at the north.
-		double y = Math.Asin(Math.Clamp(iwVector3d.y, -1.0, 1.0)) / Math.PI + 0.5;
+		double y = Math.Asin(Math.Clamp(unitDirection.y, -1.0, 1.0)) / Math.PI + 0.5;
 		return new IwVector2d(x, y);
 	}
 
 	private static TextureMappingResult MapBox(IwVector3d p, IwVector3d n)
 	{
-		IwVector3d iwVector3d = new IwVector3d(Math.Abs(n.x), Math.Abs(n.y), Math.Abs(n.z));
+		IwVector3d absNormal = new IwVector3d(Math.Abs(n.x), Math.Abs(n.y), Math.Abs(n.z));
 		// Ties go to X first and then to Y, so a normal such as (1,1,0) maps onto the X face.
-		if (iwVector3d.x >= iwVector3d.y && iwVector3d.x >= iwVector3d.z)
+		if (absNormal.x >= absNormal.y && absNormal.x >= absNormal.z)
 		{
 			if (n.x >= 0.0)
 			{
@@ -332,7 +332,7 @@ public static class TextureProjectionMapper
 			}
 			return TextureMappingResult.Single(new IwVector2d(p.z, p.y), BoxFace.NegativeX);
 		}
-		if (iwVector3d.y >= iwVector3d.x && iwVector3d.y >= iwVector3d.z)
+		if (absNormal.y >= absNormal.x && absNormal.y >= absNormal.z)
 		{
 			if (n.y >= 0.0)
 			{
@@ -355,28 +355,28 @@ public static class TextureProjectionMapper
 		IwVector2d uvX = ((n.x >= 0.0) ? new IwVector2d(0.0 - p.z, p.y) : new IwVector2d(p.z, p.y));
 		IwVector2d uvY = ((n.y >= 0.0) ? new IwVector2d(p.x, 0.0 - p.z) : new IwVector2d(p.x, p.z));
 		IwVector2d uvZ = ((n.z >= 0.0) ? new IwVector2d(p.x, p.y) : new IwVector2d(0.0 - p.x, p.y));
-		IwVector3d iwVector3d = new IwVector3d(Math.Abs(n.x), Math.Abs(n.y), Math.Abs(n.z));
-		IwVector3d iwVector3d2 = new IwVector3d(Math.Pow(iwVector3d.x, sharpness), Math.Pow(iwVector3d.y, sharpness), Math.Pow(iwVector3d.z, sharpness));
-		double num = iwVector3d2.x + iwVector3d2.y + iwVector3d2.z;
+		IwVector3d absNormal = new IwVector3d(Math.Abs(n.x), Math.Abs(n.y), Math.Abs(n.z));
+		IwVector3d axisWeights = new IwVector3d(Math.Pow(absNormal.x, sharpness), Math.Pow(absNormal.y, sharpness), Math.Pow(absNormal.z, sharpness));
+		double weightSum = axisWeights.x + axisWeights.y + axisWeights.z;
 		// A zero or nearly zero normal leaves no weights to normalize, so the Z projection takes
 		// the full weight.
-		if (num < 1E-08)
+		if (weightSum < 1E-08)
 		{
-			iwVector3d2 = new IwVector3d(0.0, 0.0, 1.0);
+			axisWeights = new IwVector3d(0.0, 0.0, 1.0);
 		}
 		else
 		{
 			// After this the three weights add up to 1; for a normal of (0.6, 0.8, 0) and
 			// sharpness 2 they are 0.36, 0.64 and 0.
-			iwVector3d2 /= num;
+			axisWeights /= weightSum;
 		}
-		return TextureMappingResult.Triplanar(uvX, uvY, uvZ, iwVector3d2);
+		return TextureMappingResult.Triplanar(uvX, uvY, uvZ, axisWeights);
 	}
 
 	private static TextureMappingResult MapPerspective(IwVector3d sourcePosition, IwAxis2Placement sourceToProjector, bool flipV)
 	{
-		IwVector3d iwVector3d = sourceToProjector.TransformPoint(sourcePosition);
-		IwVector2d uv = new IwVector2d(iwVector3d.x, iwVector3d.y);
+		IwVector3d projectorPoint = sourceToProjector.TransformPoint(sourcePosition);
+		IwVector2d uv = new IwVector2d(projectorPoint.x, projectorPoint.y);
 		if (flipV)
 		{
 			// The projector's y value is used as v directly, so this flip only mirrors it about
