@@ -11,85 +11,85 @@ public class IwEiffelTowerCrossSectionFSG : IwFilletSurfaceGenerator
 		}
 		public override void CreateSurface(IwFilletSolver rFilletSolver, IwBSplineCurve pCenterLine, IwBSplineCurve pRail1Curve, IwBSplineCurve pRail2Curve, IwTArray<IwTsectPnt> crFilletPoints, IwSurface pSurf1, IwCurve pUV1, IwSurface pSurf2, IwCurve pUV2, out IwBSplineSurface rpFilletSurface)
 		{
-			double num = rFilletSolver.ApproximationTol;
+			double dApproxTol = rFilletSolver.ApproximationTol;
 			bool bUseTabulatedCylinderForConst = true;
-			IwTArray<double> iwTArray2 = new IwTArray<double>();
-			pRail1Curve.GetKnots(iwTArray2);
-			IwTArray<double> iwTArray3 = new IwTArray<double>();
-			pRail2Curve.GetKnots(iwTArray3);
-			int size = iwTArray2.Size;
-			if (size != iwTArray3.Size || size != crFilletPoints.Size)
+			IwTArray<double> rail1Knots = new IwTArray<double>();
+			pRail1Curve.GetKnots(rail1Knots);
+			IwTArray<double> rail2Knots = new IwTArray<double>();
+			pRail2Curve.GetKnots(rail2Knots);
+			int size = rail1Knots.Size;
+			if (size != rail2Knots.Size || size != crFilletPoints.Size)
 			{
 				IwAssert.Fails();
 			}
-			IwTArray<IwBSplineCurve> iwTArray4 = new IwTArray<IwBSplineCurve>(size);
-			IwTArray<double> iwTArray5 = new IwTArray<double>();
-			double num2 = 1E-08;
+			IwTArray<IwBSplineCurve> crossSections = new IwTArray<IwBSplineCurve>(size);
+			IwTArray<double> sectionParams = new IwTArray<double>();
+			double dTolerance = 1E-08;
 			for (int i = 0; i < size; i++)
 			{
 				IwTsectPnt current = crFilletPoints[i];
-				double item = iwTArray2[i];
-				iwTArray5.Add(item);
+				double dKnot = rail1Knots[i];
+				sectionParams.Add(dKnot);
 				IwVector3d point = current.m_vSurfacePV[0][0, 0];
 				IwVector3d iwVector3d = current.m_vSurfacePV[1][0, 0];
-				IwVector3d iwVector3d2 = default(IwVector3d);
-				IwVector3d iwVector3d3 = default(IwVector3d);
-				pRail1Curve.EvaluatePoint(item, out iwVector3d2);
-				pRail2Curve.EvaluatePoint(item, out iwVector3d3);
+				IwVector3d rail1Point = default(IwVector3d);
+				IwVector3d rail2Point = default(IwVector3d);
+				pRail1Curve.EvaluatePoint(dKnot, out rail1Point);
+				pRail2Curve.EvaluatePoint(dKnot, out rail2Point);
 				IwBSplineCurve iwBSplineCurve = null;
-				if (iwVector3d2.DistanceBetween(iwVector3d3) < num)
+				if (rail1Point.DistanceBetween(rail2Point) < dApproxTol)
 				{
 					IwBSplineCurve.CreatePointCurve(point, 2, out iwBSplineCurve);
 					int numberOfUniqueKnots = iwBSplineCurve.GetNumberOfUniqueKnots();
-					iwTArray4.Add(iwBSplineCurve);
+					crossSections.Add(iwBSplineCurve);
 				}
 				else
 				{
-					IwVector3d asVector = iwVector3d3 - iwVector3d2;
-					IwVector3d asVector2 = iwVector3d2 - point;
-					IwVector3d iwVector3d4 = asVector2 * asVector;
-					double num3 = asVector2.Length();
-					iwVector3d4.Unitize();
-					iwVector3d = iwVector3d.ProjectPointToPlane(point, iwVector3d4);
+					IwVector3d asVector = rail2Point - rail1Point;
+					IwVector3d asVector2 = rail1Point - point;
+					IwVector3d planeNormal = asVector2 * asVector;
+					double dArcRadius = asVector2.Length();
+					planeNormal.Unitize();
+					iwVector3d = iwVector3d.ProjectPointToPlane(point, planeNormal);
 					IwVector3d iwVector3d5 = iwVector3d - point;
 					double angle;
-					iwVector3d4.CCWAngleBetweenInRadians(asVector2, iwVector3d5, out angle);
+					planeNormal.CCWAngleBetweenInRadians(asVector2, iwVector3d5, out angle);
 					IwAxis2Placement iwAxis2Placement = new IwAxis2Placement(false);
 					asVector2.Unitize();
-					IwVector3d vector = iwVector3d4 * asVector2;
-					iwAxis2Placement.SetCanonical(point, asVector2, vector);
-					IwBSplineCurve.CreateCircleSegment(3, iwAxis2Placement, num3, 0.0, angle * 180.0 / 3.1415926535897931, IwNurbCircleParam.Quadric, out iwBSplineCurve, default(int?));
+					IwVector3d arcYAxis = planeNormal * asVector2;
+					iwAxis2Placement.SetCanonical(point, asVector2, arcYAxis);
+					IwBSplineCurve.CreateCircleSegment(3, iwAxis2Placement, dArcRadius, 0.0, angle * 180.0 / 3.1415926535897931, IwNurbCircleParam.Quadric, out iwBSplineCurve, default(int?));
 					IwExtent1d naturalInterval = iwBSplineCurve.NaturalInterval;
 					IwVector3d iwVector3d6 = default(IwVector3d);
 					iwBSplineCurve.EvaluatePoint(naturalInterval.Max, out iwVector3d6);
-					IwVector3d iwVector3d7 = iwVector3d3 - iwVector3d6;
-					IwVector3d origin = (iwVector3d3 + iwVector3d6) / 2.0;
-					IwVector3d iwVector3d8 = iwVector3d4 * iwVector3d7;
+					IwVector3d iwVector3d7 = rail2Point - iwVector3d6;
+					IwVector3d origin = (rail2Point + iwVector3d6) / 2.0;
+					IwVector3d iwVector3d8 = planeNormal * iwVector3d7;
 					iwVector3d8.Unitize();
 					IwTArray<IwVector3d> iwTArray6 = new IwTArray<IwVector3d>();
-					IwGeometryUtilities.SegmentSegmentIntersect(iwVector3d6, point, origin, origin + iwVector3d8 * num3, num2, iwTArray6);
+					IwGeometryUtilities.SegmentSegmentIntersect(iwVector3d6, point, origin, origin + iwVector3d8 * dArcRadius, dTolerance, iwTArray6);
 					if (iwTArray6.Size != 1)
 					{
 						IwAssert.Fails();
 					}
 					iwVector3d = iwTArray6[0];
-					IwVector3d iwVector3d9 = iwVector3d3 - iwVector3d;
+					IwVector3d iwVector3d9 = rail2Point - iwVector3d;
 					iwVector3d5 = iwVector3d6 - iwVector3d;
-					double num5 = iwVector3d5.Length();
+					double dSecondArcRadius = iwVector3d5.Length();
 					IwBSplineCurve iwBSplineCurve2 = null;
-					double num4;
-					iwVector3d4.CCWAngleBetweenInRadians(iwVector3d5, iwVector3d9, out num4);
-					if (num4 > 1E-06)
+					double dSecondArcAngle;
+					planeNormal.CCWAngleBetweenInRadians(iwVector3d5, iwVector3d9, out dSecondArcAngle);
+					if (dSecondArcAngle > 1E-06)
 					{
-						vector = iwVector3d4 * iwVector3d5;
-						vector.Unitize();
+						arcYAxis = planeNormal * iwVector3d5;
+						arcYAxis.Unitize();
 						iwVector3d5.Unitize();
 						IwAxis2Placement iwAxis2Placement2 = new IwAxis2Placement(false);
-						iwAxis2Placement2.SetCanonical(iwVector3d, iwVector3d5, vector);
-						IwBSplineCurve.CreateCircleSegment(3, iwAxis2Placement2, num5, 0.0, num4 * 180.0 / 3.1415926535897931, IwNurbCircleParam.Quadric, out iwBSplineCurve2, default(int?));
+						iwAxis2Placement2.SetCanonical(iwVector3d, iwVector3d5, arcYAxis);
+						IwBSplineCurve.CreateCircleSegment(3, iwAxis2Placement2, dSecondArcRadius, 0.0, dSecondArcAngle * 180.0 / 3.1415926535897931, IwNurbCircleParam.Quadric, out iwBSplineCurve2, default(int?));
 						iwBSplineCurve.JoinWith(1, iwBSplineCurve2, 0, false);
 					}
-					iwTArray4.Add(iwBSplineCurve);
+					crossSections.Add(iwBSplineCurve);
 				}
 			}
 			IwBSplineSurface iwBSplineSurface = null;
@@ -97,23 +97,23 @@ public class IwEiffelTowerCrossSectionFSG : IwFilletSurfaceGenerator
 			IwVector3d asVector5 = default(IwVector3d);
 			IwVector3d asVector6 = default(IwVector3d);
 			IwVector3d asVector7 = default(IwVector3d);
-			bool flag = false;
-			if (pRail1Curve.IsLine(11, num2, out asVector4, out asVector5))
+			bool bParallelLines = false;
+			if (pRail1Curve.IsLine(11, dTolerance, out asVector4, out asVector5))
 			{
-				if (pRail2Curve.IsLine(11, num2, out asVector6, out asVector7))
+				if (pRail2Curve.IsLine(11, dTolerance, out asVector6, out asVector7))
 				{
-					double num6;
-					asVector7.AngleBetweenInRadians(asVector5, out num6);
-					if (num6 < 1E-06)
+					double dLineAngle;
+					asVector7.AngleBetweenInRadians(asVector5, out dLineAngle);
+					if (dLineAngle < 1E-06)
 					{
-						flag = true;
+						bParallelLines = true;
 					}
 				}
 			}
-			if (flag)
+			if (bParallelLines)
 			{
-				IwBSplineCurve curveA = iwTArray4[0];
-				IwBSplineCurve curveB = iwTArray4.LastElement;
+				IwBSplineCurve curveA = crossSections[0];
+				IwBSplineCurve curveB = crossSections.LastElement;
 				IwBSplineSurface.CreateRuledSurface(curveA, curveB, IwSrfParamType.UDirection, out iwBSplineSurface);
 				IwExtent1d naturalInterval2 = pRail1Curve.NaturalInterval;
 				IwExtent2d uVDomain = new IwExtent2d(new IwVector2d(naturalInterval2.Min, 0.0), new IwVector2d(naturalInterval2.Max, 1.0));
@@ -129,27 +129,27 @@ public class IwEiffelTowerCrossSectionFSG : IwFilletSurfaceGenerator
 				double dRadius2;
 				double radius3;
 				double radius4;
-				if (pRail1Curve.IsArc(11, num2, ref iwAxis2Placement3, out dRadius, out radius, out radius2) && pRail2Curve.IsArc(11, num2, ref iwAxis2Placement4, out dRadius2, out radius3, out radius4))
+				if (pRail1Curve.IsArc(11, dTolerance, ref iwAxis2Placement3, out dRadius, out radius, out radius2) && pRail2Curve.IsArc(11, dTolerance, ref iwAxis2Placement4, out dRadius2, out radius3, out radius4))
 				{
-					IwBSplineSurface.CreateSurfOfRevolution(iwTArray4[0], iwAxis2Placement3.Origin, iwAxis2Placement3.ZAxis, radius2, out iwBSplineSurface, false);
+					IwBSplineSurface.CreateSurfOfRevolution(crossSections[0], iwAxis2Placement3.Origin, iwAxis2Placement3.ZAxis, radius2, out iwBSplineSurface, false);
 					IwExtent1d naturalInterval3 = pRail1Curve.NaturalInterval;
 					IwExtent2d uVDomain2 = new IwExtent2d(new IwVector2d(naturalInterval3.Min, 0.0), new IwVector2d(naturalInterval3.Max, 1.0));
 					iwBSplineSurface.Reparameterize(uVDomain2);
 				}
 				else
 				{
-					IwBSplineSurface[] array2 = new IwBSplineSurface[2];
+					IwBSplineSurface[] endSurfaces = new IwBSplineSurface[2];
 					if (bUseTabulatedCylinderForConst)
 					{
 						IwExtent1d naturalInterval4 = pRail1Curve.NaturalInterval;
 						for (int j = 0; j < 2; j++)
 						{
 							IwBSSurfOfExtrusion iwBSSurfOfExtrusion = null;
-							IwBSplineCurve curve = iwTArray4[0];
+							IwBSplineCurve curve = crossSections[0];
 							double interval = naturalInterval4.Min;
 							if (j == 1)
 							{
-								curve = iwTArray4.LastElement;
+								curve = crossSections.LastElement;
 								interval = naturalInterval4.Max;
 							}
 							IwVector3d[] derivatives = new IwVector3d[2];
@@ -162,7 +162,7 @@ public class IwEiffelTowerCrossSectionFSG : IwFilletSurfaceGenerator
 							IwVector2d min = new IwVector2d(naturalInterval5.Min, 0.0);
 							IwVector2d max = new IwVector2d(naturalInterval5.Max, 1.0);
 							iwBSSurfOfExtrusion.AdjustSTEPUVDomain(new IwExtent2d(min, max));
-							array2[j] = iwBSSurfOfExtrusion;
+							endSurfaces[j] = iwBSSurfOfExtrusion;
 						}
 						IwTArray<double> iwTArray7 = new IwTArray<double>();
 						pRail1Curve.GetKnots(iwTArray7);
@@ -173,12 +173,12 @@ public class IwEiffelTowerCrossSectionFSG : IwFilletSurfaceGenerator
 						pRail1Curve.InsertOneKnot(newKnot2, 1);
 						pRail2Curve.InsertOneKnot(newKnot2, 1);
 					}
-					IwBSplineSurface.CreateSkinnedSurface(iwTArray4, false, IwSrfParamType.UDirection, num, pRail1Curve, pRail2Curve, false, iwTArray5, array2, out iwBSplineSurface, default(int?));
+					IwBSplineSurface.CreateSkinnedSurface(crossSections, false, IwSrfParamType.UDirection, dApproxTol, pRail1Curve, pRail2Curve, false, sectionParams, endSurfaces, out iwBSplineSurface, default(int?));
 					for (int k = 0; k < 2; k++)
 					{
-						if (array2[k] != null)
+						if (endSurfaces[k] != null)
 						{
-							array2[k].Dispose();
+							endSurfaces[k].Dispose();
 						}
 					}
 				}
