@@ -459,7 +459,7 @@ internal partial class IwTracedArea: IwAObject
   {
     int maxSide = 0;
     int minSide = 99999999;
-    int num = 0;
+    int totalEdgeCount = 0;
     if(BoundaryEdges.Size == 0 || BoundaryEdges.FirstElement.Edges.Size == 0)
     {
       return;
@@ -475,10 +475,10 @@ internal partial class IwTracedArea: IwAObject
     foreach (var be in BoundaryEdges)
     {
       int bedgeSize = be.Edges.Size;
-      num += bedgeSize;
+      totalEdgeCount += bedgeSize;
     }
     // Fewer than five boundary edges cannot be paved any further, so recursion stops here.
-    if (num < 5)
+    if (totalEdgeCount < 5)
     {
       return;
     }
@@ -528,7 +528,7 @@ internal partial class IwTracedArea: IwAObject
   {
     int maxSide = 0;
     int minSide = 99999999;
-    int num = 0;
+    int totalEdgeCount = 0;
 
     IwPolyEdge polyEdge = null;
 
@@ -548,26 +548,26 @@ internal partial class IwTracedArea: IwAObject
           _ = AddFace(firstEdge.PolyFace);
         }
 
-        num += bedgeSize;
+        totalEdgeCount += bedgeSize;
       }
     }
     // Six and eight boundary edges are closed with stars. Below ten, edges of one are split so the
     // loop can reach ten when no side has more than two edges.
-    if (num < 6)
+    if (totalEdgeCount < 6)
     {
       return;
     }
-    if (num == 6)
+    if (totalEdgeCount == 6)
     {
       MakeStarInSixSided(polyEdge);
       return;
     }
-    if (num == 8)
+    if (totalEdgeCount == 8)
     {
       MakeStarInEightSided(polyEdge);
       return;
     }
-    if (num < 10)
+    if (totalEdgeCount < 10)
     {
       // see if we can split any large 
       bool containsLarge = false;
@@ -585,9 +585,9 @@ internal partial class IwTracedArea: IwAObject
           if (be.Edges.Size == 1)
           {
             SplitEdgeInBoundaryEdge(be, 0);
-            num++;
+            totalEdgeCount++;
           }
-          if(num == 10)
+          if(totalEdgeCount == 10)
           {
             break;
           }
@@ -676,17 +676,17 @@ internal partial class IwTracedArea: IwAObject
     // If there is no clean way to to find separate boundary edges to split, just go with the edge of least length.
     if (index == -1)
     {
-      double min2 = 1.7976931348623158e+307;
-      int index2 = 99999999;
+      double smallestSizeScore = 1.7976931348623158e+307;
+      int smallestSize = 99999999;
       int bestIndex = -1;
       for (int i = 0; i < sizes.Size; i++)
       {
         // This keeps strictly smaller nonzero sizes with a lower score, so ties in size keep the
         // earlier side.
-        if (sizes[i] < index2 && sizes[i] > 0 && scores[i] < min2)
+        if (sizes[i] < smallestSize && sizes[i] > 0 && scores[i] < smallestSizeScore)
         {
-          index2 = sizes[i];
-          min2 = scores[i];
+          smallestSize = sizes[i];
+          smallestSizeScore = scores[i];
           bestIndex = i;
         }
       }
@@ -706,17 +706,17 @@ internal partial class IwTracedArea: IwAObject
   {
     int maxSide = 0;
     int minSide = 99999999;
-    int num = 0;
+    int totalEdgeCount = 0;
     var polyEdge = BoundaryEdges.FirstElement.Edges.FirstElement;
     _ = AddFace(polyEdge.PolyFace);
 
     foreach (var be in BoundaryEdges)
     {
       int bedgeSize = be.Edges.Size;
-      num += bedgeSize;
+      totalEdgeCount += bedgeSize;
     }
     // Fewer than six boundary edges ends three-sided paving.
-    if (num < 6)
+    if (totalEdgeCount < 6)
     {
       return;
     }
