@@ -37,13 +37,13 @@ namespace Teltazo.SolidsSharp.Construction
             // their midpoint.
             IwVector2d uv = m_uvStart + dT * (m_uvEnd - m_uvStart);
 
-            double gauss, value2, value3, value4;
-            IwVector3d vector1 = new IwVector3d();
-            IwVector3d vector2 = new IwVector3d();
-            IwVector3d vector3 = new IwVector3d();
-            IwVector3d vector4 = new IwVector3d();
+            double gauss, normalCurvature, principalCurvature1, principalCurvature2;
+            IwVector3d efgFirstForm = new IwVector3d();
+            IwVector3d lmnSecondForm = new IwVector3d();
+            IwVector3d principalDir1 = new IwVector3d();
+            IwVector3d principalDir2 = new IwVector3d();
 
-            m_pSurface.EvaluateGeometric(uv, true, true, out gauss, out value2, out value3, out value4, out vector1, out vector2, out vector3, out vector4);
+            m_pSurface.EvaluateGeometric(uv, true, true, out gauss, out normalCurvature, out principalCurvature1, out principalCurvature2, out efgFirstForm, out lmnSecondForm, out principalDir1, out principalDir2);
 
             if (m_bZeroGauss)
             {
@@ -54,7 +54,7 @@ namespace Teltazo.SolidsSharp.Construction
                 IwVector2d uvNext = m_uvStart + (dT + 1e-08) * (m_uvEnd - m_uvStart);
 
                 Double gaussNext;
-                m_pSurface.EvaluateGeometric(uvNext, true, true, out gaussNext, out value2, out value3, out value4, out vector1, out vector2, out vector3, out vector4);
+                m_pSurface.EvaluateGeometric(uvNext, true, true, out gaussNext, out normalCurvature, out principalCurvature1, out principalCurvature2, out efgFirstForm, out lmnSecondForm, out principalDir1, out principalDir2);
 
                 rdFPrimeOfT = (gaussNext - gauss) / 1e-08;
 
@@ -86,21 +86,21 @@ namespace Teltazo.SolidsSharp.Construction
                 }
 
                 // Of the two dot products, the one smaller in magnitude is kept, so f reaches zero
-                // when viewDir is perpendicular to either vector3 or vector4.
-                double value = viewDir.Dot(vector3);
+                // when viewDir is perpendicular to either principalDir1 or principalDir2.
+                double value = viewDir.Dot(principalDir1);
 
-                if (System.Math.Abs(viewDir.Dot(vector4)) < System.Math.Abs(value))
+                if (System.Math.Abs(viewDir.Dot(principalDir2)) < System.Math.Abs(value))
                 {
-                    value = viewDir.Dot(vector4);
+                    value = viewDir.Dot(principalDir2);
                 }
 
                 rdFOfT = value;
 
                 IwVector2d uvNext = m_uvStart + (dT + 1e-08) * (m_uvEnd - m_uvStart);
 
-                // This call overwrites vector3 and vector4 with their values at uvNext. The
+                // This call overwrites principalDir1 and principalDir2 with their values at uvNext. The
                 // derivative below needs the same min-magnitude choice at both samples.
-                m_pSurface.EvaluateGeometric(uvNext, true, true, out gauss, out value2, out value3, out value4, out vector1, out vector2, out vector3, out vector4);
+                m_pSurface.EvaluateGeometric(uvNext, true, true, out gauss, out normalCurvature, out principalCurvature1, out principalCurvature2, out efgFirstForm, out lmnSecondForm, out principalDir1, out principalDir2);
 
                 if (m_bPerspective)
                 {
@@ -114,10 +114,10 @@ namespace Teltazo.SolidsSharp.Construction
                     IwAssert.Fails();
                 }
 
-                double valueNext = viewDir.Dot(vector3);
-                if (System.Math.Abs(viewDir.Dot(vector4)) < System.Math.Abs(valueNext))
+                double valueNext = viewDir.Dot(principalDir1);
+                if (System.Math.Abs(viewDir.Dot(principalDir2)) < System.Math.Abs(valueNext))
                 {
-                    valueNext = viewDir.Dot(vector4);
+                    valueNext = viewDir.Dot(principalDir2);
                 }
 
                 // The choice at t and at t+h can pick different vectors, which makes this
