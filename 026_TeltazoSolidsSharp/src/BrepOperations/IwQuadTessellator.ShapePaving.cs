@@ -840,8 +840,8 @@ namespace Teltazo.SolidsSharp.BrepOperations
             }
             IwVector3d normal = linkFace.GetNormal();
             retMeasure = 0.000000000001;
-            int num = topology.Size;
-            for (int i = 1; i < num; i++)
+            int edgeCount = topology.Size;
+            for (int i = 1; i < edgeCount; i++)
             {
                 IwPolyEdge edge0 = topology[i - 1];
                 IwPolyEdge edge1 = topology[i];
