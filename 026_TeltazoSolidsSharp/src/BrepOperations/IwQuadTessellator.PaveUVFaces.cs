@@ -121,21 +121,21 @@ namespace Teltazo.SolidsSharp.BrepOperations {
                 }
             }
             IwTArray<IwPolyEdge> verticesToDelete = IwPolyEdge.Bin.RecycleArray();
-            IwTArray<IwPolyVertex> verticesToDelete2 = IwPolyVertex.Bin.RecycleArray();
+            IwTArray<IwPolyVertex> faceVertices = IwPolyVertex.Bin.RecycleArray();
             IwTArray<IwPolyFace> pFacesFinal = new IwTArray<IwPolyFace>();
             PolyBrep.GetPolyFaces(pFacesFinal);
-            int num = pFacesFinal.Size;
+            int faceCount = pFacesFinal.Size;
             bool bFixedOne = false;
-            // num is taken once, so faces deleted inside the loop are still visited from the
+            // faceCount is taken once, so faces deleted inside the loop are still visited from the
             // snapshot in pFacesFinal.
-            for (int i = 0; i < num; i++) {
+            for (int i = 0; i < faceCount; i++) {
                 IwPolyFace pFace = pFacesFinal[i];
                 int size = pFace.GetNumberOfPolyEdges();
-                pFace.GetPolyVertices(verticesToDelete2);
+                pFace.GetPolyVertices(faceVertices);
                 // A face with more edges than distinct vertices passes through some vertex twice.
                 // It is dropped from quadFaces and PolyBrep, and it is not re-checked for
                 // consecutive shared edges.
-                if (size > verticesToDelete2.Size) {
+                if (size > faceVertices.Size) {
                     int index = default;
                     if (quadFaces.FindElement(pFace, out index))
                         quadFaces.RemoveAt(index);
@@ -427,12 +427,12 @@ namespace Teltazo.SolidsSharp.BrepOperations {
             IwTArray<IwPolyEdge> polyEdgesArr = IwPolyEdge.Bin.RecycleArray();
             IwPolyBrep polyBrep = pFace.PolyBrep;
             pFace.GetPolyEdges(polyEdgesArr);
-            int num = polyEdgesArr.Size;
+            int edgeCount = polyEdgesArr.Size;
             IwTArray<IwPolyEdge> polyEdgesForDeletingArr = IwPolyEdge.Bin.RecycleArray();
             IwTArray<IwPolyEdge> removedEdgesFromPolyBrep = IwPolyEdge.Bin.RecycleArray();
             IwTArray<IwPolyVertex> vertsToDelete = IwPolyVertex.Bin.RecycleArray();
             HashSet<IwPolyEdge> alreadyAddedEdges = new HashSet<IwPolyEdge>();
-            for (int i = 0; i < num; i++) {
+            for (int i = 0; i < edgeCount; i++) {
                 IwPolyEdge edge = polyEdgesArr[i];
                 if (alreadyAddedEdges.Contains(edge))
                     continue;
