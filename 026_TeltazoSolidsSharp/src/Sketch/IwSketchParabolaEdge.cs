@@ -75,18 +75,18 @@ public class IwSketchParabolaEdge : IwSketchEdge
         // The first two picks define the parabola: the vertex is at the second pick, the axis
         // points away from the first, and the focal parameter is their negated distance.
         IwVector3d pntDir = point3d1 - point3d;
-        double num = point3d1.DistanceBetween(point3d);
+        double focalDistance = point3d1.DistanceBetween(point3d);
         pntDir.Unitize();
         IwVector3d iwVector3d = normal * pntDir;
         iwVector3d.Unitize();
         // A wide parameter range of ±100 is used so that the closest-point search can reach the
         // last two picks before trimming.
         IwExtent1d interval = new IwExtent1d(-100.0, 100.0);
-        IwBSParabola iwBSParabola = new IwBSParabola(point3d1, pntDir, iwVector3d, interval, -num, 3);
-        double num1 = iwBSParabola.ClosestPoint(point3d2);
-        double num2 = iwBSParabola.ClosestPoint(vector3d);
-        IwExtent1d trimExtent = new IwExtent1d(num1);
-        trimExtent.AddValue(num2);
+        IwBSParabola iwBSParabola = new IwBSParabola(point3d1, pntDir, iwVector3d, interval, -focalDistance, 3);
+        double thirdPickParam = iwBSParabola.ClosestPoint(point3d2);
+        double fourthPickParam = iwBSParabola.ClosestPoint(vector3d);
+        IwExtent1d trimExtent = new IwExtent1d(thirdPickParam);
+        trimExtent.AddValue(fourthPickParam);
         iwBSParabola.EvaluatePoint(trimExtent.Min, out IwVector3d point);
         iwBSParabola.EvaluatePoint(trimExtent.Max, out IwVector3d point1);
         // The last two vertices are moved onto the curve at the trim ends, so the stored picks
