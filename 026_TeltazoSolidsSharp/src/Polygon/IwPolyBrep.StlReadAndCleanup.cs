@@ -1001,13 +1001,13 @@ namespace Teltazo.SolidsSharp.Polygon
 
 						if (i > 0)
 						{
-							int num;
-							int l;
+							int laminaCount;
+							int nonManifoldCount;
 							int others;
-							pPolyFace.GetFaceDetail(out num, out l, out others);
+							pPolyFace.GetFaceDetail(out laminaCount, out nonManifoldCount, out others);
 							// For later shells, countEdges sums the per-face counts from
 							// GetFaceDetail. A total of 0 triggers the fan check below.
-							countEdges += num + l;
+							countEdges += laminaCount + nonManifoldCount;
 						}
 						
 					}
