@@ -633,12 +633,12 @@ namespace Teltazo.SolidsSharp.Applications
         {
             rPFGroups.ReSet();
 
-            int num = sPolyFaces.Size;
+            int faceCount = sPolyFaces.Size;
 
             IwTArray<IwExtent3d> sAllPolyFaceBoxes = new IwTArray<IwExtent3d>();
-            sAllPolyFaceBoxes.SetSize(num);
+            sAllPolyFaceBoxes.SetSize(faceCount);
 
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < faceCount; i++)
             {
                 IwPolyFace ithPolyFace = sPolyFaces[i];
                 IwExtent3d ithBox = new IwExtent3d();
@@ -652,7 +652,7 @@ namespace Teltazo.SolidsSharp.Applications
             HashSet<IwPolyFace> alreadyFoundFaces = new HashSet<IwPolyFace>();
             HashSet<IwPolyFace> usedFs = new HashSet<IwPolyFace>();
             IwTArray<IwPolyFace> connectFs = new IwTArray<IwPolyFace>();
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < faceCount; i++)
             {
                 IwPolyFace ithFace = sPolyFaces[i];
                 if (!alreadyFoundFaces.Contains(ithFace))
