@@ -456,11 +456,11 @@ namespace Teltazo.SolidsSharp.Surface
 			DrawUVCurve(crCurve);
 			Gfx.Blue();
 			curve3d.Draw(uvInt, 0.0, 0.04);
-			int num = 0;
-			while (num <= 50)
+			int sampleIndex = 0;
+			while (sampleIndex <= 50)
 			{
 				// There are 51 evenly spaced samples, both ends included.
-				double uValue = uvInt.Evaluate(num / 50.0);
+				double uValue = uvInt.Evaluate(sampleIndex / 50.0);
 				IwVector3d pt;
 				crCurve.EvaluatePoint(uValue, out pt);
 				// The curve's x and y are read as surface u and v, and z is ignored.
@@ -489,7 +489,7 @@ namespace Teltazo.SolidsSharp.Surface
 				pt.Draw();
 				pt2.Draw();
 				Gfx.DrawLine(pt, pt2);
-				num++;
+				sampleIndex++;
 			}
 		}
 		public void DrawUVCurve(IwCurve crCurve)
