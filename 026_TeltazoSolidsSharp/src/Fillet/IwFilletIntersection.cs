@@ -227,7 +227,7 @@ namespace Teltazo.SolidsSharp.Fillet
         /// </summary>
         private static bool CheckEndPointsIfTheyAreClose( IwCurve curve1, IwCurve curve2, double tol )
         {
-            bool flag = false;
+            bool bothEndsClose = false;
 
             curve1.EvaluatePoint( curve1.NaturalInterval.Min, out IwVector3d outMinPoint1 );
             curve1.EvaluatePoint( curve1.NaturalInterval.Max, out IwVector3d outMaxPoint1 );
@@ -242,11 +242,11 @@ namespace Teltazo.SolidsSharp.Fillet
             {
                 if ( distance2 <= tol )
                 {
-                    flag = true;
+                    bothEndsClose = true;
                 }
             }
 
-            return flag;
+            return bothEndsClose;
         }
 
 
