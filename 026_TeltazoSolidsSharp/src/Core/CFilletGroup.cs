@@ -430,7 +430,7 @@ public class CFilletGroup : IwAObject
         IwAssert.NotNull(sr);
         // A value is limited to 128 characters. A longer one overruns the buffer, and the
         // resulting exception is caught and reported through IwAssert.
-        char[] num = new char[128];
+        char[] valueChars = new char[128];
         int i = 0;
         try
         {
@@ -458,7 +458,7 @@ public class CFilletGroup : IwAObject
                         continue;
                     }
 
-                    num[i++] = value;
+                    valueChars[i++] = value;
                 }
             }
         }
@@ -467,7 +467,7 @@ public class CFilletGroup : IwAObject
             IwAssert.Fails();
         }
 
-        return new string(num);
+        return new string(valueChars);
     }
 
     // ========================================================================
@@ -524,14 +524,14 @@ public class CFilletGroup : IwAObject
             // Read in Radii and Parameters;
             for (int radNum = 0; radNum < lNumRadii; radNum++)
             {
-                double val = Convert.ToDouble(ReadNextValue(textIn, false), CultureInfo.InvariantCulture);
-                curSet.Radii.Add(val);
+                double dRadius = Convert.ToDouble(ReadNextValue(textIn, false), CultureInfo.InvariantCulture);
+                curSet.Radii.Add(dRadius);
             }
 
             for (int paramNum = 0; paramNum < lNumParams; paramNum++)
             {
-                double val = Convert.ToDouble(ReadNextValue(textIn, false), CultureInfo.InvariantCulture);
-                curSet.Parameters.Add(val);
+                double dParam = Convert.ToDouble(ReadNextValue(textIn, false), CultureInfo.InvariantCulture);
+                curSet.Parameters.Add(dParam);
             }
 
             for (int targNum = 0; targNum < lNumTargets; targNum++)
