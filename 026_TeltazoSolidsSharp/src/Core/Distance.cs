@@ -131,10 +131,10 @@ namespace Teltazo.SolidsSharp.Core
 		/// </summary>
 		public int CompareTo(object otherDistance)
 		{
-			double num = this.InUniversal();
+			double thisValue = this.InUniversal();
 			Distance distance = (Distance)otherDistance;
 			double value = distance.InUniversal();
-			return num.CompareTo(value);
+			return thisValue.CompareTo(value);
 		}
 		/// <summary>
 		/// Returns the stored number unchanged whatever unit is asked for.
