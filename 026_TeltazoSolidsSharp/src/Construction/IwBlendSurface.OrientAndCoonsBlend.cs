@@ -431,27 +431,27 @@ namespace Teltazo.SolidsSharp.Construction
             EvaluateCoons(new IwVector2d(1.0, 0.0), bUseDerivatives: false, out corner10);
             EvaluateCoons(new IwVector2d(0.0, 1.0), bUseDerivatives: false, out corner01);
             EvaluateCoons(new IwVector2d(1.0, 1.0), bUseDerivatives: false, out corner11);
-            double value = corner00.DistanceBetween(corner10) + corner01.DistanceBetween(corner11);
-            double value2 = corner00.DistanceBetween(corner01) + corner10.DistanceBetween(corner11);
+            double uEdgesLength = corner00.DistanceBetween(corner10) + corner01.DistanceBetween(corner11);
+            double vEdgesLength = corner00.DistanceBetween(corner01) + corner10.DistanceBetween(corner11);
             // The sample counts follow the patch's aspect ratio: one direction more than twice as
             // long gives 15 by 30, more than four times gives 10 by 40; the later checks override
             // the earlier ones.
-            if (value > 2.0 * value2)
+            if (uEdgesLength > 2.0 * vEdgesLength)
             {
                 rowCount = 15;
                 columnCount = 30;
             }
-            if (value2 > 2.0 * value)
+            if (vEdgesLength > 2.0 * uEdgesLength)
             {
                 rowCount = 30;
                 columnCount = 15;
             }
-            if (value > 4.0 * value2)
+            if (uEdgesLength > 4.0 * vEdgesLength)
             {
                 rowCount = 10;
                 columnCount = 40;
             }
-            if (value2 > 4.0 * value)
+            if (vEdgesLength > 4.0 * uEdgesLength)
             {
                 rowCount = 40;
                 columnCount = 10;
