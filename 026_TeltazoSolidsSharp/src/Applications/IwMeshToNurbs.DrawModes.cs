@@ -418,10 +418,10 @@ namespace Teltazo.SolidsSharp.Applications {
 						var mysb = new StringBuilder();
 						mysb.AppendFormat("{0:0.000}", polyE.Attr().radiusOfCurvature);
 						polyE.DrawWithText(mysb.ToString());
-						var val1 = edge.Attr().radiusOfCurvature;
+						var edgeRadius = edge.Attr().radiusOfCurvature;
 						// Colour is by curvature (1/radius), not by radius. A radius of zero gives
 						// an infinite value.
-						Gfx.SetRainbowColor(1.0/val1, ext );
+						Gfx.SetRainbowColor(1.0/edgeRadius, ext );
 					}
 					if (mode == 15) {
 						var ext = new IwExtent1d(0, myfactor);
@@ -464,11 +464,11 @@ namespace Teltazo.SolidsSharp.Applications {
 					if (mode == 21) {
 						var ext = new IwExtent1d(0, 1);
 						Gfx.Cyan();
-						var val = edge.Attr().averageCrossRadiusOfCurvatureNormalized;
+						var crossRadius = edge.Attr().averageCrossRadiusOfCurvatureNormalized;
 						// Normalised values below 0.6 are flattened to the lowest colour, so only
 						// strongly curved edges stand out.
-						if (val < 0.6) val = 0;
-						Gfx.SetRainbowColor(val, ext );
+						if (crossRadius < 0.6) crossRadius = 0;
+						Gfx.SetRainbowColor(crossRadius, ext );
 					}
 					if (mode == 3) {
 						// quality
@@ -478,8 +478,8 @@ namespace Teltazo.SolidsSharp.Applications {
 						// Composite faces with near-zero area are skipped, so their edges keep the
 						// last colour set.
 						if (compFace != null && compFace.Area > 1e-12) {
-							var val = compFace.TotalQuality;
-							Gfx.SetRainbowColor(1-val, ext );
+							var faceQuality = compFace.TotalQuality;
+							Gfx.SetRainbowColor(1-faceQuality, ext );
 						}
 					}
 					edge.Draw(false);
