@@ -406,14 +406,14 @@ namespace Teltazo.SolidsSharp.Polygon
 					// edge.
 					HashSet<IwPolyFace> facesToSkip = new HashSet<IwPolyFace>();
 					polyEdge.StartVertex.GetPolyFaces(vertFaces);
-					foreach (var item in vertFaces)
+					foreach (var vertFace in vertFaces)
 					{
-						var added2 = facesToSkip.Add(item);
+						var added2 = facesToSkip.Add(vertFace);
 					}
 					polyEdge.EndVertex.GetPolyFaces(vertFaces);
-					foreach (var item in vertFaces)
+					foreach (var vertFace in vertFaces)
 					{
-						var added3 = facesToSkip.Add(item);
+						var added3 = facesToSkip.Add(vertFace);
 					}
 
 					foreach (var polyFace in facesArray)
@@ -953,11 +953,11 @@ namespace Teltazo.SolidsSharp.Polygon
 								{
 									polyEdge.StartVertex.FindOrientedPolyEdgesBetween(polyEdge.EndVertex, sortedEdges);
 
-									foreach (var item in sortedEdges)
+									foreach (var orientedEdge in sortedEdges)
 									{
-										if (item.Mate.StartVertex == polyEdgeMate.StartVertex)
+										if (orientedEdge.Mate.StartVertex == polyEdgeMate.StartVertex)
 										{
-											pEdgeMate = item;
+											pEdgeMate = orientedEdge;
 										}
 									}
 								}
