@@ -409,8 +409,8 @@ namespace Teltazo.SolidsSharp.Applications
                     IwTArray<IwPolyVertex> polyVertTemp = new IwTArray<IwPolyVertex>();
                     face.GetPolyEdges(polyEdgeTemp);
                     face.GetPolyVertices(polyVertTemp);
-                    var twoShortestEdge = FindTwoShortestEdges(face, out var edge, out var edge2);
-                    if (edge.Length() < 0.05 * edge2.Length())
+                    var twoShortestEdge = FindTwoShortestEdges(face, out var shorterEdge, out var longerEdge);
+                    if (shorterEdge.Length() < 0.05 * longerEdge.Length())
                     {
                         // A non-null result means the short edge is almost zero length, so the
                         // face is simply deleted rather than collapsed.
@@ -420,22 +420,22 @@ namespace Teltazo.SolidsSharp.Applications
                         }
                         else
                         {
-                            IwVector3d midPoint = (edge.StartPoint + edge.EndPoint) / 2;
+                            IwVector3d midPoint = (shorterEdge.StartPoint + shorterEdge.EndPoint) / 2;
                             Gfx.Cyan();
                             face.Draw();
                             Gfx.Show();
                             // Both ends move to the midpoint before gluing, so the merged vertex
                             // lies at the centre of the removed edge.
-                            edge.StartVertex.Point = midPoint;
-                            edge.EndVertex.Point = midPoint;
-                            edge.IsLamina();
-                            var startPo = edge.StartVertex;
-                            var endPo = edge.EndVertex;
-                            var radEdge = edge.Radial;
+                            shorterEdge.StartVertex.Point = midPoint;
+                            shorterEdge.EndVertex.Point = midPoint;
+                            shorterEdge.IsLamina();
+                            var startPo = shorterEdge.StartVertex;
+                            var endPo = shorterEdge.EndVertex;
+                            var radEdge = shorterEdge.Radial;
                             // The two faces on each side of the edge go before the ends are glued;
                             // Radial is read without a null check, so a lamina edge here has no
                             // second face.
-                            var faceTriangle1 = edge.PolyFace;
+                            var faceTriangle1 = shorterEdge.PolyFace;
                             var faceTriangle2 = radEdge.PolyFace;
                             deletedFaceHolder.Add(faceTriangle1);
                             deletedFaceHolder.Add(faceTriangle2);
