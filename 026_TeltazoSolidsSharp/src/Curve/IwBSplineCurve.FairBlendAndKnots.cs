@@ -7,8 +7,8 @@ namespace Teltazo.SolidsSharp.Curve
 	{
 		public static void FairBlendCurveDerivativesWithOGH(IwTArray<IwVector3d> rPoints, IwTArray<IwVector3d> rTangents, IwTArray<IwVector3d> pOptHigherOrderDerivs, bool bPreventInflection)
 		{
-			double num = 1.0;
-			double num2 = 1.0;
+			double dStartScale = 1.0;
+			double dEndScale = 1.0;
 			if (rPoints.Size != 2)
 			{
 				IwAssert.Fails();
@@ -17,66 +17,66 @@ namespace Teltazo.SolidsSharp.Curve
 			{
 				IwAssert.Fails();
 			}
-			IwVector3d iwVector3d = rPoints[0];
-			IwVector3d iwVector3d2 = rPoints[1];
-			IwVector3d iwVector3d3 = rTangents[0];
-			IwVector3d iwVector3d4 = rTangents[1];
-			IwVector3d value = iwVector3d2 - iwVector3d;
-			double num3 = iwVector3d4.Dot(iwVector3d4);
-			double num4 = iwVector3d3.Dot(iwVector3d3);
-			double num5 = iwVector3d3.Dot(iwVector3d4);
-			double num6 = 1.0;
-			double num7 = 0.0;
-			// num8/num9 and num10/num11 are the closed-form scales a and b that minimize the
-			// cubic's second-derivative energy for end tangents a*T0 and b*T1. The (num6 - num7)
+			IwVector3d startPoint = rPoints[0];
+			IwVector3d endPoint = rPoints[1];
+			IwVector3d startTangent = rTangents[0];
+			IwVector3d endTangent = rTangents[1];
+			IwVector3d chord = endPoint - startPoint;
+			double dEndTanSq = endTangent.Dot(endTangent);
+			double dStartTanSq = startTangent.Dot(startTangent);
+			double dTanDot = startTangent.Dot(endTangent);
+			double dParamEnd = 1.0;
+			double dParamStart = 0.0;
+			// dStartNumer/dStartDenom and dEndNumer/dEndDenom are the closed-form scales a and b that minimize the
+			// cubic's second-derivative energy for end tangents a*T0 and b*T1. The (dParamEnd - dParamStart)
 			// factor is the parameter span, which is 1 here.
-			double num8 = 6.0 * (value.Dot(iwVector3d3) * num3) - 3.0 * (value.Dot(iwVector3d4) * num5);
-			double num9 = (4.0 * num4 * num3 - num5 * num5) * (num6 - num7);
+			double dStartNumer = 6.0 * (chord.Dot(startTangent) * dEndTanSq) - 3.0 * (chord.Dot(endTangent) * dTanDot);
+			double dStartDenom = (4.0 * dStartTanSq * dEndTanSq - dTanDot * dTanDot) * (dParamEnd - dParamStart);
 			// Parallel tangents make the denominator vanish; the default scale of 1 is then kept.
-			if (Math.Abs(num9) > 1e-12)
+			if (Math.Abs(dStartDenom) > 1e-12)
 			{
-				num = num8 / num9;
+				dStartScale = dStartNumer / dStartDenom;
 			}
-			double num10 = 3.0 * (value.Dot(iwVector3d3) * num5) - 6.0 * (value.Dot(iwVector3d4) * num4);
-			double num11 = (num5 * num5 - 4.0 * num4 * num3) * (num6 - num7);
-			if (Math.Abs(num11) > 1e-12)
+			double dEndNumer = 3.0 * (chord.Dot(startTangent) * dTanDot) - 6.0 * (chord.Dot(endTangent) * dStartTanSq);
+			double dEndDenom = (dTanDot * dTanDot - 4.0 * dStartTanSq * dEndTanSq) * (dParamEnd - dParamStart);
+			if (Math.Abs(dEndDenom) > 1e-12)
 			{
-				num2 = num10 / num11;
+				dEndScale = dEndNumer / dEndDenom;
 			}
 			// rTangents and pOptHigherOrderDerivs are scaled in place; the caller's arrays carry
 			// the result.
-			rTangents[0] = rTangents[0] * num * 1.0;
-			rTangents[1] = rTangents[1] * num2 * 1.0;
+			rTangents[0] = rTangents[0] * dStartScale * 1.0;
+			rTangents[1] = rTangents[1] * dEndScale * 1.0;
 			if (pOptHigherOrderDerivs == null || pOptHigherOrderDerivs.Size == 0)
 			{
 				return;
 			}
-			IwTArray<IwVector3d> iwTArray = pOptHigherOrderDerivs;
-			if (iwTArray.Size == 2)
+			IwTArray<IwVector3d> derivs = pOptHigherOrderDerivs;
+			if (derivs.Size == 2)
 			{
-				iwTArray[0] = iwTArray[0] * num * num;
-				iwTArray[1] = iwTArray[1] * num2 * num2;
+				derivs[0] = derivs[0] * dStartScale * dStartScale;
+				derivs[1] = derivs[1] * dEndScale * dEndScale;
 			}
-			if (iwTArray.Size == 4)
+			if (derivs.Size == 4)
 			{
-				iwTArray[0] = iwTArray[0] * num * num;
-				iwTArray[1] = iwTArray[1] * num2 * num2;
-				iwTArray[2] = iwTArray[2] * num * num * num;
-				iwTArray[3] = iwTArray[3] * num2 * num2 * num2;
+				derivs[0] = derivs[0] * dStartScale * dStartScale;
+				derivs[1] = derivs[1] * dEndScale * dEndScale;
+				derivs[2] = derivs[2] * dStartScale * dStartScale * dStartScale;
+				derivs[3] = derivs[3] * dEndScale * dEndScale * dEndScale;
 			}
 		}
 
 		public static IwBSplineCurve CreateScaledFairBlendCurve(double blendScale, IwTArray<IwVector3d> startAndEndPoint, IwTArray<IwVector3d> startAndEndTangent, IwTArray<IwVector3d> optHigherOrderDerivatives, bool bPreventInflection)
 		{
-			int num = 3;
+			int lDegree = 3;
 			if (startAndEndTangent.Size > 1)
 			{
 				// blendScale is multiplied by chord / mean tangent length, so tangents of length 1
 				// across a chord of 5 with blendScale 1 become length 5.
-				double num2 = startAndEndPoint[0].DistanceBetween(startAndEndPoint[1]);
-				double num3 = (startAndEndTangent[0].Length() + startAndEndTangent[1].Length()) / 2.0;
-				double num4 = num2 / num3;
-				blendScale *= num4;
+				double dChord = startAndEndPoint[0].DistanceBetween(startAndEndPoint[1]);
+				double dMeanTanLength = (startAndEndTangent[0].Length() + startAndEndTangent[1].Length()) / 2.0;
+				double dChordRatio = dChord / dMeanTanLength;
+				blendScale *= dChordRatio;
 				startAndEndTangent[0] = startAndEndTangent[0] * blendScale;
 				startAndEndTangent[1] = startAndEndTangent[1] * blendScale;
 				if (optHigherOrderDerivatives != null)
@@ -88,7 +88,7 @@ namespace Teltazo.SolidsSharp.Curve
 						// Degree rises with the constraints: 3 for tangents only, 5 with second
 						// derivatives and 7 with third derivatives, so the curve has enough
 						// control points to meet all of them.
-						num = 5;
+						lDegree = 5;
 					}
 					if (optHigherOrderDerivatives.Size == 4)
 					{
@@ -96,19 +96,19 @@ namespace Teltazo.SolidsSharp.Curve
 						optHigherOrderDerivatives[1] = optHigherOrderDerivatives[1] * blendScale * blendScale;
 						optHigherOrderDerivatives[2] = optHigherOrderDerivatives[2] * blendScale * blendScale * blendScale;
 						optHigherOrderDerivatives[3] = optHigherOrderDerivatives[3] * blendScale * blendScale * blendScale;
-						num = 7;
+						lDegree = 7;
 					}
 				}
 			}
 			IwBSplineCurve result;
-			CreateInterpolatingCurve(IwCurveParameterizationType.Uniform, 3, num, startAndEndPoint, startAndEndTangent, optHigherOrderDerivatives, false, out result);
+			CreateInterpolatingCurve(IwCurveParameterizationType.Uniform, 3, lDegree, startAndEndPoint, startAndEndTangent, optHigherOrderDerivatives, false, out result);
 			return result;
 		}
 
 		public static void FairBlendCurveDerivatives(IwTArray<IwVector3d> rPoints, IwTArray<IwVector3d> rTangents, IwTArray<IwVector3d> pOptHigherOrderDerivs, bool bPreventInflection)
 		{
-			double num = 1.0;
-			double num2 = 1.0;
+			double dStartScale = 1.0;
+			double dEndScale = 1.0;
 			if (rPoints.Size != 2)
 			{
 				IwAssert.Fails();
@@ -117,186 +117,186 @@ namespace Teltazo.SolidsSharp.Curve
 			{
 				IwAssert.Fails();
 			}
-			IwVector3d value = rPoints[0] - rPoints[1];
-			double num3 = value.Length();
-			IwVector3d value2 = -rTangents[1];
-			IwVector3d value3 = rTangents[0];
+			IwVector3d chordVec = rPoints[0] - rPoints[1];
+			double dChordLength = chordVec.Length();
+			IwVector3d endDir = -rTangents[1];
+			IwVector3d startDir = rTangents[0];
 			// A near-zero tangent cannot be unitized, so the tangents and derivatives are returned
 			// unchanged.
-			if (value2.LengthSquared() < 1e-24 || value3.LengthSquared() < 1e-24)
+			if (endDir.LengthSquared() < 1e-24 || startDir.LengthSquared() < 1e-24)
 			{
 				return;
 			}
-			value2.Unitize();
-			value3.Unitize();
-			IwVector3d value4 = value3 - value2;
-			double num4 = value.Length();
-			bool flag = false;
+			endDir.Unitize();
+			startDir.Unitize();
+			IwVector3d dirDiff = startDir - endDir;
+			double dChord = chordVec.Length();
+			bool bUseTripleChord = false;
 			// The start tangent has a positive component along P0-P1 and the negated end tangent a
 			// negative one, beyond a tolerance scaled by the chord; in that case the quadratic is
 			// skipped and 3*chord is used.
-			if (value3.Dot(value) > 1e-12 * num3 && value2.Dot(value) < -1e-12 * num3)
+			if (startDir.Dot(chordVec) > 1e-12 * dChordLength && endDir.Dot(chordVec) < -1e-12 * dChordLength)
 			{
-				flag = true;
+				bUseTripleChord = true;
 			}
-			bool flag2 = false;
-			if (value3.Dot(value2) < 0.0)
+			bool bUseChord = false;
+			if (startDir.Dot(endDir) < 0.0)
 			{
-				double num5;
-				value3.AngleBetweenInRadians(value2, out num5);
+				double dAngle;
+				startDir.AngleBetweenInRadians(endDir, out dAngle);
 				// The angle test (about 175 degrees) marks tangents that are nearly opposite;
 				// depending on which side the end tangent faces along the chord, the arm length
 				// becomes 3*chord or just chord.
-				if (num5 > 3.0543261909900763)
+				if (dAngle > 3.0543261909900763)
 				{
-					if (value2.Dot(value) < 0.0)
+					if (endDir.Dot(chordVec) < 0.0)
 					{
-						flag = true;
+						bUseTripleChord = true;
 					}
 					else
 					{
-						flag2 = true;
+						bUseChord = true;
 					}
 				}
 			}
-			double num6 = 0.0;
-			if (flag)
+			double dArmLength = 0.0;
+			if (bUseTripleChord)
 			{
-				num6 = 3.0 * num4;
+				dArmLength = 3.0 * dChord;
 			}
-			else if (flag2)
+			else if (bUseChord)
 			{
-				num6 = num4;
+				dArmLength = dChord;
 			}
 			else
 			{
-				double[] array = new double[3];
-				array[2] = value4.Dot(value4) - 1.0;
-				array[1] = 2.0 * value.Dot(value4);
-				array[0] = value.Dot(value);
+				double[] adCoeffs = new double[3];
+				adCoeffs[2] = dirDiff.Dot(dirDiff) - 1.0;
+				adCoeffs[1] = 2.0 * chordVec.Dot(dirDiff);
+				adCoeffs[0] = chordVec.Dot(chordVec);
 				// When the discriminant is negative, c0 is replaced by c1^2/(4*c2), which makes it
 				// zero, so the solver returns the double root -c1/(2*c2) instead of no root.
-				if (array[1] * array[1] < 4.0 * array[2] * array[0])
+				if (adCoeffs[1] * adCoeffs[1] < 4.0 * adCoeffs[2] * adCoeffs[0])
 				{
-					array[0] = array[1] * array[1] / (4.0 * array[2]);
+					adCoeffs[0] = adCoeffs[1] * adCoeffs[1] / (4.0 * adCoeffs[2]);
 				}
-				int num7;
-				double[] array2 = new double[2];
+				int lNumRoots;
+				double[] adRoots = new double[2];
 				// Solves c2*t^2 + c1*t + c0 = 0 for a common control arm length t, using the chord
 				// d (P0-P1) and the unit tangent difference D: |d + t*D|^2 = t^2, i.e. the middle
 				// control leg of the cubic equals the end legs.
-				IwPolynomial.SolveQuadricEqn(array, 1e-12, out num7, array2);
-				if (num7 == 1)
+				IwPolynomial.SolveQuadricEqn(adCoeffs, 1e-12, out lNumRoots, adRoots);
+				if (lNumRoots == 1)
 				{
 					// A single root smaller than a third of the chord is replaced by chord/0.8 so
 					// the tangents do not collapse.
-					if (Math.Abs(array2[0]) < num4 / 3.0)
+					if (Math.Abs(adRoots[0]) < dChord / 3.0)
 					{
-						array2[0] = num4 / 0.8;
+						adRoots[0] = dChord / 0.8;
 					}
-					num6 = 3.0 * Math.Abs(array2[0]);
+					dArmLength = 3.0 * Math.Abs(adRoots[0]);
 				}
-				if (num7 == 2)
+				if (lNumRoots == 2)
 				{
 					// With two roots the smallest non-negative one is used; if both are negative,
 					// 3*chord/0.8 is used.
-					if (array2[0] < 0.0)
+					if (adRoots[0] < 0.0)
 					{
-						if (array2[1] < 0.0)
+						if (adRoots[1] < 0.0)
 						{
-							num6 = 3.0 * num4 / 0.8;
+							dArmLength = 3.0 * dChord / 0.8;
 						}
 						else
 						{
-							num6 = 3.0 * array2[1];
+							dArmLength = 3.0 * adRoots[1];
 						}
 					}
-					else if (array2[1] < 0.0)
+					else if (adRoots[1] < 0.0)
 					{
-						num6 = 3.0 * array2[0];
+						dArmLength = 3.0 * adRoots[0];
 					}
 					else
 					{
-						num6 = 3.0 * Math.Min(array2[0], array2[1]);
+						dArmLength = 3.0 * Math.Min(adRoots[0], adRoots[1]);
 					}
 				}
-				num6 = Math.Abs(num6);
-				if (num7 == 0)
+				dArmLength = Math.Abs(dArmLength);
+				if (lNumRoots == 0)
 				{
-					double num8 = value.Length();
-					num = 2.0 * num8 / rTangents[0].Length();
-					num2 = 2.0 * num8 / rTangents[1].Length();
+					double num8 = chordVec.Length();
+					dStartScale = 2.0 * num8 / rTangents[0].Length();
+					dEndScale = 2.0 * num8 / rTangents[1].Length();
 				}
 			}
 			// Arm length is capped at three times the chord; for a chord of 2 the tangent
 			// magnitudes can reach at most 6.
-			if (num6 > 3.0 * num4)
+			if (dArmLength > 3.0 * dChord)
 			{
-				num6 = 3.0 * num4;
+				dArmLength = 3.0 * dChord;
 			}
-			// Each tangent is rescaled to the shared length num6, so num = num6 / |T0|; for |T0| =
-			// 4 and num6 = 6 the scale is 1.5. When num6 stays 0, the scales from the no-root
+			// Each tangent is rescaled to the shared length dArmLength, so dStartScale = dArmLength / |T0|; for |T0| =
+			// 4 and dArmLength = 6 the scale is 1.5. When dArmLength stays 0, the scales from the no-root
 			// branch (2*chord/|T|) or 1 are kept.
-			if (num6 > 0.0)
+			if (dArmLength > 0.0)
 			{
-				num = num6 / rTangents[0].Length();
-				num2 = num6 / rTangents[1].Length();
+				dStartScale = dArmLength / rTangents[0].Length();
+				dEndScale = dArmLength / rTangents[1].Length();
 			}
 			if (bPreventInflection)
 			{
-				// Here * between vectors is treated as the cross product: iwVector3d is normal to
-				// the tangent plane, and value5 lies in that plane perpendicular to the end
+				// Here * between vectors is treated as the cross product: tanNormal is normal to
+				// the tangent plane, and endPlaneNormal lies in that plane perpendicular to the end
 				// tangent.
-				IwVector3d iwVector3d = rTangents[0] * rTangents[1];
-				IwVector3d value5 = iwVector3d * rTangents[1];
-				if (value5.LengthSquared() > 1e-24)
+				IwVector3d tanNormal = rTangents[0] * rTangents[1];
+				IwVector3d endPlaneNormal = tanNormal * rTangents[1];
+				if (endPlaneNormal.LengthSquared() > 1e-24)
 				{
-					value5.Unitize();
-					IwVector3d iwVector3d2 = rPoints[0] - rPoints[1];
-					if (iwVector3d2.LengthSquared() > 1e-24)
+					endPlaneNormal.Unitize();
+					IwVector3d chordDir = rPoints[0] - rPoints[1];
+					if (chordDir.LengthSquared() > 1e-24)
 					{
-						iwVector3d2.Unitize();
-						double num11 = iwVector3d2.Dot(value5);
-						IwVector3d iwVector3d3 = rPoints[0] + rTangents[0] * num / 3.0;
-						IwVector3d value6 = iwVector3d3 - rPoints[0];
-						double num12 = (iwVector3d3 - rPoints[1]).Dot(value5);
-						double num9 = 1.0;
-						double num10 = 1.0;
+						chordDir.Unitize();
+						double dChordSide = chordDir.Dot(endPlaneNormal);
+						IwVector3d startInnerPt = rPoints[0] + rTangents[0] * dStartScale / 3.0;
+						IwVector3d startArm = startInnerPt - rPoints[0];
+						double dStartInnerSide = (startInnerPt - rPoints[1]).Dot(endPlaneNormal);
+						double dStartCut = 1.0;
+						double dEndCut = 1.0;
 						// The sign product is negative when the first inner control point (P0 +
-						// T0*num/3) falls on the far side of the plane through P1 with normal
-						// value5, so its arm is shortened to where it meets that plane.
-						if (num11 * num12 < 0.0)
+						// T0*dStartScale/3) falls on the far side of the plane through P1 with normal
+						// endPlaneNormal, so its arm is shortened to where it meets that plane.
+						if (dChordSide * dStartInnerSide < 0.0)
 						{
-							bool flag3;
-							if (!IwGeometryUtilities.LinePlaneIntersect(rPoints[0], value6, rPoints[1], value5, out num9, out flag3))
+							bool bStartCoincident;
+							if (!IwGeometryUtilities.LinePlaneIntersect(rPoints[0], startArm, rPoints[1], endPlaneNormal, out dStartCut, out bStartCoincident))
 							{
 								IwAssert.Fails();
 								return;
 							}
 							// Intersection parameters below 0.2 are reset to 1, so an arm is never
 							// cut to less than a fifth of its length.
-							if (num9 < 0.2)
+							if (dStartCut < 0.2)
 							{
-								num9 = 1.0;
+								dStartCut = 1.0;
 							}
-							if (num9 < 0.0 || num9 > 1.0)
+							if (dStartCut < 0.0 || dStartCut > 1.0)
 							{
 								IwAssert.Message(RootMessages.getString(RootMessages.INFLECTION_SCALE_OUT_OF_RANGE));
 							}
 						}
-						IwVector3d value7 = iwVector3d * rTangents[0];
-						value7.Unitize();
-						iwVector3d2 = -iwVector3d2;
-						double num13 = iwVector3d2.Dot(value7);
-						IwVector3d iwVector3d4 = rPoints[1] - rTangents[1] * num2 / 3.0;
-						double num14 = new IwVector3d(iwVector3d4 - rPoints[0]).Dot(value7);
-						IwVector3d value8 = iwVector3d4 - rPoints[1];
-						if (num13 * num14 < 0.0)
+						IwVector3d startPlaneNormal = tanNormal * rTangents[0];
+						startPlaneNormal.Unitize();
+						chordDir = -chordDir;
+						double dRevChordSide = chordDir.Dot(startPlaneNormal);
+						IwVector3d endInnerPt = rPoints[1] - rTangents[1] * dEndScale / 3.0;
+						double dEndInnerSide = new IwVector3d(endInnerPt - rPoints[0]).Dot(startPlaneNormal);
+						IwVector3d endArm = endInnerPt - rPoints[1];
+						if (dRevChordSide * dEndInnerSide < 0.0)
 						{
-							bool flag4;
-							if (IwGeometryUtilities.LinePlaneIntersect(rPoints[1], value8, rPoints[0], value7, out num10, out flag4))
+							bool bEndCoincident;
+							if (IwGeometryUtilities.LinePlaneIntersect(rPoints[1], endArm, rPoints[0], startPlaneNormal, out dEndCut, out bEndCoincident))
 							{
-								if (flag4)
+								if (bEndCoincident)
 								{
 									IwAssert.Fails();
 									return;
@@ -307,44 +307,44 @@ namespace Teltazo.SolidsSharp.Curve
 								IwAssert.Fails();
 								return;
 							}
-							if (num10 < 0.2)
+							if (dEndCut < 0.2)
 							{
-								num10 = 1.0;
+								dEndCut = 1.0;
 							}
-							if (num10 < 0.0 || num10 > 1.0)
+							if (dEndCut < 0.0 || dEndCut > 1.0)
 							{
 								IwAssert.Message(RootMessages.getString(RootMessages.INFLECTION_SCALE_OUT_OF_RANGE));
 							}
 						}
 						// Both arms share the smaller cut factor so the two scales stay in the
 						// same ratio.
-						double num15 = Math.Min(num9, num10);
-						num *= num15;
-						num2 *= num15;
+						double dCut = Math.Min(dStartCut, dEndCut);
+						dStartScale *= dCut;
+						dEndScale *= dCut;
 					}
 				}
 			}
-			rTangents[0] = rTangents[0] * num;
-			rTangents[1] = rTangents[1] * num2;
+			rTangents[0] = rTangents[0] * dStartScale;
+			rTangents[1] = rTangents[1] * dEndScale;
 			if (pOptHigherOrderDerivs == null || pOptHigherOrderDerivs.Size == 0)
 			{
 				return;
 			}
-			IwTArray<IwVector3d> iwTArray = pOptHigherOrderDerivs;
+			IwTArray<IwVector3d> derivs = pOptHigherOrderDerivs;
 			// Second derivatives scale with the square of the parameter scale and third
 			// derivatives with its cube. Arrays are taken as [start2nd, end2nd] or [start2nd,
 			// end2nd, start3rd, end3rd]; other sizes are left unchanged.
-			if (iwTArray.Size == 2)
+			if (derivs.Size == 2)
 			{
-				iwTArray[0] = iwTArray[0] * num * num;
-				iwTArray[1] = iwTArray[1] * num2 * num2;
+				derivs[0] = derivs[0] * dStartScale * dStartScale;
+				derivs[1] = derivs[1] * dEndScale * dEndScale;
 			}
-			if (iwTArray.Size == 4)
+			if (derivs.Size == 4)
 			{
-				iwTArray[0] = iwTArray[0] * num * num;
-				iwTArray[1] = iwTArray[1] * num2 * num2;
-				iwTArray[2] = iwTArray[2] * num * num * num;
-				iwTArray[3] = iwTArray[3] * num2 * num2 * num2;
+				derivs[0] = derivs[0] * dStartScale * dStartScale;
+				derivs[1] = derivs[1] * dEndScale * dEndScale;
+				derivs[2] = derivs[2] * dStartScale * dStartScale * dStartScale;
+				derivs[3] = derivs[3] * dEndScale * dEndScale * dEndScale;
 			}
 		}
 
@@ -429,17 +429,17 @@ namespace Teltazo.SolidsSharp.Curve
 		{
 			if (m_nurbsCurve != null)
 			{
-				IwTArray<double> iwTArray = new IwTArray<double>();
-				m_nurbsCurve.GetKnots(iwTArray);
+				IwTArray<double> uniqueKnots = new IwTArray<double>();
+				m_nurbsCurve.GetKnots(uniqueKnots);
 				// Reallocating the array replaces only the local reference, so a wrongly sized
 				// caller array receives no knots.
-				if (rKnots.Length != iwTArray.Size)
+				if (rKnots.Length != uniqueKnots.Size)
 				{
-					rKnots = new double[iwTArray.Size];
+					rKnots = new double[uniqueKnots.Size];
 				}
-				for (int i = 0; i < iwTArray.Size; i++)
+				for (int i = 0; i < uniqueKnots.Size; i++)
 				{
-					rKnots[i] = iwTArray[i];
+					rKnots[i] = uniqueKnots[i];
 				}
 				return;
 			}
@@ -537,12 +537,12 @@ namespace Teltazo.SolidsSharp.Curve
 		public void GetControlPoint(IwControlPointFormType eCtrlPointForm, int lIndex, ref IwVector3d rControlPoint, out double rdWeight)
 		{
 			rdWeight = 0.0;
-			double[] array = new double[4];
-			array[3] = 1.0;
-			// array[3] is preset to 1, so the weight reads 1 for forms that write no weight.
-			GetControlPointsExpert(eCtrlPointForm, lIndex, lIndex, 0, array);
-			rControlPoint.Set(array[0], array[1], array[2]);
-			rdWeight = array[3];
+			double[] adCoords = new double[4];
+			adCoords[3] = 1.0;
+			// adCoords[3] is preset to 1, so the weight reads 1 for forms that write no weight.
+			GetControlPointsExpert(eCtrlPointForm, lIndex, lIndex, 0, adCoords);
+			rControlPoint.Set(adCoords[0], adCoords[1], adCoords[2]);
+			rdWeight = adCoords[3];
 		}
 
 		/// <summary>
@@ -566,14 +566,14 @@ namespace Teltazo.SolidsSharp.Curve
 			}
 			bool isRational = IsRational;
 			int dimension = Dimension;
-			int num = 0;
+			int lOffset = 0;
 			for (int i = lStartIndex; i <= lEndIndex; i++)
 			{
-				IwVector4d iwVector4d = m_nurbsCurve.GetHomogeneousPoint(i);
-				double x = iwVector4d.x;
-				double y = iwVector4d.y;
-				double z = iwVector4d.z;
-				double w = iwVector4d.w;
+				IwVector4d homogPoint = m_nurbsCurve.GetHomogeneousPoint(i);
+				double x = homogPoint.x;
+				double y = homogPoint.y;
+				double z = homogPoint.z;
+				double w = homogPoint.w;
 				// The output layout packs x, y, an optional z, then w for the rational forms.
 				// lCtrlPointStride must be at least that count, or consecutive points overwrite
 				// each other.
@@ -581,35 +581,35 @@ namespace Teltazo.SolidsSharp.Curve
 				{
 					if (isRational)
 					{
-						adControlPoints[num] = x / w;
-						adControlPoints[num + 1] = y / w;
+						adControlPoints[lOffset] = x / w;
+						adControlPoints[lOffset + 1] = y / w;
 						if (dimension > 2)
 						{
-							adControlPoints[num + 2] = z / w;
+							adControlPoints[lOffset + 2] = z / w;
 						}
 					}
 					else
 					{
-						adControlPoints[num] = x;
-						adControlPoints[num + 1] = y;
+						adControlPoints[lOffset] = x;
+						adControlPoints[lOffset + 1] = y;
 						if (dimension > 2)
 						{
-							adControlPoints[num + 2] = z;
+							adControlPoints[lOffset + 2] = z;
 						}
 					}
 				}
 				if (eCtrlPointForm == IwControlPointFormType.HomogeneousRational)
 				{
-					adControlPoints[num] = x;
-					adControlPoints[num + 1] = y;
+					adControlPoints[lOffset] = x;
+					adControlPoints[lOffset + 1] = y;
 					if (dimension > 2)
 					{
-						adControlPoints[num + 2] = z;
-						adControlPoints[num + 3] = w;
+						adControlPoints[lOffset + 2] = z;
+						adControlPoints[lOffset + 3] = w;
 					}
 					else
 					{
-						adControlPoints[num + 2] = w;
+						adControlPoints[lOffset + 2] = w;
 					}
 				}
 				if (eCtrlPointForm == IwControlPointFormType.EuclidianRational)
@@ -618,19 +618,19 @@ namespace Teltazo.SolidsSharp.Curve
 					{
 						w = 1.0;
 					}
-					adControlPoints[num] = x / w;
-					adControlPoints[num + 1] = y / w;
+					adControlPoints[lOffset] = x / w;
+					adControlPoints[lOffset + 1] = y / w;
 					if (dimension > 2)
 					{
-						adControlPoints[num + 2] = z / w;
-						adControlPoints[num + 3] = w;
+						adControlPoints[lOffset + 2] = z / w;
+						adControlPoints[lOffset + 3] = w;
 					}
 					else
 					{
-						adControlPoints[num + 2] = w;
+						adControlPoints[lOffset + 2] = w;
 					}
 				}
-				num += lCtrlPointStride;
+				lOffset += lCtrlPointStride;
 			}
 		}
 
@@ -695,9 +695,9 @@ namespace Teltazo.SolidsSharp.Curve
 		/// <returns>The number of unique knots.</returns>
 		public int GetNumberOfUniqueKnots()
 		{
-			IwTArray<double> iwTArray = new IwTArray<double>();
-			GetKnots(iwTArray);
-			return iwTArray.Size;
+			IwTArray<double> uniqueKnots = new IwTArray<double>();
+			GetKnots(uniqueKnots);
+			return uniqueKnots.Size;
 		}
 
 		public override IwBSplineCurve GetNURBS(bool bAnalytic)
@@ -724,11 +724,11 @@ namespace Teltazo.SolidsSharp.Curve
 				IwAssert.Fails();
 			}
 			int index;
-			int num;
+			int lCount;
 			if ((naturalInterval.Min == crInterval.Min && naturalInterval.Max == crInterval.Max) || m_nurbsCurve.NumberControlPoints == 0)
 			{
 				index = 0;
-				num = m_nurbsCurve.NumberControlPoints;
+				lCount = m_nurbsCurve.NumberControlPoints;
 			}
 			else
 			{
@@ -737,11 +737,11 @@ namespace Teltazo.SolidsSharp.Curve
 				int knotSpanIndex = m_nurbsCurve.FindSpan(crInterval.Min, true);
 				int knotSpanIndex2 = m_nurbsCurve.FindSpan(crInterval.Max, false);
 				index = knotSpanIndex - m_nurbsCurve.Degree;
-				num = knotSpanIndex2 - index + 1;
+				lCount = knotSpanIndex2 - index + 1;
 			}
 			IwVector3d point = default(IwVector3d);
 			rEuclidianPolygon.ReSet();
-			for (int i = 0; i < num; i++)
+			for (int i = 0; i < lCount; i++)
 			{
 				point = m_nurbsCurve.GetEuclideanPoint(index + i);
 				rEuclidianPolygon.Add(point);
@@ -773,9 +773,9 @@ namespace Teltazo.SolidsSharp.Curve
 		{
 			rControlPointsList.ReSet();
 			rWeights.ReSet();
-			int num = m_nurbsCurve.NumberControlPoints;
-			rControlPointsList.SetSize(num);
-			for (int i = 0; i < num; i++)
+			int lNumCtrlPts = m_nurbsCurve.NumberControlPoints;
+			rControlPointsList.SetSize(lNumCtrlPts);
+			for (int i = 0; i < lNumCtrlPts; i++)
 			{
 				rControlPointsList[i] = m_nurbsCurve.GetEuclideanPoint(i);
 			}
@@ -783,8 +783,8 @@ namespace Teltazo.SolidsSharp.Curve
 			// empty.
 			if (m_nurbsCurve.IsRational())
 			{
-				rWeights.SetSize(num);
-				Array.Copy(m_nurbsCurve.Weights, rWeights.DataArray, num);
+				rWeights.SetSize(lNumCtrlPts);
+				Array.Copy(m_nurbsCurve.Weights, rWeights.DataArray, lNumCtrlPts);
 			}
 		}
 
@@ -796,24 +796,24 @@ namespace Teltazo.SolidsSharp.Curve
 		public override void GetNullSegments(IwTArray<double> rSegments)
 		{
 			rSegments.ReSet();
-			IwTArray<double> iwTArray = new IwTArray<double>(256);
-			GetKnots(iwTArray);
+			IwTArray<double> uniqueKnots = new IwTArray<double>(256);
+			GetKnots(uniqueKnots);
 			IwVector3d[] littleVector3dArray = IwVector3d.GetLittleVector3dArray();
 			try
 			{
-				for (int i = 1; i < iwTArray.Size; i++)
+				for (int i = 1; i < uniqueKnots.Size; i++)
 				{
 					// The start of a span is evaluated from the right and its end from the left,
 					// so a speed jump at a knot does not affect the test. The first test uses <=
 					// and the second uses <.
-					Evaluate(iwTArray[i - 1], 1, true, littleVector3dArray);
+					Evaluate(uniqueKnots[i - 1], 1, true, littleVector3dArray);
 					if (littleVector3dArray[1].LengthSquared() <= 1e-24)
 					{
-						Evaluate(iwTArray[i], 1, false, littleVector3dArray);
+						Evaluate(uniqueKnots[i], 1, false, littleVector3dArray);
 						if (littleVector3dArray[1].LengthSquared() < 1e-24)
 						{
-							rSegments.Add(iwTArray[i - 1]);
-							rSegments.Add(iwTArray[i]);
+							rSegments.Add(uniqueKnots[i - 1]);
+							rSegments.Add(uniqueKnots[i]);
 						}
 					}
 				}
@@ -829,19 +829,19 @@ namespace Teltazo.SolidsSharp.Curve
 		/// </summary>
 		public override bool HasNullSegments()
 		{
-			IwTArray<double> iwTArray = new IwTArray<double>(256);
-			GetKnots(iwTArray);
+			IwTArray<double> uniqueKnots = new IwTArray<double>(256);
+			GetKnots(uniqueKnots);
 			IwVector3d[] littleVector3dArray = IwVector3d.GetLittleVector3dArray();
 			try
 			{
-				for (int i = 0; i < iwTArray.Size; i++)
+				for (int i = 0; i < uniqueKnots.Size; i++)
 				{
-					Evaluate(iwTArray[i], 1, true, littleVector3dArray);
+					Evaluate(uniqueKnots[i], 1, true, littleVector3dArray);
 					if (littleVector3dArray[1].LengthSquared() < 1e-24)
 					{
 						return true;
 					}
-					Evaluate(iwTArray[i], 1, false, littleVector3dArray);
+					Evaluate(uniqueKnots[i], 1, false, littleVector3dArray);
 					if (littleVector3dArray[1].LengthSquared() < 1e-24)
 					{
 						return true;
@@ -896,26 +896,26 @@ namespace Teltazo.SolidsSharp.Curve
 		public void InsertKnotsByDistance(double dDistance)
 		{
 			m_eKnotType = IwKnotType.UnspecifiedKnots;
-			IwTArray<double> iwTArray = new IwTArray<double>(256);
-			IwTArray<double> iwTArray2 = new IwTArray<double>(256);
-			GetKnots(iwTArray);
-			for (int i = 1; i < iwTArray.Size; i++)
+			IwTArray<double> uniqueKnots = new IwTArray<double>(256);
+			IwTArray<double> newKnots = new IwTArray<double>(256);
+			GetKnots(uniqueKnots);
+			for (int i = 1; i < uniqueKnots.Size; i++)
 			{
-				IwExtent1d u = new IwExtent1d(iwTArray[i - 1], iwTArray[i]);
+				IwExtent1d u = new IwExtent1d(uniqueKnots[i - 1], uniqueKnots[i]);
 				if (u.Length >= 1E-06)
 				{
 					// Each span of at least 1e-6 gets floor(length/dDistance) equally spaced
 					// interior knots; a span of length 10 with dDistance 3 gets 3 knots at 1/4,
 					// 1/2 and 3/4 of the span.
-					int num = (int)(ApproximateLength(u, 10) / dDistance);
-					for (int j = 0; j < num; j++)
+					int lNumInserts = (int)(ApproximateLength(u, 10) / dDistance);
+					for (int j = 0; j < lNumInserts; j++)
 					{
-						double u2 = (j + 1.0) / (num + 1.0);
-						iwTArray2.Add(u.Evaluate(u2));
+						double dFraction = (j + 1.0) / (lNumInserts + 1.0);
+						newKnots.Add(u.Evaluate(dFraction));
 					}
 				}
 			}
-			InsertKnots(iwTArray2);
+			InsertKnots(newKnots);
 		}
 
 		/// <summary>
@@ -932,55 +932,55 @@ namespace Teltazo.SolidsSharp.Curve
 		/// <param name="rpNewCurve"> new curve that was created to interpolate the points.</param>
 		public static void InterpolatePoints(IwTArray<IwVector3d> crPoints, IwTArray<double> cpOptParams, int lDegree, IwVector3d? pOptStartTangent, IwVector3d? pOptEndTangent, bool bIsClosedCurve, IwCurveParameterizationType eParametrization, out IwBSplineCurve rpNewCurve)
 		{
-			IwTArray<IwVector3d> iwTArray = null;
+			IwTArray<IwVector3d> endTangents = null;
 			if (pOptStartTangent != null || pOptEndTangent != null)
 			{
-				iwTArray = new IwTArray<IwVector3d>();
+				endTangents = new IwTArray<IwVector3d>();
 				if (pOptStartTangent != null)
 				{
-					iwTArray.Add(pOptStartTangent.Value);
+					endTangents.Add(pOptStartTangent.Value);
 				}
 				else
 				{
 					// A missing tangent is passed as a zero vector so the array always holds start
 					// and end in fixed positions.
-					iwTArray.Add(new IwVector3d(0.0, 0.0, 0.0));
+					endTangents.Add(new IwVector3d(0.0, 0.0, 0.0));
 				}
 				if (pOptEndTangent != null)
 				{
-					iwTArray.Add(pOptEndTangent.Value);
+					endTangents.Add(pOptEndTangent.Value);
 				}
 				else
 				{
-					iwTArray.Add(new IwVector3d(0.0, 0.0, 0.0));
+					endTangents.Add(new IwVector3d(0.0, 0.0, 0.0));
 				}
 			}
 			rpNewCurve = null;
 			if (pOptStartTangent == null && pOptEndTangent == null)
 			{
-				bool flag = true;
-				IwVector3d iwVector3d = crPoints[0];
-				IwVector3d value = crPoints.LastElement;
-				IwVector3d iwVector3d2 = crPoints[crPoints.Size / 2];
+				bool bCollinear = true;
+				IwVector3d startPoint = crPoints[0];
+				IwVector3d endPoint = crPoints.LastElement;
+				IwVector3d midPoint = crPoints[crPoints.Size / 2];
 				// The tolerance grows with the first point's largest coordinate, so points far
 				// from the origin are not rejected by rounding.
-				double num = 1E-12 * (1.0 + iwVector3d.MaxDimension);
-				if (iwVector3d.DistanceBetween(value) > num)
+				double dTol = 1E-12 * (1.0 + startPoint.MaxDimension);
+				if (startPoint.DistanceBetween(endPoint) > dTol)
 				{
 					// Every interior point within tolerance of the end-to-end segment gives a
 					// straight line instead of an interpolating curve.
 					for (int i = 1; i < crPoints.Size - 1; i++)
 					{
-						double num2;
-						double num3;
-						IwGeometryUtilities.SegmentPointDistance(iwVector3d, value, crPoints[i], out num2, out num3);
-						if (num2 > num)
+						double dDistance;
+						double dParam;
+						IwGeometryUtilities.SegmentPointDistance(startPoint, endPoint, crPoints[i], out dDistance, out dParam);
+						if (dDistance > dTol)
 						{
-							flag = false;
+							bCollinear = false;
 							break;
 						}
 					}
-					if (flag)
+					if (bCollinear)
 					{
 						IwCurve lineCurve;
 						IwCurve.CreateLineSegment(3, false, crPoints[0], crPoints.LastElement, out lineCurve);
@@ -988,7 +988,7 @@ namespace Teltazo.SolidsSharp.Curve
 						return;
 					}
 				}
-				else if (iwVector3d.DistanceBetween(iwVector3d2) < num && value.DistanceBetween(iwVector3d2) < num)
+				else if (startPoint.DistanceBetween(midPoint) < dTol && endPoint.DistanceBetween(midPoint) < dTol)
 				{
 					CreateDegenerateCurve(2, crPoints[0], out rpNewCurve);
 					return;
@@ -1004,29 +1004,29 @@ namespace Teltazo.SolidsSharp.Curve
 			{
 				lDegree = 2;
 			}
-			CreateInterpolatingCurve(eParametrization, 3, lDegree, crPoints, cpOptParams, iwTArray, null, false, out rpNewCurve);
+			CreateInterpolatingCurve(eParametrization, 3, lDegree, crPoints, cpOptParams, endTangents, null, false, out rpNewCurve);
 			// For a closed curve without given tangents, the second and second-to-last control
 			// points are projected onto a shared line through the averaged end point along the
 			// averaged end tangent. This makes the end tangents collinear, giving tangent
 			// continuity at the seam.
-			if (bIsClosedCurve && iwTArray == null)
+			if (bIsClosedCurve && endTangents == null)
 			{
 				IwExtent1d naturalInterval = rpNewCurve.NaturalInterval;
-				rpNewCurve.Evaluate1st(naturalInterval.Evaluate(0.0), true, out IwVector3d value2, out IwVector3d value3);
-				rpNewCurve.Evaluate1st(naturalInterval.Evaluate(1.0), true, out IwVector3d value4, out IwVector3d value5);
-				IwVector3d iwVector3d3 = (value2 + value4) / 2.0;
-				IwVector3d value6 = (value3 + value5) / 2.0;
-				value6.Unitize();
-				IwVector3d iwVector3d4 = default(IwVector3d);
-				IwVector3d value7 = default(IwVector3d);
+				rpNewCurve.Evaluate1st(naturalInterval.Evaluate(0.0), true, out IwVector3d startPt, out IwVector3d startDeriv);
+				rpNewCurve.Evaluate1st(naturalInterval.Evaluate(1.0), true, out IwVector3d endPt, out IwVector3d endDeriv);
+				IwVector3d seamPoint = (startPt + endPt) / 2.0;
+				IwVector3d seamTangent = (startDeriv + endDeriv) / 2.0;
+				seamTangent.Unitize();
+				IwVector3d secondCtrlPt = default(IwVector3d);
+				IwVector3d secondLastCtrlPt = default(IwVector3d);
 				double weight;
-				rpNewCurve.GetControlPoint(IwControlPointFormType.NonRational, 1, ref iwVector3d4, out weight);
-				IwVector3d iwVector3d5 = IwGeometryUtilities.LineClosestPoint(iwVector3d3, value6, iwVector3d4);
-				rpNewCurve.SetControlPoint(IwControlPointFormType.NonRational, 1, iwVector3d5, weight);
+				rpNewCurve.GetControlPoint(IwControlPointFormType.NonRational, 1, ref secondCtrlPt, out weight);
+				IwVector3d newSecondCtrlPt = IwGeometryUtilities.LineClosestPoint(seamPoint, seamTangent, secondCtrlPt);
+				rpNewCurve.SetControlPoint(IwControlPointFormType.NonRational, 1, newSecondCtrlPt, weight);
 				int idx = rpNewCurve.NumberControlPoints - 2;
-				rpNewCurve.GetControlPoint(IwControlPointFormType.NonRational, idx, ref value7, out weight);
-				IwVector3d iwVector3d6 = IwGeometryUtilities.LineClosestPoint(iwVector3d3, value6, value7);
-				rpNewCurve.SetControlPoint(IwControlPointFormType.NonRational, idx, iwVector3d6, weight);
+				rpNewCurve.GetControlPoint(IwControlPointFormType.NonRational, idx, ref secondLastCtrlPt, out weight);
+				IwVector3d newSecondLastCtrlPt = IwGeometryUtilities.LineClosestPoint(seamPoint, seamTangent, secondLastCtrlPt);
+				rpNewCurve.SetControlPoint(IwControlPointFormType.NonRational, idx, newSecondLastCtrlPt, weight);
 			}
 		}
 	}
